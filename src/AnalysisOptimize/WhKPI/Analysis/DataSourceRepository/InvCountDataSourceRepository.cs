@@ -1,0 +1,28 @@
+using Autofac;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Common.Repository.Imp;
+using System;
+using System.Collections.Generic;
+using SCM.WMS7.Service.WhKPI.Const;
+using System.Linq;
+using SCM.WMS7.Service.AnalysisOptimize.WhKPI.Const;
+
+namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.DataSourceRepository
+{
+    /// <summary>
+    /// Lists INVCOUNT_ID values of stock-count orders that match a dynamic query filter.
+    /// </summary>
+    public class InvCountDataSourceRepository : RepositoryBase<inv_count>, IDataSourceRepository
+    {
+        public InvCountDataSourceRepository(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork) : base(repo, unitOfWork) { }
+
+        public List<String> GetOrderIds(QueryModel filter)
+        {
+            return this.GetQueryableByQuery().Where(filter).Select(x => x.INVCOUNT_ID).ToList();
+        }
+    }
+}

@@ -1,0 +1,496 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Common.DataStroage;
+using SCM.WMS7.Service.Common;
+using Dapper;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.CommonModels;
+using Autofac;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.Common.Cache;
+using System.Data.Common;
+using Microsoft.AspNetCore.Http;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.DTO.Api;
+using Microsoft.Extensions.DependencyInjection;
+using SCM.WMS7.Service.OperationLog;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.VAS;
+
+namespace SCM.WMS7.Service
+{
+    public partial class AssemblyService : BaseVasService, IService.IAssemblyService, Service.Common.DataStroage.IHasGenerateLot
+    {
+        #region 私有方法
+
+        private void CheckPicks(List<assembly_pick_detail> picks)
+        {
+            if (picks.Count == 0)
+            {
+                throw new BusinessException(C.R("VAS_000019"));
+            }
+        }
+
+        private void CheckBoms(List<assembly_bom_detail> boms)
+        {
+            if (boms.Count == 0)
+            {
+                throw new BusinessException(C.R("VAS_000029"));
+            }
+        }
+
+        private assembly_order GetOrder(string assemblyId)
+        {
+            return _repo.GetByID<assembly_order>(assemblyId);
+        }
+
+        #endregion
+
+        #region 公共方法
+
+        public void Init(string assemblyId)
+        {
+            _assemblyOrder = GetOrder(assemblyId);
+            relatedData.Register(assemblyId);
+            Reset();
+        }
+
+        private void Reset()
+        {
+            _details = null;
+            _bomDetails = null;
+            _manufacturePlan = null;
+            _putawayDetails = null;
+            _inheritedLotList = null;
+            _pickDetails = null;
+        }
+
+        private void Init(assembly_order assemblyOrder)
+        {
+            _assemblyOrder = assemblyOrder;
+        }
+
+        /// <summary>
+        /// 检查组装工作单状态
+        /// </summary>
+        /// <param name="order"></param>
+        private void CheckAssStatus(assembly_order order)
+        {
+            var boms = _repo.GetByQuery<assembly_bom_detail>(n => n.ASSEMBLY_ID == _assemblyOrder.ASSEMBLY_ID && n.IS_MAIN_CONPONENT == "Y", true);
+            if (!boms.IsEmpty())
+            {
+                var partAss = boms.Where(n => n.PICKED_QTY > 0 && n.ASSEMBLY_BOM_QTY > n.ASSEMBLED_QTY).Any();
+                if (partAss)
+                {
+                    throw new BusinessException(C.R("组装工作单还未组装完成"));
+                }
+            }
+        }
+
+        private assembly_order GetassOrder(string assemblyId)
+        {
+            return _repo.Get<assembly_order>(n => n.ASSEMBLY_ID == assemblyId);
+        }
+
+        private List<assembly_bom_detail> GetDetails(string assemblyId, List<decimal> lineIds = null)
+        {
+            if (lineIds != null)
+            {
+                return _repo.GetByQuery<assembly_bom_detail>(n => n.ASSEMBLY_ID == assemblyId && lineIds.Contains(n.LINE_ID), true);
+            }
+            else
+            {
+                return _repo.GetByQuery<assembly_bom_detail>(n => n.ASSEMBLY_ID == assemblyId, true);
+            }
+        }
+
+        /// <summary>
+        /// 批量删除组装工作单
+        /// </summary>
+        /// <param name="AssemblyIds"></param>
+        /// <returns></returns>
+        public List<SyncResult> DeleteAssemblyOrder(List<string> AssemblyIds)
+        {
+            var result = new List<SyncResult>();
+            foreach (var id in AssemblyIds)
+            {
+                try
+                {
+                    _assemblyOrder = GetassOrder(id);
+                    if (_assemblyOrder == null)
+                    {
+                        throw new BusinessException(C.R("VAS_000007"));
+                    }
+                    if (_assemblyOrder.ASSEMBLY_STATUS != AssemblyOrderStatus.New)
+                    {
+                        throw new BusinessException(string.Format("{0}," + C.R("VAS_000021"), _assemblyOrder.ASSEMBLY_ID));
+                    }
+                    var tran = _unitofWork.DataContext.Database.BeginTransaction();
+                    try
+                    {
+                        //删除组装工作单，需要删除：组装工作单【assembly_order】、单证当前状态【assembly_status】、BOM明细【assembly_bom_detail】
+                        CommonMethod.Delete(_unity,
+                            new Dictionary<Type, string>
+                            {
+                                    {typeof(assembly_status),"ORDER_ID"},
+                                    {typeof(assembly_bom_detail),"ASSEMBLY_ID"},
+                                    {typeof(assembly_order),"ASSEMBLY_ID"}
+                            },
+                            id);
+                        tran.Commit();
+                    }
+                    catch (Exception e)
+                    {
+                        tran.Rollback();
+                        throw e;
+                    }
+                    result.Add(new SyncResult() { DATA_ID = id, IS_OK = "Y" });
+                }
+                catch (Exception e)
+                {
+                    result.Add(new SyncResult() { DATA_ID = id, IS_OK = "N", ERROR_MSG = e.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 根据组装工作单ID和明细行号删除组装工作单BOM明细
+        /// </summary>
+        /// <param name="assemblyId"></param>
+        /// <param name="lineIds"></param>
+        public void DeleteAssemblyBomDetail(string assemblyId, List<decimal> lineIds)
+        {
+            _assemblyOrder = GetassOrder(assemblyId);
+            if (_assemblyOrder == null)
+            {
+                throw new BusinessException(C.R("VAS_000007"));
+            }
+            if (_assemblyOrder.ASSEMBLY_STATUS != AssemblyOrderStatus.New)
+            {
+                throw new BusinessException(string.Format("{0}," + C.R("VAS_000021"), _assemblyOrder.ASSEMBLY_ID));
+            }
+            if (_assemblyOrder.ASSEMBLY_MODE == "10")
+            {
+                throw new BusinessException(string.Format("{0}," + C.R("VAS_000022"), _assemblyOrder.ASSEMBLY_ID));
+            }
+            var details = GetDetails(assemblyId, lineIds);
+            foreach (var d in details)
+            {
+                _repo.Delete(d);
+            }
+            var tran = _unitofWork.DataContext.Database.BeginTransaction();
+            try
+            {
+                _operationLogProcessor.Log(new OperationInfo()
+                {
+                    BussnessId = assemblyId,
+                    BussnessLineIds = string.Join<decimal>(",", lineIds.ToArray()),
+                    OperationModule = OperationModule.ASSEMBLY,
+                    Operation = Operation.DeleteDetail
+                });
+                _unitofWork.Commit();
+                tran.Commit();
+            }
+            catch (Exception e)
+            {
+                tran.Rollback();
+                throw e;
+            }
+        }
+
+        /// <summary>
+        /// 修改BOM明细的主子件标记(只能修改一条，修改为主件)
+        /// </summary>
+        /// <param name="assemblyId"></param>
+        /// <param name="lineIds"></param>
+        public void UpdateBomDetailIsMainAssembly(string assemblyId, List<decimal> lineIds)
+        {
+            _assemblyOrder = GetassOrder(assemblyId);
+            if (_assemblyOrder == null)
+            {
+                throw new BusinessException(C.R("VAS_000007"));
+            }
+            if (_assemblyOrder.ASSEMBLY_STATUS != AssemblyOrderStatus.New)
+            {
+                throw new BusinessException(string.Format("{0}," + C.R("VAS_000021"), _assemblyOrder.ASSEMBLY_ID));
+            }
+
+            var tran = _unitofWork.DataContext.Database.BeginTransaction();
+            try
+            {
+                var detail = GetDetails(assemblyId, new List<decimal>() { lineIds[0] }).FirstOrDefault();
+                if (detail != null)
+                {
+                    detail.IS_MAIN_CONPONENT = "Y";
+                    _repo.Update(detail);
+                    _unitofWork.Commit();
+
+                    var otherDetails = GetDetails(assemblyId).Where(n => n.LINE_ID != lineIds[0]);
+                    foreach (var d in otherDetails)
+                    {
+                        d.IS_MAIN_CONPONENT = "N";
+                        _repo.Update(d);
+                    }
+                }
+                _operationLogProcessor.UdfLog(new UdfOperationInfo()
+                {
+                    BussnessId = assemblyId,
+                    OperationModule = OperationModule.ASSEMBLY,
+                    OperationLog = "#VAS_000024#" + string.Join<decimal>(",", lineIds.ToArray())
+                });
+                _unitofWork.Commit();
+                tran.Commit();
+            }
+            catch (Exception e)
+            {
+                tran.Rollback();
+                throw e;
+            }
+        }
+
+        private List<ShippingWhDetailQueryDTO> GetMunualAllocateInvList(string ownerId, string skuId, string skuProperty, string sqlWhere = "")
+        {
+            var escapedSkuProperty = skuProperty?.Replace("\\", "\\\\").Replace("'", "''");
+            var dataDt = CommonMethod.GetDataDt(_unitofWork.DataContext,
+                DBSql.GetOutBoundSql("GETMANUALALLOCATE", _unitofWork.DataContext.Database, ownerId, skuId, $"{(string.IsNullOrEmpty(skuProperty) ? " " + sqlWhere : $" AND LOT_ATTRIBUTE.SKU_PROPERTY ='{escapedSkuProperty}' {sqlWhere}")} ORDER BY  LOT_ATTRIBUTE.PRODUCE_DATE DESC "));
+
+            return _outboundcommonMethod.DataTableToList<ShippingWhDetailQueryDTO>(dataDt);
+        }
+
+        private List<ShippingPickDetailQueryDTO> GeneratePickDetails(assembly_bom_detail detail, Dictionary<InvKey, decimal> invKeyQty)
+        {
+            return invKeyQty.Select(n => new ShippingPickDetailQueryDTO
+            {
+                SHIPPING_ORDER_ID = _assemblyOrder.ASSEMBLY_ID,
+                ORDER_LINE_ID = detail.LINE_ID,
+                OWNER_ID = _assemblyOrder.OWNER_ID,
+                SKU_OWNER_ID = _assemblyOrder.SKU_OWNER_ID,
+                SKU_ID = detail.SKU_ID,
+                SKU_NAME = detail.SKU_NAME,
+                LOC = n.Key.LOC,
+                LOT = n.Key.LOT,
+                LPN_ID = n.Key.LPN_ID,
+                CASE_ID = n.Key.CASE_ID,
+                KEY_LOT = n.Key.KEY_LOT,
+                ALLOCATED_QTY = n.Value,
+                EDI_SYNC_FLG = "N",
+                PACK_ID = "STD",
+                PACK_QTY = 1,
+                UOM_ID = "EA",
+                EA_UOM_ID = "EA",
+                TO_CASE_ID = n.Key.CASE_ID,
+                TO_LPN_ID = n.Key.LPN_ID
+            }).ToList();
+        }
+
+        private Dictionary<InvKey, decimal> MatchInventory(decimal totalQty, List<vinventory> invs)
+        {
+            var result = new Dictionary<InvKey, decimal>();
+            var clearList = new List<vinventory>();
+            foreach (var inv in invs)
+            {
+                decimal matchQty = 0;
+                if (inv.AVAILABLE_QTY > totalQty)
+                {
+                    matchQty = totalQty;
+                    inv.AVAILABLE_QTY -= matchQty;
+                    totalQty = 0;
+                }
+                else
+                {
+                    matchQty = inv.AVAILABLE_QTY.GetValueOrDefault();
+                    inv.AVAILABLE_QTY = 0;
+                    totalQty -= matchQty;
+                }
+
+                if (inv.AVAILABLE_QTY == 0)
+                {
+                    clearList.Add(inv);
+                }
+
+                result.Add(new InvKey
+                {
+                    LOC = inv.LOC,
+                    LOT = inv.LOT,
+                    LPN_ID = inv.LPN_ID,
+                    CASE_ID = inv.CASE_ID,
+                    KEY_LOT = inv.KEY_LOT
+                }, matchQty);
+
+                if (totalQty == 0)
+                {
+                    break;
+                }
+            }
+
+            foreach (var inv in clearList)
+            {
+                invs.Remove(inv);
+            }
+
+            return result;
+        }
+
+        private void UpdateDetail(assembly_bom_detail d, List<assembly_pick_detail> items)
+        {
+            d.ALLOCATED_QTY = d.ALLOCATED_QTY ?? 0;
+            d.ALLOCATED_QTY += items.Sum(item => item.ALLOCATED_QTY);
+        }
+
+        private void UpdateOrderStatus(int step, bool IsForward = true)
+        {
+            var status = _repo.GetByQuery<assembly_status>(s => s.ORDER_ID == _assemblyOrder.ASSEMBLY_ID && s.STATUS == step, true).FirstOrDefault();
+            if (status == null)
+            {
+                throw new BusinessException(string.Format(C.R("VAS_000025"), step));
+            }
+            var updateSatause = false;
+            var CanInitSatause = false;
+            var oldOrderStatus = _assemblyOrder.ASSEMBLY_STATUS;
+            var OrderStatus = AssemblyOrderStatus.New;
+
+            //计算单据状态
+            var allocatedSum = BomDetails.Sum(s => s.ALLOCATED_QTY).Value;
+            var pickedSum = BomDetails.Sum(s => s.PICKED_QTY).Value;
+            var assemblySum = BomDetails.Sum(s => s.ASSEMBLED_QTY).Value;
+            var putawaySum = PutawayDetails.Sum(n => n.PUTAWAY_QTY);
+            var bomSum = BomDetails.Sum(s => s.ASSEMBLY_BOM_QTY).Value;
+            var detailSum = Details.Sum(p => p.ASSEMBLY_QTY).Value;
+            var isPutawayComplete = putawaySum > 0 && detailSum == putawaySum && assemblySum == bomSum && Details.All(p => p.PT_STATUS_SC == PutawayStatus.Complete.ToString());
+            if (isPutawayComplete)
+            {
+                OrderStatus = AssemblyOrderStatus.Putaway;
+            }
+            else if (putawaySum > 0)
+            {
+                OrderStatus = AssemblyOrderStatus.PartPutaway;
+            }
+            else if (assemblySum == bomSum)
+            {
+                OrderStatus = AssemblyOrderStatus.Assemlby;
+            }
+            else if (assemblySum > 0)
+            {
+                OrderStatus = AssemblyOrderStatus.PartAssemlby;
+            }
+            else if (pickedSum == bomSum)
+            {
+                OrderStatus = AssemblyOrderStatus.Picked;
+            }
+            else if (pickedSum > 0)
+            {
+                OrderStatus = AssemblyOrderStatus.PartPicked;
+            }
+            else if (allocatedSum == bomSum)
+            {
+                OrderStatus = AssemblyOrderStatus.Allocated;
+            }
+            else if (allocatedSum > 0)
+            {
+                OrderStatus = AssemblyOrderStatus.PartAllocated;
+            }
+            else
+            {
+                OrderStatus = AssemblyOrderStatus.New;
+            }
+
+            _assemblyOrder.ASSEMBLY_STATUS = OrderStatus;
+
+            switch (step)
+            {
+                case 30:
+                    updateSatause = allocatedSum + pickedSum + assemblySum > 0 && allocatedSum + pickedSum + assemblySum >= bomSum;
+                    CanInitSatause = allocatedSum + pickedSum + assemblySum == 0;
+                    break;
+                case 50:
+                    updateSatause = pickedSum + assemblySum > 0 && pickedSum + assemblySum >= bomSum;
+                    CanInitSatause = pickedSum + assemblySum == 0;
+                    break;
+                case 70:
+                    updateSatause = assemblySum >= bomSum;
+                    CanInitSatause = assemblySum == 0;
+                    _assemblyOrder.ASSEMBLY_DATE = DateTime.Now;
+                    break;
+                case 90:
+                    updateSatause = isPutawayComplete;
+                    CanInitSatause = putawaySum == 0;
+                    break;
+                default:
+                    updateSatause = true;
+                    break;
+            }
+
+            if (status.EXECUTE_B_DATE == null || status.EXECUTE_B_DATE == DateTime.MinValue)
+            {
+                if (oldOrderStatus != OrderStatus)
+                {
+                    status.EXECUTE_B_DATE = DateTime.Now;
+                    status.EXECUTE_BY = LoginUser.UserID;
+                }
+            }
+            if (updateSatause)
+            {
+                status.EXECUTE_E_DATE = DateTime.Now;
+                status.EXECUTE_BY = LoginUser.UserID;
+            }
+            if (!IsForward)
+            {
+                status.EXECUTE_E_DATE = null;
+                status.EXECUTE_BY = null;
+                if (CanInitSatause)
+                {
+                    status.EXECUTE_B_DATE = null;
+                    status.EXECUTE_BY = null;
+                }
+            }
+            status.UPDATED_DATE = DateTime.Now;
+            status.UPDATED_BY = LoginUser.UserID;
+            _repo.Update<assembly_status>(status);
+            _repo.Update<assembly_order>(_assemblyOrder);
+        }
+
+        private void CheckInvAvailableQty(string[] skuIds, Dictionary<string, List<vinventory>> invGroups)
+        {
+            if (invGroups.Count() != skuIds.Length)
+            {
+                throw new BusinessException(C.R("VAS_000026"));
+            }
+            foreach (var inv in invGroups)
+            {
+                var boms = BomDetails.Where(n => n.SKU_ID == inv.Key);
+                var qty = inv.Value.Sum(n => n.AVAILABLE_QTY.GetValueOrDefault());
+                var bomQty = boms.Sum(n => n.ASSEMBLY_BOM_QTY);
+                if (qty < bomQty)
+                {
+                    throw new BusinessException(C.R("VAS_000027") + "[" + boms.First().SKU_ID + "]" + C.R("VAS_000026"));
+                }
+            }
+        }
+
+        private decimal GetOrderAllowAllocateQty(assembly_order order, List<assembly_bom_detail> boms)
+        {
+            var allowQty = (decimal)0;
+            boms.ForEach(bom =>
+            {
+                if (order.IS_CONSUMABLES_OVER_ALLOCATE == "Y" && bom.IS_CONSUMABLES == "Y")
+                {
+                    allowQty += CommonMethod.GetDecPlus(bom.ASSEMBLY_BOM_QTY, Math.Ceiling(CommonMethod.GetDecValue(bom.ASSEMBLY_BOM_QTY) * CommonMethod.GetDecValue(bom.SCRAP_RATE)));
+                    return;
+                }
+                allowQty += CommonMethod.GetDecValue(bom.ASSEMBLY_BOM_QTY);
+            });
+            return allowQty;
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,31 @@
+using AutoMapper;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.WebUI.UDF;
+using SCM.Configration.DTO.Udf;
+using SCM.Contract.Configration;
+using SCM.Contract.WMS7;
+using SCM.Contract.WebWork.DTO;
+using SCM.DataSourceConfig.DTO;
+using SCM.WMS7.DTO.Balance;
+using SCM.WMS7.DTO.Biling;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Others.EIService;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+
+namespace SCM.WMS7.Service.AutoMap
+{
+    public class OtherDTOProfile : Profile
+    {
+        public OtherDTOProfile()
+        {
+
+            CreateMap<UdfRecordSetLine, UdfRecordSetLineQueryDTO>().ReverseMap();
+            // An identity map for ConditionItem allows query conditions to be copied through the
+            // mapper.
+            CreateMap<ConditionItem, ConditionItem>();
+
+
+        }
+    }
+}

@@ -1,0 +1,270 @@
+using Dapper;
+using Panda.DynamicWebApi.Attributes;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Base;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Utility;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.Framework.WebApp;
+using Quantum.Framework.WebApp.OperationAudit;
+using SCM.Contract.WebApi.DotNetCore.Model;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Service.IService;
+using System;
+using System.Collections.Generic;
+using Quantum.FrameWorkCore.EFEx.FastJoin;
+using System.Data;
+using System.Linq;
+using Quantum.Framework;
+using Quantum.FrameWorkCore.DataBase.Object;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using SCM.WMS7.Service.Common;
+
+namespace SCM.WMS7.Service
+{
+    public partial class BaseInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, SCM.WMS7.Service.IService.IBaseInfoService, SCM.WMS7.Service.IService.IInternalBaseInfoService
+    {
+        
+       //出库拣货单查询
+       public  List<ShippingOrderQueryDTO> GetShippingOrderListByQuery(List<string> pickDoorlist, List<string> pickAreaidlist,List<string> shippingOrderids)
+        {
+            var _crud = this.unity.Resolve<CrudRepositoryBase>();
+            var service = this.unity.Resolve<IShippingService>();
+
+            SearchParameters parameters = new SearchParameters();
+            // Page size 9999 effectively returns every match in one page; more rows than that are
+            // cut off.
+            parameters.PageInfo.PageSize = 9999;
+            var stockups = new List<int>() { OrderStockupStatus.PartStockup, OrderStockupStatus.Stockup };//备货
+            var orderstatus = new List<int>() { OrderStatus.New, OrderStatus.PartAllocated, OrderStatus.Allocated, OrderStatus.PartPicked };//单据状态
+
+            // Both STOCKUP conditions share OrGroup "STOCKUP", so an order matches if it is partly
+            // or fully stocked up, or if its total stockup quantity is 0.
+            parameters.QueryModel.Items.Add(new ConditionItem()
+            {
+                Field = "STOCKUP_STATUS_SC",
+                Method = QueryMethod.Contained,
+                Value = stockups.ToArray(),
+                OrGroup = "STOCKUP"
+            });
+
+            parameters.QueryModel.Items.Add(new ConditionItem()
+            {
+                Field = "TOTAL_STOCKUP_QTY",
+                Method = QueryMethod.Equals,
+                Value = "0",
+                OrGroup = "STOCKUP"
+            });
+
+            parameters.QueryModel.Items.Add(new ConditionItem()
+            {
+                Field = "ORDER_STATUS_SC",
+                Method = QueryMethod.Contained,
+                Value = orderstatus.ToArray()
+            });
+
+            List<ShippingOrderQueryDTO> ShippingOrders = new List<ShippingOrderQueryDTO>();
+            var resultStock = new List<shipping_stockup_detail>();
+            //拣货区查询条件
+            if (!pickAreaidlist.IsEmpty())
+            {
+                var locDto = this.unity.Resolve<ILocationService>().GetLocationDtoList(string.Join(",", pickAreaidlist.ToArray()));
+
+                if (locDto != null && locDto.Count > 0)
+                {
+                    var loclist = locDto.Select(q => q.LOC).Distinct().ToList();
+                    if (loclist.Any())
+                    {
+                        // Only stockup lines with quantity still left to pick (stocked minus
+                        // picked above 0) count toward an area.
+                        resultStock = _crud.GetByQuery<shipping_stockup_detail>(s => loclist.Contains(s.LOC) && (s.STOCKUP_QTY - s.PICKED_QTY) > 0);
+                    }
+                    
+                }
+            }
+            if (!pickDoorlist.IsEmpty())
+            {
+                parameters.QueryModel.Items.Add(new ConditionItem()
+                {
+                    Field = "DOOR",
+                    Method = QueryMethod.Contained,
+                    Value = pickDoorlist.ToArray()
+                });
+                // The search runs only when a door filter is given; with no door and no area
+                // stock, the method returns an empty list.
+                ShippingOrders = service.Search(parameters);
+            }
+            // The stock-based order filter runs only when the door filter found nothing (or was
+            // not given); note the door condition stays in parameters, so both conditions then
+            // apply together.
+            if (resultStock.Any() && ShippingOrders.Count<1)
+            {
+                var ids=resultStock.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                parameters.QueryModel.Items.Add(new ConditionItem() 
+                { 
+                    Field = "SHIPPING_ORDER_ID",
+                    Method = QueryMethod.Contained,
+                    Value = ids.ToArray()
+                });
+                ShippingOrders = service.Search(parameters);
+            }
+
+            // When both door and area filters are given, the result is narrowed to orders in both
+            // sets; if the intersection is empty the door result is kept unchanged rather than
+            // cleared.
+            if (!pickDoorlist.IsEmpty() && !pickAreaidlist.IsEmpty() && resultStock.Any())
+            {
+                var ids = resultStock.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                if (ShippingOrders.Any()) {
+                    var doorids = ShippingOrders.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                    var OrderIds = doorids.Intersect(ids);
+                    if (OrderIds.Any())
+                    {
+                        ShippingOrders = ShippingOrders.Where(q => OrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
+                    }
+                }
+            }
+
+            // Order numbers only narrow an existing result; if none of them match, the list is
+            // returned unfiltered instead of empty.
+            if (!shippingOrderids.IsEmpty() && ShippingOrders.Any())
+            {
+                var ids = ShippingOrders.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+
+                var OrderIds = ids.Intersect(shippingOrderids);
+
+                if (OrderIds.Any())
+                {
+                    ShippingOrders = ShippingOrders.Where(q => OrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
+                }
+            }
+            var result = new List<ShippingOrderQueryDTO>();
+            foreach (var item in ShippingOrders)
+            {
+                var querydto = item.ToConvertValue<ShippingOrderQueryDTO>();
+                // DateTime.MinValue is treated as "no date" and sent back as null.
+                if (querydto.REQUEST_SHIP_DATE==null|| querydto.REQUEST_SHIP_DATE == DateTime.MinValue)
+                {
+                    querydto.REQUEST_SHIP_DATE=null;
+                }
+                if (querydto.ACTUAL_SHIP_DATE == null || querydto.ACTUAL_SHIP_DATE == DateTime.MinValue)
+                {
+                    querydto.ACTUAL_SHIP_DATE = null;
+                }
+                if (querydto.REQUEST_ARRIVAL_DATE == null || querydto.REQUEST_ARRIVAL_DATE == DateTime.MinValue)
+                {
+                    querydto.REQUEST_ARRIVAL_DATE = null;
+                }
+                result.Add(querydto);
+            }
+            return result;
+        }
+
+         /// <summary>
+         /// Returns the location's capacity (MAX_LPN_QTY) and, when it holds stock, how many
+         /// putaway units that stock fills.
+         /// </summary>
+         public PutawayDetailQueryDTO SetLocMaxQty(CrudRepositoryBase _crud, string locId )
+        {
+            var result = new PutawayDetailQueryDTO();
+
+            var locMode = _locationCrud.GetByID(locId);
+            // An unknown location id is rejected with a business error instead of returning an
+            // empty result.
+            if(locMode==null)
+                throw new  BusinessException(string.Format(C.R("WebApi2ndService_000011"), locId));
+
+
+            result.LOC_PUTAWAY_QTY = locMode.MAX_LPN_QTY;
+
+            result.RECOMMEND_LOC = locId;
+
+            var invSkuLoc = _crud.GetByQuery<inv_sku_loc>(s => s.LOC == locId && s.INV_QTY > 0);
+            if(!invSkuLoc.IsEmpty())
+            {
+                var ownerids=invSkuLoc.Select(s=>s.OWNER_ID).Distinct().ToList();
+                var skuids=invSkuLoc.Select(s=>s.SKU_ID).Distinct().ToList();
+                var sKuModes=_crud.GetByQuery<sku>(s=>ownerids.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID)).ToList();
+                var packids=sKuModes.Select(s=>s.PACK_ID).Distinct().ToList();
+                var packdetailModes=_crud.GetByQuery<pack_detail>(q=>packids.Contains(q.PACK_ID));
+                decimal totalpatway = 0;
+                // Stock is summed per owner and SKU because each pair has its own pack definition.
+                var invSkuLocGroup=invSkuLoc.GroupBy(s => new { s.OWNER_ID, s.SKU_ID });
+
+                foreach (var item in invSkuLocGroup)
+                {
+                    var invSkuLocList = item.ToList();
+                    var sOwnerId = item.Key.OWNER_ID;
+                    var sSkuId = item.Key.SKU_ID;
+                    var sInQty = invSkuLocList.Sum(s => s.INV_QTY);
+
+                    // Assumes every stocked owner/SKU has a sku row; if not, skuMode is null and
+                    // the next line throws.
+                    var skuMode = sKuModes.Where(s => s.OWNER_ID == sOwnerId && s.SKU_ID == sSkuId).FirstOrDefault();
+                    var sPackId = skuMode.PACK_ID;
+                    var packDetailModes = packdetailModes.Where(s => s.PACK_ID == sPackId);
+                    var packLPNModel=packDetailModes.Where(s=>s.PACK_LEVEL=="1").FirstOrDefault();
+                    var packCaseModel = packDetailModes.Where(s => s.PACK_LEVEL == "4").FirstOrDefault();
+                    // Pack level "4" is used when it has a positive quantity, otherwise level "1";
+                    // e.g. 25 units with a pack of 10 count as Math.Ceiling(2.5) = 3 units.
+                    if(packCaseModel!=null && packCaseModel.PACK_QTY > 0)
+                    {
+                        totalpatway = totalpatway + Math.Ceiling(CommonMethod.GetDecValue(sInQty / packCaseModel.PACK_QTY));
+                    }
+                    else
+                    {
+                        // Requires a level "1" pack row with a non-zero quantity; a missing row or
+                        // a zero quantity makes this line throw.
+                        totalpatway = totalpatway + Math.Ceiling(CommonMethod.GetDecValue(sInQty / packLPNModel.PACK_QTY));
+                    }
+                }
+                // Left unset when the location holds no positive stock.
+                result.PUTAWAY_QTY = totalpatway;
+            }
+
+            return result;
+        }
+
+         /// <summary>
+         /// Builds a new putaway line from a receipt line; the matching history row, when given,
+         /// overrides lot, location and LPN details.
+         /// </summary>
+         putaway_detail GeneratePutawayDetail(PutawayInfo PtInfo, ReceiptDetailQueryDTO rdDto, receipt_detail_history rdhDto)
+        {
+            var putawayDetailModel = new putaway_detail();
+
+            // Mapping happens first so the explicit assignments below overwrite any mapped fields
+            // with the same names.
+            CommonMethod.MapData<ReceiptDetailQueryDTO, putaway_detail>(rdDto, putawayDetailModel);
+            
+            putawayDetailModel.RECEIPT_ID = PtInfo.Receipt_Id;
+            putawayDetailModel.SKU_ID = PtInfo.SKU_Id;
+            putawayDetailModel.OWNER_ID = rdDto.OWNER_ID;
+            putawayDetailModel.SKU_OWNER_ID = rdDto.OWNER_ID;
+            putawayDetailModel.LOC = rdDto.LOC;
+            // PtQty is a string; decimal.Parse throws on null or non-numeric text.
+            putawayDetailModel.RECEIVED_QTY = decimal.Parse(PtInfo.PtQty);
+            putawayDetailModel.FROM_TABLE = "RECEIPT_DETAIL_HISTORY";
+            putawayDetailModel.PT_STATUS_SC = PutawayStatus.New;
+
+            if (rdhDto != null)
+            {
+                putawayDetailModel.LOT = rdhDto.LOT;
+                putawayDetailModel.KEY_LOT = rdhDto.KEY_LOT;
+                // A history location takes priority over the receipt line's location set above.
+                putawayDetailModel.LOC = rdhDto.LOC;
+                putawayDetailModel.LPN_ID = rdhDto.LPN_ID;
+                putawayDetailModel.CASE_ID = rdhDto.CASE_ID;
+                putawayDetailModel.LINE_ID = rdhDto.RECEIPT_LINE_ID;
+            }
+
+            return putawayDetailModel;
+        }
+
+    }
+}

@@ -1,0 +1,345 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.Framework;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Outbound;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.UserSession;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.CommonModels;
+using SCMWMSEntity = SCM.WMS7.Model.Models;
+using System.Linq.Expressions;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.DTO.Edit;
+using Quantum.FrameWorkCore.Utility;
+
+namespace SCM.WMS7.Service
+{
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    {
+
+        private IWmsWorkContext unity;
+
+        public List<SyncResult> UpdateShippingTradePartner(List<ShippingTradePartnerDTO> data, IWmsWorkContext unity,
+          WHConfigQueryDTO wh = null)
+        {
+            List<SyncResult> reuslts = new List<SyncResult>();
+            UnitOfWork<scmwmsContext> entitys = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            if (wh == null)
+            {
+                wh = unity.Resolve<WHConfigQueryDTO>();
+            }
+            OutboundCommonMethod cmd = unity.Resolve<OutboundCommonMethod>();
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var extOrderIds = data.Select(x => x.externalOrderId).Distinct().ToList();
+            // Orders and transports are loaded once for the whole batch, so the loop does no
+            // per-item queries.
+            var shippingOrderList = repo.GetByQuery<shipping_order>(x => extOrderIds.Contains(x.EXTERNAL_ORDER_ID));
+            var shippingOrderIds = shippingOrderList.Select(x => x.SHIPPING_ORDER_ID).Distinct().ToList();
+            var shippingTransportList = repo.GetByQuery<shipping_transport>(x => shippingOrderIds.Contains(x.SHIPPING_ORDER_ID));
+            foreach (var item in data)
+            {
+                try
+                {
+                    // A row must match on both the external order id and soUdf26. Any other
+                    // combination ends up as a failed result for that item.
+                    var shippingOrder = shippingOrderList.Find(x => x.EXTERNAL_ORDER_ID == item.externalOrderId && x.shipping_udf.SO_UDF26 == item.soUdf26);
+                    if (shippingOrder != null)
+                    {
+                        shippingOrder.WAYBILL_NO = item.waybillNo;
+                        repo.Update(shippingOrder);
+                        var transport = shippingTransportList.Find(x => x.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID);
+                        if (transport != null)
+                        {
+                            transport.STOP = item.stop;
+                            repo.Update(transport);
+                        }
+                        reuslts.Add(new SyncResult
+                        {
+                            DATA = item,
+                            DATA_ID = item.externalOrderId,
+                            IS_OK = "Y",
+                        });
+                        cmd.ShippingOrderOperationNew(shippingOrder.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000024", string.Empty, "TMS更新发货订单卸货顺序", unity, entitys);
+                    }
+                    else
+                    {
+                        // Caught just below, so one unmatched item is reported as "N" and the loop
+                        // continues with the rest.
+                        throw new BusinessException(C.R("WebApiService_000416"));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    reuslts.Add(new SyncResult
+                    {
+                        DATA = item,
+                        DATA_ID = item.externalOrderId,
+                        IS_OK = "N",
+                        ERROR_MSG = ex.Message
+                    });
+                }
+            }
+            // One commit for all items after the loop. Updates and operation records for matched
+            // items are saved together, whatever happened to the others.
+            entitys.Commit(true);
+            return reuslts;
+        }
+
+
+        /// <summary>
+        /// 更新入库通知中的外部订单信息
+        /// </summary>
+        /// <param name="receiptEditDto"></param>
+        /// <param name="unity"></param>
+        /// <returns></returns>
+        public SyncResult UpdateReceiptExternalInfo(ReceiptEditDTO receiptEditDto, IWmsWorkContext unity)
+        {
+            var entitys = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var repo = unity.Resolve<CrudRepositoryBase>();
+
+            #region 更新入库通知单
+
+            var receipt = repo.GetByQuery<receipt>(x => x.RECEIPT_ID == receiptEditDto.RECEIPT_ID).FirstOrDefault();
+            if (receipt == null)
+            {
+                // Returns before any update, so nothing is committed for an unknown receipt.
+                return new SyncResult()
+                {
+                    IS_OK = "N",
+                    DATA_ID = receiptEditDto.RECEIPT_ID,
+                    DATA = receiptEditDto,
+                    ERROR_MSG = receiptEditDto.RECEIPT_ID + C.R("WebApiService_000054")
+                };
+            }
+            // 更新入库通知中的相关信息
+            receipt.EXTERNAL_RECEIPT_ID = receiptEditDto.EXTERNAL_RECEIPT_ID;
+            receipt.EXTERNAL_RECEIPT_ID2 = receiptEditDto.EXTERNAL_RECEIPT_ID2;
+            repo.Update(receipt);
+
+            #endregion
+
+            #region 更新入库通知明细
+
+            var receiptDetailList = repo.GetByQuery<SCM.WMS7.Model.Models.receipt_detail>(x => x.RECEIPT_ID == receiptEditDto.RECEIPT_ID);
+            foreach (var receiptDetailModel in receiptDetailList)
+            {
+                // Each detail line takes the header's external receipt id.
+                receiptDetailModel.EXTERNAL_RECEIPT_ID = receipt.EXTERNAL_RECEIPT_ID;
+                // Without a detail list, only the header's external id is copied to the lines.
+                if (receiptEditDto.ReceiptDetailList != null)
+                {
+                    var receiptDetail = receiptEditDto.ReceiptDetailList.Find(x => x.LINE_ID == receiptDetailModel.LINE_ID);
+                    receiptDetailModel.EXTERNAL_LINE_ID = receiptDetail.EXTERNAL_LINE_ID;
+                    // PO_LINE_ID is overwritten only when a value is sent, while EXTERNAL_LINE_ID
+                    // is always overwritten, with null if that is what was sent.
+                    if (receiptDetail.PO_LINE_ID.HasValue)
+                    {
+                        receiptDetailModel.PO_LINE_ID = receiptDetail.PO_LINE_ID;
+                    }
+                }
+                repo.Update(receiptDetailModel);
+            }
+            #endregion
+
+            entitys.Commit(true);
+
+            return new SyncResult()
+            {
+                IS_OK = "Y",
+                DATA_ID = receiptEditDto.RECEIPT_ID,
+                DATA = receiptEditDto,
+            };
+        }
+
+        /// <summary>
+        /// 更新出库单中的外部订单信息
+        /// </summary>
+        /// <param name="shippingDetailList"></param>
+        /// <param name="unity"></param>
+        /// <returns></returns>
+        public SyncResult UpdateShippingExternalInfo(List<v_shipping_detail_list> shippingDetailList, IWmsWorkContext unity)
+        {
+            var entitys = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var repo = unity.Resolve<CrudRepositoryBase>();
+
+            // 获取发货订单ID及原始单ID
+            var shippingOrderId = shippingDetailList.FirstOrDefault().SHIPPING_ORDER_ID;
+            // The order id and external id both come from the first row. The list must hold at
+            // least one row, and all rows are treated as belonging to that one order.
+            var externalOrderId = shippingDetailList.FirstOrDefault().SOD_UDF15;
+
+            #region 更改发货订单
+
+            var shippingOrder = repo.GetByQuery<shipping_order>(x => x.SHIPPING_ORDER_ID == shippingOrderId).FirstOrDefault();
+            if (shippingOrder == null)
+            {
+                // Returns without committing when the order does not exist.
+                return new SyncResult()
+                {
+                    IS_OK = "N",
+                    DATA_ID = shippingOrderId,
+                    DATA = shippingDetailList,
+                    ERROR_MSG = shippingOrderId + C.R("WebApiService_000054")
+                };
+            }
+            // The order-level external id is taken from SOD_UDF15 of the first detail row.
+            shippingOrder.EXTERNAL_ORDER_ID2 = externalOrderId;
+            repo.Update(shippingOrder);
+
+            #endregion
+
+            #region // 更改发货订单明细
+
+            var shippingOrderDetailList = repo.GetByQuery<shipping_order_detail>(x => x.SHIPPING_ORDER_ID == shippingOrderId);
+            foreach (var item in shippingDetailList)
+            {
+                // 获取发货订单明细
+                var shippingDetailModel = shippingOrderDetailList.Where(p => p.LINE_ID == item.LINE_ID).FirstOrDefault();
+                // 更改订单
+                shippingDetailModel.BUYER_PO = item.BUYER_PO;
+                repo.Update(shippingDetailModel);
+            }
+
+            #endregion
+
+            // Header and line changes are saved together in one commit.
+            entitys.Commit(true);
+
+            return new SyncResult()
+            {
+                IS_OK = "Y",
+                DATA_ID = shippingOrderId,
+                DATA = shippingDetailList
+            };
+        }
+        public void CreateInventoryHistoryByArgs(IWmsWorkContext unity, string transactionId, List<string> transferTypeList, string chargeObjectID, int processCount = 1000)
+        {
+            // The transaction id is attached to the log only when one is supplied.
+            if (!string.IsNullOrEmpty(transactionId))
+            {
+                LogEx.SetTransactionId(transactionId);
+            }
+            DTO_LOGIN_USER_INFO loginUser = UserContext.GetLoginUser();
+            var entitys = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var repo = unity.Resolve<CrudRepositoryBase>();
+
+            // Only the first page, up to processCount transfers ordered by CREATED_DATE, is
+            // handled per call. Any further transfers wait for a later call.
+            SearchParameters querys = new SearchParameters()
+            {
+                PageInfo = new Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo()
+                {
+                    CurrentPage = 1,
+                    PageSize = processCount,
+                    SortField = "CREATED_DATE"
+                }
+            };
+            var queryItems = querys.QueryModel.Items;
+            queryItems.Add(new ConditionItem() { Field = "OTRANSFER_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.IN, Value = new int[] { InvOtransferStatus.Confirmed, InvOtransferStatus.Closed } });
+            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTRANSFER_CONFIRM_BY", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = null });
+            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF10", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = "Y", OrGroup = "UDF10" });
+            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF1", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = null });
+            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF2", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = null });
+
+            // A null or empty type list adds no type filter, so every transfer type qualifies.
+            if (transferTypeList != null && transferTypeList.Any())
+            {
+                querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTRANSFER_TYPE_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.IN, Value = transferTypeList.ToArray() });
+            }
+
+            if (!string.IsNullOrEmpty(chargeObjectID))
+            {
+                // Ids are taken exactly as split on commas, with no trimming, so "A, B" yields "
+                // B".
+                var chargeIds = chargeObjectID.Split(',');
+                querys.QueryModel.Items.Add(new ConditionItem() { Field = "CHARGE_OBJECT_ID", Method = QueryMethod.IN, Value = chargeIds });
+            }
+
+            var otrans = repo.GetByPage<inv_otransfer>(querys).ToList();
+            LogEx.LogInfo(string.Format(C.R("WebApiService_000420"), otrans.Count));
+            // Nothing matched, so nothing is inserted or committed.
+            if (otrans.Count == 0)
+                return;
+
+            List<string> ids = otrans.Select(x => x.OTRANSFER_ID).ToList();
+            List<inv_otransfer_detail> otransfers = repo.GetByQuery<inv_otransfer_detail>(x => ids.Contains(x.OTRANSFER_ID));
+            var skuIds = otransfers.Select(x => x.SKU_ID).Distinct().RemoveNull();
+            repo.GetByQuery<SCMWMSEntity.sku>(x => skuIds.Contains(x.SKU_ID));
+            foreach (var ot in otrans)
+            {
+                bool isValid = false;
+                DateTime beginDate = DateTime.MinValue;
+                DateTime endDate = DateTime.MinValue;
+                if (DateTime.TryParse(ot.OTR_UDF1, out beginDate) && DateTime.TryParse(ot.OTR_UDF2, out endDate))
+                {
+                    // Both dates must parse and the begin date must fall on an earlier calendar
+                    // day than the end date. A same-day pair gives no billable day and is skipped.
+                    if (beginDate.Date < endDate.Date)
+                    {
+                        isValid = true;
+                    }
+                }
+
+                if (!isValid)
+                {
+                    LogEx.LogInfo(string.Format(C.R("WebApiService_000421"), ot.OTRANSFER_ID));
+                    continue;
+                }
+
+                // 以下为计库逻辑
+                var otFormItems = otransfers.FindAll(x => x.OTRANSFER_ID == ot.OTRANSFER_ID);
+                // One record per day from the day after the begin date through the end date,
+                // inclusive. A begin on day 1 and an end on day 4 gives days 2, 3 and 4, so three
+                // records for each detail line.
+                for (DateTime invDate = beginDate.AddDays(1).Date; invDate <= endDate.Date; invDate = invDate.AddDays(1))
+                {
+                    SCM.WMS7.DTO.Edit.InventoryHistoryQueryDTO model = new SCM.WMS7.DTO.Edit.InventoryHistoryQueryDTO();
+                    model.INV_DAY = invDate.ToString("yyyy-MM-dd");
+                    model.OWNER_ID = ot.CHARGE_OBJECT_ID;
+                    model.RECEIPT_DATE = ot.OTRANSFER_DATE;
+                    model.STORAGE_GEN_MODE = "DailyInv";
+                    model.IS_BILLING = "N";
+
+                    // The same DTO is refilled for each line. Mapping creates a new
+                    // inventory_history entity every time, so each insert is a separate row.
+                    foreach (var item in otFormItems)
+                    {
+                        model.SKU_OWNER_ID = CommonMethod.ConvertSkuOwner(model.OWNER_ID, unity);
+                        model.SKU_ID = item.SKU_ID;
+                        model.SKU_NAME = item.SKU_NAME;
+                        model.SKU_PROPERTY = item.SKU_PROPERTY;
+                        model.PACK_ID = item.PACK_ID;
+                        // A missing transfer quantity is recorded as 0.
+                        model.INV_QTY = item.OTRANSFER_QTY.GetValueOrDefault();
+                        model.LPN_QTY = 0;
+                        model.CASE_QTY = 0;
+
+                        var historyModel = WmsAutoMapper.Mapper.Map<SCM.WMS7.DTO.Edit.InventoryHistoryQueryDTO, SCMWMSEntity.inventory_history>(model);
+                        CommonMethod.ConvertNULL(historyModel);
+                        AutoFillModelData(historyModel);
+                        repo.Insert(historyModel);
+                    }
+                }
+                // Only transfers that produced history get this flag, inside the same commit as
+                // their inserts. Skipped transfers stay unflagged.
+                ot.OTR_UDF10 = "Y";
+                ot.UPDATED_BY = loginUser.UserID;
+                ot.UPDATED_DATE = DateTime.Now;
+            }
+            // All history rows and flag updates are written in a single commit.
+            entitys.Commit(true);
+        }
+    }
+}

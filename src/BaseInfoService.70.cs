@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using Quantum.Applications;
+using SCM.WMS7.Model.Models;
+using SCM.Contract.WMS7;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.Dapper.Repository.Base;
+using Quantum.FrameWorkCore.EFEx.Repository.Base;
+using Quantum.Framework;
+using Quantum.Framework.Core;
+using EFRepository = Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.DTO.Inventory;
+using SCM.WMS7.DTO.BaseInfo.Query;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.BaseInfo;
+using AutoMapper;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using SCM.RoleManage.DTO;
+using Quantum.Framework.WebApp;
+using SCM.Contract.RoleManage.IServices;
+using Quantum.Framework.Infrastructure;
+using Quantum.Framework.Cache;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Tools;
+using SCM.WMS7.DTO.Other;
+using Quantum.FrameWorkCore.UserSession;
+using Quantum.FrameWorkCore.Utility;
+using SCM.WMS7.Service.DataPackets;
+using SCM.Common.Core;
+using SCM.ConvertValue;
+using Microsoft.EntityFrameworkCore;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.Framework.Thread;
+using SCM.WMS7.DTO.SDRole;
+
+namespace SCM.WMS7.Service
+{
+    /// <summary>
+    /// 基础信息维护
+    /// </summary>
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    {
+        #region 分库复制包装
+        #region 仓库包装复制
+        /// <summary>
+        /// 复制包装
+        /// </summary>
+        /// <param name="obj">List<object> 
+        /// obj[0]：fromWH  源仓库库信息
+        /// obj[1]：ToWH  目标仓库信息
+        /// obj[2] : totalCount(源库商品总数量)
+        /// obj[3] : 是否覆盖数据
+        /// </param>
+        /// <returns></returns> 
+        private List<CopyResult> CopyPack(object obj)
+        {
+            // Splits totalCount rows into equal pages, one task per page. With 103 rows and a
+            // thread setting of 10, the page size is 103 / 10 = 10, giving 10 full pages plus 1
+            // more for the 3 leftover rows, so 11 pages.
+            List<int> lsPageSize = new List<int>(); 
+            List<int> pageIdxList = new List<int>(); ;
+            List<object> items = obj as List<object>;
+            WHConfigQueryDTO fromWH = items[0] as WHConfigQueryDTO;
+            WHConfigQueryDTO toWH = items[1] as WHConfigQueryDTO; 
+            // The argument must be a list of at least four items: source warehouse, target
+            // warehouse, row count and the overwrite flag.
+            int totalCount = Convert.ToInt32(items[2]);
+            // The overwrite flag is read but not used here, so a list with only three items still
+            // throws.
+            _ = items[3];
+            // If there are no more rows than the thread setting, each page holds one row, so there
+            // is one task per row.
+            int t_count = 1;
+            if (totalCount > CacheMethod.GetWhThreadCount(fromWH.WH_GID)) //总数大于设置线程数时
+            {
+                t_count = totalCount / CacheMethod.GetWhThreadCount(fromWH.WH_GID); //计算单次页面数
+            }
+            // Pages are counted in whole page sizes. A partial last page is added only when rows
+            // are left over. With totalCount 0 there are no pages and the result is empty.
+            int result = totalCount / t_count;
+            int resultMod = totalCount - result * t_count; //剩余非整数硕
+            for (int i = 1; i <= result + (resultMod > 0 ? 1 : 0); i++)
+            {
+                // Page numbers start at 1 and sit at the same position as their size in
+                // lsPageSize. The task's index looks up its page number here.
+                pageIdxList.Add(i);
+                lsPageSize.Add(t_count);
+            }
+            List<CopyResult> returnResult = new List<CopyResult>();
+            // One result per page. A failure in one page does not stop the others from being
+            // collected.
+            returnResult.AddRange(MultiTaskFactory.GetResult<int, CopyResult>(lsPageSize, (pageSize, index) =>
+            {
+                // The user and session are read inside each task and passed on to the save step.
+                return SaveCopyPack(fromWH, toWH, pageSize, pageIdxList[index], UserContext.GetLoginUser(), UserContext.GetUserSessionID());
+            }));
+            return returnResult;
+        }
+
+        /// <summary>
+        /// Empties PACK_DETAIL and PACK in the target database. Returns an empty string on success
+        /// or a formatted message on failure, and never throws.
+        /// </summary>
+        private string ClearPackData(WHConfigQueryDTO toWH)
+        {
+            string returnstr = string.Empty;
+            // The child scope is built for the target warehouse, so the deletes run only against
+            // the target database.
+            using (IWorkContextScope childContainer = UnityTool.GetCreateChildContainer(ref toWH))
+            {
+
+                var repository = childContainer.Resolve<EFRepository>();
+                try
+                {
+                    // Detail rows go first so no detail row is left pointing at a deleted pack if
+                    // the second delete fails.
+                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM PACK_DETAIL; ");
+                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM PACK; ");
+                    repository.Commit();
+                }
+                catch (Exception e)
+                {
+                    // Errors become a message for the caller. Any rows already deleted are not
+                    // restored by this method.
+                    returnstr = string.Format(C.R("BaseInfoService_000158"), e.Message);
+                }
+            }
+            return returnstr;
+        }
+        #region 商品单位
+        /// <summary>
+        /// 复制商品单位
+        /// </summary>
+        /// <param name="obj">List<object> 
+        /// obj[0]：fromWH  源仓库库信息
+        /// obj[1]：ToWH  目标仓库信息
+        /// obj[2] : totalCount(源库商品总数量)
+        /// obj[3] : 是否覆盖数据
+        /// </param>
+        /// <returns></returns> 
+        private List<CopyResult> CopyUom(object obj)
+        {
+            // Same paging as CopyPack: 103 rows with a thread setting of 10 give 11 pages of size
+            // 10, the last holding 3 rows.
+            List<int> lsPageSize = new List<int>();
+            List<int> pageIdxList = new List<int>(); ;
+            List<object> items = obj as List<object>;
+            WHConfigQueryDTO fromWH = items[0] as WHConfigQueryDTO;
+            WHConfigQueryDTO toWH = items[1] as WHConfigQueryDTO;
+            int totalCount = Convert.ToInt32(items[2]);
+            _ = items[3];
+            int t_count = 1;
+            if (totalCount > CacheMethod.GetWhThreadCount(fromWH.WH_GID)) //总数大于设置线程数时
+            {
+                t_count = totalCount / CacheMethod.GetWhThreadCount(fromWH.WH_GID); //计算单次页面数
+            }
+            int result = totalCount / t_count;
+            int resultMod = totalCount - result * t_count; //剩余非整数硕
+            for (int i = 1; i <= result + (resultMod > 0 ? 1 : 0); i++)
+            {
+                pageIdxList.Add(i);
+                lsPageSize.Add(t_count);
+            }
+            List<CopyResult> returnResult = new List<CopyResult>();
+            returnResult.AddRange(MultiTaskFactory.GetResult<int, CopyResult>(lsPageSize, (pageSize, index) =>
+            {
+                return SaveCopyUom(fromWH, toWH, pageSize, pageIdxList[index], UserContext.GetLoginUser(), UserContext.GetUserSessionID());
+            }));
+            return returnResult;
+        }
+
+        /// <summary>
+        /// Empties UOM in the target database. Returns an empty string on success or a formatted
+        /// message on failure.
+        /// </summary>
+        private string ClearUomData(WHConfigQueryDTO toWH)
+        {
+            string returnstr = string.Empty;
+            using (IWorkContextScope childContainer = UnityTool.GetCreateChildContainer(ref toWH))
+            {
+
+                var repository = childContainer.Resolve<EFRepository>();
+                try
+                {
+                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM UOM; ");
+                    repository.Commit();
+                }
+                catch (Exception e)
+                {
+                    returnstr = string.Format(C.R("BaseInfoService_000160"), e.Message);
+                }
+            }
+            return returnstr;
+        }
+        #endregion
+        #region  商品批属性
+
+        /// <summary>
+        /// Same paging as CopyPack, one SaveCopyLotTemplate call per page.
+        /// </summary>
+        private List<CopyResult> CopyLotTemplate(object obj)
+        {
+            List<int> lsPageSize = new List<int>();
+            List<int> pageIdxList = new List<int>(); ;
+            List<object> items = obj as List<object>;
+            WHConfigQueryDTO fromWH = items[0] as WHConfigQueryDTO;
+            WHConfigQueryDTO toWH = items[1] as WHConfigQueryDTO;
+            int totalCount = Convert.ToInt32(items[2]);
+            // The overwrite flag is read but not used, so the argument list must still have four
+            // items.
+            _ = items[3];
+            int t_count = 1;
+            if (totalCount > CacheMethod.GetWhThreadCount(fromWH.WH_GID)) //总数大于设置线程数时
+            {
+                t_count = totalCount / CacheMethod.GetWhThreadCount(fromWH.WH_GID); //计算单次页面数
+            }
+            int result = totalCount / t_count;
+            int resultMod = totalCount - result * t_count; //剩余非整数硕
+            for (int i = 1; i <= result + (resultMod > 0 ? 1 : 0); i++)
+            {
+                pageIdxList.Add(i);
+                lsPageSize.Add(t_count);
+            }
+            List<CopyResult> returnResult = new List<CopyResult>();
+            returnResult.AddRange(MultiTaskFactory.GetResult<int, CopyResult>(lsPageSize, (pageSize, index) =>
+            {
+                return SaveCopyLotTemplate(fromWH, toWH, pageSize, pageIdxList[index], UserContext.GetLoginUser(), UserContext.GetUserSessionID());
+            }));
+            return returnResult;
+        }
+
+        /// <summary>
+        /// Same paging as CopyPack, one SaveCopyLotAttributeCode call per page.
+        /// </summary>
+        private List<CopyResult> CopyLotAttributeCode(object obj)
+        {
+            List<int> lsPageSize = new List<int>();
+            List<int> pageIdxList = new List<int>(); ;
+            List<object> items = obj as List<object>;
+            WHConfigQueryDTO fromWH = items[0] as WHConfigQueryDTO;
+            WHConfigQueryDTO toWH = items[1] as WHConfigQueryDTO;
+            int totalCount = Convert.ToInt32(items[2]);
+            _ = items[3];
+            int t_count = 1;
+            if (totalCount > CacheMethod.GetWhThreadCount(fromWH.WH_GID)) //总数大于设置线程数时
+            {
+                t_count = totalCount / CacheMethod.GetWhThreadCount(fromWH.WH_GID); //计算单次页面数
+            }
+            int result = totalCount / t_count;
+            int resultMod = totalCount - result * t_count; //剩余非整数硕
+            for (int i = 1; i <= result + (resultMod > 0 ? 1 : 0); i++)
+            {
+                pageIdxList.Add(i);
+                lsPageSize.Add(t_count);
+            }
+            List<CopyResult> returnResult = new List<CopyResult>();
+            returnResult.AddRange(MultiTaskFactory.GetResult<int, CopyResult>(lsPageSize, (pageSize, index) =>
+            {
+                return SaveCopyLotAttributeCode(fromWH, toWH, pageSize, pageIdxList[index], UserContext.GetLoginUser(), UserContext.GetUserSessionID());
+            }));
+            return returnResult;
+        }
+
+        /// <summary>
+        /// Empties LOT_ATTRIBUTE_CODE in the target database. Returns an empty string on success or
+        /// a formatted message on failure.
+        /// </summary>
+        private string ClearLotAttributeCodeData(WHConfigQueryDTO toWH)
+        {
+            string returnstr = string.Empty;
+            using (IWorkContextScope childContainer = UnityTool.GetCreateChildContainer(ref toWH))
+            {
+
+                var repository = childContainer.Resolve<EFRepository>();
+                try
+                {
+                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM LOT_ATTRIBUTE_CODE; ");
+                    repository.Commit();
+                }
+                catch (Exception e)
+                {
+                    returnstr = string.Format(C.R("BaseInfoService_000164"), e.Message);
+                }
+            }
+            return returnstr;
+        }
+
+
+        #endregion
+        #region 商品档案复制
+
+        /// <summary>
+        /// Same paging as CopyPack, one SaveCopySku call per page. totalCount should be the source
+        /// item count so the pages cover every row.
+        /// </summary>
+        private List<CopyResult> CopySku(object obj)
+        {
+            List<int> lsPageSize = new List<int>();
+            List<int> pageIdxList = new List<int>(); ;
+            List<object> items = obj as List<object>;
+            WHConfigQueryDTO fromWH = items[0] as WHConfigQueryDTO;
+            WHConfigQueryDTO toWH = items[1] as WHConfigQueryDTO;
+            int totalCount = Convert.ToInt32(items[2]);
+            _ = items[3];
+            int t_count = 1;
+            if (totalCount > CacheMethod.GetWhThreadCount(fromWH.WH_GID)) //总数大于设置线程数时
+            {
+                t_count = totalCount / CacheMethod.GetWhThreadCount(fromWH.WH_GID); //计算单次页面数
+            }
+            int result = totalCount / t_count;
+            int resultMod = totalCount - result * t_count; //剩余非整数硕
+            // With 100 rows and a thread setting of 10, the remainder is 0, so exactly 10 pages of
+            // 10 rows are made and no extra page is added.
+            for (int i = 1; i <= result + (resultMod > 0 ? 1 : 0); i++)
+            {
+                pageIdxList.Add(i);
+                lsPageSize.Add(t_count);
+            }
+            List<CopyResult> returnResult = new List<CopyResult>();
+            returnResult.AddRange(MultiTaskFactory.GetResult<int, CopyResult>(lsPageSize, (pageSize, index) =>
+            {
+                return SaveCopySku(fromWH, toWH, pageSize, pageIdxList[index], UserContext.GetLoginUser(), UserContext.GetUserSessionID());
+            }));
+            return returnResult;
+        }
+
+        #endregion
+        #endregion
+        #endregion
+    }
+}

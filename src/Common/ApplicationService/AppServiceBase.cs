@@ -1,0 +1,76 @@
+using SCM.WMS7.Service.Common.Processor;
+
+using SCM.WMS7.Service.Common.EventProcess;
+
+using SCM.WMS7.Service.Common.BusinessFunctionData.Collect;
+
+namespace SCM.WMS7.Service.Common.ApplicationService;
+
+/// <summary>
+/// Holds the work context and unit of work that AppServiceCommon.Commit reads through IAppService.
+/// </summary>
+public abstract class AppServiceBase : IAppService
+{
+    protected IWmsWorkContext unity;
+    protected UnitOfWork<scmwmsContext> unitOfWork;
+    protected UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+    /// <summary>
+    /// Only set through SetNoLock; it can be read by derived classes through IsNolock.
+    /// </summary>
+    private bool isNolock;
+    private IBusinessFunctionDataCollectFactory dataCollectFactory;
+    protected ICommandProcessor preProcess;
+    protected ICommandProcessor additionProcess;
+    public void SetDataCollectFactory(IBusinessFunctionDataCollectFactory dataCollectFactory)
+    {
+        this.dataCollectFactory = dataCollectFactory;
+    }
+
+    public void SetNoLock()
+    {
+        this.isNolock = true;
+    }
+
+    public void SetPreProcess(ICommandProcessor preProcess)
+    {
+        this.preProcess = preProcess;
+    }
+    public void SetAdditionProcess(ICommandProcessor additionProcess)
+    {
+        this.additionProcess = additionProcess;
+    }
+
+    public AppServiceBase(IWmsWorkContext unity,
+        UnitOfWork<scmwmsContext> unitOfWork,
+        UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+    {
+        this.unity = unity;
+        this.unitOfWork = unitOfWork;
+        this.unitOfWorkWrap = unitOfWorkWrap;
+    }
+
+    protected IWmsWorkContext Unity => this.unity;
+
+    public UnitOfWork<scmwmsContext> UnitOfWork => this.unitOfWork;
+
+    public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => this.unitOfWorkWrap;
+
+    protected bool IsNolock => this.isNolock;
+
+    /// <summary>
+    /// 统一发送消息
+    /// </summary>
+    protected void SendEventMessage()
+    {
+        // The message is sent on a background task; this method returns without waiting for it.
+        TaskContextWithWh context = new TaskContextWithWh(this.Unity);
+        context.RunAsync(o =>
+        {
+            // The background task uses a context cloned for its warehouse instead of the caller's
+            // context.
+            IWmsWorkContext unity = o.Unity.CloneForBackThread(o.__WHSEID);
+            EventMessagePublisher service = new EventMessagePublisher(unity);
+            service.SendMsg();
+        });
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.ApplicationService
+{
+    /// <summary>
+    /// 随机盘点规则应用服务类.
+    /// </summary>
+    public class InvRandomCountRuleAppService : AppServiceBase
+    {
+        private IService.IInvRandomCountRuleService _service; // 随机盘点规则服务类
+
+        /// <summary>
+        /// 删除IRC规则.
+        /// </summary>
+        /// <returns>处理结果.</returns>
+        /// <param name="ruleIds">IRC规则id.</param>
+        public List<DTO.Other.SyncResult> DeleteInvRandomCountRuleAsPossible(List<string> ruleIds)
+        {
+            List<DTO.Other.SyncResult> actionResults = new List<DTO.Other.SyncResult>();
+            foreach (string ruleId in ruleIds)
+            {
+                try
+                {
+                    // The delete runs between ProhibitCommit and ResetCommit, and the commit comes
+                    // only after ResetCommit.
+                    UnitOfWorkWrap.ProhibitCommit();
+                    _service.Delete(ruleId);
+                    UnitOfWorkWrap.ResetCommit();
+
+                    this.Commit();
+                    actionResults.Add(new DTO.Other.SyncResult() { IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    // The failure entry is added but then rethrown, so the caller gets the
+                    // exception, not this list.
+                    actionResults.Add(new DTO.Other.SyncResult() { DATA_ID = ruleId, IS_OK = "N", ERROR_MSG = ex.Message });
+                    throw;
+                }
+            }
+
+            return actionResults;
+        }
+    }
+}

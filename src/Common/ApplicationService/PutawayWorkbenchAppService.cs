@@ -1,0 +1,188 @@
+using AutoMapper;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Models;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Auto.AutoMapper;
+using SCM.WMS7.Service.Lib.Utilities;
+using Quantum.Framework.Rest.InternalRequest.ProxyService.FunctionStatusProxyService;
+using SCM.Contract.LockManager;
+using SCM.WMS7.DTO.Base;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Options;
+using SCM.WMS7.Service.Common.Workbench;
+using SCM.WMS7.Service.Lib;
+using System.Collections.Generic;
+using SCM.WMS7.Service.Common.DTO;
+using SCM.WMS7.Service.Common.EFEx;
+using Autofac;
+using Quantum.Framework.Infrastructure;
+using SCM.Contract.WMS7.CommonMethod;
+using SCM.WMS7.Service.Common.BusinessApiCommon;
+using SCM.Contract.LockManager.Enum;
+
+namespace SCM.WMS7.Service.Common.ApplicationService
+{
+    public partial class PutawayWorkbenchAppService : AppServiceBase
+    {
+        public PutawayWorkbenchAppService
+        (
+            Quantum.Framework.IWmsWorkContext unity,
+            UnitOfWork<scmwmsContext> unitOfWork,
+            UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap
+        ) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+        }
+
+        /// <summary>
+        /// 入队
+        /// </summary>
+        /// <param name="workbench">作业台类型</param>
+        /// <param name="options">作业台参数</param>
+        public void Enqueue(string workbench, WorkbenchOptions options = null)
+        {
+            // Enqueue takes its own lock operation, separate from the processing lock held by
+            // Pending, Restart, Delete, ReturnLocation and Complete.
+            using (var quantumLockManagerProxy = QuantumLockManagerProxy.GetQuantumLockManager(PutawayWorkbenchOperationDesc.PutawayWorkbenchEnqueue, workbench))
+            {
+                quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
+                quantumLockManagerProxy.Lock();
+
+                var OptI = GetService();
+                // Options are set before Init here, the reverse of the putaway task service, and
+                // every method in this class keeps that order.
+                OptI.SetOptions(options);
+                OptI.Init(workbench);
+                // Runs before the waiting orders are read, so a failed check stops the call before
+                // any order is enqueued.
+                OptI.CheckExist();
+                // Only orders waiting to enqueue are picked up; if none are waiting, nothing is
+                // enqueued and the commit has nothing of it to save.
+                var orderIds =OptI.GetWaitingEnqueueOrderIds();
+                foreach (var orderId in orderIds)
+                {
+                    OptI.SetOrderId(orderId);
+                    OptI.Enqueue();
+                }
+                // Unlike the putaway task service, commits are not prohibited here, so changes
+                // saved inside the service calls are not held back for this final commit.
+                this.Commit();
+            }
+
+
+        }
+
+        /// <summary>
+        /// Puts one receipt on hold under the workbench processing lock.
+        /// </summary>
+        public void Pending(string workbench,string receiptId, WorkbenchOptions options = null)
+        {
+            using (var quantumLockManagerProxy = QuantumLockManagerProxy.GetQuantumLockManager(PutawayWorkbenchOperationDesc.PutawayWorkbenchProcessing, workbench))
+            {
+                quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
+                quantumLockManagerProxy.Lock();
+
+                // The cast narrows the service to the general workbench interface, which is enough
+                // for Pending, Restart and Delete.
+                var OptI = (IWorkbenchService)GetService();
+                OptI.SetOptions(options);
+                OptI.Init(workbench);
+                OptI.SetOrderId(receiptId);
+                OptI.Pending();
+
+                this.Commit();
+            }
+        }
+
+        /// <summary>
+        /// Resumes one held receipt under the same processing lock as Pending.
+        /// </summary>
+        public void Restart(string workbench, string receiptId, WorkbenchOptions options = null)
+        {
+            using (var quantumLockManagerProxy = QuantumLockManagerProxy.GetQuantumLockManager(PutawayWorkbenchOperationDesc.PutawayWorkbenchProcessing, workbench))
+            {
+                quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
+                quantumLockManagerProxy.Lock();
+
+                var OptI = (IWorkbenchService)GetService();
+                OptI.SetOptions(options);
+                OptI.Init(workbench);
+                OptI.SetOrderId(receiptId);
+                OptI.Restart();
+
+                this.Commit();
+            }
+        }
+
+        /// <summary>
+        /// Removes one receipt from the workbench under the processing lock.
+        /// </summary>
+        public void Delete(string workbench, string receiptId, WorkbenchOptions options = null)
+        {
+            using (var quantumLockManagerProxy = QuantumLockManagerProxy.GetQuantumLockManager(PutawayWorkbenchOperationDesc.PutawayWorkbenchProcessing, workbench))
+            {
+                quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
+                quantumLockManagerProxy.Lock();
+
+                var OptI = (IWorkbenchService)GetService();
+                OptI.SetOptions(options);
+                OptI.Init(workbench);
+                OptI.SetOrderId(receiptId);
+                OptI.Delete();
+
+                this.Commit();
+            }
+
+        }
+
+        /// <summary>
+        /// Returns locations of the given group for each receipt in turn; all receipts share one
+        /// commit at the end.
+        /// </summary>
+        public void ReturnLocation(string workbench, List<string> receiptIds, string locGroup, WorkbenchOptions options = null)
+        {
+            using (var quantumLockManagerProxy = QuantumLockManagerProxy.GetQuantumLockManager(PutawayWorkbenchOperationDesc.PutawayWorkbenchProcessing, workbench))
+            {
+                quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
+                quantumLockManagerProxy.Lock();
+
+                var OptI = GetService();
+                OptI.SetOptions(options);
+                OptI.Init(workbench);
+                foreach (var receiptId in receiptIds)
+                {
+                    OptI.SetOrderId(receiptId);
+                    // Called once per receipt with the same location group, so the group applies
+                    // to every receipt in the list.
+                    OptI.PartReturnLocation(locGroup);
+                }
+                this.Commit();
+            }
+        }
+
+        /// <summary>
+        /// 订单完成
+        /// </summary>
+        /// <param name="workbench"></param>
+        /// <param name="receiptId"></param>
+        /// <param name="options"></param>
+        public void Complete(string workbench, string receiptId, WorkbenchOptions options = null)
+        {
+            // Completes a single receipt; it holds the same lock key as the other processing
+            // operations on this workbench.
+            using (var quantumLockManagerProxy = QuantumLockManagerProxy.GetQuantumLockManager(PutawayWorkbenchOperationDesc.PutawayWorkbenchProcessing, workbench))
+            {
+                quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
+                quantumLockManagerProxy.Lock();
+
+                var OptI = GetService();
+                OptI.SetOptions(options);
+                OptI.Init(workbench);
+                OptI.SetOrderId(receiptId);
+                OptI.Complete();
+
+                this.Commit();
+            }
+        }
+    }
+}

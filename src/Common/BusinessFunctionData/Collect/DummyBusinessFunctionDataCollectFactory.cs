@@ -1,0 +1,37 @@
+using Quantum.Framework;
+using Quantum.Framework.LocateService;
+using SCM.WMS7.DTO.Enum;
+
+namespace SCM.WMS7.Service.Common.BusinessFunctionData.Collect
+{
+    /// <summary>
+    /// 虚拟业务功能执行工厂
+    /// </summary>
+    public partial class DummyBusinessFunctionDataCollectFactory : IBusinessFunctionDataCollectFactory
+    {
+        private IWmsWorkContext iocCotainer;
+
+        private DummyBusinessFunctionDataCollects data;
+        public DummyBusinessFunctionDataCollectFactory(IWmsWorkContext iocCotainer)
+        {
+            this.iocCotainer = iocCotainer;
+        }
+
+        /// <summary>
+        /// Returns whatever the dummy collects give for the step; the step is looked up, not
+        /// created.
+        /// </summary>
+        public IBusinessFunctionStepDataCollect Create(FunctionName functionName, string stepName)
+        {
+            return this.Data.Get(functionName).Get(stepName);
+        }
+
+        /// <summary>
+        /// Always null; the dummy factory has no current step.
+        /// </summary>
+        public IBusinessFunctionStepDataCollect GetCurrentStep(FunctionName functionName)
+        {
+            return null;
+        }
+    }
+}

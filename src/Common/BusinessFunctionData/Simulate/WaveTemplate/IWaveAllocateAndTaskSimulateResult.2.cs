@@ -1,0 +1,10 @@
+namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate.WaveTemplate
+{
+    /// <summary>
+    /// Declares SetWaveId itself rather than inheriting IHasWaveId.
+    /// </summary>
+    public interface IWaveAllocateAndTaskSimulateResult : ISimulateFunctionResult 
+    {
+        void SetWaveId(string waveId);
+    }
+}

@@ -1,0 +1,48 @@
+using Quantum.Framework;
+using Quantum.Framework.Infrastructure.Common.DataConvert;
+using Quantum.Framework.Infrastructure.Common.DataConvert.Internal;
+using Quantum.Framework.Infrastructure.Common.DataConvert.CustConvert;
+using Quantum.Framework.Infrastructure.Extentions;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.Contract.Message;
+using SCM.Contract.Message.DTO;
+using SCM.Contract.Message.IService;
+using SCM.Contract.WMS7.IService;
+using SCM.Contract.WMS7.ServiceArg;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Base;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Model;
+using SCM.WMS7.Model.BaseModelCollection;
+using SCM.WMS7.Model.Common;
+using SCM.WMS7.Model.TaskData;
+using SCM.WMS7.Service.Commondity.GenerateSeat;
+using SCM.WMS7.Service.Common.DeviceInteractiveTask.Repository;
+using SCM.WMS7.Service.Interface.Service;
+using SCM.WMS7.Service.Interface.Service.StockupManage;
+using SCM.WMS7.Service.Interface.ServiceCollection;
+using SCM.WMS7.Service.Interface.ServiceCollection.StockupManage;
+using SCM.WMS7.Service.WebApiProxy.DAO;
+using SCM.WMS7.Service.WebApiProxy.DAO.MessageProcess;
+using SCM.WMS7.Service.WebApiProxy.ThirdParty;
+using SCM.WMS7.Service.WmsApi;
+using static SCM.WMS7.Model.Common.Device.DeviceDriverIOTC;
+using IStockupManage = SCM.WMS7.Service.Interface.Service.StockupManage.IStockupManage;
+
+namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.PushTask
+{
+    /// <summary>
+    /// Holds the DEC client and the work context that push operations use.
+    /// </summary>
+    public class PushTask : IPushTask
+    {
+        private DECClient client;
+        private IWmsWorkContext unity;
+        public PushTask(DECClient client, IWmsWorkContext unity)
+        {
+            this.client = client;
+            this.unity = unity;
+        }
+    }
+}

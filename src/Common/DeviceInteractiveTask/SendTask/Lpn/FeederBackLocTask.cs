@@ -1,0 +1,14 @@
+using Quantum.Framework;
+
+namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.Lpn
+{
+    /// <summary>
+    /// Uses BaseTask behaviour unchanged.
+    /// </summary>
+    public class FeederBackLocTask: BaseTask
+    {
+        public FeederBackLocTask(IWmsWorkContext unity) : base(unity)
+        {
+        }
+    }
+}

@@ -1,0 +1,33 @@
+namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Strategy
+{
+    using SCM.WMS7.Model.Models;
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    /// <summary>
+    /// 出库分配-一次性下发所有记录
+    /// </summary>
+    public class DeviceInteractiveOutBoundAllocateStrategyAll : DeviceInteractiveStrategyAllBase
+    {
+        public DeviceInteractiveOutBoundAllocateStrategyAll(DeviceInteractiveTaskBase deviceInteractiveTask, string operation)
+            : base(deviceInteractiveTask, operation)
+        {
+        }
+
+        /// <summary>
+        /// Each pick row becomes a one-row group keyed by its shipping order id.
+        /// </summary>
+        protected override List<Tuple<string, IList>> GroupData(IList data)
+        {
+            var list = data.ToList<shipping_pick_detail>(",");
+            // A null result from the conversion produces no groups instead of an exception.
+            if (list == null)
+                return new List<Tuple<string, IList>>();
+
+            // 逐一完成记录
+            return list.Select(n => new Tuple<string, IList>(n.SHIPPING_ORDER_ID, new List<shipping_pick_detail> { n })).ToList();
+        }
+    }
+}

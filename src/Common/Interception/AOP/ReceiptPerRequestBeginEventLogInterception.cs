@@ -1,0 +1,31 @@
+using Castle.DynamicProxy;
+using SCM.WMS7.Service.Common.LogIdCount;
+using SCM.WMS7.Service.Tools;
+using System;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.Interception.AOP
+{
+    public partial class ReceiptPerRequestBeginEventLogInterception : IInterceptor
+    {
+        Dictionary<string, StandardPreEventCode> logMethodMap;
+        LogIdCountAbstrator logIdCount;
+        public ReceiptPerRequestBeginEventLogInterception()
+        {
+            logMethodMap = new Dictionary<string, StandardPreEventCode>() {
+                {"Receiving",StandardPreEventCode.IN_PRE_RECEIVING },//IN_PRE_RECEIVING 入库预收货开始:入库单:{0},收货单:{1}
+                {"CancelReceiving",StandardPreEventCode.IN_PRE_CANCEL_RECEIVING },//IN_PRE_CANCEL_RECEIVING 入库预取消收货开始:入库单:{0},收货单:{1}
+                {"CreateTask",StandardPreEventCode.IN_PRE_CREATE_PUTAWAY_TASK },//IN_PRE_CREATE_PUTAWAY_TASK 入库单生成上架任务开始:入库单:{0},收货单:{1}
+            };
+            // A per-request counter keyed by "StandardPreEventLog", unlike the default counter
+            // used by ReceivingBeginEventLogInterception for the same methods.
+            logIdCount = new PerRequestLogIdCount("StandardPreEventLog");
+            logIdCount.IsSupportEmptyId = false;//不支持空ID
+        }
+        public bool WillExecute => true;
+        public IEnumerable<Type> GetRequiredInterfaces()
+        {
+            return Type.EmptyTypes;
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Quantum.FrameWorkCore.EFEx;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Models;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using SCM.WMS7.DTO;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+
+namespace SCM.WMS7.Service.Common.OperationCheckRule
+{
+    /// <summary>
+    /// Holds the work context, repository and owner cache passed in by the caller; no processor is
+    /// built here yet.
+    /// </summary>
+    public class OperationRuleProcessorFactory
+    {
+        Quantum.Framework.IWmsWorkContext unity;
+        CrudRepositoryBase repo;
+        CacheOwnerInfo cacheOwnerInfo;
+        public OperationRuleProcessorFactory(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.cacheOwnerInfo = cacheOwnerInfo;
+        }
+    }
+}

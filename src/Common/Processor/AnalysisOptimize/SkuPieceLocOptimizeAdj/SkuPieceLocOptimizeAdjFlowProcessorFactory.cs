@@ -1,0 +1,32 @@
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.WebUIHelper;
+using SCM.WMS7.Common.CommonTool.ClassExtensions;
+using SCM.WMS7.Contract.WMS7.IService;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.IService;
+
+namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj
+{
+    /// <summary>
+    /// 生成处理工厂
+    /// </summary>
+    public class SkuPieceLocOptimizeAdjFlowProcessorFactory : ISkuPieceLocOptimizeAdjFlowProcessorFactory
+    {
+        /// <summary>
+        /// Stored for creating processors; the factory's members here do nothing else with it.
+        /// </summary>
+        private Quantum.Framework.IWmsWorkContext unity;
+        /// <summary>
+        /// 工厂
+        /// </summary>
+        /// <param name="unity"></param>
+        public SkuPieceLocOptimizeAdjFlowProcessorFactory(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
+    }
+}

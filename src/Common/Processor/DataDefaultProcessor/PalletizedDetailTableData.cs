@@ -1,0 +1,38 @@
+using Quantum.Framework;
+using SCM.WMS7.DataDefaultController.Entity;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
+{
+    /// <summary>
+    /// 入库单抽象数据层
+    /// </summary>
+    public class PalletizedDetailTableData : TableDataProvide
+    {
+        /// <summary>
+        /// Pallet detail data. "receipt_detail_lpn" is looked up by its primary key from the source
+        /// document.
+        /// </summary>
+        public PalletizedDetailTableData(IWmsWorkContext unity) : base(unity)
+        {
+
+        }
+
+        /// <summary>
+        /// 配置模块key:原始表id value:数据配置
+        /// </summary>
+        protected override Dictionary<string, TableParamter> Tables
+        {
+            get
+            {
+                return new Dictionary<string, TableParamter>()
+                {
+                    { "receipt_detail_lpn",new TableParamter(){Table=typeof(receipt_detail_lpn),ParamType=TableParamType.Primarykey }},
+                };
+            }
+        }
+
+
+    }
+}

@@ -1,0 +1,38 @@
+using Quantum.Framework;
+using SCM.WMS7.DataDefaultController.Entity;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
+{
+    /// <summary>
+    /// 质控
+    /// </summary>
+    public class QcTableData : TableDataProvide
+    {
+        /// <summary>
+        /// Quality check data. "qc" is looked up by its primary key, read from the source document
+        /// fields.
+        /// </summary>
+        public QcTableData(IWmsWorkContext unity) : base(unity)
+        {
+
+        }
+
+        /// <summary>
+        /// 配置模块key:原始表id value:数据配置
+        /// </summary>
+        protected override Dictionary<string, TableParamter> Tables
+        {
+            get
+            {
+                return new Dictionary<string, TableParamter>()
+                {
+                    {"qc",new TableParamter(){Table=typeof(qc),ParamType=TableParamType.Primarykey } },
+                };
+            }
+        }
+
+
+    }
+}

@@ -1,0 +1,38 @@
+using Quantum.Framework;
+using SCM.WMS7.DataDefaultController.Entity;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
+{
+    /// <summary>
+    /// 收款对账表
+    /// </summary>
+    public class ReceiveStatementTableData : TableDataProvide
+    {
+        /// <summary>
+        /// Receive statement data. "billing_rec_statement" is looked up by its primary key from the
+        /// source document.
+        /// </summary>
+        public ReceiveStatementTableData(IWmsWorkContext unity) : base(unity)
+        {
+
+        }
+
+        /// <summary>
+        /// 配置模块key:原始表id value:数据配置
+        /// </summary>
+        protected override Dictionary<string, TableParamter> Tables
+        {
+            get
+            {
+                return new Dictionary<string, TableParamter>()
+                {
+                    { "billing_rec_statement",new TableParamter(){Table=typeof(billing_rec_statement),ParamType=TableParamType.Primarykey}},
+                };
+            }
+        }
+
+
+    }
+}

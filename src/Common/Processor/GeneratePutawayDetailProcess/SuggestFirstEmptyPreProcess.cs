@@ -1,0 +1,36 @@
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Model.Models;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SCM.WMS7.Service.Common.Processor.GeneratePutawayDetailProcess
+{
+    public class SuggestFirstEmptyPreProcess : IRequestProcessor<Dictionary<putaway_detail, SuggectLocResponseDTO>>
+    {
+        public void Exceute(Dictionary<putaway_detail, SuggectLocResponseDTO> data)
+        {
+            CheckEmptySuggestLoc(data);
+        }
+
+        /// <summary>
+        /// Only the first entry is checked. Null or empty input passes.
+        /// </summary>
+        private void CheckEmptySuggestLoc(Dictionary<putaway_detail, SuggectLocResponseDTO> data)
+        {
+            if (data == null || data.Count == 0)
+            {
+                return;
+            }
+
+            var res = data.First();
+            if (res.Key != null&&res.Value.LocIds.Count==0)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]{2}[{3}]建议货位为空"), C.R("SKU_ID"), res.Key.SKU_ID, C.R("KEY_LOT"), res.Key.KEY_LOT));
+            }
+        }
+    }
+}

@@ -1,0 +1,56 @@
+using Quantum.Framework;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.Outbound.OutboundFlowProcessor;
+using System;
+
+namespace SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor
+{
+    public abstract partial class OutboundCancelFlowProcessorBase : IOutboundCancelFlowProcessor
+    {
+        protected IWmsWorkContext unity;
+
+        public abstract int Step { get; }
+
+        private ShippingOrderRelatedData relatedData;
+
+        private ShippingOrderOptions options;
+
+        protected OutboundCancelFlowProcessorBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
+
+        public abstract void Exceute(string id);
+
+        public bool IsAutoExceuteNext => throw new NotImplementedException();
+
+        protected ShippingOrderOptions Options => options;
+
+        public void SetOptions(ShippingOrderOptions options)
+        {
+            this.options = options;
+        }
+
+        public void SetRelatedData(ShippingOrderRelatedData relatedData)
+        {
+            this.relatedData = relatedData;
+        }
+
+        /// <summary>
+        /// 初始化处理器
+        /// </summary>
+        /// <param name="processor"></param>
+        protected void InitProcess(OutboundFlowAbstratorProcessor processor)
+        {
+            // Turned off so the inner processor's changes stay in the caller's unit of work
+            // instead of being committed step by step.
+            processor.DisabledAutoCommit();
+            // RelatedData is passed through so the inner processor works on the same loaded order
+            // data as this cancel step.
+            processor.SetRelatedData(RelatedData);
+            processor.SetOptions(options);
+            processor.IsUsedNewUpdateOrder = true;
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using Quantum.Framework;
+using Quantum.Framework.WorkContext;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Validation;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.Contract.Common.Enums.RefCode;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Inv;
+using SCM.WMS7.Service.Mobile;
+using SCM.WMS7.Service.PDA.Processing;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.Processor.PreProcess
+{
+    public partial class LpnInvMoveOneClickConfirmPreProcessor: DefaultInvMoveOneClickConfirmPreProcessor
+    {
+        #region 构造函数 属性定义
+        IWmsWorkContext workContext;
+        InvKey fromInvInfo;
+        public LpnInvMoveOneClickConfirmPreProcessor(
+            IWmsWorkContext workContext
+            )
+        {
+            this.workContext = workContext; 
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Must be called before Execute so the source stock is known when the move is checked.
+        /// </summary>
+        public void Init(InvKey fromInvInfo)
+        {
+            this.fromInvInfo = fromInvInfo;
+        }
+        protected override void Validation(List<vinventory> invs)
+        {
+            // The base rules run first, then the whole-LPN rule, so every general check applies
+            // before the LPN one.
+            base.Validation(invs);
+            CheckWholeLpn(invs);
+
+        }
+
+
+    }
+}

@@ -1,0 +1,45 @@
+using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.JsonEx;
+using Quantum.FrameWorkCore.Log;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Common.Repository.WavePickTaskRepository;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
+{
+    public class GeneratePickTaskDataProcess
+    {
+        private IWmsWorkContext unity;
+        private WavePickTaskRepositoryBase dynamicRepo;
+        private DetailProcessBase detailProcess;
+
+        protected Quantum.FrameWorkCore.EFEx.CrudRepositoryBase crud;
+        protected UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private CacheGenerateTaskRuleData cacheRuleData;
+
+        public List<WavePickTaskReturn> GetProcessData()
+        {
+            // The SQL comes from the dynamic repository with no parameters. Only shipping-order
+            // and pick IDs are logged to keep the log small.
+            var detail = crud.SqlQuery<WavePickTaskReturn>(dynamicRepo.GetSql(), null);
+            LogEx.LogInfo("查询结果:" + nameof(WavePickTaskReturn) + ":" + JsonConvert.JsonSerializer(detail.Select(n => new { n.SHIPPING_ORDER_ID, n.PICK_ID }).ToList(), false));
+            // Filtering is left to the detail process that matches the rule, so lines that already
+            // have tasks are dropped here.
+            return detailProcess.FilterDetails(detail);
+        }
+
+        /// <summary>
+        /// Marks the given lines as handled so later runs skip them.
+        /// </summary>
+        public void SetCreateTasked(List<WavePickTaskReturn> details)
+        {
+            detailProcess.SetCreateTasked(details);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+using System.Linq;
+namespace SCM.WMS7.Service.Common.Processor.WaveTemplateLimit
+{
+    /// <summary>
+    /// Sets the least summed volume a wave needs. A template value of zero or less switches the
+    /// check off.
+    /// </summary>
+    public class MinVolumeLimit : MinWaveTemplateLimit
+    {
+        public MinVolumeLimit(wave_template template) : base(template) { }
+
+        protected override string Name { get { return C.R("Processor_WaveTemplateLimit_000006"); } }
+        protected override decimal TemplateValue { get { return Template.WAVE_MIN_VOLUME ?? 0; } }
+        protected override decimal GetMinValue(List<WavePreViewDTO> waves)
+        {
+            return waves.Sum(s => s.TOTAL_VOLUME);
+        }
+    }
+}

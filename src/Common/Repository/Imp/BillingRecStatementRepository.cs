@@ -1,0 +1,18 @@
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.EFEx;
+using System.Linq.Expressions;
+
+namespace SCM.WMS7.Service.Common.Repository.Imp
+{
+    /// <summary>
+    /// Plain repository for billing rec statements, with no audit field filling.
+    /// </summary>
+    public class BillingRecStatementRepository : RepositoryBase<billing_rec_statement>, IBillingRecStatementRepository
+    {
+        public BillingRecStatementRepository(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork) : base(repo, unitOfWork)
+        {
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.EFEx;
+using System.Linq.Expressions;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
+namespace SCM.WMS7.Service.Common.Repository.Imp
+{
+    /// <summary>
+    /// Plain repository for payment modes, with no audit field filling on save.
+    /// </summary>
+    public class PaymentModeRepository : RepositoryBase<payment_mode>, IPaymentModeRepository
+    {
+        public PaymentModeRepository(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork) : base(repo, unitOfWork)
+        {
+        }
+    }
+}

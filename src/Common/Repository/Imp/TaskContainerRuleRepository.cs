@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.EFEx;
+using System.Linq.Expressions;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
+namespace SCM.WMS7.Service.Common.Repository.Imp
+{
+    /// <summary>
+    /// Plain repository for task container rules, with no audit field filling on save.
+    /// </summary>
+    public class TaskContainerRuleRepository : RepositoryBase<task_container_rule>, ITaskContainerRuleRepository
+    {
+        public TaskContainerRuleRepository(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork) : base(repo, unitOfWork)
+        {
+        }
+    }
+}

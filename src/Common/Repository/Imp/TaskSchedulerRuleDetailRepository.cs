@@ -1,0 +1,22 @@
+using Microsoft.EntityFrameworkCore;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.EFEx;
+using System.Linq.Expressions;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
+namespace SCM.WMS7.Service.Common.Repository.Imp
+{
+    /// <summary>
+    /// Audit fields are filled on save. The fill service is the last constructor argument here,
+    /// unlike LpnRepository.
+    /// </summary>
+    public class TaskSchedulerRuleDetailRepository : RepositoryBaseExtend<task_scheduler_rule_detail>, ITaskSchedulerRuleDetailRepository
+    {
+        public TaskSchedulerRuleDetailRepository(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, BaseService fillService) : base(fillService, repo, unitOfWork)
+        {
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using Quantum.Framework;
+using SCM.WMS7.Contract.WMS7;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Model.Context;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate.CalculatorLpnGroup;
+using SCM.WMS7.Service.IService;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
+{
+    public abstract partial class ShippingWaveStockupGenerateAbstract
+    {
+        protected IWmsWorkContext unity;
+        /// <summary>
+        /// Cached on first read; it is never rebuilt, so later changes to CustomerOrderDetailMap
+        /// are not picked up.
+        /// </summary>
+        private Dictionary<string, List<string>> customerOrderIdMap;
+        private CacheOwnerInfo ownerData;
+        private LocationRelatedData locData;
+        private ISkuPackService skuPackService;
+
+        public wave_template Template { get; set; }
+
+        public List<customer> Customers { get; set; }
+
+        public abstract List<shipping_stockup_detail> Generate();
+
+        public Dictionary<string, List<SCM.WMS7.Model.Models.v_shipping_detail_list>> CustomerOrderDetailMap { get; set; }
+
+        public virtual Dictionary<string, List<string>> CustomerOrderIdMap
+        {
+            get
+            {
+                if (customerOrderIdMap == null)
+                {
+                    // Maps each key to its distinct shipping order ids, for example rows with
+                    // orders S1, S1, S2 give [S1, S2].
+                    customerOrderIdMap = CustomerOrderDetailMap.ToDictionary(n => n.Key, n => n.Value.Select(m => m.SHIPPING_ORDER_ID).Distinct().ToList());
+                }
+                return customerOrderIdMap;
+            }
+        }
+
+        public Dictionary<string, decimal> LineIdMap { get; set; }
+
+
+        protected CacheOwnerInfo OwnerData
+        {
+            get
+            {
+                return ownerData;
+            }
+        }
+
+        protected LocationRelatedData LocData
+        {
+            get
+            {
+                return locData;
+            }
+        }
+
+        protected ISkuPackService SkuPackService
+        {
+            get
+            {
+                return skuPackService;
+            }
+        }
+
+        protected List<shipping_stockup_detail> Data { get; set; }
+    }
+}

@@ -1,0 +1,96 @@
+using System.Dynamic;
+using Newtonsoft.Json;
+using Quantum.Framework;
+using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.DataBase;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Extension;
+using Quantum.FrameWorkCore.UserSession;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.Proxy;
+using Quantum.Framework.kernel;
+using Quantum.FrameWorkCore.EFEx.LFT;
+using Quantum.Framework.kernel.TimeExecution;
+using SCM.WMS7.DTO.BasicData.Enum;
+using SCM.WMS7.DTO.BasicData.Sys;
+using SCM.WMS7.DTO.Event;
+using SCM.WMS7.DTO.Integration.WaveProcess;
+using SCM.WMS7.DTO.Operation;
+using SCM.WMS7.DTO.Operation.AbnReceipt;
+using SCM.WMS7.DTO.Operation.Assembly;
+using SCM.WMS7.DTO.Operation.Assembly.Enum;
+using SCM.WMS7.DTO.Operation.Duty;
+using SCM.WMS7.DTO.Operation.MoveTask.Enum;
+using SCM.WMS7.DTO.Operation.ShippingOrder;
+using SCM.WMS7.DTO.Operation.Wave;
+using SCM.WMS7.DTO.Operation.Wave.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.DTO.Request;
+using SCM.WMS7.DTO.WebApi;
+using SCM.WMS7.Failure;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.Integration.EdiMessage;
+using SCM.WMS7.Service.IServices.Operation.Receipt;
+using SCM.WMS7.Service.IServices.Synchronize;
+using SCM.WMS7.Integration.Log;
+using SCM.WMS7.Log;
+using SCM.WMS7.Log.Enum;
+using SCM.WMS7.Message;
+using SCM.WMS7.Message.Enum;
+using SCM.WMS7.Message.Message;
+using SCM.WMS7.DTO.Integration.OMS;
+using SCM.WMS7.DTO.Operation.Pallet;
+using SCM.WMS7.DTO.Operation.PutOn;
+using SCM.WMS7.DTO.Operation.Receipt;
+using SCM.WMS7.DTO.Operation.Receipt.Status;
+using SCM.WMS7.Enums;
+using SCM.WMS7.Integration.Log;
+using SCM.WMS7.Log.Enum;
+using SCM.WMS7.Log.Extentions;
+using SCM.WMS7.Log.Factory;
+using SCM.WMS7.Log.Message;
+using SCM.WMS7.Message.Adjust;
+using SCM.WMS7.DTO.Operation.StockTakeSheetSource;
+using SCM.WMS7.DTO.Operation.VasOrder;
+using SCM.WMS7.DTO.Operation.VasOrder.Status;
+using SCM.WMS7.DTO.Operation.VasOrder.VasAdapter;
+using SCM.WMS7.Message.Vas;
+using SCM.WMS7.DTO.Operation.MoveTask;
+using SCM.WMS7.DTO.Operation.Adjustment;
+using SCM.WMS7.DTO.Operation.NaturalOrder;
+using SCM.WMS7.Message.Sku;
+using SCM.WMS7.Message.Abn;
+using SCM.WMS7.DTO.Operation.ShipAppoint;
+using SCM.WMS7.Service.Common.Rule;
+using SCM.WMS7.DTO.Operation.Wave;
+using SCM.WMS7.Service.Common.PutOn;
+using SCM.WMS7.Message.Pallet;
+using SCM.WMS7.DTO.Operation.Receipt;
+using SCM.WMS7.Message.My;
+using SCM.WMS7.DTO.Operation.DispatchExecuteParallel;
+using SCM.WMS7.Service.Common.WorkQueue;
+
+namespace SCM.WMS7.Service.Common.SyncTransData.OrderData
+{
+    public class OrderDataIN : OrderDataBase
+    {
+        public OrderDataIN(IWmsWorkContext unity)
+            : base(unity)
+        {
+        }
+
+        /// <summary>
+        /// Only receipts set BusinessField, which makes transaction rows match on RECEIPT_ID.
+        /// INBOUND_ID is sent to OMS as omsOrderId. A missing receipt gives null.
+        /// </summary>
+        public override OrderInfo GetOrderData()
+        {
+            var receiptOrder = repo.GetByID<receipt>(orderId);
+            if (receiptOrder != null)
+            {
+                return new OrderInfo { OrderId = orderId, OwnerId = receiptOrder.OWNER_ID, OMSOrderId = receiptOrder.INBOUND_ID, BusinessField = "RECEIPT_ID" };
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using SCM.RoleManage.DTO;
+using SCM.WMS7.Service.Common.WHCopy;
+using SCM.WMS7.Service.DTO;
+using SCM.WMS7.Service.Tools;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.Common.WHSetting
+{
+    public abstract class WHSetting
+    {
+        private IList<SCM.WMS7.Service.Common.WHCopy.WHCopy> copys;
+        protected abstract IList<SCM.WMS7.Service.Common.WHCopy.WHCopy> GenerateWHCopys();
+        Quantum.Framework.IWmsWorkContext fromUnity;
+        Quantum.Framework.IWmsWorkContext toUnity;
+
+        public WHSetting(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh)
+        {
+            Init(fromwh, towh);
+        }
+
+        /// <summary>
+        /// GenerateWHCopys is virtual and runs in the base constructor, so subclasses must not
+        /// depend on their own fields being set there.
+        /// </summary>
+        private void Init(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh)
+        {
+            this.copys = this.GenerateWHCopys();
+            this.fromUnity = UnityTool.GetUnityContainer(ref fromwh);
+            this.toUnity = UnityTool.GetUnityContainer(ref towh);
+        }
+
+
+    }
+}

@@ -1,0 +1,44 @@
+using Quantum.Framework;
+using Quantum.FrameWorkCore.BaseClass.DTO.Request;
+using Quantum.FrameWorkCore.CommonModels.DTO;
+using Quantum.FrameWorkCore.EFEx;
+using SCM.WMS7.DTO.Additional.WMS;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.DTO.Response;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Common.Cache;
+using System.Linq.Expressions;
+using static Quantum.FrameWorkCore.BaseClass.Service.AutoConvertProvider.ConvertParams;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.Service.Common;
+
+namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
+{
+    /// <summary>
+    /// 全升状态取消收货处理
+    /// </summary>
+    public class QSCancelReceivingAdditionalProcess : IDataProcessor<receipt_detail_history>
+    {
+        /// <summary>
+        /// These fields hold the receipt line that the cancel step acts on.
+        /// </summary>
+        private IWmsWorkContext unity;
+        private CrudRepositoryBase repo; 
+
+        private string receiptId;
+        private decimal lineId;
+
+        /// <summary>
+        /// This only stores the receipt key and line. No data is loaded at this point.
+        /// </summary>
+        public void Init(string receiptId, decimal lineId) 
+        {
+            this.receiptId = receiptId;
+            this.lineId = lineId;
+        }
+    }
+    
+}

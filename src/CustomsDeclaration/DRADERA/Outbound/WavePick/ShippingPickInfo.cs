@@ -1,0 +1,17 @@
+using SCM.WMS7.Model.Models;
+
+namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
+{
+    /// <summary>
+    /// Working copy of a pick line. AllocatedQty is the part not yet used by the current spreading
+    /// run.
+    /// </summary>
+    public class ShippingPickInfo
+    {
+        public shipping_pick_detail PickDetail { get; set; }
+
+        public decimal AllocatedQty { get; set; }
+
+        public bool IsSplit { get; set; }
+    }
+}

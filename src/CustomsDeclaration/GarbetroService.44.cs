@@ -1,0 +1,51 @@
+using Microsoft.Extensions.Configuration;
+using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using SCM.Contract.Configration.IService;
+using SCM.Contract.Log.IService;
+using SCM.WMS7.DAO;
+using SCM.WMS7.Model;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.IService;
+using Quantum.Framework.Infrastructure.BeanUtils;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.DTO;
+using Newtonsoft.Json;
+using Quantum.Applications;
+using static SCM.WMS7.DTO.Api.Fst.boxToWhInterface;
+using SCM.WMS7.DTO.Api.Fst;
+using Quantum.FrameWorkCore.Exceptions;
+using Quantum.FrameWorkCore.EFEx.DynamicSearchEX;
+using Quantum.FrameWorkCore.EFEx.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.DTO.Query;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore.Update;
+using Nest;
+using System.Linq.Expressions;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Mvc;
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    /// <summary>
+    /// Customer-specific WMS service that implements IGarbetroService and is exposed through
+    /// IAppService. The metadata factory and EF context are passed to BaseService, so any shared
+    /// query behaviour comes from the base class.
+    /// </summary>
+    public class GarbetroService : BaseService, IGarbetroService, IAppService
+    {
+        /// <summary>
+        /// Holds the same context instance that was passed to the base constructor, so work done
+        /// here and in BaseService shares one unit of work.
+        /// </summary>
+        private readonly wmsEfContext wmsContext;
+
+        public GarbetroService( Quantum.FrameWorkCore.EFEx.DynamicSearchEX.Meta.MetaFactory _metaFactory,
+            wmsEfContext _wmsEfContext) : base( _metaFactory, _wmsEfContext)
+        {
+            wmsContext = _wmsEfContext;
+        }
+    }
+}

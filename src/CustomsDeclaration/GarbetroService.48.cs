@@ -1,0 +1,421 @@
+using FunctionStatusProxyService;
+using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Utility;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWork;
+using Quantum.Framework;
+using Quantum.Framework.Log;
+using Quantum.Framework.Message;
+using SCM.Contract.Log;
+using SCM.Contract.Message;
+using SCM.Contract.RoleManage;
+using SCM.WMS7.DTO.BackgroundService;
+using SCM.WMS7.DTO.Dto;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Travel;
+using SCM.WMS7.DTO.UploadData;
+using SCM.WMS7.DTO.View;
+using SCM.WMS7.Model.ModelDto.Dto;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.DataPrepare;
+using SCM.WMS7.Service.Common.File;
+using SCM.WMS7.Service.Common.Log;
+using SCM.WMS7.Service.Common.LoginUtil;
+using SCM.WMS7.Service.Common.MessageManage;
+using SCM.WMS7.Service.Common.MessageManage.Queue;
+using SCM.WMS7.Service.Common.MessageManage.SendMessage;
+using SCM.WMS7.Service.Common.MessageManage.Sender;
+using SCM.WMS7.Service.Common.MessageManage.Sender.DefaultSender;
+using SCM.WMS7.Service.Common.MessageManage.Template;
+using SCM.WMS7.Service.Common.QueryBuild;
+using SCM.WMS7.Service.Common.SnNumberGenerator;
+using SCM.WMS7.Service.Common.Transaction;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.WorkflowEngine;
+using SclConvertValue.Service;
+using SclConvertValue.Service.Extend;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading;
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    public partial class GarbetroService : BaseService, IGarbetroService, IAppService
+    {
+        #region 拣配快捷作业：接驳称重拣货作业
+
+        public List<string> GetUnCompletedFlagLocConverges()
+        {
+            return _repo.GetQueryableByQuery<shipping_container>(n => !string.IsNullOrEmpty(n.LOC_CONVERGE_TASK_ID) && n.SCONTAINER_UDF7 == null, false).Select(n => n.LOC_CONVERGE)
+                .RemoveNull().Distinct().ToList();
+        }
+        public List<shipping_container> GetShippingContainers(string locConverge)
+        {
+            var statuss = new int?[] { SCM.WMS7.DTO.Enum.ShippingContainerStatus.PartPick, SCM.WMS7.DTO.Enum.ShippingContainerStatus.Pick };
+
+            return _repo.GetQueryableByQuery<shipping_container>(n => n.LOC_CONVERGE == locConverge && statuss.Contains(n.STATUS), false)
+                .ToList();
+        }
+        public shipping_container GetFirstShippingContainer(string locConverge)
+        {
+            var statuss = new int?[] { SCM.WMS7.DTO.Enum.ShippingContainerStatus.PartPick, SCM.WMS7.DTO.Enum.ShippingContainerStatus.Pick };
+
+            return _repo.GetQueryableByQuery<shipping_container>(n => n.LOC_CONVERGE == locConverge && statuss.Contains(n.STATUS), false)
+                .FirstOrDefault();
+        }
+
+        Func<wave_pick_task_detail, string> pickGroupFunc;
+        string pickGroup;
+        QueryModel filterQuery;
+        Dictionary<string, List<wave_pick_task_detail>> allTaskDetails;
+        Dictionary<string, WavePickTaskEditDTO> allTaskMap;
+        Stack<string> pickGroupKeys;
+        int batchCount;
+        /// <summary>
+        /// Grouping, filter and batch size are fixed by the first call while pickGroupFunc is null;
+        /// later calls reuse them even if they pass a different pickGroup.
+        /// </summary>
+        public void SetFilterPickDetails(List<WavePickTaskEditDTO> tasks, QueryModel query, string pickGroup, int execCount)
+        {
+            if (string.IsNullOrEmpty(pickGroup))
+            {
+                pickGroup = "GUID";
+            }
+            if (pickGroupFunc == null)
+            {
+                this.pickGroup = pickGroup;
+                this.filterQuery = new QueryModel { Items = query.Items };
+                this.batchCount = execCount;
+
+                var exp = new DefaultLambdaExpression<wave_pick_task_detail>();
+                exp.Append(pickGroup);
+                pickGroupFunc = exp.GetExpression<string>().Compile();
+            }
+
+            // This adds to the caller's query.Items, so skipped groups stay excluded from every
+            // later batch built from the same query.
+            if (skipPickGroupIds.Count > 0)
+            {
+                query.Items.Add(new ConditionItem { Field = "pickGroup", Method = QueryMethod.NotIn, Value = skipPickGroupIds });
+            }
+            // pickGroupFunc is a compiled delegate, so OrderBy binds to LINQ-to-objects: every row
+            // matching the status and query filter is loaded, then sorted and cut to execCount in
+            // memory.
+            var all = _repo.GetQueryableByQuery<wave_pick_task_detail>(q => q.PICK_STATUS < OrderStatus.Picked, false).Where(query).OrderBy(pickGroupFunc)
+                .ThenBy(n => n.ORDER_LINE_ID)
+                .Take(execCount).ToList();
+            // A short batch means no rows remain beyond this one, so no further batch is needed.
+            isGetAll = all.Count < execCount;
+            allTaskDetails = all.GroupBy(pickGroupFunc).ToDictionary(n => n.Key, n => n.ToList());
+            // The stack hands groups out in reverse of the dictionary's key order.
+            pickGroupKeys = new Stack<string>(allTaskDetails.Keys);
+            CacheData(all);
+
+            // When this batch is empty or no tasks are given, allTaskMap keeps whatever an earlier
+            // call set.
+            if (all.Count > 0 && tasks != null && tasks.Count > 0)
+            {
+                allTaskMap = tasks.ToDictionary(n => n.TASK_ID, n => n);
+            }
+        }
+
+        void CacheData(List<wave_pick_task_detail> all)
+        {
+            if (all.Count == 0)
+            {
+                return;
+            }
+            var skus = all.Select(n => n.SKU_ID).Distinct().ToArray();
+            List<string> needSOids = null;
+            // When grouping by order, the group keys already are the distinct shipping order ids.
+            if (pickGroup == "SHIPPING_ORDER_ID")
+            {
+                needSOids = allTaskDetails.Keys.ToList();
+            }
+            else
+            {
+                needSOids = all.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            }
+            // The owner is taken from the first row only, so SKU info is cached for that owner
+            // across the whole batch.
+            var ownerId = all.First().OWNER_ID;
+            _cacheOwnerInfo.CacheOutboundSkuInfos(ownerId, skus);
+            var cacheLocationData = _unity.Resolve<CacheLocationData>();
+            cacheLocationData.Init(all.Select(n => n.PICK_LOC).Distinct().ToList());
+            cacheLocationData.InitZoneByLoc();
+            var cacheLot = _unity.Resolve<CacheLotData>();
+            var lotIds = all.Select(n => n.LOT).Distinct().ToList();
+            cacheLot.Init(lotIds);
+            invLots = _repo.GetByQuery<inv_lot>(n => lotIds.Contains(n.LOT));
+            dataPrepare = _unity.Resolve<OutboundDataPrepare>();
+            dataPrepare.Init(needSOids, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>(),   new List<shipping_pick_detail>(), null, null,
+            new List<shipping_equipment_detail>(), null, new List<shipping_order_detail>(), null);
+        }
+
+        void RemoveUnintactedTasks(List<wave_pick_task_detail> all)
+        {
+            if (all.Count == 0) //开始分页，没有订单不返回错误
+            {
+                return;
+            }
+            // GetField finds only public fields, so pickGroup must name a field of
+            // wave_pick_task_detail.
+            var field = typeof(wave_pick_task_detail).GetField(pickGroup);
+            var last = all.Last();
+            var firstVal = Convert.ToString(field.GetValue(all.First()));
+            var lastVal = Convert.ToString(field.GetValue(last));
+            // If first and last share a group value, the whole batch is one group that may run
+            // past the limit, so no complete group can be kept.
+            if (firstVal == lastVal)
+            {
+                throw new BusinessException($"执行个数[{batchCount}]少于{all.Count},请重置");
+            }
+
+            // Rows share the last row's group value only at the tail because the batch is sorted
+            // by group. That group may continue past the batch limit, so the tail is dropped.
+            // Example: values A, A, B, B, B keep A, A and remove all three B rows.
+            var needRemoves = new List<wave_pick_task_detail> { last };
+            for (var i = all.Count - 1; i >= 0; i--)
+            {
+                var item = all[i];
+                if (item != last)
+                {
+                    if (Convert.ToString(field.GetValue(item)) == lastVal)
+                    {
+                        needRemoves.Add(item);
+                    }
+                    else
+                    {
+                        break;
+                    }
+                }
+            }
+            all.RemoveAll(needRemoves);
+        }
+
+
+        /// <summary>
+        /// Each call moves currPickGroupKey to the next group. Once the stack is empty it returns
+        /// an empty list and leaves currPickGroupKey on the last group.
+        /// </summary>
+        public List<wave_pick_task_detail> GetToPickDetails()
+        {
+            if (pickGroupKeys.Count > 0)
+            {
+                currPickGroupKey = pickGroupKeys.Pop();
+                return allTaskDetails[currPickGroupKey];
+            }
+
+            return new List<wave_pick_task_detail>();
+        }
+
+        /// <summary>
+        /// The recorded key is excluded through the NotIn condition the next time
+        /// SetFilterPickDetails runs.
+        /// </summary>
+        public string RecordSkipDetailId()
+        {
+            skipPickGroupIds.Add(currPickGroupKey);
+
+            return currPickGroupKey;
+        }
+
+        public void OnlyDetailsPick(List<wave_pick_task_detail> taskDetails)
+        {
+            _canPickTaskDetails = taskDetails;
+            // Cleared so inventory read for a previous group is not reused for this one.
+            _invReadDatas = null;
+            CheckTaskDetailsExist();
+
+            List<string> taskIds = null;
+            // In order grouping the lock key is the group key itself, not the task ids of its
+            // lines.
+            if (pickGroup == "SHIPPING_ORDER_ID")
+            {
+                taskIds = new List<string> { currPickGroupKey };
+            }
+            else
+            {
+                taskIds = CanPickTaskDetails.Select(n => n.TASK_ID).Distinct().ToList();
+            }
+
+            // All task locks are held together until DoOnlyPick returns and the manager is
+            // disposed.
+            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", currPickGroupKey, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+            {
+                lock_manager.SetWhId(_unity.GetWhGid());
+                foreach (var taskId in taskIds)
+                {
+                    lock_manager.Init(taskId, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                    lock_manager.Lock();
+                }
+                DoOnlyPick();
+            }
+        }
+
+        public void FlagOnlyPick(List<string> taskIds)
+        {
+            // A task counts as complete when none of its lines is outside Picked or Cancelled. A
+            // task id with no lines at all also counts as complete.
+            var completedStatus = new decimal?[] { OrderStatus.Picked, CommonStatus.Cancelled };
+            var pendingCompleteds = _repo.GetQueryableByQuery<wave_pick_task_detail>(n => taskIds.Contains(n.TASK_ID) && !completedStatus.Contains(n.PICK_STATUS), false)
+                .Select(n => n.TASK_ID).Distinct().ToList();
+            // When every given task still has pending lines, nothing is written.
+            if (pendingCompleteds.Count != taskIds.Count)
+            {
+                //修改为已拣货
+                var completedPickTaskIds = taskIds.Except(pendingCompleteds).ToList();
+                foreach (var task in _repo.GetByQuery<wave_pick_task>(n => completedPickTaskIds.Contains(n.TASK_ID)))
+                {
+                    task.WAVE_PICK_TASK_UDF9 = "Y";
+                    _repo.Update(task);
+                }
+                _unitofWork.Commit(true);
+            }
+        }
+
+        #endregion
+
+        #region 拣配快捷作业：拣货作业
+
+        public List<WavePickTaskEditDTO> SearchTaskDatas(QueryModel query)
+        {
+            // Returns null rather than an empty list, so an empty filter never loads every pick
+            // task.
+            if (query == null || query.Items == null || !query.Items.Any())
+            {
+                return null;
+            }
+
+            var data = _repo.GetQueryableByQuery<wave_pick_task>(q => true, false).Where(query).OrderBy(n => n.WAVE_ID).ToList();
+            return WmsAutoMapper.Mapper.Map<List<wave_pick_task>, List<WavePickTaskEditDTO>>(data);
+        }
+
+        /// <summary>
+        /// 绑定周转箱
+        /// </summary>
+        public void BingdingContainer()
+        {
+            TaskExist();
+            CheckTaskByUser();
+            CheckCanPickStatus();
+            // An unassigned task is locked and moved from New to Provide, committed before the
+            // detail and quantity checks, so it stays locked even if a later check throws.
+            if (string.IsNullOrEmpty(_canPickTaskData.ASSIGN_BY))//分配后生成容器，仍然被其它用户锁定了
+            {
+                LockTask();
+                if (_canPickTaskData.TASK_STATUS == WaveTaskStatus.New)
+                {
+                    _canPickTaskData.TASK_STATUS = WaveTaskStatus.Provide;
+                    _unitofWork.Commit(true);
+                }
+            }
+            CheckBindingTaskDetailsExist();
+            CheckScanPickLogo();
+            CheckBingdingQty();
+
+            // NoWait means a second operator on the same task fails at once instead of queueing.
+            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", _canPickTaskData.TASK_ID, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                lock_manager.SetWhId(_unity.GetWhGid());
+                lock_manager.Lock();
+                //拣货数量
+                if (CanPickTaskDetails != null && CanPickTaskDetails.Any())
+                {
+                    DoOnlyPick();
+                }
+                // The task is reloaded and its status checked again under the lock, since it may
+                // have changed between the first check and taking the lock, or during the pick.
+                _repo.Reload(_canPickTaskData);
+                CheckCanPickStatus();
+                var pickLocs = CanBindingTaskDetails.Select(n => n.PICK_LOC).Distinct().ToList();
+
+                //没有事务也无所谓 绑定托盘
+                using (var lock_loc_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTaskProcessLoc", lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                {
+                    lock_loc_manager.SetWhId(_unity.GetWhGid());
+                    foreach (var loc in pickLocs)
+                    {
+                        lock_loc_manager.Init(loc, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        lock_loc_manager.Lock();
+                    }
+                    _unity.Resolve<CacheLocationData>().Init(pickLocs);
+
+                    freeLocIds = pickLocs;
+                    ExecBingding();
+                }
+            }
+        }
+        /// <summary>
+        /// 包裹绑定 允许没有周转箱
+        /// </summary>
+        public void LpnBingdingContainer()
+        {
+            TaskExist();
+            // Only SimpleWave and PickTask modes may bind parcels this way.
+            CheckTaskTypes(EnumExtensions.Ordinal(WavePickTaskMode.SimpleWave).ToString(),
+                           EnumExtensions.Ordinal(WavePickTaskMode.PickTask).ToString());
+            CheckTaskByUser();
+            CheckProvideStatus();
+            CheckBindingTaskDetailsExist();
+            // The quantity is what is already picked on all lines, null treated as 0; nothing is
+            // entered here.
+            var pickQty = AllPickTaskDetails.Sum(n => n.PICKED_QTY);
+            SetPickQty(pickQty ?? 0);
+            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", _canPickTaskData.TASK_ID, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                lock_manager.SetWhId(_unity.GetWhGid());
+                lock_manager.Lock();
+                _repo.Reload(_canPickTaskData);
+                CheckProvideStatus();
+                if (string.IsNullOrEmpty(_canPickTaskData.ASSIGN_BY))
+                {
+                    AssignTask();
+                }
+                var pickLocs = CanBindingTaskDetails.Select(n => n.PICK_LOC).Distinct().ToList();
+                using (var lock_loc_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTaskProcessLoc", lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                {
+                    lock_loc_manager.SetWhId(_unity.GetWhGid());
+                    foreach (var loc in pickLocs)
+                    {
+                        lock_loc_manager.Init(loc, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        lock_loc_manager.Lock();
+                    }
+                    _unity.Resolve<CacheLocationData>().Init(pickLocs);
+                    freeLocIds = pickLocs;
+                    ExecBingding();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The scanned quantity must equal the picked total of the bindable lines. Example: lines
+        /// picked 3 and 2 require _pickQty 5.
+        /// </summary>
+        void CheckBingdingQty()
+        {
+            if (_pickQty != CanBindingTaskDetails.Sum(s => s.PICKED_QTY))
+            {
+                throw new BusinessException(C.R("拣货数量不等于可拣货数量"));
+            }
+        }
+
+        List<shipping_pick_detail> GetShippingPickDetails()
+        {
+            List<string> pickIds = CanBindingTaskDetails.Select(s => s.PICK_ID).ToList();
+            return _repo.GetByQuery<shipping_pick_detail>(q => pickIds.Contains(q.PICK_ID), true, true).ToList();
+        }
+       
+        #endregion
+    }
+}

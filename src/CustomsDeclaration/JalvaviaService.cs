@@ -1,0 +1,416 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using SCM.WMS7.DTO;
+using SCM.WMS7.Service.IService;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Views;
+using SCM.WMS7.DTO.Enum;
+using Quantum.Framework;
+using SCM.WMS7.Service.Tools;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Query;
+using Quantum.FrameWorkCore.EFEx;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.DTO.Edit;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Newtonsoft.Json;
+using SCM.WMS7.DTO.Other;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Api.Jalvavia;
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    /// <summary>
+    /// Jalvavia业务
+    /// </summary>
+    public partial class JalvaviaService : BaseService, IJalvaviaService
+    {
+        private IWmsWorkContext _unity;
+        private CrudRepositoryBase _repo;
+        private UnitOfWork<scmwmsContext> _unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+        private WHConfigQueryDTO _whModel;
+        private ISkuPackService _skuPackService;
+        private CacheOwnerInfo _cacheOwnerInfo;
+        private ShippingContainerEditDTO _containerInfo;
+        private OutboundInfoService _outboundInfoService = null;
+        /// <summary>是否按批次属性条件过滤分配库存</summary>
+        private bool isFilterInventoryBySkuLotattribute;
+        /// <summary>记录操作后结果</summary>
+        private List<SyncResult> generatePickDetailBySkuResult;
+
+        public void SetContainerInfo(ShippingContainerEditDTO containerInfo)
+        {
+            this._containerInfo = containerInfo;
+        }
+
+        // Dispatch装车业务
+        public LPNPickLoadResultDataDTO LPNPickLoad(string loadId, string lpnId)
+        {
+            //  验证库存中是否存在LPN
+            var inventoryList = _repo.GetByQuery<vinventory>(x => x.LPN_ID == lpnId, true).ToList();
+            var receiptIds = inventoryList.Select(s => s.RECEIPT_ID).Distinct().ToList();
+            // A pallet must map to exactly one receipt. An empty inventory result and a
+            // mixed-receipt pallet fail with the same message.
+            if (!inventoryList.Any() || receiptIds.Count != 1)
+            {
+                throw new BusinessException($"{"托盘" + lpnId + "在库存中不存在或者托盘上存在多个入库单"}".R());
+            }
+            var receiptId = receiptIds.First();
+            //  验证托盘关联的入库单已经执行入库
+            var rpListlist = _repo.GetByQuery<receipt_process_list>(r => r.RECEIPT_ID == receiptId, true).ToList();
+            if (rpListlist == null || !rpListlist.Any())
+            {
+                throw new BusinessException(("托盘" + lpnId + "对应的入库单" + receiptId + "不存在入库流程").R());
+            }
+            // The receipt's process must include a putaway step; a receipt that skips putaway
+            // cannot be loaded.
+            if (!rpListlist.Select(s => s.EXECUTE_RPSTEP_SC).Distinct().ToList().Contains(ReceiptStep.Putaway))
+            {
+                throw new BusinessException(("托盘" + lpnId + "对应的入库单" + receiptId + "不存在上架流程").R());
+            }
+            //  验证托盘关联的入库单上架明细完全上架
+            var putAwayList = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == receiptId && p.LPN_ID == lpnId, true).ToList();
+            if (!putAwayList.Any())
+            {
+                throw new BusinessException(("托盘" + lpnId + "对应的入库单" + receiptId + "没有上架明细").R());
+            }
+            // Any putaway line for this pallet not in Complete status blocks loading. The
+            // offending line ids are listed comma-separated in the error.
+            var putawayLineIds = putAwayList.Where(s => s.PT_STATUS_SC != PutawayStatus.Complete).Select(s => s.LINE_ID).Distinct().ToList();
+
+            if (putawayLineIds.Any())
+            {
+                var putawayLineIdstr = string.Join(",", putawayLineIds.ToArray());
+                throw new BusinessException(("托盘" + lpnId + "对应的入库单" + receiptId + "中,上架明细行号：" + putawayLineIdstr + "未上架").R());
+            }
+            // 验证库存数据存在
+            var inventoryAvailablelist = inventoryList.Where(s => s.INV_QTY > 0).ToList();
+            if (!inventoryAvailablelist.Any())
+            {
+                throw new BusinessException($"{"托盘在库存中不存在".R()}");
+            }
+            //  验证装车单存在
+            var loadOrder = _repo.GetByID<load_order>(loadId);
+            if (loadOrder == null)
+            {
+                throw new BusinessException("装车单:" + loadId + ",在当前系统不存在");
+            }
+            if (string.IsNullOrEmpty(loadOrder.DELIVERY_DC))
+            {
+                throw new BusinessException("装车单:" + loadId + ",交仓DC不能为空");
+            }
+            // Used only to show the DC's display name in the error.
+            var sysCodeSetting = new SysCodeSetting("DeliveryDC", _unity);
+            //  验证交仓DC是否满足
+            var invDCList = inventoryList.Select(s => s.LOT_ATTR03).Distinct().ToList();
+            // DELIVERY_DC is a comma-separated list, and every DC found on the pallet must appear
+            // in it. For example, with "DC1,DC2" a pallet of DC1 passes, while a pallet mixing DC1
+            // and DC3 fails on DC3.
+            var lodDCList = loadOrder.DELIVERY_DC.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            foreach (var invDC in invDCList)
+            {
+                if (!lodDCList.Contains(invDC))
+                {
+                    throw new BusinessException("装车单:" + loadId + ",库存交仓DC[" + sysCodeSetting.GetDetailName(invDC) + "]不满足条件");
+                }
+            }
+            // Order creation, allocation and load-line creation run in one transaction, so a
+            // failure in any step leaves none of them saved.
+            using (var tran = _unitOfWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    // 创建交接单、出库单、出库单明细
+                    var slist = AddShippingLoadDatas(loadOrder, inventoryList);
+                    // 将库存分配到出库单
+                    AllocateAndPick(slist);
+                    // 生成装车单明细
+                    GenerateSaveLoadOrderDetails(loadOrder, slist);
+                    tran.Commit();
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        // A failure while rolling back is only logged, so the caller still sees
+                        // the original exception.
+                        tran.Rollback();
+                    }
+                    catch (Exception ex2)
+                    {
+                        LogEx.LogDebug(ex2.Message);
+                    }
+                    throw ex;
+                }
+            }
+            // The totals are read after the transaction has finished, so they include this scan.
+            return GetLoadQty(loadId, lpnId);
+        }
+
+        private List<ShippingPickDetailQueryDTO> AddShippingLoadDatas(load_order lOrder, List<vinventory> inventoryList)
+        {
+            var result = new List<ShippingPickDetailQueryDTO>();
+            // One shipping order is built per LOT_ATTR05 value, which is also used as the order's
+            // external order id. A pallet holding two such values therefore yields two orders.
+            foreach (var group in inventoryList.GroupBy(g => g.LOT_ATTR05))
+            {
+                // 创建出库单
+                var order = GenerateShippingOrder(lOrder, group.First());
+                // 创建出库单明细
+                var sOrderDetails = GenerateShippingOrderDetails(order, group.ToList());
+                // 创建出库单拣货
+                var sps = GenerateShippingPickDetails(sOrderDetails, group.ToList());
+                result.AddRange(sps);
+            }
+            return result;
+        }
+
+        private List<ShippingPickDetailQueryDTO> GenerateShippingPickDetails(List<ShippingOrderDetailEditDTO> sOrderDetails, List<vinventory> invDatas)
+        {
+            // One pick number is reserved per inventory row. The select below takes the head of
+            // the list and removes it, so each detail gets a distinct number, in order. This
+            // relies on there being no more details than inventory rows.
+            var nums = NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_PICK_DETAIL", invDatas.Count, null, _whModel);
+            return sOrderDetails.Select(f =>
+            {
+                var detail = new ShippingPickDetailQueryDTO()
+                {
+                    SHIPPING_ORDER_ID = f.SHIPPING_ORDER_ID,
+                    ORDER_LINE_ID = f.LINE_ID,
+                    PICK_ID = nums.First()
+                };
+                detail.Extend(f);
+                // Each order detail must have an inventory row with the same lot, location, pallet
+                // and case. First throws if none matches, so the detail rows and invDatas must
+                // come from the same inventory snapshot.
+                var inv = invDatas.First(f1 => f1.LOT == f.LOT && f1.LOC == f.LOC && f1.LPN_ID == f.LPN_ID && f1.CASE_ID == f.CASE_ID);
+                detail.Extend(inv, fieldNames: _invFileds.ToArray());
+                // The allocated quantity is the row's whole available quantity. A null
+                // availability counts as 0.
+                detail.ALLOCATED_QTY = inv.AVAILABLE_QTY ?? 0;
+                nums.RemoveAt(0);
+                return detail;
+            }).ToList();
+        }
+
+        // 重置出库单状态
+        private void ResetShippingOrderStatus(string id)
+        {
+            var sList = _repo.GetByQuery<shipping_process_list>(x => x.ORDER_ID == id, true).ToList();
+            foreach (var shippingList in sList)
+            {
+                // Only the Picked and Allocated process steps go back to Processing and have their
+                // end date cleared. Other steps keep their state.
+                if (shippingList.EXECUTE_OPSTEP_SC == OrderStatus.Picked || shippingList.EXECUTE_OPSTEP_SC == OrderStatus.Allocated)
+                {
+                    shippingList.PROCESS_STATUS = ProcessStatus.Processing;
+                    shippingList.EXECUTE_E_DATE = null;
+                    _repo.Update(shippingList);
+                }
+            }
+            var sprocess = _repo.GetByID<shipping_process>(id);
+            if (sprocess != null)
+            {
+                sprocess.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(id, sprocess.ORDER_OPERATION_FLOW, sList, "OT", false);
+                _repo.Update(sprocess);
+            }
+            // This commits the unit of work inside the caller's open database transaction. If the
+            // caller rolls back, this reset is undone too.
+            _unitOfWork.Commit(true);
+        }
+
+        // 创建出库单
+        private ShippingOrderEditDTO GenerateShippingOrder(load_order lOrder, vinventory invData)
+        {
+            var noAllocatedAndPick = new List<int>() { CommonStatus.Cancelled, CommonStatus.Closed, OrderStatus.PartShipped, OrderStatus.Shipped };
+            // An open shipping order for the same external order on this load (waybill number =
+            // load id) is reused, so rescanning does not duplicate orders. Orders that are
+            // cancelled, closed, part-shipped or shipped do not count and cause a new order to be
+            // created.
+            var shipOrders = _repo.Get<v_shipping_list>(a => a.EXTERNAL_ORDER_ID == invData.LOT_ATTR05 && a.WAYBILL_NO == lOrder.LOAD_ID && !noAllocatedAndPick.Contains(a.ORDER_STATUS_SC), false);
+            if (shipOrders != null)
+            {
+                // The reused order's picked and allocated steps are reopened before new allocation
+                // is added to it.
+                ResetShippingOrderStatus(shipOrders.SHIPPING_ORDER_ID);
+                return WmsAutoMapper.Mapper.Map<v_shipping_list, ShippingOrderEditDTO>(shipOrders);
+            }
+            var rOrder = _repo.Get<v_receipt_list>(q => q.EXTERNAL_RECEIPT_ID == invData.LOT_ATTR05, true);
+            var sOrder1 = _repo.GetByID<vendor>(invData.VENDOR_ID);
+            var sOrder = new ShippingOrderEditDTO
+            {
+                SHIPPING_ORDER_ID = NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", _whModel),
+                OWNER_ID = invData.OWNER_ID,
+                EXTERNAL_ORDER_ID = invData.LOT_ATTR05,
+                WAYBILL_NO = lOrder.LOAD_ID,
+                ORDER_TYPE_SC = invData.LOT_ATTR04,
+                RETURN_VENDOR_ID = invData.VENDOR_ID,
+                RETURN_VENDOR_NAME = sOrder1?.VENDOR_NAME,
+                REQUEST_SHIP_DATE = lOrder.ACTUAL_SHIP_DATE ?? default(DateTime),
+                CUSTOMER_ID = invData.LOT_ATTR03
+            };
+            if (rOrder != null)
+            {
+                sOrder.SO_UDF25 = rOrder.R_UDF25;
+                sOrder.SO_UDF26 = rOrder.R_UDF26;
+                sOrder.SO_UDF27 = rOrder.R_UDF27;
+                sOrder.SO_UDF28 = rOrder.R_UDF28;
+            }
+            var ss = _outboundInfoService.SaveShippingOrder(string.Empty, new List<object>() { sOrder }, _unity, isSaveCustomOrderStatus:true);
+            if (ss.Any())
+            {
+                // Each failure returned by the save is a list whose first item is the order DTO
+                // and whose last item is the message. Any failure aborts the scan.
+                var sCode = ss.Select(s => string.Format("CustomsDeclaration_000182".R(),
+                    ((s as List<object>).First() as ShippingOrderEditDTO).EXTERNAL_ORDER_ID,
+                    (s as List<object>).Last().ToString())).ToList();
+                throw new BusinessException(string.Format("CustomsDeclaration_000176".R(), string.Join(";",
+                    sCode.ToArray())));
+            }
+            return sOrder;
+        }
+
+        //  取消装车
+        public LPNPickLoadResultDataDTO CancelLPNPickLoadScan(string loadId, string lpnId)
+        {
+            //  取消pick的信息的条件
+            var loadDetailList = _repo.GetByQuery<load_order_detail>(x => x.LOAD_ID == loadId && x.LPN_ID == lpnId && x.LOAD_STATUS == LoadOrderStatus.New.ToString(), true).ToList();
+            // Only load lines still in New status for this pallet can be cancelled. Otherwise
+            // nothing changes.
+            if (!loadDetailList.Any())
+            {
+                throw new BusinessException($"装车明细不是开放状态，不能取消扫描".R());
+            }
+            using (var tran = _unitOfWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    CancelPickAndAllocate(loadId, loadDetailList);
+                    tran.Commit();
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        // Pending unit-of-work changes are reset before rolling back, so a failed
+                        // cancel does not leave tracked changes behind for a later commit.
+                        _unitOfWork.Reset();
+                        tran.Rollback();
+                    }
+                    catch (Exception ex2)
+                    {
+                        LogEx.LogDebug(ex2.Message);
+                    }
+                    throw ex;
+                }
+            }
+            return GetLoadQty(loadId, lpnId);
+        }
+
+        private LPNPickLoadResultDataDTO GetLoadQty(string loadId, string lpnId)
+        {
+            // The totals come from a repository resolved from a child container for the warehouse
+            // rather than from _repo.
+            using (var temp = UnityTool.GetCreateChildContainer(CommonMethod.GetWh(_unity))) 
+            {
+                var items = temp.Resolve<CrudRepositoryBase>().GetByQuery<load_order_detail>(x => x.LOAD_ID == loadId, true);
+                // LPN_QTY counts distinct pallets on the whole load, not only this one.
+                // TOTAL_LOAD_QTY sums planned quantities, so two lines for one pallet of 10 and 5
+                // give LPN_QTY 1 and total 15.
+                var count = items.Select(x => x.LPN_ID).Distinct().Count();     
+                var quantity = items.Sum(x => x.PLAN_LOAD_QTY);
+                return new LPNPickLoadResultDataDTO()
+                {
+                    LOAD_ID = loadId,
+                    LPN_QTY = count,
+                    TOTAL_LOAD_QTY = Convert.ToInt32(quantity),
+                    CUSTOMER_ID = items.FirstOrDefault()?.CUSTOMER_ID,
+                };
+            }
+        }
+
+        /// <summary>
+        /// 出库单拒收确认
+        /// </summary>
+        public bool RefusedConfirm(List<string> pickIdLis)
+        {
+            // Every listed order must have inspect status "270", which the message calls the
+            // refused state. A single mismatch fails the whole call, and the error lists the order
+            // ids separated by "|". Nothing is written either way.
+            var result = _repo.GetByQuery<shipping_order>(x => pickIdLis.Contains(x.SHIPPING_ORDER_ID)).FindAll(d => d.INSPECT_STATUS_SC != "270");
+            if (result.Count > 0)
+                throw new BusinessException(("拒收确认失败，请确认当前单据为拒收状态" + string.Join("|", result.Select(d => d.SHIPPING_ORDER_ID))).R());
+            return true;
+        }
+
+        /// <summary>
+        /// WM-357-电子塔获取同步装车单接口
+        /// </summary>
+        public List<UpdateShipmentByWmsLoadingDTOWms> GetLoadOrderSync(SearchParameters search)
+        {
+            var result = new List<UpdateShipmentByWmsLoadingDTOWms>();
+            // Only the requested page of load orders is processed.
+            var loads = _repo.GetByPage<load_order>(search, "", false).ToList();
+            foreach (var load in loads)
+            {
+                var item = BuildShipmentInfo(load);
+                // Loads that produce no order info are left out of the result.
+                if (item.order_info.Any())
+                {
+                    result.Add(item);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// WM-358-获取同步装车单接口修改
+        /// </summary>
+        public bool RefreshLoadOrderSync(string loadId)
+        {
+            var item = _repo.GetByQuery<load_order>(d => d.LOAD_ID == loadId).FirstOrDefault();
+            // Sets LOAD_UDF10 to "Y" on the load and commits immediately.
+            item.LOAD_UDF10 = "Y";
+            _repo.Update(item);
+            _unitOfWork.Commit(true);
+            return true;
+
+        }
+
+        /// <summary>
+        /// WM-44-获取司机信息
+        /// </summary>
+        public List<DeliverInfoByWmsLoadingDTO> DriverInfo(string loadId)
+        {
+            var result = new List<DeliverInfoByWmsLoadingDTO>();
+            // Returns one entry per transfer detail row (stop) on the load. A load with no rows
+            // gives an empty list.
+            var loadInfos = _repo.GetByQuery<load_transfer_detail>(d => d.LOAD_ID == loadId);
+            foreach (var item in loadInfos)
+            {
+                result.Add(new DeliverInfoByWmsLoadingDTO
+                {
+                    LOCATION_ID = item.CUSTOMER_ID,
+                    SP_STOP_UDF6 = item.LTD_UDF1,
+                    SP_STOP_UDF7 = item.LTD_UDF2,
+                    SP_STOP_UDF8 = item.LTD_UDF3,
+                    SP_STOP_UDF9 = item.LTD_UDF4,
+                    SP_STOP_UDF10 = item.LTD_UDF5,
+                    SP_STOP_UDF11 = item.LTD_UDF6,
+                    SP_STOP_UDF12 = item.LTD_UDF7,
+                    SP_STOP_UDF13 = item.LTD_UDF8,
+                    SP_STOP_UDF14 = item.LTD_UDF9,
+                    SP_STOP_UDF15 = item.LTD_UDF10
+                });
+            }
+            return result;
+        }
+    }
+}

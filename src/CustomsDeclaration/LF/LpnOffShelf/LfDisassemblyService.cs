@@ -1,0 +1,86 @@
+using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.AutoMapper;
+using SCM.WMS7.DTO.CustomsDeclaration.NORVERIA;
+using SCM.WMS7.DTO.Customization.LF;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.IService;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace SCM.WMS7.Service.CustomsDeclaration.LF.LpnOffShelf
+{
+    public class LfDisassemblyService : IGenerateService
+    {
+        IWmsWorkContext _unity;
+        CrudRepositoryBase _repo;
+        UnitOfWork<scmwmsContext> _unitOfWork;
+        List<sys_code_detail> codeDetails;
+
+        public WorkOrderQueryDTO GenerateData(string orderId)
+        {
+            // GetByID result is used without a null check, so an unknown order id fails when its
+            // fields are read.
+            var order = _repo.GetByID<disassembly_order>(orderId);
+            var details = _repo.GetByQuery<disassembly_pick_detail>(x => x.DISASSEMBLY_ID == orderId);
+            WorkOrderQueryDTO dto = new WorkOrderQueryDTO()
+            {
+                ORDER_ID = orderId,
+                ORDER_TYPE = "拆装工作单",
+                EXTERNAL_ORDER_ID = order.EXTERNAL_DISASSEMBLY_ID,
+                ORDER_STATUS = codeDetails.FirstOrDefault(x => x.SYS_CODE == order.DISASSEMBLY_STATUS.ToString())?.SYS_CODE_DESCR_CH,
+
+                EXPECT_SHIPPED_DATE = order.DISASSEMBLY_DATE == null ? "" : order.DISASSEMBLY_DATE.Value.ToDate("-"),
+                TOTAL_QTY = order.DISASSEMBLY_QTY.Value,
+                TOTAL_ALLOCATED_QTY = details.Sum(x => x.ALLOCATED_QTY.Value),
+                TOTAL_PICKED_QTY = details.Sum(x => x.PICKED_QTY.Value)
+            };
+            return dto;
+        }
+
+        public List<AllocatedDetailQueryDTO> GetAllocatedDetail(SearchParameters search)
+        {
+            var queryResult = _repo.GetQueryableByQuery<disassembly_pick_detail>(search).ToList();
+            var lotIds = queryResult.Select(x => x.LOT).Distinct().ToList();
+            // Lot attributes for all returned lines are loaded in one query instead of one per
+            // line.
+            var lotDatas = _repo.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), true, true);
+            var taskResult = queryResult.Select(item =>
+            {
+                var dto = new AllocatedDetailQueryDTO();
+                dto.Extend(item);
+                // The raw status is copied first so the code-table lookup below can replace it
+                // with its description.
+                dto.ORDER_STATUS = item.DISASSEMBLY_STATUS;
+                dto.ORDER_STATUS = codeDetails.FirstOrDefault(x => x.SYS_CODE == dto.ORDER_STATUS.ToString())?.SYS_CODE_DESCR_CH;
+                var lot = lotDatas.FirstOrDefault(x => x.LOT == item.LOT);
+                if (lot != null)
+                {
+                    dto.EXTERNAL_LOT = lot.EXTERNAL_LOT;
+                    dto.PRODUCE_DATE = lot.PRODUCE_DATE;
+                }
+                return dto;
+            }).ToList();
+            return taskResult;
+        }
+
+
+        public void UpdatePickDetailUdf(LaunchProducePickTaskDTO dto, UDFSettingDTO udfDTO)
+        {
+            // Fills the UDFs of at most dto.QTY pick lines whose DPD_UDF1 is still empty, lowest
+            // LINE_ID first; lines already holding a value are never overwritten.
+            _repo.GetByQuery<disassembly_pick_detail>(x => x.DISASSEMBLY_ID == dto.ORDER_ID && string.IsNullOrEmpty(x.DPD_UDF1)).OrderBy(c => c.LINE_ID).Take(dto.QTY).ToList().ForEach(x =>
+            {
+                // Unprefixed UDF fields of the setting are copied onto the DPD_-prefixed fields of
+                // the line.
+                x.ExtendPrefixToOtherPrefix(udfDTO, "", "DPD_");
+            });
+        }
+    }
+}

@@ -1,0 +1,437 @@
+using AutoMapper;
+using Dapper;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.IdentityModel.Tokens;
+using Panda.DynamicWebApi.Attributes;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.CommonModels;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx.TransAction;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.ExtensionMethod;
+using Quantum.FrameWorkCore.FilterQuery;
+using Quantum.FrameWorkCore.Http;
+using Quantum.FrameWorkCore.Json;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.WorkUnityServe.Resolve;
+using Quantum.Framework;
+using SCM.Contract.ConvertValue.Common;
+using SCM.Contract.RoleManage.DTO.ApiServiceManager;
+using SCM.Contract.RoleManage.DTO;
+using SCM.Contract.RoleManage.IService;
+using SCM.Contract.WMS7.DTO.XW;
+using SCM.Contract.WMS7.IService;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api.Request;
+using SCM.WMS7.DTO.AutoMap;
+using SCM.WMS7.DTO.CustomsDeclaration.PELRIREL;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Init;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.IService;
+using SCM.WMS7.Model.Enum;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Allocate;
+using SCM.WMS7.Service.Basic;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Inbound;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.Set;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq.Expressions;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using static SCM.WMS7.DTO.AutoMap.OwnerAutoMapper;
+using static SCM.WMS7.DTO.AutoMap.OwnerContactAutoMapper;
+using static SCM.WMS7.DTO.NextNumGenDTO;
+using static SCM.WMS7.DTO.XW.TaskProgress;
+using static SCM.WMS7.EIModel.WIP.EIModel;
+using static SCM.WMS7.Service.Common.AutoFillValueModel;
+using static SCM.WMS7.Service.Common.CommonMethod;
+using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
+using static SCM.WMS7.Service.Common.IListExtensions;
+using static SCM.WMS7.Service.Common.ToolsMethod;
+using static SCM.WMS7.Service.Common.WorkContextExtention;
+using static SCM.WMS7.Service.WEB.UINet.Allocate.UIAlloc;
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    /// <summary>
+    /// 天津的Service
+    /// </summary>
+    public partial class PELRIRELService : BaseService, ICYTJFService, IAppService, ICustomizedAllocateStrategy
+    {
+        /// <summary>
+        /// 复制订单明细单
+        /// </summary>
+        /// <param name="id"></param>
+        /// <param name="lineID"></param>
+        /// <param name="SkuID"></param>
+        /// <param name="Qty"></param>
+        public string CopyOrderDetailInfo(string id, decimal lineID, string SkuID, decimal Qty, string RESON, string REMARK)
+        {
+
+            var outService = _unity.Resolve<OutboundInfoService>();
+            var commonMethod = _unity.Resolve<OutboundCommonMethod>();
+
+            ShippingOrderEditDTO editOrder = new ShippingOrderEditDTO();
+            var shippingOrder = _repo.GetByID<WMS7.Model.Models.shipping_order>(id);
+            WmsAutoMapper.Mapper.Map(shippingOrder, editOrder);
+            WmsAutoMapper.Mapper.Map(shippingOrder.shipping_trade_partner, editOrder);
+            WmsAutoMapper.Mapper.Map(shippingOrder.shipping_transport, editOrder);
+            WmsAutoMapper.Mapper.Map(shippingOrder.shipping_udf, editOrder);//初始化UDF列表
+                                                                            //清除状态字段
+            if (editOrder.ORDER_TYPE_SC == OrderType.CSCLL.ToString())
+            {
+                // A copy of a CSCLL order is created as CSCBL. Every type other than the two
+                // handled here is copied unchanged.
+                editOrder.ORDER_TYPE_SC = OrderType.CSCBL.ToString();
+            }
+
+            // A copy of a CWWLL order is created as CWWBL.
+            if (editOrder.ORDER_TYPE_SC == OrderType.CWWLL.ToString())
+            {
+                editOrder.ORDER_TYPE_SC = OrderType.CWWBL.ToString();
+            }
+                
+
+            //明细填充
+            List<ShippingOrderDetailEditDTO> detailList = new List<ShippingOrderDetailEditDTO>();
+            var detail = _repo.Get<WMS7.Model.Models.shipping_order_detail>(p => p.SHIPPING_ORDER_ID == id && p.LINE_ID == lineID);
+            var owner = _repo.GetByID<WMS7.Model.Models.owner>(shippingOrder.OWNER_ID);
+            var sku = _repo.Get<WMS7.Model.Models.sku>(d => d.OWNER_ID == detail.OWNER_ID && d.SKU_ID == SkuID);
+            var detailUdf = _repo.GetByID<WMS7.Model.Models.shipping_detail_udf>(id, lineID);
+
+            ShippingOrderDetailEditDTO detailDTO = new ShippingOrderDetailEditDTO();
+            WmsAutoMapper.Mapper.Map(detail, detailDTO);
+            WmsAutoMapper.Mapper.Map(detailUdf, detailDTO);
+
+            // UDF24 to UDF26 record the source line's SKU, name and quantity, so the copy still
+            // shows what it replaced after SKU_ID, SKU_NAME and ORDER_QTY are overwritten below.
+            detailDTO.SOD_UDF25 = detail.SKU_ID;
+            detailDTO.SOD_UDF26 = detail.SKU_NAME;
+            detailDTO.SOD_UDF24 = detail.ORDER_QTY?.ToString();
+            detailDTO.SOD_UDF28 = detailUdf.SOD_UDF27;//SOD_UDF28 字段还没有用，暂时存储原先的标记。
+
+
+            //清除状态字段
+            detailDTO.ALLOCATED_QTY = 0;
+            detailDTO.PREALLOCATED_QTY = 0;
+            detailDTO.PICKED_QTY = 0;
+            detailDTO.REVIEWED_QTY = 0;
+            detailDTO.SHIPPED_QTY = 0;
+            detailDTO.STOCKUP_QTY = 0;
+            detailDTO.REP_QTY = 0;
+            detailDTO.REP_CONFIRM_QTY = 0;
+            detailDTO.STOCKUP_STATUS_SC = OrderStockupStatus.New.ToString();
+
+            // Original and ordered quantity both take the requested Qty.
+            detailDTO.ORIGINAL_QTY = Qty;
+            detailDTO.ORDER_QTY = Qty;
+            detailDTO.SKU_ID = SkuID;
+            // If SkuID is not found for the line's owner, the name is left null rather than
+            // failing.
+            detailDTO.SKU_NAME = sku?.SKU_NAME;
+            detailDTO.SKU_OWNER_ID = shippingOrder?.OWNER_ID;
+
+            // Lot attributes of the source line are mapped last, so they overwrite any same-named
+            // fields already set from the detail.
+            var detailLot = _repo.GetByID<shipping_detail_lot>(id, detail.LINE_ID);
+            WmsAutoMapper.Mapper.Map(detailLot, detailDTO);
+
+
+
+            //重新新命令生单
+
+            // 按出库订单单头状态中,“校验修改单”复制，使用【特殊打标】。
+            detailList.Add(detailDTO);
+            editOrder.CUSTOMER_STATUS_SC = RESON;
+            editOrder.SO_REMARK = REMARK;
+            editOrder.ShippingOrderDetailList = detailList;
+            // The new ID is the owner's SO prefix plus the next shipping-order number. With no
+            // owner the prefix is null, and concatenation turns it into no prefix.
+            editOrder.SHIPPING_ORDER_ID = owner?.SO_ALPHA_PREFIX + NextNumGenService.GetInstance().GenNextNumStr(NextKey.SHIPPING_ORDER.ToString());
+            // This local is what gets returned; nothing later reassigns it.
+            string orderID = editOrder.SHIPPING_ORDER_ID;
+            outService.CopyOrderClearField(editOrder);
+            editOrder.SetDefaultValueForNoCopy<ShippingOrderEditDTO>();
+            var outOfServicee = _unity.Resolve<IShippingOrderService>();
+            // Auto-commit is off while CreateOrder runs, so its writes go out through the single
+            // Commit below.
+            outOfServicee.SetIsAutoCommit(false);
+            outOfServicee.CreateOrder(editOrder);//创建订单
+            outOfServicee.SetIsAutoCommit(true);
+
+            outOfServicee.Commit();
+            return orderID;
+        }
+
+        /// <summary>
+        /// 入库批量合格转暂存库位检查
+        /// </summary>
+        /// <param name="locIds"></param>
+        public void BatchReceivingToLocCheck(string locIds)
+        {
+            // Empty or null input is a no-op.
+            if (string.IsNullOrEmpty(locIds))
+            {
+                return;
+            }
+
+            // Empty entries are dropped, so "A,,B" gives A and B. Entries are not trimmed.
+            List<string> locIdList = locIds.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+
+            List<WMS7.Model.Models.location> locations = _repo.GetByQuery<WMS7.Model.Models.location>(p => locIdList.Contains(p.LOC));
+
+            // Location codes that match nothing pass the check.
+            if (locations == null || !locations.Any())
+            {
+                return;
+            }
+
+            // One location in zone "HK" rejects the whole batch.
+            if (locations.Any(p => p.ZONE_ID == "HK"))
+            {
+                throw new BusinessException(C.R("立库不允许执行此操作,请检查!"));
+            }
+        }
+
+        /// <summary>
+        /// 天津规则：取消收货批量合格和批量上架，预留二次开发
+        /// </summary>
+        /// <param name="receiptId"></param>
+        /// <param name="lineIds"></param>
+        public void AutoGenetePutawayTaskAndConfirm(string receiptId, string lineIds)
+        {
+
+            // lineIds must be non-null, comma-separated decimals. An empty entry makes
+            // Convert.ToDecimal throw a FormatException.
+            decimal[] lineIdList = lineIds.Split(',').Select(Convert.ToDecimal).ToArray();
+
+            List<WMS7.Model.Models.putaway_detail> putaway_details = _repo.GetByQuery<WMS7.Model.Models.putaway_detail>(p => p.RECEIPT_ID == receiptId && lineIdList.Contains(p.LINE_ID));
+            if (putaway_details == null || !putaway_details.Any())
+            {
+                return;
+            }
+
+            //获取暂存区域库位
+            List<string> locIds = putaway_details.Select(p => p.LOC).Distinct().ToList();
+
+            // Only put-away lines sitting in zone "LK" locations are processed. If none are there,
+            // nothing happens.
+            List<WMS7.Model.Models.location> locations = _repo.GetByQuery<WMS7.Model.Models.location>(p => locIds.Contains(p.LOC) && p.ZONE_ID == "LK");
+
+            if (locations == null || !locations.Any())
+            {
+                return;
+            }
+
+            // The lock key is the receipt and its line IDs, scoped to the warehouse. It is taken
+            // before the lines are read again.
+            List<OrderDetailAction> orderDetailActions = putaway_details.GroupBy(p => p.RECEIPT_ID).Select(x => new OrderDetailAction { OrderId = x.Key, LineIds = x.Select(n => n.LINE_ID).ToList() }).ToList();
+            using (var singleLock = QuantumLockManagerProxy.GetQuantumLockManager("Putaway", orderDetailActions))
+            {
+                singleLock.SetWhId(CommonMethod.GetWhGid(_unity));
+                singleLock.Lock();
+
+                List<string> filterLocIds = locations.Select(p => p.LOC).Distinct().ToList();
+                // Lines are re-read inside the lock and limited to the LK locations. Since
+                // receiptId is fixed, there is at most one group.
+                var grpDetails = _repo.GetByQuery<WMS7.Model.Models.putaway_detail>(p => p.RECEIPT_ID == receiptId && lineIdList.Contains(p.LINE_ID) && filterLocIds.Contains(p.LOC)).GroupBy(p => p.RECEIPT_ID).ToDictionary(k => k.Key, v => v.ToList());
+                var putawayProcessor = _unity.Resolve<PutawayProcessor>();
+
+
+
+                //开启事务
+                using (IDbContextTransaction transaction = _unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
+                {
+                    try
+                    {
+                        foreach (var item in grpDetails)
+                        {
+                            // Loads the processor state for this receipt before the manual
+                            // put-aways.
+                            putawayProcessor.SetProcessData(item.Key);
+
+                            List<putaway_task_detail> putawayTaskDetails = new List<putaway_task_detail>();
+                            foreach (var d in item.Value)
+                            {
+                                //上架
+                                bool result = putawayProcessor.ManualPutaway(d.LINE_ID, d.LOC, d.RECEIVED_QTY, null, "");
+                                // The task detail created by each put-away is collected for the
+                                // confirmation step.
+                                putawayTaskDetails.Add(putawayProcessor.InsertPutawayTaskDetail);
+                            }
+
+                            // State is loaded again so confirmation sees the data as it is after
+                            // the put-aways.
+                            putawayProcessor.SetProcessData(item.Key);
+                            //上架确认
+                            putawayProcessor.PutawayConfirm(putawayTaskDetails);
+
+                        }
+
+                        // The unit of work is flushed inside the open transaction, and only then
+                        // is the transaction committed.
+                        _unitofWork.Commit();
+                        transaction.Commit();
+                    }
+                    catch (Exception ex) //影响Ts处理流程，进行Catch
+                    {
+                        LogEx.LogInfo($@"AutoGenetePutawayTaskAndConfirm上架确认失败,原因:{Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex,false)}");
+                        try
+                        {
+                            // A failure during reset or rollback is only logged, so the original
+                            // exception is what gets rethrown.
+                            _unitofWork.Reset();
+                            transaction.Rollback();
+                        }
+                        catch (Exception rollBackEx)
+                        {
+                            LogEx.LogDebug(rollBackEx.Message);
+                        }
+                        throw;
+                    }
+                }
+
+            }
+        }
+
+
+        /// <summary>
+        /// 生成贸易出库订单波次单时，自动更新波次单中订单的下架状态
+        /// </summary>
+        /// <param name="orderIds"></param>
+        public void OrderUpdateWcsFlag(List<string> orderIds)
+        {
+            var picks = _repo.GetByQuery<WMS7.Model.Models.shipping_pick_detail>(s => orderIds.Contains(s.SHIPPING_ORDER_ID));
+
+            // Vehicle numbers are stamped for every order that has pick lines, before filtering.
+            // Orders with no eligible pallets are stamped too.
+            UpdateVehicleNumber(picks);
+
+            // Only released lines not yet flagged ("Y") and carrying an LPN other than "N/A" are
+            // flagged. This keeps repeat calls from flagging a line twice.
+            picks = picks.Where(s => s.ORDER_STATUS_SC == (int)OrderStatus.RELEASED
+                && s.PICK_UDF2 != "Y" && !string.IsNullOrEmpty(s.LPN_ID) && s.LPN_ID != "N/A").ToList();
+
+            UpdateWcsFlag(picks);
+
+            _unitofWork.Commit();
+        }
+
+        private void UpdateWcsFlag(List<WMS7.Model.Models.shipping_pick_detail> picks)
+        {
+            foreach (var pick in picks)
+            {
+                pick.PICK_UDF2 = "Y";
+                AutoFillModelData(pick);
+            }
+        }
+
+        private void UpdateVehicleNumber(List<WMS7.Model.Models.shipping_pick_detail> picks)
+        {
+            // A null or empty list changes nothing.
+            if (picks != null && picks.Count > 0)
+            {
+                var orderIds = picks.Select(p => p.SHIPPING_ORDER_ID).Distinct().ToList();
+                var shippingTransports = _repo.GetByQuery<WMS7.Model.Models.shipping_transport>(p => orderIds.Contains(p.SHIPPING_ORDER_ID));
+
+                // Gives the user name followed by a ten-digit yyMMddHHmm stamp in brackets, so two
+                // runs in the same minute produce the same text.
+                string prefix = LoginUser.UserName + "(" + DateTime.Now.ToString("yyMMddHHmm") + ")";
+                foreach (var item in shippingTransports)
+                {
+                    if (string.IsNullOrWhiteSpace(item.VEHICLE_NUMBER))
+                    {
+                        item.VEHICLE_NUMBER = prefix;
+                    }
+                    else
+                    {
+                        // Each run appends a new entry after a comma, so repeated runs keep adding
+                        // to the field.
+                        item.VEHICLE_NUMBER = item.VEHICLE_NUMBER + "," + prefix;
+                    }
+                    AutoFillModelData(item);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 生成贸易出库订单波次单时，自动更新波次单中订单的下架状态
+        /// </summary>
+        /// <param name="queryModel"></param>
+        public void OrderDetailUpdateWcsFlag(QueryModel queryModel)
+        {
+            List<WMS7.Model.Models.shipping_pick_detail> pickDetails = _repo.GetQueryableByQuery<WMS7.Model.Models.shipping_pick_detail>().Where(queryModel).ToList();
+
+            UpdateVehicleNumber(pickDetails);
+
+            // Rows from the query are narrowed to those with an LPN other than "N/A". Unlike
+            // OrderUpdateWcsFlag, status and the existing flag are not checked.
+            pickDetails = pickDetails.Where(p => !string.IsNullOrEmpty(p.LPN_ID) && p.LPN_ID != "N/A").ToList();
+            var orderIds = pickDetails.Select(p => p.SHIPPING_ORDER_ID).Distinct().ToList();
+            var lpnIds = pickDetails.Select(p => p.LPN_ID).Distinct().ToList();
+            // All pick lines on the same orders and LPNs are loaded, so every line on a selected
+            // pallet is flagged, not only the rows the query matched.
+            var picks = _repo.GetByQuery<WMS7.Model.Models.shipping_pick_detail>(p => orderIds.Contains(p.SHIPPING_ORDER_ID) && lpnIds.Contains(p.LPN_ID));
+
+            foreach (var pickGrp in pickDetails.GroupBy(p => p.SHIPPING_ORDER_ID).ToDictionary(k => k.Key, v => v.Select(p => p.LPN_ID).Distinct().ToList()))
+            {
+                // Only this order's own selected LPNs are used, so an LPN selected on one order
+                // does not flag another order's lines.
+                var pickList = picks.Where(p => p.SHIPPING_ORDER_ID == pickGrp.Key && pickGrp.Value.Contains(p.LPN_ID)).ToList();
+
+                if (pickList != null && pickList.Any())
+                {
+                    UpdateWcsFlag(pickList);
+                }
+            }
+            _unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// 根据出库通知单自动生成退仓作业单
+        /// </summary>
+        /// <param name="id">逗号分隔的出库通知单ID</param>
+        /// <param name="fromOrderType">退仓来源单据类型</param>
+        public void CheckReturnWorkOrder(string id, ReturnFromOrderType fromOrderType)
+        {
+            // No empty-entry removal here, so a trailing comma adds an ID that matches nothing.
+            List<string> orderIds = id.Split(",").ToList();
+            List<v_shipping_list> orders = _repo.GetByQuery<v_shipping_list>(p => orderIds.Contains(p.SHIPPING_ORDER_ID));
+            // Throws when none of the IDs exist.
+            orders.CheckListExists(Tips.订单号不存在);
+
+            CheckReturnWorkOrderInfo(orders);
+            // The type, existing-work-order and detail checks below run on this expanded list, not
+            // just the IDs passed in.
+            List<v_shipping_list> returnWorkOrders = GetAllReturnWorkOrders(orders);
+
+            CheckReturnWorkOrderType(returnWorkOrders,fromOrderType);
+            CheckHasReturnWorkOrder(returnWorkOrders);
+
+            List<string> allOrderIds = returnWorkOrders.Select(p => p.SHIPPING_ORDER_ID).ToList();
+            List<shipping_order_detail> orderDetails = _repo.GetByQuery<shipping_order_detail>(p => allOrderIds.Contains(p.SHIPPING_ORDER_ID));
+
+            CheckDetails(orderDetails);
+
+        }
+    }
+}

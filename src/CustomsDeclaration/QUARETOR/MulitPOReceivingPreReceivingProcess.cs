@@ -1,0 +1,88 @@
+using Quantum.Framework;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.IService;
+using Quantum.FrameWorkCore.BaseClass.Service;
+
+namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
+{
+    public partial class MulitPOReceivingPreReceivingProcess : ICommandProcessor
+    {
+        private CustomizedContainerService containerService;
+
+        private CacheReceiptRelatedData relatedData;
+
+        private CacheOwnerInfo ownerInfo;
+
+        private IWmsWorkContext unity;
+
+        private ISkuService skuService;
+
+        private string skuId;
+        private string isBulkGoods;
+
+        receipt order;
+        sku_rule skuRule;
+
+        public void Init(string lpnId)
+        {
+            containerService.Init(lpnId);
+        }
+
+        /// <summary>
+        /// The bulk-goods flag is stored as "Y" or "N", the same form as sku_rule.IS_BULK_GOODS, so
+        /// that the two can be compared directly.
+        /// </summary>
+        public void SetSkuInfo(string receiptId ,string skuId,bool isBulkGoods)
+        {
+            this.relatedData.Register(receiptId,null,null,null);
+            this.skuId = skuId;
+            this.isBulkGoods = isBulkGoods?"Y":"N";
+        }
+
+        /// <summary>
+        /// The container always begins receiving; the SKU rule is updated and the message sent only
+        /// when the bulk flag actually changes.
+        /// </summary>
+        public void Exceute()
+        {
+            if (IsUpdateSkuInfo())
+            {
+                UpdateSkuInfo();
+                SendMessage();
+            }
+            containerService.BeginReceving();
+        }
+
+
+        void UpdateSkuInfo()
+        {            
+            this.skuRule.IS_BULK_GOODS = isBulkGoods;
+            new BaseService().AutoFillModelData(skuRule);            
+        }
+
+        bool IsUpdateSkuInfo()
+        {
+            if (string.IsNullOrEmpty(this.skuId))
+            {
+                return false;
+            }
+            order = relatedData.GetOrder();
+            if(order==null)
+            {
+                return false;
+            }
+
+            // The SKU owner is used when set, with the order owner as the fallback.
+            skuRule = this.ownerInfo.GetSkuRule(order.SKU_OWNER_ID ?? order.OWNER_ID, this.skuId);
+            if(skuRule ==null|| skuRule?.IS_BULK_GOODS == isBulkGoods)
+            {
+                return false;
+            }
+            return true;
+        }
+
+    }
+}

@@ -1,0 +1,333 @@
+using Quantum.Applications;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.CommonModule.CommonServiceInterface;
+using Quantum.FrameWorkCore.CommonModule.ProxyClass;
+using Quantum.FrameWorkCore.CommonModule.ProxyClass.BasicInfo;
+using Quantum.FrameWorkCore.CommonModule.ProxyClass.Locker;
+using Quantum.FrameWorkCore.CommonModule.ProxyClass.RF;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.Entity.RF;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.LogCenter;
+using Quantum.FrameWorkCore.QuantumSession;
+using Quantum.FrameWorkCore.UtilityLibrary;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.Weixin.ProxyAgent;
+using Quantum.Framework;
+using SCM.Contract.Common;
+using SCM.Contract.TMS7;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Info;
+using SCM.WMS7.DTO.NewMob;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.DTO.Warning;
+using SCM.WMS7.Model.Enums.CommonAndTask;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.Handlers;
+using SCM.WMS7.Service.Common.ManualContract;
+using SCM.WMS7.Service.Common.Singleton;
+using SCM.WMS7.Service.Common.WMSApi;
+using SCM.WMS7.Service.Inbound;
+using SCM.WMS7.Service.Inbound.Handlers.Rule;
+using SCM.WMS7.Service.Inbound.WmsIbRecvHandler;
+using SCM.WMS7.Service.Inv;
+using SCM.WMS7.Service.Inv.Adjust;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.Outbound.Handlers;
+using SCM.WMS7.Service.Outbound.Handlers.NGJLPN;
+using SCM.WMS7.Service.Outbound.WmsObShipHandler;
+using SCM.WMS7.Service.Receiving;
+using SCM.WMS7.Service.Replenish;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using static Quantum.FrameWorkCore.WebUI.C;
+
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    /// <summary>
+    /// 客户服务类
+    /// </summary>
+    public partial class SolnoRenService : BaseService
+    {
+        private void UpdatePackingInfo(IShippingContainerService shippingContainerService, string containerFlag, decimal? containerWgt)
+        {
+            var dto = shippingContainerService.Order;
+            // Does nothing when the service holds no current order.
+            if (dto == null) return;
+            dto.CONTAINER_FLAG = containerFlag;
+            dto.CONTAINER_WGT = containerWgt;
+            // A null or zero weight falls back to the carton's GROSS_WGT for the given container
+            // flag, and to 0 when no carton matches, so the stored weight is never left null.
+            if ((containerWgt ?? 0) == 0)
+            {
+                dto.CONTAINER_WGT = repo.GetQueryableByQuery<Model.Models.carton>(n => n.CARTON_ID == containerFlag)
+                .Select(n => n.GROSS_WGT).FirstOrDefault() ?? 0;
+            }
+            // Commits immediately, unlike UpdatePackingInfoExt, which leaves the commit to the
+            // caller's unit of work.
+            repo.Update(dto);
+            unitofWork.Commit();
+        }
+
+        private void UpdatePackingInfoExt(IShippingContainerService shippingContainerService, string containerFlag, decimal? containerWgt)
+        {
+            var dto = shippingContainerService.Order;
+            if (dto == null) return;
+            dto.CONTAINER_FLAG = containerFlag;
+            dto.CONTAINER_WGT = containerWgt;
+            if ((containerWgt ?? 0) == 0)
+            {
+                dto.CONTAINER_WGT = repo.GetQueryableByQuery<Model.Models.carton>(n => n.CARTON_ID == containerFlag)
+                .Select(n => n.GROSS_WGT).FirstOrDefault() ?? 0;
+            }
+            // No commit here; the caller must commit for the change to persist.
+            repo.Update(dto);
+        }
+        public void CancelSealingPacking(string shippingContainerId)
+        {
+            CancelPacking(shippingContainerId);
+        }
+
+        public List<shipping_container> GetShippingContainerCarpool(ShippingContainerQueryDTO canCarpoolContainer,string carpoolContainerId)
+        {
+            var containers = new List<shipping_container>();
+            // With no SCONTAINER_UDF1 there is nothing to match on, so an empty list is returned
+            // rather than null.
+            if (!string.IsNullOrEmpty(canCarpoolContainer.SCONTAINER_UDF1))
+            {
+                var scService = unity.Resolve<ShippingContainerService>();
+                // Candidates share the scanned container's SCONTAINER_UDF1, are in Review status
+                // and exclude the scanned container itself; at most 999 are searched.
+                var scparams=CommonMethod.BuildSearchParameters(999,new ConditionItem { Field = "SCONTAINER_UDF1", Value = canCarpoolContainer.SCONTAINER_UDF1 },
+                new ConditionItem { Field = "STATUS", Value = ShippingContainerStatus.Review },
+                new ConditionItem { Field = "SHIPPING_CONTAINER_ID", Method = QueryMethod.NotEqual, Value = canCarpoolContainer.SHIPPING_CONTAINER_ID });
+                // When a specific container id is given, the search narrows to that one id, so the
+                // result is empty or holds just that container if it qualifies.
+                if (!string.IsNullOrEmpty(carpoolContainerId))
+                {
+                    scparams.QueryModel.Items.Add(new ConditionItem { Field = "SHIPPING_CONTAINER_ID", Value = carpoolContainerId });
+                }
+                var cps = scService.Search(scparams);
+                if (cps.Count > 0)
+                {
+                    var containerIds = cps.Select(n => n.SHIPPING_CONTAINER_ID).ToArray();
+                    var scds = repo.GetQueryableByQuery<shipping_container_detail>(n => containerIds.Contains(n.SHIPPING_CONTAINER_ID))
+                    .Select(n => new { n.SHIPPING_CONTAINER_ID,n.SHIPPING_ORDER_ID})
+                    .GroupBy(n => new { n.SHIPPING_CONTAINER_ID, n.SHIPPING_ORDER_ID })
+                    .Select(n => new { n.Key.SHIPPING_CONTAINER_ID,n.Key.SHIPPING_ORDER_ID}).ToList();
+                    if (scds.Count > 0)
+                    {
+                        // Keeps only containers that hold a single shipping order: any container
+                        // whose detail rows span more than one order is dropped whole, so a mixed
+                        // container is never offered for carpooling.
+                        var single_containers = scds.GroupBy(n => n.SHIPPING_CONTAINER_ID).Where(n => n.Count() > 1 ).SelectMany(n => n.ToArray()).ToArray();
+                        if (single_containers.Length > 0)
+                        {
+                            scds.RemoveAll(single_containers);
+                        }
+                    }
+                    if (scds.Count > 0)
+                    {
+                        var orderIds = scds.Select(n => n.SHIPPING_ORDER_ID).ToArray();
+                        // An order qualifies only if it is Picked, belongs to the same external
+                        // order as the scanned container (SCONTAINER_UDF1), and has SO_UDF12 "1"
+                        // and SO_UDF11 "E"; containers whose order fails this are not returned.
+                        orderIds = repo.GetQueryableByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID)
+                        && n.ORDER_STATUS_SC == OrderStatus.Picked
+                        &&n.EXTERNAL_ORDER_ID==canCarpoolContainer.SCONTAINER_UDF1
+                        &&n.SO_UDF12=="1"
+                        &&n.SO_UDF11=="E"
+                        ).Select(n => n.SHIPPING_ORDER_ID).ToArray();
+                        if (orderIds.Length > 0)
+                        {
+                            var scIds = scds.Where(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).Select(n=>n.SHIPPING_CONTAINER_ID).ToList();
+                            containers = scService.GetContainers(scIds);
+                        }
+                    }
+                }
+            }
+            return containers;
+        }
+
+        /// <summary>
+        /// 扫描已有打包箱,拼车
+        /// </summary>
+        /// <param name="lpnNo"></param>
+        public object CheckAndGetShippingContainerCarpool(string lpnNo)
+        {
+            ShippingContainerQueryDTO scInfo = null;
+            // scInfo is filled by the check through the out parameter and must be set before the
+            // carpool search uses it.
+            CheckShippingContainerCarpool(new KeyValuePair<string, string>(R("LPN_NO"), lpnNo),out scInfo,new ConditionItem() { Field = "LPN_NO", Value = lpnNo });
+            return new { scInfo, SCInfos =GetShippingContainerCarpool(scInfo,null).Select(n=>new { n.SHIPPING_CONTAINER_ID, n.LOC_CONVERGE, n.LPN_NO }).ToList<object>() };
+        }
+
+        public string InvMoveCreateAndAllocate(string toLoc, List<InvMoveLpnSkuInfoDTO> lpnSkuInfos, string toLpnId, InvMoveDTO invMoveDTO, InvMoveOptions options, UDFSettingDTO udf,bool IsModifyOrderHoldToLoc)
+        {
+            return InvMoveCreateAndOneKeyProcess(InvMoveStatus.Allocated, toLoc, lpnSkuInfos, toLpnId, invMoveDTO, options, udf,IsModifyOrderHoldToLoc);
+        }
+
+        public string InvMoveCreateAndOneKeyConfirm(string toLoc, List<InvMoveLpnSkuInfoDTO> lpnSkuInfos, string toLpnId)
+        {
+            return InvMoveCreateAndOneKeyProcess(InvMoveStatus.Confirmed, toLoc, lpnSkuInfos, toLpnId, null, null, null);
+        }
+
+        public string InvMoveCreateAndOneKeyProcess(int status, string toLoc, List<InvMoveLpnSkuInfoDTO> lpnSkuInfos, string toLpnId, InvMoveDTO invMoveDTO, InvMoveOptions options, UDFSettingDTO udf,bool IsModifyOrderHoldToLoc=false)
+        {
+            // Returns null for a null or empty LPN list, so callers must handle a null move
+            // number.
+            if (lpnSkuInfos == null || lpnSkuInfos.Count == 0) return null;
+            CheckLpnDuplicate(lpnSkuInfos);
+            var lpnIds = lpnSkuInfos.Select(n => n.LPN_ID).ToArray();
+            var coInfosSvc = unity.Resolve<CacheOwnerInfo>();
+            var invSvc = unity.Resolve<IInvService>();
+            var svc = unity.Resolve<InvMoveServiceNew>();
+            CheckToLpnIsEmpty(toLpnId);
+            CheckToLocIsEmpty(toLoc);
+            var p = CommonMethod.BuildSearchParameters(
+                new ConditionItem() { Field = "LPN_ID", Method = QueryMethod.In, Value = lpnIds },
+                new ConditionItem() { Field = "AVAILABLE_QTY", Method = QueryMethod.GreaterThan, Value = 0 });
+            p.PageInfo.IsPaging = false;
+            var invs = invSvc.VSearch(p);
+            // All source inventory must share one owner; the first row's owner is then used for
+            // SKU caching, zone checks and the move header.
+            CheckOwnerUnique(invs);
+            var ownerid = invs.First().OWNER_ID;
+            var skus = new List<string>();
+            var list = new List<InvMoveLpnSkuInfoDTO>();
+            foreach (var l in lpnSkuInfos)
+            {
+                var lpnId = l.LPN_ID;
+                var tos = l.SKU_INFO_LIST;
+                CheckFromLpnRequred(lpnId);
+                var fromInvs = invs.Where(n => n.LPN_ID == lpnId).ToList();
+                CheckFromInvsLocUnique(lpnId, fromInvs);
+                if (tos != null)
+                {
+                    // Merges repeated SKU lines for one LPN by summing MOVE_QTY, e.g. two lines of
+                    // 3 and 4 for the same SKU become one line of 7.
+                    tos = tos.GroupBy(n => n.SKU_ID).Select(n => new InvMoveSkuInfoDTO { SKU_ID = n.Key, MOVE_QTY = n.Sum(m => m.MOVE_QTY) }).ToList();
+                }
+                var fromSkus = fromInvs.Select(n => n.SKU_ID).Distinct().ToArray();
+                var moveSkus = tos == null ? fromSkus : tos.Select(n => n.SKU_ID).Distinct().ToArray();
+                skus.AddRange(moveSkus);
+                CheckSkuMatchLpn(lpnId, fromInvs, moveSkus.ToList());
+                CheckMoveQty(lpnId, fromInvs, tos);
+                // With no SKU list the whole LPN moves: every SKU at its full INV_QTY.
+                if (tos == null)
+                {
+                    tos = fromInvs.GroupBy(n => n.SKU_ID).Select(n => new InvMoveSkuInfoDTO { SKU_ID = n.Key, MOVE_QTY = n.Sum(m => m.INV_QTY) }).ToList();
+                }
+                foreach (var to in tos)
+                {
+                    // Each line takes the LPN's location; the earlier uniqueness check guarantees
+                    // an LPN sits at one location.
+                    to.LOC = fromInvs.First().LOC;
+                }
+                list.Add(new InvMoveLpnSkuInfoDTO { LPN_ID = lpnId, SKU_INFO_LIST = tos });
+            }
+            var largeskus = skus.Distinct().ToArray();
+            // Loads SKU info and rules into the owner cache before the zone checks below, which
+            // read from it.
+            coInfosSvc.AddSkus(ownerid, largeskus);
+            coInfosSvc.AddSkuRules(ownerid, largeskus);
+
+            //校验sku是否是一个区域的，检验人员是否有对应区域的权限
+            //然后，检验库位的区域和商品的区域是否匹配
+            CheckSkuMustSameZone(ownerid, largeskus);
+            CheckUserAreaBySkuZone(ownerid, largeskus);
+            CheckToLocMatchSkuZone(ownerid, largeskus, toLoc);
+
+            if (invMoveDTO == null)
+            {
+                invMoveDTO = new InvMoveDTO { ownerid = ownerid, moveTypeSc = "Normal" };
+            }
+            // The move mode is always forced to RFMove, even when the caller supplies a DTO.
+            invMoveDTO.moveModeSc = "RFMove";
+            if (string.IsNullOrEmpty(invMoveDTO.ownerid))
+            {
+                invMoveDTO.ownerid = ownerid;
+            }
+            var result = svc.GenerateByLpn(invMoveDTO, list, new InvKey { LPN_ID = toLpnId, LOC = toLoc }, udf);
+
+            svc.SetOptions(options);
+            // The location lock is only acquired when holding to the location; otherwise the using
+            // block just scopes and disposes it.
+            using (var lock1 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<LocOperationDesc>("LocStatusChange", toLoc))
+            {
+                if (options != null && options.IsHoldToLoc)
+                {
+                    lock1.SetWhId(CommonMethod.GetWhGid(unity));
+                    lock1.Lock();
+                    if (IsModifyOrderHoldToLoc)
+                    {
+                        result.Item1.IS_ALLOCATE_HOLD_TO_LOC = "Y";
+                    }
+                }
+                using (var lock2 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("OneClickInvMove", toLoc: "ToLoc:" + toLoc))
+                {
+                    lock2.SetWhId(CommonMethod.GetWhGid(unity));
+                    lock2.Lock();
+                    foreach (var lpn in lpnIds)
+                    {
+                        lock2.Init(lpn: "LPN:" + lpn, retryWaitTime: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        lock2.Lock();
+                    }
+                    // The inventory rows read earlier are handed to the move service so it works
+                    // on the same snapshot that passed the checks.
+                    svc.SetInvMoveInvs(invs);
+                    if (status == InvMoveStatus.Confirmed)
+                    {
+                        return svc.CreateAndOneClickConfirm(result.Item1, result.Item2);
+                    }
+                    else if (status == InvMoveStatus.Allocated)
+                    {
+                        // Allocation, unlike confirmation, first sets whether a device task is
+                        // generated.
+                        return svc.CreateAndOneClickAllocate(SetMoveDtoIsGenWcsTask(result.Item1), result.Item2);
+                    }
+                    else
+                    {
+                        // Only Allocated and Confirmed are supported; any other status throws, and
+                        // by then the move has been generated but not created.
+                        throw new BusinessException(R("移动目前只支持一键分配和一键确认"));
+                    }
+
+                }
+            }
+        }
+
+        public void CheckLocIsEnable(string loc)
+        {
+            // Throws when the location is missing or not active ("Y"); returns nothing otherwise.
+            var entity = repo.GetByID<location>(loc);
+            if (entity == null)
+            {
+                throw new BusinessException("货位[" + loc + "],数据不存在或已删除");
+            }
+            if (entity.IS_ACTIVE != "Y")
+            {
+                throw new BusinessException(string.Format(R("{0}[{1}]未启用"), R("LOC"), entity.LOC));
+            }
+        }
+
+        public InvMoveEditDTO SetMoveDtoIsGenWcsTask(InvMoveEditDTO dto)
+        {
+            // The device task flag follows the system setting switch: "Y" when on, "N" otherwise.
+            dto.IS_GENERATE_DEVICE_TASK = CacheSysSetting.IsSettingSwitchOn(unity, "SYS-Solnoren-10021") ? "Y" : "N"; 
+            return dto;
+        }
+
+    }
+}

@@ -1,0 +1,196 @@
+using Autofac;
+using Quantum.Framework.Core.Common;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.WebUI.Models;
+using SCM.Contract.Log;
+using SCM.Contract.Log.IService;
+using SCM.Contract.WebWork;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Command;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Mobile;
+using SCM.WMS7.DTO.Mobile.Ext;
+using SCM.WMS7.DTO.Mobile.Ext.Additional;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Extends;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.Common.Api.WavePickWorkHelper;
+using SCM.WMS7.Service.Enum;
+using SCM.WMS7.Service.Extensions;
+using SCM.WMS7.Service.Mobile.Api;
+using SCM.WMS7.Service.Mobile.Ext;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    /// <summary>
+    /// 上海通关货单服务对象
+    /// </summary>
+    public partial class SolviriaService : AppServiceBase
+    {
+        CrudRepositoryBase repo;
+        NextNumberGenService nextNumberGenService;
+
+        /// <summary>
+        /// 检查并得到
+        /// </summary>
+        public List<ShippingPickDetailQueryDTO> CheckAndGetPickDetailByLpn(string lpnId)
+        {
+            var status = new int[] { OrderStatus.PartPicked, OrderStatus.Picked, OrderStatus.PartShipped };
+            // Only lines in part-picked, picked or part-shipped status count as picking records
+            // for the pallet.
+            var shippingPickDetails = repo.GetQueryableByQuery<shipping_pick_detail>(n => n.LPN_ID == lpnId && status.Contains(n.ORDER_STATUS_SC), false).AsNoTracking().OrderByDescending(n => n.PICKED_DATE).ToList();
+            // Must run before First() below, which would throw on an empty list.
+            CheckHasPick(shippingPickDetails, lpnId);
+            // Zone access is checked only against the location of the most recently picked line.
+            CheckHasUserZoneAuth(shippingPickDetails.First().LOC);
+            shippingPickDetails = SortByOrder(shippingPickDetails);
+            return AutoMapperTool.Map<List<shipping_pick_detail>, List<ShippingPickDetailQueryDTO>>(shippingPickDetails);
+        }
+
+        /// <summary>
+        /// Reorders picks so lines of the most recently created shipping order come first; the
+        /// newest-picked-first order from the caller is replaced here.
+        /// </summary>
+        private List<shipping_pick_detail> SortByOrder(List<shipping_pick_detail> picks)
+        {
+            var orderIds = picks.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            if (orderIds.Count > 0)
+            {
+                // Rebuilds the id list from shipping_order sorted by CREATED_DATE descending, so
+                // the priority follows order creation time, not pick time. Ids with no matching
+                // shipping_order row get no entry in the priority map.
+                orderIds = repo.GetQueryableByQuery<shipping_order>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), false).OrderByDescending(n => n.CREATED_DATE).Select(n => n.SHIPPING_ORDER_ID).ToList();
+                // Priority starts at 1 for the newest order; with three orders created on days 1,
+                // 2 and 3, the map is {day3:1, day2:2, day1:3}.
+                var priorty = 1;
+                var priortyDic = new Dictionary<string, int>();
+                for (var i = 0; i < orderIds.Count; i++)
+                {
+                    // Add throws on a duplicate key, so this relies on SHIPPING_ORDER_ID being
+                    // unique in shipping_order.
+                    priortyDic.Add(orderIds[i], priorty++);
+                }
+                picks = picks.Sort("SHIPPING_ORDER_ID", priortyDic).ToList();
+            }
+
+            return picks;
+        }
+
+        private void CheckHasUserZoneAuth(string loc)
+        {
+        }
+
+        /// <summary>
+        /// 检查是否有拣货数据
+        /// </summary>
+        private void CheckHasPick(List<shipping_pick_detail> picks, string lpnId)
+        {
+            if (picks.Count == 0)
+            {
+                throw new BusinessException(string.Format(C.R(string.Format("托盘[{0}]没有拣货数据", lpnId))));
+            }
+        }
+
+
+
+        public object SearchTaskInfos(List<string> taskIds, GoSkipSetting skipSetting, bool isMergeCustomer, LotAttributeEditDTO lot = null)
+        {
+            var picks = default(List<PickInfo>);
+            // Only task lines still in New pick status are grouped; lines already picking or done
+            // are ignored.
+            var taskDetails = repo.GetQueryableByQuery<wave_pick_task_detail>(n => taskIds.Contains(n.TASK_ID) && n.PICK_STATUS == OrderStatus.New, true);
+
+            // Without customer merging, the same task, location, owner and item produce one row
+            // per customer; merging collapses them into one row with CUSTOMER_ID left unset.
+            if (!isMergeCustomer)
+            {
+                picks = taskDetails.GroupBy(n => new { n.TASK_ID, n.CUSTOMER_ID, n.PICK_LOC, n.OWNER_ID, n.SKU_ID })
+                    .Select(n => new PickInfo
+                    {
+                        TASK_ID = n.Key.TASK_ID,
+                        CUSTOMER_ID = n.Key.CUSTOMER_ID,
+                        PICK_LOC = n.Key.PICK_LOC,
+                        SKU_ID = n.Key.SKU_ID,
+                        OWNER_ID = n.Key.OWNER_ID
+                    }).ToList();
+            }
+            else
+            {
+                picks = taskDetails.GroupBy(n => new { n.TASK_ID, n.PICK_LOC, n.OWNER_ID, n.SKU_ID })
+                    .Select(n => new PickInfo
+                    {
+                        TASK_ID = n.Key.TASK_ID,
+                        PICK_LOC = n.Key.PICK_LOC,
+                        SKU_ID = n.Key.SKU_ID,
+                        OWNER_ID = n.Key.OWNER_ID
+                    }).ToList();
+            }
+            // No pending lines for any of the given tasks yields null rather than an empty result.
+            if (picks.IsEmpty())
+            {
+                return null;
+            }
+            return SearchTaskInfos(taskIds, picks, skipSetting, lot);
+        }
+
+
+
+        /// <summary>
+        /// 检查是否有库存
+        /// </summary>
+        private void CheckHasLpnInv(List<vinventory> lpnInvs, string lpnId)
+        {
+            if (lpnInvs.Count == 0)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]没有库存"), C.R("LPN_ID"), lpnId));
+            }
+        }
+
+        /// <summary>
+        /// 检查库存的货位及货品是否都一样
+        /// </summary>
+        private void CheckLpnInvLocSkuMatch(List<vinventory> lpnInvs, string lpnId)
+        {
+            // Zero or one inventory rows pass trivially; emptiness is checked separately by
+            // CheckHasLpnInv.
+            if (lpnInvs.Count > 1)
+            {
+                var topLocInv = lpnInvs.First();
+                // Every row is compared to the first, so the first mismatch found, by location
+                // before item, decides which error is raised.
+                for (var i = 1; i < lpnInvs.Count; i++)
+                {
+                    if (topLocInv.LOC != lpnInvs[i].LOC)
+                    {
+                        throw new BusinessException(string.Format(C.R("{0}[{1}]库存在多个货位"), C.R("LPN_ID"), lpnId));
+                    }
+
+                    if (topLocInv.SKU_ID != lpnInvs[i].SKU_ID)
+                    {
+                        throw new BusinessException(string.Format(C.R("{0}[{1}]库存存在多个货品"), C.R("LPN_ID"), lpnId));
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 检查拣货的货位及货品是否和当前库存的货位和货品一致
+        /// </summary>
+        private void CheckLocMatch(PickInfo pickInfo, vinventory lpnInv)
+        {
+            if (pickInfo.PICK_LOC != lpnInv.LOC)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]库存的货位[{2}]和当前货位[{3}]不一致"), C.R("LPN_ID"), lpnInv.LPN_ID, lpnInv.LOC, pickInfo.PICK_LOC));
+            }
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.DTO.CustomsDeclaration.TELTETEC;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.PutawayLoc;
+
+namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Putaway
+{
+    /// <summary>
+    /// 缓存储位建议库位
+    /// </summary>
+    public class CachePutawayDetailSuggestLocProcess : IPutawayDetailSuggestLocProcess
+	{
+		/// <summary>
+		/// This is never assigned in the class, so Exceute relies on it being set from outside.
+		/// </summary>
+		private LocationVolumeCacheData _locationVolumeCacheData;
+		public CachePutawayDetailSuggestLocProcess()
+		{
+
+		}
+		public void Exceute(putaway_detail putawayDetail, string loc)
+		{
+			_locationVolumeCacheData.CacheLpnSuggestLoc(putawayDetail, loc);
+		}
+	}
+}

@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Resources;
+using Quantum.Framework;
+using Quantum.FrameWorkCore.CommonModels;
+using Quantum.FrameWorkCore.CommonModels.DTO;
+using SCM.WMS7.DTO;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.DTO.Report;
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.IService;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Log;
+using SCM.WMS7.Service.Common.FTP;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.Applications;
+using Quantum.FrameWorkCore;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Context;
+using SCM.WMS7.Service.Common.Extension;
+using SCM.WMS7.Service.Common.RFIDModel;
+using FunctionStatusProxyService;
+using SCM.WMS7.DTO.Api.CustomsDeclaration;
+using SCM.WMS7.DTO.Enums;
+using SCM.WMS7.Service.Common.EFEx;
+using Microsoft.EntityFrameworkCore.Storage;
+using SCM.WMS7.Service.Other;
+using System.Threading;
+using SCM.WMS7.Service.Common.CustomerService;
+
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    /// <summary>
+    /// 喷绘服务
+    /// </summary>
+    public partial class ZaldafenService:IZaldafenService, IAppService
+    {
+        /// <summary>
+        /// 可用的工作范围
+        /// </summary>
+        private IWmsWorkContext _unity;
+        /// <summary>
+        /// 存储服务
+        /// </summary>
+        private CrudRepositoryBase _repo;
+        /// <summary>
+        /// EF工作任务
+        /// </summary>
+        public UnitOfWork<scmwmsContext> UnitOfWork { get { return _unitofWork; } }
+        /// <summary>
+        /// 工作单元
+        /// </summary>
+        private UnitOfWork<scmwmsContext> _unitofWork;
+        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap { get { return unitOfWorkWrap; } }
+        /// <summary>
+        /// 工作单元
+        /// </summary>
+        private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+        /// <summary>
+        /// 当前仓库
+        /// </summary>
+        private WHConfigQueryDTO _whModel;
+        /// <summary>
+        /// 查询条件
+        /// </summary>
+        private QueryModel conditions;
+        /// <summary>
+        /// UDF设置
+        /// </summary>
+        private UDFSettingDTO _udfSetting;
+        /// <summary>
+        /// 排序字段名
+        /// </summary>
+        private string _sortField;
+        /// <summary>
+        /// 商品Id
+        /// </summary>
+        private string skuId;
+        /// <summary>
+        /// 登陆用户
+        /// </summary>
+        private DTO_LOGIN_USER_INFO LoginUser { get { return Common.Utility.GetLoginUser(); } }
+        /// <summary>
+        /// 库存复核单类型
+        /// </summary>
+        private string _invcountDetailType;
+        /// <summary>
+        /// 盘点单ID
+        /// </summary>
+        private string _invcountId;
+        /// <summary>
+        /// 任务分配用的可用明细列表
+        /// </summary>
+        private List<inv_count_detail> _canInvCountTaskDatas;
+        /// <summary>
+        /// 库存复核单状态
+        /// </summary>
+        private SysCodeSetting _InvcountStatus;
+        /// <summary>
+        /// 库存复核单设置
+        /// </summary>
+        private SysCodeSetting _invcountMode;
+        /// <summary>
+        /// 任务是否分配
+        /// </summary>
+        /// <remarks>做一个标示，是用于扫描确认明细后，校验是否任务分配一致，决定是否释放为不可用</remarks>
+        private bool _isTasking = false;
+        /// <summary>
+        /// 是否设置分配策略
+        /// </summary>
+        private bool _hasTaskAssignRule = false;
+        /// <summary>
+        /// 板Id
+        /// </summary>
+        private string loadId;
+
+        private PackingOptions options = new PackingOptions();
+        /// <summary>
+        /// 任务分配策略Id
+        /// </summary>
+        private string _taskAssignRuleId;
+        /// <summary>
+        /// 跟踪号多货找商品逻辑,跟踪号验证
+        /// </summary>
+        private List<string> _trackingNoVerification;
+
+
+        /// <summary>
+        /// 喷绘搜索
+        /// </summary>
+        public List<ReceiptQueryDTO> SearchSprayingReceipts(string externalReceiptId,string skuId=null, PageInfo pageInfo = null)
+        {
+            //1.先搜索出符合条件的渠道单的历史记录
+            var receiptHistories = SearchSprayingReceiptHisotries(externalReceiptId,skuId);
+            // Nothing matched, so the list comes back empty and the receipt and code lookups below
+            // are skipped.
+            if (!receiptHistories.Any()) return new List<ReceiptQueryDTO>();//未查询到符合条件的记录，返回空
+            // Receipt ids are made distinct because each receipt has many history rows.
+            var receiptIds = receiptHistories.Select(n => n.RECEIPT_ID).Distinct().ToList();
+            var receipts = _repo.GetByIDs<v_receipt_list>(n => n.RECEIPT_ID, receiptIds, true);
+            var receiptHisotryAll = _repo.GetByIDs<receipt_detail_history>(n => n.RECEIPT_ID, receiptIds, true);
+            //2.查询渠道单的基本信息，并计算其累计收货数量与累计喷绘数量
+            var result = new List<ReceiptQueryDTO>();
+            decimal totalWh = 0;
+            decimal totalSW = 0;
+            AutoMapperTool.Map(receipts, result);
+            var sysCodes = new List<string>() { "ReceiptStatus", "ReceiptType" };
+            //重新查询所有的状态,类型的中文
+            var allCodes = _repo.GetByQuery<sys_code_detail>(n => sysCodes.Contains(n.SYS_CODE_TYPE) && "Y" == n.IS_ACTIVE,
+                true, false).ToList();
+            foreach (var item in result)
+            {
+                item.RECEIPT_STATUS_SC = allCodes.FirstOrDefault(n => n.SYS_CODE == item.RECEIPT_STATUS_CODE && n.SYS_CODE_TYPE == "ReceiptStatus")?.SYS_CODE_DESCR_CH;
+                item.RECEIPT_TYPE_SC = allCodes.FirstOrDefault(n => n.SYS_CODE == item.RECEIPT_TYPE_CODE && n.SYS_CODE_TYPE == "ReceiptType")?.SYS_CODE_DESCR_CH;
+                // The received total in R_UDF1 covers only unmarked rows, because the histories
+                // here were filtered to an empty LOT_ATTR04. When a SKU is given, it also covers
+                // only that SKU.
+                totalWh = receiptHistories.Where(n => n.RECEIPT_ID == item.RECEIPT_ID).Sum(n => n.RECEIVED_QTY);
+                // The per-receipt total counts rows that already carry LOT_ATTR04, taken from the
+                // full history of the receipt, not from the unmarked-only search. Any nonzero
+                // total marks the receipt as partly done, otherwise it stays open.
+                totalSW = receiptHisotryAll.Where(n => n.RECEIPT_ID == item.RECEIPT_ID && !string.IsNullOrEmpty(n.LOT_ATTR04)).Sum(n => n.RECEIVED_QTY) ?? 0;
+                item.R_UDF1 =(totalWh).ToString();
+                item.R_UDF2 = totalSW == 0 ? "开放" : "部分完成";
+
+            }
+            // A missing page defaults to the first 20 rows.
+            if (pageInfo == null) pageInfo = new PageInfo { PageSize = 20, CurrentPage = 1 };
+            // Paging is done in memory after sorting, so every matching receipt is loaded and
+            // mapped first. With the default page of 20, page 3 skips 40 rows and takes the next
+            // 20.
+            return result.OrderByDescending(o=>o.R_UDF13).ThenBy(p=>p.CREATED_DATE).ThenBy(n=>n.R_UDF2).ThenBy(n=>n.RECEIPT_DATE).Skip(pageInfo.PageSize * (pageInfo.CurrentPage - 1)).Take(pageInfo.PageSize).ToList();
+        }
+
+        /// <summary>
+        /// 查询单张渠道单下的喷绘商品的商品种类数
+        /// </summary>
+        public List<object> SearchSprayingReceiptHistories(string receiptId,string skuId)
+        {
+            //1.先搜索出符合条件的渠道单的历史记录
+            var receiptHistories = SearchSprayingReceiptHisotriesById(receiptId,skuId);
+            if (!receiptHistories.Any()) return new List<object>();//未查询到符合条件的记录，返回空
+            //2.如果不存在未喷绘商品，返回空
+            if(!receiptHistories.Any(n=>string.IsNullOrEmpty(n.LOT_ATTR04))) return new List<object>();
+            var vendorIds = receiptHistories.Select(n => n.VENDOR_ID).Distinct().ToList();
+            var vendors = _repo.GetByIDs<vendor>(n=>n.VENDOR_ID,vendorIds, false);
+            // The owner comes from the first row only, so the SKU lookup assumes every row shares
+            // one owner.
+            var ownerId =receiptHistories.First().SKU_OWNER_ID;
+            var skuInfo = _repo.GetByID<sku>(ownerId, skuId);
+            //3.没有供应商Id的记录统一置为null
+            receiptHistories.Where(n => string.IsNullOrEmpty(n.VENDOR_ID)).ToList().ForEach(n => { n.VENDOR_ID = null; });
+            //4.分组后返回数据
+            var result = receiptHistories.GroupBy(n=>new {n.RECEIPT_ID,n.SKU_ID,n.VENDOR_ID}).Select(g=>new
+            {
+                g.Key.RECEIPT_ID
+                ,g.Key.SKU_ID
+                ,SKU_NAME=string.IsNullOrEmpty(g.First().SKU_NAME)?skuInfo?.SKU_NAME:g.First().SKU_NAME
+                ,g.Key.VENDOR_ID
+                ,VENDOR_NAME=vendors.FirstOrDefault(n=>n.VENDOR_ID==g.Key.VENDOR_ID)?.VENDOR_NAME
+                ,TOTAL_WH_QTY=g.Sum(n=>n.RECEIVED_QTY)
+                ,TOTAL_SW_QTY=g.Where(n=>string.IsNullOrEmpty(n.LOT_ATTR04)).Sum(n=>n.RECEIVED_QTY)
+            }).ToList<object>();
+            return result;
+        }
+
+        /// <summary>
+        /// 更新喷绘数量
+        /// </summary>
+        public void UpdateLotAttribute(string receiptId,string skuId,List<SkuSprayingInfo> skuLot)
+        {
+            // Locks on the receipt and SKU so two concurrent submissions cannot both pass the
+            // quantity check before either one writes. The lock is released when this using block
+            // ends, after the transaction has finished.
+            using (var cw = QuantumLockManagerProxy.GetQuantumLockManager("Spraying", receiptId, null,
+                QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId, null, null))
+            {
+                cw.SetWhId(_whModel.WH_GID);
+                cw.Lock();
+                //1.添加批属性
+                var receiptHistories =
+                    _repo.GetQueryableByQuery<receipt_detail_history>(n =>
+                        n.RECEIPT_ID == receiptId && n.SKU_ID == skuId && string.IsNullOrEmpty(n.LOT_ATTR04), false)
+                        .ToList();
+                // Nothing is left unmarked for this receipt and SKU, possibly because another call
+                // has already marked it.
+                if(!receiptHistories.Any()) throw new BusinessException("没有需要处理的数据");
+                var invDic = new DefaultLambdaExpression<vinventory>(n =>
+                    n.RECEIPT_ID == receiptId && n.SKU_ID == skuId && string.IsNullOrEmpty(n.LOT_ATTR04));
+                var totalInvQty = _repo.GetQueryableByQuery<vinventory>(invDic.GetExpression(), false).Sum(n => n.AVAILABLE_QTY);
+                //2.校验喷绘数量是否一致,是更新喷绘数量
+                var totalQty = skuLot.Sum(n=>n.ReceviedQty);
+                // Proceeds only when the three totals agree: the unmarked received quantity in
+                // history, the available unmarked stock, and the submitted quantities. For
+                // example, history 10, stock 10 and submitted 6+4 passes, while stock 8 fails, so
+                // no batch attributes are written for goods that have already left stock.
+                if (receiptHistories.Sum(n => n.RECEIVED_QTY) != totalQty || totalInvQty!=totalQty) throw new BusinessException("喷绘数量不匹配");
+                var lots = receiptHistories.Select(n => n.LOT).Distinct().ToList();
+                var lotAttributes = _repo.GetByIDs<lot_attribute>(n => n.LOT, lots, false);
+                //3.开启事务处理
+                using (var ts = this._unitofWork.DataContext.Database.BeginTransaction())
+                {
+                    try
+                    {
+                        foreach (var skuInfo in skuLot)
+                        {
+                            // History rows and lot attributes are matched to a submitted entry
+                            // only by VENDOR_ID. Rows whose vendor matches no entry keep an empty
+                            // LOT_ATTR04, and two entries with the same vendor are both applied,
+                            // the later one overwriting the earlier.
+                            foreach (var rh in receiptHistories.Where(n => n.VENDOR_ID == skuInfo.SkuLot.VENDOR_ID)
+                                .ToList())
+                            {
+                                rh.Extend(skuInfo.SkuLot);
+                            }
+
+                            foreach (var lo in lotAttributes.Where(n => n.VENDOR_ID == skuInfo.SkuLot.VENDOR_ID)
+                                .ToList())
+                            {
+                                lo.Extend(skuInfo.SkuLot);
+                            }
+                        }
+
+                        // Pending entity changes are saved first and the database transaction is
+                        // committed after that. Saving them the other way round would leave the
+                        // changes outside the transaction.
+                        _unitofWork.Commit(true);
+                        ts.Commit();
+                    }
+                    catch (Exception ex)
+                    {
+                        try
+                        {
+                            // Tracked changes are discarded before the rollback so a later save on
+                            // the same unit of work cannot write them again. A failure during
+                            // cleanup is only logged, so the original exception is the one that
+                            // gets rethrown.
+                            _unitofWork.Reset();
+                            ts.Rollback();
+                        }
+                        catch (Exception e)
+                        {
+                            LogEx.LogDebug(e.Message);
+                        }
+
+                        LogExExt.LogError(ex);
+                        // Rethrowing with "throw ex" resets the exception's stack trace to this
+                        // line. LogError above still records the original trace.
+                        throw ex;
+                    }
+       
+                }
+            }
+        }
+        /// <summary>
+        /// 搜索喷绘渠道单
+        /// </summary>
+        /// <param name="externalReceiptId">外部渠道单Id</param>
+        /// <param name="skuId">商品Id</param>
+        private List<ReceiptDetailHistoryQueryDTO> SearchSprayingReceiptHisotries(string externalReceiptId
+            ,string skuId=null)
+        {
+            // An empty-string LOT_ATTR04 counts as unmarked, the same as null.
+            var sql = SprayingSql + " and(rdh.`LOT_ATTR04` is null or rdh.`LOT_ATTR04` = '')";
+            if (!string.IsNullOrEmpty(externalReceiptId)) sql += " and r.external_receipt_id like @externalReceiptIdLike";
+            if (!string.IsNullOrEmpty(skuId)) sql += " and rdh.sku_id = @skuId";
+            // The LIKE parameter is always passed, but it is only referenced when an external id
+            // was given.
+            return _repo.SqlQuery<ReceiptDetailHistoryQueryDTO>(sql, new { externalReceiptIdLike = $"%{externalReceiptId}%", skuId });
+        }
+
+        /// <summary>
+        /// 搜索喷绘渠道单
+        /// </summary>
+        /// <param name="receiptId">渠道单Id</param>
+        /// <param name="skuId">商品Id</param>
+        private List<ReceiptDetailHistoryQueryDTO> SearchSprayingReceiptHisotriesById(string receiptId, string skuId)
+        {
+            // Unlike the search by external id, this query does not filter on LOT_ATTR04, so the
+            // caller sees both marked and unmarked rows.
+            var sql = SprayingSql + " and r.receipt_id = @receiptId";
+            if (!string.IsNullOrEmpty(skuId)) sql += " and rdh.sku_id = @skuId";
+            return _repo.SqlQuery<ReceiptDetailHistoryQueryDTO>(sql, new { receiptId, skuId });
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using Quantum.Applications;
+using Quantum.Framework;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.Contract.Message;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Common.Processor.OptionProcess;
+using SCM.WMS7.Service.IService.WarehouseInSide;
+using SCM.WMS7.Model.Models;
+using Quantum.FrameWorkCore.BaseClass.Component;
+using SCM.WMS7.Service.Common.Storage;
+using SCM.WMS7.Service.Common.Transaction;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.LopCommonProcess;
+using SCM.WMS7.Service.Common.Storage.Constant;
+using SCM.WMS7.Service.IService;
+using Quantum.FrameWorkCore.Components;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.Service.LpnProcess;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO;
+using SCM.RoleManage.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Mq;
+using SCM.WMS7.DTO.Mq.MessageBodyEntity;
+using Newtonsoft.Json;
+using SCM.Tms.DTO.Ids;
+using SCM.Tms.DTO.Outside.Enums;
+using SCM.WMS7.Service.Common.CommonEnum;
+
+namespace SCM.WMS7.Service.CustomsDeclaration.solviria
+{
+    public partial class TaskStockupPickPreAndAddtionalProcess : ICommandProcessor, IDataProcessor<shipping_pick_detail>
+    {
+        private string lpnId;
+        private decimal pickedQty;
+        private string taskId;
+        private CrudRepositoryBase repo;
+        private IWavePickTaskService wavePickTaskService;
+        private IWaveTaskRelatedData waveTaskRelatedData;
+        private LpnDetailTypeService lpnDetailTypeService;
+
+        private Func<List<OrderIdInfo>> GetPickCompleteOrderIdFun;
+        private Func<Dictionary<wave_pick_task_detail, decimal>> GetTaskProcessDataFun;
+
+
+        public TaskStockupPickPreAndAddtionalProcess(
+            LpnDetailTypeService lpnDetailTypeService,
+            IWavePickTaskService wavePickTaskService, IWaveTaskRelatedData waveTaskRelatedData, CrudRepositoryBase repo)
+        {
+            this.lpnDetailTypeService = lpnDetailTypeService;
+            this.wavePickTaskService = wavePickTaskService;
+            this.waveTaskRelatedData = waveTaskRelatedData;
+            this.repo = repo;
+        }
+
+        public void Init(string lpnId, decimal pickedQty, string taskId)
+        {
+            this.lpnId = lpnId;
+            this.pickedQty = pickedQty;
+            this.taskId = taskId;
+            waveTaskRelatedData.Register(taskId);
+        }
+
+        public void SetTaskProcessDataFun(Func<Dictionary<wave_pick_task_detail, decimal>> func)
+        {
+            GetTaskProcessDataFun = func;
+        }
+
+        public void SetPickCompleteOrderId(Func<List<OrderIdInfo>> func)
+        {
+            GetPickCompleteOrderIdFun = func;
+        }
+
+        /// <summary>
+        /// Checks run in order: the LPN detail must exist before its box count is read for the
+        /// picked quantity check.
+        /// </summary>
+        public void Exceute()
+        {
+            // The quantity 20 is passed as given; the LPN box count checked below comes from
+            // lpnDetailTypeService, not from this value.
+            lpnDetailTypeService.Init(lpnId: lpnId, qty: 20m);
+            CheckLpnDetailExist();
+            CheckLpnPickedQty();
+        }
+
+        private void CheckLpnDetailExist()
+        {
+            lpnDetailTypeService.CheckExist();
+        }
+
+        private void CheckLpnPickedQty()
+        {
+            var lpnQty = lpnDetailTypeService.LpnQty;
+            // Equal is allowed: picking exactly the pallet's box count passes, one more throws
+            // before any task state changes.
+            if (pickedQty > lpnQty)
+            {
+                throw new BusinessException(message: string.Format(C.R("箱码{0}[{1}]拣货量[{2}]大于托盘箱数[{3}]"), C.R("TO_LPN_ID"), lpnId, pickedQty, lpnQty));
+            }
+        }
+
+        /// <summary>
+        /// Both delegates must be set through SetTaskProcessDataFun and SetPickCompleteOrderId
+        /// before this runs, or Invoke throws on null.
+        /// </summary>
+        public void Exceute(List<shipping_pick_detail> data)
+        {
+            var taskProcessData = GetTaskProcessDataFun.Invoke();
+            wavePickTaskService.Picked(taskProcessData);
+            // Runs after Picked so the task status it reads reflects this pick.
+            TaskPickComplete(wavePickTaskService.Task);
+            var changeOrder = GetPickCompleteOrderIdFun.Invoke();
+            // Stockup is reset only when at least one order finished picking.
+            if (!StringHelper.IsEmpty(changeOrder))
+            {
+                wavePickTaskService.ResetStockup(changeOrder);
+            }
+        }
+
+        /// <summary>
+        /// License completion dates are stamped only for a fully picked task that was generated by
+        /// an assignment rule with a rule line.
+        /// </summary>
+        private void TaskPickComplete(wave_pick_task task)
+        {
+            if (task.TASK_STATUS != WaveTaskStatus.Picked)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(task.TASK_ASSIGN_RULE_ID) || !task.GENERATE_TASK_RULE_LINE_ID.HasValue)
+            {
+                return;
+            }
+            GetUserLisenses(task)
+                .ForEach(f =>
+                {
+                    f.EXECUTE_COMPLETE_DATE = DateTime.Now;
+                });
+        }
+    }
+}

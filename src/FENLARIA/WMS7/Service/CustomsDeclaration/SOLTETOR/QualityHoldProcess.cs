@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using FENLARIA.WMS7.Model.Models;
+using FENLARIA.WMS7.Service.Common.ApplicationService;
+using FENLARIA.WMS7.ServiceAssis;
+using Quantum.Framework;
+using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.CommonModels;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.UserSession;
+using FENLARIA.WMS7.Service.CustomsDeclaration.ZENNETEC;
+using FENLARIA.WMS7.Service.TransferOrders.YL;
+using Quantum.Framework.WorkContextCoreResloveExtensions;
+
+namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
+{
+    public partial class QualityHoldProcess: AppServiceBase
+    {
+        /// <summary>
+        /// The login user is read from the user session on first use and cached for this instance.
+        /// </summary>
+        private DTO_LOGIN_USER_INFO _user;
+        private DTO_LOGIN_USER_INFO LoginUser
+        {
+            get
+            {
+                if (_user == null)
+                {
+                    _user = UserSession.UserContext.GetLoginUser();
+                }
+                return _user;
+            }
+        }
+
+        protected CrudRepositoryBase repo;
+        private IWmsWorkContext unity;
+        private UnitOfWork<scmwmsContext> unitOfWork;
+        private List<tt_soltetor_quality> orders;
+        private List<tt_soltetor_quality_detail> details;
+
+        /// <summary>
+        /// Init runs the notice search at once, so the orders and details are filled before the
+        /// hold step.
+        /// </summary>
+        public void Init()
+        {
+            SearchQuality();
+        }
+    }
+}

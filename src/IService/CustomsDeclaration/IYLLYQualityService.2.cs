@@ -1,0 +1,32 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.IService.CustomsDeclaration
+{
+    /// <summary>
+    /// Quality headers are fetched by id and details by guid. Create returns nothing, while
+    /// CreateDetail returns a string.
+    /// </summary>
+    public interface IYLLYQualityService
+    {
+        List<tt_soltetor_quality> Search(SearchParameters search);
+
+        List<tt_soltetor_quality_detail> SearchDetail(SearchParameters search);
+
+        tt_soltetor_quality Get(string id);
+
+        void Create(LYQualityEditDTO editDto);
+
+        void Edit(LYQualityEditDTO editDto);
+
+        tt_soltetor_quality_detail GetDetail(string guid);
+
+        List<tt_soltetor_quality_detail> GetDetails(string id);
+
+        string CreateDetail(LYQualityDetailEditDTO editDto);
+
+        void EditDetail(LYQualityDetailEditDTO editDto);
+    }
+}

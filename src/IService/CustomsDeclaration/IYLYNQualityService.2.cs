@@ -1,0 +1,32 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.IService.CustomsDeclaration
+{
+    /// <summary>
+    /// Same shape as the other quality service but over tt_dalbedex_quality, with QualityEditDTO in
+    /// place of LYQualityEditDTO.
+    /// </summary>
+    public interface IYLYNQualityService
+    {
+        List<tt_dalbedex_quality> Search(SearchParameters search);
+
+        List<tt_dalbedex_quality_detail> SearchDetail(SearchParameters search);
+
+        tt_dalbedex_quality Get(string id);
+
+        void Create(QualityEditDTO editDto);
+
+        void Edit(QualityEditDTO editDto);
+
+        tt_dalbedex_quality_detail GetDetail(string guid);
+
+        List<tt_dalbedex_quality_detail> GetDetails(string id);
+
+        string CreateDetail(QualityDetailEditDTO editDto);
+
+        void EditDetail(QualityDetailEditDTO editDto);
+    }
+}

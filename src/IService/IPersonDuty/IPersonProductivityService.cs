@@ -1,0 +1,30 @@
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
+namespace SCM.WMS7.Service.IService.IPersonDuty
+{
+	/// <summary>
+	/// CRUD contract for person productivity records; Created returns the new id.
+	/// </summary>
+	public interface IPersonProductivityService
+	{
+		string Created(PersonProductivityEditDTO eidtDto);
+
+		/// <summary>
+		/// Deletes in batch; an empty list has nothing to delete.
+		/// </summary>
+		void Delete(List<string> ids);
+
+		void Update(PersonProductivityEditDTO eidtDto);
+
+		List<PersonProductivityQueryDTO> Search(SearchParameters search);
+
+		/// <summary>
+		/// Loads the record as an edit DTO for the given id.
+		/// </summary>
+		PersonProductivityEditDTO GetEditDTO (string id);
+	}
+}

@@ -1,0 +1,80 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Api.RALBENO;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Service.Common.Processor.ClassifyProcessor;
+using SCM.WMS7.Service.Common.Processor;
+using System.Collections.Generic;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.DTO.Api.ELLEREL;
+using Dapper;
+using SCM.WMS7.DataProvider.Views;
+using SCM.WMS7.DTO.Customization.Brirario;
+using SCM.WMS7.DTO.Others;
+using SCM.WMS7.DTO.PadUse;
+using SCM.WMS7.Model.Common;
+using SCM.WebApi.DTO.Customization;
+
+namespace SCM.WMS7.Service.IService
+{
+    /// <summary>
+    /// Contract for one client's receiving, allocation, picking, putaway and load-order operations.
+    /// </summary>
+    public interface IZTXNService
+    {
+        /// <summary>
+        /// Allocates and picks a total quantity of one SKU on a shipping order, limited to the
+        /// listed lots and to one location.
+        /// </summary>
+        public List<SyncResult> AllcationAndPickByOrderID(string shippingOrderID, decimal AllQty, string skuID,
+            List<string> lots, string loc);
+
+        /// <summary>
+        /// IsAutoBJ is passed as a string flag, not a bool.
+        /// </summary>
+        public void ReceiptConfirmPost(string receiptId, string IsAutoBJ);
+
+        public object GetReceiptDetailQueryDTO(string skuId, string receiptId);
+
+        public List<ReceiptQueryDTO> GetReceiptQueryDTOList(SearchParameters search,
+            List<string> skuIds, int minReceiptStatus);
+
+        public bool Receiving(string receiptId, string skuId, string lpnId,
+                                string loc, LotAttributeDTO skuLot, ReceivingSkuDTO receivingSku, decimal qty);
+
+
+        public string CloseReceiptByReceiptIdAndSkuId(string receiptId, string skuId);
+
+        public string BatchReceving(string asnid, List<ReceiptDetailHistoryEditDTO> hislist,
+            WHConfigQueryDTO wh, string externalid);
+        public void OutBoundChargeAgainst(string orderID);
+        public void CancelReceiving(string receiptId, List<string> historyIds);
+        public void ReceiptConfirmPostForPC(string receiptId, string hittoryID);
+        public List<SyncResult> AllcationAndPickByCase(string shippingOrderID, string skuID, string loc, List<string> caseID);
+
+        /// <summary>
+        /// Both type-code lists narrow which locations may be suggested for the LPN within the
+        /// given area.
+        /// </summary>
+        public string GetSuggestLoc(string lpnId, string areaId, List<string> locFromTaskTypescs, List<string> locFromSameLotTypescs);
+        public string OneKeyReceivingPutaway(List<string> lpnIds, string putawayLoc);
+
+        public void NoReferenceReceiptCheck(string receiptType);
+
+        /// <summary>
+        /// 深圳新基地专用
+        /// 按拣货情况进行装车
+        /// </summary>
+        public List<SyncResult> LoadOrderShippingByPickIds(string loadId, List<string> pickIds);
+
+        /// <summary>
+        /// Interface members are public by default in C#, so this member is public like the others
+        /// that carry the modifier.
+        /// </summary>
+        string SaveLoadeOrder(LoadOrderEditDTO loadOrderDTO);
+
+    }
+}

@@ -1,0 +1,354 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using AutoMapper;
+using Dapper;
+using DocumentFormat.OpenXml.Office2010.Excel;
+using LinqKit;
+using Newtonsoft.Json.Linq;
+using Quantum.Framework;
+using Quantum.FrameWork.DTO;
+using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.CommonModels;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.JsonEx;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.Permission;
+using Quantum.FrameWorkCore.UserSession;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.API.Common;
+using SCM.WMS7.DTO.Api.Config;
+using SCM.WMS7.DTO.API.MtoDTO;
+using SCM.WMS7.DTO.Config;
+using SCM.WMS7.DTO.DbQuery;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Extend;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Base;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Convert;
+using SCM.WMS7.Service.Common.PutawayLoc;
+using SCM.WMS7.Service.Common.Query;
+using SCM.WMS7.Service.Common.rtConfig;
+using SCM.WMS7.Service.ConvertValue;
+using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Inbound;
+using SCM.WMS7.Service.Inventory;
+using SCM.WMS7.Service.Tools;
+using ValueConvert;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Common.Processor.OptionsProcess;
+using SCM.WMS7.Service.Common.Processor.OrderProcessor;
+using SCM.WMS7.Service.HelpTools;
+
+namespace SCM.WMS7.Service
+{
+    public partial class InboundInfoService : BaseService, IInboundInfoService
+    {
+        private readonly NextNumGenService _nextNumberGenService;
+        private CrudRepository<import_setting> _importSettingCrud;
+        private CrudRepository<import_setting_detail> _importSettingDetailCrud;
+        private CrudRepositoryBase _crud;
+        private ReceivingProcessor _receivingProcessor;
+        private InboundFunction _inboundFunction;
+        private InboundCommonMethod _inboundConmmonMethod;
+        private CacheOwnerInfo cacheOwnerInfo;
+        private SCM.WMS7.Service.Common.UdfMethod _udfmethod;
+        private IWmsWorkContext unity;
+        public Dictionary<ReceiptDetailEditDTO, List<data_default_rule_setting>> DetailDataDefatltSettings { get; set; }
+        #region 质检相关
+        /// <summary>
+        /// 质检操作一些数据
+        /// </summary>
+        private QcOptions qcOptions;
+        
+        private List<qc_detail_history> qcDetailHistory;
+        private qc_detail_history qcHistory;
+
+        /// <summary>
+        ///  质检保存后的附加操作处理器
+        /// </summary>
+        private IRequestProcessor<qc_detail_history> qcHistorySaveAdditionalProcess;
+
+        /// <summary>
+        /// 质检确认后的附加操作处理器
+        /// </summary>
+        private IRequestProcessor<qc_detail_history> qcConfirmAdditionalProcess;
+
+
+        /// <summary>
+        /// 设置质检操作必要的参数
+        /// </summary>
+        /// <param name="options"></param>
+        public void SetQcOptions(QcOptions options)
+        {
+            qcOptions = options;
+        }
+        #endregion
+
+        #region 上架操作相关
+
+        /// <summary>
+        /// 上架暂存参数
+        /// </summary>
+        private PtOptions ptOptions;
+
+        private object RpSettingControl;
+
+        #endregion
+
+        #region 生成收货单相关
+        /// <summary>
+        /// 创建收货单需要的参数
+        /// </summary>
+        public OperateInfo CreateOperateInfo { get; set; }
+
+        /// <summary>
+        /// SKU计数方式
+        /// </summary>
+        public bool SkuCountByDetails { get; set; }
+
+
+        private InvKey receivingInfo = null;
+
+        #endregion
+
+        #region 批属性编辑相关
+        /// <summary>
+        /// 备份初始批属性的
+        /// </summary>
+        private LotAttributeEditDTO _lotAttributeInfo = null;
+        #endregion
+        /// <summary>
+        /// 退货收货单号
+        /// </summary>
+        protected string receiptId;
+
+        /// <summary>
+        /// 退货收货明细行号
+        /// </summary>
+        protected List<decimal> lineIds;
+        /// <summary>
+        /// 到货数量
+        /// </summary>
+        protected decimal ArrivalQty;
+
+        private bool _isConvertValue;
+        private string _cancelBy;
+        private string _recevingLoc;
+        private IPutawayDetailSuggestLocProcess putawayDetailSuggestLocProcess;
+        private IGenerateRecevingOptionsProcess generateRecevingOptionsProcess;
+
+        
+     public   void AutoFillModelData<T>(T oraModel,IWmsWorkContext _unity = null)
+        {
+
+            // With no context passed, the service's own context is used before filling.
+            if (_unity == null)
+            {
+                _unity = unity;
+            }
+            // The shared fill runs first, using CreateOperateInfo, and the base fill runs after
+            // it, so the base fill sees the values already set.
+            CommonMethod.AutoFillModelData<T>(oraModel, _unity, false, true, this.CreateOperateInfo);
+            base.AutoFillModelData(oraModel);
+
+
+
+
+        }
+
+        /// <summary>
+        /// Deletes QC orders that are still new and not system-created, clears the generated-QC
+        /// flags on their receipts, receipt lines, receipt line history and flagged putaway task
+        /// lines, and throws one BusinessException listing the refused orders.
+        /// </summary>
+        public void DeleteQc(List<object[]> keyValues)
+        {
+            IWmsWorkContext unityContainer = UnityTool.GetUnityContainer();
+            CrudRepository<qc> qcCrud = unityContainer.Resolve<CrudRepository<qc>>();
+            CrudRepository<qc_detail> qcDetailcrud = unityContainer.Resolve<CrudRepository<qc_detail>>();
+            CrudRepository<qc_detail_history> qcHistoryCrud = unityContainer.Resolve<CrudRepository<qc_detail_history>>();
+            CrudRepository<receipt> receiptcrud = unityContainer.Resolve<CrudRepository<receipt>>();
+            CrudRepository<receipt_detail> receiptDetailcrud = unityContainer.Resolve<CrudRepository<receipt_detail>>();
+            CrudRepository<receipt_detail_history> receiptDetailHistorycrud = unityContainer.Resolve<CrudRepository<receipt_detail_history>>();      
+            CrudRepositoryBase _crud = unityContainer.Resolve<CrudRepositoryBase>();
+            UnitOfWork<scmwmsContext> unitOfWork = unityContainer.Resolve<UnitOfWork<scmwmsContext>>();
+            InboundCommonMethod inboundConmmonMethod = unityContainer.Resolve<InboundCommonMethod>();
+            List<string> ids = new List<string>();
+            List<string> receiptids = new List<string>();
+            string err = string.Empty;
+            var user = UserContext.GetLoginUser();
+            string userssid = UserContext.GetUserSessionID();
+            foreach (object[] key in keyValues)
+            {
+                string itemErr = string.Empty;
+                // Each key is looked up by its full primary key. The status check below reads the
+                // result directly.
+                var item = qcCrud.GetByID(key);
+                if (!item.QC_STATUS_SC.Equals(QcStatus.New))
+                {
+                    itemErr = item.QC_ID + C.R("InboundInfoService_000253");
+                }
+                // A system-created order is refused even when it is still new. This message
+                // replaces the status message when both apply, so each item adds at most one
+                // message to err.
+                if (item.IS_SYS_CREATED != null && item.IS_SYS_CREATED.Equals("Y"))
+                {
+                    itemErr = item.QC_ID + C.R("InboundInfoService_000254"); 
+                }
+                if (string.IsNullOrEmpty(itemErr))
+                {
+                    // The first key value is taken as the QC id. The same receipt id can be added
+                    // more than once when several accepted orders share a receipt; Contains in the
+                    // later queries still matches it.
+                    ids.Add(key[0].ToString());
+                    receiptids.Add(item.RECEIPT_ID);
+                }
+                else
+                {
+                    err += itemErr;
+                }          
+                // The deletion event is logged for every key read, including those refused above.
+                // It runs in its own scoped task with the user and session captured before the
+                // loop.
+                ScopedTask.Run((taskUnity) =>
+                {
+                    //日志记录
+                    MessageTool.SaveEventLog("WMS", C.R("质检单删除"), JsonConvert.JsonSerializer(CommonMethod.MapData<qc, QcEditDTO>(item, new QcEditDTO(), null, "", false, false, true, false), false), user, userssid);
+
+                });
+            }
+            // History rows are removed first, then detail lines, then the header, all matched on
+            // the QC ids collected for accepted keys. An empty id list matches no rows.
+            qcHistoryCrud.Delete(d => ids.Contains(d.QC_ID));
+            qcDetailcrud.Delete(d => ids.Contains(d.QC_ID));
+            qcCrud.Delete(d => ids.Contains(d.QC_ID));
+            foreach (var item in receiptDetailHistorycrud.GetByQuery(d => receiptids.Contains(d.RECEIPT_ID)))
+            {
+                item.IS_GENERATE_QC = "N";
+            }
+            foreach (var item in receiptDetailcrud.GetByQuery(d => receiptids.Contains(d.RECEIPT_ID)))
+            {
+                item.IS_GENERATE_QC = "N";
+            }
+
+            // Only putaway task lines still flagged "Y" are loaded. Receipt lines and history are
+            // reset for the whole receipt, whatever their current flag.
+            foreach (var item in _crud.GetByQuery<putaway_task_detail>(d => receiptids.Contains(d.RECEIPT_ID) && d.IS_GENERATE_QC == "Y"))
+            {
+                item.IS_GENERATE_QC = "N";
+            }
+
+            foreach (var item in receiptcrud.GetByQuery(d => receiptids.Contains(d.RECEIPT_ID)))
+            {
+                item.IS_GENERATE_QC = "N";
+                // One receipt operation record is written per receipt reloaded here, in the same
+                // unit of work as the flag reset.
+                inboundConmmonMethod
+                                .ReceiptOperationNew(item.RECEIPT_ID, string.Empty, "InboundInfoService_000210", string.Empty, "InboundInfoService_000256", unityContainer,
+                                    unitOfWork);
+            }
+
+            // One commit covers the deletions and all flag resets, so nothing is written unless
+            // every step before it ran. Refused items are reported only after this commit, so the
+            // accepted ones stay deleted even when the call ends in an exception.
+            unitOfWork.Commit();
+            if (!string.IsNullOrEmpty(err))
+            {
+                throw new BusinessException(err);
+            }
+        }
+
+        /// <summary>
+        /// 质检明细删除
+        /// </summary>
+        /// <param name="keyValues"></param>
+        public void DeleteQcDetail(List<object[]> keyValues)
+        {
+            IWmsWorkContext unityContainer = UnityTool.GetUnityContainer();
+            CrudRepository<qc_detail> qcDetailcrud = unityContainer.Resolve<CrudRepository<qc_detail>>();
+            CrudRepository<qc_detail_history> qcHistoryCrud = unityContainer.Resolve<CrudRepository<qc_detail_history>>();
+            CrudRepository<receipt_detail_history> receiptDetailHistorycrud = unityContainer.Resolve<CrudRepository<receipt_detail_history>>();
+            CrudRepositoryBase _crud = unityContainer.Resolve<CrudRepositoryBase>();
+            InboundFunction _inboundFunction = unityContainer.Resolve<InboundFunction>();
+            UnitOfWork<scmwmsContext> unitOfWork = unityContainer.Resolve<UnitOfWork<scmwmsContext>>();
+            List<decimal> lineids = new List<decimal>();
+            List<string> receivedids = new List<string>();
+            string qcid = string.Empty;
+            string err = string.Empty;
+            foreach (object[] key in keyValues)
+            {
+                string itemErr = string.Empty;
+                var item = qcDetailcrud.GetByID(key);
+                if (!item.QC_STATUS_SC.Equals(QcStatus.New))
+                {
+                    itemErr = item.QC_ID + C.R("InboundInfoService_000253");
+                }
+                if (item.IS_SYS_CREATED != null && item.IS_SYS_CREATED.Equals("Y"))
+                {
+                    itemErr = item.QC_ID + C.R("InboundInfoService_000254");
+                }
+                if (string.IsNullOrEmpty(itemErr))
+                {
+                    // The second key value is the line id. The QC id is taken from the first value
+                    // and overwritten by each accepted key, so the deletes below use the QC id of
+                    // the last accepted key.
+                    lineids.Add(Convert.ToDecimal(key[1]));
+                    qcid = key[0].ToString();
+                    receivedids.Add(item.RECEIVED_ID);
+                }
+                else
+                {
+                    err += itemErr;
+                }
+            }
+            // When no key was accepted, nothing is deleted and only the collected errors are
+            // thrown.
+            if (!string.IsNullOrEmpty(qcid))
+            {
+                // QC_LINE_ID is cast to decimal so it can be compared with the line ids collected
+                // from the keys.
+                qcHistoryCrud.Delete(d => d.QC_ID.Equals(qcid) && lineids.Contains((decimal)d.QC_LINE_ID));
+                qcDetailcrud.Delete(d => d.QC_ID.Equals(qcid) && lineids.Contains(d.LINE_ID));
+                // Flags are reset only on history rows and putaway task lines whose GUID matches
+                // the RECEIVED_ID of the deleted lines. The receipt header and receipt_detail are
+                // not touched here.
+                foreach (var item in receiptDetailHistorycrud.GetByQuery(d => receivedids.Contains(d.GUID)))
+                {
+                    item.IS_GENERATE_QC = "N";
+                }
+                foreach (var item in _crud.GetByQuery<putaway_task_detail>(d => receivedids.Contains(d.GUID)))
+                {
+                    item.IS_GENERATE_QC = "N";
+                }
+                // The receipt id is read from a line still left on the order after the delete. The
+                // operation log and the commit run only when such a line remains.
+                var queryResult = qcDetailcrud.GetByQuery(n => n.QC_ID.Equals(qcid)).FirstOrDefault();
+                if (null != queryResult)
+                {
+                    unityContainer.Resolve<InboundCommonMethod>()
+                       .ReceiptOperationNew(queryResult.RECEIPT_ID, string.Empty, "InboundInfoService_000210", string.Empty, "InboundInfoService_000257", unityContainer,
+                           unitOfWork);
+                    unitOfWork.Commit();
+                }
+                // Messages returned by UpdateQcStatus are appended to the refusal list and raised
+                // with it.
+                err += _inboundFunction.UpdateQcStatus(qcid);
+            }
+            if (!string.IsNullOrEmpty(err))
+            {
+                throw new BusinessException(err);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace SCM.WMS7.Service.Inv
+{
+    /// <summary>
+    /// Holds no members; instances are not created through it here.
+    /// </summary>
+    public class ProcessAfterSaveDetailFactory
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using Quantum.Framework;
+using SCM.WMS7.Model.StaticDatas;
+using SCM.WMS7.Service.LargeLanguageModel.CopilotMessage;
+
+namespace SCM.WMS7.Service.LargeLanguageModel;
+
+/// <summary>
+/// Supplies the model client for a request, bound to the current work context.
+/// </summary>
+public class LargeLanguageQuariDex
+{
+    private IWmsWorkContext workContext;
+
+    public LargeLanguageQuariDex(IWmsWorkContext workContext)
+    {
+        this.workContext = workContext;
+    }
+}

@@ -1,0 +1,80 @@
+using Quantum.Framework;
+using System.Collections.Generic;
+
+namespace SCM.WMS7.Service.OperationLog
+{
+    /// <summary>
+    /// Groups operation module names by business area.
+    /// </summary>
+    public class CreateOperationFactory
+    {
+        private IWmsWorkContext unity;
+        public CreateOperationFactory(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
+
+        /// <summary>
+        /// 库存管理是自己写流程关系，需要在这里重写
+        /// </summary>
+        public List<string> InventoryModule
+        {
+            // A new list is built on every access, so callers may change it without affecting
+            // anyone else.
+            get
+            {
+                return new List<string> { 
+                        nameof(OperationModule.TRANSFER),
+                        nameof(OperationModule.MOVE),
+                        nameof(OperationModule.COUNT),
+                        nameof(OperationModule.OTRANSFER),
+                        nameof(OperationModule.DISASSEMBLY),
+                        nameof(OperationModule.VAS),
+                        nameof(OperationModule.ASSEMBLY),
+                        nameof(OperationModule.ABNORMAL),
+                        nameof(OperationModule.ADJUSTMENT),
+                        nameof(OperationModule.ARRANGE),
+                        nameof(OperationModule.ProduceScrap),
+                        nameof(OperationModule.SKU)
+                };
+            }
+        }
+
+        public List<string> BillingModule
+        {
+            get
+            {
+                return new List<string> { 
+                        nameof(OperationModule.CONTRACT),
+                        nameof(OperationModule.RATE),
+                        nameof(OperationModule.RECEIVABLE),
+                        nameof(OperationModule.PAYABLE),
+            
+                };
+            }
+        }
+
+        public List<string> ShippingModule
+        {
+            get
+            {
+                return new List<string>
+                {
+                    nameof(OperationModule.SHIPPING_ORDER)
+                };
+            }
+        }
+
+        public List<string> DeviceInteractive
+        {
+            get
+            {
+                // ToString on an enum gives the same text as nameof for a named member.
+                return new List<string>
+                {
+                    OperationModule.DEVICE_INTERACTIVE_TASK.ToString()
+                };
+            }
+        }
+    }
+}

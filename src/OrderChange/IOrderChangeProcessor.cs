@@ -1,0 +1,12 @@
+namespace SCM.WMS7.Service.OrderChange;
+
+/// <summary>
+/// 订单变更处理器
+/// </summary>
+public interface IOrderChangeProcessor
+{
+    /// <summary>
+    /// 重试机制
+    /// </summary>
+    void OrderChangeRetry();
+}

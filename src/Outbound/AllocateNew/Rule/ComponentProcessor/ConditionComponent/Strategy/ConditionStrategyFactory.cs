@@ -1,0 +1,31 @@
+using Quantum;
+using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.Web;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Outbound.AllocateNew.Rule.DTO;
+
+namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.ConditionComponent.Strategy
+{
+    /// <summary>
+    /// Builds condition strategies. IsAllocateQtyConditionOnly is read after creation to decide
+    /// fallthrough.
+    /// </summary>
+    public class ConditionStrategyFactory : IConditionStrategyFactory
+    {
+        private IWmsWorkContext workContext;
+        private CrudRepositoryBase repo;
+
+        private AllocateInfo allocateInfo;
+
+        public bool IsAllocateQtyConditionOnly { get; private set; }
+
+        public ConditionStrategyFactory(IWmsWorkContext workContext, CrudRepositoryBase repo, AllocateInfo allocateInfo)
+        {
+            this.workContext = workContext;
+            this.repo = repo;
+            this.allocateInfo = allocateInfo;
+        }
+    }
+}

@@ -1,0 +1,193 @@
+using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.Contract.WMS7;
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Inv.TempUsed;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FrameWork = Quantum.Framework;
+namespace SCM.WMS7.Service.Outbound.Inv
+{
+    public partial class AllocationRuleInvProvide : IAllocationRuleInvProvide
+    {
+        #region private 属性
+
+        private readonly string skuIdPlaceholder = "@skuId";
+        private FrameWork.IWmsWorkContext unity;
+        private CacheRuleInfo ruleInfo;
+        private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
+        private string ruleId;
+        private Dictionary<allocate_rule_detail, string> detailAllocateSql;
+        private List<AllocationRuleInvProvideQtyData> allocateQtyDatas;
+        public List<AllocationRuleInvProvideQtyData> AllocateQtyDatas
+        {
+            get
+            {
+                if (allocateQtyDatas == null)
+                {
+                    allocateQtyDatas = new List<AllocationRuleInvProvideQtyData>();
+                }
+                return allocateQtyDatas;
+            }
+        }
+        private string NowExecStep
+        {
+            get
+            {
+                if (ExcuteMode == ExcuteMode.Stockup)
+                {
+                    return "Stockup";
+                }
+                else if (ExcuteMode == ExcuteMode.Allocate)
+                {
+                    return "Allocate";
+                }
+                return null;
+            }
+        }
+        private ExcuteMode ExcuteMode;
+
+        #endregion
+
+        #region ISkuInvProvide
+
+        public void Register(string ruleId, ExcuteMode ExcuteMode = ExcuteMode.Allocate)
+        {
+            this.ruleId = ruleId;
+            ruleInfo.AddAllocateRules(ruleId);
+            this.ExcuteMode = ExcuteMode;
+        }
+
+        #endregion
+
+        #region custom
+
+        private IInvUsedService invUsedService;
+
+        /// <summary>
+        /// 设置各sku的分配数量数据
+        /// </summary>
+        /// <param name="allocateQtyDatas"></param>
+        public void SetAllocateQtyDatas(List<AllocationRuleInvProvideQtyData> allocateQtyDatas)
+        {
+            this.allocateQtyDatas = allocateQtyDatas;
+        }
+
+        /// <summary>
+        /// 获取明细对应的sku列表需求库存库存量
+        /// </summary>
+        /// <param name="detail"></param>
+        /// <param name="skuIds"></param>
+        /// <returns></returns>
+        public List<vinventory> GetInvs(allocate_rule_detail detail, List<string> skuIds)
+        {
+            if (detailAllocateSql.ContainsKey(detail))
+            {
+                var invs = GetSkuInvs(detail, skuIds);
+                invs = Filter(detail, skuIds, invs);
+                invs = Sort(detail, skuIds, invs);
+                return invs;
+            }
+            return new List<vinventory>();
+        }
+
+        private List<vinventory> GetSkuInvs(allocate_rule_detail detail, List<string> skuIds)
+        {
+            List<vinventory> invs = null;
+            if (detailAllocateSql[detail].Contains("@ALLOCATEDQTY"))
+            {
+                invs = new List<vinventory>();
+                foreach (var skuId in skuIds)
+                {
+                    var allQty = AllocateQtyDatas.FirstOrDefault(n => n.SkuId == skuId);
+                    if (allQty != null)
+                    {
+                        invs.AddRange(repo.SqlQuery<vinventory>(detailAllocateSql[detail].Replace(skuIdPlaceholder, skuId).Replace("@ALLOCATEDQTY", allQty.Qty.ToString())).ToList());
+                    }
+                }
+            }
+            else
+            {
+                invs = repo.SqlQuery<vinventory>(detailAllocateSql[detail].Replace(skuIdPlaceholder, CommonMethod.GetSqlIn(skuIds))).ToList();
+            }
+            return invs;
+        }
+
+        private List<vinventory> Filter(allocate_rule_detail detail, List<string> skuIds, List<vinventory> invs)
+        {
+            List<vinventory> removeInvs = new List<vinventory>();
+            foreach (var inv in invs)
+            {
+                invUsedService.Reduce(inv);
+                if (inv.AVAILABLE_QTY == 0)
+                {
+                    removeInvs.Add(inv);
+                }
+            }
+            if (removeInvs.Count > 0)
+            {
+                invs.RemoveAll(n => removeInvs.Contains(n));
+            }
+
+
+            if (invs.Count == 0 || AllocateQtyDatas.Count == 0)
+            {
+                return invs;
+            }
+            invs = FilterByInvQtyDiff(detail, skuIds, invs);
+            return invs;
+        }
+
+        private List<vinventory> FilterByInvQtyDiff(allocate_rule_detail detail, List<string> skuIds, List<vinventory> invs)
+        {
+            if (!string.IsNullOrEmpty(detail.ORDER_INV_DIFF_SC))
+            {
+                var condition = detail.ORDER_INV_DIFF_SC.Replace("0", string.Empty).Trim();
+                var result = new List<vinventory>();
+                var queryModel = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel();
+                Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem conditionItem = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem()
+                {
+                    Field = nameof(vinventory.AVAILABLE_QTY),
+                };
+                queryModel.Items.Add(conditionItem);
+                switch (condition)
+                {
+                    case "=":
+                    case "==":
+                        conditionItem.Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal;
+                        break;
+                    case "<>":
+                    case "!=":
+                        conditionItem.Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NotEqual;
+                        break;
+                    case ">":
+                        conditionItem.Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.GreaterThan;
+                        break;
+                    case "<":
+                        conditionItem.Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.LessThan;
+                        break;
+                    default:
+                        return invs;
+                }
+
+                foreach (var skuId in skuIds)
+                {
+                    var allQty = AllocateQtyDatas.FirstOrDefault(n => n.SkuId == skuId);
+                    if (allQty != null)
+                    {
+                        conditionItem.Value = allQty.Qty;
+                        result.AddRange(invs.AsQueryable().Where(n => n.SKU_ID == skuId).Where(queryModel));
+                    }
+                }
+                invs = result;
+            }
+            return invs;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,23 @@
+using SCM.WMS7.DTO.Api.Request;
+using SCM.WMS7.DTO.Const;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Cache;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.WebUI;
+
+namespace SCM.WMS7.Service.Outbound.OutReviewWorkBench
+{
+    /// <summary>
+    /// QUARETOR 出库复核台：扫描货品，提示
+    /// </summary>
+    public partial class QuaretorOutReviewWorkBenchScanSkuHint : OutReviewWorkBenchScanHintAbstract
+    {
+        private CacheParterData cacheParterData;
+
+        /// <summary>
+        /// Every hint here reports as Err; the message text alone decides whether anything shows.
+        /// </summary>
+        protected override HintType type => HintType.Err;
+    }
+}

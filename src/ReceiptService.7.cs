@@ -1,0 +1,559 @@
+using AutoMapper;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore.Storage;
+using Panda.DynamicWebApi.Attributes;
+using Quantum.Applications;
+using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.BaseClass;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.MultiDatabase;
+using Quantum.FrameWorkCore.UserSession;
+using Quantum.FrameWorkCore.WebUI.Filter;
+using SCM.Contract.Configration.IService;
+using SCM.Contract.WMS7.IService;
+using SCM.ConvertValue;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.ApiClient;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Common.Mes;
+using SCM.WMS7.Service.Common.Oms;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.IService;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace SCM.WMS7.Service
+{
+    public partial class ReceiptService : BaseService, IReceiptService
+    {
+        #region service function
+
+        /// <summary>
+        /// 修改收货单UDF
+        /// </summary>
+        /// <param name="receiptDetailUdfList"></param>
+        /// <returns></returns>
+        public List<SyncResult> ModifyReceiptUdf(List<ReceiptDetailUdfQueryDTO> receiptDetailUdfList)
+        {
+            var firstQ = receiptDetailUdfList.FirstOrDefault();
+            var upids = "";
+            if (firstQ != null)
+            {
+                upids = firstQ.RECEIPT_ID;
+            }
+            var result = new List<SyncResult>();
+            if (!string.IsNullOrEmpty(upids))
+            {
+
+                // Only the first DTO's RECEIPT_ID is read, and it may list several receipt ids
+                // separated by commas. The field values of that same first DTO are applied to
+                // every line of every listed receipt.
+                var editids = new List<string>(upids.Split(','));
+                //取得receiptlist
+                var lists = _repo.GetByQuery<receipt_detail_udf>(d => editids.Contains(d.RECEIPT_ID), true);
+                foreach (var upid in editids)
+                {
+                    // Each receipt id gets its own result. It starts as failed and is set to "Y"
+                    // only after all of its lines have been updated.
+                    var sresult = new SyncResult() { DATA_ID = upid, IS_OK = "N" };
+                    var models = lists.Where(d => d.RECEIPT_ID == upid).ToList();
+                    if (models == null || models.Count == 0)
+                    {
+                        sresult.ERROR_MSG = WebUI.C.R("Inbound_000214");
+                    }
+                    else
+                    {
+                        foreach (var model in models)
+                        {
+                            var receiptDetailUdfModel = new receipt_detail_udf();
+                            receiptDetailUdfModel = model;
+                            // The shared DTO is given the current receipt and line ids before
+                            // mapping. Because of this, the mapped key fields match the row being
+                            // updated and do not move it to another receipt or line.
+                            firstQ.RECEIPT_ID = upid;
+                            firstQ.LINE_ID = model.LINE_ID;
+                            receiptDetailUdfModel = CommonMethod.MapProperties<ReceiptDetailUdfQueryDTO, receipt_detail_udf>(firstQ, receiptDetailUdfModel);
+                            receiptDetailUdfModel.UPDATED_BY = UserContext.GetLoginUser().UserID;
+                            receiptDetailUdfModel.UPDATED_DATE = DateTime.Now;
+                            _repo.Update<receipt_detail_udf>(receiptDetailUdfModel);
+                            // Each line is committed on its own, so lines already saved for a
+                            // receipt stay saved even if a later line fails.
+                            _unitofWork.Commit();
+                        }
+                        sresult.IS_OK = "Y";
+                    }
+                    // The unit of work is reset after each receipt so that tracked entities do not
+                    // carry over into the next receipt id.
+                    _unitofWork.Reset();
+                    result.Add(sresult);
+                }
+            }
+            else
+            {
+                // An empty list, or a first item with no RECEIPT_ID, produces one failed result
+                // that has no DATA_ID.
+                var sresult = new SyncResult() { IS_OK = "N", ERROR_MSG = WebUI.C.R("ReceiptService_Check3") };
+                result.Add(sresult);
+            }
+            return result;
+
+        }
+
+
+        #endregion
+
+
+        #region  转移单服务
+        private void CheckData(ReceiptToOtransferDto dataDto)
+        {
+            if (dataDto.OWNER_ID == dataDto.TO_OWNER_ID)
+            {
+                throw new BusinessException(WebUI.C.R("Inbound_000215"));
+            }
+        }
+        private InvOtransferEditDTO GenerateOtransfer(ReceiptToOtransferDto dataDto)
+        {
+            return new InvOtransferEditDTO()
+            {
+                OWNER_ID = dataDto.OWNER_ID,
+                TO_OWNER_ID = dataDto.TO_OWNER_ID,
+                OTRANSFER_MODE_SC = "Normal",
+                OTRANSFER_TYPE_SC = "Normal",
+                ORDER_FROM_SC = "FromManual",
+                OTR_UDF1 = dataDto.RECEIPT_ID
+            };
+        }
+        private List<InvOtransferDetailEditDTO> GenerateOtransferDetails(ReceiptToOtransferDto dataDto)
+        {
+            List<InvOtransferDetailEditDTO> details = new List<InvOtransferDetailEditDTO>();
+            decimal line = 1;
+            foreach (var his in ReceiptDetailHistories)
+            {
+                // Owner and SKU-owner fields are set after the mapping, so these assignments
+                // replace the values the reflection copy wrote onto them.
+                var detail = MapToData(his, new InvOtransferDetailEditDTO());
+                detail.TO_OWNER_ID = dataDto.TO_OWNER_ID;
+                detail.SKU_OWNER_ID = string.Empty;
+                detail.TO_SKU_OWNER_ID = string.Empty;
+                // Line ids are numbered from 1 in the order of the receipt's history records.
+                detail.LINE_ID = line++;
+                detail.OTRANSFER_STATUS_SC = CommonStatus.New;
+                detail.OTRANSFER_QTY = his.RECEIVED_QTY;
+                detail.TO_OTRANSFER_QTY = his.RECEIVED_QTY;
+                details.Add(detail);
+            }
+            return details;
+        }
+        /// <summary>
+        /// This copies every non-null history property twice: once onto the detail property with
+        /// the same name, and once onto the property named with a "TO_" prefix, so the source and
+        /// target sides begin identical. Null values never overwrite what the detail already holds.
+        /// </summary>
+        private InvOtransferDetailEditDTO MapToData(receipt_detail_history hismodel, InvOtransferDetailEditDTO detail)
+        {
+            var mapNames = new List<string>();
+            mapNames.Add("");
+            mapNames.Add("TO_");
+            var hismprops = typeof(receipt_detail_history).GetProperties();
+            var detailprops = typeof(InvOtransferDetailEditDTO).GetProperties();
+            foreach (var mapitem in mapNames)
+            {
+                foreach (var item in hismprops)
+                {
+                    var v = item.GetValue(hismodel, null);
+                    if (v != null)
+                    {
+                        var detailmprop = detailprops.FirstOrDefault(f => f.Name == mapitem + item.Name);
+                        if (detailmprop != null)
+                        {
+                            detailmprop.SetValue(detail, v);
+                        }
+                    }
+                }
+            }
+            return detail;
+        }
+        #endregion
+
+
+        #region  private function
+        /// <summary>
+        /// The history list is loaded lazily for the current _order and then cached. An empty
+        /// result throws, so callers never see an empty list from here. The setters below and
+        /// BatchCancelReceiving replace the cache directly.
+        /// </summary>
+        private List<receipt_detail_history> ReceiptDetailHistories
+        {
+            get
+            {
+                if (_receiptDetailHistories == null)
+                {
+                    _receiptDetailHistories = _repo.GetByQuery<receipt_detail_history>(
+                                q => q.RECEIPT_ID == _order.RECEIPT_ID, true);
+                    if (_receiptDetailHistories == null || !_receiptDetailHistories.Any())
+                    {
+                        throw new Exception(WebUI.C.R("Processor_000045"));
+                    }
+                }
+                return _receiptDetailHistories;
+            }
+        }
+        private List<ReceiptDetailEditDTO> ReceiptDetails
+        {
+            get
+            {
+                if (_receiptDetails == null)
+                {
+                    _receiptDetails = AutoMapperTool.Map<List<v_receipt_detail_list>, List<ReceiptDetailEditDTO>>(_repo.GetByQuery<v_receipt_detail_list>(
+                            q => q.RECEIPT_ID == _order.RECEIPT_ID, true));
+                    if (_receiptDetails == null || !_receiptDetails.Any())
+                    {
+                        throw new Exception(WebUI.C.R("Processor_000045"));
+                    }
+                }
+                return _receiptDetails;
+            }
+        }
+        /// <summary>
+        /// Lot is treated as required whenever no process or order is known. Otherwise the owner's
+        /// process setting decides, using the SKU owner if one is set and falling back to the order
+        /// owner. A missing setting counts as not required.
+        /// </summary>
+        public bool IsLotRequired
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(Process?.ORPS_GUID))
+                {
+                    return true;
+                }
+                if (_order == null)
+                {
+                    return true;
+                }
+                var ownerid = string.IsNullOrEmpty(_order.SKU_OWNER_ID) ? _order.OWNER_ID : _order.SKU_OWNER_ID;
+                var req = _cacheOwner.GetOwnerRpSettings(ownerid)?.FirstOrDefault(f => f.ORPS_GUID == Process.ORPS_GUID)?.IS_LOT_REQUIRED;
+                return req == "Y";
+            }
+        }
+        private void CheckLotTemplateDetailExist(List<lot_template_detail> lot_template_detaillist)
+        {
+            if (lot_template_detaillist.IsEmpty())
+            {
+                throw new BusinessException(WebUI.C.R("Subscriber_000001") + "," + WebUI.C.R("Inbound_000004"));
+            }
+        }
+        private void CheckReceiptDetails(List<ReceiptDetailEditDTO> receiptDetailsList)
+        {
+            // Only the fields listed in receiptDetailCheckFields are checked. The first empty
+            // value found on any line stops the check, and its field name is reported.
+            if (receiptDetailCheckFields.Count > 0 && receiptDetailsList.Any())
+            {
+                var checkprops = typeof(ReceiptDetailEditDTO).GetProperties().Where(w => receiptDetailCheckFields.Contains(w.Name)).ToList();
+                foreach (var d in receiptDetailsList)
+                {
+                    foreach (var prop in checkprops)
+                    {
+                        var val = prop.GetValue(d, null);
+                        if (val == null || val.ToString().CheckIsNull())
+                        {
+                            throw new BusinessException(string.Format(WebUI.C.R("Inbound_000216"), WebUI.C.R(prop.Name)));
+                        }
+                    }
+                }
+            }
+        }
+        private void CheckIsToOtransfer()
+        {
+            // R_UDF16 = "Y" together with a filled R_UDF17 marks a receipt that has already been
+            // turned into an owner transfer.
+            if (Udf.R_UDF16 == "Y" && !string.IsNullOrEmpty(Udf.R_UDF17))
+            {
+                throw new BusinessException(WebUI.C.R(string.Format(WebUI.C.R("Inbound_000217"), _order.RECEIPT_ID)));
+            }
+        }
+        #endregion
+
+        #region ASN打印
+        public List<ReceiptAppointmentDetailQueryDTO> GetReceiptAppointmentDatas(string receiptid)
+        {
+            var models = _repo.GetByQuery<receipt_appointment_detail>(q => q.RECEIPT_ID == receiptid, true);
+            if (models != null && models.Any())
+            {
+                return WmsAutoMapper.Mapper.Map<List<receipt_appointment_detail>, List<ReceiptAppointmentDetailQueryDTO>>(models);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 计算打印标签id
+        /// </summary>
+        /// <param name="count"></param>
+        /// <returns></returns>
+        public List<ASNPrintEditDTO> CalculatePrintID(string id, int count)
+        {
+            List<ASNPrintEditDTO> result = new List<ASNPrintEditDTO>();
+            // R_UDF13 on the receipt's UDF row holds the last label number issued for that
+            // receipt.
+            var udfmodel = _repo.GetByQuery<receipt_udf>(q => q.RECEIPT_ID == id, true).FirstOrDefault();
+            if (udfmodel == null)
+            {
+                throw new Exception(WebUI.C.R("Inbound_000218"));
+            }
+            int start = 1;
+            var lastnoStr = udfmodel.R_UDF13;
+            if (!string.IsNullOrEmpty(lastnoStr))
+            {
+                // A value in R_UDF13 that does not parse restarts numbering at 1 instead of
+                // failing.
+                if (!int.TryParse(lastnoStr, out start))
+                {
+                    start = 1;
+                }
+                else
+                {
+                    start = start + 1;
+                }
+            }
+            // Only the part of the receipt id after its first five characters goes on the label;
+            // an id of five characters or fewer is used whole.
+            var rid = id.Length > 5 ? id.Substring(5) : id;
+            for (int i = 0; i < count; i++)
+            {
+                var nd = new ASNPrintEditDTO();
+                nd.RECEIPT_ID = id;
+                // Each label reads "<shortened id>-<three-digit number>". For example, a receipt
+                // id of "RC20240001" with R_UDF13 = "998" and count 3 gives "0240001-999",
+                // "0240001-001" and "0240001-002".
+                nd.ASN_PRINT = rid + "-" + GetNextNumber(start);
+                result.Add(nd);
+                start++;
+                // The label counter wraps from 999 back to 1, so it never needs more than three
+                // digits and never produces 000.
+                if (start > 999)
+                {
+                    start = 1;
+                }
+            }
+            // This stores the last number actually printed, so the next call starts one above it.
+            // In the example above, start ends at 3 and "002" is saved. When count is 0, start - 1
+            // is saved; for an empty R_UDF13 that is "000", and the next call then begins again at
+            // 1.
+            udfmodel.R_UDF13 = GetNextNumber(start - 1);
+            _repo.Update(udfmodel);
+            _unitofWork.Commit();
+            return result;
+        }
+
+        /// <summary>
+        /// 取得下个数
+        /// </summary>
+        /// <param name="number"></param>
+        /// <returns></returns>
+        private string GetNextNumber(int number)
+        {
+            var format = "D" + "3";
+            return number.ToString(format);
+        }
+        #endregion
+
+        #region  收货取消
+        /// <summary>
+        /// 设置实收记录
+        /// </summary>
+        /// <param name="historyDtoList"></param>
+        public void SetReceivingDetailHistoryData(List<ReceiptDetailHistoryQueryDTO> historyDtoList)
+        {
+            _receiptDetailHistories = AutoMapperTool.Map(historyDtoList, new List<receipt_detail_history>());
+        }
+
+        /// <summary>
+        /// 设置实收记录
+        /// </summary>
+        /// <param name="historyDtoList"></param>
+        public void SetReceivingDetailHistoryData(List<receipt_detail_history> historyDtoList)
+        {
+            _receiptDetailHistories = historyDtoList;
+        }
+        /// <summary>
+        /// 设置实收记录
+        /// </summary>
+        /// <param name="query"></param>
+        public void SetReceivingDetailsByQuery(QueryModel query)
+        {
+            _receiptDetailHistories = _repo.GetQueryableByQuery<receipt_detail_history>(q => q.RECEIPT_ID == _order.RECEIPT_ID).Where(query).ToList();
+        }
+
+        /// <summary>
+        /// 校验明确存在记录数据中
+        /// </summary>
+        private void CheckReceivingQuery()
+        {
+            if (ReceiptDetailHistories == null || !ReceiptDetailHistories.Any())
+            {
+                throw new Exception(WebUI.C.R("Processor_000045"));
+            }
+        }
+        /// <summary>
+        /// 按照api参数取消
+        /// </summary>
+        /// <param name="receivingDto"></param>
+        public void BatchCancelReceiving(ReceiptDetailHistoryDto receivingDto)
+        {
+            var sr = new SearchParameters();
+            CommonMethod.GetSqlWhereByModel<ReceiptDetailHistoryDto, receipt_detail_history>(sr, receivingDto);
+            var datas = _repo.GetQueryableByQuery<receipt_detail_history>(q => true).Where(sr.QueryModel).ToList();
+            if (!datas.Any())
+            {
+                throw new BusinessException(WebUI.C.R("Processor_000045"));
+            }
+            // Records are cancelled one receipt at a time. Init resets the order context, and the
+            // matching records are then placed into the cache so that the lazy loader does not
+            // replace them with every history record of that receipt.
+            var groups = datas.GroupBy(g => g.RECEIPT_ID);
+            foreach (var g in groups)
+            {
+                Init(g.Key);
+                _receiptDetailHistories = g.ToList();
+                CancelReceiving();
+            }
+        }
+
+        /// <summary>
+        /// 取消收货
+        /// </summary>
+        public void CancelReceiving()
+        {
+            #region 事务控制
+            // All line cancellations and the unit-of-work commit share one database transaction. A
+            // failure in any line rolls back every line of this receipt.
+            using (IDbContextTransaction ts = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+
+                    //检查单据
+                    CheckExist();
+                    //检查状态
+                    CheckOrderStatus(new int[] { 40, 35 });
+                    //检查收货服务
+                    CheckReceivingQuery();
+
+                    var histories = ReceiptDetailHistories;
+                    // The processor works on a single receipt line at a time, so the records are
+                    // grouped by line before each cancel call.
+                    var groups = histories.GroupBy(g => new { g.RECEIPT_ID, g.RECEIPT_LINE_ID });
+                    foreach (var g in groups)
+                    {
+
+                        receivingProc.SetProcessData(g.Key.RECEIPT_ID, g.Key.RECEIPT_LINE_ID, true);
+                        receivingProc.Cancel(g.ToList());
+
+                    }
+                    _unitofWork.Commit();
+                    ts.Commit();
+
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        // A failure during rollback is only logged, so that the original exception
+                        // is the one passed back to the caller.
+                        ts.Rollback();
+                    }
+                    catch (Exception rollex)
+                    {
+                        LogEx.LogDebug(rollex.Message);
+                    }
+                    throw ex;
+                }
+            }
+            #endregion
+
+
+        }
+
+
+        /// <summary>
+        /// 再次下传Mes
+        /// </summary>
+        /// <param name="rids"></param>
+        /// <returns></returns>
+        public List<SyncResult> SendMes(List<string> rids)
+        {
+            var result = new List<SyncResult>();
+            // Each receipt is handled on its own. A failure is recorded in that receipt's result
+            // and does not stop the rest from being sent.
+            foreach (var rid in rids)
+            {
+                try
+                {
+                    Init(rid);
+                    CheckExist();
+                    CheckOrderStatus(new int[] { ReceiptStatus.PartReceived, ReceiptStatus.Received });
+                    CheckFromOMS();
+                    SendOmsMessage();
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = rid, DATA_LINE_ID = "1" });
+                }
+                catch (Exception ex)
+                {
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = rid, DATA_LINE_ID = "1", ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 是否是OMS的数据
+        /// </summary>
+        private void CheckFromOMS()
+        {
+            // Only receipts that came from OMS and still carry their INBOUND_ID can be sent again.
+            if (!_order.RECEIPT_FROM_SC.Equals("FromOms") || string.IsNullOrEmpty(_order.INBOUND_ID))
+            {
+                throw new BusinessException(WebUI.C.R("Processor_000113"));
+            }
+        }
+
+
+
+        #endregion
+
+        #region 收货费用重算
+        private void CheckSyncBillingReceipt(receipt receiptModel)
+        {
+            if ("Y" != receiptModel.IS_BILLING)
+            {
+                throw new BusinessException(string.Format(WebUI.C.R("Inbound_000221"), receiptModel.RECEIPT_ID));
+            }
+        }
+
+        #endregion
+
+        #region  api服务
+        /// <summary>
+        /// 取得 收货单模型
+        /// </summary>
+        /// <returns></returns>
+        public receipt GetReceiptModel()
+        {
+            return _order;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,34 @@
+using Quantum.Framework;
+using System;
+
+namespace SCM.WMS7
+{
+    public static class WorkContextExtensions
+    {
+        /// <summary>
+        /// 检查服务是否已被注册
+        /// </summary>
+        /// <typeparam name="TService"></typeparam>
+        /// <param name="serviceProvider"></param>
+        /// <param name="registKey"></param>
+        /// <returns></returns>
+        public static bool IsRegistered<TService>(this IWmsWorkContext serviceProvider, object registKey = null)
+        {
+            // registKey null checks the default registration; a value checks the named one.
+            var obj = serviceProvider.ServiceProvider.IsRegistered(typeof(TService), registKey);
+            return obj;
+        }
+    }
+
+    /// <summary>
+    /// Despite its name, it pulls the work context out of a scope for AutoMapper, and returns null
+    /// if it is not an IWmsWorkContext.
+    /// </summary>
+    public class InchesToCentimetersConverter : AutoMapper.IValueConverter<IWorkContextScope, IWmsWorkContext>
+    {
+        public IWmsWorkContext Convert(IWorkContextScope sourceMember, AutoMapper.ResolutionContext context)
+        {
+            return sourceMember.WorkContext as IWmsWorkContext;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Unity.Interception.Utilities
+{
+    /// <summary>
+    /// Empty type that only declares this namespace; it has no members.
+    /// </summary>
+    public class FakeClass { } 
+}
