@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Autofac;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Panda.DynamicWebApi.Attributes;
+
+namespace SCM.WMS7.Host
+{
+    /// <summary>
+    /// The services the container holds from the service assembly, by class name, with the public
+    /// methods that Panda.DynamicWebApi's attributes leave on the web API.
+    /// </summary>
+    public class ServiceCatalog
+    {
+        private readonly Dictionary<string, Type> services = new(StringComparer.OrdinalIgnoreCase);
+
+        public IEnumerable<string> Names => services.Keys;
+
+        public static ServiceCatalog FromContainer(ILifetimeScope root, Assembly serviceAssembly)
+        {
+            var catalog = new ServiceCatalog();
+            var types = root.ComponentRegistry.Registrations
+                .Select(r => r.Activator.LimitType)
+                .Where(t => t.Assembly == serviceAssembly && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters)
+                .Where(IsServed)
+                .Distinct();
+            foreach (var type in types)
+                catalog.services.TryAdd(type.Name, type);
+            return catalog;
+        }
+
+        /// <summary>[DynamicWebApi(false)] on the class or one of its interfaces keeps it off the web API.</summary>
+        private static bool IsServed(Type type)
+        {
+            return type.GetInterfaces().Append(type)
+                .SelectMany(t => t.GetCustomAttributes<DynamicWebApiAttribute>(true))
+                .All(a => a.IsDynamicWebApi);
+        }
+
+        public Type Find(string name) => services.TryGetValue(name, out var type) ? type : null;
+
+        public static IEnumerable<MethodInfo> Methods(Type type, string name)
+        {
+            return type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .Where(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)
+                            && !m.IsSpecialName && !m.ContainsGenericParameters
+                            && m.DeclaringType != typeof(object)
+                            && m.GetCustomAttribute<NonDynamicMethodAttribute>() == null
+                            && (m.GetCustomAttribute<DynamicWebApiAttribute>()?.IsDynamicWebApi ?? true));
+        }
+    }
+
+    /// <summary>
+    /// Route scheme: GET or POST /api/{Service}/{Method}. Arguments come by parameter name from the
+    /// query string or from a JSON object in the body; a method with one complex parameter also
+    /// takes that object as the whole body. The result is written as JSON.
+    /// </summary>
+    public static class ServiceApi
+    {
+        public static void MapServiceApi(this IEndpointRouteBuilder endpoints, ServiceCatalog catalog)
+        {
+            endpoints.MapGet("/api", () => Results.Json(catalog.Names.OrderBy(n => n)));
+            endpoints.MapMethods("/api/{service}/{method}", new[] { "GET", "POST" },
+                (HttpContext context, string service, string method) => Invoke(context, catalog, service, method));
+        }
+
+        private static async Task Invoke(HttpContext context, ServiceCatalog catalog, string service, string method)
+        {
+            var type = catalog.Find(service);
+            var candidates = type == null ? new List<MethodInfo>() : ServiceCatalog.Methods(type, method).ToList();
+            if (candidates.Count == 0)
+            {
+                await Write(context, StatusCodes.Status404NotFound, new { error = $"No method {service}/{method}" });
+                return;
+            }
+
+            JToken body = null;
+            if (context.Request.ContentLength != 0 && context.Request.Body != null)
+            {
+                using var reader = new StreamReader(context.Request.Body);
+                var text = await reader.ReadToEndAsync();
+                if (!string.IsNullOrWhiteSpace(text))
+                    body = JToken.Parse(text);
+            }
+            var named = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
+            foreach (var pair in context.Request.Query)
+                named[pair.Key] = new JValue(pair.Value.ToString());
+            if (body is JObject obj)
+                foreach (var property in obj.Properties())
+                    named[property.Name] = property.Value;
+
+            var target = candidates
+                .OrderByDescending(m => m.GetParameters().Count(p => named.ContainsKey(p.Name)))
+                .ThenBy(m => m.GetParameters().Length)
+                .First();
+            try
+            {
+                var args = Bind(target.GetParameters(), named, body);
+                var instance = context.RequestServices.GetService(type);
+                var result = target.Invoke(instance, args);
+                if (result is Task task)
+                {
+                    await task;
+                    var resultProperty = task.GetType().GetProperty("Result");
+                    result = target.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
+                }
+                await Write(context, StatusCodes.Status200OK, result);
+            }
+            catch (Exception ex)
+            {
+                var inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name });
+            }
+        }
+
+        private static object[] Bind(ParameterInfo[] parameters, Dictionary<string, JToken> named, JToken body)
+        {
+            var complex = parameters.Where(p => !IsSimple(p.ParameterType)).ToList();
+            var bodyIsWhole = body != null && complex.Count == 1 && !parameters.Any(p => named.ContainsKey(p.Name) && body is JObject o && o.Property(p.Name, StringComparison.OrdinalIgnoreCase) != null);
+            return parameters.Select(p =>
+            {
+                if (bodyIsWhole && p == complex[0])
+                    return body.ToObject(p.ParameterType);
+                if (named.TryGetValue(p.Name, out var token))
+                    return token.ToObject(p.ParameterType);
+                if (p.HasDefaultValue)
+                    return p.DefaultValue;
+                return p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null;
+            }).ToArray();
+        }
+
+        private static bool IsSimple(Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+                   || type == typeof(DateTime) || type == typeof(Guid);
+        }
+
+        private static Task Write(HttpContext context, int status, object value)
+        {
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json; charset=utf-8";
+            return context.Response.WriteAsync(JsonConvert.SerializeObject(value));
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Quantum.Framework;
+
+namespace SCM.WMS7.Host
+{
+    /// <summary>
+    /// Builds the web host: the Autofac container filled by the service assembly's own registrations
+    /// (IQuantumServiceRegister, IQuantumAdvancedServcieRegister), and the HTTP routes of its services.
+    /// </summary>
+    public static class WmsHost
+    {
+        public static readonly Assembly ServiceAssembly = typeof(SCM.WMS7.Service.Version.VersionService).Assembly;
+
+        public static WebApplication CreateApp(string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+            {
+                Args = args,
+                ContentRootPath = AppContext.BaseDirectory
+            });
+            var configuration = builder.Configuration;
+            var address = configuration["Host:Address"] ?? "127.0.0.1";
+            var port = configuration["Host:Port"] ?? "5080";
+            builder.WebHost.UseUrls($"http://{address}:{port}");
+
+            var serviceRegisters = RegisterTypes<IQuantumServiceRegister>();
+            foreach (var register in serviceRegisters)
+                register.ConfigureServices(builder.Services, configuration, builder.Environment);
+
+            builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+            builder.Host.ConfigureContainer<ContainerBuilder>(container =>
+            {
+                var containerRegisters = RegisterTypes<IQuantumAdvancedServcieRegister>();
+                if (serviceRegisters.Length == 0 && containerRegisters.Length == 0)
+                    RegisterBuiltServices(container);
+                foreach (var register in containerRegisters)
+                    register.ConfigureContainer(container, configuration, builder.Environment);
+            });
+
+            var app = builder.Build();
+            var catalog = ServiceCatalog.FromContainer(app.Services.GetAutofacRoot(), ServiceAssembly);
+            app.MapServiceApi(catalog);
+            return app;
+        }
+
+        /// <summary>The first commit's registration classes that are built, one instance each.</summary>
+        private static T[] RegisterTypes<T>()
+        {
+            return ServiceAssembly.GetTypes()
+                .Where(t => typeof(T).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
+                .Select(t => (T)Activator.CreateInstance(t))
+                .ToArray();
+        }
+
+        /// <summary>
+        /// Stop-gap until the first commit's registrations compile: every built service class, by
+        /// itself and by the interfaces it implements, one instance per request.
+        /// </summary>
+        private static void RegisterBuiltServices(ContainerBuilder container)
+        {
+            var services = ServiceAssembly.GetTypes()
+                .Where(t => t.IsClass && t.IsPublic && !t.IsAbstract && !t.IsGenericTypeDefinition
+                            && t.Name.EndsWith("Service", StringComparison.Ordinal)
+                            && t.GetInterfaces().Any(i => i.Assembly == ServiceAssembly));
+            foreach (var type in services)
+                container.RegisterType(type).AsSelf().AsImplementedInterfaces().InstancePerLifetimeScope();
+        }
+    }
+}

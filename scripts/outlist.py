@@ -1,0 +1,54 @@
+#!/usr/bin/env python3
+"""Recomputes the csproj's group of files that do not compile yet (issue 2).
+
+Builds everything but the repeated copies (-p:IncludeAll=true), puts every file with an error into
+the group, then builds normally and adds the files that still fail, until the build passes.
+Run from the repository root: python3 scripts/outlist.py
+"""
+import os, re, subprocess, sys
+
+PROJ = 'src/SCM.WMS7.Service.csproj'
+ERR = re.compile(r'^(?P<file>[^(\n]+?\.cs)\(\d+,\d+\): error CS\d+')
+START = '<ItemGroup Label="NotCompilingYet" Condition="\'$(IncludeAll)\' != \'true\'">'
+
+
+def build(include_all):
+    cmd = ['dotnet', 'build', PROJ, '-nologo', '-clp:NoSummary', '-v:q']
+    if include_all:
+        cmd.append('-p:IncludeAll=true')
+    out = subprocess.run(cmd, capture_output=True, text=True).stdout
+    files = set()
+    for line in out.splitlines():
+        m = ERR.match(line.strip())
+        if m:
+            files.add(os.path.relpath(m['file'], 'src').replace('\\', '/'))
+    ok = ' error ' not in out
+    return files, ok, out
+
+
+def write(files):
+    text = open(PROJ, encoding='utf-8').read()
+    i = text.index(START) + len(START)
+    j = text.index('</ItemGroup>', i)
+    body = ''.join(f'\n    <Compile Remove="{f}" />' for f in sorted(files))
+    open(PROJ, 'w', encoding='utf-8').write(text[:i] + body + '\n  ' + text[j:])
+
+
+def main():
+    files, ok, out = build(True)
+    out_list = set(files)
+    while True:
+        write(out_list)
+        files, ok, out = build(False)
+        new = files - out_list
+        print(f'{len(out_list)} out, {len(new)} more failing', flush=True)
+        if ok:
+            break
+        if not new:
+            sys.stdout.write(out[-4000:])
+            sys.exit(1)
+        out_list |= new
+
+
+if __name__ == '__main__':
+    main()
