@@ -39,6 +39,8 @@ using SCM.WMS7.Service.Stockup;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.VAS;
 using SCM.WMS7.Service.WH.Tools;
+using Microsoft.EntityFrameworkCore;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service
 {
@@ -563,5 +565,148 @@ namespace SCM.WMS7.Service
             });
         }
         #endregion
+
+        private void ProcessNoRuleAllocate(Dictionary<string, List<assembly_bom_detail>> skuNoRuleGrps)
+        {
+            if (skuNoRuleGrps == null || !skuNoRuleGrps.Any())
+                return;
+            // Read with AsNoTracking, so the context does not track these inventory rows.
+            var vinvList = _unitofWork.DataContext.vinventory.AsNoTracking();
+
+            // Only this order owner's inventory with positive available qty, grouped by SKU. SKUs
+            // with no such stock are skipped below.
+            var skuInvDic = vinvList.Where(n => n.OWNER_ID == _assemblyOrder.OWNER_ID && skuNoRuleGrps.Keys.Contains(n.SKU_ID) && n.AVAILABLE_QTY > 0).GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
+
+            Dictionary<assembly_bom_detail, Dictionary<InvKey, decimal>> skuAllocateDic = new Dictionary<assembly_bom_detail, Dictionary<InvKey, decimal>>();
+            var pickCnt = 0;//记录生成的拣货批次，给拣货批次获取生成分配批次号的表达式
+            foreach (var skuGrp in skuNoRuleGrps)
+            {
+                if (!skuInvDic.TryGetValue(skuGrp.Key, out var invList))
+                    continue;
+
+                foreach (var item in skuGrp.Value)
+                {
+                    //该配件剩余需要分配的数量
+                    decimal needAllocateSkuQty = CommonMethod.GetDecReduce(item.ASSEMBLY_BOM_QTY, item.ALLOCATED_QTY, item.PICKED_QTY, item.ASSEMBLED_QTY);
+
+                    Dictionary<InvKey, decimal> dicInvs = MatchInventory(needAllocateSkuQty, invList);
+                    pickCnt += dicInvs.Count;
+                    skuAllocateDic.Add(item, dicInvs);
+                }
+            }
+
+            // 组拣货批次号
+            var pickNum = _unity.Resolve<NextNumGenService>().GenNextNumStr("ASSEMBLY_PICK_DETAIL", pickCnt, null, CommonMethod.GetCurrentWhConfig(_unity));
+
+            var skuNum = 0;//记录sku的批次数量
+            foreach (var item in skuAllocateDic)
+            {
+                var bomDetail = item.Key;
+                var skuInvDicAll = item.Value;
+
+                //获取配单信息
+                var shippingPickDetail = GeneratePickDetails(bomDetail, skuInvDicAll);
+
+                //生成配单信息
+                var pickDetailList = Allocate(bomDetail, shippingPickDetail, pickNum.Skip(skuNum).Take(skuInvDicAll.Count).ToList());
+
+                skuNum += skuInvDicAll.Count;
+                //更新单据信息
+                UpdateDetail(bomDetail, pickDetailList);
+            }
+        }
+        /// <summary>
+        /// Groups map SKU to its BOM lines. skuRuleDic must hold a rule for every group key.
+        /// </summary>
+        private void ProcessRuleAllocate(Dictionary<string, List<assembly_bom_detail>> skuHasRuleGrps, Dictionary<string, string> skuRuleDic)
+        {
+            if (skuHasRuleGrps == null || !skuHasRuleGrps.Any())
+                return;
+
+            Dictionary<assembly_bom_detail, Dictionary<InvKey, decimal>> skuAllocateDic = new Dictionary<assembly_bom_detail, Dictionary<InvKey, decimal>>();
+            var pickCnt = 0;//记录生成的拣货批次数量
+            foreach (var skuGrp in skuHasRuleGrps)
+            {
+                var ruleId = skuRuleDic[skuGrp.Key];
+                // A null or empty result means the rule found nothing for this SKU, so the group
+                // is skipped.
+                var successAllocateDic = _outboundcommonMethod.PublicAllocateFunc(ruleId, skuGrp.Value.First(), 0, _unity, _unitofWork, LoginUser.UserID, null, null, string.Empty, "Allocate") as Dictionary<allocate_rule_detail, string>;
+                if (successAllocateDic == null || !successAllocateDic.Any())
+                    continue;
+
+                // Remaining need for the whole SKU group is BOM qty minus allocated, picked and
+                // assembled, summed over the group's lines. For example, 10-2-1-3 on one line and
+                // 5-0-0-0 on another gives 9.
+                decimal? needAllocateQty = skuGrp.Value.Sum(p => p.ASSEMBLY_BOM_QTY - p.ALLOCATED_QTY - p.PICKED_QTY - p.ASSEMBLED_QTY);
+
+                List<vinventory> vinvList = new List<vinventory>();
+                foreach (var ruleDetailAndInvList in successAllocateDic)
+                {
+                    var invList = CommonMethod.GetDataObjectList<vinventory>(_unitofWork.DataContext, ruleDetailAndInvList.Value);
+
+                    if (invList == null || !invList.Any())
+                        continue;
+
+                    // Keys of inventory already taken under earlier rule details, so a record
+                    // returned by more than one rule detail is used only once.
+                    List<string> usedInvList = vinvList.Select(p => CommonMethod.GenerateUniqueKey(p.LPN_ID, p.CASE_ID, p.LOT, p.LOC)).Distinct().ToList();
+
+                    // The ref argument carries the reduced need back, so later rule details only
+                    // top up what is still missing.
+                    var detailInvList = OrganizationInvList(invList, ref needAllocateQty, usedInvList);
+
+                    vinvList.AddRange(detailInvList);
+
+                    if (needAllocateQty <= 0)
+                        break;
+                }
+
+                if (vinvList == null || !vinvList.Any())
+                    continue;
+
+                foreach (var item in skuGrp.Value)
+                {
+                    //该配件剩余需要分配的数量
+                    decimal needAllocateSkuQty = CommonMethod.GetDecReduce(item.ASSEMBLY_BOM_QTY, item.ALLOCATED_QTY, item.PICKED_QTY, item.ASSEMBLED_QTY);
+
+                    // Every line of the SKU group is matched against the same list collected from
+                    // the rule details above.
+                    Dictionary<InvKey, decimal> dicInvs = MatchInventory(needAllocateSkuQty, vinvList);
+                    // pickCnt totals the matched inventory entries over all lines, so a single
+                    // call below can reserve every pick batch number at once.
+                    pickCnt += dicInvs.Count;
+                    skuAllocateDic.Add(item, dicInvs);
+                }
+            }
+
+            // 组拣货批次号
+            var pickNum = _unity.Resolve<NextNumGenService>().GenNextNumStr("ASSEMBLY_PICK_DETAIL", pickCnt, null, CommonMethod.GetCurrentWhConfig(_unity));
+
+            var skuNum = 0;//记录sku的批次数量
+            foreach (var item in skuAllocateDic)
+            {
+                var bomDetail = item.Key;
+                var skuInvDicAll = item.Value;
+
+                //获取配单信息
+                var shippingPickDetail = GeneratePickDetails(bomDetail, skuInvDicAll);
+
+                //生成配单信息
+                var pickDetailList = Allocate(bomDetail, shippingPickDetail, pickNum.Skip(skuNum).Take(skuInvDicAll.Count).ToList());
+
+                skuNum += skuInvDicAll.Count;
+                //更新单据信息
+                UpdateDetail(bomDetail, pickDetailList);
+            }
+        }
+        /// <summary>
+        /// 查询装配明细
+        /// </summary>
+        /// <param name="seachParameters"></param>
+        /// <returns></returns>
+        public List<AssemblySerialDetailQueryDTO> SearchAssemblySerialDetails(SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<assembly_serial_detail, AssemblySerialDetailQueryDTO>(seachParameters, "", null, "PC");
+        }
     }
 }

@@ -61,10 +61,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        public void ExeAssemblyOrder(string assemblyId)
-        {
-            ExeAssemblyOrder(assemblyId, null);
-        }
 
         public void ExeAssemblyOrder(string assemblyId, List<decimal> lineIds)
         {

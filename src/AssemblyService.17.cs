@@ -34,24 +34,6 @@ namespace SCM.WMS7.Service
 	/// </summary>
 	public partial class AssemblyService : BaseVasService, IAssemblyService, IHasGenerateLot
 	{
-		private void CheckMultiLot()
-		{
-			// The order of these checks decides which message is reported first.
-			if (!IsStandardAssembly)
-			{
-				throw new BusinessException(C.R("VAS_000063"));
-			}
-
-			if (InheritedLotList.Count > 1)
-			{
-				throw new BusinessException(C.R("VAS_000064"));
-			}
-
-			if (InheritedLotList.Count == 1 && IsStandardAssembly && IsCanModifyLotAttribute)
-			{
-				throw new BusinessException(C.R("VAS_000065"));
-			}
-		}
 
 		/// <summary>
 		/// 表示属性（IsStandardAssembly、InheritedLotList）是否满足  全集 或 无
@@ -116,26 +98,6 @@ namespace SCM.WMS7.Service
 			return resultList;
 		}
 
-		private void CancelAssemblyOrder(string assemblyId)
-		{
-			Init(assemblyId);
-			CheckExist();
-			CheckOrderStatus(AssemblyOrderStatus.PartAssemlby, AssemblyOrderStatus.Assemlby);
-			// Only pick lines with assembled quantity are reversed. When there are none,
-			// CheckCanCancelAssembly rejects the order.
-			List<assembly_pick_detail> canCancelPickDetailList = PickDetails.Where(p => p.ASSEMBLED_QTY > 0).ToList();
-			CheckCanCancelAssembly(canCancelPickDetailList);
-			// The finished goods must still be in available stock before any component or
-			// finished-good movement is written.
-			CheckAssemblydetail(Details);
-			//子件Received
-			ComponentReceived(canCancelPickDetailList);
-			//子件shipped
-			MainShipped(Details);
-			//删除Assembly detail
-			DeleteAssemblyDetail(Details);
-			UpdateOrderStatus(AssemblyOrderStatus.Assemlby, false);
-		}
 		private void DeleteAssemblyDetail(List<assembly_detail> detailList)
 		{
 			foreach (var detail in detailList)
@@ -144,62 +106,8 @@ namespace SCM.WMS7.Service
 			}
 		}
 
-		private void MainShipped(List<assembly_detail> details)
-		{
-			foreach (var detail in details)
-			{
-				_invTransRecord.InsertAssemblyAddInvTrans(_unity, _unitofWork, detail, SourceTransType.AssemblySub, decimal.Zero);
-				var detailHist = WmsAutoMapper.Mapper.Map<assembly_detail, receipt_detail_history>(detail);
-				// The finished good's receipt is reversed by passing ASSEMBLY_QTY as a reduction
-				// from zero.
-				_invTransRecord.ExecuteSpInventory(_unitofWork, detailHist, nameof(receipt_detail_history), "Y", InvOperationType.ReceiptReceiving, CommonMethod.GetDecReduce(0, detail.ASSEMBLY_QTY));
-			}
-		}
 
-		private void ComponentReceived(List<assembly_pick_detail> pickList)
-		{
-			// Lot attributes are loaded once for all distinct lots. A pick line whose lot has no
-			// attribute row aborts the whole order.
-			var lotIds = pickList.Select(p => p.LOT).Distinct().ToList();
-			var attrList = _repo.GetByQuery<lot_attribute>(p => lotIds.Contains(p.LOT), true, false);
-			foreach (var item in pickList)
-			{
-				var lotAttr = attrList.FirstOrDefault(n => n.LOT == item.LOT);
-				if (lotAttr == null)
-				{
-					throw new BusinessException(C.R("VAS_000060") + item.LOT);
-				}
 
-				//推动数量扣Pick数量
-				decimal assyProcQty = item.ASSEMBLED_QTY.Value;
-				_invTransRecord.SaveAssemblyTrans(_unity, _unitofWork, item, lotAttr, SourceTransType.AssemblyAdd, CommonMethod.GetDecValue(assyProcQty));
-				//加工数量扣库存
-				var detail = WmsAutoMapper.Mapper.Map<assembly_pick_detail, shipping_pick_detail>(item);
-
-				_invTransRecord.ExecuteSpInventory(_unitofWork, detail, nameof(shipping_pick_detail), "Y", InvOperationType.Shipping, CommonMethod.GetDecReduce(0, assyProcQty));
-
-				// The assembled quantity goes back to picked. For example, picked 2 and assembled
-				// 5 become picked 7 and assembled 0.
-				item.PICKED_QTY = CommonMethod.GetDecPlus(item.PICKED_QTY, assyProcQty);
-				item.ASSEMBLED_QTY = CommonMethod.GetDecReduce(item.ASSEMBLED_QTY, assyProcQty);
-				// The line stays PartPicked while some quantity is still allocated; otherwise it
-				// is Picked.
-				item.ASSEMBLY_STATUS = (item.ALLOCATED_QTY ?? 0) > 0 ? AssemblyOrderStatus.PartPicked.ToString() : AssemblyOrderStatus.Picked.ToString();
-
-				/************************修改ASSEMBLED_QTY******************************************/
-				var bd = BomDetails.FirstOrDefault(b => b.LINE_ID == item.LINE_ID);
-				bd.ASSEMBLED_QTY = bd.ASSEMBLED_QTY - assyProcQty;
-				bd.PICKED_QTY = bd.PICKED_QTY + assyProcQty;
-			}
-		}
-
-		private void CheckCanCancelAssembly(List<assembly_pick_detail> canCancelPickDetailList)
-		{
-			if (canCancelPickDetailList == null || !canCancelPickDetailList.Any())
-			{
-				throw new BusinessException(C.R("VAS_000068"));
-			}
-		}
 
 		private void CheckAssemblydetail(List<assembly_detail> details)
 		{

@@ -24,6 +24,8 @@ using Microsoft.Extensions.DependencyInjection;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.VAS;
+using SCM.WMS7.DTO.Edit;
+using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Service
 {
@@ -489,6 +491,142 @@ namespace SCM.WMS7.Service
                 allowQty += CommonMethod.GetDecValue(bom.ASSEMBLY_BOM_QTY);
             });
             return allowQty;
+        }
+
+        /// <summary>
+        /// 获取手工分配库存列表
+        /// </summary>
+        /// <returns></returns>
+        public List<ShippingWhDetailQueryDTO> GetManualAllocateInvData(AssemblyBDAllocateEditDTO BDAllocateEditDto)
+        {
+            int num = 1;
+            string AllocatedErrorMsg = string.Empty;
+
+            NextNumGenService generator = _unity.Resolve<NextNumGenService>();
+            OutboundCommonMethod outboundCommon = this._unity.Resolve<OutboundCommonMethod>(); //出库方法
+            OutboundFunction outboundFunction = this._unity.Resolve<OutboundFunction>();
+            List<ShippingWhDetailQueryDTO> invData = new List<ShippingWhDetailQueryDTO>();
+            assembly_bom_detail oassBOMDetail = _repo.GetByID<assembly_bom_detail>(BDAllocateEditDto.ASSEMBLY_ID, BDAllocateEditDto.LINE_ID);
+            string skuProperty = string.Empty;
+            // With skuProperty and sqlWhere both empty, all stock for the owner and SKU is listed.
+            string sqlWhere = "";//要添加SQL条件
+            foreach (var item in GetMunualAllocateInvList(oassBOMDetail.OWNER_ID, oassBOMDetail.SKU_ID, skuProperty, sqlWhere))
+            {
+                // Each row gets its own GUID and starts with zero allocated, so nothing is
+                // reserved until the user picks.
+                item.GUID = Guid.NewGuid().ToString("N");
+                item.ORDER_STATUS_SC = OrderStatus.New;
+                item.WH_ID = oassBOMDetail.WH_ID;
+                item.SHIPPING_ORDER_ID = oassBOMDetail.ASSEMBLY_ID;
+                item.ALLOCATED_QTY = decimal.Zero;
+                item.ORDER_LINE_ID = oassBOMDetail.LINE_ID;
+                item.SKU_NAME = oassBOMDetail.SKU_NAME;
+                item.PACK_ID = "STD";
+                item.PACK_QTY = num;
+                item.UOM_ID = "EA";
+                item.EA_UOM_ID = "EA";
+                item.DOOR = "";
+                item.STOP = "";
+                item.ROUTE = "";
+                // Target case and LPN default to the source case and LPN, so stock stays in its
+                // container unless changed.
+                item.TO_CASE_ID = item.CASE_ID; //默认箱号
+                item.TO_LPN_ID = item.LPN_ID;       //默认去向载具
+                invData.Add(item);
+            }
+            return invData;
+        }
+        /// <summary>
+        /// 库存分配
+        /// </summary>
+        /// <returns></returns>
+        public void InventoryAllocate(string assemblyId)
+        {
+            Init(assemblyId);
+            CheckExist();
+            CheckOrderStatus();
+
+            var skuIds = BomDetails.Select(n => n.SKU_ID).Distinct().ToArray();
+
+            // AsNoTracking means the AVAILABLE_QTY decrements made by MatchInventory stay in
+            // memory and are never written back to the view.
+            var dbSet = _unitofWork.DataContext.vinventory.AsNoTracking();
+
+            // Only rows with stock are loaded, grouped per SKU. These lists are shared by every
+            // BOM line of that SKU.
+            var invs = dbSet.Where(n => n.OWNER_ID == _assemblyOrder.OWNER_ID && skuIds.Contains(n.SKU_ID) && n.AVAILABLE_QTY > 0)
+                .GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());//库存可用总数量大于0
+
+            CheckInvAvailableQty(skuIds, invs);
+
+            var detailInvKeys = new Dictionary<assembly_bom_detail, Dictionary<InvKey, decimal>>();//每个出库订单明细的库存匹配数据信息
+
+            var totalInvKeyCount = 0;
+            foreach (var bDetail in BomDetails)
+            {
+                // A null BOM quantity counts as zero.
+                var needAllocateQty = bDetail.ASSEMBLY_BOM_QTY.GetValueOrDefault();
+                // The indexer throws KeyNotFoundException when a SKU had no row with available
+                // quantity.
+                var invKeyQty = MatchInventory(needAllocateQty, invs[bDetail.SKU_ID]);
+                totalInvKeyCount += invKeyQty.Count;
+
+                detailInvKeys.Add(bDetail, invKeyQty);
+            }
+
+            // IDs for all pick details are fetched in one batch. Each line takes the next
+            // invKeyQty.Count of them. Example: lines matching 2 and 3 keys get IDs 0–1 and 2–4
+            // out of 5.
+            var assPickDetailIDs = _unity.Resolve<NextNumGenService>().GenNextNumStr("ASSEMBLY_PICK_DETAIL", totalInvKeyCount, null, CommonMethod.GetCurrentWhConfig(_unity));
+            var IDIndex = 0;
+            foreach (var pair in detailInvKeys)
+            {
+                var detail = pair.Key;
+
+                var invKeyQty = pair.Value;
+
+                var assPickDetails = GeneratePickDetails(detail, invKeyQty);
+
+                var allocatedItems = Allocate(detail, assPickDetails, assPickDetailIDs.Skip(IDIndex).Take(invKeyQty.Count).ToList());
+                // Advancing by the same count that was taken keeps ID slices from overlapping.
+                IDIndex += invKeyQty.Count;
+                UpdateDetail(detail, allocatedItems);
+            }
+            // Status and the new pick details are saved together by the single Commit below;
+            // nothing is written before this point.
+            UpdateOrderStatus(AssemblyOrderStep.Allocated, isPrevent: true);
+            _unitofWork.Commit();
+        }
+        public string SaveDetail(AssemblyDetailEditDTO assemblyDetailDto)
+        {
+            string assemblyID = string.Empty;
+            // A null DTO saves nothing and returns an empty string.
+            if (assemblyDetailDto != null)
+            {
+                assemblyID = assemblyDetailDto.ASSEMBLY_ID;
+                var item = _repo.GetByID<assembly_order>(assemblyID);
+                if (item == null)
+                {
+                    throw new BusinessException(C.R("VAS_000007"));
+                }
+
+                // The line is located by order id plus line id; the mapped fields then overwrite
+                // the loaded entity.
+                var detail = _repo.Get<assembly_detail>(s => s.ASSEMBLY_ID == assemblyDetailDto.ASSEMBLY_ID && s.LINE_ID == assemblyDetailDto.LINE_ID, false);
+
+                WmsAutoMapper.Mapper.Map<AssemblyDetailEditDTO, assembly_detail>(assemblyDetailDto, detail);
+                AutoFillModelData(detail);
+                _repo.Update(detail);
+
+                _operationLogProcessor.Log(new OperationInfo
+                {
+                    BussnessId = assemblyDetailDto.ASSEMBLY_ID,
+                    OperationModule = OperationModule.ASSEMBLY,
+                    Operation = Operation.EditDetail
+                });
+                _unitofWork.Commit();
+            }
+            return assemblyID;
         }
     }
 

@@ -33,13 +33,6 @@ namespace SCM.WMS7.Service
 {
     public partial class AssemblyService : BaseVasService, IAssemblyService, IHasGenerateLot
     {
-        private void CheckHasDetails(List<assembly_detail> details)
-        {
-            if (details.Count == 0)
-            {
-                throw new BusinessException(C.R("VAS_000059"));
-            }
-        }
         private void AssebmblyPickDetailShipped(List<assembly_detail> assemblyDetails)
         {
             var unit = _unity.Resolve<OutboundCommonMethod>();
@@ -292,55 +285,6 @@ namespace SCM.WMS7.Service
                 throw new BusinessException(C.R("VAS_000065"));
             }
         }
-        private bool IsMultiLotProcess()
-        {
-            // This is the exact condition set that CheckMultiLot rejects. It returns true for any
-            // order this path refuses.
-            return (InheritedLotList.Count == 1 && IsStandardAssembly && IsCanModifyLotAttribute) || InheritedLotList.Count > 1 || IsStandardAssembly == false;
-        }
-        public List<SyncResult> CancelAssemblyOrder(List<string> assemblyIdList)
-        {
-            var result = new List<SyncResult>();
-            // An empty or null list gives one failed result with no DATA_ID, unlike
-            // ExeAssemblyOrder, which returns an empty list.
-            if (assemblyIdList == null || !assemblyIdList.Any())
-            {
-                result.Add(new SyncResult { IS_OK = YesOrNo.No, ERROR_MSG = C.R("VAS_000066") });
-                return result;
-            }
-            foreach (var id in assemblyIdList)
-            {
-                var assemblyResult = new SyncResult { IS_OK = YesOrNo.No, DATA_ID = id };
-                using (var unitOfWork = _unitofWork.DataContext.Database.BeginTransaction())
-                {
-                    try
-                    {
-                        CancelAssemblyOrder(id);
-                        _operationLogProcessor.Log(new OperationInfo
-                        {
-                            BussnessId = _assemblyOrder.ASSEMBLY_ID,
-                            OperationModule = OperationModule.ASSEMBLY,
-                            Operation = Operation.CancelAssemble
-                        });
-                        _unitofWork.Commit();
-                        unitOfWork.Commit();
-                        //装配取消发MQ接口
-                        SendCancelAssemblyMessage();
-                        assemblyResult.IS_OK = YesOrNo.Yes;
-                    }
-                    catch (Exception ex)
-                    {
-                        assemblyResult.ERROR_MSG = $"{id},{ex.Message}";
-                        // The unit of work is reset before rollback, so pending entity changes
-                        // from the failed order do not get committed with the next id.
-                        _unitofWork.Reset();
-                        unitOfWork.Rollback();
-                    }
-                }
-                result.Add(assemblyResult);
-            }
-            return result;
-        }
         private void CancelAssemblyOrder(string assemblyId)
         {
             Init(assemblyId);
@@ -358,13 +302,6 @@ namespace SCM.WMS7.Service
             MainShipped(Details);
             DeleteAssemblyDetail(Details);
             UpdateOrderStatus(AssemblyOrderStatus.Assemlby, false);
-        }
-        private void DeleteAssemblyDetail(List<assembly_detail> detailList)
-        {
-            foreach (var l in detailList)
-            {
-                _repo.Delete(l);
-            }
         }
     }
 }

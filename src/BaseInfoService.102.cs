@@ -175,97 +175,8 @@ namespace SCM.WMS7.Service
             return list;
         }
 
-        /// <summary>
-        /// Returns an empty string on success, otherwise the formatted error. Every row of these
-        /// tables is deleted, with no warehouse filter.
-        /// </summary>
-        private string ClearImportData(WHConfigQueryDTO towh)
-        {
-            string msg = string.Empty;
-            using (var toUnity = UnityTool.GetCreateChildContainer(ref towh))
-            {
-                var touow = toUnity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
-                try
-                {
-                    // Deletes run from detail tables up to the parent IMPORT. Keep this order if
-                    // the tables reference each other.
-                    var sql1 = $@" DELETE FROM IMPORT_SETTING_DETAIL; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql1);
-                    var sql2 = $@" DELETE FROM IMPORT_SETTING; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql2);
-                    var sql3 = $@" DELETE FROM IMPORT_DATA; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql3);
-                    var sql4 = $@" DELETE FROM IMPORT; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql4);
-                    // 事务提交
-                    touow.Commit();
-                }
-                catch (Exception ex)
-                {
-                    msg = string.Format(C.R("BaseInfoService_000172"), ex.Message);
-                }
-            }
-            return msg;
-        }
         #endregion
-
         #region 复制隔离数据相关
-        /// <summary>
-        /// 复制隔离数据
-        /// </summary>
-        private List<CopyResult> CopyDataInsulate(object obj)
-        {
-            // obj must be a List<object> holding the source warehouse, the target warehouse, and a
-            // total row count convertible to int, in that order.
-            var threadPageIdxList = new List<int>();
-            var threadPageSize = new List<int>();
-            var objList = obj as List<object>;
-
-            WHConfigQueryDTO fromwh = objList[0] as WHConfigQueryDTO;
-            WHConfigQueryDTO towh = objList[1] as WHConfigQueryDTO;
-            int PageSize = Convert.ToInt32(objList[2]);
-            var PageIndex = objList[3];
-
-
-            int threadCount = 1;
-            int perPageSize = PageSize;
-            // GetWhThreadCount must not be zero when PageSize is positive, or the division below
-            // throws.
-            if (PageSize > CacheMethod.GetWhThreadCount(fromwh.WH_GID))
-            {
-                // The total is split into pages of threadCount rows. For example, PageSize 1000
-                // and a per-warehouse value of 100 give threadCount 10, perThreadPageSize 100 and
-                // leftDisplay 0, so there are 100 pages of 10 rows each.
-                threadCount = PageSize / CacheMethod.GetWhThreadCount(fromwh.WH_GID);//多个线程
-            }
-            // When PageSize does not exceed the per-warehouse value, threadCount stays 1. Every
-            // page then holds one row and PageSize tasks are started. PageSize 0 starts none and
-            // returns an empty list.
-            int perThreadPageSize = PageSize / threadCount;
-
-            // The remainder adds one more page. For example, PageSize 1005 with the same value
-            // gives 101 pages of 10, and the last page takes rows 1001 to 1010.
-            int leftDisplay = PageSize - perThreadPageSize * threadCount;
-
-            for (int i = 1; i <= (perThreadPageSize + (leftDisplay > 0 ? 1 : 0)); i++)
-            {
-                // Pages always start at 1, so coverage begins at the first row of the source
-                // table.
-                threadPageIdxList.Add(i);
-                // Each entry is the page size handed to one task. The list length sets how many
-                // tasks run.
-                threadPageSize.Add(threadCount);
-            }
-
-            var result = new List<CopyResult>();
-            result.AddRange(MultiTaskFactory.GetResult<int, CopyResult>(threadPageSize, (pageSize, index) =>
-             {
-                 // The second argument is used as a position in threadPageIdxList, so both lists
-                 // must stay the same length and in the same order.
-                 return SaveCopyDataInsulate(fromwh, towh, pageSize, threadPageIdxList[index], UserContext.GetLoginUser(), UserContext.GetUserSessionID());
-             }));
-            return result;
-        }
 
         private List<CopyResult> SaveCopyDataInsulate(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid)
         {
@@ -392,38 +303,6 @@ namespace SCM.WMS7.Service
             return list;
         }
 
-        /// <summary>
-        /// Returns an empty string on success. Every row of these tables is deleted, with no
-        /// warehouse filter.
-        /// </summary>
-        private string ClearDataInsulateData(WHConfigQueryDTO towh)
-        {
-            string msg = string.Empty;
-            using (var toUnity = UnityTool.GetCreateChildContainer(ref towh))
-            {
-                var touow = toUnity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
-                try
-                {
-                    // User and role links and rules are deleted before DATA_INSULATE. Keep this
-                    // order if the tables reference each other.
-                    var sql1 = $@" DELETE FROM DATA_INSULATE_USER; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql1);
-                    var sql2 = $@" DELETE FROM DATA_INSULATE_ROLE; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql2);
-                    var sql3 = $@" DELETE FROM DATA_INSULATE_RULE; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql3);
-                    var sql4 = $@" DELETE FROM DATA_INSULATE; ";
-                    touow.DataContext.Database.ExecuteSqlRaw(sql4);
-                    // 事务提交
-                    touow.Commit();
-                }
-                catch (Exception ex)
-                {
-                    msg = string.Format(C.R("BaseInfoService_000174"), ex.Message);
-                }
-            }
-            return msg;
-        }
         #endregion
     }
 }

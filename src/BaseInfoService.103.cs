@@ -34,17 +34,7 @@ namespace SCM.WMS7.Service
     public partial class BaseInfoService:BaseService, IBaseInfoService,IInternalBaseInfoService
     {
         #region 获取Crud
-        UnitOfWork<scmwmsContext> _unitofWork = UnityTool.GetUnityContainer().Resolve<UnitOfWork<scmwmsContext>>();
-        CrudRepository<sku> _skuCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<sku>>();
-        CrudRepository<sku_alias> _skuAliasCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<sku_alias>>();
-        CrudRepository<sku_rule> _skuRuleCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<sku_rule>>();
-        CrudRepository<inv_count_rule> _invCountRuleCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<inv_count_rule>>();
-        CrudRepository<inv_count_rule_detail> _invCountRuleDetailCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<inv_count_rule_detail>>();
-        CrudRepository<merge_rule> _mergeRuleCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<merge_rule>>();
-        CrudRepository<merge_rule_filter_detail> _mergeRuleFilterCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<merge_rule_filter_detail>>();
-        CrudRepository<merge_rule_detail> _mergeRuleDetailCrud = UnityTool.GetUnityContainer().Resolve<CrudRepository<merge_rule_detail>>();
         #endregion
-        Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel Query = null;
 
         #region 质检规则
 

@@ -30,8 +30,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService,IInternalBaseInfoService
     {
-        IWmsWorkContext unity;
-        private QueryModel Query;
 
 
         #region 判断库存管理标准参数

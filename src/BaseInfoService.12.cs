@@ -178,14 +178,6 @@ namespace SCM.WMS7.Service
             return result;
         }
 
-        private bool GetSyncSysSet(IWmsWorkContext unity, string ownerid = "")
-        {
-            var setting = CacheMethod.GetSetting("SYS-10026", ownerid, unity);
-
-            // Syncing stays on unless the setting exists and is exactly "N".
-            if (setting != null && setting.VALUE == "N") return false;
-            return true;
-        }
 
         #region 计费实体
 

@@ -51,7 +51,6 @@ namespace SCM.WMS7.Service
     {
       
 
-        IWmsWorkContext unity;
 
         /// <summary>
         /// Turns one page of confirmed or closed outbound transfers, oldest created first and at

@@ -177,26 +177,6 @@ namespace SCM.WMS7.Service
         }
 
         
-        /// <summary>
-        /// 查询托盘集合
-        /// </summary>
-        /// <param name="seachParameters"></param>
-        /// <returns></returns>
-        public List<TtLfInvSerialQueryDTO> SearchTtinvSerialList(DynamicSearch.SearchParameters seachParameters)
-        {
-            List<TtLfInvSerialQueryDTO> data = new List<TtLfInvSerialQueryDTO>();
-            // The page size is raised so that one call returns the full result and the
-            // latest-per-serial filter sees every row.
-            seachParameters.PageInfo.PageSize = 99999;
-            data = SCMConfigrationClinet.GetInstance().GetQueryTtLfInvSerial(seachParameters);
-
-            var group = data.GroupBy(d => d.SERIAL_NO);
-
-            // A row is kept when its CREATED_DATE equals the newest date for its SERIAL_NO. Rows
-            // that tie on that date are all kept.
-            return data.Where(d => d.CREATED_DATE == group.First(g => g.Key == d.SERIAL_NO).Max(d1 => d1.CREATED_DATE)).ToList();
-
-        }
         #region 波次分配
 
         /// <summary>

@@ -339,18 +339,6 @@ namespace SCM.WMS7.Service
         }
 
 
-        /// <summary>
-        /// 读取出库订单列表。
-        /// </summary>
-        /// <param name="queryparameters">查询参数</param>
-        /// <param name="mercyType">页面标签id "遵循各个页面的orderBy"</param>
-        /// <returns></returns>
-        public List<ShippingOrderQueryDTO> GetShippingOrderListByQuery(SearchParameters queryparameters, WHConfigQueryDTO wh, string mercyType = null, AreaAuthFilterLevel filterLevel = AreaAuthFilterLevel.RestrictScope)
-        {
-            // The last argument is always true on this path; the rest are passed through
-            // unchanged.
-            return GetShippingOrderListByQueryMain(queryparameters, wh, mercyType, filterLevel, true);
-        }
 
     }
 }

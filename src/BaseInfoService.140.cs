@@ -19,6 +19,7 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Tools.Common;
+using Quantum.FrameWorkCore.JsonEx;
 
 namespace SCM.WMS7.Service
 {
@@ -524,5 +525,133 @@ AND shipping_process.OOPS_GUID = '{item.ReplaceSQLInject()}'";
             return result;
         }
         #endregion
+
+        /// <summary>
+        /// 保存分配规则明细
+        /// </summary>
+        /// <param name="DetailDto"></param>
+        /// <param name="orderfilter"></param>
+        /// <param name="skufilter"></param>
+        public void SaveAllocateRuleDetail(AllocateRuleDetailEditDTO DetailDto, string orderfilter, string skufilter)
+        {
+            // Dependencies are resolved locally, so this unit of work shadows the class field and
+            // the commit at the end saves only what was queued through these instances.
+            var unity = UnityTool.GetUnityContainer();
+            var cache = CacheManager.GetCache();
+            var wareHouseInfo = CommonHelper.GetWarehouseFromSession();
+            var allocateruledetailcrud = unity.Resolve<CrudRepository<allocate_rule_detail>>();
+            var _unitofWork = unity.Resolve<global::Quantum.FrameWorkCore.EFEx.UnitOfWork<global::SCM.WMS7.Model.Models.scmwmsContext>>();
+            var allocateruleorderfiltercrud = unity.Resolve<CrudRepository<allocate_rule_order_filter>>();
+            var allocateruleskufiltercrud = unity.Resolve<CrudRepository<allocate_rule_sku_filter>>();
+
+            // The detail is looked up by rule id and line id; an existing row is overwritten from
+            // the DTO, otherwise a new row is inserted, so saving is an upsert.
+            allocate_rule_detail model = allocateruledetailcrud.GetByID(DetailDto.ALLOCATE_RULE_ID, DetailDto.LINE_ID);
+            if (model != null)
+            {
+                WmsAutoMapper.Mapper.Map(DetailDto, model);
+                AutoFillModelData(model);
+                allocateruledetailcrud.Update(model);
+            }
+            else
+            {
+                model = new allocate_rule_detail();
+                WmsAutoMapper.Mapper.Map(DetailDto, model);
+                AutoFillModelData(model);
+                allocateruledetailcrud.Insert(model);
+            }
+            var userinfo = UserContext.GetLoginUser();
+
+
+
+            // A null or empty filter string leaves the stored order filters as they are; any other
+            // value replaces them all, and "[]" clears them without adding new ones.
+            if (!string.IsNullOrEmpty(orderfilter))
+            {
+
+                allocateruleorderfiltercrud.Delete(d => d.ALLOCATE_RULE_ID == DetailDto.ALLOCATE_RULE_ID && d.LINE_ID == DetailDto.LINE_ID);
+                // Deserialization runs after the delete is queued but before the commit, so
+                // malformed JSON throws and nothing from this call is saved.
+                List<ConstraintSetValue> OrderFilter = JsonConvert.DeserializeObject<List<ConstraintSetValue>>(orderfilter);
+                if (OrderFilter != null && OrderFilter.Count > 0)
+                {
+                    List<allocate_rule_order_filter> _List = new List<allocate_rule_order_filter>();
+                    // Sequence numbers restart at 1 for each save and follow the order of the JSON
+                    // array, e.g. three entries get 1, 2 and 3.
+                    decimal _SEQNO = 1;
+                    foreach (ConstraintSetValue _model in OrderFilter)
+                    {
+                        allocate_rule_order_filter _AllocateRuleOrderFilter = new allocate_rule_order_filter();
+                        // With no warehouse in the session, WH_ID is set to an empty string rather
+                        // than null.
+                        _AllocateRuleOrderFilter.WH_ID = wareHouseInfo != null ? wareHouseInfo.WH_GID : string.Empty;
+                        // Each filter row gets a fresh 32-character hex GUID, because the old rows
+                        // are always deleted and rebuilt rather than updated.
+                        _AllocateRuleOrderFilter.GUID = Guid.NewGuid().ToString("N");
+                        _AllocateRuleOrderFilter.ALLOCATE_RULE_ID = DetailDto.ALLOCATE_RULE_ID;
+                        _AllocateRuleOrderFilter.LINE_ID = DetailDto.LINE_ID;
+                        _AllocateRuleOrderFilter.SEQ_NO = _SEQNO;
+                        _AllocateRuleOrderFilter.OPERATOR = _model.op;
+                        _AllocateRuleOrderFilter.FILTER_TABLE = _model.tableValueSC;
+                        _AllocateRuleOrderFilter.FILTER_FIELD = _model.filedValue;
+                        _AllocateRuleOrderFilter.GROUP = _model.group;
+                        _AllocateRuleOrderFilter.LOGIC = _model.logic;
+                        _AllocateRuleOrderFilter.FILTER_VALUE = _model.val;
+                        AutoFillModelData(_AllocateRuleOrderFilter);
+                        CommonMethod.ConvertNULL(_AllocateRuleOrderFilter, true);
+                        _List.Add(_AllocateRuleOrderFilter);
+                        _SEQNO++;
+                    }
+                    // New rows are added straight to the context, so they are saved by the same
+                    // commit as the delete and the detail upsert.
+                    _unitofWork.DataContext.allocate_rule_order_filter.AddRange(_List);
+                }
+            }
+
+            // The SKU filters follow the same replace rule as the order filters: skipped when the
+            // string is null or empty, fully replaced otherwise.
+            if (!string.IsNullOrEmpty(skufilter))
+            {
+
+                allocateruleskufiltercrud.Delete(d => d.ALLOCATE_RULE_ID == DetailDto.ALLOCATE_RULE_ID && d.LINE_ID == DetailDto.LINE_ID);
+
+                List<ConstraintSetValue> SkuFilter = JsonConvert.DeserializeObject<List<ConstraintSetValue>>(skufilter);
+                if (SkuFilter != null && SkuFilter.Count > 0)
+                {
+                    List<allocate_rule_sku_filter> _List = new List<allocate_rule_sku_filter>();
+                    decimal _SEQNO = 1;
+                    foreach (ConstraintSetValue _model in SkuFilter)
+                    {
+                        allocate_rule_sku_filter _AllocateRuleSkuFilter = new allocate_rule_sku_filter();
+                        _AllocateRuleSkuFilter.WH_ID = wareHouseInfo != null ? wareHouseInfo.WH_GID : string.Empty;
+                        _AllocateRuleSkuFilter.GUID = Guid.NewGuid().ToString("N");
+                        _AllocateRuleSkuFilter.ALLOCATE_RULE_ID = DetailDto.ALLOCATE_RULE_ID;
+                        _AllocateRuleSkuFilter.LINE_ID = DetailDto.LINE_ID;
+                        _AllocateRuleSkuFilter.SEQ_NO = _SEQNO;
+                        _AllocateRuleSkuFilter.OPERATOR = _model.op;
+                        _AllocateRuleSkuFilter.FILTER_TABLE = _model.tableValueSC;
+                        _AllocateRuleSkuFilter.FILTER_FIELD = _model.filedValue;
+                        _AllocateRuleSkuFilter.GROUP = _model.group;
+                        _AllocateRuleSkuFilter.LOGIC = _model.logic;
+                        _AllocateRuleSkuFilter.FILTER_VALUE = _model.val;
+                        AutoFillModelData(_AllocateRuleSkuFilter);
+                        CommonMethod.ConvertNULL(_AllocateRuleSkuFilter, true);
+                        _List.Add(_AllocateRuleSkuFilter);
+                        _SEQNO++;
+                    }
+                    _unitofWork.DataContext.allocate_rule_sku_filter.AddRange(_List);
+                }
+            }
+
+            // One commit saves the detail, both filter replacements and their deletes together, so
+            // a failure leaves the old filters in place.
+            _unitofWork.Commit(true);
+
+            // All three caches are cleared after the commit, even when neither filter string was
+            // given.
+            CacheMethod.ClearCache<allocate_rule_detail>(true);
+            CacheMethod.ClearCache<allocate_rule_order_filter>(true);
+            CacheMethod.ClearCache<allocate_rule_sku_filter>(true);
+        }
     }
 }

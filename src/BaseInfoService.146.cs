@@ -417,51 +417,6 @@ namespace SCM.WMS7.Service
             data = result;
             return data;
         }
-        /// <summary>
-        /// 出货拣货汇总
-        /// </summary>
-        /// <param name="data"></param>
-        /// <param name="groupFieldIds"></param>
-        /// <returns></returns>
-        public List<ShippingPickDetailQueryDTO> ToGroupByFieldIds(List<ShippingPickDetailQueryDTO> data,
-            List<string> groupFieldIds)
-        {
-            if (data == null || data.Count == 0 || groupFieldIds == null || !groupFieldIds.Any())
-            {
-                return data;
-            }
-            var result = new List<ShippingPickDetailQueryDTO>();
-            var groupFieldName = new Dictionary<string, List<ShippingPickDetailQueryDTO>>();
-            var groupfield = groupFieldIds.ToArray();
-            foreach (var dto in data)
-            {
-                var newdto = new ShippingPickDetailQueryDTO();
-                newdto.Extend(dto, string.Empty, false, null, groupfield);
-                // The same grouping as for order lines, keyed only on the chosen fields.
-                var key = CommonMethod.GenerateUniqueKey(newdto);
-                if (!groupFieldName.ContainsKey(key))
-                    groupFieldName.Add(key, new List<ShippingPickDetailQueryDTO>());
-
-                groupFieldName[key].Add(dto);
-            }
-            foreach (var dtos in groupFieldName)
-            {
-                var oldone = dtos.Value.First();
-                var dto = WmsAutoMapper.Mapper.Map<ShippingPickDetailQueryDTO, ShippingPickDetailQueryDTO>(oldone);
-                dto.ALLOCATED_QTY = dtos.Value.Sum(d => d.ALLOCATED_QTY);
-                dto.STOCKUP_QTY = dtos.Value.Sum(d => d.STOCKUP_QTY);
-                dto.PICKED_QTY = dtos.Value.Sum(d => d.PICKED_QTY);
-                dto.SHIPPED_QTY = dtos.Value.Sum(d => d.SHIPPED_QTY);
-                dto.REVIEWED_QTY = dtos.Value.Sum(d => d.REVIEWED_QTY);
-                dto.AVAILABLE_QTY = dtos.Value.Sum(d => d.AVAILABLE_QTY);
-                // The merged row keeps every source PICK_ID in input order, so callers can still
-                // reach each original pick.
-                dto.PickIds = dtos.Value.Select(p => p.PICK_ID).ToList();
-                result.Add(dto);
-            }
-            data = result;
-            return data;
-        }
         #endregion
     }
 }

@@ -10,37 +10,6 @@ namespace SCM.WMS7.Service
 
     public partial class BaseInfoService : BaseService, IBaseInfoService, SCM.WMS7.Service.IService.IInternalBaseInfoService
     {
-        /// <summary>
-        /// Cancels shipping orders by internal keys or by external ids; keyValuesjson wins when
-        /// both are given, and the cancel always runs with checks on and OMS status sync on.
-        /// </summary>
-        public void CancelShippingOrder(string keyValuesjson, SCM.RoleManage.DTO.WHConfigQueryDTO wh, string externalids = "")
-        {
-            var keyValues = new List<object[]>();
-            // GetUnityContainer takes wh by ref, so it may replace the caller's warehouse config;
-            // resolve it before any lookup that needs the container.
-            var unity = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
-            var result = string.Empty;
-
-            if (!string.IsNullOrEmpty(keyValuesjson))
-            {
-                keyValues = Quantum.FrameWorkCore.JsonEx.JsonConvert.DeserializeObject<List<object[]>>(keyValuesjson);
-            }
-            else if (!string.IsNullOrEmpty(externalids))
-            {
-                // Each internal id found for the external ids becomes a one-element key array. If
-                // neither argument is set, an empty key list goes on to CancelOrder.
-                keyValues = _outboundInfoService.GetIdByExtID(unity, externalids).Select(s => new object[] { s }).ToList();
-            }
-
-            // CancelOrder reports failure as a non-empty message rather than throwing, so the
-            // message is turned into a BusinessException here.
-            result = _outboundInfoService.CancelOrder(keyValues, unity, true,isOmsSyncStatus:true);
-            if (!string.IsNullOrEmpty(result))
-            {
-                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(result);
-            }
-        }
 
         public List<SCM.WMS7.DTO.Api.ReceiptDetailDiffQueryDTO> SearchReceiptDetailRecevingDiffGroupSku(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters, bool excludeNoDiff = false)
         {

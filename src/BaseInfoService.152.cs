@@ -22,7 +22,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private IWmsWorkContext unity;
 
         /// <summary>
         /// Handles a voice-pick shortage report for container code: open replenishments at each

@@ -288,35 +288,5 @@ namespace SCM.WMS7.Service
             }
         }
 
-        private int GetContainerNumByOrderId(string shippingOrderId, IShippingContainerService shippingContainerService)
-        {
-            var condition = new List<ConditionItem>();
-            condition.Add(new ConditionItem("SCONTAINER_UDF4", QueryMethod.Equal, shippingOrderId));
-            var queryData = shippingContainerService.Search(CommonMethod.BuildSearchParameters(999, condition.ToArray()));
-
-            // Defaults to one past the number of containers found, e.g. three containers numbered
-            // 1,2,3 give 4; the search reads at most 999 rows.
-            int cur_Palnid = queryData.Count + 1;
-            if (queryData.Count > 0)
-            {
-                // Only when the highest number differs from the count is there a gap or an
-                // out-of-range number, so the scan below runs only in that case.
-                if (queryData.Count != queryData.Max(n => Convert.ToInt32(n.SCONTAINER_UDF2)))
-                {
-                    var ids = queryData.Select(n => Convert.ToInt32(n.SCONTAINER_UDF2)).OrderBy(n => n).ToList();
-                    for (int i = 1; i <= ids.Count; i++)
-                    {
-                        // Sorted numbers 1,2,4 fail at i=3, so 3 is reused; SCONTAINER_UDF2 must
-                        // parse as an integer or Convert.ToInt32 throws.
-                        if (i != ids[i - 1])
-                        {
-                            cur_Palnid = i;
-                            break;
-                        }
-                    }
-                }
-            }
-            return cur_Palnid;
-        }
     }
 }

@@ -34,9 +34,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service
 {
-	public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+	public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
 	{
-		private Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel Query;
 
 		private List<DTO.Other.SyncResult> ThreadWaveDistribute(string waveid, List<DTO.Query.ShippingOrderDetailQueryDTO> details, Dictionary<DTO.Query.ShippingOrderDetailQueryDTO, string> allocateRuleMap, distribute_rule disrule, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser, string userssid, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
 		{

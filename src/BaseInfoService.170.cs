@@ -29,7 +29,6 @@ namespace SCM.WMS7.Service
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
 
-        private IWmsWorkContext unity;
 
         public List<SyncResult> UpdateShippingTradePartner(List<ShippingTradePartnerDTO> data, IWmsWorkContext unity,
           WHConfigQueryDTO wh = null)
@@ -223,123 +222,6 @@ namespace SCM.WMS7.Service
                 DATA_ID = shippingOrderId,
                 DATA = shippingDetailList
             };
-        }
-        public void CreateInventoryHistoryByArgs(IWmsWorkContext unity, string transactionId, List<string> transferTypeList, string chargeObjectID, int processCount = 1000)
-        {
-            // The transaction id is attached to the log only when one is supplied.
-            if (!string.IsNullOrEmpty(transactionId))
-            {
-                LogEx.SetTransactionId(transactionId);
-            }
-            DTO_LOGIN_USER_INFO loginUser = UserContext.GetLoginUser();
-            var entitys = unity.Resolve<UnitOfWork<scmwmsContext>>();
-            var repo = unity.Resolve<CrudRepositoryBase>();
-
-            // Only the first page, up to processCount transfers ordered by CREATED_DATE, is
-            // handled per call. Any further transfers wait for a later call.
-            SearchParameters querys = new SearchParameters()
-            {
-                PageInfo = new Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo()
-                {
-                    CurrentPage = 1,
-                    PageSize = processCount,
-                    SortField = "CREATED_DATE"
-                }
-            };
-            var queryItems = querys.QueryModel.Items;
-            queryItems.Add(new ConditionItem() { Field = "OTRANSFER_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.IN, Value = new int[] { InvOtransferStatus.Confirmed, InvOtransferStatus.Closed } });
-            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTRANSFER_CONFIRM_BY", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = null });
-            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF10", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = "Y", OrGroup = "UDF10" });
-            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF1", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = null });
-            querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF2", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NONEMPTY, Value = null });
-
-            // A null or empty type list adds no type filter, so every transfer type qualifies.
-            if (transferTypeList != null && transferTypeList.Any())
-            {
-                querys.QueryModel.Items.Add(new ConditionItem() { Field = "OTRANSFER_TYPE_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.IN, Value = transferTypeList.ToArray() });
-            }
-
-            if (!string.IsNullOrEmpty(chargeObjectID))
-            {
-                // Ids are taken exactly as split on commas, with no trimming, so "A, B" yields "
-                // B".
-                var chargeIds = chargeObjectID.Split(',');
-                querys.QueryModel.Items.Add(new ConditionItem() { Field = "CHARGE_OBJECT_ID", Method = QueryMethod.IN, Value = chargeIds });
-            }
-
-            var otrans = repo.GetByPage<inv_otransfer>(querys).ToList();
-            LogEx.LogInfo(string.Format(C.R("WebApiService_000420"), otrans.Count));
-            // Nothing matched, so nothing is inserted or committed.
-            if (otrans.Count == 0)
-                return;
-
-            List<string> ids = otrans.Select(x => x.OTRANSFER_ID).ToList();
-            List<inv_otransfer_detail> otransfers = repo.GetByQuery<inv_otransfer_detail>(x => ids.Contains(x.OTRANSFER_ID));
-            var skuIds = otransfers.Select(x => x.SKU_ID).Distinct().RemoveNull();
-            repo.GetByQuery<SCMWMSEntity.sku>(x => skuIds.Contains(x.SKU_ID));
-            foreach (var ot in otrans)
-            {
-                bool isValid = false;
-                DateTime beginDate = DateTime.MinValue;
-                DateTime endDate = DateTime.MinValue;
-                if (DateTime.TryParse(ot.OTR_UDF1, out beginDate) && DateTime.TryParse(ot.OTR_UDF2, out endDate))
-                {
-                    // Both dates must parse and the begin date must fall on an earlier calendar
-                    // day than the end date. A same-day pair gives no billable day and is skipped.
-                    if (beginDate.Date < endDate.Date)
-                    {
-                        isValid = true;
-                    }
-                }
-
-                if (!isValid)
-                {
-                    LogEx.LogInfo(string.Format(C.R("WebApiService_000421"), ot.OTRANSFER_ID));
-                    continue;
-                }
-
-                // 以下为计库逻辑
-                var otFormItems = otransfers.FindAll(x => x.OTRANSFER_ID == ot.OTRANSFER_ID);
-                // One record per day from the day after the begin date through the end date,
-                // inclusive. A begin on day 1 and an end on day 4 gives days 2, 3 and 4, so three
-                // records for each detail line.
-                for (DateTime invDate = beginDate.AddDays(1).Date; invDate <= endDate.Date; invDate = invDate.AddDays(1))
-                {
-                    SCM.WMS7.DTO.Edit.InventoryHistoryQueryDTO model = new SCM.WMS7.DTO.Edit.InventoryHistoryQueryDTO();
-                    model.INV_DAY = invDate.ToString("yyyy-MM-dd");
-                    model.OWNER_ID = ot.CHARGE_OBJECT_ID;
-                    model.RECEIPT_DATE = ot.OTRANSFER_DATE;
-                    model.STORAGE_GEN_MODE = "DailyInv";
-                    model.IS_BILLING = "N";
-
-                    // The same DTO is refilled for each line. Mapping creates a new
-                    // inventory_history entity every time, so each insert is a separate row.
-                    foreach (var item in otFormItems)
-                    {
-                        model.SKU_OWNER_ID = CommonMethod.ConvertSkuOwner(model.OWNER_ID, unity);
-                        model.SKU_ID = item.SKU_ID;
-                        model.SKU_NAME = item.SKU_NAME;
-                        model.SKU_PROPERTY = item.SKU_PROPERTY;
-                        model.PACK_ID = item.PACK_ID;
-                        // A missing transfer quantity is recorded as 0.
-                        model.INV_QTY = item.OTRANSFER_QTY.GetValueOrDefault();
-                        model.LPN_QTY = 0;
-                        model.CASE_QTY = 0;
-
-                        var historyModel = WmsAutoMapper.Mapper.Map<SCM.WMS7.DTO.Edit.InventoryHistoryQueryDTO, SCMWMSEntity.inventory_history>(model);
-                        CommonMethod.ConvertNULL(historyModel);
-                        AutoFillModelData(historyModel);
-                        repo.Insert(historyModel);
-                    }
-                }
-                // Only transfers that produced history get this flag, inside the same commit as
-                // their inserts. Skipped transfers stay unflagged.
-                ot.OTR_UDF10 = "Y";
-                ot.UPDATED_BY = loginUser.UserID;
-                ot.UPDATED_DATE = DateTime.Now;
-            }
-            // All history rows and flag updates are written in a single commit.
-            entitys.Commit(true);
         }
     }
 }

@@ -32,6 +32,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using WmsWorkContext = Quantum.Framework.IWmsWorkContext;
+using static Quantum.FrameWorkCore.WebUI.C;
+using Quantum.FrameWorkCore.Utility;
 
 namespace SCM.WMS7.Service
 {
@@ -244,6 +246,136 @@ namespace SCM.WMS7.Service
             {
                 return execResult3rd;
             }
+        }
+
+        /// <summary>
+        /// 修改订单运输信息
+        /// </summary>
+        /// <param name="data"></param>
+        /// <param name="unity"></param>
+        /// <returns></returns>
+        public List<SyncResult> UpdateShippingOrderTransportInfo(List<ShippingOrderTransportInfo> data, IWmsWorkContext unity)
+        {
+            List<SyncResult> result = new List<SyncResult>();
+
+            UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> uow = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            CrudRepositoryBase crud = unity.Resolve<CrudRepositoryBase>();
+
+            List<string> waybillNos = data.Select(x => x.WAYBILL_NO).Distinct().RemoveNull().ToList();
+            
+            List<string> appointentOrderIds = data.Select(x => { return x.APPOINTMENT_ORDER_ID; }).Distinct().RemoveNull().ToList();
+            // All lookups are loaded once for the whole batch so the loop does no per-item
+            // queries. Both the appointment ids and the waybill numbers are matched in one query.
+            List<shipping_order> shippingOrdersInDB = crud.GetByQuery<shipping_order>(x => appointentOrderIds.Contains(x.APPOINTMENT_ORDER_ID) || waybillNos.Contains(x.WAYBILL_NO));
+
+            List<string> carrierIds = data.Select(x => { return x.CARRIER_ID; }).Distinct().RemoveNull().ToList();
+            List<carrier> carriersInDB = crud.GetByQuery<carrier>(x => carrierIds.Contains(x.CARRIER_ID));
+
+            List<string> orderIds = shippingOrdersInDB.Select(n => n.SHIPPING_ORDER_ID).ToList();
+            List<shipping_trade_partner> shippingTradePartners = crud.GetByQuery<shipping_trade_partner>(n => orderIds.Contains(n.SHIPPING_ORDER_ID));
+            List<shipping_udf> shippingUdfs = crud.GetByQuery<shipping_udf>(n => orderIds.Contains(n.SHIPPING_ORDER_ID));
+            List<shipping_transport> shippingTransports = crud.GetByQuery<shipping_transport>(n => orderIds.Contains(n.SHIPPING_ORDER_ID));
+
+            foreach (var item in data)
+            {
+                // The result id is the waybill number when one is given, otherwise the appointment
+                // order id.
+                string itemMsg = string.IsNullOrEmpty(item.WAYBILL_NO) ? item.APPOINTMENT_ORDER_ID : item.WAYBILL_NO;
+                try
+                {
+                    // The appointment order id is tried first. The waybill number is used only
+                    // when nothing matches, and a null id matches orders whose id is null.
+                    List<shipping_order> csOrders = shippingOrdersInDB.Where(n => n.APPOINTMENT_ORDER_ID == item.APPOINTMENT_ORDER_ID).ToList();
+                    if (!csOrders.Any())
+                    {
+                        csOrders = shippingOrdersInDB.Where(n => n.WAYBILL_NO == item.WAYBILL_NO).ToList();
+                    }
+
+                    if (!csOrders.Any())
+                    {
+                        throw new BusinessException("未找到出库订单");
+                    }
+
+                    foreach (var order in csOrders)
+                    {
+                        var shippingTransportPartner = shippingTradePartners.FirstOrDefault(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
+                        var shippingUdf = shippingUdfs.FirstOrDefault(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
+                        var shippingTransport = shippingTransports.FirstOrDefault(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
+                        // Orders at or past Shipped are reported as failed and left unchanged. The
+                        // outer result row for the item is still added afterwards, so one item can
+                        // get both an "N" and a "Y" row.
+                        if (order.ORDER_STATUS_SC >= DTO.Enum.OrderStatus.Shipped)
+                        {
+                            result.Add(new SyncResult() { IS_OK = "N", DATA_ID = itemMsg, ERROR_MSG = R("WebApiService_000425") ?? "", DATA = item });
+                            continue;
+                        }
+
+                        // With no carrier id, the item changes nothing on this order, not even
+                        // waybill, remark or transport fields. It is still reported as "Y".
+                        if (string.IsNullOrEmpty(item.CARRIER_ID))
+                        {
+                            continue;
+                        }
+
+                        // An unknown carrier adds an "N" row for this order but does not stop the
+                        // other matched orders.
+                        if (carriersInDB.FirstOrDefault(n => n.CARRIER_ID == item.CARRIER_ID) == null)
+                        {
+                            result.Add(new SyncResult() { IS_OK = "N", DATA_ID = itemMsg, ERROR_MSG = "[" + item.CARRIER_ID + "]" + R("WebApiService_000426"), DATA = item });
+                            continue;
+                        }
+
+                        // The partner, udf and transport rows come from FirstOrDefault. If a row
+                        // is absent, the assignment throws and the catch turns it into an "N"
+                        // result for the whole item.
+                        shippingTransportPartner.CARRIER_ID = item.CARRIER_ID;
+
+                        // Empty incoming values never clear existing data. Only non-empty fields
+                        // overwrite.
+                        if (!string.IsNullOrEmpty(item.CARRIER_NAME))
+                        {
+                            shippingTransportPartner.CARRIER_NAME = item.CARRIER_NAME;
+                        }
+
+                        if (!string.IsNullOrEmpty(item.WAYBILL_NO))
+                        {
+                            order.WAYBILL_NO = item.WAYBILL_NO;
+                        }
+
+                        if (!string.IsNullOrEmpty(item.SO_REMARK))
+                        {
+                            shippingUdf.SO_REMARK = item.SO_REMARK;
+                        }
+
+                        if (!string.IsNullOrEmpty(item.DOOR))
+                        {
+                            shippingTransport.DOOR = item.DOOR;
+                        }
+                        if (!string.IsNullOrEmpty(item.TRAILER_NUMBER))
+                        {
+                            shippingTransport.TRAILER_NUMBER = item.TRAILER_NUMBER;
+                        }
+                        if (!string.IsNullOrEmpty(item.DRIVER_NAME))
+                        {
+                            shippingTransport.DRIVER_NAME = item.DRIVER_NAME;
+                        }
+                    }
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = itemMsg, DATA = item });
+                }
+                catch (Exception ex)
+                {
+                    // Any failure, including order not found, becomes an "N" row and the loop
+                    // moves on to the next item.
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = itemMsg, ERROR_MSG = "[" + itemMsg + "]" + ex.Message, DATA = item });
+                }
+            }
+
+            // All changes for the batch are saved in this single commit after the loop, so items
+            // that returned an "N" result may still have saved edits to their other matched
+            // orders.
+            uow.Commit(true);
+
+            return result;
         }
     }
 }

@@ -49,54 +49,7 @@ namespace SCM.WMS7.Service
             return WmsAutoMapper.Mapper.Map<List<pack_detail>, List<PackDetailQueryDTO>>(list);
         }
 
-        /// <summary>
-        /// 分页获取包装头
-        /// </summary>
-        /// <param name="search"></param>
-        /// <returns></returns>
-        public List<PackQueryDTO> GetPacks(SearchParameters search)
-        {
-            var list = unity.CR(_packCrud).GetByPage(search).ToList();
 
-            return WmsAutoMapper.Mapper.Map<List<pack>, List<PackQueryDTO>>(list);
-
-        }
-
-        public List<LotTemplateDetailQueryDTO> GetLotTemplateDetail(string ownerid, string skuid, WHConfigQueryDTO wh)
-        {
-            var unity = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
-            var skuCrud = unity.CR(_skuCrud);
-            var skuOwner = CommonMethod.ConvertSkuOwner(ownerid, unity);
-            // The item may be given as a SKU id or a barcode. It is resolved to SKU ids under the
-            // converted owner before matching.
-            List<string> skuids = CommonMethod.GetSkuIDBySkuBarcode(skuOwner, skuid, unity);
-            var skulist = skuCrud.GetByQuery(q => q.OWNER_ID == skuOwner && skuids.Contains(q.SKU_ID));
-            if (skulist != null && skulist.Count > 0)
-            {
-                // Items without a lot template are skipped. Items sharing a template add its
-                // details only once.
-                var templateidList = skulist.Where(w => !string.IsNullOrEmpty(w.LOT_TEMPLATE_ID)).Select(s => s.LOT_TEMPLATE_ID).Distinct().ToList();
-                // Details come out grouped by template, then in LOT_ATTR_SEQNO order within each
-                // template.
-                var list = unity.CR(_lottemplatedetailCrud).GetByQuery(q => templateidList.Contains(q.LOT_TEMPLATE_ID)).OrderBy(o => o.LOT_TEMPLATE_ID).ThenBy(q => q.LOT_ATTR_SEQNO).ToList();
-
-                List<LotTemplateDetailQueryDTO> returnLotTemplateDetailList =
-                new List<LotTemplateDetailQueryDTO>();
-                foreach (var item in list)
-                {
-                    var dto = WmsAutoMapper.Mapper.Map<lot_template_detail, LotTemplateDetailQueryDTO>(item);
-                    dto = dto.ToConvertValue<LotTemplateDetailQueryDTO>(true, 5);
-
-                    returnLotTemplateDetailList.Add(dto);
-                }
-                return returnLotTemplateDetailList;
-            }
-            else
-            {
-                // An owner/item pair that matches no SKU gives an empty list, never null.
-                return new List<LotTemplateDetailQueryDTO>();
-            }
-        }
 
         /// <summary>
         /// 得到code的值包括FF1

@@ -392,11 +392,6 @@ namespace SCM.WMS7.Service
             return null;
         }
 
-        /// <summary>
-        /// 是否忽略按操作人所属操作区筛选，仅显示操作人所属操作区数据
-        /// </summary>
-        /// <returns></returns>
-        public bool IsIngnoreUserArea { get; set; }
 
 
         /// <summary>

@@ -54,58 +54,16 @@ namespace SCM.WMS7.Service
     /// <summary>
     ///商品信息接口实现
     /// </summary>
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
 
-        Quantum.Framework.IWmsWorkContext unity;
 
 
 
 
         #region DeleteLpn
-        public WebApiResult DeleteLpn(List<string> lpnids,WHConfigQueryDTO wh)
-        {
-            using (IWorkContextScope unity = SCM.WMS7.Service.Tools.UnityTool.GetCreateChildContainer(ref wh))
-            {
-                Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> _unitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
-                // The delete and the unit-of-work commit both run inside this one transaction, so
-                // either all listed LPNs are removed or none are.
-                var transaction = _unitOfWork.DataContext.Database.BeginTransaction();
-                try
-                {
-                    CommonMethod.ExecuteDeleteSqlCommandInId(_unitOfWork, "LPN", "LPN_ID", lpnids);
-                    _unitOfWork.Commit(true);
-                    transaction.Commit();
-                }
-                catch (Exception e)
-                {
-                    try
-                    {
-                        // A failed rollback is logged only, so the caller still gets the original
-                        // error.
-                        transaction.Rollback();
-                    }
-                    catch (Exception ex)
-                    {
-                        ex.LogError();
-                    }
-                    return new WebApiResult() { EXEC_RESULT = "N", ERROR_MSG = e.Message };
-                }
-                finally
-                {
-                    transaction.Dispose();
-                }
-                return new WebApiResult() { EXEC_RESULT = "Y" };
-            }
-        }
         #endregion
-
         #region UpdateContainer
-        public WebApiResult UpdateContainer(List<ContainerEditDTO> containerdtos)
-        {
-            // Update through the shared routine, with the flag set to false.
-            return UpdateContainerData(containerdtos, false);
-        }
         #endregion
 
         #region UpdatePack

@@ -200,23 +200,5 @@ namespace SCM.WMS7.Service
             }
         }
 
-        private void ProcessBelremexVoicePickMark(List<BelremexVoicePickCallBackDTO> data)
-        {
-            // ShippingPickDetails must already be filled on every item, or SelectMany throws.
-            var shippingPickDetails = data.SelectMany(c => c.ShippingPickDetails).ToList();
-            foreach (var shippingorderId in shippingPickDetails.Select(c => c.SHIPPING_ORDER_ID).Distinct().ToList())
-            {
-                // DetailCancelAllocate takes one order at a time, with its pick ids joined by
-                // commas.
-                var pickIds = string.Join(",", shippingPickDetails.Where(c => c.SHIPPING_ORDER_ID == shippingorderId).Select(c => c.PICK_ID));
-                var resultLists = _outboundInfoService.DetailCancelAllocate(shippingorderId, pickIds, default);
-                // Stops at the first order that reports a failure, so later orders are not
-                // attempted.
-                if (resultLists.Any(c => c.IS_OK == "N"))
-                {
-                    throw new BusinessException(string.Join(",", resultLists.Select(c => c.ERROR_MSG)));
-                }
-            }
-        }
     }
 }

@@ -410,15 +410,7 @@ namespace SCM.WMS7.Service
         }
 
         #region 转换扩展方法工厂
-        public IDTOExtensionFactory<TModel> GetExtensionFactory<TModel>()
-        {
-            return new DTOExtensionDefaultFactory<TModel>();
-        }
 
-        public IDTOExtensionFactory GetExtensionFactory()
-        {
-            return new DTOExtensionDefaultFactory();
-        }
         #endregion
 
 

@@ -396,31 +396,5 @@ namespace SCM.WMS7.Service
             }
             return checkedShippingOrderDetails;
         }
-        /// <summary>
-        /// 检查拣货单状态
-        /// </summary>
-        /// <param name="shippingOrderId"></param>
-        public void UpdateWave(string shippingOrderId)
-        {
-            // The refresh runs in a separate task with its own context for the current warehouse.
-            // It is therefore outside the caller's transaction, and the caller does not wait for
-            // it.
-            var task = new TaskContext();
-            var wh = CommonMethod.GetWh(unity);
-            new ScopedTask(() =>
-            {
-                try
-                {
-                    task.ApplyCurrentContext(wh);
-                    var newdbContext = task.Resolve<UnitOfWork<scmwmsContext>>();
-                    var waveService = new Outbound.WaveStockupService(newdbContext, task);
-                    waveService.UpdateWaveStatusByShippingOrderId(shippingOrderId);
-                }
-                catch (Exception ex)
-                {
-                }
-            }).Start();
-
-        }
     }
 }

@@ -384,14 +384,5 @@ namespace SCM.WMS7.Service
             return result;
         }
 
-        public void SetSearhWhere(string where)
-        {
-            // A filter string that holds only an empty group is stored as no filter.
-            if(where == " ()")
-            {
-                where = "";
-            }
-            this.where = where;
-        }
     }
 }

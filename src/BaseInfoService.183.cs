@@ -63,14 +63,11 @@ using AliOssSdk.Server.Request;
 
 namespace SCM.WMS7.Service
 {
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
 
-        UnitOfWork<scmwmsContext> _unitofWork;
 
-        IWmsWorkContext unity;
 
-        QueryModel Query;
 
         #region 配送清单签收数量回传WMS
 

@@ -58,7 +58,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private UnitOfWork<scmwmsContext> _unitofWork;
         /// <summary>
         /// Each line is confirmed on its own through PutawayConfirmNew, so a failed line does not
         /// stop or undo the lines after it. The caller gets one combined result: "Y" only when

@@ -41,8 +41,6 @@ namespace SCM.WMS7.Service
         {
             return GetPalletizedDetailGeneral(queryparameters, wh, true, null);
         }
-        private IWmsWorkContext unity;
-        private QueryModel Query;
 
         /// <summary>
         /// Records rejected quantities for one QC order and returns a WebApiResult as JSON. Every

@@ -29,7 +29,7 @@ using SCM.WMS7.Service.Common;
 namespace SCM.WMS7.Service
 {
     //公用接口
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
 
         public List<StrongStatusBarParaDTO> GetStatusBarConvert(string statusType, string valString, WHConfigQueryDTO whConfigDto)

@@ -55,10 +55,8 @@ namespace SCM.WMS7.Service
     /// Bulk import entry points and lookup passthroughs. Every import method returns only the
     /// failed rows, each as a two-item list of the row and its error text.
     /// </summary>
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        IWmsWorkContext unity;
-        QueryModel Query;
 
         public List<object> ThreadImport(string id, string operation, List<object> objectList)
         {

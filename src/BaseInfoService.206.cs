@@ -208,8 +208,6 @@ namespace SCM.WMS7.Service
                 SUM_CASE_QTY = queryable.Select(n => n.CASE_ID).Distinct().Count()
             };
         }
-        private UserLisenseOption userLisenseOption;
-        private IWmsWorkContext unity;
 
         /// <summary>
         /// 按LPN移动到指定LPN(目的lpn_id为空的时候，默认使用来源lpn_id,扫描一箱，就按一箱方式移动过去)，增加用户数据权限

@@ -33,11 +33,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service
 {
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private InvInfoService _invInfoService = null;
-        private QueryModel Query;
-        private LotAttributeApiDTO _lotAttribute = null;
 
         /// <summary>
         /// 波次WCS后工单生成移动单

@@ -48,7 +48,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IService.IBaseInfoService, IService.IInternalBaseInfoService
     {
-        private QueryModel Query;
         #region 分配补货单
 
         /// <summary>
@@ -325,30 +324,7 @@ namespace SCM.WMS7.Service
             }
         }
         #endregion
-
-      
-
         #region 分配补货单END
-        /// <summary>
-        /// 执行补货
-        /// </summary>
-        /// <param name="replenishmentid"></param>
-        /// <param name="toloc"></param>
-        /// <param name="tolpnid"></param>
-        /// <param name="tocaseid"></param>
-        /// <param name="repqty"></param>
-        /// <param name="uomid"></param>
-        /// <param name="wh"></param>
-        /// <param name="isSplit"></param>
-        /// <param name="IsAvaInv">是否需要在补货单生成后锁定目标对象</param>
-        /// <returns></returns>
-        /// <exception cref="BusinessException"></exception>
-        public string ExecuteReplenishment(string replenishmentid, string toloc, string tolpnid, string tocaseid, decimal repqty, string uomid, WHConfigQueryDTO wh, string isSplit="Y",string IsAvaInv = null)
-        {
-            // This only forwards to ExecuteReplenishmentNew with the same arguments. By default
-            // the task may be split (isSplit "Y").
-            return ExecuteReplenishmentNew(replenishmentid, toloc, tolpnid, tocaseid, repqty, uomid, wh, isSplit, IsAvaInv);
-        }
         #endregion
 
         private static List<replenishment> CheckReplenishment(List<replenishment> replenishmentmode, CrudRepository<replenishment> _replenishmentCrud, List<string> owerids, List<string> skuids, List<string> fromlocs, List<string> fromlpnids)

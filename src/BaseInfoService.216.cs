@@ -236,67 +236,7 @@ namespace SCM.WMS7.Service
         }
 
 
-        /// <summary>
-        /// 拆分容器转移拆单
-        /// </summary>
-        /// <param name="detail"></param>
-        /// <returns></returns>
-        private List<inv_otransfer_detail> SplitContainerTransferDetail(inv_otransfer_detail detail)
-        {
-            List<inv_otransfer_detail> list = new List<inv_otransfer_detail>();
-            // The template is a copy of the source line with one unit, nothing allocated or
-            // confirmed, and status New. Each clone is mapped from it separately, so the returned
-            // lines are distinct objects.
-            var cloneT = WmsAutoMapper.Mapper.Map(detail, new inv_otransfer_detail());
-            cloneT.ORIGINAL_QTY = 1;
-            cloneT.OTRANSFER_QTY = 1;
-            cloneT.TO_OTRANSFER_QTY = 1;
-            cloneT.OTRANSFER_ALLOCATED_QTY = 0;
-            cloneT.OTRANSFER_CONFIRM_QTY = 0;
-            cloneT.OTRANSFER_STATUS_SC = InvOtransferStatus.New;
-            int difference = 0;
-            if (detail.OTRANSFER_STATUS_SC == InvOtransferStatus.New)
-            {
-                // A New line keeps one unit itself, so it needs quantity minus 1 clones. For
-                // example, quantity 5 gives 4 clones.
-                difference = Convert.ToInt32(detail.OTRANSFER_QTY.GetValueOrDefault() - 1);
-            }
-            else
-            {
-                // An allocated line keeps its allocated units, so it needs quantity minus
-                // allocated clones. For example, quantity 5 with 3 allocated gives 2 clones. A
-                // difference of zero or less produces no clones.
-                difference = Convert.ToInt32(detail.OTRANSFER_QTY.GetValueOrDefault() - detail.OTRANSFER_ALLOCATED_QTY.GetValueOrDefault());
-            }
-            for (int i = 0; i < difference; i++)
-            {
-                var clone = WmsAutoMapper.Mapper.Map(cloneT, new inv_otransfer_detail());
-                list.Add(clone);
-            }
-            return list;
-        }
 
-        /// <summary>
-        /// 容器方式分配参数校验
-        /// </summary>
-        /// <param name="otransferId">转移单号</param>
-        /// <param name="skuId">货品代码</param>
-        /// <param name="pickQty">当前拣货数量</param>
-        /// <param name="rfIds">RFID条码</param>
-        private void CheckContainerTransferDetailParam(string otransferId, string skuId, decimal? pickQty, List<string> rfIds)
-        {
-            if (string.IsNullOrWhiteSpace(otransferId)) throw new BusinessException(C.R("货权转移单号不能为空！"));
-            if (string.IsNullOrWhiteSpace(skuId)) throw new BusinessException(C.R("货品代码不能为空！"));
-            // A missing or non-positive pick quantity is accepted only when RFID tags are
-            // supplied. Either a positive quantity or at least one tag is required.
-            if (pickQty.GetValueOrDefault() <= 0)
-            {
-                if (rfIds == null || !rfIds.Any())
-                {
-                    throw new BusinessException(C.R("拣货数量必须大于0或者RFID条码不能为空！"));
-                }
-            }
-        }
         /// <summary>
         /// 计费单流水生成-应收
         /// </summary>

@@ -212,44 +212,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// Routes voice-picking results by Status to the Done, Deficit, Mark or Abolish handler.
-        /// Any other status raises a BusinessException that carries the code.
-        /// </summary>
-        private List<string> DoPick(List<PickByVoiceDTO> data, string code)
-        {
-            var status = data.GroupBy(p => p.Status);
-            try
-            {
-                foreach (var item in status)
-                {
-                    var key = item.Key;
-                    var fData = item.ToList();
-                    if (key == "Done")
-                    {
-                        return DoPickDone(fData, code);
-                    }
-                    else if (key == "Deficit")
-                    {
-                        DoPickDeficit(fData, code);
-                    }
-                    else if (key == "Mark")
-                    {
-                        DoPickMark(fData, code);
-                    }
-                    else if (key == "Abolish")
-                    {
-                        DoPickAbolish(fData, code);
-                    }
-                    else throw new BusinessException(string.Format(C.R("WebApiService_000339"), code));
-                }
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
-            return null;
-        }
 
     }
 }

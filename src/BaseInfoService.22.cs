@@ -572,5 +572,171 @@ namespace SCM.WMS7.Service
             }
         }
         #endregion
+
+        /// <summary>
+        /// 导入包装明细
+        /// </summary>
+        /// <param name="list">导入信息</param>
+        /// <param name="isBatch">是否批量提交</param>
+        /// <param name="unity2">IOC对象</param>
+        /// <returns>导入结果</returns>
+        private List<SyncResult> ImportPackDetail(List<PackDetailFlattenEditDTO> list,bool isBatch=false, IWmsWorkContext unity2 = null)
+        {
+            var unity = unity2 == null ? SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer() : unity2;
+            var user = UserContext.GetLoginUser();//当前登录用户
+
+            List<SyncResult> result = new List<SyncResult>();
+
+            AutoFlattenMapper<PackDetailEdit1DTO, PackDetailFlattenEditDTO> mapper = new AutoFlattenMapper<PackDetailEdit1DTO, PackDetailFlattenEditDTO>();
+            CrudRepositoryBase crudrepository = unity.Resolve<CrudRepositoryBase>();
+            UnitOfWork<scmwmsContext> unitofwork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var _packservice = new PackService(unity.Resolve<BaseDataServiceEx>(), crudrepository, unitofwork,unity, unity.Resolve<UdfMethod>());
+            var packService = unity.Resolve<ISkuPackService>();
+
+            bool isOK = false;//是否有数据写入成功
+            // Rows are grouped by PACK_ID and only the first row of each id is kept. Later
+            // duplicates in the import are dropped without a message.
+            var packDetailDic = list.GroupBy(n => n.PACK_ID).ToDictionary(n => n.Key, n => n.First());
+            var allpackids = packDetailDic.Keys.ToList();
+            // The page size is set to the number of ids, so a single query returns every matching
+            // pack.
+            var packList = _packservice.GetPackQueryDTOByParam(CommonMethod.BuildSearchParameters(all: allpackids.Count, conditions: new ConditionItem() { Field = "PACK_ID", Method = QueryMethod.IN, Value = allpackids }));
+
+            var packids = packList.Select(n => n.PACK_ID).ToList();
+            //验证主数据是否存在，输出已经存在的 PACK_ID清单
+            packService.Register2(packids);
+
+            //分批更新
+            List<pack_detail> batchList = new List<pack_detail>();
+            List<PackDetailFlattenEditDTO> passList = new List<PackDetailFlattenEditDTO>();
+            // This loops over packs found in the database, not over the input. Input ids with no
+            // pack are reported after the loop.
+            foreach (var detail in packList)
+            {
+                //更新操作
+                var updatePack = packService.Get(detail.PACK_ID);
+                updatePack.UPDATED_DATE = DateTime.Now;
+                updatePack.UPDATED_BY = user.UserID;
+                var pack = packDetailDic[detail.PACK_ID];
+                var edits = new List<PackDetailEdit1DTO>();
+                // Each flattened row carries up to 10 packaging levels as suffixed columns. A
+                // level becomes an edit only when the mapper finds data under that suffix.
+                for (int i = 1; i <= 10; i++)
+                {
+                    mapper.Suffix = i.ToString();
+                    var edit = mapper.Map(pack); //根据后缀 序号 获取带数据的层级
+                    if (edit != null)
+                    {
+                        //添加PackID
+                        edit.PACK_ID = pack.PACK_ID;
+                        // PACK_LEVEL is the suffix text "1" to "10". It is later used to find the
+                        // existing detail row.
+                        edit.PACK_LEVEL = mapper.Suffix;
+                        //计算体积 VOLUME
+                        edit.VOLUME = (edit.LENGTH.GetValueOrDefault() == 0 || edit.WIDTH.GetValueOrDefault() == 0 || edit.HEIGHT.GetValueOrDefault() == 0) ? 0m : edit.LENGTH * edit.WIDTH * edit.HEIGHT;
+
+                        edits.Add(edit);
+                    }
+                }
+
+                // A pack with no levels filled is not written and gets no result row.
+                if (edits.Count > 0)
+                {
+                    //初始化包装
+                    packService.Init(pack.PACK_ID);
+                    try
+                    {
+                        foreach (var packDetail in edits)
+                        {
+                            var model = packService.GetPackDetail(packDetail.PACK_LEVEL);
+                            if (model == null)
+                            {
+                                // Only existing levels are updated. A missing level fails the
+                                // whole pack, and the exception is turned into an "N" result
+                                // below.
+                                throw new BusinessException(string.Format(C.R("包装明细层级[{0}]不存在"), packDetail.PACK_LEVEL));
+                            }
+
+                            //属性复制
+                            SCM.WMS7.DTO.AutoMapper.NonMap(model, packDetail, false, true);
+                            AutoFillModelData(model);
+                            crudrepository.Update(model);
+                        }
+
+                        // In batch mode changes stay pending until one commit after the loop. In
+                        // normal mode each pack is committed on its own.
+                        if (isBatch)
+                        {
+                            //等数据全部Update后，批量导入
+                            passList.Add(pack);
+                        }
+                        else
+                        {
+                            //写入时验证 主数据是否存在
+                            unitofwork.Commit(true);
+                            isOK = true;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        result.Add(new SyncResult
+                        {
+                            IS_OK = "N",
+                            DATA = pack,
+                            ERROR_MSG = ex.Message
+                        });
+                    }
+                }
+            }
+
+            if (passList.Count > 0)
+            {
+                try
+                {
+                    // batchList never gets items here, so this insert never runs, and the commit
+                    // below saves the updates queued during the loop.
+                    if (batchList.Count > 0)
+                    {
+                        crudrepository.BatchInsert<pack_detail>(batchList.ToArray());
+                    }
+                    unitofwork.Commit(true);
+                    isOK = true;
+                }
+                catch (Exception ex)
+                {
+                    // A batch commit is all-or-nothing, so one failure marks every pack in this
+                    // batch as failed with the same message.
+                    foreach (var pass in passList)
+                    {
+                        result.Add(new SyncResult
+                        {
+                            IS_OK = "N",
+                            DATA = pass,
+                            ERROR_MSG = ex.Message
+                        });
+                    }
+                }
+            }
+
+            // Ids from the import that matched no pack get the same not-found error each.
+            if (packList.Count < allpackids.Count)
+            {
+                var notInlist = packDetailDic.Keys.Except(packids).ToList();
+                var errorMsg = C.R("BaseInfoService_000055");
+                foreach (var key in notInlist)
+                {
+                    result.Add(new SyncResult
+                    {
+                        IS_OK = "N",
+                        DATA = packDetailDic[key],
+                        ERROR_MSG = errorMsg
+                    });
+                }
+            }
+            // The pack_detail cache is cleared only if at least one commit succeeded.
+            if (isOK)
+                SCM.WMS7.Service.Common.CacheMethod.ClearCache<pack_detail>();
+            return result;
+        }
     }
 }

@@ -36,8 +36,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        IWmsWorkContext unity;
-        UDFSettingDTO udf;
 
 
 

@@ -378,10 +378,5 @@ namespace SCM.WMS7.Service
             return results;
         }
 
-        public List<ShippingContainerDetailQueryDTO> GetShippingContainerDetails(string shippingContainerId, string skuId)
-        {
-            var serv = new ShippingContainerService(unity);
-            return serv.GetDetailsBySku(shippingContainerId, skuId);
-        }
     }
 }

@@ -225,49 +225,6 @@ namespace SCM.WMS7.Service
         }
 
 
-        /// <summary>
-        /// Runs one action in its own transaction and always adds exactly one result for
-        /// manufacturePlanId. Errors are recorded, never thrown.
-        /// </summary>
-        void ExcuteTrans(List<SyncResult> res, Action action, string manufacturePlanId)
-        {
-            using (var tran = _unitofWork.DataContext.Database.BeginTransaction())
-            {
-                try
-                {
-                    action.Invoke();
-                    tran.Commit();
-                    res.Add(new SyncResult()
-                    {
-                        IS_OK = "Y",
-                        DATA_ID = manufacturePlanId
-                    });
-                }
-                catch (BusinessException businessException)
-                {
-                    _unitofWork.Reset();
-                    tran.Rollback();
-                    res.Add(new SyncResult()
-                    {
-                        IS_OK = "N",
-                        DATA_ID = manufacturePlanId,
-                        ERROR_MSG = businessException.Message,
-                        ERROR_MSG_CODE = businessException.MesssageCode
-                    });
-                }
-                catch (Exception e)
-                {
-                    _unitofWork.Reset();
-                    tran.Rollback();
-                    res.Add(new SyncResult()
-                    {
-                        IS_OK = "N",
-                        DATA_ID = manufacturePlanId,
-                        ERROR_MSG = e.Message,
-                    });
-                }
-            }
-        }
 
         /// <summary>
         /// Each plan is confirmed in its own transaction, with one Y or N result per id.

@@ -42,14 +42,9 @@ using System.Linq;
 
 namespace SCM.WMS7.Service
 {
-    public class BaseInfoService : BaseService, IBaseInfoService, SCM.WMS7.Service.IService.IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, SCM.WMS7.Service.IService.IInternalBaseInfoService
     {
-        private UnitOfWork<scmwmsContext> _unitofWork;
-        private OutboundInfoService _outboundInfoService;
         #region 获取RF盘点明细
-
-        private Quantum.Framework.IWmsWorkContext unity ;
-        private Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel Query;
         /// <summary>
         /// 获取RF盘点明细
         /// </summary>

@@ -394,33 +394,6 @@ namespace SCM.WMS7.Service
             return result;
         }
 
-        /// <summary>
-        /// 整箱复核
-        /// </summary>
-        /// <returns></returns>
-        public void ShippingContainerWholeReview(string customerId, string shippingContainerId, ShippingContainerReviewSkuDTO reviewSku)
-        {
-            var containerBLL = new ShippingContainerService(unity);
-            // SetData binds the service to the container and customer before the whole-case
-            // review.
-            containerBLL.SetData(shippingContainerId, customerId);
-            containerBLL.WholeReivew(reviewSku);
-        }
 
-        /// <summary>
-        /// 混合复核
-        /// </summary>
-        /// <param name="customerId">货主ID</param>
-        /// <param name="shippingContainerId">容器ID</param>
-        /// <param name="reviewSkus">SKU复核数量</param>
-        /// <param name="flag">换页标识</param>
-        public void ShippingContainerMixReview(string customerId, string shippingContainerId, List<ShippingContainerReviewSkuDTO> reviewSkus, string flag = null)
-        {
-            var containerBLL = new ShippingContainerService(unity);
-            containerBLL.SetData(shippingContainerId, customerId);
-            // The page flag must be set before MixRevew runs.
-            containerBLL.AppointFlag(flag);
-            containerBLL.MixRevew(reviewSkus);
-        }
     }
 }

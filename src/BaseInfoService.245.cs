@@ -233,24 +233,6 @@ namespace SCM.WMS7.Service
             return work.GetUomName(packs);
         }
 
-        public void SetPackInfo<T>(T l, pack_detail pack, IWmsWorkContext unity)
-        {
-            Dictionary<string, PropertyInfo> propertyInfos = new Dictionary<string, PropertyInfo>();
-
-            Type type = typeof(T);
-            var uomIdPro = type.GetProperty("UOM_ID");
-            var eaUomIdPro = type.GetProperty("EA_UOM_ID");
-            var packQty = type.GetProperty("PACK_QTY");
-            if (uomIdPro != null)
-            {
-                uomIdPro.SetValue(l, pack.UOM_ID);
-            }
-            if (packQty != null)
-            {
-                packQty.SetValue(l, pack.PACK_QTY);
-            }
-
-        }
 
         public void SetPackQty<T>(List<T> list, decimal packQty, List<string> eaQtyPropertyNames, IWmsWorkContext unity)
         {

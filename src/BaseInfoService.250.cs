@@ -27,46 +27,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        /// <summary>
-        /// 先分储位,在拣货数量降序
-        /// </summary>
-        public List<ShippingStockupDetailSkuDTO> SortStockupDetailsByPick(List<ShippingStockupDetailSkuDTO> data)
-        {
-            if (data.Count > 0)
-            {
-                List<ShippingStockupDetailSkuDTO> resList = new List<ShippingStockupDetailSkuDTO>();
-                //先按储位分,在按拣货量数降序
-                var pickNones = data.Where(s => s.PICKED_QTY.GetValueOrDefault() == 0);
-                // Lines fall into three bands in order: nothing picked, partly picked, then fully
-                // picked. A line with PICKED_QTY above zero and a missing STOCKUP_QTY lands in the
-                // fully picked band.
-                if (pickNones != null && pickNones.Count() > 0)
-                {
-                    // Lines sort by pack count, largest first, then by location. When both
-                    // quantities are integers the division drops the remainder, so 25 with a pack
-                    // of 10 counts as 2 packs. A PACK_QTY of zero then throws.
-                    pickNones = pickNones.OrderByDescending(n => n.STOCKUP_QTY.GetValueOrDefault() / n.PACK_QTY).ThenBy(n => n.LOC).ToList();
-                    resList.AddRange(pickNones);
-                }
-
-                var pickParts = data.Where(n => n.PICKED_QTY.GetValueOrDefault() > 0 && n.PICKED_QTY.GetValueOrDefault() < n.STOCKUP_QTY.GetValueOrDefault()).ToList();
-                if (pickParts != null && pickParts.Count() > 0)
-                {
-                    pickParts = pickParts.OrderByDescending(n => n.STOCKUP_QTY.GetValueOrDefault() / n.PACK_QTY).ThenBy(n => n.LOC).ToList();
-                    resList.AddRange(pickParts);
-                }
-
-                var pickAlls = data.Where(n => n.PICKED_QTY.GetValueOrDefault() > 0 && n.PICKED_QTY.GetValueOrDefault() >= n.STOCKUP_QTY.GetValueOrDefault()).ToList();
-                if (pickAlls != null && pickAlls.Count() > 0)
-                {
-                    pickAlls = pickAlls.OrderByDescending(n => n.STOCKUP_QTY.GetValueOrDefault() / n.PACK_QTY).ThenBy(n => n.LOC).ToList();
-                    resList.AddRange(pickAlls);
-                }
-                // An empty list returns the input unchanged.
-                return resList.ToList();
-            }
-            return data;
-        }
 
         /// <summary>
         /// 按拣货规则汇总,详情是根据拣货规则设置分拣字段	

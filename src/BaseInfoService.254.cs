@@ -28,29 +28,6 @@ namespace SCM.WMS7.Service
 	{
         #region 系统类型
 
-        public List<SysCodeDetailQueryDTO> GetSysCoceList(string systemcodetype, WHConfigQueryDTO wh)
-        {
-            IWmsWorkContext unity = UnityTool.GetUnityContainer(ref wh);
-            List<sys_code_detail> result = unity.CR(_sysCodeDetailCrud).GetByQuery(q => q.SYS_CODE_TYPE == systemcodetype && q.IS_ACTIVE == "Y").ToList();
-            List<SysCodeDetailQueryDTO> list = new List<SysCodeDetailQueryDTO>();
-            foreach (var s in result)
-            {
-                SysCodeDetailQueryDTO d = WmsAutoMapper.Mapper.Map<sys_code_detail, SysCodeDetailQueryDTO>(s);
-                ////继承中的类型转换
-                d = d.ToConvertValue<SysCodeDetailQueryDTO>(true, 5);
-                // The stored description is replaced only when R() returns something other than
-                // the key itself. Otherwise the description from the table stays.
-                if (!string.IsNullOrEmpty(s.RESOURCE_KEY)
-                && s.RESOURCE_KEY != s.RESOURCE_KEY.R())
-                {
-                    d.SYS_CODE_DESCR_CH = s.RESOURCE_KEY.R();
-                }
-                list.Add(d);
-            }
-
-            return list.OrderBy(o => o.SEQ_NO).ToList();
-        }
-
         /// <summary>
         /// 动态查询系统字段
         /// </summary>
@@ -132,11 +109,6 @@ namespace SCM.WMS7.Service
             return result.OrderBy(o => o.PACK_LEVEL).ToList();
         }
 
-        public List<PackDetailQueryDTO> GetPackDetails(SearchParameters search)
-        {
-            List<pack_detail> result = unity.CR(_packDetailCrud).GetByPage(search).ToList();
-            return WmsAutoMapper.Mapper.Map<List<pack_detail>, List<PackDetailQueryDTO>>(result);
-        }
         #endregion
 
         #region 包装

@@ -90,48 +90,6 @@ namespace SCM.WMS7.Service
         }
 
 
-        /// <summary>
-        /// 批量更新Lpn
-        /// </summary>
-        /// <param name="lpndtos"></param>
-        /// <param name="wh"></param>
-        /// <returns></returns>
-        public WebApiResult UpdateLpn(List<LpnEditDTO> lpndtos, WHConfigQueryDTO wh)
-        {
-            // The child container and everything resolved from it are disposed when the method
-            // returns.
-            using(var unity = UnityTool.GetCreateChildContainer(ref wh))
-            {
-                var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
-                var crud = unity.Resolve<CrudRepositoryBase>();
-                // Automatic change detection is off, so field changes on the loaded entities are
-                // saved only because crud.Update marks each one as modified.
-                uow.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
-                try
-                {
-                    var lpnids = lpndtos.Select(s => s.LPN_ID).Distinct();
-
-                    // Ids not found here are skipped without error, so unknown LPNs are ignored
-                    // and the result is still "Y".
-                    var models = crud.GetByQuery<lpn>(q => lpnids.Contains(q.LPN_ID));
-                    foreach (var item in lpndtos)
-                    {
-                        var model = models.FirstOrDefault(f => f.LPN_ID == item.LPN_ID);
-                        if (null != model)
-                        {
-                            model = CommonMethod.MapData<LpnEditDTO, lpn>(item, model, null, "", false, false, true, false);
-                            crud.Update(model);
-                        }
-                    }
-                    uow.Commit();
-                }
-                catch (Exception ex)
-                {
-                    return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = ex.Message };
-                }
-                return new WebApiResult { EXEC_RESULT = "Y" };
-            }
-        }
 
         /// <summary>
         /// 根据LpnType生成Lpn

@@ -227,60 +227,6 @@ namespace SCM.WMS7.Service
                 throw new BusinessException(C.R("WebApiService_000033") + ex.Message);
             }
         }
-        public List<string> UpdateTableField(string tableName, List<UpdateUdfDTO> dtoList)
-        {
-            List<string> orderList = new List<string>();
-            // The parse ignores case, but a name outside EnumTableName throws before any update
-            // runs.
-            EnumTableName table = (EnumTableName)Enum.Parse(typeof(EnumTableName), tableName, true);
-            // Enum values without a case here fall through and return an empty list.
-            switch (table)
-            {
-                case EnumTableName.receipt:
-                    List<string> orders = UpdateReceipt(dtoList);
-                    orderList.AddRange(orders);
-                    break;
-                case EnumTableName.shipping_order:
-                    List<string> orders1 = UpdateShippingOrder(dtoList);
-                    orderList.AddRange(orders1);
-                    break;
-                case EnumTableName.inv_move:
-                    List<string> orders2 = UpdateInvMove(dtoList);
-                    orderList.AddRange(orders2);
-                    break;
-                case EnumTableName.inv_adj:
-                    List<string> orders3 = UpdateInvAdj(dtoList);
-                    orderList.AddRange(orders3);
-                    break;
-                case EnumTableName.shipping_carton:
-                    // Only shipping_carton passes true, which is the one difference from the other
-                    // shipping-related path.
-                    List<string> orders4 = UpdateShippingUdf(dtoList, true);
-                    orderList.AddRange(orders4);
-                    break;
-                case EnumTableName.receipt_detail:
-                    List<string> orders5 = UpdateReceiptDetailUdf(dtoList);
-                    orderList.AddRange(orders5);
-                    break;
-                case EnumTableName.vas_order:
-                    List<string> orders6 = UpdateVasOrderUdf(dtoList);
-                    orderList.AddRange(orders6);
-                    break;
-                case EnumTableName.assembly_order:
-                    List<string> orders8 = UpdateAssemblyOrderUdf(dtoList);
-                    orderList.AddRange(orders8);
-                    break;
-                case EnumTableName.disassembly_bom_detail_sku:
-                    List<string> orders9 = UpdateDisassemblyBomDetailSkuUdf(dtoList);
-                    orderList.AddRange(orders9);
-                    break;
-                case EnumTableName.qc_detail:
-                    List<string> orders10 = UpdateQCDetailUdf(dtoList);
-                    orderList.AddRange(orders10);
-                    break;
-            }
-            return orderList;
-        }
         #region OMS中文件更新wms的单据自定义字段
         /// <summary>
         /// Returns only the ADJ_IDs that were found and updated. Ids with no matching inv_adj are

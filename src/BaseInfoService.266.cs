@@ -40,15 +40,11 @@ namespace SCM.WMS7.Service
     /// Inbound receiving by item and lookup of payable and receivable billing statements with their
     /// detail lines.
     /// </summary>
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        UnitOfWork<scmwmsContext> _unitofWork;
 
-        InboundInfoService _inboundInfoService;
 
-        IWmsWorkContext unity;
 
-        QueryModel Query;
 
         /// <summary>
         /// Books one item case by case. Each case in the comma-separated tocaseid is received
@@ -142,111 +138,8 @@ namespace SCM.WMS7.Service
             return result;
         }
 
-        public ReceivingResult ReceivingBySKUWithoutUom(string asnid, string skuid, LotAttributeDTO skulot, string tolpnid, string tocaseid, string tolocid, decimal qty, ReceivingSkuDTO receivingInfo, WHConfigQueryDTO wh, ref string errmsg,
-            string externalid = "", List<string> userids = null, List<ReceiptDetailDeclineDTO> declines = null, DistributeOnlyFilterDetailManager filter = null, bool setException = false, ReceiptDetailUdfApiDTO detailudf = null, ReceivingFilterDetailManager receivingFilterDetail = null, LpnEditDTO lpnDto = null, bool isOnKeyReceiving = false, bool IsReturnSkuReceivingInfo = false, List<decimal> Lineids = null, bool isPalletized = true, IWmsWorkContext unity = null, UDFSettingDTO udfSettingDto = null)
-        {
-
-
-            ReceivingResult result = new ReceivingResult();
-            result.ReceiptID = asnid;
-            string message = string.Empty;
-            // Captured before qty goes by ref into ReceivingForRF. Performance records this
-            // requested amount, while the result reports qty as the call leaves it.
-            decimal totalReceivedQty = qty;
-
-            unity = unity ?? UnityTool.GetUnityContainer(ref wh);
-            if (string.IsNullOrEmpty(asnid) && !string.IsNullOrEmpty(externalid))
-            {
-                asnid = _inboundInfoService.GetIdByExtID(unity, externalid).FirstOrDefault();
-            }
-            List<DTOQueryUserInfo> users = new List<DTOQueryUserInfo>();
-            if (!this.JudgeUserIDS(userids, ref users))
-            {
-                errmsg = $"{C.R("WebApiService_000042")}{userids.JsonSerializer()}";
-                return result;
-            }
-            var crud = unity.Resolve<CrudRepository<receipt>>();
-            var detailcrud = unity.Resolve<CrudRepository<receipt_detail>>();
-            List<receipt_detail> details = new List<receipt_detail>();
-            if (isOnKeyReceiving)
-            {
-                details = detailcrud.GetByQuery(q => q.RECEIPT_ID == asnid && q.RECEIPT_STATUS_SC < ReceiptStatus.Received).ToList();
-            }
-
-            message = _inboundInfoService.ReceivingForRF(asnid, skuid, null, null, skulot, tolpnid, tocaseid, tolocid, ref qty, unity, wh, false, receivingInfo, declines, filter, setException, detailudf, receivingFilterDetail, lpnDto, isOnKeyReceiving, Lineids, isPalletized, _unitofWork, "N", udfSettingDto);
-
-            // On failure nothing else is read or recorded, and the result carries only ReceiptID.
-            if (!string.IsNullOrEmpty(message))
-            {
-                errmsg = message;
-                return result;
-            }
-
-            var receiptmodel = crud.GetByID(asnid);
-            result.Status = receiptmodel.RECEIPT_STATUS_SC.ToString();
-            var service = unity.Resolve<IBaseInfoService>();
-            var status = CommonMethod.GetSysCodeDictonary("ReceiptStatus", unity);
-            result.ChnStatus = status != null ? status[receiptmodel.RECEIPT_STATUS_SC.ToString()] : receiptmodel.RECEIPT_STATUS_SC.ToString();
-            result.TotalReceivedQty = qty;
-            var _details = detailcrud.GetByQuery(q => q.RECEIPT_ID == asnid);
-            if (_details.Any())
-            {
-                result.DetailStatus = _details.ToDictionary(k => k.LINE_ID, v => v.RECEIPT_STATUS_SC);
-            }
-
-
-            // Performance is recorded only when user ids were given and validated.
-            if (users.Count > 0)
-            {
-                try
-                {
-                    // One-key receiving records one performance entry per line that was still open
-                    // before receiving, each counted at its expected quantity, with a missing
-                    // expected quantity counted as 0.
-                    if (isOnKeyReceiving)
-                    {
-                        foreach (var detail in details)
-                        {
-                            string upc = CommonMethod.GetSkuIDBySkuBarcode("IN", asnid, receiptmodel.OWNER_ID, detail.SKU_ID, unity);
-                            InsertUserPerformance(users, asnid, receiptmodel.EXTERNAL_RECEIPT_ID, receiptmodel.OWNER_ID, upc, "20", "IN", "RF", detail.EXPECTED_QTY ?? 0, unity);
-                        }
-                    }
-                    else
-                    {
-                        string upc = CommonMethod.GetSkuIDBySkuBarcode("IN", asnid, receiptmodel.OWNER_ID, skuid, unity);
-                        InsertUserPerformance(users, asnid, receiptmodel.EXTERNAL_RECEIPT_ID, receiptmodel.OWNER_ID, upc, "20", "IN", "RF", totalReceivedQty, unity);
-                    }
-
-                }
-                catch (Exception ex)
-                {
-                    LogEx.LogInfo($"{C.R("WebApiService_000043")}{ex.Message}");
-                }
-            }
-
-            //自动生成lpn库存
             #region 组装收货返回参数
-            if (receivingInfo.AutoGenLpn)
-            {
-
-                // The receipt being fully Received settles the question. Otherwise the item counts
-                // as received when none of its lines remains below Received, which also holds when
-                // the receipt has no line for this item.
-                if (IsReturnSkuReceivingInfo && !string.IsNullOrEmpty(skuid))
-                {
-                    bool isReceived = receiptmodel.RECEIPT_STATUS_SC == ReceiptStatus.Received ? true : false;
-                    if (!isReceived)
-                        isReceived = (!unity.Resolve<CrudRepository<receipt_detail>>().GetByQuery(n => n.RECEIPT_ID == receiptmodel.RECEIPT_ID && n.SKU_ID == skuid && n.RECEIPT_STATUS_SC != ReceiptStatus.Received).Any());
-                    receivingInfo.IsReceived = isReceived;
-                }
-                result.ReceivingInfo = receivingInfo;
-            }
             #endregion
-
-            return result;
-
-
-        }
 
 
 

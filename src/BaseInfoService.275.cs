@@ -395,5 +395,16 @@ namespace SCM.WMS7.Service
             // A queryType other than 0, 1 or 2 returns an empty list.
             return list;
         }
+
+        /// <summary>
+        /// 设置商品货主id
+        /// </summary>
+        private string BuildSkuOwnerId(string ownerId, Dictionary<string, string> dicSkuOwner)
+        {
+            // An owner with no entry in the map is returned unchanged; a null owner id makes
+            // ContainsKey throw.
+            if (dicSkuOwner.ContainsKey(ownerId)) ownerId = dicSkuOwner[ownerId];
+            return ownerId;
+        }
     }
 }

@@ -232,25 +232,7 @@ namespace SCM.WMS7.Service
             return moveDetailQueryDtoList;
         }
         #endregion
-
         #region 根据条码移动
-
-        /// <summary>
-        /// 根据条码移动
-        /// </summary>
-        /// <param name="fromlpnid">原容器id</param>
-        /// <param name="tolpnid">目标容器id</param>
-        /// <param name="toloc">目标库位</param>
-        /// <param name="qty">移动数量</param>
-        /// <param name="wh">仓库配置信息</param>
-        /// <param name="userIDs">当前操作人ID（用的比较少）</param>
-        /// <returns>返回错误代码或者成功状态</returns>
-        public string MoveByLPN(string fromlpnid, string tolpnid, string toloc, decimal qty, WHConfigQueryDTO wh, List<string> userIDs = null)
-        {
-            // Passes through with default options. The target case id is not cleared and no move
-            // DTO is used.
-            return MoveByLPNMain(fromlpnid, tolpnid, toloc, qty, wh, userIDs);
-        }
 
         /// <summary>
         /// 根据条码移动

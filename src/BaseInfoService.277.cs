@@ -49,10 +49,6 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private InvInfoService _invInfoService = null;
-        private IWmsWorkContext unity;
-        private QueryModel Query;
-        private LotAttributeApiDTO _lotAttribute;
         /// <summary>
         /// 获取补货任务
         /// </summary>
@@ -314,24 +310,6 @@ namespace SCM.WMS7.Service
             return retStr;
         }
 
-        /// <summary>
-        /// 检查目标货位
-        /// </summary>
-        /// <param name="toloc"></param>
-        /// <param name="_locCrud"></param>
-        private static void CheckToLoc(string toloc, CrudRepository<location> _locCrud)
-        {
-            var tolo = _locCrud.GetByID(toloc);
-            if (tolo == null)
-            {
-                throw new BusinessException(string.Format(C.R("WebApiService_000311"), toloc));
-            }
-            // Only an exact "Y" counts as active; null or "y" is treated as inactive.
-            if (!"Y".Equals(tolo.IS_ACTIVE))
-            {
-                throw new BusinessException(string.Format(C.R("补货目标货位:" + toloc + " 未启用!"), toloc));
-            }
-        }
 
         /// <summary>
         /// 执行补货(旧，没有各种开关状态，不建议再用)

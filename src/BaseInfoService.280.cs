@@ -158,25 +158,6 @@ namespace SCM.WMS7.Service
 
 
 
-        private static string GetDistributeStatus(decimal distributedQty, decimal orderQty)
-        {
-            string distributeStatus = null;
-            // Zero is tested first, so a zero order quantity with nothing distributed gets the
-            // first status, not the fully distributed one.
-            if (distributedQty == decimal.Zero)
-            {
-                distributeStatus = C.R("VAS_000229");
-            }
-            else if (distributedQty >= orderQty)
-            {
-                distributeStatus = C.R("WebApiService_000183");
-            }
-            else
-            {
-                distributeStatus = C.R("WebApiService_000184");
-            }
-            return distributeStatus;
-        }
 
         public List<DistributeDetailQueryDTO> SearchDistribute(string receiptId, string skuId, string customerId, PageInfo pageInfo, bool includeAllData = false,
             bool? isDistributed = null, bool? isManual = null, bool includeReceiptLineId = false, bool skuMulitLine = false, params decimal[] lineIds)

@@ -170,63 +170,6 @@ namespace SCM.WMS7.Service
         }
 
 
-        private void GenerateDistributes(string receiptId, receipt_detail receiptDetail, string customerId, decimal distributeQty
-            , CrudRepositoryBase repo, List<DistributeDetailQueryDTO> distributes, List<DistributeDetailQueryDTO> distributes2 = null)
-        {
-            if (receiptDetail == null)
-            {
-                throw new BusinessException(string.Format(C.R("WebApiService_000189"), receiptId));
-            }
-
-            if (distributes2 == null)
-            {
-                // When the caller supplies no distributes, only hard-allocated, non-QC distributes
-                // for this single receipt line are searched.
-                distributes2 = base.SearchDistribute(receiptId, null, customerId, null, IsQcOrder: false, paiceOrder: null, IsHardAllocate: true
-                    , IsInSled: false, IsChooseContainer: false, lineIds: new decimal[] { receiptDetail.LINE_ID });
-            }
-
-            // With no open outbound lines to distribute to, this throws and names the SKU.
-            if (distributes2 == null || distributes2.Count == 0)
-            {
-                throw new BusinessException(string.Format(C.R("WebApiService_000190"), receiptDetail.SKU_ID));
-            }
-            distributes.AddRange(distributes2);
-
-            //按顺序分配 出货数量
-            foreach (var distribute in distributes)
-            {
-                // Lines are filled in list order, each up to its remaining quantity (ordered minus
-                // already distributed). Lines with nothing remaining are skipped and keep their
-                // existing DISTRIBUTE_QTY.
-                var caculateQty = distribute.ORDER_QTY - distribute.DISTRIBUTED_QTY;
-                if (caculateQty == 0)
-                {
-                    continue;
-                }
-                if (caculateQty >= distributeQty)
-                {
-                    distribute.DISTRIBUTE_QTY = distributeQty;
-                    distributeQty = 0;
-                }
-                else
-                {
-                    distribute.DISTRIBUTE_QTY = caculateQty;
-                    distributeQty -= caculateQty;
-                }
-                if (distributeQty == 0)
-                {
-                    break;
-                }
-            }
-            // Whatever quantity the open order lines cannot absorb is added onto the last line in
-            // the list, so the full quantity is always distributed even beyond what was ordered.
-            // Example: remaining 5 and 3 with distributeQty 10 gives 5, then 3 + 2 = 5.
-            if (distributeQty > 0)
-            {
-                distributes.Last().DISTRIBUTE_QTY += distributeQty;
-            }
-        }
 
 
         #region DistributeComfirm 简化

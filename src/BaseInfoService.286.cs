@@ -32,10 +32,6 @@ namespace SCM.WMS7.Service
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
 
-        private UnitOfWork<scmwmsContext> _unitofWork;
-        private IWmsWorkContext unity;
-        private QueryModel Query;
-        private UDFSettingDTO udf;
 
         private Dictionary<SkuQueryDTO, pack_detail> GetPackInfoBySku(List<string> skuIds)
         {

@@ -27,11 +27,9 @@ using static Quantum.Framework.WorkContextCoreResloveExtensions;
 
 namespace SCM.WMS7.Service
 {
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
      
-        private IWmsWorkContext unity;
-        private Dictionary<shipping_pick_detail, decimal> wavePickDatas;
         
 
         #region 波次捡货 

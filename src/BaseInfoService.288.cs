@@ -325,54 +325,6 @@ namespace SCM.WMS7.Service
 
             }
         }
-        /// <summary>
-        /// 通过计算数量设置包装相关属性
-        /// </summary>
-        /// <param name="list"></param>
-        /// <param name="packQty"></param>
-        /// <param name="eaQtyPropertyNames"></param>
-        /// <param name="unity"></param>
-        public void SetPackQty<T>(List<T> list, decimal packQty, List<string> eaQtyPropertyNames, IWmsWorkContext unity)
-        {
-            Dictionary<string, PropertyInfo> dictPropertyInfo = new Dictionary<string, PropertyInfo>();
-            Type t = typeof(T);
-
-            foreach (var qtyPropertyName in eaQtyPropertyNames)
-            {
-                var EA_Property = t.GetProperty(qtyPropertyName);
-                if (EA_Property == null)
-                {
-                    continue;
-                }
-                PropertyInfo Pack_Qty_Peroperty = null;
-                // The target name comes from the source name. TOTAL_QTY maps to TOTAL_PACK_QTY,
-                // and PICKED_QTY maps to PACK_PICKED_QTY. Sources without a matching target are
-                // skipped.
-                if (qtyPropertyName.StartsWith("TOTAL_"))
-                {
-                    Pack_Qty_Peroperty = t.GetProperty(qtyPropertyName.Replace("TOTAL_", "TOTAL_PACK_"));
-                }
-                else
-                {
-                    Pack_Qty_Peroperty = t.GetProperty("PACK_" + qtyPropertyName);
-                }
-                if (Pack_Qty_Peroperty == null)
-                {
-                    continue;
-                }
-                foreach (var item in list)
-                {
-                    decimal count = 0;
-                    // The source is parsed from its string form, so a null source fails the parse
-                    // and leaves the target unchanged. The source value itself is never modified.
-                    if (decimal.TryParse($"{EA_Property.GetValue(item)}", out count))
-                    {
-                        Pack_Qty_Peroperty.SetValue(item, count / packQty);
-                    }
-                }
-
-            }
-        }
 
         /// <summary>
         /// 设置可用库存数量

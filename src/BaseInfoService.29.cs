@@ -76,10 +76,6 @@ namespace SCM.WMS7.Service
             _ufw.Commit(true);
         }
       
-		public List<SyncResult> SaveSkuBarcode(List<SkuBarcodeApiEditDTO> barcodeList,WHConfigQueryDTO wh)
-        {
-            return _sbServoce.ApiSaveSkuBarcode(barcodeList,wh);
-        }
         public WebApiResult BtachSaveUserPerformanceData(List<UserPerformanceDataEditDTO> models, WHConfigQueryDTO wh)
         {
 
@@ -514,9 +510,5 @@ namespace SCM.WMS7.Service
             return result;
         }
 
-		public void SetUserLisenseOption(UserLisenseOption userLisenseOption)
-        {
-            this.userLisenseOption = userLisenseOption;
-        }        
     }
 }

@@ -67,8 +67,6 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class BaseInfoService : BaseService, SCM.WMS7.Service.IService.IBaseInfoService, SCM.WMS7.Service.IService.IInternalBaseInfoService
     {
-        IWmsWorkContext unity;
-        QueryModel Query = new QueryModel();
 
         /// <summary>
         /// 记录备货明细的拣货人
@@ -141,83 +139,7 @@ namespace SCM.WMS7.Service
                 ));
         }
 
-        /// <summary>
-        /// Sorts the stock-up lines, then rotates them to continue after startLoc. No rows are
-        /// dropped; they are only reordered.
-        /// </summary>
-        List<ShippingStockupDetailQueryDTO> SortShippingStockupDetails(List<ShippingStockupDetailQueryDTO> stockupDetails, string startLoc, string sortField = null)
-        {
-            // A blank sortField falls back to PK_LOGICAL_LOC,LOC,LPN_ID,SKU_ID. The rotation below
-            // depends on this order being applied first.
-            stockupDetails = CommonMethod.OrderedQueryable(stockupDetails.AsQueryable(), string.IsNullOrWhiteSpace(sortField) ? "PK_LOGICAL_LOC,LOC,LPN_ID,SKU_ID" : sortField).ToList();
-            //当批量拣货时，移除前面的数据
-            if (!string.IsNullOrEmpty(startLoc))
-            {
-                // FindLastIndex gives -1 when startLoc is absent, so index becomes 0 and the list
-                // is left unrotated. Otherwise the list is rotated so that it starts just after
-                // the last row at startLoc, and the rows up to and including it move to the end.
-                // For example, with rows at A,B,B,C,D and startLoc B, index is 3 and the result is
-                // C,D,A,B,B.
-                int index = stockupDetails.FindLastIndex((n) => n.LOC == startLoc) + 1;
-                if (index > 0)
-                {
-                    List<ShippingStockupDetailQueryDTO> stockupDetailTemps = new List<ShippingStockupDetailQueryDTO>();
-                    stockupDetailTemps.AddRange(stockupDetails.Skip(index));
-                    stockupDetailTemps.AddRange(stockupDetails.Take(index));
-                    stockupDetails = stockupDetailTemps;
-                }
-            }
-            return stockupDetails;
-        }
 
-        /// <summary>
-        /// 构建波次备货汇总
-        /// </summary>
-        /// <param name="unity">工作上下文</param>
-        /// <param name="waveId">波次ID</param>
-        /// <param name="customerId">客户ID</param>
-        /// <param name="shippingOrders">出库单</param>
-        /// <param name="stockupDetails">备货详情</param>
-        /// <returns></returns>
-        private WaveQueryDetailSummaryDTO BuildShippingWaveStockupSummary(IWmsWorkContext unity, string waveId, string customerId,
-             List<ShippingOrderQueryDTO> shippingOrders, List<ShippingStockupDetailQueryDTO> stockupDetails)
-        {
-            var summary = new WaveQueryDetailSummaryDTO
-            {
-                WAVE_ID = waveId,
-                CUSTOMER_ID = customerId,
-                ORDER_QTY = shippingOrders.Sum(n => n.TOTAL_ORDER_QTY),
-                STOCKUP_QTY = shippingOrders.Sum(n => n.TOTAL_STOCKUP_QTY),
-                PICKED_QTY = shippingOrders.Sum(n => n.TOTAL_ALLOCATED_QTY + n.TOTAL_PICKED_QTY),
-                LOC_QTY = stockupDetails.Select(n => n.LOC).Distinct().Count(),
-                SKU_IDS = String.Join(",", stockupDetails.Select(s => s.SKU_ID).Distinct().ToArray()),
-                AREA_IDS = String.Join(",", GetAreaIDsByLocs(unity, stockupDetails.Select(n => n.LOC).Distinct().ToList()).ToArray()),
-            };
-
-            // The checks run in this order. Zero stock-up means New even if something is picked.
-            // Any picked quantity is checked before stock-up completeness.
-            int status = 0;
-            //当备货数为0时
-            if (summary.STOCKUP_QTY == 0)
-            {
-                status = WaveStatus.New;
-            }
-            else if (summary.PICKED_QTY > 0)
-            {
-                // PICKED_QTY counts allocated plus picked quantities. For example, with stock-up
-                // 10, picked 10 gives Picked and picked 4 gives PartPicked.
-                status = summary.PICKED_QTY == summary.STOCKUP_QTY ? WaveStatus.Picked : WaveStatus.PartPicked;
-            }
-            else
-            {
-                // Nothing is picked yet. For example, with order 10, stock-up 10 gives Stockup and
-                // stock-up 6 gives PartStockup.
-                status = summary.STOCKUP_QTY == summary.ORDER_QTY ? WaveStatus.Stockup : WaveStatus.PartStockup;
-            }
-            summary.STATUS = status.ToString();
-
-            return summary;
-        }
 
         /// <summary>
         /// 基于库位查询区域

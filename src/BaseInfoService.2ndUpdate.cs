@@ -31,27 +31,7 @@ namespace SCM.WMS7.Service
     public partial class BaseInfoService
     {
 
-        public List<SyncResult> InvTransferAllocate(string transferId, WHConfigQueryDTO wh, IWmsWorkContext _unity = null)
-        {
-            // Runs the allocation inside the warehouse-scoped execution wrapper, reusing _unity
-            // when the caller supplies one.
-            return wh.ExecuteWhMethodInternal(_unity, (unit) =>
-            {
-                var service = this;
-                return service.DoInvTransferAllocate(transferId);
-            });
-        }
-        public List<SyncResult> InvTransferConfirm(string transferId, WHConfigQueryDTO wh, IWmsWorkContext _unity = null)
-        {
-            // Runs the confirmation inside the same warehouse-scoped wrapper as the allocation.
-            return wh.ExecuteWhMethodInternal(_unity, (unit) =>
-            {
-                var service = this;
-                return service.DoInvTransferConfirm(transferId);
-            });
-        }
 
-        public List<SyncResult> ExecResult2nd => execResult2nd;
 
         public List<ReceiptDetailQueryDTO> QueryReceiptDetailByCaseId(string ShippOrderId, string ExterOrderId, string CaseId, WHConfigQueryDTO wh)
         {

@@ -75,58 +75,8 @@ namespace SCM.WMS7.Service
             return sb.ToString();
         }
 
-        public string CreateInventoryInvoiceTrackReceipt(SearchParameters hissearchParameters,
-         WHConfigQueryDTO whconfig, int days, bool isTrackReceipt = false)
-        {
-            // The child container is disposed when the call returns, so the work context must not
-            // be kept beyond it.
-            using (var scope = UnityTool.GetCreateChildContainer(ref whconfig))
-            {
-                var wmswork = scope.WorkContext as IWmsWorkContext;
-                return CreateInventoryInvoiceTrackReceipt(hissearchParameters, wmswork, isTrackReceipt, whconfig, days);
-            }
-        }
 
-        /// <summary>
-        /// This method is used to get the inventory history data by using sql query.
-        /// </summary>
-        private List<InventoryHistoryQueryDTO> GetInventoryHistorieDatas(CrudRepositoryBase repo, string searchSql)
-        {
             #region V2.0.12.2 - START
-            // Pagination logic implemented to ensure all the data will be fetched asper the given condition
-            // by default we are overcoming the limit of 10k ie. fetching 10k records in each page.
-
-            var pagePerSize = 10000;
-            var pageIndex = 1;
-            var invhisQueryList = new List<InventoryHistoryQueryDTO>();
-            // Offsets step by the page size, so page 3 reads from row 20000. The loop ends on an
-            // empty page or a short one; if the total is an exact multiple of 10000, one extra
-            // query returns no rows.
-            while (true)
-            {
-                //Here searchSql already have ORDER BY clause, appending with Paging.
-                string mysql = $"{searchSql} LIMIT {(pageIndex - 1) * pagePerSize}," + pagePerSize;
-                //execute the query with paging
-                var colLists = repo.SqlQuery<InventoryHistoryQueryDTO>(mysql, null);
-                // End the loop if the result is null or the result count 0
-                if (colLists == null || colLists.Count == 0)
-                {
-                    break;
-                }
-                invhisQueryList.AddRange(colLists);
-                //If the result count < 10000 then there is no records left to fetch as we fetch 10k data in each iteration
-                if (colLists.Count < 10000)
-                {
-                    // A page under 10000 rows is the last one, so this literal has to stay equal
-                    // to pagePerSize.
-                    break;
-                }
-
-                pageIndex++;
-            }
             #endregion - END
-
-            return invhisQueryList;
-        }
     }
 }

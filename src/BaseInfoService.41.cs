@@ -305,27 +305,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// Sets only ROUTE, not TRANSPORT_MODE_ID, on the transport rows of the given orders; does
-        /// nothing when the route or the order list is empty.
-        /// </summary>
-        private static void updateShippTrasnspRoute(string route, List<shipping_order> shippingOrders, CrudRepository<shipping_transport> _shippingTransportCrud)
-        {
-            if (!route.IsEmpty() && !shippingOrders.IsEmpty())
-            {
-                // Distinct keeps the IN list short when the same order appears more than once.
-                var shipporderIds = shippingOrders.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
-                var shippingTransports = _shippingTransportCrud.GetByQuery(q => shipporderIds.Contains(q.SHIPPING_ORDER_ID), true, false).ToList();
-                if (!shippingTransports.IsEmpty())
-                {
-                    foreach (var item in shippingTransports)
-                    {
-                        item.ROUTE = route;
-                        _shippingTransportCrud.Update(item);
-                    }
-                }
-            }
-        }
         #endregion
     }
 }

@@ -54,13 +54,7 @@ namespace SCM.WMS7.Service
 
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        /// <summary>
-        /// Work context used by the entity-based charge methods. BuildOMSCharge resolves everything
-        /// from its own per-warehouse context instead.
-        /// </summary>
-        IWmsWorkContext unity;
 
-        QueryModel Query = null;
 
         #region 回传订单构建计费任务列表
         /// <summary>

@@ -49,37 +49,7 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// 获取分配策略
-        /// </summary>
-        /// <param name="whConfigDto"></param>
-        /// <returns></returns>
-        public List<AllocateStrategyQueryDTO> GetAllocateStrategy(WHConfigQueryDTO whConfigDto)
-        {
-            using (var scope = UnityTool.GetCreateChildContainer(whConfigDto))
-            {
-                // GetAll returns every row with no active filter. The list is mapped inside the
-                // scope so nothing is read after disposal.
-                List<allocate_strategy> allocateStrategies = scope.Resolve<CrudRepositoryBase>().GetAll<allocate_strategy>();
-                List<AllocateStrategyQueryDTO> allocateStrategyQueryDTOs = WmsAutoMapper.Mapper.Map<List<allocate_strategy>, List<AllocateStrategyQueryDTO>>(allocateStrategies);
-                return allocateStrategyQueryDTOs;
-            }
-        }
 
-        /// <summary>
-        /// 获得所有的计费表
-        /// </summary>
-        /// <param name="whConfigDto"></param>
-        /// <returns></returns>
-        public List<BillingTableQueryDTO> GetAllBillTable(WHConfigQueryDTO whConfigDto)
-        {
-            using (var scope = UnityTool.GetCreateChildContainer(whConfigDto))
-            {
-                List<billing_table> allBillingTable = scope.Resolve<CrudRepositoryBase>().GetAll<billing_table>();
-                List<BillingTableQueryDTO> allBillingTableDTO = WmsAutoMapper.Mapper.Map<List<billing_table>, List<BillingTableQueryDTO>>(allBillingTable);
-                return allBillingTableDTO;
-            }
-        }
 
         /// <summary>
         /// 获取报关单
@@ -94,20 +64,6 @@ namespace SCM.WMS7.Service
             return dtos.ToDictionary(n => n.GUID, n => n.NAME);
         }
 
-        /// <summary>
-        /// 获得所有的海关审批状态
-        /// </summary>
-        /// <param name="whConfigDto"></param>
-        /// <returns></returns>
-        public List<CustomizationStatusQueryDTO> GetAllCustomizationStatus(WHConfigQueryDTO whConfigDto)
-        {
-            using (var scope = UnityTool.GetCreateChildContainer(whConfigDto))
-            {
-                List<customization_status> allStatus = scope.Resolve<CrudRepositoryBase>().GetAll<customization_status>();
-                List<CustomizationStatusQueryDTO> allStatusDTO = WmsAutoMapper.Mapper.Map<List<customization_status>, List<CustomizationStatusQueryDTO>>(allStatus);
-                return allStatusDTO;
-            }
-        }
 
         /// <summary>
         /// 获得所有的计价模式

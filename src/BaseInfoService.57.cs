@@ -376,27 +376,6 @@ namespace SCM.WMS7.Service
             return Regex.IsMatch(sortField, @"^\s*[A-Za-z0-9_]+(\s+(ASC|DESC))?\s*(,\s*[A-Za-z0-9_]+(\s+(ASC|DESC))?\s*)*,?\s*$", RegexOptions.IgnoreCase);
         }
 
-        private string GetDbField(string field, Dictionary<Type, string> typeDic)
-        {
-            // This accepts one column with an optional ASC/DESC. Anything else, or a name that
-            // matches no mapped table, comes back as an empty string.
-            if (string.IsNullOrEmpty(field) || !Regex.IsMatch(field, @"^\s*[A-Za-z0-9_]+(\s+(ASC|DESC))?\s*$", RegexOptions.IgnoreCase))
-            {
-                return string.Empty;
-            }
-            foreach (var dic in typeDic)
-            {
-                // The name test is a substring match, and the first table in the dictionary's
-                // enumeration order wins. For example, "RECEIPT_ID DESC" matches
-                // receipt.RECEIPT_ID and becomes "R.RECEIPT_ID DESC".
-                var propInfo = dic.Key.GetProperties().FirstOrDefault(f => field.Contains(f.Name));
-                if (propInfo != null)
-                {
-                    return string.Format(@"{0}.{1}", dic.Value, field);
-                }
-            }
-            return string.Empty;
-        }
         public List<ShippingEquipmentDetailQueryDTO> GetShippingEquipmentDetail(SearchParameters queryparameters, WHConfigQueryDTO wh)
         {
             var pallet = string.Empty;

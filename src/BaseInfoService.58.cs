@@ -19,8 +19,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private IWmsWorkContext unity;
-        private QueryModel Query;      
 
         public List<SCM.WMS7.DTO.Query.ReceiptDetailLpnQueryDTO> GetMoreOrderPalletizedDetailGeneral(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters queryparameters, SCM.RoleManage.DTO.WHConfigQueryDTO wh, bool ischeckarea, List<string> areaidList, bool isCheckLpnStatus = true)
         {

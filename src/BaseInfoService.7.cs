@@ -614,127 +614,15 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
-
         #region 接口专用
 
-        public void SetReceiptDetailForInv(bool IsReceiptDetailForInv = false)
-        {
-            _IsReceiptDetailForInv = IsReceiptDetailForInv;
-        }
 
-        public void SetIdentity(string identity)
-        {
-            Identity = identity;
-        }
-
-        /// <summary>
-        /// 查询共用Query
-        /// </summary>
-        /// <param name="query"></param>
-        public void SetQueryModel(QueryModel query)
-        {
-            Query = query;
-        }
         #endregion
         #region 自定义数据处理
-
-        /// <summary>
-        /// 自定义处理数据
-        /// </summary>
-        /// <param name="oraModel"></param>
-        /// <typeparam name="T"></typeparam>
-        public void AutoFillModelData<T>(T oraModel)
-        {
-            // The common auto-fill runs first with this service's container, and the base fill
-            // runs after it, so values set by the base step take precedence where both write.
-            CommonMethod.AutoFillModelData(oraModel, unity, false);
-            base.AutoFillModelData(oraModel);
-        }
         #endregion
         #region 自定义保存过程
-        public void Activeted()
-        {
-            _zoneCrud.GetByID("");
-        }
         #endregion
         #region  统一保存
-        /// <summary>
-        /// Routes a save by operation code. Unknown codes do nothing. Handlers that return error
-        /// rows make the whole call throw one BusinessException.
-        /// </summary>
-        public void Save(string operation, List<object> obj)
-        {
-            var dic = new List<object>();
-            switch (operation)
-            {
-                case "PACK":
-                    SavePack("", obj);
-                    break;
-                case "LOT_TEMPLATE":
-                    SaveLotTemplate("", obj);
-                    break;
-                case "SKU":
-                    dic = SaveSku("", obj);
-                    break;
-                case "SKU_REPLENISHMENT":
-                    dic = SaveSkuReplenishment("", obj);
-                    break;
-                case "RECEIPT":
-                    dic = _inboundInfoService.SaveReceipt("", obj, true);
-                    break;
-                case "RECEIPTDETAIL":
-                    dic = _inboundInfoService.SaveReceiptDetail("", obj);
-                    break;
-                case "SHIPPING_ORDER":
-                    dic = _outboundInfoService.SaveShippingOrder("", obj, true);
-                    break;
-                case "SHIPPING_ORDER_DETAIL":
-                    // The detail service gets this service's ConvertValue setting before saving,
-                    // so code/text conversion behaves the same for order details.
-                    _outboundInfoService.SetIsConvertValue(_isConvertValue);
-                    dic = _outboundInfoService.SaveShippingOrderDetail("", obj);
-                    break;
-                case "INV_MOVE_DETAIL":
-                    dic = _invInfoService.SaveInvMoveInfo("", obj);
-                    break;
-                case "INV_TRANSFER_DETAIL":
-                    dic = _invInfoService.SaveInvTransferInfo("", obj);
-                    break;
-                case "LOCATION":
-                    dic = SaveLocationInfo("", obj);
-                    break;
-                case "VAS_CHARGE":
-                    dic = _billingService.SaveVasChargeInfo("", obj);
-                    break;
-
-                // The owner setting saves return no error rows, so only exceptions thrown inside
-                // them reach the caller.
-                case "OWNER_TYPE_SETTING":
-                    SaveOwnerType("", obj);
-                    break;
-                case "OWNER_RP_SETTING":
-                    SaveRpSetting("", obj);
-                    break;
-                case "OWNER_OP_SETTING":
-                    SaveOpSetting("", obj);
-                    break;
-                case "OWNER_INV_SETTING":
-                    SaveInvSetting("", obj);
-                    break;
-            }
-
-            // Each error row is expected to be a List<object> with the message at index 1. All
-            // messages are joined without separators into one exception.
-            if (dic != null && dic.Count > 0)
-            {
-                var msg = String.Empty;
-                foreach (List<object> item in dic)
-                {
-                    msg += item[1]?.ToString();
-                }
-                throw new BusinessException(msg);
-            }
-        }
 
         #endregion
     }

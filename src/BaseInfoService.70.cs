@@ -98,36 +98,6 @@ namespace SCM.WMS7.Service
             return returnResult;
         }
 
-        /// <summary>
-        /// Empties PACK_DETAIL and PACK in the target database. Returns an empty string on success
-        /// or a formatted message on failure, and never throws.
-        /// </summary>
-        private string ClearPackData(WHConfigQueryDTO toWH)
-        {
-            string returnstr = string.Empty;
-            // The child scope is built for the target warehouse, so the deletes run only against
-            // the target database.
-            using (IWorkContextScope childContainer = UnityTool.GetCreateChildContainer(ref toWH))
-            {
-
-                var repository = childContainer.Resolve<EFRepository>();
-                try
-                {
-                    // Detail rows go first so no detail row is left pointing at a deleted pack if
-                    // the second delete fails.
-                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM PACK_DETAIL; ");
-                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM PACK; ");
-                    repository.Commit();
-                }
-                catch (Exception e)
-                {
-                    // Errors become a message for the caller. Any rows already deleted are not
-                    // restored by this method.
-                    returnstr = string.Format(C.R("BaseInfoService_000158"), e.Message);
-                }
-            }
-            return returnstr;
-        }
         #region 商品单位
         /// <summary>
         /// 复制商品单位
@@ -170,29 +140,6 @@ namespace SCM.WMS7.Service
             return returnResult;
         }
 
-        /// <summary>
-        /// Empties UOM in the target database. Returns an empty string on success or a formatted
-        /// message on failure.
-        /// </summary>
-        private string ClearUomData(WHConfigQueryDTO toWH)
-        {
-            string returnstr = string.Empty;
-            using (IWorkContextScope childContainer = UnityTool.GetCreateChildContainer(ref toWH))
-            {
-
-                var repository = childContainer.Resolve<EFRepository>();
-                try
-                {
-                    repository.DataContext.Database.ExecuteSqlRaw(" DELETE FROM UOM; ");
-                    repository.Commit();
-                }
-                catch (Exception e)
-                {
-                    returnstr = string.Format(C.R("BaseInfoService_000160"), e.Message);
-                }
-            }
-            return returnstr;
-        }
         #endregion
         #region  商品批属性
 

@@ -20,7 +20,7 @@ using Panda.DynamicWebApi.Attributes;
 
 namespace SCM.WMS7.Service
 {
-    public class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
         #region [批属性代码]
 

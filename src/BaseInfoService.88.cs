@@ -51,7 +51,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private Quantum.Framework.IWmsWorkContext unity = null;
 
         /// <summary>
         /// Every property of SkuEditDTO whose name contains "B_UDF" is treated as an extra barcode

@@ -36,13 +36,8 @@ using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Enum;
 namespace SCM.WMS7.Service
 {
-    public class BaseInfoService: BaseService, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService: BaseService, IBaseInfoService, IInternalBaseInfoService
     {
-        private UnitOfWork<scmwmsContext> _unitofWork;
-        private CrudRepository<owner_op_setting> _ownerOpSettingCrud;
-        private CrudRepository<owner_op_setting_list> _ownerOpSettingListCrud;
-        private CrudRepository<owner_op_setting_udf> _ownerOpSettingudfCrud;
-        private IWmsWorkContext unity;
 
         #region 事务流程设置
         /// <summary>

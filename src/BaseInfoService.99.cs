@@ -172,55 +172,9 @@ namespace SCM.WMS7.Service
             return result;
         }
         #endregion
-
         #region 拷贝UOM
-        private List<CopyResult> CopyUom(object obj)
-        {
-            List<int> listPageSize = new List<int>();
-            List<int> listPageIdx = new List<int>();
             #region 打开线程
-            // obj is a List<object> holding the source warehouse at [0], the target warehouse at
-            // [1] and the source row total at [2].
-            var list = obj as List<object>;
-            var fromwh = list[0] as SCM.RoleManage.DTO.WHConfigQueryDTO;
-            var towh = list[1] as SCM.RoleManage.DTO.WHConfigQueryDTO;
-            var totalCount = Convert.ToInt32(list[2]);
-            var count = list[3];
-            int threadcount = 1; ;
-            // threadcount is the page size, not a task count. Above the cached per-warehouse
-            // figure, rows are split into that many pages, e.g. 1000 rows and a figure of 8 give
-            // 125 rows per page. At or below it, each page holds one row.
-            if (totalCount > CacheMethod.GetWhThreadCount(fromwh.WH_GID))
-            {
-                threadcount = totalCount / CacheMethod.GetWhThreadCount(fromwh.WH_GID);
-            }
-            // 行数
-            var ys = totalCount % threadcount;
-            // 取整
-            var qz = totalCount / threadcount;
-            // 最大页索引
-            var maxIdx = qz + (ys > 0 ? 1 : 0);
-            // Pages are 1-based. e.g. 1001 rows with page size 125 gives ys 1 and qz 8, so maxIdx
-            // is 9 and the ninth page holds the last row. With totalCount 0, maxIdx is 0, no task
-            // runs and the result list is empty.
-            for (int i = 1; i <= (maxIdx); i++)
-            {
-                listPageIdx.Add(i);
-                listPageSize.Add(threadcount);
-            }
-            List<CopyResult> result = new List<CopyResult>();
-            // Each page runs through SaveCopyUom on its own task. The index from listPageSize
-            // picks the page number at the same position in listPageIdx, so the two lists must
-            // stay the same length and order.
-            result.AddRange(MultiTaskFactory.GetResult((listPageSize), (pageSize, index) =>
-            {
-                return SaveCopyUom(fromwh, towh, pageSize, listPageIdx[index], UserContext.GetLoginUser()
-                    , UserContext.GetUserSessionID());
-            }));
             #endregion
-
-            return result;
-        }
 
         /// <summary>
         /// Copies one page of UOM rows into the target warehouse. It has no detail table, so the
@@ -314,48 +268,9 @@ namespace SCM.WMS7.Service
             return result;
         }
         #endregion
-
         #region 拷贝批次模板
-        /// <summary>
-        /// This splits and dispatches the work the same way as CopyUom, but each page goes to
-        /// SaveCopyLotTemplate.
-        /// </summary>
-        private List<CopyResult> CopyLotTemplate(object obj)
-        {
-            List<int> listPageSize = new List<int>();
-            List<int> listPageIdx = new List<int>();
             #region 打开线程
-            var list = obj as List<object>;
-            var fromwh = list[0] as SCM.RoleManage.DTO.WHConfigQueryDTO;
-            var towh = list[1] as SCM.RoleManage.DTO.WHConfigQueryDTO;
-            var totalCount = Convert.ToInt32(list[2]);
-            var count = list[3];
-            int threadcount = 1; ;
-            if (totalCount > CacheMethod.GetWhThreadCount(fromwh.WH_GID))
-            {
-                threadcount = totalCount / CacheMethod.GetWhThreadCount(fromwh.WH_GID);
-            }
-            // 行数
-            var ys = totalCount % threadcount;
-            // 取整
-            var qz = totalCount / threadcount;
-            // 最大页索引
-            var maxIdx = qz + (ys > 0 ? 1 : 0);
-            for (int i = 1; i <= (maxIdx); i++)
-            {
-                listPageIdx.Add(i);
-                listPageSize.Add(threadcount);
-            }
-            List<CopyResult> result = new List<CopyResult>();
-            result.AddRange(MultiTaskFactory.GetResult((listPageSize), (pageSize, index) =>
-            {
-                return SaveCopyLotTemplate(fromwh, towh, pageSize, listPageIdx[index], UserContext.GetLoginUser()
-                    , UserContext.GetUserSessionID());
-            }));
             #endregion
-
-            return result;
-        }
 
         /// <summary>
         /// Copies one page of LOT_TEMPLATE headers with their LOT_TEMPLATE_DETAIL rows, committing
@@ -472,50 +387,9 @@ namespace SCM.WMS7.Service
             return result;
         }
         #endregion
-
         #region 拷贝批次属性代码
-        /// <summary>
-        /// This splits and dispatches the work the same way as CopyUom, but each page goes to
-        /// SaveCopyLotAttributeCode.
-        /// </summary>
-        private List<CopyResult> CopyLotAttributeCode(object obj)
-        {
-            List<int> listPageSize = new List<int>();
-            List<int> listPageIdx = new List<int>();
             #region 打开线程
-            var list = obj as List<object>;
-            var fromwh = list[0] as SCM.RoleManage.DTO.WHConfigQueryDTO;
-            var towh = list[1] as SCM.RoleManage.DTO.WHConfigQueryDTO;
-            var totalCount = Convert.ToInt32(list[2]);
-            var count = list[3];
-            int threadcount = 1; ;
-            if (totalCount > CacheMethod.GetWhThreadCount(fromwh.WH_GID))
-            {
-                threadcount = totalCount / CacheMethod.GetWhThreadCount(fromwh.WH_GID);
-            }
-            // 行数
-            var ys = totalCount % threadcount;
-            // 取整
-            var qz = totalCount / threadcount;
-            // 最大页索引
-            var maxIdx = qz + (ys > 0 ? 1 : 0);
-            // Pages run from 1 to maxIdx, each sized threadcount. The last page picks up any
-            // remainder rows.
-            for (int i = 1; i <= (maxIdx); i++)
-            {
-                listPageIdx.Add(i);
-                listPageSize.Add(threadcount);
-            }
-            List<CopyResult> result = new List<CopyResult>();
-            result.AddRange(MultiTaskFactory.GetResult((listPageSize), (pageSize, index) =>
-            {
-                return SaveCopyLotAttributeCode(fromwh, towh, pageSize, listPageIdx[index], UserContext.GetLoginUser()
-                    , UserContext.GetUserSessionID());
-            }));
             #endregion
-
-            return result;
-        }
         #endregion
     }
 }

@@ -49,32 +49,8 @@ namespace SCM.WMS7.Service
         }
         #endregion
         #region 计价方式
-        /// <summary>
-        /// Same OMS-origin rule as for service types, applied to price methods.
-        /// </summary>
-        private void CheckDataIsCanDeletePriceMode(List<string> Ids)
-        {
-            List<billing_price_method> olist = _repo.GetByQuery<billing_price_method>(d => Ids.Contains(d.PRICE_METHOD_ID) && d.DATA_SOURCE_SC == "OMS");
-            if (olist != null && olist.Count > 0)
-            {
-                throw new BusinessException(C.R("ID" + string.Join(",", olist.Select(d => d.PRICE_METHOD_ID)) + "数据来源为OMS,不允许编辑删除!"));
-            }
-        }
         #endregion
-
-
         #region 付款方式
-        /// <summary>
-        /// Same OMS-origin rule as for service types, applied to payment modes.
-        /// </summary>
-        private void CheckDataIsCanDeletePaymentMode(List<string> Ids)
-        {
-            List<payment_mode> olist = _repo.GetByQuery<payment_mode>(d => Ids.Contains(d.PAYMENT_MODE_ID) && d.DATA_SOURCE_SC == "OMS");
-            if (olist != null && olist.Count > 0)
-            {
-                throw new BusinessException(C.R("ID" + string.Join(",", olist.Select(d => d.PAYMENT_MODE_ID)) + "数据来源为OMS,不允许编辑删除!"));
-            }
-        }
         #endregion
         #region 升级 3.0
         #region 计价设置

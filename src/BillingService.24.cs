@@ -27,7 +27,7 @@ using SCM.WMS7.DTO.Edit;
 
 namespace SCM.WMS7.Service
 {
-    public class BillingService : BaseService, IAppService
+    public partial class BillingService : BaseService, IAppService
     {  
         /// <summary>
         /// 费用联动计算

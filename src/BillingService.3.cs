@@ -33,25 +33,10 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class BillingService : BaseService, IAppService
     {
-        private UnitOfWork<scmwmsContext> _unitOfWork;
-        private CrudRepository<billing_payable> _billingPayableCrud;
-        private CrudRepository<billing_payable_detail> _billingPayableDetailCrud;
-        private CrudRepository<billing_receivable> _billingReceivableCrud;
-        private CrudRepository<billing_receivable_detail> _billingReceivableDetailCrud;
-        private CrudRepository<billing_invoice_status> _billingInvoiceStatusCrud;
-        private List<billing_receivable> _receivables;
-        private List<billing_payable> _payables;
-        private string _orderId;
-        private string _businessTypeCode;
-        private SysCodeSetting _businessType;
         private IPayableService _ipayableService;
         private IReceivableService _ireceivableService;
         private CrudRepositoryBase _repo;
-        bool _isCommit;
-        MessageTool mqTool;
-        private IOperationLogProcessor _operationLogProcessor;
         private BillOptions options = null;
-        private IWmsWorkContext _unity;
 
         /// <summary>
         ///  工作单元
@@ -64,16 +49,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// 包装工作单元
-        /// </summary>
-        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap
-        {
-            get
-            {
-                return new UnitOfWorkWrap<scmwmsContext>(_unity, UnitOfWork);
-            }
-        }
 
         /// <summary>
         ///  账单管理费用商务状态变更
@@ -322,24 +297,6 @@ namespace SCM.WMS7.Service
                 if (syncedPayables.Any())
                 {
                     _ipayableService.SendMessage(syncedPayables.Select(n => n.PAYABLE_ID).ToList());
-                }
-            }
-            catch (Exception ex)
-            {
-                LogEx.LogInfo($"{string.Format(C.R("BillingService_000187"), _businessType.GetDetailName(_businessTypeCode), _orderId, ex.Message)}");
-            }
-        }
-        /// <summary>
-        /// Mirrors SendDeletePayableMessage for receivables.
-        /// </summary>
-        private void SendDeleteReceivableMessage()
-        {
-            try
-            {
-                var syncedReceivables = BillingReceivables.Where(n => "Y" == n.IS_EDI_SYNC_OMS);
-                if (syncedReceivables.Any())
-                {
-                    _ireceivableService.SendMessage(syncedReceivables.Select(n => n.RECEIVABLE_ID).ToList());
                 }
             }
             catch (Exception ex)

@@ -304,9 +304,7 @@ namespace SCM.WMS7.Service
 
         }
 
-        public List<billing_payable> BillingPayables => _payables;
 
-        public List<billing_receivable> BillingReceivables => _receivables;
 
         /// <summary>
         /// Deletes every payable and receivable for the order and business type. The found lists,
@@ -344,36 +342,7 @@ namespace SCM.WMS7.Service
         }
 
 
-        /// <summary>
-        /// Payable notices go out before receivable notices. A failure in one is logged and does
-        /// not stop the other.
-        /// </summary>
-        public void SendMessageForDeleteBillingInvoice()
-        {
-            SendDeletePayableMessage();
-            SendDeleteReceivableMessage();
-        }
 
-        private void SendDeletePayableMessage()
-        {
-            try
-            {
-                // Only rows flagged "Y" for EDI sync were sent to the order system, so only those
-                // get a delete notice. Putting the literal first makes a null flag compare as
-                // false.
-                var payableIds = BillingPayables.Where(n => "Y" == n.IS_EDI_SYNC_OMS);
-                if (payableIds.Any())
-                {
-                    _ipayableService.SendMessage(payableIds.Select(n => n.PAYABLE_ID).ToList());
-                }
-            }
-            catch (Exception e)
-            {
-
-                LogEx.LogInfo(string.Format(C.R("BillingService_000187"), _businessType.GetDetailName(_businessTypeCode), _orderId, e.Message));
-
-            }
-        }
 
         private void SendDeleteReceivableMessage()
         {

@@ -198,16 +198,6 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
-
-        /// <summary>
-        /// 查询税率信息
-        /// </summary>
-        /// <param name="searchParameters"></param>
-        /// <returns></returns>
-        public List<TaxRateQueryDTO> GetTaxRates(SearchParameters searchParameters)
-        {
-            return SCMConfigrationClinet.GetInstance().GetTaxRates(searchParameters);
-        }
         #endregion
 
         #region 支付方式相关
@@ -416,168 +406,11 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
-
         #region 分租信
-
-
-
-        /// <summary>
-        /// 分租信导入保存
-        /// </summary>
-        /// <param name="objectList"></param>
-        /// <returns></returns>
-        public List<object> SaveImportRentContractNew(List<object> objectList, List<string> whids = null)
-        {
-
-            List<object> returnList = new List<object>();
-
-            UserContext.GetLoginUser();
-            CacheManager.GetCache();
-
-            var WHInfo = CommonHelper.GetWarehouseFromSession();
-            // With no warehouse in session, the container is requested with an empty key.
-            var unity = UnityTool.GetUnityContainer(WHInfo?.WH_GID ?? string.Empty);
-            var repository = unity.Resolve<CrudRepository<billing_rent>>();
-            var details1 = unity.Resolve<CrudRepository<billing_rent_detail>>();
-            var repository1 = unity.Resolve<CrudRepository<billing_contract_status>>();
-            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
-
-            for (int i = 0; i < objectList.Count; i++)
-            {
-                BillingRentEditDTO newData = (objectList[i] as BillingRentEditDTO).ToConvertValue<BillingRentEditDTO>();
-
-                try
-                {
-                    billing_rent m = repository.GetByID(newData.RENT_ID);
-                    if (m != null)
-                    {
-                        //update
-                        if (m.STATUS != (decimal)ProcessStatus.New)
-                        {
-                            returnList.Add(new
-                            {
-                                IsSuccess = false,
-                                RENT_ID = newData.RENT_ID,
-                                ErrorMsg = string.Format("{0},{1}，{2}!", newData.RENT_ID, C.R("BillingService_000006"), C.R("BillingService_000017"))
-                            });
-                            continue;
-                        }
-
-                        WmsAutoMapper.Mapper.Map(newData, m);
                         #region 修改Update时状态为New
-                        // Status is reset after mapping, so an imported STATUS never survives an
-                        // update.
-                        m.STATUS = (decimal)CommonStatus.New;
                         #endregion
-                        AutoFillModelData(m);
-                    }
-                    else
-                    {
-                        //insert
-                        m = new billing_rent();
-                        // On insert, a missing or zero STATUS defaults to New before mapping.
-                        if (!newData.STATUS.HasValue || newData.STATUS == default(decimal))
-                        {
-                            newData.STATUS = (decimal)CommonStatus.New;
-                        }
-                        WmsAutoMapper.Mapper.Map(newData, m);
-                        repository.Insert(m);
-
-                        var uinfo = UserContext.GetLoginUser();
-                        //添加合同状态变更记录
-                        foreach (BillingContractStatusEditDTO status in newData.RentSatusList)
-                        {
-                            billing_contract_status ccs = new billing_contract_status
-                            {
-                                GUID = Guid.NewGuid().ToString("N"),
-                                WH_ID = WHInfo?.WH_GID ?? string.Empty,
-                                CONTRACT_ID = m.RENT_ID,
-                                STATUS = status.STATUS,
-                                CONTRACT_TYPE = status.CONTRACT_TYPE,
-                                STATUS_NAME = status.STATUS_NAME,
-                                SEQ_NO = status.SEQ_NO,
-                                EXECUTE_BY = status.EXECUTE_BY,
-                                EXECUTE_DATE = status.EXECUTE_DATE,
-                                CREATED_BY = status.CREATED_BY,
-                                CREATED_DATE = status.CREATED_DATE,
-                                UPDATED_BY = status.UPDATED_BY,
-                                UPDATED_DATE = status.UPDATED_DATE
-                            };
-                            repository1.Insert(ccs);
-                        }
-
-                    }
-
-                    // Details are replaced only when the list is non-empty. An empty list leaves
-                    // existing lines untouched. Otherwise all stored lines for the rent are
-                    // deleted and re-inserted.
-                    if (newData.RentDetailList.Count > 0)
-                    {
-                        details1.Delete(q => q.RENT_ID == newData.RENT_ID);
-                        int lineId = 0;
-                        foreach (BillingRentDetailEditDTO detail in newData.RentDetailList)
-                        {
-                            // Lines with IS_BYRATE "N" need a non-zero unit price and rent amount.
-                            // A failing line is reported and dropped, but the rent and its other
-                            // lines are still committed.
-                            if (!String.IsNullOrEmpty(detail.IS_BYRATE) && detail.IS_BYRATE == "N")
-                            {
-                                if ((CommonMethod.GetDecValue(detail.UNIT_PRICE) == 0) || (CommonMethod.GetDecValue(detail.RENT_AMOUNT) == 0))
-                                {
-                                    returnList.Add(new
-                                    {
-                                        IsSuccess = false,
-                                        RENT_ID = newData.RENT_ID,
-                                        ErrorMsg = string.Format("{0},LINE_ID:{1}," + C.R("BillingService_000029") + "，" + C.R("BillingService_000030"), newData.RENT_ID, detail.LINE_ID)
-                                    });
-                                    continue;
-                                }
-                            }
-
-                            billing_rent_detail ccr = new billing_rent_detail();
-                            WmsAutoMapper.Mapper.Map(detail, ccr);
-                            // Line numbers are reassigned in list order and skipped lines take no
-                            // number. For example, lines A, invalid B and C are stored as 1 and 2.
-                            ccr.LINE_ID = ++lineId;
-                            details1.Insert(ccr);
-                        }
-                    }
-                    uow.Commit();
-                }
-                catch (Exception ex)
-                {
-                    // Only failures are added to returnList. A rent may appear here for a dropped
-                    // line and still have been saved.
-                    returnList.Add(new { IsSuccess = false, RENT_ID = newData.RENT_ID, ErrorMsg = ex.Message });
-                }
-
-
-            }
-            // Other warehouses receive the full objectList, whatever happened to each item
-            // locally.
-            if (GetSyncSysSet(""))
-            {
                 #region 业务数据同步
-                DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
-                string userssid = UserContext.GetUserSessionID();
-
-                var wh = GetWhList(false);
-                if (whids != null && whids.Count > 0)
-                    //数据同步(仓库限定)
-                    wh = wh.FindAll(d => whids.Contains(d.WH_ID) || whids.Contains(d.WH_GID));
-
-                foreach (var item in wh)
-                {
-                    new ScopedTask(() =>// 这里通过闭包引入了item
-                    {
-                        SaveImportRentContractNew(objectList, item, user, userssid);
-                    }).Start();
-                }
                 #endregion
-            }
-            return returnList;
-
-        }
         #endregion
     }
 }

@@ -60,7 +60,6 @@ namespace SCM.WMS7.Service
 {
     public partial class BillingService : BaseService, IAppService
     {
-        public UnitOfWork<scmwmsContext> UnitOfWork { get; }
 
 
         /// <summary>

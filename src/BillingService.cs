@@ -82,9 +82,6 @@ namespace SCM.WMS7.Service
 
 		string _businessTypeCode = null;
 		SysCodeSetting _businessType = null;
-		IPayableService _ipayableService;
-		IReceivableService _ireceivableService;
-		CrudRepositoryBase _repo;
 
 		DTO_LOGIN_USER_INFO _user;
 		public DTO_LOGIN_USER_INFO LoginUser => _user;
@@ -99,13 +96,11 @@ namespace SCM.WMS7.Service
 			CommonMethod.AutoFillModelData<T>(oraModel, _unity);
 			base.AutoFillModelData(oraModel);
 		}
-		public UnitOfWork<scmwmsContext> UnitOfWork => _unitOfWork;
 		private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap; public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap;
 
 		private billing_payable _order;
 		private MessageTool mqTool;
 		private IOperationLogProcessor _operationLogProcessor;
-		private BillOptions options;
 		private IWmsWorkContext _unity;
 		private bool isGenerateStorageChargeByFilterCondition;
 

@@ -18,7 +18,7 @@ namespace SCM.WMS7.Service
     /// Service behind disassembly orders: the order header, its lines (disassembly_detail), pick
     /// lines, BOM lines and putaway lines. Most writes commit at once through the unit of work.
     /// </summary>
-    public class DisassemblyService : BaseService, IService.IDisassemblyService
+    public partial class DisassemblyService : BaseService, IService.IDisassemblyService
     {
         #region 拆装预处理单
 

@@ -197,36 +197,7 @@ namespace SCM.WMS7.Service
             return msg;
         }
 
-        public putaway_detail GenDetail(
-            List<putaway_detail> Deatails
-            , vinv_lot_loc_lpn_case iitem
-            , putaway_detail item
-            , decimal? qty, decimal MaxLineId)
-        {
-            // The put-away line is copied first and the stock row is laid over it, so stock fields
-            // such as location and lot win.
-            putaway_detail putDetail = CommonMethod.MapData<putaway_detail, putaway_detail>(item, new putaway_detail(), null, "", false, false, true, false);
-            putDetail = CommonMethod.MapData<vinv_lot_loc_lpn_case, putaway_detail>(iitem, putDetail, null, "", false, false, true, false);
-            putDetail.RECEIVED_QTY = qty;
-            putDetail.LINE_ID = MaxLineId + 1;
-            // Per-unit weights and volume are taken back from the put-away line after the stock
-            // overlay, so the totals use the line's unit values.
-            putDetail.NET_WGT = item.NET_WGT;
-            putDetail.GROSS_WGT = item.GROSS_WGT;
-            putDetail.VOLUME = item.VOLUME;
-            Calculate(putDetail);
-            return putDetail;
-        }
 
 
-        private void Calculate(putaway_detail pdetail)
-        {
-            // A missing unit value counts as zero, but a null RECEIVED_QTY makes the total null.
-            // For example, a quantity of 4 at a gross weight of 2.5 gives 10.
-            pdetail.TOTAL_GROSS_WGT = pdetail.RECEIVED_QTY * (pdetail.GROSS_WGT != null ? pdetail.GROSS_WGT : 0);
-            pdetail.TOTAL_NET_WGT = pdetail.RECEIVED_QTY * (pdetail.NET_WGT != null ? pdetail.NET_WGT : 0);
-            pdetail.TOTAL_VOLUME = pdetail.RECEIVED_QTY * (pdetail.VOLUME != null ? pdetail.VOLUME : 0);
-            AutoFillModelData(pdetail);
-        }
     }
 }

@@ -35,13 +35,9 @@ using System.Linq;
 
 namespace SCM.WMS7.Service
 {
-    public class InboundInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IInboundInfoService
+    public partial class InboundInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IInboundInfoService
     {
         #region IService 成员
-        IWmsWorkContext unity;
-        protected string receiptId;
-        protected List<decimal> lineIds;
-        protected decimal ArrivalQty;
         #endregion
 
         /// <summary>
@@ -255,16 +251,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// 初始化页面
-        /// </summary>
-        public void InitData(string id, List<decimal> lineids = null)
-        {
-            // Stores the receipt id and the optional line ids on the instance; a null list is kept
-            // as null.
-            this.receiptId = id;
-            this.lineIds = lineids;
-        }
 
         public void SetArrivalQty(decimal arrivalQty)
         {

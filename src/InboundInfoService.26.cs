@@ -46,8 +46,6 @@ namespace SCM.WMS7.Service
 
 
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _crud;
-        IWmsWorkContext unity;
-        private bool _isConvertValue;
 
         //
         // 摘要:

@@ -41,7 +41,6 @@ namespace SCM.WMS7.Service
 {
     public partial class InboundInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IInboundInfoService
     {
-        private IWmsWorkContext unity = null;
 
         /// <summary>
         /// 导入收货任务明细

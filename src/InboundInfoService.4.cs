@@ -193,7 +193,6 @@ namespace SCM.WMS7.Service
 
             return result;
         }
-        private List<qc_detail_history> qcDetailHistory;
         /// <summary>
         /// Releases qty of a defective inspection row as passed: the defect row shrinks, the OK row
         /// for the same line grows, the good and damaged totals move by qty, and the rejected

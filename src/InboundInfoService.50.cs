@@ -46,9 +46,8 @@ using System.Linq.Expressions;
 
 namespace SCM.WMS7.Service
 {
-    public class InboundInfoService : BaseService, IInboundInfoService
+    public partial class InboundInfoService : BaseService, IInboundInfoService
     {
-        private string _recevingLoc;
         public List<SyncResult> PalletizedReceivingLines(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO whUnity = null)
         {
             CommonMethod.SetLogicalLoginUser(loginUser, userssid);

@@ -16,7 +16,7 @@ using SCM.WMS7.Service.Common;
 
 namespace SCM.WMS7.Service
 {
-    public class InboundInfoService : BaseService, IInboundInfoService
+    public partial class InboundInfoService : BaseService, IInboundInfoService
     {
         /// <summary>
         /// Receives every line of one inbound order at its full expected quantity. Returns an empty

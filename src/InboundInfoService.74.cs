@@ -33,9 +33,8 @@ namespace SCM.WMS7.Service
     /// <summary>
     /// 描述：InboundInfoService
     /// </summary>
-    public class InboundInfoService : BaseService, IInboundInfoService
+    public partial class InboundInfoService : BaseService, IInboundInfoService
     {
-        private IWmsWorkContext unity;
 
         /// <summary>
         /// 按单拆批次

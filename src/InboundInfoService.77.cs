@@ -51,7 +51,7 @@ using Quantum.FrameWorkCore.Log;
 
 namespace SCM.WMS7.Service
 {
-    public class InboundInfoService : BaseService, IInboundInfoService
+    public partial class InboundInfoService : BaseService, IInboundInfoService
     {
         #region 属性
         //公共依赖对象

@@ -316,10 +316,6 @@ namespace SCM.WMS7.Service
             lineIds = lineids;
         }
 
-        public void SetArrivalQty(decimal arrivalQty)
-        {
-            ArrivalQty = arrivalQty;
-        }
 
         #endregion
 

@@ -40,106 +40,6 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class InboundInfoService : BaseService, IInboundInfoService
     {
-        /// <summary>
-        /// 根据导入数据和收货明细构建收货历史
-        /// </summary>
-        /// <param name="rdhImport"></param>
-        /// <param name="lot"></param>
-        /// <param name="detail"></param>
-        /// <param name="sysCodeSetting"></param>
-        /// <param name="allowReceivingStatus"></param>
-        /// <param name="unity"></param>
-        /// <returns></returns>
-        private ReceiptDetailHistoryEditDTO BuildImportReceiptDetailHistory(ReceiptDetailHistoryEditDTO rdhImport, receipt_detail_lot lot, receipt_detail detail, SysCodeSetting sysCodeSetting, List<int> allowReceivingStatus, IWmsWorkContext unity)
-        {
-            const int defaultPackQty = 1; //默认的装箱系数
-
-            //取得验证所需要的信息
-            if (detail == null)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000039"));
-            }
-
-            // Only receipt statuses in the allowed list may take imported history.
-            if (allowReceivingStatus.Contains(detail.RECEIPT_STATUS_SC) == false)
-            {
-                throw new BusinessException(string.Format(C.R("InboundInfoService_000040"), sysCodeSetting.GetDetailName(detail.RECEIPT_STATUS_SC.ToString())));
-            }
-
-            // A detail that already has palletized quantity cannot receive imported history.
-            if (detail.PALLETIZED_QTY.GetValueOrDefault() > 0)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000041"));
-            }
-
-            //取出来主要信息
-            var rdh = WmsAutoMapper.Mapper.Map<ReceiptDetailHistoryEditDTO, ReceiptDetailHistoryEditDTO>(rdhImport, new ReceiptDetailHistoryEditDTO());
-
-            rdh.OWNER_ID = detail.OWNER_ID;
-            rdh.SKU_ID = detail.SKU_ID;
-            rdh.SKU_NAME = detail.SKU_NAME;
-            rdh.EXPECTED_QTY = detail.EXPECTED_QTY.GetValueOrDefault();
-            rdh.PACK_ID = detail.PACK_ID;
-
-            //取SKU等信息
-            var packCaches = CacheMethod.GetPack(rdh.PACK_ID, unity).pack_detail;
-            pack_detail packCache = new pack_detail();
-
-            // A UOM given in the import must exist in the pack, otherwise the line is rejected.
-            // Without one, the detail's UOM is used, then the first pack row.
-            if (!string.IsNullOrEmpty(rdhImport.UOM_ID))
-            {
-                packCache = packCaches.Where(q => q.PACK_ID == detail.PACK_ID && q.UOM_ID == rdhImport.UOM_ID).FirstOrDefault();
-                if (packCache == null)
-                {
-                    throw new BusinessException(string.Format(C.R("InboundInfoService_000042"), rdhImport.RECEIPT_ID, rdhImport.RECEIPT_LINE_ID, rdhImport.SKU_ID, rdhImport.UOM_ID));
-                }
-            }
-            else
-            {
-                if (!string.IsNullOrEmpty(detail.UOM_ID))
-                {
-                    packCache = packCaches.Where(q => q.PACK_ID == detail.PACK_ID && q.UOM_ID == detail.UOM_ID).FirstOrDefault();
-                }
-
-                if (packCache == null)
-                {
-                    // First() throws if the pack has no detail rows.
-                    packCache = packCaches.First();
-                }
-            }
-
-            if (packCache != null)
-            {
-                rdh.UOM_ID = packCache.UOM_ID;
-                // EA_UOM_ID always comes from the detail, not from the pack row.
-                rdh.EA_UOM_ID = detail.EA_UOM_ID; // 库存收货时直接复制过来的
-                rdh.PACK_QTY = packCache.PACK_QTY;
-            }
-            else
-            {
-                rdh.UOM_ID = "EA";
-                rdh.EA_UOM_ID = "EA";
-                rdh.PACK_QTY = defaultPackQty;
-            }
-
-            // LPN
-            if (string.IsNullOrEmpty(rdh.LPN_ID) && !string.IsNullOrEmpty(detail.LPN_ID)) { rdh.LPN_ID = detail.LPN_ID; }
-            // 箱号
-            if (string.IsNullOrEmpty(rdh.CASE_ID) && !string.IsNullOrEmpty(detail.CASE_ID)) { rdh.CASE_ID = detail.CASE_ID; }
-
-            //由lot的数据覆盖收货历史
-            rdh.NonMap(lot, true);
-
-            // Runs after the lot copy, so "OK" is set only when neither the import nor the lot
-            // gave a property.
-            if (string.IsNullOrEmpty(rdh.SKU_PROPERTY))
-            {
-                rdh.SKU_PROPERTY = "OK";
-            }
-
-            return rdh;
-        }
 
         public string SaveReceiptProcess(ReceiptProcessEditDTO ReceiptDto, string receiptids)
         {
@@ -419,10 +319,5 @@ namespace SCM.WMS7.Service
             return resultError.Select(n => new List<object> { n.DATA, (n.IS_OK == "Y" ? string.Empty : n.ERROR_MSG) }).ToList<object>();
         }
 
-        private void UpdateOrderInfo(string id, IWmsWorkContext unity)
-        {
-            var sql = SqlFactory.CreateInstance<IInboundSql>(unity);
-            sql.UpdateOrderInfoByAddDetail(id);
-        }
     }
 }

@@ -42,9 +42,8 @@ namespace SCM.WMS7.Service
     /// <summary>
     ///入库信息操作
     /// </summary>
-    public class InboundInfoService : BaseService, IInboundInfoService
+    public partial class InboundInfoService : BaseService, IInboundInfoService
     {
-        Quantum.Framework.IWmsWorkContext unity;
 
         #region 撤销到货
         /// <summary>

@@ -56,13 +56,11 @@ namespace SCM.WMS7.Service
         private readonly NextNumGenService _nextNumberGenService;
         private CrudRepository<import_setting> _importSettingCrud;
         private CrudRepository<import_setting_detail> _importSettingDetailCrud;
-        private CrudRepositoryBase _crud;
         private ReceivingProcessor _receivingProcessor;
         private InboundFunction _inboundFunction;
         private InboundCommonMethod _inboundConmmonMethod;
         private CacheOwnerInfo cacheOwnerInfo;
         private SCM.WMS7.Service.Common.UdfMethod _udfmethod;
-        private IWmsWorkContext unity;
         public Dictionary<ReceiptDetailEditDTO, List<data_default_rule_setting>> DetailDataDefatltSettings { get; set; }
         #region 质检相关
         /// <summary>

@@ -37,10 +37,6 @@ namespace SCM.WMS7.Service
 {
     public partial class InvInfoService : BaseService, IOutboundInfoService
     {
-        protected DTO_LOGIN_USER_INFO loginUser
-        {
-            get { return _dtoBase.LOGIN_USER_INFO; }
-        }
 
         ///出库单-取消分配
         public List<SyncResult> OtransferCancelAllocate(string otransferid, WHConfigQueryDTO wh = null)

@@ -37,7 +37,6 @@ namespace SCM.WMS7.Service
     public partial class InvInfoService : BaseService, IOutboundInfoService
     {
         private LotAttributeApiDTO _lotAttribute = null;
-        private IConfirmReplenishmentAdditionalProcess replenishmentAdditionalProcess = null;
 
         /// <summary>
         /// 作废补货单

@@ -328,11 +328,6 @@ namespace SCM.WMS7.Service
 		}
 		#endregion
 
-		public List<string> AddLpn(int count, string lpnType)
-		{
-			return AddLpnList(count, lpnType).Select(s => s.LPN_ID).ToList();
-		}
-
 		#region 库存序列号维护
 
 		public void SaveInvSerial(InvSerialEditDTO invSerialDTO, UnitOfWork<scmwmsContext> _unitofWork = null)

@@ -36,10 +36,6 @@ namespace SCM.WMS7.Service
 {
     public partial class InvInfoService : BaseService, IOutboundInfoService
     {
-        protected readonly WMSCrudRepository _repo;
-        private readonly CrudRepository<inv_adj> _inv_adjRepository;
-        private readonly CrudRepository<inv_adj_detail> _inv_adj_detailRepository;
-        private WMSUnitOfWork _punitOfWork;
 
         private void CheckInvAdjDetail(IWmsWorkContext unity, List<string> lotAttr01s, string adjId)
         {
@@ -380,36 +376,6 @@ namespace SCM.WMS7.Service
                 var sys = new SysCodeSetting(SysCodeSetting.INV_ADJ_STATUS);
                 throw new BusinessException(string.Format(C.R("VAS_000013"), string.Join(",", status.Select(n => sys.GetDetailName(n.ToString())))));
             }
-        }
-        public void AdjExamine(string adjId)
-        {
-
-            AdjExaminePreCheck(adjId);
-            var user = UserContext.GetLoginUser();
-            var entity = _inv_adjRepository.GetByID(adjId);
-            entity.IS_REVIEWED = "Y";
-            entity.REVIEWED_BY = user.UserID;
-            entity.REVIEWED_DATE = DateTime.Now;
-            this.AutoFillModelData(entity, true);
-            operationLog.Log(new OperationInfo
-            {
-                BussnessId = adjId,
-                Operation = Operation.Examine,
-                OperationModule = OperationModule.ADJUSTMENT,
-                Status = OperationStatus.Success
-            });
-            // The event log is written only after the commit succeeds. It runs as a background
-            // task, using the user and session that were captured beforehand.
-            _punitOfWork.Commit();
-
-            var eidtDto = WmsAutoMapper.Mapper.Map<inv_adj, InvAdjEditDTO>(entity, new InvAdjEditDTO());
-            var userssid = UserContext.GetUserSessionID();
-            ScopedTask.Run(u =>
-            {
-                MessageTool.SaveEventLog("WMS", C.R("调整审核完成"),
-                    JsonConvert.JsonSerializer(eidtDto), user, userssid);
-
-            });
         }
     }
 }

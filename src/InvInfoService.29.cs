@@ -405,12 +405,6 @@ namespace SCM.WMS7.Service
             return string.Empty;
         }
 
-        static string EscapeSqlValue(string value)
-        {
-            // Backslashes are doubled before quotes so the added escape characters are not escaped
-            // again; null stays null.
-            return value?.Replace("\\", "\\\\").Replace("'", "''");
-        }
 
         void SendEventLog()
         {
@@ -483,24 +477,6 @@ namespace SCM.WMS7.Service
 
 
 
-        /// <summary>
-        /// 根据库位和Sku过滤数据
-        /// </summary>
-        /// <param name="datas"></param>
-        /// <returns></returns>
-        List<ImportInvCountDetailDTO> FilterDataByInvCount(List<ImportInvCountDetailDTO> datas)
-        {
-            if (datas.IsEmpty())
-            {
-                return datas;
-            }
-
-            var locs = GetLocWithInvCount(datas.Select(x => x.LOC).RemoveNull().ToList());
-            var skuIds = GetSkuWithInvCount(datas.Select(x => x.SKU_ID).RemoveNull().ToList());
-            // A row is kept only when both its location and its SKU pass the lookups; rows with a
-            // null LOC or SKU_ID are dropped.
-            return datas.Where(x => locs.Contains(x.LOC) && skuIds.Contains(x.SKU_ID)).ToList();
-        }
 
         private void CheckImportWithoutOvergeNoInv(List<ImportInvCountDetailDTO> noExistList, inv_count_rule invCountRule)
         {

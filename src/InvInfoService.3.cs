@@ -86,41 +86,6 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class InvInfoService : BaseService, IOutboundInfoService
     {
-        public List<SyncResult> ExecuteHold(List<InvHoldEditDTO> invHoldList)
-        {
-            var result = new List<SyncResult>();
-            try
-            {
-                // The empty-list message is added, but the code does not return here, so
-                // SaveExecuteHold still runs with the empty list.
-                if (invHoldList.Count == 0)
-                {
-                    result.Add(new SyncResult
-                    {
-                        WH_ID = "",
-                        DATA_ID = "",
-                        DATA_LINE_ID = "",
-                        IS_OK = "N",
-                        ERROR_MSG = C.R("VAS_000283")
-                    });
-                }
-
-                var saveResult = SaveExecuteHold(invHoldList);
-                result.AddRange(saveResult);
-            }
-            catch (Exception ex)
-            {
-                result.Add(new SyncResult
-                {
-                    WH_ID = "",
-                    DATA_ID = "",
-                    DATA_LINE_ID = "",
-                    IS_OK = "N",
-                    ERROR_MSG = C.R("InvInfoService_000531") + ":" + ex.Message
-                });
-            }
-            return result;
-        }
 
         public List<SyncResult> ExecuteUnHold(List<InvHoldEditDTO> invHoldList, bool isOms = true)
         {
@@ -149,74 +114,8 @@ namespace SCM.WMS7.Service
             return invCountRuleModel.IS_INV_HOLD == "Y";
         }
 
-        private void HoldFirInvs(DbContext context, InvHoldService invHoldService, inv_count_rule invCountRuleModel, List<inv_count_rule_detail> ruleDetailList, List<inv_count_detail> invCountDetails)
-        {
-            if (invCountDetails.Count > 0 && invCountRuleModel.IS_INV_HOLD == "Y" && !string.IsNullOrEmpty(inventroyByInvcountSql))
-            {
-                var recordFields = GetRecordFields(ruleDetailList.Where(q => q.IS_FST_COUNT_TRACKING == "Y"));
-                var allInvs = context.Database.SqlQuery<InventoryDTO>(inventroyByInvcountSql, null).ToList();
-                HoldInvs(context, invHoldService, recordFields, invCountDetails, allInvs);
-            }
-        }
 
-        private void HoldSecInvs(DbContext context, InvHoldService invHoldService, inv_count_rule invCountRuleModel, List<inv_count_rule_detail> ruleDetailList, List<inv_count_detail> invCountDetails)
-        {
-            // Holds are rebuilt for the recount only when the rule releases at Recounted: the
-            // first-count holds are cancelled before new ones are placed from the recount queries.
-            if (invCountDetails.Count > 0 && invCountRuleModel.IS_INV_HOLD == "Y" && invCountRuleModel.UNHOLD_TIME == InvCountStatus.Recounted.ToString() && secInventroyByInvcountSql != null)
-            {
-                var recordFields = GetRecordFields(ruleDetailList.Where(q => q.IS_REC_COUNT_TRACKING == "Y"));
-                var allInvs = new List<InventoryDTO>();
-                // All holds of the count are cancelled by the first detail's INVCOUNT_ID, which
-                // assumes every detail belongs to the same count.
-                UnHolodInvs(invHoldService, invCountDetails.First().INVCOUNT_ID);
-                foreach (var secCountSql in secInventroyByInvcountSql)
-                {
-                    allInvs.AddRange(context.Database.SqlQuery<InventoryDTO>(secCountSql, null).ToList());
-                }
-                HoldInvs(context, invHoldService, recordFields, invCountDetails, allInvs);
-            }
-        }
 
-        private void UnHolodWhenTransferConfirm(int step, InvHoldService invHoldService, inv_count invCount, List<decimal> detailLines = null)
-        {
-            // Only step 0, Closed and Confirmed release holds on transfer; the switch below
-            // depends on Closed being 150 and Confirmed being 60.
-            if (step.IsNotIn(new[] { 0, InvCountStatus.Closed, InvCountStatus.Confirmed }))
-                return;
-
-            switch (step)
-            {
-                case 0:
-                case 150:
-                    // On Closed, if a count adjustment already exists for this count, its holds
-                    // are left in place, presumably for release when the adjustment is handled.
-                    if (step == 150)
-                    {
-                        var adj = _repo.Get<inv_adj>(p => p.ADJ_REASON_SC == nameof(InvAdjReason.Count) && p.EXTERNAL_MOVE_ID == invCount.INVCOUNT_ID);
-                        if (adj != null)
-                            return;
-                    }
-                    // A null lineIds passes no line filter, so all holds of the count are
-                    // cancelled.
-                    List<decimal?> lineIds = null;
-                    if (detailLines != null)
-                    {
-                        lineIds = detailLines.Select(n => new decimal?(n)).ToList();
-                    }
-                    UnHolodInvs(invHoldService, invCount.INVCOUNT_ID, lineIds);
-                    break;
-                case 60:
-                    // On Confirmed only the lines picked by FilterDiffLineIds are released; if
-                    // none are returned, nothing is released.
-                    var diffLineIds = FilterDiffLineIds(invCount, detailLines);
-                    if (diffLineIds != null && diffLineIds.Any())
-                    {
-                        UnHolodInvs(invHoldService, invCount.INVCOUNT_ID, diffLineIds);
-                    }
-                    break;
-            }
-        }
 
         private List<inv_hold> GetInvHoldsByAdjDetail(List<inv_adj_detail> details, inv_count invCount)
         {

@@ -37,10 +37,6 @@ namespace SCM.WMS7.Service
         /// </summary>
         private readonly CrudRepository<inv_count_status> _inv_count_statusRepository;
 
-        /// <summary>
-        /// UOW
-        /// </summary>
-        private WMSUnitOfWork _punitOfWork;
 
         private OperationLog.IOperationLogProcessor _operationLogProcessor;
 

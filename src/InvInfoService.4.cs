@@ -41,23 +41,6 @@ namespace SCM.WMS7.Service
 {
     public partial class InvInfoService : BaseService, IOutboundInfoService
     {
-        /// <summary>
-        /// This returns the quantity of the first pack detail whose level matches packLevel. A null
-        /// or empty list, no matching level, or a null PACK_QTY all give 0.
-        /// </summary>
-        private decimal GetPackQty(List<pack_detail> packDetails, string packLevel)
-        {
-            if (null == packDetails || packDetails.Count == 0)
-            {
-                return 0;
-            }
-            var packDetail = packDetails.FirstOrDefault(m => m.PACK_LEVEL == packLevel);
-            if (null != packDetail)
-            {
-                return packDetail.PACK_QTY ?? 0;
-            }
-            return 0; 
-        }
 
 
 

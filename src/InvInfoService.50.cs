@@ -139,33 +139,7 @@ namespace SCM.WMS7.Service
             moveOptions = options;
         }
 
-        /// <summary>
-        /// 释放库位
-        /// </summary>
-        /// <param name="res"></param>
-        private void ReleaseToLoc(List<SyncResult> res)
-        {
-            // Only successful rows carry locations to free. Nothing runs when none succeeded.
-            var moveLineIdMap = GetMoveLineIdMap(res);
-            if (!moveLineIdMap.Any())
-            {
-                return;
-            }
 
-            // The container is resolved on the calling thread and handed to the background task.
-            var unity = UnityTool.GetUnityContainer();
-            MultiTaskFactory.RunTask(() =>
-            {
-                ReleaseToLoc(unity, moveLineIdMap);
-            });
-        }
-
-        private Dictionary<string,List<decimal>> GetMoveLineIdMap(List<SyncResult> res)
-        {
-            // Rows are grouped by move id, and each DATA_LINE_ID must convert to a decimal line
-            // id.
-            return res.Where(x => x.IS_OK == "Y").GroupBy(x => x.DATA_ID).ToDictionary(x => x.Key, x => x.Select(n => n.DATA_LINE_ID.ToDecimal()).ToList());
-        }
        
         /// <summary>
         /// 取消分配，移入临时

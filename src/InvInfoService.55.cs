@@ -368,9 +368,5 @@ namespace SCM.WMS7.Service
             return new SyncResult { IS_OK = "Y", DATA_ID = orderID };
         }
 
-        public IDataProcessor<inv_move_pick_detail> InvMovePickAdditionalProcessor
-        {
-            get; set;
-        }
     }
 }

@@ -49,7 +49,6 @@ namespace SCM.WMS7.Service
     public partial class InvInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IOutboundInfoService
     {
 
-        public InvMoveServiceNew InvMoveService { get; set; }
 
 
         public IDataProcessor<inv_move_pick_detail> InvMovePickAdditionalProcessor { get; set; }

@@ -248,12 +248,10 @@ WHERE
         private readonly SysCodeSetting _sysCode;
 
         private Inv.InvCommonMethod _invcommonMethod;
-        protected readonly WMSCrudRepository _repo;
         private List<inv_move_detail> _details;
 
         private inv_move_status _process;
         private inv_move_status _prevProcess;
-        protected readonly UnitOfWork<scmwmsContext> _unitofWork;
         #endregion
 
         private DTO_LOGIN_USER_INFO _user;
@@ -262,9 +260,6 @@ WHERE
         private readonly CrudRepository<inv_adj> _inv_adjRepository;
         private readonly CrudRepository<inv_adj_detail> _inv_adj_detailRepository;
         private readonly CrudRepository<inv_adj_status> _inv_adj_statusRepository;
-        private readonly CrudRepository<inv_count> _inv_countRepository;
-        private readonly CrudRepository<inv_count_detail> _inv_count_detailRepository;
-        private readonly CrudRepository<inv_count_status> _inv_count_statusRepository;
         private readonly CrudRepository<inv_serial> _inv_serialRepository;
         public bool _IsClearFrom;
         private int _orgStatus;
@@ -272,14 +267,11 @@ WHERE
         private WMSUnitOfWork _punitOfWork;
         private bool isCommit;
         private Common.UdfMethod _udfmethod;
-        private IWmsWorkContext pubunity;
         private string inventroyByInvcountSql;
         private List<string> secInventroyByInvcountSql;
         private string skuPropertyDefaultValue;
         private CacheOwnerInfo _cacheOwnerInfo;
         private ISkuPackService _skuPackService;
-        private IOperationLogProcessor _operationLogProcessor;
-        private LotAttributeApiDTO _lotAttribute;
         #region 补货相关字段
 
         /// <summary>
@@ -296,7 +288,6 @@ WHERE
         /// 补货确认后续业务
         /// </summary>
         private IConfirmReplenishmentAdditionalProcess replenishmentAdditionalProcess;
-        private Dictionary<string, replenishment_template> replenshmentTemplates;
         private List<inv_move_pick_detail> invmovePicks;
 
         #endregion
@@ -329,10 +320,6 @@ WHERE
         /// </summary>
         private string originalInvSql;
 
-        /// <summary>
-        /// 移库选项方法
-        /// </summary>
-        private MoveOptions moveOptions;
 
         /// <summary>
         /// 自动填充实体数据

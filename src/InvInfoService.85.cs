@@ -300,29 +300,6 @@ namespace SCM.WMS7.Service
             return returnlist;
         }
 
-        /// <summary>
-        /// isOms defaults to true, so this entry accepts FromOms holds unless told otherwise.
-        /// </summary>
-        public List<SyncResult> ExecuteUnHold(List<InvHoldEditDTO> invHoldList, bool isOms = true)
-        {
-            List<SyncResult> returnlist = new List<SyncResult>();
-            try
-            {
-                returnlist.AddRange(SaveExecuteUnHold(invHoldList, isOms));
-            }
-            catch (Exception ex)
-            {
-                returnlist.Add(new SyncResult()
-                {
-                    WH_ID = "",
-                    DATA_ID = "",
-                    DATA_LINE_ID = "",
-                    IS_OK = "N",
-                    ERROR_MSG = C.R("InvInfoService_000531") + ":" + ex.Message
-                });
-            }
-            return returnlist;
-        }
 
         public List<SyncResult> SaveExecuteUnHold(object obj, bool IsOms = true)
         {
@@ -407,10 +384,6 @@ namespace SCM.WMS7.Service
             return returnlist;
         }
 
-        private bool IsHoldInv(inv_count_rule invCountRuleModel)
-        {
-            return invCountRuleModel.IS_INV_HOLD == "Y";
-        }
 
         private void HoldFirInvs(DbContext context, InvHoldService invHoldService, inv_count_rule invCountRuleModel, List<inv_count_rule_detail> ruleDetailList, List<inv_count_detail> invCountDetails)
         {

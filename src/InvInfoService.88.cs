@@ -35,20 +35,19 @@ using SCM.WMS7.Service.Work;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Service
 {
-    public class InvInfoService : BaseService, IOutboundInfoService
+    public partial class InvInfoService : BaseService, IOutboundInfoService
     {
 
-        private readonly NextNumGenService _nextNumberGenService;
         /// <summary>
         /// Template cache keyed by template id, rebuilt by PreReplenshmentLoadData; both the
         /// existence check and the quantity check read it, so it must be loaded for the same task
         /// list first.
         /// </summary>
         private Dictionary<string, replenishment_template> replenshmentTemplates { get; set; }
-        public InvMoveServiceNew InvMoveService { get; set; }
 
         private void CheckReplenishmentTemplateExist(List<replenishment> replenishmentList)
         {
@@ -289,6 +288,174 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo($"补货任务[{r.REPLENISHMENT_ID}]触发自动分配失败"+ex.Message);
                 }
             }
+        }
+
+        public void UpdateWavePickTaskStatus(replenishment replenishment, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            // If restocking tasks do not update stock, wave pick tasks are not changed.
+            if (!unity.Resolve<InvFunction>().WhetherReplenishmentTaskesUpInventory(unity))
+            {
+                return;
+            }
+
+            var repo = unity.Resolve<CrudRepositoryBase>();
+
+            var replenishmentId = !string.IsNullOrEmpty(replenishment.ORIGINAL_REPLENISHMENT_ID) ? replenishment.ORIGINAL_REPLENISHMENT_ID : replenishment.REPLENISHMENT_ID;
+            // Tasks split from another task point back to it through ORIGINAL_REPLENISHMENT_ID,
+            // and wave pick lines are linked to that first ID, so the lookup uses the original ID
+            // when it is set.
+            var tasks = repo.GetByQuery<wave_pick_task_detail>(d => d.REPLENISHMENT_TASK_ID == replenishmentId && d.REPLENISHMENT_STATUS != WavePickTaskReplenishmentTaskStatus.Completed.ToString())
+                                    .Where(d => d.PICKED_QTY > d.WAVE_PICK_TASK_DETAIL_UDF1.ConverDecimal(0)).ToList();
+
+            if (tasks != null && tasks.Count > 0)
+            {
+                var currentCompletedTaskDetailGuidList = new List<string>();
+                var currentQty = replenishment.REP_QTY;
+
+                // WAVE_PICK_TASK_DETAIL_UDF1 holds how much of each picked line has already been
+                // covered by restocking. A line with PICKED_QTY 10 and UDF1 "4" still needs 6.
+                var totalQty = tasks.Sum(p => p.PICKED_QTY - p.WAVE_PICK_TASK_DETAIL_UDF1.ConverDecimal(0));
+
+                // 当前需要增加的数量
+                decimal? needAddQty = currentQty >= totalQty ? totalQty : currentQty;
+                var moveInvDetails = new Dictionary<string, inv_move_pick_detail>();
+                var locIds = tasks.Select(n => n.PICK_LOC).Distinct().ToList();
+                var locs = repo.GetByQuery<location>(n => locIds.Contains(n.LOC));
+
+                foreach (var pickTask in tasks)
+                {
+                    decimal currentQtyTmp = pickTask.WAVE_PICK_TASK_DETAIL_UDF1.ConverDecimal(0);
+
+                    var leftQty = pickTask.PICKED_QTY - currentQtyTmp;
+                    if (leftQty != 0)
+                    {
+                        // Each line takes at most what it still needs, limited by what remains of
+                        // this task's quantity. For example, with 8 to give and lines needing 6
+                        // and 5, the first gets 6 and the second gets 2.
+                        var number = needAddQty >= leftQty ? (decimal)leftQty : (decimal)needAddQty;
+                        // 当前已修改数量
+                        currentQtyTmp = (decimal)(currentQtyTmp + number);
+                        // 更新拣货任务
+                        pickTask.WAVE_PICK_TASK_DETAIL_UDF1 = currentQtyTmp.ToString();
+                        // A line is Completed only when it is fully covered. Otherwise it stays
+                        // Processing and keeps its running total in UDF1 for the next restocking
+                        // task.
+                        if (pickTask.PICKED_QTY == currentQtyTmp)
+                        {
+                            pickTask.REPLENISHMENT_STATUS = WavePickTaskReplenishmentTaskStatus.Completed.ToString();
+                            // These GUIDs are left out of the detail query below. That query reads
+                            // with AsNoTracking, so it would still see the stored status and not
+                            // the Completed status set here.
+                            currentCompletedTaskDetailGuidList.Add(pickTask.GUID);
+                        }
+                        else
+                        {
+                            pickTask.REPLENISHMENT_STATUS = WavePickTaskReplenishmentTaskStatus.Processing.ToString();
+                        }
+
+                        AutoFillModelData<wave_pick_task_detail>(pickTask, true);
+                        repo.Update(pickTask);
+
+                        var lpnId = pickTask.LPN_ID;
+                        var pickLoc = locs.FirstOrDefault(n => n.LOC == pickTask.PICK_LOC);
+                        // Locations that keep no pallet ID store stock under "N/A", so the key and
+                        // the stock row must use that value to match.
+                        if (pickLoc != null && pickLoc.IS_LOSE_ID == "Y")
+                        {
+                            lpnId = "N/A";
+                        }
+
+                        // Lines on the same owner, SKU, lot, location, pallet and case are merged
+                        // into one entry, so each stock row gets one quantity update.
+                        string uniqueKey = CommonMethod.GenerateUniqueKey(pickTask.OWNER_ID, pickTask.SKU_ID, pickTask.LOT, pickTask.PICK_LOC, lpnId, pickTask.CASE_ID);
+                        if (moveInvDetails.TryGetValue(uniqueKey, out var moveDetail))
+                        {
+                            moveDetail.MOVE_QTY += number;
+                        }
+                        else
+                        {
+                            moveInvDetails.Add(
+                                uniqueKey,
+                                new inv_move_pick_detail
+                                {
+                                    UPDATED_BY = UserSession.UserContext.GetLoginUser().UserID,
+                                    WH_ID = replenishment.WH_ID,
+                                    OWNER_ID = pickTask.OWNER_ID,
+                                    SKU_ID = pickTask.SKU_ID,
+                                    SKU_OWNER_ID = pickTask.OWNER_ID,
+                                    LOT = pickTask.LOT,
+                                    LOC = pickTask.PICK_LOC,
+                                    LPN_ID = lpnId,
+                                    CASE_ID = pickTask.CASE_ID,
+                                    TO_LOC = pickTask.PICK_LOC,
+                                    TO_LPN_ID = lpnId,
+                                    TO_CASE_ID = pickTask.CASE_ID,
+                                    MOVE_QTY = number,
+                                }
+                            );
+                        }
+
+                        // Once this task's quantity is used up, the remaining lines are left
+                        // untouched for later tasks.
+                        needAddQty -= number;
+                        if (needAddQty <= 0)
+                        {
+                            break;
+                        }
+                    }
+                }
+
+                var wavePickTaskIdList = tasks.Select(t => t.TASK_ID).Distinct().ToList();
+                var wavePickTasks = repo.GetByIDs<wave_pick_task>(t => t.TASK_ID, wavePickTaskIdList);
+
+                var details = repo.GetQueryableByQuery<wave_pick_task_detail>(d => wavePickTaskIdList.Contains(d.TASK_ID) && !currentCompletedTaskDetailGuidList.Contains(d.GUID) && !String.IsNullOrEmpty(d.REPLENISHMENT_TASK_ID))
+                                .AsNoTracking()
+                                .Select(d => new
+                                {
+                                    d.TASK_ID,
+                                    d.GUID,
+                                    d.REPLENISHMENT_STATUS
+                                }).ToList();
+
+                foreach (var wavePickTask in wavePickTasks)
+                {
+                    var taskDetails = details.Where(d => d.TASK_ID == wavePickTask.TASK_ID).ToList();
+                    // A wave pick task is marked Completed only when every other restocking-linked
+                    // line is already Completed. A task with no such lines left is completed
+                    // straight away.
+                    if (taskDetails.Count != 0 && !taskDetails.All(d => d.REPLENISHMENT_STATUS == WavePickTaskReplenishmentTaskStatus.Completed))
+                        continue;
+
+                    wavePickTask.REPLENISHMENT_STATUS = WavePickTaskReplenishmentTaskStatus.Completed;
+                    AutoFillModelData<wave_pick_task>(wavePickTask, true);
+                    repo.Update(wavePickTask);
+                }
+
+                foreach (var item in moveInvDetails)
+                {
+                    var moveInvDetail = item.Value;
+                    // This updates ALLOCATED_QTY on the matching inv_lot_loc_lpn_case row by the
+                    // merged quantity. It runs as SQL through the unit of work, not through
+                    // tracked entities.
+                    unitOfWork.ExecuteUpdateQtySqlCommand(typeof(inv_lot_loc_lpn_case).Name,
+                        new Dictionary<string, decimal>
+                        {
+                            { nameof(inv_lot_loc_lpn_case.ALLOCATED_QTY), moveInvDetail.MOVE_QTY.Value }
+                        },
+                        new Dictionary<string, string>
+                        {
+                            { nameof(inv_lot_loc_lpn_case.LOC), moveInvDetail.LOC },
+                            { nameof(inv_lot_loc_lpn_case.LPN_ID), moveInvDetail.LPN_ID },
+                            { nameof(inv_lot_loc_lpn_case.CASE_ID), moveInvDetail.CASE_ID },
+                            { nameof(inv_lot_loc_lpn_case.LOT), moveInvDetail.LOT }
+                        },
+                        true);
+                }
+                // The task line updates, the wave task updates and the stock SQL are committed
+                // together at this point.
+                unitOfWork.Commit();
+            }
+
         }
     }
 }

@@ -158,18 +158,6 @@ namespace SCM.WMS7.Service
             return seachParameters.GetSqlWhere();
         }
 
-        string GetDbField(string field, Dictionary<Type, string> typeDic)
-        {
-            foreach (var typeName in typeDic)
-            {
-                if (typeName.Key.GetProperties().FirstOrDefault(f => field == f.Name) != null)
-                {
-                    return string.Format("{0}.{1}", typeName.Value, field);
-                }
-            }
-
-            return string.Empty;
-        }
         #endregion
     }
 

@@ -30,6 +30,8 @@ using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.OperationLog;
 using Quantum.FrameWorkCore.CommonModels;
+using SCM.WMS7.Service.Common.EFEx;
+using Quantum.FrameWorkCore.Cache;
 
 namespace SCM.WMS7.Service
 {
@@ -626,5 +628,155 @@ namespace SCM.WMS7.Service
                 _repo.Update(invCount);
         }
         #endregion
+
+                /// <summary>
+        /// 生成并保存库存盘点单
+        /// </summary>
+        public string SaveInvCount(InvCountEditDTO invCountDTO, List<InvCountConstraintDetailEditDTO> constraintList)
+        {
+            var user = UserContext.GetLoginUser();
+            CacheManager cacheMgr = CacheManager.GetCache();
+            SCM.RoleManage.DTO.WHConfigQueryDTO whModel = CommonMethod.GetWh(pubunity); ;
+            //当前登录仓库
+            var wh = CommonHelper.GetWarehouseFromSession();
+            
+            var userssid = UserContext.GetUserSessionID();
+            UnitOfWorkWrap<scmwmsContext> unitWrap = pubunity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            
+            if (!String.IsNullOrEmpty(invCountDTO.INVCOUNT_ID))
+            {
+                //修改
+
+                var model = _inv_countRepository.GetByID(invCountDTO.INVCOUNT_ID);
+                // For a dynamic count, the stored dynamic date range overrides whatever the caller
+                // sent, so an edit cannot change it.
+                if (model.INVCOUNT_TYPE_SC == "DynamicCount"){
+                    invCountDTO.DYNAMIC_START_DATE = model.DYNAMIC_START_DATE;
+                    invCountDTO.DYNAMIC_END_DATE = model.DYNAMIC_END_DATE;
+                }
+                // The mapper copies the DTO over the loaded entity. DTO members left null may
+                // overwrite stored values, depending on the mapping.
+                WmsAutoMapper.Mapper.Map(invCountDTO, model);
+
+                model.UPDATED_BY = user.UserID;
+                model.UPDATED_DATE = DateTime.Now;
+                UpdateInvCount(model);
+                // The event log is written in a separate scoped task, so a failure there does not
+                // roll back the save.
+                ScopedTask.Run(taskUnity =>
+                {
+                MessageTool.SaveEventLog("WMS", C.R("库存盘点编辑"), JsonConvert.JsonSerializer(invCountDTO),
+                    user, userssid,
+                    model.INVCOUNT_ID, model.INVCOUNT_DATE, user.UserName, null, whModel, false, false);
+                });
+                //保存自定义字段
+                pubunity.CR<UdfMethod>(_udfmethod).SaveUdfData(model, invCountDTO, pubunity.CR<WMSUnitOfWork>(_punitOfWork).DataContext);
+
+                _operationLogProcessor.Log(new OperationInfo
+                {
+                    BussnessId = invCountDTO.INVCOUNT_ID,
+                    OperationModule = OperationModule.COUNT,
+                    Operation = Operation.Edit
+                });
+            }
+            else
+            {
+                // A new count always starts as New, whatever status the caller sent. Its id comes
+                // from the number generator before mapping, so the DTO and entity share it.
+                invCountDTO.INVCOUNT_STATUS_SC = CommonStatus.New;
+                inv_count entity = new inv_count();
+                invCountDTO.INVCOUNT_ID = _nextNumberGenService.GenNextNumStr("INV_COUNT", null);
+                WmsAutoMapper.Mapper.Map(invCountDTO, entity);
+                AutoFillModelData(entity, true);
+                // The count date is the creation time filled in just above.
+                entity.INVCOUNT_DATE = entity.CREATED_DATE;
+                CreateInvCount(entity);
+                ScopedTask.Run(taskUnity =>
+                {
+                MessageTool.SaveEventLog("WMS", C.R("库存盘点新增"), JsonConvert.JsonSerializer(invCountDTO),
+                    user, userssid,
+                    entity.INVCOUNT_ID, entity.INVCOUNT_DATE, user.UserName, null, whModel, false, false);
+                });
+                //保存自定义字段
+                pubunity.CR<UdfMethod>(_udfmethod).SaveUdfData(entity, invCountDTO, pubunity.CR<WMSUnitOfWork>(_punitOfWork).DataContext);
+                _operationLogProcessor.Log(new OperationInfo
+                {
+                    BussnessId = invCountDTO.INVCOUNT_ID,
+                    OperationModule = OperationModule.COUNT,
+                    Operation = Operation.New
+                });
+
+            }
+
+            //保存单据状态
+            _inv_count_statusRepository.Delete(d => d.ORDER_ID == invCountDTO.INVCOUNT_ID);
+            // Status rows are built from the public fields of a status type: InvCountStatus when
+            // IS_REC_COUNT is "Y", otherwise InvCountFirstStatus. Renaming or adding fields in
+            // those types changes which status rows an order gets.
+            var fields = typeof(InvCountStatus).GetFields();
+            if (invCountDTO.IS_REC_COUNT != "Y"){
+                fields = typeof(InvCountFirstStatus).GetFields();
+            }
+            foreach (FieldInfo field in fields)
+            {
+                // Fields whose names contain "Part" or "ing" are skipped, so partial and
+                // in-progress states never get a status row. Any other field name containing "ing"
+                // is dropped as well.
+                if (!field.Name.Contains("Part") && !field.Name.Contains("ing"))
+                {
+                    var data = new SCM.WMS7.Model.Models.sys_code_detail();
+                    // Each kept field's value must exist as a code under "InvCountStatus", and its
+                    // SYS_CODE must parse as an int. Otherwise the rows below throw when reading
+                    // data or parsing.
+                    data = _sys_code_detailRepository.GetByID("InvCountStatus", field.GetValue(field).ToString());
+                    inv_count_status inv_count_status = new inv_count_status()
+                    {   
+                        GUID = Guid.NewGuid().ToString("N"),
+                        WH_ID = wh != null ? wh.WH_GID : string.Empty,
+                        ORDER_ID = invCountDTO.INVCOUNT_ID,
+                        STATUS = int.Parse(data.SYS_CODE),
+                        STATUS_NAME = data.SYS_CODE_DESCR_CH,
+                        SEQ_NO = data.SEQ_NO
+                    };
+                    // The status with code "10" is stamped as already executed by the current user
+                    // at save time, with identical begin and end dates.
+                    if (data.SYS_CODE=="10"){
+                        inv_count_status.EXECUTE_BY = user.UserID;
+                        inv_count_status.EXECUTE_B_DATE = DateTime.Now;
+                        inv_count_status.EXECUTE_E_DATE = DateTime.Now;
+                    }
+                    AutoFillModelData(inv_count_status, true);
+                    if (EnableNewUnitWork) unitWrap.Insert(inv_count_status);
+                    else _inv_count_statusRepository.Insert(inv_count_status);
+                }
+            }
+
+            //保存库存限制详情
+            _repo.Delete<inv_count_constraint_detail>(d => d.INVCOUNT_ID == invCountDTO.INVCOUNT_ID);
+            // Existing constraints were removed first, so a null or empty list leaves the count
+            // with no constraints.
+            if (constraintList != null && constraintList.Count > 0)
+            {
+                foreach (var item in constraintList)
+                {
+                    // Constraint lines without a count id take the id of this count, which matters
+                    // for new counts whose id was generated only above.
+                    item.INVCOUNT_ID = string.IsNullOrWhiteSpace(item.INVCOUNT_ID) ? invCountDTO.INVCOUNT_ID : item.INVCOUNT_ID;
+                    inv_count_constraint_detail inv_count_constraint_detail = new inv_count_constraint_detail();
+                    WmsAutoMapper.Mapper.Map(item, inv_count_constraint_detail);
+                    AutoFillModelData(inv_count_constraint_detail, true);
+                    CommonMethod.ConvertNULL(inv_count_constraint_detail);
+                    if (EnableNewUnitWork) unitWrap.Insert(inv_count_constraint_detail);
+                    else _repo.Insert(inv_count_constraint_detail);
+                }
+            }
+            // Status and constraint inserts go through whichever unit of work EnableNewUnitWork
+            // selects. That same one must commit, or the inserts are lost.
+            if (EnableNewUnitWork) unitWrap.Commit();
+            else _punitOfWork.Commit();
+
+
+            return invCountDTO.INVCOUNT_ID;
+        }
     }
 }

@@ -260,30 +260,5 @@ namespace SCM.WMS7.Service
             return value?.Replace("'", "''");
         }
 
-        /// <summary>
-        /// 校验是否允许生成盘点报告以外的盈调明细
-        /// </summary>
-        private void CheckImportWithoutOvergeNoInv(List<ImportInvCountDetailDTO> noExistList, inv_count_rule invCountRule)
-        {
-            // With no extra lines the rule is not read, so nothing here depends on it.
-            if (noExistList.IsEmpty())
-            {
-                return;
-            }
-            //不允许
-            if (invCountRule.IS_WITHOUT_OVERAGE_NO_INV != "Y")
-            {
-                throw new BusinessException(C.R("InvAdjInvCountService_00009").FormatStr(invCountRule.INVCOUNT_RULE_ID));
-            }
-
-            foreach (var item in noExistList)
-            {
-                // Each extra surplus line must name both a product and a location.
-                if (string.IsNullOrEmpty(item.SKU_ID) || string.IsNullOrEmpty(item.LOC))
-                {
-                    throw new BusinessException(C.R("InvAdjInvCountService_00010").FormatStr(item.SKU_ID, item.LOC));
-                }
-            }
-        }
     }
 }

@@ -50,9 +50,7 @@ namespace SCM.WMS7.Service
 {
     public partial class InvInfoService : BaseService, IOutboundInfoService
     {
-        private MoveOptions moveOptions;
 
-        protected DTO_LOGIN_USER_INFO loginUser { get; }
 
         public List<SyncResult> SaveAllocate(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null)
         {
@@ -291,107 +289,5 @@ namespace SCM.WMS7.Service
             return locs.Distinct().ToList();
         }
 
-        public List<SyncResult> CancelAllocate(List<string> moveids)
-        {
-            List<SyncResult> res = new List<SyncResult>();
-            //取消分配整单
-            Quantum.Framework.IWmsWorkContext unity = UnityTool.GetUnityContainer();
-
-            var invMovePickDetailCrud = unity.Resolve<CrudRepository<inv_move_pick_detail>>();
-            var inv_funcetion = unity.Resolve<InvFunction>();
-            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
-            var wh = unity.Resolve<WHConfigQueryDTO>();
-
-            using (var lockOpt = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("MoveProcessing"))
-            {
-                // The lock lifetime grows with the batch at 60000 × 30 per move, so three moves
-                // give 5,400,000.
-                lockOpt.SetExpireTime(60000 * moveids.Count * 30);
-                lockOpt.SetWhId(CommonMethod.GetWhGid(unity));
-                var cache = unity.Resolve<CacheManagerEx>();
-                // Every move is locked before any is processed. The cache entry under
-                // ("MoveProcessingDescr", moveid) lives as long as the lock and describes the
-                // running cancel.
-                foreach (var moveid in moveids)
-                {
-                    cache.Set(new[] { "MoveProcessingDescr", moveid }, C.R("MOVE") + C.R("Cancel") + C.R("分配"), lockOpt.ExpireSecondTime);
-                    lockOpt.Init(moveid, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
-                    lockOpt.Lock();
-                }
-
-                foreach (var moveid in moveids)
-                {
-                    try
-                    {
-                        //pick detail信息
-                        var PickDetailList = invMovePickDetailCrud.GetByQuery(q => q.MOVE_ID == moveid && q.MOVE_QTY > 0, true);
-                        var SKUList = PickDetailList.Select(s => s.SKU_ID).Distinct().ToList();
-                        List<object> lstf = new List<object>();
-                        foreach (var sku in SKUList)
-                        {
-                            //同sku直接去汇总，sku内需要按照move,linid排序，锁定顺序
-                            var find = PickDetailList.Where(w => w.SKU_ID == sku).OrderByDescending(o => o.MOVE_ID + o.LINE_ID).ToList();
-                            lstf.Add(find);
-                        }
-                        res = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<inv_move_pick_detail>(lstf, true), (item, index) =>
-                            SaveCancelAllocate(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh, true));
-                        // No results means nothing was cancelled. The move gets VAS_000283 and
-                        // skips the operation log and the status update.
-                        if (res.Count == 0)
-                        {
-                            res.Add(new SyncResult()
-                            {
-                                WH_ID = "",
-                                DATA_ID = moveid,
-                                DATA_LINE_ID = "",
-                                IS_OK = "N",
-                                ERROR_MSG = C.R("VAS_000283")
-                            });
-                            continue;
-                        }
-
-                        //添加操作日志
-                        unity.Resolve<IOperationLogProcessor>().UdfLog(new UdfOperationInfo()
-                        {
-                            BussnessId = moveid,
-                            Status = OperationStatus.Success,
-                            OperationModule = OperationModule.MOVE,
-                            OperationLog = string.Format("#整单取消分配#:#成功#:{0},#失败#:{1}", res.Where(w => w.IS_OK == "Y").Count(), res.Where(w => w.IS_OK == "N").Count()),
-                            IsCommit = true
-                        });
-
-                        // This sets the move to InvMoveStatus.Allocated. A non-empty return is
-                        // error text and is added as an extra failed result.
-                        string UpdateInvMoveStatusReulst = inv_funcetion.UpdateInvMoveStatus(moveid, InvMoveStatus.Allocated, true);
-                        if (!string.IsNullOrEmpty(UpdateInvMoveStatusReulst))
-                        {
-                            res.Add(new SyncResult()
-                            {
-                                WH_ID = "",
-                                DATA_ID = moveid,
-                                DATA_LINE_ID = "",
-                                IS_OK = "N",
-                                ERROR_MSG = C.R("VAS_000273") + "," + C.R("VAS_000274") + ":" + UpdateInvMoveStatusReulst
-                            });
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        // Exceptions are caught per move, so the remaining moves are still
-                        // processed while the lock is held.
-                        res.Add(new SyncResult()
-                        {
-                            WH_ID = "",
-                            DATA_ID = moveid,
-                            DATA_LINE_ID = "",
-                            IS_OK = "N",
-                            ERROR_MSG = C.R("VAS_000285") + ":" + ex.Message
-                        });
-                    }
-                }
-            }
-
-            return res;
-        }
     }
 }

@@ -124,17 +124,5 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// Returns an empty string when no result has IS_OK "N"; otherwise the failed results'
-        /// ERROR_MSG values joined by ";".
-        /// </summary>
-        public string MoveConfirmForRF(string moveid, string guids, RoleManage.DTO.WHConfigQueryDTO wh = null)
-        {
-            UnityTool.GetUnityContainer(ref wh);
-            string ErrorMsg = string.Empty;
-            List<SyncResult> list = this.DetailConfirm(moveid, "", guids, wh);
-            if (list.Where(w => w.IS_OK == "N").ToList().Count > 0) ErrorMsg = string.Join(";", list.Where(w => w.IS_OK == "N").ToList().Select(s => s.ERROR_MSG).ToArray());
-            return ErrorMsg;
-        }
     }
 }

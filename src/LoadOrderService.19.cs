@@ -284,20 +284,6 @@ namespace SCM.WMS7.Service
             _unitofWork.Commit(true);
         }
 
-        void InterceptOrder(List<shipping_pick_detail> picks)
-        {
-            if (picks.Count == 0) return;
-
-            // Interception services are resolved lazily, once per service instance.
-            if (orderInterceptionManager == null) InitOrderInterception();
-
-            foreach (var g in picks.GroupBy(n => n.SHIPPING_ORDER_ID))
-            {
-                // The provider is loaded with this order's picks before each Intercept call.
-                dataProvide.SetProcessData(g.ToList());
-                orderInterceptionManager.Intercept(g.Key);
-            }
-        }
 
         private void InitOrderInterception()
         {
@@ -307,67 +293,6 @@ namespace SCM.WMS7.Service
             orderInterceptionManager.SetProvide(dataProvide);
         }
 
-        void UpdateLoadOrderTotalQty()
-        {
-            var shippingOrderIds = LoadOrderDetails.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
-            _loadOrder.TOTAL_GROSS_WGT = LoadOrderDetails.Sum(p => p.TOTAL_GROSS_WGT);
-            _loadOrder.TOTAL_NET_WGT = LoadOrderDetails.Sum(p => p.TOTAL_NET_WGT);
-            _loadOrder.TOTAL_VOLUME = LoadOrderDetails.Sum(p => p.TOTAL_VOLUME);
-            // The load total is summed from the planned quantity, while the case count below uses
-            // LOAD_QTY.
-            _loadOrder.TOTAL_LOAD_QTY = LoadOrderDetails.Sum(p => p.PLAN_LOAD_QTY);
-            // The external order IDs are the distinct non-empty ones from every shipping order on
-            // the load, joined with commas.
-            _loadOrder.ORDER_EXTERNAL_ID = _repo.GetQueryableByQuery<shipping_order>(n=> shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(n.EXTERNAL_ORDER_ID), false).Select(n => n.EXTERNAL_ORDER_ID).Distinct().ToList().Plain(500, ",");
-            if (_loadOrder.LOAD_MODE == LoadOrderMode.ShippingContainer)
-            {
-                // The container count is only recalculated in shipping-container mode, and it
-                // counts distinct containers.
-                _loadOrder.TOTAL_CONTAINER_QTY =
-                    LoadOrderDetails.Select(l => l.SHIPPING_CONTAINER_ID).Distinct().Count();
-            }
-
-
-            // The total is reset first, so a load with no lines ends with zero cases.
-            _loadOrder.TOTAL_LOAD_CASE_QTY = 0;
-
-            List<shipping_container_detail> containerDetails = new List<shipping_container_detail>();
-            if (IsContainerDetailType)
-            {
-                var containerIds = LoadOrderDetails.Select(p => p.SHIPPING_CONTAINER_ID).Distinct().ToList();
-                // Container IDs are queried in batches of 1000.
-                containerDetails = _repo.GetByQuery<shipping_container_detail>(batchdData => n => batchdData.Contains(n.SHIPPING_CONTAINER_ID),
-                    containerIds, 1000, false);
-            }
-            else
-            {
-                // This mode computes cases from the SKU case pack and skips the container
-                // calculator.
-                if (IsCalcCaseCountByCaseQty)
-                {
-                    _loadOrder.TOTAL_LOAD_CASE_QTY = CalcPickCaseQty(LoadOrderDetails);
-                    return;
-                }
-
-                // Pick lines become unsaved container-detail rows so the same case calculator
-                // serves both modes. LOAD_QTY stands in as the container quantity.
-                foreach (var d in LoadOrderDetails)
-                {
-                    shipping_container_detail item = new shipping_container_detail();
-                    item.WH_ID = d.WH_ID;
-                    item.PICK_ID = d.PICK_ID;
-                    item.OWNER_ID = d.OWNER_ID;
-                    item.SKU_ID = d.SKU_ID;
-                    item.SCONTAINER_QTY = d.LOAD_QTY;
-                    containerDetails.Add(item);
-                }
-            }
-
-            if (containerDetails == null || !containerDetails.Any()) return;
-
-            _loadOrder.TOTAL_LOAD_CASE_QTY = containerService.CalcTotalPickCase(containerDetails);
-
-        }
 
 
         decimal CalcPickCaseQty(List<load_order_detail> loadDetailList)

@@ -27,6 +27,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using SCM.WMS7.DTO.Edit;
 
 namespace SCM.WMS7.Service
 {
@@ -224,103 +225,8 @@ namespace SCM.WMS7.Service
             return _unity.Resolve<ISealService>().GetSealQueryDTOByParam(seachParameters);
         }
 
-        private Dictionary<string, string> TWSealFieldMapping()
-        {
-            return new Dictionary<string, string>
-            {
-                ["SEAL_ID"] = "SEAL_NUMBER",
-                ["STATUS"] = "SEAL_STATUES",
-                ["CAR_CONTAINER_NUMBER"] = "TRC_NUMBER",
-                ["LD_CONTAINER"] = "CABINETCAR",
-                ["SEAL_PEOPLE"] = "REMARK",
-                ["VIRTUAL_SEALS"] = "ISVIRTUALSEAL",
-                ["SEAL_TYPE"] = "SEAL_TYPE"
-            };
-        }
 
         #endregion
-
-        public void CheckLoadOrderDestWh(List<string> ids)
-        {
-            // Empty input returns before _loadId is checked, so it never throws.
-            if (ids.Count == 0)
-            {
-                return;
-            }
-
-            if (string.IsNullOrEmpty(_loadId))
-            {
-                throw new BusinessException("装车单号不能为空".R());
-            }
-
-            var loadOrder = _repo.GetByID<load_order>(_loadId);
-            if (loadOrder == null)
-            {
-                throw new BusinessException(("未查找到装车订单" + _loadId).R());
-            }
-
-            var msg = IsContainerDetailType ?
-                    "装车容器的调拨目标仓与已装车容器的调拨目标仓不一致,请核查!".R() :
-                    "装车出库订单的调拨目标仓与已装车出库订单的调拨目标仓不一致,请核查!".R()
-                ;
-            List<shipping_pick_detail> pickDetails = new List<shipping_pick_detail>();
-            // In container mode the ids are shipping container ids and are resolved to pick ids
-            // through the container details. Otherwise they are pick ids.
-            if (IsContainerDetailType)
-            {
-                var containerIdList = _repo
-                    .GetByQuery<shipping_container>(p => ids.Contains(p.SHIPPING_CONTAINER_ID))
-                    .Select(c => c.SHIPPING_CONTAINER_ID).ToList();
-                var containerDetails =
-                    _repo.GetByQuery<shipping_container_detail>(p => containerIdList.Contains(p.SHIPPING_CONTAINER_ID));
-                var containerDetailPickIdList = containerDetails.Select(p => p.PICK_ID).ToList();
-
-                pickDetails = _repo
-                    .GetByQuery<shipping_pick_detail>(p => containerDetailPickIdList.Contains(p.PICK_ID));
-            }
-            else
-            {
-                pickDetails = _repo.GetByQuery<shipping_pick_detail>(p => ids.Contains(p.PICK_ID));
-            }
-
-            var orderIdList = pickDetails.Select(c => c.SHIPPING_ORDER_ID).Distinct().ToList();
-            var shippingOrders = _repo.GetByIDs<shipping_order>(c => c.SHIPPING_ORDER_ID, orderIdList);
-
-            // If no shipping orders are found for the ids, nothing is checked.
-            if (shippingOrders.Any())
-            {
-                var whIdList = shippingOrders.Select(c => c.DEST_WH_ID).Distinct().ToList();
-
-                if (whIdList.Count > 1)
-                {
-                    throw new BusinessException(msg);
-                }
-
-                var details = _repo.GetByQuery<load_order_detail>(c => c.LOAD_ID == _loadId);
-
-                // An empty load accepts any single destination.
-                if (details.Count == 0)
-                {
-                    return;
-                }
-
-                var thisLoadIdList = details.Select(c => c.SHIPPING_ORDER_ID).Distinct().ToList();
-                var thisWarehouseIdList = _repo.GetByIDs<shipping_order>(c => c.SHIPPING_ORDER_ID, thisLoadIdList)
-                    .Select(c => c.DEST_WH_ID).Distinct().ToList();
-                if (thisWarehouseIdList.Count > 1)
-                {
-                    throw new BusinessException(msg);
-                }
-
-                // Rule: the incoming orders share one destination, the orders already loaded share
-                // one, and the two are equal. Incoming {A} on a load of {A} passes; {A} on {B}
-                // throws.
-                if (whIdList.Count != 0 && thisWarehouseIdList.Count != 0 && whIdList[0] != thisWarehouseIdList[0])
-                {
-                    throw new BusinessException(msg);
-                }
-            }
-        }
 
 
         #region  获取总和
@@ -524,6 +430,49 @@ namespace SCM.WMS7.Service
             // DeleteLoadDetail.
             var loadDetailIds = _repo.GetQueryableByQuery<load_order_detail>(o => o.LOAD_ID == loadId && o.SHIPPING_CONTAINER_ID == shippingContainerId, false).Select(s => s.LINE_ID).ToList();
             DeleteLoadDetail(loadId, loadDetailIds);
+        }
+
+        /// <summary>
+        /// 修改装载单基础信息表
+        /// </summary>
+        public void UpdateLoadOrder(SearchParameters search, LoadOrderEdit dto)
+        {
+            var resultList = _repo.GetQueryableByQuery<load_order>(search).Where(x => x.LOAD_STATUS == LoadOrderStatus.New.ToString()).ToList();
+            if (StringHelper.IsEmpty(resultList))
+            {
+                return;
+            }
+            resultList.ForEach(item =>
+            {
+                item.Extend(dto);
+                AutoFillModelData(item);
+            });
+
+            _unitofWork.Commit(true);
+        }
+
+        public class LoadOrderOption : ShippingOrderOptions
+        {
+            private bool isCheckContainerReview;
+            public bool IsCheckContainerReview
+            {
+                get { return isCheckContainerReview; }
+                set { isCheckContainerReview = value; }
+            }
+
+            public bool IsCheckCustomerExistLoadPlan { get; set; }
+
+            public LoadOrderOption()
+            {
+                this.isCheckContainerReview = true;
+                this.IsCheckCustomerExistLoadPlan = true;
+            }
+            /// <summary>
+            /// 完成复核后是否回退上一状态
+            /// </summary>
+            public bool IsBackLastStatus { get; set; }
+
+            public bool IsUseProcessData { get; set; }
         }
     }
 }

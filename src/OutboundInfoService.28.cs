@@ -58,13 +58,6 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
-        private static void SetPackInfo(List<ShippingPickDetailQueryDTO> shippingpicklist, PackInfo pack)
-        {
-            foreach (var p in shippingpicklist)
-            {
-                p.Extend(pack);
-            }
-        }
 
         /// <summary>
         /// 出库单更新后填充必要字段

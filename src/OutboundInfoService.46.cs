@@ -241,11 +241,6 @@ namespace SCM.WMS7.Service
             return resultlist;
         }
 
-        /// <summary>
-        /// wh defaults to null, so group workers called without it fall back to whatever the null
-        /// path of SaveShippingInfo resolves.
-        /// </summary>
-        delegate List<SyncResult> SaveDelegate(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null);
         public List<SyncResult> SaveShippingInfo(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null)
         {
             // This overload passes null for the final parameter of the five-argument overload.

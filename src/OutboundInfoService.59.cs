@@ -323,16 +323,6 @@ namespace SCM.WMS7.Service
             return errorMessage;
         }
 
-        /// <summary>
-        /// Builds a query from the non-empty fields of inv and returns the matching inventory rows.
-        /// </summary>
-        private List<vinventory> GetInvs(CrudRepositoryBase repo, vinventory inv)
-        {
-            var lambda = new DefaultLambdaExpression<vinventory>();
-            lambda.Build(inv);
-            var invs = repo.GetByQuery<vinventory>(lambda.GetExpression(), true, true);
-            return invs;
-        }
         #endregion 批量手工备货
     }
 }

@@ -59,7 +59,6 @@ public partial class OutboundInfoService : BaseService, IOutboundInfoService
     /// on each partial-stockup call, so concurrent calls on one instance share it.
     /// </summary>
     private Dictionary<shipping_order_detail, List<shipping_order_detail>> _summaryStockupShippingOrderDetails = null;
-    public IWmsWorkContext Unity { get; set; }
 
     /// <summary>
     /// 自动备货

@@ -29,44 +29,6 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
-        private bool NeedAssignLocConvergeAtCreateWave(wave_template waveTemplate)
-        {
-            // Converging location assignment at wave creation applies only when the flag is "Y"
-            // and the mode is demand stockup by order; any other mode returns false.
-            if ("Y".Equals(waveTemplate.IS_ASSIGN_LOC_CONVERGE))
-            {
-                return waveTemplate.ASSIGN_LOC_CONVERGE_MODE == AssignLocConvergeMode.DemandStockupByOrder.Ordinal().ToString();
-            }
-            return false;
-        }          
-        private bool IsAutoGenerateWavePickTask(wave_template waveTemplate)
-        {
-            return "Y".Equals(waveTemplate.IS_AUTO_GENERATE_WAVE_TASK);
-        }
-        public List<object> ImportSaveWave(List<object> waveList)
-        {
-            var loginUser = UserContext.GetLoginUser();
-            var cache = CacheManager.GetCache();
-            var wh = CommonHelper.GetWarehouseFromSession();
-            var errData = new List<object>();
-            foreach (var item in waveList)
-            {
-                // Items that do not convert to a WaveEditDTO are skipped without being reported as
-                // errors.
-                var data = (item as WaveEditDTO).ToConvertValue<WaveEditDTO>();
-                if (data != null)
-                {
-                    // Each wave is saved in its own transaction, so one failure does not undo
-                    // waves saved before it.
-                    var res = SaveWave(data, wh?.WH_GID ?? string.Empty);
-                    // The error list pairs the original item with the first error message, so
-                    // callers can show the input row next to its reason.
-                    if (res.FirstOrDefault(f => f.IS_OK == "N") != null)
-                        errData.Add(new List<object> { item, res.FirstOrDefault(f => f.IS_OK == "N").ERROR_MSG });
-                }
-            }
-            return errData;
-        }
         public List<WMS7.DTO.Other.SyncResult> SaveWave(WaveEditDTO waveDto, string whid = "")
         {
             #region 参数解析

@@ -398,23 +398,6 @@ namespace SCM.WMS7.Service
         }
         #endregion 物联网系统
 
-        public List<SyncResult> SplitShippingOrderDetail(OrderDetailActionRequest shippingOrder)
-        {
-            var list = new List<SyncResult>();
-
-            // With no orders an empty list is returned. Orders are split one by one, but the
-            // operation log is written only once, against the first order.
-            if (shippingOrder.Orders.Count > 0)
-            {
-                foreach (var item in shippingOrder.Orders)
-                {
-                    list.AddRange(SplitShippingOrderDetail(item.OrderId, item.LineIds));
-                }
-                ShippingOrderOperationNew(shippingOrder.Orders[0].OrderId, "OutboundInfoService_000032", "", "OutboundInfoService_000316");
-            }
-            return list;
-        }
-
         public SyncResult SplitShippingOrderDetail(string shippingOrderId, decimal lineId, int step)
         {
             SyncResult result = new SyncResult();

@@ -36,11 +36,6 @@ namespace SCM.WMS7.Service
 {
     public partial class OutboundInfoService : BaseService, IService.IOutboundInfoService
     {
-        public void ShippingOrderAutoFillModelData(List<string> shippingOrderIds)
-        {
-            var listData = _repo.GetByIDs<shipping_order>(x => x.SHIPPING_ORDER_ID, shippingOrderIds);
-            listData.ForEach((order) => AutoFillModelData(order));
-        }
 
         static void SetPackInfo(List<ShippingPickDetailQueryDTO> shippingpicklist, PackInfo pack)
         {
@@ -106,112 +101,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// 手工分配定时任务调用
-        /// </summary>
-        public void AllocateInvCheck(string ownerid,string skuid)
-        {
-            CrudRepositoryBase _repo = UnityTool.GetUnityContainer().Resolve<CrudRepositoryBase>();
-            UnitOfWorkWrap<scmwmsContext> UOW = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
-
-            try
-            {
-                var skuRule = _repo.GetByID<sku_rule>(ownerid, skuid);
-
-                if (skuRule != null)
-                {
-                    if (!string.IsNullOrEmpty(skuRule.IS_SHELF_LIFE) && skuRule.IS_SHELF_LIFE.Equals("Y"))
-                    {                        
-                        var CrtDate = DateTime.Now;
-                        decimal? Days = skuRule.SHELF_LIFE_OT_DAYS;
-
-                        //单明细级
-                        List<v_shipping_detail_list> data = _repo.GetByQuery<v_shipping_detail_list>(f=>f.SKU_OWNER_ID == ownerid && f.SKU_ID == skuid && f.WARNING_STATUS == 30, true, true);
-                        List<string> IgnoreField = new List<string>() { "WH_ID", "SHIPPING_ORDER_ID", "LINE_ID", "SKU_NAME", "PACK_ID", "UOM_ID", "UOM_NAME", "ORDER_STATUS_SC", "GROSS_WGT", "NET_WGT", "VOLUME", "CREATED_BY", "CREATED_DATE", "UPDATED_DATE", "UPDATED_BY" };
-
-                        if (data.Count > 0)
-                        {
-                            foreach (var item in data)
-                            {
-                                //查询维度，使用库存
-
-                                SearchParameters searchParameters = new SearchParameters();
-                                searchParameters.PageInfo.PageSize = 9999;
-                                CommonMethod.ClearProperties<v_shipping_detail_list>(item, IgnoreField.ToArray());
-                                CommonMethod.GetSqlWhereByModel<v_shipping_detail_list, vinventory>(searchParameters, item, "");
-
-                                //查询可用量大于0的
-                                searchParameters.QueryModel.Items.Add(new ConditionItem("AVAILABLE_QTY", QueryMethod.GreaterThan, 0));
-                                IQueryable<vinventory> list = _repo.GetByPage<vinventory>(searchParameters);
-                                if (list != null && list.ToList().Count > 0)
-                                {
-                                    foreach (var ent in list)
-                                    {
-                                        if (ent.EXPIRE_DATE != null && ent.EXPIRE_DATE.HasValue)
-                                        {
-                                            if (Convert.ToInt32(ent.EXPIRE_DATE.Value.Subtract(CrtDate).TotalDays) < Days)
-                                            {
-                                                item.WARNING_STATUS = 30;
-                                                break;
-                                            }
-                                            else
-                                            {
-                                                item.WARNING_STATUS = 20;
-                                            }
-                                        }
-                                        else if (ent.PRODUCE_DATE != null && ent.PRODUCE_DATE.HasValue)
-                                        {
-                                            if (Convert.ToInt32(ent.PRODUCE_DATE.Value.AddDays(Convert.ToDouble(skuRule.SHELF_LIFE_DAYS ?? 0)).Subtract(CrtDate).TotalDays) < Days)
-                                            {
-                                                item.WARNING_STATUS = 30;
-                                                break;
-                                            }
-                                            else
-                                            {
-                                                item.WARNING_STATUS = 20;
-                                            }
-                                        }
-                                    }
-                                }
-                                UOW.BatchUpdate<shipping_order_detail>(new QueryModel()
-                                {
-                                    Items = new List<ConditionItem>()
-                                    {
-                                        new ConditionItem()
-                                        {
-                                            Field = "SHIPPING_ORDER_ID",
-                                            Method = QueryMethod.EqualTo,
-                                            Value = item.SHIPPING_ORDER_ID
-                                        },
-                                        new ConditionItem()
-                                        {
-                                            Field = "LINE_ID",
-                                            Method = QueryMethod.EqualTo,
-                                            Value = item.LINE_ID
-                                        }                          
-                                    }
-                                }, n => new shipping_order_detail()
-                                {
-                                    WARNING_STATUS = item.WARNING_STATUS,
-                                    UPDATED_DATE = DateTime.Now,
-                                    UPDATED_BY = UserContext.GetLoginUser().UserID
-                                });
-
-
-                            }
-                        }
-
-
-                    }
-                }
-
-                UOW.Commit();
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
-        }
 
         static string GetOrderBy(string sortField)
         {

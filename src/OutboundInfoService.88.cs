@@ -238,38 +238,5 @@ namespace SCM.WMS7.Service {
             return errorMsg;
         }
 
-        /// <summary>
-        ///撤回出库单
-        /// </summary>
-        public SyncResult OrderWithdraw(OrderDetailActionRequest shippingOrder, WHConfigQueryDTO wh = null)
-        {
-            SyncResult result = new SyncResult();
-            // An empty order list returns an error rather than an empty success.
-            if (shippingOrder.Orders.Count > 0)
-            {
-
-                foreach (OrderDetailAction item in shippingOrder.Orders)
-                {
-                    // Line ids are joined with commas, so ["1","2"] becomes "1,2".
-                    result = OrderWithdraw(item.OrderId, string.Join(",", item.LineIds.ToArray()), wh);
-                    if (result.IS_OK == "N")
-                    {
-                        // Processing stops at the first failing order, and orders withdrawn before
-                        // it stay withdrawn.
-                        return new SyncResult { IS_OK = "N", ERROR_MSG = $"{item.OrderId},{result.ERROR_MSG}" };
-                    }
-                }
-            }
-            else
-            {
-                result = new SyncResult
-                {
-                    IS_OK = "N",
-                    ERROR_MSG = C.R("OutboundInfoService_000104")
-                };
-            }
-            // On success this returns the result of the last order withdrawn.
-            return result;
-        }
     }
 }

@@ -271,22 +271,6 @@ namespace SCM.WMS7.Service
             return resv;
         }
 
-        /// <summary>
-        /// 执行波次
-        /// </summary>
-        /// <param name="waveTemplateId"></param>
-        public List<SyncResult> RunWave(string waveTemplateId, List<string> shippingOrderIds)
-        {
-            var resv = CheckRunWaveShippingOrder(shippingOrderIds);
-            if (resv.Exists(x => x.IS_OK == "N")) { return resv; }
-
-            //判断模板是否可以执行
-            resv = CheckRunWaveTemplate(waveTemplateId, shippingOrderIds.First());
-            if (resv.Exists(x => x.IS_OK == "N")) { return resv; }
-
-            //执行
-            return ExecWave(waveTemplateId, null, shippingOrderIds);
-        }
 
 
         /// <summary>

@@ -290,36 +290,6 @@ namespace SCM.WMS7.Service
             cache.Set(key, locationFilterModelList);
         }
 
-        private void CheckWaveTemplateGenMode(WaveTemplateEditDTO waveDto)
-        {
-            // Null counts are allowed; zero passes, and only negative values are rejected.
-            if (waveDto.WAVE_MAX_CUSTOMER_COUNT.HasValue)
-            {
-                if (waveDto.WAVE_MAX_CUSTOMER_COUNT.Value < 0)
-                {
-                    throw new BusinessException(string.Format(C.R("OutboundInfoService_000225"), waveDto.WAVE_TEMPLATE_ID, C.R("WAVE_MAX_CUSTOMER_COUNT")));
-                }
-            }
-            if (waveDto.WAVE_ORDER_MAX_COUNT.HasValue)
-            {
-                if (waveDto.WAVE_ORDER_MAX_COUNT.Value < 0)
-                {
-                    throw new BusinessException(string.Format(C.R("OutboundInfoService_000225"), waveDto.WAVE_TEMPLATE_ID, C.R("WAVE_ORDER_MAX_COUNT")));
-                }
-            }
-        }
 
-        private void CheckLocConverge(WaveTemplateEditDTO waveDto)
-        {
-            // A converge mode is required only when location converging is switched on with "Y";
-            // any other value skips the check.
-            if (waveDto.IS_ASSIGN_LOC_CONVERGE == "Y")
-            {
-                if (string.IsNullOrEmpty(waveDto.ASSIGN_LOC_CONVERGE_MODE))
-                {
-                    throw new BusinessException(string.Format(C.R("OutboundInfoService_000226"), C.R("ASSIGN_LOC_CONVERGE_MODE")));
-                }
-            }
-        }
     }
 }

@@ -68,11 +68,9 @@ namespace SCM.WMS7.Service
         private bool isWholeOrder;
         CacheOwnerInfo onwerInfo;
         CrudRepositoryBase _repo;
-        UnitOfWork<scmwmsContext> _unitofWork;
         IWmsWorkContext _unity;
         private CacheShippingOrderRelatedData shippingRelatedData;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
-        Dictionary<shipping_order_detail, List<shipping_order_detail>> _summaryStockupShippingOrderDetails;
         OutboundInfoOptions _outboundInfoOptions;
         IThreeCarrierInterfaceService _iThreeCarrierInterfaceService;
         private bool _IsSaveErrorMsg;

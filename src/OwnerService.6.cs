@@ -23,9 +23,6 @@ namespace SCM.WMS7.Service
     public partial class OwnerService : BaseService, IOwnerService
     {
 
-        private UnitOfWork<scmwmsContext> _unitofWork;
-        private CrudRepositoryBase _crud;
-        private IWmsWorkContext _unity;
 
         /// <summary>
         /// Each item is saved and committed on its own; a failure on one item is recorded as a pair

@@ -31,66 +31,6 @@ namespace SCM.WMS7.Service
 {
     public partial class ReceiptService : BaseService, IReceiptService
     {
-        public void NoLpnCaseReceivingCheck(string receiptId, List<decimal> lineIds = null)
-        {
-            // Only lines not yet partly received and missing either an LPN or a case ID are
-            // checked; "N/A", null and empty all count as missing.
-            var query = _repo.GetQueryableByQuery<receipt_detail>(x => x.RECEIPT_ID == receiptId &&
-                                                                    x.RECEIPT_STATUS_SC < ReceiptStatus.PartReceived &&
-                                                                       (
-                                                                        new string[] { "N/A", null, string.Empty }.Contains(x.LPN_ID) ||
-                                                                        new string[] { "N/A", null, string.Empty }.Contains(x.CASE_ID)), false);
-            if (lineIds != null && lineIds.Any())
-            {
-                query = query.Where(x => lineIds.Contains(x.LINE_ID));
-            }
-
-            var receiptDetailInfos = query.Select(x => new { x.OWNER_ID, x.SKU_ID, x.LPN_ID,x.CASE_ID}).ToList();
-
-            if (!receiptDetailInfos.Any())
-            {
-                return;
-            }
-
-            string message = string.Empty;
-            var noLpnReceiptDetails = receiptDetailInfos.Where(x => new string[] { "N/A", null, string.Empty }.Contains(x.LPN_ID)).ToList();
-            if(noLpnReceiptDetails.Any())
-            {
-                // The owner of the first line is used for all of them, so the lines are assumed to
-                // share one owner.
-                var inRuleIds = GetValidationInRuleIds(noLpnReceiptDetails.First().OWNER_ID, noLpnReceiptDetails.Select(x => x.SKU_ID).ToList());
-                if (inRuleIds.Any())
-                {
-                    // A prompting rule blocks lines with no LPN only when that rule does not
-                    // generate an LPN itself.
-                    if (_repo.GetQueryableByQuery<validation_in_rule_detail>(x => inRuleIds.Contains(x.VALIDATION_IN_RULE_ID) && x.NONE_LPN_SC == PromptOptions.Prompt && x.IS_GENERATE_LPN != "Y", false).Any())
-                    {
-                        message += C.R("ReceiptService_Check26");
-                    }
-                }
-            }
-           
-
-            var noCaseReceiptDetails = receiptDetailInfos.Where(x => new string[] { "N/A", null, string.Empty }.Contains(x.CASE_ID)).ToList();
-            if (noCaseReceiptDetails.Any())
-            {
-                var inRuleIds = GetValidationInRuleIds(noCaseReceiptDetails.First().OWNER_ID, noCaseReceiptDetails.Select(x => x.SKU_ID).ToList());
-                if (inRuleIds.Any())
-                {
-                    if (_repo.GetQueryableByQuery<validation_in_rule_detail>(x => inRuleIds.Contains(x.VALIDATION_IN_RULE_ID) && x.NONE_CASE_SC == PromptOptions.Prompt, false).Any())
-                    {
-                        message += C.R("ReceiptService_Check27");
-                    }
-                }
-            }
-
-            // Both messages are gathered before throwing so the user sees the LPN and case
-            // problems together.
-            if (!string.IsNullOrEmpty(message))
-            {
-                throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R(message));
-            }
-        }
 
         private List<string> GetValidationInRuleIds(string ownerId, List<string> skuIds)
         {

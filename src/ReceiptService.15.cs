@@ -229,12 +229,6 @@ namespace SCM.WMS7.Service
             _unitofWork.Commit();
         }
 
-        public void CkeckUpdateRejectedQty(receipt_detail receiptDetail, decimal rejQty)
-        {
-            if (receiptDetail == null) throw new BusinessException(C.R("Receipt_000002"));
-            if (receiptDetail.RECEIPT_STATUS_SC != 10) throw new BusinessException(C.R("Receipt_000003"));
-            if (rejQty > receiptDetail.EXPECTED_QTY) throw new BusinessException(C.R("Receipt_000004"));
-        }
 
         public void DisabledAutoCommit()
         {
@@ -309,20 +303,6 @@ namespace SCM.WMS7.Service
             #endregion
         }
 
-        /// <summary>
-        /// Returns the distinct rule IDs from the SKU rules plus the owner's own rule; an owner
-        /// with none adds nothing.
-        /// </summary>
-        private List<string> GetValidationInRuleIds(string ownerId, List<string> skuIds)
-        {
-            var inRuleIds = _repo.GetQueryableByQuery<sku_rule>(x => x.OWNER_ID == ownerId && skuIds.Contains(x.SKU_ID), false).Select(x => x.VALIDATION_IN_RULE_ID).Distinct().ToList();
-            var ownerInRuleId = _repo.GetByID<owner>(ownerId)?.VALIDATION_IN_RULE_ID;
-            if (!string.IsNullOrEmpty(ownerInRuleId) && !inRuleIds.Contains(ownerInRuleId))
-            {
-                inRuleIds.Add(ownerInRuleId);
-            }
-            return inRuleIds;
-        }
 
         public List<ReceiptQueryDTO> GetReceiptQueryDTOList(SearchParameters seachParameters, List<string> skuIds)
         {

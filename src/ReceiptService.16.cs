@@ -144,55 +144,6 @@ namespace SCM.WMS7.Service
             return rdh;
         }
 
-        /// <summary>
-        /// 将明细按照类型转化 虚拟明细
-        /// </summary>
-        public List<VReceiptDetailListQueryDTO> GroupReceiptDetails(List<VReceiptDetailListQueryDTO> vDetails, List<string> groupFields)
-        {
-            // Null or empty input is returned as is, so null stays null.
-            if (vDetails == null || !vDetails.Any())
-            {
-                return vDetails;
-            }
 
-            // groupFields must not be null. Groups keep the order in which their first row
-            // appears.
-            var rdhData =
-                vDetails.Select(n =>
-                        new oa<string, VReceiptDetailListQueryDTO>(CommonMethod.GenerateUniqueKey<VReceiptDetailListQueryDTO>(n, groupFields.ToArray()), n))
-                    .GroupBy(n => n.Key).Select(n =>
-                    {
-                        var f = n.First().Obj;
-                        var mds = new VReceiptDetailListQueryDTO();
-                        // Non-quantity fields come from the group's first row.
-                        mds.Extend(f);
-
-                        // Rows with 4 and 6 that share the key become one row with 10.
-                        mds.ORIGINAL_QTY = n.Sum(m => m.Obj.ORIGINAL_QTY);
-                        mds.EXPECTED_QTY = n.Sum(m => m.Obj.EXPECTED_QTY);
-                        mds.ARRIVED_QTY = n.Sum(m => m.Obj.ARRIVED_QTY);
-                        mds.RECEIVED_QTY = n.Sum(m => m.Obj.RECEIVED_QTY);
-                        mds.PALLETIZED_QTY = n.Sum(m => m.Obj.PALLETIZED_QTY);
-                        mds.PREQC_QTY = n.Sum(m => m.Obj.PREQC_QTY);
-                        mds.REJECTED_QTY = n.Sum(m => m.Obj.REJECTED_QTY);
-
-                        // Records which original lines the merged row stands for.
-                        mds.LINE_IDS = n.Select(p => p.Obj.LINE_ID).Distinct().ToList();
-
-                        return mds;
-                    });
-            return rdhData.ToList();
-        }
-
-        private class CloneOptions
-        {
-            public bool CloneExtendOrderId { get; set; }
-
-            public bool CloneExtendOrderId2 { get; set; }
-
-            public bool CloneLineId { get; set; }
-
-            public bool IsAllowDupliate { get; set; }
-        }
     }
 }

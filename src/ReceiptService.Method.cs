@@ -432,14 +432,6 @@ namespace SCM.WMS7.Service
             return _inboundFunctiion.GetReceivingLoc(_unity, null, sku, skuLoc, _cacheOwner.GetSkuRule(ownerid, skuid), _cacheOwner.GetOwner(ownerid));
         }
 
-        private void CheckShippingCompleted()
-        {
-            // An order with zero expected quantity never counts as complete.
-            if (_order.TOTAL_EXPECTED_QTY > 0 && _order.TOTAL_RECEIVED_QTY >= _order.TOTAL_EXPECTED_QTY)
-            {
-                throw new BusinessException(C.R("ReceiptController_000008"));
-            }
-        }
 
         /// <summary>
         /// Rejected quantity may be changed only on an existing line in status 10, and may not
@@ -461,11 +453,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        public void DisabledAutoCommit()
-        {
-            // Turns off automatic commits for this service instance.
-            isAutoCommit = false;
-        }
 
     }
 }

@@ -46,25 +46,6 @@ namespace SCM.WMS7.Service
             return summary;
         }
 
-        public SumModel GetOrderPrintStatistics(bool isRefresh)
-        {
-            var sum = this.GetDayInfo();
-            DateTime startDate = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd") + " 00:00:00");
-            DateTime endDate = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd") + " 23:59:59");
-            scmwmsContext context = new scmwmsContext();
-            string sql = DBSql.GetSqlByDB(context, SqlBusType.PrintStatistic);
-            // The date range is appended as a HAVING clause, so the statement from GetSqlByDB must
-            // end where HAVING is valid.
-            sql = sql + " HAVING W.CREATED_DATE>='" + startDate.ToString("yyyy-MM-dd HH:mm:ss") + "'AND W.CREATED_DATE<='" + endDate.ToString("yyyy-MM-dd HH:mm:ss") + "'";
-            var waveList = context.Database.SqlQuery<WavePrintQueryDTO>(sql).ToList();
-            // Each row is one wave, and the other figures add up per-wave counts.
-            sum.WaveQty = waveList.Count();
-            sum.WaveOrderQty = waveList.Sum(q => q.ORDER_COUNT);
-            sum.WaveOrderPrintQty = waveList.Sum(q => q.PRINT_ORDER_COUNT);
-            sum.WaveShipmentQty = waveList.Sum(q => q.WAYBILL_COUNT);
-            sum.WaveShipmentPrintQty = waveList.Sum(q => q.PRINT_WAYBILL_COUNT);
-            return sum;
-        }
 
         private SumModel GetDayInfo()
         {

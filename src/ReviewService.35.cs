@@ -275,43 +275,6 @@ namespace SCM.WMS7.Service
             _punitOfWork.Commit();
         }
 
-        public shipping_order ValidateShippingOrderByID(string id, string toLoc, bool isCheckComplete = true)
-        {
-            OutboundFunction f = WorkContextExtensions.CR(_unity, _ofunction);
-            shipping_order orderModel = new shipping_order();
-            var u = UserContext.GetLoginUser();
-            string userssid = UserContext.GetUserSessionID();
-            // The id may be the internal order id or either external id, and the first match wins.
-            // With no match an empty order continues into the status check.
-            var modelList = WorkContextExtensions.CR(_unity, _shippingOrderCrud).GetByQuery(q => q.SHIPPING_ORDER_ID == id || q.EXTERNAL_ORDER_ID == id || q.EXTERNAL_ORDER_ID2 == id);
-            if (modelList.Count > 0)
-            {
-                orderModel = modelList[0];
-            }
-
-            f.CheckShippingOrderStatus(_unity, orderModel.SHIPPING_ORDER_ID, OrderOptionStep.Review, false, isCheckComplete);
-
-            // A cancelled order is still returned, but an event naming its destination location is
-            // logged.
-            if (!string.IsNullOrEmpty(orderModel.IS_CANCEL) && orderModel.IS_CANCEL.Trim().ToUpper() == "Y")
-            {
-                var _ToLoc = toLoc;
-                // The SYS-10014 setting is the fallback when no location is given.
-                if (string.IsNullOrWhiteSpace(_ToLoc))
-                {
-                    var settingObj = CacheMethod.GetSysSetting("SYS-10014", _unity);
-                    _ToLoc = settingObj.VALUE;
-                }
-                // The user and session id are read before the task, because the lambda runs on a
-                // separate scope.
-                ScopedTask.Run((taskUnity) =>
-                {
-                    MessageTool.SaveEventLog("WMS",  R("ReviewService_000036"), JsonConvert.JsonSerializer(new string[] { orderModel.WH_ID, orderModel.SHIPPING_ORDER_ID, orderModel.EXTERNAL_ORDER_ID, orderModel.WAYBILL_NO, OrderOptionStep.Cancelled.ToString(), _ToLoc }),u,userssid, shippingOrderId: orderModel.SHIPPING_ORDER_ID);
-                });
-            }
-
-            return orderModel;
-        }
 
         /// <summary>
         /// 解除质检锁定

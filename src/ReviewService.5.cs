@@ -261,55 +261,5 @@ namespace SCM.WMS7.Service
             #endregion
         }
 
-		public void DiseaseUp(string id, string typeid, string isWave)
-		{
-            List<string> orderIds = new List<string>();
-            // Only the exact value "Y" treats the id as a wave. Any other value, including null,
-            // treats it as a single shipping order id.
-            if (isWave == "Y")
-            {
-                // A wave with no detail rows leaves the list empty. In that case no order is
-                // updated, but the commit still runs.
-                List<wave_detail> waveOrders = _repo.GetByQuery<wave_detail>(q=>q.WAVE_ID==id);
-                orderIds.AddRange(waveOrders.Select(s=>s.SHIPPING_ORDER_ID));
-            }
-            else
-            {
-                orderIds.Add(id);
-            }
-            IDbContextTransaction tran = _unitOfWork.DataContext.Database.BeginTransaction();
-            try
-            {
-                // Ids with no matching shipping order are simply skipped, and the call does not
-                // fail for them.
-                _repo.GetByQuery<shipping_order>(q => orderIds.Contains(q.SHIPPING_ORDER_ID)).ForEach(f =>
-                {
-                    f.DISEASE_TYPE_SC = typeid;
-                    _repo.Update<shipping_order>(f);
-                });
-                _unitOfWork.Commit(true);
-                tran.Commit();
-            }
-            catch (Exception e)
-            {
-                // A failing rollback is only logged, so the exception that caused the rollback is
-                // the one passed on.
-                try
-                {
-                    tran.Rollback();
-                }
-                catch (Exception ee)
-                {
-                    LogEx.LogDebug(ee.Message);
-                }
-                throw e;
-            }
-            finally
-            {
-                // The transaction is disposed on every path, whether it committed, rolled back or
-                // threw.
-                tran.Dispose();
-            }
-        }
 	}
 }

@@ -49,6 +49,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.ServiceModel;
+using Quantum.FrameWorkCore.UserSession;
+using SCM.RoleManage.DTO;
 using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingPickCancelData;namespace SCM.WMS7.Service.Common.ApplicationService {
     /// <summary>
     /// 订单基础服务
@@ -983,21 +985,6 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
             });
         }
 
-        /// <summary>
-        /// 预加载信息
-        /// </summary>
-        /// <param name="picks"></param>
-        /// <param name="hasInvLot"></param>
-        protected void PrepareCacheData(List<shipping_pick_detail> picks, bool hasInvLot = false) {
-            // Picks are grouped by the SKU owner when one is set, otherwise by the order owner.
-            foreach (var item in picks.GroupBy(n => n.SKU_OWNER_ID ?? n.OWNER_ID)) {
-                var ownerId = item.Key;
-                var skulist = item.Select(n => n.SKU_ID).Distinct().ToArray();
-                PrepareSkuData(ownerId, skulist);
-            }
-            var lotids = picks.Select(n => n.LOT).Distinct().ToList();
-            PrepareLotData(lotids, hasInvLot);
-        }
 
         /// <summary>
         /// 设置保存订单前执行的额外处理
@@ -1119,6 +1106,563 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 // wave refresh still run now.
                 AppServiceCommon.SendMessage(Unity);
                 UpdateWave(shippingOrderRelatedData.GetOrder());
+            }
+        }
+
+        /// <summary>
+        /// 批处理方法
+        /// </summary>
+        protected object BatchProcess<T>(string shippingOrderId, List<decimal> processLineIds, Func<IEnumerable<IGrouping<decimal, T>>> processGroupFunc, Action<BatchProcess<decimal>> batchProcessFillAction, Func<List<T>, decimal> batchProcessFunc, CacheManagerEx cacheManager, int expireSecondTime)
+        {
+            // Works through the line ids in batches of 100, one group at a time. Returns an
+            // anonymous object with a failure entry per failed group and the quantity of committed
+            // groups.
+            var processResult = new List<SyncResult>();
+            var shippingOrderCacheData = unity.Resolve<CacheOwnerInfo>();
+            decimal totalQty = 0;
+
+            var concurrentMessage = GetConcurrencyMsg(shippingOrderId, cacheManager);
+            var startTime = DateTime.Now;
+
+            var batchSize = 100;
+            var batchProcess = new BatchProcess<decimal>(processLineIds, batchSize);
+            while (!batchProcess.IsProcessEnd)
+            {
+                var isExpired = false;
+                //完成钻当前时间批次数据填充
+                batchProcessFillAction(batchProcess);
+
+                //可设置时间如10S,20S内完成批次数据处理
+                foreach (var group in processGroupFunc())
+                {
+                    try
+                    {
+                        //处于性能，会采用0锁的方式
+                        using (var quantumLockProxy =
+                            FunctionStatusProxyService.QuantumAtomicCacheManagerProxy.
+                            GetQuantumAtomicCacheManager<OrderOperationDesc>(
+                                "ShippingOrderManualProcessing",
+                                shippingOrderId
+                            ))
+                        {
+                            quantumLockProxy.SetWhId(CommonMethod.GetWhGid(unity));
+                            quantumLockProxy.SetOperatorDescr(cacheManager.Get<string>(new[] { "ShippingOrderManualProcessingDescr", shippingOrderId }));
+                            // The proxy is disposed right after this check, so no lock is held
+                            // while the group runs. It only checks, retrying once, that no manual
+                            // operation is using the order. Any exception from the check is caught
+                            // below and fails only this group.
+                            quantumLockProxy.MakesureNoUsing(FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        }
+
+                        UnitOfWorkWrap.ProhibitCommit();
+                        var items = group.ToList();
+                        var groupTotalQty = batchProcessFunc(items);
+                        AppServiceCommon.Commit(this, concurrentMessage);
+                        completedProcess?.Exceute();
+                        // Quantity is added only after the commit succeeds, so a group that throws
+                        // adds nothing to totalQty.
+                        totalQty += groupTotalQty;
+
+                        //如果超时则进行下一批次获取，保证连接时间不要超时
+                        if (DateTimeExtensions.IsExpiredSecond(startTime, DateTime.Now, expireSecondTime, 10))
+                        {
+                            // Expiry is checked only after a group commits, so a failing group
+                            // never ends the run early. Breaking here stops both loops and returns
+                            // a partial total, and the caller must call again for the remaining
+                            // lines.
+                            isExpired = true;
+                            break;
+                        }
+                    }
+                    catch (Exception eq)
+                    {
+                        // Discards the failed group's pending changes so they are not carried into
+                        // the next group's commit. The loop then continues with the next group.
+                        UnitOfWorkWrap.Reset();
+                        processResult.Add(new SyncResult()
+                        {
+                            IS_OK = "N",
+                            DATA_ID = shippingOrderId,
+                            DATA_LINE_ID = group.Key.ToString(),
+                            ERROR_MSG = eq.Message
+                        });
+                    }
+                }
+
+                //执行时间超时自动结束，反馈给调用方，调用方重新调用以实现多批次处理功能
+                if (isExpired)
+                {
+                    break;
+                }
+            }
+            return new
+            {
+                processResult,
+                totalQty
+            };
+        }
+        /// <summary>
+        /// 复核订单消息提示
+        /// </summary>
+        /// <param name="dataProvide"></param>
+        protected void ManuPackingPreSendMessage(Outbound.Review.ILoadDataProvide dataProvide)
+        {
+            var orderInfo = dataProvide.GetOrderIdInfo();
+            var dt = DateTime.Now;
+            var userModel = Unity.Resolve<RoleManage.DTO.WHConfigQueryDTO>();
+            var messageTool = Unity.Resolve<Tools.MessageTool>();
+            messageTool.RegisterStandardPreEventCode(Tools.StandardPreEventCode.OUT_PRE_CONTAINER_REVIEW_CHECK);
+            messageTool.SendPreStandardBeginEventLog(new Message.DTO.WMSDTO.OutReviewOrderMessageDTO()
+            {
+                WH_ID = userModel.WH_ID,
+                OrderId = orderInfo.OrderId,
+                ShippingOrderId = orderInfo.ShippingOrderId,
+            }, orderInfo.OrderId, 30);
+            // Logs how many seconds registering and sending the pre-event took.
+            LogEx.LogInfo($"调用前[{Tools.StandardPreEventCode.OUT_PRE_CONTAINER_REVIEW_CHECK.GetDescription()}]执行耗时:{(DateTime.Now - dt).TotalSeconds}");
+        }
+        protected void OrderManualProcess(string shippingOrderId, string processDescr, OutboundFlowAbstratorProcessor processor, Action processFunc, string skuId = null, decimal? lineId = null,
+            Func<ShippingOrderOptions> initOptionsFunc = null)
+        {
+            //手工
+            using (var quantumLockProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(
+                "ShippingOrderManualProcessing",
+                shippingOrderId,
+                null,
+                FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes
+                ))
+            {
+                quantumLockProxy.SetWhId(CommonMethod.GetWhGid(unity));
+                // The lock is narrowed to the order line when lineId is given, then to the SKU
+                // when skuId is given. Both can apply in turn.
+                if (lineId != null)
+                {
+                    quantumLockProxy.Init(shippingOrderId, lineId, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                    quantumLockProxy.Lock();
+                }
+                if (!string.IsNullOrEmpty(skuId))
+                {
+                    quantumLockProxy.Init(shippingOrderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId);
+                    quantumLockProxy.Lock();
+                }
+
+                var cacheManager = unity.Resolve<CacheManagerEx>();
+                // Keeps the operation name for as long as the lock lasts, so concurrency messages
+                // for this order can name the running operation.
+                cacheManager.Set(new[] { "ShippingOrderManualProcessingDescr", shippingOrderId }, processDescr, quantumLockProxy.ExpireSecondTime);
+                // This message reads ShippingOrderProcessingDescr, a different key from the one
+                // set just above.
+                var concurrentMessage = GetConcurrencyMsg(shippingOrderId, cacheManager, "ShippingOrderProcessingDescr");
+
+                using (var quantumLockProxy1 =
+                    FunctionStatusProxyService.QuantumAtomicCacheManagerProxy.
+                    GetQuantumAtomicCacheManager<OrderOperationDesc>(
+                        "ShippingOrderManualAtomicProcessing",
+                        shippingOrderId
+                    ))
+                {
+                    quantumLockProxy1.SetWhId(CommonMethod.GetWhGid(unity));
+                    quantumLockProxy1.Init(shippingOrderId); quantumLockProxy1.Increment();
+                    InitProcess(processor, InitManualOptions(initOptionsFunc));
+                    processFunc();
+                    // The commit comes before the message send and the wave update, so neither
+                    // runs if the commit throws. Wave errors are only logged and do not undo the
+                    // commit.
+                    AppServiceCommon.Commit(this, concurrentMessage);
+                    AppServiceCommon.SendMessage(this.Unity);
+                    UpdateWave(processor.Order);
+                }
+            }
+        }
+        public List<SyncResult> ShippedExecute(List<string> shippingOrderIds, bool isLockByOrder = false)
+        {
+            UnitOfWorkWrap.UsingNewTracking();
+            var processResult = new List<SyncResult>();
+
+
+            var crudRepository = Unity.Resolve<CrudRepositoryBase>();
+
+            var shippingProc = Unity.Resolve<ShippingProcessor>();
+            var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
+            shippingProc.NewWholeShipped();
+
+            var invalidStatus = new[]
+            {
+                CommonStatus.Cancelled,
+                CommonStatus.Closed
+            };
+
+            var isPagingOrder = false;
+            if (isLockByOrder)
+            {
+                FillOrderDataFunc = shippingOrderId =>
+                {
+                    shippingRelatedData.Fill(new[] { shippingOrderId }, invalidStatus);
+                };
+                // Per-order mode loads data one order at a time, so only the order count decides
+                // paging. There is no up-front check for empty data in this mode.
+                isPagingOrder = shippingOrderIds.Count > 50;
+            }
+            else
+            {
+                var allShippingDetails = new List<shipping_order_detail>();
+                shippingRelatedData.Fill(shippingOrderIds,
+                    new List<shipping_order>(),
+                    new List<shipping_process>(),
+                    new List<shipping_process_list>(),
+                    allShippingDetails,
+                    new List<shipping_trade_partner>(),
+                    new List<shipping_transport>(),
+                    null,
+                    null,
+                    null,
+                    new List<shipping_pick_detail>(),
+                    null,
+                    n => !(invalidStatus.Contains(n.ORDER_STATUS_SC)),
+                    n => n.PICKED_QTY > 0 && !(invalidStatus.Contains(n.ORDER_STATUS_SC)));
+
+                if (!allShippingDetails.Any())
+                {
+                    throw new BusinessException("没有需要处理的订单数据");
+                }
+                // Large runs switch on detached commits below. Example: 10 orders with 250 detail
+                // lines page, and so do 51 orders with any line count.
+                isPagingOrder = shippingOrderIds.Count > 50 || allShippingDetails.Count > 200;
+            }
+
+            var options = InitOptions();
+            options.IsExecuteDetailTimestamp = false;
+            options.ProhibitUpdateOrder = false;
+            options.IsNoUsingSqlUpdatePick = true;
+            InitProcess(shippingProc, options);
+            //启用实体分离，确保订单数据出库后没有任何关联
+            UnitOfWorkWrap.SetDetachedCommitted(isPagingOrder);
+            shippingProc.BeforeUpdateOrderFunc = () =>
+            {
+            };
+
+            var waveIds = new List<string>();
+            foreach (var shippingOrderId in shippingOrderIds)
+            {
+                UnitOfWorkWrap.ProhibitCommit();
+                try
+                {
+                    OrderProcessLockWrap(shippingOrderId, "自动发货", () =>
+                    {
+                        shippingProc.NewReInit(shippingOrderId);
+                        if (isLockByOrder)
+                        {
+                            shippingProc.NewProcessData();
+                        }
+                        else
+                        {
+                            shippingProc.NewProcessData(shippingRelatedData.GetOrder(),
+                                shippingRelatedData.GetOrderDetail(),
+                                shippingRelatedData.GetPick(),
+                                int.MaxValue,
+                                shippingRelatedData.GetAllProcess()
+                                );
+                        }
+
+                        if (options.IsEnableMaxAllocatePickStatus && shippingProc.IsMaxAllocatePickStatusProxyValidate())
+                        {
+                            ShippingOrderProcessException.ThrowReAllocateException(shippingOrderId);
+                        }
+
+                        if (isLockByOrder)
+                        {
+                            // Only per-order mode attaches the order and its process rows to the
+                            // unit of work here.
+                            TrackingOrder(shippingRelatedData);
+                        }
+
+                        UpdateShippingOrder(shippingOrderId, shippingProc.GetTotalQty(), shippingProc);
+                        if (shippingProc.IsUpdateWaveId(out string waveId))
+                        {
+                            waveIds.Add(waveId);
+                        }
+                        processResult.Add(new SyncResult()
+                        {
+                            IS_OK = "Y",
+                            DATA_ID = shippingOrderId,
+                            DATA_LINE_ID = null,
+                            ERROR_MSG = null,
+                            ShippingOrderId = shippingOrderId
+                        });
+                    });
+                }
+                catch (Exception eq)
+                {
+                    processResult.Add(new SyncResult()
+                    {
+                        IS_OK = "N",
+                        ShippingOrderId = shippingOrderId,
+                        ERROR_MSG = eq.Message
+                    });
+                    LogEx.LogInfo("发货出错");
+                    LogEx.LogError(eq);
+                }
+                finally
+                {
+                    // Runs on success and failure alike, so every order starts with the lock wrap
+                    // reset.
+                    ResetOrderProcessLockWrap();
+                }
+            }
+            // Waves are updated once, after all orders. The list can hold the same wave more than
+            // once, and each entry is updated again.
+            UpdateWave(waveIds);
+            return processResult;
+        }
+        protected void UpdateWave(string waveId)
+        {
+            // Does nothing when wave updates are switched off through _isUpdateWave or no wave id
+            // is given.
+            if (!_isUpdateWave || string.IsNullOrEmpty(waveId)) return;
+            try
+            {
+                using (var quantumLockProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<WaveOperationDesc>("UpdateWave", waveId,
+                    null,
+                    FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait
+                    ))
+                {
+                    quantumLockProxy.SetWhId(CommonMethod.GetWhGid(unity));
+                    quantumLockProxy.Lock();
+                    unity.Resolve<OutboundCommonMethod>().UpdateWaveStatus("", waveId, CommonMethod.GetWh(unity), unity, true);
+                }
+            }
+            catch (Exception eq)
+            {
+                LogEx.LogError("更新波次[" + waveId + "]失败:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(eq, false));
+            }
+        }
+
+        /// <summary>
+        /// Auto-commit is turned off so the cancellation is written by the single Commit below.
+        /// </summary>
+        public void CancelReview(string shippingOrderId, SerialOptions serialOptions)
+        {
+            var processor = unity.Resolve<ReviewProcessor>();
+            processor.DisabledAutoCommit();
+            processor.SetSerialInfos(null, serialOptions);
+            processor.Cancel(shippingOrderId);
+
+
+            AppServiceCommon.Commit(this);
+        }
+        /// <summary>
+        /// Every order is locked before preDataProcess or any doProcess runs. preDataProcess then
+        /// runs once for the whole batch. Nothing catches here, so an exception for one order skips
+        /// every order after it.
+        /// </summary>
+        protected void OrderProcessLockWrap(List<string> shippingOrderIds, string processDescr, Action<string> doProcess,
+            Action preDataProcess = null)
+        {
+            if (doProcess == null)
+            {
+                return;
+            }
+
+            using (QuantumLockManagerProxy lockManager =
+                QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing"))
+            {
+                var cacheManager = unity.Resolve<CacheManagerEx>();
+                currentLockManager = lockManager;
+                lockManager.SetExpireTime(600000);//一个订单任务，解锁时间设置为10分钟
+                lockManager.SetWhId(CommonMethod.GetWhGid(PlatformConfig.IsPlatformDB ? new PlatformScope(unity) : unity));
+                foreach (string shippingOrderId in shippingOrderIds)
+                {
+                    lockManager.Init(shippingOrderId);
+                    lockManager.Lock();
+                }
+                lockManager.RecordExpired();
+                if (preDataProcess != null)
+                {
+                    preDataProcess();
+                }
+                foreach (string shippingOrderId in shippingOrderIds)
+                {
+                    if (FillOrderDataFunc != null)
+                    {
+                        FillOrderDataFunc(shippingOrderId);
+                    }
+                    cacheManager.Set(new[] { "ShippingOrderProcessingDescr", shippingOrderId }, processDescr, lockManager.ExpireSecondTime);
+
+                    // The manual-processing guard is per order, and MakesureNoUsing runs before
+                    // doProcess for that order only.
+                    using (QuantumAtomicCacheManagerProxy lockManager2 =
+                        QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<OrderOperationDesc>("ShippingOrderManualProcessing", shippingOrderId))
+                    {
+                        lockManager2.SetWhId(CommonMethod.GetWhGid(PlatformConfig.IsPlatformDB ? new PlatformScope(unity) : unity));
+                        lockManager2.SetOperatorDescr(cacheManager.Get<string>("ShippingOrderManualProcessingDescr", shippingOrderId));
+                        lockManager2.MakesureNoUsing();
+                        doProcess(shippingOrderId);
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// Single-order form. The lock is taken before FillOrderDataFunc loads the order data, and
+        /// the description is cached only after that. The cached description lives as long as the
+        /// lock, per ExpireSecondTime.
+        /// </summary>
+        protected void OrderProcessLockWrap(string shippingOrderId, string processDescr, Action doProcess)
+        {
+            if (doProcess == null)
+            {
+                return;
+            }
+
+            using (QuantumLockManagerProxy lockManager =
+                 QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing", shippingOrderId))
+            {
+                var cacheManager = unity.Resolve<CacheManagerEx>();
+                currentLockManager = lockManager;
+                lockManager.SetExpireTime(600000);
+                lockManager.SetWhId(CommonMethod.GetWhGid(PlatformConfig.IsPlatformDB ? new PlatformScope(unity) : unity));
+                lockManager.Lock();
+                if (FillOrderDataFunc != null)
+                {
+                    FillOrderDataFunc(shippingOrderId);
+                }
+                lockManager.RecordExpired();
+            
+                // This writes the ShippingOrderProcessingDescr key. The operator description for
+                // the guard below is read from the separate ShippingOrderManualProcessingDescr
+                // key.
+                cacheManager.Set(new[] { "ShippingOrderProcessingDescr", shippingOrderId }, processDescr, lockManager.ExpireSecondTime);
+
+                using (QuantumAtomicCacheManagerProxy lockManager2 =
+                    QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<OrderOperationDesc>("ShippingOrderManualProcessing", shippingOrderId))
+                {
+                    lockManager2.SetWhId(CommonMethod.GetWhGid(PlatformConfig.IsPlatformDB ? new PlatformScope(unity) : unity));
+                    lockManager2.SetOperatorDescr(cacheManager.Get<string>("ShippingOrderManualProcessingDescr", shippingOrderId));
+                    lockManager2.MakesureNoUsing();
+                    doProcess();
+                }
+            }
+        }
+        /// <summary>
+        /// Only failures are added to the result list, with IS_OK "N". An empty list means every
+        /// order shipped.
+        /// </summary>
+        public List<SyncResult> ShippingAfterFlag(List<string> shippingOrderIds, ShippingOrderOptions options = null)
+        {
+            List<SyncResult> results = new List<SyncResult>();
+            var processor = unity.Resolve<ShippingProcessor>();
+            processor.DisabledAutoCommit();
+            if (options == null)
+            {
+                options = new ShippingOrderOptions()
+                {
+                    IsUpdateOrderNotBySql = true,
+                    IsNotReloadDetail = true
+                };
+            }
+            // User and session are read here and passed into the background event log, which does
+            // not read UserContext itself.
+            DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
+            string userssid = UserContext.GetUserSessionID();
+            processor.SetOptions(options);
+            foreach (string shippingOrderId in shippingOrderIds)
+            {
+                try
+                {
+                    // Commits made inside ExceuteAfterFlag are held, so each order is committed
+                    // once, after the processor finishes.
+                    unitOfWorkWrap.ProhibitCommit();
+                    processor.ExceuteAfterFlag(shippingOrderId);
+                    unitOfWorkWrap.ResetCommit();
+                    AppServiceCommon.Commit(this);
+                    // The DTO is mapped before the task starts because processor.Order is replaced
+                    // by the next order in the loop.
+                    var shippingOrderEdit = WmsAutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(processor.Order);
+                    ScopedTask.Run(taskUnity =>
+                    {
+                        SCM.WMS7.Service.Tools.MessageTool.SaveEventLog("WMS", C.R("WMS发货完成"), shippingOrderEdit.JsonSerializer(), user, userssid);
+                    });
+                }
+                catch (Exception ex)
+                {
+                    // Discards the failed order's pending changes so they are not committed with
+                    // the next order.
+                    unitOfWorkWrap.Reset();
+                    results.Add(new SyncResult() { IS_OK = "N", DATA_ID = shippingOrderId, ERROR_MSG = ex.Message });
+                }
+            }
+            // Waves are refreshed for every given order, failed ones included. Orders with no
+            // WAVE_ID are skipped, and Distinct updates each wave once. Errors here reach the
+            // caller, and the per-order results are lost even though those commits already
+            // happened.
+            try
+            {
+                var crudRepository = unity.Resolve<CrudRepositoryBase>();
+                var outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+                var whConfig = unity.Resolve<WHConfigQueryDTO>();
+                var waveIds = crudRepository.GetByIDs<shipping_order>(n => n.SHIPPING_ORDER_ID, shippingOrderIds).
+                        Where(n => !string.IsNullOrEmpty(n.WAVE_ID)).
+                        Select(n=>n.WAVE_ID).
+                        Distinct().
+                        ToList();
+                foreach (string waveId in waveIds)
+                {
+                    outboundCommonMethod.UpdateWaveStatus("", waveId, whConfig, unity, true);
+                }
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+            return results;
+        }
+        /// <summary>
+        /// Locks the order under "Pick" and then each line by (order, line) with one retry. The
+        /// three processors share one CacheShippingOrderRelatedData so they work on the same cached
+        /// order data.
+        /// </summary>
+        public void StockupConfirm(string shippingOrderId, List<decimal> lineIds)
+        {
+            var stockupProcessor = unity.Resolve<StockupProcessor>();
+            var allocationProc = unity.Resolve<AllocationProcessor>();
+            var pickProc = unity.Resolve<PickProcessor>();
+
+            using (QuantumLockManagerProxy lockManager =
+                  QuantumLockManagerProxy.GetQuantumLockManager("Pick", shippingOrderId, null, QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+            {
+                lockManager.SetWhId(CommonMethod.GetWhGid(PlatformConfig.IsPlatformDB ? new PlatformScope(unity) : unity));
+                foreach (var lineId in lineIds)
+                {
+                    lockManager.Init(shippingOrderId, lineId, QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                    lockManager.Lock();
+                }
+                var relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+                relatedData.Register(shippingOrderId);
+                stockupProcessor.SetRelatedData(relatedData);
+                allocationProc.SetRelatedData(relatedData);
+                allocationProc.SkipStep = (int)OrderOptionStep.Pick;
+                allocationProc.IsUsedNewUpdateOrder = true;
+                pickProc.SetRelatedData(relatedData);
+                pickProc.SetOptions(new ShippingOrderOptions()
+                {
+                    IsNotReloadDetail = true,
+                });
+                pickProc.SkipStep = (int)OrderOptionStep.Pick;
+                pickProc.SetIsProcessIgnoreStatus(true);
+                pickProc.IsUsedNewUpdateOrder = true;
+                // Pick details are built outside the commit. Allocation then picking run inside a
+                // single commit.
+                var pickDetails = stockupProcessor.GeneratePickDetail(shippingOrderId, lineIds.ToList());
+
+                AppServiceCommon.Commit(() =>
+                {
+                    allocationProc.SetProcessData(pickDetails);
+                    allocationProc.Exceute(shippingOrderId);
+                    // Picking consumes allocationProc.PickDetails, so allocation must execute
+                    // first.
+                    pickProc.SetStockups(stockupProcessor.ToShippingWaveStockup(stockupProcessor.GetStockups()));
+                    pickProc.SetProcessData(allocationProc.PickDetails);
+                    pickProc.Exceute(shippingOrderId);
+                }, this);
             }
         }
     }

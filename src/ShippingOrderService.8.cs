@@ -24,6 +24,7 @@ using Quantum.Framework.Infrastructure.Models;
 using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
 using SCM.WMS7.Service.Outbound;
 using Quantum.Framework;
+using System.Text;
 
 namespace SCM.WMS7.Service
 {
@@ -549,5 +550,76 @@ namespace SCM.WMS7.Service
             return true;
         }
         #endregion
+
+        /// <summary>
+        /// 判断单据明细中是否含有重复的SKU
+        /// </summary>
+        private void CheckRepeatSkuOrderDetail() 
+        {
+            //判断货主开关，是否允许重复SKU
+            if (!this._cacheSysSetting.IsSettingSwitchOn("SYS-10084", this._processOrder.SKU_OWNER_ID))
+            {
+                return;
+            }
+
+            var msg = new StringBuilder();
+            // Groups the incoming lines by SKU_ID to count how often each SKU appears; a count
+            // above 1 marks a duplicate.
+            var orderDetailInfo = this._processOrder.ShippingOrderDetailList.GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.Count());
+            foreach (var skuItem in orderDetailInfo)
+            {
+                if (skuItem.Value > 1)
+                {
+                    var orderDetailList = this._processOrder.ShippingOrderDetailList.Where(n => n.SKU_ID == skuItem.Key);
+                    // One message is appended per line of a duplicated SKU, so a SKU on three
+                    // lines produces three messages, all thrown together.
+                    foreach (var orderDetail in orderDetailList)
+                    {
+                        msg.Append(string.Format(C.R("OutboundInfoService_000043"), C.R("OutboundInfoService_000044"), skuItem.Key));
+                    }
+                }
+            }
+
+            if (msg.Length > 0)
+            {
+                throw new BusinessException(msg.ToString());
+            }
+        }
+        /// <summary>
+        /// 判断系统中是否存在相同的SKU
+        /// </summary>
+        private void CheckRepeatSkuExist() 
+        {
+            //判断货主开关，是否允许重复SKU
+            if (!this._cacheSysSetting.IsSettingSwitchOn("SYS-10084", this._processOrder.SKU_OWNER_ID))
+            {
+                return;
+            }
+
+            var msg = new StringBuilder();
+            var skuIds = this._processOrder.ShippingOrderDetailList.Select(n => n.SKU_ID).Distinct().ToList();
+
+            // Compares the incoming SKUs against the lines already stored for this
+            // SHIPPING_ORDER_ID; every stored line with a matching SKU adds one message.
+            var orderDetails = this.OrderDetails.Where(n => skuIds.Contains(n.SKU_ID)).ToList();
+            foreach (var orderDetail in orderDetails)
+            {
+                msg.Append(string.Format(C.R("OutboundInfoService_000043"), C.R("OutboundInfoService_000044"), orderDetail.SKU_ID));
+            }
+
+            if (msg.Length > 0)
+            {
+                throw new BusinessException(msg.ToString());
+            }
+        }
+        /// <summary>
+        /// 设置明细的字段
+        /// </summary>
+        /// <param name="detail"></param>
+        private void SetDefaultValue(ShippingOrderDetailEditDTO detail, ShippingOrderEditDTO orderDTO) 
+        {
+            // Lines always take the header's OWNER_ID, overwriting any owner set on the line.
+            detail.OWNER_ID = orderDTO.OWNER_ID;
+        }
     }
 }

@@ -140,35 +140,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        private void CancelToOpenMian()
-        {
-            // Custom step processors are set before CheckOrderFlow runs.
-            if (IsSetCustomStep)
-                SetCustomStepProcessor(_order.SHIPPING_ORDER_ID);
-            CheckOrderFlow();
-            // Steps are undone in descending Step order, so later steps are cancelled before
-            // earlier ones. Only steps whose Status list contains the order's current status are
-            // cancelled.
-            foreach (var item in _processInfo.Where(n => n.IsNeedProcess).OrderByDescending(n => n.Step))
-            {
-                if (item.Status.Contains(_order.ORDER_STATUS_SC))
-                {
-                    foreach (var detail in Details)
-                    {
-                        item.Processor.SetProcessData(detail, true, true, _order, true);
-                        item.Processor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
-                        item.Processor.CancelAll();
-                    }
-
-                }
-            }
-
-            // Order-level processors run only after every detail of every step has been cancelled.
-            foreach (var item in _processInfo.Where(n => !n.IsNeedProcess && n.OrderProcessor != null))
-            {
-                item.OrderProcessor.Exceute(_order.SHIPPING_ORDER_ID);
-            }
-        }
 
         /// <summary>
         /// 实现 <see cref="IOutboundManageService.CancelToDelete"/> 接口
@@ -237,68 +208,6 @@ namespace SCM.WMS7.Service
             }
         }
 
-        /// <summary>
-        /// 实现 <see cref="IOutboundManageService.CancelToClosed"/> 接口
-        /// </summary>
-        public void CancelToClosed(string shippingOrderId)
-        {
-            Init(shippingOrderId);
-            CheckOrderExist();
-
-            try
-            {
-                //把单的执行步骤到初始态.
-
-                if (_order.ORDER_STATUS_SC != OrderStatus.New)
-                {
-                    CancelToOpenMian();
-                }
-
-                StringBuilder sql = new StringBuilder();
-                var idParam = "SHIPPING_ORDER_ID";
-                // Lines and header become Closed. Only process rows whose step is the Closed step
-                // are marked Complete, with begin and end both set to the current local time.
-                CommonMethod.ExecuteUpdateSqlCommand(_unitofWork, "SHIPPING_ORDER_DETAIL", new Dictionary<string, object>
-                {
-
-                    {"ORDER_STATUS_SC",CommonStatus.Closed}
-                }, new Dictionary<string, object>
-                {
-                    { idParam, _order.SHIPPING_ORDER_ID },
-                }, sql);
-
-                CommonMethod.ExecuteUpdateSqlCommand(_unitofWork, "SHIPPING_ORDER", new Dictionary<string, object>
-                {
-
-                    {"ORDER_STATUS_SC",CommonStatus.Closed}
-                }, new Dictionary<string, object>
-                {
-                    { idParam, _order.SHIPPING_ORDER_ID },
-                }, sql);
-
-                CommonMethod.ExecuteUpdateSqlCommand(_unitofWork, "SHIPPING_PROCESS_LIST", new Dictionary<string, object>
-                {
-                    {"PROCESS_STATUS",ProcessStatus.Complete},
-                    {"EXECUTE_B_DATE ",DateTime.Now},
-                    {"EXECUTE_E_DATE",DateTime.Now}
-                }, new Dictionary<string, object>
-                {
-                    { "ORDER_ID", _order.SHIPPING_ORDER_ID },
-                    {"EXECUTE_OPSTEP_SC",CommonStatus.Closed},
-                }, sql);
-
-                if (sql.Length > 0)
-                {
-                    _unitofWork.DataContext.Database.ExecuteSqlRaw(sql.ToString());
-                }
-
-                _unitofWork.Commit(true);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
-        }
 
         /// <summary>
         /// 实现 <see cref="IOutboundManageService.CancelToCanceled"/> 接口
@@ -444,66 +353,6 @@ namespace SCM.WMS7.Service
         }
 
 
-        private int GetRevokerClosedOrderStatus(shipping_process_list reviewProcess)
-        {
-            // Picks the latest started step that comes before the given one. First throws
-            // InvalidOperationException when no earlier step is past New.
-            var lastProc = AllProcess.Where(n => n.SEQ_NO < reviewProcess.SEQ_NO && n.PROCESS_STATUS > ProcessStatus.New).OrderByDescending(n => n.SEQ_NO).First();
-            // Only the integer system codes of the ORDER_STATUS set count as order statuses.
-            var statusLst = new SysCodeSetting(SysCodeSetting.ORDER_STATUS, _unity).GetDetails(SysCodeSetting.ORDER_STATUS).Where(w => w.SYS_CODE.IsInt()).Select(s => Convert.ToInt32(s.SYS_CODE)).ToList();
-            if (statusLst.Contains(lastProc.EXECUTE_OPSTEP_SC))
-            {
-                if (lastProc.PROCESS_STATUS == ProcessStatus.Complete)
-                {
-                    return lastProc.EXECUTE_OPSTEP_SC;
-                }
-                else if (lastProc.PROCESS_STATUS == ProcessStatus.Processing)
-                {
-                    // A step still in progress maps to the status five below its own code. For
-                    // example, step code 40 gives order status 35, while a completed step gives
-                    // its code unchanged.
-                    return lastProc.EXECUTE_OPSTEP_SC - 5;
-                }
-            }
-            else
-            {
-                // A step whose code is not an order status is skipped by recursing to the started
-                // step before it.
-                return GetRevokerClosedOrderStatus(lastProc);
-            }
 
-            // Reached when the step code is an order status but the step is neither Complete nor
-            // Processing.
-            return CommonStatus.New;
-        }
-
-        /// <summary>
-        /// <see cref="IOutboundManageService.QuickShipped"/> 接口实现
-        /// </summary>
-        public void QuickShipped(string shippingOrderId)
-        {
-            Init(shippingOrderId);
-            CheckOrderExist();
-
-            CheckOrderStatus(new int[] { OrderStatus.New });
-            //处理
-            foreach (var item in _processInfo.Where(n => n.IsNeedProcess).OrderBy(n => n.Step))
-            {
-                // Each step runs over every detail before the next step starts, in ascending Step
-                // order, which is the reverse of the order used for cancelling.
-                foreach (var detail in Details)
-                {
-                    item.Processor.SetProcessData(detail, true, true, _order, true);
-
-                    item.Processor.Exceute();
-                }
-            }
-
-            // Order-level processors run after all per-detail steps have finished.
-            foreach (var item in _processInfo.Where(n => !n.IsNeedProcess && n.OrderProcessor != null))
-            {
-                item.OrderProcessor.Exceute(shippingOrderId);
-            }
-        }
     }
 }

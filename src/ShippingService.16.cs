@@ -260,17 +260,5 @@ namespace SCM.WMS7.Service
             return orderIds;
         }
 
-        private class ShippingStepProcessorInfo
-        {
-            public int Step { get; set; }
-
-            public List<int> Status { get; set; }
-
-            public bool IsNeedProcess { get; set; }
-
-            public OutboundProcessor Processor { get; set; }
-
-            public IOrderProcessor OrderProcessor { get; set; }
-        }
     }
 }

@@ -338,17 +338,7 @@ namespace SCM.WMS7.Service
             return ResList;
         }
         #endregion
-
         #region 备件拣货单明细
-        /// <summary>
-        /// 获取备件拣货单明细
-        /// </summary>
-        /// <param name="searchParameters"></param>
-        /// <returns></returns>
-        public List<VasPickDetailQueryDTO> GetVasPickDetail(SearchParameters searchParameters)
-        {
-            return _baseDataEx.GetQueryModeList<vas_pick_detail, VasPickDetailQueryDTO>(searchParameters, "", null, "PC");
-        }
 
         #endregion
 

@@ -54,6 +54,8 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using VasOrderStatus = SCM.WMS7.DTO.Enum.VasStatus;
+using static Quantum.FrameWorkCore.WebUI.C;
 namespace SCM.WMS7.Service
 {
     public partial class VasOrderService : BaseVasService, IVasOrderService
@@ -480,5 +482,81 @@ namespace SCM.WMS7.Service
             }
         }
         #endregion
+
+        public List<SyncResult> ConfirmPick(string vasOrderId)
+        {
+            List<SyncResult> ResList = new List<SyncResult>();
+            try
+            {
+                var o = GetVasOrderById(vasOrderId);
+                Init(vasOrderId);
+                CheckVasOrderStatus(vasOrderId, VasOrderStatus.Picked);
+                // Passing null for both filters confirms picking for the whole order.
+                List<SyncResult> res1 = ComfirmPickCommon(vasOrderId, null, null);
+                ResList.AddRange(res1);
+                // An empty result list means no lines were processed, so one failure row is added.
+                // This also makes the operation log count at least one failure.
+                if (ResList.Count == 0)
+                {
+                    ResList.Add(new SyncResult() { DATA_ID = vasOrderId, IS_OK = "N", ERROR_MSG = R("VAS_000283") });
+                }
+
+                // Status update and operation log run inside Commit. A failure there is reported
+                // through errMsg and added as an extra failure row, not thrown.
+                Commit(() =>
+                {
+                    var vasOrderDetails = GetVasOrderDetails(vasOrderId);
+                    vasOrderDetails.ForEach(m =>
+                    {
+                        // Reloads each detail so the status update reads quantities saved by the
+                        // pick step, not stale tracked values.
+                        _repo.Reload(m);//重新从数据库中加载加过单据明细
+                    });
+                    var VAS_QTY = vasOrderDetails.Sum(p => p.VAS_QTY);
+                    var PICKED_QTY = vasOrderDetails.Sum(p => p.VAS_PICKED_QTY);
+                    var VASED_QTY = vasOrderDetails.Sum(p => p.VASED_QTY);
+                    var ALLOCATED_QTY = vasOrderDetails.Sum(p => p.VAS_ALLOCATED_QTY);
+                    // The second argument is true when picking and false when cancelling, as in
+                    // DetailCancelPick.
+                    UpdateOrderStatus(VasOrderStatus.Picked, true);
+                    //业务日志
+                    var st = CommonMethod.ConvertOperationStatus(ResList.Where(w => w.IS_OK == "Y").Count(),
+                    ResList.Where(w => w.IS_OK == "N").Count());
+                    this._operationLogProcessor.UdfLog(new UdfOperationInfo()
+                    {
+                        BussnessId = vasOrderId,
+                        OperationModule = OperationModule.VAS,
+                        Status = st,
+                        OperationLog = $"#VAS_000289#:{ResList.Where(w => w.IS_OK == "Y").Count()},#VAS_000276#{ResList.Where(w => w.IS_OK == "N").Count()}",
+                    });
+                }, out var errMsg);
+                //写总结果
+                if (!string.IsNullOrEmpty(errMsg))
+                {
+                    ResList.Add(new SyncResult()
+                    {
+                        DATA_ID = vasOrderId,
+                        IS_OK = "N",
+                        ERROR_MSG = R("VAS_000273") + "," + R("VAS_000274") + ":" + errMsg
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+
+                // All exceptions become one N row for the order, so callers get a result list and
+                // never an exception.
+                LogEx.LogError(ex);
+                ResList.Add(new SyncResult()
+                {
+                    WH_ID = "",
+                    DATA_ID = vasOrderId,
+                    DATA_LINE_ID = "",
+                    IS_OK = "N",
+                    ERROR_MSG = R("VAS_000288") + ":" + ex.Message
+                });
+            }
+            return ResList;
+        }
     }
 }

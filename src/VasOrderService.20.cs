@@ -281,19 +281,5 @@ namespace SCM.WMS7.Service
             return ret;
         }
 
-        public void ProcessManufacturePlan()
-        {
-            // No plan, or a plan already at status 40, means there is nothing to complete.
-            if (
-                ManufacturePlan == null
-                || ManufacturePlan.MANUFACTURE_PLAN_STATUS_SC == 40)
-            {
-                return;
-            }
-
-            _planService.MANUFACTURE_END_DATE = DateTime.Now;
-            _planService.Completed(ManufacturePlan.MANUFACTURE_PLAN_ID);
-            _requirementService.Completed(ManufacturePlan.MANUFACTURE_REQUIRED_ID);
-        }
     }
 }

@@ -36,13 +36,9 @@ namespace SCM.WMS7.Service
     /// <summary>
     /// 增值業務
     /// </summary>
-    public class VasOrderService : BaseVasService, IVasOrderService
+    public partial class VasOrderService : BaseVasService, IVasOrderService
     {
-        WMSUnitOfWork _unitOfWork;
-        vas_order _vasOrder;
 
-        public string VituralAssemblyVasType { get; }
-        public string VituralDisassemblyVasType { get; }
 
         /// <summary>
         /// 增值確認入庫

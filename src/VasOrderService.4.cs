@@ -168,53 +168,6 @@ namespace SCM.WMS7.Service
             return message;
         }
 
-        /// <summary>
-        /// 获取增值手工分配
-        /// </summary>
-        /// <param name="vasAllocateDTO"></param>
-        /// <returns></returns>
-        public List<ShippingWhDetailQueryDTO> GetVasInvAllocateDetail(VasOrderDetailAllocateEditDTO vasAllocateDTO)
-        {
-            //每件商品数量
-            int qty = 1;
-            List<ShippingWhDetailQueryDTO> whDetailList = new List<ShippingWhDetailQueryDTO>();
-            vas_order_detail vasOrderDetail = _repo.GetByID<vas_order_detail>(vasAllocateDTO.VAS_ORDER_ID, vasAllocateDTO.LINE_ID);
-
-            string wheres = string.Empty;
-
-            string extendwhere = "";
-            if (vasAllocateDTO != null)
-            {
-                extendwhere += CommonMethod.GetDtoToSearchSqlWhere<VasOrderDetailAllocateEditDTO, inv_lot_loc_lpn_case>(vasAllocateDTO, "INV_LOT_LOC_LPN_CASE", false);
-                extendwhere += CommonMethod.GetDtoToSearchSqlWhere<VasOrderDetailAllocateEditDTO, lot_attribute>(vasAllocateDTO, "LOT_ATTRIBUTE", true);
-            }
-            DataTable dt = CommonMethod.GetDataDt(_unitOfWork.DataContext, DBSql.GetOutBoundSql(OperationTypeEnum.GETMANUALALLOCATE.ToString(), _unitOfWork.DataContext.Database,
-            vasOrderDetail.OWNER_ID, vasOrderDetail.SKU_ID, (String.IsNullOrEmpty(wheres) ? " " + extendwhere : @" AND LOT_ATTRIBUTE.SKU_PROPERTY ='" + wheres + "' " + extendwhere)
-                    + " ORDER BY  LOT_ATTRIBUTE.PRODUCE_DATE DESC "));
-            List<ShippingWhDetailQueryDTO> dtllst = _outboundCommonMethod.DataTableToList<ShippingWhDetailQueryDTO>(dt);
-            foreach (ShippingWhDetailQueryDTO item in dtllst)
-            {
-                item.GUID = System.Guid.NewGuid().ToString("N");
-                item.ORDER_STATUS_SC = OrderStatus.New;
-                item.WH_ID = vasOrderDetail.WH_ID;
-                item.SHIPPING_ORDER_ID = vasOrderDetail.VAS_ORDER_ID;
-                item.ALLOCATED_QTY = 0;
-                item.ORDER_LINE_ID = vasOrderDetail.LINE_ID;
-                item.SKU_NAME = vasOrderDetail.SKU_NAME;
-                item.PACK_ID = "STD";
-                item.PACK_QTY = qty;
-                item.UOM_ID = "EA";
-                item.EA_UOM_ID = "EA";
-                item.DOOR = "";
-                item.STOP = "";
-                item.ROUTE = "";
-                //默认移出至箱
-                item.TO_CASE_ID = item.CASE_ID;
-                item.TO_LPN_ID = item.LPN_ID;
-                whDetailList.Add(item);
-            }
-            return whDetailList;
-        }
 
         /// <summary>
         /// 根据询条件分页查询拣货单明细列表
@@ -226,12 +179,6 @@ namespace SCM.WMS7.Service
             var dtoLst = _baseDataEx.GetQueryModeList<vas_pick_detail, VasPickDetailQueryDTO>(searchParameters, "", null, "PC");
             return dtoLst;
         }
-        /// <summary>
-        /// 获取所有的VAS_PICK_GUID
-        /// </summary>
-        /// <param name="id"></param>
-        /// <returns></returns>
-        public List<string> GetVasPickIds(string id) => _repo.GetQueryableByQuery<vas_pick_detail>(x => x.VAS_ORDER_ID == id, assignVasOwnerIDNullToNA: false).Select(x => x.VAS_PICK_GUID).ToList();
 
         /// <summary>
         /// 根据指定字段分组

@@ -416,60 +416,6 @@ namespace SCM.WMS7.Service
             return ResList;
         }
 
-        /// <summary>
-        /// 取消加工完成
-        /// </summary>
-        /// <param name="vasOrderId"></param>
-        /// <returns></returns>
-        public List<SyncResult> CancelFinishConfirm(string vasOrderId)
-        {
-            var ResList = new List<SyncResult>();
-            try
-            {
-                Init(vasOrderId);
-                var order = GetVasOrderById(vasOrderId);
-                // Cancel is allowed only from PartVas or Vas, checked before the shared status
-                // check runs with its last flag set to true.
-                if (new List<int>() { SCM.WMS7.DTO.Enum.VasStatus.PartVas, SCM.WMS7.DTO.Enum.VasStatus.Vas }.Contains(order.VAS_STATUS_SC) == false)
-                    throw new BusinessException("只有部分加工或加工 状态才能执行取消操作");
-                this.CheckVasOrderStatus(vasOrderId, SCM.WMS7.DTO.Enum.VasStatus.Vas,true);//校验出库单状态必须为加工上架完成 OR 加工完成
-
-                var res = CancelFinishConfirmCommon(vasOrderId);
-                ResList.AddRange(res);
-                if (ResList.Count == 0)
-                {
-                    ResList.Add(new SyncResult
-                    {
-                        WH_ID = "",
-                        DATA_ID = vasOrderId,
-                        DATA_LINE_ID = "",
-                        IS_OK = "N",
-                        ERROR_MSG = C.R("无数据")
-                    });
-                }
-                else
-                {
-                    SendVasCancelFinishMessage();
-                }
-                var msg = string.Empty;
-                Commit(() => this._unitOfWork.SaveChanges(), out msg);
-                if (string.IsNullOrEmpty(msg) == false)
-                {
-                    ResList.Add(new SyncResult
-                    {
-                        DATA_ID = vasOrderId,
-                        IS_OK = "N",
-                        ERROR_MSG = C.R("更新状态失败") + "," + C.R("失败原因") + ":" + msg
-                    });
-                }
-            }
-            catch (Exception e)
-            {
-                ResList.Add(
-                    new SyncResult { WH_ID = "", DATA_ID = vasOrderId, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = C.R("BillingContractService_Check10") + ":" + e.Message });
-            }
-            return ResList;
-        }
 
         /// <summary>
         /// 处理生产计划需求相关状态

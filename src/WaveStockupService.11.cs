@@ -479,17 +479,6 @@ namespace SCM.WMS7.Service
             return CommonMethod.GetDataObjectList<vinventory>(_unitofWork.DataContext, sql);
         }
 
-        /// <summary>
-        /// 转义SQL字符串值
-        /// </summary>
-        /// <param name="value"></param>
-        /// <returns></returns>
-        private static string EscapeSqlValue(string value)
-        {
-            // Backslashes and single quotes are doubled, so the value stays inside a MySQL string
-            // literal. A null value becomes an empty string.
-            return (value ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
-        }
 
         #endregion
     }

@@ -31,33 +31,6 @@ namespace SCM.WMS7.Service
 {
     public partial class WaveStockupService : BaseService, IWaveStockupService
     {
-        List<WaveOrderStockupDetail> GetWaveOrderStockupDetail(string waveId)
-        {
-            // The wave id is cleaned with ReplaceSQLInject before being formatted into the SQL
-            // text; only orders with stock-up still outstanding and lines not marked manual
-            // stock-up are included.
-            var sql = string.Format(@"SELECT A.WAVE_ID,A.CUSTOMER_ID, A.CUSTOMER_NAME,A.OWNER_ID,A.SKU_ID,A.SKU_NAME,A.ORDER_PRIOR,A.PACK_ID,MIN(A.ORDER_DATE)  AS ORDER_DATE
-                ,A.PALLET_QTY,SUM(A.ORIGINAL_QTY) AS ORIGINAL_QTY,SUM(A.STOCKUP_QTY) AS STOCKUP_QTY,SUM(A.DISTRIBUTED_QTY) AS DISTRIBUTED_QTY
-                 FROM (
-                SELECT WD.WAVE_ID,STP.CUSTOMER_ID, STP.CUSTOMER_NAME,SO.OWNER_ID,SOD.SKU_ID,SOD.SKU_NAME,SOD.ORIGINAL_QTY,SOD.STOCKUP_QTY,C.ORDER_PRIOR,SO.ORDER_DATE,SR.PALLET_QTY,SOD.PACK_ID
-                ,(SOD.ALLOCATED_QTY + SOD.PICKED_QTY + SOD.SHIPPED_QTY+SOD.STOCKUP_QTY) AS DISTRIBUTED_QTY
-                FROM WAVE_DETAIL WD
-                LEFT JOIN SHIPPING_ORDER SO ON SO.SHIPPING_ORDER_ID=WD.SHIPPING_ORDER_ID
-                LEFT JOIN SHIPPING_ORDER_DETAIL SOD ON SO.SHIPPING_ORDER_ID = SOD.SHIPPING_ORDER_ID 
-                LEFT JOIN SHIPPING_TRADE_PARTNER STP ON STP.SHIPPING_ORDER_ID = SO.SHIPPING_ORDER_ID
-                LEFT JOIN CUSTOMER C ON C.CUSTOMER_ID = STP.CUSTOMER_ID
-                LEFT JOIN SKU_RULE SR ON SR.OWNER_ID=SO.OWNER_ID AND SR.SKU_ID=SOD.SKU_ID
-                WHERE SO.TOTAL_ORIGINAL_QTY>SO.TOTAL_STOCKUP_QTY AND (SOD.ORIGINAL_QTY-SOD.ALLOCATED_QTY-SOD.PICKED_QTY-SOD.SHIPPED_QTY-SOD.STOCKUP_QTY)>0
-                AND (CASE SOD.IS_MANUAL_STOCKUP WHEN NULL THEN 'N' ELSE SOD.IS_MANUAL_STOCKUP END) = 'N' 
-                ) A  
-                WHERE  A.WAVE_ID='{0}'
-                GROUP BY A.WAVE_ID,A.CUSTOMER_ID, A.CUSTOMER_NAME,A.OWNER_ID,A.SKU_ID,A.SKU_NAME,A.ORDER_PRIOR,A.PACK_ID,A.PALLET_QTY
-                ORDER BY A.CUSTOMER_ID,A.OWNER_ID,A.SKU_ID", StringUtil.ReplaceSQLInject(waveId));
-
-            // The SQL is passed through SpecStrMethod before running.
-            sql = CommonMethod.SpecStrMethod(sql);
-            return _repo.SqlQuery<WaveOrderStockupDetail>(sql, null);
-        }
 
         decimal GetPackQty(string packId)
         {
@@ -68,40 +41,6 @@ namespace SCM.WMS7.Service
             return (packDetail != null && packDetail.PACK_QTY > 0) ? packDetail.PACK_QTY.Value : 1;
         }
 
-        public List<ShippingStockupDetailQueryDTO> GetDetails(List<string> shppingOrderIds, string toLpnId, List<ConditionItem> conditions, List<int> stockupStatus = null)
-        {
-            DefaultLambdaExpression<shipping_stockup_detail> expression = null;
-
-            // A null or empty status list means details of every stock-up status are returned.
-            if (stockupStatus != null && stockupStatus.Any())
-            {
-                expression = new DefaultLambdaExpression<shipping_stockup_detail>(n => shppingOrderIds.Contains(n.SHIPPING_ORDER_ID) && stockupStatus.Contains(n.STOCKUP_STATUS_SC));
-            }
-            else
-            {
-                expression = new DefaultLambdaExpression<shipping_stockup_detail>(n => shppingOrderIds.Contains(n.SHIPPING_ORDER_ID));
-            }
-           
-
-            // An empty toLpnId adds no pallet filter.
-            if (!String.IsNullOrEmpty(toLpnId))
-            {
-                expression.Append(n => n.TO_LPN_ID == toLpnId);
-            }
-
-            if (conditions != null)
-            {
-                foreach (var condition in conditions)
-                {
-                    // Each condition is appended to the filter; a null condition list adds
-                    // nothing.
-                    expression.Append(condition.Field, condition.Value);
-                }
-            }
-            return WmsAutoMapper.Mapper.Map<List<shipping_stockup_detail>, List<ShippingStockupDetailQueryDTO>>(
-                _repo.GetByQuery<shipping_stockup_detail>(expression.GetExpression())
-                );
-        }
 
         /// <summary>
         /// 设定过滤

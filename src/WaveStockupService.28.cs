@@ -84,12 +84,6 @@ namespace SCM.WMS7.Service
         }
 
      
-        private decimal GetPackQty(string packId)
-        {
-            var pack = CacheMethod.GetPackDetail(packId, "3", _unity);
-            // A missing pack, or a pack size of zero or less, is treated as a size of 1.
-            return pack != null && pack.PACK_QTY > 0 ? pack.PACK_QTY.Value : 1;
-        }
 
         /// <summary>
         /// 获取出库单明细

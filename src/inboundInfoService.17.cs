@@ -154,54 +154,5 @@ namespace SCM.WMS7.Service
             return result;
         }
 
-        /// <summary>
-        /// Only a receipt still in New status may be edited. In the edit, an empty string or a
-        /// non-positive number means "unchanged". Any other value must equal the stored one, so
-        /// locked fields can be sent back but never altered.
-        /// </summary>
-        private void CheckReceiptModify(ReceiptEditDTO receipt, ReceiptEditDTO targetreceipt)
-        {
-            if (string.IsNullOrEmpty(receipt.RECEIPT_ID))
-            {
-                throw new BusinessException(C.R("InboundInfoService_000316"));
-            }
-            if (targetreceipt == null)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000304") + receipt.RECEIPT_ID + C.R("BillingService_000015"));
-            }
-            // Status is checked on the stored receipt, not on the incoming edit.
-            if (targetreceipt.RECEIPT_STATUS_SC != CommonStatus.New.ToString())
-            {
-                throw new BusinessException(C.R("InboundInfoService_000304") + receipt.RECEIPT_ID + C.R("InboundInfoService_000317"));
-            }
-            if (!String.IsNullOrEmpty(receipt.RECEIPT_STATUS_SC) && receipt.RECEIPT_STATUS_SC != targetreceipt.RECEIPT_STATUS_SC)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000318"));
-            }
-            if (!String.IsNullOrEmpty(receipt.OWNER_ID) && receipt.OWNER_ID != targetreceipt.OWNER_ID)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000319"));
-            }
-            if (!String.IsNullOrEmpty(receipt.RECEIPT_FROM_SC) && receipt.RECEIPT_FROM_SC != targetreceipt.RECEIPT_FROM_SC)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000320"));
-            }
-            if (!String.IsNullOrEmpty(receipt.PO_ID) && receipt.PO_ID != targetreceipt.PO_ID)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000321"));
-            }
-            if (receipt.TOTAL_EXPECTED_QTY > 0 && receipt.TOTAL_EXPECTED_QTY != targetreceipt.TOTAL_EXPECTED_QTY)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000322"));
-            }
-            if (receipt.TOTAL_PUTAWAY_QTY > 0 && receipt.TOTAL_PUTAWAY_QTY != targetreceipt.TOTAL_PUTAWAY_QTY)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000323"));
-            }
-            if (receipt.SKU_COUNT > 0 && receipt.SKU_COUNT != targetreceipt.SKU_COUNT)
-            {
-                throw new BusinessException(C.R("InboundInfoService_000324"));
-            }
-        }
     }
 }

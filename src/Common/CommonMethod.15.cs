@@ -16,7 +16,7 @@ namespace SCM.WMS7.Service.Common
     /// Static helper that maps a document type code to the detail table holding that type's lines,
     /// and narrows the requested SKU ids to those found there.
     /// </summary>
-    public class CommonMethod
+    public partial class CommonMethod
     {
         //获取有效明细
         public static List<string> GetSkuDataByOrderList(string ordertype, List<string> skuIds, List<string> orderIds, string lpnId,string toLpnId, IWmsWorkContext unity)

@@ -17,7 +17,7 @@ namespace SCM.WMS7.Service.Common
     /// Static helpers shared by the warehouse services. They hold no state, and most of them read
     /// or write properties by reflection on the runtime type.
     /// </summary>
-    public class CommonMethod
+    public partial class CommonMethod
     {
         /// <summary>
         /// 获取'直接匹配'类型的模糊搜索.

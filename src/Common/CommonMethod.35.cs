@@ -423,32 +423,5 @@ namespace SCM.WMS7.Service.Common
             }
             return model;
         }
-
-       
-        public static T SetDefaultValue<T>(IWmsWorkContext unity, T model, string ordertype, string ownerid, string ruleid, data_default_rule dataDefaultRule = null, List<data_default_rule_detail> dataDefaultRuleDetailList = null, List<data_default_rule_setting> dataDefaultRuleSettingList = null) where T : new()
-        {
-            return model;
-        }
-        public static void SetLogicalLoginUser(DTO_LOGIN_USER_INFO loginUser, string userssid)
-        {
-            Quantum.FrameWorkCore.UserSession.UserContext.SetLogicalLoginUser(loginUser, "");
-            Quantum.FrameWorkCore.UserSession.UserContext.SetUserSessionID(userssid);
-        }
-        public static DTO_LOGIN_USER_INFO CheckExtRight(DTO_LOGIN_USER_INFO loginUser)
-        {
-            GetExtRight(loginUser);
-            return loginUser;
-        }
-        /// <summary>
-        /// 保留6位小数点
-        /// </summary>
-        /// <param name="v"></param>
-        /// <returns></returns>
-        public static decimal Cutout(decimal v)
-        {
-            // Math.Round uses banker's rounding by default. For example, 0.0000015 becomes
-            // 0.000002 and 0.0000005 becomes 0.
-            return Math.Round(v, 6);
-        }
     }
 }

@@ -6,47 +6,8 @@ namespace SCM.WMS7.Service.Common
     /// <summary>
     /// 存放SQL的类
     /// </summary>
-    public class DBSql
+    public partial class DBSql
     {
-        #region 波次复核
-        public static string getwaveReview = @"select WAVE_ID,WAVE_DIMENSION,WH_ID,IS_NEW_SING_SKU,IS_NEW_MUL_SKU,IS_OLD_SING_SKU,IS_OLD_MUL_SKU,
-                                                    IS_SMALL_ORDER,IS_LARGE_DELIVERY,WAVE_PLANNING,AUTO_CHECK,SOURCE_TYPE_SC,REVIEW_RESULT_SC,MOBILE_TYPE_SC,
-                                                    COUNTER,GATHER_FLAG,CREATED_BY,CREATED_DATE,SERIAL_NUM,UPDATED_BY,UPDATED_DATE,REALLOCATE,PROCESS_BY,
-                                                    PROCESS_DATE,IS_PARTWHOLE,IS_STOPAUTO_CHECK,RESULT_BYONCE,AUTO_CHECKSORT,IS_ECHELON,IS_NONEPACKAGE,IS_PACKAGE,
-                                                    IS_SINGLEPICKING,IS_OTHERPICKING,IS_SMALLSTORETYPE,IS_HYPERMARKETTYPE
-                                                from wavereview where WAVE_ID='{0}'";
-        #endregion
-
-        #region 波次管理
-        public static string getwaveNoReview = @"SELECT WAVE_GID,WAVE_ID,WH_ID,WAVE_DIMENSION_SC,PICK_WAY_SC,ALLOCATE_RULE_ID,DELIVERY_SORT_RULE_ID
-                                            ,ALLOCATE_QUEUE_SC,IS_NEW_SINGLE_KIND_SKU,IS_NEW_MULTIPLEKIND_SKU,IS_OLD_SINGLE_KIND_SKU
-                                            ,IS_OLD_MULTIPLEKIND_SKU,IS_SMALL_ORDER,IS_LARGEDELIVERY,WAVE_PLANNING,AUTO_CHECK,AUTO_REVIEW_SORT_SC,SOURCE_TYPE_SC
-                                            ,AUTOREVIEW,REVIEW_RESULT_SC,WAVE_REVIEWED_BY,COUNTER,GATHER_FLAG,CREATED_BY,CREATED_DATE,SERIAL_NUM
-                                            ,UPDATED_BY,UPDATED_DATE,REALLOCATE,PROCESSED_BY,PROCESS_DATE,WAVE_STATUS_SC,ALLOCATED_BY,ALLOCATED_DATE
-                                            ,REMARK,IS_SPLIT_LABEL,IS_STOPAUTO_CHECK,AUTO_CHECK_SORT,RESULT_BYONCE,SEALING_LABEL,ERROR_HISTORY,DELIVERY_KEY1,DELIVERY_KEY2,DELIVERY_KEY3
-                                            ,DELIVERY_KEY4,UDF1,UDF2,UDF3,UDF4,UDF5,UDF6,UDF7,UDF8,UDF9,UDF10,WAVE_KEY1,WAVE_KEY2,WAVE_KEY3,WAVE_KEY4,GROUP_COLUMN1
-                                            ,GROUP_COLUMN2,GROUP_COLUMN3,GROUP_COLUMN4,GROUP_COLUMN5,IS_DROPSERIES,IS_REALLYBOXPICKING,PICK_ASSIGNED_STATUS_SC
-                                            ,PICK_ASSIGNED_BY,PICK_ASSIGN_DATE,PICK_ASSIGN_INFO,IS_HAS_SERIAL_NOR,AUTO_PICKING_SORT,IS_ECHELON,IS_NONEPACKAGE,IS_PACKAGE,IS_SINGLEPICKING,IS_OTHERPICKING
-                                            ,IS_SMALLSTORETYPE,IS_HYPERMARKETTYPE
-                                        FROM wave where WAVE_GID = (select WAVE_GID From wave where WAVE_ID='{0}')";
-        #endregion       
-
-        #region 拣货主页
-        public static string getPickList = @"select pd.pick_id,pd.pick_task_type,pl.PICK_DETAIL_COUNT,pl.priority_max,pd.pick_status_sc,pd.pick_loc,pd.handover_loc,so.shipping_type_sc,pd.pick_way_sc 
-                                        from Shipping_pick_detail pd
-                                        left join PICKLIST pl on pd.PICK_ID=pl.TASK_ID 
-                                        left join SHIPPING_ORDER so on so.SHIPPING_ORDER_ID = pd.SHIPPING_ORDER_ID
-                                        where {0} and pd.pick_status_sc !='90' order by pd.pick_sequence ";
-        #endregion
-
-        #region 复核主页
-        public static string getPackingList = @"select pd.PICK_ID,pd.PICK_TASK_TYPE,pd.PICK_STATUS_SC,pd.SHIPPING_QTY,pd.PICK_WAY_SC,pd.DELIVERY_POINT,so.SHIPPING_TYPE_SC,so.DOOR,sty.SHIPPING_TYPE_NAME,sty.SHIPPING_TYPE_CODE 
-                                        from Shipping_pick_detail pd
-                                        left join SHIPPING_ORDER so on so.SHIPPING_ORDER_ID = pd.SHIPPING_ORDER_ID
-                                        left join shipping_type sty on so.SHIPPING_TYPE_SC = sty.SHIPPING_TYPE_CODE
-                                        where {0} and pd.pick_status_sc != '90' order by pd.pick_sequence ";
-        #endregion
-      
         /// <summary>
         /// 拿到获取订单的SQL语句，格式化
         /// </summary>
@@ -119,61 +80,6 @@ namespace SCM.WMS7.Service.Common
             }
             return sqlResult;
         }
-        #region 播种拣货
-        #region 播种查看
-        public static string getwaveSowing = @"select count(*) from shipping_pick_detail where {0}";
-        #endregion
-
-        #region 播种完成
-        public static string getSowingFinish = @"SELECT ready.GZID, ready.SOWING_TYPE_SC, ready.SKUCOUNT, ready.READY_COUNT FROM (
-                                                                                SELECT GZID, SOWING_TYPE_SC, SKUCOUNT, COUNT(1) AS READY_COUNT FROM (
-                                                                                SELECT GZID, SOWING_TYPE_SC, SKUCOUNT, CASE WHEN IFNULL(SOWING_QTY,0)+IFNULL(SHIPPED_QTY,0) = ORDER_QTY
-	                                                                                THEN 1 ELSE 0 END AS READY FROM SHIPPING_PICK_DETAIL WHERE {0}
-                                                                                ) READYS GROUP BY GZID, SOWING_TYPE_SC, SKUCOUNT) ready
-			                                                                                                                                INNER JOIN (SELECT GZID,COUNT(*) AS SOWING_COUNT FROM SHIPPING_PICK_DETAIL WHERE {0} GROUP BY GZID) SOWING
-			                                                                                                                                ON ready.GZID = SOWING.GZID WHERE ready.READY_COUNT = SOWING.SOWING_COUNT";
-        #endregion
-
-        #region 播种未完成
-        public static string getNotSowing = @"select SHIPPING_ORDER_ID, PICK_ID, PACK_ID,LOT, SKU_ID,
-(CASE
-    WHEN IFNULL(CONVERT(ORDER_QTY,CHAR),'') = '' AND IFNULL(CONVERT(COUNT(1),CHAR),'') = '0' THEN 
-    (
-        SELECT COUNT(1) FROM SHIPPING_PICK_DETAIL WHERE {0}
-    )
-    ELSE
-    ORDER_QTY
-    END
-) AS ORDER_QTY,
-(select '5' as orderStatus from DUAL)
-from (select SHIPPING_ORDER_ID, PICK_ID, PACK_ID,LOT, SKU_ID,
-(select SUM(ORDER_QTY) AS ORDER_QTY FROM shipping_order_detail where SHIPPING_ORDER_ID = (SELECT SHIPPING_ORDER_ID FROM SHIPPING_PICK_DETAIL WHERE {0} GROUP BY SHIPPING_ORDER_ID) AND SKU_ID = a.SKU_ID LIMIT 1) AS ORDER_QTY
-from SHIPPING_PICK_DETAIL a where {0} and SHIPPING_ORDER_ID not in
-((select distinct(a.SHIPPING_ORDER_ID) from Shipping_pick_detail a where {0} and 
-(select count(sowing_qty) + count(SHIPPED_QTY) from shipping_pick_detail b where a.PICK_ID=b.PICK_ID) /
-(select count(*) from sku_enable_container_type where OWNER_ID=2 and sku_id in (select SKU_ID from shipping_pick_detail where PICK_ID=a.PICK_ID))
-=1)))c GROUP BY SHIPPING_ORDER_ID, PICK_ID, SKU_ID ";
-        #endregion
-
-        #region 播种未认领
-        public static string getNotSowingCount = @"select SUM(RECEIVED_QTY) AS QTY,SUM((RECEIVED_QTY-RECEIVING_QTY-ASN_QTY-PUTAWAY_QTY-CHECK_IN_QTY)) AS NOTQTY from container_list where {0}";
-        #endregion
-
-        #region 播种查询完成播种
-        public static string getSowingPickList = @"SELECT a.PICK_ID,a.SHIPPING_ORDER_ID,a.SKU_ID,(select SUM(ORDER_QTY) AS ORDER_QTY FROM shipping_order_detail where SHIPPING_ORDER_ID = (SELECT SHIPPING_ORDER_ID FROM SHIPPING_PICK_DETAIL WHERE PICK_ID = a.PICK_ID GROUP BY SHIPPING_ORDER_ID) AND SKU_ID = a.SKU_ID LIMIT 1) AS ORDER_QTY,sum(IFNULL(a.SOWING_QTY,0)) AS SOWING_QTY,
-(CASE  WHEN (a.ORDER_QTY = sum(IFNULL(a.SOWING_QTY,0))) THEN
-'99'
-WHEN (sum(IFNULL(a.SOWING_QTY,0)) = 0) THEN
-'5'
-WHEN (sum(IFNULL(a.SOWING_QTY,0)) != 0 and a.ORDER_QTY != sum(IFNULL(a.SOWING_QTY,0))) THEN
-'30'
-else(
-'5')
-end) as 'ORDER_STATUS'
-from SHIPPING_PICK_DETAIL a where {0} GROUP BY SHIPPING_ORDER_ID, PICK_ID, SKU_ID ";
-        #endregion
-        #endregion
-
         #region 播种SQL
         public static string GetWaveSowingSql(string SqlName, Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade Database, params string[] Para)
         {

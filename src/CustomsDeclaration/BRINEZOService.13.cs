@@ -17,9 +17,8 @@ using SCM.WMS7.DTO.Other;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class BRINEZOService : AppServiceBase
+    public partial class BRINEZOService : AppServiceBase
     {
-        private CrudRepositoryBase repo;
 
         /// <summary>
         /// 出库口播报–获取单出库单库存

@@ -23,9 +23,8 @@ using System.Linq.Expressions;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class BRINEZOService : AppServiceBase
+    public partial class BRINEZOService : AppServiceBase
     {
-        private CrudRepositoryBase repo;
 
         public List<InvMoveDetailEditDTO> GenInvMoveDetails(List<vinventory_std> inventorys, string toloc, decimal moveQty, string sericalNo = "", bool isSerial = false)
         {

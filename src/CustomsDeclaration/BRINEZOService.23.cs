@@ -54,6 +54,7 @@ using Newtonsoft.Json;
 using SCM.WMS7.Service.Common.Parcel;
 using SCM.WMS7.Service.Contracts.Waveset;
 using SCM.WMS7.Service.UserDef.Smart.SELRAVIA;
+using SCM.Contract.WMS7.IService.ConvertValue;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -413,6 +414,140 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             service.ManualStockupConfirm(generateBO.OrderIds, trackData.SKU_ID, null, new InvKeyDTO(fromLoc: first.TO_LOC, fromLpn: first.TO_LPN_ID, fromCase: first.TO_CASE_ID));//备货一定会先出库
             PickStatusCheck(generateBO.OrderIds);//Pick数量检查
             return generateBO.StockupResult();
+        }
+
+        /// <summary>
+        /// 质检明细单查询
+        /// </summary>
+        /// <param name="search"></param>
+        /// <param name="pageInfo"></param>
+        /// <returns></returns>
+        public List<QcDetailSummaryQueryDTO> SearchQcDetailSummary(QcDetailSummarySearchDTO search, Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo pageInfo)
+        {
+            StringBuilder sb = new StringBuilder("");
+            if (search.RECEIPT_DATE.HasValue)
+            {
+                //入库日期
+                sb.AppendLine("AND TIMESTAMPDIFF(DAY, r.RECEIPT_DATE, @RECEIPT_DATE) = 0");
+            }
+            if (!string.IsNullOrWhiteSpace(search.CASE_ID))
+            {
+                //箱号
+                sb.AppendLine("AND qd.CASE_ID = @CASE_ID");
+            }
+            if (!string.IsNullOrWhiteSpace(search.LPN_ID))
+            {
+                //托盘号
+                sb.AppendLine("AND qd.LPN_ID = @LPN_ID");
+            }
+            if (!string.IsNullOrWhiteSpace(search.VENDOR_ID))
+            {
+                //供应商
+                sb.AppendLine("AND qd.VENDOR_ID = @VENDOR_ID");
+            }
+            if (!string.IsNullOrWhiteSpace(search.INSPECT_ID))
+            {
+                //检验单号
+                sb.AppendLine("AND ru.R_UDF1 = @INSPECT_ID");
+            }
+
+            // Only fixed fragments with @ placeholders are spliced into the SQL, and every user
+            // value goes in through the parameter object. Filters left empty add no condition, so
+            // WHERE 1 = 1 keeps the AND chain valid.
+            string sql = $@"
+            SELECT  qd.SKU_ID, 
+                    qd.SKU_NAME, 
+                    sku.SKU_NAME2,
+                    qd.EXTERNAL_LOT,
+                    qd.VENDOR_ID, 
+                    vr.VENDOR_NAME,
+                    (CASE WHEN qd.QC_STATUS_SC = 10 THEN qd.QC_STATUS_SC ELSE qdh.STATUS_SC END) AS TEMP_STATUS_SC,
+                    qdh.QC_RESULT_SC, 
+                    (CASE WHEN qd.QC_STATUS_SC = 10 
+                    THEN qd.SKU_PROPERTY
+                    ELSE
+                    (CASE WHEN qdh.STATUS_SC = 30 THEN qdh.QC_RESULT_SC ELSE qdh.SKU_PROPERTY END)
+                    END) AS SKU_PROPERTY,
+                    SUM(qdh.QC_QTY) AS QC_SUM_QTY 
+            FROM QC_DETAIL qd
+            INNER JOIN RECEIPT r ON r.RECEIPT_ID = qd.RECEIPT_ID
+            INNER JOIN RECEIPT_UDF ru ON ru.RECEIPT_ID = qd.RECEIPT_ID
+            INNER JOIN sku sku ON qd.SKU_ID = sku.SKU_ID AND qd.OWNER_ID = sku.OWNER_ID 
+            LEFT JOIN VENDOR vr ON qd.VENDOR_ID = vr.VENDOR_ID
+            LEFT JOIN QC_DETAIL_HISTORY qdh ON qd.QC_ID = qdh.QC_ID AND qd.LINE_ID = qdh.QC_LINE_ID
+            WHERE 1 = 1 {sb.ToString()}
+            GROUP BY    qd.SKU_ID,
+                        qd.SKU_NAME, 
+                        sku.SKU_NAME2,
+                        qd.EXTERNAL_LOT, 
+                        qd.VENDOR_ID, 
+                        vr.VENDOR_NAME,
+                        TEMP_STATUS_SC, 
+                        qdh.QC_RESULT_SC, 
+                        SKU_PROPERTY
+            LIMIT @CurrentPage, @PageSize;
+            ";
+
+            // LIMIT takes a row offset, not a page number: page 3 with PageSize 20 gives offset (3
+            // - 1) * 20 = 40, so rows 41 to 60. CurrentPage must be 1 or more, or the offset turns
+            // negative.
+            List<QcDetailSummaryQueryDTO> list = repo.SqlQueryAsync<QcDetailSummaryQueryDTO>(sql, new
+            {
+                search.RECEIPT_DATE,
+                search.CASE_ID,
+                search.LPN_ID,
+                search.INSPECT_ID,
+                search.VENDOR_ID,
+                CurrentPage = (pageInfo.CurrentPage - 1) * pageInfo.PageSize,
+                pageInfo.PageSize
+            }).Result;
+
+            // An empty page throws instead of returning an empty list, so paging past the last
+            // page also throws.
+            if (list == null || !list.Any())
+            {
+                throw new BusinessException($"没有查询到匹配的质检数据");
+            }
+
+            //质检状态
+            Dictionary<string, string> qcStatusSysCode = (new ConvertSysCode()).GetConvertDictionary("QcStatus");
+            //检查结果
+            Dictionary<string, string> skuPropertySysCode = (new ConvertAttrCode()).GetConvertDictionary("SkuProperty");
+
+            //获取字典描述的值
+            Func<string, Dictionary<string, string>, string> getDicValue = (string key, Dictionary<string, string> dic) =>
+            {
+                // A code missing from the dictionary comes back as null from TryGetValue, so its
+                // description is null.
+                string c = string.Empty;
+                dic.TryGetValue(key, out c);
+                return c;
+            };
+
+            //重算状态
+            list.ForEach(r =>
+            {
+                r.STATUS_SC = r.TEMP_STATUS_SC;
+
+                if (!string.IsNullOrWhiteSpace(r.SKU_PROPERTY))
+                {
+                    //属性
+                    r.SKU_PROPERTY_DESCRIPTION = getDicValue(r.SKU_PROPERTY, skuPropertySysCode);
+                }
+                if (!string.IsNullOrWhiteSpace(r.QC_RESULT_SC))
+                {
+                    //检查结果
+                    r.QC_RESULT_SC_DESCRIPTION = getDicValue(r.QC_RESULT_SC, skuPropertySysCode);
+                }
+                // STATUS_SC is converted to text both for the blank check and for the QcStatus
+                // lookup key.
+                if (!string.IsNullOrWhiteSpace(r.STATUS_SC.ToString()))
+                {
+                    //质检状态
+                    r.STATUS_SC_DESCRIPTION = getDicValue(r.STATUS_SC.ToString(), qcStatusSysCode);
+                }
+            });
+            return list;
         }
     }
 }

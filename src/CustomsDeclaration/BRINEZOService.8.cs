@@ -15,14 +15,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// <summary>
     /// 工单详情服务
     /// </summary>
-    public class BRINEZOService : AppServiceBase
+    public partial class BRINEZOService : AppServiceBase
     {
-        private CrudRepositoryBase repo;
 
-        /// <summary>
-        /// 料工单余料退回系统码
-        /// </summary>
-        private List<sys_code_detail> _codeDetails;
 
         /// <summary>
         /// 根据条件获取所对应的料工单详情列表信息

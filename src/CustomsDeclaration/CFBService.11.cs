@@ -78,13 +78,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // One commit saves the pick marks and label marks together.
             unitOfWork.Commit();
         }
-        private bool LabelIsReviewComplete(string label, List<string> pickIds)
-        {
-            // True only when no pick outside this batch that sits on the label, by either
-            // TO_LPN_ID or PICK_UDF2, still lacks the review mark. The batch's own picks are
-            // excluded because their mark is set only in memory until Commit.
-            return !repo.GetQueryableByQuery<v_shipping_pick_list>(a => !pickIds.Contains(a.PICK_ID) && (a.TO_LPN_ID == label || a.PICK_UDF2 == label) && a.PICK_UDF5 != "复核").Any();
-        }
         private string GetPickLabel(v_shipping_pick_list pick)
         {
             if (!string.IsNullOrEmpty(pick.PICK_UDF2))

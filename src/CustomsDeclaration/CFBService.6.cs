@@ -211,17 +211,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 			return !repo.GetQueryableByQuery<v_shipping_pick_list>(a => !pickIds.Contains(a.PICK_ID) && (a.TO_LPN_ID == label || a.PICK_UDF2 == label)&&(a.PICK_UDF5!="复核")   ).Any();
 		}
 
-		/// <summary>
-		/// 获取标签
-		/// </summary>
-		/// <param name="pick"></param>
-		/// <returns></returns>
-		private string GetPickLabel(v_shipping_pick_list pick) {
-			// PICK_UDF2 takes priority, and TO_LPN_ID is used only when PICK_UDF2 is null or
-			// empty.
-			if (!string.IsNullOrEmpty(pick.PICK_UDF2))
-				return pick.PICK_UDF2;
-			return pick.TO_LPN_ID;
-		}
 	}
 }

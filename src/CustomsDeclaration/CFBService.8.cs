@@ -16,9 +16,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class CFBService : AppServiceBase
+    public partial class CFBService : AppServiceBase
     {
-        private CrudRepositoryBase repo;
         /// <summary>
         /// 对于当前拣货任务，根据任务ID获取包含信息的列表，每条记录包含 货品ID，体积，毛重
         /// </summary>

@@ -44,13 +44,15 @@ using FunctionStatusProxyService;
 using Newtonsoft.Json;
 using WmsAutoMapper = SCM.WMS7.Model.WmsAutoMapper;
 using DbContext = SCM.WMS7.Entity.DbContext;
+using SCM.WMS7.DTO.Api;
+using SCM.RoleManage.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     /// <summary>
     /// CFB仓库对接Service
     /// </summary>
-    public class CFBService : AppServiceBase
+    public partial class CFBService : AppServiceBase
     {
         private CrudRepositoryBase repo;
         private UnitOfWork<scmwmsContext> unitOfWork;
@@ -551,5 +553,159 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
         }
         #endregion
+
+        /// <summary>
+        /// 获取拣选指定物品的指定库位拣货数、拣选总件数、拣选总单数、物品拣选总件数
+        /// </summary>
+        /// <param name="taskId"></param>
+        /// <param name="skuId"></param>
+        /// <param name="loc"></param>
+        /// <returns></returns>
+        private dynamic GetTaskPickedSkuLocSummaryInfo(string taskId, string skuId, string loc)
+        {
+            // Cancelled pick lines are excluded before grouping, so every total below ignores
+            // them. Rows are grouped by item, location and status, so one item at one location can
+            // appear once per status.
+            var picks = repo.GetQueryableByQuery<wave_pick_task_detail>(n => n.TASK_ID == taskId && n.PICK_STATUS != (decimal)CommonStatus.Cancelled, true).GroupBy(n => new
+            {
+                SKU_ID = n.SKU_ID,
+                PICK_LOC = n.PICK_LOC,
+                PICK_STATUS = n.PICK_STATUS,
+            })
+                .Select(n => new
+                {
+                    SKU_ID = n.Key.SKU_ID,
+                    PICK_LOC = n.Key.PICK_LOC,
+                    PICK_STATUS = n.Key.PICK_STATUS,
+                    PICKED_QTY = n.Sum(m => m.PICKED_QTY)
+                }).ToList();
+
+            // Only the groups for the requested item and location; if none match, both location
+            // totals come out as zero.
+            var taskPicks = picks.Where(n => n.SKU_ID == skuId && n.PICK_LOC == loc).ToList();
+            // Each entry groups all remaining status and location rows of one item, so the counts
+            // below are per item.
+            var skuPicks = picks.GroupBy(n => n.SKU_ID).Select(n => new { SKU_ID = n.Key, PICK = n.ToList() }).ToList();
+
+            // PICKED_QTY sums every non-cancelled status at the location, while PICKED_ORDER_QTY
+            // keeps only the Picked status. EMPTY_ORDER_QTY counts items with no New row left; for
+            // example, three items with one still New give TOTAL_ORDER_QTY 3 and EMPTY_ORDER_QTY
+            // 2.
+            return new
+            {
+                PICKED_QTY = taskPicks.Sum(n => n.PICKED_QTY),
+                PICKED_ORDER_QTY = taskPicks.Where(n => n.PICK_STATUS == (int)OrderStatus.Picked).Sum(n => n.PICKED_QTY),
+                TOTAL_ORDER_QTY = skuPicks.Count,
+                EMPTY_ORDER_QTY = skuPicks.Count(n => !n.PICK.Any(m => m.PICK_STATUS == (int)OrderStatus.New)),
+                TOTAL_SKU_QTY = picks.Sum(m => m.PICKED_QTY),
+                PICKED_SKU_QTY = picks.Where(n => n.PICK_STATUS == (int)OrderStatus.Picked).Sum(m => m.PICKED_QTY),
+                NOT_PICK_SKU_QTY = picks.Where(n => n.PICK_STATUS == (int)OrderStatus.New).Sum(m => m.PICKED_QTY),
+            };
+        }
+
+        private UDFSettingDTO udfSettingDto;
+
+        /// <summary>
+        /// 获取用户分拣任务
+        /// </summary>
+        public List<object> GetUserTasks(string userId, QueryModel condition,QueryModel orderCondition,List<string> zoneIds)
+        {
+            var ShippingOrderService = WorkCtx.Resolve<IShippingOrderService>();
+            var wavePickTaskService = WorkCtx.Resolve<IWavePickTaskService>();
+            var wh = WorkCtx.Resolve<WHConfigQueryDTO>();
+            var whlist = CommonMethod.GetWhconfigs();
+
+            if(orderCondition != null)
+            {
+                var ids = ShippingOrderService.SearcVIds(orderCondition);
+                // Only new lines marked "开放" on the matched orders are considered, so tasks whose
+                // lines are all picked or closed drop out of the result.
+                var orderDatas = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID)
+                && n.PICK_STATUS == (int)OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放");
+                var toDoOrderTaskIds = orderDatas.Select(x => x.TASK_ID).ToList();
+                // zoneIds is read only when an order condition is given, and it must then be
+                // non-null. An empty list skips zone filtering.
+                if (zoneIds.Any()) //人工选库区处理
+                {
+                    var locs = orderDatas.Select(x => x.PICK_LOC).ToList();
+                    var filterlocs = repo.GetQueryableByQuery<SCM.WMS7.Model.Models.location>(n => zoneIds.Contains(n.ZONE_ID)).Select(n => n.LOC).ToList();
+                    // Only order lines whose pick location lies in one of the chosen zones keep
+                    // their task. This replaces the unfiltered task list from the order search
+                    // rather than narrowing it further.
+                    toDoOrderTaskIds = orderDatas.Where(x=>filterlocs.Contains(x.PICK_LOC)).Select(x => x.TASK_ID).ToList();
+                }
+
+                // The order filter reaches the task query only as an extra TASK_ID In condition on
+                // the caller's condition, so condition must not be null here. An empty id list
+                // matches no task.
+                condition.Items.Add(new ConditionItem() { Field = "TASK_ID", Method = QueryMethod.In , Value = toDoOrderTaskIds});
+            }
+            var taskList = wavePickTaskService.GetUserTasks(userId, condition);
+            if (taskList.Count > 0)
+            {
+                var taskIds = taskList.Select(n => n.TASK_ID).ToArray();
+                // Pick lines are loaded once for all listed tasks and grouped by task, so the
+                // projection below reads them per task without further queries. A task with no
+                // open, non-cancelled line has no key here, and groupData[n.TASK_ID] then throws
+                // KeyNotFoundException.
+                var groupData = repo.GetByQuery<v_wave_pick_task_detail_list>(n => taskIds.Contains(n.TASK_ID) && n.PICK_STATUS != (int)CommonStatus.Cancelled && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").GroupBy(n => n.TASK_ID).ToDictionary(n=>n.Key,n=>n.ToList());
+                var orderIds = groupData.SelectMany(n=>n.Value).Select(n=>n.SHIPPING_ORDER_ID).Distinct().ToArray();
+                var locs = groupData.SelectMany(n => n.Value).Select(n => n.PICK_LOC).Distinct().ToArray();
+                var orders = repo.GetByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID));
+                var locations = repo.GetByQuery<Model.Models.location>(n => locs.Contains(n.LOC));
+                var sysStatus = new SysCodeSetting(SysCodeSetting.WAVE_PICK_TASK_STATUS, WorkCtx);
+                var sysType = new SysCodeSetting(SysCodeSetting.WAVE_PICK_TASK_TYPE, WorkCtx);
+                var orderType = new SysCodeSetting(SysCodeSetting.SHIPPING_ORDER_TYPE, WorkCtx);
+                // Each task keeps its scalar fields and gains status and type names plus its open,
+                // non-cancelled pick lines, each with its shipping order row and location name.
+                return taskList.Select(n => new
+                {
+                    n.TASK_ID,
+                    n.TASK_TYPE,
+                    n.TASK_STATUS,
+                    n.OPERATION_USER_ID,
+                    n.WH_ID,
+                    n.WAVE_NUM,
+                    n.SUM_QTY,
+                    n.SUM_WEIGHT,
+                    n.SUM_VOLUME,
+                    n.REMARKS,
+                    n.CREATED_USER_ID,
+                    n.CREATED_TIME,
+                    n.MODIFIED_USER_ID,
+                    n.MODIFIED_TIME,
+                    n.TASK_UDF1,
+                    n.TASK_UDF2,
+                    n.TASK_UDF3,
+                    statusName = sysStatus.GetDescription(n.TASK_STATUS.ToString()),
+                    typeName = sysType.GetDescription(n.TASK_TYPE.ToString()),
+                    orders = groupData[n.TASK_ID].Select(x => new
+                    {
+                        x.SHIPPING_ORDER_ID,
+                        x.WO_TYPE,
+                        x.WO_STATUS,
+                        x.PICK_LOC,
+                        x.LOT,
+                        x.PICK_ID,
+                        x.LPN,
+                        x.SKU_ID,
+                        x.UOM,
+                        x.REAL_QTY,
+                        x.ACT_QTY,
+                        x.WEIGHT,
+                        x.VOLUME,
+                        x.WO_UDF1,
+                        x.WO_UDF2,
+                        x.WO_UDF3,
+                        soInfo = orders.Where(y=>y.SHIPPING_ORDER_ID == x.SHIPPING_ORDER_ID).First(),
+                        locname = locations.Where(y => y.LOC == x.PICK_LOC).First().LOC_NAME,
+                        typeName = orderType.GetDescription(x.WO_TYPE.ToString()),
+                        statusName = sysStatus.GetDescription(x.WO_STATUS.ToString()),
+                    })
+                }).Cast<object>().ToList();
+            }
+            // No matching task gives an empty list, never null.
+            return new List<object>();
+        }
     }
 }

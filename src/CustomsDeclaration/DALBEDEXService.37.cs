@@ -199,10 +199,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
            
             return  putawaydetails;
         }
-        public List<putaway_detail> GetputwaydetailByLpn(string lpn)
-        {
-            return _repo.GetByQuery<putaway_detail>(p => p.LPN_ID == lpn && p.PT_STATUS_SC == 10, isNoTrack: true);
-        }
 
         public List<vinventory> GetinvInfoByLpn(string LPN)
         {

@@ -51,6 +51,9 @@ using System.Transactions;
 using SCM.WMS7.Common.Doc.Constant;
 using SCM.WMS7.Service.Interface;
 using SCM.Contract.TMS7;
+using SCM.Contract.Configration.IService.Proxy;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -468,5 +471,156 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private ThreeCarrierInterface.ThreeCarrierInterfaceService threeCarrierInterfaceService;
         #endregion
 
+
+        /// <summary>
+        /// 删除多个单品装载非称量物料
+        /// </summary>
+        /// <param name="Ids"></param>
+        /// <returns></returns>
+        public string DeleteSkuTransportMode(List<string> Ids)
+        {
+            var wmsRepository = _unity.Resolve<CrudRepository<sku_transport_mode>>();
+            wmsRepository.BatchDelete(c => Ids.Contains(c.ID));
+            _unitofWork.Commit(true);   //通过工作单元的方式提交.
+            return "";
+        }
+
+        public string ConfirmAllSkuMaterialCost()
+        {
+            var err = "";
+            var warehouse = _unity.Resolve<WHConfigQueryDTO>();
+            var loginUser = UserContext.GetLoginUser();
+            // Covers every record of the current warehouse not yet in "20", including those in
+            // "15". Each one is stamped with the confirm time and user.
+            foreach (sku_material_cost item in _repo.GetByQuery<sku_material_cost>(a => a.WH_ID == warehouse.WH_ID && a.COST_STATUS != "20"))
+            {
+                item.COST_STATUS = "20";
+                item.CONFIRM_DATE = DateTime.Now;
+                item.CONFIRM_BY = loginUser.UserName;
+                _repo.Update(item);
+            }
+            _unitofWork.Commit(true);
+            return err;
+        } 
+
+        /// <summary>
+        /// 导入
+        /// </summary>
+        /// <param name="paramObjs">原始数据</param>   
+        /// <returns></returns>
+        public List<Object> SkuTransportModeImport(string paramOperation, List<SkuTransportModeImportDto> paramObjs)
+        {
+
+            List<Object> errInfos = new List<object>();
+            foreach (var paramObj in paramObjs)
+            {
+                // Dates and quantities are tested through ToString, so only values that render
+                // blank fail here.
+                if (String.IsNullOrWhiteSpace(paramObj.OWNER_ID) || String.IsNullOrWhiteSpace(paramObj.TRANSPORT_MODE_ID) ||
+                    String.IsNullOrWhiteSpace(paramObj.EFFECTIVE_DATE.ToString()) || String.IsNullOrWhiteSpace(paramObj.EXPIRE_DATE.ToString()) ||
+                    String.IsNullOrWhiteSpace(paramObj.SHIPPING_LPN.ToString()) || String.IsNullOrWhiteSpace(paramObj.SHIPPING_TON.ToString()) ||
+                    String.IsNullOrWhiteSpace(paramObj.VOLUME.ToString())
+                )
+                {
+                    // Each error is a two-item list of the source row and its message, and the row
+                    // is not saved.
+                    errInfos.Add(new List<object> { paramObj, "必填项不能为空!".R() });
+                    continue;
+                }
+                else if (paramObj.EFFECTIVE_DATE > paramObj.EXPIRE_DATE)
+                {
+                    errInfos.Add(new List<object> { paramObj, "失效日期不能小于生效日期!".R() });
+                    continue;
+                }
+                else
+                {
+                    SearchParameters parameters1 = new SearchParameters();
+                    parameters1.QueryModel.Items.Add(new ConditionItem { Field = "TransportModeID", Method = QueryMethod.Equal, Value = paramObj.TRANSPORT_MODE_ID });
+                    // The transport mode must exist in the base-info service before anything is
+                    // saved.
+                    if (!BaseInfoServiceProxy.GetInstance().GetQueryTransportModeModeList(ref parameters1).Any())
+                    {
+                        errInfos.Add(new List<object> { paramObj, "运输方式在系统中不存在".R() });
+                        continue;
+                    }
+                    var paramNew = paramObj.Map<SkuTransportModeEditDTO>();
+                    paramNew.IS_ACTIVE = "Y";
+                    // Each valid row is saved and committed on its own, so rows saved earlier stay
+                    // saved if a later one fails. Imported settings are always active.
+                    SaveSkuTransportMode(paramNew);
+                }
+            }
+            return errInfos;
+        }
+
+        /// <summary>
+        /// Records in status "20" or "15" are set back to "10" and kept. Any other status deletes
+        /// the record after clearing the flag on its source line. Ids with no matching record are
+        /// skipped without error.
+        /// </summary>
+        public string CancleSkuMaterialCost(List<string> Ids)
+        {
+            var err = "";
+            var loginUser = UserContext.GetLoginUser();
+            foreach (sku_material_cost item in _repo.GetByQuery<sku_material_cost>(a => Ids.Contains(a.ID)))
+            {
+                if (item.COST_STATUS== "20" || item.COST_STATUS=="15")//已确认或已传MDM
+                {
+                    item.COST_STATUS = "10";
+                    _repo.Update(item);
+                }
+                else
+                {
+                    if (item.ORDRE_TYPE_SYS == "ReceiptType")
+                    {
+                        var sd = _repo.GetByQuery<receipt_detail_udf>(a => a.RECEIPT_ID == item.WMS_ORDER_ID && a.LINE_ID == item.WMS_LINE_ID).FirstOrDefault();
+                        sd.RD_UDF12 = "N";
+                        _repo.Update(sd);
+                    }
+
+                    if (item.ORDRE_TYPE_SYS == "ShippingOrderType")
+                    {
+                        var sd = _repo.GetByQuery<shipping_detail_udf>(a => a.SHIPPING_ORDER_ID == item.WMS_ORDER_ID && a.LINE_ID == item.WMS_LINE_ID).FirstOrDefault();
+                        sd.SOD_UDF12 = "N";
+                        _repo.Update(sd);
+                    }
+
+                    // The three type checks are separate, and at most one can match. A record of
+                    // any other ORDRE_TYPE_SYS is deleted without touching a source line.
+                    if (item.ORDRE_TYPE_SYS == "Adj")
+                    {
+                        var sd = _repo.GetByQuery<inv_adj_detail>(a => a.ADJ_ID == item.WMS_ORDER_ID && a.LINE_ID == item.WMS_LINE_ID).FirstOrDefault();
+                        sd.ADJ_DETAIL_UDF9 = "N";
+                        _repo.Update(sd);
+                    }
+
+                    // Deletion comes after the source flag is reset, so both changes go into the
+                    // same commit below.
+                    _repo.Delete(item);//未确认直接删除
+                }
+            }
+            _unitofWork.Commit(true);
+            return err;
+        }
+
+        /// <summary>
+        /// 查询页数统计
+        /// </summary>
+        /// <param name="searchParameter"></param>
+        /// <returns></returns>
+        public SearchParameters GetSkuTransportModeListCount(SearchParameters searchParameter)
+        {
+            var wmsRepository = UnityTool.GetUnityContainer().Resolve<CrudRepository<sku_transport_mode>>();
+            // This predicate is always true and returns the whole table, so the dynamic QueryModel
+            // below is the only filter.
+            var studentList = wmsRepository.GetQueryableByQuery(p => p.ID == p.ID);
+            int totalCount = 0;
+            // Skip is (CurrentPage - 1) * PageSize, so page 3 of size 20 skips 40 rows. Only
+            // totalCount is kept, and the page rows are discarded.
+            var result = Pagination<sku_transport_mode>.PageList(studentList.Where(searchParameter.QueryModel).AsQueryable(), (searchParameter.PageInfo.CurrentPage - 1) * searchParameter.PageInfo.PageSize, searchParameter.PageInfo.PageSize, searchParameter.PageInfo.SortField,
+                  searchParameter.PageInfo.SortDirection, out totalCount).ToList();
+            searchParameter.PageInfo.TotalCount = totalCount;
+            return searchParameter;
+        }
     }
 }

@@ -268,10 +268,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        public List<string> GenerateLpn(string produceLine, string lpnType, int count, int printTime)
-        {
-            return AddLpn(produceLine, lpnType, count);
-        }
 
         /// <summary>
 		/// 添加lpn
@@ -313,23 +309,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return Mapper.Map<List<InvMovePlanDetailQueryDTO>>(_repo.GetByPage<inv_move_plan_detail>(search, ""));
         }
 
-        /// <summary>
-        /// 保存库存转移单转移计划
-        /// </summary>
-        public void SaveInvAreaMovePlan(InvMoveDetailEditDTO detail)
-        {
-            CheckSkuExist(detail);
-            // MOVED_UDF1 carries the GUID of an existing plan detail. When it is empty, a new plan
-            // row is created.
-            if (string.IsNullOrEmpty(detail.MOVED_UDF1))//新建
-            {
-                AddInvAreaMovePlan(detail);
-            }
-            else//编辑
-            {
-                UpdateInvAreaMovePlan(detail);
-            }
-        }
 
         /// <summary>
         /// 新建计划细单
@@ -349,31 +328,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit(true);
         }
 
-        /// <summary>
-        /// 修改计划细单
-        /// </summary>
-        private void UpdateInvAreaMovePlan(InvMoveDetailEditDTO detail)
-        {
-            SetSkuName(detail);
-            var db=_repo.GetByID<inv_move_plan_detail>(detail.MOVED_UDF1);
-            db.SKU_ID = detail.SKU_ID;
-            db.SKU_NAME = detail.SKU_NAME;
-            db.PLAN_MOVE_QTY = detail.MOVE_QTY;
-            _repo.Update(db);
-            _unitofWork.Commit(true);
-        }
 
-        /// <summary>
-        /// 设置货品名称
-        /// </summary>
-        private void SetSkuName(InvMoveDetailEditDTO detail)
-        {
-            var header = _repo.GetByID<inv_move>(detail.MOVE_ID);
-            var skuDb = _repo.GetByID<sku>(header.OWNER_ID,detail.SKU_ID);
-            // If the SKU is not found under the move's owner, the name is stored as null and the
-            // plan is still saved.
-            detail.SKU_NAME = skuDb?.SKU_NAME;
-        }
 
         /// <summary>
         /// 检查转移计划货品是否已存在

@@ -76,6 +76,7 @@ using SCM.WMS7.DTO.CustomsDeclaration.DALVAVEX;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SCM.WMS7.DTO.Query.Request;
+using SCM.WMS7.Service.Inv;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -526,56 +527,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
-        /// 获取托盘层级信息
-        /// </summary>
-        /// <param name="lpnId"></param>
-        /// <returns></returns>
-        public List<LpnDetailLayer> GetOrgLpnLayerInfos(string lpnId)
-        {
-            var details = _repo.GetQueryableByQuery<lpn_detail>(d => d.LPN_ID == lpnId).ToList();
-            if (!details.Any())
-            {
-                throw new BusinessException("目标托盘" + lpnId + "无箱码数据");
-            }
-
-            var detail = details.First();
-            var ownerId = detail.OWNER_ID;
-            var skuId = detail.SKU_ID;
-            // Owner and SKU come from the first detail row only, so a mixed-SKU pallet uses that
-            // SKU's pack. Layer capacity is PALLET_TI of pack detail "4".
-            var packId = _repo.GetByID<sku>(ownerId, skuId)?.PACK_ID;
-            var packQty = _repo.GetByID<pack_detail>(packId, "4")?.PALLET_TI;
-
-            var orgLpns = _repo.GetQueryableByQuery<lpn_detail>(d => d.TO_LPN_ID == lpnId).ToList().Where(n => !string.IsNullOrEmpty(n.LPN_DUDF1)).ToList();
-            // Counts the boxes already moved off this pallet, grouped by the layer stored in
-            // LPN_DUDF1.
-            var lpn1s = orgLpns.GroupBy(n => n.LPN_DUDF1).ToDictionary(n => n.Key, n => n.Count());
-            // Every layer in LPN_DUDF2 starts at the full per-layer quantity, with 0 when no pack
-            // is found. Remaining quantity is that minus the boxes moved off the layer. Example:
-            // TI 8 with 3 moved gives 5.
-            var lpn2s = details.Where(n => !string.IsNullOrEmpty(n.LPN_DUDF2)).GroupBy(n => n.LPN_DUDF2).ToDictionary(n => n.Key, n => (int)packQty.GetValueOrDefault());
-            var info = new List<LpnDetailLayer>();
-            foreach (var kv in lpn2s)
-            {
-                var orgQty = kv.Value;
-                var count = lpn1s.ContainsKey(kv.Key) ? lpn1s[kv.Key] : 0;
-                info.Add(new LpnDetailLayer
-                {
-                    LpnId = lpnId,
-
-                    Layer = kv.Key,
-                    Qty = kv.Value - count,
-                    OrgQty = orgQty
-                });
-            }
-            info.ForEach(n =>
-            {
-                n.OwnerId = ownerId;
-                n.SkuId = skuId;
-            });
-            return info;
-        }
-        /// <summary>
         /// 跨仓配送：生成入库单收货并完成出库
         /// </summary>
         /// <param name="id"></param>
@@ -888,17 +839,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 库房转移单安排
 
-        public InvMoveEditDTO GetInvAreaMoveEdit(string moveId)
-        {
-            return AutoMapper.Mapper.Map<InvMoveEditDTO>(_repo.GetByID<inv_move>(moveId));
-        }
 
 
-        public List<InvMovePlanDetailQueryDTO> SearchMovePlanDetail(SearchParameters search)
-        {
-            var list = _repo.GetByPage<inv_move_plan_detail>(search);
-            return AutoMapper.Mapper.Map<List<InvMovePlanDetailQueryDTO>>(list);
-        }
 
 
         public void SaveInvAreaMovePlan(InvMoveDetailEditDTO detail)
@@ -916,20 +858,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private void AddInvAreaMovePlan(InvMoveDetailEditDTO detail)
-        {
-            SetSkuName(detail);
-            var entity = new inv_move_plan_detail()
-            {
-                GUID = Guid.NewGuid().ToString("N"),
-                MOVE_ID = detail.MOVE_ID,
-                SKU_ID = detail.SKU_ID,
-                SKU_NAME = detail.SKU_NAME,
-                PLAN_MOVE_QTY = detail.MOVE_QTY,
-            };
-            _repo.Insert(entity);
-            _unitofWork.Commit(true);
-        }
 
         private void UpdateInvAreaMovePlan(InvMoveDetailEditDTO detail)
         {
@@ -949,44 +877,257 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             detail.SKU_NAME = skuEntity?.SKU_NAME;
         }
 
-        private void CheckSkuExist(InvMoveDetailEditDTO detail)
-        {
-            var query = _repo.GetQueryableByQuery<inv_move_plan_detail>(x => x.MOVE_ID == detail.MOVE_ID && x.SKU_ID == detail.SKU_ID);
-            // When updating, the row being edited is left out, so that re-saving the same SKU does
-            // not count as a duplicate.
-            if (!string.IsNullOrEmpty(detail.MOVED_UDF1))
-            {
-                query = query.Where(x => x.GUID != detail.MOVED_UDF1);
-            }
-            if (query.Any())
-            {
-                throw new BusinessException("库房转移单" + detail.MOVE_ID + "已存在转移计划货品" + detail.SKU_ID);
-            }
-        }
 
-        public void DeleteInvAreaMovePlan(List<string> guidList)
-        {
-            if (guidList.IsEmpty())
-            {
-                return;
-            }
-            var list = _repo.GetByQuery<inv_move_plan_detail>(x => guidList.Contains(x.GUID));
-            if (list.IsEmpty())
-            {
-                return;
-            }
-            // Status is checked only on the move of the first found row. All GUIDs are assumed to
-            // belong to that move.
-            var move = _repo.GetByID<inv_move>(list.FirstOrDefault().MOVE_ID);
-            if (move.MOVE_STATUS_SC != CommonStatus.New)
-            {
-                // Plan rows can be deleted only while the move is still New.
-                throw new BusinessException("库房转移单" + move.MOVE_ID + "非开放状态，不能删除明计划细");
-            }
-            _repo.BatchDelete<inv_move_plan_detail>(x => guidList.Contains(x.GUID));
-            _unitofWork.Commit(true);
-        }
 
         #endregion
+
+        public void DamagedReplacement(string shippingOrderId, string skuId, string replaceLoc, decimal damagedQty, decimal replaceQty, QueryModel replaceInvFilter)
+        {
+            // Locks allocation for this order and SKU, retrying up to three times. The using
+            // declaration releases the lock when the method exits, including on exceptions.
+            using var key = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Allocate", shippingOrderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, skuId, default(string), default(string));
+            try
+            {
+                key.SetWhId(CommonMethod.GetWhGid(_unity));
+                key.Lock();
+                // Commits made by the processors and the move service are held back. Nothing is
+                // saved unless every step succeeds and the commit below is reached.
+                _unitOfWorkWrap.ProhibitCommit();
+
+                #region 获取订单和库存相关数据
+                cacheOrderRelatedData.Register(shippingOrderId);
+                var order = cacheOrderRelatedData.GetOrder();
+                order.CheckExists(Tips.NO_DATA);
+                var ownerId = order.OWNER_ID;
+
+                var queryInvs = _repo.GetQueryableByQuery<vinventory>(p => p.OWNER_ID == ownerId && p.SKU_ID == skuId && p.LOC == replaceLoc);
+                if (replaceInvFilter != null && replaceInvFilter.Items.Any())
+                {
+                    queryInvs = queryInvs.Where(replaceInvFilter);
+                }
+                var replaceInvs = queryInvs.ToList();
+                // 检查换货库存
+                replaceInvs.CheckListExists();
+                // Throws only when the replacement quantity exceeds the summed available quantity
+                // at the replacement location. An equal amount passes.
+                CheckQty(replaceInvs.Sum(p => p.AVAILABLE_QTY ?? 0), replaceQty, "补酒数量不能大于可用库存量,请检查!");
+
+                var picks = cacheOrderRelatedData.GetPicks()?.Where(p => p.PICKED_QTY > 0).ToList();
+                picks.CheckListExists();
+                CheckQty(picks.Sum(p => p.PICKED_QTY ?? 0), damagedQty, "破损数量不能大于拣货量,请检查!");
+
+                // 排序
+                picks = picks.OrderByDescending(o => o.CREATED_DATE).ToList();
+
+                #endregion
+
+                #region 准备数据
+                // 生成出通知单取消拣货数据
+                var cancelPicks = GenerateCancelPicks(picks, damagedQty);
+                // 生成移库单
+                var invMove = GenerateInvMoveDto(order);
+                // Moved stock keeps its lot, case and LPN and only changes location to
+                // "DamagedCargoLoc".
+                var invMoveDetails = GenerateInvMoveDetails(cancelPicks, invMove.MOVE_ID, "DamagedCargoLoc");
+                // 生成补充库存
+                var allocateInvs = GenerateInvsByPicks(cancelPicks);
+                #endregion
+
+
+
+                // 初始化取消拣货和取消分配处理机
+                var options = InitOptions();
+                // These override the defaults from InitOptions: detail timestamps are skipped, and
+                // the processors may update the order.
+                options.IsExecuteDetailTimestamp = false;
+                options.ProhibitUpdateOrder = false;
+                var pickProcessor = _unity.Resolve<PickProcessor>();
+                var allocateProcessor = _unity.Resolve<AllocationProcessor>();
+                var invMoveService = _unity.Resolve<InvMoveServiceNew>();
+                InitProcess(pickProcessor, options);
+                InitProcess(allocateProcessor, options);
+
+                #region 取消拣货和取消分配
+
+                // 取消拣货
+                pickProcessor.SetProcessData(cancelPicks);
+                // Picks are cancelled before allocations, and both use the same per-pick
+                // quantities. The allocation released therefore matches the picked quantity
+                // returned.
+                pickProcessor.Cancel(shippingOrderId);
+
+                // 取消分配
+                allocateProcessor.SetProcessData(cancelPicks);
+                allocateProcessor.Cancel(shippingOrderId);
+
+                // 生成并确认移库单
+                invMoveService.Create(invMove);
+                invMoveService.CreateDetails(invMoveDetails);
+                // The move is allocated exactly against the stock freed by the cancellations, one
+                // row per cancelled pick.
+                invMoveService.Allocate(allocateInvs);
+                invMoveService.Confirm();
+
+                #endregion
+
+                #region 分配和拣货
+
+                // 获取到未完成分配和拣货的订单明细
+                var updateOrderDetails = cacheOrderRelatedData.GetDetails().Where(p => p.ORDER_QTY - p.ALLOCATED_QTY - p.PICKED_QTY - p.SHIPPED_QTY > 0).ToList();
+                // Replacement stock comes from the rows loaded before the move. Their quantity was
+                // checked against replaceQty at the start.
+                var newPicks = allocateProcessor.GenerateShippingPickDetails(updateOrderDetails, replaceInvs, replaceQty);
+                allocateProcessor.SetProcessData(newPicks);
+                allocateProcessor.Exceute(shippingOrderId);
+
+                // 把创建的拣货处理拣货
+                pickProcessor.SetProcessData(allocateProcessor.PickDetails);
+                pickProcessor.Exceute(shippingOrderId);
+
+                #endregion
+
+                #region 提交数据保存和记录日志
+
+                // Lifts the earlier prohibition so that this single commit saves every step
+                // together.
+                _unitOfWorkWrap.ResetCommit();
+                _unitOfWorkWrap.Commit();
+
+                // The event log is sent on a separate task, after the commit, using that task's
+                // own container.
+                MultiTaskFactory.RunTask(_unity, taskUnity =>
+                {
+                    taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity);
+                });
+
+                #endregion
+
+            }
+            catch (Exception e)
+            {
+                LogEx.LogInfo(("订单" + shippingOrderId + "补酒失败,失败原因:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(e)).R());
+                // Rethrowing with a bare throw keeps the original stack trace for callers.
+                throw;
+            }
+        }
+
+        public void AllocateToPick(string shippingOrderId, string ownerId, string skuId, decimal pickQty, QueryModel invFilter)
+        {
+            // 构建生成分配和拣货数据处理机
+            var generateProcessor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess.DefaultAllocateGenerateDataProcess>();
+
+            // 获取库存并判断
+            var queryInvs = _repo.GetQueryableByQuery<vinventory>(p => p.OWNER_ID == ownerId && p.SKU_ID == skuId);
+            if (invFilter != null)
+            {
+                queryInvs = queryInvs.Where(invFilter);
+            }
+            var invs = queryInvs.ToList();
+            invs.CheckListExists();
+
+            // 设置数据和执行
+            generateProcessor.Init(shippingOrderId, skuId, pickQty, invs);
+            var appService = _unity.Resolve<PickAppService>();
+            appService.SetGenerateShippingPickDetailProcess(generateProcessor);
+            appService.ManualAllcationAndPick(shippingOrderId, skuId);
+        }
+
+        /// <summary>
+        /// Auto-commit is turned off so the caller's single commit covers all processor work.
+        /// </summary>
+        private void InitProcess(OutboundFlowAbstratorProcessor processor, ShippingOrderOptions options)
+        {
+            var cacheOrderData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            processor.DisabledAutoCommit();
+            processor.SetRelatedData(cacheOrderData);
+            processor.SetOptions(options);
+            processor.IsUsedNewUpdateOrder = true;
+        }
+
+        private InvMoveEditDTO GenerateInvMoveDto(shipping_order order)
+        {
+            var nextNumService = _unity.Resolve<NextNumGenService>();
+            var invMove = new InvMoveEditDTO
+                              {
+                                  WH_ID = order.WH_ID,
+                                  OWNER_ID = order.OWNER_ID,
+                                  SKU_OWNER_ID = order.SKU_OWNER_ID,
+                                  MOVE_ID = nextNumService.GenNextNumStr("INV_MOVE"),
+                                  EXTERNAL_MOVE_ID = order.SHIPPING_ORDER_ID,
+                                  EXTERNAL_MOVE_ID2 = order.EXTERNAL_ORDER_ID,
+                                  MOVE_STATUS_SC = InvMoveStatus.New,
+                                  MOVE_MODE_SC = "RFMove",
+                                  MOVE_TYPE_SC = "Normal",
+                                  MOVE_REASON_SC = "Optimize",
+                                  MOVE_DATE = DateTime.Now
+                              };
+            AutoFillModelData(invMove);
+            return invMove;
+        }
+
+        public void UpdateShippingOrder(ShippingOrderEditDTO orderDto)
+        {
+            var data = _unity.Resolve<ShippingOrderRelatedData>();
+            var shippingOrderId = orderDto.SHIPPING_ORDER_ID;
+            data.Register(shippingOrderId);
+            var order = data.GetOrder();
+            CheckShippingOrder(orderDto,order);
+            var udf = data.GetUdf();
+            var transport = data.GetTransport();
+            var parter = data.GetParter();
+
+            // The entities are tracked before they are changed, so the later commit persists these
+            // edits.
+            _unitOfWorkWrap.Tracking(order);
+            _unitOfWorkWrap.Tracking(udf);
+            _unitOfWorkWrap.Tracking(transport);
+            _unitOfWorkWrap.Tracking(parter);
+
+            // Only udf, transport and partner take values from the DTO. The order header itself
+            // changes only in WAYBILL_NO, and only when one is supplied.
+            SCM.WMS7.DTO.AutoMapper.Extend(udf, orderDto);
+            SCM.WMS7.DTO.AutoMapper.Extend(transport, orderDto);
+            SCM.WMS7.DTO.AutoMapper.Extend(parter, orderDto);
+            if (!string.IsNullOrEmpty(orderDto.WAYBILL_NO))
+            {
+                order.WAYBILL_NO = orderDto.WAYBILL_NO;
+            }
+
+            var details = data.GetDetails();
+            var udfs = data.GetDetailUdfs();
+            var lots = data.GetDetailLots();
+            if (orderDto?.ShippingOrderDetailList != null && orderDto.ShippingOrderDetailList.Any())
+            {
+                decimal lineId = 0;
+                // Lines are grouped by SKU, and only the first DTO line of each SKU is applied. It
+                // is applied to every existing line of that SKU.
+                foreach (var skuKey in orderDto?.ShippingOrderDetailList?.GroupBy(n => n.SKU_ID))
+                {
+                    var newDetail = skuKey.FirstOrDefault();
+                    var oldDetails = details.Where(n => n.SKU_ID == skuKey.Key).ToList();
+                    var lineIds = oldDetails?.Select(n => n.LINE_ID).ToList();
+                    foreach (var detailUdf in udfs.Where(n => lineIds.Contains(n.LINE_ID)))
+                    {
+                        // LINE_ID is saved and restored around Extend so the DTO cannot renumber
+                        // existing lines.
+                        lineId = detailUdf.LINE_ID;
+                        SCM.WMS7.DTO.AutoMapper.Extend(detailUdf, newDetail);
+                        detailUdf.LINE_ID = lineId;
+                    }
+
+                    // Lot attributes change only while the order is still New.
+                    if (order.ORDER_STATUS_SC == OrderStatus.New)
+                    {
+                        foreach (var lot in lots.Where(n => lineIds.Contains(n.LINE_ID)))
+                        {
+                            lineId = lot.LINE_ID;
+                            SCM.WMS7.DTO.AutoMapper.Extend(lot, newDetail);
+                            lot.LINE_ID = lineId;
+                        }
+                    }
+                }
+            }
+            _unitOfWorkWrap.Commit();
+        }
     }
 }

@@ -31,55 +31,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class DorletixService : BaseService, IDorletixService, IAppService
     {
-        /// <summary>
-        /// 核对拣货扫描的商品与订单商品是否一致
-        /// </summary>
-        public void CheckIsPick(CacheShippingOrderRelatedData shippingReatedData, VInventoryQueryDTO inv)
-        {
-            // Open quantity is ORDER_QTY minus shipped, picked and allocated; only lines with a
-            // positive remainder count for every check below.
-            var allDetails = shippingReatedData
-                .GetDetails()
-                .Where(a => (a.ORDER_QTY - a.SHIPPED_QTY - a.PICKED_QTY - a.ALLOCATED_QTY) > 0)
-                .ToList();
-
-            var skuQty = allDetails
-                .Where(a => a.SKU_ID == inv.SKU_ID)
-                .Sum(a => (a.ORDER_QTY - a.SHIPPED_QTY - a.PICKED_QTY - a.ALLOCATED_QTY));
-
-            var lpnIds = shippingReatedData
-                .GetPicks().Select(a => a.LPN_ID)
-                .Distinct().ToList();
-
-            // The scanned pallet joins the pallets already picked for this order, so the weight
-            // total covers everything on the order including this scan.
-            lpnIds.Add(inv.LPN_ID);
-            var list = _repo.GetByQuery<vinventory>(a => lpnIds.Contains(a.LPN_ID) && !string.IsNullOrEmpty(a.LOT_ATTR12));
-            if (list.Any() == false)
-            {
-                throw new BusinessException(C.R("托盘:" + string.Join(",", lpnIds.ToArray()) + ",没有可拣货的库存信息！"));
-            }
-            // Every matched row must hold a decimal in LOT_ATTR12, otherwise decimal.Parse throws.
-            var cqty = list.Sum(a => decimal.Parse(a.LOT_ATTR12));
-            var qty = allDetails.Sum(a => a.ORDER_QTY);
-            //原始公斤量  
-            decimal preAvailbleQty = cqty - (string.IsNullOrEmpty(inv.LOT_ATTR12) ? 0 : decimal.Parse(inv.LOT_ATTR12));
-
-            if (skuQty <= 0)
-            {
-                throw new BusinessException(C.R("该条码对应货品没有可拣货量！"));
-            }
-            // qty sums ORDER_QTY over open lines only, not their remainders.
-            if (qty < cqty)
-                throw new BusinessException(C.R(string.Format("“公重累积量大于订单量，该订单公重待拣量为“{0}”", qty - preAvailbleQty)));
-
-            // The whole pallet must fit within the SKU's open quantity, since it is picked as one
-            // unit.
-            if (inv.AVAILABLE_QTY > skuQty)
-            {
-                throw new BusinessException(C.R("该条码库存量大于可拣货量！"));
-            }
-        }
 
         /// <summary>
         /// 托盘整托拣货

@@ -28,29 +28,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return invs;
         }
 
-        public void CheckLocAllowMixLot(DynamicSearch.SearchParameters search, string loc)
-        {
-            location lc = _repo.GetByID<location>(loc);
-            if (lc == null || lc.IS_ACTIVE != "Y")
-            {
-                throw new BusinessException("货位不存在或者状态不正确");
-            }
-            bool mixSku = lc.IS_MIXSKU == "Y";
-            bool mixLot = lc.IS_MIXLOT == "Y";
-            if (mixSku && mixLot)
-            {
-                // A location allowing both mixes needs no inventory lookup.
-                return;
-            }
-            List<string> keyLots = _repo.GetQueryableByQuery<vinventory>().Where(search.QueryModel, "").ToList().Select(c => c.KEY_LOT).Distinct().ToList();
-            // The goods being moved must share one lot when the location forbids mixing lots; no
-            // matching rows passes.
-            if (!mixLot && keyLots.Count > 1)
-            {
-                throw new BusinessException($"目标货位{loc}存在多个批次货品");
-            }
-            CheckLocAllowMixLotAndMixSku(search, loc, keyLots, mixLot, mixSku);
-        }
 
         private void CheckLocAllowMixLotAndMixSku(DynamicSearch.SearchParameters search, string loc, List<string> keyLots, bool isMixLot, bool isMixSku)
         {

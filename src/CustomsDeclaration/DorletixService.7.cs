@@ -376,5 +376,109 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(C.R("包条码不得小于10位!"));
             }
         }
+
+        //条码解析
+        public object BarCodeParsing(string code, string id)
+        {
+            CheckBarCode(code);
+            // The barcode is split by position: the first 10 characters are the LPN and the rest
+            // is the SKU, so a 16-character code gives a 10-character LPN and a 6-character SKU.
+            // Substring(0, 10) throws if the code is shorter than 10 characters.
+            string lpnId = code.Substring(0, 10);
+            string skuId = code.Substring(10);
+            var order = _repo.Get<v_shipping_list>(a => a.SHIPPING_ORDER_ID == id, false);
+            // The stock lookup uses only the LPN, the order's owner and a positive available
+            // quantity. The SKU that is checked afterwards comes from this inventory row, not from
+            // the parsed skuId.
+            var inv = _repo.Get<vinventory>(a => a.LPN_ID == lpnId
+            && a.OWNER_ID == order.OWNER_ID
+            && a.AVAILABLE_QTY > 0, false);
+            CheckBarCodeInv(inv);
+            var details = _repo.GetByQuery<v_shipping_detail_list>(a => a.SHIPPING_ORDER_ID == id, true, false);
+            var stockups = _repo.GetByQuery<shipping_stockup_detail>(a => a.SHIPPING_ORDER_ID == id && a.SKU_ID == inv.SKU_ID, true, false);
+            CheckShippingOrder(details, stockups, inv.SKU_ID);
+            return new
+            {
+                inv.LOC,
+                lpnId,
+                skuId
+            };
+        }
+
+        private VInventoryQueryDTO GetInv(string loc, string lpnId, string ownerId)
+        {
+            var result = new VInventoryQueryDTO();
+            // Unlike barcode parsing, this lookup also requires the location to match.
+            var inv = _repo.Get<vinventory>(a => a.LPN_ID == lpnId && a.LOC == loc && a.OWNER_ID == ownerId && a.AVAILABLE_QTY > 0, false);
+            if (inv == null)
+            {
+                throw new BusinessException("该条码没有对应的可用库存！".R());
+            }
+            else
+            {
+                return inv.Map<vinventory, VInventoryQueryDTO>();
+            }
+        }
+
+        public object GetPickShippingOrderInfo(string id)
+        {
+            var order = _repo.Get<v_shipping_list>(a => a.SHIPPING_ORDER_ID == id, false);
+            var orderDto = WmsAutoMapper.Mapper.Map<v_shipping_list, ShippingOrderQueryDTO>(order).ToConvertValue<ShippingOrderQueryDTO>(isApplyEnum: true);
+            var stockups = _repo.GetByQuery<shipping_stockup_detail>(a => a.SHIPPING_ORDER_ID == id, true, false);
+            List<string> lpn_ids = GetFilterIds(string.Empty,id);
+
+            // With no filtered lines, the same order fields are returned with empty lists and a
+            // zero count, and the pick and stock-up tables are not read.
+            if (lpn_ids.Count == 0)
+                return new
+                {
+                    orderDto.SHIPPING_ORDER_ID,
+                    orderDto.EXTERNAL_ORDER_ID,
+                    orderDto.CUSTOMER_ID,
+                    orderDto.CUSTOMER_NAME,
+                    orderDto.ORDER_TYPE_SC,
+                    orderDto.ORDER_STATUS_SC,
+                    orderDto.TOTAL_ORDER_QTY,
+                    orderDto.TOTAL_PICKED_QTY,
+                    orderDto.REQUEST_SHIP_DATE,
+                    Loc_count = 0,
+                    orderDto.LOC_CONVERGE,
+                    Pick_lpns = new List<string>(),
+                    Stockup_lpns = new List<object>(),
+                };
+            // The line ids come back as strings. Convert.ToDecimal throws if one of them is not
+            // numeric.
+            var ints = lpn_ids.Select(c => Convert.ToDecimal(c)).ToList();
+            // Only stock-up rows whose LINE_ID is among the filtered line ids are kept.
+            stockups = stockups.Where(a => a.LINE_ID.QuantumPredicate(ints)).ToList();
+            // Only picks that have actually picked something are counted, and Loc_count lists each
+            // of their LPN ids once.
+            var picks = _repo.GetByQuery<shipping_pick_detail>(a => a.SHIPPING_ORDER_ID == id
+            && a.PICKED_QTY > 0, true, false);
+            return new
+            {
+                orderDto.SHIPPING_ORDER_ID,
+                orderDto.EXTERNAL_ORDER_ID,
+                orderDto.CUSTOMER_ID,
+                orderDto.CUSTOMER_NAME,
+                orderDto.ORDER_TYPE_SC,
+                orderDto.ORDER_STATUS_SC,
+                orderDto.TOTAL_ORDER_QTY,
+                orderDto.TOTAL_PICKED_QTY,
+                orderDto.REQUEST_SHIP_DATE,
+                Loc_count= picks.Select(a=>a.LPN_ID).Distinct().ToList(),
+                orderDto.LOC_CONVERGE,
+                Pick_lpns = stockups.Select(a => a.LOC).Distinct().ToList(),
+                Stockup_lpns = stockups.Select(a => new
+                {
+                    a.LINE_ID,
+                    a.SKU_ID,
+                    a.SKU_NAME,
+                    a.LOC,
+                    a.STOCKUP_QTY,
+                    a.PICKED_QTY,
+                }).OrderBy(a=>a.LINE_ID).ToList(),
+            };
+        }
     }
 }

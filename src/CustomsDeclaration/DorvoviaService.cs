@@ -27,6 +27,7 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
+using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -1967,5 +1968,199 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
         }
 
+
+        /// <summary>
+        /// Splits the single picked pick line of an external order line and returns the new pick
+        /// ID. The order is locked by external order ID while this runs.
+        /// </summary>
+        public string SplitPickDetail(string externalOrderId, decimal externalOrderLineId, string skuId, decimal splitQty, LotAttributeDTO lot)
+        {
+            try
+            {
+                OutboundInfoService outboundInfoService = _unity.Resolve<OutboundInfoService>();
+
+                // 2、加锁
+                using (var locker = FunctionStatusProxyService.QuantumLockManagerProxy
+                    .GetQuantumLockManager(nameof(SplitPickDetail), externalOrderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
+                {
+                    locker.SetWhId(CommonMethod.GetWhGid(_unity));
+                    locker.Lock();
+
+                    // 3、获取单据数据
+                    var shippingOrder = _repo.GetQueryableByQuery<shipping_order>(s => s.EXTERNAL_ORDER_ID == externalOrderId).FirstOrDefault();
+                    if (shippingOrder == null)
+                    {
+                        throw new Exception("订单" + externalOrderId + "不存在，无需处理");
+                    }
+                    var detail = this._repo.GetQueryableByQuery<shipping_order_detail>(s => s.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID && s.EXTERNAL_LINE_ID == externalOrderLineId).FirstOrDefault();
+                    this.CheckOrderDetail(detail, skuId);
+                    var pickId = this.GetPick(shippingOrder.SHIPPING_ORDER_ID, detail.LINE_ID, lot, splitQty);
+
+                    // 4、拆分拣货单
+                    return outboundInfoService.SaveSplitPickDetail(_unity, pickId, splitQty).PICK_ID;
+                }
+            }
+            catch (Exception ex)
+            {
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Lends stock by allocating a transfer from ZK08 to ZK02, one unit per line, and then
+        /// running the one-key allocation.
+        /// </summary>
+        public void Borrow(string transferId, string skuId, decimal transferQty, bool isIgnoreStatusCheck)
+        {
+            // A NoWait lock keyed on the transfer and SKU, so a second concurrent borrow of the
+            // same pair is not queued.
+            using (var locker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(nameof(Borrow),
+                transferId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId))
+            {
+                //默认5分钟过期
+                locker.SetExpireTime(300000);
+                locker.SetWhId(CommonMethod.GetWhGid(_unity));
+                locker.Lock();
+
+                #region 1、检查数据
+                var invTransfer = _repo.GetByID<inv_transfer>(transferId);
+                CheckInvTransferExists(invTransfer);
+
+                // Only stock in property ZK08 with positive availability for this owner and SKU
+                // can be lent.
+                var invs = _repo.GetByQuery<vinventory>(
+                    p => p.OWNER_ID == invTransfer.OWNER_ID
+                    && p.SKU_ID == skuId
+                    && p.AVAILABLE_QTY > 0
+                    && p.SKU_PROPERTY == "ZK08"
+                    , true, true);
+
+                CheckInvExists(invs);
+                // A null available quantity counts as zero. Lending more than the summed
+                // availability throws before any allocation is built.
+                CheckAvailableQty(invs.Sum(p => p.AVAILABLE_QTY ?? 0), transferQty);
+
+                #endregion
+
+                #region 2、执行正向库存分配后审核
+
+                InvTransferEditDTO invTransferEditDTO = new InvTransferEditDTO
+                {
+                    TRANSFER_ID = transferId,
+                    InvTransferDetails = OriginalInvTransferDetails(invs, transferQty),
+                };
+
+                var invTransferAppService = _unity.Resolve<InvTransferAppService>();
+
+                invTransferAppService.SetOptions(new InvTransferServiceOptions
+                {
+                    IsIgnoreStatusCheck = isIgnoreStatusCheck
+                });
+
+                invTransferAppService.OnekeyAllocate(invTransferEditDTO);
+                #endregion
+            }
+        }
+
+        /// <summary>
+        /// Closes the unallocated details of a stock transfer and recomputes the header status from
+        /// the details still open.
+        /// </summary>
+        public void CloseTransfer(string invTransferId)
+        {
+            var unity = UnityTool.GetUnityContainer();
+
+            using (var locker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CloseInvTransferDetail",
+                invTransferId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                locker.SetWhId(CommonMethod.GetWhGid(unity));
+                locker.Lock();
+
+                ///全局代管订单只关闭未分配的转移出库、转移入库，其他状态的不管。
+                var invTransferServiceNew = unity.Resolve<InvTransferServiceNew>();
+                var cacheInvTransferRelatedData = unity.Resolve<CacheInvTransferRelatedData>();
+                cacheInvTransferRelatedData.Register(invTransferId);
+
+                UnitOfWorkWrap.ProhibitCommit();//阻止保存 后面将是同一个连接，所以这里可以先阻止后面的保存.
+
+                var order = cacheInvTransferRelatedData.GetOrder();
+
+                if (order == null)
+                {
+                    throw new BusinessException(C.R("InvTransferServiceNew_00016").FormatStr(C.R("TRANSFER_ID"), invTransferId));
+                }
+
+                var invTransferDetails = cacheInvTransferRelatedData.GetDetails();
+                // Only details still in New status are closed. Details in any other status keep
+                // their status and decide the header status below.
+                var invTransferDetailsNew = invTransferDetails?.Where(n => n.TRANSFER_STATUS_SC == InvTransferStatus.New).ToList();
+                if (invTransferDetailsNew == null || invTransferDetailsNew.Any() == false)
+                {
+                    return;
+                }
+                invTransferServiceNew.Init(cacheInvTransferRelatedData.GetOrder());
+                invTransferServiceNew.SetReleaseData(cacheInvTransferRelatedData);
+
+                foreach (var item in invTransferDetailsNew)
+                {
+                    item.TRANSFER_STATUS_SC = InvTransferStatus.Closed;
+
+                }
+
+                // These are the statuses of the details left open after this close. If none are
+                // left, the whole transfer counts as closed.
+                List<int> statuss = invTransferDetails.Where(n => n.TRANSFER_STATUS_SC != InvTransferStatus.Closed)
+                                .Select(n => n.TRANSFER_STATUS_SC).Distinct().ToList();
+
+
+
+                int statusSc = InvTransferStatus.Closed;//明细的状态就设置成关闭是处理这种情况，明细都是关闭的
+                bool isAll = false;
+
+                if (statuss == null || statuss.Any() == false)//明细都是关闭的。
+                {
+                    statusSc = InvTransferStatus.Closed;
+
+                    isAll = true;
+                }
+                else
+                if (statuss?.Count == 1)//明细的状态一样
+                {
+                    statusSc = statuss.First();
+
+                    isAll = true;
+                }
+                else
+                if (statuss?.Count > 1)//部分明细取消，部分明细未取消。这个时候取最大的状态
+                {
+                    statusSc = statuss.Max(n => n);
+
+                    isAll = false;
+                }
+
+                if (isAll)
+                {
+                    order.TRANSFER_STATUS_SC = statusSc;
+                }
+                else
+                {
+                    // When the remaining details differ in status, the header gets the highest of
+                    // them minus 5 to mark a partial close, so a highest status of 30 gives 25.
+                    // UpdateOrderProcess below still receives the unreduced value.
+                    order.TRANSFER_STATUS_SC = statusSc - 5; //部分关闭了，单据状态作特殊处理。
+                }
+
+
+
+                invTransferServiceNew.UpdateOrderProcess(statusSc, isAll);
+
+                invTransferServiceNew.Operation(SCM.WMS7.Service.OperationLog.Operation.Close);
+
+                // Saving stays blocked until here, so the detail closes, the header status and the
+                // operation log are committed together.
+                UnitOfWorkWrap.ResetCommit();
+                UnitOfWorkWrap.Commit();
+            }
+        }
     }
 }

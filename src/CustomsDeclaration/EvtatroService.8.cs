@@ -40,7 +40,7 @@ using System.IO.Compression;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class EvtatroService : BaseService, IEvtatroService
+    public partial class EvtatroService : BaseService, IEvtatroService
     {
         private static string EscapeSqlLiteral(string value)
         {

@@ -17,10 +17,8 @@ using SCM.WMS7.Service.Common.DeviceInteractiveTask;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class FennozaService : BaseService
+    public partial class FennozaService : BaseService
     {
-        private IWmsWorkContext unity;
-        private CrudRepositoryBase repo;
 
 
         /// <summary>

@@ -27,7 +27,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class GarbetroService : BaseService, IGarbetroService
     {
-        private CrudRepositoryBase _repo;
 
         private string GetAssignLoc(string loc)
         {

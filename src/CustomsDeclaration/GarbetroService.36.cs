@@ -34,6 +34,9 @@ using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;
 using FunctionStatusProxyService;
+using SCM.WMS7.Service.Inv;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Edit;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -501,5 +504,118 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         #endregion
+
+        public List<SyncResult> MoveOrderConfirmByLpn(string moveId, string lpnId, string skuId, string locStatus)
+        {
+
+            var result = new List<SyncResult>();
+            var moveService = _unity.Resolve<InvMoveService>();
+
+            // Only lines still in the New state for this move and target pallet can be confirmed.
+            var pickDetails = _repo.GetByQuery<inv_move_pick_detail>(p => p.MOVE_ID == moveId && p.TO_LPN_ID == lpnId && p.MOVE_STATUS_SC == InvMoveStatus.New, true);
+            if (pickDetails == null || !pickDetails.Any())
+            {
+                result.Add(new SyncResult { IS_OK = "N", DATA_ID = moveId, ERROR_MSG = C.R($"移动单[{moveId}]托盘[{lpnId}]未查询到符合条件的数据") });
+                return result;
+            }
+
+            var locationSerive = _unity.Resolve<LocationService>();
+            var tran = _unitofWork.DataContext.Database.BeginTransaction();
+            try
+            {
+                moveService.SetData(moveId);
+                //设置可操作货位状态，防止po点的操作导致无法确认
+                var roleValues = string.Join(",", pickDetails.Select(p => p.TO_LOC).ToList());
+                // ROLE_VALUE must equal the comma-joined target locations exactly. Changing it
+                // inside the transaction lets a rollback restore AVA.
+                var manageRole = _repo.Get<rc_role_manage>(p => p.ROLE_TABLE == "loc_info" && p.ROLE_COLUMN == "LOC_CTRL" && p.ROLE_FIELD == "STATUS" && p.ROLE_VALUE == roleValues && p.ROLE_CTRL == "AVA");
+                if (manageRole != null)
+                {
+                    manageRole.ROLE_CTRL = "NFB";
+                    _repo.Update(manageRole);
+                }
+
+                moveService.SetLocationOptions(new LocationOptions { IsNotCheckLocStauts = true });
+                result = moveService.Confirm();
+                // The location status and the commit happen only if every confirm result is Y. The
+                // first pick detail's target location is the one updated.
+                if (result.All(p => p.IS_OK == "Y"))
+                {
+                    //修改拣货货位的状态
+                    locationSerive.SetParam(pickDetails.First().TO_LOC);
+                    locationSerive.SetParam(new LocationOptions { IsLocStatusExceipion = false });
+                    locationSerive.UpdateLocationStatus(locStatus);
+                    _unitofWork.Commit();
+                    tran.Commit();
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are returned as a failure result, not rethrown, so callers must check
+                // IS_OK.
+                result.Add(new SyncResult { IS_OK = "N", DATA_ID = moveId, ERROR_MSG = C.R($"移动单[{moveId}]托盘[{lpnId}]货品[{skuId}]确认异常,{JsonConvert.SerializeObject(ex)}") });
+                try
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
+                catch (Exception e)
+                {
+                    LogEx.LogDebug(e.Message);
+                }
+            }
+            return result;
+        }
+
+        public void BatchCancelReceiving(List<string> receiptIdList, List<ReceiptDetailHistory2Dto> receiptDetailHistories)
+        {
+            var processor = _unity.Resolve<ReceivingProcessor>();
+
+            var lpnSkuList = (from p in receiptDetailHistories select new { LPN_ID = p.LPN_ID, SKU_ID = p.SKU_ID }).Distinct().ToList();
+
+            //获取收货历史记录
+            var details = _repo.GetByQuery<receipt_detail_history>(p => receiptIdList.Contains(p.RECEIPT_ID), true)
+                    ?.Where(q => lpnSkuList.Contains(new { LPN_ID = q.LPN_ID, SKU_ID = q.SKU_ID })).ToList();
+            // With nothing to cancel, return before a transaction is opened.
+            if (details == null || !details.Any()) return;
+            var detailDic = details.GroupBy(p => p.RECEIPT_ID).ToDictionary(k => k.Key, v => v.ToList());
+            var tran = _unitofWork.DataContext.Database.BeginTransaction();
+            try
+            {
+                foreach (var keyValue in detailDic)
+                {
+                    var subDic = keyValue.Value.GroupBy(p => p.RECEIPT_LINE_ID).ToDictionary(k => k.Key, v => v.ToList());
+                    foreach (var item in subDic)
+                    {
+                        // The processor is re-targeted for each receipt and line before cancelling
+                        // that line's history rows.
+                        processor.SetProcessData(keyValue.Key, item.Key);
+                        processor.Cancel(item.Value);
+                    }
+                }
+                // Pending unit-of-work changes are saved inside the open transaction before it
+                // commits.
+                _unitofWork.Commit();
+                tran.Commit();
+            }
+            catch (Exception ex) when (!(ex is BusinessException))
+            {
+                // Business exceptions skip this block and propagate unchanged. Any other error is
+                // logged, pending changes are discarded and the transaction is rolled back.
+                LogEx.LogError($"批量取消收货失败{JsonConvert.SerializeObject(ex)}");
+                try
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
+                catch (Exception e)
+                {
+                    // A failed rollback is only logged, so the original exception is still
+                    // rethrown.
+                    LogEx.LogDebug(e.Message);
+                }
+                throw;
+            }
+        }
     }
 }

@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// IAppService. The metadata factory and EF context are passed to BaseService, so any shared
     /// query behaviour comes from the base class.
     /// </summary>
-    public class GarbetroService : BaseService, IGarbetroService, IAppService
+    public partial class GarbetroService : BaseService, IGarbetroService, IAppService
     {
         /// <summary>
         /// Holds the same context instance that was passed to the base constructor, so work done

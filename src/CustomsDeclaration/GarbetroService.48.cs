@@ -47,6 +47,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
+using SCM.WMS7.Service.Tools;
+using Quantum.FrameWorkCore.UserSession;
+using SCM.RoleManage.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -74,13 +77,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 .FirstOrDefault();
         }
 
-        Func<wave_pick_task_detail, string> pickGroupFunc;
-        string pickGroup;
-        QueryModel filterQuery;
-        Dictionary<string, List<wave_pick_task_detail>> allTaskDetails;
-        Dictionary<string, WavePickTaskEditDTO> allTaskMap;
-        Stack<string> pickGroupKeys;
-        int batchCount;
         /// <summary>
         /// Grouping, filter and batch size are fixed by the first call while pickGroupFunc is null;
         /// later calls reuse them even if they pass a different pickGroup.
@@ -417,5 +413,167 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
        
         #endregion
+
+        private List<shipping_order> GetShippingOrderDatas()
+        {
+            List<string> orderIds = CanBindingTaskDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+            return _repo.GetByQuery<shipping_order>(q => orderIds.Contains(q.SHIPPING_ORDER_ID), true, true).ToList();
+        }
+
+        /// <summary>
+        /// 批量插入收货单排板LPN记录
+        /// </summary>
+        /// <param name="receiptid"></param>
+        /// <param name="receiptDetailLpn"></param>
+        /// <param name="wh"></param>
+        public void BatchCreateReceiptDetailLpn( string receiptid, List<receipt_detail_lpn> receiptDetailLpn, WHConfigQueryDTO wh)
+        {
+            string sql;
+            int divideNum = 1;
+            if (receiptDetailLpn.Count>70)
+            {
+                divideNum = 7;
+            }
+
+            List<List<receipt_detail_lpn>> records = new List<List<receipt_detail_lpn>>();
+            BatchProcess<receipt_detail_lpn> batchProcess = new BatchProcess<receipt_detail_lpn>(null, receiptDetailLpn.Count);
+            batchProcess.Reset(receiptDetailLpn);
+            batchProcess.DivideEqually(divideNum);
+            while (!batchProcess.IsProcessEnd)
+            {
+                records.Add(batchProcess.GetProcessData());
+            }
+            using (var container = UnityTool.GetCreateChildContainer(ref wh))
+            {
+                IInboundSql inboundSql = SCM.WMS7.Service.ExecuteSql.SqlFactory.CreateInstance<IInboundSql>(container.WorkContext as IWmsWorkContext);
+
+                sql = inboundSql.UpdateReceiptDetailPalletizedQtySql();
+                var batchProcessData = new BatchProcess<string>(MultiTaskFactory.GetResult(records, (item, index) => {
+                    return CreateReceiptDetailLpn(item, wh, UserContext.GetLoginUser(), UserContext.GetUserSessionID()).Select(res => {
+                        return string.Format(sql, 30, res.Value, receiptid, res.Key);
+                    });
+                }), 500);
+                using (var dbtran = this._unitofWork.DataContext.Database.BeginTransaction())
+                {
+                    try
+                    {
+                        while (!batchProcessData.IsProcessEnd)
+                        {
+                            List<string> sqls = batchProcessData.GetProcessData();
+                            this._repo.ExecuteSqlCommand(string.Join(";", sqls.ToArray()));
+                        }
+
+                        this._unitofWork.Commit();
+                        dbtran.Commit();
+                    }
+                    catch (Exception ex)
+                    {
+                        dbtran.Rollback();
+                        this._unitofWork.Reset();
+                        throw new BusinessException(ex.Message);
+                    }
+                }
+            }
+        }
+
+        private void ExecBingding()
+        {
+            using (var dbtran = this._unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    var shippingBillDatas = CanBindingTaskDetails.GroupBy(g => (g.FCL_LOGO));
+                    Dictionary<string, CustomerEditDTO> temp = shippingBillDatas.ToDictionary(k => k.Key, v => new CustomerEditDTO() { CUSTOMER_ID = v.First().CUSTOMER_ID, CUSTOMER_NAME = v.First().CUSTOMER_NAME });
+                    bool locConvergeCompleted = false;
+                    var containerDatas = OnlyBingdingGenerateShippingContainer(temp, ShippingContainerStatus.Pick, ref locConvergeCompleted);
+                    var shippingConatinerStatus = GenerateShippingContainerStatus(containerDatas, ShippingContainerStatus.Pick, locConvergeCompleted);
+                    var shippingContainerDetails = GenerateShippingContainerDetails(shippingBillDatas.ToDictionary(k => containerDatas.First(f => f.SCONTAINER_UDF10 == k.Key), v => v.Select(s => s.PICK_ID).ToList())
+                        , GetShippingPickDetails(), GetShippingOrderDatas(), GetShippingOrderDetails());
+
+                    var userId = LoginUser.UserID;
+                    if (locConvergeCompleted == false)
+                    {
+                        foreach (var item in containerDatas)
+                        {
+                            SplitGridPort(item);
+                            SetPickLocConverge(item, shippingContainerDetails.Where(w => w.SHIPPING_CONTAINER_ID == item.SHIPPING_CONTAINER_ID).ToList(), this.CanBindingTaskDetails);
+                            item.LOC_CONVERGE_STATUS =(decimal)(ShippngContainerLocConvergeStatus.WaitConvergePick.Ordinal());
+                            item.SCONTAINER_UDF10 = null;
+                            this.AutoFillModelData(item);
+                        }
+                        _repo.BatchInsert(containerDatas.ToArray());
+                        _repo.BatchInsert(shippingConatinerStatus.ToArray());
+                        _repo.BatchInsert(shippingContainerDetails.ToArray());
+                    }
+                    else
+                    {
+                        containerDatas.ForEach(f =>
+                        {
+                            f.SCONTAINER_UDF10 = null;
+                            _repo.Update(f);
+                        });
+                        _repo.BatchInsert(shippingContainerDetails.ToArray());
+                    }
+                    if (_isAutoConverge && containerDatas.Any())
+                    {
+                        var locConvergeGroup2 = containerDatas.GroupBy(g => g.LOC_CONVERGE);
+                        using (var lockObj = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FuncObjectCode.ShippingContainerLocConvergeCompleted))
+                        {
+                            lockObj.SetWhId(CommonMethod.GetWhGid(this._unity));
+                            foreach (var locConverage in locConvergeGroup2)
+                            {
+                                lockObj.Init(locConverage.Key,timeout:FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                                lockObj.Lock();
+                            }
+                            containerDatas.ForEach(f =>
+                            {
+                                this._containerService.SetData(f);
+                                this._containerService.Converge();
+                            });
+                        }
+
+                    }
+                    UpdateTaskStatus();
+                    if (freeLocIds != null)
+                    {
+                        this.ResetLocStatus(freeLocIds);
+                    }
+                    _unitofWork.Commit();
+                    dbtran.Commit();
+
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        _unitofWork.Reset();
+                        dbtran.Rollback();
+                    }
+                    catch (Exception rex)
+                    {
+                        Quantum.FrameWorkCore.Log.LogEx.LogDebug(rex.Message);
+                    }
+                    throw ex;
+                }
+            }
+        }
+
+        private List<shipping_order_detail> GetShippingOrderDetails()
+        {
+            List<string> orderIds = CanBindingTaskDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+            List<decimal?> lineIds = CanBindingTaskDetails.Select(s => s.ORDER_LINE_ID).ToList();
+            return _repo.GetByQuery<shipping_order_detail>(q => orderIds.Contains(q.SHIPPING_ORDER_ID) && lineIds.Contains(q.LINE_ID), true, true).ToList();
+        }
+
+        /// <summary>
+        /// 更新收货单状态并写入日志
+        /// </summary>
+        /// <param name="receiptid">单据号</param>
+        /// <param name="operationstatus">操作类型</param>
+        /// <param name="wh"></param>
+        public void UpdateReceiptStatusAsync(string receiptid, int operationstatus, WHConfigQueryDTO wh, bool IsForward = false)
+        {
+            this._incommonMethod.UpdateReceiptStatusAsync(receiptid, operationstatus, wh, IsForward);
+        }
     }
 }

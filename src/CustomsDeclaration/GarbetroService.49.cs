@@ -374,5 +374,52 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
             scopedTask.Start();
         }
+
+        private void AsynFreeLocationConverge(List<string> shippingContainerIdList, DTO_LOGIN_USER_INFO user, string userssid, string locConverge, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
+        {
+            // A child scope gives the background work its own repository and unit of work, bound
+            // to the captured warehouse config.
+            using (var scope = UnityTool.GetCreateChildContainer(wh))
+            {
+                var _repo = scope.Resolve<CrudRepositoryBase>();
+                var uow = scope.Resolve<UnitOfWork<scmwmsContext>>();
+                try
+                {
+                    var locationConverge = _repo.Get<location_converge>(p => p.LOC_CONVERGE == locConverge, false);
+                    // The requested location is set to status 10 even when no wave rule below
+                    // applies.
+                    if (locationConverge != null) locationConverge.LOC_CONVERGE_STATUS = 10;
+
+                    // With no matching container, First throws; the catch logs it and nothing is
+                    // committed.
+                    var shippingContainerModel = _repo.GetByQuery<shipping_container>(p => shippingContainerIdList.Contains(p.SHIPPING_CONTAINER_ID), true)?.First();
+
+                    //获取当前周转箱的任务Id
+                    var waveId = _repo.GetQueryableByQuery<shipping_container_detail>(n => n.SHIPPING_CONTAINER_ID == shippingContainerModel.SHIPPING_CONTAINER_ID && !string.IsNullOrEmpty(n.WAVE_ID), false).Select(n => n.WAVE_ID).First();
+
+                    //是该周转箱对应的波次下周转箱所在集货位的执行集货位作业进度毅然为0%,则视为集货作业完成
+                    var locCg = _repo.Get<wave_pick_task_customer_loc_cg>(p => p.WAVE_ID == waveId && p.CUSTOMER_ID == shippingContainerModel.CUSTOMER_ID && p.LOC_CONVERGE == locConverge, false);
+                    // Other locations of the same wave and customer are released only when this
+                    // location itself is at status 10 with zero volume.
+                    if (locCg != null && locCg.STATUS == 10 && locCg.VOLUME == 0)
+                    {
+                        var locCgs = _repo.GetByQuery<wave_pick_task_customer_loc_cg>(p => p.WAVE_ID == waveId && p.CUSTOMER_ID == shippingContainerModel.CUSTOMER_ID && p.LOC_CONVERGE != locConverge && p.STATUS == 10 && p.VOLUME == 0, true);
+                        var locConvergeIdList = locCgs.Select(p => p.LOC_CONVERGE).Distinct().ToList();
+                        foreach (var locConvergeItem in _repo.GetByQuery<location_converge>(p => locConvergeIdList.Contains(p.LOC_CONVERGE), true))
+                        {
+                            locConvergeItem.LOC_CONVERGE_STATUS = 10;
+                        }
+                    }
+
+                    // All status changes in this scope are saved together in one commit.
+                    uow.Commit(true);
+                }
+                catch (Exception e)
+                {
+                    // Failures are only logged, since no caller waits on this background task.
+                    LogEx.LogInfo($"集货位[{locConverge}]容器[{string.Join(",", shippingContainerIdList)}]复核释放集货位异常[{JsonConvert.SerializeObject(e)}]");
+                }
+            }
+        }
     }
 }

@@ -32,11 +32,9 @@ using Quantum.FrameWorkCore.QLogger;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class JALROTORService : BaseService, IAppService
+    public partial class JALROTORService : BaseService, IAppService
     {
 
-        private CrudRepositoryBase _repo;
-        private UnitOfWork<scmwmsContext> _unitofWork;
 
         public List<object> SearchPutawayTaskDetails(string receiptType,List<string> groupFields,SearchParameters searchParameters)
         {

@@ -59,7 +59,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
 
-        private UnitOfWork<scmwmsContext> _unitofWork;
 
         private readonly NextNumGenService _nextNumberGenService;
         private WHConfigQueryDTO _whModel;
@@ -392,6 +391,115 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
             return stockupInfos;
+        }
+
+        private string GetTaskType(string orderType)
+        {
+            // Returns null when the order type has no matching ShippingOrderType code.
+            return _repo.Get<sys_code_detail>(n => n.SYS_CODE_TYPE == "ShippingOrderType" && n.SYS_CODE == orderType)?.SCD_UDF1;
+        }
+
+        /// <summary>
+        /// 短拣
+        /// </summary>
+        /// <param name="orderId"></param>
+        /// <param name="loc"></param>
+        /// <param name="locGroup"></param>
+        /// <param name="kitting"></param>
+        public void ShortPick(string orderId, string loc, string locGroup,string kitting,string pickArea)
+        {
+            // The lock is keyed on the order and on the single location if given, else on the
+            // location group. It retries three times before giving up.
+            using (var qgplock = QuantumLockManagerProxy.GetQuantumLockManager("Pick", orderId,
+                    null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes, (string.IsNullOrEmpty(loc) ? locGroup : loc)))
+            {
+                qgplock.SetWhId(CommonMethod.GetWhGid(_unity));
+                qgplock.Lock();
+                List<string> locs = new List<string>() ;
+                // Without a location, every active location in status OK in the group is used.
+                // With one, only that location is used and it must exist, be active and be OK.
+                if (string.IsNullOrEmpty(loc))
+                {
+                    locs = _repo.GetQueryableByQuery<location>(n => n.LOC_GROUP == locGroup && n.IS_ACTIVE == "Y" && n.STATUS == "OK").Select(s => s.LOC).ToList();
+                }
+                else
+                {
+                    var locModel = _repo.Get<location>(n => n.LOC == loc && n.IS_ACTIVE == "Y" && n.STATUS == "OK");
+                    if (locModel != null)
+                    {
+                        loc = locModel.LOC;
+                    }
+                    else
+                    {
+                        throw new BusinessException($"货位:{loc}在当前系统不存在");
+                    }
+                    // If no group is passed, the located row's group is used for messages and the
+                    // dolly code.
+                    if (string.IsNullOrEmpty(locGroup))
+                    {
+                        locGroup = locModel.LOC_GROUP;
+                    }
+                    locs.Add(loc);
+                }
+
+                if (!locs.Any())
+                {
+                    throw new BusinessException($"货位组{locGroup},没有对应的货位");
+                }
+                // Only lines still short of their stock-up quantity are marked. If none remain,
+                // the group is reported as fully stocked up and nothing changes.
+                var details = _repo.GetByQuery<shipping_stockup_detail>(q => q.SHIPPING_ORDER_ID == orderId && locs.Contains(q.LOC) && q.STOCKUP_QTY > q.PICKED_QTY);
+                if (!details.Any())
+                {
+                    throw new BusinessException($"货位组{locGroup},备货完成");
+                }
+                foreach (var d in details)
+                {
+                    d.SSD_UDF3 = "缺货";
+                }
+                // The shortage marks are committed before the order-wide check below, so that
+                // query sees them.
+                _unitofWork.Commit(true);
+                // UDF1 is "Y" if any of the checked locations still holds positive inventory,
+                // otherwise "N".
+                var isShortPick = _repo.GetQueryableByQuery<vinventory>(w => locs.Contains(w.LOC) && w.INV_QTY > 0).Any()==true?"Y": "N";
+                DollyBusinessHandle(new List<DollyBusinessHandleDTO>()
+                {
+                    new DollyBusinessHandleDTO()
+                    {
+                        TASK_TYPE="PB",
+                        END_AREA=pickArea,
+                        DOLLY_CODE=locGroup,
+                        TASK_ID=orderId+"^"+ locGroup+"^"+"SU",
+                        UDF1= isShortPick,
+                    }
+                });
+                // This reads the whole order, not just these locations, so shortages marked
+                // earlier for other location groups count too. It runs after the first commit so
+                // this call's marks are included.
+                var locGrpDetal = _repo.GetQueryableByQuery<shipping_stockup_detail>(n => n.SHIPPING_ORDER_ID == orderId && n.STOCKUP_QTY > n.PICKED_QTY).Select(n=>n.SSD_UDF3).Distinct().ToList();
+
+                // Kitting messages go out only when every unfinished stock-up line of the order,
+                // across all locations, carries the shortage mark. A mix with unmarked lines, or
+                // no unfinished lines at all, sends nothing.
+                if (locGrpDetal.Count()==1 && locGrpDetal.First()== "缺货")
+                {
+                    var udf = _repo.GetByID<shipping_udf>(orderId);
+                    // An existing SO_UDF2 is kept. The passed kitting value only fills an empty
+                    // one.
+                    if (string.IsNullOrEmpty(udf.SO_UDF2))
+                    {
+                        udf.SO_UDF2 = kitting;
+                    }
+                    var model = _repo.GetByID<shipping_order>(orderId);
+                    // The task type comes from the order type's system-code row. It is null when
+                    // no row matches.
+                    var msgs=BuildKittingMessage(udf, GetTaskType(model.ORDER_TYPE_SC));
+                    DollyBusinessHandle(msgs);
+                }
+
+                _unitofWork.Commit(true);
+            }
         }
     }
 }

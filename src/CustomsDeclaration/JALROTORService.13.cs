@@ -24,18 +24,14 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.Service.Common.Processor;
+using Quantum.FrameWorkCore.UserSession;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class JALROTORService : BaseService, IAppService
+    public partial class JALROTORService : BaseService, IAppService
     {
-        private IWmsWorkContext _unity;
-        private CrudRepositoryBase _repo;
         private UnitOfWork<Model.Models.scmwmsContext> _unitofWork;
-        /// <summary>
-        /// Used by SplitLpn. ExecInvMoveSplitCase reads the warehouse per call instead.
-        /// </summary>
-        private WHConfigQueryDTO _whModel;
 
         #region 发货运营日报
         public List<ShippingPickReDto> GetShippingPickData()
@@ -498,5 +494,346 @@ ORDER BY CREATED_DATE desc";
 
 
         #endregion
+
+        private List<shipping_process_list> GenerateShippingProcessList(string orderId, CrudRepositoryBase _repo, owner_op_setting OpSetting, int step)
+        {
+            List<shipping_process_list> retList = new List<shipping_process_list>();
+            var opList = _repo.GetByQuery<owner_op_setting_list>(d => d.OOPS_GUID == OpSetting.OOPS_GUID).OrderBy(o => o.SEQ_NO).ToList();
+            // An owner setting with no steps is rejected, since the process list would be empty.
+            if (opList.Count == 0)
+            {
+                throw new BusinessException($"{Quantum.FrameWorkCore.WebUI.C.R("货主")}{OpSetting.OWNER_ID},{Quantum.FrameWorkCore.WebUI.C.R("ORDER_TYPE_SC")}:{OpSetting.ORDER_TYPE_SC}{Quantum.FrameWorkCore.WebUI.C.R("流程设置有误,重新保存设置")}");
+            }
+            foreach (var op in opList)
+            {
+                var execProcess = new shipping_process_list()
+                {
+                    GUID = CommonMethod.GenerateGUID(),
+                    ORDER_ID = orderId,
+                    SEQ_NO = op.SEQ_NO,
+                    EXECUTE_OPSTEP_SC = op.EXECUTE_STEP_SC,
+                    EXECUTE_OPSTEP_DESCR = op.EXECUTE_STEP_DESCR,
+                    PROCESS_STATUS = DTO.Enum.ProcessStatus.New
+                };
+                // Steps equal to OrderStatus.New, and when step is positive every step up to it,
+                // are created already complete with start and end set to now.
+                if (execProcess.EXECUTE_OPSTEP_SC==SCM.WMS7.DTO.Enum.OrderStatus.New || (step > 0 && execProcess.EXECUTE_OPSTEP_SC <= step))
+                {
+                    execProcess.EXECUTE_B_DATE = DateTime.Now;
+                    execProcess.EXECUTE_E_DATE = DateTime.Now;
+                    execProcess.PROCESS_STATUS = DTO.Enum.ProcessStatus.Complete;
+                }
+                retList.Add(execProcess);
+            }
+            return retList;
+        }
+
+        private shipping_process GenerateShippingProcess(string orderId, owner_op_setting OpSetting,
+           List<shipping_process_list> processList)
+        {
+            var sp = new shipping_process()
+            {
+                ORDER_ID = orderId,
+                OOPS_GUID = OpSetting.OOPS_GUID,
+                IS_ORDER_HANDOVER = OpSetting.IS_HANDOVER,
+                IS_ORDER_LOADING = OpSetting.IS_LOADING,
+                IS_ORDER_REVIEW = OpSetting.IS_REVIEW,
+                IS_ORDER_STOCKUP = OpSetting.IS_STOCKUP,
+                IS_ORDER_WAVE = OpSetting.IS_WAVE,
+                IS_ORDER_WEIGHT = OpSetting.IS_WEIGHT,
+                ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(orderId, OpSetting.ORDER_OPERATION_FLOW, processList, "OT", true)
+            };
+            return sp;
+        }
+
+        public List<Object> GetInvByLpnOrCase(string shippingOrderId, string lpnId, string caseId)
+        {
+            var allocationService = _unity.Resolve<AllocationProcessor>();
+            var pickService = _unity.Resolve<PickProcessor>();
+            List<Object> response = new List<Object>();
+
+            var shippingOrderModel = _repo.GetByID<shipping_order>(shippingOrderId);
+            if (shippingOrderModel == null)
+            {
+                throw new BusinessException("订单不存在");
+            }
+
+            List<vinventory> vinvs = new List<vinventory>();
+            // The pallet ID takes precedence; the carton ID is only used when no pallet ID is
+            // given. With neither, the list stays empty and the empty-stock error below is thrown.
+            if (!string.IsNullOrEmpty(lpnId))
+            {
+                vinvs = _repo.GetByQuery<vinventory>(p => p.LPN_ID == lpnId
+                    && p.OWNER_ID == shippingOrderModel.OWNER_ID
+                    && p.AVAILABLE_QTY > (decimal)0
+                    , true, true);
+            }
+            else if (!string.IsNullOrEmpty(caseId))
+            {
+                vinvs = _repo.GetByQuery<vinventory>(p => p.CASE_ID == caseId
+                    && p.OWNER_ID == shippingOrderModel.OWNER_ID
+                    && p.AVAILABLE_QTY > (decimal)0
+                    , true, true);
+            }
+            if (vinvs.Count() == 0)
+            {
+                throw new BusinessException("没有可用库存，请重新输入或扫描");
+            }
+
+            var shippingOrder = WmsAutoMapper.Mapper.Map<v_shipping_list, SCM.WMS7.DTO.Edit.ShippingOrderEditDTO>(_repo.Get<v_shipping_list>(q => q.SHIPPING_ORDER_ID == shippingOrderId, false));
+            // "Y" marks lines created from a pallet scan, "N" from a carton.
+            string fromScan = !string.IsNullOrEmpty(lpnId) ? "Y" : "N";
+            var invs = CreateShippingOrderDetail(shippingOrder, vinvs, fromScan);
+            var details = invs.details;
+            var detailLots = invs.detailLots;
+            var detailUdfs = invs.detailUdfs;
+
+            // The new lines' totals are added to the order's existing header totals; SKU_COUNT
+            // adds the distinct SKUs of the new lines only, so a SKU already on the order is
+            // counted again.
+            shippingOrderModel.TOTAL_AMOUNT = shippingOrderModel.TOTAL_AMOUNT + details.Sum(s => s.TOTAL_AMOUNT);
+            shippingOrderModel.TOTAL_ORDER_QTY = shippingOrderModel.TOTAL_ORDER_QTY + details.Sum(s => s.ORDER_QTY);
+            shippingOrderModel.TOTAL_GROSS_WGT = shippingOrderModel.TOTAL_GROSS_WGT + details.Sum(s => s.TOTAL_GROSS_WGT);
+            shippingOrderModel.TOTAL_VOLUME = shippingOrderModel.TOTAL_VOLUME + details.Sum(s => s.TOTAL_VOLUME);
+            shippingOrderModel.TOTAL_NET_WGT = shippingOrderModel.TOTAL_NET_WGT + details.Sum(s => s.TOTAL_NET_WGT);
+            shippingOrderModel.SKU_COUNT = shippingOrderModel.SKU_COUNT + details.Select(a => a.SKU_ID).Distinct().Count();
+            shippingOrderModel.TOTAL_ORIGINAL_QTY = shippingOrderModel.TOTAL_ORIGINAL_QTY + details.Sum(s => s.ORIGINAL_QTY);
+
+            using (var tran = _unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
+            {
+                try
+                {
+                    this._repo.Update<shipping_order>(shippingOrderModel);
+
+                    _repo.BatchInsert<shipping_order_detail>(details.ToArray());
+                    _repo.BatchInsert<shipping_detail_lot>(detailLots.ToArray());
+                    _repo.BatchInsert<shipping_detail_udf>(detailUdfs.ToArray());
+
+                    // The header and new lines are saved first so allocation and picking below can
+                    // work on persisted detail rows.
+                    _unitofWork.DataContext.SaveChanges();
+
+                    foreach (var detail in details)
+                    {
+                        // Allocation and picking run per line with status checks skipped; picking
+                        // uses the pick details produced by the allocation just executed, so the
+                        // order of these calls matters.
+                        allocationService.IgnoreStatus();
+                        allocationService.SetProcessData(detail, true, true, null, true);
+                        allocationService.Exceute();
+                        pickService.IgnoreStatus();
+                        pickService.SetProcessData(detail, true, true, null, true);
+                        pickService.ManualExceute(allocationService.PickDetails, false, null, false); 
+                    }
+
+                    // The unit of work is committed before the transaction itself; if anything
+                    // above throws, both are reset and rolled back.
+                    _unitofWork.Commit(true);
+                    tran.Commit();
+                }
+                catch (Exception ex)
+                {
+                    LogEx.LogError(ex);
+                    try
+                    {
+                        _unitofWork.Reset();
+                        tran.Rollback();
+                    }
+                    catch (Exception ex1)
+                    {
+                        // A failure while rolling back is only logged so the original error is the
+                        // one rethrown.
+                        LogEx.LogDebug(ex1.Message);
+                    }
+                    throw new BusinessException(ex.Message);
+                }
+            }
+            // The returned list is always empty; callers only learn of success through the absence
+            // of an exception.
+            return response;
+        }
+
+        /// <summary>
+        /// 手动创建出仓订单
+        /// </summary>
+        /// <param name="shippingOrderId"></param>
+        /// <param name="type"></param>
+        /// <param name="ownerId"></param>
+        /// <returns></returns>
+        public string CreateShippingOrder(string shippingOrderId, string type, string ownerId, string descWhGid, string vehicleNumber)
+        {
+            var whconfig = _unity.Resolve<WHConfigQueryDTO>();
+            // An empty type falls back to order type "10", which also selects the operation
+            // setting.
+            var orderType = !string.IsNullOrEmpty(type) ? type : "10";
+            var _baseService = _unity.Resolve<BaseService>();
+            var cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+            var owner = GetOnwer().Where(a => a.OWNER_ID == ownerId).FirstOrDefault();
+            // Only the user's default customer right is used. If there is none, a null customer id
+            // is passed on, and a missing customer just leaves the customer fields unset.
+            var customerRight = UserContext.GetLoginUser().GetListCustomerRight()?.Find(x => x.IS_DEFAULT == "Y");
+            var customer = GetUserCustomer(customerRight?.CUSTOMER_ID).FirstOrDefault();
+            // 获取出仓流程.
+            var op_setting = this.GetOptionSettting(owner.OWNER_ID, orderType);
+            var order = GetShippingorderEditDTO(shippingOrderId, owner, customer, orderType, descWhGid, vehicleNumber);
+            var shippingOrderEntity = new shipping_order();
+            // The one DTO fills the header and the three side tables, so all four share the same
+            // order id.
+            WmsAutoMapper.Mapper.Map(order, shippingOrderEntity);
+            _baseService.AutoFillModelData(shippingOrderEntity);
+            shippingOrderEntity.ConvertNULL(true);
+            var shippingOrderof = new shipping_trade_partner();
+            WmsAutoMapper.Mapper.Map(order, shippingOrderof);
+            _baseService.AutoFillModelData(shippingOrderof);
+            // 空字符串转null.
+            shippingOrderof.ConvertNULL(true);
+
+            var shippingOrdert = new shipping_transport();
+            WmsAutoMapper.Mapper.Map(order, shippingOrdert);
+            _baseService.AutoFillModelData(shippingOrdert);
+            shippingOrdert.ConvertNULL(true);
+
+            var shippingOrderu = new shipping_udf();
+            WmsAutoMapper.Mapper.Map(order, shippingOrderu);
+            _baseService.AutoFillModelData(shippingOrderu);
+            shippingOrderu.ConvertNULL(true);
+
+            // 生成出仓执行效率信息(明细)
+            var processList = GenerateShippingProcessList(order.SHIPPING_ORDER_ID, this._repo, op_setting, OrderStatus.New);
+            // 生成出仓执行效率(启动时间、完成时间、用时、状态)
+            var process = GenerateShippingProcess(order.SHIPPING_ORDER_ID, op_setting, processList);
+
+            using (var dbContextTransaction = this._unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
+            {
+                try
+                {
+                    _repo.Insert(shippingOrderEntity);
+                    _repo.Insert(shippingOrderof);
+                    _repo.Insert(shippingOrdert);
+                    _repo.Insert(shippingOrderu);
+
+                    // 填充自定义字段信息.
+                    _baseService.AutoFillModelData(process);
+                    _repo.Insert(process);
+
+                    if (processList.Any())
+                    {
+                        processList.ForEach(f =>
+                        {
+                            _baseService.AutoFillModelData(f);
+                        });
+
+                        _repo.BatchInsert(processList.ToArray());
+                    }
+
+                    //单独开始保存此笔出仓订单的information
+                    _unitofWork.DataContext.SaveChanges();
+                    _unitofWork.Commit(true);
+
+                    dbContextTransaction.Commit();
+                }
+                catch (Exception ex)
+                {
+                    LogEx.LogError(ex);
+                    // A failed rollback is only logged at debug level so the original error still
+                    // reaches the caller. It is rethrown with its message alone; the full
+                    // exception was logged above.
+                    try
+                    {
+                        _unitofWork.Reset();
+                        dbContextTransaction.Rollback();
+                    }
+                    catch (Exception ex1)
+                    {
+                        LogEx.LogDebug(ex1.Message);
+                    }
+                    throw new BusinessException(ex.Message);
+                }
+            }
+            // The return value is always the newly generated number, never the shippingOrderId
+            // passed in.
+            return order.SHIPPING_ORDER_ID;
+        }
+
+        /// <summary>
+        /// 获取shippingorderentity
+        /// </summary>
+        /// <param name="shippingOrderId"></param>
+        /// <param name="owner"></param>
+        /// <param name="customer"></param>
+        /// <param name="orderType"></param>
+        /// <returns></returns>
+        public ShippingOrderEditDTO GetShippingorderEditDTO(string shippingOrderId, owner owner, customer customer, string orderType, string descWhGid, string vehicleNumber)
+        {
+            // The destination warehouse is required, because its id is split out below.
+            if (string.IsNullOrEmpty(descWhGid))
+            {
+                throw new BusinessException("目标仓不能为空");
+            }
+
+            LogEx.LogInfo($"目标仓descWhGid:{descWhGid}");
+            var s = descWhGid.Split('.', StringSplitOptions.RemoveEmptyEntries).ToArray();
+            var whconfig = _unity.Resolve<WHConfigQueryDTO>();
+            ShippingOrderEditDTO order = new ShippingOrderEditDTO();
+            // This path copies an existing order from the view but gives it a fresh number. It
+            // skips the duplicate check and the customer fields below.
+            if (!string.IsNullOrEmpty(shippingOrderId))
+            {
+                var tempOrder = _repo.Get<v_shipping_list>(q => q.SHIPPING_ORDER_ID == shippingOrderId, false);
+                order = WmsAutoMapper.Mapper.Map<v_shipping_list, ShippingOrderEditDTO>(tempOrder);
+                order.SHIPPING_ORDER_ID = string.Format("{0}{1}", owner?.ASN_ALPHA_PREFIX ?? string.Empty, NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", whconfig));
+                order.VEHICLE_NUMBER = vehicleNumber;
+
+                order.DEST_WH_GID = descWhGid;
+                // DEST_WH_ID is the second non-empty dot-separated segment of descWhGid, so "X.Y"
+                // gives "Y". Input without a second segment, such as "X" or "X.", throws an index
+                // error here and at the same step further down.
+                order.DEST_WH_ID = s[1];
+
+                order.CREATED_DATE = DateTime.Now;
+                return order;
+            }
+
+            order.ORDER_TYPE_SC = orderType;
+            order.ORDER_FROM_SC = nameof(OrderFrom.FromManual);
+            order.ORDER_STATUS_SC = OrderStatus.New.ToString();
+            // Owner must not be null here. The prefix lines tolerate null only because
+            // string.Concat and ?. turn it into an empty prefix.
+            order.SKU_OWNER_ID = owner.OWNER_ID;
+            order.OWNER_ID = owner.OWNER_ID;
+            order.CREATED_DATE = DateTime.Now;
+            order.REQUEST_SHIP_DATE = DateTime.Now;
+            order.REQUEST_ARRIVAL_DATE = DateTime.Now;
+            order.DEST_WH_GID = descWhGid;
+            order.DEST_WH_ID = s[1];
+            order.VEHICLE_NUMBER = vehicleNumber;
+
+            order.SHIPPING_ORDER_ID = string.Concat(owner?.ASN_ALPHA_PREFIX, NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", whconfig));
+
+            // The number is drawn from the sequence before this check, so a collision throws
+            // instead of taking the next number.
+            var dbOrder = _repo.GetByID<shipping_order>(order.SHIPPING_ORDER_ID);
+            if (dbOrder != null)
+            {
+                throw new BusinessException($"订单：{dbOrder.SHIPPING_ORDER_ID}，已存在，不能再次创建");
+            }
+
+            if (customer != null)
+            {
+                order.CUSTOMER_ID = customer.CUSTOMER_ID;
+                order.CUSTOMER_NAME = customer.CUSTOMER_NAME;
+                order.CUSTOMER_ADDRESS = customer.CUSTOMER_ADDRESS;
+                order.CUSTOMER_CITY = customer.CUSTOMER_CITY;
+                order.CUSTOMER_STATE = customer.CUSTOMER_STATE;
+                order.CUSTOMER_COUNTY = customer.CUSTOMER_COUNTY;
+                order.CUSTOMER_CONTACT = customer.CUSTOMER_CONTACT1;
+                order.CUSTOMER_EMAIL = customer.CUSTOMER_EMAIL1;
+                order.CUSTOMER_FAX = customer.CUSTOMER_FAX1;
+                order.CUSTOMER_GROUP = customer.CUSTOMER_GROUP;
+            }
+
+
+            return order;
+        }
     }
 }

@@ -23,6 +23,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.IService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -459,5 +462,215 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return new { Data = data2.Select(a => a.LOC).Distinct().ToList() };
         }
         #endregion
+
+   		public List<object> GetOnwers()
+   		{
+   			List<object> list = new List<object>();
+   			var owners = _repo
+   				.GetByQuery<owner>(a => a.IS_ACTIVE == "Y").ToList();
+
+   			// The default owner is the login user's owner right marked IS_DEFAULT. If there is
+   			// none, every owner is returned with "N".
+   			var loginUserId = UserContext.GetLoginUser().GetListOwnerRight()?.Find(x => x.IS_DEFAULT == "Y")?.OWNER_ID;
+   			foreach (var item in owners)
+   			{
+   				string defalutSetting = "N";
+   				// Only an owner that is active and matches the default is flagged "Y".
+   				if (!string.IsNullOrEmpty(loginUserId) && loginUserId == item.OWNER_ID)
+   				{
+   					defalutSetting = "Y";
+   				}
+   				list.Add(new
+   				{
+   					item.OWNER_ID,
+   					item.OWNER_NAME,
+   					item.OWNER_SHORT_NAME,
+   					isDefalut = defalutSetting
+   				});
+   			}
+   			return list;
+   		}
+
+   		/// <summary>
+   		/// Builds detail, lot and UDF rows for one shipping order, one line per inventory row,
+   		/// without saving anything. The first inactive or unknown SKU, or missing packaging, throws
+   		/// and rejects the whole batch.
+   		/// </summary>
+   		public AllShippingOrderDetails CreateShippingOrderDetail(ShippingOrderEditDTO shippingorderEditDTO, List<vinventory> invavInfos,string scanType)
+   		{
+   			CacheOwnerInfo cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+   			BaseService baseService = _unity.Resolve<BaseService>();
+   			ISkuPackService skuPackService = _unity.Resolve<ISkuPackService>();
+   			List<ShippingOrderDetailEditDTO> toAddSoDetails = new List<ShippingOrderDetailEditDTO>();
+   			var allSoDetails = new AllShippingOrderDetails();
+
+   			foreach (vinventory invavInfo in invavInfos)
+   			{
+   				ShippingOrderDetailEditDTO sodetailDTO = new ShippingOrderDetailEditDTO();
+   				sodetailDTO.SHIPPING_ORDER_ID = shippingorderEditDTO.SHIPPING_ORDER_ID;
+   				sodetailDTO.OWNER_ID = shippingorderEditDTO.OWNER_ID;
+   				sodetailDTO.SKU_OWNER_ID = shippingorderEditDTO.OWNER_ID;
+   				sodetailDTO.ORDER_STATUS_SC = "10";
+   				sodetailDTO.SKU_ID = invavInfo.SKU_ID;
+   				sodetailDTO.LPN_ID = invavInfo.LPN_ID;
+   				sodetailDTO.CASE_ID = invavInfo.CASE_ID;
+   				sodetailDTO.ORDER_QTY = invavInfo.AVAILABLE_QTY;
+
+   				toAddSoDetails.Add(sodetailDTO);
+   			}
+
+   			// Warm the owner cache with every SKU and rule in one call, so the per-line lookups
+   			// below read from the cache.
+   			var skuIds = invavInfos.Select(a => a.SKU_ID).ToList();
+   			cacheOwnerInfo.AddSkus(shippingorderEditDTO.OWNER_ID, skuIds.ToArray());
+   			cacheOwnerInfo.AddSkuRules(shippingorderEditDTO.OWNER_ID, skuIds.ToArray());
+   			skuPackService.Register2(toAddSoDetails.Where(w => !string.IsNullOrEmpty(w.PACK_ID)).Select(s => s.PACK_ID).Distinct().ToList());
+
+   			//生成订单明细数据
+   			List<shipping_order_detail> shippingOrderDetailListToAdd = new List<shipping_order_detail>();
+   			List<shipping_detail_lot> so_detail_lotListToAdd = new List<shipping_detail_lot>();
+   			// Existing lines are read only to find where numbering should continue.
+   			var t9 = _repo.GetByQuery<shipping_order_detail>(p => p.SHIPPING_ORDER_ID == shippingorderEditDTO.SHIPPING_ORDER_ID);
+   			var des = t9.OrderByDescending(a => a.LINE_ID).FirstOrDefault();
+
+   			//明细项序号
+   			int itemNo = 1;
+   			if (des != null)
+   				itemNo = (int)des.LINE_ID + 1;
+
+   			List<shipping_detail_udf> detailUdfListToAdd = new List<shipping_detail_udf>();
+
+   			foreach (ShippingOrderDetailEditDTO dto in toAddSoDetails)
+   			{
+   				// New lines continue after the highest LINE_ID already on the order. For example,
+   				// if existing lines end at 5, two new rows become 6 and 7. Rows built above always
+   				// start at 0, so every one gets a number.
+   				if (dto.LINE_ID == 0) dto.LINE_ID = itemNo++;
+
+   				var entity = new shipping_order_detail();
+   				var sku = cacheOwnerInfo.GetSku(shippingorderEditDTO.OWNER_ID, dto.SKU_ID);
+   				// GetSku reads from the cache filled by AddSkus above. Both checks reject the row
+   				// before any packaging lookups.
+   				if (sku != null)
+   				{
+   					if (sku.IS_ACTIVE == "N")
+   					{
+   						throw new BusinessException(dto.SKU_ID + C.R("货品未启用"));
+   					}
+   				}
+   				else
+   				{
+   					throw new BusinessException(dto.SKU_ID + C.R("货品不存在"));
+   				}
+   				//获取uom
+   				dto.SKU_NAME = sku.SKU_NAME;
+   				dto.PACK_ID = sku.PACK_ID;
+   				if (string.IsNullOrEmpty(dto.PACK_ID))
+   				{
+   					throw new BusinessException(dto.PACK_ID + C.R("包装不存在"));
+   				}
+   				// Init selects this SKU's pack for the HasPack, EAPack and GetPackByUom calls that
+   				// follow.
+   				skuPackService.Init(dto.PACK_ID);
+   				if (!skuPackService.HasPack)
+   				{
+   					throw new BusinessException(dto.PACK_ID + C.R("包装不存在"));
+   				}
+   				if (skuPackService.EAPack == null)
+   				{
+   					throw new BusinessException(C.R("包装单位不存在"));
+   				}
+   				string uomId = skuPackService.EAPack.UOM_ID;
+
+   				// The rule is looked up by SKU_OWNER_ID, which was set to the order owner in the
+   				// first loop.
+   				sku_rule sRule = cacheOwnerInfo.GetSkuRule(dto.SKU_OWNER_ID, dto.SKU_ID);
+   				dto.ROTATION_RULE_ID = sRule.ROTATION_RULE_ID;
+   				dto.PREALLOCATE_RULE_ID = sRule.PREALLOCATE_RULE_ID;
+   				dto.ALLOCATE_RULE_ID = sRule.ALLOCATE_RULE_ID;
+
+   				dto.EA_UOM_ID = uomId;
+   				dto.UOM_ID = uomId;
+
+
+
+   				//UOM的包装比率 有可能不是EA 要做转换才行
+   				var uomInfo = skuPackService.GetPackByUom(dto.UOM_ID);
+   				if (uomInfo == null)
+   				{
+   					throw new Exception(C.R("包装维护有误"));
+   				}
+   				decimal packQty = uomInfo.PACK_QTY.Value;
+   				//获取完成之后需要乘以这个比率
+   				dto.PACK_QTY = packQty;
+
+   				//转换成EA数量
+   				dto.ORDER_QTY = dto.ORDER_QTY * packQty;
+
+   				//订单原始数量
+   				if (dto.ORIGINAL_QTY == null || dto.ORIGINAL_QTY == 0)
+   				{
+   					// ORIGINAL_QTY is only filled from a positive quantity. A zero quantity leaves
+   					// it as it was.
+   					if (dto.ORDER_QTY > 0)
+   					{
+   						dto.ORIGINAL_QTY = dto.ORDER_QTY;
+   					}
+   				}
+
+   				dto.LENGTH = sku.LENGTH;
+   				dto.WIDTH = sku.WIDTH;
+   				dto.HEIGHT = sku.HEIGHT;
+   				dto.VOLUME = sku.VOLUME;
+   				dto.GROSS_WGT = sku.GROSS_WGT;
+   				dto.NET_WGT = sku.NET_WGT;
+   				// Totals use the converted quantity, so they must come after the EA conversion.
+   				// For example, GROSS_WGT 0.5 times 36 gives 18.
+   				dto.TOTAL_GROSS_WGT = dto.GROSS_WGT * dto.ORDER_QTY;
+   				dto.TOTAL_NET_WGT = dto.NET_WGT * dto.ORDER_QTY;
+   				dto.TOTAL_VOLUME = dto.VOLUME * dto.ORDER_QTY;
+
+   				dto.UNIT_PRICE = sku.sku_rule.SALE_PRICE;
+   				// A SKU with no sale price is treated as price 0, so TOTAL_AMOUNT becomes 0 rather
+   				// than null.
+   				dto.TOTAL_AMOUNT = dto.UNIT_PRICE.GetValueOrDefault() * dto.ORDER_QTY;
+
+
+   				dto.EXTERNAL_ORDER_ID = shippingorderEditDTO.EXTERNAL_ORDER_ID;
+                   dto.SOD_UDF20 = scanType;
+
+   				// Mapping runs only after every dto field above is set. Fields assigned after this
+   				// point would not reach the entity.
+   				WmsAutoMapper.Mapper.Map(dto, entity);
+   				baseService.AutoFillModelData(entity);
+   				CommonMethod.ConvertNULL(entity, true);
+   				shippingOrderDetailListToAdd.Add(entity);
+
+   				//订单明细的批属性
+   				var so_detail_lot = new shipping_detail_lot();
+
+   				WmsAutoMapper.Mapper.Map(dto, so_detail_lot);
+
+   				// Lot defaults take owner and SKU from the mapped entity, so this has to follow
+   				// the Map call.
+   				CommonMethod.SetLotAttrDefault<shipping_detail_lot>(_unity, so_detail_lot, "OT", entity.SKU_OWNER_ID, entity.OWNER_ID, entity.SKU_ID);
+
+   				baseService.AutoFillModelData(so_detail_lot);
+   				so_detail_lotListToAdd.Add(so_detail_lot);
+
+   				//SO自定义字段
+   				var sd_udf = new shipping_detail_udf();
+   				WmsAutoMapper.Mapper.Map(dto, sd_udf);
+
+   				baseService.AutoFillModelData(sd_udf);
+   				detailUdfListToAdd.Add(sd_udf);
+   			}
+
+   			allSoDetails.details = shippingOrderDetailListToAdd;
+   			allSoDetails.detailLots = so_detail_lotListToAdd;
+   			allSoDetails.detailUdfs = detailUdfListToAdd;
+
+   			return allSoDetails;
+   		}
     }
 }

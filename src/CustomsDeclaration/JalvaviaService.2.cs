@@ -28,10 +28,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class JalvaviaService : BaseService, IJalvaviaService
+    public partial class JalvaviaService : BaseService, IJalvaviaService
     {
-        private CrudRepositoryBase _repo;
-        private UnitOfWork<scmwmsContext> _unitOfWork;
 
         /// <summary>
         /// Builds a single payload header holding one item per load-order detail. An empty detail

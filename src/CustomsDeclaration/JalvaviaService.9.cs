@@ -25,7 +25,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// Declares no members of its own, so every member of IJalvaviaService must be satisfied by
     /// BaseService or by default interface implementations.
     /// </summary>
-    public class JalvaviaService : BaseService, IJalvaviaService
+    public partial class JalvaviaService : BaseService, IJalvaviaService
     {
     }
 }

@@ -315,5 +315,192 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 VENDOR_DESCRIPTION = vendors.FirstOrDefault(v => v.VENDOR_ID == n.VENDOR_ID)?.VENDOR_DESCRIPTION
             }).ToList<object>();
         }
+
+        /// <summary>
+        /// 拣货方式 ZoneLPN
+        /// 按lpn上架，拣货阶段，拣lpn并组盘发货
+        /// </summary>
+        public void PickByZoneLpn()
+        {
+            _orderId = _allocatedApiDto.SHIPPING_ORDER_ID;
+            UnitOfWorkWrap.ProhibitCommit();
+            // The lock is keyed by order and SKU and does not wait. The using declaration holds it
+            // until the method returns or throws.
+            using var @lock = FunctionStatusProxyService.QuantumLockManagerProxy
+                .GetQuantumLockManager("Pick", _orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, _allocatedApiDto.SKU_ID);
+            @lock.SetWhId(_unity.GetWhGid());
+            @lock.Lock();
+            // Loading and checks run outside the try, so a failure here skips Reset.
+            SetStockupDetail();
+            CheckStockupDetail();
+            _lineIds = _stockupDetails.Select(n => n.ORDER_LINE_ID.GetValueOrDefault()).ToList();
+            SetReleaseData();
+            SetInventory();
+            CheckInv();
+            try
+            {
+                //订单和详情乐观锁
+                Tracking();
+                UnitOfWorkWrap.Trackings(_releaseData.GetDetails());
+                UnitOfWorkWrap.Trackings(_releaseData.GetStockupDetails());
+
+                // This must run before GeneratePickInfo, which reads STOCKUP_QTY from the same
+                // stockup details that ProcessOverQty raises. In the other order, the extra
+                // quantity would never be allocated.
+                ProcessOverQty();
+                //生成拣货数据
+                GeneratePickInfo();
+                ProcessPickByLpn();
+                //修改预配批次状态
+                UpdateOrderUdf();
+                this.Commit();
+            }
+            catch (System.Exception)
+            {
+                // Any failure after tracking starts discards tracked changes before rethrowing.
+                UnitOfWorkWrap.Reset();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// 根据出库单明细生成拣货数据
+        /// </summary>
+        private void GeneratePickInfoByDetail()
+        {
+            _processStockups = new List<ShippingWaveStockupDTO>();
+            _processPicks = new List<ShippingPickDetailQueryDTO>();
+
+            // Inner groups are flattened into one dictionary, so the same key in two groups makes
+            // ToDictionary throw. The dictionary is shared by all details, so earlier lines take
+            // stock first.
+            var stockupSumdata = _stockupSumdata?.SelectMany(n => n.Value).ToDictionary(n => n.Key, n => n.Value);
+            _details.ForEach(d =>
+            {
+                var orderQty = CommonMethod.GetDecReduce(d.ORDER_QTY, d.ALLOCATED_QTY, d.SHIPPED_QTY, d.PICKED_QTY);
+
+                // Keys are copied because the loop writes remaining quantities back into the
+                // dictionary while walking it.
+                foreach (var item in stockupSumdata.Keys.ToList())
+                {
+                    var qty = stockupSumdata[item];
+                    if (qty == 0) continue;
+                    if (orderQty <= 0)
+                    {
+                        break;
+                    }
+
+                    var pick = new ShippingPickDetailQueryDTO();
+                    pick.Extend(d, null);
+                    pick.Extend(item);
+                    // Values copied from the detail are cleared, so the new pick starts as New
+                    // with only ALLOCATED_QTY set.
+                    pick.ORDER_STATUS_SC = SCM.WMS7.DTO.Enum.OrderStatus.New.ToString();
+                    pick.ALLOCATED_QTY = 0;
+                    pick.PICKED_QTY = 0;
+                    pick.SHIPPED_QTY = 0;
+                    pick.REVIEWED_QTY = 0;
+                    pick.STOCKUP_QTY = 0;
+
+                    // Either the whole stock entry is taken or just what the line still needs. For
+                    // example, need 10 against entries of 4 and 8 gives picks of 4 and 6, leaving
+                    // 2 on the second entry.
+                    if (orderQty >= qty)
+                    {
+                        pick.ALLOCATED_QTY = qty;
+                        orderQty = CommonMethod.GetDecReduce(orderQty, qty);
+                        stockupSumdata[item] = 0;
+                    }
+                    else
+                    {
+                        pick.ALLOCATED_QTY = orderQty;
+                        stockupSumdata[item] = CommonMethod.GetDecReduce(qty, pick.ALLOCATED_QTY);
+                        orderQty = 0;
+                    }
+
+                    pick.EDI_SYNC_FLG = "N";
+                    pick.ORDER_LINE_ID = d.LINE_ID;
+                    pick.TO_CASE_ID = item.CASE_ID;
+                    pick.TO_LPN_ID = item.LPN_ID;
+                    pick.LOC = item.LOC;
+                    _processPicks.Add(pick);
+                }
+            });
+        }
+
+        /// <summary>
+        /// 根据出库单明细清单生成拣货数据
+        /// </summary>
+        private void GeneratePickInfo()
+        {
+            _processStockups = new List<ShippingWaveStockupDTO>();
+            _processPicks = new List<ShippingPickDetailQueryDTO>();
+            var details = _releaseData.GetDetails();
+
+            var stockupSumdata = _stockupSumdata.SelectMany(n => n.Value).ToDictionary(n => n.Key, n => n.Value);
+            foreach (var stockup in _stockupDetails)
+            {
+                var releaseOrderDetail = details.FirstOrDefault(d => d.LINE_ID == stockup.ORDER_LINE_ID);
+                var detailAllocatedQty = 0m;
+
+                var stockupQty = CommonMethod.GetDecReduce(stockup.STOCKUP_QTY, stockup.PICKED_QTY);
+                foreach (var item in stockupSumdata.Keys.Where(n => n.SKU_ID == stockup.SKU_ID).ToList())
+                {
+                    var qty = stockupSumdata[item];
+                    if (qty == 0) continue;
+                    if (stockupQty <= 0)
+                    {
+                        break;
+                    }
+
+                    var pick = AutoMapperTool.Map<shipping_order_detail, ShippingPickDetailQueryDTO>(releaseOrderDetail);
+                    pick.Extend(item);
+                    pick.ORDER_STATUS_SC = SCM.WMS7.DTO.Enum.OrderStatus.New.ToString();
+                    pick.ALLOCATED_QTY = 0;
+                    pick.PICKED_QTY = 0;
+                    pick.SHIPPED_QTY = 0;
+                    pick.REVIEWED_QTY = 0;
+                    pick.STOCKUP_QTY = 0;
+
+                    if (stockupQty >= qty)
+                    {
+                        pick.ALLOCATED_QTY = qty;
+                        stockupQty = CommonMethod.GetDecReduce(stockupQty, qty);
+                        stockupSumdata[item] = 0;
+                    }
+                    else
+                    {
+                        pick.ALLOCATED_QTY = stockupQty;
+                        stockupSumdata[item] = CommonMethod.GetDecReduce(qty, pick.ALLOCATED_QTY);
+                        stockupQty = 0;
+                    }
+                    detailAllocatedQty += pick.ALLOCATED_QTY;
+
+                    pick.EDI_SYNC_FLG = "N";
+                    pick.ORDER_LINE_ID = stockup.ORDER_LINE_ID.Value;
+                    pick.TO_CASE_ID = item.CASE_ID;
+                    pick.TO_LPN_ID = item.LPN_ID;
+                    pick.LOC = item.LOC;
+                    _processPicks.Add(pick);
+                }
+
+                var stockupModel = AutoMapperTool.Map<shipping_stockup_detail, ShippingWaveStockupDTO>(stockup);
+                // The mapped PICKED_QTY is replaced by what this pass allocated for the stockup,
+                // not added to it.
+                stockupModel.PICKED_QTY = detailAllocatedQty;
+                _processStockups.Add(stockupModel);
+            }
+
+        }
+
+        private decimal GetOverQty()
+        {
+            decimal?[] qtys = new decimal?[]
+            {
+                _stockupSumdata?.SelectMany(n => n.Value).Select(n => n.Value).Sum(),
+                _stockupDetails.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY)
+            };
+            return CommonMethod.GetDecReduce(qtys);
+        }
     }
 }

@@ -231,61 +231,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (rdls == null || rdls.Count == 0) throw new Exception(C.R($"子件{cB.COMPONENT_SKU_ID}没有可收货的记录，不允许收货！"));
             });
         }
-        private List<ReceiptDetailHistoryEditDTO> GenerateHistory(receipt_detail detail, List<receipt_detail_lpn> lpns)
-        {
-            // Builds one history row per pallet line. Expected and received quantity both take the
-            // palletized quantity, with null counted as 0. Lot and key lot are left blank.
-            return lpns.Select(lpn => new ReceiptDetailHistoryEditDTO
-            {
-                RECEIPT_ID = detail.RECEIPT_ID,
-                RECEIPT_LINE_ID = detail.LINE_ID,
-                RDL_LINE_ID = lpn.LINE_ID,
-                OWNER_ID = detail.OWNER_ID,
-                SKU_ID = detail.SKU_ID,
-                SKU_NAME = detail.SKU_NAME,
-                LOT = "",
-                LPN_ID = lpn.LPN_ID,
-                CASE_ID = lpn.CASE_ID,
-                KEY_LOT = "",
-                EXPECTED_QTY = lpn.PALLETIZED_QTY ?? 0,
-                RECEIVED_QTY = lpn.PALLETIZED_QTY ?? 0,
-                PACK_ID = lpn.PACK_ID,
-                UOM_ID = lpn.UOM_ID,
-                EA_UOM_ID = lpn.EA_UOM_ID,
-                PACK_QTY = lpn.PACK_QTY,
-                LENGTH = detail.LENGTH,
-                WIDTH = detail.WIDTH,
-                HEIGHT = detail.HEIGHT,
-                VOLUME = detail.VOLUME,
-                GROSS_WGT = detail.GROSS_WGT,
-                NET_WGT = detail.NET_WGT,
-                UNIT_PRICE = detail.UNIT_PRICE,
-                LOT_ATTR01 = lpn.LOT_ATTR01,
-                LOT_ATTR02 = lpn.LOT_ATTR02,
-                LOT_ATTR03 = lpn.LOT_ATTR03,
-                LOT_ATTR04 = lpn.LOT_ATTR04,
-                LOT_ATTR05 = lpn.LOT_ATTR05,
-                LOT_ATTR06 = lpn.LOT_ATTR06,
-                LOT_ATTR07 = lpn.LOT_ATTR07,
-                LOT_ATTR08 = lpn.LOT_ATTR08,
-                LOT_ATTR09 = lpn.LOT_ATTR09,
-                LOT_ATTR10 = lpn.LOT_ATTR10,
-                LOT_ATTR11 = lpn.LOT_ATTR11,
-                LOT_ATTR12 = lpn.LOT_ATTR12,
-                LOT_ATTR13 = lpn.LOT_ATTR13,
-                LOT_ATTR14 = lpn.LOT_ATTR14,
-                LOT_ATTR15 = lpn.LOT_ATTR15,
-                EXTERNAL_LOT = lpn.EXTERNAL_LOT,
-                PRODUCE_DATE = lpn.PRODUCE_DATE,
-                EXPIRE_DATE = lpn.EXPIRE_DATE,
-                SKU_PROPERTY = lpn.SKU_PROPERTY,
-                VENDOR_ID = lpn.VENDOR_ID,
-                IS_EDI_SYNC_FLG = "N",
-                LOC = lpn.LOC,
-                SKU_OWNER_ID = detail.SKU_OWNER_ID,
-                WH_ID = detail.WH_ID,
-            }).ToList();
-        }
 
     }
 }

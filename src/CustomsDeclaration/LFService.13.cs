@@ -173,121 +173,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 keyBom.SKU_PROPERTY = lpnEditDTO.SKU_PROPERTY;
             }
         }
-        public string BomCancelReceiving(List<string> rdhGuids)
-        {
-            //1.先根据guids查出历史明细
-            var rdhList = _repo.GetByQuery<receipt_detail_history>(d => rdhGuids.Contains(d.GUID), true);
-            // A null and an empty result are both rejected here, so an empty guid list fails with
-            // this message before any transaction opens.
-            if (rdhList == null || rdhList.Count == 0)
-            {
-                throw new Exception("未找到收货记录！");
-            }
-            //2.查出这些历史记录对应的lpn
-            var lpn = rdhList.First().LPN_ID;
-            //3.这个lpn里面可能会有不同的sku,需要校验
-            var otherRdhMore = _repo.GetByQuery<receipt_detail_history>(d => lpn == d.LPN_ID && !rdhGuids.Contains(d.GUID), true);
-            if (otherRdhMore != null && otherRdhMore.Count > 0)
-            {
-                throw new Exception("该托盘存在多条收货明细，不支持单个取消！");
-            }
-            var service = _unity.Resolve<ReceivingProcessor>();
-            var unit = _unity.Resolve<UnitOfWork<scmwmsContext>>();
-            var receiptids = rdhList.Select(s => s.RECEIPT_ID).Distinct().ToList();
-            var receiptDetailLineIdList = rdhList.Select(d => d.RECEIPT_LINE_ID).ToList();
-            // The detail cancels and the LPN flag reset share this one transaction, so a failure
-            // in either rolls back both.
-            using (var dataContextTransaction = unit.DataContext.Database.BeginTransaction())
-            {
-                try
-                {
-                    #region 相同基础处理
-                    var crudRepository = _unity.Resolve<CrudRepositoryBase>();
-                    crudRepository.GetByQuery<receipt_detail>(l => receiptids.Contains(l.RECEIPT_ID) && receiptDetailLineIdList.Contains(l.LINE_ID), true).ForEach(detail =>
-                    {
-                        // Each receipt_detail gets only the history rows of its own receipt and
-                        // line, matched on RECEIPT_ID and RECEIPT_LINE_ID.
-                        var rdhl = rdhList.FindAll(d => d.RECEIPT_ID == detail.RECEIPT_ID && detail.LINE_ID == d.RECEIPT_LINE_ID);
-                        // The processor holds per-detail state, so SetProcessData must run before
-                        // Cancel for every detail.
-                        service.SetProcessData(detail, null, null, true);
-                        service.Cancel(rdhl);
-                    });
-                    var lpnList = rdhList.Select(d => d.LPN_ID).Distinct();
-                    // LPN rows are filtered by receipt as well as LPN_ID, so an LPN reused on
-                    // another receipt keeps its state.
-                    crudRepository.GetByQuery<receipt_detail_lpn>(l => receiptids.Contains(l.RECEIPT_ID) && lpnList.Contains(l.LPN_ID), true).ForEach(d =>
-                    {
-                        // Marking the LPN as not received lets the pallet be received again.
-                        d.IS_RECEIVED = "N";
-                        crudRepository.Update(d);
-                    });
-
-                    // The unit of work is saved before the database transaction is committed;
-                    // reversing the order would commit without the pending changes.
-                    unit.Commit(true);
-                    dataContextTransaction.Commit();
-                    #endregion
-                }
-                catch (Exception ex)
-                {
-                    dataContextTransaction.Rollback();
-                    LogEx.LogError(ex);
-                    // Rethrowing with "throw ex" resets the stack trace to this method; the
-                    // original error has already been logged above.
-                    throw ex;
-                }
-                finally
-                {
-                    dataContextTransaction.Dispose();
-
-                }
-
-            }
-            // An empty string means success; every failure path throws instead.
-            return "";
-        }
 
         #endregion
 
         #region 领料
-        /// <summary>
-        /// 获取工单、组装拆卸维修醒目单数据
-        /// </summary>
-        /// <param name="orderId"></param>
-        /// <returns></returns>
-        public WorkOrderQueryDTO GetWorkOrderInfo(string orderId, string orderType)
-        {
-            // GenerateService picks the handler from orderType, so the same orderId can stand for
-            // different documents.
-            var service = GenerateService(orderId, orderType);
-            return service.GenerateData(orderId);
-        }
 
 
-        /// <summary>
-        /// 查询已分配工单明细按SKU维度汇总
-        /// </summary>
-        /// <param name="orderId"></param>
-        /// <param name="orderType"></param>
-        /// <param name="search"></param>
-        /// <returns></returns>
-        public List<AllocatedDetailQueryDTO> GetAllocatedDetail(string orderId, string orderType, SearchParameters search)
-        {
-            var service = GenerateService(orderId, orderType);
-            return service.GetAllocatedDetail(search);
-        }
-        /// <summary>
-        /// 获取SkuTcQr数据
-        /// </summary>
-        /// <param name="search"></param>
-        /// <returns></returns>
-        public List<sku_tc_qr> GetSkuTcQrDatas(SearchParameters search)
-        {
-            // This blocks on the async page query with .Result, so the calling thread waits until
-            // it finishes.
-            return _repo.GetByPageAsync<sku_tc_qr>(search).Result.ToList();
-        }
 
         #region
         /// <summary>

@@ -335,59 +335,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return orderData.BuildOrderDTO();
         }
 
-        private VasOrderEditDTO PushVasOrderTask(string orderId)
-        {
-            var order = _repo.Get<vas_order>(q => q.VAS_ORDER_ID == orderId);
-            order.CheckExists(Tips.VAS_ORDER_NOTEXITS);
-            // Only partly allocated, allocated or partly picked orders may be pushed. Any other
-            // status throws.
-            if (!new List<int>
-            {
-                VasStatus.PartAllocated,
-                VasStatus.Allocated,
-                VasStatus.PartPicked
-            }.Contains(order.VAS_STATUS_SC))
-            {
-                throw new BusinessException("下发失败，请确认订单状态");
-            }
-            return WmsAutoMapper.Mapper.Map<vas_order, VasOrderEditDTO>(order);
-        }
 
-        private AssemblyOrderEditDTO PushAssemblyOrderTask(string orderId)
-        {
-            var order = _repo.Get<assembly_order>(q => q.ASSEMBLY_ID == orderId);
-            order.CheckExists(Tips.ASSEMBLY_ORDER_NOTEXISTS);
-            // Only partly allocated, allocated or partly picked orders may be pushed. Any other
-            // status throws.
-            if (!new List<int>
-            {
-                AssemblyOrderStatus.PartAllocated,
-                AssemblyOrderStatus.Allocated,
-                AssemblyOrderStatus.PartPicked
-            }.Contains(order.ASSEMBLY_STATUS))
-            {
-                throw new BusinessException("下发失败，请确认订单状态");
-            }
-            return WmsAutoMapper.Mapper.Map<assembly_order, AssemblyOrderEditDTO>(order);
-        }
 
-        private DisassemblyOrderEditDTO PushDisassemblyOrderTask(string orderId)
-        {
-            var order = _repo.Get<disassembly_order>(q => q.DISASSEMBLY_ID == orderId);
-            order.CheckExists(Tips.DISASSEMBLY_ORDER_NOTEXISTS);
-            // Only partly allocated, allocated or partly picked orders may be pushed. Any other
-            // status throws.
-            if (!new List<int>
-            {
-                DisassemblyOrderStatus.PartAllocated,
-                DisassemblyOrderStatus.Allocated,
-                DisassemblyOrderStatus.PartPicked
-            }.Contains(order.DISASSEMBLY_STATUS))
-            {
-                throw new BusinessException("下发失败，请确认订单状态");
-            }
-            return WmsAutoMapper.Mapper.Map<disassembly_order, DisassemblyOrderEditDTO>(order);
-        }
 
         /// <summary>
         /// 上传LF特有晴空单据数据

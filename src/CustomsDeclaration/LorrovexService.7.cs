@@ -13,6 +13,8 @@ using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common.ConditionOperate;
 using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.CustomsDeclaration.Lorrovex;
+using SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -390,6 +392,159 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
             return equipmentRdhs;
+        }
+
+        /// <summary>
+        /// 按托盘模式收货
+        /// </summary>
+        /// <param name="lpnId"></param>
+        /// <param name="receiptId"></param>
+        /// <returns></returns>
+        private List<ReceiptDetailEditDTO> CheckByLpnMode(string lpnId, string receiptId)
+        {
+            CheckLpn(lpnId);
+
+            List<ReceiptDetailEditDTO> responseList = new List<ReceiptDetailEditDTO>();
+            if (_repo.GetQueryableByQuery<vinventory_std>(c => c.LPN_ID == lpnId && c.RECEIPT_ID != receiptId && c.INV_QTY > 0, false).Any())
+            {
+                throw new BusinessException(string.Format(C.R("Lpn[{0}],在WMS系统已存在库存"), lpnId));
+            }
+            var receipt = _repo.GetByID<receipt>(receiptId);//主单
+            var asngitdDTO = _repo.GetByQuery<receipt_detail>(c => c.RECEIPT_ID == receiptId && c.LPN_ID == lpnId && c.RECEIPT_STATUS_SC < ReceiptStatus.Received, true, true).ToList();//明细
+            if (!StringHelper.IsEmpty(asngitdDTO))
+            {
+                responseList = asngitdDTO.Select(c => new ReceiptDetailEditDTO()
+                {
+                    SKU_ID = c.SKU_ID,
+                    SKU_NAME = c.SKU_NAME,
+                    CASE_ID = c.CASE_ID,
+                    RECEIPT_ID = c.RECEIPT_ID,
+                    EXTERNAL_RECEIPT_ID = c.EXTERNAL_RECEIPT_ID,
+                    EXPECTED_QTY = c.EXPECTED_QTY.Value
+
+                }).ToList();
+            }
+            else
+            {
+                //note: 设备接收
+                responseList = _repo.GetByQuery<receipt_equipment_detail>(c => c.RECEIPT_ID == receiptId
+                  && c.EQUIPMENT_UDF7 == lpnId
+                  && c.EQIPMENT_STATUS == CommonStatus.New.ToString(), true, true).Select(c => new ReceiptDetailEditDTO()
+                  {
+                      SKU_ID = c.SKU_ID,
+                      SKU_NAME = c.EQUIPMENT_DESC,
+                      CASE_ID = c.EQUIPMENT_UDF3,
+                      RECEIPT_ID = c.RECEIPT_ID,
+                      EXTERNAL_RECEIPT_ID = c.EXTERNAL_RECEIPT_ID,
+                      EXPECTED_QTY = c.EQUIPMENT_QTY.Value
+
+                  }).ToList();
+
+            }
+
+            if (responseList.Count == 0)
+            {
+                throw new BusinessException(string.Format(C.R("Lpn[{0}],不存在此ASN收货任务"), lpnId));
+            }
+
+            responseList = responseList.GroupBy(c => new { c.SKU_ID, c.SKU_NAME, c.CASE_ID, c.RECEIPT_ID, c.EXTERNAL_RECEIPT_ID }).Select(g =>
+            new ReceiptDetailEditDTO()
+            {
+                SKU_ID = g.Key.SKU_ID,
+                SKU_NAME = g.Key.SKU_NAME,
+                CASE_ID = g.Key.CASE_ID,
+                RECEIPT_ID = g.Key.RECEIPT_ID,
+                EXTERNAL_RECEIPT_ID = g.Key.EXTERNAL_RECEIPT_ID,
+                EXPECTED_QTY = g.Sum(x => x.EXPECTED_QTY)
+
+            }).ToList();
+
+            return responseList;
+        }
+
+        public List<ReceiptDetailEditDTO> ReceiveByLpnAndCase(string receiveType, string lpnId, List<ReceiptDetailEditDTO> list, string Loc, string receiptId, string serialFrom)
+        {
+            ASNReceivingService asnReceive = _unity.Resolve<ASNReceivingService>();
+            using (var lock1 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ReceiveByLpnAndCase", receiptId, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, lpnId: lpnId))
+            {
+                lock1.SetWhId(CommonMethod.GetWhGid(_unity));
+                lock1.Lock();
+                asnReceive.Init(receiptId, receiveType, list, lpnId, Loc, serialFrom);
+                asnReceive.Execute();
+            }
+            return asnReceive.GetPrintCaseData();
+        }
+
+        /// <summary>
+        /// 按箱模式收货检查并带出信息
+        /// </summary>
+        /// <param name="caseId"></param>
+        /// <param name="receiptId"></param>
+        /// <returns></returns>
+        private List<ReceiptDetailEditDTO> CheckByCaseMode(string caseId, string receiptId)
+        {
+            #region S
+
+            List<ReceiptDetailEditDTO> responseList = new List<ReceiptDetailEditDTO>();
+
+            if (_repo.Get<vinventory_std>(p => p.CASE_ID == caseId && p.INV_QTY > 0, false) != null)
+            {
+                throw new BusinessException(string.Format(C.R("CaseId[{0}],在WMS系统已存在上架任务"), caseId));
+            }
+            var receipt = _repo.GetByID<receipt>(receiptId);//主单
+            var asngitdDTO = _repo.GetByQuery<receipt_detail>(c => c.RECEIPT_ID == receiptId && c.CASE_ID == caseId && c.RECEIPT_STATUS_SC < ReceiptStatus.Received, true, true).ToList();//明细
+            if (!StringHelper.IsEmpty(asngitdDTO))
+            {
+                responseList = asngitdDTO.Select(c => new ReceiptDetailEditDTO()
+                {
+                    SKU_ID = c.SKU_ID,
+                    SKU_NAME = c.SKU_NAME,
+                    CASE_ID = c.CASE_ID,
+                    RECEIPT_ID = c.RECEIPT_ID,
+                    EXTERNAL_RECEIPT_ID = c.EXTERNAL_RECEIPT_ID,
+                    EXPECTED_QTY = c.EXPECTED_QTY.Value
+
+                }).ToList();
+            }
+            else
+            {
+                //note: 设备接收
+                responseList = _repo.GetByQuery<receipt_equipment_detail>(c => c.RECEIPT_ID == receiptId
+                  && c.EQUIPMENT_UDF3 == caseId
+                  && c.EQIPMENT_STATUS == CommonStatus.New.ToString(), true, true).Select(c => new ReceiptDetailEditDTO()
+                  {
+                      SKU_ID = c.SKU_ID,
+                      SKU_NAME = c.EQUIPMENT_DESC,
+                      CASE_ID = c.EQUIPMENT_UDF3,
+                      RECEIPT_ID = c.RECEIPT_ID,
+                      EXTERNAL_RECEIPT_ID = c.EXTERNAL_RECEIPT_ID,
+                      EXPECTED_QTY = c.EQUIPMENT_QTY.Value
+
+                  }).ToList();
+
+            }
+
+
+            if (responseList.Count == 0)
+            {
+                throw new BusinessException(string.Format(C.R("Case[{0}],不存在此ASN收货任务"), caseId));
+            }
+
+            responseList = responseList.GroupBy(c => new { c.SKU_ID, c.SKU_NAME, c.CASE_ID, c.RECEIPT_ID, c.EXTERNAL_RECEIPT_ID }).Select(g =>
+            new ReceiptDetailEditDTO()
+            {
+                SKU_ID = g.Key.SKU_ID,
+                SKU_NAME = g.Key.SKU_NAME,
+                CASE_ID = g.Key.CASE_ID,
+                RECEIPT_ID = g.Key.RECEIPT_ID,
+                EXTERNAL_RECEIPT_ID = g.Key.EXTERNAL_RECEIPT_ID,
+                EXPECTED_QTY = g.Sum(x => x.EXPECTED_QTY)
+
+            }).ToList();
+
+            #endregion
+
+            return responseList;
         }
     }
 }

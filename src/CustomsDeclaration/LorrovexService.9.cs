@@ -12,6 +12,8 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Query;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -280,6 +282,71 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             List<user_area> userAreaList = _repo.GetQueryableByQuery<user_area>(o => o.USER_ID == LoginUser.UserID).ToList();
             return userAreaList.Select(s => s.AREA_ID).ToList();
+        }
+
+        public List<ShippingOrderQueryDTO> GetShippingOrderStockupInfo(SearchParameters search)
+        {
+            var resultData = new List<ShippingOrderQueryDTO>();
+            var uncompletedStatus = new[] { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
+
+            // These defaults let the caller's conditions be applied at the end without null
+            // checks.
+            if (search.QueryModel == null) search.QueryModel = new QueryModel();
+
+            if (search.QueryModel.Items == null) search.QueryModel.Items = new List<ConditionItem>();
+
+            // 增加条件
+            var stockupDetails = _repo.GetQueryableByQuery<shipping_stockup_detail>(o => o.DESIGNATE_BY == this.LoginUser.UserID && o.IS_DESIGNATE == "Y" && ((o.PICKED_QTY < o.STOCKUP_QTY) || (o.PICKED_QTY == o.STOCKUP_QTY && o.STOCKUP_QTY == (decimal?)0)) && uncompletedStatus.Contains(o.STOCKUP_STATUS_SC)).ToList();
+
+            // Rows kept are those assigned to the current user, in New or PartStockup status, and
+            // either not fully picked or with zero planned and zero picked. If there are none, an
+            // empty list is returned.
+            if (stockupDetails.Any())
+            {
+                var orderIds = stockupDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                // 在获取出库单列表，支持分页
+                var searchDetails = new SearchParameters()
+                {
+                    PageInfo =
+                    {
+                        CurrentPage = 1,
+                        PageSize = 1000,
+                        SortField = "SHIPPING_ORDER_ID ASC"
+                    }
+                };
+                searchDetails.QueryModel.Items.Add(new ConditionItem() { Field = "SHIPPING_ORDER_ID", Method = QueryMethod.Contains, Value = orderIds });
+                var nowStockupOrderDatas = new List<ShippingOrderQueryDTO>();
+                while (true)
+                {
+                    var datas = Mapper.Map<List<v_shipping_list>, List<ShippingOrderQueryDTO>>(_repo.GetByPage<v_shipping_list>(searchDetails).ToList());
+                    if (!datas.Any()) break;
+                    nowStockupOrderDatas.AddRange(datas);
+                    // A page shorter than 1000 rows is the last one. A full last page costs one
+                    // more query that returns nothing.
+                    if (datas.Count < 1000) break;
+                    searchDetails.PageInfo.CurrentPage++;
+                }
+
+                // Orders are ranked by the latest DESIGNATE_DATE among their detail rows, earliest
+                // first. Ids with no matching row in the view are dropped.
+                resultData = stockupDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList().Select(s => new
+                {
+                    s,
+                    //最大指定日
+                    DESIGNATE_DATE = stockupDetails.Where(g => g.SHIPPING_ORDER_ID == s).Max(m => m.DESIGNATE_DATE)
+                }).OrderBy(o => o.DESIGNATE_DATE).ToList().Select(s => (nowStockupOrderDatas.FirstOrDefault(w => w.SHIPPING_ORDER_ID == s.s))).Where(w => w != null).ToList();
+
+                int total = 0;
+                // This is a row offset, not a page number: page 3 with page size 20 gives 40.
+                int pageIndex = (search.PageInfo.CurrentPage - 1) * search.PageInfo.PageSize;
+                int pageSize = search.PageInfo.PageSize;
+
+                // The caller's conditions and sort are applied in memory, on top of the
+                // designate-date order.
+                resultData = Pagination<ShippingOrderQueryDTO>.PageList(resultData.AsQueryable().Where(search.QueryModel, ""), pageIndex, pageSize, search.PageInfo.SortField, search.PageInfo.SortDirection, out total, true).ToList();
+            }
+
+            return resultData.ToConvertValue<List<ShippingOrderQueryDTO>>(true, 5);
         }
     }
 }

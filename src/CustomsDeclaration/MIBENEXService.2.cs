@@ -36,6 +36,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
+using System.ComponentModel;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -559,5 +560,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return Mapper.Map<List<shipping_detail_history>, List<ShippingDetailHistoryQueryDTO>>(_repo.GetByPageAsync<shipping_detail_history>(search).Result.ToList());
         }
         #endregion
+    }
+
+    /// <summary>
+    /// 快消操作描述
+    /// </summary>
+    public class SyncOrderInfoOperationDesc
+    {
+        [Description("同步出库单")]
+        public const string SyncShippingOrderToTMS = nameof(SyncShippingOrderToTMS);
+
+        [Description("同步出库单明细")]
+        public const string SyncShippingOrderDetailToTMS = nameof(SyncShippingOrderDetailToTMS);
+
+        [Description("同步出库订单发货明细")]
+        public const string SyncShippingHistoryDetailToTMS = nameof(SyncShippingHistoryDetailToTMS);
+
     }
 }

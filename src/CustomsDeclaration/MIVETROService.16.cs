@@ -18,10 +18,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class MIVETROService : BaseService, IMLILYService
+    public partial class MIVETROService : BaseService, IMLILYService
     {
-        CrudRepositoryBase _repo;
-        UnitOfWork<scmwmsContext> _unitofWork;
 
         /// <summary>
         /// Returns one page of receipt lines, each carrying its receipt header; an empty page gives

@@ -32,7 +32,7 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class MIVETROService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IMLILYService
+    public partial class MIVETROService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IMLILYService
     {
         private CrudRepositoryBase _repo = null;
         private UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> _unitofWork;

@@ -21,40 +21,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class MIVETROService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IMLILYService
     {
-        /// <summary>
-        /// Returns the user's open task rows: status New, Provide or Picking, UDF9 "Y", and either
-        /// unassigned or assigned to the current user. Conditions in queryModel are ANDed on top.
-        /// </summary>
-        private List<v_wave_pick_task_by_user> GetWavePickTaskByUser(QueryModel queryModel = null)
-        {
-            var waveStatus = new[] { WaveTaskStatus.New, WaveTaskStatus.Provide, WaveTaskStatus.Picking }; //审核过后的波次
-            var query = _repo.GetQueryableByQuery<v_wave_pick_task_by_user>(
-                q =>
-                    waveStatus.Contains(q.TASK_STATUS)
-                    && "Y" == q.WAVE_PICK_TASK_UDF9
-                    && (string.IsNullOrEmpty(q.ASSIGN_BY) || q.ASSIGN_BY == LoginUser.UserID));
-            if (queryModel != null)
-            {
-                query = query.Where(queryModel);
-            }
-
-            IsUseUserAuth = true;
-            // Location rights are applied after the caller's conditions, so a wave or task filter
-            // never widens what the user may see.
-            query = CheckAuthority(query, "LOC");
-
-            if (!query.Any())
-            {
-                // An empty list, never null, is returned when nothing matches.
-                return new List<v_wave_pick_task_by_user>();
-            }
-
-            // 非按商品拣货的任务全部保留；按商品拣货时只保留复核任务(PICK_TASK_TYPE = 30)
-            return query.Where(p =>
-                p.WAVE_OPERATION_MODE != WaveOperationMode.按商品.ToString()
-                || (p.WAVE_OPERATION_MODE == WaveOperationMode.按商品.ToString() && p.PICK_TASK_TYPE == 30.ToString())
-                ).ToList();
-        }
 
         /// <summary>
         /// 按商品拣货获取拣货明细(并分组合并)
@@ -149,73 +115,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return wavePickDetailList.Where(n => n.PICK_LOC == nextLoc).ToList();
         }
 
-        /// <summary>
-        /// 拣货明细分组
-        /// </summary>
-        /// <returns></returns>
-        private List<WavePickTaskDetailQueryDTO> GroupWavePickTaskDetailByLotTemplate(List<v_wave_pick_task_detail_list> wavePickDetailList)
-        {
-            var lotTemplateIdList = wavePickDetailList.Select(p => p.LOT_TEMPLATE_ID).Distinct().ToList();
 
-            var lotTemplateList = _repo.GetByQuery<lot_template_detail>(p =>
-            lotTemplateIdList.Contains(p.LOT_TEMPLATE_ID) && p.LOT_ATTR_RF_VISIBLE == "Y", true, false);
-
-            // Lines whose key fields and RF-visible lot attributes all match are merged. For
-            // example, two lines with PICKED_QTY 3 and 5 give one row with 8 and both GUIDs. Other
-            // fields come from the first line of the group.
-            return wavePickDetailList.Select(n => new KeyObj<string, v_wave_pick_task_detail_list>(
-                 CommonMethod.GenerateUniqueKey(n, GetLotTemplateFileds(n.LOT_TEMPLATE_ID, lotTemplateList).ToArray()), n))
-                .GroupBy(n => n.Key)
-                .Select(n =>
-                {
-                    var info = n.First().Obj;
-
-                    var waveTask = new WavePickTaskDetailQueryDTO();
-                    WmsAutoMapper.Mapper.Map(info, waveTask);
-
-                    waveTask.PICKED_QTY = n.Sum(m => m.Obj.PICKED_QTY);
-                    waveTask.GUIDList = n.Select(m => m.Obj.GUID).Distinct().ToList();
-                    waveTask.WAVE_PICK_TASK_IDList = n.Select(m => m.Obj.TASK_ID).Distinct().ToList();
-                    return waveTask;
-                })
-                .OrderBy(p => p.PK_LOGICAL_LOC)
-                .ThenBy(t => t.PICK_LOC)
-                .ToList();
-        }
-
-        /// <summary>
-        /// 获取批次属性
-        /// </summary>
-        /// <param name="lotTemplateId">批次模板ID</param>
-        /// <param name="lotTemplateList">批次列表</param>
-        /// <returns>批次属性列表</returns>
-        private List<string> GetLotTemplateFileds(string lotTemplateId, List<lot_template_detail> lotTemplateList)
-        {
-            var result = new List<string>();
-            // These fields are always in the key, so lines with different owners, SKUs, packs,
-            // locations or LPNs never merge.
-            result.Add("OWNER_ID");
-            result.Add("SKU_ID");
-            result.Add("PACK_ID");
-            result.Add("PACK_QTY");
-            result.Add("PICK_LOC");
-            result.Add("LPN_ID");
-
-            var ltdList = lotTemplateList.Where(p => p.LOT_TEMPLATE_ID == lotTemplateId).ToList();
-
-            // A template with no RF-visible attributes keys on the base fields only, so lines
-            // differing only in hidden lot attributes merge.
-            if (ltdList == null || !ltdList.Any())
-            {
-                return result;
-            }
-
-            foreach (var item in ltdList)
-            {
-                result.AddRange(ltdList.Select(p => p.LOT_ATTR_FIELD).Distinct().ToList());
-            }
-
-            return result;
-        }
     }
 }

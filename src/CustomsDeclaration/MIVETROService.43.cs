@@ -25,34 +25,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class MIVETROService : BaseService, IMLILYService
     {
-        /// <summary>
-        /// Rejects a pick before any lock or query: wave, SKU, customer, LPN, target LPN and
-        /// location must be non-empty, and the picked quantity must be positive.
-        /// </summary>
-        private void CheckStockupPick(WaveStockupPickSubmitDTO pick)
-        {
-            if (string.IsNullOrEmpty(pick.WAVE_ID))
-                throw new BusinessException("没有波次信息");
-
-            if (string.IsNullOrEmpty(pick.SKU_ID))
-                throw new BusinessException(C.R(nameof(pick.SKU_ID)) + C.R("IS_NOT_NULL"));
-
-            if (string.IsNullOrEmpty(pick.CUSTOMER_ID))
-                throw new BusinessException(C.R(nameof(pick.CUSTOMER_ID)) + C.R("IS_NOT_NULL"));
-
-            if (string.IsNullOrEmpty(pick.LPN_ID))
-                throw new BusinessException(C.R(nameof(pick.LPN_ID)) + C.R("IS_NOT_NULL"));
-
-            if (string.IsNullOrEmpty(pick.TO_LPN_ID))
-                throw new BusinessException(C.R(nameof(pick.TO_LPN_ID)) + C.R("IS_NOT_NULL"));
-
-            if (string.IsNullOrEmpty(pick.LOC))
-                throw new BusinessException(C.R(nameof(pick.LOC)) + C.R("IS_NOT_NULL"));
-
-            // A null quantity is rejected the same way as zero or a negative one.
-            if (pick.PICKED_QTY == null || pick.PICKED_QTY <= 0)
-                throw new BusinessException("拣货数量必须大于0");
-        }
 
         public void StockupPick(WaveStockupPickSubmitDTO pick)
         {

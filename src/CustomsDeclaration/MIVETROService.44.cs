@@ -284,5 +284,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             entity.UPDATED_BY = LoginUser.UserID;
             _repo.Update(entity);
         }
+
+        /// <summary>
+        /// 明细对象自动填充基本信息
+        /// </summary>
+        /// <param name="model"></param>
+        private void FillDetailBaseInfo(ShippingOrderDetailEditDTO model)
+        {
+            CommonMethod.AutoFillModelData(model, _unity, true,true);
+        }
+
+        /// <summary>
+        /// 更新状态
+        /// </summary>
+        /// <param name="stockup"></param>
+        private void UpdateStockupStatus(shipping_stockup_detail stockup)
+        {
+            // A line whose picked quantity reaches or exceeds the stock-up quantity counts as
+            // fully stocked, so over-picking also maps to Stockup; e.g. 10 to stock, 4 picked
+            // leaves 6 and gives PartStockup.
+            stockup.STOCKUP_STATUS_SC = (stockup.STOCKUP_QTY - stockup.PICKED_QTY) <= 0 ? OrderStockupStatus.Stockup : OrderStockupStatus.PartStockup;
+            stockup.UPDATED_DATE = DateTime.Now;
+            stockup.UPDATED_BY = LoginUser.UserID;
+            _repo.Update<shipping_stockup_detail>(stockup);
+        }
     }
 }

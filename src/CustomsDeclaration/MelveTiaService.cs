@@ -39,6 +39,7 @@ using SCM.WMS7.DTO.CustomsDeclaration.sydalio;
 using SCM.WMS7.Service.Common.Factory;
 using SCM.RoleManage.DTO;
 using Autofac;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -1488,5 +1489,220 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unofWork.Commit(true);
         }
         #endregion
+
+        /// <summary>
+        /// 批量审核送货申请,得到的结果会生成入库请求
+        /// </summary>
+        /// <param name="ids">送货计划标识列表</param>
+        /// <returns>操作结果</returns>
+        public List<SyncResult> AuditedDeliveryRequest(List<string> ids)
+        {
+            SetDeliveryRequest(ids);
+
+            // Audit is all-or-nothing on status. One non-New request fails the whole call before
+            // any receipt is built.
+            if (_deliveryRequests.Any(n => n.DELIVERY_REQUEST_STATUS != DeliveryRequestStatus.New))
+            {
+                throw new BusinessException(C.R("非开放状态的送货申请明细不允许审核"));
+            }
+            //批量取入库数据
+            SetReceipt();
+            //批量创建入库单
+            List<SyncResult> result = new List<SyncResult>();
+            Dictionary<(string SO_CONTRACT_ID, string JHMPSPCID, string VENDOR_ID), List<delivery_request>> dict = _deliveryRequests.GroupBy(i => (i.SO_CONTRACT_ID, i.JHMPSPCID, i.VENDOR_ID))
+                .ToDictionary(g => g.Key, g => g.ToList());
+
+            //创建入库请求,按不同供应商生成入库请求
+            v_receipt_list receipt;
+
+            List<object> models = new List<object>();
+            ReceiptEditDTO receiptEditDTO;
+            InboundInfoService service = _unity.Resolve<InboundInfoService>();
+            foreach (var item in dict)
+            {
+                models = new List<object>();
+                // SetReceipt filtered only by SO_CONTRACT_ID, type and status. Batch, vendor and
+                // New status are matched here, so only an open receipt with the same full key is
+                // reused.
+                receipt = _receipts.FirstOrDefault(n =>
+                 n.EXTERNAL_RECEIPT_ID == item.Key.SO_CONTRACT_ID &&
+                 n.EXTERNAL_RECEIPT_ID2 == item.Key.JHMPSPCID &&
+                 n.VENDOR_ID == item.Key.VENDOR_ID &&
+                 n.RECEIPT_STATUS_SC == ReceiptStatus.New);
+
+                receiptEditDTO = new ReceiptEditDTO
+                {
+
+                };
+                delivery_request firstDeliveryRequest = item.Value.First();
+                // VENDOR_ID is part of the group key, so vendor fields from the first request hold
+                // for the group. PURCHASE_BY and PROJECT_NAME are taken from the first request
+                // only.
+                if (receipt == null)
+                {
+                    receiptEditDTO.OWNER_ID = defaultOwnerId;
+                    receiptEditDTO.SKU_OWNER_ID = defaultOwnerId;
+                    receiptEditDTO.RECEIPT_TYPE_SC = "PurSubmission";
+                    receiptEditDTO.EXTERNAL_RECEIPT_ID = item.Key.SO_CONTRACT_ID;
+                    receiptEditDTO.EXTERNAL_RECEIPT_ID2 = item.Key.JHMPSPCID;
+                    receiptEditDTO.R_UDF3 = firstDeliveryRequest.PURCHASE_BY;
+                    receiptEditDTO.VENDOR_ID = firstDeliveryRequest.VENDOR_ID;
+                    receiptEditDTO.VENDOR_NAME = firstDeliveryRequest.VENDOR_NAME;
+                    receiptEditDTO.R_UDF5 = firstDeliveryRequest.PROJECT_NAME;
+                    receiptEditDTO.R_UDF9 = "供应商预约";
+                    receiptEditDTO.R_UDF10 = "未同步";
+                    receiptEditDTO.RECEIPT_STATUS_SC = ReceiptStatus.New.ToString();
+                    receiptEditDTO.IS_EDI_SYNC_FLG = "N";
+                }
+                else
+                {
+                    // An existing receipt is copied into the DTO, so SaveReceipt updates it with
+                    // the new detail lines appended.
+                    WmsAutoMapper.Mapper.Map(receipt, receiptEditDTO);
+                }
+
+                BuildDetailEdit(receiptEditDTO, item.Value);
+                models.Add(receiptEditDTO);
+
+                List<object> parseMsg = service.SaveReceipt("", models, _unity, null, false, null, true);
+                String errMsg = string.Empty;
+                if (parseMsg != null && parseMsg.Count > 0)
+                {
+                    foreach (List<object> item2 in parseMsg)
+                    {
+                        errMsg += item2[1]?.ToString();
+                    }
+                    // The first group whose save reports errors aborts the rest. Groups handled
+                    // earlier were already committed and stay Audited.
+                    throw new BusinessException(errMsg);
+                }
+
+                // RECEIPT_ID is read back from the same DTO instance that was passed to
+                // SaveReceipt.
+                ReceiptEditDTO tempEditDto = models.First() as ReceiptEditDTO;
+
+                item.Value.ForEach(n =>
+                {
+                    n.DELIVERY_REQUEST_STATUS = DeliveryRequestStatus.Audited;
+                    n.AUDITED_BY = _loginUser.UserID;
+                    n.AUDITED_DATE = DateTime.Now;
+                    n.RECEIPT_ID = tempEditDto.RECEIPT_ID;
+                    n.UPDATED_BY = _loginUser.UserID;
+                    n.UPDATED_DATE = DateTime.Now;
+                });
+                // Each group is committed on its own, unlike delete, which commits the whole batch
+                // once at the end.
+                _unitofWork.Commit();
+                // DATA_ID leaves out VENDOR_ID, so two vendor groups under the same contract and
+                // batch report the same DATA_ID.
+                result.Add(new SyncResult { DATA_ID = $"{ item.Key.SO_CONTRACT_ID}-{item.Key.JHMPSPCID }", IS_OK = "Y" });
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// 批量驳回送货申请,关闭对应的入库请求
+        /// </summary>
+        /// <param name="ids">送货计划标识列表</param>
+        /// <param name="rejectedReason">驳回原因</param>
+        /// <returns>操作结果</returns>
+        public List<SyncResult> RejectedDeliveryRequest(List<string> ids, string rejectedReason)
+        {
+            SetDeliveryRequest(ids);
+            // Only Closed requests block rejection, so both New and Audited requests can be
+            // rejected.
+            if (_deliveryRequests.Any(n => n.DELIVERY_REQUEST_STATUS == DeliveryRequestStatus.Closed))
+            {
+                throw new BusinessException(C.R("关闭状态的送货申请明细不允许再次驳回"));
+            }
+
+            //获取当前状态可处理的入库订单数据
+            //驳回时，得到可能的入库请求，拒绝入库
+            SetReceiptForRejected();
+            List<SyncResult> result = new List<SyncResult>();
+            // The key is an anonymous type, so the DATA_ID written from it reads like "{
+            // RECEIPT_ID = ... }", not the bare id.
+            var dictReceiptRejected = _deliveryRequests.GroupBy(i => new { i.RECEIPT_ID })
+                .ToDictionary(g => g.Key, g => g.ToList());
+
+            v_receipt_list receipt;
+            InboundInfoService service = _unity.Resolve<InboundInfoService>();
+            String msg = string.Empty;
+
+            //获取合同项，逐个修改对应的合同项
+            _cghtqdids = _deliveryRequests.Select(n => n.CGHTQDID).Distinct().ToList();
+            SetPurchaseContract();
+
+            foreach (var item in dictReceiptRejected)
+            {
+                using IDbContextTransaction transactionObj = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    // Requests whose RECEIPT_ID matches no open receipt have no receipt to close.
+                    // They are still closed and their contracts updated.
+                    receipt = _receipts.FirstOrDefault(n => n.RECEIPT_ID == item.Key.RECEIPT_ID);
+                    if (receipt != null)
+                    {
+                        // A receipt that has any received quantity blocks rejection of every
+                        // request in its group.
+                        if (receipt.TOTAL_RECEIVED_QTY > 0)
+                        {
+                            throw new BusinessException(C.R($"入库订单{receipt.RECEIPT_ID},已收货"));
+                        }
+                        msg = service.CloseReceipt(receipt.RECEIPT_ID);
+
+                        if (!string.IsNullOrEmpty(msg))
+                        {
+                            throw new BusinessException(msg);
+                        }
+                    }
+                    item.Value.ForEach(n =>
+                    {
+                        n.DELIVERY_REQUEST_STATUS = DeliveryRequestStatus.Closed;
+                        n.REJECTED_REASON = rejectedReason;
+                        n.UPDATED_BY = _loginUser.UserID;
+                        n.UPDATED_DATE = DateTime.Now;
+                    });
+
+
+                    //修改合同项的预约数量
+                    var currentCghtqdids =
+                        item.Value.Select(n => n.CGHTQDID).Distinct().ToList();
+                    List<purchase_contract> wmsPurchaseContractsList =
+                        _purchaseContracts.Where(n => currentCghtqdids.Contains(n.CGHTQDID)).ToList();
+
+                    decimal? currentInQty;
+                    foreach (var item2 in wmsPurchaseContractsList)
+                    {
+                        _purchaseContract = item2;
+                        // Sum skips null quantities and yields 0 when all are null.
+                        currentInQty = item.Value.Where(n => n.CGHTQDID == item2.CGHTQDID).Sum(n => n.CURRENT_SEND_QTY);
+                        _sendQty = CommonMethod.GetDecReduce(0, currentInQty);
+                        ProcessPurchaseContract();
+                    }
+                    // Context changes are saved inside the open transaction before it commits.
+                    // Reversing these two calls would commit an empty transaction.
+                    _unitofWork.Commit();
+                    transactionObj.Commit();
+                    result.Add(new SyncResult { DATA_ID = $"{item.Key}", IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        // If the rollback itself fails, the exception ends the whole batch instead
+                        // of adding an "N" result.
+                        transactionObj.Rollback();
+                    }
+                    catch (Exception)
+                    {
+                        throw;
+                    }
+                    result.Add(new SyncResult { DATA_ID = $"{item.Key}", IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
     }
 }

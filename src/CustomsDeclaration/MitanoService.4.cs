@@ -50,35 +50,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class MitanoService : BaseService, IMitanoService
     {
-        /// <summary>
-        /// 现根据SkuId查询信息，再根据信息ownerId查询对应的商品包装信息
-        /// </summary>
-        /// <param name="skuId"></param>
-        /// <returns></returns>
-        public List<PackEditDTO> GetPackListBySkuAndOwnerId(string skuId, string ownerId)
-        {
-            // Returns an empty list when the SKU has no packaging for this owner. Each pack
-            // carries only its own detail rows.
-            var packList = new List<PackEditDTO>();
-            var skuPackList = _repo.GetByQuery<sku_pack>(c => c.SKU_ID == skuId && c.OWNER_ID == ownerId);
-            if (skuPackList.Count == 0)
-            {
-                return packList;
-            }
-            var packIds = skuPackList.Select(c => c.PACK_ID).ToList();
-            var pList = _repo.GetByQuery<pack>(c => packIds.Contains(c.PACK_ID));
-            var packDtoList = WmsAutoMapper.Mapper.Map<List<pack>, List<PackEditDTO>>(pList);
-            var packDetailList = _repo.GetByQuery<pack_detail>(c => packIds.Contains(c.PACK_ID));
-            var packDetailDtoList = WmsAutoMapper.Mapper.Map<List<pack_detail>, List<PackDetailEditDTO>>(packDetailList);
-
-            foreach (var item in packDtoList)
-            {
-                item.PackDetailList = packDetailDtoList.Where(c => c.PACK_ID == item.PACK_ID).ToList();
-                packList.Add(item);
-            }
-
-            return packList;
-        }
 
         /// <summary>
         /// Resolves a scanned code to the pallet that carries it. The code is first taken as a

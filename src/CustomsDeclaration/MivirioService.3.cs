@@ -202,14 +202,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
-        private void CheckPutdowPortLoc()
-        {
-            // The port must belong to either a dense zone or a deadlock-stack zone.
-            if (!mivirioCommonProcess.IsMiJiZoneId(mivirioCommonProcess.Location.ZONE_ID) && !mivirioCommonProcess.IsDuiDuoJiZoneId(mivirioCommonProcess.Location.ZONE_ID))
-            {
-                throw new BusinessException($"出库口{putdownPortLoc}对应储区{mivirioCommonProcess.Location.ZONE_ID}非立库储区");
-            }
-        }
 
         private DeviceInteractiveTaskRequestDTO BuildDeviceTaskRequest()
         {
@@ -308,17 +300,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private void BeforeInvCountDeviceTask()
-        {
-            // The putdown port is recorded on the count header.
-            invCountProcess.InvCount.INV_COUNT_UDF3 = putdownPortLoc;
-            var lineIds = invCountProcess.LaunchInvCountDetail.Select(x => x.LINE_ID).ToList();
-            currentLaunchDetail = _repo.GetByQuery<inv_count_detail>(x => x.INVCOUNT_ID == invCountId && lineIds.Contains(x.LINE_ID));
-            currentLaunchDetail.ForEach(x => x.IS_CREATE_DEVICE_TASK = "Y");
-            // This commits the device-task flags before the launch, so they stay set even when the
-            // later combined commit does not happen.
-            _unitofWork.Commit();
-        }
 
         #endregion
 

@@ -102,43 +102,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             appService.ManualPick(pickAndPickQtys);
         }
         /// <summary>
-        /// 智能设备根据托盘拣货成功后更新lpinUdf3
-        /// </summary>
-        /// <param name="picks"></param>
-        public void SetlpnDataUdf(List<shipping_pick_detail> picks)
-        {
-            var lpnIds = picks.Select(x => x.LPN_ID).Distinct().ToList();
-            foreach (var lpn in _repo.GetByQuery<lpn>(s => lpnIds.Contains(s.LPN_ID)))
-            {
-                // This method does not commit. The cleared value is saved only if the caller
-                // commits afterward.
-                lpn.LPN_UDF3 = "";
-
-            }
-        }
-        /// <summary>
-        /// 出库单校验
-        /// </summary>
-        /// <param name="shippingOrderId"></param>
-        private void CheckShippingOrder(string shippingOrderId)
-        {
-            var shippingOrder = _repo.GetByID<shipping_order>(shippingOrderId);
-            if (shippingOrder == null)
-            {
-                throw new BusinessException($"出库订单{shippingOrderId}为空");
-            }
-            // Picking is allowed only in PartPicked, PartAllocated or Allocated status.
-            if (!new List<int>
-                {
-                    OrderStatus.PartPicked,
-                    OrderStatus.PartAllocated,
-                    OrderStatus.Allocated
-                }.Contains(shippingOrder.ORDER_STATUS_SC))
-            {
-                throw new BusinessException($"出库订单{shippingOrderId}状态不允许拣货");
-            }
-        }
-        /// <summary>
         /// 搜索LPN上的分配明细
         /// </summary>
         /// <param name="shippingOrderId"></param>
@@ -357,15 +320,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 更新外部订单号
 
-        public void UpdateOrderExternalId(string _omsOrderId, string _udf1)
-        {
-            omsOrderId = _omsOrderId;
-            udf1 = _udf1;
-            // Receipts and shipping orders each commit on their own. If the second update fails,
-            // the receipt change stays saved.
-            UpdateReceiptExternalId();
-            UpdateShippingOrderExternalId();
-        }
 
         private void UpdateReceiptExternalId()
         {

@@ -26,10 +26,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// Turns inbound cases into a receipt and creates or edits outbound orders that are allocated
     /// and picked in the same commit.
     /// </summary>
-    public class MivirioService : IMivirioService
+    public partial class MivirioService : IMivirioService
     {
-        CrudRepositoryBase _repo;
-        IWmsWorkContext _unity;
         UnitOfWork<scmwmsContext> _unitOfWork;
         UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 

@@ -50,6 +50,7 @@ using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.ChangeStand
 using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.ProductInventoryMove;
 using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.Putaway;
 using DeviceFlowType = SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceFlowType;
+using SCM.WMS7.Service.Billing;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -1185,36 +1186,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private DeviceInteractiveTaskRequestDTO BuildDeviceTaskRequest()
-        {
-            var result = new DeviceInteractiveTaskRequestDTO()
-            {
-                Options = new DeviceInteractiveTaskOptions()
-                {
-                    OrderId = invCountId,
-                    TaskType = "InvCount",
-                    Filter = new List<ConditionItem>(),
-                    EquipmentCode = EquipmentCode.InvCountOutbound,
-                    Udf = new UDFSettingDTO()
-                    {
-                        UDF1 = invCountId
-                    }
-                }
-            };
-
-            result.Options.Filter.Add(
-                new ConditionItem()
-                {
-                    Field = "LINE_ID",
-                    Method = QueryMethod.Contains,
-                    Value = this.invCountProcess.LaunchInvCountDetail.Select(x => x.LINE_ID).ToArray()
-                });
-
-            // Detail type "FST" releases with "CReleased", and every other type uses "RCReleased".
-            result.Operation = invCountDetailType == "FST" ? "CReleased" : "RCReleased";
-
-            return result;
-        }
         /// <summary>
         /// Records the put-down port and flags the launched count lines as having a device task.
         /// This is committed at once, so the flag persists even if a later step fails.
@@ -1233,22 +1204,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         #endregion
 
-        /// <summary>
-        /// 更新出库单的udf内容
-        /// </summary>
-        /// <param name="dto"></param>
-        public void UpdateShippingOrderUdf(ShippingOrderUdfEditDTO dto)
-        {
-            var entity = this._repo.GetByID<shipping_udf>(dto.SHIPPING_ORDER_ID);
-
-            if (entity == null)
-            {
-                throw new BusinessException("出库单" + dto.SHIPPING_ORDER_ID + "不存在");
-            }
-
-            SCM.WMS7.DTO.AutoMapper.Extend(entity, dto, string.Empty);
-            this.UnitOfWork.Commit(true);
-        }
 
         /// <summary>
         /// 清空托盘的LPN_UDF3
@@ -1286,6 +1241,220 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this.udf1 = _udf1;
             this.UpdateReceiptExternalId();
             this.UpdateShippingOrderExternalId();
+
+        }
+
+        /// <summary>
+        /// 记录附加费用明细-计费
+        /// </summary>
+        /// <param name="orderId"></param>
+        /// <param name="details"></param>
+        public void SaveAdditionDetailsVasCharge(string orderId, List<CHARGE_DETAIL> details)
+        {
+            var billingService = _unity.Resolve<BillingService>();
+            var vasChargeService= _unity.Resolve<VasChargeService>();
+
+            FunctionStatusProxyService.QuantumLockManagerProxy quantumlock = null;
+            try
+            {
+                // This lock is keyed on the existing charge order under "BillingVasOrderCharge",
+                // separate from the receipt and shipping operations.
+                quantumlock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("BillingVasOrderCharge", orderId);
+                quantumlock.SetWhId(CommonMethod.GetWhGid(_unity));
+                quantumlock.Lock();
+
+                var model = _repo.GetByID<vas_charge>(orderId);
+
+                CheckVasChargeExists(model);
+
+                BillingChargeParameters queryParameter= new BillingChargeParameters();
+                RateContractType rateContractType = new RateContractType();
+                // The rate criteria come from the stored charge's contract type, object and
+                // business type rather than from an owner id. No order DTO is passed to the rate
+                // query.
+                rateContractType.BusinessType = model.BILLING_BUSINESS_TYPE_SC;
+                rateContractType.ObjectId = model.CHARGE_OBJECT_ID;
+                rateContractType.TypeSC = model.CONTRACT_TYPE_SC;
+
+                _unitofWorkWrap.ProhibitCommit();
+
+                var detailEditDtos = new List<VasChargeDetailEditDTO>();
+
+                vasChargeService.Init(model);
+                vasChargeService.SetIsCommit(false);
+                // Unlike the owner path, the details are collected first and saved in one call
+                // onto the existing charge. The charge items are written onto each detail line
+                // rather than a header.
+                foreach (var item in details)
+                {
+                    rateContractType.ChargeType = item.CHARGE_TYPE_SC;
+                    rateContractType.PriceMethodId = item.PRICE_METHOD_ID;
+                    var contractRateCharges = new List<v_contract_rate_charge>();
+                    contractRateCharges = billingService.GetRateByQueryString<VasChargeEditDTO>(_unity, rateContractType, null, false, queryParameter);
+                    contractRateCharges =   FilterContractRateCharges(contractRateCharges, item.CHARGE_ITEMS);
+                    CheckContractRateCharges(contractRateCharges, item.CHARGE_TYPE_SC);
+
+                    var rateItem = contractRateCharges.First();
+                    var ratePrices = _repo.GetByQuery<billing_rate_detail>(p => p.RATE_ID == rateItem.RATE_ID);
+                    var levelItem = billingService.GetUsedRateLevel(ratePrices, item.CHARGE_QTY, rateItem.IS_CONTAIN_BREAK);
+                    CheckRatePriceExists(levelItem, rateItem.RATE_ID, item.CHARGE_TYPE_SC);
+
+                    PriceMethodPara priceMethodPara = new PriceMethodPara()
+                    {
+                        TypeSC = rateItem.CONTRACT_TYPE_SC,
+                        ObjectId = rateItem.CHARGE_OBJECT_ID,
+                        AmountQty = item.CHARGE_QTY
+                    };
+                    var billingCharge =  billingService.CalculationOfBillCharge(_unity, new List<string>(), new List<v_contract_rate_charge>() { rateItem }, new List<string>(), priceMethodPara, queryParameter, _whModel); 
+
+                    var billingChargeLine = billingCharge.BillingChargeLines?.FirstOrDefault();
+                    VasChargeDetailEditDTO detailEditDTO = new VasChargeDetailEditDTO()
+                    {
+                        CHARGE_TYPE_SC = item.CHARGE_TYPE_SC,
+                        CHARGE_QTY = item.CHARGE_QTY,
+                        UNIT_PRICE = billingChargeLine?.BILLING_PRICE,
+                        TOTAL_AMOUNT = CommonMethod.GetDecMultiply(billingChargeLine?.BILLING_PRICE, item.CHARGE_QTY),
+                        VAS_CHARGE_UDF11 = billingChargeLine?.BILLING_QTY.ToString(),
+                        VAS_CHARGE_UDF12 = billingCharge.TOTAL_CHARGE.ToString(),
+                        IS_BYRATE = "Y",
+                        IS_TAX_INCLUDED = rateItem.IS_TAX_INCLUDED,
+                        TAX_RATE = rateItem.TAX_RATE,
+                        RATE_ID  = rateItem.RATE_ID,
+                        RATE_NAME = rateItem.RATE_NAME
+                    }; 
+                    RecordChargeItems(detailEditDTO, item.CHARGE_ITEMS, "VAS_CHARGE_UDF");
+                    detailEditDtos.Add(detailEditDTO);
+                }
+
+                vasChargeService.SaveVasChargeDetails(detailEditDtos);
+
+                _unitofWorkWrap.ResetCommit();
+                _unitofWorkWrap.Commit();
+            }
+            finally
+            {
+                quantumlock?.Dispose();
+            }
+
+        }
+
+        /// <summary>
+        /// 计费接口生成附加费用
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="ownerId">货主Id</param>
+        /// <param name="orderId">订单Id</param>
+        /// <param name="details">费用明细</param>
+        /// <param name="billingBusinessTypeSc">计费业务类型</param>
+        /// <param name="operation">计费点</param>
+        /// <param name="TDto">业务主单信息</param>
+        /// <param name="additionUpdate">附件修改－如修改入库单的标识字段等</param>
+        public void SaveVasCharge<T>(string ownerId, string orderId, List<CHARGE_DETAIL> details, string billingBusinessTypeSc, string operation, T TDto, Action<string> additionUpdate)
+        {
+            var billingService = _unity.Resolve<BillingService>();
+            var vasChargeService= _unity.Resolve<VasChargeService>();
+
+            FunctionStatusProxyService.QuantumLockManagerProxy quantumlock = null;
+            try
+            {
+                // The lock is keyed by the operation name and the order id, so a second charge run
+                // for the same order and operation is held off while this one works.
+                quantumlock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation, orderId);
+                quantumlock.SetWhId(CommonMethod.GetWhGid(_unity));
+                quantumlock.Lock();
+
+                BillingChargeParameters queryParameter= new BillingChargeParameters();
+                // One criteria object serves every detail. Owner, object and business type stay
+                // fixed, and ChargeType and PriceMethodId are overwritten on each pass.
+                RateContractType rateContractType = new RateContractType();
+                rateContractType.BusinessType = billingBusinessTypeSc;
+                rateContractType.ObjectId = ownerId;
+                rateContractType.TypeSC = "Owner";
+
+                _unitofWorkWrap.ProhibitCommit();
+
+                foreach (var item in details)
+                {
+                    rateContractType.ChargeType = item.CHARGE_TYPE_SC;
+                    rateContractType.PriceMethodId = item.PRICE_METHOD_ID;
+                    var contractRateCharges = new List<v_contract_rate_charge>();
+                    contractRateCharges = billingService.GetRateByQueryString<T>(_unity, rateContractType, TDto, false, queryParameter);
+                    // Exactly one rate must remain after filtering by the detail's charge items.
+                    // None or more than one throws, which is why First() below cannot fail.
+                    contractRateCharges =   FilterContractRateCharges(contractRateCharges, item.CHARGE_ITEMS);
+                    CheckContractRateCharges(contractRateCharges, item.CHARGE_TYPE_SC);
+
+                    var rateItem = contractRateCharges.First();
+                    var ratePrices = _repo.GetByQuery<billing_rate_detail>(p => p.RATE_ID == rateItem.RATE_ID);
+                    // The price level is picked from the rate's details by quantity and by the
+                    // rate's break setting. When no level fits, the check below throws.
+                    var levelItem = billingService.GetUsedRateLevel(ratePrices, item.CHARGE_QTY, rateItem.IS_CONTAIN_BREAK);
+                    CheckRatePriceExists(levelItem, rateItem.RATE_ID, item.CHARGE_TYPE_SC);
+
+                    PriceMethodPara priceMethodPara = new PriceMethodPara()
+                    {
+                        TypeSC = rateItem.CONTRACT_TYPE_SC,
+                        ObjectId = rateItem.CHARGE_OBJECT_ID,
+                        AmountQty = item.CHARGE_QTY
+                    };
+                    // The amount is calculated against this single rate only, with empty id lists.
+                    var billingCharge =  billingService.CalculationOfBillCharge(_unity, new List<string>(), new List<v_contract_rate_charge>() { rateItem }, new List<string>(), priceMethodPara, queryParameter, _whModel); 
+
+                    var editDTO = new VasChargeEditDTO()
+                    {
+                        CONTRACT_TYPE_SC =  "Owner",
+                        CHARGE_OBJECT_ID  = ownerId,
+                        CHARGE_OBJECT_NAME = rateItem.CHARGE_OBJECT_NAME,
+                        RECEIVABLE_TYPE_SC = rateItem.RECEIVABLE_TYPE_SC,
+                        CURRENCY_SC = rateItem.CURRENCY_SC,
+                        BILLING_BUSINESS_TYPE_SC = rateItem.BILLING_BUSINESS_TYPE_SC,
+                        CHARGE_ORDER_ID = orderId,
+                    }; 
+                    // Charge items go onto the header as "key:value" in VAS_CHARGE_UDF1,
+                    // VAS_CHARGE_UDF2 and so on, in dictionary order.
+                    RecordChargeItems(editDTO, item.CHARGE_ITEMS, "VAS_CHARGE_UDF");
+
+                    editDTO.DetailList = new List<VasChargeDetailEditDTO>();
+                    var detailEditDTO = new VasChargeDetailEditDTO()
+                    {
+                        CHARGE_TYPE_SC = item.CHARGE_TYPE_SC,
+                    };
+                    // The calculation may return no lines. Unit price and UDF11 are then null.
+                    var billingChargeLine = billingCharge.BillingChargeLines?.FirstOrDefault();
+                    detailEditDTO.CHARGE_QTY = item.CHARGE_QTY;
+                    detailEditDTO.UNIT_PRICE = billingChargeLine?.BILLING_PRICE;
+                    // The total is the unit price times the requested quantity, for example 2.5 ×
+                    // 4 = 10. UDF11 keeps the billed quantity and UDF12 the calculated total as
+                    // text.
+                    detailEditDTO.TOTAL_AMOUNT = CommonMethod.GetDecMultiply(detailEditDTO.UNIT_PRICE,
+                        detailEditDTO.CHARGE_QTY);
+                    detailEditDTO.VAS_CHARGE_UDF11 = billingChargeLine?.BILLING_QTY.ToString();
+                    detailEditDTO.VAS_CHARGE_UDF12 = billingCharge.TOTAL_CHARGE.ToString();
+                    detailEditDTO.IS_BYRATE = "Y";
+                    detailEditDTO.IS_TAX_INCLUDED = rateItem.IS_TAX_INCLUDED;
+                    detailEditDTO.TAX_RATE = rateItem.TAX_RATE;
+                    detailEditDTO.RATE_ID = rateItem.RATE_ID;
+                    detailEditDTO.RATE_NAME = rateItem.RATE_NAME;
+                    editDTO.DetailList.Add(detailEditDTO);
+
+                    // Each detail becomes its own charge header with a single line. It is staged,
+                    // not committed.
+                    vasChargeService.SetIsCommit(false);
+                    vasChargeService.SaveVasCharge(new List<VasChargeEditDTO>() { editDTO }, false);
+                }
+
+                // The order update runs after all lines are staged, inside the same commit.
+                if (additionUpdate != null)
+                {
+                    additionUpdate.Invoke(orderId);
+                }
+                _unitofWorkWrap.ResetCommit();
+                _unitofWorkWrap.Commit();
+            }
+            finally
+            {
+                quantumlock?.Dispose();
+            }
 
         }
     }

@@ -64,6 +64,11 @@ using SCM.WMS7.DTO.CustomsDeclaration.PELRIREL;
 using static Dapper.SqlMapper;
 using SCM.WMS7.Service.Common.WapAdaper;
 using SCM.WMS7.Service.Common.LpnAction.RoughcastWarehourseAction;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.DeviceInteractiveTask;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -475,6 +480,299 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Of the matching tasks, the newest RoughcastOutbound task of the SCM module whose
             // status is 20 or 25 is chosen. Returns null when there is none.
             return _repo.GetQueryableByQuery<device_interactive_task>(p => p.MODULE == module && p.TASK_TYPE == "RoughcastOutbound" && executeStatus.Contains(p.EXECUTE_STATUS) && taskIds.Contains(p.DEVICE_INTERACTIVE_TASK_ID)).OrderByDescending(o => o.CREATED_DATE).FirstOrDefault();
+        }
+
+        public void ReplenishmentLpnCallOutRoughcastWarehourse(string lpnId, string outboundPosition)
+        {
+            int priority = 1;//优先级
+            CheckLpnLegal(lpnId);
+            // Only rows with positive quantity count, so an empty pallet is treated as missing.
+            var invo = _repo.GetByQuery<vinventory_std>(p => p.LPN_ID == lpnId && p.INV_QTY > 0);
+            if (invo == null || !invo.Any()) { throw new BusinessException("【" + lpnId + "】库存不存在,请检查！"); }
+            //设备互动调用
+            var task = this._unity.Resolve<DeviceInteractiveTaskBase>(Module.Out.ToString());
+            var reqData = new DeviceInteractiveTaskRequestDTO()
+            {
+                Operation = "RoughcastWarehourseRep",//传入任务类型
+                Options = new DeviceInteractiveTaskOptions()
+            };
+            reqData.Options.Priority = priority;
+            reqData.Options.Udf = new UDFSettingDTO();
+            var detailInfo = new device_interactive_task_detail();
+            // SKU, owner and name come from the first inventory row returned, even if the pallet
+            // has several.
+            detailInfo.SKU_ID = invo.First().SKU_ID;
+            detailInfo.OWNER_ID = invo.First().OWNER_ID;
+            detailInfo.SKU_NAME = invo.First().SKU_NAME;
+            detailInfo.LPN_ID = lpnId;
+            detailInfo.TASK_QTY = 0;
+            // A blank source location is sent as an empty string.
+            detailInfo.LOC = string.IsNullOrWhiteSpace(invo.First().LOC) ? "" : invo.First().LOC;
+            detailInfo.TO_LOC = outboundPosition;
+            // Takes the first equipment of type "10" in state "10". DEVICE_TYPE is null when none
+            // exists.
+            string deviceType = _repo.Get<equipment_management>(p => p.EQUIPMENT_TYPE == "10" && p.EQUIPMENT_STATE == "10")?.EQUIPMENT_CODE;
+            //发送
+            task.RegisterTaskInfo(reqData.Operation, reqData.Options);
+            task.SendTask(reqData.Operation, new device_interactive_task() { DEVICE_TYPE = deviceType }, detailInfo);
+            // Commit runs only after SendTask returns, so any exception above skips it.
+            UnitOfWorkWrap.Commit();
+        }
+
+        /// <summary>
+        /// 创建生产退料单
+        /// </summary>
+        /// <param name="shippingOrderId"></param> 
+        /// <returns></returns>
+        public List<string> SaveProductionReturnOrder(string shippingOrderId, string returnReasonSc, string orderFeature,string remark, ReturnFromOrderType fromOrderType)
+        {
+            var order = _repo.Get<v_shipping_list>(p => p.SHIPPING_ORDER_ID == shippingOrderId);
+            order.CheckExists(Tips.DATA);
+            CheckReturnOrderInfo(order);
+            CheckOrderStatus(order.ORDER_STATUS_SC, OrderStatus.Closed, OrderStatus.Shipped, OrderStatus.PartShipped);
+            CheckReturnOrderType(order.ORDER_TYPE_SC, fromOrderType); 
+            var receiptOrder = new ReceiptEditDTO();
+            receiptOrder.OWNER_ID = order.OWNER_ID;
+            receiptOrder.SKU_OWNER_ID = order.SKU_OWNER_ID;
+            var receiptTypeSc = GetReceiptTypeSc(fromOrderType);
+            receiptOrder.RECEIPT_TYPE_SC = receiptTypeSc;//收货类型
+            receiptOrder.RECEIPT_FROM_SC = "FromManual"; 
+            receiptOrder.RECEIPT_STATUS_SC = "10";
+            receiptOrder.EXTERNAL_RECEIPT_ID2 = order.EXTERNAL_ORDER_ID;
+            receiptOrder.R_UDF2 = order.SO_UDF2;
+            receiptOrder.R_UDF6 = order.SO_UDF6;
+            receiptOrder.R_UDF7 = order.SO_UDF7;
+            receiptOrder.R_UDF32 = shippingOrderId;
+            // Comparison ignores case. Other order types leave R_UDF33 unset.
+            if (order.ORDER_TYPE_SC.ToUpper() == "CWWLL")
+            {
+                receiptOrder.R_UDF33 = "LLTH";
+            }
+            else if (order.ORDER_TYPE_SC.ToUpper() == "CWWBL")
+            {
+                receiptOrder.R_UDF33 = "BLTH";
+            }
+            receiptOrder.ORDER_FEATURE = orderFeature;
+            receiptOrder.RETURN_REASON_SC = returnReasonSc;
+            receiptOrder.R_REMARK = remark;
+            receiptOrder.ReceiptDetailList = new List<ReceiptDetailEditDTO>();
+            // Only detail lines in these statuses are copied. If none match, the receipt is still
+            // created with no detail lines.
+            List<int> orderStatusSc = new List<int>() { 55, 60, 150 };
+            foreach (var item in _repo.GetByQuery<v_shipping_detail_list>(x => x.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID && orderStatusSc.Contains(x.ORDER_STATUS_SC)))
+            {
+                var receiptOrderDetail = new ReceiptDetailEditDTO();
+                receiptOrderDetail.OWNER_ID = order.OWNER_ID;
+                receiptOrderDetail.SKU_OWNER_ID = order.SKU_OWNER_ID;
+                receiptOrderDetail.SKU_ID = item.SKU_ID;
+                // The expected quantity is the full ordered quantity, and a null ORDER_QTY throws
+                // here.
+                receiptOrderDetail.EXPECTED_QTY = item.ORDER_QTY.Value;
+                receiptOrderDetail.RECEIPT_STATUS_SC = "10";
+
+                receiptOrderDetail.LOT_ATTR01 = item.LOT_ATTR01;
+                receiptOrderDetail.LOT_ATTR10 = item.LOT_ATTR10;
+                receiptOrderDetail.LOT_ATTR05 = string.IsNullOrWhiteSpace(item.LOT_ATTR05) ? "业务组织" : item.LOT_ATTR05;
+                receiptOrderDetail.LOT_ATTR09 = string.IsNullOrWhiteSpace(item.LOT_ATTR09) ? "100" : item.LOT_ATTR09;
+                receiptOrder.ReceiptDetailList.Add(receiptOrderDetail);
+            }
+            var result = _unity.Resolve<ReceiptAppService>().CreateReceiptAsPossible(new List<ReceiptEditDTO>() { receiptOrder }, "new");
+            // Any single failed result aborts the whole call with that result's message.
+            var fail = result?.FirstOrDefault(p => p.IS_OK == "N");
+            if (fail != null)
+            {
+                throw new BusinessException(fail.ERROR_MSG.R());
+            }
+            // Returns the created receipt ids, with duplicates and nulls removed.
+            return result.Select(p => p.DATA_ID).Distinct().RemoveNull().ToList();
+        }
+
+        public void ReplenishmentLpnCallInRoughcastWarehourse(string lpnId, string receiptId)
+        {
+            int priority = 1;//优先级
+            CheckLpnLegal(lpnId);
+            var invo = _repo.GetByQuery<vinventory_std>(p => p.LPN_ID == lpnId && p.INV_QTY > 0);
+            if (invo == null || !invo.Any()) { throw new BusinessException("【" + lpnId + "】库存不存在,请检查！"); }
+            //设备互动调用
+            var task = this._unity.Resolve<DeviceInteractiveTaskBase>(Module.Inbound.ToString());
+            var reqData = new DeviceInteractiveTaskRequestDTO()
+            {
+                Operation = "RoughcastWarehourseInbound",//传入任务类型
+                Options = new DeviceInteractiveTaskOptions()
+            };
+            reqData.Options.Priority = priority;
+            reqData.Options.Udf = new UDFSettingDTO();
+            // The receipt id is sent both on the options and on the detail row.
+            reqData.Options.OrderId = receiptId;
+            var detailInfo = new device_interactive_task_detail();
+            detailInfo.SKU_ID = invo.First().SKU_ID;
+            detailInfo.OWNER_ID = invo.First().OWNER_ID;
+            detailInfo.SKU_NAME = invo.First().SKU_NAME;
+            detailInfo.LPN_ID = lpnId;
+            detailInfo.TASK_QTY = 0;
+            detailInfo.LOC = string.IsNullOrWhiteSpace(invo.First().LOC) ? "" : invo.First().LOC;
+            // The call-in target comes from a system setting, not from the caller, unlike the
+            // call-out.
+            var toLoc = CacheSysSetting.GetSettingValue(_unity, "SYS-PELRIREL-10001");
+            detailInfo.TO_LOC = toLoc;
+            detailInfo.ORDER_ID = receiptId;
+
+            // Null when the pallet had no matching call-out in the window; the port fields are
+            // then sent as null.
+            var toLocInfo = GetShippingPort(lpnId);
+            //发送
+            task.RegisterTaskInfo(reqData.Operation, reqData.Options);
+            task.SendTask(reqData.Operation, new device_interactive_task()
+            {
+                SHIPPING_PORT_LOC = toLocInfo?.SHIPPING_PORT_LOC,
+                DEVICE_TYPE = toLocInfo?.DEVICE_TYPE,
+                SHIPPING_PORT_TYPE = toLocInfo?.SHIPPING_PORT_TYPE
+            },
+            detailInfo);
+            UnitOfWorkWrap.Commit();
+        }
+
+        /// <summary>
+        /// 通过拣货单拣货
+        /// </summary>
+        /// <param name="pickIds"></param>
+        public void ShippedByPick(string ownerId, string skuId, string loc, List<string> pickIds, decimal pickQty)
+        {
+            // Only allocated details flagged PICK_UDF9 "Y" are shipped.
+            var pickDetails = _repo.GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID) && p.ALLOCATED_QTY > 0 && p.PICK_UDF9 == "Y");
+            CheckListExists(pickDetails);
+
+            PickToShipped(pickDetails);
+        }
+
+        private List<ReceiptDetailHistoryEditDTO> GetProcessData(ReceiptRelatedData relatedData, string lpnId)
+        {
+            var processor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor>();
+            List<ReceiptDetailHistoryEditDTO> result = new List<ReceiptDetailHistoryEditDTO>();
+            foreach (var item in relatedData.GetDetails())
+            {
+
+                // One processor instance serves every detail. Init must come before SetRelatedData
+                // for each one.
+                processor.Init(item);
+                processor.SetRelatedData(relatedData);
+                result.AddRange(processor.GenerateRDH(qtyEa: null, lpnId: lpnId));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 根据箱号收货
+        /// </summary>
+        /// <param name="lpnId">LPNID</param>
+        public void ReceivingMulitPOByCases(string lpnId, List<ReceivingProcessData> receivingProcessData)
+        {
+            var processor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor>();
+            var cache = _unity.Resolve<CacheReceiptRelatedData>();
+
+
+            ReceiptOptions options = null;
+            // Case locks are taken before CheckInv and held until this using block ends, which is
+            // after the commit is scheduled. Two calls for the same case therefore cannot both
+            // pass the stock check and both receive it.
+            using (var functionStatusProxy = QuantumLockManagerProxy.GetQuantumLockManager("Receiving", lockCondition: QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                functionStatusProxy.SetWhId(_unity.GetWhGid());
+                //检查箱号是否已被收货，若已收货的根据箱号不允许收货
+                foreach (var item in receivingProcessData)
+                {
+                    foreach (var cse in item.CaseIds ?? new List<string>())
+                    {
+                        functionStatusProxy.Init(item.ReceiptId, null, QuantumLockManagerProxy.LockCondition.NoWait, caseId: cse);
+                        functionStatusProxy.Lock();
+                    }
+                }
+                var allCasesIds = receivingProcessData.SelectMany(n => n.CaseIds ?? new List<string>()).ToList();
+                var receiptIds = receivingProcessData.Select(n => n.ReceiptId).ToList();
+                CheckInv(caseIds: allCasesIds);
+                processor.InitProcess(options: options);
+
+                List<receipt> receipts = new List<receipt>();
+                List<receipt_udf> receipUdfs = new List<receipt_udf>();
+                List<receipt_process> receiptProcesses = new List<receipt_process>();
+                List<receipt_process_list> receiptProcessLists = new List<receipt_process_list>();
+                cache.Fill(receiptIds, receipts, null, null, null, receipUdfs, receiptProcesses, receiptProcessLists, null, null);
+                // Owner and contract type are checked across all receipts in the batch, not per
+                // receipt.
+                CheckOwnerUnqiue(receips: receipts);
+                CheckConcractTypeUnqiue(receipUdfs: receipUdfs);
+
+                // This is called before any receipt is executed. The work of all receipts is
+                // committed once, by this.Commit below.
+                UnitOfWorkWrap.ProhibitCommit();
+
+                // Only details still New or PartReceived are received, so lines already fully
+                // received are left out even if their case is listed.
+                var volidStatus = new List<int> { ReceiptStatus.New, ReceiptStatus.PartReceived };
+
+                var doNextRdhs = new List<receipt_detail_history>();
+                foreach (var item in receivingProcessData)
+                {
+                    // A null case list becomes empty, so the filter below matches no detail and
+                    // CheckHasRdhs throws for that receipt. Null is never a way to receive the
+                    // whole order.
+                    if (item.CaseIds == null)
+                    {
+                        item.CaseIds = new List<string>();
+                    }
+                    cache.Register(item.ReceiptId, detailExp: n => item.CaseIds.Contains(n.CASE_ID) && volidStatus.Contains(n.RECEIPT_STATUS_SC));
+                    var rdhs = GetProcessData(cache, lpnId);
+                    CheckHasRdhs(rdhs, item.ReceiptId);
+                    processor.SetProcessData(rdhs);
+                    processor.Exceute(receiptId: item.ReceiptId);
+                    // The processor is reused, so each receipt's results are collected before the
+                    // next receipt is run.
+                    doNextRdhs.AddRange(processor.Data);
+
+                }
+
+                this.Commit(() =>
+                {
+                    TaskContextExtensions.RunAsync(new TaskContextWithWh(_unity), (taskUnity) =>
+                    {
+                        // Results are grouped per receipt, so each receipt's follow-up flow runs
+                        // once with all of its rows.
+                        foreach (var item in doNextRdhs.GroupBy(n => n.RECEIPT_ID))
+                        {
+                            CommonMethod.ReceivingDoNextAutoExecFlowSync(taskUnity, item.Key, item.ToList(), null);//用于收货自动主单指令刷新功能
+                        }
+
+                        taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity, null);
+                    });
+                });
+            }
+
+        }
+
+        /// <summary>
+        /// 根据LPN确认上架
+        /// </summary>
+        public void ConfirmPutawayByLpnId(string lpnId, string suggestLoc)
+        {
+            _unity.Resolve<ReceiptPutawayAppService>().ConfirmPutawayByLpn(lpnId, suggestLoc, decimal.Zero, null, null, null);
+
+        }
+
+        /// <summary>
+        /// 多个箱号，指定箱号码验证
+        /// </summary>
+        /// <param name="caseIds"></param>
+        /// <returns></returns>
+        private void CheckInv(List<string> caseIds)
+        {
+            // The cheap existence test runs first. The case list is read a second time only to
+            // build the error message. An empty case list always passes.
+            bool isExist = _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => caseIds.Contains(n.CASE_ID) && n.INV_QTY > 0).Any();
+            if (isExist)
+            {
+                var cases = _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => caseIds.Contains(n.CASE_ID) && n.INV_QTY > 0).Select(n => n.CASE_ID).Distinct().ToList();
+                throw new BusinessException($"箱号{string.Join(",", cases)}已收货，不可用");
+            }
         }
     }
 }

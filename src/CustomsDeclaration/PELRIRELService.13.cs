@@ -67,6 +67,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Transactions;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -426,29 +428,144 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return strNewShippingOrderID;
         }
 
+
         /// <summary>
-        /// 筹包库上架检查
+        /// 一键收货上架
         /// </summary>
-        /// <exception cref="BusinessException"></exception>
-        public void BatchReceivingToLocCheck(string locIds)
+        /// <param name="receiptId"></param>
+        /// <param name="actualPutawayLoc"></param>
+        /// <param name="receiveLoc"></param>
+        public void OneKeyReceivingPutaway(string receiptId, string receiveLoc, string actualPutawayLoc)
         {
-            if (string.IsNullOrEmpty(locIds))
+            // Locks on the receipt id, so two runs for the same receipt cannot receive it at once.
+            using (var _lockManager = QuantumLockManagerProxy.GetQuantumLockManager(
+                        "Receiving",
+                        receiptId,
+                        lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
             {
-                return;
+                _lockManager.SetWhId(_unity.GetWhGid());
+                _lockManager.Lock();
+                // Receiving and putaway share this transaction and are committed only together at
+                // the end.
+                var transaction = _unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+                var putawayProcessor = _unity.Resolve<PutawayProcessor>();
+                var receivingProcessor = _unity.Resolve<ReceivingProcessor>();
+                try
+                {
+                    var historys = GenerateHistorys(receiptId, receiveLoc, receivingProcessor);
+                    receivingProcessor.SetLotAttributeInfo(new LotAttributeInfo
+                    {
+                        NoUsedLot = true
+                    });
+                    receivingProcessor.SetProcessData(historys);
+                    receivingProcessor.Exceute(receiptId);
+                    // Resets the putaway processor to this receipt's data around each step, as
+                    // also done after CreatePutaway and before confirming.
+                    putawayProcessor.SetProcessData(receiptId, false);//清理
+                    var plist = putawayProcessor.CreatePutaway(receivingProcessor.Data);
+                    putawayProcessor.SetProcessData(receiptId, false);//清理
+
+                    var tpList = new List<putaway_task_detail>();
+                    foreach (var p in plist)
+                    {
+                        // Every created putaway line goes in full, its RECEIVED_QTY, to the one
+                        // location given.
+                        putawayProcessor.ManualPutaway(p.LINE_ID, actualPutawayLoc, p.RECEIVED_QTY, null, "");
+                        tpList.Add(putawayProcessor.InsertPutawayTaskDetail);
+                    }
+                    putawayProcessor.SetProcessData(receiptId, false);
+                    putawayProcessor.PutawayConfirm(tpList);
+                    // The unit of work is flushed before the transaction that holds it is
+                    // committed.
+                    _unitofWork.Commit(true);
+                    transaction.Commit();
+                }
+                catch (Exception ex)
+                {
+                    LogEx.LogInfo($"入库单【{receiptId}】一键收货上架失败,原因:{ex.JsonSerializer(false)}");
+                    // Rollback errors are only logged, so the rethrow below still carries the
+                    // original exception.
+                    try
+                    {
+                        _unitofWork.Reset();
+                        transaction.Rollback();
+                    }
+                    catch (Exception ex2)
+                    {
+                        LogEx.LogDebug(ex2.Message);
+                    }
+                    throw;
+                }
+                finally
+                {
+                    transaction?.Dispose();
+                }
             }
-            // Blank entries are skipped, and ids with no matching location are ignored rather than
-            // rejected.
-            var locIdList = locIds.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            var locList =  _repo.GetByQuery<location>(p => locIdList.Contains(p.LOC));
-            if (locList == null || !locList.Any())
+        }
+
+        /// <summary>
+        /// 关闭出库单明细
+        /// </summary>
+        /// <param name="orderId"></param>
+        /// <param name="lineId"></param>
+        public void CloseShippingOrderDetail(string orderId, decimal lineId)
+        {
+            var order = _repo.Get<shipping_order>(p => p.SHIPPING_ORDER_ID == orderId, false);
+            order.CheckExists(tips: Tips.ORDER_UNEXISTS);
+            CheckOrderTypes(order);
+            var detail = _repo.Get<v_shipping_detail_list>(p => p.SHIPPING_ORDER_ID == orderId && p.LINE_ID == lineId, false);
+            detail.CheckExists(tips: Tips.UNEXISTS);
+
+            CheckDetailOrderStatus(detail);
+            var details = new List<v_shipping_detail_list>();
+            details.Add(detail);
+
+            // A filled SOD_UDF27 links lines across orders. The list is replaced by every
+            // COTN/COSO line sharing it, and if any of them is not open, nothing is closed.
+            if (!string.IsNullOrWhiteSpace(detail.SOD_UDF27))
             {
-                return;
+                var types = new List<string> { FromOrderType.COTN.ToString(), FromOrderType.COSO.ToString() };
+                details = _repo.GetByQuery<v_shipping_detail_list>(p => p.SOD_UDF27 == detail.SOD_UDF27 && types.Contains(p.ORDER_TYPE_SC), true, false);
+                CheckDetailOrderStatus(details);
             }
-            // Any one location in zone HK blocks the whole batch.
-            if (locList.Any(p => p.ZONE_ID == "HK"))
+
+            // Lines are grouped per order, because CloseDetail takes one order and a comma-joined
+            // list of line ids.
+            var detailDic = details.GroupBy(p => p.SHIPPING_ORDER_ID).ToDictionary(k => k.Key, v => v.ToList());
+            var shippingService = _unity.Resolve<ShippingService>();
+            // Commits are suppressed so all orders close in the one commit below. A failed result
+            // throws before that commit.
+            shippingService.SetIsCommit(false);
+            UnitOfWorkWrap.ProhibitCommit();
+            foreach (var pair in detailDic)
             {
-                throw new BusinessException(C.R("立库不允许执行此操作,请检查!"));
+                string lineIds = string.Join(",", pair.Value.Select(p => p.LINE_ID).Distinct().ToList());
+                var result = shippingService.CloseDetail(pair.Key, lineIds);
+                if(result.Any(p=>p.IS_OK=="N"))
+                {
+                    throw new BusinessException(result.FirstOrDefault(p=>p.IS_OK=="N")?.ERROR_MSG.R());
+                }
             }
+            UnitOfWorkWrap.ResetCommit();
+            this.Commit();
+        }
+
+        private List<ReceiptDetailHistoryEditDTO> GenerateHistorys(string receiptId, string receiveLoc, ReceivingProcessor receivingProcessor)
+        {
+            // Only lines with quantity left are received. For example, 10 expected, 6 received and
+            // 1 rejected leaves 3, so the line is included; 10, 7 and 3 leaves 0, so it is not. A
+            // null quantity makes the comparison false.
+            var rds = _repo.GetByQuery<receipt_detail>(p => p.RECEIPT_ID == receiptId && (p.EXPECTED_QTY - p.RECEIVED_QTY - p.REJECTED_QTY) > (decimal?)0, true, false);
+            var hs = new List<ReceiptDetailHistoryEditDTO>();
+            foreach (var rd in rds)
+            {
+                // The history key joins receipt and line, for example "R1-2".
+                var lhs = receivingProcessor.GenerateRDH(rd, null, $"{receiptId}-{rd.LINE_ID}", receiveLoc);
+                if (lhs != null && lhs.Any())
+                    hs.AddRange(lhs);
+            }
+
+            return hs;
         }
     }
 }

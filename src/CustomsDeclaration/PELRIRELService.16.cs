@@ -350,5 +350,113 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _svc.SetRelatedData(cacheShippingOrderRelatedData);
             _svc.PickAndShippingByPickIds(pickIds);
         }
+
+        public void CalcInvs(string id)
+        {
+            var criteria = new nup();
+
+            // id is a comma-separated list of "orderId|^|lineId" pairs, for example
+            // "SO1|^|2,SO1|^|3". Each line id must parse as a decimal, and an entry without "|^|"
+            // fails on the index below.
+            var arr = id.Split(",", StringSplitOptions.RemoveEmptyEntries);
+
+            var queryParam = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel();
+
+            foreach (var item in arr)
+            {
+                var orderInfoArr = item.Split("|^|", StringSplitOptions.RemoveEmptyEntries);
+                // The group key is the whole entry text, so a repeated entry reuses the same
+                // group.
+                queryParam.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = "SHIPPING_ORDER_ID", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = orderInfoArr[0], OrGroup = $"X,{item}" });
+                queryParam.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = "LINE_ID", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = Convert.ToDecimal(orderInfoArr[1]), OrGroup = $"X,{item}" });
+            }
+            var shippingOrderDetail = _repo.GetQueryableByQuery<shipping_order_detail>(p => true).Where(queryParam).ToList();
+
+            ModelExtensions.CheckExists(shippingOrderDetail, Tips.NotExists, "");
+
+            criteria.skuIds = shippingOrderDetail.Select(p => p.SKU_ID).Distinct().ToList();
+            // The owner comes from the first detail only. Stock for all SKUs is read under that
+            // one owner.
+            criteria.ownerId = shippingOrderDetail.First().OWNER_ID;
+            //取商品库存信息
+            var skuInvsBuild = _repo.GetQueryableByQuery<vinventory_std>(p => p.OWNER_ID == criteria.ownerId && criteria.skuIds.Contains(p.SKU_ID) && p.AVAILABLE_QTY > 0 && p.LOT_ATTR01 != "6.1");
+            var skuInvs = skuInvsBuild.Select(p => new { p.SKU_ID, p.AVAILABLE_QTY }).ToList().GroupBy(g => g.SKU_ID).ToDictionary(k => k.Key, v => v.Sum(s => s.AVAILABLE_QTY));
+            var query = _repo.GetQueryableByQuery<shipping_detail_udf>(p => true);
+            // The same order and line conditions are applied to the UDF table, which relies on it
+            // having the same SHIPPING_ORDER_ID and LINE_ID field names.
+            var queryData = query.Where(queryParam).ToList();
+            foreach (var udfItem in queryData)
+            {
+                // A UDF row with no matching order line is left unchanged.
+                var detail = shippingOrderDetail.FirstOrDefault(p => p.LINE_ID == udfItem.LINE_ID && p.SHIPPING_ORDER_ID == udfItem.SHIPPING_ORDER_ID);
+                if (detail != null)
+                {
+                    if (!skuInvs.ContainsKey(detail.SKU_ID))
+                    {
+                        // A SKU with no qualifying stock is written as "0" rather than left blank.
+                        udfItem.SOD_UDF3 = "0";
+                        continue;
+                    }
+                    // The value written is the SKU's total available stock for that owner across
+                    // all locations, stored as text.
+                    udfItem.SOD_UDF3 = skuInvs[detail.SKU_ID].ToString();
+                }
+            }
+            // All stock values are committed together in one step.
+            _unitofWork.Commit(true);
+        }
+
+        public void OrderConfirm(string OrderType, string ExternalId, string Remark)
+        {
+            // OrderType is compared case-sensitively. A value other than "Receipt" or "Shipping"
+            // changes no rows but still reaches the commit.
+            if (OrderType == "Receipt")
+            {
+                // Receipts match when their external id contains ExternalId as a substring.
+                // Shipping orders below need an exact match.
+                var receiptIds = _repo.GetByQuery<receipt>(x => x.EXTERNAL_RECEIPT_ID.Contains(ExternalId), true).Select(x => x.RECEIPT_ID).ToList();
+                var receiptUdf = _repo.GetByQuery<receipt_udf>(x => receiptIds.Contains(x.RECEIPT_ID), true).ToList();
+                // The check counts UDF rows, so an order that has no UDF row is reported as not
+                // existing.
+                if (!receiptUdf.Any())
+                {
+                    throw new BusinessException("订单不存在".R());
+                }
+                var remark = "入库单已确认";
+                foreach (var item in receiptUdf)
+                {
+                    item.R_UDF20 = remark;
+                    // The new remark is appended after a comma rather than replacing the old one.
+                    // For example, "a" becomes "a,b".
+                    item.R_REMARK = string.IsNullOrEmpty(item.R_REMARK) ? Remark : string.Join(",", item.R_REMARK, Remark);
+                }
+            }
+            else if (OrderType == "Shipping")
+            {
+                var shippingIds = _repo.GetByQuery<shipping_order>(x => x.EXTERNAL_ORDER_ID == ExternalId, true).Select(x => x.SHIPPING_ORDER_ID).ToList();
+                var receiptUdf = _repo.GetByQuery<shipping_udf>(x => shippingIds.Contains(x.SHIPPING_ORDER_ID), true).ToList();
+                if (!receiptUdf.Any())
+                {
+                    throw new BusinessException("订单不存在".R());
+                }
+                var remark = "出库单已确认";
+                foreach (var item in receiptUdf)
+                {
+                    item.SO_UDF15 = remark;
+                    item.SO_REMARK = string.IsNullOrEmpty(item.SO_REMARK) ? Remark : string.Join(",", item.SO_REMARK, Remark);
+                }
+            }
+            // One commit covers every UDF row changed above.
+            _unitofWork.Commit(true);
+        }
+
+        /// <summary>
+        /// Holds the single owner and the distinct SKUs whose stock CalcInvs reads.
+        /// </summary>
+        class nup
+        {
+            public string ownerId;
+            public List<string> skuIds;
+        }
     }
 }

@@ -62,6 +62,8 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using Quantum.FrameWorkCore.BaseClass;
+using SCM.WMS7.Proxy;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -447,6 +449,208 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 result.AddRange(AutoShipping(shipping));
             }
             return result;
+        }
+
+        /// <summary>
+        /// lpn取消分配重新分配
+        /// </summary>
+        /// <param name="lpnId">LPN号</param>
+        /// <param name="loc">调出货位</param>
+        public void LpnReAllocate(string lpnId, string loc)
+        {
+            var allocatedWorkItem = _repo.GetByQuery<shipping_pick_detail>(p => p.LPN_ID == lpnId && p.ALLOCATED_QTY > 0);
+            CheckPickDetailExists(allocatedWorkItem);
+            var allocationProcessor = _unity.Resolve<AllocationProcessor>();
+            var grpAllocationWorkItem = allocatedWorkItem.GroupBy(p => p.SHIPPING_ORDER_ID).ToDictionary(k => k.Key, v => v.ToList());
+
+            var locService = _unity.Resolve<ILocationService>();
+            using (var trans = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    locService.SetParam(loc);
+                    locService.SetParam(new LocationOptions { IsLocStatusExceipion = false });
+                    // The source location is set to Maintain with the status exception check off.
+                    // This happens before any reallocation in this transaction.
+                    locService.UpdateLocationStatus("Maintain");
+
+                    foreach (var ga in grpAllocationWorkItem)
+                    {
+                        // Lines are cancelled and reallocated one at a time within each shipping
+                        // order, all in the same transaction.
+                        var grpAllocationWorkItem2 = ga.Value.GroupBy(p => p.ORDER_LINE_ID).ToDictionary(k => k.Key, v => v.ToList());
+                        foreach (var gai2 in grpAllocationWorkItem2)
+                        {
+                            allocationProcessor.SetProcessData(gai2.Value);
+                            // The work items of one order line are cancelled first.
+                            // TotalAllocatedQty is read after the cancel and becomes the quantity
+                            // allocated again for that line.
+                            allocationProcessor.Cancel(ga.Key);
+                            var availQty = allocationProcessor.TotalAllocatedQty;
+
+                            var orderLineQty = new Dictionary<decimal, decimal?> { { gai2.Key ?? 0, availQty } };
+                            allocationProcessor.SetProcessData(orderLineQty);
+                            allocationProcessor.Exceute(ga.Key); // 根据单号重新分配
+                        }
+                    }
+                    _unitofWork.Commit();
+                    trans.Commit();
+                }
+                catch (Exception ex)
+                {
+                    Quantum.FrameWorkCore.Log.LogEx.LogInfo($"LPN【" + lpnId + "】取消上架重新上架失败,原因:" + ex.JsonSerializer());
+                    try
+                    {
+                        _unitofWork.Reset();
+                        trans.Rollback();
+                    }
+                    catch (Exception ex1)
+                    {
+                        Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex1.Message);
+                    }
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 补货LPN调出
+        /// </summary>
+        /// <param name="lpnId">LPN</param>
+        /// <param name="outboundPosition">调出位置</param>
+        public void ReplenishmentLpnCallOut(string lpnId, string outboundPosition)
+        {
+            int priority = 1;
+            // Only rows with positive quantity count. The callout needs at least one.
+            var inventory = _repo.GetByQuery<vinventory_std>(p => p.LPN_ID == lpnId && p.INV_QTY > 0);
+            if (inventory == null || !inventory.Any())
+            {
+                throw new BusinessException($"【{lpnId}】库存不存在,请检查！");
+            }
+
+            var deviceInteractiveTask = _unity.Resolve<DeviceInteractiveTaskBase>(Module.Pelrirel.ToString());
+            var request = new DeviceInteractiveTaskRequestDTO
+            {
+                Operation = "PelrirelReceiveRep",
+                Options = new DeviceInteractiveTaskOptions()
+            };
+            request.Options.Priority = priority;
+            request.Options.Udf = new UDFSettingDTO();
+            ShippingPickDetailQueryDTO task = new ShippingPickDetailQueryDTO
+            {
+                SKU_ID = inventory.First().SKU_ID,
+                OWNER_ID = inventory.First().OWNER_ID,
+                SKU_NAME = "",
+                LPN_ID = lpnId,
+                SHIPPED_QTY = 0,
+                LOC = string.IsNullOrWhiteSpace(inventory.First().LOC) ? "" : inventory.First().LOC,
+                TO_LOC = outboundPosition,
+                PICK_UDF1 = inventory.Sum(p=>p.INV_QTY).ToString(),
+                PICK_UDF2 = "N"
+            };
+
+            deviceInteractiveTask.RegisterTaskInfo(request.Operation, request.Options);
+            deviceInteractiveTask.SendTask(request.Operation, new ShippingPickDetailQueryDTO(), task);
+            // The task is committed before the interface push because the push carries
+            // DeviceInteractiveTaskId. If the URL checks or the push then fail, the committed task
+            // stays in place and only an exception reaches the caller.
+            UnitOfWorkWrap.Commit();
+            string InterfaceUrl = CommonMethod.GetSubConfig(_unity, "InterfaceUrl");
+            CheckUrl(InterfaceUrl, "interfaceUrl");
+            string url = CommonMethod.GetSubConfig(_unity, "WcsUrl");
+            CheckUrl(url, "WcsUrl");
+            var dtoTask = new
+            {
+                WarehouseCode = _wh.WH_ID,
+                OwnerId = LoginUser.TTID,
+                cmd = "FeedbackHalfLpnTask",
+                TaskId = deviceInteractiveTask.DeviceInteractiveTaskId,
+                Url = url
+            };
+            ApiResult reult = new ServiceClient(InterfaceUrl).Push<ApiResult, object>("", dtoTask);
+            // Only resultCode 0 counts as success. A null result also fails.
+            if (reult == null || reult.resultCode != 0)
+            {
+                throw new BusinessException("接口调出失败,请检查接口或者WCS设备，失败原因：" + reult?.msg);
+            }
+        }
+
+        /// <summary>
+        /// lpn取消上架重新上架
+        /// </summary>
+        /// <param name="lpnId">LPN号</param>
+        /// <param name="putawayLoc">上架货位</param>
+        /// <param name="inboundPosition">进站方向</param>
+        public void LpnRePutaway(string lpnId, string putawayLoc, string inboundPosition)
+        {
+            var putawayWorkItem = _repo.GetByQuery<putaway_task_detail>(d => d.LPN_ID.Equals(lpnId) && d.PT_STATUS_SC == PutawayStatus.Processing);
+            CheckPutawayTaskExists(lpnId, putawayWorkItem);
+            CheckSameLoc(putawayWorkItem);
+            // 按收货单分组
+            var grpPutawayWorkItem = putawayWorkItem.GroupBy(p => p.RECEIPT_ID).ToDictionary(k => k.Key, v => v.ToList());
+
+            var resvLoc = _unity.Resolve<ILocationService>();
+            var orignalLoc = putawayWorkItem.First().TO_LOC;
+
+            // The suggested location uses the owner and SKU of the first work item only. Every
+            // line of the LPN is put away to that same location.
+            var sugLoc = CalcSuggestLoc(putawayWorkItem.First().OWNER_ID, putawayWorkItem.First().SKU_OWNER_ID, putawayWorkItem.First().SKU_ID);
+            CheckLocExists(sugLoc);
+            var sugPutawayLoc = sugLoc.First();
+            using (var trans = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    // The original target location is set to Maintain with the status exception
+                    // check off. This happens before the putaway is cancelled.
+                    resvLoc.SetParam(orignalLoc);
+                    resvLoc.SetParam(new LocationOptions { IsLocStatusExceipion = false });
+                    resvLoc.UpdateLocationStatus("Maintain");
+
+                    var putawayProcessor = _unity.Resolve<PutawayProcessor>();
+                    //取消
+                    foreach (var wi in grpPutawayWorkItem)
+                    {
+                        putawayProcessor.SetProcessData(wi.Key);
+                        putawayProcessor.CancelPutaway(wi.Value);
+
+                        // The processor is given the receipt again before the manual putaway,
+                        // after the cancel.
+                        putawayProcessor.SetProcessData(wi.Key);
+                        foreach (var p in wi.Value)
+                        {
+                            putawayProcessor.ManualPutaway(p.PT_LINE_ID, sugPutawayLoc, p.PUTAWAY_QTY, null);
+                        }
+                    }
+
+                    // The unit of work is flushed inside the open transaction and then committed.
+                    // The cancellation, the new putaway lines and the Maintain status on the old
+                    // location are stored together or not at all.
+                    _unitofWork.Commit();
+                    trans.Commit();
+
+                    // The message is sent only after both commits, so a rolled-back re-putaway
+                    // never produces a message.
+                    SendMessage($"RF立库收货上架".C(), new { InPosition = inboundPosition, LPN_ID = lpnId, LOC = sugPutawayLoc, WarehouseCode = _wh.WH_GID }.JsonSerializer(), $"{_wh.WH_GID}|{lpnId}", lpnId ?? "", nameof(LpnRePutaway) + "[立库取消上架重新上架]");
+                }
+                catch (Exception ex)
+                {
+                    Quantum.FrameWorkCore.Log.LogEx.LogInfo($"LPN【" + lpnId + "】取消上架重新上架失败,原因:" + ex.JsonSerializer());
+                    try
+                    {
+                        // Pending changes are cleared before rollback. A failure during cleanup is
+                        // only logged, and the bare throw rethrows the original error with its
+                        // stack.
+                        _unitofWork.Reset();
+                        trans.Rollback();
+                    }
+                    catch (Exception ex1)
+                    {
+                        Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex1.Message);
+                    }
+                    throw;
+                }
+            }
         }
     }
 }

@@ -314,5 +314,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
             return resultData;
         }
+
+        private static Func<v_shipping_list, bool> FilterOrderByGroup(dynamic key)
+        {
+            // Compares order fields with the key; for SO_UDF6 and SO_UDF7 only the text after the
+            // first '-' is compared, so "A-B" matches a key of "B". A value without '-' is
+            // compared whole, because IndexOf returns -1 and Substring(0) keeps it. Blank values
+            // are compared as they are.
+            return (v_shipping_list p) => p.SO_ID == key.SO_ID
+                && p.ORDER_TYPE_SC == key.ORDER_TYPE_SC
+                && p.ORDER_GROUP == key.ORDER_GROUP
+                && (!string.IsNullOrWhiteSpace(p.SO_UDF6) ? p.SO_UDF6.Substring(p.SO_UDF6.IndexOf('-') + 1) : p.SO_UDF6) == key.SO_UDF6
+                && (!string.IsNullOrWhiteSpace(p.SO_UDF7) ? p.SO_UDF7.Substring(p.SO_UDF7.IndexOf('-') + 1) : p.SO_UDF7) == key.SO_UDF7;
+        }
+
+        private static Func<v_shipping_list, bool> FilterOrderStatusSC()
+        {
+            return (v_shipping_list d) => (d.ORDER_STATUS_SC == 15 || d.ORDER_STATUS_SC == 20 || d.ORDER_STATUS_SC == 25);
+        }
+
+        private static Func<v_shipping_detail_list, bool> FilterOrderDetailStatusSC()
+        {
+            return (v_shipping_detail_list d) => (d.ORDER_STATUS_SC == 15 || d.ORDER_STATUS_SC == 20 || d.ORDER_STATUS_SC == 25);
+        }
     }
 }

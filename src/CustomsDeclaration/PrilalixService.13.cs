@@ -28,37 +28,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class PrilalixService : BaseService, IPrilalixService
     {
         #region 已配置待扫描查询
-        /// <summary>
-        /// 已配置待扫描查询
-        /// </summary>
-        /// <param name="Search"></param>
-        public List<object> GetReceiptListBySearch(SearchParameters Search)
-        {
-            var query = _repo.GetQueryableByQuery<v_receipt_list>(Search);
-            var queryList = query.ToList();
-            // An empty result throws here, whereas the pick searches below return null.
-            if (queryList == null || !queryList.Any())
-            {
-                throw new Exception("未找到符合条件的数据，请重试！");
-            }
-            var receiptIDs = queryList.Select(d => d.RECEIPT_ID).Distinct();
-            // All detail rows for the found receipts are loaded in one query and then counted per
-            // receipt in memory.
-            var detailList = _repo.GetQueryableByQuery<receipt_detail>(d => receiptIDs.Contains(d.RECEIPT_ID), false).ToList();
-
-            var resultData = new List<object>();
-            var masterList = WmsAutoMapper.Mapper.Map<List<v_receipt_list>, List<ReceiptQueryDTO>>(queryList);
-            CommonMethod.SetConvertDescription(masterList, _unity, null);
-            masterList.ForEach(d =>
-            {
-                var qty = detailList.FindAll(r => r.RECEIPT_ID == d.RECEIPT_ID).Count;
-                // QTY is the number of detail rows loaded for the receipt, and TOTAL is SKU_COUNT
-                // as read from the view.
-                var l = new { MASTER = d, TOTAL = d.SKU_COUNT, QTY = qty };
-                resultData.Add(l);
-            });
-            return resultData;
-        }
         #endregion
 
         #region 根据工单，货品查询拣货数据 简体
@@ -168,13 +137,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             pickAppSerivce.ManualPick(orderId, skuId, options, null, null, null);
         }
 
-        private void CheckPickQty(decimal pickQty, decimal unPickedQty)
-        {
-            if (pickQty > unPickedQty)
-            {
-                throw new BusinessException(C.R($"拣货数量大于{pickQty}待拣货数量{unPickedQty},请检查!"));
-            }
-        }
 
         #endregion
 

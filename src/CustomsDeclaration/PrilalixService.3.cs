@@ -21,6 +21,12 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.CustomsDeclaration.Prilalix;
 using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Service.Tools;
+using SCM.RoleManage.DTO;
 
 
 
@@ -523,6 +529,151 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // so 2 * 1.50 gives "3" and 0 * 5 gives "". Any digits past the second decimal place
             // are rounded into the two kept places.
             return amount.ToString("#.##");
+        }
+
+        /// <summary>
+        /// 查询确认节点的订单
+        /// </summary>
+        /// <param name="searchParameters"></param>
+        /// <returns></returns>
+        public List<ShippingOrderQueryDTO> GetShippingOrderFilterSureNode(SearchParameters searchParameters)
+        {
+            var result = _unity.Resolve<IShippingOrderService>().GetShippingOrderByQuery(searchParameters);
+
+            //按SO_UDF7筛选相关部门的订单
+            var department = searchParameters.QueryModel.Items.Find(x => x.Field == "SO_UDF7").Value.ToString();
+            // The match is on the suffix, which lines up with the part after '-' that
+            // GetDepartment returns.
+            var orderSystemResult = result.FindAll(d => d.SO_UDF7.EndsWith(department));
+            if (orderSystemResult == null || !orderSystemResult.Any())
+            {
+                return new List<ShippingOrderQueryDTO>();
+            }
+            var model = WmsAutoMapper.Mapper.Map<List<v_shipping_list>, List<ShippingOrderQueryDTO>>(orderSystemResult);
+            //筛选出确认节点的数据
+            var sureNodeList = _repo
+                .GetByQuery<shipping_process_list>(x => x.EXECUTE_OPSTEP_SC == 170 && x.PROCESS_STATUS == 10);
+            // This keeps only orders that have a process-list row with EXECUTE_OPSTEP_SC 170 and
+            // PROCESS_STATUS 10, the same filter GetDepartment uses.
+            model.RemoveAll(x => sureNodeList.FindAll(d => d.ORDER_ID == x.SHIPPING_ORDER_ID).Count == 0);
+
+            var orderIds = model.Select(p => p.SHIPPING_ORDER_ID).ToList();
+            var detailQuery = _repo.GetQueryableByQuery<shipping_order_detail>(p => orderIds.Contains(p.SHIPPING_ORDER_ID), false);
+            var detailGroup = detailQuery.Select(s => new
+            {
+                s.SHIPPING_ORDER_ID,
+                s.LINE_ID
+            }).ToList().GroupBy(g => g.SHIPPING_ORDER_ID).ToDictionary(k => k.Key, v => v.Count());
+            foreach (var query in model)
+            {
+                // Orders with no detail rows keep their existing LINE_COUNT.
+                if (detailGroup.ContainsKey(query.SHIPPING_ORDER_ID))
+                {
+                    query.LINE_COUNT = detailGroup[query.SHIPPING_ORDER_ID];
+                }
+            }
+            return model.OrderByDescending(x => x.CREATED_DATE).ToList();
+        }
+
+        /// <summary>
+        /// 批量取消出库单
+        /// </summary>
+        /// <param name="orderId">出库单Id列表</param>
+        /// <param name="wh">仓库中间件</param>
+        /// <returns></returns>
+        public string CancelShippingOrder(string orderId, WHConfigQueryDTO wh)
+        {
+            var serivice = UnityTool.GetUnityContainer(ref wh).Resolve<OutboundInfoService>();
+            // Empty segments are dropped; for example "A,,B," gives A and B.
+            var orderIdArr = orderId.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            // Each id is wrapped as a one-element object array for the status update.
+            var orderIdList = orderIdArr.ToList().Select(s => new object[] { s }).ToList();
+            return serivice.ShippingOrderStatusUpdate(orderIdList, CommonStatus.Cancelled, wh);
+    }
+
+        public void ConfirmAudit(string ids)
+        {
+            // Null ids throw below.
+            var orderIds = ids?.Split(',')?.ToList();
+            if (orderIds == null || !orderIds.Any())
+                throw new BusinessException("no data");
+
+            var cache = _unity.Resolve<CacheShippingOrderRelatedData>();
+            // The cache is filled once for all ids before the loop; each order is then registered
+            // from it.
+            cache.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), null, null, null, new List<shipping_udf>());
+            var msg = BuildAuditMessage();
+            foreach (var id in orderIds)
+            {
+                try
+                {
+                    cache.Register(id);
+                    AuditOrder(cache, msg);
+                    // Each order is committed on its own, so one failing order does not undo
+                    // orders already confirmed.
+                    _unitofWork.Commit();
+                }
+                catch (Exception exception)
+                {
+                    // Reset drops the failed order's pending changes so they are not committed
+                    // with the next order. The loop then moves on, and only the stack trace is
+                    // logged.
+                    _unitofWork.Reset();
+                    Quantum.FrameWorkCore.Log.LogEx.LogError(exception.StackTrace);
+                }
+            }
+        }
+
+        public void ManualShipping(string orderId, string skuId, List<string> pickIds, decimal shippingQty)
+        {
+            var pos = new
+            {
+                pickIds = pickIds,
+                orderId = orderId
+            };
+            // The lock is keyed by the name "ManualShipping", the order id and the SKU. It is held
+            // until the using block ends, so the check and the shipping below run with no other
+            // manual shipping holding the same key.
+            using (var lock2OutboundService =
+                QuantumLockManagerProxy.GetQuantumLockManager("ManualShipping", pos.orderId, null,
+                    QuantumLockManagerProxy.LockCondition.NoWait, skuId))
+            {
+                // The warehouse id is set before Lock() so that the lock is taken under this
+                // warehouse.
+                lock2OutboundService.SetWhId(CommonMethod.GetWhGid(_unity));
+                lock2OutboundService.Lock();
+                // Only rows of the given picks on this order with a picked quantity above zero are
+                // counted. Rows with zero or null picked quantity are left out.
+                var details = _repo.GetByQuery<shipping_pick_detail>(
+                        p => pos.pickIds.Contains(p.PICK_ID) && p.SHIPPING_ORDER_ID == pos.orderId &&
+                             p.PICKED_QTY > 0, true, false);
+                details.CheckExists(Tips.BIZINVALID);
+                // The quantity must match the picked total exactly. For example, picks of 3 and 2
+                // require shippingQty 5; a value of 4 or 6 throws.
+                CheckQtyEqual(shippingQty, details.Sum(p => p.PICKED_QTY.Value));
+                var shippingAppService = _unity.Resolve<ShippingAppService>();
+                var generateShippingPickDataProcess = _unity.Resolve<DefaultShippingGenerateDataProcess>();
+                // This limits the generated pick data to the same pick ids that were checked
+                // above.
+                var queryModel = new QueryModel
+                {
+                    Items =
+                    {
+                        new ConditionItem
+                        {
+                            Field = "PICK_ID",
+                            Method = QueryMethod.In,
+                            Value = pos.pickIds.ToArray()
+                        }
+                    }
+                };
+                // Init must run before the process is handed to the app service, and both must
+                // happen before ManualShipping, which uses that process to generate the shipping
+                // data.
+                generateShippingPickDataProcess.Init(pos.orderId, skuId, shippingQty, queryModel);
+                shippingAppService.SetGenerateProcess(generateShippingPickDataProcess);
+                shippingAppService.ManualShipping(pos.orderId, skuId, null);
+            }
         }
     }
 }

@@ -46,6 +46,11 @@ using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Service.Common.EFEx;
 using Quantum.FrameWorkCore.UserSession;
+using SCM.WMS7.Service.Inv;
+using Quantum.FrameWorkCore.Log;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.CustomsDeclaration.Prilalix;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -510,6 +515,185 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Fields are mapped by the "RDH_" prefix on history columns.
             DTO.AutoMapper.Extend(history, _receitpDetailUdfSetting, "RDH_");
+        }
+
+        public void BatchRejectReceiving(string receiptId, string damageReasonSc)
+        {
+            var service = _unity.Resolve<IReceiptService>();
+            var receipDetailList = _repo.GetByQuery<receipt_detail>((d => d.RECEIPT_ID == receiptId));
+            if (receipDetailList != null && receipDetailList.Count > 0)
+            {
+                // Every line is checked before any line is declined, so one closed line stops the
+                // whole batch before changes are made.
+                foreach (var receiptDetail in receipDetailList)
+                {
+                    CheckExists(receiptDetail);
+                    CheckOrderDetailStatus(receiptDetail);
+                }
+            }
+
+            UnitOfWorkWrap.ProhibitCommit();
+            service.DisabledAutoCommit();
+            receipDetailList.ForEach(d =>
+            {
+                List<ReceiptDetailDeclineDTO> list = new List<ReceiptDetailDeclineDTO>();
+                // Each line is rejected for its whole remaining quantity.
+                list.Add(new ReceiptDetailDeclineDTO() { Qty = CommonMethod.GetDecReduce(d.EXPECTED_QTY, d.RECEIVED_QTY, d.REJECTED_QTY), LineId = d.LINE_ID });
+                service.Decline(receiptId, d.LINE_ID, list);
+                d.DAMAGE_REASON_SC = damageReasonSc;
+                AutoFillModelData(d);
+            });
+            // close order
+            _unity.Resolve<ReceiptAppService>().CloseReceipt(new List<string> { receiptId }, null, null);
+        }
+
+        public void ReceivingBySku(string receiptId, decimal lineId, string skuId, LotAttributeEditDTO lot, decimal receivedQty, List<string> userIds)
+        {
+            var process = _unity.Resolve<ReceivingGenerateDataProcess>();
+            var receiptAppService = _unity.Resolve<ReceiptReceivingAppService>();
+
+            // The generate and customize processes must be attached before ManualReceiving runs.
+            // The line and quantity go to the first, and the workers to the second, which records
+            // who did the work.
+            process.Init(receiptId, lineId, receivedQty);
+            receiptAppService.SetGenerateProcess(process);
+
+            var postProcess = _unity.Resolve<ReceivingUserPerformanceDataProcess>();
+            postProcess.Init(userIds);
+            receiptAppService.SetCustomizeProcess(postProcess);
+
+            receiptAppService.ManualReceiving(receiptId, skuId, new LotAttributeInfo() { Lot = lot });
+        }
+
+        public void RejectReceiving(string receiptId, decimal lineId, string damageReasonSc, decimal receivedQty)
+        {
+            var service = _unity.Resolve<IReceiptService>();
+            var receiptDetail = _repo.GetByID<receipt_detail>(receiptId, lineId);
+            CheckExists(receiptDetail);
+            // The quantity left over after expected, received and rejected quantities is the upper
+            // bound for this rejection.
+            CheckRejectQty(CommonMethod.GetDecReduce(receiptDetail.EXPECTED_QTY, receiptDetail.RECEIVED_QTY, receiptDetail.REJECTED_QTY), receivedQty);
+            CheckOrderDetailStatus(receiptDetail);
+            // Both commit switches are turned off before Decline runs. Keep them ahead of the
+            // Decline call.
+            UnitOfWorkWrap.ProhibitCommit();
+            List<ReceiptDetailDeclineDTO> list = new List<ReceiptDetailDeclineDTO>();
+            list.Add(new ReceiptDetailDeclineDTO() { Qty = receivedQty, LineId = lineId });
+            service.DisabledAutoCommit();
+            service.Decline(receiptId, lineId, list);
+            // The damage reason is set after Decline, on the detail entity loaded above, and then
+            // saved with Update.
+            receiptDetail.DAMAGE_REASON_SC = damageReasonSc;
+            AutoFillModelData(receiptDetail);
+            _repo.Update(receiptDetail);
+
+            // close order
+            _unity.Resolve<ReceiptAppService>().CloseReceipt(receiptId, new List<decimal>() { lineId });
+        }
+
+        public PrilalixService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+
+            cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+            wh = _unity.Resolve<WHConfigQueryDTO>();
+            cacheReceiptInfo = _unity.Resolve<CacheReceiptInfo>();
+            unitOfWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
+        public void WholeLocMove(string skuId, string loc, string toLoc, decimal moveQty, List<string> ownerIds, LotAttributeEditDTO lot)
+        {
+            // 生成移库单
+            loc = loc.CoventLoc2DbValue(_unity);
+            toLoc = toLoc.CoventLoc2DbValue(_unity);
+
+            var models = _repo.GetQueryableByQuery<vinventory>
+                (p => ownerIds.Contains(p.OWNER_ID) && p.SKU_ID == skuId && p.LOC == loc && p.INV_QTY > 0, false);
+            // With no lot given, every lot at the location is matched. Otherwise the lot
+            // attributes narrow the query.
+            if (lot != null)
+            {
+                var settings = new QueryModel();
+                List<ConditionItem> conbin = CommonMethod.BuildConditionItemListByLotAttribute(lot);
+                settings.Items.AddRange(conbin);
+                models = models.Where(settings, "");
+            }
+            var invList = models.ToList<vinventory>();
+            CheckExists(invList);
+            CheckMoveQty(invList, moveQty);
+
+            var invDic = invList.GroupBy(p => p.OWNER_ID).ToDictionary(k => k.Key, v => v.ToList<vinventory>());
+            // Owners must be cached before BuildInvMoveEditDto reads them through GetOwner.
+            cacheOwnerInfo.AddOwners(invDic.Keys.ToArray(), false);
+
+
+            var invMoveService = _unity.Resolve<InvMoveService>();
+            // One transaction spans every owner. Each owner's move is committed to the unit of
+            // work inside it, so a failure on a later owner also rolls back the owners already
+            // written.
+            var tran = _unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
+            try
+            {
+                foreach (var itemOnwer in invDic)
+                {
+                    // Uses AVAILABLE_QTY, while the quantity split uses USABLE_QTY. An owner with
+                    // no row above zero gets no move order at all.
+                    var invs = itemOnwer.Value.Where(p => p.AVAILABLE_QTY > 0).ToList();
+                    if (invs.Any())
+                    {
+                        // Save InvMove
+                        var invMove = BuildInvMoveEditDto(itemOnwer.Key);
+                        AutoFillModelData(invMove);
+                        invMove.MOVE_STATUS_SC = InvMoveStatus.Confirmed;
+                        invMoveService.SetData(invMove, true);
+
+                        // save details
+                        var invMoveDetailList = BuildInvMoveDetailEditDto(itemOnwer.Key, invs, invMoveService.Order?.MOVE_ID, toLoc, ref moveQty);
+                        invMoveDetailList.ForEach(p => p.MOVE_STATUS_SC = InvMoveStatus.Confirmed);
+                        var syncResult = invMoveService.AddDetails(invMoveDetailList);
+                        if (syncResult != null)
+                        {
+                            // The first failed sync result aborts the whole move through the catch
+                            // below.
+                            if (syncResult.Any(p => p.IS_OK == "N"))
+                            {
+                                throw new BusinessException(C.R(syncResult.FirstOrDefault(p => p.IS_OK == "N")?.ERROR_MSG));
+                            }
+                        }
+
+                        invMoveService.AddComplatedDetails(false);
+                        _unitofWork.Commit(true);
+                    }
+                }
+
+                tran.Commit();
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    // Pending unit-of-work changes are dropped before the database rollback. A
+                    // failure here is only logged, so the original exception is still the one
+                    // thrown.
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
+                catch (Exception ex1)
+                {
+                    LogEx.LogDebug(ex1.Message);
+                }
+
+                throw ex;
+            }
+            finally
+            {
+                if (tran != null)
+                {
+                    tran.Dispose();
+                }
+            }
         }
     }
 }

@@ -39,9 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class QUARETORService : AppServiceBase
     {
         private Quantum.Framework.IWmsWorkContext unity;
-        private CrudRepositoryBase repo;
         private UnitOfWork<Model.Models.scmwmsContext> unitOfWork;
-        private List<shipping_pick_detail> PickData { get; set; }
 
         public QUARETORService(Quantum.Framework.IWmsWorkContext unity,
             UnitOfWork<Model.Models.scmwmsContext> unitOfWork, UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWorkWrap)

@@ -20,9 +20,8 @@ using FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class QUARETORService : AppServiceBase
+    public partial class QUARETORService : AppServiceBase
     {
-        private IWmsWorkContext unity;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
 
         public void CheckOrderAllBindingContainer(string shippingContainerId, string shippingOrderId)

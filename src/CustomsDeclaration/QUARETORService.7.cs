@@ -449,17 +449,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this.Commit();
             process.SendMessage();
         }
-        public AbnormalWorkOrderEditDTO GenerateAbnormalWorkOrderEditDTO(abnormal_work_order order, string processDesc,string processBy)
-        {
-            var dto = WmsAutoMapper.Mapper.Map<abnormal_work_order, AbnormalWorkOrderEditDTO>(order);
-            dto.PROCESS_BY = Utility.GetLoginUser().UserID;
-            dto.ACTUAL_PROCESS_DATE = DateTime.Now;
-            dto.PROCESS_STATUS_SC = AbnormalProcessStatus.HasProcessed;
-            dto.ABNORMAL_STATUS_SC = AbnormalStatus.CloseCase;
-            dto.PROCESS_DESC = processDesc;
-            dto.PROCESS_BY = processBy;
-            return dto;
-        }
         public void CheckAbnormalWorkOrder(abnormal_work_order order)
         {
             if (order == null)

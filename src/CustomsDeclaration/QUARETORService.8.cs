@@ -305,33 +305,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         #endregion
         #region 成品拣货信息
-        public class PickInfo : IsDataCompleted
-        {
-            /// <summary>
-            /// 来源单据号
-            /// </summary>
-            public string SHIPPING_ORDER_ID { get; set; }
-            /// <summary>
-            /// 拣货库位
-            /// </summary>
-            public string PICK_LOC { get; set; }
-            /// <summary>
-            /// 商品编号
-            /// </summary>
-            public string SKU_ID { get; set; }
-            /// <summary>
-            /// 商品名称
-            /// </summary>
-            public string SKU_NAME { get; set; }
-            /// <summary>
-            /// 拣货数量
-            /// </summary>
-            public decimal? PICKED_QTY { get; set; }
-            /// <summary>
-            /// 数据是否完整
-            /// </summary>
-            public bool IsCompleted { get; set; }
-        }
 
         #endregion
 

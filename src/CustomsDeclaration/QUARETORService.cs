@@ -24,14 +24,15 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.DTOExtenstion;
+using SCM.WMS7.Service.Inbound;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Service.CustomsDeclaration.QUARETOR;
+using SCM.WMS7.Service.IService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class QUARETORService : AppServiceBase
     {
-        private IWmsWorkContext unity;
-        private CrudRepositoryBase repo;
-        private UnitOfWork<scmwmsContext> unitOfWork;
 
         /// <summary>
         /// 拣货数据
@@ -321,42 +322,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             };
         }
 
-        /// <summary>
-        /// 判断汇聚口绑定的波次单是否已播种完成
-        /// </summary>
-        /// <param name="locConverge">汇聚口</param>
-        private void CheckCanReleaseLocConverge(location_converge locConverge)
-        {
-            // LOC_UDF2 holds the wave bound to the converge point. The converge point cannot be
-            // released until that wave is fully sown.
-            if (string.IsNullOrEmpty(locConverge.LOC_UDF2))
-            {
-                throw new BusinessException(string.Format(@"{0}[{1}]未绑定波次单".R(), "LOC_CONVERGE".R(), locConverge.LOC_CONVERGE));
-            }
-            if (!IsWaveAllBindingContainer(locConverge.LOC_UDF2))
-            {
-                throw new BusinessException(string.Format(@"{0}[{1}]绑定波次单[{2}]还未播种完成".R(), "LOC_CONVERGE".R(), locConverge.LOC_CONVERGE, locConverge.LOC_UDF2));
-            }
-        }
 
-        /// <summary>
-        /// 判断汇聚口绑定的所有容器是否都被复核完成
-        /// </summary>
-        /// <param name="shippingContainerIds">容器code</param>
-        /// <param name="locConverge">汇聚口</param>
-        /// <returns>boolen</returns>
-        public bool IsReviewedAllBindingContainer(List<string> shippingContainerIds, string locConverge)
-        {
-            if (string.IsNullOrWhiteSpace(locConverge))
-            {
-                return true;
-            }
-            var unreviewedStatus = new int?[] { ShippingContainerStatus.New, ShippingContainerStatus.PartPick, ShippingContainerStatus.Pick, ShippingContainerStatus.PartReview };
-            // Returns true when no converge point is given. Otherwise it is true when some
-            // container at that converge point, other than the listed ones, is still New,
-            // part-picked, picked or part-reviewed.
-            return repo.GetQueryableByQuery<shipping_container>(n => !shippingContainerIds.Contains(n.SHIPPING_CONTAINER_ID) && n.LOC_CONVERGE == locConverge && unreviewedStatus.Contains(n.STATUS)).Any();
-        }
 
         private object GetTaskSkuLocSummaryInfo(string taskId, string skuId, string loc)
         {
@@ -418,18 +384,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return edit;
         }
 
-        public void CheckAbnormalWorkOrder(abnormal_work_order order)
-        {
-            if (order == null)
-            {
-                throw new BusinessException(string.Format(@"{0}[{1}]不存在或已删除".R(), "ABNORMAL_WORK_ORDER_ID".R(), order?.ABNORMAL_WORK_ORDER_ID));
-            }
-            // Only orders still in New status may be submitted for processing.
-            if (order.ABNORMAL_STATUS_SC != AbnormalStatus.New)
-            {
-                throw new BusinessException(string.Format(@"{0}[{1}]不是开放状态,不能提交处理".R(), "ABNORMAL_WORK_ORDER_ID".R(), order.ABNORMAL_WORK_ORDER_ID));
-            }
-        }
 
         /// <summary>
         /// 保存附件
@@ -565,27 +519,148 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return "该任务拣货结束后可直接送至复核区";
         }
 
-        public string GetSowingCompleteHelpInfo(string waveId)
-        {
-            return "请送至复核台进行复核打包";
-        }
 
-        public List<v_shipping_pick_list_scd> SearchShippingPickDetails(SearchParameters searchParameters)
-        {
-            var derail = repo.GetByPage<v_shipping_pick_list_scd>(searchParameters, "", false);
-            return derail.ToList();
-        }
 
-        public void CheckPutAwaySku(string receiptId, List<decimal> lineIds)
+        #endregion
+
+        /// <summary>
+        /// 获取波次未完成的任务数据
+        /// </summary>
+        /// <param name="waveId"></param>
+        /// <param name="userId"></param>
+        /// <param name="operationMode"></param>
+        /// <returns></returns>
+        public List<object> GetUserTasks(string waveId, string userId, string operationMode)
         {
-            // A line counts as a new item when any of length, width, height or gross weight is
-            // exactly zero. A null value does not match zero here.
-            var items = GetItems(receiptId, lineIds).Where(a => a.LENGTH == 0 || a.Width == 0 || a.Height == 0 || a.GrossWGT == 0).ToList();
-            if (items.Any())
+            IWavePickTaskService wavePickTaskService = unity.Resolve<IWavePickTaskService>();
+            QueryModel queryModel = wavePickTaskService.GetOperationModeCondition(operationMode, true);
+            // The wave filter is added only when a wave id is given; otherwise tasks from all
+            // waves are returned.
+            if (!string.IsNullOrEmpty(waveId))
             {
-                throw new BusinessException(string.Join(",", items.Select(a => a.ItemID).Distinct().ToList()) + "为新品未采集物");
+                queryModel.Items.Add(new ConditionItem() { Field = "WAVE_ID", Value = waveId });
+            }
+            var result = wavePickTaskService.GetUserTasks(userId, queryModel);
+            if (result.Count>0)
+            {
+                var taskIds = result.Select(n => n.TASK_ID).ToArray();
+                // Cancelled detail rows are left out of every total. TaskQty sums PICKED_QTY over
+                // all remaining rows, while PickedQty counts only rows already Picked. For rows of
+                // 5 (Picked) and 3 (not Picked), TaskQty is 8 and PickedQty is 5.
+                var taskTotalInfos = repo.SqlQuery<dynamic>("SELECT TASK_ID AS TaskId,"
+                    + "COUNT(DISTINCT CUSTOMER_ID) AS CustomerCount,"
+                    + "COUNT(DISTINCT SHIPPING_ORDER_ID) AS OrderCount,"
+                    + "COUNT(DISTINCT SKU_ID) AS SkuCount,"
+                    + "SUM(PICKED_QTY) AS TaskQty,"
+                    + $"SUM(CASE WHEN PICK_STATUS='{OrderStatus.Picked}' THEN PICKED_QTY ELSE 0 END) AS PickedQty "
+                    + "FROM WAVE_PICK_TASK_DETAIL "
+                    + $"WHERE TASK_ID IN ('{CommonMethod.GetSqlIn(taskIds)}') AND PICK_STATUS != {CommonStatus.Cancelled} "
+                    + "GROUP BY TASK_ID");
+
+                var sysStatus = new SysCodeSetting(SysCodeSetting.WAVE_PICK_TASK_STATUS, unity);
+                var sysType = new SysCodeSetting(SysCodeSetting.WAVE_PICK_TASK_TYPE, unity);
+
+                return result.Select(n => new
+                {
+                    TaskId = n.TASK_ID,
+                    WaveId = n.WAVE_ID,
+                    PickArea = n.PICK_AREA,
+                    TaskStatus = n.TASK_STATUS,
+                    TaskStatusName = sysStatus.GetDetailName(n.TASK_STATUS),
+                    PickTaskType = n.PICK_TASK_TYPE,
+                    PickTaskTypeName = sysType.GetDetailName(n.PICK_TASK_TYPE),
+                    CustomerCount = taskTotalInfos.First(m => m.TaskId == n.TASK_ID).CustomerCount,
+                    OrderCount = taskTotalInfos.First(m => m.TaskId == n.TASK_ID).OrderCount,
+                    SkuCount = taskTotalInfos.First(m => m.TaskId == n.TASK_ID).SkuCount,
+                    TaskQty = taskTotalInfos.First(m => m.TaskId == n.TASK_ID).TaskQty,
+                    PickedQty = taskTotalInfos.First(m => m.TaskId == n.TASK_ID).PickedQty
+                }).Cast<object>().ToList();
+            }
+            else
+            {
+                // With no tasks the caller gets an empty list, not null.
+                return new List<object>();
             }
         }
-        #endregion
+
+        /// <summary>
+        /// 用于容器合箱
+        /// </summary>
+        /// <param name="fromContainerId"></param>
+        /// <param name="toContainerId"></param>
+        public void MergeContainer(string fromContainerId,string toContainerId) 
+        {
+            try
+            {
+                // The lock key is the target container, so merges into the same target run one at
+                // a time. The warehouse id must be set before Lock.
+                using (QuantumLockManagerProxy locker = QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerMerge", toContainerId))
+                {
+                    locker.SetWhId(CommonMethod.GetWhGid(unity));
+                    locker.Lock();
+
+                    ShippingContainerMergeProcess shippingContainerMergeProcess = unity.Resolve<ShippingContainerMergeProcess>();
+                    shippingContainerMergeProcess.Init(fromContainerId, toContainerId);
+                    shippingContainerMergeProcess.MergeContainer();
+                }
+            }
+            catch (Exception ex)
+            {
+                // The using block has already released the lock when this runs. The failure is
+                // logged under the target id and then rethrown.
+                LogExExt.LogFullException(toContainerId + "合流失败:", ex);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// 显示当前集装箱中，可以合箱到目标集装箱的集装箱
+        /// </summary>
+        /// <param name="fromContainerId"></param>
+        /// <returns></returns>
+        public List<string> GetSuggestContainerIds(string fromContainerId) 
+        {
+            ShippingContainerMergeProcess shippingContainerMergeProcess = unity.Resolve<ShippingContainerMergeProcess>();
+            // With no target container given, the process only computes candidates.
+            shippingContainerMergeProcess.Init(fromContainerId, null);
+
+            return shippingContainerMergeProcess.GetSuggestContainerIds();
+        }
+
+        /// <summary>
+        /// 到货通知单自动上架
+        /// </summary>
+        /// <param name="waybillNos"></param>
+        /// <param name="receiptIds"></param>
+        private void ReceiptArrival(List<string> waybillNos, List<string> receiptIds)
+        {
+            ArrivalService arrivalService = unity.Resolve<ArrivalService>();
+            EquipmentArrivalProcess equipmentArrivalProcess = unity.Resolve<EquipmentArrivalProcess>();
+            foreach (string receiptId in receiptIds)
+            {
+                try
+                {
+                    arrivalService.Init(receiptId);
+                    arrivalService.SetMoreTimesArrival();
+                    // A BusinessException with code IN000008 is rethrown and stops the whole
+                    // batch. Any other BusinessException is swallowed, and the waybill step below
+                    // still runs for that receipt. Other exception types propagate.
+                    arrivalService.Execute();
+                }
+                catch (BusinessException err)
+                {
+                    if (err.MesssageCode == "IN000008")
+                    {
+                        throw;
+                    }
+                }
+                // Every waybill is processed against every receipt, so 2 receipts and 3 waybills
+                // give 6 calls.
+                foreach (string waybillNo in waybillNos)
+                {
+                    equipmentArrivalProcess.Excute(receiptId, waybillNo);
+                }
+            }
+        }
     }
 }

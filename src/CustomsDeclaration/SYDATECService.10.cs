@@ -24,10 +24,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// <summary>
     /// 口岸项目自定义程序
     /// </summary>
-    public class SYDATECService
+    public partial class SYDATECService
     {
-        private IWmsWorkContext unity;
-        private CrudRepositoryBase _repo;
         #region 订单集运快速拣货
         /// <summary>
         /// 拣货，主要用于订单集运快速拣货

@@ -74,29 +74,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return receiptQueries;
         }
 
-        /// <summary>
-        /// 保存初检单
-        /// </summary>
-        public void SaveInitialInspect(InitialInspectEditDTO editDTO)
-        {
-            using QuantumLockManagerProxy lockeManager = QuantumLockManagerProxy.GetQuantumLockManager("InitialInspect", editDTO.ReceiptId, null, LockCondition.NoWait, null, null, null);
-            lockeManager.SetWhId(CommonMethod.GetWhGid(unity));
-            // The lock is keyed on the receipt id, so two inspections of one receipt do not spread
-            // quantities over the same lines at once. It is released when the method exits.
-            lockeManager.Lock();
-            var details = _repo.GetByQuery<receipt_detail>(x => x.RECEIPT_ID == editDTO.ReceiptId);
-            var detail = details.Where(x => x.SKU_ID == editDTO.SkuId);
-            if (!detail.Any())
-            {
-                throw new BusinessException(C.R("入库单不存在该货品"));
-            }
-            // This must run before the equipment row is written, because it rewrites
-            // editDTO.RejectQty and that row uses it for its net quantity.
-            SaveRejectQty(editDTO, detail);
-            SaveReceiveQty(editDTO, details);
-            SaveReceiptEquipmentDetail(editDTO, detail.First());
-            _unitOfWork.Commit();
-        }
 
         private void SaveRejectQty(InitialInspectEditDTO editDTO, IEnumerable<receipt_detail> details)
         {
@@ -174,28 +151,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             receiptUdf.R_UDF3 = details.Any(x => detailUdfs.Any(n => n.LINE_ID == x.LINE_ID && CommonMethod.ConverDecimal(n.RD_UDF3, 0) < x.EXPECTED_QTY)) ? "初检中" : "初检完成";
         }
 
-        private void SaveReceiptEquipmentDetail(InitialInspectEditDTO editDTO, receipt_detail detail)
-        {
-            // Equipment rows are numbered per receipt as max + 1, starting at 1.
-            var maxLineId = _repo.GetQueryableByQuery<receipt_equipment_detail>(x => x.RECEIPT_ID == editDTO.ReceiptId).OrderByDescending(x => x.LINE_ID).FirstOrDefault()?.LINE_ID ?? 0;
-            // UDF5 is received minus rejected, and a null reject counts as 0.
-            var receiptEquipmentDetail = new receipt_equipment_detail
-            {
-                RECEIPT_ID = editDTO.ReceiptId,
-                LINE_ID = maxLineId + 1,
-                EQIPMENT_STATUS = "10",
-                EQUIPMENT_NO = editDTO.SkuId,
-                EQUIPMENT_DESC = Convert.ToString(editDTO.ReceiveQtyByUom),
-                EQUIPMENT_UDF1 = editDTO.FactoryId,
-                EQUIPMENT_UDF2 = editDTO.ReceiveUom,
-                EQUIPMENT_UDF3 = Convert.ToString(editDTO.RejectQtyByUom),
-                EQUIPMENT_UDF5 = Convert.ToString(editDTO.ReceiveQty - Convert.ToDecimal(editDTO.RejectQty)),
-                EQUIPMENT_UDF6 = detail.EA_UOM_ID,
-                EQUIPMENT_UDF8 = detail.PACK_ID,
-                ACTUAL_ARRIVAL_DATE = editDTO.ReceiptDate,
-            };
-            receiptEquipmentDetail.AutoFillModelData(unity);
-            _repo.Insert(receiptEquipmentDetail);
-        }
     }
 }

@@ -28,11 +28,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SYDATECService
     {
-        IWmsWorkContext unity;
 
         #region 拣货
-        private CrudRepositoryBase _repo;
-        private UnitOfWork<scmwmsContext> _unitOfWork;
 
         /// <summary>
         /// 取消拣货
@@ -291,42 +288,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitOfWork.Commit(true);
         }
 
-        private void SaveRejectQty(InitialInspectEditDTO editDTO, IEnumerable<receipt_detail> details)
-        {
-            if (editDTO.CheckAcceptResult.IsIn("2", "3"))
-            {
-                // Result "2" rejects the entered reject quantity; "3" rejects the whole received
-                // quantity. The chosen value is written back to the DTO, so later steps and the
-                // mail see it.
-                decimal? rejectQty = editDTO.CheckAcceptResult == "2" ? editDTO.RejectQty : editDTO.ReceiveQty;
-                editDTO.RejectQty = rejectQty;
-                // Rejects fill lines in LINE_ID order up to each line's expected quantity. The
-                // last line is the default and takes any remainder, even beyond its expected
-                // quantity.
-                List<receipt_detail> details2 = details.OrderBy(x => x.LINE_ID).ToList();
-                receipt_detail defaultDetail = details2.Last();//默认表
-                foreach (receipt_detail detail in details2)
-                {
-                    if (detail.Equals(defaultDetail))
-                    {
-                        detail.REJECTED_QTY = detail.REJECTED_QTY + rejectQty;
-                        break;
-                    }
-                    // Example: expected 5 with 3 rejected, then expected 4 with 0 rejected, then
-                    // the last line. Rejecting 6 adds 2 to the first line and 4 to the second, and
-                    // stops. Rejecting 8 also adds 2 to the last line.
-                    if (detail.REJECTED_QTY < detail.EXPECTED_QTY)
-                    {
-                        var temp = Math.Min(detail.EXPECTED_QTY.Value - detail.REJECTED_QTY.Value, rejectQty.Value);
-                        detail.REJECTED_QTY = detail.REJECTED_QTY + temp;
-                        rejectQty = rejectQty - temp;
-                        // When the quantity runs out early, the default line is left unchanged.
-                        if (rejectQty == 0)
-                            break;
-                    }
-                }
-                SendRejectEmail(editDTO);
-            }
-        }
     }
 }

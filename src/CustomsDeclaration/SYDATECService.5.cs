@@ -27,6 +27,8 @@ using SCM.WMS7.DTO.CustomsDeclaration.Sydatec;
 using SCM.Configration.Service;
 using SCM.WMS7.Service.AttachmentService;
 using SCM.WMS7.IService.AttachmentService;
+using SCM.WMS7.Service.Common.EFEx;
+using Quantum.FrameWorkCore.UserSession;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -40,74 +42,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private IWmsWorkContext unity;
         /// <summary>
-        /// 基础增删改查操作
+        /// 登录用户信息
         /// </summary>
-        private CrudRepositoryBase _repo;
-        /// <summary>
-        /// 获取登录用户信息
-        /// </summary>
-        private DTO_LOGIN_USER_INFO LoginUser { get; }
+        private DTO_LOGIN_USER_INFO LoginUser
+        {
+            get
+            {
+                // The lookup runs only while the cached field is null, so a null result is not
+                // kept and is fetched again on the next read.
+                if (_LoginUser == null)
+                {
+                    _LoginUser = UserContext.GetLoginUser();
+                }
+                return _LoginUser;
+            }
+        }
         /// <summary>
         /// 工作单元
         /// </summary>
         private UnitOfWork<scmwmsContext> _unitOfWork;
 
         #region 初检拒收
-        private void SaveReceiveQty(InitialInspectEditDTO editDTO, List<receipt_detail> details)
-        {
-            var detailUdfs = _repo.GetByQuery<receipt_detail_udf>(x => x.RECEIPT_ID == editDTO.ReceiptId);
-            var lineIds = details.Where(x => x.SKU_ID == editDTO.SkuId).Select(x => x.LINE_ID);
-            var detailUdfTemp = detailUdfs.Where(x => lineIds.Contains(x.LINE_ID)).OrderBy(x => x.LINE_ID);
-            decimal remainQty = editDTO.ReceiveQty;
-            // Last() throws InvalidOperationException when no udf row matches the SKU's lines, so
-            // the receipt must hold at least one receipt_detail_udf for that SKU. The last line is
-            // captured so that it takes whatever quantity is left over.
-            var lastUdf = detailUdfTemp.Last();
-            // Lines are filled in LINE_ID order. Each earlier line is topped up only to its
-            // EXPECTED_QTY, and the last line takes the whole remainder, even past its
-            // expectation. For example, with expectations 10 and 5, RD_UDF3 values 4 and 0, and a
-            // receive of 12: line 1 gets 6 (up to 10) and line 2 gets 6 (to 6).
-            foreach (var item in detailUdfTemp)
-            {
-                var rdUdf3 = CommonMethod.ConverDecimal(item.RD_UDF3);
-                // Equals is the object's own equality check. The last line is never capped, so
-                // over-receipt always lands on it.
-                if (item.Equals(lastUdf))
-                {
-                    item.RD_UDF3 = Convert.ToString(rdUdf3 + remainQty);
-                    item.RD_UDF4 = LoginUser.UserID;
-                    item.RD_UDF5 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                }
-                else
-                {
-                    var expectQty = details.Find(x => x.LINE_ID == item.LINE_ID)?.EXPECTED_QTY;
-                    // When EXPECTED_QTY is null, the lifted comparison is false and the line is
-                    // skipped.
-                    if (rdUdf3 < expectQty)
-                    {
-                        var addNum = Math.Min(expectQty.Value - rdUdf3, remainQty);
-                        item.RD_UDF3 = Convert.ToString(rdUdf3 + addNum);
-                        item.RD_UDF4 = LoginUser.UserID;
-                        item.RD_UDF5 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                        remainQty -= addNum;
-                        // The loop stops once nothing remains, which leaves later lines, including
-                        // the last one, unchanged. A zero or negative ReceiveQty never reaches
-                        // this break through the earlier lines.
-                        if (remainQty == 0)
-                        {
-                            break;
-                        }
-                    }
-                }
-            }
-            var receipt = _repo.GetByID<receipt>(editDTO.ReceiptId);
-            // The check runs across all detail lines of the receipt, not only this SKU, and uses
-            // the udf values just modified in memory. Any line still below its expected quantity
-            // keeps the receipt "in inspection".
-            var isPartFinish = details.Any(x => detailUdfs.Any(n => n.LINE_ID == x.LINE_ID && CommonMethod.ConverDecimal(n.RD_UDF3) < x.EXPECTED_QTY));
-            var receiptUdf = _repo.GetByID<receipt_udf>(editDTO.ReceiptId);
-            receiptUdf.R_UDF3 = isPartFinish ? "初检中" : "初检完成";
-        }
 
         private void SaveReceiptEquipmentDetail(InitialInspectEditDTO editDTO, receipt_detail detail)
         {
@@ -376,5 +331,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return data;
         }
         #endregion
+
+        private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        /// <summary>
+        /// Stays null until LoginUser is first read, then is reused for the life of this instance.
+        /// </summary>
+        DTO_LOGIN_USER_INFO _LoginUser;
+
+        /// <summary>
+        /// The repository and both units of work are resolved once here, so every method of this
+        /// instance uses the same objects.
+        /// </summary>
+        public SYDATECService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
+        /// <summary>
+        /// 失效
+        /// </summary>
+        public const string Failure = "失效";
     }
 }

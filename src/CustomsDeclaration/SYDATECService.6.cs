@@ -60,12 +60,15 @@ using IPickApiService = SCM.WMS7.Service.QC.IPickApiService;
 using IPutawayApiService = SCM.WMS7.Service.QC.IPutawayApiService;
 using IReceiptApiService = SCM.WMS7.Service.QC.IReceiptApiService;
 using PickDetailByClientDTO = SCM.WMS7.DTO.Api.PickDetailByClientDTO;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.CustomsDeclaration.SYDATEC;
+using SCM.RoleManage.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SYDATECService
     {
-        IWmsWorkContext unity;
         Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
 
         public List<AttachmentQueryDTO> QrDetailAttachment(string id, string detailIds, string attachmentType)
@@ -316,6 +319,204 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("已开始质检，不允许修改属性"));
             }
+        }
+
+        //修改质检明细属性
+        public void QcDetailModifyLot(QcDetailModifyLot qcDetailLot)
+        {
+            using (var quantumLockManager =
+                QuantumLockManagerProxy.GetQuantumLockManager(nameof(InvTransferAppService.ModifyDetailLot), (string)null, null,
+                    QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                quantumLockManager.SetWhId(CommonMethod.GetWhGid(unity));
+                foreach (var item in qcDetailLot.LineIds)
+                {
+                    quantumLockManager.Init(qcDetailLot.QcId, item,
+                        QuantumLockManagerProxy.LockCondition.NoWait
+                    );
+                    quantumLockManager.Lock();
+                }
+                var invTransferAppService = unity.Resolve<InvTransferAppService>();
+                var invTransferLotGenerateAndAdditionalProcess =
+                    unity.Resolve<InvTransferLotGenerateAndAdditionalProcess>();
+                // The additional process must be initialised and attached before the transfer data
+                // is generated and confirmed.
+                invTransferLotGenerateAndAdditionalProcess.Init(qcDetailLot.QcId, qcDetailLot.LineIds,
+                    qcDetailLot.LotAttribute);
+                invTransferAppService.SetAdditionalProcess(invTransferLotGenerateAndAdditionalProcess);
+                var invTransferEditDto = invTransferLotGenerateAndAdditionalProcess.GenerateData();
+                // A null transfer means there is nothing to apply; the locks are released without
+                // confirming.
+                if (invTransferEditDto == null)
+                    return;
+
+                invTransferAppService.OnekeyConfirm(invTransferEditDto);
+            }
+        }
+
+        //入库明细入库校验
+        public void CheckReceiptDetail(ReceiptDetailEditDTO detail)
+        {
+            var cacheReceiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+            cacheReceiptRelatedData.Register(detail.RECEIPT_ID);
+            var header = cacheReceiptRelatedData.GetOrder();
+            // Only receipts of type "02" are checked; all other types pass.
+            if (header.RECEIPT_TYPE_SC != "02")
+                return;
+
+            if (string.IsNullOrEmpty(detail.CASE_ID))
+                throw new BusinessException(string.Format("入库明细行号:{0}货品:{1}箱号不能为空", detail.LINE_ID, detail.SKU_ID).R());
+
+            // The case number must appear in shipping history created within one year of the
+            // current local time.
+            if (!_repo.GetQueryableByQuery<shipping_detail_history>(a => a.CASE_ID == detail.CASE_ID && a.CREATED_DATE > DateTime.Now.AddYears(-1)).Any())
+            {
+                throw new BusinessException(string.Format("入库明细行号:{0}货品:{1}箱号:{2}不存在发货明细记录", detail.LINE_ID, detail.SKU_ID, detail.CASE_ID));
+            }
+        }
+
+        //紧急使用请求
+        public void RejectQc(QcEmergencyUseInfo dto)
+        {
+            // Every requested QC line is locked before the transaction opens, and the locks stay
+            // held until the bookings commit or roll back.
+            using (var dismantlingLockManager =
+                 QuantumLockManagerProxy.GetQuantumLockManager("CreateDetailHistory"))
+            {
+                dismantlingLockManager.SetWhId(CommonMethod.GetWhGid(unity));
+                foreach (var item in dto.OrderIdInfos)
+                {
+                    foreach (var item1 in item.LINE_IDS)
+                    {
+                        dismantlingLockManager.Init(item.QC_ID, item1,
+                            QuantumLockManagerProxy.LockCondition.NoWait
+                        );
+                        dismantlingLockManager.Lock();
+                    }
+                }
+
+                var whConfigQueryDTO = unity.Resolve<WHConfigQueryDTO>();
+                var _inboundInfoService = unity.Resolve<InboundInfoService>();
+                var cache = unity.Resolve<CacheReceiptInfo>();
+                using var sqlTransaction = _unitOfWork.DataContext.Database
+                    .BeginTransaction(IsolationLevel.ReadCommitted);
+                try
+                {
+                    foreach (var item in dto.OrderIdInfos)
+                    {
+                        cache.InitQcDetail(item.QC_ID, item.LINE_IDS);
+                        foreach (var item1 in item.LINE_IDS)
+                        {
+                            var qcDetailInfo = cache.Get(item1);
+                            // Converts the open quantity to packs and caps it at what is still
+                            // requested. Example: QC_QTY 120, QCD_QTY 20, PACK_QTY 10 gives 10
+                            // packs; with 15 requested, 10 are booked here and 5 carry to the next
+                            // line.
+                            var expectedQty = Math.Min(((qcDetailInfo.QC_QTY ?? 0) - (qcDetailInfo.QCD_QTY ?? 0)) /
+                                                       (qcDetailInfo.PACK_QTY ?? 0),
+                                dto.Info.EXPECTED_QTY ?? 0);
+                            // The remaining request shrinks after each line, so later lines only
+                            // take what earlier lines left over.
+                            dto.Info.EXPECTED_QTY = dto.Info.EXPECTED_QTY - expectedQty;
+                            var result = _inboundInfoService.QcDetailHistorySave(item.QC_ID,
+                                item1.ToString(), "0", expectedQty.ToString(), "",
+                                dto.Info.DAMAGE_REASON_SC, dto.Info.REMARK,
+                                whConfigQueryDTO, null
+                            );
+                            // A non-empty message from the save counts as failure; throwing rolls
+                            // back every line booked so far in this call.
+                            if(!StringHelper.IsEmpty(result))
+                                throw new BusinessException(result);
+                            // Once the request is used up, the remaining lines and orders are not
+                            // booked.
+                            if (dto.Info.EXPECTED_QTY <= 0)
+                            {
+                                break;
+                            }
+                        }
+
+                        if (dto.Info.EXPECTED_QTY <= 0)
+                        {
+                            break;
+                        }
+                    }
+
+                    sqlTransaction.Commit();
+                }
+                catch (Exception e)
+                {
+                    try
+                    {
+                        // The unit of work is reset before rollback. A failing rollback is only
+                        // logged, so the original exception is the one rethrown.
+                        _unitOfWork.Reset();
+                        sqlTransaction.Rollback();
+                    }
+                    catch (Exception te)
+                    {
+                        Quantum.FrameWorkCore.Log.LogEx.LogDebug(te.Message);
+                    }
+
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 根据Lpn获取putaway明细
+        /// </summary>
+        /// <param name="lpnId"></param>
+        /// <returns></returns>
+        public List<PutawayDetailQueryDTO> GetPutawayDetailsByLpn(string lpnId, string packLevel)
+        {
+            var data = new List<PutawayDetailQueryDTO>();
+            //获取所有库位数据
+            var cacheLocationData = unity.Resolve<CacheLocationData>();
+
+            //获取上架明细 
+            var putawayDetails = GetPutawayDetailByLpn(lpnId);
+            // With no putaway details or no tasks, an empty list is returned.
+            if (!putawayDetails.Any()) return data;
+
+            //获取上架任务
+            var putawayTaskDetails = GetPutawayTaskDetailByLpn(lpnId);
+            if (!putawayTaskDetails.Any()) return data;
+
+            //获取储位信息
+            var locIds = putawayTaskDetails.Select(a => a.SUGGEST_LOC).Distinct().ToList();
+            cacheLocationData.RegisterIds(locIds);
+            // Sorted by PT_LOGICAL_LOC so the list follows putaway order.
+            var locData = cacheLocationData.GetLocations(locIds).OrderBy(d => d.PT_LOGICAL_LOC).ToList();
+
+            var putawayDetailData = GeneratePutawayDetail(putawayDetails, putawayTaskDetails);
+
+            //获取所有规格信息
+            var packIds = putawayDetails.Select(a => a.PACK_ID).Distinct().ToList();
+            var packDetails = GetPackDetails(packIds, packLevel);
+
+            // Output follows location order. Rows whose RECOMMEND_LOC is null or not among these
+            // locations are never returned.
+            foreach (var loc in locData)
+            {
+                var putawayDetailGrops = putawayDetailData.Where(p => p.RECOMMEND_LOC == loc.LOC)
+                    .GroupBy(p => new { p.OWNER_ID, p.SKU_ID, p.PACK_ID });
+
+                foreach (var putawayDetailGrop in putawayDetailGrops)
+                {
+                    // The first row of each group is reused to carry the summed quantities, so it
+                    // is changed in place inside putawayDetailData. Its other fields come from
+                    // that first row only.
+                    var putawayDetailInfo = putawayDetailGrop.First();
+                    var packInfo = packDetails.FirstOrDefault(a => a.PACK_ID == putawayDetailGrop.First().PACK_ID);
+                    putawayDetailInfo.RECEIVED_QTY = putawayDetailGrop.Sum(p => p.RECEIVED_QTY);
+                    putawayDetailInfo.PUTAWAY_QTY = putawayDetailGrop.Sum(p => p.PUTAWAY_QTY);
+                    // The pack quantity comes from the pack detail at the requested level; without
+                    // one, the mapped value stays.
+                    putawayDetailInfo.PACK_QTY = packInfo == null ? putawayDetailInfo.PACK_QTY : packInfo.PACK_QTY.Value;
+                    data.Add(putawayDetailInfo);
+                }
+            }
+            return data;
         }
     }
 }

@@ -64,34 +64,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return _repo.GetQueryableByQuery<shipping_stockup_detail>(p => p.STOCKUP_QTY > p.PICKED_QTY && orderIds.Contains(p.SHIPPING_ORDER_ID) && (string.IsNullOrEmpty(p.DESIGNATE_BY) || p.DESIGNATE_BY==LoginUser.UserID), false).Select(p => p.SHIPPING_ORDER_ID).ToList();
         }
 
-        /// <summary>
-        /// 填充查询条件
-        /// </summary>
-        /// <param name="customerId"></param>
-        /// <param name="temp"></param>
-        /// <param name="queryModel"></param>
-        private void FillCondition(string customerId, string temp, QueryModel queryModel)
-        {
-            if (!string.IsNullOrEmpty(customerId))
-            {
-                queryModel.Items.Add(new ConditionItem
-                {
-                    Field = "CUSTOMER_ID",
-                    Method = QueryMethod.Equal,
-                    Value = customerId
-                });
-            }
-
-            if (!string.IsNullOrEmpty(temp))
-            {
-                queryModel.Items.Add(new ConditionItem
-                {
-                    Field = "SO_UDF7",
-                    Method = QueryMethod.Equal,
-                    Value = temp
-                });
-            }
-        }
 
         /// <summary>
         /// 认领任务
@@ -139,59 +111,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit();
         }
 
-        /// <summary>
-        /// 搜索缺货明细
-        /// </summary>
-        /// <param name="searchParameters"></param>
-        /// <returns></returns>
-        public List<ShippingStockupDetailQueryDTO> SearchStockupDetails(SearchParameters searchParameters)
-        {
-            var allStockupDetails= _unity.Resolve<BaseInfoService>().SearchStockupDetails(searchParameters);
-
-            if (allStockupDetails == null || !allStockupDetails.Any())
-            {
-                // Returns null rather than an empty list when nothing matches, so callers must
-                // check for null.
-                return null;
-            }
-            //根据关联到的出货单号加载订单数据用来回显
-
-            var orderIds = allStockupDetails.Select(p => p.SHIPPING_ORDER_ID).Distinct().ToList();
-            var orders = _repo.GetByQuery<v_shipping_list>(p => orderIds.Contains(p.SHIPPING_ORDER_ID)).ToList();
-
-            var customerIds = orders.Select(p => p.CUSTOMER_ID).Distinct().ToList();
-            var customers = _repo.GetByQuery<customer>(p => customerIds.Contains(p.CUSTOMER_ID)).ToList();
-
-
-            //补充订单上的信息
-            foreach (var stock in allStockupDetails)
-            {
-                // The order can be missing; the null-conditional reads then leave these fields
-                // null and pass a null customer.
-                var order = orders.FirstOrDefault(p => p.SHIPPING_ORDER_ID == stock.SHIPPING_ORDER_ID);
-
-                stock.SO_UDF7 = order?.SO_UDF7;
-                stock.SO_UDF8 = GetLocConverge(order?.SO_UDF7, customers.FirstOrDefault(p => p.CUSTOMER_ID==order?.CUSTOMER_ID));
-                stock.SO_REMARK = order?.SO_REMARK;
-            }
-
-            //然后根据拣货路线排序
-            var detailGroup = allStockupDetails.OrderBy(p => p.PK_LOGICAL_LOC).ThenBy(x => x.LOC).GroupBy(k => k.LOC).ToDictionary(k => k.Key, v => v.ToList());
-            var sortedList = new List<ShippingStockupDetailQueryDTO>();
-            
-            foreach (var item in detailGroup)
-            {
-                var ownerIds = item.Value.Select(x => x.OWNER_ID).Distinct().ToList();
-                var skuIds = item.Value.Select(x => x.SKU_ID).Distinct().ToList();
-
-                // Runs one rule query per location, limited to that group's owners and SKUs.
-                var skuRule = _repo.GetByQuery<sku_rule>(p => ownerIds.Contains(p.OWNER_ID) && skuIds.Contains(p.SKU_ID)).ToList();
-                var list = Sort(item.Value,skuRule);
-
-                sortedList.AddRange(list);
-            }
-
-            return sortedList;
-        }
     }
 }

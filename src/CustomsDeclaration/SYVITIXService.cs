@@ -65,13 +65,15 @@ using Newtonsoft.Json;
 using System.Net.Http;
 using System.IO;
 using Quantum.Framework.Infrastructure;
+using SCM.WMS7.Service.CustomsDeclaration.SYVITIX;
+using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     /// <summary>
     ///出库单服务
     /// </summary>
-    public class SYVITIXService : BaseService, ICBDService, IAppService
+    public partial class SYVITIXService : BaseService, ICBDService, IAppService
     {
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
@@ -1310,6 +1312,302 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
             _unitofWork.Commit(true);
+        }
+
+        public void StockupPick(string shippingOrderId, string loc, string lpnId, decimal lineId, string toLoc, decimal pickedQty)
+        {
+            var shippingStockupDetail = _repo.Get<shipping_stockup_detail>(p => p.SHIPPING_ORDER_ID == shippingOrderId && p.LINE_ID == lineId).CheckExists(Tips.出库单备货明细不存在);
+            var stockupDetail = new QueryModel
+            {
+                Items =
+                {
+                 new ConditionItem("OWNER_ID",QueryMethod.EqualTo,shippingStockupDetail.OWNER_ID),
+                 new ConditionItem("SKU_ID",QueryMethod.EqualTo,shippingStockupDetail.SKU_ID),
+                 new ConditionItem("LOC",QueryMethod.EqualTo,loc),
+                 new ConditionItem("LPN_ID",QueryMethod.EqualTo,lpnId)
+                }
+            };
+
+            //Step 检查库存是否满足本次要求拣货的数量
+            var availableInvList = _repo.GetQueryableByQuery<vinventory_std>(c => c.AVAILABLE_QTY > 0).Where(stockupDetail).OrderBy(p => p.SKU_ID).ToList();
+            // Only stock with AVAILABLE_QTY above zero at this location and pallet counts toward
+            // the pick.
+            CheckQty(pickedQty, availableInvList.Sum(p => p.AVAILABLE_QTY.Value), tips: "拣货");
+            //获取没有备货完成的备货单明细
+            var uncompletedStockupStatus = new int?[] { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
+            //这里只查询可以拣货的数量，原因是只要把这部分库存拣货掉，就是有效的库存，可以出库。没有成功匹配的库存，就保持原样
+            var unCompleteStockupQtyList = _repo.GetQueryableByQuery<shipping_stockup_detail>(p => p.STOCKUP_QTY > p.PICKED_QTY && uncompletedStockupStatus.Contains(p.STOCKUP_STATUS_SC) && p.SHIPPING_ORDER_ID == shippingOrderId && p.LINE_ID == lineId).ToList();
+            CheckShppingStockupDetailExists(unCompleteStockupQtyList);
+            // The open quantity of a line is STOCKUP_QTY minus PICKED_QTY. The pick may not exceed
+            // the sum over the matching lines.
+            CheckUnCompleteQty(pickedQty, unCompleteStockupQtyList.Sum(p => CommonMethod.GetDecReduce(new decimal?[] { p.STOCKUP_QTY, p.PICKED_QTY })));
+
+            var stockupDetailActDic = OrganizationStockupDictory(unCompleteStockupQtyList, pickedQty);
+            // SCM.WMS7.Service.Common.ApplicationService.ShippingOrderStockupConfirmAppService
+            var stockupService = _unity.Resolve<ShippingOrderStockupConfirmAppService>();
+            var saveVInvenStdDtoList = _unity.Resolve<GenerateShippingStockupDetail>();
+            // The stock-up confirmation is given the same inventory rows that were counted against
+            // pickedQty.
+            saveVInvenStdDtoList.Init(availableInvList);
+            var udfSetting = new UDFSettingDTO();
+            // The target location travels to the confirmation in UDF3.
+            udfSetting.UDF3 = toLoc;
+            stockupService.ManualStockupConfirm(shippingOrderId, stockupDetailActDic, udfSetting: udfSetting, modeStrategy: saveVInvenStdDtoList);
+        }
+
+        public void SplitLpn(string ownerId, string skuId, string loc, string lpnId, string toLpnId, decimal pickedQty)
+        {
+
+            var stockupDetail = new QueryModel
+            {
+                Items =
+                {
+                 new ConditionItem("OWNER_ID",QueryMethod.EqualTo,ownerId),
+                 new ConditionItem("SKU_ID",QueryMethod.EqualTo,skuId),
+                 new ConditionItem("LOC",QueryMethod.EqualTo,loc),
+                 new ConditionItem("LPN_ID",QueryMethod.EqualTo,lpnId)
+                }
+            };
+
+            //Step 检查库存是否满足本次要求拣货的数量
+            var availableInvList = _repo.GetQueryableByQuery<vinventory_std>(c => c.AVAILABLE_QTY > 0).Where(stockupDetail).OrderBy(p => p.SKU_ID).ToList();
+            CheckQty(pickedQty, availableInvList.Sum(p => p.AVAILABLE_QTY.Value), tips: "拆托");
+
+
+            var invService = _unity.Resolve<InvMoveServiceNew>();
+            // Commits are held back across the create, details, allocate and confirm steps. They
+            // are released and committed once at the end, so the move is saved as one unit.
+            _unitofWorkWrap.ProhibitCommit();
+            var invMove = new InvMoveEditDTO()
+            {
+                OWNER_ID = ownerId,
+                MOVE_STATUS_SC = InvMoveStatus.New,
+                MOVE_TYPE_SC = InvMoveType.Normal,
+                MOVE_MODE_SC = "STMove",
+                IS_BILLING = "N",
+                IS_EDI_SYNC_FLG = "N"
+            };
+
+            invService.Create(invMove);
+            var invMoveDetails = OrganizationInvMoveDetails(ownerId, skuId, toLpnId, pickedQty, availableInvList);
+            invService.CreateDetails(invMoveDetails);
+            invService.Allocate(isRecreate: false);
+            invService.Confirm();
+            _unitofWorkWrap.ResetCommit();
+            _unitofWorkWrap.Commit();
+        }
+
+        // 添加动碰
+        public void SaveSkuReplenishment(string ownerId, string skuId)
+        {
+            const decimal noCaseTo = decimal.One;
+            var skuInfo = _repo.Get<sku>(p => p.OWNER_ID == ownerId && p.SKU_ID == skuId);
+            // This throws when the SKU does not exist.
+            skuInfo.CheckExists(Tips.未找到指定的对象, "");
+            // An existing rule for the owner and SKU ends the call with no change, so repeated
+            // calls are harmless.
+            if (_repo.Get<sku_replenishment>(p => p.OWNER_ID == ownerId && p.SKU_ID == skuId) != null)
+            { return; }
+            var skuPackService = _unity.Resolve<ISkuPackService>();
+            skuPackService.Register2(new List<string> { skuInfo.PACK_ID });
+            var skuReplenishmentEditDto = new SkuReplenishmentEditDTO();
+            skuReplenishmentEditDto.OWNER_ID = ownerId;
+            skuReplenishmentEditDto.SKU_ID = skuId;
+            skuReplenishmentEditDto.ROTATION_RULE_ID = "STD";
+            skuReplenishmentEditDto.FROM_LOC_USAGE = "StorageLoc";
+            skuReplenishmentEditDto.TO_LOC_USAGE = "PieceLoc";
+            skuReplenishmentEditDto.LOC = "BH";
+            skuReplenishmentEditDto.LOC_MIN_QTY = decimal.Zero;
+            skuReplenishmentEditDto.LOC_MAX_QTY = decimal.Zero;
+            skuReplenishmentEditDto.IS_ACTIVE = FlagIsOrNo.Y;
+            skuPackService.Init(skuInfo.PACK_ID);
+            // A missing case pack, or a case pack quantity of 0 or 1, gives level "1". Any other
+            // quantity, for example 12, gives level "3".
+            if (skuPackService.CasePack == null || skuPackService.CasePack.PACK_QTY == 0 || skuPackService.CasePack.PACK_QTY == noCaseTo)
+            {
+                skuReplenishmentEditDto.REPLENISHMEN_LEVEL = "1";
+                skuReplenishmentEditDto.TOP_BOTTON_BOUND_UOM_ID = "1";
+            }
+            else
+            {
+                skuReplenishmentEditDto.REPLENISHMEN_LEVEL = "3";
+                skuReplenishmentEditDto.TOP_BOTTON_BOUND_UOM_ID = "3";
+            }
+            var syncResultList = _unity.Resolve<BaseInfoService>().SaveSkuReplenishment(null, new List<SkuReplenishmentEditDTO>() { skuReplenishmentEditDto }, false, _unity);
+            // A null result counts as success. Only the first failure's message is thrown, and a
+            // null message becomes an empty string.
+            if (syncResultList != null)
+            {
+                if (syncResultList.Any(p => p.IS_OK == FlagIsOrNo.N))
+                {
+                    throw new BusinessException(C.R(syncResultList.FirstOrDefault(p => p.IS_OK == FlagIsOrNo.N)?.ERROR_MSG ?? ""));
+                }
+            }
+        }
+
+        /// <summary>
+        /// 付款流程消息推送
+        /// </summary>
+        /// <param name="statementIds"></param>
+        private void SaveMessage(string statementIds)
+        {
+            var messageTool = _unity.Resolve<MessageTool>();
+
+            var dto = new BillingPayStatementEditDTO { STATEMENT_ID = statementIds, WH_ID = CommonMethod.GetWhGid(_unity) };
+            messageTool.SaveUdfPostEventLog("对账单付款流程申请", dto: dto);
+        }
+
+        /// <summary>
+        /// 付款流程申请
+        /// </summary>
+        /// <param name="ids"></param>
+        public void PayApplication(string ids)
+        {
+            // The message is logged with the raw id string before any statement is loaded.
+            SaveMessage(ids);
+            var statementIds = ids.Split(',').ToList();
+            var statement = _repo.GetByQuery<billing_pay_statement>(s => statementIds.Contains(s.STATEMENT_ID));
+            foreach (var item in statement)
+            {
+
+                item.O_BPS_UDF16 = "B";
+                _repo.Update(item);
+            }
+            _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>().Commit();
+        }
+
+        /// <summary>
+        /// 保存应付账单
+        /// </summary>
+        /// <param name="billingPayableDto"></param>
+        /// <returns></returns>
+        public string SaveBillingPayable(BillingPayableAdjustDTO billingPayableDto)
+        {
+            var billingEditService = _unity.Resolve<BillingService>();
+            // The header and its details are committed together by the single Commit after
+            // SaveBillingPayableDetail.
+            billingEditService.SetIsCommit(false);
+            var invoiceId = billingEditService.SavePayableAjust(billingPayableDto, "");
+            SaveBillingPayableDetail(invoiceId, billingPayableDto.BillingPayableDetailList);
+            UnitOfWorkWrap.Commit();
+            return invoiceId;
+        }
+
+        public void PutawayConfirmInvHold(string guid)
+        {
+            var task = _repo.Get<putaway_task_detail>(p => p.GUID == guid);
+            // The method returns silently unless the task exists and is flagged "HOLD". Nothing is
+            // committed in that case.
+            if (task == null)
+            {
+                return;
+            }
+            if (task.SKU_PROPERTY != "HOLD")
+            {
+                return;
+            }
+
+            var invHoldService = _unity.Resolve<InvHoldService>();
+
+            var hold = new InvHoldEditDTO();
+
+            hold.KEY_LOT = task.TO_KEY_LOT;
+            hold.LOT = task.TO_LOT;
+            hold.LOC = task.TO_LOC;
+            // When no matching inventory row exists, the LPN falls back to the target location
+            // value.
+            if (_repo.Get<vinventory>(p => p.LOC == task.TO_LOC && p.LOT == task.TO_LOT && p.LPN_ID == task.TO_LPN_ID && p.LOC == task.TO_CASE_ID) != null)
+            {
+                hold.LPN_ID = task.TO_LPN_ID;
+            }
+            else
+            {
+                hold.LPN_ID = task.TO_LOC;
+
+            }
+            hold.CASE_ID = task.TO_CASE_ID;
+            hold.OWNER_ID = task.OWNER_ID;
+            hold.SKU_OWNER_ID = task.SKU_OWNER_ID;
+            hold.SKU_ID = task.SKU_ID;
+            hold.SKU_NAME = task.SKU_NAME;
+            hold.HOLD_BY = LoginUser.UserID;
+            hold.HOLD_DATE = DateTime.Now;
+            hold.CREATE_MODE = "FromSystem";
+            hold.HOLD_QTY = task.PUTAWAY_QTY;
+            // A null PUTAWAY_QTY leaves HOLD_QTY null but makes AVAILABLE_QTY zero.
+            hold.AVAILABLE_QTY = task.PUTAWAY_QTY.GetValueOrDefault();
+
+            hold.HOLD_STATUS_SC = HoldStatus.IsHold;
+            hold.IS_EDI_SYNC_FLG = FlagIsOrNo.N;
+            // This identity has one-second resolution, so holds created in the same second share
+            // it. DateTime.Now is read again here, so it can differ from HOLD_DATE.
+            hold.HOLD_IDENTITY = DateTime.Now.ToString("yyyyMMddHHmmss");
+            hold.HOLD_REASON_SC = "新品冻结";
+            invHoldService.ExecuteHold(new List<InvHoldEditDTO> { hold });
+
+            _unitofWorkWrap.Commit();
+        }
+
+        /// <summary>
+        /// 发票录入页面保存
+        /// </summary>
+        /// <param name="invoiceInputEdit"></param>
+        public void SaveInvoiceInput(string ids, InvoiceInputEditDto invoiceInputEdit)
+        {
+            var statementIds = ids.Split(',').ToList();
+            var statement = _repo.GetByQuery<billing_pay_statement>(s => statementIds.Contains(s.STATEMENT_ID));
+            foreach (var item in statement)
+            {
+                // The same invoice values are written to every selected statement.
+                item.O_BPS_UDF6 = invoiceInputEdit.INVOICE_MONEY;
+                item.O_BPS_UDF7 = invoiceInputEdit.InvoiceRemarks;
+                item.O_BPS_UDF8 = invoiceInputEdit.INVOICE_RATE;
+                item.O_BPS_UDF9 = invoiceInputEdit.INVOICE_TAX;
+                item.INVOICE_TITLE = invoiceInputEdit.INVOICE_TITLE;
+                item.INVOICE_NO = invoiceInputEdit.INVOICE_NO;
+                item.O_BPS_UDF1 = invoiceInputEdit.VENDOR_NAME;
+                item.O_BPS_UDF2 = invoiceInputEdit.PAYEE;
+                item.O_BPS_UDF3 = invoiceInputEdit.PAYEE_ACCOUNT;
+                item.O_BPS_UDF4 = invoiceInputEdit.BANKNAME;
+                item.O_BPS_UDF5 = invoiceInputEdit.PAYEE_BANK_CODE;
+                // After this is set, InvoiceInputView rejects the statement, because UDF13 is no
+                // longer blank or the failure literal.
+                item.O_BPS_UDF13 = "B";
+                _repo.Update(item);
+            }
+            var messageTool = _unity.Resolve<MessageTool>();
+
+            var dto = new BillingPayStatementEditDTO { STATEMENT_ID = ids, WH_ID = CommonMethod.GetWhGid(_unity) };
+            messageTool.SaveUdfPostEventLog("发票信息维护", dto: dto);
+
+            _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>().Commit();
+        }
+
+        public List<object> GetCustomerCityAndCounties(string waveTemplateName, SearchParameters searchParam, QueryModel skuFilterQueryModel)
+        {
+            var stockupStatus = new List<int> { OrderStockupStatus.PartStockup, OrderStockupStatus.Stockup };
+            var validOrderStatus = new List<int> { OrderStatus.Shipped, OrderStatus.Allocated, OrderStatus.Picked, CommonStatus.Closed, CommonStatus.Cancelled };
+
+            // This must run before the query below. It adds the WAVE_ID condition straight into
+            // the caller's QueryModel, so the caller's object is changed too.
+            FullWaveIdQuery(waveTemplateName, searchParam);
+            //Order ID
+            var shippingLists = _repo.GetQueryableByQuery<v_shipping_list>(p => stockupStatus.Contains(p.STOCKUP_STATUS_SC) && !validOrderStatus.Contains(p.ORDER_STATUS_SC) && p.TOTAL_STOCKUP_QTY > p.TOTAL_ALLOCATED_QTY + p.TOTAL_PICKED_QTY + p.TOTAL_SHIPPED_QTY).Where(searchParam.QueryModel, "").ToList();
+
+            // The SKU filter runs in memory on the rows already loaded. A null filter or an empty
+            // result skips it.
+            if (skuFilterQueryModel != null && shippingLists != null && shippingLists.Any())
+            {
+                var orderIds = shippingLists.Select(p => p.SHIPPING_ORDER_ID).Distinct().ToList();
+                List<string> newOrderIds = FilterOrderIds(orderIds, skuFilterQueryModel);
+                shippingLists = shippingLists.Where(p => newOrderIds.Contains(p.SHIPPING_ORDER_ID)).ToList();
+            }
+
+            // Distinct compares all five fields by value, so two customers in the same city and
+            // county give two entries.
+            var queryResult = shippingLists.Select(p => new { p.CUSTOMER_CITY, p.CUSTOMER_COUNTY, p.CUSTOMER_ID, p.CUSTOMER_NAME, p.SO_UDF20 }).Distinct().Cast<object>().ToList();
+
+            return queryResult;
         }
     }
 }

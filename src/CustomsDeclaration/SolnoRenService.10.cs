@@ -220,18 +220,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private void SendDeviceInteractiveShippingContainerTask(ShippingContainerService shippingContainerService, DeviceInteractiveTaskRequestDTO request, bool resetToForNewTask = false)
-        {
-            var deviceInteractiveProxy = unity.Resolve<DeviceInteractiveTaskBase>(Module.OutBound.ToString());
-            deviceInteractiveProxy.RegisterTaskInfo(request.Operation, request.Options);
-            deviceInteractiveProxy.SendTask(request.Operation, shippingContainerService.Order, shippingContainerService.Details);
-            // Resets the proxy after sending, so it can be reused for a new task only when the
-            // caller asks for that.
-            if (resetToForNewTask)
-            {
-                deviceInteractiveProxy.ResetToForNewTask();
-            }
-        }
 
         private void OccupyLocConverge(location_converge locConverge, Common.Cache.CacheShippingOrderRelatedData shippingReatedData, string lpnNo)
         {
@@ -250,9 +238,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             locConverge.LOC_UDF2 = lpnNo;
         }
 
-        private bool IsIgnoreOccupy(CacheShippingOrderRelatedData shippingReatedData)
-        {
-            return shippingReatedData.GetUdf() != null && shippingReatedData.GetUdf().SO_UDF11 == "H";
-        }
     }
 }

@@ -274,48 +274,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             #endregion
             return ret;
         }
-        /// <summary>
-        /// 进行重量计算
-        /// </summary>
-        /// <param name="value"></param>
-        /// <param name="uom"></param>
-        /// <returns></returns>
-        private decimal? GetWeight(decimal value, string uom)
-        {
-            // The match is case-sensitive. Any unknown or null unit falls to the default case and
-            // is treated as kilograms.
-            switch (uom)
-            {
-                case "KG":
-                    //公斤
-                    return value * 1;
-                // TO is the metric ton at 1000 kg, while TON is the US short ton at 907.18474 kg.
-                case "TO":
-                    //吨
-                    return value * 1000;
-                case "KT":
-                    //千吨
-                    return value * 1000 * 1000;
-                case "MG":
-                    //毫克
-                    return value * 0.000001m;
-                // One ounce is taken as 0.028 kg, so 10 OZ gives 0.28 kg.
-                case "OZ":
-                    //盎司
-                    return value * 0.028m;
-                case "G":
-                    //克
-                    return value * 0.001m;
-                case "LB":
-                    //磅
-                    return value * 0.45359237m;
-                case "TON":
-                    //美吨（短吨）
-                    return value * 907.18474m;
-                default:
-                    //默认为公斤
-                    return value * 1;
-            }
-        }
     }
 }

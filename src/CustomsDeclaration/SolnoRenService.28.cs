@@ -24,12 +24,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// Moves goods of other SKUs off the locations picked for outbound orders into empty D-area
     /// locations, and serves move-detail lookup, allocate-and-confirm, and the device-task check.
     /// </summary>
-    public class SolnoRenService : BaseService  
+    public partial class SolnoRenService : BaseService  
     {  
         #region 属性  
-        IWmsWorkContext unity;  
-        CrudRepositoryBase repo;  
-        string skuId;  
         #endregion  
   
         #region 库存盘点差异单生成SolnoRen不同货品出库跟移动的绑定单  
@@ -278,20 +275,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;  
         }  
   
-        /// <summary>  
-        /// 检查该出库单号的设备任务是否已发放  
-        /// </summary>  
-        /// <param name="orderId"></param>  
-        public void CheckTaskData(string orderId)  
-        {  
-            // DIT_UDF5 holds the outbound order id; any device task tied to it means the work was
-            // issued and must stop.
-            var models = repo.GetByQuery<device_interactive_task>(d => d.DIT_UDF5 == orderId, true);  
-            if (models.Count > 0 || models.Any())  
-            {  
-                throw new BusinessException("任务已发放");  
-            }  
-        }  
   
         ///<summary>  
         ///发送移动单分配消息  

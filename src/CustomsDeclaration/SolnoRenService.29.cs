@@ -28,27 +28,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SolnoRenService : BaseService
     {
-        private InvMoveEditDTO OrganizeDataInvMove(string ownerId, string moveType, string isSendWcs)
-        {
-            return new InvMoveEditDTO
-            {
-                OWNER_ID = ownerId,
-                MOVE_TYPE_SC = moveType,
-                IS_GENERATE_DEVICE_TASK = isSendWcs
-            };
-        }
-        private void CheckDataParamters(ApiCreateInvMoveFullLocDTONew moveFullLocDTO)
-        {
-            // Rejects negative quantities as well as zero.
-            if (moveFullLocDTO.INV_QTY <= 0)
-                throw new BusinessException($"移动数量不能为0");
-            if (string.IsNullOrEmpty(moveFullLocDTO.LOC))
-                throw new BusinessException($"移动货位不能为空");
-            if (string.IsNullOrEmpty(moveFullLocDTO.OWNER_ID))
-                throw new BusinessException($"货主不能为空");
-            if (string.IsNullOrEmpty(moveFullLocDTO.SKU_ID))
-                throw new BusinessException($"货品不能为空");
-        }
         /// <summary>
         /// 查询托运单的集装箱信息
         /// </summary>

@@ -455,14 +455,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private static void CheckPickedQtyValid(decimal pickedQty)
-        {
-            // Zero and negative quantities are rejected, so 0 fails.
-            if (pickedQty <= 0)
-            {
-                throw new BusinessException(string.Format(C.R("{0}[{1}]必须大于0"),
-                    C.R("PICKED_QTY"), pickedQty));
-            }
-        }
     }
 }

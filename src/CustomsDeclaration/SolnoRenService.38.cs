@@ -66,20 +66,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        /// <summary>
-        /// 检查前置货位是否有lpn
-        /// </summary>
-        /// <param name="lpnId"></param>
-
-        void CheckFromLpnRequred(string lpnId)
-        {
-            // The value is checked after GetRealString, so it is the result of that call that must
-            // not be empty.
-            if (string.IsNullOrEmpty(lpnId.GetRealString()))
-            {
-                throw new BusinessException(C.R($"{C.R("LPN_ID")}不能为空"));
-            }
-        }
 
         /// <summary>
         /// 将出货单的明细包装到指定的箱中,返回箱号

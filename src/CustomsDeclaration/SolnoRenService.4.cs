@@ -306,26 +306,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(C.R($"{C.R("LPN_ID")}不能为空"));
             }
         }
-        /// <summary>
-        /// All three rules must hold: the pallet has stock, none of it is in use, and it holds only
-        /// the given item.
-        /// </summary>
-        private void CheckLpnInvs(List<vinventory> skuInvs, string skuId)
-        {
-            if (skuInvs.Count == 0)
-            {
-                throw new BusinessException("库存为空");
-            }
-            if (skuInvs.Any(n => n.AVAILABLE_QTY != n.INV_QTY))
-            {
-                throw new BusinessException("库存被占用");
-            }
-            var skuIds = skuInvs.Where(n => n.SKU_ID != skuId).Select(n => n.SKU_ID).Distinct().ToArray();
-            if (skuIds.Length > 0)
-            {
-                throw new BusinessException($"库存有其他货品[{skuIds.Plain()}]占用");
-            }
-        }
         #endregion
     }
 }

@@ -180,26 +180,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private void OccupyLocConverge(
-            location_converge locConverge,
-            Common.Cache.CacheShippingOrderRelatedData shippingReatedData,
-            string lpnNo)
-        {
-            if (locConverge == null)
-            {
-                return;
-            }
-
-            // When the order UDF11 is "H" the status stays unchanged, but UDF1 and UDF2 are still
-            // stamped with the LPN.
-            if (!IsIgnoreOccupy(shippingReatedData))
-            {
-                locConverge.LOC_CONVERGE_STATUS = LocConvergeStatus.Occupy;
-            }
-
-            locConverge.LOC_UDF1 = "Y";
-            locConverge.LOC_UDF2 = lpnNo;
-        }
 
         private bool IsIgnoreOccupy(SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData shippingReatedData)
         {

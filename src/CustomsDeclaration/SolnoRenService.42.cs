@@ -325,13 +325,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
-        private void SendInvMoveAllocatedMessage(List<string> moveIds)
-        {
-            var loginUser = Utility.GetLoginUser();
-            var loginUserSessioId = Utility.GetUserSessionID();
-            var whid = CommonMethod.GetWhGid(unity);
-            MessageTool.SaveEventLogs("WMS", "移动单分配", moveIds.Select(moveId => new Tuple<string, string>(new { moveId, whid }.JsonSerializer(false), moveId)).ToList(), loginUser, loginUserSessioId, null, null, whid);
-        }
         private InvMoveEditDTO OrganizeDataInvMove(string ownerId, string moveType, string isSendWcs)
         {
             return new InvMoveEditDTO

@@ -390,5 +390,136 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return int.MaxValue;
         }
+
+        /// <summary>
+        /// 到货
+        /// </summary>
+        /// <param name="receiptId">到货通知单号</param>
+        /// <param name="lineId">到货通知单明细行号</param>
+        /// <param name="depositArea">存放区域</param>
+        public void Arrival(string receiptId, decimal lineId, string depositArea)
+        {
+            if (string.IsNullOrEmpty(receiptId))
+            {
+                throw new BusinessException(C.R("CustomsDeclaration_000282"));
+            }
+            if (lineId <= 0)
+            {
+                throw new BusinessException(C.R("入库订单明细行号必须大于0"));
+            }
+            if (string.IsNullOrEmpty(depositArea))
+            {
+                throw new BusinessException(C.R("CustomsDeclaration_000292"));
+            }
+
+            var data = repo.GetQueryableByQuery<receipt_detail_udf>(a => a.RECEIPT_ID == receiptId && a.LINE_ID == lineId, false).FirstOrDefault();
+            if (data == null)
+            {
+                throw new BusinessException(C.R("入库订单明细UDF不存在"));
+            }
+            // Arrival is accepted only after picking has been confirmed.
+            if (data.RD_UDF10 != "已领料")
+            {
+                throw new BusinessException(C.R("入库订单明细不是“已领料”状态"));
+            }
+            data.RD_UDF10 = "已到货";
+            data.RD_UDF3 = depositArea;
+
+            repo.Update(data);
+
+            unitofWork.Commit(true);
+        }
+
+        /// <summary>
+        /// 确认领料
+        /// </summary>
+        /// <param name="receiptId">到货通知单号</param>
+        /// <param name="lineId">到货通知单明细行号</param>
+        /// <param name="actualCount">实领数量</param>
+        public void ConfimPicking(string receiptId, decimal lineId, decimal actualCount)
+        {
+            if (string.IsNullOrEmpty(receiptId))
+            {
+                throw new BusinessException(C.R("入库订单号不能为空"));
+            }
+            if (lineId <= 0)
+            {
+                throw new BusinessException(C.R("入库订单明细行号必须大于0"));
+            }
+            if (actualCount < 0)
+            {
+                throw new BusinessException(C.R("实领数量必须大于0"));
+            }
+
+            // The quantity bound comes from receipt_detail, while the status lives in
+            // receipt_detail_udf. Both are keyed by receipt id and line id.
+            var recVerifyData = repo.GetQueryableByQuery<receipt_detail>(a => a.RECEIPT_ID == receiptId && a.LINE_ID == lineId, false).FirstOrDefault();
+
+            if (recVerifyData == null)
+            {
+                throw new BusinessException(C.R("入库订单不存在"));
+            }
+            // The bound is EXPECTED_QTY itself, not the QTY the listing shows (EXPECTED_QTY ×
+            // PACK_QTY).
+            if (actualCount > recVerifyData.EXPECTED_QTY)
+            {
+                throw new BusinessException(C.R("实领数量不能大于计划量"));
+            }
+
+            var data = repo.GetQueryableByQuery<receipt_detail_udf>(a => a.RECEIPT_ID == receiptId && a.LINE_ID == lineId, false).FirstOrDefault();
+            if (data == null)
+            {
+                throw new BusinessException(C.R("入库订单明细UDF不存在"));
+            }
+            if (data.RD_UDF10 != "领料中")
+            {
+                throw new BusinessException(C.R("入库订单明细不是“领料中”状态"));
+            }
+            data.RD_UDF10 = "已领料";
+
+            // Stored as text in the current culture. The listing reads RD_UDF7 back through
+            // GetDecimal.
+            data.RD_UDF7 = actualCount.ToString();
+
+            repo.Update(data);
+
+            unitofWork.Commit(true);
+        }
+
+        /// <summary>
+        /// 开始领料
+        /// </summary>
+        /// <param name="receiptId">到货通知单号</param>
+        /// <param name="lineId">到货通知单明细行号</param>
+        public void StartPicking(string receiptId, decimal lineId)
+        {
+            if (string.IsNullOrEmpty(receiptId))
+            {
+                throw new BusinessException(C.R("CustomsDeclaration_000282"));
+            }
+            if (lineId <= 0)
+            {
+                throw new BusinessException(C.R("入库订单明细行号必须大于0"));
+            }
+
+            var data = repo.GetQueryableByQuery<receipt_detail_udf>(a => a.RECEIPT_ID == receiptId && a.LINE_ID == lineId, false).FirstOrDefault();
+            if (data == null)
+            {
+                throw new BusinessException(C.R("CustomsDeclaration_000284"));
+            }
+            // The status moves only forward: blank or 未领料, then 领料中, then 已领料, then 已到货. Each step
+            // checks the previous state.
+            if (data.RD_UDF10 != "未领料" && !string.IsNullOrWhiteSpace(data.RD_UDF10))
+            {
+                throw new BusinessException(C.R("入库订单明细不是“未领料”状态"));
+            }
+            data.RD_UDF10 = "领料中";
+            // Records who started picking.
+            data.RD_UDF2 = LoginUser.UserName;
+
+            repo.Update(data);
+
+            unitofWork.Commit(true);
+        }
     }
 }

@@ -31,28 +31,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SolviriaService : AppServiceBase
     {
-        object GetTaskSummaryInfo(PickInfo pickInfo)
-        {
-            var pickTask = repo.GetQueryableByQuery<wave_pick_task>(n => n.TASK_ID == pickInfo.TASK_ID).Select(n => new { n.WAVE_ID, n.PICK_AREA })
-                .FirstOrDefault();
-            // Only detail rows still in New status count. Two such rows of the same order with
-            // PICKED_QTY 3 and 5 give one order id and pickedQty 8.
-            var pickTaskDetails = repo.GetQueryableByQuery<wave_pick_task_detail>(n => n.TASK_ID == pickInfo.TASK_ID && n.PICK_STATUS == (decimal)OrderStatus.New).
-                Select(n => new { n.PICKED_QTY, n.SHIPPING_ORDER_ID }).ToList();
-            // The task must exist: if no row matches, pickTask is null and reading WAVE_ID here
-            // throws.
-            var splits = repo.GetQueryableByQuery<wave_pick_task_customer_split>(n => n.WAVE_ID == pickTask.WAVE_ID && n.AREA_ID == pickTask.PICK_AREA).Select(n => n.GRID_PORT_ID).Distinct().ToList();
-            var bizStatus = repo.GetQueryableByQuery<wave>(n => n.WAVE_ID == pickTask.WAVE_ID).Select(n => n.WAVE_UDF1).FirstOrDefault();
-            return new
-            {
-                waveId = pickTask.WAVE_ID,
-                shippingOrderIds = pickTaskDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList(),
-                pickedQty = pickTaskDetails.Sum(s => s.PICKED_QTY),
-                areaId = pickTask.PICK_AREA,
-                splits = splits,
-                bizStatus = bizStatus
-            };
-        }
 
         object GetTaskOrderInfo(PickInfo pickInfo, List<string> shippingOrderIds)
         {

@@ -154,14 +154,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        private void ValidateSkuIsExistMultipleOwner(List<vinventory> inventorys)
-        {
-            var skuIds = inventorys.Select(x => x.SKU_ID);
-            // A SKU is rejected when the sku table holds it under more than one owner.
-            var records = repo.GetByQuery<sku>(x => skuIds.Contains(x.SKU_ID)).GroupBy(s => s.SKU_ID).Where(x => x.Select(s => s.OWNER_ID).Distinct().Count() > 1).Select(x => x.Key).ToList();
-            if (!records.IsEmpty())
-                throw new BusinessException(string.Format(C.R("货品{0}对应多个货主"), records.Plain()));
-        }
 
         /// <summary>
         /// 查仓库平台专用查询

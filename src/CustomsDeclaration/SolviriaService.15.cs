@@ -436,5 +436,109 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     LOT_ATTR01 = lotDatas.FirstOrDefault(f => f.LOT == s.First().LOT)?.LOT_ATTR01
                 }).ToList();
         }
+
+        /// <summary>
+        /// 格口和针对格口的区域匹配
+        /// </summary>
+        /// <param name="areaIds"></param>
+        /// <param name="gridPortData"></param>
+        /// <returns></returns>
+        private List<string> GetAreaByGridPort(List<string> areaIds, grid_port gridPortData)
+        {
+            // An explicit area list on the port takes priority; zones are consulted only when no
+            // areas are set.
+            if (!string.IsNullOrWhiteSpace(gridPortData.GRID_PORT_AREA_ID))
+            {
+                // Example: port areas "A1,A2,A3" with submitted areas A2 and A4 gives [A2].
+                var areaDatas = gridPortData.GRID_PORT_AREA_ID.Split(",", StringSplitOptions.RemoveEmptyEntries).Where(w => areaIds.Contains(w)).ToList();
+                if (areaDatas.Any())
+                {
+                    return areaDatas;
+                }
+                else
+                {
+                    // A port that has areas but shares none with the submitted ones stops the
+                    // whole assignment instead of being skipped.
+                    throw new BusinessException($"{(C.R("GRID_PORT_ID"))}:{gridPortData.GRID_PORT_ID},{(C.R("提交区域与格口区域不匹配"))}");
+                }
+            }
+            else if (!string.IsNullOrWhiteSpace(gridPortData.GRID_PORT_ZONE_ID))
+            {
+                var zoneIds = gridPortData.GRID_PORT_ZONE_ID.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList();
+                // Zones are expanded to their area_detail rows in the database, while the
+                // submitted-area filter runs in memory; Distinct stops an area reached through
+                // several zones from repeating.
+                var areaDatas = repo.GetByQuery<area_detail>(q => zoneIds.Contains(q.ZONE_ID)).ToList().Where(w => areaIds.Contains(w.AREA_ID)).Select(s => s.AREA_ID).Distinct().ToList();
+                if (areaDatas.Any())
+                {
+                    return areaDatas;
+                }
+                else
+                {
+                    throw new BusinessException($"{(C.R("GRID_PORT_ID"))}:{gridPortData.GRID_PORT_ID},{(C.R("提交区域与格口区域不匹配"))}");
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 分配格口区波次计划任务客户子单
+        /// </summary>
+        /// <param name="gridPortIds">拣货格口</param>
+        /// <param name="wavePickTaskDatas">波次计划任务数据</param>
+        /// <param name="waveDatas">波次单数据</param>
+        /// <param name="wavePickTaskCustomerSplitDatas">波次计划任务客户子单数据</param>
+        /// <param name="datas">数据</param>
+        private void AssignWavePickTaskCustomerSplit(List<string> gridPortIds, List<wave_pick_task> wavePickTaskDatas, List<wave> waveDatas, List<wave_pick_task_customer_split> wavePickTaskCustomerSplitDatas,
+            List<WareHouseAndPlatformDTO> datas)
+        {
+            var gridPortDatas = repo.GetByQuery<grid_port>(q => gridPortIds.Contains(q.GRID_PORT_ID));
+            var wavePickTaskCustomerSplitAddDatas = new List<wave_pick_task_customer_split>();
+            foreach (var item in datas)
+            {
+                foreach (var witem in waveDatas.Where(w => item.WAVE_ID.Split(",", StringSplitOptions.RemoveEmptyEntries).Contains(w.WAVE_ID)).ToList())
+                {
+                    foreach (var gridPortitem in item.GRID_PORT_ID.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList())
+                    {
+                        // First throws if a requested port id was not loaded above, so every id in
+                        // item.GRID_PORT_ID must also be in gridPortIds.
+                        var gridPortData = gridPortDatas.First(f => f.GRID_PORT_ID == gridPortitem);
+                        var areaIds = GetAreaByGridPort(item.AREA_ID.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList(), gridPortData);
+                        // A null result means the port has neither areas nor zones configured, and
+                        // that port adds nothing.
+                        if (areaIds != null && areaIds.Any())
+                        {
+                            foreach (var aitem in areaIds)
+                            {
+                                // A split row is created only when the wave already has a pick
+                                // task in that area; matching areas with no task are skipped
+                                // without error.
+                                if (wavePickTaskDatas.Any(a => a.WAVE_ID == witem.WAVE_ID && a.PICK_AREA == aitem))
+                                {
+                                    var data = new wave_pick_task_customer_split();
+                                    data.GUID = Guid.NewGuid().ToString("N");
+                                    // This stores the whole comma-separated port list from the
+                                    // request, not the single port being looped, so every row
+                                    // built for one request item carries the same GRID_PORT_ID.
+                                    data.GRID_PORT_ID = item.GRID_PORT_ID;
+                                    data.WAVE_ID = witem.WAVE_ID;
+                                    data.AREA_ID = aitem;
+                                    data.CUSTOMER_ID = "";
+                                    data.GRID_PORT_TYPE = gridPortData.GRID_PORT_TYPE;
+                                    data.WPTCS_UDF1 = "N";
+                                    CommonMethod.AutoFillModelData(data, Unity, true, true);
+                                    wavePickTaskCustomerSplitAddDatas.Add(data);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            // Duplicates are keyed on WAVE_ID, AREA_ID and GRID_PORT_ID, and only rows whose
+            // WPTCS_UDF1 is null, empty or "N" count, so rerunning with the same assignment does
+            // not add the same split twice.
+            var sqls = CommonMethod.EntityConvertToIgnoreKeyInsertSqlStr(false, wavePickTaskCustomerSplitAddDatas, false, new List<string>() { "(WPTCS_UDF1 IS NULL OR WPTCS_UDF1 = '' OR WPTCS_UDF1 = 'N')" }, "WAVE_ID", "AREA_ID", "GRID_PORT_ID");
+            sqls.ForEach(f => { UnitOfWorkWrap.ExecuteSqlRaw(f); });
+        }
     }
 }

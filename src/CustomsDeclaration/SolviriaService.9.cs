@@ -25,6 +25,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
+using SCM.WMS7.Service.CustomsDeclaration.solviria;
+using SCM.WMS7.DTO.Other;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration
@@ -264,6 +266,77 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             public string CUSTOMER_ID { get; set; }
 
             public string PICK_LOC { get; set; }
+        }
+
+        /// <summary>
+        /// 生成波次拣选任务
+        /// </summary>
+        /// <param name="waveId">波次号</param>
+        /// <param name="detailFilter">任务明细行的过滤委托</param>
+        public void CreateWavePickTask(string waveId, Func<WavePickTaskReturn, bool> detailFilter = null)
+        {
+            #region 生成波次拣选任务 & 指派拣选/格口
+            var waveAppServic = Unity.Resolve<WaveAppService>();
+            var wavePIckTaskDetailSetProcess = Unity.Resolve<WavePickTaskDetailDataSetProcess>();
+            // Task creation is not caught, so its exception propagates as is and no assignment
+            // runs.
+            var generateTaskRuleDetailList = waveAppServic.CreateWavePickTask(waveId, null, wavePIckTaskDetailSetProcess);
+
+            string msg = string.Empty;
+            // Picker and port assignment each sit in their own try, so a picker failure does not
+            // skip port assignment. Both messages are joined and thrown as one BusinessException.
+            try
+            {
+                // 指派拣选
+                waveAppServic.AssignWavePickTask(waveId, generateTaskRuleDetailList);
+            }
+            catch (Exception ex)
+            {
+                msg = "指派任务失败:" + ex.Message;
+            }
+
+            try
+            {
+                // 指派格口
+                waveAppServic.AssignWaveGridPort(waveId, generateTaskRuleDetailList);
+            }
+            catch (Exception ex)
+            {
+                msg += " 指派格口失败:" + ex.Message;
+            }
+
+            if (!string.IsNullOrEmpty(msg))
+            {
+                throw new  BusinessException(msg);
+            }
+            #endregion
+        }
+
+        public class PickLotInfo
+        {
+            public LotAttributeEditDTO Lot { get; set; }
+            public decimal? StockupQty { get; set; }
+            public decimal? PickedQty { get; set; }
+            public decimal? UnPickQty { get; set; }
+        }
+
+        public object SearchWavePickedTaskByTaskIds(List<string> taskIds)
+        {
+            // Only picked detail rows count. Rows sharing SKU, produce date, LOT_ATTR01, location
+            // and LPN merge, so rows of 3 and 5 give one row with PICKED_QTY 8. Min yields a
+            // single SKU_NAME per group.
+            return repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(t => taskIds.Contains(t.TASK_ID) && t.PICK_STATUS == (decimal)OrderStatus.Picked)
+                            .GroupBy(g => new { g.SKU_ID, g.PRODUCE_DATE, g.LOT_ATTR01, g.PICK_LOC, g.LPN_ID })
+                            .Select(s => new
+                            {
+                                SKU_ID = s.Key.SKU_ID,
+                                SKU_NAME = s.Min(m => m.SKU_NAME),
+                                PRODUCE_DATE = s.Key.PRODUCE_DATE,
+                                LOT_ATTR01 = s.Key.LOT_ATTR01,
+                                PICK_LOC = s.Key.PICK_LOC,
+                                LPN_ID = s.Key.LPN_ID,
+                                PICKED_QTY = s.Sum(x => x.PICKED_QTY)
+                            }).ToList();
         }
     }
 }

@@ -533,10 +533,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return newValue;
         }
 
-        public void SetSonyWebapiOptions(SonyWebapiOptions option)
-        {
-            _option = option;
-        }
 
         public void CalculateData(List<string> ids, string BusinessType)
         {

@@ -48,13 +48,11 @@ using SCM.WMS7.Service.Billing;
 using SCM.RoleManage.DTO;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.Log;
+using SCM.WMS7.Service.Common.Processor;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class SonyService : BaseService, ISonyService, ICustomizedImport
+    public partial class SonyService : BaseService, ISonyService, ICustomizedImport
     {
-        IWmsWorkContext _unity;
-        CrudRepositoryBase _repo;
-        UnitOfWork<scmwmsContext> _unitofWork;
         SonyWebapiOptions _option { get; set; }
         public void UpdateReceiptForCarrier(ReceiptEditDTO receiptEditDto)
         {
@@ -161,19 +159,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             uow.Commit(true);
         }
 
-        public void CalculateData(List<string> ids, string BusinessType)
-        {
-            switch (BusinessType)
-            {
-                case "Inbound":
-                    CalculateReceipt(ids);
-                    break;
-                case "Outbound":
-                    CalculateShippingOrder(ids);
-                    break;
-
-            }
-        }
         void CalculateReceipt(List<string> ids)
         {
             var receipts = _repo.GetByQuery<receipt>(a => ids.Contains(a.RECEIPT_ID));
@@ -322,6 +307,236 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException("凭证" + payableId + "状态必须是[审核]");
             }
 
+        }
+
+        /// <summary>
+        /// 批量取消出库单 只支持出库单状态为新建的情况下取消
+        /// </summary>
+        /// <param name="externalOrderIds">外部订单</param>
+        /// <param name="isCheckOrderStatus">是否检查订单状态</param>
+        public List<SCM.WMS7.DTO.Other.SyncResult> BatchCancelShippingOrder(List<string> externalOrderIds, bool isCheckOrderStatus)
+        {
+            List<shipping_order> shippingOrders = _repo.GetQueryableByQuery<shipping_order>(n => externalOrderIds.Contains(n.EXTERNAL_ORDER_ID)).ToList();
+
+            List<string> orderIds = shippingOrders.Select(n => n.SHIPPING_ORDER_ID).ToList();
+
+            List<shipping_udf> shippingUDFs = _repo.GetQueryableByQuery<shipping_udf>(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
+
+            List<shipping_process> shippingProcesses = _repo.GetQueryableByQuery<shipping_process>(n => orderIds.Contains(n.ORDER_ID)).ToList();
+
+            List<shipping_process_list> shippingProcessLists = _repo.GetQueryableByQuery<shipping_process_list>(n => orderIds.Contains(n.ORDER_ID)).ToList();
+
+            List<SCM.WMS7.DTO.Other.SyncResult> results = new List<DTO.Other.SyncResult>();
+
+            List<shipping_order> shoppingOrders = null;
+
+            Dictionary<string, bool> isHandedOrder = null;
+
+            bool isAvailable = true;
+
+            // The handled flags are built in one pass over all matched orders, so the per-order
+            // check below is a dictionary lookup and not a query. An order counts as handled if it
+            // is part-shipped or shipped, or if its pick lines have any ASYNC_QTY or SHIPPED_QTY.
+            // For example, a new order with a pick line showing SHIPPED_QTY 2 is refused.
+            if (isCheckOrderStatus)
+            {
+
+                isHandedOrder = new Dictionary<string, bool>();
+                //检查是否扫描了出库单对应的物料
+                List<shipping_pick_detail> pickDetails = _repo.GetQueryableByQuery<shipping_pick_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
+
+                int[] checkShippedStatus = { OrderStatus.PartShipped, OrderStatus.Shipped };
+                foreach (var order in shippingOrders)
+                {
+                    string shippingOrderId = order.SHIPPING_ORDER_ID;
+
+                    if (checkShippedStatus.Contains(order.ORDER_STATUS_SC))
+                    {
+                        isHandedOrder.Add(shippingOrderId, true);
+                    }
+                    else
+                    {
+                        List<shipping_pick_detail> innerPickDetails = pickDetails.Where(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID).ToList();
+
+                        if (innerPickDetails.Sum(n => n.ASYNC_QTY) > 0 || innerPickDetails.Sum(n => n.SHIPPED_QTY) > 0)
+                        {
+                            isHandedOrder.Add(shippingOrderId, true);
+                        }
+                        else
+                        {
+                            isHandedOrder.Add(shippingOrderId, false);
+                        }
+                    }
+                }
+            }
+
+            List<int> invalidStatus = new List<int>() { OrderStatus.Cancelled, OrderStatus.Closed };
+            List<int> processStatus = new List<int>() { OrderStatus.Cancelled };
+
+            //禁止提交数据 
+            this._unitofWorkWrap.ProhibitCommit();
+            // Nothing is saved until ResetCommit and Commit after this loop. An exception inside
+            // the loop therefore stops every order in the call from being persisted, not just the
+            // failing one.
+            foreach (string externalOrderId in externalOrderIds)
+            {
+                isAvailable = true;
+                shoppingOrders = shippingOrders.Where(n => n.EXTERNAL_ORDER_ID == externalOrderId).ToList();
+                // An unknown external number is reported with IS_OK = "Y" and a message, not as a
+                // failure. The same is true of already cancelled or closed orders below, so
+                // repeating a cancel call does not produce errors.
+                if (shoppingOrders == null || !shoppingOrders.Any())
+                {
+                    results.Add(new DTO.Other.SyncResult() { IS_OK = "Y", DATA_ID = externalOrderId, ERROR_MSG = "数据不存在" });
+                    continue;
+                }
+
+                // If even one order sharing this external number is cancelled or closed, the whole
+                // external number is skipped and reported as success. Its other orders are left
+                // untouched.
+                if (shoppingOrders.Any(n => invalidStatus.Contains(n.ORDER_STATUS_SC)))
+                {
+                    results.Add(new DTO.Other.SyncResult() { IS_OK = "Y", DATA_ID = externalOrderId, ERROR_MSG = "数据已取消或关闭" });
+                    continue;
+                }
+
+                // orderIds covers every order matched by the whole input list, so this marks
+                // SO_UDF34 = Y on the UDF rows of all those orders on each pass. It also happens
+                // before the shipped check, so orders later refused with "DO已发货" are marked as
+                // well.
+                shippingUDFs.Where(n => orderIds.Contains(n.SHIPPING_ORDER_ID))?.ToList().ForEach(n => { n.SO_UDF34 = IsYOrN.Y.ToString(); });
+
+                if (isCheckOrderStatus)
+                {
+                    foreach (shipping_order order in shoppingOrders)
+                    {
+                        // A single handled order makes every order under this external number
+                        // unavailable. Cancellation is all or nothing per external number.
+                        if (isHandedOrder.ContainsKey(order.SHIPPING_ORDER_ID) && isHandedOrder[order.SHIPPING_ORDER_ID] == true)
+                        {
+                            isAvailable = false;
+                            break;
+                        }
+                    }
+
+                    if (isAvailable == false)
+                    {
+                        results.Add(new DTO.Other.SyncResult() { IS_OK = "N", DATA_ID = externalOrderId, ERROR_MSG = "DO已发货" });
+                        continue;
+                    }
+                }
+
+                foreach (shipping_order order in shoppingOrders)
+                {
+
+                    // Only orders in New status have their status changed to Cancelled and their
+                    // process rows updated. Orders in any other allowed status still get IS_CANCEL
+                    // = Y and an operation log entry, but they keep their status.
+                    if (order.ORDER_STATUS_SC == OrderStatus.New)
+                    {
+                        order.ORDER_STATUS_SC = OrderStatus.Cancelled;
+
+                        List<shipping_process_list> innerProcessList = shippingProcessLists.Where(n => n.ORDER_ID == order.SHIPPING_ORDER_ID).ToList();
+
+                        // Only process list rows whose EXECUTE_OPSTEP_SC is Cancelled are marked
+                        // Complete. The full list for the order, innerProcessList, is still what
+                        // the operation-flow status is recomputed from.
+                        foreach (shipping_process_list innerList in shippingProcessLists.Where(n => n.ORDER_ID == order.SHIPPING_ORDER_ID && processStatus.Contains(n.EXECUTE_OPSTEP_SC)).ToList())
+                        {
+                            innerList.PROCESS_STATUS = ProcessStatus.Complete;
+
+                            innerList.EXECUTE_B_DATE = DateTime.Now;
+                            innerList.EXECUTE_E_DATE = DateTime.Now;
+                        }
+
+                        // This assumes every New order has a shipping_process row. If none is
+                        // loaded, FirstOrDefault returns null and the next line throws.
+                        shipping_process process = shippingProcesses.FirstOrDefault(n => n.ORDER_ID == order.SHIPPING_ORDER_ID);
+
+                        process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(order.SHIPPING_ORDER_ID, process.ORDER_OPERATION_FLOW, innerProcessList, DataConstants.OT, false);
+                    }
+
+                    order.IS_CANCEL = IsYOrN.Y.ToString();
+                    // The cancellation is logged for each order under the external number,
+                    // including orders that were not in New status.
+                    this._outboundCommonMethod.ShippingOrderOperationNew(order.SHIPPING_ORDER_ID,
+                                string.Empty,
+                                OutboundOperationType.Outbound_000112,
+                                "{1}{2}",
+                                $"{ResouseKeyConstant.BaseInfoService_000066},{OutboundOperationType.Outbound_000112}",
+                                _unity, this._unitofWork, null, null,
+                                "SHIPPING_ORDER", this._unitofWorkWrap);
+                }
+                results.Add(new DTO.Other.SyncResult() { IS_OK = "Y", DATA_ID = externalOrderId });
+            }
+            //允许提交数据 
+            this._unitofWorkWrap.ResetCommit();
+            this._unitofWorkWrap.Commit();
+            return results;
+        }
+
+        /// <summary>
+        /// 处理器信息对象
+        /// </summary>
+        private class ProcessorInfo
+        {
+            /// <summary>
+            /// 与工单工序状态比较的工序状态标志
+            /// </summary>
+            public int Step { get; set; }
+
+            /// <summary>
+            /// 处理器的工序状态列表
+            /// </summary>
+            public List<int> Status { get; set; }
+
+            /// <summary>
+            /// 处理器对象
+            /// </summary>
+            public OutboundProcessor Processor { get; set; }
+
+            /// <summary>
+            /// 是否需要执行处理器
+            /// </summary>
+            public bool IsExec { get; set; }
+        }
+
+        /// <summary>
+        /// 工序异常工单描述
+        /// </summary>
+        class SonyOrderOperationDesc
+        {
+            /// <summary>
+            /// 截单
+            /// </summary>
+            [Description("截单")]
+            public const string CuttingOrder = nameof(CuttingOrder);
+
+            /// <summary>
+            /// 抽单
+            /// </summary>
+            [Description("抽单")]
+            public const string WaveRecallOrder = nameof(WaveRecallOrder);
+        }
+
+        /// <summary>
+        /// inv_transfer的核对
+        /// </summary>
+        /// <param name="n">inv_transfer类型</param>
+        /// <returns>布尔值</returns>
+        private bool IsCurrentTransfer(inv_transfer n)
+        {
+            return n.TRANSFER_ID == this._transactionId;
+        }
+
+        /// <summary>
+        /// receipt_detail的核对
+        /// </summary>
+        /// <param name="n">receipt_detail类型</param>
+        /// <returns>布尔值</returns>
+        private bool IsCurrentReceiptDetail(v_receipt_detail_list n)
+        {
+            return n.RECEIPT_ID == this._receipt.RECEIPT_ID;
         }
     }
     

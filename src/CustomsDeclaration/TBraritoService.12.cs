@@ -58,8 +58,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class TBraritoService : BaseService, ITBraritoService, IAppService
     {
-        private IWmsWorkContext _unity;
-        private CrudRepositoryBase _repo;
         private UnitOfWork<Model.Models.scmwmsContext> _unitOfWork;
 
         /// <summary>

@@ -125,19 +125,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
-        /// <summary>
-        /// 设置Lpn类型
-        /// </summary>
-        /// <param name="sku"></param>
-        /// <returns></returns>
-        private Action<lpn> SetLpnType(sku sku)
-        {
-            return (lpn) =>
-            {
-                // A null sku leaves LPN_TYPE_SC null.
-                lpn.LPN_TYPE_SC = sku?.FENCE_PSC;
-            };
-        }
 
         #endregion
 

@@ -134,27 +134,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-        /// <summary>
-        /// 判断目标箱拣配是否完成
-        /// </summary>
-        public bool IsToLpnPickCompleted(string toLpnId)
-        {
-            int[] stockupStatus = { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
-            // The box counts as completed when no line remains in New or PartStockup status. A box
-            // with no lines at all is also reported as completed.
-            return !_repo.GetQueryableByQuery<shipping_stockup_detail>(n => n.TO_LPN_ID == toLpnId &&
-                stockupStatus.Contains(n.STOCKUP_STATUS_SC)).Any();
-        }
 
-        /// <summary>
-        /// 取空箱拣货整箱货
-        /// </summary>
-        public void StockupWholeLpnShortagePick(string toLpnId, List<SkuLpnSettingUsedInfoDTO> skuLpnSettingUsedInfos)
-        {
-            int[] stockupStatus = { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
-            // Only lines still open are passed to the shortage pick.
-            var stockupPickInfos = _repo.GetByQuery<shipping_stockup_detail>(n => n.TO_LPN_ID == toLpnId && stockupStatus.Contains(n.STOCKUP_STATUS_SC));
-            StockupShortagePick(stockupPickInfos, toLpnId, true, skuLpnSettingUsedInfos);
-        }
     }
 }

@@ -53,7 +53,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext _unity;
 
         private CrudRepositoryBase _repo;
-        private UnitOfWork<scmwmsContext> _unitOfWork;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
         private DTO_LOGIN_USER_INFO _user;
@@ -416,21 +415,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
-        /// <summary>
-        /// All pick rows of the load unit are folded into the first row, which then carries the
-        /// summed stocked and picked quantities. When there are no rows, null is returned.
-        /// </summary>
-        public object SearchShippingStockupLpnPickInfoWithoutLoc(string toLpnId, List<string> packLevels, string skuId)
-        {
-            var data = SearchShippingStockupLpnPickInfos(new List<string> { toLpnId }, packLevels, skuId);
-            if (data.Count == 0)
-            {
-                return null;
-            }
-            var firstData = data.First();
-            firstData.STOCKUP_QTY = data.Sum(n => n.STOCKUP_QTY);
-            firstData.PICKED_QTY = data.Sum(n => n.PICKED_QTY);
-            return firstData;
-        }
     }
 }

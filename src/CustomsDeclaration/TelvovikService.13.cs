@@ -367,39 +367,6 @@ SearchParameters seachParameters, string PskuClassId, bool isAllinv)
             // returns.
             return WorkContext.Resolve<InvInfoService>().TransferClosed(editDTO.TRANSFER_ID);
         }
-        /// <summary>
-        /// 获取参考物料分类
-        /// </summary>
-        public string getSkuClass(string shippingorderid, string lined)
-        {
-            decimal lineidDec = decimal.Parse(lined);
-            var detaillist = _repo.GetByQuery<shipping_order_detail>(s => s.SHIPPING_ORDER_ID == shippingorderid);
-            var detail = detaillist.Where(s => s.LINE_ID == lineidDec).FirstOrDefault();
-            var ownerId = detail.OWNER_ID;
-            var skuId = detail.SKU_ID;
-            var skuIds = detaillist.Select(s => s.SKU_ID).Distinct().ToList();
-            var skulist = _repo.GetByQuery<sku>(s => s.OWNER_ID == ownerId && skuIds.Contains(s.SKU_ID)).Where(q => q.SKU_ID == skuId);
-            // Returns null when the line's SKU is not found for the owner.
-            return skulist?.FirstOrDefault()?.SKU_CLASS_ID2;
-        }
 
-        /// <summary>
-        /// 检索取聚糖异常库存maninfo 
-        /// 点击行  1 、不存在则返回 false 
-        /// </summary>
-        public bool CheckBottleManage(string PskuClassId, string shippingorderid, string lined, List<ShippingPickDetailQueryDTO> shippingpicklist)
-        {
-            bool isBool = false;
-            // An empty pick list returns false without calling GetBottleManage.
-            if (!shippingpicklist.IsEmpty())
-            {
-                var manNo = GetBottleManage(PskuClassId, shippingorderid, lined, shippingpicklist);
-                if (!manNo.IsEmpty())
-                {
-                    isBool = true;
-                }
-            }
-            return isBool;
-        }
     }
 }

@@ -39,76 +39,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// <summary>
     /// 扫描条码验证
     /// </summary>
-    public class TelvovikService : BaseService, ITelvovikService
+    public partial class TelvovikService : BaseService, ITelvovikService
     {
         protected IWmsWorkContext _unity;
 
         protected CrudRepositoryBase _repo;
 
-        /// <summary>
-        /// 查询当前扫描条码的商品
-        /// </summary>
-        /// <param name="currentOrderType"></param>
-        /// <param name="OrderId"></param>
-        /// <param name="SkuBarCode"></param>
-        /// <returns></returns>
-        public object QueryProductBarcode(bool currentOrderType,List<string> OrderId, string  SkuBarCode)
-        {
-            string owenrId = string.Empty;
-            List<string> brCodeSkuList = new List<string>();
-            //根据货主ID查询条码对应的货
-            List<sku_barcode_list> skuBarCode = _repo.GetByQuery<sku_barcode_list>(s=>s.BARCODE== SkuBarCode);
-            // These SKU ids span all owners and are used only in the error messages below.
-            List<string> skuIdList = skuBarCode.Select(s=>s.SKU_ID).ToList();
-      
-            // A barcode with no match at all fails before any order is read.
-            if (!skuBarCode.Any())
-            {
-                throw new BusinessException($"扫描条码有误，未匹配到对应货品");
-            }
-            //入库单
-            if (currentOrderType)
-            {
-                List<receipt_detail> orderList= _repo.GetByQuery<receipt_detail>(r=> OrderId.Contains(r.RECEIPT_ID));
-                if (!orderList.Any())
-                {
-                    throw new BusinessException($"入库单{string.Join(",", OrderId)}没有明细数据");
-                }
-                // Only the first detail line's owner is used to narrow the barcode's SKUs. Lines
-                // of any other owner in the given orders match only if they share one of those SKU
-                // ids.
-                owenrId = orderList.First().OWNER_ID;
-                brCodeSkuList=skuBarCode.Where(o=>o.OWNER_ID== owenrId).Select(s => s.SKU_ID).ToList();
-                // Only lines whose SKU is one of that owner's SKUs for this barcode are kept.
-                orderList = orderList.Where(s => brCodeSkuList.Contains(s.SKU_ID)).ToList();//判断入库单明细中的SKuId是否含有该条码数据
-                if (!orderList.Any())
-                {
-                    throw new BusinessException($"货品{string.Join(",", skuIdList)}在入库单{string.Join(",", OrderId)}中不存在");
-                }
-                List<ReceiptDetailEditDTO> receipt = new List<ReceiptDetailEditDTO>();
-                WmsAutoMapper.Mapper.Map(orderList, receipt);
-                return receipt;
-            }
-            else //出库单
-            {
-                List<shipping_order_detail> orderList = _repo.GetByQuery<shipping_order_detail>(s => OrderId.Contains(s.SHIPPING_ORDER_ID));
-                if (!orderList.Any())
-                {
-                    throw new BusinessException($"出库单{string.Join(",", OrderId)}没有明细数据");
-                }
-                owenrId = orderList.First().OWNER_ID;
-                brCodeSkuList = skuBarCode.Where(o => o.OWNER_ID == owenrId).Select(s => s.SKU_ID).ToList();
-                orderList = orderList.Where(s => brCodeSkuList.Contains(s.SKU_ID)).ToList();//判断出库单明细中的SKuId是否含有该条码数据
-                if (!orderList.Any())
-                {
-                    throw new BusinessException($"货品{string.Join(",", skuIdList)}在出库单{string.Join(",", OrderId)}中不存在");
-                }
-                List<ShippingOrderDetailEditDTO> order = new List<ShippingOrderDetailEditDTO>();
-                WmsAutoMapper.Mapper.Map(orderList, order);
-                return order;
-            }
-
-        }
 
         public List<SyncResult> SyncOwnerSpecifyWhId(List<object> listData)
         {

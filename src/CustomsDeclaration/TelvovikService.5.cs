@@ -26,7 +26,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    public class TelvovikService : BaseService, ITelvovikService
+    public partial class TelvovikService : BaseService, ITelvovikService
     {
         #region 根据品规+任意数量+匹配条件收货
         public ReceivingResult ReceivingBySKUWithoutUom(string asnid,

@@ -102,48 +102,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #region wms对接服务（wms使用）
 
         #region 仓库配置相关方法
-        private void CopyWHINFOToWH(List<WHConfigQueryDTO> whList, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser, string userssid)
-        {
-            // The login user is set before any database work so that AutoFillModelData has a user
-            // to stamp on the records.
-            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
-            foreach (var item in whList)
-            {
-                // Each warehouse gets its own child container, so the repository and unit of work
-                // resolved here write to that warehouse's database.
-                using (var scope = item.GetCreateChildContainer())
-                {
-                    var _repo = scope.Resolve<CrudRepository<wh_config>>();
-                    var _unitOfWork = scope.Resolve<UnitOfWork<scmwmsContext>>();
-                    // The full list is written into every warehouse's database, so each one holds
-                    // the settings of all warehouses in whList.
-                    foreach (var wmsInfo in whList)
-                    {
-                        var bean = _repo.GetByID(wmsInfo.WH_GID);
-                        // Upsert by WH_GID: rows that are missing are inserted, existing ones are
-                        // overwritten from the DTO.
-                        if (bean == null)
-                        {
-                            bean = wmsInfo.MapData<WHConfigQueryDTO, wh_config>(new wh_config(), null, "");
-                            AutoFillModelData(bean);
-                            _repo.Insert(bean);
-                        }
-                        else
-                        {
-                            bean = wmsInfo.MapData<WHConfigQueryDTO, wh_config>(bean, null, "");
-                            AutoFillModelData(bean);
-                            _repo.Update(bean);
-                        }
-                    }
-                    // One commit per warehouse; if it fails, warehouses committed earlier keep
-                    // their changes.
-                    _unitOfWork.Commit(true);
-                }
-
-
-
-            }
-        }
         #endregion
 
         #region 订单入库服务(连续入库)

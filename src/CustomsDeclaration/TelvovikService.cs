@@ -31,8 +31,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class TelvovikService : BaseService, ITelvovikService
     {
-        protected IWmsWorkContext _unity;
-        protected CrudRepositoryBase _repo;
 
         private OutboundInfoService _outboundInfoService;
         private InboundInfoService _inboundInfoService;

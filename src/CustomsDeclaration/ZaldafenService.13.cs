@@ -438,5 +438,175 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit(true);
         }
 
+
+        /// <summary>
+        /// 空托呼叫任务
+        /// </summary>
+        public string EmptyLpnCall(string loc,UDFSettingDTO udfSetting)
+        {
+            var counts = 1;
+            var taskId = string.Empty;
+
+            // No pallet exists yet, so the lock and the duplicate check are keyed on the
+            // destination location.
+            using var quantumLockManagerProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("EmptyLpnCall", loc, 60,FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+            quantumLockManagerProxy.SetWhId(_whModel.WH_GID);
+            quantumLockManagerProxy.Lock();
+            var noVaildStatus = new List<int>
+            {
+                ExecuteStatus.Cancelled.Ordinal(),
+                ExecuteStatus.Succeed.Ordinal()
+            };
+            if (_repo.GetQueryableByQuery<device_interactive_task_detail>(a =>a.TO_LOC == loc && (!noVaildStatus.Contains(a.EXECUTE_STATUS) && a.DITD_UDF2 == udfSetting.UDF2)).Any())
+            {
+                throw new BusinessException("当前起始位置已存在空托呼叫任务！");
+            }
+
+            var deviceTaskDTO = BuildDeviceTask(udfSetting.UDF2);
+
+            // The source is left empty because the call only names where the empty pallet must
+            // arrive.
+            var deviceTaskDetailDTO = new DeviceTaskDetailDTO
+            {
+                LOC = "",
+                TO_LOC = loc,
+                TASK_QTY = counts
+            };
+            deviceTaskDetailDTO.Extend(udfSetting, "DITD_");
+
+            taskId = _unity.Resolve<DeviceTaskAppService>().CreateUdfDeviceTask(deviceTaskDTO, new List<DeviceTaskDetailDTO> { deviceTaskDetailDTO }, true);
+            SendEventLog();
+
+            return taskId;
+        }
+
+        private void FullUdf5(UDFSettingDTO udfSetting,string lpnId)
+        {
+            // Defaults to "0", so a pallet with no positive stock is never flagged as heavy.
+            udfSetting.UDF5 = "0";
+            // Sums positive stock on the pallet per owner and SKU, so one SKU spread over several
+            // lot or case rows is counted once.
+            var skuQty=_repo.GetQueryableByQuery<vinv_lot_loc_lpn_case>(n=>n.LPN_ID==lpnId&&n.INV_QTY>0).ToList().GroupBy(n=>new
+            {
+                OWNER_ID=n.OWNER_ID,
+                SKU_ID=n.SKU_ID
+            }).ToDictionary(n=>n.Key, n=>n.Sum(a=>a.INV_QTY));
+            if (skuQty == null || skuQty.Count == 0)
+            {
+                return;
+            }
+
+            var searchParameters = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+            var i = 0;
+            foreach (var item in skuQty)
+            {
+                // Both conditions for one owner/SKU pair carry the same OrGroup value i, which
+                // keeps each pair in its own group.
+                searchParameters.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "OWNER_ID", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = item.Key.OWNER_ID, OrGroup = i.ToString() });
+                searchParameters.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "SKU_ID", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = item.Key.SKU_ID, OrGroup = i.ToString() });
+                i++;
+            }
+            var sku=_unitofWork.DataContext.skus.AsNoTracking().Where(searchParameters.QueryModel).ToList();
+            decimal? gross = 0;
+            foreach (var dic in skuQty)
+            {
+                var s = sku.FirstOrDefault(n => n.OWNER_ID == dic.Key.OWNER_ID && n.SKU_ID == dic.Key.SKU_ID);
+                // A SKU with no master row or with zero gross weight adds nothing to the total.
+                if (s != null && s.GROSS_WGT != 0)
+                {
+                    gross+= dic.Value * s.GROSS_WGT;
+                }
+            }
+
+            // UDF5 becomes "1" only when the pallet's total gross weight is strictly above the
+            // configured limit. For example, 10 units at 12.5 give 125; with a limit of 100 that
+            // is "1", and with a limit of 125 it stays "0".
+            udfSetting.UDF5 = gross <= BuildLpnWeigth() ? "0" : "1";
+        }
+
+        public string CreatePutawayBackDeviceTask(string loc, string toLoc, string lpnId, UDFSettingDTO udfSetting)
+        {
+            var counts = 1;
+            var taskId = string.Empty;
+
+            // The lock is keyed on the pallet, so two requests for one pallet cannot both pass the
+            // duplicate check. The using declaration releases it only after the task is created.
+            using var quantumLockManagerProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PutawayBackWarehouse", lpnId, 60,FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+            quantumLockManagerProxy.SetWhId(_whModel.WH_GID);
+            quantumLockManagerProxy.Lock();
+
+            // Cancelled and succeeded tasks do not count as open, so a pallet can get a new task
+            // once its earlier one has ended.
+            var noVaildStatus = new List<int>
+            {
+                ExecuteStatus.Cancelled.Ordinal(),
+                ExecuteStatus.Succeed.Ordinal()
+            };
+            // A duplicate is an open task with the same source location, pallet and equipment code
+            // in UDF2.
+            if (_repo.GetQueryableByQuery<device_interactive_task_detail>(a => (a.LOC == loc && a.LPN_ID == lpnId) && (!noVaildStatus.Contains(a.EXECUTE_STATUS) && a.DITD_UDF2 == udfSetting.UDF2)).Any())
+            {
+                throw new BusinessException($"当前托盘已存在{udfSetting.UDF2}任务！");
+            }
+
+            // This must run before Extend, so the weight flag in UDF5 is already set when
+            // udfSetting is applied to the detail.
+            FullUdf5(udfSetting,lpnId);
+            var deviceTaskDTO = BuildDeviceTask(udfSetting.UDF2);
+            var deviceTaskDetailDTO = new DeviceTaskDetailDTO
+            {
+                LOC = loc,
+                TO_LOC = toLoc,
+                LPN_ID = lpnId,
+                TASK_QTY = counts
+            };
+            deviceTaskDetailDTO.Extend(udfSetting, "DITD_");
+
+            taskId = _unity.Resolve<DeviceTaskAppService>().CreateUdfDeviceTask(deviceTaskDTO, new List<DeviceTaskDetailDTO> { deviceTaskDetailDTO }, true);
+            // The event log is sent only after the task has been created.
+            SendEventLog();
+
+            return taskId;
+        }
+
+        public string RecevingSendSku(string loc, string lpnId, UDFSettingDTO udfSetting)
+        {
+            var counts = 1;
+            var taskId = string.Empty;
+
+            using var quantumLockManagerProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("RecevingSendSku", lpnId, 60,FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+            quantumLockManagerProxy.SetWhId(_whModel.WH_GID);
+            quantumLockManagerProxy.Lock();
+
+            var noVaildStatus = new List<int>
+            {
+                ExecuteStatus.Cancelled.Ordinal(),
+                ExecuteStatus.Succeed.Ordinal()
+            };
+            if (_repo.GetQueryableByQuery<device_interactive_task_detail>(a => (a.LOC == loc && a.LPN_ID == lpnId) && (!noVaildStatus.Contains(a.EXECUTE_STATUS) && a.DITD_UDF2 == udfSetting.UDF2)).Any())
+            {
+                throw new BusinessException("当前起始位置已存在空托呼叫任务！");
+            }
+            // A pallet qualifies only if it appears in receipt history.
+            if (!_repo.GetQueryableByQuery<receipt_detail_history>(n => (n.LPN_ID == lpnId)).Any())
+            {
+                throw new BusinessException("该托盘没有收货任务！");
+            }
+            var deviceTaskDTO = BuildDeviceTask(udfSetting.UDF2);
+
+            // No destination is set. Only the source location and pallet are given.
+            var deviceTaskDetailDTO = new DeviceTaskDetailDTO
+            {
+                LOC = loc,
+                LPN_ID = lpnId,
+                TASK_QTY = counts
+            };
+            deviceTaskDetailDTO.Extend(udfSetting, "DITD_");
+
+            taskId = _unity.Resolve<DeviceTaskAppService>().CreateUdfDeviceTask(deviceTaskDTO, new List<DeviceTaskDetailDTO> { deviceTaskDetailDTO }, true);
+            SendEventLog();
+
+            return taskId;
+        }
     }
 }

@@ -65,11 +65,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return stockups;
         }
 
-        private class PackingOptions
-        {
-            public bool ForceNewload { get; set; }
-            public bool IsReviewGenLoad { get; set; }
-        }
 
         /// <summary>
         /// The parameter is typed object so the method fits a task callback. Any value that is not

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.IService
     /// <summary>
     /// Inventory queries, expiry searches and history snapshots.
     /// </summary>
-    public interface IInvService
+    public partial interface IInvService
     {
         List<vinventory> VSearch(SearchParameters search);
 

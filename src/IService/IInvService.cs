@@ -11,7 +11,7 @@ namespace SCM.WMS7.Service.IService
     /// <summary>
     /// 库存相关方法服务
     /// </summary>
-    public interface IInvService
+    public partial interface IInvService
     {
         /// <summary>
         /// Replaces the options used by later calls; CheckInvenoryLpnUnused reads them without a

@@ -29,6 +29,113 @@ using Quantum.FrameWorkCore.UserSession;
 namespace SCM.WMS7.Service.IService
 {
 
+    /// <summary>
+    /// Groups one owner, SKU and location with its replenishment setting and the inventory rows
+    /// found for it, so replenishment can work on the set as one unit.
+    /// </summary>
+    public class SkuLocVinventory
+    {
+        /// <summary>
+        /// Owner, SKU and location default to null, so a caller that fills only some of the three
+        /// leaves the rest unset rather than empty.
+        /// </summary>
+        public string OwnerId { get; set; } = null;
+        public string SkuId { get; set; } = null;
+        public string LocId { get; set; } = null;
+        public sku_replenishment SkuRep { get; set; }  
+        public List<vinventory> Invs { get; set; }   
+    }
+
+    /// <summary>
+    /// 补货预览需要用到的DTO
+    /// </summary>
+    public class ReplenishmentPreViewRequest
+    {
+        /// <summary>
+        /// 出库单号
+        /// </summary>
+        public string ShippingOrderId { get; set; }
+        /// <summary>
+        /// 货品明细行号
+        /// </summary>
+        public decimal? LineId { get; set; }
+        /// <summary>
+        /// 订单要求数量
+        /// </summary>
+        public decimal OrderQty { get; set; }
+        /// <summary>
+        /// 可用量
+        /// </summary>
+        public decimal AvailableUsedQty { get; set; }
+    }
+
+    /// <summary>
+    /// 补货预览使用的操作选项
+    /// </summary>
+    public class ReplenishmentPreviewOptions
+    {
+        /// <summary>
+        /// 指定预览方式
+        /// LocId:指定库位
+        /// Inventory:指定库存
+        /// </summary>
+        public string SpecifyMode { get; set; }
+        /// <summary>
+        /// 是否忽略存在未完成的补货
+        /// true:不判断sku,loc是否存在未完成的补货;false:进行判断
+        /// </summary>
+        public bool IsIgnoreUncompletedReplenishment { get; set; }
+    }
+
+    /// <summary>
+    /// 创建补货选项，并予以传递，供下游使用
+    /// </summary>
+    public class ReplenishmentTaskOptions
+    {
+        /// <summary>
+        /// 记录每次补货的结果，跟每个inv的操作绑定在一起（修改库存后，可直接进行批量插入补货结果表）
+        /// </summary>
+        public bool IsRecordAllDisposeResult { get; set; }
+        /// <summary>
+        /// 是否预分配内订单明细的预分配量
+        /// </summary>
+        public bool IsPreAllocated { get; set; }
+        /// <summary>
+        /// 是否使用整托
+        /// </summary>
+        public bool IsUsedInvPack { get; set; }
+     
+        /// <summary>
+        /// 本次补货占用的库存量
+        /// </summary>
+        public Dictionary<string, decimal> OccupyInvs { get; set; }
+        /// <summary>
+        /// 波次Id
+        /// </summary>
+        public string WaveId { get; set; }
+
+        /// <summary>
+        /// Flag carried to the code that consumes these options; nothing in this class reads it.
+        /// </summary>
+        public bool IsRecordLpnInvs { get; set; }
+    }
+
+    /// <summary>
+    /// 任务控制
+    /// </summary>
+    public class TaskControlOptions
+    {
+        /// <summary>
+        /// 行下架结束是否要求完全下架
+        /// </summary>
+        public bool IsLineExecuteMustCompleted { get; set; }
+
+        /// <summary>
+        /// 是否允许货主指定超出指定数量的库存
+        /// </summary>
+        public bool IsAllowExcessExecute { get; set; } = false;
+    }
+
     public class OperationCheckRuleService : BaseService, IOperationCheckRuleService
     {
         private BaseDataServiceEx _baseDataEx;

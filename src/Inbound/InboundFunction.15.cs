@@ -320,13 +320,6 @@ namespace SCM.WMS7.Service.Inbound
             return strCondition;
         }
 
-        /// <summary>
-        /// 转义SQL字符串常量中的特殊字符
-        /// </summary>
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value.Replace("\\", "\\\\").Replace("'", "''");
-        }
         #endregion
 
         #region 校验上架规则

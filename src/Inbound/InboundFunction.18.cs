@@ -19,7 +19,7 @@ using System.Linq.Expressions;
 
 namespace SCM.WMS7.Service.Inbound
 {
-    public class InboundFunction : BaseService
+    public partial class InboundFunction : BaseService
     {
         #region private methods
 

@@ -22,7 +22,7 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.Inbound
 {
-    public class InboundFunction : BaseService
+    public partial class InboundFunction : BaseService
     {
         /// <summary>
         /// 根据接受数据创建上架单信息(上架单汇总视图的上架执行功能每次做完修改数据后刷新列表数据,需调用此功能自动生成剩余的需上架的商品信息)

@@ -25,9 +25,8 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 
 namespace SCM.WMS7.Service.Inbound
 {
-    public class InboundFunction : BaseService
+    public partial class InboundFunction : BaseService
     {
-        protected readonly NextNumGenService _nextNumberGenService;
 
         public void CreateReceivingQc(List<receipt_detail_history> rdhlist, IWmsWorkContext unity)
         {

@@ -23,6 +23,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IService;
 using SCM.RoleManage.DTO;
 using System.Reflection;
+using SCM.WMS7.DTO.Edit;
 
 namespace SCM.WMS7.Service.Inbound
 {
@@ -427,6 +428,228 @@ namespace SCM.WMS7.Service.Inbound
             // Locations are de-duplicated, so the list may hold fewer than locCount entries.
             return info.PutawayTaskList.Select(n => string.IsNullOrEmpty(n.SUGGEST_LOC) ? n.LOC : n.SUGGEST_LOC).Distinct().ToList();
 
+        }
+
+        private string GenerateRuleSetValue(List<validation_in_rule_o_filter> orderSettingfilter, List<RuleSetValue> RuleSetValues)
+        {
+
+            // AdjustSpecailOp can expand one filter into several RuleSetValues. They are appended
+            // to the caller's list, which is later used to fill the error template.
+            RuleSetValues.AddRange(orderSettingfilter.ToRuleSetValue().SelectMany(n =>
+            {
+                return n.AdjustSpecailOp();
+            }));
+
+            string str_orderdetailV = QtRuleSet.BuildSqlWhereByRule(RuleSetValues).ToString();
+
+            return str_orderdetailV;
+        }
+
+        public validation_in_rule_detail ValidationInOrderAndSkuFilter(IWmsWorkContext unity, List<validation_in_rule_detail> validationInList, ReceiptEditDTO receiptDto, SkuEditDTO skuModel, List<receipt_detail> receiptDetails, List<validation_in_rule_o_filter> valudationRuleOfilter = null, List<validation_in_rule_sku_filter> valudationRuleSkufilter = null, List<receipt_detail_udf> receiptDetailUdfs = null, List<receipt_detail_lot> receiptDetailLots = null)
+        {
+            #region 拼接规则字符串
+
+            #region 优化代码效能2024/9/18
+
+            // Filters are loaded only when the caller did not pass them; a caller validating many
+            // receipts can load them once and pass them in. Each list is queried only if it is
+            // null, so a list that was passed in is kept.
+            if (valudationRuleOfilter == null || valudationRuleSkufilter == null)
+            {
+                CrudRepository<validation_in_rule_o_filter> validationInRuleOFilterService = unity.Resolve<CrudRepository<validation_in_rule_o_filter>>();
+                var ruleidsForOrderSetting = validationInList.Select(s => s.VALIDATION_IN_RULE_ID).Distinct().ToList();
+                var lineidsForOrderSetting = validationInList.Select(s => s.LINE_ID).Distinct().ToList();
+
+                CrudRepository<validation_in_rule_sku_filter> validationInRuleSkuFilterService = unity.Resolve<CrudRepository<validation_in_rule_sku_filter>>();
+                var ruleidsForSkuSetting = validationInList.Select(s => s.VALIDATION_IN_RULE_ID).Distinct().ToList();
+                var lineidsForSkuSetting = validationInList.Select(s => s.LINE_ID).Distinct().ToList();
+
+                if (valudationRuleOfilter == null)
+                {
+                    // Rule ids and line ids are matched separately, so this can also fetch filters
+                    // for id/line pairs not in validationInList; the per-rule Where below narrows
+                    // them to the exact pair.
+                    valudationRuleOfilter = validationInRuleOFilterService.GetByQuery(q => ruleidsForOrderSetting.Contains(q.VALIDATION_IN_RULE_ID) && lineidsForOrderSetting.Contains((decimal)q.LINE_ID)).ToList();
+                }
+
+                if (valudationRuleSkufilter == null)
+                {
+                    valudationRuleSkufilter = validationInRuleSkuFilterService.GetByQuery(q => ruleidsForSkuSetting.Contains(q.VALIDATION_IN_RULE_ID) && lineidsForSkuSetting.Contains((decimal)q.LINE_ID)).ToList();
+                }
+            }
+
+            #endregion
+
+            List<ReceiptDetailEditDTO> RuleReceiptDetailEditDTO = new List<ReceiptDetailEditDTO>();
+
+            if (receiptDetails != null && receiptDetails.Count > 0)
+            {
+                var udfDetailService = unity.Resolve<CrudRepository<receipt_detail_udf>>();
+                var lotDetailService = unity.Resolve<CrudRepository<receipt_detail_lot>>();
+
+                foreach (var receiptDetailModel in receiptDetails)
+                {
+                    // Each detail line is mapped to a DTO and then overlaid with its UDF and lot
+                    // rows, when they exist, so rule expressions can test those fields as if they
+                    // were on the line.
+                    var model = WmsAutoMapper.Mapper.Map<receipt_detail, ReceiptDetailEditDTO>(receiptDetailModel, new ReceiptDetailEditDTO());
+                    var udfModel = udfDetailService.GetByID(receiptDetailModel.RECEIPT_ID, receiptDetailModel.LINE_ID);
+                    if (udfModel != null)
+                    {
+                        WmsAutoMapper.Mapper.Map(udfModel, model);
+                    }
+
+                    var lotModel = lotDetailService.GetByID(receiptDetailModel.RECEIPT_ID, receiptDetailModel.LINE_ID);
+                    if (lotModel != null)
+                    {
+                        WmsAutoMapper.Mapper.Map(lotModel, model);
+                    }
+
+                    RuleReceiptDetailEditDTO.Add(model);
+                }
+
+            }
+
+            #endregion
+            // Rules are tried in list order. The first rule whose filters all match either throws,
+            // in validation mode, or is returned; rules after it are never checked.
+            foreach (var validationInModel in validationInList)
+            {
+                //作为约束条件检验
+                bool isValidation = validationInModel.CONSTRAINTS_EXCUTE_MODEL == ConstraintsExcuteModel.DoValidation.OrdinalCode();
+
+                List<RuleSetValue> orderRuleSetValues = new List<RuleSetValue>();
+
+                List<RuleSetValue> orderDetailRuleSetValues = new List<RuleSetValue>();
+
+                List<RuleSetValue> skuRuleSetValues = new List<RuleSetValue>();
+
+
+                //筛选出主规则与子规则 orderSettingfilter 与 orderDetailsettingfilter
+                List<validation_in_rule_o_filter> orderSettingfilter = valudationRuleOfilter
+                        .Where(q => q.VALIDATION_IN_RULE_ID == validationInModel.VALIDATION_IN_RULE_ID && q.LINE_ID == validationInModel.LINE_ID).OrderBy(o => o.SEQ_NO).ToList();
+
+                if (orderSettingfilter == null || orderSettingfilter.Count == 0)
+                {
+                    orderSettingfilter = new List<validation_in_rule_o_filter>();
+                }
+
+                if (orderSettingfilter.Count > 0)
+                {
+                    List<validation_in_rule_o_filter> order = orderSettingfilter.Where(x => x.FILTER_TABLE == "RECEIPT").ToList();
+                    if (order.Count > 0)
+                    {
+                        string str_order = GenerateRuleSetValue(order, orderRuleSetValues);//调用私有方法拼接规则，并且过滤掉不想要的规则 [exec]
+                        // The receipt is wrapped in a one-element list so the generated string
+                        // expression can be applied with dynamic LINQ; an empty result means the
+                        // header does not match and the next rule is tried.
+                        var retList = new List<ReceiptEditDTO>() { receiptDto }.Where(str_order);  //执行规则字符串,验证是否匹配 [exec]
+                                                                                                   //不符合规则，取下一个
+                        if (!retList.Any())
+                        {
+                            continue;
+                        }
+                    }
+
+                    List<validation_in_rule_o_filter> orderDetail = orderSettingfilter.Where(x => x.FILTER_TABLE == "RECEIPT_DETAIL").ToList();
+                    if (orderDetail.Count > 0 && RuleReceiptDetailEditDTO.Count > 0)
+                    {
+                        string str_orderDetail = GenerateRuleSetValue(orderDetail, orderDetailRuleSetValues);
+                        // The detail filter counts as matched when any one line satisfies it, not
+                        // all lines. When there are no detail lines, the detail filters are
+                        // skipped and do not block the rule.
+                        var retList = RuleReceiptDetailEditDTO.Where(str_orderDetail);
+                        if (!retList.Any())
+                        {
+                            continue;
+                        }
+                    }
+
+                }
+
+                List<validation_in_rule_sku_filter> skusettingfilter = valudationRuleSkufilter
+                        .Where(q => q.VALIDATION_IN_RULE_ID == validationInModel.VALIDATION_IN_RULE_ID && q.LINE_ID == validationInModel.LINE_ID).OrderBy(o => o.SEQ_NO).ToList();
+
+                if (skusettingfilter == null || skusettingfilter.Count == 0)
+                {
+                    skusettingfilter = new List<validation_in_rule_sku_filter>();
+                }
+
+                if (skusettingfilter.Count > 0)
+                {
+                    // Unlike order filters, SKU filters are not passed through AdjustSpecailOp
+                    // before the where string is built.
+                    skuRuleSetValues = skusettingfilter.Select(ruleItem => new RuleSetValue()
+                    {
+                        FiledValue = ruleItem.FILTER_FIELD,
+                        Group = ruleItem.GROUP,
+                        Logic = ruleItem.LOGIC,
+                        Op = ruleItem.OPERATOR,
+                        Val = ruleItem.FILTER_VALUE,
+                        SortId = ruleItem.LINE_ID.GetInt()
+                    }).ToList();
+                    var str_sku = QtRuleSet.BuildSqlWhereByRule(skuRuleSetValues).ToString();
+                    var retList = new List<SkuEditDTO>() { skuModel }.Where(str_sku);
+                    if (!retList.Any())
+                    {
+                        continue;
+                    }
+                }
+
+                // A rule with no order or SKU filters at all reaches this point for every receipt;
+                // in validation mode the check below rejects that as a configuration error instead
+                // of failing every receipt.
+                if (isValidation)
+                {
+                    //检查配置是否为空
+                    CheckValidationIsDisableFilterExist(orderSettingfilter, skusettingfilter);
+                    //检查模版是否为空
+                    CheckValidationTemplateExist(validationInModel.TEMPLATE_MSG);
+
+                    string errorMsg = string.Empty;
+                    //拼接与替换模版
+                    if (!StringHelper.IsEmpty(orderRuleSetValues))
+                    {
+                        errorMsg += CommonMethod.ConstraintsErrTemplateReplace(orderRuleSetValues, validationInModel.TEMPLATE_MSG, "RECEIPT");
+                    }
+                    if (!StringHelper.IsEmpty(orderDetailRuleSetValues))
+                    {
+                        errorMsg += CommonMethod.ConstraintsErrTemplateReplace(orderDetailRuleSetValues, validationInModel.TEMPLATE_MSG, "RECEIPT_DETAIL");
+                    }
+                    if (!StringHelper.IsEmpty(skuRuleSetValues))
+                    {
+                        errorMsg += CommonMethod.ConstraintsErrTemplateReplace(skuRuleSetValues, validationInModel.TEMPLATE_MSG, "SKU");
+                    }
+
+                    // The message joins the template filled separately for header, detail and SKU
+                    // values. A rule that matches always throws here, even when errorMsg ends up
+                    // empty.
+                    throw new BusinessException(errorMsg);// 主动通知错误
+                }
+                else
+                {
+                    //返回匹配到的规则
+                    return validationInModel;
+                }
+
+            }
+            return null;
+        }
+
+        private void CheckValidationIsDisableFilterExist(List<validation_in_rule_o_filter> settingfilter, List<validation_in_rule_sku_filter> skusettingfilter)
+        {
+            if (StringHelper.IsEmpty(settingfilter) && StringHelper.IsEmpty(skusettingfilter))
+            {
+                throw new BusinessException(C.R(string.Format(C.R("InboundReceivingFunction_Check12"), "CONSTRAINTS_EXCUTE_MODEL")));
+            }
+        }
+
+        private void CheckValidationTemplateExist(string templateMsg)
+        {
+            if (string.IsNullOrEmpty(templateMsg))
+            {
+                throw new BusinessException(C.R(string.Format(C.R("InboundReceivingFunction_Check13"), "TEMPLATE_MSG")));
+            }
         }
     }
 }

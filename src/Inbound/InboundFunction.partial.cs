@@ -15,6 +15,9 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.BaseClass.Model;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.UserSession;
+using SCM.WMS7.Service.Tools;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.RoleManage.DTO;
 
 namespace SCM.WMS7.Service.Inbound
 {
@@ -251,6 +254,180 @@ namespace SCM.WMS7.Service.Inbound
                 }
             }
 
+        }
+
+        /// <summary>
+        /// 自动创建收货QC或上架
+        /// </summary>
+        public void AutoAddQcOrPutaway(string receiptid, string qcid = "", string lineid = "", List<receipt_detail_history> detailhisList = null, List<qc_detail_history> qcdmodelList = null, string execstep = "RECEIVING", WHConfigQueryDTO wh = null, IWmsWorkContext unity = null, UnitOfWork<scmwmsContext> _unitofWork = null)
+        {
+            unity = unity == null ? UnityTool.GetUnityContainer(ref wh) : unity;
+            //获取数据
+            _unitofWork = _unitofWork == null ? unity.Resolve<UnitOfWork<scmwmsContext>>() : _unitofWork;
+            var _receiptprocessRepo = unity.Resolve<CrudRepository<receipt_process>>();
+            //事务控制
+            _unitofWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
+            // When the caller already owns a transaction, this method neither begins, commits,
+            // rolls back nor disposes one. The caller's transaction decides the outcome.
+            var contextHasTransaction = _unitofWork.DataContext.Database.CurrentTransaction != null;
+
+            var iscontinue = false;
+            Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction = null;
+            //是否已有事物
+            if (!contextHasTransaction)
+            {
+                transaction = _unitofWork.DataContext.Database.BeginTransaction();
+            }
+            try
+            {
+                var rmodel = _receiptprocessRepo.GetByID(receiptid);
+                List<putaway_detail> putawaylst = null;
+                if (execstep == "RECEIVING")
+                {
+                    //如果为已开启qc或上架
+                    if (rmodel.IS_RECEIPT_QC == "Y" || rmodel.IS_RECEIPT_PUTAWAY == "Y")
+                    {
+                        if (!string.IsNullOrEmpty(receiptid))
+                        {
+                            if (detailhisList == null || detailhisList.Count == 0)
+                            {
+                                var _detailhisRepo = unity.Resolve<CrudRepository<receipt_detail_history>>();
+                                if (string.IsNullOrEmpty(lineid))
+                                    detailhisList = _detailhisRepo.GetByQuery(q => q.RECEIPT_ID == receiptid).ToList();
+                                else
+                                {
+                                    // lineid is a comma-separated list of numeric line ids, for
+                                    // example "1,3" gives [1, 3]. Empty entries are dropped, and a
+                                    // non-numeric entry throws FormatException.
+                                    var lineids = lineid.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).ToList();
+                                    detailhisList = _detailhisRepo.GetByQuery(q => q.RECEIPT_ID == receiptid && lineids.Contains(q.RECEIPT_LINE_ID)).ToList();
+                                }
+
+                            }
+                        }
+
+                    }
+
+                    // QC and putaway are exclusive on receiving. When IS_RECEIPT_QC is "Y",
+                    // putaway is not attempted here; it follows later through the non-RECEIVING
+                    // path once the QC exists.
+                    if (rmodel.IS_RECEIPT_QC == "Y")
+                    {
+                        //获取系统设置是否开启收货QC
+                        var isopen = CacheMethod.GetSetting("SYS-10004", detailhisList.FirstOrDefault().OWNER_ID, unity);
+                        if (isopen != null && isopen.VALUE == "Y")
+                        {
+                            //创建收货QC
+                            CreateReceivingQc(detailhisList, unity);
+                        }
+                    }
+                    else if (rmodel.IS_RECEIPT_PUTAWAY == "Y")
+                    {
+                        //获取系统设置是否开启自动上架
+                        var isopen = CacheMethod.GetSetting("SYS-10005", detailhisList.FirstOrDefault().OWNER_ID, unity);
+                        if (isopen != null && isopen.VALUE == "Y")
+                        {
+                            //创建上架
+                            putawaylst = CreatePutaway(detailhisList, unity, _unitofWork);
+                            iscontinue = true;
+                        }
+                    }
+                }
+                else if (rmodel.IS_RECEIPT_PUTAWAY == "Y")
+                {
+                    // The owner comes from the first QC line before the list is reloaded below.
+                    // This means qcdmodelList must already be passed in with at least one line,
+                    // even when qcid is given.
+                    var isopen = CacheMethod.GetSetting("SYS-10006", qcdmodelList.FirstOrDefault().OWNER_ID, unity);
+                    if (isopen != null && isopen.VALUE == "Y")
+                    {
+                        if (!string.IsNullOrEmpty(qcid))
+                        {
+                            if (qcdmodelList == null || qcdmodelList.Count == 0)
+                            {
+                                var _qcdetailhisRepo = unity.Resolve<CrudRepository<qc_detail_history>>();
+                                if (string.IsNullOrEmpty(lineid))
+                                    qcdmodelList = _qcdetailhisRepo.GetByQuery(q => q.QC_ID == qcid).ToList();
+                                else
+                                {
+                                    var lineids = lineid.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).ToList();
+                                    qcdmodelList = _qcdetailhisRepo.GetByQuery(q => q.QC_ID == qcid && lineids.Contains(q.QC_LINE_ID)).ToList();
+                                }
+
+                            }
+                        }
+                        // Only the first line's QC id and line id are passed as keys, together
+                        // with the whole list.
+                        var errmsg = CreatePutawayByQc(qcdmodelList.FirstOrDefault().QC_ID, qcdmodelList.FirstOrDefault().QC_LINE_ID.ToString(), unity, qcdmodelList);
+                        if (string.IsNullOrEmpty(errmsg))
+                        {
+                            iscontinue = true;
+                        }
+                        else
+                        {
+                            throw new BusinessException(C.R("Inbound_000148") + errmsg);
+                        }
+                    }
+                }
+                // Saves tracked changes before the transaction commits, so the putaway lines
+                // created above are persisted before task generation reads them.
+                _unitofWork.Commit(true);    //执行成功
+
+                if (!contextHasTransaction && transaction != null)
+                {
+                    transaction.Commit();
+                }
+
+                // Task generation runs only after the commit. Any exception it throws is still
+                // caught below and wrapped. By then our own transaction is already committed, so
+                // the rollback there has nothing left to undo.
+                PutawayProcessor _putawayProcessor = new PutawayProcessor(unity);
+                _putawayProcessor.SetProcessData(receiptid);
+                _putawayProcessor.AutoGeneratePutawayTask(putawaylst, null);
+            }
+            catch (Exception ce)
+            {
+                if (!contextHasTransaction && transaction != null)
+                {
+                    transaction.Rollback();
+                }
+                // Every failure, including a BusinessException raised above, is re-wrapped with
+                // the serialized exception appended, so callers only ever see this outer message.
+                throw new BusinessException(C.R("Inbound_000149") + JsonConvert.JsonSerializer(ce));
+            }
+            finally
+            {
+                if (!contextHasTransaction && transaction != null)
+                {
+                    transaction.Dispose();
+                }
+
+                // The event log is queued in its own scope on every exit path, whether the call
+                // succeeded or failed.
+                ScopedTask.Run(taskUnity =>
+                {
+                    taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity);
+                });
+            }
+
+
+
+            // Runs after the finally block, so receipt status updates happen only when the try
+            // block finished without throwing. They happen only when a putaway was actually
+            // created, either directly on receiving or from a QC.
+            if (iscontinue)
+            {
+                var receiptmgr = unity.Resolve<InboundCommonMethod>();
+
+
+
+
+                UpdateReceiptPTStatus(receiptid, wh);
+
+
+                //修改收货状态
+                receiptmgr.UpdateReceiptStatusAsync(receiptid, ReceiptStep.Putaway, wh);
+            }
         }
     }
 }

@@ -37,6 +37,11 @@ using Quantum.FrameWorkCore.Utility;
 using WmsAutoMapper = SCM.WMS7.DTO.AutoMapper.AutoMapperProfile;
 using SCM.WMS7.DTO.Enum.V2;
 using SCM.WMS7.Service.Tools.Busi;
+using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess;
+using SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway;
+using SCM.WMS7.Service.Common.Processor.OrderProcessor.QC;
+using SCM.WMS7.Service.Inv;
 
 namespace SCM.WMS7.Service.Inbound
 {
@@ -1572,6 +1577,187 @@ namespace SCM.WMS7.Service.Inbound
             dto.Extend(udfDTO, "R_");
             CommonMethod.AutoFillModelData(dto, unity);
             this.unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// Only warms the SKU cache for the order. When SKU_OWNER_ID is set it is used instead of
+        /// OWNER_ID.
+        /// </summary>
+        public void Arrival(SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData)
+        {
+            var cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            if (relatedData.GetOrder() != null)
+            {
+                var order = relatedData.GetOrder();
+                List<string> sku_ids = relatedData.GetDetails().Select(s => s.SKU_ID).Distinct().ToList();
+                cacheOwnerInfo.CacheOutboundSkuInfos(order.SKU_OWNER_ID ?? order.OWNER_ID, sku_ids.ToArray());
+            }
+        }
+
+        public void Palletized(SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData)
+        {
+            if (relatedData == null || relatedData.GetOrder() == null) return;
+            // Lines already palletized, received, cancelled or closed are skipped, so re-running
+            // this step does not palletize them twice.
+            var notStatus = new List<int> { ReceiptStatus.Palletized, ReceiptStatus.Received, CommonStatus.Cancelled, CommonStatus.Closed };
+            var receiptDetails = relatedData.GetDetails().Where(w => !notStatus.Contains(w.RECEIPT_STATUS_SC)).ToList();
+            if (!receiptDetails.Any()) return;
+            var processor = unity.Resolve<PalletizedProcessor>();
+            var cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            var order = relatedData.GetOrder();
+            List<string> sku_ids = receiptDetails.Select(s => s.SKU_ID).Distinct().ToList();
+            cacheOwnerInfo.CacheOutboundSkuInfos(order.SKU_OWNER_ID ?? order.OWNER_ID, sku_ids.ToArray());
+            // Auto-commit is off, so the writes wait for the caller's unit of work.
+            processor.SetIsAutoCommit(false);
+            processor.SetRelatedData(relatedData);
+            processor.SetOwnerData(cacheOwnerInfo);
+            processor.SetProcessDetailData(receiptDetails);
+            processor.Exceute(relatedData.OrderId);
+            // The generated LPN rows are stored back on relatedData so later steps in the same run
+            // can see them.
+            relatedData.SetLpnDetail(processor.Data);
+        }
+
+        public void Receiving(SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData)
+        {
+            if (relatedData == null || relatedData.GetOrder() == null) return;
+            var order = relatedData.GetOrder();
+            var processor = unity.Resolve<ReceivingProcessor>();
+            var gProcessor = unity.Resolve<DefaultReceivingGenerateDataProcess>();
+            var cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            List<ReceiptDetailHistoryEditDTO> rdhs;
+            // With receipt palletizing on, receiving is driven by LPN rows not yet received, each
+            // at its palletized quantity. Otherwise it is driven by the open detail lines.
+            if (relatedData.GetOrderProcess().IS_RECEIPT_PALLETIZED == "Y")
+            {
+                var rdlDetails = relatedData.GetRDLs().Where(w => w.IS_RECEIVED != "Y").ToList();
+                if (!rdlDetails.Any()) return;
+                List<string> sku_ids = rdlDetails.Select(s => s.SKU_ID).Distinct().ToList();
+                cacheOwnerInfo.CacheOutboundSkuInfos(order.SKU_OWNER_ID ?? order.OWNER_ID, sku_ids.ToArray());
+                gProcessor.SetDetailReceivedQtyMap(rdlDetails.ToDictionary(k => k, v => CommonMethod.GetDecValue(v.PALLETIZED_QTY)));
+            }
+            else
+            {
+                var notStatus = new List<int> { ReceiptStatus.Received, CommonStatus.Cancelled, CommonStatus.Closed };
+                var receiptDetails = relatedData.GetDetails().Where(w => !notStatus.Contains(w.RECEIPT_STATUS_SC)).ToList();
+                if (!receiptDetails.Any()) return;
+                List<string> sku_ids = receiptDetails.Select(s => s.SKU_ID).Distinct().ToList();
+                cacheOwnerInfo.CacheOutboundSkuInfos(order.SKU_OWNER_ID ?? order.OWNER_ID, sku_ids.ToArray());
+                // Each open line receives the value GetDecReduce derives from expected, rejected
+                // and received quantities. If it subtracts the last two from the first, 100, 5 and
+                // 30 give 65.
+                gProcessor.SetDetailReceivedQtyMap(receiptDetails.ToDictionary(k => k, v => CommonMethod.GetDecReduce(v.EXPECTED_QTY, v.REJECTED_QTY, v.RECEIVED_QTY)));
+            }
+            processor.SetRelatedData(relatedData);
+            processor.SetOwnerData(cacheOwnerInfo);
+            rdhs = gProcessor.GetProcessData();
+            // Called without receiptId, so the error text carries no receipt number.
+            CheckHasRdhs(rdhs);
+            processor.SetIsAutoCommit(false);
+            processor.SetProcessData(rdhs);
+            processor.Exceute(relatedData.OrderId);
+            AddQcDataAndPutawayData(relatedData, processor.Data);
+        }
+
+        private void AddQcDataAndPutawayData(CacheReceiptRelatedData relatedData, List<receipt_detail_history> rdhDatas)
+        {
+            if (rdhDatas == null || !rdhDatas.Any())
+            {
+                return;
+            }
+            var process = relatedData.GetOrderProcess();
+            var order = relatedData.GetOrder();
+            // QC takes precedence: when IS_RECEIPT_QC is "Y", no putaway details are created here,
+            // even if IS_RECEIPT_PUTAWAY is also "Y".
+            if (process.IS_RECEIPT_QC == "Y")
+            {
+                var service = unity.Resolve<ReceiptQcAppService>();
+                service.AutoCreateReceivingQcDetails(relatedData, rdhDatas);
+            }
+            else if (process.IS_RECEIPT_PUTAWAY == "Y")
+            {
+                var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.PutawayProcessor>();
+                processor.SetProcessData(relatedData, false);
+                // Shares this service's unit of work so the putaway rows are committed together
+                // with the receiving rows.
+                processor.SetNewUnitofWork(unitOfWork);
+                var ptdList = processor.CreatePutaway(rdhDatas);
+                relatedData.SetPutawayDetail(ptdList);
+            }
+        }
+
+        public void CreatePutawayTask(SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData)
+        {
+            if (relatedData == null || relatedData.GetOrder() == null) return;
+            // Only putaway details still in New status get tasks, so existing tasks are not
+            // duplicated.
+            var ptds = relatedData.GetPutawayDetails().Where(w => w.PT_STATUS_SC == PutawayStatus.New).ToList();
+            if (!ptds.Any()) return;
+            var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.PutawayProcessor>();
+            var cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            var order = relatedData.GetOrder();
+            List<string> sku_ids = ptds.Select(s => s.SKU_ID).Distinct().ToList();
+            cacheOwnerInfo.CacheOutboundSkuInfos(order.SKU_OWNER_ID ?? order.OWNER_ID, sku_ids.ToArray());
+            processor.SetIsAutoCommit(false);
+            processor.SetNewUnitofWork(unitOfWork);
+            processor.SetProcessData(relatedData, false);
+            processor.NewAutoGeneratePutawayTask(ptds);
+        }
+
+        public void PutawayConfirm(SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData)
+        {
+            if (relatedData == null || relatedData.GetOrder() == null) return;
+            // Only task details in Processing status are confirmed.
+            var ptts = relatedData.GetPutawayTaskDetails().Where(w => w.PT_STATUS_SC == PutawayStatus.Processing).ToList();
+            if (!ptts.Any()) return;
+            var processor = unity.Resolve<ConfirmProcessor>();
+            var invPutawayProcess = unity.Resolve<PutawayInvTrasferByLocFlagProcess>();
+            // A separate unit-of-work wrapper with commit prohibited is passed to
+            // PutawayConfirmUpdateQcReverse, so that call cannot commit on its own.
+            var newUnitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            newUnitOfWork.ProhibitCommit();
+            var cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            var order = relatedData.GetOrder();
+            List<string> sku_ids = ptts.Select(s => s.SKU_ID).Distinct().ToList();
+            cacheOwnerInfo.CacheOutboundSkuInfos(order.SKU_OWNER_ID ?? order.OWNER_ID, sku_ids.ToArray());
+            processor.SetRelatedData(relatedData);
+            processor.SetOwnerData(cacheOwnerInfo);
+            processor.DisabledAutoCommit();
+            processor.SetProcessData(ptts);
+            processor.Exceute(relatedData.OrderId);
+            // The inventory transfer and the QC reverse update both read processor.Data, so they
+            // must run after Exceute.
+            invPutawayProcess.InitData(relatedData.OrderId, processor.Data);
+            invPutawayProcess.InvTrasferOneKeyConfirm();
+            unity.Resolve<InboundFunction>().PutawayConfirmUpdateQcReverse(unity, newUnitOfWork.UnitOfWork, processor.Data, null, newUnitOfWork);
+        }
+
+        /// <summary>
+        /// Runs each configured step's repair in SEQ_NO order. Steps with no processor in the map
+        /// are skipped, and a step listed twice runs twice.
+        /// </summary>
+        public void Repair()
+        {
+            CheckExist();
+            // A cancelled receipt cannot be repaired.
+            CheckStatusCanRepair();
+            var processorMap = new Dictionary<int, IRepairProcessor>();
+            processorMap.Add(ReceiptStep.Palletized, unity.Resolve<PalletizedProcessor>());
+            processorMap.Add(ReceiptStep.PreQc, unity.Resolve<PreQcProcessor>());
+            processorMap.Add(ReceiptStep.Receiving, unity.Resolve<ReceivingProcessor>());
+            processorMap.Add(ReceiptStep.Qc, unity.Resolve<ReceivedQcProcessor>());
+            // This is the PutawayProcessor from OrderProcessor.Putaway, not the Common.Processor
+            // one that CreatePutawayTask and AddQcDataAndPutawayData use.
+            processorMap.Add(ReceiptStep.Putaway, unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway.PutawayProcessor>());
+            processorMap.Add(ReceiptStep.PtQC, unity.Resolve<PtQcProcessor>());
+            var allProcessData = relatedData.GetAllProcess();
+            foreach (var item in allProcessData.OrderBy(n => n.SEQ_NO))
+            {
+                if (processorMap.ContainsKey(item.EXECUTE_RPSTEP_SC))
+                {
+                    processorMap[item.EXECUTE_RPSTEP_SC].Repair(Order.RECEIPT_ID);
+                }
+            }
         }
     }
 }

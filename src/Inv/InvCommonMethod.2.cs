@@ -2261,9 +2261,19 @@ namespace SCM.WMS7.Service.Inv
             return ConvertLotStr;
         }
 
+        /// <summary>
+        /// 转义sql字符串常量中的特殊字符
+        /// </summary>
         private static string EscapeSqlValue(string value)
         {
-            return value == null ? value : value.Replace("'", "''");
+            if (value == null)
+            {
+                return null;
+            }
+            // Backslashes are doubled before quotes are doubled; reversing the order would double
+            // the backslash-free quote escapes incorrectly. Example: a'b\ becomes a''b\\. MySQL
+            // treats backslash as an escape inside string literals, so both are needed.
+            return value.Replace("\\", "\\\\").Replace("'", "''");
         }
         #endregion 分配公共方法
     }

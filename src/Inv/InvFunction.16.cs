@@ -51,20 +51,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace SCM.WMS7.Service.Inv
 {
-    public class InvFunction : BaseService    
+    public partial class InvFunction : BaseService    
     {
-        /// <summary>
-        /// This only applies when PACK_FACTOR is 1. Other pack factors leave the quantities
-        /// unchanged.
-        /// </summary>
-        private void ModifyQtyByPack(inv_otransfer_detail detailModel)
-        {
-            if (detailModel.PACK_FACTOR == 1)
-            {
-                detailModel.OTRANSFER_QTY = detailModel.OTRANSFER_ALLOCATED_QTY;
-                detailModel.TO_OTRANSFER_QTY = detailModel.OTRANSFER_ALLOCATED_QTY;
-            }
-        }
 
         /// <summary>
         /// 执行按明细表单 GUID取消分配

@@ -36,6 +36,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using SCM.WMS7.DTO.Other;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace SCM.WMS7.Service.Inv
 {
@@ -248,5 +250,64 @@ namespace SCM.WMS7.Service.Inv
         }
         #endregion
         #endregion
+
+        /// <summary>
+        /// Each movement gets its own transaction, so one failure never undoes the movements
+        /// handled before it; a failure is reported in the result list rather than thrown.
+        /// </summary>
+        public List<SyncResult> RevokerBillingInvoice(List<string> moveIds)
+        {
+            List<SyncResult> result = new List<SyncResult>();
+
+            // Ids with no matching movement give no result entry, so the result can be shorter
+            // than moveIds, and a repeated id is handled once.
+            List<inv_move> list = _repo.GetByQuery<inv_move>(x => moveIds.Contains(x.MOVE_ID));
+            BillingService billingService = _unity.Resolve<BillingService>();
+
+            foreach (var inv_Move in list)
+            {
+                using IDbContextTransaction? tran = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    // A movement not flagged "Y" fails here before its invoice is touched.
+                    CheckSyncBillingMove(inv_Move);
+                    billingService.DeleteBillingInvoice(inv_Move.MOVE_ID, DTO.Enum.BillBusinessType.Movement);
+                    inv_Move.IS_BILLING = "N";
+
+                    operationLog.Log(new OperationInfo()
+                    {
+                        BussnessId = inv_Move.MOVE_ID,
+                        Operation = Operation.CancelInvoice,
+                        OperationModule = OperationModule.MOVE,
+                        Status = OperationStatus.Success,
+                    });
+
+                    // Changes are saved through the unit of work before the transaction commits,
+                    // so the invoice deletion, the "N" flag and the log entry are kept or lost
+                    // together.
+                    _unitofWork.Commit();
+                    tran.Commit();
+
+                    result.Add(new SyncResult() { IS_OK = "Y" });
+
+                    // The message goes out only after the commit.
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception oException)
+                {
+                    // Rolls back only this movement's work; the loop goes on with the next one.
+                    tran.Rollback();
+                    // Only failed entries carry the movement, since success entries hold no id.
+                    result.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = oException.Message, DATA = inv_Move });
+                }
+                finally
+                {
+                    tran.Dispose();
+                }
+
+            }
+
+            return result;
+        }
     }
 }

@@ -132,22 +132,6 @@ namespace SCM.WMS7.Service.Inv
 
 
 
-        private void SetDefault(InvMoveEditDTO InvModelDto)
-        {
-            if (string.IsNullOrEmpty(InvModelDto.MOVE_MODE_SC))
-            {
-                InvModelDto.MOVE_MODE_SC = "OrderMove";
-            }
-            if (string.IsNullOrEmpty(InvModelDto.MOVE_TYPE_SC))
-            {
-                InvModelDto.MOVE_TYPE_SC = "Normal";
-            }
-
-            if (InvModelDto.MOVE_DATE == null || InvModelDto.MOVE_DATE == DateTime.MinValue) 
-            {
-                InvModelDto.MOVE_DATE = DateTime.Now;
-            }
-        }
 
         public List<InvMoveDetailEditDTO> BuildDetails(List<InvMoveDetailEditDTO> details)
         {

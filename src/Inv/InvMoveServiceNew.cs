@@ -57,6 +57,11 @@ using SCM.WMS7.Service.Complex.Control;
 using SCM.WMS7.DTO.Edit.Station;
 using System.Transactions;
 using C = Quantum.FrameWorkCore.WebUI.C;
+using SCM.WMS7.Service.Common.GrayBoxMode.Loc;
+using SCM.WMS7.Service.IService;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using SCM.WMS7.Service.Common.Processor.Inv;
+using SCM.WMS7.Service.Common.Processor.Serial;
 
 namespace SCM.WMS7.Service.Inv
 {
@@ -2231,6 +2236,483 @@ namespace SCM.WMS7.Service.Inv
             UpdateStatus(step, true, false);
             Operation(OperationLog.Operation.Close);
             unitofWorkWrap.Commit();
+        }
+
+        private void CalcPhysicsActualLoc(List<inv_move_pick_detail> picks)
+        {
+            // Pick rows are mapped only when options are set and gray-box mode is on. Null options
+            // skip the mapping here, whereas a null in Create still saves UDF data.
+            if (options == null || !options.IsSupportGrayBoxMode)
+            {
+                return;
+            }
+            var handler = this.unity.Resolve<IGrayBoxModeLocManager>();
+            foreach (var d in picks)
+            {
+                // Only the destination is mapped for picks, so the inventory key uses TO_LOC
+                // rather than LOC.
+                handler.Initialize(d.OWNER_ID, d.SKU_ID, new InvKeyDTO(d.LOT, d.TO_LOC, d.LPN_ID, d.CASE_ID));
+                var toLocn = handler.CalcPhysicsActualLoc(d.TO_LOC);
+                d.TO_LOC = toLocn.SYSTEM_VIRTUAL_LOC;
+                d.PHYSICS_ACTUAL_TO_LOC = toLocn.PHYSICS_ACTUAL_LOC;
+            }
+        }
+
+        /// <summary>
+        /// 转换物理库位
+        /// </summary>
+        /// <param name="dtos"></param>
+        public void CalcPhysicsActualLoc(List<InvMoveDetailEditDTO> dtos)
+        {
+            var handler = this.unity.Resolve<IGrayBoxModeLocManager>();
+            foreach (var dto in dtos)
+            {
+                // The owner falls back to the order's owner when the line has none. One handler,
+                // keyed on the source location, maps both the source and the destination.
+                handler.Initialize(dto.OWNER_ID ?? this.order.OWNER_ID, dto.SKU_ID, new InvKeyDTO(dto.LOT, dto.LOC, dto.LPN_ID, dto.CASE_ID));
+                var dLoc = handler.CalcPhysicsActualLoc(dto.LOC);
+                var dToLoc = handler.CalcPhysicsActualLoc(dto.TO_LOC);
+                dto.LOC = dLoc.SYSTEM_VIRTUAL_LOC;
+                dto.PHYSICS_ACTUAL_LOC = dLoc.PHYSICS_ACTUAL_LOC;
+                dto.TO_LOC = dToLoc.SYSTEM_VIRTUAL_LOC;
+                dto.PHYSICS_ACTUAL_TO_LOC = dToLoc.PHYSICS_ACTUAL_LOC;
+            }
+        }
+
+        public InvMoveServiceNew(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = this.unity.Resolve<WMSCrudRepository>();
+            this.unitofWork = this.unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitofWorkWrap = this.unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.ownerInfo = this.unity.Resolve<CacheOwnerInfo>();
+            this.isAutoCommit = true;
+            this._sysCode = new SysCodeSetting(SysCodeSetting.MOVE_STATUS, this.unity);
+            _invfunction = this.unity.Resolve<InvFunction>();
+            operationLog = this.unity.Resolve<IOperationLogProcessor>();
+        }
+
+        public string GetInvMoveSuggestLocs(InvMoveEditDTO data)
+        {
+            // Returns null instead of throwing when the owner or the lines are missing.
+            if (string.IsNullOrWhiteSpace(data?.OWNER_ID) || data?.DETAILS == null || !data.DETAILS.Any())
+            {
+                return null;
+            }
+            IInvMoveService invMoveService = this.unity.Resolve<IInvMoveService>();
+            CacheOwnerInfo ownerInfo = this.unity.Resolve<CacheOwnerInfo>();
+            // The SKU owner defaults to the order owner.
+            data.SKU_OWNER_ID = string.IsNullOrWhiteSpace(data.SKU_OWNER_ID) ? data.OWNER_ID : data.SKU_OWNER_ID;
+            // Only the first line's SKU, LPN and case drive the suggestion, but the quantity sums
+            // every line. For lines of 3, null and 2, Qty is 5.
+            InvMoveDetailEditDTO detail = data.DETAILS.First();
+            var suggestLocRequestDTO = new SuggestLocRequestDTO()
+            {
+                SkuOwnerId = data.SKU_OWNER_ID,
+                OwnerId = data.OWNER_ID,
+                SkuId = detail.SKU_ID,
+                LpnId = detail.LPN_ID,
+                CaseId = detail.CASE_ID,
+                Qty = data.DETAILS.Sum(m => m.MOVE_QTY.GetValueOrDefault())
+            };
+
+            var dimensionDTO = new DimensionDTO();
+            var sku = ownerInfo.GetSku(data.OWNER_ID, detail.SKU_ID, false);
+            if (sku == null)
+            {
+                throw new BusinessException(StringExtensions.FormatStr(C.R("InvMoveServiceNew_00002"), data.OWNER_ID, detail.SKU_ID));
+            }
+            // A SKU with no volume or gross weight counts as 0. A unit volume of 0.02 at a
+            // quantity of 5 gives 0.1.
+            dimensionDTO.Volume = sku.VOLUME.GetValueOrDefault() * suggestLocRequestDTO.Qty;
+            dimensionDTO.Weight = sku.GROSS_WGT.GetValueOrDefault() * suggestLocRequestDTO.Qty;
+            dimensionDTO.Count = suggestLocRequestDTO.Qty;
+            suggestLocRequestDTO.PutInDimension = dimensionDTO;
+            // Asks for a single location. Throws when none can be suggested.
+            var responseDTO = invMoveService.CalcSuggestLocIds(suggestLocRequestDTO, new SuggestLocOptions() { SuggestLocQty = 1 });
+            if (responseDTO == null || responseDTO.LocIds == null || !responseDTO.LocIds.Any())
+            {
+                throw new BusinessException(C.R("InvMoveServiceNew_00003"));
+            }
+            return responseDTO.LocIds.First();
+        }
+
+        /// <summary>
+        /// 创建移库单明细
+        /// </summary>
+        public virtual void CreateDetails(List<InvMoveDetailEditDTO> dtos)
+        {
+            var packService = this.unity.Resolve<ISkuPackService>();
+            var locCache = this.unity.Resolve<CacheLocationData>();
+
+            unitofWorkWrap.DisableDetect();
+
+            #region  检查
+            CheckExist();
+            CheckMoveQty(dtos);
+            #region  必填项检查
+            CheckRequired(dtos);
+            #endregion
+
+            CheckDataConsistence(dtos);
+
+            // Null locations are dropped and the rest deduplicated. The source and destination
+            // sets are then registered in the location cache in one batch before the checks.
+            var locIds = dtos.Select(i => i.LOC).ToList().RemoveNull().Distinct().ToList();
+            var toLocIds = dtos.Select(i => i.TO_LOC).ToList().RemoveNull().Distinct().ToList();
+
+            var skuIds = dtos.Select(n => n.SKU_ID).Distinct().ToList();
+            var packIds = dtos.Where(n => !string.IsNullOrEmpty(n.PACK_ID)).Select(n => n.PACK_ID).Distinct().ToList();
+            //批量缓存Pack数据
+            packService.Register2(packIds);
+
+            ownerInfo.AddSkus(order.SKU_OWNER_ID, skuIds.ToArray());
+            CheckSkuExists(skuIds);
+            CheckPackExists(packIds);
+
+            locCache.RegisterIds(locIds.Union(toLocIds).ToList());
+
+            SetDefault(dtos);
+
+            CheckToLocExists(toLocIds);
+            // Must run after SetDefault and before BuildDetail. It rewrites LOC and TO_LOC on each
+            // input to the system virtual location and fills in the physical ones, so the built
+            // details store the mapped values.
+            CalcPhysicsActualLoc(dtos);
+            #endregion
+
+            if (!isCreate)
+            {
+                // For an existing order, new line numbers continue after the highest stored
+                // LINE_ID. An order with no lines yet gives 0.
+                MaxLineId = repo.GetQueryableByQuery<inv_move_detail>(q => q.MOVE_ID == order.MOVE_ID).Select(n => n.LINE_ID).OrderByDescending(n => n).FirstOrDefault();
+            }
+
+            List<inv_move_detail> addList = new List<inv_move_detail>();
+            foreach (var input in dtos)
+            {
+                var s = BuildDetail(input);
+                // The assigned line number is written back to the input so the caller can match
+                // inputs to saved lines.
+                input.LINE_ID = s.LINE_ID;
+                addList.Add(s);
+            }
+
+            if (isCreate)
+            {
+                // On create, the list is replaced outright. Otherwise the new lines are appended
+                // to the loaded list, which triggers the lazy load first.
+                Details = addList;
+            }
+            else
+            {
+                Details.AddRange(addList);
+            }
+
+            // Adds to the totals the order already holds. For example, an order at 20 plus new
+            // lines of 5 and 3 ends with a quantity of 28.
+            foreach (var detail in addList)
+            {
+                order.TOTAL_GROSS_WGT += detail.TOTAL_GROSS_WGT;
+                order.TOTAL_NET_WGT += detail.TOTAL_NET_WGT;
+                order.TOTAL_VOLUME += detail.TOTAL_VOLUME;
+                order.TOTAL_MOVE_QTY += detail.MOVE_QTY;
+            }
+
+
+
+
+            // Only the create path updates the order row here. The order was inserted by Create
+            // before its lines existed, so its totals are saved now.
+            if (isCreate)
+            {
+                repo.Update(order);
+            }
+            Operation(Operation.NewDetail);
+            // These lines are exposed through InsertDetails after the commit.
+            newDetails = addList;
+            unitofWorkWrap.Insert(addList);
+            unitofWorkWrap.Commit();
+        }
+
+        public void CalcPhysicsActualLoc(List<inv_move_detail> detail)
+        {
+            var handler = this.unity.Resolve<IGrayBoxModeLocManager>();
+            foreach (var d in detail)
+            {
+                handler.Initialize(d.OWNER_ID, d.SKU_ID, new InvKeyDTO(d.LOT, d.LOC, d.LPN_ID, d.CASE_ID));
+                var locn = handler.CalcPhysicsActualLoc(d.LOC);
+                var toLocn = handler.CalcPhysicsActualLoc(d.TO_LOC);
+                d.LOC = locn.SYSTEM_VIRTUAL_LOC;
+                d.PHYSICS_ACTUAL_LOC = locn.PHYSICS_ACTUAL_LOC;
+                d.TO_LOC = toLocn.SYSTEM_VIRTUAL_LOC;
+                d.PHYSICS_ACTUAL_TO_LOC = toLocn.PHYSICS_ACTUAL_LOC;
+            }
+        }
+
+        private void SaveUdfData(InvMoveEditDTO dto)
+        {
+            // Needs order to be set, since the custom fields are saved against it.
+            unity.Resolve<UdfMethod>().SaveUdfData<inv_move, InvMoveEditDTO>(order, dto, unitofWork.DataContext);
+        }
+
+        /// <summary>
+        /// 生成移库单和移库单明细订单
+        /// </summary>
+        /// <param name="invmove">作业单表头信息</param>
+        /// <param name="lpnSkuInfos">lpn明细列表</param>
+        /// <param name="toInvInfo">目标库存信息</param>
+        /// <param name="udf">自定义信息</param>
+        /// <returns></returns>
+        public Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>> GenerateByLpn(InvMoveDTO invmove, List<InvMoveLpnSkuInfoDTO> lpnSkuInfos, InvKey toInvInfo, UDFSettingDTO udf)
+        {
+            var processor = unity.Resolve<InvMoveProcessor>();
+            // One detail per SKU on each LPN. Each detail has a single inventory source pinned to
+            // that LPN and LOC, and its usable quantity equals the move quantity. Example: two
+            // LPNs holding 3 and 1 SKUs give 4 details.
+            var details = lpnSkuInfos.SelectMany(m => m.SKU_INFO_LIST.Select(n => new InvMoveDetailDTO()
+            {
+                skuid = n.SKU_ID,
+                tolpnid = toInvInfo?.LPN_ID,
+                tocaseid = toInvInfo?.CASE_ID,
+                toloc = toInvInfo?.LOC,
+                qty = n.MOVE_QTY ?? 0,
+                invList = new List<InvQueryDTO>() { new InvQueryDTO() {
+                    OWNER_ID = invmove.ownerid,
+                    SKU_ID = n.SKU_ID,
+                    USABLE_QTY = n.MOVE_QTY ?? 0,
+                    LOC = n.LOC,
+                    LPN_ID = m.LPN_ID
+                } }
+            })).ToList();
+            // The UDF settings are passed before Init, which builds the DTOs.
+            processor.SetUdf(udf);
+            processor.Init(invmove, details);
+            return new Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>>(processor.OrderDTO, processor.DetailDTOs);
+        }
+
+        private inv_move_detail BuildDetail(InvMoveDetailEditDTO detailDTO)
+        {
+            inv_move_detail detail = new inv_move_detail();
+            WmsAutoMapper.Mapper.Map<InvMoveDetailEditDTO, inv_move_detail>(detailDTO, detail);
+            // The order must be loaded first; its MOVE_ID is copied to each line.
+            detail.MOVE_ID = this.order.MOVE_ID;
+            // The line id is taken only after the mapping, so a LINE_ID coming from the DTO is
+            // always overwritten.
+            detail.LINE_ID = this.GenerateLineId(detailDTO);
+            detail.MOVE_STATUS_SC = InvMoveStatus.New;
+            detail.MOVE_ALLOCATED_QTY = 0;
+            detail.MOVE_CONFIRM_QTY = 0;
+            //处理PACK相关字段
+            var skuPack = unity.Resolve<ISkuPackService>();
+            skuPack.Init(detailDTO.PACK_ID);
+            var pack = default(pack_detail);
+            // Without a UOM the base (EA) pack is used; otherwise the pack for the given UOM. When
+            // no pack is found, the UOM stays as given and PACK_QTY is left unset.
+            if (string.IsNullOrEmpty(detail.UOM_ID))
+            {
+                pack = skuPack.EAPack; 
+            }
+            else
+            {
+                pack = skuPack.GetPackByUom(detail.UOM_ID);
+            }
+            if (pack != null)
+            {
+                detail.UOM_ID = pack.UOM_ID;
+                // EA_UOM_ID is set to the same UOM as UOM_ID.
+                detail.EA_UOM_ID = pack.UOM_ID;
+                detail.PACK_QTY = pack.PACK_QTY;
+            }
+            AutoFillModelData(detail);
+            return detail;
+        }
+
+        public void CheckToLpnExists(IEnumerable<string> lpnIds)
+        {
+            var lpnService = unity.Resolve<ILpnService>();
+            foreach (var lpnId in lpnIds)
+            {
+
+                var lpn = lpnService.Get(lpnId);
+                if (lpn == null)
+                {
+                    throw new BusinessException(C.R("InvMoveServiceNew_00012").FormatStr(C.R("LPN_ID"), lpnId));
+                }
+                else if (lpn.IS_ACTIVE != "Y")
+                {
+                    throw new BusinessException(C.R("InvMoveServiceNew_00013").FormatStr(C.R("LPN_ID"), lpnId));
+                }
+            }
+        }
+
+        public void CheckToLocExists(List<string> locIds)
+        {
+            var locationCache = unity.Resolve<CacheLocationData>();
+            foreach (var locId in locIds)
+            {
+                // GetLocation returns the location registered here, so Register must come first.
+                locationCache.Register(locId);
+                var location = locationCache.GetLocation();
+
+                if (location == null)
+                {
+                    throw new BusinessException(C.R("InvMoveServiceNew_00012").FormatStr(C.R("LOC"), locId));
+                }
+                else if (location.IS_ACTIVE != "Y")
+                {
+                    throw new BusinessException(C.R("InvMoveServiceNew_00013").FormatStr(C.R("LOC"), locId));
+                }
+            }
+        }
+
+        private void CheckPackExists(List<string> packIds)
+        {
+            var skuPack = unity.Resolve<ISkuPackService>();
+            foreach (var packId in packIds)
+            {
+                skuPack.Init(packId);
+                if (!skuPack.HasPack)
+                {
+                    throw new BusinessException(C.R("InvMoveServiceNew_00012").FormatStr(C.R("PACK_ID"), packId));
+                }
+            }
+        }
+
+        /// <summary>
+        /// 字段补充和校验
+        /// </summary>
+        /// <param name="entity"></param>
+        private void AutoFillModelData<T>(T entity)
+        {
+            //补齐对象中的WH_ID
+            CommonMethod.AutoFillWhId(entity, CommonMethod.GetWhGid(unity));
+            //调用服务工厂补充相关ID资料
+            var baseService = unity.Resolve<BaseService>();
+            // WH_ID is filled before the base service runs.
+            baseService.AutoFillModelData(entity);
+        }
+
+        protected virtual decimal GenerateLineId(InvMoveDetailEditDTO detailDTO)
+        {
+            return this.MaxLineId += 1;
+        }
+
+        /// <summary>
+        /// 检查当前步骤是否已经完成
+        /// </summary>
+        /// <param name="step"></param>
+        private bool IsCompleted(int step)
+        {
+            var completed = false;
+            if (order.MOVE_STATUS_SC == step)
+            {
+                completed = true;
+            }
+            else
+            {
+                var noComplete = false;
+
+                if (Details.Any(n => n.MOVE_QTY > (n.MOVE_ALLOCATED_QTY + n.MOVE_CONFIRM_QTY)))
+                {
+                    noComplete = true;
+                }
+
+                if(noComplete == false && isCreate == false)
+                {
+                    // Lines already held in Details are left out of the query, so their in-memory
+                    // quantities decide for them rather than the stored rows. The database check
+                    // is skipped while the order is being created.
+                    var lineIds = Details.Select(n => n.LINE_ID).ToArray();
+                    // The database check counts null allocated or confirmed quantities as zero.
+                    if(repo.GetQueryableByQuery<inv_move_detail>(n => n.MOVE_ID == order.MOVE_ID && n.MOVE_QTY > ((n.MOVE_ALLOCATED_QTY??0) + (n.MOVE_CONFIRM_QTY??0)) && !lineIds.Contains(n.LINE_ID)).Any())
+                    {
+                        noComplete = true;
+                    }
+                }
+
+                completed = !noComplete;
+            }
+
+            return completed;
+        }
+
+        public void CheckSerialNoQtyMatchInvQty(List<string> serialNoList)
+        {
+            var serialNoService = unity.Resolve<SerialServiceNew>();
+            serialNoService.SetSerialsProcessData(serialNoList);
+            serialNoService.CheckInvSerialExists(serialNoList);
+            var invs = serialNoService.SearchInvs(serialNoList, options);
+            foreach (var serialNo in serialNoList)
+            {
+                var moveQty = serialNoService.GetSerialNoQty(serialNo);
+                var availableInv = serialNoService.MatchInvs(serialNo, invs, options)
+                    .FirstOrDefault(n => GetAvailableQty(n) >= moveQty);
+                if (availableInv == null)
+                {
+                    throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InvMoveServiceNew_00024").FormatStr(serialNo));
+                }
+                // Deduct the matched quantity so later serials in the same list cannot be
+                // satisfied by stock already counted for an earlier one.
+                ReduceAvailableQty(availableInv, moveQty);
+            }
+        }
+
+        private List<SCM.WMS7.Model.Models.vinventory> GetVInvsBySerialNos(List<SCM.WMS7.Model.Models.inv_serial> invSerialList)
+        {
+            //查询指定货品 + 指定批次属性 + 指定库存位置 + 指定LPN 的可用库存，一行为一批
+            var skuIds = invSerialList.Select(s => s.SKU_ID).Distinct().ToList();
+            var lots = invSerialList.Select(s => s.LOT).Distinct().ToList();
+            var locs = invSerialList.Select(s => s.LOC).Distinct().ToList();
+            var lpns = invSerialList.Select(s => s.LPN_ID).Distinct().ToList();
+            var q = repo.GetQueryableByQuery<SCM.WMS7.Model.Models.vinventory>(n => skuIds.Contains(n.SKU_ID) &&
+                lots.Contains(n.LOT) && locs.Contains(n.LOC) && lpns.Contains(n.LPN_ID)
+                && n.AVAILABLE_QTY > 0, true);
+            // Case is part of the match unless options exist and ask to ignore it; null options
+            // still filter by CASE_ID.
+            if (options == null || !options.IsIgnoreCase)
+            {
+                var cases = invSerialList.Select(s => s.CASE_ID).Distinct().ToList();
+                q = q.Where(w => cases.Contains(w.CASE_ID));
+            }
+            var invs = q.ToList();
+            return invs;
+        }
+
+        /// <summary>
+        /// 检测序列号数量跟库存一致性
+        /// </summary>
+        /// <param name="serialNos"></param>
+        public void CheckSerialNoQtyMatchInvQty(List<string> serialNos, string ownerId)
+        {
+            var qty = 1;
+            if (serialNos.IsEmpty()) return;
+            var invKeyFields = new[] { "LOT", "LOC", "FROM_LPN_ID" };
+            var invSerialService = unity.Resolve<InvSerialService>();
+            invSerialService.SetSerialsProcessData(serialNos, ownerId, null, null);
+            invSerialService.CheckInvSerial();
+            var invSerialList = invSerialService.GetInvSerials();
+            // Available quantity is summed per LOT + LOC + FROM_LPN_ID key, e.g. two rows with 3
+            // and 2 available give 5 for that key. Each serial is then compared against its key's
+            // total.
+            var vinvDic = GetVInvsBySerialNos(invSerialList)
+                .GroupBy(g => g.GenerateUniqueKey(invKeyFields))
+                .ToDictionary(t => t.Key, v => v.Sum(s=>s.AVAILABLE_QTY));
+            foreach (var item in invSerialList)
+            {
+                var key = item.GenerateUniqueKey(invKeyFields);
+                // A serial whose lot, location and LPN have no available stock fails here rather
+                // than being treated as zero.
+                if (!vinvDic.TryGetValue(key, out decimal? availableQty))
+                    throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InvMoveServiceNew_00022").FormatStr(item.SERIAL_NO, key));
+                var moveQty = item.PACK_QTY;
+                // A missing or zero pack quantity counts as one unit, so a serial with PACK_QTY
+                // null is checked as needing 1.
+                if (!moveQty.HasValue || moveQty.Value == 0)
+                    moveQty = qty;
+                if (moveQty > availableQty)
+                    throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InvMoveServiceNew_00023").FormatStr(item.SERIAL_NO, key, moveQty, availableQty));
+            }
         }
     }
 }

@@ -279,52 +279,5 @@ namespace SCM.WMS7.Service.Inv
             return result;
         }
 
-        /// <summary>
-        /// 处理批量执行spInventory里面单个SP出错的情况，执行前拆分数据
-        /// </summary>
-        /// <param name="updateInventorySql"></param>
-        private void ProcessSpInvertory(StringBuilder updateInventorySql)
-        {
-            if (updateInventorySql.Length > 0)
-            {
-                var strList = new List<string>();
-                // Statements are separated by ';'. Empty pieces, such as the one after a trailing
-                // ';', are dropped before counting.
-                var sqlSplits = updateInventorySql.ToString().Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
-                // Above 500 statements, the text is run in batches of 500 so each ExecuteSqlRaw
-                // call stays bounded. For example, 1200 statements run as 500, 500 and 200.
-                if (sqlSplits.Count > 500)
-                {
-                    var count = 0;
-                    while (true)
-                    {
-                        var sqlSplitsList = sqlSplits.Skip(count * 500).Take(500).ToList();
-                        // An empty slice means the previous batch was exactly 500 and took the
-                        // last statements. For example, 1000 statements give two batches and then
-                        // stop here.
-                        if (sqlSplitsList.Count == 0)
-                            break;
-                        var str = string.Join(';', sqlSplitsList.Select(s => CommonMethod.SpecStrMethod(s)).ToArray());
-                        strList.Add(str);
-                        // A short batch is the final one, so the loop ends without another Skip.
-                        if (sqlSplitsList.Count < 500)
-                            break;
-                        count++;
-                    }
-                }
-                else
-                {
-                    // At 500 statements or fewer, the whole text runs as one command.
-                    var str = CommonMethod.SpecStrMethod(updateInventorySql.ToString());
-                    strList.Add(str);
-                }
-                strList.ForEach(f =>
-                {
-                    // Each batch is its own command and opens no transaction here. Batches that
-                    // already ran stay applied unless the caller's transaction covers them.
-                    _unitofWork.DataContext.Database.ExecuteSqlRaw(f);
-                });
-            }
-        }
     }
 }

@@ -21,16 +21,14 @@ namespace SCM.WMS7.Service.Inv
     using System.Linq;
     using System.Threading;
     using WMS7;
+    using SCM.WMS7.DTO.Enum;
+    using SCM.WMS7.DTO.Other;
+    using Microsoft.EntityFrameworkCore.Storage;
+    using SCM.WMS7.Service.OperationLog;
 
-    public class InvTransferService : BaseService, IInvTransferService
+    public partial class InvTransferService : BaseService, IInvTransferService
     {
-        protected readonly IWmsWorkContext _unity;
-        protected readonly CrudRepositoryBase _repo;
-        protected readonly UnitOfWork<scmwmsContext> _unitofWork;
-        protected inv_transfer _order;
-        private Dictionary<inv_transfer_detail, decimal> _detailDic;
 
-        protected List<inv_transfer_detail> Details { get; }
 
         private void CheckWavePickTaskDoing()
         {
@@ -233,6 +231,269 @@ namespace SCM.WMS7.Service.Inv
                 }
             }
             return detailDtos;
+        }
+
+        public void AddAllocateDetails()
+        {
+            CheckDetails();
+            var inTrans = _unity.Resolve<InvTransRecord>();
+            var locService = _unity.Resolve<ILocationService>();
+            // Destination data for this order's existing New picks is passed to each location
+            // check. Picks built in this loop are not added to it.
+            var canUseStrategies = _repo.GetByQuery<inv_transfer_pick_detail>(q => q.TRANSFER_ID == _order.TRANSFER_ID && q.TRANSFER_STATUS_SC == InvTransferStatus.New, true, true)
+                .Select(s => new LocStrategyData
+                {
+                    Qty = s.TRANSFER_QTY,
+                    LpnId = s.TO_LPN_ID,
+                    CaseId = s.TO_CASE_ID,
+                    SkuId = s.SKU_ID,
+                    OwnerId = s.OWNER_ID,
+                    Loc = s.TO_LOC,
+                    KeyLot = s.KEY_LOT,
+                    OrderId = s.TRANSFER_ID
+                }).ToList();
+            var picks = new List<inv_transfer_pick_detail>();
+            foreach (var detail in Details)
+            {
+                // A line is rejected when its source and destination location, LPN and case match
+                // and CheckFromAndToValue also holds for the other FROM_/TO_ fields.
+                if(detail.FROM_LOC == detail.TO_LOC && detail.FROM_LPN_ID == detail.TO_LPN_ID && detail.FROM_CASE_ID == detail.TO_CASE_ID
+                    && this.CheckFromAndToValue(detail, detail, prefixA: "FROM_", prefixB: "TO_"))
+                    throw new BusinessException(C.R("Inv_000223"));
+                //移动信息转移
+                var pick = detail.MapData<inv_transfer_detail, inv_transfer_pick_detail>(new inv_transfer_pick_detail(),
+                    withKey:false,withBaseInfo:true);
+                //手动检测到入库位置是否 等于 出库位置
+                // 手动分配
+                pick.TRANSFER_STATUS_SC = SCM.WMS7.DTO.Enum.CommonStatus.New;
+                pick.LOT = detail.FROM_LOT;
+                pick.KEY_LOT = detail.FROM_KEY_LOT;
+                pick.LOC = detail.FROM_LOC;
+                pick.TO_LOC = detail.TO_LOC;
+                pick.LPN_ID = detail.FROM_LPN_ID;
+                pick.TO_LPN_ID = detail.TO_LPN_ID;
+                pick.CASE_ID = detail.FROM_CASE_ID;
+                pick.TO_CASE_ID = detail.TO_CASE_ID;
+                // Each pick gets a fresh GUID in "N" form, which is 32 hex digits with no hyphens.
+                pick.GUID = Guid.NewGuid().ToString("N");
+                pick.TRANSFER_QTY = detail.TRANSFER_QTY;
+                // Destination lot fields are cleared, while KEY_LOT is taken from the source.
+                pick.TO_KEY_LOT = "";
+                pick.TO_LOT = "";
+                pick.CheckQty();
+                pick.ConvertNULL(true);
+                pick.AutoFillModelData(_unity);
+                //检测策略
+                locService.LocValidateCheck(
+                    pick.TO_LOC,
+                    LocStrategyOperationType.Input,
+                    LocStrategyBusinessType.TRANSFER,
+                    canUseData: new LocStrategyData
+                    {
+                        Qty = pick.TRANSFER_QTY,
+                        LpnId = pick.TO_LPN_ID,
+                        CaseId = pick.TO_CASE_ID,
+                        SkuId = pick.SKU_ID,
+                        OwnerId = pick.OWNER_ID,
+                        Loc = pick.TO_LOC,
+                        KeyLot = pick.KEY_LOT,
+                        OrderId = pick.TRANSFER_ID
+                    }, canUseStrategies);
+                picks.Add(pick);
+                // The whole line quantity is allocated at once, and the line moves to Allocated.
+                detail.TRANSFER_ALLOCATED_QTY = pick.TRANSFER_QTY;
+                detail.TRANSFER_STATUS_SC = InvTransferStatus.Allocated;
+                // Inventory is posted once per pick, for that pick's quantity.
+                inTrans.ExecuteSpInventory(_unitofWork, pick, "inv_transfer_pick_detail", "N",
+                    InvOperationType.TransferAllocate, pick.TRANSFER_QTY.GetDecValue());
+            }
+
+            if (picks.Any())
+            {
+                _unitofWork.DataContext.inv_transfer_pick_detail.AddRange(picks);
+            }
+
+            // Picks and detail changes are committed before the order status is updated.
+            _unitofWork.Commit(true);
+            UpdateOrderStatus(InvTransferStatus.Allocated, false, true);
+            _order.REVIEWED_BY = loginUser.UserID;
+            _order.REVIEWED_DATE = DateTime.Now;
+            _repo.Update(_order);
+
+            _operationLogProcessor.Log(new OperationInfo
+            {
+                BussnessId = _order.TRANSFER_ID,
+                OperationModule = OperationModule.TRANSFER,
+                Operation = Operation.Allocation
+            });
+
+            // A second commit saves the header review fields and the operation log.
+            _unitofWork.Commit(true);
+        }
+
+        private inv_transfer Create(InvTransferEditDTO transferDto, string autoCreateTransferID = "Y")
+        {
+            var invInfoService = _unity.Resolve<InvInfoService>();
+            if (autoCreateTransferID == "Y")
+            {
+                // The number is generated per warehouse and overwrites any ID already on the DTO.
+                transferDto.TRANSFER_ID = NextNumGenService.GetInstance().GenNextNumStr("INV_TRANSFER", _wh);
+            }
+
+            var pKey = invInfoService.SaveInvTransfer(transferDto, _unity, _unitofWork);
+
+            // A non-empty return from SaveInvTransfer is the error message.
+            if (!pKey.IsNullOrEmpty())
+            {
+                throw new Exception(pKey);
+            }
+
+            var result = _repo.GetByID<inv_transfer>(transferDto.TRANSFER_ID);
+
+            return result;
+        }
+
+        public WebApiResult SaveInvTransferOrderInTrans(InvTransferEditDTO invTransferEditDTO)
+        {
+            WebApiResult result = new WebApiResult() { EXEC_RESULT = "N", ERROR_MSG = string.Empty };
+            // An upstream order that was already imported returns its existing ID as success, so a
+            // repeated import creates nothing new.
+            var omsOrderID = _unity.Resolve<BaseInfoService>().GetWmsOrderIDByOmsOrderID("INV_TRANSFER", invTransferEditDTO.OMS_TRANSFER_ID, _wh);
+            if (!string.IsNullOrEmpty(omsOrderID))
+            {
+                result.ID = omsOrderID;
+                result.EXEC_RESULT = "Y";
+                return result;
+            }
+
+            InvInfoService invInfoService = _unity.Resolve<InvInfoService>();
+            using (IDbContextTransaction tran1 = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    if (invTransferEditDTO.InvTransferDetails == null || !invTransferEditDTO.InvTransferDetails.Any())
+                    {
+                        throw new BusinessException(string.Format(C.R("Inv_000216"), invTransferEditDTO.OMS_TRANSFER_ID));
+                    }
+                    string pkey = invInfoService.SaveInvTransfer(invTransferEditDTO, _unity, _unitofWork);
+                    // A non-empty return is an error text, not a key.
+                    if (!string.IsNullOrEmpty(pkey))
+                    {
+                        throw new BusinessException(string.Format(C.R("Inv_000217"), invTransferEditDTO.OMS_TRANSFER_ID, pkey));
+                    }
+                    // Each detail must carry the header's TRANSFER_ID before the details are
+                    // saved.
+                    invTransferEditDTO.InvTransferDetails.ForEach(p =>
+                    {
+                        p.TRANSFER_ID = invTransferEditDTO.TRANSFER_ID;
+                    });
+                    List<SyncResult> detailSyncResults = invInfoService.SaveInvTransferInfoDetail("", invTransferEditDTO.InvTransferDetails, _unity, null, "N", _unitofWork, "Y");
+                    if (detailSyncResults.Any())
+                    {
+                        if (detailSyncResults.FirstOrDefault(f => f.IS_OK == "N") != null)
+                        {
+                            throw new BusinessException(string.Format(C.R("Inv_000218"), invTransferEditDTO.OMS_TRANSFER_ID, detailSyncResults.FirstOrDefault(f => f.IS_OK == "N").ERROR_MSG));
+                        }
+                    }
+                    // Pending unit-of-work changes are flushed inside the open transaction, and
+                    // only then is the transaction committed.
+                    _unitofWork.Commit(true);
+                    tran1.Commit();
+                    result.EXEC_RESULT = "Y";
+                    result.ID = invTransferEditDTO.TRANSFER_ID;
+                }
+                catch (Exception ex)
+                {
+                    // Failures are returned as EXEC_RESULT "N" with the message instead of being
+                    // thrown; pending changes are discarded before rollback.
+                    _unitofWork.Reset();
+                    tran1.Rollback();
+                    result.ERROR_MSG = ex.Message;
+                }
+            }
+
+            return result;
+        }
+
+        public List<SyncResult> RevokerBillingInvoice(List<string> transferIds)
+        {
+            List<SyncResult> result = new List<SyncResult>();
+            // IDs with no matching order get no result entry, so the result can be shorter than
+            // transferIds.
+            var transfers = _repo.GetByQuery<inv_transfer>(n => transferIds.Contains(n.TRANSFER_ID));
+            var billingService = _unity.Resolve<BillingService>();
+            var payableService = _unity.Resolve<IPayableService>();
+            var receivableService = _unity.Resolve<IReceivableService>();
+            foreach (var transfer in transfers)
+            {
+                // Each order has its own transaction, so one failure does not undo or stop the
+                // others.
+                var dbTransaction = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    // Only orders whose IS_BILLING is "Y" can have their invoice revoked.
+                    CheckSyncBillingTransfer(transfer); //检测订单状态
+                    billingService.DeleteBillingInvoice(transfer.TRANSFER_ID, BillBusinessType.Transfer);
+                    transfer.IS_BILLING = "N";
+
+                    _operationLogProcessor.Log(new OperationInfo
+                    {
+                        BussnessId = transfer.TRANSFER_ID,
+                        OperationModule = OperationModule.TRANSFER,
+                        Operation = Operation.CancelInvoice
+                    });
+
+                    _unitofWork.Commit(true);
+                    dbTransaction.Commit();
+
+                    result.Add(new SyncResult { IS_OK = "Y" });
+
+                    // The deletion message is sent only after the commit.
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception e)
+                {
+                    dbTransaction.Rollback();
+                    // Only failed entries carry the order in DATA.
+                    result.Add(new SyncResult { IS_OK = "N", ERROR_MSG = e.Message, DATA = transfer });
+                }
+                finally
+                {
+                    dbTransaction.Dispose();
+                }
+
+            }
+
+            return result;
+        }
+
+        public List<SyncResult> AddDetails(List<InvTransferDetailEditDTO> details, string autoCreateID = "Y", string IsAllowedPart = "N")
+        {
+            List<SyncResult> results = new List<SyncResult>();
+            if (details == null || !details.Any())
+                throw new Exception(C.R("Inv_000222"));
+            var service = _unity.Resolve<InvInfoService>();
+            // Details without a TRANSFER_ID take the current order's ID, so _order must be set
+            // first.
+            details.ForEach(f => { f.TRANSFER_ID = string.IsNullOrEmpty(f.TRANSFER_ID) ? _order.TRANSFER_ID : f.TRANSFER_ID; });
+
+            service._IsClearFrom = _IsClearFrom;
+            var startData = DateTime.Now;
+            results = service.SaveInvTransferInfoDetail("", details, _unity, null, "N", _unitofWork, autoCreateID);
+
+            LogEx.LogInfo(  $"RFTransfer,AddDetails-SaveInvTransferInfo:耗时:{(DateTime.Now - startData).TotalMilliseconds}");
+
+            // Partial mode returns every result, including failures, for the caller to handle.
+            // Otherwise the first failure is thrown.
+            if(IsAllowedPart == "Y") return  results;
+
+
+            if (results.Any(a => a.IS_OK == "N"))
+            {
+                throw new Exception(results.First(f => f.IS_OK == "N").ERROR_MSG);
+            }
+
+            return results;
         }
     }
 }

@@ -20,6 +20,7 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Cache;
+using System.Text;
 
 namespace SCM.WMS7.Service.Outbound
 {
@@ -489,5 +490,62 @@ namespace SCM.WMS7.Service.Outbound
         public Dictionary<allocate_rule_detail, List<rotation_rule_detail>> AllocateRotationRuleDetails { get; set; }
 
         #endregion
+
+        public bool AllocateSkuFilter(IWmsWorkContext unity, allocate_rule_detail allocateModel, v_shipping_detail_list model)
+        {
+            try
+            {
+                var allocateRuleSkuFilterRespository = unity.Resolve<CrudRepository<allocate_rule_sku_filter>>();
+                // The rule cache is used when present. Otherwise the filters are read by rule id
+                // and line id.
+                var skuFilters = _cacheRuleInfo != null ? _cacheRuleInfo.GetAllocateRuleSkuFilters(allocateModel.ALLOCATE_RULE_ID, allocateModel.LINE_ID) :
+                    allocateRuleSkuFilterRespository.GetByQuery(q => q.ALLOCATE_RULE_ID == allocateModel.ALLOCATE_RULE_ID && q.LINE_ID == allocateModel.LINE_ID);
+                // A rule line with no product filters accepts every shipping line.
+                if (skuFilters == null || skuFilters.Count == 0)
+                    return true;
+                StringBuilder stringBuilder = QtRuleSet.BuildSqlWhereByRule(skuFilters.Select(s => new RuleSetValue
+                {
+                    SortId = Convert.ToInt32(s.LINE_ID),
+                    FiledValue = s.FILTER_FIELD,
+                    Group = s.GROUP,
+                    Logic = s.LOGIC,
+                    Op = "NOTIN".Equals(s.OPERATOR) ? "NI" : s.OPERATOR,
+                    Val = s.FILTER_VALUE
+                }).ToList());
+                // The built where-string is run as a dynamic LINQ predicate over a one-element
+                // list, so Any() is true only when this shipping line meets every grouped rule
+                // condition. The outer parentheses keep the whole expression as one predicate.
+                return new List<v_shipping_detail_list> { model }.Where(string.Format("({0})", stringBuilder)).Any();
+            }
+            catch (Exception e)
+            {
+                // Any failure, such as a malformed rule or an expression that will not parse, is
+                // logged with the rule and order keys. The line is then treated as not passing
+                // instead of the error being thrown.
+                LogEx.LogInfo(string.Format("AllocateSkuFilter约束设置[{0},{1}]有误:{2},{3}", allocateModel?.ALLOCATE_RULE_ID, allocateModel?.LINE_ID, model?.SHIPPING_ORDER_ID, e.Message));
+                return false;
+            }
+        }
+
+        private ShippingOrderDetailEditDTO BuildDetailEditDto(shipping_order_detail detailModel, IWmsWorkContext unity)
+		{
+			CrudRepositoryBase resolve = unity.Resolve<CrudRepositoryBase>();
+			ShippingOrderDetailEditDTO shippingOrderDetailEditDTO = new ShippingOrderDetailEditDTO();
+			// A missing detail, or one with a non-positive LINE_ID, yields an empty DTO with no
+			// lookups.
+			if (detailModel == null || detailModel.LINE_ID <= 0m)
+			{
+				return shippingOrderDetailEditDTO;
+			}
+			// Lot and custom-field rows share the detail's composite key of order id and line id.
+			shipping_detail_lot shipping_detail_lot = resolve.GetByID<shipping_detail_lot>(new object[] { detailModel.SHIPPING_ORDER_ID, detailModel.LINE_ID });
+			shipping_detail_udf shipping_detail_udf = resolve.GetByID<shipping_detail_udf>(new object[] { detailModel.SHIPPING_ORDER_ID, detailModel.LINE_ID });
+			// Mapping order matters: lot and then custom-field values overwrite same-named members
+			// mapped from the detail.
+			WmsAutoMapper.Mapper.Map(detailModel, shippingOrderDetailEditDTO);
+			WmsAutoMapper.Mapper.Map(shipping_detail_lot, shippingOrderDetailEditDTO);
+			WmsAutoMapper.Mapper.Map(shipping_detail_udf, shippingOrderDetailEditDTO);
+			return shippingOrderDetailEditDTO;
+		}
     }
 }

@@ -39,9 +39,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.Outbound
 {
-    public class OutboundFunction : BaseService
+    public partial class OutboundFunction : BaseService
     {
-        private List<shipping_preallocate_detail> _preallocateDetails;
 
         #region 根据发运单的装盘状态,更新设备的装盘状态
         /// <summary>

@@ -11,7 +11,7 @@ namespace SCM.WMS7.Service.Outbound
     /// <para>相关方法：</para>
     /// <para>GetAdviseCarton</para>
     /// </summary>
-    public class OutboundFunction : Quantum.FrameWorkCore.BaseClass.Service.BaseService
+    public partial class OutboundFunction : Quantum.FrameWorkCore.BaseClass.Service.BaseService
     {
         /// <summary>
         /// 获取建议箱号

@@ -23,6 +23,7 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
 
 namespace SCM.WMS7.Service.Outbound
 {
@@ -571,6 +572,143 @@ namespace SCM.WMS7.Service.Outbound
                 {typeof(shipping_container_detail), nameof(shipping_container.SHIPPING_CONTAINER_ID)},
                 {typeof(shipping_container_status), nameof(shipping_container_status.ORDER_ID)},
             }, _order.SHIPPING_CONTAINER_ID);
+        }
+
+        public Dictionary<string, List<ShippingOrderQueryDTO>> SearchDetailOrderInfos(List<string> shippingContainerIds)
+        {
+            // The first grouping runs in the database and keeps one row per container and order
+            // pair, taking the smallest EXTERNAL_ORDER_ID. For example, two rows for order O1 with
+            // E2 and E1 give one entry, O1/E1. The second grouping runs in memory. Containers
+            // without details get no key in the dictionary.
+            return _repo.GetQueryableByQuery<shipping_container_detail>(n => shippingContainerIds.Contains(n.SHIPPING_CONTAINER_ID), false).AsNoTracking()
+                .GroupBy(n => new { n.SHIPPING_CONTAINER_ID, n.SHIPPING_ORDER_ID })
+                .Select(n => new { n.Key.SHIPPING_CONTAINER_ID, n.Key.SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID = n.Min(m => m.EXTERNAL_ORDER_ID) })
+                .ToList().GroupBy(n => n.SHIPPING_CONTAINER_ID, (key, g) =>
+                {
+                    return new { SHIPPING_CONTAINER_ID = key, OrderInfos = g.ToList() };
+                }).ToDictionary(n => n.SHIPPING_CONTAINER_ID, n =>
+                {
+                    return n.OrderInfos.Select(m => new ShippingOrderQueryDTO
+                    {
+                        SHIPPING_ORDER_ID = m.SHIPPING_ORDER_ID,
+                        EXTERNAL_ORDER_ID = m.EXTERNAL_ORDER_ID
+                    }).ToList();
+                });
+        }
+
+        public List<ShippingContainerDetailQueryDTO> SearchDetailQtyGroupByWave(List<string> waveIds)
+        {
+            var query = _repo.GetQueryableByQuery<shipping_container_detail>((i) => waveIds.Contains(i.WAVE_ID), false);
+            // Only the three columns are read, and the summing happens in memory. A null quantity
+            // counts as 0, so 3, null and 2 give 5. Waves without details are missing from the
+            // result.
+            return query.Select(n => new { n.WAVE_ID, n.SCONTAINER_QTY, n.REVIEW_QTY }).ToList()
+                .GroupBy(n => n.WAVE_ID).Select(n =>
+                {
+                    return new ShippingContainerDetailQueryDTO
+                    {
+                        WAVE_ID = n.Key,
+                        REVIEW_QTY = n.Sum(m => m.REVIEW_QTY ?? 0),
+                        SCONTAINER_QTY = n.Sum(m => m.SCONTAINER_QTY ?? 0),
+                    };
+                }).ToList();
+        }
+
+        public string Create(ShippingContainerEditDTO dto, bool isAppointId = false, bool isSetDefault = true, string OwnerId = null)
+        {
+            // Required fields are checked before any owner default rule runs, so the defaults
+            // cannot satisfy CUSTOMER_ID or CONTAINER_CREATION_MODE.
+            CheckRequired(dto);
+            if (!string.IsNullOrEmpty(OwnerId))
+            {
+                var processor = _unity.Resolve<DataDefaultRuleShippingContainerProcessor>();
+                processor.Init(OwnerId);
+                processor.SetShippingContainerData(dto);
+                processor.SetDataDefault(dto);
+            }
+            shipping_container order = WmsAutoMapper.Mapper.Map<ShippingContainerEditDTO, shipping_container>(dto);
+            //如果没有指定配送容器Id,此处重新生成一个;并不判断是否存在
+            if (!isAppointId || string.IsNullOrEmpty(order.SHIPPING_CONTAINER_ID))
+            {
+                // A preset _shippingContainerId takes priority over a newly generated one. Neither
+                // is checked for existence.
+                order.SHIPPING_CONTAINER_ID = string.IsNullOrEmpty(_shippingContainerId) ? GenerateId() : _shippingContainerId;
+            }
+            else
+            {
+                CheckAleadyExist(order.SHIPPING_CONTAINER_ID);
+            }
+            if (isSetDefault)
+            {
+                SetDefaultFields(order);
+            }
+            else
+            {
+                CommonMethod.AutoFillModelData(order, _unity, true, true);
+            }
+            // _isCommit decides whether rows go straight to the repository or are queued on
+            // _unitOfWorkWrap. The status steps and the operation log below follow the same
+            // choice.
+            if (_isCommit)
+            {
+                _repo.Insert(order);
+            }
+            else
+            {
+                _unitOfWorkWrap.Insert(order);
+            }
+            // The container is kept so that AddDetails and later calls can use it.
+            _order = order;
+            var allProcess = AllProcess;
+            _processes = new List<shipping_container_status>();
+            // Only active status codes are used, in SEQ_NO order, and notIncludeProcess is
+            // skipped. SYS_CODE must be numeric or Convert.ToInt32 throws.
+            foreach (var sys in allProcess.OrderBy(n => n.SEQ_NO))
+            {
+                if ("Y".Equals(sys.IS_ACTIVE))
+                {
+                    int status = Convert.ToInt32(sys.SYS_CODE);
+                    if (!notIncludeProcess.Contains(status))
+                    {
+                        var process = new shipping_container_status
+                        {
+                            GUID = CommonMethod.GenerateGUID(),
+                            ORDER_ID = order.SHIPPING_CONTAINER_ID,
+                            SEQ_NO = sys.SEQ_NO,
+                            STATUS = status,
+                            STATUS_NAME = sys.SYS_CODE_DESCR_CH
+                        };
+                        // The New step is stamped as done when the container is created.
+                        if (process.STATUS == (int)ShippingContainerStatus.New)
+                        {
+                            process.EXECUTE_B_DATE = DateTime.Now;
+                            process.EXECUTE_E_DATE = DateTime.Now;
+                            process.EXECUTE_BY = User.UserID;
+                        }
+                        //释放状态补时间
+                        if (dto.STATUS.HasValue && dto.STATUS > 0 && process.STATUS <= dto.STATUS)
+                        {
+                            process.EXECUTE_B_DATE = DateTime.Now;
+                            process.EXECUTE_E_DATE = DateTime.Now;
+                            process.EXECUTE_BY = User.UserID;
+                        }
+                        CommonMethod.AutoFillModelData(process, _unity, true, true);
+                        _processes.Add(process);
+                    }
+                }
+            }
+            if (_isCommit)
+            {
+                _repo.BatchInsert(_processes.ToArray());
+            }
+            else
+            {
+                _unitOfWorkWrap.Insert(_processes);
+            }
+
+            this.Commit();
+            this.OperationLog(new List<string>() { order.SHIPPING_CONTAINER_ID }, "OutboundInfoService_000419", "SHIPPING_CONTAINER", _isCommit, _unitOfWorkWrap);
+            return order.SHIPPING_CONTAINER_ID;
         }
     }
 }

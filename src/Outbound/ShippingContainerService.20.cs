@@ -26,6 +26,8 @@ using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Raw;
 using Enum = System.Enum;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.DTO.Edit;
 
 namespace SCM.WMS7.Service.Outbound
 {
@@ -434,5 +436,202 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
 
+
+        public void ShippingContainerCancelScanSerial(string shippingContainerId, List<string> serialList)
+        {
+            var filter = new DefaultLambdaExpression<shipping_serial_detail_history>(
+                            n => n.SSHD_UDF1 == shippingContainerId
+                            && n.SHIPPING_SERIAL_STATUS == ShippingOrderSerialStatus.New);
+
+            // A null or empty list releases every New serial of the container.
+            if (serialList != null && serialList.Count() > 0)
+            {
+                filter.Contains("SERIAL_NO", serialList);
+            }
+
+            var historyList = _repo.GetQueryableByQuery<shipping_serial_detail_history>(filter.GetExpression()).ToList();
+            var shippingSerialService = _unity.Resolve<ShippingSerialService>();
+
+            //先按货主, item对出库单资料进行汇总, 再依次找出需释放扫序列号数
+            foreach (var group in historyList.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.OWNER_ID, n.SKU_ID }))
+            {
+                var key = group.Key;
+                shippingSerialService.SetProcessData(key.SHIPPING_ORDER_ID, key.OWNER_ID, key.SKU_ID);
+                shippingSerialService.CancelScanSerial(group.Select(n => n.SERIAL_NO).ToList(), "Y");
+            }
+        }
+
+        public void ShippingContainerCancelScanSerial(List<shipping_container_detail> details)
+        {
+            var shippingSerialService = _unity.Resolve<ShippingSerialService>();
+
+            var shippingContainerIds = details.Select(n => n.SHIPPING_CONTAINER_ID);
+            var historyList = _repo.GetQueryableByQuery<shipping_serial_detail_history>(n => shippingContainerIds.Contains(n.SSHD_UDF1)
+                   && n.SHIPPING_SERIAL_STATUS == ShippingOrderSerialStatus.New).ToList();
+
+            //先按货主, item对出库单资料进行汇总, 再依次找出需释放扫序列号数
+            foreach (var detailsGroup in details.GroupBy(n => new { n.SHIPPING_CONTAINER_ID, n.SHIPPING_ORDER_ID, n.OWNER_ID, n.SKU_ID }))
+            {
+                var key = detailsGroup.Key;
+                // At most this many New serials are released for the group; zero or less releases
+                // none.
+                int reviewQty = Convert.ToInt32(detailsGroup.Sum(n => n.REVIEW_QTY));
+
+                var list = historyList.Where(n => n.SHIPPING_ORDER_ID == key.SHIPPING_ORDER_ID
+                    && n.OWNER_ID == key.OWNER_ID
+                    && n.SKU_ID == key.SKU_ID).Take(reviewQty);
+                // The list is already limited to one order, so this loop runs at most once.
+                foreach (var itemGroup in list.GroupBy(n => n.SHIPPING_ORDER_ID))
+                {
+                    // The order, owner and SKU are set before each cancel so the serials are
+                    // released under the matching context.
+                    shippingSerialService.SetProcessData(itemGroup.Key, key.OWNER_ID, key.SKU_ID);
+                    shippingSerialService.CancelScanSerial(itemGroup.Select(n => n.SERIAL_NO).ToList(), "Y");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each row is saved and committed on its own, so rows before a failure stay saved. The
+        /// returned list holds one [row, message] pair per failed row and is empty when every row
+        /// succeeded. With a null or empty operation no import setting is loaded: inserts and
+        /// updates are both allowed and no columns are cleared.
+        /// </summary>
+        public List<object> SaveImportShippingContainerMeasure(string operation, List<ShippingContainerMeasureEditDTO> shippingContainerList)
+        {
+            List<object> retList = new List<object>();
+            var shippingContainerIds = shippingContainerList.Select(n => n.SHIPPING_CONTAINER_ID);
+            var allShippingContainerList = _repo.GetByQuery<shipping_container>(n => shippingContainerIds.Contains(n.SHIPPING_CONTAINER_ID));
+            var statusNotAllowModify = new List<int?> { ShippingContainerStatus.Shipped, CommonStatus.Closed };
+            var repImportSetting = _unity.Resolve<CrudRepository<import_setting>>();
+            var repImportSettingDetail = _unity.Resolve<CrudRepository<import_setting_detail>>();
+
+            var importSetting = string.IsNullOrEmpty(operation) ? null : CommonMethod.GetImportSetting(repImportSetting, repImportSettingDetail, operation);
+            foreach (var item in shippingContainerList)
+            {
+                try
+                {
+                    var container = allShippingContainerList.FirstOrDefault(n => n.SHIPPING_CONTAINER_ID == item.SHIPPING_CONTAINER_ID);
+                    if (container == null)
+                    {
+                        if (importSetting != null && "Y" != importSetting.IS_INSERT_DATA)
+                        {
+                            throw new BusinessException(WebUI.R("Outbound_000372"));
+                        }
+                        // The status, negative-value and column rules below apply only to existing
+                        // containers.
+                        this.Create(item.Map<ShippingContainerMeasureEditDTO, ShippingContainerEditDTO>(new ShippingContainerEditDTO()), true);
+                    }
+                    else
+                    {
+                        if (importSetting != null && "Y" != importSetting.IS_UPDATE_DATA)
+                        {
+                            throw new BusinessException(WebUI.R("Outbound_000373"));
+                        }
+                        // A null status is compared as 0.
+                        if (statusNotAllowModify.Contains(container.STATUS ?? 0))
+                        {
+                            throw new BusinessException(WebUI.R("Outbound_000374"));
+                        }
+                        // This runs before BuildImportData, so every non-nullable decimal on the
+                        // row is checked, including columns that are cleared afterwards.
+                        CheckImportData(item);
+
+                        // This changes the row in place, before the copy below. Columns the
+                        // setting does not import are cleared, and non-nullable decimals are set
+                        // to 0, which the positive-value check then skips.
+                        BuildImportData(importSetting, item);
+
+                        var shippingPropertyList = typeof(shipping_container).GetPropertyInfosFromCache();
+                        var shippingDecimalPropertyList = shippingPropertyList.Where(n => n.PropertyType == typeof(decimal?) || n.PropertyType == typeof(decimal));
+                        var shippingOtherPropertyList = shippingPropertyList.Where(n => n.PropertyType != typeof(decimal?) && n.PropertyType != typeof(decimal));
+                        // Every non-decimal property of shipping_container is excluded, so only
+                        // decimal measurements can come from the row.
+                        container.Extend(item, isExplicitMap: false, excludeProperties: shippingOtherPropertyList.Select(n => n.Name).ToArray());
+
+                        foreach (var shippingPropertyInfo in shippingDecimalPropertyList)
+                        {
+                            var pName = shippingPropertyInfo.Name;
+                            var propertyInfo = typeof(ShippingContainerMeasureEditDTO).GetPropertyInfoFromCache(pName);
+                            if (propertyInfo == null)
+                            {
+                                continue;
+                            }
+                            var itemValue = propertyInfo.GetValue(item);
+                            // Only positive values are written. A blank or 0 cell leaves the
+                            // stored measurement unchanged here: weight 0 keeps the old weight,
+                            // and 2.5 replaces it.
+                            if (itemValue == null || Convert.ToDecimal(itemValue) <= 0)
+                            {
+                                continue;
+                            }
+                            shippingPropertyInfo.SetValue(container, itemValue);
+                        }
+                        AutoFillModelData(container);
+                        _unitofWork.Commit();
+                        OperationLog(new List<string>() { item.SHIPPING_CONTAINER_ID }, "OutboundInfoService_000430", "SHIPPING_CONTAINER", isBatch: true);
+                    }
+                }
+                catch (Exception e)
+                {
+                    retList.Add(new List<object> { item, e.Message });
+                }
+            }
+            return retList;
+        }
+
+        /// <summary>
+        /// This returns false when there is no order or no converge location. In that case IsWave
+        /// is left as the caller passed it.
+        /// </summary>
+        public bool IsLocConvergeFull(ref bool IsWave)
+        {
+            if (Order == null)
+            {
+                return false;
+            }
+            if (String.IsNullOrEmpty(this.Order.LOC_CONVERGE))
+            {
+                return false;
+            }
+            bool IsCnovergeFull = false;
+            decimal? colsedStatus = EnumExtensions.Ordinal(ShippngContainerLocConvergeStatus.Converged);
+            // This checks the whole location for unconverged containers without filtering by
+            // customer. The wave check inside needs exactly one wave whose pick lines for the
+            // customer are all Cancelled or Picked.
+            if (_repo.GetQueryableByQuery<shipping_container>(n => n.LOC_CONVERGE == this.Order.LOC_CONVERGE &&
+                    n.LOC_CONVERGE_STATUS != colsedStatus).Any() == false)
+            {
+                if (WaveIds.Count == 1)
+                {
+                    var waveId = WaveIds.First();
+                    var completedWavePickTaskStatus = new[] { WaveTaskStatus.Cancelled, WaveTaskStatus.Picked };
+                    IsCnovergeFull = _repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n =>
+                        n.CUSTOMER_ID == this.Order.CUSTOMER_ID && n.WAVE_ID == waveId
+                        && completedWavePickTaskStatus.Contains(n.TASK_STATUS) == false).Any() == false;
+                    IsWave = true;
+                }
+                else
+                {
+                    IsWave = false;
+                }
+            }
+
+            if (IsCnovergeFull)
+            {
+                return IsCnovergeFull;
+            }
+            // This is reached even when the location still has unconverged containers; with
+            // exactly one wave, that wave's converge result decides. With zero or several waves
+            // the result stays false.
+            if (WaveIds.Count == 1)
+            {
+                IsWaveConvergeCompleted = IsAllWaveConvergeCompleted(WaveIds.First());
+
+                IsCnovergeFull = IsWaveConvergeCompleted.Value;
+                IsWave = true;
+            }
+            return IsCnovergeFull;
+        }
     }
 }

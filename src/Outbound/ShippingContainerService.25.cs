@@ -64,21 +64,6 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
         /// <summary>
-        /// 更新单据数量
-        /// </summary>
-        /// <param name="details"></param>
-        private void UpdateOrderTotalQty(List<shipping_container_detail> details)
-        {
-            //更新单据数量
-            _order.TOTAL_QTY = (_order.TOTAL_QTY ?? 0) + details.Sum(n => n.SCONTAINER_QTY);
-            // These add to the current order totals and do not recalculate them, so passing the
-            // same lines twice counts them twice. A null order total starts from 0, so 10 plus
-            // lines of 2 and 3 gives 15.
-            _order.TOTAL_NET_WGT = (_order.TOTAL_NET_WGT ?? 0) + details.Sum(n => n.TOTAL_NET_WGT);
-            _order.TOTAL_GROSS_WGT = (_order.TOTAL_GROSS_WGT ?? 0) + details.Sum(n => n.TOTAL_GROSS_WGT);
-            _order.TOTAL_VOLUME = (_order.TOTAL_VOLUME ?? 0) + details.Sum(n => n.TOTAL_VOLUME);
-        }
-        /// <summary>
         /// 检查SKU是否存在
         /// </summary>
         /// <param name="skuIds"></param>
@@ -111,19 +96,6 @@ namespace SCM.WMS7.Service.Outbound
             if (exec.Count() != skuIds.Count)
             {
                 throw new BusinessException(C.R("Outbound_000326") + ":" + string.Join(",", skus.Select(n => n.SkuId).Except(exec.Select(n => n.Key))));
-            }
-        }
-        private void ChcekAllRevewed()
-        {
-            var details = GetDetailsById(_order.SHIPPING_CONTAINER_ID);
-            foreach (var x in details)
-            {
-                // Lines with no container quantity are skipped, and a null review quantity counts
-                // as 0. The first line that is not fully reviewed stops the check.
-                if ((x.REVIEW_QTY ?? 0) < x.SCONTAINER_QTY && x.SCONTAINER_QTY.HasValue)
-                {
-                    throw new BusinessException(string.Format(C.R("Outbound_000327"), x.SKU_ID));
-                }
             }
         }
         /// <summary>

@@ -191,37 +191,6 @@ namespace SCM.WMS7.Service.Outbound
         }
 
 
-        private void CheckSkuExist(List<string> ownerIds, List<string> skuIds)
-        {
-            var skus = new List<sku>();
-            var skusQuery = _repo.GetQueryableByQuery<sku>(n => skuIds.Contains(n.SKU_ID));
-            // An empty owner list means SKUs are matched across all owners.
-            if (ownerIds.Count > 0)
-            {
-                skus = skusQuery.Where(w => ownerIds.Contains(w.OWNER_ID)).ToList();
-            }
-            else
-            {
-                skus = skusQuery.ToList();
-            }
-            // Requested ids are compared as a distinct set, so duplicates in `skuIds` do not cause
-            // a failure. The message lists the ids that were not found.
-            if (skus.Count != skuIds.Distinct().Count())
-            {
-                throw new BusinessException(C.R("Outbound_000326") + ":" + string.Join(",", skuIds.Except(skus.Select(n => n.SKU_ID))));
-            }
-        }
 
-        private void CheckSkuExist(List<ShippingContainerMoveSkuDTO> skus)
-        {
-            var skuIds = skus.Select(n => n.SkuId).Distinct().ToList();
-            // This counts distinct requested SKUs that have at least one line in this container.
-            // Any SKU without a line fails the whole request.
-            var details = GetDetailsById(_order.SHIPPING_CONTAINER_ID).Where(n => skuIds.Contains(n.SKU_ID)).ToList().GroupBy(n => n.SKU_ID);
-            if (details.Count() != skuIds.Count)
-            {
-                throw new BusinessException(C.R("Outbound_000326") + ":" + string.Join(",", skus.Select(n => n.SkuId).Except(details.Select(n => n.Key))));
-            }
-        }
     }
 }

@@ -267,35 +267,6 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
 
-        /// <summary>
-        /// Rollback errors are only logged, so the exception from the action is the one rethrown.
-        /// </summary>
-        private void TranCommit(Action action, IsolationLevel isolationLevel = IsolationLevel.ReadCommitted)
-        {
-            using (var tran = _unitofWork.DataContext.Database.BeginTransaction(isolationLevel))
-            {
-                try
-                {
-                    action();
-                    tran.Commit();
-                }
-                catch (Exception e)
-                {
-                    try
-                    {
-                        // The unit of work is reset before rollback so pending changes are not
-                        // reused after the failure.
-                        _unitofWork.Reset();
-                        tran.Rollback();
-                    }
-                    catch (Exception e2)
-                    {
-                        LogEx.LogDebug(e2.Message);
-                    }
-                    throw e;
-                }
-            }
-        }
 
         public void BatchPickedPickIds(List<string> pickIds)
         {

@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service.Tools
     /// <summary>
     /// 服务容器配置类
     /// </summary>
-    public class ServiceRegister : IQuantumAdvancedServcieRegister
+    public partial class ServiceRegister : IQuantumAdvancedServcieRegister
     {
         /// <summary>
         /// Called once while the container is built. Every component is registered here, and almost

@@ -11,7 +11,7 @@ using SCM.WMS7.Service.WES.LpnReturnLoc;
 
 namespace SCM.WMS7.Service.WES
 {
-    public interface IBuildDeviceTaskRequestBase
+    public partial interface IBuildDeviceTaskRequestBase
     {
         /// <summary>
         /// 交互指令请求报文公共参数化

@@ -5,7 +5,7 @@ namespace SCM.WMS7.Service.WES
     /// <summary>
     /// 构建设备任务请求类
     /// </summary>
-    public interface IBuildDeviceTaskRequestBase
+    public partial interface IBuildDeviceTaskRequestBase
     {
         /// <summary>
         /// Sets the device tasks the request is built for.

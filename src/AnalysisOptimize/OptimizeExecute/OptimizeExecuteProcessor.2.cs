@@ -220,6 +220,31 @@ namespace SCM.WMS7.Service.AnalysisOptimize.OptimizeExecute
             }
         }
         #endregion
+
+        private void CheckStatusIsComplate()
+        {
+            if (Order.EXECUTE_STATUS.IsNotIn(new int[]
+            {
+                SkuPieceLocOptimizeAdjStatus.PartPutawayMove,
+                SkuPieceLocOptimizeAdjStatus.PartSlotting,
+                SkuPieceLocOptimizeAdjStatus.PartPutDownMove,
+            }))
+            {
+                throw new BusinessException(C.R("调整单" + relatedData.OrderId + "非【部分下架,部分上架,部分Slotting】状态，不允许执行"));
+            }
+        }
+
+        /// <summary>
+        /// Fails when no stock-with-replenishment rows were built. Reading SkuRepInvs here triggers
+        /// the lazy build.
+        /// </summary>
+        private void CheckSkuReplenishmentExist()
+        {
+            if(!SkuRepInvs.Any())
+            {
+                throw new BusinessException(C.R("补货设置没有维护或补货设置货位代码为空"));
+            }
+        }
     }
 
     public class SkuRepInvDTO

@@ -322,5 +322,18 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
             }
         }
+
+        /// <summary>
+        /// Only sends the message; status changes are made by the caller.
+        /// </summary>
+        void CommonClose()
+        {
+            AppServiceCommon.SendMessage(this.Unity);
+        }
+
+        void CommonCloseCase()
+        {
+            AppServiceCommon.SendMessage(this.Unity);
+        }
     }
 }

@@ -1250,5 +1250,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
         }
 
+        void SendOrderMessage()
+        {
+            AppServiceCommon.SendMessage(this.Unity);
+        }
     }
 }

@@ -942,5 +942,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
       }
     }
+
+        /// <summary>
+        /// Forwards the current work context to the shared message sender.
+        /// </summary>
+        private void SendMessage()
+        {
+            AppServiceCommon.SendMessage(Unity);
+        }
   }
 }

@@ -17,7 +17,7 @@ using SCM.WMS7.Service.Common.EFEx;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {
-    public class ConsumablesHistoryAppService:AppServiceBase
+    public partial class ConsumablesHistoryAppService:AppServiceBase
     {
         IConsumablesHistoryService service;
         CrudRepositoryBase repo;

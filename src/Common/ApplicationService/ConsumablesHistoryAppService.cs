@@ -16,12 +16,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// <summary>
     /// Searches, edits and deletes consumables usage history records.
     /// </summary>
-    public class ConsumablesHistoryAppService : AppServiceBase
+    public partial class ConsumablesHistoryAppService : AppServiceBase
     {
-        private IConsumablesHistoryService service;
-        private CrudRepositoryBase repo;
-        private Quantum.Framework.IWmsWorkContext unity;
-
         /// <summary>
         /// 查询
         /// </summary>

@@ -1110,5 +1110,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         #endregion
 
+
+        private void SendMessageInNewContext()
+        {
+            // This starts a second async context, which then starts the send in a third.
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(unity), u => SendMessage());
+        }
     }
 }

@@ -510,5 +510,18 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 this.Commit(this.SendEventMessage);
             }
         }
+        private void SubmitTask()
+        {
+
+            Action<IWmsWorkContext> asyncAction = (work) =>
+            {
+                var ts = new TaskContextWithWh(this.Unity);
+            };
+
+            // The action runs on a new warehouse-bound task context rather than on the caller's
+            // context.
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(this.Unity), asyncAction);
+
+        }
     }
 }

@@ -684,5 +684,25 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             [Description("确认")]
             Confirm = 3,
         }
+        /// <summary>
+        /// 转义SQL字符串中的值
+        /// </summary>
+        /// <param name="value">值</param>
+        /// <returns>转义后的值</returns>
+        private string EscapeSqlValue(string value)
+        {
+            // Null and empty values are returned unchanged.
+            if (string.IsNullOrEmpty(value))
+            {
+                return value;
+            }
+            if (repo.IsMySql())
+            {
+                // MySQL treats a backslash as an escape character in string literals, so
+                // backslashes are doubled first. In every dialect, single quotes are then doubled.
+                value = value.Replace("\\", "\\\\");
+            }
+            return value.Replace("'", "''");
+        }
     }
 }

@@ -1486,5 +1486,74 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
         #endregion
+        /// <summary>
+        /// 更新入库单明细SKU主数据缓存（空库房保存入库单、库房转储入库单、转储预约单生成入库单时需调用）
+        /// </summary>
+        private void UpdateSkuMasterCache()
+        {
+            // Runs on its own task context, so a cache refresh failure does not affect the caller.
+            new TaskContextWithWh(unity).RunAsync(taskUnity =>//异步任务，结果不会影响主线程
+            {
+                taskUnity.Resolve<skuService>().HandlingSkuCache();
+            });
+        }
+
+        /// <summary>
+        /// 更新装车计划明细SKU主数据缓存（班组年底分配入库单、库房转储入库单、转储预约单生成入库单时需调用）
+        /// </summary>
+        private void UpdateLoadPlanSkuMasterCache()
+        {
+            new TaskContextWithWh(unity).RunAsync(taskUnity =>//异步任务，结果不会影响主线程
+            {
+                taskUnity.Resolve<skuService>().HandlingLoadPlanSkuCache();
+            });
+        }
+
+        /// <summary>
+        /// 推送先进先出导出MES合格品告警信息队列
+        /// </summary>
+        private void CalcuateReceiptMESTask()
+        {
+            //入库单相关操作需要增加先进先出导出队列推送
+            new TaskContextWithWh(unity).RunAsync(taskUnity =>
+            {
+                taskUnity.Resolve<IMQProducerService>().CalcuateReceiptMES();
+            });
+        }
+
+        /// <summary>
+        /// 推送计算收货单自动关闭时间队列
+        /// </summary>
+        private void CalcuateReceiptCloseTask()
+        {
+            //收货单相关操作需要增加收货单关闭时间队列
+            new TaskContextWithWh(unity).RunAsync(taskUnity =>
+            {
+                taskUnity.Resolve<IReceiptProcessService>().CalcuateReceiptClose();
+            });
+        }
+
+        /// <summary>
+        /// 入库单更新先进先出告警信息队列,推送先进先出告警信息SC到AGVMQMES系统队列
+        /// </summary>
+        private void UpdateReceiptMESTask()
+        {
+            //入库单相关操作需要增加先进先出告警信息SC到AGVMQMES系统队列
+            new TaskContextWithWh(unity).RunAsync(taskUnity =>
+            {
+                taskUnity.Resolve<IMQProducerService>().UpdateReceiptMES();
+            });
+        }
+
+        /// <summary>
+        /// 入库单导出mes开批生产单队列
+        /// </summary>
+        private void SendReceiptTask()
+        {
+            new TaskContextWithWh(unity).RunAsync(taskUnity =>
+            {
+                taskUnity.Resolve<IMQProducerService>().ReceiptExportTask();
+            });
+        }
     }
 }

@@ -308,5 +308,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             AppServiceCommon.SendMessage(Unity);
         }
+        /// <summary>
+        /// 发送消息
+        /// </summary>
+        private void SendMessage()
+        {
+            AppServiceCommon.SendMessage(Unity);
+        }
     }
 }

@@ -1794,5 +1794,36 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
         }
 
+        private void SendChannel()
+        {
+            // The message is sent on a background task with a warehouse-scoped context, so a send
+            // failure does not reach the caller of this method.
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(Unity),
+                u =>
+                {
+                    // Message type 2 is sent when receiving succeeds.
+                    Unity.GetPubMessageProcess().SendMessageProcess(2, u);
+                });
+        }
+
+        private void SendCompleteNoReceivedChannel()
+        {
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(Unity),
+              u =>
+              {
+                  // Message type 4; sent the same asynchronous way as the success message.
+                  Unity.GetPubMessageProcess().SendMessageProcess(4, u);
+              });
+        }
+
+        private void SendDoAsnStatusIsCompletedChannel()
+        {
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(Unity),
+                u =>
+                {
+                    // Message type 5; sent the same asynchronous way as the success message.
+                    Unity.GetPubMessageProcess().SendMessageProcess(5, u);
+                });
+        }
     }
 }

@@ -53,6 +53,10 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Transactions;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Model.ShippingSerialDetail;
+using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {
@@ -60,7 +64,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// Ships picked goods, cancels shipments and ships whole orders in batches. Each order runs
     /// under its own lock, and failures are collected per order.
     /// </summary>
-    public class ShippingAppService : ShippingOrderAppService
+    public partial class ShippingAppService : ShippingOrderAppService
     {
         // 拣货记录的生成过程
         private IGenerateShippingPickDetailProcess shippingPickGenerateProcess;
@@ -484,5 +488,176 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             LogEx.LogInfo(C.R($"出库单{shippingOrderIds.First()}ShippingWholeOrder发货耗时【{tm.ElapsedMilliseconds}】"));
             return processResult;
         }
+
+    public void SetGenerateProcess(IGenerateShippingHistoryDetailProcess generateProcess)
+    {
+        this.generateProcess = generateProcess;
+    }
+
+    private void CheckHasPicks(Dictionary<shipping_pick_detail, decimal> picks)
+    {
+        // An empty pick map is rejected with a business error.
+        if (!picks.Any())
+        {
+            throw new BusinessException(C.R("没有需要发货的拣货数据,请检查!"));
+        }
+    }
+
+    /// <summary>
+    /// 发货....
+    /// </summary>
+    /// <param name="shippingOrderIds">发货的出库单的id</param>
+    /// <param name="pickIds">物流托id(面单预下发生成的出库单,发货后创建物流托,其它场景不用传参)</param>
+    /// <param name="shippingOrderOptions"></param>
+    /// <exception cref="Quantum.FrameWorkCore.ExceptionEx.BusinessException"></exception>
+    public void ShippingByOrderIds(List<string> shippingOrderIds,
+        ShippingOrderOptions shippingOrderOptions = null,
+        List<string> pickIds = null)
+    {
+        UnitOfWorkWrap.UsingNewTracking();
+        CrudRepositoryBase repo = this.Unity.Resolve<CrudRepositoryBase>();
+
+        //预处理整单发货发货数据
+        var shippingProc = this.Unity.Resolve<ShippingProcessor>();
+
+        var shippingRelatedData = this.Unity.Resolve<CacheShippingOrderRelatedData>();
+        shippingProc.NewWholeShipped();
+
+        var details = new List<shipping_order_detail>();
+        var picks = new List<shipping_pick_detail>();
+
+        var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
+
+        Expression<Func<shipping_pick_detail, bool>> predicate = null;
+        // An empty pickIds list is treated the same as null, meaning no pick filter.
+        if (pickIds?.Count > 0)
+        {
+            predicate = n => n.PICKED_QTY > default(int) && !invalidStatus.Contains(n.ORDER_STATUS_SC) && pickIds.Contains(n.PICK_ID);
+        }
+        else
+        {
+            predicate = n => n.PICKED_QTY > default(int) && !invalidStatus.Contains(n.ORDER_STATUS_SC);
+        }
+
+        shippingRelatedData.Fill(
+            shippingOrderIds,
+            new List<shipping_order>(),
+            new List<shipping_process>(),
+            new List<shipping_process_list>(),
+            details,
+            new List<shipping_trade_partner>(),
+            new List<shipping_transport>(),
+            null,
+            null,
+            null,
+            picks,
+            null,
+            n => n.PICKED_QTY > default(int) && !invalidStatus.Contains(n.ORDER_STATUS_SC),
+            predicate,
+            null,
+            null,
+            null,
+            null,
+            null);
+        // Throws when none of the orders has details, before options are built or locks are taken.
+        if (!details.Any())
+        {
+            throw new BusinessException("没有需要处理的订单数据");
+        }
+
+        var options = InitOptions();
+
+        //按发货重做详情,避免数据不准确
+        options.IsExecuteDetailTimestamp = false;
+
+        options.ProhibitUpdateOrder = false;
+        options.IsNoUsingSqlUpdatePick = true;
+        options.IsSendMessageEnableSequence = true;
+        options.shippingCondition = shippingOrderOptions?.shippingCondition;
+        InitProcess(shippingProc, options);
+
+
+        var filterDetails = FilterDetailsByPicks(details, picks);
+        var orderDetailActions = GetOrderDetailProcess(filterDetails);
+        var sdhs = new List<shipping_detail_history>();
+        var waveIds = new List<string>();
+
+        // All orders share one transaction, committed once after serials and extra processing have
+        // run. An exception from any order leaves the loop uncommitted.
+        UnitOfWorkWrap.ProhibitCommit();
+
+
+        foreach (var process in orderDetailActions)
+        {
+            string shippingOrderId = process.OrderId;
+            try
+            {
+                OrderProcessLockWrap(shippingOrderId, "自动发货", () =>
+                {
+                    List<decimal> lineIds = process.LineIds;
+                    var shippingHistoryIds = sdhs.Select(h => h.SHIPPING_HISTORY_ID).ToList();
+                    shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
+                    shippingRelatedData.Fill(new List<string> { shippingOrderId },
+                        n => lineIds.Contains(n.LINE_ID),
+                        n => lineIds.Contains(n.ORDER_LINE_ID.Value) && n.SHIPPED_QTY > default(int) && (pickIds == null || !pickIds.Any() ? true : pickIds.Contains(n.PICK_ID)),
+
+                        //不能出库的出库记录,已经发货过了..
+                        n => lineIds.Contains(n.ORDER_LINE_ID.Value) && n.SHIPPED_QTY > default(int) && (pickIds == null || !pickIds.Any() ? !shippingHistoryIds.Contains(n.SHIPPING_HISTORY_ID) : pickIds.Contains(n.PICK_ID))
+
+                    );
+                    shippingRelatedData.FillLotAttr(new List<lot_attribute>());
+                    shippingRelatedData.FillInvLot(new List<inv_lot>());
+
+                    shippingRelatedData.Register(shippingOrderId, null);
+                    //缓存外部货主,省去每次查业务货主
+                    if (shippingRelatedData.GetOrder() != null)
+                    {
+                        // SKU_OWNER_ID takes precedence, and OWNER_ID is used when it is null.
+                        this.Unity.Resolve<CacheOwnerInfo>().CacheOutboundSkuInfos(shippingRelatedData.GetOrder().SKU_OWNER_ID ?? shippingRelatedData.GetOrder().OWNER_ID, shippingRelatedData.GetDetailSkuIds());
+                    }
+
+                    if ((shippingRelatedData.GetOrder() != null))
+                    {
+                        UnitOfWorkWrap.Trackings(shippingRelatedData.GetDetails());
+                        UnitOfWorkWrap.Trackings(shippingRelatedData.GetPicks());
+
+                        TrackingOrder(shippingRelatedData);
+                    }
+                    else
+                    {
+                        // With no order found, nothing is tracked for this id.
+                        shippingRelatedData.IsNoTracking = true;
+
+                    }
+                    shippingProc.SetProcessData(shippingRelatedData.GetPicks());
+
+                    shippingProc.Exceute(shippingOrderId);
+                    sdhs.AddRange(shippingProc.Histories);
+                    waveIds.Add(shippingProc.Order.WAVE_ID);
+                });
+            }
+            finally
+            {
+                // This runs even when the order throws, so the lock wrapper is reset before the
+                // exception propagates.
+                ResetOrderProcessLockWrap();
+            }
+        }
+
+        var serialService = this.Unity.Resolve<SerialServiceNew>();
+        serialService.SetIsNotCheckInvSerialStatus(shippingOrderOptions?.IsNotCheckInvSerialStatus ?? false);
+        // Serial numbers are shipped per owner and SKU pair. The service is re-initialised for
+        // each group before its histories are set.
+        foreach (var serialGroup in serialService.GetOrderWaitingShippingHistories(shippingOrderIds).GroupBy(n => new { n.OWNER_ID, n.SKU_ID }))
+        {
+            serialService.Init(serialGroup.Key.OWNER_ID, serialGroup.Key.SKU_ID, null);
+            serialService.SetProcessData(serialGroup.Cast<IShippingSerialDetail>().ToList());
+            serialService.Shipping();
+        }
+
+        additionalProcess?.Exceute(sdhs);
+        AppServiceCommon.Commit(this, null);
+        UpdateWave(waveIds);
+    }
     }
 }

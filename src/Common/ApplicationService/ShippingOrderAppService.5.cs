@@ -88,82 +88,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             return result;
 
         }
-        public List<SyncResult> ExecuteWholeOrderCancelToNew(List<string> shippingOrderIds, WholeOrderBatchProcess batchProcess, bool isCancelWave = false)
-        {
-            UnitOfWorkWrap.UsingNewTracking();
-            return OrderProcessLockWrap(shippingOrderIds, locker =>
-            {
-                var result = new List<SyncResult>();
-                shippingOrderIds = batchProcess.GetNeedProcessOrderIds(shippingOrderIds);
-                // 预分配撤消
-                var allocationCancelProcess = unity.Resolve<AllocationCancelProcess>();
-                // These flags are set on the cancel process before Exceute, and the reads below
-                // run after the cancellation.
-                allocationCancelProcess.IsLargeLineWholeOrderCancelToNew = true;
-                allocationCancelProcess.Init(shippingOrderIds, WorkHandleType.ManualOperation);
-                allocationCancelProcess.IsCancelWave = isCancelWave;
-                allocationCancelProcess.Exceute();
-
-                var orderRepo = unity.Resolve<CrudRepositoryBase>();
-                List<shipping_order> shippingOrders = orderRepo.GetQueryableByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
-                List<shipping_process> allocationProcesses = orderRepo.GetQueryableByQuery<shipping_process>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && n.ACTION_CODE == "20").ToList();
-                List<shipping_pick_detail> shippingPickDetails = orderRepo.GetQueryableByQuery<shipping_pick_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
-
-
-                foreach (var allocationProcessOrder in allocationProcesses)
-                {
-                    // Rows already at SUCCESS are kept. Every other row is reset to code "0", with
-                    // event flag, status, user, time and log cleared.
-                    if (allocationProcessOrder.ERROR_CODE == PickRegisterStatus.SUCCESS)
-                    {
-                        continue;
-                    }
-
-                    allocationProcessOrder.ERROR_CODE = "0";
-                    allocationProcessOrder.EVENT_FLAG = null;
-                    allocationProcessOrder.ORDER_STATUS = null;
-                    allocationProcessOrder.USER_ID = null;
-                    allocationProcessOrder.USER_WORK_CODE = null;
-                    allocationProcessOrder.UPDATE_TIME = null;
-                    allocationProcessOrder.LOG = null;
-                }
-
-
-                //删除子表 SHIPPING_PICK_DETAIL的明细
-                orderRepo.BulkDelete(shippingPickDetails, true);
-                // The pick details were already deleted for every id above, including orders this
-                // loop then skips or fails.
-                foreach (var shippingOrderId in shippingOrderIds)
-                {
-                    // Set by WholeOrderCancelToNew after a large-line batch returns no results or
-                    // any failure, so the rest of the run is skipped.
-                    if (batchProcess.LargeLineBatchDealData != null && batchProcess.LargeLineBatchDealData.IsBatchDealCompleted)
-                    {
-                        continue;
-                    }
-                    try
-                    {
-                        Unity.Resolve<UdfMethod>().ClearAndResetUdfData(shippingOrderId, nameof(WMS7.Model.Models.shipping_order));
-
-                        shippingOrderBusService.ExecuteWholeOrderToNewPickBeginProcess(shippingOrderId);
-                        // Each order commits on its own, so a later failure does not undo orders
-                        // already committed.
-                        AppServiceCommon.Commit(this, $"{nameof(ShippingOrderAppService)}.{nameof(WholeOrderCancelToNew)}-{shippingOrderId}");
-
-                        result.Add(new SyncResult { IS_OK = "Y", DATA_ID = shippingOrderId });
-                    }
-                    catch (Exception ex)
-                    {
-                        UnitOfWorkWrap.ProhibitCommitOff();
-                        result.Add(new SyncResult { IS_OK = "N", DATA_ID = shippingOrderId, ERROR_MSG = ex.Message });
-                    }
-                }
-                // The bill id is set only if empty, to the successful ids joined by commas, for
-                // example "A,B".
-                locker.SetBillIdIfEmpty(string.Join(",", result.Where(n => n.IS_OK == Constants.SyncResultSuccessFlag).Select(n => n.DATA_ID)));
-                return result;
-            });
-        }
         /// <summary>
         /// 预处理数据（增加缓存）
         /// </summary>
@@ -296,10 +220,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
             }
         }
-        public void SetSaveOrderAdditionalProcess(List<Action<CacheShippingOrderRelatedData>> additionalProcess)
-        {
-            _additionalSaveOrderCommitBeforeProcess = additionalProcess;
-        }
         /// <summary>
         /// 创建出库单（尽可能多）
         /// </summary>
@@ -425,20 +345,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // per-order result is returned.
                 AppServiceCommon.Commit(this);
             }
-        }
-        private List<string> GetShippingOrderUniqueKeys(List<ShippingOrderEditDTO> editDTOs)
-        {
-            var result = new List<string>();
-            foreach (var editDTO in editDTOs)
-            {
-                string key = GetShippingOrderUniqueKey(editDTO);
-                if (!string.IsNullOrEmpty(key))
-                {
-                    result.Add(key);
-                }
-            }
-
-            return result;
         }
         /// <summary>
         /// 根据出库单数据获取数据唯一标识信息

@@ -79,7 +79,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// <summary>
     /// 出库复核、包装、称重、出库
     /// </summary>
-    public class ShippingOrderReviewAppService : ShippingOrderAppService
+    public partial class ShippingOrderReviewAppService : ShippingOrderAppService
     {
         #region Webapi使用的参数
         /// <summary>

@@ -30,56 +30,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// <summary>
     /// 发货单AppSrevice,主要用于处理发货单的复核
     /// </summary>
-    public class ShippingOrderReviewAppService : ShippingOrderAppService
+    public partial class ShippingOrderReviewAppService : ShippingOrderAppService
     {
-       
-        /// <summary>
-        /// 加载数据Provide
-        /// </summary>
-        public ILoadDataProvide LoadDataProvide { get; set; }
-      
-        private ICommandProcessor preProcess;
-        /// <summary>
-        /// 额外处理
-        /// </summary>
-        private IProcessor additionalProcess;
-
-        /// <summary>
-        /// 复核pick数据额外处理
-        /// </summary>
-        private IDataProcessor<shipping_pick_detail> 
-            pickAdditionalProcess;
-        public CarrierInterfaceResponse InterfaceResponse;
-        public ShippingOrderReviewAppService(IWmsWorkContext Unity, UnitOfWork<scmwmsContext> unitOfWork,
-        UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
-            : base(Unity, unitOfWork, unitOfWorkWrap)
-        {
-        }
-        /// <summary>
-        /// 设置预处理
-        /// </summary>
-        /// <param name="preProcess"></param>
-        public void SetPreProcess(ICommandProcessor preProcess)
-        {
-            this.preProcess = preProcess;
-        }
-        /// <summary>
-        /// 设置额外处理
-        /// </summary>
-        /// <param name="additionalProcess">额外处理</param>
-        public void SetAdditionalProcess(IProcessor additionalProcess)
-        {
-            this.additionalProcess = additionalProcess;
-        }
-        /// <summary>
-        /// 设置额外处理
-        /// </summary>
-        /// <param name="pickAdditionalProcess">额外处理</param>
-        public void SetAdditionalProcess(
-            IDataProcessor<shipping_pick_detail>pickAdditionalProcess)
-        {
-            this.pickAdditionalProcess = pickAdditionalProcess;
-        }
   
         /// <summary>
         /// 获取发货明细根据发货单号集合
@@ -104,25 +56,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 n => lineIds.Contains(n.ORDER_LINE_ID.GetValueOrDefault()))
                 .GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault()).ToDictionary(
                 n => n.Key,n => n.ToList());
-        }
-        /// <summary>
-        /// 检查处理数据(拣货集合)是不是存在
-        /// </summary>
-        /// <param name="skuId">货品ID</param>
-        /// <param name="shippingOrderId">发货单号</param>
-        /// <param name="processData">处理数据(拣货集合)</param>
-        private static void CheckProcessDataExist(string skuId,
-            string shippingOrderId,
-            Dictionary<shipping_pick_detail, decimal> processData)
-        {
-            if (processData.IsEmpty())
-            {
-                throw new BusinessException(shippingOrderId + "," +
-                                            string.Format(C.R("货品[{0}]不存在"), skuId) +
-                                            C.R("或") +
-                                            C.R("装箱数量大于拣货数量"));
-            }
-
         }
 
         /// <summary>

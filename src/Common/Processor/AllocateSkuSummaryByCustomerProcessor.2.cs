@@ -284,5 +284,10 @@ namespace SCM.WMS7.Service.Common.Processor
             public Decimal PickedQty { get; set; }
             public Decimal ShippedQty { get; set; }
         }
+
+        public AllocateSkuSummaryByCustomerProcessor()
+        {
+
+        }
     }
 }

@@ -38,6 +38,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Common;
 
@@ -2725,6 +2726,15 @@ namespace SCM.WMS7.Service.Common.Processor
             }
 
             return pickDetails;
+        }
+
+        private List<shipping_stockup_detail> GetNowStockupDatas(List<decimal> lineIds)
+        {
+            // With _relatedData set, its stock-up details are used without the order, line-id or
+            // order-line filters. In both cases rows with a null PICKED_QTY are dropped.
+            var stockupDatas = (_relatedData != null ? _relatedData.GetStockupDetails() : aiql.DataContext.shipping_stockup_detail.AsNoTracking().Where(q => q.SHIPPING_ORDER_ID == Detail.SHIPPING_ORDER_ID &&
+            lineIds.Contains(q.LINE_ID) && q.ORDER_LINE_ID == Detail.LINE_ID).ToList()).Where(n => n.PICKED_QTY.HasValue);
+            return Mapper.Map<List<shipping_stockup_detail>, List<shipping_stockup_detail>>(stockupDatas.ToList());
         }
 
         #endregion

@@ -33,5 +33,9 @@ namespace SCM.WMS7.Service.Common.ReceivingFilterDetail
 
             return details;
         }
+
+        public ReceivingMatchFilterDetail()
+        {
+        }
     }
 }

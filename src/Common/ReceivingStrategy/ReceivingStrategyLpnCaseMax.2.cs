@@ -24,10 +24,7 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
             skuPackService = unity.Resolve<ISkuPackService>();
         }
 
-        public override DTO.Enum.ReceivingStrategy Strategy
-        {
-            get { return DTO.Enum.ReceivingStrategy.ReceivingStrategyLpnCaseMax; }
-        }
+        public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.LpnCaseMax;
 
         public override void Check()
         {

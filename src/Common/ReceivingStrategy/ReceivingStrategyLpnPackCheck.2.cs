@@ -22,7 +22,10 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
             skuPackService = unity.Resolve<SkuPackService>();
         }
         SkuPackService skuPackService;
-        public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.LpnCantMix;
+        /// <summary>
+        /// 策略
+        /// </summary>
+        public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.LPNPackCheck;
         public override void Check()
         {
             if (!IsValid())
@@ -67,23 +70,25 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         }
 
         /// <summary>
-        /// 获取量包类型
+        /// 取得商品PackType
         /// </summary>
-        /// <param name="orgQty"></param> 原始量
-        /// <param name="packid"></param> 包装ID
+        /// <param name="orgQty"></param>
+        /// <param name="packid"></param>
         /// <returns></returns>
         PackType GetPackType(decimal orgQty, string packid)
         {
+            // Init loads the pack setup for this pack id before CasePack is read.
             skuPackService.Init(packid);
-            // Without a case pack the result is always Each.
             if (skuPackService.CasePack != null)
             {
-                // With a case of 12, 24 leaves 0 and gives Box, while 30 leaves 6 and gives Each.
-                var remain = orgQty % skuPackService.CasePack.PACK_QTY;  // 原始量和箱规相除
-                if (remain == 0) // 当箱规整数倍时 整箱
-                    return PackType.Box;
+                // Case only when the quantity is an exact multiple of the case pack quantity; a
+                // null quantity is not accepted here, so callers must pass a value.
+                if ((orgQty % skuPackService.CasePack.PACK_QTY) == 0)
+                {
+                    return PackType.Case;
+                }
             }
-            return PackType.Each; // 拆散
+            return PackType.Piece;
         }
 
 

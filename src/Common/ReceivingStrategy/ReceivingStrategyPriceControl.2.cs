@@ -15,10 +15,7 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         {
         }
 
-        public override DTO.Enum.ReceivingStrategy Strategy
-        {
-            get { return DTO.Enum.ReceivingStrategy.ReceivingStrategyPriceControl; }
-        }
+        public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.PriceControl;
 
         public override void Check()
         {

@@ -17,10 +17,10 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
 
         }
 
-        public override DTO.Enum.ReceivingStrategy Strategy
-        {
-            get { return DTO.Enum.ReceivingStrategy.ReceivingStrategyReceivedQtyCheck; }
-        }
+        /// <summary>
+        /// The strategy key lets this validator be selected by configuration.
+        /// </summary>
+        public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.ReceivedQtyCheck;
 
         public override void Check()
         {

@@ -26,7 +26,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 	/// 
     /// 如果没有LPN加上数量满足5的整倍数，那么从补货区，补货货位获取能够开的LPN，有效期从大到小生成备货单
 	/// </summary>
-	public class ShippingWaveStoreMulitLotStockupStrategy : ShippingWaveStockupModeStrategyBase, IShippingWaveStockupModeStrategy
+	public partial class ShippingWaveStoreMulitLotStockupStrategy : ShippingWaveStockupModeStrategyBase, IShippingWaveStockupModeStrategy
 	{
 
 	}

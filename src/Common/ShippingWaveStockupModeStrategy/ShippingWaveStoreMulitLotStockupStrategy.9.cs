@@ -13,6 +13,8 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.Inv;
+using Quantum.FrameWorkCore.Log;
 
 namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 {
@@ -380,6 +382,212 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 return vinventories;
             }
             return vinventories;
+        }
+
+        /// <summary>
+        /// 获取拼批分配实库存集合
+        /// </summary>
+        /// <param name="skuId">货品</param>
+        /// <param name="strategyFirst">分配策略是否优先</param>
+        /// <param name="rotationRuleList">轮转规则</param>
+        /// <param name="lot">批次属性</param>
+        /// <returns></returns>
+        public List<vinventory> GetVinventory(string skuId, string strategyFirst, List<rotation_rule_detail> rotationRuleList, LotAttributeDTO lot = null)
+        {
+            var sql = string.Empty;
+            if ((LocUsages).Count > 0)
+            {
+                var locusage = LocUsages;
+                var loctypes = string.Empty;
+                locusage.ForEach(x =>
+                {
+                    // Doubling single quotes keeps each usage inside its SQL literal. A null usage
+                    // becomes an empty literal.
+                    loctypes += "'" + (x ?? string.Empty).Replace("'", "''") + "',";
+                });
+
+                if (!string.IsNullOrEmpty(loctypes))
+                {
+                    sql += string.Format(" AND LOCATION.LOC_USAGE_SC IN ({0}) ", loctypes.TrimEnd(','));
+                }
+            }
+            if ((LocGroups).Count > 0)
+            {
+                // The outer quotes are added here, so the output of GetSqlIn sits between them as
+                // is.
+                sql += string.Format(" AND LOCATION.LOC_GROUP IN ('{0}') ", CommonMethod.GetSqlIn(LocGroups));
+            }
+
+            if (lot == null)
+            {
+                // Without a lot, only stock whose SKU_PROPERTY is 'OK' is taken. With a lot, the
+                // lot condition is used instead and this 'OK' filter is not added.
+                sql += " AND  LOT_ATTRIBUTE.SKU_PROPERTY='OK' ";
+            }
+            else
+            {
+                var whereManager = unity.Resolve<InvConditionManager>();
+                whereManager.SetConditions(new InvConditionOption()
+                {
+                    LOT = lot,
+                    PROPERY_TABLE_NAME_MAP = new Dictionary<string, string>()
+                    {
+                        {"LOT","lot_attribute" }
+                    }
+                });
+                // The text from GetWhere goes straight after AND, so it must be a complete
+                // condition on its own.
+                sql += " AND  " + whereManager.GetWhere();
+            }
+
+            #region 规则排序
+            string ruleOrder = string.Empty;
+            // rotationRuleList must not be null. An empty list gives the free-quantity order
+            // alone.
+            if (rotationRuleList.Count > 0)
+            {
+                ruleOrder = CommonMethod.RotationRuleList2Sql(rotationRuleList);
+            }
+            // Rows with the least free quantity come first, then nearer and lower logical
+            // locations. Free quantity is INV minus ALLOCATED, PICKED, PUTAWAY, HOLD and TAKEUP;
+            // for example 10 - 2 - 1 - 0 - 0 - 0 = 7.
+            string strengthOrder = "  (INV_LOT_LOC_LPN_CASE.INV_QTY - INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY - INV_LOT_LOC_LPN_CASE.PICKED_QTY - INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY - INV_LOT_LOC_LPN_CASE.HOLD_QTY - INV_LOT_LOC_LPN_CASE.TAKEUP_QTY) ASC , LOCATION.COORD_LOC_DIST ASC  , LOCATION.PK_LOGICAL_LOC ASC ";
+            if (!string.IsNullOrEmpty(ruleOrder))
+            {
+                // Only the exact value "Y" puts the free-quantity order ahead of the rotation
+                // rules. Any other value, including null or "y", lets the rotation rules lead.
+                if (strategyFirst == "Y")
+                {
+                    ruleOrder = string.Format(" ORDER BY {0},{1}", strengthOrder, ruleOrder);
+                }
+                else
+                {
+                    ruleOrder = string.Format(" ORDER BY {0},{1}", ruleOrder, strengthOrder);
+                }
+            }
+            else
+            {
+                ruleOrder = string.Format(" ORDER BY {0} ", strengthOrder);
+            }
+            #endregion
+            // The fragment passed in starts with AND and ends with ORDER BY. It is joined to the
+            // filtering for the owner and this one SKU.
+            var sqlStr = DBSql.GetOutBoundSql("GETMANUALALLOCATE", unitofWork.DataContext.Database, Owner.OWNER_ID, skuId, sql + ruleOrder);
+            var vinventory = CommonMethod.GetDataObjectList<vinventory>(unitofWork.DataContext, sqlStr);
+
+            LogEx.LogInfo("备货库存:" + sqlStr);
+            // The caller gets the result of Filters, not the raw query rows.
+            return Filters(vinventory);
+
+        }
+
+        /// <summary>
+        /// 获取拼批分配实库存集合
+        /// </summary>
+        /// <param name="skuIds">货品集合</param>
+        /// <param name="strategyFirst">分配策略是否优先</param>
+        /// <param name="rotationRuleList">轮转规则</param>
+        /// <param name="lot">批次属性</param>
+        /// <returns></returns>
+        public List<vinventory> GetVinventory(List<string> skuIds, string strategyFirst, List<rotation_rule_detail> rotationRuleList, LotAttributeDTO lot = null)
+        {
+            var sql = string.Empty;
+            if ((LocUsages).Count > 0)
+            {
+                var locusage = LocUsages;
+                var loctypes = string.Empty;
+                locusage.ForEach(x =>
+                {
+                    loctypes += "'" + (x ?? string.Empty).Replace("'", "''") + "',";
+                });
+
+                if (!string.IsNullOrEmpty(loctypes))
+                {
+                    sql += string.Format(" AND LOCATION.LOC_USAGE_SC IN ({0}) ", loctypes.TrimEnd(','));
+                }
+            }
+            if ((LocGroups).Count > 0)
+            {
+                sql += string.Format(" AND LOCATION.LOC_GROUP IN ('{0}') ", CommonMethod.GetSqlIn(LocGroups));
+            }
+
+            if (lot == null)
+            {
+                sql += " AND  LOT_ATTRIBUTE.SKU_PROPERTY='OK' ";
+            }
+            else
+            {
+                var whereManager = unity.Resolve<InvConditionManager>();
+                whereManager.SetConditions(new InvConditionOption()
+                {
+                    LOT = lot,
+                    PROPERY_TABLE_NAME_MAP = new Dictionary<string, string>()
+                    {
+                        {"LOT","lot_attribute" }
+                    }
+                });
+                sql += " AND  " + whereManager.GetWhere();
+            }
+            #region 规则排序
+            string ruleOrder = string.Empty;
+            if (rotationRuleList.Count > 0)
+            {
+                ruleOrder = CommonMethod.RotationRuleList2Sql(rotationRuleList);
+            }
+            string strengthOrder = "  (INV_LOT_LOC_LPN_CASE.INV_QTY - INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY - INV_LOT_LOC_LPN_CASE.PICKED_QTY - INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY - INV_LOT_LOC_LPN_CASE.HOLD_QTY - INV_LOT_LOC_LPN_CASE.TAKEUP_QTY) ASC , LOCATION.COORD_LOC_DIST ASC  , LOCATION.PK_LOGICAL_LOC ASC ";
+            if (!string.IsNullOrEmpty(ruleOrder))
+            {
+                if (strategyFirst == "Y")
+                {
+                    ruleOrder = string.Format(" ORDER BY {0},{1}", strengthOrder, ruleOrder);
+                }
+                else
+                {
+                    ruleOrder = string.Format(" ORDER BY {0},{1}", ruleOrder, strengthOrder);
+                }
+            }
+            else
+            {
+                ruleOrder = string.Format(" ORDER BY {0} ", strengthOrder);
+            }
+            #endregion
+            // Same fragment as in the single-SKU overload, but the query covers every SKU in
+            // skuIds at once.
+            var sqlStr = DBSql.GetManualAllocate(Owner.OWNER_ID, skuIds, sql + ruleOrder);
+            var vinventory = CommonMethod.GetDataObjectList<vinventory>(unitofWork.DataContext, sqlStr);
+
+            LogEx.LogInfo("备货库存:" + sqlStr);
+
+            return Filters(vinventory);
+
+        }
+
+        /// <summary>
+        /// For each SKU, lists the distinct locations holding stock with the earliest expiry day.
+        /// </summary>
+        public Dictionary<string, List<string>> InitSkuStocupSort(Dictionary<string, List<vinventory>> vinventories)
+        {
+            Dictionary<string, List<string>> result = new Dictionary<string, List<string>>();
+            foreach (var item in vinventories)
+            {
+                // Stock without an expiry date sorts before dated stock here, so the earliest date
+                // is taken from the first dated row, not the first row.
+                var inventories = item.Value.OrderBy(d => d.EXPIRE_DATE).ToList();
+                // Dates are compared as "yyyy-MM-dd" text. Stock expiring on the same day at
+                // different times counts as equally early.
+                var earliest = inventories.FirstOrDefault(d => d.EXPIRE_DATE.HasValue)?.EXPIRE_DATE.Value.ToString("yyyy-MM-dd");
+                if (earliest == null)
+                {
+                    // A SKU with no dated stock still gets a key, with an empty list.
+                    result.Add(item.Key, new List<string>());
+                }
+                else
+                {
+                    var locs = inventories.FindAll(d => d.EXPIRE_DATE.HasValue && d.EXPIRE_DATE.Value.ToString("yyyy-MM-dd") == earliest).Select(d => d.LOC).Distinct().ToList();
+                    result.Add(item.Key, locs);
+                }
+            }
+            return result;
         }
 
     }

@@ -1278,5 +1278,105 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
             public List<rotation_rule_detail> ROTATION_RULE_DETAIL_LIST { get; set; }
         }
+
+        /// <summary>
+        /// Builds a deferred query for this owner's pending records (status 10 or 20, positive
+        /// quantity) on the given SKUs; no rows are read here.
+        /// </summary>
+        public IQueryable<shipping_stockup_detail> GetOtherStockupDetail(List<string> skuIds, List<v_shipping_detail_list> shipping_detail_list = null, List<string> stockupLotAttr = null)
+        {
+            IQueryable<shipping_stockup_detail> osd = null;
+            // Lot attributes narrow the query only when the list has entries; null or empty
+            // matches all records for the SKUs.
+            if (stockupLotAttr != null && stockupLotAttr.Count > 0)
+            {
+                var query = new DefaultLambdaExpression<shipping_stockup_detail>(q =>
+                    //需求单货主
+                    (q.OWNER_ID == Owner.OWNER_ID)
+                    //出库单SKU
+                    && skuIds.Contains(q.SKU_ID) && (new[] { 10, 20 }).Contains(q.STOCKUP_STATUS_SC)
+                    && q.STOCKUP_QTY > (decimal?)0);
+                SetLambdaQuery(shipping_detail_list, stockupLotAttr, query);
+                osd = repo.GetQueryableByQuery<shipping_stockup_detail>(query.GetExpression(), false);
+            }
+            else
+            {
+                osd = repo.GetQueryableByQuery<shipping_stockup_detail>(n =>
+                    //需求单货主
+                    (n.OWNER_ID == Owner.OWNER_ID)
+                    //出库单SKU
+                    && skuIds.Contains(n.SKU_ID) && (new[] { 10, 20 }).Contains(n.STOCKUP_STATUS_SC)
+                    && n.STOCKUP_QTY > (decimal?)0, false);
+            }
+
+
+            return osd;
+        }
+
+        /// <summary>
+        /// 获取货主下指定商品的可用库存
+        /// </summary>
+        /// <param name="skuIds"></param>
+        /// <returns></returns>
+        public IQueryable<vinventory> GetInvSearch(List<string> skuIds)
+        {
+            IQueryable<vinventory> re = null;
+            if (LocUsages != null && LocUsages.Count > 0)
+            {
+                re = unitofWork.DataContext.vinventory.AsNoTracking()
+                              .Where(s => s.OWNER_ID == Owner.OWNER_ID && skuIds.Contains(s.SKU_ID) && LocUsages.Contains(s.LOC) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK");
+            }
+            else
+            {
+                re = unitofWork.DataContext.vinventory.AsNoTracking()
+                              .Where(s => s.OWNER_ID == Owner.OWNER_ID && skuIds.Contains(s.SKU_ID) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK");
+            }
+            return Filters(re);
+        }
+
+        /// <summary>
+        /// 按客户聚合的分摊数据明细
+        /// </summary>
+        /// <param name="waveId"></param>
+        /// <returns></returns>
+        private List<WaveOrderStockupDetail> GetSummaryDetailGroupCustomer(string waveId)
+        {
+            var repo = this.repo;
+            skuOrderDetails = repo.GetByQuery<v_shipping_detail_list>(n => n.WAVE_ID == waveId && !invalidStatus.Contains(n.ORDER_STATUS_SC) && n.IS_MANUAL_STOCKUP == "N" && n.ORIGINAL_QTY > n.STOCKUP_QTY, true, true).GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
+            // 分摊汇总数据产生
+            customerIds = new List<string>();
+            var retList = new List<WaveOrderStockupDetail>();
+            skuCustomerOrderDetails = new Dictionary<string, Dictionary<string, List<v_shipping_detail_list>>>();
+            customerOrderDetailMap = new Dictionary<string, List<v_shipping_detail_list>>();
+            foreach (var skuOrderDetail in skuOrderDetails)
+            {
+                var dic = new Dictionary<string, List<v_shipping_detail_list>>();
+                foreach (var item in skuOrderDetail.Value.GroupBy(n => n.CUSTOMER_ID))
+                {
+                    retList.Add(new WaveOrderStockupDetail
+                    {
+                        CUSTOMER_ID = item.Key,
+                        SKU_ID = skuOrderDetail.Key,
+                        ORIGINAL_QTY = item.Sum(m => m.ORIGINAL_QTY),
+                        STOCKUP_QTY = item.Sum(m => m.STOCKUP_QTY),
+                        DISTRIBUTED_QTY = item.Sum(m => m.ALLOCATED_QTY + m.PICKED_QTY + m.SHIPPED_QTY),
+                        ORDER_DATE2 = item.Min(m => m.ORDER_DATE)
+                    });
+                    var list = item.ToList();
+                    dic.Add(item.Key, list);
+                    if (!customerOrderDetailMap.ContainsKey(item.Key))
+                    {
+                        customerOrderDetailMap.Add(item.Key, new List<v_shipping_detail_list>());
+                    }
+                    customerOrderDetailMap[item.Key].AddRange(list);
+                    if (!customerIds.Contains(item.Key))
+                    {
+                        customerIds.Add(item.Key);
+                    }
+                }
+                skuCustomerOrderDetails.Add(skuOrderDetail.Key, dic);
+            }
+            return retList;
+        }
     }
 }

@@ -223,6 +223,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
 
 
 
+
+        private void NewPickDetailProcess(shipping_container_detail n)
+        {
+            n.MIX_CONTAINER_FLAG = caseId;
+            // A case ID marks the container detail as mixed. An empty or null case ID marks it as
+            // not mixed.
+            n.IS_MIX_CONTAINER = string.IsNullOrEmpty(caseId) ? "N" : "Y";
+        }
     }
 
 }

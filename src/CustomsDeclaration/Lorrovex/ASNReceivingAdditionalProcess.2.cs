@@ -238,5 +238,35 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
         {
             return printCaseData;
         }
+
+        /// <summary>
+        /// 转入对象
+        /// </summary>
+        /// <param name="s"></param>
+        /// <returns></returns>
+        private SerialDetail ToSerialDetail(receipt_serial_detail s)
+        {
+            SerialDetail result = new SerialDetail();
+            SCM.WMS7.DTO.AutoMapper.Extend(result, s, null, false, null, Array.Empty<string>());
+            // Links to the first history row with the same SKU, LPN and case. With no match,
+            // REFERENCE_GUID is null and INV stays unset.
+            var c = rdhList?.FirstOrDefault(f => f.SKU_ID == s.SKU_ID && f.LPN_ID == s.LPN_ID && f.CASE_ID == s.CASE_ID);
+            result.REFERENCE_GUID = c?.GUID;
+            result.OWNER_ID = s.OWNER_ID;
+            result.SKU_ID = s.SKU_ID;
+            result.SKU_NAME = s.SKU_NAME;
+            result.LOT = new LotAttributeDTO();
+            if (c != null)
+            {
+                // Copies the lot attributes from the history row into LOT.
+                SCM.WMS7.DTO.AutoMapper.Extend(c, result.LOT, null, false, null, Array.Empty<string>());
+                result.INV = new InvKeyDTO(c.LOT, c.LOC, c.LPN_ID, c.CASE_ID);
+                result.INV.KEY_LOT = c.KEY_LOT;
+            }
+            result.SERIAL_FROM = this.SerialFrom;
+            // A missing pack quantity is sent as 0.
+            result.PACK_QTY = s.PACK_QTY ?? 0;
+            return result;
+        }
     }
 }

@@ -201,5 +201,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
 
             return suggestLocs;
         }
+
+        private bool BuildLocations(location x)
+        {
+            // Outbound port locations are excluded so that stock is never suggested onto them.
+            if (x.IS_ACTIVE == "Y" && x.STATUS == "OK" && x.LOC_USAGE_SC != "OutLoc" && !string.IsNullOrEmpty(x.LOC_GROUP))
+            {
+                return !badPassageIdList.Contains(x.PASSAGE.Value);
+            }
+            return false;
+        }
     }
 }

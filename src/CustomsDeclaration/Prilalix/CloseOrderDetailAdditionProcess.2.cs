@@ -28,9 +28,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Prilalix
         }
 
         /// <summary>
-        /// Data is not supported; the picks arrive through the Exceute argument.
+        /// Maps each pick detail to a decimal quantity. Callers set it through this public setter.
         /// </summary>
-        public Dictionary<shipping_pick_detail, decimal> Data { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public Dictionary<shipping_pick_detail, decimal> Data { get; set; }
 
         /// <summary>
         /// Call this before Exceute. A null or empty list makes Exceute do nothing.

@@ -152,20 +152,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         }
 
         #region 内部类
-        /// <summary>
-        /// 打包选项
-        /// </summary>
-        class PackingOptions
-        {
-            /// <summary>
-            /// 是否强制新建装载单，默认false
-            /// </summary>
-            public bool ForceNewload { get; set; }
-            /// <summary>
-            /// 是否检验时创建装载单，默认false
-            /// </summary>
-            public bool IsReviewGenLoad { get; set; }
-        }
         #endregion
     }
 }

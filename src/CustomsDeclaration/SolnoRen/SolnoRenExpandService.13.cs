@@ -31,32 +31,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
     public partial class SolnoRenExpandService : BaseService, IAppService
     {
         #region 私有方法
-        /// <summary>
-        /// 下发LPN移动任务
-        /// </summary>
-        /// <param name="lpnid"></param>
-        private void SendLocTask(string lpnid)
-        {
-            // Throws when the LPN has no inventory. Otherwise the first row serves as the task
-            // header and all rows as its details.
-            List<vinventory> list = repo.GetByQuery<vinventory>(x => x.LPN_ID == lpnid);
-            if (list == null || list.Count == 0)
-            {
-                throw new BusinessException(C.R("未获取到LPN【" + lpnid + "】的库存数据"));
-            }
-            LogEx.LogInfo("SendLocTask开始生成wcs任务1");
-            CommonMethod.GetWh(unity);
-            DeviceInteractiveTaskBase inventoryMoveWcsBase = unity.Resolve<DeviceInteractiveTaskBase>(Module.InventoryMove.ToString());
-            LogEx.LogInfo("SendLocTask开始生成wcs任务2");
-            CommonMethod.GetWh(unity);
-            // The task must be registered before it is sent. It is reset afterwards so the
-            // resolved instance starts clean for the next task.
-            inventoryMoveWcsBase.RegisterTaskInfo(Module.InventoryMove.ToString());
-            inventoryMoveWcsBase.SendTask<vinventory, List<vinventory>>(Module.InventoryMove.ToString(), list.First(), list);
-            inventoryMoveWcsBase.ResetToForNewTask();
-            LogEx.LogInfo("SendLocTask任务结束");
-            CommonMethod.GetWh(unity);
-        }
         #endregion
         #region 铁路平台拣货/发货
         /// <summary>

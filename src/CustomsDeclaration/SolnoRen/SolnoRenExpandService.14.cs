@@ -168,14 +168,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             return dtoResults;
         }
 
-        private void CheckSearchParam(SearchParameters search)
-        {
-            if (search == null || search.QueryModel == null || search.QueryModel.Items == null ||
-                !search.QueryModel.Items.Any())
-            {
-                throw new BusinessException("查询参数不能为空");
-            }
-        }
 
         /// <summary>
         /// 保存回单签收信息
@@ -214,21 +206,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             return syncResults;
         }
 
-        private void CheckReceiptSignData(List<CreateReceiptSignApiDTO> receiptSingDatas)
-        {
-            if (receiptSingDatas == null || !receiptSingDatas.Any())
-            {
-                throw new BusinessException("回单签收:参数不能为空");
-            }
-        }
 
-        private void CheckReceiptSignData(string receiptId, List<string> receiptHistoryGuids)
-        {
-            if (string.IsNullOrWhiteSpace(receiptId) || receiptHistoryGuids == null || !receiptHistoryGuids.Any())
-            {
-                throw new BusinessException("回单签收:参数不能为空");
-            }
-        }
 
         #endregion
 

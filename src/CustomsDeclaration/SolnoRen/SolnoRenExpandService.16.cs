@@ -28,6 +28,7 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common.ApplicationService;
+using Quantum.FrameWorkCore.Log;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {
@@ -292,5 +293,138 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             
         }
         #endregion
+
+        /// <summary>
+        /// 生成上架任务以及WCS任务
+        /// </summary>
+        /// <param name="lpnid"></param>
+        /// <param name="passage"></param>
+        /// <param name="height"></param>
+        /// <returns></returns>
+        public object GenPutawayTaskAndWcsTask(string lpnid, string passage, string height, bool isPutawayByPassage = false, string weight = null, string startloc = null, List<decimal> passageList = null)
+        {
+            string taskId = string.Empty;
+            string latestLoc = string.Empty;
+            // This lock is keyed per LPN, so concurrent requests for the same pallet are
+            // serialised for the whole method.
+            using (var qmp = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("GenPutawayTaskAndWcsTask", lpnid))
+            {
+                qmp.SetWhId(CommonMethod.GetWhGid(unity));
+                qmp.Lock();
+
+                // When this returns a non-null result, it is handed back at once and no tasks are
+                // created.
+                var needReturnResult = JudgmentPutawayFailedAndHandling(lpnid);
+                if (needReturnResult != null)
+                {
+                    return needReturnResult;
+                }
+                //解决共享锁不生效
+                UnitOfWorkWrap.ProhibitCommit();
+                // Only putaway details still in New status are considered. If none have receipt
+                // history, the pallet is treated as already stored.
+                var putawayTaskDetails = repo.GetByQuery<putaway_detail>(x => x.LPN_ID == lpnid
+                    && x.PT_STATUS_SC == PutawayStatus.New, true, false);
+                var receiptDetailIds = putawayTaskDetails.Select(x => x.FROM_GUID).ToList();
+                var receiptDetailHistorys = repo.GetByIDs<receipt_detail_history>(x => x.GUID, receiptDetailIds, false);
+                if (receiptDetailHistorys.Any())
+                {
+                    LogEx.LogInfo("生成上架任务以及WCS任务");
+                    var skuid = receiptDetailHistorys.FirstOrDefault().SKU_ID;
+                    var ownerId = receiptDetailHistorys.FirstOrDefault().OWNER_ID;
+                    // Completed quantity is reset to zero on every receipt detail history row
+                    // before new tasks are built.
+                    receiptDetailHistorys.ForEach(x =>
+                    {
+                        //已完成数量重置
+                        x.COMPLETE_QTY = 0;
+                        repo.Update(x, x.GUID, false);
+                    });
+
+                    IReceiptService receiptService = unity.Resolve<IReceiptService>();
+                    var isPutawayByPassage_ = isPutawayByPassage;
+                    // Passage is parsed only in putaway-by-passage mode, otherwise it is 0. A
+                    // non-numeric passage throws a FormatException here.
+                    int? passage_ = !isPutawayByPassage_ ? 0 : Convert.ToInt32(passage);
+                    decimal? qty = 0;
+                    List<decimal> passageList_ = null;
+                    passageList_ = !isPutawayByPassage_ ? null : passageList;
+                    var SuggestLocDto = GetSuggectLocResponse(ownerId, skuid, lpnid, receiptDetailHistorys.FirstOrDefault().RECEIPT_ID, receiptDetailHistorys.FirstOrDefault().GUID, qty, passage_, passageList_);
+                    var suggestLocs = SuggestLocDto.LocIds;
+                    // This must run before task creation, because only the first suggested
+                    // location is used as the target below.
+                    CheckSuggestLocs(suggestLocs, lpnid, skuid);
+                    PutawayProcessor putwayProcessor = unity.Resolve<PutawayProcessor>();
+                    CacheReceiptRelatedData cache = unity.Resolve<CacheReceiptRelatedData>();
+                    List<putaway_task_detail> putawayTasks = new List<putaway_task_detail>();
+                    // One batch of tasks is created per receipt. The cache and processor are
+                    // re-registered for each receipt, since they hold per-receipt state.
+                    var putawayByOne = putawayTaskDetails.GroupBy(x => x.RECEIPT_ID);
+                    var putawayByOneReceiptId = putawayByOne.Select(x => x.Key).ToList();
+                    LogEx.LogInfo($"LPN【{lpnid}】查询出入库单【{string.Join(",", putawayByOneReceiptId)}】的上架明细");
+                    List<receipt> receipts = repo.GetByIDs<receipt>(x => x.RECEIPT_ID, putawayByOneReceiptId, false);
+                    foreach (var one in putawayByOne)
+                    {
+                        var oneDic = new Dictionary<List<putaway_detail>, string>();
+                        var receiptId = one.Key;
+
+                        cache.Register(receiptId);
+                        var receipt = receipts.FirstOrDefault(x => x.RECEIPT_ID == receiptId);
+                        cache.SetData(receipt);
+                        putwayProcessor.SetProcessData(receiptId, false);
+                        oneDic.Add(one.ToList(), suggestLocs.FirstOrDefault());
+                        putawayTasks.AddRange(putwayProcessor.CreateTasks(oneDic, receiptId));
+                    }
+                    // Every created task is stamped with the rule and line that produced the
+                    // suggestion.
+                    if (SuggestLocDto?.RuleDetail != null)
+                    {
+                        putawayTasks.ForEach(x =>
+                        {
+                            x.PUTAWAY_RULE_ID = SuggestLocDto.RuleDetail.PUTAWAY_RULE_ID;
+                            x.PUTAWAY_RULE_LINE_ID = SuggestLocDto.RuleDetail.LINE_ID;
+                        });
+                    }
+
+                    // The receipt type description goes into UDF1 when a system code exists.
+                    // Otherwise the raw receipt type code is used.
+                    var sysCode = GetSysCodeDetail("ReceiptType", receipts.FirstOrDefault().RECEIPT_TYPE_SC);
+
+                    DeviceTaskService service = unity.Resolve<DeviceTaskService>();
+                    var req = new DeviceInteractiveTaskRequestDTO()
+                    {
+                        Operation = "Putaway",
+                        Options = new DeviceInteractiveTaskOptions()
+                        {
+                            DetailUdf = new UDFSettingDTO()
+                            {
+                                UDF1 = sysCode == null ? receipts.FirstOrDefault().RECEIPT_TYPE_SC : sysCode.SYS_CODE_DESCR_CH,
+                                UDF2 = "上架",
+                                UDF3 = passage,
+                                UDF4 = height
+                            }
+                        }
+                    };
+                    service.LaunchDeviceTask(module: Module.SimpleMode, req, putawayTasks.Cast<TaskData.ITaskData>().ToList());
+                    // The task ID and target location are taken from the first task only, so one
+                    // shared device task and destination are assumed for the pallet.
+                    taskId = putawayTasks.FirstOrDefault().DEVICE_INTERACTIVE_TASK_ID;
+                    latestLoc = putawayTasks.FirstOrDefault().TO_LOC;
+                }
+                else
+                {
+                    // This branch is for a pallet already stored: it reports the pallet's current
+                    // location and generates a fresh task number instead of creating tasks.
+                    List<vinv_lot_loc_lpn_case> inventories = this.repo.GetByQuery<vinv_lot_loc_lpn_case>(x => x.LPN_ID == lpnid && x.INV_QTY > 0, true, false);
+                    CheckInventory(inventories, lpnid);
+                    latestLoc = inventories.FirstOrDefault().LOC;
+                    taskId = this.unity.Resolve<NextNumGenService>().GenNextNumStr("DEVICE_INTERACTIVE_TASK", 1, this.unity).FirstOrDefault();
+                }
+                // Commit happens inside the lock, so a competing request for the same LPN sees the
+                // persisted tasks.
+                AppServiceCommon.Commit(this);
+                return new { LOC = latestLoc, LPNID = lpnid, TaskId = taskId };
+            }
+        }
     }
 }

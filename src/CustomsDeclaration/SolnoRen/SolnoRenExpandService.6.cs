@@ -19,6 +19,10 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Tools;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {
@@ -380,5 +384,166 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             });
         }
         #endregion
+
+        public string CheckLpnInventory(string ownerid, string skuid, string lpn)
+        {
+            // Returns "Y" only when the setting is on and the pallet holds no positive stock for
+            // this owner and item. Otherwise it returns "N", including whenever the setting is
+            // off.
+            var switchResult = CacheSysSetting.IsSettingSwitchOn(unity, "SYS-Solnoren-10018", null);
+            if (switchResult)
+            {
+                var invs = repo.GetQueryableByQuery<vinv_lot_loc_lpn_case>(
+                            x =>
+                            x.OWNER_ID == ownerid &&
+                            x.SKU_ID == skuid &&
+                            x.LPN_ID == lpn &&
+                            x.INV_QTY > 0
+                            )
+                            .Sum(x => x.INV_QTY);
+                if (invs <= 0)
+                {
+                    return "Y";
+                }
+            }
+            return "N";
+        }
+
+        /// <summary>
+        /// Only in zones flagged "Y": the pallet's LPN_UDF1 becomes one more than the highest
+        /// numeric LPN_UDF1 among pallets holding stock at this location. Non-numeric values are
+        /// ignored, and the number is "1" when no pallet has one.
+        /// </summary>
+        private void DealLpn(zone zone, string loc, string lpnid)
+        {
+            if (zone.Z_UDF1 == "Y")
+            {
+                var lpns = repo.GetByQuery<vinv_lot_loc_lpn_case>(
+                            x =>
+                                 x.LOC == loc &&
+                                 x.INV_QTY > 0
+                          );
+                var lpnids = lpns.Select(x => x.LPN_ID).Distinct().ToList();
+                var inflpns = repo.GetByIDs<lpn>(x => x.LPN_ID, lpnids);
+                var inflpn = inflpns.FirstOrDefault(x => x.LPN_ID == lpnid);
+                var maxlpn = inflpns.Where(x => lpnids.Contains(x.LPN_ID) && int.TryParse(x.LPN_UDF1, out int _)).OrderByDescending(x => Convert.ToInt32(x.LPN_UDF1)).FirstOrDefault();
+                inflpn.LPN_UDF1 = maxlpn == null ? "1" : (Convert.ToInt32(maxlpn.LPN_UDF1) + 1).ToString();
+                repo.Update(inflpn);
+            }
+        }
+
+        /// <summary>
+        /// Fills the lines in list order, taking each line's open quantity until the amount is used
+        /// up. For example, open quantities of 3 and 5 with 4 to receive give 3 on the first line
+        /// and 1 on the second. The ref argument is reduced as lines are filled.
+        /// </summary>
+        private List<ReceiptDetailHistoryEditDTO> GenerateRDH(List<receipt_detail> details, ref decimal receivedQty)
+        {
+            var rdh = new List<ReceiptDetailHistoryEditDTO>();
+            var rProcessor = unity.Resolve<ReceivingProcessor>();
+            foreach (var detail in details)
+            {
+                var canBeReceived = CommonMethod.GetDecReduce(detail.EXPECTED_QTY, detail.RECEIVED_QTY);
+                if (canBeReceived >= receivedQty)
+                {
+                    rdh.AddRange(rProcessor.GenerateRDH(detail, receivedQty, null, null, null));
+                    receivedQty = 0;
+                    break;
+                }
+                rdh.AddRange(rProcessor.GenerateRDH(detail, canBeReceived, null, null, null));
+                receivedQty -= canBeReceived;
+                if (receivedQty == 0)
+                    break;
+            }
+            return rdh;
+        }
+
+        /// <summary>
+        /// Weight to receive is length × width × thickness, each lot value divided by 100, times
+        /// the material factor and the plate count. For example, 200, 150 and 2 with factor 7.85
+        /// and 10 plates gives 2 × 1.5 × 0.02 × 7.85 × 10 = 4.71.
+        /// </summary>
+        public void SteelPlateReceiving(string receiptid, string skuid, decimal qty, LotAttributeDTO lot, string ownerid, string loc, string lpn)
+        {
+            var sku = repo.GetByID<sku_udf>(ownerid, skuid);
+            // This must run before the Convert.ToDecimal calls below, so bad lot or material text
+            // gives a business error rather than a format exception.
+            CheckDecimal(lot, sku);
+            var sql = "SELECT zone.ZONE_ID,zone.Z_UDF1 FROM zone JOIN location ON zone.ZONE_ID=location.ZONE_ID WHERE location.LOC=@loc";
+            // Only ZONE_ID and Z_UDF1 are selected, so other zone fields stay unset. DealLpn reads
+            // only Z_UDF1.
+            var zone = repo.SqlQuery<zone>(sql, new { loc })?.FirstOrDefault();
+            CheckZone(zone, loc);
+            decimal length = Convert.ToDecimal(lot.LOT_ATTR04) / 100;
+            decimal width = Convert.ToDecimal(lot.LOT_ATTR05) / 100;
+            decimal thick = Convert.ToDecimal(lot.LOT_ATTR06) / 100;
+            decimal materials = Convert.ToDecimal(sku.SKU_UDF9);
+            decimal receivingqty = length * width * thick * materials * qty;
+            var details = GetDetailForLot(receiptid, skuid);
+            CheckDetails(details, receiptid, skuid);
+            // The receipt_detail rows for the matched lines are loaded, and allocation and the
+            // quantity check use their expected and received quantities.
+            var lineids = details.Select(x => x.LINE_ID).Distinct().ToList();
+            var dets = repo.GetByQuery<receipt_detail>(
+                x => x.RECEIPT_ID == receiptid &&
+                    lineids.Contains(x.LINE_ID)
+             );
+            // The total open quantity is checked first, so the allocation below never runs out of
+            // lines with quantity left over.
+            CheckReceivingQty(dets, receivingqty);
+            var rdh = GenerateRDH(dets, ref receivingqty);
+            rdh.ForEach(item =>
+            {
+                item.LOC = loc;
+                item.LPN_ID = lpn;
+                item.LOT_ATTR03 = lot.LOT_ATTR03;
+                item.LOT_ATTR04 = lot.LOT_ATTR04;
+                item.LOT_ATTR05 = lot.LOT_ATTR05;
+                item.LOT_ATTR06 = lot.LOT_ATTR06;
+                item.LOT_ATTR08 = qty.ToString();
+            });
+            var actions = rdh.GroupBy(x => x.RECEIPT_ID).Select(x => new OrderDetailAction { OrderId = x.Key, LineIds = x.Select(n => n.RECEIPT_LINE_ID).ToList() }).ToList();
+            // The lock is keyed by the receipt and line ids being received, and it is taken before
+            // the transaction opens. Receipt, putaway and pallet numbering then commit or roll
+            // back together.
+            using (var mutex = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", actions))
+            {
+                mutex.SetWhId(CommonMethod.GetWhGid(unity));
+                mutex.Lock();
+                var trans = unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
+                var pProcessor = unity.Resolve<PutawayProcessor>();
+                var rProcessor = unity.Resolve<ReceivingProcessor>();
+                try
+                {
+                    rProcessor.SetIsAutoCommit(true);
+                    rProcessor.SetProcessData(rdh);
+                    rProcessor.Exceute(receiptid);
+                    pProcessor.SetProcessData(receiptid, false);
+                    pProcessor.CreatePutaway(rProcessor.Data);
+                    DealLpn(zone, loc, lpn);
+                    unitofWork.Commit(true);
+                    trans.Commit();
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        // A failure while rolling back is only logged, so the caller sees the
+                        // original error message.
+                        unitofWork.Reset();
+                        trans.Rollback();
+                    }
+                    catch (Exception e)
+                    {
+                        LogEx.LogDebug(e.Message);
+                    }
+                    throw new BusinessException(ex.Message);
+                }
+                finally
+                {
+                    trans?.Dispose();
+                }
+            }
+        }
     }
 }

@@ -32,6 +32,10 @@ using SCM.WMS7.Service.Outbound.Inv;
 using SCM.WMS7.DTO.Api;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
+using SCM.WMS7.Service.LocationManage;
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.Common.EFEx;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {
@@ -472,6 +476,152 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             if (LoginUser.USERINFO_UDF1.IsNullOrEmpty())
             {
                 throw new BusinessException(C.R("当前登录用户未维护拣选站"));
+            }
+        }
+
+        /// <summary>
+        /// 从from到to转移lpn
+        /// </summary>
+        /// <param name="fromLocId"></param>
+        /// <param name="toLocId"></param>
+        /// <param name="lpnQty"></param>
+        public void CalculateLocLpnQty(string fromLocId, string toLocId, int lpnQty)
+        {
+            var locids = new List<string> { fromLocId, toLocId };
+            using (var qlm = QuantumLockManagerProxy.GetQuantumLockManager("CalculateLocLpnQty"))
+            {
+                //锁起点和终点货位
+                foreach (var item in locids)
+                {
+                    // Both locations are locked, source first, with up to three retries each.
+                    qlm.Init(item, null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                    qlm.Lock();
+                }
+                var srv = unity.Resolve<LocationService>();
+                //查询起点货位和终点货位信息
+                foreach (var item in locids)
+                {
+                    srv.Init(item);
+                    // Both locations must pass validation before their pallet counts are read.
+                    srv.CheckIsValidLoc();
+                }
+                var locsrv = unity.Resolve<CacheLocInfo>();
+                locsrv.SetLoc(locids);
+                var fromloc = locsrv.GetLoc(fromLocId);
+                var toloc = locsrv.GetLoc(toLocId);
+                //检验货位
+                if (fromloc.LOCATION_UDF7.ConvertString2Decimal() - lpnQty < 0)
+                {
+                    throw new BusinessException(("起点货位" + fromloc.LOC + "货位用途必须为【集货位】或【箱/件拣货货位】！").R());
+                }
+                // For example, a target count of 8 with MAX_LPN_QTY 10 rejects a move of 3.
+                if (toloc.LOCATION_UDF7.ConvertString2Decimal() + lpnQty > toloc.MAX_LPN_QTY)
+                {
+                    throw new BusinessException(("目标货位" + toloc.LOC + "空托盘已达上限，不可再选择！").R());
+                }
+                //批量修改货位空托盘数量
+                UnitOfWorkWrap.BatchUpdate<location>(new QueryModel { Items = new List<ConditionItem> { new ConditionItem { Field = "LOC", Value = fromloc.LOC } } }, new location()
+                {
+                    LOCATION_UDF7 = (fromloc.LOCATION_UDF7.ConvertString2Decimal() - lpnQty).ToString(),
+                });
+                UnitOfWorkWrap.BatchUpdate<location>(new QueryModel { Items = new List<ConditionItem> { new ConditionItem { Field = "LOC", Value = toloc.LOC } } }, new location()
+                {
+                    LOCATION_UDF7 = (toloc.LOCATION_UDF7.ConvertString2Decimal() + lpnQty).ToString(),
+                });
+                // Both count updates are committed together by this single commit.
+                this.Commit();
+            }
+        }
+
+        public void WavePackingContainer(string waveId, string shippingContainerId, string skuId, decimal packQTY)
+        {
+            using (var qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("WavePackingContainer", waveId, null, QuantumLockManagerProxy.LockCondition.NoWait, skuId))
+            {
+                qlm.SetWhId(CommonMethod.GetWhGid(unity));//加锁前设置对应仓库
+                qlm.Lock();//申请锁
+                var Orderids = repo.GetQueryableByQuery<wave_detail>(x => x.WAVE_ID == waveId).Select(x => x.SHIPPING_ORDER_ID).ToList();
+                // Picks are ordered by shipping order, so the quantity split below consumes them
+                // in order-id sequence.
+                var pickdetails = repo.GetQueryableByQuery<shipping_pick_detail>(x => Orderids.Contains(x.SHIPPING_ORDER_ID) && x.SKU_ID == skuId).OrderBy(x => x.SHIPPING_ORDER_ID).ToList();
+                CheckWavePickDetails(pickdetails, waveId, packQTY);
+                //拆分装箱
+                var pickDetailsDic = GeneratePickDetails(pickdetails, ref packQTY);
+                var PickIds = pickDetailsDic.Keys.ToList();
+                // Only the picks that received a share of the packed quantity are attached to the
+                // container.
+                var pickDetails = pickdetails.Where(x => PickIds.Contains(x.PICK_ID)).ToList();
+                TranCommit(() =>
+                {
+                    //装箱
+                    var service = unity.Resolve<ShippingContainerService>();
+                    service.SetData(shippingContainerId);
+                    service.IsCheckStatus = true;
+                    service.SetPickDetails(pickDetailsDic);
+                    service.Attached(pickDetails);
+                    unitofWork.Commit(true);
+                }, IsolationLevel.ReadCommitted);
+            }
+        }
+
+        /// <summary>
+        /// 库存移动并确认
+        /// </summary>
+        /// <param name="ownerId">货主ID</param>
+        /// <param name="skuid">商品ID</param>
+        /// <param name="vendorId">供应商ID</param>
+        /// <param name="loc">起始货位</param>
+        /// <param name="toloc">目标货位</param>
+        /// <param name="isSerival">是否序列号</param>
+        /// <param name="serivalNo">序列号</param>
+        /// <param name="moveQty">移动数量</param>
+        /// <param name="invMoveEditDTO">库存移动</param>
+        public void CreatInvMoveAndConfirm(string ownerId, string skuid, string vendorId, string loc, string toloc, bool isSerival, string serivalNo, decimal moveQty, InvMoveEditDTO invMoveEditDTO)
+        {
+            // The lock is keyed by source location and SKU, so moves of the same SKU out of the
+            // same location do not overlap between the availability read and the confirm.
+            using (var qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CreatInvMoveAndConfirm", loc, null, QuantumLockManagerProxy.LockCondition.NoWait, skuid))
+            {
+                qlm.SetWhId(CommonMethod.GetWhGid(unity));//加锁前设置对应仓库
+                qlm.Lock();//申请锁
+                var vinv_lot_loc_lpn_cases = new List<vinv_lot_loc_lpn_case>();
+
+                // Only stock with positive available quantity at the source location is
+                // considered. Vendor is added as a filter only when one is given.
+                var def = new DefaultLambdaExpression<vinv_lot_loc_lpn_case>(x => x.OWNER_ID == ownerId && x.SKU_ID == skuid && x.LOC == loc && x.AVAILABLE_QTY > default(int));
+                if (!string.IsNullOrEmpty(vendorId))
+                {
+                    def.Append("VENDOR_ID", vendorId);
+                }
+                var invMoveDetailEditDTOs = new List<InvMoveDetailEditDTO>();
+                if (isSerival)
+                {
+
+                    var invSerialInfo = repo.Get<inv_serial>(x => x.SERIAL_NO == serivalNo && x.LOC == loc, false);
+                    //校验序列号信息
+                    CheckInvSerial(serivalNo, invSerialInfo);
+                    // These filters narrow the stock to the lot, LPN and case that hold the
+                    // serial. Empty fields add no filter.
+                    if (!string.IsNullOrEmpty(invSerialInfo.LOT)) def.Append("LOT", invSerialInfo.LOT);
+                    if (!string.IsNullOrEmpty(invSerialInfo.LPN_ID)) def.Append("LPN_ID", invSerialInfo.LPN_ID);
+                    if (!string.IsNullOrEmpty(invSerialInfo.CASE_ID)) def.Append("CASE_ID", invSerialInfo.CASE_ID);
+                    // Oldest receipts come first, so the move takes from the earliest stock.
+                    vinv_lot_loc_lpn_cases = repo.GetQueryableByQuery(def.GetExpression(), false).AsNoTracking().OrderBy(x => x.RECEIPT_DATE).ToList();
+                }
+                else
+                {
+                    //查询可用量
+                    //查询可用量
+                    vinv_lot_loc_lpn_cases = repo.GetQueryableByQuery(def.GetExpression(), false).AsNoTracking().ToList();
+                    // The non-serial path has no receipt-date ordering and is filtered through
+                    // FilterStockQTY for the source location.
+                    vinv_lot_loc_lpn_cases = FilterStockQTY(vinv_lot_loc_lpn_cases, new List<string> { loc });
+                }
+                // Availability is checked before any move detail is built, so a shortfall creates
+                // nothing.
+                CheckInvQty(vinv_lot_loc_lpn_cases, moveQty);
+                invMoveDetailEditDTOs = GenInvMoveDetails(vinv_lot_loc_lpn_cases, toloc, moveQty, serivalNo, isSerival);
+                CreateAndConfirm(invMoveEditDTO, invMoveDetailEditDTOs);
+
             }
         }
     }

@@ -36,6 +36,8 @@ using System.Linq;
 using SCM.WMS7.DTO.Customization.Solnoren;
 using Microsoft.EntityFrameworkCore.Storage;
 using SCM.WMS7.Service.Inbound;
+using SCM.WMS7.Service.IService;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {
@@ -467,6 +469,108 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             if (pickedQty <= 0)
             {
                 throw new BusinessException("拣货数量不能小于等与0");
+            }
+        }
+
+        /// <summary>
+        /// 构造器
+        /// </summary>
+        /// <param name="unity"></param>
+        public SolnoRenExpandService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            this.options = new PackingOptions();
+            _receivingProc = unity.Resolve<ReceivingProcessor>();
+            _inboundCommond = unity.Resolve<InboundCommonMethod>();
+            _commonMethod = unity.Resolve<OutboundCommonMethod>();
+            _shippingProcess = unity.Resolve<ShippingProcessor>();
+
+
+        }
+
+        /// <summary>
+        /// 获取出库订单列表
+        /// </summary>
+        /// <param name="seachParameters"></param>
+        /// <returns></returns>
+        public List<ShippingOrderQueryDTO> GetShippingOrderQueryDTOList(SearchParameters seachParameters)
+        {
+            var shippingService = UnityTool.GetUnityContainer().Resolve<IShippingService>();
+
+            var orderList = new List<ShippingOrderQueryDTO>();
+
+            orderList = shippingService.Search(seachParameters);
+
+            return orderList;
+        }
+
+        /// <summary>
+        /// 获取出库订单Splitno
+        /// </summary>
+        /// <returns></returns>
+        private string GetsplitNo(ShippingOrderEditDTO newOrder)
+        {
+            // The base number is the text before the first '-': "SO100-01" gives "SO100".
+            string ordernum = newOrder.SHIPPING_ORDER_ID.Contains("-") == true ? newOrder.SHIPPING_ORDER_ID.Split('-')[0] : newOrder.SHIPPING_ORDER_ID;
+            // The suffix is the number of orders whose id contains the base number, padded to two
+            // digits: 3 matches give "SO100-03". From 100 on, the suffix has three digits.
+            string splitno = unity.Resolve<CrudRepository<SCM.WMS7.Model.Models.shipping_order>>().GetQueryableByQuery(x => x.SHIPPING_ORDER_ID.Contains(ordernum)).Count().ToString("00");
+            return ordernum + "-" + splitno;
+        }
+
+        /// <summary>
+        /// 出库订单重量
+        /// </summary>
+        /// <param name="order"></param>
+        /// <param name="details"></param>
+        private void UpdateOrder(shipping_order order, List<shipping_order_detail> details)
+        {
+            // Only the step codes of process lines in status 20 are passed on to the process
+            // update.
+            var processlines = unity.Resolve<CrudRepository<shipping_process_list>>().GetQueryableByQuery(q => q.ORDER_ID == order.SHIPPING_ORDER_ID).Where(x=>x.PROCESS_STATUS==20).Select(x=>x.EXECUTE_OPSTEP_SC).ToList();
+
+
+            // Totals are rebuilt from the details passed in rather than adjusted, so details must
+            // hold every line of the order or the totals shrink.
+            order.TOTAL_ORDER_QTY = details.Sum(s => s.ORDER_QTY);
+            order.TOTAL_STOCKUP_QTY = details.Sum(s => s.STOCKUP_QTY);
+            order.TOTAL_ALLOCATED_QTY = details.Sum(s => s.ALLOCATED_QTY);
+            order.TOTAL_PICKED_QTY = details.Sum(s => s.PICKED_QTY);
+            order.TOTAL_SHIPPED_QTY = details.Sum(s => s.SHIPPED_QTY);
+            // Volume and weight are per-unit values times ORDER_QTY: lines of 3 × 0.5 and 2 × 1.0
+            // give 3.5.
+            order.TOTAL_VOLUME = details.Sum(d => d.ORDER_QTY * d.VOLUME);
+            order.TOTAL_NET_WGT = details.Sum(d => d.ORDER_QTY * d.NET_WGT);
+            // Counts distinct SKUs, not lines: lines for SKUs A, A and B give 2.
+            order.SKU_COUNT = details.Select(d => d.SKU_ID).Distinct().Count();
+            order.ORDER_STATUS_SC = _commonMethod.GetShippingOrderStatus(order.SHIPPING_ORDER_ID, unity, details);
+            // Runs after the totals and status are set, so it receives the order with the
+            // recalculated values.
+            _commonMethod.UpdateShippingOrderProcess(order, unity, repo, processlines, details);
+        }
+
+        /// <summary>
+        /// 获取容器
+        /// </summary>
+        /// <param name="ContainerId"></param>
+        /// <returns></returns>
+        public ContainerQueryDTO GetContainerQueryDTO(string ContainerId)
+        {
+            var c = UnityTool.GetUnityContainer().Resolve<IContainerService>();
+            return c.GetContainerQueryDTOById(ContainerId);
+        }
+
+        /// <summary>
+        /// EFEx工作单元封装
+        /// </summary>
+        /// <returns></returns>
+        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap
+        {
+            get
+            {
+                return unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             }
         }
     }

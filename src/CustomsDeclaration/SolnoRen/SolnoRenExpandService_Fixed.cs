@@ -335,25 +335,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         #endregion
 
         #region 检查铁路平台发货数据---生成出库job
-        /// <summary>
-        /// 检查铁路平台发货数据
-        /// </summary>
-        /// <param name="pickData"></param>
-        /// <returns></returns>
-        private void CheckRailwayPlatformShip(RailwayPlatformPickDTO pickData)
-        {
-            if (string.IsNullOrEmpty(pickData.LPN_ID))
-                throw new BusinessException("LPN_ID".R() + "IS_NOT_NULL".R());
-            if (string.IsNullOrEmpty(pickData.SKU_ID))
-                throw new BusinessException("SKU_ID".R() + "IS_NOT_NULL".R());
-            if (string.IsNullOrEmpty(pickData.SHIPPING_ORDER_ID))
-                throw new BusinessException("SHIPPING_ORDER_ID".R() + "IS_NOT_NULL".R());
-            if (pickData.PICK_IDS == null || !pickData.PICK_IDS.Any())
-                throw new BusinessException("PICK_ID".R() + "IS_NOT_NULL".R());
-            // Zero and negative quantities are both rejected.
-            if (pickData.SHIPPED_QTY <= 0)
-                throw new BusinessException("SHIPPED_QTY".R() + "必须大于0".R());
-        }
         #endregion
     }
 }

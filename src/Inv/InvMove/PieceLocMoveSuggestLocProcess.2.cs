@@ -280,5 +280,15 @@ namespace SCM.WMS7.Service.Inv.InvMove
         }
         #endregion
 
+
+        /// <summary>
+        /// 是否不是参考库位
+        /// </summary>
+        /// <param name="loc">库位</param>
+        /// <returns>是否不是参考库位</returns>
+        private bool IsNotReferenceLoc(string loc)
+        {
+            return loc != this.referenceLoc;
+        }
     }
 }

@@ -13,6 +13,11 @@ namespace SCM.WMS7.Service.Outbound.OutReviewWorkBench
         void Init(OutReviewOrderIdInfo data, string skuId);
 
         HintInfo Hint();
+
+        /// <summary>
+        /// Returns the hint message as plain text.
+        /// </summary>
+        string HintMsg();
     }
 
     public enum HintType

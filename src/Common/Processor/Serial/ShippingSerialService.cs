@@ -1554,5 +1554,208 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                 && (s.ORDER_STATUS_SC == OrderStatus.PartReviewed || s.ORDER_STATUS_SC == OrderStatus.Reviewed), true)
                 .OrderBy(a => a.ORDER_LINE_ID);
         }
+
+        
+        /// <summary>
+        /// 扫描出库
+        /// </summary>
+        /// <param name="serialList"></param>
+        public void SerialShipped(List<string> serialList = null)
+        {
+            //1 设置出货历史信息
+            SetSerialHistory(serialList);
+
+            //2 设置拣货详情信息
+            SetPickDetail();
+
+            //3 设置数据库数据
+            _invSerialService.SetProcessData(_ownerId, _pickDetails.Select(n => n.SKU_ID).Distinct().ToList());
+
+            //4 设定货主SKU自定义信息
+            SetSkuSerialProperty();
+
+            // 单据语序序列化出货
+            var serialSkuIds = _shippedSerials.Select(n => n.SKU_ID).Distinct();
+            // Only SKUs with at least one loaded New serial record stay; picked lines for other
+            // SKUs are not shipped here.
+            _pickDetails = _pickDetails.Where(n => serialSkuIds.Contains(n.SKU_ID)).ToList();
+
+            CheckScanSkuByShip();
+
+            var processor = _unity.Resolve<ShippingProcessor>();
+
+            var pickGroup = _pickDetails.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE_ID })
+               .ToDictionary(n => n.Key, n => n.ToList());
+            Dictionary<shipping_pick_detail, decimal> probablePickQty = null;
+            // One transaction covers every order line, so a failure on any line rolls back the
+            // lines shipped before it.
+            using (var db = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    foreach (var pickitem in pickGroup)
+                    {
+                        var pickskuid = pickitem.Value.First().SKU_ID;
+                        processor.SetProcessData(pickitem.Key.SHIPPING_ORDER_ID, pickitem.Key.ORDER_LINE_ID.GetValueOrDefault(), true, true, null);
+                        //序列化管理单品标签管理的单据，需要按照实际出库数量匹配序列号出库
+                        if (_skuSerialProperty.Find(n => pickskuid == n.SkuId) != null)
+                        {
+                            // Each SERIAL_NO_GROUP counts as one unit. Serials marked Shipped for
+                            // an earlier line of the same SKU are changed in memory, so they drop
+                            // out here.
+                            var serials = _shippedSerials.Where(n => n.SKU_ID.Equals(pickskuid) && n.SHIPPING_SERIAL_STATUS == ShippingOrderSerialStatus.New)
+                                .GroupBy(n => n.SERIAL_NO_GROUP).ToList();
+                            int serialCount = serials.Count;
+                            // When scanning is optional, the picked total replaces the scanned
+                            // count.
+                            if (IsAllowWithoutScan)
+                            {
+                                serialCount = (int)pickitem.Value.Sum(n => n.PICKED_QTY.GetValueOrDefault());
+                            }
+                            // Worked example: with serialCount 5 and picked lines of 3 and 4, the
+                            // first line gets 3 and the second gets 2, then the loop stops. A
+                            // count of 0 still adds the first line with 0.
+                            probablePickQty = new Dictionary<shipping_pick_detail, decimal>();
+                            foreach (var item in pickitem.Value)
+                            {
+                                // An equal count falls to the else branch, which takes the rest
+                                // and stops.
+                                if (serialCount > item.PICKED_QTY)
+                                {
+                                    probablePickQty.Add(item, item.PICKED_QTY.GetValueOrDefault());
+                                    serialCount = serialCount - Convert.ToInt32(item.PICKED_QTY.GetValueOrDefault());
+                                }
+                                else
+                                {
+                                    probablePickQty.Add(item, serialCount);
+                                    serialCount = 0;
+                                    break;
+                                }
+                            }
+                            processor.SetPickDetails(probablePickQty);
+
+                            processor.Exceute(probablePickQty.Keys.ToList());
+                            // Receives only the serial groups still New for this SKU.
+                            SaveShippingSerialDetail(processor.Histoies, serials); //此方法仅更新Serials    
+                        }
+                    }
+
+                    // The unit of work is committed before the transaction, so its changes are
+                    // written inside it.
+                    _unitofWork.Commit();
+                    db.Commit();
+                }
+                catch (Exception )
+                {
+                    // Both are undone before rethrowing, so no pending change outlives the
+                    // failure.
+                    _unitofWork.Reset();
+                    db.Rollback();
+                    throw;
+                }
+            }
+        }
+
+        //2 设置拣货详情信息
+        private void SetPickDetail()
+        {
+            // Cancelled or closed lines and lines with nothing picked never ship.
+            var invalidStatus = new[] { CommonStatus.Cancelled, CommonStatus.Closed }; ;
+            this._pickDetails = _crud.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID.Equals(_orderId)
+            && !invalidStatus.Contains(n.ORDER_STATUS_SC) && n.PICKED_QTY > 0, true);
+            if (!string.IsNullOrWhiteSpace(_skuId))
+            {
+                _pickDetails = _pickDetails.Where(n => n.SKU_ID.Equals(_skuId)).ToList();
+            }
+            if (!string.IsNullOrEmpty(_skuProperty))
+            {
+                List<string> exsitLots = _pickDetails.Select(n => n.LOT).Distinct().ToList();
+                var qur = new DefaultLambdaExpression<lot_attribute>(n => n.SKU_PROPERTY == _skuProperty);
+                qur.Contains("LOT", exsitLots);
+                if (!string.IsNullOrWhiteSpace(_skuId))
+                {
+                    qur.Append(n => n.SKU_ID == _skuId);
+                }
+                List<string> validLotIds = _crud.GetQueryableByQuery(qur.GetExpression()).Select(n => n.LOT).ToList();
+                // Filtering is done only when some lots lack the property.
+                if (validLotIds.Count != exsitLots.Count)
+                {
+                    _pickDetails = _pickDetails.Where(n => validLotIds.Contains(n.LOT)).ToList();
+                }
+            }
+        }
+
+        /// <summary>
+        /// 包含保存取消发货记录不需要调用 SaveCancelSerialShipped(detail) 方法
+        /// </summary>
+        /// <param name="historyModel"></param>
+        public void SaveCancelSerialShipped(shipping_detail_history historyModel)
+        {
+            if (historyModel == null)
+            {
+                return;
+            }
+            // Serials already linked to this history row are looked up first. When none are
+            // linked, it falls back to shipped serials on the same order line, capped at
+            // SHIPPED_QTY. A null quantity gives zero, so nothing is taken.
+            List<shipping_serial_detail_history> serialDetails = _crud.GetQueryableByQuery<shipping_serial_detail_history>(n => n.SDH_GUID == historyModel.SHIPPING_HISTORY_ID).ToList();
+            if (!serialDetails.Any())
+            {
+                int serialCount = Convert.ToInt32(historyModel.SHIPPED_QTY);
+                serialDetails = _crud.GetQueryableByQuery<shipping_serial_detail_history>(q => q.SHIPPING_ORDER_ID == historyModel.SHIPPING_ORDER_ID && q.ORDER_LINE_ID == historyModel.ORDER_LINE_ID && q.SHIPPING_SERIAL_STATUS == ShippingOrderSerialStatus.Shipped).Take(serialCount).ToList();
+            }
+            if (serialDetails.Any())
+            {
+                List<string> deleteSerialNos = serialDetails.Select(s => s.SERIAL_NO).ToList();
+                _invSerialService.SetSerialsProcessData(deleteSerialNos, historyModel.SKU_OWNER_ID, historyModel.SKU_ID);
+                // After loading stock, this list keeps only the serials still in stock. Only
+                // serials missing from stock are re-inserted below, so existing stock rows are
+                // never duplicated.
+                deleteSerialNos = _invSerialService.InvSerials.Select(s => s.SERIAL_NO).ToList();
+                List<inv_serial> invSerials = new List<inv_serial>();
+
+                foreach (var item in serialDetails)
+                {
+                    item.SHIPPING_SERIAL_STATUS = ShippingOrderSerialStatus.New;
+                    // Clearing the link and resetting to New lets the serial be picked again by a
+                    // later shipment.
+                    item.SDH_GUID = string.Empty;
+                    _crud.Update(item);
+                    if (!deleteSerialNos.Contains(item.SERIAL_NO))
+                    {
+                        //库存中不存在该序列号，库存加回
+                        inv_serial tempSerial = new inv_serial();
+                        tempSerial = WmsAutoMapper.Mapper.Map(item, tempSerial);
+                        tempSerial.SERIAL_STATUS = InvSerialStatus.WaitingShipping;
+                        tempSerial.SERIAL_FROM = InvSerialFrom.Shipping;
+                        invSerials.Add(tempSerial);
+                    }
+                }
+                if (invSerials.Any())
+                    _crud.BatchInsert(invSerials.ToArray());
+                _unitofWork.Commit(true);
+            }
+
+        }
+
+        /// <summary>
+        /// 依据发货订单明细取消已发货的序列号
+        /// </summary>
+        /// <param name="detail"></param>
+        public void SaveCancelSerialShipped(shipping_order_detail detail)
+        {
+            if (detail == null)
+            {
+                return;
+            }
+            List<shipping_serial_detail_history> serialDetails =
+                _crud.GetQueryableByQuery<shipping_serial_detail_history>(q => q.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID
+                                                                              && q.ORDER_LINE_ID == detail.LINE_ID
+                                                                              && q.SHIPPING_SERIAL_STATUS == ShippingOrderSerialStatus.Shipped).ToList();
+            if (serialDetails.Any())
+            {
+                CancelShippingSerialByModels(serialDetails, 50);
+            }
+        }
     }
 }

@@ -14,10 +14,11 @@ using SCM.WMS7.DTO.Api.Request;
 using SCM.WMS7.Service.Common.Asn;
 using SCM.WMS7.DTO.Systemic.Vas;
 using SCM.WMS7.DTO.Request;
+using SCM.WMS7.Service.Common.Cache;
 
 namespace SCM.WMS7.Service.Common.Tally.Strategy
 {
-    public abstract class TallyStrategyBase
+    public abstract class TallyStrategyBase : ITallyStrategy
     {
         protected CrudRepositoryBase repo;
         protected IWmsWorkContext unity;
@@ -40,5 +41,16 @@ namespace SCM.WMS7.Service.Common.Tally.Strategy
             RuleDetails = repo.GetByQuery<tally_rule_detail>(x => x.RULE_ID == request.RuleId);
         }
         public abstract int? CalcGroupId();
+
+        protected ICacheTallyRuleRelatedData ruleRelatedData;
+
+        /// <summary>
+        /// Scopes the strategy to one owner and SKU before group calculation.
+        /// </summary>
+        public void Init(string ownerId, string skuId)
+        {
+            this.ownerId = ownerId;
+            this.skuId = skuId;
+        }
     }
 }

@@ -76,18 +76,22 @@ namespace SCM.WMS7.Service.Common.TaskAssign.Privide
             });
         }
 
+        /// <summary>
+        /// 构建盘点的条件
+        /// </summary>
         private void BuildInvCountConditions(List<ConditionItem> conditions, string tableName)
         {
-            conditions.Add(new ConditionItem
+            //excel盘点的状态，复盘，部分确认，确认，关闭
+            conditions.Add(new ConditionItem()
             {
-                Field = (tableName ==null ? nameof(inv_count.INVCOUNT_STATUS_SC) : $"{tableName}.{nameof(inv_count.INVCOUNT_STATUS_SC)}"),
-                Method = QueryMethod.Contains, 
-                Value = new[] { InvCountStatus.Recounted,InvCountStatus.PartConfirmed ,InvCountStatus.Confirmed,InvCountStatus.Closed}
+                Field = tableName == null ? nameof(inv_count.INVCOUNT_STATUS_SC) : $"{tableName}.{nameof(inv_count.INVCOUNT_STATUS_SC)}",
+                Method = QueryMethod.NotIn,
+                Value = new int[] { InvCountStatus.Recounted, InvCountStatus.PartConfirmed, InvCountStatus.Confirmed, InvCountStatus.Closed }
             });
-            conditions.Add(new ConditionItem
+            conditions.Add(new ConditionItem()
             {
-                Field = (tableName == null ? nameof(inv_count.INVCOUNT_MODE_SC) : $"{tableName}.{nameof(inv_count.INVCOUNT_MODE_SC)}"),
-                Value = InvCountMode.Task
+                Field = tableName == null ? nameof(inv_count.INVCOUNT_MODE_SC) : $"{tableName}.{nameof(inv_count.INVCOUNT_MODE_SC)}",
+                Value = "Task"
             });
         }
 

@@ -254,5 +254,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.StockupExecute
             stockupService.SetUpdateStockupFields(new List<string>() { });
             stockupService.StockupExec();
         }
+
+        private CrudRepositoryBase _repo; //数据基础操作类
+
+        private string _shippingOrderId;
+
+        private string _skuId;
+
+        private string _loc;
+
+        private string _lpnId;
+
+        private decimal _pickQty;
     }
 }

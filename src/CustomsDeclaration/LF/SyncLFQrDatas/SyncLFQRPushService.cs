@@ -22,7 +22,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
     /// <summary>
     /// QR码数据推送到LF服务.
     /// </summary>
-    public class SyncLFQRPushService
+    public partial class SyncLFQRPushService
     {
         /// <summary>
         /// Set only by GetChild; an instance made any other way has no HTTP service, and Run fails

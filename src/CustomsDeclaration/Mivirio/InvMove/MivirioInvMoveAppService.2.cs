@@ -214,5 +214,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.InvMove
                 });
             });
         }
+
+        void CreaateInvMoveData()
+        {
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(Unity), Unity => {
+            });
+        }
+
+        void CreatePickData()
+        {
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(Unity), Unity => {
+            });
+        }
     }
 }

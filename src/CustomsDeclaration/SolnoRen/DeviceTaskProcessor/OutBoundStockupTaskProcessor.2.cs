@@ -304,5 +304,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskProcessor
             // Reached when no location matches or every match still holds stock.
             throw new BusinessException("未查找到F储区的空货位");
         }
+
+        /// <summary>
+        /// 生成移库单
+        /// </summary>
+        /// <param name="ownerId"></param>
+        /// <returns></returns>
+        private InvMoveEditDTO CreateInvMoveEditDTO(string ownerId)
+        {
+            // The move goes to the shipping port with the called-out container, held on the target
+            // location and raised as a device task.
+            return new InvMoveEditDTO
+            {
+                OWNER_ID = ownerId,
+                SKU_OWNER_ID = ownerId,
+                MOVE_MODE_SC = "OrderMove",
+                MOVE_TYPE_SC = "KNYD",
+                IS_ALLOCATE_HOLD_TO_LOC = "Y",
+                IS_GENERATE_DEVICE_TASK = "Y",
+                MOVE_UDF1 = Task.SHIPPING_PORT_LOC,
+                MOVE_UDF2 = Container.CONTAINER_ID
+            };
+        }
     }
 }

@@ -103,4 +103,35 @@ public class MenuProvide : IMenuProvide
         // Added after the recursion so the path runs root first, leaf last.
         menuPath.Add(menuRole.MenuName);
     }
+
+    /// <summary>
+    /// The raw list is kept apart from menuRoles so the in-place translation below works on
+    /// copies and never touches the user's session menus.
+    /// </summary>
+    private List<MenuRole> OriginalMenuRoles;
+
+    private void BuildMenuPath(List<string> menuPath, MenuRole menuRole, ref string fatherMenuId)
+    {
+        // "0" marks a root. The walk recurses first, so after it returns fatherMenuId holds
+        // the menu's own id, since the last assignment is at the leaf.
+        if (menuRole.ParentID != "0")
+        {
+            var parent = MenuRoles.Find(x => x.MenuID == menuRole.ParentID);
+            if (parent != null)
+            {
+                BuildMenuPath(menuPath, parent, ref fatherMenuId);
+            }
+        }
+        fatherMenuId = menuRole.MenuID;
+        menuPath.Add(menuRole.MenuName);
+    }
+
+    public MenuProvide SetMenuRoles(List<MenuRole> menuRoles)
+    {
+        this.OriginalMenuRoles = menuRoles;
+        // Clearing the copy forces the next read of MenuRoles to copy and translate the newly
+        // supplied list.
+        this.menuRoles = null;//重置对象
+        return this;
+    }
 }

@@ -12,7 +12,7 @@ using System.Runtime.Serialization;
 
 namespace SCM.WMS7.Proxy
 {
-    public partial class ApiDataDTO
+    namespace ApiDataDTO
     {
         /// <summary>
         /// Under DataContract only DataMember-marked members are serialized, by

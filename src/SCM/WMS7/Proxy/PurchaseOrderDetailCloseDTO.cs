@@ -10,7 +10,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace SCM.WMS7.Proxy
 {
-    public partial class ApiDataDTO
+    namespace ApiDataDTO
     {
         public class PurchaseOrderDetailCloseDTO
         {

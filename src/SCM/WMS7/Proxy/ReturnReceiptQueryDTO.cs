@@ -10,7 +10,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace SCM.WMS7.Proxy
 {
-    public partial class ApiDataDTO
+    namespace ApiDataDTO
     {
         /// <summary>
         /// Query input for return receipts, keyed by MIX_BOX_PACK_NO and BOX_PACK_NO. Neither

@@ -72,5 +72,104 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate.SimulateFunction
             }
             #endregion
         }
+
+        private SearchWaveOrderDataOutputDTO CalculatorOutput(string waveId, List<string> orderIds, List<SearchWaveOrderDataDTO> waveOrderData)
+        {
+            int allocatedLineCount = 0;
+            int stockupLineCount = 0;
+
+            var isCreatePickTask = !string.IsNullOrEmpty(template.GENERATE_TASK_RULE_ID);
+
+            List<shipping_pick_detail> picks = null;
+            List<shipping_stockup_detail> stockups = null;
+
+            // Wave mode fills only Picks. Any other mode fills only Stockups. The other list stays
+            // null and its line count stays 0.
+            if (template.DISTRIBUTION_MODE == ExcuteMode.Wave.Code())
+            {
+                // Same caching rule as GetWaveOrderData: the first call's order set fixes the
+                // cached picks for this wave.
+                if (!allPicks.ContainsKey(waveId))
+                {
+                    // Only pick details with a positive allocated quantity are counted as
+                    // allocated lines.
+                    allPicks.Add(waveId, repo.GetByQuery<shipping_pick_detail>(x => orderIds.Contains(x.SHIPPING_ORDER_ID) && x.ALLOCATED_QTY > 0));
+                    picks = allPicks[waveId];
+                }
+                else
+                {
+                    picks = allPicks[waveId].Where(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
+                }
+                allocatedLineCount = picks.Count;
+            }
+            else
+            {
+                if (!allStockups.ContainsKey(waveId))
+                {
+                    // Stock-up lines already in Stockup or Closed status are left out.
+                    var compltedStatus = new[] { OrderStockupStatus.Stockup, OrderStockupStatus.Closed };
+
+                    allStockups.Add(waveId, repo.GetByQuery<shipping_stockup_detail>(x => orderIds.Contains(x.SHIPPING_ORDER_ID) && !compltedStatus.Contains(x.STOCKUP_STATUS_SC)));
+                    stockups = allStockups[waveId];
+                }
+                else
+                {
+                    stockups = allStockups[waveId].Where(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
+                }
+
+                stockupLineCount = stockups.Count;
+            }
+
+            // The output object is shared per wave, and each call overwrites its fields.
+            var output = outputs[waveId];
+            output.OrderCount = orderIds.Count;
+            // SKUs are counted once across orders, so SKU A on two orders counts as 1.
+            output.SkuCount = waveOrderData.Select(n => n.SKU_ID).Distinct().Count();
+            output.AllocatedQty = waveOrderData.Sum(n => n.ALLOCATED_QTY) ?? 0;
+            output.PickedQty = waveOrderData.Sum(n => n.PICKED_QTY) ?? 0;
+            output.ShippedQty = waveOrderData.Sum(n => n.SHIPPED_QTY) ?? 0;
+            output.StockupQty = waveOrderData.Sum(n => n.STOCKUP_QTY) ?? 0;
+            output.AllocatedLineCount = allocatedLineCount;
+            output.StockupLineCount = stockupLineCount;
+            output.Details = waveOrderData;
+            output.Picks = picks;
+            output.Stockups = stockups;
+            output.IsCreatePickTask = isCreatePickTask;
+            output.DistributionMode = template.DISTRIBUTION_MODE;
+
+            return output;
+        }
+
+        private List<SearchWaveOrderDataDTO> GetWaveOrderData(List<string> orderIds, string waveId)
+        {
+            // Only the first call for a wave reads the database. Later calls filter that cached
+            // result, so they can narrow the order set but never add orders that the first call
+            // did not include.
+            if (!waveOrderData.ContainsKey(waveId))
+            {
+                // Groups by SKU and order, giving one row per pair. For example, two lines of SKU
+                // A on order 1 with allocated 3 and 2 become one row with 5.
+                waveOrderData.Add(waveId, repo.GetQueryableByQuery<shipping_order_detail>(x => orderIds.Contains(x.SHIPPING_ORDER_ID))
+                                                            .GroupBy(n => new { SKU_ID = n.SKU_ID, SHIPPING_ORDER_ID = n.SHIPPING_ORDER_ID })
+                                                            .Select(n => new SearchWaveOrderDataDTO()
+                                                            {
+                                                                SKU_ID = n.Key.SKU_ID,
+                                                                SHIPPING_ORDER_ID = n.Key.SHIPPING_ORDER_ID,
+                                                                ALLOCATED_QTY = n.Sum(m => m.ALLOCATED_QTY),
+                                                                PICKED_QTY = n.Sum(m => m.PICKED_QTY),
+                                                                SHIPPED_QTY = n.Sum(m => m.SHIPPED_QTY),
+                                                                STOCKUP_QTY = n.Sum(m => m.STOCKUP_QTY),
+                                                                ORDER_QTY = n.Sum(m => m.ORDER_QTY)
+                                                            })
+                                                            .ToList());
+                // The first call returns the cached list itself. Later calls return filtered
+                // copies.
+                return waveOrderData[waveId];
+            }
+            else
+            {
+                return waveOrderData[waveId].Where(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).ToList();
+            }
+        }
     }
 }
