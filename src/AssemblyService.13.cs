@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Location;
 using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inventory;

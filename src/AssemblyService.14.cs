@@ -29,8 +29,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.Processor.Lot;
 using SCM.WMS7.Service.Common.Processor.Serial;
-using SCM.WMS7.Service.Common.Service.Auth;
-using SCM.WMS7.Service.Common.Service.Rule;
 using SCM.WMS7.Service.FunctionLock;
 using SCM.WMS7.Service.FunctionStatus;
 using SCM.WMS7.Service.FunctionStatus.Setting;

@@ -47,7 +47,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.EFEx.EFPagingWrap;
 using SCM.WMS7.Service.Common.EFEx.EFPagingWrap.ExpressionToCondition;
 using SCM.WMS7.Service.Common.EFEx.GenericDAO;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Common.Extensions;
 using SCM.WMS7.Service.Common.MultiLanguage;
 using SCM.WMS7.Service.Data;

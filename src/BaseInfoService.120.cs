@@ -15,8 +15,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.UDF;
-using SCM.WMS7.Infrastructure;
-using SCM.WMS7.Infrastructure.DataBase;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;

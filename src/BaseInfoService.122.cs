@@ -48,7 +48,6 @@ using SCM.WMS7.Service.Helper;
 using SCM.WMS7.Service.Resources.Lang;
 using SCM.Contract.WMS7.IService;
 using SCM.Configration.Proxy;
-using SCM.WMS7.Service.Service.TMS7;
 using SCM.WMS7.DTO.Other.Base;
 using SCM.Contract.WebWork.IService;
 using System.Linq.Expressions;
@@ -58,7 +57,6 @@ using SCM.CRM.DTO.Message;
 using SCM.WMS7.Service.Repository;
 using SCM.WMS7.Core;
 using SCM.WMS7.DTO.ControlModel;
-using SCM.WMS7.Service.Service;
 
 namespace SCM.WMS7.Service
 {

@@ -21,7 +21,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Statics.TempSave;
 using SCM.WMS7.Service.Work;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using AutoMapper;
 using Newtonsoft.Json;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
-using Quantum.FrameWorkCore.Attribute;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.BaseClass.Service.CommonServices;

@@ -1,5 +1,4 @@
 using Quantum.Framework;
-using Quantum.FrameWorkCore.Attribute.Resolve;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Contract.WMS7.IService;
 using SCM.WMS7.DTO.Edit.BaseInfo;

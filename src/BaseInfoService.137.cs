@@ -22,7 +22,6 @@ using SCM.Contract.Common.Constant;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log;
 using SCM.Contract.WMS7.Constant;
-using SCM.WMS7.Service.Model;
 using SCM.WMS7.DTO.Input.Outbound;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Shipping;

@@ -20,7 +20,6 @@ using Microsoft.EntityFrameworkCore;
 
 using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Common.CommonService;
-using SCM.WMS7.Service.Task;
 
 using SCM.WMS7.Service.Rcv;
 

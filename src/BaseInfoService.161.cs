@@ -26,7 +26,6 @@ using SCM.WMS7.DTO.Query.csi;
 using SCM.WMS7.DTO.Service;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Model;
 using System;
 using System.Collections.Generic;
 using System.Data;

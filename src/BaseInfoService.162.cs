@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Const.HDCH;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.External;
-using SCM.WMS7.Service.Log.Enum;
 using SCM.WMS7.Service.Outbound;
 using System;
 using System.Collections.Generic;

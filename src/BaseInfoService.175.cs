@@ -64,7 +64,6 @@ using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.MesService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Quality;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.View;
 using SCM.WMS7.Service.WCSService;

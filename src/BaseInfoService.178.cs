@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Model.Models;
-using Quantum.Framework.Infrastructure.Datas.Linq;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Tms;
@@ -19,7 +18,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Dapper;
 using SCM.WMS7.Service.IService;
 
 namespace SCM.WMS7.Service

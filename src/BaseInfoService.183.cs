@@ -38,8 +38,6 @@ using SCM.WMS7.DTO.UserProfile;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Condition;
-using SCM.System.IO;
-using SCM.System.Linq;
 using FensaTo.LogAndLIstener;
 
 using Quantum.FrameWorkCore.WebUI;

@@ -9,7 +9,6 @@ using SCM.WMS7.MessageQueue;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Models.ExtendModel;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -18,7 +18,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Common.Model;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Enum;
 using System.Security.Cryptography;

@@ -35,8 +35,6 @@ using SCM.Common.Rouses;
 using Newtonsoft.Json;
 using ExcelExportLib.util;
 using SCM.WMS7.DTO.Mobile;
-using SCM.WMS7.Service.Task.TmsToWms;
-using SCM.WMS7.Service.Task;
 using static SCM.WMS7.Service.Task.WmsToTmsTask;
 using Autofac;
 using Quantum.Framework;
@@ -50,9 +48,6 @@ using SCM.WMS7.DTO.CloudApi.ShopifyApi;
 using SCM.WMS7.DTO.CloudApi.OpenApi;
 using SCM.WMS7.Service.CloudApi;
 using SCM.WMS7.DTO.CloudApi;
-using SCM.WMS7.Service.Task.Common;
-using SCM.WMS7.Service.Task.Amazon;
-using SCM.WMS7.Service.Task.SendWebHook;
 
 namespace SCM.WMS7.Service
 {

@@ -23,7 +23,6 @@ using SCM.WMS7.DTO.BaseInfo.Rule;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.DTO.Tx;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.Common;
 
 namespace SCM.WMS7.Service

@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Command;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Manager;
-using SCM.WMS7.Service.QueryModel;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -48,7 +48,6 @@ using SCM.WMS7.Service.BaseInfo;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection.ServiceLookup;
 using SCM.WMS7.Service.Log;
-using SCM.WMS7.Service.Common.Enum;
 using System.Diagnostics.Eventing.Reader;
 using Microsoft.AspNetCore.Http;
 using AliOos.Model;

@@ -16,7 +16,6 @@ using Quantum.FrameWorkCore.Infrastructure.Caching;
 using Quantum.FrameWorkCore.Infrastructure.Localization;
 using Quantum.FrameWorkCore.Logging;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.Cloud.Service.IService;
 using SCM.Contract.Cloud.Request.Wms;
 using SCM.Contract.Cloud.Response.Auth;
 using SCM.Contract.Cloud.Response.Wms;

@@ -15,7 +15,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
-using SCM.WMS7.Contract.Common;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.AppModel;
 using SCM.WMS7.DTO.BaseInfo;

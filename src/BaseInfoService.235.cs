@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Acceptance;
 using Quantum.Services;
 using SCM.Contract.Mobile;
 using SCM.Contract.WMS7.IService;
-using SCM.WMS7.Service.Contract;
 using SCM.WMS7.Service.Mobile;
 
 namespace SCM.WMS7.Service

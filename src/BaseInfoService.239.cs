@@ -1,6 +1,5 @@
 using SCM.MES.Contract.ConvertValue;
 using SCM.WMS7.Contract.CommandOrders;
-using SCM.WMS7.Contract.Common;
 using SCM.WMS7.Contract.WebWork.IService;
 using SCM.WMS7.Contract.WMS7.IService;
 using SCM.WMS7.Contract.WMS7.IService.IInterface.Manager;
@@ -19,7 +18,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Models;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.WebApiController;
-using SCM.WMS7.Service.WMS7.Controllers.WebApiController;
 using Quantum.Configs;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;

@@ -25,7 +25,6 @@ using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Log.Log;
-using SCM.WMS7.Service.Model;
 using SCM.WMS7.Service.Common.Processor;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

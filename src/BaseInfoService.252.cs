@@ -44,7 +44,6 @@ using SCM.Runtime.ExportExcel;
 using SCM.WMS7.Service.Application;
 using SCM.WMS7.Iservice.IDataService;
 using SCM.Runtime.Log;
-using SCM.WMS7.Service.CommonMethod;
 using Newtonsoft.Json;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.CommonBase;

@@ -13,7 +13,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using Quantum.Framework.Common;
 using SCM.Cloud.DTO;
-using SCM.Cloud.Service.IService;
 using SCM.ConvertValue;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;

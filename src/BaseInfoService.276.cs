@@ -45,7 +45,6 @@ using SCM.WMS7.Service.Common.Extensions;
 using SCM.WMS7.Service.Common.Filter;
 using SCM.WMS7.Service.Common.SystemSetting;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Model;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

@@ -57,7 +57,6 @@ using SCM.WMS7.Service.Base.Slotting.Allocation.Allocator;
 using SCM.WMS7.Service.Common.ClearLot;
 using SCM.WMS7.Service.Common.Processor.PrintService.Model;
 using SCM.WMS7.Service.Common.Processor.PrintService.QuickPrint;
-using SCM.WMS7.Service.Outbound.Task;
 
 namespace SCM.WMS7.Service
 {

@@ -9,7 +9,6 @@ using Quantum.WmsFrameWorkCore.ApiHelper;
 using SCM.Contract.ConvertValue;
 using SCM.Contract.WebWork;
 using SCM.WMS7.DAL.Iconfig;
-using SCM.WMS7.Dapper.Iconfig;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.AgileOWeb;
 using SCM.WMS7.DTO.Other;

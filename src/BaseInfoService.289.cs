@@ -12,7 +12,6 @@ using AutoMapper;
 using Quantum.Framework;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.IService.System;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Api;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

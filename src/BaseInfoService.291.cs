@@ -50,7 +50,6 @@ using SCM.WMS7.Service.WebAPI.CommErp;
 using SCM.WMS7.Service.Schedule;
 using SCM.WMS7.Service.Product;
 using SCM.WMS7.Service.WMSWave;
-using SCM.WMS7.Service.Operation.Inbound;
 using SCM.WMS7.Service.Sample;
 using SCM.Contract.TMS7;
 using SCM.WMS7.DTO;

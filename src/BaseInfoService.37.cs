@@ -42,7 +42,6 @@ using SCM.WMS7.Service.CustomsDeclaration;
 using SCM.WMS7.Service.GenericService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Job;
-using SCM.WMS7.Service.Model;
 using SCM.WMS7.Service.PrintPackage;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Validate;

@@ -42,7 +42,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Print;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Utility;
 using System;

@@ -29,7 +29,6 @@ using SCM.WMS7.Service.BarCodeInfo;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.CustomsDeclaration;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Generate;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

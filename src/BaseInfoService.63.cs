@@ -27,7 +27,6 @@ using static SCM.WMS7.Service.Common.TMS.TMSHelper;
 using static SCM.WMS7.Service.Common.Mobile.MobileHelper;
 using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.Service.Mobile;
-using SCM.WMS7.Service.Common.RoleManage;
 using System.IO.Compression;
 using static SCM.WMS7.Service.Common.TMS.JDHelper;
 using static SCM.WMS7.Service.Common.TMS.JDDeleteHelper;

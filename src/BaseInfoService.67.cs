@@ -51,7 +51,6 @@ using SCM.WMS7.Mapper.Excel.Basic.Cfg;
 using Panda.DynamicWebApi.Attributes;
 using SCM.Contract.Common.Excel;
 using SCM.WMS7.Service.Tools.Excel;
-using SCM.WMS7.Dapper;
 using SCM.WMS7.Service.Extensions.Logging;
 using Microsoft.Extensions.Logging;
 using SCM.WMS7.Service.Common.Factory;

@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Extensions;
 using SCM.WMS7.Service.Helper;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Query;
 using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service

@@ -22,7 +22,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.UserSession;
 using System.Collections.Concurrent;
 using Quantum.FrameWorkCore.GlobalEx;
-using SCM.WMS7.Service.Service;
 using Quantum.Framework.HostService;
 using System.Xml.XPath;
 using Quantum.FrameWorkCore.XmlEx;

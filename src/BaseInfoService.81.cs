@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Redis.RedisExtend;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Contract.Common;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;

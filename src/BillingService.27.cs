@@ -60,7 +60,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Modules;
 using SCM.WMS7.Service.Base;
 using SCM.WMS7.Service.Common.Calculation;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.Service.Common.OrderTransform;
 using SCM.WMS7.Service.Common.VasOccupy;
 using SCM.WMS7.Service.Common.WH;

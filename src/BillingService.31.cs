@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.ModelMap;
 using Quantum.FrameWorkCore.Reflection;
 using SCM.WMS7.DTO.BaseData.BillingModel;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.   Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using System;

@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.LogService;
 using SCM.WMS7.Service.Common.LogService.ImpLog;
-using SCM.WMS7.Service.Common.Task;
 using SCM.WMS7.Service.Extensions;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Tools.SystemManage;

@@ -48,7 +48,6 @@ using SCM.Contract.Configration;
 using SCM.Contract.Messages;
 using Quantum.FrameWorkCore.Log;
 using SCM.CloudInterface.Tms7.DTO;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.Contract.Cloud;
 using SCM.Contract.WMS7.IService;
 using JSF = Quantum.FrameWorkCore.WebUI.C;

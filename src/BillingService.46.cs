@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.OperationLog;
-using SCM.WMS7.Service.RoleManage;
 using SCM.WMS7.Service.Tools;
 using Quantum.Applications;
 using Quantum.Framework;

@@ -23,7 +23,6 @@ using SCM.WMS7.DTO.Query.QueryDto.BillingCharge;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Common.BillingService;
 using SCM.WMS7.Service.Common.Models;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.BillingProcessor;
@@ -44,7 +43,6 @@ using Quantum.Framework.Core.NetCore.LogicPage;
 using SCM.Common.Utils.NpoiExpand;
 using SCM.WMS7.DTO.Query.QueryDto.Master;
 using SCM.Other.Common.Utils.Configurations;
-using SCM.Operation.Common.LogicException;
 
 namespace SCM.WMS7.Service
 {

@@ -20,7 +20,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Interface.WMS7.IService;
 using Quantum.FrameWorkCore.CommonModels;
 using SCM.Contract.Common;
-using SCM.WMS7.DTO.Constants;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common;
 using System.Linq;

@@ -27,7 +27,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Exception;
 using SCM.WMS7.Service.Common.Utils;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.MementoPattern;

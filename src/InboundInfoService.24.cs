@@ -15,7 +15,6 @@ using Quantum.FrameWorkCore.WebUI;
 
 using SCM.WMS7.Service.Tools;
 
-using SCM.WMS7.Service.RoleManage;
 
 using SCM.WMS7.Service.Common;
 
@@ -45,7 +44,6 @@ using SCM.WMS7.DTO.Result;
 
 using SCM.WMS7.DTO.CreateContainer;
 
-using SCM.WMS7.DTO.Attribute;
 
 using SCM.RoleManage.DTO;
 

@@ -32,7 +32,6 @@ using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Enum;
 using Quantum.Framework;

@@ -11,7 +11,6 @@ using SCM.WMS7.Model.DTO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Outbound;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.InventoryManagement;
 using SCM.WMS7.Service.Labor;

@@ -19,8 +19,6 @@ using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Outbound.Import;
 using SCM.TMS7.DTO;
 using SCM.WMS7.Model.ModelsEx;
-using SCM.WMS7.Service.Common.Model;
-using SCM.WMS7.Service.Outbound.Common;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.RoleManage.DTO;
 using SCM.TMS7.Model.Models;

@@ -27,7 +27,6 @@ using SCM.WMS7.Service.CrossDocking;
 using SCM.WMS7.Service.ExecuteSql;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.LocationRecommend;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Concurrent;

@@ -55,7 +55,6 @@ using SCM.WMS7.DTO.Query.WP;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Inbound.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Mobile.MobileToERP;
 using SCM.WMS7.Service.Tools;

@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.DTO;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.TMService.IService;
 using SCM.WMS7.Service.Rpt.IService;

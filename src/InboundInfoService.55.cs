@@ -32,7 +32,6 @@ using SCM.WMS7.Service.Common.Helper;
 using SCM.WMS7.Service.Common.Inbound;
 using SCM.WMS7.Service.Common.Inventory;
 using SCM.WMS7.Service.Common.Logic;
-using SCM.WMS7.Service.Common.Outbound;
 using SCM.WMS7.Service.Common.OutboundNew;
 using SCM.WMS7.Service.Common.PutawayLoc;
 using SCM.WMS7.Service.Common.Relocation;

@@ -30,7 +30,6 @@ using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor.OptionsProcess;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Mobile.Processor.ShipmentAPI;

@@ -32,7 +32,6 @@ using SCM.WMS7.Service.ExcelImport.Export;
 using SCM.WMS7.DTO.File;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.FileIO.ExportOptions;
-using SCM.WMS7.Service.Common.Operate;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Tools;

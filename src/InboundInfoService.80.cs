@@ -24,8 +24,6 @@ using SCM.WMS7.Service.DirectLoadOperation;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inbound.Dictionary;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Location;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.Tools;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Framework;

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Work;
 using SCM.WMS7.Model.Models.Enums;
 using SCM.WMS7.Service.IOthers;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Work;
 using SCM.WMS7.Service.Work;
 using static Quantum.FrameWorkCore.WebUI.C;
 using static SCM.WMS7.DTO.ClassEnum.Setting.ZRULEEnum;

@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Configuration;
 using SCM.WMS7.Service.Common.DebugJobCommon;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Common.InvCount;
 using SCM.WMS7.Service.Common.InvCount.GenerateDetail;
 using SCM.WMS7.Service.Common.Processor;

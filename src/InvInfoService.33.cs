@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Service.Common.Cache;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.Cache;
 using System;
@@ -35,7 +34,6 @@ using C = Quantum.FrameWorkCore.WebUI.C;
 using System.Linq.Expressions;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.OperationLog;
-using SCM.WMS7.Service.Service.WarehouseLog;
 using SCM.Contract.WMS7;
 
 namespace SCM.WMS7.Service

@@ -30,7 +30,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Data;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service;
 using System;
 using System.Linq;
 using System.Linq.Expressions;

@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Report;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.AutoMapper;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ExportTemplate;

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.IService;
 using Quantum.Framework;
 using SCM.RoleManage.DTO;
 using Quantum.FrameWorkCore.CommonModels;
-using SCM.WMS7.Service.Common.DTO;
 using SCM.WMS7.Service.Common.OrderInterception.Provide;
 using Quantum.FrameWorkCore.EFEx.Extension;
 using SCM.WMS7.Service.OperationLog;

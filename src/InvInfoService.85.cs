@@ -38,7 +38,6 @@ using SCM.WMS7.Service.Bas;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.JsonEx;
 using AutoMapper.QueryableExtensions;
-using SCM.WMS7.Service.Model;
 using SCM.WMS7.Service.Wave;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Inv;

@@ -20,7 +20,6 @@ using SCM.WMS7.Model.Combin.FileLog;
 using SCM.WMS7.Model.Extends;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Action;
 using SCM.WMS7.Service.Common.ActionCombin.InvSplitCombin;
 using SCM.WMS7.Service.Common.Query;
 using SCM.WMS7.Service.Common.Validate;

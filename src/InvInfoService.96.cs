@@ -38,8 +38,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Report;
-using SCM.WMS7.Service.Task.Common;
-using SCM.WMS7.Service.Task.Move;
 using SCM.WMS7.Service.Tools;
 
 namespace SCM.WMS7.Service

@@ -36,7 +36,6 @@ using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Tms7;
 using SCM.WMS7.Tms7.ITms7;
 using SCM.WMS7.Unims7;
-using SCM.WMS7.WMS7.Message.Cache.ICache;
 using System;
 using System.Collections.Generic;
 using System.Data;

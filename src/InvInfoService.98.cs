@@ -36,7 +36,6 @@ using SCM.Contract.ConvertValue;
 using Microsoft.Extensions.DependencyInjection;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Service.Loc;
-using SCM.WMS7.Service.System;
 
 
 namespace SCM.WMS7.Service

@@ -15,7 +15,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

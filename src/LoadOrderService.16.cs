@@ -23,10 +23,8 @@ using DynamicML;
 using SCM.WMS7.DTO.Common.Enum;
 using SCM.WMS7.DTO.EDI.BT.DTO;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Common.Oracle;
 using SCM.WMS7.Service.Common.Schedule;
-using SCM.WMS7.Service.DTO;
 
 namespace SCM.WMS7.Service
 {

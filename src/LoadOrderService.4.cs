@@ -27,7 +27,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using Quantum.FrameWorkCore.JsonEx;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.WMS7.Outbound;
 using System.Linq.Expressions;
 
 namespace SCM.WMS7.Service

@@ -30,7 +30,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Contract.WMS7.Service.Inventory;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Api.Other;
-using SCM.WMS7.Service.Configration;
 using SCM.WMS7.DTO.Api.Out.TMSApi;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.ThirdParty;
@@ -49,7 +48,6 @@ using SCM.WMS7.Contract.WMS7.Service.Outbound;
 using LoadOrderDetailQueryDTO = SCM.WMS7.DTO.Query.LoadOrderDetailQueryDTO;
 using SCM.WMS7.DTO.Enum.Ucc;
 using SCM.WMS7.Service.Billing;
-using SCM.WMS7.Service.System;
 using System.Transactions;
 
 namespace SCM.WMS7.Service

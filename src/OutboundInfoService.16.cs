@@ -40,7 +40,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using SCM.Contract.WMS7.Model;
 using SCM.WMS7.Service.Outbound.OutboundOrderGenerate;
-using SCM.WMS7.Service.Contract.Outbound.OutboundOrderGenerate;
 
 namespace SCM.WMS7.Service
 {

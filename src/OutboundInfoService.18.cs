@@ -42,7 +42,6 @@ using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.WeChat.WorkOrder;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.FrameWorkCore.BaseClass.Service;
-using Quantum.FrameWorkCore.DI.Attribute;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EsBase.Workflow;
 using Quantum.FrameWorkCore.EventBus;

@@ -30,7 +30,6 @@ using Quantum.FrameWorkCore.WebUI.Attributes;
 using SCM.API.PDA.Common;
 using SCM.API.PDA.DTO;
 using SCM.API.PDA.DTO.PDA;
-using SCM.CommonMethod;
 using SCM.CommonMethodService.Oss;
 using SCM.Contract.OutbWarehouse.DTO;
 using SCM.Contract.OutbWarehouse.DTO.Mobile;

@@ -45,7 +45,6 @@ using SCM.WMS7.Service.Common.Others;
 using SCM.WMS7.Service.Common.Schedule;
 using SCM.WMS7.Service.Common.SyncData;
 using SCM.WMS7.Service.DAO;
-using SCM.WMS7.Service.DTO;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;

@@ -38,8 +38,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.FileRelated;
-using SCM.WMS7.Service.Operate;
-using SCM.WMS7.Service.Operate.OperateQuery;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Share;

@@ -32,8 +32,6 @@ using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.Common.Serial;
 using SCM.WMS7.Service.Common.Serial.Command;
 using SCM.WMS7.Service.Common.Serial.DTO;
-using SCM.WMS7.Service.Common.Service;
-using SCM.WMS7.Service.Common.Service.Command;
 using SCM.WMS7.Service.Export;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
 using SCM.WMS7.Service.Inbound;

@@ -57,11 +57,9 @@ using SCM.WMS7.DTO.WebWork.Request;
 
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Service.IService.Outbound;
-using SCM.WMS7.Service.Service.Outbound;
 
 using SCM.WMS7.DTO.WebWork.Request.Outbound;
 using SCM.WMS7.Service.JZDY;
-using SCM.WMS7.Service.Model;
 using CommonMethod = SCM.WMS7.Service.Common.CommonMethod;
 using Quantum.FrameWorkCore.EFEx.Base;
 using Quantum.Framework.Business;

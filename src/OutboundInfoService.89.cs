@@ -47,7 +47,6 @@ using SCM.WMS7.Service.General;
 using SCM.Contract.ConvertValue.Service;
 
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
-using SCM.WMS7.Service.Location;
 using Quantum.Framework.Infrastructure;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.EFEx.DataMining;

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.DTO.Import;
 using SCM.WMS7.Service._1688.Model;
-using SCM.WMS7.Service.Configration;
 using Quantum.FrameWorkCore.BaseClass.Service;
 
 namespace SCM.WMS7.Service

@@ -20,7 +20,6 @@ using SCM.Contract.RoleManage.IService;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Models.Models;
-using SCM.WMS7.Service.DTO;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.ProductionManagement;

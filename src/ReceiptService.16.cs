@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Common.Process;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Query;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Infrastructure.EFEx;
 using SCM.WMS7.DTO.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Enum;

@@ -40,7 +40,6 @@ using SCM.WMS7.Repository.WMS.Model;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inbound.Receiving;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.Output;
 using SCM.WMS7.Service.Portion;
 using SCM.WMS7.Service.Review;
 using SCM.WMS7.Service.Review.OrderSplit;

@@ -19,8 +19,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.DTO;
-using SCM.WMS7.Service.DTO.Message;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.Common.Processor.DataSet;
 using SCM.WMS7.Service.Inbound;

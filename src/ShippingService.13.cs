@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Quantum.Applications;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
-using Quantum.FrameWorkCore.Attribute;
 using Quantum.FrameWorkCore.CommandHandler;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.Data;

@@ -27,7 +27,6 @@ using WMS.Service.SharedEvents;
 using OperHelper.Core;
 using OperHelper.Core.Const;
 using Microsoft.Extensions.Logging;
-using SCM.WMS7.DTO.Constants;
 
 namespace SCM.WMS7.Service
 {

@@ -23,7 +23,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;

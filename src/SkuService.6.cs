@@ -1,6 +1,5 @@
 using Quantum.FrameWorkCore.WebApp;
 using Quantum.FrameWorkCore.Exceptions;
-using Quantum.FrameWorkCore.Attribute;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.Contract.WMS7.IService;
 using System.Collections.Generic;

@@ -19,8 +19,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.VAS;
 using SCM.RoleManage.DTO;
-using SCM.WMS7.Service.Task;
-using Quantum.FrameWorkCore.EFEx.Attribute;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 

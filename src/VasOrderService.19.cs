@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Enum.Enum;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inv;

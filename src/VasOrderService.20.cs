@@ -26,7 +26,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Manufacture;
 using SCM.WMS7.Model.Models.SchemaView;
-using SCM.WMS7.Contract.VasOrderService;
 using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service

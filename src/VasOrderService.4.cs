@@ -47,7 +47,6 @@ using SCM.WMS7.Service.Stockup;
 using SCM.WMS7.Service.TMS7;
 using SCM.WMS7.Service.VAS;
 using SCM.WMS7.Service.Wave;
-using SCM.WMS7.Service.WaveProcessor;
 
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.Attribute;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;

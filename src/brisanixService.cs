@@ -13,7 +13,6 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.CommonAsync.MultiAppendTran;
 using Quantum.FrameWorkCore.ExceptionEx;
-using SCM.WMS7.Service.Service.Associate;
 using Autofac;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

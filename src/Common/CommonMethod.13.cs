@@ -20,7 +20,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Service.SingleTon;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Utility;

@@ -2,7 +2,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Reflection;
-using SCM.WMS7.Contract.Common;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using System;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Primitives;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.System;
 using System;
 using System.Collections.Generic;
 using System.Linq;

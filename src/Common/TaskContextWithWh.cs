@@ -1,8 +1,6 @@
 using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.Model.Models;
 using SCM.RoleManage.DTO;
-using SCM.WMS7.Service.System;
-using SCM.WMS7.Service.System.Impl;
 
 namespace SCM.WMS7.Service.Common
 {

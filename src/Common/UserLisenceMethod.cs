@@ -22,7 +22,6 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Interfaces;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.WMS7;
 using System;
 using System.Collections.Generic;
 using System.Linq;

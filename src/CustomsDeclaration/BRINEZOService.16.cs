@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Common.ApiBarcodeAnalysis;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Model;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;

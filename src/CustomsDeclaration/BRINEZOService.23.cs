@@ -35,7 +35,6 @@ using SCM.WMS7.Model.Dataset_Models.KeyModel;
 using SCM.WMS7.Service.Common.Dynamic;
 using SCM.WMS7.Service.Common.Materials.StockBalanceCheck;
 using SCM.WMS7.Service.Common.Materials.Inventory;
-using SCM.WMS7.Service.Configration.IService;
 using SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound;
 using SCM.WMS7.Service.UserDef.Smart.MELVEZA;
 using SCM.WMS7.Model.Custom_Models;

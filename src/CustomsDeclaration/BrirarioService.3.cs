@@ -29,7 +29,6 @@ using SCM.WMS7.Service.IService.RF;
 using SCM.WMS7.Service.IService.WaveRelease;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.Label;
-using SCM.WMS7.Service.Model;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Printer;
 using SCM.WMS7.Service.Release;

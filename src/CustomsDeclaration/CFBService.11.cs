@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Config;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.LPN;
-using SCM.WMS7.Service.sku;
 using System.Linq.Dynamic.Core;
 using SCM.WMS7.Service.product;
 using SCM.WMS7.Service.Setting;

@@ -38,7 +38,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EntityLogHelper;
 using SCM.WMS7.Service.Common.IdGenerator;
-using SCM.WMS7.Service.Common.Service;
 using SCM.WMS7.Service.Utilities;
 using System;
 using System.Collections.Generic;

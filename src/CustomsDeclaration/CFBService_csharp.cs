@@ -45,8 +45,6 @@ using SCM.WMS7.Service.IService.Query.Stock.Processor;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.Wave;
 using SCM.WMS7.Service.Replenishment;
-using SCM.WMS7.Service.Task;
-using SCM.WMS7.Service.Task.WaveOutbound;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Tools.PrintTemplate;
 using System;

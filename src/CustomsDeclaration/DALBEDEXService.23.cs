@@ -24,7 +24,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Application.ShortQty;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Common.Enum.Async;
 using SCM.WMS7.Service.Common.Manager;
 using SCM.WMS7.Service.Common.Number;
 using SCM.WMS7.Service.Common.PrintReport;

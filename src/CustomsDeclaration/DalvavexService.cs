@@ -65,7 +65,6 @@ using System.Linq.Expressions;
 using static SCM.WMS7.Proxy.ThirdParty.SCMLoadOrderClient;
 using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess;
 using SCM.WMS7.DTO.Other.Inventory.InventoryLockModel;
-using SCM.WMS7.Proxy.Module;
 using Response = SCM.WMS7.DTO.Api.Response;
 using SCM.WMS7.DTO.Other.Inventory;
 using SCM.WMS7.Model.Models.TT.LOCKLOT;

@@ -19,8 +19,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.BusLogic.RoleManagement.Service;
     using SCM.WMS7.BusLogic.WMSService.Inbound;
     using SCM.WMS7.BusLogic.WMSService.Outbound.ShippingWave;
-    using SCM.WMS7.CommonMethod;
-    using SCM.WMS7.CommonMethod.EEC;
     using SCM.WMS7.Contract.WMS7;
     using SCM.WMS7.Contract.WMS7.ClassMap.BaseInfo;
     using SCM.WMS7.DTO.Api;
@@ -39,7 +37,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.Service.Inbound;
     using SCM.WMS7.Service.IService;
     using SCM.WMS7.Service.Outbound;
-    using SCM.WMS7.Service.Service;
     using SCM.WMS7.Service.Tools;
 
     using System;

@@ -41,7 +41,6 @@ using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.SerialNumber;
 using SCM.WMS7.Service.StandardFile;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.WebAbnormalFeedback;
 using System;
 using System.Collections.Generic;

@@ -22,7 +22,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.CloudDatasync;
-using SCM.WMS7.Service.Common.CloudDatasync.CloudDataWriteClient.Attribute;
 using SCM.WMS7.Service.Common.CloudDatasync.CloudDataWriteClient.Query;
 using SCM.WMS7.Service.Common.CloudDatasync.CloudDataWriteClient.Service;
 using SCM.WMS7.Service.Common.CloudDatasync.CloudDataWriteClient.View;

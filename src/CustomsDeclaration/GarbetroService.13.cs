@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Cache.IMemoryCache;
 using SCM.WMS7.Service.Common.CustomAttribute;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.Service.Common.Translation;
 using SCM.WMS7.Service.Export;
 using SCM.WMS7.Service.IService;

@@ -13,7 +13,6 @@ using SCM.WMS7.DTO.Customization;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Service.BaseService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -41,7 +41,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.DataProxy;
-using SCM.WMS7.Proxy.Enum;
 using SCM.WMS7.Proxy.Interface;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;

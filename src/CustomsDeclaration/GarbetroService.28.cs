@@ -65,7 +65,6 @@ using SCM.WMS7.Service.Common.Validator;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.System;
 using SCM.WMS7.Service.TX;
 using SCM.WMS7.Service.WaveNwcSummary;
 using SCM.WMS7.Service.WMSOut;

@@ -44,7 +44,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService; 
 using SCM.WMS7.Service.Common.ApplicationService.ObjectModel;
 using SCM.WMS7.Service.DeliveryShortage;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.FunctionStatus;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.INV;

@@ -24,7 +24,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.WhRule.CommonDTO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy;
-using SCM.WMS7.Proxy.FunctionStatusProxyService;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;

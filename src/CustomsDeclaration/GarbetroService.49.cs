@@ -33,7 +33,6 @@ using SCM.WMS7.Service.Common.Reports;
 using SCM.WMS7.Service.Common.StocktakeCollect;
 using SCM.WMS7.Service.Cost;
 using SCM.WMS7.Service.Labor;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.Tools;
 using Quantum.FrameWorkCore.RESTClient;
 using SCM.WMS7.Service.IService;

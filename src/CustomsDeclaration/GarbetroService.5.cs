@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.AutoMapper;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;

@@ -59,7 +59,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Response;
 using SCM.WMS7.Service.Sys.Baseset;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Task;
 using System;
 using System.Collections;
 using System.Collections.Generic;

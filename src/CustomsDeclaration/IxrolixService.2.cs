@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Basic;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Location;
 using SCM.WMS7.Service.Order;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.DTO.Api;

@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.RoleManage.DTO;
-using SCM.WMS7.Contract.Common.SerialNumber;
 using SCM.WMS7.Contract.Components;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Query.IXROLIX;

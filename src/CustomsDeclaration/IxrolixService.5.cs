@@ -17,7 +17,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.DTO;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.Events;
 using SCM.WMS7.Service.Outbound;

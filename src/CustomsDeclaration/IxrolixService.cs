@@ -3,7 +3,6 @@ using Quantum.Framework;
 using Quantum.Framework.CommonModel;
 using Quantum.Framework.Core.StandardLib.DynamicCode;
 using Quantum.Framework.WorkContextResolve;
-using Quantum.FrameWorkCore.Attribute;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.DynamicQuery;
 using Quantum.FrameWorkCore.EFEx;

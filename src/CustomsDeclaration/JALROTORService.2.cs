@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Helper.JsonHelperEx;
 using Quantum.FrameWorkCore.Util;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Contract.Common.IService;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Authentication;
 using SCM.WMS7.DTO.Customization.JALROTOR;

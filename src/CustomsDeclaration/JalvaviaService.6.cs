@@ -32,9 +32,7 @@ using static SCM.WMS7.Service.Common.CommonMethod.StockupPickInfo;
 using SCM.WMS7.Service.Common.Cache;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
 using static SCM.WMS7.Service.Common.Common.FileExport;
-using SCM.WMS7.Service.Common.Common;
 using static SCM.WMS7.Service.Common.Common.CommonEnums;
-using SCM.WMS7.Service.Common.Common.Dto;
 using FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.Repositories.FunctionStatusProxyService;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.DTO.Mobile.Destination;

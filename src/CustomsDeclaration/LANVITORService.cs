@@ -38,7 +38,6 @@ using System.Threading;
 using SCM.WMS7.Service.Common.FunctionComponent.ReceivingComponent.NoBarCodeSkuFunction;
 using SCM.WMS7.Service.Common.FunctionComponent.InboundReceiptComponent.ReceiptAttributeProcessorComponent.DropLevel;
 using FunctionStatusProxyService;
-using SCM.WMS7.Service.Common.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -19,7 +19,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.InvTrans;
-using SCM.WMS7.Service.CustomsDeclaration.Common;
 using SCM.WMS7.Service.Exceptions;
 using SCM.WMS7.Service.IService;
 using System;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SCM.WMS7.Contract.ICommonService;
 using SCM.WMS7.Service.IServices;
 
 using Microsoft.AspNetCore.Mvc;

@@ -34,7 +34,6 @@ using System.Collections.Concurrent;
 using Quantum.FrameWorkCore.Reflection;
 using SCM.WMS7.Service.Common.EFEx;
 using AutoMapper;
-using SCM.WMS7.Service.Common.Attribute;
 using SCM.WMS7.Service.Setting.AllocateRule;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.Service.Common.Processor;

@@ -25,8 +25,6 @@ using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.IService.Inventory;
 using SCM.WMS7.Service.IService.Masterdata;
 using SCM.WMS7.Service.IService.WorkFlow;
-using SCM.WMS7.Service.Service.Common.ParameterCallHandle;
-using SCM.WMS7.Service.Service.Masterdata;
 using System;
 using System.Collections.Generic;
 using System.Linq;

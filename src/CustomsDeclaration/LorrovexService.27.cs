@@ -2,7 +2,6 @@ using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
-using Quantum.FrameWorkCore.IOC.Attribute;
 using System;
 using System.Collections.Generic;
 using System.Linq;

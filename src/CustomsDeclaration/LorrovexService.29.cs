@@ -45,7 +45,6 @@ using SCM.WMS7.DTO.ReportInputParam.StockAgeAnalyze;
 using SCM.WMS7.DTO.ReportInputParam.Transaction;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.IService.BaseService;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.IService.ITallyWorkOrderService;
 using SCM.WMS7.Service.IService.Mobile;

@@ -24,7 +24,6 @@ using SCM.RoleManage.DTO;
 using Quantum.FrameWorkCore.Async.Operator;
 using SCM.WMS7.ServiceInterface.Common;
 using SCM.WMS7.ServiceInterface.IService;
-using SCM.WMS7.Service.Service;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -18,8 +18,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Contract.Log.Wms7;
 using SCM.WMS7.Contract.Log.Wms7.LogModel;
-using SCM.WMS7.Contract.Common.LogModel;
-using SCM.WMS7.Contract.Common;
 using SCM.WMS7.Service.Common;
 using FunctionStatusProxyService;
 using static Quantum.Framework.Consts;

@@ -35,7 +35,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Security.Cryptography;
 using Quantum.FrameWorkCore.Extensions;
-using SCM.Cloud.Service;
 using System.Collections.Concurrent;
 using SCM.WMS7.Service.WDT;
 using System.Net.Http;

@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
-using SCM.WMS7.Service.Service;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.ExceptionEx;

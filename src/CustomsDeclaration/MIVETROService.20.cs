@@ -19,7 +19,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Parameters;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.AutoMapper;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using TaskStatus = SCM.WMS7.DTO.Enum.WaveTaskStatus;

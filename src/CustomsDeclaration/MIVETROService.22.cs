@@ -13,7 +13,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.WebUI.DataModel;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.Framework;
-using Quantum.DataAccess.Attribute;
 using Quantum.Tools;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Model.Models;

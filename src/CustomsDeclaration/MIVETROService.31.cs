@@ -4,7 +4,6 @@ using System.Linq;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.DTO.Datas;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query.MIVETRO;
 using SCM.WMS7.Model.Models;

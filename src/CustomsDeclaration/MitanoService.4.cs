@@ -26,7 +26,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Authority;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Common;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.HHTModule;

@@ -16,7 +16,6 @@ using SCM.WMS7.Model.Models.EFModel.SCM;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Location;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using Autofac;
 using AutoMapper;
 using Panda.DynamicWebApi.Attributes;
-using Quantum.FrameWorkCore.BaseClass.Attribute;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;

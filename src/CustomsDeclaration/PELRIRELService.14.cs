@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Api.PELRIREL;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.QueryConditionCollect;
-using SCM.WMS7.QueryModel;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.BasicArchives;

@@ -62,7 +62,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.DataCollection;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.ThirdParty.WIS;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -13,7 +13,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.ApplicationService.Resolve;
 using SCM.WMS7.Service.Common.DTOExtenstion;
-using SCM.WMS7.Service.DTO.Api;
 using SCM.WMS7.Service.Entity;
 using SCM.WMS7.Service.IService;
 using System;

@@ -15,7 +15,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.UserSession.CommonServices;
 using Quantum.FrameWorkCore.WebUI;
 
-using SCM.Cloud.Service;
 using SCM.Contract.Common.DTO;
 using SCM.Contract.Common.IService;
 using SCM.Contract.Common.Model;

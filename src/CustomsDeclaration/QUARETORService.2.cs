@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.Contract.Common.Enum.Common;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Api.Request;
-using SCM.WMS7.DTO.Constants;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;

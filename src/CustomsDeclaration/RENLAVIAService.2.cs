@@ -70,7 +70,6 @@ using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.Service.CustomsDeclaration.RENLAVIA;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.OutboundOrder;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.WaveRelease;
 using Microsoft.EntityFrameworkCore;
 

@@ -10,8 +10,6 @@ using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.CustomsDeclaration.Model;
-using SCM.WMS7.Service.CustomsDeclaration.Model.Api;
 using Quantum.FrameWorkCore.Serializer.Json;
 using SCM.Contract.WMS7;
 using SCM.WMS7.DTO.Enum;

@@ -37,7 +37,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.Service.Common.Processor.SerialNumberConsumeProcessor;
     using SCM.WMS7.Service.Common.Processor.StockTake;
     using SCM.WMS7.Service.Common.Redis;
-    using SCM.WMS7.Service.Common.Service;
     using SCM.WMS7.Service.Msg;
     using SCM.WMS7.Service.Redis;
     using SCM.WMS7.Service.Reports;

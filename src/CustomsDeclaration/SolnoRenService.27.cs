@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.InBound;
 using SCM.WMS7.DTO.OutBound;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Common.Repository;
 using SCM.WMS7.Service.Common.Repository.RepositoryCondition;
 using System;

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Message;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Output;
-using SCM.WMS7.Enum;
 using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using System;

@@ -23,7 +23,6 @@ using SCM.WMS7.Service.CallWCF.ERP;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.BasicData;
 using Quantum.FrameWorkCore.EFEx.DapperEx;
 using SCM.WMS7.DTO.VM;
 using Dapper;

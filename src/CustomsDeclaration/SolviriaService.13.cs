@@ -20,7 +20,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.CustomsDeclaration.solviria;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service;
 using VELVOVIOPublicModule;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -20,7 +20,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Api.WavePickWorkHelper;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.Extensions;
 using SCM.WMS7.Service.Mobile.Api;
 using SCM.WMS7.Service.Mobile.Ext;

@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Result;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Common.General;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.Serial;

@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Mobile;
 using SCM.WMS7.Service.Mobile.Dto;
-using SCM.WMS7.Service.RoleManage;
 using SCM.WMS7.Service.ReportSqlService;
 using SCM.WMS7.Service.Report;
 using SCM.WMS7.Service.Tms;

@@ -21,7 +21,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.Service.Chain;
     using SCM.WMS7.Service.Common;
     using SCM.WMS7.Service.Config;
-    using SCM.WMS7.Service.CreateInvMoveOperation;
     using SCM.WMS7.Service.IService;
     using SCM.WMS7.Service.Inv;
     using FunctionStatusProxyService = SCM.WMS7.Service.Common.FunctionStatusProxyService;

@@ -36,7 +36,6 @@ using SCM.WMS7.Service.Common.DataPrepare;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.ExcelTemplate;
 using SCM.Common.CommonDTO.Edit;
-using SCM.WMS7.Task.Interfaces;
 using SCM.Common.MQ;
 using TaskStatus = System.Threading.Tasks.TaskStatus;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;

@@ -25,7 +25,6 @@ using SCM.WMS7.Service.AdjustmentManage;
 using SCM.WMS7.Service.Cache;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Common.Task;
 using SCM.WMS7.Service.Common.WorkQueue;
 using SCM.WMS7.Service.Common.XdDistributeSoft;
 using SCM.WMS7.Service.CrossDocking;

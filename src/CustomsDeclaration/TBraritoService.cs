@@ -30,7 +30,6 @@ using SCM.WMS7.Model.CommonQuery;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Common.BaseService;
 using SCM.WMS7.Service.Common.ConstField;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Events;

@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.FlowAbstract;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
-using SCM.WMS7.Service.Common.Service.Interface;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.ValueConvert.ValueConvert.Common;

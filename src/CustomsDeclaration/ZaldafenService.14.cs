@@ -9,7 +9,6 @@ using Quantum.Unity.Autofac;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Common.LambdaExpression;
 using SCM.WMS7.Service.Common.API.WebServer;
 using SCM.WMS7.Service.Common.ValbeZo;
 using SCM.WMS7.Service.IService;

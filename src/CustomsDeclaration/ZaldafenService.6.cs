@@ -34,7 +34,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.ConditionModel;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.AutoMapper;
 using SCM.WMS7.Service.ClassExt;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.TaskLock;

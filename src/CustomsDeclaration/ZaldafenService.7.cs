@@ -31,7 +31,6 @@ using Quantum.FrameWorkCore.WebUI;
 using FunctionStatusProxyService;
 using QuantumStatusManagerCore;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.Common.Json;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

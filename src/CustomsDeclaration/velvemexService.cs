@@ -36,7 +36,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query.Statement;
 using SCM.WMS7.Model.TMSModels;
 using SCM.WMS7.Service.Common.Processor.Engine;
-using SCM.WMS7.Service.Service.Export;
 using SCM.WMS7.Service.Common.UserAuthority;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.Service.Common.WHTransfer;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.BaseService;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inv;
 

@@ -28,7 +28,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Tso;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Tms;
-using SCM.WMS7.Service.Model;
 
 namespace SCM.WMS7.Service.IService
 {

@@ -19,8 +19,6 @@ using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inbound.Putaway;
-using SCM.WMS7.Service.Service.Configration;
-using SCM.WMS7.Service.Service.Inbound;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -23,8 +23,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.View;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Attribute;
-using SCM.WMS7.Service.Common.Attribute.Config;
 using SCM.WMS7.Service.Common.Entity;
 using SCM.WMS7.Service.Common.EntityExtensions;
 using SCM.WMS7.Service.Common.EntityExtensions.DALExtensions;

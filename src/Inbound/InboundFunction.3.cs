@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

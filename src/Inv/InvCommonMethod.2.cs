@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
-using Quantum.FrameWorkCore.ExceptionEx.BusinessException;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebKit;
 using Quantum.FrameWorkCore.WebUI;

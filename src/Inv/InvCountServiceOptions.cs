@@ -7,7 +7,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Extension;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Contract;
 using SCM.WMS7.Service.InboundManage;
 using SCM.WMS7.Service.Stock;
 using SCM.WMS7.Service.TransferManage;

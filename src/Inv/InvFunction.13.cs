@@ -35,7 +35,6 @@ using SCM.WMS7.Service.CrossDomainSql;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Mobile;
 using SCM.WMS7.Service.Statistic;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service.WelraRa;
 using SCM.WMS7.Service.WelraRa.HK.Packet;
 using SCM.WMS7.Service.WelraRa.HK.Wave;

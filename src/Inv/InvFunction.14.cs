@@ -17,7 +17,6 @@ using DbConcurrency = Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException
 using DbUpdate = Microsoft.EntityFrameworkCore.DbUpdateException;
 using SCM.WMS7.Service.Common.BizModel.MessageModel;
 using Newtonsoft.Json;
-using SCM.WMS7.Service.Model;
 using SCM.WMS7.Service.Common.LicenseProcess;
 using SCM.WMS7.Service.Common.WMSProcess;
 using SCM.WMS7.Service.Common.WMSProcess.Model.Ob;

@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Complex.Inv;
 using SCM.WMS7.Service.Complex.SCMApiProxy;
 using SCM.WMS7.Service.DynamicConditions;
-using SCM.WMS7.Service.InvService;
 using SCM.WMS7.Service.Log.Api.Events;
 using SCM.WMS7.Service.Log.Api.Events.EventData;
 using SCM.WMS7.Service.Log.Api.Events.EventLog;

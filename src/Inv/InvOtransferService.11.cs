@@ -12,7 +12,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Report;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.QueryModels;
-using SCM.WMS7.Service.BaseService;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Sto;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService.Sto;
-using SCM.WMS7.Service.Model.Expand;
 using static SCM.WMS7.Service.Common.CommonMethod;
 using static Quantum.FrameWorkCore.EFEx.UnitOfWorkExtension;
 using static SCM.WMS7.Service.Common.InvLockIdContants;

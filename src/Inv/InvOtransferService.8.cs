@@ -56,7 +56,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Master;
 using SCM.WMS7.Service.OperationLog;
-using SCM.WMS7.Service.Task;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -36,7 +36,6 @@ using SCM.WMS7.Service.ConfigSettingSevice;
 using SCM.WMS7.Service.Inv.VcQueryImporter.SKURuleParser;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.CalculateNumberModel;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.IService.NoSql;
 using SCM.WMS7.Service.ConcurrentLockService;
 using SCM.WMS7.Service.WorkQueueContractForTest.Outbound;

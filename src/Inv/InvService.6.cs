@@ -13,7 +13,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using SCM.WMS7.Model.Enums;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.BaseService;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.ExecuteSql;
 using SCM.WMS7.Service.IService;

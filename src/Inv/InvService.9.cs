@@ -43,12 +43,9 @@ using SCM.WMS7.Model.Enum;
 using SCM.WMS7.Service.CommonServices.PrintWMSService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.WebApiSSOClient;
-using SCM.WMS7.Service.WMS7;
 using SCM.WMS7.Service.Common.Cache.BaseData.Sku;
 using SCM.WMS7.Service.Common.Log;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.Service.Common.Utilities;
-using SCM.WMS7.Service.Service.System;
 using SCM.WMS7.Service.Common.ControlFeature;
 using Microsoft.AspNetCore.Mvc.Routing;
 

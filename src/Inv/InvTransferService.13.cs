@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Response;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Adapters.H5;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Expression;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.ServerData;

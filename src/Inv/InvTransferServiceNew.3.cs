@@ -6,7 +6,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.Contract.WMS7.InvTransfer;
 using SCM.WMS7.DTO.Const;
-using SCM.WMS7.DTO.Const.Attribute;
 using SCM.WMS7.DTO.Context;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

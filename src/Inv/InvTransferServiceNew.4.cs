@@ -19,7 +19,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.MySqlContext;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Send;
 using SCM.WMS7.Service.Tools;

@@ -23,7 +23,6 @@ using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.ExceptionEx;
-using Quantum.FrameWorkCore.WebApp.Filter.Attribute;
 
 namespace SCM.WMS7.Service.Inv
 {

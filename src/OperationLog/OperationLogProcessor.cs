@@ -2,7 +2,6 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.Service.OperationLog.OperationMode;
 using SCM.WMS7.Service.Common.EFEx;
 

@@ -38,7 +38,6 @@ using SCM.WMS7.Service;
 
 using SCM.WMS7.Service.Inbound;
 
-using SCM.WMS7.Service.WMS7.EntityRepository.Repository;
 
 using System;
 

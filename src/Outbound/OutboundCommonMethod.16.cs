@@ -34,7 +34,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Service.Common.OutboundStrategy;
 using SCM.WMS7.Service.Common.ValidationOtRule.DTO;
 using SCM.WMS7.Service.Wcs.DTO;
-using SCM.WMS7.Service.Outbound.DTO.Other;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Applications;
 using Quantum.Framework.WorkContextExtend;

@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.IService;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Params;
 using SCM.WMS7.DTO.Query;

@@ -33,7 +33,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Quantum;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.AllocateRule;

@@ -27,8 +27,6 @@ using SCM.WMS7.Service.ConfigWH;
 using SCM.WMS7.Service.Equipment;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.ShippingOrder;
-using SCM.WMS7.Service.Task;
-using SCM.WMS7.Service.Enum;
 using System;
 using System.Collections.Generic;
 using System.Linq;

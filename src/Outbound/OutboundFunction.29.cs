@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Inv.InvProvide.ReUse;
 using SCM.WMS7.Service.Tools;
 using SCM.Message.DTO.WMSDTO;

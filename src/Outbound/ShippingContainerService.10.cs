@@ -1,7 +1,6 @@
 using Autofac;
 using Microsoft.EntityFrameworkCore;
 using MySqlConnector;
-using Quantum.FrameWorkCore.Attribute;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;

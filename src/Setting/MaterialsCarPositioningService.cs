@@ -11,7 +11,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service.Basic;
 using System.Collections.Generic;
 using ctnEnum = SCM.WMS7.DTO.Enum.ctnEnum;
 using ContainerPositionSettingsDto = SCM.WMS7.DTO.Container.ContainerPositionSettingsDto;

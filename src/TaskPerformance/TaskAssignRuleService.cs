@@ -34,7 +34,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.DTO.Enum;
 using System.Linq.Expressions;
 using WmsAutoMapper;

@@ -11,8 +11,6 @@ using System.Net.Http;
 using System.Text;
 using System.Xml.Linq;
 using SCM.WMS7.DTO;
-using SCM.WMS7.Enum;
-using SCM.WMS7.Infrastructure;
 using SCM.WMS7.Service.ThreeCarrierInterface.Sign;
 using SCM.WMS7.Service.ThreeCarrierInterface.Sign.Encrypt;
 using SCM.WMS7.Service.ThreeCarrierInterface.Sign.Encode;

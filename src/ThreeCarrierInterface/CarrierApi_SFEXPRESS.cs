@@ -19,9 +19,7 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.Enum;
 using SCM.RoleManage.DTO;
-using SCM.WMS7.Service.WMS7;
 
 namespace SCM.WMS7.Service.ThreeCarrierInterface
 {

@@ -1,6 +1,5 @@
 using SCM.RoleManage.DTO;
 using SCM.WMS7.Service.BasicData.Device;
-using SCM.WMS7.Service.Configration;
 using System.ComponentModel;
 
 namespace SCM.WMS7.Service.Tools

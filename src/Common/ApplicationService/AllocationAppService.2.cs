@@ -51,7 +51,6 @@ using SCM.WMS7.Model.InTask;
 using SCM.WMS7.Sevice.CommonMethod.Rule;
 using SCM.WMS7.Sevice.CommonMethod.Rule.AllocateRule;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Enum;
 using SCM.WMS7.Service.Common.IocConfig.Mapper;
 using SCM.WMS7.Service.Common.Processor.InboundProcessor;
 using SCM.WMS7.Service.Common.Processor.Sto;

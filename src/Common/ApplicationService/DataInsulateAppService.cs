@@ -24,7 +24,6 @@ using SCM.WMS7.MQ.Sender.Impl;
 using SCM.WMS7.QueryProcessor;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Setting.Common.Impl;
 using SCM.WMS7.Service.Setting.WarehouseDistrictLocator.Impl;
 using SCM.WMS7.WavePick.Impl;
 

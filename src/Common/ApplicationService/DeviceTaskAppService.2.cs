@@ -34,7 +34,6 @@ using SCM.WMS7.Service.IService.OrderManage;
 using SCM.WMS7.Service.OrderManage;
 using SCM.WMS7.Model.AbsctractModels;
 using SCM.WMS7.Model.SnapshotColumns;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.DTO.Mobile.LocationManage;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask.BatchProcessor;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask.Common;

@@ -6,7 +6,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;

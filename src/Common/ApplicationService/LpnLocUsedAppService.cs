@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.Config;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Repository;
-using Quantum.Framework.Common.Attribute;
 using Quantum.Framework.Common.Mapping;
 using SCM.Contract.WMS7.IService;
 using SCM.Contract.WMS7.IService.Common;
@@ -15,7 +14,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Service.IService;
 using static Dapper.SqlMapper;
 

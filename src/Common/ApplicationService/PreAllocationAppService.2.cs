@@ -27,7 +27,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Model.Models.Dictionary;
 using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using Newtonsoft.Json;
-using SCM.WMS7.DTO.Enum.Attribute;
 using SCM.WMS7.Model.Models.Other;
 using MySqlConnector;
 using static SCM.WMS7.DTO.Command.CommandExtensions;

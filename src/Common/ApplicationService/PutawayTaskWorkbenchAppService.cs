@@ -10,10 +10,8 @@ using SCM.WMS7.Service.Common.Processor.GeneratePutawayTaskProcess;
 using SCM.WMS7.Service.Common.Workbench;
 using SCM.WMS7.Service.Lib;
 using SCM.WMS7.Service.Lib.Utilities;
-using Quantum.Framework.Rest.InternalRequest.ProxyService.FunctionStatusProxyService;
 using System.Collections.Generic;
 
-using SCM.WMS7.Service.Common.DTO;
 using SCM.WMS7.Service.Common.EFEx;
 using Autofac;
 using Quantum.Framework.Infrastructure;

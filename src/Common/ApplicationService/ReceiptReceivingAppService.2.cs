@@ -14,7 +14,6 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Mapping;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.WebUI.Query;
-using SCM.WebApi.Attribute;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using Quantum.FrameWorkCore.Infrastruct;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.MiddlewareConfig;
 using Quantum.FrameWorkCore.WebUI;
-using Quantum.FunctionStatusProxyService.Quantum.FunctionStatusProxyService.QLockStatus;
 using SCM.Contract.Log.Model;
 using SCM.Contract.TMS7;
 using SCM.Contract.TMS7.ITMSService;

@@ -9,7 +9,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.AdditionalProcess;
 using SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess;

@@ -54,7 +54,6 @@ using SCM.WMS7.Service.Outbound.Redis;
 using SCM.WMS7.Service.Outbound.Review;
 using SCM.WMS7.Service.Outbound.WaveReview;
 using SCM.WMS7.Service.Review;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Service.ServiceNew.Outbound;
 using SCM.WMS7.Service.ServiceNew.Outbound.Review;
 using SCM.WMS7.Service.Tools;

@@ -20,7 +20,6 @@ using SCM.WMS7.Service.IService;
 using static SCM.WMS7.Service.Common.ServiceCommon.AcceptServiceCommon;
 using static SCM.WMS7.DTO.Task;
 using SCM.WMS7.Service.Common.Filters;
-using SCM.WMS7.Service.Configration;
 using SCM.WMS7.Model;
 using Newtonsoft.Json.Linq;
 using Quantum.Applications;

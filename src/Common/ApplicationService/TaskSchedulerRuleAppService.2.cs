@@ -7,8 +7,6 @@ using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Service.Common.CommonMethods;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.Contract.Common.GeneralBusiness;
-using SCM.WMS7.Contract.Common.CommonBusiness;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common.PersistentLog;
 using System;

@@ -11,7 +11,6 @@ namespace SCM.WMS7.Service.Common.DataProcessor
     using SCM.WMS7.Service.Common.Processor;
     using SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj;
     using SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj.Flow;
-    using SCM.WMS7.Service.Enum;
     using System.Collections.Generic;
     using System.Linq;
     using SCM.WMS7.Service.AnalysisOptimize.Enum;

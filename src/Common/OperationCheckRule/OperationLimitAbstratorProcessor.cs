@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.SearchInput;
 using SCM.WMS7.DTO.SearchInput.Basic;
 using SCM.WMS7.DTO.SearchInput.TransferIn;
-using SCM.WMS7.Infrastructure;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.CommonApi;

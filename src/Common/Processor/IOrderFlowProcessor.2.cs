@@ -2,7 +2,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.Common.Tools;
 using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Model;
 using SCM.WMS7.Service.Common.ORM.Interface;
 using SCM.WMS7.Service.Common.Setting.ExServices.ObjectModifierV2;
 using SCM.WMS7.Service.Common.Setting.ExServices.ObjectModifierV2.ObjectModifierStrategy;

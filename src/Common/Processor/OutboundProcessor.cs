@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Config;
 using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Task;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.Order;
 using SCM.WMS7.Model.Models;
@@ -53,8 +52,6 @@ using Quantum.FrameWorkCore.Config;
 using SCM.WMS7.DTO.Config;
 using Dapper;
 using SCM.Contract.Configration.IService;
-using SCM.WMS7.Service.WMS7;
-using SCM.WMS7.Service.WMS7.IService;
 using SCM.WMS7.DTO.Interception;
 
 namespace SCM.WMS7.Service.Common.Processor

@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.EntFrameworkEx.DBEx;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Configration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

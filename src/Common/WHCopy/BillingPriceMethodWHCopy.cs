@@ -1,6 +1,5 @@
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.WHSetting;
-using SCM.WMS7.Service.DTO;
 using System.Collections.Generic;
 using System.Linq;
 

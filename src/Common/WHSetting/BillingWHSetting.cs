@@ -1,6 +1,5 @@
 using SCM.RoleManage.DTO;
 using SCM.WMS7.Service.Common.WHCopy;
-using SCM.WMS7.Service.DTO;
 using System.Collections.Generic;
 
 namespace SCM.WMS7.Service.Common.WHSetting

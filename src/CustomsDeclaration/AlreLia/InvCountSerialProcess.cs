@@ -13,7 +13,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.Serial;
-using SCM.WMS7.Service.EFEx.BLL;
 using System;
 using System.Collections.Generic;
 using System.Linq;

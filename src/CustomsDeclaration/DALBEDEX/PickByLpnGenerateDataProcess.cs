@@ -11,7 +11,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Configurations;
-using SCM.WMS7.Service.Common.Exception;
 using SCM.WMS7.Service.Common.Infrastructure;
 using SCM.WMS7.Service.Common.Infrastructure.Validation;
 using System;

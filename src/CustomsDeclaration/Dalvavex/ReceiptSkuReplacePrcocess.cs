@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Utility;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Contract.Common;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
@@ -21,7 +20,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.PalletizedRule;
 using SCM.WMS7.Service.Common.Processor.ReceiptDetailMaintainProcessor;
-using SCM.WMS7.Service.Common.Service;
 using System;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex

@@ -1,7 +1,5 @@
 using Quantum.FrameWorkCore;
-using SCM.WMS7.Contract.Service.ILpnService;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Service.ILpnService;
 using System.Transactions;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -27,7 +27,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common.FilterManager;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.Service.Service.Domain.Wave.WavePickTask;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Generated;

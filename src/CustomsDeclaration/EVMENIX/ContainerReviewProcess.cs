@@ -14,8 +14,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Service.Domain.Wave.WavePickTask;
-using SCM.WMS7.Service.Service.Domain.Wave.WaveTask;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -38,7 +38,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Common;
 using SCM.WMS7.DTO.Other.Mobile;
 using SCM.WMS7.DTO.Excel;
-using SCM.WMS7.Service.BaseService.Message;
 using Quantum.FrameWorkCore.EFEx.Extensions;
 using SCM.WMS7.Service.Common.Processor.WorkTask;
 using Microsoft.AspNetCore.Http;

@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.DataConvert;
-using SCM.WMS7.Service.ICommonService;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -18,8 +18,6 @@ using SCM.WMS7.Model.SaveFile;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Operation.ArriveManage;
-using SCM.WMS7.Service.Operation.OutboundManage;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX
 {

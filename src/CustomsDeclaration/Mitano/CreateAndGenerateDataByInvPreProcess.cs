@@ -14,8 +14,6 @@ using SCM.WMS7.Service.Api.Logic;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Outbound.ShippingOrderAllocationStrategy;
-using SCM.WMS7.Service.Common.Outbound.ShippingOrderAllocationStrategy.ShippingOrderAllocation;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.ValidationProcessor;
 using SCM.WMS7.Service.Common.RuleEngineService;

@@ -52,7 +52,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Others.Himall;
 using SCM.WMS7.Service.Others.PrintOutApi;
-using SCM.WMS7.Service.Service;
 using System;
 using System.Collections.Generic;
 using System.Linq;

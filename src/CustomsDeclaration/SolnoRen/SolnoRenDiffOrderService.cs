@@ -18,8 +18,6 @@ using SCM.WMS7.Service.Common;
 using Newtonsoft.Json;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.Applications.WMS7;
-using SCM.WMS7.Service.Operation;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Cache;
 using Quantum.Framework;

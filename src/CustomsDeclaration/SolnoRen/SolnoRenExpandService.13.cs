@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
-using SCM.Cloud.Service.WarehouseManagement.Common;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Api.RF;
 using SCM.WMS7.DTO.Api.SolnoRen;

@@ -14,7 +14,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
-using SCM.WMS7.Service.Common.Service;
 using SCM.WMS7.Service.Common.ShippingWave;
 using SCM.WMS7.Service.Common.ShippingWaveStockupMode;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy;

@@ -27,8 +27,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound.Inv;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Dispatcher;
-using SCM.WMS7.Service.Task.TaskAllocate;
-using SCM.WMS7.Service.Task;
 using SCM.WMS7.Service;
 using System;
 using System.Collections.Generic;

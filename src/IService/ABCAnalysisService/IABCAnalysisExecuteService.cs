@@ -4,7 +4,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService.ABCAnalysisService.ExecuteService;
-using SCM.WMS7.Service.Service.ABCAnalysisService.ExecuteService;
 using System.Collections.Generic;
 
 namespace SCM.WMS7.Service.IService.ABCAnalysisService

@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Service;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO.Api;
 using System.Collections.Generic;

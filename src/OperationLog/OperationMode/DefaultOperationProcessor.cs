@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Model;
 using System;
 using SCM.WMS7.Service.Common.EFEx;
 using static Quantum.FrameWorkCore.WebUI.C;

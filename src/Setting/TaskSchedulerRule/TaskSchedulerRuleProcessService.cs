@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Common.Cache.Rule;
 using SCM.WMS7.Service.Common.CacheDefine;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Helper;
-using SCM.WMS7.Service.Common.Match;
 using SCM.WMS7.Service.Common.Repository;
 using System.Collections.Generic;
 using System.Linq;

@@ -12,7 +12,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Configration.DTO.Query;
 using SCM.RoleManage.DTO;
-using SCM.Task.DTO.Enum;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;

@@ -30,7 +30,6 @@ using SCM.WMS7.Service.Common.Lux;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor;
 using SCM.WMS7.Service.Common.Query;
 using SCM.WMS7.Service.Common.RuleProvide;
-using SCM.WMS7.Service.Common.Service;
 using SCM.WMS7.Service.Common.SPI;
 using SCM.WMS7.Service.Common.Trace;
 using System;

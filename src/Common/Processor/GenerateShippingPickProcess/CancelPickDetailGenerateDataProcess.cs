@@ -16,7 +16,6 @@ using AutoMapper;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.Enum;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.EFEx;
 

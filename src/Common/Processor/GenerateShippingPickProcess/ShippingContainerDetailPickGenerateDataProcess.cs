@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.QueryFilter;
-using SCM.WMS7.Service.Common.Service;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.WebUI;

@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Rule;
 using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Datas;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.RuleEngine;

@@ -19,7 +19,6 @@ using SCM.WMS7.Domain.Services;
 using SCM.WMS7.Service.Common.ProcessHook;
 using SCM.WMS7.Service.Outbound.AllocateNew.Rule.DTO;
 using SCM.WMS7.Service.Outbound.AllocateNew.Rule.Service;
-using SCM.WMS7.Service.Outbound.AllocateNew.Rule.Action;
 using SCM.Contract.Message;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.SearchDTO.ExProcedures;
 using SCM.WMS7.Model.Dto;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Processor.Extensions;
-using SCM.WMS7.Service.Common.Processor.OrderProcessor.Common;
 using SCM.WMS7.Service.Common.Processor.WorkProcessor;
 using SCM.WMS7.Service.Implement.EquipmentApi.Api;
 using SCM.WMS7.Service.Implement.Implements;

@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Const;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Inspection;
-using SCM.WMS7.Service.Operation;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Platform;
 using System;

@@ -2,7 +2,6 @@ using Quantum.Framework.WorkContext;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Contract.Common.Enums.RefCode;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;

@@ -3,7 +3,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Validation;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Contract.Common.Enums.RefCode;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Model.Models;

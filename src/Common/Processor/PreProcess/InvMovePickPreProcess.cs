@@ -9,7 +9,6 @@ using SCM.WMS7.Service.Inv.Unhold;
 using SCM.WMS7.Service.Common.Cache;
 using System.Linq;
 using Quantum.FrameWorkCore.ExceptionEx;
-using SCM.WMS7.Contract.Common.Helper;
 using SCM.WMS7.Consumer.Service;
 using SCM.WMS7.Model.Enums.Hold;
 using SCM.WMS7.DTO;

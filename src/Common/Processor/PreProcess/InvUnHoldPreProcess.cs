@@ -10,7 +10,6 @@ using SCM.WMS7.Service.Common.Cache;
 using System.Collections.Generic;
 using System.Linq;
 using Quantum.FrameWorkCore.ExceptionEx;
-using SCM.WMS7.Contract.Common.Helper;
 using SCM.WMS7.Consumer.Service;
 using SCM.WMS7.Model.Enums.Hold;
 using SCM.WMS7.DTO;

@@ -11,7 +11,6 @@ using SCM.WMS7.Service.Common.Cache.CachItem;
 using SCM.WMS7.Service.Common.Data;
 using SCM.WMS7.Service.Common.WhOps;
 using SCM.WMS7.Service.Common.WorkLoading;
-using SCM.WMS7.Service.DTO;
 using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Workbench.CategoryAssignedMode;
-using SCM.WMS7.Service.DTO;
 using SCM.WMS7.Service.Inv.TempUsed;
 using SCM.WMS7.Service.Outbound.Allocate;
 using SCM.WMS7.Service.Setting.AllocateRule;

@@ -19,8 +19,6 @@ using SCM.WMS7.Service.Api.Logic;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Outbound.ShippingOrderAllocationStrategy;
-using SCM.WMS7.Service.Common.Outbound.ShippingOrderAllocationStrategy.ShippingOrderAllocation;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.CommandProcess;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor;

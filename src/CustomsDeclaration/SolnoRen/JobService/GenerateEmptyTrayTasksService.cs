@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.CustomsDeclaration.SolnoRen;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.CustomsDeclaration.SolnoRen.Common;
 using SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask.LpnDeviceInteractiveTask;
 using System;

@@ -32,7 +32,6 @@ using FENLARIA.WMS7.Proxy.ThirdParty;
 using FENLARIA.WMS7.Service.Common;
 using FENLARIA.WMS7.Service.Common.Processor;
 using FENLARIA.WMS7.Service.Inbound;
-using FENLARIA.WMS7.Service.IService;
 using FENLARIA.WMS7.Service.Outbound;
 using FENLARIA.WMS7.Service.Tools;
 

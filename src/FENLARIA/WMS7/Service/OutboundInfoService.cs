@@ -19,7 +19,6 @@ using FENLARIA.WMS7.DTO.Other;
 using FENLARIA.WMS7.Model.Models;
 using FENLARIA.WMS7.Service.Common;
 using FENLARIA.WMS7.Service.Common.EFEx;
-using FENLARIA.WMS7.Service.IService;
 using FENLARIA.WMS7.Service.Outbound;
 using Microsoft.EntityFrameworkCore;
 using FENLARIA.WMS7.Service.FileData;

@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.IService.WMS.BasicDefine;
-using SCM.WMS7.IService.WMS.Operate;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework.Identity;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Outbound.Service;
 
 namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess.CALVINIX
 {

@@ -13,7 +13,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor.Serial;
-using SCM.WMS7.Service.Enum;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Outbound;
 using System.Linq;

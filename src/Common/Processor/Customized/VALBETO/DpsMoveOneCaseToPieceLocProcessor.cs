@@ -14,7 +14,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Repositories;
 using SCM.WMS7.Service.Common.Processor.Container;
 using SCM.WMS7.Service.Common.Processor.Inv;
-using SCM.WMS7.Service.Common.Service.WMS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

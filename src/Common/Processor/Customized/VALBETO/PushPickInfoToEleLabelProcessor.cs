@@ -11,7 +11,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Model.Biz;
 using SCM.WMS7.Service.IService;
 using WmsAutoMapper;
 using Quantum.FrameWorkCore.WebUI;

@@ -10,7 +10,6 @@ using SCM.WMS7.DTO.Request;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inspection;
-using SCM.WMS7.Service.Operation;
 using SCM.WMS7.Service.Platform;
 using System.Linq.Expressions;
 

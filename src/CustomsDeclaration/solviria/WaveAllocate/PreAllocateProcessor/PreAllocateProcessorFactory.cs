@@ -12,7 +12,6 @@ using SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateProcess.
 using SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.DecideSelectAreaProcess;
 using SCM.WMS7.Service.Inv.AllocationInvProvide;
 using SCM.WMS7.Service.Outbound.Wave;
-using SCM.WMS7.Service.Outbound.Wave.Match.QtySplit;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateProcessor
 {

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.AnalysisOptimize.SkuOutboundAnalysis
+{
+    public static class SlottingAdjReason
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.DataSourceRepository
+{
+    public static class QueryPeriod
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.Service.BaseData
+{
+    public enum DtoEnum
+    {
+        receip,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common
+{
+    public static class BillingCommon
+    {
+    }
+}

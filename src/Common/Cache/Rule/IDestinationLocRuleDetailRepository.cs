@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.Cache.Rule
+{
+    public interface IDestinationLocRuleDetailRepository
+    {
+    }
+}

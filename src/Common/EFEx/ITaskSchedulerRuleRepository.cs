@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.EFEx
+{
+    public interface ITaskSchedulerRuleRepository
+    {
+    }
+}

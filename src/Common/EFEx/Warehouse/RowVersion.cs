@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.EFEx.Warehouse
+{
+    public static class RowVersion
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.Service.Common.Extensions.InterceptorEx
+{
+    public class InvokeReceivePackageAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.File
+{
+    public class Exists
+    {
+    }
+}

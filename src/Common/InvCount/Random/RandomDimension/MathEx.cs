@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.InvCount.Random.RandomDimension
+{
+    public static class MathEx
+    {
+    }
+}

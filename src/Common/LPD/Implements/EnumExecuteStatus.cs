@@ -1,0 +1,7 @@
+namespace SCM.WMS7.Service.Common.LPD.Implements
+{
+    public enum EnumExecuteStatus
+    {
+        Confirmed,
+    }
+}

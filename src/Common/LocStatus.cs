@@ -1,0 +1,7 @@
+namespace SCM.WMS7.Service.Common
+{
+    public enum LocStatus
+    {
+        OK,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.LogEx
+{
+    public class LogDebug
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.Service.Common.LogEx
+{
+    public class LogFullException : Exception
+    {
+    }
+}

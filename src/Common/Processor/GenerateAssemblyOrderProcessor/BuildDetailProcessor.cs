@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.Processor.GenerateAssemblyOrderProcessor
+{
+    public static class BuildDetailProcessor
+    {
+    }
+}

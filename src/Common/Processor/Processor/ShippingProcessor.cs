@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.Processor.Processor
+{
+    public class ShippingProcessor
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.Processor.Serial.Dto
+{
+    public static class AppConst
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.Remote.Dashboard
+{
+    public static class DashboardHelper
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.Repository
+{
+    public static class CustomDataSourceFrom
+    {
+    }
+}

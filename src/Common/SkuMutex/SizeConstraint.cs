@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.SkuMutex
+{
+    public static class SizeConstraint
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Common.StructExtensions
+{
+    public class IsIn<T>
+    {
+    }
+}

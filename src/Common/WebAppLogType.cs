@@ -1,0 +1,8 @@
+namespace SCM.WMS7.Service.Common
+{
+    public enum WebAppLogType
+    {
+        PUTAWAY_CancelAllocation,
+        PUTAWAY_AllocationPutaway,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.CommonRule
+{
+    public static class Instance
+    {
+    }
+}

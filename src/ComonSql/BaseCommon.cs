@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.ComonSql
+{
+    public static class BaseCommon
+    {
+    }
+}

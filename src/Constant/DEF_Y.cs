@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Constant
+{
+    public class DEF_Y
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.CreateOrder
+{
+    public static class InvConstant
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.CustomsDeclaration
+{
+    public static class CustomsDeclarationService
+    {
+    }
+}

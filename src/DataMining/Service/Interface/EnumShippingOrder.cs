@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.DataMining.Service.Interface
+{
+    public static class EnumShippingOrder
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.DynamicSearch
+{
+    public static class Model
+    {
+    }
+}

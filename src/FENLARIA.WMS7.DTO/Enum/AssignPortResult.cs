@@ -1,0 +1,8 @@
+namespace FENLARIA.WMS7.DTO.Enum
+{
+    public enum AssignPortResult
+    {
+        INSUFFICIENT,
+        WAYBILL_ONLY,
+    }
+}

@@ -1,0 +1,6 @@
+namespace FENLARIA.WMS7.DTO.Query
+{
+    public class SkuVendorQueryDTO
+    {
+    }
+}

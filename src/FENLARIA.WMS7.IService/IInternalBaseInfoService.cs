@@ -1,0 +1,6 @@
+namespace FENLARIA.WMS7.IService
+{
+    public interface IInternalBaseInfoService
+    {
+    }
+}

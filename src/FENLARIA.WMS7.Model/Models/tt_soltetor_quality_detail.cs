@@ -1,0 +1,6 @@
+namespace FENLARIA.WMS7.Model.Models
+{
+    public class tt_soltetor_quality_detail
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace FENLARIA.WMS7.Service
+{
+    public static class CommonMethod
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace FENLARIA.WMS7.Service.ThreeCarrierInterface.Sign.Encode
+{
+    public class Args
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.FeeTools
+{
+    public static class DependencyContext
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.IService.ITallyWorkOrderService
+{
+    public static class TallyWorkOrderOperation
+    {
+    }
+}

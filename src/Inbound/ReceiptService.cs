@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Inbound
+{
+    public static class ReceiptService
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Inv.ABCAnalysisService
+{
+    public class ABCExecuteAnalysisOptions
+    {
+    }
+}

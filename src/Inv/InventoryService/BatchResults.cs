@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Inv.InventoryService
+{
+    public class BatchResults
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.Service.Log.ReplenishmentTemplate
+{
+    public class IocGroupAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.Service.Master.DTO.Customer
+{
+    public enum TiplateStatusEnum
+    {
+        UnHold,
+    }
+}

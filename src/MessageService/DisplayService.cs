@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.MessageService
+{
+    public static class DisplayService<T>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Mobile2.Creator
+{
+    public static class StaticStrKey
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Monitor
+{
+    public class Exit
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Msg
+{
+    public class GET_PACK_PLAN_NOT_FIND
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Outbound.AllocateNew.DataProvide
+{
+    public static class AllocateRuleInvFilterLimit
+    {
+    }
+}

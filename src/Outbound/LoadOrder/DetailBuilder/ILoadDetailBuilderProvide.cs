@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Outbound.LoadOrder.DetailBuilder
+{
+    public interface ILoadDetailBuilderProvide
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Outbound
+{
+    public static class OutboundConstant
+    {
+    }
+}

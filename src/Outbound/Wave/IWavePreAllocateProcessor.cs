@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Outbound.Wave
+{
+    public interface IWavePreAllocateProcessor
+    {
+    }
+}

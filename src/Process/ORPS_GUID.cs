@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Process
+{
+    public class ORPS_GUID
+    {
+    }
+}

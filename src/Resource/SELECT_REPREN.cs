@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.Resource
+{
+    public class SELECT_REPREN
+    {
+    }
+}

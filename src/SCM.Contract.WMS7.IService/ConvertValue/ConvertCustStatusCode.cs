@@ -1,0 +1,6 @@
+namespace SCM.Contract.WMS7.IService.ConvertValue
+{
+    public class ConvertCustStatusCode
+    {
+    }
+}

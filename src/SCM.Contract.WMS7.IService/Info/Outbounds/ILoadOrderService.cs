@@ -1,0 +1,6 @@
+namespace SCM.Contract.WMS7.IService.Info.Outbounds
+{
+    public interface ILoadOrderService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.Common.Enum
+{
+    public enum PeriodExcuteMode
+    {
+        Before,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Common.Enum
+{
+    public static class PeriodTimeUnit
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Contract.Wms.IService
+{
+    public interface IReplenTemplateService
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Core
+{
+    public class SearchResult<T>
+    {
+    }
+}

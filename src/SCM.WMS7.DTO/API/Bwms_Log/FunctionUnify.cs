@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.API.Bwms_Log
+{
+    public static class FunctionUnify
+    {
+    }
+}

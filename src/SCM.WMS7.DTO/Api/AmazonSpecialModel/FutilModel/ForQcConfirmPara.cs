@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.AmazonSpecialModel.FutilModel
+{
+    public class ForQcConfirmPara
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.Dto.AppView.DataView.HandlingUnit
+{
+    public static class BackupOperation
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.Jalvavia
+{
+    public static class AppCore
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.MIVETRO
+{
+    public class MIVETROReceivingPrintSumDTO
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Api.Message
+{
+    public enum EventExecuteProcessType
+    {
+        Email,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.Message
+{
+    public static class SendEmailAttachment
+    {
+    }
+}

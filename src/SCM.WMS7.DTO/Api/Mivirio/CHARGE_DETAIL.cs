@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.Mivirio
+{
+    public class CHARGE_DETAIL
+    {
+    }
+}

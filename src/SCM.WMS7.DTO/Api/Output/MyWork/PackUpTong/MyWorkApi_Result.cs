@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.Output.MyWork.PackUpTong
+{
+    public class MyWorkApi_Result
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.DTO.Api
+{
+    public class ShippingOrderProcessException : Exception
+    {
+    }
+}

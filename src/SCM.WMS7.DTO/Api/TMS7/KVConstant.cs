@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.TMS7
+{
+    public static class KVConstant
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api
+{
+    public class Tuple5<T1, T2, T3, T4, T5>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Api.WmsLnev3
+{
+    public static class SysCodeConst
+    {
+    }
+}

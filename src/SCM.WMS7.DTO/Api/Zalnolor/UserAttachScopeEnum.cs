@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Api.Zalnolor
+{
+    public enum UserAttachScopeEnum
+    {
+        OWNER,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Command.CCInventory
+{
+    public class QcDetailModifyLot
+    {
+    }
+}

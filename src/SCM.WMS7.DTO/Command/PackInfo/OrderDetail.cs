@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Command.PackInfo
+{
+    public static class OrderDetail
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Common.HandleModel
+{
+    public static class WorkContext
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.CommonEntity.SysDataEntity
+{
+    public static class UtilityService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Config.Lifecycle
+{
+    public enum LifecycleEntityType
+    {
+        PersonOneToOne,
+    }
+}

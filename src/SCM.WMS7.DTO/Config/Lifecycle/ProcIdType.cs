@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Config.Lifecycle
+{
+    public enum ProcIdType
+    {
+        SqlStoreProcedure,
+        AutomationProcedure,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Config
+{
+    public static class PropertyInfo<T>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Const.Interactive
+{
+    public class WaypointMarkersDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Consts
+{
+    public static class E_SO_TEMPERATURE
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Consts
+{
+    public static class FlagIsOrNo
+    {
+    }
+}

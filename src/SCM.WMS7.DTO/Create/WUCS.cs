@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Create
+{
+    public static class WUCS
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Customization.Solnoren
+{
+    public class EditMaintenancePlanDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Customization.Sony
+{
+    public class cstms_inv_num
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Customization.SonySIH
+{
+    public class SonySIHShippingDataQuery
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
+{
+    public class MaterialReturnQueryDTO
+    {
+    }
+}

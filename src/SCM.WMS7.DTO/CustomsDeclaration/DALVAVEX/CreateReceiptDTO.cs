@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.CustomsDeclaration.DALVAVEX
+{
+    public class CreateReceiptDTO
+    {
+    }
+}

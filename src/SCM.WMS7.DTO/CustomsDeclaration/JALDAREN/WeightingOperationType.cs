@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.CustomsDeclaration.JALDAREN
+{
+    public enum WeightingOperationType
+    {
+        Cut,
+        Platform,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.CustomsDeclaration.SYDATEC
+{
+    public class InitialInspectEditDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.DApper.QueryChannel.FunctionCollection
+{
+    public class BatchReceiptDetailHistoryLotAttributeDTO
+    {
+    }
+}

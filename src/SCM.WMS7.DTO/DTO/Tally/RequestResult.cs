@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.DTO.Tally
+{
+    public static class RequestResult
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.DTOView.CustomProperty
+{
+    public enum YORNEnum
+    {
+        Y,
+        N,
+    }
+}

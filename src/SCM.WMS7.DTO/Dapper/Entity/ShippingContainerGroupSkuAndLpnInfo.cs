@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Dapper.Entity
+{
+    public class ShippingContainerGroupSkuAndLpnInfo
+    {
+    }
+}

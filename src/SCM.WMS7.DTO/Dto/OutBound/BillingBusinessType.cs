@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Dto.OutBound
+{
+    public enum BillingBusinessType
+    {
+        Rental,
+        Storage,
+    }
+}

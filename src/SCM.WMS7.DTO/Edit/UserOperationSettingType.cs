@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Edit
+{
+    public enum UserOperationSettingType
+    {
+        QuickSearch,
+    }
+}

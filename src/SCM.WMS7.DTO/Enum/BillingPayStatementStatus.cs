@@ -1,0 +1,11 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum BillingPayStatementStatus
+    {
+        New,
+        Approved,
+        Submit,
+        Payment,
+        PartPayment,
+    }
+}

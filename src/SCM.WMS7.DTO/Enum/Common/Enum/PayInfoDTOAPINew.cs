@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Enum.Common.Enum
+{
+    public class PayInfoDTOAPINew
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum ContainerLoadStatus
+    {
+        Shipped,
+        Reserve,
+        WaitingForCheck,
+        Occupy,
+        Rectackling,
+        PartUploaded,
+    }
+}

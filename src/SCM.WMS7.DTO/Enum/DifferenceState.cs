@@ -1,0 +1,14 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum DifferenceState
+    {
+        Loss,
+        Profit,
+        CaseMore,
+        CaseLess,
+        PieceMore,
+        PieceLess,
+        OtherMore,
+        OtherLess,
+    }
+}

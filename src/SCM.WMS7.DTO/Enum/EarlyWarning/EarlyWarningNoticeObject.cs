@@ -1,0 +1,10 @@
+namespace SCM.WMS7.DTO.Enum.EarlyWarning
+{
+    public enum EarlyWarningNoticeObject
+    {
+        Owner,
+        Customer,
+        Carrier,
+        Vendor,
+    }
+}

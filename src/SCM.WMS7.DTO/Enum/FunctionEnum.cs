@@ -1,0 +1,9 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum FunctionEnum
+    {
+        FunctionStatusMenu,
+        YesOrNoEnum,
+        BusinessExceptionEnum,
+    }
+}

@@ -1,0 +1,12 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum HandLabelStatus
+    {
+        Closed,
+        New,
+        Print,
+        PartPallet,
+        Pallet,
+        Handover,
+    }
+}

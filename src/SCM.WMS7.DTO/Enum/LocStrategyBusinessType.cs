@@ -1,0 +1,36 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum LocStrategyBusinessType
+    {
+        Move,
+        OutBoundInvMove,
+        Replenish,
+        MoveOrderPutawayReceipt,
+        TransferOrderPutawayReceipt,
+        OtransferOrderPutawayReceipt,
+        InvDispMove,
+        INV_TRANSFER,
+        PurchaseImport,
+        MOVE_INV,
+        ForInner,
+        InvTransfer,
+        Inbound,
+        PUT,
+        MOVE,
+        Transfer,
+        UL,
+        OwnerTransfer,
+        PickMove,
+        InvConvert,
+        MoveTask,
+        DockReceipt,
+        TransferOrder,
+        TRANSFER,
+        WareHouseInternalTransfer,
+        INV_MOVE,
+        InventoryMoveIn,
+        Task,
+        InvMove,
+        WMSMove,
+    }
+}

@@ -1,0 +1,33 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum LocStrategyOperationType
+    {
+        Putaway,
+        CancelPutaway,
+        ReceivingPutaway,
+        AbnormalMove,
+        INV_TRANSFER,
+        MOVE_TO,
+        Move,
+        TransferShift,
+        PUT,
+        MovePutaway,
+        OriginalInventoryMove,
+        InvTransBeforeSave,
+        Shipped,
+        OwnerTransferAllocate,
+        inboundRecommendLoc,
+        SingleAllocate,
+        Where,
+        Transfer,
+        InTransfer,
+        InvMoveAllocate,
+        TransferTo,
+        Input,
+        TransferPickTask,
+        modifyLoc,
+        StorageTransfer,
+        MoveInInventory,
+        PreAllocation,
+    }
+}

@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum LocationCategory
+    {
+        Double,
+        Single,
+    }
+}

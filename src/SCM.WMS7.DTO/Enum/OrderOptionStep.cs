@@ -1,0 +1,30 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum OrderOptionStep
+    {
+        Closed,
+        Shipping,
+        Pick,
+        Allocate,
+        Review,
+        Wave,
+        Cancelled,
+        New,
+        Stockup,
+        Loading,
+        Weight,
+        Hands,
+        ShippingHandovered,
+        ReviewCompleted,
+        Picked,
+        Allocated,
+        Entering,
+        OT,
+        Preallocate,
+        Created,
+        CheckDone,
+        PickedDone,
+        WaveFinished,
+        PackDone,
+    }
+}

@@ -1,0 +1,35 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum OrderStatus
+    {
+        New,
+        PartPicked,
+        Allocated,
+        PartAllocated,
+        Shipped,
+        PartShipped,
+        Picked,
+        Reviewed,
+        Closed,
+        Cancelled,
+        PartReviewed,
+        PartOrderLoading,
+        OrderLoading,
+        ShippingContainer,
+        PartShippingContainer,
+        PartHands,
+        Weighted,
+        PartWeighted,
+        InProgress,
+        Hands,
+        Confirmed,
+        Canceled,
+        RELEASED,
+        Open,
+        Received,
+        FinishLoading,
+        Wave,
+        Picking,
+        VasOrder,
+    }
+}

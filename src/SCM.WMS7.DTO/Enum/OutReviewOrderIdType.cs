@@ -1,0 +1,15 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum OutReviewOrderIdType
+    {
+        TMSSHIP,
+        Num,
+        Str,
+        ContainerCode,
+        OrderId,
+        ToLpn,
+        SHIPPING_ORDER,
+        ReivewToSoriingCar,
+        ShippingOrder,
+    }
+}

@@ -1,0 +1,14 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum ProcessStatus
+    {
+        Processing,
+        Complete,
+        New,
+        Lock,
+        Doing,
+        Fail,
+        Unprocessed,
+        AutoGeneratePutawayTask,
+    }
+}

@@ -1,0 +1,10 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum PutawayWorkbenchStatus
+    {
+        Processing,
+        Waiting,
+        Exception,
+        CompleteWorkbench,
+    }
+}

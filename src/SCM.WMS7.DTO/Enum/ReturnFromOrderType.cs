@@ -1,0 +1,10 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum ReturnFromOrderType
+    {
+        RePurchasePart,
+        RePurchase,
+        ReProcessPart,
+        ReProcess,
+    }
+}

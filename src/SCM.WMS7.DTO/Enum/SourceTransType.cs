@@ -1,0 +1,29 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum SourceTransType
+    {
+        AssemblyAdd,
+        AssemblySub,
+        ShippingAdd,
+        RPickSub,
+        RPickAdd,
+        MoveSub,
+        MoveAdd,
+        AdjAdd,
+        DisassemblyAdd,
+        DisassemblySub,
+        RDisAssemblyAdd,
+        RDisAssemblySub,
+        HoldSub,
+        HoldAdd,
+        ReceiptSub,
+        ReceiptAdd,
+        ShippingSub,
+        TransferSub,
+        TransferAdd,
+        OTransferSub,
+        OTransferAdd,
+        VASSub,
+        VASAdd,
+    }
+}

@@ -1,0 +1,9 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum SydalioAppointmentStatus
+    {
+        PartAppointment,
+        New,
+        Appointment,
+    }
+}

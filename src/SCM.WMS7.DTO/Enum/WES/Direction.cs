@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Enum.WES
+{
+    public static class Direction
+    {
+    }
+}

@@ -1,0 +1,15 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum WaveAllocateStep
+    {
+        TrigerReplenishment,
+        ExceedAllocateInv,
+        SearchExceedInv,
+        AllocateInv,
+        SearchInv,
+        CreateReplenishment,
+        Allocate,
+        ExceedAllocate,
+        QueryInv,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.EnumType
+{
+    public static class ShippingProcessDefine
+    {
+    }
+}

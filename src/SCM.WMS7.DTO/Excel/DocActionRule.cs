@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Excel
+{
+    public static class DocActionRule
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Excel.WMS7
+{
+    public static class InventoryTypeSC
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Extend.Device
+{
+    public class PushDataEquipment
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Front
+{
+    public class OrderDetails
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.In.Receive
+{
+    public static class RoundUtil
+    {
+    }
+}

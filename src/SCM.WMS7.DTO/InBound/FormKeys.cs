@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.InBound
+{
+    public enum FormKeys
+    {
+        customer,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Inbound_Outbound.Query
+{
+    public static class VWMS_OWNER
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Input.ThirdClient.WCS
+{
+    public static class InvocationName
+    {
+    }
+}

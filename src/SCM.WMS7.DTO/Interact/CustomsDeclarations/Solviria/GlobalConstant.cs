@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Interact.CustomsDeclarations.Solviria
+{
+    public static class GlobalConstant
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.InternalCall.Parameter
+{
+    public static class CalculatorStockupInfo
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Inv.MoveSave
+{
+    public static class LockClassificationCode
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.InvEx
+{
+    public enum BillingRateConstraintType
+    {
+        BillingRate,
+        ResultValueSelect,
+    }
+}

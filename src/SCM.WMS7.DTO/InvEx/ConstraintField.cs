@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.InvEx
+{
+    public class ConstraintField
+    {
+    }
+}

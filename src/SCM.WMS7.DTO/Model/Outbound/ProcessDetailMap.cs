@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Model.Outbound
+{
+    public static class ProcessDetailMap
+    {
+    }
+}

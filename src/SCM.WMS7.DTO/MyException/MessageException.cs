@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.DTO.MyException
+{
+    public class MessageException : Exception
+    {
+    }
+}

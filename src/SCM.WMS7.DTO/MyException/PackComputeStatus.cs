@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.MyException
+{
+    public enum PackComputeStatus
+    {
+        xjts,
+    }
+}

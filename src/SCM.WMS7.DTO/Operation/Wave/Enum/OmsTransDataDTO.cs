@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Operation.Wave.Enum
+{
+    public class OmsTransDataDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Options
+{
+    public interface IGenerateDataProcessNew<T>
+    {
+    }
+}

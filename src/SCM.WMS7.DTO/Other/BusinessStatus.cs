@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Other
+{
+    public enum BusinessStatus
+    {
+        ERROR,
+        SUCCESS,
+    }
+}

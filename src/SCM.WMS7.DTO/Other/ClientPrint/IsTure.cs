@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Other.ClientPrint
+{
+    public static class IsTure
+    {
+    }
+}

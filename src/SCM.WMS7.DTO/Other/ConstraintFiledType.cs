@@ -1,0 +1,9 @@
+namespace SCM.WMS7.DTO.Other
+{
+    public enum ConstraintFiledType
+    {
+        DATE,
+        NUMBER,
+        STRING,
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Other
+{
+    public enum OtherConvertValueType
+    {
+        BoolType,
+    }
+}

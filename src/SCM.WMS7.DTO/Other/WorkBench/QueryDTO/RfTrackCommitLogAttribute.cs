@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.DTO.Other.WorkBench.QueryDTO
+{
+    public class RfTrackCommitLogAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Other.WorkBench.QueryDTO
+{
+    public class WorkBenchConfigBaseDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.OutBound
+{
+    public static class SqlGroup
+    {
+    }
+}

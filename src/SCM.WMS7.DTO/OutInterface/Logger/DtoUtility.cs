@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.OutInterface.Logger
+{
+    public static class DtoUtility
+    {
+    }
+}

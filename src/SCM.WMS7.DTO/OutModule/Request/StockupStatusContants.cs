@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.OutModule.Request
+{
+    public enum StockupStatusContants
+    {
+        WaitingReview,
+        Completed,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.PETabletStation.PutawayDTO
+{
+    public static class CoreConst
+    {
+    }
+}

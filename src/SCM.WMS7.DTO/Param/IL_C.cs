@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Param
+{
+    public static class IL_C
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Proc
+{
+    public class SP_INVENTORY_EXECUTE
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Query.BillingManage
+{
+    public static class SysConfigService
+    {
+    }
+}

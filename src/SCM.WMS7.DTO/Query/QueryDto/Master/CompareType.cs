@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Query.QueryDto.Master
+{
+    public enum CompareType
+    {
+        Equal,
+        NotEqual,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query.RWTasks
+{
+    public class AppActionAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Query.RWTasks
+{
+    public enum DataTypeEnum
+    {
+        Query,
+        Excel,
+    }
+}

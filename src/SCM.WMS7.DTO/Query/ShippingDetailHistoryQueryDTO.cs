@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Query
+{
+    public class ShippingDetailHistoryQueryDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Query.ShippingStockup
+{
+    public static class CR_WMS
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Query.XGreen
+{
+    public static class SystemData
+    {
+    }
+}

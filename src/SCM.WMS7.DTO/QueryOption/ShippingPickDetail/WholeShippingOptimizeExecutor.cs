@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.QueryOption.ShippingPickDetail
+{
+    public class WholeShippingOptimizeExecutor
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SCM.WMS7.DTO.Receive
+{
+    public enum ProductSerialStatus
+    {
+        InStockNormal,
+        Outbound,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Request.CustomsDeclaration.Inb
+{
+    public class ReceiptDetailHistory2Dto
+    {
+    }
+}

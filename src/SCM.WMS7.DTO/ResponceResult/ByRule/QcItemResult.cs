@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.ResponceResult.ByRule
+{
+    public class QcItemResult
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Rule.Shipping
+{
+    public class WaveShippingContainerPackDTO
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.SearchEntity
+{
+    public interface ICmOperationEventlogService_Org
+    {
+    }
+}

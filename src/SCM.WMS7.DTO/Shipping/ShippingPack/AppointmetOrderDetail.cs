@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Shipping.ShippingPack
+{
+    public class AppointmetOrderDetail
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.SystemSetting.PDASetting
+{
+    public static class WorkContextCommon
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Transform.Sku
+{
+    public static class TaskWork
+    {
+    }
+}

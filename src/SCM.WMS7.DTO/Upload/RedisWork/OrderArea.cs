@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Upload.RedisWork
+{
+    public static class OrderArea
+    {
+    }
+}

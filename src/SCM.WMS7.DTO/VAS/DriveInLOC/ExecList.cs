@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.VAS.DriveInLOC
+{
+    public static class ExecList
+    {
+    }
+}

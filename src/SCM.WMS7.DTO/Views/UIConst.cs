@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.Views
+{
+    public static class UIConst
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.WMSCoreService.DTO
+{
+    public class CreateWaveAdditionProcessBase
+    {
+    }
+}

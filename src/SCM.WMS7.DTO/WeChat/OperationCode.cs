@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.WeChat
+{
+    public static class OperationCode
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.WebAPI
+{
+    public static class CurrentUnity
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.WebApi.Para.Request
+{
+    public interface IInboundFunction
+    {
+    }
+}

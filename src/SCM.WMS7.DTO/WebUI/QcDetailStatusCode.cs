@@ -1,0 +1,9 @@
+namespace SCM.WMS7.DTO.WebUI
+{
+    public enum QcDetailStatusCode
+    {
+        Complete,
+        Open,
+        Processing,
+    }
+}

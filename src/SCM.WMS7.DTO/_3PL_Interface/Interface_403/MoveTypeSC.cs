@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO._3PL_Interface.Interface_403
+{
+    public static class MoveTypeSC
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO._Core.EventTrigger
+{
+    public class WaveLifeCycleService
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.EFEx
+{
+    public class UnitOfWork<T>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.Model.Enum
+{
+    public enum BllLogType
+    {
+        Enum,
+    }
+}

@@ -1,0 +1,14 @@
+namespace SCM.WMS7.Model.Enum
+{
+    public enum LogicLocationType
+    {
+        PalletRack,
+        FlowRack,
+        DriveIn,
+        ASRS,
+        Single,
+        Double,
+        PushBack,
+        Flat,
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.MasterDataFrom
+{
+    public interface IMasterDataFrom
+    {
+    }
+}

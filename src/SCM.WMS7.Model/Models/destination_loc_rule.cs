@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class destination_loc_rule
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class ew<T1, T2>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class flw_ob_rcpt_types
+    {
+    }
+}

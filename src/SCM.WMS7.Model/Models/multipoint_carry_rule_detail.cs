@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class multipoint_carry_rule_detail
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class parcel_transmit_address
+    {
+    }
+}

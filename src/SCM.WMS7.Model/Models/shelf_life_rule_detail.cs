@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class shelf_life_rule_detail
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public static class sys_vas_sku_class
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.Models
+{
+    public class validation_ot_rule_sku_filter
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.ShippingSerialDetail
+{
+    public interface IShippingSerialDetail
+    {
+    }
+}

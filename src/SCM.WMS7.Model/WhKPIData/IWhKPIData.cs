@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Model.WhKPIData
+{
+    public interface IWhKPIData
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.MySql.Model.Models
+{
+    public class inv_transfer_batch
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.NetInvokeApi.Service.TransportOrder
+{
+    public static class CurrResult
+    {
+    }
+}

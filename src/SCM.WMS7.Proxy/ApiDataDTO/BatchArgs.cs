@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Proxy.ApiDataDTO
+{
+    public class BatchArgs
+    {
+    }
+}

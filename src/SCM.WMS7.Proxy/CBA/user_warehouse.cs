@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Proxy.CBA
+{
+    public class user_warehouse
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Proxy.RFModel
+{
+    public class MakeLoginUserResult
+    {
+    }
+}

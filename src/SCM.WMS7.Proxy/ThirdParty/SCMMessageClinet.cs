@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Proxy.ThirdParty
+{
+    public static class SCMMessageClinet
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Repo
+{
+    public class GetQueryableByQuery<T>
+    {
+    }
+}

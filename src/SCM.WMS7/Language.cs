@@ -1,0 +1,6 @@
+namespace SCM.WMS7
+{
+    public static class Language
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.SysSetting
+{
+    public static class ReceiveWarehouseConfig
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.TallyWorkOrderService
+{
+    public class TallyWorkPackingPlanService
+    {
+    }
+}

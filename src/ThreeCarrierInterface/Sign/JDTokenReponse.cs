@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.ThreeCarrierInterface.Sign
+{
+    public class JDTokenReponse
+    {
+    }
+}

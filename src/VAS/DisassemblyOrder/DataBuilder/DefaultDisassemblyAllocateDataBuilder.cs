@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.VAS.DisassemblyOrder.DataBuilder
+{
+    public class DefaultDisassemblyAllocateDataBuilder
+    {
+    }
+}

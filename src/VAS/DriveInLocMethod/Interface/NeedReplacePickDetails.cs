@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
+{
+    public static class NeedReplacePickDetails
+    {
+    }
+}

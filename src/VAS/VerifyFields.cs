@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.VAS
+{
+    public static class VerifyFields
+    {
+    }
+}

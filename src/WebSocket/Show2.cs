@@ -1,0 +1,6 @@
+namespace SCM.WMS7.Service.WebSocket
+{
+    public static class Show2
+    {
+    }
+}

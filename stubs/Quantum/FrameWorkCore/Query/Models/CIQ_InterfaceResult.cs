@@ -1,0 +1,7 @@
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.Query.Models), which can't be had: declared from its uses in src/.
+namespace Quantum.FrameWorkCore.Query.Models
+{
+    public class CIQ_InterfaceResult
+    {
+    }
+}

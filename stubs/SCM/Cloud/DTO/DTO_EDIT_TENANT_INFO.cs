@@ -1,0 +1,7 @@
+// Stand-in for another system of the suite (SCM.Cloud.DTO), which can't be had: declared from its uses in src/.
+namespace SCM.Cloud.DTO
+{
+    public class DTO_EDIT_TENANT_INFO
+    {
+    }
+}

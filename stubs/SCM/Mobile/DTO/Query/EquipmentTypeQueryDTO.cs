@@ -1,0 +1,7 @@
+// Stand-in for another system of the suite (SCM.Mobile.DTO.Query), which can't be had: declared from its uses in src/.
+namespace SCM.Mobile.DTO.Query
+{
+    public class EquipmentTypeQueryDTO
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for another system of the suite (SCM.RoleManage.DTO), which can't be had: declared from its uses in src/.
+namespace SCM.RoleManage.DTO
+{
+    public static class CommonConst
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for another system of the suite (SCM.RoleManage.DTO), which can't be had: declared from its uses in src/.
+namespace SCM.RoleManage.DTO
+{
+    public enum YESORNO
+    {
+        NO,
+        Y,
+        N,
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for another system of the suite (SCM.TMS7.DTO.Api), which can't be had: declared from its uses in src/.
+namespace SCM.TMS7.DTO.Api
+{
+    public class OrderLineItemDTO
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for another system of the suite (SCM.WebWork.Jobs.UserJob.SolnoRen.DTO), which can't be had: declared from its uses in src/.
+namespace SCM.WebWork.Jobs.UserJob.SolnoRen.DTO
+{
+    public class SaveReceiptDto
+    {
+    }
+}
