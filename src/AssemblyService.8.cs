@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.ADO;
 using Quantum.FrameWorkCore.Analysis;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Newtonsoft.Json;
 using Quantum.Applications.Application.DTO.GeneratCode.App.Query;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Contract.WMS7.IService;

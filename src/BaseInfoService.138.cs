@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.Applications;
 using Quantum.Framework;
 using Quantum.Framework.Service;

@@ -1,3 +1,6 @@
+using Quantum.FrameWorkCore.Cache;
+using Quantum.FrameWorkCore.UserSession;
+using SCM.WMS7.DTO.Edit;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiDataDTO;
 using Microsoft.Extensions.Hosting;
 using Quantum.Framework;
 using Quantum.Framework.Core.NetCore.Log;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiDataDTO;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Other;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Autofac.Core.Lifetime;
 using AutoMapper;
 using Dapper;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;

@@ -33,7 +33,6 @@ namespace SCM.WMS7.Service
     using System.Collections.Generic;
     using System.Linq;
     using SCM.WMS7.DTO.Other;
-    using SCM.WMS7.DTO.Result;
     using Dapper;
     using OWNER = SCM.WMS7.DTO.Query.OWNERDTO;
     using SCM.Contract.WebWork;

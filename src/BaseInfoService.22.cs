@@ -1,3 +1,6 @@
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO.Other;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quantum.Framework;

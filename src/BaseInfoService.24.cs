@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

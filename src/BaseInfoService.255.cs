@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy;
 using SCM.TMS7.DTO.Api;
 using SCM.WMS7.Model.Models;
 using System;

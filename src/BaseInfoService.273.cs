@@ -1,3 +1,5 @@
+using FENLARIA.WMS7.Service.Inv;
+using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO;

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Internal;
 using Autofac;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.Applications;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 namespace SCM.WMS7.Service
 {
     using Quantum.Framework.ExceptionEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using Microsoft.EntityFrameworkCore;
 using MySql.Data.MySqlClient;
 using Quantum.Framework;

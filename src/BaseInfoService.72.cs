@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using System;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.Applications;

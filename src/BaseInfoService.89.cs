@@ -7,7 +7,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Model.Models;
 using System.Data;
 using System.Data.SqlClient;
-using Quantum.FrameWorkCore.EFEx.UnitOfWork;
 using Quantum.FrameWorkCore.EFEx;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

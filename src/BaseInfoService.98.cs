@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.Framework.WebApp;
 using System;
 using System.Collections.Generic;

@@ -18,7 +18,6 @@ using System.Security.Cryptography;
 using System.Linq.Expressions;
 
 using Quantum.FrameWorkCore.EFEx;
-using Quantum.FrameWorkCore.EFEx.UnitOfWork;
 using Quantum.FrameWorkCore.CommandEx.Common;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.Model.Models;

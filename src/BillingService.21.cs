@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
 using Dapper;
 using FunctionStatusProxyService;
 using Microsoft.EntityFrameworkCore.Storage;

@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.Framework;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using MySql.Data.MySqlClient;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,6 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.Service.Common.ApplicationService;
 using System;
 using Autofac;
 using SCM.Contract.WMS7.IService;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Processor.BillingPriceMethodGroup;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFCore;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore.EFEx;
 using System;
 using System.Collections.Generic;

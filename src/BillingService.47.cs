@@ -1,3 +1,5 @@
+using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
+using Quantum.FrameWorkCore.ExceptionEx;
 using AutoMapper;
 using DotNetCore.CAP;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Microsoft.Extensions.DependencyInjection;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.Framework;

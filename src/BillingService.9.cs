@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Enum;
 using AutoMapper;
 using Dapper;
 using Microsoft.EntityFrameworkCore;

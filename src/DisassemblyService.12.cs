@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore.BaseClass.BaseModel;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Edit;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Framework.Core.WebUI;
 using Quantum.FrameWorkCore.BaseClass.Service;

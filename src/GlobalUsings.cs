@@ -4,3 +4,6 @@ global using System.Collections.Generic;
 global using System.Linq;
 global using Quantum.Framework;
 global using SCM.WMS7.Model.Models;
+global using JsonEx = Quantum.FrameWorkCore.JsonEx;
+global using UserSession = Quantum.FrameWorkCore.UserSession;
+global using SessionEx = Quantum.FrameWorkCore.Cache.SessionEx;

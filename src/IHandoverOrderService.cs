@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Outbound;
 using AutoMapper;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;

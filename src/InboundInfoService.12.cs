@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore;
 using System;
 
 using System.Linq;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.Cache.Interface;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Dapper;

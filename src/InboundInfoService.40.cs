@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.Service.Inbound;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.WebUI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.CommonModels;
+using SCM.RoleManage.DTO;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;

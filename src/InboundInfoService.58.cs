@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Autofac.Core;
 using Dapper;
 using Microsoft.AspNetCore.Http.Features;

@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 using AutoMapper;
 using Dapper;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 using Dapper;
 using FluentFTP;
 using FunctionStatusProxyService;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Microsoft.EntityFrameworkCore.Storage;
 
 using Quantum.EventBus.Definition.TpcPart2;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using AutoMapper;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore.Internal;
+using SCM.WMS7.DTO;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.Cache.Interface;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using AutoMapper;
 using FluentFTP;
 using Microsoft.AspNetCore.Http;

@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 namespace SCM.WMS7.Service
 {
     using Quantum.Framework;

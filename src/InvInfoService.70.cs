@@ -1,3 +1,6 @@
+using Quantum.FrameWorkCore.ExceptionEx;
+using SCM.WMS7.DTO;
+using Quantum.FrameWorkCore.BaseClass.Service;
 using Panda.DynamicWebApi;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Contract;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Panda.DynamicWebApi.Attributes;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service.Inv;
+using SCM.WMS7.Service.LocationManage;
 using System;
 using System.Collections.Generic;
 using System.Data;

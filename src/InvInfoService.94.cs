@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Tools;
 using Quantum.Framework;
 using System;
 using System.Collections.Generic;

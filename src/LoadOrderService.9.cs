@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using System;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Model.Models;

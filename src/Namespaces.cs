@@ -194,7 +194,6 @@ namespace Framework.Print { }
 namespace FunctionStatusProxyService { }
 namespace FunctionStatusProxyService.Func.QuantumLock { }
 namespace FunctionStatusProxyService.Model { }
-namespace FunctionStatusProxyService.QuantumLockManagerProxy { }
 namespace GARROVEL.WmsWebApi.production.Params { }
 namespace GB.XF.Common { }
 namespace GrpcServer { }
@@ -1695,7 +1694,6 @@ namespace Quantum.FrameWorkCore.EFEx.Transactions { }
 namespace Quantum.FrameWorkCore.EFEx.UOW { }
 namespace Quantum.FrameWorkCore.EFEx.Udf { }
 namespace Quantum.FrameWorkCore.EFEx.UnitOfEFWork { }
-namespace Quantum.FrameWorkCore.EFEx.UnitOfWork { }
 namespace Quantum.FrameWorkCore.EFEx.UnitOfWorkExtension { }
 namespace Quantum.FrameWorkCore.EFEx.UnitOfWorkMethod { }
 namespace Quantum.FrameWorkCore.EFEx.UoF.Transaction { }
@@ -2775,7 +2773,6 @@ namespace Quantum.FrameWorkCore.WebUI.AutoGrid { }
 namespace Quantum.FrameWorkCore.WebUI.BaseControl.Ext { }
 namespace Quantum.FrameWorkCore.WebUI.BaseController { }
 namespace Quantum.FrameWorkCore.WebUI.BusLogic { }
-namespace Quantum.FrameWorkCore.WebUI.C { }
 namespace Quantum.FrameWorkCore.WebUI.Cache { }
 namespace Quantum.FrameWorkCore.WebUI.Client { }
 namespace Quantum.FrameWorkCore.WebUI.Common { }
@@ -10791,7 +10788,6 @@ namespace SCM.WMS7.Service.Common.EFEx.SP { }
 namespace SCM.WMS7.Service.Common.EFEx.Service { }
 namespace SCM.WMS7.Service.Common.EFEx.Strategy { }
 namespace SCM.WMS7.Service.Common.EFEx.Strategys { }
-namespace SCM.WMS7.Service.Common.EFEx.UnitOfWork { }
 namespace SCM.WMS7.Service.Common.EFEx.Warehouse { }
 namespace SCM.WMS7.Service.Common.EFExBulkOperator { }
 namespace SCM.WMS7.Service.Common.EFExtensions { }
@@ -14146,7 +14142,6 @@ namespace SCM.WMS7.Service.UDF.Map { }
 namespace SCM.WMS7.Service.UDP { }
 namespace SCM.WMS7.Service.UDPARM { }
 namespace SCM.WMS7.Service.UIQuery { }
-namespace SCM.WMS7.Service.UnitOfWork { }
 namespace SCM.WMS7.Service.UnitService { }
 namespace SCM.WMS7.Service.Unity { }
 namespace SCM.WMS7.Service.UnityServiceToDataPort { }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Autofac;
 using FluentFTP.Helpers;
 using Microsoft.Extensions.DependencyInjection;

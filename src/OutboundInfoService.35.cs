@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using SCM.Contract.Common.Oracle;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.Contract.IService.Common;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Newtonsoft.Json;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;

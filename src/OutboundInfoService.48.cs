@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO;
 using FunctionStatusProxyService;
 using NLog;
 using Quantum.Framework;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.WebUI;
 using Dapper;
 using Newtonsoft.Json;
 using Quantum.FrameWorkCore;

@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
+using SCM.RoleManage.DTO;
 using Autofac;
 using Newtonsoft.Json.Linq;
 using Quantum.Framework;

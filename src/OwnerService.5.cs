@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 #region
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Proxy.ApiClientEx;
+using SCM.WMS7.Service;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

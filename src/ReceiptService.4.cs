@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Internal;
 using Quantum.Applications.Job;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.CommonModels;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using Autofac;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

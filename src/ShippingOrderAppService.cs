@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor;
 using FunctionStatusProxyService;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;

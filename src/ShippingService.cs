@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.Service.Common.ApplicationService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using Autofac.Extras.DynamicProxy;
 using Dapper;
 using SCM.Base.ServiceInterFace.Base;

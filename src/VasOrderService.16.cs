@@ -1,3 +1,4 @@
+using Nest;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.WavePickTask.CancelWavePickTaskStrategy;
 using AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using System;
 namespace SCM.WMS7.Service
 {
@@ -60,7 +61,6 @@ namespace SCM.WMS7.Service
   using SCM.WMS7.DTO.Report.Inventory;
   using SCM.WMS7.DTO.Report.Manage;
   using SCM.WMS7.DTO.Report.SummaryReport;
-  using SCM.WMS7.DTO.Result;
   using SCM.WMS7.DTO.SSO;
   using SCM.WMS7.DTO.Wap;
   using SCM.WMS7.DTO.WapDTO;

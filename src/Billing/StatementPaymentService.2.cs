@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Model.Models;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.Reflection;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api.Attachment;
 #region Library References
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

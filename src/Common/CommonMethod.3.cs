@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using Quantum.FrameWorkCore.Reflection;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.DTO;

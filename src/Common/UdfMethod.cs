@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore;
 using Quantum.Framework.Core.StandardLib.WebUI.AttributeTool;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

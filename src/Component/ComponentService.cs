@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Outbound.AllocateNew.Rule.Enum;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;

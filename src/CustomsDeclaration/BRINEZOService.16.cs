@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

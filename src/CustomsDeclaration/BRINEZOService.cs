@@ -1,3 +1,6 @@
+using FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO;
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Common.EFEx;
 using System;
 using System.Collections.Generic;
 using System.Linq;

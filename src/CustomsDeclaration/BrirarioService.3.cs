@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.CommonModels;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.CommonModels;
 using Quantum.Applications;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;

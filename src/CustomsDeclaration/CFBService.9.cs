@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.EVMENIX;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Framework;
 using Quantum.Framework.ExceptionEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.EVMENIX;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;

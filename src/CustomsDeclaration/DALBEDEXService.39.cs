@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.JsonEx;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.FrameWorkCore.BaseClass.Service;

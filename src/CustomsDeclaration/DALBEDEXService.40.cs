@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.JsonEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using DTO.Query;
 using FunctionStatusProxyService;
 using Microsoft.EntityFrameworkCore;

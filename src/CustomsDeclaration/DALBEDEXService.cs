@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Dapper;
 using MySqlConnector;
 using System;

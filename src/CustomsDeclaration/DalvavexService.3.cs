@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using Quantum.Framework;
 using Quantum.Framework.Factory;
 using Quantum.FrameWorkCore;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Jobs;
 using Autofac;
 using AutoMapper;
 using Dapper;

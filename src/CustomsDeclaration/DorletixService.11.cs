@@ -1,3 +1,6 @@
+using SCM.WMS7.Service.Common.Processor;
+using SixLabors.ImageSharp.Memory;
+using SCM.WMS7.DTO.Edit;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;

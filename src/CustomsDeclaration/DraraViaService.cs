@@ -1,3 +1,10 @@
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Other;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.DataBaseHelper;

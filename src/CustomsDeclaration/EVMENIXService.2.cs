@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.CustomsDeclaration.CFB;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     using FrameWorkV6.Core;

@@ -1,3 +1,6 @@
+using SCM.WMS7.Service;
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Dapper;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using Quantum.FrameWorkCore.BaseClass.Service;
 using AutoMapper;
 using Quantum.Applications.AppMediator.CD;
 using Quantum.Applications.DAL.DataContext;

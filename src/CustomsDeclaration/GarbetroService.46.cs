@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.ApplicationService;
 using Dapper;
 using Nest;
 using Newtonsoft.Json;

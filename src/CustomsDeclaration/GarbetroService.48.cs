@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using FunctionStatusProxyService;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;

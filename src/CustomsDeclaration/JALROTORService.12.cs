@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +15,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DapperExtensions;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
-using Quantum.FrameWorkCore.EFEx.UnitOfWork;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using Quantum.Framework.Core.Util;
 using Quantum.Framework.Infrastructure;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Internal;
 using Newtonsoft.Json;
 using Quantum.Framework;
 using Quantum.Framework.Core.StandardLib.ED.Enums;

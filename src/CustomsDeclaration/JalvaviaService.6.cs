@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.DTO.Other;

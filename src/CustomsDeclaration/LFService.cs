@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using Quantum.Contract.Common.Security.Cryptography;
 using Quantum.Framework.Core;
 using Quantum.Framework.Infrastructure;

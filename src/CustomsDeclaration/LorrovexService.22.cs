@@ -36,7 +36,6 @@ using SCM.WMS7.Service.Business;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.Law;
-using SCM.WMS7.Service.UnitOfWork;
 using SCM.WMS7.Service.WorkOrder;
 using SCM.WMS7.SyncFileService;
 using SCM.WMS7.SyncFileService.ServiceProxy;

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using FluentFTP;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.CustomsDeclaration.LORROVEX;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Model.Models;
 using AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;

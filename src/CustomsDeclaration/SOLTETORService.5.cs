@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.Framework.EFCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;

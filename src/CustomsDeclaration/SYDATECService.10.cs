@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api;
 using AutoMapper;
 using FunctionStatusProxyService;
 using Quantum.Framework;

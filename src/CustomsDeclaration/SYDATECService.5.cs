@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;

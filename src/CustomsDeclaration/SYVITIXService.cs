@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using AutoMapper;
 using Dapper;
 using Microsoft.AspNetCore.Http;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.Framework;
 using Quantum.Framework.Infrastructure;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -3,7 +3,6 @@ using Quantum.FrameWorkCore.DataFieldResolver;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
-using Quantum.FrameWorkCore.EFEx.UnitOfWork;
 using Quantum.FrameWorkCore.Repository.Common;
 using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.Interface;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using ELROREX.WMS.DTO;
 using ELROREX.WMS.DTO.Query;
 using Quantum.FrameWorkCore.WebUI;

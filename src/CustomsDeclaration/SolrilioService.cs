@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using Autofac;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Edit;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using AutoMapper;
 using Dapper;
 using Microsoft.EntityFrameworkCore;

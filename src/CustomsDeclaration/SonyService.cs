@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Customization.Sony;
 using System;
 using System.Collections.Generic;
 using System.Linq;

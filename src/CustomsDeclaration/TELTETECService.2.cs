@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick;
 using FunctionStatusProxyService;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;

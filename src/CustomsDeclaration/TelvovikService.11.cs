@@ -1,3 +1,4 @@
+using NPOI.XSSF.Streaming.Values;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using Quantum.FrameWork;

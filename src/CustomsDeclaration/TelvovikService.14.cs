@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -1,3 +1,6 @@
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.DTO.Other;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;
 using Panda.DynamicWebApi.Attributes;

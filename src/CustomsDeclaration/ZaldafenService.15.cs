@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using FunctionStatusProxyService;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.ExceptionEx;

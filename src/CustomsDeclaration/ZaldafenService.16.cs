@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Api;
 using AutoMapper;
 using FluentFTP.Helpers;
 using Microsoft.EntityFrameworkCore;

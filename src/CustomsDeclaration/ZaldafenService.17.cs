@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore;
 using AutoMapper;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using SCM.Contract.Common;
 using SCM.Contract.Configration;
 using SCM.Contract.Configration.IService;

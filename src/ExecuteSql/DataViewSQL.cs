@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Model.Models;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.UserSession;
 using System;
 using SCM.Cloud.DTO;
 using SCM.Cloud.DTO.Abstract;

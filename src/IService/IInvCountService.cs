@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Inv;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Other;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.CustomsDeclaration.Ixnorex;
 using SCM.WMS7.DTO.Query;

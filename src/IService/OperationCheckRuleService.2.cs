@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.Cache.Interface;
 using AutoMapper;
 using Newtonsoft.Json;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.Business.Implementation;

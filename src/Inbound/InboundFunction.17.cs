@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 using Quantum.Application.Components;
 using Quantum.Application.Entities;
 using Quantum.FrameWork.Public.Context;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Rule;

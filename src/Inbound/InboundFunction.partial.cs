@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.JsonEx;
+using SCM.WMS7.Service.Common;
 using Quantum.Applications;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore;
+using FENLARIA.WMS7.Service.Inv;
 using AutoMapper;
 using Newtonsoft.Json;
 using Quantum.Applications;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.SkuManage;
 #region Using Directives
 using System.Collections.Generic;
 using System;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using AutoMapper;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.ExceptionEx;

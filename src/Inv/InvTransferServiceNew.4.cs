@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using Dapper;
 using FluentFTP.Helpers;
 using Quantum.Framework;

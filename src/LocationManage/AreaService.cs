@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;

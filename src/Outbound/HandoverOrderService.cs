@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Outbound;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.Applications;
 using SCM.Contract.Configration.IService;
 using SCM.Contract.WMS7.IService;

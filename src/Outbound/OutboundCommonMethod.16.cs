@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 using Quantum.FrameWorkCore.ExceptionEx;
 using System;
 using System.Collections.Generic;

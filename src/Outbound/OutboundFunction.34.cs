@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using Quantum.FrameWorkCore.CommonModels;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Quantum.Framework;

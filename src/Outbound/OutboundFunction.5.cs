@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.WebUI;
 using Autofac;
 using AutoMapper;
 using Dapper;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using Microsoft.AspNetCore.Http;
 using MySqlConnector;
 using Quantum.Applications.Framework.MQ.Message.Bean;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using System.Threading;
 using Autofac.Features.AttributeFilters;
 using Dapper;

@@ -1,3 +1,4 @@
+using SCM.RoleManage.DTO;
 using MySqlConnector;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.Framework;
 using Quantum.Framework.IServices;
 using Quantum.FrameWorkCore.EFEx;

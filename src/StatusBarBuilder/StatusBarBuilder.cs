@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Internal;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using System.Collections.Generic;
 using SCM.Contract.WMS7;
 using SCM.WMS7.DTO;

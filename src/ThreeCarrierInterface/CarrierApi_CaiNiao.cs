@@ -1,3 +1,5 @@
+using FENLARIA.WMS7.Service.ThreeCarrierInterface;
+using SCM.WMS7.Proxy.ApiClientEx;
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;

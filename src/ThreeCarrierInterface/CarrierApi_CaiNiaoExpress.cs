@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.Framework;
 using Quantum.Framework.Cryptography;
 using Quantum.Framework.DynamicProxy;

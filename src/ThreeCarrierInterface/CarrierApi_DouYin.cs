@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quantum.Framework;

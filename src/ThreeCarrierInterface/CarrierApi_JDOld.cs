@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log;
 using SCM.RoleManage.DTO;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Newtonsoft.Json;
 using Quantum.FrameWorkCore.BusinessCore.Log;
 using Quantum.FrameWorkCore.Cache;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;

@@ -1,3 +1,5 @@
+using Castle.DynamicProxy.Internal;
+using SCM.WMS7.Proxy.ApiClientEx;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using SCM.Contract.ConvertValue;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.JsonEx;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;

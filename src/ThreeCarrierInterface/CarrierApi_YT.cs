@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Service.ThreeCarrierInterface.Sign;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;

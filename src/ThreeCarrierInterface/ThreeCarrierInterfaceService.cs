@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using AutoMapper;
 using Dapper;
 using Newtonsoft.Json;

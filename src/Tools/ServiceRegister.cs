@@ -1,3 +1,6 @@
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Dimension;
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Strategy;
+using FENLARIA.WMS7.Service.ThreeCarrierInterface;
 using Autofac;
 using Autofac.Extras.DynamicProxy;
 using Microsoft.Extensions.Configuration;

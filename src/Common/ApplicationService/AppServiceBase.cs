@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 
 using SCM.WMS7.Service.Common.EventProcess;

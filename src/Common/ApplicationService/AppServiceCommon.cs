@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.JsonEx;
 using Microsoft.EntityFrameworkCore;
 
 using Microsoft.EntityFrameworkCore.Storage;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using Microsoft.AspNetCore.Http;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using AutoMapper;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

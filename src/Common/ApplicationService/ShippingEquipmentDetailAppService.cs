@@ -1,3 +1,6 @@
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Outbound;
 namespace SCM.WMS7.Service.Common.ApplicationService;
 
 using SCM.WMS7.Service.Common.BusinessFunctionData.Collect;

@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.Service.Common.EFEx;
 using Quantum.Applications.UDF;
 using Quantum.Applications.UDF.Encode;
 using Quantum.DynamicProxy.SystemData;

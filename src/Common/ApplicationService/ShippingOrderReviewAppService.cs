@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Api;

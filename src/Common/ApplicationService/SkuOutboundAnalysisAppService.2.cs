@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.Service;
 using System;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Inv.ABCAnalysisProvide;
 using Autofac.Core;
 using Newtonsoft.Json.Linq;
 using Quantum.Applications;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using Autofac;
 using Nest;
 using Quantum.FrameWorkCore;

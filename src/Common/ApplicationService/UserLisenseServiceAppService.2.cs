@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.EFEx;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Framework;
 using SCM.WMS7.Model.Models;

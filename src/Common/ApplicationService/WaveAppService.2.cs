@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using SCM.WMS7.DTO.Api;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;

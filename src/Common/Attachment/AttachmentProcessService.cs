@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using SCM.Configration.DTO.Edit;
 using SCM.WMS7.DTO.Api.Attachment;
 

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using System;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service;
+using Quantum.FrameWorkCore.EFEx;
 using Newtonsoft.Json;
 using Quantum.Applications;
 using Quantum.Applications.QuantumLock;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Other;
 using System.Collections.Concurrent;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.WebUI.AttributeTool;
 using AutoMapper;
 using Dapper;
 using Quantum.FrameWorkCore.EFEx;

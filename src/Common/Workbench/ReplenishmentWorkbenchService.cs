@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Options;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.ConvertValue;

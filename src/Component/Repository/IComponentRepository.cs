@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Outbound.AllocateNew.Rule.Enum;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api.Component;
 using SCM.WMS7.DTO.Enum;

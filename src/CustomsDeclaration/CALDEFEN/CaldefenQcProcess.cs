@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.EFEx;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;

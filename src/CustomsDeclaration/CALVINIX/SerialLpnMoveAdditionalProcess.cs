@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.BaseClass.Service;
 using AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass;

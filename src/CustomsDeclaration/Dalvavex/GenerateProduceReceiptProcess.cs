@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.Beldebex.Inbound.BigBossOrderReceiving;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.CustomsDeclaration.DALVAVEX;

@@ -1,3 +1,4 @@
+using System.ServiceModel;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Edit;

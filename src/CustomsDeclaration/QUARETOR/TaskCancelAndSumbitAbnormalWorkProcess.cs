@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Outbound.ShippingContainer.GenerateDataProcessor;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.ExceptionEx;

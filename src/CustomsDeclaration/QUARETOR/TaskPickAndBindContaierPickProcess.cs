@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Outbound.ShippingContainer.GenerateDataProcessor;
 using SCM.WMS7.Service.Common.Processor;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore;

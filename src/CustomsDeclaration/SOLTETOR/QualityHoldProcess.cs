@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Model.Models;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;

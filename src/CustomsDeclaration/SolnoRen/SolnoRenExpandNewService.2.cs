@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using FunctionStatusProxyService;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.Framework;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;

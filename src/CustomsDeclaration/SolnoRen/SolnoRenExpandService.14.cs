@@ -1,3 +1,4 @@
+using SCM.WMS7.Model.TaskData;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;

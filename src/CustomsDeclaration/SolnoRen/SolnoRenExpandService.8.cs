@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using System;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore.BaseClass.Service;

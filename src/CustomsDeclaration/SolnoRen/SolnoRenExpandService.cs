@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;

@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Model.Models;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;

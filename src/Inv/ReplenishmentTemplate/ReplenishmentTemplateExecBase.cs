@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.Framework;
 using Quantum.FrameWork.Database;
 using Quantum.FrameWorkCore.DateTimeExtension;

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Api
 {
     public class AssemblyOrderReqeustDTO
     {
+        public string RECEIVED_LIST { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Api
 {
     public class BillingRecStatementDetailAPI
     {
+        public string STATEMENT_ID { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using SCM.WMS7.DTO.Enum;
 namespace SCM.WMS7.DTO.Api
 {
     public class CreateInvMoveOperation
     {
+        public bool IsCreateMoveOrder { get; set; }
+        public InvMoveStatus MoveOrderStatus { get; set; }
     }
 }

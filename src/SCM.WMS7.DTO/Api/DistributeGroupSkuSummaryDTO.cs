@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class DistributeGroupSkuSummaryDTO
     {
+        public string CustomerId { get; set; }
+        public string SkuIds { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class OrderIdInfo
     {
+        public string GuIds { get; set; }
+        public List<decimal> LineIds { get; set; }
+        public string OrderId { get; set; }
     }
 }

@@ -1,6 +1,19 @@
+using SCM.WMS7.DTO.Query;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class OrderPickAndSowingDTO
     {
+        public string AbSide { get; set; }
+        public string LocId { get; set; }
+        public LotAttributeEditDTO Lot { get; set; }
+        public string OwnerId { get; set; }
+        public string PackId { get; set; }
+        public decimal? PickedQty { get; set; }
+        public string SkuId { get; set; }
+        public string SkuName { get; set; }
+        public string Sowings { get; set; }
+        public string UomId { get; set; }
     }
 }

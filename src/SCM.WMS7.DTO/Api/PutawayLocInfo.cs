@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class PutawayLocInfo
     {
+        public string FilterWhere { get; set; }
+        public object Lot { get; set; }
+        public string OwnerId { get; set; }
+        public string SkuId { get; set; }
     }
 }

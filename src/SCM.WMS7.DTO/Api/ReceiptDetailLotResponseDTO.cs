@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class ReceiptDetailLotResponseDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_STATUS_SC { get; set; }
     }
 }

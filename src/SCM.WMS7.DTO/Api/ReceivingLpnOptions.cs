@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class ReceivingLpnOptions
     {
+        public string CustomizedFunc { get; set; }
+        public List<string> GroupLotFields { get; set; }
+        public bool IsDirectCreate { get; set; }
+        public bool IsSplit { get; set; }
+        public decimal? PalletQty { get; set; }
     }
 }

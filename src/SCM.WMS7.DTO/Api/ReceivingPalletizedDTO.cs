@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class ReceivingPalletizedDTO
     {
+        public string lineId { get; set; }
+        public string loc { get; set; }
+        public string lotDto { get; set; }
+        public string lpn { get; set; }
+        public string qty { get; set; }
+        public string receiptId { get; set; }
+        public string skuId { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class ReceivingSkuInfo
     {
+        public string LOT { get; set; }
+        public string OWNER_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal? RECEIVED_QTY { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

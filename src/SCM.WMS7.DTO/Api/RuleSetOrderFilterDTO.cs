@@ -1,6 +1,11 @@
+using SCM.WMS7.DTO.Edit;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class RuleSetOrderFilterDTO
     {
+        public string OrdeId { get; set; }
+        public ShippingOrderEditDTO Order { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class SavePaymentInfoDTO
     {
+        public string TeldefenReceiveStatementPayDtos { get; set; }
+        public string TransNo { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class SaveStatementRefundInfoDTO
     {
+        public string TransNo { get; set; }
+        public string YnjBrinetoSaveStatementRefundInfos { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class SearchParameter
     {
+        public string[] Ids { get; set; }
+        public string LineId { get; set; }
+        public string objt { get; set; }
     }
 }

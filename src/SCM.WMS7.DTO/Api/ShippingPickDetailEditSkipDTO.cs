@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class ShippingPickDetailEditSkipDTO
     {
+        public string LOC { get; set; }
     }
 }

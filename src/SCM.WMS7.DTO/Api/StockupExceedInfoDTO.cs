@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class StockupExceedInfoDTO
     {
+        public string OWNER_ID { get; set; }
+        public decimal? PIECE_STOCKUP_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal? STORAGE_AVAILABLE_QTY { get; set; }
+        public decimal? STORAGE_INV_QTY { get; set; }
+        public decimal? STORAGE_REPLENISHMENT_UNCONFIRM_QTY { get; set; }
+        public decimal? STORAGE_STOCKUP_QTY { get; set; }
     }
 }

@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class SuggestLocOptions
     {
+        public bool IsLockInvSuggested { get; set; }
+        public bool IsMovePutaway { get; set; }
+        public bool IsNotCheckReceiptDetail { get; set; }
+        public bool IsSameLpnToSameLoc { get; set; }
+        public bool IsSuggestedPrioriry { get; set; }
+        public string PutawayRuleId { get; set; }
+        public int SuggestLocBatchCount { get; set; }
+        public decimal? SuggestLocQty { get; set; }
+        public string putawayRuleLineIds { get; set; }
+        public bool putawaySuggestLocFilter { get; set; }
     }
 }

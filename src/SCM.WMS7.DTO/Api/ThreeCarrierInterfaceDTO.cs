@@ -1,6 +1,29 @@
+using SCM.Message.DTO.WMSDTO;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class ThreeCarrierInterfaceDTO
     {
+        public string CARRIER_ID { get; set; }
+        public string CARTON_NO { get; set; }
+        public decimal? CARTON_WEIGHT { get; set; }
+        public string CpCode { get; set; }
+        public string IS_WAVE { get; set; }
+        public bool IsCaseGetWayBill { get; set; }
+        public bool IsInterfaceInvoke { get; set; }
+        public bool IsNotByBussinessNo { get; set; }
+        public bool IsUpdateWayBillInfo { get; set; }
+        public string MultiPlatformEditDto { get; set; }
+        public string PRINT_ID { get; set; }
+        public string PackingDetail { get; set; }
+        public List<object> PackingDetailList { get; set; }
+        public string ProductAttrsJson { get; set; }
+        public string ReportValueInfo { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
+        public List<ShippingDetailMessageDTO> ShippingDetailList { get; set; }
+        public string WayBillNo { get; set; }
+        public string multiPackageInfo { get; set; }
     }
 }

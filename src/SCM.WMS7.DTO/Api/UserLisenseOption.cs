@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class UserLisenseOption
     {
+        public bool Disabled { get; set; }
+        public bool IsLimitTaskNum { get; set; }
+        public static bool? Type { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Attributes
 {
     public class NamedMappingAttribute
     {
+        public string MappingName { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.BasicQuery
 {
     public class PutawayLocSkuValid
     {
+        public int COUNT { get; set; }
+        public string FIFO_COUNT { get; set; }
+        public string LOC { get; set; }
+        public string LOT_ATT01_COUNT { get; set; }
+        public int? SKU_COUNT { get; set; }
     }
 }

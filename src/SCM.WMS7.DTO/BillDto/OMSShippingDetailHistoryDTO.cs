@@ -1,6 +1,80 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.BillDto
 {
     public class OMSShippingDetailHistoryDTO
     {
+        public string CaseId { get; set; }
+        public string EaUomId { get; set; }
+        public DateTime? ExpireDate { get; set; }
+        public string ExternalLot { get; set; }
+        public string FactoryCode { get; set; }
+        public string GrossWgt { get; set; }
+        public string Guid { get; set; }
+        public string KeyLot { get; set; }
+        public decimal? LineId { get; set; }
+        public string Loc { get; set; }
+        public string Lot { get; set; }
+        public string LotAttr01 { get; set; }
+        public string LotAttr02 { get; set; }
+        public string LotAttr03 { get; set; }
+        public string LotAttr04 { get; set; }
+        public string LotAttr05 { get; set; }
+        public string LotAttr06 { get; set; }
+        public string LotAttr07 { get; set; }
+        public string LotAttr08 { get; set; }
+        public string LotAttr09 { get; set; }
+        public string LotAttr10 { get; set; }
+        public string LotAttr11 { get; set; }
+        public string LotAttr12 { get; set; }
+        public string LotAttr13 { get; set; }
+        public string LotAttr14 { get; set; }
+        public string LotAttr15 { get; set; }
+        public string LotAttr16 { get; set; }
+        public string LotAttr17 { get; set; }
+        public string LotAttr18 { get; set; }
+        public string LotAttr19 { get; set; }
+        public string LotAttr20 { get; set; }
+        public string LotAttr21 { get; set; }
+        public string LotAttr22 { get; set; }
+        public string LotAttr23 { get; set; }
+        public string LotAttr24 { get; set; }
+        public string LotAttr25 { get; set; }
+        public DateTime? LotAttr26 { get; set; }
+        public DateTime? LotAttr27 { get; set; }
+        public decimal? LotAttr28 { get; set; }
+        public decimal? LotAttr29 { get; set; }
+        public decimal? LotAttr30 { get; set; }
+        public string LpnId { get; set; }
+        public decimal NetWgt { get; set; }
+        public decimal OrderQty { get; set; }
+        public string OwnerId { get; set; }
+        public string PackId { get; set; }
+        public decimal? PackQty { get; set; }
+        public string PickId { get; set; }
+        public DateTime? ProduceDate { get; set; }
+        public string ReceiptId { get; set; }
+        public string ReceiptLineId { get; set; }
+        public string ShippedBy { get; set; }
+        public DateTime? ShippedDate { get; set; }
+        public decimal ShippedQty { get; set; }
+        public string ShippingOrderId { get; set; }
+        public string SkuId { get; set; }
+        public string SkuName { get; set; }
+        public string SkuOwnerId { get; set; }
+        public string SkuProperty { get; set; }
+        public int Status { get; set; }
+        public string StorageLocation { get; set; }
+        public string ToCaseId { get; set; }
+        public string ToLoc { get; set; }
+        public string ToLpnId { get; set; }
+        public string TotalGrossWgt { get; set; }
+        public decimal TotalNetWgt { get; set; }
+        public decimal TotalVolume { get; set; }
+        public string UomId { get; set; }
+        public string VendorId { get; set; }
+        public decimal Volume { get; set; }
+        public string WmsId { get; set; }
+        public decimal? WmsLineId { get; set; }
     }
 }

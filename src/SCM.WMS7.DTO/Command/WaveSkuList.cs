@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Command
 {
     public class WaveSkuList
     {
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Customization
 {
     public class ReceiptLabelPrintDTO
     {
+        public DateTime? LPN_PRINT_TIME { get; set; }
+        public decimal? LPN_QTY { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
     }
 }

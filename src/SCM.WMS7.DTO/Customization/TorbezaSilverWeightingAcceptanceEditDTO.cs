@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Customization
 {
     public class TorbezaSilverWeightingAcceptanceEditDTO
     {
+        public string DIFF_VALUE { get; set; }
+        public string FUTURES_GRID { get; set; }
+        public string FUTURES_LAYER { get; set; }
+        public string FUTURES_LOC { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LPN { get; set; }
+        public string NO_FUTURES_GRID { get; set; }
+        public string NO_FUTURES_LAYER { get; set; }
+        public string NO_FUTURES_LOC { get; set; }
+        public bool? RECEIPT_ID { get; set; }
     }
 }

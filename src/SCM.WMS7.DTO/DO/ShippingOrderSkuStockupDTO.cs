@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.DO
 {
     public class ShippingOrderSkuStockupDTO
     {
+        public string EA_UOM_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public decimal? PICKED_QTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public decimal? STOCKUP_QTY { get; set; }
+        public string UOM_ID { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Dto
 {
     public class CompleteReceivingDTO
     {
+        public decimal? RECEIVE_QTY { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -2,5 +2,21 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class AbnormalWorkOrderDetailEditDTO
     {
+        public string ABNORMAL_OBJECT { get; set; }
+        public string ABNORMAL_OBJECT_ID { get; set; }
+        public string ABNORMAL_OBJECT_NAME { get; set; }
+        public decimal? ABNORMAL_QTY { get; set; }
+        public string ABNORMAL_WORK_ORDER_ID { get; set; }
+        public string AOD_UDF1 { get; set; }
+        public string AOD_UDF2 { get; set; }
+        public string AOD_UDF3 { get; set; }
+        public string AOD_UDF4 { get; set; }
+        public string AOD_UDF5 { get; set; }
+        public string AOD_UDF6 { get; set; }
+        public string LINE_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

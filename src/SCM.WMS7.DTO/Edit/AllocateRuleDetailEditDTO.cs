@@ -2,5 +2,13 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class AllocateRuleDetailEditDTO
     {
+        public string ALLOCATE_RULE_ID { get; set; }
+        public string ALLOCATE_SKU_COUNT_OPERATOR { get; set; }
+        public string IS_WHOLE_PACKAGE { get; set; }
+        public string LINE_ID { get; set; }
+        public string OrderFilter { get; set; }
+        public string SURPLUS_ALLOCATE_SETTING { get; set; }
+        public string SkuFilter { get; set; }
+        public string WHOLE_LPN_ALLOCATE_RATIO { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class AllocateRuleEditDTO
     {
+        public string ALLOCATE_RULE_ID { get; set; }
     }
 }

@@ -2,5 +2,15 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BarcodeRuleDetailEditDTO
     {
+        public string API_ADDRESS { get; set; }
+        public string BARCODE_RULE_ID { get; set; }
+        public string BARCODE_TYPE { get; set; }
+        public string FIXED_CHAR { get; set; }
+        public int FIXED_LENGTH { get; set; }
+        public string LINE_ID { get; set; }
+        public int MAX_LENGTH { get; set; }
+        public int MIN_LENGTH { get; set; }
+        public string PROCESS_LOGIC_SC { get; set; }
+        public string RULE_CALL_NAME { get; set; }
     }
 }

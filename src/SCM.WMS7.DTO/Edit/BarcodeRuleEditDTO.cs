@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class BarcodeRuleEditDTO
     {
+        public string BARCODE_RULE_ID { get; set; }
+        public List<BarcodeRuleDetailEditDTO> BarcodeRuleDetailList { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BatchEditRuleDetailEditDTO
     {
+        public string RULE_ID { get; set; }
+        public string RULE_LINE_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BillingContractDetailEditDTO
     {
+        public string CONTRACT_ID { get; set; }
     }
 }

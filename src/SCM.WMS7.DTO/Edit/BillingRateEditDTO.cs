@@ -1,6 +1,18 @@
+using System;
 namespace SCM.WMS7.DTO.Edit
 {
     public class BillingRateEditDTO
     {
+        public string BillRateDataFilterList { get; set; }
+        public string BillRateFilterList { get; set; }
+        public string CHARGE_TYPE_SC { get; set; }
+        public string CONTRACT_ID { get; set; }
+        public DateTime? EFFECTIVE_DATE { get; set; }
+        public DateTime? EXPIRATION_DATE { get; set; }
+        public string RATE_ID { get; set; }
+        public string RATE_NAME { get; set; }
+        public string RateDetailList { get; set; }
+        public string TIME_FRAME_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BillingStatementPaymentEditDTO
     {
+        public string STATEMENT_ID { get; set; }
     }
 }

@@ -2,5 +2,11 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BillingStatementReceiptEditDTO
     {
+        public string CHARGE_TYPE_PSC { get; set; }
+        public string GUID { get; set; }
+        public string PAYMENT_DEAL_NO { get; set; }
+        public string PAYMENT_STATUS { get; set; }
+        public string RECEIPT_CHARGE { get; set; }
+        public string STATEMENT_ID { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class DecomposingInRuleDetailEditDTO
     {
+        public string DECOMPOSING_IN_RULE_ID { get; set; }
+        public string LINE_ID { get; set; }
     }
 }

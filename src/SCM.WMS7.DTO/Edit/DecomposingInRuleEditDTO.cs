@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class DecomposingInRuleEditDTO
     {
+        public string DECOMPOSING_IN_RULE_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class DisassemblyBDAllocateEditDTO
     {
+        public string DISASSEMBLY_ID { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class DisassemblyDetailEditDTO
     {
+        public string DISASSEMBLY_ID { get; set; }
+        public string LINE_ID { get; set; }
     }
 }

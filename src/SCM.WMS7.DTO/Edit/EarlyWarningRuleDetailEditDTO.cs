@@ -1,6 +1,13 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class EarlyWarningRuleDetailEditDTO
     {
+        public List<ConstraintsDetailEditDTO> CONSTRAINTS { get; set; }
+        public string CONSTRAINT_ID { get; set; }
+        public string EARLY_WARNING_RULE_ID { get; set; }
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

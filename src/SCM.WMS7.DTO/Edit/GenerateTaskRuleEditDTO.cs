@@ -2,5 +2,8 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class GenerateTaskRuleEditDTO
     {
+        public string GENERATE_TASK_RULE_ID { get; set; }
+        public string GENERATE_TASK_RULE_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class InvArrangeEditDTO
     {
+        public string ARRANGE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,85 @@
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class InvMoveDetailEditDTO
     {
+        public string BATCH_NO { get; set; }
+        public string CASE_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DESCRIP { get; set; }
+        public string EA_UOM_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string FROM_LOC { get; set; }
+        public string GRADE { get; set; }
+        public string INV_MOVE_DETAIL_ID { get; set; }
+        public int INV_PENDING { get; set; }
+        public string IS_SERIAL { get; set; }
+        public string KEY_LOT { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string LOT_ATTR13 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string LPNNO { get; set; }
+        public string LPN_ID { get; set; }
+        public string MOVED_UDF1 { get; set; }
+        public string MOVED_UDF10 { get; set; }
+        public string MOVED_UDF9 { get; set; }
+        public decimal? MOVE_ALLOCATED_QTY { get; set; }
+        public decimal? MOVE_CONFIRM_QTY { get; set; }
+        public string MOVE_ID { get; set; }
+        public decimal? MOVE_QTY { get; set; }
+        public InvMoveStatus MOVE_STATUS_SC { get; set; }
+        public InvMoveMoveType MOVE_TYPE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string PALLET_ID { get; set; }
+        public string PHYSICS_ACTUAL_LOC { get; set; }
+        public string PHYSICS_ACTUAL_TO_LOC { get; set; }
+        public string PLTNO { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public decimal? QTY { get; set; }
+        public string REASON_TYPE { get; set; }
+        public string REF_DETAIL_ID { get; set; }
+        public string REF_ID { get; set; }
+        public List<InvMoveSerialDetailEditDTO> SERIAL_DETAILS { get; set; }
+        public decimal? SERIAL_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public int TOTAL_GROSS_WGT { get; set; }
+        public int TOTAL_NET_WGT { get; set; }
+        public int TOTAL_VOLUME { get; set; }
+        public string TO_CASE_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string TO_LPN { get; set; }
+        public string TO_LPN_ID { get; set; }
+        public UDFSettingDTO UDF { get; set; }
+        public string UOM_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string XLINE_NO { get; set; }
     }
 }

@@ -1,6 +1,52 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class InvMoveEditDTO
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DEST_WH_GID { get; set; }
+        public List<InvMoveDetailEditDTO> DETAILS { get; set; }
+        public List<inv_otransfer_detail> EXTERNAL_MOVE_ID { get; set; }
+        public string EXTERNAL_MOVE_ID2 { get; set; }
+        public string INV_MOVE_ID { get; set; }
+        public string IS_ALLOCATE_HOLD_TO_LOC { get; set; }
+        public string IS_BILLING { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
+        public string IS_GENERATE_DEVICE_TASK { get; set; }
+        public DateTime? MOVE_DATE { get; set; }
+        public string MOVE_ID { get; set; }
+        public string MOVE_MODE_SC { get; set; }
+        public string MOVE_REASON_DESCR { get; set; }
+        public string MOVE_REASON_SC { get; set; }
+        public InvMoveStatus MOVE_STATUS_SC { get; set; }
+        public string MOVE_TYPE_SC { get; set; }
+        public string MOVE_UDF1 { get; set; }
+        public string MOVE_UDF10 { get; set; }
+        public string MOVE_UDF2 { get; set; }
+        public string MOVE_UDF3 { get; set; }
+        public string MOVE_UDF4 { get; set; }
+        public string MOVE_UDF5 { get; set; }
+        public string MOVE_UDF6 { get; set; }
+        public string MOVE_UDF7 { get; set; }
+        public string MOVE_UDF8 { get; set; }
+        public string MOVE_UDF9 { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PALLET_ID { get; set; }
+        public string SERIAL_CONTROL { get; set; }
+        public string SERVICE_TYPE { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SOURCE_WH_GID { get; set; }
+        public decimal? TOTAL_CONFIRM_QTY { get; set; }
+        public string TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_MOVE_QTY { get; set; }
+        public string TOTAL_NET_WGT { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,34 @@
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class InvTransferEditDTO
     {
+        public List<inv_otransfer_detail> EXTERNAL_TRANSFER_ID { get; set; }
+        public string EXTERNAL_TRANSFER_ID2 { get; set; }
+        public List<InvTransferDetailEditDTO> InvTransferDetails { get; set; }
+        public string OMS_TRANSFER_ID { get; set; }
+        public string ORDER_FROM_SC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SERVICE_TYPE { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public decimal? TOTAL_TRANSFER_QTY { get; set; }
+        public DateTime? TRANSFER_CONFIRM_DATE { get; set; }
+        public DateTime? TRANSFER_DATE { get; set; }
+        public string TRANSFER_ID { get; set; }
+        public string TRANSFER_MODE_SC { get; set; }
+        public string TRANSFER_REASON_DESCR { get; set; }
+        public string TRANSFER_REASON_SC { get; set; }
+        public string TRANSFER_STATUS_SC { get; set; }
+        public string TRANSFER_TYPE_SC { get; set; }
+        public string TR_REMARK { get; set; }
+        public string TR_UDF1 { get; set; }
+        public string TR_UDF10 { get; set; }
+        public string TR_UDF2 { get; set; }
+        public string TR_UDF3 { get; set; }
+        public string TR_UDF6 { get; set; }
+        public string TR_UDF9 { get; set; }
+        public string WH_ID { get; set; }
     }
 }

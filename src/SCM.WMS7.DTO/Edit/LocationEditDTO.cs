@@ -2,5 +2,16 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LocationEditDTO
     {
+        public string COLUMN { get; set; }
+        public string DOUBLE_EXTENSION_RECORD { get; set; }
+        public string LOC { get; set; }
+        public string LOCATION_UDF1 { get; set; }
+        public string LOC_CATEGORY_SC { get; set; }
+        public string LOC_GROUP { get; set; }
+        public int LOC_LEVEL { get; set; }
+        public string LOC_TEMPLATE_ID { get; set; }
+        public string PT_LOGICAL_LOC { get; set; }
+        public string ROW { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -2,5 +2,17 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LocationPickRouteContainerEditDTO
     {
+        public string CONTAINER_DESCRIPTION { get; set; }
+        public string CONTAINER_SYS_CODE { get; set; }
+        public string IS_MAIN { get; set; }
+        public string PICK_ROUTE_ID { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string VOLUME_LIMIT { get; set; }
+        public string WEIGHT_LIMIT { get; set; }
     }
 }

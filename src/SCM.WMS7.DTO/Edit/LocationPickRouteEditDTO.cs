@@ -1,6 +1,24 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class LocationPickRouteEditDTO
     {
+        public string AREA_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string LOC_GROUP_WH_STATUS { get; set; }
+        public string PACKAGE_LEVEL { get; set; }
+        public string PICK_ROUTE_ID { get; set; }
+        public string PICK_ROUTE_NAME { get; set; }
+        public string PICK_ROUTE_POSITION { get; set; }
+        public string PICK_ROUTE_TYPE { get; set; }
+        public IEnumerable<LocationPickRouteContainerEditDTO> PickRouteContainers { get; set; }
+        public string RELATED_EQUIPMENT_CODE { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -2,5 +2,8 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LotAttributeCodeEditDTO
     {
+        public string CHILD_GROUP_ID { get; set; }
+        public string CODE_ID { get; set; }
+        public string GROUP_ID { get; set; }
     }
 }

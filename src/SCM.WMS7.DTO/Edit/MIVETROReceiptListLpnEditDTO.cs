@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class MIVETROReceiptListLpnEditDTO
     {
+        public string EXTERNAL_RECEIPT_ID { get; set; }
+        public string LPN_LIST { get; set; }
     }
 }

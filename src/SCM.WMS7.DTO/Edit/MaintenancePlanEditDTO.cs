@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class MaintenancePlanEditDTO
     {
+        public string MAINTENANCE_PLAN_ID { get; set; }
+        public string SKU_CONSTRAINT_ID { get; set; }
+        public List<object> SkuConstraintDetails { get; set; }
     }
 }

@@ -1,6 +1,21 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class MaintenanceTrackingEditDTO
     {
+        public string ADDRESSEE_ADDRESS { get; set; }
+        public string ADDRESSEE_CONTACT { get; set; }
+        public string ADDRESSEE_ID { get; set; }
+        public string ADDRESSEE_NAME { get; set; }
+        public string ADDRESSEE_PHONE { get; set; }
+        public string CARRIER_ID { get; set; }
+        public List<object> MaintenanceTrackingDetailList { get; set; }
+        public string ORIGIN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string TRACKING_ID { get; set; }
+        public string TRACKING_TYPE_SC { get; set; }
+        public string TRANSPORT_MODE_ID { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class MergeRuleEditDTO
     {
+        public string MERGE_RULE_ID { get; set; }
+        public List<object> RuleSetValueList { get; set; }
     }
 }

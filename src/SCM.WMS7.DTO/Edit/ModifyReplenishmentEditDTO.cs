@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ModifyReplenishmentEditDTO
     {
+        public string REPLENISHMENT_ID { get; set; }
+        public decimal? REP_QTY { get; set; }
+        public string TO_LOC { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class MultiPointCarryRuleDetailEditDTO
     {
+        public string CARRY_RULE_ID { get; set; }
+        public string DEVICE_TASK_TYPE { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string ORDER_CONSTRAINT_ID { get; set; }
+        public List<object> OrderConstraintDetails { get; set; }
     }
 }

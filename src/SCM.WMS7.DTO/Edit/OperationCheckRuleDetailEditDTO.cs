@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class OperationCheckRuleDetailEditDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public string OPERATION_RULE_ID { get; set; }
+        public string OrderContraintValue { get; set; }
     }
 }

@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class PackDetailEditDTO
     {
+        public decimal? HEIGHT { get; set; }
+        public decimal? LENGTH { get; set; }
+        public string PACK_ID { get; set; }
+        public string PACK_LEVEL { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string PALLET_HI { get; set; }
+        public string PALLET_TI { get; set; }
+        public decimal? TARE { get; set; }
+        public decimal? VOLUME { get; set; }
+        public decimal? WIDTH { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class PaymentModeEditDTO
     {
+        public string Map { get; set; }
+        public string PAYMENT_MODE_ID { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

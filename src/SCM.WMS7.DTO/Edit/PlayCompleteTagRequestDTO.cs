@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class PlayCompleteTagRequestDTO
     {
+        public string ORDER_STATUS_SC { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public string OWNER_ID { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class PutawayStrategyEditDTO
     {
+        public bool PUTAWAY_STRATEGY_ID { get; set; }
+        public List<object> PutawayStrategySqlEditList { get; set; }
+        public string putaway_strategy_detail { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class PutawayStrategySortEditDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public bool PUTAWAY_STRATEGY_ID { get; set; }
     }
 }

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ReceiptValidationDetailEditDTO
     {
+        public string GUID { get; set; }
+        public string OWNER_ID { get; set; }
+        public bool? RECEIPT_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

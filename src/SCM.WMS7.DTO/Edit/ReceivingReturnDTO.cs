@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ReceivingReturnDTO
     {
+        public string IS_COMPLETE { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

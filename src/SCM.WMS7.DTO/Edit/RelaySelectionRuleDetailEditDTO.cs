@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class RelaySelectionRuleDetailEditDTO
     {
+        public string AREA_ID { get; set; }
+        public string AREA_NAME { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string RELAY_SELECTION_ID { get; set; }
+        public decimal? SORT_ID { get; set; }
     }
 }

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ReviewPackingRuleEditDTO
     {
+        public string CONSTRAINT_FILTERS { get; set; }
+        public string EFFECT_FILTERS { get; set; }
+        public string OWNER_ID { get; set; }
+        public string REVIEW_PACKING_RULE_ID { get; set; }
     }
 }

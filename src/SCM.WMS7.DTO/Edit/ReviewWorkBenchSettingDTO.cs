@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ReviewWorkBenchSettingDTO
     {
+        public string SettingPageConfig { get; set; }
+        public string USER_ID { get; set; }
     }
 }

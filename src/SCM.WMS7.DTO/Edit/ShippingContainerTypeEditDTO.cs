@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingContainerTypeEditDTO
     {
+        public string CONTAINER_DESCRIPTION { get; set; }
+        public string CONTAINER_SYS_CODE { get; set; }
+        public string ID { get; set; }
+        public int? SCONTAINER_QTY { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
+        public string UPDATED_BY { get; set; }
     }
 }

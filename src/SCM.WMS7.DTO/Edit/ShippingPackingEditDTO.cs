@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingPackingEditDTO
     {
+        public string CARRIER_ID { get; set; }
+        public string CARRIER_NAME { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string PACKING_STATUS_SC { get; set; }
+        public string PACKING_TYPE_SC { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
+        public int TOTAL_CARTON_COUNT { get; set; }
+        public decimal? TOTAL_PACKING_QTY { get; set; }
+        public string WAVE_ID { get; set; }
+        public string WAYBILL_NO { get; set; }
+        public List<ShippingPackingDetailEditDTO> packingdetail { get; set; }
     }
 }

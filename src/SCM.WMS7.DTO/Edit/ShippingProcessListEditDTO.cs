@@ -1,6 +1,17 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingProcessListEditDTO
     {
+        public DateTime? EXECUTE_B_DATE { get; set; }
+        public DateTime? EXECUTE_E_DATE { get; set; }
+        public shipping_pick_detail EXECUTE_OPSTEP_SC { get; set; }
+        public string GUID { get; set; }
+        public string ORDER_ID { get; set; }
+        public LpnLocationNew PROCESS_STATUS { get; set; }
+        public decimal? SEQ_NO { get; set; }
     }
 }

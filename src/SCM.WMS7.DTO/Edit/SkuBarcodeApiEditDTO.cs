@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuBarcodeApiEditDTO
     {
+        public string BARCODE { get; set; }
+        public string IS_SKU_BARCODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

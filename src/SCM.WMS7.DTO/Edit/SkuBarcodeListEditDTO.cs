@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuBarcodeListEditDTO
     {
+        public string BARCODE { get; set; }
+        public string BARCODE_FROM { get; set; }
+        public string IS_SKU_BARCODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuContainerRuleSkuFilterEditDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_CONTAINER_RULE_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

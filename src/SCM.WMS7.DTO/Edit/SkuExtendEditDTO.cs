@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuExtendEditDTO
     {
+        public string EXTEND_UDF1 { get; set; }
+        public string EXTEND_UDF11 { get; set; }
+        public string EXTEND_UDF12 { get; set; }
+        public string EXTEND_UDF2 { get; set; }
+        public string GUID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

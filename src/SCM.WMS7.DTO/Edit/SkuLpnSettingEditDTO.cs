@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuLpnSettingEditDTO
     {
+        public string ID { get; set; }
+        public string IS_CREATE_LPN { get; set; }
+        public string LPN_CODE { get; set; }
+        public string LPN_NAME { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public bool VENDORID { get; set; }
+        public string VENDOR_NAME { get; set; }
     }
 }

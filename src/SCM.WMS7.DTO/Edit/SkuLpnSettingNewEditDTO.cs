@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuLpnSettingNewEditDTO
     {
+        public string ID { get; set; }
+        public string LPN_CODE { get; set; }
+        public string LPN_NAME { get; set; }
+        public string Map { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string STANDARD_NUMBER { get; set; }
+        public decimal? TOLERANCE_RATIO { get; set; }
+        public string VENDORID { get; set; }
+        public string VENDOR_NAME { get; set; }
     }
 }

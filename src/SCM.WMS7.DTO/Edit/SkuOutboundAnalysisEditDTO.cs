@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuOutboundAnalysisEditDTO
     {
+        public string AREA_ID { get; set; }
+        public string INBOUND_TIME_RANGE { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public string PICK_TIME_RANGE { get; set; }
+        public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
+        public string STATUS { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SkuReplenishmentEditDTO
     {
+        public string ALLOCATE_STRATEGY_ID { get; set; }
+        public string CONSTRAINT_ID { get; set; }
+        public string FROM_LOC_USAGE { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOC_GROUP { get; set; }
+        public decimal? LOC_MAX_QTY { get; set; }
+        public decimal? LOC_MIN_QTY { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public string REPLENISHMEN_LEVEL { get; set; }
+        public string ROTATION_RULE_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string TOP_BOTTON_BOUND_UOM_ID { get; set; }
+        public string TO_LOC_TYPE { get; set; }
+        public string TO_LOC_USAGE { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

@@ -1,6 +1,22 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class SysCodeDetailEditDTO
     {
+        public string IS_ACTIVE { get; set; }
+        public string IS_SYS_CREATED { get; set; }
+        public string RESOURCE_KEY { get; set; }
+        public string SCD_UDF1 { get; set; }
+        public string SCD_UDF2 { get; set; }
+        public string SCD_UDF3 { get; set; }
+        public string SCD_UDF4 { get; set; }
+        public string SCD_UDF5 { get; set; }
+        public decimal? SEQ_NO { get; set; }
+        public string SYS_CODE { get; set; }
+        public string SYS_CODE_DESCR_CH { get; set; }
+        public string SYS_CODE_DESCR_EN { get; set; }
+        public string SYS_CODE_TYPE { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class TallyRuleDetailEditDTO
     {
+        public string CLASSIFICATION_TYPE { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string GROUP_NUMBER { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string TALLY_RULES_ID { get; set; }
     }
 }

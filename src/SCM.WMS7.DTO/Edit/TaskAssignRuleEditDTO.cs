@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class TaskAssignRuleEditDTO
     {
+        public string TASK_ASSIGN_RULE_ID { get; set; }
+        public string task_assign_rule_filter { get; set; }
     }
 }

@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class TaskAssignRuleSetDetailEditDTO
     {
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOC_CONSTRAINT_ID { get; set; }
+        public string ORDER_CONSTRAINT_ID { get; set; }
+        public string SKU_CONSTRAINT_ID { get; set; }
+        public string TASK_ASSIGN_RULE_ID { get; set; }
     }
 }

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class TaskAssignmentEditDTO
     {
+        public string ASSIGN_BY { get; set; }
+        public DateTime? ASSIGN_DATE { get; set; }
+        public string PickIds { get; set; }
+        public List<object> StockupDetailList { get; set; }
     }
 }

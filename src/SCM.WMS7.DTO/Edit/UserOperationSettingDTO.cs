@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class UserOperationSettingDTO
     {
+        public string CONFIG { get; set; }
+        public string PAGE_CONFIG { get; set; }
+        public bool? Type { get; set; }
+        public string USER_ID { get; set; }
     }
 }

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class ValidationOtRuleDetailEditDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public string OrderFilter { get; set; }
+        public string SkuFilter { get; set; }
+        public string VALIDATION_OT_RULE_ID { get; set; }
     }
 }

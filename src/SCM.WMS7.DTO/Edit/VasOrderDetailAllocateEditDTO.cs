@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class VasOrderDetailAllocateEditDTO
     {
+        public string GetDtoToSearchSqlWhere { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string VAS_ORDER_ID { get; set; }
     }
 }

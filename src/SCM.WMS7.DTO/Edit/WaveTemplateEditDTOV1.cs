@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class WaveTemplateEditDTOV1
     {
+        public string ALLOCATED_LEVEL { get; set; }
+        public string ALLOCATED_RULE_ID { get; set; }
+        public string DISTRIBUTION_MODE { get; set; }
+        public string IS_GUIDED { get; set; }
+        public string PRE_ALLOCATE_RULE_ID { get; set; }
+        public string REPLENISHMENT_ALLOCATE_MODE { get; set; }
+        public string REPLENISHMENT_TEMPLATE_ID { get; set; }
+        public string STOCKUP_RULE_ID { get; set; }
+        public string WAVE_GENERATE_TIME { get; set; }
+        public string WAVE_TEMPLATE_ID { get; set; }
     }
 }

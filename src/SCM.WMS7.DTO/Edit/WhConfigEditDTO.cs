@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class WhConfigEditDTO
     {
+        public string WH_DATABASE { get; set; }
+        public string WH_DATABASE_TYPE { get; set; }
+        public string WH_DB_LOGIN_ID { get; set; }
+        public string WH_DB_LOGIN_PWD { get; set; }
+        public string WH_DB_PORT { get; set; }
+        public string WH_ID { get; set; }
+        public string WH_SERVER { get; set; }
     }
 }

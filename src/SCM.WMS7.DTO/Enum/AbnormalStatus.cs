@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum AbnormalStatus
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class AbnormalStatus
     {
-        CloseCase,
-        Close,
-        New,
+        public const string CloseCase = "CloseCase";
+        public const string Close = "Close";
+        public const string New = "New";
     }
 }

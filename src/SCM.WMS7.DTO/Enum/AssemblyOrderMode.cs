@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum AssemblyOrderMode
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class AssemblyOrderMode
     {
-        Standard,
-        Dynamic,
+        public const string Standard = "Standard";
+        public const string Dynamic = "Dynamic";
     }
 }

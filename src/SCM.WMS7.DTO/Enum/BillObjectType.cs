@@ -1,11 +1,14 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum BillObjectType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class BillObjectType
     {
-        Owner,
-        Entity,
-        Customer,
-        Vendor,
-        Carrier,
+        public const string Owner = "Owner";
+        public const string Entity = "Entity";
+        public const string Customer = "Customer";
+        public const string Vendor = "Vendor";
+        public const string Carrier = "Carrier";
     }
 }

@@ -1,11 +1,14 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum CartonStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class CartonStatus
     {
-        New,
-        Complete,
-        Weight,
-        Processing,
-        Hands,
+        public const int New = 10;
+        public const int Complete = 150;
+        public const int Weight = 20;
+        public const int Processing = 30;
+        public const int Hands = 40;
     }
 }

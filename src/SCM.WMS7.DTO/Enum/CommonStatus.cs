@@ -1,15 +1,32 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum CommonStatus
+    /// <summary>
+    /// Status codes, stored as numbers. The code uses the members as int constants and also declares
+    /// variables of this type, so it is a value type that converts to and from int.
+    /// </summary>
+    public struct CommonStatus
     {
-        Cancelled,
-        New,
-        Closed,
-        WaitAudit,
-        Submited,
-        Picked,
-        PartialPicked,
-        Open,
-        Available,
+        public const int Cancelled = 160;
+        public const int New = 10;
+        public const int Closed = 150;
+        public const int WaitAudit = 20;
+        public const int Submited = 40;
+        public const int Picked = 30;
+        public const int PartialPicked = 25;
+        public const int Open = 50;
+        public const int Available = 60;
+
+        private readonly int _value;
+
+        public CommonStatus(int value)
+        {
+            _value = value;
+        }
+
+        public static implicit operator int(CommonStatus status) => status._value;
+
+        public static implicit operator CommonStatus(int value) => new CommonStatus(value);
+
+        public override string ToString() => _value.ToString();
     }
 }

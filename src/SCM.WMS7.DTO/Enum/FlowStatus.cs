@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum FlowStatus
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class FlowStatus
     {
-        New,
-        Processing,
-        Complete,
+        public const string New = "New";
+        public const string Processing = "Processing";
+        public const string Complete = "Complete";
     }
 }

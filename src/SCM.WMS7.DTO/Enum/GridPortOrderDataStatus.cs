@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum GridPortOrderDataStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class GridPortOrderDataStatus
     {
-        New,
-        Complete,
-        Close,
+        public const int New = 10;
+        public const int Complete = 150;
+        public const int Close = 20;
     }
 }

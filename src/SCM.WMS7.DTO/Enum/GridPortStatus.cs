@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum GridPortStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class GridPortStatus
     {
-        New,
-        Open,
-        Hold,
+        public const int New = 10;
+        public const int Open = 20;
+        public const int Hold = 30;
     }
 }

@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvAdjStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class InvAdjStatus
     {
-        New,
-        Confirmed,
-        PartConfirmed,
+        public const int New = 10;
+        public const int Confirmed = 60;
+        public const int PartConfirmed = 55;
     }
 }

@@ -1,18 +1,21 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvCountStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class InvCountStatus
     {
-        Counted,
-        Recounted,
-        InCounting,
-        CReleased,
-        InRecounting,
-        RCReleased,
-        New,
-        Confirmed,
-        Closed,
-        Miss,
-        PartConfirmed,
-        Editted,
+        public const int Counted = 30;
+        public const int Recounted = 40;
+        public const int InCounting = 20;
+        public const int CReleased = 15;
+        public const int InRecounting = 35;
+        public const int RCReleased = 25;
+        public const int New = 10;
+        public const int Confirmed = 60;
+        public const int Closed = 150;
+        public const int Miss = 50;
+        public const int PartConfirmed = 55;
+        public const int Editted = 70;
     }
 }

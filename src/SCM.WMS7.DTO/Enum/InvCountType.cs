@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvCountType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class InvCountType
     {
-        FST,
-        REC,
+        public const string FST = "FST";
+        public const string REC = "REC";
     }
 }

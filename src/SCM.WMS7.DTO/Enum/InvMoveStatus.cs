@@ -1,16 +1,19 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvMoveStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class InvMoveStatus
     {
-        New,
-        Confirmed,
-        Allocated,
-        PartConfirmed,
-        PartAllocated,
-        Closed,
-        ReadyToMove,
-        AwtAllocate,
-        Pickdetail,
-        Picked,
+        public const int New = 10;
+        public const int Confirmed = 60;
+        public const int Allocated = 20;
+        public const int PartConfirmed = 55;
+        public const int PartAllocated = 15;
+        public const int Closed = 150;
+        public const int ReadyToMove = 40;
+        public const int AwtAllocate = 50;
+        public const int Pickdetail = 70;
+        public const int Picked = 30;
     }
 }

@@ -1,12 +1,15 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvTransferStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class InvTransferStatus
     {
-        PartConfirmed,
-        PartAllocated,
-        New,
-        Confirmed,
-        Closed,
-        Allocated,
+        public const int PartConfirmed = 55;
+        public const int PartAllocated = 15;
+        public const int New = 10;
+        public const int Confirmed = 60;
+        public const int Closed = 150;
+        public const int Allocated = 20;
     }
 }

@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum LoadOrderMode
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class LoadOrderMode
     {
-        ShippingContainer,
-        ShippingPick,
+        public const string ShippingContainer = "ShippingContainer";
+        public const string ShippingPick = "ShippingPick";
     }
 }

@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum LocConvergeStyle
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class LocConvergeStyle
     {
-        Customer,
-        Wave,
-        Order,
+        public const string Customer = "Customer";
+        public const string Wave = "Wave";
+        public const string Order = "Order";
     }
 }

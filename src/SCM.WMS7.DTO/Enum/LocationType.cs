@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum LocationType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class LocationType
     {
-        Double,
-        Single,
+        public const string Double = "Double";
+        public const string Single = "Single";
     }
 }

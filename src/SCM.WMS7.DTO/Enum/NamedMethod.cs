@@ -13,5 +13,9 @@ namespace SCM.WMS7.DTO.Enum
         Captain2,
         OrdinalCode,
         Description,
+        Pascal,
+        Snake,
+        蛇形,
+        驼峰,
     }
 }

@@ -5,5 +5,7 @@ namespace SCM.WMS7.DTO.Enum
         Allocate,
         WEIGHED,
         ALLOCATE,
+        Add,
+        Edit,
     }
 }

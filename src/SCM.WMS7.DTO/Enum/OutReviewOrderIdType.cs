@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Enum
         SHIPPING_ORDER,
         ReivewToSoriingCar,
         ShippingOrder,
+        VALUE_0,
+        出库单,
     }
 }

@@ -10,5 +10,8 @@ namespace SCM.WMS7.DTO.Enum
         Fail,
         Unprocessed,
         AutoGeneratePutawayTask,
+        Executing,
+        Finish,
+        NotStart,
     }
 }

@@ -6,5 +6,7 @@ namespace SCM.WMS7.DTO.Enum
         Disassembly,
         PrepVasShippingOrder,
         Vas,
+        Consumption,
+        增值订单,
     }
 }

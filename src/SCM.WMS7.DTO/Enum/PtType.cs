@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Enum
         Basic,
         PutawayMode,
         RECEIPT,
+        指定库位,
     }
 }

@@ -5,5 +5,7 @@ namespace SCM.WMS7.DTO.Enum
         PTS10,
         PTS12,
         NoneStrategy,
+        EmergencyPutaway,
+        Replenishment,
     }
 }

@@ -22,5 +22,8 @@ namespace SCM.WMS7.DTO.Enum
         ValidSkuProduceDate,
         ValidityShelfLife,
         WeightLotControll,
+        PalletLoadLimitVal,
+        PalletUniqueLoc,
+        ProduceDateCheck,
     }
 }

@@ -4,5 +4,8 @@ namespace SCM.WMS7.DTO.Enum
     {
         REP_ALLOCATE_ORD_REQ,
         RESTRICTIVE_ALLOCATE,
+        AllocateExcessInvs,
+        AllocateForeRep,
+        CommonAllocateMode,
     }
 }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Enum
         FROM_LPN,
         REPLENISHMENT_QUANTITY,
         PROHIBIT_EDIT,
+        RESTRICT_TRACKING_PROPERTIES,
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Enum
         REPLENISHMENT_STATUS_SC,
         Confirm,
         Cancel,
+        Normal,
+        Work,
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Enum
 {
     public enum SERIAL_STATUS
     {
+        已出库,
     }
 }

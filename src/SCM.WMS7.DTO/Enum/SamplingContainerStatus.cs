@@ -8,5 +8,8 @@ namespace SCM.WMS7.DTO.Enum
         SamplingFinished,
         Distributed,
         Done,
+        复核中,
+        已复核,
+        已结束,
     }
 }

@@ -4,5 +4,6 @@ namespace SCM.WMS7.DTO.Enum
     {
         Normal,
         InternalMovement,
+        整箱,
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Enum
         Receiving,
         Review,
         Carton,
+        有集货线路货主SKU互斥,
     }
 }

@@ -24,5 +24,7 @@ namespace SCM.WMS7.DTO.Enum
         PalletCase,
         Case,
         Sku,
+        LpnBarcode,
+        LpnName,
     }
 }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Enum
         Batch,
         WholeOrder,
         Single,
+        Standard,
     }
 }

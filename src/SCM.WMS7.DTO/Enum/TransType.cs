@@ -11,5 +11,6 @@ namespace SCM.WMS7.DTO.Enum
         TR,
         AJ,
         TRMV,
+        HD,
     }
 }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Enum
 {
     public enum UserLisenseType
     {
+        拣货,
+        波次拣货,
+        盘点,
+        补货,
     }
 }

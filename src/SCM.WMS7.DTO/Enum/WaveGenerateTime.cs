@@ -9,5 +9,15 @@ namespace SCM.WMS7.DTO.Enum
         AllocatePlanFinish,
         PartAllocateGenWaveIndeed,
         IfInsufficiesGenWaveIndeedFinish,
+        AfterStockup,
+        Automactic,
+        Cancellable,
+        Chaos,
+        Immediately,
+        PayTime,
+        PlacedOrder,
+        PreAllocate,
+        SplitWave,
+        VisualAllocatable,
     }
 }

@@ -55,5 +55,9 @@ namespace SCM.WMS7.DTO.Enum
         Case,
         Lpn,
         Standard,
+        出货口份拣货,
+        外部拣货_追加标签,
+        播到位,
+        播来位,
     }
 }

@@ -4,5 +4,6 @@ namespace SCM.WMS7.DTO.Enum
     {
         Empty,
         SkuSimilarity,
+        相似度,
     }
 }

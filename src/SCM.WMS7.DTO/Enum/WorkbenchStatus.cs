@@ -5,5 +5,7 @@ namespace SCM.WMS7.DTO.Enum
         ReturnLocation,
         Enqueue,
         Pending,
+        已分配未处理,
+        等待执行,
     }
 }

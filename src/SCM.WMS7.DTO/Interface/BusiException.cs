@@ -2,7 +2,7 @@ using System;
 
 namespace SCM.WMS7.DTO.Interface
 {
-    public class BusiException : Exception
+    public class BusiException : System.Exception
     {
     }
 }

@@ -2,5 +2,8 @@ namespace SCM.WMS7.DTO.InvEx
 {
     public class ConstraintTable
     {
+        public string Columns { get; set; }
+        public string TableDescription { get; set; }
+        public string TableName { get; set; }
     }
 }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.MyException
 {
     public class CarrierLog
     {
+        public string CarrierProcess { get; set; }
+        public string Nodes { get; set; }
+        public string ShippingOrderId { get; set; }
+        public string StartTime { get; set; }
     }
 }

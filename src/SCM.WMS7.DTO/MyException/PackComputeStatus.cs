@@ -3,5 +3,6 @@ namespace SCM.WMS7.DTO.MyException
     public enum PackComputeStatus
     {
         xjts,
+        GetDBStatus,
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Other
 {
     public class AssemblyOrderParameter
     {
+        public bool IsSaveBomDetail { get; set; }
     }
 }

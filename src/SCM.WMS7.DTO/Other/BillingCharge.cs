@@ -1,6 +1,28 @@
+using SCM.WMS7.DTO.Enum;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class BillingCharge
     {
+        public BillBusinessType BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILLING_EXTERN_ORDER_ID { get; set; }
+        public string BILLING_ORDER_ID { get; set; }
+        public List<BillingChargeLine> BillingChargeLines { get; set; }
+        public string BillingRates { get; set; }
+        public string CHARGE_OBJECT_ID { get; set; }
+        public string CHARGE_OBJECT_NAME { get; set; }
+        public string CONTRACT_ID { get; set; }
+        public string CONTRACT_NAME { get; set; }
+        public string CONTRACT_TYPE_SC { get; set; }
+        public string CONTRAST_CHARGE_TYPE { get; set; }
+        public DateTime? CONTRAST_DATE { get; set; }
+        public string CONTRAST_TYPE { get; set; }
+        public List<string> PAYABLE_IDS { get; set; }
+        public List<string> RECEIVABLE_IDS { get; set; }
+        public ReceivableType RECEIVABLE_TYPE_SC { get; set; }
+        public decimal? TOTAL_CHARGE { get; set; }
+        public string TRANSACTION_ID { get; set; }
+        public string rateitem { get; set; }
     }
 }

@@ -2,5 +2,27 @@ namespace SCM.WMS7.DTO.Other
 {
     public class BillingChargeLine
     {
+        public string BILLING_CONSTRAINT_FIELD { get; set; }
+        public string BILLING_CONSTRAINT_VALUE { get; set; }
+        public int BILLING_DAYS { get; set; }
+        public string BILLING_FIELD { get; set; }
+        public string BILLING_LEVEL_FILED { get; set; }
+        public string BILLING_LEVEL_VALUE_ID { get; set; }
+        public decimal? BILLING_PRICE { get; set; }
+        public decimal BILLING_QTY { get; set; }
+        public string BILLING_TABLE { get; set; }
+        public decimal CHARGE { get; set; }
+        public string CHARGE_TYPE_SC { get; set; }
+        public string CURRENCY_SC { get; set; }
+        public string IS_SYS { get; set; }
+        public string LEVEL_LINE_ID { get; set; }
+        public string LINE_ID { get; set; }
+        public decimal? ORIGINAL_CHARGE { get; set; }
+        public string PRICE_METHOD_NAME { get; set; }
+        public string RATE_ID { get; set; }
+        public string TAX_CATEGORY { get; set; }
+        public decimal? TAX_CHARGE { get; set; }
+        public decimal? TAX_RATE { get; set; }
+        public string TIME_PERIOD { get; set; }
     }
 }

@@ -1,6 +1,39 @@
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Billing;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class BillingChargeParameters
     {
+        public int CONTRACT_COUNT { get; set; }
+        public string ContractId { get; set; }
+        public string InReceivableId { get; set; }
+        public bool IsAutoAuditCredence { get; set; }
+        public bool IsBuildRate { get; set; }
+        public bool IsCashChangeToWaitingPay { get; set; }
+        public bool IsCreatedVoucher { get; set; }
+        public bool IsSearchCheck { get; set; }
+        public bool IsShippingEquipmentFomatQty { get; set; }
+        public bool IsTakeOne { get; set; }
+        public bool IsVoucherPersistence { get; set; }
+        public string ObjectId { get; set; }
+        public string OutReceivableId { get; set; }
+        public PayableInfo PayableInfo { get; set; }
+        public string PaymentMode { get; set; }
+        public string RateId { get; set; }
+        public ReceivableInfo ReceivableInfo { get; set; }
+        public ReceivableType ReceivableType { get; set; }
+        public string TOTAL_CONTRACT_CHARGE { get; set; }
+        public string TableName { get; set; }
+        public DateTime? TimePeriod { get; set; }
+        public string TransactionIds { get; set; }
+        public Dictionary<v_contract_rate_charge, UDFSettingDTO> Udfs { get; set; }
+        public Dictionary<v_contract_rate_charge, string> attachSearch { get; set; }
+        public BillingCharge bCharge { get; set; }
+        public InvOtransferEditDTO objBillingEntityDB { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class DataSetting
     {
+        public bool HasGUID { get; set; }
+        public string ReferenceField { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Other
 {
     public interface IShippingPackingRelatedData
     {
+        string ShippingPackingId { get; set; }
     }
 }

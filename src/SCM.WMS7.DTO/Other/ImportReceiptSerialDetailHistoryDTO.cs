@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Other
 {
     public class ImportReceiptSerialDetailHistoryDTO
     {
+        public string SKU_ID { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class InvSumByOwnerSku
     {
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class LisenceAreaZoneLocData
     {
+        public List<string> AREA_IDS { get; set; }
+        public List<string> CUSTOMER_TYPES { get; set; }
+        public int DEFAULT_TASK_COUNT { get; set; }
+        public List<string> LOC_IDS { get; set; }
+        public int MAX_TASK_COUNT { get; set; }
+        public List<string> ORDER_TYPES { get; set; }
+        public string RULE_ID { get; set; }
+        public string TYPE { get; set; }
+        public List<string> ZONE_IDS { get; set; }
     }
 }

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class MessageCenterArgs
     {
+        public bool Id { get; set; }
+        public string OwnerId { get; set; }
+        public decimal Qty { get; set; }
+        public string SkuId { get; set; }
     }
 }

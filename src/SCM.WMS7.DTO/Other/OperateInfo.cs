@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class OperateInfo
     {
+        public DateTime Date { get; set; }
+        public string UserId { get; set; }
     }
 }

@@ -1,6 +1,18 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.DTO.Edit;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class OpertaionLimitInfo
     {
+        public string ActionCRName { get; set; }
+        public string ActionName { get; set; }
+        public string DTOType { get; set; }
+        public List<ConditionItem> Filter { get; set; }
+        public string[] Ids { get; set; }
+        public string Module { get; set; }
+        public ShippingOrderEditDTO Order { get; set; }
+        public string OrderId { get; set; }
     }
 }

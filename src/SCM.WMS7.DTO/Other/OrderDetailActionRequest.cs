@@ -1,6 +1,10 @@
+using SCM.WMS7.DTO.Api;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class OrderDetailActionRequest
     {
+        public List<ShippingContainerOrderDTO> Orders { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class ReceiptDetailUdfApiDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public bool? RECEIPT_ID { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class ReviewSkuEntity
     {
+        public decimal PackQty { get; set; }
+        public string SkuId { get; set; }
+        public string SkuName { get; set; }
+        public string packingStatus { get; set; }
+        public decimal? reviewQty { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class RoadOrderDetailImportDTO
     {
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string SORT_ID { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class ShippingDetailHistoryOperationDTO
     {
+        public string OWNER_ID { get; set; }
+        public string SHIPPING_DETAIL_HISTORY { get; set; }
+        public string SHIPPING_HISTORY_ID { get; set; }
+        public string SHIPPING_ORDER { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
     }
 }

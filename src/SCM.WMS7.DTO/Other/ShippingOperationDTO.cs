@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class ShippingOperationDTO
     {
+        public string OWNER_ID { get; set; }
+        public string SHIPPING_DETAIL_HISTORY { get; set; }
+        public string SHIPPING_DETAIL_UDF { get; set; }
+        public string SHIPPING_ORDER { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIPPING_PICK_DETAIL { get; set; }
     }
 }

@@ -1,6 +1,39 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class ShippingOrderDetailImportDTO
     {
+        public string CASE_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string IS_CREATED_CONTAINER { get; set; }
+        public bool LOC { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string LOT_ATTR13 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public decimal? SHIPPED_QTY { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
+        public string SHIPPING_OP { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public string VENDOR_ID { get; set; }
     }
 }

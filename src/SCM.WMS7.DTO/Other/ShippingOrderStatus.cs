@@ -17,5 +17,6 @@ namespace SCM.WMS7.DTO.Other
         Stop,
         Deleted,
         Open,
+        GetDBStatus,
     }
 }

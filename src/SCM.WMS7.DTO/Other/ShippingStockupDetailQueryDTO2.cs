@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class ShippingStockupDetailQueryDTO2
     {
+        public string DESIGNATE_BY { get; set; }
+        public DateTime? DESIGNATE_DATE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string RESPONSIBLE_PARTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
     }
 }

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class StatusBarTemplate
     {
+        public bool IsDefault { get; set; }
+        public string StatusField { get; set; }
+        public string StatusHtml { get; set; }
+        public string StatusName { get; set; }
     }
 }

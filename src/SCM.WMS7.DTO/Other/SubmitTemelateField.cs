@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public class SubmitTemelateField
     {
+        public bool FIELD { get; set; }
+        public string ID { get; set; }
+        public string TEMPLATE_TYPE { get; set; }
     }
 }

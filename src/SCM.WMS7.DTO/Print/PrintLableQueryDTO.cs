@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Print
 {
     public class PrintLableQueryDTO
     {
+        public string CartonNo { get; set; }
+        public bool PackingId { get; set; }
+        public string ShippingOrderId { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class AutoFlattenMapper<T1, T2>
     {
+        public string Suffix { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class BarcodeRuleDetailQueryDTO
     {
+        public string BARCODE_RULE_ID { get; set; }
+        public string LINE_ID { get; set; }
+        public List<BarcodeRuleFilterQueryDTO> detailFilters { get; set; }
     }
 }

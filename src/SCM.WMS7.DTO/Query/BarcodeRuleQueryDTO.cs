@@ -1,6 +1,9 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class BarcodeRuleQueryDTO
     {
+        public string BARCODE_RULE_ID { get; set; }
+        public List<BarcodeRuleDetailQueryDTO> details { get; set; }
     }
 }

@@ -2,5 +2,12 @@ namespace SCM.WMS7.DTO.Query
 {
     public class BatchEditRuleFilterQueryDTO
     {
+        public string FILTER_FIELD { get; set; }
+        public string FILTER_LINE_ID { get; set; }
+        public string FILTER_VALUE { get; set; }
+        public string GUID { get; set; }
+        public string LOGIC { get; set; }
+        public string OPERATOR { get; set; }
+        public string RULE_ID { get; set; }
     }
 }

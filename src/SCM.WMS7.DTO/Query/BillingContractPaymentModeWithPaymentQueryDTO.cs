@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class BillingContractPaymentModeWithPaymentQueryDTO
     {
+        public string PAYMENT_MODE_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class BillingPayableQueryDTO
     {
+        public string PAYABLE_ID { get; set; }
     }
 }

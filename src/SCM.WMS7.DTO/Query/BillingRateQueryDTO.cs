@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Query
 {
     public class BillingRateQueryDTO
     {
+        public string CHARGE_TYPE_DESCR { get; set; }
+        public string CHARGE_TYPE_SC { get; set; }
+        public string RATE_ID { get; set; }
+        public string billingratedetail { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class BillingReceivableDetailQueryDTO
     {
+        public string RECEIVABLE_ID { get; set; }
     }
 }

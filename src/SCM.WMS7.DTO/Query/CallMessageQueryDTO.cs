@@ -1,6 +1,8 @@
+using System;
 namespace SCM.WMS7.DTO.Query
 {
     public class CallMessageQueryDTO
     {
+        public DateTime? CREATED_DATE { get; set; }
     }
 }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Query
 {
     public class DBVEquipmentGrpAreaQueryDTO
     {
+        public string AREA_ID { get; set; }
+        public string EQIPMENT_STATUS { get; set; }
+        public string EQIPMENT_STATUS_DESC { get; set; }
+        public string EQIPMENT_TYPE { get; set; }
     }
 }

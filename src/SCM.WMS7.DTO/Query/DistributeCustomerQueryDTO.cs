@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class DistributeCustomerQueryDTO
     {
+        public string SKU_ID { get; set; }
     }
 }

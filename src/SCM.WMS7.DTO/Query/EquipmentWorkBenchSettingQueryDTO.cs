@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class EquipmentWorkBenchSettingQueryDTO
     {
+        public string MODULE { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
 namespace SCM.WMS7.DTO.Query
 {
     public class InvHoldQueryDTO
     {
+        public DateTime? HOLD_DATE { get; set; }
+        public string HOLD_DAYS { get; set; }
     }
 }

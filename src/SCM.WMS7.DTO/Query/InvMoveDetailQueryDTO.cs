@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class InvMoveDetailQueryDTO
     {
+        public string MOVE_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class InvTransferQueryDTO
     {
+        public string TRANSFER_ID { get; set; }
     }
 }

@@ -2,5 +2,14 @@ namespace SCM.WMS7.DTO.Query
 {
     public struct LocationQueryDTO
     {
+        public string IS_ACTIVE { get; set; }
+        public string LOC { get; set; }
+        public string LOCATION_UDF2 { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public decimal? MAX_LPN_QTY { get; set; }
+        public string PK_LOGICAL_LOC { get; set; }
+        public string STATUS { get; set; }
+        public string ZONE_ID { get; set; }
+        public string ZONE_INFO { get; set; }
     }
 }

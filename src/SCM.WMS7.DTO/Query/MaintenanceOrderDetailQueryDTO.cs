@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class MaintenanceOrderDetailQueryDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public bool MAINTENANCE_ORDER_ID { get; set; }
     }
 }

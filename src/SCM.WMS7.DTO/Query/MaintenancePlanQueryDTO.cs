@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class MaintenancePlanQueryDTO
     {
+        public DateTime? APPROACHING_EXPIRY_DATE { get; set; }
+        public string GENERAL_MAINTENANCE_PERIOD { get; set; }
+        public string MAINTENANCE_DIMENSION { get; set; }
+        public string MAINTENANCE_ITEM { get; set; }
+        public string MAINTENANCE_PERIOD_SET { get; set; }
+        public string MAINTENANCE_PLAN_ID { get; set; }
+        public string MAINTENANCE_PLAN_NAME { get; set; }
+        public string MAJOR_MAINTENANCE_PERIOD { get; set; }
+        public string MP_GEN_DIMENSION_SC { get; set; }
+        public string SPECIAL_MAINTENANCE_SET { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class MetroSerialPick
     {
+        public string CUSTOMER_ID { get; set; }
+        public string LOC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SERIAL_NO { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string WAVE_ID { get; set; }
     }
 }

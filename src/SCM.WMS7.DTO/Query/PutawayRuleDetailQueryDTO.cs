@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class PutawayRuleDetailQueryDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public string PUTAWAY_RULE_ID { get; set; }
     }
 }

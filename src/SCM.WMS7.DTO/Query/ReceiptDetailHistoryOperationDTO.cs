@@ -1,6 +1,14 @@
+using SCM.WMS7.DTO.Edit;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ReceiptDetailHistoryOperationDTO
     {
+        public string GUID { get; set; }
+        public string OWNER_ID { get; set; }
+        public ReceiptEditDTO RECEIPT { get; set; }
+        public string RECEIPT_DETAIL_HISTORY { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ReceiptLocAppointmentQueryDTO
     {
+        public string APPOINTMENT_MODE { get; set; }
+        public int APPOINTMENT_QTY { get; set; }
+        public string APPOINTMENT_TYPE { get; set; }
+        public string GUID { get; set; }
+        public string LOC { get; set; }
+        public string PUTAWAY_RULE_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

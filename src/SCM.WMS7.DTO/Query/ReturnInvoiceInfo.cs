@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ReturnInvoiceInfo
     {
+        public string BILLING_PARTY { get; set; }
+        public string FPDM_FPHM { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class RoadOrderDetailQueryDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public bool ROAD_ORDER_ID { get; set; }
     }
 }

@@ -1,6 +1,31 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ShippingContainerDetailQueryDTO
     {
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string IS_MIX_CONTAINER { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOT { get; set; }
+        public string MIX_CONTAINER_FLAG { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string PICK_ID { get; set; }
+        public decimal? REVIEW_QTY { get; set; }
+        public int? SCONTAINER_QTY { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
+        public string SHIPPING_FROM_CONTAINER_ID { get; set; }
+        public string SHIPPING_FROM_CONTAINER_TYPE { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_NET_WGT { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
+        public string UOM_ID { get; set; }
+        public string UOM_NAME { get; set; }
+        public string WAVE_ID { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ShippingContainerOperationDTO
     {
+        public List<billing_payable_detail> Details { get; set; }
+        public string OWNER_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ShippingOrderExtendQueryDTO
     {
+        public DateTime? ACTUAL_SHIP_DATE { get; set; }
+        public string LPN_PICK_COUNT { get; set; }
+        public string LPN_SHIPPING_COUNT { get; set; }
+        public decimal? REQUEST_ARRIVAL_DATE { get; set; }
+        public DateTime? REQUEST_SHIP_DATE { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

@@ -1,6 +1,33 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ShippingOrderQueryDTO
     {
+        public DateTime? ACTUAL_SHIP_DATE { get; set; }
+        public string COMPLETED_SKU_COUNT { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string DOOR { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string IS_EDI_SYNC_T { get; set; }
+        public string LINE_COUNT { get; set; }
+        public string ORDER_FROM_SC { get; set; }
+        public string ORDER_STATUS_DESC { get; set; }
+        public string ORDER_STATUS_SC { get; set; }
+        public string ORDER_TYPE_DESC { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public string OUTBOUND_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal? REQUEST_ARRIVAL_DATE { get; set; }
+        public DateTime? REQUEST_SHIP_DATE { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIP_NAME { get; set; }
+        public string SO_UDF3 { get; set; }
+        public string SO_UDF35 { get; set; }
+        public string SO_UDF6 { get; set; }
+        public string ToConvertValue { get; set; }
+        public string WAVE_ID { get; set; }
+        public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ShippingToTmsDTO
     {
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_LOCATION_ID { get; set; }
+        public string ORDER_DATA { get; set; }
+        public string ORDER_DETAILS { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public List<shipping_detail_history>, List<ShippingDetailHistoryQueryDTO> SHIPPING_DATAS { get; set; }
+        public string WH_LOCATION_ID { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class SkuBarcodeListQueryDTO
     {
+        public string BARCODE { get; set; }
+        public string BARCODE_FROM { get; set; }
+        public string IS_SKU_BARCODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class UserAreaImportDTO
     {
+        public string AREA_ID { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class UserAreaQueryDTO
     {
+        public string AREA_ID { get; set; }
+        public string USER_ID { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class UserLisenseQueryDTO
     {
+        public bool USER_ID { get; set; }
+        public string userlisensedetail { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class VInvMoveSumSkuListQueryDTO
     {
+        public string ToConvertValue { get; set; }
     }
 }

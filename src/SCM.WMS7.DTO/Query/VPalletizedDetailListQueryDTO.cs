@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class VPalletizedDetailListQueryDTO
     {
+        public decimal? EXPECTED_QTY { get; set; }
+        public string EXTERNAL_RECEIPT_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public bool SKU { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_UDF { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ZoneQueryDTO
     {
+        public string ToConvertValue { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

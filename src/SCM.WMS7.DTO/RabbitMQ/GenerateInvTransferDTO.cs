@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.RabbitMQ
 {
     public class GenerateInvTransferDTO
     {
+        public string OWNER_ID { get; set; }
+        public string QC_RESULT_SC { get; set; }
+        public string RECEIPT_TYPE_SC { get; set; }
+        public string SQL_WHERE { get; set; }
     }
 }

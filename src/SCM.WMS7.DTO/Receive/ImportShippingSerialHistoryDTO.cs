@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Receive
 {
     public class ImportShippingSerialHistoryDTO
     {
+        public string OWNER_ID { get; set; }
+        public string SERIAL_NO { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Receiving
 {
     public class SerialReturnReceivingDto
     {
+        public string tolpnid { get; set; }
+        public List<object> ttLfInvSerialList { get; set; }
+        public string ttfInvSerial { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Record
 {
     public class ShippingOrderPickComplexDTO
     {
+        public List<shipping_pick_detail> pickdetaillist { get; set; }
+        public string vshippinglist { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Rule
 {
     public class SkuLpnSettingImportDto
     {
+        public string LPN_CODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string STANDARD_NUMBER { get; set; }
+        public string VENDORID { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Serial
 {
     public class PutawayGetReceivingIdByQcGuIdDTO
     {
+        public string QC_GUID { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Undefined
 {
     public class SerialDetachingDetailDTO
     {
+        public bool FROM_TYPE { get; set; }
+        public string QR_CODE { get; set; }
     }
 }

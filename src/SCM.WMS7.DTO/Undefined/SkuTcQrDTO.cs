@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Undefined
 {
     public class SkuTcQrDTO
     {
+        public string ROLL { get; set; }
     }
 }

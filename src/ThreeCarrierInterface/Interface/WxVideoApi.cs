@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using System;
 using System.Collections.Generic;
 using Quantum.Applications.RemotingProxy;

@@ -1,7 +1,8 @@
-// Stand-in for the outside library Aspose.Cells, which no registry serves: declared from its uses in src/.
+// Stand-in for the outside library Aspose.Cells (its SaveFormat enum), which needs a paid licence: declared from its uses in src/.
 namespace Aspose.Cells
 {
-    public class SaveFormat
+    public enum SaveFormat
     {
+        Excel97To2003,
     }
 }

@@ -1,7 +1,76 @@
-// Stand-in for the maker's framework (Quantum.Framework), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: the WMS work context that
+// services resolve their collaborators from, per request and per warehouse.
+using System;
+using System.Collections.Generic;
+using Quantum.FrameWorkCore.CommonModels;
+using SCM.RoleManage.DTO;
+
 namespace Quantum.Framework
 {
-    public interface IWmsWorkContext
+    public interface IWmsWorkContext : IWorkContext
     {
+        /// <summary>The service registered under the name (Autofac named / keyed service).</summary>
+        T Resolve<T>(string name);
+
+        /// <summary>Same as <see cref="Resolve{T}(string)"/>.</summary>
+        T ResolveByName<T>(string name);
+
+        /// <summary>Every service registered for T, in registration order.</summary>
+        IEnumerable<T> ResolveAll<T>();
+
+        /// <summary>The given instance when it is not null, else T resolved from this context.</summary>
+        T CR<T>(T instance = default(T));
+
+        /// <summary>The warehouse (WH_GID) this context works in; null when none is known.</summary>
+        string GetWhGid();
+
+        /// <summary>Same as <see cref="GetWhGid"/>.</summary>
+        string Warehouse();
+
+        /// <summary>Same as <see cref="GetWhGid"/>.</summary>
+        string WHID { get; }
+
+        /// <summary>Same as <see cref="GetWhGid"/>.</summary>
+        string WarehouseId { get; }
+
+        /// <summary>Makes this context work in the given warehouse (WH_GID).</summary>
+        void SetWhGid(string whGid);
+
+        /// <summary>The warehouse configuration of the scope (the scoped WHConfigQueryDTO).</summary>
+        WHConfigQueryDTO GetWh();
+
+        /// <summary>Same as <see cref="GetWh"/>.</summary>
+        WHConfigQueryDTO GetCurrentWhConfig();
+
+        /// <summary>The user the context works for.</summary>
+        DTO_LOGIN_USER_INFO User { get; }
+
+        /// <summary>The id of the user the context works for.</summary>
+        string UserId { get; }
+
+        IWorkContextIdentity Identity { get; }
+
+        IWorkContextTenant Tenant { get; }
+
+        /// <summary>The time now (local).</summary>
+        DateTime SysDate { get; }
+
+        /// <summary>A value put on the context with <see cref="SetPara"/>; null when there is none.</summary>
+        object GetPara(string key);
+
+        void SetPara(string key, object value);
+    }
+
+    /// <summary>Who the work is done for.</summary>
+    public interface IWorkContextIdentity
+    {
+        string UserId { get; }
+        string UserName { get; }
+    }
+
+    /// <summary>The tenant the work belongs to.</summary>
+    public interface IWorkContextTenant
+    {
+        string Ttid { get; }
     }
 }

@@ -1,7 +1,76 @@
-// Stand-in for the maker's framework (Quantum.Framework), which can't be had: declared from its uses in src/.
-namespace Quantum.Framework
+// Stand-in for the maker's framework (Quantum.Framework.QuantumContexts), which can't be had: the ambient
+// work context of the running flow (AsyncLocal) and the root/scoped providers. src/ reaches it two ways:
+// `using Quantum.Framework.QuantumContexts;` then `Context.X` (namespace Quantum.Framework.QuantumContexts,
+// class Context), and `QuantumContexts.Context.X` from files that import only Quantum.Framework; the
+// second spelling is served by the global-namespace class QuantumContexts below, which forwards to the first
+// (a type and a namespace can't share the name Quantum.Framework.QuantumContexts).
+using System;
+using System.Threading;
+
+namespace Quantum.Framework.QuantumContexts
 {
-    public static class QuantumContexts
+    public static class Context
     {
+        private static readonly AsyncLocal<IWorkContext> current = new AsyncLocal<IWorkContext>();
+
+        /// <summary>The application's root provider (set by the host at start).</summary>
+        public static IServiceProvider RootServiceProvider { get; set; }
+
+        /// <summary>The work context of the running flow (request or task); null outside one.</summary>
+        public static IWorkContext CurrentWorkContext
+        {
+            get { return current.Value; }
+            set { current.Value = value; }
+        }
+
+        /// <summary>The provider of the current work context's scope, else the root provider.</summary>
+        public static IServiceProvider ScopedServiceProvider => CurrentWorkContext?.ServiceProvider ?? RootServiceProvider;
+
+        /// <summary>The current work context as T (null when there is none or it is not a T).</summary>
+        public static T GetCurrentWorkContxt<T>() where T : class, IWorkContext
+        {
+            return CurrentWorkContext as T;
+        }
+
+        /// <summary>Makes <paramref name="workContext"/> current until the result is disposed, then restores the previous one.</summary>
+        public static IDisposable Use(IWorkContext workContext)
+        {
+            var previous = CurrentWorkContext;
+            CurrentWorkContext = workContext;
+            return new Restore(previous);
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly IWorkContext previous;
+            public Restore(IWorkContext previous) { this.previous = previous; }
+            public void Dispose() { CurrentWorkContext = previous; }
+        }
+    }
+}
+
+/// <summary>The spelling QuantumContexts.Context (see the file header).</summary>
+public static class QuantumContexts
+{
+    public static class Context
+    {
+        public static IServiceProvider RootServiceProvider
+        {
+            get { return Quantum.Framework.QuantumContexts.Context.RootServiceProvider; }
+            set { Quantum.Framework.QuantumContexts.Context.RootServiceProvider = value; }
+        }
+
+        public static Quantum.Framework.IWorkContext CurrentWorkContext
+        {
+            get { return Quantum.Framework.QuantumContexts.Context.CurrentWorkContext; }
+            set { Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = value; }
+        }
+
+        public static IServiceProvider ScopedServiceProvider => Quantum.Framework.QuantumContexts.Context.ScopedServiceProvider;
+
+        public static T GetCurrentWorkContxt<T>() where T : class, Quantum.Framework.IWorkContext
+        {
+            return Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<T>();
+        }
     }
 }

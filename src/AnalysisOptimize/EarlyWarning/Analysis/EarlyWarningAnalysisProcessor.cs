@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum.EarlyWarning;
 using System.Collections.Generic;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

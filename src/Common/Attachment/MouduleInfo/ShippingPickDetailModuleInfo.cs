@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Api.Attachment;

@@ -1,3 +1,4 @@
+using Org.BouncyCastle.Crypto.Parameters;
 using Dapper;
 using FluentFTP.Helpers;
 using Quantum.Framework;

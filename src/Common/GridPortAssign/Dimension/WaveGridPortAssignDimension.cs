@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Dimension;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;

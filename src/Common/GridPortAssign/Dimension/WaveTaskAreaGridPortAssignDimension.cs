@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Dimension;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;

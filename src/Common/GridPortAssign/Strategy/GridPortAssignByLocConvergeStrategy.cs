@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Strategy;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

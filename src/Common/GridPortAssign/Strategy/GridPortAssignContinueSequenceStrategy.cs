@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Strategy;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.OrderInterception.Provide;
 using Quantum.Framework;
 using SCM.WMS7.Caching;
 using Quantum.FrameWorkCore.EFEx;

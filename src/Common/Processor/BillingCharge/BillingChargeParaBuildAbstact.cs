@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;

@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.Service.LocationManage;
 using Quantum.Applications;
 using Quantum.Core;
 using Quantum.Core.Extensions;

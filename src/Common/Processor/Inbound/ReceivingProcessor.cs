@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy;
 using AutoMapper;
 using Microsoft.AspNetCore.Http;
 using Quantum.Framework;

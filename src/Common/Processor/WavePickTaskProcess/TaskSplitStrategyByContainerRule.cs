@@ -1,3 +1,5 @@
+using SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc.Dimension;
+using SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Other;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO;
 using Dapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;

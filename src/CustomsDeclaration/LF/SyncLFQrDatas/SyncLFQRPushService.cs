@@ -1,3 +1,5 @@
+using SCM.WMS7.Proxy;
+using SCM.WMS7.Service.Common.EFEx;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,5 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

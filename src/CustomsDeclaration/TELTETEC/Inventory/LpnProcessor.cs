@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.AlreLia.ShuttlePutaway;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.Model.Common.Extend;

@@ -1,3 +1,6 @@
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Query;
 using Autofac;
 using AutoMapper;
 using FENLARIA.WMS7.DTO.Edit;

@@ -1,3 +1,13 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Proxy.ApiDataDTO;
+using SCM.WMS7.Proxy.ThirdParty;
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Inbound;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,11 @@
+using SCM.WMS7.DTO;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Common.Processor;
+using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
+using SCM.WMS7.Service.Outbound;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,14 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Query;
+using SCM.WMS7.Proxy.ApiDataDTO;
+using SCM.WMS7.Proxy.ThirdParty;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.Service.Outbound;
+using SCM.WMS7.Service.Tools;
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Other;
+using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

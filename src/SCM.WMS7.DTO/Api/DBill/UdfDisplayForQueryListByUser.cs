@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.DBill
 {
     public class UdfDisplayForQueryListByUser
     {
+        public string modelTypeName { get; set; }
+        public string user { get; set; }
     }
 }

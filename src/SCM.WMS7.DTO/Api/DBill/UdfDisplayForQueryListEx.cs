@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.DBill
 {
     public class UdfDisplayForQueryListEx
     {
+        public List<object> UdfDisplayForQueryList { get; set; }
+        public string typeName { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.DBill
 {
     public class UdfRecordSetLineEditDTOEx
     {
+        public string TypeInfo { get; set; }
+        public string UdfRecordSetLineEditDto { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.JalvaviaFdc
 {
     public class StockupTaskDetailDTO
     {
+        public string lotDto { get; set; }
+        public decimal? pickedQty { get; set; }
+        public string skuId { get; set; }
+        public string toLpnId { get; set; }
+        public string waveId { get; set; }
     }
 }

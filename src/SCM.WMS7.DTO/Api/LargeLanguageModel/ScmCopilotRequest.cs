@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public class ScmCopilotRequest
     {
+        public string messages { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public class ZPLargeLanguageModelMessageRequest
     {
+        public string content { get; set; }
+        public string role { get; set; }
     }
 }

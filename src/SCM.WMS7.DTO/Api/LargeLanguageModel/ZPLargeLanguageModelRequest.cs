@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public class ZPLargeLanguageModelRequest
     {
+        public string messages { get; set; }
+        public string model { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.QC
 {
     public class QcDamageInfo
     {
+        public decimal? QTY { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.Request
 {
     public class PutawayOrderIdInfo
     {
+        public string LpnId { get; set; }
+        public string OrderId { get; set; }
+        public System.Collections.Generic.List<string> OrderIds { get; set; }
+        public lpn Type { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using SCM.WMS7.DTO.Api;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.Request
 {
     public class ReceivingBomDetailRequestDTO
     {
+        public bool Sku { get; set; }
+        public string SkuId { get; set; }
+        public string SkuUdf { get; set; }
+        public UDFSettingDTO Udf { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoAccount
     {
+        public string acct_id { get; set; }
+        public string sender_address { get; set; }
+        public string shop_id { get; set; }
     }
 }

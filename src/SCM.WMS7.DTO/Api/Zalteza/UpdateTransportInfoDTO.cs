@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.Zalteza
 {
     public class UpdateTransportInfoDTO
     {
+        public string OrderExts { get; set; }
     }
 }

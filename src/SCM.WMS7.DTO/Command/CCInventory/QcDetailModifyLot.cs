@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Command.CCInventory
 {
     public class QcDetailModifyLot
     {
+        public List<decimal> LineIds { get; set; }
+        public string LotAttribute { get; set; }
+        public string QcId { get; set; }
     }
 }

@@ -2,5 +2,8 @@ namespace SCM.WMS7.DTO.Config.Lifecycle
 {
     public class LifecycleMasterEditDTO
     {
+        public string ENTITY_TYPE { get; set; }
+        public string PROCESS_ID { get; set; }
+        public string UUID { get; set; }
     }
 }

@@ -2,5 +2,10 @@ namespace SCM.WMS7.DTO.CustomerAdded.Result
 {
     public class Datas
     {
+        public string Carton_No { get; set; }
+        public string Customer_Id { get; set; }
+        public string Customer_Name { get; set; }
+        public string Detail { get; set; }
+        public decimal? Theory_Weight { get; set; }
     }
 }

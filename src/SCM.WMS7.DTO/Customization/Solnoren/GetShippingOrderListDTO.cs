@@ -2,5 +2,10 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
 {
     public class GetShippingOrderListDTO
     {
+        public string AreaidList { get; set; }
+        public string Execstep { get; set; }
+        public int PageIndex { get; set; }
+        public string PageSize { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

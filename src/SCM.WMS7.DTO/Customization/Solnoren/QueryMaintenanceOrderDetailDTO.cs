@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Customization.Solnoren
 {
     public class QueryMaintenanceOrderDetailDTO
     {
+        public decimal? LINE_ID { get; set; }
+        public bool MAINTENANCE_ORDER_ID { get; set; }
     }
 }

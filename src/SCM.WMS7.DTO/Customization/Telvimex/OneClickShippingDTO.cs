@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Customization.Telvimex
 {
     public class OneClickShippingDTO
     {
+        public string ExternalId { get; set; }
+        public List<object> OneClickShippingDetails { get; set; }
     }
 }

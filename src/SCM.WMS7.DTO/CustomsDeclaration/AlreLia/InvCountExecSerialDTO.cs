@@ -1,6 +1,17 @@
+using SCM.WMS7.DTO.Enum;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
 {
     public class InvCountExecSerialDTO
     {
+        public string CartonNumber { get; set; }
+        public decimal CountQty { get; set; }
+        public InvCountType InvCountDetailType { get; set; }
+        public string InvCountId { get; set; }
+        public string InvCountTaskId { get; set; }
+        public string Loc { get; set; }
+        public string ScanData { get; set; }
+        public int SerialCountType { get; set; }
+        public List<string> SerialNos { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
 {
     public class ShippingDTO
     {
+        public string CartonNos { get; set; }
+        public string OrderId { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
 {
     public class UrgentShippingDTO
     {
+        public string INVENTORY_SEARCH { get; set; }
+        public string SHIPPING_ORDER_DETAIL_LIST { get; set; }
+        public decimal? SHIPPING_QTY { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.Bellevo
 {
     public class QuickPutawayDTO
     {
+        public decimal? PutawayQty { get; set; }
+        public string Receiptids { get; set; }
+        public string Skuid { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.CFB
 {
     public class Detail
     {
+        public decimal? EXPECTED_QTY { get; set; }
+        public string EXTERNAL_LINE_ID { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.DALVAVEX
 {
     public class AutoPalletizedRequestDTO
     {
+        public string ORDER_TYPE_SC { get; set; }
+        public string SELECT_DAYS { get; set; }
     }
 }

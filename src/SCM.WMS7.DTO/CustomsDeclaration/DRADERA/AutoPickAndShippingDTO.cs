@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.DRADERA
 {
     public class AutoPickAndShippingDTO
     {
+        public string ORDER_TYPE_SC { get; set; }
+        public string OWNER_ID { get; set; }
     }
 }

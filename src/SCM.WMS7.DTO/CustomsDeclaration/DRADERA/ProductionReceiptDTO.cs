@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.DRADERA
 {
     public class ProductionReceiptDTO
     {
+        public string EXTERNAL_RECEIPT_ID { get; set; }
+        public string R_REMARK { get; set; }
+        public string R_UDF1 { get; set; }
     }
 }

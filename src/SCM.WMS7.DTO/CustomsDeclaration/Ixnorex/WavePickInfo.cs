@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.Ixnorex
 {
     public class WavePickInfo
     {
+        public decimal? WaveAllocatedQty { get; set; }
+        public decimal? WavePickedQty { get; set; }
+        public string pickInfo { get; set; }
+        public string waveInfo { get; set; }
     }
 }

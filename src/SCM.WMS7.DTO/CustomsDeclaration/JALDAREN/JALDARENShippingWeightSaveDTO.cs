@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.JALDAREN
 {
     public class JALDARENShippingWeightSaveDTO
     {
+        public decimal? BOX_WEIGHT { get; set; }
+        public string ORDER_OPERATION_TYPE { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public int WEIGHT { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
 {
     public class OpenApiConditionItem
     {
+        public string field { get; set; }
+        public string method { get; set; }
+        public DateTime value { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
 {
     public class UpdateOrderInfoCustomRequest
     {
+        public bool orderId { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using SCM.WMS7.DTO.Search;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.MIBENEX
 {
     public class MoveDTO
     {
+        public bool FromLoc { get; set; }
+        public decimal? MoveQty { get; set; }
+        public QueryModel QueryModel { get; set; }
+        public string SkuId { get; set; }
+        public string ToLoc { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.Mivirio
 {
     public class TempLocationDTO
     {
+        public string DISTANCE { get; set; }
+        public string LOC { get; set; }
     }
 }

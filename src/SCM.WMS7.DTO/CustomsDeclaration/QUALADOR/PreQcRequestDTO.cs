@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.QUALADOR
 {
     public class PreQcRequestDTO
     {
+        public decimal? LineId { get; set; }
+        public bool ReceiptId { get; set; }
     }
 }

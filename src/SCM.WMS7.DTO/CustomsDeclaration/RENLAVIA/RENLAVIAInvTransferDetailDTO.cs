@@ -1,6 +1,13 @@
+using SCM.WMS7.DTO.Api;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.RENLAVIA
 {
     public class RENLAVIAInvTransferDetailDTO
     {
+        public string LOT { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal? TRANSFER_QTY { get; set; }
+        public UDFSettingDTO UDF { get; set; }
     }
 }

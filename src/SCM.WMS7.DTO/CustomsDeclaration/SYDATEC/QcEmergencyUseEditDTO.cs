@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.SYDATEC
 {
     public class QcEmergencyUseEditDTO
     {
+        public decimal? EXPECTED_QTY { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string LINE_IDS { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public bool QC_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SolnoRen
 {
     public class ContainerShippingGenerateWcSTaskDTO
     {
+        public string BUFFER_ZONE_CODE { get; set; }
+        public string DEVICE_TYPE { get; set; }
     }
 }

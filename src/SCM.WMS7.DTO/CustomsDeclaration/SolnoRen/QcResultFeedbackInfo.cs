@@ -1,6 +1,12 @@
+using SCM.WMS7.Model.Models;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.SolnoRen
 {
     public class QcResultFeedbackInfo
     {
+        public List<billing_payable_detail> Details { get; set; }
+        public string ExternalReceiptId { get; set; }
+        public string QcId { get; set; }
     }
 }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.SolnoRen
 {
     public class SecondaryInspectionDTO
     {
+        public string GUID { get; set; }
+        public string INSPECTION_QTY { get; set; }
+        public bool QC_ID { get; set; }
     }
 }

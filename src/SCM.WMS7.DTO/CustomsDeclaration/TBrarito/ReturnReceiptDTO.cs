@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.TBrarito
 {
     public class ReturnReceiptDTO
     {
+        public string CaseId { get; set; }
     }
 }

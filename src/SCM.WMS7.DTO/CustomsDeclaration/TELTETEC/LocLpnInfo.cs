@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TELTETEC
 {
     public class LocLpnInfo
     {
+        public string LOC { get; set; }
+        public string PALLET_POSITION { get; set; }
     }
 }

@@ -2,5 +2,8 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TELTETEC
 {
     public class LpnPickDTO
     {
+        public string LPN_ID { get; set; }
+        public string PICK_ID { get; set; }
+        public string SHIPING_ORDER_ID { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using SCM.WMS7.DTO.Api.Component;
 namespace SCM.WMS7.DTO.Edit.Component
 {
     public class AllocateRuleComponentDTO
     {
+        public ComponentDTO Component { get; set; }
+        public AllocateRuleEditDTO Rule { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Enum.WebWork
 {
     public class InvInfoQueryPara
     {
+        public string Station { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using SCM.WMS7.DTO.Edit;
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.MIVETRO
 {
     public class ReceiptSearchSuggestLoc
     {
+        public List<InvMoveDetailEditDTO> DETAILS { get; set; }
+        public string LPN_ID { get; set; }
+        public int RECEIVING_TYPE { get; set; }
+        public string SUGGEST_LOC { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query.XGreen
 {
     public enum StockUpDetailStatus
     {
+        分配失败,
     }
 }

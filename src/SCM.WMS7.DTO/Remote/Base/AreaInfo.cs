@@ -2,5 +2,8 @@ namespace SCM.WMS7.DTO.Remote.Base
 {
     public class AreaInfo
     {
+        public string AREA_ID { get; set; }
+        public string AREA_NAME { get; set; }
+        public string SKUS { get; set; }
     }
 }

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Remote.Base
 {
     public class ShippingOrderUdfDTO
     {
+        public bool ExId { get; set; }
+        public string OutId { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
 namespace SCM.WMS7.DTO.UI.Basic
 {
     public class InvPriceList
     {
+        public DateTime? DATE { get; set; }
+        public int INV_PRICE_SUM { get; set; }
     }
 }

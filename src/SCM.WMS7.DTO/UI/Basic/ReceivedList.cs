@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.UI.Basic
 {
     public class ReceivedList
     {
+        public DateTime DATE { get; set; }
+        public static decimal? TOTAL_RECEIVED_QTY { get; set; }
     }
 }

@@ -1,7 +1,144 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
 namespace Quantum.FrameWorkCore.EFEx
 {
-    public class CrudRepository<T>
+    /// <summary>
+    /// Repository of one entity type. Like <see cref="CrudRepositoryBase"/>, its changes are
+    /// tracked by the shared context and saved by UnitOfWork.Commit.
+    /// </summary>
+    public class CrudRepository<T> where T : class
     {
+        /// <summary>The context of the repository (read by name through reflection in src/).</summary>
+        protected DbContext Context;
+
+        private readonly IDbContextFactory factory;
+
+        public CrudRepository(IDbContextFactory factory)
+        {
+            this.factory = factory ?? throw new ArgumentNullException(nameof(factory));
+            Context = factory.GetDBContext();
+        }
+
+        internal CrudRepository(DbContext context)
+        {
+            Context = context ?? throw new ArgumentNullException(nameof(context));
+        }
+
+        private DbContext Ctx
+        {
+            get
+            {
+                if (Context == null && factory != null)
+                {
+                    Context = factory.GetDBContext();
+                }
+                return RepositoryCore.Require(Context);
+            }
+        }
+
+        public T GetByID(params object[] keyValue)
+        {
+            return RepositoryCore.Find<T>(Ctx, keyValue);
+        }
+
+        public List<T> GetByIDs(Expression<Func<T, string>> propertyExp, IEnumerable<string> ids, bool isNoTracking = false)
+        {
+            return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
+        }
+
+        public List<T> GetByQuery(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false)
+        {
+            var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+            if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
+            return q.ToList();
+        }
+
+        public Task<List<T>> GetByQueryAsync(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false)
+        {
+            var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+            if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
+            return q.ToListAsync();
+        }
+
+        public IQueryable<T> GetQueryableByQuery(Expression<Func<T, bool>> exp, bool isNoTracking = false)
+        {
+            return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+        }
+
+        public T Get(Expression<Func<T, bool>> exp, bool isNoTracking = false)
+        {
+            return RepositoryCore.Filtered(Ctx, exp, isNoTracking).FirstOrDefault();
+        }
+
+        public Task<T> GetAsync(Expression<Func<T, bool>> exp, bool isNoTracking = false)
+        {
+            return RepositoryCore.Filtered(Ctx, exp, isNoTracking).FirstOrDefaultAsync();
+        }
+
+        /// <summary>The page of the search (see CrudRepositoryBase.GetByPage).</summary>
+        public IQueryable<T> GetByPage(SearchParameters searchParameters, string sqlWhere = "", bool isNoTracking = false)
+        {
+            return RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking);
+        }
+
+        public void Insert(T entity)
+        {
+            RepositoryCore.Add(Ctx, entity);
+        }
+
+        public Task InsertAsync(T entity)
+        {
+            if (entity == null) throw new ArgumentNullException(nameof(entity));
+            return Ctx.Set<T>().AddAsync(entity).AsTask();
+        }
+
+        public void BatchInsert(IEnumerable<T> entites)
+        {
+            RepositoryCore.AddRange(Ctx, entites);
+        }
+
+        public void Update(T entity)
+        {
+            RepositoryCore.Update(Ctx, entity);
+        }
+
+        public void Delete(T entity)
+        {
+            RepositoryCore.Remove(Ctx, entity);
+        }
+
+        /// <summary>Deletes the entity with the key, when there is one.</summary>
+        public void Delete(params object[] keyValue)
+        {
+            RepositoryCore.Remove(Ctx, RepositoryCore.Find<T>(Ctx, keyValue));
+        }
+
+        public void Delete(Expression<Func<T, bool>> exp)
+        {
+            RepositoryCore.RemoveWhere(Ctx, exp);
+        }
+
+        public void BatchDelete(Expression<Func<T, bool>> exp)
+        {
+            RepositoryCore.RemoveWhere(Ctx, exp);
+        }
+
+        /// <summary>Forgets unsaved additions and reads every other tracked entity again.</summary>
+        public void ReloadAll()
+        {
+            RepositoryCore.ReloadAll(Ctx);
+        }
+
+        public int ExecuteSqlCommand(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Execute(Ctx, sql, parameters);
+        }
     }
 }

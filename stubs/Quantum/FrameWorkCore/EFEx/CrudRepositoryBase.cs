@@ -1,7 +1,355 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
 namespace Quantum.FrameWorkCore.EFEx
 {
+    /// <summary>
+    /// Repository over every entity type of the context (the type is the method's type argument).
+    /// Insert, Update and Delete are tracked by the context and saved by UnitOfWork.Commit, which
+    /// shares this context through the scope's IDbContextFactory; SQL commands run at once.
+    /// </summary>
     public class CrudRepositoryBase
     {
+        /// <summary>The context of the repository (read by name through reflection in src/).</summary>
+        protected DbContext Context;
+
+        private readonly IDbContextFactory factory;
+
+        protected CrudRepositoryBase()
+        {
+        }
+
+        public CrudRepositoryBase(IDbContextFactory factory)
+        {
+            this.factory = factory ?? throw new ArgumentNullException(nameof(factory));
+            Context = factory.GetDBContext();
+        }
+
+        private DbContext Ctx
+        {
+            get
+            {
+                if (Context == null && factory != null)
+                {
+                    Context = factory.GetDBContext();
+                }
+                return RepositoryCore.Require(Context);
+            }
+        }
+
+        // ---------- by key ----------
+
+        public T GetByID<T>(params object[] keyValue) where T : class
+        {
+            return RepositoryCore.Find<T>(Ctx, keyValue);
+        }
+
+        public Task<T> GetByIDAsync<T>(params object[] keyValue) where T : class
+        {
+            return RepositoryCore.FindAsync<T>(Ctx, keyValue);
+        }
+
+        public T FindByID<T>(params object[] keyValue) where T : class
+        {
+            return RepositoryCore.Find<T>(Ctx, keyValue);
+        }
+
+        public T GetByKey<T>(params object[] keyValue) where T : class
+        {
+            return RepositoryCore.Find<T>(Ctx, keyValue);
+        }
+
+        /// <summary>The entities whose key property is one of ids (queried 1000 ids at a time).</summary>
+        public List<T> GetByIDs<T>(Expression<Func<T, string>> propertyExp, IEnumerable<string> ids, bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
+        }
+
+        public Task<List<T>> GetByIDsAsync<T>(Expression<Func<T, string>> propertyExp, IEnumerable<string> ids, bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.GetByIDsAsync(Ctx, propertyExp, ids, isNoTracking);
+        }
+
+        // ---------- by condition ----------
+
+        /// <summary>
+        /// The entities matching exp. isContainEntityTypeKey orders them by the entity key, so
+        /// that repeated reads come back in the same order.
+        /// </summary>
+        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false) where T : class
+        {
+            var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+            if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
+            return q.ToList();
+        }
+
+        public Task<List<T>> GetByQueryAsync<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false) where T : class
+        {
+            var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+            if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
+            return q.ToListAsync();
+        }
+
+        /// <summary>The entities matching exp, read without tracking.</summary>
+        public List<T> GetByQueryN<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, true).ToList();
+        }
+
+        public List<T> GetList<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, false).ToList();
+        }
+
+        public List<T> GetByWhere<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, false).ToList();
+        }
+
+        public List<T> GetAll<T>() where T : class
+        {
+            return RepositoryCore.Query<T>(Ctx, false).ToList();
+        }
+
+        public IQueryable<T> GetQueryableByQuery<T>() where T : class
+        {
+            return RepositoryCore.Query<T>(Ctx, false);
+        }
+
+        public IQueryable<T> GetQueryableByQuery<T>(Expression<Func<T, bool>> exp, bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+        }
+
+        public IQueryable<TResult> GetQueryableByQuery<T, TResult>(Expression<Func<T, bool>> exp, Expression<Func<T, TResult>> selector) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, true).Select(selector);
+        }
+
+        public IQueryable<T> GetIQueryable<T>() where T : class
+        {
+            return RepositoryCore.Query<T>(Ctx, false);
+        }
+
+        /// <summary>The first entity matching exp, or null.</summary>
+        public T Get<T>(Expression<Func<T, bool>> exp, bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, isNoTracking).FirstOrDefault();
+        }
+
+        public Task<T> GetAsync<T>(Expression<Func<T, bool>> exp, bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, isNoTracking).FirstOrDefaultAsync();
+        }
+
+        public T GetEntity<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, false).FirstOrDefault();
+        }
+
+        // ---------- pages ----------
+
+        /// <summary>
+        /// The page of the search: its conditions, the extra SQL condition sqlWhere (on the table
+        /// of T), the sort and the page; the number of matching rows goes into
+        /// search.PageInfo.TotalCount when IsGetTotalCount.
+        /// </summary>
+        public IQueryable<T> GetByPage<T>(SearchParameters searchParameters, string sqlWhere = "", bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking);
+        }
+
+        public Task<List<T>> GetByPageAsync<T>(SearchParameters searchParameters, string sqlWhere = "", bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking).ToListAsync();
+        }
+
+        public IQueryable<T> GetByPage<T>(Expression<Func<T, bool>> exp, PageInfo pageInfo, out int count, bool isGetTotalCount = true) where T : class
+        {
+            return RepositoryCore.Page(RepositoryCore.Filtered(Ctx, exp, false), pageInfo, out count, isGetTotalCount);
+        }
+
+        public IQueryable<T> GetByPage<T>(Expression<Func<T, bool>> exp, int skipCount, int pageSize, string sort, string dir, out int count, bool isGetTotalCount = true) where T : class
+        {
+            var page = new PageInfo { SkipCount = skipCount, PageSize = pageSize, SortField = sort, SortDirection = dir, IsPaging = true };
+            return RepositoryCore.Page(RepositoryCore.Filtered(Ctx, exp, false), page, out count, isGetTotalCount);
+        }
+
+        public IQueryable<T> GetByPage<T>(IQueryable<T> query, PageInfo pageInfo, out int count) where T : class
+        {
+            return RepositoryCore.Page(query ?? RepositoryCore.Query<T>(Ctx, false), pageInfo, out count, true);
+        }
+
+        // ---------- changes (saved by UnitOfWork.Commit) ----------
+
+        public virtual void Insert<T>(T entity) where T : class
+        {
+            RepositoryCore.Add(Ctx, entity);
+        }
+
+        public Task InsertAsync<T>(T entity) where T : class
+        {
+            if (entity == null) throw new ArgumentNullException(nameof(entity));
+            return Ctx.Set<T>().AddAsync(entity).AsTask();
+        }
+
+        public void BatchInsert<T>(IEnumerable<T> entites) where T : class
+        {
+            RepositoryCore.AddRange(Ctx, entites);
+        }
+
+        public Task BatchInsertAsync<T>(IEnumerable<T> entites) where T : class
+        {
+            return Ctx.Set<T>().AddRangeAsync((entites ?? Enumerable.Empty<T>()).Where(e => e != null));
+        }
+
+        public virtual void Update<T>(T entity) where T : class
+        {
+            RepositoryCore.Update(Ctx, entity);
+        }
+
+        public Task UpdateAsync<T>(T entity) where T : class
+        {
+            RepositoryCore.Update(Ctx, entity);
+            return Task.CompletedTask;
+        }
+
+        public void Delete<T>(T entity) where T : class
+        {
+            RepositoryCore.Remove(Ctx, entity);
+        }
+
+        /// <summary>Deletes the entity with the key, when there is one.</summary>
+        public void Delete<T>(params object[] keyValue) where T : class
+        {
+            RepositoryCore.Remove(Ctx, RepositoryCore.Find<T>(Ctx, keyValue));
+        }
+
+        public void Delete<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            RepositoryCore.RemoveWhere(Ctx, exp);
+        }
+
+        public async Task DeleteByIdAsync<T>(params object[] keyValue) where T : class
+        {
+            RepositoryCore.Remove(Ctx, await RepositoryCore.FindAsync<T>(Ctx, keyValue));
+        }
+
+        /// <summary>Deletes every entity matching exp.</summary>
+        public void BatchDelete<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            RepositoryCore.RemoveWhere(Ctx, exp);
+        }
+
+        /// <summary>Writes the tracked changes now (outside UnitOfWork.Commit).</summary>
+        public int SaveChanges()
+        {
+            return Ctx.SaveChanges();
+        }
+
+        /// <summary>Reads the entity again from the database.</summary>
+        public void Reload<T>(T entity) where T : class
+        {
+            if (entity == null) return;
+            Ctx.Entry(entity).Reload();
+        }
+
+        /// <summary>Forgets unsaved additions and reads every other tracked entity again.</summary>
+        public void ReloadAll()
+        {
+            RepositoryCore.ReloadAll(Ctx);
+        }
+
+        // ---------- SQL ----------
+
+        /// <summary>Runs SQL with EF style {0} places (or one object of @named values); returns the rows affected.</summary>
+        public int ExecuteSqlCommand(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Execute(Ctx, sql, parameters);
+        }
+
+        /// <summary>Runs each SQL text; returns the sum of the rows affected.</summary>
+        public int ExecuteSqlCommand(IEnumerable<string> sqls)
+        {
+            int total = 0;
+            if (sqls == null) return 0;
+            foreach (var sql in sqls)
+            {
+                total += RepositoryCore.Execute(Ctx, sql, null);
+            }
+            return total;
+        }
+
+        public int ExecuteNonQuery(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Execute(Ctx, sql, parameters);
+        }
+
+        public object ExecuteScalar(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Scalar(Ctx, sql, parameters);
+        }
+
+        public DataTable ExecuteDataTable(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Table(Ctx, sql, parameters);
+        }
+
+        /// <summary>Rows of the SQL mapped to T by column name (Dapper).</summary>
+        public List<T> SqlQuery<T>(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Query<T>(Ctx, sql, parameters);
+        }
+
+        public Task<List<T>> SqlQueryAsync<T>(string sql, object parameter = null)
+        {
+            return RepositoryCore.QueryAsync<T>(Ctx, sql, parameter);
+        }
+
+        /// <summary>Calls a stored procedure; parameter holds its @named arguments.</summary>
+        public List<T> Procedure<T>(string procedureName, object parameter = null)
+        {
+            return RepositoryCore.Procedure<T>(Ctx, procedureName, parameter);
+        }
+
+        // ---------- transactions ----------
+
+        public void BeginTransaction()
+        {
+            if (Ctx.Database.CurrentTransaction == null)
+            {
+                Ctx.Database.BeginTransaction();
+            }
+        }
+
+        /// <summary>Saves the tracked changes and commits the open transaction.</summary>
+        public void CommitTransaction()
+        {
+            var tx = Ctx.Database.CurrentTransaction;
+            Ctx.SaveChanges();
+            if (tx != null)
+            {
+                tx.Commit();
+                tx.Dispose();
+            }
+        }
+
+        public void RollbackTransaction()
+        {
+            var tx = Ctx.Database.CurrentTransaction;
+            if (tx != null)
+            {
+                tx.Rollback();
+                tx.Dispose();
+            }
+        }
     }
 }

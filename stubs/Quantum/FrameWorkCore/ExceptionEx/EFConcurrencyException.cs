@@ -1,9 +1,12 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.ExceptionEx), which can't be had: declared from its uses in src/.
-using System;
-
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.ExceptionEx), which can't be had: thrown
+// when a row changed under an optimistic (timestamp) update.
 namespace Quantum.FrameWorkCore.ExceptionEx
 {
-    public class EFConcurrencyException : Exception
+    public class EFConcurrencyException : System.Exception
     {
+        public EFConcurrencyException(string message)
+            : base(message)
+        {
+        }
     }
 }

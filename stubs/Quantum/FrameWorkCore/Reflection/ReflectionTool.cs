@@ -1,7 +1,126 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.Reflection), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.Reflection), which can't be had: reflection
+// with the per-type property lists cached (public instance properties, in declaration order).
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+
 namespace Quantum.FrameWorkCore.Reflection
 {
     public static class ReflectionTool
     {
+        private static readonly ConcurrentDictionary<Type, PropertyInfoSet> properties = new ConcurrentDictionary<Type, PropertyInfoSet>();
+        private static readonly ConcurrentDictionary<Tuple<MemberInfo, Type>, Attribute> attributes = new ConcurrentDictionary<Tuple<MemberInfo, Type>, Attribute>();
+
+        /// <summary>Convert-value attributes found for a property, by the key the caller builds.</summary>
+        public static readonly ConcurrentDictionary<string, Attribute> cacheConvertValue = new ConcurrentDictionary<string, Attribute>();
+
+        /// <summary>The public instance properties of the type.</summary>
+        public static PropertyInfoSet GetPropertyInfosFromCache(Type type)
+        {
+            if (type == null)
+                throw new ArgumentNullException(nameof(type));
+            return properties.GetOrAdd(type, t => new PropertyInfoSet(t.GetProperties(BindingFlags.Public | BindingFlags.Instance)));
+        }
+
+        /// <summary>The public instance property of the type with the name (exact, else ignoring case); null when there is none.</summary>
+        public static PropertyInfo GetPropertyInfoFromCache(this Type type, string name)
+        {
+            if (type == null || string.IsNullOrEmpty(name))
+                return null;
+            var set = GetPropertyInfosFromCache(type);
+            return set.Find(name);
+        }
+
+        /// <summary>The value of the named property of the object; null when the object or the property is missing.</summary>
+        public static object GetPropertyValue(string name, object obj)
+        {
+            if (obj == null)
+                return null;
+            var prop = GetPropertyInfoFromCache(obj.GetType(), name);
+            return prop?.GetValue(obj);
+        }
+
+        /// <summary>
+        /// The property's value of the object as text for display and comparison: dates as yyyy-MM-dd HH:mm:ss,
+        /// decimals without trailing zeros, null as an empty string.
+        /// </summary>
+        public static string GetPropertyFormatValue(PropertyInfo property, object obj)
+        {
+            if (property == null || obj == null)
+                return string.Empty;
+            var value = property.GetValue(obj);
+            switch (value)
+            {
+                case null:
+                    return string.Empty;
+                case DateTime d:
+                    return d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                case decimal m:
+                    return m.ToString("0.############################", CultureInfo.InvariantCulture);
+                case IFormattable f:
+                    return f.ToString(null, CultureInfo.InvariantCulture);
+                default:
+                    return value.ToString();
+            }
+        }
+
+        /// <summary>The member's attribute of type T (inherited ones included); null when it has none.</summary>
+        public static T GetCustomAttributeEx<T>(MemberInfo member) where T : Attribute
+        {
+            if (member == null)
+                return null;
+            return (T)attributes.GetOrAdd(Tuple.Create(member, typeof(T)), k => k.Item1.GetCustomAttribute(k.Item2, true));
+        }
+    }
+
+    /// <summary>
+    /// A type's property list: usable as PropertyInfo[] and as List&lt;PropertyInfo&gt; (each conversion copies),
+    /// and as a read-only list.
+    /// </summary>
+    public sealed class PropertyInfoSet : IReadOnlyList<PropertyInfo>
+    {
+        private readonly PropertyInfo[] items;
+        private readonly Dictionary<string, PropertyInfo> byName;
+        private readonly Dictionary<string, PropertyInfo> byNameIgnoreCase;
+
+        public PropertyInfoSet(PropertyInfo[] items)
+        {
+            this.items = items ?? new PropertyInfo[0];
+            byName = new Dictionary<string, PropertyInfo>(StringComparer.Ordinal);
+            byNameIgnoreCase = new Dictionary<string, PropertyInfo>(StringComparer.OrdinalIgnoreCase);
+            // A property hidden with `new` appears twice; the most derived one (first listed) wins.
+            foreach (var p in this.items)
+            {
+                if (!byName.ContainsKey(p.Name))
+                    byName[p.Name] = p;
+                if (!byNameIgnoreCase.ContainsKey(p.Name))
+                    byNameIgnoreCase[p.Name] = p;
+            }
+        }
+
+        public PropertyInfo this[int index] => items[index];
+
+        public int Count => items.Length;
+
+        public int Length => items.Length;
+
+        public PropertyInfo Find(string name)
+        {
+            if (byName.TryGetValue(name, out var p))
+                return p;
+            return byNameIgnoreCase.TryGetValue(name, out p) ? p : null;
+        }
+
+        public IEnumerator<PropertyInfo> GetEnumerator() => ((IEnumerable<PropertyInfo>)items).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+
+        public static implicit operator PropertyInfo[](PropertyInfoSet set) => set?.items.ToArray();
+
+        public static implicit operator List<PropertyInfo>(PropertyInfoSet set) => set?.items.ToList();
     }
 }

@@ -1,9 +1,12 @@
-// Stand-in for the maker's framework (Quantum.FrameworkCore.Infrastructure), which can't be had: declared from its uses in src/.
-using System;
-
+// Stand-in for the maker's framework (Quantum.FrameworkCore.Infrastructure), which can't be had: an
+// application error raised with a message.
 namespace Quantum.FrameworkCore.Infrastructure
 {
-    public class GalaAppException : Exception
+    public class GalaAppException : System.Exception
     {
+        public GalaAppException(string message)
+            : base(message)
+        {
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.BaseInfo.DTO
 {
     public class QueryPrintPointApiDTO
     {
+        public string TT_ID { get; set; }
+        public string WH_GID { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace SCM.BaseInfo.DTO
 {
     public class UserCustomerQueryDTO
     {
+        public string USERINFO_ID { get; set; }
+        public string CUSTOMER_GID { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

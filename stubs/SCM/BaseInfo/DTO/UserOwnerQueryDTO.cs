@@ -3,5 +3,9 @@ namespace SCM.BaseInfo.DTO
 {
     public class UserOwnerQueryDTO
     {
+        public string USERINFO_ID { get; set; }
+        public string OWNER_GID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

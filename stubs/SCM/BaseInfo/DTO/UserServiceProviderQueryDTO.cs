@@ -3,5 +3,9 @@ namespace SCM.BaseInfo.DTO
 {
     public class UserServiceProviderQueryDTO
     {
+        public string USERINFO_ID { get; set; }
+        public string SP_GID { get; set; }
+        public string SP_ID { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

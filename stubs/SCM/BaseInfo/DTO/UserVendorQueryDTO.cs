@@ -3,5 +3,9 @@ namespace SCM.BaseInfo.DTO
 {
     public class UserVendorQueryDTO
     {
+        public string USERINFO_ID { get; set; }
+        public string VENDOR_GID { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace SCM.BaseInfo.DTO
 {
     public class UserWarehouseQueryDTO
     {
+        public string USERINFO_ID { get; set; }
+        public string WH_GID { get; set; }
+        public string WH_ID { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

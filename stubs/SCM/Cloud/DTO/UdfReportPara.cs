@@ -3,5 +3,7 @@ namespace SCM.Cloud.DTO
 {
     public class UdfReportPara
     {
+        public string Field { get; set; }
+        public string Value { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace SCM.Cloud.DTO
 {
     public class UdfReportResult
     {
+        public object Data { get; set; }
     }
 }

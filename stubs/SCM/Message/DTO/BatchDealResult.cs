@@ -3,5 +3,8 @@ namespace SCM.Message.DTO
 {
     public class BatchDealResult
     {
+        public string Id { get; set; }
+        public bool Type { get; set; }
+        public string Message { get; set; }
     }
 }

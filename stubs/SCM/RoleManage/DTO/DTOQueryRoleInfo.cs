@@ -3,5 +3,7 @@ namespace SCM.RoleManage.DTO
 {
     public class DTOQueryRoleInfo
     {
+        public string RoleID { get; set; }
+        public string RoleName { get; set; }
     }
 }

@@ -3,5 +3,20 @@ namespace SCM.RoleManage.DTO
 {
     public class DTOQueryUserInfo
     {
+        public string IsActive { get; set; }
+        public string UserIdentity { get; set; }
+        public string CustomerID { get; set; }
+        public string OwnerID { get; set; }
+        public string VendorID { get; set; }
+        public string UserID { get; set; }
+        public const string P_TTID = "TTID";
+        public const string P_UserID = "UserID";
+        public string UserName { get; set; }
+        public string DEPARTMENT { get; set; }
+        public string IsSys { get; set; }
+        public string USERINFO_UDF2 { get; set; }
+        public string Mobile { get; set; }
+        public string TTID { get; set; }
+        public string UserInfoId { get; set; }
     }
 }

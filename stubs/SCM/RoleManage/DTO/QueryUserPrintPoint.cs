@@ -3,5 +3,8 @@ namespace SCM.RoleManage.DTO
 {
     public class QueryUserPrintPoint
     {
+        public string USERINFO_ID { get; set; }
+        public string WH_GID { get; set; }
+        public string SYS_ID { get; set; }
     }
 }

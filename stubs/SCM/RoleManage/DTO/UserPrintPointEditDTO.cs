@@ -3,5 +3,6 @@ namespace SCM.RoleManage.DTO
 {
     public class UserPrintPointEditDTO
     {
+        public string PRINT_POINT_GID { get; set; }
     }
 }

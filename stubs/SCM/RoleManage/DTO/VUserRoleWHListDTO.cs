@@ -3,5 +3,7 @@ namespace SCM.RoleManage.DTO
 {
     public class VUserRoleWHListDTO
     {
+        public string USER_ID { get; set; }
+        public string USER_NAME { get; set; }
     }
 }

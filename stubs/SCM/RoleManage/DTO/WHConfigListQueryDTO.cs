@@ -3,5 +3,8 @@ namespace SCM.RoleManage.DTO
 {
     public class WHConfigListQueryDTO
     {
+        public string LOGIC_CODE { get; set; }
+        public string LOGIC_ORZ_CODE { get; set; }
+        public string WHCONFIGLIST_UDF4 { get; set; }
     }
 }

@@ -1,7 +1,45 @@
 // Stand-in for another system of the suite (SCM.RoleManage.DTO), which can't be had: declared from its uses in src/.
+// One warehouse's configuration as the role-manage service gives it; the stand-ins read these from the host's
+// settings (SCM.StandIns.SuiteSettings, section "Suite:Warehouses").
+using System.Collections.Generic;
+
 namespace SCM.RoleManage.DTO
 {
     public class WHConfigQueryDTO
     {
+        public string WH_GID { get; set; }
+        public string WH_NAME { get; set; }
+        public string WH_ID { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public string WHCONFIGUDF3 { get; set; }
+        public string ADDRESS { get; set; }
+        public string CITY { get; set; }
+        public string CONTACT { get; set; }
+        public string PHONE { get; set; }
+        public string COUNTRY { get; set; }
+        public string BOROUGH { get; set; }
+        public string PROVINCE { get; set; }
+        public string LOCATION_ID { get; set; }
+        public string WH_DATABASE_TYPE { get; set; }
+        public string WH_DATABASE { get; set; }
+        public string COMPANY_ID { get; set; }
+        public decimal? THREAD_COUNT { get; set; }
+        public string WH_SERVER { get; set; }
+        public string WH_DB_LOGIN_ID { get; set; }
+        public string WH_DB_LOGIN_PWD { get; set; }
+        public string WH_DB_PORT { get; set; }
+        public string WH_DB_CHARACTERSET { get; set; }
+        public string WH_ICON { get; set; }
+        public string SHOW_TIME_ZONE { get; set; }
+        public string WHId { get; set; }
+        public List<WHConfigListQueryDTO> WhConfigList { get; set; }
+        public string WHCONFIGUDF2 { get; set; }
+        public string WHCONFIGUDF10 { get; set; }
+        public string WHCONFIGUDF11 { get; set; }
+        public string IS_THRIDPARTY { get; set; }
+        public string WHCONFIGUDF9 { get; set; }
+        public string WHCONFIGUDF8 { get; set; }
+        public string TTID { get; set; }
+        public string IS_ACTIVE { get; set; } = "Y";
     }
 }

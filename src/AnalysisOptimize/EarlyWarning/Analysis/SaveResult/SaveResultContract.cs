@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum.EarlyWarning;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.LargeLanguageModel.Parse;
 using Quantum.Applications.Infrastructure.DataValue;
 using Quantum.Applications.Infrastructure.DataValue.DTO;
 using System;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx;
 using Quantum.Applications;
 using Quantum.Framework;
 using Quantum.Framework.WebNet;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.ExceptionEx;
 using Microsoft.EntityFrameworkCore.Internal;
 using Quantum.Framework;
 using Quantum.Framework.Core.ExceptionEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using Quantum.Applications;
 using Quantum.Framework;
 using SCM.WMS7.Model.Models;

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System;

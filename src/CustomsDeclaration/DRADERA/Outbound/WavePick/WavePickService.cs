@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.CustomsDeclaration.DRADERA;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

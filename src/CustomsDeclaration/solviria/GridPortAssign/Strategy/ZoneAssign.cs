@@ -1,3 +1,4 @@
+using FENLARIA.WMS7.Service.Common.GridPortAssign.Strategy;
 using System;
 using System.Collections.Generic;
 using System.Linq;

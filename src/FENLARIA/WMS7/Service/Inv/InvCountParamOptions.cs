@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using FENLARIA.WMS7.DTO.Other;
 
 namespace FENLARIA.WMS7.Service.Inv

@@ -1,3 +1,10 @@
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Proxy.ApiClientEx;
+using SCM.WMS7.Service.ThreeCarrierInterface;
+using SCM.WMS7.Service.ThreeCarrierInterface.Sign.Encode;
+using SCM.WMS7.Service.ThreeCarrierInterface.Sign.Encrypt;
+using SCM.WMS7.Service.ThreeCarrierInterface.TS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

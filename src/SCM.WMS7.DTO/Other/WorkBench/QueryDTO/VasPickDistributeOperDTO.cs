@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other.WorkBench.QueryDTO
 {
     public class VasPickDistributeOperDTO
     {
+        public string VAS_ORDER_ID { get; set; }
     }
 }

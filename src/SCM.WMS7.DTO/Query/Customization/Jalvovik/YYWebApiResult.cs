@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.Customization.Jalvovik
 {
     public class YYWebApiResult
     {
+        public object DATA { get; set; }
+        public string DATA_ID { get; set; }
+        public string ERROR_MSG { get; set; }
+        public string IS_OK { get; set; }
+        public string ShippingStockupDetailQuery { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query.QueryDto.Master
 {
     public class BillingRateConstraint
     {
+        public string RATE_ID { get; set; }
     }
 }

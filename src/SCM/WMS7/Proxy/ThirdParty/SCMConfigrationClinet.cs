@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Query;
 using System;
 using System.Collections.Generic;
 

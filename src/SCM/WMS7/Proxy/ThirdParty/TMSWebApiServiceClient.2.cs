@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore;
 using SCM.Contract;
 using SCM.Contract.Configration;

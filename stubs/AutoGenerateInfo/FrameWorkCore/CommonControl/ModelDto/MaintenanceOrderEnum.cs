@@ -1,8 +1,11 @@
 // Stand-in for the outside library AutoGenerateInfo.FrameWorkCore.CommonControl.ModelDto, which no registry serves: declared from its uses in src/.
 namespace AutoGenerateInfo.FrameWorkCore.CommonControl.ModelDto
 {
-    public enum MaintenanceOrderEnum
+    public class MaintenanceOrderEnum
     {
-        MaintenanceOrderStatusEnum,
+        public enum MaintenanceOrderStatusEnum
+        {
+            CREATE,
+        }
     }
 }

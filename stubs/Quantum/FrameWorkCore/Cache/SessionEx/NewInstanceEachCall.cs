@@ -1,7 +1,26 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.Cache.SessionEx), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.Cache.SessionEx), which can't be had: typed
+// reads and writes of the current user session's values (see UserContext).
+using Quantum.FrameWorkCore.UserSession;
+
 namespace Quantum.FrameWorkCore.Cache.SessionEx
 {
     public static class NewInstanceEachCall
     {
+        /// <summary>The session value under the key, when it is a T; default(T) otherwise.</summary>
+        public static T GetSession<T>(string key)
+        {
+            var session = UserContext.GetSession(UserContext.GetUserSessionID());
+            if (session != null && key != null && session.TryGetValue(key, out var v) && v is T t)
+                return t;
+            return default(T);
+        }
+
+        /// <summary>Stores the value under the key in the current session (no session: nothing is kept).</summary>
+        public static void SetSession<T>(string key, T value)
+        {
+            var session = UserContext.GetSession(UserContext.GetUserSessionID());
+            if (session != null && key != null)
+                session[key] = value;
+        }
     }
 }

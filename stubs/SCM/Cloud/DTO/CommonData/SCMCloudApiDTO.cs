@@ -3,5 +3,7 @@ namespace SCM.Cloud.DTO.CommonData
 {
     public class SCMCloudApiDTO
     {
+        public string udfButtonId { get; set; }
+        public string ttId { get; set; }
     }
 }

@@ -1,7 +1,21 @@
 // Stand-in for another system of the suite (SCM.Configration.DTO.Edit), which can't be had: declared from its uses in src/.
+using System;
+
 namespace SCM.Configration.DTO.Edit
 {
     public class AttachmentEditDTO
     {
+        public string GUID { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DISPLAY_NAME { get; set; }
+        public string FILE_PATH { get; set; }
+        public string RELATED_KEY { get; set; }
+        public string RELATED_ID { get; set; }
+        public string RELATED_TYPE { get; set; }
+        public string IS_COM_SOURCE { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public string TT_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public string RELATED_FROM_TO { get; set; }
     }
 }

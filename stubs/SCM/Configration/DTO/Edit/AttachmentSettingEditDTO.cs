@@ -3,5 +3,10 @@ namespace SCM.Configration.DTO.Edit
 {
     public class AttachmentSettingEditDTO
     {
+        public string FROM_SYS { get; set; }
+        public string MODULE { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string GUID { get; set; }
+        public string DEFAULT_STATUS { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace SCM.Configration.DTO.Edit
 {
     public class BillingDataEditDTO
     {
+        public string INVOICE_INTERFACE_URL { get; set; }
+        public string INVOICE_C_INTERFACE_URL { get; set; }
+        public string TAX_NUMBER { get; set; }
+        public string BILLING_PARTY { get; set; }
     }
 }

@@ -3,5 +3,10 @@ namespace SCM.Configration.DTO.Edit
 {
     public class BillingInfoEditDTO
     {
+        public string INVOICE_TITLE { get; set; }
+        public string TAX_NUMBER { get; set; }
+        public string BANK_OF_DEPOSIT { get; set; }
+        public string TAX_REGISTRATION_ADDRESS { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

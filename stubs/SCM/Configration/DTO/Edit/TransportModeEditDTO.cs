@@ -3,5 +3,8 @@ namespace SCM.Configration.DTO.Edit
 {
     public class TransportModeEditDTO
     {
+        public string TransportModeGID { get; set; }
+        public string TransportModeID { get; set; }
+        public string TransportModeName { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace SCM.Configration.DTO.Edit
 {
     public class WhFieldSettingDetailEditDTO
     {
+        public string TTID { get; set; }
+        public string WH_TABLE_NAME { get; set; }
+        public string IS_FORBID_COVER { get; set; }
+        public string WH_FIELD_NAME { get; set; }
     }
 }

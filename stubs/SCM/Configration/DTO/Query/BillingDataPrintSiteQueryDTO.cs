@@ -3,5 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class BillingDataPrintSiteQueryDTO
     {
+        public string AUTHORIZED_USERS { get; set; }
+        public string PRINT_SITE_NO { get; set; }
     }
 }

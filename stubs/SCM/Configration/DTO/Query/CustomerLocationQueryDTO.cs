@@ -3,5 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class CustomerLocationQueryDTO
     {
+        public string CustomerID { get; set; }
+        public string LocationID { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class DepartmentQueryDTO
     {
+        public string DEPARTMENT_ID { get; set; }
+        public string DEPARTMENT_NAME { get; set; }
     }
 }

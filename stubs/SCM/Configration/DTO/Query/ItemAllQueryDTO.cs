@@ -3,5 +3,6 @@ namespace SCM.Configration.DTO.Query
 {
     public class ItemAllQueryDTO
     {
+        public string ItemID { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace SCM.Configration.DTO.Query
 {
     public class ItemQueryDTO
     {
+        public string DomainName { get; set; }
+        public string ItemID { get; set; }
+        public string ItemName { get; set; }
     }
 }

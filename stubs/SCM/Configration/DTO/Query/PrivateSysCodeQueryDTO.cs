@@ -3,5 +3,9 @@ namespace SCM.Configration.DTO.Query
 {
     public class PrivateSysCodeQueryDTO
     {
+        public string CODE { get; set; }
+        public string CodeID { get; set; }
+        public string CodeType { get; set; }
+        public string PRICODE_D_UDF1 { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace SCM.Configration.DTO.Query
 {
     public class SubmitDiffQueryDTO
     {
+        public string RECEIPT_LINE_ID { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace SCM.Configration.DTO.Query
 {
     public class TransportModeQueryDTO
     {
+        public string TransportModeGID { get; set; }
+        public string TransportModeID { get; set; }
+        public string TransportModeName { get; set; }
     }
 }

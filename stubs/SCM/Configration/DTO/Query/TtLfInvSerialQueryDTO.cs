@@ -3,5 +3,6 @@ namespace SCM.Configration.DTO.Query
 {
     public class TtLfInvSerialQueryDTO
     {
+        public string SERIAL_NO { get; set; }
     }
 }

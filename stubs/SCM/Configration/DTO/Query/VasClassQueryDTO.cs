@@ -3,5 +3,15 @@ namespace SCM.Configration.DTO.Query
 {
     public class VasClassQueryDTO
     {
+        public string VAS_CLASS_ID { get; set; }
+        public string GROUP_ID { get; set; }
+        public string SEQ_NO { get; set; }
+        public string Attribute { get; set; }
+        public string FROM_LOT_ATTRIBUTE { get; set; }
+        public string TO_LOT_ATTRIBUTE { get; set; }
+        public string VAS_CLASS_NAME { get; set; }
+        public string GROUP_NAME { get; set; }
+        public string FROM_LOT_ATTRIBUTE_NAME { get; set; }
+        public string TO_LOT_ATTRIBUTE_NAME { get; set; }
     }
 }

@@ -3,5 +3,16 @@ namespace SCM.Configration.DTO.Query
 {
     public class WareHouseQueryDTO
     {
+        public string WAREHOUSE_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string WAREHOUSE_UDF1 { get; set; }
+        public string WAREHOUSE_UDF2 { get; set; }
+        public string FACTORY_ID { get; set; }
+        public string WH_GID { get; set; }
+        public string WH_LOCATION_NAME { get; set; }
+        public string OWNER_ID { get; set; }
+        public string FACTORY_GID { get; set; }
+        public string WAREHOUSE_GID { get; set; }
+        public string WAREHOUSE_NAME { get; set; }
     }
 }

@@ -3,5 +3,12 @@ namespace SCM.Configration.DTO.Udf
 {
     public class UdfButtonEditDTO
     {
+        public string TypeName { get; set; }
+        public string DisplayName { get; set; }
+        public string ButtonName { get; set; }
+        public string SYS_ID { get; set; }
+        public string TTID { get; set; }
+        public string URL { get; set; }
+        public string InvokeTypeSc { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace SCM.Configration.DTO.Udf
 {
     public class UdfRecordQueryDTO
     {
+        public string RecordID { get; set; }
+        public string TypeName { get; set; }
+        public string TTID { get; set; }
+        public string RecordValue { get; set; }
     }
 }

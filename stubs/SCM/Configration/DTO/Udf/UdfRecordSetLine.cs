@@ -3,5 +3,6 @@ namespace SCM.Configration.DTO.Udf
 {
     public class UdfRecordSetLine
     {
+        public string TypeName { get; set; }
     }
 }

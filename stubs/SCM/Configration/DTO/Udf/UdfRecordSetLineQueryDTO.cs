@@ -3,5 +3,8 @@ namespace SCM.Configration.DTO.Udf
 {
     public class UdfRecordSetLineQueryDTO
     {
+        public decimal? DataType { get; set; }
+        public string DropDownListSource { get; set; }
+        public string Name { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace SCM.Configration.Model.Models
 {
     public class v_equipment_detail
     {
+        public string LPN_ID { get; set; }
     }
 }

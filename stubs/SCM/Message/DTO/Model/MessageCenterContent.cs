@@ -3,5 +3,7 @@ namespace SCM.Message.DTO.Model
 {
     public class MessageCenterContent
     {
+        public string IS_PUSHED { get; set; }
+        public string MSG_CONTENT { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.Message.DTO.WMSDTO
 {
     public class BatchReceivingMessageDTO
     {
+        public string WH_ID { get; set; }
+        public string LOCS { get; set; }
     }
 }

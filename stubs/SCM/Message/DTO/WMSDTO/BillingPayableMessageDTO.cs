@@ -3,5 +3,11 @@ namespace SCM.Message.DTO.WMSDTO
 {
     public class BillingPayableMessageDTO
     {
+        public string WH_ID { get; set; }
+        public string PAYABLE_ID { get; set; }
+        public string STATUS { get; set; }
+        public string IS_FORWARD { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string UPDATED_BY_NAME { get; set; }
     }
 }

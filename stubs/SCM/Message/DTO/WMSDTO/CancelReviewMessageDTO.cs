@@ -3,5 +3,11 @@ namespace SCM.Message.DTO.WMSDTO
 {
     public class CancelReviewMessageDTO
     {
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
+        public string whgid { get; set; }
+        public string OWNER_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string CARTON_NOS { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace SCM.Message.DTO.WMSDTO
 {
     public class InventoryHistoryToInvoiceMessageDTO
     {
+        public string WH_ID { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
+        public string INVENTORY_HISTORY_GUIDS { get; set; }
+        public string BILLING_ID { get; set; }
     }
 }

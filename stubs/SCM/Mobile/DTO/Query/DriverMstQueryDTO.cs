@@ -3,5 +3,9 @@ namespace SCM.Mobile.DTO.Query
 {
     public class DriverMstQueryDTO
     {
+        public string DRIVER_ID { get; set; }
+        public string DRIVER_NAME { get; set; }
+        public string ACCOUNT_ID { get; set; }
+        public string PHONE { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.Mobile.DTO.Query
 {
     public class GPSEquipmentQueryDTO
     {
+        public string IS_BIND_WH { get; set; }
+        public string GPS_NAME { get; set; }
     }
 }

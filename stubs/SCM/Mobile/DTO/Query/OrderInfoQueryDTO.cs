@@ -3,5 +3,7 @@ namespace SCM.Mobile.DTO.Query
 {
     public class OrderInfoQueryDTO
     {
+        public string STATUS { get; set; }
+        public string STATUS_CODE { get; set; }
     }
 }

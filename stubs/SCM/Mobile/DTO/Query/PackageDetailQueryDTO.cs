@@ -3,5 +3,6 @@ namespace SCM.Mobile.DTO.Query
 {
     public class PackageDetailQueryDTO
     {
+        public string PACK_LEVEL { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.Mobile.DTO.Query
 {
     public class ServiceProviderQueryDTO
     {
+        public string ServiceProviderGID { get; set; }
+        public string ServiceProviderID { get; set; }
     }
 }

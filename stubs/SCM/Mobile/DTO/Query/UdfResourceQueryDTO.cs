@@ -3,5 +3,8 @@ namespace SCM.Mobile.DTO.Query
 {
     public class UdfResourceQueryDTO
     {
+        public string UdfValue { get; set; }
+        public string ColumnName { get; set; }
+        public string ResourceValue { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace SCM.TMS.DTO.Query
 {
     public class TimeFrameMasterQueryDTO
     {
+        public string TIME_FRAME_ID { get; set; }
     }
 }

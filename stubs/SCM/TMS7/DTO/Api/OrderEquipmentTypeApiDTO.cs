@@ -3,5 +3,9 @@ namespace SCM.TMS7.DTO.Api
 {
     public class OrderEquipmentTypeApiDTO
     {
+        public string DRIVER_NAME { get; set; }
+        public string EQUIPMENT_ID { get; set; }
+        public string EQUIPMENT_TYPE_ID { get; set; }
+        public string TEL { get; set; }
     }
 }

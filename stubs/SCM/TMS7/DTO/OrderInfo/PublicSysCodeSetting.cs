@@ -3,5 +3,8 @@ namespace SCM.TMS7.DTO.OrderInfo
 {
     public class PublicSysCodeSetting
     {
+        public string LENGTH_UNIT { get; set; }
+        public string VOLUME_UNIT { get; set; }
+        public string WEIGHT_UNIT { get; set; }
     }
 }

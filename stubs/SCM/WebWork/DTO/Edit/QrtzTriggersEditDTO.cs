@@ -3,5 +3,12 @@ namespace SCM.WebWork.DTO.Edit
 {
     public class QrtzTriggersEditDTO
     {
+        public long? PREV_FIRE_TIME { get; set; }
+        public string TRIGGER_TYPE { get; set; }
+        public long? START_TIME { get; set; }
+        public long? END_TIME { get; set; }
+        public long? REPEAT_COUNT { get; set; }
+        public long? REPEAT_INTERVAL { get; set; }
+        public string CRON_EXPRESSION { get; set; }
     }
 }

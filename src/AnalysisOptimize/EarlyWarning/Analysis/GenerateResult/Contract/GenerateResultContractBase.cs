@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum.EarlyWarning;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.Model.Models;

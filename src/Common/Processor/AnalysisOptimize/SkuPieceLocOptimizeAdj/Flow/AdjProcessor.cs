@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Cache;
 using System.Linq;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;

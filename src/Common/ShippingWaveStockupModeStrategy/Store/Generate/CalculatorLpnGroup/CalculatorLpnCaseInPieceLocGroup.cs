@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.Solvetra;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.Model.Models;

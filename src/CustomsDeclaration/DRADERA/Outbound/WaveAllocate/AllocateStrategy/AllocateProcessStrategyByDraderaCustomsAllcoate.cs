@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateProcess.Strategy;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.NetInvokeApi.Service.TransportOrder;
 using SCM.WMS7.Service.Common;

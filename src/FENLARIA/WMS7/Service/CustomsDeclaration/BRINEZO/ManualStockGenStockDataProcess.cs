@@ -1,3 +1,6 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.EFEx;
 namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
 {
     using Quantum.Framework;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api;
 namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
 {
     using System.Collections.Generic;

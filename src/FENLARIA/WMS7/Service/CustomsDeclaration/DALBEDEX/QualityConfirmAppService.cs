@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.Service.Common.ApplicationService;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.ApplicationService;
 using System.Collections.Generic;
 using FENLARIA.WMS7.Model.Models;
 using FENLARIA.WMS7.Service.Common.ApplicationService;

@@ -1,7 +1,38 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch.Model), which can't be had: declared from its uses in src/.
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 {
+    /// <summary>
+    /// One condition of a dynamic search: a field, how it is compared and the value.
+    /// Conditions that share an OrGroup are joined with OR; the groups and the ungrouped
+    /// conditions are joined with AND. Prefix is the table alias used when the condition is
+    /// written as SQL.
+    /// </summary>
     public class ConditionItem
     {
+        public ConditionItem()
+        {
+        }
+
+        public ConditionItem(string field, QueryMethod method, object value)
+        {
+            Field = field;
+            Method = method;
+            Value = value;
+        }
+
+        public string Field { get; set; }
+
+        public QueryMethod Method { get; set; }
+
+        public object Value { get; set; }
+
+        public string OrGroup { get; set; }
+
+        public string Prefix { get; set; }
+
+        public override string ToString()
+        {
+            return $"{(string.IsNullOrEmpty(Prefix) ? "" : Prefix + ".")}{Field} {Method} {Value}";
+        }
     }
 }

@@ -139,5 +139,15 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
         Null,
         InWithArray,
         Unequal,
+        in1,
+        eq,
+        GreaterThen,
+        Arr,
+        Not_In,
+        大于,
+        ExistIn,
+        GreaterEqual,
+        LessEqual,
+        指定数据,
     }
 }

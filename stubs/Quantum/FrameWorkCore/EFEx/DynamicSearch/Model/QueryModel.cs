@@ -1,7 +1,19 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch.Model), which can't be had: declared from its uses in src/.
+using System.Collections.Generic;
+
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 {
+    /// <summary>
+    /// The conditions of a dynamic search (see <see cref="ConditionItem"/>).
+    /// </summary>
     public class QueryModel
     {
+        private List<ConditionItem> items = new List<ConditionItem>();
+
+        public List<ConditionItem> Items
+        {
+            get { return items ?? (items = new List<ConditionItem>()); }
+            set { items = value; }
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.Configration.DTO.Customization.Lorrovex
 {
     public class MESSerialDetailDTO
     {
+        public string serial_no { get; set; }
+        public string wip_no { get; set; }
     }
 }

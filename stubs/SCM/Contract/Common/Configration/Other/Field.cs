@@ -3,5 +3,7 @@ namespace SCM.Contract.Common.Configration.Other
 {
     public class Field
     {
+        public string FieldId { get; set; }
+        public string FieldName { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace SCM.Contract.Common.WMS7.Other
 {
     public class EnumItem
     {
+        public string Code { get; set; }
+        public int Value { get; set; }
+        public string Descprtion { get; set; }
     }
 }

@@ -3,5 +3,12 @@ namespace SCM.Contract.Log.DTO.Query
 {
     public class BomImportQueryDTO
     {
+        public string BOM_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string COMPONENT_SKU_ID { get; set; }
+        public string SAVE_MODE { get; set; }
+        public string SKU_ID { get; set; }
+        public string ASSEMBLY_PART_NAME { get; set; }
+        public string VERSION_NO { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.Contract.RoleManage.DTO.Query
 {
     public class VReceiptEquipmentQueryDTO
     {
+        public string LPN_ID { get; set; }
+        public object LPN_DTO { get; set; }
     }
 }

@@ -1,3 +1,6 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.GridPortAssign;
 using Quantum.FrameWorkCore.WebUI;
 using FENLARIA.WMS7.DTO.Enum;
 using FENLARIA.WMS7.Model.Models;

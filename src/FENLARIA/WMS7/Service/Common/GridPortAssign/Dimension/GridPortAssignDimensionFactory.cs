@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common.GridPortAssign.Dimension;
 using Autofac.Features.Indexed;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.GridPortAssign;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.WebUI;

@@ -1,3 +1,6 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common.GridPortAssign;
+using SCM.WMS7.Service.Common.GridPortAssign.Strategy;
 using Quantum.FrameWork.WebUI;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.EFEx;

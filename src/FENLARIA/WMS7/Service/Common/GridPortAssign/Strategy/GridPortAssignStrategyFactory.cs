@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.GridPortAssign.Strategy;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.WebUI;
 using FENLARIA.WMS7.DTO.Enum;

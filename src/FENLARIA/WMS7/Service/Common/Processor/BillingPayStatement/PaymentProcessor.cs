@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common.Processor.BillingPayStatement;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;

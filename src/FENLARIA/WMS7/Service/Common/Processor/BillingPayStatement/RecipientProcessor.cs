@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using FENLARIA.CDP.WMS7;

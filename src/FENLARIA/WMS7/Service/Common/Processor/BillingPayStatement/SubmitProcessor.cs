@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using FENLARIA.CDP.WMS7;

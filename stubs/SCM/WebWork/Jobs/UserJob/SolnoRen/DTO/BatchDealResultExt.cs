@@ -3,5 +3,7 @@ namespace SCM.WebWork.Jobs.UserJob.SolnoRen.DTO
 {
     public class BatchDealResultExt
     {
+        public string UniqueId { get; set; }
+        public bool Type { get; set; }
     }
 }

@@ -1,0 +1,16 @@
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
+using System;
+using Microsoft.EntityFrameworkCore;
+
+namespace Quantum.FrameWorkCore.EFEx
+{
+    /// <summary>
+    /// Gives the DbContext of the current warehouse database. The repositories and the unit of
+    /// work of one scope take their context from the same factory, so what the repositories add,
+    /// change or remove is saved by UnitOfWork.Commit.
+    /// </summary>
+    public interface IDbContextFactory : IDisposable
+    {
+        DbContext GetDBContext();
+    }
+}

@@ -1,0 +1,89 @@
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: the Unity-style registration
+// helpers that src/ calls on Autofac's ContainerBuilder (AddScoped / AddTransient). A string argument makes
+// an Autofac named service (resolved with ResolveNamed / IWmsWorkContext.Resolve<T>(name)). The first call
+// on a builder also lets the container build classes of the application's own assemblies (SCM.*) that nobody
+// registered, one instance per use, as the Unity container the code was written for did.
+using System;
+using System.Runtime.CompilerServices;
+using Autofac;
+using Autofac.Features.ResolveAnything;
+
+namespace Quantum.Framework
+{
+    public static class ContainerBuilderExtensions
+    {
+        private static readonly ConditionalWeakTable<ContainerBuilder, object> prepared = new ConditionalWeakTable<ContainerBuilder, object>();
+
+        public static ContainerBuilder AddScoped<TService>(this ContainerBuilder builder) where TService : class
+        {
+            Prepare(builder).RegisterType<TService>().AsSelf().InstancePerLifetimeScope();
+            return builder;
+        }
+
+        public static ContainerBuilder AddScoped<TService, TImplementation>(this ContainerBuilder builder)
+            where TService : class where TImplementation : class, TService
+        {
+            Prepare(builder).RegisterType<TImplementation>().As<TService>().InstancePerLifetimeScope();
+            return builder;
+        }
+
+        public static ContainerBuilder AddScoped<TService, TImplementation>(this ContainerBuilder builder, string name)
+            where TService : class where TImplementation : class, TService
+        {
+            Prepare(builder).RegisterType<TImplementation>().Named<TService>(name).InstancePerLifetimeScope();
+            return builder;
+        }
+
+        public static ContainerBuilder AddScoped(this ContainerBuilder builder, Type serviceType)
+        {
+            return builder.AddScoped(serviceType, serviceType);
+        }
+
+        /// <summary>Registers <paramref name="implementationType"/> as <paramref name="serviceType"/>; open generic types register as generics.</summary>
+        public static ContainerBuilder AddScoped(this ContainerBuilder builder, Type serviceType, Type implementationType)
+        {
+            Prepare(builder);
+            if (implementationType.IsGenericTypeDefinition)
+                builder.RegisterGeneric(implementationType).As(serviceType).InstancePerLifetimeScope();
+            else
+                builder.RegisterType(implementationType).As(serviceType).InstancePerLifetimeScope();
+            return builder;
+        }
+
+        public static ContainerBuilder AddTransient<TService>(this ContainerBuilder builder) where TService : class
+        {
+            Prepare(builder).RegisterType<TService>().AsSelf().InstancePerDependency();
+            return builder;
+        }
+
+        public static ContainerBuilder AddTransient<TService, TImplementation>(this ContainerBuilder builder)
+            where TService : class where TImplementation : class, TService
+        {
+            Prepare(builder).RegisterType<TImplementation>().As<TService>().InstancePerDependency();
+            return builder;
+        }
+
+        private static ContainerBuilder Prepare(ContainerBuilder builder)
+        {
+            if (builder == null)
+                throw new ArgumentNullException(nameof(builder));
+            lock (prepared)
+            {
+                if (!prepared.TryGetValue(builder, out _))
+                {
+                    prepared.Add(builder, new object());
+                    builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(IsApplicationClass));
+                }
+            }
+            return builder;
+        }
+
+        private static bool IsApplicationClass(Type type)
+        {
+            if (!type.IsClass || type.IsAbstract || type.IsGenericTypeDefinition || type.IsDefined(typeof(CompilerGeneratedAttribute), false))
+                return false;
+            var name = type.Assembly.GetName().Name ?? string.Empty;
+            return name.StartsWith("SCM.", StringComparison.Ordinal);
+        }
+    }
+}

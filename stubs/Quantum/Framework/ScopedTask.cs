@@ -1,0 +1,85 @@
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: background work that runs
+// in its own container scope. The scope is made from the work context current when the task is created
+// (so it keeps that context's warehouse), becomes the current work context of the task, and is disposed
+// when the work ends; the creator's session id and logical user flow into the task.
+using System;
+using System.Threading.Tasks;
+using Quantum.FrameWorkCore.Log;
+using Quantum.FrameWorkCore.UserSession;
+
+namespace Quantum.Framework
+{
+    public class ScopedTask : Task
+    {
+        /// <summary>A task (not started) that runs <paramref name="action"/> in a new scope.</summary>
+        public ScopedTask(Action action)
+            : base(Wrap(_ => action()), null)
+        {
+        }
+
+        /// <summary>A task (not started) that runs <paramref name="action"/> with <paramref name="state"/> in a new scope.</summary>
+        public ScopedTask(Action<object> action, object state = null)
+            : base(Wrap(action), state)
+        {
+        }
+
+        /// <summary>Runs <paramref name="action"/> on the thread pool with the work context of a new scope.</summary>
+        public static Task Run(Action<IWmsWorkContext> action)
+        {
+            var body = Wrap(_ => action(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>()));
+            return Task.Factory.StartNew(body, null, default, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
+        }
+
+        /// <summary>Runs <paramref name="func"/> on the thread pool with the work context of a new scope.</summary>
+        public static Task<T> Run<T>(Func<IWmsWorkContext, T> func)
+        {
+            var captured = Capture();
+            return Task.Factory.StartNew(() => captured.Invoke(() => func(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())),
+                default, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
+        }
+
+        private static Action<object> Wrap(Action<object> action)
+        {
+            if (action == null)
+                throw new ArgumentNullException(nameof(action));
+            var captured = Capture();
+            return state => captured.Invoke<object>(() => { action(state); return null; });
+        }
+
+        private static Captured Capture()
+        {
+            return new Captured
+            {
+                Parent = QuantumContexts.Context.CurrentWorkContext,
+                SessionId = UserContext.GetUserSessionID(),
+                User = UserContext.GetLoginUser(),
+                TransactionId = LogEx.GetTransactionId()
+            };
+        }
+
+        private sealed class Captured
+        {
+            public IWorkContext Parent;
+            public string SessionId;
+            public FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO User;
+            public string TransactionId;
+
+            public T Invoke<T>(Func<T> body)
+            {
+                UserContext.SetUserSessionID(SessionId);
+                UserContext.SetLogicalLoginUser(User);
+                LogEx.SetTransactionId(TransactionId);
+                var scope = Parent?.CreateScopeWithWorkContextForNewTask();
+                try
+                {
+                    using (QuantumContexts.Context.Use(scope?.WorkContext))
+                        return body();
+                }
+                finally
+                {
+                    scope?.Dispose();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,89 @@
+// Settings holder for the stand-ins of the other systems of the suite (sign-in, tenants, role management,
+// configuration, order system, messages). The host fills it from its IConfiguration at start-up
+// (SuiteSettings.Load(configuration)); the stand-ins answer from the users, tenants, roles and warehouses
+// listed here, and every URL they call comes from "Suite:Urls" (default: this machine, 127.0.0.1).
+//
+// "Suite": {
+//   "Tenants":    [ { "TTID": "T1", "Name": "...", "OmsToken": "...", "FormatSetting": { "Quantity": "2" } } ],
+//   "Users":      [ { "UserID": "admin", "UserName": "...", "UserInfoId": "1", "TTID": "T1", "Warehouses": [ "T1.W1" ] } ],
+//   "Roles":      [ { "RoleID": "R1", "RoleName": "...", "TTID": "T1" } ],
+//   "Warehouses": [ { "WH_GID": "T1.W1", "WH_ID": "W1", "WH_NAME": "...", "TTID": "T1", "WH_DATABASE": "scmwms", ... } ],
+//   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
+//   "CodeNames":  { "TI": "..." }
+// }
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Extensions.Configuration;
+using SCM.RoleManage.DTO;
+
+namespace SCM.StandIns
+{
+    public static class SuiteSettings
+    {
+        public const string SectionName = "Suite";
+        public const string DefaultBaseUrl = "http://127.0.0.1:5080";
+
+        public static List<SuiteTenant> Tenants { get; set; } = new List<SuiteTenant>();
+        public static List<SuiteUser> Users { get; set; } = new List<SuiteUser>();
+        public static List<SuiteRole> Roles { get; set; } = new List<SuiteRole>();
+        public static List<WHConfigQueryDTO> Warehouses { get; set; } = new List<WHConfigQueryDTO>();
+        public static Dictionary<string, string> Urls { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Display names of the suite's codes (SCM.CONSTS.GetCnName).</summary>
+        public static Dictionary<string, string> CodeNames { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Reads the "Suite" section; a list that is absent stays empty.</summary>
+        public static void Load(IConfiguration configuration)
+        {
+            if (configuration == null)
+                throw new ArgumentNullException(nameof(configuration));
+            var section = configuration.GetSection(SectionName);
+            Tenants = section.GetSection("Tenants").Get<List<SuiteTenant>>() ?? new List<SuiteTenant>();
+            Users = section.GetSection("Users").Get<List<SuiteUser>>() ?? new List<SuiteUser>();
+            Roles = section.GetSection("Roles").Get<List<SuiteRole>>() ?? new List<SuiteRole>();
+            Warehouses = section.GetSection("Warehouses").Get<List<WHConfigQueryDTO>>() ?? new List<WHConfigQueryDTO>();
+            Urls = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var url in section.GetSection("Urls").GetChildren())
+                Urls[url.Key] = url.Value;
+            CodeNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var name in section.GetSection("CodeNames").GetChildren())
+                CodeNames[name.Key] = name.Value;
+        }
+
+        /// <summary>The base URL of the named system; one that is not set points at this machine.</summary>
+        public static string GetUrl(string name)
+        {
+            if (name != null && Urls.TryGetValue(name, out var url) && !string.IsNullOrWhiteSpace(url))
+                return url.TrimEnd('/');
+            return DefaultBaseUrl;
+        }
+
+        public static SuiteUser FindUser(string userId)
+        {
+            return Users.FirstOrDefault(u => string.Equals(u.UserID, userId, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public static SuiteUser FindUserByInfoId(string userInfoId)
+        {
+            return Users.FirstOrDefault(u => u.UserInfoId == userInfoId);
+        }
+
+        public static SuiteTenant FindTenant(string ttid)
+        {
+            return Tenants.FirstOrDefault(t => string.Equals(t.TTID, ttid, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public static WHConfigQueryDTO FindWarehouse(string whGid)
+        {
+            return Warehouses.FirstOrDefault(w => string.Equals(w.WH_GID, whGid, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>The warehouses a user may work in, in the order the user's entry lists them.</summary>
+        public static List<WHConfigQueryDTO> WarehousesOf(SuiteUser user)
+        {
+            if (user == null)
+                return new List<WHConfigQueryDTO>();
+            return user.Warehouses.Select(FindWarehouse).Where(w => w != null).ToList();
+        }
+    }
+}
