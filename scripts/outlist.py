@@ -4,6 +4,7 @@
 Builds everything but the repeated copies (-p:IncludeAll=true), puts every file with an error into
 the group, then builds normally and adds the files that still fail, until the build passes.
 Run from the repository root: python3 scripts/outlist.py
+(--from-current starts from the list the csproj holds, and only adds to it.)
 """
 import os, re, subprocess, sys
 
@@ -34,9 +35,19 @@ def write(files):
     open(PROJ, 'w', encoding='utf-8').write(text[:i] + body + '\n  ' + text[j:])
 
 
+def current():
+    text = open(PROJ, encoding='utf-8').read()
+    i = text.index(START) + len(START)
+    j = text.index('</ItemGroup>', i)
+    return set(re.findall(r'Remove="([^"]+)"', text[i:j]))
+
+
 def main():
-    files, ok, out = build(True)
-    out_list = set(files)
+    if '--from-current' in sys.argv:
+        out_list = current()
+    else:
+        files, ok, out = build(True)
+        out_list = set(files)
     while True:
         write(out_list)
         files, ok, out = build(False)

@@ -43,7 +43,6 @@ using SCM.WMS7.Service.VAS;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.DTO.Enum.AssemblyOrderEnum;
 using LotAttribute = SCM.WMS7.Model.Models.lot_attribute;
 
 namespace SCM.WMS7.Service

@@ -50,7 +50,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.LocationManage;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.MobileClientZJ;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.SkuManage;
 using SCM.WMS7.Service.TaskPerformance;

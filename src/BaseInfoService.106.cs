@@ -26,8 +26,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Dapper;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
-using SCM.WMS7.Service.Other.Shopify.Model;
-using SCM.WMS7.Service.Other.Shopify;
 using Autofac;
 using SCM.WMS7.DTO.Enum;
 

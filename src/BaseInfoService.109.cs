@@ -61,7 +61,6 @@ using System.Collections.Concurrent;
 using SCM.Contract.RoleManage.IService;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Service.ServiceImpl.AdHoc;
-using static SCM.WMS7.DTO.StaticValue.DbTimeout;
 namespace SCM.WMS7.Service
 {
     /// <summary>

@@ -30,7 +30,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Dapper;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Excel;
 using SCM.WMS7.Service.Common.Manager.SiteManager;
 using SCM.WMS7.Service.Common.Pager;
 using SCM.WMS7.Service.Common.Processor;

@@ -42,7 +42,6 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Base_Define;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.IService;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.NoticeManagement;
@@ -51,7 +50,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.Service.BasicInformation.BaseInfoService;
 
 namespace SCM.WMS7.Service
 {

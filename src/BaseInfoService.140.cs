@@ -21,7 +21,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Tools.Common;
 using Quantum.FrameWorkCore.JsonEx;
 
 namespace SCM.WMS7.Service

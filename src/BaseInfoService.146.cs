@@ -41,7 +41,6 @@ using SCM.Contract.Mobile.Service;
 using SCM.Contract.Mobile.DTO;
 using HandlebarsDotNet;
 using Bridero.FrameWorkCore.WebUI.Helper;
-using static SCM.WMS7.Service.Processor.LocationAssignProcessor;
 using Castle.Core.Configuration;
 using SCM.Contract.RoleManage.Service;
 using SCM.Contract.RoleManage;

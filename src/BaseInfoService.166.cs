@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Config;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Stock;
 using SCM.WMS7.Service.Tools;

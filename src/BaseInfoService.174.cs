@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Jobs;
 using SCM.WMS7.Service.Manager;
 using SCM.WMS7.Service.PublicService;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Util;
 using SCM.WMS7.Service.WaveFlow;
 using System;
 using System.Collections.Generic;

@@ -34,7 +34,6 @@ using Quantum.Applications;
 using SCM.WMS7.Service.LocationManage;
 using SCM.WMS7.Service.LocationManage.LocationAllocationV2;
 using SCM.WMS7.Service.AreaDispatcher;
-using static SCM.WMS7.Service.LocationManage.LocationAllocationV2.LocationAllocatorV2;
 using SCM.Contract.WMS7.IService;
 using SCM.WMS7.Model.Models.Extension;
 

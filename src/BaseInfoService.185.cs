@@ -17,7 +17,6 @@ using System.ServiceModel.Channels;
 using Unity;
 using Unity.Lifetime;
 using Quantum.FrameWorkCore;
-using static SCM.WMS7.Service.Common.AllocationFilterDetail.AllocationInventoryReplenishFilter;
 using System.Transactions;
 using System.Linq.Expressions;
 using Newtonsoft.Json;

@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
-using SCM.ConvertValue;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -17,7 +17,6 @@ using SCM.CommonToQuantum.WMWebApi_Portable.Setting;
 using SCM.Contract.Common;
 using SCM.Contract.MI;
 using SCM.Contract.TMS7.IService;
-using SCM.FrameWorkCore.Utility;
 using SCM.RoleManage.DTO;
 using SCM.RoleManage.IRepository;
 using SCM.WMS7.DTO.Common;

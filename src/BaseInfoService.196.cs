@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using SCM.ConvertValue.Convert;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO.REQ;

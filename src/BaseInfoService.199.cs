@@ -31,7 +31,6 @@ using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Other;
 using Microsoft.EntityFrameworkCore.Storage;
-using SCM.WMS7.Service.Common.Const;
 
 namespace SCM.WMS7.Service
 {

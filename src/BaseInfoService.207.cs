@@ -39,7 +39,6 @@ using SCM.WMS7.Service.AsnImport;
 using SCM.WMS7.Service.Sync;
 using SCM.WMS7.DTO.SerialControl;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Service.Common.Setting;
 using Quantum.FrameWorkCore.Log;
 
 // ReSharper disable CheckNamespace

@@ -72,7 +72,6 @@ using SCM.WMS7.Service.Common.Helper;
 using SCM.Contract.ConvertValue;
 using SCM.Contract.Common;
 using SCM.Contract.Message;
-using SCM.WMS7.Service.Common.Message;
 
 namespace SCM.WMS7.Service
 {

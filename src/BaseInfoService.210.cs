@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Modle.Receipt;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.StockTake.Modle;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;

@@ -47,11 +47,9 @@ using System.Web;
 using SCM.WMS7.DTO.Excel;
 using AutofacRouter;
 using SCM.Contract.RoleManage;
-using static SCM.WMS7.DTO.Enum.WOConfigEnum;
 using SCM.WMS7.Service.Common.VasAppExtension;
 using SCM.WMS7.Service.Common.VasRules;
 using SCM.WMS7.Service.Common.VasRules.Receipt;
-using static SCM.WMS7.DTO.Enum.WOConfigEnum.COPY_PO_CONFIG;
 using SCM.WMS7.Service.Common.VasRules.Shippingorder;
 using SCM.WMS7.DTO.WebAPIModels;
 

@@ -46,7 +46,6 @@ namespace SCM.WMS7.Service
     using SCM.Contract.Mobile;
     using api_request.sma_wo;
     using Quantum.FrameWorkCore.WebUI;
-    using static SCM.WMS7.DTO.Other.SyncContext;
     using Quantum.FrameWorkCore.IdgEx;
     using Quantum.FrameWorkCore.EFEx.DatabaseHelper.Model;
     using Quantum.Framework.Infrastructure.Enum;

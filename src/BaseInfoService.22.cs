@@ -29,7 +29,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.DTO.Edit.LabelSaveDTO;
 using SCM.WMS7.DTO.Query.BaseInfo;
 using static SCM.WMS7.Service.Common.MiscellaneousMethod;
 

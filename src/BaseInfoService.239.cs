@@ -15,7 +15,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ProductWeight;
 using SCM.WMS7.Service.Extensions;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Models;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.WebApiController;
 using Quantum.Configs;

@@ -30,7 +30,6 @@ using SCM.WMS7.DTO.WaveStrategy;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Const;
 using SCM.WMS7.Service.Common.DAO;
 using SCM.WMS7.Service.Common.DynamicallyData;
 using SCM.WMS7.Service.Common.Processor;

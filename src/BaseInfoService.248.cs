@@ -33,7 +33,6 @@ using Dapper;
 using MySqlConnector;
 using SCM.WMS7.DTO.Export;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
-using SCM.WMS7.Service.File;
 
 namespace SCM.WMS7.Service
 {

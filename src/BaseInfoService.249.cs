@@ -29,7 +29,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using LinqKit;
 using SCM.WMS7.Model;
-using static SCM.WMS7.Model.Base.BaseModel;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using Dapper.MicroORM;

@@ -20,9 +20,6 @@ using SCM.Contract.Log;
 using System.Data.Common;
 using SCM.Applications.SPluginsParam;
 using Pomelo.EntityFrameworkCore.MySql.Storage;
-using static SCM.WMS7.Service.NewWorkFlowEngine.ActionManager;
-using static SCM.WMS7.Service.NewWorkFlowEngine.ActionNeedsManager;
-using static SCM.WMS7.Service.NewWorkFlowEngine.ActionMessageManager;
 using Microsoft.AspNetCore.Http;
 using Panda.DynamicWebApi;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -35,7 +32,6 @@ using Quantum.Framework.Infrastructure;
 using LocationModel = SCM.WMS7.Model.Models.location;
 using Quantum.FrameWorkCore.Utility;
 using SCM.Contract.ConvertValue;
-using static SCM.WMS7.Service.NewWorkFlowEngine.ActionRuntimeManager;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service

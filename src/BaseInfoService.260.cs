@@ -13,7 +13,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using Quantum.Framework.Common;
 using SCM.Cloud.DTO;
-using SCM.ConvertValue;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
@@ -48,7 +47,6 @@ using Quantum.FrameWorkCore.WebUI.ModelValid;
 
 using Autofac.Extensions.DependencyInjection;
 using System.Xml.Serialization;
-using SCM.ConvertValue.FastReflectionLib.FastReflection;
 using Autofac.Core;
 using System.Threading.Tasks.Dataflow;
 using Autofac;

@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Api.NewInterface;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Api.NewSkillSetApiDTo;
 using SCM.WMS7.Service.Sheduler;
-using SCM.WMS7.Service.Impl;
 using MySqlConnector;
 using SCM.Common.CommonDTO;
 using SCM.Contract.Mobile.DTO;

@@ -31,8 +31,6 @@ using SCM.WMS7.Service.Inbound.Receiving;
 using SCM.WMS7.Service.InventoryHold;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.Wave;
-using SCM.WMS7.Service.Wave.Plan;
 using System;
 using System.Collections.Concurrent;
 using System.Data.Common;

@@ -20,7 +20,6 @@ using Quantum.FrameWorkCore.Helper.Time;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;

@@ -24,7 +24,6 @@ using SCM.RoleManage.DTO;
 using SCM.Common.Tools;
 using Quantum.FrameWorkCore.FluentAPI;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
-using static SCM.WMS7.DTO.Const.UdfDataHandleConst;
 using SCM.Contract.Common;
 using SCM.WMS7.DTO.Const;
 

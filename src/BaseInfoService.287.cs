@@ -22,7 +22,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static Quantum.Framework.WorkContextCoreResloveExtensions;
 
 namespace SCM.WMS7.Service
 {

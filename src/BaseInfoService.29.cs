@@ -44,7 +44,6 @@ using System.Dynamic;
 using System.Linq;
 using System.Linq.Expressions;
 using static SCM.WMS7.Service.Common.CommonMethod;
-using static SCM.WMS7.Service.Common.LogHelper;
 using Quantum.FrameWorkCore.EFEx.Utils.SqlHelper;
 using Newtonsoft.Json.Linq;
 using SCM.TMS7.WebApi;

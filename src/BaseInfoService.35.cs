@@ -39,7 +39,6 @@ using SCM.WMS7.DTO.Other.OutAddInterface;
 using SCM.WMS7.DTO.Other.NACL;
 using SCM.WMS7.DTO.Statistics.Portal;
 using Quantum.FrameWorkCore.JsonEx;
-using static Quantum.FrameWorkCore.Utilities.STD.Extensions.JsonExtension;
 using static SCM.WMS7.Service.Tools.CommonFunction;
 using SCM.WMS7.DTO.Apply;
 using NetTaste;
@@ -77,7 +76,6 @@ using SCM.WMS7.DTO.Statistics.Portal.Menu;
 using SCM.WMS7.DTO.Statistics.Portal.Table;
 using SCM.WMS7.EntityMapping;
 using NPOI.HPSF;
-using static Quantum.FrameWorkCore.Utilities.STD.Extensions.DateTimeExtension;
 using Quantum.Framework.Core.StandardLib;
 
 namespace SCM.WMS7.Service

@@ -52,8 +52,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using static SCM.Contract.Common.Const.CommonConst;
-using static Quantum.Applications.WMSManage.DTO.EU.QualityCheckDTO;
 using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service

@@ -29,7 +29,6 @@ using SCM.WMS7.Service.DynamicSearch;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.ThirdParty;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

@@ -72,7 +72,6 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.Model.Validation;
     using SCM.WMS7.DTO.UIModel.WorkMonitor;
     using SCM.WMS7.DTO.Snap;
-    using SCM.WMS7.Service.Other;
 
     public partial class BaseInfoService : IBaseInfoService, IInternalBaseInfoService
     {

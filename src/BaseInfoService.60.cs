@@ -39,7 +39,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Principal;
-using static Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
 namespace SCM.WMS7.Service
 {

@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.Utility;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService.Contracts;
 using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

@@ -28,7 +28,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.Service.DataPackets;
 using SCM.Common.Core;
-using SCM.ConvertValue;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Framework.Thread;

@@ -32,7 +32,6 @@ using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.Model.DTO;
 using SCM.RoleManage.DTO;
 using Newtonsoft.Json;
-using static SCM.WMS7.DTO.Sys.SyncDataOtherDTO;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.CustomEntity.Base;
 using Quantum.FrameWorkCore.WebUI;

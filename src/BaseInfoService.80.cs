@@ -26,7 +26,6 @@ namespace SCM.WMS7.Service
     using System.Net.Http;
     using Newtonsoft.Json;
     using Microsoft.AspNetCore.Http.Features;
-    using static SCM.WMS7.DTO.BaseInfo.Constant.StatusCode;
 
     /// <summary>
     /// BaseInfoService.cs

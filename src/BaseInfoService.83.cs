@@ -19,7 +19,6 @@ using Quantum.FrameWorkCore.BaseClass.Service.Feature;
 using SCM.WMS7.DTO.Query;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.Transaction;
-using SCM.ConvertValue;
 using Dapper;
 using Quantum.Framework.Core;
 using Quantum.Framework.Core.WorkContext;

@@ -42,8 +42,6 @@ using SCM.WMS7.DTO.BaseInfo;
 using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.DTO.Inv;
 using SCM.WMS7.DTO.Outbound;
-using SCM.WMS7.IService;
-using SCM.WMS7.IService.LocationManage;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Udf;
 using SCM.WMS7.Service.Common;

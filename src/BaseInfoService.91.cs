@@ -34,7 +34,6 @@ using DocumentFormat.OpenXml.Office2016.Drawing.ChartDrawing;
 using IdentityModel.OidcClient;
 using Panda.DynamicWebApi.Attributes;
 using SCM.Contract.WMS7;
-using static DocumentFormat.OpenXml.Office2016.Presentation.ModernComment_CommentLocation;
 using SCM.WMS7.DTO.SearchQuery;
 
 namespace SCM.WMS7.Service

@@ -39,7 +39,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.Contract.Common.RequestModels.GoodsWarehouseReq;
 
 namespace SCM.WMS7.Service
 {

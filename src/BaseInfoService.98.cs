@@ -24,7 +24,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Other;
 using SCM.RoleManage.DTO;
-using SCM.WMS7.IService;
 using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Service.IService;

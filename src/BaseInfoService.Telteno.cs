@@ -10,7 +10,6 @@ using Quantum.Framework;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Excel;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Mobile;
 using SCM.WMS7.Service.Tools;

@@ -75,9 +75,6 @@ using SCM.WMS7.Service.Interface.WMS.Sys;
 using SCM.WMS7.Service.Interface.WMS.WH;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.OperationLog;
-using SCM.WMS7.Service.Other;
-using SCM.WMS7.Service.Other.Filters;
-using SCM.WMS7.Service.Other.WMS;
 using SCM.WMS7.Service.Procedure;
 using SCM.WMS7.Service.Reflection;
 using SCM.WMS7.Service.Tools;
@@ -104,7 +101,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
-using static SCM.WMS7.Service.WMS.BaseInfo.PreMoveService;
 
 namespace SCM.WMS7.Service
 {

@@ -27,8 +27,6 @@ using SCM.WMS7.DTO.CustomerDTO.Query;
 using SCM.WMS7.DTO.CustomerDTO.Update;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService.Billing;
-using SCM.WMS7.IService.Report;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy;
 using SCM.WMS7.Proxy.ApiDataDTO;

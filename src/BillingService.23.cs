@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.Tool.WaveStrategyService;
 using SCM.Contract.WebWork;
 using SCM.WMS7.DTO.Other;
 using SCM.Contract.Mobile;
-using SCM.WMS7.Service.Common.Log;
 using SCM.Contract.RoleManage;
 using SCM.WMS7.Service.Base.BaseInfo;
 using SCM.WMS7.DTO.Param;

@@ -82,7 +82,6 @@ using System.Transactions;
 using SCM.Common.XLSX;
 using SCM.Contract.Mobile;
 using SCM.WMS7.DTO.WebBusiness.Mobile;
-using static QRCoder.PayloadGenerator;
 using System.Net.Http.Headers;
 using SCM.Common.DataPermissions.Common;
 using MySqlConnector;

@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Billing.Chg;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Log;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Tools.Json;

@@ -58,8 +58,6 @@ using SCM.WMS7.Service.IntegrateService.Core;
 using Microsoft.Extensions.Configuration;
 using SCM.Contract.WMS7;
 using Newtonsoft.Json;
-using SCM.WMS7.Service.Wave.Batch;
-using SCM.WMS7.Service.Wave;
 using System.Net.Http;
 using Quantum.ServicesContent;
 using SCM.WMS7.Service.CommonHelper;

@@ -75,7 +75,6 @@ using SCM.WMS7.Service.Common.EndToEnd;
 using SCM.WMS7.Service.Common.Query.JiShiQuery;
 using SCM.WMS7.Service.Common.Query.DeliveryReceiptQuery;
 using Quantum.FrameWorkCore.Models.Views;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.DefaultFormConfig;
 using SCM.WMS7.Service.Common.DianShang;
 using SCM.WMS7.Service.Common.ZhuanHuanGuanXi;

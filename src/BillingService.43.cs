@@ -246,11 +246,6 @@ namespace SCM.WMS7.Service
         }
 
        
-        public List<WMS7.Model.Models.billing_table> QueryBillingTables(    SearchParameters? searchParameters)
-        {
-            return _repo.GetByPage<WMS7.Model.Models.billing_table>(searchParameters).ToList();
-        }
-
         public List<WHConfigQueryDTO> GetWhList(bool isGlobalWh = false)
         {
             CacheManager cache = CacheManager.GetCache();

@@ -28,7 +28,6 @@ using SCM.Contract.Log;
 using SCM.Contract.RoleManage.IService;
 using SCM.Contract.WMS7.IService;
 using SCM.Contract.WMS7.Method.Import;
-using SCM.ConvertValue.Object.Extension;
 using SCM.Log.DTO;
 using SCM.Message.DTO;
 using SCM.Message.DTO.WMSDTO;

@@ -37,7 +37,6 @@ using SCM.WMS7.Service.Common.Configuration;
 using SCM.Configration.DTO.Query;
 using SCM.Configration.DTO.Query.QueryDto;
 using SCM.TMS.DTO.Edit;
-using static Quantum.Framework.Core.NetCore.LogicPage.JRender;
 using SCM.WMS7.Repository;
 using Quantum.Framework.Core.NetCore.LogicPage;
 using SCM.Common.Utils.NpoiExpand;

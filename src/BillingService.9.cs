@@ -54,9 +54,7 @@ using SCM.WMS7.Model;
 using SCM.WMS7.DTO.Generate;
 using SCM.WMS7.Enums;
 using SCM.WMS7.Model.WmsModel.DTOObject;
-using static SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.Transaction;
-using static SCM.WMS7.Model.CommonDto;
 
 namespace SCM.WMS7.Service
 {

@@ -14,7 +14,6 @@ using System.Data;
 using SCM.WMS7.DTO.Req;
 using SCM.WMS7.Service.Common;
 using System.Reflection;
-using static SCM.WMS7.DTO.Constant.CommConstant;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Microsoft.EntityFrameworkCore;

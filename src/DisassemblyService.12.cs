@@ -20,7 +20,6 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.DTO.Enum.CommonEnum;
 
 namespace SCM.WMS7.Service
 {

@@ -32,9 +32,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.DTO.Enum.CommonEnum;
-using static SCM.WMS7.DTO.Enum.InboundEnum;
-using static SCM.WMS7.DTO.Enum.OutboundEnum;
 using static SCM.WMS7.Service.Common.CommonMethod;
 
 namespace SCM.WMS7.Service

@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Master;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Enums;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;

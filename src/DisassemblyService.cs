@@ -43,7 +43,6 @@ using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Common.Cache.SysCustomer;
 using SCM.WMS7.Service.Common.Cache.SysOwner;
 using SCM.WMS7.Service.Common.Cache.MD;
-using SCM.WMS7.CommonDTO;
 
 namespace SCM.WMS7.Service
 {

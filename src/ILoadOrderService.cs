@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Common.Rule;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.UI.IService;
-using static SCM.WMS7.Service.Common.ApplicationService.VMI.DefaultVmiEvenHandlerProvider;
 
 namespace SCM.WMS7.Service
 {

@@ -35,8 +35,6 @@ using SCM.WMS7.Service.Common.OMS;
 using SCM.WMS7.Service.Inbound.Processor.UltimatePreReceipt;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Logic.Log;
-using SCM.WMS7.Service.Message;
-using SCM.WMS7.Service.QC;
 using SCM.WMS7.Service.QueueProducerService;
 using SCM.WMS7.Service.WMO;
 using SCM.WMS7.ValueCenter;

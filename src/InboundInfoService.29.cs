@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Report;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Excel;

@@ -40,7 +40,6 @@ using SCM.CommonQuery.Service.IService;
 using SCM.Configration.DTO;
 using SCM.Configration.DTO.Query;
 using SCM.Configration.Service.IService;
-using SCM.ConvertValue.Service.IService;
 using SCM.Mobile.DTO.Other;
 using SCM.Mobile.Service.IService;
 using SCM.RoleManage.DTO;
@@ -66,7 +65,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Net.Http;
-using static SCM.Contract.Log.ILogService;
 using static SCM.WMS7.Service.Common.CommonMethod;
 
 namespace SCM.WMS7.Service

@@ -21,7 +21,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
-using static Quantum.Framework.WorkContextCoreResloveExtensions;
 
 namespace SCM.WMS7.Service
 {

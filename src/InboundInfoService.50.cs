@@ -35,7 +35,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.ValueObjects;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.IService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;

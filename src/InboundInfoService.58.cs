@@ -45,7 +45,6 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
-using static Quantum.Framework.Constant;
 using static SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy;
 using FuncWareHouse = SCM.WMS7.Service.FunctionStatusProxyService.FuncWareHouse;
 using JsonConvert = Newtonsoft.Json.JsonConvert;

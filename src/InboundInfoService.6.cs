@@ -25,7 +25,6 @@ using Newtonsoft.Json;
 using SCM.WMS7.Contract.Other;
 using Quantum.FrameWorkCore.Common.Entity;
 using Quantum.Framework;
-using static SCM.WMS7.Service.Sorting.SortModelMethod;
 using SCM.WMS7.Service.Sorting;
 using SCM.WMS7.Validator;
 using System.Xml.XPath;

@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Other;
 using Newtonsoft.Json;
 using SCM.Contract.WebWork.DTO;
-using SCM.WMS7.Service.Common.Const;
 using SCM.Contract.Cloud.DTO;
 using SCM.WMS7.Service.Common.Entity;
 using SCM.WMS7.Service.Inbound;

@@ -39,7 +39,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.VirtualClass;
 using SCM.WMS7.Service.WMSAction;

@@ -38,7 +38,6 @@ using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Edit.Import;
 using C1 = SCM.WMS7.DTO.Constants.Constants;
 using NuGet.Packaging;
-using static Jil.Formatter;
 using SCM.WMS7.DTO.Enum.FZC;
 using SCM.WMS7.DTO.Api.Json.GSP_GSP_IB_BI;
 using Newtonsoft.Json;

@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Product;
 using SCM.WMS7.Service.Tools;
-using static SCM.WMS7.DTO.Enum.ReceiptMgmtEunm;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.QueryModel;

@@ -27,9 +27,7 @@ using SCM.WMS7.Service.IOthers;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Work;
 using static Quantum.FrameWorkCore.WebUI.C;
-using static SCM.WMS7.DTO.ClassEnum.Setting.ZRULEEnum;
 using static SCM.WMS7.Service.Common.CacheConstant;
-using static SCM.WMS7.Model.Models.Enums.SegmentEnum;
 using static SCM.WMS7.Service.Common.CommonMethod;
 using static SCM.WMS7.Service.Common.CommonMethodWork;
 

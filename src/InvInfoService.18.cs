@@ -27,7 +27,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Wave;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

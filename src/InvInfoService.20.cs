@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using SCM.WMS7.Service.Common.Const;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
@@ -23,7 +22,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO.Query.Inv;
 using SCM.WMS7.Model.Common.Const;
 using Quantum.Framework.Core.NetCore.Utils;
-using SCM.WMS7.Service.Common.Inv;
 using Microsoft.EntityFrameworkCore;
 using SCM.Contract.Cloud;
 

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IArchitecture;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Shared;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;

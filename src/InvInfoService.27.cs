@@ -28,7 +28,6 @@ using SCM.WMS7.Service.QueryEX;
 using SCM.WMS7.Common;
 using SCM.WMS7.Service.OperationLog;
 using Quantum.FrameWorkCore.Condition;
-using SCM.WMS7.Service.Common.Excel;
 using Quantum.FrameWorkCore.CommonCore.File;
 using SCM.WMS7.Service.Common.Email;
 

@@ -77,7 +77,6 @@ using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Xml.Serialization;
-using static SCM.WMS7.DTO.Enum.InboundEnums;
 
 namespace SCM.WMS7.Service
 {

@@ -45,7 +45,6 @@ using SCM.WMS7.Service.Sys.HoldInv;
 using SCM.WMS7.Service.Tools.Constants;
 using SCM.WMS7.Service.Tools.ConvertValue;
 using SCM.WMS7.Service.Tools.SettingConstants;
-using SCM.WMS7.Service.Wave;
 
 namespace SCM.WMS7.Service
     {

@@ -57,19 +57,14 @@ using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Pickup;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Util;
 using SCM.WMS7.Service.WaveService;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using static SCM.WMS7.DTO.Enum.InvCountType;
-using static SCM.WMS7.DTO.Enum.InvCountScanCodeType;
 using static SCM.WMS7.DTO.Enum.InvCountStatus;
 using static SCM.WMS7.DTO.Enum.InvCountFirstStatus;
-using static SCM.WMS7.DTO.Enum.InvCountRecordStatus;
-using static SCM.WMS7.DTO.Enum.InvIssueType;
-using static SCM.WMS7.DTO.Enum.AssignmentType;
 using Microsoft.Extensions.Configuration;
 
 namespace SCM.WMS7.Service

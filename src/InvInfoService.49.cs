@@ -40,14 +40,12 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Service.WMS.Common;
-using static SCM.WMS7.Service.WMS.Common.ConstPool;
 using SCM.Contract.WebWork;
 using SCM.Contract.Cloud;
 using Dapper;
 using System.Transactions;
 using SCM.WMS7.Service.Inv;
 using FunctionStatusProxyService;
-using SCM.WMS7.Service.Wave;
 using SCM.WMS7.DTO.Config;
 using FrameWorkCore = Quantum.FrameWorkCore;
 namespace SCM.WMS7.Service

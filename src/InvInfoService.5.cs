@@ -68,7 +68,6 @@ using System.Net.Http;
 using System.Security.Claims;
 using System.Threading;
 using System.Transactions;
-using static FunctionStatusProxyService;
 using SCM.WMS7.Service.Inv.ReplenishmentTemplate;
 using SCM.WMS7.Service.IService;
 

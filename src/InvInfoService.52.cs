@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.CrudEx;
 using SCM.WMS7.Service.Common.CustomBinder;
-using SCM.WMS7.Service.Common.Util;
 using SCM.WMS7.Service.EmbededView;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Outbound;

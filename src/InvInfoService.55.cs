@@ -49,7 +49,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using static Quantum.FrameWorkCore.Const.QuantumConst;
 
 namespace SCM.WMS7.Service
 {

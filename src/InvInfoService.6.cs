@@ -42,7 +42,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Load;
 using SCM.WMS7.Service.Export;
-using SCM.WMS7.Service.File;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Inv.ReplenishmentTemplate;
 using SCM.WMS7.Service.IService;

@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Mobile;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Wave;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -26,8 +26,6 @@ using SCM.Contract.WMS7.Service.Enums;
 using SCM.Contract.Base.Extensions;
 using SCM.WMS7.Repository;
 using SCM.Contract.Message;
-using static SCM.WMS7.Repository.InventoryRepository;
-using static SCM.WMS7.Repository.InventoryRepository.InventoryRep;
 using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Service

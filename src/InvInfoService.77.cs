@@ -38,7 +38,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Log.DTO;
 using SCM.WMS7.Service.Pl;
 using SCM.WMS7.Service.Report;
-using SCM.WMS7.Service.QC;
 using SCM.WMS7.Service.SignalR.DTO;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Wm;

@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Enums;
 using SCM.WMS7.Service.Common.Rule;
 using SCM.WMS7.Service.IService;
 using System;

@@ -44,7 +44,6 @@ using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Tools;
-using static WMS7.Util.CommonCodeUtil;
 
 namespace SCM.WMS7.Service
 {

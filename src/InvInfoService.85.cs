@@ -39,7 +39,6 @@ using SCM.WMS7.Service.Bas;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.JsonEx;
 using AutoMapper.QueryableExtensions;
-using SCM.WMS7.Service.Wave;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Inv;
 using System.Diagnostics.CodeAnalysis;

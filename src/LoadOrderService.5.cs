@@ -33,7 +33,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Contract.IService.DomainService;
 using SCM.WMS7.Contract.IService.Validation;
 using SCM.WMS7.DTO.Web;
-using SCM.WMS7.Service.Common.Util;
 
 namespace SCM.WMS7.Service
 {

@@ -20,7 +20,6 @@ using SCM.WMS7.Service;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Api;
 using SCM.WMS7.Service.Common.Processor;
-using SCM.WMS7.Service.Common.Processor.Processor;
 using SCM.WMS7.Service.Common.Repository;
 using SCM.WMS7.Service.Common.SpecialBusiness;
 using System;

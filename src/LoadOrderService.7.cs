@@ -37,7 +37,6 @@ using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.Common.Processor.SetUserDefault;
 using SCM.WMS7.Service.Common.Repository;
 using SCM.WMS7.Service.Common.Services;
-using SCM.WMS7.Service.Common.WebUI;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Revise;
 using SCM.WMS7.Service.Rule;

@@ -26,7 +26,6 @@ using SCM.Contract.Inbound;
 using SCM.Contract.Mobile;
 using SCM.WMS6.Service.Common;
 using SCM.WMS7.Service.Common.Processor.Serial.Dto;
-using static SCM.Contract.WMS7.StorageCheck.StorageDetailResultDTO;
 
 namespace SCM.WMS7.Service
 {

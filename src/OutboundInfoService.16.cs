@@ -31,7 +31,6 @@ using SCM.WMS7.Service.Outbound.BatchEdit;
 using SCM.WMS7.Service.Outbound.OrderDivider;
 using SCM.WMS7.Service.Outbound.OrderGenerateData;
 using SCM.WMS7.Service.Outbound.OrderPreProcessor;
-using SCM.WMS7.Service.Outbound.Utility;
 using SCM.WMS7.Service.ReturnGoods;
 using SCM.WMS7.Service.Tools;
 using System;

@@ -85,7 +85,6 @@ using MddMcPlanService = SCM.WMS7.Service.Mobile.Service.Implement.MddMcPlanServ
 using SCM.Contract.WMS7.Model.Models;
 using SCM.Contract.Message;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Other;
 using SCM.Contract.Message.ModelOption;
 using SCM.RoleManage.DTO;
 using Exception = System.Exception;

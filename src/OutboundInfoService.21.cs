@@ -30,8 +30,6 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Customizes;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.IService.Outbound;
-using SCM.WMS7.IService.SysSetting.AsyncData;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AsyncData;
 using SCM.WMS7.Service.Basic;

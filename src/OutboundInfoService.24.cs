@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Rule;
 using SCM.WMS7.Service.Common.Security;
 using SCM.WMS7.Service.Common.Serialize;
-using SCM.WMS7.Service.Common.Setting;
 using SCM.WMS7.Service.Common.Workbench;
 using SCM.WMS7.Service.Common.WorkContext;
 using SCM.WMS7.Service.Cost;

@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.ResponseResult.PickTask;
 using SCM.WMS7.DTO.ResponseResult.WavePickingTask;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Service.PickTask;
 using SCM.WMS7.DTO.PutAwayManangement;
 
 namespace SCM.WMS7.Service

@@ -32,7 +32,6 @@ using Quantum.FrameWorkCore.NLogEx;
 using System.ServiceModel;
 using System.Net.Http;
 using Newtonsoft.Json;
-using static SCM.WMS7.Service.Order.OrderCommonMethod;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Common.EFEx;
 using System.Net.NetworkInformation;

@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.Util;
 using SCM.WMS7.Service.SignalrProxy;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Wave;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -50,7 +50,6 @@ using SCM.WMS7.Service.Inventory.InventoryAdjustment;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.SystemSetting;
-using SCM.WMS7.Service.ThirdParty;
 using SCM.WMS7.Service.Container;
 using SCM.WMS7.Service.CognitiveEquipment;
 using SCM.WMS7.Service.CognitiveEquipment.DTO;

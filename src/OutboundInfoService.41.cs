@@ -14,7 +14,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.RoleManage.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common.Processor;
-using SCM.ConvertValue;
 using SCM.WMS7.Service.Request;
 using Newtonsoft.Json;
 using SCM.Contract.Common.CommonModels;

@@ -29,7 +29,6 @@ using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.Common.Tools;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Mobile;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.VAS;

@@ -32,7 +32,6 @@ using System.Data;
 using System.Linq;
 using SCM.WMS7.Service.Tools.Author;
 using Quantum.FrameWorkCore.WebUI;
-using static Quantum.FrameWorkCore.Tools.Tools;
 using System.Linq.Expressions;
 
 namespace SCM.WMS7.Service

@@ -34,7 +34,6 @@ using Newtonsoft.Json;
 using Quantum.Framework;
 using Quantum.Framework.Infrastructure;
 using Quantum.Framework.WebApp;
-using SCM.ConvertValue.ConvertValueInfo;
 using SCM.WMS7.Common.FrameRelevant;
 using SCM.WMS7.DTO.Base;
 using SCM.WMS7.DTO.Frame;

@@ -40,7 +40,6 @@ using SCM.Contract.WebWork.IService;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.IService;
 using Quantum.Framework.Infrastructure.Cache;
-using SCM.WMS7.Service.Common.Enums;
 using Quantum.Framework.WebApp;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.Cache.Push;

@@ -29,7 +29,6 @@ using SCM.RoleManage.DTO;
 using SCM.RoleManage.DTO.Query;
 using SCM.Configration.IService;
 using SCM.Configration.DTO.Query;
-using SCM.WMS7.IService.Outbound;
 using SCM.WMS7.Service.Common;
 using System.Transactions;
 using SCM.WMS7.Service.Inbound;

@@ -27,7 +27,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.QuickOut;
 using SCM.WMS7.DTO.Report;
 using SCM.WMS7.DTO.Report.Outbound;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.DBClass;
 using SCM.WMS7.Model.Filter;
 using SCM.WMS7.Model.Models;

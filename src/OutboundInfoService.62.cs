@@ -40,8 +40,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
-using static SCM.WMS7.DTO.Other.OrderColumns;
-using static SCM.WMS7.DTO.Other.Stockup_Operation;
 using static SCM.WMS7.Service.Common.CreateReplenishTaskService;
 using static SCM.WMS7.Service.Common.ShippingOrderValidateService;
 using static SCM.WMS7.Service.Common.TaskContextExtensions;

@@ -77,7 +77,6 @@ using SCM.WMS7.DTO.CommonModel;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.DTO.WebWork.Request.Inbound;
 using SCM.WMS7.Service.Construct;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Tool;
 using SCM.WMS7.Service.Sp;
 using SCM.WMS7.DTO.WebWork.Request.Inbound.Storage;

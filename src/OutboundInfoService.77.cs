@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.BusinessLibrary.Flow;
 using Microsoft.AspNetCore.Http;
 using SCM.Contract.WebWork.IService;
-using SCM.FrameWorkCore;
 using SCM.Configration.DTO.Query;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.SystemBase;

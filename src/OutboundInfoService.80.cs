@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.Outbound;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using System;

@@ -50,7 +50,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.Framework.Infrastructure;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.EFEx.DataMining;
-using SCM.WMS7.Service.ReceiptDetail;
 using SCM.WMS7.Contract.WMS7.Interface;
 using Quantum.Mapper.ModelMapper;
 using Quantum.Framework;

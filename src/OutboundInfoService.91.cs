@@ -14,7 +14,6 @@ using SCM.WMS7.DTO.Filter;
 using SCM.Contract.WMS7.IService;
 using Newtonsoft.Json;
 using System.Data;
-using SCM.WMS7.Service.Common.Message;
 using SCM.WMS7.DTO.Message;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;

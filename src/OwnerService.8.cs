@@ -27,7 +27,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using SCM.Contract.Common.Common;
 using SCM.CloudContract.Service.IService;
 using SCM.Configration.DTO.Edit;
-using SCM.WMS7.Service.Common.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using SCM.WMS7.DTO.Enum;
 using Quantum.Framework;

@@ -53,7 +53,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.SystemSetting;
 using SCM.WMS7.Service.Tools;

@@ -59,7 +59,6 @@ using SCM.Contract.Other;
 using SCM.WMS7.Service.Inbound.Processor;
 using Quantum.Framework.WebApp.BaseClasses;
 using SCM.WMS7.Service.Common.Pda;
-using SCM.WMS7.Service.Other;
 using System.Resources;
 using SCM.Contract.Common;
 using Quantum.FrameWork.Log;

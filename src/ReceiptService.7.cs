@@ -16,7 +16,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI.Filter;
 using SCM.Contract.Configration.IService;
 using SCM.Contract.WMS7.IService;
-using SCM.ConvertValue;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -18,7 +18,6 @@ using SCM.Contract.Common.ConvertHepler;
 using SCM.Contract.Common.GenNextNo;
 using Quantum.Framework.CodeGenerator;
 using SCM.WMS7.DTO.Dto;
-using SCM.WMS7.Service.Common.Mapper;
 using SCM.WMS7.Service.Common.OtherApi;
 using SCM.WMS7.DTO.Other;
 using Quantum.Framework.WebApp.Model;

@@ -19,7 +19,6 @@ using QuantumNetCoreFramework.ExceptionEx;
 using Quantum.FrameWorkCore.EFEx;
 using WHC.Pager.Entity;
 using System.Linq.Expressions;
-using static SCM.WMS7.Service.Global.QuariDex;
 using Dapper;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Service.Review;

@@ -29,7 +29,6 @@ using SCM.Configration.IService;
 using SCM.Configration.IService.Station;
 using SCM.Configration.Service.Data;
 using SCM.Contract.WMS7.IService.CustomsDeclaration;
-using SCM.ConvertValue;
 using SCM.Mobile.DTO;
 using SCM.RoleManage.DTO;
 using SCM.TMS7.Service.OrderSorting;

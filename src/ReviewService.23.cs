@@ -19,7 +19,6 @@ using SCM.Contract.WMS7.IService.RestFul;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.SysManage;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Transfer;

@@ -26,7 +26,6 @@ using SCM.WMS7.Model.Models;
 
 
 using SCM.WMS7.Service.Process.WcsInterface;
-using static SCM.WMS7.Process.BizDataConfig;
 using System.Linq.Expressions;
 
 using Quantum.FrameWorkCore.WebUI;

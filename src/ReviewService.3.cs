@@ -43,7 +43,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Portion;
 using SCM.WMS7.Service.Review;
 using SCM.WMS7.Service.Review.OrderSplit;
-using SCM.WMS7.Service.Wave;
 using SCM.WMS7.DTO.DomainData.DockAndGate;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.DomainData.Reviewed.Other;

@@ -23,7 +23,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Contract;
-using static SCM.WMS7.Service.Order.ShippingOrder;
 using SCM.WMS7.Service.Customs;
 
 namespace SCM.WMS7.Service

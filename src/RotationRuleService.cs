@@ -19,7 +19,6 @@ using Quantum.FrameWorkCore.InfrastructureEx;
 using Quantum.FrameWorkCore.EFEx.Base;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.BaseClass.Core;
-using static Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchCondition;
 using SCM.WMS7.Model.Models.ScmWms;
 
 namespace SCM.WMS7.Service

@@ -36,7 +36,6 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO.Search;
 using SCM.WMS7.Service.FunctionStatusProxyService;
 using System.ServiceModel;
-using static Quantum.FrameWorkCore.CommonModels.EnumValues;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.EntityFrameworkCore.Exceptions;

@@ -13,7 +13,6 @@ using SCM.WMS7.Common.Extension;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Common;
 using Newtonsoft.Json;
-using static SCM.WMS7.Common.Extension.ObjectExtension;
 using SCM.WMS7.Service.Common.Global;
 using SCM.Contract.WebWork.Extension;
 using SCM.WMS7.Model.ModelExt;

@@ -45,7 +45,6 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using System.Dynamic;
 using FluentFTP.Helpers;
-using SCM.WMS7.Service.Common.Util;
 using Panda.DynamicWebApi.Attributes;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.CommonIntegration;

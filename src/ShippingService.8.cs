@@ -17,7 +17,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
-using static SCM.WMS7.Model.Models.StatementOfAccountConstants;
 using SCM.WMS7.Service.EventHandlers.StatementOfAccount;
 using SCM.WMS7.DTO.Rsp;
 using static SCM.WMS7.DTO.Constants.WMS7Constants;

@@ -28,11 +28,9 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.ExceptionEx;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common.EFEx;
 using System.Linq.Expressions;
-using static SCM.WMS7.DTO.Common.CommonDTO;
 using static SCM.WMS7.Service.Common.CommonMethod;
 namespace SCM.WMS7.Service
 {

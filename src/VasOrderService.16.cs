@@ -33,7 +33,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.PrintCommon;
 using SCM.WMS7.Service.WMS.WmsGridMethod;
 using SCM.WMS7.Service.Common;

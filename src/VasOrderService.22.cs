@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Setting;
 using SCM.WMS7.Service.Setting.AllocateRule;
-using SCM.WMS7.Service.SP;
 using SCM.WMS7.Service.VAP;
 using SCM.WMS7.Service.VAS;
 using Quantum.Log;

@@ -38,7 +38,6 @@ using SCM.WMS7.Service.Common.InvOperation;
 using SCM.WMS7.Service.Common.TreadPool;
 using SCM.WMS7.Service.EnumTypes;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Report;
@@ -46,7 +45,6 @@ using SCM.WMS7.Service.Resource;
 using SCM.WMS7.Service.Stockup;
 using SCM.WMS7.Service.TMS7;
 using SCM.WMS7.Service.VAS;
-using SCM.WMS7.Service.Wave;
 
 using System;
 using System.Collections.Generic;

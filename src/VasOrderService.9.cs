@@ -38,7 +38,6 @@ namespace SCM.WMS7.Service {
 	using SCM.WMS7.Service.Extension;
 	using SCM.WMS7.Service.IService;
 	using SCM.WMS7.Service.OperationLog;
-	using SCM.WMS7.Service.Other;
 	using SCM.WMS7.Service.VAS;
 	using System;
 	using System.Collections.Generic;

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Edit;
 
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.Model.Enumerat.WMSEnum;
 using static SCM.WMS7.Service.Common.ConstantManager;
 
 namespace SCM.WMS7.Service

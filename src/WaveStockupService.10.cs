@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.OutBound;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Report;
 using SCM.WMS7.DTO.WorkProcess.Receiving;
-using SCM.WMS7.IService.Interface;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.Command;
@@ -28,7 +27,6 @@ using SCM.WMS7.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.DTO.OutBound.ReleaseDispachDTO;
 using SCM.WMS7.DTO.Confg.Configuration;
 using SCM.WMS7.DTO.Confg.Mode;
 

@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.IService;
 using Quantum.Framework;
 using SCM.Contract.SecurityCatalog;
 using Quantum.Framework.WebApp;

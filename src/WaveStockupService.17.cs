@@ -20,7 +20,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Other;
-using static SCM.WMS7.DTO.Query.CalculatorLpnGroupGenerateOptions;
 
 namespace SCM.WMS7.Service
 {

@@ -91,7 +91,6 @@ namespace SCM.WMS7.Service
   using SCM.WMS7.Service.Fixes.Snapshot;
   using SCM.WMS7.Service.IService;
   using SCM.WMS7.Service.Inv;
-  using SCM.WMS7.Service.Other;
   using SCM.WMS7.Service.Receive;
   using SCM.WMS7.Service.Utility;
   using SCM.WMS7.Service.WapService;

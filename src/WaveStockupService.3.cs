@@ -17,7 +17,6 @@ using System.Reflection;
 using Quantum.FrameWorkCore.Helper;
 using Newtonsoft.Json;
 using SCM.Contract.Common.DTO;
-using SCM.WMS7.IService;
 
 namespace SCM.WMS7.Service
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
-using SCM.ConvertValue;
 using Quantum.Framework.Infrastructure;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.BaseClass.Service;

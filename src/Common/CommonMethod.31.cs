@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.Log;
 using SCM.Contract.Common.Configration.Other;
 using SCM.Contract.Common.WMS7.Other;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.IService.Base;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Base;
 using SCM.WMS7.Service.Tools;

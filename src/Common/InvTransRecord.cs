@@ -9,7 +9,6 @@ using SCM.WMS7.DTO.Dto;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Extends;
 using SCM.WMS7.DTO.Proc;
-using SCM.WMS7.IService.IPda;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inv;

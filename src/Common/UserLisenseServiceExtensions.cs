@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.Service.ModuleServices.UserLicenseProduct.TMS;
 using Quantum.Framework.Core.NetCore.Autofac;
-using static SCM.WMS7.Service.ModuleServices.UserLicenseProduct.TMS.UserLicenseTMSOperatorService;
 
 namespace SCM.WMS7.Service.Common
 {

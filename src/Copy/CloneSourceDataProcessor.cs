@@ -1,5 +1,4 @@
 using Quantum.Framework;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
 

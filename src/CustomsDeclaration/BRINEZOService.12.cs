@@ -30,7 +30,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
 using Newtonsoft.Json;
-using static SCM.WMS7.DTO.Enum.IndicatorsEnum;
 using SCM.WMS7.Service.Common.Kernel;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;

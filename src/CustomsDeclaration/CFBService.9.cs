@@ -23,7 +23,6 @@ using SCM.WMS7.Service.Async;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Const;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove;
 using SCM.WMS7.Service.Common.Utility;
 using SCM.WMS7.Service.Common.WaveProcessing;

@@ -23,8 +23,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ConfigurationService;
-using SCM.WMS7.Service.Common.Order.Outbound;
-using SCM.WMS7.Service.Common.Order.Outbound.ShippingOrder;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.AdditionalProcess;
 using SCM.WMS7.Service.Common.Query.Shipping_Pick_Detail;

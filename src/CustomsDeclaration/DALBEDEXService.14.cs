@@ -26,7 +26,6 @@ using Quantum.Framework;
 using SCM.Contract.RoleManage;
 using SCM.Contract.RoleManage.DTO;
 using Quantum.FrameWorkCore.Common.DBFenLib;
-using static SCM.WMS7.Service.WavingCtrl.WaveReleaseFunction;
 using SCM.WMS7.Service.WavingCtrl;
 using SCM.WMS7.Service.Integration;
 using SCM.WMS7.Service.CustomsDeclaration;

@@ -28,7 +28,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Excel;
 using SCM.WMS7.Service.Common.Helper;
 using SCM.WMS7.Service.Common.Linq;
 using SCM.WMS7.Service.Common.Processor;

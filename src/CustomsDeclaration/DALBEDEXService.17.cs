@@ -24,8 +24,6 @@ using SCM.WMS7.DTO.Client;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Log;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
-using SCM.WMS7.IService.IHubService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;

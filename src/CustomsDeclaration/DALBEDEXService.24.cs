@@ -18,7 +18,6 @@ using SCM.Contract.WMS7.Dtos;
 using SCM.Contract.WMS7.IService;
 using SCM.WMS7.DTO.Request;
 using SCM.WMS7.IRepository;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.WMSModel;
@@ -31,7 +30,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
-using static Quantum.FrameWorkCore.Common.CommonMethodExtensions;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -33,7 +33,6 @@ using SCM.WMS7.DTO.Api.DALBEDEX;
 using SCM.WMS7.Service.CustomsApi;
 using SCM.WMS7.Service.Common.ApplicationService;
 using Newtonsoft.Json;
-using static SCM.WMS7.DTO.CustomsApi.CustomsApiEnum;
 using SCM.WMS7.Model;
 using SCM.WMS7.DTO.CustomsApi;
 using Microsoft.EntityFrameworkCore;

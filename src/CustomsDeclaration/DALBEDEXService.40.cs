@@ -15,8 +15,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Other;
-using SCM.WMS7.IService.MasterData;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -44,7 +44,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Inv.InvTransfer;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.Out;
 using SCM.WMS7.Service.QuantumAutofac;
 using SCM.WMS7.Service.Queue;
 using SCM.WMS7.Service.Tools;

@@ -62,7 +62,6 @@ using SCM.WMS7.Service.Process.CheckProcess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static FunctionStatusProxyService;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

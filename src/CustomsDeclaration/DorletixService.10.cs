@@ -34,7 +34,6 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.DTO.Common.WMSEnums;
 using Quantum.FrameWorkCore.EntityFrameworkCoreEx.DynamicSearch;
 using SCM.WMS7.DTO.Edit.wms_api;
 

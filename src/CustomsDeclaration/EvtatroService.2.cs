@@ -26,11 +26,9 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
 using WmsAutoMapper;
 using static Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions;
-using static Quantum.Framework.WorkContextCoreResloveExtensions;
 using static Quantum.FrameWorkCore.Reflection.ReflectionTool;
 using static Quantum.FrameWorkCore.WebUI.C;
 using static Quantum.FrameWorkCore.Log.LogEx;
-using static Quantum.FrameWorkCore.EFEx.UnitOfWorkExtension;
 using static SCM.WMS7.Service.Common.CommonMethod;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -16,7 +16,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.View;
-using static SCM.WMS7.Constants.Constants;
 using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.Constants;
 using Z.EntityFramework.Plus;

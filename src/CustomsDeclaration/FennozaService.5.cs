@@ -40,7 +40,6 @@ using SCM.WMS7.DTO.BatchTransfer;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Pda;
 using System.Linq.Expressions;
 using SCM.WMS7.DTO.BatchTransfer.Commodity;

@@ -50,7 +50,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Processor.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Query;
 using SCM.WMS7.StandardSKU.DTO;
 using System;

@@ -23,7 +23,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.Log;
 using Dapper;
 using FluentFTP;
-using static SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Common.Processor;

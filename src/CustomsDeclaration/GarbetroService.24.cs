@@ -46,7 +46,6 @@ using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.Lot;
 using SCM.WMS7.Service.Common.ORM.AdoOutboundSupport;
 using SCM.WMS7.Service.Common.SupportEx;
@@ -70,9 +69,7 @@ using System.ServiceModel;
 using System.Threading;
 using System.Web;
 using System.Xml.Serialization;
-using static Quantum.FrameWorkCore.CustomCierCerCert.CustomCierCerCertMethod;
 using static Quantum.FrameWorkCore.WebUI.C;
-using static SCM.WMS7.DTO.Edit.CustomCierCerCert;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class GarbetroService : BaseService, IGarbetroService, IAppService

@@ -13,7 +13,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Other.Response;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Setting;
-using SCM.WMS7.IService.QueryService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Cloud;
 using SCM.WMS7.Service.Common;

@@ -57,7 +57,6 @@ using SCM.WMS7.Service;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ActionValidator;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Common.Configration;
 using SCM.WMS7.Service.Common.Converter;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.SQLGenerater;

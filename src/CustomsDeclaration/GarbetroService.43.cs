@@ -59,7 +59,6 @@ using SCM.Contract.Message.OutInterface.OpenApiRequest.AndonMachine;
 using SCM.Contract.Log.Models.LogAndon;
 using SCM.Contract.Configration.IService.ISYSBasicinfo;
 using Quantum.FrameWorkCore.EFEx.Common;
-using SCM.WMS7.Service.Common.CommonHelper;
 using SCM.WMS7.Service.Common.Extensions;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

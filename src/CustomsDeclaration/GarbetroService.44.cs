@@ -12,7 +12,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO;
 using Newtonsoft.Json;
 using Quantum.Applications;
-using static SCM.WMS7.DTO.Api.Fst.boxToWhInterface;
 using SCM.WMS7.DTO.Api.Fst;
 using Quantum.FrameWorkCore.Exceptions;
 using Quantum.FrameWorkCore.EFEx.DynamicSearchEX;

@@ -41,7 +41,6 @@ using SCM.WMS7.Service.Receipt;
 using SCM.WMS7.Service.SerialNumber;
 using SCM.WMS7.Service.Shipping;
 using SCM.WMS7.Service.TMS;
-using SCM.WMS7.Service.Wave;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;

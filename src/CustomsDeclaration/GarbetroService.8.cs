@@ -25,7 +25,6 @@ using System.Linq;
 using System.Transactions;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
-using static SCM.WMS7.DTO.Enum.ContainerChanges;
 using SCM.WMS7.Service.Common.Strategy.Outbound.Packaging;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Message;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.BasicData;
 using SCM.WMS7.Service.IService.CustomsDeclaration;

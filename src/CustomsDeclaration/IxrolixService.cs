@@ -29,8 +29,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.Service.RecyclableBox.RecyclableBoxService;
-using static SCM.WMS7.Service.ShippingOrder.ShoppingOrderService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -28,7 +28,6 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.WebUI;
-using static SCM.WMS7.DTO.Query.OutboundOperationHeaderQueryDTO;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

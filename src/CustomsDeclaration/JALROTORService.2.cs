@@ -32,7 +32,6 @@ using SCM.WMS7.Service.Master;
 using SCM.WMS7.Service.Mobile;
 using SCM.WMS7.Service.Mobile.Quality;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.QuantumLockManagerConfig;
 using System;
 using System.Collections.Generic;
 using System.Linq;

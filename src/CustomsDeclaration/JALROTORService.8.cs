@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Log.AppService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.AppService;
-using SCM.WMS7.Service.Message.AppService;
 using SCM.WMS7.Service.Parameter;
 using SCM.WMS7.Service.RecheckPackage.AppService;
 using SCM.WMS7.Service.Stock.AppService;
@@ -41,7 +40,6 @@ using Newtonsoft.Json;
 using SCM.WMS7.DTO.ThirdParty.WebService;
 using System.ServiceModel.Channels;
 using System.ServiceModel;
-using SCM.WMS7.Service.ThirdParty.ExternalApp.AppService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -15,7 +15,6 @@ using Quantum.FrameWorkCore.WebUI;
 using System;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using static SCM.WMS7.Service.Common.EventLog.EventLogTypeConstant;
 using SCM.Contract.Common.Common;
 using static SCM.WMS7.Service.Common.CommonMethod;
 using SCM.WMS7.DTO.Api.JalvaviaFdc;

@@ -37,7 +37,6 @@ using SCM.WMS7.DTO.Other;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using SCM.WMS7.Model.Enums;
-using static SCM.WMS7.DTO.Common.ReceiptDetailDTO;
 using SCM.WMS7.Service.Base.BaseService.Pda;
 using SCM.WMS7.Service.Base.BaseService.Print;
 using Newtonsoft.Json.Linq;

@@ -12,7 +12,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Sys.Exception;
 using SCM.Contract.CommonConst;
-using SCM.ConvertValue;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;

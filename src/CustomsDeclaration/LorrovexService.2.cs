@@ -18,8 +18,6 @@ using Quantum.FrameWorkCore.WebUI;
 using System;
 using AutoMapper;
 using SCM.WMS7.Service.TMS7.Plan;
-using SCM.WMS7.IService.BasicData;
-using SCM.WMS7.IService.Receipt;
 using SCM.WMS7.Service.Receipt;
 using SCM.Contract.WebWork.IService;
 using System.Transactions;

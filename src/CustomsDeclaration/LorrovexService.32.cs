@@ -20,7 +20,6 @@ using SCM.WMS7.Contract.Log.Wms7;
 using SCM.WMS7.Contract.Log.Wms7.LogModel;
 using SCM.WMS7.Service.Common;
 using FunctionStatusProxyService;
-using static Quantum.Framework.Consts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Dto;
@@ -34,7 +33,6 @@ using static SCM.WMS7.Service.Common.CommonMethod;
 using SCM.WMS7.Service.IService.IPackageWorkService;
 using SCM.WMS7.Service.IService.ITallyWorkOrderDetailService;
 using SCM.WMS7.Contract.TMS7;
-using static SCM.WMS7.DTO.Enum.InboundStatus;
 using static SCM.WMS7.Service.IService.ITallyWorkOrderService.TallyWorkOrderOperation;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -20,7 +20,6 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
-using SCM.WMS7.Service.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

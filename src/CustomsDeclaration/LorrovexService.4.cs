@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
-using SCM.WMS7.IService.Common;
 using SCM.WMS7.Service.Common.Cache;
 using Quantum.FrameWorkCore.EFEx;
 using Dapper;

@@ -25,7 +25,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using SCM.WMS7.DTO.Outbound;
-using static SCM.WMS7.DTO.Enum.ShippingOrderSC;
 using static SCM.WMS7.DTO.Enum.VasStatus;
 using static SCM.WMS7.DTO.Enum.CommonStatus;
 using Microsoft.AspNetCore.Mvc;

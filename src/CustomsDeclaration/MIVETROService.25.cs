@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Interface.IrCommond;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.IHook;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

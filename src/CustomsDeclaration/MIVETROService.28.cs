@@ -25,7 +25,6 @@ using SCM.WMS7.Service.StockManagement;
 using Newtonsoft.Json;
 using System.Reflection;
 using SCM.Contract.ConvertValue;
-using static SCM.Contract.RoleManage.Enum;
 using SCM.WMS7.Model.APIModels;
 
 

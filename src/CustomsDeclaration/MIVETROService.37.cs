@@ -14,7 +14,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Command;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService.IService;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

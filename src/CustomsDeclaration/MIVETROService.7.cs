@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.WebUI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Quantum.FrameWorkCore.EFEx.CloudWmsDBContext;
 using SCM.Contract.WMS7.IService.CustomsDeclaration;
 using SCM.WMS7.DTO.CustomsDeclaration;
 using SCM.WMS7.DAO.Inbound;

@@ -25,7 +25,6 @@ using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.ReceiptManage;
 using SCM.WMS7.Service.SkuManage;
-using SCM.WMS7.Service.Wave;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -29,7 +29,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.HHTModule;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.WebAPI;
 using SCM.WMS7.Service.IService;
 using System;

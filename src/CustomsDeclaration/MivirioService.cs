@@ -43,11 +43,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.ChangeBinCaseInventory;
-using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.ChangeBinLpnLocation;
-using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.ChangeStandingLocation;
-using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.ProductInventoryMove;
-using static SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceEvent.Putaway;
 using DeviceFlowType = SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceFlowType;
 using SCM.WMS7.Service.Billing;
 

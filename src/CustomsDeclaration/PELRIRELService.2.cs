@@ -20,7 +20,6 @@ using SCM.Configration.DTO;
 using SCM.Configration.DTO.Query;
 using SCM.Configration.IService;
 using SCM.Contract.WebApi;
-using SCM.ConvertValue.IService;
 using SCM.Message.DTO.Edit;
 using SCM.Mobile.DTO;
 using SCM.TMS7.DTO.Query;

@@ -38,7 +38,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Init;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Allocate;
@@ -58,18 +57,13 @@ using System.Linq.Expressions;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
-using static SCM.WMS7.DTO.AutoMap.OwnerAutoMapper;
-using static SCM.WMS7.DTO.AutoMap.OwnerContactAutoMapper;
 using static SCM.WMS7.DTO.NextNumGenDTO;
-using static SCM.WMS7.DTO.XW.TaskProgress;
-using static SCM.WMS7.EIModel.WIP.EIModel;
 using static SCM.WMS7.Service.Common.AutoFillValueModel;
 using static SCM.WMS7.Service.Common.CommonMethod;
 using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using static SCM.WMS7.Service.Common.IListExtensions;
 using static SCM.WMS7.Service.Common.ToolsMethod;
 using static SCM.WMS7.Service.Common.WorkContextExtention;
-using static SCM.WMS7.Service.WEB.UINet.Allocate.UIAlloc;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -38,7 +38,6 @@ using SCM.WMS7.DTO.Entry.BaseInfo;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO.Edit;
-using SCM.WMS7.Service.Common.CustomsDeclaration;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.BaseClass.Service;

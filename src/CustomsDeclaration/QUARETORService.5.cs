@@ -9,7 +9,6 @@ using SCM.WMS7.Service.IService;
 using Quantum.Applications.Task;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Filter;
-using static Quantum.Framework.WorkContextCoreResloveExtensions;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.Applications.Result;

@@ -31,7 +31,6 @@ using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common.CommonThread;
 using SCM.WMS7.Service.Common.MyThread;
 using SCM.WMS7.Service.CustomsDeclaration.ShelfLifeInvCount;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound.Wave;
 using SCM.WMS7.Service.Outbound.Wave.WaveRelevant;
 using SCM.WMS7.Service.RuleCore;

@@ -17,7 +17,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
-using static SCM.Common.Constant.WMSEnum.WmsCoreEnum;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -28,7 +28,6 @@ using QcStatus = SCM.WMS7.DTO.Enum.QcStatus;
 using SCM.WMS7.DTO.CustomsDeclaration.Sydatec;
 using SCM.Configration.Service;
 using SCM.WMS7.Service.AttachmentService;
-using SCM.WMS7.IService.AttachmentService;
 using SCM.WMS7.Service.Common.EFEx;
 using Quantum.FrameWorkCore.UserSession;
 

@@ -21,7 +21,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using SCM.WMS7.Common.CommonTask;
 using SCM.WMS7.Proxy.ThirdParty;
-using SCM.ConvertValue;
 using SCM.WMS7.Common;
 using SCM.WMS7.DTO.Edit;
 using SCM.CrossPlatFormCustoms.Repository;

@@ -41,7 +41,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.Service.Redis;
     using SCM.WMS7.Service.Reports;
     using SCM.WMS7.Service.Tools;
-    using SCM.WMS7.Service.Tools.Common;
     using SCM.WMS7.Service.Tools.ImportDataTool;
     using SCM.WMS7.Service.Tools.SodBODUpdate;
     using System;

@@ -21,8 +21,6 @@ using SCM.WMS7.Service.CustomsDeclaration.Enums;
 using SCM.WMS7.Service.CustomsDeclaration.Parser.Qo;
 using SCM.WMS7.Service.CustomsDeclaration.Request;
 using SCM.WMS7.Service.CustomsDeclaration.Response;
-using SCM.WMS7.Service.Impl.Common;
-using SCM.WMS7.Service.Impl.工作台.工作台数据计算;
 using System;
 using System.Collections.Generic;
 using System.Linq;

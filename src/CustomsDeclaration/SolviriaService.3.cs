@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Command;
 using SCM.WMS7.DTO.Command.SolviriaPort;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService.CustomsDeclaration;
 using SCM.WMS7.Model.EFDbContext;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using SCM.Contract.RoleManage.Entity;
-using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomsDeclaration.Solviria;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;

@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Excel;
 using SCM.WMS7.DTO.Report;
 using SCM.WMS7.Enums;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Enumerations;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

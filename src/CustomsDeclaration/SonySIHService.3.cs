@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.File;
 using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;

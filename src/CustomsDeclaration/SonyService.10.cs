@@ -31,7 +31,6 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using Microsoft.EntityFrameworkCore.Internal;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.DTO.Api.OrderDTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

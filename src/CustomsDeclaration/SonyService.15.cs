@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autofac;
-using static SCM.RoleManage.DTO.Enum_RoleEnum;
 using Quantum.Framework;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Outbound;

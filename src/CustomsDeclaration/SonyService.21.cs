@@ -31,7 +31,6 @@ using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Xml.Serialization;
-using static SCM.WMS7.Service.Serial.SerialChangeService;
 using Newtonsoft.Json.Linq;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -21,7 +21,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
-using static SCM.WMS7.DTO.Enum.SkuEnum;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -53,7 +53,6 @@ using SCM.WMS7.Service.Common.DataAccess;
 using SCM.WMS7.Service.Job.WaitPrepareDetail;
 using Object = System.Object;
 using SCM.WMS7.Service.Common.BusinessService;
-using static SCM.WMS7.Service.Common.ThirdPartyAPIHelper.UFidaAPIHelpler;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class TBraritoService : BaseService, ITBraritoService, IAppService

@@ -19,7 +19,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Command.System;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AdjustmentManage;
 using SCM.WMS7.Service.Cache;

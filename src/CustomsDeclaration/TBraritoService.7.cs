@@ -33,7 +33,6 @@ using Quantum.FrameWorkCore.Net;
 using Quantum.FrameWorkCore.Utility;
 using Quantum.FrameWorkCore.WebSocket;
 using Quantum.FrameWorkCore.WebUI;
-using static Quantum.FrameWorkCore.Net.RequestResponse;
 using SCM.WMS7.DTO.Query.Report;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.Common.CodeSetting;
 using SCM.WMS7.Service.Common.ExpressionEx;
 using SCM.WMS7.Service.Common.Processor;
 using WmsAutoMapper;
-using static SCM.WMS7.Model.Enum.InterfaceEnum;
 using SCM.WMS7.Service.IService;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;

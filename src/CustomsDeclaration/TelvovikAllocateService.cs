@@ -18,7 +18,6 @@ using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Service.Common.Enums;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.Interface;
 using Quantum.FrameWorkCore.JsonEx;

@@ -39,7 +39,6 @@ using SCM.Contract.Log.IService.Proxy;
 using SCM.Contract.Log.DTO.Model;
 using Quantum.Applications;
 using SCM.WMS7.DTO;
-using static SCM.WMS7.DTO.Const.TELVOVIK;
 using SCM.Contract.RoleManage.IService.Proxy;
 using SCM.RoleManage.DTO;
 using SCM.Contract.Common.IService.Proxy;

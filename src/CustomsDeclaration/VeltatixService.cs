@@ -49,7 +49,6 @@ using SCM.WMS7.Service.Basic;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Const;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.MessageMq;
 using SCM.WMS7.Service.Common.Request;

@@ -25,8 +25,6 @@ using SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Export;
 using SCM.WMS7.Service.Common.Import;
-using SCM.WMS7.Service.Common.Mapper;
-using SCM.WMS7.Service.Common.Message;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Middlewares;

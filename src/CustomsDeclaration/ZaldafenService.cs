@@ -34,7 +34,6 @@ using SCM.WMS7.DTO.Api.CustomsDeclaration;
 using SCM.WMS7.DTO.Enums;
 using SCM.WMS7.Service.Common.EFEx;
 using Microsoft.EntityFrameworkCore.Storage;
-using SCM.WMS7.Service.Other;
 using System.Threading;
 using SCM.WMS7.Service.Common.CustomerService;
 using SCM.WMS7.DTO.Enum;

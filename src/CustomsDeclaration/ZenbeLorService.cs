@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Message;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inv;

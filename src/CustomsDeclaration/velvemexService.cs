@@ -6,7 +6,6 @@ using SCM.WMS7.DTO.Attachment;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Setting;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using Quantum.Applications;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -17,7 +17,6 @@ using SCM.WMS7.Service.Asn;
 using SCM.WMS7.Service.BaseInforService;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Export.Model;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Shipping;
 using System.Collections.Generic;
 using Quantum.Framework.EFExtend.Common;

@@ -1,6 +1,5 @@
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Other;
 
 namespace SCM.WMS7.Service.IService
 {

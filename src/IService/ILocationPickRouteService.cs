@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Query;
 using Quantum.FrameWorkCore.CommonModels.SearchParameters;
 using Quantum.Utility;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.EFEx;
 

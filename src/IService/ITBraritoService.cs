@@ -7,7 +7,6 @@ using SCM.WMS7.DTO.Customization;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.CustomsDeclaration;
-using SCM.WMS7.Service.TaskData;
 using System;
 using System.Collections.Generic;
 

@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Api.Request.WebWork;
 using SCM.WMS7.DTO.Api.Response;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService.Interface;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Dynamic;

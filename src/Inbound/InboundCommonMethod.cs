@@ -28,12 +28,10 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.DTO.Other;
 using Quantum.FrameWorkCore;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Analysis;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Model.Models.KeyValue;
 using SCM.WMS7.DTO.Other.OperationJobExecution;
-using SCM.WMS7.Service.Other.OperationJob;
 
 namespace SCM.WMS7.Service.Inbound
 {

@@ -28,7 +28,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
-using static SCM.WMS7.DTO.Common.CmdDTO;
 using IsolationLevel = System.Data.IsolationLevel;
 using lmsContext = SCM.WMS7.Model.Models.lmsContext;
 

@@ -12,7 +12,6 @@ using SCM.WMS7.Mail;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

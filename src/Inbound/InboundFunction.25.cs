@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Entity;
 using SCM.WMS7.Service.Common.EntityExtensions;
 using SCM.WMS7.Service.Common.EntityExtensions.DALExtensions;
-using SCM.WMS7.Service.Common.Message;
 using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
 using SCM.WMS7.Service.Common.Processor.DataDefaultSkuRule;
 using SCM.WMS7.Service.Common.Processor.DataMapping;

@@ -23,8 +23,6 @@ using SCM.WMS7.Common;
 using SCM.WMS7.DTO.QueryPara;
 using SCM.WMS7.DTO.Result;
 using SCM.WMS7.DTO.Print;
-using static SCM.WMS7.DTO.Enum.SysEnum;
-using static SCM.WMS7.DTO.Constant.ErrCode;
 using SCM.WMS7.DTO.WebApi.Para.Request;
 
 namespace SCM.WMS7.Service.Inbound

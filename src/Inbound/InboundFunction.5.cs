@@ -78,20 +78,6 @@ namespace SCM.WMS7.Service.Inbound
     using SCM.WMS7.DTO.Search;
     using SCM.WMS7.DTO.WebUI;
     using SCM.WMS7.EntityBase;
-    using SCM.WMS7.IService.Interface;
-    using SCM.WMS7.IService.Interface.ReceiptWms7Function;
-    using SCM.WMS7.IService.Mappings;
-    using SCM.WMS7.IService.Service.CaseRprocess;
-    using SCM.WMS7.IService.Service.Common;
-    using SCM.WMS7.IService.Service.Generator;
-    using SCM.WMS7.IService.Service.Getter;
-    using SCM.WMS7.IService.Service.Inventory;
-    using SCM.WMS7.IService.Service.Log;
-    using SCM.WMS7.IService.Service.Operation;
-    using SCM.WMS7.IService.Service.PartialIService;
-    using SCM.WMS7.IService.Service.Setter;
-    using SCM.WMS7.IService.Service.WmsHome;
-    using SCM.WMS7.IService.Wavepack;
     using SCM.WMS7.Model;
     using SCM.WMS7.Model.Models;
     using SCM.WMS7.Service.Annotations;
@@ -108,7 +94,6 @@ namespace SCM.WMS7.Service.Inbound
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using static Quantum.Common.DataProxyServiceDelegate;
 
     public partial class InboundFunction : BaseService
     {

@@ -17,7 +17,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.OperationLog;
 using System;

@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
-using static Quantum.FrameWorkCore.EFEx.DynamicSearch.Extentions.SearchParametersExtensions;
 using System.Collections.Generic;
 using SCM.Contract.Common;
 using System.Linq;

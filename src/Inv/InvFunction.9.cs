@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.Report;
 using SCM.WMS7.Service.Outbound;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using static SCM.WMS7.Service.Common.DBSql;
-using static SCM.WMS7.Service.SkuConvert.SkuConvertService;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using System.Reflection;
 using SCM.WMS7.DTO.Other;

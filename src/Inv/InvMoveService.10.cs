@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Input.ThirdClient.WCS;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.TMSSchduling.DispatchOrder;
 using SCM.WMS7.DTO.VAP.VasBilling;
-using SCM.WMS7.IService.Yard.Schedule;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;

@@ -13,7 +13,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using System.Linq.Expressions;
-using static SCM.WMS7.DTO.Enum.BasBulidParameterPageAttrEnum;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.DTO.Other;

@@ -26,7 +26,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService.Sto;
 using static SCM.WMS7.Service.Common.CommonMethod;
-using static Quantum.FrameWorkCore.EFEx.UnitOfWorkExtension;
 using static SCM.WMS7.Service.Common.InvLockIdContants;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.Log;

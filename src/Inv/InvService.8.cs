@@ -28,7 +28,6 @@ using SCM.WMS7.DTO.Delivery;
 using Quantum.Applications;
 using SCM.Wcs.DTO.Delivery;
 using Newtonsoft.Json;
-using SCM.WMS7.IService;
 using Quantum.Framework.Infrastructure;
 using SCM.WMS7.DTO.BasicData;
 using SCM.WMS7.Service.Common.OutOrder;

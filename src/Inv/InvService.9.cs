@@ -44,7 +44,6 @@ using SCM.WMS7.Service.CommonServices.PrintWMSService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.WebApiSSOClient;
 using SCM.WMS7.Service.Common.Cache.BaseData.Sku;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.Utilities;
 using SCM.WMS7.Service.Common.ControlFeature;
 using Microsoft.AspNetCore.Mvc.Routing;

@@ -13,7 +13,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ApiDataDTO;
 using SCM.WMS7.Proxy.ThirdParty;

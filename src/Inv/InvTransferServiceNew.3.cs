@@ -11,7 +11,6 @@ using SCM.WMS7.DTO.Context;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Inv;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.OperationLog;

@@ -53,7 +53,6 @@ using SCM.WMS7.Service.IService.Ord;
 using System.Collections.Concurrent;
 using SCM.WMS7.Service.QueryService.Inv;
 using Quantum.Applications.QuantumLock;
-using SCM.WMS7.Service.Common.Setting;
 using SCM.WMS7.Service.Exceptions.Inv;
 using SCM.WMS7.Service.IService.Inv;
 using SCM.WMS7.Service.Order;

@@ -19,8 +19,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using static SCM.WMS7.DTO.Enum.PageBtnInputMode;
-using static SCM.WMS7.DTO.Enum.PageOperationCode;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.AES;
@@ -33,7 +31,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.DTO.Enum.PageOperationCode;
 using Dapper;
 
 namespace SCM.WMS7.Service.Inv

@@ -12,7 +12,6 @@ using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.CustomsDeclaration.DALVAVEX;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ALTARIX;

@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Service.Common;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Common;
-using static SCM.WMS7.DTO.Common.BusinessDAO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.CommonModels;
@@ -20,7 +19,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Api;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Enum;
-using static SCM.WMS7.DTO.Common.BusinessConstants;
 
 namespace SCM.WMS7.Service.Outbound
 {

@@ -12,7 +12,6 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor;
-using static Quantum.FrameWorkCore.BaseClass.Service;
 
 namespace SCM.WMS7.Service.Outbound
 {

@@ -14,7 +14,6 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.IService;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Params;

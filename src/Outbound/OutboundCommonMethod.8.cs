@@ -14,7 +14,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.DTO.Outbound;
 using SCM.WMS7.IDAO.IDA;
-using SCM.WMS7.IService.Inbound;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;

@@ -29,7 +29,6 @@ using Quantum.Framework.Common;
 using SCM.WMS7.Service.Common.Services;
 using SCM.WMS7.Service.Outbound.Services;
 using SCM.WMS7.Service.StockTask;
-using static SCM.WMS7.Service.Sign.SignService;
 using SCM.WMS7.Service.Sign;
 using SCM.WMS7.Service.Sign.Model;
 using SCM.WMS7.Service.StockTask.StatisticsCalculationMethod;

@@ -38,18 +38,14 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Out.OutProvide;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using SCM.WMS7.Service.Out.SalesProvider.ReUse;
-using SCM.WMS7.Service.Out.GuaranteedInventory.Reuse;
 using SCM.WMS7.Service.Inv.InvProvide.ReUse;
 using SCM.WMS7.Service.Remote.OutBoundProcess.Reuse;
 using System.Security.Cryptography;
 using SCM.WMS7.Model.PO;
 using SCM.WMS7.Service.BasicInfo;
-using SCM.WMS7.Service.Out.OutProvide.Strategy;
 
 /// <summary>
 /// 出库预分配及正式分配以及取消分配业务方法定义

@@ -21,7 +21,6 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Agv;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Processor.Common;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Raw;

@@ -19,7 +19,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Log;
 using System.Net.Http;
 using Microsoft.AspNetCore.Http;
 using Quantum.FrameWorkCore.Common.Http;

@@ -21,7 +21,6 @@ using System.Linq.Expressions;
 using Quantum.FrameWorkCore.EFEx;
 using Ds = SCM.WMS7.DTO.Score;
 using SCM.WMS7.Model;
-using static Quantum.Framework.WebApp.ApiControllerBase;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebApi;
 using SCM.WMS7.DTO.Implementation;

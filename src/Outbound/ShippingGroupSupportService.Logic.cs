@@ -24,14 +24,11 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Returns;
 using SCM.WMS7.Service.StaticData;
 using SCM.WMS7.Service.Stock;
-using SCM.WMS7.Service.ThirdParty;
-using SCM.WMS7.Service.Wave;
 using SCM.WMS7.Service.Wrapper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
-using static SCM.WMS7.DTO.Enum.Language;
 
 namespace SCM.WMS7.Service.Outbound
 {

@@ -34,7 +34,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using static FunctionStatusProxyService;
 
 
 namespace SCM.WMS7.Service.Outbound

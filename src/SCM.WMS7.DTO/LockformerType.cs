@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO
 {
-    public enum LockformerType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class LockformerType
     {
-        Shipping,
+        public const string Shipping = "Shipping";
     }
 }

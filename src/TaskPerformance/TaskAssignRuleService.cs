@@ -25,7 +25,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 
-using SCM.WMS7.IService;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Query;

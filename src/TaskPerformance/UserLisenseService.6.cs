@@ -33,7 +33,6 @@ using SCM.WMS7.Service.ProductCheck;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.WCS;
-using SCM.WMS7.IService;
 using SCM.WMS7.Service.Common;
 
 namespace SCM.WMS7.Service.TaskPerformance

@@ -31,7 +31,6 @@ using System;
 using System.Data;
 using SCM.WMS7.Model.Extensions;
 using Dapper;
-using SCM.WMS7.Service.Other.WorkBillUpdateEvent;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.WorkBillTaskPerformance;
 

@@ -38,7 +38,6 @@ using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Log;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Tools;
 using SCMTMS7.ServiceProxies;
 using SCMTMS7.ServiceProxies.Implements;

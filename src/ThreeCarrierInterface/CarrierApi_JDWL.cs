@@ -17,7 +17,6 @@ using System.Security.Cryptography;
 using System.Text;
 using JD.Utils;
 using Quantum.Framework;
-using SCM.ConvertValue.Extensions;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.BatchSendShippingOrder;
 using SCM.WMS7.DTO.Enum;

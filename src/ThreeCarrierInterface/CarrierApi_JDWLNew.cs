@@ -2,7 +2,6 @@ using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;
-using SCM.ConvertValue.Extensions;
 using SCM.WMS7.DTO;
 using System;
 using System.Linq;

@@ -1,7 +1,9 @@
-// Stand-in for the outside library Invetory, which no registry serves: declared from its uses in src/.
+// Stand-in for the outside library Invetory, which no registry serves: declared from its uses in src/
+// (records that name a shipping order line; the files read this property name by reflection).
 namespace Invetory
 {
-    public static class IShippingOrderDetailRelation
+    public interface IShippingOrderDetailRelation
     {
+        decimal? LINE_ID { get; set; }
     }
 }

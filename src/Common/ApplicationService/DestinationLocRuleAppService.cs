@@ -11,7 +11,6 @@ using System;
 using Quantum.Framework;
 using System.Collections.Generic;
 using System.Linq;
-using SCM.WMS7.Service.Common.Log;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.JsonEx;
 

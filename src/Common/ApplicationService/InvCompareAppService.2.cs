@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inv.InvCompare;
-using static Quantum.Applications.QuantumLock.QuantumLockManagerProxy;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

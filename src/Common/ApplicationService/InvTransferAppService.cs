@@ -17,7 +17,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.InvTransfer;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Move;
 using SCM.WMS7.Service.Replenishment;
 using SCM.WMS7.Service.Stockup;

@@ -12,8 +12,6 @@ using SCM.WMS7.DTO.Enum;
 using Quantum.Framework;
 using SCM.WMS7.Common;
 using Quantum.FrameWorkCore.NetCore;
-using static SCM.WMS7.Common.BzConstants;
-using static SCM.WMS7.Common.MessageBase;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

@@ -29,7 +29,6 @@ using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using Newtonsoft.Json;
 using SCM.WMS7.Model.Models.Other;
 using MySqlConnector;
-using static SCM.WMS7.DTO.Command.CommandExtensions;
 using TupleAdapters;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 

@@ -38,7 +38,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.ExceptionEx;
 using SCM.WMS7.Service.Common.InventoryCheckService;
 using SCM.WMS7.Service.Common.LicensePlateNumber;
-using SCM.WMS7.Service.Common.Message;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.Deliver;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;

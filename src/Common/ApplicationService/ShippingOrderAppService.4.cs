@@ -17,7 +17,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Processor.AllocationRule;
 using SCM.ContractLibrary.Common.Messages.Message;
 using System;

@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.LocationManage;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

@@ -73,7 +73,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.SignalRHub.OutboundHub;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

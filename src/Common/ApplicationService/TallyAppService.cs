@@ -17,13 +17,10 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.JsonEx;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.IService;
-using static SCM.WMS7.Service.Common.ServiceCommon.AcceptServiceCommon;
-using static SCM.WMS7.DTO.Task;
 using SCM.WMS7.Service.Common.Filters;
 using SCM.WMS7.Model;
 using Newtonsoft.Json.Linq;
 using Quantum.Applications;
-using static SCM.WMS7.DTO.Const.TableDefinition;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

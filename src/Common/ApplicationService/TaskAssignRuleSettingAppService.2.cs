@@ -11,15 +11,12 @@ using System.Collections.Generic;
 using System.Transactions;
 using Convert = System.Convert;
 using static SCM.WMS7.Model.Models.shipping_order;
-using static SCM.Contract.Cloud.ServiceFeignClientFactory.CenterHttpClient;
 using Quantum.Framework.Infrastructure.Configuration;
 using CommonMethod = SCM.WMS7.DTO.Common.CommonMethod;
 using Other = SCM.WMS7.DTO.Other;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.JsonEx;
-using static SCM.WMS7.DTO.Enum.LocationConvergeRuleOperationDesc;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
-using static SCM.WMS7.DTO.Enum.AccumulationCodeDesc;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

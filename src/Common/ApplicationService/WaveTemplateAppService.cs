@@ -20,7 +20,6 @@ using SCM.RoleManage.DTO;
 
 using static System.Collections.Specialized.BitVector32;
 using Quantum.FrameWorkCore.JsonEx;
-using static FunctionStatusProxyService;
 using Quantum.Framework;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor;

@@ -1,5 +1,4 @@
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.IService.Common.Cache;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;

@@ -28,7 +28,6 @@ using SCM.WMS7.Service.Common.DynamicReport;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Helper;
 using SCM.WMS7.Service.Common.InterfaceTask;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.WorkShop;
 using SCM.WMS7.Service.IService;

@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Common.Helper;
 using Quantum.FrameWorkCore;
 using Autofac;
 using SCM.WMS7.Service.Common.WorkShop;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.IService.Log;
 using SCM.WMS7.Service.IService.Device;
 using Panda.DynamicWebApi;

@@ -10,7 +10,6 @@ using SCM.WMS7.Service.Common.DistributeSort;
 using SCM.WMS7.Service.Common.DistributeSort.IDistributeOrderPriorSort;
 using SCM.WMS7.Service.Common.RabbitMQ;
 using SCM.WMS7.Service.Common.RabbitMQ.IService;
-using SCM.WMS7.Service.Common.Util;
 using System.Dynamic;
 using Newtonsoft.Json;
 

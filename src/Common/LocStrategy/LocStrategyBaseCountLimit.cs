@@ -15,7 +15,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Resource;
 using SCM.WMS7.Service.Implements.Non_automatedSystem;
 using SCM.WMS7.Service.Import;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Publish;
 using SCM.WMS7.Service.WebApi;
 using System;

@@ -32,7 +32,6 @@ using SCM.WMS7.Service.DistributionManagement;
 using SCM.WMS7.Service.Implements.Non_automatedSystem;
 using SCM.WMS7.Service.Implements.Non_automatedSystem.BreakPkg;
 using SCM.WMS7.Service.Import;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Publish;
 using SCM.WMS7.Service.WebApi;
 using System;

@@ -44,7 +44,6 @@ using SCM.WMS7.Service.Common.WarehouseStockModification;
 using SCM.WMS7.Service.Common.WarehouseStockModification.PublicImplement;
 using SCM.WMS7.Service.Observer.BasicObserver;
 using SCM.WMS7.Service.Observer.OperationCheckRuleObserver;
-using SCM.WMS7.Service.Other.OtherService;
 using SCM.WMS7.Service.ServiceImplement;
 using SCM.WMS7.Service.ServiceImplement.Basic;
 using SCM.WMS7.Service.ServiceImplement.PaperType;

@@ -1,7 +1,6 @@
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.WMS7.IService;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;

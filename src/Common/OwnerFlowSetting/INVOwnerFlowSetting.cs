@@ -1,7 +1,6 @@
 using Panda.DynamicWebApi;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Edit;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 
 namespace SCM.WMS7.Service.Common.OwnerFlowSetting

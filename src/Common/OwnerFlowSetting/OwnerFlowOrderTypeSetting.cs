@@ -1,6 +1,5 @@
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 
 namespace SCM.WMS7.Service.Common.OwnerFlowSetting

@@ -8,7 +8,6 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Common.Enum;
-using SCM.WMS7.IService;
 
 namespace SCM.WMS7.Service.Common.OwnerFlowSetting
 {

@@ -3,9 +3,6 @@ using SCM.WMS7.Common.Tools;
 using SCM.WMS7.Model.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ORM.Interface;
-using SCM.WMS7.Service.Common.Setting.ExServices.ObjectModifierV2;
-using SCM.WMS7.Service.Common.Setting.ExServices.ObjectModifierV2.ObjectModifierStrategy;
-using SCM.WMS7.Service.Common.Setting.ExServices.ObjectModifierV2.Provider;
 
 namespace SCM.WMS7.Service.Common.Processor
 {

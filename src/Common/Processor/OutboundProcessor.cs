@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using SCM.Contract.Message.Configuration.DomainEnum;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Config;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.OrderInterception;
 using SCM.WMS7.Service.Common.OrderInterception.Provide;
 using SCM.WMS7.Service.Common.ProcessHook;

@@ -20,7 +20,6 @@ using SCM.WMS7.Service.BasicData;
 using SCM.WMS7.Service.CheckInManage;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Message;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.SkuManage;
 using SCM.WMS7.Service.Workbench;

@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Repository.RepositoryCondition;
 using SCM.WMS7.Service.Outbound.WaveTemplateService;
-using static Quantum.FrameWorkCore.EFEx.EntityFrameworkQueryableExtensions;
 
 
 namespace SCM.WMS7.Service.Common.Repository

@@ -29,7 +29,6 @@ using Quantum.FrameWorkCore;
 using SCM.WMS7.DTO.API;
 using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
 using SCM.WMS7.Service.Api;
 using SCM.WMS7.Service.Inventory;
 using System.Collections.Concurrent;

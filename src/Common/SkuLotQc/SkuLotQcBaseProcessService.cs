@@ -17,8 +17,6 @@ using SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
-using SCM.WMS7.IService.IInbounds;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;

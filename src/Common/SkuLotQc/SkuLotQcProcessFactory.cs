@@ -2,7 +2,6 @@ using Nest;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Infrastructure;
-using SCM.WMS7.IService.IInbounds;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Interface;

@@ -2,7 +2,6 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService.IInbounds;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;

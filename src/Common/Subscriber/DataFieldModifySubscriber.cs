@@ -7,7 +7,6 @@ using Quantum.Framework;
 using System.Reflection;
 using Quantum.FrameWorkCore.Reflection;
 using Quantum.FrameWorkCore.WebUI;
-using static SCM.Contract.Common.TypeExtend;
 
 namespace SCM.WMS7.Service.Common.Subscriber
 {

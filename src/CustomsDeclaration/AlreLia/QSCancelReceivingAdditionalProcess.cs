@@ -11,7 +11,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Cache;
 using System.Linq.Expressions;
-using static Quantum.FrameWorkCore.BaseClass.Service.AutoConvertProvider.ConvertParams;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.Common;
 

@@ -16,7 +16,6 @@ using System.Linq;
 using SCM.WMS7.Service.Common.Cache;
 using System.Linq.Expressions;
 using System;
-using static Quantum.FrameWorkCore.BaseClass.Service.AutoConvertProvider.ConvertParams;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.UserSession;

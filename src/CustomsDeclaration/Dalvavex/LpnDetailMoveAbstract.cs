@@ -9,7 +9,6 @@ using SCM.Contract.Configration;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;

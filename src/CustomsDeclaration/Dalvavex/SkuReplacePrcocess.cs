@@ -19,8 +19,6 @@ using SCM.WMS7.Service.Euro.ProcessService.Outbound;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Order;
 using SCM.WMS7.Service.Po;
-using SCM.WMS7.Service.Util;
-using SCM.WMS7.Service.Util.MappingTypes;
 using System;
 using System.Linq;
 using System.Linq.Expressions;

@@ -14,7 +14,6 @@ using SCM.WMS7.Service.Lot;
 using SCM.WMS7.Contract.LogServices;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ShippingWave;
-using static SCM.WMS7.Contract.Constants.ProcedureConst;
 using static Quantum.FrameWorkCore.WebUI.C;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 

@@ -14,7 +14,6 @@ using SCM.WMS7.Service.CloudIot.ReceivingTerminal;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Const;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor;

@@ -13,7 +13,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Other;
-using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Query;
 using EFEx = Quantum.FrameWorkCore.EFEx;
 using WebUI = Quantum.FrameWorkCore.WebUI;

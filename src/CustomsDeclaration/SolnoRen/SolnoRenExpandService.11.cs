@@ -36,7 +36,6 @@ using SCM.WMS7.DTO.Query.Comon;
 using SCM.WMS7.DTO.Query.DTO;
 using SCM.WMS7.DTO.WaveCreate;
 using System.Linq.Expressions;
-using static SCM.Contract.Common.Constants.Consts;
 using SCM.Contract.ConvertValue;
 using SCM.WMS7.DTO.WebApi.NormalWaveApi;
 using SCM.WMS7.DTO.Web.NormalWaveApi;

@@ -10,7 +10,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.BarCode;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.Processor.GenerateInventory;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Inv.AllocationInvProvide;

@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Result;
 using SCM.WMS7.DTO.Transfer;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.BatchServiceNo;

@@ -7,7 +7,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.CustomsDeclaration.TBrarito;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;

@@ -3,8 +3,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using System;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.Service.PackRule;
-using SCM.WMS7.IService;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.CommonModels;
 using Newtonsoft.Json;

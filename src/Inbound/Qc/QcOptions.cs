@@ -4,7 +4,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.ResponseDTO;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.IService;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Service.Common;

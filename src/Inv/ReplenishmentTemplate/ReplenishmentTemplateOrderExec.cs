@@ -6,7 +6,6 @@ using Quantum.Framework.Core.DI;
 
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService.Inv;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 

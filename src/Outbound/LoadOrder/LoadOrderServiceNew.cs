@@ -23,7 +23,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
-using SCM.WMS7.Service.Message.EventTransaction;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Outbound.LoadOrder.DetailBuilder;
 using SCM.WMS7.Service.Outbound.LoadOrder.Processor;

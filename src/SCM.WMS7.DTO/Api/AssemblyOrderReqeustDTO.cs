@@ -1,7 +1,8 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class AssemblyOrderReqeustDTO
     {
-        public string RECEIVED_LIST { get; set; }
+        public List<AssemblyOrderReceivedReqeustDTO> RECEIVED_LIST { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class BelremexVoicePickCallBackDTO
@@ -13,10 +15,12 @@ namespace SCM.WMS7.DTO.Api
         public decimal? QtyReal { get; set; }
         public string RecordType { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string ShippingContainer { get; set; }
-        public string ShippingPickDetails { get; set; }
+        public shipping_container ShippingContainer { get; set; }
+        public List<shipping_pick_detail> ShippingPickDetails { get; set; }
         public string Status { get; set; }
         public string Unit { get; set; }
         public decimal? line { get; set; }
+        public string CustomerColor { get; set; }
+        public string Transport { get; set; }
     }
 }

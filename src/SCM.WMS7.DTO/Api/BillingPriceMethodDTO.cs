@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class BillingPriceMethodDTO
     {
-        public BillBusinessType BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
         public string BILLING_PACK_LEVEL { get; set; }
         public string DECIMAL_DISPOSE_SC { get; set; }
         public string GROUP_FILED { get; set; }
@@ -13,5 +13,6 @@ namespace SCM.WMS7.DTO.Api
         public string TIME_PERIOD_FIELD { get; set; }
         public string VALUE_FIELD { get; set; }
         public string VALUE_TABLE { get; set; }
+        public const string CURRENT_TIME_PERIOD = "CURRENT_TIME_PERIOD";
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Api
         public CarrierInterfaceRequestItem Receiver { get; set; }
         public CarrierInterfaceRequestItem Sender { get; set; }
         public string ShipperCode { get; set; }
+        public string ExpType { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.Proxy.ApiClientEx;
 using SCM.WMS7.DTO.Edit;
 namespace SCM.WMS7.DTO.Api
 {
@@ -5,13 +6,13 @@ namespace SCM.WMS7.DTO.Api
     {
         public string CarrierInterfaceId { get; set; }
         public string CustomArea { get; set; }
-        public string CustomizePrintInfo { get; set; }
+        public bool CustomizePrintInfo { get; set; }
         public PrintInfo Print { get; set; }
         public string PrintInfo { get; set; }
         public string PrintTemplateInfo { get; set; }
         public MultiPlatformEditDTO TheMultiPlatform { get; set; }
         public UDFSettingDTO UdfSetingDto { get; set; }
         public string WayBill { get; set; }
-        public string WayBillResult { get; set; }
+        public Result<string> WayBillResult { get; set; }
     }
 }

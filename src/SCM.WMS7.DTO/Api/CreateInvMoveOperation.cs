@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api
     public class CreateInvMoveOperation
     {
         public bool IsCreateMoveOrder { get; set; }
-        public InvMoveStatus MoveOrderStatus { get; set; }
+        public int MoveOrderStatus { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 namespace SCM.WMS7.DTO.Api
 {
     public class FlexVendorReceiptDTO
@@ -13,12 +14,12 @@ namespace SCM.WMS7.DTO.Api
         public string RD_UDF4 { get; set; }
         public string RD_UDF6 { get; set; }
         public string RD_UDF7 { get; set; }
-        public string RD_UDF8 { get; set; }
+        public DateTime RD_UDF8 { get; set; }
         public string RD_UDF9 { get; set; }
         public string R_UDF10 { get; set; }
         public string SKU_ID { get; set; }
-        public int? TOTAL_AMOUNT { get; set; }
-        public int? UNIT_PRICE { get; set; }
+        public decimal? TOTAL_AMOUNT { get; set; }
+        public decimal? UNIT_PRICE { get; set; }
         public string VENDOR_ID { get; set; }
     }
 }

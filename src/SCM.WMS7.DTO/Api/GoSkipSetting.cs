@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Api
         public string Field { get; set; }
         public bool IsFirstControl { get; set; }
         public bool IsLookupCircle { get; set; }
-        public QueryModel Position { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel Position { get; set; }
         public string TypeValue { get; set; }
     }
 }

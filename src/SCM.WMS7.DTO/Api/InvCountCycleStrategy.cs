@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Api
 {
-    public static class InvCountCycleStrategy
+    public enum InvCountCycleStrategy
     {
+        EXACT_CYCLE,
+        maintain,
     }
 }

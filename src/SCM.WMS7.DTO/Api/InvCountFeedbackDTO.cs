@@ -1,8 +1,9 @@
+using SCM.WMS7.DTO.Query;
 namespace SCM.WMS7.DTO.Api
 {
     public class InvCountFeedbackDTO
     {
-        public int invCount { get; set; }
+        public InvCountQueryDTO invCount { get; set; }
         public string invCountDetail { get; set; }
     }
 }

@@ -25,7 +25,7 @@ namespace SCM.WMS7.DTO.Api
         public List<InvQueryDTO> invList { get; set; }
         public bool isCheckToLoc { get; set; }
         public bool isOnlyCreateOrder { get; set; }
-        public string lineid { get; set; }
+        public decimal? lineid { get; set; }
         public List<string> lots { get; set; }
         public string lpnid { get; set; }
         public decimal? lpnqty { get; set; }
@@ -34,7 +34,7 @@ namespace SCM.WMS7.DTO.Api
         public string moveId { get; set; }
         public string ownerid { get; set; }
         public decimal? packqty { get; set; }
-        public decimal? qty { get; set; }
+        public decimal qty { get; set; }
         public string skuid { get; set; }
         public string skuname { get; set; }
         public string tocaseid { get; set; }

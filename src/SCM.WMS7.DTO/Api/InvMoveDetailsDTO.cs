@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
@@ -8,11 +9,14 @@ namespace SCM.WMS7.DTO.Api
         public string fromlpnid { get; set; }
         public List<string> lots { get; set; }
         public string ownerid { get; set; }
-        public decimal? qty { get; set; }
+        public decimal qty { get; set; }
         public string skuid { get; set; }
-        public string skulot { get; set; }
+        public LotAttributeDTO skulot { get; set; }
         public string tocaseid { get; set; }
         public string toloc { get; set; }
         public string tolpnid { get; set; }
+        public int totalGrossWgt { get; set; }
+        public int totalNetWgt { get; set; }
+        public decimal totalVolume { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Api
         public decimal? MOVE_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string LOC { get; set; }
     }
 }

@@ -1,8 +1,9 @@
+using SCM.WMS7.DTO.Query;
 namespace SCM.WMS7.DTO.Api
 {
     public class InvTransferFeedbackDTO
     {
-        public string invTransfer { get; set; }
+        public InvTransferQueryDTO invTransfer { get; set; }
         public string invTransferDetail { get; set; }
     }
 }

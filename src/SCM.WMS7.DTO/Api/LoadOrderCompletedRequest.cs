@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string DriverName { get; set; }
         public string DriverTel { get; set; }
-        public string TotalNetWgt { get; set; }
+        public decimal? TotalNetWgt { get; set; }
         public string VinNumber { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public class LoadOrderPlan

@@ -7,5 +7,7 @@ namespace SCM.WMS7.DTO.Api
         public string GuIds { get; set; }
         public List<decimal> LineIds { get; set; }
         public string OrderId { get; set; }
+        public string LINE_IDS { get; set; }
+        public bool QC_ID { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Api
         public string ShippingPackingId { get; set; }
         public string SkuId { get; set; }
         public decimal? SkuQty { get; set; }
+        public string AbnormalReason { get; set; }
     }
 }

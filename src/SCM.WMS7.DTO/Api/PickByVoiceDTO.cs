@@ -11,5 +11,6 @@ namespace SCM.WMS7.DTO.Api
         public string ProCode { get; set; }
         public decimal? QtyReal { get; set; }
         public string Status { get; set; }
+        public string HeadStatus { get; set; }
     }
 }

@@ -13,5 +13,8 @@ namespace SCM.WMS7.DTO.Api
         public string SO_UDF3 { get; set; }
         public decimal? TOTAL_ORDER_QTY { get; set; }
         public decimal TOTAL_SCONTAINER_QTY { get; set; }
+        public string LineIds { get; set; }
+        public string OrderId { get; set; }
+        public bool ShippingOrderId { get; set; }
     }
 }

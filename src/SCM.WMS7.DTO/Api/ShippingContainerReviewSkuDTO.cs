@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Api
         public List<string> PickIds { get; set; }
         public decimal? Qty { get; set; }
         public string SkuId { get; set; }
+        public bool SerialNo { get; set; }
     }
 }

@@ -11,5 +11,11 @@ namespace SCM.WMS7.DTO.Api
         public string LPN_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public decimal? SHIPPED_QTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string UOM_ID { get; set; }
     }
 }

@@ -2,7 +2,7 @@ using System;
 
 namespace SCM.WMS7.DTO.Api
 {
-    public class ShippingOrderProcessException : Exception
+    public class ShippingOrderProcessException : global::System.Exception
     {
     }
 }

@@ -31,5 +31,6 @@ namespace SCM.WMS7.DTO.Api
         public string SO_UDF25 { get; set; }
         public string SO_UDF7 { get; set; }
         public string TRANSPORT_MODE_ID { get; set; }
+        public string SO_UDF1 { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace SCM.WMS7.DTO.Api
     public class ShippingPickDetailEditSkipDTO
     {
         public string LOC { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -19,5 +19,6 @@ namespace SCM.WMS7.DTO.Api
         public object STOCKUP_STATUS_SC { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
+        public string DEFAULT_STOCKUP_RULE_ID { get; set; }
     }
 }

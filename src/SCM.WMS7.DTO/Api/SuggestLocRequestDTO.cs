@@ -29,6 +29,6 @@ namespace SCM.WMS7.DTO.Api
         public string SkuId { get; set; }
         public string SkuKey { get; set; }
         public string SkuOwnerId { get; set; }
-        public QueryModel putawaySuggestLocFilter { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel putawaySuggestLocFilter { get; set; }
     }
 }

@@ -9,5 +9,7 @@ namespace SCM.WMS7.DTO.Api
         public string SKU_NAME { get; set; }
         public string WAVE_ID { get; set; }
         public string WAYBILL_NO { get; set; }
+        public string GUID { get; set; }
+        public string WAVE_PICK_TASK_DETAIL_UDF2 { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Client
 {
     public static class DBTableIdentity
     {
+        public const string Y = "Y";
     }
 }

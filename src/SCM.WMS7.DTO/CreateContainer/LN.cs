@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.CreateContainer
 {
     public static class LN
     {
+        public const string IN = "IN";
     }
 }

@@ -7,5 +7,7 @@ namespace SCM.WMS7.DTO.Customization
         public DateTime? LPN_PRINT_TIME { get; set; }
         public decimal? LPN_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public bool RECEIPT_ID { get; set; }
     }
 }

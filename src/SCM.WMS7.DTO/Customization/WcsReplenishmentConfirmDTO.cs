@@ -17,5 +17,13 @@ namespace SCM.WMS7.DTO.Customization
         public string ToLocno { get; set; }
         public string Wavedtlid { get; set; }
         public string WhId { get; set; }
+        public DateTime? EXECUTION_DATE_TIME { get; set; }
+        public string EXECUTION_RESULT { get; set; }
+        public string EXECUTION_RESULT_CODE { get; set; }
+        public string FROM_LPN { get; set; }
+        public string ORDER_TYPE { get; set; }
+        public string REPLENISHMENT_SEQ { get; set; }
+        public string TO_LPN { get; set; }
+        public string WORK_ID { get; set; }
     }
 }

@@ -13,10 +13,11 @@ namespace SCM.WMS7.DTO.Edit
         public string AOD_UDF4 { get; set; }
         public string AOD_UDF5 { get; set; }
         public string AOD_UDF6 { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
+        public string FILE { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? ABNORMAL_ESCALATION_DATE { get; set; }
         public string ABNORMAL_REASON { get; set; }
         public string ABNORMAL_SOURCE { get; set; }
-        public AbnormalStatus ABNORMAL_STATUS_SC { get; set; }
+        public string ABNORMAL_STATUS_SC { get; set; }
         public DateTime? ACTUAL_PROCESS_DATE { get; set; }
         public string AO_UDF1 { get; set; }
         public string BUSINESS_MODULE { get; set; }
@@ -18,5 +18,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SOURCE_EXTERNAL_ID { get; set; }
         public string SOURCE_ORDER_ID { get; set; }
+        public string ASSOCIATED_ID { get; set; }
+        public string FILE { get; set; }
     }
 }

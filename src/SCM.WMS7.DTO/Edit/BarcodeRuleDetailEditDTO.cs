@@ -12,5 +12,6 @@ namespace SCM.WMS7.DTO.Edit
         public int MIN_LENGTH { get; set; }
         public string PROCESS_LOGIC_SC { get; set; }
         public string RULE_CALL_NAME { get; set; }
+        public string BARCODE_FIELD { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public string BILLING_TIME_SC { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public string CHARGE_OBJECT_NAME { get; set; }
-        public BillObjectType CONTRACT_TYPE_SC { get; set; }
+        public string CONTRACT_TYPE_SC { get; set; }
         public string CURRENCY_SC { get; set; }
         public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRATION_DATE { get; set; }
@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RentDetailList { get; set; }
         public decimal? STATUS { get; set; }
         public string TAX_CATEGORY { get; set; }
-        public int? TAX_RATE { get; set; }
+        public decimal? TAX_RATE { get; set; }
         public string WH_ID { get; set; }
     }
 }

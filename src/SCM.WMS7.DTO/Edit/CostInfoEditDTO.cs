@@ -23,7 +23,7 @@ namespace SCM.WMS7.DTO.Edit
         public bool IS_NEED_CALCULATE_DISCOUNT { get; set; }
         public string OMS_ID { get; set; }
         public string ORDER_ID { get; set; }
-        public decimal? PAYMENT_COST { get; set; }
+        public string PAYMENT_COST { get; set; }
         public string PAYMENT_MODE { get; set; }
         public string PAYMENT_MODE_DESCR { get; set; }
         public string RECEIVABLE_PAYABLE_ID { get; set; }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ORDER_CONSTRAINT_ID { get; set; }
         public string OrderConstraintDetails { get; set; }
         public string PERIOD_SETTING_ID { get; set; }
-        public string PeriodSettingEditDTO { get; set; }
+        public PeriodSettingEditDTO PeriodSettingEditDTO { get; set; }
         public int STATUS { get; set; }
     }
 }

@@ -47,7 +47,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? MOVE_CONFIRM_QTY { get; set; }
         public string MOVE_ID { get; set; }
         public decimal? MOVE_QTY { get; set; }
-        public InvMoveStatus MOVE_STATUS_SC { get; set; }
+        public int MOVE_STATUS_SC { get; set; }
         public InvMoveMoveType MOVE_TYPE { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -67,9 +67,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
-        public int TOTAL_GROSS_WGT { get; set; }
-        public int TOTAL_NET_WGT { get; set; }
-        public int TOTAL_VOLUME { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_NET_WGT { get; set; }
+        public decimal TOTAL_VOLUME { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN { get; set; }
@@ -81,5 +81,8 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
         public string XLINE_NO { get; set; }
+        public string EXTERNAL_LINE_NO { get; set; }
+        public string EXTERNAL_MOVE_ID { get; set; }
+        public string MOVE_LINE_NR { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? CREATED_DATE { get; set; }
         public string DEST_WH_GID { get; set; }
         public List<InvMoveDetailEditDTO> DETAILS { get; set; }
-        public List<inv_otransfer_detail> EXTERNAL_MOVE_ID { get; set; }
+        public string EXTERNAL_MOVE_ID { get; set; }
         public string EXTERNAL_MOVE_ID2 { get; set; }
         public string INV_MOVE_ID { get; set; }
         public string IS_ALLOCATE_HOLD_TO_LOC { get; set; }
@@ -22,7 +22,7 @@ namespace SCM.WMS7.DTO.Edit
         public string MOVE_MODE_SC { get; set; }
         public string MOVE_REASON_DESCR { get; set; }
         public string MOVE_REASON_SC { get; set; }
-        public InvMoveStatus MOVE_STATUS_SC { get; set; }
+        public int MOVE_STATUS_SC { get; set; }
         public string MOVE_TYPE_SC { get; set; }
         public string MOVE_UDF1 { get; set; }
         public string MOVE_UDF10 { get; set; }
@@ -41,9 +41,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_OWNER_ID { get; set; }
         public string SOURCE_WH_GID { get; set; }
         public decimal? TOTAL_CONFIRM_QTY { get; set; }
-        public string TOTAL_GROSS_WGT { get; set; }
+        public int TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_MOVE_QTY { get; set; }
-        public string TOTAL_NET_WGT { get; set; }
+        public int TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

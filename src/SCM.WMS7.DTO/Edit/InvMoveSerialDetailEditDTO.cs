@@ -15,5 +15,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
+        public int LINE_ID { get; set; }
     }
 }

@@ -32,7 +32,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? OTRANSFER_CONFIRM_QTY { get; set; }
         public string OTRANSFER_ID { get; set; }
         public decimal? OTRANSFER_QTY { get; set; }
-        public InvOtransferStatus OTRANSFER_STATUS_SC { get; set; }
+        public int OTRANSFER_STATUS_SC { get; set; }
         public string OTRD_UDF4 { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PACK_FACTOR { get; set; }
@@ -70,5 +70,8 @@ namespace SCM.WMS7.DTO.Edit
         public string TO_SKU_PROPERTY { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
+        public string OTRD_UDF8 { get; set; }
+        public string OTRD_UDF9 { get; set; }
+        public string ROTATION_RULE_ID { get; set; }
     }
 }

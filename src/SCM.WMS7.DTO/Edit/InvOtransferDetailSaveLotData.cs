@@ -36,17 +36,17 @@ namespace SCM.WMS7.DTO.Edit
         public string TO_LOT_ATTR23 { get; set; }
         public string TO_LOT_ATTR24 { get; set; }
         public string TO_LOT_ATTR25 { get; set; }
-        public string TO_LOT_ATTR26 { get; set; }
-        public string TO_LOT_ATTR27 { get; set; }
-        public string TO_LOT_ATTR28 { get; set; }
-        public string TO_LOT_ATTR29 { get; set; }
-        public string TO_LOT_ATTR30 { get; set; }
+        public DateTime? TO_LOT_ATTR26 { get; set; }
+        public DateTime? TO_LOT_ATTR27 { get; set; }
+        public decimal? TO_LOT_ATTR28 { get; set; }
+        public decimal? TO_LOT_ATTR29 { get; set; }
+        public decimal? TO_LOT_ATTR30 { get; set; }
         public string TO_OWNER_ID { get; set; }
         public string TO_PACK_ID { get; set; }
         public DateTime? TO_PRODUCE_DATE { get; set; }
         public DateTime? TO_RECEIPT_DATE { get; set; }
         public string TO_RECEIPT_ID { get; set; }
-        public string TO_RECEIPT_LINE_ID { get; set; }
+        public decimal? TO_RECEIPT_LINE_ID { get; set; }
         public string TO_SKU_ID { get; set; }
         public string TO_SKU_OWNER_ID { get; set; }
         public string TO_SKU_PROPERTY { get; set; }

@@ -54,7 +54,7 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
-        public string SHELF_LIFE_DAYS { get; set; }
+        public decimal? SHELF_LIFE_DAYS { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
@@ -108,7 +108,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TRANSFER_CONFIRM_QTY { get; set; }
         public string TRANSFER_ID { get; set; }
         public decimal? TRANSFER_QTY { get; set; }
-        public InvTransferStatus TRANSFER_STATUS_SC { get; set; }
+        public int TRANSFER_STATUS_SC { get; set; }
         public string TRD_REMARK { get; set; }
         public string TRD_UDF1 { get; set; }
         public string TRD_UDF10 { get; set; }

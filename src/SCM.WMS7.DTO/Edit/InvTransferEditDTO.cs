@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class InvTransferEditDTO
     {
-        public List<inv_otransfer_detail> EXTERNAL_TRANSFER_ID { get; set; }
+        public string EXTERNAL_TRANSFER_ID { get; set; }
         public string EXTERNAL_TRANSFER_ID2 { get; set; }
         public List<InvTransferDetailEditDTO> InvTransferDetails { get; set; }
         public string OMS_TRANSFER_ID { get; set; }

@@ -7,5 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public bool IsCheckInv { get; set; }
         public bool IsClosed { get; set; }
         public string IsCopyFromToEnabled { get; set; }
+        public const string Putaway = "Putaway";
+        public const string InvMove = "InvMove";
     }
 }

@@ -21,5 +21,8 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_GEN_MODE { get; set; }
         public string VENDOR_ID { get; set; }
+        public string CARRIER_ID { get; set; }
+        public string GUID { get; set; }
+        public string IVNTRY_HIS_ID { get; set; }
     }
 }

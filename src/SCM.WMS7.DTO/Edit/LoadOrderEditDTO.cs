@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string DRIVER_NAME { get; set; }
         public string DRIVER_TEL { get; set; }
         public string EQUIPMENT_TYPE_PSC { get; set; }
-        public List<inv_otransfer_detail> EXTERNAL_ORDER_ID { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
         public string IS_TRANSFER { get; set; }
         public string LD_CONTAINER { get; set; }
         public string LOAD_ID { get; set; }

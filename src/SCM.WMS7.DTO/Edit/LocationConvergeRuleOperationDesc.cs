@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LocationConvergeRuleOperationDesc
     {
+        public const string LocationConvergeRuleAddDetail = "LocationConvergeRuleAddDetail";
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public string LOCATION_UDF1 { get; set; }
         public string LOC_CATEGORY_SC { get; set; }
         public string LOC_GROUP { get; set; }
-        public int LOC_LEVEL { get; set; }
+        public decimal? LOC_LEVEL { get; set; }
         public string LOC_TEMPLATE_ID { get; set; }
         public string PT_LOGICAL_LOC { get; set; }
         public string ROW { get; set; }

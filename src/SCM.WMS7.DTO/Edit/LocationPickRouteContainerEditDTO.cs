@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Edit
         public string UDF4 { get; set; }
         public string UDF5 { get; set; }
         public string UPDATED_BY { get; set; }
-        public string VOLUME_LIMIT { get; set; }
-        public string WEIGHT_LIMIT { get; set; }
+        public decimal VOLUME_LIMIT { get; set; }
+        public decimal WEIGHT_LIMIT { get; set; }
     }
 }

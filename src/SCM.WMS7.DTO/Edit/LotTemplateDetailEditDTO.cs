@@ -5,5 +5,6 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR_FIELD { get; set; }
         public string LOT_ATTR_SEQNO { get; set; }
         public string LOT_TEMPLATE_ID { get; set; }
+        public int Count { get; set; }
     }
 }

@@ -2,10 +2,10 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LpnEditDTO
     {
-        public string GROSS_WGT { get; set; }
-        public int HEIGHT { get; set; }
+        public decimal GROSS_WGT { get; set; }
+        public decimal HEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
-        public int LENGTH { get; set; }
+        public decimal LENGTH { get; set; }
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
         public string LPN_TYPE_SC { get; set; }
@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PALLET_POSITION { get; set; }
         public string PRINT_RECORD { get; set; }
         public string STATUS { get; set; }
-        public int VOLUME { get; set; }
-        public int WIDTH { get; set; }
+        public decimal VOLUME { get; set; }
+        public decimal WIDTH { get; set; }
     }
 }

@@ -17,5 +17,7 @@ namespace SCM.WMS7.DTO.Edit
         public string TRACKING_ID { get; set; }
         public string TRACKING_TYPE_SC { get; set; }
         public string TRANSPORT_MODE_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
     }
 }

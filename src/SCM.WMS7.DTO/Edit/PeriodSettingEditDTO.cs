@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string EXEC_PERIOD { get; set; }
         public string EXEC_TIME { get; set; }
+        public static string PERIOD_SETTING_ID { get; set; }
     }
 }

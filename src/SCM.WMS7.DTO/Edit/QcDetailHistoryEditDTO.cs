@@ -18,5 +18,10 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public string WH_ID { get; set; }
+        public decimal EXPIRE_DATE { get; set; }
+        public string LPN_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public string UDF1 { get; set; }
+        public string UOM_ID { get; set; }
     }
 }

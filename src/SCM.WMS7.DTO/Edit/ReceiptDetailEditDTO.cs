@@ -102,5 +102,12 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string ERRMSG { get; set; }
+        public string IS_GENERATE_QC { get; set; }
+        public string SUCCESS_FLAG { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -106,5 +106,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
+        public string KEY { get; set; }
     }
 }

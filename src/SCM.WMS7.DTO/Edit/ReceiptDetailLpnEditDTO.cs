@@ -57,5 +57,6 @@ namespace SCM.WMS7.DTO.Edit
         public string UOM_ID { get; set; }
         public decimal? WEIGHT_DIFFERENCE { get; set; }
         public string WH_ID { get; set; }
+        public string RDL_UNC1 { get; set; }
     }
 }

@@ -14,5 +14,10 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIPT_ID { get; set; }
         public decimal? TOTAL_PACKAGE { get; set; }
         public string WH_ID { get; set; }
+        public string EQUIPMENT_UDF10 { get; set; }
+        public string EQUIPMENT_UDF5 { get; set; }
+        public string EQUIPMENT_UDF6 { get; set; }
+        public string EQUIPMENT_UDF7 { get; set; }
+        public string EQUIPMENT_UDF8 { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string SKU_ID { get; set; }
+        public string SAMPLING_DIFF_REASON { get; set; }
     }
 }

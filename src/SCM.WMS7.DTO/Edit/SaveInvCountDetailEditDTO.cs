@@ -26,5 +26,8 @@ namespace SCM.WMS7.DTO.Edit
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string INVCOUNT_STATUS_SC { get; set; }
+        public string IS_ADD { get; set; }
+        public string IS_WITHOUT_OVERAGE { get; set; }
     }
 }

@@ -13,5 +13,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SERIAL_NO { get; set; }
         public string SKU_ID { get; set; }
         public string STATUS { get; set; }
+        public string LOGISTICS_CENTER { get; set; }
     }
 }

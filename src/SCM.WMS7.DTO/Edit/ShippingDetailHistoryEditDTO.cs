@@ -17,5 +17,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string TO_LPN_ID { get; set; }
         public string VENDOR_ID { get; set; }
+        public string SIGNER { get; set; }
+        public DateTime? SIGN_DATE { get; set; }
+        public bool? SIGN_QTY { get; set; }
+        public string SIGN_STATUS { get; set; }
     }
 }

@@ -204,5 +204,9 @@ namespace SCM.WMS7.DTO.Edit
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
         public string ZONE_ID { get; set; }
+        public decimal? CONSIGN_QTY { get; set; }
+        public decimal? NORMAL_ALLOC_QTY { get; set; }
+        public decimal? REPLENISHMENT_QTY { get; set; }
+        public string SHIPPING_ORDER_DETAIL_ID { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
@@ -172,5 +173,11 @@ namespace SCM.WMS7.DTO.Edit
         public string WAVE_ID { get; set; }
         public string WAYBILL_NO { get; set; }
         public string WH_ID { get; set; }
+        public List<object> BatchDetails { get; set; }
+        public bool IsAllocate { get; set; }
+        public decimal? Qty { get; set; }
+        public List<shipping_order_detail> ShippingOrderDetails { get; set; }
+        public List<string> ShippingOrderIds { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

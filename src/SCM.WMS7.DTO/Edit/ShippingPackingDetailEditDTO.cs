@@ -23,5 +23,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SPD_UDF3 { get; set; }
         public string WAYBILL_NO { get; set; }
         public List<ShippingPackingDetailListEditDTO> packingdetaillist { get; set; }
+        public decimal? CARTON_WEIGHT { get; set; }
+        public decimal THEORY_WEIGHT { get; set; }
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string WAVE_ID { get; set; }
+        public string PICK_ID { get; set; }
+        public string TURNOVER_CASE_ID { get; set; }
     }
 }

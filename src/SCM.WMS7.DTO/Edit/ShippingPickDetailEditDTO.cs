@@ -17,5 +17,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_PROPERTY { get; set; }
         public string VENDOR_ID { get; set; }
         public string WHOLE_SCATTERED_BAG { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
     }
 }

@@ -23,5 +23,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SSD_UDF8 { get; set; }
         public string SSD_UDF9 { get; set; }
         public string WH_ID { get; set; }
+        public decimal? STOCKUP_QTY { get; set; }
     }
 }

@@ -44,5 +44,14 @@ namespace SCM.WMS7.DTO.Edit
         public string VALIDATION_IN_RULE_ID { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
+        public string FREE_STORAGE_DAYS { get; set; }
+        public string INVCOUNT_DIFFER_RULE_ID { get; set; }
+        public string IN_LOC { get; set; }
+        public string PUTAWAY_LOC_SC { get; set; }
+        public string QC_IN_LOC { get; set; }
+        public string QC_OUT_LOC { get; set; }
+        public string RETURN_LOC { get; set; }
+        public List<object> SkuPackList { get; set; }
+        public List<object> SkuRelatedVendorList { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     public class TerminalOperateStatisticsEditDTO
     {
         public string EFFECTIVE_OPERATE_SECOND { get; set; }
-        public SCM.WMS7.DTO.Enum.FunctionName FUNCTION_NAME { get; set; }
+        public global::SCM.WMS7.DTO.Enum.FunctionName FUNCTION_NAME { get; set; }
         public string INVALID_OPERATE_SECOND { get; set; }
         public string LOC { get; set; }
         public string LPN { get; set; }

@@ -11,5 +11,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TASK_ID { get; set; }
         public string TASK_STATUS { get; set; }
         public string WAVE_ID { get; set; }
+        public string PICK_TASK_TYPE { get; set; }
     }
 }

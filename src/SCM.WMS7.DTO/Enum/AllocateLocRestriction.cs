@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class AllocateLocRestriction
+    public enum AllocateLocRestriction
     {
+        NUM_DIFFERENT_SKU_RESTRICTION,
     }
 }

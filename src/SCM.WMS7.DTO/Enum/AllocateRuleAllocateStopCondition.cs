@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class AllocateRuleAllocateStopCondition
+    public enum AllocateRuleAllocateStopCondition
     {
+        Qty_and_Attrition,
     }
 }

@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Enum
         Customer,
         StoreId,
         ByBottomHeightLevelBatch,
+        NOT_SET,
     }
 }

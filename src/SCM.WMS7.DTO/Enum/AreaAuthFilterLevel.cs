@@ -13,5 +13,7 @@ namespace SCM.WMS7.DTO.Enum
         Area,
         AREA,
         ZONE,
+        高,
+        库位,
     }
 }

@@ -3,5 +3,6 @@ namespace SCM.WMS7.DTO.Enum
     public enum AssignType
     {
         Wave,
+        InvCount,
     }
 }

@@ -1,7 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum BoolType
+    /// <summary>
+    /// Y/N flags as the text the flag columns (IS_ACTIVE...) hold.
+    /// </summary>
+    public static class BoolType
     {
-        True,
+        public const string True = "Y";
+        public const string False = "N";
     }
 }

@@ -6,5 +6,7 @@ namespace SCM.WMS7.DTO.Enum
         SHIPPING_ORDER,
         Outbound,
         PickingOrder,
+        入货,
+        出货,
     }
 }

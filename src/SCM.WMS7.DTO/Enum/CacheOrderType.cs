@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum CacheOrderType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class CacheOrderType
     {
-        QC_WG,
+        public const string QC_WG = "QC_WG";
     }
 }

@@ -1,7 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ConstYesOrNo
+    /// <summary>
+    /// Y/N flags as the text the flag columns (IS_ACTIVE...) hold.
+    /// </summary>
+    public static class ConstYesOrNo
     {
-        Yes,
+        public const string Yes = "Y";
+        public const string No = "N";
     }
 }

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class ConsumableModule
+    public enum ConsumableModule
     {
+        Consumable_Shipping,
     }
 }

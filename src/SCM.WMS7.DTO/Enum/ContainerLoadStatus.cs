@@ -8,5 +8,8 @@ namespace SCM.WMS7.DTO.Enum
         Occupy,
         Rectackling,
         PartUploaded,
+        播种中,
+        初始,
+        ReturnedToLposition,
     }
 }

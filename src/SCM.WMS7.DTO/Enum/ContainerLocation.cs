@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class ContainerLocation
+    public enum ContainerLocation
     {
+        平库补货任务,
+        AllowReceive,
     }
 }

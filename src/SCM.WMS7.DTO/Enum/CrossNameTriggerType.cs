@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum CrossNameTriggerType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class CrossNameTriggerType
     {
-        Putaway,
+        public const string Putaway = "Putaway";
     }
 }

@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum DeliveryRequestStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class DeliveryRequestStatus
     {
-        New,
-        Audited,
-        Closed,
+        public const int New = 10;
+        public const int Audited = 20;
+        public const int Closed = 150;
     }
 }

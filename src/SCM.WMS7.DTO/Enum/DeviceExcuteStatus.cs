@@ -46,5 +46,10 @@ namespace SCM.WMS7.DTO.Enum
         ProcessIng,
         SendToDeviceing,
         SendToDeviceSucceed,
+        exception,
+        TaskCancelled,
+        等待执行,
+        已关闭,
+        上架部分和抽检受阻同时存在,
     }
 }

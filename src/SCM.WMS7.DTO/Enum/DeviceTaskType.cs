@@ -21,5 +21,6 @@ namespace SCM.WMS7.DTO.Enum
         OutBoundStockUp,
         GrayBoxLpnMove,
         StockupPicked,
+        Movement,
     }
 }

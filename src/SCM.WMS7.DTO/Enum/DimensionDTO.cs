@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Enum
 {
     public class DimensionDTO
     {
-        public int Count { get; set; }
+        public decimal? Count { get; set; }
         public decimal? Volume { get; set; }
         public decimal? Weight { get; set; }
     }

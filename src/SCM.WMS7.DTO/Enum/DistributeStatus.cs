@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum DistributeStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class DistributeStatus
     {
-        InProgress,
+        public const int InProgress = 10;
     }
 }

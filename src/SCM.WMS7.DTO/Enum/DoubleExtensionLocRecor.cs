@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class DoubleExtensionLocRecor
+    public enum DoubleExtensionLocRecor
     {
+        A2,
+        A1,
     }
 }

@@ -21,5 +21,7 @@ namespace SCM.WMS7.DTO.Enum
         OrderDetailNew,
         OrderDetailUpdate,
         Detail,
+        明細保存,
+        创建,
     }
 }

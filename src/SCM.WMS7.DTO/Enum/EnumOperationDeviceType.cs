@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Enum
         TOP,
         APP,
         Server,
+        手持,
     }
 }

@@ -1,6 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class ExitAssignDimension
+    public enum ExitAssignDimension
     {
+        Route,
+        Wave,
+        Task,
+        Customer,
+        Order,
     }
 }

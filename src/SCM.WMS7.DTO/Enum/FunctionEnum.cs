@@ -1,9 +1,24 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum FunctionEnum
+    /// <summary>
+    /// Groups of function codes; the code names them as FunctionEnum.Group.Member.
+    /// </summary>
+    public static class FunctionEnum
     {
-        FunctionStatusMenu,
-        YesOrNoEnum,
-        BusinessExceptionEnum,
+        public enum FunctionStatusMenu
+        {
+            Pick,
+        }
+
+        public enum YesOrNoEnum
+        {
+            Y,
+            N,
+        }
+
+        public enum BusinessExceptionEnum
+        {
+            YES_OR_NO,
+        }
     }
 }

@@ -10,5 +10,8 @@ namespace SCM.WMS7.DTO.Enum
         BY_LOGISTICS,
         BY_TAG,
         WaveTaskArea,
+        WAVE_TASK_AREA,
+        WAVE,
+        ORDER,
     }
 }

@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum HandOverStatusEnum
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class HandOverStatusEnum
     {
-        New,
+        public const int New = 10;
     }
 }

@@ -1,10 +1,13 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum HoldStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class HoldStatus
     {
-        UnHold,
-        Hold,
-        IsHold,
-        PartUnHold,
+        public const int UnHold = 10;
+        public const int Hold = 20;
+        public const int IsHold = 30;
+        public const int PartUnHold = 40;
     }
 }

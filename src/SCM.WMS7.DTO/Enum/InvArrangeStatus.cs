@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvArrangeStatus
+    /// <summary>
+    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// </summary>
+    public static class InvArrangeStatus
     {
-        New,
-        Complete,
-        Arrange,
+        public const int New = 10;
+        public const int Complete = 150;
+        public const int Arrange = 20;
     }
 }

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class InvCountRuleStrategy
+    public enum InvCountRuleStrategy
     {
+        DiffClose,
     }
 }

@@ -20,5 +20,6 @@ namespace SCM.WMS7.DTO.Enum
         public const string Transfer = "Transfer";
         public const string Received = "Received";
         public const string Hold = "Hold";
+        public const string TransferPickConfirm = "TransferPickConfirm";
     }
 }

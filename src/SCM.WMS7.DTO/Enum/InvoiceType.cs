@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum InvoiceType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class InvoiceType
     {
-        Payable,
-        Receivable,
+        public const string Payable = "Payable";
+        public const string Receivable = "Receivable";
     }
 }

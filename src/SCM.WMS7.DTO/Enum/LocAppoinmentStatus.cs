@@ -4,5 +4,6 @@ namespace SCM.WMS7.DTO.Enum
     {
         NewAppointment,
         None,
+        未预约,
     }
 }

@@ -8,5 +8,8 @@ namespace SCM.WMS7.DTO.Enum
         Wave,
         Customer,
         Order,
+        波次单,
+        订单,
+        客户,
     }
 }

@@ -15,5 +15,7 @@ namespace SCM.WMS7.DTO.Enum
         FWD,
         Forward,
         Backward,
+        Asc,
+        Down,
     }
 }

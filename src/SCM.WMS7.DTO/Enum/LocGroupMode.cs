@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Enum
         NoneLocGroup,
         _3DPassage,
         _3DPassageByRuleLine,
+        三维多巷道,
     }
 }

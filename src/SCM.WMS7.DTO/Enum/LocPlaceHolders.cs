@@ -1,9 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum LocPlaceHolders
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class LocPlaceHolders
     {
-        Loc,
-        CaseLoc,
-        PieceLoc,
+        public const string Loc = "Loc";
+        public const string CaseLoc = "CaseLoc";
+        public const string PieceLoc = "PieceLoc";
     }
 }

@@ -32,5 +32,9 @@ namespace SCM.WMS7.DTO.Enum
         Task,
         InvMove,
         WMSMove,
+        VASOrder,
+        收货_上架,
+        INVTRANSFER,
+        IN_PUTAWAY,
     }
 }

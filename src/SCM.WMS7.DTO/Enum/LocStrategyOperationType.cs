@@ -29,5 +29,9 @@ namespace SCM.WMS7.DTO.Enum
         StorageTransfer,
         MoveInInventory,
         PreAllocation,
+        VASFinish,
+        确认上架,
+        TransferReceipt,
+        IN_SHACK,
     }
 }

@@ -20,5 +20,8 @@ namespace SCM.WMS7.DTO.Enum
         HOLD,
         Maintain,
         Appointment,
+        在用,
+        空,
+        Closed,
     }
 }

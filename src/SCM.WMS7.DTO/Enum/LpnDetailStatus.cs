@@ -16,5 +16,15 @@ namespace SCM.WMS7.DTO.Enum
         Allocatedd,
         Created,
         ConsoleCanceled,
+        Receipt,
+        ReceiptOnly,
+        三方实收,
+        已收货,
+        删除,
+        已分配,
+        收货,
+        新建,
+        完成,
+        新增,
     }
 }

@@ -1,6 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class LpnLocationNew
+    public enum LpnLocationNew
     {
+        Stockup,
+        InBoundContainerStorageLocation,
+        SingleStockAdd,
+        StockTakingTask,
+        OutBoundPickShipmentTask,
+        Removed,
     }
 }

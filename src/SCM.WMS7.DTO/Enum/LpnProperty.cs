@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Enum
 {
     public static class LpnProperty
     {
+        public const string List = "List";
+        public const string MixedStorage = "MixedStorage";
     }
 }

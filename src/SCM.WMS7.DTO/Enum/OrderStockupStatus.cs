@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Enum
         New,
         Closed,
         Processing,
+        ThorStockup,
     }
 }

@@ -5,5 +5,6 @@ namespace SCM.WMS7.DTO.Enum
         SHIPPED,
         INVALID,
         Value,
+        Delivering,
     }
 }

@@ -1,10 +1,11 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Exceptions
 {
     public class LocSkuValid
     {
-        public string InvKeyLots { get; set; }
+        public List<string> InvKeyLots { get; set; }
         public decimal? InvQty { get; set; }
         public bool IsGenerateVirualInv { get; set; }
-        public string KeyLots { get; set; }
+        public List<string> KeyLots { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Filter
 {
     public class LpnOperationDesc
     {
+        public const string LpnOperationUpdate = "LpnOperationUpdate";
     }
 }

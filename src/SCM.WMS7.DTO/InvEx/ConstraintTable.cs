@@ -1,8 +1,9 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.InvEx
 {
     public class ConstraintTable
     {
-        public string Columns { get; set; }
+        public List<ConstraintField> Columns { get; set; }
         public string TableDescription { get; set; }
         public string TableName { get; set; }
     }

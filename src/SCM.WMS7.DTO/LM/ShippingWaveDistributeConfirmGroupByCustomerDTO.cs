@@ -27,5 +27,7 @@ namespace SCM.WMS7.DTO.LM
         public string SHIPPING_ORDRE_ID_LIST { get; set; }
         public string SKU_ID { get; set; }
         public string UOM_ID { get; set; }
+        public decimal? DISTRIBUTED_QTY { get; set; }
+        public decimal? UNDISTRIBUTED_QTY { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.MyException
     {
         public string CarrierProcess { get; set; }
         public string Nodes { get; set; }
-        public string ShippingOrderId { get; set; }
+        public string[] ShippingOrderId { get; set; }
         public string StartTime { get; set; }
     }
 }

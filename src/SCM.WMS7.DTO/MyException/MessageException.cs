@@ -2,7 +2,7 @@ using System;
 
 namespace SCM.WMS7.DTO.MyException
 {
-    public class MessageException : Exception
+    public class MessageException : global::System.Exception
     {
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class BillingCharge
     {
-        public BillBusinessType BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
         public string BILLING_EXTERN_ORDER_ID { get; set; }
         public string BILLING_ORDER_ID { get; set; }
         public List<BillingChargeLine> BillingChargeLines { get; set; }
@@ -18,10 +18,10 @@ namespace SCM.WMS7.DTO.Other
         public string CONTRAST_CHARGE_TYPE { get; set; }
         public DateTime? CONTRAST_DATE { get; set; }
         public string CONTRAST_TYPE { get; set; }
-        public List<string> PAYABLE_IDS { get; set; }
-        public List<string> RECEIVABLE_IDS { get; set; }
+        public IEnumerable<string> PAYABLE_IDS { get; set; }
+        public IEnumerable<string> RECEIVABLE_IDS { get; set; }
         public ReceivableType RECEIVABLE_TYPE_SC { get; set; }
-        public decimal? TOTAL_CHARGE { get; set; }
+        public decimal TOTAL_CHARGE { get; set; }
         public string TRANSACTION_ID { get; set; }
         public string rateitem { get; set; }
     }

@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Other
         public string CURRENCY_SC { get; set; }
         public string IS_SYS { get; set; }
         public string LEVEL_LINE_ID { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
         public string PRICE_METHOD_NAME { get; set; }
         public string RATE_ID { get; set; }
@@ -24,5 +24,6 @@ namespace SCM.WMS7.DTO.Other
         public decimal? TAX_CHARGE { get; set; }
         public decimal? TAX_RATE { get; set; }
         public string TIME_PERIOD { get; set; }
+        public string PRICE_METHOD_ID { get; set; }
     }
 }

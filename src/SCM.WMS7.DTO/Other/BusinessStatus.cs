@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Other
 {
-    public enum BusinessStatus
+    /// <summary>
+    /// Result status of a business call, as text.
+    /// </summary>
+    public static class BusinessStatus
     {
-        ERROR,
-        SUCCESS,
+        public const string ERROR = "ERROR";
+        public const string SUCCESS = "SUCCESS";
     }
 }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Other
         public string InvOtransfer { get; set; }
         public string LogContent { get; set; }
         public string PaymentMode { get; set; }
-        public int TotalCharge { get; set; }
+        public decimal? TotalCharge { get; set; }
     }
 }

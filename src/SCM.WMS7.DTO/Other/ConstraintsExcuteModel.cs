@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Other
 {
-    public static class ConstraintsExcuteModel
+    public enum ConstraintsExcuteModel
     {
+        Forbidden,
+        DoValidation,
     }
 }

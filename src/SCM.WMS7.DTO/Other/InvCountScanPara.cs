@@ -40,17 +40,17 @@ namespace SCM.WMS7.DTO.Other
         public string lotattr25 { get; set; }
         public DateTime? lotattr26 { get; set; }
         public DateTime? lotattr27 { get; set; }
-        public int? lotattr28 { get; set; }
-        public int? lotattr29 { get; set; }
-        public int? lotattr30 { get; set; }
+        public decimal? lotattr28 { get; set; }
+        public decimal? lotattr29 { get; set; }
+        public decimal? lotattr30 { get; set; }
         public string lpnId { get; set; }
         public string ownerid { get; set; }
         public DateTime? producedate { get; set; }
-        public decimal? qty { get; set; }
+        public decimal qty { get; set; }
         public string receiptid { get; set; }
         public string skuid { get; set; }
         public string skuproperty { get; set; }
         public string storagelocation { get; set; }
-        public InvCountType type { get; set; }
+        public string type { get; set; }
     }
 }

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Other
 {
-    public static class LpnCalculate
+    public enum LpnCalculate
     {
+        Restrict,
+        AverageCapcity,
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Other
     {
         public DateTime Date { get; set; }
         public string UserId { get; set; }
+        public string Reason { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class QueryBySqlEntity
     {
-        public List<Type> EntityTypes { get; set; }
+        public List<global::System.Type> EntityTypes { get; set; }
         public string SearchCountSql { get; set; }
         public string SearchSql { get; set; }
         public string queryType { get; set; }

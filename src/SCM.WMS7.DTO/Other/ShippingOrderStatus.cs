@@ -18,5 +18,6 @@ namespace SCM.WMS7.DTO.Other
         Deleted,
         Open,
         GetDBStatus,
+        R,
     }
 }

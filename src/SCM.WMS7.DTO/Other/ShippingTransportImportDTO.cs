@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Other
     {
         public string EXTERNAL_ORDER_ID { get; set; }
         public string INCO_TERMS_SC { get; set; }
+        public string TRANSPORT_MODE_ID { get; set; }
     }
 }

@@ -22,5 +22,6 @@ namespace SCM.WMS7.DTO.Other
         public string TO_LPN_ID { get; set; }
         public UDFSettingDTO UDF_DATA { get; set; }
         public string UOM_ID { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
     }
 }

@@ -19,5 +19,7 @@ namespace SCM.WMS7.DTO.Other
         public string SKU_ID { get; set; }
         public decimal? STOCKUP_LINE_ID { get; set; }
         public string UDF1 { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string LOC_GROUP { get; set; }
     }
 }

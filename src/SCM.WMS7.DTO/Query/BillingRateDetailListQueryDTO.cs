@@ -1,3 +1,4 @@
+using System;
 namespace SCM.WMS7.DTO.Query
 {
     public class BillingRateDetailListQueryDTO
@@ -6,5 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PRICE { get; set; }
         public string RATE_ID { get; set; }
         public string RATE_NAME { get; set; }
+        public DateTime? EFFECTIVE_DATE { get; set; }
+        public DateTime? EXPIRATION_DATE { get; set; }
     }
 }

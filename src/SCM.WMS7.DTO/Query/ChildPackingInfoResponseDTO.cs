@@ -1,3 +1,4 @@
+using System;
 namespace SCM.WMS7.DTO.Query
 {
     public class ChildPackingInfoResponseDTO
@@ -5,8 +6,8 @@ namespace SCM.WMS7.DTO.Query
         public string ContainerId { get; set; }
         public decimal? ContainerWeight { get; set; }
         public string CreateBy { get; set; }
-        public string CreateDate { get; set; }
-        public string LineId { get; set; }
+        public DateTime? CreateDate { get; set; }
+        public int? LineId { get; set; }
         public string LocConverge { get; set; }
         public int PackCount { get; set; }
         public string PackingMaterials { get; set; }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 namespace SCM.WMS7.DTO.Query
 {
@@ -11,7 +12,7 @@ namespace SCM.WMS7.DTO.Query
         public string EA_UOM_ID { get; set; }
         public decimal? LINE_ID { get; set; }
         public LotAttributeDTO LOT { get; set; }
-        public string LOTS { get; set; }
+        public List<ReceiptDetailLotQueryDTO> LOTS { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public string ORDER_PRIOR { get; set; }
         public decimal ORDER_QTY { get; set; }
@@ -22,7 +23,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PACK_QTY { get; set; }
         public string PALLET_NO { get; set; }
         public string Priority { get; set; }
-        public string RECEIPT_LINE_ID { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
@@ -32,5 +33,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? TOTAL_DISTRIBUTED_QTY { get; set; }
         public string UOM_ID { get; set; }
         public string WAVE_ID { get; set; }
+        public string LPN_ID { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? EXPIRE_DATE { get; set; }
         public string FACTORY_ID { get; set; }
         public string FACTORY_NAME { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string OWNER_UDF1 { get; set; }
         public string OWNER_UDF2 { get; set; }

@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Query
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

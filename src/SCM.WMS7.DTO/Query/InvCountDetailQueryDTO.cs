@@ -58,5 +58,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_LOCATION { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Query
     public class InvHoldQueryDTO
     {
         public DateTime? HOLD_DATE { get; set; }
-        public string HOLD_DAYS { get; set; }
+        public int HOLD_DAYS { get; set; }
     }
 }

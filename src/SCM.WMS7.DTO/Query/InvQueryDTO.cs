@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string FACTORY_CODE { get; set; }
         public string GRADE { get; set; }
         public string Guid { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -38,11 +38,11 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public string LOT_ATTR26 { get; set; }
-        public string LOT_ATTR27 { get; set; }
-        public string LOT_ATTR28 { get; set; }
-        public string LOT_ATTR29 { get; set; }
-        public string LOT_ATTR30 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPNNO { get; set; }
         public string LPN_ID { get; set; }
         public string MOVE_ID { get; set; }
@@ -60,6 +60,24 @@ namespace SCM.WMS7.DTO.Query
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
-        public decimal? USABLE_QTY { get; set; }
+        public decimal USABLE_QTY { get; set; }
+        public decimal? ALLOCATED_QTY { get; set; }
+        public decimal? HOLD_QTY { get; set; }
+        public string KEY_LOT { get; set; }
+        public string LPN_REMARK { get; set; }
+        public string LPN_UDF1 { get; set; }
+        public string LPN_UDF10 { get; set; }
+        public string LPN_UDF2 { get; set; }
+        public string LPN_UDF3 { get; set; }
+        public string LPN_UDF4 { get; set; }
+        public string LPN_UDF5 { get; set; }
+        public string LPN_UDF6 { get; set; }
+        public string LPN_UDF7 { get; set; }
+        public string LPN_UDF8 { get; set; }
+        public string LPN_UDF9 { get; set; }
+        public decimal? PICKED_QTY { get; set; }
+        public decimal? PUTAWAY_QTY { get; set; }
+        public string SKU_NAME2 { get; set; }
+        public string VENDOR_ID { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace SCM.WMS7.DTO.Query
     public class InvSerialQueryDTO
     {
         public string SERIAL_FROM { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
     }
 }

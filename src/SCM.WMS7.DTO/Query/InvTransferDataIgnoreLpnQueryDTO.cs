@@ -47,5 +47,10 @@ namespace SCM.WMS7.DTO.Query
         public string STORAGE_LOCATION { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public decimal? CASE_PACK_QTY { get; set; }
+        public decimal? INV_QTY { get; set; }
+        public decimal? USABLE_CASE_QTY { get; set; }
+        public decimal? USABLE_QTY { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Wms.Query;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class InvoiceTitle
@@ -9,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string GMF_MC { get; set; }
         public string GMF_NSRSBH { get; set; }
         public string GMF_YHZH { get; set; }
-        public string Items { get; set; }
+        public List<InvoiceDetail> Items { get; set; }
         public double JSHJ { get; set; }
         public string KPR { get; set; }
         public string ORGCODE { get; set; }

@@ -11,5 +11,6 @@ namespace SCM.WMS7.DTO.Query
         public string STATUS { get; set; }
         public string ZONE_ID { get; set; }
         public string ZONE_INFO { get; set; }
+        public string LocationID { get; set; }
     }
 }

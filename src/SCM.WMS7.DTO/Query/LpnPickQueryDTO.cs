@@ -13,5 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_NAME { get; set; }
         public string WAVE_ID { get; set; }
         public string ZONE_ID { get; set; }
+        public string PICK_ID { get; set; }
+        public decimal? SHIPPED_QTY { get; set; }
     }
 }

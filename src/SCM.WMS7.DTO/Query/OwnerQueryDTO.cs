@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public string OwnerGID { get; set; }
         public string OwnerID { get; set; }
+        public string OwnerName { get; set; }
     }
 }

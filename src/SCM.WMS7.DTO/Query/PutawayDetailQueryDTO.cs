@@ -18,5 +18,9 @@ namespace SCM.WMS7.DTO.Query
         public decimal? RECEIPT_LINE_ID { get; set; }
         public string RECOMMEND_LOC { get; set; }
         public string SKU_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string PT_STATUS_CODE { get; set; }
+        public bool? RECEIVED_QTY { get; set; }
     }
 }

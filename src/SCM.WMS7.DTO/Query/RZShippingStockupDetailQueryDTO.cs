@@ -18,5 +18,6 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LPN_ID { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

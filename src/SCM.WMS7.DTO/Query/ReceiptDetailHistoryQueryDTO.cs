@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string VENDOR_ID { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

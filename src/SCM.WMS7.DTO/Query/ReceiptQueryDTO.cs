@@ -14,5 +14,10 @@ namespace SCM.WMS7.DTO.Query
         public string R_UDF13 { get; set; }
         public string R_UDF2 { get; set; }
         public int? SKU_COUNT { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? END_TIME { get; set; }
+        public bool? OWNER_ID { get; set; }
+        public DateTime? START_TIME { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
     }
 }

@@ -63,5 +63,6 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LOC_USAGE { get; set; }
         public string UDfSetting { get; set; }
         public string WAVE_ID { get; set; }
+        public decimal? SEQ_NO { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public string BILLING_PARTY { get; set; }
         public string FPDM_FPHM { get; set; }
+        public string FPQQLSH { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? LINE_ID { get; set; }
         public bool ROAD_ORDER_ID { get; set; }
+        public string SORT_ID { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public List<billing_payable_detail> Details { get; set; }
         public string OWNER_ID { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
     }
 }

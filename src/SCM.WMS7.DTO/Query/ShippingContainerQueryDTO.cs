@@ -15,5 +15,6 @@ namespace SCM.WMS7.DTO.Query
         public string STATUS_DESC { get; set; }
         public string ToConvertValue { get; set; }
         public int? WHOLE_CASE_QTY { get; set; }
+        public string LOC_CONVERGE { get; set; }
     }
 }

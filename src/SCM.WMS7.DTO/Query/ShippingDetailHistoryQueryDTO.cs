@@ -16,5 +16,7 @@ namespace SCM.WMS7.DTO.Query
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string EXTERNAL_ORDER_ID2 { get; set; }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class ShippingEquipmentDetailQueryDTO
     {
+        public string ToConvertValue { get; set; }
     }
 }

@@ -29,5 +29,7 @@ namespace SCM.WMS7.DTO.Query
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
         public List<LotTemplateDetailQueryDTO> lotTemplateDetailQueries { get; set; }
+        public string CASE_ID { get; set; }
+        public string SOD_UDF5 { get; set; }
     }
 }

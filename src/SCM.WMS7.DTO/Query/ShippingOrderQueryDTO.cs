@@ -29,5 +29,6 @@ namespace SCM.WMS7.DTO.Query
         public string ToConvertValue { get; set; }
         public string WAVE_ID { get; set; }
         public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }
+        public string STOP { get; set; }
     }
 }

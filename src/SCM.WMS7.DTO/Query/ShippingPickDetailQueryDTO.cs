@@ -87,5 +87,9 @@ namespace SCM.WMS7.DTO.Query
         public string WAVE_LINE_ID { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
+        public string CUST_ORDER_ID { get; set; }
+        public string DROP_ID { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string LOT_ATTR02 { get; set; }
     }
 }

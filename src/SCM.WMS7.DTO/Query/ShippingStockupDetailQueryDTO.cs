@@ -45,5 +45,7 @@ namespace SCM.WMS7.DTO.Query
         public string UOM_NAME { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string SSD_UDF1 { get; set; }
     }
 }

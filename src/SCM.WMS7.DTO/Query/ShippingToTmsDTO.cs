@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string ORDER_DATA { get; set; }
         public string ORDER_DETAILS { get; set; }
         public string ORDER_TYPE_SC { get; set; }
-        public List<shipping_detail_history>, List<ShippingDetailHistoryQueryDTO> SHIPPING_DATAS { get; set; }
+        public List<ShippingDetailHistoryQueryDTO> SHIPPING_DATAS { get; set; }
         public string WH_LOCATION_ID { get; set; }
     }
 }

@@ -9,5 +9,8 @@ namespace SCM.WMS7.DTO.Query
         public string IS_SKU_BARCODE { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string GUID { get; set; }
+        public bool SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
     }
 }

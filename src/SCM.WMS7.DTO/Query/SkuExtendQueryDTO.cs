@@ -6,5 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string EXTEND_UDF11 { get; set; }
+        public string EXTEND_UDF12 { get; set; }
     }
 }

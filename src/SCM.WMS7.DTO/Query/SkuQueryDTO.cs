@@ -6,5 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class TallyRuleDetailQueryDTO
     {
+        public string GROUP_NUMBER { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

@@ -13,5 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? WAIT_IN_ORDER_QTY { get; set; }
         public decimal? WAIT_IN_PRODUCTION_QTY { get; set; }
         public decimal? WAIT_IN_QTY { get; set; }
+        public string ZONE_ID { get; set; }
+        public decimal? INV_QTY { get; set; }
     }
 }

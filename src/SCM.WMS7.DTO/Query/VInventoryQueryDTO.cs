@@ -19,5 +19,9 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public string LICENSEPLATE_NUM { get; set; }
+        public string LOC_ID { get; set; }
+        public string MANAGENO { get; set; }
+        public List<LotTemplateDetailQueryDTO> lotTemplateDetailQueries { get; set; }
     }
 }

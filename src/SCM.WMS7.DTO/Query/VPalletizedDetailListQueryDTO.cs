@@ -13,5 +13,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_UDF { get; set; }
         public string ToConvertValue { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

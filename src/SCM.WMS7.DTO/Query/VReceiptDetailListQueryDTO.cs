@@ -17,5 +17,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }
+        public string LOC { get; set; }
+        public string LPN_ID { get; set; }
     }
 }

@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Query
         public string PK_LOGICAL_LOC { get; set; }
         public string PREC_VOLUME { get; set; }
         public string PREC_WEIGHT { get; set; }
-        public SCM.WMS7.DTO.Other.PackDetailKey PackInfo { get; set; }
+        public global::SCM.WMS7.DTO.Other.PackDetailKey PackInfo { get; set; }
         public string RELEASE_STATUS { get; set; }
         public string RELEASE_STATUS_CODE { get; set; }
         public string STOCKUP_CASE { get; set; }

@@ -13,5 +13,9 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PACK_QTY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string UOM_ID { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_OWNER_ID { get; set; }
     }
 }

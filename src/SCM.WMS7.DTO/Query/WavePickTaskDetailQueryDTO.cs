@@ -22,5 +22,6 @@ namespace SCM.WMS7.DTO.Query
         public string TASK_ID { get; set; }
         public string UOM_ID { get; set; }
         public List<object> WAVE_PICK_TASK_IDList { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
     }
 }

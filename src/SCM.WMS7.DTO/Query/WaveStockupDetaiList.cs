@@ -20,5 +20,9 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LPN_ID { get; set; }
         public string WAVE_ID { get; set; }
         public decimal? WIDTH { get; set; }
+        public string IS_SAMPLED { get; set; }
+        public string LOC_CONVERGE { get; set; }
+        public string PL_TARE { get; set; }
+        public decimal? PL_VOLUME { get; set; }
     }
 }

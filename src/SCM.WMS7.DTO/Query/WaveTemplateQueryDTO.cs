@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
     public class WaveTemplateQueryDTO
     {
+        public string WAVE_TEMPLATE_ID { get; set; }
+        public string PRIOR_PICK_SKU_COUNT { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.SearchEntity
     public class Cm_operationEventlog_org_viewModel
     {
         public string FACILITY_ID { get; set; }
-        public string OPERATION_ACTION { get; set; }
+        public int OPERATION_ACTION { get; set; }
         public string OPERATION_CODE { get; set; }
         public string OPERATION_NAME { get; set; }
         public string OPERATION_O_DETAIL { get; set; }

@@ -4,12 +4,12 @@ namespace SCM.WMS7.DTO.SysMgr
     public class InvCountScanDataModel
     {
         public string CASE_ID { get; set; }
-        public decimal? COUNT_QTY { get; set; }
+        public decimal COUNT_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public string KEY_LOT { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }

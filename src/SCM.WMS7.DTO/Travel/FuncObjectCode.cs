@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Travel
 {
     public static class FuncObjectCode
     {
+        public const string ShippingContainerLocConvergeCompleted = "ShippingContainerLocConvergeCompleted";
     }
 }

@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class abc_rule
+    /// <summary>The table abc_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ABC_RULE_ID))]
+    [Table("abc_rule")]
+    public partial class abc_rule
     {
+        public decimal? ABC_INVENTORY_ROTATION_WEIGHT { get; set; }
+        public decimal? ABC_PICK_FREQUENCY_WEIGHT { get; set; }
+        public decimal? ABC_REPLENISH_FREQUENCY_WEIGHT { get; set; }
+        public string ABC_RULE_ID { get; set; }
+        public string ABC_RULE_NAME { get; set; }
+        public decimal? ABC_SHIPPED_QTY_WEIGHT { get; set; }
+        public decimal? ABC_SUBSCRIBE_COUNT_WEIGHT { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string RP_CONSTRAINT_ID { get; set; }
+        public string SO_CONSTRAINT_ID { get; set; }
     }
 }

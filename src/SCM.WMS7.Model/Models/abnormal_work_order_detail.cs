@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class abnormal_work_order_detail
+    /// <summary>The table abnormal_work_order_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ABNORMAL_WORK_ORDER_ID), nameof(LINE_ID))]
+    [Table("abnormal_work_order_detail")]
+    public partial class abnormal_work_order_detail
     {
+        public string ABNORMAL_WORK_ORDER_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

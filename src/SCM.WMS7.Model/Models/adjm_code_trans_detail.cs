@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class adjm_code_trans_detail
+    /// <summary>The table adjm_code_trans_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("adjm_code_trans_detail")]
+    public partial class adjm_code_trans_detail
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class adjm_rule
+    /// <summary>The table adjm_rule: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("adjm_rule")]
+    public partial class adjm_rule
     {
     }
 }

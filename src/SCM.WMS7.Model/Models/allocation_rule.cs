@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class allocation_rule
+    /// <summary>The table allocation_rule: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("allocation_rule")]
+    public partial class allocation_rule
     {
     }
 }

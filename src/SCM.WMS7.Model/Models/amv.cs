@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class amv<T1, T2>
+    /// <summary>The table amv: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("amv")]
+    public partial class amv
     {
     }
 }

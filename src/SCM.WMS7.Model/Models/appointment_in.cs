@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class appointment_in
+    /// <summary>The table appointment_in: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("appointment_in")]
+    public partial class appointment_in
     {
     }
 }

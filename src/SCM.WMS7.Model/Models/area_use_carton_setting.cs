@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class area_use_carton_setting
+    /// <summary>The table area_use_carton_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(AUCC_ID))]
+    [Table("area_use_carton_setting")]
+    public partial class area_use_carton_setting
     {
+        public string AUCC_ID { get; set; }
+        public string DESTINATION_PROVINCE { get; set; }
+        public string ORIGINATING_PROVINCE { get; set; }
     }
 }

@@ -1,6 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class assembly_order
+    /// <summary>The table assembly_order: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ASSEMBLY_ID))]
+    [Table("assembly_order")]
+    public partial class assembly_order
     {
+        public DateTime? ACTUAL_PRODUCT_DATE { get; set; }
+        public string ALLOCATE_RULE_ID { get; set; }
+        public DateTime? ASSEMBLY_DATE { get; set; }
+        public string ASSEMBLY_ID { get; set; }
+        public string ASSEMBLY_LOC { get; set; }
+        public string ASSEMBLY_MODE { get; set; }
+        public decimal? ASSEMBLY_QTY { get; set; }
+        public string ASSEMBLY_REMARK { get; set; }
+        public int ASSEMBLY_STATUS { get; set; }
+        public string ASSEMBLY_UDF1 { get; set; }
+        public string ASSEMBLY_UDF2 { get; set; }
+        public string ASSEMBLY_UDF3 { get; set; }
+        public string ASSEMBLY_UDF7 { get; set; }
+        public string EXTERNAL_ASSEMBLY_ID { get; set; }
+        public string IS_BILLING { get; set; }
+        public string IS_CONSUMABLES_OVER_ALLOCATE { get; set; }
+        public string IS_EDI_SYNC { get; set; }
+        public string MANUFACTURE_PLAN_ID { get; set; }
+        public decimal? OMS_LINE_ID { get; set; }
+        public string OMS_ORDER_ID { get; set; }
+        public string ORDER_FROM_SC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PRODUCTION_LINE { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public int? STOCKUP_STATUS_SC { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class assembly_serial_detail
+    /// <summary>The table assembly_serial_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("assembly_serial_detail")]
+    public partial class assembly_serial_detail
     {
+        public string ASSEMBLY_ID { get; set; }
+        public decimal? ASSEMBLY_LINE_ID { get; set; }
+        public string ASSEMBLY_PICK_ID { get; set; }
+        public string GUID { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal PACK_QTY { get; set; }
+        public string SERIAL_NO { get; set; }
+        public int SERIAL_STATUS { get; set; }
+        public string SKU_ID { get; set; }
+        public string SUIT_CODE { get; set; }
     }
 }

@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class barcode_rule_detail
+    /// <summary>The table barcode_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(BARCODE_RULE_ID), nameof(LINE_ID))]
+    [Table("barcode_rule_detail")]
+    public partial class barcode_rule_detail
     {
+        public string BARCODE_FIELD { get; set; }
+        public string BARCODE_RULE_ID { get; set; }
+        public string BARCODE_TYPE { get; set; }
+        public string BUSINESS_TYPE_SC { get; set; }
+        public string FIXED_CHAR { get; set; }
+        public decimal FIXED_LENGTH { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_MATCH_CUSTOMER_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public decimal MAX_LENGTH { get; set; }
+        public decimal MIN_LENGTH { get; set; }
     }
 }

@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class base_sku_barcode
+    /// <summary>The table base_sku_barcode: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(SKU_ID))]
+    [Table("base_sku_barcode")]
+    public partial class base_sku_barcode
     {
+        public bool BARCODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class batch_edit_field
+    /// <summary>The table batch_edit_field: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("batch_edit_field")]
+    public partial class batch_edit_field
     {
     }
 }

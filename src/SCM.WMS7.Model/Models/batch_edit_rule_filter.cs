@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class batch_edit_rule_filter
+    /// <summary>The table batch_edit_rule_filter: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(RULE_ID))]
+    [Table("batch_edit_rule_filter")]
+    public partial class batch_edit_rule_filter
     {
+        public string RULE_ID { get; set; }
     }
 }

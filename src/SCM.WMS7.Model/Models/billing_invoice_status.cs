@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class billing_invoice_status
+    /// <summary>The table billing_invoice_status: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("billing_invoice_status")]
+    public partial class billing_invoice_status
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string EXECUTE_BY { get; set; }
+        public DateTime? EXECUTE_DATE { get; set; }
+        public string GUID { get; set; }
+        public string INVOICE_ID { get; set; }
+        public string INVOICE_TYPE { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public int STATUS { get; set; }
+        public string STATUS_NAME { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

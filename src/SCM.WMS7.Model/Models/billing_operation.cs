@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class billing_operation
+    /// <summary>The table billing_operation: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(BILLING_ID))]
+    [Table("billing_operation")]
+    public partial class billing_operation
     {
+        public string BILLING_ID { get; set; }
+        public DateTime? OPERATION_DATE { get; set; }
+        public string OPERATION_ID { get; set; }
+        public string OPERATION_LOG { get; set; }
+        public string OPERATION_NAME { get; set; }
+        public string OPERATION_STATUS { get; set; }
+        public string OPERATION_TYPE { get; set; }
+        public string OPERATION_USER { get; set; }
+        public string OPERATION_USER_NAME { get; set; }
+        public string WH_ID { get; set; }
     }
 }

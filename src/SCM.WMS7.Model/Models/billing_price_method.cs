@@ -1,6 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class billing_price_method
+    /// <summary>The table billing_price_method: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PRICE_METHOD_ID))]
+    [Table("billing_price_method")]
+    public partial class billing_price_method
     {
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILLING_PACK_LEVEL { get; set; }
+        public string CHARGE_TYPE_PSC { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public string DECIMAL_DISPOSE_SC { get; set; }
+        public string GROUP_FILED { get; set; }
+        public string PRICE_METHOD_ID { get; set; }
+        public string PRICE_METHOD_NAME { get; set; }
+        public string RATE_CONSTRAINT_FIELD { get; set; }
+        public string STATISTICAL_MODE_SC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VALUE_FIELD { get; set; }
+        public string VALUE_TABLE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

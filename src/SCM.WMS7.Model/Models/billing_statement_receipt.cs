@@ -1,6 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class billing_statement_receipt
+    /// <summary>The table billing_statement_receipt: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("billing_statement_receipt")]
+    public partial class billing_statement_receipt
     {
+        public string BILLING_OBJECT_ID { get; set; }
+        public string BILLING_OBJECT_NAME { get; set; }
+        public string BSR_UDF2 { get; set; }
+        public string GUID { get; set; }
+        public string INVOICE_NO { get; set; }
+        public string PAYMENT_DEAL_NO { get; set; }
+        public string PAYMENT_STATUS { get; set; }
+        public decimal RECEIPT_CHARGE { get; set; }
+        public string STATEMENT_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class bj<T1, T2, T3>
+    /// <summary>The table bj: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("bj")]
+    public partial class bj
     {
     }
 }

@@ -1,6 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class carrier
+    /// <summary>The table carrier: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(CARRIER_ID))]
+    [Table("carrier")]
+    public partial class carrier
     {
+        public string CARRIER_ADDRESS { get; set; }
+        public string CARRIER_CITY { get; set; }
+        public string CARRIER_CONTACT1 { get; set; }
+        public string CARRIER_CONTACT2 { get; set; }
+        public string CARRIER_COUNTRY { get; set; }
+        public string CARRIER_COUNTY { get; set; }
+        public string CARRIER_EMAIL1 { get; set; }
+        public string CARRIER_EMAIL2 { get; set; }
+        public string CARRIER_FAX1 { get; set; }
+        public string CARRIER_FAX2 { get; set; }
+        public string CARRIER_ID { get; set; }
+        public string CARRIER_INTERFACE_ID { get; set; }
+        public string CARRIER_NAME { get; set; }
+        public string CARRIER_PHONE1 { get; set; }
+        public string CARRIER_PHONE2 { get; set; }
+        public string CARRIER_STATE { get; set; }
+        public string CARRIER_STREET_NAME { get; set; }
+        public string CARRIER_UDF1 { get; set; }
+        public string CARRIER_ZIP { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public string END_NO { get; set; }
+        public string INTERFACE_SETTING { get; set; }
+        public string INTERFACE_URL { get; set; }
+        public string IS_ELECTRO_WAYBILL { get; set; }
+        public decimal IS_GENERATE_ORDER { get; set; }
+        public string START_NO { get; set; }
+        public string WAYBILL_CALL_NAME { get; set; }
+        public string WAYBILL_GENERATE_MODE { get; set; }
+        public DateTime? WAYBILL_GENERATE_TIME { get; set; }
+        public string WH_ID { get; set; }
     }
 }

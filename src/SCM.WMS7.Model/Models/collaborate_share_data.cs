@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class collaborate_share_data
+    /// <summary>The table collaborate_share_data: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("collaborate_share_data")]
+    public partial class collaborate_share_data
     {
+        public string GUID { get; set; }
     }
 }

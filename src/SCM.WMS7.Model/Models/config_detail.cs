@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class config_detail
+    /// <summary>The table config_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(MODULE_ID))]
+    [Table("config_detail")]
+    public partial class config_detail
     {
+        public string DATA_GROUP { get; set; }
+        public string DEFAULT_VALUE { get; set; }
+        public string MODULE_ID { get; set; }
     }
 }

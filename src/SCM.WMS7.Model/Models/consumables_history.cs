@@ -1,6 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class consumables_history
+    /// <summary>The table consumables_history: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("consumables_history")]
+    public partial class consumables_history
     {
+        public string BUSINESS_TYPE { get; set; }
+        public string CARTON_NO { get; set; }
+        public string CONSUMABLES_ID { get; set; }
+        public string CONSUMABLES_MATCH_RULE_ID { get; set; }
+        public string CONSUMABLES_NAME { get; set; }
+        public string CONSUMP_CONFIRM { get; set; }
+        public string GUID { get; set; }
+        public decimal IS_SUB_INV_QTY { get; set; }
+        public string ORDER_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string REVERSE_MARKING { get; set; }
+        public string RULE_SET_ID { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
+        public decimal? USE_QTY { get; set; }
     }
 }

@@ -1,6 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class consumables_match_rule_setting
+    /// <summary>The table consumables_match_rule_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("consumables_match_rule_setting")]
+    public partial class consumables_match_rule_setting
     {
+        public decimal? CONSUMABLES_COUNT { get; set; }
+        public string CONSUMABLES_ID { get; set; }
+        public string CONSUMABLES_MATCH_RULE_ID { get; set; }
+        public string CONSUMABLES_MATCH_TYPE { get; set; }
+        public string CONSUMABLES_NAME { get; set; }
+        public string CONSUMABLES_OWNER_ID { get; set; }
+        public string DETAIL_GUID { get; set; }
+        public string GUID { get; set; }
+        public decimal IS_SUB_INV_QTY { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string ORDER_CONSTRAINT_ID { get; set; }
+        public string ORDER_DETAIL_CONSTRAINT_ID { get; set; }
+        public string SKU_CONSTRAINT_ID { get; set; }
+        public decimal? SKU_COUNT { get; set; }
     }
 }

@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class copy_data_config
+    /// <summary>The table copy_data_config: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("copy_data_config")]
+    public partial class copy_data_config
     {
+        public string COPY_CONFIG { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class custom_data_source
+    /// <summary>The table custom_data_source: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(CUSTOM_DATA_SOURCE_ID))]
+    [Table("custom_data_source")]
+    public partial class custom_data_source
     {
+        public string CUSTOM_DATA_SOURCE_ID { get; set; }
+        public int STATUS { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class customization_status
+    /// <summary>The table customization_status: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("customization_status")]
+    public partial class customization_status
     {
     }
 }

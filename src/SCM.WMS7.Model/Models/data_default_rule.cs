@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class data_default_rule
+    /// <summary>The table data_default_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(DATA_DEFAULT_RULE_ID))]
+    [Table("data_default_rule")]
+    public partial class data_default_rule
     {
+        public string DATA_DEFAULT_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

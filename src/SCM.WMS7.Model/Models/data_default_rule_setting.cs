@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class data_default_rule_setting
+    /// <summary>The table data_default_rule_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("data_default_rule_setting")]
+    public partial class data_default_rule_setting
     {
+        public string DATA_DEFAULT_RULE_ID { get; set; }
+        public string DEFAULT_VALUE { get; set; }
+        public string FIELD_NAME { get; set; }
+        public string FROM_FIELD_NAME { get; set; }
+        public string FROM_TABLE_NAME { get; set; }
+        public string GUID { get; set; }
+        public string IS_FORCE_SET_VALUE { get; set; }
+        public string IS_SET_DEFAULT_VALUE { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string TABLE_NAME { get; set; }
     }
 }

@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class data_insulate_role
+    /// <summary>The table data_insulate_role: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(DI_ID))]
+    [Table("data_insulate_role")]
+    public partial class data_insulate_role
     {
+        public string DI_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string ROLE_ID { get; set; }
+        public string ROLE_NAME { get; set; }
     }
 }

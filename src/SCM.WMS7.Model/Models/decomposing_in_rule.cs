@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class decomposing_in_rule
+    /// <summary>The table decomposing_in_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(DECOMPOSING_IN_RULE_ID))]
+    [Table("decomposing_in_rule")]
+    public partial class decomposing_in_rule
     {
+        public string DECOMPOSING_IN_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

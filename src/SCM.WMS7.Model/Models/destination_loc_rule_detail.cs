@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class destination_loc_rule_detail
+    /// <summary>The table destination_loc_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("destination_loc_rule_detail")]
+    public partial class destination_loc_rule_detail
     {
+        public string DESTINATION_CONSTRAINTS_ID { get; set; }
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string ORDER_CONSTRAINTS_ID { get; set; }
+        public string TASK_DETAIL_CONSTRAINTS_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class devan_type
+    /// <summary>The table devan_type: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("devan_type")]
+    public partial class devan_type
     {
     }
 }

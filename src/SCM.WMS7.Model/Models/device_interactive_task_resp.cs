@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class device_interactive_task_resp
+    /// <summary>The table device_interactive_task_resp: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(DEVICE_INTERACTIVE_TASK_ID), nameof(LINE_ID))]
+    [Table("device_interactive_task_resp")]
+    public partial class device_interactive_task_resp
     {
+        public DateTime? CREATED_DATE { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public int EXECUTE_STATUS { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string RESPONSE_MESSAGE { get; set; }
     }
 }

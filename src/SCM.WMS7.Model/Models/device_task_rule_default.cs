@@ -1,6 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class device_task_rule_default
+    /// <summary>The table device_task_rule_default: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("device_task_rule_default")]
+    public partial class device_task_rule_default
     {
+        public string CONSTRAINTS_ID { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string FIELD { get; set; }
+        public string FIXED_DEFAULT_VALUE { get; set; }
+        public string FROM_FIELD { get; set; }
+        public string FROM_TABLE_NAME_SC { get; set; }
+        public string GUID { get; set; }
+        public string IS_MUST_EVALUATION { get; set; }
+        public string TABLE_NAME { get; set; }
     }
 }

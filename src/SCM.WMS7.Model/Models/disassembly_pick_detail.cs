@@ -1,6 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class disassembly_pick_detail
+    /// <summary>The table disassembly_pick_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(DISASSEMBLY_PICK_ID))]
+    [Table("disassembly_pick_detail")]
+    public partial class disassembly_pick_detail
     {
+        public decimal? ALLOCATED_QTY { get; set; }
+        public string CASE_ID { get; set; }
+        public decimal? DISASSEMBLED_QTY { get; set; }
+        public string DISASSEMBLY_ID { get; set; }
+        public string DISASSEMBLY_PICK_ID { get; set; }
+        public string DISASSEMBLY_STATUS { get; set; }
+        public string DPD_UDF1 { get; set; }
+        public int HANDOVER_STATUS_SC { get; set; }
+        public decimal? HAVDOVER_QTY { get; set; }
+        public string KEY_LOT { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal? PICKED_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string STOCKUP_GUID { get; set; }
+        public string TO_CASE_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string TO_LPN_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class distribute_rule_relation
+    /// <summary>The table distribute_rule_relation: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(DISTRIBUTE_RULE_ID), nameof(LINE_ID))]
+    [Table("distribute_rule_relation")]
+    public partial class distribute_rule_relation
     {
+        public string DISTRIBUTE_RULE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
     }
 }

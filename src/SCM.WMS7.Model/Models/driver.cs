@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class driver
+    /// <summary>The table driver: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("driver")]
+    public partial class driver
     {
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ds<T1, T2>
+    /// <summary>The table ds: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ORDER_LINE_ID))]
+    [Table("ds")]
+    public partial class ds
     {
+        public decimal ORDER_LINE_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class early_warning_notice_template
+    /// <summary>The table early_warning_notice_template: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("early_warning_notice_template")]
+    public partial class early_warning_notice_template
     {
+        public string EMAIL_TITLE { get; set; }
+        public string NOTICE_CONTENT { get; set; }
     }
 }

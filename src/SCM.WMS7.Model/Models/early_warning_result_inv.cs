@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class early_warning_result_inv
+    /// <summary>The table early_warning_result_inv: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("early_warning_result_inv")]
+    public partial class early_warning_result_inv
     {
+        public decimal AVAILABLE_QTY { get; set; }
+        public string EARLY_WARNING_RULE_ID { get; set; }
+        public decimal EARLY_WARNING_RULE_LINE_ID { get; set; }
+        public string GUID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string VENDOR_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ecp_carrier_service
+    /// <summary>The table ecp_carrier_service: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ecp_carrier_service")]
+    public partial class ecp_carrier_service
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ecp_cross_dock
+    /// <summary>The table ecp_cross_dock: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ecp_cross_dock")]
+    public partial class ecp_cross_dock
     {
     }
 }

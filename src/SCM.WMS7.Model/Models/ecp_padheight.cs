@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ecp_padheight
+    /// <summary>The table ecp_padheight: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ecp_padheight")]
+    public partial class ecp_padheight
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class en<T1, T2, T3>
+    /// <summary>The table en: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("en")]
+    public partial class en
     {
     }
 }

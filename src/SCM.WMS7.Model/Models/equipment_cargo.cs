@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class equipment_cargo
+    /// <summary>The table equipment_cargo: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("equipment_cargo")]
+    public partial class equipment_cargo
     {
+        public string CARGO_CODE { get; set; }
+        public decimal CARGO_LINE_ID { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
+        public string EQUIPMENT_ID { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class exception_desc
+    /// <summary>The table exception_desc: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("exception_desc")]
+    public partial class exception_desc
     {
     }
 }

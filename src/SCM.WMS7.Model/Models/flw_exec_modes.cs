@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class flw_exec_modes
+    /// <summary>The table flw_exec_modes: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("flw_exec_modes")]
+    public partial class flw_exec_modes
     {
     }
 }

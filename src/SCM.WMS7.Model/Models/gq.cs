@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class gq<T1, T2>
+    /// <summary>The table gq: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("gq")]
+    public partial class gq
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class gs<T1, T2, T3>
+    /// <summary>The table gs: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("gs")]
+    public partial class gs
     {
     }
 }

@@ -1,6 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class handlabel_order_detail
+    /// <summary>The table handlabel_order_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("handlabel_order_detail")]
+    public partial class handlabel_order_detail
     {
+        public string CARTON_NO { get; set; }
+        public decimal? CARTON_QTY { get; set; }
+        public string CARTON_TYPE { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string GUID { get; set; }
+        public string HANDLABEL_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string WAYBILL_NO { get; set; }
+        public decimal? WEIGHT { get; set; }
+        public string WH_ID { get; set; }
     }
 }

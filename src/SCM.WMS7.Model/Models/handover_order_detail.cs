@@ -1,6 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class handover_order_detail
+    /// <summary>The table handover_order_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(HANDOVER_ID), nameof(LINE_ID))]
+    [Table("handover_order_detail")]
+    public partial class handover_order_detail
     {
+        public string CASE_ID { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string CUSTOMER_PHONE { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string HANDOVER_ID { get; set; }
+        public string HANDOVER_LABEL { get; set; }
+        public string IS_EDI_SYNC { get; set; }
+        public decimal LINE_ID { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SOC_REMARK { get; set; }
+        public decimal? TOTAL_ORDER_QTY { get; set; }
+        public string WAYBILL_NO { get; set; }
+        public decimal WEIGHT { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ib_order_type
+    /// <summary>The table ib_order_type: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ib_order_type")]
+    public partial class ib_order_type
     {
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class import
+    /// <summary>The table import: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(IMPORT_SETTING_ID))]
+    [Table("import")]
+    public partial class import
     {
+        public string IMPORT_SETTING_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_alloc_strategy
+    /// <summary>The table inv_alloc_strategy: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("inv_alloc_strategy")]
+    public partial class inv_alloc_strategy
     {
     }
 }

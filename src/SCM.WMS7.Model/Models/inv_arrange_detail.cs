@@ -1,6 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_arrange_detail
+    /// <summary>The table inv_arrange_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("inv_arrange_detail")]
+    public partial class inv_arrange_detail
     {
+        public string ARRANGE_ID { get; set; }
+        public int ARRANGE_STATUS { get; set; }
+        public decimal AVAILABLE_COUNT { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string GUID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

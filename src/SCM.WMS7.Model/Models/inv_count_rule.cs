@@ -1,6 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_count_rule
+    /// <summary>The table inv_count_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(INVCOUNT_RULE_ID))]
+    [Table("inv_count_rule")]
+    public partial class inv_count_rule
     {
+        public string INVCOUNT_DIFF_CLOSE_PROMPT { get; set; }
+        public string INVCOUNT_RULE_ID { get; set; }
+        public string INV_COUNT_MODE_SC { get; set; }
+        public string INV_COUNT_PACK_LEVEL { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal IS_ADDUP_COUNT_QTY { get; set; }
+        public string IS_DEFAULT { get; set; }
+        public string IS_FREE_LOC { get; set; }
+        public string IS_GENERATE_DEVICE_TASK { get; set; }
+        public string IS_GEN_INBOUND { get; set; }
+        public string IS_GEN_OUTBOUND { get; set; }
+        public string IS_INV_HOLD { get; set; }
+        public decimal IS_REC_COUNT { get; set; }
+        public decimal IS_SINGLE_COUNT { get; set; }
+        public string IS_UPDATE_INVENTORY { get; set; }
+        public string IS_WITHOUT_OVERAGE { get; set; }
+        public string IS_WITHOUT_OVERAGE_NO_INV { get; set; }
+        public string LIEF_CYCLE_NO_COUNTED { get; set; }
+        public string ROW_VERSION { get; set; }
+        public decimal? TASK_DIMENSION_CAPACITY { get; set; }
+        public string TASK_GENERATION_DIMENSION { get; set; }
+        public string UNHOLD_TIME { get; set; }
     }
 }

@@ -1,6 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_hold
+    /// <summary>The table inv_hold: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(HOLD_ID))]
+    [Table("inv_hold")]
+    public partial class inv_hold
     {
+        public string CASE_ID { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string HOLD_ID { get; set; }
+        public decimal? HOLD_QTY { get; set; }
+        public string HOLD_REASON_SC { get; set; }
+        public int HOLD_STATUS_SC { get; set; }
+        public string KEY_LOT { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string UNHOLD_BY { get; set; }
+        public DateTime? UNHOLD_DATE { get; set; }
+        public decimal? UNHOLD_QTY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

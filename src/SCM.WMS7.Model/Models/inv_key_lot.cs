@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_key_lot
+    /// <summary>The table inv_key_lot: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("inv_key_lot")]
+    public partial class inv_key_lot
     {
+        public decimal INV_QTY { get; set; }
     }
 }

@@ -1,6 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_move_pick_detail
+    /// <summary>The table inv_move_pick_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("inv_move_pick_detail")]
+    public partial class inv_move_pick_detail
     {
+        public string CASE_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DESIGNATE_BY { get; set; }
+        public DateTime? DESIGNATE_DATE { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
+        public string GUID { get; set; }
+        public string INV_MOVE_TASK_ID { get; set; }
+        public string IS_CREATE_DEVICE_TASK { get; set; }
+        public string IS_SYNC_UPD { get; set; }
+        public string KEY_LOT { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LPN_ID { get; set; }
+        public string MOVE_ID { get; set; }
+        public decimal? MOVE_QTY { get; set; }
+        public int MOVE_STATUS_SC { get; set; }
+        public string MOVE_TYPE { get; set; }
+        public string OPERATION_DEVICE_TYPE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public string PHYSICS_ACTUAL_LOC { get; set; }
+        public string PHYSICS_ACTUAL_TO_LOC { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string TO_CASE_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string TO_LPN_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
+        [NotMapped]
+        public virtual ICollection<inv_move_detail> inv_move_detail { get; set; } = new List<inv_move_detail>();
     }
 }

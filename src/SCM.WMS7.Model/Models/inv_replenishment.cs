@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_replenishment
+    /// <summary>The table inv_replenishment: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("inv_replenishment")]
+    public partial class inv_replenishment
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inv_sel_strategy
+    /// <summary>The table inv_sel_strategy: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("inv_sel_strategy")]
+    public partial class inv_sel_strategy
     {
     }
 }

@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class invcompare
+    /// <summary>The table invcompare: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("invcompare")]
+    public partial class invcompare
     {
+        public string INV_COUNT_NO { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
     }
 }

@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class inventory_operation
+    /// <summary>The table inventory_operation: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(INVENTORY_ID))]
+    [Table("inventory_operation")]
+    public partial class inventory_operation
     {
+        public string INVENTORY_ID { get; set; }
+        public DateTime? OPERATION_DATE { get; set; }
+        public string OPERATION_ID { get; set; }
+        public string OPERATION_LOG { get; set; }
+        public string OPERATION_NAME { get; set; }
+        public string OPERATION_PAR { get; set; }
+        public string OPERATION_STATUS { get; set; }
+        public string OPERATION_TYPE { get; set; }
+        public string OPERATION_USER { get; set; }
+        public string OPERATION_USER_NAME { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class jaldaren_shipping_weighing_log
+    /// <summary>The table jaldaren_shipping_weighing_log: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ORDER_ID))]
+    [Table("jaldaren_shipping_weighing_log")]
+    public partial class jaldaren_shipping_weighing_log
     {
+        public string OPERATION_TYPE { get; set; }
+        public string ORDER_ID { get; set; }
+        public decimal? WEIGHT { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class kitting_type_wo_flow
+    /// <summary>The table kitting_type_wo_flow: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("kitting_type_wo_flow")]
+    public partial class kitting_type_wo_flow
     {
     }
 }

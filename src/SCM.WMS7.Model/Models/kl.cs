@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class kl<T1, T2, T3>
+    /// <summary>The table kl: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("kl")]
+    public partial class kl
     {
     }
 }

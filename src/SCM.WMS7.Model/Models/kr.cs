@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class kr<T1, T2, T3, T4, T5, T6>
+    /// <summary>The table kr: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("kr")]
+    public partial class kr
     {
     }
 }

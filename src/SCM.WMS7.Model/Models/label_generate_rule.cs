@@ -1,6 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class label_generate_rule
+    /// <summary>The table label_generate_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(LABEL_RULE_ID))]
+    [Table("label_generate_rule")]
+    public partial class label_generate_rule
     {
+        public string ALPHA_SUFFIX { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? DATE_FORMAT { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_DATE_BASED { get; set; }
+        public decimal? IS_INCREASE_LENGTH { get; set; }
+        public string IS_RESET_MONTH { get; set; }
+        public string IS_RESET_YEAR { get; set; }
+        public string LABEL_ALPHA_PREFIX { get; set; }
+        public string LABEL_RULE_ID { get; set; }
+        public string LABEL_RULE_NAME { get; set; }
+        public string LABEL_RULE_TYPE { get; set; }
+        public string LEADING_ZEROS { get; set; }
+        public string PRINT_NO { get; set; }
+        public string PRINT_REPORT_ID { get; set; }
+        public decimal TOTAL_LENGTH { get; set; }
     }
 }

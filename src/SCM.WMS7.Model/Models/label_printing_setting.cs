@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class label_printing_setting
+    /// <summary>The table label_printing_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ID))]
+    [Table("label_printing_setting")]
+    public partial class label_printing_setting
     {
+        public int ID { get; set; }
+        public string OPERATOR1 { get; set; }
+        public string OPERATOR2 { get; set; }
+        public string PRINT_TEMPLATE_ID { get; set; }
+        public string WEIGHT1 { get; set; }
+        public string WEIGHT2 { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class location_occupied
+    /// <summary>The table location_occupied: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("location_occupied")]
+    public partial class location_occupied
     {
     }
 }

@@ -1,6 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class location_pick_route
+    /// <summary>The table location_pick_route: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ID))]
+    [Table("location_pick_route")]
+    public partial class location_pick_route
     {
+        public string AREA_ID { get; set; }
+        public string ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string LOC_GROUP_WH_STATUS { get; set; }
+        public decimal PACKAGE_LEVEL { get; set; }
+        public string PICK_ROUTE_ID { get; set; }
+        public string PICK_ROUTE_NAME { get; set; }
+        public string PICK_ROUTE_POSITION { get; set; }
+        public string PICK_ROUTE_TYPE { get; set; }
+        public string RELATED_EQUIPMENT_CODE { get; set; }
+        public string TASK_TAG { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -1,6 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class location_pick_route_container
+    /// <summary>The table location_pick_route_container: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ID))]
+    [Table("location_pick_route_container")]
+    public partial class location_pick_route_container
     {
+        public string CONTAINER_DESCRIPTION { get; set; }
+        public string CONTAINER_SYS_CODE { get; set; }
+        public string ID { get; set; }
+        public string IS_MAIN { get; set; }
+        public string PICK_ROUTE_ID { get; set; }
+        public string SKU_COUNT_LIMIT { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public decimal VOLUME_LIMIT { get; set; }
+        public decimal WEIGHT_LIMIT { get; set; }
     }
 }

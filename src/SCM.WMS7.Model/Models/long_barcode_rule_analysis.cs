@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class long_barcode_rule_analysis
+    /// <summary>The table long_barcode_rule_analysis: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(LONG_BARCODE_RULE_ID), nameof(LINE_ID))]
+    [Table("long_barcode_rule_analysis")]
+    public partial class long_barcode_rule_analysis
     {
+        public decimal LAST_INDEX { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LONG_BARCODE_RULE_ID { get; set; }
     }
 }

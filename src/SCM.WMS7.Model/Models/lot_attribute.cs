@@ -1,6 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class lot_attribute
+    /// <summary>The table lot_attribute: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(LOT))]
+    [Table("lot_attribute")]
+    public partial class lot_attribute
     {
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public string FIELD_CREATED_BY { get; set; }
+        public DateTime? FIELD_CREATED_DATE { get; set; }
+        public string FIELD_EXTERNAL_LOT { get; set; }
+        public string FIELD_KEY_LOT { get; set; }
+        public string FIELD_LOT { get; set; }
+        public string FIELD_PACK_ID { get; set; }
+        public string FIELD_RECEIPT_ID { get; set; }
+        public decimal FIELD_RECEIPT_LINE_ID { get; set; }
+        public string FIELD_SKU_OWNER_ID { get; set; }
+        public string FIELD_UPDATED_BY { get; set; }
+        public DateTime? FIELD_UPDATED_DATE { get; set; }
+        public string FIELD_VENDOR_ID { get; set; }
+        public string FIELD_WH_ID { get; set; }
+        public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        public string KEY_LOT { get; set; }
+        public string Key { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string LOT_ATTR13 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
+        public string LOT_SOURCE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public string STORAGE_LOCATION { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VENDOR_ID { get; set; }
     }
 }

@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class lot_template_attribute
+    /// <summary>The table lot_template_attribute: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("lot_template_attribute")]
+    public partial class lot_template_attribute
     {
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string LOT_TEMPLATE_ID { get; set; }
     }
 }

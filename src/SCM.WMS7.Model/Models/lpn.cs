@@ -1,6 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class lpn
+    /// <summary>The table lpn: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(LPN_ID))]
+    [Table("lpn")]
+    public partial class lpn
     {
+        public decimal GROSS_WGT { get; set; }
+        public decimal HEIGHT { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal LENGTH { get; set; }
+        public string LPN_ID { get; set; }
+        public string LPN_LOCATION { get; set; }
+        public string LPN_REMARK { get; set; }
+        public string LPN_TYPE_SC { get; set; }
+        public string LPN_UDF1 { get; set; }
+        public string LPN_UDF10 { get; set; }
+        public string LPN_UDF2 { get; set; }
+        public string LPN_UDF3 { get; set; }
+        public string LPN_UDF4 { get; set; }
+        public string LPN_UDF5 { get; set; }
+        public string LPN_UDF6 { get; set; }
+        public string LPN_UDF7 { get; set; }
+        public string LPN_UDF8 { get; set; }
+        public string LPN_UDF9 { get; set; }
+        public string PALLET_POSITION { get; set; }
+        public string PRINT_RECORD { get; set; }
+        public string STATUS { get; set; }
+        public decimal VOLUME { get; set; }
+        public string WH_ID { get; set; }
+        public decimal WIDTH { get; set; }
     }
 }

@@ -1,6 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class maintenance_order_detail
+    /// <summary>The table maintenance_order_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(MAINTENANCE_ORDER_ID), nameof(LINE_ID))]
+    [Table("maintenance_order_detail")]
+    public partial class maintenance_order_detail
     {
+        public string EXIST_ISSUES { get; set; }
+        public string KEY_LOT { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string MAINTENANCE_BY { get; set; }
+        public DateTime? MAINTENANCE_DATE { get; set; }
+        public string MAINTENANCE_MEASURES_SC { get; set; }
+        public string MAINTENANCE_METHOD_SC { get; set; }
+        public string MAINTENANCE_ORDER_ID { get; set; }
+        public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
+        public decimal? MAINTENANCE_QTY { get; set; }
+        public string MAINTENANCE_RESULT_SC { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

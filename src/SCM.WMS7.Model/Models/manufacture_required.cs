@@ -1,6 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class manufacture_required
+    /// <summary>The table manufacture_required: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(MANUFACTURE_REQUIRED_ID))]
+    [Table("manufacture_required")]
+    public partial class manufacture_required
     {
+        public DateTime? DELIVERED_DATE { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public decimal MANUFACTURE_ALLOCATED_QTY { get; set; }
+        public string MANUFACTURE_REQUIRED_ID { get; set; }
+        public int MANUFACTURE_REQUIRED_STATUS_SC { get; set; }
+        public string MANUFACTURE_REQUIRED_TYPE_SC { get; set; }
+        public string MANUFACTURE_STANDARD_PROCESSES { get; set; }
+        public decimal? OMS_LINE_ID { get; set; }
+        public string OMS_ORDER_ID { get; set; }
+        public decimal ORDER_LINE_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal PLANED_QTY { get; set; }
+        public decimal PRIORITY { get; set; }
+        public decimal REQUIREMENT_QTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public decimal UNPLANED_QTY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

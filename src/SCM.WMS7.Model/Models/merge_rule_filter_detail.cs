@@ -1,6 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class merge_rule_filter_detail
+    /// <summary>The table merge_rule_filter_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(MERGE_RULE_ID), nameof(LINE_ID))]
+    [Table("merge_rule_filter_detail")]
+    public partial class merge_rule_filter_detail
     {
+        public decimal LINE_ID { get; set; }
+        public string MERGE_FILTER_FIELD { get; set; }
+        public string MERGE_FILTER_TABLE { get; set; }
+        public string MERGE_FILTER_VALUE { get; set; }
+        public string MERGE_GROUP { get; set; }
+        public string MERGE_LOGIC { get; set; }
+        public string MERGE_RULE_ID { get; set; }
+        public string OPERATOR { get; set; }
+        public string WH_ID { get; set; }
     }
 }

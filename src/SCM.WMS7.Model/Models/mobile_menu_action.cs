@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class mobile_menu_action
+    /// <summary>The table mobile_menu_action: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("mobile_menu_action")]
+    public partial class mobile_menu_action
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ny<T1, T2>
+    /// <summary>The table ny: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ny")]
+    public partial class ny
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ob_order_strategy_wh
+    /// <summary>The table ob_order_strategy_wh: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ob_order_strategy_wh")]
+    public partial class ob_order_strategy_wh
     {
     }
 }

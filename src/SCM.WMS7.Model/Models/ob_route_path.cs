@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class ob_route_path
+    /// <summary>The table ob_route_path: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("ob_route_path")]
+    public partial class ob_route_path
     {
     }
 }

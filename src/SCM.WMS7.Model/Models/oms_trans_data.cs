@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class oms_trans_data
+    /// <summary>The table oms_trans_data: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ORDER_ID))]
+    [Table("oms_trans_data")]
+    public partial class oms_trans_data
     {
+        public decimal HOLD_QTY { get; set; }
+        public string LOT { get; set; }
+        public string ORDER_ID { get; set; }
+        public string READ_FLAG { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SOURCE_TRANS_TYPE { get; set; }
+        public string TRANS_ID { get; set; }
+        public decimal TRANS_QTY { get; set; }
+        public string TRANS_TYPE { get; set; }
+        public string WhGid { get; set; }
+        public string WhId { get; set; }
     }
 }

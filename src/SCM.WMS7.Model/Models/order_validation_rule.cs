@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class order_validation_rule
+    /// <summary>The table order_validation_rule: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("order_validation_rule")]
+    public partial class order_validation_rule
     {
     }
 }

@@ -1,6 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class owner_inv_setting_list
+    /// <summary>The table owner_inv_setting_list: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("owner_inv_setting_list")]
+    public partial class owner_inv_setting_list
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string EXECUTE_STEP_DESCR { get; set; }
+        public int EXECUTE_STEP_SC { get; set; }
+        public string GUID { get; set; }
+        public string INV_PS_GUID { get; set; }
+        public decimal? SEQ_NO { get; set; }
+        public string WH_ID { get; set; }
     }
 }

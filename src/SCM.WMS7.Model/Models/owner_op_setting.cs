@@ -1,6 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class owner_op_setting
+    /// <summary>The table owner_op_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(OOPS_GUID))]
+    [Table("owner_op_setting")]
+    public partial class owner_op_setting
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public decimal? EXECUTE_SEQ_NO { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_EDI { get; set; }
+        public string IS_HANDOVER { get; set; }
+        public string IS_IMPORT { get; set; }
+        public string IS_LOADING { get; set; }
+        public string IS_MANUL { get; set; }
+        public string IS_OMS { get; set; }
+        public string IS_REVIEW { get; set; }
+        public string IS_SO { get; set; }
+        public string IS_STOCKUP { get; set; }
+        public string IS_WAVE { get; set; }
+        public string IS_WAVE_AFTER_ALLOCATE { get; set; }
+        public string IS_WEIGHT { get; set; }
+        public string OOPS_GUID { get; set; }
+        public string ORDER_OPERATION_FLOW { get; set; }
+        public string ORDER_TYPE_DESCR { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class owner_type_setting
+    /// <summary>The table owner_type_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("owner_type_setting")]
+    public partial class owner_type_setting
     {
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_DEFAULT { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_ORDER_TYPE_DESCR { get; set; }
+        public string OWNER_ORDER_TYPE_SC { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string TYPE_ID_SC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class pack_detail
+    /// <summary>The table pack_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PACK_ID), nameof(PACK_LEVEL))]
+    [Table("pack_detail")]
+    public partial class pack_detail
     {
+        public decimal? HEIGHT { get; set; }
+        public decimal? LENGTH { get; set; }
+        public string PACK_ID { get; set; }
+        public string PACK_LEVEL { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public decimal? PALLET_HI { get; set; }
+        public decimal? PALLET_TI { get; set; }
+        public decimal QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal? TARE { get; set; }
+        public string UOM { get; set; }
+        public string UOM_ID { get; set; }
+        public string UOM_RANK { get; set; }
+        public decimal UOM_RATE { get; set; }
+        public decimal? VOLUME { get; set; }
+        public string WH_ID { get; set; }
+        public decimal? WIDTH { get; set; }
     }
 }

@@ -1,6 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class period_setting
+    /// <summary>The table period_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PERIOD_SETTING_ID))]
+    [Table("period_setting")]
+    public partial class period_setting
     {
+        public int DAYS { get; set; }
+        public string DAYS_OF_WEEK { get; set; }
+        public string EXEC_PERIOD { get; set; }
+        public DateTime? EXEC_TIME { get; set; }
+        public DateTime? LAST_EXE_DATE { get; set; }
+        public decimal MONTH_COUNTDOWN_DAYS { get; set; }
+        public string MONTH_EXEC_DAYOFWEEK { get; set; }
+        public string MONTH_EXEC_MODE { get; set; }
+        public int MONTH_EXEC_TIMENUMBER { get; set; }
+        public string MONTH_EXEC_TIMEUNIT { get; set; }
+        public string PERIOD_SETTING_ID { get; set; }
+        public decimal QUARTER_COUNTDOWN_DAYS { get; set; }
+        public string QUARTER_EXEC_DAYOFWEEK { get; set; }
+        public string QUARTER_EXEC_MODE { get; set; }
+        public int QUARTER_EXEC_TIMENUMBER { get; set; }
+        public string QUARTER_EXEC_TIMEUNIT { get; set; }
     }
 }

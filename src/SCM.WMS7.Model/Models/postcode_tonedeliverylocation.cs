@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class postcode_tonedeliverylocation
+    /// <summary>The table postcode_tonedeliverylocation: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("postcode_tonedeliverylocation")]
+    public partial class postcode_tonedeliverylocation
     {
     }
 }

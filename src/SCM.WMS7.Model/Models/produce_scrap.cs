@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class produce_scrap
+    /// <summary>The table produce_scrap: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PRODUCE_SCRAP_ID))]
+    [Table("produce_scrap")]
+    public partial class produce_scrap
     {
+        public string ADJ_ID { get; set; }
+        public string PRODUCE_SCRAP_ID { get; set; }
+        public int PRODUCE_SCRAP_STATUS_SC { get; set; }
     }
 }

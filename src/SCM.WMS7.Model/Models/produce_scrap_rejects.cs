@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class produce_scrap_rejects
+    /// <summary>The table produce_scrap_rejects: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PRODUCE_SCRAP_ID), nameof(LINE_ID))]
+    [Table("produce_scrap_rejects")]
+    public partial class produce_scrap_rejects
     {
+        public decimal LINE_ID { get; set; }
+        public string PRODUCE_SCRAP_ID { get; set; }
     }
 }

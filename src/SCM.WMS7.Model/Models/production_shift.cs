@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class production_shift
+    /// <summary>The table production_shift: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("production_shift")]
+    public partial class production_shift
     {
+        public string PRODUCTION_SHIFT_UDF1 { get; set; }
     }
 }

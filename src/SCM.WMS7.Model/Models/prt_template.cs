@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class prt_template
+    /// <summary>The table prt_template: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("prt_template")]
+    public partial class prt_template
     {
     }
 }

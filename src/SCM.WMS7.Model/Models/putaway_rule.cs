@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class putaway_rule
+    /// <summary>The table putaway_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PUTAWAY_RULE_ID))]
+    [Table("putaway_rule")]
+    public partial class putaway_rule
     {
+        public string IS_ACTIVE { get; set; }
+        public string PUTAWAY_RULE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class qc_rule_detail
+    /// <summary>The table qc_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(QC_RULE_ID), nameof(LINE_ID))]
+    [Table("qc_rule_detail")]
+    public partial class qc_rule_detail
     {
+        public decimal EXECUTE_SEQ_NO { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_QC { get; set; }
+        public string IS_REJECT_DAMAGE { get; set; }
+        public decimal LINE_ID { get; set; }
+        public decimal? MAX_QC_QTY { get; set; }
+        public decimal MAX_SKU_QTY { get; set; }
+        public decimal? MIN_QC_QTY { get; set; }
+        public decimal MIN_SKU_QTY { get; set; }
+        public decimal QC_PERCENTAGE { get; set; }
+        public string QC_RULE_ID { get; set; }
+        public string QC_STRATEGY { get; set; }
+        public string RECEIPT_TYPE_SC { get; set; }
+        public decimal SAMPLING_QTY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class qc_rule_receipt_filter
+    /// <summary>The table qc_rule_receipt_filter: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("qc_rule_receipt_filter")]
+    public partial class qc_rule_receipt_filter
     {
+        public string FILTER_FIELD { get; set; }
+        public string FILTER_TABLE { get; set; }
+        public string FILTER_VALUE { get; set; }
+        public string GROUP { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOGIC { get; set; }
+        public string OPERATOR { get; set; }
+        public string QC_RULE_ID { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class receipt_equipment_status
+    /// <summary>The table receipt_equipment_status: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("receipt_equipment_status")]
+    public partial class receipt_equipment_status
     {
+        public string EXECUTE_BY { get; set; }
+        public DateTime? EXECUTE_B_DATE { get; set; }
+        public DateTime? EXECUTE_E_DATE { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string STATUS { get; set; }
+        public string STATUS_NAME { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

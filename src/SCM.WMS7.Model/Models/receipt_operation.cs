@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class receipt_operation
+    /// <summary>The table receipt_operation: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(RECEIPT_ID))]
+    [Table("receipt_operation")]
+    public partial class receipt_operation
     {
+        public DateTime? OPERATION_DATE { get; set; }
+        public string OPERATION_ID { get; set; }
+        public string OPERATION_LOG { get; set; }
+        public string OPERATION_NAME { get; set; }
+        public string OPERATION_PAR { get; set; }
+        public string OPERATION_STATUS { get; set; }
+        public string OPERATION_USER { get; set; }
+        public string OPERATION_USER_NAME { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

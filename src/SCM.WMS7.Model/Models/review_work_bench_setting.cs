@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class review_work_bench_setting
+    /// <summary>The table review_work_bench_setting: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("review_work_bench_setting")]
+    public partial class review_work_bench_setting
     {
+        public string PAGE_CONFIG { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class rf_order_types_newmes
+    /// <summary>The table rf_order_types_newmes: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("rf_order_types_newmes")]
+    public partial class rf_order_types_newmes
     {
     }
 }

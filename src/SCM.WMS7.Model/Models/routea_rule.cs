@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class routea_rule
+    /// <summary>The table routea_rule: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("routea_rule")]
+    public partial class routea_rule
     {
     }
 }

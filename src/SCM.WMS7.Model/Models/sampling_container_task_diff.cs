@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sampling_container_task_diff
+    /// <summary>The table sampling_container_task_diff: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("sampling_container_task_diff")]
+    public partial class sampling_container_task_diff
     {
+        public string GUID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SAMPLING_CONTAINER_ID { get; set; }
+        public decimal SAMPLING_DIFF_QTY { get; set; }
+        public string SAMPLING_DIFF_REASON { get; set; }
+        public string SAMPLING_DIFF_STATUS { get; set; }
+        public string SAMPLING_TASK_ID { get; set; }
+        public string SAMPLING_TYPE { get; set; }
+        public string SKU_BARCODE { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }

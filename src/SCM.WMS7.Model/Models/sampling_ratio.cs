@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sampling_ratio
+    /// <summary>The table sampling_ratio: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ID))]
+    [Table("sampling_ratio")]
+    public partial class sampling_ratio
     {
+        public string ID { get; set; }
+        public string LOGICAL_WH_ID { get; set; }
+        public decimal SAMPLING_RATIO_COEFFICIENT { get; set; }
     }
 }

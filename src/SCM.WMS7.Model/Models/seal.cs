@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class seal
+    /// <summary>The table seal: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(SEAL_ID))]
+    [Table("seal")]
+    public partial class seal
     {
+        public string CAR_CONTAINER_NUMBER { get; set; }
+        public string FAILURE_REASON { get; set; }
+        public string IS_USED { get; set; }
+        public string LD_CONTAINER { get; set; }
+        public string LOAD_ID { get; set; }
+        public DateTime? SEAL_DATE { get; set; }
+        public string SEAL_ID { get; set; }
+        public string SEAL_PEOPLE { get; set; }
+        public string SEAL_TYPE { get; set; }
+        public int STATUS { get; set; }
+        public string VIRTUAL_SEALS { get; set; }
     }
 }

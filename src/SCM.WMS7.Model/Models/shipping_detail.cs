@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class shipping_detail
+    /// <summary>The table shipping_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("shipping_detail")]
+    public partial class shipping_detail
     {
     }
 }

@@ -1,6 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class shipping_detail_udf
+    /// <summary>The table shipping_detail_udf: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(SHIPPING_ORDER_ID), nameof(LINE_ID))]
+    [Table("shipping_detail_udf")]
+    public partial class shipping_detail_udf
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SOD_REMARK { get; set; }
+        public string SOD_UDF1 { get; set; }
+        public string SOD_UDF10 { get; set; }
+        public string SOD_UDF11 { get; set; }
+        public string SOD_UDF12 { get; set; }
+        public string SOD_UDF13 { get; set; }
+        public string SOD_UDF14 { get; set; }
+        public string SOD_UDF16 { get; set; }
+        public string SOD_UDF17 { get; set; }
+        public string SOD_UDF18 { get; set; }
+        public string SOD_UDF19 { get; set; }
+        public string SOD_UDF2 { get; set; }
+        public string SOD_UDF21 { get; set; }
+        public string SOD_UDF22 { get; set; }
+        public string SOD_UDF23 { get; set; }
+        public string SOD_UDF25 { get; set; }
+        public string SOD_UDF26 { get; set; }
+        public string SOD_UDF27 { get; set; }
+        public string SOD_UDF28 { get; set; }
+        public string SOD_UDF3 { get; set; }
+        public string SOD_UDF30 { get; set; }
+        public string SOD_UDF4 { get; set; }
+        public string SOD_UDF5 { get; set; }
+        public string SOD_UDF6 { get; set; }
+        public string SOD_UDF7 { get; set; }
+        public string SOD_UDF8 { get; set; }
+        public string SOD_UDF9 { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
     }
 }

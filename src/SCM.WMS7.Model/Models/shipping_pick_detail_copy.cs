@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class shipping_pick_detail_copy
+    /// <summary>The table shipping_pick_detail_copy: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("shipping_pick_detail_copy")]
+    public partial class shipping_pick_detail_copy
     {
     }
 }

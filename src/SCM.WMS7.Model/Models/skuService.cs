@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class skuService
+    /// <summary>The table skuService: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("skuService")]
+    public partial class skuService
     {
     }
 }

@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_barcode_list
+    /// <summary>The table sku_barcode_list: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("sku_barcode_list")]
+    public partial class sku_barcode_list
     {
+        public string BARCODE { get; set; }
+        public string BARCODE_FROM { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public string GUID { get; set; }
+        public string IS_SKU_BARCODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
     }
 }

@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_lpn_setting
+    /// <summary>The table sku_lpn_setting: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ID))]
+    [Table("sku_lpn_setting")]
+    public partial class sku_lpn_setting
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string ID { get; set; }
+        public string LPN_CODE { get; set; }
+        public string LPN_NAME { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal STANDARD_NUMBER { get; set; }
+        public int? TOLERANCE_RATIO { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public bool VENDORID { get; set; }
     }
 }

@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_material_cost
+    /// <summary>The table sku_material_cost: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ID))]
+    [Table("sku_material_cost")]
+    public partial class sku_material_cost
     {
+        public string CONFIRM_BY { get; set; }
+        public DateTime? CONFIRM_DATE { get; set; }
+        public string COST_STATUS { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string ID { get; set; }
+        public string ORDRE_TYPE_SYS { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
+        public decimal? WMS_LINE_ID { get; set; }
+        public string WMS_ORDER_ID { get; set; }
     }
 }

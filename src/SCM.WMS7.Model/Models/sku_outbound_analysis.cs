@@ -1,6 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_outbound_analysis
+    /// <summary>The table sku_outbound_analysis: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ZONE_ID))]
+    [Table("sku_outbound_analysis")]
+    public partial class sku_outbound_analysis
     {
+        public DateTime? EXECUTE_TIME { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public string PICK_TIME_RANGE { get; set; }
+        public string REVIEWED_BY { get; set; }
+        public DateTime? REVIEWED_DATE { get; set; }
+        public int STATUS { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

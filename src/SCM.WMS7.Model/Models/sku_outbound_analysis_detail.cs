@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_outbound_analysis_detail
+    /// <summary>The table sku_outbound_analysis_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(SKU_ID))]
+    [Table("sku_outbound_analysis_detail")]
+    public partial class sku_outbound_analysis_detail
     {
+        public DateTime? LAST_INBOUND_DATE { get; set; }
+        public string LOC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
     }
 }

@@ -1,6 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_outbound_analysis_status
+    /// <summary>The table sku_outbound_analysis_status: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("sku_outbound_analysis_status")]
+    public partial class sku_outbound_analysis_status
     {
+        public string EXECUTE_BY { get; set; }
+        public DateTime? EXECUTE_B_DATE { get; set; }
+        public DateTime? EXECUTE_E_DATE { get; set; }
+        public string GUID { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
+        public int STATUS { get; set; }
+        public string STATUS_NAME { get; set; }
     }
 }

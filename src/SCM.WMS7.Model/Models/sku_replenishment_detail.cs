@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sku_replenishment_detail
+    /// <summary>The table sku_replenishment_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("sku_replenishment_detail")]
+    public partial class sku_replenishment_detail
     {
     }
 }

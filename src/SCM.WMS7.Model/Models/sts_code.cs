@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sts_code
+    /// <summary>The table sts_code: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("sts_code")]
+    public partial class sts_code
     {
     }
 }

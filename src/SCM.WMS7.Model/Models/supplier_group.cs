@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class supplier_group
+    /// <summary>The table supplier_group: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("supplier_group")]
+    public partial class supplier_group
     {
     }
 }

@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sys_code
+    /// <summary>The table sys_code: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("sys_code")]
+    public partial class sys_code
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string IS_NEW { get; set; }
+        public string SYS_CODE_TYPE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -1,6 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sys_code_detail
+    /// <summary>The table sys_code_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(SYS_CODE_TYPE), nameof(SYS_CODE))]
+    [Table("sys_code_detail")]
+    public partial class sys_code_detail
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_SYS_CREATED { get; set; }
+        public string RESOURCE_KEY { get; set; }
+        public string SCD_UDF1 { get; set; }
+        public string SCD_UDF2 { get; set; }
+        public string SCD_UDF3 { get; set; }
+        public string SCD_UDF4 { get; set; }
+        public string SCD_UDF5 { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string SYS_CODE { get; set; }
+        public string SYS_CODE_DESCR_CH { get; set; }
+        public string SYS_CODE_DESCR_CN { get; set; }
+        public string SYS_CODE_DESCR_EN { get; set; }
+        public string SYS_CODE_TYPE { get; set; }
+        public string SYS_CODE_VALUE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class sys_profile
+    /// <summary>The table sys_profile: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("sys_profile")]
+    public partial class sys_profile
     {
     }
 }

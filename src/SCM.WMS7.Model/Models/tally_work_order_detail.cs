@@ -1,6 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tally_work_order_detail
+    /// <summary>The table tally_work_order_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(WH_ID))]
+    [Table("tally_work_order_detail")]
+    public partial class tally_work_order_detail
     {
+        public decimal? CAN_PACKING_QTY { get; set; }
+        public decimal? COMPLETE_PACKING_QTY { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public decimal? ORDER_QTY { get; set; }
+        public string OWNER_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string UOM_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
+        public string WORK_ORDER_ID { get; set; }
+        public int WORK_STATUS { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class task_assign_rule
+    /// <summary>The table task_assign_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(TASK_ASSIGN_RULE_ID))]
+    [Table("task_assign_rule")]
+    public partial class task_assign_rule
     {
+        public string IS_ACTIVE { get; set; }
+        public string TASK_ASSIGN_RULE_ID { get; set; }
     }
 }

@@ -1,6 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class task_assign_rule_detail
+    /// <summary>The table task_assign_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(TASK_ASSIGN_RULE_ID), nameof(LINE_ID))]
+    [Table("task_assign_rule_detail")]
+    public partial class task_assign_rule_detail
     {
+        public string AREA_ID { get; set; }
+        public string CUSTOMER_TYPE_PSC { get; set; }
+        public string EXECUTE_AREA { get; set; }
+        public string EXECUTE_ZONE { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_AUTO_ASSIGN_TASK { get; set; }
+        public string IS_GENERATE_DEVICE_TASK { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC_USAGE { get; set; }
+        public decimal? MAX_TASK_COUNT { get; set; }
+        public string ORDER_ASSIGN_DIMENSION { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public string PUTAWAY_RULE_ID { get; set; }
+        public string TASK_ASSIGN_MODE { get; set; }
+        public string TASK_ASSIGN_NUMBER { get; set; }
+        public string TASK_ASSIGN_PRIOR { get; set; }
+        public string TASK_ASSIGN_RULE_ID { get; set; }
+        public string TASK_ASSIGN_TYPE { get; set; }
+        public string TASK_GET_MODE { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

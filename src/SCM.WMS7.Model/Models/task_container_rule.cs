@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class task_container_rule
+    /// <summary>The table task_container_rule: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("task_container_rule")]
+    public partial class task_container_rule
     {
+        public string CONTAINER_CATEGORY { get; set; }
+        public string CONTAINER_TASK_LIMIT { get; set; }
     }
 }

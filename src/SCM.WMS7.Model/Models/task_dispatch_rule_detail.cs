@@ -1,6 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class task_dispatch_rule_detail
+    /// <summary>The table task_dispatch_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("task_dispatch_rule_detail")]
+    public partial class task_dispatch_rule_detail
     {
+        public string CONSTRAINTS_ID { get; set; }
+        public decimal EXECUTE_SEQ_NO { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string TASK_DISPATCH_RULE_ID { get; set; }
+        public string TASK_DISPATCH_STRATEGY { get; set; }
     }
 }

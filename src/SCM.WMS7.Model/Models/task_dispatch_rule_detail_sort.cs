@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class task_dispatch_rule_detail_sort
+    /// <summary>The table task_dispatch_rule_detail_sort: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(TASK_DISPATCH_RULE_ID), nameof(LINE_ID))]
+    [Table("task_dispatch_rule_detail_sort")]
+    public partial class task_dispatch_rule_detail_sort
     {
+        public string FIELD { get; set; }
+        public decimal LINE_ID { get; set; }
+        public decimal SORT_SC { get; set; }
+        public string TASK_DISPATCH_RULE_ID { get; set; }
     }
 }

@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class task_scheduler_rule_detail
+    /// <summary>The table task_scheduler_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("task_scheduler_rule_detail")]
+    public partial class task_scheduler_rule_detail
     {
+        public string CONSTRAINTS_ID { get; set; }
+        public decimal? EXECUTE_SEQ_NO { get; set; }
+        public string GUID { get; set; }
+        public decimal LINE_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tt_calvinix_v_inv_serial
+    /// <summary>The table tt_calvinix_v_inv_serial: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("tt_calvinix_v_inv_serial")]
+    public partial class tt_calvinix_v_inv_serial
     {
     }
 }

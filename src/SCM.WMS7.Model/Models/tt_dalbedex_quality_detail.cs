@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tt_dalbedex_quality_detail
+    /// <summary>The table tt_dalbedex_quality_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("tt_dalbedex_quality_detail")]
+    public partial class tt_dalbedex_quality_detail
     {
+        public string GUID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string QUALITY_ID { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tt_mivirio_labor_data_statistics
+    /// <summary>The table tt_mivirio_labor_data_statistics: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(ORDER_ID))]
+    [Table("tt_mivirio_labor_data_statistics")]
+    public partial class tt_mivirio_labor_data_statistics
     {
+        public string ORDER_ID { get; set; }
+        public string WORK_ORDER_NO { get; set; }
     }
 }

@@ -1,6 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tt_teldefen_statement_payment
+    /// <summary>The table tt_teldefen_statement_payment: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(PAY_DEAL_NO))]
+    [Table("tt_teldefen_statement_payment")]
+    public partial class tt_teldefen_statement_payment
     {
+        public string BU_ID { get; set; }
+        public string BU_NAME { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public decimal PAY_AMOUNT { get; set; }
+        public string PAY_CHANNEL { get; set; }
+        public string PAY_DEAL_NO { get; set; }
+        public string PAY_ORDER_NO { get; set; }
+        public decimal PAY_STATUS { get; set; }
+        public decimal REFUND_AMOUNT { get; set; }
+        public string STATEMENT_ID { get; set; }
+        public string UDF1 { get; set; }
     }
 }

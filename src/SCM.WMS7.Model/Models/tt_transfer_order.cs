@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tt_transfer_order
+    /// <summary>The table tt_transfer_order: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(TRANSFER_ORDER_ID))]
+    [Table("tt_transfer_order")]
+    public partial class tt_transfer_order
     {
+        public string APPROVER { get; set; }
+        public DateTime? APPROVER_TIME { get; set; }
+        public string TRANSFER_ORDER_ID { get; set; }
+        public string TRANSFER_OUT_COMPANY { get; set; }
+        public string TRANSFER_STATUS_SC { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class tt_transfer_order_detail
+    /// <summary>The table tt_transfer_order_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(LINE_ID))]
+    [Table("tt_transfer_order_detail")]
+    public partial class tt_transfer_order_detail
     {
+        public decimal LINE_ID { get; set; }
+        public string TRANSFER_ORDER_ID { get; set; }
     }
 }

@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class uo<T1, T2>
+    /// <summary>The table uo: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(SKU_ID))]
+    [Table("uo")]
+    public partial class uo
     {
+        public string ALLOCATE_RULE_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class userlut
+    /// <summary>The table userlut: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("userlut")]
+    public partial class userlut
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_TimeFrameData
+    /// <summary>The view v_TimeFrameData: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_TimeFrameData")]
+    public partial class v_TimeFrameData
     {
     }
 }

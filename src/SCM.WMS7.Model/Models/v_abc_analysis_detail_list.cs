@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_abc_analysis_detail_list
+    /// <summary>The view v_abc_analysis_detail_list: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_abc_analysis_detail_list")]
+    public partial class v_abc_analysis_detail_list
     {
+        public string ABC_ANALYSIS_ID { get; set; }
+        public decimal ABC_ANALYSIS_LEVEL { get; set; }
+        public string ORIGINAL_SKU_ABC { get; set; }
+        public decimal SEQ_NO { get; set; }
     }
 }

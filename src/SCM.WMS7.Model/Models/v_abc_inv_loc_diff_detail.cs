@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_abc_inv_loc_diff_detail
+    /// <summary>The view v_abc_inv_loc_diff_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_abc_inv_loc_diff_detail")]
+    public partial class v_abc_inv_loc_diff_detail
     {
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

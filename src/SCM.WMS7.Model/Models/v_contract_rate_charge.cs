@@ -1,6 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_contract_rate_charge
+    /// <summary>The view v_contract_rate_charge: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_contract_rate_charge")]
+    public partial class v_contract_rate_charge
     {
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILL_DATE_FIELD { get; set; }
+        public string CALCULATE_TYPE { get; set; }
+        public string CHARGE_OBJECT_ID { get; set; }
+        public string CHARGE_OBJECT_NAME { get; set; }
+        public string CHARGE_TYPE_SC { get; set; }
+        public string CONTRACT_ID { get; set; }
+        public string CONTRACT_MATCHING_TIMING_SC { get; set; }
+        public string CONTRACT_NAME { get; set; }
+        public string CONTRACT_TYPE_SC { get; set; }
+        public string CONTRAST_CHARGE_TYPE_SC { get; set; }
+        public string CONTRAST_TYPE_SC { get; set; }
+        public string CURRENCY_SC { get; set; }
+        public string DECIMAL_DISPOSE_SC { get; set; }
+        public DateTime? EFFECTIVE_DATE { get; set; }
+        public DateTime? EXPIRATION_DATE { get; set; }
+        public decimal? FREE_STORAGE_DAYS { get; set; }
+        public string INV_LEVEL { get; set; }
+        public string IS_CONTAIN_BREAK { get; set; }
+        public string IS_COPY { get; set; }
+        public string IS_TAX_INCLUDED { get; set; }
+        public decimal? LOW_CHARGE { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal PRICE { get; set; }
+        public string PRICE_METHOD_ID { get; set; }
+        public string RATE_APPLY_LEVEL { get; set; }
+        public DateTime? RATE_EFFECTIVE_DATE { get; set; }
+        public DateTime? RATE_EXPIRATION_DATE { get; set; }
+        public string RATE_GROUP_FIELDS { get; set; }
+        public string RATE_ID { get; set; }
+        public string RATE_NAME { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
+        public decimal? STATUS { get; set; }
+        public string TAX_CATEGORY { get; set; }
+        public decimal TAX_RATE { get; set; }
+        public string TIME_FRAME_ID { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

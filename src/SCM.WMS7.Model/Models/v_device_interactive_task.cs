@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_device_interactive_task
+    /// <summary>The view v_device_interactive_task: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_device_interactive_task")]
+    public partial class v_device_interactive_task
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_inv_count_plan
+    /// <summary>The view v_inv_count_plan: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_inv_count_plan")]
+    public partial class v_inv_count_plan
     {
     }
 }

@@ -1,6 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_maintenance_tracking_info_list
+    /// <summary>The view v_maintenance_tracking_info_list: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_maintenance_tracking_info_list")]
+    public partial class v_maintenance_tracking_info_list
     {
+        public string RECEIPT_ID { get; set; }
+        public decimal? RETURN_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal? WRITE_OFF_QTY { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_maintenance_tracking_serial
+    /// <summary>The view v_maintenance_tracking_serial: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_maintenance_tracking_serial")]
+    public partial class v_maintenance_tracking_serial
     {
     }
 }

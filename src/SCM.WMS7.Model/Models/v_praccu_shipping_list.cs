@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_praccu_shipping_list
+    /// <summary>The view v_praccu_shipping_list: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_praccu_shipping_list")]
+    public partial class v_praccu_shipping_list
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_sku_putaway
+    /// <summary>The view v_sku_putaway: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_sku_putaway")]
+    public partial class v_sku_putaway
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_stock_pick_yzm_detail
+    /// <summary>The view v_stock_pick_yzm_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_stock_pick_yzm_detail")]
+    public partial class v_stock_pick_yzm_detail
     {
     }
 }

@@ -1,6 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_wave_pick_task_by_user
+    /// <summary>The view v_wave_pick_task_by_user: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_wave_pick_task_by_user")]
+    public partial class v_wave_pick_task_by_user
     {
+        public string ASSIGN_BY { get; set; }
+        public string PICK_TASK_TYPE { get; set; }
+        public string REPLENISHMENT_STATUS { get; set; }
+        public string TASK_ID { get; set; }
+        public int TASK_STATUS { get; set; }
+        public string WAVE_ID { get; set; }
+        public string WAVE_OPERATION_MODE { get; set; }
+        public string WAVE_PICK_TASK_UDF9 { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class v_wave_pick_task_list
+    /// <summary>The view v_wave_pick_task_list: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_wave_pick_task_list")]
+    public partial class v_wave_pick_task_list
     {
     }
 }

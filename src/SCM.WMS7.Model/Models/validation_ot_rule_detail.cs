@@ -1,6 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class validation_ot_rule_detail
+    /// <summary>The table validation_ot_rule_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(VALIDATION_OT_RULE_ID), nameof(LINE_ID))]
+    [Table("validation_ot_rule_detail")]
+    public partial class validation_ot_rule_detail
     {
+        public string API_ADDRESS { get; set; }
+        public string CONSTRAINTS_EXCUTE_MODEL { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_CHECK_SHELF_LIFE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public int? PRODUCE_DATE_DAYS { get; set; }
+        public string PROHIBIT_SKU_LIFE_CYCLE { get; set; }
+        public string RULE_CALL_NAME { get; set; }
+        public int? SHELF_LIFE_OT_DAYS { get; set; }
+        public string TEMPLATE_MSG { get; set; }
+        public string VALIDATION_OT_RULE_ID { get; set; }
+        public string VALIDATION_OT_TYPE_SC { get; set; }
     }
 }

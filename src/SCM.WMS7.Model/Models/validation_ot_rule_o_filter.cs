@@ -1,6 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class validation_ot_rule_o_filter
+    /// <summary>The table validation_ot_rule_o_filter: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("validation_ot_rule_o_filter")]
+    public partial class validation_ot_rule_o_filter
     {
+        public string FILTER_FIELD { get; set; }
+        public string FILTER_TABLE { get; set; }
+        public string FILTER_VALUE { get; set; }
+        public string GROUP { get; set; }
+        public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOGIC { get; set; }
+        public string OPERATOR { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string VALIDATION_OT_RULE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

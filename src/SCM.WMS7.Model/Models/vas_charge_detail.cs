@@ -1,6 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vas_charge_detail
+    /// <summary>The table vas_charge_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(VAS_CHARGE_ID), nameof(LINE_ID))]
+    [Table("vas_charge_detail")]
+    public partial class vas_charge_detail
     {
+        public decimal? CHARGE_QTY { get; set; }
+        public string CHARGE_TYPE_SC { get; set; }
+        public string IS_BYRATE { get; set; }
+        public decimal IS_TAX_INCLUDED { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string RATE_ID { get; set; }
+        public string TAX_CATEGORY { get; set; }
+        public decimal TAX_RATE { get; set; }
+        public decimal TOTAL_AMOUNT { get; set; }
+        public decimal UNIT_PRICE { get; set; }
+        public string VAS_CHARGE_ID { get; set; }
+        public string VAS_CHARGE_UDF10 { get; set; }
+        public string WH_ID { get; set; }
     }
 }

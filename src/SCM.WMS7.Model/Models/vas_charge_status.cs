@@ -1,6 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vas_charge_status
+    /// <summary>The table vas_charge_status: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("vas_charge_status")]
+    public partial class vas_charge_status
     {
+        public string EXECUTE_BY { get; set; }
+        public DateTime? EXECUTE_B_DATE { get; set; }
+        public DateTime? EXECUTE_E_DATE { get; set; }
+        public string GUID { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public int STATUS { get; set; }
+        public string STATUS_NAME { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string VAS_CHARGE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

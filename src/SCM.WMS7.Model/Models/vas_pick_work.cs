@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vas_pick_work
+    /// <summary>The table vas_pick_work: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(VAS_ORDER_ID))]
+    [Table("vas_pick_work")]
+    public partial class vas_pick_work
     {
+        public string OWNER_ID { get; set; }
+        public string VAS_ORDER_ID { get; set; }
     }
 }

@@ -1,6 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vas_putaway_detail
+    /// <summary>The table vas_putaway_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(VAS_ORDER_ID))]
+    [Table("vas_putaway_detail")]
+    public partial class vas_putaway_detail
     {
+        public string CASE_ID { get; set; }
+        public string KEY_LOT { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PT_STATUS_SC { get; set; }
+        public decimal? PUTAWAY_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string TO_CASE_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string TO_LPN_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VAS_DETAIL_ID { get; set; }
+        public string VAS_FINISH_GUID { get; set; }
+        public string VAS_ORDER_ID { get; set; }
+        public string VAS_PUTAWAY_GUID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

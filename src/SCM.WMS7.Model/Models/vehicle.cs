@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vehicle
+    /// <summary>The table vehicle: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vehicle")]
+    public partial class vehicle
     {
     }
 }

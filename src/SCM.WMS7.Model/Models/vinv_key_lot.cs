@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vinv_key_lot
+    /// <summary>The view vinv_key_lot: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vinv_key_lot")]
+    public partial class vinv_key_lot
     {
     }
 }

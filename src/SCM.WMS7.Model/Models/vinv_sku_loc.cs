@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vinv_sku_loc
+    /// <summary>The view vinv_sku_loc: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vinv_sku_loc")]
+    public partial class vinv_sku_loc
     {
+        public decimal INV_QTY { get; set; }
+        public string LOC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal STOCKUP_QTY { get; set; }
     }
 }

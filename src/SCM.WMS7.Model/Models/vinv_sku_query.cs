@@ -1,6 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vinv_sku_query
+    /// <summary>The view vinv_sku_query: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vinv_sku_query")]
+    public partial class vinv_sku_query
     {
+        public decimal ALLOCATED_QTY { get; set; }
+        public string B_UDF1 { get; set; }
+        public decimal CASE_PACK_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string PACK_NAME { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public decimal PUTAWAY_QTY { get; set; }
+        public decimal SAFETY_INV_QTY { get; set; }
+        public string SKU_CLASS_ID { get; set; }
+        public string SKU_COLOR { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
+        public string SKU_SPEC { get; set; }
+        public string SKU_STYLE { get; set; }
+        public string UOM_ID { get; set; }
+        public string UOM_NAME { get; set; }
     }
 }

@@ -1,6 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vinventory_std
+    /// <summary>The view vinventory_std: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vinventory_std")]
+    public partial class vinventory_std
     {
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string CASE_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string KEY_LOT { get; set; }
+        public string LOC { get; set; }
+        public string LOC_FLOOR { get; set; }
+        public string LOC_GROUP { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string VENDOR_NAME { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class vscr_sku_filter_list
+    /// <summary>The view vscr_sku_filter_list: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vscr_sku_filter_list")]
+    public partial class vscr_sku_filter_list
     {
     }
 }

@@ -1,6 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class wave_template_sku_filter
+    /// <summary>The table wave_template_sku_filter: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(WAVE_TEMPLATE_ID), nameof(LINE_ID))]
+    [Table("wave_template_sku_filter")]
+    public partial class wave_template_sku_filter
     {
+        public decimal LINE_ID { get; set; }
+        public string OPERATOR { get; set; }
+        public string WAVE_FILTER_FIELD { get; set; }
+        public string WAVE_FILTER_TABLE { get; set; }
+        public string WAVE_FILTER_VALUE { get; set; }
+        public string WAVE_GROUP { get; set; }
+        public string WAVE_LOGIC { get; set; }
+        public string WAVE_TEMPLATE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

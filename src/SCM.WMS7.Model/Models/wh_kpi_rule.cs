@@ -1,6 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class wh_kpi_rule
+    /// <summary>The table wh_kpi_rule: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(TIMER_ID))]
+    [Table("wh_kpi_rule")]
+    public partial class wh_kpi_rule
     {
+        public string ASSESSMENT_DIMENSION { get; set; }
+        public decimal? ASSESSMENT_SCORE { get; set; }
+        public string ASSESSMENT_WAY { get; set; }
+        public decimal? ASSESSMENT_WEIGHT { get; set; }
+        public string BUSINESS_TYPE { get; set; }
+        public string DEDUCTION_WAY { get; set; }
+        public string INCLUDING_TODAY { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string KPI_RULE_ID { get; set; }
+        public string PASSING_BENCHMARK_OPTIONS { get; set; }
+        public decimal? PASSING_BENCHMARK_VAL { get; set; }
+        public string QUERY_CYCLE { get; set; }
+        public decimal? QUERY_DAYS { get; set; }
+        public string QUERY_TIME_FIELD { get; set; }
+        public string SCORING_WAY { get; set; }
+        public string TIMER_ID { get; set; }
     }
 }

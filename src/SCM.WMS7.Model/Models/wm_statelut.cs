@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class wm_statelut
+    /// <summary>The table wm_statelut: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("wm_statelut")]
+    public partial class wm_statelut
     {
     }
 }

@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class wm_sys_operator
+    /// <summary>The table wm_sys_operator: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("wm_sys_operator")]
+    public partial class wm_sys_operator
     {
     }
 }

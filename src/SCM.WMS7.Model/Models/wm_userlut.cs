@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class wm_userlut
+    /// <summary>The table wm_userlut: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("wm_userlut")]
+    public partial class wm_userlut
     {
     }
 }

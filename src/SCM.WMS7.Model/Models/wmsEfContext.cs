@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class wmsEfContext
+    /// <summary>The table wmsEfContext: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("wmsEfContext")]
+    public partial class wmsEfContext
     {
     }
 }

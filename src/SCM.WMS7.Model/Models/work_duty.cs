@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class work_duty
+    /// <summary>The table work_duty: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(WORK_SHIFT_ID))]
+    [Table("work_duty")]
+    public partial class work_duty
     {
+        public decimal DUTY_DAY { get; set; }
+        public string PERSONNEL_ID { get; set; }
+        public string PLATFORM_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string WORK_SHIFT_ID { get; set; }
     }
 }

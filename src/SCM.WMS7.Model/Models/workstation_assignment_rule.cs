@@ -1,6 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class workstation_assignment_rule
+    /// <summary>The table workstation_assignment_rule: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("workstation_assignment_rule")]
+    public partial class workstation_assignment_rule
     {
+        public string IS_ACTIVE { get; set; }
+        public string MODULE { get; set; }
     }
 }

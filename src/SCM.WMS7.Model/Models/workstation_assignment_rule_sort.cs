@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class workstation_assignment_rule_sort
+    /// <summary>The table workstation_assignment_rule_sort: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("workstation_assignment_rule_sort")]
+    public partial class workstation_assignment_rule_sort
     {
+        public string GUID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string WS_ASSIGNMENT_RULE_ID { get; set; }
     }
 }

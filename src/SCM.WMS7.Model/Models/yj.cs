@@ -1,6 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public class yj<T1, T2, T3, T4>
+    /// <summary>The table yj: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("yj")]
+    public partial class yj
     {
     }
 }

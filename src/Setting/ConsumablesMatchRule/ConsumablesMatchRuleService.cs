@@ -11,7 +11,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Repository;
 using System;
 using System.Linq;
-using static SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
 {

@@ -11,7 +11,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Repository;
 using System.Collections.Generic;
-using static SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Setting.CustomDataSource
 {

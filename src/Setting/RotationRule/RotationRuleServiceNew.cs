@@ -6,7 +6,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Common.Define;
 using SCM.WMS7.DTO.Edit;
-using SCM.WMS7.IService.Setting;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;

@@ -9,8 +9,6 @@ using SCM.WMS7.DTO.Common.OperationType;
 using SCM.WMS7.DTO.Common.Result;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.IService;
-using SCM.WMS7.IService.Setting;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;

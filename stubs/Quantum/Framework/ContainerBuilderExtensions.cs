@@ -3,13 +3,13 @@
 // an Autofac named service (resolved with ResolveNamed / IWmsWorkContext.Resolve<T>(name)). The first call
 // on a builder also lets the container build classes of the application's own assemblies (SCM.*) that nobody
 // registered, one instance per use, as the Unity container the code was written for did.
-using System;
-using System.Runtime.CompilerServices;
-using Autofac;
-using Autofac.Features.ResolveAnything;
-
 namespace Quantum.Framework
 {
+    using global::System;
+    using global::System.Runtime.CompilerServices;
+    using global::Autofac;
+    using global::Autofac.Features.ResolveAnything;
+
     public static class ContainerBuilderExtensions
     {
         private static readonly ConditionalWeakTable<ContainerBuilder, object> prepared = new ConditionalWeakTable<ContainerBuilder, object>();

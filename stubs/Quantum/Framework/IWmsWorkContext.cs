@@ -1,12 +1,12 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: the WMS work context that
 // services resolve their collaborators from, per request and per warehouse.
-using System;
-using System.Collections.Generic;
-using Quantum.FrameWorkCore.CommonModels;
-using SCM.RoleManage.DTO;
-
 namespace Quantum.Framework
 {
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::Quantum.FrameWorkCore.CommonModels;
+    using global::SCM.RoleManage.DTO;
+
     public interface IWmsWorkContext : IWorkContext
     {
         /// <summary>The service registered under the name (Autofac named / keyed service).</summary>

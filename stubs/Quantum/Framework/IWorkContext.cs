@@ -1,9 +1,9 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: the work context of a unit
 // of work (a request or a background task): the container scope that its services come from.
-using System;
-
 namespace Quantum.Framework
 {
+    using global::System;
+
     public interface IWorkContext
     {
         /// <summary>The scope's service provider (Autofac's when the host uses Autofac).</summary>

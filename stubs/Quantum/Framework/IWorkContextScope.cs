@@ -1,9 +1,9 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: a child scope of the
 // container with its own work context; disposing it disposes the services it made.
-using System;
-
 namespace Quantum.Framework
 {
+    using global::System;
+
     public interface IWorkContextScope : IDisposable
     {
         IWorkContext WorkContext { get; }

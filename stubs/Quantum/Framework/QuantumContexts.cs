@@ -54,7 +54,7 @@ public static class QuantumContexts
 {
     public static class Context
     {
-        public static IServiceProvider RootServiceProvider
+        public static global::System.IServiceProvider RootServiceProvider
         {
             get { return Quantum.Framework.QuantumContexts.Context.RootServiceProvider; }
             set { Quantum.Framework.QuantumContexts.Context.RootServiceProvider = value; }
@@ -66,7 +66,7 @@ public static class QuantumContexts
             set { Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = value; }
         }
 
-        public static IServiceProvider ScopedServiceProvider => Quantum.Framework.QuantumContexts.Context.ScopedServiceProvider;
+        public static global::System.IServiceProvider ScopedServiceProvider => Quantum.Framework.QuantumContexts.Context.ScopedServiceProvider;
 
         public static T GetCurrentWorkContxt<T>() where T : class, Quantum.Framework.IWorkContext
         {

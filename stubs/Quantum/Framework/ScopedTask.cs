@@ -2,13 +2,13 @@
 // in its own container scope. The scope is made from the work context current when the task is created
 // (so it keeps that context's warehouse), becomes the current work context of the task, and is disposed
 // when the work ends; the creator's session id and logical user flow into the task.
-using System;
-using System.Threading.Tasks;
-using Quantum.FrameWorkCore.Log;
-using Quantum.FrameWorkCore.UserSession;
-
 namespace Quantum.Framework
 {
+    using global::System;
+    using global::System.Threading.Tasks;
+    using global::Quantum.FrameWorkCore.Log;
+    using global::Quantum.FrameWorkCore.UserSession;
+
     public class ScopedTask : Task
     {
         /// <summary>A task (not started) that runs <paramref name="action"/> in a new scope.</summary>
@@ -61,7 +61,7 @@ namespace Quantum.Framework
         {
             public IWorkContext Parent;
             public string SessionId;
-            public FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO User;
+            public global::Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO User;
             public string TransactionId;
 
             public T Invoke<T>(Func<T> body)

@@ -9,7 +9,8 @@
 //   "Roles":      [ { "RoleID": "R1", "RoleName": "...", "TTID": "T1" } ],
 //   "Warehouses": [ { "WH_GID": "T1.W1", "WH_ID": "W1", "WH_NAME": "...", "TTID": "T1", "WH_DATABASE": "scmwms", ... } ],
 //   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
-//   "CodeNames":  { "TI": "..." }
+//   "CodeNames":  { "TI": "..." },
+//   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } }
 // }
 using System;
 using System.Collections.Generic;
@@ -31,6 +32,8 @@ namespace SCM.StandIns
         public static Dictionary<string, string> Urls { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Display names of the suite's codes (SCM.CONSTS.GetCnName).</summary>
         public static Dictionary<string, string> CodeNames { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The TMS public system codes: code type, then code, then display name.</summary>
+        public static Dictionary<string, Dictionary<string, string>> PublicCodes { get; set; } = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Reads the "Suite" section; a list that is absent stays empty.</summary>
         public static void Load(IConfiguration configuration)
@@ -48,6 +51,14 @@ namespace SCM.StandIns
             CodeNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var name in section.GetSection("CodeNames").GetChildren())
                 CodeNames[name.Key] = name.Value;
+            PublicCodes = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var type in section.GetSection("PublicCodes").GetChildren())
+            {
+                var codes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var code in type.GetChildren())
+                    codes[code.Key] = code.Value;
+                PublicCodes[type.Key] = codes;
+            }
         }
 
         /// <summary>The base URL of the named system; one that is not set points at this machine.</summary>

@@ -12,7 +12,7 @@ namespace SCM.StandIns
         public string OmsToken { get; set; }
         /// <summary>The systems of the suite the tenant works with (SYS_ID of its workstations: WMS, TMS, ...).</summary>
         public List<string> Systems { get; set; } = new List<string> { "WMS" };
-        /// <summary>Number formats: keys Quantity, WeightVolume, UnitPrice, Money.</summary>
+        /// <summary>Formats by name: Quantity, WeightVolume, UnitPrice, Money, Aging, DateFormatString.</summary>
         public Dictionary<string, string> FormatSetting { get; set; } = new Dictionary<string, string>();
     }
 }

@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.TaskData;
 using SCM.WMS7.Service.Common.Cache;

@@ -2,7 +2,6 @@ using Panda.DynamicWebApi;
 using Quantum.Framework;
 using SCM.Common.Tools;
 using SCM.WMS7.Common.Enum;
-using SCM.WMS7.IService;
 using System;
 
 namespace SCM.WMS7.Service.Common.Period.Calendar

@@ -1,7 +1,6 @@
 using Panda.DynamicWebApi;
 using Quantum.Framework;
 using SCM.WMS7.Common.Enum;
-using SCM.WMS7.IService;
 using System;
 
 namespace SCM.WMS7.Service.Common.Period.Calendar

@@ -2,7 +2,6 @@ using Panda.DynamicWebApi;
 using Quantum.Framework;
 using SCM.WMS7.Common.Enum;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService;
 
 namespace SCM.WMS7.Service.Common.Period.GenerateData
 {

@@ -15,7 +15,6 @@ using SCM.WMS7.Service.OperationLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.DTO.Common.Enum;
 using Quantum.Framework;
 
 namespace SCM.WMS7.Service.Common.Processor.BillingVoucher

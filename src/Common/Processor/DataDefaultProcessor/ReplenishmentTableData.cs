@@ -1,8 +1,6 @@
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Common.Helper;
-using SCM.WMS7.IService;
-using SCM.WMS7.IService.Service.Entity;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DataDefaultController.Entity;
 using System;

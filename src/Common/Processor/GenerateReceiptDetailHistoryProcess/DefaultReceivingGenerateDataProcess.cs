@@ -25,7 +25,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.HardwareInterface.Model;
 using SCM.WMS7.Service.Common.Helper;
-using SCM.WMS7.Service.Common.Log;
 using SCM.WMS7.Service.Common.Lux;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor;
 using SCM.WMS7.Service.Common.Query;

@@ -8,7 +8,6 @@ using SCM.Contract.ConvertBuilder;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Exceptions.Outbound;
-using SCM.WMS7.IService.Outbound;
 using SCM.WMS7.Model.Models;
 using System.Linq.Expressions;
 using SCM.Contract.ExtendMethod;

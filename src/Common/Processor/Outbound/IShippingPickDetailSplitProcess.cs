@@ -10,7 +10,6 @@ using SCM.WMS7.Service.Common.Repository;
 using SCM.WMS7.Service.Common.SuggestLoc;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 
 namespace SCM.WMS7.Service.Common.Processor.Outbound

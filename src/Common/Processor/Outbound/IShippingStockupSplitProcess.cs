@@ -14,7 +14,6 @@ using SCM.WMS7.Service.Common.PutawayLoc;
 using SCM.WMS7.Service.Common.Repository;
 using SCM.WMS7.Service.Common.Splitter;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound;
 
 namespace SCM.WMS7.Service.Common.Processor.Outbound

@@ -11,7 +11,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using static SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Common.Processor.PreProcess
 {

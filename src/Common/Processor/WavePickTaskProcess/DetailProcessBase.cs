@@ -3,7 +3,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Repository;
-using SCM.WMS7.Service.Other;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 

@@ -14,7 +14,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.BusinessFunctionData.Collect;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Configration;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.ParseConditon;
 using SCM.WMS7.Service.Common.RequestMessage;

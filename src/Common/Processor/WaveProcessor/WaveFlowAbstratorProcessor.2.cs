@@ -10,7 +10,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.DataFillService;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Order;
 using SCM.WMS7.Service.Outbound.Wave;
 using System;
 

@@ -3,7 +3,6 @@ using Quantum.Framework;
 using SCM.Contract.ConvertValue;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService;
 using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.EFEx;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Customization.Telvovik;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.IService.RedisKeyStructure;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.SkuManage;
 using System;

@@ -14,7 +14,6 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using static SCM.WMS7.DTO.ConvertValue.Utility;
 using SCM.WMS7.DTO.Other.Options;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.EFEx;

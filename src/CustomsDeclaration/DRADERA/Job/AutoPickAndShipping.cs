@@ -32,7 +32,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.ProcessStepUtil;
-using SCM.WMS7.Service.Common.ShippingOrder;
 using SCM.WMS7.Service.Common.ShippingPick;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Job

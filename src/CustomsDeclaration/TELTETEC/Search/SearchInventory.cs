@@ -12,7 +12,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Utility;
-using static Quantum.FrameWorkCore.CommonModels.ConvertValueModels.TimeSpanModels;
 using System;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Model.Common.Enum;

@@ -51,7 +51,6 @@ using FENLARIA.RoleManage.DTO;
 using FENLARIA.WMS7.Service.Common.NoSql.Cache;
 using Quantum.Framework.Cloud.ClusterQueue;
 using FENLARIA.WMS7.Service.Common.NoSql.Base;
-using static FENLARIA.WMS7.Service.Common.NoSql.Cache.CacheMultitons;
 using FENLARIA.WMS7.Service.Common.Processor.Base;
 using FENLARIA.WMS7.Service.Common.NoSql.DataModel;
 using FENLARIA.WMS7.Service.Common.NoSql.Invalidater;

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Api.Attachment
 {
-    public static class AttachmentOperation
+    public enum AttachmentOperation
     {
+        On,
     }
 }

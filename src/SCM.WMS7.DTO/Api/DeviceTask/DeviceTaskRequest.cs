@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Api.DeviceTask
     {
         public List<device_interactive_task_detail> Details { get; set; }
         public string Request { get; set; }
-        public string Task { get; set; }
+        public device_interactive_task Task { get; set; }
     }
 }

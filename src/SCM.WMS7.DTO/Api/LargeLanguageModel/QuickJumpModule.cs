@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Api.LargeLanguageModel
         public string Module { get; set; }
         public string Msg { get; set; }
         public string Operation { get; set; }
-        public SearchParameters Search { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters Search { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace SCM.WMS7.DTO.Api.MIVETRO
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string ZONE_ID { get; set; }
+        public decimal? REP_TASK_QTY { get; set; }
+        public string Z_UDF1 { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Api.QuickSearch
         public string Module { get; set; }
         public string Operation { get; set; }
         public string OrderId { get; set; }
-        public SearchParameters Search { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters Search { get; set; }
     }
 }

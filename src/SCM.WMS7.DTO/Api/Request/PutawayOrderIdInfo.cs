@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Api.Request
     {
         public string LpnId { get; set; }
         public string OrderId { get; set; }
-        public System.Collections.Generic.List<string> OrderIds { get; set; }
+        public List<string> OrderIds { get; set; }
         public lpn Type { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Api.Request
         public string SkuId { get; set; }
         public string SkuUdf { get; set; }
         public UDFSettingDTO Udf { get; set; }
+        public decimal ReceivedQty { get; set; }
     }
 }

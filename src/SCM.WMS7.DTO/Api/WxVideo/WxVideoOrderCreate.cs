@@ -6,5 +6,7 @@ namespace SCM.WMS7.DTO.Api.WxVideo
     {
         public string errcode { get; set; }
         public string errmsg { get; set; }
+        public string print_info { get; set; }
+        public string waybill_id { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.App.Query
 {
     public enum EnumShippingOrderStatus
     {
+        已发布,
     }
 }

@@ -2,7 +2,7 @@ using System;
 
 namespace SCM.WMS7.DTO.Base.Output
 {
-    public class WarnException : Exception
+    public class WarnException : global::System.Exception
     {
     }
 }

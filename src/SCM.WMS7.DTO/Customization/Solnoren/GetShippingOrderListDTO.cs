@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
         public string AreaidList { get; set; }
         public string Execstep { get; set; }
         public int PageIndex { get; set; }
-        public string PageSize { get; set; }
+        public int PageSize { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

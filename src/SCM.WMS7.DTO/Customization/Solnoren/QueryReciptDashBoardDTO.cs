@@ -14,5 +14,6 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
         public decimal? RECEIVED_QTY { get; set; }
         public string SERIAL_NUMBER { get; set; }
         public string WARNING { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

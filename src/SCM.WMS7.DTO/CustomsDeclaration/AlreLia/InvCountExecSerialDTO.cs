@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.SysMgr;
 using SCM.WMS7.DTO.Enum;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
@@ -6,11 +7,11 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
     {
         public string CartonNumber { get; set; }
         public decimal CountQty { get; set; }
-        public InvCountType InvCountDetailType { get; set; }
+        public string InvCountDetailType { get; set; }
         public string InvCountId { get; set; }
         public string InvCountTaskId { get; set; }
         public string Loc { get; set; }
-        public string ScanData { get; set; }
+        public InvCountScanDataModel ScanData { get; set; }
         public int SerialCountType { get; set; }
         public List<string> SerialNos { get; set; }
     }

@@ -17,5 +17,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public string WORK_SHIFT { get; set; }
+        public string LOC { get; set; }
     }
 }

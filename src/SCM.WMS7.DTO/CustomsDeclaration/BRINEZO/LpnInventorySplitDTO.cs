@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
         public string LPN_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string SKU_ID { get; set; }
-        public decimal? SPLIT_QTY { get; set; }
+        public decimal SPLIT_QTY { get; set; }
     }
 }

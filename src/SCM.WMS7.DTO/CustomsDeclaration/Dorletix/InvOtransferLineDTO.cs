@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Dorletix
 {
     public class InvOtransferLineDTO
     {
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string OTRANSFER_ID { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Excel
 {
     public class ApiBaseResult
     {
+        public bool flag { get; set; }
+        public string msg { get; set; }
     }
 }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.JALDAREN
         public decimal? BOX_WEIGHT { get; set; }
         public string ORDER_OPERATION_TYPE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public int WEIGHT { get; set; }
+        public decimal? WEIGHT { get; set; }
     }
 }

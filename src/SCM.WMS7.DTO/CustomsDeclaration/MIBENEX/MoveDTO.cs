@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.MIBENEX
     {
         public bool FromLoc { get; set; }
         public decimal? MoveQty { get; set; }
-        public QueryModel QueryModel { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel QueryModel { get; set; }
         public string SkuId { get; set; }
         public string ToLoc { get; set; }
     }

@@ -1,3 +1,4 @@
+using System;
 namespace SCM.WMS7.DTO.CustomsDeclaration.SYDATEC
 {
     public class InitialInspectEditDTO
@@ -5,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SYDATEC
         public string CheckAcceptResult { get; set; }
         public string FactoryId { get; set; }
         public string Reason { get; set; }
-        public string ReceiptDate { get; set; }
+        public DateTime? ReceiptDate { get; set; }
         public string ReceiptId { get; set; }
         public decimal? ReceiveQty { get; set; }
         public string ReceiveQtyByUom { get; set; }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Solviria
         public string oliUdf10 { get; set; }
         public string oliUdf11 { get; set; }
         public string oliUdf2 { get; set; }
-        public int orlCount { get; set; }
+        public decimal? orlCount { get; set; }
     }
 }

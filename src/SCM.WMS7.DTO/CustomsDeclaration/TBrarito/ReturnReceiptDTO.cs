@@ -5,5 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TBrarito
     public class ReturnReceiptDTO
     {
         public string CaseId { get; set; }
+        public string VendorLpnId { get; set; }
     }
 }

@@ -17,5 +17,8 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TELTETEC
         public string STORAGE_LOCATION { get; set; }
         public string UDF25 { get; set; }
         public string UDF3 { get; set; }
+        public string FROM_FACTORY_CODE { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR24 { get; set; }
     }
 }

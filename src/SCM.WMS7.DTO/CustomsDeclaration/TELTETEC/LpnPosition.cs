@@ -5,5 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TELTETEC
         public string CORNER { get; set; }
         public string LAYER { get; set; }
         public string POSITION { get; set; }
+        public string LOC { get; set; }
     }
 }

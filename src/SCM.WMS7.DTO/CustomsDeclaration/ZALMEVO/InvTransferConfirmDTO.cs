@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.ZALMEVO
 {
     public class InvTransferConfirmDTO
     {
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public decimal? TRANSFER_CONFIRM_QTY { get; set; }
         public InvtransferDetailToData TRANSFER_TO_LOT_ATTRIBUTE { get; set; }
     }

@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Edit.Component
 {
     public class AllocateRuleComponentDTO
     {
-        public ComponentDTO Component { get; set; }
+        public global::SCM.WMS7.DTO.Api.Component.ComponentDTO Component { get; set; }
         public AllocateRuleEditDTO Rule { get; set; }
     }
 }

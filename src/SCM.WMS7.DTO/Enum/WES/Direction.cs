@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Enum.WES
 {
     public static class Direction
     {
+        public const string WES2BS = "WES2BS";
     }
 }

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Enum.WorkBench
 {
-    public static class AssignSowingGridPortModel
+    public enum AssignSowingGridPortModel
     {
+        ByOrder,
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query.IXROLIX
 {
     public static class BizParameterKey
     {
+        public const string ApexUser = "ApexUser";
     }
 }

@@ -2,7 +2,7 @@ using System;
 
 namespace SCM.WMS7.DTO.Query.RWTasks
 {
-    public class WarnInfoException : Exception
+    public class WarnInfoException : global::System.Exception
     {
     }
 }

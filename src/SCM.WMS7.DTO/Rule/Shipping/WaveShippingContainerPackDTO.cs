@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Rule.Shipping
 {
     public class WaveShippingContainerPackDTO
     {
+        public string PICK_ID { get; set; }
+        public decimal? PICKED_QTY { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
     }
 }

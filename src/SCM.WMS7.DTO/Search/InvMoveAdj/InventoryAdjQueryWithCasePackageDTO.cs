@@ -12,5 +12,6 @@ namespace SCM.WMS7.DTO.Search.InvMoveAdj
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public decimal? USABLE_QTY { get; set; }
+        public string LOT_ATTR01 { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Shipping.ShippingPack
     {
         public string ASDUdf10 { get; set; }
         public string EaUomId { get; set; }
-        public string GrossWgt { get; set; }
+        public decimal? GrossWgt { get; set; }
         public decimal? OrderQty { get; set; }
         public string PackId { get; set; }
         public string SkuId { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.UI.Basic
     public class InvPriceList
     {
         public DateTime? DATE { get; set; }
-        public int INV_PRICE_SUM { get; set; }
+        public decimal? INV_PRICE_SUM { get; set; }
     }
 }

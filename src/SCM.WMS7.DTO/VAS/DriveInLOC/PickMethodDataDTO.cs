@@ -10,5 +10,7 @@ namespace SCM.WMS7.DTO.VAS.DriveInLOC
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? QTY { get; set; }
+        public string GUID { get; set; }
+        public string KEY_LOT { get; set; }
     }
 }

@@ -10,7 +10,6 @@ using System.Linq;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.IService.WMS.BasicDefine;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework.Identity;

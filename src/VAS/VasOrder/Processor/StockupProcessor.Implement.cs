@@ -69,7 +69,6 @@ using SCM.WMS7.Service.MenuManage;
 using SCM.WMS7.Service.MenuManage.IService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.Checking;
-using SCM.WMS7.Service.Outbound.IService;
 using SCM.WMS7.Service.Outbound.Wave;
 using SCM.WMS7.Service.ProductionAssemblyOrder.Build;
 using SCM.WMS7.Service.ProductionAssemblyOrder.IService;

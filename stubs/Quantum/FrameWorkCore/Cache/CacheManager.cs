@@ -1,12 +1,12 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.Cache), which can't be had: the process-wide
 // cache, kept in memory (one store for the process; entries expire at their own time).
-using System;
-using System.Collections.Concurrent;
-using Quantum.FrameWorkCore.Cache.Interface;
-
 namespace Quantum.FrameWorkCore.Cache
 {
-    public class CacheManager : ICache
+    using global::System;
+    using global::System.Collections.Concurrent;
+    using global::Quantum.FrameWorkCore.Cache.Interface;
+
+    public class CacheManager : global::Quantum.Framework.Core.StandardLib.Utility.CacheQuantum, ICache
     {
         private static readonly CacheManager instance = new CacheManager();
 
@@ -25,7 +25,7 @@ namespace Quantum.FrameWorkCore.Cache
         }
 
         /// <summary>The cache of the process.</summary>
-        public static ICache GetCache()
+        public static CacheManager GetCache()
         {
             return instance;
         }
@@ -69,10 +69,10 @@ namespace Quantum.FrameWorkCore.Cache
                 return default(T);
             if (entry.Expired)
             {
-                entries.TryRemove(new System.Collections.Generic.KeyValuePair<string, Entry>(key, entry));
+                entries.TryRemove(new global::System.Collections.Generic.KeyValuePair<string, Entry>(key, entry));
                 return default(T);
             }
-            var value = entry.Value is Counter c ? (object)System.Threading.Interlocked.Read(ref c.Value) : entry.Value;
+            var value = entry.Value is Counter c ? (object)global::System.Threading.Interlocked.Read(ref c.Value) : entry.Value;
             if (value is T t)
                 return t;
             if (value != null && typeof(T) == typeof(string))
@@ -96,7 +96,7 @@ namespace Quantum.FrameWorkCore.Cache
                 return false;
             if (!entry.Expired)
                 return true;
-            entries.TryRemove(new System.Collections.Generic.KeyValuePair<string, Entry>(key, entry));
+            entries.TryRemove(new global::System.Collections.Generic.KeyValuePair<string, Entry>(key, entry));
             return false;
         }
 
@@ -162,7 +162,7 @@ namespace Quantum.FrameWorkCore.Cache
                     existing = replacement;
                 }
                 var counter = (Counter)existing.Value;
-                var result = System.Threading.Interlocked.Add(ref counter.Value, delta);
+                var result = global::System.Threading.Interlocked.Add(ref counter.Value, delta);
                 if (lifetime.HasValue)
                     existing.ExpiresAt = DateTime.Now.Add(lifetime.Value);
                 return result;

@@ -1,14 +1,14 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.CommonModels), which can't be had: the
 // logged-in user of a request, with the rights lists that src/ fills on first use (null = not loaded yet).
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Quantum.FrameWorkCore.CommonModels
 {
+    using global::System.Collections.Generic;
+    using global::System.Linq;
+
     public class DTO_LOGIN_USER_INFO
     {
         private List<DTO_WMS_WAREHOUSE_INFO> wmsWareHouses;
-        private List<Cache.WAREHOUSE_RIGHT> whRights;
+        private List<global::Quantum.FrameWorkCore.Cache.WAREHOUSE_RIGHT> whRights;
         private List<OWNER_RIGHT> ownerRights;
         private List<string> ownerRightStrings;
         private List<CUSTOMER_RIGHT> customerRights;
@@ -17,6 +17,7 @@ namespace Quantum.FrameWorkCore.CommonModels
         private List<string> vendorRightStrings;
         private List<SERVICE_PROVIDER_RIGHT> serviceProviderRights;
         private List<string> serviceProviderRightStrings;
+        private List<MenuRole> menuRoles;
 
         public string UserID { get; set; }
         public string UserName { get; set; }
@@ -36,17 +37,23 @@ namespace Quantum.FrameWorkCore.CommonModels
         public string LOCATION_GID { get; set; }
         public string LOCATION_ID { get; set; }
         public string DomainName { get; set; }
+        public string Mobile { get; set; }
 
         /// <summary>Same as <see cref="UserID"/>.</summary>
+        [global::Newtonsoft.Json.JsonIgnore]
         public string USER_ID { get { return UserID; } set { UserID = value; } }
+        /// <summary>Same as <see cref="UserID"/>.</summary>
+        [global::Newtonsoft.Json.JsonIgnore]
+        public string UserId { get { return UserID; } set { UserID = value; } }
         /// <summary>Same as <see cref="UserName"/>.</summary>
+        [global::Newtonsoft.Json.JsonIgnore]
         public string LOGIN_NAME { get { return UserName; } set { UserName = value; } }
 
         public List<DTO_WMS_WAREHOUSE_INFO> GetListWmsWareHouses() { return wmsWareHouses; }
         public void SetListWmsWareHouses(List<DTO_WMS_WAREHOUSE_INFO> list) { wmsWareHouses = list; }
 
-        public List<Cache.WAREHOUSE_RIGHT> GetListWHRight() { return whRights; }
-        public void SetListWHRight(List<Cache.WAREHOUSE_RIGHT> list) { whRights = list; }
+        public List<global::Quantum.FrameWorkCore.Cache.WAREHOUSE_RIGHT> GetListWHRight() { return whRights; }
+        public void SetListWHRight(List<global::Quantum.FrameWorkCore.Cache.WAREHOUSE_RIGHT> list) { whRights = list; }
 
         public List<OWNER_RIGHT> GetListOwnerRight() { return ownerRights; }
         public void SetListOwnerRight(List<OWNER_RIGHT> list) { ownerRights = list; }
@@ -68,6 +75,10 @@ namespace Quantum.FrameWorkCore.CommonModels
         public void SetListServiceProviderRight(List<SERVICE_PROVIDER_RIGHT> list) { serviceProviderRights = list; }
         public List<string> GetListServiceProviderRightString() { return serviceProviderRightStrings; }
         public void SetListServiceProviderRightString(List<string> list) { serviceProviderRightStrings = list; }
+
+        /// <summary>The menus the user's roles grant; null when not loaded.</summary>
+        public List<MenuRole> GetListMenuRoles() { return menuRoles; }
+        public void SetListMenuRoles(List<MenuRole> list) { menuRoles = list; }
 
         /// <summary>
         /// The owner the user works for by default: the authorized owner right marked IS_DEFAULT = "Y",

@@ -1,7 +1,39 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.CommonModels), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.CommonModels), which can't be had: what a
+// background task needs from the flow that made it. Made in the request, it keeps the request's session id,
+// logical user, log transaction id and work context; SetTaskContext() puts them on the task's own flow.
 namespace Quantum.FrameWorkCore.CommonModels
 {
+    using global::Quantum.Framework;
+    using global::Quantum.FrameWorkCore.Log;
+    using global::Quantum.FrameWorkCore.UserSession;
+
     public class TaskContext
     {
+        public TaskContext()
+        {
+            SessionId = UserContext.GetUserSessionID();
+            User = UserContext.GetLoginUser();
+            TransactionId = LogEx.GetTransactionId();
+            WorkContext = global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext;
+        }
+
+        public string SessionId { get; }
+
+        public DTO_LOGIN_USER_INFO User { get; }
+
+        public string TransactionId { get; }
+
+        /// <summary>The work context current when this was made (null outside one).</summary>
+        public IWorkContext WorkContext { get; }
+
+        /// <summary>Makes the kept session id, user, transaction id and work context those of the running flow.</summary>
+        public void SetTaskContext()
+        {
+            UserContext.SetUserSessionID(SessionId);
+            UserContext.SetLogicalLoginUser(User);
+            LogEx.SetTransactionId(TransactionId);
+            if (WorkContext != null)
+                global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = WorkContext;
+        }
     }
 }

@@ -1,14 +1,15 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
-using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace Quantum.FrameWorkCore.EFEx
 {
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
+    using global::System.Linq.Expressions;
+    using global::System.Threading.Tasks;
+    using global::Microsoft.EntityFrameworkCore;
+    using global::Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
     /// <summary>
     /// Repository of one entity type. Like <see cref="CrudRepositoryBase"/>, its changes are
     /// tracked by the shared context and saved by UnitOfWork.Commit.
@@ -53,6 +54,18 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
         }
 
+        /// <summary>The entities of another type whose key property is one of ids.</summary>
+        public List<TEntity> GetByIDs<TEntity>(Expression<Func<TEntity, string>> propertyExp, IEnumerable<string> ids, bool isNoTracking = false) where TEntity : class
+        {
+            return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
+        }
+
+        /// <summary>Rows of the SQL (EF style {0} places) mapped to T by column name.</summary>
+        public List<T> SqlQuery(string sql, params object[] parameters)
+        {
+            return RepositoryCore.Query<T>(Ctx, sql, parameters);
+        }
+
         public List<T> GetByQuery(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false)
         {
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
@@ -89,6 +102,12 @@ namespace Quantum.FrameWorkCore.EFEx
         }
 
         public void Insert(T entity)
+        {
+            RepositoryCore.Add(Ctx, entity);
+        }
+
+        /// <summary>Inserts the entity without touching its user-defined fields.</summary>
+        public void InsertIgnoreUdf(T entity)
         {
             RepositoryCore.Add(Ctx, entity);
         }

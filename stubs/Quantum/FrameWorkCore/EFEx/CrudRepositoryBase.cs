@@ -1,16 +1,17 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Storage;
-using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace Quantum.FrameWorkCore.EFEx
 {
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Data;
+    using global::System.Linq;
+    using global::System.Linq.Expressions;
+    using global::System.Threading.Tasks;
+    using global::Microsoft.EntityFrameworkCore;
+    using global::Microsoft.EntityFrameworkCore.Storage;
+    using global::Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
     /// <summary>
     /// Repository over every entity type of the context (the type is the method's type argument).
     /// Insert, Update and Delete are tracked by the context and saved by UnitOfWork.Commit, which
@@ -23,8 +24,10 @@ namespace Quantum.FrameWorkCore.EFEx
 
         private readonly IDbContextFactory factory;
 
-        protected CrudRepositoryBase()
+        /// <summary>A repository over the context of the current work context's scope.</summary>
+        public CrudRepositoryBase()
         {
+            Context = AmbientDbContextFactory.Current()?.GetDBContext();
         }
 
         public CrudRepositoryBase(IDbContextFactory factory)
@@ -33,13 +36,18 @@ namespace Quantum.FrameWorkCore.EFEx
             Context = factory.GetDBContext();
         }
 
+        internal CrudRepositoryBase(DbContext context)
+        {
+            Context = context ?? throw new ArgumentNullException(nameof(context));
+        }
+
         private DbContext Ctx
         {
             get
             {
-                if (Context == null && factory != null)
+                if (Context == null)
                 {
-                    Context = factory.GetDBContext();
+                    Context = (factory ?? AmbientDbContextFactory.Current())?.GetDBContext();
                 }
                 return RepositoryCore.Require(Context);
             }

@@ -1,22 +1,23 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: the shared EF Core and Dapper work behind its repositories.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Data;
-using System.Data.Common;
-using System.Globalization;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading.Tasks;
-using Dapper;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Storage;
-using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace Quantum.FrameWorkCore.EFEx
 {
+    using global::System;
+    using global::System.Collections;
+    using global::System.Collections.Generic;
+    using global::System.Data;
+    using global::System.Data.Common;
+    using global::System.Globalization;
+    using global::System.Linq;
+    using global::System.Linq.Expressions;
+    using global::System.Text;
+    using global::System.Text.RegularExpressions;
+    using global::System.Threading.Tasks;
+    using global::Dapper;
+    using global::Microsoft.EntityFrameworkCore;
+    using global::Microsoft.EntityFrameworkCore.Storage;
+    using global::Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
     /// <summary>
     /// Queries and saves of the repositories. Adds, updates and removes are only tracked by the
     /// context and reach the database at UnitOfWork.Commit (SaveChanges); SQL commands run at
@@ -327,7 +328,7 @@ namespace Quantum.FrameWorkCore.EFEx
                     }
                     return names.Count == 0 ? "NULL" : string.Join(",", names);
                 }
-                dp.Add("p" + i, v is Enum e ? Convert.ToInt64(e, CultureInfo.InvariantCulture) : v);
+                dp.Add("p" + i, v is global::System.Enum e ? Convert.ToInt64(e, CultureInfo.InvariantCulture) : v);
                 return "@p" + i;
             });
             return (text, dp);

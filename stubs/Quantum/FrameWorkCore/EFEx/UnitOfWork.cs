@@ -1,9 +1,15 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
-using System;
-using Microsoft.EntityFrameworkCore;
 
 namespace Quantum.FrameWorkCore.EFEx
 {
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Globalization;
+    using global::System.Linq;
+    using global::System.Text;
+    using global::Microsoft.EntityFrameworkCore;
+    using global::Quantum.Framework;
+
     /// <summary>
     /// The unit of work of a scope over the context that the scope's IDbContextFactory gives
     /// (the same one the repositories use). Commit saves every tracked change and ends the
@@ -15,8 +21,22 @@ namespace Quantum.FrameWorkCore.EFEx
     {
         private readonly IDbContextFactory factory;
         private TContext context;
+        private readonly List<(IWorkContext unity, List<object> entities)> notifications = new List<(IWorkContext, List<object>)>();
 
-        protected UnitOfWork()
+        /// <summary>Raised with the unit of work before each Commit saves (for process-wide listeners).</summary>
+        public static event Action<object> BeforeCommit;
+
+        /// <summary>Raised with the unit of work after a Commit has saved and ended its transaction.</summary>
+        public static event Action<object> Complate;
+
+        /// <summary>
+        /// Raised after a successful Commit for each set of entities handed to Notify before it:
+        /// (unit of work, work context, entities).
+        /// </summary>
+        public static event Action<object, IWorkContext, IReadOnlyList<object>> Notified;
+
+        /// <summary>A unit of work over the context of the current work context's scope.</summary>
+        public UnitOfWork()
         {
         }
 
@@ -30,9 +50,9 @@ namespace Quantum.FrameWorkCore.EFEx
         {
             get
             {
-                if (context == null && factory != null)
+                if (context == null)
                 {
-                    var ctx = factory.GetDBContext();
+                    var ctx = (factory ?? AmbientDbContextFactory.Current())?.GetDBContext();
                     if (ctx != null && !(ctx is TContext))
                     {
                         throw new InvalidOperationException($"The DbContext factory gives a {ctx.GetType().Name}, not a {typeof(TContext).Name}.");
@@ -65,6 +85,7 @@ namespace Quantum.FrameWorkCore.EFEx
         /// </summary>
         public void Commit(bool isUseTransaction)
         {
+            BeforeCommit?.Invoke(this);
             var db = DataContext.Database;
             var tx = db.CurrentTransaction;
             if (tx == null && isUseTransaction)
@@ -92,6 +113,74 @@ namespace Quantum.FrameWorkCore.EFEx
             {
                 tx?.Dispose();
             }
+            var pending = notifications.ToArray();
+            notifications.Clear();
+            Complate?.Invoke(this);
+            foreach (var (unity, entities) in pending)
+            {
+                Notified?.Invoke(this, unity, entities);
+            }
+        }
+
+        /// <summary>
+        /// Hands changed entities to the change listeners (event Notified) once the next Commit
+        /// has saved them; a failed Commit keeps them for the Commit that follows.
+        /// </summary>
+        public void Notify(IWorkContext unity, IEnumerable<object> entities)
+        {
+            if (entities == null) return;
+            var list = entities.Where(e => e != null).ToList();
+            if (list.Count > 0)
+            {
+                notifications.Add((unity, list));
+            }
+        }
+
+        /// <summary>
+        /// Adds (isIncrease) or subtracts the quantities to the columns of the rows of the table
+        /// matching every where column, at once: UPDATE t SET c = IFNULL(c,0) + v ... WHERE k = v ...
+        /// Returns the rows affected.
+        /// </summary>
+        public int ExecuteUpdateQtySqlCommand(string tableName, Dictionary<string, decimal> quantities, Dictionary<string, string> wheres, bool isIncrease)
+        {
+            if (string.IsNullOrWhiteSpace(tableName)) throw new ArgumentException("No table given.", nameof(tableName));
+            if (quantities == null || quantities.Count == 0) return 0;
+            if (wheres == null || wheres.Count == 0) throw new ArgumentException("An update of quantities needs at least one where column.", nameof(wheres));
+            var values = new List<object>();
+            var sql = new StringBuilder();
+            sql.Append("UPDATE `").Append(Name(tableName)).Append("` SET ");
+            sql.Append(string.Join(", ", quantities.Select(q =>
+            {
+                values.Add(q.Value);
+                var col = "`" + Name(q.Key) + "`";
+                return $"{col} = IFNULL({col}, 0) {(isIncrease ? "+" : "-")} {{{values.Count - 1}}}";
+            })));
+            sql.Append(" WHERE ");
+            sql.Append(string.Join(" AND ", wheres.Select(w =>
+            {
+                var col = "`" + Name(w.Key) + "`";
+                if (w.Value == null) return col + " IS NULL";
+                values.Add(w.Value);
+                return $"{col} = {{{values.Count - 1}}}";
+            })));
+            return RepositoryCore.Execute(DataContext, sql.ToString(), values.ToArray());
+        }
+
+        private static string Name(string name)
+        {
+            var sb = new StringBuilder();
+            foreach (var ch in name)
+            {
+                if (char.IsLetterOrDigit(ch) || ch == '_' || ch == '$') sb.Append(ch);
+            }
+            if (sb.Length == 0) throw new ArgumentException($"'{name}' is not a table or column name.");
+            return sb.ToString();
+        }
+
+        /// <summary>A repository over the context of this unit of work.</summary>
+        public CrudRepositoryBase GetRepository()
+        {
+            return new CrudRepositoryBase(DataContext);
         }
 
         /// <summary>Writes the tracked changes now, inside the open transaction if there is one.</summary>

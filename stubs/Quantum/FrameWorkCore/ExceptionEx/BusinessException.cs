@@ -1,10 +1,10 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.ExceptionEx), which can't be had: the
 // exception a business rule throws, with an optional message code that callers copy into their results.
-using System;
-
 namespace Quantum.FrameWorkCore.ExceptionEx
 {
-    public class BusinessException : System.Exception
+    using global::System;
+
+    public class BusinessException : global::System.Exception
     {
         public BusinessException(string message)
             : base(message)
@@ -21,7 +21,7 @@ namespace Quantum.FrameWorkCore.ExceptionEx
         public string MesssageCode { get; set; }
 
         /// <summary>Throws the exception that <paramref name="exception"/> makes when <paramref name="condition"/> is false.</summary>
-        public static void Assert(Func<bool> condition, Func<System.Exception> exception)
+        public static void Assert(Func<bool> condition, Func<global::System.Exception> exception)
         {
             if (condition == null)
                 throw new ArgumentNullException(nameof(condition));

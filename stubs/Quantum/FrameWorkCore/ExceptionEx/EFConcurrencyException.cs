@@ -2,7 +2,7 @@
 // when a row changed under an optimistic (timestamp) update.
 namespace Quantum.FrameWorkCore.ExceptionEx
 {
-    public class EFConcurrencyException : System.Exception
+    public class EFConcurrencyException : global::System.Exception
     {
         public EFConcurrencyException(string message)
             : base(message)

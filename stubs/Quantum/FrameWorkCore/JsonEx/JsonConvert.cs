@@ -1,11 +1,11 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.JsonEx), which can't be had: the JSON helper
 // that src/ calls as JsonConvert.JsonSerializer / DeserializeObject and as extension methods; built on Newtonsoft.Json.
-using System;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
-
 namespace Quantum.FrameWorkCore.JsonEx
 {
+    using global::System;
+    using global::Newtonsoft.Json;
+    using global::Newtonsoft.Json.Serialization;
+
     public static class JsonConvert
     {
         private static JsonSerializerSettings Settings(bool ignoreNull)
@@ -24,7 +24,7 @@ namespace Quantum.FrameWorkCore.JsonEx
         /// <param name="ignoreNull">true leaves out the properties whose value is null</param>
         public static string JsonSerializer(this object obj, bool ignoreNull = false)
         {
-            return Newtonsoft.Json.JsonConvert.SerializeObject(obj, Settings(ignoreNull));
+            return global::Newtonsoft.Json.JsonConvert.SerializeObject(obj, Settings(ignoreNull));
         }
 
         /// <summary>Same as <see cref="JsonSerializer"/>.</summary>
@@ -44,7 +44,7 @@ namespace Quantum.FrameWorkCore.JsonEx
         {
             if (string.IsNullOrWhiteSpace(json))
                 return default(T);
-            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, Settings(false));
+            return global::Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, Settings(false));
         }
 
         /// <summary>Reads JSON into an object of the given type; a null or blank text gives null.</summary>
@@ -52,7 +52,7 @@ namespace Quantum.FrameWorkCore.JsonEx
         {
             if (string.IsNullOrWhiteSpace(json))
                 return null;
-            return Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, Settings(false));
+            return global::Newtonsoft.Json.JsonConvert.DeserializeObject(json, type, Settings(false));
         }
 
         /// <summary>Reads JSON into JObject/JArray/value; a null or blank text gives null.</summary>
@@ -60,7 +60,7 @@ namespace Quantum.FrameWorkCore.JsonEx
         {
             if (string.IsNullOrWhiteSpace(json))
                 return null;
-            return Newtonsoft.Json.JsonConvert.DeserializeObject(json, Settings(false));
+            return global::Newtonsoft.Json.JsonConvert.DeserializeObject(json, Settings(false));
         }
 
         /// <summary>Same as <see cref="DeserializeObject{T}(string)"/>.</summary>

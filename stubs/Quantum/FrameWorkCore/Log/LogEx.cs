@@ -2,12 +2,12 @@
 // of src/. Writes through Microsoft.Extensions.Logging when the host hands over a logger factory
 // (LogEx.LoggerFactory), else to the console. A transaction id flows with the async call (AsyncLocal)
 // and is written in front of each message.
-using System;
-using System.Threading;
-using Microsoft.Extensions.Logging;
-
 namespace Quantum.FrameWorkCore.Log
 {
+    using global::System;
+    using global::System.Threading;
+    using global::Microsoft.Extensions.Logging;
+
     public static class LogEx
     {
         private static readonly AsyncLocal<string> transactionId = new AsyncLocal<string>();

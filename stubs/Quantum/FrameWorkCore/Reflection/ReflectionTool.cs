@@ -1,15 +1,15 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.Reflection), which can't be had: reflection
 // with the per-type property lists cached (public instance properties, in declaration order).
-using System;
-using System.Collections;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Reflection;
-
 namespace Quantum.FrameWorkCore.Reflection
 {
+    using global::System;
+    using global::System.Collections;
+    using global::System.Collections.Concurrent;
+    using global::System.Collections.Generic;
+    using global::System.Globalization;
+    using global::System.Linq;
+    using global::System.Reflection;
+
     public static class ReflectionTool
     {
         private static readonly ConcurrentDictionary<Type, PropertyInfoSet> properties = new ConcurrentDictionary<Type, PropertyInfoSet>();
@@ -68,11 +68,21 @@ namespace Quantum.FrameWorkCore.Reflection
             }
         }
 
-        /// <summary>The member's attribute of type T (inherited ones included); null when it has none.</summary>
-        public static T GetCustomAttributeEx<T>(MemberInfo member) where T : Attribute
+        /// <summary>
+        /// The member's attribute of type T (inherited ones included); null when it has none. With
+        /// <paramref name="cacheKey"/>, an attribute put in <see cref="cacheConvertValue"/> under
+        /// DeclaringTypeName + MemberName + cacheKey (set at run time) is taken first.
+        /// </summary>
+        public static T GetCustomAttributeEx<T>(this MemberInfo member, string cacheKey = null) where T : Attribute
         {
             if (member == null)
                 return null;
+            if (!string.IsNullOrEmpty(cacheKey))
+            {
+                var key = member.DeclaringType != null ? member.DeclaringType.Name + member.Name + cacheKey : member.Name + cacheKey;
+                if (cacheConvertValue.TryGetValue(key, out var cached) && cached is T hit)
+                    return hit;
+            }
             return (T)attributes.GetOrAdd(Tuple.Create(member, typeof(T)), k => k.Item1.GetCustomAttribute(k.Item2, true));
         }
     }

@@ -1,11 +1,11 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.UserSession), which can't be had: values kept
 // for one request (one async call flow). The dictionary is made on first write and flows to the work the
 // request starts.
-using System.Collections.Concurrent;
-using System.Threading;
-
 namespace Quantum.FrameWorkCore.UserSession
 {
+    using global::System.Collections.Concurrent;
+    using global::System.Threading;
+
     public static class PerRequestData
     {
         private static readonly AsyncLocal<ConcurrentDictionary<string, object>> values =

@@ -1,13 +1,13 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.UserSession), which can't be had: the user
 // session of a request. Sessions live in memory, keyed by session id (ssid); the current ssid and a
 // "logical" user set for background work flow with the async call (AsyncLocal).
-using System;
-using System.Collections.Concurrent;
-using System.Threading;
-using Quantum.FrameWorkCore.CommonModels;
-
 namespace Quantum.FrameWorkCore.UserSession
 {
+    using global::System;
+    using global::System.Collections.Concurrent;
+    using global::System.Threading;
+    using global::Quantum.FrameWorkCore.CommonModels;
+
     public class UserContext
     {
         private const string UserKey = "LOGIN_USER";

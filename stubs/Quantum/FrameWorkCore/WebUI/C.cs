@@ -1,9 +1,9 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.WebUI), which can't be had: the resource
 // lookup and the shared constants that src/ reads. There are no resource texts: a key is its own text.
-using System.Globalization;
-
 namespace Quantum.FrameWorkCore.WebUI
 {
+    using global::System.Globalization;
+
     public static class C
     {
         /// <summary>Yes/no flags as the tables store them.</summary>
@@ -46,7 +46,7 @@ namespace Quantum.FrameWorkCore.WebUI
             {
                 return string.Format(CultureInfo.CurrentCulture, text, args);
             }
-            catch (System.FormatException)
+            catch (global::System.FormatException)
             {
                 // A key that is not a format string: keep the key and list the arguments after it.
                 return text + ":" + string.Join(",", args);

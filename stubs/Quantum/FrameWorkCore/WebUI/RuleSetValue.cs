@@ -1,7 +1,25 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.WebUI), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.WebUI), which can't be had: one row of a
+// filter rule as the rule editor stores it (field, operator, value, group and logic), turned into SQL by QtRuleSet.
 namespace Quantum.FrameWorkCore.WebUI
 {
     public class RuleSetValue
     {
+        /// <summary>Order of the row in the rule.</summary>
+        public int SortId { get; set; }
+
+        /// <summary>The field (column, or table.column) the row tests.</summary>
+        public string FiledValue { get; set; }
+
+        /// <summary>The operator: ==, &lt;&gt;, &gt;, &lt;, ≥, ≤, ⊂ (contains), ⊄ (does not contain), IN, NOTIN / NI.</summary>
+        public string Op { get; set; }
+
+        /// <summary>The value; for IN / NOTIN a comma-separated list.</summary>
+        public string Val { get; set; }
+
+        /// <summary>The group: rows that follow each other with the same group are put in one bracket.</summary>
+        public string Group { get; set; }
+
+        /// <summary>How the row joins the one before it: AND (default) or OR.</summary>
+        public string Logic { get; set; }
     }
 }

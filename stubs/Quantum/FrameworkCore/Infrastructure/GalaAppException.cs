@@ -2,7 +2,7 @@
 // application error raised with a message.
 namespace Quantum.FrameworkCore.Infrastructure
 {
-    public class GalaAppException : System.Exception
+    public class GalaAppException : global::System.Exception
     {
         public GalaAppException(string message)
             : base(message)

@@ -4,6 +4,8 @@ namespace SCM.RoleManage.DTO
 {
     public class UserFormatSettingDTO
     {
+        public string Aging { get; set; }
+        public string DateFormatString { get; set; }
         public string Quantity { get; set; }
         public string WeightVolume { get; set; }
         public string UnitPrice { get; set; }

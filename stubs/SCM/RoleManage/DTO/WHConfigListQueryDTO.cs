@@ -3,6 +3,8 @@ namespace SCM.RoleManage.DTO
 {
     public class WHConfigListQueryDTO
     {
+        public string OWNER_ID { get; set; }
+        public string WH_GID { get; set; }
         public string LOGIC_CODE { get; set; }
         public string LOGIC_ORZ_CODE { get; set; }
         public string WHCONFIGLIST_UDF4 { get; set; }

@@ -1,6 +1,5 @@
 using Quantum.FrameWorkCore.EFEx;
 using SCM.Message.DTO.Enum;
-using SCM.WMS7.DTO.Api.Message;
 using SCM.WMS7.DTO.Enum.EarlyWarning;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.DTO;

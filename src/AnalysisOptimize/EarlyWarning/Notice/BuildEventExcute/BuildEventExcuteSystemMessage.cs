@@ -1,6 +1,5 @@
 using System.Linq;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.DTO.Api.Message;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.DTO;
 

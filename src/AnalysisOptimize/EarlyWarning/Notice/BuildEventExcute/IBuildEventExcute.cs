@@ -1,4 +1,3 @@
-using SCM.WMS7.DTO.Api.Message;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.DTO;
 

@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.FileEx.QuantumFile;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.Configration.DTO.Edit;
 using SCM.Message.DTO.Enum;
-using SCM.WMS7.DTO.Api.Message;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;

@@ -2,7 +2,6 @@ using Dapper;
 using Quantum.FrameWorkCore.EFEx;
 using Autofac;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
-using SCM.WMS7.Service.Common.Const;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

@@ -28,8 +28,6 @@ using SCM.WMS7.DTO.Query.Customization.Jalvovik;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.Cache.Customized.Jalvovik;
-using SCM.WMS7.Service.Message;
-using SCM.WMS7.Service.Message.QuariDex.MessageModelFactories.Scheduling.OMS;
 using SCM.WMS7.Service.OMS;
 
 namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik

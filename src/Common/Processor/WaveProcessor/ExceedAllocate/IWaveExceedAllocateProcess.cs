@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.BusinessFunctionData.Collect;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Other;
 using SCM.WMS7.Service.Outbound.Wave;
 using SCM.WMS7.Service.Setting.AllocateRule;
 

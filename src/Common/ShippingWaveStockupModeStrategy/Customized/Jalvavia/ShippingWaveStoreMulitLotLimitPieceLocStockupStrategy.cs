@@ -20,7 +20,6 @@ using Quantum.FrameWorkCore.WebUI;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using static SCM.WMS7.Service.Common.ShippingWaveStockupProcessor.ShippinRelated.WmsWaveStockupLotAttributeQueryProcessor;
 using SCM.WMS7.Common.Extensions.OperateDataSourceExtension;
 using SCM.WMS7.Common.ContextData;
 using SCM.WMS7.CrossCutting.DictionaryCacheService.CacheType.CodingRuleCacheType;

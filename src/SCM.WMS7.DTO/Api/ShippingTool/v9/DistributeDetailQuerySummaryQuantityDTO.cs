@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Api.ShippingTool.v9
 {
     public class DistributeDetailQuerySummaryQuantityDTO
     {
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string RECEIPT_ID { get; set; }

@@ -1,8 +1,9 @@
+using SCM.WMS7.DTO.Query;
 namespace SCM.WMS7.DTO.DApper.QueryChannel.FunctionCollection
 {
     public class BatchReceiptDetailHistoryLotAttributeDTO
     {
-        public string LotAttribute { get; set; }
+        public LotAttributeDTO LotAttribute { get; set; }
         public string ReceiptDetailHistoryList { get; set; }
     }
 }

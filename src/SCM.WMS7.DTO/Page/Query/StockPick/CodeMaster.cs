@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Page.Query.StockPick
 {
     public static class CodeMaster
     {
+        public static class YesOrNo
+        {
+            public const string Y = "Y";
+        }
     }
 }

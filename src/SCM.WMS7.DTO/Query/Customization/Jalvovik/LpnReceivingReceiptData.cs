@@ -7,11 +7,11 @@ namespace SCM.WMS7.DTO.Query.Customization.Jalvovik
         public decimal? EXPECTED_PACK_QTY { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
-        public List<string> LINE_IDS { get; set; }
+        public List<decimal> LINE_IDS { get; set; }
         public string LPN_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public string RECEIPT_STATUS_SC_DESCR { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
         public string RECEIPT_TYPE_SC_DESCR { get; set; }

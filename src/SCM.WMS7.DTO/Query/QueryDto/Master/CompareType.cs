@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Query.QueryDto.Master
 {
-    public enum CompareType
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class CompareType
     {
-        Equal,
-        NotEqual,
+        public const string Equal = "Equal";
+        public const string NotEqual = "NotEqual";
     }
 }

@@ -1,7 +1,6 @@
 using Quantum.Framework;
 using SCM.WMS7.DTO.Other.Job;
 using SCM.WMS7.Service.Job.Generate;
-using SCM.WMS7.Service.Other.Service.IService;
 using SCM.WebWork.DTO.Edit;
 using SCM.WebWork.Service.IService.Proxy;
 using System;

@@ -1,9 +1,9 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.Cache.Interface), which can't be had: the
 // cache that src/ gets from CacheManager.GetCache(): values by key with an optional expiry, atomic counters.
-using System;
-
 namespace Quantum.FrameWorkCore.Cache.Interface
 {
+    using global::System;
+
     public interface ICache
     {
         /// <summary>Stores the value under the key (replacing any), without expiry.</summary>

@@ -1,9 +1,9 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.Cache.SessionEx), which can't be had: typed
 // reads and writes of the current user session's values (see UserContext).
-using Quantum.FrameWorkCore.UserSession;
-
 namespace Quantum.FrameWorkCore.Cache.SessionEx
 {
+    using global::Quantum.FrameWorkCore.UserSession;
+
     public static class NewInstanceEachCall
     {
         /// <summary>The session value under the key, when it is a T; default(T) otherwise.</summary>

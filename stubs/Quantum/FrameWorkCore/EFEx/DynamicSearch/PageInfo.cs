@@ -1,9 +1,10 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch), which can't be had: declared from its uses in src/.
-using System;
-using System.Collections.Generic;
 
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
 {
+    using global::System;
+    using global::System.Collections.Generic;
+
     /// <summary>
     /// Paging and sorting of a search. CurrentPage counts from 1. A PageSize of 0 or less means
     /// no limit. SortField may hold several fields separated by commas, each optionally followed

@@ -1,15 +1,16 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch), which can't be had: declared from its uses in src/.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Reflection;
-using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
 {
+    using global::System;
+    using global::System.Collections;
+    using global::System.Collections.Generic;
+    using global::System.Globalization;
+    using global::System.Linq;
+    using global::System.Linq.Expressions;
+    using global::System.Reflection;
+    using global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+
     /// <summary>
     /// Turns a <see cref="QueryModel"/> into a LINQ filter: <c>query.Where(search.QueryModel)</c>.
     /// </summary>
@@ -299,7 +300,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                         if (baseType.IsEnum)
                         {
                             // Enum columns compare through their numeric value.
-                            var numType = Enum.GetUnderlyingType(baseType);
+                            var numType = global::System.Enum.GetUnderlyingType(baseType);
                             var numTarget = propType == baseType ? numType : typeof(Nullable<>).MakeGenericType(numType);
                             member = Expression.Convert(member, numTarget);
                             right = Expression.Convert(right, numTarget);
@@ -341,7 +342,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                         return baseType != target;
                     }
                     if (baseType == typeof(string)) { result = s; return true; }
-                    if (baseType.IsEnum) { result = Enum.Parse(baseType, s, true); return true; }
+                    if (baseType.IsEnum) { result = global::System.Enum.Parse(baseType, s, true); return true; }
                     if (baseType == typeof(Guid)) { result = Guid.Parse(s); return true; }
                     if (baseType == typeof(bool))
                     {
@@ -366,12 +367,12 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                 }
                 if (baseType.IsEnum)
                 {
-                    result = Enum.ToObject(baseType, Convert.ChangeType(value, Enum.GetUnderlyingType(baseType), CultureInfo.InvariantCulture));
+                    result = global::System.Enum.ToObject(baseType, Convert.ChangeType(value, global::System.Enum.GetUnderlyingType(baseType), CultureInfo.InvariantCulture));
                     return true;
                 }
-                if (value is Enum)
+                if (value is global::System.Enum)
                 {
-                    value = Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType()), CultureInfo.InvariantCulture);
+                    value = Convert.ChangeType(value, global::System.Enum.GetUnderlyingType(value.GetType()), CultureInfo.InvariantCulture);
                 }
                 result = Convert.ChangeType(value, baseType, CultureInfo.InvariantCulture);
                 return true;

@@ -1,15 +1,16 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch), which can't be had: declared from its uses in src/.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Reflection;
-using System.Text;
-using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
 {
+    using global::System;
+    using global::System.Collections;
+    using global::System.Collections.Generic;
+    using global::System.Globalization;
+    using global::System.Linq;
+    using global::System.Reflection;
+    using global::System.Text;
+    using global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+
     /// <summary>
     /// A dynamic search: the conditions (QueryModel) and the paging and sort (PageInfo).
     /// The repositories turn it into a query (CrudRepositoryBase.GetByPage); GetSqlWhere writes
@@ -199,7 +200,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                 case bool b: return b ? "1" : "0";
                 case DateTime dt: return "'" + dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
                 case DateTimeOffset dto: return "'" + dto.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
-                case Enum e: return Convert.ToInt64(e, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+                case global::System.Enum e: return Convert.ToInt64(e, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                 case sbyte _: case byte _: case short _: case ushort _: case int _: case uint _: case long _: case ulong _:
                 case float _: case double _: case decimal _:
                     return Convert.ToString(value, CultureInfo.InvariantCulture);

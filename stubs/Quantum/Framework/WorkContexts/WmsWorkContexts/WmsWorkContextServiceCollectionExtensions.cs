@@ -1,17 +1,17 @@
 // Stand-in for the maker's framework (Quantum.Framework.WorkContexts.WmsWorkContexts), which can't be had:
-// the registration of the WMS work context. Each container scope (each request) gets one WmsWorkContext;
+// the registration of the WMS work context. Each container scope (each request) gets one DefaultWmsWorkContext;
 // a start-up filter makes the request's context the current one (QuantumContexts.Context), starts the
 // per-request values and takes the session id from the request (header "ssid", else cookie "ssid").
-using System;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using Quantum.FrameWorkCore.UserSession;
-
 namespace Quantum.Framework.WorkContexts.WmsWorkContexts
 {
+    using global::System;
+    using global::Microsoft.AspNetCore.Builder;
+    using global::Microsoft.AspNetCore.Hosting;
+    using global::Microsoft.AspNetCore.Http;
+    using global::Microsoft.Extensions.DependencyInjection;
+    using global::Microsoft.Extensions.DependencyInjection.Extensions;
+    using global::Quantum.FrameWorkCore.UserSession;
+
     public static class WmsWorkContextServiceCollectionExtensions
     {
         public const string SessionIdName = "ssid";
@@ -19,9 +19,9 @@ namespace Quantum.Framework.WorkContexts.WmsWorkContexts
         public static IServiceCollection AddWmsWorkContext(this IServiceCollection services)
         {
             services.AddHttpContextAccessor();
-            services.TryAddScoped<WmsWorkContext>(sp => new WmsWorkContext(sp));
-            services.TryAddScoped<IWmsWorkContext>(sp => sp.GetRequiredService<WmsWorkContext>());
-            services.TryAddScoped<IWorkContext>(sp => sp.GetRequiredService<WmsWorkContext>());
+            services.TryAddScoped<DefaultWmsWorkContext>(sp => new DefaultWmsWorkContext(sp));
+            services.TryAddScoped<IWmsWorkContext>(sp => sp.GetRequiredService<DefaultWmsWorkContext>());
+            services.TryAddScoped<IWorkContext>(sp => sp.GetRequiredService<DefaultWmsWorkContext>());
             services.TryAddEnumerable(ServiceDescriptor.Singleton<IStartupFilter, WmsWorkContextStartupFilter>());
             return services;
         }

@@ -4,7 +4,7 @@ namespace SCM.Config.DTO.Query
     public class ItemStandardQueryDTO
     {
         public string ItemGID { get; set; }
-        public string GrossWGT { get; set; }
+        public decimal? GrossWGT { get; set; }
         public decimal? Volume { get; set; }
     }
 }

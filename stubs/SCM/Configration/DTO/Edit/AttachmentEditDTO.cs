@@ -5,6 +5,7 @@ namespace SCM.Configration.DTO.Edit
 {
     public class AttachmentEditDTO
     {
+        public string UDF1 { get; set; }
         public string GUID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string DISPLAY_NAME { get; set; }

@@ -3,6 +3,7 @@ namespace SCM.Configration.DTO.Edit
 {
     public class WhFieldSettingDetailEditDTO
     {
+        public string IS_FORBID_EDIT { get; set; }
         public string TTID { get; set; }
         public string WH_TABLE_NAME { get; set; }
         public string IS_FORBID_COVER { get; set; }

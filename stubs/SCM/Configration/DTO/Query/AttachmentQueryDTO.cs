@@ -5,6 +5,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class AttachmentQueryDTO
     {
+        public string UDF1 { get; set; }
         public string GUID { get; set; }
         public string RELATED_ID { get; set; }
         public string TT_ID { get; set; }

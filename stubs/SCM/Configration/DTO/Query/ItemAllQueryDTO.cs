@@ -3,6 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class ItemAllQueryDTO
     {
+        public string ItemUdf2 { get; set; }
         public string ItemID { get; set; }
     }
 }

@@ -3,6 +3,9 @@ namespace SCM.Configration.DTO.Query
 {
     public class PrivateSysCodeQueryDTO
     {
+        public string RESOURCE_KEY { get; set; }
+        public string CodeNameEN { get; set; }
+        public string CodeName { get; set; }
         public string CODE { get; set; }
         public string CodeID { get; set; }
         public string CodeType { get; set; }

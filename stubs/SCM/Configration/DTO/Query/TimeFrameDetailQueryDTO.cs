@@ -3,6 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class TimeFrameDetailQueryDTO
     {
+        public string TIME_FRAME { get; set; }
         public string IS_ACTIVE { get; set; }
         public string TIME_FRAME_ID { get; set; }
     }

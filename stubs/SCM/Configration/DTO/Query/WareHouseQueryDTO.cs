@@ -3,6 +3,10 @@ namespace SCM.Configration.DTO.Query
 {
     public class WareHouseQueryDTO
     {
+        public string LOCATION_ID { get; set; }
+        public string LOCATION_GID { get; set; }
+        public string CONTACT_NAME { get; set; }
+        public string CONTACT_PHONE { get; set; }
         public string WAREHOUSE_ID { get; set; }
         public string WH_ID { get; set; }
         public string WAREHOUSE_UDF1 { get; set; }

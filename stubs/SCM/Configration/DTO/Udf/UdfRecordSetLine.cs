@@ -3,6 +3,7 @@ namespace SCM.Configration.DTO.Udf
 {
     public class UdfRecordSetLine
     {
+        public string Name { get; set; }
         public string TypeName { get; set; }
     }
 }

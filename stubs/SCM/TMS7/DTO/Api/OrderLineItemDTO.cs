@@ -3,6 +3,11 @@ namespace SCM.TMS7.DTO.Api
 {
     public class OrderLineItemDTO
     {
+        public decimal? NET_WEIGHT { get; set; }
+        public string NET_WEIGHT_UOM { get; set; }
+        public string OLI_VOLUME_UOM { get; set; }
+        public string OLI_NET_WEIGHT_UOM { get; set; }
+        public string OLI_WEIGHT_UOM { get; set; }
         public string GUID { get; set; }
         public string OLI_UDF1 { get; set; }
         public string OLI_UDF2 { get; set; }

@@ -3,7 +3,11 @@ namespace SCM.WebWork.DTO.Edit
 {
     public class QrtzTriggersEditDTO
     {
-        public long? PREV_FIRE_TIME { get; set; }
+        public string TRIGGER_NAME { get; set; }
+        public string TRIGGER_GROUP { get; set; }
+        public string JOB_NAME { get; set; }
+        public string JOB_GROUP { get; set; }
+        public long PREV_FIRE_TIME { get; set; }
         public string TRIGGER_TYPE { get; set; }
         public long? START_TIME { get; set; }
         public long? END_TIME { get; set; }

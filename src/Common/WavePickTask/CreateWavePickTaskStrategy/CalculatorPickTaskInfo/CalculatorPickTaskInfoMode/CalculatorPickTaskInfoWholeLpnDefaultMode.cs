@@ -19,7 +19,6 @@ using Quantum.Framework.Infrastructure;
 using Quantum.Framework.WebApp;
 using NetCore.BLToolkit.Compatibility;
 using Microsoft.EntityFrameworkCore;
-using static SCM.WMS7.ORMapping.EntityManagers.PasswordHelper;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common;
 using WebTool.Cyverel.Lib;

@@ -6,7 +6,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using FENLARIA.WMS7.DTO.Edit;
 using FENLARIA.WMS7.DTOR;
-using FENLARIA.WMS7.IService;
 using FENLARIA.WMS7.Model.Models;
 using FENLARIA.WMS7.Service.Common;
 using FENLARIA.WMS7.Service.Common.ApplicationService;

@@ -10,7 +10,6 @@ using Quantum.Framework;
 using FENLARIA.WMS7.DTO.Edit;
 using FENLARIA.WMS7.DTO.Query;
 using FENLARIA.WMS7.DTOR;
-using FENLARIA.WMS7.IService;
 using FENLARIA.WMS7.Model.Models;
 using FENLARIA.WMS7.Service.Common;
 using FENLARIA.WMS7.Service.Common.ApplicationService;

@@ -20,6 +20,17 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
             Value = value;
         }
 
+        /// <summary>An equal condition.</summary>
+        public static ConditionItem Create(string field, object value)
+        {
+            return new ConditionItem(field, QueryMethod.Equal, value);
+        }
+
+        public static ConditionItem Create(string field, QueryMethod method, object value)
+        {
+            return new ConditionItem(field, method, value);
+        }
+
         public string Field { get; set; }
 
         public QueryMethod Method { get; set; }

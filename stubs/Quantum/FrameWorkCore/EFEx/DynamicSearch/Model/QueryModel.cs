@@ -1,8 +1,9 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch.Model), which can't be had: declared from its uses in src/.
-using System.Collections.Generic;
 
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 {
+    using global::System.Collections.Generic;
+
     /// <summary>
     /// The conditions of a dynamic search (see <see cref="ConditionItem"/>).
     /// </summary>

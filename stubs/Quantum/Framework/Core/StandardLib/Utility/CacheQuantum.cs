@@ -1,7 +1,8 @@
-// Stand-in for the maker's framework (Quantum.Framework.Core.StandardLib.Utility), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.Framework.Core.StandardLib.Utility), which can't be had: the
+// base of the framework's caches; the process cache (Quantum.FrameWorkCore.Cache.CacheManager) is one.
 namespace Quantum.Framework.Core.StandardLib.Utility
 {
-    public class CacheQuantum
+    public abstract class CacheQuantum
     {
     }
 }

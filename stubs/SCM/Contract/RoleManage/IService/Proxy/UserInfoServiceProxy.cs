@@ -100,15 +100,11 @@ namespace SCM.Contract.RoleManage.IService.Proxy
         {
             var tenant = SuiteSettings.FindTenant(ttid);
             var formats = tenant?.FormatSetting ?? new Dictionary<string, string>();
-            formats.TryGetValue("Quantity", out var quantity);
-            formats.TryGetValue("WeightVolume", out var weightVolume);
-            formats.TryGetValue("UnitPrice", out var unitPrice);
-            formats.TryGetValue("Money", out var money);
-            return new UserSettingDTO
-            {
-                TTID = ttid,
-                FormatSetting = new UserFormatSettingDTO { Quantity = quantity, WeightVolume = weightVolume, UnitPrice = unitPrice, Money = money }
-            };
+            var formatSetting = new UserFormatSettingDTO();
+            foreach (var property in typeof(UserFormatSettingDTO).GetProperties())
+                if (property.CanWrite && formats.TryGetValue(property.Name, out var value))
+                    property.SetValue(formatSetting, value);
+            return new UserSettingDTO { TTID = ttid, FormatSetting = formatSetting };
         }
 
         /// <summary>

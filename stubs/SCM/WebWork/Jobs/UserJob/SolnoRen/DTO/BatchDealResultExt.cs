@@ -3,6 +3,7 @@ namespace SCM.WebWork.Jobs.UserJob.SolnoRen.DTO
 {
     public class BatchDealResultExt
     {
+        public string ExtId { get; set; }
         public string UniqueId { get; set; }
         public bool Type { get; set; }
     }

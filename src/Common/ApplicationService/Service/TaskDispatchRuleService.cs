@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.ApplicationService.Service
-{
-    public class TaskDispatchRuleService
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.Processor.Inbound
-{
-    public interface IReceiptProcessService
-    {
-    }
-}

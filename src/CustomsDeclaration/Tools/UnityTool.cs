@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.CustomsDeclaration.Tools
-{
-    public static class UnityTool
-    {
-    }
-}

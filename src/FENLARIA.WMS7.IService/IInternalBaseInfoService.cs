@@ -1,6 +1,0 @@
-namespace FENLARIA.WMS7.IService
-{
-    public interface IInternalBaseInfoService
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace FENLARIA.WMS7.Service
-{
-    public static class CommonMethod
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.IService.CustomsDeclaration
-{
-    public class PickDetailGroupDTO
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.IService.ITallyWorkOrderService
-{
-    public static class TallyWorkOrderOperation
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Inbound
-{
-    public static class ReceiptService
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Outbound.IService
-{
-    public interface IAbnormalWorkOrderService
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.Contract.WMS7.IService.Info.Outbounds
-{
-    public interface ILoadOrderService
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.AutoMapper
-{
-    public class Map<T1, T2>
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.ConvertValue.Utility
-{
-    public class MapField
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Other.Job
-{
-    public static class JobManageServiceProxy
-    {
-    }
-}

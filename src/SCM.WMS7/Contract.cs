@@ -1,6 +1,0 @@
-namespace SCM.WMS7
-{
-    public static class Contract
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.ThirdParty
-{
-    public static class SCMRoleManageClinet
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Tools.Common
-{
-    public class CacheLocInfo
-    {
-    }
-}

@@ -1,0 +1,197 @@
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: the work context that the
+// host registers per container scope (see AddWmsWorkContext). It resolves from the scope's provider
+// (Autofac when the host uses it: named services through ResolveNamed), builds unregistered concrete
+// classes like the Unity container did, and carries the warehouse and values of the unit of work.
+namespace Quantum.Framework
+{
+    using global::System;
+    using global::System.Collections.Concurrent;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
+    using global::Autofac;
+    using global::Microsoft.Extensions.DependencyInjection;
+    using global::Quantum.FrameWorkCore.CommonModels;
+    using global::Quantum.FrameWorkCore.UserSession;
+    using global::SCM.RoleManage.DTO;
+
+    public class DefaultWmsWorkContext : IWmsWorkContext, IWorkContextIdentity, IWorkContextTenant
+    {
+        private const string WarehouseKey = "WmsWareHouses";
+        private readonly IServiceProvider serviceProvider;
+        private readonly ConcurrentDictionary<string, object> paras = new ConcurrentDictionary<string, object>();
+        private string whGid;
+
+        /// <summary>
+        /// Called when a child scope is made from a context (<see cref="CreateScopeWithWorkContextForNewTask"/>),
+        /// with the parent and the child, after the child took over the parent's warehouse and values; the
+        /// application uses it to point the child at the parent's database.
+        /// </summary>
+        public static Action<IWmsWorkContext, IWmsWorkContext> ScopeCreated { get; set; }
+
+        public DefaultWmsWorkContext(IServiceProvider serviceProvider)
+        {
+            this.serviceProvider = serviceProvider ?? throw new ArgumentNullException(nameof(serviceProvider));
+        }
+
+        public IServiceProvider ServiceProvider => serviceProvider;
+
+        public T Resolve<T>()
+        {
+            return (T)Resolve(typeof(T));
+        }
+
+        /// <summary>The service for the type; see <see cref="IWorkContext.Resolve{T}"/>.</summary>
+        public object Resolve(Type type)
+        {
+            if (type == typeof(IWmsWorkContext) || type == typeof(IWorkContext) || type == typeof(DefaultWmsWorkContext))
+                return this;
+            var service = serviceProvider.GetService(type);
+            if (service != null)
+                return service;
+            if (type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters)
+                return ActivatorUtilities.CreateInstance(serviceProvider, type);
+            throw new InvalidOperationException($"No service is registered for {type.FullName}.");
+        }
+
+        public T Resolve<T>(string name)
+        {
+            if (name == null)
+                return Resolve<T>();
+            var scope = serviceProvider.GetService(typeof(ILifetimeScope)) as ILifetimeScope;
+            if (scope != null && scope.IsRegisteredWithName<T>(name))
+                return scope.ResolveNamed<T>(name);
+            if (serviceProvider is IKeyedServiceProvider keyed)
+            {
+                var service = keyed.GetKeyedService(typeof(T), name);
+                if (service != null)
+                    return (T)service;
+            }
+            throw new InvalidOperationException($"No service {typeof(T).FullName} is registered under the name '{name}'.");
+        }
+
+        public T ResolveByName<T>(string name)
+        {
+            return Resolve<T>(name);
+        }
+
+        public IEnumerable<T> ResolveAll<T>()
+        {
+            return serviceProvider.GetServices<T>().ToList();
+        }
+
+        public T CR<T>(T instance = default(T))
+        {
+            return instance != null ? instance : Resolve<T>();
+        }
+
+        public IWorkContextScope CreateScopeWithWorkContextForNewTask()
+        {
+            var factory = serviceProvider.GetRequiredService<IServiceScopeFactory>();
+            var scope = factory.CreateScope();
+            var child = scope.ServiceProvider.GetService<IWmsWorkContext>() ?? new DefaultWmsWorkContext(scope.ServiceProvider);
+            if (child is DefaultWmsWorkContext wms)
+            {
+                wms.whGid = this.whGid;
+                foreach (var pair in paras)
+                    wms.paras[pair.Key] = pair.Value;
+            }
+            ScopeCreated?.Invoke(this, child);
+            return new WorkContextScope(scope, child);
+        }
+
+        public string GetWhGid()
+        {
+            if (!string.IsNullOrEmpty(whGid))
+                return whGid;
+            var wh = PerRequestData.GetCallContextValue(WarehouseKey) as DTO_WMS_WAREHOUSE_INFO;
+            if (!string.IsNullOrEmpty(wh?.WH_GID))
+                return wh.WH_GID;
+            return UserContext.GetLoginUser()?.WHID;
+        }
+
+        public string Warehouse() => GetWhGid();
+
+        public string WHID => GetWhGid();
+
+        public string WarehouseId => GetWhGid();
+
+        public void SetWhGid(string whGid)
+        {
+            this.whGid = whGid;
+        }
+
+        public WHConfigQueryDTO GetWh() => Resolve<WHConfigQueryDTO>();
+
+        public WHConfigQueryDTO GetCurrentWhConfig() => GetWh();
+
+        public DTO_LOGIN_USER_INFO User => UserContext.GetLoginUser();
+
+        public string UserId => User?.UserID;
+
+        public string UserName => User?.UserName;
+
+        public IWorkContextIdentity Identity => this;
+
+        public IWorkContextTenant Tenant => this;
+
+        public string Ttid => User?.TTID;
+
+        public DateTime SysDate => DateTime.Now;
+
+        public object GetPara(string key)
+        {
+            return key != null && paras.TryGetValue(key, out var v) ? v : null;
+        }
+
+        public void SetPara(string key, object value)
+        {
+            if (key == null)
+                return;
+            if (value == null)
+                paras.TryRemove(key, out _);
+            else
+                paras[key] = value;
+        }
+    }
+
+    /// <summary>A container scope with its work context; disposing it disposes the scope's services.</summary>
+    public class WorkContextScope : IWorkContextScope
+    {
+        private readonly IServiceScope scope;
+        private int disposed;
+
+        public WorkContextScope(IServiceScope scope, IWorkContext workContext)
+        {
+            this.scope = scope;
+            this.WorkContext = workContext;
+        }
+
+        public IWorkContext WorkContext { get; }
+
+        public T Resolve<T>() => WorkContext.Resolve<T>();
+
+        public T GetWorkContext<T>() where T : class, IWorkContext => WorkContext as T;
+
+        public void Dispose()
+        {
+            if (global::System.Threading.Interlocked.Exchange(ref disposed, 1) == 0)
+                scope?.Dispose();
+        }
+    }
+
+    /// <summary>Registration checks on a work context's service provider.</summary>
+    public static class ServiceProviderRegistrationExtensions
+    {
+        /// <summary>Whether a service is registered for the type (under the key, when one is given).</summary>
+        public static bool IsRegistered(this IServiceProvider provider, Type serviceType, object key = null)
+        {
+            if (provider == null || serviceType == null)
+                return false;
+            if (provider.GetService(typeof(ILifetimeScope)) is ILifetimeScope scope)
+                return key == null ? scope.IsRegistered(serviceType) : scope.IsRegisteredWithKey(key, serviceType);
+            if (key == null)
+                return provider.GetService(typeof(IServiceProviderIsService)) is IServiceProviderIsService isService && isService.IsService(serviceType);
+            return provider.GetService(typeof(IServiceProviderIsKeyedService)) is IServiceProviderIsKeyedService isKeyed && isKeyed.IsKeyedService(serviceType, key);
+        }
+    }
+}

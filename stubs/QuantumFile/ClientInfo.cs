@@ -1,7 +1,0 @@
-// Stand-in for the maker's framework (QuantumFile), which can't be had: declared from its uses in src/.
-namespace QuantumFile
-{
-    public class ClientInfo
-    {
-    }
-}

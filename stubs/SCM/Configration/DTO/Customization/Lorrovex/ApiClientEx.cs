@@ -1,7 +1,0 @@
-// Stand-in for another system of the suite (SCM.Configration.DTO.Customization.Lorrovex), which can't be had: declared from its uses in src/.
-namespace SCM.Configration.DTO.Customization.Lorrovex
-{
-    public static class ApiClientEx
-    {
-    }
-}
