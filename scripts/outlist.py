@@ -26,6 +26,33 @@ def build(include_all):
     ok = ' error ' not in out
     return files, ok, out
 
+def partial_groups(srcdir):
+    """Files that hold pieces of one partial type, by type: a piece that fails takes its type's other pieces out too."""
+    import os as _os, re as _re
+    nsr = _re.compile(r'^\s*namespace\s+([\w.]+)', _re.M)
+    pr = _re.compile(r'\bpartial\s+(?:class|interface|struct|record)\s+(\w+)')
+    groups = {}
+    for root, _, fs in _os.walk(srcdir):
+        if '/obj' in root or '/bin' in root:
+            continue
+        for f in fs:
+            if not f.endswith('.cs'):
+                continue
+            p = _os.path.join(root, f)
+            s = open(p, encoding='utf-8', errors='replace').read()
+            ns = nsr.findall(s)
+            for name in pr.findall(s):
+                groups.setdefault((ns[0] if ns else '', name), set()).add(_os.path.relpath(p, srcdir).replace('\\', '/'))
+    proj = open(_os.path.join(srcdir, 'SCM.WMS7.Service.csproj'), encoding='utf-8').read()
+    i = proj.index('<ItemGroup Label="RepeatedCopies">')
+    repeated = set(_re.findall(r'Remove="([^"]+)"', proj[i:proj.index('</ItemGroup>', i)]))
+    groups = {k: g - repeated for k, g in groups.items()}
+    by_file = {}
+    for g in groups.values():
+        for f in g:
+            by_file.setdefault(f, set()).update(g)
+    return by_file
+
 
 def write(files):
     text = open(PROJ, encoding='utf-8').read()
@@ -43,6 +70,7 @@ def current():
 
 
 def main():
+    groups = partial_groups('src')
     if '--from-current' in sys.argv:
         out_list = current()
     else:
@@ -51,7 +79,10 @@ def main():
     while True:
         write(out_list)
         files, ok, out = build(False)
-        new = files - out_list
+        new = set(files)
+        for f in files:
+            new |= groups.get(f, set())
+        new -= out_list
         print(f'{len(out_list)} out, {len(new)} more failing', flush=True)
         if ok:
             break

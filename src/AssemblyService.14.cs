@@ -30,7 +30,6 @@ using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.Processor.Lot;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.FunctionLock;
-using SCM.WMS7.Service.FunctionStatus;
 using SCM.WMS7.Service.FunctionStatus.Setting;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Stockup;

@@ -26,7 +26,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.CacheEx;
 using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Event;

@@ -16,7 +16,6 @@ using System.Transactions;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Tools;
 using AutoMapper;
-using Basic = SCM.Contract.WMS7.Basic;
 using ProtoModel = SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Edit;
 using Microsoft.EntityFrameworkCore;

@@ -51,7 +51,6 @@ using System.IO;
 using System.Transactions;
 using SCM.Contract;
 using Newtonsoft.Json;
-using WmsAutoMapper = SCM.WMS7.Service.Common.WmsAutoMapper;
 using Newtonsoft.Json.Linq;
 using System.Text.Json;
 using SCM.WMS7.DTO.Common;

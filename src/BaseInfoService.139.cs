@@ -21,7 +21,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Model;
 using Quantum.FrameWorkCore.Utility.Validation;
 using SCM.WMS7.DTO.Enum;
-using DynamicSearchParameters = SCM.WMS7.DTO.Model.DynamicSearchParameters;
 using SCM.WMS7.DTO.Query;
 using SCM.RoleManage.DTO;
 using Quantum.Framework;

@@ -45,9 +45,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.StatusStrategy;
 using SCM.WMS7.Service.Pricing;
 using SCM.WMS7.Service.Tools;
-using OperationRelayRuleSetDetailDTO = SCM.WMS7.DTO.Edit.OperationRelayRuleSetDetailDTO;
-using OperationRelayRuleSetEditDTO = SCM.WMS7.DTO.Edit.OperationRelayRuleSetEditDTO;
-using SorterRuleDetailQueryDTO = SCM.WMS7.DTO.Edit.SorterRuleDetailQueryDTO;
 
 namespace SCM.WMS7.Service
 {

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.Tools;
 using Microsoft.Extensions.DependencyInjection;
 using Quantum.Framework.WebApp;
 using SCM.Contract.Configration;
-using WmsAutoMapper = SCM.WMS7.Service.Tools.AutoMapperService.WmsAutoMapper;
 using Quantum.Framework;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Internal;

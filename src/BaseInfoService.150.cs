@@ -48,7 +48,6 @@ using System.Linq;
 using System.Transactions;
 using M3.Shipping.Register;
 using SCM.WMS7.DTO.MonthlyStatement;
-using LogLevel = Quantum.Framework.Core.SmsGPRS.LogLevel;
 using SCM.WMS7.DTO.ExpressLabelingTask.RpaControlApi.Model;
 using SCM.WMS7.DTO.ExpressLabelingTask.DHLGM2;
 using System.Security.Cryptography;

@@ -21,7 +21,6 @@ using Quantum.FrameWorkCore.Extend;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common;
 using System.Data;
-using StandardParameter = SCM.WMS7.DTO.Common.StandardParameter;
 using SCM.WMS7.DTO.Outbound;
 using SCM.WMS7.DTO.Query.Publish;
 using SCM.WMS7.Service.Outbound;

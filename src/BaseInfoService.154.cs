@@ -17,7 +17,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.Contract.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.Common;
-using Qo = SCM.WMS7.DTO.Query.AuthSettingQueryDTO;
 using SCM.WMS7.DTO.Query.Authorize;
 using SCM.WMS7.DTO.Enum;
 using System.Linq.Expressions;

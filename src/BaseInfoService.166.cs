@@ -6,7 +6,6 @@ using Quantum.Framework.Core;
 using Quantum.Framework.Infrastructure;
 using Quantum.Framework.WebApp.Model;
 using Quantum.FrameWorkCore.BaseClass.Service;
-using Quantum.FrameWorkCore.BaseClass.Service.基础服务;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

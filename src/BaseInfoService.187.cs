@@ -44,7 +44,6 @@ using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.Service.MainData;
 using SCM.Contract.ConvertValue.Extension;
 using SCM.WMS7.Service.Validators.DocumentValidator;
-using ExpressionUtil = SCM.WMS7.Service.Util.ExpressionUtil;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.GT;
 using SCM.WMS7.DTO.Common;
@@ -83,7 +82,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Validators;
 using SCM.WMS7.Service.Work.Sqls;
 using SCM.WMS7.Service.Process.Temp.Concourse;
 using Dapper;
-using EntityIds = SCM.WMS7.Model.EntityIds;
 
 namespace SCM.WMS7.Service
 {

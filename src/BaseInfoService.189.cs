@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using System.Linq;
-using WmsAutoMapper = Quantum.FrameWorkCore.Utility.WmsAutoMapper;
 using SCM.Contract.WMS7.IService;
 using Quantum.Framework;
 

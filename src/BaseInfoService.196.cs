@@ -34,7 +34,6 @@ using SCM.Common.Rouses;
 using Newtonsoft.Json;
 using ExcelExportLib.util;
 using SCM.WMS7.DTO.Mobile;
-using static SCM.WMS7.Service.Task.WmsToTmsTask;
 using Autofac;
 using Quantum.Framework;
 using Newtonsoft.Json.Linq;

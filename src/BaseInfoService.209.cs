@@ -25,7 +25,6 @@ using System.Xml.Serialization;
 using SCM.WMS7.Service.Main.WMS;
 using SCM.WMS7.DTO.Config;
 using SCM.WMS7.DTO.Enum;
-using WmsAutoMapper = SCM.WMS7.Service.Tools.WmsAutoMapper;
 using Quantum.FrameWorkCore.WebUI;
 
 namespace SCM.WMS7.Service

@@ -34,7 +34,6 @@ namespace SCM.WMS7.Service
     using System.Linq;
     using SCM.WMS7.DTO.Other;
     using Dapper;
-    using OWNER = SCM.WMS7.DTO.Query.OWNERDTO;
     using SCM.Contract.WebWork;
     using SCM.Contract.WMS7.IService.IServices.ContainerManagement;
     using SCM.Contract.WMS7.IService.IServices.ExtensionDataService;

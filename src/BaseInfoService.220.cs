@@ -51,7 +51,6 @@ using SCM.WebWork.Service.IService;
 using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.IService;
 using SCM.WMS7.Service.Common;
-using AppContext = Quantum.Framework.Core.StandardLib.AppContext;
 using OperationType = SCM.WMS7.DTO.Enum.OperationType;
 using OrderProgress = SCM.WMS7.DTO.Enum.OrderStatus;
 using OrderType = SCM.WMS7.DTO.Enum.OrderType;
@@ -59,7 +58,6 @@ using SCM.WMS7.DTO.SearchModel;
 using SCM.Contract.Cloud.Response.MessageSendNotice;
 using SCM.Contract.Mobile.Request.MessageSendNotice;
 using SCM.Contract.Cloud.Request.Service;
-using LockResource = SCM.Cloud.Service.Service.LockResource;
 using SCM.WMS7.DTO.Helper;
 using SCM.WMS7.DTO;
 

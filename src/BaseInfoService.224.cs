@@ -38,7 +38,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EFCore = Microsoft.EntityFrameworkCore;
-using Commons = SCM.WMS7.Service.Common.Common;
 
 namespace SCM.WMS7.Service
 {

@@ -12,7 +12,6 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
-using BaseWorkContext = Quantum.FrameWorkCore.BaseClass.WorkContext.BaseWorkContext;
 
 namespace SCM.WMS7.Service
 {

@@ -32,7 +32,6 @@ using Quantum.FrameWorkCore.Validator;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Celler;
 using Microsoft.Win32;
-using sysMessage = SCM.MessageManage.DTO.SysMessage;
 using Quantum.FrameWorkCore.Cache.SessionEx;
 using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.Service.Crawler;

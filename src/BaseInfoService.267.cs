@@ -35,7 +35,6 @@ using SCM.WMS7.Service.IService.WebApi;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Tools.VariableUtils;
 using System;
-using static SCM.WMS7.Enum.WMSEnums;
 
 namespace SCM.WMS7.Service
 {

@@ -30,8 +30,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Utility.Process.RulesEventHandler;
 using SCM.WMS7.Service.Utility.Service;
 
-using BaseService = SCM.WMS7.Service.Common.BaseService;
-using LogOptType = Quantum.FrameWorkCore.CommonModels.LogOptType;
 
 namespace SCM.WMS7.Service {
 	public partial class BaseInfoService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, SCM.WMS7.Service.IService.IBaseInfoService, SCM.WMS7.Service.IService.IInternalBaseInfoService {

@@ -24,7 +24,6 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.Service.Oubound;
     using SCM.WMS7.Service.Report;
     using SCM.WMS7.Service.Tools;
-    using Service.PlatformExternalInterface.HandleProcessResult;
     using System;
     using System.Collections.Generic;
     using System.Linq;

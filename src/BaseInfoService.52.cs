@@ -49,7 +49,6 @@ namespace SCM.WMS7.Service
     using Quantum.FrameWorkCore.DataContextBase;
     using ExceptionEx = Quantum.FrameWorkCore.ExceptionEx.BusinessException;
     using Quantum.FrameWorkCore.Log;
-    using Log.Logging;
     using Z.EntityFramework.Plus;
     using SCM.Contract.Log.SCM.Integration.Model;
     using SCM.WMS7.Service.Account;

@@ -31,7 +31,6 @@ using SCM.WMS7.DTO.AutoDoOutbound;
 using SCM.WMS7.Service.AutoDoOutbound;
 using SCM.WMS7.Service.Analysis;
 using SCM.WMS7.DTO.KerryConfig;
-using SCM.WMS7.Service.Common.Config;
 using Quantum.Framework.ServiceProxy;
 using SCM.WMS7.DTO.PtlConfig;
 using SCM.WMS7.Service.Common.WebAPI;

@@ -31,7 +31,6 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.Service.IService;
 	using SCM.WMS7.Service.Outbound;
     using SCM.WMS7.Service.Tools;
-    using WmsAutoMapper;
 
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {

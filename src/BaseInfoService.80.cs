@@ -8,7 +8,6 @@ namespace SCM.WMS7.Service
     using MySqlConnector;
 
     using SCM.WMS7.Model.Models;
-    using CoreModelBase = SCM.Contract.Referenced.ComModels;
 
     using SCM.Configration.DTO.Edit;
     using SCM.Configration.IService;

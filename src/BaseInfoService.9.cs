@@ -55,7 +55,6 @@ using SCM.WMS7.Service.Mobile.Outbound;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.SkuManage;
 using SCM.WMS7.Service.TaskPerformance;
-using DbType = Quantum.FrameWorkCore.EFEx.DbType;
 
 namespace SCM.WMS7.Service
 {

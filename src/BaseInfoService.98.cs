@@ -30,7 +30,6 @@ using SCM.WMS7.Service.IService;
 using System.Security.Cryptography;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using UpdateOperation = SCM.WMS7.Model.Enums.UpdateOperation;
 using Microsoft.EntityFrameworkCore;
 using Quantum.FrameWorkCore.EFEx.Resolver.Aop.Attributes;
 using SCM.WMS7.Model.Entity.LocalizationEntity;

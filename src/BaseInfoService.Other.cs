@@ -40,7 +40,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using WmsAutoMapper = Quantum.FrameWorkCore.WebUI.AutoMapper;
 
 namespace SCM.WMS7.Service
 {

@@ -49,9 +49,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.ServiceModel;
-using TMS = SCM.WMS7.Service.Common.ProxiesWork.TMSWebApi;
 using static SCM.WMS7.Service.Common.ApplicationService.Permission;
-using IS = SCM.WMS7.Service.Common.InstructionWork.InstructionUtility;
 
 namespace SCM.WMS7.Service
 {

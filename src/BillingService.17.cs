@@ -1,7 +1,6 @@
 using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
 namespace SCM.WMS7.Service
 {
-    using FunctionStatusProxyService;
     using Microsoft.EntityFrameworkCore.Storage;
     using Quantum.FrameWorkCore.BaseClass.Service;
     using Quantum.FrameWorkCore.Data.BaseInfo;

@@ -27,7 +27,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Tools;
-using WmsAutoMapper = SCM.WMS7.Service.Common.WmsAutoMapper;
 #endregion
 
 namespace SCM.WMS7.Service

@@ -20,7 +20,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
 using Quantum.Framework;
 using Quantum.Framework.QuantumContexts;
-using FunctionStatusProxyService;
 public partial class InboundInfoService : BaseService,IInboundInfoService
 {
 

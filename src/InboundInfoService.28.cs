@@ -56,7 +56,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Cache;
 using Quantum.FrameWorkCore.UserSession;
-using SCM.WMS7.Service.Common.Config;
 using SCM.CommonDTO.Enum;
 using SCM.CommonDTO.MqMessageDTO;
 using SCM.Contract.Common;

@@ -36,7 +36,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Login;
 using SCM.WMS7.Service.Tools;
-using ReceiptExt = SCM.WMS7.Model.Models.ReceiptExt;
 using SyncResult = SCM.WMS7.DTO.Other.SyncResult;
 
 namespace SCM.WMS7.Service

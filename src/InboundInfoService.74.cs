@@ -18,13 +18,11 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Inbound.Putaway;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
-using VASCategory = SCM.WMS7.DTO.Enum.VASCategory;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inbound.Rules;
 using System.Transactions;
 using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.Service.Common;
-using FromEnd = Nest.FromEnd;
 using SCM.WMS7.DTO.CommonClass;
 using SCM.WMS7.Model.DBExtension;
 #endregion

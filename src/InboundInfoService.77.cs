@@ -36,7 +36,6 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Edit.Import;
-using C1 = SCM.WMS7.DTO.Constants.Constants;
 using NuGet.Packaging;
 using SCM.WMS7.DTO.Enum.FZC;
 using SCM.WMS7.DTO.Api.Json.GSP_GSP_IB_BI;

@@ -26,7 +26,6 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO;
 using SCM.DTO.Menu;
-using tt = Quantum.FrameWorkCore.Utility.Tasker.TaskHelper;
 using System.Threading;
 using System.Web;
 using SCM.RoleManage.Service.IService;

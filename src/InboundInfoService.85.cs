@@ -13,7 +13,6 @@ using System.Linq.Expressions;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
-using EntityFrameworkMySql = Quantum.FrameWorkCore.EFEx.EntityFrameworkMySql;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.Processor.OptionsProcess;
 using SCM.RoleManage.DTO;

@@ -9,7 +9,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Query;
 using System.Transactions;
 using SCM.WMS7.Service.Common.VM;
-using WmsAutoMapper = Quantum.FrameWorkCore.ObjectMapper.AutoMapper.Mapper;
 
 namespace SCM.WMS7.Service
 {

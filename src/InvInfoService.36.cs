@@ -4,7 +4,6 @@ namespace SCM.WMS7.Service
     using DTO.Enum;
     using DTO.Other;
     using DTO.Query;
-    using DTO.Struct;
     using IService;
     using Quantum.FrameWorkCore.BaseClass.Service;
     using Quantum.FrameWorkCore.EFEx;

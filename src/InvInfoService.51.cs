@@ -26,7 +26,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum;
 using SCM.WMS7.Service.StaticParam;
 using SCM.WMS7.Service.Client.IService;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service
 {

@@ -20,7 +20,6 @@ using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore.DynamicExpress.Builders;
 using System.Linq.Expressions;
 using BaseService = Quantum.FrameWorkCore.BaseClass.Service.BaseService;
-using ConvertSqlNullValue = SCM.WMS7.Service.Common.Extensions.ConvertSqlNullValue;
 using SCM.WMS7.Service.Inv;
 
 namespace SCM.WMS7.Service

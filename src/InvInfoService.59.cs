@@ -33,7 +33,6 @@ namespace SCM.WMS7.Service
     using System.Data.Common;
     using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
     using Quantum.FrameWorkCore.Helper;
-    using WmsAutoMapper;
     using SyncResult = DTO.Other.SyncResult;
     using SCM.WMS7.Model.Models.RUL;
     using SCM.WMS7.Model.Models.RS;

@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Common.Processor.MsgNormalization;
 using SCM.WMS7.Service.Common.Processor.MsgNormalization.Internal;
 using SCM.WMS7.Service.Common.WMSBase;
 using SCM.WMS7.Service.Converter;
-using SCM.WMS7.Service.FunctionStatus;
 using SCM.WMS7.Service.Helper;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.MQ;

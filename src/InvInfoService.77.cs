@@ -47,7 +47,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.Contract.Common.Extension;
-using SCM.WMS7.Service.Common.Constant;
 using SCM.WMS7.Service.Mq.DTO;
 
 namespace SCM.WMS7.Service

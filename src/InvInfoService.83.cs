@@ -34,12 +34,9 @@ using SCM.WMS7.Contract.WebWork.Request;
 using SCM.WMS7.Contract.WebWork.Response;
 using SCM.WMS7.Contract.Wms;
 using SCM.WMS7.Contract.Wms.IService;
-using ReceiptDTO = SCM.WMS7.DTO.Edit.ReceiptDTO;
 using Quantum.FrameWorkCore.OtherTool;
-using CommonHelper = Quantum.FrameWorkCore.Helpers.CommonHelper;
 using Quantum.FrameworkCore.Infrastructure.Entity.EntityFramework;
 using SCM.WMS7.Service.IService;
-using S = Quantum.FrameWorkCore.WebUI.S;
 using C = Quantum.FrameWorkCore.WebUI.C;
 using SCM.WMS7.DTO.Enum.WebWork;
 

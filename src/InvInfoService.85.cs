@@ -22,7 +22,6 @@ using Quantum.FrameWorkCore.Cache;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using ExpressionExtend;
-using SCM.WMS7.Service.Common.Utility;
 using SCM.Contract.Common.ObjectExpress;
 using Quantum.FrameWorkCore.MemCache;
 using SCM.WMS7.Service.Millction;

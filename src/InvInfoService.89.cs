@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
-using WmsAutoMapper = SCM.WMS7.DTO.AutoMapperStartup.WmsAutoMapper;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

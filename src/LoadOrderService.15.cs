@@ -24,7 +24,6 @@ using SCM.WMS7.DTOEx.Search;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.CommonMethods;
-using SCM.WMS7.Service.Common.Config;
 using SCM.WMS7.Service.Common.Interface;
 using SCM.WMS7.Service.Common.Models;
 using SCM.WMS7.Service.Common.Models.Http;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WmsAutoMapper = SCM.WMS7.DTO.AutoMapper.AutoMapperManager;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.EFEx;

@@ -9822,7 +9822,6 @@ namespace SCM.WMS7.Model.iView { }
 namespace SCM.WMS7.ModelConstant.Common.enums { }
 namespace SCM.WMS7.ModelEnum { }
 namespace SCM.WMS7.ModelExtend { }
-namespace SCM.WMS7.Models { }
 namespace SCM.WMS7.Modules { }
 namespace SCM.WMS7.MySql.Model.Models { }
 namespace SCM.WMS7.NAV { }

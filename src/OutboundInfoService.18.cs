@@ -81,7 +81,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tms.Request;
 using SCM.WMS7.Service.Webapi;
 using SCM.WMS7.Service.WMSBaseDataManage.Data;
-using MddMcPlanService = SCM.WMS7.Service.Mobile.Service.Implement.MddMcPlanService;
 using SCM.Contract.WMS7.Model.Models;
 using SCM.Contract.Message;
 using SCM.WMS7.Service.IService;

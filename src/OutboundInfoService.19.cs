@@ -90,20 +90,8 @@ using SCM.WMS7.Service.Rule.Inbound;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.WaveDistribution.Olso;
 using SCM.WMS7.Service.WaveDistribution.Provider;
-using BomDetail = SCM.WMS7.Model.Models.BomDetail;
-using BomPack = SCM.WMS7.Model.Models.BomPack;
-using ItemMasterInfo = SCM.WMS7.Service.Outbound.ItemMasterInfo;
-using LpnDetail = SCM.WMS7.Model.Models.LpnDetail;
-using LpnLocationTrans = SCM.WMS7.Model.Models.LpnLocationTrans;
-using LpnMaster = SCM.WMS7.Model.Models.LpnMaster;
-using LpnPack = SCM.WMS7.Model.Models.LpnPack;
-using LpnSkuLost = SCM.WMS7.Model.Models.LpnSkuLost;
-using OrderContainer = SCM.WMS7.Service.Outbound.OrderContainer;
-using OrderLocking = SCM.WMS7.Service.Outbound.OrderLocking;
-using PackInventory = SCM.WMS7.Service.Outbound.PackInventory;
 using Quantum.Framework.DynamicWebApi.DynamicProxies;
 using Quantum.FrameWorkCore.BaseClass.Core;
-using ShippingTradePartnerUpdateDTO = SCM.WMS7.DTO.ShippingTradePartnerUpdateDTO;
 
 #endregion
 

@@ -48,7 +48,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Web;
 using static SCM.WMS7.Service.Common.Processor.ShippOrderResult;
-using Table = SCM.WMS7.Service.Common.Excel.Table;
 
 #endregion
 namespace SCM.WMS7.Service

@@ -51,7 +51,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using static SCM.WMS7.Service.Tools.Utils;
 using System.Security;
 

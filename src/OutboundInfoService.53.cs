@@ -28,7 +28,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.DataDefaultRule;
 using SCM.WMS7.Service.Inbound;
-using WmsAutoMapper = SCM.WMS7.Service.Common.Common.MapperDefined.AutoMapper;
 using SCM.WMS7.DTO.Edit.WithDetails;
 using SCM.WMS7.DTO.Other.JobManage;
 using SCM.WMS7.DTO.QueryParm.Inventory;

@@ -24,7 +24,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using static SCM.WMS7.Service.Tools.Parameters;
 
 namespace SCM.WMS7.Service
 {

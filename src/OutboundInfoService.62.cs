@@ -42,7 +42,6 @@ using System.Transactions;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
 using static SCM.WMS7.Service.Common.CreateReplenishTaskService;
 using static SCM.WMS7.Service.Common.ShippingOrderValidateService;
-using static SCM.WMS7.Service.Common.TaskContextExtensions;
 using static SCM.WMS7.Service.Common.WarehouseService;
 using static SCM.WMS7.Service.Tools.UnityTool;
 using PallteReplenishDto = SCM.Contract.WMS7.PallteReplenishDto;

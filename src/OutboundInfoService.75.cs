@@ -39,7 +39,6 @@ using SCM.WMS7.DTO.WebWork.Business.ExternalBusiness;
 using SCM.Contract.WMS7.IService.UDPARM;
 using SCM.WMS7.DTO.WebWork.Business.Storage;
 using Quantum.FrameWorkCore.BaseClass.Propertys;
-using BasData = SCM.WMS7.Model.Output.BasData;
 using SCM.WMS7.DTO.WebApi.ShippingOrder;
 using SCM.Contract.WMS7.IService.WebApi;
 using SCM.Contract.TMS7;

@@ -26,7 +26,6 @@ using SCM.Configration.DTO.Query;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.SystemBase;
 using FluentFTP;
-using static SCM.WMS7.Service.Enum.CommonEnum;
 using SCM.WMS7.DTO.EDI;
 using Quantum.Framework.Utility;
 using SCM.WebWork.Project.BusinessLibrary;

@@ -74,7 +74,6 @@ using SCM.WMS7.DTO.Statistics;
 using SCM.TMS7.DTO.Edit.Admin;
 using SCM.WMS7.Service.BackGroundTask.Enum;
 using Panda.QueryableToWebApi;
-using QConvertUtil = SCM.Contract.ConvertValue.QConvertUtil;
 using System.ServiceModel.Channels;
 using Binding = System.ServiceModel.Channels.Binding;
 using System.ServiceModel.Security;

@@ -55,7 +55,6 @@ using System.Xml.Serialization;
 using static SCM.WMS7.Service.OutboundOperateService;
 using static SCM.WMS7.Service.ReportDataReceiveService;
 using File = System.IO.File;
-using WmsAutoMapper = SCM.WMS7.Service.Common.WmsAutoMapper;
 
 namespace SCM.WMS7.Service
 {

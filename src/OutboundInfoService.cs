@@ -54,10 +54,7 @@ using System.Linq;
 
 using static SCM.WMS7.Service.Common.WaveRegularlyAllocateCommon;
 using SC_DTO = SCM.WMS7.DTO.Enum;
-using SC_PDTO = SCM.WMS7.DTO.Page.Outbound;
-using SC_T_DTO = SCM.WMS7.DTO.Self.Outbound;
 using SC_UOW_Model = SCM.WMS7.Model.Models;
-using SC_UOW_PModel = SCM.WMS7.Model.PModels;
 
 
 namespace SCM.WMS7.Service

@@ -28,7 +28,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 using SCM.WMS7.Service.Http;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.ThreeCarrierInterface;

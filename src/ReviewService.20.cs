@@ -22,7 +22,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.WebApi;
 using Quantum.FrameWorkCore.EFEx.Interfaces;
-using static SCM.WMS7.Service.Tools.WorkContextExtensions;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.LogModel;
 using SCM.WMS7.DTO.Other;
@@ -46,7 +45,6 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.Service.Tools.District;
 using SCM.WMS7.DTO.Background;
 using SCM.WMS7.LogManage.DTO.Sys;
-using BarcodeAnalysis = SCM.WMS7.DTO.WebApi.BarcodeAnalysis;
 
 namespace SCM.WMS7.Service
 {

@@ -14,7 +14,6 @@ using Quantum.Framework;
 using SCM.WMS7.DTO.Edit;
 using System.Linq;
 using SCM.WMS7.DTO.Other;
-using DLLStaticInfo = Quantum.FrameWorkCore.DLLStaticInfo;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Applications;
 using SCM.WMS7.DTO;
@@ -29,7 +28,6 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO.Statistics;
-using Cached = SCM.Configration.Service.Services.Cached;
 using Quantum.FrameWorkCore.Log;
 
 namespace SCM.WMS7.Service

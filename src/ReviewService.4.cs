@@ -66,7 +66,6 @@ using Dapper;
 using Quantum.Framework.Core.StandardLib.FileObject;
 using SCM.Common.Service;
 using static SCM.WMS7.Service.CommonOutBoundHandler;
-using Instances = SCM.WMS7.Service.Outbound.Instances;
 using SCM.WMS7.DTO.Load;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.Resource.WebUI;

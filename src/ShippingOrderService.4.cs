@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Tools;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO.Search;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 using System.ServiceModel;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

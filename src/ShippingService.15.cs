@@ -33,12 +33,6 @@ using SCM.WMS7.DTO.Query.Export.INB;
 using Microsoft.AspNetCore.Http;
 using System.Linq.Expressions;
 using Panda.DynamicWebApi.Attributes;
-using StoreModeEnum = SCM.WMS7.Service.Common.Enums.StoreModeEnum;
-using ProductTypeEnum = SCM.WMS7.Service.Common.Enums.ProductTypeEnum;
-using ReplenishmentEnum = SCM.WMS7.Service.Common.Enums.ReplenishmentEnum;
-using PickingTypeEnum = SCM.WMS7.Service.Common.Enums.PickingTypeEnum;
-using PackTypeEnum = SCM.WMS7.Service.Common.Enums.PackTypeEnum;
-using ShippintTypeEnum = SCM.WMS7.Service.Common.Enums.ShippintTypeEnum;
 
 namespace SCM.WMS7.Service
 {

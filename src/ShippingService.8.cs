@@ -19,7 +19,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.EventHandlers.StatementOfAccount;
 using SCM.WMS7.DTO.Rsp;
-using static SCM.WMS7.DTO.Constants.WMS7Constants;
 using SCM.WMS7.Service.Enums;
 using SCM.WMS7.Service.CommonEntity;
 using WMS.Service.SharedEvents;

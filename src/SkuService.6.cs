@@ -31,7 +31,6 @@ using SCM.WMS7.Model.Shards;
 using System.Xml.Linq;
 using Quantum.Framework.Infrastructure.ClassLibrary.Common;
 using Quantum.Extensions.Common;
-using IWarehouseService = Quantum.Framework.WmsSharding.Service.IService.IWarehouseService;
 
 namespace SCM.WMS7.Service
 {

@@ -15,7 +15,6 @@ using SCM.WMS7.Service.Common;
 using System.Text;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Other;
-using WmsAutoMapper = SCM.WMS7.Infrastructure.AutoMapper.AutoMapper;
 using Quantum.Framework;
 using SCM.WMS7.Service.IService;
 

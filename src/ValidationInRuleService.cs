@@ -30,7 +30,6 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.DataAccess;
     using Microsoft.EntityFrameworkCore;
     using Quantum.FrameWorkCore.EFEx;
-    using WmsAutoMapper;
     /// <summary>
     /// Each of these attributes names one of the five tables this service writes, so their caches
     /// are cleared by the interceptor.

@@ -43,7 +43,6 @@ using Microsoft.Extensions.Configuration;
 using Quantum.Framework.Configration;
 using SCM.Contract.Common;
 using SCM.WMS7.Service.Tools.HangFire;
-using TraceAttribute = Quantum.FrameWorkCore.ReportExp.TraceAttribute;
 
 namespace SCM.WMS7.Service
 {

@@ -50,7 +50,6 @@ using SCM.WMS7.Service.LicencePageCounter.MiddlewareRef;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.WebUI.CommonTools;
 using Microsoft.AspNetCore.Http;
-using SCM.WMS7.Service.Common.Config;
 using Microsoft.Extensions.DependencyInjection;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.LicencePageCounter;

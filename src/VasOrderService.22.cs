@@ -26,7 +26,6 @@ using static Dapper.SqlMapper;
 using System.Data;
 using Quantum.SPC;
 using SCM.WMS7.DTO.Other;
-using CallContext = SCM.WMS7.Service.SP.CallContext;
 using SCM.WMS7.Service.IService;
 using Microsoft.AspNetCore.Http;
 using FluentFTP;

@@ -32,7 +32,6 @@ using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using static SCM.WMS7.Service.Common.CommonMethod;
-using DateRange = SCM.WMS7.DTO.Other.DateRange;
 
 namespace SCM.WMS7.Service
 {

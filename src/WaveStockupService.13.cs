@@ -14,7 +14,6 @@ using SCM.WMS7.Service.Interface;
 using SCM.WMS7.ViewModel;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
-using DC = Quantum.Common.LanguageUtility;
 
 namespace SCM.WMS7.Service
 {

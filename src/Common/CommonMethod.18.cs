@@ -33,7 +33,6 @@ namespace SCM.WMS7.Service.Common
     using System.Reflection;
     using BaseData = SCM.WMS7.Model.BaseData;
     using Model = SCM.WMS7.Model;
-    using Warehouse = SCM.WMS7.Model.BaseData.Warehouse;
 
     public partial class CommonMethod
     {

@@ -26,9 +26,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 #endregion
-using PackType = SCM.WMS7.DTO.Edit.PackType;
-using ReceiptTask = SCM.WMS7.Model.Models.receipt_task;
-using ReceiptTaskErpError = SCM.WMS7.Model.Models.receipt_task_erp_error;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.EFEx;

@@ -25,7 +25,6 @@ using SCM.Contract.RoleManage.IService;
 using SCM.WMS7.Model.Repository;
 using WmsAutoMapper = SCM.WMS7.DTO.AutoMapper;
 using MySqlConnector;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService.QuantumLockManagerProxy;
 using System.Threading;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Edit;

@@ -28,7 +28,6 @@ using SCM.WMS7.Model.Models;
 
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor;
-using SCM.WMS7.Service.Common.Processor.IProcessor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService;

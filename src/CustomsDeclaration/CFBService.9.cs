@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove;
-using SCM.WMS7.Service.Common.Utility;
 using SCM.WMS7.Service.Common.WaveProcessing;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.CustomsDeclaration.CFB;
@@ -42,8 +41,6 @@ using System.Linq.Expressions;
 using SCM.WMS7.Service.HPC;
 using FunctionStatusProxyService;
 using Newtonsoft.Json;
-using WmsAutoMapper = SCM.WMS7.Model.WmsAutoMapper;
-using DbContext = SCM.WMS7.Entity.DbContext;
 using SCM.WMS7.DTO.Api;
 using SCM.RoleManage.DTO;
 

@@ -18,7 +18,6 @@ using Quantum.FrameWorkCore.Extension;
 using SCM.WMS7.Model.DTO;
 using SCM.Contract.Log;
 using SCM.Contract.Mobile.Model;
-using IApiLogService = SCM.Contract.IService.IApiLogService;
 using System.Linq.Expressions;
 using SCM.Contract.ConvertValue;
 using SCM.WMS7.Model;

@@ -52,7 +52,6 @@ using SCM.WMS7.Service.Common.Processor.Inbound;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.CustomsDeclaration.Dalvavex;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.IService.WMSExtensions;
 using SCM.WMS7.Service.Tools;

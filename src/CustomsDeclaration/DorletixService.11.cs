@@ -30,8 +30,6 @@ using SCM.Common.Service.Email;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using Microsoft.EntityFrameworkCore;
-using AddCaseProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AddCaseProcessor;
-using ReceiptInvLotMaintainProcessor = SCM.WMS7.Service.Common.Processor.Serial.ReceiptInvLotMaintainProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -36,8 +36,6 @@ using SCM.Contract.RoleManage.Configration.Service.Region;
 using SCM.Contract.RoleManage.Service.Employees;
 using SCM.Contract.TMS7.Service.Appointment;
 using SCM.Tms7.Model.Models;
-using MessageInfo = SCM.Contract.TMS7.Service.Appointment.MessageInfo;
-using ScannerLogType = SCM.Contract.Common.Service.ExceptionLog.DTO.ScannerLogType;
 using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.DTO.Other;
 using SCM.Contract.WMS7.IService;

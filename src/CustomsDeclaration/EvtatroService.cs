@@ -9,7 +9,6 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.Service.Common.Utility;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Model.Models;

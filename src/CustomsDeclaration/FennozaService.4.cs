@@ -42,10 +42,6 @@ using SCM.WMS7.Service.Common.VasService;
 using SCM.WMS7.Service.Common.VasService.BasicVasService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.SqlContainer;
-using EnumExtensions = Quantum.FrameWorkCore.Component.EnumExtensions;
-using ExceptionUtil = SCM.WMS7.Service.Common.Util.ExceptionUtil;
-using FunctionStatusProxyService = SCM.WMS7.Service.Common.FunctionStatusProxyService;
-using StaticUtil = SCM.WMS7.Service.Common.Util.StaticUtil;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -17,7 +17,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Data.Internal;
 using SCM.WMS7.Service.Common.ApplicationService;
-using IWebApiClient = SCM.Contract.WebWork.IService.IWebApiClient;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -17,10 +17,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using IAlreadyDoneWork = SCM.WMS7.Service.IService.Work.CountWork.IAlreadyDoneWork;
-using IBlankCheckWork = SCM.WMS7.Service.IService.Work.CountWork.IBlankCheckWork;
-using IRecountWork = SCM.WMS7.Service.IService.Work.CountWork.IRecountWork;
-using ISelectLoadWork = SCM.WMS7.Service.IService.Work.StockWorkFlow.ISelectLoadWork;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -44,7 +44,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService; 
 using SCM.WMS7.Service.Common.ApplicationService.ObjectModel;
 using SCM.WMS7.Service.DeliveryShortage;
-using SCM.WMS7.Service.FunctionStatus;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.INV;
 using SCM.WMS7.Service.IService;
@@ -58,11 +57,6 @@ using SCM.WMS7.Service.TMSService;
 using SCM.WMS7.Service.VirtualLaneSorting;
 using SCM.WMS7.Service.WavePickTask;
 using SCM.WMS7.Service.WebApiAddress;
-using ISResource = SCM.Contract.WMS7.ISResource;
-using ISysCodeGradeHeadSettingService = SCM.WMS7.Service.IService.ISysCodeGradeHeadSettingService;
-using ItfWebApiCallService = SCM.WMS7.Service.IService.ItfWebApiCallService;
-using ItfWebApiInfoSettingService = SCM.WMS7.Service.IService.ItfWebApiInfoSettingService;
-using SysCodeGradeHeadSettingService = SCM.WMS7.Service.Common.SysCodeGradeHeadSettingService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -16,9 +16,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.IService;
 using static SCM.WMS7.Service.Common.IEnumerableExtensions;
 using static SCM.WMS7.Service.Common.IListExtensions;
-using static SCM.WMS7.Service.Common.EnumerableExtensions;
-using static SCM.WMS7.Service.Common.CrudRepositoryBaseExtension;
-using static SCM.WMS7.Service.Common.UnitOfWorkExtension;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

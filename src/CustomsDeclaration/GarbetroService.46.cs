@@ -29,7 +29,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Async;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.CommonRule.SkU;
-using SCM.WMS7.Service.CommonService;
 using SCM.WMS7.Service.Customization;
 using SCM.WMS7.Service.Customization.Garbetro;
 using SCM.WMS7.Service.GenerateDocument;

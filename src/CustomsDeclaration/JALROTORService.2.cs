@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Outbound;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.Service.QuantumLockManagerConfig.FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -26,7 +26,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using FunctionStatusProxyService = Quantum.Framework.Managers.Tools.QuantumLockManager;
 using IDEnumerable = Quantum.FrameWorkCore.Extension.IEnumerable;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -1,4 +1,3 @@
-using autofac = Quantum.FrameWorkCore.Autofac;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.Config;

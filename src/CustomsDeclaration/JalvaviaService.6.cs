@@ -31,8 +31,6 @@ using SCM.WMS7.DB.Processor.DataBases;
 using static SCM.WMS7.Service.Common.CommonMethod.StockupPickInfo;
 using SCM.WMS7.Service.Common.Cache;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
-using static SCM.WMS7.Service.Common.Common.FileExport;
-using static SCM.WMS7.Service.Common.Common.CommonEnums;
 using FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -26,7 +26,6 @@ using SCM.Contract.TMS7.IService;
 using Quantum.FrameWorkCore.Enums;
 using SCM.Contract.WMS7;
 using SCM.Contract.Configration;
-using J2E = SCM.Contract.WMS7.IDefaultTypeConvert;
 using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.RoleManage.DTO;

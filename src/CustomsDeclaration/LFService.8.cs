@@ -18,7 +18,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.CommonEngine;
-using SCM.WMS7.Service.Common.Constant;
 using SCM.WMS7.Service.Common.EnumCollection;
 using SCM.WMS7.Service.Common.FTPBLL;
 using SCM.WMS7.Service.Common.Interface;

@@ -24,7 +24,6 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common.DataAccess.Bridge.Management;
-using static FluentFTP.FtpTrace;
 using System.Data;
 using Quantum.FrameWorkCore.Serializer;
 using SCM.WMS7.Service.Common.DataAccess.Bridge.Shipping;

@@ -46,7 +46,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Tool.Helper;
-using CommonData = SCM.WMS7.Data.CommonData;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

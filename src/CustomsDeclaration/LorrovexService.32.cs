@@ -33,7 +33,6 @@ using static SCM.WMS7.Service.Common.CommonMethod;
 using SCM.WMS7.Service.IService.IPackageWorkService;
 using SCM.WMS7.Service.IService.ITallyWorkOrderDetailService;
 using SCM.WMS7.Contract.TMS7;
-using static SCM.WMS7.Service.IService.ITallyWorkOrderService.TallyWorkOrderOperation;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

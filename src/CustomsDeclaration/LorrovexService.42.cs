@@ -25,7 +25,6 @@ using Quantum.Framework;
 using Quantum.Framework.Util;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using static Quantum.FrameWorkCore.WebUI.C;
-using FunctionStatus = SCM.Configration.DTO.Customization.Lorrovex.FunctionStatus;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

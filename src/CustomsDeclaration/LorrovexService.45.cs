@@ -32,7 +32,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Rfid;
 using SCM.WMS7.Service.Sys;
 using SCM.WMS7.Service.WebApiProxy.CustomsDeclaration;
-using OutboundInfoService = SCM.WMS7.Service.Out.Outbound.OutboundInfoService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -14,7 +14,6 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.Service.SCMCrypto;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.CommonModels;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 using System.Data;
 using static SCM.WMS7.Service.CommonService;
 using SCM.WMS7.Service.IService.CustomsDeclaration;

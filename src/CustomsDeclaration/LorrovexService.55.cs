@@ -41,8 +41,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Properties;
-using Point = SCM.Contract.WMS7.Point;
-using Station = SCM.Contract.WMS7.Station;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -46,7 +46,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Extension;
 using Quantum.FrameWorkCore.Log;
-using Sku = SCM.WMS7.Model.Models.Sku;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

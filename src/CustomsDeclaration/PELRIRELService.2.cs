@@ -43,7 +43,6 @@ using SCM.WMS7.Service.Common.Processor.Algorithm;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.QtyMintor;
 using SCM.WMS7.Service.Common.ValidationSpec;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Reality;
 using SCM.WMS7.Service.Reports;

@@ -60,7 +60,6 @@ using System.Runtime.CompilerServices;
 using static SCM.WMS7.DTO.NextNumGenDTO;
 using static SCM.WMS7.Service.Common.AutoFillValueModel;
 using static SCM.WMS7.Service.Common.CommonMethod;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using static SCM.WMS7.Service.Common.IListExtensions;
 using static SCM.WMS7.Service.Common.ToolsMethod;
 using static SCM.WMS7.Service.Common.WorkContextExtention;

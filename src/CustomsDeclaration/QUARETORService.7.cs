@@ -26,7 +26,6 @@ using SCM.WMS7.Service.CustomsDeclaration.QUARETOR.ShippingContainerService;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Outbound;
-using PseudoLocation=SCM.WMS7.Service.Common.Processor.PseudoLocation;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

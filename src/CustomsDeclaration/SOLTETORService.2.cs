@@ -1,6 +1,5 @@
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
-    using Contract.WMS7.CustomsDeclaration;
     using DTO.Query;
     using Model.Models;
     using Service.Common;

@@ -39,7 +39,6 @@ using Utility;
 using RelationalDatabaseFacadeExtensions = Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions;
 using SCM.Contract.Configration.IService.IServiceMethods;
 using SCM.Contract.Common.DTO.RedisPubSub;
-using IWmsService = SCM.Contract.WMS7.IService.IWmsService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -19,7 +19,6 @@ using SCM.WMS7.Model.Mysql;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.Extends;
 using Quantum.FrameWorkCore.BaseClass.Service;
-using static SCM.WMS7.Service.SP.CS_CS_REQUEST_QUANTITYService;
 using SCM.WMS7.DTO.CommonModels;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.SVMulti;

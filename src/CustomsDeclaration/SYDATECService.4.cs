@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
@@ -22,7 +23,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using static SCM.WMS7.Service.FunctionStatusProxyService;
-using static StringExtensions;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

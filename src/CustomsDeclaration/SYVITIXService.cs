@@ -58,7 +58,6 @@ using System.Data;
 using System.Linq;
 using static Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>;
 using Quantum.FrameWorkCore.WebUI;
-using FunctionStatusProxyService = SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Service.ApiTemplate;
 using Newtonsoft.Json;
 using System.Net.Http;

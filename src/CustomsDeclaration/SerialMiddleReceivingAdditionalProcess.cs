@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Inbound;
 using System.Collections.Generic;
 using System.Linq;
 using Configration = SCM.Configration;
-using WmsBase = SCM.WMS7.Contract.Base;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

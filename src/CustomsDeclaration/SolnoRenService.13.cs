@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Inbound;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AbnormalMessage = SCM.WMS7.DTO.Enum.AbnormalMessage;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

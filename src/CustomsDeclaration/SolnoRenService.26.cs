@@ -21,7 +21,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using System.Collections.Generic;
     using System.Linq;
     using Quantum.FrameWorkCore.BaseClass.Service;
-    using FunctionStatusProxyService;
     using Quantum.FrameWorkCore.ExceptionEx;
     using Quantum.Framework;
     using System.Linq.Expressions;

@@ -20,7 +20,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.Service.Common.Enum.BaseEnum;
 using Quantum.FrameWorkCore.BaseClass.Enum;
 using Microsoft.EntityFrameworkCore;
 using System.Net.Mail;

@@ -25,7 +25,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.Tools;
-using SkuDimensionDTO = SCM.WMS7.DTO.SkuDimensionDTO;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Query;
 using FunctionStatusProxyService;

@@ -18,7 +18,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.MessageProcess.Converter;
 using SCM.WMS7.Service.Outbound;
 using System;
-using SCM.WMS7.Service.FunctionStatusProxyService;
 using Microsoft.EntityFrameworkCore.Storage;
 using Quantum.FrameWorkCore.EFEx;
 using System.Collections.Generic;

@@ -18,7 +18,6 @@ using SCM.WMS7.DTO.CustomsDeclaration.BelreRio;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Service.Common.Repository;
 using SCM.WMS7.Service.Common.Repository.RepositoryCondition;
-using SCM.WMS7.Service.CommonService;
 using SCM.Contract.Common.Common;
 using SCM.Contract.Common.Helpers.Tools;
 using System.Security.Cryptography;

@@ -25,7 +25,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Quantum.FrameWorkCore.WebUI.C;
-using PalletHelper = SCM.WMS7.Service.Common.Cache.Pallet.PalletHelper;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -11,16 +11,13 @@ using AutoMapper;
 using Microsoft.SqlServer.Server;
 using RoleManage.Contract;
 using SCM.RoleManage.DTO;
-using FunctionStatusProxyService = SCM.RoleManage.SDK.FunctionStatusProxyService;
 using SCM.WMS7.Service.Common;
 using Microsoft.EntityFrameworkCore.Storage;
 using SCM.Contract.ConvertValue.Utils;
 using SCM.WMS7.DTO.Query;
-using IsolationLevel = Quantum.FrameWorkCore.EFEx.IsolationLevel;
 using Quantum.FrameWorkCore.Constants;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Enum;
-using OWMS = SCM.WMS7.DTO.OutboundStrategy;
 using Wmssd = SCM.WMS7.DTO;
 using static SCM.WMS7.Service.Common.Processor.DetailProcessor.ShippingProcessor.JsonToModel;
 using System.Transactions;
@@ -41,7 +38,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Model.MySqlModels;
 using SCM.WMS7.DTO.Api;
 using Serial = SCM.WMS7.Service.Common.Processor.Serial;
-using SDKMethods = SCM.RoleManage.SDK;
 using SCM.WMS7.DTO.Other;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -23,7 +23,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.Service.Config;
     using SCM.WMS7.Service.IService;
     using SCM.WMS7.Service.Inv;
-    using FunctionStatusProxyService = SCM.WMS7.Service.Common.FunctionStatusProxyService;
     using System;
     using System.Collections.Generic;
     using System.Linq;

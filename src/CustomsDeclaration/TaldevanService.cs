@@ -53,7 +53,6 @@ using SCM.WMS7.Service.LiqMisc;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Request;
 using SCM.WMS7.Service.Wml.RaltavioZPKService;
-using BatchService = SCM.WMS7.Service.Wml.Receipt.Raltavio.BatchService;
 using Quantum.Applications.Cache;
 using Quantum.FrameWorkCore.CommonMethod.Basic;
 

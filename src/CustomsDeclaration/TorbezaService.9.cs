@@ -18,7 +18,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.Proxy.ApiDataDTO;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Common;
-using DTO_CPRT = SCM.CloudDTO.DTO_CPRT;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service;
 using Quantum.FrameWorkCore.TimeTask.SenderHelper;

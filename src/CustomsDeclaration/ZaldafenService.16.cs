@@ -21,7 +21,6 @@ using SCM.Contract.Message.Enum;
 using SCM.Contract.RoleManage.API.API;
 using SCM.Contract.TMS7.API;
 using SCM.Contract.WebApi.Helper;
-using SCM.Contract.WebWork.Api.Mocker.产品中心;
 using SCM.Contract.WMS7.API;
 using SCM.Contract.WMS7.DTO;
 using SCM.Contract.WMS7.DTO.Api;

@@ -41,7 +41,6 @@ using SCM.WMS7.DTO;
 using Microsoft.Extensions.Primitives;
 using SCM.Contract.ConvertValue;
 using System.Security.Cryptography;
-using HandlingMethod = SCM.WMS7.Model.HandlingMethod;
 using SCM.WMS7.DTO.OWW;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

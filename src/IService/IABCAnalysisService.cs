@@ -1,9 +1,9 @@
+using SCM.WMS7.Service.Inv;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Inv.ABCAnalysisService;
 
 namespace SCM.WMS7.Service.IService
 {

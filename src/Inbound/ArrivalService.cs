@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.Utility;
 using SCM.WMS7.Service.IService;
 using SCM.WoodSpecial;
 using System;

@@ -25,7 +25,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
-using Alloc = SCM.WMS7.Model.Models.alloc;
 
 namespace SCM.WMS7.Service.Inbound
 {

@@ -28,7 +28,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using WorkunitDto = SCM.WMS7.Service.Common.CommonMethod.WorkunitDto;
 using System.Transactions;
-using EnumService = SCM.WMS7.Contract.WMS7.IService.Enum;
 
 namespace SCM.WMS7.Service.Inbound
 {

@@ -24,7 +24,6 @@ using SCM.WMS7.DTO.Api;
 using Quantum.FrameWorkCore.DynamicSearch;
 using SCM.WMS7.DTO.SearchDTO;
 using SCM.WMS7.DTO.Api.WMS3;
-using static SCM.WMS7.Service.Inbound.ReceiptService;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Internal;
 using SCM.WMS7.DTO.ApiDTO;

@@ -34,7 +34,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Utility;
-using WmsAutoMapper = SCM.WMS7.DTO.AutoMapper.AutoMapperProfile;
 using SCM.WMS7.DTO.Enum.V2;
 using SCM.WMS7.Service.Tools.Busi;
 using SCM.WMS7.Service.Common.ApplicationService;

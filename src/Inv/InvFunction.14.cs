@@ -23,7 +23,6 @@ using SCM.WMS7.Service.Common.WMSProcess.Model.Ob;
 using SCM.WMS7.Service.Common.WMSProcess.Constant;
 using SCM.WMS7.Service.Common.WMSProcess.Model.InvSub;
 using SCM.WMS7.Service.Common.WMSProcess.Model.State;
-using ConstantValue = SCM.WMS7.DTO.Enum.ConstantValue;
 using SCM.WMS7.Service.Common.WMSProcess.InvProcess;
 using SCM.WMS7.DTO;
 using Quantum.FrameWorkCore;

@@ -28,7 +28,6 @@ using XkSystem.Core.Daos;
 using SCM.WMS7.Service.Interface.BAS;
 using SCM.WMS7.Service.Interface.INV;
 using SCM.WMS7.Service.Interface.INV.Model;
-using IdGenerater = UK.WMS.Utility.IdGenerater;
 using SCM.Contract.WebApi;
 using SCM.Contract.WebApi.DTO;
 using SCM.Contract.WebApi.IService;
@@ -43,7 +42,6 @@ using SCM.WMS7.Service.COM;
 using UK.Infrastructure.Util;
 using SCM.WMS7.Service.Interface.COM;
 using SCM.WMS7.Service.MOBILE;
-using BaseCodeClass = SCM.WMS7.Service.Common.BaseCodeClass;
 
 
 using Microsoft.Extensions.DependencyInjection;

@@ -38,7 +38,6 @@ using SCM.WMS7.DTO.WebWork.Out.PickTicket;
 using SCM.Contract.WMS7;
 using SCM.Contract.Common;
 using SCM.WMS7.DTO.Other;
-using PropertyDefinition = SCM.WMS7.DTO.WebWork.Inv.Sku.PropertyDefinition;
 using SCM.WMS7.DTO.WebWork.Charge;
 using System.Security.Cryptography;
 using SCM.WMS7.DTO;
@@ -70,7 +69,6 @@ using SCM.Contract.Cloud;
 using SCM.WMS7.Service.Outbound;
 using Infrastructure.Utility.WebClient;
 using SCM.WMS7.Service.Integration.L;
-using Company = SCM.WMS7.Model.Models.Company;
 using SCM.Contract.WMS7.IService;
 using DUNS;
 using SCM.Contract.Message;
@@ -98,7 +96,6 @@ using Quantum.FrameWorkCore.Core;
 using System.Net.Sockets;
 using Jewelry_RFIDRegisterItem = SCM.WMS7.DTO.WebWork.Inv.Jewelry.RFIDRegisterItem;
 using SCM.WMS7.Service.Third.Kuaidi100;
-using static SCM.WMS7.Service.Other.ThirdAssDelivery100_cc;
 
 namespace SCM.WMS7.Service.Inv
 {

@@ -20,15 +20,10 @@ using Quantum.FrameWorkCore.Serialization;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
 using CommonMethod = SCM.WMS7.Service.Common.CommonMethod;
-using CommonMethodExtension = SCM.WMS7.Service.Common.CommonMethodExtension;
-using MultiTaskFactory = SCM.WMS7.Service.Common.MultiTaskFactory;
-using ReflexHelper = SCM.WMS7.Service.Common.ReflexHelper;
 using SysCodeSetting = SCM.WMS7.Service.Common.SysCodeSetting;
 using SCM.Contract.Log;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.Proxy.ThirdParty;
-using WmsAutoMapper = SCM.WMS7.Service.Common.WmsAutoMapper;
-using JhwConvertHelper = SCM.ConvertValue.JhwConvertHelper;
 using UnityTool = SCM.WMS7.Service.Tools.UnityTool;
 using MessageTool = SCM.WMS7.Service.Tools.MessageTool;
 

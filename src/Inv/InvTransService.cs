@@ -33,7 +33,6 @@ using Quantum.FrameWorkCore.NetCore.SystemFramework;
 using SCM.WMS7.Service.Common.Exceptions;
 using SCM.WMS7.Service.Receiving;
 using SCM.WMS7.Service.Outbound.Shipping;
-using ExpressionExtensions = SCM.WMS7.Service.Common.ExpressionExtensions;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.Inv

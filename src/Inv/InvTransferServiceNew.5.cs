@@ -56,7 +56,6 @@ using Quantum.Applications.QuantumLock;
 using SCM.WMS7.Service.Exceptions.Inv;
 using SCM.WMS7.Service.IService.Inv;
 using SCM.WMS7.Service.Order;
-using LocationDTO = SCM.WMS7.DTO.Api.LocationDTO;
 
 namespace SCM.WMS7.Service.Inv
 {

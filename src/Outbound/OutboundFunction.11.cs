@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Helper;
 using Quantum.FrameWorkCore.Util;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Models;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common;

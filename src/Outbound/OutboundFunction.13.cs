@@ -58,7 +58,6 @@ using SCM.WMS7.DTO.Ext;
 using Quantum.FrameWorkCore.Utils;
 using Quantum.Framework.WmsCommon;
 using SCM.WMS7.Configration.ExtensionPoints;
-using LogFilter = Quantum.FrameWorkCore.Log.LogFilter;
 
 namespace SCM.WMS7.Service.Outbound
 {

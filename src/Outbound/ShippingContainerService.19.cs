@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Tools;
 using CrudRepositoryBase = Quantum.FrameWorkCore.EFEx.CrudRepositoryBase;
 using IWmsWorkContext = Quantum.Framework.IWmsWorkContext;
 using ShippingContainerQueryDTO = SCM.WMS7.DTO.Query.ShippingContainerQueryDTO;
-using SqlMapperExtensions = SCM.WMS7.Service.Common.DBProvider.SqlMapperExtensions;
 
 namespace SCM.WMS7.Service.Outbound
 {

@@ -26,7 +26,6 @@ using System.Collections.Generic;
 using System.Transactions;
 using SCM.WMS7.DTO.Message;
 using SCM.WMS7.Model.Config.Tool;
-using SCM.WMS7.Service.Tools.MessageTool;
 using SCM.WMS7.Service.Tools.WMS7Config;
 using SCM.RoleManage.DTO;
 using Nest;

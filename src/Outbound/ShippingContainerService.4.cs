@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.EFEx;
-using Ds = SCM.WMS7.DTO.Score;
 using SCM.WMS7.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebApi;

@@ -19,7 +19,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Save;
-using WebUtils = Quantum.FrameWorkCore.WebUI.WebUtils;
 using SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Outbound

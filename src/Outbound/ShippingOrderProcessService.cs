@@ -19,7 +19,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using LazyData = SCM.WMS7.Service.Common.LazyData;
 using Owner = SCM.WMS7.Model.Models.owner;
 using SCM.WMS7.Service.Common.EFEx;
 using System.Linq.Expressions;

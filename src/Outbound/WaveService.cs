@@ -20,7 +20,6 @@ using SCM.WMS7.Model.Extension;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Inbound.ASN;
 using SCM.WMS7.Service.Outbound.Wave;
-using SCM.WMS7.Service.Common.Config;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.SqlLanguage;
 using SCM.WMS7.Service.Common.Rule.Hs.DTO;

@@ -12,8 +12,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using System.Collections.Generic;
-using ctnEnum = SCM.WMS7.DTO.Enum.ctnEnum;
-using ContainerPositionSettingsDto = SCM.WMS7.DTO.Container.ContainerPositionSettingsDto;
 using Quantum.Framework;
 using System.Linq;
 using System;

@@ -15,7 +15,6 @@ using System.Linq.Dynamic.Core;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.Contract.WMS7;
 using SCM.WMS7.Service.Common;
-using WmsAutoMapper = SCM.WMS7.Service.Common.WmsAutoMapper;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.BaseClass.Repository;
 

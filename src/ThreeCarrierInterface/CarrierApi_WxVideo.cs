@@ -21,7 +21,6 @@ using SCM.WMS7.Service.ThreeCarrierInterface.Sign;
 using SCM.WMS7.Service.ThreeCarrierInterface.Sign.Encode;
 using SCM.WMS7.Service.ThreeCarrierInterface.Sign.Encrypt;
 using SCM.WMS7.Service.ThreeCarrierInterface.TS;
-using HttpMethod = SCM.WMS7.DTO.Enum.HttpMethod;
 
 namespace SCM.WMS7.Service.ThreeCarrierInterface
 {

@@ -20,7 +20,6 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
-using UnityTool = SCM.WMS7.Service.Common.UnityTool;
 
 namespace SCM.WMS7.Service.Tools
 {

@@ -51,11 +51,12 @@ namespace FunctionStatusProxyService
             timeSpan = TimeSpan.FromMinutes(timeOutMinutes ?? 5);
         }
 
-        public void Init(string orderId, decimal? lineId = null, int? timeOutMinutes = null)
+        /// <summary>Points the counter at another order and line; timeOut is its lifetime in minutes (null gives five).</summary>
+        public void Init(string orderId, decimal? lineId = null, int? timeOut = null)
         {
             cacheOrderId = orderId;
             cacheLineId = lineId;
-            timeSpan = TimeSpan.FromMinutes(timeOutMinutes ?? 5);
+            timeSpan = TimeSpan.FromMinutes(timeOut ?? 5);
             operatorDescr = null;
         }
 

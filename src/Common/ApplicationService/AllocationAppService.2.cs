@@ -48,7 +48,6 @@ using SCM.WMS7.Sevice.CommonMethod.Rule;
 using SCM.WMS7.Sevice.CommonMethod.Rule.AllocateRule;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.IocConfig.Mapper;
-using SCM.WMS7.Service.Common.Processor.InboundProcessor;
 using SCM.WMS7.Service.Common.Processor.Sto;
 using SCM.WMS7.Sevice.EFEx;
 using SCM.WMS7.Service.Tools.TsRedis;

@@ -5,7 +5,6 @@ using Quantum.Framework;
 using Quantum.Framework.Core.StandardLib.Extension;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Inventory;
-using StandardDdl = SCM.WMS7.Contract.Shared.Enums.DDL.Standard;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

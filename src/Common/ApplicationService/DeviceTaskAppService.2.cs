@@ -37,7 +37,6 @@ using SCM.WMS7.Model.SnapshotColumns;
 using SCM.WMS7.DTO.Mobile.LocationManage;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask.BatchProcessor;
 using SCM.WMS7.Service.Common.DeviceInteractiveTask.Common;
-using FunctionStatusProxyService = Quantum.FrameWorkCore.FunctionStatusProxyEx;
 using SCM.Contract.WMS7.IService.LocationManage;
 using SCM.WMS7.DTO.Input.LocationManage;
 using SCM.WMS7.DTO.Common;

@@ -25,7 +25,6 @@ using System.Linq.Expressions;
 using System.Data;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Model.Models.Dictionary;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using Newtonsoft.Json;
 using SCM.WMS7.Model.Models.Other;
 using MySqlConnector;

@@ -12,7 +12,6 @@ using AutoMapper;
 using SCM.WMS7.DTO.Command.Dictionary;
 using SCM.WMS7.DTO.Query.Dictionary;
 using SCM.WMS7.Model.Models.Dictionary;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

@@ -19,7 +19,6 @@ using Quantum.Framework.Infrastructure;
 using SCM.Contract.WMS7.CommonMethod;
 using SCM.WMS7.Service.Common.BusinessApiCommon;
 using SCM.Contract.LockManager.Enum;
-using static Quantum.Framework.Rest.InternalRequest.ProxyService.FunctionStatusProxyService.QuantumLockManagerProxy;
 using SCM.Contract.WMS7.DataModelProviders;
 using SCM.WMS7.Service.Auto.AutoMapper;
 

@@ -36,7 +36,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Inv.ABCAnalysisService;
 using SCM.WMS7.ServiceCommon.Extensions;
 using SCM.WMS7.ServiceCommon.Implement;
 using SCM.WMS7.ServiceCommon.Interface;

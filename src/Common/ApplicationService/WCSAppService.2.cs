@@ -64,7 +64,6 @@ using SCM.WMS7.Model.Sugar.WMS7;
 using SCM.WMS7.Service.Common.WCS.Strategy;
 using SCM.WMS7.Service.Common.Cache.Rule.WhKpi;
 using SCM.Device.Plc.Helper.OPC;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Service.Common.Cache.Base;
 using SCM.WMS7.Service.Common.StructExtensions;
 using SCM.WMS7.Service.Common.FailureHandle.WES;

@@ -44,7 +44,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
-using static SCM.WMS7.Service.Common.Cache.FunctionStatusProxyService;
 using SCM.WMS7.Service.TaskPerformance.WavePickTask;
 
 namespace SCM.WMS7.Service.Common.ApplicationService

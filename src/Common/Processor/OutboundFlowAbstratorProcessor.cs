@@ -20,7 +20,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Allocation;
 using SCM.WMS7.Service.Common.Behavior;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Constant;
 using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.OrderInstructionReport;

@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Repository.RepositoryCondition;
-using SCM.WMS7.Service.Outbound.WaveTemplateService;
 
 
 namespace SCM.WMS7.Service.Common.Repository

@@ -3,7 +3,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
 using System.Collections.Generic;
 using SCM.WMS7.DAO;
-using BizCode = SCM.WMS7.Common.RegistryText.BizCode;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Dictionary;
 using Microsoft.EntityFrameworkCore;

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.DAO;
-using BizCode = SCM.WMS7.Common.RegistryText.BizCode;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Dictionary;
 using Microsoft.EntityFrameworkCore;

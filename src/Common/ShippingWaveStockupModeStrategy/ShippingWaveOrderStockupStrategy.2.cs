@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.OutboundDTO;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Config;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.OrderInterception;
 using SCM.WMS7.Service.Common.OrderInterception.Provide;

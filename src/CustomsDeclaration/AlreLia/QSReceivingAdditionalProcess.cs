@@ -28,7 +28,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Proxy.ThirdParty.Transportation;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Constant;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Extensions;
 using SCM.WMS7.Service.Common.Processor;

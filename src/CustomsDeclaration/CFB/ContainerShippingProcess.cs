@@ -14,7 +14,6 @@ using SCM.WMS7.Service.CustomsDeclaration.CFB;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Framework;
-using LoginUser = SCM.WMS7.DTO.LoginUser;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.CustomsDeclaration.CFB.Store;
 using Common.WMS7.Service.CustomsDeclaration;

@@ -16,7 +16,6 @@ using SCM.WMS7.Service.CustomsDeclaration.CFB.Strategy.Processor;
 using SCM.WMS7.Service.CustomsDeclaration.CFB.Strategy.Processor.PrePickProcess;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.EFEx;
-using LoginUser = SCM.WMS7.DTO.LoginUser;
 using Quantum.Framework;
 using Common.WMS7.DTO.InternalTransfer;
 using Common.WMS.Service.Model.SystemEntities.v_cfb_all_label_case_pick;

@@ -23,7 +23,6 @@ using System.Net.Http;
 using AutoMapper;
 using SCM.WMS7.DTO.Apiprocess;
 using SCM.WMS7.Common.Task.TaskModel;
-using SCM.WMS7.Service.Common.Config;
 using System.Xml.Serialization;
 using Model.BaseModel.IData;
 using SCM.WMS7.Model.BaseModel;

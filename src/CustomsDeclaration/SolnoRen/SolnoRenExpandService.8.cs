@@ -10,7 +10,6 @@ using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.DBContext;
 using LayUISearch = Quantum.FrameWorkCore.CommonModels.SearchParameters;
 using SearchParameters = Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters;
-using ModelOrder = Quantum.Framework.CommonModels.ModelOrder;
 using System.Linq.Expressions;
 using Quantum.Framework.Unity;
 using System.Linq;

@@ -31,7 +31,6 @@ using SCM.WMS7.Service;
 using SCM.WMS7.Service.Attach;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.Constant;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Strategy.AllocateStrategy;
 using SCM.WMS7.Service.HttpRequestInvoker;

@@ -21,7 +21,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IService;
-using StringExtensions = Quantum.FrameWorkCore.StringExtensions;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 {

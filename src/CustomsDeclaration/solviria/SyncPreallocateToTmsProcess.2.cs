@@ -19,7 +19,6 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 {

@@ -26,7 +26,6 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices.ComTypes;
-using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 {

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Api
 {
     public interface IGenerateShippingStockupDetailDataProcess
     {
+        object GetProcessData();
     }
 }

@@ -15,8 +15,8 @@ namespace SCM.WMS7.DTO.Api
         public string tocaseid { get; set; }
         public string toloc { get; set; }
         public string tolpnid { get; set; }
-        public int totalGrossWgt { get; set; }
-        public int totalNetWgt { get; set; }
+        public decimal totalGrossWgt { get; set; }
+        public decimal totalNetWgt { get; set; }
         public decimal totalVolume { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class KeepObjQty<T>
     {
-        public string Obj { get; set; }
+        public T Obj { get; set; }
         public decimal? Qty { get; set; }
     }
 }

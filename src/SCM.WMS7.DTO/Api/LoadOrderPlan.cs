@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
@@ -32,7 +33,7 @@ namespace SCM.WMS7.DTO.Api
         public string LOAD_UDF8 { get; set; }
         public string LOAD_UDF9 { get; set; }
         public string LoadPlanDetailList { get; set; }
-        public string LoadTransferDetailList { get; set; }
+        public List<LoadTransferDetailEditDTO> LoadTransferDetailList { get; set; }
         public string VIN_NUMBER { get; set; }
         public string WH_ID { get; set; }
     }

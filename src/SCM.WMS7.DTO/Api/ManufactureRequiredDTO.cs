@@ -9,12 +9,12 @@ namespace SCM.WMS7.DTO.Api
         public string MANUFACTURE_REQUIRED_ID { get; set; }
         public string MANUFACTURE_REQUIRED_TYPE_SC { get; set; }
         public string MANUFACTURE_STANDARD_PROCESSES { get; set; }
-        public bool? OMS_LINE_ID { get; set; }
-        public bool OMS_ORDER_ID { get; set; }
-        public decimal? ORDER_LINE_ID { get; set; }
+        public decimal? OMS_LINE_ID { get; set; }
+        public string OMS_ORDER_ID { get; set; }
+        public decimal ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
-        public string PRIORITY { get; set; }
-        public decimal? REQUIREMENT_QTY { get; set; }
+        public decimal PRIORITY { get; set; }
+        public decimal REQUIREMENT_QTY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Api
         public List<decimal> LineIds { get; set; }
         public string OrderId { get; set; }
         public string LINE_IDS { get; set; }
-        public bool QC_ID { get; set; }
+        public string QC_ID { get; set; }
     }
 }

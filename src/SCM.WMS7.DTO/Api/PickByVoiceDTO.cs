@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string Code { get; set; }
         public string ID { get; set; }
-        public bool LocCode { get; set; }
+        public string LocCode { get; set; }
         public decimal? PackQty { get; set; }
         public string ProCode { get; set; }
         public decimal? QtyReal { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Api
         public string GUIDS { get; set; }
         public string GroupId { get; set; }
         public string IS_HB { get; set; }
-        public bool LOT_NUM { get; set; }
+        public string LOT_NUM { get; set; }
         public string LPN_PROPERTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PICK_LOC_SEQ { get; set; }
@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Api
         public string REC_DATE { get; set; }
         public string SKU_ID { get; set; }
         public string SN_NUM { get; set; }
-        public bool UNIT_ID { get; set; }
+        public string UNIT_ID { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF1 { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF2 { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF3 { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api
     public class ReceiptDetailLotResponseDTO
     {
         public decimal? LINE_ID { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
         public string RECEIPT_STATUS_SC { get; set; }
     }
 }

@@ -15,6 +15,6 @@ namespace SCM.WMS7.DTO.Api
         public decimal TOTAL_SCONTAINER_QTY { get; set; }
         public string LineIds { get; set; }
         public string OrderId { get; set; }
-        public bool ShippingOrderId { get; set; }
+        public string ShippingOrderId { get; set; }
     }
 }

@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Api
         public List<string> PickIds { get; set; }
         public decimal? Qty { get; set; }
         public string SkuId { get; set; }
-        public bool SerialNo { get; set; }
+        public string SerialNo { get; set; }
     }
 }

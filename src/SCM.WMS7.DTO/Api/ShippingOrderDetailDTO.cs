@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api
 {
     public class ShippingOrderDetailDTO
     {
-        public static string SKU_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

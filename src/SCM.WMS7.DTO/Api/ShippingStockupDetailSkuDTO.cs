@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Api
         public string SKU_NAME { get; set; }
         public string SKU_RULE { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public object STOCKUP_STATUS_SC { get; set; }
+        public int? STOCKUP_STATUS_SC { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
         public string DEFAULT_STOCKUP_RULE_ID { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class ShippingTradePartnerDTO
     {
-        public bool externalOrderId { get; set; }
+        public string externalOrderId { get; set; }
         public string soUdf26 { get; set; }
         public string stop { get; set; }
         public string waybillNo { get; set; }

@@ -13,6 +13,6 @@ namespace SCM.WMS7.DTO.Api
         public int SuggestLocBatchCount { get; set; }
         public decimal? SuggestLocQty { get; set; }
         public string putawayRuleLineIds { get; set; }
-        public bool putawaySuggestLocFilter { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel putawaySuggestLocFilter { get; set; }
     }
 }

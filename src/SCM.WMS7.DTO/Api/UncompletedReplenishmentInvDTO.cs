@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Api
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }
-        public bool? OWNER_ID { get; set; }
+        public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
     }
 }

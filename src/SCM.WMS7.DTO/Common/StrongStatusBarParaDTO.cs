@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Common
         public string showenddate { get; set; }
         public string showstartdate { get; set; }
         public int sort { get; set; }
-        public bool status { get; set; }
+        public string status { get; set; }
     }
 }

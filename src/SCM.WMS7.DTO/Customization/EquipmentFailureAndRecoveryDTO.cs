@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Customization
         public string Reaso { get; set; }
         public string Statu { get; set; }
         public string TASK_ID { get; set; }
+        public string OccurTimS { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Customization
 {
     public interface IConvertEnumCodeAndDescr
     {
+        string GetConvertDictionary(string futuresStandardType);
     }
 }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Customization
         public decimal? LPN_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public decimal? LINE_ID { get; set; }
-        public bool RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

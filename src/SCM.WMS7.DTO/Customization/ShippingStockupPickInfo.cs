@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Customization
 {
     public class ShippingStockupPickInfo
     {
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public string SKU_ID { get; set; }

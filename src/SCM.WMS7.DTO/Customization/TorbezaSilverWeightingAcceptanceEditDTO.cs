@@ -15,6 +15,6 @@ namespace SCM.WMS7.DTO.Customization
         public string NO_FUTURES_GRID { get; set; }
         public string NO_FUTURES_LAYER { get; set; }
         public string NO_FUTURES_LOC { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

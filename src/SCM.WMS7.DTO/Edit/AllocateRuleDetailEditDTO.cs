@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ALLOCATE_RULE_ID { get; set; }
         public string ALLOCATE_SKU_COUNT_OPERATOR { get; set; }
         public string IS_WHOLE_PACKAGE { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OrderFilter { get; set; }
         public string SURPLUS_ALLOCATE_SETTING { get; set; }
         public string SkuFilter { get; set; }

@@ -16,5 +16,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

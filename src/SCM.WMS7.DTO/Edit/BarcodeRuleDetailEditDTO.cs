@@ -7,11 +7,12 @@ namespace SCM.WMS7.DTO.Edit
         public string BARCODE_TYPE { get; set; }
         public string FIXED_CHAR { get; set; }
         public int FIXED_LENGTH { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public int MAX_LENGTH { get; set; }
         public int MIN_LENGTH { get; set; }
         public string PROCESS_LOGIC_SC { get; set; }
         public string RULE_CALL_NAME { get; set; }
         public string BARCODE_FIELD { get; set; }
+        public string BUSINESS_TYPE_SC { get; set; }
     }
 }

@@ -18,5 +18,6 @@ namespace SCM.WMS7.DTO.Edit
         public string Payment_Modes { get; set; }
         public decimal? STATUS { get; set; }
         public string WH_ID { get; set; }
+        public string ContractSatusList { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 namespace SCM.WMS7.DTO.Edit
 {
@@ -11,7 +12,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? EXPIRATION_DATE { get; set; }
         public string RATE_ID { get; set; }
         public string RATE_NAME { get; set; }
-        public string RateDetailList { get; set; }
+        public List<BillingRateDetailEditDTO> RateDetailList { get; set; }
         public string TIME_FRAME_ID { get; set; }
         public string WH_ID { get; set; }
     }

@@ -22,5 +22,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TAX_CATEGORY { get; set; }
         public decimal? TAX_RATE { get; set; }
         public string WH_ID { get; set; }
+        public string RentSatusList { get; set; }
     }
 }

@@ -15,7 +15,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_DISASSEMBLY_ID { get; set; }
         public string IS_EDI_SYNC { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
-        public string OMS_LINE_ID { get; set; }
+        public decimal? OMS_LINE_ID { get; set; }
         public string OMS_ORDER_ID { get; set; }
         public string ORDER_FROM_SC { get; set; }
         public string OWNER_ID { get; set; }

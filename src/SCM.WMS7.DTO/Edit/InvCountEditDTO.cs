@@ -19,12 +19,12 @@ namespace SCM.WMS7.DTO.Edit
         public string INV_COUNT_UDF4 { get; set; }
         public string INV_RANDOM_COUNT_RULE_ID { get; set; }
         public string IS_BILLING { get; set; }
-        public int IS_BLIND_COUNT { get; set; }
+        public decimal IS_BLIND_COUNT { get; set; }
         public string IS_FREE_LOC { get; set; }
         public string IS_GEN_INBOUND { get; set; }
         public string IS_GEN_OUTBOUND { get; set; }
         public string IS_OTHER_SKU { get; set; }
-        public string IS_REC_COUNT { get; set; }
+        public decimal? IS_REC_COUNT { get; set; }
         public string OWNER_ID { get; set; }
         public string SERVICE_TYPE { get; set; }
         public int TASK_COUNT { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string HOLD_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
-        public int LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string UNHOLD_BY { get; set; }
         public DateTime? UNHOLD_DATE { get; set; }
         public decimal? UNHOLD_QTY { get; set; }

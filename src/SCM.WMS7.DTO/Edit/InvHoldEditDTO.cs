@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? HOLD_QTY { get; set; }
         public string HOLD_REASON_DESCR { get; set; }
         public string HOLD_REASON_SC { get; set; }
-        public HoldStatus HOLD_STATUS_SC { get; set; }
+        public int HOLD_STATUS_SC { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string KEY_LOT { get; set; }
         public string LOC { get; set; }

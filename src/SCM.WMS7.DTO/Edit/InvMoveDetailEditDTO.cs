@@ -84,5 +84,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_LINE_NO { get; set; }
         public string EXTERNAL_MOVE_ID { get; set; }
         public string MOVE_LINE_NR { get; set; }
+        public string FROM_TYPE { get; set; }
+        public string QR_CODE { get; set; }
     }
 }

@@ -41,9 +41,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_OWNER_ID { get; set; }
         public string SOURCE_WH_GID { get; set; }
         public decimal? TOTAL_CONFIRM_QTY { get; set; }
-        public int TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_MOVE_QTY { get; set; }
-        public int TOTAL_NET_WGT { get; set; }
+        public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -1,3 +1,4 @@
+using System;
 namespace SCM.WMS7.DTO.Edit
 {
     public class InvSerialEditDTO
@@ -13,5 +14,8 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string WH_ID { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
     }
 }

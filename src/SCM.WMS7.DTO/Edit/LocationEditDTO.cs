@@ -13,5 +13,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PT_LOGICAL_LOC { get; set; }
         public string ROW { get; set; }
         public string ZONE_ID { get; set; }
+        public string LPN_TYPE_SC { get; set; }
+        public decimal? PASSAGE { get; set; }
     }
 }

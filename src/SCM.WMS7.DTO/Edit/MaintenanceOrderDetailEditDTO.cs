@@ -8,12 +8,12 @@ namespace SCM.WMS7.DTO.Edit
         public string EXIST_ISSUES { get; set; }
         public string InvData { get; set; }
         public decimal? LINE_ID { get; set; }
-        public bool LOC { get; set; }
-        public bool LOT { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
         public string LPN_ID { get; set; }
         public string MAINTENANCE_MEASURES_SC { get; set; }
         public string MAINTENANCE_METHOD_SC { get; set; }
-        public bool MAINTENANCE_ORDER_ID { get; set; }
+        public string MAINTENANCE_ORDER_ID { get; set; }
         public decimal? MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
         public string MOD_REMARK { get; set; }

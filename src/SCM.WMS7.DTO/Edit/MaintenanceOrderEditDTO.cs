@@ -4,18 +4,18 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class MaintenanceOrderEditDTO
     {
-        public bool ACTUAL_MAINTENANCE_QTY { get; set; }
-        public decimal? EXPECT_MAINTENANCE_QTY { get; set; }
+        public decimal ACTUAL_MAINTENANCE_QTY { get; set; }
+        public decimal EXPECT_MAINTENANCE_QTY { get; set; }
         public DateTime? MAINTENANCE_DATE { get; set; }
         public string MAINTENANCE_DIMENSION { get; set; }
         public string MAINTENANCE_ITEM { get; set; }
-        public bool MAINTENANCE_ORDER_ID { get; set; }
-        public bool MAINTENANCE_ORDER_STATUS_SC { get; set; }
+        public string MAINTENANCE_ORDER_ID { get; set; }
+        public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public string MAINTENANCE_PLAN_ID { get; set; }
         public string MAINTENANCE_PLAN_NAME { get; set; }
         public string MO_GENERATE_TYPE_SC { get; set; }
         public int MP_GEN_DIMENSION_SC { get; set; }
-        public decimal? ORIGINAL_QTY { get; set; }
+        public decimal ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
     }
 }

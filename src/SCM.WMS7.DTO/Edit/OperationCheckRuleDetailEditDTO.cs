@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class OperationCheckRuleDetailEditDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OPERATION_RULE_ID { get; set; }
         public string OrderContraintValue { get; set; }
     }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class OwnerInvSettingEditDTO
     {
-        public decimal? INV_OPERATION_FLOW { get; set; }
+        public string INV_OPERATION_FLOW { get; set; }
         public string INV_PS_GUID { get; set; }
         public List<OwnerInvSettingFilterEditDTO> InvSettingFilter { get; set; }
         public List<OwnerInvSettingListEditDTO> InvSettingList { get; set; }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public string INV_PS_GUID { get; set; }
         public decimal? SEQ_NO { get; set; }
         public string EXECUTE_STEP_DESCR { get; set; }
-        public string EXECUTE_STEP_SC { get; set; }
+        public int EXECUTE_STEP_SC { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class OwnerOPSettingFilterEditDTO
     {
-        public bool OOPS_GUID { get; set; }
+        public string OOPS_GUID { get; set; }
     }
 }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Edit
     public class OwnerOPSettingListEditDTO
     {
         public string GUID { get; set; }
-        public bool OOPS_GUID { get; set; }
+        public string OOPS_GUID { get; set; }
     }
 }

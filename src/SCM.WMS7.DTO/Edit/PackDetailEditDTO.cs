@@ -9,8 +9,8 @@ namespace SCM.WMS7.DTO.Edit
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
         public decimal? PACK_QTY { get; set; }
-        public string PALLET_HI { get; set; }
-        public string PALLET_TI { get; set; }
+        public decimal? PALLET_HI { get; set; }
+        public decimal? PALLET_TI { get; set; }
         public decimal? TARE { get; set; }
         public decimal? VOLUME { get; set; }
         public decimal? WIDTH { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ProduceScrapRejectsEditDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string PRODUCE_SCRAP_ID { get; set; }
     }
 }

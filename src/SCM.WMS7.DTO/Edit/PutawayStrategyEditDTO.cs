@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class PutawayStrategyEditDTO
     {
-        public bool PUTAWAY_STRATEGY_ID { get; set; }
+        public string PUTAWAY_STRATEGY_ID { get; set; }
         public List<object> PutawayStrategySqlEditList { get; set; }
         public string putaway_strategy_detail { get; set; }
     }

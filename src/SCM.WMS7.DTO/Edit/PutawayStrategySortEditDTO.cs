@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class PutawayStrategySortEditDTO
     {
-        public decimal? LINE_ID { get; set; }
-        public bool PUTAWAY_STRATEGY_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string PUTAWAY_STRATEGY_ID { get; set; }
     }
 }

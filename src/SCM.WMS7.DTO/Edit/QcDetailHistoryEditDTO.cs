@@ -9,8 +9,8 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string GUID { get; set; }
         public string QC_BY { get; set; }
-        public bool QC_ID { get; set; }
-        public decimal? QC_LINE_ID { get; set; }
+        public string QC_ID { get; set; }
+        public decimal QC_LINE_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string REMARK { get; set; }
         public string SKU_ID { get; set; }
@@ -18,7 +18,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public string WH_ID { get; set; }
-        public decimal EXPIRE_DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
         public string LPN_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string UDF1 { get; set; }

@@ -15,10 +15,10 @@ namespace SCM.WMS7.DTO.Edit
         public string QCD_UDF2 { get; set; }
         public string QC_BY { get; set; }
         public DateTime? QC_DATE { get; set; }
-        public bool QC_ID { get; set; }
+        public string QC_ID { get; set; }
         public decimal? QC_QTY { get; set; }
         public string QC_RESULT_SC { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
     }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class QualityEditDTO
     {
-        public bool? END_DATE { get; set; }
+        public DateTime? END_DATE { get; set; }
         public string FACTORY { get; set; }
         public string MACHINE_NUMBER { get; set; }
         public DateTime? NOTICE_DATE { get; set; }
@@ -17,6 +17,6 @@ namespace SCM.WMS7.DTO.Edit
         public string Q_UDF1 { get; set; }
         public string Q_UDF3 { get; set; }
         public string SKU_ID { get; set; }
-        public bool? START_DATE { get; set; }
+        public DateTime? START_DATE { get; set; }
     }
 }

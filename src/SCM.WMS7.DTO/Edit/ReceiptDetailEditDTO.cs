@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public decimal? ARRIVED_QTY { get; set; }
         public string CASE_ID { get; set; }
-        public LpnLocationNew DISTRIBUTE_STATUS_SC { get; set; }
+        public int DISTRIBUTE_STATUS_SC { get; set; }
         public string EA_UOM_ID { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
@@ -15,13 +15,13 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string FACTORY_CODE { get; set; }
-        public decimal? FIRST_RECEIPT_DATE { get; set; }
+        public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public string GetValueIsNotNullFields { get; set; }
-        public decimal? HEIGHT { get; set; }
+        public decimal HEIGHT { get; set; }
         public string INBOUND_ID { get; set; }
-        public decimal? LENGTH { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LENGTH { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
@@ -78,11 +78,11 @@ namespace SCM.WMS7.DTO.Edit
         public string RD_UDF5 { get; set; }
         public string RD_UDF6 { get; set; }
         public string RD_UDF7 { get; set; }
-        public DateTime RD_UDF8 { get; set; }
+        public string RD_UDF8 { get; set; }
         public string RD_UDF9 { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }
@@ -101,7 +101,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
-        public decimal? WIDTH { get; set; }
+        public decimal WIDTH { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string ERRMSG { get; set; }

@@ -11,18 +11,18 @@ namespace SCM.WMS7.DTO.Edit
         public string DAMAGE_REASON_SC { get; set; }
         public string EA_UOM_ID { get; set; }
         public string ENABLE { get; set; }
-        public decimal? EXPECTED_QTY { get; set; }
+        public decimal EXPECTED_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public string GUID { get; set; }
-        public decimal? HEIGHT { get; set; }
+        public decimal HEIGHT { get; set; }
         public string ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_GENERATE_PT { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal? LENGTH { get; set; }
+        public decimal LENGTH { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
@@ -53,9 +53,9 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal? LOT_ATTR28 { get; set; }
-        public decimal? LOT_ATTR29 { get; set; }
-        public decimal? LOT_ATTR30 { get; set; }
+        public decimal LOT_ATTR28 { get; set; }
+        public decimal LOT_ATTR29 { get; set; }
+        public decimal LOT_ATTR30 { get; set; }
         public string LPN { get; set; }
         public string LPN_ID { get; set; }
         public string Map { get; set; }
@@ -81,7 +81,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RDL_LINE_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
         public string RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
@@ -105,7 +105,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
-        public decimal? WIDTH { get; set; }
+        public decimal WIDTH { get; set; }
         public string KEY { get; set; }
     }
 }

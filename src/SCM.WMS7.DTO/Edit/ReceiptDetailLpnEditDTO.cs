@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string IS_RECEIVED { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public string LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
@@ -43,8 +43,8 @@ namespace SCM.WMS7.DTO.Edit
         public string RDL_UDF5 { get; set; }
         public string RDL_UDF6 { get; set; }
         public string RDL_UDF9 { get; set; }
-        public bool? RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
         public string RECEIVED_BY { get; set; }
         public DateTime? RECEIVED_DATE { get; set; }
         public string SKU_ID { get; set; }

@@ -44,7 +44,7 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_APPOINTMENT { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_EDI_SYNC_T { get; set; }
-        public string LOC_APPOINMENT_STATUS_SC { get; set; }
+        public int LOC_APPOINMENT_STATUS_SC { get; set; }
         public string MapTo { get; set; }
         public string ORDER_FEATURE { get; set; }
         public string ORIGINAL_EXTERNAL_RECEIPT_ID { get; set; }
@@ -52,13 +52,13 @@ namespace SCM.WMS7.DTO.Edit
         public string ORIGINAL_PO_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PO_ID { get; set; }
-        public string PT_STATUS_SC { get; set; }
+        public int PT_STATUS_SC { get; set; }
         public string RATE_OBJECT_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_FROM_SC { get; set; }
         public string RECEIPT_ID { get; set; }
         public string RECEIPT_ORDER_SOURCE_SC { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
         public string RETURN_REASON_SC { get; set; }
         public string R_REMARK { get; set; }
@@ -99,7 +99,7 @@ namespace SCM.WMS7.DTO.Edit
         public List<ReceiptDetailEditDTO> ReceiptDetailList { get; set; }
         public List<object> ReceiptUdfList { get; set; }
         public string SERVICE_TYPE { get; set; }
-        public int? SKU_COUNT { get; set; }
+        public decimal SKU_COUNT { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SPARE_FIELD { get; set; }
         public string SRC_PORT { get; set; }
@@ -110,7 +110,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_EXPECTED_QTY { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
-        public decimal TOTAL_PUTAWAY_QTY { get; set; }
+        public decimal? TOTAL_PUTAWAY_QTY { get; set; }
         public decimal? TOTAL_RECEIVED_QTY { get; set; }
         public decimal? TOTAL_REJECTED_QTY { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Edit
     public class ReceiptLpnEditDTO
     {
         public decimal? LINE_ID { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

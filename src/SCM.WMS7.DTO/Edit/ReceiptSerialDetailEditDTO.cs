@@ -60,7 +60,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIPT_SERIAL_UDF9 { get; set; }
         public string SERIAL_GUID { get; set; }
         public string SERIAL_NO { get; set; }
-        public string SERIAL_STATUS { get; set; }
+        public int SERIAL_STATUS { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_PROPERTY { get; set; }

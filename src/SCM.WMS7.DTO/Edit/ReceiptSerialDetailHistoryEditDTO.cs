@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CARTON_NUMBER { get; set; }
         public string CASE_ID { get; set; }
         public string EA_UOM_ID { get; set; }
-        public decimal? EXPIRE_DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
@@ -39,11 +39,11 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public DateTime? LOT_ATTR26 { get; set; }
-        public DateTime? LOT_ATTR27 { get; set; }
-        public decimal? LOT_ATTR28 { get; set; }
-        public decimal? LOT_ATTR29 { get; set; }
-        public decimal? LOT_ATTR30 { get; set; }
+        public string LOT_ATTR26 { get; set; }
+        public string LOT_ATTR27 { get; set; }
+        public string LOT_ATTR28 { get; set; }
+        public string LOT_ATTR29 { get; set; }
+        public string LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -51,7 +51,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? PRODUCE_DATE { get; set; }
         public string RDH_GUID { get; set; }
         public string RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
         public int RECEIPT_SERIAL_STATUS { get; set; }
         public string RSDH_UDF3 { get; set; }
         public string SERIAL_GUID { get; set; }

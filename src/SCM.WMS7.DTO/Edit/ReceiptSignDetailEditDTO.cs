@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SIGNER { get; set; }
         public DateTime? SIGN_DATE { get; set; }
         public string SIGN_NUM { get; set; }
-        public decimal? SIGN_QTY { get; set; }
+        public decimal SIGN_QTY { get; set; }
         public string WH_ID { get; set; }
     }
 }

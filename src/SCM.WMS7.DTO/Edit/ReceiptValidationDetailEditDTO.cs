@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string GUID { get; set; }
         public string OWNER_ID { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
         public string SKU_ID { get; set; }
     }
 }

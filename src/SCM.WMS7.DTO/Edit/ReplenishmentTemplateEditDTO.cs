@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string AREA_EXCLUDES { get; set; }
         public string AREA_INCLUDES { get; set; }
         public string FROM_INV_AREA_ID_INCLUDES { get; set; }
-        public decimal? FROM_INV_LPN_FULL_LOADRATIO { get; set; }
+        public int? FROM_INV_LPN_FULL_LOADRATIO { get; set; }
         public string FROM_INV_VENDOR_ID_INCLUDES { get; set; }
         public string FROM_INV_ZONE_ID_INCLUDES { get; set; }
         public string IS_ACTIVE { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class RoadOrderEditDTO
     {
-        public bool ROAD_ORDER_ID { get; set; }
+        public string ROAD_ORDER_ID { get; set; }
     }
 }

@@ -4,9 +4,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class RotationRuleDetailEditDTO
     {
-        public decimal? EXECUTE_SEQ_NO { get; set; }
+        public decimal EXECUTE_SEQ_NO { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string ROTATION_FIELD { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public string TABLE_NAME { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string LOAD_ID { get; set; }
         public string SEAL_ID { get; set; }
-        public string STATUS { get; set; }
+        public int STATUS { get; set; }
         public string VIRTUAL_SEALS { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string BEGIN_SERIAL_NO { get; set; }
         public string END_SERIAL_NO { get; set; }
         public string GUID { get; set; }
-        public bool INTERCEPT_TYPE_SC { get; set; }
+        public string INTERCEPT_TYPE_SC { get; set; }
         public string IS_SYNC_FLG { get; set; }
         public string OWNER_ID { get; set; }
         public string SERIAL_NO { get; set; }

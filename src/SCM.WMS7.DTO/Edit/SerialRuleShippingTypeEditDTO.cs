@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_RECEIVING_RECORD_CHECK { get; set; }
         public string IS_SCAN_CHECK { get; set; }
         public string IS_SHIPPING_CHECK { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string RULE_ID { get; set; }
         public string SKU_PROPERTY { get; set; }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public decimal? LINE_ID { get; set; }
-        public int? SCONTAINER_QTY { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_FROM_CONTAINER_ID { get; set; }
         public string SHIPPING_FROM_CONTAINER_TYPE { get; set; }

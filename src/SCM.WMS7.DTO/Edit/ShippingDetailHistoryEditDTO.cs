@@ -19,7 +19,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_ID { get; set; }
         public string SIGNER { get; set; }
         public DateTime? SIGN_DATE { get; set; }
-        public bool? SIGN_QTY { get; set; }
-        public string SIGN_STATUS { get; set; }
+        public decimal? SIGN_QTY { get; set; }
+        public int SIGN_STATUS { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EQUIPMENT_NO { get; set; }
         public string GUID { get; set; }
         public string ID_CARD { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string WH_ID { get; set; }
     }

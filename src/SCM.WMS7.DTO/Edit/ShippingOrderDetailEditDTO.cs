@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? APPOINT_QTY { get; set; }
         public string BOM_SKU { get; set; }
         public string CASE_ID { get; set; }
-        public string CASE_QTY { get; set; }
+        public decimal CASE_QTY { get; set; }
         public string CLIENT_ID { get; set; }
         public string CLIENT_NAME { get; set; }
         public string CONSIGNEE_SKU { get; set; }
@@ -22,14 +22,14 @@ namespace SCM.WMS7.DTO.Edit
         public string DECLARATION_NUM { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public bool? EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string EXTERNAL_SKU { get; set; }
         public string FACTORY_CODE { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public string GetValueIsNotNullFields { get; set; }
-        public decimal? HEIGHT { get; set; }
+        public decimal HEIGHT { get; set; }
         public string INV_ATTR_01 { get; set; }
         public string INV_ATTR_02 { get; set; }
         public string INV_ATTR_03 { get; set; }
@@ -71,12 +71,12 @@ namespace SCM.WMS7.DTO.Edit
         public string INV_ATTR_39 { get; set; }
         public string INV_ATTR_40 { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal? LENGTH { get; set; }
+        public decimal LENGTH { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LINE_UDF1 { get; set; }
         public string LINE_VALUE { get; set; }
         public string LOC { get; set; }
-        public bool LOT { get; set; }
+        public string LOT { get; set; }
         public string LOTATTR_CONSTRAINT_ID { get; set; }
         public string LOTNUM { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -104,16 +104,16 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public DateTime? LOT_ATTR26 { get; set; }
-        public DateTime? LOT_ATTR27 { get; set; }
-        public decimal? LOT_ATTR28 { get; set; }
-        public decimal? LOT_ATTR29 { get; set; }
-        public decimal? LOT_ATTR30 { get; set; }
+        public string LOT_ATTR26 { get; set; }
+        public string LOT_ATTR27 { get; set; }
+        public decimal LOT_ATTR28 { get; set; }
+        public decimal LOT_ATTR29 { get; set; }
+        public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public List<object> LotAttrConstraintDetails { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal? ORDER_QTY { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string ORDER_UOM { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string OTHER_REF2 { get; set; }
@@ -125,14 +125,14 @@ namespace SCM.WMS7.DTO.Edit
         public string PACK_UOM3 { get; set; }
         public decimal? PACK_UOM_RATE { get; set; }
         public decimal? PICKED_QTY { get; set; }
-        public decimal? PREALLOCATED_QTY { get; set; }
+        public decimal PREALLOCATED_QTY { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
         public decimal? PRICE { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
-        public decimal? REP_CONFIRM_QTY { get; set; }
-        public decimal? REP_QTY { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
+        public decimal REP_CONFIRM_QTY { get; set; }
+        public decimal REP_QTY { get; set; }
         public decimal? REVIEWED_QTY { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public decimal? SHIPPED_QTY { get; set; }
@@ -172,7 +172,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SOD_UDF9 { get; set; }
         public decimal? STANDARD_QTY { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public object STOCKUP_STATUS_SC { get; set; }
+        public int? STOCKUP_STATUS_SC { get; set; }
         public string STORAGE_LOCATION { get; set; }
         public decimal? TARE_WEIGHT { get; set; }
         public decimal? TAX_RATE { get; set; }
@@ -202,10 +202,10 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
-        public decimal? WIDTH { get; set; }
+        public decimal WIDTH { get; set; }
         public string ZONE_ID { get; set; }
-        public decimal? CONSIGN_QTY { get; set; }
-        public decimal? NORMAL_ALLOC_QTY { get; set; }
+        public decimal CONSIGN_QTY { get; set; }
+        public decimal NORMAL_ALLOC_QTY { get; set; }
         public decimal? REPLENISHMENT_QTY { get; set; }
         public string SHIPPING_ORDER_DETAIL_ID { get; set; }
     }

@@ -78,7 +78,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ORDER_FROM_SC { get; set; }
         public string ORDER_GROUP { get; set; }
         public string ORDER_STATUS { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string ORDER_VALUE { get; set; }
         public string ORIGINAL_EXTERNAL_ORDER_ID { get; set; }
@@ -89,10 +89,10 @@ namespace SCM.WMS7.DTO.Edit
         public string PAYMENT_TERM_SC { get; set; }
         public string PLACE_DELIVERY { get; set; }
         public string PLACE_DISCHARGE { get; set; }
-        public string PREALLOCATED_STATUS_SC { get; set; }
+        public int PREALLOCATED_STATUS_SC { get; set; }
         public string PRIORITY { get; set; }
-        public string PRODUCT_LINE { get; set; }
-        public string PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
+        public decimal PRODUCT_LINE { get; set; }
+        public decimal? PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
         public DateTime? REQUEST_ARRIVAL_DATE { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string RETURN_VENDOR_ID { get; set; }
@@ -103,7 +103,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SHIPPING_PORT_LOC { get; set; }
         public string SHIPPING_STATUS_SC { get; set; }
         public string SHIP_NAME { get; set; }
-        public int? SKU_COUNT { get; set; }
+        public decimal? SKU_COUNT { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SO_ID { get; set; }
         public string SO_REMARK { get; set; }
@@ -139,27 +139,27 @@ namespace SCM.WMS7.DTO.Edit
         public string SO_UDF8 { get; set; }
         public string SO_UDF9 { get; set; }
         public string SRC_PORT { get; set; }
-        public object STOCKUP_STATUS_SC { get; set; }
+        public int STOCKUP_STATUS_SC { get; set; }
         public string STOP { get; set; }
         public List<ShippingOrderDetailEditDTO> ShippingOrderDetailList { get; set; }
         public List<ShippingPickDetailEditDTO> ShippingPickDetailList { get; set; }
         public decimal? TAX_RATE { get; set; }
         public string TMS_ORDER_GID { get; set; }
         public string TMS_SHIPMENT_GID { get; set; }
-        public string TOTAL_ALLOCATED_QTY { get; set; }
+        public decimal? TOTAL_ALLOCATED_QTY { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_CASE_QTY { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
-        public decimal? TOTAL_INVOICE_AMOUNT { get; set; }
+        public decimal TOTAL_INVOICE_AMOUNT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
-        public string TOTAL_ORDER_QTY { get; set; }
+        public decimal? TOTAL_ORDER_QTY { get; set; }
         public decimal? TOTAL_ORIGINAL_QTY { get; set; }
-        public string TOTAL_PICKED_QTY { get; set; }
+        public decimal? TOTAL_PICKED_QTY { get; set; }
         public decimal? TOTAL_PREALLOCATED_QTY { get; set; }
-        public decimal? TOTAL_REP_CONFIRM_QTY { get; set; }
-        public decimal? TOTAL_REP_QTY { get; set; }
-        public bool? TOTAL_REVIEWED_QTY { get; set; }
-        public string TOTAL_SHIPPED_QTY { get; set; }
+        public decimal TOTAL_REP_CONFIRM_QTY { get; set; }
+        public decimal TOTAL_REP_QTY { get; set; }
+        public decimal? TOTAL_REVIEWED_QTY { get; set; }
+        public decimal? TOTAL_SHIPPED_QTY { get; set; }
         public decimal? TOTAL_STOCKUP_QTY { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRAILER_NUMBER { get; set; }

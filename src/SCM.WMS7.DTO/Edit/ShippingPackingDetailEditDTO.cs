@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string CARTON_NO { get; set; }
         public decimal? CARTON_QTY { get; set; }
-        public LpnLocationNew CARTON_STATUS { get; set; }
+        public int CARTON_STATUS { get; set; }
         public string CARTON_TYPE { get; set; }
         public string CONTAINER_ID { get; set; }
         public string CONTAINER_TYPE { get; set; }

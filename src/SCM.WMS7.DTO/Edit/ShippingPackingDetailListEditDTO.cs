@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingPackingDetailListEditDTO
     {
-        public bool BARCODE { get; set; }
+        public string BARCODE { get; set; }
         public string CARTON_NO { get; set; }
         public string CLIENT_VALUES { get; set; }
         public string CONTAINER_ID { get; set; }

@@ -8,10 +8,10 @@ namespace SCM.WMS7.DTO.Edit
     {
         public DateTime? EXECUTE_B_DATE { get; set; }
         public DateTime? EXECUTE_E_DATE { get; set; }
-        public shipping_pick_detail EXECUTE_OPSTEP_SC { get; set; }
+        public int EXECUTE_OPSTEP_SC { get; set; }
         public string GUID { get; set; }
         public string ORDER_ID { get; set; }
-        public LpnLocationNew PROCESS_STATUS { get; set; }
+        public int PROCESS_STATUS { get; set; }
         public decimal? SEQ_NO { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class SkuContainerRuleSkuFilterEditDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_CONTAINER_RULE_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     public class SkuEditDTO
     {
         public string ALLOCATE_RULE_ID { get; set; }
-        public decimal? AVERAGE_SHPPPING_QTY { get; set; }
+        public decimal AVERAGE_SHPPPING_QTY { get; set; }
         public string CARTON_GROUP { get; set; }
         public string COUNTRY_OF_ORIGIN { get; set; }
         public string DOMAIN_NAME { get; set; }
@@ -29,8 +29,8 @@ namespace SCM.WMS7.DTO.Edit
         public string ROTATION_RULE_ID { get; set; }
         public string SERIAL_RULE_ID { get; set; }
         public decimal? SHELF_LIFE_DAYS { get; set; }
-        public string SHELF_LIFE_IN_DAYS { get; set; }
-        public string SHELF_LIFE_OT_DAYS { get; set; }
+        public decimal SHELF_LIFE_IN_DAYS { get; set; }
+        public int? SHELF_LIFE_OT_DAYS { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_CLASS_ID2 { get; set; }
         public string SKU_CLASS_NAME { get; set; }
@@ -40,11 +40,11 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME2 { get; set; }
         public string SKU_SPEC { get; set; }
         public string STOCKUP_RULE_ID { get; set; }
-        public string TURNOVER_DAYS { get; set; }
+        public decimal TURNOVER_DAYS { get; set; }
         public string VALIDATION_IN_RULE_ID { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
-        public string FREE_STORAGE_DAYS { get; set; }
+        public decimal? FREE_STORAGE_DAYS { get; set; }
         public string INVCOUNT_DIFFER_RULE_ID { get; set; }
         public string IN_LOC { get; set; }
         public string PUTAWAY_LOC_SC { get; set; }

@@ -12,9 +12,9 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_NAME { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public string STANDARD_NUMBER { get; set; }
-        public decimal? TOLERANCE_RATIO { get; set; }
-        public string VENDORID { get; set; }
+        public decimal STANDARD_NUMBER { get; set; }
+        public int? TOLERANCE_RATIO { get; set; }
+        public bool VENDORID { get; set; }
         public string VENDOR_NAME { get; set; }
     }
 }

@@ -4,9 +4,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class SkuMaterialCostCreateDTO
     {
-        public bool? END_DATE { get; set; }
+        public DateTime? END_DATE { get; set; }
         public string ORDRE_TYPE { get; set; }
         public string PRODUCT_TYPE { get; set; }
-        public bool? START_DATE { get; set; }
+        public DateTime? START_DATE { get; set; }
     }
 }

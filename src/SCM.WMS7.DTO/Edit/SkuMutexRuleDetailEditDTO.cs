@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string LIEF_CYCLE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_CLASS_ID2 { get; set; }
         public string SKU_FEATURES { get; set; }

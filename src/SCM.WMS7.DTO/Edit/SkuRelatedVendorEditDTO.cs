@@ -8,8 +8,8 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_GLOBAL { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
-        public string QC_GOOD_COUNT { get; set; }
-        public string QC_SKIP_COUNT { get; set; }
+        public decimal? QC_GOOD_COUNT { get; set; }
+        public decimal QC_SKIP_COUNT { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_NAME2 { get; set; }

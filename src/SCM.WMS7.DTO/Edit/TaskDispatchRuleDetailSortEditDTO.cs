@@ -7,9 +7,9 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? EXECUTE_SEQ_NO { get; set; }
         public string FIELD { get; set; }
         public string GUID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string SORT_LINE_ID { get; set; }
-        public string SORT_SC { get; set; }
+        public decimal SORT_SC { get; set; }
         public string TABLE_NAME { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
     }

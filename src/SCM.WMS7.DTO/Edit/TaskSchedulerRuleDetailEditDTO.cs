@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? EXECUTE_SEQ_NO { get; set; }
         public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string SCHEDULER_NAME { get; set; }
         public string SCHEDULER_SETTING { get; set; }
         public string SORT_FIELD1 { get; set; }

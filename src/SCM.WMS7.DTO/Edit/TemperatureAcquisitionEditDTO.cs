@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TemperatureAcquisitionEditDTO
     {
-        public string ID { get; set; }
+        public int ID { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TerminalOperateEditDTO
     {
-        public global::SCM.WMS7.DTO.Enum.FunctionName FUNCTION_NAME { get; set; }
+        public string FUNCTION_NAME { get; set; }
         public string MODEL_NAME { get; set; }
         public string ORDER_NUMBER { get; set; }
         public string OWNER_ID { get; set; }

@@ -18,7 +18,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? QTY { get; set; }
         public DateTime? SCAN_END_TIME { get; set; }
         public DateTime? SCAN_START_TIME { get; set; }
-        public bool SKU { get; set; }
+        public SkuQueryDTO SKU { get; set; }
         public string UOM_ID { get; set; }
     }
 }

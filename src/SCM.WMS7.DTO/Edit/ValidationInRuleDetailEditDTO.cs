@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ValidationInRuleDetailEditDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OrderFilter { get; set; }
         public string RdhFilter { get; set; }
         public string SkuFilter { get; set; }

@@ -5,9 +5,9 @@ namespace SCM.WMS7.DTO.Edit
     public class VasOrderDetailEditDTO
     {
         public string EA_UOM_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
-        public string OMS_LINE_ID { get; set; }
+        public decimal? OMS_LINE_ID { get; set; }
         public string OMS_VAS_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? REQUIRE_VAS_DATE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public decimal? TOTAL_VAS_QTY { get; set; }
+        public decimal TOTAL_VAS_QTY { get; set; }
         public string VAS_CLASS_TYPE { get; set; }
         public string VAS_LOC { get; set; }
         public string VAS_ORDER_ID { get; set; }

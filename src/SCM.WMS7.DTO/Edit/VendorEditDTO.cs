@@ -35,7 +35,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_UDF2 { get; set; }
         public string VENDOR_UDF3 { get; set; }
         public string VENDOR_UDF4 { get; set; }
-        public string VENDOR_UDF5 { get; set; }
+        public decimal VENDOR_UDF5 { get; set; }
         public string VENDOR_UDF6 { get; set; }
         public string VENDOR_UDF7 { get; set; }
         public string VENDOR_UDF8 { get; set; }

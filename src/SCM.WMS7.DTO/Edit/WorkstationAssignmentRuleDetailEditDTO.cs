@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string EQUIPMENT_CONSTRAINT_ID { get; set; }
         public List<object> EquipmentConstraintDetails { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string ORDER_CONSTRAINT_ID { get; set; }
         public List<object> OrderConstraintDetails { get; set; }
         public string WS_ASSIGNMENT_RULE_ID { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class WorkstationAssignmentRuleSortEditDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Enum
 {
     public interface IShippingPickDetailBuilderProvide
     {
+        void SetProcessData(object processData);
     }
 }

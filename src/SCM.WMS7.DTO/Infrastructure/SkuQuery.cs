@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Infrastructure
 {
     public class SkuQuery
     {
-        public bool Barcode { get; set; }
+        public string Barcode { get; set; }
         public string OwnerId { get; set; }
     }
 }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.DTO.Infrastructure
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
-        public bool UNIT_ID { get; set; }
+        public string UNIT_ID { get; set; }
         public string WH_ID { get; set; }
     }
 }

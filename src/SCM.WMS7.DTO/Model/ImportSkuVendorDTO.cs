@@ -20,5 +20,8 @@ namespace SCM.WMS7.DTO.Model
         public DateTime? VALIDITY_PERIOD_DATE { get; set; }
         public string VALIDITY_PERIOD_TYPE { get; set; }
         public string VENDOR_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_VENDOR_GUID { get; set; }
+        public string VENDOR_NAME { get; set; }
     }
 }

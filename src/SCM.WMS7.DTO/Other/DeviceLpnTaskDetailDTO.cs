@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Other
         public string Lpn { get; set; }
         public string MoveCode { get; set; }
         public string ORDER_ID { get; set; }
-        public decimal ORDER_LINE_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PackQty { get; set; }
         public decimal? Qty { get; set; }

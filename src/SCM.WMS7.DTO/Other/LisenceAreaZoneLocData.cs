@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Other
         public List<string> CUSTOMER_TYPES { get; set; }
         public int DEFAULT_TASK_COUNT { get; set; }
         public List<string> LOC_IDS { get; set; }
-        public int MAX_TASK_COUNT { get; set; }
+        public decimal? MAX_TASK_COUNT { get; set; }
         public List<string> ORDER_TYPES { get; set; }
         public string RULE_ID { get; set; }
         public string TYPE { get; set; }

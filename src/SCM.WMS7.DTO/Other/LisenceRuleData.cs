@@ -18,5 +18,7 @@ namespace SCM.WMS7.DTO.Other
         public decimal? TASK_ASSIGN_SEQUENCE { get; set; }
         public string TASK_ASSIGN_STRATEGY { get; set; }
         public string TYPE { get; set; }
+        public string IS_AUTO_ASSIGN_TASK { get; set; }
+        public string TASK_GET_MODE { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class MessageCenterArgs
     {
-        public bool Id { get; set; }
+        public string Id { get; set; }
         public string OwnerId { get; set; }
         public decimal Qty { get; set; }
         public string SkuId { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public string BusinessType { get; set; }
         public string ContractId { get; set; }
-        public bool ContractType { get; set; }
+        public string ContractType { get; set; }
         public string ObjectId { get; set; }
     }
 }

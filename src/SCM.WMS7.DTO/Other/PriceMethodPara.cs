@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Other
         public decimal? AmountQty { get; set; }
         public string BILL_DATE { get; set; }
         public string BILL_DATE_FIELD { get; set; }
-        public bool ConstraintID { get; set; }
+        public string ConstraintID { get; set; }
         public string ConstraintValue { get; set; }
         public string FreeStorageDays { get; set; }
         public string GroupID { get; set; }

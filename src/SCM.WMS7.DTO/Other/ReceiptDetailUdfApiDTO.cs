@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Other
     public class ReceiptDetailUdfApiDTO
     {
         public decimal? LINE_ID { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Other
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public decimal? QTY { get; set; }
-        public bool? SAMPLING_QTY { get; set; }
+        public decimal? SAMPLING_QTY { get; set; }
         public string SAMPLING_RESULT { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

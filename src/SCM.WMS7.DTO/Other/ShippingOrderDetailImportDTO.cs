@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Other
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string IS_CREATED_CONTAINER { get; set; }
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public decimal? MIN_GROUP_SUPPORT_QTY { get; set; }
         public string TRANSPORT_MODE_ID { get; set; }
         public string CONTAINER_TYPE { get; set; }
-        public bool? OWNER_ID { get; set; }
+        public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Other
         public string DAMAGE_QTY_UOM_ID { get; set; }
         public decimal? GOOD_QTY { get; set; }
         public string GOOD_QTY_UOM_ID { get; set; }
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string LOT { get; set; }
         public string PACK_ID { get; set; }
     }

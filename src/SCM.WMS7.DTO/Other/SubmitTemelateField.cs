@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class SubmitTemelateField
     {
-        public bool FIELD { get; set; }
+        public string FIELD { get; set; }
         public string ID { get; set; }
         public string TEMPLATE_TYPE { get; set; }
     }

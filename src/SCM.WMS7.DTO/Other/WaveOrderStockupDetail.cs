@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Other
         public decimal? ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public bool? PALLET_QTY { get; set; }
+        public decimal? PALLET_QTY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

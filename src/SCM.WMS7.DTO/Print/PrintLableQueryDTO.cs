@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Print
     public class PrintLableQueryDTO
     {
         public string CartonNo { get; set; }
-        public bool PackingId { get; set; }
+        public string PackingId { get; set; }
         public string ShippingOrderId { get; set; }
     }
 }

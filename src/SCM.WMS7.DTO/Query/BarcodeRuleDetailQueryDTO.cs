@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
         public string BARCODE_RULE_ID { get; set; }
         public string LINE_ID { get; set; }
         public List<BarcodeRuleFilterQueryDTO> detailFilters { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

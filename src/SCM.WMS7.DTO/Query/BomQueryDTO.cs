@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
         public string OWNER_ID { get; set; }
         public List<PackDetailQueryDTO> PACK_DETAIL_LIST { get; set; }
         public string SKU_ID { get; set; }
+        public string BOM_ID { get; set; }
     }
 }

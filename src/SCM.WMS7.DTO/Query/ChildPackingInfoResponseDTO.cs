@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? ContainerWeight { get; set; }
         public string CreateBy { get; set; }
         public DateTime? CreateDate { get; set; }
-        public int? LineId { get; set; }
+        public decimal? LineId { get; set; }
         public string LocConverge { get; set; }
         public int PackCount { get; set; }
         public string PackingMaterials { get; set; }

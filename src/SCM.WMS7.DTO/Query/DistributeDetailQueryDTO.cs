@@ -22,7 +22,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_LEVEL { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string PALLET_NO { get; set; }
-        public string Priority { get; set; }
+        public decimal Priority { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

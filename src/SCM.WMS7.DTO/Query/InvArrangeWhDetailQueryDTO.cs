@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Query
     public class InvArrangeWhDetailQueryDTO
     {
         public string ARRANGE_ID { get; set; }
-        public int AVAILABLE_COUNT { get; set; }
+        public decimal AVAILABLE_COUNT { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public string GUID { get; set; }
         public string LOC { get; set; }

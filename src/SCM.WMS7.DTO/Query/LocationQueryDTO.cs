@@ -12,5 +12,7 @@ namespace SCM.WMS7.DTO.Query
         public string ZONE_ID { get; set; }
         public string ZONE_INFO { get; set; }
         public string LocationID { get; set; }
+        public decimal? LOAD_FACTOR { get; set; }
+        public string LocationName { get; set; }
     }
 }

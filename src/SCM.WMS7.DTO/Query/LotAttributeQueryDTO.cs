@@ -17,5 +17,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
+        public string LOT_ATTR25 { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string TO_LPN_ID { get; set; }
+        public string RECEIPT_EXTERNAL_ID { get; set; }
     }
 }

@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? MAINTENANCE_DATE { get; set; }
         public string MAINTENANCE_PLAN_ID { get; set; }
         public string OWNER_ID { get; set; }
-        public bool MAINTENANCE_ORDER_ID { get; set; }
+        public string MAINTENANCE_ORDER_ID { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string ExternalOrderId { get; set; }
         public string FactoryId { get; set; }
         public string OrderType { get; set; }
-        public bool PackingId { get; set; }
+        public string PackingId { get; set; }
         public string PackingInfoResponses { get; set; }
         public string ReceiveAddress { get; set; }
         public string ReceiveFactory { get; set; }

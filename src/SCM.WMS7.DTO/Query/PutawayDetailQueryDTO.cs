@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string CASE_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID2 { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public decimal? LOC_PUTAWAY_QTY { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
@@ -21,6 +21,6 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string PT_STATUS_CODE { get; set; }
-        public bool? RECEIVED_QTY { get; set; }
+        public decimal? RECEIVED_QTY { get; set; }
     }
 }

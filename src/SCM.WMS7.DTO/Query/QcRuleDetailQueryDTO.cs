@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class QcRuleDetailQueryDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string QC_RULE_ID { get; set; }
     }
 }

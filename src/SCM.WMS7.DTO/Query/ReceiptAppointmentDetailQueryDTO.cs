@@ -15,19 +15,19 @@ namespace SCM.WMS7.DTO.Query
         public string APPOINTMENT_EQUIPMENT_ID { get; set; }
         public string APPOINTMENT_FROM { get; set; }
         public string APPOINTMENT_ID { get; set; }
-        public int APPOINTMENT_QTY { get; set; }
+        public decimal APPOINTMENT_QTY { get; set; }
         public string APPOINTMENT_REMARK { get; set; }
-        public string APPOINTMENT_STATUS { get; set; }
+        public int APPOINTMENT_STATUS { get; set; }
         public string APPOINTMENT_STATUS_CODE { get; set; }
         public string APPOINTMENT_UDF1 { get; set; }
         public string APPOINTMENT_UDF10 { get; set; }
         public string APPOINTMENT_UDF2 { get; set; }
         public string APPOINTMENT_UDF3 { get; set; }
-        public string APPOINTMENT_UDF4 { get; set; }
+        public decimal? APPOINTMENT_UDF4 { get; set; }
         public string APPOINTMENT_UDF5 { get; set; }
         public string APPOINTMENT_UDF6 { get; set; }
         public string APPOINTMENT_UDF7 { get; set; }
-        public string APPOINTMENT_UDF8 { get; set; }
+        public DateTime? APPOINTMENT_UDF8 { get; set; }
         public string APPOINTMENT_UDF9 { get; set; }
         public string DOCK_ID { get; set; }
         public string DOCK_NAME { get; set; }

@@ -6,11 +6,11 @@ namespace SCM.WMS7.DTO.Query
     public class ReceiptDetailQueryDTO
     {
         public string CASE_ID { get; set; }
-        public LpnLocationNew DISTRIBUTE_STATUS_SC { get; set; }
+        public int DISTRIBUTE_STATUS_SC { get; set; }
         public string EA_UOM_ID { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }
@@ -19,7 +19,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_NAME { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ReceiptDetailUdfQueryDTO
     {
-        public decimal? LINE_ID { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     public class ReceiptLocAppointmentQueryDTO
     {
         public string APPOINTMENT_MODE { get; set; }
-        public int APPOINTMENT_QTY { get; set; }
+        public decimal APPOINTMENT_QTY { get; set; }
         public string APPOINTMENT_TYPE { get; set; }
         public string GUID { get; set; }
         public string LOC { get; set; }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
         public string SKU_ID { get; set; }
         public string TURNOVER_CASE_ID { get; set; }
     }

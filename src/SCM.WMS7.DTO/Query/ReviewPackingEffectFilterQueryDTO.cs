@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Query
         public string GROUP { get; set; }
         public string LOGIC { get; set; }
         public string OPERATOR { get; set; }
-        public decimal? SEQ_NO { get; set; }
+        public decimal SEQ_NO { get; set; }
     }
 }

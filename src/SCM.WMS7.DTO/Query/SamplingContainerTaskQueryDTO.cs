@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public string CUSTOMER_NAME { get; set; }
         public string SAMPLING_CONTAINER_ID { get; set; }
         public string SAMPLING_TASK_ID { get; set; }
-        public string STATUS { get; set; }
+        public int STATUS { get; set; }
     }
 }

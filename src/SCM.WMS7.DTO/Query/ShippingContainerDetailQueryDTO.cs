@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PACK_QTY { get; set; }
         public string PICK_ID { get; set; }
         public decimal? REVIEW_QTY { get; set; }
-        public int? SCONTAINER_QTY { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_FROM_CONTAINER_ID { get; set; }
         public string SHIPPING_FROM_CONTAINER_TYPE { get; set; }

@@ -7,11 +7,11 @@ namespace SCM.WMS7.DTO.Query
         public string CONTAINER_BINDING_TYPE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public List<ShippingContainerDetailQueryDTO> Details { get; set; }
-        public decimal? MIXED_CASE_QTY { get; set; }
+        public int? MIXED_CASE_QTY { get; set; }
         public string SCONTAINER_UDF1 { get; set; }
         public string SCONTAINER_UDF2 { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
-        public string STATUS { get; set; }
+        public int? STATUS { get; set; }
         public string STATUS_DESC { get; set; }
         public string ToConvertValue { get; set; }
         public int? WHOLE_CASE_QTY { get; set; }

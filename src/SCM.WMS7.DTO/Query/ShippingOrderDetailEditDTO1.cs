@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingOrderDetailEditDTO1
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }
 }

@@ -14,12 +14,12 @@ namespace SCM.WMS7.DTO.Query
         public string LINE_COUNT { get; set; }
         public string ORDER_FROM_SC { get; set; }
         public string ORDER_STATUS_DESC { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_DESC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string OUTBOUND_ID { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal? REQUEST_ARRIVAL_DATE { get; set; }
+        public DateTime? REQUEST_ARRIVAL_DATE { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIP_NAME { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query
     public class ShippingPackingDetailQueryDTO
     {
         public string CARTON_NO { get; set; }
-        public LpnLocationNew CARTON_STATUS { get; set; }
+        public int CARTON_STATUS { get; set; }
         public string CARTON_STATUS_DESC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_PACKING_ID { get; set; }

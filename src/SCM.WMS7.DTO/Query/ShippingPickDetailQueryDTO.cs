@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? ALLOCATED_QTY { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
-        public decimal? ALLOCATE_RULE_LINE_ID { get; set; }
+        public decimal ALLOCATE_RULE_LINE_ID { get; set; }
         public string AREA_ID { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public string CARTON_TYPE { get; set; }
@@ -27,14 +27,14 @@ namespace SCM.WMS7.DTO.Query
         public string ITEM_CODE { get; set; }
         public string KEY_LOT { get; set; }
         public string LOC { get; set; }
-        public bool LOT { get; set; }
+        public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR03 { get; set; }
         public string LOT_ATTR04 { get; set; }
         public LpnEditDTO LPN_DTO { get; set; }
         public string LPN_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
@@ -60,8 +60,8 @@ namespace SCM.WMS7.DTO.Query
         public List<string> PickIds { get; set; }
         public string QUANTITY { get; set; }
         public string RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
-        public decimal REPLACE_RATIO_QTY { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
+        public decimal? REPLACE_RATIO_QTY { get; set; }
         public string REPLENISHMENT_ID { get; set; }
         public string REPLENISHMENT_STATUS { get; set; }
         public decimal? REVIEWED_QTY { get; set; }

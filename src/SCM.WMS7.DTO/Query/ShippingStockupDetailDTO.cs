@@ -18,7 +18,7 @@ namespace SCM.WMS7.DTO.Query
         public string PK_LOGICAL_LOC { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public bool SKU { get; set; }
+        public SkuQueryDTO SKU { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string STOCK_PICK_ID { get; set; }

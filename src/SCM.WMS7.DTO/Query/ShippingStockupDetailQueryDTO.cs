@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR03 { get; set; }
@@ -26,7 +26,7 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? PRODUCE_DATE { get; set; }
         public string SDSTOCK_DETAIL_KEY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public bool SKU { get; set; }
+        public SkuQueryDTO SKU { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
@@ -40,7 +40,7 @@ namespace SCM.WMS7.DTO.Query
         public string SSD_UDF8 { get; set; }
         public string SSD_UDF9 { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public object STOCKUP_STATUS_SC { get; set; }
+        public int? STOCKUP_STATUS_SC { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
         public string VENDOR_ID { get; set; }

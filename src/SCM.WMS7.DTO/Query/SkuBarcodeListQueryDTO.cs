@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string GUID { get; set; }
-        public bool SKU_NAME { get; set; }
+        public string SKU_NAME { get; set; }
         public string SKU_NAME2 { get; set; }
     }
 }

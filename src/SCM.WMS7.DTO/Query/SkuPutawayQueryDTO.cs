@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     public class SkuPutawayQueryDTO
     {
         public List<object> LocList { get; set; }
-        public bool? OWNER_ID { get; set; }
+        public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
     }
 }

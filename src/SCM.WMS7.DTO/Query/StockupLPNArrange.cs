@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public string LPN_VOL { get; set; }
         public string LPN_VOL_LIMIT { get; set; }
         public string LPN_WGT { get; set; }
-        public bool LPN_WG_LIMIT { get; set; }
+        public string LPN_WG_LIMIT { get; set; }
         public string TO_LPN_ID { get; set; }
         public string WAVE_ID { get; set; }
     }

@@ -4,10 +4,10 @@ namespace SCM.WMS7.DTO.Query
 {
     public class TallyRuleDetailQueryDTO
     {
-        public string GROUP_NUMBER { get; set; }
+        public int GROUP_NUMBER { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string GUID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
     }
 }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Query
     public class TallyWorkPackingPlanQueryDTO
     {
         public string CASE_ID { get; set; }
-        public int? WORK_STATUS { get; set; }
+        public int WORK_STATUS { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class UserLisenseQueryDTO
     {
-        public bool USER_ID { get; set; }
+        public string USER_ID { get; set; }
         public string userlisensedetail { get; set; }
     }
 }

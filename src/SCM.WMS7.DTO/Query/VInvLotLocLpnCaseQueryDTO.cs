@@ -4,10 +4,10 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VInvLotLocLpnCaseQueryDTO
     {
-        public decimal? ALLOCATED_QTY { get; set; }
+        public decimal ALLOCATED_QTY { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
-        public decimal? HOLD_QTY { get; set; }
+        public decimal HOLD_QTY { get; set; }
         public decimal? INV_QTY { get; set; }
         public string INV_WARNING_CODE { get; set; }
         public string INV_WARNING_STATUS { get; set; }
@@ -17,12 +17,12 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR14 { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal? PICKED_QTY { get; set; }
-        public decimal? PUTAWAY_QTY { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public decimal PUTAWAY_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public decimal? TAKEUP_QTY { get; set; }
+        public decimal TAKEUP_QTY { get; set; }
         public string ToConvertValue { get; set; }
         public string FIFO { get; set; }
         public string LOT_ATT01 { get; set; }

@@ -14,6 +14,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? WAIT_IN_PRODUCTION_QTY { get; set; }
         public decimal? WAIT_IN_QTY { get; set; }
         public string ZONE_ID { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
     }
 }

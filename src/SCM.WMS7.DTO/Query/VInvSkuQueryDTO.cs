@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string B_UDF1 { get; set; }
         public decimal? CASE_PACK_QTY { get; set; }
         public decimal? HOLD_QTY { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
         public string PACK_NAME { get; set; }

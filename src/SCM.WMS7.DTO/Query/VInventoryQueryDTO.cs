@@ -7,10 +7,10 @@ namespace SCM.WMS7.DTO.Query
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string ITEM_CODE { get; set; }
         public string KEY_LOT { get; set; }
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR12 { get; set; }
         public string LPN_ID { get; set; }

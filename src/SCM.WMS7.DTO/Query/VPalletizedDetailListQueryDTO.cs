@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public string OWNER_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
-        public bool SKU { get; set; }
+        public SkuQueryDTO SKU { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_UDF { get; set; }
         public string ToConvertValue { get; set; }

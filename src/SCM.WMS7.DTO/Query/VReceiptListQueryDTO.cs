@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string OWNER_ID { get; set; }
-        public bool? RECEIPT_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
         public string ToConvertValue { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Query
         public string RETURN_LOC { get; set; }
         public string RETURN_ZONE { get; set; }
         public string SERIAL_RULE_ID { get; set; }
-        public decimal? SHELF_LIFE_DAYS { get; set; }
+        public decimal SHELF_LIFE_DAYS { get; set; }
         public string SHELF_LIFE_IN_DAYS { get; set; }
         public string SHELF_LIFE_OT_DAYS { get; set; }
         public string SHELF_LIFE_TYPE_SC { get; set; }

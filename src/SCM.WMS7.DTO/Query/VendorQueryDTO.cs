@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Query
         public string VENDOR_UDF2 { get; set; }
         public string VENDOR_UDF3 { get; set; }
         public string VENDOR_UDF4 { get; set; }
-        public string VENDOR_UDF5 { get; set; }
+        public decimal VENDOR_UDF5 { get; set; }
     }
 }

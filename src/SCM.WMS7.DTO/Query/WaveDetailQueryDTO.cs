@@ -14,6 +14,6 @@ namespace SCM.WMS7.DTO.Query
         public string SHIPPING_ORDER_ID { get; set; }
         public string WAVE_ID { get; set; }
         public string WAYBILL_NO { get; set; }
-        public bool? OWNER_ID { get; set; }
+        public string OWNER_ID { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string CUSTOMER_NAME { get; set; }
         public string PICK_AREA { get; set; }
         public string TASK_ID { get; set; }
-        public decimal? TOTAL_CASE_QTY { get; set; }
+        public decimal TOTAL_CASE_QTY { get; set; }
         public decimal? TOTAL_PICK_CASE_QTY { get; set; }
     }
 }

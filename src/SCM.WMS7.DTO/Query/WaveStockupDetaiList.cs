@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? P3_PACK_QTY { get; set; }
         public decimal? P6_PACK_QTY { get; set; }
         public decimal? PALLET_VOLUME_LIMIT { get; set; }
-        public bool? PALLET_WEIGHT_LIMIT { get; set; }
+        public decimal? PALLET_WEIGHT_LIMIT { get; set; }
         public string PICK_AREA { get; set; }
         public string PICK_MODE { get; set; }
         public string PK_LOGICAL_LOC { get; set; }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.QueryForSplit
 {
     public interface IMessageService
     {
+        void SendMessageToWms(string option);
     }
 }

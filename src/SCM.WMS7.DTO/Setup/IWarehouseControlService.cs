@@ -1,6 +1,9 @@
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Setup
 {
     public interface IWarehouseControlService
     {
+        object SendCancelAllocateReleaseAsync(string shippingorderid, List<shipping_pick_detail> successPickDetails);
     }
 }

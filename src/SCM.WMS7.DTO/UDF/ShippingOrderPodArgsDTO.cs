@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.UDF
     {
         public string batchNo { get; set; }
         public string externalLineId { get; set; }
-        public bool externalOrderId { get; set; }
+        public string externalOrderId { get; set; }
         public string isQp { get; set; }
         public string reason { get; set; }
         public DateTime? signDate { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Undefined
 {
     public class SerialDetachingDetailDTO
     {
-        public bool FROM_TYPE { get; set; }
+        public string FROM_TYPE { get; set; }
         public string QR_CODE { get; set; }
     }
 }

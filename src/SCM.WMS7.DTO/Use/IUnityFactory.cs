@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Use
 {
     public interface IUnityFactory
     {
+        object ResolveWmsCoreService(object model);
     }
 }

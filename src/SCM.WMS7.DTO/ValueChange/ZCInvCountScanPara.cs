@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.ValueChange
         public string IC_DUDF3 { get; set; }
         public string IC_DUDF4 { get; set; }
         public string IC_DUDF5 { get; set; }
-        public bool IC_DUDF6 { get; set; }
+        public string IC_DUDF6 { get; set; }
         public string IC_DUDF7 { get; set; }
         public string IC_DUDF8 { get; set; }
         public string IC_DUDF9 { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table advise_carton_info: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(CARTON_ID))]
+    [Keyless]
     [Table("advise_carton_info")]
     public partial class advise_carton_info
     {

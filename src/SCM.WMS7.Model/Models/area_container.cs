@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table area_container: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GUID))]
+    [PrimaryKey(nameof(CONTAINER_ID))]
     [Table("area_container")]
     public partial class area_container
     {

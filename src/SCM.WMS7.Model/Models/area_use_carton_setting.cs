@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table area_use_carton_setting: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(AUCC_ID))]
+    [Keyless]
     [Table("area_use_carton_setting")]
     public partial class area_use_carton_setting
     {

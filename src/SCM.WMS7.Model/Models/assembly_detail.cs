@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("assembly_detail")]
     public partial class assembly_detail
     {
+        public string AREA_ID { get; set; }
         public decimal ASSEMBLY_DETAIL_NUM { get; set; }
         public string ASSEMBLY_DREMARK { get; set; }
         public string ASSEMBLY_DUDF1 { get; set; }
@@ -82,5 +83,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -16,6 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string ASSEMBLY_ID { get; set; }
         public string ASSEMBLY_LOC { get; set; }
         public string ASSEMBLY_MODE { get; set; }
+        public string ASSEMBLY_PUTAWAY_LOC { get; set; }
         public decimal? ASSEMBLY_QTY { get; set; }
         public string ASSEMBLY_REMARK { get; set; }
         public int ASSEMBLY_STATUS { get; set; }
@@ -37,6 +38,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
     }
 }

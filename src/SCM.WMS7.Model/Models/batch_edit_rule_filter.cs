@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table batch_edit_rule_filter: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(RULE_ID))]
+    [Keyless]
     [Table("batch_edit_rule_filter")]
     public partial class batch_edit_rule_filter
     {

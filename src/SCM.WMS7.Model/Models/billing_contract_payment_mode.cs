@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_contract_payment_mode: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GUID))]
+    [PrimaryKey(nameof(PAYMENT_MODE_ID))]
     [Table("billing_contract_payment_mode")]
     public partial class billing_contract_payment_mode
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_operation: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(BILLING_ID))]
+    [PrimaryKey(nameof(OPERATION_ID))]
     [Table("billing_operation")]
     public partial class billing_operation
     {

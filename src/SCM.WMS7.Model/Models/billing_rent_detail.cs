@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_rent_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(WH_ID))]
+    [Keyless]
     [Table("billing_rent_detail")]
     public partial class billing_rent_detail
     {

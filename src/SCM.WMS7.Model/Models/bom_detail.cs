@@ -20,9 +20,11 @@ namespace SCM.WMS7.Model.Models
         public string IS_INHERIT_LOT { get; set; }
         public string IS_MAIN_CONPONENT { get; set; }
         public decimal LINE_ID { get; set; }
+        public string ORDER_NO { get; set; }
         public string OWNER_ID { get; set; }
         public decimal SCRAP_RATE { get; set; }
         public decimal SEQ_NO { get; set; }
         public string SKU_ID { get; set; }
+        public string TAG_NO { get; set; }
     }
 }

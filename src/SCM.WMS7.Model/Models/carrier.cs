@@ -10,8 +10,10 @@ namespace SCM.WMS7.Model.Models
     [Table("carrier")]
     public partial class carrier
     {
+        public string CARIER_ID { get; set; }
         public string CARRIER_ADDRESS { get; set; }
         public string CARRIER_CITY { get; set; }
+        public string CARRIER_CODE { get; set; }
         public string CARRIER_CONTACT1 { get; set; }
         public string CARRIER_CONTACT2 { get; set; }
         public string CARRIER_COUNTRY { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table config_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(MODULE_ID))]
+    [Keyless]
     [Table("config_detail")]
     public partial class config_detail
     {

@@ -27,7 +27,9 @@ namespace SCM.WMS7.Model.Models
         public string CUSTOMER_PHONE2 { get; set; }
         public string CUSTOMER_STATE { get; set; }
         public string CUSTOMER_STREET_NAME { get; set; }
+        public string CUSTOMER_TYPE_PSC { get; set; }
         public string CUSTOMER_UDF1 { get; set; }
+        public string CUSTOMER_UDF10 { get; set; }
         public string CUSTOMER_UDF11 { get; set; }
         public string CUSTOMER_UDF12 { get; set; }
         public string CUSTOMER_UDF13 { get; set; }

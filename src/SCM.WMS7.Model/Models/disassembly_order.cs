@@ -23,6 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string DISASSEMBLY_ID { get; set; }
         public string DISASSEMBLY_LOC { get; set; }
         public string DISASSEMBLY_MODE { get; set; }
+        public string DISASSEMBLY_PUTAWAY_LOC { get; set; }
         public decimal? DISASSEMBLY_QTY { get; set; }
         public string DISASSEMBLY_REMARK { get; set; }
         public int DISASSEMBLY_STATUS { get; set; }
@@ -36,11 +37,13 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_FROM_SC { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
+        public string PRODUCTION_LINE { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
     }

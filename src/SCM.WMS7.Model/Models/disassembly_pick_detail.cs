@@ -24,8 +24,13 @@ namespace SCM.WMS7.Model.Models
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }
+        public string MOVE_ID { get; set; }
+        public string MOVE_STATUS_SC { get; set; }
+        public string OTRANSFER_ID { get; set; }
+        public string OTRANSFER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
@@ -33,6 +38,8 @@ namespace SCM.WMS7.Model.Models
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
+        public string TRANSFER_ID { get; set; }
+        public string TRANSFER_STATUS_SC { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }

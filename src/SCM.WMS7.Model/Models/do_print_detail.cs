@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table do_print_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [Keyless]
     [Table("do_print_detail")]
     public partial class do_print_detail
     {

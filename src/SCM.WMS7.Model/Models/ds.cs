@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table ds: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ORDER_LINE_ID))]
+    [Keyless]
     [Table("ds")]
     public partial class ds
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table equipment_gps: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GUID))]
+    [PrimaryKey(nameof(GPS_ID))]
     [Table("equipment_gps")]
     public partial class equipment_gps
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table evtatro_engineer_vinv: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(WH_ID))]
+    [Keyless]
     [Table("evtatro_engineer_vinv")]
     public partial class evtatro_engineer_vinv
     {

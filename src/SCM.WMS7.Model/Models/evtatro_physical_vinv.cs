@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table evtatro_physical_vinv: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [Keyless]
     [Table("evtatro_physical_vinv")]
     public partial class evtatro_physical_vinv
     {

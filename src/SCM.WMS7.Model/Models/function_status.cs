@@ -17,5 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_LOCKED { get; set; }
         public string LOCKED_BY { get; set; }
         public DateTime? LOCKED_DATE { get; set; }
+        public string RELEASED_BY { get; set; }
+        public DateTime? RELEASED_DATE { get; set; }
     }
 }

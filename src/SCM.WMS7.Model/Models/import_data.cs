@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table import_data: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(IMPORT_SETTING_ID))]
+    [Keyless]
     [Table("import_data")]
     public partial class import_data
     {

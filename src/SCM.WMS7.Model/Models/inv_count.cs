@@ -42,6 +42,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_RANDOM_COUNT_RULE_ID { get; set; }
         public string IS_BILLING { get; set; }
         public decimal IS_BLIND_COUNT { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_GEN_INBOUND { get; set; }
         public string IS_GEN_OUTBOUND { get; set; }
         public string IS_INV_INVENTORY { get; set; }

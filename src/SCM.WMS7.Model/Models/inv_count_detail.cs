@@ -29,6 +29,10 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
+        public DateTime? FROM_EXPIRE_DATE { get; set; }
+        public string FROM_EXTERNAL_LOT { get; set; }
+        public DateTime? FROM_PRODUCE_DATE { get; set; }
+        public string FROM_SKU_PROPERTY { get; set; }
         public string IC_DUDF1 { get; set; }
         public string IC_DUDF10 { get; set; }
         public string IC_DUDF2 { get; set; }
@@ -103,6 +107,12 @@ namespace SCM.WMS7.Model.Models
         public string STORAGE_LOCATION { get; set; }
         public string TASK_ASSIGN_RULE_ID { get; set; }
         public decimal? TASK_ASSIGN_RULE_LINE_ID { get; set; }
+        public DateTime? TO_EXPIRE_DATE { get; set; }
+        public string TO_EXTERNAL_LOT { get; set; }
+        public DateTime? TO_PRODUCE_DATE { get; set; }
+        public string TO_SKU_PROPERTY { get; set; }
+        public string TRANSFER_ID { get; set; }
+        public decimal? TRANSFER_QTY { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_difference_rule: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(INVCOUNT_DIFF_RULE_ID))]
+    [Keyless]
     [Table("inv_count_difference_rule")]
     public partial class inv_count_difference_rule
     {

@@ -6,16 +6,20 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_lot_loc_lpn_case: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(CASE_ID), nameof(CONTAINER_ID), nameof(LPN_ID), nameof(OWNER_ID))]
+    [PrimaryKey(nameof(LOT), nameof(LOC), nameof(LPN_ID), nameof(CASE_ID))]
     [Table("inv_lot_loc_lpn_case")]
     public partial class inv_lot_loc_lpn_case
     {
         public decimal ALLOCATED_QTY { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
         public string BATCH { get; set; }
         public string CASE_ID { get; set; }
         public string CONTAINER_ID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        public DateTime? DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
         public decimal HOLD_QTY { get; set; }
+        public decimal? INV_PRICE { get; set; }
         public decimal INV_QTY { get; set; }
         public decimal? InvQty { get; set; }
         public string KEY_LOT { get; set; }
@@ -97,9 +101,12 @@ namespace SCM.WMS7.Model.Models
         public string QC_STATUS_SC { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public string STATUS { get; set; }
         public decimal STOCKUP_QTY { get; set; }
         public string Sku { get; set; }
         public decimal TAKEUP_QTY { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
         public DateTime? UpdatedDate { get; set; }
         public string WH_ID { get; set; }
     }

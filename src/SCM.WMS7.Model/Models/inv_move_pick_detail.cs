@@ -16,10 +16,12 @@ namespace SCM.WMS7.Model.Models
         public string DESIGNATE_BY { get; set; }
         public DateTime? DESIGNATE_DATE { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string EA_UOM_ID { get; set; }
         public string EQUIPMENT_CODE { get; set; }
         public string GUID { get; set; }
         public string INV_MOVE_TASK_ID { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_SYNC_UPD { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_serial_trade: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LPN_ID))]
+    [PrimaryKey(nameof(TRADE_ID))]
     [Table("inv_serial_trade")]
     public partial class inv_serial_trade
     {

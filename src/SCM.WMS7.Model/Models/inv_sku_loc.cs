@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public decimal ALLOCATED_QTY { get; set; }
         public decimal? INV_QTY { get; set; }
         public string LOC { get; set; }
+        public string LOT { get; set; }
         public string OWNER_ID { get; set; }
         public decimal PICKED_QTY { get; set; }
         public decimal PUTAWAY_QTY { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_trans: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(WH_ID))]
+    [PrimaryKey(nameof(TRANS_ID))]
     [Table("inv_trans")]
     public partial class inv_trans
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inventory_operation: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(INVENTORY_ID))]
+    [PrimaryKey(nameof(OPERATION_ID))]
     [Table("inventory_operation")]
     public partial class inventory_operation
     {

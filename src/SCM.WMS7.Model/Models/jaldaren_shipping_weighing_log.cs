@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table jaldaren_shipping_weighing_log: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ORDER_ID))]
+    [Keyless]
     [Table("jaldaren_shipping_weighing_log")]
     public partial class jaldaren_shipping_weighing_log
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table labour_task_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LABOUR_USER_ID))]
+    [PrimaryKey(nameof(LABOUR_TASK_NO))]
     [Table("labour_task_detail")]
     public partial class labour_task_detail
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table load_seal: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LOAD_ID), nameof(LINE_ID))]
+    [PrimaryKey(nameof(SEAL_ID))]
     [Table("load_seal")]
     public partial class load_seal
     {

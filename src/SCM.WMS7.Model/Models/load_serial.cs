@@ -11,5 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class load_serial
     {
         public string LOAD_ID { get; set; }
+        public string WAVE_SETUP_CODE { get; set; }
+        public string WAVE_SETUP_DESCR { get; set; }
     }
 }

@@ -44,6 +44,9 @@ namespace SCM.WMS7.Model.Models
         public string LOC_USAGE_SC { get; set; }
         public string LOC_VAILDATION { get; set; }
         public string LOGIC_LOC { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
         public string LPN_TYPE_SC { get; set; }
         public decimal? MAX_CASE_QTY { get; set; }
         public decimal? MAX_LOT_KINDS_QTY { get; set; }
@@ -52,6 +55,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? MAX_SKUCLASS_KINDS_QTY { get; set; }
         public decimal? MAX_SKUGROUP_KINDS_QTY { get; set; }
         public decimal? MAX_SKU_KINDS_QTY { get; set; }
+        public string PACK_ID { get; set; }
         public decimal? PASSAGE { get; set; }
         public string PATH { get; set; }
         public string PICK_ZONE { get; set; }
@@ -65,6 +69,8 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public decimal VOLUME { get; set; }
+        public string WAVE_ID { get; set; }
+        public string WAVE_STATUS_SC { get; set; }
         public decimal? WIDTH { get; set; }
         public string WORK_BENCH_NO { get; set; }
         public decimal Y_COORD { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table location_pick_route: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ID))]
+    [PrimaryKey(nameof(PICK_ROUTE_ID))]
     [Table("location_pick_route")]
     public partial class location_pick_route
     {

@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
+        public string EXTERNAL_RECEIPT_ID { get; set; }
         public string FACTORY_CODE { get; set; }
         public string FIELD_CREATED_BY { get; set; }
         public DateTime? FIELD_CREATED_DATE { get; set; }
@@ -30,6 +31,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public string KEY_LOT { get; set; }
         public string Key { get; set; }
+        public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
@@ -69,11 +71,13 @@ namespace SCM.WMS7.Model.Models
         public string RECEIPT_ID { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_LOCATION { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table multi_platform: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LINE_ID))]
+    [Keyless]
     [Table("multi_platform")]
     public partial class multi_platform
     {

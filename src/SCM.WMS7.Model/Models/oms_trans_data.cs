@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table oms_trans_data: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ORDER_ID))]
+    [Keyless]
     [Table("oms_trans_data")]
     public partial class oms_trans_data
     {

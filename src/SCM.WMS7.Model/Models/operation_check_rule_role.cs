@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table operation_check_rule_role: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GUID))]
+    [PrimaryKey(nameof(ROLE_ID))]
     [Table("operation_check_rule_role")]
     public partial class operation_check_rule_role
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table operation_error_log: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ORDER_ID))]
+    [Keyless]
     [Table("operation_error_log")]
     public partial class operation_error_log
     {

@@ -32,6 +32,11 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_TYPE_DESCR { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string OWNER_ID { get; set; }
+        public decimal? O_QTY { get; set; }
+        public string RECEIPT_TYPE_DESCR { get; set; }
+        public string RECEIPT_TYPE_SC { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal? STOCKUP_QTY { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table pack_uom: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(PACK_ID))]
+    [PrimaryKey(nameof(UOM_ID))]
     [Table("pack_uom")]
     public partial class pack_uom
     {

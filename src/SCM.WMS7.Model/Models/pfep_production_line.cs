@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table pfep_production_line: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [PrimaryKey(nameof(PRODUCTION_LINE_ID))]
     [Table("pfep_production_line")]
     public partial class pfep_production_line
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table print_record_history: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(PRINT_ORDER_ID))]
+    [Keyless]
     [Table("print_record_history")]
     public partial class print_record_history
     {

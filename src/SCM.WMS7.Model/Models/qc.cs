@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string INBOUND_ID { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_QC { get; set; }
         public string IS_RECEIVED { get; set; }
         public string IS_SYS_CREATED { get; set; }

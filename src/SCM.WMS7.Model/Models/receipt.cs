@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? ACTUAL_ARRIVAL_DATE { get; set; }
         public string APPOINTMENT_ORDER_ID { get; set; }
         public string ARRIVAL_MODE { get; set; }
+        public string BILLING_ENTITY_ID { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public DateTime? CLOSED_DATE { get; set; }
         public string CREATED_BY { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("receipt_detail")]
     public partial class receipt_detail
     {
+        public string ALT_SKU_ID { get; set; }
         public decimal? ARRIVED_QTY { get; set; }
         public decimal? ASYNC_QTY { get; set; }
         public string ASYNC_STATUS { get; set; }
@@ -39,7 +40,9 @@ namespace SCM.WMS7.Model.Models
         public string LPN_ID { get; set; }
         public decimal? MODEL_PACK_QTY_STR { get; set; }
         public decimal? NET_WGT { get; set; }
+        public decimal? ORIGINAL_LINE_ID { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
+        public string ORIGINAL_SKU_PROPERTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
@@ -56,6 +59,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? RECEIVED_QTY { get; set; }
         public string REFERENCE2 { get; set; }
         public decimal? REJECTED_QTY { get; set; }
+        public string REPLENISHMENT_STATUS_SC { get; set; }
         public string ROW_VERSION { get; set; }
         public string SEED_NO { get; set; }
         public string SKU_ID { get; set; }

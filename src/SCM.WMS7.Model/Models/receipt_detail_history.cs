@@ -20,6 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string EA_UOM_ID { get; set; }
         public decimal EXPECTED_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_RECEIPT_ID2 { get; set; }
         public string FACTORY_CODE { get; set; }
@@ -33,6 +34,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_GENERATE_QC { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LENGTH { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -91,6 +93,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
+        public string RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public DateTime? RECEIVING_DATE { get; set; }
         public DateTime? RECEIVING_ON { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table receipt_operation: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(RECEIPT_ID))]
+    [PrimaryKey(nameof(OPERATION_ID))]
     [Table("receipt_operation")]
     public partial class receipt_operation
     {

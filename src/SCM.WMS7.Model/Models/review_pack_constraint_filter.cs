@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table review_pack_constraint_filter: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(REVIEW_PACKING_RULE_ID))]
+    [Keyless]
     [Table("review_pack_constraint_filter")]
     public partial class review_pack_constraint_filter
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table review_packing_effect_filter: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(REVIEW_PACKING_RULE_ID))]
+    [Keyless]
     [Table("review_packing_effect_filter")]
     public partial class review_packing_effect_filter
     {

@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public decimal LINE_ID { get; set; }
+        public string ORDER_STATUS_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SOD_REMARK { get; set; }
         public string SOD_UDF1 { get; set; }
@@ -21,18 +22,22 @@ namespace SCM.WMS7.Model.Models
         public string SOD_UDF12 { get; set; }
         public string SOD_UDF13 { get; set; }
         public string SOD_UDF14 { get; set; }
+        public string SOD_UDF15 { get; set; }
         public string SOD_UDF16 { get; set; }
         public string SOD_UDF17 { get; set; }
         public string SOD_UDF18 { get; set; }
         public string SOD_UDF19 { get; set; }
         public string SOD_UDF2 { get; set; }
+        public string SOD_UDF20 { get; set; }
         public string SOD_UDF21 { get; set; }
         public string SOD_UDF22 { get; set; }
         public string SOD_UDF23 { get; set; }
+        public string SOD_UDF24 { get; set; }
         public string SOD_UDF25 { get; set; }
         public string SOD_UDF26 { get; set; }
         public string SOD_UDF27 { get; set; }
         public string SOD_UDF28 { get; set; }
+        public string SOD_UDF29 { get; set; }
         public string SOD_UDF3 { get; set; }
         public string SOD_UDF30 { get; set; }
         public string SOD_UDF4 { get; set; }
@@ -46,5 +51,6 @@ namespace SCM.WMS7.Model.Models
         public string UDF3 { get; set; }
         public string UDF4 { get; set; }
         public string UDF5 { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

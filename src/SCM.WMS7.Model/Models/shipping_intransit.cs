@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_intransit: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SHIPPING_ORDER_ID))]
+    [PrimaryKey(nameof(INTRANSIT_ID))]
     [Table("shipping_intransit")]
     public partial class shipping_intransit
     {

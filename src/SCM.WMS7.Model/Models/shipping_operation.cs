@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_operation: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SHIPPING_ORDER_ID))]
+    [PrimaryKey(nameof(OPERATION_ID))]
     [Table("shipping_operation")]
     public partial class shipping_operation
     {

@@ -20,6 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string BILL_PHONE { get; set; }
         public string BOM_ID { get; set; }
         public string BOM_VALIDATION_RULE_GUID { get; set; }
+        public string CARIER_ID { get; set; }
         public DateTime? CLOSED_DATE { get; set; }
         public string CONTAINER_BINDING_TYPE { get; set; }
         public string CREATED_BY { get; set; }
@@ -62,6 +63,7 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_TYPE_SC { get; set; }
         public string OUTBOUND_ID { get; set; }
         public string OWNER_ID { get; set; }
+        public string PICK_ID { get; set; }
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PRESET_LOT1 { get; set; }
         public string PRINT_RECORD { get; set; }
@@ -72,14 +74,19 @@ namespace SCM.WMS7.Model.Models
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string RETURN_VENDOR_ID { get; set; }
         public string RETURN_VENDOR_NAME { get; set; }
+        public string ROUTE_ID { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
         public string SERVICE_TYPE { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
         public int SHIPPING_LOAD_STATUS { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_ORDER_SOURCE_SC { get; set; }
         public string SHIPPING_PORT_LOC { get; set; }
+        public string SITE_ID { get; set; }
         public decimal? SKU_COUNT { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SO_ID { get; set; }
+        public string STATUS { get; set; }
         public int STOCKUP_STATUS_SC { get; set; }
         public string TMS_ORDER_GID { get; set; }
         public string TMS_ORDER_ID { get; set; }
@@ -104,6 +111,13 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
+        public string VAS_LOT_ATTR23 { get; set; }
+        public string VAS_NO { get; set; }
+        public string VAS_ORDER_ID { get; set; }
+        public string VAS_PICK_GUID { get; set; }
+        public string VAS_POSITION_TYPE { get; set; }
+        public decimal? VAS_QTY { get; set; }
+        public string VAS_TYPE { get; set; }
         public string WAVE_ACTION_ID { get; set; }
         public string WAVE_FLAG { get; set; }
         public string WAVE_ID { get; set; }

@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string ALLOCATE_CONTROL { get; set; }
         public string ALLOCATE_LOCS { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
+        public string ALT_SKU_ID { get; set; }
         public decimal BOM_QTY { get; set; }
         public string BOM_SKU { get; set; }
         public string BUYER_PO { get; set; }
@@ -30,8 +31,10 @@ namespace SCM.WMS7.Model.Models
         public decimal? FB_QTY { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public decimal HEIGHT { get; set; }
+        public decimal? HOLD_QTY { get; set; }
         public string ID { get; set; }
         public string INTERNAL_SKU_CODE { get; set; }
+        public decimal? INV_QTY { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_MANUAL_STOCKUP { get; set; }
         public string ITEM_CODE { get; set; }
@@ -47,11 +50,14 @@ namespace SCM.WMS7.Model.Models
         public decimal? NET_WGT { get; set; }
         public decimal NORMAL_ALLOC_QTY { get; set; }
         public string OPERATOR_USER { get; set; }
+        public string ORDER_ID { get; set; }
         public string ORDER_LINE { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public int ORDER_STATUS_SC { get; set; }
+        public string ORDER_TYPE { get; set; }
         public decimal ORIGINAL_ORDER_QTY { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
+        public string OUTBOUND_ID { get; set; }
         public decimal? OUTBOUND_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -61,6 +67,7 @@ namespace SCM.WMS7.Model.Models
         public decimal PREALLOCATED_QTY { get; set; }
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
         public string REMARK { get; set; }
@@ -94,11 +101,46 @@ namespace SCM.WMS7.Model.Models
         public string UPC_CODE { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
+        public decimal? VALID_AVAIABLE_QTY { get; set; }
+        public string VAS_DATE_A { get; set; }
+        public string VAS_DATE_B { get; set; }
+        public string VAS_DATE_C { get; set; }
+        public string VAS_LOT_ATTR01 { get; set; }
+        public string VAS_LOT_ATTR02 { get; set; }
+        public string VAS_LOT_ATTR03 { get; set; }
+        public string VAS_LOT_ATTR04 { get; set; }
+        public string VAS_LOT_ATTR05 { get; set; }
+        public string VAS_LOT_ATTR06 { get; set; }
+        public string VAS_LOT_ATTR07 { get; set; }
+        public string VAS_LOT_ATTR08 { get; set; }
+        public string VAS_LOT_ATTR09 { get; set; }
+        public string VAS_LOT_ATTR10 { get; set; }
+        public string VAS_LOT_ATTR11 { get; set; }
+        public string VAS_LOT_ATTR12 { get; set; }
+        public string VAS_LOT_ATTR13 { get; set; }
+        public string VAS_LOT_ATTR14 { get; set; }
+        public string VAS_LOT_ATTR15 { get; set; }
+        public string VAS_LOT_ATTR16 { get; set; }
+        public string VAS_LOT_ATTR17 { get; set; }
+        public string VAS_LOT_ATTR18 { get; set; }
+        public string VAS_LOT_ATTR19 { get; set; }
+        public string VAS_LOT_ATTR20 { get; set; }
+        public string VAS_LOT_ATTR21 { get; set; }
+        public string VAS_LOT_ATTR22 { get; set; }
+        public string VAS_LOT_ATTR23 { get; set; }
+        public string VAS_LOT_ATTR24 { get; set; }
+        public string VAS_LOT_ATTR25 { get; set; }
+        public string VAS_LOT_ATTR26 { get; set; }
+        public string VAS_LOT_ATTR27 { get; set; }
+        public string VAS_LOT_ATTR28 { get; set; }
+        public string VAS_LOT_ATTR29 { get; set; }
+        public string VAS_LOT_ATTR30 { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public decimal Value { get; set; }
         public int WARNING_STATUS { get; set; }
+        public string WAVE_NO { get; set; }
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         public string ZONE_ID { get; set; }

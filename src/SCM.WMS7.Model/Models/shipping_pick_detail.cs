@@ -22,6 +22,9 @@ namespace SCM.WMS7.Model.Models
         public string ATTR_ID { get; set; }
         public DateTime? CALLBACK_DATE { get; set; }
         public string CARTON_BOX { get; set; }
+        public string CARTON_GROUP { get; set; }
+        public string CARTON_NO { get; set; }
+        public string CARTON_STATUS { get; set; }
         public string CARTON_TYPE { get; set; }
         public string CASESEAL { get; set; }
         public string CASE_ID { get; set; }
@@ -30,6 +33,7 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string DOOR { get; set; }
         public string DROP_ID { get; set; }
         public string D_PICKED_BY { get; set; }
         public DateTime? D_PICKED_DATE { get; set; }
@@ -46,6 +50,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_CREATE_DEVICE_TASK { get; set; }
         public string IS_GENERATED_TASK { get; set; }
         public string IS_LOAD { get; set; }
+        public string IS_SYNC_UPD { get; set; }
         public string ITEM_ID { get; set; }
         public string KEY_LOT { get; set; }
         public string Key { get; set; }
@@ -53,6 +58,7 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_NO { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
         public decimal LOT_NUM { get; set; }
         public string LPN_DETAIL_ID { get; set; }
         public string LPN_ID { get; set; }
@@ -91,12 +97,16 @@ namespace SCM.WMS7.Model.Models
         public string PICK_UDF9 { get; set; }
         public string PLTID { get; set; }
         public decimal QTY { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
         public decimal? REPLACE_RATIO_QTY { get; set; }
         public string REPLENISHMENT_ID { get; set; }
         public string REPLENISHMENT_STATUS { get; set; }
         public decimal? REVIEWED_QTY { get; set; }
         public string REVIEWER { get; set; }
         public DateTime? REVIEW_TIME { get; set; }
+        public string ROUTE { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
         public decimal SEQ_NO { get; set; }
         public string SHIPPED_BY { get; set; }
         public DateTime? SHIPPED_DATE { get; set; }
@@ -104,10 +114,12 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_ORDER_ID { get; set; }
         public decimal SHIPPING_ORDER_LINE_ID { get; set; }
         public string SHIPPING_ORDER_VER { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
         public string SKU { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
         public string SKU_VER { get; set; }
         public string SOWING_BY { get; set; }
         public DateTime? SOWING_DATE { get; set; }
@@ -115,6 +127,7 @@ namespace SCM.WMS7.Model.Models
         public string STAMP { get; set; }
         public int STATUS { get; set; }
         public decimal? STOCKUP_LINE_ID { get; set; }
+        public string STOP { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_sign_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SHIPPING_ORDER_ID))]
+    [Keyless]
     [Table("shipping_sign_detail")]
     public partial class shipping_sign_detail
     {

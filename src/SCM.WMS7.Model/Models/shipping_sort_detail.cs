@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_sort_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LPN_ID))]
+    [Keyless]
     [Table("shipping_sort_detail")]
     public partial class shipping_sort_detail
     {

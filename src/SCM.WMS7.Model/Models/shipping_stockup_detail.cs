@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("shipping_stockup_detail")]
     public partial class shipping_stockup_detail
     {
+        public string ALREADY_PICK_CUSTOMER_ID { get; set; }
         public int A_STATUS_SC { get; set; }
         public string BOM_ID { get; set; }
         public string CARTON_ID { get; set; }
@@ -29,6 +30,7 @@ namespace SCM.WMS7.Model.Models
         public string FCL_LOGO { get; set; }
         public string FLAG { get; set; }
         public string INVENTORY_TYPE_SC { get; set; }
+        public decimal? INV_QTY { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
         public string IS_DELETED { get; set; }
         public string IS_DESIGNATE { get; set; }
@@ -39,6 +41,7 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public decimal LINE_NO { get; set; }
         public string LOC { get; set; }
+        public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }

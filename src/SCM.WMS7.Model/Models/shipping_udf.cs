@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class shipping_udf
     {
         public int ORDER_STATUS_SC { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SO_REMARK { get; set; }
         public string SO_UDF1 { get; set; }
@@ -29,9 +30,11 @@ namespace SCM.WMS7.Model.Models
         public string SO_UDF21 { get; set; }
         public string SO_UDF22 { get; set; }
         public string SO_UDF23 { get; set; }
+        public string SO_UDF24 { get; set; }
         public string SO_UDF25 { get; set; }
         public string SO_UDF26 { get; set; }
         public string SO_UDF27 { get; set; }
+        public string SO_UDF28 { get; set; }
         public string SO_UDF29 { get; set; }
         public string SO_UDF3 { get; set; }
         public string SO_UDF30 { get; set; }
@@ -46,6 +49,7 @@ namespace SCM.WMS7.Model.Models
         public string SO_UDF7 { get; set; }
         public string SO_UDF8 { get; set; }
         public string SO_UDF9 { get; set; }
+        public string STATUS { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
     }
 }

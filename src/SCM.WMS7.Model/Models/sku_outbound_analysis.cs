@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sku_outbound_analysis: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ZONE_ID))]
+    [Keyless]
     [Table("sku_outbound_analysis")]
     public partial class sku_outbound_analysis
     {

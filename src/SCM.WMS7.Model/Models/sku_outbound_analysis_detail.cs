@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sku_outbound_analysis_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [PrimaryKey(nameof(SKU_OUTBOUND_ANALYSIS_ID))]
     [Table("sku_outbound_analysis_detail")]
     public partial class sku_outbound_analysis_detail
     {

@@ -18,8 +18,10 @@ namespace SCM.WMS7.Model.Models
         public decimal COST_PRICE { get; set; }
         public decimal? FREE_STORAGE_DAYS { get; set; }
         public string FREIGHT_CLASS_SC { get; set; }
+        public decimal? IMPENDING_DAYS { get; set; }
         public string INVCOUNT_DIFFER_RULE_ID { get; set; }
         public decimal? INVENTORY_CHECK_DAYS { get; set; }
+        public decimal? INV_WARNING_DAYS { get; set; }
         public string IN_LOC { get; set; }
         public string IS_AIR_EMBARGO { get; set; }
         public string IS_ASSEMBLED { get; set; }
@@ -30,11 +32,13 @@ namespace SCM.WMS7.Model.Models
         public string IS_SALE_PROMPTION { get; set; }
         public string IS_SERIAL { get; set; }
         public string IS_SHELF_LIFE { get; set; }
+        public string IS_SPECIAL_MEDICATION { get; set; }
         public string IS_TRACK_VENDOR { get; set; }
         public string IS_WEIGHTED { get; set; }
         public string LOC_GROUP { get; set; }
         public decimal? MIN_REORDER_QTY { get; set; }
         public string MOVE_PUTAWAY_RULE_ID { get; set; }
+        public decimal? NET_PRICE { get; set; }
         public decimal? OPERATION_PRICE { get; set; }
         public string OWNER_ID { get; set; }
         public string PALLETIZED_RULE_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sku_shelf_rule: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(OWNER_ID))]
+    [Keyless]
     [Table("sku_shelf_rule")]
     public partial class sku_shelf_rule
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sku_transport_mode: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ID))]
+    [PrimaryKey(nameof(TRANSPORT_MODE_ID))]
     [Table("sku_transport_mode")]
     public partial class sku_transport_mode
     {

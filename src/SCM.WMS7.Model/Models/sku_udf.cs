@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string IdGuid { get; set; }
         public string OWNER_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_UDF1 { get; set; }
         public string SKU_UDF10 { get; set; }
@@ -23,6 +24,9 @@ namespace SCM.WMS7.Model.Models
         public string SKU_UDF7 { get; set; }
         public string SKU_UDF8 { get; set; }
         public string SKU_UDF9 { get; set; }
+        public string SO_REMARK { get; set; }
+        public string SO_UDF1 { get; set; }
+        public string SO_UDF5 { get; set; }
         public string WH_ID { get; set; }
     }
 }

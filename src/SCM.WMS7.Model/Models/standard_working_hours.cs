@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table standard_working_hours: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(WSWH_ID))]
+    [Keyless]
     [Table("standard_working_hours")]
     public partial class standard_working_hours
     {

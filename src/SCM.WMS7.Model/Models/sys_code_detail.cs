@@ -14,6 +14,8 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_SYS_CREATED { get; set; }
+        public string OWNER_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
         public string RESOURCE_KEY { get; set; }
         public string SCD_UDF1 { get; set; }
         public string SCD_UDF2 { get; set; }
@@ -21,6 +23,9 @@ namespace SCM.WMS7.Model.Models
         public string SCD_UDF4 { get; set; }
         public string SCD_UDF5 { get; set; }
         public decimal SEQ_NO { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
         public string SYS_CODE { get; set; }
         public string SYS_CODE_DESCR_CH { get; set; }
         public string SYS_CODE_DESCR_CN { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tally_rule: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(TALLY_RULES_ID))]
+    [Keyless]
     [Table("tally_rule")]
     public partial class tally_rule
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table task_generate_rule: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(TASK_GENERATION_RULE_ID))]
+    [Keyless]
     [Table("task_generate_rule")]
     public partial class task_generate_rule
     {

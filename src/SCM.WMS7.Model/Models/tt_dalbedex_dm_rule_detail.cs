@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_dalbedex_dm_rule_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [Keyless]
     [Table("tt_dalbedex_dm_rule_detail")]
     public partial class tt_dalbedex_dm_rule_detail
     {

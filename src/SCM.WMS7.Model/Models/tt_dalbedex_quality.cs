@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_dalbedex_quality: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [PrimaryKey(nameof(QUALITY_ID))]
     [Table("tt_dalbedex_quality")]
     public partial class tt_dalbedex_quality
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_dorlerix_carrier_config_line: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(CARRIER_CONFIG_ID))]
+    [Keyless]
     [Table("tt_dorlerix_carrier_config_line")]
     public partial class tt_dorlerix_carrier_config_line
     {

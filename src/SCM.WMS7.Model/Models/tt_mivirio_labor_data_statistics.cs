@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_mivirio_labor_data_statistics: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ORDER_ID))]
+    [Keyless]
     [Table("tt_mivirio_labor_data_statistics")]
     public partial class tt_mivirio_labor_data_statistics
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_teldefen_statement_refund: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(STATEMENT_ID))]
+    [Keyless]
     [Table("tt_teldefen_statement_refund")]
     public partial class tt_teldefen_statement_refund
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_transfer_order_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LINE_ID))]
+    [Keyless]
     [Table("tt_transfer_order_detail")]
     public partial class tt_transfer_order_detail
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_valvatra_emergency_lack_material: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [Keyless]
     [Table("tt_valvatra_emergency_lack_material")]
     public partial class tt_valvatra_emergency_lack_material
     {

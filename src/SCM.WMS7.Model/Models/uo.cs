@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table uo: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SKU_ID))]
+    [Keyless]
     [Table("uo")]
     public partial class uo
     {

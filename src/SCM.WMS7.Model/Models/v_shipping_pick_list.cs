@@ -19,6 +19,10 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
+        public string D_PICKED_BY { get; set; }
+        public DateTime? D_PICKED_DATE { get; set; }
+        public string D_REVIEWED_BY { get; set; }
+        public DateTime? D_REVIEWED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public decimal EXTERNAL_LINE_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table vas_class_type: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(VAS_ORDER_ID))]
+    [Keyless]
     [Table("vas_class_type")]
     public partial class vas_class_type
     {

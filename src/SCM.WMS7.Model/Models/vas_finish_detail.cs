@@ -96,6 +96,8 @@ namespace SCM.WMS7.Model.Models
         public decimal LOT_ATTR30 { get; set; }
         public string LOT_ID { get; set; }
         public string LPN_ID { get; set; }
+        public string ORDER_ID { get; set; }
+        public string ORDER_TYPE { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }

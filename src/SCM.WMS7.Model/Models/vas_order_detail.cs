@@ -37,6 +37,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_ID { get; set; }
         public decimal? OMS_LINE_ID { get; set; }
         public string OMS_VAS_ID { get; set; }
+        public string ORDER_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string ORDER_TYPE { get; set; }
         public string OWNER_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The view vinventory: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(BIZ_UNIT_ID), nameof(BOM_ID), nameof(CASE_ID), nameof(COUNTRY_ID))]
+    [PrimaryKey(nameof(LOT), nameof(LOC), nameof(LPN_ID), nameof(CASE_ID))]
     [Table("vinventory")]
     public partial class vinventory
     {

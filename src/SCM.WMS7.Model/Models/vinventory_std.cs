@@ -14,7 +14,9 @@ namespace SCM.WMS7.Model.Models
         public string CASE_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
+        public decimal? IMPENDING_DAYS { get; set; }
         public decimal INV_QTY { get; set; }
+        public string IS_MAINTENANCE { get; set; }
         public string KEY_LOT { get; set; }
         public string LOC { get; set; }
         public string LOC_FLOOR { get; set; }

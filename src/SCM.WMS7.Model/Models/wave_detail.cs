@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("wave_detail")]
     public partial class wave_detail
     {
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUSTOMER_ID { get; set; }
         public decimal? LINE_ID { get; set; }
         public string SEEDING_WALL_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table wave_log: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(WAVE_TEMPLATE_ID))]
+    [Keyless]
     [Table("wave_log")]
     public partial class wave_log
     {

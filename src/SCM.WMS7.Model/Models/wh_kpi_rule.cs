@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table wh_kpi_rule: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(TIMER_ID))]
+    [PrimaryKey(nameof(KPI_RULE_ID))]
     [Table("wh_kpi_rule")]
     public partial class wh_kpi_rule
     {

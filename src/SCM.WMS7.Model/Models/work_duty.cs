@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table work_duty: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(WORK_SHIFT_ID))]
+    [Keyless]
     [Table("work_duty")]
     public partial class work_duty
     {

@@ -17,5 +17,9 @@ namespace SCM.WMS7.Model.Models
         public string ZONE_ID { get; set; }
         public string ZONE_NAME { get; set; }
         public string Z_UDF1 { get; set; }
+        public string Z_UDF2 { get; set; }
+        public string Z_UDF3 { get; set; }
+        public string Z_UDF4 { get; set; }
+        public string Z_UDF5 { get; set; }
     }
 }

@@ -1,9 +1,10 @@
-// Stand-in for the maker's framework (Quantum.Applications), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.Applications), which can't be had: yes/no of a logical check
+// as stored in string flags (IS_OK, IS_RECEIVED).
 namespace Quantum.Applications
 {
-    public enum LogicalStatus
+    public static class LogicalStatus
     {
-        Sure,
-        NotSure,
+        public const string Sure = "Y";
+        public const string NotSure = "N";
     }
 }

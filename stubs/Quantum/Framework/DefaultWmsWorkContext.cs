@@ -130,6 +130,8 @@ namespace Quantum.Framework
 
         public string UserName => User?.UserName;
 
+        public string Ssid => UserContext.GetUserSessionID();
+
         public IWorkContextIdentity Identity => this;
 
         public IWorkContextTenant Tenant => this;

@@ -66,6 +66,8 @@ namespace Quantum.Framework
     {
         string UserId { get; }
         string UserName { get; }
+        /// <summary>The user's session id.</summary>
+        string Ssid { get; }
     }
 
     /// <summary>The tenant the work belongs to.</summary>

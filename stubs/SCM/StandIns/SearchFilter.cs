@@ -37,7 +37,7 @@ namespace SCM.StandIns
             var size = ToInt(Get(pageInfo, "PageSize"));
             var index = ToInt(Get(pageInfo, "CurrentPage") ?? Get(pageInfo, "PageIndex"));
             Set(pageInfo, "TotalCount", rows.Count);
-            if (size <= 0)
+            if (size <= 0 || Get(pageInfo, "IsPaging") is bool paging && !paging)
                 return rows;
             if (index <= 0)
                 index = 1;
@@ -54,36 +54,32 @@ namespace SCM.StandIns
                 return true;
             var actual = prop.GetValue(row);
             var expected = Get(condition, "Value");
-            var method = (Get(condition, "Method")?.ToString() ?? "Equal").ToLowerInvariant();
+            // The framework names one operation many ways (Equal, EQ, EqualTo, NOT_IN, NotIn, UnIn, ...):
+            // compare by the words in the name.
+            var method = (Get(condition, "Method")?.ToString() ?? "Equal").Replace("_", string.Empty).ToLowerInvariant();
+            var negated = method.StartsWith("not") || method.StartsWith("no") || method.StartsWith("un") || method.StartsWith("cnnot")
+                          || method == "neq" || method.StartsWith("exclude") || method == "but";
+            bool result;
             var values = expected is string || expected == null ? null : (expected as IEnumerable)?.Cast<object>().ToList();
-            if (values != null)
-            {
-                var contained = values.Any(v => Same(actual, v));
-                return method.StartsWith("not") ? !contained : contained;
-            }
-            switch (method)
-            {
-                case "notequal":
-                case "notequalto":
-                    return !Same(actual, expected);
-                case "contains":
-                case "like":
-                    return Text(actual).IndexOf(Text(expected), StringComparison.OrdinalIgnoreCase) >= 0;
-                case "startswith":
-                    return Text(actual).StartsWith(Text(expected), StringComparison.OrdinalIgnoreCase);
-                case "endswith":
-                    return Text(actual).EndsWith(Text(expected), StringComparison.OrdinalIgnoreCase);
-                case "greaterthan":
-                    return Compare(actual, expected) > 0;
-                case "greaterthanorequal":
-                    return Compare(actual, expected) >= 0;
-                case "lessthan":
-                    return Compare(actual, expected) < 0;
-                case "lessthanorequal":
-                    return Compare(actual, expected) <= 0;
-                default:
-                    return Same(actual, expected);
-            }
+            if (method.Contains("isnotnull"))
+                return !string.IsNullOrEmpty(Text(actual));
+            if (method.Contains("isnull") || method.Contains("ifnull") || method.Contains("emptystring"))
+                result = string.IsNullOrEmpty(Text(actual));
+            else if (values != null)
+                result = values.Any(v => Same(actual, v));
+            else if (method.Contains("greater") || method.Contains("great") || method == "gt" || method == "gte")
+                result = method.Contains("equal") || method == "gte" ? Compare(actual, expected) >= 0 : Compare(actual, expected) > 0;
+            else if (method.Contains("less") || method == "lt" || method == "lte")
+                result = method.Contains("equal") || method == "lte" ? Compare(actual, expected) <= 0 : Compare(actual, expected) < 0;
+            else if (method.Contains("leftlike") || method.Contains("startwith"))
+                result = Text(actual).StartsWith(Text(expected), StringComparison.OrdinalIgnoreCase);
+            else if (method.Contains("rightlike") || method.Contains("endwith"))
+                result = Text(actual).EndsWith(Text(expected), StringComparison.OrdinalIgnoreCase);
+            else if (method.Contains("like") || method.Contains("contain") || method.Contains("includ") || method.Contains("instr") || method.Contains("within"))
+                result = Text(actual).IndexOf(Text(expected), StringComparison.OrdinalIgnoreCase) >= 0;
+            else
+                result = Same(actual, expected);
+            return negated ? !result : result;
         }
 
         private static bool Same(object a, object b)

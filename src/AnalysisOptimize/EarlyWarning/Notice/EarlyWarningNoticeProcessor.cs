@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api.Message;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;

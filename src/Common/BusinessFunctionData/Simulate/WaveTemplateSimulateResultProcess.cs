@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Common.BusinessFunctionData.Simulate.WaveTemplate;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound.Wave;
-using SCM.WMS7.Service.Outbound.WaveTemplateService;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Quantum.Framework;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Config;
 using System.Collections.Generic;
 using System.Linq;
 

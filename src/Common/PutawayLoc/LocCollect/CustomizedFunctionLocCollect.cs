@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction;
-using DictTypeEnum = SCM.WMS7.DTO.Enum.DictType;
 
 namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
 {

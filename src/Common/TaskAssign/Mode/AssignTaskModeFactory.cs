@@ -2,7 +2,6 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using AssignMode = SCM.WMS7.DTO.Enum.AssignMode;
 
 namespace SCM.WMS7.Service.Common.TaskAssign.Mode
 {

@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.Inventory;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Config;
 using SCM.WMS7.Service.Common.Processor.InvMove;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Tools;

@@ -65,7 +65,6 @@ using SCM.WMS7.DTO.Other.Results;
 using DayOfWeek = System.DayOfWeek;
 using Location = SCM.WMS7.Model.Models.location;
 using SCM.WMS7.DTO._Core.EventTrigger;
-using LpnMoveCompletedEvent = SCM.WMS7.DTO._Core.EventTrigger.LpnMoveCompletedEvent;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
 {

@@ -46,11 +46,9 @@ using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.ReceiptInformation;
 using SCM.WMS7.Service.RFService;
 using SCM.WMS7.RFService;
-using ContainerSku = SCM.WMS7.Model.Models.container_sku;
 using DayOfWeek = System.DayOfWeek;
 using Location = SCM.WMS7.Model.Models.location;
 using SCM.WMS7.DTO._Core.EventTrigger;
-using LpnMoveCompletedEvent = SCM.WMS7.DTO._Core.EventTrigger.LpnMoveCompletedEvent;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
 {

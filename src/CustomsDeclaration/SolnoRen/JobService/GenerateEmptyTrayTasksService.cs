@@ -6,7 +6,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService;
-using SCM.WMS7.Service.Common.DeviceInteractiveTask.LpnDeviceInteractiveTask;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -33,7 +33,6 @@ using FENLARIA.WMS7.Service.Common.EFEx;
 using FENLARIA.WMS7.Service.Outbound;
 using Microsoft.EntityFrameworkCore;
 using FENLARIA.WMS7.Service.FileData;
-using WmsAutoMapper = FENLARIA.WMS7.DTO.AutoMapper;
 using System.Threading;
 using FENLARIA.WMS7.DTO.Common;
 using FENLARIA.WMS7.Service.Tools;

@@ -49,7 +49,6 @@ using SCM.WMS7.Service.Inv.AbortProcess;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Common.Processor.ExcelProcessor;
 using SCM.WMS7.Service.Inv.MaterialHandling;
-using tas_stock_line_cost_relation = SCM.WMS7.Model.Models.tas_stock_line_cost_relation;
 using SCM.WMS7.Service.FileTransfer;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using Quantum.Framework.ProcessorsExt;

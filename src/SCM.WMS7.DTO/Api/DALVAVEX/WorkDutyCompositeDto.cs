@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.DALVAVEX
 {
     public class WorkDutyCompositeDto
     {
-        public bool Flag { get; set; }
+        public bool? Flag { get; set; }
         public string Message { get; set; }
         public List<object> PersonnelManageQueryDtoList { get; set; }
         public List<object> PlatformQueryDtoList { get; set; }

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public interface ICopilotMessageProcessor
     {
+        IEnumerable<ScmCopilotMessageRequest> GetProcessData();
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public class QuickJumpModule
     {
-        public bool Flag { get; set; }
+        public bool? Flag { get; set; }
         public string Module { get; set; }
         public string Msg { get; set; }
         public string Operation { get; set; }

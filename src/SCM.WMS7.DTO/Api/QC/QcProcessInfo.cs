@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Api.QC
         public decimal? GOOD_QTY { get; set; }
         public string IS_SKIP_QC { get; set; }
         public decimal? LINE_ID { get; set; }
-        public bool QC_ID { get; set; }
+        public string QC_ID { get; set; }
         public string QcDamageInfos { get; set; }
         public string REMARK { get; set; }
         public string SKU_ID { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api.Request
 {
     public class ReceivingBomDetailRequestDTO
     {
-        public bool Sku { get; set; }
+        public string Sku { get; set; }
         public string SkuId { get; set; }
         public string SkuUdf { get; set; }
         public UDFSettingDTO Udf { get; set; }

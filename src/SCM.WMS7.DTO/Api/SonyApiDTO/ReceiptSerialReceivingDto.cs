@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Api.SonyApiDTO
         public string IsCanRepectScan { get; set; }
         public string IsCheckScanQty { get; set; }
         public bool IsDetailNew { get; set; }
-        public bool? LineId { get; set; }
+        public decimal? LineId { get; set; }
         public string OrgSerialNo { get; set; }
         public string OwnerId { get; set; }
         public decimal? Qty { get; set; }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Api.Telvovik
         public string isPalletReceiving { get; set; }
         public List<decimal?> lineIds { get; set; }
         public string orderEditDto { get; set; }
-        public bool orderId { get; set; }
+        public string orderId { get; set; }
         public string ownerId { get; set; }
         public string palletSkuId { get; set; }
         public decimal? qty { get; set; }

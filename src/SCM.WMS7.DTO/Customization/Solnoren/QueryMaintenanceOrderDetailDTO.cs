@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
     public class QueryMaintenanceOrderDetailDTO
     {
         public decimal? LINE_ID { get; set; }
-        public bool MAINTENANCE_ORDER_ID { get; set; }
+        public string MAINTENANCE_ORDER_ID { get; set; }
     }
 }

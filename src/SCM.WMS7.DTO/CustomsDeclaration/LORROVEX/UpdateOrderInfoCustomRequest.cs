@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
 {
     public class UpdateOrderInfoCustomRequest
     {
-        public bool orderId { get; set; }
+        public string orderId { get; set; }
     }
 }

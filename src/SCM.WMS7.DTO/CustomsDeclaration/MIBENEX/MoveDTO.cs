@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.MIBENEX
 {
     public class MoveDTO
     {
-        public bool FromLoc { get; set; }
+        public string FromLoc { get; set; }
         public decimal? MoveQty { get; set; }
         public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel QueryModel { get; set; }
         public string SkuId { get; set; }

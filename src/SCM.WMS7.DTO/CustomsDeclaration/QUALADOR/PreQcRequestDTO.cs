@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.QUALADOR
     public class PreQcRequestDTO
     {
         public decimal? LineId { get; set; }
-        public bool ReceiptId { get; set; }
+        public string ReceiptId { get; set; }
     }
 }

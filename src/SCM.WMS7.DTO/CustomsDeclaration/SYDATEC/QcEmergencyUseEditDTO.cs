@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SYDATEC
         public string EXTERNAL_LOT { get; set; }
         public string LINE_IDS { get; set; }
         public string LOT_ATTR01 { get; set; }
-        public bool QC_ID { get; set; }
+        public string QC_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
     }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SolnoRen
     {
         public string GUID { get; set; }
         public string INSPECTION_QTY { get; set; }
-        public bool QC_ID { get; set; }
+        public string QC_ID { get; set; }
     }
 }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TALNEDOR
     public class StockupPickDTO
     {
         public decimal? LineId { get; set; }
-        public bool OrderId { get; set; }
+        public string OrderId { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Enum.WebWork
 
         public void success(string message)
         {
-            STATUS = SCM.WMS7.DTO.Other.BusinessStatus.SUCCESS;
+            STATUS = global::SCM.WMS7.DTO.Other.BusinessStatus.SUCCESS;
             if (message != null) MESSAGE.Add(message);
         }
 
@@ -25,13 +25,13 @@ namespace SCM.WMS7.DTO.Enum.WebWork
 
         public void error(string message)
         {
-            STATUS = SCM.WMS7.DTO.Other.BusinessStatus.ERROR;
+            STATUS = global::SCM.WMS7.DTO.Other.BusinessStatus.ERROR;
             if (message != null) MESSAGE.Add(message);
         }
 
         public void error(List<string> messages)
         {
-            STATUS = SCM.WMS7.DTO.Other.BusinessStatus.ERROR;
+            STATUS = global::SCM.WMS7.DTO.Other.BusinessStatus.ERROR;
             if (messages != null) MESSAGE.AddRange(messages);
         }
     }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Enum.WebWork
 {
     public class WavePara
     {
-        public bool WaveId { get; set; }
+        public string WaveId { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Import.CFB
 {
     public class ShippingDetailsImportDTO
     {
-        public bool? EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
     public class MIVETROWavePickSearchDTO
     {
         public string CUSTOMER_ID { get; set; }
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LPN_ID { get; set; }

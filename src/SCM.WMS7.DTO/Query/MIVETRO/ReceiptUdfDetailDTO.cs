@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
     {
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string IS_RECEIVED { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public string LINE_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LPN_ID { get; set; }
@@ -14,8 +14,8 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public decimal? QTY { get; set; }
-        public bool? RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string TO_CASE_ID { get; set; }

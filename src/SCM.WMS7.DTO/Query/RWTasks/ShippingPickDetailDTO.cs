@@ -4,10 +4,10 @@ namespace SCM.WMS7.DTO.Query.RWTasks
 {
     public class ShippingPickDetailDTO
     {
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string PICK_TASK_ID { get; set; }
         public string SKU_ID { get; set; }
-        public bool STOCK_PICK_ID { get; set; }
+        public string STOCK_PICK_ID { get; set; }
         public decimal? STOCK_PICK_QTY { get; set; }
     }
 }

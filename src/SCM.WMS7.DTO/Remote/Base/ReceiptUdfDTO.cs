@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Remote.Base
 {
     public class ReceiptUdfDTO
     {
-        public bool ExId { get; set; }
+        public string ExId { get; set; }
         public string InId { get; set; }
     }
 }

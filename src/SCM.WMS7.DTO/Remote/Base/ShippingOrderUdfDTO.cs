@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Remote.Base
 {
     public class ShippingOrderUdfDTO
     {
-        public bool ExId { get; set; }
+        public string ExId { get; set; }
         public string OutId { get; set; }
     }
 }

@@ -1,6 +1,5 @@
 using Quantum.Framework;
 using System;
-using ModelRelation = SCM.Contract.WMS7.DTO.Enum.OrderProcessStatus;
 
 namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
 {

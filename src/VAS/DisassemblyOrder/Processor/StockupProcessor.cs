@@ -8,7 +8,6 @@ using SCM.WMS7.Service.VAS.OrderStockupProcessor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ModelRelation = SCM.Contract.WMS7.DTO.Enum.OrderProcessStatus;
 using C = Quantum.FrameWorkCore.WebUI.C;
 using E = Quantum.FrameWorkCore.ExceptionEx;
 

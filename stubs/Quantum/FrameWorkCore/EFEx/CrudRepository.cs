@@ -80,6 +80,16 @@ namespace Quantum.FrameWorkCore.EFEx
             return q.ToListAsync();
         }
 
+        public IQueryable<T> GetQueryableByQuery()
+        {
+            return RepositoryCore.Query<T>(Ctx, false);
+        }
+
+        public IQueryable<TEntity> GetQueryableByQuery<TEntity>() where TEntity : class
+        {
+            return RepositoryCore.Query<TEntity>(Ctx, false);
+        }
+
         public IQueryable<T> GetQueryableByQuery(Expression<Func<T, bool>> exp, bool isNoTracking = false)
         {
             return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
@@ -99,6 +109,18 @@ namespace Quantum.FrameWorkCore.EFEx
         public IQueryable<T> GetByPage(SearchParameters searchParameters, string sqlWhere = "", bool isNoTracking = false)
         {
             return RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking);
+        }
+
+        public IQueryable<T> GetByPage(Expression<Func<T, bool>> exp, PageInfo pageInfo, out int count, bool isGetTotalCount = true)
+        {
+            return RepositoryCore.Page(RepositoryCore.Filtered(Ctx, exp, false), pageInfo, out count, isGetTotalCount);
+        }
+
+        /// <summary>Reads the entity again from the database.</summary>
+        public void Reload(T entity)
+        {
+            if (entity == null) return;
+            Ctx.Entry(entity).Reload();
         }
 
         public void Insert(T entity)

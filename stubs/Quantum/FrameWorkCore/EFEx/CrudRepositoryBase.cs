@@ -10,6 +10,8 @@ namespace Quantum.FrameWorkCore.EFEx
     using global::System.Threading.Tasks;
     using global::Microsoft.EntityFrameworkCore;
     using global::Microsoft.EntityFrameworkCore.Storage;
+    using global::System.Reflection;
+    using global::Quantum.Framework;
     using global::Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
     /// <summary>
@@ -112,6 +114,16 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.Filtered(Ctx, exp, true).ToList();
         }
 
+        public List<T> Query<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, false).ToList();
+        }
+
+        public List<T> FindEntities<T>(Expression<Func<T, bool>> exp) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, exp, false).ToList();
+        }
+
         public List<T> GetList<T>(Expression<Func<T, bool>> exp) where T : class
         {
             return RepositoryCore.Filtered(Ctx, exp, false).ToList();
@@ -203,6 +215,11 @@ namespace Quantum.FrameWorkCore.EFEx
             RepositoryCore.Add(Ctx, entity);
         }
 
+        public void Create<T>(T entity) where T : class
+        {
+            RepositoryCore.Add(Ctx, entity);
+        }
+
         public Task InsertAsync<T>(T entity) where T : class
         {
             if (entity == null) throw new ArgumentNullException(nameof(entity));
@@ -222,6 +239,19 @@ namespace Quantum.FrameWorkCore.EFEx
         public virtual void Update<T>(T entity) where T : class
         {
             RepositoryCore.Update(Ctx, entity);
+        }
+
+        /// <summary>
+        /// Updates each entity; one that is a copy of an entity the context already tracks is
+        /// written onto the tracked one (which is then read as changed).
+        /// </summary>
+        public void BatchUpdateWithReload<T>(IEnumerable<T> entities) where T : class
+        {
+            if (entities == null) return;
+            foreach (var e in entities)
+            {
+                if (e != null) RepositoryCore.Update(Ctx, e);
+            }
         }
 
         public Task UpdateAsync<T>(T entity) where T : class
@@ -274,6 +304,125 @@ namespace Quantum.FrameWorkCore.EFEx
         public void ReloadAll()
         {
             RepositoryCore.ReloadAll(Ctx);
+        }
+
+        /// <summary>Inserts the entity (tracked, saved by UnitOfWork.Commit).</summary>
+        public void SaveNew<T>(T entity) where T : class
+        {
+            RepositoryCore.Add(Ctx, entity);
+        }
+
+        /// <summary>Inserts the entities (tracked, saved by UnitOfWork.Commit).</summary>
+        public void BulkSaveInfo<T>(IEnumerable<T> entities) where T : class
+        {
+            RepositoryCore.AddRange(Ctx, entities);
+        }
+
+        /// <summary>
+        /// Copies the values of every non-key column of values onto each entity matching exp
+        /// (the changes are saved by UnitOfWork.Commit).
+        /// </summary>
+        public void Modify<T>(Expression<Func<T, bool>> exp, T values) where T : class
+        {
+            if (values == null) throw new ArgumentNullException(nameof(values));
+            var keys = KeyNames(typeof(T));
+            foreach (var entity in RepositoryCore.Filtered(Ctx, exp, false).ToList())
+            {
+                if (ReferenceEquals(entity, values)) continue;
+                CopyColumns(values, entity, keys, null, false);
+                RepositoryCore.Update(Ctx, entity);
+            }
+        }
+
+        /// <summary>
+        /// Inserts entity when existing is null; otherwise copies its columns onto existing
+        /// (keys and the ignored columns left alone; null values too when ignoreNull) and updates it.
+        /// </summary>
+        public void InsertOrUpdate<T>(T entity, T existing, List<string> ignoreProperties, bool ignoreNull) where T : class
+        {
+            if (entity == null) throw new ArgumentNullException(nameof(entity));
+            if (existing == null)
+            {
+                RepositoryCore.Add(Ctx, entity);
+                return;
+            }
+            CopyColumns(entity, existing, KeyNames(typeof(T)), ignoreProperties, ignoreNull);
+            RepositoryCore.Update(Ctx, existing);
+        }
+
+        /// <summary>Fills CREATED_BY/CREATED_DATE and UPDATED_BY/UPDATED_DATE of a new entity.</summary>
+        public void SetCreateLog<T>(T entity, IWmsWorkContext unity) where T : class
+        {
+            var now = DateTime.Now;
+            var user = unity?.UserId;
+            SetIfExists(entity, "CREATED_BY", user);
+            SetIfExists(entity, "CREATED_DATE", now);
+            SetIfExists(entity, "UPDATED_BY", user);
+            SetIfExists(entity, "UPDATED_DATE", now);
+        }
+
+        /// <summary>Fills UPDATED_BY/UPDATED_DATE of a changed entity.</summary>
+        public void SetModifyLog<T>(T entity, IWmsWorkContext unity) where T : class
+        {
+            SetIfExists(entity, "UPDATED_BY", unity?.UserId);
+            SetIfExists(entity, "UPDATED_DATE", DateTime.Now);
+        }
+
+        /// <summary>
+        /// Runs each statement in the open transaction; a statement that changes more than
+        /// maxAffectRows rows is refused (the exception lets the caller roll back). Returns the
+        /// rows affected in all.
+        /// </summary>
+        public int ExecuteSqlCommandControlAffectRows(IEnumerable<string> sqls, int maxAffectRows)
+        {
+            int total = 0;
+            if (sqls == null) return 0;
+            foreach (var sql in sqls)
+            {
+                int n = RepositoryCore.Execute(Ctx, sql, null);
+                if (maxAffectRows > 0 && n > maxAffectRows)
+                {
+                    throw new InvalidOperationException($"The statement changed {n} rows, more than the {maxAffectRows} allowed: {sql}");
+                }
+                total += n;
+            }
+            return total;
+        }
+
+        private HashSet<string> KeyNames(Type type)
+        {
+            var key = Ctx.Model.FindEntityType(type)?.FindPrimaryKey();
+            return new HashSet<string>(key?.Properties.Select(p => p.Name) ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+        }
+
+        private static void CopyColumns(object from, object to, HashSet<string> keys, List<string> ignore, bool ignoreNull)
+        {
+            var skip = new HashSet<string>(ignore ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
+            foreach (var p in from.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                if (!p.CanRead || !p.CanWrite || p.GetIndexParameters().Length > 0) continue;
+                if (keys.Contains(p.Name) || skip.Contains(p.Name)) continue;
+                var type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+                if (!(type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+                    || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid) || type == typeof(byte[])))
+                {
+                    continue;
+                }
+                var value = p.GetValue(from);
+                if (value == null && ignoreNull) continue;
+                p.SetValue(to, value);
+            }
+        }
+
+        private static void SetIfExists(object entity, string name, object value)
+        {
+            if (entity == null) return;
+            var p = entity.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            if (p == null || !p.CanWrite) return;
+            if (QueryableSearcher.TryConvert(value, p.PropertyType, out var v))
+            {
+                p.SetValue(entity, v);
+            }
         }
 
         // ---------- SQL ----------

@@ -163,8 +163,25 @@ namespace Quantum.FrameWorkCore.EFEx
             switch (entry.State)
             {
                 case EntityState.Detached:
-                    context.Set<T>().Update(entity);
-                    break;
+                    {
+                        // A copy of a tracked entity (same key) is written onto the tracked one.
+                        var key = context.Model.FindEntityType(typeof(T))?.FindPrimaryKey();
+                        if (key != null && key.Properties.All(p => p.PropertyInfo != null))
+                        {
+                            var values = key.Properties.Select(p => p.PropertyInfo.GetValue(entity)).ToArray();
+                            if (values.All(v => v != null))
+                            {
+                                var tracked = context.Set<T>().Local.FindEntryUntyped(values);
+                                if (tracked != null)
+                                {
+                                    tracked.CurrentValues.SetValues(entity);
+                                    break;
+                                }
+                            }
+                        }
+                        context.Set<T>().Update(entity);
+                        break;
+                    }
                 case EntityState.Added:
                 case EntityState.Modified:
                     break;
@@ -229,7 +246,7 @@ namespace Quantum.FrameWorkCore.EFEx
             {
                 int skip = pageInfo.EffectiveSkip;
                 if (skip > 0) query = query.Skip(skip);
-                query = query.Take(pageInfo.PageSize);
+                if (pageInfo.PageSize < int.MaxValue) query = query.Take(pageInfo.PageSize);
             }
             return query;
         }

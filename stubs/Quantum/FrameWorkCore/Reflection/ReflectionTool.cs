@@ -15,6 +15,19 @@ namespace Quantum.FrameWorkCore.Reflection
         private static readonly ConcurrentDictionary<Type, PropertyInfoSet> properties = new ConcurrentDictionary<Type, PropertyInfoSet>();
         private static readonly ConcurrentDictionary<Tuple<MemberInfo, Type>, Attribute> attributes = new ConcurrentDictionary<Tuple<MemberInfo, Type>, Attribute>();
 
+        private static readonly ConcurrentDictionary<Tuple<MemberInfo, Type>, Attribute> registered = new ConcurrentDictionary<Tuple<MemberInfo, Type>, Attribute>();
+
+        /// <summary>
+        /// Gives <paramref name="member"/> an attribute at run time (it replaces one of the same type given
+        /// before); <see cref="GetCustomAttributeEx{T}"/> finds it ahead of the declared ones.
+        /// </summary>
+        public static void RegisterAttribute(MemberInfo member, Attribute attribute)
+        {
+            if (member == null || attribute == null)
+                throw new ArgumentNullException(member == null ? nameof(member) : nameof(attribute));
+            registered[Tuple.Create(member, attribute.GetType())] = attribute;
+        }
+
         /// <summary>Convert-value attributes found for a property, by the key the caller builds.</summary>
         public static readonly ConcurrentDictionary<string, Attribute> cacheConvertValue = new ConcurrentDictionary<string, Attribute>();
 
@@ -71,7 +84,8 @@ namespace Quantum.FrameWorkCore.Reflection
         /// <summary>
         /// The member's attribute of type T (inherited ones included); null when it has none. With
         /// <paramref name="cacheKey"/>, an attribute put in <see cref="cacheConvertValue"/> under
-        /// DeclaringTypeName + MemberName + cacheKey (set at run time) is taken first.
+        /// DeclaringTypeName + MemberName + cacheKey (set at run time) is taken first; then one given with
+        /// <see cref="RegisterAttribute"/>.
         /// </summary>
         public static T GetCustomAttributeEx<T>(this MemberInfo member, string cacheKey = null) where T : Attribute
         {
@@ -83,6 +97,8 @@ namespace Quantum.FrameWorkCore.Reflection
                 if (cacheConvertValue.TryGetValue(key, out var cached) && cached is T hit)
                     return hit;
             }
+            if (registered.TryGetValue(Tuple.Create(member, typeof(T)), out var given))
+                return (T)given;
             return (T)attributes.GetOrAdd(Tuple.Create(member, typeof(T)), k => k.Item1.GetCustomAttribute(k.Item2, true));
         }
     }

@@ -1,7 +1,11 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkWin.ProxyServices), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.FrameWorkWin.ProxyServices), which can't be had: the framework's operation lock under this
+// namespace; the same as Quantum.FrameWorkCore.Log.FunctionStatusProxyService (QuantumLockManagerProxy is inherited).
 namespace Quantum.FrameWorkWin.ProxyServices
 {
-    public static class FunctionStatusProxyService
+    public class FunctionStatusProxyService : global::Quantum.FrameWorkCore.Log.FunctionStatusProxyService
     {
+        private FunctionStatusProxyService()
+        {
+        }
     }
 }

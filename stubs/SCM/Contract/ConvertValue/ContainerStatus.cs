@@ -6,5 +6,6 @@ namespace SCM.Contract.ConvertValue
         PartPicked,
         Picked,
         PackagedMergedPallet,
+        集货单打印,
     }
 }

@@ -7,6 +7,7 @@ namespace SCM.RoleManage.DTO
         public const string CUSTOMER = "CUSTOMER";
         public const string VENDOR = "VENDOR";
         public const string CARRIER = "CARRIER";
+        public const string Y = "Y";
         public const string STRING_Y = "Y";
         public const string STRING_N = "N";
         public const string STOCK_NUM_3 = "3";

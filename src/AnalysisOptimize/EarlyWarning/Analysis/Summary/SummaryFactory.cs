@@ -1,6 +1,5 @@
 using Quantum.Framework;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Constant;
 
 namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.Summary
 {

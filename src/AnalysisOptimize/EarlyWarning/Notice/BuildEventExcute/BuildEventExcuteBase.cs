@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api.Message;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.DTO;

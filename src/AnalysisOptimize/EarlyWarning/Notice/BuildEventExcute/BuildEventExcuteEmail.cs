@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api.Message;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.Message.DTO.Enum;
 using SCM.WMS7.DTO.Enum.EarlyWarning;

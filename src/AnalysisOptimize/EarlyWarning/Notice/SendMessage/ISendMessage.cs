@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api.Message;
 using SCM.WMS7.DTO.Enum.EarlyWarning;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Utility;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -31,7 +31,6 @@ using SCM.WMS7.Service.LocationStrategy;
 using SCM.WMS7.Service.LocationStrategy.SortStrategy;
 using SCM.WMS7.Service.LocationStrategy.StrategyWay;
 using SCM.WMS7.Service.Mobile.Implement.HHT;
-using SCM.WMS7.Service.PrintService;
 using SCM.WMS7.Service.UserCodeRule;
 using System;
 using System.Collections.Generic;

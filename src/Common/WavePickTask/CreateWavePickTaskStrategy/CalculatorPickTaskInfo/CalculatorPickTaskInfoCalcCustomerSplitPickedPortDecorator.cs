@@ -5,7 +5,6 @@ using SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calculator
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Template = SCM.WMS7.Core.Template;
 using Autofac.Util;
 namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.CalculatorPickTaskInfo
 {

@@ -17,7 +17,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.CustomsDeclaration.DRADERA;
 using Quantum.FrameWorkCore.WebUI;
-using StringExtensions = Quantum.FrameWorkCore.StringExtensions;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
 {

@@ -5,5 +5,6 @@ namespace SCM.WMS7.DTO.Other.WorkBench.QueryDTO
         string ExceptionMsg { get; set; }
         string Request { get; set; }
         string Response { get; set; }
+        void CommitLogDb();
     }
 }

@@ -1,7 +1,8 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.QueryDto.Master
 {
     public class EntityQuery
     {
-        public string Wheres { get; set; }
+        public List<Where> Wheres { get; set; }
     }
 }

@@ -6,10 +6,19 @@ namespace Quantum.FrameWorkCore.Cache.SessionEx
 
     public static class NewInstanceEachCall
     {
+        /// <summary>The session id of the running flow.</summary>
+        public static string SessionID => UserContext.GetUserSessionID();
+
         /// <summary>The session value under the key, when it is a T; default(T) otherwise.</summary>
         public static T GetSession<T>(string key)
         {
-            var session = UserContext.GetSession(UserContext.GetUserSessionID());
+            return GetSession<T>(UserContext.GetUserSessionID(), key);
+        }
+
+        /// <summary>The value under the key in the given session, when it is a T; default(T) otherwise.</summary>
+        public static T GetSession<T>(string sessionId, string key)
+        {
+            var session = UserContext.GetSession(sessionId);
             if (session != null && key != null && session.TryGetValue(key, out var v) && v is T t)
                 return t;
             return default(T);

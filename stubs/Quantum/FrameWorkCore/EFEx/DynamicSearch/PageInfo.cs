@@ -6,8 +6,8 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     using global::System.Collections.Generic;
 
     /// <summary>
-    /// Paging and sorting of a search. CurrentPage counts from 1. A PageSize of 0 or less means
-    /// no limit. SortField may hold several fields separated by commas, each optionally followed
+    /// Paging and sorting of a search. CurrentPage counts from 1. PageSize is int.MaxValue (no
+    /// limit) until set; 0 or less also means no limit. SortField may hold several fields separated by commas, each optionally followed
     /// by ASC or DESC ("OWNER_ID ASC,SETTING_ID DESC"); SortDirection applies to the fields that
     /// carry no direction of their own (it may also be a comma list matching the fields).
     /// </summary>
@@ -15,7 +15,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     {
         public int CurrentPage { get; set; } = 1;
 
-        public int PageSize { get; set; }
+        public int PageSize { get; set; } = int.MaxValue;
 
         public string SortField { get; set; }
 
@@ -39,7 +39,8 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             {
                 return 0;
             }
-            return Math.Max(CurrentPage - 1, 0) * PageSize;
+            long skip = (long)Math.Max(CurrentPage - 1, 0) * PageSize;
+            return skip > int.MaxValue ? int.MaxValue : (int)skip;
         }
 
         /// <summary>The number of rows to skip: SkipCount when set, otherwise from CurrentPage.</summary>
@@ -51,7 +52,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             {
                 return TotalCount > 0 ? 1 : 0;
             }
-            return (TotalCount + PageSize - 1) / PageSize;
+            return (int)(((long)TotalCount + PageSize - 1) / PageSize);
         }
 
         /// <summary>

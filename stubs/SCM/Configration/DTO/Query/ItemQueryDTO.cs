@@ -3,8 +3,8 @@ namespace SCM.Configration.DTO.Query
 {
     public class ItemQueryDTO
     {
-        public decimal? Volume { get; set; }
-        public decimal? GrossWGT { get; set; }
+        public decimal Volume { get; set; }
+        public decimal GrossWGT { get; set; }
         public string DomainName { get; set; }
         public string ItemID { get; set; }
         public string ItemName { get; set; }

@@ -5,8 +5,8 @@ namespace SCM.Message.DTO.WMSDTO
     {
         public string WH_ID { get; set; }
         public string PAYABLE_ID { get; set; }
-        public string STATUS { get; set; }
-        public string IS_FORWARD { get; set; }
+        public int STATUS { get; set; }
+        public bool IS_FORWARD { get; set; }
         public string UPDATED_BY { get; set; }
         public string UPDATED_BY_NAME { get; set; }
     }

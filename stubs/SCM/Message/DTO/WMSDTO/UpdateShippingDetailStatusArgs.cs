@@ -4,7 +4,7 @@ namespace SCM.Message.DTO.WMSDTO
     public class UpdateShippingDetailStatusArgs
     {
         public decimal LineId { get; set; }
-        public string StatusId { get; set; }
+        public int StatusId { get; set; }
         public int ProcessStatus { get; set; }
         public string OwnerId { get; set; }
         public string SkuId { get; set; }

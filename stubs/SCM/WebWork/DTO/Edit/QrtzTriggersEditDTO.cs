@@ -11,8 +11,8 @@ namespace SCM.WebWork.DTO.Edit
         public string TRIGGER_TYPE { get; set; }
         public long? START_TIME { get; set; }
         public long? END_TIME { get; set; }
-        public long? REPEAT_COUNT { get; set; }
-        public long? REPEAT_INTERVAL { get; set; }
+        public string REPEAT_COUNT { get; set; }
+        public string REPEAT_INTERVAL { get; set; }
         public string CRON_EXPRESSION { get; set; }
     }
 }

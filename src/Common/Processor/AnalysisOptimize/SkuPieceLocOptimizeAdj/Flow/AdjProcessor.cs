@@ -7,7 +7,6 @@ using SCM.WMS7.Contract.WMS7.IService;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Processor.ShippingProcessor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Maps;
 

@@ -3,7 +3,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Processor.ShippingProcessor;
 using SCM.WMS7.Service.IService;
 
 namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj.Flow

@@ -33,6 +33,24 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 
         public string Field { get; set; }
 
+        /// <summary>Same as Field (not serialized).</summary>
+        [global::Newtonsoft.Json.JsonIgnore]
+        [global::System.Text.Json.Serialization.JsonIgnore]
+        public string ColumnName
+        {
+            get { return Field; }
+            set { Field = value; }
+        }
+
+        /// <summary>Same as Field (not serialized).</summary>
+        [global::Newtonsoft.Json.JsonIgnore]
+        [global::System.Text.Json.Serialization.JsonIgnore]
+        public string Name
+        {
+            get { return Field; }
+            set { Field = value; }
+        }
+
         public QueryMethod Method { get; set; }
 
         public object Value { get; set; }

@@ -3,6 +3,10 @@ namespace SCM.Contract.Log.DTO.Query
 {
     public class BomImportQueryDTO
     {
+        public string IS_ACTIVE { get; set; }
+        public string IS_BOM_ONLY { get; set; }
+        public string IS_MAIN_CONPONENT { get; set; }
+        public string IS_INHERIT_LOT { get; set; }
         public string BOM_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string COMPONENT_SKU_ID { get; set; }

@@ -5,7 +5,6 @@ using FENLARIA.CDP.WMS7;
 using FENLARIA.WMS7.DTO.Enum;
 using FENLARIA.WMS7.Model.Models;
 using FENLARIA.WMS7.Service;
-using static FENLARIA.WMS7.Service.CommonMethod;
 
 using System.ServiceModel;
 using Quantum.FrameWorkCore.ExceptionEx;
