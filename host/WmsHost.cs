@@ -31,6 +31,7 @@ namespace SCM.WMS7.Host
             var address = configuration["Host:Address"] ?? "127.0.0.1";
             var port = configuration["Host:Port"] ?? "5080";
             builder.WebHost.UseUrls($"http://{address}:{port}");
+            SCM.StandIns.SuiteSettings.Load(configuration);
 
             var serviceRegisters = RegisterTypes<IQuantumServiceRegister>();
             foreach (var register in serviceRegisters)
@@ -40,6 +41,8 @@ namespace SCM.WMS7.Host
             builder.Host.ConfigureContainer<ContainerBuilder>(container =>
             {
                 var containerRegisters = RegisterTypes<IQuantumAdvancedServcieRegister>();
+                // The other systems of the suite that the services call, as their stand-ins.
+                container.RegisterType<SCM.StandIns.MQProducerService>().As<SCM.Contract.WebWork.IService.IMQProducerService>().SingleInstance();
                 if (serviceRegisters.Length == 0 && containerRegisters.Length == 0)
                     RegisterBuiltServices(container);
                 foreach (var register in containerRegisters)

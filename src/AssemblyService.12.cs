@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.TMS7;
 using SCM.WMS7.Dao.EF;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.Autofac;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Input;
 using SCM.WMS7.DTO.KeyConst;

@@ -37,7 +37,6 @@ using SCM.WMS7.DTO.Outbound;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Report;
 using SCM.WMS7.DTO.Sharing;
-using SCM.WMS7.DTO.Task;
 using SCM.WMS7.DTO.Tip;
 using SCM.WMS7.DTO.TmsWMS;
 using SCM.WMS7.DTO.VasModel;

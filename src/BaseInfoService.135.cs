@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Tools;
 using Quantum.FrameWorkCore.Util;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using SCM.WMS7.Model.PrintCommand.Task;
 using SCM.WMS7.DTO.Data;
 using SCM.WMS7.DTO.Outbound;
 using SCM.WMS7.Model.Common;

@@ -39,7 +39,6 @@ using SCM.WMS7.Service.Common;
 using SCM.Contract.WMS7.ViewModel.BaseInfo;
 using Newtonsoft.Json;
 using SCM.WMS7.DTO.WMS.ViewModel.Common;
-using SCM.WMS7.Service.Common.File;
 using SCM.Contract.WMS7.ViewModel.Mobile;
 using SCM.Contract.Configration.ViewModels.SysParam;
 using SCM.Contract.WMS7.ViewModel.Other;

@@ -21,7 +21,6 @@ using Quantum.FrameWorkCore.UserContext;
 using Quantum.FrameWorkCore.Utils;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.RoleManage;
-using SCM.Contract.Tools.AutoMapper;
 using SCM.Contract.WebApi.Outbound;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.BasicParam;

@@ -52,7 +52,6 @@ using SCM.WMS7.DTO.SyncWcs;
 using SCM.WMS7.DTO.View;
 using SCM.WMS7.DTO.WCS;
 using SCM.WMS7.DTO.WCS.Response;
-using SCM.WMS7.DTO.WCS.Task;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Services;
 using SCM.WMS7.Service.Basic;

@@ -28,7 +28,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Search;
 using SCM.WMS7.DTO.Search.Sys;
 using SCM.WMS7.DTO.Output;
-using SCM.WMS7.DTO.Task;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Api;

@@ -35,7 +35,6 @@ using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.CustomerAdded.Param;
 using SCM.WMS7.Service.CustomerAdded.Result;
-using SCM.WMS7.Service.Details;
 using SCM.WMS7.Service.Ftp;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Lpn;

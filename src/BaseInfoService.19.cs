@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.Return;
 using SCM.WMS7.DTO.Shipping;
 using SCM.WMS7.DTO.TMS;
 using SCM.WMS7.DTO.Work;
-using SCM.WMS7.Model.Dapper;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;

@@ -30,7 +30,6 @@ using System.Linq.Expressions;
 using Quantum.Framework.Infrastructure.Startup;
 using SCM.WMS7.DTO.Enum.FullBoxHub;
 using Microsoft.EntityFrameworkCore.Internal;
-using SCM.Configration.DTO.System;
 
 namespace SCM.WMS7.Service
 {

@@ -1,3 +1,4 @@
+    using SCM.WMS7.DTO.Result;
 namespace SCM.WMS7.Service
 {
     #region - NAMESPACES -

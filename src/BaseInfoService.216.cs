@@ -16,7 +16,6 @@ using SCM.Contract.WMS7.IService;
 using SCM.Contract.WMS7.Service;
 using SCM.RolemanaGee.contract.RoleManage.IService;
 using SCM.RoleManage.DTO;
-using SCM.Infrastructure.AutoMapper;
 using SCM.WMS7.DTO.AllocationRule;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -9,7 +9,6 @@ using SCM.WMS7.DTO.Location;
 using SCM.WMS7.DTO.SKU;
 using SCM.WMS7.Model;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Utility.Dapper.Object;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;

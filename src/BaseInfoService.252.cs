@@ -50,7 +50,6 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.CommonBase;
 using SCM.ThirdParty.Model.Models;
 using PropertyChanged;
-using SCM.WMS7.DTO.Task;
 using System.Reflection.Metadata;
 using SCM.WMS7.DTO.Cartonization.Process;
 

@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.InputDTO;
 using SCM.WMS7.DTO.OutputDTO;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.DTO.Task;
 using SCM.WMS7.Job.Server.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AbstractClass;

@@ -21,7 +21,6 @@ using SCM.WMS7.Contract.IService;
 using SCM.WMS7.Service.IService;
 using System.Data.Common;
 
-using SCM.WMS7.Contract.Dapper;
 using SCM.WMS7.Proxy;
 using SCM.WMS7.Service.Tools;
 using MySqlConnector;

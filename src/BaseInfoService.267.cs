@@ -26,7 +26,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Right;
 using SCM.WMS7.DTO.Show;
-using SCM.WMS7.DTO.System;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Engine;

@@ -6,7 +6,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.DTO.Object;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.Common;

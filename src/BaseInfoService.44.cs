@@ -7,7 +7,6 @@ using MySqlConnector;
 using SCM.WMS7.Model.DTO;
 using SCM.WMS7.Model.DTO.BaseInfo;
 using SCM.WMS7.Model.DTO.Receipt;
-using SCM.WMS7.Model.DTO.Task;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;

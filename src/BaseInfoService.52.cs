@@ -50,7 +50,6 @@ namespace SCM.WMS7.Service
     using ExceptionEx = Quantum.FrameWorkCore.ExceptionEx.BusinessException;
     using Quantum.FrameWorkCore.Log;
     using Z.EntityFramework.Plus;
-    using SCM.Contract.Log.SCM.Integration.Model;
     using SCM.WMS7.Service.Account;
     using Nest;
     using SCM.Contract.WebWork.IService;

@@ -49,7 +49,6 @@ using SCM.WMS7.WebModel.Reporting.Carton;
 using SCM.WMS7.WebModel.Reporting.License;
 using SCM.WMS7.WebModel.Reporting.Location;
 using SCM.WMS7.WebModel.Reporting.Lpn;
-using SCM.WMS7.WebModel.System;
 using SCM.WMS7.WebModel.WHEntry.Label;
 using SCM.WMS7.WebModel.WHEntry.SKU;
 using SCM.WMS7.WebModel.WHOut.Billing;

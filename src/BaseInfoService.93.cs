@@ -36,7 +36,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.General;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.DTO.Task;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;

@@ -1,3 +1,4 @@
+    using FunctionStatusProxyService;
 using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
 namespace SCM.WMS7.Service
 {

@@ -60,7 +60,6 @@ using SCM.Contract.WMS7;
 using Newtonsoft.Json;
 using System.Net.Http;
 using Quantum.ServicesContent;
-using SCM.WMS7.Service.CommonHelper;
 using Quantum.FrameWorkCore.Security.Exception.Wechat;
 using SCM.WMS7.Service.Appointment.Validator;
 using SCM.WMS7.Service.IntegrateService;

@@ -14,7 +14,6 @@ using SCM.Common.InjunctionDTO;
 using SCM.Common.MVCCommon;
 using SCM.Other.Common.Utils;
 using SCM.Other.Common.Utils.RequestEntity;
-using SCM.Other.Common.Utils.RequestEntity.Collections;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;

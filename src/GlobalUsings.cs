@@ -7,3 +7,4 @@ global using SCM.WMS7.Model.Models;
 global using JsonEx = Quantum.FrameWorkCore.JsonEx;
 global using UserSession = Quantum.FrameWorkCore.UserSession;
 global using SessionEx = Quantum.FrameWorkCore.Cache.SessionEx;
+global using ExceptionEx = Quantum.FrameWorkCore.ExceptionEx;

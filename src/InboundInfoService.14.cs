@@ -1,3 +1,4 @@
+using FunctionStatusProxyService;
 using SCM.WMS7.DTO;
 namespace SCM.WMS7.Service
 {

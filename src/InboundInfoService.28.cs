@@ -30,7 +30,6 @@ using SCM.WMS7.QC.Service.Interface;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.enums;
-using SCM.WMS7.Service.Common.File.Export.Model;
 using SCM.WMS7.Service.Common.OMS;
 using SCM.WMS7.Service.Inbound.Processor.UltimatePreReceipt;
 using SCM.WMS7.Service.IService;

@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Result;
-using SCM.WMS7.DTO.Task;
 using SCM.WMS7.Model.BaseClass;
 using SCM.WMS7.Model.BaseClass.Model;
 using SCM.WMS7.Model.InterfaceEntity;

@@ -29,7 +29,6 @@ using System.Data;
 using Quantum.Applications.GlobalNumber.IService;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.Service.ExcelImport.Export;
-using SCM.WMS7.DTO.File;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.FileIO.ExportOptions;
 using Quantum.FrameWorkCore.WebUI;

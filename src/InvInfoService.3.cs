@@ -54,7 +54,6 @@ using SCM.WMS7.DTO.Import;
 using SCM.WMS7.DTO.Json;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.DTO.SCM.WMS_WebAPI.Common.Charging;
 using SCM.WMS7.DTO.Trigger;
 using SCM.WMS7.Model.Entities;
 using SCM.WMS7.Model.Models;

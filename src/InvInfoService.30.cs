@@ -21,7 +21,6 @@ using SCM.Contract.ConvertValue;
 using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.RFID.Models;
 using SCM.Contract.WMS7.RFID.Models.Dictionary;
-using SCM.Contract.WMS7.Task;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Common.Templates;

@@ -18,7 +18,6 @@ using SCM.WMS7.DTO.Query.GeneralSearch;
 using SCM.WMS7.DTO.Query.Interface;
 using SCM.WMS7.DTO.Query.MoveOrder;
 using SCM.WMS7.DTO.Query.Other;
-using SCM.WMS7.DTO.Query.Task;
 using SCM.WMS7.DTO.Query.WaveIn;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

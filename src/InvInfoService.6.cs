@@ -67,7 +67,6 @@ using SCM.WMS7.Service.WebApi.Barcode;
 using SCM.WMS7.Service.WebApi.PushWms;
 using SCM.WMS7.Service.WorkWave;
 using SCM.WMS7.Service.WorkWave.Wave;
-using SCM.WMS7.Service.WorkWave.Wave.Func;
 using SCM.WMS7.Service.WorkWave.Wave.WaveRule;
 using SCM.WMS7.Service.B2B;
 using System;

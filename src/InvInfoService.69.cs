@@ -51,7 +51,6 @@ using SCM.WMS7.Service.Inv.Trigger;
 using System.Reflection;
 using AutoMapper;
 using SCM.WMS7.Service.Inv.Adjustment;
-using SCM.WMS7.Service.ShipInvoice.Task.Executor;
 using System.Transactions;
 using Quantum.FrameWorkCore.MiddleWare.Transaction;
 using SCM.WMS7.DataAccess;

@@ -7,7 +7,6 @@ using Quantum.Framework;
 using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.Service.OperateTask.Tasks;
 using SCM.WMS7.DTO.Query;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.ExceptionEx.Extensions;

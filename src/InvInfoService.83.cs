@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
-using SCM.WMS7.DTO.Convert;
 using SCM.WMS7.DTO.Csv;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -28,7 +28,6 @@ using SCM.WMS7.Service.Millction;
 using SCM.WMS7.DTO.Message;
 using SCM.WMS7.Service.Outb;
 using Quantum.FrameWorkCore.UserSession;
-using SCM.WMS7.DTO.Task;
 using Quantum.FrameWorkCore.DataCache;
 using SCM.WMS7.DTO.Query;
 using SCM.Contract.Common;

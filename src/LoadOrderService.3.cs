@@ -16,7 +16,6 @@ using SCM.Contract.Common;
 using SCM.Contract.Log;
 using SCM.Contract.TMS7;
 using SCM.Contract.WMS7;
-using SCM.Contract.WMS7.Dapper;
 using SCM.Contract.WMS7.IService;
 using SCM.Contract.WMS7.Model;
 using SCM.Contract.WebApi;

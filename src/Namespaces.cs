@@ -3982,7 +3982,6 @@ namespace SCM.Common.API.Models.Extension { }
 namespace SCM.Common.Attributes { }
 namespace SCM.Common.Base.Client.Consts { }
 namespace SCM.Common.Base.ORM.Addlog.Service.Service { }
-namespace SCM.Common.Base.ORM.Dapper.UnitWork { }
 namespace SCM.Common.Base.Share.Consts { }
 namespace SCM.Common.Base.Share.Util { }
 namespace SCM.Common.Base.Share.Util.Common { }
@@ -4152,7 +4151,6 @@ namespace SCM.Configration.DTO.Result { }
 namespace SCM.Configration.DTO.Station { }
 namespace SCM.Configration.DTO.Statistics { }
 namespace SCM.Configration.DTO.Synchronization { }
-namespace SCM.Configration.DTO.System { }
 namespace SCM.Configration.DTO.Tree { }
 namespace SCM.Configration.DTO.Udf { }
 namespace SCM.Configration.DataModel { }
@@ -4316,7 +4314,6 @@ namespace SCM.Contract.Common.DTO.RedisPubSub { }
 namespace SCM.Contract.Common.DTO.SecurityData { }
 namespace SCM.Contract.Common.DTO.TMS { }
 namespace SCM.Contract.Common.DTOs { }
-namespace SCM.Contract.Common.Dapper { }
 namespace SCM.Contract.Common.Data { }
 namespace SCM.Contract.Common.DataModel { }
 namespace SCM.Contract.Common.DataProtocol { }
@@ -4484,7 +4481,6 @@ namespace SCM.Contract.Configration.WebApi { }
 namespace SCM.Contract.Configration.XmlHelper { }
 namespace SCM.Contract.ConfigrationCloud { }
 namespace SCM.Contract.Const { }
-namespace SCM.Contract.Contacts.DTO.Learun.System { }
 namespace SCM.Contract.Contract.ERP { }
 namespace SCM.Contract.ConvertBuilder { }
 namespace SCM.Contract.ConvertValue { }
@@ -4599,12 +4595,10 @@ namespace SCM.Contract.Log.IServices { }
 namespace SCM.Contract.Log.LogResult { }
 namespace SCM.Contract.Log.LogService { }
 namespace SCM.Contract.Log.Model { }
-namespace SCM.Contract.Log.Model.System { }
 namespace SCM.Contract.Log.Models { }
 namespace SCM.Contract.Log.Models.LogAndon { }
 namespace SCM.Contract.Log.Request { }
 namespace SCM.Contract.Log.Response { }
-namespace SCM.Contract.Log.SCM.Integration.Model { }
 namespace SCM.Contract.Log.SerivceDependence { }
 namespace SCM.Contract.Log.Service { }
 namespace SCM.Contract.Log.Services { }
@@ -4862,7 +4856,6 @@ namespace SCM.Contract.Time { }
 namespace SCM.Contract.Tms.Api.API { }
 namespace SCM.Contract.Tms.Api.DTO.TmsFeign { }
 namespace SCM.Contract.Tms7.Service { }
-namespace SCM.Contract.Tools.AutoMapper { }
 namespace SCM.Contract.UserInfo { }
 namespace SCM.Contract.Utils { }
 namespace SCM.Contract.WEBWORK { }
@@ -4877,7 +4870,6 @@ namespace SCM.Contract.WMS7.Additional.Order { }
 namespace SCM.Contract.WMS7.App { }
 namespace SCM.Contract.WMS7.Assistance { }
 namespace SCM.Contract.WMS7.BackGroundTask { }
-namespace SCM.Contract.WMS7.BackGroundTask.Task { }
 namespace SCM.Contract.WMS7.Biz { }
 namespace SCM.Contract.WMS7.Common { }
 namespace SCM.Contract.WMS7.Common.ConvertHepler { }
@@ -4990,7 +4982,6 @@ namespace SCM.Contract.WMS7.DTOs { }
 namespace SCM.Contract.WMS7.DTOs.Print { }
 namespace SCM.Contract.WMS7.DTOs.Report { }
 namespace SCM.Contract.WMS7.DTOs.Search { }
-namespace SCM.Contract.WMS7.Dapper { }
 namespace SCM.Contract.WMS7.Data { }
 namespace SCM.Contract.WMS7.DataCollection.Define { }
 namespace SCM.Contract.WMS7.DataContract { }
@@ -5018,7 +5009,6 @@ namespace SCM.Contract.WMS7.Enums { }
 namespace SCM.Contract.WMS7.Enums.Send { }
 namespace SCM.Contract.WMS7.Event { }
 namespace SCM.Contract.WMS7.Ex { }
-namespace SCM.Contract.WMS7.Exception { }
 namespace SCM.Contract.WMS7.Exceptions { }
 namespace SCM.Contract.WMS7.Export { }
 namespace SCM.Contract.WMS7.FileRelated { }
@@ -5277,7 +5267,6 @@ namespace SCM.Contract.WMS7.Service.Enums { }
 namespace SCM.Contract.WMS7.Service.IService { }
 namespace SCM.Contract.WMS7.Service.LocationService { }
 namespace SCM.Contract.WMS7.Service.Proxy { }
-namespace SCM.Contract.WMS7.Service.Task { }
 namespace SCM.Contract.WMS7.Service.WaveStockup.IService { }
 namespace SCM.Contract.WMS7.ServiceAgent { }
 namespace SCM.Contract.WMS7.ServiceArg { }
@@ -5304,7 +5293,6 @@ namespace SCM.Contract.WMS7.SumTask { }
 namespace SCM.Contract.WMS7.SumTask.Dto { }
 namespace SCM.Contract.WMS7.SumTask.Service { }
 namespace SCM.Contract.WMS7.Tabloid { }
-namespace SCM.Contract.WMS7.Task { }
 namespace SCM.Contract.WMS7.ThirdParty { }
 namespace SCM.Contract.WMS7.Transaction.RfHost { }
 namespace SCM.Contract.WMS7.TransportPlanning { }
@@ -5491,7 +5479,6 @@ namespace SCM.Id.Service.Generate { }
 namespace SCM.Id.Service.OutApi.IService { }
 namespace SCM.ImportExport { }
 namespace SCM.ImportExport.Excel { }
-namespace SCM.Infrastructure.AutoMapper { }
 namespace SCM.Infrastructure.Exceptions { }
 namespace SCM.Infrastructure.IntegrationService.DTO { }
 namespace SCM.Infrastructure.Redis { }
@@ -5586,7 +5573,6 @@ namespace SCM.OpenAPI.WMS7.RequestModels.IService.Closeout { }
 namespace SCM.Other.Common.Utils { }
 namespace SCM.Other.Common.Utils.Configurations { }
 namespace SCM.Other.Common.Utils.RequestEntity { }
-namespace SCM.Other.Common.Utils.RequestEntity.Collections { }
 namespace SCM.OutContract.ASN.IService { }
 namespace SCM.OutContract.AWV { }
 namespace SCM.Platform.Service { }
@@ -5648,7 +5634,6 @@ namespace SCM.RoleManage.DTO.Sys { }
 namespace SCM.RoleManage.DTO.UMS { }
 namespace SCM.RoleManage.DTO.User { }
 namespace SCM.RoleManage.DTO.WmsEntryDTO { }
-namespace SCM.RoleManage.Dapper.SqlMapper { }
 namespace SCM.RoleManage.Enum { }
 namespace SCM.RoleManage.Enum.InputEnum { }
 namespace SCM.RoleManage.Enumerations { }
@@ -5696,9 +5681,6 @@ namespace SCM.SD7.DTO.O2O.MiObject { }
 namespace SCM.SD7.DTO.RoamingServiceReprocess { }
 namespace SCM.SD7.DTO.Taobao { }
 namespace SCM.SD7.DTO.Taobao.UpdateTaobaoDto { }
-namespace SCM.SD7.DTO.Task { }
-namespace SCM.SD7.DTO.Task.ScheduleTask { }
-namespace SCM.SD7.DTO.Task.ScheduleTask.Input { }
 namespace SCM.SPS.RFID.DTO { }
 namespace SCM.SPS.RFID.Service { }
 namespace SCM.SPS.RFID.Utility { }
@@ -5931,7 +5913,6 @@ namespace SCM.WMS7.Common.Extension { }
 namespace SCM.WMS7.Common.Extension.ObjectExtension { }
 namespace SCM.WMS7.Common.Extensions { }
 namespace SCM.WMS7.Common.Extensions.OperateDataSourceExtension { }
-namespace SCM.WMS7.Common.File { }
 namespace SCM.WMS7.Common.FrameRelevant { }
 namespace SCM.WMS7.Common.Helper { }
 namespace SCM.WMS7.Common.Helpers { }
@@ -5952,7 +5933,6 @@ namespace SCM.WMS7.Common.QuantityCompute { }
 namespace SCM.WMS7.Common.Reflection { }
 namespace SCM.WMS7.Common.ShippingStockup { }
 namespace SCM.WMS7.Common.SysSetting { }
-namespace SCM.WMS7.Common.Task.TaskModel { }
 namespace SCM.WMS7.Common.Tools { }
 namespace SCM.WMS7.Common.Util { }
 namespace SCM.WMS7.Common.Utilities { }
@@ -5996,7 +5976,6 @@ namespace SCM.WMS7.Contract.DMLServices.Processors { }
 namespace SCM.WMS7.Contract.DTO { }
 namespace SCM.WMS7.Contract.DTO.Query { }
 namespace SCM.WMS7.Contract.DTO.WaveManage { }
-namespace SCM.WMS7.Contract.Dapper { }
 namespace SCM.WMS7.Contract.Device.IService { }
 namespace SCM.WMS7.Contract.Device.Request { }
 namespace SCM.WMS7.Contract.Dtos { }
@@ -6111,7 +6090,6 @@ namespace SCM.WMS7.DAL.Iconfig { }
 namespace SCM.WMS7.DAL.Repository { }
 namespace SCM.WMS7.DAO { }
 namespace SCM.WMS7.DAO.Common { }
-namespace SCM.WMS7.DAO.File { }
 namespace SCM.WMS7.DAO.Inbound { }
 namespace SCM.WMS7.DAO.Interface { }
 namespace SCM.WMS7.DAO.Query { }
@@ -6155,7 +6133,6 @@ namespace SCM.WMS7.DTO.ASN.Temp { }
 namespace SCM.WMS7.DTO.ASNR { }
 namespace SCM.WMS7.DTO.Acceptance { }
 namespace SCM.WMS7.DTO.Accepted { }
-namespace SCM.WMS7.DTO.Action { }
 namespace SCM.WMS7.DTO.ActionParam { }
 namespace SCM.WMS7.DTO.ActionParams { }
 namespace SCM.WMS7.DTO.Active { }
@@ -6276,6 +6253,7 @@ namespace SCM.WMS7.DTO.Api.MIVETRO { }
 namespace SCM.WMS7.DTO.Api.MaterialCalling { }
 namespace SCM.WMS7.DTO.Api.MelveTia { }
 namespace SCM.WMS7.DTO.Api.Mes { }
+namespace SCM.WMS7.DTO.Api.Message { }
 namespace SCM.WMS7.DTO.Api.Mitano { }
 namespace SCM.WMS7.DTO.Api.Mivirio { }
 namespace SCM.WMS7.DTO.Api.Mobile { }
@@ -6328,7 +6306,6 @@ namespace SCM.WMS7.DTO.Api.RALBENO { }
 namespace SCM.WMS7.DTO.Api.RF { }
 namespace SCM.WMS7.DTO.Api.RF.ApiProxy { }
 namespace SCM.WMS7.DTO.Api.RF.Reply { }
-namespace SCM.WMS7.DTO.Api.RF.Type { }
 namespace SCM.WMS7.DTO.Api.Rabbit.MessageBody.TC { }
 namespace SCM.WMS7.DTO.Api.RabbitMQ { }
 namespace SCM.WMS7.DTO.Api.Receipt { }
@@ -6345,7 +6322,6 @@ namespace SCM.WMS7.DTO.Api.Result.Modle { }
 namespace SCM.WMS7.DTO.Api.Returns { }
 namespace SCM.WMS7.DTO.Api.Rf.ToteStore { }
 namespace SCM.WMS7.DTO.Api.RfidWebApi { }
-namespace SCM.WMS7.DTO.Api.SCM { }
 namespace SCM.WMS7.DTO.Api.SOLTETOR { }
 namespace SCM.WMS7.DTO.Api.SYVODOR { }
 namespace SCM.WMS7.DTO.Api.Sale { }
@@ -6381,7 +6357,6 @@ namespace SCM.WMS7.DTO.Api.TMS7 { }
 namespace SCM.WMS7.DTO.Api.TMSDTO { }
 namespace SCM.WMS7.DTO.Api.TPA { }
 namespace SCM.WMS7.DTO.Api.TV { }
-namespace SCM.WMS7.DTO.Api.Task { }
 namespace SCM.WMS7.DTO.Api.Telvovik { }
 namespace SCM.WMS7.DTO.Api.ThirdParty { }
 namespace SCM.WMS7.DTO.Api.Tms { }
@@ -6462,7 +6437,6 @@ namespace SCM.WMS7.DTO.AutoMap { }
 namespace SCM.WMS7.DTO.AutoMap.OwnerAutoMapper { }
 namespace SCM.WMS7.DTO.AutoMap.OwnerContactAutoMapper { }
 namespace SCM.WMS7.DTO.AutoMapper { }
-namespace SCM.WMS7.DTO.Autofac { }
 namespace SCM.WMS7.DTO.Auxiliary { }
 namespace SCM.WMS7.DTO.Aviation { }
 namespace SCM.WMS7.DTO.Avo.Cross { }
@@ -6625,7 +6599,6 @@ namespace SCM.WMS7.DTO.Command.PackInfo { }
 namespace SCM.WMS7.DTO.Command.QC { }
 namespace SCM.WMS7.DTO.Command.Receipt { }
 namespace SCM.WMS7.DTO.Command.SolviriaPort { }
-namespace SCM.WMS7.DTO.Command.System { }
 namespace SCM.WMS7.DTO.Command.WorkLink { }
 namespace SCM.WMS7.DTO.CommandArgs { }
 namespace SCM.WMS7.DTO.CommandDTO { }
@@ -6651,7 +6624,6 @@ namespace SCM.WMS7.DTO.Common.CMM.DTO { }
 namespace SCM.WMS7.DTO.Common.COM { }
 namespace SCM.WMS7.DTO.Common.Calvinix { }
 namespace SCM.WMS7.DTO.Common.CmdDTO { }
-namespace SCM.WMS7.DTO.Common.Collections { }
 namespace SCM.WMS7.DTO.Common.CommonDTO { }
 namespace SCM.WMS7.DTO.Common.CommonMethod { }
 namespace SCM.WMS7.DTO.Common.CommonModel { }
@@ -6763,7 +6735,6 @@ namespace SCM.WMS7.DTO.ControlHost.Request { }
 namespace SCM.WMS7.DTO.ControlModel { }
 namespace SCM.WMS7.DTO.Controller.Request { }
 namespace SCM.WMS7.DTO.Controller.Response { }
-namespace SCM.WMS7.DTO.Convert { }
 namespace SCM.WMS7.DTO.ConvertHelper { }
 namespace SCM.WMS7.DTO.ConvertUnitOfQty { }
 namespace SCM.WMS7.DTO.ConvertValue { }
@@ -7120,7 +7091,6 @@ namespace SCM.WMS7.DTO.Dto.ReceiptManagement { }
 namespace SCM.WMS7.DTO.Dto.Receiving { }
 namespace SCM.WMS7.DTO.Dto.Reporting { }
 namespace SCM.WMS7.DTO.Dto.ShippingSettlementModule { }
-namespace SCM.WMS7.DTO.Dto.Task { }
 namespace SCM.WMS7.DTO.Dto._Core.EventTrigger { }
 namespace SCM.WMS7.DTO.DtoModel { }
 namespace SCM.WMS7.DTO.Dynamic { }
@@ -7192,10 +7162,8 @@ namespace SCM.WMS7.DTO.Edit.Stock { }
 namespace SCM.WMS7.DTO.Edit.StockCheck { }
 namespace SCM.WMS7.DTO.Edit.Swagger { }
 namespace SCM.WMS7.DTO.Edit.Sync { }
-namespace SCM.WMS7.DTO.Edit.System { }
 namespace SCM.WMS7.DTO.Edit.TMS5 { }
 namespace SCM.WMS7.DTO.Edit.TMS7 { }
-namespace SCM.WMS7.DTO.Edit.Task { }
 namespace SCM.WMS7.DTO.Edit.ThreeCarrierInterface.ExpandCustomize { }
 namespace SCM.WMS7.DTO.Edit.WithDetails { }
 namespace SCM.WMS7.DTO.Edit.WorkFlow { }
@@ -7416,7 +7384,6 @@ namespace SCM.WMS7.DTO.Fee.Dto.Base { }
 namespace SCM.WMS7.DTO.Fee.Dto.Business { }
 namespace SCM.WMS7.DTO.Feedback { }
 namespace SCM.WMS7.DTO.Fetch { }
-namespace SCM.WMS7.DTO.File { }
 namespace SCM.WMS7.DTO.FileIO { }
 namespace SCM.WMS7.DTO.Filed { }
 namespace SCM.WMS7.DTO.Fillter { }
@@ -7491,7 +7458,6 @@ namespace SCM.WMS7.DTO.IMService.Inbound.ReceiptOrderDTO { }
 namespace SCM.WMS7.DTO.IMessage.Command { }
 namespace SCM.WMS7.DTO.INV { }
 namespace SCM.WMS7.DTO.IO { }
-namespace SCM.WMS7.DTO.IO.File { }
 namespace SCM.WMS7.DTO.IO.Http { }
 namespace SCM.WMS7.DTO.IO.MQ { }
 namespace SCM.WMS7.DTO.IQuery { }
@@ -7669,7 +7635,6 @@ namespace SCM.WMS7.DTO.Landedor { }
 namespace SCM.WMS7.DTO.Layout { }
 namespace SCM.WMS7.DTO.LightDto { }
 namespace SCM.WMS7.DTO.LightModel { }
-namespace SCM.WMS7.DTO.Linq { }
 namespace SCM.WMS7.DTO.List { }
 namespace SCM.WMS7.DTO.List.Edo { }
 namespace SCM.WMS7.DTO.List.InBound.PreInformation { }
@@ -7888,7 +7853,6 @@ namespace SCM.WMS7.DTO.OSDOrder { }
 namespace SCM.WMS7.DTO.OWW { }
 namespace SCM.WMS7.DTO.Oauth { }
 namespace SCM.WMS7.DTO.Obd { }
-namespace SCM.WMS7.DTO.Object { }
 namespace SCM.WMS7.DTO.Observable { }
 namespace SCM.WMS7.DTO.Offer.Customer { }
 namespace SCM.WMS7.DTO.Offset { }
@@ -8018,7 +7982,6 @@ namespace SCM.WMS7.DTO.Other.Stockup_Operation { }
 namespace SCM.WMS7.DTO.Other.SyncContext { }
 namespace SCM.WMS7.DTO.Other.TemplateExport { }
 namespace SCM.WMS7.DTO.Other.TerminalOperateStatistics { }
-namespace SCM.WMS7.DTO.Other.Threading { }
 namespace SCM.WMS7.DTO.Other.TransferInfo { }
 namespace SCM.WMS7.DTO.Other.Update.ReceiptSubAutotask { }
 namespace SCM.WMS7.DTO.Other.WCS { }
@@ -8058,7 +8021,6 @@ namespace SCM.WMS7.DTO.OutLib.Provide { }
 namespace SCM.WMS7.DTO.OutModule { }
 namespace SCM.WMS7.DTO.OutModule.Request { }
 namespace SCM.WMS7.DTO.OutModule.Response { }
-namespace SCM.WMS7.DTO.OutModule.Task { }
 namespace SCM.WMS7.DTO.Outbound { }
 namespace SCM.WMS7.DTO.Outbound.ExcelTemplet { }
 namespace SCM.WMS7.DTO.Outbound.RPSOrder { }
@@ -8074,7 +8036,6 @@ namespace SCM.WMS7.DTO.Output { }
 namespace SCM.WMS7.DTO.Output.Billings { }
 namespace SCM.WMS7.DTO.Output.CustomsDeclaration { }
 namespace SCM.WMS7.DTO.Output.Rule { }
-namespace SCM.WMS7.DTO.Output.Task { }
 namespace SCM.WMS7.DTO.OutputClass { }
 namespace SCM.WMS7.DTO.OutputDTO { }
 namespace SCM.WMS7.DTO.OutputEntity { }
@@ -8184,7 +8145,6 @@ namespace SCM.WMS7.DTO.PutawayConfig { }
 namespace SCM.WMS7.DTO.QDTO { }
 namespace SCM.WMS7.DTO.QM { }
 namespace SCM.WMS7.DTO.QO { }
-namespace SCM.WMS7.DTO.QO.Expression { }
 namespace SCM.WMS7.DTO.QRCode { }
 namespace SCM.WMS7.DTO.QcResult { }
 namespace SCM.WMS7.DTO.QcResult.Response { }
@@ -8246,7 +8206,6 @@ namespace SCM.WMS7.DTO.Query.DC { }
 namespace SCM.WMS7.DTO.Query.DIYSummary { }
 namespace SCM.WMS7.DTO.Query.DSO { }
 namespace SCM.WMS7.DTO.Query.DTO { }
-namespace SCM.WMS7.DTO.Query.Dapper { }
 namespace SCM.WMS7.DTO.Query.Dashboard { }
 namespace SCM.WMS7.DTO.Query.DataInterface { }
 namespace SCM.WMS7.DTO.Query.Datamoving { }
@@ -8343,9 +8302,7 @@ namespace SCM.WMS7.DTO.Query.Solnoren { }
 namespace SCM.WMS7.DTO.Query.Statement { }
 namespace SCM.WMS7.DTO.Query.StockCount { }
 namespace SCM.WMS7.DTO.Query.SysSet { }
-namespace SCM.WMS7.DTO.Query.System { }
 namespace SCM.WMS7.DTO.Query.Tally { }
-namespace SCM.WMS7.DTO.Query.Task { }
 namespace SCM.WMS7.DTO.Query.TaskPackingBoard { }
 namespace SCM.WMS7.DTO.Query.TaskStockBoard { }
 namespace SCM.WMS7.DTO.Query.Threshold { }
@@ -8611,8 +8568,6 @@ namespace SCM.WMS7.DTO.SC { }
 namespace SCM.WMS7.DTO.SC.Configration { }
 namespace SCM.WMS7.DTO.SC.Message { }
 namespace SCM.WMS7.DTO.SCE { }
-namespace SCM.WMS7.DTO.SCM.ShippingOrder { }
-namespace SCM.WMS7.DTO.SCM.WMS_WebAPI.Common.Charging { }
 namespace SCM.WMS7.DTO.SDRole { }
 namespace SCM.WMS7.DTO.SKU { }
 namespace SCM.WMS7.DTO.SKUAssemble { }
@@ -8682,8 +8637,6 @@ namespace SCM.WMS7.DTO.SerialControl { }
 namespace SCM.WMS7.DTO.SerialNumberMapping { }
 namespace SCM.WMS7.DTO.Serialize { }
 namespace SCM.WMS7.DTO.Service { }
-namespace SCM.WMS7.DTO.Service.Convert { }
-namespace SCM.WMS7.DTO.Service.Convert.OutboundInfo { }
 namespace SCM.WMS7.DTO.ServiceResult { }
 namespace SCM.WMS7.DTO.ServiceResult.Enum { }
 namespace SCM.WMS7.DTO.Setting { }
@@ -8775,7 +8728,6 @@ namespace SCM.WMS7.DTO.Sys.Defined { }
 namespace SCM.WMS7.DTO.Sys.SyncDataOtherDTO { }
 namespace SCM.WMS7.DTO.SysMgr { }
 namespace SCM.WMS7.DTO.SysTask { }
-namespace SCM.WMS7.DTO.System { }
 namespace SCM.WMS7.DTO.SystemConfig { }
 namespace SCM.WMS7.DTO.SystemEntity { }
 namespace SCM.WMS7.DTO.SystemIntegrationDTO { }
@@ -8802,12 +8754,6 @@ namespace SCM.WMS7.DTO.TableDTO { }
 namespace SCM.WMS7.DTO.TallyWaveOrder { }
 namespace SCM.WMS7.DTO.TallyWorkOrder { }
 namespace SCM.WMS7.DTO.Target { }
-namespace SCM.WMS7.DTO.Task { }
-namespace SCM.WMS7.DTO.Task.Outbound { }
-namespace SCM.WMS7.DTO.Task.Outbound.Item { }
-namespace SCM.WMS7.DTO.Task.Outbound.TObjDto { }
-namespace SCM.WMS7.DTO.Task.Outbound.TObjDto.Panda { }
-namespace SCM.WMS7.DTO.Task.Outbound.Ver36 { }
 namespace SCM.WMS7.DTO.TaskAssign { }
 namespace SCM.WMS7.DTO.TaskDispatch { }
 namespace SCM.WMS7.DTO.TaskDispatch.Strategy { }
@@ -8855,7 +8801,6 @@ namespace SCM.WMS7.DTO.Travel { }
 namespace SCM.WMS7.DTO.Tree { }
 namespace SCM.WMS7.DTO.Trigger { }
 namespace SCM.WMS7.DTO.Tx { }
-namespace SCM.WMS7.DTO.Type { }
 namespace SCM.WMS7.DTO.Types { }
 namespace SCM.WMS7.DTO.UDF { }
 namespace SCM.WMS7.DTO.UDFEnum { }
@@ -8972,7 +8917,6 @@ namespace SCM.WMS7.DTO.WARE { }
 namespace SCM.WMS7.DTO.WAT { }
 namespace SCM.WMS7.DTO.WCS { }
 namespace SCM.WMS7.DTO.WCS.Response { }
-namespace SCM.WMS7.DTO.WCS.Task { }
 namespace SCM.WMS7.DTO.WCall { }
 namespace SCM.WMS7.DTO.WCom { }
 namespace SCM.WMS7.DTO.WDTO.Receive { }
@@ -9248,7 +9192,6 @@ namespace SCM.WMS7.Handler.Inbound { }
 namespace SCM.WMS7.Handler.Outbound { }
 namespace SCM.WMS7.Handler.Report { }
 namespace SCM.WMS7.Helper { }
-namespace SCM.WMS7.Helper.AutoMapper { }
 namespace SCM.WMS7.Hubs { }
 namespace SCM.WMS7.IDAL { }
 namespace SCM.WMS7.IDAO { }
@@ -9313,7 +9256,6 @@ namespace SCM.WMS7.Mail { }
 namespace SCM.WMS7.MainFlowService { }
 namespace SCM.WMS7.Manager { }
 namespace SCM.WMS7.Mapper { }
-namespace SCM.WMS7.Mapper.AutoMapper { }
 namespace SCM.WMS7.Mapper.Common { }
 namespace SCM.WMS7.Mapper.Excel { }
 namespace SCM.WMS7.Mapper.Excel.BaseInfo { }
@@ -9352,8 +9294,6 @@ namespace SCM.WMS7.Model.App.Models { }
 namespace SCM.WMS7.Model.Archive { }
 namespace SCM.WMS7.Model.Attr { }
 namespace SCM.WMS7.Model.Attributes { }
-namespace SCM.WMS7.Model.AutoMapper { }
-namespace SCM.WMS7.Model.AutoMapper.MapConfig { }
 namespace SCM.WMS7.Model.AutofacConfig { }
 namespace SCM.WMS7.Model.Auxiliary { }
 namespace SCM.WMS7.Model.BIModel { }
@@ -9442,7 +9382,6 @@ namespace SCM.WMS7.Model.DTO.BaseInfo { }
 namespace SCM.WMS7.Model.DTO.Communal { }
 namespace SCM.WMS7.Model.DTO.E_Commerce { }
 namespace SCM.WMS7.Model.DTO.Receipt { }
-namespace SCM.WMS7.Model.DTO.Task { }
 namespace SCM.WMS7.Model.DTOModel { }
 namespace SCM.WMS7.Model.Dao.Consigns { }
 namespace SCM.WMS7.Model.Dao.Containers { }
@@ -9450,8 +9389,6 @@ namespace SCM.WMS7.Model.Dao.Inbound { }
 namespace SCM.WMS7.Model.Dao.Inventory { }
 namespace SCM.WMS7.Model.Dao.Outbound { }
 namespace SCM.WMS7.Model.DaoEx { }
-namespace SCM.WMS7.Model.Dapper { }
-namespace SCM.WMS7.Model.Dapper.Model { }
 namespace SCM.WMS7.Model.DapperModel { }
 namespace SCM.WMS7.Model.DapperModels { }
 namespace SCM.WMS7.Model.DapperRepository { }
@@ -9512,7 +9449,6 @@ namespace SCM.WMS7.Model.Enum { }
 namespace SCM.WMS7.Model.Enum.BasicInfo { }
 namespace SCM.WMS7.Model.Enum.InterfaceCenter { }
 namespace SCM.WMS7.Model.Enum.InterfaceEnum { }
-namespace SCM.WMS7.Model.Enum.Task { }
 namespace SCM.WMS7.Model.Enum.Wave { }
 namespace SCM.WMS7.Model.Enumerat.WMSEnum { }
 namespace SCM.WMS7.Model.Enumeration { }
@@ -9619,14 +9555,12 @@ namespace SCM.WMS7.Model.Models.ConvertModel { }
 namespace SCM.WMS7.Model.Models.Custom { }
 namespace SCM.WMS7.Model.Models.CustomModel { }
 namespace SCM.WMS7.Model.Models.DTO { }
-namespace SCM.WMS7.Model.Models.Dapper { }
 namespace SCM.WMS7.Model.Models.Data { }
 namespace SCM.WMS7.Model.Models.Datawarehouse { }
 namespace SCM.WMS7.Model.Models.Dictionary { }
 namespace SCM.WMS7.Model.Models.Dratavex { }
 namespace SCM.WMS7.Model.Models.Dto { }
 namespace SCM.WMS7.Model.Models.EFModel { }
-namespace SCM.WMS7.Model.Models.EFModel.SCM { }
 namespace SCM.WMS7.Model.Models.Edit { }
 namespace SCM.WMS7.Model.Models.Entities { }
 namespace SCM.WMS7.Model.Models.Entity { }
@@ -9684,7 +9618,6 @@ namespace SCM.WMS7.Model.Models.TT { }
 namespace SCM.WMS7.Model.Models.TT.DALVAVEX { }
 namespace SCM.WMS7.Model.Models.TT.LOCKLOT { }
 namespace SCM.WMS7.Model.Models.TT.TELTETEC { }
-namespace SCM.WMS7.Model.Models.Task { }
 namespace SCM.WMS7.Model.Models.TaskAssign { }
 namespace SCM.WMS7.Model.Models.ThirdParty { }
 namespace SCM.WMS7.Model.Models.UOW { }
@@ -9731,7 +9664,6 @@ namespace SCM.WMS7.Model.PO { }
 namespace SCM.WMS7.Model.Partial { }
 namespace SCM.WMS7.Model.PhysicalModel { }
 namespace SCM.WMS7.Model.PrintCommand { }
-namespace SCM.WMS7.Model.PrintCommand.Task { }
 namespace SCM.WMS7.Model.Procedure.Request { }
 namespace SCM.WMS7.Model.Procedure.Result { }
 namespace SCM.WMS7.Model.PutAway { }
@@ -10004,8 +9936,6 @@ namespace SCM.WMS7.Service.AgvReplenish.DTO { }
 namespace SCM.WMS7.Service.AgvReplenish.DTO.Item { }
 namespace SCM.WMS7.Service.AgvReplenish.DTO.StandardDataInteract { }
 namespace SCM.WMS7.Service.AgvReplenish.IAgv { }
-namespace SCM.WMS7.Service.AllService.Action { }
-namespace SCM.WMS7.Service.AllService.Action.AllocateAction { }
 namespace SCM.WMS7.Service.AllService.Replenishment { }
 namespace SCM.WMS7.Service.Allocate { }
 namespace SCM.WMS7.Service.Allocation { }
@@ -10077,7 +10007,6 @@ namespace SCM.WMS7.Service.Attributes { }
 namespace SCM.WMS7.Service.Audit { }
 namespace SCM.WMS7.Service.Authority { }
 namespace SCM.WMS7.Service.Authorization { }
-namespace SCM.WMS7.Service.Auto.AutoMapper { }
 namespace SCM.WMS7.Service.AutoAllocation { }
 namespace SCM.WMS7.Service.AutoCreate { }
 namespace SCM.WMS7.Service.AutoData.DataFilter { }
@@ -10284,8 +10213,6 @@ namespace SCM.WMS7.Service.Common.ALTARIX { }
 namespace SCM.WMS7.Service.Common.API.WebServer { }
 namespace SCM.WMS7.Service.Common.ASNSplit { }
 namespace SCM.WMS7.Service.Common.ATStateMachine { }
-namespace SCM.WMS7.Service.Common.ATStateMachine.ATMachine.Action { }
-namespace SCM.WMS7.Service.Common.ATStateMachine.ATMachine.Action.ShippingOrderAction { }
 namespace SCM.WMS7.Service.Common.AbstractWork { }
 namespace SCM.WMS7.Service.Common.Abstractions { }
 namespace SCM.WMS7.Service.Common.AccessTrace { }
@@ -10400,11 +10327,6 @@ namespace SCM.WMS7.Service.Common.BusinessProcess { }
 namespace SCM.WMS7.Service.Common.BusinessProxy.QuantumLockManager { }
 namespace SCM.WMS7.Service.Common.BusinessProxy.QuantumLockManagerProxy { }
 namespace SCM.WMS7.Service.Common.BusinessRule { }
-namespace SCM.WMS7.Service.Common.BusinessRule.Action { }
-namespace SCM.WMS7.Service.Common.BusinessRule.Action.ActionEx { }
-namespace SCM.WMS7.Service.Common.BusinessRule.Action.Parameter.RestCommand.AsnOrder { }
-namespace SCM.WMS7.Service.Common.BusinessRule.Action.Parameter.RestCommand.InventoryTransaction { }
-namespace SCM.WMS7.Service.Common.BusinessRule.Action.Parameter.RestCommand.Wave { }
 namespace SCM.WMS7.Service.Common.BusinessService { }
 namespace SCM.WMS7.Service.Common.BusinessUtil { }
 namespace SCM.WMS7.Service.Common.CA.Extra { }
@@ -10778,8 +10700,6 @@ namespace SCM.WMS7.Service.Common.FTPBLL { }
 namespace SCM.WMS7.Service.Common.Factory.Dock { }
 namespace SCM.WMS7.Service.Common.FailureHandle.WES { }
 namespace SCM.WMS7.Service.Common.Fasterflect { }
-namespace SCM.WMS7.Service.Common.File { }
-namespace SCM.WMS7.Service.Common.File.Export.Model { }
 namespace SCM.WMS7.Service.Common.FileProcess { }
 namespace SCM.WMS7.Service.Common.FileProcess.Interface { }
 namespace SCM.WMS7.Service.Common.FileProcess.SqlParse { }
@@ -10930,7 +10850,6 @@ namespace SCM.WMS7.Service.Common.LbmProxy { }
 namespace SCM.WMS7.Service.Common.LicenseHelper { }
 namespace SCM.WMS7.Service.Common.LicensePlateNumber { }
 namespace SCM.WMS7.Service.Common.LicenseProcess { }
-namespace SCM.WMS7.Service.Common.Linq { }
 namespace SCM.WMS7.Service.Common.LinqExt { }
 namespace SCM.WMS7.Service.Common.ListFilter.EntityFilter { }
 namespace SCM.WMS7.Service.Common.LkUtil { }
@@ -11105,7 +11024,6 @@ namespace SCM.WMS7.Service.Common.OtherService.Models { }
 namespace SCM.WMS7.Service.Common.OtherSetting { }
 namespace SCM.WMS7.Service.Common.Others { }
 namespace SCM.WMS7.Service.Common.OutBound { }
-namespace SCM.WMS7.Service.Common.OutInterface.Convert { }
 namespace SCM.WMS7.Service.Common.OutOrder { }
 namespace SCM.WMS7.Service.Common.OutboundAllocate { }
 namespace SCM.WMS7.Service.Common.OutboundNew { }
@@ -11182,7 +11100,6 @@ namespace SCM.WMS7.Service.Common.Processor.Alloc { }
 namespace SCM.WMS7.Service.Common.Processor.Allocate { }
 namespace SCM.WMS7.Service.Common.Processor.Allocation { }
 namespace SCM.WMS7.Service.Common.Processor.AllocationProcess { }
-namespace SCM.WMS7.Service.Common.Processor.AllocationProcess.Action { }
 namespace SCM.WMS7.Service.Common.Processor.Allot { }
 namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj.SlottingSynRepository { }
 namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor.DefaultProvides { }
@@ -11681,7 +11598,6 @@ namespace SCM.WMS7.Service.Common.SyncService { }
 namespace SCM.WMS7.Service.Common.SyncService.MessageFilter.ShippingOrder { }
 namespace SCM.WMS7.Service.Common.SyncService.Sender { }
 namespace SCM.WMS7.Service.Common.SyncService.Util { }
-namespace SCM.WMS7.Service.Common.SysSetting { }
 namespace SCM.WMS7.Service.Common.SystemDock { }
 namespace SCM.WMS7.Service.Common.SystemReport { }
 namespace SCM.WMS7.Service.Common.SystemSetting { }
@@ -11814,8 +11730,6 @@ namespace SCM.WMS7.Service.Common.WarehouseMonitoring.Strategy { }
 namespace SCM.WMS7.Service.Common.WarehouseStockModification { }
 namespace SCM.WMS7.Service.Common.WarehouseStockModification.PublicImplement { }
 namespace SCM.WMS7.Service.Common.WarningCommon { }
-namespace SCM.WMS7.Service.Common.Watching.File { }
-namespace SCM.WMS7.Service.Common.Watching.File.Helper { }
 namespace SCM.WMS7.Service.Common.WaveAllocate { }
 namespace SCM.WMS7.Service.Common.WaveAllocationTask { }
 namespace SCM.WMS7.Service.Common.WaveAppService { }
@@ -11893,7 +11807,6 @@ namespace SCM.WMS7.Service.CommonComponent.CalculatePack.PackHandle { }
 namespace SCM.WMS7.Service.CommonContract { }
 namespace SCM.WMS7.Service.CommonEngine { }
 namespace SCM.WMS7.Service.CommonEntity { }
-namespace SCM.WMS7.Service.CommonHelper { }
 namespace SCM.WMS7.Service.CommonIdRules { }
 namespace SCM.WMS7.Service.CommonMethodClass { }
 namespace SCM.WMS7.Service.CommonRepository { }
@@ -11941,8 +11854,6 @@ namespace SCM.WMS7.Service.Cont.Common { }
 namespace SCM.WMS7.Service.Container { }
 namespace SCM.WMS7.Service.ContainerManage { }
 namespace SCM.WMS7.Service.Content { }
-namespace SCM.WMS7.Service.Context { }
-namespace SCM.WMS7.Service.Context.Helpers { }
 namespace SCM.WMS7.Service.ContextObject { }
 namespace SCM.WMS7.Service.Continuity { }
 namespace SCM.WMS7.Service.Continuity.Outbound { }
@@ -11951,7 +11862,6 @@ namespace SCM.WMS7.Service.Contracts.CommonSetting { }
 namespace SCM.WMS7.Service.Contracts.CustomsDeclaration { }
 namespace SCM.WMS7.Service.Contracts.Goods { }
 namespace SCM.WMS7.Service.Contracts.ShippingOrderPutOn { }
-namespace SCM.WMS7.Service.Contracts.System { }
 namespace SCM.WMS7.Service.Contracts.WaveManage { }
 namespace SCM.WMS7.Service.Contracts.Waveset { }
 namespace SCM.WMS7.Service.Contracts.Work.ShippingPick { }
@@ -12020,7 +11930,6 @@ namespace SCM.WMS7.Service.CustomerOrder { }
 namespace SCM.WMS7.Service.CustomerOut { }
 namespace SCM.WMS7.Service.CustomerPort { }
 namespace SCM.WMS7.Service.CustomerService { }
-namespace SCM.WMS7.Service.CustomerService.Action { }
 namespace SCM.WMS7.Service.CustomerService.Vendor { }
 namespace SCM.WMS7.Service.Customization { }
 namespace SCM.WMS7.Service.Customization.BIWMS.CloudTask { }
@@ -12148,7 +12057,6 @@ namespace SCM.WMS7.Service.DeliveryOrder.Req { }
 namespace SCM.WMS7.Service.DeliveryOrder.Rsp { }
 namespace SCM.WMS7.Service.DeliveryShortage { }
 namespace SCM.WMS7.Service.DemandPipe { }
-namespace SCM.WMS7.Service.Details { }
 namespace SCM.WMS7.Service.Device { }
 namespace SCM.WMS7.Service.Device.Processor { }
 namespace SCM.WMS7.Service.Device.ScreenDataProcess { }
@@ -12769,7 +12677,6 @@ namespace SCM.WMS7.Service.Inventory.OperationExtension { }
 namespace SCM.WMS7.Service.Inventory.Process { }
 namespace SCM.WMS7.Service.Inventory.Provide { }
 namespace SCM.WMS7.Service.Inventory.Recount { }
-namespace SCM.WMS7.Service.Inventory.Task { }
 namespace SCM.WMS7.Service.Inventory.template { }
 namespace SCM.WMS7.Service.InventoryBalance { }
 namespace SCM.WMS7.Service.InventoryChange { }
@@ -12830,7 +12737,6 @@ namespace SCM.WMS7.Service.Lib.Utility { }
 namespace SCM.WMS7.Service.LicenceFind { }
 namespace SCM.WMS7.Service.LicencePageCounter { }
 namespace SCM.WMS7.Service.LicencePageCounter.MiddlewareRef { }
-namespace SCM.WMS7.Service.Linq { }
 namespace SCM.WMS7.Service.LiqMisc { }
 namespace SCM.WMS7.Service.Listener.ErrorListener { }
 namespace SCM.WMS7.Service.Listener.MoveListener { }
@@ -12982,7 +12888,6 @@ namespace SCM.WMS7.Service.MobileCommand { }
 namespace SCM.WMS7.Service.MobileCustom { }
 namespace SCM.WMS7.Service.MobileMiddle { }
 namespace SCM.WMS7.Service.MobileService { }
-namespace SCM.WMS7.Service.MobileService.Task { }
 namespace SCM.WMS7.Service.MobileStockTakeInfoService { }
 namespace SCM.WMS7.Service.ModelService.DeviceTaskRuleServicePart { }
 namespace SCM.WMS7.Service.ModelService.DeviceTaskServicePart { }
@@ -13034,7 +12939,6 @@ namespace SCM.WMS7.Service.Online.OwnerHandler { }
 namespace SCM.WMS7.Service.Online.TaskExecute { }
 namespace SCM.WMS7.Service.Online.TaskExecute.BaseTask { }
 namespace SCM.WMS7.Service.OperDb { }
-namespace SCM.WMS7.Service.OperateTask.Tasks { }
 namespace SCM.WMS7.Service.OperationLog.Operations { }
 namespace SCM.WMS7.Service.OperationRecord { }
 namespace SCM.WMS7.Service.Option { }
@@ -13320,7 +13224,6 @@ namespace SCM.WMS7.Service.PropertyEngine.LocationBestSvr { }
 namespace SCM.WMS7.Service.PropertySetter { }
 namespace SCM.WMS7.Service.Provider { }
 namespace SCM.WMS7.Service.Proxy { }
-namespace SCM.WMS7.Service.Proxy.Quantum { }
 namespace SCM.WMS7.Service.ProxyService { }
 namespace SCM.WMS7.Service.Pub { }
 namespace SCM.WMS7.Service.Pub.Message { }
@@ -13528,7 +13431,6 @@ namespace SCM.WMS7.Service.SelectIdList { }
 namespace SCM.WMS7.Service.Send { }
 namespace SCM.WMS7.Service.SendMessageApp { }
 namespace SCM.WMS7.Service.Serial { }
-namespace SCM.WMS7.Service.Serial.Action { }
 namespace SCM.WMS7.Service.Serial.SerialChangeService { }
 namespace SCM.WMS7.Service.SerialNOService { }
 namespace SCM.WMS7.Service.SerialNumber { }
@@ -13637,7 +13539,6 @@ namespace SCM.WMS7.Service.Ship.Shipping { }
 namespace SCM.WMS7.Service.ShipConfirm { }
 namespace SCM.WMS7.Service.ShipConfirm.ShippingContainerMinusContainerService { }
 namespace SCM.WMS7.Service.ShipInvoice { }
-namespace SCM.WMS7.Service.ShipInvoice.Task.Executor { }
 namespace SCM.WMS7.Service.ShipManage { }
 namespace SCM.WMS7.Service.Shipping { }
 namespace SCM.WMS7.Service.Shipping.ShippingOrderGen.Business { }
@@ -13787,7 +13688,6 @@ namespace SCM.WMS7.Service.Systemmanage { }
 namespace SCM.WMS7.Service.TALNEDOR { }
 namespace SCM.WMS7.Service.TInsteadDataLayer { }
 namespace SCM.WMS7.Service.TMS { }
-namespace SCM.WMS7.Service.TMS.Quantum { }
 namespace SCM.WMS7.Service.TMS.Service { }
 namespace SCM.WMS7.Service.TMS.Service.ServiceFactory { }
 namespace SCM.WMS7.Service.TMS7 { }
@@ -13821,10 +13721,6 @@ namespace SCM.WMS7.Service.TaskLock { }
 namespace SCM.WMS7.Service.TaskProcessors { }
 namespace SCM.WMS7.Service.TaskWave { }
 namespace SCM.WMS7.Service.Tasker.WCS { }
-namespace SCM.WMS7.Service.Tasks { }
-namespace SCM.WMS7.Service.Tasks.Inbound { }
-namespace SCM.WMS7.Service.Tasks.Outbound { }
-namespace SCM.WMS7.Service.Tasks.Outbound.ApplicationExecute { }
 namespace SCM.WMS7.Service.Temp { }
 namespace SCM.WMS7.Service.Test.ShippingTaskOperation.Common { }
 namespace SCM.WMS7.Service.TestCase { }
@@ -14126,8 +14022,6 @@ namespace SCM.WMS7.Service.WareHouseAreaAllocation.Filter { }
 namespace SCM.WMS7.Service.WareHouseMgmt { }
 namespace SCM.WMS7.Service.Warehouse { }
 namespace SCM.WMS7.Service.Warehouse.Common { }
-namespace SCM.WMS7.Service.Warehouse.Task { }
-namespace SCM.WMS7.Service.Warehouse.Task.DeleteStrategy { }
 namespace SCM.WMS7.Service.WarehouseCore { }
 namespace SCM.WMS7.Service.WarehouseDefaultValue { }
 namespace SCM.WMS7.Service.WarehouseML.OrganizeML { }
@@ -14261,7 +14155,6 @@ namespace SCM.WMS7.Service.WorkTask { }
 namespace SCM.WMS7.Service.WorkTask.Inbound { }
 namespace SCM.WMS7.Service.WorkWave { }
 namespace SCM.WMS7.Service.WorkWave.Wave { }
-namespace SCM.WMS7.Service.WorkWave.Wave.Func { }
 namespace SCM.WMS7.Service.WorkWave.Wave.WaveRule { }
 namespace SCM.WMS7.Service.Workbench { }
 namespace SCM.WMS7.Service.WorkerOrder { }
@@ -14366,7 +14259,6 @@ namespace SCM.WMS7.UnitOfWork.Models { }
 namespace SCM.WMS7.UntilsClass { }
 namespace SCM.WMS7.Util { }
 namespace SCM.WMS7.Utility { }
-namespace SCM.WMS7.Utility.Dapper.Object { }
 namespace SCM.WMS7.Utility.Extentions { }
 namespace SCM.WMS7.Utility.Html { }
 namespace SCM.WMS7.Utils { }
@@ -14394,7 +14286,6 @@ namespace SCM.WMS7.WebModel.Reporting.Carton { }
 namespace SCM.WMS7.WebModel.Reporting.License { }
 namespace SCM.WMS7.WebModel.Reporting.Location { }
 namespace SCM.WMS7.WebModel.Reporting.Lpn { }
-namespace SCM.WMS7.WebModel.System { }
 namespace SCM.WMS7.WebModel.WHEntry.Label { }
 namespace SCM.WMS7.WebModel.WHEntry.SKU { }
 namespace SCM.WMS7.WebModel.WHExitReporting.Carton { }
@@ -14436,7 +14327,6 @@ namespace SCM.WebApi.Services { }
 namespace SCM.WebApi.Util { }
 namespace SCM.WebApi.WebWork { }
 namespace SCM.WebCommon.ExtendJczt { }
-namespace SCM.WebUI.Services.File { }
 namespace SCM.WebUI.ViewModel { }
 namespace SCM.WebWork.Api.API.PlatformManagement.category { }
 namespace SCM.WebWork.BusinessCore.ApplicationService { }

@@ -23,7 +23,6 @@ using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Serial;
-using SCM.WMS7.Service.Serial.Action;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Concurrent;

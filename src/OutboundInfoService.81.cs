@@ -49,7 +49,6 @@ using SCM.WMS7.Service.Flow;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Validation;
 using SCM.Contract.WMS7.BackGroundTask;
-using SCM.Contract.WMS7.BackGroundTask.Task;
 using Console = System.Console;
 using Ssc_CrudRepository = SCM.WMS7.Model.Models.Ssc_CrudRepository;
 using Microsoft.EntityFrameworkCore;

@@ -17,7 +17,6 @@ using System.Linq;
 using Quantum.FrameWorkCore.Log;
 using System.Linq.Expressions;
 using SCM.RoleManage;
-using SCM.WMS7.Service.Tasks;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;

@@ -12,7 +12,6 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using SCM.Contract.WebApi;
-using SCM.WMS7.DTO.Action;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

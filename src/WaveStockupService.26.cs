@@ -1,3 +1,4 @@
+  using SCM.WMS7.DTO.Result;
 using SCM.WMS7.DTO.Query;
 using System;
 namespace SCM.WMS7.Service

@@ -31,7 +31,6 @@ using SCM.WMS7.Service.Common.Dapper;
 using SCM.WMS7.Service.Common.GzEntity;
 using SCM.WMS7.Service.Common.InSer;
 using SCM.WMS7.Service.Common.MqOp.Inner;
-using SCM.WMS7.Service.Common.OutInterface.Convert;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Remote.IRemote;
 using SCM.WMS7.Service.Common.TaskServices;

@@ -16,7 +16,6 @@ using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Core.Helper.LoadFile;
 using Quantum.FrameWorkCore.Json;
 using SCM.Service.Common.IService;
-using SCM.Contract.Common.Dapper;
 using SCM.RoleManage.DTO;
 using Dapper;
 using SCM.Client.Common.WebUntillity.Client;

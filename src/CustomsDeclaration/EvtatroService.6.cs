@@ -39,7 +39,6 @@ using SCM.Tms7.Model.Models;
 using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.DTO.Other;
 using SCM.Contract.WMS7.IService;
-using SCM.Contract.WMS7.Service.Task;
 using SCM.Contract.WMS7.StaticDictionary;
 using SCM.RoleManage.DTO;
 using SCM.RoleManage.Service;

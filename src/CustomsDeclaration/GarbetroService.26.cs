@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.Infrastructure.ORM;
 using SCM.Contract.WebWork;
 using SCM.Contract.WebWork.IService;
 using SCM.Contract.WMS7.IService.Work.CountWork;
-using SCM.WMS7.DTO.Action;
 using SCM.WMS7.DTO.Basic;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;

@@ -50,7 +50,6 @@ using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.QueryCustomObject;
-using SCM.WMS7.DTO.System;
 using SCM.WMS7.EntityMap.WMS;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service;

@@ -27,7 +27,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.DataPrepare;
-using SCM.WMS7.Service.Common.File;
 using SCM.WMS7.Service.Common.LoginUtil;
 using SCM.WMS7.Service.Common.MessageManage;
 using SCM.WMS7.Service.Common.MessageManage.Queue;

@@ -42,7 +42,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Converters;
 using SCM.Contract.WebWork;
 using SCM.WMS7.DTO.Mobile;
-using SCM.WMS7.DTO.Task;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

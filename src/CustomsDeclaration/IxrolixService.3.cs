@@ -14,7 +14,6 @@ using SCM.WMS7.Service.Contracts.CommonSetting;
 using SCM.WMS7.Service.Contracts.CustomsDeclaration;
 using SCM.WMS7.Service.Contracts.Goods;
 using SCM.WMS7.Service.Contracts.ShippingOrderPutOn;
-using SCM.WMS7.Service.Contracts.System;
 using SCM.WMS7.Service.Contracts.WaveManage;
 using SCM.WMS7.Service.Contracts.Work.ShippingPick;
 using SCM.WMS7.Service.Work.Interface;

@@ -26,7 +26,6 @@ using SCM.WMS7.DTO.Query;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.DTO.Mobile.Destination;
-using SCM.WMS7.Model.Models.Dapper;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -11,7 +11,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Query.Pmd;
 using SCM.WMS7.DTO.Query.QCConfigure;
-using SCM.WMS7.DTO.Query.Task;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;

@@ -24,7 +24,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Cloud;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.CommonHelper;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Order;

@@ -21,8 +21,6 @@ using SCM.WMS7.DTO.CustomsDeclaration.MIVETRO;
 using SCM.WMS7.DTO.CustomsDeclaration.MIVETRO.Request;
 using SCM.WMS7.DTO.CustomsDeclaration.MIVETRO.Result;
 using Quantum.Framework.WebApp;
-using SCM.WMS7.DTO.File;
-using SCM.WMS7.DAO.File;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Inbound;
 using System.Linq.Expressions;

@@ -38,7 +38,6 @@ using System.Linq;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.Contract.Configration.IService;
 using Quantum.FrameWorkCore.Utils.XLS;
-using SCM.WMS7.DTO.Action;
 using SCM.WMS7.Service.Common.BarCode;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

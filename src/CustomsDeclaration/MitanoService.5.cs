@@ -12,7 +12,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.Models.EFModel;
-using SCM.WMS7.Model.Models.EFModel.SCM;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;

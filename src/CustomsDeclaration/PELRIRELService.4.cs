@@ -21,7 +21,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.WMOS;
 using SCM.WMS7.Contract.FileService;
-using SCM.WMS7.DTO.Api.SCM;
 using SCM.Configration.DTO.Query;
 using SCM.WMS7.DTO.Api.PELRIREL;
 using SCM.WMS7.DTO.Api.WmsLnev3;

@@ -19,7 +19,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction.PELRIREL;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.MobileService.Task;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -27,7 +27,6 @@ using Quantum.Storage;
 using SCM.Contact.BasicData.DTO;
 using SCM.Contract.Configration.DTO.TmsDTO;
 using SCM.Contract.Configration.IService;
-using SCM.Contract.Contacts.DTO.Learun.System;
 using SCM.Contract.Mobile.Core;
 using SCM.Contract.Mobile.Core.IService;
 using SCM.Contract.RoleManage.DTO.Configration.BasicData;

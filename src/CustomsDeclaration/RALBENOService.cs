@@ -42,7 +42,6 @@ using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.Tasks;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.StartUP.ServiceRegistry;
 using System;

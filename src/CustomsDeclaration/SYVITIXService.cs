@@ -39,7 +39,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
-using SCM.WMS7.Service.CustomerService.Action;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inv;

@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.Contract.Log.Model.System;
 using SCM.Contract.WMS7.Model.Common;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Common;

@@ -1,3 +1,4 @@
+    using FunctionStatusProxyService;
 using SCM.WMS7.Service;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

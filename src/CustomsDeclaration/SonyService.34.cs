@@ -18,7 +18,6 @@ using SCM.WMS7.DTO.Enums;
 using SCM.WMS7.DTO.Enums.RoleManage;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.SonyReport;
-using SCM.WMS7.DTO.Task;
 using SCM.WMS7.DTO.WS_Project;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

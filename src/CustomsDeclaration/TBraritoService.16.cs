@@ -16,7 +16,6 @@ using SCM.Contract.TMS7.Model;
 using SCM.Contract.WMS7.IService;
 using SCM.Model.BaseModels.Repository;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.Command.System;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;

@@ -25,7 +25,6 @@ using SCM.WMS7.Service.Common.Services;
 using SCM.WMS7.Service.Common.TMS7;
 using SCM.WMS7.Service.Fuse;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Proxy.Quantum;
 using SCM.WMS7.Service.Request;
 using SCM.WMS7.Service.RuleExecute.Service;
 using SCM.WMS7.Service.TMS7;

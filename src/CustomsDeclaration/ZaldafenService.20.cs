@@ -12,7 +12,6 @@ using SCM.Contract.WebWork.IService;
 using SCM.WMS7.DTO.OutModule;
 using SCM.WMS7.DTO.OutModule.Request;
 using SCM.WMS7.DTO.OutModule.Response;
-using SCM.WMS7.DTO.OutModule.Task;
 using SCM.WMS7.DTO.SystemParam;
 using SCM.WMS7.DTO.SystemParam.Request;
 using SCM.WMS7.DTO.SystemParam.Response;

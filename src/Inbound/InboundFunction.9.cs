@@ -36,8 +36,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ReceivingStrategy;
 using SCM.WMS7.Service.Warehouse;
-using SCM.WMS7.Service.Warehouse.Task;
-using SCM.WMS7.Service.Warehouse.Task.DeleteStrategy;
 using SCM.WMS7.VO.SyncApi;
 using Quantum.Framework;
 

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using SCMWMS.WMS.Model.Model;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.CommonModels;
-using SCM.WMS7.Helper.AutoMapper;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService;

@@ -38,7 +38,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Job;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.TMS.Quantum;
 using SCM.WMS7.Service.TMS.Service;
 using SCM.WMS7.Service.TMS.Service.ServiceFactory;
 using SCM.WMS7.Service.WaveManagement;

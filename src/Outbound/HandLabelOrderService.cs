@@ -19,7 +19,6 @@ using SCM.WebWork.DTO;
 using SCM.WMS7.Common.Util;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.DTO.Other.Threading;
 
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

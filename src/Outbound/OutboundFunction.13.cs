@@ -39,7 +39,6 @@ using SCM.Contract.WebWork;
 using System.Linq.Expressions;
 using Quantum.Framework.Infrastructure.EventBus;
 using SCM.WMS7.Service.FileProcess;
-using SCM.WMS7.DTO.File;
 using Quantum.Framework.Core.Utils;
 using Quantum.Framework.Collections;
 using System.Collections.Concurrent;

@@ -15,7 +15,6 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.MsgGauge;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.WMS7;
-using SCM.RoleManage.Dapper.SqlMapper;
 using SCM.RoleManage.DTO;
 using SCM.RoleManage.DTO.Request;
 using SCM.WMS7.DTO.Request;

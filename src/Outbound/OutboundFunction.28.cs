@@ -13,7 +13,6 @@ using SCM.WMS7.DTO.Dto.Locations;
 using SCM.WMS7.DTO.Dto.Outbound;
 using SCM.WMS7.DTO.Dto.Receiving;
 using SCM.WMS7.DTO.Dto.Reporting;
-using SCM.WMS7.DTO.Dto.Task;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

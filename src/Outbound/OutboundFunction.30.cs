@@ -45,7 +45,6 @@ using System.Net.Http;
 using System.ServiceModel.Channels;
 using System.Linq.Expressions;
 using Job.DAL;
-using SCM.WMS7.Model.Dapper;
 using SCM.WMS7.Service.Cloud;
 using static System.Collections.Specialized.BitVector32;
 using SCM.WMS7.Service.Mobile.Outbound;

@@ -24,7 +24,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inventory;
-using SCM.WMS7.Service.Inventory.Task;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.WebWork;
 using System;

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.Common;
 using System.Net.Http;
 using Microsoft.AspNetCore.Http;
 using Quantum.FrameWorkCore.Common.Http;
-using SCM.WMS7.Service.Common.File;
 using Panda.DynamicWebApi.Attributes;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Biz;

@@ -14,7 +14,6 @@ using AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.Validation;
 using Quantum.FrameWorkCore;
-using SCM.WMS7.DTO.Api.Task;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common.EFEx;
 

@@ -25,7 +25,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Front;
 using SCM.WMS7.DTO.Inventory;
-using SCM.WMS7.DTO.Linq;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Readonly;
 using System;

@@ -14,7 +14,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Post;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.DTO.Query.Dapper;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.MQ;
 using SCM.WMS7.MQ.DataToTMS;

@@ -20,7 +20,6 @@ using SCM.Contract.WMS7.CommonMethod;
 using SCM.WMS7.Service.Common.BusinessApiCommon;
 using SCM.Contract.LockManager.Enum;
 using SCM.Contract.WMS7.DataModelProviders;
-using SCM.WMS7.Service.Auto.AutoMapper;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

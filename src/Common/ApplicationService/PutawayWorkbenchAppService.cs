@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Models;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Auto.AutoMapper;
 using SCM.WMS7.Service.Lib.Utilities;
 using SCM.Contract.LockManager;
 using SCM.WMS7.DTO.Base;

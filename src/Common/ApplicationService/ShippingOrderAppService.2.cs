@@ -5,7 +5,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.DTO.Linq;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ApplicationService.ShippingPickDetailAppService;

@@ -32,7 +32,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Hubs;
-using SCM.WMS7.Mapper.AutoMapper;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Basedata;
 using SCM.WMS7.Service.Common;

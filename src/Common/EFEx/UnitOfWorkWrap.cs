@@ -20,7 +20,6 @@ using Quantum.FrameWorkCore.Serialize;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.WMS7.IService.Common;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.Common.Collections;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.EventModel;
 using SCM.WMS7.DTO.InventoryEventData;

@@ -20,7 +20,6 @@ using SCM.WMS7.DTO.Model.Outbound.Review;
 using SCM.WMS7.DTO.Model.Sku;
 using SCM.WMS7.DTO.Model.Stock;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.DTO.Type;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;

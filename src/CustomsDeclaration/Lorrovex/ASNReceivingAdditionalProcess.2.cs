@@ -22,7 +22,6 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using AutoMapper;
 using SCM.WMS7.DTO.Apiprocess;
-using SCM.WMS7.Common.Task.TaskModel;
 using System.Xml.Serialization;
 using Model.BaseModel.IData;
 using SCM.WMS7.Model.BaseModel;

@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.Model.Dapper;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.CustomsDeclaration.CRT.Processor;
 using SCM.WMS7.Service.CustomsDeclaration.TELRATOR.Processor;

@@ -1,15 +1,11 @@
-using SCM.WMS7.Model.Models;
-using System;
-using System.Collections.Generic;
-using System.Linq.Expressions;
 namespace SCM.WMS7.DTO.Api
 {
-    public class GoSkipSetting<T>
+    /// <summary>
+    /// A paging jump setting typed by the key of the list it pages through (the code casts the
+    /// plain setting to it: (GoSkipSetting&lt;string&gt;)skipSetting); Position, Direction and the
+    /// other fields are the plain setting's.
+    /// </summary>
+    public class GoSkipSetting<T> : GoSkipSetting
     {
-        public string Direction { get; set; }
-        public string DirectionType { get; set; }
-        public string Field { get; set; }
-        public bool IsLookupCircle { get; set; }
-        public Func<List<string>, Expression<Func<shipping_pick_detail, bool>>> Position { get; set; }
     }
 }

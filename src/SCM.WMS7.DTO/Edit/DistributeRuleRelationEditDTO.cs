@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public string INBOUND_TABLE { get; set; }
         public string INBOUND_TABLE_FIELD { get; set; }
-        public int LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OUTBOUND_TABLE { get; set; }
         public string OUTBOUND_TABLE_FIELD { get; set; }
     }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? ADJ_DATE { get; set; }
         public string ADJ_ID { get; set; }
         public string ADJ_REASON_SC { get; set; }
-        public CommonStatus ADJ_STATUS_SC { get; set; }
+        public int ADJ_STATUS_SC { get; set; }
         public string CREATED_BY { get; set; }
         public string EXTERNAL_MOVE_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }

@@ -1,3 +1,4 @@
+using System.Linq;
 using SCM.WMS7.DTO.Enum;
 using System;
 namespace SCM.WMS7.DTO.Edit
@@ -73,5 +74,18 @@ namespace SCM.WMS7.DTO.Edit
         public string OTRD_UDF8 { get; set; }
         public string OTRD_UDF9 { get; set; }
         public string ROTATION_RULE_ID { get; set; }
+            /// <summary>
+        /// Sets <paramref name="qty"/> on every quantity property whose name starts or ends with
+        /// one of <paramref name="keywordFields"/> (as CommonMethod.UpdateQty does).
+        /// </summary>
+        public void UpdateQty(decimal qty, params string[] keywordFields)
+        {
+            if (keywordFields == null || keywordFields.Length == 0) return;
+            foreach (var p in GetType().GetProperties())
+            {
+                if (!p.CanWrite || !keywordFields.Any(k => p.Name.StartsWith(k) || p.Name.EndsWith(k))) continue;
+                if (p.PropertyType == typeof(decimal) || p.PropertyType == typeof(decimal?)) p.SetValue(this, qty);
+            }
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_NAME { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public bool VENDORID { get; set; }
+        public string VENDORID { get; set; }
         public string VENDOR_NAME { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public decimal STANDARD_NUMBER { get; set; }
         public int? TOLERANCE_RATIO { get; set; }
-        public bool VENDORID { get; set; }
+        public string VENDORID { get; set; }
         public string VENDOR_NAME { get; set; }
     }
 }

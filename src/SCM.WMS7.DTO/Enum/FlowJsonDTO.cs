@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Enum
     {
         public string ID { get; set; }
         public decimal? SEQ_NO { get; set; }
-        public ProcessStatus STATUS { get; set; }
+        public int STATUS { get; set; }
         public int STEP { get; set; }
         public string STEP_NAME { get; set; }
     }

@@ -1,30 +1,36 @@
 namespace SCM.WMS7.DTO.Enum
 {
+    /// <summary>
+    /// Status of an LPN detail line (lpn_detail.STATUS, compared through Ordinal()). The values
+    /// follow the line's life, because the code compares them by order (STATUS &gt;= Inbounded):
+    /// created, received, in stock, allocated, picked, sorted, checked, shipping, shipped;
+    /// cancelled and deleted come last.
+    /// </summary>
     public enum LpnDetailStatus
     {
-        ShipShipped,
-        LpnDetail_20,
-        Shipping_PickConfirm,
-        Shipping_Check,
-        PICKED,
-        HAS_SORTE,
-        Inbounded,
-        InInventory,
-        InScanOut,
-        Received,
-        Shipping,
-        Allocatedd,
-        Created,
-        ConsoleCanceled,
-        Receipt,
-        ReceiptOnly,
-        三方实收,
-        已收货,
-        删除,
-        已分配,
-        收货,
-        新建,
-        完成,
-        新增,
+        Created = 10,
+        新建 = 11,
+        新增 = 12,
+        Receipt = 15,
+        ReceiptOnly = 16,
+        LpnDetail_20 = 20,
+        收货 = 21,
+        Received = 30,
+        已收货 = 31,
+        三方实收 = 32,
+        Inbounded = 40,
+        InInventory = 50,
+        Allocatedd = 60,
+        已分配 = 61,
+        PICKED = 70,
+        HAS_SORTE = 80,
+        Shipping_PickConfirm = 90,
+        Shipping_Check = 100,
+        Shipping = 110,
+        InScanOut = 120,
+        ShipShipped = 130,
+        完成 = 140,
+        ConsoleCanceled = 160,
+        删除 = 170,
     }
 }

@@ -1,9 +1,7 @@
-using System;
-using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Enum
 {
-    public class ReplenishmentWorkbenchOperationDesc
+    public static class ReplenishmentWorkbenchOperationDesc
     {
-        public static string PutawayWorkbenchProcessing { get; set; }
+        public const string PutawayWorkbenchProcessing = "PutawayWorkbenchProcessing";
     }
 }

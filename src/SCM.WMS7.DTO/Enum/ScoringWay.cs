@@ -1,9 +1,7 @@
-using System;
-using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Enum
 {
-    public class ScoringWay
+    public enum ScoringWay
     {
-        public static string K直接扣分法 { get; set; }
+        K直接扣分法,
     }
 }

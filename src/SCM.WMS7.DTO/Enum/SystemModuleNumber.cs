@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Enum
 {
     public static class SystemModuleNumber
     {
+        public const string OutBound = "OutBound";
     }
 }

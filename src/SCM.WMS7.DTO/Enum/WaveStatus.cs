@@ -1,21 +1,26 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum WaveStatus
+    /// <summary>
+    /// Status or step codes of WaveStatus (an int column: the code compares, assigns and passes the
+    /// members as ints). Values follow the status scale the code shows for orders and receipts
+    /// (New 10, allocated 20, picked 30, reviewed 40, shipped 60, closed 150, cancelled 160);
+    /// </summary>
+    public static class WaveStatus
     {
-        Allocated,
-        PartAllocated,
-        New,
-        PartStockup,
-        PartPicked,
-        Stockup,
-        Picked,
-        PartShipped,
-        Shipped,
-        Cancelled,
-        Closed,
-        Hands,
-        PartHands,
-        Reviewed,
-        PartReviewed,
+        public const int Allocated = 20;
+        public const int PartAllocated = 15;
+        public const int New = 10;
+        public const int PartStockup = 15;
+        public const int PartPicked = 25;
+        public const int Stockup = 20;
+        public const int Picked = 30;
+        public const int PartShipped = 55;
+        public const int Shipped = 60;
+        public const int Cancelled = 160;
+        public const int Closed = 150;
+        public const int Hands = 52;
+        public const int PartHands = 51;
+        public const int Reviewed = 40;
+        public const int PartReviewed = 35;
     }
 }

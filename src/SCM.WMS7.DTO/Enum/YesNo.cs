@@ -2,5 +2,7 @@ namespace SCM.WMS7.DTO.Enum
 {
     public static class YesNo
     {
+        public const string No = "N";
+        public const string Yes = "Y";
     }
 }

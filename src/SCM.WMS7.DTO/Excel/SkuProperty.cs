@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Excel
 {
     public static class SkuProperty
     {
+        public const string OK = "OK";
     }
 }

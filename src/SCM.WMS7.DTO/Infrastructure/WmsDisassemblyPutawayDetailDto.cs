@@ -10,10 +10,10 @@ namespace SCM.WMS7.DTO.Infrastructure
         public string LOT { get; set; }
         public string OWNER_ID { get; set; }
         public LpnLocationNew PROCESS_STATUS { get; set; }
-        public static string PT_STATUS_SC { get; set; }
+        public string PT_STATUS_SC { get; set; }
         public decimal? PUTAWAY_QTY { get; set; }
         public string SKU_ID { get; set; }
-        public static string SKU_NAME_CN { get; set; }
+        public string SKU_NAME_CN { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Log
 {
     public static class UFIDAActive
     {
+        public const string Y = "Y";
     }
 }

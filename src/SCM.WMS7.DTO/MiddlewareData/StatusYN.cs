@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.MiddlewareData
 {
     public static class StatusYN
     {
+        public const string Y = "Y";
     }
 }

@@ -1,9 +1,7 @@
-using System;
-using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Options
 {
-    public class PickAndSowingWorkbenchOperationDesc
+    public static class PickAndSowingWorkbenchOperationDesc
     {
-        public static string PickAndSowingWorkbenchProcessing { get; set; }
+        public const string PickAndSowingWorkbenchProcessing = "PickAndSowingWorkbenchProcessing";
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
     public class ImportShippingSerialDTO
     {
         public string EXTERNAL_ORDER_ID { get; set; }
-        public OrderStatus ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string SERIAL_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

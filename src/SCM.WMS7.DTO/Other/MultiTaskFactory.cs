@@ -1,6 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
 namespace SCM.WMS7.DTO.Other
 {
+    /// <summary>
+    /// Runs work on several threads: GetResult runs one call per item in parallel, waits for all
+    /// of them and returns their results flattened in the order of the items; RunTask starts a
+    /// background task.
+    /// </summary>
     public static class MultiTaskFactory
     {
+        public static List<TOut> GetResult<TIn, TOut>(IEnumerable<TIn> items, Func<TIn, int, IEnumerable<TOut>> func,
+            Func<TIn, global::System.Exception, IEnumerable<TOut>> onError = null)
+        {
+            var list = items?.ToList() ?? new List<TIn>();
+            var tasks = list.Select((item, index) => global::System.Threading.Tasks.Task.Run(() =>
+            {
+                try
+                {
+                    return func(item, index)?.ToList() ?? new List<TOut>();
+                }
+                catch (global::System.Exception ex) when (onError != null)
+                {
+                    return onError(item, ex)?.ToList() ?? new List<TOut>();
+                }
+            })).ToArray();
+            try
+            {
+                global::System.Threading.Tasks.Task.WaitAll(tasks);
+            }
+            catch (AggregateException ex) when (ex.InnerExceptions.Count == 1)
+            {
+                global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            }
+            return tasks.SelectMany(t => t.Result).ToList();
+        }
+
+        public static global::System.Threading.Tasks.Task RunTask(global::System.Action action)
+        {
+            return global::System.Threading.Tasks.Task.Run(action);
+        }
     }
 }

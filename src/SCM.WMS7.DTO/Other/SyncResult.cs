@@ -15,8 +15,8 @@ namespace SCM.WMS7.DTO.Other
         public int FailCount { get; set; }
         public string IS_CANCEL { get; set; }
         public string IS_OK { get; set; }
-        public static string IS_OK_N { get; set; }
-        public static string IS_OK_Y { get; set; }
+        public const string IS_OK_N = "N";
+        public const string IS_OK_Y = "Y";
         public bool IsLastCaseId { get; set; }
         public string LOG_ID { get; set; }
         public string NEW_ID { get; set; }

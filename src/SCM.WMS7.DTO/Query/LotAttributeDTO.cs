@@ -41,5 +41,33 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_LOCATION { get; set; }
         public string VENDOR_ID { get; set; }
+            /// <summary>
+        /// True as soon as any attribute holds a value (text non-empty, numbers above zero, any
+        /// other value non-null), the same test as CommonMethod.CheckModelIsNull: true means "not empty".
+        /// </summary>
+        public bool CheckModelIsNull()
+        {
+            foreach (var p in GetType().GetProperties())
+            {
+                if (p.GetIndexParameters().Length > 0) continue;
+                var value = p.GetValue(this, null);
+                if (value == null) continue;
+                switch (value)
+                {
+                    case string s:
+                        if (s.Length > 0) return true;
+                        break;
+                    case decimal d:
+                        if (d > 0) return true;
+                        break;
+                    case int i:
+                        if (i > 0) return true;
+                        break;
+                    default:
+                        return true;
+                }
+            }
+            return false;
+        }
     }
 }

@@ -27,6 +27,9 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public int STOCKUP_STATUS_SC { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ToDTO { get; set; }
         public string WH_ID { get; set; }
     }
 }

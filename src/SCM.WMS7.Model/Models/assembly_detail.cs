@@ -32,6 +32,9 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetCheckLotAndKeyLot { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
@@ -67,6 +70,9 @@ namespace SCM.WMS7.Model.Models
         public decimal LOT_ATTR29 { get; set; }
         public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

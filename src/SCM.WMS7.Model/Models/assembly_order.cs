@@ -38,6 +38,9 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ToDTO { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
     }

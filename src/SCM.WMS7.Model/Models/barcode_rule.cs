@@ -13,7 +13,6 @@ namespace SCM.WMS7.Model.Models
         public string BARCODE_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
-        [NotMapped]
-        public virtual ICollection<barcode_rule_detail> barcode_rule_detail { get; set; } = new List<barcode_rule_detail>();
+        public virtual List<barcode_rule_detail> barcode_rule_detail { get; set; } = new List<barcode_rule_detail>();
     }
 }

@@ -18,7 +18,7 @@ namespace SCM.WMS7.Model.Models
         public decimal FIXED_LENGTH { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_MATCH_CUSTOMER_ID { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public decimal MAX_LENGTH { get; set; }
         public decimal MIN_LENGTH { get; set; }
     }

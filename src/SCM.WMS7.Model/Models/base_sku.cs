@@ -11,6 +11,10 @@ namespace SCM.WMS7.Model.Models
     public partial class base_sku
     {
         public decimal IS_NEED_BARCODE { get; set; }
+        public string LIST_PICTURE_URL { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("base_sku_barcode")]
     public partial class base_sku_barcode
     {
-        public bool BARCODE { get; set; }
+        public string BARCODE { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
     }

@@ -18,15 +18,19 @@ namespace SCM.WMS7.Model.Models
         public string CHARGE_TYPE_SC { get; set; }
         public decimal CONTRACT_CHARGE { get; set; }
         public decimal? CONTRACT_PRICE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Data { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }
         public string IS_SYS { get; set; }
         public decimal? LEVEL_LINE_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public decimal LOW_CHARGE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Name { get; set; }
         public decimal? ORDER_QTY { get; set; }
-        public decimal? ORIGINAL_BILLING_QTY { get; set; }
+        public decimal ORIGINAL_BILLING_QTY { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
         public decimal? PAYABLE_CHARGE { get; set; }
         public string PAYABLE_ID { get; set; }

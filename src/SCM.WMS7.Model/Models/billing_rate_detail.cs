@@ -13,11 +13,14 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_UNIT { get; set; }
         public decimal BREAK { get; set; }
         public string CONSTRAINT_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearInDtoUserInfo { get; set; }
         public int? DEFAULT_CHARGE { get; set; }
         public string GROUP_VALUE_ID { get; set; }
         public decimal? HOLIDAY_PRICE { get; set; }
         public string HOLIDAY_TYPE { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public decimal? PRICE { get; set; }
         public string PRICE_METHOD_ID { get; set; }
         public string RATE_ID { get; set; }

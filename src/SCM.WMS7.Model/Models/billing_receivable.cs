@@ -48,7 +48,7 @@ namespace SCM.WMS7.Model.Models
         public decimal TAX_CHARGE { get; set; }
         public decimal? TOTAL_BILLING_QTY { get; set; }
         public decimal? TOTAL_CONTRACT_CHARGE { get; set; }
-        public decimal TOTAL_ORIGINAL_BILLING_QTY { get; set; }
+        public decimal? TOTAL_ORIGINAL_BILLING_QTY { get; set; }
         public decimal? TOTAL_ORIGINAL_CHARGE { get; set; }
         public decimal? TOTAL_RECEIVABLE_CHARGE { get; set; }
         public decimal? TOTAL_TAX_CHARGE { get; set; }

@@ -28,7 +28,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? LEVEL_LINE_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public decimal LOW_CHARGE { get; set; }
-        public decimal? ORIGINAL_BILLING_QTY { get; set; }
+        public decimal ORIGINAL_BILLING_QTY { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
         public string PRICE_METHOD_ID { get; set; }
         public string RATE_ID { get; set; }

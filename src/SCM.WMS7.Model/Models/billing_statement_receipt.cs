@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string INVOICE_NO { get; set; }
         public string PAYMENT_DEAL_NO { get; set; }
         public string PAYMENT_STATUS { get; set; }
-        public decimal RECEIPT_CHARGE { get; set; }
+        public decimal? RECEIPT_CHARGE { get; set; }
         public string STATEMENT_ID { get; set; }
     }
 }

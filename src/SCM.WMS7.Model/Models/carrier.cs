@@ -35,6 +35,7 @@ namespace SCM.WMS7.Model.Models
         public string END_NO { get; set; }
         public string INTERFACE_SETTING { get; set; }
         public string INTERFACE_URL { get; set; }
+        public string IS_ACTIVE { get; set; }
         public string IS_ELECTRO_WAYBILL { get; set; }
         public decimal IS_GENERATE_ORDER { get; set; }
         public string START_NO { get; set; }

@@ -15,5 +15,6 @@ namespace SCM.WMS7.Model.Models
         public string FUNCTION_CODE { get; set; }
         public string FUNCTION_TYPE { get; set; }
         public string IS_ACTIVE { get; set; }
+        public decimal PROCPARAMETER_NUM { get; set; }
     }
 }

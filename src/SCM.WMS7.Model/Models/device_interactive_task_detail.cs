@@ -27,6 +27,9 @@ namespace SCM.WMS7.Model.Models
         public int EXECUTE_STATUS { get; set; }
         public string GROUP_ID { get; set; }
         public string GUID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetLpnId { get; set; }
         public string ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
@@ -41,6 +44,9 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SRC_LINE_NO { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string SetProperty { get; set; }
         public decimal? TASK_QTY { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }

@@ -16,6 +16,9 @@ namespace SCM.WMS7.Model.Models
         public string CASE_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearInDtoUserInfo { get; set; }
         public decimal DISASSEMBLY_CONFIRM_QTY { get; set; }
         public string DISASSEMBLY_DETAIL_STATUS { get; set; }
         public string DISASSEMBLY_DREMARK { get; set; }
@@ -31,12 +34,15 @@ namespace SCM.WMS7.Model.Models
         public string DISASSEMBLY_DUDF9 { get; set; }
         public string DISASSEMBLY_ID { get; set; }
         public string DISASSEMBLY_PICK_ID { get; set; }
-        public decimal? DISASSEMBLY_QTY { get; set; }
+        public decimal DISASSEMBLY_QTY { get; set; }
         public string DISASSEMBLY_STATUS { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetCheckLotAndKeyLot { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
@@ -72,6 +78,9 @@ namespace SCM.WMS7.Model.Models
         public decimal LOT_ATTR29 { get; set; }
         public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

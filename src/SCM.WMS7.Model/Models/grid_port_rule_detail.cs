@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("grid_port_rule_detail")]
     public partial class grid_port_rule_detail
     {
-        public int ASSIGN_AFTER_STATUS { get; set; }
+        public int? ASSIGN_AFTER_STATUS { get; set; }
         public string ASSIGN_DIMENSION { get; set; }
         public string ASSIGN_FORMULA { get; set; }
         public string ASSIGN_PORT_RESULT { get; set; }

@@ -14,5 +14,6 @@ namespace SCM.WMS7.Model.Models
         public string GRID_PORT_ID { get; set; }
         public string GRID_PORT_RULE_ID { get; set; }
         public string GUID { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

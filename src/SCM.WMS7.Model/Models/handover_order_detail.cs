@@ -22,7 +22,7 @@ namespace SCM.WMS7.Model.Models
         public int ORDER_STATUS_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SOC_REMARK { get; set; }
-        public decimal? TOTAL_ORDER_QTY { get; set; }
+        public decimal TOTAL_ORDER_QTY { get; set; }
         public string WAYBILL_NO { get; set; }
         public decimal WEIGHT { get; set; }
     }

@@ -23,7 +23,6 @@ namespace SCM.WMS7.Model.Models
         public string IS_UPDATE_DATA { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<import_setting_detail> import_setting_detail { get; set; } = new List<import_setting_detail>();
+        public virtual List<import_setting_detail> import_setting_detail { get; set; } = new List<import_setting_detail>();
     }
 }

@@ -32,7 +32,6 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<import_setting> import_setting { get; set; } = new List<import_setting>();
+        public virtual import_setting import_setting { get; set; }
     }
 }

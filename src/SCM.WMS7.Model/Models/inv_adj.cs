@@ -29,12 +29,12 @@ namespace SCM.WMS7.Model.Models
         public string REVIEWED_BY { get; set; }
         public DateTime? REVIEWED_DATE { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public decimal TOTAL_ADJ_QTY { get; set; }
+        public decimal? TOTAL_ADJ_QTY { get; set; }
         public decimal TOTAL_CONFIRM_QTY { get; set; }
         public decimal TOTAL_SKU_CLASS_COUNT { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
-        public decimal VARIANCE_SUM { get; set; }
+        public decimal? VARIANCE_SUM { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string ADJ_CONFIRM_BY { get; set; }
         public DateTime? ADJ_CONFIRM_DATE { get; set; }
-        public decimal ADJ_CONFIRM_QTY { get; set; }
+        public decimal? ADJ_CONFIRM_QTY { get; set; }
         public string ADJ_DETAIL_REMARK { get; set; }
         public string ADJ_DETAIL_UDF1 { get; set; }
         public string ADJ_DETAIL_UDF10 { get; set; }
@@ -25,10 +25,13 @@ namespace SCM.WMS7.Model.Models
         public string ADJ_DETAIL_UDF8 { get; set; }
         public string ADJ_DETAIL_UDF9 { get; set; }
         public string ADJ_ID { get; set; }
-        public decimal? ADJ_QTY { get; set; }
+        public decimal ADJ_QTY { get; set; }
         public int ADJ_STATUS_SC { get; set; }
         public decimal? AVAELABEL_QTY { get; set; }
         public string CASE_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearInDtoUserInfo { get; set; }
         public decimal? DIFF_QTY { get; set; }
         public string DIFF_REASON { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -36,7 +39,7 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public decimal INV_QTY { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -57,7 +60,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }

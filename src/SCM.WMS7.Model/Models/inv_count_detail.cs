@@ -95,7 +95,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ORIGINAL_INV_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }

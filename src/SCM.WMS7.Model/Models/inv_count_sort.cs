@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_COUNT_FIELD { get; set; }
         public string INV_COUNT_SORT_MODE { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string TABLE_NAME { get; set; }
     }
 }

@@ -11,6 +11,6 @@ namespace SCM.WMS7.Model.Models
     public partial class inv_hold_detail
     {
         public string HOLD_ID { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

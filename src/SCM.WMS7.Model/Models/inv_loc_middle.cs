@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string ID { get; set; }
-        public decimal INV_QTY { get; set; }
+        public decimal? INV_QTY { get; set; }
         public string LOC { get; set; }
         public string LPN_PROPORTION { get; set; }
         public decimal? LPN_QTY { get; set; }

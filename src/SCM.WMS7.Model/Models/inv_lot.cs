@@ -11,18 +11,17 @@ namespace SCM.WMS7.Model.Models
     public partial class inv_lot
     {
         public decimal ALLOCATED_QTY { get; set; }
-        public string GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public decimal HOLD_QTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string LOT { get; set; }
-        public string NET_WGT { get; set; }
+        public decimal? NET_WGT { get; set; }
         public string OWNER_ID { get; set; }
         public decimal PICKED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public decimal TAKEUP_QTY { get; set; }
         public decimal UNIT_PRICE { get; set; }
-        public decimal? VOLUME { get; set; }
-        [NotMapped]
-        public virtual ICollection<lot_attribute> lot_attribute { get; set; } = new List<lot_attribute>();
+        public decimal VOLUME { get; set; }
+        public virtual lot_attribute lot_attribute { get; set; }
     }
 }

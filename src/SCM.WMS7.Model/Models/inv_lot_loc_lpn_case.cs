@@ -21,6 +21,8 @@ namespace SCM.WMS7.Model.Models
         public decimal HOLD_QTY { get; set; }
         public decimal? INV_PRICE { get; set; }
         public decimal INV_QTY { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public decimal? InvQty { get; set; }
         public string KEY_LOT { get; set; }
         public string LOC { get; set; }
@@ -93,7 +95,11 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR66 { get; set; }
         public string LOT_ATTR67 { get; set; }
         public string LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public decimal LotAtt06 { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string LotNum { get; set; }
         public string OWNER_ID { get; set; }
         public decimal PICKED_QTY { get; set; }
@@ -103,10 +109,17 @@ namespace SCM.WMS7.Model.Models
         public string SKU_OWNER_ID { get; set; }
         public string STATUS { get; set; }
         public decimal STOCKUP_QTY { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Sku { get; set; }
         public decimal TAKEUP_QTY { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ToJson { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public DateTime? UpdatedDate { get; set; }
         public string WH_ID { get; set; }
     }

@@ -63,7 +63,7 @@ namespace SCM.WMS7.Model.Models
         public string MOVE_ID { get; set; }
         public decimal? MOVE_QTY { get; set; }
         public int MOVE_STATUS_SC { get; set; }
-        public string NET_WGT { get; set; }
+        public decimal NET_WGT { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }

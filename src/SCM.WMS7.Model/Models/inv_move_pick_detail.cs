@@ -47,6 +47,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
         [NotMapped]
-        public virtual ICollection<inv_move_detail> inv_move_detail { get; set; } = new List<inv_move_detail>();
+        public virtual List<inv_move_detail> inv_move_detail { get; set; } = new List<inv_move_detail>();
     }
 }

@@ -57,7 +57,6 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<inv_otransfer_detail> inv_otransfer_detail { get; set; } = new List<inv_otransfer_detail>();
+        public virtual List<inv_otransfer_detail> inv_otransfer_detail { get; set; } = new List<inv_otransfer_detail>();
     }
 }

@@ -122,7 +122,6 @@ namespace SCM.WMS7.Model.Models
         public string TRANSACTION_ID { get; set; }
         public string UOM_ID { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<inv_otransfer_opick_detail> inv_otransfer_opick_detail { get; set; } = new List<inv_otransfer_opick_detail>();
+        public virtual List<inv_otransfer_opick_detail> inv_otransfer_opick_detail { get; set; } = new List<inv_otransfer_opick_detail>();
     }
 }

@@ -10,7 +10,13 @@ namespace SCM.WMS7.Model.Models
     [Table("inv_transfer_detail")]
     public partial class inv_transfer_detail
     {
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string Clear { get; set; }
         public string EA_UOM_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ExtendEX { get; set; }
         public string FROM_CASE_ID { get; set; }
         public DateTime? FROM_EXPIRE_DATE { get; set; }
         public string FROM_EXTERNAL_LOT { get; set; }
@@ -53,6 +59,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? FROM_RECEIPT_DATE { get; set; }
         public string FROM_SKU_PROPERTY { get; set; }
         public string FROM_STORAGE_LOCATION { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetCheckLotAndKeyLot { get; set; }
         public decimal LINE_ID { get; set; }
         public string OMS_TRANSFER_ID { get; set; }
         public decimal? OMS_TRANSFER_LINE_ID { get; set; }

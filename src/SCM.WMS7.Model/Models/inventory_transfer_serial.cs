@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public decimal ORDER_LINE_ID { get; set; }
         public decimal? PACK_QTY { get; set; }

@@ -13,6 +13,8 @@ namespace SCM.WMS7.Model.Models
         public decimal ACTUAL_QTY { get; set; }
         public DateTime? ACTUAL_SHIP_DATE { get; set; }
         public string AUDIT_STATUS { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string AuthKey { get; set; }
         public string CARRIER_CODE { get; set; }
         public string CARRIER_ID { get; set; }
@@ -31,6 +33,8 @@ namespace SCM.WMS7.Model.Models
         public decimal? INSURED_AMOUNT { get; set; }
         public string IS_BILLING { get; set; }
         public string IS_TRANSFER { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Ip { get; set; }
         public string LANE { get; set; }
         public string LD_CONTAINER { get; set; }
@@ -51,8 +55,15 @@ namespace SCM.WMS7.Model.Models
         public string LOAD_UDF7 { get; set; }
         public string LOAD_UDF8 { get; set; }
         public string LOAD_UDF9 { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string LangId { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string LoginUserID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapperTo { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public string ORDER_EXTERNAL_ID { get; set; }
         public string ORDER_TYPE { get; set; }
@@ -66,9 +77,9 @@ namespace SCM.WMS7.Model.Models
         public decimal TOTAL_CONTAINER_QTY { get; set; }
         public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_LOAD_CASE_QTY { get; set; }
-        public decimal TOTAL_LOAD_QTY { get; set; }
+        public decimal? TOTAL_LOAD_QTY { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
-        public decimal TOTAL_VOLUME { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
         public string TRANSPORT_MODE { get; set; }
         public string TRAN_MODE { get; set; }
         public string UPDATED_BY { get; set; }

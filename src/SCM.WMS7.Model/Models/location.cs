@@ -66,6 +66,9 @@ namespace SCM.WMS7.Model.Models
         public string STATUS_REASON { get; set; }
         public string STOP_STATUS { get; set; }
         public string TZ_UDF1 { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string TryMapTo { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public decimal VOLUME { get; set; }
@@ -75,7 +78,6 @@ namespace SCM.WMS7.Model.Models
         public string WORK_BENCH_NO { get; set; }
         public decimal Y_COORD { get; set; }
         public string ZONE_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<inv_lot_loc_lpn_case> inv_lot_loc_lpn_case { get; set; } = new List<inv_lot_loc_lpn_case>();
+        public virtual List<inv_lot_loc_lpn_case> inv_lot_loc_lpn_case { get; set; } = new List<inv_lot_loc_lpn_case>();
     }
 }

@@ -11,6 +11,12 @@ namespace SCM.WMS7.Model.Models
     public partial class lot_attribute
     {
         public DateTime? CREATED_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearProperties { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string Compare { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
@@ -29,7 +35,15 @@ namespace SCM.WMS7.Model.Models
         public string FIELD_VENDOR_ID { get; set; }
         public string FIELD_WH_ID { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetByID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string IsNotEmpty { get; set; }
         public string KEY_LOT { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Key { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }

@@ -13,6 +13,8 @@ namespace SCM.WMS7.Model.Models
         public string CHILD_GROUP_ID { get; set; }
         public string CODE_ID { get; set; }
         public string CODE_NAME { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Code { get; set; }
         public string GROUP_ID { get; set; }
         public string GROUP_NAME { get; set; }

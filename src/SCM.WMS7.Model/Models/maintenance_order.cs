@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("maintenance_order")]
     public partial class maintenance_order
     {
-        public decimal ACTUAL_MAINTENANCE_QTY { get; set; }
+        public decimal? ACTUAL_MAINTENANCE_QTY { get; set; }
         public decimal EXPECT_MAINTENANCE_QTY { get; set; }
         public string IS_AUTO_HOLD { get; set; }
         public decimal MAINTAINED_LOC_QTY { get; set; }
@@ -19,6 +19,9 @@ namespace SCM.WMS7.Model.Models
         public string MAINTENANCE_ORDER_ID { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public string MAINTENANCE_PLAN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public decimal ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public decimal TOTAL_LOC_QTY { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string EXIST_ISSUES { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string MAINTENANCE_BY { get; set; }
@@ -21,8 +21,11 @@ namespace SCM.WMS7.Model.Models
         public string MAINTENANCE_METHOD_SC { get; set; }
         public string MAINTENANCE_ORDER_ID { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
-        public decimal? MAINTENANCE_QTY { get; set; }
+        public decimal MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public string SKU_ID { get; set; }
     }
 }

@@ -20,7 +20,11 @@ namespace SCM.WMS7.Model.Models
         public string TRANS_ID { get; set; }
         public decimal TRANS_QTY { get; set; }
         public string TRANS_TYPE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string WhGid { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string WhId { get; set; }
     }
 }

@@ -12,6 +12,8 @@ namespace SCM.WMS7.Model.Models
     {
         public string ALLOCATE_RULE_ID { get; set; }
         public string ASN_ALPHA_PREFIX { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string AttService { get; set; }
         public string BARCODE_RULE_ID { get; set; }
         public string BOM_VALIDATION_RULE_ID { get; set; }
@@ -40,6 +42,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_SHORT_NAME { get; set; }
         public string OWNER_UDF1 { get; set; }
         public string OWNER_UDF2 { get; set; }
+        public string OWNER_UDF20 { get; set; }
         public string OWNER_UDF3 { get; set; }
         public string OWNER_UDF4 { get; set; }
         public string OWNER_UDF5 { get; set; }

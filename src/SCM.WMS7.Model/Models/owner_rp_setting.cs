@@ -39,9 +39,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<owner_rp_setting_filter> owner_rp_setting_filters { get; set; } = new List<owner_rp_setting_filter>();
-        [NotMapped]
-        public virtual ICollection<owner_rp_setting_list> owner_rp_setting_lists { get; set; } = new List<owner_rp_setting_list>();
+        public virtual List<owner_rp_setting_filter> owner_rp_setting_filters { get; set; } = new List<owner_rp_setting_filter>();
+        public virtual List<owner_rp_setting_list> owner_rp_setting_lists { get; set; } = new List<owner_rp_setting_list>();
     }
 }

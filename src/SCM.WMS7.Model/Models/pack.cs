@@ -19,7 +19,6 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<pack_detail> pack_detail { get; set; } = new List<pack_detail>();
+        public virtual List<pack_detail> pack_detail { get; set; } = new List<pack_detail>();
     }
 }

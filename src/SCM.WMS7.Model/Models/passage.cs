@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public decimal PASSAGE_ID { get; set; }
         public string PUTAWAY_PORT_LOC { get; set; }
+        public string PUTDOWN_PORT_LOC { get; set; }
         public string STATUS { get; set; }
     }
 }

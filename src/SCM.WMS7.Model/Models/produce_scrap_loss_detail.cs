@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public decimal PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PRODUCE_SCRAP_ID { get; set; }
-        public decimal REMAIN_QTY { get; set; }
+        public decimal? REMAIN_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string UOM_ID { get; set; }

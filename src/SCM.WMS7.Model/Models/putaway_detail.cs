@@ -10,6 +10,12 @@ namespace SCM.WMS7.Model.Models
     [Table("putaway_detail")]
     public partial class putaway_detail
     {
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string Actionm { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string AutoMapper { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -55,6 +61,9 @@ namespace SCM.WMS7.Model.Models
         public decimal LOT_ATTR29 { get; set; }
         public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public decimal? NET_WGT { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -82,14 +91,13 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANSACTION_ID { get; set; }
-        public decimal? UNIT_PRICE { get; set; }
+        public decimal UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<putaway_task_detail> putaway_task_detail { get; set; } = new List<putaway_task_detail>();
+        public virtual List<putaway_task_detail> putaway_task_detail { get; set; } = new List<putaway_task_detail>();
     }
 }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string OPERATOR { get; set; }
         public string PARAMETER { get; set; }
-        public decimal? PTD_LINE_ID { get; set; }
+        public decimal PTD_LINE_ID { get; set; }
         public string PUTAWAY_RULE_ID { get; set; }
         public string TABLE_FIELD { get; set; }
         public string VALUE_FIELD { get; set; }

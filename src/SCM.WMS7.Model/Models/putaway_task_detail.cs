@@ -30,7 +30,7 @@ namespace SCM.WMS7.Model.Models
         public string FROM_TABLE { get; set; }
         public string GET_BY { get; set; }
         public DateTime? GET_DATE { get; set; }
-        public string GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public string GUID { get; set; }
         public string IS_ASSIGN { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
@@ -75,7 +75,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? NET_WGT { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORDER_ID { get; set; }
-        public decimal ORDER_LINE_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
         public string ORDER_TYPE { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -110,12 +110,12 @@ namespace SCM.WMS7.Model.Models
         public string TO_LOT { get; set; }
         public string TO_LPN_ID { get; set; }
         public string TO_LPN_LOC { get; set; }
-        public decimal UNIT_PRICE { get; set; }
+        public decimal? UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
         public string WH_ID { get; set; }
     }
 }

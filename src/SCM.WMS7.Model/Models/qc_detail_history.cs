@@ -64,7 +64,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public decimal? PUTAWAY_QTY { get; set; }
         public string QC_BY { get; set; }
@@ -106,6 +106,6 @@ namespace SCM.WMS7.Model.Models
         public string VIRD_GUID { get; set; }
         public string WH_ID { get; set; }
         [NotMapped]
-        public virtual ICollection<qc_detail> qc_detail { get; set; } = new List<qc_detail>();
+        public virtual List<qc_detail> qc_detail { get; set; } = new List<qc_detail>();
     }
 }

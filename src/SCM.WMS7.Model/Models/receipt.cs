@@ -57,7 +57,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_ARRIVED_QTY { get; set; }
         public decimal? TOTAL_EXPECTED_QTY { get; set; }
-        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_PUTAWAY_QTY { get; set; }
         public decimal? TOTAL_RECEIVED_QTY { get; set; }
@@ -71,18 +71,12 @@ namespace SCM.WMS7.Model.Models
         public string WH_ID { get; set; }
         public string WORKBENCH { get; set; }
         [NotMapped]
-        public virtual ICollection<owner> owner { get; set; } = new List<owner>();
-        [NotMapped]
-        public virtual ICollection<receipt_arrival> receipt_arrival { get; set; } = new List<receipt_arrival>();
-        [NotMapped]
-        public virtual ICollection<receipt_detail> receipt_detail { get; set; } = new List<receipt_detail>();
-        [NotMapped]
-        public virtual ICollection<receipt_process> receipt_process { get; set; } = new List<receipt_process>();
-        [NotMapped]
-        public virtual ICollection<receipt_trade_partner> receipt_trade_partner { get; set; } = new List<receipt_trade_partner>();
-        [NotMapped]
-        public virtual ICollection<receipt_transport> receipt_transport { get; set; } = new List<receipt_transport>();
-        [NotMapped]
-        public virtual ICollection<receipt_udf> receipt_udf { get; set; } = new List<receipt_udf>();
+        public virtual List<owner> owner { get; set; } = new List<owner>();
+        public virtual receipt_arrival receipt_arrival { get; set; }
+        public virtual List<receipt_detail> receipt_detail { get; set; } = new List<receipt_detail>();
+        public virtual receipt_process receipt_process { get; set; }
+        public virtual receipt_trade_partner receipt_trade_partner { get; set; }
+        public virtual receipt_transport receipt_transport { get; set; }
+        public virtual receipt_udf receipt_udf { get; set; }
     }
 }

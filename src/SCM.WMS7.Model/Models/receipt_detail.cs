@@ -33,11 +33,16 @@ namespace SCM.WMS7.Model.Models
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_GENERATE_QC { get; set; }
         public string IS_RADICAL_MATERIAL { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Key { get; set; }
         public decimal LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string LotAttributeByRD { get; set; }
         public decimal? MODEL_PACK_QTY_STR { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal? ORIGINAL_LINE_ID { get; set; }
@@ -79,14 +84,14 @@ namespace SCM.WMS7.Model.Models
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public decimal Value { get; set; }
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
+        public virtual receipt receipt { get; set; }
+        public virtual List<receipt_detail_history> receipt_detail_history { get; set; } = new List<receipt_detail_history>();
         [NotMapped]
-        public virtual ICollection<receipt> receipt { get; set; } = new List<receipt>();
-        [NotMapped]
-        public virtual ICollection<receipt_detail_history> receipt_detail_history { get; set; } = new List<receipt_detail_history>();
-        [NotMapped]
-        public virtual ICollection<receipt_detail_lpn> receipt_detail_lpn { get; set; } = new List<receipt_detail_lpn>();
+        public virtual List<receipt_detail_lpn> receipt_detail_lpn { get; set; } = new List<receipt_detail_lpn>();
     }
 }

@@ -15,6 +15,9 @@ namespace SCM.WMS7.Model.Models
         public decimal COMPLETE_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearInDtoUserInfo { get; set; }
         public string DAMAGE_REASON_SC { get; set; }
         public string DN_NO { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -27,6 +30,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public string GUID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetCheckLotAndKeyLot { get; set; }
         public decimal HEIGHT { get; set; }
         public string HISTORY_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
@@ -64,11 +70,14 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string NonMap { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
@@ -114,10 +123,10 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public string VIRD_GUID { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         [NotMapped]
-        public virtual ICollection<receipt_detail> receipt_detail { get; set; } = new List<receipt_detail>();
+        public virtual List<receipt_detail> receipt_detail { get; set; } = new List<receipt_detail>();
     }
 }

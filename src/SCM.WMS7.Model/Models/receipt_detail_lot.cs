@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public string IS_CHECK_MUSTLOT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }
@@ -44,9 +44,9 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal? LOT_ATTR28 { get; set; }
-        public decimal? LOT_ATTR29 { get; set; }
-        public decimal? LOT_ATTR30 { get; set; }
+        public decimal LOT_ATTR28 { get; set; }
+        public decimal LOT_ATTR29 { get; set; }
+        public decimal LOT_ATTR30 { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string PROPERTY3 { get; set; }

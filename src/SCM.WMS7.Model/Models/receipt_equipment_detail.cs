@@ -33,7 +33,7 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string FILEID { get; set; }
         public string IS_ATTACHMENT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string PACK_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string RELATEMANUAL { get; set; }

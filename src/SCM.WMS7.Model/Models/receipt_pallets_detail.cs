@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_NAME { get; set; }
         public decimal PALLET_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
     }

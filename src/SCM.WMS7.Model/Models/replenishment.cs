@@ -34,16 +34,21 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public string FROM_CASE_ID { get; set; }
-        public decimal FROM_INV_QTY { get; set; }
+        public decimal? FROM_INV_QTY { get; set; }
         public string FROM_KEY_LOT { get; set; }
         public string FROM_LOC { get; set; }
         public string FROM_LOT { get; set; }
         public string FROM_LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetValueFields { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
         public bool IS_FULL_CASE { get; set; }
         public string IS_PRINT { get; set; }
         public string IS_PUSH_REPTASK { get; set; }
         public string IS_SYNC_UPD { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public decimal IsLowStock { get; set; }
         public string LOC_REGION { get; set; }
         public string LOC_ZONE { get; set; }
@@ -98,7 +103,7 @@ namespace SCM.WMS7.Model.Models
         public string PRINT_BY { get; set; }
         public DateTime? PRINT_DATE { get; set; }
         public decimal PRIORITY_LEVEL { get; set; }
-        public decimal PRIPRITY { get; set; }
+        public decimal? PRIPRITY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string PRODUCTTYPE { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
@@ -117,6 +122,11 @@ namespace SCM.WMS7.Model.Models
         public decimal? REP_CONFIRM_QTY { get; set; }
         public decimal? REP_QTY { get; set; }
         public decimal? REP_TASK_QTY { get; set; }
+        public string REP_UDF1 { get; set; }
+        public string REP_UDF2 { get; set; }
+        public string REP_UDF3 { get; set; }
+        public string REP_UDF4 { get; set; }
+        public string REP_UDF5 { get; set; }
         public DateTime? REQUEST_REP_DATE { get; set; }
         public string SALES_TYPE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

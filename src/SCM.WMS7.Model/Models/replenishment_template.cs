@@ -44,7 +44,7 @@ namespace SCM.WMS7.Model.Models
         public string PERMITTED_LOC_CTGRY8 { get; set; }
         public string PERMITTED_LOC_CTGRY9 { get; set; }
         public string PNT_ACTIVE_ZONE_SC { get; set; }
-        public string PRIORITY { get; set; }
+        public decimal PRIORITY { get; set; }
         public string REPLENISHMENT_DESC_MEANS_SC { get; set; }
         public string REPLENISHMENT_EDIT_SETTING { get; set; }
         public string REPLENISHMENT_EXECUTE_MODE { get; set; }
@@ -69,7 +69,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
         [NotMapped]
-        public virtual ICollection<sku_replenishment> SKU_REPLENISHMENTs { get; set; } = new List<sku_replenishment>();
+        public virtual List<sku_replenishment> SKU_REPLENISHMENTs { get; set; } = new List<sku_replenishment>();
         public string SKU_SPEC { get; set; }
         public string SKU_STYLE { get; set; }
         public string STD_TRIGGER_CONDITION { get; set; }

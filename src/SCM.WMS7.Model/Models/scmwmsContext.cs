@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Model.Models
@@ -31,6 +36,83 @@ namespace SCM.WMS7.Model.Models
 
         /// <summary>The database connection the context runs on when it was not given options.</summary>
         public DbConnection Connection { get; set; }
+
+        /// <summary>A second context on this context's connection (work on both shares one connection).</summary>
+        public scmwmsContext CloneUsingSameConnection()
+        {
+            return new scmwmsContext(Connection ?? Database.GetDbConnection());
+        }
+
+        /// <summary>The names of the primary-key properties of the entity type T.</summary>
+        public IEnumerable<string> GetKeyNames<T>() where T : class
+        {
+            var entityType = Model.FindEntityType(typeof(T));
+            var key = entityType?.FindPrimaryKey();
+            return key == null ? Enumerable.Empty<string>() : key.Properties.Select(p => p.Name).ToList();
+        }
+
+        /// <summary>Runs a query and fills one T per row, matching columns to T's properties by name.</summary>
+        public List<T> GetDataObjectList<T>(string sql) where T : new()
+        {
+            var result = new List<T>();
+            var conn = Database.GetDbConnection();
+            bool opened = false;
+            if (conn.State != ConnectionState.Open)
+            {
+                conn.Open();
+                opened = true;
+            }
+            try
+            {
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                var tx = Database.CurrentTransaction;
+                if (tx != null)
+                {
+                    cmd.Transaction = tx.GetDbTransaction();
+                }
+                using var reader = cmd.ExecuteReader();
+                var props = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                    .Where(p => p.CanWrite)
+                    .GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+                var map = new PropertyInfo[reader.FieldCount];
+                for (int i = 0; i < reader.FieldCount; i++)
+                {
+                    props.TryGetValue(reader.GetName(i), out map[i]);
+                }
+                while (reader.Read())
+                {
+                    var item = new T();
+                    for (int i = 0; i < map.Length; i++)
+                    {
+                        var prop = map[i];
+                        if (prop == null || reader.IsDBNull(i))
+                        {
+                            continue;
+                        }
+                        var value = reader.GetValue(i);
+                        var target = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
+                        if (!target.IsInstanceOfType(value))
+                        {
+                            value = target == typeof(Guid) ? Guid.Parse(value.ToString())
+                                : target.IsEnum ? System.Enum.ToObject(target, value)
+                                : Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+                        }
+                        prop.SetValue(item, value);
+                    }
+                    result.Add(item);
+                }
+            }
+            finally
+            {
+                if (opened)
+                {
+                    conn.Close();
+                }
+            }
+            return result;
+        }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
@@ -329,6 +411,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<inv_sku_loc> inv_sku_loc { get; set; }
         public virtual DbSet<inv_sort_component> inv_sort_component { get; set; }
         public virtual DbSet<inv_trans> inv_trans { get; set; }
+        public virtual DbSet<inv_trans_sluggish> inv_trans_sluggish { get; set; }
         public virtual DbSet<inv_transfer> inv_transfer { get; set; }
         public virtual DbSet<inv_transfer_batch_status> inv_transfer_batch_status { get; set; }
         public virtual DbSet<inv_transfer_detail> inv_transfer_detail { get; set; }
@@ -949,6 +1032,12 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<zone_shp_align> zone_shp_align { get; set; }
         public virtual DbSet<zv> zv { get; set; }
 
+        /// <summary>The table validation_in_rule_o_filter (the name some callers use).</summary>
+        public DbSet<validation_in_rule_o_filter> validation_in_rule_order_filter => Set<validation_in_rule_o_filter>();
+
+        /// <summary>The table validation_ot_rule_o_filter (the name some callers use).</summary>
+        public DbSet<validation_ot_rule_o_filter> validation_ot_rule_order_filter => Set<validation_ot_rule_o_filter>();
+
         /// <summary>The table carrier (the name some callers use).</summary>
         public DbSet<carrier> carriers => Set<carrier>();
 
@@ -1081,6 +1170,37 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<vreplacement_sku_detail>().ToView("vreplacement_sku_detail");
             modelBuilder.Entity<vscr_sku_filter_list>().ToView("vscr_sku_filter_list");
             modelBuilder.Entity<vw_shipping_order_detail_qty_sum>().ToView("vw_shipping_order_detail_qty_sum");
+            modelBuilder.Entity<barcode_rule>().HasMany(x => x.barcode_rule_detail).WithOne().HasForeignKey("BARCODE_RULE_ID").HasPrincipalKey("BARCODE_RULE_ID");
+            modelBuilder.Entity<import_setting>().HasMany(x => x.import_setting_detail).WithOne(x => x.import_setting).HasForeignKey("IMPORT_SETTING_ID", "IMPORT_TEMPLATE_ID").HasPrincipalKey("IMPORT_SETTING_ID", "IMPORT_TEMPLATE_ID");
+            modelBuilder.Entity<inv_lot>().HasOne(x => x.lot_attribute).WithOne().HasForeignKey<lot_attribute>("LOT").HasPrincipalKey<inv_lot>("LOT");
+            modelBuilder.Entity<inv_otransfer>().HasMany(x => x.inv_otransfer_detail).WithOne().HasForeignKey("OTRANSFER_ID").HasPrincipalKey("OTRANSFER_ID");
+            modelBuilder.Entity<inv_otransfer_detail>().HasMany(x => x.inv_otransfer_opick_detail).WithOne().HasForeignKey("OTRANSFER_ID", "LINE_ID").HasPrincipalKey("OTRANSFER_ID", "LINE_ID");
+            modelBuilder.Entity<location>().HasMany(x => x.inv_lot_loc_lpn_case).WithOne().HasForeignKey("LOC").HasPrincipalKey("LOC");
+            modelBuilder.Entity<owner_rp_setting>().HasMany(x => x.owner_rp_setting_filters).WithOne().HasForeignKey("ORPS_GUID").HasPrincipalKey("ORPS_GUID");
+            modelBuilder.Entity<owner_rp_setting>().HasMany(x => x.owner_rp_setting_lists).WithOne().HasForeignKey("ORPS_GUID").HasPrincipalKey("ORPS_GUID");
+            modelBuilder.Entity<pack>().HasMany(x => x.pack_detail).WithOne().HasForeignKey("PACK_ID").HasPrincipalKey("PACK_ID");
+            modelBuilder.Entity<putaway_detail>().HasMany(x => x.putaway_task_detail).WithOne().HasForeignKey("RECEIPT_ID", "RECEIPT_LINE_ID").HasPrincipalKey("RECEIPT_ID", "RECEIPT_LINE_ID");
+            modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_order_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
+            modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_receiving_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
+            modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_sku_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
+            modelBuilder.Entity<receipt>().HasOne(x => x.receipt_arrival).WithOne().HasForeignKey<receipt_arrival>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
+            modelBuilder.Entity<receipt>().HasMany(x => x.receipt_detail).WithOne(x => x.receipt).HasForeignKey("RECEIPT_ID").HasPrincipalKey("RECEIPT_ID");
+            modelBuilder.Entity<receipt>().HasOne(x => x.receipt_process).WithOne().HasForeignKey<receipt_process>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
+            modelBuilder.Entity<receipt>().HasOne(x => x.receipt_trade_partner).WithOne().HasForeignKey<receipt_trade_partner>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
+            modelBuilder.Entity<receipt>().HasOne(x => x.receipt_transport).WithOne().HasForeignKey<receipt_transport>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
+            modelBuilder.Entity<receipt>().HasOne(x => x.receipt_udf).WithOne().HasForeignKey<receipt_udf>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
+            modelBuilder.Entity<receipt_detail>().HasMany(x => x.receipt_detail_history).WithOne().HasForeignKey("RECEIPT_ID", "LINE_ID").HasPrincipalKey("RECEIPT_ID", "LINE_ID");
+            modelBuilder.Entity<shipping_order>().HasMany(x => x.shipping_order_detail).WithOne().HasForeignKey("SHIPPING_ORDER_ID").HasPrincipalKey("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_process).WithOne().HasForeignKey<shipping_process>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_trade_partner).WithOne().HasForeignKey<shipping_trade_partner>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_transport).WithOne().HasForeignKey<shipping_transport>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_udf).WithOne().HasForeignKey<shipping_udf>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order_detail>().HasOne(x => x.shipping_detail_lot).WithOne().HasForeignKey<shipping_detail_lot>("SHIPPING_ORDER_ID", "LINE_ID").HasPrincipalKey<shipping_order_detail>("SHIPPING_ORDER_ID", "LINE_ID");
+            modelBuilder.Entity<shipping_order_detail>().HasOne(x => x.shipping_detail_udf).WithOne().HasForeignKey<shipping_detail_udf>("SHIPPING_ORDER_ID", "LINE_ID").HasPrincipalKey<shipping_order_detail>("SHIPPING_ORDER_ID", "LINE_ID");
+            modelBuilder.Entity<sku>().HasOne(x => x.sku_alias).WithOne().HasForeignKey<sku_alias>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
+            modelBuilder.Entity<sku>().HasOne(x => x.sku_barcode).WithOne().HasForeignKey<sku_barcode>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
+            modelBuilder.Entity<sku>().HasOne(x => x.sku_rule).WithOne().HasForeignKey<sku_rule>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
+            modelBuilder.Entity<sku>().HasOne(x => x.sku_udf).WithOne().HasForeignKey<sku_udf>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
             OnModelCreatingPartial(modelBuilder);
         }
 

@@ -32,7 +32,7 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_PICK_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }

@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
+        public DateTime? EDITDATE { get; set; }
         public string EDI_SYNC_FLG { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
@@ -76,7 +77,7 @@ namespace SCM.WMS7.Model.Models
         public string SDH_UDF5 { get; set; }
         public string SDH_UDF6 { get; set; }
         public string SDH_UDF7 { get; set; }
-        public DateTime SDH_UDF8 { get; set; }
+        public string SDH_UDF8 { get; set; }
         public string SDH_UDF9 { get; set; }
         public string SHIPPED_BY { get; set; }
         public DateTime? SHIPPED_DATE { get; set; }

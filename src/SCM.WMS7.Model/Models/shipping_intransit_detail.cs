@@ -57,7 +57,7 @@ namespace SCM.WMS7.Model.Models
         public string PACK_ID { get; set; }
         public decimal PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
-        public decimal RECEIVED_QTY { get; set; }
+        public decimal? RECEIVED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }

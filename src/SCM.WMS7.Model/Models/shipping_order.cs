@@ -27,6 +27,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_STATUS_SC { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string CompareDiffFields { get; set; }
         public string DEST_WH_GID { get; set; }
         public string DEST_WH_ID { get; set; }
         public string DISEASE_TYPE_SC { get; set; }
@@ -67,8 +70,8 @@ namespace SCM.WMS7.Model.Models
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PRESET_LOT1 { get; set; }
         public string PRINT_RECORD { get; set; }
-        public string PRIORITY { get; set; }
-        public decimal PRODUCT_LINE { get; set; }
+        public decimal PRIORITY { get; set; }
+        public string PRODUCT_LINE { get; set; }
         public decimal? PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
         public DateTime? REQUEST_ARRIVAL_DATE { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
@@ -95,7 +98,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_ALLOCATED_QTY { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_CASE_QTY { get; set; }
-        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal TOTAL_INVOICE_AMOUNT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_ORDER_QTY { get; set; }
@@ -124,17 +127,12 @@ namespace SCM.WMS7.Model.Models
         public string WAYBILL_NO { get; set; }
         public string WH_ID { get; set; }
         public string WORK_SHIFT { get; set; }
+        public virtual List<shipping_order_detail> shipping_order_detail { get; set; } = new List<shipping_order_detail>();
+        public virtual shipping_process shipping_process { get; set; }
         [NotMapped]
-        public virtual ICollection<shipping_order_detail> shipping_order_detail { get; set; } = new List<shipping_order_detail>();
-        [NotMapped]
-        public virtual ICollection<shipping_process> shipping_process { get; set; } = new List<shipping_process>();
-        [NotMapped]
-        public virtual ICollection<shipping_process_list> shipping_process_list { get; set; } = new List<shipping_process_list>();
-        [NotMapped]
-        public virtual ICollection<shipping_trade_partner> shipping_trade_partner { get; set; } = new List<shipping_trade_partner>();
-        [NotMapped]
-        public virtual ICollection<shipping_transport> shipping_transport { get; set; } = new List<shipping_transport>();
-        [NotMapped]
-        public virtual ICollection<shipping_udf> shipping_udf { get; set; } = new List<shipping_udf>();
+        public virtual List<shipping_process_list> shipping_process_list { get; set; } = new List<shipping_process_list>();
+        public virtual shipping_trade_partner shipping_trade_partner { get; set; }
+        public virtual shipping_transport shipping_transport { get; set; }
+        public virtual shipping_udf shipping_udf { get; set; }
     }
 }

@@ -39,14 +39,19 @@ namespace SCM.WMS7.Model.Models
         public string IS_MANUAL_STOCKUP { get; set; }
         public string ITEM_CODE { get; set; }
         public string KEY_LOT { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string Key { get; set; }
         public decimal LENGTH { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOTATTR_CONSTRAINT_ID { get; set; }
         public string LOTTABLE09 { get; set; }
         public string LPN_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string MapTo { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal NORMAL_ALLOC_QTY { get; set; }
         public string OPERATOR_USER { get; set; }
@@ -55,7 +60,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ORDER_QTY { get; set; }
         public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE { get; set; }
-        public decimal ORIGINAL_ORDER_QTY { get; set; }
+        public decimal? ORIGINAL_ORDER_QTY { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string OUTBOUND_ID { get; set; }
         public decimal? OUTBOUND_LINE_ID { get; set; }
@@ -91,6 +96,7 @@ namespace SCM.WMS7.Model.Models
         public int STATUS { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }
+        public decimal THEORY_WEIGHT { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
@@ -137,16 +143,16 @@ namespace SCM.WMS7.Model.Models
         public string VAS_LOT_ATTR30 { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public decimal Value { get; set; }
         public int WARNING_STATUS { get; set; }
         public string WAVE_NO { get; set; }
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         public string ZONE_ID { get; set; }
-        [NotMapped]
-        public virtual ICollection<shipping_detail_lot> shipping_detail_lot { get; set; } = new List<shipping_detail_lot>();
-        [NotMapped]
-        public virtual ICollection<shipping_detail_udf> shipping_detail_udf { get; set; } = new List<shipping_detail_udf>();
+        public virtual shipping_detail_lot shipping_detail_lot { get; set; }
+        public virtual shipping_detail_udf shipping_detail_udf { get; set; }
     }
 }

@@ -32,6 +32,9 @@ namespace SCM.WMS7.Model.Models
         public string COMPONENT_SKU_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearInDtoUserInfo { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
         public string DOOR { get; set; }
         public string DROP_ID { get; set; }
@@ -40,11 +43,13 @@ namespace SCM.WMS7.Model.Models
         public string D_REVIEWED_BY { get; set; }
         public DateTime? D_REVIEWED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
+        public DateTime? EDITDATE { get; set; }
         public string EDI_SYNC_FLG { get; set; }
         public string EQUIPMENT_CODE { get; set; }
         public string EQUIPMENT_LOAD_CODE_ID { get; set; }
         public string FCL_LOGO { get; set; }
         public string FROM_LOC { get; set; }
+        public string INVENTORY_ID { get; set; }
         public string IS_ASSIGN { get; set; }
         public string IS_BIND_CONTAINER { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
@@ -53,7 +58,6 @@ namespace SCM.WMS7.Model.Models
         public string IS_SYNC_UPD { get; set; }
         public string ITEM_ID { get; set; }
         public string KEY_LOT { get; set; }
-        public string Key { get; set; }
         public decimal LINE_ID { get; set; }
         public decimal LINE_NO { get; set; }
         public string LOC { get; set; }
@@ -63,6 +67,9 @@ namespace SCM.WMS7.Model.Models
         public string LPN_DETAIL_ID { get; set; }
         public string LPN_ID { get; set; }
         public string MATERIAL_SKU_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string NonMap { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORDER_LINE { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }

@@ -20,10 +20,14 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATE_TIME { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMS_STATUS { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearNew { get; set; }
         public string DESIGNATE_BY { get; set; }
         public DateTime? DESIGNATE_DATE { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
         public string EA_UOM_ID { get; set; }
+        public DateTime? EDITDATE { get; set; }
         public string EQUIPMENT_CODE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
@@ -38,7 +42,7 @@ namespace SCM.WMS7.Model.Models
         public string LEVEL { get; set; }
         public string LIC_NO { get; set; }
         public string LIC_PLATE { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public decimal LINE_NO { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
@@ -119,7 +123,7 @@ namespace SCM.WMS7.Model.Models
         public string STOCKUP_LPN { get; set; }
         public string STOCKUP_MODE { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public int? STOCKUP_STATUS_SC { get; set; }
+        public int STOCKUP_STATUS_SC { get; set; }
         public string STOCKUP_STOCK_STATUS { get; set; }
         public decimal TASK_QTY { get; set; }
         public string TO_LPN_ID { get; set; }

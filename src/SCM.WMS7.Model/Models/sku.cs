@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("sku")]
     public partial class sku
     {
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string AttService { get; set; }
         public string CARTON_GROUP { get; set; }
         public string CHINESE_MEDICINE_APPROVAL_NO { get; set; }
@@ -25,9 +27,12 @@ namespace SCM.WMS7.Model.Models
         public string FIRST_CHOICE_ALLOT_FROM_WH { get; set; }
         public string FIRST_CHOICE_VENDOR_ID { get; set; }
         public decimal GROSS_WEIGHT { get; set; }
-        public decimal? GROSS_WGT { get; set; }
+        public decimal GROSS_WGT { get; set; }
         public string GROSS_WGT_UOM { get; set; }
-        public decimal? HEIGHT { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetByID { get; set; }
+        public decimal HEIGHT { get; set; }
         public string HEIGHT_UOM { get; set; }
         public string HS_CODE { get; set; }
         public string INVENTORY_INDIVIDUAL_NAME { get; set; }
@@ -35,7 +40,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_BUYOUT { get; set; }
         public string IS_MAINTENANCE { get; set; }
         public string ITEM_ID { get; set; }
-        public decimal? LENGTH { get; set; }
+        public decimal LENGTH { get; set; }
         public string LENGTH_UOM { get; set; }
         public string LIEF_CYCLE { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -43,7 +48,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_CALCULATE { get; set; }
         public decimal NET_WEIGHT { get; set; }
         public decimal? NET_WGT { get; set; }
-        public string NET_WGT_UOM { get; set; }
+        public decimal NET_WGT_UOM { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
         public string PACK_ID { get; set; }
@@ -64,25 +69,21 @@ namespace SCM.WMS7.Model.Models
         public decimal SKU_UDF9 { get; set; }
         public decimal? STACK_NUM { get; set; }
         public string STANDARD_UOM { get; set; }
-        public string STD_GROSS_WGT { get; set; }
-        public string STD_NET_WGT { get; set; }
+        public decimal STD_GROSS_WGT { get; set; }
+        public decimal STD_NET_WGT { get; set; }
         public decimal? STORAGE_RATE { get; set; }
         public string SURPLUS_FACTOR { get; set; }
         public decimal TARE_WGT { get; set; }
-        public string TARE_WGT_UOM { get; set; }
+        public decimal TARE_WGT_UOM { get; set; }
         public string UOM { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
         public string VOLUME_UOM { get; set; }
         public string WH_ID { get; set; }
-        public decimal? WIDTH { get; set; }
+        public decimal WIDTH { get; set; }
         public string WIDTH_UOM { get; set; }
-        [NotMapped]
-        public virtual ICollection<sku_alias> sku_alias { get; set; } = new List<sku_alias>();
-        [NotMapped]
-        public virtual ICollection<sku_barcode> sku_barcode { get; set; } = new List<sku_barcode>();
-        [NotMapped]
-        public virtual ICollection<sku_rule> sku_rule { get; set; } = new List<sku_rule>();
-        [NotMapped]
-        public virtual ICollection<sku_udf> sku_udf { get; set; } = new List<sku_udf>();
+        public virtual sku_alias sku_alias { get; set; }
+        public virtual sku_barcode sku_barcode { get; set; }
+        public virtual sku_rule sku_rule { get; set; }
+        public virtual sku_udf sku_udf { get; set; }
     }
 }

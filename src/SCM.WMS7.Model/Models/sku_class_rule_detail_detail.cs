@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string OWNER_ID { get; set; }
         public string RULE_ID { get; set; }
+        public string SHELF_LIFE_RULE_ID { get; set; }
         public string SKU_CLASS_RULE_DETAIL_ID { get; set; }
     }
 }

@@ -21,6 +21,6 @@ namespace SCM.WMS7.Model.Models
         public int? TOLERANCE_RATIO { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
-        public bool VENDORID { get; set; }
+        public string VENDORID { get; set; }
     }
 }

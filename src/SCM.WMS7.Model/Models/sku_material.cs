@@ -22,6 +22,8 @@ namespace SCM.WMS7.Model.Models
         public decimal IS_TAX_INCLUDED { get; set; }
         public string MONTH { get; set; }
         public string OWNER_ID { get; set; }
+        public decimal? RECEIPT_LPN { get; set; }
+        public decimal? RECEIPT_TON { get; set; }
         public decimal SHIPPING_LPN { get; set; }
         public decimal SHIPPING_TON { get; set; }
         public string SKU_ID { get; set; }

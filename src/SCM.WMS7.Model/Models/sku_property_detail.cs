@@ -10,5 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("sku_property_detail")]
     public partial class sku_property_detail
     {
+        public string LOT_ATTR_PROPERTIES { get; set; }
     }
 }

@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("sku_udf")]
     public partial class sku_udf
     {
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string IdGuid { get; set; }
         public string OWNER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -17,6 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_STOCKUP_TRACKING { get; set; }
         public string MUST_BE_MATCHED { get; set; }
         public string STOCKUPFIELD { get; set; }
+        public string STOCKUP_FIELD { get; set; }
         public decimal STOCKUP_PRIORITY { get; set; }
         public string STOCKUP_RULE_FIELD { get; set; }
         public string STOCKUP_RULE_ID { get; set; }

@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -32,7 +32,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? REVIEW_DATE { get; set; }
         public int SEQ_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string TARE_WGT { get; set; }
+        public decimal TARE_WGT { get; set; }
         public string TWPP_UDF1 { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

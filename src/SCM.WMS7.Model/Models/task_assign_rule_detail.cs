@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string AREA_ID { get; set; }
         public string CUSTOMER_TYPE_PSC { get; set; }
+        public decimal? DEFAULT_TASK_COUNT { get; set; }
         public string EXECUTE_AREA { get; set; }
         public string EXECUTE_ZONE { get; set; }
         public string IS_ACTIVE { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string CONSTRAINTS_ID { get; set; }
         public decimal EXECUTE_SEQ_NO { get; set; }
         public string GUID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
         public string TASK_DISPATCH_STRATEGY { get; set; }
     }

@@ -14,6 +14,6 @@ namespace SCM.WMS7.Model.Models
         public string CONSTRAINT_ID { get; set; }
         public string ID { get; set; }
         public string IS_ACTIVE { get; set; }
-        public string PRIORITY { get; set; }
+        public decimal PRIORITY { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("tt_valvatra_maintenance_order_detail")]
     public partial class tt_valvatra_maintenance_order_detail
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string MAINTENANCE_ORDER_ID { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public decimal? MAINTENANCE_QTY { get; set; }

@@ -6,10 +6,9 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table user_owner: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(OWNER_ID))]
+    [Keyless]
     [Table("user_owner")]
     public partial class user_owner
     {
-        public string OWNER_ID { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("v_abc_inv_loc_diff_detail")]
     public partial class v_abc_inv_loc_diff_detail
     {
+        public string LOC { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
     }

@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class v_maintenance_detail_list
     {
         public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
         public string MAINTENANCE_ORDER_ID { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public string PK_LOGICAL_LOC { get; set; }

@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string CASE_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        public string CREATOR_ID { get; set; }
         public string DAMAGE_REASON_SC { get; set; }
         public bool DELETE_FLAG { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -27,6 +28,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? HEIGHT { get; set; }
         public decimal? LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
+        public string LINE_SOURCE { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
@@ -53,11 +55,11 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public DateTime? LOT_ATTR26 { get; set; }
-        public DateTime? LOT_ATTR27 { get; set; }
-        public decimal? LOT_ATTR28 { get; set; }
-        public decimal? LOT_ATTR29 { get; set; }
-        public decimal? LOT_ATTR30 { get; set; }
+        public string LOT_ATTR26 { get; set; }
+        public string LOT_ATTR27 { get; set; }
+        public string LOT_ATTR28 { get; set; }
+        public string LOT_ATTR29 { get; set; }
+        public string LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal ORIGINAL_LINE_ID { get; set; }
@@ -85,7 +87,7 @@ namespace SCM.WMS7.Model.Models
         public string RECEIPT_ID { get; set; }
         public int RECEIPT_STATUS_SC { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
-        public decimal RECEIVED_QTY { get; set; }
+        public decimal? RECEIVED_QTY { get; set; }
         public decimal REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

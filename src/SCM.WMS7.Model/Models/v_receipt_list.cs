@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class v_receipt_list
     {
         public string CARRIER_ID { get; set; }
+        public string CARRIER_REF { get; set; }
         public decimal CONTAINER_QTY { get; set; }
         public string CONTAINER_TYPE_SC { get; set; }
         public DateTime? CREATED_DATE { get; set; }

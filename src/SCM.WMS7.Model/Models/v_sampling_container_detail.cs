@@ -16,6 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string SAMPLING_CONTAINER_ID { get; set; }
         public string SAMPLING_RESULT { get; set; }
         public decimal SAMPLING_SKU_QTY { get; set; }
+        public decimal SCONTAINER_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
     }

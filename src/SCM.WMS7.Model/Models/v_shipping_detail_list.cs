@@ -18,6 +18,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string ClearProperties { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }
@@ -87,7 +90,7 @@ namespace SCM.WMS7.Model.Models
         public string SOD_UDF5 { get; set; }
         public string SOD_UDF6 { get; set; }
         public string SOD_UDF7 { get; set; }
-        public DateTime SOD_UDF8 { get; set; }
+        public string SOD_UDF8 { get; set; }
         public string SOD_UDF9 { get; set; }
         public string SO_UDF10 { get; set; }
         public decimal? STOCKUP_QTY { get; set; }

@@ -11,7 +11,12 @@ namespace SCM.WMS7.Model.Models
     public partial class v_shipping_equipment_detail
     {
         public DateTime? ACTUAL_SHIP_DATE { get; set; }
+        public string EQIPMENT_STATUS { get; set; }
         public string EQUIPMENT_NO { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string QtCopy { get; set; }
+        public decimal SED_LINE_ID { get; set; }
         public string SHIPPING_EQUIPMENT_UDF3 { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }

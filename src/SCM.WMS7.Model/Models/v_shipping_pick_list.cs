@@ -67,7 +67,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_UDF8 { get; set; }
         public string PICK_UDF9 { get; set; }
         public string PK_LOGICAL_LOC { get; set; }
-        public string PRIORITY { get; set; }
+        public decimal PRIORITY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
@@ -77,6 +77,7 @@ namespace SCM.WMS7.Model.Models
         public string REVIEW_USER_NAME { get; set; }
         public string ROUTE { get; set; }
         public decimal? SED_LINE_ID { get; set; }
+        public DateTime? SHIPPED_DATE { get; set; }
         public decimal SHIPPED_QTY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public decimal SHIPPING_ORDER_LINE_NUM { get; set; }
@@ -91,6 +92,9 @@ namespace SCM.WMS7.Model.Models
         public string SO_UDF5 { get; set; }
         public string SO_UDF6 { get; set; }
         public string SO_UDF7 { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string SetProperty { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class v_slotting_new_sku
     {
         public string LOC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

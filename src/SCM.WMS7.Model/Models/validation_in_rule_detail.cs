@@ -24,7 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_SKU_SUMMARY { get; set; }
         public string IS_VALIDATION_SHELF_LIFE { get; set; }
         public string LIEF_CYCLE_NO_RECEIPT { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string NONE_CASE_SC { get; set; }
         public string NONE_LPN_SC { get; set; }
         public string OVERAGE_BENCHMAKE { get; set; }

@@ -21,6 +21,12 @@ namespace SCM.WMS7.Model.Models
         public string DISASSEMBLY_STATUS { get; set; }
         public string EXTERNAL_VAS_ID { get; set; }
         public string IS_BILLING { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string IsNotNull { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string IsNull { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
         public string OMS_VAS_ID { get; set; }
         public string ORDER_FROM_SC { get; set; }
@@ -46,6 +52,8 @@ namespace SCM.WMS7.Model.Models
         public string VAS_UDF1 { get; set; }
         public string VAS_UDF2 { get; set; }
         public string VAS_UDF7 { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string VasOrderDetail { get; set; }
         public string WH_ID { get; set; }
     }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public int ACCOUNT_NUMBER { get; set; }
         public string BANK_OF_ACCOUNT { get; set; }
         public string DOMAIN_NAME { get; set; }
-        public decimal? EXAMINE_RATE { get; set; }
+        public decimal EXAMINE_RATE { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_SKIP_QC { get; set; }
         public string SKIP_QC_REMARK { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public DateTime? EXPIRE_DATE { get; set; }
         public decimal HOLD_QTY { get; set; }
-        public decimal INV_QTY { get; set; }
+        public decimal? INV_QTY { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string OWNER_ID { get; set; }

@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public decimal HOLD_QTY { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string KEY_LOT { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }

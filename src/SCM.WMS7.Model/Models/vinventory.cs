@@ -109,6 +109,7 @@ namespace SCM.WMS7.Model.Models
         public string VENDOR_NAME { get; set; }
         public string WAREHOUSE_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ZONE { get; set; }
         public string ZONE_ID { get; set; }
         public string _ { get; set; }
     }

@@ -25,6 +25,9 @@ namespace SCM.WMS7.Model.Models
         public string DISTRIBUTE_RULE_ID { get; set; }
         public string DISTRIBUTION_MODE { get; set; }
         public string GENERATE_TASK_RULE_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string GetExcludeFlowStatus { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_ADVISE_CARTON { get; set; }
         public string IS_ALLOCATE_WAYBILL { get; set; }
@@ -68,7 +71,7 @@ namespace SCM.WMS7.Model.Models
         public string ROW_VERSION { get; set; }
         public string SKU_CONSTRAINT_ID { get; set; }
         public string SMALL_WAVE_TEMPLATE_ID { get; set; }
-        public decimal SORTER_RULE { get; set; }
+        public decimal? SORTER_RULE { get; set; }
         public string STOCKUP_RULE_ID { get; set; }
         public string STORE_EXCUTE_PRIORITY { get; set; }
         public decimal STORE_STOCKUP_ORDER { get; set; }
@@ -102,6 +105,8 @@ namespace SCM.WMS7.Model.Models
         public string WAVE_TYPE { get; set; }
         public string WHOLE_ORDER_ALLOCATE { get; set; }
         public string WH_ID { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
         public string WaveNbr { get; set; }
     }
 }

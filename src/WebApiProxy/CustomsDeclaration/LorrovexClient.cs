@@ -1,3 +1,4 @@
+using ApiClientEx = SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.Configration.DTO;
 using SCM.Configration.DTO.Customization.Lorrovex;

@@ -96,8 +96,9 @@ namespace Quantum.Business
         {
             // A field the object does not have fails the condition.
             if (!TryRead(item, c.Field, out var actual)) return false;
+            actual = QueryableSearcher.Plain(actual);
             string kind = QueryableSearcher.Classify(c.Method).ToString();
-            var expected = c.Value;
+            var expected = QueryableSearcher.Plain(c.Value);
             bool isList = expected is IEnumerable && !(expected is string);
             if (isList && (kind == "Equal" || kind == "Contains")) kind = "In";
             if (isList && (kind == "NotEqual" || kind == "NotContains")) kind = "NotIn";
@@ -110,7 +111,7 @@ namespace Quantum.Business
                 case "In":
                 case "NotIn":
                     {
-                        var values = expected is string es ? es.Split(',').Select(x => (object)x.Trim()) : ((IEnumerable)expected ?? new object[0]).Cast<object>();
+                        var values = expected is string es ? es.Split(',').Select(x => (object)x.Trim()) : ((IEnumerable)expected ?? new object[0]).Cast<object>().Select(QueryableSearcher.Plain);
                         bool found = values.Any(v => Compare(actual, v) == 0);
                         return kind == "In" ? found : !found;
                     }

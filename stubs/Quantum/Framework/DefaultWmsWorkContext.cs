@@ -86,12 +86,16 @@ namespace Quantum.Framework
 
         public IWorkContextScope CreateScopeWithWorkContextForNewTask()
         {
-            var factory = serviceProvider.GetRequiredService<IServiceScopeFactory>();
+            // From the root provider when the host has started, so that a task's scope outlives the request's.
+            var root = QuantumContexts.Context.RootServiceProvider ?? serviceProvider;
+            var factory = root.GetRequiredService<IServiceScopeFactory>();
             var scope = factory.CreateScope();
             var child = scope.ServiceProvider.GetService<IWmsWorkContext>() ?? new DefaultWmsWorkContext(scope.ServiceProvider);
             if (child is DefaultWmsWorkContext wms)
             {
                 wms.whGid = this.whGid;
+                wms.user = this.user;
+                wms.ssid = this.ssid;
                 foreach (var pair in paras)
                     wms.paras[pair.Key] = pair.Value;
             }
@@ -124,13 +128,38 @@ namespace Quantum.Framework
 
         public WHConfigQueryDTO GetCurrentWhConfig() => GetWh();
 
-        public DTO_LOGIN_USER_INFO User => UserContext.GetLoginUser();
+        private DTO_LOGIN_USER_INFO user;
+        private string ssid;
+
+        public DTO_LOGIN_USER_INFO User => user ?? UserContext.GetLoginUser();
+
+        public void SetUser(DTO_LOGIN_USER_INFO user)
+        {
+            this.user = user;
+        }
+
+        public void SetUserSession(string ssid)
+        {
+            this.ssid = ssid;
+            UserContext.SetUserSessionID(ssid);
+        }
+
+        public void Commit(bool acceptAllChangesOnSuccess = true)
+        {
+            this.GetDbContext().SaveChanges(acceptAllChangesOnSuccess);
+        }
+
+        public void Commit(Action afterCommit)
+        {
+            Commit(true);
+            afterCommit?.Invoke();
+        }
 
         public string UserId => User?.UserID;
 
         public string UserName => User?.UserName;
 
-        public string Ssid => UserContext.GetUserSessionID();
+        public string Ssid => ssid ?? UserContext.GetUserSessionID();
 
         public IWorkContextIdentity Identity => this;
 

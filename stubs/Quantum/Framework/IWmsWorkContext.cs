@@ -42,8 +42,20 @@ namespace Quantum.Framework
         /// <summary>Same as <see cref="GetWh"/>.</summary>
         WHConfigQueryDTO GetCurrentWhConfig();
 
-        /// <summary>The user the context works for.</summary>
+        /// <summary>The user the context works for: the one set with <see cref="SetUser"/>, else the session's.</summary>
         DTO_LOGIN_USER_INFO User { get; }
+
+        /// <summary>Makes <paramref name="user"/> the user this context works for.</summary>
+        void SetUser(DTO_LOGIN_USER_INFO user);
+
+        /// <summary>Makes <paramref name="ssid"/> the session this context (and the running flow) works in.</summary>
+        void SetUserSession(string ssid);
+
+        /// <summary>Saves the pending changes of the scope's database context.</summary>
+        void Commit(bool acceptAllChangesOnSuccess = true);
+
+        /// <summary>Saves the pending changes, then runs <paramref name="afterCommit"/> (for example, sending messages).</summary>
+        void Commit(Action afterCommit);
 
         /// <summary>The id of the user the context works for.</summary>
         string UserId { get; }

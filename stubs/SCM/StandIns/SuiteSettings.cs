@@ -10,7 +10,8 @@
 //   "Warehouses": [ { "WH_GID": "T1.W1", "WH_ID": "W1", "WH_NAME": "...", "TTID": "T1", "WH_DATABASE": "scmwms", ... } ],
 //   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
 //   "CodeNames":  { "TI": "..." },
-//   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } }
+//   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } },
+//   "Codes":      { "SysCode": { "ExecuteOpStep": { "10": "..." } }, "AttrCode": { ... }, "PrivateSysCode": { ... } }
 // }
 using System;
 using System.Collections.Generic;
@@ -34,6 +35,8 @@ namespace SCM.StandIns
         public static Dictionary<string, string> CodeNames { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The TMS public system codes: code type, then code, then display name.</summary>
         public static Dictionary<string, Dictionary<string, string>> PublicCodes { get; set; } = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The configuration service's code tables: kind (SysCode, AttrCode, PrivateSysCode), then code type, then code, then text.</summary>
+        public static Dictionary<string, Dictionary<string, Dictionary<string, string>>> Codes { get; set; } = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Reads the "Suite" section; a list that is absent stays empty.</summary>
         public static void Load(IConfiguration configuration)
@@ -51,14 +54,31 @@ namespace SCM.StandIns
             CodeNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var name in section.GetSection("CodeNames").GetChildren())
                 CodeNames[name.Key] = name.Value;
-            PublicCodes = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-            foreach (var type in section.GetSection("PublicCodes").GetChildren())
+            PublicCodes = ReadTables(section.GetSection("PublicCodes"));
+            Codes = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var kind in section.GetSection("Codes").GetChildren())
+                Codes[kind.Key] = ReadTables(kind);
+        }
+
+        /// <summary>The codes of one type in one kind of code table; empty when none are listed.</summary>
+        public static Dictionary<string, string> CodesOf(string kind, string type)
+        {
+            if (kind != null && type != null && Codes.TryGetValue(kind, out var tables) && tables.TryGetValue(type, out var codes))
+                return new Dictionary<string, string>(codes, StringComparer.OrdinalIgnoreCase);
+            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        }
+
+        private static Dictionary<string, Dictionary<string, string>> ReadTables(IConfigurationSection section)
+        {
+            var tables = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var type in section.GetChildren())
             {
                 var codes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var code in type.GetChildren())
                     codes[code.Key] = code.Value;
-                PublicCodes[type.Key] = codes;
+                tables[type.Key] = codes;
             }
+            return tables;
         }
 
         /// <summary>The base URL of the named system; one that is not set points at this machine.</summary>

@@ -10,8 +10,8 @@ namespace SCM.StandIns
         public string Name { get; set; }
         /// <summary>The token the tenant's calls to the order system (OMS) carry.</summary>
         public string OmsToken { get; set; }
-        /// <summary>The systems of the suite the tenant works with (SYS_ID of its workstations: WMS, TMS, ...).</summary>
-        public List<string> Systems { get; set; } = new List<string> { "WMS" };
+        /// <summary>The systems of the suite the tenant works with (SYS_ID of its workstations: WMS, TMS, ...); none listed means WMS.</summary>
+        public List<string> Systems { get; set; }
         /// <summary>Formats by name: Quantity, WeightVolume, UnitPrice, Money, Aging, DateFormatString.</summary>
         public Dictionary<string, string> FormatSetting { get; set; } = new Dictionary<string, string>();
     }

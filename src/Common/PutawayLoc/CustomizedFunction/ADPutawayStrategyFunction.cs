@@ -7,7 +7,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Cache.Quant;
 using SCM.WMS7.Service.Common.InvFormatCheck;
-using SCM.WMS7.Service.Common.SysSetting;
 using SCM.WMS7.Service.Common.UnitConvert;
 using System;
 using System.Collections.Generic;

@@ -13,8 +13,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.BaseDataToIRService.DTO;
-using SCM.WMS7.Service.Common.Watching.File;
-using SCM.WMS7.Service.Common.Watching.File.Helper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

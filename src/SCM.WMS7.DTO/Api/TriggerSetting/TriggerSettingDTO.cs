@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Api.TriggerSetting
         public string REPEAT_COUNT { get; set; }
         public string REPEAT_INTERVAL { get; set; }
         public DateTime? START_TIME { get; set; }
-        public static string TRIGGER_NAME { get; set; }
+        public string TRIGGER_NAME { get; set; }
         public string TRIGGER_TYPE { get; set; }
     }
 }

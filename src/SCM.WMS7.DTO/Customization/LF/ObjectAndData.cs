@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Customization.LF
 {
     public static class ObjectAndData
     {
+        public const string AWCKey = "AWCKey";
     }
 }

@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.MIBENEX
         public List<string> PickIds { get; set; }
         public decimal? PickQty { get; set; }
         public string ShippingOrderId { get; set; }
-        public static string SkuId { get; set; }
+        public string SkuId { get; set; }
     }
 }

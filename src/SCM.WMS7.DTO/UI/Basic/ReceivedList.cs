@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.UI.Basic
     public class ReceivedList
     {
         public DateTime DATE { get; set; }
-        public static decimal? TOTAL_RECEIVED_QTY { get; set; }
+        public decimal? TOTAL_RECEIVED_QTY { get; set; }
     }
 }

@@ -1,6 +1,6 @@
-// A name/value pair that WMSCrudRepository.SqlFormat builds for each SQL parameter (eo<string, object>). It is
-// not part of Oracle's ODP.NET: the files import no other namespace that could hold it, so it stays in this
-// one until its owner library is known.
+// Stand-in for an outside helper of unknown library: the name/value pair that WMSCrudRepository.SqlFormat builds
+// for each SQL parameter (eo<string, object>). It is not part of Oracle's ODP.NET (it may be the
+// maker's framework's); it stays in the namespace the types pass gave it, which that file imports.
 namespace Oracle.ManagedDataAccess.Client
 {
     public class eo<T1, T2>

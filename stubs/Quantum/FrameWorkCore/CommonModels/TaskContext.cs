@@ -1,21 +1,31 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.CommonModels), which can't be had: what a
 // background task needs from the flow that made it. Made in the request, it keeps the request's session id,
-// logical user, log transaction id and work context; SetTaskContext() puts them on the task's own flow.
+// logical user, log transaction id and work context; SetTaskContext() puts them on the task's own flow, Dispose() puts back what the flow had before.
 namespace Quantum.FrameWorkCore.CommonModels
 {
     using global::Quantum.Framework;
     using global::Quantum.FrameWorkCore.Log;
     using global::Quantum.FrameWorkCore.UserSession;
 
-    public class TaskContext
+    public class TaskContext : global::System.IDisposable
     {
+        private bool applied;
+        private string previousSessionId;
+        private DTO_LOGIN_USER_INFO previousUser;
+        private string previousTransactionId;
+        private IWorkContext previousWorkContext;
+
         public TaskContext()
         {
+            Date = global::System.DateTime.Now;
             SessionId = UserContext.GetUserSessionID();
             User = UserContext.GetLoginUser();
             TransactionId = LogEx.GetTransactionId();
             WorkContext = global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext;
         }
+
+        /// <summary>When this was made.</summary>
+        public global::System.DateTime Date { get; }
 
         public string SessionId { get; }
 
@@ -29,11 +39,31 @@ namespace Quantum.FrameWorkCore.CommonModels
         /// <summary>Makes the kept session id, user, transaction id and work context those of the running flow.</summary>
         public void SetTaskContext()
         {
+            if (!applied)
+            {
+                applied = true;
+                previousSessionId = UserContext.GetUserSessionID();
+                previousUser = UserContext.GetLoginUser();
+                previousTransactionId = LogEx.GetTransactionId();
+                previousWorkContext = global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext;
+            }
             UserContext.SetUserSessionID(SessionId);
             UserContext.SetLogicalLoginUser(User);
             LogEx.SetTransactionId(TransactionId);
             if (WorkContext != null)
                 global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = WorkContext;
+        }
+
+        /// <summary>Puts back the session id, user, transaction id and work context the flow had before SetTaskContext.</summary>
+        public void Dispose()
+        {
+            if (!applied)
+                return;
+            applied = false;
+            UserContext.SetUserSessionID(previousSessionId);
+            UserContext.SetLogicalLoginUser(previousUser);
+            LogEx.SetTransactionId(previousTransactionId);
+            global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = previousWorkContext;
         }
     }
 }

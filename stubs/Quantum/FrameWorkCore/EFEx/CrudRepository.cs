@@ -21,6 +21,12 @@ namespace Quantum.FrameWorkCore.EFEx
 
         private readonly IDbContextFactory factory;
 
+        /// <summary>A repository over the context of the current work context's scope.</summary>
+        public CrudRepository()
+        {
+            Context = AmbientDbContextFactory.Current()?.GetDBContext();
+        }
+
         public CrudRepository(IDbContextFactory factory)
         {
             this.factory = factory ?? throw new ArgumentNullException(nameof(factory));
@@ -36,9 +42,9 @@ namespace Quantum.FrameWorkCore.EFEx
         {
             get
             {
-                if (Context == null && factory != null)
+                if (Context == null)
                 {
-                    Context = factory.GetDBContext();
+                    Context = (factory ?? AmbientDbContextFactory.Current())?.GetDBContext();
                 }
                 return RepositoryCore.Require(Context);
             }
@@ -56,6 +62,12 @@ namespace Quantum.FrameWorkCore.EFEx
 
         /// <summary>The entities of another type whose key property is one of ids.</summary>
         public List<TEntity> GetByIDs<TEntity>(Expression<Func<TEntity, string>> propertyExp, IEnumerable<string> ids, bool isNoTracking = false) where TEntity : class
+        {
+            return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
+        }
+
+        /// <summary>The entities whose key property (of any type) is one of ids.</summary>
+        public List<TEntity> GetByIDs<TEntity, TKey>(Expression<Func<TEntity, TKey>> propertyExp, IEnumerable<TKey> ids, bool isNoTracking = false) where TEntity : class
         {
             return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
         }

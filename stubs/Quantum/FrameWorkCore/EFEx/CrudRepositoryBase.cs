@@ -83,6 +83,12 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
         }
 
+        /// <summary>The entities whose key property (of any type) is one of ids.</summary>
+        public List<T> GetByIDs<T, TKey>(Expression<Func<T, TKey>> propertyExp, IEnumerable<TKey> ids, bool isNoTracking = false) where T : class
+        {
+            return RepositoryCore.GetByIDs(Ctx, propertyExp, ids, isNoTracking);
+        }
+
         public Task<List<T>> GetByIDsAsync<T>(Expression<Func<T, string>> propertyExp, IEnumerable<string> ids, bool isNoTracking = false) where T : class
         {
             return RepositoryCore.GetByIDsAsync(Ctx, propertyExp, ids, isNoTracking);

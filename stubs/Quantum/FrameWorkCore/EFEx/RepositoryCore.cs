@@ -165,19 +165,11 @@ namespace Quantum.FrameWorkCore.EFEx
                 case EntityState.Detached:
                     {
                         // A copy of a tracked entity (same key) is written onto the tracked one.
-                        var key = context.Model.FindEntityType(typeof(T))?.FindPrimaryKey();
-                        if (key != null && key.Properties.All(p => p.PropertyInfo != null))
+                        var tracked = TrackedCopy(context, entity);
+                        if (tracked != null)
                         {
-                            var values = key.Properties.Select(p => p.PropertyInfo.GetValue(entity)).ToArray();
-                            if (values.All(v => v != null))
-                            {
-                                var tracked = context.Set<T>().Local.FindEntryUntyped(values);
-                                if (tracked != null)
-                                {
-                                    tracked.CurrentValues.SetValues(entity);
-                                    break;
-                                }
-                            }
+                            tracked.CurrentValues.SetValues(entity);
+                            break;
                         }
                         context.Set<T>().Update(entity);
                         break;
@@ -191,17 +183,33 @@ namespace Quantum.FrameWorkCore.EFEx
             }
         }
 
+        /// <summary>The tracked instance with the same key as a detached entity, or null.</summary>
+        private static Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<T> TrackedCopy<T>(DbContext context, T entity) where T : class
+        {
+            var key = context.Model.FindEntityType(typeof(T))?.FindPrimaryKey();
+            if (key == null || !key.Properties.All(p => p.PropertyInfo != null)) return null;
+            var values = key.Properties.Select(p => p.PropertyInfo.GetValue(entity)).ToArray();
+            if (values.Any(v => v == null)) return null;
+            return context.Set<T>().Local.FindEntryUntyped(values);
+        }
+
         internal static void Remove<T>(DbContext context, T entity) where T : class
         {
             if (entity == null) return;
             var entry = Require(context).Entry(entity);
+            if (entry.State == EntityState.Detached)
+            {
+                // A copy of a tracked entity deletes the tracked one.
+                var tracked = TrackedCopy(context, entity);
+                if (tracked != null) entry = tracked;
+            }
             if (entry.State == EntityState.Added)
             {
                 // Never saved: forgetting it is the delete.
                 entry.State = EntityState.Detached;
                 return;
             }
-            context.Set<T>().Remove(entity);
+            context.Set<T>().Remove(entry.Entity);
         }
 
         internal static int RemoveWhere<T>(DbContext context, Expression<Func<T, bool>> exp) where T : class
@@ -258,9 +266,9 @@ namespace Quantum.FrameWorkCore.EFEx
             {
                 var entityType = Require(context).Model.FindEntityType(typeof(T));
                 var table = entityType?.GetViewName() ?? entityType?.GetTableName() ?? typeof(T).Name;
-                var where = sqlWhere.Trim();
-                if (where.StartsWith("AND ", StringComparison.OrdinalIgnoreCase)) where = where.Substring(4);
-                else if (where.StartsWith("WHERE ", StringComparison.OrdinalIgnoreCase)) where = where.Substring(6);
+                // The condition may come as "AND ...", "WHERE ..." or bare.
+                var where = Regex.Replace(sqlWhere, @"^\s*(AND|WHERE)\b", string.Empty, RegexOptions.IgnoreCase).Trim();
+                if (where.Length == 0) where = "1 = 1";
                 // The condition is SQL text made by the caller; braces are doubled because
                 // FromSqlRaw reads {n} as parameter places.
                 var sql = $"SELECT * FROM `{table}` WHERE {where.Replace("{", "{{").Replace("}", "}}")}";
@@ -301,7 +309,8 @@ namespace Quantum.FrameWorkCore.EFEx
             return context.Database.CurrentTransaction?.GetDbTransaction();
         }
 
-        private static readonly Regex Place = new Regex(@"\{(\d+)\}", RegexOptions.Compiled);
+        // A place written inside quotes ('{0}', string.Format habit) stands for the whole literal.
+        private static readonly Regex Place = new Regex(@"'\{(\d+)\}'|\{(\d+)\}", RegexOptions.Compiled);
 
         /// <summary>
         /// Reads the parameters of a SQL text: EF style places {0},{1}.. with positional values
@@ -330,7 +339,7 @@ namespace Quantum.FrameWorkCore.EFEx
             }
             string text = Place.Replace(sql, m =>
             {
-                int i = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                int i = int.Parse(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, CultureInfo.InvariantCulture);
                 if (i >= positional.Length) return m.Value;
                 var v = positional[i];
                 if (QueryableSearcher.IsListValue(v))

@@ -1,8 +1,9 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.Log), which can't be had: the framework's
 // operation lock (FunctionStatusProxyService.QuantumLockManagerProxy): one lock per operation, order, line,
-// SKU and warehouse, taken through QuantumLockManager (in memory, excludes concurrent holders of a key),
-// released on Dispose. When the key is held elsewhere past the wait of the LockCondition, a
-// BusinessException (code LOCKED, message: the operation and the lock key) tells the caller to retry.
+// SKU and warehouse; GetQuantumLockManager makes it, SetWhId sets the warehouse, Lock takes it through
+// QuantumLockManager (in memory, excludes concurrent holders of a key) and Dispose releases it. When the key
+// is held elsewhere past the wait of the LockCondition, a BusinessException (code LOCKED, message: the
+// operation and the lock key) tells the caller to retry.
 namespace Quantum.FrameWorkCore.Log
 {
     using global::System;
@@ -28,34 +29,54 @@ namespace Quantum.FrameWorkCore.Log
             }
 
             private readonly QuantumLockManager manager = new QuantumLockManager();
+            private readonly string operation;
+            private readonly string orderId;
+            private readonly decimal? lineId;
+            private readonly LockCondition condition;
+            private readonly string skuId;
+            private string whId;
 
-            private QuantumLockManagerProxy(string key)
+            private QuantumLockManagerProxy(string operation, string orderId, decimal? lineId, LockCondition condition, string skuId)
             {
-                UniqueKey = key;
+                this.operation = operation;
+                this.orderId = orderId;
+                this.lineId = lineId;
+                this.condition = condition;
+                this.skuId = skuId;
+                whId = global::Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<global::Quantum.Framework.IWmsWorkContext>()?.GetWhGid()
+                       ?? global::Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.WHID;
             }
 
-            /// <summary>The key of the lock held.</summary>
-            public string UniqueKey { get; }
+            /// <summary>The key of the lock: operation, order, line, SKU and warehouse.</summary>
+            public string UniqueKey => string.Format("{0}|{1}-{2}{3},{4}", operation, orderId, lineId, skuId, whId);
 
             /// <summary>
-            /// Takes the lock of the operation on the order (line, SKU and the warehouse of the current user);
-            /// throws BusinessException when another holder keeps it past the wait of <paramref name="lockCondition"/>.
+            /// A lock (not taken yet) of the operation on the order, line and SKU, in the warehouse of the current
+            /// work context; <see cref="Lock"/> takes it, Dispose releases it.
             /// </summary>
             public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null,
                 LockCondition lockCondition = LockCondition.RetyThreeTimes, string sku_id = null)
             {
                 if (string.IsNullOrEmpty(operation))
                     throw new ArgumentException("No operation.", nameof(operation));
-                var whId = global::Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<global::Quantum.Framework.IWmsWorkContext>()?.GetWhGid()
-                           ?? global::Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.WHID;
-                var key = string.Format("{0}|{1}-{2}{3},{4}", operation, orderId, lineId, sku_id, whId);
-                var proxy = new QuantumLockManagerProxy(key);
-                if (proxy.manager.TryGetLockWithRenewal(key, TimeSpan.FromMilliseconds(Timeout(lockCondition))) == null)
-                {
-                    proxy.Dispose();
+                return new QuantumLockManagerProxy(operation, orderId, lineId, lockCondition, sku_id);
+            }
+
+            /// <summary>The warehouse (WH_GID) part of the key; set before <see cref="Lock"/>.</summary>
+            public void SetWhId(string whId)
+            {
+                this.whId = whId;
+            }
+
+            /// <summary>
+            /// Takes the lock, waiting as the LockCondition says for another holder to release it; throws
+            /// BusinessException (code LOCKED) when it stays held.
+            /// </summary>
+            public void Lock()
+            {
+                var key = UniqueKey;
+                if (manager.TryGetLockWithRenewal(key, TimeSpan.FromMilliseconds(Timeout(condition))) == null)
                     throw new BusinessException(global::Quantum.FrameWorkCore.WebUI.C.R(operation) + ":" + key, "LOCKED");
-                }
-                return proxy;
             }
 
             private static int Timeout(LockCondition condition)

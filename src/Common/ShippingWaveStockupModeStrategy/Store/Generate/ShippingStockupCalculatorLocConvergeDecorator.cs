@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System.Linq;
 using Quantum.Applications;
-using SCM.WMS7.Service.Context.Helpers;
 using SCM.WMS7.DTO.Query.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Context;

@@ -1,5 +1,6 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.Cache.SessionEx), which can't be had: typed
-// reads and writes of the current user session's values (see UserContext).
+// reads and writes of the current user session's values (see UserContext); a request without a session
+// keeps them for the request (PerRequestData).
 namespace Quantum.FrameWorkCore.Cache.SessionEx
 {
     using global::Quantum.FrameWorkCore.UserSession;
@@ -18,18 +19,27 @@ namespace Quantum.FrameWorkCore.Cache.SessionEx
         /// <summary>The value under the key in the given session, when it is a T; default(T) otherwise.</summary>
         public static T GetSession<T>(string sessionId, string key)
         {
+            if (key == null)
+                return default(T);
             var session = UserContext.GetSession(sessionId);
-            if (session != null && key != null && session.TryGetValue(key, out var v) && v is T t)
-                return t;
-            return default(T);
+            object v = null;
+            if (session == null || !session.TryGetValue(key, out v))
+                v = sessionId == UserContext.GetUserSessionID() ? PerRequestData.GetCallContextValue(RequestPrefix + key) : null;
+            return v is T t ? t : default(T);
         }
 
-        /// <summary>Stores the value under the key in the current session (no session: nothing is kept).</summary>
+        /// <summary>Stores the value under the key in the current session; with no session, for the rest of the request.</summary>
         public static void SetSession<T>(string key, T value)
         {
+            if (key == null)
+                return;
             var session = UserContext.GetSession(UserContext.GetUserSessionID());
-            if (session != null && key != null)
+            if (session != null)
                 session[key] = value;
+            else
+                PerRequestData.SetCallContextValue(RequestPrefix + key, value);
         }
+
+        private const string RequestPrefix = "SessionEx:";
     }
 }

@@ -11,27 +11,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     using global::System.Reflection;
     using global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
-    /// <summary>
-    /// Turns a <see cref="QueryModel"/> into a LINQ filter: <c>query.Where(search.QueryModel)</c>.
-    /// </summary>
-    public static class QueryableSearcherExtensions
-    {
-        /// <summary>
-        /// Filters the query by the conditions of the model. With a prefix, only the conditions
-        /// without a Prefix or with that Prefix apply. Conditions whose field is not a property of
-        /// T are left out (query models often carry display fields of the grid).
-        /// </summary>
-        public static IQueryable<T> Where<T>(this IQueryable<T> source, QueryModel queryModel, string prefix = "")
-        {
-            if (source == null)
-            {
-                throw new ArgumentNullException(nameof(source));
-            }
-            var predicate = QueryableSearcher.BuildPredicate<T>(queryModel, prefix);
-            return predicate == null ? source : Queryable.Where(source, predicate);
-        }
-    }
-
     /// <summary>How a condition compares, after the many spellings of QueryMethod are folded.</summary>
     internal enum CompareKind
     {
@@ -110,14 +89,43 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             return Kinds.TryGetValue(method.ToString(), out var kind) ? kind : CompareKind.Equal;
         }
 
+        /// <summary>
+        /// A value read from JSON as the plain value: a System.Text.Json element becomes text,
+        /// number, bool, null or a list; a Newtonsoft JValue its value.
+        /// </summary>
+        internal static object Plain(object value)
+        {
+            if (value is global::System.Text.Json.JsonElement el)
+            {
+                switch (el.ValueKind)
+                {
+                    case global::System.Text.Json.JsonValueKind.String: return el.GetString();
+                    case global::System.Text.Json.JsonValueKind.Number: return el.TryGetInt64(out var l) ? (object)l : el.GetDecimal();
+                    case global::System.Text.Json.JsonValueKind.True: return true;
+                    case global::System.Text.Json.JsonValueKind.False: return false;
+                    case global::System.Text.Json.JsonValueKind.Array: return el.EnumerateArray().Select(x => Plain(x)).ToList();
+                    case global::System.Text.Json.JsonValueKind.Null:
+                    case global::System.Text.Json.JsonValueKind.Undefined: return null;
+                    default: return el.GetRawText();
+                }
+            }
+            if (value is global::Newtonsoft.Json.Linq.JValue jv)
+            {
+                return jv.Value;
+            }
+            return value;
+        }
+
         internal static bool IsListValue(object value)
         {
+            value = Plain(value);
             return value is IEnumerable && !(value is string);
         }
 
         /// <summary>The values of an IN-like condition: a collection, or a comma-separated string.</summary>
         internal static List<object> ToValueList(object value)
         {
+            value = Plain(value);
             var list = new List<object>();
             if (value == null)
             {
@@ -130,7 +138,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             }
             if (value is IEnumerable e)
             {
-                foreach (var item in e) list.Add(item);
+                foreach (var item in e) list.Add(Plain(item));
                 return list;
             }
             list.Add(value);
@@ -213,7 +221,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             Type baseType = Nullable.GetUnderlyingType(propType) ?? propType;
             bool canBeNull = !propType.IsValueType || Nullable.GetUnderlyingType(propType) != null;
             var kind = Classify(item.Method);
-            var value = item.Value;
+            var value = Plain(item.Value);
 
             // A contains-like or equal-like method given a collection is an IN.
             if (IsListValue(value) && (kind == CompareKind.Equal || kind == CompareKind.Contains))
@@ -322,6 +330,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
         internal static bool TryConvert(object value, Type target, out object result)
         {
             result = null;
+            value = Plain(value);
             var baseType = Nullable.GetUnderlyingType(target) ?? target;
             if (value == null)
             {

@@ -66,6 +66,31 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
         }
 
         /// <summary>
+        /// Gives each condition without a Prefix the alias (key) of the first type that has its
+        /// field as a property, so that the SQL of a join names the right table (a.SKU_ID).
+        /// Conditions on fields that no type has are left as they are.
+        /// </summary>
+        public SearchParameters FullSearchParameter(Dictionary<string, Type> aliasTypes)
+        {
+            if (aliasTypes == null || aliasTypes.Count == 0) return this;
+            foreach (var item in QueryModel.Items)
+            {
+                if (item == null || !string.IsNullOrWhiteSpace(item.Prefix) || string.IsNullOrWhiteSpace(item.Field)) continue;
+                foreach (var alias in aliasTypes)
+                {
+                    if (alias.Value == null) continue;
+                    var prop = QueryableSearcher.FindProperty(alias.Value, item.Field);
+                    if (prop != null)
+                    {
+                        item.Prefix = alias.Key;
+                        break;
+                    }
+                }
+            }
+            return this;
+        }
+
+        /// <summary>
         /// The conditions as a SQL where clause without the WHERE keyword; conditions of one
         /// OrGroup are joined with OR. Empty when there is no condition.
         /// </summary>
@@ -194,6 +219,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
 
         internal static string Literal(object value)
         {
+            value = QueryableSearcher.Plain(value);
             switch (value)
             {
                 case null: return "NULL";
@@ -223,7 +249,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
         {
             var col = Column(item);
             var kind = QueryableSearcher.Classify(item.Method);
-            var value = item.Value;
+            var value = QueryableSearcher.Plain(item.Value);
             bool isList = QueryableSearcher.IsListValue(value);
             if (isList && (kind == CompareKind.Equal || kind == CompareKind.Contains)) kind = CompareKind.In;
             if (isList && (kind == CompareKind.NotEqual || kind == CompareKind.NotContains)) kind = CompareKind.NotIn;

@@ -1,7 +1,8 @@
 // Stand-in for the maker's framework (Quantum.Framework.WorkContexts.WmsWorkContexts), which can't be had:
 // the registration of the WMS work context. Each container scope (each request) gets one DefaultWmsWorkContext;
 // a start-up filter makes the request's context the current one (QuantumContexts.Context), starts the
-// per-request values and takes the session id from the request (header "ssid", else cookie "ssid").
+// per-request values and takes the session id from the request (header "ssid", else cookie "ssid"); LogEx
+// writes to the host's logger factory.
 namespace Quantum.Framework.WorkContexts.WmsWorkContexts
 {
     using global::System;
@@ -35,6 +36,7 @@ namespace Quantum.Framework.WorkContexts.WmsWorkContexts
             return app =>
             {
                 QuantumContexts.Context.RootServiceProvider = app.ApplicationServices;
+                global::Quantum.FrameWorkCore.Log.LogEx.LoggerFactory = app.ApplicationServices.GetService<global::Microsoft.Extensions.Logging.ILoggerFactory>();
                 app.Use(async (httpContext, nextMiddleware) =>
                 {
                     PerRequestData.Clear();

@@ -3,5 +3,6 @@ namespace SCM.Configration.Model.Models
 {
     public class v_receipt_equipment
     {
+        public string LPN_ID { get; set; }
     }
 }

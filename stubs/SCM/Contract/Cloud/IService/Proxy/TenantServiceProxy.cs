@@ -20,7 +20,7 @@ namespace SCM.Contract.Cloud.IService.Proxy
 
         public List<DTO_USER_WORKSTATIONS_INFO> GetWorkStations(SearchParameters searchParameters)
         {
-            var stations = SuiteSettings.Tenants.SelectMany(t => (t.Systems ?? new List<string>()).Select(s => new DTO_USER_WORKSTATIONS_INFO
+            var stations = SuiteSettings.Tenants.SelectMany(t => (t.Systems != null && t.Systems.Count > 0 ? t.Systems : new List<string> { "WMS" }).Select(s => new DTO_USER_WORKSTATIONS_INFO
             {
                 TT_ID = t.TTID,
                 TT_NAME = t.Name,

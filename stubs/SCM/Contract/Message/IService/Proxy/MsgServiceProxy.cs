@@ -3,7 +3,6 @@
 // where they can be read back.
 using System;
 using Quantum.FrameWorkCore.CommonModels;
-using SCM.Message.DTO.Model;
 using SCM.StandIns;
 
 namespace SCM.Contract.Message.IService.Proxy
@@ -18,7 +17,7 @@ namespace SCM.Contract.Message.IService.Proxy
         }
 
         /// <summary>Keeps the message; a missing GUID or date is filled in, as the service does.</summary>
-        public void InsertPersonMsg(person_msg message, bool isPush)
+        public void InsertPersonMsg(global::SCM.Message.DTO.Model.person_msg message, bool isPush)
         {
             if (message == null)
                 return;

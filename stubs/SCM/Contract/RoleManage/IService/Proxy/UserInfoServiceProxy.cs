@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.BaseInfo.DTO;
 using SCM.RoleManage.DTO;
-using SCM.RoleManage.DTO.Model;
 using SCM.StandIns;
 
 namespace SCM.Contract.RoleManage.IService.Proxy
@@ -50,10 +49,10 @@ namespace SCM.Contract.RoleManage.IService.Proxy
             return SearchFilter.Apply(roles, searchParameters);
         }
 
-        public List<user_warehouse> GetUserWHByUserInfoID(string userInfoId)
+        public List<global::SCM.RoleManage.DTO.Model.user_warehouse> GetUserWHByUserInfoID(string userInfoId)
         {
             var user = SuiteSettings.FindUserByInfoId(userInfoId);
-            return SuiteSettings.WarehousesOf(user).Select((w, i) => new user_warehouse
+            return SuiteSettings.WarehousesOf(user).Select((w, i) => new global::SCM.RoleManage.DTO.Model.user_warehouse
             {
                 USERINFO_ID = userInfoId,
                 WH_GID = w.WH_GID,
@@ -62,9 +61,9 @@ namespace SCM.Contract.RoleManage.IService.Proxy
             }).ToList();
         }
 
-        public List<UserOwnerQueryDTO> GetUserOwnerByUserInfoID(string userInfoId)
+        public List<global::SCM.RoleManage.DTO.Model.user_owner> GetUserOwnerByUserInfoID(string userInfoId)
         {
-            return Ids(userInfoId, u => u.Owners).Select((id, i) => new UserOwnerQueryDTO
+            return Ids(userInfoId, u => u.Owners).Select((id, i) => new global::SCM.RoleManage.DTO.Model.user_owner
             {
                 USERINFO_ID = userInfoId,
                 OWNER_GID = Gid(userInfoId, id),
@@ -118,6 +117,7 @@ namespace SCM.Contract.RoleManage.IService.Proxy
             if (user == null)
                 return null;
             var login = ObjectCopy.To<DTO_LOGIN_USER_INFO>(user);
+            ObjectCopy.Into(new { RoleIDs = new List<string>(user.Roles ?? new List<string>()) }, login);
             var first = SuiteSettings.WarehousesOf(user).FirstOrDefault();
             if (first != null)
                 ObjectCopy.Into(new { WHID = first.WH_GID }, login);

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Context
-{
-    public class Remove
-    {
-    }
-}

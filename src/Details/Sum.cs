@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Details
-{
-    public class Sum
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Proxy.ApiDataDTO
-{
-    public class BatchResult
-    {
-    }
-}

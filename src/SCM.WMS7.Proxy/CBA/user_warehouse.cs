@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Proxy.CBA
-{
-    public class user_warehouse
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.UnitOfWork
-{
-    public class Insert
-    {
-    }
-}

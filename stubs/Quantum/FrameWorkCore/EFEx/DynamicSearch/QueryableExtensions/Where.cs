@@ -1,7 +1,0 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions), which can't be had: declared from its uses in src/.
-namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions
-{
-    public class Where
-    {
-    }
-}
