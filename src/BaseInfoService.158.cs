@@ -29,7 +29,7 @@ namespace SCM.WMS7.Service
         /// 生成旧WebApi上架单
         /// </summary>
         /// <returns></returns>
-        public PutawayQueryResult GeneratePutawayLocID(SCM.WMS7.Service.Common.PutawayInfo PtInfo, WHConfigQueryDTO wh)
+        public PutawayQueryResult GeneratePutawayLocID(PutawayInfo PtInfo, WHConfigQueryDTO wh)
         {
             // wh is passed by ref and may be replaced before it is used below.
             var worlContext = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         /// <param name="PtInfo"></param>
         /// <returns></returns>
-        public PutawayQueryResult GeneratePutawayLocMaxQty(SCM.WMS7.Service.Common.PutawayInfo PtInfo)
+        public PutawayQueryResult GeneratePutawayLocMaxQty(PutawayInfo PtInfo)
         {
             // The suggested location is not validated here. SetLocMaxQty throws if it does not
             // exist.
@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service
             return putaway;
         }
 
-        private putaway_detail GeneratePutawayDetail(SCM.WMS7.Service.Common.PutawayInfo PtInfo, ReceiptDetailQueryDTO rdDto, SCM.WMS7.Model.Models.receipt_detail_history rdhDto)
+        private putaway_detail GeneratePutawayDetail(PutawayInfo PtInfo, ReceiptDetailQueryDTO rdDto, SCM.WMS7.Model.Models.receipt_detail_history rdhDto)
         {
             var pt_detial = new putaway_detail();
             // The mapping runs first so the explicit assignments below override whatever it

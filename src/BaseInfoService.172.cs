@@ -37,7 +37,7 @@ namespace SCM.WMS7.Service
         /// <param name="args"></param>
         /// <param name="lotAttributeDTOs"></param>
         /// <returns></returns>
-        public List<DTO.Model.receipt> JALVOVIKAddReceiptSerial(List<receipt_serial_detail> args, List<LotAttributeDTO> lotAttributeDTOs)
+        public List<Model.Models.receipt> JALVOVIKAddReceiptSerial(List<receipt_serial_detail> args, List<LotAttributeDTO> lotAttributeDTOs)
         {
             try
             {
@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service
                     // stored with the serial row.
                     arg.RECEIPT_SERIAL_UDF2 = null;
                 }
-                var models = WmsAutoMapper.Mapper.Map<List<SCM.WMS7.DTO.Model.receipt_serial_detail>, List<SCM.WMS7.Model.Models.receipt_serial_detail>>(args).ToArray();
+                var models = WmsAutoMapper.Mapper.Map<List<SCM.WMS7.Model.Models.receipt_serial_detail>, List<SCM.WMS7.Model.Models.receipt_serial_detail>>(args).ToArray();
                 // The serials are committed before the summaries are built. If a later step
                 // throws, the inserted serials are still kept.
                 receiptSerialCrud.BatchInsert(models);
@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service
                     
                 }
                 LogEx.LogInfo($"共获取{receiptsmodel.Count}条数据");                    
-                return WmsAutoMapper.Mapper.Map<List<SCM.WMS7.Model.Models.receipt>, List<DTO.Model.receipt>>(receiptsmodel);
+                return WmsAutoMapper.Mapper.Map<List<SCM.WMS7.Model.Models.receipt>, List<Model.Models.receipt>>(receiptsmodel);
             }
             catch (Exception ep)
             {

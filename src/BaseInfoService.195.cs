@@ -10,6 +10,7 @@ using Quantum.FrameWorkCore.CommonChecker;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using DynamicSearch = Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.WebUI;
 using Panda.DynamicWebApi.Attributes;

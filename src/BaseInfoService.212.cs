@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service
         /// <param name="wh"></param>
         /// <returns></returns>
         /// <exception cref="BusinessException"></exception>
-        public List<ReplenishmentQueryWithLocaltionDTO> AssignReplenishmentList(SearchParameters queryparameters,WHConfigQueryDTO wh,int _taskqty = 0, SCM.WMS7.DTO.Model.sys_setting systemSetting = null)
+        public List<ReplenishmentQueryWithLocaltionDTO> AssignReplenishmentList(SearchParameters queryparameters,WHConfigQueryDTO wh,int _taskqty = 0, SCM.WMS7.Model.Models.sys_setting systemSetting = null)
         {
             var cmd=string.Empty;
             DTO_LOGIN_USER_INFO userInfo = UserContext.GetLoginUser();

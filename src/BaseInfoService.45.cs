@@ -25,7 +25,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ApiDataDTO;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.DynamicSearch;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Outbound;

@@ -135,14 +135,14 @@ namespace SCM.WMS7.Service
         /// <param name="whconfig"></param>
         /// <param name="takeCount"></param>
         /// <returns></returns>
-        public List<SCM.WMS7.DTO.Model.v_receipt_list> GetReceiptList(WHConfigQueryDTO whconfig, int takeCount = 100)
+        public List<SCM.WMS7.Model.Models.v_receipt_list> GetReceiptList(WHConfigQueryDTO whconfig, int takeCount = 100)
         {
             var receiptListCrud = UnityTool.GetUnityContainer(ref whconfig).Resolve<CrudRepository<Model.Models.v_receipt_list>>();
             string orderBy = "CREATED_DATE ASC";
             // Only unbilled rows are returned, oldest first, up to takeCount (100 by default).
             // Rows marked billed through SetReceipt drop out of the next call.
             List<Model.Models.v_receipt_list> query = receiptListCrud.GetQueryableByQuery(m => true, false).Where(q => q.IS_BILLING == "N").OrderBy(orderBy).Take(takeCount).ToList();
-            return Mapper.Map<List<Model.Models.v_receipt_list>, List<SCM.WMS7.DTO.Model.v_receipt_list>>(query);
+            return Mapper.Map<List<Model.Models.v_receipt_list>, List<SCM.WMS7.Model.Models.v_receipt_list>>(query);
         }
 
         /// <summary>
@@ -175,13 +175,13 @@ namespace SCM.WMS7.Service
             unitOfWork.Commit(true);
         }
 
-        public List<SCM.WMS7.DTO.Model.v_shipping_list> GetShippingList(WHConfigQueryDTO whconfig, int takeCount = 100)
+        public List<SCM.WMS7.Model.Models.v_shipping_list> GetShippingList(WHConfigQueryDTO whconfig, int takeCount = 100)
         {
             var shippingListCrud = UnityTool.GetUnityContainer(ref whconfig).Resolve<CrudRepository<Model.Models.v_shipping_list>>();
             string orderBy = "CREATED_DATE ASC";
             // Same rule as receipts: IS_BILLING "N" only, oldest first, capped at takeCount.
             List<Model.Models.v_shipping_list> query = shippingListCrud.GetQueryableByQuery(m => true, false).Where(q => q.IS_BILLING == "N").OrderBy(orderBy).Take(takeCount).ToList(); ;
-            return Mapper.Map<List<Model.Models.v_shipping_list>, List<SCM.WMS7.DTO.Model.v_shipping_list>>(query);
+            return Mapper.Map<List<Model.Models.v_shipping_list>, List<SCM.WMS7.Model.Models.v_shipping_list>>(query);
 
         }
 

@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service
         /// 获取批次信息列表
         /// </summary>
         /// <param name="queryparameters"></param>
-        public List<DTO.Model.inv_lot> GetInvLotList(SearchParameters queryparameters, WHConfigQueryDTO wh)
+        public List<Model.Models.inv_lot> GetInvLotList(SearchParameters queryparameters, WHConfigQueryDTO wh)
         {
             string strSon = string.Empty;
             List<Model.Models.inv_lot> res = new List<Model.Models.inv_lot>();
@@ -282,7 +282,7 @@ namespace SCM.WMS7.Service
             res = dbSetInvlot.GetByPage(queryparameters).ToList();
             // The entity and the returned DTO share the name inv_lot, so both are written with
             // their namespaces.
-            return WmsAutoMapper.Mapper.Map<List<Model.Models.inv_lot>, List<DTO.Model.inv_lot>>(res);
+            return WmsAutoMapper.Mapper.Map<List<Model.Models.inv_lot>, List<Model.Models.inv_lot>>(res);
         }
 
         /// <summary>

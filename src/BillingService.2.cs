@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Cross;
-using SCM.WMS7.Service.DynamicSearch;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Outbound.Carrier;

@@ -16,6 +16,7 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.Service.Common;
     using SCM.WMS7.Service.Common.ApplicationService;
     using SCM.WMS7.Service.Common.Processor;
+    using BillingPriceMethodGroup = SCM.WMS7.Service.Common.Processor.BillingPriceMethodGroup;
     using SCM.WMS7.Service.Common.Structs;
 
     /// <summary>

@@ -68,7 +68,6 @@ using SCM.WMS7.DTO.ControlHost.Request;
 using SCM.WMS7.DTO.ControlHost;
 using SCM.WMS7.Service.ControlHost;
 using SCM.Cloud;
-using POST_WEIGHT = SCM.WMS7.DTO.Outbound.POST_WEIGHT;
 using SCM.Contract.Cloud.Service.ISerive;
 using System.Data.Common;
 using Dapper.Contrib.Extensions;

@@ -37,7 +37,6 @@ using SCM.WMS7.Service.PDAMenu;
 using SCM.WMS7.Service.RF;
 using SCM.WMS7.Service.VAS;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Configration.ExtendSetting;
 
 namespace SCM.WMS7.Service
 {

@@ -18,7 +18,6 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.Service.Inbound;
     using SCM.WMS7.DTO.Query;
     using Quantum.FrameWorkCore.EFEx.DynamicSearch;
-    using SCM.WMS7.Model.Models.@base;
     using SCM.WMS7.DTO.Enum;
     using SCM.WMS7.DTO.Other;
     using SCM.WMS7.DTO.Edit;

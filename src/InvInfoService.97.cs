@@ -14,7 +14,6 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.Cache;
 using SCM.WMS7.Cache.ICache;
 using SCM.WMS7.Cloud.Token;
-using SCM.WMS7.Configration.ICache;
 using SCM.WMS7.DTO.Basicdata;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Form;

@@ -1555,7 +1555,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Parse.Queryables { }
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Provider { }
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Query { }
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryBuilder { }
-namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions { }
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Resource { }
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Search { }
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchCondition { }

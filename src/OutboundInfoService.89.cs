@@ -98,7 +98,7 @@ namespace SCM.WMS7.Service
             searchParameters.PageInfo.SortField = "CARGO_ORDER,LOC_CONVERGE";
             List<location_converge> locationConverges = locationConvergeService.Search(searchParameters);
             RuleSetOrderFilterDTO orderInfo = new RuleSetOrderFilterDTO();
-            var vList = WmsAutoMapper.Mapper.Map<List<v_shipping_list>, List<DTO.Model.v_shipping_list>>(shippingOrders);
+            var vList = WmsAutoMapper.Mapper.Map<List<v_shipping_list>, List<Model.Models.v_shipping_list>>(shippingOrders);
             foreach (var vshipping in vList)
             {
                 orderInfo.Order = vshipping;

@@ -7,6 +7,7 @@ using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using DynamicSearch = Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.DataAccess;
 using SCM.WMS7.DTO.Enum;

@@ -1,6 +1,7 @@
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using DynamicSearch = Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Model.Models;

@@ -1,4 +1,3 @@
-using DynamicSearch;
 using FunctionStatusProxyService;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;

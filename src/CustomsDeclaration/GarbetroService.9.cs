@@ -41,7 +41,6 @@ using SCM.WMS7.Service.AutomaticService.Outbound;
 using SCM.WMS7.Service.ShipConfirm;
 using SCM.WMS7.Service.Queue;
 using SCM.WMS7.Service.Counter;
-using StrageSignOut = SCM.WMS7.Service.OBOutbound.StrageSignOut;
 using SCM.WMS7.Service.WmsPickService;
 using SCM.WMS7.Service.Business.Outbound;
 using System.Linq.Expressions;

@@ -17,7 +17,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Filter;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
-using SCM.WMS7.EFEx.Extensions;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;

@@ -9,6 +9,7 @@ using Quantum.FrameWorkCore.DataValidation.PromptInfoProvider;
 using Quantum.FrameWorkCore.DataValidation.RuleProvider;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using DynamicSearch = Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.Query;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;

@@ -43,7 +43,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using DeviceFlowType = SCM.WMS7.Service.CustomsDeclaration.Mivirio.DeviceFlowType;
 using SCM.WMS7.Service.Billing;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

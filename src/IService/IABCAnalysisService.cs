@@ -1,4 +1,5 @@
 using SCM.WMS7.Service.Inv;
+using static SCM.WMS7.Service.Inv.ABCAnalysisService;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

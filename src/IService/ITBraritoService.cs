@@ -23,7 +23,7 @@ namespace SCM.WMS7.Service.IService
         /// Stores options on the instance for the calls that follow, so set it before those calls
         /// rather than after.
         /// </summary>
-        void SetTBraritoOptions(CustomsDeclaration.TBraritoOptions tbraritoOptions);
+        void SetTBraritoOptions(TBraritoOptions tbraritoOptions);
 
         /// <summary>
         /// Takes no arguments, so it can only act on state already held by the instance.

@@ -26,7 +26,7 @@ namespace SCM.WMS7.Service.Inbound
 {
     public partial class ArrivalService : IArrivalService
     {
-        private SCM.WMS7.Service.Common.BaseDataServiceEx _baseDataEx;
+        private SCM.WMS7.Service.BaseDataServiceEx _baseDataEx;
         private Quantum.Framework.IWmsWorkContext _unity;
         CrudRepositoryBase _repo;
         UnitOfWork<scmwmsContext> _unitofWork;

@@ -29,7 +29,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
 using IsolationLevel = System.Data.IsolationLevel;
-using lmsContext = SCM.WMS7.Model.Models.lmsContext;
 
 namespace SCM.WMS7.Service.Inbound
 {

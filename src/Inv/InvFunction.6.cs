@@ -80,7 +80,6 @@ using Infrastructure.ThirdParty.AmapMap.Model.Toll;
 using Quartz.Util;
 using Infrastructure.ThirdParty.Kuaidi100;
 using SCM.WMS7.Service.Third.GALRITEC;
-using Jewelry = SCM.WMS7.Model.Models.Jewelry;
 using SCM.WMS7.Service.Third.Excel;
 using Quantum.Applications;
 using FastReport;
@@ -94,7 +93,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Quantum.FrameWorkCore.Core;
 using System.Net.Sockets;
-using Jewelry_RFIDRegisterItem = SCM.WMS7.DTO.WebWork.Inv.Jewelry.RFIDRegisterItem;
 using SCM.WMS7.Service.Third.Kuaidi100;
 
 namespace SCM.WMS7.Service.Inv

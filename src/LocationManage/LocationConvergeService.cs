@@ -558,7 +558,7 @@ namespace SCM.WMS7.Service.LocationManage
             {
                 return;
             }
-            SCM.WMS7.DTO.Model.v_shipping_list order = null;
+            SCM.WMS7.Model.Models.v_shipping_list order = null;
             if (orderFilter.Order != null)
             {
                 order = orderFilter.Order;
@@ -574,7 +574,7 @@ namespace SCM.WMS7.Service.LocationManage
                 }
                 else
                 {
-                    order = WmsAutoMapper.Mapper.Map<SCM.WMS7.Model.Models.v_shipping_list, SCM.WMS7.DTO.Model.v_shipping_list>(model);
+                    order = WmsAutoMapper.Mapper.Map<SCM.WMS7.Model.Models.v_shipping_list, SCM.WMS7.Model.Models.v_shipping_list>(model);
                 }
             }
             //固定条件过滤
@@ -630,7 +630,7 @@ namespace SCM.WMS7.Service.LocationManage
 
             // This list always holds exactly one order. Each rule group is tested against it with
             // the same query code used on database sets.
-            var orderList = new List<SCM.WMS7.DTO.Model.v_shipping_list>() { order };
+            var orderList = new List<SCM.WMS7.Model.Models.v_shipping_list>() { order };
             foreach (var item in orderFilterGrouping)
             {
 

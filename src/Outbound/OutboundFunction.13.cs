@@ -56,7 +56,6 @@ using PandaV2.AppFrameworkCore.Common;
 using SCM.WMS7.DTO.Ext;
 using Quantum.FrameWorkCore.Utils;
 using Quantum.Framework.WmsCommon;
-using SCM.WMS7.Configration.ExtensionPoints;
 
 namespace SCM.WMS7.Service.Outbound
 {

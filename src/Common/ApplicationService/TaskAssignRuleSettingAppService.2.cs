@@ -164,11 +164,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// Each rule is deleted and committed on its own. A failure adds an "N" result with the
         /// message and does not stop the rest. Results follow the order of ruleIds.
         /// </summary>
-        public List<Other.SyncResult> DeleteAsPossible(List<string> ruleIds)
+        public List<DTO.Other.SyncResult> DeleteAsPossible(List<string> ruleIds)
         {
             var service = unity.Resolve<ITaskAssignRuleSettingService>();
             var constraintService = unity.Resolve<IConstraintService>();
-            var result = new List<Other.SyncResult>();
+            var result = new List<DTO.Other.SyncResult>();
             foreach (var ruleId in ruleIds)
             {
                 try
@@ -196,14 +196,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
                     UnitOfWorkWrap.ResetCommit();
                     this.Commit();
-                    result.Add(new Other.SyncResult() { IS_OK = "Y" });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "Y" });
                 }
                 catch (Exception ex)
                 {
                     // Drops the failed rule's pending changes so the next rule's commit does not
                     // carry them.
                     UnitOfWorkWrap.Reset();
-                    result.Add(new Other.SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                     LogEx.LogInfo($"TaskAssignRuleSettingAppService.DeleteAsPossible:{ex.JsonSerializer()}");
                 }
             }
@@ -215,11 +215,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// Same per-record pattern as DeleteAsPossible, one rule line per GUID. Each line and its
         /// constraint rows are committed together.
         /// </summary>
-        public List<Other.SyncResult> DeleteDetailsAsPossible(List<string> guidIds)
+        public List<DTO.Other.SyncResult> DeleteDetailsAsPossible(List<string> guidIds)
         {
             var service = unity.Resolve<ITaskAssignRuleSettingService>();
             var constraintService = unity.Resolve<IConstraintService>();
-            var result = new List<Other.SyncResult>();
+            var result = new List<DTO.Other.SyncResult>();
             foreach (var guidId in guidIds)
             {
                 try
@@ -243,12 +243,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                     UnitOfWorkWrap.ResetCommit();
                     this.Commit();
-                    result.Add(new Other.SyncResult() { IS_OK = "Y" });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "Y" });
                 }
                 catch (Exception ex)
                 {
                     UnitOfWorkWrap.Reset();
-                    result.Add(new Other.SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                     LogEx.LogInfo($"TaskAssignRuleSettingAppService.DeleteDetailsAsPossible:{ex.JsonSerializer()}");
                 }
             }

@@ -87,11 +87,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.detail = taskDispatchService.Detail;
         }
 
-        public List<Other.SyncResult> DeleteAsPossible(List<string> ids)
+        public List<DTO.Other.SyncResult> DeleteAsPossible(List<string> ids)
         {
             var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
 
-            var result = new List<Other.SyncResult>();
+            var result = new List<DTO.Other.SyncResult>();
             var success = false;
             foreach (var id in ids)
             {
@@ -109,24 +109,24 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     this.Commit();
                     if (!success)
                     {
-                        result.Add(new Other.SyncResult() { IS_OK = "Y" });
+                        result.Add(new DTO.Other.SyncResult() { IS_OK = "Y" });
                         success = true;
                     }
                 }
                 catch (Exception ex)
                 {
-                    result.Add(new Other.SyncResult() { IS_OK = "N", DATA_ID = id, ERROR_MSG = ex.Message });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "N", DATA_ID = id, ERROR_MSG = ex.Message });
                 }
             }
 
             return result;
         }
 
-        public List<Other.SyncResult> DeleteDetailAsPossible(List<string> guIds)
+        public List<DTO.Other.SyncResult> DeleteDetailAsPossible(List<string> guIds)
         {
             var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
 
-            var result = new List<Other.SyncResult>();
+            var result = new List<DTO.Other.SyncResult>();
             var success = false;
             foreach (var guid in guIds)
             {
@@ -148,23 +148,23 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     this.Commit();
                     if (!success)
                     {
-                        result.Add(new Other.SyncResult() { IS_OK = "Y" });
+                        result.Add(new DTO.Other.SyncResult() { IS_OK = "Y" });
                         success = true;
                     }
                 }
                 catch (Exception ex)
                 {
-                    result.Add(new Other.SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                 }
             }
             return result;
         }
 
-        public List<Other.SyncResult> DeleteDetailSortAsPossible(List<string> guIds)
+        public List<DTO.Other.SyncResult> DeleteDetailSortAsPossible(List<string> guIds)
         {
             var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
 
-            var result = new List<Other.SyncResult>();
+            var result = new List<DTO.Other.SyncResult>();
             var success = false;
 
             foreach (var guid in guIds)
@@ -176,13 +176,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     this.Commit();
                     if (!success)
                     {
-                        result.Add(new Other.SyncResult() { IS_OK = "Y" });
+                        result.Add(new DTO.Other.SyncResult() { IS_OK = "Y" });
                         success = true;
                     }
                 }
                 catch (Exception ex)
                 {
-                    result.Add(new Other.SyncResult() { IS_OK = "N", DATA_ID = null, ERROR_MSG = ex.Message });
+                    result.Add(new DTO.Other.SyncResult() { IS_OK = "N", DATA_ID = null, ERROR_MSG = ex.Message });
                 }
             }
             return result;

@@ -74,13 +74,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.waveStockupPreProcess = waveStockupPreProcess;
         }
 
-        private AdditionalProcess.ICreateWaveAdditionProcess additionalProcess;
+        private ICreateWaveAdditionProcess additionalProcess;
 
         /// <summary>
         /// Used only in the finally blocks of WaveAutoAllocate and WaveApointAllocate, which give
         /// it the template and the remaining order ids and then cancel the wave.
         /// </summary>
-        public void SetAdditionalProcess(AdditionalProcess.ICreateWaveAdditionProcess additionalProcess)
+        public void SetAdditionalProcess(ICreateWaveAdditionProcess additionalProcess)
         {
             this.additionalProcess = additionalProcess;
         }

@@ -27,7 +27,6 @@ using SCM.WMS7.DTO.Enum.WorkBench;
 using SCM.WMS7.DTO.Options;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Workbench;
-using StatusField = SCM.WMS7.DTO.Enum.WorkBench.StatusField;
 using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service.Common.Workbench

@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.Common.Workbench
         private ILocationPickRouteService locGrouService;
         private IReplenishmentRelatedData relatedData;
         private CacheLocationData locData;
-        private DTO.SysCodeSetting prioritySetting;
+        private SysCodeSetting prioritySetting;
         private Dictionary<string, List<ReplenishmentWorkbenchTask>> locGroupTasks;
         public ReplenishmentWorkbenchService(IWmsWorkContext workContext, IReplenishmentService service, ILocationPickRouteService locGrouService, WMSCrudRepository repo, IReplenishmentRelatedData relatedData, CacheLocationData locData, BaseService fillService, CacheEquipmentManagementData equipmentManagementData)
             : base(repo, fillService, equipmentManagementData)
@@ -43,7 +43,7 @@ namespace SCM.WMS7.Service.Common.Workbench
             this.locGrouService = locGrouService;
             this.locData = locData;
             this.relatedData = relatedData;
-            this.prioritySetting = new DTO.SysCodeSetting("ReplenishmentPriotity", workContext);
+            this.prioritySetting = new SysCodeSetting("ReplenishmentPriotity", workContext);
         }
 
         protected override Module Module

@@ -22,7 +22,7 @@ using SCM.WMS7.Service.Common.Processor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 {
-    public partial class GenerateAssemblyDetailList : GenerateAssemblyOrderProcessor.IGenerateAssemblyDetailListProcessor {
+    public partial class GenerateAssemblyDetailList : Common.Processor.GenerateAssemblyOrderProcessor.IGenerateAssemblyDetailListProcessor {
         private IAssemblyOrderRelatedData relatedData;
         private CacheLotData lotData;
         private CrudRepositoryBase repo;

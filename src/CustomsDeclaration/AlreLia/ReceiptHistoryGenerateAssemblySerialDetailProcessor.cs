@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 {
-    public class ReceiptHistoryGenerateAssemblySerialDetailProcessor: GenerateAssemblySerialDetailProcessor.DefaultGenerateAssemblySerialDetailProcessor
+    public class ReceiptHistoryGenerateAssemblySerialDetailProcessor: Common.Processor.GenerateAssemblySerialDetailProcessor.DefaultGenerateAssemblySerialDetailProcessor
     {
         private  IAssemblyOrderRelatedData relatedData;
 

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dorletix
     /// Assigns the stock on one scanned LPN to a shipping order line. Call Init before
     /// GetProcessData, because the checks and queries read the fields that Init fills.
     /// </summary>
-    public class PickByLpnShippingAllocateDetailProcess : ShippingWaveStockupModeStrategy.Store.IGenerateShippingAllocateDetailProcess, ICommandProcessor
+    public class PickByLpnShippingAllocateDetailProcess : Common.ShippingWaveStockupModeStrategy.Store.IGenerateShippingAllocateDetailProcess, ICommandProcessor
     {
         /// <summary>
         /// 出库订单相关数据集

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Prilalix
     /// <summary>
     /// Spreads one picked quantity over the chosen pick lines, oldest first.
     /// </summary>
-    public class LargeBatchPickToContainerProcess : ShippingWaveStockupModeStrategy.Store.IGenerateShippingPickDetailProcess
+    public class LargeBatchPickToContainerProcess : Common.ShippingWaveStockupModeStrategy.Store.IGenerateShippingPickDetailProcess
     {
         private IWmsWorkContext unity;
 

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
     /// <summary>
     /// s四库生成上架任务处理器
     /// </summary>
-    public class FourLpnGenreatePutawayTaskProcess : GeneratePutawayTaskProcess.IPutawayGenerateTaskData, IDataProcessorAndFilter<putaway_detail>
+    public class FourLpnGenreatePutawayTaskProcess : Common.Processor.GeneratePutawayTaskProcess.IPutawayGenerateTaskData, IDataProcessorAndFilter<putaway_detail>
     {
         private InboundFunction inboundFunction;
         private PutawayProcessor putawayProcessor;

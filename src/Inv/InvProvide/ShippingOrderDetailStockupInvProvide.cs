@@ -19,7 +19,6 @@ using Quantum.FrameWorkCore.Extensions;
 using Quantum.Framework.JsonConvert;
 using SCM.WMS7.Service.Mobile.Handlers.Receive;
 using Autofac.Core;
-using SKU = SCM.WMS7.Service.Setting.Sku.SKU;
 using Quantum.FrameWorkCore.EFEx.Extensions;
 using SCM.WMS7.Service.AnalysisOptimize.SkuPieceLocOptimizeAdj;
 using SCM.WMS7.DTO.Log;

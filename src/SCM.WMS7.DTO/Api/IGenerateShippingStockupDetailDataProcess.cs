@@ -1,7 +1,9 @@
+using SCM.WMS7.Model.Models;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
     public interface IGenerateShippingStockupDetailDataProcess
     {
-        object GetProcessData();
+        List<shipping_stockup_detail> GetProcessData();
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Api
         public string IS_WITHOUT_OVERAGE_NO_INV { get; set; }
         public string InvCountRuleDetailQueryList { get; set; }
         public string ROW_VERSION { get; set; }
-        public string TASK_DIMENSION_CAPACITY { get; set; }
+        public decimal? TASK_DIMENSION_CAPACITY { get; set; }
         public string TASK_GENERATION_DIMENSION { get; set; }
         public string WH_ID { get; set; }
     }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public decimal? AVAILABLE_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public bool LOC { get; set; }
+        public string LOC { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -1,7 +1,11 @@
 namespace SCM.WMS7.DTO.Api
 {
-    public abstract class IsDataCompleted
+    /// <summary>
+    /// A paged row that can be marked as the filler row added when the data is complete but the
+    /// page is short (GoSkipProcessor, IListExtensions.FillCompletedItem).
+    /// </summary>
+    public interface IsDataCompleted
     {
-        public bool IsCompleted { get; set; }
+        bool IsCompleted { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api

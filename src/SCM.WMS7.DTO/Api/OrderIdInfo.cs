@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class OrderIdInfo
     {
-        public string GuIds { get; set; }
+        public List<string> GuIds { get; set; }
         public List<decimal> LineIds { get; set; }
         public string OrderId { get; set; }
         public string LINE_IDS { get; set; }

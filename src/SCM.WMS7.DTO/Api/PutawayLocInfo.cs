@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
@@ -5,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     public class PutawayLocInfo
     {
         public string FilterWhere { get; set; }
-        public object Lot { get; set; }
+        public LotAttributeDTO Lot { get; set; }
         public string OwnerId { get; set; }
         public string SkuId { get; set; }
     }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string DeclineType { get; set; }
         public decimal? LineId { get; set; }
-        public decimal Qty { get; set; }
+        public decimal? Qty { get; set; }
         public string Remark { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class ReceivingLpnOptions
     {
-        public string CustomizedFunc { get; set; }
+        public System.Action<global::SCM.WMS7.Model.Models.lpn> CustomizedFunc { get; set; }
         public List<string> GroupLotFields { get; set; }
         public bool IsDirectCreate { get; set; }
         public bool IsSplit { get; set; }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Api
         public string BillNo { get; set; }
         public InvKey Inv { get; set; }
         public bool IsExceedRepLine { get; set; }
-        public string ItemId { get; set; }
+        public long ItemId { get; set; }
         public decimal? LineId { get; set; }
         public LotAttributeDTO Lot { get; set; }
         public string OwnerId { get; set; }

@@ -5,8 +5,8 @@ namespace SCM.WMS7.DTO.Api
     public class ResponseIsRadicalMaterialDTO
     {
         public string InboundId { get; set; }
-        public string InboundLineId { get; set; }
-        public bool IsOk { get; set; }
+        public int? InboundLineId { get; set; }
+        public string IsOk { get; set; }
         public decimal? LineId { get; set; }
         public string Msg { get; set; }
         public string ReceiptId { get; set; }

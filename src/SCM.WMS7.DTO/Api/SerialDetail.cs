@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Api
         public string Extend { get; set; }
         public InvKeyDTO INV { get; set; }
         public decimal? LINE_ID { get; set; }
-        public string LOT { get; set; }
+        public LotAttributeDTO LOT { get; set; }
         public string ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PACK_QTY { get; set; }

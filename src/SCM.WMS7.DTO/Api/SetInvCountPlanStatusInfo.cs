@@ -4,8 +4,8 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SetInvCountPlanStatusInfo
     {
-        public string Forward { get; set; }
+        public bool Forward { get; set; }
         public string[] Ids { get; set; }
-        public string Status { get; set; }
+        public int Status { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string OWNER_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
-        public int? SCONTAINER_QTY { get; set; }
+        public decimal SCONTAINER_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string UOM_ID { get; set; }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Api
         public bool IsPLU { get; set; }
         public bool IsPLUSku { get; set; }
         public string OwnerID { get; set; }
-        public decimal Qty { get; set; }
+        public decimal? Qty { get; set; }
         public string SkuId { get; set; }
         public string SkuOwnerID { get; set; }
     }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class ShippingContainerOrderDTO
     {
-        public List<billing_payable_detail> Details { get; set; }
+        public List<ShippingContainerDetailQuerySKUDTO> Details { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public DateTime? REQUEST_ARRIVAL_DATE { get; set; }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Api
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SKU_ID { get; set; }
         public decimal? TOTAL_MIXED_CASE_QTY { get; set; }
-        public string TOTAL_PICKED_QTY { get; set; }
+        public decimal? TOTAL_PICKED_QTY { get; set; }
         public decimal? TOTAL_REVIEWED_QTY { get; set; }
         public decimal? TOTAL_SKU_PICKED_QTY { get; set; }
         public decimal? TOTAL_SKU_REVIEWED_QTY { get; set; }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.DTO.Api
         public string EXTERNAL_ORDER_ID { get; set; }
         public string HAS_INJECT { get; set; }
         public string IS_CANCEL { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string RETURN_VENDOR_ID { get; set; }

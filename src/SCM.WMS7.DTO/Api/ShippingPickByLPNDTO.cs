@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
@@ -5,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     public class ShippingPickByLPNDTO
     {
         public string CUSTOMER_ID { get; set; }
-        public string DETAIL_LIST { get; set; }
+        public List<PackDetailQueryDTO> DETAIL_LIST { get; set; }
         public decimal? DISTRIBUTED_QTY { get; set; }
         public decimal? DISTRIBUTE_SEQUENCE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }

@@ -13,8 +13,8 @@ namespace SCM.WMS7.DTO.Api
         public decimal? PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PICK_ID { get; set; }
-        public string PICK_ID_LIST { get; set; }
-        public int? SCONTAINER_QTY { get; set; }
+        public List<string> PICK_ID_LIST { get; set; }
+        public decimal SCONTAINER_QTY { get; set; }
         public decimal? SHIPPED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Api
         public bool IsSkipNotStockuped { get; set; }
         public bool IsWholeInvStockup { get; set; }
         public bool IsWholeOrderLpnStockUp { get; set; }
-        public string PickBySkipStep { get; set; }
+        public bool PickBySkipStep { get; set; }
         public string StockupRuleId { get; set; }
         public string StockupType { get; set; }
     }

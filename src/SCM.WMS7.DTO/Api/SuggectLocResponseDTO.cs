@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.CustomsDeclaration.SolnoRen.SolnoRenExpandTask;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -9,7 +11,7 @@ namespace SCM.WMS7.DTO.Api
         public decimal? LimitQty { get; set; }
         public List<string> LocIds { get; set; }
         public string ReceiptId { get; set; }
-        public task_assign_rule_detail RuleDetail { get; set; }
-        public List<object> SuggestLocationList { get; set; }
+        public PutawayRuleDetailEditDTO RuleDetail { get; set; }
+        public List<SuggestLocationResultDTO> SuggestLocationList { get; set; }
     }
 }

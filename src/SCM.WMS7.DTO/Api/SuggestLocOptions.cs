@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Api
         public string PutawayRuleId { get; set; }
         public int SuggestLocBatchCount { get; set; }
         public decimal? SuggestLocQty { get; set; }
-        public string putawayRuleLineIds { get; set; }
+        public List<decimal> putawayRuleLineIds { get; set; }
         public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel putawaySuggestLocFilter { get; set; }
     }
 }

@@ -20,9 +20,9 @@ namespace SCM.WMS7.DTO.Api
         public string PackId { get; set; }
         public int PriorityPassage { get; set; }
         public List<decimal> PriorityPassageList { get; set; }
-        public string PtLineId { get; set; }
+        public decimal PtLineId { get; set; }
         public DimensionDTO PutInDimension { get; set; }
-        public decimal? Qty { get; set; }
+        public decimal Qty { get; set; }
         public string RDHGuid { get; set; }
         public string ReceiptId { get; set; }
         public string ReferenceLoc { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Edit;
 using SCM.Message.DTO.WMSDTO;
 using System;
 using System.Collections.Generic;
@@ -9,12 +10,12 @@ namespace SCM.WMS7.DTO.Api
         public string CARTON_NO { get; set; }
         public decimal? CARTON_WEIGHT { get; set; }
         public string CpCode { get; set; }
-        public string IS_WAVE { get; set; }
+        public bool IS_WAVE { get; set; }
         public bool IsCaseGetWayBill { get; set; }
         public bool IsInterfaceInvoke { get; set; }
         public bool IsNotByBussinessNo { get; set; }
         public bool IsUpdateWayBillInfo { get; set; }
-        public string MultiPlatformEditDto { get; set; }
+        public MultiPlatformEditDTO MultiPlatformEditDto { get; set; }
         public string PRINT_ID { get; set; }
         public string PackingDetail { get; set; }
         public List<object> PackingDetailList { get; set; }

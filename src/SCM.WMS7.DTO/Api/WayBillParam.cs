@@ -26,10 +26,10 @@ namespace SCM.WMS7.DTO.Api
         public bool IsYD { get; set; }
         public ShippingOrderEditDTO Order { get; set; }
         public string OrderId { get; set; }
-        public owner Owner { get; set; }
+        public OwnerEditDTO Owner { get; set; }
         public int ProcessDataCount { get; set; }
         public string ShippingPackingId { get; set; }
-        public List<object> VWavePickTaskDetailList { get; set; }
+        public VWavePickTaskDetailList VWavePickTaskDetailList { get; set; }
         public string WaveId { get; set; }
         public decimal WeightQty { get; set; }
     }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Edit;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
@@ -7,7 +8,7 @@ namespace SCM.WMS7.DTO.Api
         public string CarrierInterfaceId { get; set; }
         public string CartonNo { get; set; }
         public string CustomArea { get; set; }
-        public bool CustomizePrintInfo { get; set; }
+        public CustomizeAreaPrintInfo CustomizePrintInfo { get; set; }
         public string ErrorMsg { get; set; }
         public bool IsCaiNiao { get; set; }
         public bool IsCloudPrint { get; set; }
@@ -21,7 +22,7 @@ namespace SCM.WMS7.DTO.Api
         public bool IsVipShop { get; set; }
         public bool IsYD { get; set; }
         public string PlatformInterfaceId { get; set; }
-        public string PrintPoint { get; set; }
+        public PrintPointDetailEditDTO PrintPoint { get; set; }
         public string PrintReportID { get; set; }
         public string PrintTemplate { get; set; }
         public string PrintTemplateUrl { get; set; }

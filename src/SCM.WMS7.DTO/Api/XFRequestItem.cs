@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string VAPPID { get; set; }
         public string VAPPKey { get; set; }
-        public string VPacknum { get; set; }
-        public decimal? VWeight { get; set; }
+        public decimal? VPacknum { get; set; }
+        public double VWeight { get; set; }
     }
 }

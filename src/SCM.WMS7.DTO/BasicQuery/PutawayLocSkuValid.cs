@@ -5,9 +5,9 @@ namespace SCM.WMS7.DTO.BasicQuery
     public class PutawayLocSkuValid
     {
         public int COUNT { get; set; }
-        public string FIFO_COUNT { get; set; }
+        public int FIFO_COUNT { get; set; }
         public string LOC { get; set; }
-        public string LOT_ATT01_COUNT { get; set; }
+        public int LOT_ATT01_COUNT { get; set; }
         public int? SKU_COUNT { get; set; }
     }
 }

@@ -54,7 +54,7 @@ namespace SCM.WMS7.DTO.BillDto
         public string PickId { get; set; }
         public DateTime? ProduceDate { get; set; }
         public string ReceiptId { get; set; }
-        public string ReceiptLineId { get; set; }
+        public decimal ReceiptLineId { get; set; }
         public string ShippedBy { get; set; }
         public DateTime? ShippedDate { get; set; }
         public decimal ShippedQty { get; set; }

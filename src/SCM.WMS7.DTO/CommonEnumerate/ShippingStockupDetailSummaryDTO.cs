@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CommonEnumerate
 {
     public class ShippingStockupDetailSummaryDTO
     {
-        public string TOTAL_PICKED_QTY { get; set; }
+        public decimal? TOTAL_PICKED_QTY { get; set; }
         public decimal? TOTAL_STOCKUP_QTY { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Customization
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string LPN_ID { get; set; }
         public decimal? LPN_QTY { get; set; }
-        public DateTime? PRODUCE_DATE { get; set; }
+        public string PRODUCE_DATE { get; set; }
         public string QR_CODE { get; set; }
         public string SKU_COLOR { get; set; }
         public string SKU_ID { get; set; }

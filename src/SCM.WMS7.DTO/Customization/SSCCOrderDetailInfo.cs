@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Customization
     {
         public int? SKU_COUNT { get; set; }
         public string SSCC { get; set; }
-        public string TOTAL_ALLOCATED_QTY { get; set; }
-        public string TOTAL_ORDER_QTY { get; set; }
+        public decimal TOTAL_ALLOCATED_QTY { get; set; }
+        public decimal TOTAL_ORDER_QTY { get; set; }
     }
 }

@@ -5,12 +5,12 @@ namespace SCM.WMS7.DTO.Customization
 {
     public class SSCCReceiptInfo
     {
-        public string DETAIL_INFO_LIST { get; set; }
+        public List<SSCCReceiptDetailInfo> DETAIL_INFO_LIST { get; set; }
         public decimal? EXAMINE_RATE { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
-        public LpnLocationNew QC_STATUS_SC { get; set; }
+        public int? QC_STATUS_SC { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
     }

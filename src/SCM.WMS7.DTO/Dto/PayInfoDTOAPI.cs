@@ -1,11 +1,12 @@
+using SCM.WMS7.DTO.Api;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Dto
 {
     public class PayInfoDTOAPI
     {
-        public string billingPay { get; set; }
-        public string billingPayDetail { get; set; }
-        public string billingPayMac { get; set; }
+        public BillingPayStatementQueryDTOAPI billingPay { get; set; }
+        public List<BillingPayStatementDetailAPI> billingPayDetail { get; set; }
+        public BillingPayStatement billingPayMac { get; set; }
     }
 }

@@ -1,11 +1,12 @@
+using SCM.WMS7.DTO.Api;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Dto
 {
     public class RecInfoDTOAPI
     {
-        public string billingRec { get; set; }
-        public string billingRecDetail { get; set; }
-        public string billingRecMac { get; set; }
+        public BillingRecStatementQueryDTOAPI billingRec { get; set; }
+        public List<BillingRecStatementDetailAPI> billingRecDetail { get; set; }
+        public BillingRecMac billingRecMac { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public string PAYMENT_DEAL_NO { get; set; }
         public string PAYMENT_STATUS { get; set; }
-        public string RECEIPT_CHARGE { get; set; }
+        public decimal? RECEIPT_CHARGE { get; set; }
         public string STATEMENT_ID { get; set; }
     }
 }

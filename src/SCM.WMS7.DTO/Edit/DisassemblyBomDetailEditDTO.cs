@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? DISASSEMBLY_BOM_QTY { get; set; }
         public string DISASSEMBLY_ID { get; set; }
         public string IS_MAIN_CONPONENT { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

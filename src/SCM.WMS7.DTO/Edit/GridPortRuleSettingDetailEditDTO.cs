@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string GRID_PORT_ID { get; set; }
         public string GRID_PORT_RULE_ID { get; set; }
         public string GUID { get; set; }
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public string CREATE_MODE { get; set; }
-        public string EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string HOLD_BY { get; set; }
         public DateTime? HOLD_DATE { get; set; }

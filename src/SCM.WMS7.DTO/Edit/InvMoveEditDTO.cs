@@ -48,5 +48,9 @@ namespace SCM.WMS7.DTO.Edit
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string MOVE_ASSIGN_BY { get; set; }
+        public DateTime? MOVE_ASSIGN_DATE { get; set; }
+        public string MOVE_CONFIRM_BY { get; set; }
+        public DateTime? MOVE_CONFIRM_DATE { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LabelPrintingSettingEditDTO
     {
-        public string ID { get; set; }
+        public int ID { get; set; }
     }
 }

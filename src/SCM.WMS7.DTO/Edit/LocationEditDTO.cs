@@ -15,5 +15,19 @@ namespace SCM.WMS7.DTO.Edit
         public string ZONE_ID { get; set; }
         public string LPN_TYPE_SC { get; set; }
         public decimal? PASSAGE { get; set; }
+        public decimal? CAPACITY_VOLUME { get; set; }
+        public decimal? CAPACITY_WEIGHT { get; set; }
+        public decimal? HEIGHT { get; set; }
+        public decimal? LENGTH { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public decimal? MAX_CASE_QTY { get; set; }
+        public decimal? MAX_LOT_KINDS_QTY { get; set; }
+        public decimal? MAX_LPN_QTY { get; set; }
+        public decimal? MAX_QTY { get; set; }
+        public decimal? MAX_SKUCLASS_KINDS_QTY { get; set; }
+        public decimal? MAX_SKUGROUP_KINDS_QTY { get; set; }
+        public decimal? MAX_SKU_KINDS_QTY { get; set; }
+        public string STATUS { get; set; }
+        public decimal? WIDTH { get; set; }
     }
 }

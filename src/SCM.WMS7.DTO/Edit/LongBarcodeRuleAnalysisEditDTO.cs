@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
         public string DATETIME_FORMAT { get; set; }
         public string DECIMAL_DIGITS { get; set; }
         public string FIELD { get; set; }
-        public string LAST_INDEX { get; set; }
+        public decimal? LAST_INDEX { get; set; }
         public string LONG_BARCODE_RULE_ID { get; set; }
         public string RULE_LINE_ID { get; set; }
         public string START_INDEX { get; set; }

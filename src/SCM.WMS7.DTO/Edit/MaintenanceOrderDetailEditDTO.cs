@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CASE_ID { get; set; }
         public string EXIST_ISSUES { get; set; }
         public string InvData { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }

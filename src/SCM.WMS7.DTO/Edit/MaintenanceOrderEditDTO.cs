@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Edit
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public string MAINTENANCE_PLAN_ID { get; set; }
         public string MAINTENANCE_PLAN_NAME { get; set; }
-        public string MO_GENERATE_TYPE_SC { get; set; }
+        public int MO_GENERATE_TYPE_SC { get; set; }
         public int MP_GEN_DIMENSION_SC { get; set; }
         public decimal ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string MAINTENANCE_PLAN_ID { get; set; }
         public string SKU_CONSTRAINT_ID { get; set; }
-        public List<object> SkuConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> SkuConstraintDetails { get; set; }
     }
 }

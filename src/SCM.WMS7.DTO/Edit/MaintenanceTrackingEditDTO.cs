@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ADDRESSEE_NAME { get; set; }
         public string ADDRESSEE_PHONE { get; set; }
         public string CARRIER_ID { get; set; }
-        public List<object> MaintenanceTrackingDetailList { get; set; }
+        public List<MaintenanceTrackingDetailEditDTO> MaintenanceTrackingDetailList { get; set; }
         public string ORIGIN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }

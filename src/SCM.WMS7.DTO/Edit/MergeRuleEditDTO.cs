@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.WebUI;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
@@ -5,6 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     public class MergeRuleEditDTO
     {
         public string MERGE_RULE_ID { get; set; }
-        public List<object> RuleSetValueList { get; set; }
+        public List<RuleSetValue> RuleSetValueList { get; set; }
     }
 }

@@ -7,8 +7,8 @@ namespace SCM.WMS7.DTO.Edit
         public string CARRY_RULE_ID { get; set; }
         public string DEVICE_TASK_TYPE { get; set; }
         public string EQUIPMENT_CODE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string ORDER_CONSTRAINT_ID { get; set; }
-        public List<object> OrderConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> OrderConstraintDetails { get; set; }
     }
 }

@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_STATE { get; set; }
         public string OWNER_UDF1 { get; set; }
         public string OWNER_ZIP { get; set; }
-        public List<object> OwnerAlrSettingList { get; set; }
+        public List<OwnerAlrSettingEditDTO> OwnerAlrSettingList { get; set; }
         public string PACK_ID { get; set; }
         public string PALLETIZED_RULE_ID { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
@@ -41,5 +41,6 @@ namespace SCM.WMS7.DTO.Edit
         public string VALIDATION_IN_RULE_ID { get; set; }
         public string VALIDATION_OT_RULE_ID { get; set; }
         public string WH_ID { get; set; }
+        public string CREDIT_LIMIT { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     public class OwnerInvSettingUdfEditDTO
     {
         public string BUTTON_NAME { get; set; }
-        public string EXECUTE_STEP_CODE { get; set; }
+        public decimal EXECUTE_STEP_CODE { get; set; }
         public string EXECUTE_STEP_DESCR { get; set; }
         public string GUID { get; set; }
         public string INV_PS_GUID { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string OWNER_ID { get; set; }
         public string PFEP_PRODUCTION_LINE_ID { get; set; }
-        public decimal PRODUCTION_LINE_ID { get; set; }
+        public string PRODUCTION_LINE_ID { get; set; }
         public string SKU_GID { get; set; }
         public string SKU_ID { get; set; }
     }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     public class PeriodSettingEditDTO
     {
         public string EXEC_PERIOD { get; set; }
-        public DateTime? EXEC_TIME { get; set; }
+        public string EXEC_TIME { get; set; }
         public string PERIOD_SETTING_ID { get; set; }
     }
 }

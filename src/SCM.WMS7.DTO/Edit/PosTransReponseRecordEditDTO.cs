@@ -5,8 +5,8 @@ namespace SCM.WMS7.DTO.Edit
     public class PosTransReponseRecordEditDTO
     {
         public string ACCEPT_DATA { get; set; }
-        public decimal? ACTUAL_PAY_AMOUNT { get; set; }
-        public DateTime? AUDIT_DATE { get; set; }
+        public string ACTUAL_PAY_AMOUNT { get; set; }
+        public string AUDIT_DATE { get; set; }
         public string AUTH_NO { get; set; }
         public decimal? ActualPayAmount { get; set; }
         public string BANK_CARD_NO { get; set; }
@@ -15,7 +15,7 @@ namespace SCM.WMS7.DTO.Edit
         public string BILL_NO { get; set; }
         public string CARD_TYPE { get; set; }
         public string CLIENT_NO { get; set; }
-        public DateTime? C_TO_B_DATE { get; set; }
+        public string C_TO_B_DATE { get; set; }
         public string C_TO_B_ORDER_STATUS { get; set; }
         public string C_TO_B_QRCODE { get; set; }
         public string DISCOUNT_AMOUNT { get; set; }
@@ -32,8 +32,8 @@ namespace SCM.WMS7.DTO.Edit
         public string SEARCH_RESULT_STATUS { get; set; }
         public string STORE_NO { get; set; }
         public string THREE_PLATFORM { get; set; }
-        public DateTime TRANS_DATE { get; set; }
+        public string TRANS_DATE { get; set; }
         public string TRANS_REF_NO { get; set; }
-        public DateTime? TRANS_TIME { get; set; }
+        public string TRANS_TIME { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace SCM.WMS7.DTO.Edit
         public string ReceivingContraintValue { get; set; }
         public string SkuContraintValue { get; set; }
         public string WH_ID { get; set; }
+        public string IS_GENERATE_DEVICE_TASK { get; set; }
     }
 }

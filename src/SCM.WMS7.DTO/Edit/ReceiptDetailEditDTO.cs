@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EA_UOM_ID { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public string EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string FACTORY_CODE { get; set; }
@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Edit
         public string GetValueIsNotNullFields { get; set; }
         public decimal HEIGHT { get; set; }
         public string INBOUND_ID { get; set; }
-        public decimal LENGTH { get; set; }
+        public decimal? LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -82,7 +82,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RD_UDF9 { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
-        public int RECEIPT_STATUS_SC { get; set; }
+        public string RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }
@@ -101,7 +101,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
-        public decimal WIDTH { get; set; }
+        public decimal? WIDTH { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string ERRMSG { get; set; }
@@ -109,5 +109,47 @@ namespace SCM.WMS7.DTO.Edit
         public string SUCCESS_FLAG { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
+        public string BATCH_NO { get; set; }
+        public string LOT_ATT01 { get; set; }
+        public string LOT_ATT02 { get; set; }
+        public string LOT_ATT03 { get; set; }
+        public string LOT_ATT04 { get; set; }
+        public string LOT_ATT05 { get; set; }
+        public string LOT_ATT06 { get; set; }
+        public string LOT_ATT07 { get; set; }
+        public string LOT_ATT08 { get; set; }
+        public string LOT_ATT09 { get; set; }
+        public string LOT_ATT10 { get; set; }
+        public string LOT_ATT11 { get; set; }
+        public string LOT_ATT12 { get; set; }
+        public string LOT_ATT13 { get; set; }
+        public string LOT_ATT14 { get; set; }
+        public string LOT_ATT15 { get; set; }
+        public string LOT_ATT16 { get; set; }
+        public string LOT_ATT17 { get; set; }
+        public string LOT_ATT18 { get; set; }
+        public string LOT_ATT19 { get; set; }
+        public string LOT_ATT20 { get; set; }
+        public string LOT_ATT21 { get; set; }
+        public string LOT_ATT22 { get; set; }
+        public string LOT_ATT23 { get; set; }
+        public string LOT_ATT24 { get; set; }
+        public string LOT_ATT25 { get; set; }
+        public string LOT_ATT26 { get; set; }
+        public string LOT_ATT27 { get; set; }
+        public string LOT_ATT28 { get; set; }
+        public string LOT_ATT29 { get; set; }
+        public string LOT_ATT30 { get; set; }
+        public string LOT_ATT31 { get; set; }
+        public string LOT_ATT32 { get; set; }
+        public string LOT_ATT33 { get; set; }
+        public string LOT_ATT34 { get; set; }
+        public string LOT_ATT35 { get; set; }
+        public string LOT_ATT36 { get; set; }
+        public string LOT_ATT37 { get; set; }
+        public string LOT_ATT38 { get; set; }
+        public string LOT_ATT39 { get; set; }
+        public string LOT_ATT40 { get; set; }
+        public string RECEIPT_TYPE_SC { get; set; }
     }
 }

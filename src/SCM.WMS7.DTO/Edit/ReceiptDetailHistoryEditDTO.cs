@@ -51,11 +51,11 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public DateTime? LOT_ATTR26 { get; set; }
-        public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public string LOT_ATTR26 { get; set; }
+        public string LOT_ATTR27 { get; set; }
+        public string LOT_ATTR28 { get; set; }
+        public string LOT_ATTR29 { get; set; }
+        public string LOT_ATTR30 { get; set; }
         public string LPN { get; set; }
         public string LPN_ID { get; set; }
         public string Map { get; set; }
@@ -76,7 +76,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RDH_UDF5 { get; set; }
         public string RDH_UDF6 { get; set; }
         public string RDH_UDF7 { get; set; }
-        public string RDH_UDF8 { get; set; }
+        public DateTime? RDH_UDF8 { get; set; }
         public string RDH_UDF9 { get; set; }
         public string RDL_LINE_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
@@ -35,7 +36,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? EXPENSE_CHARGE_DATE { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID2 { get; set; }
-        public List<object> EquipmentDetailList { get; set; }
+        public List<ReceiptEquipmentDetailEditDTO> EquipmentDetailList { get; set; }
         public string FINAL_LOCATION { get; set; }
         public string FROM_WH_GID { get; set; }
         public string FROM_WH_ID { get; set; }
@@ -52,13 +53,13 @@ namespace SCM.WMS7.DTO.Edit
         public string ORIGINAL_PO_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PO_ID { get; set; }
-        public int PT_STATUS_SC { get; set; }
+        public string PT_STATUS_SC { get; set; }
         public string RATE_OBJECT_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_FROM_SC { get; set; }
         public string RECEIPT_ID { get; set; }
         public string RECEIPT_ORDER_SOURCE_SC { get; set; }
-        public int RECEIPT_STATUS_SC { get; set; }
+        public string RECEIPT_STATUS_SC { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
         public string RETURN_REASON_SC { get; set; }
         public string R_REMARK { get; set; }
@@ -94,17 +95,17 @@ namespace SCM.WMS7.DTO.Edit
         public string R_UDF7 { get; set; }
         public string R_UDF8 { get; set; }
         public string R_UDF9 { get; set; }
-        public List<object> ReceiptAppointmentDetailList { get; set; }
+        public List<ReceiptAppointmentDetailEditDTO> ReceiptAppointmentDetailList { get; set; }
         public List<ReceiptDetailHistoryEditDTO> ReceiptDetailHistoryList { get; set; }
         public List<ReceiptDetailEditDTO> ReceiptDetailList { get; set; }
-        public List<object> ReceiptUdfList { get; set; }
+        public List<ReceiptUdfEditDTO> ReceiptUdfList { get; set; }
         public string SERVICE_TYPE { get; set; }
         public decimal SKU_COUNT { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SPARE_FIELD { get; set; }
         public string SRC_PORT { get; set; }
         public DateTime STATUS_CHANGE_DATE { get; set; }
-        public List<object> SerialDetailList { get; set; }
+        public List<ReceiptSerialDetailEditDTO> SerialDetailList { get; set; }
         public string SetDataDefault { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_EXPECTED_QTY { get; set; }

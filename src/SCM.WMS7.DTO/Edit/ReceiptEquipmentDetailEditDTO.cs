@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EQUIPMENT_UDF2 { get; set; }
         public string EQUIPMENT_UDF3 { get; set; }
         public string EQUIPMENT_UDF4 { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal? TOTAL_PACKAGE { get; set; }
         public string WH_ID { get; set; }

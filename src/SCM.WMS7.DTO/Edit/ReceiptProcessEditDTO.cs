@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
@@ -6,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string MapData { get; set; }
         public string RECEIPT_ID { get; set; }
-        public List<object> ReceiptStatusList { get; set; }
+        public List<StatusBar> ReceiptStatusList { get; set; }
         public string WH_ID { get; set; }
     }
 }

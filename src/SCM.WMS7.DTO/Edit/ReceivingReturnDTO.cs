@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ReceivingReturnDTO
     {
-        public string IS_COMPLETE { get; set; }
+        public bool IS_COMPLETE { get; set; }
         public string RECEIPT_ID { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string CASE_ID { get; set; }
         public decimal? COUNT_QTY { get; set; }
-        public decimal? DIFF_QTY { get; set; }
+        public decimal DIFF_QTY { get; set; }
         public string IC_DUDF1 { get; set; }
         public string IC_DUDF10 { get; set; }
         public string IC_DUDF2 { get; set; }
@@ -21,7 +21,7 @@ namespace SCM.WMS7.DTO.Edit
         public string INVCOUNT_ID { get; set; }
         public decimal? INV_QTY { get; set; }
         public string IS_DIFF { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
@@ -33,5 +34,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_NET_WGT { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
+        public string ClearProperties { get; set; }
     }
 }

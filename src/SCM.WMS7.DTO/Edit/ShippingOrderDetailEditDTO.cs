@@ -71,8 +71,8 @@ namespace SCM.WMS7.DTO.Edit
         public string INV_ATTR_39 { get; set; }
         public string INV_ATTR_40 { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal LENGTH { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal? LENGTH { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LINE_UDF1 { get; set; }
         public string LINE_VALUE { get; set; }
         public string LOC { get; set; }
@@ -104,16 +104,16 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public string LOT_ATTR26 { get; set; }
-        public string LOT_ATTR27 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
         public decimal LOT_ATTR28 { get; set; }
         public decimal LOT_ATTR29 { get; set; }
         public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        public List<object> LotAttrConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> LotAttrConstraintDetails { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal? ORDER_QTY { get; set; }
-        public int ORDER_STATUS_SC { get; set; }
+        public string ORDER_STATUS_SC { get; set; }
         public string ORDER_UOM { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string OTHER_REF2 { get; set; }
@@ -172,7 +172,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SOD_UDF9 { get; set; }
         public decimal? STANDARD_QTY { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public int? STOCKUP_STATUS_SC { get; set; }
+        public string STOCKUP_STATUS_SC { get; set; }
         public string STORAGE_LOCATION { get; set; }
         public decimal? TARE_WEIGHT { get; set; }
         public decimal? TAX_RATE { get; set; }
@@ -202,7 +202,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
-        public decimal WIDTH { get; set; }
+        public decimal? WIDTH { get; set; }
         public string ZONE_ID { get; set; }
         public decimal CONSIGN_QTY { get; set; }
         public decimal NORMAL_ALLOC_QTY { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -78,7 +79,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ORDER_FROM_SC { get; set; }
         public string ORDER_GROUP { get; set; }
         public string ORDER_STATUS { get; set; }
-        public int ORDER_STATUS_SC { get; set; }
+        public string ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string ORDER_VALUE { get; set; }
         public string ORIGINAL_EXTERNAL_ORDER_ID { get; set; }
@@ -89,7 +90,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PAYMENT_TERM_SC { get; set; }
         public string PLACE_DELIVERY { get; set; }
         public string PLACE_DISCHARGE { get; set; }
-        public int PREALLOCATED_STATUS_SC { get; set; }
+        public string PREALLOCATED_STATUS_SC { get; set; }
         public string PRIORITY { get; set; }
         public decimal PRODUCT_LINE { get; set; }
         public decimal? PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
@@ -139,7 +140,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SO_UDF8 { get; set; }
         public string SO_UDF9 { get; set; }
         public string SRC_PORT { get; set; }
-        public int STOCKUP_STATUS_SC { get; set; }
+        public string STOCKUP_STATUS_SC { get; set; }
         public string STOP { get; set; }
         public List<ShippingOrderDetailEditDTO> ShippingOrderDetailList { get; set; }
         public List<ShippingPickDetailEditDTO> ShippingPickDetailList { get; set; }
@@ -150,7 +151,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_CASE_QTY { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
-        public decimal TOTAL_INVOICE_AMOUNT { get; set; }
+        public decimal? TOTAL_INVOICE_AMOUNT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_ORDER_QTY { get; set; }
         public decimal? TOTAL_ORIGINAL_QTY { get; set; }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
-        public int PACKING_STATUS_SC { get; set; }
+        public string PACKING_STATUS_SC { get; set; }
         public string PACKING_TYPE_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_PACKING_ID { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
@@ -9,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_ORDER_WAVE_AFTER_ALLOCATE { get; set; }
         public string ORDER_ID { get; set; }
         public string ORDER_OPERATION_FLOW { get; set; }
-        public List<object> ShippingStatusList { get; set; }
+        public List<StatusBar> ShippingStatusList { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingSignDetailEditDTO
     {
-        public string Id { get; set; }
+        public int Id { get; set; }
         public string SHIPPING_HISTORY_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SIGNER { get; set; }

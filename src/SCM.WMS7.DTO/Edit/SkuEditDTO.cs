@@ -51,7 +51,8 @@ namespace SCM.WMS7.DTO.Edit
         public string QC_IN_LOC { get; set; }
         public string QC_OUT_LOC { get; set; }
         public string RETURN_LOC { get; set; }
-        public List<object> SkuPackList { get; set; }
-        public List<object> SkuRelatedVendorList { get; set; }
+        public List<SkuPackEditDTO> SkuPackList { get; set; }
+        public List<SkuRelatedVendorEditDTO> SkuRelatedVendorList { get; set; }
+        public string ToConvertValue { get; set; }
     }
 }

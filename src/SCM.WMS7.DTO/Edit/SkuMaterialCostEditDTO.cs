@@ -31,7 +31,7 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR14 { get; set; }
         public string LOT_ATTR15 { get; set; }
         public decimal? NET_WEIGHT { get; set; }
-        public string ORDER_DATA { get; set; }
+        public DateTime? ORDER_DATA { get; set; }
         public string ORDER_STATUS { get; set; }
         public string ORDRE_TYPE { get; set; }
         public string ORDRE_TYPE_SC { get; set; }
@@ -56,7 +56,7 @@ namespace SCM.WMS7.DTO.Edit
         public string TRANSPORT_MODE_ID { get; set; }
         public decimal? UNIT_PRICE { get; set; }
         public string VENDOR_ID { get; set; }
-        public string VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
         public string WH_NAME { get; set; }
         public decimal? WMS_LINE_ID { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class SkuPieceLocOptimizeAdjDetEditDTO
     {
-        public decimal ABC_ANALYSIS_LEVEL { get; set; }
+        public string ABC_ANALYSIS_LEVEL { get; set; }
         public string GUID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }

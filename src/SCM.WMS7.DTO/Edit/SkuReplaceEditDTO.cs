@@ -6,16 +6,16 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string GROUP_DESCRIBE { get; set; }
         public string OWNER_ID { get; set; }
-        public string REPLACE_MODULUS1 { get; set; }
-        public string REPLACE_MODULUS10 { get; set; }
-        public string REPLACE_MODULUS2 { get; set; }
-        public string REPLACE_MODULUS3 { get; set; }
-        public string REPLACE_MODULUS4 { get; set; }
-        public string REPLACE_MODULUS5 { get; set; }
-        public string REPLACE_MODULUS6 { get; set; }
-        public string REPLACE_MODULUS7 { get; set; }
-        public string REPLACE_MODULUS8 { get; set; }
-        public string REPLACE_MODULUS9 { get; set; }
+        public int REPLACE_MODULUS1 { get; set; }
+        public int REPLACE_MODULUS10 { get; set; }
+        public int REPLACE_MODULUS2 { get; set; }
+        public int REPLACE_MODULUS3 { get; set; }
+        public int REPLACE_MODULUS4 { get; set; }
+        public int REPLACE_MODULUS5 { get; set; }
+        public int REPLACE_MODULUS6 { get; set; }
+        public int REPLACE_MODULUS7 { get; set; }
+        public int REPLACE_MODULUS8 { get; set; }
+        public int REPLACE_MODULUS9 { get; set; }
         public string SKU_ID1 { get; set; }
         public string SKU_ID10 { get; set; }
         public string SKU_ID2 { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class SorterRuleEditDTO
     {
-        public decimal? SORTER_RULE_ID { get; set; }
+        public string SORTER_RULE_ID { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_WHOLE_ORDER_STOCK { get; set; }
         public string STOCKUP_RULE_ID { get; set; }
         public string STOCK_SETTING { get; set; }
-        public List<object> StockupRuleDetailList { get; set; }
+        public List<StockupRuleDetailEditDTO> StockupRuleDetailList { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public DateTime? START_DATE { get; set; }
         public decimal? TOTAL_QTY { get; set; }
-        public decimal TOTAL_WEIGHT { get; set; }
+        public decimal? TOTAL_WEIGHT { get; set; }
         public string WORK_ORDER_NO { get; set; }
     }
 }

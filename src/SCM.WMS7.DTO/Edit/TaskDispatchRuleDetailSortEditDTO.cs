@@ -8,8 +8,8 @@ namespace SCM.WMS7.DTO.Edit
         public string FIELD { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
-        public string SORT_LINE_ID { get; set; }
-        public decimal SORT_SC { get; set; }
+        public decimal SORT_LINE_ID { get; set; }
+        public string SORT_SC { get; set; }
         public string TABLE_NAME { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
     }

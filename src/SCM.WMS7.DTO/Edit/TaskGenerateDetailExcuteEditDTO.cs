@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TaskGenerateDetailExcuteEditDTO
     {
-        public int EXECUTE_STATUS { get; set; }
+        public string EXECUTE_STATUS { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
         public string PARENT_GUID { get; set; }

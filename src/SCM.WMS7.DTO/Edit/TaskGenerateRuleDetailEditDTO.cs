@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string DEVICE_TYPE { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
-        public string PRIORITY { get; set; }
+        public decimal PRIORITY { get; set; }
         public string TASK_GENERATION_RULE_ID { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TaskSchedulerRuleDetailEditDTO
     {
-        public string CONSTRAINTS { get; set; }
+        public List<ConstraintsDetailEditDTO> CONSTRAINTS { get; set; }
         public string CONSTRAINTS_ID { get; set; }
         public decimal? EXECUTE_SEQ_NO { get; set; }
         public string GUID { get; set; }

@@ -6,9 +6,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TerminalOperateStatisticsEditDTO
     {
-        public string EFFECTIVE_OPERATE_SECOND { get; set; }
-        public global::SCM.WMS7.DTO.Enum.FunctionName FUNCTION_NAME { get; set; }
-        public string INVALID_OPERATE_SECOND { get; set; }
+        public int EFFECTIVE_OPERATE_SECOND { get; set; }
+        public string FUNCTION_NAME { get; set; }
+        public int INVALID_OPERATE_SECOND { get; set; }
         public string LOC { get; set; }
         public string LPN { get; set; }
         public string MODEL_NAME { get; set; }
@@ -19,7 +19,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? QTY { get; set; }
         public DateTime? SCAN_END_TIME { get; set; }
         public DateTime? SCAN_START_TIME { get; set; }
-        public SkuQueryDTO SKU { get; set; }
+        public string SKU { get; set; }
         public string UOM_ID { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public string TAX_CATEGORY { get; set; }
         public decimal TAX_RATE { get; set; }
         public decimal TOTAL_AMOUNT { get; set; }
-        public decimal UNIT_PRICE { get; set; }
+        public decimal? UNIT_PRICE { get; set; }
         public string VAS_CHARGE_ID { get; set; }
         public string VAS_CHARGE_UDF10 { get; set; }
         public string VAS_CHARGE_UDF11 { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class VasPickDetailSetDistributedEditDTO
     {
-        public string FLAG { get; set; }
+        public bool FLAG { get; set; }
     }
 }

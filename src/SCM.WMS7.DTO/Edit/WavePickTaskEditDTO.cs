@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string TASK_ID { get; set; }
-        public int TASK_STATUS { get; set; }
+        public string TASK_STATUS { get; set; }
         public string WAVE_ID { get; set; }
         public string PICK_TASK_TYPE { get; set; }
     }

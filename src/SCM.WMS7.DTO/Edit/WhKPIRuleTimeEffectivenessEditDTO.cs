@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public string KPI_RULE_ID { get; set; }
         public decimal? LINE_ID { get; set; }
-        public string ORDER_CONSTRAINTS { get; set; }
+        public List<ConstraintsDetailEditDTO> ORDER_CONSTRAINTS { get; set; }
         public string ORDER_CONSTRAINTS_ID { get; set; }
     }
 }

@@ -5,10 +5,10 @@ namespace SCM.WMS7.DTO.Edit
     public class WorkstationAssignmentRuleDetailEditDTO
     {
         public string EQUIPMENT_CONSTRAINT_ID { get; set; }
-        public List<object> EquipmentConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> EquipmentConstraintDetails { get; set; }
         public decimal LINE_ID { get; set; }
         public string ORDER_CONSTRAINT_ID { get; set; }
-        public List<object> OrderConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> OrderConstraintDetails { get; set; }
         public string WS_ASSIGNMENT_RULE_ID { get; set; }
     }
 }

@@ -82,5 +82,6 @@ namespace SCM.WMS7.DTO.Enum
         入库调整,
         库存移动,
         拣货播种,
+        Wave,
     }
 }

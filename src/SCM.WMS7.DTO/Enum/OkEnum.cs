@@ -1,8 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum OkEnum
+    /// <summary>
+    /// Result flags as stored and compared in text (SyncResult.IS_OK and similar).
+    /// </summary>
+    public static class OkEnum
     {
-        Y,
-        N,
+        public const string Y = "Y";
+        public const string N = "N";
     }
 }

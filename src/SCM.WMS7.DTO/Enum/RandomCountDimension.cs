@@ -1,6 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class RandomCountDimension
+    public enum RandomCountDimension
     {
+        Warehouse,
+        Area,
+        Zone,
+        Passage,
+        PASSAGE,
+        Sku,
     }
 }

@@ -1,6 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class TaskDispatchStrategy
+    public enum TaskDispatchStrategy
     {
+        SequenceStrategy,
+        ShortestPath,
+        PutawayPriority,
+        PutawayBufferPriority,
+        ReturnloacPriority,
     }
 }

@@ -1,6 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class WholeOrderAllocate
+    public enum WholeOrderAllocate
     {
+        allocate,
+        allocateButRemoveOrder,
+        onlyRemoveOrder,
+        onlyAllocate,
+        CarryOnStockup,
+        FullDistributionAllocated,
     }
 }

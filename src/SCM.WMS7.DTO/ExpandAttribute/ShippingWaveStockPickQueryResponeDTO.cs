@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.ExpandAttribute
 {
     public class ShippingWaveStockPickQueryResponeDTO
     {
-        public string IS_FLLING_PROGRAMING { get; set; }
+        public bool IS_FLLING_PROGRAMING { get; set; }
         public string LOC { get; set; }
         public string LOC_CONVERGE { get; set; }
         public string LOT_ATTR03 { get; set; }

@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.LM
         public decimal? PICKED_QTY { get; set; }
         public decimal? PLAN_DISTRIBUTED_QTY { get; set; }
         public decimal? SHIPPED_QTY { get; set; }
-        public string SHIPPING_ORDRE_ID_LIST { get; set; }
+        public List<string> SHIPPING_ORDRE_ID_LIST { get; set; }
         public string SKU_ID { get; set; }
         public string UOM_ID { get; set; }
         public decimal? DISTRIBUTED_QTY { get; set; }

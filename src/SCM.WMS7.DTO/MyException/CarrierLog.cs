@@ -1,3 +1,4 @@
+using System;
 namespace SCM.WMS7.DTO.MyException
 {
     public class CarrierLog
@@ -5,6 +6,6 @@ namespace SCM.WMS7.DTO.MyException
         public string CarrierProcess { get; set; }
         public string Nodes { get; set; }
         public string[] ShippingOrderId { get; set; }
-        public string StartTime { get; set; }
+        public DateTime? StartTime { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.MyException
         public string Packings { get; set; }
         public decimal? Qty { get; set; }
         public string Result { get; set; }
-        public int Reviewed { get; set; }
+        public bool Reviewed { get; set; }
         public string ShippingOrderId { get; set; }
         public List<string> ShippingOrderIds { get; set; }
         public string ShippingPackingId { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Options
 {
     public class PickAndSowingWorkbenchOptions
     {
-        public decimal? MaxProcessingOrderQty { get; set; }
+        public int MaxProcessingOrderQty { get; set; }
     }
 }

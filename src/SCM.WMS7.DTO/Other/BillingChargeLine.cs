@@ -15,7 +15,7 @@ namespace SCM.WMS7.DTO.Other
         public string CHARGE_TYPE_SC { get; set; }
         public string CURRENCY_SC { get; set; }
         public string IS_SYS { get; set; }
-        public string LEVEL_LINE_ID { get; set; }
+        public decimal? LEVEL_LINE_ID { get; set; }
         public decimal? LINE_ID { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
         public string PRICE_METHOD_NAME { get; set; }

@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Other
         public string SKU_NAME { get; set; }
         public string Sku { get; set; }
         public string SrcLineNo { get; set; }
-        public decimal? TASK_QTY { get; set; }
+        public decimal TASK_QTY { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

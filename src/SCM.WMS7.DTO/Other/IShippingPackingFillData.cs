@@ -1,10 +1,12 @@
+using System.Linq.Expressions;
+using System;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
     public interface IShippingPackingFillData
     {
-        void Fill(object allPackingIds, List<shipping_packing> newListshipping_packing, List<shipping_packing_detail> newListshipping_packing_detail, List<shipping_packing_detail_list> arg3 = default);
-        void SetDetailFilter(object cARTON_NOcartonNo);
+        void Fill(List<string> shippingPackingIds, List<shipping_packing> orders = null, List<shipping_packing_detail> details = null, List<shipping_packing_detail_list> detailList = null);
+        void SetDetailFilter(Expression<Func<shipping_packing_detail, bool>> detailFilter);
     }
 }

@@ -4,12 +4,12 @@ namespace SCM.WMS7.DTO.Other
 {
     public interface IShippingPackingRelatedData
     {
-        string ShippingPackingId { get; set; }
-        object GetDetails();
+        string ShippingPackingId { get; }
+        List<shipping_packing_detail> GetDetails();
         void Register(string shippingPackingId);
         shipping_packing GetOrder();
-        object GetPacking(string orderId);
+        shipping_packing GetPacking(string shippingOrderId);
         List<shipping_packing> GetPackings(List<string> shippingOrderIds);
-        object GetDetailList();
+        List<shipping_packing_detail_list> GetDetailList();
     }
 }

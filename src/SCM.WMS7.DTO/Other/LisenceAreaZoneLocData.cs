@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public List<string> AREA_IDS { get; set; }
         public List<string> CUSTOMER_TYPES { get; set; }
-        public int DEFAULT_TASK_COUNT { get; set; }
+        public decimal? DEFAULT_TASK_COUNT { get; set; }
         public List<string> LOC_IDS { get; set; }
         public decimal? MAX_TASK_COUNT { get; set; }
         public List<string> ORDER_TYPES { get; set; }

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Other
 {
-    public static class MasterDataFrom
+    public enum MasterDataFrom
     {
+        Obtalix,
+        SKU,
     }
 }

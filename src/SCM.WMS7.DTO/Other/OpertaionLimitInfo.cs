@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string ActionName { get; set; }
         public string DTOType { get; set; }
         public List<ConditionItem> Filter { get; set; }
-        public string[] Ids { get; set; }
+        public List<string> Ids { get; set; }
         public string Module { get; set; }
         public ShippingOrderEditDTO Order { get; set; }
         public string OrderId { get; set; }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Other
     public class OrderDetailActionRequest
     {
         public List<ShippingContainerOrderDTO> Orders { get; set; }
+        public string OperatorId { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.MyException;
 using SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateProcess;
 using System;
@@ -8,7 +9,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public string CarrierNo { get; set; }
         public string CartonNo { get; set; }
-        public string ReviewData { get; set; }
+        public Dictionary<shipping_pick_detail, decimal> ReviewData { get; set; }
         public string ShippingOrderId { get; set; }
         public string ShippingPackingId { get; set; }
         public string SkuId { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string BILL_DATE_FIELD { get; set; }
         public string ConstraintID { get; set; }
         public string ConstraintValue { get; set; }
-        public string FreeStorageDays { get; set; }
+        public decimal FreeStorageDays { get; set; }
         public string GroupID { get; set; }
         public string GroupValue { get; set; }
         public string HolidayType { get; set; }
@@ -28,7 +28,7 @@ namespace SCM.WMS7.DTO.Other
         public string TableField { get; set; }
         public string TableName { get; set; }
         public DateTime TimePeriod { get; set; }
-        public owner TypeSC { get; set; }
+        public string TypeSC { get; set; }
         public bool isSaveKeyValue { get; set; }
         public string saveField { get; set; }
     }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,6 @@ namespace SCM.WMS7.DTO.Other
         public string ObjectId { get; set; }
         public string PriceMethodId { get; set; }
         public string ReceiveType { get; set; }
-        public owner TypeSC { get; set; }
+        public string TypeSC { get; set; }
     }
 }

@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Other
     {
         public List<billing_receivable_detail> Details { get; set; }
         public billing_receivable Receivable { get; set; }
-        public string Status { get; set; }
+        public List<billing_invoice_status> Status { get; set; }
     }
 }

@@ -5,14 +5,14 @@ namespace SCM.WMS7.DTO.Other
     public class ReceivingResult
     {
         public string ChnStatus { get; set; }
-        public string DetailStatus { get; set; }
+        public Dictionary<decimal, int> DetailStatus { get; set; }
         public decimal? PalletizedLineId { get; set; }
-        public string ReceiptDetailHistoryIds { get; set; }
+        public List<string> ReceiptDetailHistoryIds { get; set; }
         public string ReceiptID { get; set; }
         public object ReceivingInfo { get; set; }
         public string ResultStatus { get; set; }
         public string Status { get; set; }
-        public decimal TotalReceivedQty { get; set; }
+        public decimal? TotalReceivedQty { get; set; }
         public string msg { get; set; }
     }
 }

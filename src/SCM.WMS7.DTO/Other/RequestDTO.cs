@@ -7,12 +7,12 @@ namespace SCM.WMS7.DTO.Other
     {
         public string cargoDesc { get; set; }
         public List<ContactInfoListItem> contactInfoList { get; set; }
-        public string expressTypeId { get; set; }
+        public int expressTypeId { get; set; }
         public string language { get; set; }
         public string monthlyCard { get; set; }
         public string orderId { get; set; }
         public decimal? parcelQty { get; set; }
-        public string payMethod { get; set; }
+        public int payMethod { get; set; }
         public List<ServiceListItem> serviceList { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Other
         public string SkuId { get; set; }
         public string SkuName { get; set; }
         public string packingStatus { get; set; }
-        public decimal? reviewQty { get; set; }
+        public double reviewQty { get; set; }
     }
 }

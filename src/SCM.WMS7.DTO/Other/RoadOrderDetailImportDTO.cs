@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Other
     {
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public decimal SORT_ID { get; set; }
+        public string SORT_ID { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Edit;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
@@ -7,7 +8,7 @@ namespace SCM.WMS7.DTO.Other
         public string OWNER_ID { get; set; }
         public string SHIPPING_DETAIL_HISTORY { get; set; }
         public string SHIPPING_HISTORY_ID { get; set; }
-        public string SHIPPING_ORDER { get; set; }
+        public ShippingOrderEditDTO SHIPPING_ORDER { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }
 }

@@ -700,6 +700,95 @@ namespace SCM.WMS7.DTO.Other
             return detail == null ? null : CopyByName(detail, new ShippingOrderDetailEditDTO());
         }
 
+        /// <summary>The order line being processed, when a step works line by line.</summary>
+        public decimal? LineId { get; set; }
+
+        /// <summary>The header of the current order.</summary>
+        public shipping_order Order => GetOrder();
+
+        /// <summary>The lines of the current order (same as GetDetails).</summary>
+        public List<shipping_order_detail> GetOrderDetail() => GetDetails();
+
+        /// <summary>The picks of the current order (same as GetPicks).</summary>
+        public List<shipping_pick_detail> GetPick() => GetPicks();
+
+        /// <summary>The equipment lines of the current order (same as GetEquipmentDetails).</summary>
+        public List<shipping_equipment_detail> GetShippingEquDetails() => GetEquipmentDetails();
+
+        /// <summary>The lines of every filled order, and of the current one.</summary>
+        public List<shipping_order_detail> GetAllDetails()
+        {
+            var all = allDetails?.Values.SelectMany(n => n).ToList() ?? new List<shipping_order_detail>();
+            if (details != null)
+            {
+                all.AddRange(details.Where(n => !all.Contains(n)));
+            }
+            return all;
+        }
+
+        /// <summary>The distinct SKU ids of the current order's lines.</summary>
+        public List<string> GetDetailSkus()
+        {
+            return GetDetails().Select(n => n.SKU_ID).Distinct().ToList();
+        }
+
+        /// <summary>Drops the lines read so far, so they are read again on next use.</summary>
+        public void RefreshDetails()
+        {
+            details = null;
+            detailLots = null;
+            detailUdfs = null;
+            if (allDetails != null && OrderId != null)
+            {
+                allDetails.Remove(OrderId);
+            }
+        }
+
+        public void AttachStockupDetails(List<shipping_stockup_detail> stockupDetails)
+        {
+            if (stockupDetails != null)
+            {
+                allStockups = Merge(allStockups, stockupDetails.GroupBy(n => n.SHIPPING_ORDER_ID).ToDictionary(n => n.Key, n => n.ToList()));
+                if (OrderId != null && allStockups.TryGetValue(OrderId, out var current))
+                {
+                    stockups = current;
+                }
+            }
+        }
+
+        public void AttachDetailHistorys(List<shipping_detail_history> historyDetails)
+        {
+            if (historyDetails != null)
+            {
+                allHistorys = Merge(allHistorys, historyDetails.GroupBy(n => n.SHIPPING_ORDER_ID).ToDictionary(n => n.Key, n => n.ToList()));
+                if (OrderId != null && allHistorys.TryGetValue(OrderId, out var current))
+                {
+                    historys = current;
+                }
+            }
+        }
+
+        /// <summary>The view lines of the current order.</summary>
+        public List<v_shipping_detail_list> GetVDetails()
+        {
+            return IsRegistered ? repo.GetByQuery<v_shipping_detail_list>(n => n.SHIPPING_ORDER_ID == OrderId, true, true) : new List<v_shipping_detail_list>();
+        }
+
+        /// <summary>The shipped serial numbers of the current order.</summary>
+        public List<shipping_serial_detail_history> GetShippingSerials()
+        {
+            return IsRegistered ? repo.GetByQuery<shipping_serial_detail_history>(n => n.SHIPPING_ORDER_ID == OrderId, true, IsNoTracking) : new List<shipping_serial_detail_history>();
+        }
+
+        /// <summary>A line of the current order as an edit DTO.</summary>
+        public ShippingOrderDetailEditDTO BuildOrderDetailDTO(decimal lineId) => BuildOrderDetailDTONew(lineId);
+
+        /// <summary>All lines of the current order as edit DTOs.</summary>
+        public List<ShippingOrderDetailEditDTO> BuildAllOrderDetailDTO()
+        {
+            return GetDetails().Select(n => CopyByName(n, new ShippingOrderDetailEditDTO())).ToList();
+        }
+
         private T From<T>(Dictionary<string, T> map) where T : class
         {
             if (map != null && OrderId != null && map.TryGetValue(OrderId, out var value))

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public string CHN_STATUS { get; set; }
         public string IS_OK { get; set; }
-        public List<string> MESSAGE { get; set; }
+        public string MESSAGE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string STATUS { get; set; }
         public string STATUS_CODE { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Edit;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
@@ -6,7 +7,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public string OWNER_ID { get; set; }
         public string PICK_ID { get; set; }
-        public string SHIPPING_ORDER { get; set; }
+        public ShippingOrderEditDTO SHIPPING_ORDER { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_PICK_DETAIL { get; set; }
     }

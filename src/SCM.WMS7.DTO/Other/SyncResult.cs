@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Other
         public decimal? ExcessQty { get; set; }
         public int ExecCount { get; set; }
         public int FailCount { get; set; }
-        public string IS_CANCEL { get; set; }
+        public bool IS_CANCEL { get; set; }
         public string IS_OK { get; set; }
         public const string IS_OK_N = "N";
         public const string IS_OK_Y = "Y";
@@ -27,5 +27,6 @@ namespace SCM.WMS7.DTO.Other
         public int SucCount { get; set; }
         public string WH_ID { get; set; }
         public string extentdDATA { get; set; }
+        public decimal? LINE_ID { get; set; }
     }
 }

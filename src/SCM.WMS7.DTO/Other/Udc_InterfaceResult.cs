@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class Udc_InterfaceResult
     {
-        public DateTime? clearanceTime { get; set; }
+        public string clearanceTime { get; set; }
         public string entryID { get; set; }
         public string rspCode { get; set; }
         public string rspMsg { get; set; }

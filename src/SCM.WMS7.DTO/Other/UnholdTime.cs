@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Other
 {
-    public static class UnholdTime
+    public enum UnholdTime
     {
+        Transfer,
+        WhenTransferConfirm,
     }
 }

@@ -5,10 +5,10 @@ namespace SCM.WMS7.DTO.Other
     public class WaveOrderLineResult
     {
         public string Num { get; set; }
-        public decimal? QTY { get; set; }
+        public string QTY { get; set; }
         public string ShippingOrderID { get; set; }
         public string orderid { get; set; }
         public string orderver { get; set; }
-        public string waveSkus { get; set; }
+        public List<WaveSkusResult> waveSkus { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace SCM.WMS7.DTO.Other
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public string SortNo { get; set; }
+        public int SortNo { get; set; }
         public string UDF2 { get; set; }
         public string UDF3 { get; set; }
         public string UOM_ID { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public string ERROR_MSG { get; set; }
         public string EXEC_RESULT { get; set; }
-        public int NEXT_LOC { get; set; }
+        public string NEXT_LOC { get; set; }
         public string Status { get; set; }
         public string TotalPickQty { get; set; }
         public string WaveId { get; set; }

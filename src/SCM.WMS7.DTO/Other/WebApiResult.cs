@@ -7,9 +7,9 @@ namespace SCM.WMS7.DTO.Other
         public decimal? AVAILABLE_QTY { get; set; }
         public string CHN_STATUS { get; set; }
         public object DATA { get; set; }
-        public string DATA_INDEX { get; set; }
+        public int DATA_INDEX { get; set; }
         public string DATA_JSON { get; set; }
-        public string DETAIL_STATUS { get; set; }
+        public List<string> DETAIL_STATUS { get; set; }
         public string ERROR_MSG { get; set; }
         public string EXEC_RESULT { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }

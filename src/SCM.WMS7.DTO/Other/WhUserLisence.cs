@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string TASK_LOAD_MODE { get; set; }
         public List<string> UserAreaIds { get; set; }
         public string UserId { get; set; }
-        public string VERSION { get; set; }
+        public DateTime? VERSION { get; set; }
         public string WH_GID { get; set; }
         public List<LisenceAreaZoneLocData> areazonelocdatas { get; set; }
     }

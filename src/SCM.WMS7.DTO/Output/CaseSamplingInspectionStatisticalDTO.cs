@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Output
         public int CompletedInspectionNumber { get; set; }
         public int EstimatedInspectionNumber { get; set; }
         public int SKU_COUNT { get; set; }
-        public decimal? SSCCTotal { get; set; }
+        public int SSCCTotal { get; set; }
     }
 }

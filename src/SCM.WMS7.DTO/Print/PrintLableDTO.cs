@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Print
         public string EXPORT_LABEL_URL { get; set; }
         public string INTERFACE_SETTING { get; set; }
         public string INTERFACE_URL { get; set; }
-        public string IS_BULK_GOODS { get; set; }
+        public bool IS_BULK_GOODS { get; set; }
         public bool IS_PRINT_LABLE { get; set; }
         public string LABLE_URL { get; set; }
         public decimal? ORDER_AMOUNT { get; set; }

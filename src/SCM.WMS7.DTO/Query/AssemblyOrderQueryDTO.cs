@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string ASSEMBLY_ID { get; set; }
         public decimal? ASSEMBLY_QTY { get; set; }
-        public string ASSEMBLY_STATUS { get; set; }
+        public int ASSEMBLY_STATUS { get; set; }
         public string SKU_ID { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class BillingRateDetailListQueryDTO
     {
-        public string LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public decimal? PRICE { get; set; }
         public string RATE_ID { get; set; }
         public string RATE_NAME { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public string CUSTOMER_UDF7 { get; set; }
         public string CUSTOMER_UDF8 { get; set; }
         public string CUSTOMER_UDF9 { get; set; }
-        public string DISTRIBUTE_SEQUENCE { get; set; }
+        public decimal? DISTRIBUTE_SEQUENCE { get; set; }
         public string CustomerUdf1 { get; set; }
         public string CustomerUdf2 { get; set; }
         public string CustomerUdf3 { get; set; }

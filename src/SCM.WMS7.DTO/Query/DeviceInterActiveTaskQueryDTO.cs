@@ -15,6 +15,6 @@ namespace SCM.WMS7.DTO.Query
         public string TASK_TYPE { get; set; }
         public string WAVE_ID { get; set; }
         public string WH_GID { get; set; }
-        public string PRIORITY { get; set; }
+        public decimal? PRIORITY { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string DISASSEMBLY_ID { get; set; }
         public decimal? DISASSEMBLY_QTY { get; set; }
-        public string DISASSEMBLY_STATUS { get; set; }
+        public int DISASSEMBLY_STATUS { get; set; }
         public string SKU_ID { get; set; }
     }
 }

@@ -6,11 +6,11 @@ namespace SCM.WMS7.DTO.Query
     {
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public decimal DISTRIBUTED_QTY { get; set; }
+        public decimal? DISTRIBUTED_QTY { get; set; }
         public decimal DISTRIBUTE_QTY { get; set; }
         public string DISTRIBUTE_STATUS_DESC { get; set; }
         public string EA_UOM_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public LotAttributeDTO LOT { get; set; }
         public List<ReceiptDetailLotQueryDTO> LOTS { get; set; }
         public DateTime? ORDER_DATE { get; set; }

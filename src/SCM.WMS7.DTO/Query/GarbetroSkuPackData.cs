@@ -11,8 +11,8 @@ namespace SCM.WMS7.DTO.Query
         public decimal? SHELF_LIFE_DAYS { get; set; }
         public decimal SHELF_LIFE_IN_DAYS { get; set; }
         public int? SHELF_LIFE_OT_DAYS { get; set; }
-        public decimal? SKU_GROSS_WGT { get; set; }
+        public decimal SKU_GROSS_WGT { get; set; }
         public string SKU_ID { get; set; }
-        public decimal? SKU_VOLUME { get; set; }
+        public decimal SKU_VOLUME { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public string COUNTED_BY { get; set; }
         public DateTime? COUNTED_DATE { get; set; }
         public decimal COUNT_QTY { get; set; }
-        public decimal? DIFF_QTY { get; set; }
+        public decimal DIFF_QTY { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }

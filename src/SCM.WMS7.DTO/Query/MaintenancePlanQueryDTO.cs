@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     public class MaintenancePlanQueryDTO
     {
         public DateTime? APPROACHING_EXPIRY_DATE { get; set; }
-        public string GENERAL_MAINTENANCE_PERIOD { get; set; }
+        public decimal? GENERAL_MAINTENANCE_PERIOD { get; set; }
         public string MAINTENANCE_DIMENSION { get; set; }
         public string MAINTENANCE_ITEM { get; set; }
         public string MAINTENANCE_PERIOD_SET { get; set; }

@@ -11,6 +11,6 @@ namespace SCM.WMS7.DTO.Query
         public string OPERATION_RULE_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
-        public string UserInfoId { get; set; }
+        public int UserInfoId { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
+        public string DTOValueIsNull { get; set; }
+        public string MapData { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public string SORTING { get; set; }
+        public int SORTING { get; set; }
         public decimal? STOCK_PICK_QTY { get; set; }
     }
 }

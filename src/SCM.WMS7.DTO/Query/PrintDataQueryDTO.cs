@@ -6,8 +6,8 @@ namespace SCM.WMS7.DTO.Query
     public class PrintDataQueryDTO
     {
         public string DetailSummary { get; set; }
-        public List<billing_payable_detail> Details { get; set; }
-        public string Header { get; set; }
-        public string HeaderLayout { get; set; }
+        public List<PrintData> Details { get; set; }
+        public List<PrintData> Header { get; set; }
+        public List<string> HeaderLayout { get; set; }
     }
 }

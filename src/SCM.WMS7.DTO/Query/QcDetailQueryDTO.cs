@@ -28,7 +28,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? QC_PERCENTAGE { get; set; }
         public decimal? QC_QTY { get; set; }
         public decimal? QC_SKIP_QTY { get; set; }
-        public int QC_STATUS_SC { get; set; }
+        public string QC_STATUS_SC { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string ToConvertValue { get; set; }

@@ -17,17 +17,17 @@ namespace SCM.WMS7.DTO.Query
         public string APPOINTMENT_ID { get; set; }
         public decimal APPOINTMENT_QTY { get; set; }
         public string APPOINTMENT_REMARK { get; set; }
-        public int APPOINTMENT_STATUS { get; set; }
+        public string APPOINTMENT_STATUS { get; set; }
         public string APPOINTMENT_STATUS_CODE { get; set; }
         public string APPOINTMENT_UDF1 { get; set; }
         public string APPOINTMENT_UDF10 { get; set; }
         public string APPOINTMENT_UDF2 { get; set; }
         public string APPOINTMENT_UDF3 { get; set; }
-        public decimal? APPOINTMENT_UDF4 { get; set; }
+        public string APPOINTMENT_UDF4 { get; set; }
         public string APPOINTMENT_UDF5 { get; set; }
         public string APPOINTMENT_UDF6 { get; set; }
         public string APPOINTMENT_UDF7 { get; set; }
-        public DateTime? APPOINTMENT_UDF8 { get; set; }
+        public string APPOINTMENT_UDF8 { get; set; }
         public string APPOINTMENT_UDF9 { get; set; }
         public string DOCK_ID { get; set; }
         public string DOCK_NAME { get; set; }
@@ -40,5 +40,6 @@ namespace SCM.WMS7.DTO.Query
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public string WH_ID { get; set; }
+        public string Messageuisource { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ReceiptDetailLotQueryDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }

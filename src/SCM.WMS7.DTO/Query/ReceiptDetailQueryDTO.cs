@@ -19,7 +19,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_NAME { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
-        public int RECEIPT_STATUS_SC { get; set; }
+        public string RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public LpnQueryDTO LPN_DTO { get; set; }
         public string LPN_ID { get; set; }
-        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string RECEIPT_LINE_ID { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -6,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
     public class ReplenishmentPreViewDTO
     {
         public string ALLO_STRATEGY { get; set; }
-        public string ASSIGN_INVS { get; set; }
+        public List<vinventory> ASSIGN_INVS { get; set; }
         public string AVAILABLE_BOX { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public decimal? CASE_FINISHED_QTY { get; set; }
@@ -16,9 +17,9 @@ namespace SCM.WMS7.DTO.Query
         public decimal? DN_ORDER_QTY { get; set; }
         public string Error { get; set; }
         public string ErrorMsg { get; set; }
-        public vinventory FROM_INV_KEY { get; set; }
+        public InvKey FROM_INV_KEY { get; set; }
         public string FROM_LOC_USAGE { get; set; }
-        public string FROM_LOT { get; set; }
+        public LotAttributeDTO FROM_LOT { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOC_GROUP { get; set; }
@@ -61,7 +62,7 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LOC_INVS { get; set; }
         public string TO_LOC_PLACEHOLDER { get; set; }
         public string TO_LOC_USAGE { get; set; }
-        public string UDfSetting { get; set; }
+        public UDFSettingDTO UDfSetting { get; set; }
         public string WAVE_ID { get; set; }
         public decimal? SEQ_NO { get; set; }
     }

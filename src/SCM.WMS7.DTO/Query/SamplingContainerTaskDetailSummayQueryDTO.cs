@@ -12,6 +12,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? SAMPLING_PIECE_PIECE_QTY { get; set; }
         public string SAMPLING_TASK_HAS_DIFF { get; set; }
         public string SAMPLING_TASK_ID { get; set; }
-        public string STATUS { get; set; }
+        public int STATUS { get; set; }
     }
 }

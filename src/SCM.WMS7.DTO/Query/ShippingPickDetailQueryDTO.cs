@@ -34,7 +34,7 @@ namespace SCM.WMS7.DTO.Query
         public LpnEditDTO LPN_DTO { get; set; }
         public string LPN_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
-        public int ORDER_STATUS_SC { get; set; }
+        public string ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }

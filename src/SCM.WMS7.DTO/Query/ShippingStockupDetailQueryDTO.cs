@@ -15,7 +15,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR03 { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
-        public string ORDER_LINE_IDS { get; set; }
+        public List<decimal?> ORDER_LINE_IDS { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
@@ -40,7 +40,7 @@ namespace SCM.WMS7.DTO.Query
         public string SSD_UDF8 { get; set; }
         public string SSD_UDF9 { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public int? STOCKUP_STATUS_SC { get; set; }
+        public string STOCKUP_STATUS_SC { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
         public string VENDOR_ID { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -7,8 +8,8 @@ namespace SCM.WMS7.DTO.Query
     {
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_LOCATION_ID { get; set; }
-        public string ORDER_DATA { get; set; }
-        public string ORDER_DETAILS { get; set; }
+        public ShippingOrderEditDTO ORDER_DATA { get; set; }
+        public List<ShippingOrderDetailEditDTO> ORDER_DETAILS { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public List<ShippingDetailHistoryQueryDTO> SHIPPING_DATAS { get; set; }
         public string WH_LOCATION_ID { get; set; }

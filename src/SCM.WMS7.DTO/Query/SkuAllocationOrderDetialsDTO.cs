@@ -5,10 +5,10 @@ namespace SCM.WMS7.DTO.Query
     public class SkuAllocationOrderDetialsDTO
     {
         public string ALLICATIONLOTATTR { get; set; }
-        public decimal? LINE_ID { get; set; }
-        public string LOT_ATTR_TYPE { get; set; }
+        public string LINE_ID { get; set; }
+        public Dictionary<string, string> LOT_ATTR_TYPE { get; set; }
         public string LOT_AVL { get; set; }
-        public decimal? ORDER_QTY { get; set; }
+        public string ORDER_QTY { get; set; }
         public string SHIPPINGLOTATTR { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }

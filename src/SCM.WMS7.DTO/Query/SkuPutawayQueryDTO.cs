@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class SkuPutawayQueryDTO
     {
-        public List<object> LocList { get; set; }
+        public List<string> LocList { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
     }

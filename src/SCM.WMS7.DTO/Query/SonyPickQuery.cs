@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? ORDER_LINE_ID { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public string ORDER_STATUS_DESCR { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string ROLL_GRID_NO { get; set; }
@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_NAME { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string SKU_PROPERTY_DESCR { get; set; }
-        public decimal SOWING_QTY { get; set; }
+        public decimal? SOWING_QTY { get; set; }
         public string WAVE_ID { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VEquipmentGrpAreaAllQueryDTO
     {
-        public List<UdfPrintData> Datas { get; set; }
-        public string EQIPMENT_ALL_COUNT { get; set; }
+        public List<VEquipmentGrpAreaQueryDTO> Datas { get; set; }
+        public int EQIPMENT_ALL_COUNT { get; set; }
     }
 }

@@ -27,5 +27,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? STOCKUP_QTY { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
+        public string GUID { get; set; }
+        public string INVENTORY_CASE { get; set; }
     }
 }

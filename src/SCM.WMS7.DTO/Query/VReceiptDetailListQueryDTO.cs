@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? ARRIVED_QTY { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
         public decimal LINE_ID { get; set; }
-        public string LINE_IDS { get; set; }
+        public List<decimal> LINE_IDS { get; set; }
         public decimal ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public decimal PALLETIZED_QTY { get; set; }

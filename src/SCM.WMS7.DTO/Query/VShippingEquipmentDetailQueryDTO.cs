@@ -17,8 +17,8 @@ namespace SCM.WMS7.DTO.Query
         public decimal? SHIPPED_QTY { get; set; }
         public string SHIPPING_EQUIPMENT_UDF18 { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string TOTAL_ALLOCATED_QTY { get; set; }
-        public string TOTAL_PICKED_QTY { get; set; }
-        public string TOTAL_SHIPPED_QTY { get; set; }
+        public decimal TOTAL_ALLOCATED_QTY { get; set; }
+        public decimal TOTAL_PICKED_QTY { get; set; }
+        public decimal TOTAL_SHIPPED_QTY { get; set; }
     }
 }

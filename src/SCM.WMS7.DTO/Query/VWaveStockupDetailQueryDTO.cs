@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public string RELEASE_STATUS { get; set; }
         public string RELEASE_STATUS_CODE { get; set; }
         public string STOCKUP_CASE { get; set; }
-        public string STOCKUP_LNUM { get; set; }
+        public int STOCKUP_LNUM { get; set; }
         public string STOCKUP_VOL { get; set; }
         public string STOCKUP_WGT { get; set; }
         public string TARE3 { get; set; }

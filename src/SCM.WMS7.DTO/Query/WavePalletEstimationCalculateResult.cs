@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public string PALLET_COUNT { get; set; }
+        public decimal PALLET_COUNT { get; set; }
         public decimal? PALLET_VOLUME { get; set; }
         public decimal? PALLET_WEIGHT { get; set; }
     }

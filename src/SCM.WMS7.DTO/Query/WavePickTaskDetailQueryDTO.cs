@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public List<object> GUIDList { get; set; }
+        public List<string> GUIDList { get; set; }
         public string LPN_ID { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string OWNER_ID { get; set; }
@@ -21,7 +21,8 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_UDF5 { get; set; }
         public string TASK_ID { get; set; }
         public string UOM_ID { get; set; }
-        public List<object> WAVE_PICK_TASK_IDList { get; set; }
+        public List<string> WAVE_PICK_TASK_IDList { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
+        public string PK_LOGICAL_LOC { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
-        public int PICK_CASE_QTY { get; set; }
+        public decimal PICK_CASE_QTY { get; set; }
         public decimal? SHIPPED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

@@ -24,5 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOC_CONVERGE { get; set; }
         public string PL_TARE { get; set; }
         public decimal? PL_VOLUME { get; set; }
+        public string TARE3 { get; set; }
+        public decimal? VOLUME3 { get; set; }
     }
 }

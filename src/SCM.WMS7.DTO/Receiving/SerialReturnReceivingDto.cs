@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Receiving
     public class SerialReturnReceivingDto
     {
         public string tolpnid { get; set; }
-        public List<object> ttLfInvSerialList { get; set; }
+        public List<SCM.Configration.DTO.Query.TtLfInvSerialQueryDTO> ttLfInvSerialList { get; set; }
         public string ttfInvSerial { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.SC
@@ -13,6 +14,6 @@ namespace SCM.WMS7.DTO.SC
         public string ReciverName { get; set; }
         public string ReciverTel { get; set; }
         public string SourceName { get; set; }
-        public string SumDatas { get; set; }
+        public List<load_transfer> SumDatas { get; set; }
     }
 }

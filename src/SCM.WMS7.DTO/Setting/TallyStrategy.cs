@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Setting
 {
-    public static class TallyStrategy
+    public enum TallyStrategy
     {
+        NotCross,
     }
 }

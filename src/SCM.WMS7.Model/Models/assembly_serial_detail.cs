@@ -11,7 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class assembly_serial_detail
     {
         public string ASSEMBLY_ID { get; set; }
-        public decimal? ASSEMBLY_LINE_ID { get; set; }
+        public decimal ASSEMBLY_LINE_ID { get; set; }
         public string ASSEMBLY_PICK_ID { get; set; }
         public string GUID { get; set; }
         public string LOT_ATTR09 { get; set; }

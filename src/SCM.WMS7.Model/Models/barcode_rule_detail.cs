@@ -15,11 +15,11 @@ namespace SCM.WMS7.Model.Models
         public string BARCODE_TYPE { get; set; }
         public string BUSINESS_TYPE_SC { get; set; }
         public string FIXED_CHAR { get; set; }
-        public decimal FIXED_LENGTH { get; set; }
+        public int FIXED_LENGTH { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_MATCH_CUSTOMER_ID { get; set; }
         public decimal? LINE_ID { get; set; }
-        public decimal MAX_LENGTH { get; set; }
-        public decimal MIN_LENGTH { get; set; }
+        public int MAX_LENGTH { get; set; }
+        public int MIN_LENGTH { get; set; }
     }
 }

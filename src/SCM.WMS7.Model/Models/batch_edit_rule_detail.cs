@@ -6,10 +6,11 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table batch_edit_rule_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(RULE_ID), nameof(RULE_LINE_ID))]
     [Table("batch_edit_rule_detail")]
     public partial class batch_edit_rule_detail
     {
         public string RULE_ID { get; set; }
+        public decimal RULE_LINE_ID { get; set; }
     }
 }

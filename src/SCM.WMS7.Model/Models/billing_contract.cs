@@ -24,7 +24,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRATION_DATE { get; set; }
         public string IS_AUTO_AUDIT_CREDENCE { get; set; }
-        public decimal IS_TAX_INCLUDED { get; set; }
+        public string IS_TAX_INCLUDED { get; set; }
         public string RECEIVABLE_TYPE_SC { get; set; }
         public decimal? STATUS { get; set; }
         public string UPDATED_BY { get; set; }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string EXECUTE_BY { get; set; }
         public DateTime? EXECUTE_DATE { get; set; }
         public string GUID { get; set; }
-        public decimal SEQ_NO { get; set; }
+        public int SEQ_NO { get; set; }
         public int STATUS { get; set; }
         public string STATUS_NAME { get; set; }
         public string UPDATED_BY { get; set; }

@@ -6,30 +6,23 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_payable_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(BILLING_PAYABLE_DETAIL_ID), nameof(LINE_ID))]
     [Table("billing_payable_detail")]
     public partial class billing_payable_detail
     {
         public string BILLING_LEVEL_FILED { get; set; }
         public string BILLING_LEVEL_VALUE_ID { get; set; }
+        public string BILLING_PAYABLE_DETAIL_ID { get; set; }
         public decimal? BILLING_PRICE { get; set; }
-        public decimal? BILLING_QTY { get; set; }
+        public decimal BILLING_QTY { get; set; }
         public string CALCULATE_TYPE { get; set; }
         public string CHARGE_TYPE_SC { get; set; }
         public decimal CONTRACT_CHARGE { get; set; }
         public decimal? CONTRACT_PRICE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string Data { get; set; }
-        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string IS_SYS { get; set; }
         public decimal? LEVEL_LINE_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public decimal LOW_CHARGE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string Name { get; set; }
-        public decimal? ORDER_QTY { get; set; }
         public decimal ORIGINAL_BILLING_QTY { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
         public decimal? PAYABLE_CHARGE { get; set; }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string PRICE_METHOD_ID { get; set; }
         public string RATE_ID { get; set; }
         public string RATE_NAME { get; set; }
-        public decimal ST_RATE_ID { get; set; }
+        public string ST_RATE_ID { get; set; }
         public string TAX_CATEGORY { get; set; }
         public decimal TAX_RATE { get; set; }
         public string TIME_FRAME_ID { get; set; }

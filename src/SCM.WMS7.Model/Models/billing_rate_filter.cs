@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string FILTER_TABLE { get; set; }
         public string FILTER_VALUE { get; set; }
         public string GROUP { get; set; }
-        public decimal LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string LOGIC { get; set; }
         public string OPERATOR { get; set; }
         public string RATE_ID { get; set; }

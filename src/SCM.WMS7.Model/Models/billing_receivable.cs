@@ -46,9 +46,9 @@ namespace SCM.WMS7.Model.Models
         public string STATEMENT_ID { get; set; }
         public decimal STATUS { get; set; }
         public decimal TAX_CHARGE { get; set; }
-        public decimal? TOTAL_BILLING_QTY { get; set; }
+        public decimal TOTAL_BILLING_QTY { get; set; }
         public decimal? TOTAL_CONTRACT_CHARGE { get; set; }
-        public decimal? TOTAL_ORIGINAL_BILLING_QTY { get; set; }
+        public decimal TOTAL_ORIGINAL_BILLING_QTY { get; set; }
         public decimal? TOTAL_ORIGINAL_CHARGE { get; set; }
         public decimal? TOTAL_RECEIVABLE_CHARGE { get; set; }
         public decimal? TOTAL_TAX_CHARGE { get; set; }

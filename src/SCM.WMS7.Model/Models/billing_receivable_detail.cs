@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_receivable_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(BILLING_RECEIVABLE_DETAIL_ID), nameof(LINE_ID))]
     [Table("billing_receivable_detail")]
     public partial class billing_receivable_detail
     {
@@ -16,7 +16,8 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_LEVEL_FILED { get; set; }
         public string BILLING_LEVEL_VALUE_ID { get; set; }
         public decimal? BILLING_PRICE { get; set; }
-        public decimal? BILLING_QTY { get; set; }
+        public decimal BILLING_QTY { get; set; }
+        public string BILLING_RECEIVABLE_DETAIL_ID { get; set; }
         public string BILLING_TABLE { get; set; }
         public string CALCULATE_TYPE { get; set; }
         public string CHARGE_TYPE_SC { get; set; }

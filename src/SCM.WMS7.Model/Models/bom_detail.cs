@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_CHECK_COMPLETE_SET { get; set; }
         public string IS_INHERIT_LOT { get; set; }
         public string IS_MAIN_CONPONENT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string ORDER_NO { get; set; }
         public string OWNER_ID { get; set; }
         public decimal SCRAP_RATE { get; set; }

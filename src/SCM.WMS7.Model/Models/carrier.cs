@@ -37,11 +37,11 @@ namespace SCM.WMS7.Model.Models
         public string INTERFACE_URL { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_ELECTRO_WAYBILL { get; set; }
-        public decimal IS_GENERATE_ORDER { get; set; }
+        public string IS_GENERATE_ORDER { get; set; }
         public string START_NO { get; set; }
         public string WAYBILL_CALL_NAME { get; set; }
         public string WAYBILL_GENERATE_MODE { get; set; }
-        public DateTime? WAYBILL_GENERATE_TIME { get; set; }
+        public string WAYBILL_GENERATE_TIME { get; set; }
         public string WH_ID { get; set; }
     }
 }

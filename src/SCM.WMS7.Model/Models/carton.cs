@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string CARTON_GROUP { get; set; }
         public string CARTON_ID { get; set; }
         public string CARTON_TYPE { get; set; }
-        public decimal? GROSS_WGT { get; set; }
+        public decimal GROSS_WGT { get; set; }
         public decimal? HEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
         public decimal? LENGTH { get; set; }
@@ -22,7 +22,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? QTY_LIMIT { get; set; }
         public decimal TARE_WGT { get; set; }
         public decimal USE_SEQ { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
         public decimal? VOLUME_LIMIT { get; set; }
         public decimal WEIGHT_FACTOR { get; set; }
         public decimal? WEIGHT_LIMIT { get; set; }

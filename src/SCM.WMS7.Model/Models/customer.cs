@@ -57,7 +57,7 @@ namespace SCM.WMS7.Model.Models
         public decimal PALLET_VOLUME_LIMIT { get; set; }
         public decimal PALLET_WEIGHT_LIMIT { get; set; }
         public string PICK_UNIT { get; set; }
-        public decimal? SHIPPING_LOT_KINDS_QTY { get; set; }
+        public int? SHIPPING_LOT_KINDS_QTY { get; set; }
         public string SHIPPING_LOT_LIMIT_FIELD { get; set; }
         public string WH_ID { get; set; }
     }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string DITD_UDF7 { get; set; }
         public string DITD_UDF8 { get; set; }
         public string DITD_UDF9 { get; set; }
-        public decimal? EXECUTE_QTY { get; set; }
+        public decimal EXECUTE_QTY { get; set; }
         public int EXECUTE_STATUS { get; set; }
         public string GROUP_ID { get; set; }
         public string GUID { get; set; }
@@ -47,7 +47,7 @@ namespace SCM.WMS7.Model.Models
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string SetProperty { get; set; }
-        public decimal? TASK_QTY { get; set; }
+        public decimal TASK_QTY { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

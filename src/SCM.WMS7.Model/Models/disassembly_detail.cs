@@ -34,7 +34,7 @@ namespace SCM.WMS7.Model.Models
         public string DISASSEMBLY_DUDF9 { get; set; }
         public string DISASSEMBLY_ID { get; set; }
         public string DISASSEMBLY_PICK_ID { get; set; }
-        public decimal DISASSEMBLY_QTY { get; set; }
+        public decimal? DISASSEMBLY_QTY { get; set; }
         public string DISASSEMBLY_STATUS { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }

@@ -30,7 +30,7 @@ namespace SCM.WMS7.Model.Models
         public string TASK_ASSIGN_RULE_ID { get; set; }
         public string TASK_CONTAINER_RULE_ID { get; set; }
         public string TASK_DIMENSION { get; set; }
-        public int TASK_STATUS { get; set; }
+        public string TASK_STATUS { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

@@ -10,6 +10,15 @@ namespace SCM.WMS7.Model.Models
     [Table("grid_port_sequence")]
     public partial class grid_port_sequence
     {
-        public string _ { get; set; }
+
+        /// <summary>The column names, for building queries by name.</summary>
+        public static class _
+        {
+            public const string ASSIGN_DIMENSION = "ASSIGN_DIMENSION";
+            public const string ASSIGN_FORMULA = "ASSIGN_FORMULA";
+            public const string LINE_ID = "LINE_ID";
+            public const string SEQUENCE = "SEQUENCE";
+            public const string WAVE_ID = "WAVE_ID";
+        }
     }
 }

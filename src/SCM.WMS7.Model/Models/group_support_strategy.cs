@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table group_support_strategy: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GROUP_SUPPORT_STRATEGY_ID))]
+    [PrimaryKey(nameof(GROUP_SUPPORT_STRATEGY_ID), nameof(LINE_ID))]
     [Table("group_support_strategy")]
     public partial class group_support_strategy
     {

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Model.Models
         public string H_UDF1 { get; set; }
         public decimal TOTAL_ORDER_COUNT { get; set; }
         public decimal TOTAL_PACKAGE_COUNT { get; set; }
-        public decimal? TOTAL_SKU_COUNT { get; set; }
+        public decimal TOTAL_SKU_COUNT { get; set; }
         public decimal? TOTAL_WEIGHT { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string ADJ_CONFIRM_BY { get; set; }
         public DateTime? ADJ_CONFIRM_DATE { get; set; }
-        public decimal? ADJ_CONFIRM_QTY { get; set; }
+        public decimal ADJ_CONFIRM_QTY { get; set; }
         public string ADJ_DETAIL_REMARK { get; set; }
         public string ADJ_DETAIL_UDF1 { get; set; }
         public string ADJ_DETAIL_UDF10 { get; set; }
@@ -32,7 +32,7 @@ namespace SCM.WMS7.Model.Models
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string ClearInDtoUserInfo { get; set; }
-        public decimal? DIFF_QTY { get; set; }
+        public decimal DIFF_QTY { get; set; }
         public string DIFF_REASON { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
@@ -60,7 +60,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }

@@ -21,9 +21,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? COUNTED_DATE { get; set; }
         public decimal? COUNT_CASE_QTY { get; set; }
         public decimal COUNT_ED_QTY { get; set; }
-        public decimal? COUNT_QTY { get; set; }
+        public decimal COUNT_QTY { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
-        public decimal? DIFF_QTY { get; set; }
+        public decimal DIFF_QTY { get; set; }
         public string EA_UOM_ID { get; set; }
         public string EQUIPMENT_CODE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
@@ -51,7 +51,7 @@ namespace SCM.WMS7.Model.Models
         public string INVCOUNT_TASK_ID { get; set; }
         public decimal? INV_CASE_QTY { get; set; }
         public string INV_COUNT_DIFF_REASON { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string IS_ADD { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
         public string IS_DIFF { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_difference_rule: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(INV_COUNT_DIFFERENCE_RULE_ID))]
     [Table("inv_count_difference_rule")]
     public partial class inv_count_difference_rule
     {
@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         [NotMapped]
         public string GetByID { get; set; }
         public string INVCOUNT_DIFF_RULE_ID { get; set; }
+        public string INV_COUNT_DIFFERENCE_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
         public string IS_OVERAGE_EARLIEST { get; set; }

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_COUNT_MODE_SC { get; set; }
         public string INV_COUNT_PACK_LEVEL { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal IS_ADDUP_COUNT_QTY { get; set; }
+        public string IS_ADDUP_COUNT_QTY { get; set; }
         public string IS_DEFAULT { get; set; }
         public string IS_FREE_LOC { get; set; }
         public string IS_GENERATE_DEVICE_TASK { get; set; }
@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_GEN_OUTBOUND { get; set; }
         public string IS_INV_HOLD { get; set; }
         public decimal IS_REC_COUNT { get; set; }
-        public decimal IS_SINGLE_COUNT { get; set; }
+        public string IS_SINGLE_COUNT { get; set; }
         public string IS_UPDATE_INVENTORY { get; set; }
         public string IS_WITHOUT_OVERAGE { get; set; }
         public string IS_WITHOUT_OVERAGE_NO_INV { get; set; }

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_INV_STATUS { get; set; }
         public string LPN_STATUS { get; set; }
         public string LPN_TYPE_SC { get; set; }
-        public decimal PASSAGE_ID { get; set; }
+        public string PASSAGE_ID { get; set; }
         public string PASSAGE_STATUS { get; set; }
         public string PROHIBIT_LOC { get; set; }
         public int RECEIPT_STATUS_SC { get; set; }

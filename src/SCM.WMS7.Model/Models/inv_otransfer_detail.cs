@@ -63,7 +63,7 @@ namespace SCM.WMS7.Model.Models
         public string OTRD_UDF8 { get; set; }
         public string OTRD_UDF9 { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal PACK_FACTOR { get; set; }
+        public decimal? PACK_FACTOR { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -34,7 +34,7 @@ namespace SCM.WMS7.Model.Models
         public string TO_LOC { get; set; }
         public string TO_LOT { get; set; }
         public string TO_LPN_ID { get; set; }
-        public decimal TO_OTRANSFER_QTY { get; set; }
+        public decimal? TO_OTRANSFER_QTY { get; set; }
         public string TO_OWNER_ID { get; set; }
         public string TO_SKU_ID { get; set; }
         public string TO_SKU_NAME { get; set; }

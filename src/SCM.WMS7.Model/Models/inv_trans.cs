@@ -27,7 +27,7 @@ namespace SCM.WMS7.Model.Models
         public string FROM_LOT { get; set; }
         public string FROM_LPN_ID { get; set; }
         public string FROM_TABLE { get; set; }
-        public string GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }
@@ -60,7 +60,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR30 { get; set; }
         public string LOT_PACK_ID { get; set; }
         public string LPN_ID { get; set; }
-        public string NET_WGT { get; set; }
+        public decimal? NET_WGT { get; set; }
         public string ORDER_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }

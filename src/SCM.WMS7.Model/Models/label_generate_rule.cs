@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? DATE_FORMAT { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DATE_BASED { get; set; }
-        public decimal? IS_INCREASE_LENGTH { get; set; }
+        public string IS_INCREASE_LENGTH { get; set; }
         public string IS_RESET_MONTH { get; set; }
         public string IS_RESET_YEAR { get; set; }
         public string LABEL_ALPHA_PREFIX { get; set; }

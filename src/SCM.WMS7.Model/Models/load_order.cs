@@ -75,7 +75,7 @@ namespace SCM.WMS7.Model.Models
         public string STATUS { get; set; }
         public string STORE_BILL_ID { get; set; }
         public decimal TOTAL_CONTAINER_QTY { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_LOAD_CASE_QTY { get; set; }
         public decimal? TOTAL_LOAD_QTY { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }

@@ -41,7 +41,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? LOAD_B_DATE { get; set; }
         public DateTime? LOAD_E_DATE { get; set; }
         public string LOAD_ID { get; set; }
-        public decimal? LOAD_QTY { get; set; }
+        public decimal LOAD_QTY { get; set; }
         public decimal? LOAD_SEQUENCE { get; set; }
         public string LOAD_STATUS { get; set; }
         public string LOAD_USER { get; set; }
@@ -61,7 +61,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string PACKAGE_NEXT_OPERATION { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public string PALLET_ID { get; set; }
         public string PICK_ID { get; set; }
         public decimal PICK_QTY { get; set; }
@@ -85,7 +85,7 @@ namespace SCM.WMS7.Model.Models
         public string START_LOC { get; set; }
         public string STATUS { get; set; }
         public string STORE_BILL_ID { get; set; }
-        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal TOTAL_QTY { get; set; }
         public decimal TOTAL_VOLUME { get; set; }

@@ -17,7 +17,10 @@ namespace SCM.WMS7.Model.Models
         public string LOC_CONVERGE { get; set; }
         public string OWNER_ID { get; set; }
         public string SITE_ID { get; set; }
+        public decimal TOTAL_CASE { get; set; }
         public string TO_OWNER_ID { get; set; }
         public string TO_SITE_ID { get; set; }
+        public decimal VOLUME { get; set; }
+        public decimal WEIGHT { get; set; }
     }
 }

@@ -17,7 +17,6 @@ namespace SCM.WMS7.Model.Models
         public string CARRIER_TYPE { get; set; }
         public string COLUMN { get; set; }
         public string DOUBLE_EXTENSION_RECORD { get; set; }
-        public string FIELD_CODE { get; set; }
         public decimal? HEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_LOSE_ID { get; set; }
@@ -52,8 +51,8 @@ namespace SCM.WMS7.Model.Models
         public decimal? MAX_LOT_KINDS_QTY { get; set; }
         public decimal? MAX_LPN_QTY { get; set; }
         public decimal? MAX_QTY { get; set; }
-        public decimal? MAX_SKUCLASS_KINDS_QTY { get; set; }
-        public decimal? MAX_SKUGROUP_KINDS_QTY { get; set; }
+        public int? MAX_SKUCLASS_KINDS_QTY { get; set; }
+        public int? MAX_SKUGROUP_KINDS_QTY { get; set; }
         public decimal? MAX_SKU_KINDS_QTY { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PASSAGE { get; set; }
@@ -79,5 +78,11 @@ namespace SCM.WMS7.Model.Models
         public decimal Y_COORD { get; set; }
         public string ZONE_ID { get; set; }
         public virtual List<inv_lot_loc_lpn_case> inv_lot_loc_lpn_case { get; set; } = new List<inv_lot_loc_lpn_case>();
+
+        /// <summary>The column names, for building queries by name.</summary>
+        public static class FIELD_CODE
+        {
+            public const string LOC = "LOC";
+        }
     }
 }

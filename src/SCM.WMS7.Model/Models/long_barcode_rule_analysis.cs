@@ -6,10 +6,11 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table long_barcode_rule_analysis: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(LONG_BARCODE_RULE_ID), nameof(LINE_ID))]
+    [PrimaryKey(nameof(GUID))]
     [Table("long_barcode_rule_analysis")]
     public partial class long_barcode_rule_analysis
     {
+        public string GUID { get; set; }
         public decimal LAST_INDEX { get; set; }
         public decimal LINE_ID { get; set; }
         public string LONG_BARCODE_RULE_ID { get; set; }

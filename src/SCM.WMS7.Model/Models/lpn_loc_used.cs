@@ -6,10 +6,11 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table lpn_loc_used: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(GUID))]
     [Table("lpn_loc_used")]
     public partial class lpn_loc_used
     {
+        public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string LOC_CATEGORY_SC { get; set; }
         public string LOC_USAGE_SC { get; set; }

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Model.Models
         public string MAINTENANCE_METHOD_SC { get; set; }
         public string MAINTENANCE_ORDER_ID { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
-        public decimal MAINTENANCE_QTY { get; set; }
+        public decimal? MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]

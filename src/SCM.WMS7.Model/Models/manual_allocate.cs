@@ -10,6 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("manual_allocate")]
     public partial class manual_allocate
     {
-        public decimal SEQ_NO { get; set; }
+        public string SEQ_NO { get; set; }
     }
 }

@@ -31,7 +31,7 @@ namespace SCM.WMS7.Model.Models
         public string INVCOUNT_RULE_ID { get; set; }
         public string IN_LOC { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal? IS_CHECK_WEIGHT_DIFFERENCE { get; set; }
+        public string IS_CHECK_WEIGHT_DIFFERENCE { get; set; }
         public string LOT_TEMPLATE_ID { get; set; }
         public string MERGE_RULE_ID { get; set; }
         public string MOVE_PUTAWAY_RULE_ID { get; set; }

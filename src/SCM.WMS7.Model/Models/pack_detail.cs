@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ORDER_LINE_ID { get; set; }
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public decimal? PALLET_HI { get; set; }
         public decimal? PALLET_TI { get; set; }
         public decimal QTY { get; set; }

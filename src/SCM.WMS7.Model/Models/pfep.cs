@@ -6,9 +6,10 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table pfep: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(PFEP_ID))]
     [Table("pfep")]
     public partial class pfep
     {
+        public string PFEP_ID { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class pfep_production_line
     {
         public string MATERIAL_CONSUME_STATION { get; set; }
-        public decimal PRODUCTION_LINE_ID { get; set; }
+        public string PRODUCTION_LINE_ID { get; set; }
         public string SKU_GID { get; set; }
         public string SKU_ID { get; set; }
         public string STORAGE_LOC { get; set; }

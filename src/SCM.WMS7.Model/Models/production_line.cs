@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string COMPLETE_LOC { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal PRODUCTION_LINE_ID { get; set; }
+        public string PRODUCTION_LINE_ID { get; set; }
         public string PRODUCTION_LINE_NAME { get; set; }
         public string PRODUCTION_LOC { get; set; }
         public string PRODUCTION_SHIFT_UDF2 { get; set; }

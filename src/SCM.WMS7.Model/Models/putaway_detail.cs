@@ -57,9 +57,9 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
@@ -91,12 +91,12 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANSACTION_ID { get; set; }
-        public decimal UNIT_PRICE { get; set; }
+        public decimal? UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
         public string WH_ID { get; set; }
         public virtual List<putaway_task_detail> putaway_task_detail { get; set; } = new List<putaway_task_detail>();
     }

@@ -68,9 +68,9 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
@@ -115,7 +115,7 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -64,7 +64,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? NET_WGT { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public decimal? QCD_QTY { get; set; }
         public string QCD_REMARK { get; set; }

@@ -1,6 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public static class rcv_receipt_header
+    /// <summary>The table rcv_receipt_header: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("rcv_receipt_header")]
+    public partial class rcv_receipt_header
     {
+        public DateTime? CREATED_DATE { get; set; }
+        public string IS_RECEIPT_PALLETIZED { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
+        public string RECEIPT_TYPE_SC { get; set; }
+        public decimal TOTAL_EXPECTED_QTY { get; set; }
     }
 }

@@ -57,7 +57,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_ARRIVED_QTY { get; set; }
         public decimal? TOTAL_EXPECTED_QTY { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_PUTAWAY_QTY { get; set; }
         public decimal? TOTAL_RECEIVED_QTY { get; set; }

@@ -23,11 +23,12 @@ namespace SCM.WMS7.Model.Models
         public int DISTRIBUTE_STATUS_SC { get; set; }
         public string EA_UOM_ID { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
-        public string EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
-        public decimal? GROSS_WGT { get; set; }
+        public decimal GROSS_WGT { get; set; }
         public decimal HEIGHT { get; set; }
+        public string ID { get; set; }
         public string INBOUND_ID { get; set; }
         public int? INBOUND_LINE_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
@@ -43,14 +44,14 @@ namespace SCM.WMS7.Model.Models
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string LotAttributeByRD { get; set; }
-        public decimal? MODEL_PACK_QTY_STR { get; set; }
+        public string MODEL_PACK_QTY_STR { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal? ORIGINAL_LINE_ID { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string ORIGINAL_SKU_PROPERTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public decimal? PALLETIZED_QTY { get; set; }
         public string PO_ID { get; set; }
         public decimal? PO_LINE_ID { get; set; }
@@ -74,16 +75,17 @@ namespace SCM.WMS7.Model.Models
         public string TALLY_GROUP_ID { get; set; }
         public string TALLY_RULES_ID { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
-        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
-        public decimal? UNIT_PRICE { get; set; }
+        public string TO_LOC { get; set; }
+        public decimal UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
-        public decimal? VOLUME { get; set; }
+        public decimal VOLUME { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public decimal Value { get; set; }

@@ -70,9 +70,9 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal? LOT_ATTR28 { get; set; }
-        public decimal? LOT_ATTR29 { get; set; }
-        public decimal? LOT_ATTR30 { get; set; }
+        public decimal LOT_ATTR28 { get; set; }
+        public decimal LOT_ATTR29 { get; set; }
+        public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
@@ -82,7 +82,7 @@ namespace SCM.WMS7.Model.Models
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string QC_LOT { get; set; }
         public string RDH_UDF1 { get; set; }
@@ -117,13 +117,13 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANS_ID { get; set; }
-        public decimal? UNIT_PRICE { get; set; }
+        public decimal UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public string VIRD_GUID { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         [NotMapped]

@@ -14,13 +14,15 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
+        public string ENABLE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public string FILEID { get; set; }
+        public string ID { get; set; }
         public string IS_ATTACHMENT { get; set; }
         public string IS_RECEIVED { get; set; }
-        public decimal IS_UPDATE_PALLET_QTY { get; set; }
+        public string IS_UPDATE_PALLET_QTY { get; set; }
         public string LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -48,13 +50,14 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public DateTime? LOT_ATTR26 { get; set; }
-        public DateTime? LOT_ATTR27 { get; set; }
+        public string LOT_ATTR26 { get; set; }
+        public string LOT_ATTR27 { get; set; }
         public decimal LOT_ATTR28 { get; set; }
         public decimal LOT_ATTR29 { get; set; }
         public decimal LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public int MATCH_STATUS { get; set; }
+        public string OFFLINE_RECEIVING_NUMBER { get; set; }
         public string OTHER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -62,6 +65,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? PALLETIZED_QTY { get; set; }
         public int PALLET_STATUS { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
+        public decimal QTY { get; set; }
         public string RDL_UDF01 { get; set; }
         public string RDL_UDF02 { get; set; }
         public string RDL_UDF03 { get; set; }
@@ -83,6 +87,7 @@ namespace SCM.WMS7.Model.Models
         public string RECEIVED_BY { get; set; }
         public DateTime? RECEIVED_DATE { get; set; }
         public string RELATEMANUAL { get; set; }
+        public decimal RESIDUAL_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
@@ -90,6 +95,7 @@ namespace SCM.WMS7.Model.Models
         public string STORAGE_LOCATION { get; set; }
         public string TALLY_GROUP_ID { get; set; }
         public string TALLY_RULES_ID { get; set; }
+        public string TO_LOC { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -11,6 +11,6 @@ namespace SCM.WMS7.Model.Models
     public partial class receipt_sign_detail
     {
         public string RECEIPT_HISTORY_GUID { get; set; }
-        public decimal SIGN_QTY { get; set; }
+        public int SIGN_QTY { get; set; }
     }
 }

@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string LOADING_TYPE_SC { get; set; }
         public string RECEIPT_ID { get; set; }
         public string SRC_PORT { get; set; }
+        public string TRAILER_NUMBER { get; set; }
         public string TRANSPORT_MODE_GID { get; set; }
         public string TRANSPORT_MODE_ID { get; set; }
         public string VEHICLE_NUMBER { get; set; }

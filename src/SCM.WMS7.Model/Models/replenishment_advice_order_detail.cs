@@ -10,11 +10,11 @@ namespace SCM.WMS7.Model.Models
     [Table("replenishment_advice_order_detail")]
     public partial class replenishment_advice_order_detail
     {
-        public decimal COMPLETED_QTY { get; set; }
+        public decimal? COMPLETED_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public decimal LIKU_INV_QTY { get; set; }
-        public decimal LINE_ID { get; set; }
+        public string LINE_ID { get; set; }
         public string LOC { get; set; }
         public string OWNER_ID { get; set; }
         public decimal PLAN_QTY { get; set; }

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string ROTATION_FIELD { get; set; }
         public string ROTATION_RULE_ID { get; set; }
-        public decimal SORT_MODE_SC { get; set; }
+        public string SORT_MODE_SC { get; set; }
         public string TABLE_NAME { get; set; }
         public string WH_ID { get; set; }
     }

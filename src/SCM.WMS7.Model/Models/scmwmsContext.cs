@@ -21,6 +21,12 @@ namespace SCM.WMS7.Model.Models
         /// <summary>The server version the context speaks to when it is built on a bare connection.</summary>
         public static ServerVersion DefaultServerVersion { get; set; } = new MariaDbServerVersion(new Version(10, 11, 0));
 
+        /// <summary>
+        /// The warehouse database a context made with no arguments and no <see cref="Connection"/> opens
+        /// (the host sets it from its settings; otherwise the environment variable ConnectionStrings__scmwms).
+        /// </summary>
+        public static string DefaultConnectionString { get; set; }
+
         public scmwmsContext()
         {
         }
@@ -49,6 +55,39 @@ namespace SCM.WMS7.Model.Models
             var entityType = Model.FindEntityType(typeof(T));
             var key = entityType?.FindPrimaryKey();
             return key == null ? Enumerable.Empty<string>() : key.Properties.Select(p => p.Name).ToList();
+        }
+
+        /// <summary>Runs a query on this context's connection (and transaction) and returns its rows.</summary>
+        public DataTable GetDataDt(string sql)
+        {
+            var conn = Database.GetDbConnection();
+            bool opened = false;
+            if (conn.State != ConnectionState.Open)
+            {
+                conn.Open();
+                opened = true;
+            }
+            try
+            {
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                var tx = Database.CurrentTransaction;
+                if (tx != null)
+                {
+                    cmd.Transaction = tx.GetDbTransaction();
+                }
+                using var reader = cmd.ExecuteReader();
+                var table = new DataTable();
+                table.Load(reader);
+                return table;
+            }
+            finally
+            {
+                if (opened)
+                {
+                    conn.Close();
+                }
+            }
         }
 
         /// <summary>Runs a query and fills one T per row, matching columns to T's properties by name.</summary>
@@ -116,9 +155,20 @@ namespace SCM.WMS7.Model.Models
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            if (!optionsBuilder.IsConfigured && Connection != null)
+            if (optionsBuilder.IsConfigured)
+            {
+                return;
+            }
+            if (Connection != null)
             {
                 optionsBuilder.UseMySql(Connection, DefaultServerVersion);
+                return;
+            }
+            var connectionString = DefaultConnectionString
+                ?? Environment.GetEnvironmentVariable("ConnectionStrings__scmwms");
+            if (!string.IsNullOrWhiteSpace(connectionString))
+            {
+                optionsBuilder.UseMySql(connectionString, DefaultServerVersion);
             }
         }
 
@@ -387,6 +437,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<inv_filter_component> inv_filter_component { get; set; }
         public virtual DbSet<inv_hold> inv_hold { get; set; }
         public virtual DbSet<inv_hold_detail> inv_hold_detail { get; set; }
+        public virtual DbSet<inv_info_client> inv_info_client { get; set; }
         public virtual DbSet<inv_key_lot> inv_key_lot { get; set; }
         public virtual DbSet<inv_loc_middle> inv_loc_middle { get; set; }
         public virtual DbSet<inv_lot> inv_lot { get; set; }
@@ -450,6 +501,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<location_converge_order_filter> location_converge_order_filter { get; set; }
         public virtual DbSet<location_converge_rule> location_converge_rule { get; set; }
         public virtual DbSet<location_converge_rule_detail> location_converge_rule_detail { get; set; }
+        public virtual DbSet<location_detail> location_detail { get; set; }
         public virtual DbSet<location_occupied> location_occupied { get; set; }
         public virtual DbSet<location_pick_route> location_pick_route { get; set; }
         public virtual DbSet<location_pick_route_authorization> location_pick_route_authorization { get; set; }
@@ -485,6 +537,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<merge_rule_detail> merge_rule_detail { get; set; }
         public virtual DbSet<merge_rule_filter_detail> merge_rule_filter_detail { get; set; }
         public virtual DbSet<message_err_subscription> message_err_subscription { get; set; }
+        public virtual DbSet<mh_uom> mh_uom { get; set; }
         public virtual DbSet<mm> mm { get; set; }
         public virtual DbSet<mobile_menu_action> mobile_menu_action { get; set; }
         public virtual DbSet<mobile_menu_dtl> mobile_menu_dtl { get; set; }
@@ -546,6 +599,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<parcel_transmit_postcode> parcel_transmit_postcode { get; set; }
         public virtual DbSet<parcel_transmit_remote> parcel_transmit_remote { get; set; }
         public virtual DbSet<passage> passage { get; set; }
+        public virtual DbSet<passage_detail> passage_detail { get; set; }
         public virtual DbSet<payment_mode> payment_mode { get; set; }
         public virtual DbSet<pda_sort_rule> pda_sort_rule { get; set; }
         public virtual DbSet<pda_sort_rule_dtl> pda_sort_rule_dtl { get; set; }
@@ -564,6 +618,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<print_point> print_point { get; set; }
         public virtual DbSet<print_point_detail> print_point_detail { get; set; }
         public virtual DbSet<print_record_history> print_record_history { get; set; }
+        public virtual DbSet<print_template> print_template { get; set; }
         public virtual DbSet<produce_scrap> produce_scrap { get; set; }
         public virtual DbSet<produce_scrap_loss_detail> produce_scrap_loss_detail { get; set; }
         public virtual DbSet<produce_scrap_rejects> produce_scrap_rejects { get; set; }
@@ -575,6 +630,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<production_stockup_detail> production_stockup_detail { get; set; }
         public virtual DbSet<prt_template> prt_template { get; set; }
         public virtual DbSet<purchase_contract> purchase_contract { get; set; }
+        public virtual DbSet<purchase_order_detail> purchase_order_detail { get; set; }
         public virtual DbSet<putaway_detail> putaway_detail { get; set; }
         public virtual DbSet<putaway_rule> putaway_rule { get; set; }
         public virtual DbSet<putaway_rule_detail> putaway_rule_detail { get; set; }
@@ -600,6 +656,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<qj> qj { get; set; }
         public virtual DbSet<qr_review_loading_log> qr_review_loading_log { get; set; }
         public virtual DbSet<rc_role_manage> rc_role_manage { get; set; }
+        public virtual DbSet<rcv_receipt_header> rcv_receipt_header { get; set; }
         public virtual DbSet<receipt> receipt { get; set; }
         public virtual DbSet<receipt_appointment_detail> receipt_appointment_detail { get; set; }
         public virtual DbSet<receipt_arrival> receipt_arrival { get; set; }
@@ -698,6 +755,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<shipping_intransit> shipping_intransit { get; set; }
         public virtual DbSet<shipping_intransit_detail> shipping_intransit_detail { get; set; }
         public virtual DbSet<shipping_intransit_status> shipping_intransit_status { get; set; }
+        public virtual DbSet<shipping_lot_detail_copy> shipping_lot_detail_copy { get; set; }
         public virtual DbSet<shipping_operation> shipping_operation { get; set; }
         public virtual DbSet<shipping_order> shipping_order { get; set; }
         public virtual DbSet<shipping_order_action> shipping_order_action { get; set; }
@@ -790,6 +848,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<sys_dic> sys_dic { get; set; }
         public virtual DbSet<sys_profile> sys_profile { get; set; }
         public virtual DbSet<sys_setting> sys_setting { get; set; }
+        public virtual DbSet<sys_vas_sku_class> sys_vas_sku_class { get; set; }
         public virtual DbSet<tally_packing_actual_detail> tally_packing_actual_detail { get; set; }
         public virtual DbSet<tally_packing_plan_detail> tally_packing_plan_detail { get; set; }
         public virtual DbSet<tally_rule> tally_rule { get; set; }
@@ -804,6 +863,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<task_assign_rule_set> task_assign_rule_set { get; set; }
         public virtual DbSet<task_assign_rule_set_detail> task_assign_rule_set_detail { get; set; }
         public virtual DbSet<task_container_rule> task_container_rule { get; set; }
+        public virtual DbSet<task_detail> task_detail { get; set; }
         public virtual DbSet<task_dispatch_rule> task_dispatch_rule { get; set; }
         public virtual DbSet<task_dispatch_rule_detail> task_dispatch_rule_detail { get; set; }
         public virtual DbSet<task_dispatch_rule_detail_sort> task_dispatch_rule_detail_sort { get; set; }
@@ -820,6 +880,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<temperature_acquisition> temperature_acquisition { get; set; }
         public virtual DbSet<terminal_operate_record> terminal_operate_record { get; set; }
         public virtual DbSet<terminal_operate_statistics> terminal_operate_statistics { get; set; }
+        public virtual DbSet<tk_task_sku_info> tk_task_sku_info { get; set; }
         public virtual DbSet<tms_calc_weight_rule> tms_calc_weight_rule { get; set; }
         public virtual DbSet<tt_barcode_ver_scanrecord> tt_barcode_ver_scanrecord { get; set; }
         public virtual DbSet<tt_brinezo_call_message> tt_brinezo_call_message { get; set; }
@@ -884,6 +945,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_inv_count_detail_by_user> v_inv_count_detail_by_user { get; set; }
         public virtual DbSet<v_inv_count_plan> v_inv_count_plan { get; set; }
         public virtual DbSet<v_inv_hold> v_inv_hold { get; set; }
+        public virtual DbSet<v_inv_light_detail> v_inv_light_detail { get; set; }
         public virtual DbSet<v_inv_move_detail> v_inv_move_detail { get; set; }
         public virtual DbSet<v_inv_move_pick_detail> v_inv_move_pick_detail { get; set; }
         public virtual DbSet<v_inv_move_sumsku_list> v_inv_move_sumsku_list { get; set; }
@@ -976,6 +1038,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<vinv_sku_query> vinv_sku_query { get; set; }
         public virtual DbSet<vinv_sku_query_hold> vinv_sku_query_hold { get; set; }
         public virtual DbSet<vinventory> vinventory { get; set; }
+        public virtual DbSet<vinventory_location> vinventory_location { get; set; }
         public virtual DbSet<vinventory_lot> vinventory_lot { get; set; }
         public virtual DbSet<vinventory_std> vinventory_std { get; set; }
         public virtual DbSet<vowner> vowner { get; set; }
@@ -1094,6 +1157,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_inv_count_detail_by_user>().ToView("v_inv_count_detail_by_user");
             modelBuilder.Entity<v_inv_count_plan>().ToView("v_inv_count_plan");
             modelBuilder.Entity<v_inv_hold>().ToView("v_inv_hold");
+            modelBuilder.Entity<v_inv_light_detail>().ToView("v_inv_light_detail");
             modelBuilder.Entity<v_inv_move_detail>().ToView("v_inv_move_detail");
             modelBuilder.Entity<v_inv_move_pick_detail>().ToView("v_inv_move_pick_detail");
             modelBuilder.Entity<v_inv_move_sumsku_list>().ToView("v_inv_move_sumsku_list");
@@ -1164,6 +1228,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<vinv_sku_query>().ToView("vinv_sku_query");
             modelBuilder.Entity<vinv_sku_query_hold>().ToView("vinv_sku_query_hold");
             modelBuilder.Entity<vinventory>().ToView("vinventory");
+            modelBuilder.Entity<vinventory_location>().ToView("vinventory_location");
             modelBuilder.Entity<vinventory_lot>().ToView("vinventory_lot");
             modelBuilder.Entity<vinventory_std>().ToView("vinventory_std");
             modelBuilder.Entity<vowner>().ToView("vowner");

@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_FIXED_CHARACTER_CHECK { get; set; }
         public string IS_MUST_PARSED { get; set; }
         public string SERIAL_BUSINESS { get; set; }
-        public decimal SERIAL_LENGTH { get; set; }
+        public string SERIAL_LENGTH { get; set; }
         public string SERIAL_PREFIX { get; set; }
         public string SERIAL_RULE_ID { get; set; }
         public string SERIAL_RULE_NAME { get; set; }

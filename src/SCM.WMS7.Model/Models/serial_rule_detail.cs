@@ -26,11 +26,11 @@ namespace SCM.WMS7.Model.Models
         public string IS_MUST_PARSED { get; set; }
         public string IS_PARSED { get; set; }
         public decimal LINE_ID { get; set; }
-        public decimal PARSED_COUNT { get; set; }
+        public string PARSED_COUNT { get; set; }
         public string PROCESS_LOGIC_SC { get; set; }
         public string RULE_CALL_NAME { get; set; }
         public string SEPARATORS { get; set; }
-        public decimal SERIAL_LENGTH { get; set; }
+        public string SERIAL_LENGTH { get; set; }
         public string SERIAL_PREFIX { get; set; }
         public string SERIAL_RULE_ID { get; set; }
         public string SERIAL_SUFFIX { get; set; }

@@ -20,7 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string MIX_CONTAINER_FLAG { get; set; }
         public string OWNER_ID { get; set; }
         public string PICK_ID { get; set; }
-        public decimal? REVIEW_QTY { get; set; }
+        public decimal REVIEW_QTY { get; set; }
         public string SCONTAINER_DUDF1 { get; set; }
         public string SCONTAINER_DUDF10 { get; set; }
         public string SCONTAINER_DUDF2 { get; set; }
@@ -32,9 +32,9 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_PICK_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
-        public decimal? TOTAL_VOLUME { get; set; }
+        public decimal TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WAVE_ID { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string ORDER_STATUS_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SOD_REMARK { get; set; }

@@ -32,6 +32,7 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_EQUIPMENT_UDF8 { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string TEL { get; set; }
+        public decimal? TOTAL_GROSS_WEIGHT { get; set; }
         public decimal? TOTAL_PACKAGE { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

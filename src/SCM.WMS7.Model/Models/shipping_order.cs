@@ -80,6 +80,7 @@ namespace SCM.WMS7.Model.Models
         public string ROUTE_ID { get; set; }
         public decimal? SCONTAINER_QTY { get; set; }
         public string SERVICE_TYPE { get; set; }
+        public string SHIPPINGPLAN_NO { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public int SHIPPING_LOAD_STATUS { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
@@ -98,7 +99,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_ALLOCATED_QTY { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_CASE_QTY { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal TOTAL_INVOICE_AMOUNT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_ORDER_QTY { get; set; }
@@ -109,7 +110,7 @@ namespace SCM.WMS7.Model.Models
         public decimal TOTAL_REP_QTY { get; set; }
         public decimal? TOTAL_REVIEWED_QTY { get; set; }
         public decimal? TOTAL_SHIPPED_QTY { get; set; }
-        public decimal TOTAL_SIGN_QTY { get; set; }
+        public decimal? TOTAL_SIGN_QTY { get; set; }
         public decimal? TOTAL_STOCKUP_QTY { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }

@@ -24,6 +24,13 @@ namespace SCM.WMS7.Model.Models
         public decimal CONSIGN_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        public string DEST_ADDRESS { get; set; }
+        public string DEST_CITY { get; set; }
+        public string DEST_CODE { get; set; }
+        public string DEST_DISTRICT { get; set; }
+        public string DEST_NAME { get; set; }
+        public string DEST_PROVINCE { get; set; }
+        public string DEST_ZIP_CODE { get; set; }
         public string DIVISION_ID { get; set; }
         public string EA_UOM_ID { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }
@@ -38,6 +45,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_MANUAL_STOCKUP { get; set; }
         public string ITEM_CODE { get; set; }
+        public string ITEM_ID { get; set; }
         public string KEY_LOT { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
@@ -66,10 +74,10 @@ namespace SCM.WMS7.Model.Models
         public decimal? OUTBOUND_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public string PALLET_NO { get; set; }
         public decimal? PICKED_QTY { get; set; }
-        public decimal PREALLOCATED_QTY { get; set; }
+        public decimal? PREALLOCATED_QTY { get; set; }
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
@@ -79,6 +87,7 @@ namespace SCM.WMS7.Model.Models
         public decimal REP_CONFIRM_QTY { get; set; }
         public decimal REP_QTY { get; set; }
         public decimal? REVIEWED_QTY { get; set; }
+        public string RKEY { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public decimal? SHIPPED_QTY { get; set; }
         public decimal? SHIPPING_LOT_KINDS_QTY { get; set; }
@@ -98,7 +107,7 @@ namespace SCM.WMS7.Model.Models
         public int? STOCKUP_STATUS_SC { get; set; }
         public decimal THEORY_WEIGHT { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
-        public decimal? TOTAL_GROSS_WGT { get; set; }
+        public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANSACTION_ID { get; set; }
@@ -143,7 +152,7 @@ namespace SCM.WMS7.Model.Models
         public string VAS_LOT_ATTR30 { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public decimal Value { get; set; }

@@ -58,6 +58,9 @@ namespace SCM.WMS7.Model.Models
         public string IS_SYNC_UPD { get; set; }
         public string ITEM_ID { get; set; }
         public string KEY_LOT { get; set; }
+        /// <summary>Not a column: a value the service layer carries on the row.</summary>
+        [NotMapped]
+        public string Key { get; set; }
         public decimal LINE_ID { get; set; }
         public decimal LINE_NO { get; set; }
         public string LOC { get; set; }
@@ -78,7 +81,7 @@ namespace SCM.WMS7.Model.Models
         public string PACKAGE_NEXT_OPERATION { get; set; }
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public string PACK_UOM { get; set; }
         public string PALLET_ID { get; set; }
         public string PICKED_BY { get; set; }

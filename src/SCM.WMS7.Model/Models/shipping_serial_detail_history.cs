@@ -64,10 +64,10 @@ namespace SCM.WMS7.Model.Models
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string NonMap { get; set; }
-        public decimal ORDER_LINE_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
         public string ORIGINAL_SERIAL_NO { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public string SDH_GUID { get; set; }

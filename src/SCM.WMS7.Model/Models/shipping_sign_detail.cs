@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_sign_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(SHIPPING_SIGN_DETAIL_ID))]
     [Table("shipping_sign_detail")]
     public partial class shipping_sign_detail
     {
@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string REMARK { get; set; }
         public string SHIPPING_HISTORY_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIPPING_SIGN_DETAIL_ID { get; set; }
         public decimal SIGN_NUM { get; set; }
         public decimal? SIGN_QTY { get; set; }
         public string UDF1 { get; set; }

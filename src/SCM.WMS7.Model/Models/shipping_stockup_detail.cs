@@ -42,7 +42,7 @@ namespace SCM.WMS7.Model.Models
         public string LEVEL { get; set; }
         public string LIC_NO { get; set; }
         public string LIC_PLATE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public decimal LINE_NO { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }

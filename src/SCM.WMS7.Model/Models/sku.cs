@@ -27,7 +27,7 @@ namespace SCM.WMS7.Model.Models
         public string FIRST_CHOICE_ALLOT_FROM_WH { get; set; }
         public string FIRST_CHOICE_VENDOR_ID { get; set; }
         public decimal GROSS_WEIGHT { get; set; }
-        public decimal GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public string GROSS_WGT_UOM { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
@@ -40,7 +40,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_BUYOUT { get; set; }
         public string IS_MAINTENANCE { get; set; }
         public string ITEM_ID { get; set; }
-        public decimal LENGTH { get; set; }
+        public decimal? LENGTH { get; set; }
         public string LENGTH_UOM { get; set; }
         public string LIEF_CYCLE { get; set; }
         public string LOT_ATTR01 { get; set; }
@@ -48,7 +48,7 @@ namespace SCM.WMS7.Model.Models
         public string LPN_CALCULATE { get; set; }
         public decimal NET_WEIGHT { get; set; }
         public decimal? NET_WGT { get; set; }
-        public decimal NET_WGT_UOM { get; set; }
+        public string NET_WGT_UOM { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
         public string PACK_ID { get; set; }
@@ -76,10 +76,10 @@ namespace SCM.WMS7.Model.Models
         public decimal TARE_WGT { get; set; }
         public decimal TARE_WGT_UOM { get; set; }
         public string UOM { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public string VOLUME_UOM { get; set; }
         public string WH_ID { get; set; }
-        public decimal WIDTH { get; set; }
+        public decimal? WIDTH { get; set; }
         public string WIDTH_UOM { get; set; }
         public virtual sku_alias sku_alias { get; set; }
         public virtual sku_barcode sku_barcode { get; set; }

@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public string DAY { get; set; }
         public string ID { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal IS_TAX_INCLUDED { get; set; }
+        public string IS_TAX_INCLUDED { get; set; }
         public string MONTH { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? RECEIPT_LPN { get; set; }
@@ -32,6 +32,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public decimal? VOLUME { get; set; }
         public string YEAR { get; set; }
-        public decimal YEAR_MONTH_DAY { get; set; }
+        public string YEAR_MONTH_DAY { get; set; }
     }
 }

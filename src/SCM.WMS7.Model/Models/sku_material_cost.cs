@@ -20,7 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
-        public decimal? WMS_LINE_ID { get; set; }
+        public decimal WMS_LINE_ID { get; set; }
         public string WMS_ORDER_ID { get; set; }
     }
 }

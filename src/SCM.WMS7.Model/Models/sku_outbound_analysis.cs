@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sku_outbound_analysis: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(SKU_OUTBOUND_ANALYSIS_ID))]
     [Table("sku_outbound_analysis")]
     public partial class sku_outbound_analysis
     {
@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_TIME_RANGE { get; set; }
         public string REVIEWED_BY { get; set; }
         public DateTime? REVIEWED_DATE { get; set; }
+        public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
         public int STATUS { get; set; }
         public string ZONE_ID { get; set; }
     }

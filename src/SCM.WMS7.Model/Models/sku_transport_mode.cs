@@ -24,6 +24,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public decimal VOLUME { get; set; }
         public string YEAR { get; set; }
-        public decimal YEAR_MONTH_DAY { get; set; }
+        public string YEAR_MONTH_DAY { get; set; }
     }
 }

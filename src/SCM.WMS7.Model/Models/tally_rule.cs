@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tally_rule: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(TALLY_RULE_ID))]
     [Table("tally_rule")]
     public partial class tally_rule
     {
@@ -16,5 +16,6 @@ namespace SCM.WMS7.Model.Models
         public string TALLY_CLASS { get; set; }
         public string TALLY_RULES_ID { get; set; }
         public string TALLY_RULE_COMPUTING_STRATEGY { get; set; }
+        public string TALLY_RULE_ID { get; set; }
     }
 }

@@ -17,13 +17,11 @@ namespace SCM.WMS7.Model.Models
         public string EXECUTE_ZONE { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_AUTO_ASSIGN_TASK { get; set; }
-        public string IS_GENERATE_DEVICE_TASK { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC_USAGE { get; set; }
-        public decimal? MAX_TASK_COUNT { get; set; }
+        public int? MAX_TASK_COUNT { get; set; }
         public string ORDER_ASSIGN_DIMENSION { get; set; }
         public string ORDER_TYPE_SC { get; set; }
-        public string PUTAWAY_RULE_ID { get; set; }
         public string TASK_ASSIGN_MODE { get; set; }
         public string TASK_ASSIGN_NUMBER { get; set; }
         public string TASK_ASSIGN_PRIOR { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_teldefen_statement_refund: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(TT_TELDEFEN_STATEMENT_REFUND_ID))]
     [Table("tt_teldefen_statement_refund")]
     public partial class tt_teldefen_statement_refund
     {
@@ -17,5 +17,6 @@ namespace SCM.WMS7.Model.Models
         public string REFUND_DEAL_NO { get; set; }
         public decimal REFUND_STATUS { get; set; }
         public string STATEMENT_ID { get; set; }
+        public string TT_TELDEFEN_STATEMENT_REFUND_ID { get; set; }
     }
 }

@@ -6,9 +6,10 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table udf_print: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(UDF_PRINT_ID))]
     [Table("udf_print")]
     public partial class udf_print
     {
+        public string UDF_PRINT_ID { get; set; }
     }
 }

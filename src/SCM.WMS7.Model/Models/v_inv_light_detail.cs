@@ -1,6 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.Models
 {
-    public static class v_inv_light_detail
+    /// <summary>The view v_inv_light_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_inv_light_detail")]
+    public partial class v_inv_light_detail
     {
+        public string OWNER_ID { get; set; }
     }
 }

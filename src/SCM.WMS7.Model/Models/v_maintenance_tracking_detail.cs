@@ -6,9 +6,11 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The view v_maintenance_tracking_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(MAINTENANCE_TRACKING_ID), nameof(LINE_ID))]
     [Table("v_maintenance_tracking_detail")]
     public partial class v_maintenance_tracking_detail
     {
+        public decimal LINE_ID { get; set; }
+        public string MAINTENANCE_TRACKING_ID { get; set; }
     }
 }

@@ -28,7 +28,7 @@ namespace SCM.WMS7.Model.Models
         public decimal LENGTH { get; set; }
         public string LIEF_CYCLE { get; set; }
         public string LOC_GROUP { get; set; }
-        public decimal? MAX_INV_QTY { get; set; }
+        public int? MAX_INV_QTY { get; set; }
         public decimal MIN_INV_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }

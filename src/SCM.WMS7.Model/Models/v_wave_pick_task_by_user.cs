@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_TASK_TYPE { get; set; }
         public string REPLENISHMENT_STATUS { get; set; }
         public string TASK_ID { get; set; }
-        public int TASK_STATUS { get; set; }
+        public string TASK_STATUS { get; set; }
         public string WAVE_ID { get; set; }
         public string WAVE_OPERATION_MODE { get; set; }
         public string WAVE_PICK_TASK_UDF9 { get; set; }

@@ -20,7 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string TASK_ID { get; set; }
-        public int TASK_STATUS { get; set; }
+        public string TASK_STATUS { get; set; }
         public string WAVE_PICK_TASK_UDF9 { get; set; }
     }
 }

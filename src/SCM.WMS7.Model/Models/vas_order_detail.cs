@@ -61,7 +61,7 @@ namespace SCM.WMS7.Model.Models
         public string VAS_ORDER_ID { get; set; }
         public string VAS_ORDER_TYPE { get; set; }
         public decimal? VAS_PICKED_QTY { get; set; }
-        public decimal VAS_QTY { get; set; }
+        public decimal? VAS_QTY { get; set; }
         public int VAS_STATUS_SC { get; set; }
         public string WAVE_NO { get; set; }
         public string WH_ID { get; set; }

@@ -111,6 +111,13 @@ namespace SCM.WMS7.Model.Models
         public string WH_ID { get; set; }
         public string ZONE { get; set; }
         public string ZONE_ID { get; set; }
-        public string _ { get; set; }
+
+        /// <summary>The column names, for building queries by name.</summary>
+        public static class _
+        {
+            public const string AVAILABLE_QTY = "AVAILABLE_QTY";
+            public const string CASE_ID = "CASE_ID";
+            public const string LPN_ID = "LPN_ID";
+        }
     }
 }

@@ -25,7 +25,7 @@ namespace SCM.WMS7.Model.Models
         public string IsNull { get; set; }
         public string LABEL { get; set; }
         public string LOC_CONVERGE { get; set; }
-        public decimal ORDER_COUNT { get; set; }
+        public int ORDER_COUNT { get; set; }
         public string ORIGINAL_WAVE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PRINT_POINT_ID { get; set; }

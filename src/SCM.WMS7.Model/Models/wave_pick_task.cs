@@ -39,7 +39,7 @@ namespace SCM.WMS7.Model.Models
         public string TASK_ID { get; set; }
         public decimal TASK_LINE_COUNT { get; set; }
         public string TASK_OPERATION_MODE { get; set; }
-        public int TASK_STATUS { get; set; }
+        public string TASK_STATUS { get; set; }
         public string TASK_TYPE { get; set; }
         public string TASK_UDF1 { get; set; }
         public string TASK_UDF2 { get; set; }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
-        public decimal? ORDER_LINE_ID { get; set; }
+        public decimal ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -74,7 +74,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? SORTER_RULE { get; set; }
         public string STOCKUP_RULE_ID { get; set; }
         public string STORE_EXCUTE_PRIORITY { get; set; }
-        public decimal STORE_STOCKUP_ORDER { get; set; }
+        public string STORE_STOCKUP_ORDER { get; set; }
         public string TEMPLATE_TYPE { get; set; }
         public string WAVE_AGGREGATE { get; set; }
         public string WAVE_FUNCTION { get; set; }

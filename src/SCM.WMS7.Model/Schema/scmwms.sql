@@ -231,9 +231,11 @@ CREATE TABLE IF NOT EXISTS `area_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `area_use_carton_setting` (
+  `AREA_USE_CARTON_SETTING_ID` varchar(64) NOT NULL,
   `AUCC_ID` varchar(64) NULL,
   `DESTINATION_PROVINCE` text NULL,
-  `ORIGINATING_PROVINCE` text NULL
+  `ORIGINATING_PROVINCE` text NULL,
+  PRIMARY KEY (`AREA_USE_CARTON_SETTING_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `assembly_bom_detail` (
@@ -254,7 +256,6 @@ CREATE TABLE IF NOT EXISTS `assembly_bom_detail` (
   `SKU_NAME` text NULL,
   `STOCKUP_QTY` decimal(24,8) NULL,
   `STOCKUP_STATUS_SC` int NOT NULL DEFAULT 0,
-  `ToDTO` text NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`ASSEMBLY_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -282,7 +283,6 @@ CREATE TABLE IF NOT EXISTS `assembly_detail` (
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
-  `GetCheckLotAndKeyLot` text NULL,
   `KEY_LOT` varchar(64) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
@@ -318,7 +318,6 @@ CREATE TABLE IF NOT EXISTS `assembly_detail` (
   `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
   `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
   `LPN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
   `PRODUCE_DATE` datetime NULL,
@@ -368,7 +367,6 @@ CREATE TABLE IF NOT EXISTS `assembly_order` (
   `SKU_NAME` text NULL,
   `SKU_OWNER_ID` varchar(64) NULL,
   `STOCKUP_STATUS_SC` int NULL,
-  `ToDTO` text NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`ASSEMBLY_ID`)
@@ -392,7 +390,6 @@ CREATE TABLE IF NOT EXISTS `assembly_pick_detail` (
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `PICKED_QTY` decimal(24,8) NULL,
   `SKU_ID` varchar(64) NULL,
@@ -430,12 +427,12 @@ CREATE TABLE IF NOT EXISTS `assembly_putaway_detail` (
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`ASSEMBLY_ID`, `LINE_ID`)
+  PRIMARY KEY (`ASSEMBLY_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `assembly_serial_detail` (
   `ASSEMBLY_ID` varchar(64) NULL,
-  `ASSEMBLY_LINE_ID` decimal(24,8) NULL,
+  `ASSEMBLY_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `ASSEMBLY_PICK_ID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
   `LOT_ATTR09` text NULL,
@@ -478,12 +475,12 @@ CREATE TABLE IF NOT EXISTS `barcode_rule_detail` (
   `BARCODE_TYPE` varchar(64) NULL,
   `BUSINESS_TYPE_SC` varchar(64) NULL,
   `FIXED_CHAR` text NULL,
-  `FIXED_LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
+  `FIXED_LENGTH` int NOT NULL DEFAULT 0,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_MATCH_CUSTOMER_ID` varchar(64) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
-  `MAX_LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
-  `MIN_LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
+  `MAX_LENGTH` int NOT NULL DEFAULT 0,
+  `MIN_LENGTH` int NOT NULL DEFAULT 0,
   PRIMARY KEY (`BARCODE_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -499,7 +496,6 @@ CREATE TABLE IF NOT EXISTS `barcode_rule_filter` (
 CREATE TABLE IF NOT EXISTS `base_sku` (
   `IS_NEED_BARCODE` decimal(24,8) NOT NULL DEFAULT 0,
   `LIST_PICTURE_URL` text NULL,
-  `MapTo` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `SKU_CLASS_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NOT NULL,
@@ -520,7 +516,9 @@ CREATE TABLE IF NOT EXISTS `batch_edit_rule` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `batch_edit_rule_detail` (
-  `RULE_ID` varchar(64) NULL
+  `RULE_ID` varchar(64) NOT NULL,
+  `RULE_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`RULE_ID`, `RULE_LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `batch_edit_rule_filter` (
@@ -542,7 +540,7 @@ CREATE TABLE IF NOT EXISTS `billing_contract` (
   `EFFECTIVE_DATE` datetime NULL,
   `EXPIRATION_DATE` datetime NULL,
   `IS_AUTO_AUDIT_CREDENCE` varchar(64) NULL,
-  `IS_TAX_INCLUDED` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_TAX_INCLUDED` varchar(64) NULL,
   `RECEIVABLE_TYPE_SC` varchar(64) NULL,
   `STATUS` decimal(24,8) NULL,
   `UPDATED_BY` text NULL,
@@ -579,7 +577,7 @@ CREATE TABLE IF NOT EXISTS `billing_contract_status` (
   `EXECUTE_BY` text NULL,
   `EXECUTE_DATE` datetime NULL,
   `GUID` varchar(64) NOT NULL,
-  `SEQ_NO` decimal(24,8) NOT NULL DEFAULT 0,
+  `SEQ_NO` int NOT NULL DEFAULT 0,
   `STATUS` int NOT NULL DEFAULT 0,
   `STATUS_NAME` varchar(64) NULL,
   `UPDATED_BY` text NULL,
@@ -701,9 +699,9 @@ CREATE TABLE IF NOT EXISTS `billing_payable` (
   `STATEMENT_DATE` datetime NULL,
   `STATEMENT_ID` varchar(64) NULL,
   `STATUS` decimal(24,8) NOT NULL DEFAULT 0,
-  `TOTAL_BILLING_QTY` decimal(24,8) NULL,
+  `TOTAL_BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_CONTRACT_CHARGE` decimal(24,8) NOT NULL DEFAULT 0,
-  `TOTAL_ORIGINAL_BILLING_QTY` decimal(24,8) NULL,
+  `TOTAL_ORIGINAL_BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_ORIGINAL_CHARGE` decimal(24,8) NULL,
   `TOTAL_RPAYABLE_CHARGE` decimal(24,8) NULL,
   `TOTAL_TAX_CHARGE` decimal(24,8) NULL,
@@ -717,20 +715,17 @@ CREATE TABLE IF NOT EXISTS `billing_payable` (
 CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `BILLING_LEVEL_FILED` text NULL,
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
+  `BILLING_PAYABLE_DETAIL_ID` varchar(64) NOT NULL,
   `BILLING_PRICE` decimal(24,8) NULL,
-  `BILLING_QTY` decimal(24,8) NULL,
+  `BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `CALCULATE_TYPE` varchar(64) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
   `CONTRACT_CHARGE` decimal(24,8) NOT NULL DEFAULT 0,
   `CONTRACT_PRICE` decimal(24,8) NULL,
-  `Data` text NULL,
-  `EXTERNAL_LINE_ID` decimal(24,8) NULL,
   `IS_SYS` varchar(64) NULL,
   `LEVEL_LINE_ID` decimal(24,8) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `LOW_CHARGE` decimal(24,8) NOT NULL DEFAULT 0,
-  `Name` text NULL,
-  `ORDER_QTY` decimal(24,8) NULL,
   `ORIGINAL_BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `ORIGINAL_CHARGE` decimal(24,8) NULL,
   `PAYABLE_CHARGE` decimal(24,8) NULL,
@@ -743,7 +738,8 @@ CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `TAX_CHARGE` decimal(24,8) NULL,
   `TAX_RATE` decimal(24,8) NULL,
   `TIME_PERIOD` text NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`BILLING_PAYABLE_DETAIL_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_price_method` (
@@ -771,7 +767,6 @@ CREATE TABLE IF NOT EXISTS `billing_rate` (
   `CALCULATE_TYPE` varchar(64) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
   `CONTRACT_ID` varchar(64) NULL,
-  `ClearInDtoUserInfo` text NULL,
   `DATA_SOURCE_SC` varchar(64) NULL,
   `EFFECTIVE_DATE` datetime NULL,
   `EXPIRATION_DATE` datetime NULL,
@@ -779,7 +774,7 @@ CREATE TABLE IF NOT EXISTS `billing_rate` (
   `PRICE_METHOD_ID` varchar(64) NULL,
   `RATE_ID` varchar(64) NOT NULL,
   `RATE_NAME` text NULL,
-  `ST_RATE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `ST_RATE_ID` varchar(64) NULL,
   `TAX_CATEGORY` text NULL,
   `TAX_RATE` decimal(24,8) NOT NULL DEFAULT 0,
   `TIME_FRAME_ID` varchar(64) NULL,
@@ -808,7 +803,6 @@ CREATE TABLE IF NOT EXISTS `billing_rate_constraint` (
   `ATTRIBUTE_FIELD7` text NULL,
   `ATTRIBUTE_FIELD8` text NULL,
   `ATTRIBUTE_FIELD9` text NULL,
-  `ClearInDtoUserInfo` text NULL,
   `RATE_ID` varchar(64) NOT NULL,
   `TRANSPORT_MODE_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
@@ -816,7 +810,6 @@ CREATE TABLE IF NOT EXISTS `billing_rate_constraint` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rate_data_filter` (
-  `ClearInDtoUserInfo` text NULL,
   `FILTER_FIELD` text NULL,
   `FILTER_TABLE` text NULL,
   `FILTER_VALUE` text NULL,
@@ -832,12 +825,11 @@ CREATE TABLE IF NOT EXISTS `billing_rate_detail` (
   `BILLING_UNIT` text NULL,
   `BREAK` decimal(24,8) NOT NULL DEFAULT 0,
   `CONSTRAINT_ID` varchar(64) NULL,
-  `ClearInDtoUserInfo` text NULL,
   `DEFAULT_CHARGE` int NULL,
   `GROUP_VALUE_ID` varchar(64) NULL,
   `HOLIDAY_PRICE` decimal(24,8) NULL,
   `HOLIDAY_TYPE` varchar(64) NULL,
-  `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `LINE_ID` varchar(64) NOT NULL,
   `PRICE` decimal(24,8) NULL,
   `PRICE_METHOD_ID` varchar(64) NULL,
   `RATE_ID` varchar(64) NOT NULL,
@@ -849,12 +841,11 @@ CREATE TABLE IF NOT EXISTS `billing_rate_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rate_filter` (
-  `ClearInDtoUserInfo` text NULL,
   `FILTER_FIELD` text NULL,
   `FILTER_TABLE` text NULL,
   `FILTER_VALUE` text NULL,
   `GROUP` text NULL,
-  `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `LINE_ID` int NOT NULL DEFAULT 0,
   `LOGIC` text NULL,
   `OPERATOR` text NULL,
   `RATE_ID` varchar(64) NULL,
@@ -948,9 +939,9 @@ CREATE TABLE IF NOT EXISTS `billing_receivable` (
   `STATEMENT_ID` varchar(64) NULL,
   `STATUS` decimal(24,8) NOT NULL DEFAULT 0,
   `TAX_CHARGE` decimal(24,8) NOT NULL DEFAULT 0,
-  `TOTAL_BILLING_QTY` decimal(24,8) NULL,
+  `TOTAL_BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_CONTRACT_CHARGE` decimal(24,8) NULL,
-  `TOTAL_ORIGINAL_BILLING_QTY` decimal(24,8) NULL,
+  `TOTAL_ORIGINAL_BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_ORIGINAL_CHARGE` decimal(24,8) NULL,
   `TOTAL_RECEIVABLE_CHARGE` decimal(24,8) NULL,
   `TOTAL_TAX_CHARGE` decimal(24,8) NULL,
@@ -968,7 +959,8 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `BILLING_LEVEL_FILED` text NULL,
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
   `BILLING_PRICE` decimal(24,8) NULL,
-  `BILLING_QTY` decimal(24,8) NULL,
+  `BILLING_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `BILLING_RECEIVABLE_DETAIL_ID` varchar(64) NOT NULL,
   `BILLING_TABLE` text NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
@@ -991,7 +983,8 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `TAX_CHARGE` decimal(24,8) NULL,
   `TAX_RATE` decimal(24,8) NULL,
   `TIME_PERIOD` datetime NOT NULL DEFAULT '1900-01-01 00:00:00',
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`BILLING_RECEIVABLE_DETAIL_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rent` (
@@ -1085,7 +1078,7 @@ CREATE TABLE IF NOT EXISTS `bom_detail` (
   `IS_CHECK_COMPLETE_SET` varchar(64) NULL,
   `IS_INHERIT_LOT` varchar(64) NULL,
   `IS_MAIN_CONPONENT` varchar(64) NULL,
-  `LINE_ID` decimal(24,8) NULL,
+  `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `ORDER_NO` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `SCRAP_RATE` decimal(24,8) NOT NULL DEFAULT 0,
@@ -1157,11 +1150,11 @@ CREATE TABLE IF NOT EXISTS `carrier` (
   `INTERFACE_URL` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_ELECTRO_WAYBILL` varchar(64) NULL,
-  `IS_GENERATE_ORDER` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_GENERATE_ORDER` varchar(64) NULL,
   `START_NO` varchar(64) NULL,
   `WAYBILL_CALL_NAME` text NULL,
   `WAYBILL_GENERATE_MODE` text NULL,
-  `WAYBILL_GENERATE_TIME` datetime NULL,
+  `WAYBILL_GENERATE_TIME` text NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`CARRIER_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -1220,7 +1213,7 @@ CREATE TABLE IF NOT EXISTS `carton` (
   `CARTON_GROUP` text NULL,
   `CARTON_ID` varchar(64) NOT NULL,
   `CARTON_TYPE` varchar(64) NULL,
-  `GROSS_WGT` decimal(24,8) NULL,
+  `GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `HEIGHT` decimal(24,8) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `LENGTH` decimal(24,8) NULL,
@@ -1228,7 +1221,7 @@ CREATE TABLE IF NOT EXISTS `carton` (
   `QTY_LIMIT` decimal(24,8) NULL,
   `TARE_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `USE_SEQ` decimal(24,8) NOT NULL DEFAULT 0,
-  `VOLUME` decimal(24,8) NULL,
+  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
   `VOLUME_LIMIT` decimal(24,8) NULL,
   `WEIGHT_FACTOR` decimal(24,8) NOT NULL DEFAULT 0,
   `WEIGHT_LIMIT` decimal(24,8) NULL,
@@ -1396,7 +1389,9 @@ CREATE TABLE IF NOT EXISTS `converge_review_record` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `copy_data_config` (
-  `COPY_CONFIG` text NULL
+  `COPY_CONFIG` text NULL,
+  `COPY_DATA_CONFIG_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`COPY_DATA_CONFIG_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `custom_data_source` (
@@ -1406,7 +1401,6 @@ CREATE TABLE IF NOT EXISTS `custom_data_source` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `customer` (
-  `AttService` text NULL,
   `CUSTOMER_ADDRESS` text NULL,
   `CUSTOMER_CITY` text NULL,
   `CUSTOMER_CONTACT1` text NULL,
@@ -1443,13 +1437,12 @@ CREATE TABLE IF NOT EXISTS `customer` (
   `IS_ACTIVE` varchar(64) NULL,
   `IS_SAMPLED` varchar(64) NULL,
   `LPN_PRINT_METHOD` text NULL,
-  `MapTo` text NULL,
   `ORDER_PRIOR` text NULL,
   `OUTBOUND_CELUE` text NULL,
   `PALLET_VOLUME_LIMIT` decimal(24,8) NOT NULL DEFAULT 0,
   `PALLET_WEIGHT_LIMIT` decimal(24,8) NOT NULL DEFAULT 0,
   `PICK_UNIT` text NULL,
-  `SHIPPING_LOT_KINDS_QTY` decimal(24,8) NULL,
+  `SHIPPING_LOT_KINDS_QTY` int NULL,
   `SHIPPING_LOT_LIMIT_FIELD` text NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`CUSTOMER_ID`)
@@ -1667,7 +1660,7 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task` (
   `TASK_PUSH_MODE` text NULL,
   `TASK_TYPE` varchar(64) NULL,
   `TOTAL_EXECUTE_QTY` decimal(24,8) NULL,
-  `TOTAL_TASK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `TOTAL_TASK_QTY` decimal(24,8) NULL,
   `TO_LOC` varchar(64) NULL,
   `TRANSACTION_ID` varchar(64) NULL,
   `UPDATED_DATE` datetime NULL,
@@ -1689,11 +1682,10 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task_detail` (
   `DITD_UDF7` text NULL,
   `DITD_UDF8` text NULL,
   `DITD_UDF9` text NULL,
-  `EXECUTE_QTY` decimal(24,8) NULL,
+  `EXECUTE_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `EXECUTE_STATUS` int NOT NULL DEFAULT 0,
   `GROUP_ID` varchar(64) NULL,
   `GUID` varchar(64) NULL,
-  `GetLpnId` text NULL,
   `ID` varchar(64) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
@@ -1708,8 +1700,7 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task_detail` (
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` text NULL,
   `SRC_LINE_NO` varchar(64) NULL,
-  `SetProperty` text NULL,
-  `TASK_QTY` decimal(24,8) NULL,
+  `TASK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TO_CASE_ID` varchar(64) NULL,
   `TO_LOC` varchar(64) NULL,
   `TO_LPN_ID` varchar(64) NULL,
@@ -1780,7 +1771,6 @@ CREATE TABLE IF NOT EXISTS `disassembly_detail` (
   `CASE_ID` varchar(64) NULL,
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
-  `ClearInDtoUserInfo` text NULL,
   `DISASSEMBLY_CONFIRM_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `DISASSEMBLY_DETAIL_STATUS` varchar(64) NULL,
   `DISASSEMBLY_DREMARK` text NULL,
@@ -1796,13 +1786,12 @@ CREATE TABLE IF NOT EXISTS `disassembly_detail` (
   `DISASSEMBLY_DUDF9` text NULL,
   `DISASSEMBLY_ID` varchar(64) NOT NULL,
   `DISASSEMBLY_PICK_ID` varchar(64) NULL,
-  `DISASSEMBLY_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `DISASSEMBLY_QTY` decimal(24,8) NULL,
   `DISASSEMBLY_STATUS` varchar(64) NULL,
   `EXPIRE_DATE` datetime NULL,
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
-  `GetCheckLotAndKeyLot` text NULL,
   `KEY_LOT` varchar(64) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
@@ -1838,7 +1827,6 @@ CREATE TABLE IF NOT EXISTS `disassembly_detail` (
   `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
   `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
   `LPN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
   `PRODUCE_DATE` datetime NULL,
@@ -1882,7 +1870,6 @@ CREATE TABLE IF NOT EXISTS `disassembly_order` (
   `EXTERNAL_DISASSEMBLY_ID` varchar(64) NULL,
   `IS_BILLING` varchar(64) NULL,
   `MANUFACTURE_PLAN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `OMS_LINE_ID` decimal(24,8) NULL,
   `OMS_ORDER_ID` varchar(64) NULL,
   `ORDER_CATEGORY` text NULL,
@@ -2015,7 +2002,11 @@ CREATE TABLE IF NOT EXISTS `distribute_rule_detail` (
 
 CREATE TABLE IF NOT EXISTS `distribute_rule_relation` (
   `DISTRIBUTE_RULE_ID` varchar(64) NOT NULL,
+  `INBOUND_TABLE` text NULL,
+  `INBOUND_TABLE_FIELD` text NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `OUTBOUND_TABLE` text NULL,
+  `OUTBOUND_TABLE_FIELD` text NULL,
   PRIMARY KEY (`DISTRIBUTE_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -2034,7 +2025,9 @@ CREATE TABLE IF NOT EXISTS `ds` (
 
 CREATE TABLE IF NOT EXISTS `early_warning_notice_template` (
   `EMAIL_TITLE` text NULL,
-  `NOTICE_CONTENT` text NULL
+  `NOTICE_CONTENT` text NULL,
+  `NOTICE_TEMPLATE` varchar(64) NOT NULL,
+  PRIMARY KEY (`NOTICE_TEMPLATE`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `early_warning_result_contract` (
@@ -2375,7 +2368,7 @@ CREATE TABLE IF NOT EXISTS `generate_task_rule_detail` (
   `TASK_ASSIGN_RULE_ID` varchar(64) NULL,
   `TASK_CONTAINER_RULE_ID` varchar(64) NULL,
   `TASK_DIMENSION` text NULL,
-  `TASK_STATUS` int NOT NULL DEFAULT 0,
+  `TASK_STATUS` varchar(64) NULL,
   `ZONE_ID` varchar(64) NULL,
   PRIMARY KEY (`GENERATE_TASK_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -2436,10 +2429,6 @@ CREATE TABLE IF NOT EXISTS `grid_port_rule_setting_detail` (
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
-CREATE TABLE IF NOT EXISTS `grid_port_sequence` (
-  `_` text NULL
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
-
 CREATE TABLE IF NOT EXISTS `group_support_rule` (
   `GROUP_SUPPORT_RULE_ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
@@ -2459,7 +2448,7 @@ CREATE TABLE IF NOT EXISTS `group_support_strategy` (
   `LINE_ID` int NOT NULL DEFAULT 0,
   `SKU_FIRST_CONTAINER_ID` varchar(64) NULL,
   `SKU_SECOND_CONTAINER_ID` varchar(64) NULL,
-  PRIMARY KEY (`GROUP_SUPPORT_STRATEGY_ID`)
+  PRIMARY KEY (`GROUP_SUPPORT_STRATEGY_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `handlabel_order` (
@@ -2526,7 +2515,7 @@ CREATE TABLE IF NOT EXISTS `handover_order` (
   `H_UDF1` text NULL,
   `TOTAL_ORDER_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_PACKAGE_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
-  `TOTAL_SKU_COUNT` decimal(24,8) NULL,
+  `TOTAL_SKU_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_WEIGHT` decimal(24,8) NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
@@ -2628,7 +2617,9 @@ CREATE TABLE IF NOT EXISTS `import_setting_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `interface_setting` (
-  `INTERFACE_URL` text NULL
+  `INTERFACE_URL` text NULL,
+  `PLATFORM_INTERFACE_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`PLATFORM_INTERFACE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_adj` (
@@ -2664,7 +2655,7 @@ CREATE TABLE IF NOT EXISTS `inv_adj` (
 CREATE TABLE IF NOT EXISTS `inv_adj_detail` (
   `ADJ_CONFIRM_BY` text NULL,
   `ADJ_CONFIRM_DATE` datetime NULL,
-  `ADJ_CONFIRM_QTY` decimal(24,8) NULL,
+  `ADJ_CONFIRM_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `ADJ_DETAIL_REMARK` text NULL,
   `ADJ_DETAIL_UDF1` text NULL,
   `ADJ_DETAIL_UDF10` text NULL,
@@ -2681,8 +2672,7 @@ CREATE TABLE IF NOT EXISTS `inv_adj_detail` (
   `ADJ_STATUS_SC` int NOT NULL DEFAULT 0,
   `AVAELABEL_QTY` decimal(24,8) NULL,
   `CASE_ID` varchar(64) NULL,
-  `ClearInDtoUserInfo` text NULL,
-  `DIFF_QTY` decimal(24,8) NULL,
+  `DIFF_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `DIFF_REASON` text NULL,
   `EA_UOM_ID` varchar(64) NULL,
   `EXPIRE_DATE` datetime NULL,
@@ -2710,7 +2700,7 @@ CREATE TABLE IF NOT EXISTS `inv_adj_detail` (
   `LPN_ID` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PRODUCE_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NULL,
   `RECEIPT_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
@@ -2964,9 +2954,9 @@ CREATE TABLE IF NOT EXISTS `inv_count_detail` (
   `COUNTED_DATE` datetime NULL,
   `COUNT_CASE_QTY` decimal(24,8) NULL,
   `COUNT_ED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `COUNT_QTY` decimal(24,8) NULL,
+  `COUNT_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NULL,
-  `DIFF_QTY` decimal(24,8) NULL,
+  `DIFF_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `EA_UOM_ID` varchar(64) NULL,
   `EQUIPMENT_CODE` varchar(64) NULL,
   `EXPIRE_DATE` datetime NULL,
@@ -2994,7 +2984,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_detail` (
   `INVCOUNT_TASK_ID` varchar(64) NULL,
   `INV_CASE_QTY` decimal(24,8) NULL,
   `INV_COUNT_DIFF_REASON` text NULL,
-  `INV_QTY` decimal(24,8) NULL,
+  `INV_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `IS_ADD` varchar(64) NULL,
   `IS_CREATE_DEVICE_TASK` varchar(64) NULL,
   `IS_DIFF` varchar(64) NULL,
@@ -3065,8 +3055,8 @@ CREATE TABLE IF NOT EXISTS `inv_count_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_count_difference_rule` (
-  `GetByID` text NULL,
   `INVCOUNT_DIFF_RULE_ID` varchar(64) NULL,
+  `INV_COUNT_DIFFERENCE_RULE_ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_DEFAULT` varchar(64) NULL,
   `IS_OVERAGE_EARLIEST` varchar(64) NULL,
@@ -3075,7 +3065,8 @@ CREATE TABLE IF NOT EXISTS `inv_count_difference_rule` (
   `IS_SHORTAGE_EARLIEST` varchar(64) NULL,
   `IS_SHORTAGE_LATELY` varchar(64) NULL,
   `OVERAGE_LOT_MATCH_DIMENSION` text NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`INV_COUNT_DIFFERENCE_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_count_plan` (
@@ -3114,7 +3105,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_rule` (
   `INV_COUNT_MODE_SC` varchar(64) NULL,
   `INV_COUNT_PACK_LEVEL` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
-  `IS_ADDUP_COUNT_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_ADDUP_COUNT_QTY` varchar(64) NULL,
   `IS_DEFAULT` varchar(64) NULL,
   `IS_FREE_LOC` varchar(64) NULL,
   `IS_GENERATE_DEVICE_TASK` varchar(64) NULL,
@@ -3122,7 +3113,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_rule` (
   `IS_GEN_OUTBOUND` varchar(64) NULL,
   `IS_INV_HOLD` varchar(64) NULL,
   `IS_REC_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
-  `IS_SINGLE_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_SINGLE_COUNT` varchar(64) NULL,
   `IS_UPDATE_INVENTORY` varchar(64) NULL,
   `IS_WITHOUT_OVERAGE` varchar(64) NULL,
   `IS_WITHOUT_OVERAGE_NO_INV` varchar(64) NULL,
@@ -3210,7 +3201,7 @@ CREATE TABLE IF NOT EXISTS `inv_filter_component` (
   `LPN_INV_STATUS` varchar(64) NULL,
   `LPN_STATUS` varchar(64) NULL,
   `LPN_TYPE_SC` varchar(64) NULL,
-  `PASSAGE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `PASSAGE_ID` varchar(64) NULL,
   `PASSAGE_STATUS` varchar(64) NULL,
   `PROHIBIT_LOC` varchar(64) NULL,
   `RECEIPT_STATUS_SC` int NOT NULL DEFAULT 0,
@@ -3245,8 +3236,18 @@ CREATE TABLE IF NOT EXISTS `inv_hold_detail` (
   `LINE_ID` decimal(24,8) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `inv_info_client` (
+  `DATA_ID` varchar(64) NULL,
+  `DATA_ID_LINE` decimal(24,8) NOT NULL DEFAULT 0,
+  `PROCESS_STEPS` int NOT NULL DEFAULT 0,
+  `PROCESS_STEPS_STATUS` int NOT NULL DEFAULT 0,
+  `WH_ID` varchar(64) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `inv_key_lot` (
-  `INV_QTY` decimal(24,8) NOT NULL DEFAULT 0
+  `INV_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `KEY_LOT` varchar(64) NOT NULL,
+  PRIMARY KEY (`KEY_LOT`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_loc_middle` (
@@ -3270,11 +3271,11 @@ CREATE TABLE IF NOT EXISTS `inv_loc_middle` (
 
 CREATE TABLE IF NOT EXISTS `inv_lot` (
   `ALLOCATED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `GROSS_WGT` decimal(24,8) NULL,
+  `GROSS_WGT` text NULL,
   `HOLD_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `INV_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `LOT` varchar(64) NOT NULL,
-  `NET_WGT` decimal(24,8) NULL,
+  `NET_WGT` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `PICKED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
@@ -3296,7 +3297,6 @@ CREATE TABLE IF NOT EXISTS `inv_lot_loc_lpn_case` (
   `HOLD_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `INV_PRICE` decimal(24,8) NULL,
   `INV_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `InvQty` decimal(24,8) NULL,
   `KEY_LOT` varchar(64) NULL,
   `LOC` varchar(64) NOT NULL,
   `LOT` varchar(64) NOT NULL,
@@ -3368,8 +3368,6 @@ CREATE TABLE IF NOT EXISTS `inv_lot_loc_lpn_case` (
   `LOT_ATTR66` text NULL,
   `LOT_ATTR67` text NULL,
   `LPN_ID` varchar(64) NOT NULL,
-  `LotAtt06` decimal(24,8) NOT NULL DEFAULT 0,
-  `LotNum` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `PICKED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PUTAWAY_QTY` decimal(24,8) NULL,
@@ -3378,12 +3376,9 @@ CREATE TABLE IF NOT EXISTS `inv_lot_loc_lpn_case` (
   `SKU_OWNER_ID` varchar(64) NULL,
   `STATUS` varchar(64) NULL,
   `STOCKUP_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `Sku` text NULL,
   `TAKEUP_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `ToJson` text NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
-  `UpdatedDate` datetime NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`LOT`, `LOC`, `LPN_ID`, `CASE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -3689,7 +3684,7 @@ CREATE TABLE IF NOT EXISTS `inv_otransfer_detail` (
   `OTRD_UDF8` text NULL,
   `OTRD_UDF9` text NULL,
   `OWNER_ID` varchar(64) NULL,
-  `PACK_FACTOR` decimal(24,8) NOT NULL DEFAULT 0,
+  `PACK_FACTOR` decimal(24,8) NULL,
   `PACK_ID` varchar(64) NULL,
   `PACK_QTY` decimal(24,8) NULL,
   `PRODUCE_DATE` datetime NULL,
@@ -3776,7 +3771,7 @@ CREATE TABLE IF NOT EXISTS `inv_otransfer_opick_detail` (
   `TO_LOC` varchar(64) NULL,
   `TO_LOT` varchar(64) NULL,
   `TO_LPN_ID` varchar(64) NULL,
-  `TO_OTRANSFER_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `TO_OTRANSFER_QTY` decimal(24,8) NULL,
   `TO_OWNER_ID` varchar(64) NULL,
   `TO_SKU_ID` varchar(64) NULL,
   `TO_SKU_NAME` text NULL,
@@ -4126,9 +4121,7 @@ CREATE TABLE IF NOT EXISTS `inv_transfer_batch_status` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_transfer_detail` (
-  `Clear` text NULL,
   `EA_UOM_ID` varchar(64) NULL,
-  `ExtendEX` text NULL,
   `FROM_CASE_ID` varchar(64) NULL,
   `FROM_EXPIRE_DATE` datetime NULL,
   `FROM_EXTERNAL_LOT` varchar(64) NULL,
@@ -4171,7 +4164,6 @@ CREATE TABLE IF NOT EXISTS `inv_transfer_detail` (
   `FROM_RECEIPT_DATE` datetime NULL,
   `FROM_SKU_PROPERTY` text NULL,
   `FROM_STORAGE_LOCATION` text NULL,
-  `GetCheckLotAndKeyLot` text NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `OMS_TRANSFER_ID` varchar(64) NULL,
   `OMS_TRANSFER_LINE_ID` decimal(24,8) NULL,
@@ -4291,9 +4283,11 @@ CREATE TABLE IF NOT EXISTS `inv_transfer_status` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `invcompare` (
+  `INVCOMPARE_ID` varchar(64) NOT NULL,
   `INV_COUNT_NO` varchar(64) NULL,
   `UDF1` text NULL,
-  `UDF2` text NULL
+  `UDF2` text NULL,
+  PRIMARY KEY (`INVCOMPARE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inventory_history` (
@@ -4306,7 +4300,6 @@ CREATE TABLE IF NOT EXISTS `inventory_history` (
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
   `CUSTOMER_ID` varchar(64) NULL,
-  `ClearInDtoUserInfo` text NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
   `FREE_STORAGE_DAYS` decimal(24,8) NULL,
   `GUID` varchar(64) NOT NULL,
@@ -4404,7 +4397,7 @@ CREATE TABLE IF NOT EXISTS `label_generate_rule` (
   `DATE_FORMAT` datetime NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_DATE_BASED` varchar(64) NULL,
-  `IS_INCREASE_LENGTH` decimal(24,8) NULL,
+  `IS_INCREASE_LENGTH` varchar(64) NULL,
   `IS_RESET_MONTH` varchar(64) NULL,
   `IS_RESET_YEAR` varchar(64) NULL,
   `LABEL_ALPHA_PREFIX` text NULL,
@@ -4452,7 +4445,6 @@ CREATE TABLE IF NOT EXISTS `load_order` (
   `ACTUAL_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `ACTUAL_SHIP_DATE` datetime NULL,
   `AUDIT_STATUS` varchar(64) NULL,
-  `AuthKey` text NULL,
   `CARRIER_CODE` varchar(64) NULL,
   `CARRIER_ID` varchar(64) NULL,
   `CARRIER_NAME` text NULL,
@@ -4470,7 +4462,6 @@ CREATE TABLE IF NOT EXISTS `load_order` (
   `INSURED_AMOUNT` decimal(24,8) NULL,
   `IS_BILLING` varchar(64) NULL,
   `IS_TRANSFER` varchar(64) NULL,
-  `Ip` text NULL,
   `LANE` text NULL,
   `LD_CONTAINER` text NULL,
   `LOAD_BY` text NULL,
@@ -4490,9 +4481,6 @@ CREATE TABLE IF NOT EXISTS `load_order` (
   `LOAD_UDF7` text NULL,
   `LOAD_UDF8` text NULL,
   `LOAD_UDF9` text NULL,
-  `LangId` text NULL,
-  `LoginUserID` text NULL,
-  `MapperTo` text NULL,
   `ORDER_DATE` datetime NULL,
   `ORDER_EXTERNAL_ID` varchar(64) NULL,
   `ORDER_TYPE` varchar(64) NULL,
@@ -4504,7 +4492,7 @@ CREATE TABLE IF NOT EXISTS `load_order` (
   `STATUS` varchar(64) NULL,
   `STORE_BILL_ID` varchar(64) NULL,
   `TOTAL_CONTAINER_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
+  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
   `TOTAL_LOAD_CASE_QTY` decimal(24,8) NULL,
   `TOTAL_LOAD_QTY` decimal(24,8) NULL,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
@@ -4551,7 +4539,7 @@ CREATE TABLE IF NOT EXISTS `load_order_detail` (
   `LOAD_B_DATE` datetime NULL,
   `LOAD_E_DATE` datetime NULL,
   `LOAD_ID` varchar(64) NOT NULL,
-  `LOAD_QTY` decimal(24,8) NULL,
+  `LOAD_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `LOAD_SEQUENCE` decimal(24,8) NULL,
   `LOAD_STATUS` varchar(64) NULL,
   `LOAD_USER` text NULL,
@@ -4571,7 +4559,7 @@ CREATE TABLE IF NOT EXISTS `load_order_detail` (
   `OWNER_ID` varchar(64) NULL,
   `PACKAGE_NEXT_OPERATION` text NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PALLET_ID` varchar(64) NULL,
   `PICK_ID` varchar(64) NULL,
   `PICK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
@@ -4595,7 +4583,7 @@ CREATE TABLE IF NOT EXISTS `load_order_detail` (
   `START_LOC` varchar(64) NULL,
   `STATUS` varchar(64) NULL,
   `STORE_BILL_ID` varchar(64) NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
+  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
@@ -4674,8 +4662,11 @@ CREATE TABLE IF NOT EXISTS `load_transfer` (
   `LOC_CONVERGE` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `SITE_ID` varchar(64) NULL,
+  `TOTAL_CASE` decimal(24,8) NOT NULL DEFAULT 0,
   `TO_OWNER_ID` varchar(64) NULL,
   `TO_SITE_ID` varchar(64) NULL,
+  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
+  `WEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -4743,7 +4734,6 @@ CREATE TABLE IF NOT EXISTS `location` (
   `CARRIER_TYPE` varchar(64) NULL,
   `COLUMN` text NULL,
   `DOUBLE_EXTENSION_RECORD` text NULL,
-  `FIELD_CODE` varchar(64) NULL,
   `HEIGHT` decimal(24,8) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_LOSE_ID` varchar(64) NULL,
@@ -4778,8 +4768,8 @@ CREATE TABLE IF NOT EXISTS `location` (
   `MAX_LOT_KINDS_QTY` decimal(24,8) NULL,
   `MAX_LPN_QTY` decimal(24,8) NULL,
   `MAX_QTY` decimal(24,8) NULL,
-  `MAX_SKUCLASS_KINDS_QTY` decimal(24,8) NULL,
-  `MAX_SKUGROUP_KINDS_QTY` decimal(24,8) NULL,
+  `MAX_SKUCLASS_KINDS_QTY` int NULL,
+  `MAX_SKUGROUP_KINDS_QTY` int NULL,
   `MAX_SKU_KINDS_QTY` decimal(24,8) NULL,
   `PACK_ID` varchar(64) NULL,
   `PASSAGE` decimal(24,8) NULL,
@@ -4792,7 +4782,6 @@ CREATE TABLE IF NOT EXISTS `location` (
   `STATUS_REASON` varchar(64) NULL,
   `STOP_STATUS` varchar(64) NULL,
   `TZ_UDF1` text NULL,
-  `TryMapTo` text NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
@@ -4856,6 +4845,10 @@ CREATE TABLE IF NOT EXISTS `location_converge_rule_detail` (
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `location_detail` (
+  `PASSAGE` decimal(24,8) NOT NULL DEFAULT 0
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `location_pick_route` (
   `AREA_ID` varchar(64) NULL,
   `ID` varchar(64) NULL,
@@ -4914,10 +4907,11 @@ CREATE TABLE IF NOT EXISTS `long_barcode_rule` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `long_barcode_rule_analysis` (
+  `GUID` varchar(64) NOT NULL,
   `LAST_INDEX` decimal(24,8) NOT NULL DEFAULT 0,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
-  `LONG_BARCODE_RULE_ID` varchar(64) NOT NULL,
-  PRIMARY KEY (`LONG_BARCODE_RULE_ID`, `LINE_ID`)
+  `LONG_BARCODE_RULE_ID` varchar(64) NULL,
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `long_barcode_rule_detail` (
@@ -4953,8 +4947,6 @@ CREATE TABLE IF NOT EXISTS `long_barcode_rule_filter` (
 
 CREATE TABLE IF NOT EXISTS `lot_attribute` (
   `CREATED_DATE` datetime NULL,
-  `ClearProperties` text NULL,
-  `Compare` text NULL,
   `EXPIRE_DATE` datetime NULL,
   `EXTERNAL_LOT` varchar(64) NULL,
   `EXTERNAL_RECEIPT_ID` varchar(64) NULL,
@@ -4973,10 +4965,7 @@ CREATE TABLE IF NOT EXISTS `lot_attribute` (
   `FIELD_VENDOR_ID` varchar(64) NULL,
   `FIELD_WH_ID` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
-  `GetByID` text NULL,
-  `IsNotEmpty` text NULL,
   `KEY_LOT` varchar(64) NULL,
-  `Key` text NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NOT NULL,
   `LOT_ATTR01` text NULL,
@@ -5032,7 +5021,6 @@ CREATE TABLE IF NOT EXISTS `lot_attribute_code` (
   `CHILD_GROUP_ID` varchar(64) NULL,
   `CODE_ID` varchar(64) NOT NULL,
   `CODE_NAME` text NULL,
-  `Code` text NULL,
   `GROUP_ID` varchar(64) NOT NULL,
   `GROUP_NAME` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
@@ -5224,12 +5212,14 @@ CREATE TABLE IF NOT EXISTS `lpn_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `lpn_loc_used` (
+  `GUID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `LOC_CATEGORY_SC` varchar(64) NULL,
   `LOC_USAGE_SC` varchar(64) NULL,
   `LPN_TYPE_SC` varchar(64) NULL,
   `PALLET_LOAD_LIMIT_VAL` decimal(24,8) NULL,
-  `PALLET_LOAD_LIMIT_VAL_UOM` varchar(64) NULL
+  `PALLET_LOAD_LIMIT_VAL_UOM` varchar(64) NULL,
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `maintenance_order` (
@@ -5242,7 +5232,6 @@ CREATE TABLE IF NOT EXISTS `maintenance_order` (
   `MAINTENANCE_ORDER_ID` varchar(64) NOT NULL,
   `MAINTENANCE_ORDER_STATUS_SC` int NOT NULL DEFAULT 0,
   `MAINTENANCE_PLAN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `ORIGINAL_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `OWNER_ID` varchar(64) NULL,
   `TOTAL_LOC_QTY` decimal(24,8) NOT NULL DEFAULT 0,
@@ -5261,9 +5250,8 @@ CREATE TABLE IF NOT EXISTS `maintenance_order_detail` (
   `MAINTENANCE_METHOD_SC` varchar(64) NULL,
   `MAINTENANCE_ORDER_ID` varchar(64) NOT NULL,
   `MAINTENANCE_ORDER_STATUS_SC` int NOT NULL DEFAULT 0,
-  `MAINTENANCE_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `MAINTENANCE_QTY` decimal(24,8) NULL,
   `MAINTENANCE_RESULT_SC` varchar(64) NULL,
-  `MapTo` text NULL,
   `SKU_ID` varchar(64) NULL,
   PRIMARY KEY (`MAINTENANCE_ORDER_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -5389,7 +5377,7 @@ CREATE TABLE IF NOT EXISTS `maintenance_tracking_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `manual_allocate` (
-  `SEQ_NO` decimal(24,8) NOT NULL DEFAULT 0
+  `SEQ_NO` varchar(64) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `manufacture_plan` (
@@ -5421,7 +5409,7 @@ CREATE TABLE IF NOT EXISTS `manufacture_required` (
   `ORDER_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `OWNER_ID` varchar(64) NULL,
   `PLANED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `PRIORITY` decimal(24,8) NOT NULL DEFAULT 0,
+  `PRIORITY` text NULL,
   `REQUIREMENT_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
@@ -5536,9 +5524,7 @@ CREATE TABLE IF NOT EXISTS `oms_trans_data` (
   `SOURCE_TRANS_TYPE` varchar(64) NULL,
   `TRANS_ID` varchar(64) NULL,
   `TRANS_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `TRANS_TYPE` varchar(64) NULL,
-  `WhGid` text NULL,
-  `WhId` text NULL
+  `TRANS_TYPE` varchar(64) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `operation_check_rule` (
@@ -5633,7 +5619,6 @@ CREATE TABLE IF NOT EXISTS `order_change_history` (
 CREATE TABLE IF NOT EXISTS `owner` (
   `ALLOCATE_RULE_ID` varchar(64) NULL,
   `ASN_ALPHA_PREFIX` text NULL,
-  `AttService` text NULL,
   `BARCODE_RULE_ID` varchar(64) NULL,
   `BOM_VALIDATION_RULE_ID` varchar(64) NULL,
   `CARTON_GROUP` text NULL,
@@ -5650,7 +5635,7 @@ CREATE TABLE IF NOT EXISTS `owner` (
   `INVCOUNT_RULE_ID` varchar(64) NULL,
   `IN_LOC` varchar(64) NULL,
   `IS_ACTIVE` varchar(64) NULL,
-  `IS_CHECK_WEIGHT_DIFFERENCE` decimal(24,8) NULL,
+  `IS_CHECK_WEIGHT_DIFFERENCE` varchar(64) NULL,
   `LOT_TEMPLATE_ID` varchar(64) NULL,
   `MERGE_RULE_ID` varchar(64) NULL,
   `MOVE_PUTAWAY_RULE_ID` varchar(64) NULL,
@@ -5966,7 +5951,7 @@ CREATE TABLE IF NOT EXISTS `pack_detail` (
   `ORDER_LINE_ID` decimal(24,8) NULL,
   `PACK_ID` varchar(64) NOT NULL,
   `PACK_LEVEL` varchar(64) NOT NULL,
-  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(24,8) NULL,
   `PALLET_HI` decimal(24,8) NULL,
   `PALLET_TI` decimal(24,8) NULL,
   `QTY` decimal(24,8) NOT NULL DEFAULT 0,
@@ -6005,6 +5990,10 @@ CREATE TABLE IF NOT EXISTS `passage` (
   `PUTDOWN_PORT_LOC` varchar(64) NULL,
   `STATUS` varchar(64) NULL,
   PRIMARY KEY (`PASSAGE_ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+CREATE TABLE IF NOT EXISTS `passage_detail` (
+  `STATUS` int NOT NULL DEFAULT 0
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `payment_mode` (
@@ -6058,9 +6047,14 @@ CREATE TABLE IF NOT EXISTS `personnel_manage` (
   PRIMARY KEY (`PERSONNEL_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `pfep` (
+  `PFEP_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`PFEP_ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `pfep_production_line` (
   `MATERIAL_CONSUME_STATION` text NULL,
-  `PRODUCTION_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `PRODUCTION_LINE_ID` varchar(64) NOT NULL,
   `SKU_GID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
   `STORAGE_LOC` varchar(64) NULL,
@@ -6126,6 +6120,19 @@ CREATE TABLE IF NOT EXISTS `print_record_history` (
   `PRINT_ORDER_TYPE` varchar(64) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `print_template` (
+  `DETAIL_CONTENT` text NULL,
+  `HEADER_CONTENT` text NULL,
+  `PRINT_TEMPLATE_ID` varchar(64) NOT NULL,
+  `SQL_CONTENT` text NULL,
+  `SUM_FIELD` text NULL,
+  `UDF1` text NULL,
+  `UDF2` text NULL,
+  `UDF3` text NULL,
+  `UDF4` text NULL,
+  PRIMARY KEY (`PRINT_TEMPLATE_ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `produce_scrap` (
   `ADJ_ID` varchar(64) NULL,
   `PRODUCE_SCRAP_ID` varchar(64) NOT NULL,
@@ -6178,7 +6185,7 @@ CREATE TABLE IF NOT EXISTS `produce_scrap_status` (
 CREATE TABLE IF NOT EXISTS `production_line` (
   `COMPLETE_LOC` varchar(64) NULL,
   `IS_ACTIVE` varchar(64) NULL,
-  `PRODUCTION_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `PRODUCTION_LINE_ID` varchar(64) NOT NULL,
   `PRODUCTION_LINE_NAME` text NULL,
   `PRODUCTION_LOC` varchar(64) NULL,
   `PRODUCTION_SHIFT_UDF2` text NULL,
@@ -6186,7 +6193,9 @@ CREATE TABLE IF NOT EXISTS `production_line` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `production_shift` (
-  `PRODUCTION_SHIFT_UDF1` text NULL
+  `PRODUCTION_SHIFT_ID` varchar(64) NOT NULL,
+  `PRODUCTION_SHIFT_UDF1` text NULL,
+  PRIMARY KEY (`PRODUCTION_SHIFT_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `production_statistical` (
@@ -6245,9 +6254,12 @@ CREATE TABLE IF NOT EXISTS `purchase_contract` (
   PRIMARY KEY (`CGHTQDID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `purchase_order_detail` (
+  `OWNER_ID` varchar(64) NULL,
+  `SKU_ID` varchar(64) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `putaway_detail` (
-  `Actionm` text NULL,
-  `AutoMapper` text NULL,
   `CASE_ID` varchar(64) NULL,
   `CREATED_DATE` datetime NULL,
   `EA_UOM_ID` varchar(64) NULL,
@@ -6289,11 +6301,10 @@ CREATE TABLE IF NOT EXISTS `putaway_detail` (
   `LOT_ATTR25` text NULL,
   `LOT_ATTR26` datetime NULL,
   `LOT_ATTR27` datetime NULL,
-  `LOT_ATTR28` decimal(24,8) NOT NULL DEFAULT 0,
-  `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
-  `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
+  `LOT_ATTR28` decimal(24,8) NULL,
+  `LOT_ATTR29` decimal(24,8) NULL,
+  `LOT_ATTR30` decimal(24,8) NULL,
   `LPN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `NET_WGT` decimal(24,8) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
@@ -6321,12 +6332,12 @@ CREATE TABLE IF NOT EXISTS `putaway_detail` (
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_VOLUME` decimal(24,8) NULL,
   `TRANSACTION_ID` varchar(64) NULL,
-  `UNIT_PRICE` decimal(24,8) NOT NULL DEFAULT 0,
+  `UNIT_PRICE` decimal(24,8) NULL,
   `UOM_ID` varchar(64) NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `VENDOR_ID` varchar(64) NULL,
-  `VOLUME` decimal(24,8) NULL,
+  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`RECEIPT_ID`, `RECEIPT_LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -6569,9 +6580,9 @@ CREATE TABLE IF NOT EXISTS `putaway_task_detail` (
   `LOT_ATTR25` text NULL,
   `LOT_ATTR26` datetime NULL,
   `LOT_ATTR27` datetime NULL,
-  `LOT_ATTR28` decimal(24,8) NOT NULL DEFAULT 0,
-  `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
-  `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
+  `LOT_ATTR28` decimal(24,8) NULL,
+  `LOT_ATTR29` decimal(24,8) NULL,
+  `LOT_ATTR30` decimal(24,8) NULL,
   `LPN_ID` varchar(64) NULL,
   `NET_WGT` decimal(24,8) NULL,
   `OPERATION_DEVICE_TYPE` varchar(64) NULL,
@@ -6616,7 +6627,7 @@ CREATE TABLE IF NOT EXISTS `putaway_task_detail` (
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `VENDOR_ID` varchar(64) NULL,
-  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
+  `VOLUME` decimal(24,8) NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -6705,7 +6716,7 @@ CREATE TABLE IF NOT EXISTS `qc_detail` (
   `NET_WGT` decimal(24,8) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(24,8) NULL,
   `PRODUCE_DATE` datetime NULL,
   `QCD_QTY` decimal(24,8) NULL,
   `QCD_REMARK` text NULL,
@@ -6930,6 +6941,14 @@ CREATE TABLE IF NOT EXISTS `rc_role_manage` (
   `ROLE_VALUE` text NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `rcv_receipt_header` (
+  `CREATED_DATE` datetime NULL,
+  `IS_RECEIPT_PALLETIZED` varchar(64) NULL,
+  `RECEIPT_STATUS_SC` int NOT NULL DEFAULT 0,
+  `RECEIPT_TYPE_SC` varchar(64) NULL,
+  `TOTAL_EXPECTED_QTY` decimal(24,8) NOT NULL DEFAULT 0
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `receipt` (
   `ACTUAL_ARRIVAL_DATE` datetime NULL,
   `APPOINTMENT_ORDER_ID` varchar(64) NULL,
@@ -6978,7 +6997,7 @@ CREATE TABLE IF NOT EXISTS `receipt` (
   `TOTAL_AMOUNT` decimal(24,8) NULL,
   `TOTAL_ARRIVED_QTY` decimal(24,8) NULL,
   `TOTAL_EXPECTED_QTY` decimal(24,8) NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
+  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_PUTAWAY_QTY` decimal(24,8) NULL,
   `TOTAL_RECEIVED_QTY` decimal(24,8) NULL,
@@ -7056,30 +7075,29 @@ CREATE TABLE IF NOT EXISTS `receipt_detail` (
   `DISTRIBUTE_STATUS_SC` int NOT NULL DEFAULT 0,
   `EA_UOM_ID` varchar(64) NULL,
   `EXPECTED_QTY` decimal(24,8) NULL,
-  `EXTERNAL_LINE_ID` varchar(64) NULL,
+  `EXTERNAL_LINE_ID` decimal(24,8) NULL,
   `EXTERNAL_RECEIPT_ID` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
-  `GROSS_WGT` decimal(24,8) NULL,
+  `GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `HEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
+  `ID` varchar(64) NULL,
   `INBOUND_ID` varchar(64) NULL,
   `INBOUND_LINE_ID` int NULL,
   `IS_EDI_SYNC_FLG` varchar(64) NULL,
   `IS_GENERATE_QC` varchar(64) NULL,
   `IS_RADICAL_MATERIAL` varchar(64) NULL,
-  `Key` text NULL,
   `LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
-  `LotAttributeByRD` text NULL,
-  `MODEL_PACK_QTY_STR` decimal(24,8) NULL,
+  `MODEL_PACK_QTY_STR` text NULL,
   `NET_WGT` decimal(24,8) NULL,
   `ORIGINAL_LINE_ID` decimal(24,8) NULL,
   `ORIGINAL_QTY` decimal(24,8) NULL,
   `ORIGINAL_SKU_PROPERTY` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PALLETIZED_QTY` decimal(24,8) NULL,
   `PO_ID` varchar(64) NULL,
   `PO_LINE_ID` decimal(24,8) NULL,
@@ -7103,17 +7121,17 @@ CREATE TABLE IF NOT EXISTS `receipt_detail` (
   `TALLY_GROUP_ID` varchar(64) NULL,
   `TALLY_RULES_ID` varchar(64) NULL,
   `TOTAL_AMOUNT` decimal(24,8) NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
+  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_VOLUME` decimal(24,8) NULL,
-  `UNIT_PRICE` decimal(24,8) NULL,
+  `TO_LOC` varchar(64) NULL,
+  `UNIT_PRICE` decimal(24,8) NOT NULL DEFAULT 0,
   `UOM_ID` varchar(64) NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `VENDOR_ID` varchar(64) NULL,
   `VENDOR_NAME` text NULL,
-  `VOLUME` decimal(24,8) NULL,
-  `Value` decimal(24,8) NOT NULL DEFAULT 0,
+  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
   `WH_ID` varchar(64) NULL,
   `WIDTH` decimal(24,8) NOT NULL DEFAULT 0,
   PRIMARY KEY (`RECEIPT_ID`, `LINE_ID`)
@@ -7130,7 +7148,6 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
   `COMPLETE_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
-  `ClearInDtoUserInfo` text NULL,
   `DAMAGE_REASON_SC` varchar(64) NULL,
   `DN_NO` varchar(64) NULL,
   `EA_UOM_ID` varchar(64) NULL,
@@ -7143,7 +7160,6 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
   `FIRST_RECEIPT_DATE` datetime NULL,
   `GROSS_WGT` decimal(24,8) NULL,
   `GUID` varchar(64) NOT NULL,
-  `GetCheckLotAndKeyLot` text NULL,
   `HEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
   `HISTORY_ID` varchar(64) NULL,
   `IS_EDI_SYNC_FLG` varchar(64) NULL,
@@ -7181,17 +7197,16 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
   `LOT_ATTR25` text NULL,
   `LOT_ATTR26` datetime NULL,
   `LOT_ATTR27` datetime NULL,
-  `LOT_ATTR28` decimal(24,8) NULL,
-  `LOT_ATTR29` decimal(24,8) NULL,
-  `LOT_ATTR30` decimal(24,8) NULL,
+  `LOT_ATTR28` decimal(24,8) NOT NULL DEFAULT 0,
+  `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
+  `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
   `LPN_ID` varchar(64) NULL,
   `NET_WGT` decimal(24,8) NULL,
-  `NonMap` text NULL,
   `OPERATION_DEVICE_TYPE` varchar(64) NULL,
   `ORGINBOUND_ORDER_ID` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PRODUCE_DATE` datetime NULL,
   `QC_LOT` varchar(64) NULL,
   `RDH_UDF1` text NULL,
@@ -7226,13 +7241,13 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_VOLUME` decimal(24,8) NULL,
   `TRANS_ID` varchar(64) NULL,
-  `UNIT_PRICE` decimal(24,8) NULL,
+  `UNIT_PRICE` decimal(24,8) NOT NULL DEFAULT 0,
   `UOM_ID` varchar(64) NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `VENDOR_ID` varchar(64) NULL,
   `VIRD_GUID` varchar(64) NULL,
-  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
+  `VOLUME` decimal(24,8) NULL,
   `WH_ID` varchar(64) NULL,
   `WIDTH` decimal(24,8) NOT NULL DEFAULT 0,
   PRIMARY KEY (`GUID`)
@@ -7271,11 +7286,11 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_lot` (
   `LOT_ATTR23` text NULL,
   `LOT_ATTR24` text NULL,
   `LOT_ATTR25` text NULL,
-  `LOT_ATTR26` datetime NULL,
-  `LOT_ATTR27` datetime NULL,
-  `LOT_ATTR28` decimal(24,8) NOT NULL DEFAULT 0,
-  `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
-  `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
+  `LOT_ATTR26` text NULL,
+  `LOT_ATTR27` text NULL,
+  `LOT_ATTR28` decimal(24,8) NULL,
+  `LOT_ATTR29` decimal(24,8) NULL,
+  `LOT_ATTR30` decimal(24,8) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PRODUCE_DATE` datetime NULL,
   `PROPERTY3` text NULL,
@@ -7295,13 +7310,15 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_lpn` (
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
   `EA_UOM_ID` varchar(64) NULL,
+  `ENABLE` text NULL,
   `EXPIRE_DATE` datetime NULL,
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
   `FILEID` text NULL,
+  `ID` varchar(64) NULL,
   `IS_ATTACHMENT` varchar(64) NULL,
   `IS_RECEIVED` varchar(64) NULL,
-  `IS_UPDATE_PALLET_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_UPDATE_PALLET_QTY` varchar(64) NULL,
   `LINE_ID` varchar(64) NOT NULL,
   `LOC` varchar(64) NULL,
   `LOT_ATTR01` text NULL,
@@ -7329,13 +7346,14 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_lpn` (
   `LOT_ATTR23` text NULL,
   `LOT_ATTR24` text NULL,
   `LOT_ATTR25` text NULL,
-  `LOT_ATTR26` datetime NULL,
-  `LOT_ATTR27` datetime NULL,
+  `LOT_ATTR26` text NULL,
+  `LOT_ATTR27` text NULL,
   `LOT_ATTR28` decimal(24,8) NOT NULL DEFAULT 0,
   `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
   `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
   `LPN_ID` varchar(64) NULL,
   `MATCH_STATUS` int NOT NULL DEFAULT 0,
+  `OFFLINE_RECEIVING_NUMBER` text NULL,
   `OTHER_ID` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
@@ -7343,6 +7361,7 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_lpn` (
   `PALLETIZED_QTY` decimal(24,8) NULL,
   `PALLET_STATUS` int NOT NULL DEFAULT 0,
   `PRODUCE_DATE` datetime NULL,
+  `QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `RDL_UDF01` text NULL,
   `RDL_UDF02` text NULL,
   `RDL_UDF03` text NULL,
@@ -7364,6 +7383,7 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_lpn` (
   `RECEIVED_BY` text NULL,
   `RECEIVED_DATE` datetime NULL,
   `RELATEMANUAL` text NULL,
+  `RESIDUAL_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` text NULL,
   `SKU_OWNER_ID` varchar(64) NULL,
@@ -7371,6 +7391,7 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_lpn` (
   `STORAGE_LOCATION` text NULL,
   `TALLY_GROUP_ID` varchar(64) NULL,
   `TALLY_RULES_ID` varchar(64) NULL,
+  `TO_LOC` varchar(64) NULL,
   `UOM_ID` varchar(64) NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
@@ -7665,7 +7686,7 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
 
 CREATE TABLE IF NOT EXISTS `receipt_sign_detail` (
   `RECEIPT_HISTORY_GUID` varchar(64) NULL,
-  `SIGN_QTY` decimal(24,8) NOT NULL DEFAULT 0
+  `SIGN_QTY` int NOT NULL DEFAULT 0
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_trade_partner` (
@@ -7688,6 +7709,7 @@ CREATE TABLE IF NOT EXISTS `receipt_transport` (
   `LOADING_TYPE_SC` varchar(64) NULL,
   `RECEIPT_ID` varchar(64) NOT NULL,
   `SRC_PORT` text NULL,
+  `TRAILER_NUMBER` text NULL,
   `TRANSPORT_MODE_GID` varchar(64) NULL,
   `TRANSPORT_MODE_ID` varchar(64) NULL,
   `VEHICLE_NUMBER` text NULL,
@@ -7831,13 +7853,11 @@ CREATE TABLE IF NOT EXISTS `replenishment` (
   `FROM_LOC` varchar(64) NULL,
   `FROM_LOT` varchar(64) NULL,
   `FROM_LPN_ID` varchar(64) NULL,
-  `GetValueFields` text NULL,
   `IS_CREATE_DEVICE_TASK` varchar(64) NULL,
   `IS_FULL_CASE` tinyint(1) NOT NULL DEFAULT 0,
   `IS_PRINT` varchar(64) NULL,
   `IS_PUSH_REPTASK` varchar(64) NULL,
   `IS_SYNC_UPD` varchar(64) NULL,
-  `IsLowStock` decimal(24,8) NOT NULL DEFAULT 0,
   `LOC_REGION` text NULL,
   `LOC_ZONE` text NULL,
   `LOT` varchar(64) NULL,
@@ -7970,11 +7990,11 @@ CREATE TABLE IF NOT EXISTS `replenishment_advice_order` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `replenishment_advice_order_detail` (
-  `COMPLETED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `COMPLETED_QTY` decimal(24,8) NULL,
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
   `LIKU_INV_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `LINE_ID` varchar(64) NOT NULL,
   `LOC` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PLAN_QTY` decimal(24,8) NOT NULL DEFAULT 0,
@@ -8189,7 +8209,9 @@ CREATE TABLE IF NOT EXISTS `review_packing_rule` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `review_work_bench_setting` (
-  `PAGE_CONFIG` text NULL
+  `PAGE_CONFIG` text NULL,
+  `REVIEW_WORK_BENCH_SETTING_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`REVIEW_WORK_BENCH_SETTING_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `rework_lot_transfer` (
@@ -8262,7 +8284,7 @@ CREATE TABLE IF NOT EXISTS `rotation_rule_detail` (
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `ROTATION_FIELD` text NULL,
   `ROTATION_RULE_ID` varchar(64) NOT NULL,
-  `SORT_MODE_SC` decimal(24,8) NOT NULL DEFAULT 0,
+  `SORT_MODE_SC` varchar(64) NULL,
   `TABLE_NAME` text NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`ROTATION_RULE_ID`, `LINE_ID`)
@@ -8475,7 +8497,7 @@ CREATE TABLE IF NOT EXISTS `serial_rule` (
   `IS_FIXED_CHARACTER_CHECK` varchar(64) NULL,
   `IS_MUST_PARSED` varchar(64) NULL,
   `SERIAL_BUSINESS` text NULL,
-  `SERIAL_LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
+  `SERIAL_LENGTH` text NULL,
   `SERIAL_PREFIX` text NULL,
   `SERIAL_RULE_ID` varchar(64) NOT NULL,
   `SERIAL_RULE_NAME` text NULL,
@@ -8501,11 +8523,11 @@ CREATE TABLE IF NOT EXISTS `serial_rule_detail` (
   `IS_MUST_PARSED` varchar(64) NULL,
   `IS_PARSED` varchar(64) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
-  `PARSED_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
+  `PARSED_COUNT` text NULL,
   `PROCESS_LOGIC_SC` varchar(64) NULL,
   `RULE_CALL_NAME` text NULL,
   `SEPARATORS` text NULL,
-  `SERIAL_LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
+  `SERIAL_LENGTH` text NULL,
   `SERIAL_PREFIX` text NULL,
   `SERIAL_RULE_ID` varchar(64) NOT NULL,
   `SERIAL_SUFFIX` text NULL,
@@ -8608,7 +8630,6 @@ CREATE TABLE IF NOT EXISTS `shipping_container` (
   `LOC_CONVERGE_TASK_ID` varchar(64) NULL,
   `LPN_NO` varchar(64) NULL,
   `MIXED_CASE_QTY` int NULL,
-  `MapTo` text NULL,
   `PACK_ID` varchar(64) NULL,
   `PICK_AREA` text NULL,
   `PICK_MODE` text NULL,
@@ -8666,7 +8687,7 @@ CREATE TABLE IF NOT EXISTS `shipping_container_detail` (
   `MIX_CONTAINER_FLAG` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PICK_ID` varchar(64) NULL,
-  `REVIEW_QTY` decimal(24,8) NULL,
+  `REVIEW_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `SCONTAINER_DUDF1` text NULL,
   `SCONTAINER_DUDF10` text NULL,
   `SCONTAINER_DUDF2` text NULL,
@@ -8678,9 +8699,9 @@ CREATE TABLE IF NOT EXISTS `shipping_container_detail` (
   `SHIPPING_PICK_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` text NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
+  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
-  `TOTAL_VOLUME` decimal(24,8) NULL,
+  `TOTAL_VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `WAVE_ID` varchar(64) NULL,
@@ -8755,7 +8776,7 @@ CREATE TABLE IF NOT EXISTS `shipping_detail_history` (
   `EXPIRE_DATE` datetime NULL,
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
-  `GROSS_WGT` decimal(24,8) NULL,
+  `GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `IS_SHIPPING_INTRANSIT` varchar(64) NULL,
   `KEY_LOT` varchar(64) NULL,
   `LINE_NO` decimal(24,8) NOT NULL DEFAULT 0,
@@ -8831,7 +8852,7 @@ CREATE TABLE IF NOT EXISTS `shipping_detail_history` (
   `SKU_OWNER_ID` varchar(64) NULL,
   `SKU_PROPERTY` text NULL,
   `STORAGE_LOCATION` text NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
+  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_VOLUME` decimal(24,8) NULL,
   `TO_CASE_ID` varchar(64) NULL,
@@ -8960,6 +8981,7 @@ CREATE TABLE IF NOT EXISTS `shipping_equipment_detail` (
   `SHIPPING_EQUIPMENT_UDF8` text NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `TEL` text NULL,
+  `TOTAL_GROSS_WEIGHT` decimal(24,8) NULL,
   `TOTAL_PACKAGE` decimal(24,8) NULL,
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
@@ -9057,6 +9079,11 @@ CREATE TABLE IF NOT EXISTS `shipping_intransit_status` (
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `shipping_lot_detail_copy` (
+  `PICKED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `STOCKUP_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `shipping_operation` (
   `OPERATION_DATE` datetime NULL,
   `OPERATION_ID` varchar(64) NOT NULL,
@@ -9092,7 +9119,6 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `CREATED_DATE` datetime NULL,
   `CUSTOMER_ID` varchar(64) NULL,
   `CUSTOMER_STATUS_SC` varchar(64) NULL,
-  `CompareDiffFields` text NULL,
   `DEST_WH_GID` varchar(64) NULL,
   `DEST_WH_ID` varchar(64) NULL,
   `DISEASE_TYPE_SC` varchar(64) NULL,
@@ -9143,6 +9169,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `ROUTE_ID` varchar(64) NULL,
   `SCONTAINER_QTY` decimal(24,8) NULL,
   `SERVICE_TYPE` varchar(64) NULL,
+  `SHIPPINGPLAN_NO` varchar(64) NULL,
   `SHIPPING_CONTAINER_ID` varchar(64) NULL,
   `SHIPPING_LOAD_STATUS` int NOT NULL DEFAULT 0,
   `SHIPPING_ORDER_ID` varchar(64) NOT NULL,
@@ -9161,7 +9188,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `TOTAL_ALLOCATED_QTY` decimal(24,8) NULL,
   `TOTAL_AMOUNT` decimal(24,8) NULL,
   `TOTAL_CASE_QTY` decimal(24,8) NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
+  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
   `TOTAL_INVOICE_AMOUNT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_ORDER_QTY` decimal(24,8) NULL,
@@ -9172,7 +9199,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `TOTAL_REP_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_REVIEWED_QTY` decimal(24,8) NULL,
   `TOTAL_SHIPPED_QTY` decimal(24,8) NULL,
-  `TOTAL_SIGN_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `TOTAL_SIGN_QTY` decimal(24,8) NULL,
   `TOTAL_STOCKUP_QTY` decimal(24,8) NULL,
   `TOTAL_VOLUME` decimal(24,8) NULL,
   `UPDATED_BY` text NULL,
@@ -9215,6 +9242,13 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `CONSIGN_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
+  `DEST_ADDRESS` text NULL,
+  `DEST_CITY` text NULL,
+  `DEST_CODE` varchar(64) NULL,
+  `DEST_DISTRICT` text NULL,
+  `DEST_NAME` text NULL,
+  `DEST_PROVINCE` text NULL,
+  `DEST_ZIP_CODE` varchar(64) NULL,
   `DIVISION_ID` varchar(64) NULL,
   `EA_UOM_ID` varchar(64) NULL,
   `EXTERNAL_LINE_ID` decimal(24,8) NULL,
@@ -9229,8 +9263,8 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `IS_EDI_SYNC_FLG` varchar(64) NULL,
   `IS_MANUAL_STOCKUP` varchar(64) NULL,
   `ITEM_CODE` varchar(64) NULL,
+  `ITEM_ID` varchar(64) NULL,
   `KEY_LOT` varchar(64) NULL,
-  `Key` text NULL,
   `LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
@@ -9238,7 +9272,6 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `LOTATTR_CONSTRAINT_ID` varchar(64) NULL,
   `LOTTABLE09` text NULL,
   `LPN_ID` varchar(64) NULL,
-  `MapTo` text NULL,
   `NET_WGT` decimal(24,8) NULL,
   `NORMAL_ALLOC_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `OPERATOR_USER` text NULL,
@@ -9253,10 +9286,10 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `OUTBOUND_LINE_ID` decimal(24,8) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PALLET_NO` varchar(64) NULL,
   `PICKED_QTY` decimal(24,8) NULL,
-  `PREALLOCATED_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `PREALLOCATED_QTY` decimal(24,8) NULL,
   `PREALLOCATED_STATUS_SC` int NOT NULL DEFAULT 0,
   `PREALLOCATE_RULE_ID` varchar(64) NULL,
   `RECEIPT_DATE` datetime NULL,
@@ -9266,6 +9299,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `REP_CONFIRM_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `REP_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `REVIEWED_QTY` decimal(24,8) NULL,
+  `RKEY` text NULL,
   `ROTATION_RULE_ID` varchar(64) NULL,
   `SHIPPED_QTY` decimal(24,8) NULL,
   `SHIPPING_LOT_KINDS_QTY` decimal(24,8) NULL,
@@ -9285,7 +9319,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `STOCKUP_STATUS_SC` int NULL,
   `THEORY_WEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_AMOUNT` decimal(24,8) NULL,
-  `TOTAL_GROSS_WGT` decimal(24,8) NULL,
+  `TOTAL_GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `TOTAL_NET_WGT` decimal(24,8) NULL,
   `TOTAL_VOLUME` decimal(24,8) NULL,
   `TRANSACTION_ID` varchar(64) NULL,
@@ -9330,8 +9364,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order_detail` (
   `VAS_LOT_ATTR30` text NULL,
   `VENDOR_ID` varchar(64) NULL,
   `VENDOR_NAME` text NULL,
-  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
-  `Value` decimal(24,8) NOT NULL DEFAULT 0,
+  `VOLUME` decimal(24,8) NULL,
   `WARNING_STATUS` int NOT NULL DEFAULT 0,
   `WAVE_NO` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
@@ -9510,7 +9543,6 @@ CREATE TABLE IF NOT EXISTS `shipping_pick_detail` (
   `COMPONENT_SKU_ID` varchar(64) NULL,
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
-  `ClearInDtoUserInfo` text NULL,
   `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NULL,
   `DOOR` text NULL,
   `DROP_ID` varchar(64) NULL,
@@ -9543,7 +9575,6 @@ CREATE TABLE IF NOT EXISTS `shipping_pick_detail` (
   `LPN_DETAIL_ID` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
   `MATERIAL_SKU_ID` varchar(64) NULL,
-  `NonMap` text NULL,
   `OPERATION_DEVICE_TYPE` varchar(64) NULL,
   `ORDER_LINE` text NULL,
   `ORDER_LINE_ID` decimal(24,8) NULL,
@@ -9552,7 +9583,7 @@ CREATE TABLE IF NOT EXISTS `shipping_pick_detail` (
   `PACKAGE_NEXT_OPERATION` text NULL,
   `PACK_ID` varchar(64) NULL,
   `PACK_LEVEL` text NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PACK_UOM` varchar(64) NULL,
   `PALLET_ID` varchar(64) NULL,
   `PICKED_BY` text NULL,
@@ -9635,7 +9666,6 @@ CREATE TABLE IF NOT EXISTS `shipping_preallocate_detail` (
   `PREALLOCATED_STATUS_SC` int NOT NULL DEFAULT 0,
   `PREALLOCATE_ID` varchar(64) NULL,
   `PREALLOCATE_LEVEL_SC` varchar(64) NULL,
-  `QtCopy` text NULL,
   `RULE_TYPE_SC` int NOT NULL DEFAULT 0,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
@@ -9705,7 +9735,6 @@ CREATE TABLE IF NOT EXISTS `shipping_serial_detail_history` (
   `CONTAINER_STATUS` varchar(64) NULL,
   `CREATED_BY` text NULL,
   `CREATED_DATE` datetime NULL,
-  `ClearInDtoUserInfo` text NULL,
   `EXPIRE_DATE` datetime NULL,
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
@@ -9747,11 +9776,10 @@ CREATE TABLE IF NOT EXISTS `shipping_serial_detail_history` (
   `LOT_ATTR29` decimal(24,8) NOT NULL DEFAULT 0,
   `LOT_ATTR30` decimal(24,8) NOT NULL DEFAULT 0,
   `LPN_ID` varchar(64) NULL,
-  `NonMap` text NULL,
-  `ORDER_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `ORDER_LINE_ID` decimal(24,8) NULL,
   `ORIGINAL_SERIAL_NO` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(24,8) NULL,
+  `PACK_QTY` decimal(24,8) NOT NULL DEFAULT 0,
   `PRODUCE_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NULL,
   `SDH_GUID` varchar(64) NOT NULL,
@@ -9791,6 +9819,7 @@ CREATE TABLE IF NOT EXISTS `shipping_sign_detail` (
   `REMARK` text NULL,
   `SHIPPING_HISTORY_ID` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
+  `SHIPPING_SIGN_DETAIL_ID` varchar(64) NOT NULL,
   `SIGN_NUM` decimal(24,8) NOT NULL DEFAULT 0,
   `SIGN_QTY` decimal(24,8) NULL,
   `UDF1` text NULL,
@@ -9799,7 +9828,8 @@ CREATE TABLE IF NOT EXISTS `shipping_sign_detail` (
   `UDF4` text NULL,
   `UDF5` text NULL,
   `UPDATED_BY` text NULL,
-  `UPDATED_DATE` datetime NULL
+  `UPDATED_DATE` datetime NULL,
+  PRIMARY KEY (`SHIPPING_SIGN_DETAIL_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_sort_detail` (
@@ -9829,7 +9859,6 @@ CREATE TABLE IF NOT EXISTS `shipping_stockup_detail` (
   `CREATE_TIME` datetime NULL,
   `CUSTOMER_ID` varchar(64) NULL,
   `CUSTOMS_STATUS` varchar(64) NULL,
-  `ClearNew` text NULL,
   `DESIGNATE_BY` text NULL,
   `DESIGNATE_DATE` datetime NULL,
   `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NULL,
@@ -9973,7 +10002,6 @@ CREATE TABLE IF NOT EXISTS `shipping_trade_partner` (
   `CUSTOMER_REF` text NULL,
   `CUSTOMER_STATE` text NULL,
   `CUSTOMER_ZIP` text NULL,
-  `CompareDiffFields` text NULL,
   `IS_APPOINTMENT` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NOT NULL,
   `UPDATED_BY` text NULL,
@@ -9983,9 +10011,7 @@ CREATE TABLE IF NOT EXISTS `shipping_trade_partner` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_transport` (
-  `AppendExtend` text NULL,
   `CONTAINER_QTY` decimal(24,8) NOT NULL DEFAULT 0,
-  `CompareDiffFields` text NULL,
   `DEST_PORT` text NULL,
   `DOOR` text NULL,
   `DRIVER_NAME` text NULL,
@@ -10008,8 +10034,6 @@ CREATE TABLE IF NOT EXISTS `shipping_transport` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_udf` (
-  `BatchFillValue` text NULL,
-  `CompareDiffFields` text NULL,
   `ORDER_STATUS_SC` int NOT NULL DEFAULT 0,
   `SHIPPING_CONTAINER_ID` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NOT NULL,
@@ -10061,7 +10085,6 @@ CREATE TABLE IF NOT EXISTS `should_sync_lf_http_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sku` (
-  `AttService` text NULL,
   `CARTON_GROUP` text NULL,
   `CHINESE_MEDICINE_APPROVAL_NO` varchar(64) NULL,
   `COUNTRY_OF_ORIGIN` text NULL,
@@ -10076,9 +10099,8 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `FIRST_CHOICE_ALLOT_FROM_WH` text NULL,
   `FIRST_CHOICE_VENDOR_ID` varchar(64) NULL,
   `GROSS_WEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
-  `GROSS_WGT` decimal(24,8) NOT NULL DEFAULT 0,
+  `GROSS_WGT` decimal(24,8) NULL,
   `GROSS_WGT_UOM` varchar(64) NULL,
-  `GetByID` text NULL,
   `HEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
   `HEIGHT_UOM` varchar(64) NULL,
   `HS_CODE` varchar(64) NULL,
@@ -10087,7 +10109,7 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `IS_BUYOUT` varchar(64) NULL,
   `IS_MAINTENANCE` varchar(64) NULL,
   `ITEM_ID` varchar(64) NULL,
-  `LENGTH` decimal(24,8) NOT NULL DEFAULT 0,
+  `LENGTH` decimal(24,8) NULL,
   `LENGTH_UOM` varchar(64) NULL,
   `LIEF_CYCLE` text NULL,
   `LOT_ATTR01` text NULL,
@@ -10095,7 +10117,7 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `LPN_CALCULATE` text NULL,
   `NET_WEIGHT` decimal(24,8) NOT NULL DEFAULT 0,
   `NET_WGT` decimal(24,8) NULL,
-  `NET_WGT_UOM` decimal(24,8) NOT NULL DEFAULT 0,
+  `NET_WGT_UOM` varchar(64) NULL,
   `OWNER_ID` varchar(64) NOT NULL,
   `OWNER_NAME` text NULL,
   `PACK_ID` varchar(64) NULL,
@@ -10123,10 +10145,10 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `TARE_WGT` decimal(24,8) NOT NULL DEFAULT 0,
   `TARE_WGT_UOM` decimal(24,8) NOT NULL DEFAULT 0,
   `UOM` text NULL,
-  `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
+  `VOLUME` decimal(24,8) NULL,
   `VOLUME_UOM` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
-  `WIDTH` decimal(24,8) NOT NULL DEFAULT 0,
+  `WIDTH` decimal(24,8) NULL,
   `WIDTH_UOM` varchar(64) NULL,
   PRIMARY KEY (`OWNER_ID`, `SKU_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -10335,7 +10357,7 @@ CREATE TABLE IF NOT EXISTS `sku_material` (
   `DAY` text NULL,
   `ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
-  `IS_TAX_INCLUDED` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_TAX_INCLUDED` varchar(64) NULL,
   `MONTH` text NULL,
   `OWNER_ID` varchar(64) NULL,
   `RECEIPT_LPN` decimal(24,8) NULL,
@@ -10348,7 +10370,7 @@ CREATE TABLE IF NOT EXISTS `sku_material` (
   `UPDATED_DATE` datetime NULL,
   `VOLUME` decimal(24,8) NULL,
   `YEAR` text NULL,
-  `YEAR_MONTH_DAY` decimal(24,8) NOT NULL DEFAULT 0,
+  `YEAR_MONTH_DAY` text NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -10363,7 +10385,7 @@ CREATE TABLE IF NOT EXISTS `sku_material_cost` (
   `UPDATED_BY` text NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  `WMS_LINE_ID` decimal(24,8) NULL,
+  `WMS_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `WMS_ORDER_ID` varchar(64) NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -10395,8 +10417,10 @@ CREATE TABLE IF NOT EXISTS `sku_outbound_analysis` (
   `PICK_TIME_RANGE` text NULL,
   `REVIEWED_BY` text NULL,
   `REVIEWED_DATE` datetime NULL,
+  `SKU_OUTBOUND_ANALYSIS_ID` varchar(64) NOT NULL,
   `STATUS` int NOT NULL DEFAULT 0,
-  `ZONE_ID` varchar(64) NULL
+  `ZONE_ID` varchar(64) NULL,
+  PRIMARY KEY (`SKU_OUTBOUND_ANALYSIS_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sku_outbound_analysis_detail` (
@@ -10591,7 +10615,6 @@ CREATE TABLE IF NOT EXISTS `sku_rule` (
   `COST_PRICE` decimal(24,8) NOT NULL DEFAULT 0,
   `FREE_STORAGE_DAYS` decimal(24,8) NULL,
   `FREIGHT_CLASS_SC` varchar(64) NULL,
-  `GetByID` text NULL,
   `IMPENDING_DAYS` decimal(24,8) NULL,
   `INVCOUNT_DIFFER_RULE_ID` varchar(64) NULL,
   `INVENTORY_CHECK_DAYS` decimal(24,8) NULL,
@@ -10658,7 +10681,9 @@ CREATE TABLE IF NOT EXISTS `sku_rule` (
 
 CREATE TABLE IF NOT EXISTS `sku_shelf_rule` (
   `OWNER_ID` varchar(64) NULL,
-  `SHELF_LIFE_RULE_ID` varchar(64) NULL
+  `SHELF_LIFE_RULE_ID` varchar(64) NULL,
+  `SKU_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`SKU_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sku_stat` (
@@ -10734,12 +10759,11 @@ CREATE TABLE IF NOT EXISTS `sku_transport_mode` (
   `UPDATED_DATE` datetime NULL,
   `VOLUME` decimal(24,8) NOT NULL DEFAULT 0,
   `YEAR` text NULL,
-  `YEAR_MONTH_DAY` decimal(24,8) NOT NULL DEFAULT 0,
+  `YEAR_MONTH_DAY` text NULL,
   PRIMARY KEY (`TRANSPORT_MODE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sku_udf` (
-  `IdGuid` text NULL,
   `OWNER_ID` varchar(64) NOT NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NOT NULL,
@@ -10765,8 +10789,8 @@ CREATE TABLE IF NOT EXISTS `sku_vendor` (
   `IS_GLOBAL_LOT` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PRODUCE_DATE` datetime NULL,
-  `PRODUCE_DATE_BEGIN` datetime NOT NULL DEFAULT '1900-01-01 00:00:00',
-  `PRODUCE_DATE_END` datetime NOT NULL DEFAULT '1900-01-01 00:00:00',
+  `PRODUCE_DATE_BEGIN` text NULL,
+  `PRODUCE_DATE_END` text NULL,
   `SKU_ID` varchar(64) NULL,
   `SKU_VENDOR_GUID` varchar(64) NOT NULL,
   `SKU_VENDOR_ID` varchar(64) NULL,
@@ -10828,9 +10852,11 @@ CREATE TABLE IF NOT EXISTS `sorter_rule_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `standard_working_hours` (
+  `STANDARD_WORKING_HOURS_ID` varchar(64) NOT NULL,
   `WSWH_ID` varchar(64) NULL,
   `WSWH_STEP` text NULL,
-  `WSWH_TYPE` varchar(64) NULL
+  `WSWH_TYPE` varchar(64) NULL,
+  PRIMARY KEY (`STANDARD_WORKING_HOURS_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `standard_working_hours_detail` (
@@ -10944,6 +10970,11 @@ CREATE TABLE IF NOT EXISTS `sys_setting` (
   PRIMARY KEY (`SYS_SETTING_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `sys_vas_sku_class` (
+  `IS_ACTIVE` varchar(64) NULL,
+  `VAS_CLASS_ID` varchar(64) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `tally_packing_actual_detail` (
   `CASE_ID` varchar(64) NULL,
   `CHILD_CASE_ID` varchar(64) NULL,
@@ -10993,7 +11024,9 @@ CREATE TABLE IF NOT EXISTS `tally_rule` (
   `PARENT_TALLY_RULES_ID` varchar(64) NULL,
   `TALLY_CLASS` text NULL,
   `TALLY_RULES_ID` varchar(64) NULL,
-  `TALLY_RULE_COMPUTING_STRATEGY` text NULL
+  `TALLY_RULE_COMPUTING_STRATEGY` text NULL,
+  `TALLY_RULE_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`TALLY_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tally_rule_detail` (
@@ -11118,13 +11151,11 @@ CREATE TABLE IF NOT EXISTS `task_assign_rule_detail` (
   `EXECUTE_ZONE` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_AUTO_ASSIGN_TASK` varchar(64) NULL,
-  `IS_GENERATE_DEVICE_TASK` varchar(64) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `LOC_USAGE` text NULL,
-  `MAX_TASK_COUNT` decimal(24,8) NULL,
+  `MAX_TASK_COUNT` int NULL,
   `ORDER_ASSIGN_DIMENSION` text NULL,
   `ORDER_TYPE_SC` varchar(64) NULL,
-  `PUTAWAY_RULE_ID` varchar(64) NULL,
   `TASK_ASSIGN_MODE` text NULL,
   `TASK_ASSIGN_NUMBER` text NULL,
   `TASK_ASSIGN_PRIOR` text NULL,
@@ -11177,7 +11208,15 @@ CREATE TABLE IF NOT EXISTS `task_assign_rule_set_detail` (
 
 CREATE TABLE IF NOT EXISTS `task_container_rule` (
   `CONTAINER_CATEGORY` text NULL,
-  `CONTAINER_TASK_LIMIT` text NULL
+  `CONTAINER_TASK_LIMIT` text NULL,
+  `TASK_CONTAINER_RULE_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`TASK_CONTAINER_RULE_ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+CREATE TABLE IF NOT EXISTS `task_detail` (
+  `GUID` varchar(64) NOT NULL,
+  `PT_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `task_dispatch_rule` (
@@ -11198,10 +11237,11 @@ CREATE TABLE IF NOT EXISTS `task_dispatch_rule_detail` (
 
 CREATE TABLE IF NOT EXISTS `task_dispatch_rule_detail_sort` (
   `FIELD` text NULL,
+  `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `SORT_SC` decimal(24,8) NOT NULL DEFAULT 0,
-  `TASK_DISPATCH_RULE_ID` varchar(64) NOT NULL,
-  PRIMARY KEY (`TASK_DISPATCH_RULE_ID`, `LINE_ID`)
+  `TASK_DISPATCH_RULE_ID` varchar(64) NULL,
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `task_generate_detail_excute` (
@@ -11222,8 +11262,10 @@ CREATE TABLE IF NOT EXISTS `task_generate_rule` (
   `DATA_SOURCE` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `ORDER_CONSTRAINT_ID` varchar(64) NULL,
+  `TASK_GENERATE_RULE_ID` varchar(64) NOT NULL,
   `TASK_GENERATION_RULE_ID` varchar(64) NULL,
-  `TASK_SOURCE_CONSTRAINT_ID` varchar(64) NULL
+  `TASK_SOURCE_CONSTRAINT_ID` varchar(64) NULL,
+  PRIMARY KEY (`TASK_GENERATE_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `task_generate_rule_detail` (
@@ -11284,6 +11326,13 @@ CREATE TABLE IF NOT EXISTS `terminal_operate_record` (
 CREATE TABLE IF NOT EXISTS `terminal_operate_statistics` (
   `GUID` varchar(64) NOT NULL,
   PRIMARY KEY (`GUID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+CREATE TABLE IF NOT EXISTS `tk_task_sku_info` (
+  `SKU_CLASS_ID` varchar(64) NULL,
+  `SKU_CLASS_ID2` text NULL,
+  `SKU_CLASS_NAME` text NULL,
+  `SKU_CLASS_NAME2` text NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_barcode_ver_scanrecord` (
@@ -11493,7 +11542,9 @@ CREATE TABLE IF NOT EXISTS `tt_teldefen_statement_refund` (
   `REFUND_AMOUNT` decimal(24,8) NOT NULL DEFAULT 0,
   `REFUND_DEAL_NO` varchar(64) NULL,
   `REFUND_STATUS` decimal(24,8) NOT NULL DEFAULT 0,
-  `STATEMENT_ID` varchar(64) NULL
+  `STATEMENT_ID` varchar(64) NULL,
+  `TT_TELDEFEN_STATEMENT_REFUND_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`TT_TELDEFEN_STATEMENT_REFUND_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_teldefen_statement_refund_line` (
@@ -11562,6 +11613,11 @@ CREATE TABLE IF NOT EXISTS `tt_wmszfc_receiving_restriction` (
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` text NULL,
   PRIMARY KEY (`GUID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+CREATE TABLE IF NOT EXISTS `udf_print` (
+  `UDF_PRINT_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`UDF_PRINT_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `uo` (
@@ -11698,7 +11754,7 @@ CREATE TABLE IF NOT EXISTS `validation_in_rule_rdh_filter` (
   `FILTER_VALUE` text NULL,
   `GROUP` text NULL,
   `GUID` varchar(64) NOT NULL,
-  `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
+  `LINE_ID` decimal(24,8) NULL,
   `LOGIC` text NULL,
   `OPERATOR` text NULL,
   `SEQ_NO` decimal(24,8) NOT NULL DEFAULT 0,
@@ -11789,7 +11845,7 @@ CREATE TABLE IF NOT EXISTS `vas_charge_detail` (
   `CHARGE_QTY` decimal(24,8) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
   `IS_BYRATE` varchar(64) NULL,
-  `IS_TAX_INCLUDED` decimal(24,8) NOT NULL DEFAULT 0,
+  `IS_TAX_INCLUDED` varchar(64) NULL,
   `LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `RATE_ID` varchar(64) NULL,
   `TAX_CATEGORY` text NULL,
@@ -11965,8 +12021,6 @@ CREATE TABLE IF NOT EXISTS `vas_order` (
   `DISASSEMBLY_STATUS` varchar(64) NULL,
   `EXTERNAL_VAS_ID` varchar(64) NULL,
   `IS_BILLING` varchar(64) NULL,
-  `IsNotNull` text NULL,
-  `IsNull` text NULL,
   `MANUFACTURE_PLAN_ID` varchar(64) NULL,
   `OMS_VAS_ID` varchar(64) NULL,
   `ORDER_FROM_SC` varchar(64) NULL,
@@ -11992,7 +12046,6 @@ CREATE TABLE IF NOT EXISTS `vas_order` (
   `VAS_UDF1` text NULL,
   `VAS_UDF2` text NULL,
   `VAS_UDF7` text NULL,
-  `VasOrderDetail` text NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`VAS_ORDER_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -12049,7 +12102,7 @@ CREATE TABLE IF NOT EXISTS `vas_order_detail` (
   `VAS_ORDER_ID` varchar(64) NOT NULL,
   `VAS_ORDER_TYPE` varchar(64) NULL,
   `VAS_PICKED_QTY` decimal(24,8) NULL,
-  `VAS_QTY` decimal(24,8) NOT NULL DEFAULT 0,
+  `VAS_QTY` decimal(24,8) NULL,
   `VAS_STATUS_SC` int NOT NULL DEFAULT 0,
   `WAVE_NO` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
@@ -12217,14 +12270,6 @@ CREATE TABLE IF NOT EXISTS `vendor` (
   PRIMARY KEY (`VENDOR_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
-CREATE TABLE IF NOT EXISTS `wEntryResponse` (
-  `assBillNo` text NULL,
-  `entryCode` text NULL,
-  `entryID` text NULL,
-  `rspCode` text NULL,
-  `rspMsg` text NULL
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
-
 CREATE TABLE IF NOT EXISTS `wave` (
   `CARRIER_ID` varchar(64) NULL,
   `CARRIER_NAME` text NULL,
@@ -12236,10 +12281,9 @@ CREATE TABLE IF NOT EXISTS `wave` (
   `IS_PRINT_ORDERINVOICE` varchar(64) NULL,
   `IS_PRINT_WAYBILL` varchar(64) NULL,
   `IS_WAVE_ASSIGN` varchar(64) NULL,
-  `IsNull` text NULL,
   `LABEL` text NULL,
   `LOC_CONVERGE` text NULL,
-  `ORDER_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
+  `ORDER_COUNT` int NOT NULL DEFAULT 0,
   `ORIGINAL_WAVE_ID` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PRINT_POINT_ID` varchar(64) NULL,
@@ -12346,7 +12390,7 @@ CREATE TABLE IF NOT EXISTS `wave_pick_task` (
   `TASK_ID` varchar(64) NOT NULL,
   `TASK_LINE_COUNT` decimal(24,8) NOT NULL DEFAULT 0,
   `TASK_OPERATION_MODE` text NULL,
-  `TASK_STATUS` int NOT NULL DEFAULT 0,
+  `TASK_STATUS` varchar(64) NULL,
   `TASK_TYPE` varchar(64) NULL,
   `TASK_UDF1` text NULL,
   `TASK_UDF2` text NULL,
@@ -12385,7 +12429,6 @@ CREATE TABLE IF NOT EXISTS `wave_pick_task_customer_split` (
   `AREA_ID` varchar(64) NULL,
   `CREATED_DATE` datetime NULL,
   `CUSTOMER_ID` varchar(64) NULL,
-  `ClearInDtoUserInfo` text NULL,
   `GRID_PORT_ID` varchar(64) NULL,
   `GRID_PORT_ID_50` text NULL,
   `GRID_PORT_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
@@ -12462,7 +12505,7 @@ CREATE TABLE IF NOT EXISTS `wave_stockup_detail` (
   `GUID` varchar(64) NOT NULL,
   `LOC` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
-  `ORDER_LINE_ID` decimal(24,8) NULL,
+  `ORDER_LINE_ID` decimal(24,8) NOT NULL DEFAULT 0,
   `OWNER_ID` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
@@ -12498,7 +12541,6 @@ CREATE TABLE IF NOT EXISTS `wave_template` (
   `DISTRIBUTE_RULE_ID` varchar(64) NULL,
   `DISTRIBUTION_MODE` text NULL,
   `GENERATE_TASK_RULE_ID` varchar(64) NULL,
-  `GetExcludeFlowStatus` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_ADVISE_CARTON` varchar(64) NULL,
   `IS_ALLOCATE_WAYBILL` varchar(64) NULL,
@@ -12545,7 +12587,7 @@ CREATE TABLE IF NOT EXISTS `wave_template` (
   `SORTER_RULE` decimal(24,8) NULL,
   `STOCKUP_RULE_ID` varchar(64) NULL,
   `STORE_EXCUTE_PRIORITY` text NULL,
-  `STORE_STOCKUP_ORDER` decimal(24,8) NOT NULL DEFAULT 0,
+  `STORE_STOCKUP_ORDER` text NULL,
   `TEMPLATE_TYPE` varchar(64) NULL,
   `WAVE_AGGREGATE` text NULL,
   `WAVE_FUNCTION` text NULL,
@@ -12576,7 +12618,6 @@ CREATE TABLE IF NOT EXISTS `wave_template` (
   `WAVE_TYPE` varchar(64) NULL,
   `WHOLE_ORDER_ALLOCATE` text NULL,
   `WH_ID` varchar(64) NULL,
-  `WaveNbr` text NULL,
   PRIMARY KEY (`WAVE_TEMPLATE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -12797,19 +12838,19 @@ SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
   FROM `abc_analysis_detail` t0;
 
 CREATE OR REPLACE VIEW `v_abc_execute_analysis` AS
-SELECT t0.`OWNER_ID` AS `OWNER_ID`,
-       t0.`PICKED_DATE` AS `PICKED_DATE`,
-       t0.`SHIPPED_QTY` AS `SHIPPED_QTY`,
-       t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
-       t0.`SKU_ID` AS `SKU_ID`,
-       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`
-  FROM `shipping_pick_detail` t0;
+SELECT CAST(NULL AS CHAR(255)) AS `OWNER_ID`,
+       CAST(NULL AS DATETIME) AS `PICKED_DATE`,
+       0 AS `SHIPPED_QTY`,
+       CAST(NULL AS CHAR(255)) AS `SHIPPING_ORDER_ID`,
+       CAST(NULL AS CHAR(255)) AS `SKU_ID`,
+       CAST(NULL AS CHAR(255)) AS `SKU_OWNER_ID`
+  FROM `abc_analysis` t0;
 
 CREATE OR REPLACE VIEW `v_abc_inv_loc_diff_detail` AS
 SELECT t0.`LOC` AS `LOC`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`SKU_ID` AS `SKU_ID`
-  FROM `assembly_detail` t0;
+  FROM `inv_lot_loc_lpn_case` t0;
 
 CREATE OR REPLACE VIEW `v_area_container_list` AS
 SELECT t0.`AREA` AS `AREA`,
@@ -12829,90 +12870,87 @@ SELECT t0.`AREA_ID` AS `AREA_ID`,
   FROM `area_detail` t0;
 
 CREATE OR REPLACE VIEW `v_contract_rate_charge` AS
-SELECT t0.`ATTRIBUTE_FIELD1` AS `ATTRIBUTE_FIELD1`,
-       t0.`ATTRIBUTE_FIELD10` AS `ATTRIBUTE_FIELD10`,
-       t0.`ATTRIBUTE_FIELD11` AS `ATTRIBUTE_FIELD11`,
-       t0.`ATTRIBUTE_FIELD12` AS `ATTRIBUTE_FIELD12`,
-       t0.`ATTRIBUTE_FIELD13` AS `ATTRIBUTE_FIELD13`,
-       t0.`ATTRIBUTE_FIELD14` AS `ATTRIBUTE_FIELD14`,
-       t0.`ATTRIBUTE_FIELD15` AS `ATTRIBUTE_FIELD15`,
-       t0.`ATTRIBUTE_FIELD16` AS `ATTRIBUTE_FIELD16`,
-       t0.`ATTRIBUTE_FIELD17` AS `ATTRIBUTE_FIELD17`,
-       t0.`ATTRIBUTE_FIELD18` AS `ATTRIBUTE_FIELD18`,
-       t0.`ATTRIBUTE_FIELD19` AS `ATTRIBUTE_FIELD19`,
-       t0.`ATTRIBUTE_FIELD2` AS `ATTRIBUTE_FIELD2`,
-       t0.`ATTRIBUTE_FIELD20` AS `ATTRIBUTE_FIELD20`,
-       t0.`ATTRIBUTE_FIELD3` AS `ATTRIBUTE_FIELD3`,
-       t0.`ATTRIBUTE_FIELD4` AS `ATTRIBUTE_FIELD4`,
-       t0.`ATTRIBUTE_FIELD5` AS `ATTRIBUTE_FIELD5`,
-       t0.`ATTRIBUTE_FIELD6` AS `ATTRIBUTE_FIELD6`,
-       t0.`ATTRIBUTE_FIELD7` AS `ATTRIBUTE_FIELD7`,
-       t0.`ATTRIBUTE_FIELD8` AS `ATTRIBUTE_FIELD8`,
-       t0.`ATTRIBUTE_FIELD9` AS `ATTRIBUTE_FIELD9`,
+SELECT CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD1`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD10`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD11`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD12`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD13`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD14`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD15`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD16`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD17`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD18`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD19`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD2`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD20`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD3`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD4`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD5`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD6`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD7`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD8`,
+       CAST(NULL AS CHAR(255)) AS `ATTRIBUTE_FIELD9`,
        CAST(NULL AS CHAR(255)) AS `BILLING_BUSINESS_TYPE_SC`,
        CAST(NULL AS CHAR(255)) AS `BILL_DATE_FIELD`,
-       t1.`CALCULATE_TYPE` AS `CALCULATE_TYPE`,
+       CAST(NULL AS CHAR(255)) AS `CALCULATE_TYPE`,
        CAST(NULL AS CHAR(255)) AS `CHARGE_ID`,
        CAST(NULL AS CHAR(255)) AS `CHARGE_NAME`,
-       CAST(NULL AS CHAR(255)) AS `CHARGE_OBJECT_ID`,
-       CAST(NULL AS CHAR(255)) AS `CHARGE_OBJECT_NAME`,
-       t1.`CHARGE_TYPE_SC` AS `CHARGE_TYPE_SC`,
-       t1.`CONTRACT_ID` AS `CONTRACT_ID`,
+       t0.`CHARGE_OBJECT_ID` AS `CHARGE_OBJECT_ID`,
+       t0.`CHARGE_OBJECT_NAME` AS `CHARGE_OBJECT_NAME`,
+       CAST(NULL AS CHAR(255)) AS `CHARGE_TYPE_SC`,
+       t0.`CONTRACT_ID` AS `CONTRACT_ID`,
        CAST(NULL AS CHAR(255)) AS `CONTRACT_MATCHING_TIMING_SC`,
-       CAST(NULL AS CHAR(255)) AS `CONTRACT_NAME`,
-       CAST(NULL AS CHAR(255)) AS `CONTRACT_TYPE_SC`,
+       t0.`CONTRACT_NAME` AS `CONTRACT_NAME`,
+       t0.`CONTRACT_TYPE_SC` AS `CONTRACT_TYPE_SC`,
        CAST(NULL AS CHAR(255)) AS `CONTRAST_CHARGE_TYPE_SC`,
        CAST(NULL AS CHAR(255)) AS `CONTRAST_TYPE_SC`,
        CAST(NULL AS CHAR(255)) AS `COST_ID`,
        CAST(NULL AS CHAR(255)) AS `COST_NAME`,
        CAST(NULL AS CHAR(255)) AS `CURRENCY_ID`,
        CAST(NULL AS CHAR(255)) AS `CURRENCY_NAME`,
-       CAST(NULL AS CHAR(255)) AS `CURRENCY_SC`,
+       t0.`CURRENCY_SC` AS `CURRENCY_SC`,
        CAST(NULL AS CHAR(255)) AS `CUSTOMER_NAME`,
-       CAST(NULL AS CHAR(255)) AS `DECIMAL_DISPOSE_SC`,
+       t0.`DECIMAL_DISPOSE_SC` AS `DECIMAL_DISPOSE_SC`,
        CAST(NULL AS CHAR(255)) AS `DEPARTMENT`,
        CAST(NULL AS CHAR(255)) AS `DEPARTMENT_NAME`,
        CAST(NULL AS CHAR(255)) AS `DEPT_NAME`,
-       t1.`EFFECTIVE_DATE` AS `EFFECTIVE_DATE`,
-       t1.`EXPIRATION_DATE` AS `EXPIRATION_DATE`,
+       t0.`EFFECTIVE_DATE` AS `EFFECTIVE_DATE`,
+       t0.`EXPIRATION_DATE` AS `EXPIRATION_DATE`,
        CAST(NULL AS DECIMAL(24,8)) AS `FREE_STORAGE_DAYS`,
-       CAST(NULL AS CHAR(255)) AS `GetFieldValues`,
        CAST(NULL AS CHAR(255)) AS `INV_LEVEL`,
        CAST(NULL AS CHAR(255)) AS `IS_CONTAIN_BREAK`,
        CAST(NULL AS CHAR(255)) AS `IS_COPY`,
-       0 AS `IS_TAX_INCLUDED`,
+       t0.`IS_TAX_INCLUDED` AS `IS_TAX_INCLUDED`,
        CAST(NULL AS CHAR(255)) AS `LAST_UPDATED_BY`,
        CAST(NULL AS CHAR(255)) AS `LAST_UPDATED_DTTM`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_ID`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_NAME`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_TYPE_ID`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_TYPE_NAME`,
-       t1.`LOW_CHARGE` AS `LOW_CHARGE`,
-       t2.`OWNER_ID` AS `OWNER_ID`,
+       CAST(NULL AS DECIMAL(24,8)) AS `LOW_CHARGE`,
+       CAST(NULL AS CHAR(255)) AS `OWNER_ID`,
        0 AS `PRICE`,
-       t1.`PRICE_METHOD_ID` AS `PRICE_METHOD_ID`,
+       CAST(NULL AS CHAR(255)) AS `PRICE_METHOD_ID`,
        CAST(NULL AS CHAR(255)) AS `RATE_APPLY_LEVEL`,
        CAST(NULL AS DATETIME) AS `RATE_EFFECTIVE_DATE`,
        CAST(NULL AS DATETIME) AS `RATE_EXPIRATION_DATE`,
        CAST(NULL AS CHAR(255)) AS `RATE_GROUP_FIELDS`,
-       t0.`RATE_ID` AS `RATE_ID`,
-       t1.`RATE_NAME` AS `RATE_NAME`,
-       CAST(NULL AS CHAR(255)) AS `RECEIVABLE_TYPE_SC`,
+       CAST(NULL AS CHAR(255)) AS `RATE_ID`,
+       CAST(NULL AS CHAR(255)) AS `RATE_NAME`,
+       t0.`RECEIVABLE_TYPE_SC` AS `RECEIVABLE_TYPE_SC`,
        CAST(NULL AS CHAR(255)) AS `REMARK`,
        CAST(NULL AS CHAR(255)) AS `SHIPMENT_TYPE`,
-       CAST(NULL AS DECIMAL(24,8)) AS `STATUS`,
-       t1.`TAX_CATEGORY` AS `TAX_CATEGORY`,
-       t1.`TAX_RATE` AS `TAX_RATE`,
-       t1.`TIME_FRAME_ID` AS `TIME_FRAME_ID`,
+       t0.`STATUS` AS `STATUS`,
+       CAST(NULL AS CHAR(255)) AS `TAX_CATEGORY`,
+       0 AS `TAX_RATE`,
+       CAST(NULL AS CHAR(255)) AS `TIME_FRAME_ID`,
        CAST(NULL AS CHAR(255)) AS `TRAFFIC_MODE`,
        CAST(NULL AS CHAR(255)) AS `TRANSPORT_MODE`,
        CAST(NULL AS CHAR(255)) AS `TRANSPORT_MODE_NAME`,
-       t2.`UPDATED_DATE` AS `UPDATED_DATE`,
+       t0.`UPDATED_DATE` AS `UPDATED_DATE`,
        CAST(NULL AS CHAR(255)) AS `VHC_TYPE_DESCRIPTION`,
        CAST(NULL AS CHAR(255)) AS `VHC_TYPE_ID`
-  FROM `billing_rate_constraint` t0
-  LEFT JOIN `billing_rate` t1 ON t1.`RATE_ID` = t0.`RATE_ID`
-  LEFT JOIN `sku_transport_mode` t2 ON t2.`TRANSPORT_MODE_ID` = t0.`TRANSPORT_MODE_ID`;
+  FROM `billing_contract` t0;
 
 CREATE OR REPLACE VIEW `v_contract_rate_charge2` AS
 SELECT CAST(NULL AS CHAR(255)) AS `BILLING_BUSINESS_TYPE_SC`,
@@ -12968,6 +13006,10 @@ SELECT CAST(NULL AS SIGNED) AS `AREA_GAIN_SEQ`,
        t1.`ZONE_ID` AS `ZONE_ID`
   FROM `inv_count_detail` t0
   LEFT JOIN `task_assign_rule_detail` t1 ON t1.`TASK_ASSIGN_RULE_ID` = t0.`TASK_ASSIGN_RULE_ID` AND t1.`LINE_ID` = t0.`LINE_ID`;
+
+CREATE OR REPLACE VIEW `v_inv_light_detail` AS
+SELECT t0.`OWNER_ID` AS `OWNER_ID`
+  FROM `abc_analysis_detail` t0;
 
 CREATE OR REPLACE VIEW `v_inv_move_detail` AS
 SELECT t0.`MOVE_QTY` AS `MOVE_QTY`,
@@ -13028,6 +13070,11 @@ SELECT t0.`LINE_ID` AS `LINE_ID`,
   FROM `maintenance_order_detail` t0
   LEFT JOIN `location` t1 ON t1.`LOC` = t0.`LOC`;
 
+CREATE OR REPLACE VIEW `v_maintenance_tracking_detail` AS
+SELECT t0.`LINE_ID` AS `LINE_ID`,
+       CAST(NULL AS CHAR(255)) AS `MAINTENANCE_TRACKING_ID`
+  FROM `maintenance_tracking_detail` t0;
+
 CREATE OR REPLACE VIEW `v_maintenance_tracking_info_list` AS
 SELECT t0.`RECEIPT_ID` AS `RECEIPT_ID`,
        CAST(NULL AS DECIMAL(24,8)) AS `RETURN_QTY`,
@@ -13035,6 +13082,10 @@ SELECT t0.`RECEIPT_ID` AS `RECEIPT_ID`,
        CAST(NULL AS DECIMAL(24,8)) AS `WRITE_OFF_QTY`
   FROM `maintenance_tracking` t0
   LEFT JOIN `receipt_validation_detail` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
+
+CREATE OR REPLACE VIEW `v_maintenance_tracking_list` AS
+SELECT CAST(NULL AS CHAR(255)) AS `MAINTENANCE_TRACKING_ID`
+  FROM `maintenance_tracking` t0;
 
 CREATE OR REPLACE VIEW `v_maintenance_tracking_return_list` AS
 SELECT CAST(NULL AS CHAR(255)) AS `GUID`,
@@ -13075,10 +13126,10 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`PACK_ID` AS `PACK_ID`,
        t1.`PRODUCE_DATE` AS `PRODUCE_DATE`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF1`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF2`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF3`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF4`,
+       t2.`RD_UDF1` AS `RD_UDF1`,
+       t2.`RD_UDF2` AS `RD_UDF2`,
+       t2.`RD_UDF3` AS `RD_UDF3`,
+       t2.`RD_UDF4` AS `RD_UDF4`,
        t0.`RECEIPT_ID` AS `RECEIPT_ID`,
        t0.`RECEIPT_STATUS_SC` AS `RECEIPT_STATUS_SC`,
        t0.`RECEIVED_QTY` AS `RECEIVED_QTY`,
@@ -13087,7 +13138,8 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`SKU_NAME` AS `SKU_NAME`,
        t0.`UOM_ID` AS `UOM_ID`
   FROM `receipt_detail` t0
-  LEFT JOIN `receipt_serial_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
+  LEFT JOIN `receipt_serial_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`
+  LEFT JOIN `receipt_detail_udf` t2 ON t2.`RECEIPT_ID` = t0.`RECEIPT_ID` AND t2.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_receipt_detail_history` AS
 SELECT t0.`GUID` AS `GUID`,
@@ -13158,18 +13210,18 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`PO_ID` AS `PO_ID`,
        t0.`PO_LINE_ID` AS `PO_LINE_ID`,
        t1.`PRODUCE_DATE` AS `PRODUCE_DATE`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF1`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF10`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF17`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF18`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF2`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF3`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF4`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF5`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF6`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF7`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF8`,
-       CAST(NULL AS CHAR(255)) AS `RD_UDF9`,
+       t2.`RD_UDF1` AS `RD_UDF1`,
+       t2.`RD_UDF10` AS `RD_UDF10`,
+       t2.`RD_UDF17` AS `RD_UDF17`,
+       t2.`RD_UDF18` AS `RD_UDF18`,
+       t2.`RD_UDF2` AS `RD_UDF2`,
+       t2.`RD_UDF3` AS `RD_UDF3`,
+       t2.`RD_UDF4` AS `RD_UDF4`,
+       t2.`RD_UDF5` AS `RD_UDF5`,
+       t2.`RD_UDF6` AS `RD_UDF6`,
+       t2.`RD_UDF7` AS `RD_UDF7`,
+       t2.`RD_UDF8` AS `RD_UDF8`,
+       t2.`RD_UDF9` AS `RD_UDF9`,
        t0.`RECEIPT_DATE` AS `RECEIPT_DATE`,
        t0.`RECEIPT_ID` AS `RECEIPT_ID`,
        t0.`RECEIPT_STATUS_SC` AS `RECEIPT_STATUS_SC`,
@@ -13191,7 +13243,8 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`VOLUME` AS `VOLUME`,
        t0.`WIDTH` AS `WIDTH`
   FROM `receipt_detail` t0
-  LEFT JOIN `receipt_serial_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
+  LEFT JOIN `receipt_serial_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`
+  LEFT JOIN `receipt_detail_udf` t2 ON t2.`RECEIPT_ID` = t0.`RECEIPT_ID` AND t2.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_receipt_list` AS
 SELECT t3.`CARRIER_ID` AS `CARRIER_ID`,
@@ -13329,11 +13382,12 @@ SELECT t1.`CASE_ID` AS `CASE_ID`,
   LEFT JOIN `shipping_stockup_detail` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID` AND t1.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_shipping_contaier_detail_c` AS
-SELECT t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
+SELECT t1.`CUSTOMER_ID` AS `CUSTOMER_ID`,
        t0.`SHIPPING_CONTAINER_ID` AS `SHIPPING_CONTAINER_ID`,
-       t0.`STATUS` AS `STATUS`,
+       t1.`STATUS` AS `STATUS`,
        t0.`WAVE_ID` AS `WAVE_ID`
-  FROM `shipping_order` t0;
+  FROM `shipping_container_detail` t0
+  LEFT JOIN `shipping_stockup_detail` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID` AND t1.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_shipping_detail_history` AS
 SELECT t0.`SHIPPING_HISTORY_ID` AS `SHIPPING_HISTORY_ID`,
@@ -13341,110 +13395,106 @@ SELECT t0.`SHIPPING_HISTORY_ID` AS `SHIPPING_HISTORY_ID`,
   FROM `shipping_detail_history` t0;
 
 CREATE OR REPLACE VIEW `v_shipping_detail_list` AS
-SELECT t2.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
-       t2.`ALLOCATE_RULE_ID` AS `ALLOCATE_RULE_ID`,
-       CAST(NULL AS CHAR(255)) AS `BUYER_PO`,
+SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
+       t0.`ALLOCATE_RULE_ID` AS `ALLOCATE_RULE_ID`,
+       t0.`BUYER_PO` AS `BUYER_PO`,
        t0.`CASE_ID` AS `CASE_ID`,
-       t1.`CLOSED_DATE` AS `CLOSED_DATE`,
+       CAST(NULL AS DATETIME) AS `CLOSED_DATE`,
        t0.`CREATED_DATE` AS `CREATED_DATE`,
-       t1.`CUSTOMER_ID` AS `CUSTOMER_ID`,
+       t2.`CUSTOMER_ID` AS `CUSTOMER_ID`,
        CAST(NULL AS CHAR(255)) AS `CUSTOMER_NAME`,
-       CAST(NULL AS CHAR(255)) AS `ClearProperties`,
        t0.`EA_UOM_ID` AS `EA_UOM_ID`,
-       t0.`EXPIRE_DATE` AS `EXPIRE_DATE`,
-       CAST(NULL AS DECIMAL(24,8)) AS `EXTERNAL_LINE_ID`,
-       t0.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
-       t1.`EXTERNAL_ORDER_ID` AS `EXTERNAL_ORDER_ID`,
-       t1.`EXTERNAL_ORDER_ID2` AS `EXTERNAL_ORDER_ID2`,
+       t2.`EXPIRE_DATE` AS `EXPIRE_DATE`,
+       t0.`EXTERNAL_LINE_ID` AS `EXTERNAL_LINE_ID`,
+       t2.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
+       t0.`EXTERNAL_ORDER_ID` AS `EXTERNAL_ORDER_ID`,
+       CAST(NULL AS CHAR(255)) AS `EXTERNAL_ORDER_ID2`,
        t0.`GROSS_WGT` AS `GROSS_WGT`,
-       CAST(NULL AS CHAR(255)) AS `IS_MANUAL_STOCKUP`,
-       t1.`IS_WAVE` AS `IS_WAVE`,
-       t2.`LINE_ID` AS `LINE_ID`,
+       t0.`IS_MANUAL_STOCKUP` AS `IS_MANUAL_STOCKUP`,
+       CAST(NULL AS CHAR(255)) AS `IS_WAVE`,
+       t0.`LINE_ID` AS `LINE_ID`,
        t0.`LOC` AS `LOC`,
-       CAST(NULL AS CHAR(255)) AS `LOTATTR_CONSTRAINT_ID`,
-       t0.`LOT_ATTR01` AS `LOT_ATTR01`,
-       t0.`LOT_ATTR02` AS `LOT_ATTR02`,
-       t0.`LOT_ATTR03` AS `LOT_ATTR03`,
-       t0.`LOT_ATTR04` AS `LOT_ATTR04`,
-       t0.`LOT_ATTR05` AS `LOT_ATTR05`,
-       t0.`LOT_ATTR06` AS `LOT_ATTR06`,
-       t0.`LOT_ATTR07` AS `LOT_ATTR07`,
-       t0.`LOT_ATTR08` AS `LOT_ATTR08`,
-       t0.`LOT_ATTR09` AS `LOT_ATTR09`,
-       t0.`LOT_ATTR10` AS `LOT_ATTR10`,
-       t0.`LOT_ATTR11` AS `LOT_ATTR11`,
-       t0.`LOT_ATTR12` AS `LOT_ATTR12`,
-       t0.`LOT_ATTR13` AS `LOT_ATTR13`,
-       t0.`LOT_ATTR14` AS `LOT_ATTR14`,
-       t0.`LOT_ATTR15` AS `LOT_ATTR15`,
+       t0.`LOTATTR_CONSTRAINT_ID` AS `LOTATTR_CONSTRAINT_ID`,
+       t2.`LOT_ATTR01` AS `LOT_ATTR01`,
+       t2.`LOT_ATTR02` AS `LOT_ATTR02`,
+       t2.`LOT_ATTR03` AS `LOT_ATTR03`,
+       t2.`LOT_ATTR04` AS `LOT_ATTR04`,
+       t2.`LOT_ATTR05` AS `LOT_ATTR05`,
+       t2.`LOT_ATTR06` AS `LOT_ATTR06`,
+       t2.`LOT_ATTR07` AS `LOT_ATTR07`,
+       t2.`LOT_ATTR08` AS `LOT_ATTR08`,
+       t2.`LOT_ATTR09` AS `LOT_ATTR09`,
+       t2.`LOT_ATTR10` AS `LOT_ATTR10`,
+       t2.`LOT_ATTR11` AS `LOT_ATTR11`,
+       t2.`LOT_ATTR12` AS `LOT_ATTR12`,
+       t2.`LOT_ATTR13` AS `LOT_ATTR13`,
+       t2.`LOT_ATTR14` AS `LOT_ATTR14`,
+       t2.`LOT_ATTR15` AS `LOT_ATTR15`,
        t0.`LPN_ID` AS `LPN_ID`,
        t0.`NET_WGT` AS `NET_WGT`,
-       t1.`ORDER_DATE` AS `ORDER_DATE`,
-       CAST(NULL AS DECIMAL(24,8)) AS `ORDER_QTY`,
+       CAST(NULL AS DATETIME) AS `ORDER_DATE`,
+       t0.`ORDER_QTY` AS `ORDER_QTY`,
        t0.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
-       t1.`ORDER_TYPE_SC` AS `ORDER_TYPE_SC`,
-       CAST(NULL AS DECIMAL(24,8)) AS `ORIGINAL_QTY`,
+       CAST(NULL AS CHAR(255)) AS `ORDER_TYPE_SC`,
+       t0.`ORIGINAL_QTY` AS `ORIGINAL_QTY`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`PACK_ID` AS `PACK_ID`,
        t0.`PACK_QTY` AS `PACK_QTY`,
        t0.`PICKED_QTY` AS `PICKED_QTY`,
-       CAST(NULL AS DECIMAL(24,8)) AS `PREALLOCATED_QTY`,
-       t0.`PRODUCE_DATE` AS `PRODUCE_DATE`,
-       t2.`REVIEWED_QTY` AS `REVIEWED_QTY`,
-       t3.`ROTATION_RULE_ID` AS `ROTATION_RULE_ID`,
+       t0.`PREALLOCATED_QTY` AS `PREALLOCATED_QTY`,
+       t2.`PRODUCE_DATE` AS `PRODUCE_DATE`,
+       t0.`REVIEWED_QTY` AS `REVIEWED_QTY`,
+       t0.`ROTATION_RULE_ID` AS `ROTATION_RULE_ID`,
        t0.`SHIPPED_QTY` AS `SHIPPED_QTY`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
        t0.`SKU_NAME` AS `SKU_NAME`,
        t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`,
        t0.`SKU_PROPERTY` AS `SKU_PROPERTY`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF1`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF10`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF11`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF12`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF13`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF15`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF17`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF18`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF2`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF20`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF23`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF24`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF25`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF27`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF28`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF29`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF3`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF4`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF5`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF6`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF7`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF8`,
-       CAST(NULL AS CHAR(255)) AS `SOD_UDF9`,
+       t1.`SOD_UDF1` AS `SOD_UDF1`,
+       t1.`SOD_UDF10` AS `SOD_UDF10`,
+       t1.`SOD_UDF11` AS `SOD_UDF11`,
+       t1.`SOD_UDF12` AS `SOD_UDF12`,
+       t1.`SOD_UDF13` AS `SOD_UDF13`,
+       t1.`SOD_UDF15` AS `SOD_UDF15`,
+       t1.`SOD_UDF17` AS `SOD_UDF17`,
+       t1.`SOD_UDF18` AS `SOD_UDF18`,
+       t1.`SOD_UDF2` AS `SOD_UDF2`,
+       t1.`SOD_UDF20` AS `SOD_UDF20`,
+       t1.`SOD_UDF23` AS `SOD_UDF23`,
+       t1.`SOD_UDF24` AS `SOD_UDF24`,
+       t1.`SOD_UDF25` AS `SOD_UDF25`,
+       t1.`SOD_UDF27` AS `SOD_UDF27`,
+       t1.`SOD_UDF28` AS `SOD_UDF28`,
+       t1.`SOD_UDF29` AS `SOD_UDF29`,
+       t1.`SOD_UDF3` AS `SOD_UDF3`,
+       t1.`SOD_UDF4` AS `SOD_UDF4`,
+       t1.`SOD_UDF5` AS `SOD_UDF5`,
+       t1.`SOD_UDF6` AS `SOD_UDF6`,
+       t1.`SOD_UDF7` AS `SOD_UDF7`,
+       t1.`SOD_UDF8` AS `SOD_UDF8`,
+       t1.`SOD_UDF9` AS `SOD_UDF9`,
        CAST(NULL AS CHAR(255)) AS `SO_UDF10`,
-       CAST(NULL AS DECIMAL(24,8)) AS `STOCKUP_QTY`,
-       t1.`STOCKUP_STATUS_SC` AS `STOCKUP_STATUS_SC`,
+       t0.`STOCKUP_QTY` AS `STOCKUP_QTY`,
+       t0.`STOCKUP_STATUS_SC` AS `STOCKUP_STATUS_SC`,
        t0.`TOTAL_GROSS_WGT` AS `TOTAL_GROSS_WGT`,
-       t4.`TRAILER_NUMBER` AS `TRAILER_NUMBER`,
-       t4.`TRANSPORT_MODE_ID` AS `TRANSPORT_MODE_ID`,
+       CAST(NULL AS CHAR(255)) AS `TRAILER_NUMBER`,
+       CAST(NULL AS CHAR(255)) AS `TRANSPORT_MODE_ID`,
        t0.`UOM_ID` AS `UOM_ID`,
        t0.`VENDOR_ID` AS `VENDOR_ID`,
        t0.`VOLUME` AS `VOLUME`,
-       0 AS `WARNING_STATUS`,
-       t1.`WAVE_ID` AS `WAVE_ID`,
-       t1.`WAYBILL_NO` AS `WAYBILL_NO`,
+       t0.`WARNING_STATUS` AS `WARNING_STATUS`,
+       t2.`WAVE_ID` AS `WAVE_ID`,
+       CAST(NULL AS CHAR(255)) AS `WAYBILL_NO`,
        t0.`WH_ID` AS `WH_ID`
-  FROM `shipping_detail_history` t0
-  LEFT JOIN `shipping_order` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
-  LEFT JOIN `shipping_pick_detail` t2 ON t2.`PICK_ID` = t0.`PICK_ID`
-  LEFT JOIN `sku_rule` t3 ON t3.`OWNER_ID` = t0.`OWNER_ID` AND t3.`SKU_ID` = t0.`SKU_ID`
-  LEFT JOIN `shipping_transport` t4 ON t4.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
+  FROM `shipping_order_detail` t0
+  LEFT JOIN `shipping_detail_udf` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID` AND t1.`LINE_ID` = t0.`LINE_ID`
+  LEFT JOIN `shipping_stockup_detail` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID` AND t2.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_shipping_equipment_detail` AS
 SELECT t1.`ACTUAL_SHIP_DATE` AS `ACTUAL_SHIP_DATE`,
        t0.`EQIPMENT_STATUS` AS `EQIPMENT_STATUS`,
        t0.`EQUIPMENT_NO` AS `EQUIPMENT_NO`,
-       CAST(NULL AS CHAR(255)) AS `QtCopy`,
        t0.`SED_LINE_ID` AS `SED_LINE_ID`,
        t0.`SHIPPING_EQUIPMENT_UDF3` AS `SHIPPING_EQUIPMENT_UDF3`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`
@@ -13496,7 +13546,7 @@ SELECT t0.`ACTUAL_SHIP_DATE` AS `ACTUAL_SHIP_DATE`,
        t0.`PRIORITY` AS `PRIORITY`,
        t0.`PRODUCT_LINE` AS `PRODUCT_LINE`,
        t0.`PRODUCT_LINEID_TICKET_SEQ_NO` AS `PRODUCT_LINEID_TICKET_SEQ_NO`,
-       0 AS `QTY`,
+       t4.`QTY` AS `QTY`,
        t0.`REQUEST_ARRIVAL_DATE` AS `REQUEST_ARRIVAL_DATE`,
        t0.`REQUEST_SHIP_DATE` AS `REQUEST_SHIP_DATE`,
        t0.`RETURN_VENDOR_ID` AS `RETURN_VENDOR_ID`,
@@ -13562,7 +13612,8 @@ SELECT t0.`ACTUAL_SHIP_DATE` AS `ACTUAL_SHIP_DATE`,
   FROM `shipping_order` t0
   LEFT JOIN `shipping_udf` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
   LEFT JOIN `shipping_trade_partner` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
-  LEFT JOIN `shipping_transport` t3 ON t3.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
+  LEFT JOIN `shipping_transport` t3 ON t3.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
+  LEFT JOIN `shipping_pick_detail` t4 ON t4.`PICK_ID` = t0.`PICK_ID`;
 
 CREATE OR REPLACE VIEW `v_shipping_packing_detail_list` AS
 SELECT t0.`CARTON_NO` AS `CARTON_NO`,
@@ -13584,7 +13635,7 @@ CREATE OR REPLACE VIEW `v_shipping_pick_assign_task` AS
 SELECT t0.`PICK_ID` AS `PICK_ID`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`WAVE_ID` AS `WAVE_ID`
-  FROM `sampling_container_detail` t0;
+  FROM `shipping_pick_detail` t0;
 
 CREATE OR REPLACE VIEW `v_shipping_pick_list` AS
 SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
@@ -13669,7 +13720,6 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        CAST(NULL AS CHAR(255)) AS `SO_UDF5`,
        CAST(NULL AS CHAR(255)) AS `SO_UDF6`,
        CAST(NULL AS CHAR(255)) AS `SO_UDF7`,
-       CAST(NULL AS CHAR(255)) AS `SetProperty`,
        t0.`TO_CASE_ID` AS `TO_CASE_ID`,
        t0.`TO_LOC` AS `TO_LOC`,
        t0.`TO_LPN_ID` AS `TO_LPN_ID`,
@@ -13695,7 +13745,7 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`
-  FROM `shipping_detail_history` t0;
+  FROM `shipping_pick_detail` t0;
 
 CREATE OR REPLACE VIEW `v_shipping_pick_list_scd` AS
 SELECT t0.`CREATED_DATE` AS `CREATED_DATE`,
@@ -13724,17 +13774,16 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
   FROM `shipping_pick_detail` t0;
 
 CREATE OR REPLACE VIEW `v_shipping_stockup_assign_task` AS
-SELECT t0.`AREA_ID` AS `AREA_ID`,
+SELECT CAST(NULL AS CHAR(255)) AS `AREA_ID`,
        t0.`LINE_ID` AS `LINE_ID`,
        t0.`LOC` AS `LOC`,
        t0.`OWNER_ID` AS `OWNER_ID`,
-       t1.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
+       t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
-       t2.`WAVE_ID` AS `WAVE_ID`,
-       t0.`ZONE_ID` AS `ZONE_ID`
-  FROM `assembly_detail` t0
-  LEFT JOIN `sku_udf` t1 ON t1.`OWNER_ID` = t0.`OWNER_ID` AND t1.`SKU_ID` = t0.`SKU_ID`
-  LEFT JOIN `location` t2 ON t2.`LOC` = t0.`LOC`;
+       t0.`WAVE_ID` AS `WAVE_ID`,
+       t1.`ZONE_ID` AS `ZONE_ID`
+  FROM `shipping_stockup_detail` t0
+  LEFT JOIN `sku_rule` t1 ON t1.`OWNER_ID` = t0.`OWNER_ID` AND t1.`SKU_ID` = t0.`SKU_ID`;
 
 CREATE OR REPLACE VIEW `v_shipping_stockup_detail` AS
 SELECT t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
@@ -13746,7 +13795,7 @@ SELECT t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
        t1.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`PICKED_QTY` AS `PICKED_QTY`,
-       CAST(NULL AS CHAR(255)) AS `PK_LOGICAL_LOC`,
+       t2.`PK_LOGICAL_LOC` AS `PK_LOGICAL_LOC`,
        t0.`PRODUCE_DATE` AS `PRODUCE_DATE`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
@@ -13758,12 +13807,13 @@ SELECT t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
        t0.`STOCKUP_STATUS_SC` AS `STOCKUP_STATUS_SC`,
        t0.`WAVE_ID` AS `WAVE_ID`
   FROM `shipping_stockup_detail` t0
-  LEFT JOIN `shipping_udf` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
+  LEFT JOIN `shipping_udf` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
+  LEFT JOIN `location` t2 ON t2.`LOC` = t0.`LOC`;
 
 CREATE OR REPLACE VIEW `v_sku_list` AS
 SELECT t1.`ABC` AS `ABC`,
-       CAST(NULL AS CHAR(255)) AS `B_UDF5`,
-       CAST(NULL AS CHAR(255)) AS `CUSTOMER_ALIAS1`,
+       t3.`B_UDF5` AS `B_UDF5`,
+       t4.`CUSTOMER_ALIAS1` AS `CUSTOMER_ALIAS1`,
        t0.`FACTORY_NAME` AS `FACTORY_NAME`,
        t0.`FENCE_PSC` AS `FENCE_PSC`,
        t0.`FIRST_CHOICE_ALLOT_FROM_WH` AS `FIRST_CHOICE_ALLOT_FROM_WH`,
@@ -13779,7 +13829,7 @@ SELECT t1.`ABC` AS `ABC`,
        t0.`LENGTH` AS `LENGTH`,
        t0.`LIEF_CYCLE` AS `LIEF_CYCLE`,
        t1.`LOC_GROUP` AS `LOC_GROUP`,
-       CAST(NULL AS DECIMAL(24,8)) AS `MAX_INV_QTY`,
+       CAST(NULL AS SIGNED) AS `MAX_INV_QTY`,
        0 AS `MIN_INV_QTY`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`OWNER_NAME` AS `OWNER_NAME`,
@@ -13810,7 +13860,9 @@ SELECT t1.`ABC` AS `ABC`,
        t1.`ZONE_ID` AS `ZONE_ID`
   FROM `sku` t0
   LEFT JOIN `sku_rule` t1 ON t1.`OWNER_ID` = t0.`OWNER_ID` AND t1.`SKU_ID` = t0.`SKU_ID`
-  LEFT JOIN `sku_udf` t2 ON t2.`OWNER_ID` = t0.`OWNER_ID` AND t2.`SKU_ID` = t0.`SKU_ID`;
+  LEFT JOIN `sku_udf` t2 ON t2.`OWNER_ID` = t0.`OWNER_ID` AND t2.`SKU_ID` = t0.`SKU_ID`
+  LEFT JOIN `sku_barcode` t3 ON t3.`OWNER_ID` = t0.`OWNER_ID` AND t3.`SKU_ID` = t0.`SKU_ID`
+  LEFT JOIN `sku_alias` t4 ON t4.`OWNER_ID` = t0.`OWNER_ID` AND t4.`SKU_ID` = t0.`SKU_ID`;
 
 CREATE OR REPLACE VIEW `v_sku_replenishment` AS
 SELECT t1.`IS_MIXSKU` AS `IS_MIXSKU`,
@@ -13824,10 +13876,10 @@ SELECT t1.`IS_MIXSKU` AS `IS_MIXSKU`,
   LEFT JOIN `sku_tc_qr` t2 ON t2.`SKU_ID` = t0.`SKU_ID` AND t2.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_slotting_new_sku` AS
-SELECT t0.`LOC` AS `LOC`,
+SELECT CAST(NULL AS CHAR(255)) AS `LOC`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`SKU_ID` AS `SKU_ID`
-  FROM `assembly_detail` t0;
+  FROM `sku` t0;
 
 CREATE OR REPLACE VIEW `v_wave_detail_list` AS
 SELECT t0.`LINE_ID` AS `LINE_ID`,
@@ -13933,11 +13985,11 @@ SELECT t1.`EXPIRE_DATE` AS `EXPIRE_DATE`,
 
 CREATE OR REPLACE VIEW `vinv_lot_loc_lpn` AS
 SELECT 0 AS `INV_DAYS`
-  FROM `inv_lot` t0;
+  FROM `inv_lot_loc_lpn_case` t0;
 
 CREATE OR REPLACE VIEW `vinv_lot_loc_lpn_case` AS
 SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
-       t0.`AVAILABLE_QTY` AS `AVAILABLE_QTY`,
+       IFNULL(t0.`INV_QTY`, 0) - IFNULL(t0.`ALLOCATED_QTY`, 0) - IFNULL(t0.`PICKED_QTY`, 0) - IFNULL(t0.`PUTAWAY_QTY`, 0) - IFNULL(t0.`HOLD_QTY`, 0) - IFNULL(t0.`TAKEUP_QTY`, 0) AS `AVAILABLE_QTY`,
        t0.`CASE_ID` AS `CASE_ID`,
        t0.`EXPIRE_DATE` AS `EXPIRE_DATE`,
        t1.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
@@ -14022,29 +14074,29 @@ SELECT t1.`HOLD_QTY` AS `HOLD_QTY`,
   LEFT JOIN `inv_lot` t1 ON t1.`LOT` = t0.`LOT`;
 
 CREATE OR REPLACE VIEW `vinventory` AS
-SELECT t1.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
+SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        CAST(NULL AS DECIMAL(24,8)) AS `ASSEMBLED_QTY`,
-       t4.`AVAILABLE_QTY` AS `AVAILABLE_QTY`,
+       IFNULL(t0.`INV_QTY`, 0) - IFNULL(t0.`ALLOCATED_QTY`, 0) - IFNULL(t0.`PICKED_QTY`, 0) - IFNULL(t0.`PUTAWAY_QTY`, 0) - IFNULL(t0.`HOLD_QTY`, 0) - IFNULL(t0.`TAKEUP_QTY`, 0) AS `AVAILABLE_QTY`,
        CAST(NULL AS CHAR(255)) AS `BIZ_UNIT_ID`,
-       t0.`BOM_ID` AS `BOM_ID`,
+       CAST(NULL AS CHAR(255)) AS `BOM_ID`,
        t0.`CASE_ID` AS `CASE_ID`,
        CAST(NULL AS CHAR(255)) AS `COUNTRY_ID`,
-       t0.`CUSTOMS_STATUS` AS `CUSTOMS_STATUS`,
+       CAST(NULL AS CHAR(255)) AS `CUSTOMS_STATUS`,
        t0.`EXPIRE_DATE` AS `EXPIRE_DATE`,
-       t0.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
-       t3.`FACTORY_CODE` AS `FACTORY_CODE`,
+       t1.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
+       t1.`FACTORY_CODE` AS `FACTORY_CODE`,
        CAST(NULL AS CHAR(255)) AS `FD_LPN_ID`,
-       t0.`FLAG` AS `FLAG`,
-       t1.`HOLD_QTY` AS `HOLD_QTY`,
+       CAST(NULL AS CHAR(255)) AS `FLAG`,
+       t0.`HOLD_QTY` AS `HOLD_QTY`,
        CAST(NULL AS DATETIME) AS `INVENTORY_DATE`,
        t0.`INV_QTY` AS `INV_QTY`,
        CAST(NULL AS CHAR(255)) AS `INV_TYPE`,
        CAST(NULL AS CHAR(255)) AS `IS_SAME_LOT`,
        CAST(NULL AS CHAR(255)) AS `IS_SAME_SKU`,
-       t1.`KEY_LOT` AS `KEY_LOT`,
-       t0.`LEVEL` AS `LEVEL`,
-       t0.`LIC_NO` AS `LIC_NO`,
-       t0.`LIC_PLATE` AS `LIC_PLATE`,
+       t0.`KEY_LOT` AS `KEY_LOT`,
+       t4.`LEVEL` AS `LEVEL`,
+       CAST(NULL AS CHAR(255)) AS `LIC_NO`,
+       CAST(NULL AS CHAR(255)) AS `LIC_PLATE`,
        t0.`LOC` AS `LOC`,
        CAST(NULL AS CHAR(255)) AS `LOCATION`,
        t0.`LOT` AS `LOT`,
@@ -14057,7 +14109,7 @@ SELECT t1.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        t0.`LOT_ATTR07` AS `LOT_ATTR07`,
        t0.`LOT_ATTR08` AS `LOT_ATTR08`,
        t0.`LOT_ATTR09` AS `LOT_ATTR09`,
-       t0.`LOT_ATTR1` AS `LOT_ATTR1`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR1`,
        t0.`LOT_ATTR10` AS `LOT_ATTR10`,
        t0.`LOT_ATTR11` AS `LOT_ATTR11`,
        t0.`LOT_ATTR12` AS `LOT_ATTR12`,
@@ -14068,7 +14120,7 @@ SELECT t1.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        t0.`LOT_ATTR17` AS `LOT_ATTR17`,
        t0.`LOT_ATTR18` AS `LOT_ATTR18`,
        t0.`LOT_ATTR19` AS `LOT_ATTR19`,
-       t0.`LOT_ATTR2` AS `LOT_ATTR2`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR2`,
        t0.`LOT_ATTR20` AS `LOT_ATTR20`,
        t0.`LOT_ATTR21` AS `LOT_ATTR21`,
        t0.`LOT_ATTR22` AS `LOT_ATTR22`,
@@ -14079,14 +14131,14 @@ SELECT t1.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        t0.`LOT_ATTR27` AS `LOT_ATTR27`,
        t0.`LOT_ATTR28` AS `LOT_ATTR28`,
        t0.`LOT_ATTR29` AS `LOT_ATTR29`,
-       t0.`LOT_ATTR3` AS `LOT_ATTR3`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR3`,
        t0.`LOT_ATTR30` AS `LOT_ATTR30`,
-       t0.`LOT_ATTR4` AS `LOT_ATTR4`,
-       t0.`LOT_ATTR5` AS `LOT_ATTR5`,
-       t0.`LOT_ATTR6` AS `LOT_ATTR6`,
-       t0.`LOT_ATTR7` AS `LOT_ATTR7`,
-       t0.`LOT_ATTR8` AS `LOT_ATTR8`,
-       t0.`LOT_ATTR9` AS `LOT_ATTR9`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR4`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR5`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR6`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR7`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR8`,
+       CAST(NULL AS CHAR(255)) AS `LOT_ATTR9`,
        t0.`LPN_ID` AS `LPN_ID`,
        t2.`LPN_UDF1` AS `LPN_UDF1`,
        t2.`LPN_UDF10` AS `LPN_UDF10`,
@@ -14094,87 +14146,113 @@ SELECT t1.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        t2.`LPN_UDF8` AS `LPN_UDF8`,
        t2.`LPN_UDF9` AS `LPN_UDF9`,
        t0.`OWNER_ID` AS `OWNER_ID`,
-       t0.`PACK_ID` AS `PACK_ID`,
+       t1.`PACK_ID` AS `PACK_ID`,
        CAST(NULL AS CHAR(255)) AS `PALLET_FLAG`,
        t0.`PICKED_QTY` AS `PICKED_QTY`,
-       t0.`PRODUCE_DATE` AS `PRODUCE_DATE`,
+       t1.`PRODUCE_DATE` AS `PRODUCE_DATE`,
        CAST(NULL AS DATETIME) AS `PRODUCT_DATE`,
        CAST(NULL AS CHAR(255)) AS `PROHIBIT_OUTBOUND`,
-       t4.`PUTAWAY_QTY` AS `PUTAWAY_QTY`,
+       t0.`PUTAWAY_QTY` AS `PUTAWAY_QTY`,
        0 AS `QTY`,
-       t0.`QUALITY_CODE` AS `QUALITY_CODE`,
+       CAST(NULL AS CHAR(255)) AS `QUALITY_CODE`,
        t1.`RECEIPT_DATE` AS `RECEIPT_DATE`,
        t1.`RECEIPT_ID` AS `RECEIPT_ID`,
        t1.`RECEIPT_LINE_ID` AS `RECEIPT_LINE_ID`,
        CAST(NULL AS CHAR(255)) AS `SERIAL_NUMB`,
        t0.`SKU_ID` AS `SKU_ID`,
-       t0.`SKU_NAME` AS `SKU_NAME`,
-       CAST(NULL AS CHAR(255)) AS `SKU_NAME2`,
+       t1.`SKU_NAME` AS `SKU_NAME`,
+       t3.`SKU_NAME2` AS `SKU_NAME2`,
        t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`,
-       t0.`SKU_PROPERTY` AS `SKU_PROPERTY`,
-       t0.`SPECIES_ID` AS `SPECIES_ID`,
+       t1.`SKU_PROPERTY` AS `SKU_PROPERTY`,
+       CAST(NULL AS CHAR(255)) AS `SPECIES_ID`,
        t0.`STATUS` AS `STATUS`,
-       t3.`STORAGE_LOCATION` AS `STORAGE_LOCATION`,
-       t0.`UNIT_ID` AS `UNIT_ID`,
+       t1.`STORAGE_LOCATION` AS `STORAGE_LOCATION`,
+       CAST(NULL AS CHAR(255)) AS `UNIT_ID`,
        CAST(NULL AS CHAR(255)) AS `UOM_RANK`,
-       t0.`VENDOR_ID` AS `VENDOR_ID`,
-       t0.`VENDOR_NAME` AS `VENDOR_NAME`,
+       t1.`VENDOR_ID` AS `VENDOR_ID`,
+       CAST(NULL AS CHAR(255)) AS `VENDOR_NAME`,
        CAST(NULL AS CHAR(255)) AS `WAREHOUSE_ID`,
        t0.`WH_ID` AS `WH_ID`,
        CAST(NULL AS CHAR(255)) AS `ZONE`,
-       t1.`ZONE_ID` AS `ZONE_ID`,
-       CAST(NULL AS CHAR(255)) AS `_`
-  FROM `shipping_stockup_detail` t0
-  LEFT JOIN `shipping_order_detail` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID` AND t1.`LINE_ID` = t0.`LINE_ID`
+       t1.`ZONE_ID` AS `ZONE_ID`
+  FROM `inv_lot_loc_lpn_case` t0
+  LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`
   LEFT JOIN `lpn` t2 ON t2.`LPN_ID` = t0.`LPN_ID`
-  LEFT JOIN `lot_attribute` t3 ON t3.`LOT` = t0.`LOT`
-  LEFT JOIN `inv_lot_loc_lpn_case` t4 ON t4.`LOT` = t0.`LOT` AND t4.`LOC` = t0.`LOC` AND t4.`LPN_ID` = t0.`LPN_ID` AND t4.`CASE_ID` = t0.`CASE_ID`;
+  LEFT JOIN `sku` t3 ON t3.`OWNER_ID` = t0.`OWNER_ID` AND t3.`SKU_ID` = t0.`SKU_ID`
+  LEFT JOIN `location` t4 ON t4.`LOC` = t0.`LOC`;
+
+CREATE OR REPLACE VIEW `vinventory_location` AS
+SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
+       CAST(NULL AS CHAR(255)) AS `AREA_ID`,
+       t0.`CASE_ID` AS `CASE_ID`,
+       t0.`HOLD_QTY` AS `HOLD_QTY`,
+       t0.`INV_QTY` AS `INV_QTY`,
+       t0.`LOC` AS `LOC`,
+       t1.`LOC_GROUP` AS `LOC_GROUP`,
+       t1.`LOC_USAGE_SC` AS `LOC_USAGE_SC`,
+       t0.`LOT` AS `LOT`,
+       t0.`LPN_ID` AS `LPN_ID`,
+       t0.`OWNER_ID` AS `OWNER_ID`,
+       t0.`PICKED_QTY` AS `PICKED_QTY`,
+       t0.`PUTAWAY_QTY` AS `PUTAWAY_QTY`,
+       t0.`SKU_ID` AS `SKU_ID`,
+       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`,
+       t0.`STATUS` AS `STATUS`,
+       t0.`TAKEUP_QTY` AS `TAKEUP_QTY`,
+       t0.`WH_ID` AS `WH_ID`,
+       t1.`ZONE_ID` AS `ZONE_ID`
+  FROM `inv_lot_loc_lpn_case` t0
+  LEFT JOIN `location` t1 ON t1.`LOC` = t0.`LOC`;
 
 CREATE OR REPLACE VIEW `vinventory_lot` AS
-SELECT t0.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
+SELECT t1.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
        t0.`INV_QTY` AS `INV_QTY`,
        t0.`LOC` AS `LOC`,
        t0.`LOT_ATTR12` AS `LOT_ATTR12`,
        t0.`LOT_ATTR13` AS `LOT_ATTR13`,
        t0.`LPN_ID` AS `LPN_ID`,
        t0.`OWNER_ID` AS `OWNER_ID`,
-       t0.`PRODUCE_DATE` AS `PRODUCE_DATE`,
-       t0.`RECEIPT_ID` AS `RECEIPT_ID`,
-       t1.`SKU_CLASS_ID` AS `SKU_CLASS_ID`,
+       t1.`PRODUCE_DATE` AS `PRODUCE_DATE`,
+       t1.`RECEIPT_ID` AS `RECEIPT_ID`,
+       t2.`SKU_CLASS_ID` AS `SKU_CLASS_ID`,
        t0.`SKU_ID` AS `SKU_ID`
-  FROM `inv_adj_detail` t0
-  LEFT JOIN `sku` t1 ON t1.`OWNER_ID` = t0.`OWNER_ID` AND t1.`SKU_ID` = t0.`SKU_ID`;
+  FROM `inv_lot_loc_lpn_case` t0
+  LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`
+  LEFT JOIN `sku` t2 ON t2.`OWNER_ID` = t0.`OWNER_ID` AND t2.`SKU_ID` = t0.`SKU_ID`;
 
 CREATE OR REPLACE VIEW `vinventory_std` AS
-SELECT t0.`AVAILABLE_QTY` AS `AVAILABLE_QTY`,
+SELECT IFNULL(t0.`INV_QTY`, 0) - IFNULL(t0.`ALLOCATED_QTY`, 0) - IFNULL(t0.`PICKED_QTY`, 0) - IFNULL(t0.`PUTAWAY_QTY`, 0) - IFNULL(t0.`HOLD_QTY`, 0) - IFNULL(t0.`TAKEUP_QTY`, 0) AS `AVAILABLE_QTY`,
        t0.`CASE_ID` AS `CASE_ID`,
-       t1.`EXPIRE_DATE` AS `EXPIRE_DATE`,
+       t0.`EXPIRE_DATE` AS `EXPIRE_DATE`,
        t1.`EXTERNAL_LOT` AS `EXTERNAL_LOT`,
-       CAST(NULL AS DECIMAL(24,8)) AS `IMPENDING_DAYS`,
+       t2.`IMPENDING_DAYS` AS `IMPENDING_DAYS`,
        t0.`INV_QTY` AS `INV_QTY`,
-       CAST(NULL AS CHAR(255)) AS `IS_MAINTENANCE`,
-       t1.`KEY_LOT` AS `KEY_LOT`,
+       t3.`IS_MAINTENANCE` AS `IS_MAINTENANCE`,
+       t0.`KEY_LOT` AS `KEY_LOT`,
        t0.`LOC` AS `LOC`,
-       CAST(NULL AS CHAR(255)) AS `LOC_FLOOR`,
-       CAST(NULL AS CHAR(255)) AS `LOC_GROUP`,
+       t4.`LOC_FLOOR` AS `LOC_FLOOR`,
+       t2.`LOC_GROUP` AS `LOC_GROUP`,
        t0.`LOT` AS `LOT`,
-       t1.`LOT_ATTR01` AS `LOT_ATTR01`,
-       t1.`LOT_ATTR14` AS `LOT_ATTR14`,
+       t0.`LOT_ATTR01` AS `LOT_ATTR01`,
+       t0.`LOT_ATTR14` AS `LOT_ATTR14`,
        t0.`LPN_ID` AS `LPN_ID`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`PICKED_QTY` AS `PICKED_QTY`,
        t1.`PRODUCE_DATE` AS `PRODUCE_DATE`,
-       t0.`RECEIPT_DATE` AS `RECEIPT_DATE`,
+       t1.`RECEIPT_DATE` AS `RECEIPT_DATE`,
        t1.`RECEIPT_ID` AS `RECEIPT_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
-       t0.`SKU_NAME` AS `SKU_NAME`,
+       t1.`SKU_NAME` AS `SKU_NAME`,
        t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`,
        t1.`SKU_PROPERTY` AS `SKU_PROPERTY`,
-       t0.`VENDOR_ID` AS `VENDOR_ID`,
+       t1.`VENDOR_ID` AS `VENDOR_ID`,
        CAST(NULL AS CHAR(255)) AS `VENDOR_NAME`,
        t1.`ZONE_ID` AS `ZONE_ID`
-  FROM `inventory_history` t0
-  LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`;
+  FROM `inv_lot_loc_lpn_case` t0
+  LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`
+  LEFT JOIN `sku_rule` t2 ON t2.`OWNER_ID` = t0.`OWNER_ID` AND t2.`SKU_ID` = t0.`SKU_ID`
+  LEFT JOIN `sku` t3 ON t3.`OWNER_ID` = t0.`OWNER_ID` AND t3.`SKU_ID` = t0.`SKU_ID`
+  LEFT JOIN `location` t4 ON t4.`LOC` = t0.`LOC`;
 
 CREATE OR REPLACE VIEW `vowner` AS
 SELECT t0.`OWNER_ID` AS `OWNER_ID`,
@@ -14188,9 +14266,9 @@ SELECT 0 AS `CORDER_QTY`,
        CAST(NULL AS CHAR(255)) AS `REPLACEMENT_TYPE`,
        CAST(NULL AS CHAR(255)) AS `RLINE_ID`,
        CAST(NULL AS CHAR(255)) AS `RORDER_ID`,
-       t0.`SKU_ID` AS `SKU_ID`,
-       t0.`SKU_NAME` AS `SKU_NAME`,
-       t0.`SKU_PROPERTY` AS `SKU_PROPERTY`
-  FROM `assembly_detail` t0;
+       CAST(NULL AS CHAR(255)) AS `SKU_ID`,
+       CAST(NULL AS CHAR(255)) AS `SKU_NAME`,
+       CAST(NULL AS CHAR(255)) AS `SKU_PROPERTY`
+  FROM `sku_replace` t0;
 
 SET FOREIGN_KEY_CHECKS = 1;

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace SCM.WMS7.Model.WhKPIData
 {
-    public static class AssessmentDimension
+    public static partial class AssessmentDimension
     {
     }
 }

@@ -155,6 +155,18 @@ namespace Quantum.Framework
             afterCommit?.Invoke();
         }
 
+        public int SaveChanges()
+        {
+            return this.GetDbContext().SaveChanges();
+        }
+
+        public void DiscardChanges()
+        {
+            this.GetDbContext().ChangeTracker.Clear();
+        }
+
+        public DateTime GetDateTime() => DateTime.Now;
+
         public string UserId => User?.UserID;
 
         public string UserName => User?.UserName;

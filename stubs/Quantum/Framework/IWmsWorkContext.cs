@@ -57,6 +57,15 @@ namespace Quantum.Framework
         /// <summary>Saves the pending changes, then runs <paramref name="afterCommit"/> (for example, sending messages).</summary>
         void Commit(Action afterCommit);
 
+        /// <summary>Saves the pending changes of the scope's database context; returns the number of rows written.</summary>
+        int SaveChanges();
+
+        /// <summary>Drops the pending (unsaved) changes of the scope's database context.</summary>
+        void DiscardChanges();
+
+        /// <summary>The time now (local).</summary>
+        DateTime GetDateTime();
+
         /// <summary>The id of the user the context works for.</summary>
         string UserId { get; }
 

@@ -27,7 +27,6 @@ using SCM.WMS7.Service.WebApiProxy.DAO;
 using SCM.WMS7.Service.WebApiProxy.DAO.MessageProcess;
 using SCM.WMS7.Service.WebApiProxy.ThirdParty;
 using SCM.WMS7.Service.WmsApi;
-using IStockupManage = SCM.WMS7.Service.Interface.Service.StockupManage.IStockupManage;
 
 namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.PushTask
 {

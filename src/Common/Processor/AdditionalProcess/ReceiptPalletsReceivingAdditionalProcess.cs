@@ -32,7 +32,7 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
         private ReceiptOptions options;
         string palletType = null;
         InboundInfoService inboundService;
-        Inbound.IReceiptProcessService service;
+        IReceiptProcessService service;
 
         string toLoc;
         public void Init(string palletType,string toLoc)

@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
     /// </summary>
     public class ShippingOrderCanPickInvMovePickAdditionalProcess : InvMovePickAdditionalProcess
     {
-        public ShippingOrderCanPickInvMovePickAdditionalProcess(Inv.IInvMoveConfirmService invMoveService, CacheLotData lotData, IWmsWorkContext unity) : base(invMoveService, lotData, unity)
+        public ShippingOrderCanPickInvMovePickAdditionalProcess(Service.Inv.IInvMoveConfirmService invMoveService, CacheLotData lotData, IWmsWorkContext unity) : base(invMoveService, lotData, unity)
         {
         }
 

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
     /// </summary>
     public class ShippingProcessor : OutboundFlowAbstratorProcessor
     {
-        Outbound.IShippingOrderProcessService shippingOrderProcessService;
+        Service.Outbound.IShippingOrderProcessService shippingOrderProcessService;
 
         SCM.WMS7.Service.Common.Processor.ShippingProcessor detailProcessor;
 

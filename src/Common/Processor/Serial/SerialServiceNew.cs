@@ -54,7 +54,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
         List<shipping_serial_detail_history> shippingSerialHistories;
 
-        List<ShippingSerialDetail.IShippingSerialDetail> shippingSerialDetails;
+        List<Model.ShippingSerialDetail.IShippingSerialDetail> shippingSerialDetails;
 
         List<shipping_detail_history> shippingHistories;
 
@@ -344,7 +344,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         /// 设置处理逻辑
         /// </summary>
         /// <param name="serials"></param>
-        public void SetProcessData(List<ShippingSerialDetail.IShippingSerialDetail> serials)
+        public void SetProcessData(List<Model.ShippingSerialDetail.IShippingSerialDetail> serials)
         {
             SetProcessData(serials.Select(n => n.GetSerialNo()).ToList());
 
@@ -938,7 +938,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             }
         }
 
-        void CheckShippingSerialCanShipping(ShippingSerialDetail.IShippingSerialDetail serial)
+        void CheckShippingSerialCanShipping(Model.ShippingSerialDetail.IShippingSerialDetail serial)
         {
             if (serial.GetStatus() == ShippingOrderSerialStatus.Shipped)
             {

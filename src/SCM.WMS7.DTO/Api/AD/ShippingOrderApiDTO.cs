@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.UI.Basic;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -5,7 +6,7 @@ namespace SCM.WMS7.DTO.Api.AD
 {
     public class ShippingOrderApiDTO
     {
-        public List<billing_payable_detail> Details { get; set; }
+        public List<ShippingOrderDetailApiDTO> Details { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string WAYBILL_NO { get; set; }
     }

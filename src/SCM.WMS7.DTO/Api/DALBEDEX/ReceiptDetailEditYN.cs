@@ -18,7 +18,7 @@ namespace SCM.WMS7.DTO.Api.DALBEDEX
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVEING_ORDER_QTY { get; set; }
         public decimal? RECEIVEING_SELF_QTY { get; set; }
         public string R_UDF10 { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Query;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.DALVAVEX
@@ -6,10 +7,10 @@ namespace SCM.WMS7.DTO.Api.DALVAVEX
     {
         public bool? Flag { get; set; }
         public string Message { get; set; }
-        public List<object> PersonnelManageQueryDtoList { get; set; }
-        public List<object> PlatformQueryDtoList { get; set; }
+        public List<PersonnelManageQueryDTO> PersonnelManageQueryDtoList { get; set; }
+        public List<PlatformQueryDTO> PlatformQueryDtoList { get; set; }
         public string Whgid { get; set; }
-        public List<object> WorkDutyQueryDtoList { get; set; }
-        public List<object> WorkShiftQueryDtoList { get; set; }
+        public List<WorkDutyQueryDto> WorkDutyQueryDtoList { get; set; }
+        public List<WorkShiftQueryDTO> WorkShiftQueryDtoList { get; set; }
     }
 }

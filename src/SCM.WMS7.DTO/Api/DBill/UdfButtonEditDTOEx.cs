@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.DBill
 {
     public class UdfButtonEditDTOEx
     {
-        public Action<object> Action { get; set; }
-        public string UdfButtonEditDto { get; set; }
+        public string Action { get; set; }
+        public global::SCM.Configration.DTO.Udf.UdfButtonEditDTO UdfButtonEditDto { get; set; }
     }
 }

@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Api.DBill
         public string guid { get; set; }
         public string modelTypeName { get; set; }
         public string queryDtoType { get; set; }
-        public string useType { get; set; }
+        public int useType { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.DBill
 {
     public class UdfDisplayForQueryListEx
     {
-        public List<object> UdfDisplayForQueryList { get; set; }
+        public List<UdfDisplayForQuery> UdfDisplayForQueryList { get; set; }
         public string typeName { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.DBill
 {
     public class UdfRecordSetLineEditDTOEx
     {
-        public string TypeInfo { get; set; }
-        public string UdfRecordSetLineEditDto { get; set; }
+        public string[] TypeInfo { get; set; }
+        public global::SCM.Configration.DTO.Edit.UdfRecordSetLineEditDTO UdfRecordSetLineEditDto { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Api.DeviceTask
 {
-    public static class ResultCode
+    public enum ResultCode
     {
+        success,
     }
 }

@@ -17,8 +17,8 @@ namespace SCM.WMS7.DTO.Api.Jalvavia
         public string SHIPMENT_UDF18 { get; set; }
         public string SHIPMENT_UDF6 { get; set; }
         public string SP_UDF1 { get; set; }
-        public string SP_UDF_D1 { get; set; }
-        public string deliver_info { get; set; }
+        public DateTime SP_UDF_D1 { get; set; }
+        public List<DeliverInfoByWmsLoadingDTO> deliver_info { get; set; }
         public string order_info { get; set; }
     }
 }

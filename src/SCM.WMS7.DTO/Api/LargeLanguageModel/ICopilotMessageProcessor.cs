@@ -3,6 +3,6 @@ namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public interface ICopilotMessageProcessor
     {
-        IEnumerable<ScmCopilotMessageRequest> GetProcessData();
+        List<ScmCopilotMessageRequest> GetProcessData();
     }
 }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public class ScmCopilotRequest
     {
-        public string messages { get; set; }
+        public List<ScmCopilotMessageRequest> messages { get; set; }
     }
 }

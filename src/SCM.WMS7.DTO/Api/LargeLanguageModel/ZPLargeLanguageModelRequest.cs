@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.LargeLanguageModel
 {
     public class ZPLargeLanguageModelRequest
     {
-        public string messages { get; set; }
+        public List<ZPLargeLanguageModelMessageRequest> messages { get; set; }
         public string model { get; set; }
     }
 }

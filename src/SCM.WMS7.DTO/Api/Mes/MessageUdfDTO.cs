@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api.Mes
 {
     public class MessageUdfDTO
     {
-        public List<InvMoveDetailEditDTO> DETAILS { get; set; }
+        public List<MessageUdfDetailDTO> DETAILS { get; set; }
         public string UDF1 { get; set; }
         public string UDF2 { get; set; }
     }

@@ -1,6 +1,9 @@
 namespace SCM.WMS7.DTO.Api.Message
 {
-    public static class SendEmailAttachment
+    public enum SendEmailAttachment
     {
+        NotSend,
+        SendByFile,
+        SendByLink,
     }
 }

@@ -5,9 +5,9 @@ namespace SCM.WMS7.DTO.Api.QuickSearch
 {
     public class QueryModelQuickSearchMenuDTO
     {
-        public string Module { get; set; }
+        public QuickSearchMenuDTO Module { get; set; }
         public string Operation { get; set; }
         public string OrderId { get; set; }
-        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters Search { get; set; }
+        public List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem> Search { get; set; }
     }
 }

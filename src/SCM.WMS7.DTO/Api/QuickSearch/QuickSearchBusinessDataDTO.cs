@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Api.QuickSearch
         public string ExternalId { get; set; }
         public string OrderId { get; set; }
         public string Status { get; set; }
-        public bool? Type { get; set; }
+        public string Type { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Api.QuickSearch
         public List<string> MenuPath { get; set; }
         public string MenuUrl { get; set; }
         public string Module { get; set; }
+        public string ControllerName { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api.Request
     {
         public string CartonNo { get; set; }
         public string CartonType { get; set; }
-        public string OrderIdInfo { get; set; }
+        public OutReviewOrderIdInfo OrderIdInfo { get; set; }
         public decimal? ReviewQty { get; set; }
         public string SerialNo { get; set; }
         public string SerialNoInfos { get; set; }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.Request
@@ -9,6 +10,6 @@ namespace SCM.WMS7.DTO.Api.Request
         public string OrderId { get; set; }
         public string ShippingOrderId { get; set; }
         public string ShippingPackingId { get; set; }
-        public string Type { get; set; }
+        public OutReviewOrderIdType Type { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api.Request
     public class OutReviewWeightInfoRequestDTO
     {
         public bool IsAdjustWeight { get; set; }
-        public decimal? IsWeight { get; set; }
+        public bool IsWeight { get; set; }
         public decimal? Weight { get; set; }
     }
 }

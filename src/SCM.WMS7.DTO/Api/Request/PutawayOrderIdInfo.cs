@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -8,6 +9,6 @@ namespace SCM.WMS7.DTO.Api.Request
         public string LpnId { get; set; }
         public string OrderId { get; set; }
         public List<string> OrderIds { get; set; }
-        public lpn Type { get; set; }
+        public PutawayOrderIdType Type { get; set; }
     }
 }

@@ -13,13 +13,13 @@ namespace SCM.WMS7.DTO.Api.SonyApiDTO
         public decimal? LineId { get; set; }
         public string OrgSerialNo { get; set; }
         public string OwnerId { get; set; }
-        public decimal? Qty { get; set; }
+        public decimal Qty { get; set; }
         public string ReceiptDetailEditDTO { get; set; }
         public string ReceiptId { get; set; }
-        public object ReceivingInfo { get; set; }
-        public List<SerialEntity> SerialList { get; set; }
+        public ReceivingSkuDTO ReceivingInfo { get; set; }
+        public List<string> SerialList { get; set; }
         public string SkuId { get; set; }
-        public string SkuLot { get; set; }
+        public LotAttributeDTO SkuLot { get; set; }
         public string ToCaseId { get; set; }
         public string ToLocId { get; set; }
         public string ToLpnId { get; set; }

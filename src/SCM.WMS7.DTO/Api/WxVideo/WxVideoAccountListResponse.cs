@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoAccountListResponse
     {
+        public string account_list { get; set; }
     }
 }

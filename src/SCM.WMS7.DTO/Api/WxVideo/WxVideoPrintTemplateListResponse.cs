@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoPrintTemplateListResponse
     {
+        public decimal? total_template { get; set; }
     }
 }

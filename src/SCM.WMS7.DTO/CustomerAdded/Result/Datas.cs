@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomerAdded.Result
 {
     public class Datas
@@ -5,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomerAdded.Result
         public string Carton_No { get; set; }
         public string Customer_Id { get; set; }
         public string Customer_Name { get; set; }
-        public string Detail { get; set; }
+        public List<SkuDetail> Detail { get; set; }
         public decimal? Theory_Weight { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomerAdded.Result
     {
         public string Barcode { get; set; }
         public string External_Order_Id { get; set; }
-        public string Gross_Wgt { get; set; }
+        public decimal Gross_Wgt { get; set; }
         public decimal? Packing_Qty { get; set; }
         public string Remark { get; set; }
         public string Sku_Name2 { get; set; }

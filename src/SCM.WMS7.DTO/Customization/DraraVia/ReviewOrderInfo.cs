@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
@@ -8,8 +10,8 @@ namespace SCM.WMS7.DTO.Customization.DraraVia
         public string IS_SERIAL { get; set; }
         public int OrderCount { get; set; }
         public int ReviewCount { get; set; }
-        public shipping_order ShippingOrder { get; set; }
-        public List<shipping_order_detail> ShippingOrderDetails { get; set; }
-        public string ShippingPackingDetail { get; set; }
+        public ShippingOrderQueryDTO ShippingOrder { get; set; }
+        public List<ShippingOrderDetailQueryDTO> ShippingOrderDetails { get; set; }
+        public ShippingPackingDetailEditDTO ShippingPackingDetail { get; set; }
     }
 }

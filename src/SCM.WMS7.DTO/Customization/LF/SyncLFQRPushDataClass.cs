@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Customization.LF
         public string KEY_ID { get; set; }
         public string ORTER_ID { get; set; }
         public string PackID { get; set; }
-        public string QrNumbers { get; set; }
+        public List<string> QrNumbers { get; set; }
         public string WhId { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
 {
     public class ShipItem
     {
-        public string NUM { get; set; }
+        public decimal NUM { get; set; }
         public string SKU_ID { get; set; }
         public decimal? SKU_QTY { get; set; }
     }

@@ -3,6 +3,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.CFB
     public class Detail
     {
         public decimal? EXPECTED_QTY { get; set; }
-        public string EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Enum;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
@@ -5,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
     public class OpenApiConditionItem
     {
         public string field { get; set; }
-        public string method { get; set; }
+        public OpenApiQueryMethod method { get; set; }
         public DateTime value { get; set; }
     }
 }

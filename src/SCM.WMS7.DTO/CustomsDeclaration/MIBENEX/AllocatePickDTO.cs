@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.MIBENEX
 {
     public class AllocatePickDTO
     {
-        public decimal? LineId { get; set; }
+        public decimal LineId { get; set; }
         public string Loc { get; set; }
         public string LpnId { get; set; }
         public decimal PickQty { get; set; }

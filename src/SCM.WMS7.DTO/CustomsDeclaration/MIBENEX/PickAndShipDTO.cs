@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.MIBENEX
     public class PickAndShipDTO
     {
         public string PickId { get; set; }
-        public decimal? PickQty { get; set; }
+        public decimal PickQty { get; set; }
     }
 }

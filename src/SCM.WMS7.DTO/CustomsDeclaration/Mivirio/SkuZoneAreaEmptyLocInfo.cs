@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Mivirio
 {
     public class SkuZoneAreaEmptyLocInfo
     {
-        public string AREA_ENPTY_LOC_COUNT { get; set; }
+        public int AREA_ENPTY_LOC_COUNT { get; set; }
         public string AREA_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Mivirio
 {
     public class TempLocationDTO
     {
-        public string DISTANCE { get; set; }
+        public int DISTANCE { get; set; }
         public string LOC { get; set; }
     }
 }

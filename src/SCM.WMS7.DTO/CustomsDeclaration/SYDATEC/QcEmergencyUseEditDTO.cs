@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SYDATEC
     {
         public decimal? EXPECTED_QTY { get; set; }
         public string EXTERNAL_LOT { get; set; }
-        public string LINE_IDS { get; set; }
+        public decimal[] LINE_IDS { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string QC_ID { get; set; }
         public string SKU_ID { get; set; }

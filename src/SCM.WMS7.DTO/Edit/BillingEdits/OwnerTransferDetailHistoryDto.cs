@@ -16,12 +16,12 @@ namespace SCM.WMS7.DTO.Edit.BillingEdits
         public string LpnId { get; set; }
         public string OtransferId { get; set; }
         public decimal? OtransferQty { get; set; }
-        public string OtransferStatusSc { get; set; }
+        public int OtransferStatusSc { get; set; }
         public string OwnerId { get; set; }
         public string PackId { get; set; }
         public decimal? PackQty { get; set; }
         public string ReceiptId { get; set; }
-        public string ReceiptLineId { get; set; }
+        public decimal? ReceiptLineId { get; set; }
         public string SkuId { get; set; }
         public string SkuName { get; set; }
         public string SkuOwnerId { get; set; }

@@ -38,13 +38,13 @@ namespace SCM.WMS7.DTO.Enum.WebWork
         public string LOT_ATTR10 { get; set; }
         public string LOT_ATTR11 { get; set; }
         public string LOT_ATTR12 { get; set; }
-        public string LOT_ATTR13 { get; set; }
-        public string LOT_ATTR14 { get; set; }
-        public string LOT_ATTR15 { get; set; }
-        public string LOT_ATTR16 { get; set; }
-        public string LOT_ATTR17 { get; set; }
-        public string LOT_ATTR18 { get; set; }
-        public string LOT_ATTR19 { get; set; }
+        public decimal? LOT_ATTR13 { get; set; }
+        public decimal? LOT_ATTR14 { get; set; }
+        public decimal? LOT_ATTR15 { get; set; }
+        public decimal? LOT_ATTR16 { get; set; }
+        public decimal? LOT_ATTR17 { get; set; }
+        public decimal? LOT_ATTR18 { get; set; }
+        public decimal? LOT_ATTR19 { get; set; }
         public string LOT_ATTR20 { get; set; }
         public string LOT_ATTR21 { get; set; }
         public string LOT_ATTR22 { get; set; }

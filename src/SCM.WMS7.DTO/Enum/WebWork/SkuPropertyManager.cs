@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Enum.WebWork
 {
     public class SkuPropertyManager
     {
+        public string GenerateSplitSkuPropertyAsync { get; set; }
     }
 }

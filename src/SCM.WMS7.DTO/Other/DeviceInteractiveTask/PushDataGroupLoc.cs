@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other.DeviceInteractiveTask
 {
     public class PushDataGroupLoc
     {
-        public List<string> Data { get; set; }
+        public List<global::SCM.WMS7.Model.TaskData.ITaskData> Data { get; set; }
         public string Loc { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Other.OperationJobExecution
         public decimal InvQty { get; set; }
         public decimal? LineId { get; set; }
         public string OwnerId { get; set; }
-        public string ProcessStatus { get; set; }
+        public int ProcessStatus { get; set; }
         public decimal? ReceiveQty { get; set; }
         public string SkuId { get; set; }
         public int StatusId { get; set; }

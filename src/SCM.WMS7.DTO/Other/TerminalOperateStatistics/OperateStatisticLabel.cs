@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Other.TerminalOperateStatistics
 {
-    public static class OperateStatisticLabel
+    public enum OperateStatisticLabel
     {
+        有效,
+        无效,
     }
 }

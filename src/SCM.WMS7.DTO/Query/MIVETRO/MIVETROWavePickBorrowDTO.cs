@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
 {
     public class MIVETROWavePickBorrowDTO
     {
-        public decimal? BORROW_QTY { get; set; }
+        public decimal BORROW_QTY { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }

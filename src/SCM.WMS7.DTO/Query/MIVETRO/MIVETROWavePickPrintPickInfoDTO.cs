@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
     public class MIVETROWavePickPrintPickInfoDTO
     {
         public string BORROW_LIST { get; set; }
-        public string EXPECT_PICK_LIST { get; set; }
+        public List<MIVETROWavePickPrintExpectPickInfoDTO> EXPECT_PICK_LIST { get; set; }
         public decimal? SKU_EXCEED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public decimal? SKU_OUT_QTY { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
 {
     public class MIVETROWavePickShowQtyDTO
     {
-        public string CASE_COUNT { get; set; }
+        public int CASE_COUNT { get; set; }
         public decimal? DEMAND_QTY { get; set; }
         public decimal? LPN_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }

@@ -5,9 +5,9 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
 {
     public class ReceiptSearchSuggestLoc
     {
-        public List<InvMoveDetailEditDTO> DETAILS { get; set; }
+        public List<ReceiptUdfDetailDTO> DETAILS { get; set; }
         public string LPN_ID { get; set; }
-        public int RECEIVING_TYPE { get; set; }
+        public string RECEIVING_TYPE { get; set; }
         public string SUGGEST_LOC { get; set; }
     }
 }

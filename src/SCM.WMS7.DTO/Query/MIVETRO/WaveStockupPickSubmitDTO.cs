@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
         public string PICK_UDF4 { get; set; }
         public string SKU_ID { get; set; }
         public string TO_LPN_ID { get; set; }
-        public string USER_IDS { get; set; }
+        public List<string> USER_IDS { get; set; }
         public string WAVE_ID { get; set; }
     }
 }

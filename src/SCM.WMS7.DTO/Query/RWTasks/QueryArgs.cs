@@ -1,6 +1,4 @@
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
-using SCM.WMS7.EFEx;
-using SCM.WMS7.Service.DynamicSearch;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.RWTasks

@@ -2,8 +2,8 @@ namespace SCM.WMS7.DTO.Search.InvMoveAdj
 {
     public class InvQtyEntity
     {
-        public decimal? AdjQty { get; set; }
-        public decimal? DiffQty { get; set; }
+        public decimal AdjQty { get; set; }
+        public decimal DiffQty { get; set; }
         public string GUID { get; set; }
     }
 }

@@ -38,6 +38,8 @@ namespace Quantum.FrameWorkCore.CommonModels
         public string LOCATION_ID { get; set; }
         public string DomainName { get; set; }
         public string Mobile { get; set; }
+        /// <summary>The warehouse of the desk the user works at.</summary>
+        public DTO_WMS_WAREHOUSE_INFO CurDeskWareHouse { get; set; }
 
         /// <summary>Same as <see cref="UserID"/>.</summary>
         [global::Newtonsoft.Json.JsonIgnore]

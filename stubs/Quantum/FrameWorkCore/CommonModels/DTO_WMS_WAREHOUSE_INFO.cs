@@ -23,5 +23,7 @@ namespace Quantum.FrameWorkCore.CommonModels
         public string WHCONFIGUDF12 { get; set; }
         public string WHCONFIGUDF13 { get; set; }
         public string WHCONFIGUDF14 { get; set; }
+        /// <summary>"Y" when the warehouse works in modwise (mode-wise) operation.</summary>
+        public string IsModwise { get; set; }
     }
 }

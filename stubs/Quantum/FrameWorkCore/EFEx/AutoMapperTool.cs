@@ -35,6 +35,30 @@ namespace Quantum.FrameWorkCore.EFEx
             return (TDestination)MapObject(source, destination.GetType(), destination, 0);
         }
 
+        /// <summary>
+        /// Copies source onto destination, leaving the named properties of destination as they
+        /// are (none when ignoreProperties is null), and returns destination.
+        /// </summary>
+        public static TDestination Map<TSource, TDestination>(TSource source, TDestination destination, IEnumerable<string> ignoreProperties)
+        {
+            var ignore = ignoreProperties == null ? null : new HashSet<string>(ignoreProperties, StringComparer.OrdinalIgnoreCase);
+            if (ignore == null || ignore.Count == 0 || destination == null || source == null)
+            {
+                return Map(source, destination);
+            }
+            // The ignored values are kept aside and put back after the copy.
+            var props = destination.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => ignore.Contains(p.Name) && p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0)
+                .ToList();
+            var kept = props.Select(p => p.GetValue(destination)).ToList();
+            var result = Map(source, destination);
+            for (int i = 0; i < props.Count; i++)
+            {
+                props[i].SetValue(result, kept[i]);
+            }
+            return result;
+        }
+
         private const int MaxDepth = 8;
 
         private static object MapObject(object source, Type targetType, object target, int depth)

@@ -45,6 +45,19 @@ namespace Quantum.FrameWorkCore.EFEx
             this.factory = factory ?? throw new ArgumentNullException(nameof(factory));
         }
 
+        /// <summary>
+        /// A unit of work that also carries the subsystem settings of its owner (the order-change
+        /// observers); the BeforeCommit/Complate listeners, which receive the unit of work, read
+        /// them from SubSystem.
+        /// </summary>
+        public UnitOfWork(IDbContextFactory factory, object subSystem) : this(factory)
+        {
+            SubSystem = subSystem;
+        }
+
+        /// <summary>The subsystem settings given to the constructor (null when none).</summary>
+        public object SubSystem { get; }
+
         /// <summary>The context of the unit of work.</summary>
         public TContext DataContext
         {
@@ -70,6 +83,15 @@ namespace Quantum.FrameWorkCore.EFEx
         public TContext GetDBContext()
         {
             return DataContext;
+        }
+
+        /// <summary>Same as DataContext.</summary>
+        public TContext WmsDbContext => DataContext;
+
+        /// <summary>Same as Commit(isUseTransaction).</summary>
+        public void Save(bool isUseTransaction)
+        {
+            Commit(isUseTransaction);
         }
 
         /// <summary>Saves the tracked changes inside a transaction and ends it.</summary>

@@ -7,6 +7,11 @@ namespace SCM.RoleManage.DTO
 {
     public class WHConfigQueryDTO
     {
+        public bool MQ_SWITCH { get; set; }
+        public string CustomerId { get; set; }
+        public string WH { get; set; }
+        public string STORE_ID { get; set; }
+        public string OwnerId { get; set; }
         public string WH_GID { get; set; }
         public string WH_NAME { get; set; }
         public string WH_ID { get; set; }

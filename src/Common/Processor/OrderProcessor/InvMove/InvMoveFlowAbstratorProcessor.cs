@@ -25,7 +25,7 @@ using Quantum.Framework;
 
 namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
 {
-    public abstract partial class InvMoveFlowAbstratorProcessor : SCM.WMS7.Service.Common.Processor.OrderProcessor.IInvMoveFlowProcessor, IHasOwnerData
+    public abstract partial class InvMoveFlowAbstratorProcessor : SCM.WMS7.Service.Common.Processor.IInvMoveFlowProcessor, IHasOwnerData
     {
         /// <summary>
         /// Shared per-order state for one step of a transfer order; Init resets it, so one instance

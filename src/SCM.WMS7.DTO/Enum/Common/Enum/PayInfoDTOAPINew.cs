@@ -1,13 +1,15 @@
+using SCM.WMS7.DTO.Api;
+using SCM.WMS7.DTO.Query;
 using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Enum.Common.Enum
 {
     public class PayInfoDTOAPINew
     {
-        public string billingPay { get; set; }
-        public string billingPayDetail { get; set; }
-        public string billingPayMac { get; set; }
-        public string billingPayStatus { get; set; }
+        public BillingPayStatementQueryDTOAPI billingPay { get; set; }
+        public List<BillingPayStatementDetailAPI> billingPayDetail { get; set; }
+        public BillingPayStatement billingPayMac { get; set; }
+        public List<BillingPayStatementStatusQueryDTO> billingPayStatus { get; set; }
         public string billingPayable { get; set; }
         public string billingPayableDetail { get; set; }
     }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Query.Customization.Jalvovik
         public string DATA_ID { get; set; }
         public string ERROR_MSG { get; set; }
         public string IS_OK { get; set; }
-        public string ShippingStockupDetailQuery { get; set; }
+        public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.ShippingStockupDetailQueryDTOEx ShippingStockupDetailQuery { get; set; }
     }
 }

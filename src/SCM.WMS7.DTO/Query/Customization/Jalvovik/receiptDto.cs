@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query.Customization.Jalvovik
         public DateTime DATE { get; set; }
         public string LOT { get; set; }
         public string LPN { get; set; }
-        public decimal? QTY { get; set; }
+        public string QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string VERSION_ID { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query.QueryDto.Master
     {
         public string Compare { get; set; }
         public string Key { get; set; }
-        public string SPType { get; set; }
+        public ServiceProcessType SPType { get; set; }
         public string Value { get; set; }
     }
 }

@@ -75,7 +75,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                     continue;
                 }
                 string dir = parts.Length > 1 ? parts[1] : (dirs.Length > i ? dirs[i] : (dirs.Length > 0 ? dirs[dirs.Length - 1] : "ASC"));
-                dir = string.Equals(dir.Trim(), "DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
+                dir = dir.Trim().StartsWith("DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
                 result[parts[0]] = dir;
             }
             return result;

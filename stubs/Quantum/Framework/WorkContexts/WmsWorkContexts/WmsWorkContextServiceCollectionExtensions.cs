@@ -24,6 +24,9 @@ namespace Quantum.Framework.WorkContexts.WmsWorkContexts
             services.TryAddScoped<IWmsWorkContext>(sp => sp.GetRequiredService<DefaultWmsWorkContext>());
             services.TryAddScoped<IWorkContext>(sp => sp.GetRequiredService<DefaultWmsWorkContext>());
             services.TryAddEnumerable(ServiceDescriptor.Singleton<IStartupFilter, WmsWorkContextStartupFilter>());
+            // The framework's own services that the application asks for by interface.
+            services.TryAddTransient<global::Quantum.Applications.Infrastructure.MatchConstraint.IMatchConstraint, global::Quantum.Applications.Infrastructure.MatchConstraint.DefaultMatchConstraint>();
+            services.TryAddTransient<global::Quantum.Applications.Infrastructure.DataSourceProvide.IDataSourceProvide, global::Quantum.Applications.Infrastructure.DataSourceProvide.VInventoryDataSourceProvide>();
             return services;
         }
     }

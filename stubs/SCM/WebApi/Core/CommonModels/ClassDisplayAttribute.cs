@@ -3,7 +3,10 @@ using System;
 
 namespace SCM.WebApi.Core.CommonModels
 {
+    /// <summary>Marks whether a web API class is shown in the API listing.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
     public class ClassDisplayAttribute : Attribute
     {
+        public bool IsDisplay { get; set; }
     }
 }

@@ -25,7 +25,6 @@ using WebTool.Cyverel.Lib;
 using SCM.WMS7.DTO;
 using Quantum.Framework.BLToolkit;
 using SCM.BMS7.DTO.Mapper;
-using STS = SCM.TSC.WindowsService;
 using SCM.WMS7.Service.Common.LotNoRule;
 using SCM.WMS7.Service.Common.WavePickTask.EntityClass;
 using SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.CalculatorPickTaskInfo;

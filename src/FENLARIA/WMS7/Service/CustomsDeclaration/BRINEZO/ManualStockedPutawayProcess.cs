@@ -1,4 +1,5 @@
 using SCM.WMS7.DTO.Api;
+using SCM.WMS7.Service.Common.Processor;
 namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
 {
     using System.Collections.Generic;

@@ -4,11 +4,11 @@ namespace SCM.WMS7.DTO.Api.Output.MyWork.PackUpTong
 {
     public class TaskHeadModelOfIn
     {
-        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXPIRE_DATE { get; set; }
         public string HBinCode { get; set; }
         public string HandleSerialNumber { get; set; }
         public string Id { get; set; }
-        public DateTime? PRODUCE_DATE { get; set; }
+        public string PRODUCE_DATE { get; set; }
         public string PickQuantity { get; set; }
         public string REC_DATE { get; set; }
         public string RowIds { get; set; }

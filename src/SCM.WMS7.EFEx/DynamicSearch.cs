@@ -1,6 +1,0 @@
-namespace SCM.WMS7.EFEx
-{
-    public static class DynamicSearch
-    {
-    }
-}

@@ -1,7 +1,0 @@
-// Stand-in for the maker's framework (Quantum.Applications.Infrastructure.DataValue), which can't be had: declared from its uses in src/.
-namespace Quantum.Applications.Infrastructure.DataValue
-{
-    public interface IGenerateParams
-    {
-    }
-}
