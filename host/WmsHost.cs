@@ -43,6 +43,9 @@ namespace SCM.WMS7.Host
                 var containerRegisters = RegisterTypes<IQuantumAdvancedServcieRegister>();
                 // The other systems of the suite that the services call, as their stand-ins.
                 container.RegisterType<SCM.StandIns.MQProducerService>().As<SCM.Contract.WebWork.IService.IMQProducerService>().SingleInstance();
+                container.RegisterType<SCM.StandIns.SuiteSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
+                container.RegisterType<SCM.StandIns.SuiteAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
+                container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
                 if (serviceRegisters.Length == 0 && containerRegisters.Length == 0)
                     RegisterBuiltServices(container);
                 foreach (var register in containerRegisters)

@@ -1,3 +1,4 @@
+using SCM.Contract.Common;
 using Quantum.FrameWorkCore.Cache;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.DTO.Edit;

@@ -421,13 +421,13 @@ namespace SCM.WMS7.Service
             return dict;
         }
 
-        public Contract.Common.Configration.SysModule GetAllModule()
+        public SCM.Contract.Common.Configration.SysModule GetAllModule()
         {
             var modules = CommonMethod.GetEnumItems<DTO.Enum.SysModule.Module>();
 
-            return new Contract.Common.Configration.SysModule()
+            return new SCM.Contract.Common.Configration.SysModule()
             {
-                Modules = modules.Select(s => new Contract.Common.Configration.Module()
+                Modules = modules.Select(s => new SCM.Contract.Common.Configration.Module()
                 {
                     ModuleId = s.Code,
                     ModuleName = s.Descprtion,

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Common.HandleModel;
 using SCM.WMS7.DTO;
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,7 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Search;
 using SCM.WMS7.DTO.SearchModel;
 using SCM.Configration.DTO.Edit;
+using VendorEditDTO = SCM.Configration.DTO.Edit.VendorEditDTO;
 using SCM.WMS7.Service.Cartonization;
 using System.Data.Common;
 using SCM.WMS7.DTO.Fee;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Tools;
 using Microsoft.Extensions.Configuration;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.Configuration;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common;
 using FENLARIA.WMS7.Service.Common.Processor.BillingCharge;
 using Dapper;
 using FunctionStatusProxyService;

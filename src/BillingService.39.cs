@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Query;

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.QueryForSplit;
 using SCM.WMS7.DTO;
 using System;
 using System.Collections.Generic;

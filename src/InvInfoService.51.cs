@@ -1,3 +1,5 @@
+using FunctionStatusProxyService;
+using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Service;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using SCM.Contract.Common;
 using AutoMapper;
 using Quantum.Framework;
 using Quantum.Framework.Core.StandardLib.WebUI.AttributeTool;

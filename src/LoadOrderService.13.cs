@@ -114,7 +114,7 @@ namespace SCM.WMS7.Service
                                 {
                                     // A failure during reset or rollback is only logged. The
                                     // result still carries the original error message.
-                                    Log.LogEx.LogDebug(exp.Message);
+                                    Quantum.FrameWorkCore.Log.LogEx.LogDebug(exp.Message);
                                 }
                                 result.Add(new SyncResult()
                                 {
@@ -253,7 +253,7 @@ namespace SCM.WMS7.Service
                     }
                     catch (Exception exp)
                     {
-                        Log.LogEx.LogDebug(exp.Message);
+                        Quantum.FrameWorkCore.Log.LogEx.LogDebug(exp.Message);
                     }
                     // Rethrowing with "throw ex" resets the stack trace to this method.
                     throw ex;
@@ -420,7 +420,7 @@ namespace SCM.WMS7.Service
             {
                 // This only catches failures that happen while starting the task. The notice
                 // information has already been committed.
-                Log.LogEx.LogDebug(ex.Message);
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
             }
         }
 

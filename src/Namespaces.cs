@@ -4087,8 +4087,6 @@ namespace SCM.CommonDTO.MqMessageDTO { }
 namespace SCM.CommonDTO.Queue { }
 namespace SCM.CommonDataServer { }
 namespace SCM.CommonEntity.Common { }
-namespace SCM.CommonHelper { }
-namespace SCM.CommonHelper.Net.Extension { }
 namespace SCM.CommonLib.DTO.Message { }
 namespace SCM.CommonLib.EFCommon { }
 namespace SCM.CommonLib.Infrastructure.Extensions { }

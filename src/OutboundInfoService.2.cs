@@ -1,3 +1,4 @@
+using SCM.Message.DTO;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Edit;

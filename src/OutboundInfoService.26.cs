@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service
                             catch (Exception exe)
                             {
                                 //事务异常不能抛出，防止下一个数据无法执行
-                                Log.LogEx.LogDebug(exe.Message);
+                                Quantum.FrameWorkCore.Log.LogEx.LogDebug(exe.Message);
                             }
 
                             list.Add(new SyncResult()
@@ -164,7 +164,7 @@ namespace SCM.WMS7.Service
                             catch (Exception exe)
                             {
                                 //事务异常不能抛出，防止下一个数据无法执行
-                                Log.LogEx.LogDebug(exe.Message);
+                                Quantum.FrameWorkCore.Log.LogEx.LogDebug(exe.Message);
                             }
 
                             // Unlike business errors, this failure result carries no message code.

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other.WorkBench.QueryDTO;
 using SCM.WMS7.DTO;
 using FunctionStatusProxyService;
 using Newtonsoft.Json;

@@ -44,7 +44,6 @@ using static SCM.WMS7.Service.Common.CreateReplenishTaskService;
 using static SCM.WMS7.Service.Common.ShippingOrderValidateService;
 using static SCM.WMS7.Service.Common.WarehouseService;
 using static SCM.WMS7.Service.Tools.UnityTool;
-using PallteReplenishDto = SCM.Contract.WMS7.PallteReplenishDto;
 using SyncResult = SCM.WMS7.DTO.Other.SyncResult;
 
 namespace SCM.WMS7.Service;

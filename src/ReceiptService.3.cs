@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.RelatedData;
 using AutoMapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -33,7 +33,6 @@ using System.Linq.Expressions;
 using SCM.WMS7.DTO.ViewModel;
 using SCM.WMS7.DTO.WebApi.Api;
 using SCM.WMS7.Service.Tools.TallyBasic;
-using EFEx;
 using Quantum.FrameWorkCore.EFEx.Transactions;
 using IWorkContext = Quantum.Framework.IWmsWorkContext;
 using SCM.WMS7.Model.Core;

@@ -44,6 +44,7 @@ using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.Service;
 using SCM.WMS7.DTO.Other.WorkBench;
 using SCM.WMS7.DTO.Other.WorkBench.QueryDTO;
+using ActionType = SCM.WMS7.DTO.Other.WorkBench.QueryDTO.ActionType;
 using SCM.WMS7.Service.WhConfig;
 using SCM.WMS7.Service.WMS;
 using SCM.WMS7.Service.LicencePageCounter.MiddlewareRef;

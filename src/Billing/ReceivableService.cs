@@ -1,3 +1,4 @@
+using SCM.Message.DTO;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Applications;

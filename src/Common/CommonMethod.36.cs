@@ -1,3 +1,4 @@
+using SCM.Contract.Common;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using System;
 using System.Collections.Generic;

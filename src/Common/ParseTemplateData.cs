@@ -1,4 +1,4 @@
-namespace SCM.WMS7.Service.Common.Cache
+namespace SCM.WMS7.Service.Common
 {
     public class ParseTemplateData
     {

@@ -220,7 +220,7 @@ namespace SCM.WMS7.Service.Common
                 {
                     // A failure on one set line is only logged, and that line is skipped while the
                     // others are still processed.
-                    Log.LogEx.LogDebug(ex.Message);
+                    Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
                 }
             }
 

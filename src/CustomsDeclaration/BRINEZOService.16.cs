@@ -1,3 +1,5 @@
+using FunctionStatusProxyService;
+using Quantum.Applications.QuantumLock.QuantumLockManagerProxy;
 using SCM.WMS7.Service;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;

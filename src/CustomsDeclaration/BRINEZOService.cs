@@ -1,3 +1,4 @@
+using FunctionStatusProxyService;
 using FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.Common.EFEx;

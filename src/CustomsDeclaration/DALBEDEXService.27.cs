@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QCCommon = Quantum.FrameWorkCore.CommonModels;
+using DynamicSearch = Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -1,3 +1,4 @@
+using FunctionStatusProxyService;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.CustomsDeclaration.CFB;
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.LpnMove;
 using Ipms.Model.Models;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;

@@ -1,3 +1,4 @@
+using FunctionStatusProxyService;
 using SCM.WMS7.Service;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using ELROREX.WMS.DTO;

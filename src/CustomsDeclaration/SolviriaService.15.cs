@@ -51,7 +51,6 @@ using SCM.WMS7.DTO.CustomsDeclaration.Solviria;
 using Quantum.Platform.Service.DTO;
 using SCM.WMS7.Service.Common.UdfServices;
 using SCM.Contract.WMS7.MessageDTO;
-using SCM.CommonHelper.Net.Extension;
 using SCM.WMS7.DTO.Api.Mes;
 using SCM.WMS7.DTO.HelpDataSource;
 using SCM.Platform.Service;

@@ -6,7 +6,6 @@ using Quantum.Framework;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Model.Models;
-using SCM.CommonHelper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;

@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log.Utils;
 using Quantum.FrameWorkCore.SystemMessage;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.DynamicSearch.Utils;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Request;

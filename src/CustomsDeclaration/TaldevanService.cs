@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Other;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Quantum.Applications;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.DTO.Other;

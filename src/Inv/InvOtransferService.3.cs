@@ -1,3 +1,4 @@
+using SCM.Message.DTO;
 using SCM.WMS7.DTO;
 using System;
 using System.Collections.Generic;

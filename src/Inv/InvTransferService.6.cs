@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.Common.Print;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.RelatedData;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;

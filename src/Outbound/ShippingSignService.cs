@@ -9,7 +9,6 @@ using System.Linq;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.BaseDataService;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.View;

@@ -1,3 +1,4 @@
+using Quantum.Applications.QuantumLock.QuantumLockManagerProxy;
 using Quantum.Applications.QuantumLock;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Infrastructure.Const;

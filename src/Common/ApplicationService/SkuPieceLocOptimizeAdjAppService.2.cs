@@ -1,5 +1,7 @@
+using FunctionStatusProxyService;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.Inv.ABCAnalysisProvide;
+using static SCM.WMS7.Service.Inv.ABCAnalysisService;
 using Autofac.Core;
 using Newtonsoft.Json.Linq;
 using Quantum.Applications;

@@ -1,3 +1,4 @@
+using Mysqlx.Session;
 using AutoMapper;
 using Dapper;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.Cache;
 using Microsoft.EntityFrameworkCore;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.ExceptionEx;

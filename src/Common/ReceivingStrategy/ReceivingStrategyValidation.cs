@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.RelatedData;
 using Autofac;
 using Dapper;
 using Quantum.FrameWorkCore.WebUI;

@@ -140,34 +140,34 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
         public void Stockup()
         {
 
-            Log.LogEx.LogInfo("开始备货");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("开始备货");
             //获取分配规则
-            Log.LogEx.LogInfo("获取分配规则");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("获取分配规则");
             var ruleDetail = GetAllocateRule();
-            Log.LogEx.LogInfo("检查分配规则");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("检查分配规则");
             CheckHasAllocateRule(ruleDetail);
 
             var orderIds = service.AllOrderIds;
-            Log.LogEx.LogInfo("根据波次单获取备货明细");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("根据波次单获取备货明细");
             var orderDetails = GetWaveOrderStockupDetails(service.Order.WAVE_ID);
-            Log.LogEx.LogInfo("检查备货明细");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("检查备货明细");
             CheckStockupDetails(orderDetails);
             allOrderDetails = skuOrderDetails.SelectMany(n => n.Value).ToList();
             allSkuIds = skuOrderDetails.Keys.Select(d => d.SKU_ID).Distinct().ToList();
 
-            Log.LogEx.LogInfo("获取库存");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("获取库存");
             skuInvs = GetSkuInvs(ruleDetail);
-            Log.LogEx.LogInfo("检查库存");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("检查库存");
             CheckHasInvs(skuInvs);
-            Log.LogEx.LogInfo("扣减备货量");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("扣减备货量");
             // Stock already promised to open stockups is deducted here. The check runs again
             // because this deduction can leave no stock at all.
             skuInvs = CalcStockupInvs(skuInvs);
-            Log.LogEx.LogInfo("检查库存");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("检查库存");
             CheckHasInvs(skuInvs);
-            Log.LogEx.LogInfo("货品信息缓存");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("货品信息缓存");
             CacheSkuInfo(allSkuIds);
-            Log.LogEx.LogInfo("计算分货");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("计算分货");
             // Distribution decides how much each customer group receives. It must run after the
             // deduction so it only shares the stock that is really free.
             orderDetails = DistributeByCustomer(orderDetails);
@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                                                                 
             SetOrderLineMap(orderIds);
             
-            Log.LogEx.LogInfo("生成备货明细");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("生成备货明细");
             var stockups = GenerateStockupDetails(orderDetails);
 
             NewStockups = stockups;
@@ -193,7 +193,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
             // Only orders that actually received stockup lines are passed to the status update.
             orderIds = stockups.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
-            Log.LogEx.LogInfo("批量新增备货明细");
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("批量新增备货明细");
             repo.BatchInsert(stockups.ToArray());
             using (var tran = unitofWork.DataContext.Database.BeginTransaction())
             {
@@ -201,13 +201,13 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 {
                     //保存操作
                     Commit();
-                    Log.LogEx.LogInfo("更新订单状态 ");
+                    Quantum.FrameWorkCore.Log.LogEx.LogInfo("更新订单状态 ");
                     UpdateShippOrderStatus(stockups);
                     // The order status changes are committed before the wave status is
                     // recalculated, and both happen inside the same transaction.
                     unitofWork.Commit();
 
-                    Log.LogEx.LogInfo("处理波次单的备货状态");
+                    Quantum.FrameWorkCore.Log.LogEx.LogInfo("处理波次单的备货状态");
                     this.stockupService.UpdateWaveStatusById(service.Order, service.AllOrderIds);
                     unitofWork.Commit();
                     tran.Commit();

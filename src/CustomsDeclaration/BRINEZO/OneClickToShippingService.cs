@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.CustomsDeclaration.BRINEZO;
 using SCM.WMS7.DTO.Enum;

@@ -1,3 +1,4 @@
+using FunctionStatusProxyService;
 using Autofac;
 using Autofac.Features.AttributeFilters;
 using FluentFTP.Helpers;

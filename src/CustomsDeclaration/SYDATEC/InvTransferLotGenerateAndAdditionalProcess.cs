@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.PO;
 using AutoMapper;
 using Dapper;
 using Microsoft.EntityFrameworkCore;

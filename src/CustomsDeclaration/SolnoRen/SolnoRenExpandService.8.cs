@@ -1,3 +1,4 @@
+using FunctionStatusProxyService;
 using SCM.WMS7.Service;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using Elasticsearch.Net;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Contract.WMS7;

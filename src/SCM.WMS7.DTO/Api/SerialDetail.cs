@@ -6,7 +6,6 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SerialDetail
     {
-        public string Extend { get; set; }
         public InvKeyDTO INV { get; set; }
         public decimal? LINE_ID { get; set; }
         public LotAttributeDTO LOT { get; set; }

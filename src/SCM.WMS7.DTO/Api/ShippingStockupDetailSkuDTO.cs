@@ -5,7 +5,6 @@ namespace SCM.WMS7.DTO.Api
     public class ShippingStockupDetailSkuDTO
     {
         public string EA_UOM_ID { get; set; }
-        public string Extend { get; set; }
         public string LOC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SuggectLocResponseDTO
     {
-        public string Batch { get; set; }
+        public int? Batch { get; set; }
         public decimal? LimitQty { get; set; }
         public List<string> LocIds { get; set; }
         public string ReceiptId { get; set; }

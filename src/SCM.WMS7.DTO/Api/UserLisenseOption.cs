@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api
     public class UserLisenseOption
     {
         public bool Disabled { get; set; }
-        public bool IsLimitTaskNum { get; set; }
+        public bool? IsLimitTaskNum { get; set; }
         public bool? Type { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Api
         public string CarrierInterfaceId { get; set; }
         public string CartonNo { get; set; }
         public string CustomArea { get; set; }
-        public CustomizeAreaPrintInfo CustomizePrintInfo { get; set; }
+        public object CustomizePrintInfo { get; set; }
         public string ErrorMsg { get; set; }
         public bool IsCaiNiao { get; set; }
         public bool IsCloudPrint { get; set; }

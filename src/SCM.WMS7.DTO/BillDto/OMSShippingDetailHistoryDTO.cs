@@ -68,7 +68,7 @@ namespace SCM.WMS7.DTO.BillDto
         public string ToCaseId { get; set; }
         public string ToLoc { get; set; }
         public string ToLpnId { get; set; }
-        public string TotalGrossWgt { get; set; }
+        public decimal TotalGrossWgt { get; set; }
         public decimal TotalNetWgt { get; set; }
         public decimal TotalVolume { get; set; }
         public string UomId { get; set; }

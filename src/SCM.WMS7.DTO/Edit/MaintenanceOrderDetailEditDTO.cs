@@ -17,6 +17,5 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
         public string MOD_REMARK { get; set; }
-        public string MapTo { get; set; }
     }
 }

@@ -37,7 +37,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_OWNER_ID { get; set; }
         public string STOCKUP_RULE_ID { get; set; }
         public string STORAGE_GEN_MODE { get; set; }
-        public string ToConvertValue { get; set; }
         public string VALIDATION_IN_RULE_ID { get; set; }
         public string VALIDATION_OT_RULE_ID { get; set; }
         public string WH_ID { get; set; }

@@ -14,7 +14,5 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TARE { get; set; }
         public decimal? VOLUME { get; set; }
         public decimal? WIDTH { get; set; }
-        public string DTOValueIsNull { get; set; }
-        public string MapData { get; set; }
     }
 }

@@ -8,7 +8,5 @@ namespace SCM.WMS7.DTO.Edit
         public string DOMAIN_NAME { get; set; }
         public string PACK_ID { get; set; }
         public List<PackDetailQueryDTO> PackDetailList { get; set; }
-        public string DTOValueIsNull { get; set; }
-        public string MapData { get; set; }
     }
 }

@@ -6,6 +6,5 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string Map { get; set; }
         public string PAYMENT_MODE_ID { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

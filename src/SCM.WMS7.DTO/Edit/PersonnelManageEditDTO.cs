@@ -7,7 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_ALLOW_REPEAT_DISPATCH { get; set; }
         public string IS_WORKING { get; set; }
         public string PERSONNEL_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string WH_ID { get; set; }
         public string WORK_GROUP_ID { get; set; }
         public string WORK_GROUP_NAME { get; set; }

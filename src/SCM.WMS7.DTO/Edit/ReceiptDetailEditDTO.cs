@@ -17,8 +17,7 @@ namespace SCM.WMS7.DTO.Edit
         public string FACTORY_CODE { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public decimal? GROSS_WGT { get; set; }
-        public string GetValueIsNotNullFields { get; set; }
-        public decimal HEIGHT { get; set; }
+        public decimal? HEIGHT { get; set; }
         public string INBOUND_ID { get; set; }
         public decimal? LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
@@ -94,7 +93,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
-        public string ToConvertValue { get; set; }
         public decimal? UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }

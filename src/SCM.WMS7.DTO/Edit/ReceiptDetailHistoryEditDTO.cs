@@ -59,7 +59,6 @@ namespace SCM.WMS7.DTO.Edit
         public string LPN { get; set; }
         public string LPN_ID { get; set; }
         public string Map { get; set; }
-        public string MapTo { get; set; }
         public decimal? NET_WGT { get; set; }
         public bool NEW_LINE_FLAG { get; set; }
         public string OFFLINE_RECEIVING_NUMBER { get; set; }
@@ -76,7 +75,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RDH_UDF5 { get; set; }
         public string RDH_UDF6 { get; set; }
         public string RDH_UDF7 { get; set; }
-        public DateTime? RDH_UDF8 { get; set; }
+        public string RDH_UDF8 { get; set; }
         public string RDH_UDF9 { get; set; }
         public string RDL_LINE_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }

@@ -53,7 +53,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_PROPERTY { get; set; }
         public string TALLY_GROUP_ID { get; set; }
         public string TALLY_RULES_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
         public decimal? WEIGHT_DIFFERENCE { get; set; }
         public string WH_ID { get; set; }

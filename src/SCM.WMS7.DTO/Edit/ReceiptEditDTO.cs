@@ -40,13 +40,11 @@ namespace SCM.WMS7.DTO.Edit
         public string FINAL_LOCATION { get; set; }
         public string FROM_WH_GID { get; set; }
         public string FROM_WH_ID { get; set; }
-        public string GetValueIsNotNullFields { get; set; }
         public string INBOUND_ID { get; set; }
         public string IS_APPOINTMENT { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_EDI_SYNC_T { get; set; }
         public int LOC_APPOINMENT_STATUS_SC { get; set; }
-        public string MapTo { get; set; }
         public string ORDER_FEATURE { get; set; }
         public string ORIGINAL_EXTERNAL_RECEIPT_ID { get; set; }
         public string ORIGINAL_ORDER_ID { get; set; }
@@ -106,7 +104,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SRC_PORT { get; set; }
         public DateTime STATUS_CHANGE_DATE { get; set; }
         public List<ReceiptSerialDetailEditDTO> SerialDetailList { get; set; }
-        public string SetDataDefault { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal? TOTAL_EXPECTED_QTY { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
@@ -121,7 +118,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TRANSPORT_MODE_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
-        public decimal? UpdateQty { get; set; }
         public string VEHICLE_NUMBER { get; set; }
         public string VENDOR_ADDRESS { get; set; }
         public string VENDOR_ADDRESS_BAR { get; set; }

@@ -5,7 +5,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ReceiptProcessEditDTO
     {
-        public string MapData { get; set; }
         public string RECEIPT_ID { get; set; }
         public List<StatusBar> ReceiptStatusList { get; set; }
         public string WH_ID { get; set; }

@@ -61,7 +61,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_LOCATION { get; set; }
-        public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }

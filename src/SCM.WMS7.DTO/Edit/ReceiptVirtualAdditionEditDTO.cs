@@ -4,7 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ReceiptVirtualAdditionEditDTO
     {
-        public string MapData { get; set; }
         public string PLATE_NUMBER { get; set; }
         public decimal? VIRTUAL_ADDITION_QTY { get; set; }
     }

@@ -34,6 +34,5 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_NET_WGT { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
-        public string ClearProperties { get; set; }
     }
 }

@@ -28,8 +28,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_SKU { get; set; }
         public string FACTORY_CODE { get; set; }
         public decimal? GROSS_WGT { get; set; }
-        public string GetValueIsNotNullFields { get; set; }
-        public decimal HEIGHT { get; set; }
+        public decimal? HEIGHT { get; set; }
         public string INV_ATTR_01 { get; set; }
         public string INV_ATTR_02 { get; set; }
         public string INV_ATTR_03 { get; set; }
@@ -180,7 +179,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
-        public string ToConvertValue { get; set; }
         public string UDF1 { get; set; }
         public string UDF5 { get; set; }
         public string UDF6 { get; set; }

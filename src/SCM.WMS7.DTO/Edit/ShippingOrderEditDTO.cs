@@ -58,7 +58,6 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_ORDER_ID { get; set; }
         public string EXTERNAL_ORDER_ID2 { get; set; }
         public List<object> EquipmentDetailList { get; set; }
-        public string GetValueIsNotNullFields { get; set; }
         public string INCO_TERMS_SC { get; set; }
         public string INSPECT_STATUS_SC { get; set; }
         public string IS_ACTIVE { get; set; }
@@ -179,6 +178,5 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? Qty { get; set; }
         public List<shipping_order_detail> ShippingOrderDetails { get; set; }
         public List<string> ShippingOrderIds { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

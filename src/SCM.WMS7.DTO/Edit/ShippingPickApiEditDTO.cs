@@ -4,7 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingPickApiEditDTO
     {
-        public string Extend { get; set; }
         public string PICK_ID { get; set; }
         public string PICK_UDF1 { get; set; }
         public string PICK_UDF10 { get; set; }

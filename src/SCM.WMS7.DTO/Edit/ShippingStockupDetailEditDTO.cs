@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     public class ShippingStockupDetailEditDTO
     {
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }

@@ -4,7 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingStockupDetailQueryEditDTO
     {
-        public string GetDtoToSearchSqlWhere { get; set; }
         public string LOC_USAGE_SC { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -53,6 +53,5 @@ namespace SCM.WMS7.DTO.Edit
         public string RETURN_LOC { get; set; }
         public List<SkuPackEditDTO> SkuPackList { get; set; }
         public List<SkuRelatedVendorEditDTO> SkuRelatedVendorList { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

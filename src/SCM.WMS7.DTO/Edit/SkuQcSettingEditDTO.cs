@@ -9,7 +9,6 @@ namespace SCM.WMS7.DTO.Edit
         public string ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -21,7 +21,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TOP_BOTTON_BOUND_UOM_ID { get; set; }
         public string TO_LOC_TYPE { get; set; }
         public string TO_LOC_USAGE { get; set; }
-        public string ToConvertValue { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
     }

@@ -17,6 +17,5 @@ namespace SCM.WMS7.DTO.Edit
         public string SYS_CODE_DESCR_CH { get; set; }
         public string SYS_CODE_DESCR_EN { get; set; }
         public string SYS_CODE_TYPE { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

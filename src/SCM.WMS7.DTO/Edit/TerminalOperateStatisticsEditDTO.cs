@@ -6,9 +6,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TerminalOperateStatisticsEditDTO
     {
-        public int EFFECTIVE_OPERATE_SECOND { get; set; }
+        public decimal? EFFECTIVE_OPERATE_SECOND { get; set; }
         public string FUNCTION_NAME { get; set; }
-        public int INVALID_OPERATE_SECOND { get; set; }
+        public decimal? INVALID_OPERATE_SECOND { get; set; }
         public string LOC { get; set; }
         public string LPN { get; set; }
         public string MODEL_NAME { get; set; }

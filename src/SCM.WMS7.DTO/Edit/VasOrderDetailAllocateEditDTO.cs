@@ -4,7 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class VasOrderDetailAllocateEditDTO
     {
-        public string GetDtoToSearchSqlWhere { get; set; }
         public decimal? LINE_ID { get; set; }
         public string VAS_ORDER_ID { get; set; }
     }

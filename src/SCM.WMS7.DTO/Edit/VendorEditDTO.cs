@@ -11,7 +11,6 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_APPOINTMENT { get; set; }
         public string IS_SHIPPING_VOUCHER { get; set; }
         public string IS_SKIP_QC { get; set; }
-        public string ToConvertValue { get; set; }
         public string VENDOR_ADDRESS { get; set; }
         public string VENDOR_CITY { get; set; }
         public string VENDOR_CONTACT1 { get; set; }

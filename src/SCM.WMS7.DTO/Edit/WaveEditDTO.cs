@@ -13,7 +13,6 @@ namespace SCM.WMS7.DTO.Edit
         public string PRINT_POINT_ID { get; set; }
         public string PRINT_POINT_NAME { get; set; }
         public string TASK_ISSUE_MARK { get; set; }
-        public string ToConvertValue { get; set; }
         public string WAVE_ID { get; set; }
         public string WAVE_STATUS_SC { get; set; }
         public string WAVE_TEMPLATE_ID { get; set; }

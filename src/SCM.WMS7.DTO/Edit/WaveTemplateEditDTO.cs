@@ -18,7 +18,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PRINT_POINT_ID { get; set; }
         public string PRINT_POINT_NAME { get; set; }
         public decimal? WAVE_MAX_CUSTOMER_COUNT { get; set; }
-        public decimal WAVE_ORDER_MAX_COUNT { get; set; }
+        public decimal? WAVE_ORDER_MAX_COUNT { get; set; }
         public string WAVE_TEMPLATE_ID { get; set; }
     }
 }

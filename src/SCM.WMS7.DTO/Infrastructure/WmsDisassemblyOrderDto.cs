@@ -5,6 +5,5 @@ namespace SCM.WMS7.DTO.Infrastructure
     public class WmsDisassemblyOrderDto
     {
         public string DISASSEMBLY_ID { get; set; }
-        public string MapTo { get; set; }
     }
 }

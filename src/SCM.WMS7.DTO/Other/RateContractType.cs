@@ -8,10 +8,9 @@ namespace SCM.WMS7.DTO.Other
     {
         public string BusinessType { get; set; }
         public string ChargeType { get; set; }
-        public string JsonSerializer { get; set; }
         public string ObjectId { get; set; }
         public string PriceMethodId { get; set; }
-        public string ReceiveType { get; set; }
+        public ReceivableType ReceiveType { get; set; }
         public string TypeSC { get; set; }
     }
 }

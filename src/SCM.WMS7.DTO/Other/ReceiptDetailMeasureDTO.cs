@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Other
 {
     public class ReceiptDetailMeasureDTO
     {
-        public string ToConvertValue { get; set; }
     }
 }

@@ -7,6 +7,5 @@ namespace SCM.WMS7.DTO.Other
         public string LINE_COUNT { get; set; }
         public decimal? SEQ_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string MapData { get; set; }
     }
 }

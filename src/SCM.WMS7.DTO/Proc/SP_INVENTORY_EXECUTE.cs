@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Proc
         public decimal? P_GROSS_WGT { get; set; }
         public string P_IS_CHECK_INV { get; set; }
         public decimal? P_NET_WGT { get; set; }
-        public string P_OPERATION_TYPE { get; set; }
+        public TransferStep P_OPERATION_TYPE { get; set; }
         public decimal P_QTY { get; set; }
         public string P_TO_CASE_ID { get; set; }
         public string P_TO_KEY_LOT { get; set; }

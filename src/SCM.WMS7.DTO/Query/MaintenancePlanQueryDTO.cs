@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string MAINTENANCE_PERIOD_SET { get; set; }
         public string MAINTENANCE_PLAN_ID { get; set; }
         public string MAINTENANCE_PLAN_NAME { get; set; }
-        public string MAJOR_MAINTENANCE_PERIOD { get; set; }
+        public decimal? MAJOR_MAINTENANCE_PERIOD { get; set; }
         public string MP_GEN_DIMENSION_SC { get; set; }
         public string SPECIAL_MAINTENANCE_SET { get; set; }
     }

@@ -7,10 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_LEVEL { get; set; }
         public string PACK_NAME { get; set; }
         public decimal? PACK_QTY { get; set; }
-        public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
-        public string DTOValueIsNull { get; set; }
-        public string MapData { get; set; }
     }
 }

@@ -31,7 +31,6 @@ namespace SCM.WMS7.DTO.Query
         public string QC_STATUS_SC { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
     }
 }

@@ -36,7 +36,6 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string TIME_FRAME { get; set; }
-        public string ToConvertValue { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
         public string WH_ID { get; set; }

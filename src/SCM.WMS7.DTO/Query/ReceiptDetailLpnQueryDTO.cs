@@ -13,7 +13,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PO_LINE_ID { get; set; }
         public string PT_LOGICAL_LOC { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

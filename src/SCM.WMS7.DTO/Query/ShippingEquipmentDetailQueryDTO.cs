@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingEquipmentDetailQueryDTO
     {
-        public string ToConvertValue { get; set; }
     }
 }

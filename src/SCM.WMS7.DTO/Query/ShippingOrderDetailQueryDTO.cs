@@ -25,7 +25,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
-        public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
         public List<LotTemplateDetailQueryDTO> lotTemplateDetailQueries { get; set; }

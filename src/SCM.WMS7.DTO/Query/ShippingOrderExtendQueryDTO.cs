@@ -9,6 +9,5 @@ namespace SCM.WMS7.DTO.Query
         public int LPN_SHIPPING_COUNT { get; set; }
         public decimal? REQUEST_ARRIVAL_DATE { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

@@ -26,7 +26,6 @@ namespace SCM.WMS7.DTO.Query
         public string SO_UDF3 { get; set; }
         public string SO_UDF35 { get; set; }
         public string SO_UDF6 { get; set; }
-        public string ToConvertValue { get; set; }
         public string WAVE_ID { get; set; }
         public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }
         public string STOP { get; set; }

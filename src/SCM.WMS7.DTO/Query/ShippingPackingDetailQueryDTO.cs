@@ -12,7 +12,6 @@ namespace SCM.WMS7.DTO.Query
         public string SHIPPING_PACKING_ID { get; set; }
         public string SPD_REMARK { get; set; }
         public string SPD_UDF10 { get; set; }
-        public string ToConvertValue { get; set; }
         public string WAYBILL_NO { get; set; }
     }
 }

@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingPackingQueryDTO
     {
-        public string ToConvertValue { get; set; }
     }
 }

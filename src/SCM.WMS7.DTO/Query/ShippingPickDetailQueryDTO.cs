@@ -81,7 +81,6 @@ namespace SCM.WMS7.DTO.Query
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
         public string WAVE_LINE_ID { get; set; }

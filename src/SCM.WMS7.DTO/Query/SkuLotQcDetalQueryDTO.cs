@@ -5,7 +5,6 @@ namespace SCM.WMS7.DTO.Query
     public class SkuLotQcDetalQueryDTO
     {
         public decimal? DAMAGE_QTY { get; set; }
-        public string Extend { get; set; }
         public decimal? GOOD_QTY { get; set; }
         public decimal? QCD_QTY { get; set; }
         public decimal? QC_QTY { get; set; }

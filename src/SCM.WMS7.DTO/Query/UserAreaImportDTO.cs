@@ -5,7 +5,6 @@ namespace SCM.WMS7.DTO.Query
     public class UserAreaImportDTO
     {
         public string AREA_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string IS_AUTHORIZATION { get; set; }
         public string USER_ID { get; set; }
     }

@@ -23,7 +23,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public decimal TAKEUP_QTY { get; set; }
-        public string ToConvertValue { get; set; }
         public string FIFO { get; set; }
         public string LOT_ATT01 { get; set; }
     }

@@ -8,6 +8,5 @@ namespace SCM.WMS7.DTO.Query
         public string INV_WARNING_STATUS { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VInvMoveSumSkuListQueryDTO
     {
-        public string ToConvertValue { get; set; }
     }
 }

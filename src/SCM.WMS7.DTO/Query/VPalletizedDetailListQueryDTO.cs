@@ -12,7 +12,6 @@ namespace SCM.WMS7.DTO.Query
         public SkuQueryDTO SKU { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_UDF { get; set; }
-        public string ToConvertValue { get; set; }
         public decimal? LINE_ID { get; set; }
     }
 }

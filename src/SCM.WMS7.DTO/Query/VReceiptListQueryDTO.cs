@@ -8,6 +8,5 @@ namespace SCM.WMS7.DTO.Query
         public string IS_EDI_SYNC_FLG { get; set; }
         public string OWNER_ID { get; set; }
         public string RECEIPT_ID { get; set; }
-        public string ToConvertValue { get; set; }
     }
 }

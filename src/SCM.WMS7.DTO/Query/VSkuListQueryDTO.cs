@@ -18,7 +18,6 @@ namespace SCM.WMS7.DTO.Query
         public string SHELF_LIFE_IN_DAYS { get; set; }
         public string SHELF_LIFE_OT_DAYS { get; set; }
         public string SHELF_LIFE_TYPE_SC { get; set; }
-        public string ToConvertValue { get; set; }
         public SkuSerialRule skuSerialRule { get; set; }
     }
 }

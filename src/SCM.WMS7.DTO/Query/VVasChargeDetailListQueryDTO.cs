@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VVasChargeDetailListQueryDTO
     {
-        public string ToConvertValue { get; set; }
     }
 }

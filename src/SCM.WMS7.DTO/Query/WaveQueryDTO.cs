@@ -7,7 +7,6 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? CREATED_DATE { get; set; }
         public bool IS_HAVE_SUIT { get; set; }
         public string OWNER_ID { get; set; }
-        public string ToConvertValue { get; set; }
         public string WAVE_ID { get; set; }
     }
 }

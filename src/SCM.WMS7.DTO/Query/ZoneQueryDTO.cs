@@ -4,7 +4,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ZoneQueryDTO
     {
-        public string ToConvertValue { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

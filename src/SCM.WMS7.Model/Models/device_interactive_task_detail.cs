@@ -23,14 +23,13 @@ namespace SCM.WMS7.Model.Models
         public string DITD_UDF7 { get; set; }
         public string DITD_UDF8 { get; set; }
         public string DITD_UDF9 { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
         public decimal EXECUTE_QTY { get; set; }
         public int EXECUTE_STATUS { get; set; }
         public string GROUP_ID { get; set; }
         public string GUID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetLpnId { get; set; }
         public string ID { get; set; }
+        public string IS_CREATE_DEVICE_TASK { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN { get; set; }
@@ -44,9 +43,6 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SRC_LINE_NO { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string SetProperty { get; set; }
         public decimal TASK_QTY { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }

@@ -40,9 +40,6 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetCheckLotAndKeyLot { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }

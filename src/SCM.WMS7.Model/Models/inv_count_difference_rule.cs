@@ -10,9 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("inv_count_difference_rule")]
     public partial class inv_count_difference_rule
     {
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetByID { get; set; }
         public string INVCOUNT_DIFF_RULE_ID { get; set; }
         public string INV_COUNT_DIFFERENCE_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public decimal ALLOCATED_QTY { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
-        public string BATCH { get; set; }
+        public int BATCH { get; set; }
         public string CASE_ID { get; set; }
         public string CONTAINER_ID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
@@ -113,9 +113,6 @@ namespace SCM.WMS7.Model.Models
         [NotMapped]
         public string Sku { get; set; }
         public decimal TAKEUP_QTY { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ToJson { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>

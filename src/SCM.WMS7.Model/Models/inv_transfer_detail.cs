@@ -59,9 +59,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? FROM_RECEIPT_DATE { get; set; }
         public string FROM_SKU_PROPERTY { get; set; }
         public string FROM_STORAGE_LOCATION { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetCheckLotAndKeyLot { get; set; }
         public decimal LINE_ID { get; set; }
         public string OMS_TRANSFER_ID { get; set; }
         public decimal? OMS_TRANSFER_LINE_ID { get; set; }

@@ -61,7 +61,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string PACKAGE_NEXT_OPERATION { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public string PALLET_ID { get; set; }
         public string PICK_ID { get; set; }
         public decimal PICK_QTY { get; set; }

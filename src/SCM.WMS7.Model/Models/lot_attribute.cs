@@ -35,12 +35,6 @@ namespace SCM.WMS7.Model.Models
         public string FIELD_VENDOR_ID { get; set; }
         public string FIELD_WH_ID { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetByID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string IsNotEmpty { get; set; }
         public string KEY_LOT { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]

@@ -26,7 +26,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_STOCKUP { get; set; }
         public string IS_WAVE { get; set; }
         public string IS_WAVE_AFTER_ALLOCATE { get; set; }
-        public decimal? IS_WEIGHT { get; set; }
+        public string IS_WEIGHT { get; set; }
         public string OOPS_GUID { get; set; }
         public string ORDER_OPERATION_FLOW { get; set; }
         public string ORDER_TYPE_DESCR { get; set; }

@@ -75,7 +75,7 @@ namespace SCM.WMS7.Model.Models
         public string TALLY_GROUP_ID { get; set; }
         public string TALLY_RULES_ID { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TO_LOC { get; set; }

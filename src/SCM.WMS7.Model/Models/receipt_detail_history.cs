@@ -30,9 +30,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public string GUID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetCheckLotAndKeyLot { get; set; }
         public decimal HEIGHT { get; set; }
         public string HISTORY_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }

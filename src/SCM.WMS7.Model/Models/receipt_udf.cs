@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("receipt_udf")]
     public partial class receipt_udf
     {
-        public char LPN_ID { get; set; }
+        public string LPN_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string R_REMARK { get; set; }
         public string R_UDF1 { get; set; }

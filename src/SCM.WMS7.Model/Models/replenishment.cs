@@ -39,9 +39,6 @@ namespace SCM.WMS7.Model.Models
         public string FROM_LOC { get; set; }
         public string FROM_LOT { get; set; }
         public string FROM_LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetValueFields { get; set; }
         public string IS_CREATE_DEVICE_TASK { get; set; }
         public bool IS_FULL_CASE { get; set; }
         public string IS_PRINT { get; set; }
@@ -49,7 +46,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_SYNC_UPD { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public decimal IsLowStock { get; set; }
+        public int IsLowStock { get; set; }
         public string LOC_REGION { get; set; }
         public string LOC_ZONE { get; set; }
         public string LOT { get; set; }

@@ -232,6 +232,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<billing_invoice_status> billing_invoice_status { get; set; }
         public virtual DbSet<billing_operation> billing_operation { get; set; }
         public virtual DbSet<billing_pay_statement> billing_pay_statement { get; set; }
+        public virtual DbSet<billing_pay_statement_detail> billing_pay_statement_detail { get; set; }
         public virtual DbSet<billing_pay_statement_status> billing_pay_statement_status { get; set; }
         public virtual DbSet<billing_payable> billing_payable { get; set; }
         public virtual DbSet<billing_payable_detail> billing_payable_detail { get; set; }
@@ -250,6 +251,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<billing_rent> billing_rent { get; set; }
         public virtual DbSet<billing_rent_detail> billing_rent_detail { get; set; }
         public virtual DbSet<billing_service> billing_service { get; set; }
+        public virtual DbSet<billing_statement_payment> billing_statement_payment { get; set; }
         public virtual DbSet<billing_statement_receipt> billing_statement_receipt { get; set; }
         public virtual DbSet<billing_table> billing_table { get; set; }
         public virtual DbSet<bj> bj { get; set; }
@@ -449,6 +451,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<inv_move_status> inv_move_status { get; set; }
         public virtual DbSet<inv_otransfer> inv_otransfer { get; set; }
         public virtual DbSet<inv_otransfer_detail> inv_otransfer_detail { get; set; }
+        public virtual DbSet<inv_otransfer_detail_udf> inv_otransfer_detail_udf { get; set; }
         public virtual DbSet<inv_otransfer_opick_detail> inv_otransfer_opick_detail { get; set; }
         public virtual DbSet<inv_otransfer_status> inv_otransfer_status { get; set; }
         public virtual DbSet<inv_random_count_rule> inv_random_count_rule { get; set; }
@@ -561,6 +564,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<og_report> og_report { get; set; }
         public virtual DbSet<og_report_detail> og_report_detail { get; set; }
         public virtual DbSet<oms_trans_data> oms_trans_data { get; set; }
+        public virtual DbSet<operation_check_name_detail> operation_check_name_detail { get; set; }
         public virtual DbSet<operation_check_rule> operation_check_rule { get; set; }
         public virtual DbSet<operation_check_rule_detail> operation_check_rule_detail { get; set; }
         public virtual DbSet<operation_check_rule_role> operation_check_rule_role { get; set; }
@@ -611,6 +615,8 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<pfep_vendor> pfep_vendor { get; set; }
         public virtual DbSet<platform> platform { get; set; }
         public virtual DbSet<pm> pm { get; set; }
+        public virtual DbSet<pos_trans_reponse_record> pos_trans_reponse_record { get; set; }
+        public virtual DbSet<pos_trans_request_record> pos_trans_request_record { get; set; }
         public virtual DbSet<postcode_tonedeliverylocation> postcode_tonedeliverylocation { get; set; }
         public virtual DbSet<pre_post_component> pre_post_component { get; set; }
         public virtual DbSet<preallocate_rule> preallocate_rule { get; set; }
@@ -649,6 +655,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<qc> qc { get; set; }
         public virtual DbSet<qc_detail> qc_detail { get; set; }
         public virtual DbSet<qc_detail_history> qc_detail_history { get; set; }
+        public virtual DbSet<qc_detail_result> qc_detail_result { get; set; }
         public virtual DbSet<qc_rule> qc_rule { get; set; }
         public virtual DbSet<qc_rule_detail> qc_rule_detail { get; set; }
         public virtual DbSet<qc_rule_detail_filter> qc_rule_detail_filter { get; set; }
@@ -668,6 +675,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<receipt_detail_lpn_view> receipt_detail_lpn_view { get; set; }
         public virtual DbSet<receipt_detail_udf> receipt_detail_udf { get; set; }
         public virtual DbSet<receipt_equipment_detail> receipt_equipment_detail { get; set; }
+        public virtual DbSet<receipt_equipment_list> receipt_equipment_list { get; set; }
         public virtual DbSet<receipt_equipment_status> receipt_equipment_status { get; set; }
         public virtual DbSet<receipt_loc_appointment> receipt_loc_appointment { get; set; }
         public virtual DbSet<receipt_operation> receipt_operation { get; set; }
@@ -933,6 +941,8 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_abc_inv_loc_diff_detail> v_abc_inv_loc_diff_detail { get; set; }
         public virtual DbSet<v_area_container_list> v_area_container_list { get; set; }
         public virtual DbSet<v_area_detail_distinct> v_area_detail_distinct { get; set; }
+        public virtual DbSet<v_billing_contract_detail> v_billing_contract_detail { get; set; }
+        public virtual DbSet<v_billing_rate_detail> v_billing_rate_detail { get; set; }
         public virtual DbSet<v_consumables_history> v_consumables_history { get; set; }
         public virtual DbSet<v_contract_rate_charge> v_contract_rate_charge { get; set; }
         public virtual DbSet<v_contract_rate_charge2> v_contract_rate_charge2 { get; set; }
@@ -941,6 +951,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_device_interactive_task_bak> v_device_interactive_task_bak { get; set; }
         public virtual DbSet<v_device_task_resp> v_device_task_resp { get; set; }
         public virtual DbSet<v_empty_location> v_empty_location { get; set; }
+        public virtual DbSet<v_equipment_detail> v_equipment_detail { get; set; }
         public virtual DbSet<v_inv_count_detail> v_inv_count_detail { get; set; }
         public virtual DbSet<v_inv_count_detail_by_user> v_inv_count_detail_by_user { get; set; }
         public virtual DbSet<v_inv_count_plan> v_inv_count_plan { get; set; }
@@ -949,6 +960,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_inv_move_detail> v_inv_move_detail { get; set; }
         public virtual DbSet<v_inv_move_pick_detail> v_inv_move_pick_detail { get; set; }
         public virtual DbSet<v_inv_move_sumsku_list> v_inv_move_sumsku_list { get; set; }
+        public virtual DbSet<v_inv_pick_move_detail> v_inv_pick_move_detail { get; set; }
         public virtual DbSet<v_inv_transfer_detail_list> v_inv_transfer_detail_list { get; set; }
         public virtual DbSet<v_load_order_detail_list> v_load_order_detail_list { get; set; }
         public virtual DbSet<v_loc_right_list> v_loc_right_list { get; set; }
@@ -963,6 +975,8 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_maintenance_tracking_serial> v_maintenance_tracking_serial { get; set; }
         public virtual DbSet<v_manufacture_required_plan> v_manufacture_required_plan { get; set; }
         public virtual DbSet<v_mivirio_fee_detail> v_mivirio_fee_detail { get; set; }
+        public virtual DbSet<v_packing_detail_list> v_packing_detail_list { get; set; }
+        public virtual DbSet<v_packing_detail_skuList> v_packing_detail_skuList { get; set; }
         public virtual DbSet<v_praccu_shipping_list> v_praccu_shipping_list { get; set; }
         public virtual DbSet<v_putaway_task_detail> v_putaway_task_detail { get; set; }
         public virtual DbSet<v_receipt_detail> v_receipt_detail { get; set; }
@@ -970,8 +984,11 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_receipt_detail_list> v_receipt_detail_list { get; set; }
         public virtual DbSet<v_receipt_detail_lpn> v_receipt_detail_lpn { get; set; }
         public virtual DbSet<v_receipt_detail_sku_list> v_receipt_detail_sku_list { get; set; }
+        public virtual DbSet<v_receipt_equipment> v_receipt_equipment { get; set; }
+        public virtual DbSet<v_receipt_equipment_list> v_receipt_equipment_list { get; set; }
         public virtual DbSet<v_receipt_list> v_receipt_list { get; set; }
         public virtual DbSet<v_receipt_list_grp_vendor> v_receipt_list_grp_vendor { get; set; }
+        public virtual DbSet<v_receipt_outlier_match> v_receipt_outlier_match { get; set; }
         public virtual DbSet<v_receipt_sku_list> v_receipt_sku_list { get; set; }
         public virtual DbSet<v_relay_selection_rule_detail> v_relay_selection_rule_detail { get; set; }
         public virtual DbSet<v_replenishment> v_replenishment { get; set; }
@@ -982,7 +999,10 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_shipping_contaier_detail_c> v_shipping_contaier_detail_c { get; set; }
         public virtual DbSet<v_shipping_detail_history> v_shipping_detail_history { get; set; }
         public virtual DbSet<v_shipping_detail_list> v_shipping_detail_list { get; set; }
+        public virtual DbSet<v_shipping_detail_list_batch_stockup> v_shipping_detail_list_batch_stockup { get; set; }
+        public virtual DbSet<v_shipping_detail_list_by_menu> v_shipping_detail_list_by_menu { get; set; }
         public virtual DbSet<v_shipping_equipment_detail> v_shipping_equipment_detail { get; set; }
+        public virtual DbSet<v_shipping_equipment_list> v_shipping_equipment_list { get; set; }
         public virtual DbSet<v_shipping_list> v_shipping_list { get; set; }
         public virtual DbSet<v_shipping_packing_detail_list> v_shipping_packing_detail_list { get; set; }
         public virtual DbSet<v_shipping_pick_assign_task> v_shipping_pick_assign_task { get; set; }
@@ -993,20 +1013,28 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_shipping_stockup_assign_task> v_shipping_stockup_assign_task { get; set; }
         public virtual DbSet<v_shipping_stockup_detail> v_shipping_stockup_detail { get; set; }
         public virtual DbSet<v_sku_list> v_sku_list { get; set; }
+        public virtual DbSet<v_sku_maintenance> v_sku_maintenance { get; set; }
         public virtual DbSet<v_sku_putaway> v_sku_putaway { get; set; }
         public virtual DbSet<v_sku_replenishment> v_sku_replenishment { get; set; }
         public virtual DbSet<v_slotting_new_sku> v_slotting_new_sku { get; set; }
         public virtual DbSet<v_stock_pick_yzm_detail> v_stock_pick_yzm_detail { get; set; }
+        public virtual DbSet<v_stockup_detail_merge> v_stockup_detail_merge { get; set; }
+        public virtual DbSet<v_sum_sku_loc_list> v_sum_sku_loc_list { get; set; }
         public virtual DbSet<v_tally_work_order> v_tally_work_order { get; set; }
         public virtual DbSet<v_valvatra_maintenance_detail_list> v_valvatra_maintenance_detail_list { get; set; }
         public virtual DbSet<v_vas_charge_detail_list> v_vas_charge_detail_list { get; set; }
         public virtual DbSet<v_wave_detail_list> v_wave_detail_list { get; set; }
+        public virtual DbSet<v_wave_lpn_plan_detail> v_wave_lpn_plan_detail { get; set; }
+        public virtual DbSet<v_wave_lpn_plan_detail_merge> v_wave_lpn_plan_detail_merge { get; set; }
         public virtual DbSet<v_wave_pick_task_by_user> v_wave_pick_task_by_user { get; set; }
         public virtual DbSet<v_wave_pick_task_cg> v_wave_pick_task_cg { get; set; }
         public virtual DbSet<v_wave_pick_task_detail_bak> v_wave_pick_task_detail_bak { get; set; }
         public virtual DbSet<v_wave_pick_task_detail_by_user> v_wave_pick_task_detail_by_user { get; set; }
         public virtual DbSet<v_wave_pick_task_detail_list> v_wave_pick_task_detail_list { get; set; }
         public virtual DbSet<v_wave_pick_task_list> v_wave_pick_task_list { get; set; }
+        public virtual DbSet<v_wave_stockup_detail> v_wave_stockup_detail { get; set; }
+        public virtual DbSet<v_wave_stockup_piece> v_wave_stockup_piece { get; set; }
+        public virtual DbSet<v_waveprint_list> v_waveprint_list { get; set; }
         public virtual DbSet<validation_in_rule> validation_in_rule { get; set; }
         public virtual DbSet<validation_in_rule_detail> validation_in_rule_detail { get; set; }
         public virtual DbSet<validation_in_rule_o_filter> validation_in_rule_o_filter { get; set; }
@@ -1029,18 +1057,28 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<vas_status> vas_status { get; set; }
         public virtual DbSet<vehicle> vehicle { get; set; }
         public virtual DbSet<vendor> vendor { get; set; }
+        public virtual DbSet<vinv_grpcardorloc> vinv_grpcardorloc { get; set; }
+        public virtual DbSet<vinv_grpcardorloc_detail> vinv_grpcardorloc_detail { get; set; }
         public virtual DbSet<vinv_key_lot> vinv_key_lot { get; set; }
         public virtual DbSet<vinv_lot> vinv_lot { get; set; }
         public virtual DbSet<vinv_lot_loc_lpn> vinv_lot_loc_lpn { get; set; }
         public virtual DbSet<vinv_lot_loc_lpn_case> vinv_lot_loc_lpn_case { get; set; }
         public virtual DbSet<vinv_sku> vinv_sku { get; set; }
         public virtual DbSet<vinv_sku_loc> vinv_sku_loc { get; set; }
+        public virtual DbSet<vinv_sku_loc_lpn_case> vinv_sku_loc_lpn_case { get; set; }
+        public virtual DbSet<vinv_sku_loc_propertygroup> vinv_sku_loc_propertygroup { get; set; }
         public virtual DbSet<vinv_sku_query> vinv_sku_query { get; set; }
         public virtual DbSet<vinv_sku_query_hold> vinv_sku_query_hold { get; set; }
         public virtual DbSet<vinventory> vinventory { get; set; }
         public virtual DbSet<vinventory_location> vinventory_location { get; set; }
         public virtual DbSet<vinventory_lot> vinventory_lot { get; set; }
         public virtual DbSet<vinventory_std> vinventory_std { get; set; }
+        public virtual DbSet<vinventory_udf_adj> vinventory_udf_adj { get; set; }
+        public virtual DbSet<vinventory_udf_hold> vinventory_udf_hold { get; set; }
+        public virtual DbSet<vinventory_udf_move> vinventory_udf_move { get; set; }
+        public virtual DbSet<vinventory_udf_otransfer> vinventory_udf_otransfer { get; set; }
+        public virtual DbSet<vinventory_udf_shipping> vinventory_udf_shipping { get; set; }
+        public virtual DbSet<vinventory_udf_transfer> vinventory_udf_transfer { get; set; }
         public virtual DbSet<vowner> vowner { get; set; }
         public virtual DbSet<vreplacement_sku_detail> vreplacement_sku_detail { get; set; }
         public virtual DbSet<vscr_sku_filter_list> vscr_sku_filter_list { get; set; }
@@ -1051,6 +1089,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<wave_detail> wave_detail { get; set; }
         public virtual DbSet<wave_detail_recall_record> wave_detail_recall_record { get; set; }
         public virtual DbSet<wave_log> wave_log { get; set; }
+        public virtual DbSet<wave_lpn_plan_detail> wave_lpn_plan_detail { get; set; }
         public virtual DbSet<wave_pallet_estimation> wave_pallet_estimation { get; set; }
         public virtual DbSet<wave_pick_task> wave_pick_task { get; set; }
         public virtual DbSet<wave_pick_task_bak> wave_pick_task_bak { get; set; }
@@ -1145,6 +1184,8 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_abc_inv_loc_diff_detail>().ToView("v_abc_inv_loc_diff_detail");
             modelBuilder.Entity<v_area_container_list>().ToView("v_area_container_list");
             modelBuilder.Entity<v_area_detail_distinct>().ToView("v_area_detail_distinct");
+            modelBuilder.Entity<v_billing_contract_detail>().ToView("v_billing_contract_detail");
+            modelBuilder.Entity<v_billing_rate_detail>().ToView("v_billing_rate_detail");
             modelBuilder.Entity<v_consumables_history>().ToView("v_consumables_history");
             modelBuilder.Entity<v_contract_rate_charge>().ToView("v_contract_rate_charge");
             modelBuilder.Entity<v_contract_rate_charge2>().ToView("v_contract_rate_charge2");
@@ -1153,6 +1194,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_device_interactive_task_bak>().ToView("v_device_interactive_task_bak");
             modelBuilder.Entity<v_device_task_resp>().ToView("v_device_task_resp");
             modelBuilder.Entity<v_empty_location>().ToView("v_empty_location");
+            modelBuilder.Entity<v_equipment_detail>().ToView("v_equipment_detail");
             modelBuilder.Entity<v_inv_count_detail>().ToView("v_inv_count_detail");
             modelBuilder.Entity<v_inv_count_detail_by_user>().ToView("v_inv_count_detail_by_user");
             modelBuilder.Entity<v_inv_count_plan>().ToView("v_inv_count_plan");
@@ -1161,6 +1203,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_inv_move_detail>().ToView("v_inv_move_detail");
             modelBuilder.Entity<v_inv_move_pick_detail>().ToView("v_inv_move_pick_detail");
             modelBuilder.Entity<v_inv_move_sumsku_list>().ToView("v_inv_move_sumsku_list");
+            modelBuilder.Entity<v_inv_pick_move_detail>().ToView("v_inv_pick_move_detail");
             modelBuilder.Entity<v_inv_transfer_detail_list>().ToView("v_inv_transfer_detail_list");
             modelBuilder.Entity<v_load_order_detail_list>().ToView("v_load_order_detail_list");
             modelBuilder.Entity<v_loc_right_list>().ToView("v_loc_right_list");
@@ -1175,6 +1218,8 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_maintenance_tracking_serial>().ToView("v_maintenance_tracking_serial");
             modelBuilder.Entity<v_manufacture_required_plan>().ToView("v_manufacture_required_plan");
             modelBuilder.Entity<v_mivirio_fee_detail>().ToView("v_mivirio_fee_detail");
+            modelBuilder.Entity<v_packing_detail_list>().ToView("v_packing_detail_list");
+            modelBuilder.Entity<v_packing_detail_skuList>().ToView("v_packing_detail_skuList");
             modelBuilder.Entity<v_praccu_shipping_list>().ToView("v_praccu_shipping_list");
             modelBuilder.Entity<v_putaway_task_detail>().ToView("v_putaway_task_detail");
             modelBuilder.Entity<v_receipt_detail>().ToView("v_receipt_detail");
@@ -1182,8 +1227,11 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_receipt_detail_list>().ToView("v_receipt_detail_list");
             modelBuilder.Entity<v_receipt_detail_lpn>().ToView("v_receipt_detail_lpn");
             modelBuilder.Entity<v_receipt_detail_sku_list>().ToView("v_receipt_detail_sku_list");
+            modelBuilder.Entity<v_receipt_equipment>().ToView("v_receipt_equipment");
+            modelBuilder.Entity<v_receipt_equipment_list>().ToView("v_receipt_equipment_list");
             modelBuilder.Entity<v_receipt_list>().ToView("v_receipt_list");
             modelBuilder.Entity<v_receipt_list_grp_vendor>().ToView("v_receipt_list_grp_vendor");
+            modelBuilder.Entity<v_receipt_outlier_match>().ToView("v_receipt_outlier_match");
             modelBuilder.Entity<v_receipt_sku_list>().ToView("v_receipt_sku_list");
             modelBuilder.Entity<v_relay_selection_rule_detail>().ToView("v_relay_selection_rule_detail");
             modelBuilder.Entity<v_replenishment>().ToView("v_replenishment");
@@ -1194,7 +1242,10 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_shipping_contaier_detail_c>().ToView("v_shipping_contaier_detail_c");
             modelBuilder.Entity<v_shipping_detail_history>().ToView("v_shipping_detail_history");
             modelBuilder.Entity<v_shipping_detail_list>().ToView("v_shipping_detail_list");
+            modelBuilder.Entity<v_shipping_detail_list_batch_stockup>().ToView("v_shipping_detail_list_batch_stockup");
+            modelBuilder.Entity<v_shipping_detail_list_by_menu>().ToView("v_shipping_detail_list_by_menu");
             modelBuilder.Entity<v_shipping_equipment_detail>().ToView("v_shipping_equipment_detail");
+            modelBuilder.Entity<v_shipping_equipment_list>().ToView("v_shipping_equipment_list");
             modelBuilder.Entity<v_shipping_list>().ToView("v_shipping_list");
             modelBuilder.Entity<v_shipping_packing_detail_list>().ToView("v_shipping_packing_detail_list");
             modelBuilder.Entity<v_shipping_pick_assign_task>().ToView("v_shipping_pick_assign_task");
@@ -1205,32 +1256,50 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_shipping_stockup_assign_task>().ToView("v_shipping_stockup_assign_task");
             modelBuilder.Entity<v_shipping_stockup_detail>().ToView("v_shipping_stockup_detail");
             modelBuilder.Entity<v_sku_list>().ToView("v_sku_list");
+            modelBuilder.Entity<v_sku_maintenance>().ToView("v_sku_maintenance");
             modelBuilder.Entity<v_sku_putaway>().ToView("v_sku_putaway");
             modelBuilder.Entity<v_sku_replenishment>().ToView("v_sku_replenishment");
             modelBuilder.Entity<v_slotting_new_sku>().ToView("v_slotting_new_sku");
             modelBuilder.Entity<v_stock_pick_yzm_detail>().ToView("v_stock_pick_yzm_detail");
+            modelBuilder.Entity<v_stockup_detail_merge>().ToView("v_stockup_detail_merge");
+            modelBuilder.Entity<v_sum_sku_loc_list>().ToView("v_sum_sku_loc_list");
             modelBuilder.Entity<v_tally_work_order>().ToView("v_tally_work_order");
             modelBuilder.Entity<v_valvatra_maintenance_detail_list>().ToView("v_valvatra_maintenance_detail_list");
             modelBuilder.Entity<v_vas_charge_detail_list>().ToView("v_vas_charge_detail_list");
             modelBuilder.Entity<v_wave_detail_list>().ToView("v_wave_detail_list");
+            modelBuilder.Entity<v_wave_lpn_plan_detail>().ToView("v_wave_lpn_plan_detail");
+            modelBuilder.Entity<v_wave_lpn_plan_detail_merge>().ToView("v_wave_lpn_plan_detail_merge");
             modelBuilder.Entity<v_wave_pick_task_by_user>().ToView("v_wave_pick_task_by_user");
             modelBuilder.Entity<v_wave_pick_task_cg>().ToView("v_wave_pick_task_cg");
             modelBuilder.Entity<v_wave_pick_task_detail_bak>().ToView("v_wave_pick_task_detail_bak");
             modelBuilder.Entity<v_wave_pick_task_detail_by_user>().ToView("v_wave_pick_task_detail_by_user");
             modelBuilder.Entity<v_wave_pick_task_detail_list>().ToView("v_wave_pick_task_detail_list");
             modelBuilder.Entity<v_wave_pick_task_list>().ToView("v_wave_pick_task_list");
+            modelBuilder.Entity<v_wave_stockup_detail>().ToView("v_wave_stockup_detail");
+            modelBuilder.Entity<v_wave_stockup_piece>().ToView("v_wave_stockup_piece");
+            modelBuilder.Entity<v_waveprint_list>().ToView("v_waveprint_list");
+            modelBuilder.Entity<vinv_grpcardorloc>().ToView("vinv_grpcardorloc");
+            modelBuilder.Entity<vinv_grpcardorloc_detail>().ToView("vinv_grpcardorloc_detail");
             modelBuilder.Entity<vinv_key_lot>().ToView("vinv_key_lot");
             modelBuilder.Entity<vinv_lot>().ToView("vinv_lot");
             modelBuilder.Entity<vinv_lot_loc_lpn>().ToView("vinv_lot_loc_lpn");
             modelBuilder.Entity<vinv_lot_loc_lpn_case>().ToView("vinv_lot_loc_lpn_case");
             modelBuilder.Entity<vinv_sku>().ToView("vinv_sku");
             modelBuilder.Entity<vinv_sku_loc>().ToView("vinv_sku_loc");
+            modelBuilder.Entity<vinv_sku_loc_lpn_case>().ToView("vinv_sku_loc_lpn_case");
+            modelBuilder.Entity<vinv_sku_loc_propertygroup>().ToView("vinv_sku_loc_propertygroup");
             modelBuilder.Entity<vinv_sku_query>().ToView("vinv_sku_query");
             modelBuilder.Entity<vinv_sku_query_hold>().ToView("vinv_sku_query_hold");
             modelBuilder.Entity<vinventory>().ToView("vinventory");
             modelBuilder.Entity<vinventory_location>().ToView("vinventory_location");
             modelBuilder.Entity<vinventory_lot>().ToView("vinventory_lot");
             modelBuilder.Entity<vinventory_std>().ToView("vinventory_std");
+            modelBuilder.Entity<vinventory_udf_adj>().ToView("vinventory_udf_adj");
+            modelBuilder.Entity<vinventory_udf_hold>().ToView("vinventory_udf_hold");
+            modelBuilder.Entity<vinventory_udf_move>().ToView("vinventory_udf_move");
+            modelBuilder.Entity<vinventory_udf_otransfer>().ToView("vinventory_udf_otransfer");
+            modelBuilder.Entity<vinventory_udf_shipping>().ToView("vinventory_udf_shipping");
+            modelBuilder.Entity<vinventory_udf_transfer>().ToView("vinventory_udf_transfer");
             modelBuilder.Entity<vowner>().ToView("vowner");
             modelBuilder.Entity<vreplacement_sku_detail>().ToView("vreplacement_sku_detail");
             modelBuilder.Entity<vscr_sku_filter_list>().ToView("vscr_sku_filter_list");

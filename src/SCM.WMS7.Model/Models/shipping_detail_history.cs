@@ -96,7 +96,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_LOCATION { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TO_CASE_ID { get; set; }

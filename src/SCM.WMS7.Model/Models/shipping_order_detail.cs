@@ -74,7 +74,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? OUTBOUND_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public string PALLET_NO { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public decimal? PREALLOCATED_QTY { get; set; }

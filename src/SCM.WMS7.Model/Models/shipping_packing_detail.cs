@@ -24,7 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string HANDLABEL_ID { get; set; }
         public decimal? HEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal? IS_WEIGHT { get; set; }
+        public string IS_WEIGHT { get; set; }
         public decimal? LENGTH { get; set; }
         public decimal? NET_WGT { get; set; }
         public string PACKER { get; set; }

@@ -81,7 +81,7 @@ namespace SCM.WMS7.Model.Models
         public string PACKAGE_NEXT_OPERATION { get; set; }
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public string PACK_UOM { get; set; }
         public string PALLET_ID { get; set; }
         public string PICKED_BY { get; set; }

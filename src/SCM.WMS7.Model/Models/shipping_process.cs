@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_ORDER_STOCKUP { get; set; }
         public string IS_ORDER_WAVE { get; set; }
         public string IS_ORDER_WAVE_AFTER_ALLOCATE { get; set; }
-        public decimal? IS_ORDER_WEIGHT { get; set; }
+        public string IS_ORDER_WEIGHT { get; set; }
         public int LAST_STATUS { get; set; }
         public string OOPS_GUID { get; set; }
         public string ORDER_ID { get; set; }

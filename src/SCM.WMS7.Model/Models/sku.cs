@@ -29,10 +29,7 @@ namespace SCM.WMS7.Model.Models
         public decimal GROSS_WEIGHT { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public string GROSS_WGT_UOM { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetByID { get; set; }
-        public decimal HEIGHT { get; set; }
+        public decimal? HEIGHT { get; set; }
         public string HEIGHT_UOM { get; set; }
         public string HS_CODE { get; set; }
         public string INVENTORY_INDIVIDUAL_NAME { get; set; }

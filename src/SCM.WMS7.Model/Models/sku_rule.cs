@@ -18,9 +18,6 @@ namespace SCM.WMS7.Model.Models
         public decimal COST_PRICE { get; set; }
         public decimal? FREE_STORAGE_DAYS { get; set; }
         public string FREIGHT_CLASS_SC { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetByID { get; set; }
         public decimal? IMPENDING_DAYS { get; set; }
         public string INVCOUNT_DIFFER_RULE_ID { get; set; }
         public decimal? INVENTORY_CHECK_DAYS { get; set; }

@@ -57,9 +57,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRATION_DATE { get; set; }
         public decimal? FREE_STORAGE_DAYS { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetFieldValues { get; set; }
         public string INV_LEVEL { get; set; }
         public string IS_CONTAIN_BREAK { get; set; }
         public string IS_COPY { get; set; }

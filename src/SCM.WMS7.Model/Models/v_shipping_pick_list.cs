@@ -92,9 +92,6 @@ namespace SCM.WMS7.Model.Models
         public string SO_UDF5 { get; set; }
         public string SO_UDF6 { get; set; }
         public string SO_UDF7 { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string SetProperty { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

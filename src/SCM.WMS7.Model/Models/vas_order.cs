@@ -21,12 +21,6 @@ namespace SCM.WMS7.Model.Models
         public string DISASSEMBLY_STATUS { get; set; }
         public string EXTERNAL_VAS_ID { get; set; }
         public string IS_BILLING { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string IsNotNull { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string IsNull { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
         public string OMS_VAS_ID { get; set; }
         public string ORDER_FROM_SC { get; set; }

@@ -20,9 +20,6 @@ namespace SCM.WMS7.Model.Models
         public string IS_PRINT_ORDERINVOICE { get; set; }
         public string IS_PRINT_WAYBILL { get; set; }
         public string IS_WAVE_ASSIGN { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string IsNull { get; set; }
         public string LABEL { get; set; }
         public string LOC_CONVERGE { get; set; }
         public int ORDER_COUNT { get; set; }

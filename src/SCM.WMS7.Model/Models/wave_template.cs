@@ -25,9 +25,6 @@ namespace SCM.WMS7.Model.Models
         public string DISTRIBUTE_RULE_ID { get; set; }
         public string DISTRIBUTION_MODE { get; set; }
         public string GENERATE_TASK_RULE_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string GetExcludeFlowStatus { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_ADVISE_CARTON { get; set; }
         public string IS_ALLOCATE_WAYBILL { get; set; }

@@ -1,11 +1,14 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.WhKPIData
 {
-    public static partial class AssessmentDimension
+    /// <summary>
+    /// How a KPI rule assesses its values (ASSESSMENT_DIMENSION, compared with the member's ordinal code).
+    /// </summary>
+    public enum AssessmentDimension
     {
+        /// <summary>The values as they are.</summary>
+        Val,
+
+        /// <summary>Absolute values.</summary>
+        AbsVal,
     }
 }

@@ -1,3 +1,4 @@
+using SCM.Message.DTO;
 using System;
 using System.Collections.Generic;
 using System.Linq;

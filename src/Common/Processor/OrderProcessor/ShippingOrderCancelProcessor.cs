@@ -1,3 +1,4 @@
+using SCM.Message.DTO;
 using SCM.WMS7.DTO.Other;
 using System;
 using System.Linq;
@@ -159,7 +160,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             // example "New-->Wave-->Pick". Each form is rebuilt in its own way.
             if (StringExtensions.IsJson(OrderProcess.ORDER_OPERATION_FLOW))
             {
-                OrderProcess.ORDER_OPERATION_FLOW = OrderProcessor.CommonMethod.JsonGenerateOperationFlowStatus(OrderProcess.ORDER_OPERATION_FLOW
+                OrderProcess.ORDER_OPERATION_FLOW = CommonMethod.JsonGenerateOperationFlowStatus(OrderProcess.ORDER_OPERATION_FLOW
                     , process.EXECUTE_OPSTEP_SC, process.PROCESS_STATUS);
             }
             else

@@ -1,3 +1,5 @@
+using SCM.WMS7.DTO.Image;
+using SCM.WMS7.Service.Tools;
 using System;
 using System.Linq;
 using Quantum.FrameWorkCore.ExceptionEx;

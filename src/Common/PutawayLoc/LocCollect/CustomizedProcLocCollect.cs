@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Utility;
 using Quantum.Application;
 using Quantum.Framework;
 using SCM.Contract.WMS7;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Tools;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;

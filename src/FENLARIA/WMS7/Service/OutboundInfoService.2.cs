@@ -1,3 +1,6 @@
+using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;

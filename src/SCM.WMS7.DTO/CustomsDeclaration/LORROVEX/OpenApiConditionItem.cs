@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
     {
         public string field { get; set; }
         public OpenApiQueryMethod method { get; set; }
-        public DateTime value { get; set; }
+        public object value { get; set; }
     }
 }

@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Enum.WebWork
 {
     public class SkuPropertyManager
     {
-        public string GenerateSplitSkuPropertyAsync { get; set; }
     }
 }

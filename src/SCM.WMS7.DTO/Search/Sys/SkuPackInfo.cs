@@ -11,6 +11,5 @@ namespace SCM.WMS7.DTO.Search.Sys
         public List<PackEditDTO> PackInfos { get; set; }
         public decimal? SHELF_LIFE_DAYS { get; set; }
         public string SKU_ID { get; set; }
-        public string Extend { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Tools;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Edit;

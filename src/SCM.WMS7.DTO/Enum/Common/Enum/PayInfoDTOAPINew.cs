@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Enum.Common.Enum
         public List<BillingPayStatementDetailAPI> billingPayDetail { get; set; }
         public BillingPayStatement billingPayMac { get; set; }
         public List<BillingPayStatementStatusQueryDTO> billingPayStatus { get; set; }
-        public string billingPayable { get; set; }
-        public string billingPayableDetail { get; set; }
+        public List<BillingPayableQueryDTO> billingPayable { get; set; }
+        public List<BillingPayableDetailQueryDTO> billingPayableDetail { get; set; }
     }
 }

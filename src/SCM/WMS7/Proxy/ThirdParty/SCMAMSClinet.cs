@@ -8,6 +8,7 @@ using SCM.WMS7.Proxy.ApiClientEx;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.Cloud.DTO.CommonData;
+using SCM.Message.DTO;
 using SCM.WMS7.DTO.CustomsDeclaration.RENLAVIA;
 using SCM.WMS7.DTO.CustomsDeclaration.RALBENO;
 

@@ -29,6 +29,9 @@ using SCM.Configration.DTO.Date;
 using SCM.WMS7.DTO.Api;
 using SCM.Mobile.DTO.Query;
 using SCM.Configration.DTO.Customization.brinezo;
+using CommonModels = Quantum.FrameWorkCore.CommonModels;
+using CustomerEditDTO = SCM.Configration.DTO.Edit.CustomerEditDTO;
+using VendorEditDTO = SCM.Configration.DTO.Edit.VendorEditDTO;
 
 namespace SCM.WMS7.Proxy.ThirdParty
 {

@@ -55,5 +55,13 @@ namespace Quantum.FrameWorkCore.WebUI.AttributeTool
             add(typeof(TModel), typeof(TDto));
             return this;
         }
+
+        /// <summary>Links both DTOs (for example the edit and the batch-edit DTO) to the entity <typeparamref name="TModel"/>.</summary>
+        public ModelDtoRegistrar<TContext> AddModelDto<TModel, TDto, TDto2>()
+        {
+            add(typeof(TModel), typeof(TDto));
+            add(typeof(TModel), typeof(TDto2));
+            return this;
+        }
     }
 }

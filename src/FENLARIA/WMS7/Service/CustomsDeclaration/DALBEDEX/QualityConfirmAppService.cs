@@ -1,3 +1,4 @@
+using SCM.WMS7.Service.Common.RelatedData;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.Common.ApplicationService;
 using Panda.DynamicWebApi.Attributes;

@@ -1,3 +1,5 @@
+using SCM.WMS7.Service.Common;
+using SCM.WMS7.Service.Common.RelatedData;
 using SCM.WMS7.Service;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.Common.ApplicationService;

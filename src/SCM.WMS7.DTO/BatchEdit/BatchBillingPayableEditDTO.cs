@@ -1,0 +1,43 @@
+using System;
+
+namespace SCM.WMS7.DTO.BatchEdit
+{
+    /// <summary>
+    /// A billing_payable row as the batch edit sends it (registered against billing_payable with AddModelDto):
+    /// the fields named in the field list are compared with and copied to the stored row.
+    /// </summary>
+    public class BatchBillingPayableEditDTO
+    {
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILLING_EXTERN_ORDER_ID { get; set; }
+        public string BILLING_ORDER_ID { get; set; }
+        public string CHARGE_OBJECT_ID { get; set; }
+        public string CHARGE_OBJECT_NAME { get; set; }
+        public string CONTRACT_ID { get; set; }
+        public string CONTRACT_NAME { get; set; }
+        public string CONTRACT_TYPE_SC { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string INVOICE_NO { get; set; }
+        public string INVOICE_TYPE { get; set; }
+        public string IS_EDI_SYNC_OMS { get; set; }
+        public DateTime? PAYABLE_DATE { get; set; }
+        public string PAYABLE_ID { get; set; }
+        public string PAYABLE_UDF10 { get; set; }
+        public string PAYMENT_MODE { get; set; }
+        public decimal RECEIVABLE_CHARGE { get; set; }
+        public string STATEMENT_BY { get; set; }
+        public DateTime? STATEMENT_DATE { get; set; }
+        public string STATEMENT_ID { get; set; }
+        public decimal STATUS { get; set; }
+        public decimal TOTAL_BILLING_QTY { get; set; }
+        public decimal TOTAL_CONTRACT_CHARGE { get; set; }
+        public decimal TOTAL_ORIGINAL_BILLING_QTY { get; set; }
+        public decimal? TOTAL_ORIGINAL_CHARGE { get; set; }
+        public decimal? TOTAL_RPAYABLE_CHARGE { get; set; }
+        public decimal? TOTAL_TAX_CHARGE { get; set; }
+        public string TRANSACTION_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+
+namespace SCM.WMS7.DTO.BatchEdit
+{
+    /// <summary>
+    /// A customer row as the batch edit sends it (registered against customer with AddModelDto):
+    /// the fields named in the field list are compared with and copied to the stored row.
+    /// </summary>
+    public class BatchCustomerEditDTO
+    {
+        public string AttService { get; set; }
+        public string CUSTOMER_ADDRESS { get; set; }
+        public string CUSTOMER_CITY { get; set; }
+        public string CUSTOMER_CONTACT1 { get; set; }
+        public string CUSTOMER_CONTACT2 { get; set; }
+        public string CUSTOMER_COUNTRY { get; set; }
+        public string CUSTOMER_COUNTY { get; set; }
+        public string CUSTOMER_EMAIL1 { get; set; }
+        public string CUSTOMER_FAX1 { get; set; }
+        public string CUSTOMER_GROUP { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_LPN_TYPE { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string CUSTOMER_PHONE1 { get; set; }
+        public string CUSTOMER_PHONE2 { get; set; }
+        public string CUSTOMER_STATE { get; set; }
+        public string CUSTOMER_STREET_NAME { get; set; }
+        public string CUSTOMER_TYPE_PSC { get; set; }
+        public string CUSTOMER_UDF1 { get; set; }
+        public string CUSTOMER_UDF10 { get; set; }
+        public string CUSTOMER_UDF11 { get; set; }
+        public string CUSTOMER_UDF12 { get; set; }
+        public string CUSTOMER_UDF13 { get; set; }
+        public string CUSTOMER_UDF19 { get; set; }
+        public string CUSTOMER_UDF2 { get; set; }
+        public string CUSTOMER_UDF3 { get; set; }
+        public string CUSTOMER_UDF4 { get; set; }
+        public string CUSTOMER_UDF5 { get; set; }
+        public string CUSTOMER_UDF6 { get; set; }
+        public string CUSTOMER_ZIP { get; set; }
+        public string DESCR_C { get; set; }
+        public string DESCR_E { get; set; }
+        public decimal? DISTRIBUTE_SEQUENCE { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_SAMPLED { get; set; }
+        public string LPN_PRINT_METHOD { get; set; }
+        public string MapTo { get; set; }
+        public string ORDER_PRIOR { get; set; }
+        public string OUTBOUND_CELUE { get; set; }
+        public decimal PALLET_VOLUME_LIMIT { get; set; }
+        public decimal PALLET_WEIGHT_LIMIT { get; set; }
+        public string PICK_UNIT { get; set; }
+        public int? SHIPPING_LOT_KINDS_QTY { get; set; }
+        public string SHIPPING_LOT_LIMIT_FIELD { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace SCM.WMS7.DTO.Edit
+{
+    /// <summary>
+    /// The billing_operation row as the UI edits and lists it (registered against billing_operation with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class BillingOperationEditDTO
+    {
+        public string BILLING_ID { get; set; }
+        public DateTime? OPERATION_DATE { get; set; }
+        public string OPERATION_ID { get; set; }
+        public string OPERATION_LOG { get; set; }
+        public string OPERATION_NAME { get; set; }
+        public string OPERATION_STATUS { get; set; }
+        public string OPERATION_TYPE { get; set; }
+        public string OPERATION_USER { get; set; }
+        public string OPERATION_USER_NAME { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

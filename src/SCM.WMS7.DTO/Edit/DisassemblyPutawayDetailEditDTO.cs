@@ -1,0 +1,33 @@
+using System;
+
+namespace SCM.WMS7.DTO.Edit
+{
+    /// <summary>
+    /// The disassembly_putaway_detail row as the UI edits and lists it (registered against disassembly_putaway_detail with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class DisassemblyPutawayDetailEditDTO
+    {
+        public string CASE_ID { get; set; }
+        public string DISASSEMBLY_ID { get; set; }
+        public string DISASSEMBLY_PICK_ID { get; set; }
+        public string KEY_LOT { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string PT_STATUS_SC { get; set; }
+        public decimal? PUTAWAY_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string TO_CASE_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string TO_LPN_ID { get; set; }
+        public string UNIT_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
+        public string ZONE_ID { get; set; }
+    }
+}

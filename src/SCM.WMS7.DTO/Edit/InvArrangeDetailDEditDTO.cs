@@ -1,0 +1,25 @@
+using System;
+
+namespace SCM.WMS7.DTO.Edit
+{
+    /// <summary>
+    /// The inv_arrange_detail row as the UI edits and lists it (registered against inv_arrange_detail with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class InvArrangeDetailDEditDTO
+    {
+        public string ARRANGE_ID { get; set; }
+        public int ARRANGE_STATUS { get; set; }
+        public decimal AVAILABLE_COUNT { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string GUID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

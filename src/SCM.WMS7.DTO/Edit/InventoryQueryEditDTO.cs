@@ -1,0 +1,45 @@
+using System;
+
+namespace SCM.WMS7.DTO.Edit
+{
+    /// <summary>
+    /// The vinv_lot_loc_lpn_case row as the UI edits and lists it (registered against vinv_lot_loc_lpn_case with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class InventoryQueryEditDTO
+    {
+        public decimal ALLOCATED_QTY { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string CASE_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public decimal HOLD_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string KEY_LOT { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string LPN_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public decimal PUTAWAY_QTY { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public decimal TAKEUP_QTY { get; set; }
+        public string UOM_ID { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string ZONE_ID { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace SCM.WMS7.DTO.Edit
+{
+    /// <summary>
+    /// The sku_container_rule_order_filter row as the UI edits and lists it (registered against sku_container_rule_order_filter with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class SkuContainerRuleOrderFilterEditDTO
+    {
+        public string FILTER_FIELD { get; set; }
+        public string FILTER_TABLE { get; set; }
+        public string FILTER_VALUE { get; set; }
+        public string GROUP { get; set; }
+        public string GUID { get; set; }
+        public int LINE_ID { get; set; }
+        public string LOGIC { get; set; }
+        public string OPERATOR { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string SKU_CONTAINER_RULE_ID { get; set; }
+    }
+}

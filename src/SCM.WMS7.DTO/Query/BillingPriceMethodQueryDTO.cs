@@ -1,0 +1,28 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The billing_price_method row as the UI edits and lists it (registered against billing_price_method with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class BillingPriceMethodQueryDTO
+    {
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string BILLING_PACK_LEVEL { get; set; }
+        public string CHARGE_TYPE_PSC { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public string DECIMAL_DISPOSE_SC { get; set; }
+        public string GROUP_FILED { get; set; }
+        public string PRICE_METHOD_ID { get; set; }
+        public string PRICE_METHOD_NAME { get; set; }
+        public string RATE_CONSTRAINT_FIELD { get; set; }
+        public string STATISTICAL_MODE_SC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VALUE_FIELD { get; set; }
+        public string VALUE_TABLE { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The group_support_strategy row as the UI edits and lists it (registered against group_support_strategy with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class GroupSupportStrategyQueryDTO
+    {
+        public string BIG_SKU_FIRST_CONTAINER_ID { get; set; }
+        public string GROUP_SUPPORT_RULE_ID { get; set; }
+        public string GROUP_SUPPORT_STRATEGY_ID { get; set; }
+        public string GROUP_SUPPORT_STRATEGY_NAME { get; set; }
+        public string IS_SAME_PACKING { get; set; }
+        public string IS_SYS_CREATED { get; set; }
+        public int LINE_ID { get; set; }
+        public string SKU_FIRST_CONTAINER_ID { get; set; }
+        public string SKU_SECOND_CONTAINER_ID { get; set; }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The label_generate_rule row as the UI edits and lists it (registered against label_generate_rule with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class LabelGenerateRuleQueryDTO
+    {
+        public string ALPHA_SUFFIX { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? DATE_FORMAT { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_DATE_BASED { get; set; }
+        public string IS_INCREASE_LENGTH { get; set; }
+        public string IS_RESET_MONTH { get; set; }
+        public string IS_RESET_YEAR { get; set; }
+        public string LABEL_ALPHA_PREFIX { get; set; }
+        public string LABEL_RULE_ID { get; set; }
+        public string LABEL_RULE_NAME { get; set; }
+        public string LABEL_RULE_TYPE { get; set; }
+        public string LEADING_ZEROS { get; set; }
+        public string PRINT_NO { get; set; }
+        public string PRINT_REPORT_ID { get; set; }
+        public decimal TOTAL_LENGTH { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The location_pick_route_container row as the UI edits and lists it (registered against location_pick_route_container with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class LocationPickRouteContainerQueryDTO
+    {
+        public string CONTAINER_DESCRIPTION { get; set; }
+        public string CONTAINER_SYS_CODE { get; set; }
+        public string ID { get; set; }
+        public string IS_MAIN { get; set; }
+        public string PICK_ROUTE_ID { get; set; }
+        public string SKU_COUNT_LIMIT { get; set; }
+        public string UDF1 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
+        public string UDF5 { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public decimal VOLUME_LIMIT { get; set; }
+        public decimal WEIGHT_LIMIT { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The og_report_detail row as the UI edits and lists it (registered against og_report_detail with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class OgReportDetailQueryDTO
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The owner_alr_setting row as the UI edits and lists it (registered against owner_alr_setting with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class OwnerAlrSettingQueryDTO
+    {
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The receipt_equipment_list row as the UI edits and lists it (registered against receipt_equipment_list with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class ReceiptEquipmentListQueryDTO
+    {
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The replenishment_order_filter row as the UI edits and lists it (registered against replenishment_order_filter with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class ReplenishmentOrderFilterQueryDTO
+    {
+        public decimal LINE_ID { get; set; }
+        public string OPERATOR { get; set; }
+        public string REPLENISHMENT_FILTER_FIELD { get; set; }
+        public string REPLENISHMENT_FILTER_TABLE { get; set; }
+        public string REPLENISHMENT_FILTER_VALUE { get; set; }
+        public string REPLENISHMENT_GROUP { get; set; }
+        public string REPLENISHMENT_LOGIC { get; set; }
+        public string REPLENISHMENT_TEMPLATE_ID { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

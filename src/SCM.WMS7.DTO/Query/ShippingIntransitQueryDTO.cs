@@ -1,0 +1,25 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The shipping_intransit row as the UI edits and lists it (registered against shipping_intransit with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class ShippingIntransitQueryDTO
+    {
+        public string DEST_WHGID { get; set; }
+        public string DEST_WHID { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public DateTime? INTRANSIT_DATE { get; set; }
+        public string INTRANSIT_ID { get; set; }
+        public string INTRANSIT_STATUS { get; set; }
+        public string OWNER_ID { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SUBMIT_BY { get; set; }
+        public DateTime? SUBMIT_DATE { get; set; }
+        public string WH_ID { get; set; }
+    }
+}

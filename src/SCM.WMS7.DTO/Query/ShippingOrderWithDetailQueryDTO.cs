@@ -1,0 +1,11 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The v_shipping_detail_list_by_menu row as the UI edits and lists it (registered against v_shipping_detail_list_by_menu with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class ShippingOrderWithDetailQueryDTO
+    {
+    }
+}

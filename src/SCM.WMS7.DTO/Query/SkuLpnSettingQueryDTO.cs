@@ -1,0 +1,23 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The sku_lpn_setting row as the UI edits and lists it (registered against sku_lpn_setting with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class SkuLpnSettingQueryDTO
+    {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string ID { get; set; }
+        public string LPN_CODE { get; set; }
+        public string LPN_NAME { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal STANDARD_NUMBER { get; set; }
+        public int? TOLERANCE_RATIO { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VENDORID { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The sku_outbound_analysis_detail row as the UI edits and lists it (registered against sku_outbound_analysis_detail with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class SkuOutboundAnalysisDetailQueryDTO
+    {
+        public DateTime? LAST_INBOUND_DATE { get; set; }
+        public string LOC { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
+    }
+}

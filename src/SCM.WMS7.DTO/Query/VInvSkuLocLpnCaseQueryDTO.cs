@@ -1,0 +1,11 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The vinv_sku_loc_lpn_case row as the UI edits and lists it (registered against vinv_sku_loc_lpn_case with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class VInvSkuLocLpnCaseQueryDTO
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+
+namespace SCM.WMS7.DTO.Query
+{
+    /// <summary>
+    /// The wave_pick_task_customer_split row as the UI edits and lists it (registered against wave_pick_task_customer_split with AddModelDto in RegisterOraModel).
+    /// </summary>
+    public class WavePickTaskCustomerSplitQueryDTO
+    {
+        public string AREA_ID { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string ClearInDtoUserInfo { get; set; }
+        public string GRID_PORT_ID { get; set; }
+        public string GRID_PORT_ID_50 { get; set; }
+        public decimal GRID_PORT_LINE_ID { get; set; }
+        public string GRID_PORT_RULE_ID { get; set; }
+        public string GRID_PORT_TYPE { get; set; }
+        public string GUID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public int? STATUS { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WAVE_ID { get; set; }
+        public string WPTCS_UDF1 { get; set; }
+        public string WPTCS_UDF3 { get; set; }
+    }
+}

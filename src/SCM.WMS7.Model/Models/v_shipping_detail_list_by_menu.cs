@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
+namespace SCM.WMS7.Model.Models
+{
+    /// <summary>The view v_shipping_detail_list_by_menu: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_shipping_detail_list_by_menu")]
+    public partial class v_shipping_detail_list_by_menu
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
+namespace SCM.WMS7.Model.Models
+{
+    /// <summary>The view v_wave_lpn_plan_detail: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("v_wave_lpn_plan_detail")]
+    public partial class v_wave_lpn_plan_detail
+    {
+    }
+}

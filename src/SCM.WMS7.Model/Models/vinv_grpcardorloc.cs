@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
+namespace SCM.WMS7.Model.Models
+{
+    /// <summary>The view vinv_grpcardorloc: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vinv_grpcardorloc")]
+    public partial class vinv_grpcardorloc
+    {
+    }
+}

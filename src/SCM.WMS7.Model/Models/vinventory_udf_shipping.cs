@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
+namespace SCM.WMS7.Model.Models
+{
+    /// <summary>The view vinventory_udf_shipping: the columns the service layer reads and writes.</summary>
+    [Keyless]
+    [Table("vinventory_udf_shipping")]
+    public partial class vinventory_udf_shipping
+    {
+    }
+}

@@ -1,7 +1,0 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.WebUI), which can't be had: declared from its uses in src/.
-namespace Quantum.FrameWorkCore.WebUI
-{
-    public class billing_pay_statement_detail
-    {
-    }
-}
