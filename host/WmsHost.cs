@@ -32,6 +32,9 @@ namespace SCM.WMS7.Host
             var port = configuration["Host:Port"] ?? "5080";
             builder.WebHost.UseUrls($"http://{address}:{port}");
             SCM.StandIns.SuiteSettings.Load(configuration);
+            var connectionString = configuration.GetConnectionString("scmwms");
+            if (!string.IsNullOrEmpty(connectionString) && configuration.GetValue("Database:CreateSchema", true))
+                SchemaSetup.EnsureCreated(connectionString);
 
             var serviceRegisters = RegisterTypes<IQuantumServiceRegister>();
             foreach (var register in serviceRegisters)

@@ -24,9 +24,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using Wms7.OutSyncDataTask.DataAccess;
 using BaseService = Quantum.FrameWorkCore.BaseClass.Service.BaseService;
-using Wms7.OutSyncDataTask.Utility;
 using SCM.WMS7.Service.Common.Processor.Alloc;
 
 using Microsoft.AspNetCore.Http;

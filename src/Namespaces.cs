@@ -73,13 +73,11 @@ namespace DocumentFormat.OpenXml.Office2016.Presentation.ModernComment_CommentLo
 namespace DocumentFormat.OpenXml.Spreadsheet { }
 namespace DotNetCore.CAP { }
 namespace DynamicML { }
-namespace DynamicSearch { }
 namespace DynamicWebApi { }
 namespace DynamicWebApi.Helper { }
 namespace EFCore.BulkExtensions { }
 namespace EFCore.BulkExtensions.DbContextUtils { }
 namespace EFCore.ExtendFunction { }
-namespace EFEx { }
 namespace ELROREX.WMS.DTO { }
 namespace ELROREX.WMS.DTO.Query { }
 namespace EVDERIX.Service.Common { }
@@ -182,11 +180,6 @@ namespace FileHelpers { }
 namespace Fleck { }
 namespace Flurl.Http { }
 namespace FrameWork.WorkFlow { }
-namespace FrameWorkCore.CommonModules.ConstantCode { }
-namespace FrameWorkCore.EFEx { }
-namespace FrameWorkCore.Extensions { }
-namespace FrameWorkCore.WebUI { }
-namespace FrameWorkCore.WebUI.DataInterface { }
 namespace FrameWorkCoreApp { }
 namespace FrameWorkV6.Core { }
 namespace Framework.Print { }
@@ -4082,9 +4075,6 @@ namespace SCM.Common.Utils.NpoiExpand { }
 namespace SCM.Common.XLSX { }
 namespace SCM.CommonConstant { }
 namespace SCM.CommonCore.Cache { }
-namespace SCM.CommonDTO.Enum { }
-namespace SCM.CommonDTO.MqMessageDTO { }
-namespace SCM.CommonDTO.Queue { }
 namespace SCM.CommonDataServer { }
 namespace SCM.CommonEntity.Common { }
 namespace SCM.CommonLib.DTO.Message { }
@@ -5441,7 +5431,6 @@ namespace SCM.DbContractCore.Common { }
 namespace SCM.Device.Plc.Helper.OPC { }
 namespace SCM.Dto.WMS7.RequestModel { }
 namespace SCM.DynSql.BLL.Tools { }
-namespace SCM.DynamicSearch.Utils { }
 namespace SCM.EAI.DTO.DataSync.RensaLix { }
 namespace SCM.ERP.Model { }
 namespace SCM.EntityFramework { }
@@ -5940,9 +5929,6 @@ namespace SCM.WMS7.Common.XFunc { }
 namespace SCM.WMS7.CommonBusinessLogicHandle { }
 namespace SCM.WMS7.CommonLib.ConvertValue { }
 namespace SCM.WMS7.CommonTool { }
-namespace SCM.WMS7.Configration.ExtendSetting { }
-namespace SCM.WMS7.Configration.ExtensionPoints { }
-namespace SCM.WMS7.Configration.ICache { }
 namespace SCM.WMS7.Constants { }
 namespace SCM.WMS7.Constants.Constants { }
 namespace SCM.WMS7.Consts { }
@@ -9140,7 +9126,6 @@ namespace SCM.WMS7.DynamiclInterface.Contract.IService { }
 namespace SCM.WMS7.DynamiclInterface.Contract.Interface { }
 namespace SCM.WMS7.DynamiclInterface.Contract.Verification { }
 namespace SCM.WMS7.EFCore { }
-namespace SCM.WMS7.EFEx.Extensions { }
 namespace SCM.WMS7.EFModel.Model { }
 namespace SCM.WMS7.EIModel.WIP.EIModel { }
 namespace SCM.WMS7.EdmxService.Process.CustomsDeclare { }
@@ -12087,7 +12072,6 @@ namespace SCM.WMS7.Service.Dto.BasicSetting.OwnerManager { }
 namespace SCM.WMS7.Service.Dynamic { }
 namespace SCM.WMS7.Service.DynamicConditions { }
 namespace SCM.WMS7.Service.DynamicReport { }
-namespace SCM.WMS7.Service.DynamicSearch { }
 namespace SCM.WMS7.Service.DynamicStateMachines { }
 namespace SCM.WMS7.Service.DynamicStateMachines.Inbound { }
 namespace SCM.WMS7.Service.ECommerce { }
@@ -14480,8 +14464,6 @@ namespace WebTool.Cyverel.Lib { }
 namespace WebUI.ReportDataSources { }
 namespace WebWork { }
 namespace WinVox.Client { }
-namespace Wms7.OutSyncDataTask.DataAccess { }
-namespace Wms7.OutSyncDataTask.Utility { }
 namespace WmsAutoMapper { }
 namespace WmsAutoMapper.DynamicMapping { }
 namespace WmsAutoMapper.EntityExtention { }

@@ -1,5 +1,3 @@
-using FrameWorkCore.CommonModules.ConstantCode;
-using FrameWorkCore.WebUI;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.Cache;

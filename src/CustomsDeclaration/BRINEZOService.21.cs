@@ -30,7 +30,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common.ApplicationService.Query;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.CustomsDeclaration.BRINEZO;
-using FrameWorkCore.Extensions;
 using Quantum.FrameWorkCore.Extensions;
 using SCM.WMS7.Service.CustomsDeclaration.NORVOTIA;
 using System.Data;
