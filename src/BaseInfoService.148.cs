@@ -18,7 +18,6 @@ using SCM.WMS7.Service.Stoc;
 
 using Microsoft.EntityFrameworkCore;
 
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Common.CommonService;
 
 using SCM.WMS7.Service.Rcv;

@@ -25,7 +25,6 @@ using System.Data.SqlClient;
 using System.Data;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.OperationLog;
 using AutoMapper;
 using SCM.WMS7.Service.Log;

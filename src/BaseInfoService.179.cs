@@ -12,7 +12,6 @@ using Quantum.FrameWorkCore.BaseClass.Proxy;
 using Quantum.FrameWorkCore.BaseClass.BusinessContract;
 using Dapper;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
-using SCM.WMS7.ServiceContract.IService;
 using SCM.WMS7.Model.Enum;
 using SCM.WMS7.Model.Models;
 using WmsAutoMapper;

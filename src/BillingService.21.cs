@@ -29,7 +29,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor.BillingCharge;
 using SCM.WMS7.Service.Common.Processor.BillingCharge.RateExecutor;
 using SCM.WMS7.Service.Common.Query;
-using SCM.WMS7.Service.Interface.Query;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Receipt;
 using SCM.WMS7.Service.Receipt.LoadReceipt;

@@ -30,7 +30,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ThirdParty;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.OperationLog;

@@ -17,7 +17,6 @@ using Quantum.FrameWorkCore.Cache;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Utility;
 using SCM.WMS7.Service.Common.ApplicationService;
-using SCM.WMS7.Service.Interface.WMS7.IService;
 using Quantum.FrameWorkCore.CommonModels;
 using SCM.Contract.Common;
 using SCM.WMS7.Service.IService;

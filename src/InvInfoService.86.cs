@@ -22,7 +22,6 @@ using SCM.WMS7.Service.ApiReference;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.GW;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Query;
 using SCM.WMS7.Service.Tools;
 using System;

@@ -32,7 +32,6 @@ namespace SCM.WMS7.Service
     using SCM.WMS7.Service.Inv;
     using SCM.WMS7.Service.OperationLog;
     using SCM.WMS7.Service.Tools;
-    using SCM.WMS7.Service.Utils;
     using System;
     using System.Collections.Generic;
     using System.Data;

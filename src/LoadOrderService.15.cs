@@ -30,8 +30,6 @@ using SCM.WMS7.Service.Common.Models.Http;
 using SCM.WMS7.Service.Common.Models.Pdf;
 using SCM.WMS7.Service.Common.Models.Tms;
 using SCM.WMS7.Service.Common.Repository;
-using SCM.WMS7.Service.Interface;
-using SCM.WMS7.Service.Interface.ES;
 using SCM.WMS7.Service.Req.Load;
 using SCM.WMS7.Service.Req.Query;
 using SCM.WMS7.Service.Req.Search;

@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Common.JobService;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Repository;
-using SCM.WMS7.Service.Interface;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -74,7 +74,6 @@ using ThoughtWorks.QRCode.Codec;
 using UnitofWork;
 using Quantum.FrameWorkCore.HttpClientHelper;
 using SCM.QualityControl.Service;
-using SCM.WMS7.UnitOfWork.Models;
 
 namespace SCM.WMS7.Service
 {

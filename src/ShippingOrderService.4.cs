@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.Processor.DataValidator;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
-using SCM.WMS7.Service.TMS7;
 using SCM.WMS7.Service.ValueAdded;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.WebUI;

@@ -34,7 +34,6 @@ using Microsoft.EntityFrameworkCore;
 using EFCore.ExtendFunction;
 using SCM.WMS7.DTO.ExtendModel;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.Service.Interface;
 using SCM.Contract.RoleManage;
 using SCM.Contract.Common.IService;
 using SCM.Contract.WMS7.DTO;

@@ -43,7 +43,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Report;
 using SCM.WMS7.Service.Resource;
 using SCM.WMS7.Service.Stockup;
-using SCM.WMS7.Service.TMS7;
 using SCM.WMS7.Service.VAS;
 
 using System;

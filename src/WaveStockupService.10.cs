@@ -19,7 +19,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service;
 using SCM.WMS7.Service.Command;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Query;
 using SCM.WMS7.Service.Report;
 using SCM.WMS7.SystemConst;

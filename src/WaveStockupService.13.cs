@@ -10,7 +10,6 @@ using SCM.Contract.TMS7;
 using SCM.Contract.WebWork;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.ViewModel;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;

@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Interface.Interface;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using System;

@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inbound.Qc;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.QcSamples;
 using SCM.WMS7.Service.Return;
 using SCM.WMS7.Service.SOManagement;

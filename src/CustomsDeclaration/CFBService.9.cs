@@ -29,7 +29,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.CustomsDeclaration.CFB;
 using SCM.WMS7.Service.Export;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.WmsEntrust;

@@ -50,7 +50,6 @@ using SCM.WMS7.Service.Systemmanage;
 using SCM.WMS7.Service.BlindFlow;
 using System.Transactions;
 using SCM.WMS7.Common.Doc.Constant;
-using SCM.WMS7.Service.Interface;
 using SCM.Contract.TMS7;
 using SCM.Contract.Configration.IService.Proxy;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;

@@ -37,7 +37,6 @@ using System.Dynamic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using SCM.WMS7.Service.Interface;
 using System.Linq.Expressions;
 
 

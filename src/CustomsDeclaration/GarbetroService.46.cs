@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Customization.Garbetro;
 using SCM.WMS7.Service.GenerateDocument;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.IDocument;
-using SCM.WMS7.Service.Interface.IRule.SkU;
 using SCM.WMS7.Service.Inventory;
 using SCM.WMS7.Service.Receipt;
 using SCM.WMS7.Service.SerialNumber;

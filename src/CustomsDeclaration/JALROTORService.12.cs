@@ -47,7 +47,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.CustomerHighLight;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.SkuManage;
 using SCM.WMS7.Service.Tools;

@@ -70,7 +70,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.DTO.Utils;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Search.BaseData;
-using SCM.WMS7.Service.Interface.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Processor;

@@ -17,7 +17,6 @@ using Quantum.FrameWorkCore.Paging;
 using Quantum.FrameWorkCore.WebUI;
 using System;
 using AutoMapper;
-using SCM.WMS7.Service.TMS7.Plan;
 using SCM.WMS7.Service.Receipt;
 using SCM.Contract.WebWork.IService;
 using System.Transactions;

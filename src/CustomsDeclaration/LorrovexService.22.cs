@@ -40,7 +40,6 @@ using SCM.WMS7.Service.WorkOrder;
 using SCM.WMS7.SyncFileService;
 using SCM.WMS7.SyncFileService.ServiceProxy;
 using SCM.WMS7.SyncFileService.ServiceProxy.Ftp;
-using SCM.WMS7.UnitOfWork;
 using System;
 using System.Collections.Generic;
 using System.Data;

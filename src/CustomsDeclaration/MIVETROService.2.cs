@@ -13,7 +13,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
 using System.Data;
-using SCM.WMS7.Service.Interface;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Web;
 using Quantum.FrameWorkCore.WebUI;

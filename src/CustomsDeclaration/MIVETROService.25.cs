@@ -21,7 +21,6 @@ using SCM.WMS7.DTO.Query.MIVETRO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Biz;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Interface.IrCommond;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.IHook;
 using SCM.WMS7.Service.Tools;

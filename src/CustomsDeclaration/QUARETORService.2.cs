@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.Mobile;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.TMS7;
 using System;
 using System.Collections.Generic;
 using System.Linq;

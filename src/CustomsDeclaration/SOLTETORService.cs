@@ -45,7 +45,6 @@ using SCM.WMS7.Repository.Interface.Outbound;
 using SCM.WMS7.Repository.Interface.PB;
 using SCM.WMS7.Service.Basic;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.Outbound;
 using SCM.WMS7.Service.Outbound;

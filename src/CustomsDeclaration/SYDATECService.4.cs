@@ -14,7 +14,6 @@ using SCM.WMS7.DTO.FTPInfo;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Log;
 using SCM.WMS7.Service.Tools;
 using SCMCommon.DATTool;

@@ -30,7 +30,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Command;
 using SCM.WMS7.Service.Inbound;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Service.Outbound;
 using System;
 using System.Collections.Generic;

@@ -19,7 +19,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.ExceptionEx;
-using SCM.WMS7.Service.Interface;
 using Quantum.FrameWorkCore.JsonEx;
 using SCM.Contract.WMS7.DTO.Query;
 

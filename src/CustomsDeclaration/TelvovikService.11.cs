@@ -18,7 +18,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.CustomsDeclaration;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
-using SCM.WMS7.ServiceContract.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

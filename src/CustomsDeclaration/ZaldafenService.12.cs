@@ -27,7 +27,6 @@ using SCM.WMS7.Service.Fuse;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Request;
 using SCM.WMS7.Service.RuleExecute.Service;
-using SCM.WMS7.Service.TMS7;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

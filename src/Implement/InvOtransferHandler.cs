@@ -21,7 +21,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.Common.Dynamic;
-using SCM.WMS7.Message;
 
 namespace SCM.WMS7.Service.Implement
 {

@@ -25,9 +25,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.BAS;
 using SCM.WMS7.Service.Common;
 using XkSystem.Core.Daos;
-using SCM.WMS7.Service.Interface.BAS;
-using SCM.WMS7.Service.Interface.INV;
-using SCM.WMS7.Service.Interface.INV.Model;
 using SCM.Contract.WebApi;
 using SCM.Contract.WebApi.DTO;
 using SCM.Contract.WebApi.IService;
@@ -40,7 +37,6 @@ using AutoMapper;
 using Newtonsoft.Json;
 using SCM.WMS7.Service.COM;
 using UK.Infrastructure.Util;
-using SCM.WMS7.Service.Interface.COM;
 using SCM.WMS7.Service.MOBILE;
 
 

@@ -30,7 +30,6 @@ using SCM.WMS7.Service.API.WTCTSK;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Control;
 using SCM.WMS7.Service.MES;
-using SCM.WMS7.ServiceContract;
 using System;
 using System.Linq;
 using SCM.WMS7.DTO.Result;

@@ -26,7 +26,6 @@ using SCM.WMS7.Service.ConfigOwnerSku;
 using SCM.WMS7.Service.ConfigWH;
 using SCM.WMS7.Service.Equipment;
 using SCM.WMS7.Service.Inventory;
-using SCM.WMS7.Service.ShippingOrder;
 using System;
 using System.Collections.Generic;
 using System.Linq;

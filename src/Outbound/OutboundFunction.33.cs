@@ -33,8 +33,6 @@ using SCM.WMS7.Service.Sign;
 using SCM.WMS7.Service.Sign.Model;
 using SCM.WMS7.Service.StockTask.StatisticsCalculationMethod;
 using SCM.WMS7.Service.EquipmentBill;
-using SCM.WMS7.Service.Interface.IPickDetail;
-using SCM.WMS7.Service.Interface.IOrder;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Common;
 

@@ -25,7 +25,6 @@ using DbModel = SCM.WMS7.Model.Models.wave_template;
 using DTOEnum=SCM.WMS7.DTO.Enum;
 using System.Linq.Expressions;
 using System.Reflection;
-using SCM.WMS7.Service.Interface;
 
 namespace SCM.WMS7.Service.Outbound
 {

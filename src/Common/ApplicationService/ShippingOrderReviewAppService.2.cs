@@ -60,7 +60,6 @@ using SCM.WMS7.Service.ServiceNew.Outbound.Review;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Validate.Wave;
 using SCM.WMS7.SignalRHub;
-using SCM.WMS7.UnitOfWork;
 using SCM.WMS7.ViewModel.Api;
 using SCM.WMS7.ViewModel.Api.Review;
 using SCM.WMS7.ViewModel.Model.Printing;

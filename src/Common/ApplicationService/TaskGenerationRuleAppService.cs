@@ -12,7 +12,6 @@ using SCM.WMS7.DTO.Show;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ProxyService;
-using SCM.WMS7.Service.Interface.EntityInOut;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.AppServices;
 using System;

@@ -7,7 +7,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.AsmDtc;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.ShippingOrder.Completion;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Filter;
 

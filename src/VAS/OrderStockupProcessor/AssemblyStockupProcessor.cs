@@ -5,7 +5,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Interface.Wms.Log;
 using SCM.WMS7.Service.Inv;
 using System;
 using SCM.WMS7.Model.Models;

@@ -14,7 +14,6 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.TMS7.Tool;
 using Quantum.Framework;
 
 namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule

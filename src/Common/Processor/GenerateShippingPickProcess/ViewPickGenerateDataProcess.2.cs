@@ -11,7 +11,6 @@ using Quantum.Extensions;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.Applications;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
-using SCM.WMS7.Service.Utils;
 using SCM.WMS7.Service.Common.Cache;
 
 namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess

@@ -7,7 +7,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

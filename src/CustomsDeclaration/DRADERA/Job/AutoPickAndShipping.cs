@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Shipping.ShippingOrderGen.Business.Normal;
 using SCM.WMS7.Service.Shipping.ShippingPick;
 using SCM.WMS7.Service.Shipping.ShippingPick.Business;
 using SCM.WMS7.Service.Shipping.ShippingPick.Business.Normal;
-using SCM.WMS7.Service.TMS7.ClosePackage;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;

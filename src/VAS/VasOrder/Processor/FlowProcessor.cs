@@ -13,8 +13,6 @@ using SCM.WMS7.DTO.Export;
 using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Inbound.Receipt;
-using SCM.WMS7.Service.Interface.Inbound.Receipt;
-using SCM.WMS7.Service.Interface.Wms.Log;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Production.Stockup;
 using SCM.WMS7.Service.VAS.IService;

@@ -3,7 +3,6 @@ using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Interface;
 
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Extension;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMoveFlow;
-using SCM.WMS7.Service.Interface;
 using System;
 using System.Collections.Generic;
 using System.Linq;

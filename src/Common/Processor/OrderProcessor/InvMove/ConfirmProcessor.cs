@@ -6,7 +6,6 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMoveFlow;
-using SCM.WMS7.Service.Interface;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Extension;
 using SCM.WMS7.Extension.Exceptions;

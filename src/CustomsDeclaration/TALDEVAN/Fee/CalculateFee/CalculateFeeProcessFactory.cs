@@ -1,6 +1,5 @@
 using Quantum.Framework;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Interface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
