@@ -9,6 +9,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx;
+using Quantum.Framework.WorkContexts.WmsWorkContexts;
 
 namespace SCM.WMS7.Host
 {
@@ -35,8 +37,14 @@ namespace SCM.WMS7.Host
             var connectionString = configuration.GetConnectionString("scmwms");
             if (!string.IsNullOrEmpty(connectionString) && configuration.GetValue("Database:CreateSchema", true))
                 SchemaSetup.EnsureCreated(connectionString);
+            // The public (default) warehouse database that a context made without a warehouse uses.
+            SCM.WMS7.Model.Models.scmwmsContext.DefaultConnectionString = connectionString;
 
+            // The framework's object mapper, which WmsAutoMapper.Mapper resolves from the root provider.
+            builder.Services.AddWmsAutoMapper();
             var serviceRegisters = RegisterTypes<IQuantumServiceRegister>();
+            if (serviceRegisters.Length == 0)
+                builder.Services.AddWmsWorkContext();
             foreach (var register in serviceRegisters)
                 register.ConfigureServices(builder.Services, configuration, builder.Environment);
 
@@ -49,6 +57,8 @@ namespace SCM.WMS7.Host
                 container.RegisterType<SCM.StandIns.SuiteSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuiteAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
+                if (containerRegisters.Length == 0)
+                    RegisterFramework(container);
                 if (serviceRegisters.Length == 0 && containerRegisters.Length == 0)
                     RegisterBuiltServices(container);
                 foreach (var register in containerRegisters)
@@ -68,6 +78,19 @@ namespace SCM.WMS7.Host
                 .Where(t => typeof(T).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
                 .Select(t => (T)Activator.CreateInstance(t))
                 .ToArray();
+        }
+
+        /// <summary>
+        /// Stop-gap until src/Tools/ServiceRegister.cs compiles: the database context, unit of work and
+        /// repositories that it registers per scope.
+        /// </summary>
+        private static void RegisterFramework(ContainerBuilder container)
+        {
+            container.AddScoped(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory), typeof(Quantum.FrameWorkCore.EFEx.DbContextFactory<SCM.WMS7.Model.Models.scmwmsContext>))
+                .AddScoped<SCM.WMS7.Model.Models.scmwmsContext>()
+                .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>))
+                .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.CrudRepository<>))
+                .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.CrudRepositoryBase));
         }
 
         /// <summary>

@@ -326,6 +326,28 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 删除规则明细
+        /// </summary>
+        /// <param name="query"></param>
+        /// <returns></returns>
+        public bool DeleteAllocateRuleDetail(List<AllocateRuleDetailQueryDTO> query)
+        {
+            // Each line goes together with its order and item filters; one Commit saves them.
+            foreach (var item in query)
+            {
+                _crud.Delete<allocate_rule_order_filter>(d => d.ALLOCATE_RULE_ID == item.ALLOCATE_RULE_ID && d.LINE_ID == item.LINE_ID);
+                _crud.Delete<allocate_rule_sku_filter>(d => d.ALLOCATE_RULE_ID == item.ALLOCATE_RULE_ID && d.LINE_ID == item.LINE_ID);
+                _crud.Delete<allocate_rule_detail>(d => d.ALLOCATE_RULE_ID == item.ALLOCATE_RULE_ID && d.LINE_ID == item.LINE_ID);
+            }
+            _unitofWork.Commit();
+
+            CacheMethod.ClearCache<allocate_rule_detail>();
+            CacheMethod.ClearCache<allocate_rule_order_filter>();
+            CacheMethod.ClearCache<allocate_rule_sku_filter>();
+            return true;
+        }
+
+        /// <summary>
         /// 检查整包明细，四个条件必须显式设置
         /// （1）IS_WHOLE_PACKAGE
         /// 若为Y，则SURPLUS_ALLOCATE_SETTING不可以选择IS_ALLOCATE_WHOLE_PACK

@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service
 
             // The list is read from the view rather than the table, using the PC factory default
             // and no view ID.
-            var query = _baseDataEx.GetQueryModeList<v_area_container_list, AreaContainerQueryDTO>(seachParameters, viewID: "",factoryKeys:null,sefaultfactory:"PC").ToList();
+            var query = _baseDataEx.GetQueryModeList<v_area_container_list, AreaContainerQueryDTO>(seachParameters, MercyType: "", sourceList: null, EquipmentType: "PC").ToList();
 
             return query;
         }

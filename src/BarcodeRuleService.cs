@@ -177,6 +177,17 @@ namespace SCM.WMS7.Service
 
             return true;
         }
+        public bool SaveBarcodeRuleDetail(BarcodeRuleDetailEditDTO DetailDto)
+        {
+            // A detail without a line number is a new line after the rule's highest one.
+            if (DetailDto.LINE_ID.GetValueOrDefault() == 0)
+            {
+                DetailDto.LINE_ID = (_crud.GetByQuery<barcode_rule_detail>(q => q.BARCODE_RULE_ID == DetailDto.BARCODE_RULE_ID).Select(s => (decimal?)s.LINE_ID).Max() ?? 0) + 1;
+            }
+            _baseDataEx.SaveModel<barcode_rule_detail, BarcodeRuleDetailEditDTO>(DetailDto, DetailDto.BARCODE_RULE_ID, DetailDto.LINE_ID);
+
+            return true;
+        }
         #region 正则表达式范围解析
         /// <summary>
         /// 查询[正则表达式]数据
@@ -186,6 +197,20 @@ namespace SCM.WMS7.Service
         public List<RegularExpressionQueryDTO> GetRegularExpressionQueryDTOByParam(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
         {
             return _baseDataEx.GetQueryModeList<rule_regular_expression, RegularExpressionQueryDTO>(seachParameters, "", null,"PC");
+        }
+
+        /// <summary>
+        /// 保存正则表达式
+        /// </summary>
+        public bool SaveRegularExpression(RegularExpressionEditDTO RegularExpressionDto)
+        {
+            // A row without a GUID is a new one.
+            if (string.IsNullOrEmpty(RegularExpressionDto.GUID))
+            {
+                RegularExpressionDto.GUID = CommonMethod.GenerateGUID();
+            }
+            _baseDataEx.SaveModel<rule_regular_expression, RegularExpressionEditDTO>(RegularExpressionDto, RegularExpressionDto.GUID);
+            return true;
         }
 
         /// <summary>

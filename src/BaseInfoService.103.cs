@@ -25,6 +25,7 @@ using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.Cache;
 using Quantum.FrameWorkCore.DataAccess;
 using Quantum.FrameWorkCore.Utility;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service
 {

@@ -37,6 +37,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SCM.Contract.WebWork;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.Service.Tools;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service
 {

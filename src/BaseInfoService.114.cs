@@ -40,6 +40,9 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 
 namespace SCM.WMS7.Service

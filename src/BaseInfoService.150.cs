@@ -93,6 +93,8 @@ using SCM.WMS7.DTO.Operation.RawFac;
 using SCM.WMS7.Resource;
 using SCM.WMS7.Service.Common.StandardProcess;
 using SCM.WMS7.DTO.Other.ExecuteTime;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 
 

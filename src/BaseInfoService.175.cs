@@ -434,5 +434,31 @@ namespace SCM.WMS7.Service
                 return new SCM.WMS7.DTO.Other.WebApiResult { EXEC_RESULT = "Y" };
             }
         }
+
+        /// <summary>
+        /// 判断sku是不是停用了: throws for the first of the skus (of the owner, of any owner when it
+        /// is empty) that is switched off, in the warehouse of wh.
+        /// </summary>
+        public void CheckSkuEnableStatu(List<string> skuIds, string ownerId, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
+        {
+            var query = UnityTool.GetUnityContainer(ref wh).Resolve<CrudRepositoryBase>().GetQueryableByQuery<sku>(s => skuIds.Contains(s.SKU_ID) && s.IS_ACTIVE == "N");
+            if (!string.IsNullOrEmpty(ownerId))
+            {
+                query = query.Where(s => s.OWNER_ID == ownerId);
+            }
+            var disabled = query.FirstOrDefault();
+            if (disabled != null)
+            {
+                throw new BusinessException(C.R("BaseInfoService_000010") + disabled.OWNER_ID + C.R("VAS_000027") + disabled.SKU_ID + C.R("CustomizationWebApiService_000167"));
+            }
+        }
+
+        /// <summary>
+        /// 判断sku是不是停用了, in the session's warehouse.
+        /// </summary>
+        public void CheckSkuStatesEnabel(List<string> skuIds, string ownerId)
+        {
+            CheckSkuEnableStatu(skuIds, ownerId, null);
+        }
     }
 }

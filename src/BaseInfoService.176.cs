@@ -35,6 +35,7 @@ using System.Linq;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.WarningCommon;
 using Newtonsoft.Json;
+using PalletizedProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.PalletizedProcessor;
 
 namespace SCM.WMS7.Service
 {

@@ -43,6 +43,7 @@ using FluentFTP;
 using SCM.WMS7.DTO.Dapper.QueryModel;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service
 {

@@ -48,6 +48,7 @@ using Quantum.FrameWorkCore.EFEx.Utils.SqlHelper;
 using Newtonsoft.Json.Linq;
 using SCM.TMS7.WebApi;
 using SCM.WMS7.Service.Quartz;
+using OracleConnection = Oracle.ManagedDataAccess.Client.OracleConnection;
 
 namespace SCM.WMS7.Service
 {

@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore.Internal;
 using Autofac;
 using Panda.DynamicWebApi.Attributes;
 using Quantum.Applications;

@@ -16,6 +16,7 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using user_owner = SCM.RoleManage.DTO.Model.user_owner;
 
 namespace SCM.WMS7.Service
 {

@@ -1,5 +1,4 @@
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.Service.Common.LogEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using AutoMapper;
 using Microsoft.AspNetCore.Http;

@@ -352,6 +352,14 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+
+        /// <summary>
+        /// 查询商品: the skus of the search, in the warehouse of wh.
+        /// </summary>
+        public List<SkuQueryDTO> GetSkuList(SearchParameters searchParameters, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
+        {
+            return SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh).Resolve<SkuService>().GetSkuQueryByParam(searchParameters);
+        }
     }
     #endregion
 }

@@ -209,6 +209,43 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Copies one page of lot attribute codes from the source warehouse to the target; one
+        /// commit per page.
+        /// </summary>
+        private List<CopyResult> SaveCopyLotAttributeCode(WHConfigQueryDTO fromWH, WHConfigQueryDTO toWH, int pageSize, int pageIndex, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            using (IWorkContextScope fromScope = UnityTool.GetCreateChildContainer(ref fromWH))
+            using (IWorkContextScope toScope = UnityTool.GetCreateChildContainer(ref toWH))
+            {
+                var toContext = toScope.WorkContext as IWmsWorkContext;
+                var toRepo = toContext.Resolve<CrudRepository<lot_attribute_code>>();
+                try
+                {
+                    // A fixed sort keeps the pages read in parallel from overlapping.
+                    var sc = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+                    sc.PageInfo.SortField = "GROUP_ID,CODE_ID";
+                    sc.PageInfo.PageSize = pageSize;
+                    sc.PageInfo.CurrentPage = pageIndex;
+                    var codes = (fromScope.WorkContext as IWmsWorkContext).Resolve<CrudRepository<lot_attribute_code>>().GetByPage(sc).ToList();
+                    foreach (var code in codes)
+                    {
+                        var p = CommonMethod.MapData<lot_attribute_code, lot_attribute_code>(code, new lot_attribute_code());
+                        AutoFillModelData(p);
+                        p.WH_ID = toWH.WH_GID;
+                        toRepo.Insert(p);
+                    }
+                    toContext.Resolve<EFRepository>().Commit();
+                    return new List<CopyResult> { new CopyResult { TO_TABLE_NAME = "LOT_ATTRIBUTE_CODE", COPY_COUNT = codes.Count, IS_OK = "Y", ERROR_MSG = "" } };
+                }
+                catch (Exception ex)
+                {
+                    return new List<CopyResult> { new CopyResult { TO_TABLE_NAME = "LOT_ATTRIBUTE_CODE", COPY_COUNT = 0, IS_OK = "N", ERROR_MSG = ex.Message } };
+                }
+            }
+        }
+
+        /// <summary>
         /// Empties LOT_ATTRIBUTE_CODE in the target database. Returns an empty string on success or
         /// a formatted message on failure.
         /// </summary>

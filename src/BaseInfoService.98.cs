@@ -80,6 +80,45 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// 保存客户: copies one page of customers from the source warehouse to the target, as
+        /// SaveCopyVendor does for vendors.
+        /// </summary>
+        private List<CopyResult> SaveCopyCustomer(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            var result = new List<CopyResult>();
+            using var fromScope = UnityTool.GetCreateChildContainer(ref fromwh);
+            var fromCustomerRepository = (fromScope.WorkContext as IWmsWorkContext).Resolve<CrudRepository<customer>>();
+            using var toScope = UnityTool.GetCreateChildContainer(ref towh);
+            var toContentContext = toScope.WorkContext as IWmsWorkContext;
+            var toCustomerRepository = toContentContext.Resolve<CrudRepository<customer>>();
+            var toUnitOfWork = toContentContext.Resolve<UnitOfWork<scmwmsContext>>();
+            try
+            {
+                // A fixed sort key keeps the pages read in parallel from overlapping.
+                var searchParameters_CUST = new SearchParameters();
+                searchParameters_CUST.PageInfo.SortField = "CUSTOMER_ID";
+                searchParameters_CUST.PageInfo.PageSize = PageSize;
+                searchParameters_CUST.PageInfo.CurrentPage = PageIndex;
+                var customerData = fromCustomerRepository.GetByPage(searchParameters_CUST).ToList();
+                foreach (var item in customerData)
+                {
+                    var entity_Insert = CommonMethod.MapData(item, new customer(), null, null, false, false, true, false);
+                    AutoFillModelData(entity_Insert);
+                    entity_Insert.WH_ID = towh.WH_GID;
+                    toCustomerRepository.Insert(entity_Insert);
+                }
+                toUnitOfWork.Commit(true);
+                result.Add(new CopyResult { TO_TABLE_NAME = nameof(customer), COPY_COUNT = customerData.Count, IS_OK = "Y", ERROR_MSG = "" });
+            }
+            catch (Exception ex)
+            {
+                result.Add(new CopyResult { TO_TABLE_NAME = nameof(customer), COPY_COUNT = 0, IS_OK = "N", ERROR_MSG = string.Format(C.R("BaseInfoService_000151"), ex.Message) });
+            }
+            return result;
+        }
         #endregion
 
         #region 供应商档案

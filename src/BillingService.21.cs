@@ -92,7 +92,7 @@ namespace SCM.WMS7.Service
                 // so a second caller waiting on the same id sees IS_BILLING = "Y" and stops here.
                 if (shippingOrderTem != null && shippingOrderTem.IS_BILLING == "Y")
                 {
-                    throw new BusinessException(WebUI.R("BillingService_000063"/*需要计费的出库单已计费*/));
+                    throw new BusinessException(WebUI.C.R("BillingService_000063"/*需要计费的出库单已计费*/));
                 }
             }
 
@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service
                             // This is reassigned for each built parameter, so it only holds the
                             // contract ids of the current rate type.
                             listrateId = rateList.Select(q => q.CONTRACT_ID).Distinct().ToList();
-                            sbbc.AppendLine($"{WebUI.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.R("BillingService_000064"/*匹配到.*/)}{WebUI.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.R("BillingService_000066")/*个.*/}{WebUI.R("BaseInfoService_000303")}.");
+                            sbbc.AppendLine($"{WebUI.C.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.C.R("BillingService_000064"/*匹配到.*/)}{WebUI.C.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.C.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.C.R("BillingService_000066")/*个.*/}{WebUI.C.R("BaseInfoService_000303")}.");
                             foreach (var contractId in listrateId)
                             {
                                 // priceMethod refers to the same object for every contract in this
@@ -210,10 +210,10 @@ namespace SCM.WMS7.Service
                     // fails.
                     if (!bcParam.IsBuildRate)
                     {
-                        sbbc.AppendLine(WebUI.R("BillingService_000067:") + objTypeList.JsonSerializer());
-                        sbbc.AppendLine(WebUI.R("BillingService_000068:") + editDTO.JsonSerializer());
+                        sbbc.AppendLine(WebUI.C.R("BillingService_000067:") + objTypeList.JsonSerializer());
+                        sbbc.AppendLine(WebUI.C.R("BillingService_000068:") + editDTO.JsonSerializer());
                         LogEx.LogInfo(sbbc.ToString());
-                        throw new BusinessException(WebUI.R("BillingService_000069"/*没有匹配到任何费率*/));
+                        throw new BusinessException(WebUI.C.R("BillingService_000069"/*没有匹配到任何费率*/));
                     }
                     else
                     {
@@ -304,7 +304,7 @@ namespace SCM.WMS7.Service
                 loadOrderTmp = repo.GetByID<load_order>(editDTO.LOAD_ID);
                 if (loadOrderTmp != null && loadOrderTmp.IS_BILLING == "Y")
                 {
-                    throw new BusinessException(WebUI.R("BillingService_000063"/*需要计费的出库单已计费*/));
+                    throw new BusinessException(WebUI.C.R("BillingService_000063"/*需要计费的出库单已计费*/));
                 }
             }
             var sbbc = new StringBuilder();
@@ -323,7 +323,7 @@ namespace SCM.WMS7.Service
                         if (rateList != null && rateList.Count > 0)
                         {
                             listrateId = rateList.Select(q => q.CONTRACT_ID).Distinct().ToList();
-                            sbbc.AppendLine($"{WebUI.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.R("BillingService_000064"/*匹配到.*/)}{WebUI.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.R("BillingService_000066")/*个.*/}{WebUI.R("BaseInfoService_000303"/*.*/)}.");
+                            sbbc.AppendLine($"{WebUI.C.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.C.R("BillingService_000064"/*匹配到.*/)}{WebUI.C.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.C.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.C.R("BillingService_000066")/*个.*/}{WebUI.C.R("BaseInfoService_000303"/*.*/)}.");
                             foreach (var contractId in listrateId)
                             {
                                 // The same PriceMethodPara object is shared by all contracts of
@@ -391,10 +391,10 @@ namespace SCM.WMS7.Service
                     // call fails with no rate matched.
                     if (!bcParam.IsBuildRate)
                     {
-                        sbbc.AppendLine(WebUI.R("BillingService_000067:") + objTypeList.JsonSerializer());
-                        sbbc.AppendLine(WebUI.R("BillingService_000068:") + editDTO.JsonSerializer());
+                        sbbc.AppendLine(WebUI.C.R("BillingService_000067:") + objTypeList.JsonSerializer());
+                        sbbc.AppendLine(WebUI.C.R("BillingService_000068:") + editDTO.JsonSerializer());
                         LogEx.LogInfo(sbbc.ToString());
-                        throw new BusinessException(WebUI.R("BillingService_000069"/*没有匹配到任何费率*/));
+                        throw new BusinessException(WebUI.C.R("BillingService_000069"/*没有匹配到任何费率*/));
                     }
                     else
                     {

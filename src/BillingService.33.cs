@@ -18,6 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service
 {

@@ -665,8 +665,9 @@ namespace SCM.WMS7.Service
         }
         #endregion
 
-        public BillingService(IDbFactory dbFactory) : base(dbFactory)
+        public BillingService(IDbFactory dbFactory)
         {
+            _dbFactoryValue = dbFactory;
         }
     }
 }

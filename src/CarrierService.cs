@@ -53,6 +53,15 @@ namespace SCM.WMS7.Service
         #endregion
 
 
+        #region 保存承运商
+        public bool SaveCarrier(CarrierEditDTO customerDTO)
+        {
+            // Inserts a new carrier or updates the one with the same CARRIER_ID.
+            _baseDataEx.SaveModel<carrier, CarrierEditDTO>(customerDTO, new object[] { customerDTO.CARRIER_ID });
+            return true;
+        }
+        #endregion
+
         #region 获取单个承运商对象值
         public CarrierEditDTO GetCarrierEditDTOById(string carrierID)
         {

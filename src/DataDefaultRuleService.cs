@@ -71,6 +71,23 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 删除数据明细: each detail line goes together with its settings.
+        /// </summary>
+        /// <param name="query"></param>
+        public bool DeleteDataDefaultRuleDetail(List<DataDefaultRuleDetailQueryDTO> query)
+        {
+            foreach (var item in query)
+            {
+                _crud.Delete<data_default_rule_setting>(d => d.DATA_DEFAULT_RULE_ID == item.DATA_DEFAULT_RULE_ID && d.LINE_ID == item.LINE_ID);
+                _crud.Delete<data_default_rule_detail>(d => d.DATA_DEFAULT_RULE_ID == item.DATA_DEFAULT_RULE_ID && d.LINE_ID == item.LINE_ID);
+            }
+            _unitofWork.Commit(true);
+            CacheMethod.ClearCache<data_default_rule_detail>(true);
+            CacheMethod.ClearCache<data_default_rule_setting>(true);
+            return true;
+        }
+
+        /// <summary>
         /// 根据关键词查询数据基本信息
         /// </summary>
         /// <param name="DataDefaultRuleId"></param>
@@ -255,6 +272,13 @@ namespace SCM.WMS7.Service
         public List<data_default_rule_setting> GetDefaultSettings(string id)
         {
             return repo.GetByQuery<data_default_rule_setting>(n => n.DATA_DEFAULT_RULE_ID == id);
+        }
+        /// <summary>
+        /// 获取了默认设置: the settings of one detail line of the rule.
+        /// </summary>
+        public List<data_default_rule_setting> GetDefaultSettings(string id, decimal lineId)
+        {
+            return repo.GetByQuery<data_default_rule_setting>(n => n.DATA_DEFAULT_RULE_ID == id && n.LINE_ID == lineId);
         }
         private void InitDefaultSetting(string guid)
         {

@@ -8,3 +8,5 @@ global using JsonEx = Quantum.FrameWorkCore.JsonEx;
 global using UserSession = Quantum.FrameWorkCore.UserSession;
 global using SessionEx = Quantum.FrameWorkCore.Cache.SessionEx;
 global using ExceptionEx = Quantum.FrameWorkCore.ExceptionEx;
+global using Microsoft.EntityFrameworkCore;
+global using Quantum.FrameWorkCore.EFEx;

@@ -324,6 +324,16 @@ namespace SCM.WMS7.Service
             var gridPorts = _crud.GetByPage<grid_port>(searchParameters);
             return AutoMapperTool.Map<List<grid_port>, List<GridPortQueryDTO>>(gridPorts.ToList());
         }
+        /// <summary>
+        /// 按用户 库区授权 过滤查询
+        /// </summary>
+        /// <param name="searchParameters"></param>
+        public List<GridPortQueryDTO> SearchGridPortsWithUserAreaAuthFilter(SearchParameters searchParameters)
+        {
+            // The user's authorised areas narrow the search on GRID_PORT_AREA_ID before paging.
+            CommonMethod.SearchAddAuthAreaOrLoc<grid_port>(searchParameters, _unity.GetWh());
+            return SearchGridPortByPage(searchParameters);
+        }
         #endregion
     }
 }

@@ -449,6 +449,63 @@ namespace SCM.WMS7.Service
         }        
 
         /// <summary>
+        /// 导入模板明细复制: copies one template's header and fields to newImportTemplateId in this
+        /// warehouse. The target's existing fields are replaced; any exception becomes IS_OK = "N".
+        /// </summary>
+        public SyncResult SettingDetailCopy(ImportSetDTO impdata)
+        {
+            try
+            {
+                var user = UserContext.GetLoginUser();
+                var source = _crud.GetByID<import_setting>(impdata.importSettingId, impdata.importTemplateId);
+                var target = _crud.GetByID<import_setting>(impdata.importSettingId, impdata.newImportTemplateId);
+                if (target == null && source != null)
+                {
+                    target = WmsAutoMapper.Mapper.Map<import_setting, import_setting>(source);
+                    target.import_setting_detail = new List<import_setting_detail>();
+                    target.IMPORT_TEMPLATE_ID = impdata.newImportTemplateId;
+                    target.IS_DEFAULT = "N";
+                    target.IS_SYS_CREATED = "N";
+                    target.CREATED_BY = user.UserID;
+                    target.CREATED_DATE = DateTime.Now;
+                    target.UPDATED_DATE = DateTime.Now;
+                    _crud.Insert(target);
+                }
+
+                _crud.Delete<import_setting_detail>(d => d.IMPORT_SETTING_ID == impdata.importSettingId && d.IMPORT_TEMPLATE_ID == impdata.newImportTemplateId);
+                var copies = _crud.GetByQuery<import_setting_detail>(q => q.IMPORT_SETTING_ID == impdata.importSettingId && q.IMPORT_TEMPLATE_ID == impdata.importTemplateId)
+                    .Select(detail =>
+                    {
+                        var copy = WmsAutoMapper.Mapper.Map<import_setting_detail, import_setting_detail>(detail);
+                        copy.import_setting = null;
+                        copy.IMPORT_TEMPLATE_ID = impdata.newImportTemplateId;
+                        copy.CREATED_BY = user.UserID;
+                        copy.CREATED_DATE = DateTime.Now;
+                        copy.UPDATED_DATE = DateTime.Now;
+                        return copy;
+                    }).ToList();
+                _unitofWork.Commit();
+                if (copies.Any())
+                {
+                    _crud.BatchInsert(copies.ToArray());
+                }
+                _unitofWork.Commit();
+
+                CacheMethod.ClearCache<import_setting>();
+                CacheMethod.ClearCache<import_setting_detail>();
+                return new SyncResult { IS_OK = "Y" };
+            }
+            catch (Exception e)
+            {
+                return new SyncResult
+                {
+                    IS_OK = "N",
+                    ERROR_MSG = e.Message,
+                };
+            }
+        }
+
+        /// <summary>
         /// Copies one template's header and fields to each chosen warehouse, under
         /// newImportTemplateId. The source is read once through this service's repository. An empty
         /// target list returns an error result, and any exception becomes IS_OK = "N" with its

@@ -48,6 +48,7 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OptionsProcess;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.HelpTools;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service
 {
@@ -348,5 +349,72 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// 收货单操作记录: writes one operation row of the receipt (name, log template and the
+        /// parameters that fill it) in the warehouse of wh, the session's when null, and saves it at
+        /// once. An empty status takes the default of InboundCommonMethod.ReceiptOperationNew.
+        /// </summary>
+        public void ReceiptOperationNew(string receiptid, string operationname, string operationlog, string operationpar, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null, string operationstatus = null)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unity.Resolve<InboundCommonMethod>().ReceiptOperationNew(receiptid, operationstatus, operationname, operationlog, operationpar, unity, unitOfWork);
+            unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// The receipt ids of the external receipt numbers, given comma-separated.
+        /// </summary>
+        public List<string> GetIdByExtID(IWmsWorkContext unity, string externalIds)
+        {
+            var ids = externalIds.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+            return unity.Resolve<CrudRepositoryBase>().GetByQuery<receipt>(q => ids.Contains(q.EXTERNAL_RECEIPT_ID)).Select(s => s.RECEIPT_ID).ToList();
+        }
+
+        /// <summary>
+        /// 判断sku是不是停用了: throws for the first of the skus (of the owner, of any owner when it
+        /// is empty) that is switched off, in the session's warehouse.
+        /// </summary>
+        public void CheckSkuStatesEnabel(List<string> skuIds, string ownerId)
+        {
+            var query = UnityTool.GetUnityContainer().Resolve<CrudRepositoryBase>().GetQueryableByQuery<sku>(s => skuIds.Contains(s.SKU_ID) && s.IS_ACTIVE == "N");
+            if (!string.IsNullOrEmpty(ownerId))
+            {
+                query = query.Where(s => s.OWNER_ID == ownerId);
+            }
+            var disabled = query.FirstOrDefault();
+            if (disabled != null)
+            {
+                throw new BusinessException(C.R("BaseInfoService_000010") + disabled.OWNER_ID + C.R("VAS_000027") + disabled.SKU_ID + C.R("CustomizationWebApiService_000167"));
+            }
+        }
+
+        /// <summary>
+        /// Checks that a pre-receipt QC may still be worked on (InboundFunction.CheckPrecQcLock).
+        /// </summary>
+        public void CheckPrecQcLock(string qcid, IWmsWorkContext unity)
+        {
+            unity.Resolve<InboundFunction>().CheckPrecQcLock(qcid, unity);
+        }
+
+        /// <summary>
+        /// Recounts SKU_COUNT of the receipt, the number of distinct SKUs on its lines. Saved at once
+        /// unless the caller passes its own unit of work, which it then commits itself.
+        /// </summary>
+        public void UpdateReceiptSkuCount(string receiptId, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork = null)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var receiptModel = repo.GetByID<receipt>(receiptId);
+            if (receiptModel == null)
+            {
+                return;
+            }
+            receiptModel.SKU_COUNT = repo.GetQueryableByQuery<receipt_detail>(q => q.RECEIPT_ID == receiptId).Select(s => s.SKU_ID).Distinct().Count();
+            repo.Update(receiptModel);
+            if (unitOfWork == null)
+            {
+                unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            }
+        }
     }
 }

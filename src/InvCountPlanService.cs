@@ -106,6 +106,26 @@ namespace SCM.WMS7.Service
             unitofWorkWrap.Insert(plan);
             unitofWorkWrap.Commit();
         }
+        /// <summary>
+        /// 创建状态: one status row per step of the InvCountPlanStatus code list, in code order; the
+        /// plan's own status is stamped as executed now.
+        /// </summary>
+        private void CreateStatus(InvCountPlanEditDTO entity)
+        {
+            var statuses = CommonMethod.GetSysCodeDictonary("InvCountPlanStatus", unity)
+                .Select(s => new inv_count_plan_status
+                {
+                    INV_COUNT_PLAN_ID = entity.INV_COUNT_PLAN_ID,
+                    SEQ_NO = int.Parse(s.Key),
+                    STATUS = int.Parse(s.Key),
+                    STATUS_NAME = s.Value,
+                    EXECUTE_DATE = int.Parse(s.Key) == entity.STATUS ? DateTime.Now : (DateTime?)null
+                })
+                .OrderBy(s => s.SEQ_NO)
+                .ToList();
+            statuses.ForEach(s => baseService.AutoFillModelData(s));
+            unitofWorkWrap.Insert(statuses);
+        }
         public void Edit(InvCountPlanEditDTO entity)
         {
             CheckRequired(entity);

@@ -39,6 +39,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using SCM.WMS7.Service.Common.EFEx;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 
 

@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore.Internal;
 using SCM.WMS7.DTO;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;

@@ -10833,7 +10833,6 @@ namespace SCM.WMS7.Service.Common.LockProcessor { }
 namespace SCM.WMS7.Service.Common.Locking { }
 namespace SCM.WMS7.Service.Common.Locking.LockContext { }
 namespace SCM.WMS7.Service.Common.LogBase { }
-namespace SCM.WMS7.Service.Common.LogEx { }
 namespace SCM.WMS7.Service.Common.LogExtend { }
 namespace SCM.WMS7.Service.Common.LogHelper { }
 namespace SCM.WMS7.Service.Common.LogModel { }

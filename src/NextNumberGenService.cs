@@ -103,6 +103,19 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 保存NextNumberGen: the insert or update of SaveNextNumberGenNew, saved at once.
+        /// </summary>
+        /// <param name="NextNumberGenDto"></param>
+        /// <returns></returns>
+        public bool SaveNextNumberGen(NextNumberGenDTO NextNumberGenDto)
+        {
+            SaveNextNumberGenNew(NextNumberGenDto);
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            CacheMethod.ClearCache<next_number_gen>();
+            return true;
+        }
+
+        /// <summary>
         /// Each Y/N flag that is null or empty becomes "N". Any non-empty value is kept exactly as
         /// given.
         /// </summary>

@@ -87,6 +87,7 @@ using SCM.WMS7.Service.IService;
 using SCM.Contract.Message.ModelOption;
 using SCM.RoleManage.DTO;
 using Exception = System.Exception;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service
 {

@@ -92,6 +92,7 @@ using SCM.WMS7.Service.WaveDistribution.Olso;
 using SCM.WMS7.Service.WaveDistribution.Provider;
 using Quantum.Framework.DynamicWebApi.DynamicProxies;
 using Quantum.FrameWorkCore.BaseClass.Core;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 #endregion
 

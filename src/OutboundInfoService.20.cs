@@ -36,6 +36,7 @@ using System.Reflection;
 using SCM.WMS7.Service.Tools.Method;
 using SnowFlake;
 using System.Data;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service
 {

@@ -48,6 +48,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Web;
 using static SCM.WMS7.Service.Common.Processor.ShippOrderResult;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 #endregion
 namespace SCM.WMS7.Service

@@ -45,6 +45,7 @@ using static SCM.WMS7.Service.Common.ShippingOrderValidateService;
 using static SCM.WMS7.Service.Common.WarehouseService;
 using static SCM.WMS7.Service.Tools.UnityTool;
 using SyncResult = SCM.WMS7.DTO.Other.SyncResult;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service;
 

@@ -31,7 +31,7 @@ namespace SCM.WMS7.Service
         /// <summary>
         /// 保存订单明细
         /// </summary>
-        public List<object> SaveShippingOrderDetail(string operation, List<object> objectList, shipping_order shippingOrdermodel, IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, import_setting importsetting, List<shipping_order_detail> orderdetails = null, List<shipping_detail_lot> orderdetaillots = null, List<shipping_detail_udf> orderdetailudfs = null, bool isCreateOrder = false, bool IsBatch = false, bool isSetDefaultVal = true, bool isUpdateOrderInfo = true, bool isCheckOrderStockup = true)
+        public List<object> SaveShippingOrderDetail(string operation, List<object> objectList, shipping_order shippingOrdermodel, IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, import_setting importsetting = null, List<shipping_order_detail> orderdetails = null, List<shipping_detail_lot> orderdetaillots = null, List<shipping_detail_udf> orderdetailudfs = null, bool isCreateOrder = false, bool IsBatch = false, bool isSetDefaultVal = true, bool isUpdateOrderInfo = true, bool isCheckOrderStockup = true)
         {
             #region 获取需要的仓储对象以及数据初始化
             // Saves a batch of outbound order lines and returns one [line, message] pair per

@@ -441,5 +441,13 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// The shipping order ids of the external order numbers, given comma-separated.
+        /// </summary>
+        public List<string> GetIdByExtID(IWmsWorkContext unity, string externalIds)
+        {
+            var ids = externalIds.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+            return unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order>(q => ids.Contains(q.EXTERNAL_ORDER_ID)).Select(s => s.SHIPPING_ORDER_ID).ToList();
+        }
     }
 }

@@ -91,6 +91,7 @@ using SCM.WMS7.Model.Models.Datawarehouse;
 using SCM.WMS7.Model.Models.SignalR;
 using SCM.WMS7.DTO.WOT.DataReconciliationRplenishment;
 using SCM.WMS7.Service.WOT.Common;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service
 {

@@ -102,6 +102,29 @@ namespace SCM.WMS7.Service
 			return true;
 		}
 
+		/// <summary>
+		/// 保存组托规则导入
+		/// </summary>
+		/// <param name="objectList">组托规则导入信息</param>
+		/// <returns>the rows that failed, each with its message</returns>
+		public List<object> SaveImportPalletizedRule(string operation, List<object> objectList)
+		{
+			// Each row is saved on its own, so one bad row does not stop the others.
+			var result = new List<object>();
+			foreach (var item in objectList.Select(n => n as PalletizedRuleImportQueryDTO))
+			{
+				try
+				{
+					SavePalletizedRule(item);
+				}
+				catch (System.Exception ex)
+				{
+					result.Add(new List<object> { item, ex.Message });
+				}
+			}
+			return result;
+		}
+
 		#endregion
 		#endregion
 	}

@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<PersonnelManageQueryDTO> GetPersonnelManageQueryDTOByParam(SearchParameters seachParameters)
         {
-            return _baseDataEx.GetQueryModeList<personnel_manage, PersonnelManageQueryDTO>(seachParameters, con: "PC");
+            return _baseDataEx.GetQueryModeList<personnel_manage, PersonnelManageQueryDTO>(seachParameters, EquipmentType: "PC");
         }
 
         /// <summary>

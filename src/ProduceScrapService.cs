@@ -62,6 +62,37 @@ namespace SCM.WMS7.Service
             InitUnity();
         }
 
+        void InitUnity()
+        {
+            _unitOfWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _nextNumGenProvide = _unity.Resolve<NextNumGenProvide>();
+            _produceScrapRelatedData = _unity.Resolve<ProduceScrapRelatedData>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _invcommonMethod = _unity.Resolve<InvCommonMethod>();
+            _invInfoService = _unity.Resolve<InvInfoService>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            _user = UserContext.GetLoginUser();
+        }
+
+        /// <summary>
+        /// Stamps the order's row of the status as executed now by the user (forward), or clears
+        /// the stamp when the step is undone.
+        /// </summary>
+        void UpdateOrderStatus(string id, int status, bool forward)
+        {
+            var statusRow = _repo.GetByQuery<produce_scrap_status>(s => s.PRODUCE_SCRAP_ID == id && s.STATUS == status).FirstOrDefault();
+            if (statusRow == null)
+            {
+                return;
+            }
+            statusRow.EXECUTE_BY = forward ? _user.UserID : null;
+            statusRow.EXECUTE_B_DATE = forward ? DateTime.Now : null;
+            statusRow.EXECUTE_E_DATE = forward ? DateTime.Now : null;
+            CommonMethod.AutoFillModelData(statusRow, _unity);
+            _repo.Update(statusRow);
+        }
+
         #region 列表查询
         public List<ProduceScrapQueryDTO> GetQueryModeList(SearchParameters searchParameters)
         {
@@ -672,6 +703,20 @@ namespace SCM.WMS7.Service
 
             return dtoList;
         }
+        /// <summary>
+        /// 确认创建损耗出库单: turns the order's loss lines into a stock adjustment that is created,
+        /// reviewed and confirmed at once (①, ② above, then its status rows); returns its id.
+        /// </summary>
+        string ProduceScrapInvAdj(produce_scrap order)
+        {
+            var lossDetailList = _repo.GetByQuery<produce_scrap_loss_detail>(p => p.PRODUCE_SCRAP_ID == order.PRODUCE_SCRAP_ID);
+            inv_adj adjModel = SaveInvAdj(order, lossDetailList);
+            List<inv_adj_detail> detailList = SaveInvAdjDetail(order, lossDetailList, adjModel);
+            SaveInvAdjStatus(adjModel);
+            ReviewedInvAdj(adjModel);
+            ConfirmInvAdj(adjModel, detailList);
+            return adjModel.ADJ_ID;
+        }
         void CheckLossDetailInv(List<produce_scrap_loss_detail> lossDetailList)
         {
             const int reduceSigin = -1; //销单标记
@@ -808,6 +853,34 @@ namespace SCM.WMS7.Service
             });
             return string.Empty;
         }
+        /// <summary>
+        /// 删除报损子单
+        /// </summary>
+        public List<SyncResult> DeleteRejectsDetail(string id, List<decimal> lineIds)
+        {
+            // Only a New order's reject lines can be deleted; each line is deleted and reported on
+            // its own.
+            List<SyncResult> result = new List<SyncResult>();
+            foreach (var lineId in lineIds)
+            {
+                try
+                {
+                    Commit(() =>
+                    {
+                        produce_scrap order = GetOrderById(id);
+                        CheckOrderStatus(order, ProduceScrapStatus.New);
+                        _repo.Delete<produce_scrap_rejects>(id, lineId);
+                    });
+                    result.Add(new SyncResult() { DATA_ID = id, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    result.Add(new SyncResult() { DATA_ID = id, IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
         void CheckLossDetail(ProduceScrapLossDetailEditDTO lossDetailDto)
         {
             if (lossDetailDto == null)

@@ -166,6 +166,17 @@ namespace SCM.WMS7.Service
             return _baseDataEx.GetEditModel<putaway_rule_paras_detail, PutawayRuleParasDetailEditDTO>(putawayRuleParasDetailQueryDTO.PUTAWAY_RULE_ID, putawayRuleParasDetailQueryDTO.RSV_SORT_ID, putawayRuleParasDetailQueryDTO.LINE_ID);
         }
 
+        /// <summary>
+        /// 保存上架查询参数
+        /// </summary>
+        /// <returns></returns>
+        public bool SavePutawayRuleParasDetail(PutawayRuleParasDetailEditDTO putawayRuleParasDetailEditDTO)
+        {
+            // Inserts or updates the parameter row by the table's key, rule ID and LINE_ID.
+            _baseDataEx.SaveModel<putaway_rule_paras_detail, PutawayRuleParasDetailEditDTO>(putawayRuleParasDetailEditDTO, putawayRuleParasDetailEditDTO.PUTAWAY_RULE_ID, putawayRuleParasDetailEditDTO.LINE_ID);
+            return true;
+        }
+
 		/// <summary>
 		/// 分页查询上架规则
 		/// SCM.WMS7.Service.IService.IPutawayRuleService

@@ -252,6 +252,7 @@ namespace SCM.WMS7.Service
 			// Only print records of type PACKING_ORDER for this id are returned.
 			return _repo.GetByQuery<print_record_history>(p => p.PRINT_ORDER_ID == packingOrderId && p.PRINT_ORDER_TYPE == "PACKING_ORDER");
 		}
+		private bool _isUpdateExternalPackingId;
 		public void SetIsUpdateExternalPackingId(bool isUpdateExternalPackingId)
 		{
 			_isUpdateExternalPackingId = isUpdateExternalPackingId;

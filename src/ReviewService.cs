@@ -462,5 +462,14 @@ namespace SCM.WMS7.Service
             return sum;
         }
         #endregion
+
+        /// <summary>
+        /// 按客户分箱号: the next carton number of the packing detail sequence, in the warehouse of
+        /// wh (the work context's when null).
+        /// </summary>
+        public string CustomerGenNext_CartonNo(string customerId, string shippingOrderId, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
+        {
+            return unity.Resolve<NextNumGenService>().GenNextNumStr("SHIPPING_PACKING_DETAIL", wh ?? CommonMethod.GetWh(unity));
+        }
     }
 }

@@ -153,6 +153,17 @@ namespace SCM.WMS7.Service
                 
             _unitofWork.Commit(true);
         }
+        public void DeleteRotationRuleGroup(List<RotationRuleGroupQueryDTO> groups)
+        {
+            // Each group line goes together with its inventory filter, which shares its key; one
+            // commit saves them all.
+            foreach (var groupDto in groups)
+            {
+                _repo.Delete<rotation_rule_group_inv_filter>(x => x.ROTATION_RULE_ID == groupDto.ROTATION_RULE_ID && x.LINE_ID == groupDto.LINE_ID);
+                _repo.Delete<rotation_rule_group>(x => x.ROTATION_RULE_ID == groupDto.ROTATION_RULE_ID && x.LINE_ID == groupDto.LINE_ID);
+            }
+            _unitofWork.Commit(true);
+        }
         private Dictionary<string, string> GetGroupFields(RotationRuleGroupEditDTO groupDto)
         {
             // GROUP_FIELD is a comma-separated list; empty entries and repeats are dropped. Names

@@ -1109,6 +1109,22 @@ namespace SCM.WMS7.Service
         }
         #endregion
         #region 序列号规则明细维护界面
+        public SerialRuleDetailEditDTO GetSerialRuleDetailEditDTOById(string SerialRuleId, decimal LineID)
+        {
+            return _baseDataEx.GetEditModel<serial_rule_detail, SerialRuleDetailEditDTO>(SerialRuleId, LineID);
+        }
+        /// <summary>
+        /// Saves one detail line; a line without a number is a new one after the rule's highest.
+        /// </summary>
+        public bool SaveSerialRuleDetail(SerialRuleDetailEditDTO SerialRuleDto)
+        {
+            if (SerialRuleDto.LINE_ID == 0)
+            {
+                SerialRuleDto.LINE_ID = (_crud.GetByQuery<serial_rule_detail>(q => q.SERIAL_RULE_ID == SerialRuleDto.SERIAL_RULE_ID).Select(s => (decimal?)s.LINE_ID).Max() ?? 0) + 1;
+            }
+            _baseDataEx.SaveModel<serial_rule_detail, SerialRuleDetailEditDTO>(SerialRuleDto, SerialRuleDto.SERIAL_RULE_ID, SerialRuleDto.LINE_ID);
+            return true;
+        }
         /// <summary>
         /// 删除选中明细
         /// </summary>

@@ -53,6 +53,11 @@ using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.RoleManage.DTO;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ReviewProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReviewProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingPickCancelData;namespace SCM.WMS7.Service.Common.ApplicationService {
     /// <summary>
     /// 订单基础服务

@@ -1065,6 +1065,16 @@ namespace SCM.WMS7.Service
             return _repo.GetByPage<Model.Models.shipping_packing_detail_list>(searchParameters).ToList();
         }
 
+        public List<DTO.Query.VPackingDetailListQueryDTO> SearchPackingDetailList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<Model.Models.v_packing_detail_list>, List<DTO.Query.VPackingDetailListQueryDTO>>(_repo.GetByPage<Model.Models.v_packing_detail_list>(searchParameters).ToList());
+        }
+
+        public List<DTO.Query.VPackingDetailSkuListQueryDTO> SearchPackingDetailSkuList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<Model.Models.v_packing_detail_skuList>, List<DTO.Query.VPackingDetailSkuListQueryDTO>>(_repo.GetByPage<Model.Models.v_packing_detail_skuList>(searchParameters).ToList());
+        }
+
         public List<DTO.Edit.ShippingPackingEditDTO> SearchToDto(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
         {
             return WmsAutoMapper.Mapper.Map<List<Model.Models.shipping_packing>, List<DTO.Edit.ShippingPackingEditDTO>>(Search(searchParameters));

@@ -43,6 +43,10 @@ using SCM.WMS7.Service.IService.TMS;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Platform;
 using QuantumLockManagerProxy = FunctionStatusProxyService.QuantumLockManagerProxy;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 namespace SCM.WMS7.Service
 {

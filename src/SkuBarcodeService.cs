@@ -214,6 +214,41 @@ namespace SCM.WMS7.Service
             return errorMsgList;
         }
 
+        /// <summary>
+        /// Saves one barcode row: an update when its GUID names a stored row, else an insert. With
+        /// flag, an identical owner/product/barcode row already stored rejects the insert. Any
+        /// failure comes back as IS_OK "N" with its message.
+        /// </summary>
+        public SyncResult SaveSkuBarcode(SkuBarcodeListQueryDTO barcodedto, WHConfigQueryDTO wh = null, bool flag = true)
+        {
+            try
+            {
+                IWmsWorkContext unityInDB = wh != null ? UnityTool.GetUnityContainer(ref wh) : UnityTool.GetUnityContainer();
+                CrudRepositoryBase crud = unityInDB.Resolve<CrudRepositoryBase>();
+                var editDto = CommonMethod.MapData(barcodedto, new SkuBarcodeListEditDTO());
+                var model = string.IsNullOrEmpty(barcodedto.GUID) ? null : crud.GetByID<sku_barcode_list>(barcodedto.GUID);
+                if (model == null)
+                {
+                    if (flag && crud.GetByQuery<sku_barcode_list>(s => s.OWNER_ID == barcodedto.OWNER_ID && s.SKU_ID == barcodedto.SKU_ID && s.BARCODE == barcodedto.BARCODE).Any())
+                    {
+                        return new SyncResult { IS_OK = "N", ERROR_MSG = string.Format(C.R("SkuManage_000709"), barcodedto.OWNER_ID, barcodedto.SKU_ID, barcodedto.BARCODE) };
+                    }
+                    model = CreateSkuBarcodeList(editDto);
+                    crud.Insert(model);
+                }
+                else
+                {
+                    crud.Update(EditSkuBarcodeList(editDto, model));
+                }
+                unityInDB.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+                return new SyncResult { IS_OK = "Y", DATA_ID = model.GUID };
+            }
+            catch (Exception ex)
+            {
+                return new SyncResult { IS_OK = "N", ERROR_MSG = ex.Message };
+            }
+        }
+
         public List<SyncResult> ApiSaveSkuBarcode(List<SkuBarcodeApiEditDTO> barcodeList, WHConfigQueryDTO wh)
         {
             var resultList = SaveSkuBarcodeList(barcodeList, wh);

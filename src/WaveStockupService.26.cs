@@ -10,6 +10,7 @@ namespace SCM.WMS7.Service
   using Quantum.Applications;
   using Quantum.Framework;
   using Quantum.Framework.QuantumContexts;
+  using Context = Quantum.Framework.QuantumContexts.Context;
   using Quantum.Framework.Core;
   using Quantum.Framework.Core.Utility;
   using Quantum.Framework.Cqrs.Dto;
@@ -156,6 +157,17 @@ namespace SCM.WMS7.Service
             // The shared fill with this work context runs first, then the base fill.
             Service.Common.CommonMethod.AutoFillModelData(oraModel, _unity);
             base.AutoFillModelData(oraModel);
+        }
+
+        /// <summary>
+        /// The first free stockup line id of the shipping order, for lines split off the stockup of
+        /// one of its order lines: one above the highest id stored or added in this unit of work.
+        /// </summary>
+        private decimal getstockupDetailLineid(string shippingOrderId, decimal orderLineId)
+        {
+            var stored = _repo.GetQueryableByQuery<shipping_stockup_detail>(q => q.SHIPPING_ORDER_ID == shippingOrderId, true).Select(s => (decimal?)s.LINE_ID).Max() ?? 0;
+            var added = _unitofWork.DataContext.shipping_stockup_detail.Local.Where(s => s.SHIPPING_ORDER_ID == shippingOrderId).Select(s => (decimal?)s.LINE_ID).Max() ?? 0;
+            return Math.Max(stored, added) + 1;
         }
 
         public WaveStockupService(IWmsWorkContext unity)

@@ -32,6 +32,22 @@ namespace SCM.WMS7.Service.Common
         private Dictionary<string, List<v_area_detail_distinct>> _areaDetailByAreaDic;
 
         /// <summary>
+        /// A cache over the current work context.
+        /// </summary>
+        public CacheLocInfo() : this(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
+        public CacheLocInfo(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _locDic = new Dictionary<string, location>();
+            _areaDetailByZoneDic = new Dictionary<string, v_area_detail_distinct>();
+            _areaDetailByAreaDic = new Dictionary<string, List<v_area_detail_distinct>>();
+        }
+
+        /// <summary>
         /// Looks up a location, loading it from the database on a miss. Returns null if the
         /// database has no such location either.
         /// </summary>

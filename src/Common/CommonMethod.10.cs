@@ -377,6 +377,36 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// 按条件构造查询条件: the first page of at most queryCount rows matching every item.
+        /// </summary>
+        public static SearchParameters BuildSearchParameters(int queryCount, params ConditionItem[] parameters)
+        {
+            var result = new SearchParameters();
+            result.PageInfo.CurrentPage = 1;
+            result.PageInfo.PageSize = queryCount;
+            result.QueryModel.Items.AddRange(parameters);
+            return result;
+        }
+
+        /// <summary>
+        /// 按条件构造查询条件: at most 9999 rows.
+        /// </summary>
+        public static SearchParameters BuildSearchParameters(params ConditionItem[] parameters)
+        {
+            return BuildSearchParameters(9999, parameters);
+        }
+
+        /// <summary>
+        /// 按条件构造查询条件; isPaging false reads every matching row.
+        /// </summary>
+        public static SearchParameters BuildSearchParameters(bool isPaging, params ConditionItem[] parameters)
+        {
+            var result = BuildSearchParameters(parameters);
+            result.PageInfo.IsPaging = isPaging;
+            return result;
+        }
+
+        /// <summary>
         /// 按实体类构造查询条件
         /// </summary>
         /// <typeparam name="T">实体类</typeparam>

@@ -36,6 +36,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Common
 {

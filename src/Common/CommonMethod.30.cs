@@ -26,6 +26,7 @@ using Quantum.FrameWorkCore.DynamicSearch.Model;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Extensions;
 using SCM.WMS7.DTO.Enum.SysModule;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service.Common
 {

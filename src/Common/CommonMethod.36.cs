@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.Common
             List<lot_attribute_code> lotAttrcodelist = new List<lot_attribute_code>();
 
             #region 判断子类是否有子类父类没有字段
-            var context = unity.Resolve<DbContextFactory<scmwmsContext>>();
+            var context = unity.Resolve<Quantum.FrameWorkCore.EFEx.DbContextFactory<scmwmsContext>>();
             var crud = unity.Resolve<CrudRepository>();
             if (datas == null)
             {
@@ -234,6 +234,26 @@ namespace SCM.WMS7.Service.Common
             }
             // The cast throws if the property's value is not a T.
             return (T)prop.GetValue(obj);
+        }
+
+        /// <summary>
+        /// The warehouse's database type in upper case (MYSQL, ORACLE): the name the SQL
+        /// implementations are registered under.
+        /// </summary>
+        public static string GetDatabaseType(IWmsWorkContext unity)
+        {
+            return GetWh(unity)?.WH_DATABASE_TYPE?.ToUpper();
+        }
+
+        /// <summary>
+        /// A new context on the warehouse's database, for background work that must not share
+        /// the request's context.
+        /// </summary>
+        public static scmwmsContext CreateWmsDbContext(IWmsWorkContext unity)
+        {
+            var factory = new SCM.WMS7.Service.Common.DbContextFactory.WMSPublicDbContextFactory();
+            factory.Init(GetWh(unity));
+            return (scmwmsContext)factory.GetDBContext();
         }
 
         public static WHConfigQueryDTO GetWh(IWmsWorkContext unity)

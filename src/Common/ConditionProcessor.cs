@@ -45,6 +45,13 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         private List<T> objs;
 
+        public ConditionProcessor(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.ddl = new DDLHelper();
+            this.type = typeof(T);
+        }
+
         /// <summary>
         /// 条件接连类型
         /// </summary>

@@ -38,6 +38,14 @@ namespace SCM.WMS7.Service.Common
 		{
 		}
 
+		/// <summary>
+		/// 初始化分组统计, without joined fields
+		/// </summary>
+		public DynamicMultiGroup(List<string> groupFields, List<string> firstFields, List<string> sumFields)
+			: this(groupFields, firstFields, sumFields, new List<string>())
+		{
+		}
+
 		public DynamicMultiGroup(List<GroupFieldInfo> groupFields, List<string> firstFields, List<string> sumFields, List<string> joinFields)
 		{
 			this.groupFields = groupFields;

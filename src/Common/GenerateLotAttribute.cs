@@ -74,6 +74,38 @@ namespace SCM.WMS7.Service.Common
         private decimal _receiptLineId;
 
         /// <summary>
+        /// Lots for rows of type T whose owner, SKU, key lot and lot are held in the named
+        /// properties; transType is the LOT_SOURCE of the lots made.
+        /// </summary>
+        public GenerateLotAttribute(IWmsWorkContext unity, string receiptId, decimal receiptLineId, string ownerField, string skuField, string keyLotField, string lotField, string transType)
+        {
+            _unity = unity;
+            _receiptId = receiptId;
+            _receiptLineId = receiptLineId;
+            _transType = transType;
+            _lotkeyattributeCrud = unity.Resolve<CrudRepository<lot_key_attribute>>();
+            _lotattributeCrud = unity.Resolve<CrudRepository<lot_attribute>>();
+            _skuCrud = unity.Resolve<CrudRepository<sku>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenProvide>();
+            _baseService = new BaseService();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            whModel = unity.GetWh();
+            _lotTemplateDic = new Dictionary<string, List<lot_template_detail>>();
+            _t = typeof(T);
+            _props = _t.GetProperties().ToList();
+            _keyLotProps = typeof(lot_key_attribute).GetProperties().ToList();
+            _lotProps = typeof(lot_attribute).GetProperties().ToList();
+            _ownerProp = _t.GetProperty(ownerField);
+            // The SKU's owner is SKU_OWNER_ID where the row has one, else the owner field.
+            _skuOwnerProp = _t.GetProperty("SKU_OWNER_ID") ?? _ownerProp;
+            _skuProp = _t.GetProperty(skuField);
+            _keyLotProp = _t.GetProperty(keyLotField);
+            _lotProp = _t.GetProperty(lotField);
+            _receiptDateProp = _t.GetProperty("RECEIPT_DATE");
+            _firstReceiptDateProp = _t.GetProperty("FIRST_RECEIPT_DATE");
+        }
+
+        /// <summary>
         /// Must run before GenerateAndSetKeyLot or GenerateAndSetLot. Key-lot fields are the subset
         /// of details whose LOT_ATTR_MANDATORY_KEY is exactly "Y".
         /// </summary>

@@ -19,6 +19,21 @@ namespace SCM.WMS7.Service.Common
 
 		private CrudRepository<shipping_operation> repository;
 
+		private Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO user;
+
+		private List<shipping_operation> operationModelList = new List<shipping_operation>();
+
+		/// <summary>
+		/// Operation records of the context's warehouse, made by the user given (by default the
+		/// context's user).
+		/// </summary>
+		public ShippingOrderOperation(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO user)
+		{
+			this.whGid = unity.GetWhGid();
+			this.user = user ?? unity.User;
+			this.repository = unity.Resolve<CrudRepository<shipping_operation>>();
+		}
+
 		/// <summary>
 		/// 鎵归噺鏂板鍗曞彿鎿嶄綔淇℃伅
 		/// </summary>

@@ -104,6 +104,18 @@ namespace SCM.WMS7.Service.Common
 
         }
 
+        /// <summary>
+        /// 操作某个货主下的某个SKU, with the caches and services of the work context
+        /// </summary>
+        protected SkuMutexServiceBase(IWmsWorkContext unity)
+        {
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<Cache.CacheLocationData>();
+            this.ruleService = unity.Resolve<ISkuMutexRuleService>();
+            this.constraintService = unity.Resolve<IConstraintService>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
 
         /// <summary>
         /// 切换配置的SKU

@@ -18,6 +18,54 @@ namespace SCM.WMS7.Service.Common
         private Quantum.Framework.IWmsWorkContext unity; //配置
         private string orderId;
         private shipping_order shippingOrder;  
+
+        public TaskContextWithWh(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.wh = unity?.GetWh();
+            this.__WHSEID = unity?.GetWhGid();
+        }
+
+        /// <summary>
+        /// The work context the task was made from.
+        /// </summary>
+        public Quantum.Framework.IWmsWorkContext Unity
+        {
+            get
+            {
+                return unity;
+            }
+        }
+
+        /// <summary>
+        /// The warehouse (WH_GID) of the work context the task was made from.
+        /// </summary>
+        public string __WHSEID { get; }
+
+        /// <summary>
+        /// Makes the work context of the running background task work in the warehouse of the
+        /// context the task was made from (the scoped task already carries its session and user).
+        /// </summary>
+        public void SetTaskContext()
+        {
+            var current = Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>();
+            if (current != null && !string.IsNullOrEmpty(__WHSEID) && current.GetWhGid() != __WHSEID)
+            {
+                current.SetWhGid(__WHSEID);
+            }
+        }
+
+        /// <summary>
+        /// Runs the action on a background task, in a scope of its own, with this context.
+        /// </summary>
+        public void RunAsync(Action<TaskContextWithWh> action)
+        {
+            new Quantum.Framework.ScopedTask(() =>
+            {
+                SetTaskContext();
+                action(this);
+            }).Start();
+        }
          
         public string OrderId
         {

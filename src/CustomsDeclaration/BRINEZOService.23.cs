@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Common.LogEx;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,6 +54,7 @@ using SCM.WMS7.Service.Common.Parcel;
 using SCM.WMS7.Service.Contracts.Waveset;
 using SCM.WMS7.Service.UserDef.Smart.SELRAVIA;
 using SCM.Contract.WMS7.IService.ConvertValue;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

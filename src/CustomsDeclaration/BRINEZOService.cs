@@ -32,6 +32,7 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Api;
 using System.Text;
 using Quantum.FrameWorkCore.UserSession;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -21,6 +21,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         CrudRepositoryBase repo;
         private CacheShippingOrderRelatedData shippingOrderRelatedData;
 
+        public CALLELINService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap,
+            CrudRepositoryBase repo, CacheShippingOrderRelatedData shippingOrderRelatedData) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = repo;
+            this.shippingOrderRelatedData = shippingOrderRelatedData;
+        }
+
 
         /// <summary>
         /// 退货检查

@@ -36,6 +36,8 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

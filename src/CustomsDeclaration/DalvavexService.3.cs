@@ -21,6 +21,7 @@ using SCM.WMS7.Service.IService.CustomsDeclaration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

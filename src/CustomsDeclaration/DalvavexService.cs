@@ -77,6 +77,9 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using SCM.WMS7.DTO.Query.Request;
 using SCM.WMS7.Service.Inv;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -39,6 +39,8 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Common.Processor.InventoryProcessor;
 using SCM.Contract.WMS7.IService.Enum;
 using FunctionStatusProxyService;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -70,6 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
 
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap;
 
         /// <summary>
         /// 基础信息服务

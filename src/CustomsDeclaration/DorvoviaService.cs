@@ -28,6 +28,7 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Tools;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -43,6 +43,7 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Pda;
 using System.Linq.Expressions;
 using SCM.WMS7.DTO.BatchTransfer.Commodity;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -43,6 +43,7 @@ using SCM.WMS7.DTO.QueryParam.VPackDetail;
 
 using Quantum.Framework.WebApp;
 using SCM.WMS7.Model.Models.Mongo;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

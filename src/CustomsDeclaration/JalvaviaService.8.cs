@@ -27,6 +27,9 @@ using SCM.WMS7.DTO.Query;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Mobile;
 using SCM.WMS7.DTO.Mobile.Destination;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

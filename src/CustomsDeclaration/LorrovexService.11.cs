@@ -30,6 +30,8 @@ using SCM.WMS7.Service.Common.DataAccess.Bridge.Shipping;
 using SCM.WMS7.Service.Common.DataAccess.Bridge.Basic;
 using Autofac.Core;
 using SCM.WMS7.DTO.Myso.Response;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration

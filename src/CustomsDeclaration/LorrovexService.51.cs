@@ -29,6 +29,7 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -69,6 +69,7 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using yotta.common.dbaccess.dto;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

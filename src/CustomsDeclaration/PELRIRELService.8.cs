@@ -63,6 +63,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Quantum.FrameWorkCore.BaseClass;
 using SCM.WMS7.Proxy;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -26,6 +26,7 @@ using Quantum.Data.DapperEx.EntityAdapter;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -20,6 +20,7 @@ using System.Security.Cryptography;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     /// <summary>
     /// 云仓拣货与备货服务
     /// </summary>

@@ -23,6 +23,8 @@ using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.Log;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration

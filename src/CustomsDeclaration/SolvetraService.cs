@@ -48,6 +48,7 @@ using SCM.WMS7.DTO.Query;
 using SCM.RoleManage.DTO;
 using LogEx = Quantum.FrameWorkCore.Log.LogEx;
 using SCM.WMS7.Service.Tools;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

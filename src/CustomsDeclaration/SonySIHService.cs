@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     using SCM.WMS7.Service.IService;
     using SCM.WMS7.Service.Outbound;
     using Microsoft.EntityFrameworkCore;
+    using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
     public partial class SonySIHService : BaseService, ISonySIHService
     {

@@ -44,6 +44,8 @@ using PickProcessor = SCM.WMS7.Service.Common.Processor.PickProcessor;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using System.Text;
 using SCM.WMS7.DTO.Other;
+using ReviewProcessor = SCM.WMS7.Service.Common.Processor.ReviewProcessor;
+using WaveProcessor = SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor.WaveProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

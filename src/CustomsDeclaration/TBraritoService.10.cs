@@ -47,6 +47,8 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Outbound;
 using Quantum.FrameWorkCore.EFEx.DataScope;
 using FunctionStatusProxyService;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

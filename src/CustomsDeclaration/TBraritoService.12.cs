@@ -53,6 +53,9 @@ using SCM.WMS7.Service.Common.DataAccess;
 using SCM.WMS7.Service.Job.WaitPrepareDetail;
 using Object = System.Object;
 using SCM.WMS7.Service.Common.BusinessService;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.StockupProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class TBraritoService : BaseService, ITBraritoService, IAppService

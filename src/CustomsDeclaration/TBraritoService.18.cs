@@ -28,6 +28,9 @@ using Quantum.FrameWorkCore.Authorization.Users;
 using FunctionStatusProxyService;
 using SCM.WMS7.Dal.Procedure.IDal;
 using Quantum.FrameWorkCore.WebUI;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -25,6 +25,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Quantum.Framework;
 using Quantum.Framework.Core;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

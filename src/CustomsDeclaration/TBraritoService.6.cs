@@ -29,6 +29,8 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Export;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

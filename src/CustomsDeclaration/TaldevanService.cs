@@ -63,6 +63,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
         private CrudRepositoryBase repo;
 
+        public TaldevanService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// Validates the key fields before the lock is taken. Detail lines are optional, but any
         /// that are sent need a positive line id and quantity.

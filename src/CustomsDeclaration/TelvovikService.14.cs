@@ -34,6 +34,9 @@ using Quantum.FrameWorkCore.CommonModels;
 using System.Collections.Concurrent;
 using System.Data.Common;
 using SCM.WMS7.Service.IService;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -34,5 +34,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// unit of work of its own.
         /// </summary>
         CrudRepositoryBase _repo;
+
+        public ValleliaService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
     }
 }

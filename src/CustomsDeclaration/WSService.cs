@@ -19,6 +19,7 @@ using Quantum.FrameWorkCore.Log;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Enum;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

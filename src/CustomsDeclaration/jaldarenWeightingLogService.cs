@@ -40,6 +40,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private decimal _weight;
         #endregion
         private DTO_LOGIN_USER_INFO loginUser;
+
+        public jaldarenWeightingLogService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
         /// <summary>
         /// 初始化
         /// </summary>

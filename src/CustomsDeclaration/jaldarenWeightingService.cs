@@ -39,6 +39,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #endregion
         private DTO_LOGIN_USER_INFO loginUser;
         private jaldarenWeightingLogService _logService;
+
+        public jaldarenWeightingService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this._logService = unity.Resolve<jaldarenWeightingLogService>();
+        }
         private Dictionary<string, string> _typeNames;
         /// <summary>
         /// 初始化

@@ -24,6 +24,7 @@ using SCM.WMS7.Service.IService;
 using SCM.RoleManage.DTO;
 using System.Reflection;
 using SCM.WMS7.DTO.Edit;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Inbound
 {

@@ -24,6 +24,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using RuleSetValue = SCM.WMS7.DTO.Other.RuleSetValue;
 
 namespace SCM.WMS7.Service.Inbound
 {

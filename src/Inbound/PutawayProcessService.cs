@@ -34,6 +34,7 @@ namespace SCM.WMS7.Service.Inbound
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
         private CacheLocationData locData;
         private ReceiptRelatedData relatedData;
+        private ReceiptRelatedData RelatedData => relatedData ??= unity.Resolve<CacheReceiptRelatedData>();
         private BaseService baseService;
         private ReceiptEditDTO orderDTO;
         private InvTransRecord invTransRecord;

@@ -37,6 +37,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Text;
 using System.Web;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 namespace SCM.WMS7.Service.Inbound
 {
     public partial class PutawayService : IPutawayService

@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.Inbound
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
         private ReceiptRelatedData relatedData;
+        private ReceiptRelatedData RelatedData => relatedData ??= unity.Resolve<CacheReceiptRelatedData>();
         private CacheOwnerInfo ownerInfo;
         private CacheParterData parterData;
         private CacheSysSetting sysSetting;

@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service.Inbound
         private readonly UnitOfWork<scmwmsContext> unitofWork = new UnitOfWork<scmwmsContext>();
         // 相关数据
         private ReceiptRelatedData relatedData = new ReceiptRelatedData();
+        private ReceiptRelatedData RelatedData => relatedData;
         // 收货历史关联GUID
         private string receiptHistoryGuid = "";
         private Quantum.FrameWorkCore.BaseClass.Service.BaseService service = new Quantum.FrameWorkCore.BaseClass.Service.BaseService();

@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.Inv
         IWmsWorkContext unity;
         CrudRepositoryBase repo;
         UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         BaseService baseService;
         private abc_analysis order;
         private List<abc_analysis_detail> details;

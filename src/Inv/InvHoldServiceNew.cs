@@ -21,6 +21,12 @@ namespace SCM.WMS7.Service.Inv
     {
         private CrudRepositoryBase _repo;
         private InvTransRecord _invTransRecord;
+
+        public InvHoldServiceNew(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._invTransRecord = unity.Resolve<InvTransRecord>();
+        }
         private bool _isAutoCommit;
         private List<inv_hold> _invHolds;
         private inv_hold _invHold;

@@ -5,6 +5,7 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.StandardLibrary;
+using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.Cloud.DTO;
 using SCM.Contract.ConvertValue;
 using SCM.Contract.Log.DTO;
@@ -64,6 +65,20 @@ namespace SCM.WMS7.Service.Jobs
             {
                 AddErrorLog(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// 逐单自动组盘, 每单单独提交
+        /// </summary>
+        protected override void Handle()
+        {
+            _receiptIds = _repo.GetByPage<rcv_receipt_header>(BuildSearchParameters<rcv_receipt_header>(), GetSqlWhereValue(), true).Select(x => x.RECEIPT_ID).ToList();
+            if (_receiptIds.IsEmpty())
+            {
+                throw new BusinessException(C.R("没有查询到符合条件的入库单"));
+            }
+            var service = Unity.Resolve<Common.ApplicationService.ReceiptPalletizedAppService>();
+            _receiptIds.ForEach(receiptId => AddJsonLog(service.AutoPalletizedAsPossible(receiptId)));
         }
 
         private void InitData()

@@ -29,6 +29,15 @@ namespace SCM.WMS7.Service.Jobs
             return dicRet;
         }
 
+        /// <summary>
+        /// 请求货主(OWNER_ID可逗号分隔, 为空取全部)的组装件明细
+        /// </summary>
+        private List<bom_detail> GetBomDetails()
+        {
+            var ownerIds = (_requestParam.OWNER_ID ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries);
+            return _repo.GetByQuery<bom_detail>(x => ownerIds.Length == 0 || ownerIds.Contains(x.OWNER_ID), true, true);
+        }
+
         protected override void Handle()
         {
             List<string> shippingOrderIds = GetShippingOrderIds();

@@ -14,6 +14,7 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Cache;
+using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Extensions;
 using SCM.WMS7.Service.Common.Remote.Dashboard;
 using SCM.WMS7.Service.IService;
@@ -54,7 +55,35 @@ namespace SCM.WMS7.Service.Jobs
         /// </summary>
         protected TRequest _requestParam;
 
-        private WHConfigQueryDTO whModel;
+        protected WHConfigQueryDTO _whModel;
+
+        public BaseJobService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _dbContext = unitOfWork.DataContext;
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            _receiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+            _whModel = CommonMethod.GetWh(unity);
+        }
+
+        /// <summary>
+        /// 当前货主(推送仪表盘用)
+        /// </summary>
+        protected string OwnerId => _ownerInfo?.OwnerId;
+
+        /// <summary>
+        /// 验证参数: 标了[Required]的属性不能为空
+        /// </summary>
+        protected virtual void ValidateParameter()
+        {
+            var empty = typeof(TRequest).GetProperties().Where(p => p.IsDefined(typeof(RequiredAttribute), true))
+                .Where(p => string.IsNullOrEmpty(p.GetValue(_requestParam)?.ToString())).Select(p => p.Name).ToList();
+            if (empty.Count > 0)
+            {
+                throw new BusinessException(string.Join(",", empty) + "为空此次不执行!");
+            }
+        }
 
         /// <summary>
         /// 处理业务

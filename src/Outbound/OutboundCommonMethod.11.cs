@@ -21,6 +21,7 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Cache;
 using System.Text;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Outbound
 {

@@ -21,6 +21,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Tools;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.ExceptionEx;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Outbound
 {

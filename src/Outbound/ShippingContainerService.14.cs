@@ -24,6 +24,7 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.Outbound
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public partial class ShippingContainerService : BaseService, IShippingContainerService
     {
         #region method

@@ -515,7 +515,7 @@ namespace SCM.WMS7.Service.Outbound
                     {
                         if (importSetting != null && "Y" != importSetting.IS_INSERT_DATA)
                         {
-                            throw new BusinessException(WebUI.R("Outbound_000372"));
+                            throw new BusinessException(WebUI.C.R("Outbound_000372"));
                         }
                         // The status, negative-value and column rules below apply only to existing
                         // containers.
@@ -525,12 +525,12 @@ namespace SCM.WMS7.Service.Outbound
                     {
                         if (importSetting != null && "Y" != importSetting.IS_UPDATE_DATA)
                         {
-                            throw new BusinessException(WebUI.R("Outbound_000373"));
+                            throw new BusinessException(WebUI.C.R("Outbound_000373"));
                         }
                         // A null status is compared as 0.
                         if (statusNotAllowModify.Contains(container.STATUS ?? 0))
                         {
-                            throw new BusinessException(WebUI.R("Outbound_000374"));
+                            throw new BusinessException(WebUI.C.R("Outbound_000374"));
                         }
                         // This runs before BuildImportData, so every non-nullable decimal on the
                         // row is checked, including columns that are cleared afterwards.

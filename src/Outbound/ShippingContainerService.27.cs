@@ -115,7 +115,7 @@ namespace SCM.WMS7.Service.Outbound
                     {
                         if (importSetting != null && "Y" != importSetting.IS_INSERT_DATA)
                         {
-                            throw new BusinessException(WebUI.R("Outbound_000372"));
+                            throw new BusinessException(WebUI.C.R("Outbound_000372"));
                         }
                         // The status, negative-value and column rules below apply only to existing
                         // containers.
@@ -125,12 +125,12 @@ namespace SCM.WMS7.Service.Outbound
                     {
                         if (importSetting != null && "Y" != importSetting.IS_UPDATE_DATA)
                         {
-                            throw new BusinessException(WebUI.R("Outbound_000373"));
+                            throw new BusinessException(WebUI.C.R("Outbound_000373"));
                         }
                         // A null status is compared as 0.
                         if (statusNotAllowModify.Contains(container.STATUS ?? 0))
                         {
-                            throw new BusinessException(WebUI.R("Outbound_000374"));
+                            throw new BusinessException(WebUI.C.R("Outbound_000374"));
                         }
                         // This runs before BuildImportData, so every non-nullable decimal on the
                         // row is checked, including columns that are cleared afterwards.
@@ -190,7 +190,7 @@ namespace SCM.WMS7.Service.Outbound
             if (importSettingDetail == null || importSettingDetail.Count() == 0)
             {
                 // A setting with no detail rows fails the row instead of clearing every column.
-                throw new BusinessException(String.Format(WebUI.R("Outbound_000375"), importSetting.IMPORT_SETTING_ID));
+                throw new BusinessException(String.Format(WebUI.C.R("Outbound_000375"), importSetting.IMPORT_SETTING_ID));
             }
 
             // A field is kept only when both IS_IMPORT and IS_UPDATE_DATA are "Y". FIELD_ID must
@@ -225,7 +225,7 @@ namespace SCM.WMS7.Service.Outbound
                     decimal.TryParse(tempvalue.ToString(), out tempdecimal);
                     if (tempdecimal < 0)
                     {
-                        throw new BusinessException(string.Format(WebUI.R("Outbound_000376"), WebUI.R(info.Name)));
+                        throw new BusinessException(string.Format(WebUI.C.R("Outbound_000376"), WebUI.C.R(info.Name)));
                     }
 
                 }
@@ -248,11 +248,11 @@ namespace SCM.WMS7.Service.Outbound
         {
             if (string.IsNullOrWhiteSpace(_order.SORTING_PORT))
             {
-                throw new BusinessException(string.Format(WebUI.R("Outbound_000377"), _order.SHIPPING_CONTAINER_ID));
+                throw new BusinessException(string.Format(WebUI.C.R("Outbound_000377"), _order.SHIPPING_CONTAINER_ID));
             }
             if (!GridPortList.Any(n => n.GRID_PORT_ID == _order.SORTING_PORT))
             {
-                throw new BusinessException(string.Format(WebUI.R("Outbound_000378"), _order.SHIPPING_CONTAINER_ID, _order.SORTING_PORT));
+                throw new BusinessException(string.Format(WebUI.C.R("Outbound_000378"), _order.SHIPPING_CONTAINER_ID, _order.SORTING_PORT));
             }
         }
         #region Converge

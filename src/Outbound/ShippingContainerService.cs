@@ -97,6 +97,15 @@ namespace SCM.WMS7.Service.Outbound
         bool _isAllContainerDetails;
         List<shipping_container_detail> _addedContainerDetails;
 
+        public ShippingContainerService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _repo = unity.Resolve<WMSCrudRepository>();
+            _shippingContainerBindType = new SysCodeSetting(SysCodeSetting.CONTAINER_BINDING_TYPE, unity);
+        }
+
         /// <summary>
         /// True only when a container is loaded and its status is Pick.
         /// </summary>

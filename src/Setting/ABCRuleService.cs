@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.Setting
         CrudRepositoryBase repo;
         //带回滚的SQL操作类
         UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         //通用的service类
         BaseService baseService;
         /// <summary>

@@ -23,6 +23,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using WMS.WareHouseService;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service.Setting
 {
@@ -36,6 +37,7 @@ namespace SCM.WMS7.Service.Setting
         private UnitOfWork<WMS7.Model.Models.scmwmsContext> _unitofWork = null;
         private IWmsWorkContext _unity = null;
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext>();
         private BaseService baseService;
         private equipment_management equipmentManagement;
         private string euqipmentId;

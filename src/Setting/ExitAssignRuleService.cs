@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.Setting
         /// 工作单元
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
 
         /// <summary>
         /// 公共服务

@@ -26,6 +26,7 @@ namespace SCM.WMS7.Service.Setting
         IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
         private ILocationConvergeRuleDetailRepository detailRepository;
         private ILocationConvergeRuleRepository repository;

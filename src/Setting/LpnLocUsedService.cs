@@ -24,6 +24,7 @@ namespace SCM.WMS7.Service.Setting
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
         private string guid;
         private lpn_loc_used order;

@@ -18,6 +18,7 @@ namespace SCM.WMS7.Service.Setting
         private Quantum.Framework.IWmsWorkContext unity;
         Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap;
+        private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext>();
         private Quantum.FrameWorkCore.BaseClass.Service.BaseService baseService;
 
         /// <summary>

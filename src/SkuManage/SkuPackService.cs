@@ -28,6 +28,12 @@ namespace SCM.WMS7.Service.SkuManage
 
         private uom _uom;//单元内存数据
 
+        public SkuPackService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// 设置包装默认值数据
         /// </summary>

@@ -36,6 +36,7 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO.Enum;
 using System.Linq.Expressions;
 using WmsAutoMapper;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.TaskPerformance
 {

@@ -17,6 +17,7 @@ using SCM.Contract.WMS7;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.BaseClass.Repository;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.TaskPerformance
 {

@@ -34,6 +34,7 @@ using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.WCS;
 using SCM.WMS7.Service.Common;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.TaskPerformance
 {

@@ -221,6 +221,94 @@ namespace SCM.WMS7.Service.Tools
                 null, groupId + secondGroup, id);
         }
 
+        /// <summary>
+        /// The switch of an MQ event: the system code of type "MQEventSwitch" whose code is the event
+        /// code; a code with no such row counts as switched off.
+        /// </summary>
+        private sys_code_detail GetMQEventSwitch(string mqEventCode) =>
+            new SysCodeSetting("MQEventSwitch", unity).GetDetail(mqEventCode);
+
+        /// <summary>
+        /// Saves a post event under the given code. With isDbInsert it is written to this warehouse's
+        /// event_log (committed with the caller's unit of work, pushed later by SendEventLog); otherwise
+        /// it is pushed to the message centre now.
+        /// </summary>
+        public void SaveUdfPostEventLog(string eventCode, object data, string id = null, string secondGroup = null,
+            string sysid = null, bool isDbInsert = false)
+        {
+            var loginUser = Utility.GetLoginUser();
+            var serializeString = data == null ? string.Empty : data.JsonSerializer();
+            var group = string.IsNullOrEmpty(secondGroup) ? groupId : $"{groupId}.{secondGroup}";
+            if (isDbInsert)
+            {
+                SaveEventLogToWms(string.IsNullOrEmpty(sysid) ? "WMS" : sysid, eventCode, serializeString, loginUser, this.unity,
+                    loginUser?.TTID, null, group, id);
+                return;
+            }
+
+            SaveEventLog(string.IsNullOrEmpty(sysid) ? "WMS" : sysid, eventCode, serializeString, loginUser,
+                Utility.GetUserSessionID(), null, null, group, id, this.wh);
+        }
+
+        /// <summary>
+        /// Pushes the event logs waiting in the warehouse's event_log (only those of eventGids when
+        /// given) to the message centre and deletes the ones sent. A failed push is logged and the
+        /// rows stay for the next call.
+        /// </summary>
+        public void SendEventLog(IWmsWorkContext unity, List<string> eventGids = null)
+        {
+            var repository = unity.Resolve<CrudRepository<event_log>>();
+            var eventLogs = repository.GetByQuery(n => eventGids == null || eventGids.Contains(n.EVENT_GID));
+            if (eventLogs.Count == 0)
+            {
+                return;
+            }
+
+            try
+            {
+                SCMMessageClinet.GetInstance().AcceptAsynMsgs(WmsAutoMapper.Mapper.Map<List<event_log>, List<DTOEventLog>>(eventLogs));
+                eventLogs.ForEach(repository.Delete);
+                unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+            }
+            catch (Exception e)
+            {
+                LogEx.LogError($"SendEventLog异常,EventGid:{eventLogs.Select(n => n.EVENT_GID).ToArray().Plain()};异常信息:{e}");
+            }
+        }
+
+        /// <summary>
+        /// Pushes one event to the message centre. With isSync or isEvent a failure reaches the
+        /// caller; otherwise it goes through SaveEventLogs, which keeps a failed event in the
+        /// warehouse's event_log.
+        /// </summary>
+        public static void SaveEventLog(string sysId, string eventCode, string serializeString,
+            DTO_LOGIN_USER_INFO loginUser, string userssid, string ttId = null, string createBy = null,
+            string group = null, string billId = null, WHConfigQueryDTO wh = null, bool isSync = false, bool isEvent = false)
+        {
+            if (isSync || isEvent)
+            {
+                var eventLog = GenerateEventLog(sysId, eventCode, serializeString, group, billId, ttId, createBy, loginUser, userssid);
+                SCMMessageClinet.GetInstance().AcceptAsynMsgs(new List<DTOEventLog> { WmsAutoMapper.Mapper.Map<event_log, DTOEventLog>(eventLog) });
+                return;
+            }
+
+            SaveEventLogs(sysId, eventCode, new List<Tuple<string, string>> { Tuple.Create(serializeString, billId) }, loginUser,
+                userssid, ttId, createBy, group, wh);
+        }
+
+        /// <summary>
+        /// Writes the event to the event_log of the work context's warehouse. It is committed with
+        /// the caller's unit of work and pushed by SendEventLog.
+        /// </summary>
+        public static void SaveEventLogToWms(string sysId, string eventCode, string serializeString,
+            DTO_LOGIN_USER_INFO loginUser, IWmsWorkContext unity, string ttId = null, string createBy = null,
+            string group = null, string billId = null)
+        {
+            var eventLog = GenerateEventLog(sysId, eventCode, serializeString, group, billId, ttId, createBy, loginUser,
+                Utility.GetUserSessionID());
+            unity.Resolve<CrudRepository<event_log>>().Insert(eventLog);
+        }
+
         public static void SendMessage(string msgContent, string id, object typeID,
             DTO_LOGIN_USER_INFO loginUser, string userssid, bool IsLink = true, string createBy = null,
             string messageType = "系统消息")

@@ -49,6 +49,7 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Inv.AllocationInvProvide;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Enum;
+using Module = SCM.WMS7.DTO.Enum.Module;
 using SCM.WMS7.Service.Inv.InvProvide;
 using SCM.WMS7.Service.Inv.ReplenishmentTemplate;
 using SCM.WMS7.Service.VAS;
@@ -494,7 +495,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ILocationConvergeRuleService, LocationConvergeRuleService>();
             services.AddScoped<ITaskAssignRuleSettingService, TaskAssignRuleSettingService>();
             services.AddScoped<IRelayRuleSetService, RelayRuleSetService>();
-            services.AddScoped<IWaveService, WaveService>();
+            services.AddScoped<IWaveService, Outbound.WaveService>();
             services.AddScoped<IZoneProcessService, ZoneProcessService>();
             services.AddScoped<IPrilalixService, PrilalixService>();
             services.AddScoped<IAbnormalWorkOrderService, AbnormalWorkOrderService>();

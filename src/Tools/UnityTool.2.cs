@@ -17,8 +17,16 @@ namespace SCM.WMS7.Service.Tools
     /// <summary>
     /// unity容器管理类
     /// </summary>
-    public class UnityTool
+    public static class UnityTool
     {
+        /// <summary>
+        /// 获取容器 (called as whModel.GetCreateChildContainer() and GetCreateChildContainer&lt;WHConfigQueryDTO&gt;(whModel))
+        /// </summary>
+        public static IWorkContextScope GetCreateChildContainer<T>(this T whModel) where T : WHConfigQueryDTO
+        {
+            return GetCreateChildContainer((WHConfigQueryDTO)whModel);
+        }
+
         /// <summary>
         /// 获取容器
         /// </summary>
@@ -452,7 +460,7 @@ namespace SCM.WMS7.Service.Tools
             if (whModel != null && (!string.IsNullOrEmpty(whModel.WH_GID) || !string.IsNullOrEmpty(whModel.WH_DATABASE)))
             {
                 context.Switch(whModel);
-                CommonMethod.SetConvertWhModel(nowWmsWorkContext);
+                CommonMethod.SetConvertWhModel(whModel);
             }
             return nowWmsWorkContext;
         }

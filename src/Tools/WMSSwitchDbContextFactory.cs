@@ -19,5 +19,29 @@ namespace SCM.WMS7.Service.Tools
         {
             this._container = container;
         }
+
+        /// <summary>
+        /// 切换到该仓库的数据库: 作用域内的仓库配置、数据库工厂和工作上下文的仓库都换成它
+        /// </summary>
+        public void Switch(WHConfigQueryDTO whModel)
+        {
+            var scopedWh = _container.Resolve<WHConfigQueryDTO>();
+            if (!ReferenceEquals(scopedWh, whModel))
+            {
+                Newtonsoft.Json.JsonConvert.PopulateObject(Newtonsoft.Json.JsonConvert.SerializeObject(whModel), scopedWh);
+            }
+            (_container.Resolve<Quantum.FrameWorkCore.EFEx.IDbContextFactory>() as Common.DbContextFactory.WMSPublicDbContextFactory)?.Init(whModel);
+            _container.SetWhGid(whModel.WH_GID);
+        }
+
+        public void Switch(Quantum.FrameWorkCore.CommonModels.DTO_WMS_WAREHOUSE_INFO whModel)
+        {
+            Switch(Common.CommonMethod.GetConvertWhModel(whModel));
+        }
+
+        public void Switch(SCM.WMS7.Model.Models.wh_config whModel)
+        {
+            Switch(SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().GetWHConfigByWHGID(whModel.WH_GID));
+        }
     }
 }

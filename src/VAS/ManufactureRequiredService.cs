@@ -9,7 +9,7 @@ namespace SCM.WMS7.Service.VAS
     using Quantum.Framework.Core.StandardLib.WebUI.AttributeTool;
     using SCM.Contract.ConvertValue.Configration;
     using SCM.RoleManage.DTO;
-    using SCM.WMS7.DTO.AutoMapper;
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     using SCM.WMS7.DTO.Api;
     using SCM.WMS7.DTO.Enum;
     using SCM.WMS7.Model.Models;

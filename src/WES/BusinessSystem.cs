@@ -1,6 +1,8 @@
 namespace SCM.WMS7.Service.WES
 {
-    public class BusinessSystem
+    /// <summary>The business systems a WES request can come from.</summary>
+    public enum BusinessSystem
     {
+        Wms,
     }
 }

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.Service.AnalysisOptimize.SkuOutboundAnalysis
 {
-    public static class SlottingAdjReason
+    /// <summary>Why a slotting adjustment was raised (stored as its ordinal code).</summary>
+    public enum SlottingAdjReason
     {
+        PieceLocOptimizeAsyn,
     }
 }

@@ -16,6 +16,13 @@ namespace SCM.WMS7.Service.Common.AllocateCheckStrategy
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private CacheOwnerInfo ownerInfo;
+
+        protected AllocateCheckStrategyAbstrator(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
         private allocate_rule_detail rule;
         private object allocateData;
         private string ownerId;

@@ -13,6 +13,12 @@ namespace SCM.WMS7.Service.Common.AllocateLocGroup
         protected IWmsWorkContext unity;
         protected CrudRepositoryBase repo;
         protected allocate_rule_detail rule;
+
+        protected AllocateLocGroupBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         private List<int> rulePassages;
 
         public abstract IEnumerable<vinventory> GenerateInvs(IEnumerable<vinventory> invs);

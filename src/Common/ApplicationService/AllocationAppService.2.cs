@@ -84,6 +84,7 @@ using SCM.WMS7.Service.Common.OutboundTask.Allocating;
 using SCM.WMS7.Service.Common.ShippingOrderEvent;
 using SCM.WMS7.Service.Common.Winning.InventorySuites;
 using SCM.WMS7.DTO.Winning;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

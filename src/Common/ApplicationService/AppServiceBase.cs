@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 
@@ -52,11 +53,28 @@ public abstract class AppServiceBase : IAppService
 
     protected IWmsWorkContext Unity => this.unity;
 
+    /// <summary>
+    /// T resolved from the service's work context.
+    /// </summary>
+    protected T Resolve<T>()
+    {
+        return this.unity.Resolve<T>();
+    }
+
     public UnitOfWork<scmwmsContext> UnitOfWork => this.unitOfWork;
 
     public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => this.unitOfWorkWrap;
 
     protected bool IsNolock => this.isNolock;
+
+    /// <summary>
+    /// Commits the work of this service (see AppServiceCommon.Commit); completedFunc runs after
+    /// the commit.
+    /// </summary>
+    protected void Commit(Action completedFunc = null)
+    {
+        AppServiceCommon.Commit(this, completedFunc);
+    }
 
     /// <summary>
     /// 统一发送消息

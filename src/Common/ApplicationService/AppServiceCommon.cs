@@ -22,14 +22,14 @@ using SCM.WMS7.Service.Common.EventProcess;
 
 using Microsoft.EntityFrameworkCore.Storage;
 
-public sealed class AppServiceCommon
+public static class AppServiceCommon
 {
     /// <summary>
     /// If a transaction is already open, this commits the pending work into it and leaves the outer
     /// commit and rollback to its owner; completedFunc runs only when this method opens and commits
     /// its own transaction.
     /// </summary>
-    public static void Commit(IAppService service, Action? completedFunc = null)
+    public static void Commit(this IAppService service, Action? completedFunc = null)
     {
         var currenentTrans = service.UnitOfWork.DataContext.Database.CurrentTransaction;
         if (currenentTrans != null)
@@ -129,7 +129,7 @@ public sealed class AppServiceCommon
     /// </summary>
     /// <param name="service"></param>
     /// <param name="concurrencyExceptionMsg"></param>
-    public static void Commit(IAppService service, string concurrencyExceptionMsg)
+    public static void Commit(this IAppService service, string concurrencyExceptionMsg)
     {
         // A concurrency failure is turned into a BusinessException with the given message; an
         // empty message keeps the original exception.

@@ -41,6 +41,7 @@ using SCM.Contract.WMS7.IService.LocationManage;
 using SCM.WMS7.DTO.Input.LocationManage;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.Service.Common.LocationManage;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

@@ -36,6 +36,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

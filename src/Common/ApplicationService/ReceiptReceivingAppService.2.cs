@@ -62,6 +62,8 @@ using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess;
 using SCM.WMS7.Service.Common.Processor.GenerateReceiptProcess;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Inbound;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
+using PutawayProcessor = SCM.WMS7.Service.Common.Processor.PutawayProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

@@ -56,6 +56,7 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.Model.ShippingSerialDetail;
 using SCM.WMS7.Service.Tools;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

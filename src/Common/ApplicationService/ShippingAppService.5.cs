@@ -18,6 +18,7 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

@@ -28,6 +28,7 @@ using System.Collections.Generic;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess;
 using Quantum.FrameWorkCore.WebUI;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

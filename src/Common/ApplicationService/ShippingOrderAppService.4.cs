@@ -22,6 +22,9 @@ using SCM.ContractLibrary.Common.Messages.Message;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

@@ -22,6 +22,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
+    using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
     public partial class ShippingOrderAppService : IAppService
     {

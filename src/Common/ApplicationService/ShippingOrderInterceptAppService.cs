@@ -22,6 +22,8 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ReviewProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReviewProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

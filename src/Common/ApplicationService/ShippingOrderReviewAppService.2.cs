@@ -71,6 +71,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
+using ReviewProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReviewProcessor;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

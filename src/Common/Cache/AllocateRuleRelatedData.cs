@@ -17,6 +17,11 @@ namespace SCM.WMS7.Service.Common.Cache
         /// </summary>
         protected CrudRepositoryBase repo;
 
+        public AllocateRuleRelatedData(IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// 规则
         /// </summary>

@@ -21,6 +21,12 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         private readonly IWmsWorkContext _unity;
         protected CrudRepositoryBase _repo;
+
+        public CacheSysSetting(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
         private DTO_LOGIN_USER_INFO _loginUser;
         public DTO_LOGIN_USER_INFO LoginUser
         {
@@ -408,6 +414,36 @@ namespace SCM.WMS7.Service.Common.Cache
             decimal.TryParse(val, out decVal);
             return decVal;
         }
+        /// <summary>
+        /// The setting's value for the owner, or the system-level value when no owner is given;
+        /// isignoreOwner reads the system-level row without owner or role masking.
+        /// </summary>
+        public static string GetSettingValue(IWmsWorkContext unity, string sysId, string ownerId = null, bool isignoreOwner = false)
+        {
+            var cache = new CacheSysSetting(unity);
+            if (isignoreOwner)
+            {
+                return cache.GetSettingValueNew(sysId);
+            }
+            cache.Register(ownerId, sysId);
+            return cache.GetSettingValue(sysId, ownerId);
+        }
+
+        /// <summary>
+        /// The setting's UDF description (JSON text) for the owner, or the system-level one when no
+        /// owner is given.
+        /// </summary>
+        public static string GetSettingUdfDescr(IWmsWorkContext unity, string sysId, string ownerId = null)
+        {
+            var cache = new CacheSysSetting(unity);
+            cache.Register(ownerId, sysId);
+            if (string.IsNullOrEmpty(ownerId))
+            {
+                return cache.GetSetting(ownerId, sysId, false)?.UDF_DESCR;
+            }
+            return cache.Get(ownerId, sysId)?.SETTING_UDF_DESCR;
+        }
+
         public static object GetSettingUdfDescrDto(IWmsWorkContext unity, string sysId, string ownerId = null)
         {
             string udfDescrStr = GetSettingUdfDescr(unity, sysId, ownerId);

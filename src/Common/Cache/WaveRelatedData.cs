@@ -37,6 +37,13 @@ namespace SCM.WMS7.Service.Common.Cache
         /// </summary>
         private readonly UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+        public WaveRelatedData(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         /// <summary>
         /// 波次
         /// </summary>

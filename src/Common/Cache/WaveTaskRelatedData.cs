@@ -16,6 +16,11 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         protected CrudRepositoryBase repo;
 
+        public WaveTaskRelatedData(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private wave_pick_task task;
 
         private List<wave_pick_task_detail> taskDetails;

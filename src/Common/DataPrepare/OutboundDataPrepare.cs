@@ -31,6 +31,13 @@ namespace SCM.WMS7.Service.Common.DataPrepare
 
         NextNumGenProvide nextNumProvide;
 
+        public OutboundDataPrepare(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.nextNumProvide = unity.Resolve<NextNumGenProvide>();
+        }
+
         public void SetCurrentOrderId(string orderId)
         {
             currOrderId = orderId;

@@ -17,7 +17,6 @@ using SCM.WMS7.DTO.QueryParms;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Helper;
 using Quantum.FrameWorkCore;
-using Autofac;
 using SCM.WMS7.Service.Common.WorkShop;
 using SCM.WMS7.Service.IService.Log;
 using SCM.WMS7.Service.IService.Device;
@@ -70,6 +69,14 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         device_interactive_task fromGroupTask;
         public abstract Module Module { get; }
         protected abstract List<OperationInfo> InitOperationInfos();
+
+        protected DeviceInteractiveTaskBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.taskInfos = new List<DeviceInteractiveTaskDTO>();
+            this.taskMap = new Dictionary<string, SendDeviceInteractiveTaskBase>();
+            this.operationInfos = InitOperationInfos();
+        }
         public string StrategyKey { get; set; }
         string ruleKey;
         public equipment_management Equipment { get => equipment; }

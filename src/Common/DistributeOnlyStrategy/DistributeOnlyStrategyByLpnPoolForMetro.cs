@@ -26,6 +26,12 @@ namespace SCM.WMS7.Service.Common.DistributeOnlyStrategy
         private CacheOwnerInfo ownerInfo;
         #endregion
 
+        protected DistributeOnlyStrategyByLpnPoolForMetro(IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         #region 抽象方法
         /// <summary>
         /// 获取按数量分摊的分配数量

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface IAbnormalWorkOrderRepository
+    public interface IAbnormalWorkOrderRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<abnormal_work_order>
     {
     }
 }

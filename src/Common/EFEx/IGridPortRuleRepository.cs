@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface IGridPortRuleRepository
+    public interface IGridPortRuleRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<grid_port_rule>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface IGridPortRuleSettingDetailRepository
+    public interface IGridPortRuleSettingDetailRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<grid_port_rule_setting_detail>
     {
     }
 }

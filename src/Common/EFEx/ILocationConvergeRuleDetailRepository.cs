@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface ILocationConvergeRuleDetailRepository
+    public interface ILocationConvergeRuleDetailRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<location_converge_rule_detail>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface ILocationConvergeRuleRepository
+    public interface ILocationConvergeRuleRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<location_converge_rule>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface IRelayRuleSetRepository
+    public interface IRelayRuleSetRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<relay_rule_set>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface ITaskContainerRuleRepository
+    public interface ITaskContainerRuleRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<task_container_rule>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.EFEx
 {
-    public interface ITaskSchedulerRuleStrategyRepository
+    public interface ITaskSchedulerRuleStrategyRepository : global::SCM.WMS7.Service.Common.Repository.IRepository<task_scheduler_rule_strategy>
     {
     }
 }

@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.Common.EFEx
         private List<string> ExecuteTimestampSql { get; set; }
 
         //非删除和新增，先提交
-        public UnitOfWork<T> UnitOfWork { get; private set; }
+        public UnitOfWork<T> UnitOfWork { get; set; }
 
         private IWmsWorkContext unity;
         public IWmsWorkContext IocContext { get { return unity; } }
@@ -132,6 +132,90 @@ namespace SCM.WMS7.Service.Common.EFEx
         const string DeleteSqlTemplate = @"
                     DELETE FROM {TableName}
                     WHERE {Where};";
+
+        /// <summary>
+        /// A unit of work wrap over the current work context's unit of work.
+        /// </summary>
+        public UnitOfWorkWrap() : this(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
+        public UnitOfWorkWrap(IWmsWorkContext unity) : this(unity, unity.Resolve<UnitOfWork<T>>())
+        {
+        }
+
+        public UnitOfWorkWrap(IWmsWorkContext unity, UnitOfWork<T> unitOfWork)
+        {
+            this.unity = unity;
+            this.UnitOfWork = unitOfWork;
+            this.ExecuteSql = new StringBuilder();
+            this.ExecuteTimestampSql = new List<string>();
+            this.invTransRecord = new InvTransRecord();
+            this._subSystemService = new SubSystemService();
+            this.isCommit = true;
+            this.autoDetect = true;
+            this.inserts = new Dictionary<Type, IList>();
+            this.deletes = new Dictionary<Type, IList>();
+            this.batchDeletes = new Dictionary<Type, QueryModel>();
+            this.batchDeleteSeqs = new List<Type>();
+            this.trackings = new HashSet<object>();
+            this.changeSubscriber = new OrderChangeSubscriber(unity);
+            this.entityModifySubscriber = new EntityModifySubscriber(unity, unitOfWork as UnitOfWork<scmwmsContext>);
+        }
+
+        /// <summary>
+        /// Drops all pending work: the queued entities and SQL, and the changes tracked by the
+        /// contexts, so nothing of it is written later.
+        /// </summary>
+        public void Reset()
+        {
+            OnlyCommitToUnitOfWork(isExecSql: false, isOnlyClear: true);
+            ExecuteSql.Clear();
+            ExecuteVersionSql?.Clear();
+            ExecuteTimestampSql.Clear();
+            changeSubscriber.Reset();
+            trackings.Clear();
+            DetachChanges(UnitOfWork);
+            if (InsertAndDeleteUnitOfWork != null)
+            {
+                DetachChanges(InsertAndDeleteUnitOfWork);
+            }
+        }
+
+        private static void DetachChanges(UnitOfWork<T> unitOfWork)
+        {
+            foreach (var entry in unitOfWork.DataContext.ChangeTracker.Entries().ToList())
+            {
+                if (entry.State == EntityState.Added || entry.State == EntityState.Modified || entry.State == EntityState.Deleted)
+                {
+                    entry.State = EntityState.Detached;
+                }
+            }
+        }
+
+        /// <summary>
+        /// After a commit: the entities tracked for it are forgotten, and the separate context of
+        /// a detached commit stops tracking what it saved.
+        /// </summary>
+        private void Detached()
+        {
+            trackings.Clear();
+            InsertAndDeleteUnitOfWork?.DataContext.ChangeTracker.Clear();
+        }
+
+        /// <summary>
+        /// Queues the order change histories collected by Notify since the last commit, so they
+        /// are saved with this commit.
+        /// </summary>
+        private void InsertChangeHistories()
+        {
+            var histories = changeSubscriber.Histories;
+            if (histories != null && histories.Count > 0)
+            {
+                this.Insert(histories.ToList());
+            }
+            changeSubscriber.Reset();
+        }
 
         public void OnlyCommitToUnitOfWork()
         {

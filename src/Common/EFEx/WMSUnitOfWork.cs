@@ -28,5 +28,19 @@ namespace SCM.WMS7.Service.Common.EFEx
             InsertChangeHistories();
             this.Commit(true);
         }
+
+        /// <summary>
+        /// Adds the order change histories collected since the last commit to the context, so
+        /// they are saved with it.
+        /// </summary>
+        private void InsertChangeHistories()
+        {
+            var histories = changeSubscriber.Histories;
+            if (histories != null && histories.Count > 0)
+            {
+                this.DataContext.order_change_history.AddRange(histories);
+            }
+            changeSubscriber.Reset();
+        }
     }
 }

@@ -17,6 +17,11 @@ namespace SCM.WMS7.Service.Common.LocStrategy
         /// 基础仓储接口
         /// </summary>
         protected CrudRepositoryBase repo;
+
+        public LocStrategyValidation(IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         /// <summary>
         /// 策略类产生的数据描述
         /// </summary>

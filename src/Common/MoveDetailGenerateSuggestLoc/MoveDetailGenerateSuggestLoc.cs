@@ -27,6 +27,15 @@ namespace SCM.WMS7.Service.Common.MoveDetailGenerateSuggestLoc
         protected CacheOwnerInfo ownerInfo;
         protected IInvMoveService invMoveService;
 
+        public MoveDetailGenerateSuggestLocBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<Cache.ICacheInvMoveRelatedData>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.invMoveService = unity.Resolve<IInvMoveService>();
+        }
+
         #endregion
 
         #region Property

@@ -28,6 +28,15 @@ namespace SCM.WMS7.Service.Common.OutboundStrategy
          private validation_ot_rule_detail _rule;
          private ShippingOrderRelatedData _relatedData;
 
+        protected OutboundStrategyValidation(IWmsWorkContext unity, validation_ot_rule_detail rule, shipping_order_detail detail, List<shipping_pick_detail> picks)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _rule = rule;
+            _detail = detail;
+            _picks = picks;
+        }
+
         /// <summary>
         /// 策略类型
         /// </summary>

@@ -14,6 +14,11 @@ namespace SCM.WMS7.Service.Common.OwnerFlowSetting
     {
         private Quantum.FrameWorkCore.EFEx.CrudRepository<sys_code_detail> sysCrud;
 
+        public INVOwnerFlowSetting(IWmsWorkContext unity, string fromGuid) : base(unity, fromGuid)
+        {
+            sysCrud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<sys_code_detail>>();
+        }
+
         protected override string GetGuidFieldName()
         {
             return nameof(owner_inv_setting.INV_PS_GUID);

@@ -19,6 +19,11 @@ namespace SCM.WMS7.Service.Common.OwnerFlowSetting
         /// </summary>
         private CrudRepository<owner_type_setting> typeCrud;
 
+        protected OwnerFlowOrderTypeSetting(IWmsWorkContext unity, string fromGuid) : base(unity, fromGuid)
+        {
+            typeCrud = unity.Resolve<CrudRepository<owner_type_setting>>();
+        }
+
         protected abstract void SetToOtherType(T newSetting, string guid, owner_type_setting owner_type_setting);
 
         /// <summary>

@@ -41,6 +41,16 @@ namespace SCM.WMS7.Service.Common.OwnerFlowSetting
 
         private IWmsWorkContext _unity;
 
+        protected OwnerFlowSetting(IWmsWorkContext unity, string fromGuid)
+        {
+            _unity = unity;
+            settingCrud = unity.Resolve<CrudRepository<T>>();
+            listCrud = unity.Resolve<CrudRepository<TList>>();
+            filterCrud = unity.Resolve<CrudRepository<TFilter>>();
+            udfCrud = unity.Resolve<CrudRepository<TUDF>>();
+            InitOrginalData(unity, fromGuid);
+        }
+
         public void AutoFillModelData<T0>(T0 oraModel)
         {
             CommonMethod.AutoFillModelData(oraModel, _unity ,false, true);

@@ -65,6 +65,37 @@ namespace SCM.WMS7.Service.Common.Processor
         protected List<putaway_task_detail> _putawayTaskDetailList;
         protected CacheLotData _cacheLotData;
 
+        protected InboundDetailAbstractProcessor(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _inboundfunction = unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>();
+            _incommonmethod = unity.Resolve<SCM.WMS7.Service.Inbound.InboundCommonMethod>();
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _repo = unity.Resolve<WMSCrudRepository>();
+            _nextNumGenProvide = unity.Resolve<NextNumGenProvide>();
+            _sysSetting = unity.Resolve<CacheSysSetting>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _cacheLotData = unity.Resolve<CacheLotData>();
+            _wh = unity.GetWh();
+            _executeSql = unity.Resolve<IOutboundSql>(CommonMethod.GetDatabaseType(unity));
+        }
+
+        /// <summary>
+        /// The receipt data set with SetRelatedData, else the cached receipt data of the context.
+        /// </summary>
+        protected ReceiptRelatedData RelatedData => _relatedData ?? (_relatedData = _unity.Resolve<CacheReceiptRelatedData>());
+
+        protected CacheSysSetting SysSetting => _sysSetting;
+
+        /// <summary>
+        /// Makes the processor write through the context's unit of work wrap, whose pending work is
+        /// pushed into the unit of work at commit.
+        /// </summary>
+        public void EnableUnitOfWorkWrap()
+        {
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+        }
+
         public abstract int Step { get; }
         public abstract string Description { get; }
 

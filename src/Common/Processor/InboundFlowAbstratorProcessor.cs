@@ -81,6 +81,23 @@ namespace SCM.WMS7.Service.Common.Processor
 
         private WHConfigQueryDTO wh;
 
+        protected InboundFlowAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.baseService = new BaseService();
+            this.inboundfunction = unity.Resolve<InboundFunction>();
+            this.incommonmethod = unity.Resolve<InboundCommonMethod>();
+            this._incommonmethod = this.incommonmethod;
+            this.unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            this.unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.sysSetting = unity.Resolve<Cache.CacheSysSetting>();
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.wh = unity.GetWh();
+            this._stepManager = new ProcessStepManager(ProcessStepManager.IN, unity);
+            this.detailProcess = ResolveDetailProcess();
+        }
+
         public abstract int Step { get; }
         public abstract string Description { get; }
 

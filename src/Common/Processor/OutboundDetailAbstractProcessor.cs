@@ -226,6 +226,8 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         protected CacheSysSetting _sysSetting;
+
+        protected CacheSysSetting SysSetting => _sysSetting;
         private CacheOwnerInfo _cacheOwnerInfo;
         protected CacheOwnerInfo CacheOwnerInfo
         {
@@ -233,6 +235,11 @@ namespace SCM.WMS7.Service.Common.Processor
         }
         //非明细数据
         private ShippingOrderRelatedData _relatedData;
+
+        /// <summary>
+        /// The order data set with SetRelatedData, else the cached order data of the context.
+        /// </summary>
+        protected ShippingOrderRelatedData RelatedData => _relatedData ?? (_relatedData = _unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>());
 
         //是否提交
         private bool isCommit = true;
@@ -244,6 +251,24 @@ namespace SCM.WMS7.Service.Common.Processor
 
         protected OutboundDetailAbstractProcessor()
         {
+        }
+
+        protected OutboundDetailAbstractProcessor(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _outboundfunction = unity.Resolve<OutboundFunction>();
+            _outcommonmethod = unity.Resolve<OutboundCommonMethod>();
+            _unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _nextNumGenProvide = unity.Resolve<NextNumGenProvide>();
+            _invTransRecord = unity.Resolve<InvTransRecord>();
+            _stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+            _wh = unity.GetWh();
+            _sysSetting = unity.Resolve<CacheSysSetting>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _shippingSerialService = new ShippingSerialService(unity);
+            _executeSql = unity.Resolve<IOutboundSql>(CommonMethod.GetDatabaseType(unity));
         }
 
         public void Exceute()

@@ -121,6 +121,23 @@ namespace SCM.WMS7.Service.Common.Processor
         /// </summary>
         private MessageTool messageTool;
 
+        protected OutboundFlowAbstratorProcessor(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.baseService = new BaseService();
+            this.outboundfunction = unity.Resolve<OutboundFunction>();
+            this.outcommonmethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            this.unitofWork = unity.Resolve<WMSUnitOfWork>();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
+            this.processStepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.sysSetting = unity.Resolve<CacheSysSetting>();
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.orderDetailOrginalInfos = new Dictionary<shipping_order_detail, object>();
+            this.orderInterceptionManager = unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager>();
+            this.dataProvide = unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide>();
+        }
+
         /// <summary>
         /// bom子件
         /// </summary>
@@ -143,6 +160,11 @@ namespace SCM.WMS7.Service.Common.Processor
         protected CacheWaveTemplateData waveTemplateData;
 
         private WHConfigQueryDTO wh;
+
+        /// <summary>
+        /// The warehouse of the work context.
+        /// </summary>
+        protected WHConfigQueryDTO Wh => wh ?? (wh = unity.GetWh());
 
         /// <summary>
         /// 是否Oracle数据库
@@ -530,6 +552,72 @@ namespace SCM.WMS7.Service.Common.Processor
         public void Exceute(string id)
         {
             DoProcess(id, false);
+        }
+
+        /// <summary>
+        /// Runs the step (or, with isCancel, its cancel) on the order: the checks, the step itself,
+        /// the header update and, with auto-commit, the commit.
+        /// </summary>
+        private void DoProcess(string id, bool isCancel)
+        {
+            Prepare(id, isCancel);
+            if (isCancel)
+            {
+                CancelProcessor();
+            }
+            else
+            {
+                Processor();
+            }
+            Complete();
+        }
+
+        /// <summary>
+        /// Only marks the step on the order (OnlyFlagProcessor), with the checks and the header update.
+        /// </summary>
+        private void DoOnlyFlagProcess(string id)
+        {
+            Prepare(id, false);
+            OnlyFlagProcessor();
+            Complete();
+        }
+
+        /// <summary>
+        /// Runs the rest of a step that was marked before (ProcessorAfterFlag).
+        /// </summary>
+        private void DoProcessAfterFlag(string id)
+        {
+            Prepare(id, false);
+            ProcessorAfterFlag();
+            Complete();
+        }
+
+        private void Prepare(string id, bool isCancel)
+        {
+            // Cached serials are dropped before Init forgets the previous order id.
+            ResetWhenChange(id);
+            Init(id);
+            CheckExist();
+            if (isCancel)
+            {
+                PreCancelProcess();
+            }
+            else
+            {
+                PreProcessor();
+            }
+            CheckShippingOrderStatus();
+            CheckProcessDetails();
+            InterceptOrder(isCancel);
+            LoadSerials();
+        }
+
+        private void Complete()
+        {
+            RecordDetailResult();
+            UpdateOrder();
+            SendEventLog();
+            Commit();
         }
 
         public void OnlyFlagExceute(string id)

@@ -57,6 +57,26 @@ namespace SCM.WMS7.Service.Common.Processor
     public abstract partial class OutboundProcessor : IHasSysSetting, IHasOwnerData, IHasRelatedData
     {
         protected readonly IWmsWorkContext _context;
+
+        protected OutboundProcessor(IWmsWorkContext unity)
+        {
+            _context = unity;
+            _baseService = new BaseService();
+            _outboundfunction = unity.Resolve<OutboundFunction>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _executeSql = unity.Resolve<IOutboundSql>(CommonMethod.GetDatabaseType(unity));
+            _unitOfwork = unity.Resolve<WMSUnitOfWork>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _wmsRepository = unity.Resolve<WMSCrudRepository>();
+            _sysSetting = unity.Resolve<CacheSysSetting>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _invTransRecord = unity.Resolve<InvTransRecord>();
+            orderInterceptionManager = unity.Resolve<IOrderInterceptionManager>();
+            dataProvide = unity.Resolve<IOutboundProcessDataProvide>();
+            whModel = unity.GetWh();
+            _stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+        }
         protected BaseService _baseService;
         protected OutboundFunction _outboundfunction;
         protected OutboundCommonMethod _outboundCommonMethod;

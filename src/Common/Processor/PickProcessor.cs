@@ -31,6 +31,16 @@ namespace SCM.WMS7.Service.Common.Processor
         private StockupProcessor stockupProcessor;
         private decimal? maxIdx;
 
+        /// <summary>
+        /// 拣货
+        /// </summary>
+        /// <param name="unity">工作上下文</param>
+        public PickProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            nextNumGenProvide = unity.Resolve<NextNumGenProvide>();
+            stockupProcessor = new StockupProcessor(unity);
+        }
+
         protected override string Description { get { return C.R("Processor_000067"); } }
         protected override int Step { get { return DTO.Enum.OrderOptionStep.Pick; } }
 

@@ -145,6 +145,13 @@ namespace SCM.WMS7.Service.Common.Processor
             }
         }
 
+        /// <summary>
+        /// The receipt (inbound) step manager of the current work context.
+        /// </summary>
+        public ProcessStepManager() : this(IN, Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>())
+        {
+        }
+
         public ProcessStepManager(string name, Quantum.Framework.IWmsWorkContext unity)
         {
             _name = name;

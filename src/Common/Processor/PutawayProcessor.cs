@@ -76,6 +76,17 @@ namespace SCM.WMS7.Service.Common.Processor
         private bool AutoPutawayCreateTask;
         private ILocationManager locationManager;
         private CacheReceiptRelatedData receiptRelatedData;
+
+        public PutawayProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _invTransRecord = unity.Resolve<InvTransRecord>();
+            _wh = unity.GetWh();
+            _inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            locationManager = unity.Resolve<ILocationManager>();
+        }
         private DTO_LOGIN_USER_INFO LoginUser
         {
             get

@@ -11,6 +11,12 @@ namespace SCM.WMS7.Service.Common.PutawayLocGroup
         protected IWmsWorkContext unity;
         protected CrudRepositoryBase repo;
 
+        protected PutawayPassageBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// An optional extra filter; only some subclasses apply it.
         /// </summary>

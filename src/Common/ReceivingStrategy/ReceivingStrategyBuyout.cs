@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     {
         private CacheOwnerInfo ownerInfo;
 
+        public ReceivingStrategyBuyout(IWmsWorkContext unity) : base(unity)
+        {
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         public override DTO.Enum.ReceivingStrategy Strategy
         {
             get

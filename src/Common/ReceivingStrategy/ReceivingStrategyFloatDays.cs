@@ -15,6 +15,12 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     {
         private InboundFunction _inboundfunction;
         private CrudRepositoryBase crudRepository;
+
+        public ReceivingStrategyFloatDays(IWmsWorkContext unity) : base(unity)
+        {
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            crudRepository = unity.Resolve<CrudRepositoryBase>();
+        }
         protected QueryModel invFilter;
 
         protected vinventory_std maxProuctDateInventory;

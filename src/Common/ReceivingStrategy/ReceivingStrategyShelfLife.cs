@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     {
         InboundFunction _inboundfunction;
 
+        public ReceivingStrategyShelfLife(IWmsWorkContext unity) : base(unity)
+        {
+            _inboundfunction = unity.Resolve<InboundFunction>();
+        }
+
         public override SCM.WMS7.DTO.Enum.ReceivingStrategy Strategy => SCM.WMS7.DTO.Enum.ReceivingStrategy.ShelfLifeCheck;
         public override void Check()
         {

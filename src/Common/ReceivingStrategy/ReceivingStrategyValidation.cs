@@ -50,6 +50,12 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         protected ReceivingParameter receivingPara;
         protected string[] excludeLocs;
 
+        protected ReceivingStrategyValidation(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repository = unity.Resolve<CrudRepositoryBase>();
+        }
+
         public abstract SCM.WMS7.DTO.Enum.ReceivingStrategy Strategy { get; }
 
         /// <summary>

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.Service.Common.Repository
 {
-    public static class CustomDataSourceFrom
+    /// <summary>Where a custom data source's data comes from (stored as its ordinal code).</summary>
+    public enum CustomDataSourceFrom
     {
+        库存查询,
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.Repository
 {
-    public interface IConstraintsDetailRepository
+    public interface IConstraintsDetailRepository : IRepository<constraints_detail>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.Repository
 {
-    public interface ILpnRepository
+    public interface ILpnRepository : IRepository<lpn>
     {
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.Repository
 {
-    public interface IPaymentModeRepository
+    public interface IPaymentModeRepository : IRepository<payment_mode>
     {
     }
 }

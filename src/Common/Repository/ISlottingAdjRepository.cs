@@ -1,6 +1,6 @@
 namespace SCM.WMS7.Service.Common.Repository
 {
-    public interface ISlottingAdjRepository
+    public interface ISlottingAdjRepository : IRepository<slotting_adj>
     {
     }
 }

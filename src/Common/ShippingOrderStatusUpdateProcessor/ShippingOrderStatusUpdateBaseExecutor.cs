@@ -38,6 +38,22 @@ namespace SCM.WMS7.Service.Common.ShippingOrderStatusUpdateProcessor
         protected int updatedStatus;
         protected bool CheckFailed;
 
+        /// <summary>
+        /// The executor works in a scope of its own, made from the caller's work context.
+        /// </summary>
+        protected ShippingOrderStatusUpdateBaseExecutor(ShippingOrderExecuteInfo executeInfo, ShippingOrderDataInfo dataInfo)
+        {
+            this.executeInfo = executeInfo;
+            this.dataInfo = dataInfo;
+            this.currentWasehouse = executeInfo.CurrentWareHouse;
+            this.updatedStatus = executeInfo.UpdatedShippingOrderStatus;
+            this.unityContainerScope = executeInfo.UnityContainer.CreateScopeWithWorkContextForNewTask();
+            this.unitOfWork = unityContainer.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            this.commonMethod = unityContainer.Resolve<OutboundCommonMethod>();
+            this.function = unityContainer.Resolve<OutboundFunction>();
+            this.relatedDataInfo = new ShippingOrderRelatedDataInfo(dataInfo.ShippingOrderIds, unitOfWork);
+        }
+
         protected IWmsWorkContext unityContainer
         {
             get 

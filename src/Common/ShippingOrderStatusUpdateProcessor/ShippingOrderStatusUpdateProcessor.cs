@@ -18,6 +18,31 @@ namespace SCM.WMS7.Service.Common.ShippingOrderStatusUpdateProcessor
         private ShippingOrderExecuteInfo executeInfo;
 
         /// <summary>
+        /// Sets the orders to updatedStatus in pages of batchSize over threadCount threads, with
+        /// the executor of the mode ("Sql" or "EF"), as the context's user in its warehouse.
+        /// </summary>
+        public ShippingOrderStatusUpdateProcessor(IWmsWorkContext unity, List<string> orderIds, int updatedStatus, int batchSize, int threadCount, string mode)
+        {
+            this.unityContainer = unity;
+            this.shippingOrderIds = orderIds;
+            this.updateShippingOrderStatus = updatedStatus;
+            this.batchSize = batchSize;
+            this.threadCount = threadCount;
+            this.mode = mode;
+            var opSteps = new SysCodeSetting("ExecuteOpStep", unity);
+            this.executeInfo = new ShippingOrderExecuteInfo
+            {
+                UnityContainer = unity,
+                CurrentWareHouse = unity.GetWh(),
+                User = unity.User,
+                UserSessionID = unity.Identity?.Ssid,
+                ExecuteOpStepCode = opSteps.GetAllDetail().ToDictionary(n => n.SYS_CODE, n => opSteps.GetDetailName(n.SYS_CODE)),
+                ShippingOrderStatusCode = new SysCodeSetting(SysCodeSetting.ORDER_STATUS, unity).GetAllDetail(),
+                UpdatedShippingOrderStatus = updatedStatus
+            };
+        }
+
+        /// <summary>
         /// Splits the ids into pages of batchSize; 0 or a size at least the id count means one
         /// page.
         /// </summary>

@@ -19,6 +19,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.ShippingWaveStockupProcessor;
 using SCM.WMS7.Service.Outbound;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 {
@@ -135,6 +136,20 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
         public ShippingWaveSkuStockupStrategy()
         {
+        }
+
+        public ShippingWaveSkuStockupStrategy(IWmsWorkContext unity) : base(unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager>(), unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide>())
+        {
+            this.unity = unity;
+            stockupService = unity.Resolve<IWaveStockupService>() as WaveStockupService;
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            locInfo = unity.Resolve<CacheLocationData>();
+            repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<ShippingOrderRelatedData>();
+            process = unity.Resolve<Processor.OrderProcessor.StockupProcessor>();
+            detailProcess = unity.Resolve<Processor.StockupProcessor>();
+            unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
         }
 
         public List<ReplenishmentPreViewRequestDTO> ExceedStockupDetails { get; set; }

@@ -16,6 +16,15 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
     {
         private IOrderInterceptionManager orderInterceptionManager;
         private IOutboundProcessDataProvide dataProvide;
+        /// <summary>
+        /// With the interception manager and data provider of the current work context.
+        /// </summary>
+        protected ShippingWaveStockupModeStrategyBase()
+            : this(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>().Resolve<IOrderInterceptionManager>(),
+                  Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>().Resolve<IOutboundProcessDataProvide>())
+        {
+        }
+
         public ShippingWaveStockupModeStrategyBase(IOrderInterceptionManager orderInterceptionManager, IOutboundProcessDataProvide dataProvide)
         {
             this.orderInterceptionManager = orderInterceptionManager;

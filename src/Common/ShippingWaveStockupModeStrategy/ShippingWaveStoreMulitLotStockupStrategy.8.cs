@@ -13,6 +13,7 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Model.Dics;
 using SCM.WMS7.Service.Outbound;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 {

@@ -22,6 +22,7 @@ using SCM.WMS7.DTO.Query;
 using Quantum.FrameWorkCore.Reflection;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.Api;
+using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
 namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 {
@@ -36,6 +37,19 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
         private StockupProcessor process;
         private ShippingOrderRelatedData relatedData;
         private UnitOfWork<scmwmsContext> unitofWork;
+
+        public ShippingWaveStoreStockupStrategy(Quantum.Framework.IWmsWorkContext unity) : base(unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager>(), unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide>())
+        {
+            this.unity = unity;
+            service = unity.Resolve<SCM.WMS7.Service.IService.IShippingWaveService>() as ShippingWaveService;
+            stockupService = unity.Resolve<IWaveStockupService>() as WaveStockupService;
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            repo = unity.Resolve<CrudRepositoryBase>();
+            ruleService = unity.Resolve<DistributeRuleService>();
+            process = unity.Resolve<StockupProcessor>();
+            relatedData = unity.Resolve<ShippingOrderRelatedData>();
+            unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
 
         //Cache Data
         private List<string> customerIds;

@@ -26,6 +26,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
     using SCM.WMS7.Service.Outbound;
     using DataNull = SCM.WMS7.DTO.Enum.DataNull;
     using Log = Quantum.FrameWorkCore.Log;
+    using RuleSetValue = Quantum.FrameWorkCore.WebUI.RuleSetValue;
 
     public partial class ShippingWaveZALMEZOStockupStrategy : IShippingWaveStockupModeStrategy
     {
@@ -52,6 +53,22 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
         bool IsFilterLoc => FilterLocIds != null;
 
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+
+        public ShippingWaveZALMEZOStockupStrategy(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            service = unity.Resolve<SCM.WMS7.Service.IService.IShippingWaveService>() as ShippingWaveService;
+            stockupService = unity.Resolve<IWaveStockupService>() as WaveStockupService;
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            locInfo = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
+            repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<ShippingOrderRelatedData>();
+            process = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor>();
+            detailProcess = unity.Resolve<SCM.WMS7.Service.Common.Processor.StockupProcessor>();
+            unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            ruleService = unity.Resolve<DistributeRuleService>();
+        }
 
         #region 数据缓存
         private List<v_shipping_detail_list> allOrderDetails;

@@ -42,6 +42,16 @@ namespace SCM.WMS7.Service.Common.SkuLotQc
         protected CrudRepositoryBase _repo;
         protected CacheReceiptRelatedData _receiptRelatedData;
         protected scmwmsContext _dbContext;
+
+        protected SkuLotQcBaseProcessService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+            : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _qcService = unity.Resolve<IQcProcessService>(Flow);
+            _receiptQcAppService = unity.Resolve<ReceiptQcAppService>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _receiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+            _dbContext = unitOfWork.DataContext;
+        }
         /// <summary>
         /// 业务流程 收货 入库
         /// </summary>

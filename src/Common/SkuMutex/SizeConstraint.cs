@@ -1,6 +1,9 @@
 namespace SCM.WMS7.Service.Common.SkuMutex
 {
-    public static class SizeConstraint
+    /// <summary>The size checks a carton suggestion applies (listed by ordinal code).</summary>
+    public enum SizeConstraint
     {
+        LengthWidthHeight,
+        Weight,
     }
 }

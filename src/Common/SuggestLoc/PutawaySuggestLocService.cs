@@ -21,6 +21,7 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.Common.SuggestLoc
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public partial class PutawaySuggestLocService : SuggestLocBaseService
     {
         private ReceiptRelatedData relatedData;
@@ -29,6 +30,12 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
         private ConcurrentDictionary<string, string> LpnCorrespondingLocDic;
         private CacheRuleInfo ruleInfo;
         private void InitializeData() { LpnCorrespondingLocDic = new ConcurrentDictionary<string, string>(); }
+
+        public PutawaySuggestLocService(IWmsWorkContext unity) : base(unity)
+        {
+            ruleInfo = unity.Resolve<CacheRuleInfo>();
+            InitializeData();
+        }
 
         /// <summary>
         /// Guards every rule-dependent step: reading it before SetRule throws, so SetRule must come

@@ -34,6 +34,15 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
 
         protected UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
 
+        protected SuggestLocBaseService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ainh = unity.Resolve<CrudRepositoryBase>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         /// <summary>
         /// Options are created on first read with a single suggested location.
         /// </summary>

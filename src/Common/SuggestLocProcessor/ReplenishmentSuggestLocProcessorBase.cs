@@ -16,6 +16,12 @@ namespace SCM.WMS7.Service.Common.SuggestLocProcessor
         protected IWmsWorkContext unity;
         protected CrudRepositoryBase repo;
 
+        protected ReplenishmentSuggestLocProcessorBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private sku_replenishment skuRep;
 
         protected sku_replenishment SkuRep { get { return this.skuRep; } }

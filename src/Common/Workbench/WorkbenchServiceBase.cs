@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Module = SCM.WMS7.DTO.Enum.Module;
 
 namespace SCM.WMS7.Service.Common.Workbench
 {

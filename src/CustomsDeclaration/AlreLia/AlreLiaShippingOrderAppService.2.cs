@@ -46,6 +46,7 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.DPReview;
 using SCM.WMS7.Service.Outbound.PDA;
 using SCM.WMS7.Service.Outbound.Review;
+using ReviewProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReviewProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 {

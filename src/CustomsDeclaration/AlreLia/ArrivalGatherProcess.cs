@@ -41,6 +41,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         receipt_process process;
         List<receipt_process_list> allOrderProcess;
 
+        public ArrivalGatherProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         /// <summary>
         /// Loads the order's process data through the shared cache before any check runs; Exceute
         /// assumes Init was called first, since allOrderProcess is read without a null test.

@@ -26,6 +26,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private receipt_process process;
         private List<receipt_process_list> allOrderProcess;
 
+        public CancelArrivalGatherProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         /// <summary>
         /// Must run before Exceute: registers the receipt with the cache and loads its details and
         /// processes; state from an earlier receipt is cleared first.

@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 
         private CacheReceiptRelatedData relatedData;
 
+        public ReceiptDetailHistoryAttchmentProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         private receipt_detail_history rdh;
 
         /// <summary>

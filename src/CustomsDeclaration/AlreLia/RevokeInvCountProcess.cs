@@ -25,6 +25,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private inv_count_detail detail;
         private inv_count invCount;
 
+        public RevokeInvCountProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.service = unity.Resolve<InvInfoService>();
+        }
+
 
         public void Init(string id, decimal lineid, string type)
         {

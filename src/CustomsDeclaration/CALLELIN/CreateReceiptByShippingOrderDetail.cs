@@ -40,6 +40,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALLELIN
 
     private ReceiptAppService receiptAppService;
 
+    public CreateReceiptByShippingOrderDetail(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+    {
+      this.unity = unity;
+      this.unitOfWork = unitOfWork;
+      this.repo = unity.Resolve<CrudRepositoryBase>();
+      this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+      this.receiptAppService = unity.Resolve<ReceiptAppService>();
+    }
+
     /// <summary>
     /// 初始化参数
     /// </summary>

@@ -26,6 +26,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
         private InboundInfoService inboundInfoService;
         private WHConfigQueryDTO wh;
 
+        public CanclePalletizedReceivingByLpnProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.inboundInfoService = unity.Resolve<InboundInfoService>();
+            this.wh = CommonMethod.GetWh(unity);
+        }
+
         public void Init(string lpnId, List<string> receiptIds)
         {
             this.lpnId = lpnId;

@@ -77,6 +77,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
         PutawayProcessor putawayProcessor;
 
         UnitOfWork<scmwmsContext> unitofWork;
+
+        public PalletizedPutawayByLpnProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitofWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.inboundInfoService = unity.Resolve<InboundInfoService>();
+            this.putawayProcessor = unity.Resolve<PutawayProcessor>();
+            this.wh = CommonMethod.GetWh(unity);
+        }
         #endregion
 
         #region public method

@@ -79,6 +79,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
 
         private Quantum.Framework.IWmsWorkContext unity;
 
+        public PalletizedReceivingByLpnProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.inboundInfoService = unity.Resolve<InboundInfoService>();
+            this.wh = CommonMethod.GetWh(unity);
+        }
+
         private SCM.WMS7.Service.Inbound.InboundFunction inboundFunction;
 
         #endregion

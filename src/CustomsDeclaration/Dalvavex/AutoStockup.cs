@@ -51,6 +51,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 {

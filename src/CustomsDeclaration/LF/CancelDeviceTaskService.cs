@@ -33,6 +33,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
 
         WHConfigQueryDTO _whModel;
 
+        public CancelDeviceTaskService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._whModel = CommonMethod.GetWh(unity);
+        }
+
         public void Init(string lpnId)
         {
             _lpnId = lpnId;

@@ -22,6 +22,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 #endregion 引用命名空间
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex

@@ -32,6 +32,7 @@ using static SCM.WMS7.Service.Common.ThrowHelper;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     /// <summary>
     /// 一键生成换货转移服务
     /// </summary>

@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         readonly CrudRepository<maintenance_plan_status> _maintenance_plan_statusRepository;
         readonly CrudRepository<sys_code_detail> _sys_code_detailRepository;
 
+        public MaintenancePlanCustomService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._maintenance_plan_Repository = unity.Resolve<CrudRepository<tt_valvatra_maintenance_plan>>();
+            this._maintenance_plan_statusRepository = unity.Resolve<CrudRepository<maintenance_plan_status>>();
+            this._sys_code_detailRepository = unity.Resolve<CrudRepository<sys_code_detail>>();
+        }
+
         /// <summary>
         /// 查询对应的列表数据
         /// </summary>

@@ -23,6 +23,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {

@@ -24,6 +24,7 @@ using SCM.WMS7.Service.Tools;
 using FunctionStatusProxyService;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Service.Common.Processor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {

@@ -35,6 +35,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         List<inv_count_detail> details;
         inv_count invCount;
 
+        public RevokeInvCountDetailProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.service = unity.Resolve<InvInfoService>();
+        }
+
         public void Init(string id, List<decimal> lineids,string type)
         {
             this.id = id;

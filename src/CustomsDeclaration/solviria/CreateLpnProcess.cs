@@ -41,6 +41,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private List<lpn_detail> lpnDetails;
         private List<pack_detail> packDetails;
         private ILpnDetailService lpnDetailService;
+
+        public CreateLpnProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this.lpnDetailService = unity.Resolve<ILpnDetailService>();
+        }
         private string lastSerialNumber;
         private string lastPileNumber;
         private DTO_LOGIN_USER_INFO user;

@@ -1,6 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+
 namespace FENLARIA.WMS7.Model.Models
 {
-    public class tt_soltetor_quality_detail
+    /// <summary>The table tt_soltetor_quality_detail: the columns the service layer reads and writes.</summary>
+    [PrimaryKey(nameof(GUID))]
+    [Table("tt_soltetor_quality_detail")]
+    public partial class tt_soltetor_quality_detail
     {
+        public string GUID { get; set; }
+        public string INV_CODE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public DateTime? LPN_SKU_END_DATE { get; set; }
+        public DateTime? LPN_SKU_START_DATE { get; set; }
+        public string MACHINE_NUMBER { get; set; }
+        public string ORDER_STATUS_SC { get; set; }
+        public string PRODUCTION_PROPERTY { get; set; }
+        public string PRODUCTION_TEAM { get; set; }
+        public string PRODUCT_LOT { get; set; }
+        public string QUALITY_ID { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
+        public decimal? TRANSFER_QTY { get; set; }
     }
 }

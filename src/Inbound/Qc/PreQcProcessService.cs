@@ -14,6 +14,7 @@ using SCM.WMS7.Service.Common.DataStroage;
 
 namespace SCM.WMS7.Service.Inbound.Qc
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     /// <summary>
     /// Builds quality-check lines from receipt lines before storage; the IS_GENERATE_QC flag on
     /// each receipt line marks whether it already has one.

@@ -36,6 +36,7 @@ using SCM.WMS7.Service.Common.Processor.SerialManage;
 
 namespace SCM.WMS7.Service.Inbound.Qc
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public abstract partial class QcBaseProcessService : IQcProcessService, IQcProcessProvider, IHasReceiptRelatedData, IHasWhService
     {
         protected IWmsWorkContext unity;
@@ -46,6 +47,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
         private CacheParterData parterData;
         private CacheRuleInfo ruleData;
         private ReceiptRelatedData relatedData;
+        protected ReceiptRelatedData RelatedData => relatedData ??= unity.Resolve<CacheReceiptRelatedData>();
 
         protected BaseService baseService;
         protected qc order;

@@ -10,6 +10,7 @@ using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service.Inv.Replenishment
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public class ReplenishmentServiceNew : IReplenishmentService, IHasUdfSetting
     {
         private IReplenishmentRelatedData relatedData;

@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
         private IConstraintService constraintService;
         private bom_validation_rule_detail ruleDetail;
         private CacheShippingOrderRelatedData relatedData;
+        private CacheShippingOrderRelatedData RelatedData => relatedData ??= iocContext.Resolve<CacheShippingOrderRelatedData>();
 
         public bool IsAllowThread
         {

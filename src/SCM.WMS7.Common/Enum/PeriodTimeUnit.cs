@@ -1,6 +1,9 @@
 namespace SCM.WMS7.Common.Enum
 {
-    public static class PeriodTimeUnit
+    /// <summary>The unit a period's execution time is counted in (stored as its ordinal code).</summary>
+    public enum PeriodTimeUnit
     {
+        Day,
+        Week,
     }
 }

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.Api
 {
-    public class VShippingPickOrderWithSkipDTO
+    public class VShippingPickOrderWithSkipDTO : SCM.WMS7.DTO.Api.IsDataCompleted
     {
+        public bool IsCompleted { get; set; }
     }
 }

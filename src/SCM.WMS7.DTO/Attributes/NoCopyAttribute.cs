@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Attributes
 {
-    public class NoCopyAttribute
+    public class NoCopyAttribute : System.Attribute
     {
     }
 }

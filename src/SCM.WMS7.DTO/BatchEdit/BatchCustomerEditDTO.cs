@@ -45,7 +45,6 @@ namespace SCM.WMS7.DTO.BatchEdit
         public string IS_ACTIVE { get; set; }
         public string IS_SAMPLED { get; set; }
         public string LPN_PRINT_METHOD { get; set; }
-        public string MapTo { get; set; }
         public string ORDER_PRIOR { get; set; }
         public string OUTBOUND_CELUE { get; set; }
         public decimal PALLET_VOLUME_LIMIT { get; set; }

@@ -51,7 +51,6 @@ namespace SCM.WMS7.DTO.BatchEdit
         public string LOAD_UDF9 { get; set; }
         public string LangId { get; set; }
         public string LoginUserID { get; set; }
-        public string MapperTo { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public string ORDER_EXTERNAL_ID { get; set; }
         public string ORDER_TYPE { get; set; }

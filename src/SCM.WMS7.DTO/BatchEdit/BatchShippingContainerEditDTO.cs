@@ -33,7 +33,6 @@ namespace SCM.WMS7.DTO.BatchEdit
         public string LOC_CONVERGE_TASK_ID { get; set; }
         public string LPN_NO { get; set; }
         public int? MIXED_CASE_QTY { get; set; }
-        public string MapTo { get; set; }
         public string PACK_ID { get; set; }
         public string PICK_AREA { get; set; }
         public string PICK_MODE { get; set; }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.DO
 {
-    public class ShippingOrderSkuStockupDTO
+    public class ShippingOrderSkuStockupDTO : SCM.WMS7.DTO.Api.IsDataCompleted
     {
         public string EA_UOM_ID { get; set; }
         public string LOC { get; set; }

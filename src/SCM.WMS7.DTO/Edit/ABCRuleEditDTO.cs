@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? ABC_SUBSCRIBE_COUNT_WEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
-        public string ReceiptOrderConstraintDetails { get; set; }
-        public string ShippingOrderConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> ReceiptOrderConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> ShippingOrderConstraintDetails { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BatchEditRuleEditDTO
     {
-        public object[] BUTTON_ID { get; set; }
+        public string BUTTON_ID { get; set; }
         public string BUTTON_NAME { get; set; }
         public string IS_DIRECT_UDPATE { get; set; }
         public string MODEL_ID { get; set; }

@@ -7,7 +7,6 @@ namespace SCM.WMS7.DTO.Edit
     /// </summary>
     public class BillingRateFilterEditDTO
     {
-        public string ClearInDtoUserInfo { get; set; }
         public string FILTER_FIELD { get; set; }
         public string FILTER_TABLE { get; set; }
         public string FILTER_VALUE { get; set; }

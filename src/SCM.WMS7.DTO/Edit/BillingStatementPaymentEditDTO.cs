@@ -3,6 +3,6 @@ namespace SCM.WMS7.DTO.Edit
     public class BillingStatementPaymentEditDTO
     {
         public string STATEMENT_ID { get; set; }
-        public string PAYMENT_CHARGE { get; set; }
+        public decimal? PAYMENT_CHARGE { get; set; }
     }
 }

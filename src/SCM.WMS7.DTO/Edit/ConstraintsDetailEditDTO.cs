@@ -13,5 +13,10 @@ namespace SCM.WMS7.DTO.Edit
         public string TABLE_NAME_SC { get; set; }
         public string VALUE { get; set; }
         public string WH_ID { get; set; }
+        public string CONSTRAINT_ENTITY { get; set; }
+        public string CONSTRAINT_INFO_ENTITY { get; set; }
+        public string CONSTRAINT_ATTR_MASK { get; set; }
+        public string CONSTRAINT_ATTR_OR { get; set; }
+        public string CONSTRAINT_ATTR_SIGN { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ConsumablesMatchRuleSettingEditDTO
     {
-        public int? CONSUMABLES_COUNT { get; set; }
+        public decimal? CONSUMABLES_COUNT { get; set; }
         public string CONSUMABLES_ID { get; set; }
         public string CONSUMABLES_MATCH_RULE_ID { get; set; }
         public string CONSUMABLES_MATCH_TYPE { get; set; }

@@ -13,7 +13,6 @@ namespace SCM.WMS7.DTO.Edit
         public string CASE_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        public string ClearInDtoUserInfo { get; set; }
         public decimal DISASSEMBLY_CONFIRM_QTY { get; set; }
         public string DISASSEMBLY_DETAIL_STATUS { get; set; }
         public string DISASSEMBLY_DREMARK { get; set; }
@@ -66,11 +65,10 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class DisassemblyOrderEditDTO
     {
-        public string DETAILS { get; set; }
+        public List<DisassemblyBomDetailEditDTO> DETAILS { get; set; }
         public string DISASSEMBLY_ID { get; set; }
         public string DISASSEMBLY_LOC { get; set; }
         public string DISASSEMBLY_MODE { get; set; }

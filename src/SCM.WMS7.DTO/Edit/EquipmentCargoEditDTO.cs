@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Edit
     public class EquipmentCargoEditDTO
     {
         public string CARGO_CODE { get; set; }
-        public decimal? CARGO_LINE_ID { get; set; }
+        public decimal CARGO_LINE_ID { get; set; }
         public string EQUIPMENT_ID { get; set; }
         public string EXECUTE_SEQ_NO { get; set; }
         public string GUID { get; set; }

@@ -9,9 +9,9 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_ACTIVE { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LOC_CONSTRAINT_ID { get; set; }
-        public string LocConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> LocConstraintDetails { get; set; }
         public string ORDER_CONSTRAINT_ID { get; set; }
         public string OUT_LOC { get; set; }
-        public string OrderConstraintDetails { get; set; }
+        public List<ConstraintsDetailEditDTO> OrderConstraintDetails { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace SCM.WMS7.DTO.Edit
     public class GridPortRuleSettingDetailEditDTO
     {
         public string CUSTOMER_ID { get; set; }
-        public int? DETAIL_LINE_ID { get; set; }
+        public decimal? DETAIL_LINE_ID { get; set; }
         public string GRID_PORT_ID { get; set; }
         public string GRID_PORT_RULE_ID { get; set; }
         public string GUID { get; set; }

@@ -17,8 +17,8 @@ namespace SCM.WMS7.DTO.Edit
         public string IC_REMARK { get; set; }
         public string INVCOUNT_ID { get; set; }
         public string INVCOUNT_TASK_ID { get; set; }
-        public decimal? INV_QTY { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal INV_QTY { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_GEN_INBOUND { get; set; }
         public string IS_GEN_OUTBOUND { get; set; }
         public string IS_OTHER_SKU { get; set; }
-        public decimal? IS_REC_COUNT { get; set; }
+        public string IS_REC_COUNT { get; set; }
         public string OWNER_ID { get; set; }
         public string SERVICE_TYPE { get; set; }
         public int TASK_COUNT { get; set; }

@@ -62,7 +62,7 @@ namespace SCM.WMS7.DTO.Edit
         public string REF_DETAIL_ID { get; set; }
         public string REF_ID { get; set; }
         public List<InvMoveSerialDetailEditDTO> SERIAL_DETAILS { get; set; }
-        public decimal? SERIAL_QTY { get; set; }
+        public decimal SERIAL_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
@@ -86,5 +86,22 @@ namespace SCM.WMS7.DTO.Edit
         public string MOVE_LINE_NR { get; set; }
         public string FROM_TYPE { get; set; }
         public string QR_CODE { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public string STORAGE_LOCATION { get; set; }
     }
 }

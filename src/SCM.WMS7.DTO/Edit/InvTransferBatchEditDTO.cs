@@ -11,6 +11,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_TRANSFER_BATCH_QTY { get; set; }
         public string TO_ERP_LOC { get; set; }
         public string TRANSFER_BATCH_ID { get; set; }
-        public string TRANSFER_BATCH_STATUS_SC { get; set; }
+        public int TRANSFER_BATCH_STATUS_SC { get; set; }
     }
 }

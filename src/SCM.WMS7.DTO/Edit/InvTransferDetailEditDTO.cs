@@ -39,11 +39,11 @@ namespace SCM.WMS7.DTO.Edit
         public string FROM_LOT_ATTR23 { get; set; }
         public string FROM_LOT_ATTR24 { get; set; }
         public string FROM_LOT_ATTR25 { get; set; }
-        public string FROM_LOT_ATTR26 { get; set; }
-        public string FROM_LOT_ATTR27 { get; set; }
-        public string FROM_LOT_ATTR28 { get; set; }
-        public string FROM_LOT_ATTR29 { get; set; }
-        public string FROM_LOT_ATTR30 { get; set; }
+        public DateTime? FROM_LOT_ATTR26 { get; set; }
+        public DateTime? FROM_LOT_ATTR27 { get; set; }
+        public decimal? FROM_LOT_ATTR28 { get; set; }
+        public decimal? FROM_LOT_ATTR29 { get; set; }
+        public decimal? FROM_LOT_ATTR30 { get; set; }
         public string FROM_LPN_ID { get; set; }
         public DateTime? FROM_PRODUCE_DATE { get; set; }
         public DateTime? FROM_RECEIPT_DATE { get; set; }
@@ -90,11 +90,11 @@ namespace SCM.WMS7.DTO.Edit
         public string TO_LOT_ATTR23 { get; set; }
         public string TO_LOT_ATTR24 { get; set; }
         public string TO_LOT_ATTR25 { get; set; }
-        public string TO_LOT_ATTR26 { get; set; }
-        public string TO_LOT_ATTR27 { get; set; }
-        public string TO_LOT_ATTR28 { get; set; }
-        public string TO_LOT_ATTR29 { get; set; }
-        public string TO_LOT_ATTR30 { get; set; }
+        public DateTime? TO_LOT_ATTR26 { get; set; }
+        public DateTime? TO_LOT_ATTR27 { get; set; }
+        public decimal? TO_LOT_ATTR28 { get; set; }
+        public decimal? TO_LOT_ATTR29 { get; set; }
+        public decimal? TO_LOT_ATTR30 { get; set; }
         public string TO_LPN_ID { get; set; }
         public string TO_PACK_ID { get; set; }
         public DateTime? TO_PRODUCE_DATE { get; set; }

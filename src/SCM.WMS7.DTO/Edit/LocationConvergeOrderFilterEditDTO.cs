@@ -5,6 +5,5 @@ namespace SCM.WMS7.DTO.Edit
         public string FILTER_FIELD { get; set; }
         public string FILTER_TABLE { get; set; }
         public string OPERATOR { get; set; }
-        public int Count { get; set; }
     }
 }

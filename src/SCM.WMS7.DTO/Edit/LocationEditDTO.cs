@@ -24,8 +24,8 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? MAX_LOT_KINDS_QTY { get; set; }
         public decimal? MAX_LPN_QTY { get; set; }
         public decimal? MAX_QTY { get; set; }
-        public decimal? MAX_SKUCLASS_KINDS_QTY { get; set; }
-        public decimal? MAX_SKUGROUP_KINDS_QTY { get; set; }
+        public int? MAX_SKUCLASS_KINDS_QTY { get; set; }
+        public int? MAX_SKUGROUP_KINDS_QTY { get; set; }
         public decimal? MAX_SKU_KINDS_QTY { get; set; }
         public string STATUS { get; set; }
         public decimal? WIDTH { get; set; }

@@ -3,9 +3,8 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class LotTemplateDetailEditDTO
     {
-        public DateTime? LOT_ATTR_FIELD { get; set; }
+        public string LOT_ATTR_FIELD { get; set; }
         public string LOT_ATTR_SEQNO { get; set; }
         public string LOT_TEMPLATE_ID { get; set; }
-        public int Count { get; set; }
     }
 }

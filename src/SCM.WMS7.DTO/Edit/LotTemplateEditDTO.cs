@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string LOT_TEMPLATE_ID { get; set; }
         public List<LotTemplateAttributeEditDTO> LotTemplateAttributes { get; set; }
-        public LotTemplateDetailEditDTO LotTemplateDetailList { get; set; }
+        public List<LotTemplateDetailEditDTO> LotTemplateDetailList { get; set; }
     }
 }

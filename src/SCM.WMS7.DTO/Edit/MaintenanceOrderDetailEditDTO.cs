@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string CASE_ID { get; set; }
         public string EXIST_ISSUES { get; set; }
-        public string InvData { get; set; }
+        public List<SCM.WMS7.DTO.Other.MaintenanceOrderInvDataDTO> InvData { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
@@ -17,5 +17,8 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
         public string MOD_REMARK { get; set; }
+        public string MAINTENANCE_ITEM { get; set; }
+        public decimal? ORIGINAL_INV_QTY { get; set; }
+        public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class MaintenanceOrderEditDTO
     {
-        public decimal ACTUAL_MAINTENANCE_QTY { get; set; }
+        public decimal? ACTUAL_MAINTENANCE_QTY { get; set; }
         public decimal EXPECT_MAINTENANCE_QTY { get; set; }
         public DateTime? MAINTENANCE_DATE { get; set; }
         public string MAINTENANCE_DIMENSION { get; set; }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class OwnerAlrSettingEditDTO
     {
+        public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

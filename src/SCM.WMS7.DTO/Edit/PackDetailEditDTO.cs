@@ -14,5 +14,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TARE { get; set; }
         public decimal? VOLUME { get; set; }
         public decimal? WIDTH { get; set; }
+        public string UOM_ID { get; set; }
     }
 }

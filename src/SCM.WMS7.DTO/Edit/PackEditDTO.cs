@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string DOMAIN_NAME { get; set; }
         public string PACK_ID { get; set; }
-        public List<PackDetailQueryDTO> PackDetailList { get; set; }
+        public List<PackDetailEditDTO> PackDetailList { get; set; }
     }
 }

@@ -4,7 +4,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class PaymentModeEditDTO
     {
-        public string Map { get; set; }
         public string PAYMENT_MODE_ID { get; set; }
     }
 }

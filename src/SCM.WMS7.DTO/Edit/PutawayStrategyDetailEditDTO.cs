@@ -2,5 +2,13 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class PutawayStrategyDetailEditDTO
     {
+        public decimal LINE_ID { get; set; }
+        public string OPERATOR { get; set; }
+        public string PUTAWAY_STRATEGY_ID { get; set; }
+        public string TABLE_FIELD { get; set; }
+        public string VALUE_FIELD { get; set; }
+        public string VALUE_FIELD_NAME { get; set; }
+        public string VALUE_TABLE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

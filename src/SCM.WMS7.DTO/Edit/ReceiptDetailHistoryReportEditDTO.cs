@@ -12,7 +12,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal COMPLETE_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        public string ClearInDtoUserInfo { get; set; }
         public string DAMAGE_REASON_SC { get; set; }
         public string DN_NO { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -62,12 +61,11 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
-        public string NonMap { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }

@@ -42,7 +42,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? LOT_ATTR29 { get; set; }
         public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        public string Map { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
@@ -60,7 +59,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIPT_SERIAL_UDF9 { get; set; }
         public string SERIAL_GUID { get; set; }
         public string SERIAL_NO { get; set; }
-        public int SERIAL_STATUS { get; set; }
+        public string SERIAL_STATUS { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_PROPERTY { get; set; }

@@ -4,8 +4,8 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ReviewPackingRuleEditDTO
     {
-        public string CONSTRAINT_FILTERS { get; set; }
-        public string EFFECT_FILTERS { get; set; }
+        public List<ReviewPackingConstraintFilterEditDTO> CONSTRAINT_FILTERS { get; set; }
+        public List<ReviewPackingEffectFilterEditDTO> EFFECT_FILTERS { get; set; }
         public string OWNER_ID { get; set; }
         public string REVIEW_PACKING_RULE_ID { get; set; }
     }

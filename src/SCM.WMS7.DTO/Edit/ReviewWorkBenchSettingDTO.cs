@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ReviewWorkBenchSettingDTO
     {
-        public string SettingPageConfig { get; set; }
+        public ReviewWorkBenchSettingPageConfig SettingPageConfig { get; set; }
         public string USER_ID { get; set; }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
-    public class SalesShippingOrderDTO
+    public class SalesShippingOrderDTO : SCM.WMS7.DTO.CustomsDeclaration.DRADERA.ImportBaseDTO
     {
         public string EXTERNAL_ORDER_ID { get; set; }
         public string Id { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     public class SaveInvCountDetailEditDTO
     {
         public string CASE_ID { get; set; }
-        public decimal? COUNT_QTY { get; set; }
+        public decimal COUNT_QTY { get; set; }
         public decimal DIFF_QTY { get; set; }
         public string IC_DUDF1 { get; set; }
         public string IC_DUDF10 { get; set; }
@@ -19,7 +19,7 @@ namespace SCM.WMS7.DTO.Edit
         public string IC_DUDF9 { get; set; }
         public string INVCOUNT_DETAIL_TYPE { get; set; }
         public string INVCOUNT_ID { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string IS_DIFF { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }

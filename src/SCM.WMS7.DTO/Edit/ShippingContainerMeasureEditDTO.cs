@@ -6,7 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public decimal? HEIGHT { get; set; }
         public decimal? LENGTH { get; set; }
-        public string Map { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public decimal? WIDTH { get; set; }

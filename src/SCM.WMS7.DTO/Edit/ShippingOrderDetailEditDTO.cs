@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ALLOCATE_CONTROL { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
         public string ALT_SKU_ID { get; set; }
-        public string APPOINT_DETAIL_VALUE { get; set; }
+        public decimal? APPOINT_DETAIL_VALUE { get; set; }
         public decimal? APPOINT_QTY { get; set; }
         public string BOM_SKU { get; set; }
         public string CASE_ID { get; set; }
@@ -73,7 +73,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
         public string LINE_UDF1 { get; set; }
-        public string LINE_VALUE { get; set; }
+        public decimal? LINE_VALUE { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOTATTR_CONSTRAINT_ID { get; set; }
@@ -105,9 +105,9 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public List<ConstraintsDetailEditDTO> LotAttrConstraintDetails { get; set; }
         public decimal? NET_WGT { get; set; }
@@ -124,7 +124,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PACK_UOM3 { get; set; }
         public decimal? PACK_UOM_RATE { get; set; }
         public decimal? PICKED_QTY { get; set; }
-        public decimal PREALLOCATED_QTY { get; set; }
+        public decimal? PREALLOCATED_QTY { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
         public decimal? PRICE { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
@@ -206,5 +206,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal NORMAL_ALLOC_QTY { get; set; }
         public decimal? REPLENISHMENT_QTY { get; set; }
         public string SHIPPING_ORDER_DETAIL_ID { get; set; }
+        public string CUSTOMER_SKU_ID { get; set; }
     }
 }

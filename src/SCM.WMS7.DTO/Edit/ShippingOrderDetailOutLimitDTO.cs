@@ -52,7 +52,6 @@ namespace SCM.WMS7.DTO.Edit
         public string LOTATTR_CONSTRAINT_ID { get; set; }
         public string LOTTABLE09 { get; set; }
         public string LPN_ID { get; set; }
-        public string MapTo { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal NORMAL_ALLOC_QTY { get; set; }
         public string OPERATOR_USER { get; set; }

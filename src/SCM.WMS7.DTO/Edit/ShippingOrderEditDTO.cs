@@ -27,7 +27,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CLIENT_ID { get; set; }
         public string CLIENT_NAME { get; set; }
         public DateTime? CLOSED_DATE { get; set; }
-        public decimal? CONTAINER_QTY { get; set; }
+        public decimal CONTAINER_QTY { get; set; }
         public string CONTAINER_TYPE_SC { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
@@ -73,14 +73,13 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_WAVE { get; set; }
         public string LOADING_TYPE_SC { get; set; }
         public string LOC_CONVERGE { get; set; }
-        public string Map { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public string ORDER_FROM_SC { get; set; }
         public string ORDER_GROUP { get; set; }
         public string ORDER_STATUS { get; set; }
         public string ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
-        public string ORDER_VALUE { get; set; }
+        public decimal? ORDER_VALUE { get; set; }
         public string ORIGINAL_EXTERNAL_ORDER_ID { get; set; }
         public string ORIGINAL_SO_ID { get; set; }
         public string OUTBOUND_ID { get; set; }
@@ -91,7 +90,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PLACE_DISCHARGE { get; set; }
         public string PREALLOCATED_STATUS_SC { get; set; }
         public string PRIORITY { get; set; }
-        public decimal PRODUCT_LINE { get; set; }
+        public string PRODUCT_LINE { get; set; }
         public decimal? PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
         public DateTime? REQUEST_ARRIVAL_DATE { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }

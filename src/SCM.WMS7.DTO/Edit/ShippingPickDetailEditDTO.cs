@@ -18,5 +18,7 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_ID { get; set; }
         public string WHOLE_SCATTERED_BAG { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
+        public string LPN_ID { get; set; }
+        public string CASE_ID { get; set; }
     }
 }

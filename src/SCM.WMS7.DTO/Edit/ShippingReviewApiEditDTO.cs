@@ -18,5 +18,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string TO_LPN_ID { get; set; }
+        public decimal? GENERAL_LOAD_QTY { get; set; }
     }
 }

@@ -7,7 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string ID { get; set; }
         public string LPN_CODE { get; set; }
         public string LPN_NAME { get; set; }
-        public string Map { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
         public string SKU_ID { get; set; }

@@ -59,7 +59,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
         public string WH_NAME { get; set; }
-        public decimal? WMS_LINE_ID { get; set; }
+        public decimal WMS_LINE_ID { get; set; }
         public string WMS_ORDER_ID { get; set; }
     }
 }

@@ -2,5 +2,15 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class TaskAssignRuleFilterEditDTO
     {
+        public string FILTER_FIELD { get; set; }
+        public string FILTER_TABLE { get; set; }
+        public string FILTER_VALUE { get; set; }
+        public string GROUP { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOGIC { get; set; }
+        public string OPERATOR { get; set; }
+        public string RULE_FIELD { get; set; }
+        public decimal SEQ_NO { get; set; }
+        public string TASK_ASSIGN_RULE_ID { get; set; }
     }
 }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class UserLisenseDetailEditDTO
     {
+        public string IS_ACTIVE { get; set; }
+        public string TASK_GAIN_SEQ_TYPE { get; set; }
+        public string TASK_LOAD_MODE { get; set; }
+        public string USER_ID { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public string BUSINESS_TYPE { get; set; }
         public string CALCULATION_WAY { get; set; }
         public string DEDUCTION_WAY { get; set; }
-        public string DEDUCT_POINT_LIST { get; set; }
+        public List<WhKPIRuleDeductPointEditDTO> DEDUCT_POINT_LIST { get; set; }
         public string IS_ACTIVE { get; set; }
         public string KPI_RULE_ID { get; set; }
         public string KPI_RULE_NAME { get; set; }
@@ -16,6 +16,6 @@ namespace SCM.WMS7.DTO.Edit
         public string QUERY_TIME_FIELD { get; set; }
         public string SCORING_WAY { get; set; }
         public string TIMER_ID { get; set; }
-        public string TIME_EFFECTIVENESS_LIST { get; set; }
+        public List<WhKPIRuleTimeEffectivenessEditDTO> TIME_EFFECTIVENESS_LIST { get; set; }
     }
 }

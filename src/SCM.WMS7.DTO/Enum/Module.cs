@@ -83,5 +83,12 @@ namespace SCM.WMS7.DTO.Enum
         库存移动,
         拣货播种,
         Wave,
+        VAS,
+        Location,
+        Automation,
+        LPNModify,
+        LpnQuery,
+        LPN,
+        UDF,
     }
 }

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class PointingCategoryDTO
+    public class PointingCategoryDTO
     {
+        public string GRID_PORT_AREA_ID { get; set; }
+        public string GRID_PORT_ZONE_ID { get; set; }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.ExpandAttribute
 {
-    public class ShippingWaveStockPickQueryResponeDTO
+    public class ShippingWaveStockPickQueryResponeDTO : SCM.WMS7.DTO.Api.IsDataCompleted
     {
         public bool IS_FLLING_PROGRAMING { get; set; }
         public string LOC { get; set; }
@@ -18,5 +18,6 @@ namespace SCM.WMS7.DTO.ExpandAttribute
         public string SKU_LOC_CONVERGE_REMARK_ATTR3 { get; set; }
         public string SKU_NAME { get; set; }
         public string SOD_REMARK { get; set; }
+        public bool IsCompleted { get; set; }
     }
 }

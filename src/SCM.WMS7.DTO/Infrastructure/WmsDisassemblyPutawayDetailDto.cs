@@ -19,5 +19,8 @@ namespace SCM.WMS7.DTO.Infrastructure
         public string TO_LPN_ID { get; set; }
         public string UNIT_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ORDER_CATEGORY { get; set; }
+        public string PROCESS_STATUS_NAME { get; set; }
+        public string ORDER_CATEGORY_NAME { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string ABC_ANALYSIS_ID { get; set; }
         public decimal ABC_ANALYSIS_LEVEL { get; set; }
-        public decimal ORIGINAL_SKU_ABC { get; set; }
+        public string ORIGINAL_SKU_ABC { get; set; }
         public decimal SEQ_NO { get; set; }
     }
 }

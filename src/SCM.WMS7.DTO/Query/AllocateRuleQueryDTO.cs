@@ -2,5 +2,10 @@ namespace SCM.WMS7.DTO.Query
 {
     public class AllocateRuleQueryDTO
     {
+        public string ALLOCATE_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_DEFAULT { get; set; }
+        public string ROW_VERSION { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -2,5 +2,23 @@ namespace SCM.WMS7.DTO.Query
 {
     public class AssemblyBomDetailQueryDTO
     {
+        public decimal? ALLOCATED_QTY { get; set; }
+        public decimal? ASSEMBLED_QTY { get; set; }
+        public decimal? ASSEMBLY_BOM_QTY { get; set; }
+        public string ASSEMBLY_ID { get; set; }
+        public decimal? BOM_QTY { get; set; }
+        public decimal DIFF_RATE { get; set; }
+        public string IS_CONSUMABLES { get; set; }
+        public string IS_INHERIT_LOT { get; set; }
+        public string IS_MAIN_CONPONENT { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal? PICKED_QTY { get; set; }
+        public decimal SCRAP_RATE { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public decimal? STOCKUP_QTY { get; set; }
+        public int STOCKUP_STATUS_SC { get; set; }
+        public string WH_ID { get; set; }
     }
 }

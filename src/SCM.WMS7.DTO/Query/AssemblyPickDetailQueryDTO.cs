@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? ASSEMBLED_QTY { get; set; }
         public string ASSEMBLY_ID { get; set; }
         public string ASSEMBLY_PICK_ID { get; set; }
-        public decimal? HAVDOVER_QTY { get; set; }
+        public decimal HAVDOVER_QTY { get; set; }
         public decimal? LINE_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string TO_CASE_ID { get; set; }

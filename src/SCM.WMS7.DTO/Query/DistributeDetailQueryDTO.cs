@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public decimal? DISTRIBUTED_QTY { get; set; }
+        public decimal DISTRIBUTED_QTY { get; set; }
         public decimal DISTRIBUTE_QTY { get; set; }
         public string DISTRIBUTE_STATUS_DESC { get; set; }
         public string EA_UOM_ID { get; set; }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Query
 {
     public class EquipmentGpsQueryDTO
     {
+        public string GPS_GID { get; set; }
+        public string GPS_ID { get; set; }
+        public string GPS_NAME { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -26,7 +26,6 @@ namespace SCM.WMS7.DTO.Query
         public int ADJ_STATUS_SC { get; set; }
         public decimal? AVAELABEL_QTY { get; set; }
         public string CASE_ID { get; set; }
-        public string ClearInDtoUserInfo { get; set; }
         public decimal DIFF_QTY { get; set; }
         public string DIFF_REASON { get; set; }
         public string EA_UOM_ID { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
-        public decimal? CASE_LEVEL_QTY { get; set; }
+        public decimal CASE_LEVEL_QTY { get; set; }
         public string COUNTED_BY { get; set; }
         public DateTime? COUNTED_DATE { get; set; }
         public decimal COUNT_QTY { get; set; }
@@ -14,8 +14,8 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
         public string INVCOUNT_ID { get; set; }
-        public decimal? INV_CASE_QTY { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_CASE_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string KEY_LOT { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }

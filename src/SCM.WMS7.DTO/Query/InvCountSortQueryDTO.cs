@@ -2,5 +2,12 @@ namespace SCM.WMS7.DTO.Query
 {
     public class InvCountSortQueryDTO
     {
+        public decimal EXECUTE_SEQ_NO { get; set; }
+        public string INVCOUNT_RULE_ID { get; set; }
+        public string INV_COUNT_FIELD { get; set; }
+        public string INV_COUNT_SORT_MODE { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string TABLE_NAME { get; set; }
     }
 }

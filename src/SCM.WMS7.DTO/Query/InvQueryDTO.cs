@@ -62,7 +62,7 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LPN_ID { get; set; }
         public decimal USABLE_QTY { get; set; }
         public decimal? ALLOCATED_QTY { get; set; }
-        public decimal? HOLD_QTY { get; set; }
+        public decimal HOLD_QTY { get; set; }
         public string KEY_LOT { get; set; }
         public string LPN_REMARK { get; set; }
         public string LPN_UDF1 { get; set; }

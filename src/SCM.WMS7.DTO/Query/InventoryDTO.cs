@@ -35,11 +35,11 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public string LOT_ATTR26 { get; set; }
-        public string LOT_ATTR27 { get; set; }
-        public string LOT_ATTR28 { get; set; }
-        public string LOT_ATTR29 { get; set; }
-        public string LOT_ATTR30 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -48,5 +48,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string STORAGE_LOCATION { get; set; }
+        public string SKU_PROPERTY { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string KEY_LOT { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }
-        public decimal? ORDER_LINE_ID { get; set; }
+        public decimal ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string SERIAL_NO { get; set; }

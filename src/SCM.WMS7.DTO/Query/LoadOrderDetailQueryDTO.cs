@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? LINE_ID { get; set; }
         public string LOAD_ID { get; set; }
         public string LOAD_ORDER_ID { get; set; }
-        public decimal? LOAD_QTY { get; set; }
+        public decimal LOAD_QTY { get; set; }
         public string LOAD_STATUS { get; set; }
         public string LOD_UDF1 { get; set; }
         public string LOD_UDF2 { get; set; }

@@ -14,5 +14,6 @@ namespace SCM.WMS7.DTO.Query
         public string LocationID { get; set; }
         public decimal? LOAD_FACTOR { get; set; }
         public string LocationName { get; set; }
+        public string AREA_ID { get; set; }
     }
 }

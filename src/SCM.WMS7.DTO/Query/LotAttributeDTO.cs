@@ -31,11 +31,11 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public string LOT_ATTR26 { get; set; }
-        public string LOT_ATTR27 { get; set; }
-        public string LOT_ATTR28 { get; set; }
-        public string LOT_ATTR29 { get; set; }
-        public string LOT_ATTR30 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string SKU_PROPERTY { get; set; }

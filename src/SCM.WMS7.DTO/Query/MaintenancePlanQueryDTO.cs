@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class MaintenancePlanQueryDTO
     {
-        public DateTime? APPROACHING_EXPIRY_DATE { get; set; }
+        public decimal? APPROACHING_EXPIRY_DATE { get; set; }
         public decimal? GENERAL_MAINTENANCE_PERIOD { get; set; }
         public string MAINTENANCE_DIMENSION { get; set; }
         public string MAINTENANCE_ITEM { get; set; }

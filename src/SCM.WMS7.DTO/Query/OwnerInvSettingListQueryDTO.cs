@@ -2,5 +2,13 @@ namespace SCM.WMS7.DTO.Query
 {
     public class OwnerInvSettingListQueryDTO
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string EXECUTE_STEP_DESCR { get; set; }
+        public int EXECUTE_STEP_SC { get; set; }
+        public string GUID { get; set; }
+        public string INV_PS_GUID { get; set; }
+        public decimal? SEQ_NO { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -2,5 +2,15 @@ namespace SCM.WMS7.DTO.Query
 {
     public class OwnerInvSettingUdfQueryDTO
     {
+        public string BUTTON_NAME { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string EXECUTE_STEP_CODE { get; set; }
+        public string EXECUTE_STEP_DESCR { get; set; }
+        public string GUID { get; set; }
+        public string INV_PS_GUID { get; set; }
+        public string REV_BUTTON_NAME { get; set; }
+        public decimal? SEQ_NO { get; set; }
+        public string WH_ID { get; set; }
     }
 }

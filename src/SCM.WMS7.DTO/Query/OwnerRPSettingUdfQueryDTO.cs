@@ -2,5 +2,19 @@ namespace SCM.WMS7.DTO.Query
 {
     public class OwnerRPSettingUdfQueryDTO
     {
+        public string BUTTON_NAME { get; set; }
+        public string CHECK_FUNCTION { get; set; }
+        public string COMPLETE_STATUS { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUST_STATUS_ID { get; set; }
+        public string CUST_STATUS_TYPE { get; set; }
+        public string EXECUTE_STEP_CODE { get; set; }
+        public string EXECUTE_STEP_DESCR { get; set; }
+        public string GUID { get; set; }
+        public string ORPS_GUID { get; set; }
+        public string PART_STATUS { get; set; }
+        public string REV_BUTTON_NAME { get; set; }
+        public string WH_ID { get; set; }
     }
 }

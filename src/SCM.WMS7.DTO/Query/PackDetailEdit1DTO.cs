@@ -5,5 +5,10 @@ namespace SCM.WMS7.DTO.Query
     public class PackDetailEdit1DTO
     {
         public string PACK_LEVEL { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? LENGTH { get; set; }
+        public decimal? WIDTH { get; set; }
+        public decimal? HEIGHT { get; set; }
+        public decimal? VOLUME { get; set; }
     }
 }

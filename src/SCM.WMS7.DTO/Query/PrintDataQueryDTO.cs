@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class PrintDataQueryDTO
     {
-        public string DetailSummary { get; set; }
+        public List<PrintData> DetailSummary { get; set; }
         public List<PrintData> Details { get; set; }
         public List<PrintData> Header { get; set; }
         public List<string> HeaderLayout { get; set; }

@@ -2,5 +2,9 @@ namespace SCM.WMS7.DTO.Query
 {
     public class QcRuleQueryDTO
     {
+        public string IS_ACTIVE { get; set; }
+        public string IS_DEFAULT { get; set; }
+        public string QC_RULE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

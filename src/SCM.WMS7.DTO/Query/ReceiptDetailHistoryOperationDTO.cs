@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string GUID { get; set; }
         public string OWNER_ID { get; set; }
         public ReceiptEditDTO RECEIPT { get; set; }
-        public string RECEIPT_DETAIL_HISTORY { get; set; }
+        public List<ReceiptDetailHistoryQueryDTO> RECEIPT_DETAIL_HISTORY { get; set; }
         public string RECEIPT_ID { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR03 { get; set; }
         public string LOT_ATTR13 { get; set; }
         public string RECEIPT_ID { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
     }
 }

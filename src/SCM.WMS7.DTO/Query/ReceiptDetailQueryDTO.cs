@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
-        public string LOT { get; set; }
+        public ReceiptDetailLotQueryDTO LOT { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }

@@ -7,8 +7,8 @@ namespace SCM.WMS7.DTO.Query
     {
         public string OWNER_ID { get; set; }
         public ReceiptEditDTO RECEIPT { get; set; }
-        public string RECEIPT_DETAIL { get; set; }
-        public string RECEIPT_DETAIL_HISTORY { get; set; }
+        public List<SCM.WMS7.DTO.Edit.ReceiptDetailEditDTO> RECEIPT_DETAIL { get; set; }
+        public List<ReceiptDetailHistoryQueryDTO> RECEIPT_DETAIL_HISTORY { get; set; }
         public string RECEIPT_ID { get; set; }
     }
 }

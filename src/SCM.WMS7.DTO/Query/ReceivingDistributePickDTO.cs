@@ -4,12 +4,12 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ReceivingDistributePickDTO
     {
-        public string BULK_COUNT { get; set; }
-        public string CASE_COUNT { get; set; }
+        public decimal BULK_COUNT { get; set; }
+        public decimal CASE_COUNT { get; set; }
         public string CUSTOMER_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public string SKU_ID { get; set; }

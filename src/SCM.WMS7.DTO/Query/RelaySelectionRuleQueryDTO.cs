@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class RelaySelectionRuleQueryDTO
     {
+        public string RELAY_SELECTION_ID { get; set; }
     }
 }

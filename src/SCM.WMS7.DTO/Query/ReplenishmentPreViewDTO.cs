@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string AVAILABLE_BOX { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public decimal? CASE_FINISHED_QTY { get; set; }
-        public string CASE_QTY { get; set; }
+        public decimal CASE_QTY { get; set; }
         public string DISPATCH_HEADER_ID { get; set; }
         public decimal? DN_FINISHED_QTY { get; set; }
         public decimal? DN_ORDER_QTY { get; set; }
@@ -38,7 +38,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACTH_NO { get; set; }
         public decimal? PIECE_FINISHED_QTY { get; set; }
         public decimal? PIECE_ORDER_QTY { get; set; }
-        public string PRIORITY_LEVEL { get; set; }
+        public decimal PRIORITY_LEVEL { get; set; }
         public string PRIPRITY { get; set; }
         public string RECEIPT_LPN_ID { get; set; }
         public string REPLENISHMENT_BATCH { get; set; }

@@ -15,5 +15,7 @@ namespace SCM.WMS7.DTO.Query
         public string STATUS_DESC { get; set; }
         public int? WHOLE_CASE_QTY { get; set; }
         public string LOC_CONVERGE { get; set; }
+        public string SHIPPING_CONTAINER_TYPE { get; set; }
+        public string SHIPPING_CONTAINER_TYPE_DESC { get; set; }
     }
 }

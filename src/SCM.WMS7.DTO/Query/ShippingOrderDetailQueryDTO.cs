@@ -10,7 +10,6 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_LOT { get; set; }
         public decimal? LINE_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
-        public string Map { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }

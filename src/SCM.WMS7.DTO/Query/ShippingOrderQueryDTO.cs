@@ -29,5 +29,9 @@ namespace SCM.WMS7.DTO.Query
         public string WAVE_ID { get; set; }
         public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }
         public string STOP { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public decimal? TOTAL_ORDER_QTY { get; set; }
+        public decimal? TOTAL_PICKED_QTY { get; set; }
+        public string LOC_CONVERGE { get; set; }
     }
 }

@@ -29,7 +29,6 @@ namespace SCM.WMS7.DTO.Query
         public string COMPONENT_SKU_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        public string ClearInDtoUserInfo { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
         public string DOOR { get; set; }
         public string DROP_ID { get; set; }
@@ -63,7 +62,6 @@ namespace SCM.WMS7.DTO.Query
         public string LPN_DETAIL_ID { get; set; }
         public string LPN_ID { get; set; }
         public string MATERIAL_SKU_ID { get; set; }
-        public string NonMap { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORDER_LINE { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }

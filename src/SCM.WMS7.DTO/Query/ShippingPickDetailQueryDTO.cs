@@ -90,5 +90,7 @@ namespace SCM.WMS7.DTO.Query
         public string DROP_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string LOT_ATTR02 { get; set; }
+        public string ORDER_STATUS_DESCR { get; set; }
+        public string SOD_UDF11 { get; set; }
     }
 }

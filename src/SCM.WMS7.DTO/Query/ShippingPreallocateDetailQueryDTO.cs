@@ -19,7 +19,6 @@ namespace SCM.WMS7.DTO.Query
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PREALLOCATE_ID { get; set; }
         public string PREALLOCATE_LEVEL_SC { get; set; }
-        public string QtCopy { get; set; }
         public int RULE_TYPE_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }

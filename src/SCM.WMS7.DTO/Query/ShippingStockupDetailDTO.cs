@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
-    public class ShippingStockupDetailDTO
+    public class ShippingStockupDetailDTO : SCM.WMS7.DTO.Api.IsDataCompleted
     {
         public decimal? ACTURAL_PICK_QTY { get; set; }
         public string CARTON_ID { get; set; }

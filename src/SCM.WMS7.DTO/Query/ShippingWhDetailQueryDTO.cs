@@ -15,7 +15,6 @@ namespace SCM.WMS7.DTO.Query
         public string LOC_LEVEL { get; set; }
         public string LOC_USAGE_SC { get; set; }
         public string LPN_ID { get; set; }
-        public string Map { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }

@@ -8,9 +8,8 @@ namespace SCM.WMS7.DTO.Query
         public string ADJUST_LPN_OUT { get; set; }
         public string ADJUST_TON_IN { get; set; }
         public string ADJUST_TON_OUT { get; set; }
-        public decimal? EFFECTIVE_DATE { get; set; }
+        public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public string Map { get; set; }
         public string OWNER_ID { get; set; }
         public string RECEIPT_LPN { get; set; }
         public string RECEIPT_TON { get; set; }

@@ -2,5 +2,12 @@ namespace SCM.WMS7.DTO.Query
 {
     public class SkuStoreQueryDTO
     {
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_SKU_ID { get; set; }
+        public string GUID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -6,7 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public string Map { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? SHIPPING_LPN { get; set; }
         public decimal? SHIPPING_TON { get; set; }

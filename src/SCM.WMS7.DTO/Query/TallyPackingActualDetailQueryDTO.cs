@@ -2,5 +2,22 @@ namespace SCM.WMS7.DTO.Query
 {
     public class TallyPackingActualDetailQueryDTO
     {
+        public string CASE_ID { get; set; }
+        public string CHILD_CASE_ID { get; set; }
+        public string CHILD_CASE_TYPE { get; set; }
+        public string GUID { get; set; }
+        public string IS_REVIEW { get; set; }
+        public string NINE_CODE { get; set; }
+        public decimal ORDER_LINE_ID { get; set; }
+        public string PACKING_DETAIL_GUID { get; set; }
+        public string PACKING_PLAN_GUID { get; set; }
+        public decimal? PACKING_QTY { get; set; }
+        public string PICK_ID { get; set; }
+        public string PKG_NO { get; set; }
+        public decimal? REVIEW_QTY { get; set; }
+        public string SERIAL_NO { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string WORK_ORDER_ID { get; set; }
     }
 }

@@ -2,5 +2,12 @@ namespace SCM.WMS7.DTO.Query
 {
     public class TallyRuleQueryDTO
     {
+        public string IS_ACTIVE { get; set; }
+        public int PARENT_TALLY_RULES_GROUP_ID { get; set; }
+        public string PARENT_TALLY_RULES_ID { get; set; }
+        public string TALLY_CLASS { get; set; }
+        public string TALLY_RULES_ID { get; set; }
+        public string TALLY_RULE_COMPUTING_STRATEGY { get; set; }
+        public string TALLY_RULE_ID { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VInvLotLocLpnQueryDTO
     {
+        public decimal INV_DAYS { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string RECEIPT_ID { get; set; }
         public SkuQueryDTO SKU { get; set; }
         public string SKU_ID { get; set; }
-        public string SKU_UDF { get; set; }
+        public SkuUdfQueryDTO SKU_UDF { get; set; }
         public decimal? LINE_ID { get; set; }
     }
 }

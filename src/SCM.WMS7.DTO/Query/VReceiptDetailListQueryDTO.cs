@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal PREQC_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }
-        public decimal RECEIVED_QTY { get; set; }
+        public decimal? RECEIVED_QTY { get; set; }
         public decimal REJECTED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string LOC { get; set; }

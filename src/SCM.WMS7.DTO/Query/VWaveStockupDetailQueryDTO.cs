@@ -27,7 +27,7 @@ namespace SCM.WMS7.DTO.Query
         public int STOCKUP_LNUM { get; set; }
         public string STOCKUP_VOL { get; set; }
         public string STOCKUP_WGT { get; set; }
-        public string TARE3 { get; set; }
+        public decimal? TARE3 { get; set; }
         public string TO_LOC_ID { get; set; }
         public string TO_LPN_ID { get; set; }
         public decimal? VOLUME3 { get; set; }

@@ -2,5 +2,12 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VasChargeQueryDTO
     {
+        public string BILLING_BUSINESS_TYPE_SC { get; set; }
+        public string CHARGE_OBJECT_ID { get; set; }
+        public string CHARGE_OBJECT_NAME { get; set; }
+        public string CONTRACT_TYPE_SC { get; set; }
+        public DateTime? VAS_BILLING_DATE { get; set; }
+        public string VAS_CHARGE_ID { get; set; }
+        public decimal VAS_CHARGE_STATUS { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR01 { get; set; }
-        public string LOT_ATTRIBUTE { get; set; }
+        public LotAttributeQueryDTO LOT_ATTRIBUTE { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public string SKU_UDF { get; set; }
+        public SkuUdfQueryDTO SKU_UDF { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public string UOM_ID { get; set; }
         public string WAVE_ID { get; set; }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string ORDER_TYPE_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PICK_LOC { get; set; }
         public decimal SEQ_NO { get; set; }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public bool IS_HAVE_SUIT { get; set; }
         public string OWNER_ID { get; set; }
         public string WAVE_ID { get; set; }
+        public string LOC_CONVERGE { get; set; }
     }
 }

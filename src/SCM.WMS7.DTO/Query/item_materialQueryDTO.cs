@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Query
 {
     public class item_materialQueryDTO
     {
+        public string GUID { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.UnitMapping
 {
-    public static class VShippingPickOrder
+    public class VShippingPickOrder
     {
+        public string SHIPPING_ORDER_ID { get; set; }
     }
 }

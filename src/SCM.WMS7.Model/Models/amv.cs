@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table amv: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("amv")]
-    public partial class amv
-    {
-    }
+    /// <summary>A value of (SKU_ID, MOVE_PUTAWAY_RULE_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record amv<T1, T2>(T1 SKU_ID, T2 MOVE_PUTAWAY_RULE_ID);
 }

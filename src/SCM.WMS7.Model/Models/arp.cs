@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table arp: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("arp")]
-    public partial class arp
-    {
-    }
+    /// <summary>A value of (Item1, Item2) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record arp<T1, T2>(T1 Item1, T2 Item2);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table bi: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("bi")]
-    public partial class bi
-    {
-    }
+    /// <summary>A value of (OTR_UDF7, Item2) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record bi<T1, T2>(T1 OTR_UDF7, T2 Item2);
 }

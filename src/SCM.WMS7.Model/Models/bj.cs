@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table bj: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("bj")]
-    public partial class bj
-    {
-    }
+    /// <summary>A value of (LINE_ID, OTRD_UDF8, OTRD_UDF9) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record bj<T1, T2, T3>(T1 LINE_ID, T2 OTRD_UDF8, T3 OTRD_UDF9);
 }

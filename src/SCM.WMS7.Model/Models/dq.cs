@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table dq: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("dq")]
-    public partial class dq
-    {
-    }
+    /// <summary>A value of (LOC, OWNER_ID, SKU_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record dq<T1, T2, T3>(T1 LOC, T2 OWNER_ID, T3 SKU_ID);
 }

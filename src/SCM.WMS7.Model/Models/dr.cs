@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table dr: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("dr")]
-    public partial class dr
-    {
-    }
+    /// <summary>A value of (LOC, SKU_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record dr<T1, T2>(T1 LOC, T2 SKU_ID);
 }

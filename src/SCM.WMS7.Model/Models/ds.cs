@@ -1,16 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table ds: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("ds")]
-    public partial class ds
-    {
-        public decimal ORDER_LINE_ID { get; set; }
-        public string SHIPPING_ORDER_ID { get; set; }
-    }
+    /// <summary>A value of (SHIPPING_ORDER_ID, ORDER_LINE_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record ds<T1, T2>(T1 SHIPPING_ORDER_ID, T2 ORDER_LINE_ID);
 }

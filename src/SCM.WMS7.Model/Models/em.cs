@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table em: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("em")]
-    public partial class em
-    {
-    }
+    /// <summary>A value of (OwnerId, SkuId, OrgObj) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record em<T1, T2, T3>(T1 OwnerId, T2 SkuId, T3 OrgObj);
 }

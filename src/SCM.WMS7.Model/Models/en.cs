@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table en: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("en")]
-    public partial class en
-    {
-    }
+    /// <summary>A value of (OWNER_ID, SKU_ID, PACK_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record en<T1, T2, T3>(T1 OWNER_ID, T2 SKU_ID, T3 PACK_ID);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table ew: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("ew")]
-    public partial class ew
-    {
-    }
+    /// <summary>A value of (LpnId, CaseId) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record ew<T1, T2>(T1 LpnId, T2 CaseId);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table fl: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("fl")]
-    public partial class fl
-    {
-    }
+    /// <summary>A value of (PT_LINE_ID, PUTAWAY_QTY) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record fl<T1, T2>(T1 PT_LINE_ID, T2 PUTAWAY_QTY);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table fp: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("fp")]
-    public partial class fp
-    {
-    }
+    /// <summary>A value of (Data, Qty, IsComplete) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record fp<T1, T2, T3>(T1 Data, T2 Qty, T3 IsComplete);
 }

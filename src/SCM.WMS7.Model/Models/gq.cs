@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table gq: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("gq")]
-    public partial class gq
-    {
-    }
+    /// <summary>A value of (Key, Value) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record gq<T1, T2>(T1 Key, T2 Value);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table gs: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("gs")]
-    public partial class gs
-    {
-    }
+    /// <summary>A value of (SKU_ID, LOC, LPN_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record gs<T1, T2, T3>(T1 SKU_ID, T2 LOC, T3 LPN_ID);
 }

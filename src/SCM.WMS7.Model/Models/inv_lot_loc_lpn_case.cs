@@ -56,7 +56,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? LOT_ATTR27 { get; set; }
         public decimal? LOT_ATTR28 { get; set; }
         public decimal? LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LOT_ATTR31 { get; set; }
         public string LOT_ATTR32 { get; set; }
         public string LOT_ATTR33 { get; set; }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table kl: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("kl")]
-    public partial class kl
-    {
-    }
+    /// <summary>A value of (SOD_UDF7, Item2, UDF10_VAL) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record kl<T1, T2, T3>(T1 SOD_UDF7, T2 Item2, T3 UDF10_VAL);
 }

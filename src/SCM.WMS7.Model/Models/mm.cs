@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table mm: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("mm")]
-    public partial class mm
-    {
-    }
+    /// <summary>A value of (RECEIPT_ID, LPN_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record mm<T1, T2>(T1 RECEIPT_ID, T2 LPN_ID);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table ny: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("ny")]
-    public partial class ny
-    {
-    }
+    /// <summary>A value of (RECEIPT_ID, SERIAL_NO) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record ny<T1, T2>(T1 RECEIPT_ID, T2 SERIAL_NO);
 }

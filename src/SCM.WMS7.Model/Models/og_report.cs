@@ -10,5 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("og_report")]
     public partial class og_report
     {
+        public string OUTGOING_ID { get; set; }
+        public string OWNER_ID { get; set; }
     }
 }

@@ -6,9 +6,26 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table pos_trans_request_record: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(GUID))]
     [Table("pos_trans_request_record")]
     public partial class pos_trans_request_record
     {
+        public string APPIDKEY { get; set; }
+        public string APP_TYPE { get; set; }
+        public string BANK_ORDER_NO { get; set; }
+        public string BILL_NO { get; set; }
+        public string C_TO_B_QRCODE { get; set; }
+        public string ERP_ORDER_NO { get; set; }
+        public string GUID { get; set; }
+        public string LRC_CHECK { get; set; }
+        public string MIX_CODE { get; set; }
+        public string POS_EMPLEE_NO { get; set; }
+        public string POS_NO { get; set; }
+        public DateTime RECORD_DATE { get; set; }
+        public string SEND_DATA { get; set; }
+        public string TRANS_AMOUNT { get; set; }
+        public string TRANS_DATE_OLD { get; set; }
+        public string TRANS_REFER_NO { get; set; }
+        public string TRANS_TYPE { get; set; }
     }
 }

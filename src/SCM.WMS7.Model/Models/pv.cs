@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table pv: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("pv")]
-    public partial class pv
-    {
-    }
+    /// <summary>A value of (SKU_ID, OWNER_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record pv<T1, T2>(T1 SKU_ID, T2 OWNER_ID);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table qj: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("qj")]
-    public partial class qj
-    {
-    }
+    /// <summary>A value of (INVCOUNT_ID, WH_GID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record qj<T1, T2>(T1 INVCOUNT_ID, T2 WH_GID);
 }

@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public DateTime? CREATED_DATE { get; set; }
         public string IS_RECEIPT_PALLETIZED { get; set; }
+        public string RECEIPT_ID { get; set; }
         public int RECEIPT_STATUS_SC { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
         public decimal TOTAL_EXPECTED_QTY { get; set; }

@@ -44,11 +44,11 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public string LOT_ATTR26 { get; set; }
-        public string LOT_ATTR27 { get; set; }
-        public string LOT_ATTR28 { get; set; }
-        public string LOT_ATTR29 { get; set; }
-        public string LOT_ATTR30 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
@@ -56,7 +56,7 @@ namespace SCM.WMS7.Model.Models
         public string RDH_GUID { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
-        public int RECEIPT_SERIAL_STATUS { get; set; }
+        public SCM.WMS7.DTO.Enum.ReceiptSerialStatus RECEIPT_SERIAL_STATUS { get; set; }
         public string RSDH_UDF1 { get; set; }
         public string RSDH_UDF3 { get; set; }
         public string SERIAL_GUID { get; set; }

@@ -197,7 +197,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<allocate_strategy> allocate_strategy { get; set; }
         public virtual DbSet<allocation_rule> allocation_rule { get; set; }
         public virtual DbSet<allocationrule_criteria_detail> allocationrule_criteria_detail { get; set; }
-        public virtual DbSet<amv> amv { get; set; }
         public virtual DbSet<appointment_in> appointment_in { get; set; }
         public virtual DbSet<appointment_out> appointment_out { get; set; }
         public virtual DbSet<aq_vinv_lotattribute05> aq_vinv_lotattribute05 { get; set; }
@@ -205,7 +204,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<area_container> area_container { get; set; }
         public virtual DbSet<area_detail> area_detail { get; set; }
         public virtual DbSet<area_use_carton_setting> area_use_carton_setting { get; set; }
-        public virtual DbSet<arp> arp { get; set; }
         public virtual DbSet<assembly_bom_detail> assembly_bom_detail { get; set; }
         public virtual DbSet<assembly_detail> assembly_detail { get; set; }
         public virtual DbSet<assembly_order> assembly_order { get; set; }
@@ -223,7 +221,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<batch_edit_rule> batch_edit_rule { get; set; }
         public virtual DbSet<batch_edit_rule_detail> batch_edit_rule_detail { get; set; }
         public virtual DbSet<batch_edit_rule_filter> batch_edit_rule_filter { get; set; }
-        public virtual DbSet<bi> bi { get; set; }
         public virtual DbSet<billing_contract> billing_contract { get; set; }
         public virtual DbSet<billing_contract_detail> billing_contract_detail { get; set; }
         public virtual DbSet<billing_contract_payment_mode> billing_contract_payment_mode { get; set; }
@@ -254,7 +251,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<billing_statement_payment> billing_statement_payment { get; set; }
         public virtual DbSet<billing_statement_receipt> billing_statement_receipt { get; set; }
         public virtual DbSet<billing_table> billing_table { get; set; }
-        public virtual DbSet<bj> bj { get; set; }
         public virtual DbSet<bno> bno { get; set; }
         public virtual DbSet<bom> bom { get; set; }
         public virtual DbSet<bom_detail> bom_detail { get; set; }
@@ -334,10 +330,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<distribute_rule_detail> distribute_rule_detail { get; set; }
         public virtual DbSet<distribute_rule_relation> distribute_rule_relation { get; set; }
         public virtual DbSet<do_print_detail> do_print_detail { get; set; }
-        public virtual DbSet<dq> dq { get; set; }
-        public virtual DbSet<dr> dr { get; set; }
         public virtual DbSet<driver> driver { get; set; }
-        public virtual DbSet<ds> ds { get; set; }
         public virtual DbSet<early_warning_calc_field> early_warning_calc_field { get; set; }
         public virtual DbSet<early_warning_notice_template> early_warning_notice_template { get; set; }
         public virtual DbSet<early_warning_result_contract> early_warning_result_contract { get; set; }
@@ -350,9 +343,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<ecp_padheight> ecp_padheight { get; set; }
         public virtual DbSet<ecp_stock_loc_map> ecp_stock_loc_map { get; set; }
         public virtual DbSet<electronic_book> electronic_book { get; set; }
-        public virtual DbSet<em> em { get; set; }
         public virtual DbSet<employees> employees { get; set; }
-        public virtual DbSet<en> en { get; set; }
         public virtual DbSet<equipment_cargo> equipment_cargo { get; set; }
         public virtual DbSet<equipment_gps> equipment_gps { get; set; }
         public virtual DbSet<equipment_management> equipment_management { get; set; }
@@ -365,20 +356,17 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<event_log> event_log { get; set; }
         public virtual DbSet<evtatro_engineer_vinv> evtatro_engineer_vinv { get; set; }
         public virtual DbSet<evtatro_physical_vinv> evtatro_physical_vinv { get; set; }
-        public virtual DbSet<ew> ew { get; set; }
         public virtual DbSet<exception_desc> exception_desc { get; set; }
         public virtual DbSet<exit_assign_rule> exit_assign_rule { get; set; }
         public virtual DbSet<exit_assign_rule_detail> exit_assign_rule_detail { get; set; }
         public virtual DbSet<exppress_companyto_suppliercode> exppress_companyto_suppliercode { get; set; }
         public virtual DbSet<ext_supplier> ext_supplier { get; set; }
-        public virtual DbSet<fl> fl { get; set; }
         public virtual DbSet<flow_strategy_dtl> flow_strategy_dtl { get; set; }
         public virtual DbSet<flw_adj_types> flw_adj_types { get; set; }
         public virtual DbSet<flw_cnt_types> flw_cnt_types { get; set; }
         public virtual DbSet<flw_exec_modes> flw_exec_modes { get; set; }
         public virtual DbSet<flw_ob_rcpt_types> flw_ob_rcpt_types { get; set; }
         public virtual DbSet<flw_ob_types> flw_ob_types { get; set; }
-        public virtual DbSet<fp> fp { get; set; }
         public virtual DbSet<freight_rate_bill> freight_rate_bill { get; set; }
         public virtual DbSet<function_status> function_status { get; set; }
         public virtual DbSet<functionlut> functionlut { get; set; }
@@ -387,9 +375,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<garbetro_wcs_task_confirm> garbetro_wcs_task_confirm { get; set; }
         public virtual DbSet<generate_task_rule> generate_task_rule { get; set; }
         public virtual DbSet<generate_task_rule_detail> generate_task_rule_detail { get; set; }
-        public virtual DbSet<gk> gk { get; set; }
         public virtual DbSet<go_list> go_list { get; set; }
-        public virtual DbSet<gq> gq { get; set; }
         public virtual DbSet<grid_port> grid_port { get; set; }
         public virtual DbSet<grid_port_order_filter> grid_port_order_filter { get; set; }
         public virtual DbSet<grid_port_rule> grid_port_rule { get; set; }
@@ -398,7 +384,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<grid_port_sequence> grid_port_sequence { get; set; }
         public virtual DbSet<group_support_rule> group_support_rule { get; set; }
         public virtual DbSet<group_support_strategy> group_support_strategy { get; set; }
-        public virtual DbSet<gs> gs { get; set; }
         public virtual DbSet<handlabel_order> handlabel_order { get; set; }
         public virtual DbSet<handlabel_order_detail> handlabel_order_detail { get; set; }
         public virtual DbSet<handlabel_order_status> handlabel_order_status { get; set; }
@@ -482,8 +467,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<kitting_type> kitting_type { get; set; }
         public virtual DbSet<kitting_type_soflow> kitting_type_soflow { get; set; }
         public virtual DbSet<kitting_type_wo_flow> kitting_type_wo_flow { get; set; }
-        public virtual DbSet<kl> kl { get; set; }
-        public virtual DbSet<kr> kr { get; set; }
         public virtual DbSet<label> label { get; set; }
         public virtual DbSet<label_generate_rule> label_generate_rule { get; set; }
         public virtual DbSet<label_manage> label_manage { get; set; }
@@ -536,12 +519,12 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<manual_allocate> manual_allocate { get; set; }
         public virtual DbSet<manufacture_plan> manufacture_plan { get; set; }
         public virtual DbSet<manufacture_required> manufacture_required { get; set; }
+        public virtual DbSet<mc_order_bill> mc_order_bill { get; set; }
         public virtual DbSet<merge_rule> merge_rule { get; set; }
         public virtual DbSet<merge_rule_detail> merge_rule_detail { get; set; }
         public virtual DbSet<merge_rule_filter_detail> merge_rule_filter_detail { get; set; }
         public virtual DbSet<message_err_subscription> message_err_subscription { get; set; }
         public virtual DbSet<mh_uom> mh_uom { get; set; }
-        public virtual DbSet<mm> mm { get; set; }
         public virtual DbSet<mobile_menu_action> mobile_menu_action { get; set; }
         public virtual DbSet<mobile_menu_dtl> mobile_menu_dtl { get; set; }
         public virtual DbSet<multi_platform> multi_platform { get; set; }
@@ -549,7 +532,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<multipoint_carry_rule_detail> multipoint_carry_rule_detail { get; set; }
         public virtual DbSet<next_number_gen> next_number_gen { get; set; }
         public virtual DbSet<norveria_productuse_record> norveria_productuse_record { get; set; }
-        public virtual DbSet<ny> ny { get; set; }
         public virtual DbSet<ob_item_event_lut> ob_item_event_lut { get; set; }
         public virtual DbSet<ob_order_strategy> ob_order_strategy { get; set; }
         public virtual DbSet<ob_order_strategy_detail> ob_order_strategy_detail { get; set; }
@@ -614,7 +596,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<pfep_production_line> pfep_production_line { get; set; }
         public virtual DbSet<pfep_vendor> pfep_vendor { get; set; }
         public virtual DbSet<platform> platform { get; set; }
-        public virtual DbSet<pm> pm { get; set; }
         public virtual DbSet<pos_trans_reponse_record> pos_trans_reponse_record { get; set; }
         public virtual DbSet<pos_trans_request_record> pos_trans_request_record { get; set; }
         public virtual DbSet<postcode_tonedeliverylocation> postcode_tonedeliverylocation { get; set; }
@@ -651,7 +632,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<putaway_strategy_sql> putaway_strategy_sql { get; set; }
         public virtual DbSet<putaway_task> putaway_task { get; set; }
         public virtual DbSet<putaway_task_detail> putaway_task_detail { get; set; }
-        public virtual DbSet<pv> pv { get; set; }
         public virtual DbSet<qc> qc { get; set; }
         public virtual DbSet<qc_detail> qc_detail { get; set; }
         public virtual DbSet<qc_detail_history> qc_detail_history { get; set; }
@@ -660,7 +640,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<qc_rule_detail> qc_rule_detail { get; set; }
         public virtual DbSet<qc_rule_detail_filter> qc_rule_detail_filter { get; set; }
         public virtual DbSet<qc_rule_receipt_filter> qc_rule_receipt_filter { get; set; }
-        public virtual DbSet<qj> qj { get; set; }
         public virtual DbSet<qr_review_loading_log> qr_review_loading_log { get; set; }
         public virtual DbSet<rc_role_manage> rc_role_manage { get; set; }
         public virtual DbSet<rcv_receipt_header> rcv_receipt_header { get; set; }
@@ -923,7 +902,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<tt_valvatra_maintenance_plan> tt_valvatra_maintenance_plan { get; set; }
         public virtual DbSet<tt_wmszfc_receiving_restriction> tt_wmszfc_receiving_restriction { get; set; }
         public virtual DbSet<udf_print> udf_print { get; set; }
-        public virtual DbSet<uo> uo { get; set; }
         public virtual DbSet<uom> uom { get; set; }
         public virtual DbSet<uom_sp_pack_std> uom_sp_pack_std { get; set; }
         public virtual DbSet<user_area> user_area { get; set; }
@@ -1012,6 +990,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<v_shipping_pick_order> v_shipping_pick_order { get; set; }
         public virtual DbSet<v_shipping_stockup_assign_task> v_shipping_stockup_assign_task { get; set; }
         public virtual DbSet<v_shipping_stockup_detail> v_shipping_stockup_detail { get; set; }
+        public virtual DbSet<v_shipping_stockup_detail_info> v_shipping_stockup_detail_info { get; set; }
         public virtual DbSet<v_sku_list> v_sku_list { get; set; }
         public virtual DbSet<v_sku_maintenance> v_sku_maintenance { get; set; }
         public virtual DbSet<v_sku_putaway> v_sku_putaway { get; set; }
@@ -1127,12 +1106,10 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<workstation_assignment_rule> workstation_assignment_rule { get; set; }
         public virtual DbSet<workstation_assignment_rule_detail> workstation_assignment_rule_detail { get; set; }
         public virtual DbSet<workstation_assignment_rule_sort> workstation_assignment_rule_sort { get; set; }
-        public virtual DbSet<yi> yi { get; set; }
-        public virtual DbSet<yj> yj { get; set; }
-        public virtual DbSet<yk> yk { get; set; }
         public virtual DbSet<zone> zone { get; set; }
         public virtual DbSet<zone_shp_align> zone_shp_align { get; set; }
-        public virtual DbSet<zv> zv { get; set; }
+        public virtual DbSet<FENLARIA.WMS7.Model.Models.tt_soltetor_quality> tt_soltetor_quality { get; set; }
+        public virtual DbSet<FENLARIA.WMS7.Model.Models.tt_soltetor_quality_detail> tt_soltetor_quality_detail { get; set; }
 
         /// <summary>The table validation_in_rule_o_filter (the name some callers use).</summary>
         public DbSet<validation_in_rule_o_filter> validation_in_rule_order_filter => Set<validation_in_rule_o_filter>();
@@ -1255,6 +1232,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<v_shipping_pick_order>().ToView("v_shipping_pick_order");
             modelBuilder.Entity<v_shipping_stockup_assign_task>().ToView("v_shipping_stockup_assign_task");
             modelBuilder.Entity<v_shipping_stockup_detail>().ToView("v_shipping_stockup_detail");
+            modelBuilder.Entity<v_shipping_stockup_detail_info>().ToView("v_shipping_stockup_detail_info");
             modelBuilder.Entity<v_sku_list>().ToView("v_sku_list");
             modelBuilder.Entity<v_sku_maintenance>().ToView("v_sku_maintenance");
             modelBuilder.Entity<v_sku_putaway>().ToView("v_sku_putaway");

@@ -12,9 +12,14 @@ namespace SCM.WMS7.Model.Models
     {
         public decimal ACTUAL_QTY { get; set; }
         public string CONTAINER_BINDING_TYPE { get; set; }
+        public decimal? CONTAINER_CBM { get; set; }
         public string CONTAINER_CREATION_MODE { get; set; }
         public string CONTAINER_FLAG { get; set; }
+        public string CONTAINER_FLG3 { get; set; }
+        public decimal? CONTAINER_HEIGTH { get; set; }
+        public decimal? CONTAINER_LENGHT { get; set; }
         public decimal? CONTAINER_WGT { get; set; }
+        public decimal? CONTAINER_WIDTH { get; set; }
         public string CONVERGE_BY { get; set; }
         public DateTime? CONVERGE_DATE { get; set; }
         public string CREATED_BY { get; set; }

@@ -53,9 +53,9 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR25 { get; set; }
         public DateTime? LOT_ATTR26 { get; set; }
         public DateTime? LOT_ATTR27 { get; set; }
-        public decimal LOT_ATTR28 { get; set; }
-        public decimal LOT_ATTR29 { get; set; }
-        public decimal LOT_ATTR30 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
@@ -90,7 +90,7 @@ namespace SCM.WMS7.Model.Models
         public string SIGNER { get; set; }
         public DateTime? SIGN_DATE { get; set; }
         public decimal? SIGN_QTY { get; set; }
-        public int SIGN_STATUS { get; set; }
+        public SCM.WMS7.DTO.Enum.OrderSignStatus SIGN_STATUS { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }

@@ -27,6 +27,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_STATUS_SC { get; set; }
+        public string CUST_ORDER_ID { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string CompareDiffFields { get; set; }

@@ -1,16 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table uo: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("uo")]
-    public partial class uo
-    {
-        public string ALLOCATE_RULE_ID { get; set; }
-        public string SKU_ID { get; set; }
-    }
+    /// <summary>A value of (SKU_ID, ALLOCATE_RULE_ID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record uo<T1, T2>(T1 SKU_ID, T2 ALLOCATE_RULE_ID);
 }

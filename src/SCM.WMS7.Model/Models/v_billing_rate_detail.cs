@@ -10,5 +10,11 @@ namespace SCM.WMS7.Model.Models
     [Table("v_billing_rate_detail")]
     public partial class v_billing_rate_detail
     {
+        public DateTime? EFFECTIVE_DATE { get; set; }
+        public DateTime? EXPIRATION_DATE { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public decimal? PRICE { get; set; }
+        public string RATE_ID { get; set; }
+        public string RATE_NAME { get; set; }
     }
 }

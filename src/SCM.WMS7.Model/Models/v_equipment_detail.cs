@@ -10,5 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("v_equipment_detail")]
     public partial class v_equipment_detail
     {
+        public string LPN_ID { get; set; }
     }
 }

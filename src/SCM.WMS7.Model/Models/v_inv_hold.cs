@@ -10,5 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("v_inv_hold")]
     public partial class v_inv_hold
     {
+        public decimal? AVAILABLE_QTY { get; set; }
+        public DateTime? HOLD_DATE { get; set; }
+        public int HOLD_DAYS { get; set; }
+        public decimal? HOLD_QTY { get; set; }
     }
 }

@@ -55,11 +55,11 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR23 { get; set; }
         public string LOT_ATTR24 { get; set; }
         public string LOT_ATTR25 { get; set; }
-        public string LOT_ATTR26 { get; set; }
-        public string LOT_ATTR27 { get; set; }
-        public string LOT_ATTR28 { get; set; }
-        public string LOT_ATTR29 { get; set; }
-        public string LOT_ATTR30 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal ORIGINAL_LINE_ID { get; set; }

@@ -10,5 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("v_receipt_equipment")]
     public partial class v_receipt_equipment
     {
+        public string LPN_ID { get; set; }
     }
 }

@@ -10,5 +10,11 @@ namespace SCM.WMS7.Model.Models
     [Table("v_wave_pick_task_list")]
     public partial class v_wave_pick_task_list
     {
+        public string CUSTOMER_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string PICK_AREA { get; set; }
+        public string TASK_ID { get; set; }
+        public decimal TOTAL_CASE_QTY { get; set; }
+        public decimal? TOTAL_PICK_CASE_QTY { get; set; }
     }
 }

@@ -10,5 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("vinventory_udf_adj")]
     public partial class vinventory_udf_adj
     {
+        public decimal? ADJ_QTY { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public decimal? DIFF_QTY { get; set; }
+        public decimal? INV_QTY { get; set; }
     }
 }

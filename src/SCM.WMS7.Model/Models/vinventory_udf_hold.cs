@@ -10,5 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("vinventory_udf_hold")]
     public partial class vinventory_udf_hold
     {
+        public decimal? AVAILABLE_QTY { get; set; }
+        public decimal? HOLD_QTY { get; set; }
     }
 }

@@ -10,5 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("vinventory_udf_otransfer")]
     public partial class vinventory_udf_otransfer
     {
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string CASE_ID { get; set; }
+        public string LOC { get; set; }
+        public string LPN_ID { get; set; }
     }
 }

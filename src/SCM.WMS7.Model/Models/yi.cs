@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table yi: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("yi")]
-    public partial class yi
-    {
-    }
+    /// <summary>A value of (Item1, Item2, Item3) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record yi<T1, T2, T3>(T1 Item1, T2 Item2, T3 Item3);
 }

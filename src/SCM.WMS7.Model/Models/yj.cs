@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table yj: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("yj")]
-    public partial class yj
-    {
-    }
+    /// <summary>A value of (OTRANSFER_ID, LINE_ID, CaseId, TO_LOT_ATTR03) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record yj<T1, T2, T3, T4>(T1 OTRANSFER_ID, T2 LINE_ID, T3 CaseId, T4 TO_LOT_ATTR03);
 }

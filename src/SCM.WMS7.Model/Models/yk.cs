@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table yk: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("yk")]
-    public partial class yk
-    {
-    }
+    /// <summary>A value of (Item1, Item2, Item3, Item4) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record yk<T1, T2, T3, T4>(T1 Item1, T2 Item2, T3 Item3, T4 Item4);
 }

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table zv: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("zv")]
-    public partial class zv
-    {
-    }
+    /// <summary>A value of (WAVE_ID, WH_GID) that compares by its values: the service layer groups, looks up and serializes by it.</summary>
+    public sealed record zv<T1, T2>(T1 WAVE_ID, T2 WH_GID);
 }

@@ -2,5 +2,14 @@ namespace SCM.WMS7.Proxy.ApiDataDTO
 {
     public class AppointmetOrderWithDetailDto
     {
+        public string WhId { get; set; }
+        public string WhName { get; set; }
+        public string ExtOrderId { get; set; }
+        public string OrderType { get; set; }
+        public string AppointmentType { get; set; }
+        public string GrossWeightUom { get; set; }
+        public string VolumeUom { get; set; }
+        public decimal PackageCount { get; set; }
+        public decimal GrossWeight { get; set; }
     }
 }

@@ -2,5 +2,11 @@ namespace SCM.WMS7.Proxy.ApiDataDTO
 {
     public class ChangeAmsOrderDetailStatusArgs
     {
+        public string DockId { get; set; }
+        public string DockName { get; set; }
+        public int Status { get; set; }
+        public bool Revocation { get; set; }
+        public DateTime? ChangedDate { get; set; }
+        public string[] Ids { get; set; }
     }
 }

@@ -63,6 +63,13 @@ namespace Quantum.Framework
             return builder;
         }
 
+        public static ContainerBuilder AddTransient<TService, TImplementation>(this ContainerBuilder builder, string name)
+            where TService : class where TImplementation : class, TService
+        {
+            Prepare(builder).RegisterType<TImplementation>().Named<TService>(name).InstancePerDependency();
+            return builder;
+        }
+
         private static ContainerBuilder Prepare(ContainerBuilder builder)
         {
             if (builder == null)

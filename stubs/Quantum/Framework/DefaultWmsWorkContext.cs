@@ -103,6 +103,17 @@ namespace Quantum.Framework
             return new WorkContextScope(scope, child);
         }
 
+        public IWmsWorkContext CloneForBackThread(string whGid)
+        {
+            // The scope lives as long as the context it carries: it is not disposed here, the services it
+            // makes go with the background work.
+            var scope = CreateScopeWithWorkContextForNewTask();
+            var child = (IWmsWorkContext)scope.WorkContext;
+            if (!string.IsNullOrEmpty(whGid))
+                child.SetWhGid(whGid);
+            return child;
+        }
+
         public string GetWhGid()
         {
             if (!string.IsNullOrEmpty(whGid))

@@ -36,6 +36,12 @@ namespace Quantum.Framework
         /// <summary>Makes this context work in the given warehouse (WH_GID).</summary>
         void SetWhGid(string whGid);
 
+        /// <summary>
+        /// A new work context, in a scope of its own (as <see cref="IWorkContext.CreateScopeWithWorkContextForNewTask"/>),
+        /// for work on a background thread in the warehouse <paramref name="whGid"/> (this context's when null).
+        /// </summary>
+        IWmsWorkContext CloneForBackThread(string whGid);
+
         /// <summary>The warehouse configuration of the scope (the scoped WHConfigQueryDTO).</summary>
         WHConfigQueryDTO GetWh();
 

@@ -32,6 +32,46 @@ namespace Quantum.Framework.QuantumContexts
             return CurrentWorkContext as T;
         }
 
+        /// <summary>
+        /// A child scope of the current work context (of the root provider when there is none), whose work context
+        /// is the current one until the scope is disposed; then the previous one is current again.
+        /// </summary>
+        public static IWorkContextScope CreateScopeWithWorkContextForNewTask()
+        {
+            var parent = CurrentWorkContext;
+            IWorkContextScope scope;
+            if (parent != null)
+            {
+                scope = parent.CreateScopeWithWorkContextForNewTask();
+            }
+            else
+            {
+                if (RootServiceProvider == null)
+                    throw new InvalidOperationException("The root service provider is not set (the host has not started).");
+                var serviceScope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(RootServiceProvider);
+                var child = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IWmsWorkContext>(serviceScope.ServiceProvider)
+                    ?? new DefaultWmsWorkContext(serviceScope.ServiceProvider);
+                scope = new WorkContextScope(serviceScope, child);
+            }
+            return new CurrentScope(scope, Use(scope.WorkContext));
+        }
+
+        /// <summary>A scope that, while open, holds the current work context.</summary>
+        private sealed class CurrentScope : IWorkContextScope
+        {
+            private readonly IWorkContextScope inner;
+            private readonly IDisposable restore;
+            public CurrentScope(IWorkContextScope inner, IDisposable restore) { this.inner = inner; this.restore = restore; }
+            public IWorkContext WorkContext => inner.WorkContext;
+            public T Resolve<T>() => inner.Resolve<T>();
+            public T GetWorkContext<T>() where T : class, IWorkContext => inner.GetWorkContext<T>();
+            public void Dispose()
+            {
+                restore.Dispose();
+                inner.Dispose();
+            }
+        }
+
         /// <summary>Makes <paramref name="workContext"/> current until the result is disposed, then restores the previous one.</summary>
         public static IDisposable Use(IWorkContext workContext)
         {
@@ -71,6 +111,11 @@ public static class QuantumContexts
         public static T GetCurrentWorkContxt<T>() where T : class, Quantum.Framework.IWorkContext
         {
             return Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<T>();
+        }
+
+        public static Quantum.Framework.IWorkContextScope CreateScopeWithWorkContextForNewTask()
+        {
+            return Quantum.Framework.QuantumContexts.Context.CreateScopeWithWorkContextForNewTask();
         }
     }
 }

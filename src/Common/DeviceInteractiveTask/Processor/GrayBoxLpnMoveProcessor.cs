@@ -22,6 +22,13 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         private IWmsWorkContext unity;
         private ILocationManager locationManager;
         private ITaskRelatedData relatedData;
+
+        public GrayBoxLpnMoveProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.locationManager = unity.Resolve<ILocationManager>();
+            this.relatedData = unity.Resolve<ITaskRelatedData>();
+        }
         protected DeviceTaskDetailDTO ExecDetail;
         protected bool isByQtyExec;
         /// <summary>

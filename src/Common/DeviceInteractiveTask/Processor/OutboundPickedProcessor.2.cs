@@ -15,6 +15,8 @@ using SCM.WMS7.Service.Common.DataPrepare;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Outbound;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
 {

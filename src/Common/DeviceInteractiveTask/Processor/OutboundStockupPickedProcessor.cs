@@ -20,6 +20,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.StockupProcessor;
 
 namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
 {

@@ -38,6 +38,28 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.RuleGroup
         private CacheLocationData locationRelatedData;
         private CacheShippingOrderRelatedData shippingRelatedData;
         private IDeviceTaskIsCanMergeProcess canMergeProcess;
+
+        protected DeviceInteractiveTaskRuleGroup(Quantum.Framework.IWmsWorkContext unity,
+                                                CacheOwnerInfo ownerInfo,
+                                                ISkuPackService skuPackService,
+                                                DeviceInteractiveTaskBase deviceInteractiveTask,
+                                                CrudRepositoryBase repo,
+                                                ITaskDataRepository taskRepo,
+                                                IDeviceInteractiveTaskRepository deviceTaskRepo,
+                                                IDeviceTaskRuleRelatedData ruleData,
+                                                CacheLocationData locationRelatedData)
+        {
+            this.unity = unity;
+            this.ownerInfo = ownerInfo;
+            this.skuPackService = skuPackService;
+            this.deviceInteractiveTask = deviceInteractiveTask;
+            this.repo = repo;
+            this.taskRepo = taskRepo;
+            this.deviceTaskRepo = deviceTaskRepo;
+            this.ruleData = ruleData;
+            this.locationRelatedData = locationRelatedData;
+            this.shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
         protected abstract List<PushDataGroupEquipment> GroupByEquipment(string locId, List<ITaskData> waitPushData);
         protected abstract List<string> LoadGroupData(string operation);
         /// <summary>

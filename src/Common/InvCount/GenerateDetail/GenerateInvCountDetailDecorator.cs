@@ -12,6 +12,12 @@ namespace SCM.WMS7.Service.Common.InvCount.GenerateDetail
         protected GenerateInvCountDetailDecorator decorated;
         protected IWmsWorkContext unity;
         protected CrudRepositoryBase repo;
+
+        protected GenerateInvCountDetailDecorator(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         inv_count_rule rule;
         public inv_count Order { get; set; }
         public List<inv_count_detail> Details { get; set; }

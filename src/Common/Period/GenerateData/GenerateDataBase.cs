@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.Period.GenerateData
         /// </summary>
         private ICachePeriodRelatedData relatedData;
 
+        protected GenerateDataBase(IWmsWorkContext unity)
+        {
+            this.relatedData = unity.Resolve<ICachePeriodRelatedData>();
+        }
+
         protected abstract bool IsForward();
         protected abstract int? GetDayNumber();
         protected abstract int? GetWeekNumber();

@@ -21,6 +21,14 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
         IInvMoveConfirmService invMoveService;
         CacheLotData lotData;
 
+        public InvMovePickAdditionalProcess(IInvMoveConfirmService invMoveService, CacheLotData lotData, IWmsWorkContext unity)
+        {
+            this.invMoveService = invMoveService;
+            this.lotData = lotData;
+            this._unity = unity;
+            this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         public string MoveId { get; private set; }
 
         public Dictionary<shipping_pick_detail,decimal> Data   { get; set; }

@@ -30,6 +30,18 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         private List<assembly_bom_detail> processBomDetails;
         private BaseService fillService;
 
+        protected AssemblyFlowAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.stepManager = new ProcessStepManager(ProcessStepManager.ASSEMBLY, unity);
+            this.relatedData = unity.Resolve<IAssemblyOrderRelatedData>();
+            this.oldUnitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this.invTransRecord = unity.Resolve<InvTransRecord>();
+            this.fillService = new BaseService();
+        }
+
         public abstract int Step { get; }
 
         protected abstract void DoProcess();

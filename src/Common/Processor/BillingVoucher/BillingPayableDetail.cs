@@ -46,6 +46,14 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
 
         protected BillingService _billingService;
 
+        public BillingPayableDetail(IWmsWorkContext unity) : base(unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _billingService = unity.Resolve<BillingService>();
+        }
+
         private billing_rate_detail _rateDetail;
 
         /// <inheritdoc/>

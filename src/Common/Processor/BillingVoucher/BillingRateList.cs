@@ -23,6 +23,13 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
         protected Quantum.Framework.IWmsWorkContext aiwi;
         protected Quantum.FrameWorkCore.EFEx.CrudRepositoryBase aiwj;
         BillingService _billingService;
+
+        public BillingRateList(Quantum.Framework.IWmsWorkContext unity)
+        {
+            aiwi = unity;
+            aiwj = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _billingService = unity.Resolve<BillingService>();
+        }
         /// <summary>
         /// A unit of work is created per instance and is used only by GetRateData for no-tracking
         /// reads.

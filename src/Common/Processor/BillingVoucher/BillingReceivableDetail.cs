@@ -43,6 +43,14 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
 
         protected BillingService _billingService;
 
+        public BillingReceivableDetail(IWmsWorkContext unity) : base(unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _billingService = unity.Resolve<BillingService>();
+        }
+
         protected IOperationLogProcessor _operationLogProcessor;
 
         public billing_receivable_detail Detail

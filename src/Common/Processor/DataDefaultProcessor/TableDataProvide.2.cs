@@ -37,6 +37,13 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
 
         protected string tableId;
 
+        protected TableDataProvide(IWmsWorkContext unity)
+        {
+            this.Unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         /// <summary>
         /// 原始数据
         /// </summary>

@@ -16,6 +16,15 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
         protected readonly IEnumerable<string> skuTableNames;
         private readonly IEnumerable<string> primaryTableNames;
         protected abstract string PrimaryOrderType { get; }
+
+        protected DataDefaultRuleAbstractDetailProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.skuTableNames = new[] { "SKU", "SKU_RULE", "SKU_UDF", "SKU_ALIAS" };
+            // The order tables of the constraints (read when used, after the subclass has set
+            // them), other than the SKU tables and the detail's own tables.
+            this.primaryTableNames = Enumerable.Repeat(this, 1).SelectMany(n => n.ConstraintsTableNames).Except(skuTableNames).Except(CurrentTableNames);
+        }
         protected abstract string GetOwnerId<T>(T item);
         protected abstract string GetSkuId<T>(T item);
         protected abstract object GetPrimaryData<T>(T item, string tableName);

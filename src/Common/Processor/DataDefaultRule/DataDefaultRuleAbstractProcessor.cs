@@ -40,6 +40,29 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
         protected CacheConstraintsRelatedData cacheConstraints;
         #endregion
 
+        protected DataDefaultRuleAbstractProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.cacheDataDefaultRule = unity.Resolve<CacheDataDefaultRuleRelatedData>();
+            this.cacheConstraints = unity.Resolve<CacheConstraintsRelatedData>();
+            this.fromDatas = new Dictionary<Type, object>();
+            this.conditionProcessorTableMap = new Dictionary<string, Type>();
+            InitConditionProcessorTableMap();
+            // Tables not registered by the subclass map to their edit DTOs by name, e.g.
+            // RECEIPT_DETAIL to ReceiptDetailEditDTO.
+            foreach (var dtoType in typeof(ReceiptDetailEditDTO).Assembly.GetTypes().Where(n => n.Namespace == typeof(ReceiptDetailEditDTO).Namespace && n.Name.EndsWith("EditDTO")))
+            {
+                var tableName = System.Text.RegularExpressions.Regex.Replace(dtoType.Name.Substring(0, dtoType.Name.Length - "EditDTO".Length), "(?<=[a-z0-9])([A-Z])", "_$1").ToUpper();
+                if (!conditionProcessorTableMap.ContainsKey(tableName))
+                {
+                    conditionProcessorTableMap.Add(tableName, dtoType);
+                }
+            }
+            this.currentTableNames = CurrentTableNames;
+        }
+
         #region 设置用于SQL片段处理的数据集
         protected abstract string Type { get; }
 

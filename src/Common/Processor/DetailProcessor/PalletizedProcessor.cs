@@ -48,6 +48,13 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
 
         private ISkuPackService _skuPackService;
 
+        public PalletizedProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _cacheRuleInfo = unity.Resolve<CacheRuleInfo>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+        }
+
         private decimal excessQty;
 
         /// <summary>

@@ -32,6 +32,15 @@ namespace SCM.WMS7.Service.Common.Processor.InboundToOuntBound
 
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork;
 
+        protected InboundToOuntBoundProcessorBase(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.unitOfWork = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
+        }
+
         private InboundToOuntBoundOptions options;
 
 

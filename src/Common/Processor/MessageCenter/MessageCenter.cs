@@ -30,6 +30,14 @@ namespace SCM.WMS7.Service.Common.Processor.MessageCenter
 
         private BaseService _baseService;
 
+        protected MessageCenter(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = new BaseService();
+        }
+
         /// <summary>
         /// Built once from CotentTemplate and cached; a template that changes at runtime would not
         /// be picked up.

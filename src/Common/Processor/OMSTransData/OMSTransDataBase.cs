@@ -18,6 +18,21 @@ namespace SCM.WMS7.Service.Common.Processor.OMSTransData
         /// </summary>
         private IWmsWorkContext _unity;
 
+        protected OMSTransDataBase(IWmsWorkContext unity)
+        {
+            SetUnity(unity);
+        }
+
+        /// <summary>
+        /// Makes the processor work in the given context: its unit of work and owner cache.
+        /// </summary>
+        public void SetUnity(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         /// <summary>
         /// 交易类型
         /// </summary>

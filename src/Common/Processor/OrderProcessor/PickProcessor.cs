@@ -44,6 +44,11 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         private Dictionary<decimal?, List<shipping_stockup_detail>> stockupDetails;
         private List<lot_attribute> lotAttrs;
 
+        public PickProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            detailProcessor = new SCM.WMS7.Service.Common.Processor.PickProcessor(unity);
+        }
+
         public override int Step { get => OrderOptionStep.Pick; }
 
         /// <summary>

@@ -35,6 +35,12 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         private ILoadDataProvide dataProvide;
         private CacheShippingPackingRelatedData cacheShippingPacking;
 
+        public ReviewProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            detailProcessor = new DetailProcessor.ReviewProcessor(unity);
+            cacheShippingPacking = unity.Resolve<CacheShippingPackingRelatedData>();
+        }
+
         public override int Step
         {
             get { return this.detailProcessor.Step; }

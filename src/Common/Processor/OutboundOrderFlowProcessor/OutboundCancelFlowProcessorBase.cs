@@ -14,6 +14,8 @@ namespace SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor
 
         private ShippingOrderRelatedData relatedData;
 
+        protected ShippingOrderRelatedData RelatedData => relatedData;
+
         private ShippingOrderOptions options;
 
         protected OutboundCancelFlowProcessorBase(IWmsWorkContext unity)

@@ -11,5 +11,10 @@ namespace SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor
         /// records.
         /// </summary>
         protected IShippingPackingRelatedData ShippingPackingRelatedData { get; private set; }
+
+        protected OutboundCancelFlowProcessorWithPackingBase(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            ShippingPackingRelatedData = unity.Resolve<IShippingPackingRelatedData>();
+        }
     }
 }

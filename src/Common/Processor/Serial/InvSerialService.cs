@@ -29,6 +29,16 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         protected readonly UnitOfWork<scmwmsContext> _unitofWork;
         private readonly UnitOfWorkWrap<scmwmsContext> _newUnitofWork;
 
+        public InvSerialService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseService = new BaseService();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _newUnitofWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
 
         #region [变量区]
 

@@ -68,6 +68,24 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
         protected string _suitCodeId;
 
+        private bool _isAutoCommit = true;
+
+        public SerialService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseService = new BaseService();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            _invSerialService = new InvSerialService(unity);
+            _shippingSerialService = new ShippingSerialService(unity);
+        }
+
+        /// <summary>
+        /// The order data set with SetRelatedData, else the cached order data of the context.
+        /// </summary>
+        protected ShippingOrderRelatedData RelatedData => _relatedData ?? (_relatedData = _unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>());
+
         public void SetIsAutoCommit(bool isAutoCommit)
         {
             _isAutoCommit = isAutoCommit;

@@ -46,6 +46,15 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
         private readonly InvSerialService invSerialService;
 
+        public SerialServiceNew(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitofWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.invSerialService = new InvSerialService(unity);
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase repo;
 
         List<SerialDetail> serials;

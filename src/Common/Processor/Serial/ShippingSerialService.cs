@@ -42,6 +42,17 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         private shipping_order _shippingOrder;
         private bool isAutoCommit;
 
+        public ShippingSerialService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseService = new BaseService();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _invSerialService = new InvSerialService(unity);
+            isAutoCommit = true;
+        }
+
         #endregion 公共属性
 
         #region 钩子数据

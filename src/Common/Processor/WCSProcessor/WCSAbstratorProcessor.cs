@@ -22,6 +22,13 @@ namespace SCM.WMS7.Service.Common.Processor.WCSProcessor
 
         protected CrudRepositoryBase repo;
 
+        protected WCSAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         protected string taskId;
 
         protected string lpnId;

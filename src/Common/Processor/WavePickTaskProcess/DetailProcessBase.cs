@@ -17,6 +17,12 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         protected IWmsWorkContext unity;
         protected UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+        protected DetailProcessBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         /// <summary>
         /// Returns only the details that still need a pick task.
         /// </summary>

@@ -31,6 +31,13 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         protected IWmsWorkContext unity;
         protected UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+        public GeneratePickTaskProcessorBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.cacheTaskRuleData = unity.Resolve<CacheGenerateTaskRuleData>();
+        }
+
         private string ruleId;
         private List<string> orderIds;
         private System.Func<WavePickTaskReturn, bool> detailFilter;//数据过滤

@@ -12,7 +12,6 @@ using SCM.WMS7.Service.Outbound;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using SCM.WMS7.Service.Common.LogEx;
 
 namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
 {

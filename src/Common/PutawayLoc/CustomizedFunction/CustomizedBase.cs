@@ -33,6 +33,13 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
         protected UnitOfWork<scmwmsContext> _unitOfWork;
         #endregion
 
+        protected CustomizedBase(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         #region 属性
 
         /// <summary>

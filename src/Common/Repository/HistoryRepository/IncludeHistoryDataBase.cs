@@ -23,5 +23,31 @@ namespace SCM.WMS7.Service.Common.Repository.HistoryRepository
         /// the THistory type.
         /// </summary>
         public IHistoryRepository<TSource> Repository => repositorys;
+
+        /// <summary>
+        /// Reads the hot table until SwitchToHistory is called.
+        /// </summary>
+        public IncludeHistoryDataBase(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.Unity = unity;
+            this.repo = repo;
+            SwitchHotData();
+        }
+
+        /// <summary>
+        /// Reads the archive table (THistory), as TSource rows.
+        /// </summary>
+        public void SwitchToHistory()
+        {
+            repositorys = new HistoryRepositoryBase<TSource, THistory>(repo);
+        }
+
+        /// <summary>
+        /// Reads the hot table (TSource).
+        /// </summary>
+        public void SwitchHotData()
+        {
+            repositorys = new RepositoryBase<TSource>(repo);
+        }
     }
 }

@@ -30,6 +30,12 @@ namespace SCM.WMS7.Service.Common.Repository.WavePickTaskRepository
         private IConstraintService constraintService;
         private StringBuilder sqlCondition;
         private TableKind tables;
+
+        protected WavePickTaskRepositoryBase(IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.constraintService = unity.Resolve<IConstraintService>();
+        }
         #region 波次单
         /// <summary>
         /// 波次单单号

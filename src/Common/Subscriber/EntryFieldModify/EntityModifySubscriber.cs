@@ -18,6 +18,26 @@ namespace SCM.WMS7.Service.Common.Subscriber.EntryFieldModify
         private IWmsWorkContext wmsWorkContext;
 
         /// <summary>
+        /// Registers the entity changes of GetTopicTypeMap with their handlers; the device task
+        /// handler only when a task scheduler is registered.
+        /// </summary>
+        public EntityModifySubscriber(IWmsWorkContext wmsWorkContext, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            this.wmsWorkContext = wmsWorkContext;
+            this.typeTopicMap = ReverseMap(GetTopicTypeMap());
+            this.notifyActions = new List<EntityModifyInfo>();
+            this.notifyActionConfigs = new Dictionary<Type, IEntityModify>()
+            {
+                { typeof(order_change_history), new OrderChangeHistoryModify(wmsWorkContext, unitOfWork) }
+            };
+            var taskSchedulerGenerate = wmsWorkContext.ResolveAll<ITaskSchedulerGenerateProcessData>().FirstOrDefault();
+            if (taskSchedulerGenerate != null)
+            {
+                this.notifyActionConfigs.Add(typeof(device_interactive_task), new DeviceInteractiveTaskModify(wmsWorkContext, unitOfWork, taskSchedulerGenerate));
+            }
+        }
+
+        /// <summary>
         /// Runs nothing immediately; it only queues work for CompleteNotify. Both the record type
         /// and the topic must be registered. Notifying the same object twice queues it twice.
         /// </summary>

@@ -22,6 +22,22 @@ namespace SCM.WMS7.Service.Common.Subscriber.OrderChange
         private List<order_change_history> histories;
         private List<TaskModule> taskSourceModules;
 
+        /// <summary>
+        /// A subscriber for the current work context.
+        /// </summary>
+        public OrderChangeSubscriber() : this(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
+        public OrderChangeSubscriber(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.baseService = new BaseService();
+            this.typeConfig = new OrderChangeTypeConfig();
+            Reset();
+        }
+
         private Dictionary<Type, ModuleInfo> TypeModuleMap => typeConfig.GetTypeModuleMap();
 
         private Dictionary<Type, List<OrderChangeTopic>> TypeTopicMap => typeConfig.GetTypeTopicMap();

@@ -57,6 +57,11 @@ namespace SCM.WMS7.Service.Common.SuggestLoc.PutawayStrategy
     public class PutawayConfigureRuleStrategy : PutawayStrategyBase
     {
         IPutawayConfigureRuleLocData locData;
+
+        public PutawayConfigureRuleStrategy(IWmsWorkContext unity) : base(unity)
+        {
+            locData = unity.Resolve<IPutawayConfigureRuleLocData>();
+        }
         public override List<string> BuildLoc(SuggestLocRequestDTO request)
         {
             RelatedData.Register(request.ReceiptId);

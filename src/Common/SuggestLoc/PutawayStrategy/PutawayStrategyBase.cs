@@ -26,6 +26,22 @@ namespace SCM.WMS7.Service.Common.SuggestLoc.PutawayStrategy
         protected UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
 
         /// <summary>
+        /// The receipt data (the context's cached receipt data, or the one set with SetRelatedData).
+        /// </summary>
+        protected ReceiptRelatedData RelatedData => relatedData;
+
+        /// <summary>
+        /// Takes the caches, repository and unit of work wrap of the context.
+        /// </summary>
+        private void Init(Quantum.Framework.IWmsWorkContext unity)
+        {
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            aini = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
+        /// <summary>
         /// 生成上架库位
         /// </summary>
         /// <returns></returns>

@@ -70,6 +70,11 @@ namespace SCM.WMS7.Service.Common.SyncTransData.OrderData
         protected List<string> sourceTransTypes;
         protected string fromModule;
 
+        protected OrderDataBase(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// Each subclass resolves one document type to its owner and OMS id. Returning null means
         /// the document does not exist, and the caller then stops without syncing.

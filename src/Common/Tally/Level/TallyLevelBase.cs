@@ -32,6 +32,12 @@ namespace SCM.WMS7.Service.Common.Tally.Level
         protected TallyRequestDTO request;
         private List<int> groupIds;
         private dynamic details;
+
+        protected TallyLevelBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
         protected abstract string GetRuleId();
         protected abstract object GetDetails();
         public void Init(TallyRequestDTO request)

@@ -50,6 +50,15 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
         private List<wave_pick_task_customer_split> customerSplitPickedPorts;
         #endregion
 
+        protected CalculatorPickTaskInfoAbstrator(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.aimo = unity.Resolve<CacheLocationData>();
+            this.lotData = unity.Resolve<CacheLotData>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+        }
+
         #region 属性/索引
 
         /// <summary>

@@ -14,6 +14,7 @@ using SCM.WMS7.Service.Outbound.Allocate;
 using SCM.WMS7.Service.Setting.AllocateRule;
 using System.Collections.Generic;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.Common.Workbench.AdditionalProcessor
 {

@@ -29,6 +29,7 @@ using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.PriorityRule;
 using SCM.WMS7.Service.CrossDock;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Outbound;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Altetix.Inbound
 {

@@ -8,6 +8,7 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Outbound;
 using System.Collections.Generic;
 using System.Linq;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
 {

@@ -24,6 +24,7 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Inv.Processor;
 using SCM.WMS7.Service.Outbound;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.OrderAllocate
 {

@@ -19,6 +19,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.InvMove
     {
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
 
+        public MovePlanProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// Loads one page of move orders, then fetches plan lines and actual move lines for the
         /// whole page in two queries instead of one per order.

@@ -37,6 +37,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Palletized
 
         private CrudRepositoryBase _repo;
 
+        public ChangeReceiptLpnSkuProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+            this._processor = unity.Resolve<ReceivingProcessor>();
+            this._pallProcessor = unity.Resolve<PalletizedProcessor>();
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
 
 
         private string _fromReceiptId;

@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.DTO._Core.EventTrigger;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
 {

@@ -72,6 +72,7 @@ using SCM.WMS7.Service.Inv.AllocationInvProvide;
 using SCM.WMS7.Service.Outbound.AllocateNew.Rule.InvProvide;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 using static Quantum.FrameWorkCore.WebUI.C;
 
 #endregion

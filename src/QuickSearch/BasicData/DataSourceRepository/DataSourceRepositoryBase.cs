@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.QuickSearch.BasicData.DataSourceRepository
         protected CrudRepositoryBase repo;
         private string text = null!;
 
+        protected DataSourceRepositoryBase(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         protected abstract string CodeField { get; }
 
         protected abstract string NameField { get; }

@@ -18,6 +18,14 @@ public abstract partial class DataSourceRepositoryBase
     private string orderId;
     private IUserSettingManage userSettingManage;
     private Dictionary<string, Dictionary<string, string>> sysCodeTypMap;
+
+    protected DataSourceRepositoryBase(IWmsWorkContext unity)
+    {
+        this.unity = unity;
+        this.repo = unity.Resolve<CrudRepositoryBase>();
+        this.userInfo = unity.Resolve<UserInfo>();
+        this.userSettingManage = unity.Resolve<IUserSettingManage>();
+    }
     public abstract List<QuickSearchBusinessDataDTO> Search();
     /// <summary>
     /// Each document type returns at most 10 rows.

@@ -1,6 +1,7 @@
 namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
 {
-    public static class ReceiptMasterDTO
+    public class ReceiptMasterDTO
     {
+        public string RECEIPT_ID { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
 {
     public class MIVETROWavePickPrintPickInfoDTO
     {
-        public string BORROW_LIST { get; set; }
+        public List<MIVETROWavePickPrintBorrowInfoDTO> BORROW_LIST { get; set; }
         public List<MIVETROWavePickPrintExpectPickInfoDTO> EXPECT_PICK_LIST { get; set; }
         public decimal? SKU_EXCEED_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
-        public decimal? QTY { get; set; }
+        public decimal QTY { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
         public string SKU_ID { get; set; }

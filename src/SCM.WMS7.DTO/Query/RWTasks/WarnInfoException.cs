@@ -4,5 +4,8 @@ namespace SCM.WMS7.DTO.Query.RWTasks
 {
     public class WarnInfoException : global::System.Exception
     {
+        public WarnInfoException(string message) : base(message)
+        {
+        }
     }
 }

@@ -36,6 +36,15 @@ namespace Quantum.FrameWorkCore.CommonModels
         /// <summary>The work context current when this was made (null outside one).</summary>
         public IWorkContext WorkContext { get; }
 
+        /// <summary>
+        /// Runs <paramref name="action"/> in the background, in a new scope made from the work context that
+        /// <paramref name="context"/> carries (see TaskContextExtensions.RunAsync).
+        /// </summary>
+        public static global::System.Threading.Tasks.Task RunAsync<TContext>(TContext context, global::System.Action<IWmsWorkContext> action)
+        {
+            return global::Quantum.FrameWorkCore.TaskContextExtensions.RunAsync(context, action);
+        }
+
         /// <summary>Makes the kept session id, user, transaction id and work context those of the running flow.</summary>
         public void SetTaskContext()
         {

@@ -59,6 +59,16 @@ namespace Quantum.FrameWorkCore.EFEx
             return result;
         }
 
+        /// <summary>
+        /// Copies source onto destination (a new <paramref name="destinationType"/> when destination is null)
+        /// and returns it; null for a null source.
+        /// </summary>
+        public static object MapToType(object source, Type destinationType, object destination = null)
+        {
+            if (source == null) return destination;
+            return MapObject(source, destination?.GetType() ?? destinationType, destination, 0);
+        }
+
         private const int MaxDepth = 8;
 
         private static object MapObject(object source, Type targetType, object target, int depth)

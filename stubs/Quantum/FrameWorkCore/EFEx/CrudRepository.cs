@@ -85,6 +85,14 @@ namespace Quantum.FrameWorkCore.EFEx
             return q.ToList();
         }
 
+        /// <summary>The entities of another (or the same) type matching exp; see GetByQuery(exp).</summary>
+        public List<TEntity> GetByQuery<TEntity>(Expression<Func<TEntity, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false) where TEntity : class
+        {
+            var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+            if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
+            return q.ToList();
+        }
+
         public Task<List<T>> GetByQueryAsync(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false)
         {
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);

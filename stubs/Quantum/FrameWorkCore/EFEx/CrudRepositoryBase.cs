@@ -98,10 +98,12 @@ namespace Quantum.FrameWorkCore.EFEx
 
         /// <summary>
         /// The entities matching exp. isContainEntityTypeKey orders them by the entity key, so
-        /// that repeated reads come back in the same order.
+        /// that repeated reads come back in the same order. isTrack, when given, says whether the
+        /// context tracks them (it then stands for !isNoTracking).
         /// </summary>
-        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false) where T : class
+        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? isTrack = null) where T : class
         {
+            if (isTrack.HasValue) isNoTracking = !isTrack.Value;
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
             if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
             return q.ToList();

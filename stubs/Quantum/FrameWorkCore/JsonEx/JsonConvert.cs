@@ -47,6 +47,12 @@ namespace Quantum.FrameWorkCore.JsonEx
             return global::Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json, Settings(false));
         }
 
+        /// <summary>Same as <see cref="DeserializeObject{T}(string)"/>.</summary>
+        public static T JsonDeserializeObject<T>(this string json)
+        {
+            return DeserializeObject<T>(json);
+        }
+
         /// <summary>Reads JSON into an object of the given type; a null or blank text gives null.</summary>
         public static object DeserializeObject(this string json, Type type)
         {

@@ -32,7 +32,7 @@ namespace Quantum.FrameWorkCore.Reflection
         public static readonly ConcurrentDictionary<string, Attribute> cacheConvertValue = new ConcurrentDictionary<string, Attribute>();
 
         /// <summary>The public instance properties of the type.</summary>
-        public static PropertyInfoSet GetPropertyInfosFromCache(Type type)
+        public static PropertyInfoSet GetPropertyInfosFromCache(this Type type)
         {
             if (type == null)
                 throw new ArgumentNullException(nameof(type));
@@ -61,7 +61,7 @@ namespace Quantum.FrameWorkCore.Reflection
         /// The property's value of the object as text for display and comparison: dates as yyyy-MM-dd HH:mm:ss,
         /// decimals without trailing zeros, null as an empty string.
         /// </summary>
-        public static string GetPropertyFormatValue(PropertyInfo property, object obj)
+        public static string GetPropertyFormatValue(this PropertyInfo property, object obj)
         {
             if (property == null || obj == null)
                 return string.Empty;

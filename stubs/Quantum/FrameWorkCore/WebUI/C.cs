@@ -36,6 +36,14 @@ namespace Quantum.FrameWorkCore.WebUI
             return key;
         }
 
+        /// <summary>string.Format of the text with the arguments (the text as it is when there are none).</summary>
+        public static string FormatStr(string format, params object[] args)
+        {
+            if (format == null || args == null || args.Length == 0)
+                return format;
+            return string.Format(CultureInfo.CurrentCulture, format, args);
+        }
+
         /// <summary>The text of a resource key, formatted with the arguments (string.Format).</summary>
         public static string R(string key, params object[] args)
         {

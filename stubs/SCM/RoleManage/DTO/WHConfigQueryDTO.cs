@@ -2,11 +2,32 @@
 // One warehouse's configuration as the role-manage service gives it; the stand-ins read these from the host's
 // settings (SCM.StandIns.SuiteSettings, section "Suite:Warehouses").
 using System.Collections.Generic;
+using System.Linq;
+using Quantum.FrameWorkCore.UserSession;
+using SCM.StandIns;
 
 namespace SCM.RoleManage.DTO
 {
     public class WHConfigQueryDTO
     {
+        /// <summary>
+        /// The warehouse the signed-in user works in (its WHID holds the WH_GID), else the user's first listed
+        /// warehouse; null when there is no user or no such warehouse.
+        /// </summary>
+        public static WHConfigQueryDTO Current
+        {
+            get
+            {
+                var login = UserContext.GetLoginUser();
+                if (login == null)
+                    return null;
+                return SuiteSettings.FindWarehouse(login.WHID)
+                       ?? SuiteSettings.WarehousesOf(SuiteSettings.FindUser(login.UserID)).FirstOrDefault();
+            }
+        }
+
+        /// <summary>Whether stock of a locked lot is kept from use ("Lock"); null when the warehouse does not say.</summary>
+        public string WH_IS_USE_LOT_LOCK { get; set; }
         public bool MQ_SWITCH { get; set; }
         public string CustomerId { get; set; }
         public string WH { get; set; }

@@ -29,6 +29,13 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc.Di
         /// </summary>
         protected CacheAssignShippingPortLocData cacheData;
 
+        protected DimensionBase(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.cacheData = unity.Resolve<CacheAssignShippingPortLocData>();
+        }
+
         /// <summary>
         /// 任务
         /// </summary>

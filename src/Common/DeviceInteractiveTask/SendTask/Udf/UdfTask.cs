@@ -1,5 +1,6 @@
 namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.Udf
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     using System.Collections.Generic;
     using System.Linq;
     using Quantum.Framework;

@@ -14,12 +14,16 @@ namespace SCM.WMS7.Service.Common.InvCount.Random.RandomDimension
     public abstract partial class RandomDimensionBase : IRandomDimension
     {
         /// <summary>
-        /// Left unset by every constructor shown here, so the Passage and Zone groupings that read
-        /// locations through it depend on it being assigned before Group runs.
+        /// The repository the Passage and Zone groupings read locations through.
         /// </summary>
         protected CrudRepositoryBase repo;
 
         protected inv_random_count_rule rule;
+
+        protected RandomDimensionBase(IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
 
         /// <summary>
         /// Splits the chosen count lines into groups, one list per group.

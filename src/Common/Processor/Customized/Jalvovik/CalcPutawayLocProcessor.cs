@@ -26,6 +26,15 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
 
         protected PutawayLocInfo putawayLocInfo;
 
+        public CalcPutawayLocProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            crud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+            cacheLocInfo = unity.Resolve<CacheLocInfo>();
+        }
+
         /// <summary>
         /// 收货单抬头
         /// </summary>

@@ -36,6 +36,14 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
 
         protected PutawayLocInfo putawayLocInfo;
 
+        public CalcPutawayLocProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            crud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+        }
+
         private List<location> oneSkuExternalLotMaxLocs;
 
         private TwowayRestrict twowayRestrict;

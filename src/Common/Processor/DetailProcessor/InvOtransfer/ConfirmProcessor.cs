@@ -36,6 +36,8 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
         private InvCommonMethod _invCommonMethod;
         private InvTransRecord _invTransRecord;
         private CacheInvOtransferRelatedData relatedData;
+
+        protected CacheInvOtransferRelatedData RelatedData => relatedData;
         private CacheOwnerInfo ownerInfo;
 
 

@@ -18,6 +18,13 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateLot.Customized
         private IWmsWorkContext _unity;
         private string _lotId;
 
+        public FirstMainConponentAssemblyOrderToGenerateLot(IWmsWorkContext unity, IAssemblyService assemblyService)
+        {
+            _unity = unity;
+            _assemblyService = assemblyService;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         public void SetLotId(string lotId)
         {
             _lotId = lotId;

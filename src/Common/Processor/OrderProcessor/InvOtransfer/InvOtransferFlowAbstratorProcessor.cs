@@ -61,6 +61,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
         protected CacheSysSetting sysSetting;
         
         private CacheInvOtransferRelatedData relatedData;
+
+        protected CacheInvOtransferRelatedData RelatedData => relatedData;
         protected CacheOwnerInfo ownerData;
 
         protected CacheRuleInfo cacheRuleInfo;

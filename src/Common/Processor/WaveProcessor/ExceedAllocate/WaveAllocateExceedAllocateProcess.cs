@@ -17,6 +17,12 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
     {
         protected CrudRepositoryBase crud;
 
+        public WaveAllocateExceedAllocateProcess(IWmsWorkContext unity, CacheOwnerInfo ownerInfo, SCM.WMS7.Service.Common.Cache.CacheWaveTemplateData waveTemplateData, SCM.WMS7.Service.Outbound.Wave.IWaveRelatedData relatedData)
+            : base(unity, ownerInfo, waveTemplateData, relatedData)
+        {
+            crud = unity.Resolve<CrudRepositoryBase>();
+        }
+
         // 移位拣货明细
         private List<inv_move_pick_detail> movePickDetails;
         // 出库单拣货明细

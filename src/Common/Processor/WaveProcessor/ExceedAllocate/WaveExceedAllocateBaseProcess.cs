@@ -63,6 +63,21 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
         private Dictionary<string, List<vinventory>> invUniqueKeyInvs;
 
         protected string[] uniqueKeyFields;
+
+        protected WaveExceedAllocateBaseProcess(IWmsWorkContext unity, CacheOwnerInfo ownerInfo, CacheWaveTemplateData waveTemplateData, IWaveRelatedData relatedData)
+        {
+            this.unity = unity;
+            this.ownerInfo = ownerInfo;
+            this.waveTemplateData = waveTemplateData;
+            this.relatedData = relatedData;
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.repTaskService = unity.Resolve<IReplenishmentTaskService>();
+            this.exceedSkuRepManager = unity.Resolve<ExceedAllocateSkuRepManager>();
+            this.exceedAllocates = new Dictionary<vinventory, List<ReplenishmentPreViewRequestDTO>>();
+            this.replenishments = new Dictionary<vinventory, List<replenishment>>();
+            this.exceedAllocateUnCompletedInvs = new Dictionary<string, Dictionary<string, List<vinventory>>>();
+            this.invUniqueKeyInvs = new Dictionary<string, List<vinventory>>();
+        }
         protected string[] trackingLotFields;
 
         protected GroupDataRelation<vinventory> invDataRelations;

@@ -23,6 +23,14 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
         private LocationRelatedData locData;
         private ISkuPackService skuPackService;
 
+        protected ShippingWaveStockupGenerateAbstract(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<Cache.CacheLocationData>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+        }
+
         public wave_template Template { get; set; }
 
         public List<customer> Customers { get; set; }

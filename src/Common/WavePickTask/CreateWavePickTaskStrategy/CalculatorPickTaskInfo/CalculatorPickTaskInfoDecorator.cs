@@ -24,6 +24,11 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
 
         private CacheLocationData locData;
 
+        protected CalculatorPickTaskInfoDecorator(IWmsWorkContext unity) : base(unity)
+        {
+            this.locData = unity.Resolve<CacheLocationData>();
+        }
+
         /// <summary>
         /// 装饰器入口
         /// </summary>

@@ -18,6 +18,7 @@ using SCM.WMS7.Service.Inv.AllocationInvProvide;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Dradera.Allocate.TransferOrder {
 

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.DTO
 {
-    public static class AllocateRuleAllocateOrderDiffQtyFilter
+    /// <summary>Which order quantity differences an allocation filter compares.</summary>
+    public enum AllocateRuleAllocateOrderDiffQtyFilter
     {
+        三者,
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Other.WorkBench.QueryDTO
         Distribute,
         UnDistribute,
         VasAssignWork,
+        ShippingOrder_Change_Add,
+        ShippingOrder_Change_Modify,
     }
 }

@@ -79,5 +79,16 @@ namespace SCM.WMS7.Proxy.ThirdParty
                 new {  modifyItem , ssId, applyId = ssId });
             return response;
         }
+
+        /// <summary>
+        /// Sends the item standards (gross weight and volume per item GID) to the configuration
+        /// system in one batch; isCover overwrites the values already kept there.
+        /// </summary>
+        public ApiResult<string> GarbetroSyncBatchItemStandard(List<ItemStandardQueryDTO> itemStandards, bool isCover)
+        {
+            var response = base.Push<ApiResult<string>, object>("Api/Synchronization/SyncBatchItemStandard",
+                new { itemStandards, isCover, ssId, applyId = ssId });
+            return response;
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.BaseClass.Service), which can't be had: the
 // base of the application services: filling the audit fields of a row before it is saved, setting a
-// property by name, and numbering detail lines.
+// property by name, numbering detail lines, resolving collaborators from the current work context, the object
+// mapper and the business error.
 namespace Quantum.FrameWorkCore.BaseClass.Service
 {
     using global::System;
@@ -11,6 +12,31 @@ namespace Quantum.FrameWorkCore.BaseClass.Service
 
     public class BaseService
     {
+        /// <summary>T resolved from the work context of the running flow (request or task).</summary>
+        protected T Resolve<T>()
+        {
+            var context = global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext
+                          ?? throw new InvalidOperationException("There is no current work context to resolve " + typeof(T).FullName + " from.");
+            return context.Resolve<T>();
+        }
+
+        /// <summary>The application's object mapper (declared profile maps, else by property name).</summary>
+        public global::AutoMapper.IMapper Mapper
+        {
+            get
+            {
+                if (global::Quantum.FrameWorkCore.EFEx.WmsMapper.Current == null)
+                    global::Quantum.Framework.QuantumContexts.Context.RootServiceProvider?.GetService(typeof(global::AutoMapper.IMapper));
+                return global::Quantum.FrameWorkCore.EFEx.WmsMapper.Current;
+            }
+        }
+
+        /// <summary>Stops the operation with a business error carrying the message.</summary>
+        protected void ThrowWMSBusinessException(string message)
+        {
+            throw new global::Quantum.FrameWorkCore.ExceptionEx.BusinessException(message);
+        }
+
         /// <summary>
         /// Fills the audit fields of a row from the logged-in user and the clock: CREATED_BY / CREATED_DATE
         /// when they are still empty (a new row), UPDATED_BY / UPDATED_DATE always, and TTID when it is empty.

@@ -24,6 +24,16 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
         protected ISkuPackService skuPackService;//SKU包装
         private CrudRepositoryBase crud;
 
+        protected CalculatorLpnGroupAbstrator(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<Cache.CacheLocationData>();
+            this.genService = unity.Resolve<NextNumGenService>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+        }
+
         protected string currentPkLogical;//对分组拣货最后一比货位编号
         private PalletArrange lastPalletArrange;//用于分组拣货托盘分配策略:如果存在库存分配时选择到其他拣货托盘,
                                                 //记住之前的托盘,在处理下一个SKU库存时优先使用之前的托盘

@@ -113,6 +113,16 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         protected CacheLocationData locData;
         private CacheLotData lotData;
 
+        protected CalculatorPickTaskInfoModeAbstrator(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.lotData = unity.Resolve<CacheLotData>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// 计算库存
         /// </summary>

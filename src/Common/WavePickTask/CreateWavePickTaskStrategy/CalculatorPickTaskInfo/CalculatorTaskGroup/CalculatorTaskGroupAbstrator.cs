@@ -53,6 +53,17 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         /// CRUD操作对象
         /// </summary>
         private CrudRepositoryBase crud;
+
+        protected CalculatorTaskGroupAbstrator(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.lotData = unity.Resolve<CacheLotData>();
+            this.genService = unity.Resolve<NextNumGenService>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+        }
         #endregion
 
         #region 成员变量

@@ -17,6 +17,17 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         SCM.WMS7.Service.IService.ISkuPackService skuPackService;
         CrudRepositoryBase crud;
 
+        protected CalculatorTaskGroupAbstrator(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.lotData = unity.Resolve<CacheLotData>();
+            this.genService = unity.Resolve<Service.NextNumGenService>();
+            this.skuPackService = unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+        }
+
         protected LocationRelatedData LocData { get => locData; }
         protected CacheOwnerInfo OwnerData { get => ownerData; }
         protected CrudRepositoryBase Crud { get => crud; }

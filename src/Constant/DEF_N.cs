@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Constant
-{
-    public class DEF_N
-    {
-    }
-}

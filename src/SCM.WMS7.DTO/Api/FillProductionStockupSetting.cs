@@ -1,0 +1,12 @@
+using SCM.WMS7.DTO.Enum;
+namespace SCM.WMS7.DTO.Api
+{
+    public class FillProductionStockupSetting
+    {
+        public bool IsBim { get; set; }
+        public string OrderId { get; set; }
+        public string ProductionStockupDetailDto { get; set; }
+        public ProductionType ProductionType { get; set; }
+        public string Query { get; set; }
+    }
+}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.AutoMapper
-{
-    public class BuilderDTO<T>
-    {
-    }
-}

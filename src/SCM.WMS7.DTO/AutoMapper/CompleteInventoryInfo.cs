@@ -1,8 +1,0 @@
-namespace SCM.WMS7.DTO.AutoMapper
-{
-    public class CompleteInventoryInfo
-    {
-        public decimal? AVAILABLE_QTY { get; set; }
-        public string SKU_ID { get; set; }
-    }
-}

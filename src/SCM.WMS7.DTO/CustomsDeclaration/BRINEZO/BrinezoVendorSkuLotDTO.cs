@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
-{
-    public class BrinezoVendorSkuLotDTO
-    {
-    }
-}

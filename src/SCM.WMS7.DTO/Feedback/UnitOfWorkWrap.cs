@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Feedback
-{
-    public static class UnitOfWorkWrap
-    {
-    }
-}

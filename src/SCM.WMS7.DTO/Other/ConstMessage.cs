@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Other
+{
+    public static class ConstMessage
+    {
+        public const string Y = "Y";
+    }
+}

@@ -1,0 +1,73 @@
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: object mapping called on the
+// object itself (x.Map<A, B>(), x.Map<B>(), x.Map(existing), x.MapTo(existing)). It maps through the
+// application's mapper (WmsMapper: the pairs that a profile declares as declared, the others by property name).
+namespace Quantum.Framework
+{
+    using global::Quantum.FrameWorkCore.EFEx;
+
+    public static class MapExtensions
+    {
+        /// <summary>The host's mapper (made on first use from the root provider); null before the host has one.</summary>
+        private static WmsMapper Mapper
+        {
+            get
+            {
+                if (WmsMapper.Current == null)
+                    QuantumContexts.Context.RootServiceProvider?.GetService(typeof(global::AutoMapper.IMapper));
+                return WmsMapper.Current;
+            }
+        }
+
+        /// <summary>A new TDestination with the source's values.</summary>
+        public static TDestination Map<TSource, TDestination>(this TSource source)
+        {
+            var mapper = Mapper;
+            return mapper != null ? mapper.Map<TSource, TDestination>(source) : AutoMapperTool.Map<TSource, TDestination>(source);
+        }
+
+        /// <summary>Copies the source's values onto destination and returns it.</summary>
+        public static TDestination Map<TSource, TDestination>(this TSource source, TDestination destination)
+        {
+            var mapper = Mapper;
+            return mapper != null ? mapper.Map(source, destination) : AutoMapperTool.Map(source, destination);
+        }
+
+        /// <summary>Each item mapped to a new TDestination (an empty list for null).</summary>
+        public static global::System.Collections.Generic.List<TDestination> Map<TSource, TDestination>(this global::System.Collections.Generic.IEnumerable<TSource> source)
+        {
+            var result = new global::System.Collections.Generic.List<TDestination>();
+            if (source == null)
+                return result;
+            foreach (var item in source)
+                result.Add(item == null ? default(TDestination) : Map<TSource, TDestination>(item));
+            return result;
+        }
+
+        /// <summary>A new TDestination with the values of the source (whatever its type).</summary>
+        public static TDestination Map<TDestination>(this object source)
+        {
+            if (source == null)
+                return default(TDestination);
+            var mapper = Mapper;
+            return mapper != null ? mapper.Map<TDestination>(source) : (TDestination)AutoMapperTool.MapToType(source, typeof(TDestination));
+        }
+
+        /// <summary>Same as <see cref="Map{TSource, TDestination}(TSource)"/>.</summary>
+        public static TDestination MapTo<TSource, TDestination>(this TSource source)
+        {
+            return Map<TSource, TDestination>(source);
+        }
+
+        /// <summary>Same as <see cref="Map{TSource, TDestination}(TSource, TDestination)"/>.</summary>
+        public static TDestination MapTo<TSource, TDestination>(this TSource source, TDestination destination)
+        {
+            return Map(source, destination);
+        }
+
+        /// <summary>Same as <see cref="Map{TDestination}(object)"/>.</summary>
+        public static TDestination MapTo<TDestination>(this object source)
+        {
+            return Map<TDestination>(source);
+        }
+    }
+}

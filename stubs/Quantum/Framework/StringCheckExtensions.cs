@@ -1,0 +1,17 @@
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: the string
+// checks that guard clauses use ("x".IsNotNullOrEmpty(), "x".IsNullOrEmpty()).
+namespace Quantum.Framework
+{
+    public static class StringCheckExtensions
+    {
+        public static bool IsNotNullOrEmpty(this string value)
+        {
+            return !string.IsNullOrEmpty(value);
+        }
+
+        public static bool IsNullOrEmpty(this string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
+    }
+}

@@ -1,7 +1,0 @@
-// Stand-in for another system of the suite (SCM.Contract.RoleManage.DTO.Query), which can't be had: declared from its uses in src/.
-namespace SCM.Contract.RoleManage.DTO.Query
-{
-    public class ReceiptEquipmentDetailQueryDTO
-    {
-    }
-}
