@@ -236,5 +236,21 @@ namespace SCM.WMS7.Service
         {
             isCommit = true;
         }
+
+        /// <summary>
+        /// 记录用户绩效: one performance row per user, each with an even share of qty at the item's
+        /// operation price (UserPerformanceService.Record); saved at once unless ProhibitCommit was
+        /// called.
+        /// </summary>
+        public void InsertUserPerformance(List<DTOQueryUserInfo> users, string workOrderId, string externalOrderId, string ownerId, string skuId, string createMode, string workType, string operationDeviceType, decimal qty, IWmsWorkContext unity)
+        {
+            var unitOfWork = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            new SCM.WMS7.Service.Common.UserPerformance.UserPerformanceService(unitOfWork, unity.Resolve<SCM.WMS7.Service.Common.CacheOwnerInfo>())
+                .Record(users.Select(u => u.UserID).ToList(), workOrderId, externalOrderId, ownerId, skuId, createMode, workType, operationDeviceType, qty);
+            if (isCommit)
+            {
+                unitOfWork.Commit();
+            }
+        }
     }
 }

@@ -27,8 +27,6 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.WareHouse;
 using SCM.WMS7.Service.DynamicReport;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Utility.Process.RulesEventHandler;
-using SCM.WMS7.Service.Utility.Service;
 
 
 namespace SCM.WMS7.Service {

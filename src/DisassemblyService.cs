@@ -53,6 +53,10 @@ namespace SCM.WMS7.Service
     {
         #region 成员变量及初始化相关
 
+        // IS_OK values of the sync results.
+        private const string strY = "Y";
+        private const string strN = "N";
+
         private IWmsWorkContext _unity;
 
         private WMSUnitOfWork _unitofWork;
@@ -723,5 +727,13 @@ namespace SCM.WMS7.Service
                 searchParameters);
         }
         #endregion
+
+        /// <summary>
+        /// Stops the operation with a business error carrying the message.
+        /// </summary>
+        private void ThrowWMSBusinessException(string message)
+        {
+            throw new BusinessException(message);
+        }
     }
 }

@@ -21,7 +21,6 @@ using static System.Transactions.TransactionManager;
 using System.Threading;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.Service.Constant;
 using SCM.WMS7.Service.Common.Processor;
 using Enumerable = System.Linq.Enumerable;
 using SCM.WMS7.DTO.Api.Procedure;

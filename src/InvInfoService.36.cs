@@ -38,6 +38,8 @@ namespace SCM.WMS7.Service
 
 
         private OperationLog.IOperationLogProcessor _operationLogProcessor;
+        // The operation log is also read under this name.
+        private OperationLog.IOperationLogProcessor operationLog => _operationLogProcessor;
 
         /// <summary>
         /// 执行盘点明细

@@ -146,6 +146,26 @@ namespace SCM.WMS7.Service
             this.InitUnity();
         }
 
+        /// <summary>
+        /// 初始化Unity的各种属性: every dependency comes from the same work context, so they share its
+        /// unit of work and warehouse.
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _genService = _unity.Resolve<NextNumGenService>();
+            _outboundService = _unity.Resolve<OutboundInfoService>();
+            _outboundFunction = _unity.Resolve<OutboundFunction>();
+            containerService = _unity.Resolve<ShippingContainerService>();
+            _billingService = _unity.Resolve<BillingService>();
+            _receivbleService = _unity.Resolve<ReceivableService>();
+            _payableService = _unity.Resolve<PayableService>();
+            whModel = CommonMethod.GetWh(_unity);
+        }
+
         #region 通用装车单查询相关方法
 
         /// <summary>
@@ -552,5 +572,37 @@ namespace SCM.WMS7.Service
 
         #endregion
 
+        /// <summary>
+        /// 操作日志: one operation row per load order, marked failed when isSuccess is false; saved at
+        /// once with isCommit, else left to the caller's unit of work. A logging failure never fails
+        /// the caller's operation.
+        /// </summary>
+        public void OperationLog(List<string> loadOrderIds, string type, string operationType = "LOAD_ORDER", bool isCommit = true, bool isSuccess = true, DTO_LOGIN_USER_INFO user = null, IWmsWorkContext unity = null)
+        {
+            unity = unity ?? _unity;
+            try
+            {
+                var service = unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                service.SetUserInfo(user);
+                service.AddOperationInfoNew(loadOrderIds, isSuccess ? string.Empty : "BaseInfoService_000216", "Outbound_000488", string.Empty, type, operationType, CommonMethod.GetWhGid(unity));
+                service.InsertOperation();
+                if (isCommit)
+                {
+                    service.Save();
+                }
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 操作日志 in the warehouse of wh.
+        /// </summary>
+        public void OperationLog(List<string> loadOrderIds, string type, WHConfigQueryDTO wh, string operationType = "LOAD_ORDER", bool isCommit = true, bool isSuccess = true, DTO_LOGIN_USER_INFO user = null)
+        {
+            OperationLog(loadOrderIds, type, operationType, isCommit, isSuccess, user, UnityTool.GetUnityContainer(ref wh));
+        }
     }
 }

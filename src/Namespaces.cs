@@ -11811,7 +11811,6 @@ namespace SCM.WMS7.Service.ConfirmUpload.Helper { }
 namespace SCM.WMS7.Service.ConnectionStringsConfigration { }
 namespace SCM.WMS7.Service.Const { }
 namespace SCM.WMS7.Service.Const.HDCH { }
-namespace SCM.WMS7.Service.Constant { }
 namespace SCM.WMS7.Service.Constants { }
 namespace SCM.WMS7.Service.ConstraintTrigger { }
 namespace SCM.WMS7.Service.Construct { }
@@ -13778,11 +13777,6 @@ namespace SCM.WMS7.Service.UserModel { }
 namespace SCM.WMS7.Service.UserTableConfig { }
 namespace SCM.WMS7.Service.UserWeb.Obsolete.ReceiveJob { }
 namespace SCM.WMS7.Service.Utilities { }
-namespace SCM.WMS7.Service.Utility { }
-namespace SCM.WMS7.Service.Utility.Extension { }
-namespace SCM.WMS7.Service.Utility.Extensions { }
-namespace SCM.WMS7.Service.Utility.Process.RulesEventHandler { }
-namespace SCM.WMS7.Service.Utility.Service { }
 namespace SCM.WMS7.Service.Utilty { }
 namespace SCM.WMS7.Service.Utl.IService { }
 namespace SCM.WMS7.Service.UwlDataAccess { }

@@ -57,7 +57,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Print;
 using SCM.WMS7.Service.ReportServer.IService;
-using SCM.WMS7.Service.Utility.Extension;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -32,7 +32,6 @@ using SCM.WMS7.Model.Filter;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Utility;
 using SCM.WMS7.Model.Info;
 
 namespace SCM.WMS7.Service

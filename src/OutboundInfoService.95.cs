@@ -43,7 +43,6 @@ using SCM.WMS7.Service.ISCP;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.PMP;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Utility;
 using System;
 using System.Collections.Generic;
 using System.Data;

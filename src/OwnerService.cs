@@ -58,6 +58,8 @@ namespace SCM.WMS7.Service
 
         private List<WHConfigQueryDTO> GetWhList()
         {
+            // A copy already running in another warehouse passes nothing on.
+            if (_isWarehouseCopy) return new List<WHConfigQueryDTO>();
             var cacheObj = CacheManager.GetCache();
             var login = UserContext.GetLoginUser();
             var whModel = CommonHelper.GetWarehouseFromSession();
@@ -442,6 +444,110 @@ namespace SCM.WMS7.Service
         {
             return _baseDataEx.GetQueryModeList<owner_type_setting, OwnerTypeSettingQueryDTO>(seachParameters, "", null, "PC");
         }
+
+        #region 公共货主设置同步到各仓
+        /// <summary>
+        /// Set on an OwnerService that repeats a PUBLIC change in one more warehouse, so that it does
+        /// not pass the change on again (GetWhList gives it no warehouses).
+        /// </summary>
+        private bool _isWarehouseCopy;
+
+        /// <summary>
+        /// Repeats a save or delete of this service in the warehouse of whModel, as the given user,
+        /// on an OwnerService of that warehouse's work context.
+        /// </summary>
+        private T InWarehouse<T>(WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid, Func<OwnerService, T> action)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            using (var workScope = SCM.WMS7.Service.Tools.UnityTool.GetCreateChildContainer(whModel))
+            {
+                var service = workScope.Resolve<OwnerService>();
+                service._isWarehouseCopy = true;
+                return action(service);
+            }
+        }
+
+        private bool SaveOwnerAndLotAttr(OwnerEditDTO ownerDTO, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.SaveOwnerAndLotAttr(ownerDTO));
+        }
+
+        private List<object> SaveOwnerType(List<OwnerTypeSettingEditDTO> objectList, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.SaveOwnerType(objectList));
+        }
+
+        private bool DeleteOrderType(List<owner_type_setting> typesettingList, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.DeleteOrderType(typesettingList.Select(t => new object[] { t.GUID }).ToList()));
+        }
+
+        private bool DeleteOwneRpSetting(string orpsGuid, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.DeleteOwneRpSetting(new List<object[]> { new object[] { orpsGuid } }));
+        }
+
+        private bool DeleteOwnerOpSetting(string oopsGuid, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.DeleteOwnerOpSetting(new List<object[]> { new object[] { oopsGuid } }));
+        }
+
+        private List<object> SaveOpSetting(List<OwnerOPSettingEditDTO> objectList, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.SaveOpSetting(objectList));
+        }
+
+        private bool SaveOwnerOpFlow(OwnerOPSettingEditDTO ownerOPSettingDTO, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.SaveOwnerOpFlow(ownerOPSettingDTO));
+        }
+
+        private bool DeleteOwnerInvSetting(string invPsGuid, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.DeleteOwnerInvSetting(new List<object[]> { new object[] { invPsGuid } }));
+        }
+
+        private List<object> SaveInvSetting(List<OwnerInvSettingEditDTO> objectList, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.SaveInvSetting(objectList));
+        }
+
+        private string SaveOwnerWorkSetting(OwnerWorkSettingEditDTO ownerWorkSettingEditDTO, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return InWarehouse(whModel, loginUser, userssid, s => s.SaveOwnerWorkSetting(ownerWorkSettingEditDTO));
+        }
+        #endregion
+
+        #region 出库流程下注册自定义按钮
+        public OwnerOPSettingUdfEditDTO GetOwnerOPSettingUdfEditDTO(string guid)
+        {
+            return _baseDataEx.GetEditModel<owner_op_setting_udf, OwnerOPSettingUdfEditDTO>(guid);
+        }
+
+        public List<OwnerOPSettingUdfQueryDTO> GetOwnerOPSettingUdfQueryByParam(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<owner_op_setting_udf, OwnerOPSettingUdfQueryDTO>(seachParameters, "", null, "PC");
+        }
+
+        /// <summary>
+        /// Saves the custom step in this warehouse and, for a PUBLIC flow, in every other warehouse in
+        /// the background. Returns empty on success, else the message.
+        /// </summary>
+        public string SaveOpSettingUdf(OwnerOPSettingUdfEditDTO opudfDto)
+        {
+            var user = UserContext.GetLoginUser();
+            var userssid = UserContext.GetUserSessionID();
+            var result = SaveOpSettingUdf(opudfDto, CommonMethod.GetWh(_unity), user, userssid);
+            if (string.IsNullOrEmpty(result) && _crud.GetByID<owner_op_setting>(opudfDto.OOPS_GUID)?.OWNER_ID == "PUBLIC")
+            {
+                foreach (var item in GetWhList())
+                {
+                    ScopedTask.Run(taskUnity => SaveOpSettingUdf(opudfDto, item, user, userssid));
+                }
+            }
+            return result;
+        }
+        #endregion
     }
 
 

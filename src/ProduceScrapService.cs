@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service
             _invcommonMethod = _unity.Resolve<InvCommonMethod>();
             _invInfoService = _unity.Resolve<InvInfoService>();
             _invTransRecord = _unity.Resolve<InvTransRecord>();
-            _user = UserContext.GetLoginUser();
+            _user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
         }
 
         /// <summary>

@@ -94,7 +94,6 @@ namespace SCM.WMS7.Service
   using SCM.WMS7.Service.IService;
   using SCM.WMS7.Service.Inv;
   using SCM.WMS7.Service.Receive;
-  using SCM.WMS7.Service.Utility;
   using SCM.WMS7.Service.WapService;
   using System;
   using System.Collections.Generic;

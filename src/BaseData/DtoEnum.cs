@@ -1,7 +1,12 @@
 namespace SCM.WMS7.Service.BaseData
 {
-    public enum DtoEnum
+    /// <summary>Names of the tables the receipt import reads.</summary>
+    public static class DtoEnum
     {
-        receip,
+        public enum receip
+        {
+            RECEIPT,
+            VENDOR,
+        }
     }
 }

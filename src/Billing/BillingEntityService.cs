@@ -195,5 +195,15 @@ namespace SCM.WMS7.Service.Billing
                 throw new BusinessException(C.R("Billing_000003"));
             }
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+        }
     }
 }

@@ -703,5 +703,17 @@ namespace SCM.WMS7.Service.Billing
         {
             return _repo.GetByQuery<billing_pay_statement>(n => orderIds.Contains(n.STATEMENT_ID));
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _udfmethod = _unity.Resolve<UdfMethod>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            unitOfWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
     }
 }

@@ -1379,5 +1379,15 @@ namespace SCM.WMS7.Service.Billing
             }
         }
         #endregion
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _whModel = _unity.GetWh();
+        }
     }
 }

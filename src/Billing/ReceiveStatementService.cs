@@ -1028,5 +1028,16 @@ namespace SCM.WMS7.Service.Billing
             return _repo.GetByQuery<billing_rec_statement>(n => orderIds.Contains(n.STATEMENT_ID));
         }
         #endregion
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+        }
     }
 }

@@ -6,6 +6,7 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
+using billing_statement_payment = SCM.WMS7.Model.Models.billing_statement_payment;
 using SCM.WMS7.Service.Common.Processor.BillingPayStatement;
 using SCM.WMS7.Service.IService;
 using System;

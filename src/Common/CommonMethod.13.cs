@@ -19,7 +19,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.SingleTon;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Service.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;

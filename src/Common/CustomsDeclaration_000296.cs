@@ -1,6 +1,11 @@
 namespace SCM.WMS7.Service.Common
 {
+    /// <summary>The message of resource key CustomsDeclaration_000296.</summary>
     public static class CustomsDeclaration_000296
     {
+        public static string C()
+        {
+            return Quantum.FrameWorkCore.WebUI.C.R(nameof(CustomsDeclaration_000296));
+        }
     }
 }

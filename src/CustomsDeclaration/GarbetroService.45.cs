@@ -109,7 +109,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 a.HOLD_REASON_SC = r.Equid;
                                 a.HOLD_REASON_DESCR = r.Equid;
                             });
-                            LogEx.LogInfo(C.R("CustomsDeclaration_000039") + JsonConvert.SerializeObject(Invholds));
+                            LogEx.LogInfo(C.R("CustomsDeclaration_000039") + Newtonsoft.Json.JsonConvert.SerializeObject(Invholds));
                             // The hold runs before the transaction below opens, so a failure while
                             // disabling locations leaves the stock frozen.
                             _invInfoService.ExecuteHold(Invholds);

@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
             // 查询库存
-            List<vinventory_std> invList = QueryableExtensions.Where(_repo
+            List<vinventory_std> invList = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo
                 .GetQueryableByQuery<vinventory_std>(p => p.INV_QTY > new decimal(0), false), queryModel, "")
                 .OrderBy(p => p.SKU_ID)
                 .ToList();
@@ -264,7 +264,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             int?[] uncompletedStockupStatus = new int?[] 
             { DTO.Enum.OrderStockupStatus.New, DTO.Enum.OrderStockupStatus.PartStockup };
 
-            List<shipping_stockup_detail> stockupDetailList = QueryableExtensions.Where(_repo
+            List<shipping_stockup_detail> stockupDetailList = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo
                 .GetQueryableByQuery<shipping_stockup_detail>(p => p.STOCKUP_QTY > p.PICKED_QTY &&
                 uncompletedStockupStatus.Contains((int?)p.STOCKUP_STATUS_SC), false), queryModel, "")
                 .ToList();

@@ -25,6 +25,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using ReceiptReceivingAppService = SCM.WMS7.Service.CustomsDeclaration.LF.ReceiptReceivingAppService;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

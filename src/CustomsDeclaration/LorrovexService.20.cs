@@ -251,6 +251,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration{
             UpdateOrderStatus(TallyWorkOrder, operationStep, isForward);
         }
 
+        /// <summary>
+        /// 正向操作更新工单
+        /// </summary>
+        private void UpdateWorkOrder(int operationStep, decimal totalQty) => UpdateWorkOrder(operationStep, totalQty, true);
+
 
 
         /// <summary>

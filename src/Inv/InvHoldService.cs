@@ -445,5 +445,15 @@ namespace SCM.WMS7.Service.Inv
             }
             return items;
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+        }
     }
 }

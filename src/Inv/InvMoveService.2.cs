@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service.Inv
             }
 
         }
-        public virtual void UpdateOrderStatus(int step, bool isCancel, bool isReloadDetail = false, int status = 0)
+        public virtual void UpdateOrderStatus(int step, bool isCancel = false, bool isReloadDetail = false, int status = 0)
         {
             bool isPartStatus = false;
             if (step == InvMoveStatus.Closed)

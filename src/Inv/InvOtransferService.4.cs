@@ -46,7 +46,7 @@ namespace SCM.WMS7.Service.Inv
         /// </summary>
         /// <param name="isCancel">是否为取消指令</param>
         /// <param name="isReloadDetail">是否重获取一遍</param>
-        protected virtual void UpdateOrderStatus(int step, bool isCancel, bool isReloadDetail = false)
+        protected virtual void UpdateOrderStatus(int step, bool isCancel = false, bool isReloadDetail = false)
         {
             var isPartStatus = false;
 

@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service.Inv
         /// <summary>
         /// 更新订单状态
         /// </summary>
-        protected virtual void UpdateOrderStatus(int step, bool isCancel, bool isReloadDetail = false, int status = 0)
+        protected virtual void UpdateOrderStatus(int step, bool isCancel = false, bool isReloadDetail = false, int status = 0)
         {
             bool isPartStatus = false;
 

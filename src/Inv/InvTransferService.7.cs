@@ -35,7 +35,7 @@ namespace SCM.WMS7.Service.Inv
             // Taking the PickTask lock for this warehouse, with one retry, makes the call fail
             // while wave picking holds it; the lock is released straight away, so this is only a
             // check.
-            var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", null, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+            var lockManager = Quantum.FrameWorkCore.Log.FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", null, null, Quantum.FrameWorkCore.Log.FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
             try
             {
                 lockManager.SetWhId((CommonMethod.GetWhGid(_unity)));

@@ -710,5 +710,15 @@ namespace SCM.WMS7.Service.Inv
             public decimal? REP_TASK_QTY { get; set; }
             public string LOC { get; set; }
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _crud = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+        }
     }
 }

@@ -33,5 +33,15 @@ namespace SCM.WMS7.Service.Outbound
         /// Kept per instance, so one service object carries one warehouse configuration.
         /// </summary>
         private WHConfigQueryDTO _whModel;
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            _whModel = _unity.GetWh();
+        }
     }
 }

@@ -20,7 +20,7 @@ namespace SCM.WMS7.Service.StatusBarBuilder
     public class ShippingContainerStatusBuild : StatusBarBuilder<StrongStatusBarParaDTO>
     {
         public ShippingContainerStatusBuild(
-            DbContextFactory<scmwmsContext> factory,
+            Quantum.FrameWorkCore.EFEx.DbContextFactory<scmwmsContext> factory,
             IWmsWorkContext unity, string sysCodeType) : base(factory, unity, sysCodeType)
         { }
 

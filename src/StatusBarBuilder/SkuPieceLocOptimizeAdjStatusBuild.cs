@@ -18,7 +18,7 @@ namespace SCM.WMS7.Service.StatusBarBuilder
     public class SkuPieceLocOptimizeAdjStatusBuild : StatusBarBuilder<StrongStatusBarParaDTO>
     {
         public SkuPieceLocOptimizeAdjStatusBuild(
-            DbContextFactory<scmwmsContext> factory,
+            Quantum.FrameWorkCore.EFEx.DbContextFactory<scmwmsContext> factory,
             IWmsWorkContext unity, string sysCodeType) : base(factory, unity, sysCodeType)
         { }
 

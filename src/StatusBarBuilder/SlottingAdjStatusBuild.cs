@@ -19,7 +19,7 @@ namespace SCM.WMS7.Service.StatusBarBuilder
     class SlottingAdjStatusBuild : StatusBarBuilder<StrongStatusBarParaDTO>
     {
         public SlottingAdjStatusBuild(
-            DbContextFactory<scmwmsContext> factory,
+            Quantum.FrameWorkCore.EFEx.DbContextFactory<scmwmsContext> factory,
             IWmsWorkContext unity, string sysCodeType):base(factory,unity, sysCodeType)
         { }
 

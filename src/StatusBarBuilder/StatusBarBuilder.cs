@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service.StatusBarBuilder
         /// <param name="factory">数据库上下文工厂</param>
         /// <param name="unity">上下文</param>
         /// <param name="sysCodeType">状态码</param>
-        public StatusBarBuilder(DbContextFactory<scmwmsContext> factory,
+        public StatusBarBuilder(Quantum.FrameWorkCore.EFEx.DbContextFactory<scmwmsContext> factory,
             IWmsWorkContext unity, string sysCodeType)
         {
             _sysCodeType = sysCodeType;

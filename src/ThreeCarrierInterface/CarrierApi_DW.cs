@@ -18,7 +18,6 @@ using System.Text;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
-using JsonEx = Quantum.FrameWorkCore.JsonEx;
 
 namespace SCM.WMS7.Service.ThreeCarrierInterface
 {

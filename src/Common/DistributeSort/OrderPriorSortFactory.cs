@@ -16,5 +16,13 @@ namespace SCM.WMS7.Service.Common.DistributeSort
             this.loginUser = UserContext.GetLoginUser();
             this.unity = unity;
         }
+
+        /// <summary>
+        /// The order priority sort (EVMENIXDistributeOrderPriorSort is the one implemented).
+        /// </summary>
+        public IOrderPriorSort CreateOrderPriorSort()
+        {
+            return new EVMENIXDistributeOrderPriorSort(unity, unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>());
+        }
     }
 }

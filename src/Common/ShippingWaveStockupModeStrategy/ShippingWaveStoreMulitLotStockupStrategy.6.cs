@@ -5,7 +5,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.LocationManage;
-using SCM.WMS7.Service.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -23,6 +23,26 @@ namespace SCM.WMS7.Service.Common.SuggestLocProcessor
         }
 
         /// <summary>
+        /// For a dynamic replenishment setting: the destination of the item's recent
+        /// replenishments, else a location found by the replenishment putaway rules within the
+        /// target usage (among the dynamic locations of the setting when it has enough of them).
+        /// </summary>
+        public IReplenishmentSuggestLocProcessor Create(sku_replenishment skuRep)
+        {
+            var latest = new ReplenishmentSuggestLocLatestProcessor(unity);
+            latest.Init(skuRep);
+            var rule = new ReplenishmentSuggestLocRuleProcessor(unity, ownerInfo, unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheRuleInfo>());
+            rule.Init(skuRep);
+            rule.SetLocConditions(BuildLocUsageCondition(skuRep));
+            rule.SetAssignLocIds(GetAssignLocIds(skuRep));
+            var composite = new ReplenishmentSuggestLocCompositeProcessor(unity);
+            composite.Init(skuRep);
+            composite.Add(latest);
+            composite.Add(rule);
+            return composite;
+        }
+
+        /// <summary>
         /// Returns the candidate location ids only when a positive DYNAMIC_TOLOC_QTY is set and the
         /// provider yields at least that many; otherwise null, so no candidate list applies.
         /// </summary>

@@ -46,6 +46,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
         protected int[] validStatus;
 
+        protected LpnDetailMoveAbstract(IWmsWorkContext workContext)
+        {
+            this.workContext = workContext;
+            this.repo = workContext.Resolve<CrudRepositoryBase>();
+            InitValidStatus();
+        }
+
         protected virtual void InitValidStatus()
         {
             validStatus = new int[] {

@@ -16,7 +16,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using EFEx = Quantum.FrameWorkCore.EFEx;
 using WebUI = Quantum.FrameWorkCore.WebUI;
-using JsonEx = Quantum.FrameWorkCore.JsonEx;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen

@@ -23,6 +23,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
 
         Operation _operation;
 
+        protected GetSuggestLocAbstract(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _ownerInfo = unity.Resolve<SCM.WMS7.Service.Common.CacheOwnerInfo>();
+        }
+
         protected int _palletCellQty = 0;
 
         protected int _rowCount = 0;

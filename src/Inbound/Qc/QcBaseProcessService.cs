@@ -61,6 +61,22 @@ namespace SCM.WMS7.Service.Inbound.Qc
         protected DataDefaultRuleQcProcessor dataDefaultQcProcessor;
         private List<qc_detail> nowSaveQcDetails;
 
+        protected QcBaseProcessService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this._unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.parterData = unity.Resolve<CacheParterData>();
+            this.ruleData = unity.Resolve<CacheRuleInfo>();
+            this.baseService = unity.Resolve<BaseService>();
+            this._whModel = CommonMethod.GetWh(unity);
+            this._baseInfoService = unity.Resolve<BaseInfoService>();
+            this.dataDefaultProcessor = unity.Resolve<DataDefaultRuleQcDetailProcessor>();
+            this.dataDefaultQcProcessor = unity.Resolve<DataDefaultRuleQcProcessor>();
+        }
+
         public abstract string Flow { get; }
         protected abstract int Step { get; }
 

@@ -19,7 +19,7 @@ namespace SCM.WMS7.Service.Outbound.Inv
         #region private 属性
 
         private readonly string skuIdPlaceholder = "@skuId";
-        private FrameWork.IWmsWorkContext unity;
+        private Quantum.Framework.IWmsWorkContext unity;
         private CacheRuleInfo ruleInfo;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private string ruleId;

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string OrderFilter { get; set; }
         public string SURPLUS_ALLOCATE_SETTING { get; set; }
         public string SkuFilter { get; set; }
-        public string WHOLE_LPN_ALLOCATE_RATIO { get; set; }
+        public decimal? WHOLE_LPN_ALLOCATE_RATIO { get; set; }
         public decimal EXECUTE_SEQ_NO { get; set; }
         public string IS_ALLOCATE_CASE_LOC { get; set; }
         public string IS_ALLOCATE_PC_LOC { get; set; }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ELECTRONIC_SHEET { get; set; }
         public string EXPRESS_INTERFACE { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string PRINTING_URL { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingOrderShippedEditDTO
     {
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public decimal? TOTAL_SIGN_QTY { get; set; }
     }
 }

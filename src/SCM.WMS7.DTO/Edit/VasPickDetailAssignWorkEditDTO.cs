@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class VasPickDetailAssignWorkEditDTO
     {
-        public LpnLocationNew STATUS_SC { get; set; }
+        public int STATUS_SC { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class WhKPIRuleDeductPointEditDTO
     {
-        public string DEDUCTION_VALUE { get; set; }
+        public decimal? DEDUCTION_VALUE { get; set; }
         public string GUID { get; set; }
         public string KPI_RULE_ID { get; set; }
         public decimal? LINE_ID { get; set; }

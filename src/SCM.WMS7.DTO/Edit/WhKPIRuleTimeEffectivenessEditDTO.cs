@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     public class WhKPIRuleTimeEffectivenessEditDTO
     {
         public string BENCHMARK_TYPE { get; set; }
-        public string BENCHMARK_VALUE { get; set; }
+        public int? BENCHMARK_VALUE { get; set; }
         public string CALCULATION_END_FIELD { get; set; }
         public string CALCULATION_START_FIELD { get; set; }
         public string GUID { get; set; }

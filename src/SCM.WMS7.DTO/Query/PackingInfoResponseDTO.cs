@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public string FactoryId { get; set; }
         public string OrderType { get; set; }
         public string PackingId { get; set; }
-        public string PackingInfoResponses { get; set; }
+        public List<ChildPackingInfoResponseDTO> PackingInfoResponses { get; set; }
         public string ReceiveAddress { get; set; }
         public string ReceiveFactory { get; set; }
         public string ReceiveWarehouse { get; set; }

@@ -12,11 +12,11 @@ namespace SCM.WMS7.DTO.Query
         public string EA_UOM_ID { get; set; }
         public string GUID { get; set; }
         public string LOC { get; set; }
-        public string LOC_LEVEL { get; set; }
+        public decimal? LOC_LEVEL { get; set; }
         public string LOC_USAGE_SC { get; set; }
         public string LPN_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }

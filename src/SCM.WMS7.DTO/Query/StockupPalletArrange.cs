@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal LPN_WEIGHT { get; set; }
         public decimal? PALLET_QTY { get; set; }
         public decimal PALLET_VOLUME_LIMIT { get; set; }
-        public decimal? PALLET_WEIGHT_LIMIT { get; set; }
+        public decimal PALLET_WEIGHT_LIMIT { get; set; }
         public string SL_SKU_ID { get; set; }
         public string SL_STOCKUP_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

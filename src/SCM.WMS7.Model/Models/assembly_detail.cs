@@ -67,9 +67,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR29 { get; set; }
         public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -27,9 +27,6 @@ namespace SCM.WMS7.Model.Models
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -12,9 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public decimal IS_NEED_BARCODE { get; set; }
         public string LIST_PICTURE_URL { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_ID { get; set; }

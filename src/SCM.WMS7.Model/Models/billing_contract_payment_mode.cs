@@ -16,6 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string IO_TYPE { get; set; }
         public string PAYMENT_MODE_ID { get; set; }
+        public string PAYMENT_MODE_NAME { get; set; }
         public string WH_ID { get; set; }
     }
 }

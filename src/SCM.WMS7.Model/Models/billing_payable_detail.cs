@@ -30,6 +30,7 @@ namespace SCM.WMS7.Model.Models
         public string PAYABLE_STATUS_SC { get; set; }
         public string PRICE_METHOD_ID { get; set; }
         public string RATE_ID { get; set; }
+        public string RECEIVABLE_ID { get; set; }
         public string RECEIVED_ID { get; set; }
         public string TAX_CATEGORY { get; set; }
         public decimal? TAX_CHARGE { get; set; }

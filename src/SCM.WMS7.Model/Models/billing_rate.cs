@@ -13,9 +13,6 @@ namespace SCM.WMS7.Model.Models
         public string CALCULATE_TYPE { get; set; }
         public string CHARGE_TYPE_SC { get; set; }
         public string CONTRACT_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public string DATA_SOURCE_SC { get; set; }
         public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRATION_DATE { get; set; }

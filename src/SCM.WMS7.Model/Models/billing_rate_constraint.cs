@@ -30,9 +30,6 @@ namespace SCM.WMS7.Model.Models
         public string ATTRIBUTE_FIELD7 { get; set; }
         public string ATTRIBUTE_FIELD8 { get; set; }
         public string ATTRIBUTE_FIELD9 { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public string RATE_ID { get; set; }
         public string TRANSPORT_MODE_ID { get; set; }
         public string WH_ID { get; set; }

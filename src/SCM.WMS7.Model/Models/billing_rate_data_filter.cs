@@ -10,9 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("billing_rate_data_filter")]
     public partial class billing_rate_data_filter
     {
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public string FILTER_FIELD { get; set; }
         public string FILTER_TABLE { get; set; }
         public string FILTER_VALUE { get; set; }

@@ -13,9 +13,6 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_UNIT { get; set; }
         public decimal BREAK { get; set; }
         public string CONSTRAINT_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public int? DEFAULT_CHARGE { get; set; }
         public string GROUP_VALUE_ID { get; set; }
         public decimal? HOLIDAY_PRICE { get; set; }

@@ -24,6 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string PAYMENT_MODE { get; set; }
         public decimal? RECEIPTED_AMOUNT { get; set; }
         public decimal RECEIVABLE_AMOUNT { get; set; }
+        public string RECEIVABLE_ID { get; set; }
         public string RECEIVABLE_STATUS { get; set; }
         public string STATEMENT_BY { get; set; }
         public DateTime? STATEMENT_DATE { get; set; }

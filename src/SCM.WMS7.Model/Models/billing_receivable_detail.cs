@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string BILLING_CONSTRAINT_FIELD { get; set; }
         public string BILLING_CONSTRAINT_VALUE { get; set; }
+        public string BILLING_ENTITY_ID { get; set; }
         public string BILLING_FIELD { get; set; }
         public string BILLING_LEVEL_FILED { get; set; }
         public string BILLING_LEVEL_VALUE_ID { get; set; }
@@ -25,12 +26,14 @@ namespace SCM.WMS7.Model.Models
         public decimal CONTRACT_CHARGE { get; set; }
         public decimal? CONTRACT_PRICE { get; set; }
         public string CURRENCY_SC { get; set; }
+        public string CUSTOMER_ID { get; set; }
         public string IS_SYS { get; set; }
         public decimal? LEVEL_LINE_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public decimal LOW_CHARGE { get; set; }
         public decimal ORIGINAL_BILLING_QTY { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
+        public string OWNER_ID { get; set; }
         public string PRICE_METHOD_ID { get; set; }
         public string RATE_ID { get; set; }
         public decimal? RECEIVABLE_CHARGE { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("consumables_match_rule_detail")]
     public partial class consumables_match_rule_detail
     {
+        public string CONSUMABLES_MATCH_RULE_ID { get; set; }
         public string CONSUMABLES_REGIRST_PROCESS { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }

@@ -49,9 +49,6 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string IS_SAMPLED { get; set; }
         public string LPN_PRINT_METHOD { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string ORDER_PRIOR { get; set; }
         public string OUTBOUND_CELUE { get; set; }
         public decimal PALLET_VOLUME_LIMIT { get; set; }

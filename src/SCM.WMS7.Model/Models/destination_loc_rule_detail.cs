@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class destination_loc_rule_detail
     {
         public string DESTINATION_CONSTRAINTS_ID { get; set; }
+        public string DESTINATION_LOC_RULE_ID { get; set; }
         public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
         public decimal LINE_ID { get; set; }

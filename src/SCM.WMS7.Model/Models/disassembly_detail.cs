@@ -16,9 +16,6 @@ namespace SCM.WMS7.Model.Models
         public string CASE_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public decimal DISASSEMBLY_CONFIRM_QTY { get; set; }
         public string DISASSEMBLY_DETAIL_STATUS { get; set; }
         public string DISASSEMBLY_DREMARK { get; set; }
@@ -75,9 +72,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR29 { get; set; }
         public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

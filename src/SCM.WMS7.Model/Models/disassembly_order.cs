@@ -31,9 +31,6 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_DISASSEMBLY_ID { get; set; }
         public string IS_BILLING { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public decimal? OMS_LINE_ID { get; set; }
         public string OMS_ORDER_ID { get; set; }
         public string ORDER_CATEGORY { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table event_log: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(EVENT_GID))]
     [Table("event_log")]
     public partial class event_log
     {

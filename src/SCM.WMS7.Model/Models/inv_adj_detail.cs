@@ -29,9 +29,6 @@ namespace SCM.WMS7.Model.Models
         public int ADJ_STATUS_SC { get; set; }
         public decimal? AVAELABEL_QTY { get; set; }
         public string CASE_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public decimal DIFF_QTY { get; set; }
         public string DIFF_REASON { get; set; }
         public string EA_UOM_ID { get; set; }

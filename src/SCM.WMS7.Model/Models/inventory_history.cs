@@ -19,9 +19,6 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public decimal? FREE_STORAGE_DAYS { get; set; }
         public string GUID { get; set; }

@@ -61,9 +61,6 @@ namespace SCM.WMS7.Model.Models
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string LoginUserID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapperTo { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public string ORDER_EXTERNAL_ID { get; set; }
         public string ORDER_TYPE { get; set; }

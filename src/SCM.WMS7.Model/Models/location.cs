@@ -65,9 +65,6 @@ namespace SCM.WMS7.Model.Models
         public string STATUS_REASON { get; set; }
         public string STOP_STATUS { get; set; }
         public string TZ_UDF1 { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string TryMapTo { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public decimal VOLUME { get; set; }

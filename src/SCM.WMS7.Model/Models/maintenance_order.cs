@@ -19,9 +19,6 @@ namespace SCM.WMS7.Model.Models
         public string MAINTENANCE_ORDER_ID { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public string MAINTENANCE_PLAN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public decimal ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public decimal TOTAL_LOC_QTY { get; set; }

@@ -23,9 +23,6 @@ namespace SCM.WMS7.Model.Models
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public decimal? MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string SKU_ID { get; set; }
     }
 }

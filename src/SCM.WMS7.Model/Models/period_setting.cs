@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public int DAYS { get; set; }
         public string DAYS_OF_WEEK { get; set; }
         public string EXEC_PERIOD { get; set; }
-        public DateTime? EXEC_TIME { get; set; }
+        public string EXEC_TIME { get; set; }
         public DateTime? LAST_EXE_DATE { get; set; }
         public decimal MONTH_COUNTDOWN_DAYS { get; set; }
         public string MONTH_EXEC_DAYOFWEEK { get; set; }

@@ -30,6 +30,25 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
+        public string LOT_ATT01 { get; set; }
+        public string LOT_ATT02 { get; set; }
+        public string LOT_ATT03 { get; set; }
+        public string LOT_ATT04 { get; set; }
+        public string LOT_ATT05 { get; set; }
+        public string LOT_ATT06 { get; set; }
+        public string LOT_ATT07 { get; set; }
+        public string LOT_ATT08 { get; set; }
+        public string LOT_ATT09 { get; set; }
+        public string LOT_ATT10 { get; set; }
+        public string LOT_ATT12 { get; set; }
+        public string LOT_ATT13 { get; set; }
+        public string LOT_ATT14 { get; set; }
+        public string LOT_ATT15 { get; set; }
+        public string LOT_ATT16 { get; set; }
+        public string LOT_ATT17 { get; set; }
+        public string LOT_ATT18 { get; set; }
+        public string LOT_ATT19 { get; set; }
+        public string LOT_ATT20 { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }
@@ -61,9 +80,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR29 { get; set; }
         public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public decimal? NET_WGT { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }

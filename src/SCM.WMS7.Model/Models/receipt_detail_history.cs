@@ -15,9 +15,6 @@ namespace SCM.WMS7.Model.Models
         public decimal COMPLETE_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public string DAMAGE_REASON_SC { get; set; }
         public string DN_NO { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -72,9 +69,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string NonMap { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }

@@ -270,6 +270,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<cnt_gen_id> cnt_gen_id { get; set; }
         public virtual DbSet<code> code { get; set; }
         public virtual DbSet<code_driven_action> code_driven_action { get; set; }
+        public virtual DbSet<code_setting> code_setting { get; set; }
         public virtual DbSet<collaborate_share_data> collaborate_share_data { get; set; }
         public virtual DbSet<component_relation> component_relation { get; set; }
         public virtual DbSet<condition_component> condition_component { get; set; }
@@ -287,6 +288,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<custom_data_source> custom_data_source { get; set; }
         public virtual DbSet<customer> customer { get; set; }
         public virtual DbSet<customer_container> customer_container { get; set; }
+        public virtual DbSet<customer_declaration_info> customer_declaration_info { get; set; }
         public virtual DbSet<customization_status> customization_status { get; set; }
         public virtual DbSet<customized_function> customized_function { get; set; }
         public virtual DbSet<data_default_rule> data_default_rule { get; set; }
@@ -595,6 +597,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<pfep> pfep { get; set; }
         public virtual DbSet<pfep_production_line> pfep_production_line { get; set; }
         public virtual DbSet<pfep_vendor> pfep_vendor { get; set; }
+        public virtual DbSet<pick_detail> pick_detail { get; set; }
         public virtual DbSet<platform> platform { get; set; }
         public virtual DbSet<pos_trans_reponse_record> pos_trans_reponse_record { get; set; }
         public virtual DbSet<pos_trans_request_record> pos_trans_request_record { get; set; }

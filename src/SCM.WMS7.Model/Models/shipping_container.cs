@@ -40,9 +40,6 @@ namespace SCM.WMS7.Model.Models
         public string LOC_CONVERGE_TASK_ID { get; set; }
         public string LPN_NO { get; set; }
         public int? MIXED_CASE_QTY { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public string PACK_ID { get; set; }
         public string PICK_AREA { get; set; }
         public string PICK_MODE { get; set; }

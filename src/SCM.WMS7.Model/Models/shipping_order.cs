@@ -71,7 +71,7 @@ namespace SCM.WMS7.Model.Models
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PRESET_LOT1 { get; set; }
         public string PRINT_RECORD { get; set; }
-        public decimal PRIORITY { get; set; }
+        public string PRIORITY { get; set; }
         public string PRODUCT_LINE { get; set; }
         public decimal? PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
         public DateTime? REQUEST_ARRIVAL_DATE { get; set; }

@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string ALLOCATE_CONTROL { get; set; }
         public string ALLOCATE_LOCS { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
+        public string ALLOCATION_ID { get; set; }
         public string ALT_SKU_ID { get; set; }
         public decimal BOM_QTY { get; set; }
         public string BOM_SKU { get; set; }
@@ -21,6 +22,7 @@ namespace SCM.WMS7.Model.Models
         public decimal CANCELLED_QTY { get; set; }
         public string CASE_ID { get; set; }
         public decimal CASE_QTY { get; set; }
+        public decimal COMPLETE_SET_QTY { get; set; }
         public decimal CONSIGN_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
@@ -57,9 +59,6 @@ namespace SCM.WMS7.Model.Models
         public string LOTATTR_CONSTRAINT_ID { get; set; }
         public string LOTTABLE09 { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string MapTo { get; set; }
         public decimal? NET_WGT { get; set; }
         public decimal NORMAL_ALLOC_QTY { get; set; }
         public string OPERATOR_USER { get; set; }

@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ALLOCATED_QTY { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
         public decimal ALLOCATE_RULE_LINE_ID { get; set; }
+        public string ALLOCATION_ID { get; set; }
         public string ALLOCATION_STRATEGY_ID { get; set; }
         public string ASRS_OUTBOUND { get; set; }
         public string ASSIGN_BY { get; set; }
@@ -32,9 +33,6 @@ namespace SCM.WMS7.Model.Models
         public string COMPONENT_SKU_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
         public string DOOR { get; set; }
         public string DROP_ID { get; set; }
@@ -70,9 +68,6 @@ namespace SCM.WMS7.Model.Models
         public string LPN_DETAIL_ID { get; set; }
         public string LPN_ID { get; set; }
         public string MATERIAL_SKU_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string NonMap { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORDER_LINE { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }

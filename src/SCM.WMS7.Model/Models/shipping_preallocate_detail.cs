@@ -22,9 +22,6 @@ namespace SCM.WMS7.Model.Models
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PREALLOCATE_ID { get; set; }
         public string PREALLOCATE_LEVEL_SC { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string QtCopy { get; set; }
         public int RULE_TYPE_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -17,9 +17,6 @@ namespace SCM.WMS7.Model.Models
         public string CONTAINER_STATUS { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
@@ -61,9 +58,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR29 { get; set; }
         public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string NonMap { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string ORIGINAL_SERIAL_NO { get; set; }
         public string OWNER_ID { get; set; }

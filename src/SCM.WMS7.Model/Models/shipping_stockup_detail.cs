@@ -20,9 +20,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATE_TIME { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMS_STATUS { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearNew { get; set; }
         public string DESIGNATE_BY { get; set; }
         public DateTime? DESIGNATE_DATE { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }

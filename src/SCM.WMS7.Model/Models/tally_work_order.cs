@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_ORDER_ID { get; set; }
         public string EXTERNAL_ORDER_ID2 { get; set; }
         public DateTime? PLAN_ARRIVAL_DATE { get; set; }
-        public decimal PRIORITY { get; set; }
+        public string PRIORITY { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public DateTime? TALLY_COMPLETE_DATE { get; set; }

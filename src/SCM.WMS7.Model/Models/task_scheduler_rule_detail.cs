@@ -14,5 +14,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? EXECUTE_SEQ_NO { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
+        public string TASK_SCHEDULER_RULE_ID { get; set; }
     }
 }

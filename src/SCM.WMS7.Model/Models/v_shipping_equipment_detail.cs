@@ -13,9 +13,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? ACTUAL_SHIP_DATE { get; set; }
         public string EQIPMENT_STATUS { get; set; }
         public string EQUIPMENT_NO { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string QtCopy { get; set; }
         public decimal SED_LINE_ID { get; set; }
         public string SHIPPING_EQUIPMENT_UDF3 { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

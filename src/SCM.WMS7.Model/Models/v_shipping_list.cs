@@ -51,7 +51,7 @@ namespace SCM.WMS7.Model.Models
         public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal PRIORITY { get; set; }
+        public string PRIORITY { get; set; }
         public string PRODUCT_LINE { get; set; }
         public decimal PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
         public decimal QTY { get; set; }

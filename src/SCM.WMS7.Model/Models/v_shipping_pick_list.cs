@@ -67,7 +67,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_UDF8 { get; set; }
         public string PICK_UDF9 { get; set; }
         public string PK_LOGICAL_LOC { get; set; }
-        public decimal PRIORITY { get; set; }
+        public string PRIORITY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }

@@ -13,9 +13,6 @@ namespace SCM.WMS7.Model.Models
         public string AREA_ID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string ClearInDtoUserInfo { get; set; }
         public string GRID_PORT_ID { get; set; }
         public string GRID_PORT_ID_50 { get; set; }
         public decimal GRID_PORT_LINE_ID { get; set; }

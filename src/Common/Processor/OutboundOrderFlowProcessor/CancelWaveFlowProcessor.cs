@@ -14,6 +14,11 @@ namespace SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor
     {
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
+        public CancelWaveFlowProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         /// <summary>
         /// Marks this processor as the wave-stage cancel, which also carries packing data.
         /// </summary>

@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Utility;
 using Quantum.Application;
 using Quantum.Framework;
 using SCM.Contract.WMS7;

@@ -1,6 +1,5 @@
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Utility.Extensions;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Enum;
 

@@ -1,7 +1,6 @@
 using SCM.WMS7.Model.Exceptions.BaseException;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Utility.Extensions;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Extensions;

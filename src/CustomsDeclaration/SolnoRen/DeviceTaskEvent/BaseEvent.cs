@@ -28,6 +28,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
         /// </summary>
         protected DeviceInterActiveTaskQueryDTO task;
 
+        protected BaseEvent(EventArgs args)
+        {
+            this.unityContainer = args.UnityContainer;
+            this.task = args.Task;
+            this.currentWareHouse = SCM.WMS7.Service.Common.CommonMethod.GetWh(this.unityContainer);
+            this.unitOfWorkWarp = this.unityContainer.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.dbContext = this.unitOfWorkWarp.UnitOfWork.DataContext;
+            this.lpnDeviceTaskService = this.unityContainer.Resolve<LpnDeviceTaskService>();
+        }
+
         protected abstract void Handle();
 
         /// <summary>

@@ -48,6 +48,15 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
         protected string _pickLpnId;
         protected QueryModel _businessQuery;
         protected  NextNumGenService _nextNumGenService;
+
+        protected DriveInlocStruct(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _nextNumGenService = NextNumGenService.GetInstance();
+        }
         
 
         public List<PickMethodDataDTO> PickReplaceDatas

@@ -100,6 +100,36 @@ namespace SCM.WMS7.Proxy.ApiClientEx
         /// </summary>
         public SearchParameters s { get; set; }
 
+        /// <summary>
+        /// 是否成功 (the same value as Success; kept off the wire)
+        /// </summary>
+        [JsonIgnore]
+        public bool flag
+        {
+            get { return this.Success; }
+            set { this.Success = value; }
+        }
+
+        /// <summary>
+        /// 返回数据 (the same value as v; kept off the wire)
+        /// </summary>
+        [JsonIgnore]
+        public R data
+        {
+            get { return this.v; }
+            set { this.v = value; }
+        }
+
+        public static Result<R> CreateSuccess(R data)
+        {
+            return new Result<R>() { flag = true, data = data };
+        }
+
+        public static Result<R> CreateFail(string msg, R data = default(R))
+        {
+            return new Result<R>() { flag = false, msg = msg, data = data };
+        }
+
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound.Wave;
 using SCM.WMS7.Service.Setting.AllocateRule;
-using SCM.WMS7.Service.Utility.Extensions;
 using Quantum.FrameWorkCore.AutofacDependency.Autofac;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.Context
-{
-    public class GetCurrentWorkContxt<T>
-    {
-    }
-}

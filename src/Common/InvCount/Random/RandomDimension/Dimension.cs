@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.InvCount.Random.RandomDimension
-{
-    public static class Dimension
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.ProcessEngin.Model
-{
-    public static class SkuMutexService
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.Putaway
-{
-    public static class ReceiptInitPutawayPaper
-    {
-    }
-}

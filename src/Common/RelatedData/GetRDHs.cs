@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.RelatedData
-{
-    public class GetRDHs
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Common.StructExtensions
-{
-    public class IsIn<T>
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Inv
-{
-    public class SKU_ID
-    {
-    }
-}

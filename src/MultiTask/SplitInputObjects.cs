@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.MultiTask
-{
-    public class SplitInputObjects
-    {
-    }
-}

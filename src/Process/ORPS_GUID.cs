@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Process
-{
-    public class ORPS_GUID
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Proxy
-{
-    public static class ThirdParty
-    {
-    }
-}

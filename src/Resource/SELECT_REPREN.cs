@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Resource
-{
-    public class SELECT_REPREN
-    {
-    }
-}

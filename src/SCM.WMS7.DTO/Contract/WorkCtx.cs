@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Contract
-{
-    public static class WorkCtx
-    {
-    }
-}

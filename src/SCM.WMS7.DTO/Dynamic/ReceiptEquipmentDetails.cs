@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Dynamic
-{
-    public static class ReceiptEquipmentDetails
-    {
-    }
-}

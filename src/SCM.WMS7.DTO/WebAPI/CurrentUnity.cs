@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.WebAPI
-{
-    public static class CurrentUnity
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
-{
-    public static class NeedReplacePickDetails
-    {
-    }
-}
