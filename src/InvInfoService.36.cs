@@ -42,6 +42,22 @@ namespace SCM.WMS7.Service
         private OperationLog.IOperationLogProcessor operationLog => _operationLogProcessor;
 
         /// <summary>
+        /// Adds new count lines; the caller's commit saves them.
+        /// </summary>
+        private void CreateInvCountDetail(List<inv_count_detail> invCountDetails)
+        {
+            _inv_count_detailRepository.BatchInsert(invCountDetails);
+        }
+
+        /// <summary>
+        /// Marks a count line as changed; the caller's commit saves it.
+        /// </summary>
+        private void UpdateInvCountDetail(inv_count_detail invCountDetail)
+        {
+            _inv_count_detailRepository.Update(invCountDetail);
+        }
+
+        /// <summary>
         /// 执行盘点明细
         /// </summary>
         private List<SyncResult> GenConfirmInvCount(string detailType, string countId, List<inv_count_detail> detailList)

@@ -21,6 +21,13 @@ namespace SCM.WMS7.Service.Common
 	/// </summary>
 	public class SerialNoCollectionService : AppServiceBase
 	{
+	    public SerialNoCollectionService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+	    {
+	        this._repo = unity.Resolve<CrudRepositoryBase>();
+	        this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+	        this._receiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+	    }
+
 		private scmwmsContext _dbContext;
 
 		private CrudRepositoryBase _repo;

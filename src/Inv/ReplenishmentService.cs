@@ -100,5 +100,15 @@ namespace SCM.WMS7.Service.Inv
             if (this.Replenishment.REPLENISHMENT_STATUS_SC.IsNotIn(status))
                 throw new BusinessException(string.Format(C.R("Setting_000744"), C.R("REPLENISHMENT_ID"), replenishmentId, C.R(statusDescription)));
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _crud = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+        }
     }
 }

@@ -1646,5 +1646,17 @@ namespace SCM.WMS7.Service.Outbound
 
 
         #endregion
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _crud = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _sonyService = _unity.Resolve<SonyService>();
+            _wh = _unity.GetWh();
+        }
     }
 }

@@ -379,5 +379,14 @@ namespace SCM.WMS7.Service.Outbound
 
             return new SimpleJsonData() { Flag = true, Msg = "取消托盘预估成功".R() };
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
+        }
     }
 }

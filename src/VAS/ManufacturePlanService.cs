@@ -1021,5 +1021,17 @@ namespace SCM.WMS7.Service.VAS
         }
 
         public delegate List<SyncResult> SaveDelegate(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null);
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _baseDataEx = _unity.Resolve<IBaseDataServiceEx>();
+        }
     }
 }

@@ -9,6 +9,16 @@ namespace SCM.WMS7.Service.Common.AllocateCheckStrategy
     /// </summary>
     public partial class EVMENIXShelfLifeStrategy : AllocateCheckStrategyAbstrator
     {
+        public EVMENIXShelfLifeStrategy(IWmsWorkContext unity) : base(unity)
+        {
+            this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
+        }
+
+        public EVMENIXShelfLifeStrategy(IWmsWorkContext unity) : base(unity)
+        {
+            this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
+        }
+
         private ShippingOrderRelatedData relatedData;
         private shipping_order_detail detail;
 

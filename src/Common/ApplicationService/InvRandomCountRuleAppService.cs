@@ -8,6 +8,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary>
     public class InvRandomCountRuleAppService : AppServiceBase
     {
+        public InvRandomCountRuleAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._service = unity.Resolve<IService.IInvRandomCountRuleService>();
+        }
+
         private IService.IInvRandomCountRuleService _service; // 随机盘点规则服务类
 
         /// <summary>

@@ -15,6 +15,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 {
     public partial class LpnDetailAppService : AppServiceBase
     {
+        public LpnDetailAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this._iInvLpnDetailService = unity.Resolve<IInvLpnDetailService>();
+        }
+
         private CrudRepositoryBase repo;
         private IInvLpnDetailService _iInvLpnDetailService;
 

@@ -43,6 +43,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 {
     public partial class PickAppService : ShippingOrderAppService
     {
+        public PickAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// Repository handle kept for the partial class; nothing in this file reads it.
         /// </summary>

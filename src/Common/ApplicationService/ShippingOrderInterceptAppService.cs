@@ -38,6 +38,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     }
     public partial class ShippingOrderInterceptAppService : ShippingOrderAppService
     {
+        public ShippingOrderInterceptAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase _repo;
         private IGenerateShippingPickDetailProcess generateProcess;
         private ICommandProcessor preProcess;

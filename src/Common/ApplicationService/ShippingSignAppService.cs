@@ -16,6 +16,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 {
     public partial class ShippingSignAppService:AppServiceBase
     {
+        public ShippingSignAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+        }
+
         private IShippingSignService signService = null;
         private IWmsWorkContext unity = null;
         private CrudRepositoryBase repo = null;

@@ -23,6 +23,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary>
     public class StandardOperatingTimeAppService : AppServiceBase
     {
+        public StandardOperatingTimeAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.service = unity.Resolve<IStandardOperatingTimeService>();
+        }
+
         private IStandardOperatingTimeService service;
 
         /// <summary>

@@ -517,6 +517,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary> 
     public partial class WorkstationAssignmentRuleAppService : AppServiceBusinessBase
     {
+        public WorkstationAssignmentRuleAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._service = unity.Resolve<IWorkstationAssignmentRuleService>();
+        }
+
         private IWorkstationAssignmentRuleService _service;
 
         /// <summary>

@@ -9,6 +9,10 @@ namespace SCM.WMS7.Service.Common.Cache
 {
     public class CacheSkuReplenishmentInvRelatedData : SkuReplenishmentInvRelatedData, ISkuReplenishmentFillData
     {
+        public CacheSkuReplenishmentInvRelatedData(CrudRepositoryBase repo) : base(repo)
+        {
+        }
+
         //货主ID
         private string currOwnerId;
         //物料库存信息

@@ -197,6 +197,11 @@ namespace SCM.WMS7.Service.Common.MoveDetailGenerateSuggestLoc
 
     public class MoveDetailGenerateSuggestLocByStrategy : MoveDetailGenerateSuggestLocBase
     {
+        public MoveDetailGenerateSuggestLocByStrategy(IWmsWorkContext unity) : base(unity)
+        {
+            this.suggestLocService = unity.Resolve<CustomizedSuggestLocService>();
+        }
+
         private List<string> locIds;
         private Dictionary<string, SuggectLocConstraintSetting> strategyConstraintSettings;
         private CustomizedSuggestLocService suggestLocService;

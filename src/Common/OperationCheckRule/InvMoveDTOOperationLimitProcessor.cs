@@ -46,6 +46,12 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     /// </summary>
     public class InvMoveDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<InvMoveOperationDTO>
     {
+        public InvMoveDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this._invMoveRelatedData = unity.Resolve<CacheInvMoveRelatedData>();
+            this._lotRelatedData = unity.Resolve<CacheLotData>();
+        }
+
         private CacheInvMoveRelatedData _invMoveRelatedData;
         private CacheLotData _lotRelatedData;
 

@@ -15,6 +15,12 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     public class InvTransferDTOOperationLimitProcessor :
         OperationLimitAbstratorProcessor<InvTransferOperationDTO>
     {
+        public InvTransferDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this._invTransferRelatedData = unity.Resolve<CacheInvTransferRelatedData>();
+            this._lotRelatedData = unity.Resolve<CacheLotData>();
+        }
+
         private CacheInvTransferRelatedData _invTransferRelatedData;
         private CacheLotData _lotRelatedData;
         protected override string IdField => "TRANSFER_ID";

@@ -12,6 +12,11 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     public class LoadDTOOperationLimitProcessor :
         OperationLimitAbstratorProcessor<LoadOperationDTO>
     {
+        public LoadDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this.loadOrderService = unity.Resolve<ILoadOrderService>();
+        }
+
         private ILoadOrderService loadOrderService;
         protected override string IdField => "LOAD_ID";
 

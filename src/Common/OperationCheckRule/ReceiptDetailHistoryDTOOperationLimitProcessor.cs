@@ -17,6 +17,11 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
 {
     public class ReceiptDetailHistoryDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ReceiptDetailHistoryOperationDTO>
     {
+        public ReceiptDetailHistoryDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this.receiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         CacheReceiptRelatedData receiptRelatedData;
         protected override string IdField
         {

@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
 {
     public class ShippingContainerDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ShippingContainerOperationDTO>
     {
+        public ShippingContainerDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this.relatedData = unity.Resolve<CacheShippingContainerRelatedData>();
+        }
+
         CacheShippingContainerRelatedData relatedData;
 
         protected override string IdField

@@ -24,6 +24,11 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     /// </summary>
     public class ShippingDetailHistoryDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ShippingDetailHistoryOperationDTO>
     {
+        public ShippingDetailHistoryDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this.shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
 
         //出货单历史明细会根据出货单来访问
         private CacheShippingOrderRelatedData shippingRelatedData;

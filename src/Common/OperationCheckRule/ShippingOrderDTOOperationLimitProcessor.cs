@@ -20,6 +20,11 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     /// </summary>
     public class ShippingOrderDTOOperationLimitProcessor: OperationLimitAbstratorProcessor<ShippingOrderEditDTO>
     {
+        public ShippingOrderDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this.shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         //出货指令会根据出货单来访问
         private CacheShippingOrderRelatedData shippingRelatedData;
         protected override string IdField => "SHIPPING_ORDER_ID";

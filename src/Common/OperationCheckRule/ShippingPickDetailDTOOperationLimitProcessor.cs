@@ -21,6 +21,11 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     /// </summary>
     public class ShippingPickDetailDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ShippingPickDetailOperationDTO>
     {
+        public ShippingPickDetailDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this.shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         //出货指令会根据出货单来访问
         private CacheShippingOrderRelatedData shippingRelatedData;
         protected override string IdField => "PICK_ID";

@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.OutboundStrategy
     /// </summary>
     public class OutboundStrategyBusinessLicenceExpireDate : OutboundStrategyValidation
     {
+        public OutboundStrategyBusinessLicenceExpireDate(IWmsWorkContext unity, validation_ot_rule_detail rule, shipping_order_detail detail, List<shipping_pick_detail> picks) : base(unity, rule, detail, picks)
+        {
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         private CacheOwnerInfo _ownerInfo;
         private Dictionary<string, List<string>> checkInfo;
 

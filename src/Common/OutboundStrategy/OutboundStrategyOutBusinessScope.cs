@@ -11,6 +11,11 @@ namespace SCM.WMS7.Service.Common.OutboundStrategy
     /// </summary>
     public class OutboundStrategyOutBusinessScope : OutboundStrategyValidation
     {
+        public OutboundStrategyOutBusinessScope(IWmsWorkContext unity, validation_ot_rule_detail rule, shipping_order_detail detail, List<shipping_pick_detail> picks) : base(unity, rule, detail, picks)
+        {
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         private CacheOwnerInfo _ownerInfo;
 
         public override SCM.WMS7.DTO.Enum.OutboundStrategy Strategy => SCM.WMS7.DTO.Enum.OutboundStrategy.OutboundStrategyOutBusinessScope;

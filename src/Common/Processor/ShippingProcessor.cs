@@ -30,6 +30,13 @@ namespace SCM.WMS7.Service.Common.Processor
 {
     public class ShippingProcessor : OutboundProcessor
     {
+        public ShippingProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this._function = unity.Resolve<OutboundFunction>();
+            this._invTransRecord = unity.Resolve<InvTransRecord>();
+            this._lotData = unity.Resolve<CacheLotData>();
+        }
+
         private Dictionary<shipping_pick_detail, decimal> pickDetails;
         private OutboundFunction _function;
         private ShippingCondition _para;

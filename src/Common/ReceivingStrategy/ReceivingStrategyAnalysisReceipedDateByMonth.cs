@@ -13,6 +13,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyAnalysisReceipedDateByMonth : ReceivingStrategyValidation
     {
+        public ReceivingStrategyAnalysisReceipedDateByMonth(IWmsWorkContext unity) : base(unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase _repo;
 
         public override DTO.Enum.ReceivingStrategy Strategy

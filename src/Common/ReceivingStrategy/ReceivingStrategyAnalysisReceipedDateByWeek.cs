@@ -18,6 +18,12 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyAnalysisReceipedDateByWeek : ReceivingStrategyValidation
     {
+        public ReceivingStrategyAnalysisReceipedDateByWeek(IWmsWorkContext unity) : base(unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this.skuPackService = unity.Resolve<SkuPackService>();
+        }
+
         private CrudRepositoryBase _repo;
 
         public override DTO.Enum.ReceivingStrategy Strategy

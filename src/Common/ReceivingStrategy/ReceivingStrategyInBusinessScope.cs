@@ -17,6 +17,12 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyInBusinessScope : ReceivingStrategyValidation
     {
+        public ReceivingStrategyInBusinessScope(IWmsWorkContext unity) : base(unity)
+        {
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this._relatedInfo = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         private CacheOwnerInfo _ownerInfo;
         private CacheReceiptRelatedData _relatedInfo;
         public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.BusinessScopeValidation;

@@ -14,6 +14,12 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyLpnExistCheck : ReceivingStrategyValidation
     {
+        public ReceivingStrategyLpnExistCheck(IWmsWorkContext unity) : base(unity)
+        {
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
         private CrudRepositoryBase repo;
         public override DTO.Enum.ReceivingStrategy Strategy

@@ -15,6 +15,13 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyLpnFloorCheck : ReceivingStrategyValidation
     {
+        public ReceivingStrategyLpnFloorCheck(IWmsWorkContext unity) : base(unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this.skuPackService = unity.Resolve<SkuPackService>();
+            this._cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         /// <summary>
         /// 策略
         /// </summary>

@@ -18,6 +18,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyPalletLoadLimitVal : ReceivingStrategyValidation
     {
+        public ReceivingStrategyPalletLoadLimitVal(IWmsWorkContext unity) : base(unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase _repo;
 
         public override ReceivingStrategyEnum Strategy

@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyPalletUniqueLoc : ReceivingStrategyValidation
     {
+        public ReceivingStrategyPalletUniqueLoc(IWmsWorkContext unity) : base(unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase _repo;
 
         public override ReceivingStrategyEnum Strategy

@@ -9,6 +9,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
 {
     public class ReceivingStrategyProduceDateCheck : ReceivingStrategyValidation
     {
+        public ReceivingStrategyProduceDateCheck(IWmsWorkContext unity) : base(unity)
+        {
+            this.crudRepository = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase crudRepository;
 
         public override ReceivingStrategyEnum Strategy => ReceivingStrategyEnum.ProduceDateCheck;

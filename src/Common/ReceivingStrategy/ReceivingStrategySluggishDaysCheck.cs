@@ -14,6 +14,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public partial class ReceivingStrategySluggishDaysCheck : ReceivingStrategyValidation
     {
+        public ReceivingStrategySluggishDaysCheck(IWmsWorkContext unity) : base(unity)
+        {
+            this._crudRepository = unity.Resolve<CrudRepositoryBase>();
+        }
+
         CrudRepositoryBase _crudRepository;
 
         public override SCM.WMS7.DTO.Enum.ReceivingStrategy Strategy => SCM.WMS7.DTO.Enum.ReceivingStrategy.SluggishDaysCheck;

@@ -12,6 +12,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyValidLpnSkuUniqueZone : ReceivingStrategyValidation
     {
+        public ReceivingStrategyValidLpnSkuUniqueZone(IWmsWorkContext unity) : base(unity)
+        {
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         private CacheOwnerInfo _ownerInfo;
         private List<string> _lpnIds;
         private List<receipt_detail_history> _rdhs;

@@ -12,6 +12,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyValidProductDate : ReceivingStrategyValidation
     {
+        public ReceivingStrategyValidProductDate(IWmsWorkContext unity) : base(unity)
+        {
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         private CacheOwnerInfo _ownerInfo;
         private List<string> _lpnIds;
         private List<tt_wmszfc_receiving_restriction> _twrrs;

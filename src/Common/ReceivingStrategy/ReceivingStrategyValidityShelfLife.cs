@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyValidityShelfLife : ReceivingStrategyValidation
     {
+        public ReceivingStrategyValidityShelfLife(IWmsWorkContext unity) : base(unity)
+        {
+            this.skuVendorService = unity.Resolve<SkuVendorService>();
+        }
+
         ReceivingStrategyShelfLife shelfLiftValidation;
         SkuVendorService skuVendorService;
 

@@ -14,6 +14,12 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
     /// </summary>
     public class ReceivingStrategyWeightLotControl : ReceivingStrategyValidation
     {
+        public ReceivingStrategyWeightLotControl(IWmsWorkContext unity) : base(unity)
+        {
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.relatedInfo = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         private CacheOwnerInfo ownerInfo;
         private CacheReceiptRelatedData relatedInfo;
 

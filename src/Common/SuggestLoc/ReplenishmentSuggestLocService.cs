@@ -9,6 +9,11 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
 {
     public class ReplenishmentSuggestLocService : PutawaySuggestLocService
     {
+        public ReplenishmentSuggestLocService(IWmsWorkContext unity) : base(unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         protected CrudRepositoryBase repo;
         /// <summary>
         /// Only completed or closed replenishments that have a move and ran within the last seven

@@ -10,12 +10,12 @@ namespace SCM.WMS7.DTO.Edit
         public string CONTRACT_ID { get; set; }
         public string CONTRACT_REMARK { get; set; }
         public string CONTRACT_TYPE_SC { get; set; }
-        public string Details { get; set; }
+        public List<BillingContractDetailEditDTO> Details { get; set; }
         public string IS_CONTAIN_BREAK { get; set; }
         public string IS_TAX_INCLUDED { get; set; }
         public string LAST_UPDATED_BY { get; set; }
         public string LAST_UPDATED_DTTM { get; set; }
-        public string Payment_Modes { get; set; }
+        public List<BillingContractPaymentModeEditDTO> Payment_Modes { get; set; }
         public decimal? STATUS { get; set; }
         public string WH_ID { get; set; }
         public string ContractSatusList { get; set; }

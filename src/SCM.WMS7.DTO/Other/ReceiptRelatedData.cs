@@ -272,6 +272,10 @@ namespace SCM.WMS7.DTO.Other
             putawayDetails = null;
             putawayTaskDetails = null;
             SkuId = null;
+            qcOrder = null;
+            qcDetails = null;
+            qcDetailHistorys = null;
+            receiptSigns = null;
         }
 
         /// <summary>
@@ -516,6 +520,92 @@ namespace SCM.WMS7.DTO.Other
                 serialDetails = IsRegistered ? Repo.GetByQuery<receipt_serial_detail>(n => n.RECEIPT_ID == OrderId, true, IsNoTracking) : new List<receipt_serial_detail>();
             }
             return serialDetails;
+        }
+
+        private qc qcOrder;
+        private List<qc_detail> qcDetails;
+        private List<qc_detail_history> qcDetailHistorys;
+        private List<receipt_sign_detail> receiptSigns;
+        private readonly Dictionary<global::SCM.WMS7.DTO.Enum.ReceiptRelationType, List<receipt>> relationOrders = new Dictionary<global::SCM.WMS7.DTO.Enum.ReceiptRelationType, List<receipt>>();
+
+        /// <summary>The received quantity of each line of the current receipt (null counts as 0), by LINE_ID.</summary>
+        public Dictionary<decimal, decimal> GetDetailReceivedQtyMap()
+        {
+            return GetDetails().GroupBy(n => n.LINE_ID).ToDictionary(g => g.Key, g => g.Sum(n => n.RECEIVED_QTY ?? 0));
+        }
+
+        /// <summary>Sets the QC order of the current receipt (instead of reading it).</summary>
+        public void SetQcData(qc qcData)
+        {
+            qcOrder = qcData;
+        }
+
+        /// <summary>The QC order of the current receipt; null when there is none.</summary>
+        public qc GetQc()
+        {
+            if (qcOrder == null && IsRegistered)
+            {
+                qcOrder = Repo.Get<qc>(n => n.RECEIPT_ID == OrderId, IsNoTracking);
+            }
+            return qcOrder;
+        }
+
+        public void SetQcDetails(List<qc_detail> details)
+        {
+            qcDetails = details;
+        }
+
+        /// <summary>The QC lines of the current receipt that match <paramref name="filter"/>.</summary>
+        public List<qc_detail> GetQcDetail(global::System.Func<qc_detail, bool> filter)
+        {
+            if (qcDetails == null && IsRegistered)
+            {
+                qcDetails = Repo.GetByQuery<qc_detail>(n => n.RECEIPT_ID == OrderId, true, IsNoTracking);
+            }
+            return (qcDetails ?? new List<qc_detail>()).Where(filter ?? (n => true)).ToList();
+        }
+
+        public void SetQcDetailHistorys(List<qc_detail_history> historys)
+        {
+            qcDetailHistorys = historys;
+        }
+
+        /// <summary>The QC history rows of the current receipt that match <paramref name="filter"/>.</summary>
+        public List<qc_detail_history> GetQcDetailHistory(global::System.Func<qc_detail_history, bool> filter)
+        {
+            if (qcDetailHistorys == null && IsRegistered)
+            {
+                qcDetailHistorys = Repo.GetByQuery<qc_detail_history>(n => n.RECEIPT_ID == OrderId, true, IsNoTracking);
+            }
+            return (qcDetailHistorys ?? new List<qc_detail_history>()).Where(filter ?? (n => true)).ToList();
+        }
+
+        /// <summary>The sign rows of a receipt history row (by its GUID), read once per GUID set.</summary>
+        public List<receipt_sign_detail> GetReceiptSign(string receiptHistoryGuid)
+        {
+            if (receiptSigns == null || !receiptSigns.Any(n => n.RECEIPT_HISTORY_GUID == receiptHistoryGuid))
+            {
+                var rows = Repo.GetByQuery<receipt_sign_detail>(n => n.RECEIPT_HISTORY_GUID == receiptHistoryGuid, true, IsNoTracking);
+                receiptSigns = (receiptSigns ?? new List<receipt_sign_detail>()).Where(n => n.RECEIPT_HISTORY_GUID != receiptHistoryGuid).Concat(rows).ToList();
+            }
+            return receiptSigns.Where(n => n.RECEIPT_HISTORY_GUID == receiptHistoryGuid).ToList();
+        }
+
+        /// <summary>Keeps the receipts related to the current one in the given way (null forgets them).</summary>
+        public void SetRelationOrders(global::SCM.WMS7.DTO.Enum.ReceiptRelationType type, List<receipt> orders)
+        {
+            if (orders == null)
+            {
+                relationOrders.Remove(type);
+                return;
+            }
+            relationOrders[type] = orders;
+        }
+
+        /// <summary>The receipts set as related in the given way; null when none were set.</summary>
+        public List<receipt> GetRelationOrders(global::SCM.WMS7.DTO.Enum.ReceiptRelationType type)
+        {
+            return relationOrders.TryGetValue(type, out var orders) ? orders : null;
         }
     }
 }

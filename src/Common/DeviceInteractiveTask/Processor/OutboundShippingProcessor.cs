@@ -19,6 +19,14 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
     /// </summary>
     public class OutboundShippingProcessor : GrayBoxLpnMoveProcessor
     {
+        public OutboundShippingProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
+            this.shippingAppService = unity.Resolve<ShippingAppService>();
+        }
+
         IWmsWorkContext unity;
         ShippingProcessor service;
         CrudRepositoryBase repo;

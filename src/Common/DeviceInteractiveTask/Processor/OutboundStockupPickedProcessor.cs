@@ -31,6 +31,13 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
     /// </summary>
     public partial class OutboundStockupPickedProcessor : GrayBoxLpnMoveProcessor
     {
+        public OutboundStockupPickedProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         private IWmsWorkContext unity;
         private StockupProcessor stockupProc;
         private AllocationProcessor allocationProc;

@@ -14,6 +14,12 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
 
     public partial class AssemblyProcessor : AssemblyExecuteFlowAbstratorProcessor, IAssembleDataProvide
     {
+        public AssemblyProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this.lotData = unity.Resolve<CacheLotData>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         private CacheLotData lotData;
         private CacheOwnerInfo ownerInfo;
         private List<assembly_detail> data;

@@ -16,6 +16,11 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
     /// </summary>
     public class ReplenishmentTableData : TableDataProvide
     {
+        public ReplenishmentTableData(IWmsWorkContext unity) : base(unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase repo;
         /// <summary>
         /// 配置模块key:原始表id value:数据配置

@@ -15,6 +15,12 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
     /// </summary>
     public class ReceivingGenerateDataSplitLpnProcess : DefaultReceivingGenerateDataProcess
     {
+        public ReceivingGenerateDataSplitLpnProcess(IWmsWorkContext unity, ReceivingProcessor processor, CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+        }
+
         private CrudRepositoryBase repo;
         private ISkuPackService skuPackService;
         private List<string> lpnNums;

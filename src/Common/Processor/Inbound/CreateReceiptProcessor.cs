@@ -29,6 +29,18 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
     /// </summary>
     public class CreateReceiptProcessor : AppServiceBase
     {
+        public CreateReceiptProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.parterData = unity.Resolve<CacheParterData>();
+            this.equipmentManagementData = unity.Resolve<CacheEquipmentManagementData>();
+            this.inboundService = unity.Resolve<InboundInfoService>();
+            this.service = unity.Resolve<IReceiptProcessService>();
+            this.commonmethod = unity.Resolve<InboundCommonMethod>();
+        }
+
         private CrudRepositoryBase repo;
         CacheReceiptRelatedData relatedData;
         CacheOwnerInfo ownerInfo;

@@ -19,6 +19,11 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
 {
     public class PreAllocationProcessor : OutboundFlowAbstratorProcessor
     {
+        public PreAllocationProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
         private List<preallocate_rule> _rules;
 

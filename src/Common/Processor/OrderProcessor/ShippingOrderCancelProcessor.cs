@@ -31,6 +31,13 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
     /// </summary>
     public class ShippingOrderCancelProcessor : OutboundFlowAbstratorProcessor, ICancelProcessor
     {
+        public ShippingOrderCancelProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this._function = unity.Resolve<OutboundFunction>();
+            this.shippingOrderProcessService = unity.Resolve<IShippingOrderProcessService>();
+            this.stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+        }
+
         private ProcessStepManager stepManager;
         private MessageTool messageTool;
         private OutboundFunction _function;

@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
     /// </summary>
     public class ShippingProcessor : OutboundFlowAbstratorProcessor
     {
+        public ShippingProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this.shippingOrderProcessService = unity.Resolve<Service.Outbound.IShippingOrderProcessService>();
+            this._nextNumGenProvide = unity.Resolve<NextNumGenProvide>();
+        }
+
         Service.Outbound.IShippingOrderProcessService shippingOrderProcessService;
 
         SCM.WMS7.Service.Common.Processor.ShippingProcessor detailProcessor;

@@ -22,6 +22,11 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
     /// </summary>
     public class StockupProcessor : OutboundFlowAbstratorProcessor
     {
+        public StockupProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this.stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+        }
+
         private ProcessStepManager stepManager;
         private SCM.WMS7.Service.Common.Processor.StockupProcessor detailProcessor;
         private Dictionary<shipping_order_detail, List<shipping_stockup_detail>> processDataDic;

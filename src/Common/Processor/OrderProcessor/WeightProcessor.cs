@@ -20,6 +20,11 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
     /// </summary>
     public class WeightProcessor : OutboundFlowAbstratorProcessor
     {
+        public WeightProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this.weightService = unity.Resolve<ShippingWeightService>();
+        }
+
         private ShippingWeightService weightService;
 
         public override int Step => OrderOptionStep.Weight;

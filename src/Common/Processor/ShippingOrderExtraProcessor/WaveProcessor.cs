@@ -16,6 +16,14 @@ namespace SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor
 {
     public partial class WaveProcessor : OutboundProcessor, IOrderProcessor
     {
+        public WaveProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this._unity = unity;
+            this._unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._outcommonmethod = unity.Resolve<OutboundCommonMethod>();
+        }
+
         private IWmsWorkContext _unity;
         private UnitOfWork<scmwmsContext> _unitofWork;
         private CrudRepositoryBase _repo;

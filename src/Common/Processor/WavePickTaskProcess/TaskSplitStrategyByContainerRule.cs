@@ -47,6 +47,14 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
 
     public partial class TaskSplitStrategyByContainerRule : TaskSplitStrategyBase
     {
+        public TaskSplitStrategyByContainerRule(IWmsWorkContext unity) : base(unity)
+        {
+            this.ruleRelatedData = unity.Resolve<ITaskContainerRuleRelatedData>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.containerSettingMatchFactory = unity.Resolve<IContainerSettingMatchFactory>();
+            this.taskContainerCapacityFactory = unity.Resolve<ITaskContainerCapacityFactory>();
+        }
+
         private ITaskContainerRuleRelatedData ruleRelatedData;
         private CacheLocationData locData;
         private IContainerSettingMatchFactory containerSettingMatchFactory;

@@ -37,6 +37,12 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
     /// </summary>
     public abstract partial class WaveDistributeAbstratorProcessor : WaveFlowAbstratorProcessor
     {
+        public WaveDistributeAbstratorProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this.generateProcessFactory = unity.Resolve<IWaveGenerateProcessDataFactory>();
+            this.dataSnapshotService = unity.Resolve<DataSnapshotService>();
+        }
+
         #region 变量
 
         protected IWaveGenerateProcessDataFactory generateProcessFactory;

@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
 {
     public partial class IxnorexCustomizedSuggestLocFunction : PutawayConfigureRuleStrategy, ICustomizedFunction
     {
+        public IxnorexCustomizedSuggestLocFunction(IWmsWorkContext unity) : base(unity)
+        {
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         private List<string> LocIds;
         private List<string> ptZoneIds;
         private SuggestLocRequestDTO request;

@@ -14,6 +14,11 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.InBound
     /// </summary>
     public class PutawayTask : SendDeviceInteractiveTaskBase
     {
+        public PutawayTask(IWmsWorkContext unity) : base(unity)
+        {
+            this.locationService = unity.Resolve<ILocationManager>();
+        }
+
 
         private ILocationManager locationService;
 

@@ -13,6 +13,11 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.OutBound
     /// </summary>
     public class ReturnLocTask : SendDeviceInteractiveTaskBase
     {
+        public ReturnLocTask(IWmsWorkContext unity) : base(unity)
+        {
+            this.locationService = unity.Resolve<ILocationManager>();
+        }
+
         private ILocationManager locationService;
 
         #region 重写

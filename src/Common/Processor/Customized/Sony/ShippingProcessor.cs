@@ -27,6 +27,11 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Sony
     /// </summary>
     public class ShippingProcessor : OutboundFlowAbstratorProcessor
     {
+        public ShippingProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            this._nextNumGenProvide = unity.Resolve<NextNumGen.NextNumGenProvide>();
+        }
+
         private Processor.ShippingProcessor detailProcessor;
         /// <summary>
         /// Keyed by order line id, with a missing id read as 0; each inner map holds the quantity

@@ -21,6 +21,11 @@ namespace SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess.C
     /// </summary>
     public class CalvinixAllocateGenerateDataProcess : DefaultAllocateGenerateDataProcess
     {
+        public CalvinixAllocateGenerateDataProcess(IWmsWorkContext unity, CacheShippingOrderRelatedData relatedData) : base(unity, relatedData)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         List<string> serialNos;
         CrudRepositoryBase repo;
         public void Init(string shippingOrderId, string skuId, decimal allocateQty, List<vinventory> invList, List<string> serialNos, QueryModel filter = null)

@@ -22,6 +22,11 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.Putaway
 {
     public class ConfirmProcessor : InboundPutawayDetailAbstractProcessor
     {
+        public ConfirmProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            this.locationManager = unity.Resolve<ILocationManager>();
+        }
+
         private Dictionary<putaway_task_detail, decimal> ProcessData { get; set; }
 
         private bool ignorePutawayDetail;

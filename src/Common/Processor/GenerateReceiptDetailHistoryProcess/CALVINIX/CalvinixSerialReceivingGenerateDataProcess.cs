@@ -13,6 +13,11 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.
 {
     public class CalvinixSerialReceivingGenerateDataProcess : DefaultReceivingGenerateDataProcess
     {
+        public CalvinixSerialReceivingGenerateDataProcess(IWmsWorkContext unity, ReceivingProcessor processor, CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        {
+            this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         private List<TTCalvinixSerialMiddleQueryDTO> serialMiddles;
         private List<ShippingSerialDetailHistoryQueryDTO> shippingSerialHistory;
         private List<string> lotTemplateFields;

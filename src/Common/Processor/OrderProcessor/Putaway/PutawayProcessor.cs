@@ -23,6 +23,10 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
     /// </summary>
     public class PutawayProcessor : InboundFlowAbstratorProcessor, IRepairProcessor
     {
+        public PutawayProcessor(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
 
         #region 上架任务生成
         private SCM.WMS7.Service.Common.Processor.PutawayProcessor detailProcessor;

@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
     /// </summary>
     public partial class ShippingStockupCalculateTotalPickDecorator : ShippingWaveStockupGenerateDecorator
     {
+        public ShippingStockupCalculateTotalPickDecorator(IWmsWorkContext unity) : base(unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._unity = unity;
+        }
+
         private CrudRepositoryBase _repo;
         private IWmsWorkContext _unity;
         /// <summary>

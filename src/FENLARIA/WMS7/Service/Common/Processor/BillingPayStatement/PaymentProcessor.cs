@@ -375,5 +375,15 @@ namespace FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement
             }
             return false;
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+        }
     }
 }
