@@ -37,10 +37,17 @@ namespace SCM.WMS7.Host
             return catalog;
         }
 
-        /// <summary>[DynamicWebApi(false)] on the class or one of its interfaces keeps it off the web API.</summary>
+        /// <summary>
+        /// Services (classes named ...Service) and Panda.DynamicWebApi's web APIs (IDynamicWebApi,
+        /// [DynamicWebApi] and [DynamicWebApiController]); [DynamicWebApi(false)] on the class or one of
+        /// its interfaces keeps it off the web API.
+        /// </summary>
         private static bool IsServed(Type type)
         {
-            return type.GetInterfaces().Append(type)
+            var api = type.Name.EndsWith("Service", StringComparison.Ordinal)
+                      || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(type)
+                      || type.GetCustomAttributes<DynamicWebApiAttribute>(true).Any();
+            return api && type.GetInterfaces().Append(type)
                 .SelectMany(t => t.GetCustomAttributes<DynamicWebApiAttribute>(true))
                 .All(a => a.IsDynamicWebApi);
         }

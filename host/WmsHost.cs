@@ -57,6 +57,8 @@ namespace SCM.WMS7.Host
                 container.RegisterType<SCM.StandIns.SuiteSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuiteAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
+                // The warehouse database of the request's unit of work, which BillingService resolves.
+                container.RegisterType<SCM.WMS7.DTO.Interface.DbFactory>().As<SCM.WMS7.DTO.Interface.IDbFactory>().InstancePerLifetimeScope();
                 if (containerRegisters.Length == 0)
                     RegisterFramework(container);
                 if (serviceRegisters.Length == 0 && containerRegisters.Length == 0)
@@ -94,14 +96,14 @@ namespace SCM.WMS7.Host
         }
 
         /// <summary>
-        /// Stop-gap until the first commit's registrations compile: every built service class, by
-        /// itself and by the interfaces it implements, one instance per request.
+        /// Stop-gap until the first commit's registrations compile: every built service class and web API
+        /// class (IDynamicWebApi), by itself and by the interfaces it implements, one instance per request.
         /// </summary>
         private static void RegisterBuiltServices(ContainerBuilder container)
         {
             var services = ServiceAssembly.GetTypes()
                 .Where(t => t.IsClass && t.IsPublic && !t.IsAbstract && !t.IsGenericTypeDefinition
-                            && t.Name.EndsWith("Service", StringComparison.Ordinal)
+                            && (t.Name.EndsWith("Service", StringComparison.Ordinal) || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(t))
                             && t.GetInterfaces().Any(i => i.Assembly == ServiceAssembly));
             foreach (var type in services)
                 container.RegisterType(type).AsSelf().AsImplementedInterfaces().InstancePerLifetimeScope();

@@ -42,6 +42,7 @@ using SCM.WMS7.Service.Common.EFEx;
 
 namespace SCM.WMS7.Service
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     /// <summary>
     /// 组装单
     /// </summary>

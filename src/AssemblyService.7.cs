@@ -19,7 +19,7 @@ using SCM.WebWork.Model.Report;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.API;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

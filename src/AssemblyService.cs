@@ -46,6 +46,7 @@ namespace SCM.WMS7.Service
         NextNumGenService _genService;
         InvCommonMethod _invcommonMethod;
         OutboundCommonMethod _outboundcommonMethod;
+        CacheOwnerInfo _cacheOwnerInfo;
 
         public bool CanPartAssembly { get; set; }
 
@@ -286,6 +287,24 @@ namespace SCM.WMS7.Service
         {
             _unity = unity;
             this.InitUnity();
+        }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: the dependencies come from the service's work context, so they
+        /// share its unit of work.
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _unitofWork = _unity.Resolve<WMSUnitOfWork>();
+            _baseService = _unity.Resolve<BaseService>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _repo = _unity.Resolve<WMSCrudRepository>();
+            _user = UserContext.GetLoginUser();
+            _genService = _unity.Resolve<NextNumGenService>();
+            _invcommonMethod = _unity.Resolve<InvCommonMethod>();
+            _outboundcommonMethod = _unity.Resolve<OutboundCommonMethod>();
+            _cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
         }
 
         public List<assembly_pick_detail> SearchPickDetails(QueryModel search)

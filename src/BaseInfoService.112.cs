@@ -26,7 +26,7 @@ using SCM.RoleManage.Service;
 using SCM.RoleManage.Service.Common;
 using SCM.WMS7.Dao.Dao;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Basic;
 using SCM.WMS7.DTO.Cloud;
 using SCM.WMS7.DTO.Config;

@@ -33,6 +33,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Web;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service
 {

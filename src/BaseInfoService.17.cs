@@ -26,7 +26,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.Framework.Core;
 using SCM.WMS7.Common;
 using Microsoft.AspNetCore.Http;
-using SCM.WMS7.Service.Common.Base;
 using SCM.RoleManage.DTO;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.Framework;

@@ -38,7 +38,7 @@ using SCM.Contract.WMS7;
 using SCM.RoleManage.DTO;
 using SCM.Util.Log;
 using SCM.Util.Extensions;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomClass;
 using SCM.WMS7.DTO.CustomCommon;
 using SCM.WMS7.DTO.Edit;

@@ -36,7 +36,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.IService.IInterfaceService;
 using SCM.WMS7.Service.IService.XhData;
 using SCM.WMS7.Service.LocationManage;
-using SCM.WMS7.Service.MultiTask;
 using SCM.WMS7.Service.OutboundManage;
 using SCM.WMS7.Service.QyWechatMsg;
 using SCM.WMS7.Service.Taobao;

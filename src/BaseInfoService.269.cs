@@ -16,7 +16,7 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.Service.InternalImpl;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using Quantum.Applications;
 using SCM.WMS7.DTO.Api.NewInterface;
 using Microsoft.EntityFrameworkCore;

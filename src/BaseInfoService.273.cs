@@ -33,6 +33,7 @@ using SCM.Common.Tools;
 
 namespace SCM.WMS7.Service
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     /// <summary>
     /// 基础信息
     /// </summary>

@@ -5,7 +5,7 @@ using System.Linq;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;

@@ -1,7 +1,6 @@
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Query;
 using Quantum.Framework;
-using Quantum.Framework.WorkContextCoreResloveExtensions;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;

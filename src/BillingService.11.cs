@@ -45,6 +45,7 @@ using Quantum.Framework.WorkContextManagement;
 using Quantum.FrameWorkCore.Cache;
 using Quantum.FrameWorkCore.Cache.SessionEx;
 using SCM.WMS7.Entities.Configration;
+using SessionManagement = Quantum.FrameWorkCore.Cache.SessionEx;
 
 namespace SCM.WMS7.Service
 {

@@ -22,7 +22,6 @@ using SCM.WMS7.DTO.Constant;
 using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO.Management;
 using Panda.DynamicWebApi.Attributes;
-using SCM.WMS7.Service.Mapper;
 using SCM.WMS7.Model.Models;
 using Newtonsoft.Json.Serialization;
 

@@ -21,7 +21,7 @@ using Quantum.Framework;
 using SCM.RoleManage.DTO;
 using SCM.RoleManage.DTO.Query;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Param;

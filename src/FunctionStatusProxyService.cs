@@ -344,14 +344,14 @@ namespace SCM.WMS7.Service
             /// 根据不同的类型，确定过期时间
             /// </summary>
             /// <param name="expireTime"></param>
-            public void SetExpireTime(int? expireTime)
+            public void SetExpireTime(int? expireTime = PerMinute)
             {
                 this.expireTime = expireTime;
             }
             /// <summary>
             /// 配置前需要先配置数据
             /// </summary>
-            public void SetRelatedCondition(bool isRelatedCondition)
+            public void SetRelatedCondition(bool isRelatedCondition = true)
             {
                 this.isRelatedCondition = isRelatedCondition;
             }
@@ -757,7 +757,7 @@ namespace SCM.WMS7.Service
                 return manager;
             }
 
-            public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId, decimal? lineId = null, LockCondition condition = LockCondition.RetyThreeTimes, string skuId = null, string skuRelatedOrderId = null, string otherInfoStr = null)
+            public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null, LockCondition condition = LockCondition.RetyThreeTimes, string skuId = null, string skuRelatedOrderId = null, string otherInfoStr = null)
             {
                 var manager = new QuantumLockManagerProxy(operation);
                 manager.lockedOrderId = orderId;
@@ -774,12 +774,28 @@ namespace SCM.WMS7.Service
                 return manager;
             }
 
-            public static QuantumLockManagerProxy GetQuantumLockManager<T>(string operation, string orderId, decimal? lineId = null, LockCondition condition = LockCondition.RetyThreeTimes, string skuId = null, string otherInfoStr = null)
+            public static QuantumLockManagerProxy GetQuantumLockManager<T>(string operation, string orderId = null, decimal? lineId = null, LockCondition condition = LockCondition.RetyThreeTimes, string skuId = null, string otherInfoStr = null)
             {
                 var manager = GetQuantumLockManager(operation, orderId, lineId, condition, skuId, null, otherInfoStr);
                 manager.SetDescrType<T>();
                 return manager;
             }
+            /// <summary>
+            /// The same lock with the wait condition named lockCondition, for the operation alone.
+            /// </summary>
+            public static QuantumLockManagerProxy GetQuantumLockManager(string operation, LockCondition lockCondition, string orderId = null, decimal? lineId = null, string skuId = null, string skuRelatedOrderId = null, string otherInfoStr = null)
+            {
+                return GetQuantumLockManager(operation, orderId, lineId, lockCondition, skuId, skuRelatedOrderId, otherInfoStr);
+            }
+
+            /// <summary>
+            /// The same lock with the wait condition named lockCondition, for an order.
+            /// </summary>
+            public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId, LockCondition lockCondition, decimal? lineId = null, string skuId = null, string skuRelatedOrderId = null, string otherInfoStr = null)
+            {
+                return GetQuantumLockManager(operation, orderId, lineId, lockCondition, skuId, skuRelatedOrderId, otherInfoStr);
+            }
+
             public QuantumLockManagerProxy(string operation)
             {
                 manager = new QuantumLockManager();
@@ -824,6 +840,32 @@ namespace SCM.WMS7.Service
                 RetryOneTimes = 2,
                 RetryOneHundredMillisecond = 3,
                 RetryPerSecond = 4,
+            }
+
+            /// <summary>
+            /// Operation names of locks (the name is the operation).
+            /// </summary>
+            public static class LockType
+            {
+                public const string QcDetailOnekeyConfirm = "QcDetailOnekeyConfirm";
+                public const string QcDetailSplitAndCreateShippingAutoProcess = "QcDetailSplitAndCreateShippingAutoProcess";
+                public const string QcProcessing = "QcProcessing";
+            }
+
+            /// <summary>
+            /// Operation names of locks by mode.
+            /// </summary>
+            public static class LockModeType
+            {
+                public const string Shipping = "Shipping";
+            }
+
+            /// <summary>
+            /// Operation keys of locks, used by name.
+            /// </summary>
+            public enum LockArgsKeys
+            {
+                ShippingStockupConfirmPick,
             }
         }
 

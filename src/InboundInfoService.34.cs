@@ -14,7 +14,7 @@ using SCM.Contract.RoleManage.DTO;
 using SCM.Contract.RoleManage.IService;
 using SCM.Contract.WMS7.IService;
 using SCM.WebWork.WebUICommon;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.QO;

@@ -23,7 +23,6 @@ using SCM.WMS7.Service.QueryObject;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.Service.Common.Base;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.BusinessLog;
 using SCM.FrameworkCore.NetCore;

@@ -26,6 +26,7 @@ using System.Transactions;
 
 namespace SCM.WMS7.Service
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     /// <summary>
     /// 入库信息Service
     /// </summary>

@@ -1,4 +1,4 @@
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.ExecuteSql;
 using SCM.WMS7.Service.Tools;

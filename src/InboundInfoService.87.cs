@@ -8,7 +8,7 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.ExceptionEx.Message;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Common.Conditions;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;

@@ -34,7 +34,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Base;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Convert;
 using SCM.WMS7.Service.Common.PutawayLoc;
 using SCM.WMS7.Service.Common.Query;
 using SCM.WMS7.Service.Common.rtConfig;

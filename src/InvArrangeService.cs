@@ -84,6 +84,20 @@ namespace SCM.WMS7.Service
             InitUnity();
         }
 
+        /// <summary>
+        /// 初始化Unity的各种属性: the dependencies come from the service's work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _genService = _unity.Resolve<NextNumGenService>();
+            _commonMethod = _unity.Resolve<OutboundCommonMethod>();
+            _invcommonMethod = _unity.Resolve<InvCommonMethod>();
+        }
+
         private static string EscapeSqlValue(string value)
         {
             return value?.Replace("\\", "\\\\").Replace("'", "''");
@@ -96,6 +110,21 @@ namespace SCM.WMS7.Service
         /// </summary>
         /// <param name="id"></param>
         /// <returns></returns>
+        public List<InvArrangeQueryDTO> SearchInvArrangeOrder(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<inv_arrange, InvArrangeQueryDTO>(seachParameters, "", null, "PC");
+        }
+
+        public List<InvArrangeDetailQueryDTO> GetArrDetailQueryDtoList(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<inv_arrange_detail, InvArrangeDetailQueryDTO>(seachParameters, "", null, "PC");
+        }
+
+        public List<InvArrangeDetailHistoryQueryDTO> GetArrDetailHistoryQueryDtoList(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<inv_arrange_detail_history, InvArrangeDetailHistoryQueryDTO>(seachParameters, "", null, "PC");
+        }
+
         public InvArrangeEditDTO GetInvArrangeEditDTOById(string id)
         {
             var data = _baseDataEx.GetEditModel<inv_arrange, InvArrangeEditDTO>(id);

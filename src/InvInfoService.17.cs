@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Inv;
-using SCM.WMS7.Service.Mapper.Obd;
 using System;
 using System.Collections.Generic;
 using System.Linq;

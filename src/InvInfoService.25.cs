@@ -1,4 +1,4 @@
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO;
 using MySqlConnector;
 using Nest;

@@ -15,7 +15,7 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.WMS7.DTO.Edit;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Const;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -17,7 +17,7 @@ using Quantum.FrameWorkCore.Log.OperLog;
 using Quantum.FrameworkCore.RestApiClient;
 using Quantum.FrameWorkCore.Util;
 using Quantum.FrameWorkCore.WebUI;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.B2B;
 using SCM.WMS7.DTO.BasicData;
 using SCM.WMS7.DTO.Message;

@@ -35,6 +35,7 @@ using System.Transactions;
 
 namespace SCM.WMS7.Service
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public partial class InvInfoService : BaseService, IService.IOutboundInfoService
     {
         public WebApiResult SaveInvTransferOrderEx(InvTransferEditDTO InvModelDto, IWmsWorkContext _unity, string allocation = "N")

@@ -34,7 +34,6 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Invent;
 using SCM.WMS7.Service.Tools.Plugins;
 using SCM.WMS7.Service.Common.Thread;
-using SCM.WMS7.Service.Common.Context;
 using System.Linq.Expressions;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Inbound;

@@ -197,6 +197,11 @@ WHERE
             }
         }
 
+        /// <summary>
+        /// The session id of the login user, read next to loginUser.
+        /// </summary>
+        protected string userssid => UserSession.UserContext.GetUserSessionID();
+
         protected List<inv_move_detail> Details
         {
             get

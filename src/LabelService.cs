@@ -74,6 +74,21 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 初始化Unity的各种属性: the dependencies come from the service's work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<Quantum.FrameWorkCore.BaseClass.Service.BaseService>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _genService = _unity.Resolve<NextNumGenService>();
+            _nextNumGenService = _genService;
+            _commonMethod = _unity.Resolve<OutboundCommonMethod>();
+            _invcommonMethod = _unity.Resolve<InvCommonMethod>();
+        }
+
+        /// <summary>
         /// 创建标签
         /// </summary>
         /// <param name="isOnlyReturnLabelId">是否只返回标签号</param>

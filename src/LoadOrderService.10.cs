@@ -139,6 +139,18 @@ namespace SCM.WMS7.Service
         /// </summary>
         /// <param name="loadId"></param>
         /// <returns></returns>
+        /// <summary>
+        /// The number of distinct shipping containers on each load's lines; a load without lines has
+        /// no entry.
+        /// </summary>
+        public Dictionary<string, decimal> GetShippingContainerQty(List<string> loadIds)
+        {
+            return _repo.GetQueryableByQuery<load_order_detail>(n => loadIds.Contains(n.LOAD_ID), false)
+                .Select(s => new { s.LOAD_ID, s.SHIPPING_CONTAINER_ID }).Distinct().ToList()
+                .GroupBy(g => g.LOAD_ID)
+                .ToDictionary(g => g.Key, g => (decimal)g.Count(c => !string.IsNullOrEmpty(c.SHIPPING_CONTAINER_ID)));
+        }
+
         public decimal GetShippingContainerQty(string loadId)
         {
             // This goes through the batch overload. A load with no containers has no key in the

@@ -194,6 +194,29 @@ namespace SCM.WMS7.Service
         /// <param name="seachParameters"></param>
         /// <returns></returns>
 
+        /// <summary>
+        /// 装车单查询 分页
+        /// </summary>
+        public List<LoadOrderQueryDTO> SearchLoadOrder(SearchParameters seachParameters, string mercyType = "")
+        {
+            return _baseDataEx.GetQueryModeList<load_order, LoadOrderQueryDTO>(seachParameters, mercyType, null, "PC");
+        }
+
+        public List<LoadOrderDetailQueryDTO> GetLoadOrderDetailDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<load_order_detail, LoadOrderDetailQueryDTO>(seachParameters, "", null, "PC");
+        }
+
+        public List<LoadTransferDetailQueryDTO> GetLoadTransferDetailDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<load_transfer_detail, LoadTransferDetailQueryDTO>(seachParameters, "", null, "PC");
+        }
+
+        public List<LoadPlanDetailQueryDto> LoadPlanDetailQueryDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<load_plan_detail, LoadPlanDetailQueryDto>(seachParameters, "", null, "PC");
+        }
+
         public List<load_order_detail> SearchLoadOrderDetail(SearchParameters seachParameters)
         {
             List<load_order_detail> resultList = _repo.GetByPage<load_order_detail>(seachParameters).ToList();

@@ -47,6 +47,12 @@ namespace SCM.WMS7.Service
         private List<maintenance_order_status> statuss;
         private maintenance_order_status status;
 
+        /// <summary>The unit of work the order methods insert, delete and commit through.</summary>
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+
+        /// <summary>The base service whose audit fill the order methods call.</summary>
+        private BaseService BaseService => baseService ??= new BaseService();
+
 #pragma warning disable
         public MaintenanceOrderService(BaseDataServiceEx baseDataEx,
             CrudRepositoryBase crud,

@@ -3615,7 +3615,6 @@ namespace Quantum.Framework.WorkContext.Entity { }
 namespace Quantum.Framework.WorkContext._Core.Extensions { }
 namespace Quantum.Framework.WorkContextCore { }
 namespace Quantum.Framework.WorkContextCore.ResloveExtensions.Unity { }
-namespace Quantum.Framework.WorkContextCoreResloveExtensions { }
 namespace Quantum.Framework.WorkContextEx { }
 namespace Quantum.Framework.WorkContextExtend { }
 namespace Quantum.Framework.WorkContextExtensions { }
@@ -5951,7 +5950,6 @@ namespace SCM.WMS7.Contract.Config { }
 namespace SCM.WMS7.Contract.Configration { }
 namespace SCM.WMS7.Contract.Configration.IService { }
 namespace SCM.WMS7.Contract.Constants.ProcedureConst { }
-namespace SCM.WMS7.Contract.ConvertValue { }
 namespace SCM.WMS7.Contract.ConvertValue.Service { }
 namespace SCM.WMS7.Contract.DMLServices { }
 namespace SCM.WMS7.Contract.DMLServices.Cache { }
@@ -6419,7 +6417,6 @@ namespace SCM.WMS7.DTO.AutoDoOutbound { }
 namespace SCM.WMS7.DTO.AutoMap { }
 namespace SCM.WMS7.DTO.AutoMap.OwnerAutoMapper { }
 namespace SCM.WMS7.DTO.AutoMap.OwnerContactAutoMapper { }
-namespace SCM.WMS7.DTO.AutoMapper { }
 namespace SCM.WMS7.DTO.Auxiliary { }
 namespace SCM.WMS7.DTO.Aviation { }
 namespace SCM.WMS7.DTO.Avo.Cross { }
@@ -9937,7 +9934,6 @@ namespace SCM.WMS7.Service.Api.TMS { }
 namespace SCM.WMS7.Service.Api.V1 { }
 namespace SCM.WMS7.Service.Api.V3 { }
 namespace SCM.WMS7.Service.Api.uom { }
-namespace SCM.WMS7.Service.ApiClient { }
 namespace SCM.WMS7.Service.ApiProvider { }
 namespace SCM.WMS7.Service.ApiReference { }
 namespace SCM.WMS7.Service.ApiService { }
@@ -10252,7 +10248,6 @@ namespace SCM.WMS7.Service.Common.BPMNPipePoint { }
 namespace SCM.WMS7.Service.Common.BackgroundTask { }
 namespace SCM.WMS7.Service.Common.BarCode { }
 namespace SCM.WMS7.Service.Common.BarcodeBuilder { }
-namespace SCM.WMS7.Service.Common.Base { }
 namespace SCM.WMS7.Service.Common.BaseClass { }
 namespace SCM.WMS7.Service.Common.BaseData { }
 namespace SCM.WMS7.Service.Common.BaseDataToIRService.DTO { }
@@ -10440,13 +10435,11 @@ namespace SCM.WMS7.Service.Common.ConstraintMatch.MatchLpnProduce { }
 namespace SCM.WMS7.Service.Common.Consts { }
 namespace SCM.WMS7.Service.Common.Container { }
 namespace SCM.WMS7.Service.Common.Container.SupplierProviders { }
-namespace SCM.WMS7.Service.Common.Context { }
 namespace SCM.WMS7.Service.Common.ContractMethod { }
 namespace SCM.WMS7.Service.Common.ControlFeature { }
 namespace SCM.WMS7.Service.Common.Conver { }
 namespace SCM.WMS7.Service.Common.ConvergenceDistribute { }
 namespace SCM.WMS7.Service.Common.Conversions { }
-namespace SCM.WMS7.Service.Common.Convert { }
 namespace SCM.WMS7.Service.Common.ConvertQtyByUom { }
 namespace SCM.WMS7.Service.Common.ConvertService { }
 namespace SCM.WMS7.Service.Common.ConvertValue { }
@@ -10611,7 +10604,6 @@ namespace SCM.WMS7.Service.Common.EnumCollection { }
 namespace SCM.WMS7.Service.Common.EnumController.InvCount { }
 namespace SCM.WMS7.Service.Common.EnumDefind { }
 namespace SCM.WMS7.Service.Common.EnumDefind.CommandType { }
-namespace SCM.WMS7.Service.Common.EnumExtensions { }
 namespace SCM.WMS7.Service.Common.ErrLog { }
 namespace SCM.WMS7.Service.Common.ErrorResources { }
 namespace SCM.WMS7.Service.Common.Eum { }
@@ -10828,7 +10820,6 @@ namespace SCM.WMS7.Service.Common.Locater { }
 namespace SCM.WMS7.Service.Common.LocationManage { }
 namespace SCM.WMS7.Service.Common.LocationRegionDispatch.DesProvide { }
 namespace SCM.WMS7.Service.Common.LocationRule { }
-namespace SCM.WMS7.Service.Common.LockCondition { }
 namespace SCM.WMS7.Service.Common.LockProcessor { }
 namespace SCM.WMS7.Service.Common.Locking { }
 namespace SCM.WMS7.Service.Common.Locking.LockContext { }
@@ -11339,7 +11330,6 @@ namespace SCM.WMS7.Service.Common.QueryParamter { }
 namespace SCM.WMS7.Service.Common.QueryProcessor { }
 namespace SCM.WMS7.Service.Common.QueryRel { }
 namespace SCM.WMS7.Service.Common.QueryRelated { }
-namespace SCM.WMS7.Service.Common.QueryableExtensions { }
 namespace SCM.WMS7.Service.Common.Queue { }
 namespace SCM.WMS7.Service.Common.Queues { }
 namespace SCM.WMS7.Service.Common.RFIDModel { }
@@ -11551,7 +11541,6 @@ namespace SCM.WMS7.Service.Common.StoredProcedure { }
 namespace SCM.WMS7.Service.Common.Strategy.Outbound.Packaging { }
 namespace SCM.WMS7.Service.Common.StrategyHandler { }
 namespace SCM.WMS7.Service.Common.StrategyObjects { }
-namespace SCM.WMS7.Service.Common.StructExtensions { }
 namespace SCM.WMS7.Service.Common.Structs { }
 namespace SCM.WMS7.Service.Common.Subscriber.CloudInstruction { }
 namespace SCM.WMS7.Service.Common.Subscriber.HoldOwner { }
@@ -12695,7 +12684,6 @@ namespace SCM.WMS7.Service.LogInterface.Current { }
 namespace SCM.WMS7.Service.LogManage { }
 namespace SCM.WMS7.Service.LogService { }
 namespace SCM.WMS7.Service.LogServiceProxyReference { }
-namespace SCM.WMS7.Service.Logger { }
 namespace SCM.WMS7.Service.Logging { }
 namespace SCM.WMS7.Service.Logic { }
 namespace SCM.WMS7.Service.Logic.Common { }
@@ -12736,9 +12724,6 @@ namespace SCM.WMS7.Service.Manager { }
 namespace SCM.WMS7.Service.Manager.BasisData { }
 namespace SCM.WMS7.Service.Manager.OutBound { }
 namespace SCM.WMS7.Service.Manager.Sys { }
-namespace SCM.WMS7.Service.Mapper { }
-namespace SCM.WMS7.Service.Mapper.Obd { }
-namespace SCM.WMS7.Service.Mapper.Profiles { }
 namespace SCM.WMS7.Service.Mapping { }
 namespace SCM.WMS7.Service.Mapping.WmsMag { }
 namespace SCM.WMS7.Service.Maps { }
@@ -12817,7 +12802,6 @@ namespace SCM.WMS7.Service.ModuleServices.UserLicenseProduct.Views { }
 namespace SCM.WMS7.Service.ModuleServices.UserLicenseProduct.WMS { }
 namespace SCM.WMS7.Service.Modules.Common.Push { }
 namespace SCM.WMS7.Service.Modules.Receive.Validator { }
-namespace SCM.WMS7.Service.Monitor { }
 namespace SCM.WMS7.Service.Move { }
 namespace SCM.WMS7.Service.MoveSKUService { }
 namespace SCM.WMS7.Service.Movement { }
@@ -12830,7 +12814,6 @@ namespace SCM.WMS7.Service.Msg { }
 namespace SCM.WMS7.Service.MsgCenter.MsgService { }
 namespace SCM.WMS7.Service.MsgEntry { }
 namespace SCM.WMS7.Service.MsgMgmt { }
-namespace SCM.WMS7.Service.MultiTask { }
 namespace SCM.WMS7.Service.NAV { }
 namespace SCM.WMS7.Service.Nav.NavMain { }
 namespace SCM.WMS7.Service.NewCommon { }
@@ -13143,7 +13126,6 @@ namespace SCM.WMS7.Service.PropertyEngine.AllocateStrategySvr { }
 namespace SCM.WMS7.Service.PropertyEngine.LocationBestSvr { }
 namespace SCM.WMS7.Service.PropertySetter { }
 namespace SCM.WMS7.Service.Provider { }
-namespace SCM.WMS7.Service.Proxy { }
 namespace SCM.WMS7.Service.ProxyService { }
 namespace SCM.WMS7.Service.Pub { }
 namespace SCM.WMS7.Service.Pub.Message { }
@@ -13272,7 +13254,6 @@ namespace SCM.WMS7.Service.RequestParse { }
 namespace SCM.WMS7.Service.Requisition { }
 namespace SCM.WMS7.Service.Research { }
 namespace SCM.WMS7.Service.Reserve { }
-namespace SCM.WMS7.Service.Resource { }
 namespace SCM.WMS7.Service.Resource.Query { }
 namespace SCM.WMS7.Service.ResourceAccess { }
 namespace SCM.WMS7.Service.Resources { }
@@ -13499,7 +13480,6 @@ namespace SCM.WMS7.Service.Sorting.SortModelMethod { }
 namespace SCM.WMS7.Service.Sos { }
 namespace SCM.WMS7.Service.Sp { }
 namespace SCM.WMS7.Service.SpecialOperationService.DBService { }
-namespace SCM.WMS7.Service.SqlFactory { }
 namespace SCM.WMS7.Service.Sta { }
 namespace SCM.WMS7.Service.Staging { }
 namespace SCM.WMS7.Service.Standard { }
@@ -14160,10 +14140,8 @@ namespace SCM.WMS7.UIDTO.Show { }
 namespace SCM.WMS7.Unims7 { }
 namespace SCM.WMS7.UntilsClass { }
 namespace SCM.WMS7.Util { }
-namespace SCM.WMS7.Utility { }
 namespace SCM.WMS7.Utility.Extentions { }
 namespace SCM.WMS7.Utility.Html { }
-namespace SCM.WMS7.Utils { }
 namespace SCM.WMS7.Utils.Ext { }
 namespace SCM.WMS7.Utilty.Extensions { }
 namespace SCM.WMS7.VO.SyncApi { }
@@ -14339,7 +14317,6 @@ namespace Tool.Helper { }
 namespace TorvoroMQ { }
 namespace TupleAdapters { }
 namespace UK.Infrastructure.Util { }
-namespace UnitofWork { }
 namespace Unity.Lifetime { }
 namespace UserQueue { }
 namespace Utility { }

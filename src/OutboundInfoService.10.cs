@@ -41,7 +41,7 @@ using SCM.RoleManage.DTO;
 using SCM.TransPortData.Account;
 using SCM.WebCommon.ExtendJczt;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -440,5 +440,32 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+
+        /// <summary>
+        /// 检查编辑控制: checks an edit of an order from OMS or EDI against the edit controls of the
+        /// owner's outbound setting for the order type (OMS_EDIT_CONTROL / EDI_EDIT_CONTROL, comma-
+        /// separated codes). Order inserts, orders without a setting and other sources pass.
+        /// </summary>
+        public void CheckEditControl(IWmsWorkContext unity, string ownerId, string orderType, string orderFrom, EnumEditControl editControl,
+            ShippingOrderDetailEditDTO oldModel = null, ShippingOrderDetailEditDTO newModel = null, bool isOrderInsert = false)
+        {
+            if (isOrderInsert)
+            {
+                return;
+            }
+            var opSetting = unity.Resolve<CacheOwnerInfo>().GetOwnerOpSettings(ownerId)?.FirstOrDefault(q => q.ORDER_TYPE_SC == orderType);
+            if (opSetting == null)
+            {
+                return;
+            }
+            if (orderFrom == "FromOms")
+            {
+                EditControl(string.IsNullOrEmpty(opSetting.OMS_EDIT_CONTROL) ? new List<int>() : opSetting.OMS_EDIT_CONTROL.Split(',').ToList().ConvertAll(p => Convert.ToInt32(p)), ownerId, orderType, orderFrom, editControl, oldModel, newModel);
+            }
+            else if (orderFrom == "FromEdi")
+            {
+                EditControl(string.IsNullOrEmpty(opSetting.EDI_EDIT_CONTROL) ? new List<int>() : opSetting.EDI_EDIT_CONTROL.Split(',').ToList().ConvertAll(p => Convert.ToInt32(p)), ownerId, orderType, orderFrom, editControl, oldModel, newModel);
+            }
+        }
     }
 }

@@ -11,7 +11,7 @@ using Quantum.FrameWorkCore.WebForm;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Infrastructure;
 using Quantum.NetCore.InfrastructureEx;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Data;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -452,6 +452,8 @@ namespace SCM.WMS7.Service
             }
         }
 
+        private bool _isConvertValue;
+
         public void SetIsConvertValue(bool isConvertValue)
         {
             this._isConvertValue = isConvertValue;

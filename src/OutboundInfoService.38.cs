@@ -53,6 +53,7 @@ using SCM.WMS7.Service.SystemSetting;
 using SCM.WMS7.Service.Container;
 using SCM.WMS7.Service.CognitiveEquipment;
 using SCM.WMS7.Service.CognitiveEquipment.DTO;
+using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service
 {

@@ -42,7 +42,6 @@ using SCM.WMS7.Service.IService.FileRelated;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Share;
-using SCM.WMS7.Utils;
 using SqlSugar;
 using System;
 using System.Collections.Concurrent;

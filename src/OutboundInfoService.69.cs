@@ -26,7 +26,7 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.DTO.Api;
 using DynamicMultiGroup = SCM.WMS7.Service.Common.DynamicMultiGroup<SCM.WMS7.DTO.Query.ShippingStockupDetailQueryDTO, SCM.WMS7.DTO.Query.ShippingStockupDetailQueryDTO>;
 using SCM.WMS7.DTO.Export;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using DynamicMultiGroupOrderDetail = SCM.WMS7.Service.Common.DynamicMultiGroup<SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO, SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO>;
 
 namespace SCM.WMS7.Service

@@ -68,7 +68,6 @@ using SCM.WMS7.Service.Common.ExtensionCollections;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inbound.ApplicationService;
-using SCM.WMS7.Service.Logger;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Outbound.BLL;
 using SCM.WMS7.Service.Outbound.DB;

@@ -18,7 +18,6 @@ using System.Linq;
 using Quantum.Framework.WebApp;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.UserSession;
-using SCM.WMS7.Service.ApiClient;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Service.Outbound;
 using SCM.RoleManage.DTO;

@@ -26,6 +26,7 @@ using SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
         /// <summary>

@@ -10,7 +10,7 @@ using Quantum.Framework;
 using SCM.Contract.WMS7.IService.IService;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

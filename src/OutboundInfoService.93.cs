@@ -12,7 +12,7 @@ using Quantum.FrameWorkCore.WebUI.UI;
 using RoleManage.DTO;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Other.HeightLevelModel;

@@ -85,6 +85,17 @@ namespace SCM.WMS7.Service
         List<ReplenishmentPreViewRequestDTO> exceedStockupPres;
         WaveTemplateOptions _options;
         Dictionary<v_shipping_detail_list, decimal> _dicSkuVinvenrory;
+
+        public OutboundInfoService(IWmsWorkContext unity)
+        {
+            // The services of the order come from the caller's work context.
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _udfmethod = unity.Resolve<UdfMethod>();
+            onwerInfo = unity.Resolve<CacheOwnerInfo>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
         /// <summary>
         /// 标记全订单
         /// </summary>
@@ -448,6 +459,47 @@ namespace SCM.WMS7.Service
         {
             var ids = externalIds.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
             return unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order>(q => ids.Contains(q.EXTERNAL_ORDER_ID)).Select(s => s.SHIPPING_ORDER_ID).ToList();
+        }
+
+        /// <summary>
+        /// Splits order lines into allocation groups by the chosen key (SKU_ID, LPN_ID, CASE_ID, LOC
+        /// or BOM_SKU); an unknown key makes every line its own group. With BOM_SKU each kit's lines
+        /// follow its BOM (by SEQ_NO, then component SKU) and plain lines come after all kits.
+        /// </summary>
+        public IEnumerable<IGrouping<string, shipping_order_detail>> GroupDetails(List<shipping_order_detail> details, string suitType)
+        {
+            switch (suitType)
+            {
+                case "SKU_ID":
+                    return details.GroupBy(g => g.SKU_ID);
+                case "LPN_ID":
+                    return details.GroupBy(g => g.LPN_ID);
+                case "CASE_ID":
+                    return details.GroupBy(g => g.CASE_ID);
+                case "LOC":
+                    return details.GroupBy(g => g.LOC);
+                case "BOM_SKU":
+                    {
+                        var bomSkus = details.Where(w => !string.IsNullOrEmpty(w.BOM_SKU)).Select(s => s.BOM_SKU).Distinct().ToList();
+                        if (bomSkus.Any())
+                        {
+                            var newDetails = new List<shipping_order_detail>();
+                            var boms = _repo.GetByQuery<bom_detail>(q => bomSkus.Contains(q.BOM_ID));
+                            foreach (var item in bomSkus)
+                            {
+                                foreach (var bitem in boms.Where(w => w.BOM_ID == item).OrderBy(a => a.SEQ_NO).ThenBy(t => t.COMPONENT_SKU_ID))
+                                {
+                                    newDetails.AddRange(details.Where(w => w.BOM_SKU == item && w.SKU_ID == bitem.COMPONENT_SKU_ID));
+                                }
+                            }
+                            newDetails.AddRange(details.Where(w => string.IsNullOrEmpty(w.BOM_SKU)));
+                            details = newDetails;
+                        }
+                        return details.GroupBy(g => g.BOM_SKU);
+                    }
+                default:
+                    return details.GroupBy(g => g.LINE_ID.ToString());
+            }
         }
     }
 }

@@ -254,5 +254,21 @@ namespace SCM.WMS7.Service
 
             return outResult;
         }
+
+        /// <summary>
+        /// Takes the orders off their wave: IS_WAVE becomes "N" and WAVE_ID empty. The caller's
+        /// commit saves them.
+        /// </summary>
+        private void EmptyShippingOrderIsWaveAndWaveId(List<string> shippingOrderIds, IWmsWorkContext unity)
+        {
+            var shippingOrderCrud = unity.Resolve<CrudRepository<shipping_order>>();
+            foreach (var order in shippingOrderCrud.GetByQuery(q => shippingOrderIds.Contains(q.SHIPPING_ORDER_ID), false, false))
+            {
+                order.IS_WAVE = "N";
+                order.WAVE_ID = null;
+                AutoFillModelData(order);
+                shippingOrderCrud.Update(order);
+            }
+        }
     }
 }

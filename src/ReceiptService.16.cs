@@ -21,7 +21,7 @@ using SCM.Contract.WMS7.Interface;
 using SCM.Contract.WMS7.Interface.Query;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.PDA;

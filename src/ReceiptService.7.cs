@@ -210,6 +210,12 @@ namespace SCM.WMS7.Service
                 return _receiptDetailHistories;
             }
         }
+        /// <summary>
+        /// The process steps of the current receipt (tracked, so a step changed in this unit of work
+        /// is read back with its change).
+        /// </summary>
+        private List<receipt_process_list> AllProcess => _repo.GetByQuery<receipt_process_list>(q => q.RECEIPT_ID == _order.RECEIPT_ID);
+
         private List<ReceiptDetailEditDTO> ReceiptDetails
         {
             get

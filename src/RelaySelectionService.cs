@@ -186,6 +186,22 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Renumbers the sort order of the rule's details 1, 2, 3... in their present order (a
+        /// detail without a sort number by its line number), so a saved detail takes its place.
+        /// </summary>
+        private void SortSortID(RelaySelectionRuleDetailEditDTO model)
+        {
+            decimal sortId = 0;
+            foreach (var detail in _crud.GetByQuery<relay_selection_rule_detail>(s => s.RELAY_SELECTION_ID == model.RELAY_SELECTION_ID, true, false)
+                .OrderBy(o => o.SORT_ID ?? o.LINE_ID).ThenBy(o => o.LINE_ID).ToList())
+            {
+                detail.SORT_ID = ++sortId;
+                _crud.Update(detail);
+            }
+            _unitofWork.Commit(true);
+        }
+
+        /// <summary>
         /// 保存拖动排序
         /// </summary>
         /// <param name="list"></param>

@@ -71,7 +71,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
 using ThoughtWorks.QRCode.Codec;
-using UnitofWork;
 using Quantum.FrameWorkCore.HttpClientHelper;
 using SCM.QualityControl.Service;
 

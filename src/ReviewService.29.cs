@@ -188,6 +188,29 @@ namespace SCM.WMS7.Service
         }
 
 
+        /// <summary>
+        /// 删除发运订单附件跟SKU关联: the container's links of the order and SKU; the caller's commit
+        /// saves the delete.
+        /// </summary>
+        private void DeleteSCFBDetail(string shippingContainerId, string shippingOrderId, string skuId)
+        {
+            _repo.Delete<shipping_container_fbdetail>(d => d.SHIPPING_CONTAINER_ID == shippingContainerId && d.SHIPPING_ORDER_ID == shippingOrderId && d.SKU_ID == skuId);
+        }
+
+        /// <summary>
+        /// The container's attachment links (of one order when shippingOrderId is given), without
+        /// the ones deleted in this unit of work.
+        /// </summary>
+        private List<shipping_container_fbdetail> GetShipping_Container_Fbdetails(string shippingContainerId, string shippingOrderId)
+        {
+            var context = _unitOfWork.DataContext;
+            return context.shipping_container_fbdetail
+                .Where(d => d.SHIPPING_CONTAINER_ID == shippingContainerId && (string.IsNullOrEmpty(shippingOrderId) || d.SHIPPING_ORDER_ID == shippingOrderId))
+                .AsEnumerable()
+                .Where(d => context.Entry(d).State != EntityState.Deleted)
+                .ToList();
+        }
+
         public bool AddSCFBDetail(shipping_container_fbdetail info)
         {
             UnityTool.GetUnityContainer();

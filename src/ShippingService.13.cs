@@ -41,7 +41,6 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Receive;
 using SCM.WMS7.Service.ViewModels;
 using SCM.WMS7.Service.Warehouse;
-using SCM.WMS7.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -264,6 +263,15 @@ namespace SCM.WMS7.Service
             return _crud.GetQueryableByQuery<shipping_order_detail>().Where(search, "").ToList();
         }
         #endregion
+
+        /// <summary>
+        /// True if picking has already taken place on the listed orders: any of their pick lines has
+        /// a picked quantity.
+        /// </summary>
+        public bool IsOrderHasPicked(List<string> orderIds)
+        {
+            return _crud.GetQueryableByQuery<shipping_pick_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.PICKED_QTY > 0, true).Any();
+        }
 
         public List<string> GetOrderIdsByWave(string waveId)
         {

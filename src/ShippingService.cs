@@ -11,7 +11,7 @@ using SCM.Contract.Cloud.Log.IService;
 using SCM.Contract.Configration.IService;
 using SCM.Contract.Configration.ConvertValue;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;

@@ -33,6 +33,7 @@ using static SCM.WMS7.Service.Common.CacheOwnerInfoExtensions;
 
 namespace SCM.WMS7.Service
 {
+    using AutoMapper = SCM.WMS7.DTO.AutoMapper;
     public partial class SkuReplaceService : BaseService, ISkuReplaceService
     {
         //数据层操作基类
@@ -47,12 +48,25 @@ namespace SCM.WMS7.Service
         /// RDS封装
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
 
         private ISkuPackService skuPackService;
         /// <summary>
         /// 共享类
         /// </summary>
         private CacheOwnerInfo ownerInfo;
+
+        public SkuReplaceService(IWmsWorkContext unity)
+        {
+            // The dependencies come from the caller's work context, so they share its unit of work.
+            _unity = unity;
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _udfmethod = unity.Resolve<UdfMethod>();
+            skuPackService = unity.Resolve<ISkuPackService>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
         /// <summary>
         /// Fills the standard model fields from the work context first, and then applies the base
         /// class defaults.

@@ -322,6 +322,52 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// The product's location record (LAST_PT_LOC, the last putaway location, among its fields)
+        /// in the warehouse of WhConfigDto.
+        /// </summary>
+        public sku_loc GetLastPtLoc(string ownerid, string skuid, SCM.RoleManage.DTO.WHConfigQueryDTO WhConfigDto)
+        {
+            return SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref WhConfigDto).Resolve<CrudRepositoryBase>().GetByID<sku_loc>(ownerid, skuid);
+        }
+
+        /// <summary>
+        /// Writes only the fields named in fieldlist (comma-separated) from skuDto to the owner's
+        /// product id; the other columns keep their stored values.
+        /// </summary>
+        public List<SyncResult> SaveEditFields(SkuEditDTO skuDto, string id, string fieldlist)
+        {
+            var skuModel = _crud.GetByID<sku>(skuDto.OWNER_ID, id);
+            if (skuModel == null)
+            {
+                return new List<SyncResult> { new SyncResult { IS_OK = "N", DATA_ID = id, ERROR_MSG = C.R("数据不存在或已删除") } };
+            }
+            foreach (var field in fieldlist.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(f => f.Trim()))
+            {
+                var dtoProperty = typeof(SkuEditDTO).GetProperty(field);
+                if (dtoProperty != null)
+                {
+                    CheckAndSetPropertyValue(skuModel, field, dtoProperty.GetValue(skuDto), true);
+                }
+            }
+            AutoFillModelData(skuModel);
+            _crud.Update(skuModel);
+            _unitofWork.Commit(true);
+            CacheMethod.ClearCache<sku>();
+            return new List<SyncResult> { new SyncResult { IS_OK = "Y", DATA_ID = id } };
+        }
+
+        /// <summary>
+        /// 删除补货线: deletes the replenishment line by owner, product and line.
+        /// </summary>
+        public bool DeleteSkuReplenishment(SkuReplenishmentQueryDTO skuReplenishmentQueryDTO)
+        {
+            _crud.Delete<sku_replenishment>(c => c.OWNER_ID == skuReplenishmentQueryDTO.OWNER_ID && c.SKU_ID == skuReplenishmentQueryDTO.SKU_ID && c.LINE_ID == skuReplenishmentQueryDTO.LINE_ID);
+            _unitofWork.Commit(true);
+            CacheMethod.ClearCache<sku_replenishment>();
+            return true;
+        }
+
         public SkuReplenishmentEditDTO GetSkuReplenishmentById(SkuReplenishmentQueryDTO skuReplenishmentQueryDTO)
         {
             // The key order here is owner, product, line.

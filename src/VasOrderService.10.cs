@@ -25,6 +25,7 @@ using SCM.WMS7.Service.VAS;
 using SCM.WMS7.DTO.Ord;
 using SCM.WMS7.Model.Models.EntityExtend;
 using SCM.WMS7.Service.Common.EFEx;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service
 {

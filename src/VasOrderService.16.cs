@@ -887,7 +887,7 @@ namespace SCM.WMS7.Service
                 // only when it is set.
                 if (WHConfigQueryDTO.Current.WH_IS_USE_LOT_LOCK != null)
                 {
-                    isLock = WHConfigQueryDTO.Current.WH_IS_USE_LOT_LOCK == IS_USE_LOT_LOCKEnum.Lock;
+                    isLock = WHConfigQueryDTO.Current.WH_IS_USE_LOT_LOCK == IS_USE_LOT_LOCKEnum.Lock.ToString();
                 }
 
                 switch (detail.ORDER_TYPE)

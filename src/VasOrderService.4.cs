@@ -41,7 +41,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.OperationLog;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Report;
-using SCM.WMS7.Service.Resource;
 using SCM.WMS7.Service.Stockup;
 using SCM.WMS7.Service.VAS;
 

@@ -18,7 +18,7 @@ using SCM.WMS7.DTO.Quearyable;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.ViewQuery;
 using SCM.WMS7.Model.Models;
 using SCM.Contract.Common;

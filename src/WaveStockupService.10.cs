@@ -22,7 +22,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Query;
 using SCM.WMS7.Service.Report;
 using SCM.WMS7.SystemConst;
-using SCM.WMS7.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;

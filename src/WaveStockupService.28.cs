@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static SCM.WMS7.Service.Common.CommonMethod;
+using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service
 {

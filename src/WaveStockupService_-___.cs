@@ -29,7 +29,6 @@ using Microsoft.EntityFrameworkCore;
 using Quantum.Framework.Location.Service;
 using SCM.WMS7.Service.IntegrationPointService;
 using SCM.WMS7.DTO.NextNumGen;
-using SCM.WMS7.Utils;
 using SCM.WMS7.DTO.Inv;
 using SCM.RoleManage.DTO;
 using Quantum.Framework.Files.FileHandle;

@@ -205,5 +205,13 @@ namespace SCM.WMS7.Service.Billing
             _baseService = _unity.Resolve<BaseService>();
             _repo = _unity.Resolve<CrudRepositoryBase>();
         }
+
+        /// <summary>
+        /// 查询结算主体
+        /// </summary>
+        public List<billing_entity> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return _repo.GetByPage<billing_entity>(search, "", true).ToList();
+        }
     }
 }

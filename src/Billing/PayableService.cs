@@ -31,6 +31,13 @@ namespace SCM.WMS7.Service.Billing
         private CrudRepositoryBase _repo;
         private Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO _user;
 
+        public PayableService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// The login user is fetched once per service instance and reused for all later operations.
         /// </summary>

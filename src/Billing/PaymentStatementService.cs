@@ -715,5 +715,13 @@ namespace SCM.WMS7.Service.Billing
             _repo = _unity.Resolve<CrudRepositoryBase>();
             unitOfWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         }
+
+        /// <summary>
+        /// 查询应付对账单
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.BillingPayStatementQueryDTO> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<billing_pay_statement, SCM.WMS7.DTO.Query.BillingPayStatementQueryDTO>(seachParameters);
+        }
     }
 }

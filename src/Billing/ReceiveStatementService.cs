@@ -1039,5 +1039,13 @@ namespace SCM.WMS7.Service.Billing
             _baseService = _unity.Resolve<BaseService>();
             _repo = _unity.Resolve<CrudRepositoryBase>();
         }
+
+        /// <summary>
+        /// 查询应收对账单
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.BillingRecStatementQueryDTO> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<billing_rec_statement, SCM.WMS7.DTO.Query.BillingRecStatementQueryDTO>(seachParameters);
+        }
     }
 }

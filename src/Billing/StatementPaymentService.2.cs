@@ -8,6 +8,7 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using billing_statement_payment = SCM.WMS7.Model.Models.billing_statement_payment;
 using SCM.WMS7.Service.Common.Processor.BillingPayStatement;
+using FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement;
 using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;

@@ -377,6 +377,67 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// The sort of a page ("A ASC,B DESC") as one PageInfo per field, each with its own
+        /// direction, else the page's, else ASC.
+        /// </summary>
+        public static List<PageInfo> SplitSortField(PageInfo pageInfo)
+        {
+            var result = new List<PageInfo>();
+            if (pageInfo == null || string.IsNullOrWhiteSpace(pageInfo.SortField))
+            {
+                return result;
+            }
+            foreach (var part in pageInfo.SortField.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var words = part.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0)
+                {
+                    continue;
+                }
+                result.Add(new PageInfo { SortField = words[0], SortDirection = words.Length > 1 ? words[1] : (pageInfo.SortDirection ?? "ASC") });
+            }
+            return result;
+        }
+
+        public static List<PageInfo> SplitSortField(string sortField)
+        {
+            return SplitSortField(new PageInfo { SortField = sortField });
+        }
+
+        /// <summary>
+        /// The rows sorted by the fields in turn (property names, ignoring case; DESC sorts
+        /// descending). Fields the type does not have are skipped.
+        /// </summary>
+        public static List<T> OrderByType<T>(IEnumerable<T> list, List<PageInfo> sorts)
+        {
+            IOrderedEnumerable<T> ordered = null;
+            foreach (var sort in sorts ?? new List<PageInfo>())
+            {
+                var prop = typeof(T).GetProperty(sort.SortField ?? string.Empty, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+                if (prop == null)
+                {
+                    continue;
+                }
+                var desc = string.Equals(sort.SortDirection, "DESC", StringComparison.OrdinalIgnoreCase);
+                Func<T, object> key = n => prop.GetValue(n);
+                if (ordered == null)
+                {
+                    ordered = desc ? list.OrderByDescending(key) : list.OrderBy(key);
+                }
+                else
+                {
+                    ordered = desc ? ordered.ThenByDescending(key) : ordered.ThenBy(key);
+                }
+            }
+            return (ordered ?? list).ToList();
+        }
+
+        public static List<T> OrderByType<T>(IEnumerable<T> list, PageInfo pageInfo)
+        {
+            return OrderByType(list, SplitSortField(pageInfo));
+        }
+
+        /// <summary>
         /// 按条件构造查询条件: the first page of at most queryCount rows matching every item.
         /// </summary>
         public static SearchParameters BuildSearchParameters(int queryCount, params ConditionItem[] parameters)

@@ -256,6 +256,92 @@ namespace SCM.WMS7.Service.Common
             return (scmwmsContext)factory.GetDBContext();
         }
 
+        /// <summary>
+        /// The location code stored in the database for a scanned or typed location: the LOC of
+        /// the location whose code, logic location or name is the value. Throws when there is no
+        /// such location.
+        /// </summary>
+        public static string CoventLoc2DbValue(string loc, IWmsWorkContext unity)
+        {
+            if (string.IsNullOrEmpty(loc))
+            {
+                return loc;
+            }
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var location = repo.Get<location>(n => n.LOC == loc, true)
+                ?? repo.Get<location>(n => n.LOGIC_LOC == loc, true)
+                ?? repo.Get<location>(n => n.LOC_NAME == loc, true);
+            if (location == null)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]不存在"), Quantum.FrameWorkCore.WebUI.C.R("LOC"), loc));
+            }
+            return location.LOC;
+        }
+
+        /// <summary>
+        /// Writes an operation error log row through the unit of work's connection (in its
+        /// transaction when one is open); with isCommit the unit of work is committed at once.
+        /// </summary>
+        public static void OrderOperationErrorLog(operation_error_log log, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, string whGid, bool isCommit = false)
+        {
+            unitOfWork.DataContext.Database.ExecuteSqlInterpolated($@"INSERT INTO operation_error_log
+                (OPEARTION_FUNCTION, OPEARTION_INTERFACE_NAME, OPEARTION_MODULE, OPERATION_DEVICE_TYPE, OPERATION_ERROR_CONTENT, OPERATION_NAME, OPERATION_TYPE, ORDER_ID)
+                VALUES ({log.OPEARTION_FUNCTION}, {log.OPEARTION_INTERFACE_NAME}, {log.OPEARTION_MODULE}, {log.OPERATION_DEVICE_TYPE}, {log.OPERATION_ERROR_CONTENT}, {log.OPERATION_NAME}, {log.OPERATION_TYPE}, {log.ORDER_ID})");
+            if (isCommit)
+            {
+                unitOfWork.Commit(true);
+            }
+        }
+
+        /// <summary>
+        /// The owner's inventory summed per SKU: on hand, available, and not available (on hand
+        /// less available). skuIds is the SKU list joined with "','".
+        /// </summary>
+        public static List<InvSumByOwnerSku> GetInvSumByOwnerSkuList(IWmsWorkContext unity, string ownerId, string skuIds)
+        {
+            var skus = (skuIds ?? string.Empty).Split(new[] { "','" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var invs = unity.Resolve<CrudRepositoryBase>().GetQueryableByQuery<vinventory>(n => n.OWNER_ID == ownerId && skus.Contains(n.SKU_ID), false)
+                .Select(n => new { n.OWNER_ID, n.SKU_ID, n.INV_QTY, n.AVAILABLE_QTY })
+                .ToList();
+            return invs.GroupBy(n => n.SKU_ID).Select(g => new InvSumByOwnerSku
+            {
+                OWNER_ID = ownerId,
+                SKU_ID = g.Key,
+                INV_QTY = g.Sum(n => n.INV_QTY),
+                AVAILABLE_QTY = g.Sum(n => n.AVAILABLE_QTY ?? 0),
+                UNAVAILABLE_QTY = g.Sum(n => n.INV_QTY - (n.AVAILABLE_QTY ?? 0))
+            }).ToList();
+        }
+
+        /// <summary>
+        /// The owner's inventory of one SKU (see GetInvSumByOwnerSkuList); null when there is none.
+        /// </summary>
+        public static InvSumByOwnerSku GetInvSumByOwnerSku(IWmsWorkContext unity, string ownerId, string skuId)
+        {
+            return GetInvSumByOwnerSkuList(unity, ownerId, skuId).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The configuration of the context's warehouse (see GetWh).
+        /// </summary>
+        public static WHConfigQueryDTO GetCurrentWhConfig(IWmsWorkContext unity)
+        {
+            return GetWh(unity);
+        }
+
+        /// <summary>
+        /// The user's default owner: the owner right marked as default, else the first one.
+        /// </summary>
+        public static string GetDefaultOwnerIdByUser(DTO_LOGIN_USER_INFO user)
+        {
+            var rights = user?.GetListOwnerRight();
+            if (rights == null || rights.Count == 0)
+            {
+                return null;
+            }
+            return (rights.FirstOrDefault(n => n.IS_DEFAULT == "Y") ?? rights.First()).OWNER_ID;
+        }
+
         public static WHConfigQueryDTO GetWh(IWmsWorkContext unity)
         {
             WHConfigQueryDTO WhInfo = null;

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Service.Common
 	/// </summary>
 	public class SerialNoCollectionService : AppServiceBase
 	{
-	    public SerialNoCollectionService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+	    public SerialNoCollectionService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
 	    {
 	        this._repo = unity.Resolve<CrudRepositoryBase>();
 	        this._ownerInfo = unity.Resolve<CacheOwnerInfo>();

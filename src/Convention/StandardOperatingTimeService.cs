@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.Convention
 
         UnitOfWorkWrap<scmwmsContext> _unitofWorkWrap;
         BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         /// <summary>
         /// Loads the header into order. Later Check methods test this state, so Init must run
         /// before them.

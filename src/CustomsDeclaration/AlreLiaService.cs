@@ -17,7 +17,7 @@ using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.SolveVan;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Api.Request;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomerApi;
 using SCM.WMS7.DTO.CustomerApi.SolmeZo;
 using SCM.WMS7.DTO.Edit;

@@ -39,6 +39,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         CrudRepositoryBase _repo;
         private CacheReceiptRelatedData _relatedData;
         private Common.CacheOwnerInfo _ownerInfo;
+
+        public AltetixService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this._ownerInfo = unity.Resolve<Common.CacheOwnerInfo>();
+        }
         private List<sku> skuList;
         private List<sku_udf> skuUdfList;
         private List<pack_detail> packDetailList;

@@ -25,7 +25,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         /// <summary>
         /// Holds the row loaded by the last Init call; Create and Edit both rely on it, so one
         /// instance must not serve two saves at once.

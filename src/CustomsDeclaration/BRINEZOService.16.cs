@@ -31,6 +31,7 @@ using System.Threading;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum.Wdto;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

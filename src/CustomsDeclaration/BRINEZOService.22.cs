@@ -5,7 +5,7 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Const;
 using SCM.WMS7.DTO.CustomsDeclaration;
 using SCM.WMS7.DTO.Edit;

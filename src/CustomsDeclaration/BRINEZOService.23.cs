@@ -21,7 +21,6 @@ using FunctionStatusProxyService;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using Quantum.Framework.Core.NetCore.WorkContext;
-using Quantum.Framework.WorkContextCoreResloveExtensions;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.QtProperty;
 using SCM.WMS7.Service.Common.RuleHandler;

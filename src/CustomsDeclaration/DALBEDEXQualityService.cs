@@ -19,7 +19,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         tt_dalbedex_quality quality;
         private string id;
         List<tt_dalbedex_quality> qualitys;

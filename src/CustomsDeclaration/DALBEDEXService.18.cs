@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.BaseClass.Service.Models;
 using SCM.WMS7.Service.Urilty;
 using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.Service.Resource;
 using System.Transactions;
 using Microsoft.EntityFrameworkCore.Storage;
 using System.Data;

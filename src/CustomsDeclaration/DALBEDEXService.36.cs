@@ -13,7 +13,6 @@ using Quantum.FrameWorkCore.EFEx;
 using System.Linq;
 using System.Collections.Generic;
 using Quantum.FrameWorkCore.Utils;
-using SCM.WMS7.Utils;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.Update;

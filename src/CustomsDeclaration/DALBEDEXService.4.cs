@@ -26,7 +26,6 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.CustomsDeclaration;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.JWService;
-using SCM.WMS7.Service.Mapper;
 using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;

@@ -20,7 +20,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Proxy;
 using SCM.WMS7.Service.TestCase;
 using System;
 using System.Collections.Generic;

@@ -24,7 +24,6 @@ using SCM.WMS7.DTO.Warehouse;
 using SCM.WMS7.Model;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.SqlFactory;
 using SCM.WMS7.Service.WMS7Service;
 using System.Net.Sockets;
 using SCM.WMS7.Service.External.Lexinsight.DTO;

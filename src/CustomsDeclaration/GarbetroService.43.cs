@@ -51,7 +51,6 @@ using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.DTO.UDF;
 using SCM.WMS7.Model.Models.Set;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Base;
 using SCM.WMS7.Service.Inbound;
 using SCM.WMS7.Service.Outbound.AutoAllocated;
 using SCM.Contract.Message.OutInterface.OpenApiRequest.SMS;

@@ -26,7 +26,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         private invcompare _invcompare = null;
         private string id;
         private List<invcompare> _invcompares;

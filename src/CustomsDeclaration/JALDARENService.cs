@@ -46,6 +46,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
         private CrudRepositoryBase _repo;
 
+        public JALDARENService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
 
         /// <summary>
         /// 搜索订单数量

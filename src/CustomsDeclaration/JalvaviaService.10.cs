@@ -19,7 +19,7 @@ using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Api.Jalvavia;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;

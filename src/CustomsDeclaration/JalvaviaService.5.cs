@@ -16,7 +16,7 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Service.Common;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.IMService.Inbound.ReceiptOrderDTO;
 using Quantum.FrameWorkCore.WebUI;

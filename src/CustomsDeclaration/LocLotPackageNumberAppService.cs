@@ -22,7 +22,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         /// <summary>
         /// Holds state between calls (the record currently loaded), so one instance must not serve
         /// concurrent requests.

@@ -5,7 +5,7 @@ using System.Linq;
 using SCM.Configration.DTO.Customization.Common;
 using SCM.Configration.DTO.Customization.Lorrovex;
 using SCM.Configration.IService.CustomsDeclaration;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

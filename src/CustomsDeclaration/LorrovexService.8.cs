@@ -13,7 +13,7 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.Service.CustomsDeclaration.Lorrovex;

@@ -16,7 +16,7 @@ using SCM.Contract.Common.Models;
 using SCM.Contract.Configration.Model;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Common.Enum;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

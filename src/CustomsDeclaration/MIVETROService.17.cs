@@ -7,7 +7,7 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
   using Quantum.FrameWorkCore.Log;
   using Quantum.FrameWorkCore.WebUI;
   using SCM.WMS7.DTO;
-  using SCM.WMS7.DTO.AutoMapper;
+  using static SCM.WMS7.DTO.AutoMapper;
   using SCM.WMS7.DTO.Enum;
   using SCM.WMS7.DTO.Query;
   using SCM.WMS7.Model.Models;

@@ -34,7 +34,7 @@ using SCM.Contract.Message.QueueDispatch;
 using Quantum.FrameWorkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq.Expressions;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using Quantum.Framework.Infrastructure.ObjectPool;
 using Quantum.Framework.Core.StandardLib.Serializers;
 

@@ -20,7 +20,7 @@ using SCM.RoleManage.DTO;
 using SCM.RoleManage.ISerivce;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Api.Mivirio;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.CustomsDeclaration.Mivirio;
 using SCM.WMS7.DTO.Edit;

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using SCM.WMS7.Service.IService;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Proxy.ThirdParty.message;
 using Quantum.Framework;

@@ -1,6 +1,5 @@
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.Framework;
-using Quantum.Framework.WorkContextCoreResloveExtensions;
 using Quantum.FrameWorkCore;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Edit;

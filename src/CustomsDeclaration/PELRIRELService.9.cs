@@ -51,7 +51,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Enum;
 using SCM.WMS7.Service.Common.Api;
 using SCM.WMS7.Service.Common.Bdo;
-using SCM.WMS7.Service.Common.Convert;
 using SCM.WMS7.Service.Common.DbManager;
 using SCM.WMS7.Service.Common.LoggingService.Models;
 using SCM.WMS7.Service.Common.Non;

@@ -19,7 +19,7 @@ using SCM.WMS7.DTO.Auto;
 using SCM.WMS7.Model.Contexts;
 using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -7,7 +7,6 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.DataExchange.Secord;
 using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.Model.Models;
-using SCM.WMS7.Service.Common.Base;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.Serial;

@@ -35,6 +35,7 @@ using SCM.WebApi.WebWork;
 using SCM.WMS7.DTO.Extensions;
 using SCM.WMS7.DTO.Enum;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

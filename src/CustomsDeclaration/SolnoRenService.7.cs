@@ -38,7 +38,6 @@ using SCM.WMS7.DTO.Wms.H5;
 using SCM.WMS7.DTO.MS;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Base;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.MSService;
 using SCM.WMS7.Service.InventoryStrategyConfig;

@@ -27,7 +27,7 @@ using SCM.WMS7.DTO.Receiving.Receipt;
 using SCM.WMS7.Service.StockRecord;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.CustomerService.Vendor;

@@ -24,7 +24,6 @@ using SCM.WMS7.Service.Common.ExtensionMethod;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Serial;
-using SCM.WMS7.Utility;
 using System;
 using System.Collections.Generic;
 using System.Data;

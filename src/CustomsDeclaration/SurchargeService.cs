@@ -32,7 +32,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         IWmsWorkContext unity;
         CrudRepositoryBase repo;
         UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         surcharge _surcharge;
         string id;
         List<surcharge> _surcharges;

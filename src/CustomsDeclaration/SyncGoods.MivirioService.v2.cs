@@ -9,7 +9,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
-using SCM.WMS7.Service.Common.EnumExtensions;
 using SCM.WMS7.Service.IService.CustomsDeclaration;
 
 namespace SCM.WMS7.Service.CustomsDeclaration

@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
         private tt_transfer_order _transferOrder;
         private tt_transfer_order_detail _transferOrderDetail;

@@ -30,7 +30,7 @@ using Quantum.FrameWorkCore.Utilitys;
 using Quantum.FrameWorkCore.Utilitys.Extension.EntityFrameworkCore;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Http.Requests;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Custom;
 using SCM.WMS7.DTO.DigitalWarehouse;
 using SCM.WMS7.DTO.Edit;

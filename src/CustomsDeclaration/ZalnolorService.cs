@@ -42,6 +42,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public class ZalnolorService : AppServiceBase
     {
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
+
+        public ZalnolorService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this._repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
         #region 公共方法
         private Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO LoginUser { get { return SCM.WMS7.Service.Common.Utility.GetLoginUser(); } }
         #endregion

@@ -31,5 +31,10 @@ namespace SCM.WMS7.Service.IService
         /// 查询生产领料标签拣货对应信息
         /// </summary>
         public List<ProductionPickApiQueryDTO> GetProductionPickData(ProductionPickApiQueryDTO query, PageInfo page);
+
+        /// <summary>
+        /// 取状态的显示文字: the display text of each status value, in the warehouse of whConfigDto.
+        /// </summary>
+        public List<SCM.Contract.Common.ConvertValueItem> GetConvertValueStatusText(List<SCM.Contract.Common.ConvertValueItem> properties, SCM.RoleManage.DTO.WHConfigQueryDTO whConfigDto);
     }
 }

@@ -24,7 +24,6 @@ using SCM.WMS7.DTO.Response;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.LogCenter;
-using SCM.WMS7.Service.Mapper;
 using SCM.WMS7.Service.Stock;
 using SCM.WMS7.Service.Tools;
 using System;

@@ -86,7 +86,6 @@ namespace SCM.WMS7.Service.Inbound
     using SCM.WMS7.Service.Common.BaseData;
     using SCM.WMS7.Service.Common.Cache;
     using SCM.WMS7.Service.Common.CommonFacilities;
-    using SCM.WMS7.Service.Common.Context;
     using SCM.WMS7.Service.Common.EFEx;
     using SCM.WMS7.Service.Common.Extension;
     using SCM.WMS7.Service.Common.Logger;

@@ -40,6 +40,7 @@ namespace SCM.WMS7.Service.Inbound
         private InvTransRecord invTransRecord;
         private ILocationManager locationManager;
         private MessageTool messageTool;
+        private MessageTool MessageTool => messageTool ??= unity.Resolve<MessageTool>();
 
         /// <summary>
         /// The field is static, so one processor set through the setter is shared by every instance

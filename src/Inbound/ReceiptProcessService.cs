@@ -41,6 +41,7 @@ using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor.QC;
 using SCM.WMS7.Service.Inv;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.Inbound
 {
@@ -66,6 +67,7 @@ namespace SCM.WMS7.Service.Inbound
         private ReceiptEditDTO orderDTO;
         private BaseService baseService;
         private MessageTool messageTool;
+        private MessageTool MessageTool => messageTool ??= unity.Resolve<MessageTool>();
         private CacheLocationData cacheLocationData;
         private bool isCancel;
         private bool isDelete;

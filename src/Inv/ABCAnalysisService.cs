@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service.Inv
         UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
         private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         private abc_analysis order;
         private List<abc_analysis_detail> details;
         private abc_rule rule;

@@ -29,7 +29,6 @@ using SCM.WMS7.DTO.WebWork.Inv.Inventories;
 using SCM.WMS7.DTO.WebWork.Inv.Sku;
 using SCM.WMS7.DTO.WebWork.In.Receipt;
 using SCM.WMS7.DTO.WebWork.In.LPNRegister;
-using SCM.WMS7.Service.Mapper.Profiles;
 using System.Net.Http;
 using SCM.Contract.WebWork;
 using SCM.WMS7.DTO.WebWork.In.ShipNotice;

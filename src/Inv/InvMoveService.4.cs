@@ -9,7 +9,7 @@ using Quantum.FrameWorkCore.WebUI.Common;
 using Quantum.Security;
 using SCM.Common.EFCore;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

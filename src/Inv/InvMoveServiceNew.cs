@@ -9,7 +9,7 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.ProxyApiEx;
 using Quantum.FrameWorkCore.WebUI;
 using QTStockMove.ServiceImpl.NetCore;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Edit.TMS5;

@@ -11,7 +11,7 @@ using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.RoleManage;
 using SCM.RoleManage.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
@@ -372,6 +372,22 @@ namespace SCM.WMS7.Service.Inv
                 }
                 return result;
             }
+        }
+
+        /// <summary>
+        /// 查询库存(批次库位托盘箱)
+        /// </summary>
+        public List<inv_lot_loc_lpn_case> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return _repo.GetByPage<inv_lot_loc_lpn_case>(search, "", true).ToList();
+        }
+
+        /// <summary>
+        /// 查询库存视图
+        /// </summary>
+        public List<vinventory> VSearch(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return _repo.GetByPage<vinventory>(search, "", true).ToList();
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.Log;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -13,7 +13,7 @@ using SCM.Contract.Cloud;
 using SCM.Contract.WMS7;
 using SCM.Contract.WMS7.IService;
 using SCM.Contract.WebWork.IService;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

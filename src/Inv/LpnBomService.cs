@@ -24,7 +24,7 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Enum;
 using System.Data;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Api;
 using Dapper;
 
@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.Inv
         public void AutoFillModelData<T>(T oraModel)
         {
             CommonMethod.AutoFillModelData(oraModel, _unity);
-            BaseService.AutoFillModelData(oraModel);
+            this.AutoFillModelData(oraModel);
         }
 
         #endregion

@@ -25,6 +25,8 @@ namespace SCM.WMS7.Service.Inv
         Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork;
         
         BaseService baseService;
+        
+        private BaseService BaseService => baseService ??= new BaseService();
 
         /// <summary>
         /// This holds state per call. Init reloads it by GUID before every Create, Edit or Delete,

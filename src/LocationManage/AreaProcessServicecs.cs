@@ -38,7 +38,9 @@ namespace SCM.WMS7.Service.LocationManage
         IWmsWorkContext unity;
         CrudRepositoryBase repo;
         UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         MessageTool messageTool;
         InvCommonMethod invCommonMethods;
         IAbnormalWorkOrderDetailRepository detailRepository;

@@ -1478,6 +1478,14 @@ namespace SCM.WMS7.Service.LocationManage
             _crud.Update(_location);
         }
 
+        /// <summary>
+        /// 禁用多个货位(由调用方提交)
+        /// </summary>
+        public void Hold(List<string> locIds)
+        {
+            locIds.ForEach(Hold);
+        }
+
         private void CheckIsActive()
         {
             if (_location.IS_ACTIVE != "Y")

@@ -1268,5 +1268,21 @@ namespace SCM.WMS7.Service.Outbound
                 throw new BusinessException(C.R("交接标签明细不存在或已删除"));
             }
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _repo = _unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _genService = NextNumGenService.GetInstance();
+            _outboundService = _unity.Resolve<OutboundInfoService>();
+            _outboundFunction = _unity.Resolve<OutboundFunction>();
+            whModel = _unity.Resolve<wh_config>();
+            _reviewService = _unity.Resolve<ReviewService>();
+        }
     }
 }

@@ -1884,5 +1884,23 @@ namespace SCM.WMS7.Service.Outbound
                 throw new BusinessException(C.R("扫描标签承运商不一致" + string.Join(",", carrierIdList) + ",请检查"));
             }
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            _baseService = _unity.Resolve<BaseService>();
+            _baseDataEx = _unity.Resolve<BaseDataServiceEx>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _genService = NextNumGenService.GetInstance();
+            _outboundService = _unity.Resolve<OutboundInfoService>();
+            _outboundFunction = _unity.Resolve<OutboundFunction>();
+            whModel = _unity.Resolve<wh_config>();
+            _reviewService = _unity.Resolve<ReviewService>();
+            _whModel = _unity.GetWh();
+            handlabelService = _unity.Resolve<IHandLabelOrderService>();
+        }
     }
 }

@@ -14,7 +14,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Base;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Messages;
 using SCM.WMS7.Service.Common.Processor;

@@ -27,6 +27,7 @@ using SCM.WMS7.Service.Raw;
 using Enum = System.Enum;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.Outbound
 {

@@ -397,5 +397,13 @@ namespace SCM.WMS7.Service.Outbound
             return containerDetaildList;
         }
         #endregion
+
+        /// <summary>
+        /// 查询装箱单
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.ShippingContainerQueryDTO> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<shipping_container, SCM.WMS7.DTO.Query.ShippingContainerQueryDTO>(seachParameters);
+        }
     }
 }

@@ -8,7 +8,6 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Table;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.Context;
 using SCM.WMS7.Service.Common.ErrorResources;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.IService;

@@ -16,7 +16,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Model.ViewModels;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Resource;
 using System;
 using System.Collections.Generic;
 using System.Linq;

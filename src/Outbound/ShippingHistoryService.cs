@@ -160,5 +160,23 @@ namespace SCM.WMS7.Service.Outbound
         private UnitOfWork<Model.Models.scmwmsContext> _unitofWork;
         private shipping_detail_history order;
         private string id;
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            baseService = _unity.Resolve<BaseService>();
+            _unitofWork = _unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+        }
+
+        /// <summary>
+        /// 查询发货序列号记录
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.ShippingSerialDetailHistoryQueryDTO> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<shipping_serial_detail_history, SCM.WMS7.DTO.Query.ShippingSerialDetailHistoryQueryDTO>(seachParameters);
+        }
     }
 }

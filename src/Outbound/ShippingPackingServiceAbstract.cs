@@ -54,6 +54,19 @@ namespace SCM.WMS7.Service.Outbound
         }
         private ShippingOrderRelatedData orderRelatedData;
         protected IShippingPackingRelatedData shippingPackingRelatedData;
+        private ShippingOrderRelatedData OrderRelatedData => orderRelatedData ??= unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
+        protected IShippingPackingRelatedData ShippingPackingRelatedData => shippingPackingRelatedData ??= unity.Resolve<IShippingPackingRelatedData>();
+
+        protected ShippingPackingServiceAbstract()
+        {
+        }
+
+        protected ShippingPackingServiceAbstract(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         protected List<shipping_packing_detail> details;
         public shipping_packing Order { get; private set; }
 

@@ -36,10 +36,12 @@ namespace SCM.WMS7.Service.Outbound
         /// wms工作单元
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         /// <summary>
         /// 基础服务
         /// </summary>
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
 
         /// <summary>
         /// 签收详情

@@ -72,5 +72,13 @@ namespace SCM.WMS7.Service.Outbound
             if (results2 == null) { throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(C.R("Outbound_001151")); }
             throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(results2.ERROR_MSG);
         }
+
+        /// <summary>
+        /// 查询波次单
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.WaveQueryDTO> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<SCM.WMS7.Model.Models.wave, SCM.WMS7.DTO.Query.WaveQueryDTO>(seachParameters);
+        }
     }
 }

@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.Outbound
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWork;
         private CacheWaveTemplateData waveTemplateData;
+        private CacheWaveTemplateData WaveTemplateData => waveTemplateData ??= unity.Resolve<CacheWaveTemplateData>();
         private BaseService baseService;
         private Dictionary<string, string> dirContraints;
 

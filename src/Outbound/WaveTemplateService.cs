@@ -1135,6 +1135,7 @@ namespace SCM.WMS7.Service.Outbound
         /// 波次模板数据缓存
         /// </summary>
         private CacheWaveTemplateData waveTemplateData;
+        private CacheWaveTemplateData WaveTemplateData => waveTemplateData ??= unity.Resolve<CacheWaveTemplateData>();
         private IBusinessFunctionStepDataCollect collect;
 
         public void SetDataCollect(IBusinessFunctionStepDataCollect collect)

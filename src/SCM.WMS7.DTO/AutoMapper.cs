@@ -30,6 +30,26 @@ namespace SCM.WMS7.DTO
         }
 
         /// <summary>
+        /// Copies the properties that <paramref name="extendType"/> declares from
+        /// <paramref name="extend"/> onto the same-named properties that <paramref name="sourceType"/>
+        /// declares on <paramref name="source"/> (nulls skipped), except the <paramref name="ignores"/>.
+        /// </summary>
+        public static TSource Extend<TSource, TExtend>(this TSource source, TExtend extend, Type sourceType, Type extendType, params string[] ignores)
+        {
+            if (source == null || extend == null || sourceType == null || extendType == null)
+            {
+                return source;
+            }
+            var targetNames = new HashSet<string>(sourceType.GetPropertyInfosFromCache().Select(p => p.Name));
+            var only = extendType.GetPropertyInfosFromCache().Select(p => p.Name).Where(targetNames.Contains).ToArray();
+            if (only.Length > 0)
+            {
+                Copy(source, extend, null, false, null, only, ignores);
+            }
+            return source;
+        }
+
+        /// <summary>
         /// Copies every property of <paramref name="extend"/> onto the same-named property of
         /// <paramref name="source"/>, null values included, except the excluded names.
         /// </summary>

@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.Setting
         private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         //通用的service类
         BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         /// <summary>
         /// Per-call state set by Init and InitDetail; each public operation reloads it, so one
         /// instance must not serve overlapping calls.

@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.Setting
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap;
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         private equipment_management equipmentManagement;
         private string euqipmentId;
         private equipment_cargo equipmentCargo;

@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.Setting
         /// 公共服务
         /// </summary>
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
 
         /// <summary>
         /// 工作单元

@@ -26,6 +26,7 @@ namespace SCM.WMS7.Service.Setting
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
         private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         private string guid;
         private lpn_loc_used order;
 

@@ -29,6 +29,7 @@ namespace SCM.WMS7.Service.Setting
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork = null;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
         private IRelayRuleSetDetailRepository detailRepository;
         private IRelayRuleSetRepository repository;

@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.Setting
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap;
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext>();
         private Quantum.FrameWorkCore.BaseClass.Service.BaseService baseService;
+        private Quantum.FrameWorkCore.BaseClass.Service.BaseService BaseService => baseService ??= new Quantum.FrameWorkCore.BaseClass.Service.BaseService();
 
         private ITaskAssignRuleSettingDetailRepository detailRepository;
         private ITaskAssignRuleSettingRepository repository;

@@ -24,7 +24,9 @@ namespace SCM.WMS7.Service.Setting
         IWmsWorkContext unity;
         CrudRepositoryBase repo;
         UnitOfWorkWrap<scmwmsContext> unitOfWork;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         BaseService baseService;
+        private BaseService BaseService => baseService ??= new BaseService();
         ITaskContainerRuleRepository repository;
         task_container_rule rule;
         /// <summary>

@@ -28,6 +28,10 @@ namespace SCM.WMS7.Service.SkuManage
 
         private uom _uom;//单元内存数据
 
+        public SkuPackService() : this(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
         public SkuPackService(IWmsWorkContext unity)
         {
             _unity = unity;

@@ -509,5 +509,16 @@ namespace SCM.WMS7.Service.VAS
                     string.Join(",", status.Select(n => sysCodeService.GetDetailName(n.ToString())))));
             }
         }
+
+        /// <summary>
+        /// 初始化Unity的各种属性: 依赖都取自同一个工作上下文
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = _unity.Resolve<Quantum.FrameWorkCore.BaseClass.Service.BaseService>();
+            _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+        }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.Service.VAS
     using Quantum.FrameWorkCore.EFEx.DynamicSearch;
     using Quantum.Framework;
     using SCM.WMS7.DTO.Api;
-    using SCM.WMS7.DTO.AutoMapper;
+    using static SCM.WMS7.DTO.AutoMapper;
     using SCM.WMS7.DTO.Enum;
     using SCM.WMS7.DTO.Query;
     using SCM.WMS7.Model.Models;

@@ -3,7 +3,7 @@ namespace SCM.WMS7.Service.VAS
     using Quantum.FrameWorkCore.EFEx;
     using Quantum.FrameWorkCore.EFEx.DynamicSearch;
     using Quantum.Framework;
-    using SCM.WMS7.DTO.AutoMapper;
+    using static SCM.WMS7.DTO.AutoMapper;
     using SCM.WMS7.DTO.Query;
     using SCM.WMS7.Model.Models;
     using SCM.WMS7.Service.IService;

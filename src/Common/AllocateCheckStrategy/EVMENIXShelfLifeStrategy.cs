@@ -14,11 +14,6 @@ namespace SCM.WMS7.Service.Common.AllocateCheckStrategy
             this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
         }
 
-        public EVMENIXShelfLifeStrategy(IWmsWorkContext unity) : base(unity)
-        {
-            this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
-        }
-
         private ShippingOrderRelatedData relatedData;
         private shipping_order_detail detail;
 

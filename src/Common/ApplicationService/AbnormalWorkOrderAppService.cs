@@ -16,7 +16,6 @@ using SCM.WMS7.Service.Setting.AbnormalWorkOrder;
 using SCM.WMS7.Service.StockPreCount;
 using SCM.WMS7.Service.WorkTask;
 using SCM.WMS7.Synchroniz.Client;
-using SCM.WMS7.Utility;
 using System.Linq.Expressions;
 
 namespace SCM.WMS7.Service.Common.ApplicationService

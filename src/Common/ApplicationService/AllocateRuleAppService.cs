@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.FunctionStatusProxy;
-using SCM.WMS7.Utility;
 using System;
 using System.Collections.Generic;
 using SCM.WMS7.Service.Component;

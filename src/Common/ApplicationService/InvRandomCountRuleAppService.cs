@@ -8,7 +8,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary>
     public class InvRandomCountRuleAppService : AppServiceBase
     {
-        public InvRandomCountRuleAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        public InvRandomCountRuleAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this._service = unity.Resolve<IService.IInvRandomCountRuleService>();
         }

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 {
     public partial class LpnDetailAppService : AppServiceBase
     {
-        public LpnDetailAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        public LpnDetailAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this._iInvLpnDetailService = unity.Resolve<IInvLpnDetailService>();

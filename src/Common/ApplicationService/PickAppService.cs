@@ -43,7 +43,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 {
     public partial class PickAppService : ShippingOrderAppService
     {
-        public PickAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        public PickAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this._repo = unity.Resolve<CrudRepositoryBase>();
         }

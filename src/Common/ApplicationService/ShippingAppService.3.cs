@@ -17,7 +17,6 @@ using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
-using SCM.WMS7.Utility;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -38,7 +38,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     }
     public partial class ShippingOrderInterceptAppService : ShippingOrderAppService
     {
-        public ShippingOrderInterceptAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        public ShippingOrderInterceptAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this._repo = unity.Resolve<CrudRepositoryBase>();
         }

@@ -20,7 +20,6 @@ using SCM.WMS7.Service.Common.Cache.Receipt;
 using SCM.WMS7.Service.Common.Cache.WCS;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.FTP;
-using SCM.WMS7.Service.Common.LockCondition;
 using SCM.WMS7.Service.Common.PrintMethod;
 using SCM.WMS7.Service.Common.PrintMethod.Garnodex;
 using SCM.WMS7.Service.Common.ProfilesInfo.Handling;
@@ -65,7 +64,6 @@ using SCM.Device.Plc.Helper.OPC;
 using SCM.WMS7.Service.Service.Interface;
 using static SCM.WMS7.Service.Common.FunctionStatusProxyService;
 using SCM.WMS7.Service.Common.Cache.Base;
-using SCM.WMS7.Service.Common.StructExtensions;
 using SCM.WMS7.Service.Common.FailureHandle.WES;
 
 namespace SCM.WMS7.Service.Common.ApplicationService

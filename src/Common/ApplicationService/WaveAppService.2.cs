@@ -11,7 +11,6 @@ using Quantum.Framework;
 using SCM.Bridge;
 using SCM.WMS7.Service.Content;
 using SCM.WMS7.Service.IService;
-using SCM.WMS7.Service.Monitor;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.EFEx;

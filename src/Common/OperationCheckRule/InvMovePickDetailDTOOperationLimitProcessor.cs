@@ -50,6 +50,13 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
         private CacheInvMoveRelatedData _invMoveRelatedData;
         private CacheLotData _lotRelatedData;
 
+        public InvMovePickDetailDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult)
+            : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        {
+            this._invMoveRelatedData = unity.Resolve<CacheInvMoveRelatedData>();
+            this._lotRelatedData = unity.Resolve<CacheLotData>();
+        }
+
 
 
         protected override string IdField => "GUID";

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     public class InvTransferDTOOperationLimitProcessor :
         OperationLimitAbstratorProcessor<InvTransferOperationDTO>
     {
-        public InvTransferDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        public InvTransferDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, SCM.WMS7.DTO.Other.OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
         {
             this._invTransferRelatedData = unity.Resolve<CacheInvTransferRelatedData>();
             this._lotRelatedData = unity.Resolve<CacheLotData>();

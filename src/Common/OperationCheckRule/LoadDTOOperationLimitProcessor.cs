@@ -12,7 +12,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
     public class LoadDTOOperationLimitProcessor :
         OperationLimitAbstratorProcessor<LoadOperationDTO>
     {
-        public LoadDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        public LoadDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, SCM.WMS7.DTO.Other.OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
         {
             this.loadOrderService = unity.Resolve<ILoadOrderService>();
         }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
 {
     public class ReceiptDetailHistoryDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ReceiptDetailHistoryOperationDTO>
     {
-        public ReceiptDetailHistoryDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        public ReceiptDetailHistoryDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, SCM.WMS7.DTO.Other.OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
         {
             this.receiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
         }

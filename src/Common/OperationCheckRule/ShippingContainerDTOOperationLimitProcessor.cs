@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
 {
     public class ShippingContainerDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ShippingContainerOperationDTO>
     {
-        public ShippingContainerDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        public ShippingContainerDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, SCM.WMS7.DTO.Other.OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
         {
             this.relatedData = unity.Resolve<CacheShippingContainerRelatedData>();
         }

@@ -16,7 +16,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
 {
     public class ShippingContainerDetailDTOOperationLimitProcessor : OperationLimitAbstratorProcessor<ShippingContainerDetailOperationDTO>
     {
-        public ShippingContainerDetailDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
+        public ShippingContainerDetailDTOOperationLimitProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, CacheOwnerInfo cacheOwnerInfo, SCM.WMS7.DTO.Other.OpertaionLimitResult opertaionLimitResult) : base(unity, repo, cacheOwnerInfo, opertaionLimitResult)
         {
             this.relatedData = unity.Resolve<CacheShippingContainerRelatedData>();
         }

@@ -12,7 +12,7 @@ using SCM.CoreFramwork.Extensions;
 using SCM.RoleManage.DTO;
 using SCM.RoleManage.IService;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Constant;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -11,7 +11,7 @@ using Quantum.FrameWorkCore.Utility;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;

@@ -91,6 +91,15 @@ namespace SCM.WMS7.Service.Common.Processor
 
         protected ShippingOrderOptions orderOptions;
 
+        /// <summary>
+        /// The order options (the same value as orderOptions and Options).
+        /// </summary>
+        protected ShippingOrderOptions aiqc
+        {
+            get { return orderOptions; }
+            set { orderOptions = value; }
+        }
+
         protected SerialOptions serialOptions;
 
         protected List<string> serialNos;
@@ -120,6 +129,13 @@ namespace SCM.WMS7.Service.Common.Processor
         /// 消息工具
         /// </summary>
         private MessageTool messageTool;
+
+        /// <summary>
+        /// A processor working in the current work context.
+        /// </summary>
+        protected OutboundFlowAbstratorProcessor() : this(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>())
+        {
+        }
 
         protected OutboundFlowAbstratorProcessor(Quantum.Framework.IWmsWorkContext unity)
         {

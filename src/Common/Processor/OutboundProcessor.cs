@@ -58,6 +58,46 @@ namespace SCM.WMS7.Service.Common.Processor
     {
         protected readonly IWmsWorkContext _context;
 
+        /// <summary>
+        /// The work context (_context).
+        /// </summary>
+        protected IWmsWorkContext aiqh => _context;
+
+        /// <summary>
+        /// The unit of work (_unitOfwork).
+        /// </summary>
+        protected WMSUnitOfWork aiql => _unitOfwork;
+
+        /// <summary>
+        /// The repository (_wmsRepository).
+        /// </summary>
+        protected WMSCrudRepository aiqm => _wmsRepository;
+
+        /// <summary>
+        /// The outbound helper (_outboundCommonMethod).
+        /// </summary>
+        protected OutboundCommonMethod aiqi => _outboundCommonMethod;
+
+        /// <summary>
+        /// The order (Order).
+        /// </summary>
+        protected shipping_order aiqj => _order;
+
+        /// <summary>
+        /// The inventory transaction recorder (_invTransRecord).
+        /// </summary>
+        protected InvTransRecord aiqn => _invTransRecord;
+
+        /// <summary>
+        /// The unit of work (_unitOfwork).
+        /// </summary>
+        protected WMSUnitOfWork _unitOfWork => _unitOfwork;
+
+        /// <summary>
+        /// The repository (_wmsRepository).
+        /// </summary>
+        protected WMSCrudRepository _repository => _wmsRepository;
+
         protected OutboundProcessor(IWmsWorkContext unity)
         {
             _context = unity;

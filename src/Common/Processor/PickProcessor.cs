@@ -30,6 +30,17 @@ namespace SCM.WMS7.Service.Common.Processor
         private Dictionary<shipping_pick_detail, decimal> pickDetails;
         private StockupProcessor stockupProcessor;
         private decimal? maxIdx;
+        private bool hasStockup;
+
+        /// <summary>
+        /// The outbound helper (_outboundCommonMethod).
+        /// </summary>
+        private SCM.WMS7.Service.Outbound.OutboundCommonMethod _cacheConfig => _outboundCommonMethod;
+
+        /// <summary>
+        /// The work context (_context), which the pick status and shipping rule checks take.
+        /// </summary>
+        private IWmsWorkContext _whModel => _context;
 
         /// <summary>
         /// 拣货

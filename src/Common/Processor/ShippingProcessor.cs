@@ -54,6 +54,25 @@ namespace SCM.WMS7.Service.Common.Processor
         private List<inv_trans> _invTrans;
         private CacheLotData _lotData;
 
+        /// <summary>
+        /// The work context (_context).
+        /// </summary>
+        private IWmsWorkContext context => _context;
+
+        /// <summary>
+        /// The outbound helper (_outboundCommonMethod).
+        /// </summary>
+        private OutboundCommonMethod _shippingNewService => _outboundCommonMethod;
+
+        /// <summary>
+        /// The order's process list (_allProcess).
+        /// </summary>
+        private List<shipping_process_list> _process
+        {
+            get { return _allProcess; }
+            set { _allProcess = value; }
+        }
+
         protected override string Description => C.R("Processor_000099");
 
         /// <summary>

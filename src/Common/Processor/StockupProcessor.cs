@@ -79,6 +79,16 @@ namespace SCM.WMS7.Service.Common.Processor
         private StockupOptions _stockupOptions;
 
         /// <summary>
+        /// The work context (_context).
+        /// </summary>
+        private IWmsWorkContext unity => _context;
+
+        /// <summary>
+        /// The repository (_wmsRepository).
+        /// </summary>
+        private SCM.WMS7.Service.Common.EFEx.WMSCrudRepository _stockupMasterRepository => _wmsRepository;
+
+        /// <summary>
         /// 已备货过的货品信息
         /// </summary>
         List<shipping_stockup_detail> _skuStockupeds;
@@ -87,6 +97,20 @@ namespace SCM.WMS7.Service.Common.Processor
         /// 已备货过的订单信息
         /// </summary>
         List<shipping_stockup_detail> _stockupeds;
+
+        /// <summary>
+        /// 已备货过的订单信息: the order's stock-up details (from the related data when set).
+        /// </summary>
+        List<shipping_stockup_detail> Stockupeds => _stockupeds ?? (_stockupeds = _relatedData != null
+            ? _relatedData.GetStockupDetails()
+            : _wmsRepository.GetByQuery<shipping_stockup_detail>(q => q.SHIPPING_ORDER_ID == Detail.SHIPPING_ORDER_ID));
+
+        /// <summary>
+        /// 已备货过的货品信息: those set with SetStockuped, else the order's stock-up details of the
+        /// line's SKU.
+        /// </summary>
+        List<shipping_stockup_detail> SkuStockupeds => _skuStockupeds ?? (_skuStockupeds =
+            _wmsRepository.GetByQuery<shipping_stockup_detail>(q => q.SHIPPING_ORDER_ID == Detail.SHIPPING_ORDER_ID && q.SKU_ID == Detail.SKU_ID));
 
         /// <summary>
         /// 已备货的库存

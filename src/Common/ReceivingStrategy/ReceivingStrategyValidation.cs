@@ -41,6 +41,11 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         /// </summary>
         private IWmsWorkContext unity;
         protected CrudRepositoryBase repository;
+
+        /// <summary>
+        /// The repository (repository).
+        /// </summary>
+        protected CrudRepositoryBase aiou => repository;
         private validation_in_rule_detail rule;
         private receipt_detail_lot detailLot;
         private List<receipt_detail_history> data;

@@ -16,7 +16,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Contract.WMS7.ValueType;
 using SCM.WMS7.DTO.Inbound;
 using SCM.WMS7.Contract.IService;
-using SCM.WMS7.Contract.ConvertValue;
 
 namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 {

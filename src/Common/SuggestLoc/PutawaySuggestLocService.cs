@@ -6,7 +6,7 @@ using Quantum.FrameWorkCore.Helpers;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.ConvertValue;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

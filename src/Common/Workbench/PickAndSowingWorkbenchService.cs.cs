@@ -20,7 +20,7 @@ using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using SCM.Message.DTO.WMSDTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Enum.WorkBench;

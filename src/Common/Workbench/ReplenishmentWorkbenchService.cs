@@ -1,6 +1,6 @@
 using SCM.WMS7.DTO.Options;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.ConvertValue;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -7,6 +7,7 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailProcess;
 using System.Collections.Generic;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 {

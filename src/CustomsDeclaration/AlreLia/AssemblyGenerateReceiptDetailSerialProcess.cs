@@ -12,6 +12,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailProcess;
 using System.Collections.Generic;
 using System.Linq;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 {

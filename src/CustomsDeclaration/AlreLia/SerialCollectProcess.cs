@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private BaseService baseService;
         private string orderId;
         private MessageTool messageTool;
+        private MessageTool MessageTool => messageTool ??= unity.Resolve<MessageTool>();
         private Quantum.Framework.IWmsWorkContext unity;
         private List<v_shipping_pick_list> pickDetails;
         /// <summary>

@@ -20,7 +20,6 @@ using SCM.WMS7.Model.UOW;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ConstantDefinition;
-using SCM.WMS7.Service.Common.Convert;
 using SCM.WMS7.Service.Common.Device;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Helper;

@@ -4,7 +4,7 @@ using System.Linq;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.Util;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO.Edit;

@@ -7,7 +7,7 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.Framework.Infrastructure;
 using Newtonsoft.Json;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomsDeclaration.CALVINIX;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -28,6 +28,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
 
         protected CacheShippingOrderRelatedData shippingRelatedData;
 
+        public PickByLpnGenerateDataProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         #region private field
         //LPN_ID
         private string lpnId;

@@ -22,7 +22,7 @@ using Quantum.Framework.WebApp.AppFilter;
 using SCM.WMS7.Model.Models;
 
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Common.FilterManager;

@@ -19,7 +19,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.Model.Partial;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.EVMENIX

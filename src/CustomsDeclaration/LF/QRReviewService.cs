@@ -11,7 +11,7 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Service.CustomsDeclaration;
 using SCM.WMS7.Service.Common.Processor.Serial;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using System.Linq.Expressions;
 using MySqlConnector;
 using SCM.WMS7.DTO.Query;

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using Quantum.FrameWorkCore.UserSession;
 using SCM.Configration.DTO.Query;
 using SCM.WMS7.Common;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;

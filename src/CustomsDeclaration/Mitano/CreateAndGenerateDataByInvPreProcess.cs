@@ -25,6 +25,7 @@ using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.DTO.Other;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Mitano
 {

@@ -1,6 +1,6 @@
 using Quantum.Framework;
 using Quantum.FrameWorkCore.Log;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;

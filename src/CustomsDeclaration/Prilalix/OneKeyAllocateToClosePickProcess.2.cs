@@ -7,7 +7,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Prilalix
     using System.Linq;
 
     using SCM.WMS7.DTO.Api;
-    using SCM.WMS7.DTO.AutoMapper;
+    using static SCM.WMS7.DTO.AutoMapper;
     using SCM.WMS7.DTO.Edit;
     using SCM.WMS7.DTO.Enum;
     using SCM.WMS7.Model.Models;

@@ -16,6 +16,7 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Query;
 using EFEx = Quantum.FrameWorkCore.EFEx;
 using WebUI = Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.DTO;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen

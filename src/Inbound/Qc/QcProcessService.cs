@@ -35,6 +35,10 @@ namespace SCM.WMS7.Service.Inbound.Qc
 {
     public partial class QcProcessService : QcBaseProcessService, IQcProcessService, IReceivingQcProcessProvider
     {
+        public QcProcessService(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
         List<qc_detail> _canQcDetails;
         List<qc_detail> _canConfirmDetails;
 

@@ -11,7 +11,6 @@ using SCM.GZ.Contract.WMS7.IService;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Utility;
 using System;
 using System.Linq;
 using System.Text;

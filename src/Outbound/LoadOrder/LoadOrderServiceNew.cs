@@ -48,6 +48,18 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
         private LoadOrderOptions options;
         private CrudRepositoryBase repo;
 
+        public LoadOrderServiceNew(IWmsWorkContext workContext)
+        {
+            this.workContext = workContext;
+            this.unitOfWork = workContext.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.relatedData = workContext.Resolve<ILoadOrderRelatedData>();
+            this.orderRelatedData = workContext.Resolve<CacheShippingOrderRelatedData>();
+            this.detailBuilderFactory = workContext.Resolve<IDetailBuilderFactory>();
+            this.flowProcessorFactory = workContext.Resolve<ILoadOrderFlowProcessorFactory>();
+            this.operationLogProcessor = workContext.Resolve<IOperationLogProcessor>();
+            this.repo = workContext.Resolve<CrudRepositoryBase>();
+        }
+
 
         public load_order Order
         {
@@ -552,5 +564,15 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
             });
         }
         #endregion New
+
+        /// <summary>
+        /// 保存消息: 事件日志(内容为空时用装车单本身)写入本仓库的 event_log, 随本工作单元一起提交
+        /// </summary>
+        private void SaveMessage(string eventCode, object content)
+        {
+            var loginUser = UserContext.GetLoginUser();
+            Tools.MessageTool.SaveEventLogToWms("WMS", C.R(eventCode), JsonConvert.SerializeObject(content ?? this.Order), loginUser,
+                this.workContext, loginUser?.TTID, null, this.Order.LOAD_ID, this.Order.LOAD_ID);
+        }
     }
 }

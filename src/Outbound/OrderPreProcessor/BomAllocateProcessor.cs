@@ -28,7 +28,9 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
         private IWmsWorkContext iocContext;
         private bool? isBomAllocate;
         private UnitOfWork<scmwmsContext> unitOfWork;
+        private UnitOfWork<scmwmsContext> UnitOfWork => unitOfWork ??= iocContext.Resolve<UnitOfWork<scmwmsContext>>();
         private IConstraintService constraintService;
+        private IConstraintService ConstraintService => constraintService ??= iocContext.Resolve<IConstraintService>();
         private bom_validation_rule_detail ruleDetail;
         private CacheShippingOrderRelatedData relatedData;
         private CacheShippingOrderRelatedData RelatedData => relatedData ??= iocContext.Resolve<CacheShippingOrderRelatedData>();

@@ -50,6 +50,13 @@ namespace SCM.WMS7.Service.Outbound.OutReviewWorkBench
         protected CacheShippingOrderRelatedData relatedData;
         protected IWmsWorkContext unity;
 
+        protected OutReviewWorkBenchScanHintAbstract(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         public abstract string HintMsg();
 
         protected virtual HintType type => HintType.Normal;

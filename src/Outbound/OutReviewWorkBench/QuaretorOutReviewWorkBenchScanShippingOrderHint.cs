@@ -16,6 +16,11 @@ namespace SCM.WMS7.Service.Outbound.OutReviewWorkBench
     {
         private CacheParterData cacheParterData;
 
+        public QuaretorOutReviewWorkBenchScanShippingOrderHint(IWmsWorkContext unity) : base(unity)
+        {
+            this.cacheParterData = unity.Resolve<CacheParterData>();
+        }
+
         protected override HintType type => HintType.Err;
 
         public override string HintMsg()

@@ -15,6 +15,11 @@ namespace SCM.WMS7.Service.Outbound.OutReviewWorkBench
     {
         private CacheParterData cacheParterData;
 
+        public QuaretorOutReviewWorkBenchScanSkuHint(IWmsWorkContext unity) : base(unity)
+        {
+            this.cacheParterData = unity.Resolve<CacheParterData>();
+        }
+
         /// <summary>
         /// Every hint here reports as Err; the message text alone decides whether anything shows.
         /// </summary>

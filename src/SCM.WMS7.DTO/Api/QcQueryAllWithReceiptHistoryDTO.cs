@@ -1,15 +1,14 @@
-using SCM.WMS7.DTO.Edit;
-using SCM.WMS7.Model.Models;
-using System;
+using SCM.WMS7.DTO.Query;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
+    /// <summary>A QC order with its lines and history, and the receipt with the received rows they checked.</summary>
     public class QcQueryAllWithReceiptHistoryDTO
     {
-        public List<billing_payable_detail> Details { get; set; }
-        public string Historys { get; set; }
-        public ShippingOrderEditDTO Order { get; set; }
-        public receipt Receipt { get; set; }
-        public string ReceiptHistorys { get; set; }
+        public QcQueryDTO Order { get; set; }
+        public List<QcDetailQueryDTO> Details { get; set; }
+        public List<QcDetailHistoryQueryDTO> Historys { get; set; }
+        public ReceiptQueryDTO Receipt { get; set; }
+        public List<ReceiptDetailHistoryQueryDTO> ReceiptHistorys { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string lineId { get; set; }
         public string loc { get; set; }
-        public string lotDto { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeDTO lotDto { get; set; }
         public string lpn { get; set; }
         public string qty { get; set; }
         public string receiptId { get; set; }

@@ -15,7 +15,6 @@ namespace SCM.WMS7.DTO.Api
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public string ClearProperties { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }

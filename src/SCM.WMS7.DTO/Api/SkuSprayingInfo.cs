@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SkuSprayingInfo
     {
-        public string SkuLot { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeDTO SkuLot { get; set; }
     }
 }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.DTO.Api
         public string ReportValueInfo { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_PACKING_ID { get; set; }
-        public List<ShippingDetailMessageDTO> ShippingDetailList { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO> ShippingDetailList { get; set; }
         public string WayBillNo { get; set; }
         public string multiPackageInfo { get; set; }
     }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Customization
 {
-    public class PriraTixShippingDetail
+    public class PriraTixShippingDetail : global::SCM.WMS7.DTO.Edit.ShippingOrderDetailEditDTO
     {
     }
 }

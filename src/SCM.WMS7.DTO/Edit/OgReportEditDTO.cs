@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class OgReportEditDTO
     {
-        public List<billing_payable_detail> Details { get; set; }
+        public List<OgReportDetailEditDTO> Details { get; set; }
         public string OUTGOING_ID { get; set; }
         public string OWNER_ID { get; set; }
     }

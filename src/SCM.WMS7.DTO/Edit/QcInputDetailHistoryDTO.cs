@@ -21,5 +21,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIPT_ID { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public string SKU_ID { get; set; }
+        public string CASE_ID { get; set; }
     }
 }

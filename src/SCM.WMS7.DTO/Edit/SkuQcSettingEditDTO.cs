@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class SkuQcSettingEditDTO
     {
-        public List<billing_payable_detail> Details { get; set; }
+        public List<SkuQcSettingDetailEditDTO> Details { get; set; }
         public string ID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }

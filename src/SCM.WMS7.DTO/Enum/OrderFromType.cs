@@ -1,9 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum OrderFromType
+    /// <summary>Where an order comes from (ORDER_FROM_SC, e.g. "FromManual", "FromImport").</summary>
+    public static class OrderFromType
     {
-        FromImport,
-        FromManual,
-        BorrowTracking,
+        public const string FromImport = "FromImport";
+        public const string FromManual = "FromManual";
+        public const string BorrowTracking = "BorrowTracking";
     }
 }

@@ -1,9 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum PreallocateStatus
+    /// <summary>Pre-allocation statuses: 10 new, 20 processing, 30 complete, as the other process statuses.</summary>
+    public static class PreallocateStatus
     {
-        Complete,
-        New,
-        Processing,
+        public const int Complete = 30;
+        public const int New = 10;
+        public const int Processing = 20;
     }
 }

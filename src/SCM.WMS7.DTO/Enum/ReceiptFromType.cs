@@ -1,9 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ReceiptFromType
+    /// <summary>Where a receipt comes from (RECEIPT_FROM_SC, e.g. "FromManual", "FromImport").</summary>
+    public static class ReceiptFromType
     {
-        FromManual,
-        FromImport,
-        BorrowTracking,
+        public const string FromManual = "FromManual";
+        public const string FromImport = "FromImport";
+        public const string BorrowTracking = "BorrowTracking";
     }
 }

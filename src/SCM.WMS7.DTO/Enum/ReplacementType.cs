@@ -1,9 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ReplacementType
+    /// <summary>Replacement types, by name.</summary>
+    public static class ReplacementType
     {
-        CancelOrder,
-        ReplacementReceipt,
-        ReplacementOrder,
+        public const string CancelOrder = "CancelOrder";
+        public const string ReplacementReceipt = "ReplacementReceipt";
+        public const string ReplacementOrder = "ReplacementOrder";
     }
 }

@@ -1,9 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ReplenishmentMode
+    /// <summary>The replenishment modes (REPLENISHMENT_MODE, e.g. "STD", "ORDER").</summary>
+    public static class ReplenishmentMode
     {
-        Manual,
-        STD,
-        ORDER,
+        public const string Manual = "Manual";
+        public const string STD = "STD";
+        public const string ORDER = "ORDER";
     }
 }

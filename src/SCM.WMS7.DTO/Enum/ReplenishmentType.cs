@@ -1,8 +1,9 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ReplenishmentType
+    /// <summary>Replenishment types, by name.</summary>
+    public static class ReplenishmentType
     {
-        PutawayReplen,
-        RePutawayReplen,
+        public const string PutawayReplen = "PutawayReplen";
+        public const string RePutawayReplen = "RePutawayReplen";
     }
 }

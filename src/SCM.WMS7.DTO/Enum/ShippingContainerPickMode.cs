@@ -1,8 +1,9 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ShippingContainerPickMode
+    /// <summary>How a shipping container was picked, by name.</summary>
+    public static class ShippingContainerPickMode
     {
-        RFPick,
-        VLMPick,
+        public const string RFPick = "RFPick";
+        public const string VLMPick = "VLMPick";
     }
 }

@@ -1,8 +1,9 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum StorageGenMode
+    /// <summary>How storage billing data is generated (owner.STORAGE_GEN_MODE, e.g. "DailyInv").</summary>
+    public static class StorageGenMode
     {
-        DailyInv,
-        Outbound,
+        public const string DailyInv = "DailyInv";
+        public const string Outbound = "Outbound";
     }
 }

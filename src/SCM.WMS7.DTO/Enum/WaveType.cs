@@ -1,8 +1,9 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum WaveType
+    /// <summary>Wave types (wave.WAVE_TYPE, e.g. "LargeSales").</summary>
+    public static class WaveType
     {
-        LargeSales,
-        Single,
+        public const string LargeSales = "LargeSales";
+        public const string Single = "Single";
     }
 }

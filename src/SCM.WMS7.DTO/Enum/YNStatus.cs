@@ -1,8 +1,9 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum YNStatus
+    /// <summary>The Y/N flag values.</summary>
+    public static class YNStatus
     {
-        Y,
-        N,
+        public const string Y = "Y";
+        public const string N = "N";
     }
 }

@@ -10,8 +10,8 @@ namespace SCM.WMS7.DTO.Model
         public string IS_GLOBAL_LOT { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
-        public string PRODUCE_DATE_BEGIN { get; set; }
-        public string PRODUCE_DATE_END { get; set; }
+        public DateTime? PRODUCE_DATE_BEGIN { get; set; }
+        public DateTime? PRODUCE_DATE_END { get; set; }
         public string REMARKS1 { get; set; }
         public string REMARKS2 { get; set; }
         public string REMARKS3 { get; set; }

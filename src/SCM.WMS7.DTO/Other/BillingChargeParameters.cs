@@ -34,6 +34,6 @@ namespace SCM.WMS7.DTO.Other
         public Dictionary<v_contract_rate_charge, UDFSettingDTO> Udfs { get; set; }
         public Dictionary<v_contract_rate_charge, string> attachSearch { get; set; }
         public BillingCharge bCharge { get; set; }
-        public InvOtransferEditDTO objBillingEntityDB { get; set; }
+        public object objBillingEntityDB { get; set; }
     }
 }

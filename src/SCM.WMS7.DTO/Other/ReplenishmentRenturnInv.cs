@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
-    public class ReplenishmentRenturnInv
+    public class ReplenishmentRenturnInv : global::SCM.WMS7.DTO.Out.REPLOTATTRIBUTE
     {
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     public class ShippingDetailHistoryOperationDTO
     {
         public string OWNER_ID { get; set; }
-        public string SHIPPING_DETAIL_HISTORY { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.ShippingDetailHistoryQueryDTO> SHIPPING_DETAIL_HISTORY { get; set; }
         public string SHIPPING_HISTORY_ID { get; set; }
         public ShippingOrderEditDTO SHIPPING_ORDER { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -6,10 +6,10 @@ namespace SCM.WMS7.DTO.Other
     public class ShippingOperationDTO
     {
         public string OWNER_ID { get; set; }
-        public string SHIPPING_DETAIL_HISTORY { get; set; }
-        public string SHIPPING_DETAIL_UDF { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.ShippingDetailHistoryQueryDTO> SHIPPING_DETAIL_HISTORY { get; set; }
+        public List<global::SCM.WMS7.DTO.Edit.ShippingOrderDetailUdfEditDTO> SHIPPING_DETAIL_UDF { get; set; }
         public ShippingOrderEditDTO SHIPPING_ORDER { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string SHIPPING_PICK_DETAIL { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> SHIPPING_PICK_DETAIL { get; set; }
     }
 }

@@ -400,6 +400,12 @@ namespace SCM.WMS7.DTO.Other
             return details;
         }
 
+        /// <summary>The lines of the current order that match <paramref name="conditions"/>.</summary>
+        public List<shipping_order_detail> GetDetails(System.Func<shipping_order_detail, bool> conditions)
+        {
+            return conditions == null ? GetDetails() : GetDetails().Where(conditions).ToList();
+        }
+
         /// <summary>
         /// The details of the current order when they are already at hand (set, filled or read
         /// before), without reading the database; otherwise null.
@@ -855,6 +861,37 @@ namespace SCM.WMS7.DTO.Other
                 }
             }
             return target;
+        }
+
+        /// <summary>
+        /// Keeps, for the given orders, only the pick lines in status <paramref name="status"/>
+        /// (ORDER_STATUS_SC): in what Fill loaded, in the current order's picks and in
+        /// <paramref name="picks"/> when it is given.
+        /// </summary>
+        public void FilterPicks(List<string> orderIds, List<shipping_pick_detail> picks, int status)
+        {
+            if (orderIds == null)
+            {
+                return;
+            }
+            picks?.RemoveAll(p => orderIds.Contains(p.SHIPPING_ORDER_ID) && p.ORDER_STATUS_SC != status);
+            if (allPicks != null)
+            {
+                foreach (var id in orderIds.Where(allPicks.ContainsKey).ToList())
+                {
+                    allPicks[id] = allPicks[id].Where(p => p.ORDER_STATUS_SC == status).ToList();
+                }
+            }
+            if (Picks != null && orderIds.Contains(OrderId))
+            {
+                Picks = Picks.Where(p => p.ORDER_STATUS_SC == status).ToList();
+            }
+        }
+
+        /// <summary>The distinct statuses (ORDER_STATUS_SC) of the current order's other lines.</summary>
+        public List<int> GetOtherDetailStatus(decimal lineId)
+        {
+            return GetDetails().Where(n => n.LINE_ID != lineId).Select(n => n.ORDER_STATUS_SC).Distinct().ToList();
         }
     }
 }

@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Other
         public string PICK_ID { get; set; }
         public ShippingOrderEditDTO SHIPPING_ORDER { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string SHIPPING_PICK_DETAIL { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> SHIPPING_PICK_DETAIL { get; set; }
     }
 }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
-    public class StockupParamDTO
+    public class StockupParamDTO : global::SCM.WMS7.DTO.Query.LotAttributeEditDTO
     {
         public string CASE_ID { get; set; }
         public string CUSTOMER_ID { get; set; }

@@ -18,5 +18,11 @@ namespace SCM.WMS7.DTO.Other
         public string NEXT_LOC { get; set; }
         public string QTY { get; set; }
         public string STATUS { get; set; }
+
+        /// <summary>This result as JSON.</summary>
+        public string Serialize()
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this);
+        }
     }
 }

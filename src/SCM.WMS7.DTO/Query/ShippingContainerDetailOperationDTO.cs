@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingContainerDetailOperationDTO
     {
-        public string ShppingContainerDTO { get; set; }
+        public SCM.WMS7.DTO.Edit.ShippingContainerEditDTO ShppingContainerDTO { get; set; }
         public decimal? LINE_ID { get; set; }
     }
 }

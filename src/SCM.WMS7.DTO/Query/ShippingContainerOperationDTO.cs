@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingContainerOperationDTO
     {
-        public List<billing_payable_detail> Details { get; set; }
+        public List<SCM.WMS7.DTO.Edit.ShippingContainerDetailEditDTO> Details { get; set; }
         public string OWNER_ID { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
     }

@@ -17,5 +17,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOC_CONVERGE { get; set; }
         public string SHIPPING_CONTAINER_TYPE { get; set; }
         public string SHIPPING_CONTAINER_TYPE_DESC { get; set; }
+        public decimal? TOTAL_PICKED_CASE_QTY { get; set; }
+        public string CUSTOMER_NAME { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string PACK_ID { get; set; }
         public string SKU_NAME { get; set; }
+        public decimal? NET_WGT { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class VInventoryQueryDTO
     {
-        public decimal? AVAILABLE_QTY { get; set; }
+        public decimal AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public decimal INV_QTY { get; set; }

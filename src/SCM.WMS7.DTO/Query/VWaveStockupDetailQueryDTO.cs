@@ -23,10 +23,10 @@ namespace SCM.WMS7.DTO.Query
         public global::SCM.WMS7.DTO.Other.PackDetailKey PackInfo { get; set; }
         public string RELEASE_STATUS { get; set; }
         public string RELEASE_STATUS_CODE { get; set; }
-        public string STOCKUP_CASE { get; set; }
+        public decimal? STOCKUP_CASE { get; set; }
         public int STOCKUP_LNUM { get; set; }
-        public string STOCKUP_VOL { get; set; }
-        public string STOCKUP_WGT { get; set; }
+        public decimal? STOCKUP_VOL { get; set; }
+        public decimal? STOCKUP_WGT { get; set; }
         public decimal? TARE3 { get; set; }
         public string TO_LOC_ID { get; set; }
         public string TO_LPN_ID { get; set; }

@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Query
         public string OWNER_ID { get; set; }
         public string WAVE_ID { get; set; }
         public string LOC_CONVERGE { get; set; }
+        public string WAVE_TEMPLATE_ID { get; set; }
     }
 }

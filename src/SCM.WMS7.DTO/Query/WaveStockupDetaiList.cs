@@ -22,9 +22,9 @@ namespace SCM.WMS7.DTO.Query
         public decimal? WIDTH { get; set; }
         public string IS_SAMPLED { get; set; }
         public string LOC_CONVERGE { get; set; }
-        public string PL_TARE { get; set; }
+        public decimal? PL_TARE { get; set; }
         public decimal? PL_VOLUME { get; set; }
-        public string TARE3 { get; set; }
+        public decimal? TARE3 { get; set; }
         public decimal? VOLUME3 { get; set; }
     }
 }

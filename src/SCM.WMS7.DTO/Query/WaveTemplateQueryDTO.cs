@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Query
     public class WaveTemplateQueryDTO
     {
         public string WAVE_TEMPLATE_ID { get; set; }
-        public string PRIOR_PICK_SKU_COUNT { get; set; }
+        public decimal? PRIOR_PICK_SKU_COUNT { get; set; }
     }
 }

@@ -5,6 +5,5 @@ namespace SCM.WMS7.DTO.RabbitMQ
         public string OWNER_ID { get; set; }
         public string QC_RESULT_SC { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
-        public string SQL_WHERE { get; set; }
     }
 }

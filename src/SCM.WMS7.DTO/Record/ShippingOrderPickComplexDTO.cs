@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Record
     public class ShippingOrderPickComplexDTO
     {
         public List<shipping_pick_detail> pickdetaillist { get; set; }
-        public string vshippinglist { get; set; }
+        public global::SCM.WMS7.Model.Models.v_shipping_list vshippinglist { get; set; }
     }
 }

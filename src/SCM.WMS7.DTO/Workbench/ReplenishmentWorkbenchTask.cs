@@ -5,11 +5,11 @@ namespace SCM.WMS7.DTO.Workbench
 {
     public class ReplenishmentWorkbenchTask
     {
-        public string CalloutReplenishmentIds { get; set; }
+        public List<string> CalloutReplenishmentIds { get; set; }
         public string CaseId { get; set; }
         public DateTime? CreatedDate { get; set; }
         public string LocGroup { get; set; }
-        public string Locs { get; set; }
+        public List<string> Locs { get; set; }
         public LotAttributeEditDTO Lot { get; set; }
         public string LpnId { get; set; }
         public string OwnerId { get; set; }

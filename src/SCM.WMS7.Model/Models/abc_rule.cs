@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("abc_rule")]
     public partial class abc_rule
     {
+        public string ABC_CYCLE_TYPE { get; set; }
         public decimal? ABC_INVENTORY_ROTATION_WEIGHT { get; set; }
         public decimal? ABC_PICK_FREQUENCY_WEIGHT { get; set; }
         public decimal? ABC_REPLENISH_FREQUENCY_WEIGHT { get; set; }
@@ -18,6 +19,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ABC_SHIPPED_QTY_WEIGHT { get; set; }
         public decimal? ABC_SUBSCRIBE_COUNT_WEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
+        public string IS_DEFAULT { get; set; }
         public string RP_CONSTRAINT_ID { get; set; }
         public string SO_CONSTRAINT_ID { get; set; }
     }

@@ -23,8 +23,12 @@ namespace SCM.WMS7.Model.Models
         public string FORCED_MATCHING { get; set; }
         public string INBOUND_RECEIPT_STATUS_SC { get; set; }
         public string IS_ACTIVE { get; set; }
+        public string IS_ALLOCATE_CASE_LOC { get; set; }
+        public string IS_ALLOCATE_PC_LOC { get; set; }
+        public string IS_ALLOCATE_PIECE_LOC { get; set; }
         public string IS_ALLOCATE_STRATEGY_FIRST { get; set; }
         public string IS_GENERATE_DEVICE_TASK { get; set; }
+        public string IS_IGNORE_LOT { get; set; }
         public string IS_MIXLOT { get; set; }
         public string IS_MIXSKU { get; set; }
         public string IS_REPLENISHMENT { get; set; }
@@ -47,6 +51,8 @@ namespace SCM.WMS7.Model.Models
         public string REPLENISHMENT_TEMPLATE_ID { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public string RULE_CALL_NAME { get; set; }
+        public string SURPLUS_ALLOCATE_SETTING { get; set; }
+        public string WHOLE_LPN_ALLOCATE_RATIO { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
     }

@@ -24,6 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string ASSEMBLY_UDF2 { get; set; }
         public string ASSEMBLY_UDF3 { get; set; }
         public string ASSEMBLY_UDF7 { get; set; }
+        public string CREATED_BY { get; set; }
         public string EXTERNAL_ASSEMBLY_ID { get; set; }
         public string IS_BILLING { get; set; }
         public string IS_CONSUMABLES_OVER_ALLOCATE { get; set; }
@@ -34,6 +35,7 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_FROM_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PRODUCTION_LINE { get; set; }
+        public DateTime? REQUIRE_ASSEMBLY_DATE { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }

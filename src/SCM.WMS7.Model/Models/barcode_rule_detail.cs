@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("barcode_rule_detail")]
     public partial class barcode_rule_detail
     {
+        public string API_ADDRESS { get; set; }
         public string BARCODE_FIELD { get; set; }
         public string BARCODE_RULE_ID { get; set; }
         public string BARCODE_TYPE { get; set; }
@@ -21,5 +22,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? LINE_ID { get; set; }
         public int MAX_LENGTH { get; set; }
         public int MIN_LENGTH { get; set; }
+        public string PROCESS_LOGIC_SC { get; set; }
+        public string RULE_CALL_NAME { get; set; }
     }
 }

@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("batch_edit_rule")]
     public partial class batch_edit_rule
     {
+        public string BUTTON_NAME { get; set; }
+        public string IS_DIRECT_UDPATE { get; set; }
         public string MODEL_ID { get; set; }
         public string RULE_ID { get; set; }
     }

@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_CONTRACT_UDF2 { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public string CHARGE_OBJECT_NAME { get; set; }
+        public string COMPANY_ID { get; set; }
         public string CONTRACT_CLAUSSE_SC { get; set; }
         public string CONTRACT_ID { get; set; }
         public string CONTRACT_NAME { get; set; }
@@ -24,7 +25,10 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRATION_DATE { get; set; }
         public string IS_AUTO_AUDIT_CREDENCE { get; set; }
+        public string IS_CONTAIN_BREAK { get; set; }
         public string IS_TAX_INCLUDED { get; set; }
+        public string LAST_UPDATED_BY { get; set; }
+        public string LAST_UPDATED_DTTM { get; set; }
         public string RECEIVABLE_TYPE_SC { get; set; }
         public decimal? STATUS { get; set; }
         public string UPDATED_BY { get; set; }

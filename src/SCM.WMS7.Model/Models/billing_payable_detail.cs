@@ -26,6 +26,12 @@ namespace SCM.WMS7.Model.Models
         public decimal ORIGINAL_BILLING_QTY { get; set; }
         public decimal? ORIGINAL_CHARGE { get; set; }
         public decimal? PAYABLE_CHARGE { get; set; }
+        public string PAYABLE_DREMARK { get; set; }
+        public string PAYABLE_DUDF1 { get; set; }
+        public string PAYABLE_DUDF2 { get; set; }
+        public string PAYABLE_DUDF3 { get; set; }
+        public string PAYABLE_DUDF4 { get; set; }
+        public string PAYABLE_DUDF5 { get; set; }
         public string PAYABLE_ID { get; set; }
         public string PAYABLE_STATUS_SC { get; set; }
         public string PRICE_METHOD_ID { get; set; }

@@ -18,6 +18,8 @@ namespace SCM.WMS7.Model.Models
         public string DATA_SOURCE_SC { get; set; }
         public string DECIMAL_DISPOSE_SC { get; set; }
         public string GROUP_FILED { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_SYS_CREATED { get; set; }
         public string PRICE_METHOD_ID { get; set; }
         public string PRICE_METHOD_NAME { get; set; }
         public string RATE_CONSTRAINT_FIELD { get; set; }

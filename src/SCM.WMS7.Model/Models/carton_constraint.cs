@@ -12,8 +12,10 @@ namespace SCM.WMS7.Model.Models
     {
         public string CARRIER_ID { get; set; }
         public string CARTON_ID { get; set; }
+        public decimal GROSS_WGT { get; set; }
         public decimal? HEIGHT { get; set; }
         public decimal? LENGTH { get; set; }
+        public decimal NET_WGT { get; set; }
         public decimal? VOLUME { get; set; }
         public decimal? VOLUME_LIMIT { get; set; }
         public decimal? WEIGHT_LIMIT { get; set; }

@@ -10,7 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("converge_review_record")]
     public partial class converge_review_record
     {
+        public string CRATE_ID { get; set; }
         public string GUID { get; set; }
         public DateTime? RECORD_DATE { get; set; }
+        public DateTime? SCAN_DATE { get; set; }
     }
 }

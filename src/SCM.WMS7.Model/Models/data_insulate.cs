@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class data_insulate
     {
         public string DI_ID { get; set; }
+        public string EQUIPMENT_TYPE { get; set; }
         public string MODULE_NAME { get; set; }
         public string ROLE_ID { get; set; }
         public string ROLE_NAME { get; set; }

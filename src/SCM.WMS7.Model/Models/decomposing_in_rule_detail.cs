@@ -12,5 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string DECOMPOSING_IN_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
+        public string LINE_ID { get; set; }
     }
 }

@@ -17,6 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string BOM_PIC_URL { get; set; }
         public DateTime? CREATE_TIME { get; set; }
         public string CREATE_USER { get; set; }
+        public string DETAILS { get; set; }
         public string DEVANNING_ORDER_ID { get; set; }
         public decimal DISASSEMBLY_CONFIRM_QTY { get; set; }
         public DateTime? DISASSEMBLY_DATE { get; set; }
@@ -27,9 +28,12 @@ namespace SCM.WMS7.Model.Models
         public decimal? DISASSEMBLY_QTY { get; set; }
         public string DISASSEMBLY_REMARK { get; set; }
         public int DISASSEMBLY_STATUS { get; set; }
+        public string DISASSEMBLY_UDF1 { get; set; }
+        public string DISASSEMBLY_UDF2 { get; set; }
         public string DISASSEMBLY_UDF7 { get; set; }
         public string EXTERNAL_DISASSEMBLY_ID { get; set; }
         public string IS_BILLING { get; set; }
+        public string IS_EDI_SYNC { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
         public decimal? OMS_LINE_ID { get; set; }
         public string OMS_ORDER_ID { get; set; }
@@ -38,6 +42,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PRODUCTION_LINE { get; set; }
+        public DateTime? REQUIRE_DISASSEMBLY_DATE { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }

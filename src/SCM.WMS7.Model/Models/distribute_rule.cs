@@ -10,8 +10,10 @@ namespace SCM.WMS7.Model.Models
     [Table("distribute_rule")]
     public partial class distribute_rule
     {
+        public string CREATED_BY { get; set; }
         public string DISTRIBUTE_RULE_ID { get; set; }
         public string DISTRIBUTE_STRATEGY { get; set; }
+        public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
     }
 }

@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class distribute_rule_relation
     {
         public string DISTRIBUTE_RULE_ID { get; set; }
+        public string GUID { get; set; }
         public string INBOUND_TABLE { get; set; }
         public string INBOUND_TABLE_FIELD { get; set; }
         public decimal LINE_ID { get; set; }

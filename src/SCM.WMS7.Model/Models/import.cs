@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("import")]
     public partial class import
     {
+        public decimal IMPORT_MAX_COUNT { get; set; }
         public string IMPORT_SETTING_ID { get; set; }
         public string WH_ID { get; set; }
     }

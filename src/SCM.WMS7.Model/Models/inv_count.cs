@@ -29,6 +29,7 @@ namespace SCM.WMS7.Model.Models
         public string INVCOUNT_ID { get; set; }
         public string INVCOUNT_MODE_SC { get; set; }
         public string INVCOUNT_PATTERN_SC { get; set; }
+        public DateTime? INVCOUNT_REQUEST_DATE { get; set; }
         public string INVCOUNT_RULE_ID { get; set; }
         public int INVCOUNT_STATUS_SC { get; set; }
         public string INVCOUNT_TYPE_SC { get; set; }
@@ -39,6 +40,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_COUNT_UDF10 { get; set; }
         public string INV_COUNT_UDF2 { get; set; }
         public string INV_COUNT_UDF3 { get; set; }
+        public string INV_COUNT_UDF4 { get; set; }
         public string INV_RANDOM_COUNT_RULE_ID { get; set; }
         public string IS_BILLING { get; set; }
         public decimal IS_BLIND_COUNT { get; set; }
@@ -95,9 +97,11 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string STORAGE_LOCATION { get; set; }
+        public int TASK_COUNT { get; set; }
         public string TO_LOC { get; set; }
         public string TO_SKU_ID { get; set; }
         public string TRANS_TYPE_SC { get; set; }
+        public decimal? UN_COMPLETE_COUNT { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }

@@ -37,6 +37,7 @@ namespace SCM.WMS7.Model.Models
         public string PACK_ID { get; set; }
         public string PHYSICS_ACTUAL_LOC { get; set; }
         public string PHYSICS_ACTUAL_TO_LOC { get; set; }
+        public decimal QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }

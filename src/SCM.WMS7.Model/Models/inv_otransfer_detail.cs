@@ -60,6 +60,7 @@ namespace SCM.WMS7.Model.Models
         public int OTRANSFER_STATUS_SC { get; set; }
         public string OTRD_UDF1 { get; set; }
         public string OTRD_UDF2 { get; set; }
+        public string OTRD_UDF4 { get; set; }
         public string OTRD_UDF8 { get; set; }
         public string OTRD_UDF9 { get; set; }
         public string OWNER_ID { get; set; }

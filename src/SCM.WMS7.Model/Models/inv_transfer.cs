@@ -23,6 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string REVIEWED_BY { get; set; }
         public DateTime? REVIEWED_DATE { get; set; }
+        public string SERVICE_TYPE { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public decimal? TOTAL_CONFIRM_QTY { get; set; }
         public decimal? TOTAL_TRANSFER_QTY { get; set; }
@@ -31,6 +32,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? TRANSFER_DATE { get; set; }
         public string TRANSFER_ID { get; set; }
         public string TRANSFER_MODE_SC { get; set; }
+        public string TRANSFER_REASON_DESCR { get; set; }
         public string TRANSFER_REASON_SC { get; set; }
         public int TRANSFER_STATUS_SC { get; set; }
         public string TRANSFER_TYPE_SC { get; set; }
@@ -39,6 +41,7 @@ namespace SCM.WMS7.Model.Models
         public string TR_UDF10 { get; set; }
         public string TR_UDF2 { get; set; }
         public string TR_UDF3 { get; set; }
+        public string TR_UDF6 { get; set; }
         public string TR_UDF9 { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -59,6 +59,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? FROM_RECEIPT_DATE { get; set; }
         public string FROM_SKU_PROPERTY { get; set; }
         public string FROM_STORAGE_LOCATION { get; set; }
+        public string FROM_VENDOR_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public string OMS_TRANSFER_ID { get; set; }
         public decimal? OMS_TRANSFER_LINE_ID { get; set; }
@@ -120,6 +121,9 @@ namespace SCM.WMS7.Model.Models
         public string TRANSFER_ID { get; set; }
         public decimal? TRANSFER_QTY { get; set; }
         public int TRANSFER_STATUS_SC { get; set; }
+        public string TRD_REMARK { get; set; }
+        public string TRD_UDF1 { get; set; }
+        public string TRD_UDF10 { get; set; }
         public string TRD_UDF11 { get; set; }
         public string TRD_UDF12 { get; set; }
         public string TRD_UDF6 { get; set; }

@@ -46,7 +46,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public SCM.WMS7.DTO.Enum.StorageGenMode STORAGE_GEN_MODE { get; set; }
+        public string STORAGE_GEN_MODE { get; set; }
         public decimal? TOTAL_GROSS_WEIGHT { get; set; }
         public decimal? TOTAL_NET_WEIGHT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }

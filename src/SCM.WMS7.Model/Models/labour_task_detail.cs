@@ -16,7 +16,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? LABOUR_START_DATE { get; set; }
         public int LABOUR_STATUS_SC { get; set; }
         public int LABOUR_TASK_NO { get; set; }
+        public string LABOUR_TYPE_SC { get; set; }
         public string LABOUR_USER_ID { get; set; }
+        public string LABOUR_USER_NAME { get; set; }
         public string UPDATED_BY { get; set; }
     }
 }

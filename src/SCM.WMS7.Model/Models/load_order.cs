@@ -45,11 +45,23 @@ namespace SCM.WMS7.Model.Models
         public string LOAD_MODE { get; set; }
         public string LOAD_REMARK { get; set; }
         public string LOAD_STATUS { get; set; }
+        public string LOAD_STATUS_CODE { get; set; }
         public string LOAD_TOWER_NO { get; set; }
         public string LOAD_UDF1 { get; set; }
         public string LOAD_UDF10 { get; set; }
+        public string LOAD_UDF11 { get; set; }
+        public string LOAD_UDF12 { get; set; }
+        public string LOAD_UDF13 { get; set; }
+        public string LOAD_UDF14 { get; set; }
+        public string LOAD_UDF15 { get; set; }
+        public string LOAD_UDF16 { get; set; }
+        public string LOAD_UDF17 { get; set; }
+        public string LOAD_UDF18 { get; set; }
         public string LOAD_UDF19 { get; set; }
         public string LOAD_UDF2 { get; set; }
+        public string LOAD_UDF20 { get; set; }
+        public string LOAD_UDF3 { get; set; }
+        public string LOAD_UDF4 { get; set; }
         public string LOAD_UDF5 { get; set; }
         public string LOAD_UDF6 { get; set; }
         public string LOAD_UDF7 { get; set; }
@@ -74,6 +86,7 @@ namespace SCM.WMS7.Model.Models
         public decimal TOTAL_CONTAINER_QTY { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_LOAD_CASE_QTY { get; set; }
+        public decimal? TOTAL_LOAD_LPN_QTY { get; set; }
         public decimal? TOTAL_LOAD_QTY { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }

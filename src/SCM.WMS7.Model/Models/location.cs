@@ -39,6 +39,7 @@ namespace SCM.WMS7.Model.Models
         public string LOC_GROUP { get; set; }
         public decimal? LOC_LEVEL { get; set; }
         public string LOC_NAME { get; set; }
+        public string LOC_TEMPLATE_ID { get; set; }
         public string LOC_USAGE { get; set; }
         public string LOC_USAGE_SC { get; set; }
         public string LOC_VAILDATION { get; set; }

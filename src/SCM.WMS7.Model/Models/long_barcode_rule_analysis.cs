@@ -10,9 +10,13 @@ namespace SCM.WMS7.Model.Models
     [Table("long_barcode_rule_analysis")]
     public partial class long_barcode_rule_analysis
     {
+        public string DATETIME_FORMAT { get; set; }
+        public string DECIMAL_DIGITS { get; set; }
         public string GUID { get; set; }
         public decimal LAST_INDEX { get; set; }
         public decimal LINE_ID { get; set; }
         public string LONG_BARCODE_RULE_ID { get; set; }
+        public string RULE_LINE_ID { get; set; }
+        public string START_INDEX { get; set; }
     }
 }

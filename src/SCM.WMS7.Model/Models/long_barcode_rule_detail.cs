@@ -18,6 +18,10 @@ namespace SCM.WMS7.Model.Models
         public decimal? FIXED_LENGTH { get; set; }
         public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
+        public string IS_MATCH_LOT { get; set; }
+        public string IS_MATCH_OWNER { get; set; }
+        public string IS_MATCH_SKU { get; set; }
+        public string IS_MATCH_VENDOR { get; set; }
         public decimal LINE_ID { get; set; }
         public string LONG_BARCODE_RULE_ID { get; set; }
         public string MATCH_REGEX { get; set; }

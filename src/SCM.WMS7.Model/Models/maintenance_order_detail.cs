@@ -10,11 +10,13 @@ namespace SCM.WMS7.Model.Models
     [Table("maintenance_order_detail")]
     public partial class maintenance_order_detail
     {
+        public string CASE_ID { get; set; }
         public string EXIST_ISSUES { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
+        public string LPN_ID { get; set; }
         public string MAINTENANCE_BY { get; set; }
         public DateTime? MAINTENANCE_DATE { get; set; }
         public string MAINTENANCE_MEASURES_SC { get; set; }
@@ -23,6 +25,7 @@ namespace SCM.WMS7.Model.Models
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public decimal? MAINTENANCE_QTY { get; set; }
         public string MAINTENANCE_RESULT_SC { get; set; }
+        public string MOD_REMARK { get; set; }
         public string SKU_ID { get; set; }
     }
 }

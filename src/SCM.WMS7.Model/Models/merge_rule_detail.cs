@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("merge_rule_detail")]
     public partial class merge_rule_detail
     {
+        public decimal? LINE_ID { get; set; }
         public string MERGE_RULE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

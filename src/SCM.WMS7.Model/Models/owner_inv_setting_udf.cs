@@ -19,6 +19,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_PS_GUID { get; set; }
         public string REV_BUTTON_NAME { get; set; }
         public decimal? SEQ_NO { get; set; }
+        public string VISIBLE_FIELD { get; set; }
         public string WH_ID { get; set; }
     }
 }

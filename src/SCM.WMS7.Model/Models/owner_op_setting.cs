@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
+        public string EDI_EDIT_CONTROL { get; set; }
         public decimal? EXECUTE_SEQ_NO { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_EDI { get; set; }
@@ -27,6 +28,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_WAVE { get; set; }
         public string IS_WAVE_AFTER_ALLOCATE { get; set; }
         public string IS_WEIGHT { get; set; }
+        public string OMS_EDIT_CONTROL { get; set; }
         public string OOPS_GUID { get; set; }
         public string ORDER_OPERATION_FLOW { get; set; }
         public string ORDER_TYPE_DESCR { get; set; }

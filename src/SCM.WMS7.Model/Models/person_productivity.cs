@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("person_productivity")]
     public partial class person_productivity
     {
+        public string IS_ACTIVE { get; set; }
         public string PERSON_PRODUCTIVITY_ID { get; set; }
     }
 }

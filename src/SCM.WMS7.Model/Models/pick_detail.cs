@@ -14,6 +14,6 @@ namespace SCM.WMS7.Model.Models
         public string PICK_ID { get; set; }
         public string PICK_LOC { get; set; }
         public string SKU_ID { get; set; }
-        public SCM.WMS7.DTO.Enum.PickDetailStatus STATUS { get; set; }
+        public int STATUS { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("platform")]
     public partial class platform
     {
+        public string IS_ACTIVE { get; set; }
         public string PLATFORM_ID { get; set; }
     }
 }

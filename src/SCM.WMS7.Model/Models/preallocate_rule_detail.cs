@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public decimal EXECUTE_SEQ_NO { get; set; }
         public string IS_PREALLOCATE_PACK { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string PACKAGE_LEVEL_SC { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
         public string WH_ID { get; set; }

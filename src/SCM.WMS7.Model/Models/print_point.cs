@@ -11,5 +11,6 @@ namespace SCM.WMS7.Model.Models
     public partial class print_point
     {
         public string PRINT_POINT_ID { get; set; }
+        public string PRINT_POINT_NAME { get; set; }
     }
 }

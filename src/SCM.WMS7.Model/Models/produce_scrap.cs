@@ -11,6 +11,10 @@ namespace SCM.WMS7.Model.Models
     public partial class produce_scrap
     {
         public string ADJ_ID { get; set; }
+        public string PRODUCE_LINE_ID { get; set; }
+        public string PRODUCE_LOC { get; set; }
+        public string PRODUCE_ORDER_ID { get; set; }
+        public DateTime? PRODUCE_PROCESS_DATE { get; set; }
         public string PRODUCE_SCRAP_ID { get; set; }
         public int PRODUCE_SCRAP_STATUS_SC { get; set; }
     }

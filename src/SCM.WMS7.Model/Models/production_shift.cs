@@ -10,7 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("production_shift")]
     public partial class production_shift
     {
+        public decimal? ESTIMATED_PEOPLE_QTY { get; set; }
         public string PRODUCTION_SHIFT_ID { get; set; }
+        public string PRODUCTION_SHIFT_NAME { get; set; }
         public string PRODUCTION_SHIFT_UDF1 { get; set; }
     }
 }

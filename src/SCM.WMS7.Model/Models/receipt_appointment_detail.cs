@@ -21,6 +21,7 @@ namespace SCM.WMS7.Model.Models
         public decimal APPOINTMENT_QTY { get; set; }
         public string APPOINTMENT_REMARK { get; set; }
         public int APPOINTMENT_STATUS { get; set; }
+        public string APPOINTMENT_STATUS_CODE { get; set; }
         public string APPOINTMENT_UDF1 { get; set; }
         public string APPOINTMENT_UDF10 { get; set; }
         public string APPOINTMENT_UDF2 { get; set; }

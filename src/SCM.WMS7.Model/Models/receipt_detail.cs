@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ARRIVED_QTY { get; set; }
         public decimal? ASYNC_QTY { get; set; }
         public string ASYNC_STATUS { get; set; }
+        public string BATCH_NO { get; set; }
         public string CASE_ID { get; set; }
         public string CIQ1 { get; set; }
         public string CREATED_BY { get; set; }
@@ -22,6 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string DAMAGE_REASON_SC { get; set; }
         public int DISTRIBUTE_STATUS_SC { get; set; }
         public string EA_UOM_ID { get; set; }
+        public string ERRMSG { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
@@ -40,12 +42,34 @@ namespace SCM.WMS7.Model.Models
         public decimal LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
+        public string LOT_ATT11 { get; set; }
+        public string LOT_ATT21 { get; set; }
+        public string LOT_ATT22 { get; set; }
+        public string LOT_ATT23 { get; set; }
+        public string LOT_ATT24 { get; set; }
+        public string LOT_ATT25 { get; set; }
+        public string LOT_ATT26 { get; set; }
+        public string LOT_ATT27 { get; set; }
+        public string LOT_ATT28 { get; set; }
+        public string LOT_ATT29 { get; set; }
+        public string LOT_ATT30 { get; set; }
+        public string LOT_ATT31 { get; set; }
+        public string LOT_ATT32 { get; set; }
+        public string LOT_ATT33 { get; set; }
+        public string LOT_ATT34 { get; set; }
+        public string LOT_ATT35 { get; set; }
+        public string LOT_ATT36 { get; set; }
+        public string LOT_ATT37 { get; set; }
+        public string LOT_ATT38 { get; set; }
+        public string LOT_ATT39 { get; set; }
+        public string LOT_ATT40 { get; set; }
         public string LPN_ID { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string LotAttributeByRD { get; set; }
         public string MODEL_PACK_QTY_STR { get; set; }
         public decimal? NET_WGT { get; set; }
+        public string NO_PO_IMPORTED { get; set; }
         public decimal? ORIGINAL_LINE_ID { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
         public string ORIGINAL_SKU_PROPERTY { get; set; }
@@ -72,6 +96,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public string SUCCESS_FLAG { get; set; }
         public string TALLY_GROUP_ID { get; set; }
         public string TALLY_RULES_ID { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("receipt_detail_history")]
     public partial class receipt_detail_history
     {
+        public decimal? ALREADY_IN_USE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? COMPLETE_ON { get; set; }
         public decimal COMPLETE_QTY { get; set; }
@@ -32,6 +33,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_GENERATE_PT { get; set; }
         public string IS_GENERATE_QC { get; set; }
+        public string KEY { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LENGTH { get; set; }
         public decimal? LINE_ID { get; set; }
@@ -67,8 +69,10 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOT_ATTR28 { get; set; }
         public decimal? LOT_ATTR29 { get; set; }
         public decimal? LOT_ATTR30 { get; set; }
+        public string LPN { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
+        public bool NEW_LINE_FLAG { get; set; }
         public string OPERATION_DEVICE_TYPE { get; set; }
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
@@ -108,6 +112,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANS_ID { get; set; }
+        public string UDF17 { get; set; }
         public decimal UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }

@@ -64,6 +64,8 @@ namespace SCM.WMS7.Model.Models
         public decimal? PACK_QTY { get; set; }
         public decimal? PALLETIZED_QTY { get; set; }
         public int PALLET_STATUS { get; set; }
+        public string POUND_ID { get; set; }
+        public string POUND_REMARK { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public decimal QTY { get; set; }
         public string RDL_UDF01 { get; set; }

@@ -37,6 +37,12 @@ namespace SCM.WMS7.Model.Models
         public string RECEIPT_SERIAL_UDF10 { get; set; }
         public string RECEIPT_SERIAL_UDF2 { get; set; }
         public string RECEIPT_SERIAL_UDF3 { get; set; }
+        public string RECEIPT_SERIAL_UDF4 { get; set; }
+        public string RECEIPT_SERIAL_UDF5 { get; set; }
+        public string RECEIPT_SERIAL_UDF6 { get; set; }
+        public string RECEIPT_SERIAL_UDF7 { get; set; }
+        public string RECEIPT_SERIAL_UDF8 { get; set; }
+        public string RECEIPT_SERIAL_UDF9 { get; set; }
         public string SERIAL_GUID { get; set; }
         public string SERIAL_NO { get; set; }
         public int SERIAL_STATUS { get; set; }

@@ -56,7 +56,7 @@ namespace SCM.WMS7.Model.Models
         public string RDH_GUID { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
-        public SCM.WMS7.DTO.Enum.ReceiptSerialStatus RECEIPT_SERIAL_STATUS { get; set; }
+        public int RECEIPT_SERIAL_STATUS { get; set; }
         public string RSDH_UDF1 { get; set; }
         public string RSDH_UDF3 { get; set; }
         public string SERIAL_GUID { get; set; }

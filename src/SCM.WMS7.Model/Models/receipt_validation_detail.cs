@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("receipt_validation_detail")]
     public partial class receipt_validation_detail
     {
+        public string GUID { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }

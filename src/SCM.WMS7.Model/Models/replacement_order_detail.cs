@@ -10,7 +10,10 @@ namespace SCM.WMS7.Model.Models
     [Table("replacement_order_detail")]
     public partial class replacement_order_detail
     {
+        public string EXTERNAL_ORDER_ID { get; set; }
         public decimal LINE_ID { get; set; }
+        public string ORDER_FLAG { get; set; }
+        public string ORDER_TYPE { get; set; }
         public string REPLACEMENT_ORDER_ID { get; set; }
         public string REPLACEMENT_TYPE { get; set; }
         public string RORDER_ID { get; set; }

@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("replenishment_template")]
     public partial class replenishment_template
     {
+        public string AREA_EXCLUDES { get; set; }
+        public string AREA_INCLUDES { get; set; }
         public string EXCLUSIVE_INV_STATUS_SC { get; set; }
         public string FROM_INV_AREA_ID_INCLUDES { get; set; }
         public string FROM_INV_LOC_USAGE_INCLUDES { get; set; }
@@ -21,10 +23,18 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string IS_CONSIDER_SLUGGISH { get; set; }
         public string IS_DELETE_HISTORY_TASK { get; set; }
+        public string IS_FORCE_REP { get; set; }
         public string IS_GENERATE_DEVICE_TASK { get; set; }
+        public string IS_MIXLOT { get; set; }
+        public string IS_MIXSKU { get; set; }
         public string IS_ORDER_REP_DEFAULT { get; set; }
         public string IS_PUSH_REPTASK { get; set; }
         public string IS_REPLENISHMTN_BYLOT { get; set; }
+        public string LOC { get; set; }
+        public string LOC_ABC_SC { get; set; }
+        public string LOC_HANDLING_SC { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public string LPN_TYPE_SC { get; set; }
         public DateTime? MOD_TIME { get; set; }
         public string MOD_USER_ID { get; set; }
         public string ORDER_STATUS_EXCLUDES { get; set; }
@@ -86,5 +96,7 @@ namespace SCM.WMS7.Model.Models
         public string TRACKING { get; set; }
         public string WAVETEMP_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ZONE_EXCLUDES { get; set; }
+        public string ZONE_INCLUDES { get; set; }
     }
 }

@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_DEFAULT { get; set; }
         public string IS_INV_GROUP { get; set; }
         public string ROTATION_RULE_ID { get; set; }
+        public string ROTATION_RULE_NAME { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -1111,6 +1111,8 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<workstation_assignment_rule_sort> workstation_assignment_rule_sort { get; set; }
         public virtual DbSet<zone> zone { get; set; }
         public virtual DbSet<zone_shp_align> zone_shp_align { get; set; }
+        public virtual DbSet<SCM.WMS7.MySql.Model.Models.inv_transfer_batch> inv_transfer_batch { get; set; }
+        public virtual DbSet<SCM.WMS7.MySql.Model.Models.vinv_transfer_pick_detail_list> vinv_transfer_pick_detail_list { get; set; }
         public virtual DbSet<FENLARIA.WMS7.Model.Models.tt_soltetor_quality> tt_soltetor_quality { get; set; }
         public virtual DbSet<FENLARIA.WMS7.Model.Models.tt_soltetor_quality_detail> tt_soltetor_quality_detail { get; set; }
 
@@ -1316,6 +1318,17 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<sku>().HasOne(x => x.sku_barcode).WithOne().HasForeignKey<sku_barcode>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
             modelBuilder.Entity<sku>().HasOne(x => x.sku_rule).WithOne().HasForeignKey<sku_rule>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
             modelBuilder.Entity<sku>().HasOne(x => x.sku_udf).WithOne().HasForeignKey<sku_udf>("OWNER_ID", "SKU_ID").HasPrincipalKey<sku>("OWNER_ID", "SKU_ID");
+            // The entities of SCM.WMS7.MySql.Model.Models carry no mapping attributes: their table, key and view here.
+            modelBuilder.Entity<SCM.WMS7.MySql.Model.Models.inv_transfer_batch>(b =>
+            {
+                b.ToTable("inv_transfer_batch");
+                b.HasKey(x => x.TRANSFER_BATCH_ID);
+            });
+            modelBuilder.Entity<SCM.WMS7.MySql.Model.Models.vinv_transfer_pick_detail_list>(b =>
+            {
+                b.HasNoKey();
+                b.ToView("vinv_transfer_pick_detail_list");
+            });
             OnModelCreatingPartial(modelBuilder);
         }
 

@@ -15,9 +15,9 @@ namespace SCM.WMS7.Model.Models
         public string BARCODE_TYPE { get; set; }
         public string BEFORE_FIXED_CHARACTER { get; set; }
         public decimal BEGIN_INDEX { get; set; }
-        public decimal? BEGIN_PARSED_INDEX { get; set; }
+        public int? BEGIN_PARSED_INDEX { get; set; }
         public decimal END_INDEX { get; set; }
-        public decimal? END_PARSED_INDEX { get; set; }
+        public int? END_PARSED_INDEX { get; set; }
         public string FIXED_CHARACTER { get; set; }
         public string INVALID_CHARACTER { get; set; }
         public string IS_ACTIVE { get; set; }

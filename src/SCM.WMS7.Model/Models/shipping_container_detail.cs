@@ -28,6 +28,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? SCONTAINER_QTY { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_FROM_CONTAINER_ID { get; set; }
+        public string SHIPPING_FROM_CONTAINER_TYPE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_PICK_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -90,7 +90,7 @@ namespace SCM.WMS7.Model.Models
         public string SIGNER { get; set; }
         public DateTime? SIGN_DATE { get; set; }
         public decimal? SIGN_QTY { get; set; }
-        public SCM.WMS7.DTO.Enum.OrderSignStatus SIGN_STATUS { get; set; }
+        public int SIGN_STATUS { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }

@@ -10,22 +10,29 @@ namespace SCM.WMS7.Model.Models
     [Table("shipping_order_detail")]
     public partial class shipping_order_detail
     {
+        public decimal? ACTUAL_QTY { get; set; }
         public decimal? ALLOCATED_QTY { get; set; }
         public string ALLOCATE_CONTROL { get; set; }
         public string ALLOCATE_LOCS { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
         public string ALLOCATION_ID { get; set; }
         public string ALT_SKU_ID { get; set; }
+        public string APPOINT_DETAIL_VALUE { get; set; }
+        public decimal? APPOINT_QTY { get; set; }
         public decimal BOM_QTY { get; set; }
         public string BOM_SKU { get; set; }
         public string BUYER_PO { get; set; }
         public decimal CANCELLED_QTY { get; set; }
         public string CASE_ID { get; set; }
         public decimal CASE_QTY { get; set; }
+        public string CLIENT_ID { get; set; }
+        public string CLIENT_NAME { get; set; }
         public decimal COMPLETE_SET_QTY { get; set; }
+        public string CONSIGNEE_SKU { get; set; }
         public decimal CONSIGN_QTY { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        public string DECLARATION_NUM { get; set; }
         public string DEST_ADDRESS { get; set; }
         public string DEST_CITY { get; set; }
         public string DEST_CODE { get; set; }
@@ -37,12 +44,53 @@ namespace SCM.WMS7.Model.Models
         public string EA_UOM_ID { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
+        public string EXTERNAL_SKU { get; set; }
         public decimal? FB_QTY { get; set; }
         public decimal? GROSS_WGT { get; set; }
         public decimal HEIGHT { get; set; }
         public decimal? HOLD_QTY { get; set; }
         public string ID { get; set; }
         public string INTERNAL_SKU_CODE { get; set; }
+        public string INV_ATTR_01 { get; set; }
+        public string INV_ATTR_02 { get; set; }
+        public string INV_ATTR_03 { get; set; }
+        public string INV_ATTR_04 { get; set; }
+        public string INV_ATTR_05 { get; set; }
+        public string INV_ATTR_06 { get; set; }
+        public string INV_ATTR_07 { get; set; }
+        public string INV_ATTR_08 { get; set; }
+        public string INV_ATTR_09 { get; set; }
+        public string INV_ATTR_10 { get; set; }
+        public string INV_ATTR_11 { get; set; }
+        public string INV_ATTR_12 { get; set; }
+        public string INV_ATTR_13 { get; set; }
+        public string INV_ATTR_14 { get; set; }
+        public string INV_ATTR_15 { get; set; }
+        public string INV_ATTR_16 { get; set; }
+        public string INV_ATTR_17 { get; set; }
+        public string INV_ATTR_18 { get; set; }
+        public string INV_ATTR_19 { get; set; }
+        public string INV_ATTR_20 { get; set; }
+        public string INV_ATTR_21 { get; set; }
+        public string INV_ATTR_22 { get; set; }
+        public string INV_ATTR_23 { get; set; }
+        public string INV_ATTR_24 { get; set; }
+        public string INV_ATTR_25 { get; set; }
+        public string INV_ATTR_26 { get; set; }
+        public string INV_ATTR_27 { get; set; }
+        public string INV_ATTR_28 { get; set; }
+        public string INV_ATTR_29 { get; set; }
+        public string INV_ATTR_30 { get; set; }
+        public string INV_ATTR_31 { get; set; }
+        public string INV_ATTR_32 { get; set; }
+        public string INV_ATTR_33 { get; set; }
+        public string INV_ATTR_34 { get; set; }
+        public string INV_ATTR_35 { get; set; }
+        public string INV_ATTR_36 { get; set; }
+        public string INV_ATTR_37 { get; set; }
+        public string INV_ATTR_38 { get; set; }
+        public string INV_ATTR_39 { get; set; }
+        public string INV_ATTR_40 { get; set; }
         public decimal? INV_QTY { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_MANUAL_STOCKUP { get; set; }
@@ -54,9 +102,12 @@ namespace SCM.WMS7.Model.Models
         public string Key { get; set; }
         public decimal LENGTH { get; set; }
         public decimal LINE_ID { get; set; }
+        public string LINE_UDF1 { get; set; }
+        public string LINE_VALUE { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOTATTR_CONSTRAINT_ID { get; set; }
+        public string LOTNUM { get; set; }
         public string LOTTABLE09 { get; set; }
         public string LPN_ID { get; set; }
         public decimal? NET_WGT { get; set; }
@@ -67,22 +118,30 @@ namespace SCM.WMS7.Model.Models
         public decimal? ORDER_QTY { get; set; }
         public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE { get; set; }
+        public string ORDER_UOM { get; set; }
         public decimal? ORIGINAL_ORDER_QTY { get; set; }
         public decimal? ORIGINAL_QTY { get; set; }
+        public string OTHER_REF2 { get; set; }
         public string OUTBOUND_ID { get; set; }
         public decimal? OUTBOUND_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
+        public string PACK_UOM1 { get; set; }
+        public string PACK_UOM2 { get; set; }
+        public string PACK_UOM3 { get; set; }
+        public decimal? PACK_UOM_RATE { get; set; }
         public string PALLET_NO { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public decimal? PREALLOCATED_QTY { get; set; }
         public int PREALLOCATED_STATUS_SC { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }
+        public decimal? PRICE { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
         public string REMARK { get; set; }
+        public decimal? REPLENISHMENT_QTY { get; set; }
         public decimal REP_CONFIRM_QTY { get; set; }
         public decimal REP_QTY { get; set; }
         public decimal? REVIEWED_QTY { get; set; }
@@ -95,23 +154,36 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_ORDER_VER { get; set; }
         public string SHIPPING_TO_CITY { get; set; }
         public string SHIPPING_TO_PROVINCE { get; set; }
+        public decimal? SKU_AMOUNT { get; set; }
+        public string SKU_DESCR { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public decimal? SKU_TAX_RATE { get; set; }
         public string SO_ID { get; set; }
         public decimal SO_LINE_ID { get; set; }
+        public decimal? STANDARD_QTY { get; set; }
         public int STATUS { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }
+        public decimal? TARE_WEIGHT { get; set; }
         public decimal THEORY_WEIGHT { get; set; }
         public decimal? TOTAL_AMOUNT { get; set; }
         public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANSACTION_ID { get; set; }
+        public string UDF_01 { get; set; }
+        public string UDF_02 { get; set; }
+        public string UDF_03 { get; set; }
+        public string UDF_04 { get; set; }
+        public string UDF_05 { get; set; }
         public decimal? UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
+        public decimal? UOM_QTY { get; set; }
+        public decimal? UOM_RATE { get; set; }
+        public string UOM_SC { get; set; }
         public string UPC_CODE { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

@@ -39,9 +39,11 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_PACKING_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
+        public string SPDL_UDF1 { get; set; }
         public string SPDL_UDF10 { get; set; }
         public string SPDL_UDF2 { get; set; }
         public string SPDL_UDF3 { get; set; }
+        public string SPDL_UDF5 { get; set; }
         public string UOM_ID { get; set; }
     }
 }

@@ -104,6 +104,7 @@ namespace SCM.WMS7.Model.Models
         public decimal QTY { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
+        public string RECEIPT_STATUS { get; set; }
         public decimal? REPLACE_RATIO_QTY { get; set; }
         public string REPLENISHMENT_ID { get; set; }
         public string REPLENISHMENT_STATUS { get; set; }
@@ -122,6 +123,7 @@ namespace SCM.WMS7.Model.Models
         public decimal SHIPPING_ORDER_LINE_ID { get; set; }
         public string SHIPPING_ORDER_VER { get; set; }
         public string SHIPPING_PACKING_ID { get; set; }
+        public string SHIPPING_VALIDATION_SET { get; set; }
         public string SKU { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
@@ -144,6 +146,7 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WAVE_ID { get; set; }
+        public string WHOLE_SCATTERED_BAG { get; set; }
         public string WH_ID { get; set; }
     }
 }

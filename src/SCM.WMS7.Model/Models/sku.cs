@@ -51,6 +51,7 @@ namespace SCM.WMS7.Model.Models
         public string PACK_ID { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_CLASS_ID2 { get; set; }
+        public string SKU_CLASS_NAME2 { get; set; }
         public string SKU_COLOR { get; set; }
         public string SKU_DESCR_C { get; set; }
         public string SKU_FEATURES { get; set; }

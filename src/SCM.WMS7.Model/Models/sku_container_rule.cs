@@ -11,6 +11,8 @@ namespace SCM.WMS7.Model.Models
     public partial class sku_container_rule
     {
         public string IS_ACTIVE { get; set; }
+        public string IS_SYS_CREATED { get; set; }
         public string SKU_CONTAINER_RULE_ID { get; set; }
+        public string SKU_CONTAINER_RULE_NAME { get; set; }
     }
 }

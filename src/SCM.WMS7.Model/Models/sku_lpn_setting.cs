@@ -13,6 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string ID { get; set; }
+        public string IS_CREATE_LPN { get; set; }
         public string LPN_CODE { get; set; }
         public string LPN_NAME { get; set; }
         public string OWNER_ID { get; set; }
@@ -22,5 +23,6 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDORID { get; set; }
+        public string VENDOR_NAME { get; set; }
     }
 }

@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("sku_mutex_rule")]
     public partial class sku_mutex_rule
     {
+        public string IS_ACTIVE { get; set; }
         public string SKU_MUTEX_RULE_ID { get; set; }
+        public string SKU_MUTEX_RULE_NAME { get; set; }
     }
 }

@@ -10,7 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("sku_outbound_analysis")]
     public partial class sku_outbound_analysis
     {
+        public string AREA_ID { get; set; }
         public DateTime? EXECUTE_TIME { get; set; }
+        public string INBOUND_TIME_RANGE { get; set; }
         public string LOC_USAGE_SC { get; set; }
         public string PICK_TIME_RANGE { get; set; }
         public string REVIEWED_BY { get; set; }

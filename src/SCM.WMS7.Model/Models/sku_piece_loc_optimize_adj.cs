@@ -10,6 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("sku_piece_loc_optimize_adj")]
     public partial class sku_piece_loc_optimize_adj
     {
+        public DateTime? ABC_ANALYSIS_END_DATE { get; set; }
+        public DateTime? ABC_ANALYSIS_START_DATE { get; set; }
+        public string ABC_RULE_ID { get; set; }
         public string AREA_ID { get; set; }
         public int EXECUTE_STATUS { get; set; }
         public string SKU_CLASS { get; set; }

@@ -13,6 +13,8 @@ namespace SCM.WMS7.Model.Models
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string DAY { get; set; }
+        public decimal? EFFECTIVE_DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
         public string ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string MONTH { get; set; }

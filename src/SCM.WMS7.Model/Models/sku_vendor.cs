@@ -14,8 +14,8 @@ namespace SCM.WMS7.Model.Models
         public string IS_GLOBAL_LOT { get; set; }
         public string OWNER_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
-        public string PRODUCE_DATE_BEGIN { get; set; }
-        public string PRODUCE_DATE_END { get; set; }
+        public DateTime? PRODUCE_DATE_BEGIN { get; set; }
+        public DateTime? PRODUCE_DATE_END { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_VENDOR_GUID { get; set; }
         public string SKU_VENDOR_ID { get; set; }

@@ -12,5 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string IS_DEFAULT { get; set; }
         public string VALIDATION_OT_RULE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

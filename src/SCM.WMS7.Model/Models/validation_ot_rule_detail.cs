@@ -22,5 +22,6 @@ namespace SCM.WMS7.Model.Models
         public string TEMPLATE_MSG { get; set; }
         public string VALIDATION_OT_RULE_ID { get; set; }
         public string VALIDATION_OT_TYPE_SC { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -13,7 +13,13 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_BUSINESS_TYPE_SC { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public string CHARGE_OBJECT_NAME { get; set; }
+        public string CHARGE_ORDER_ID { get; set; }
         public string CONTRACT_TYPE_SC { get; set; }
+        public string CURRENCY_SC { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
         public DateTime? VAS_BILLING_DATE { get; set; }
         public string VAS_CHARGE_ID { get; set; }
         public decimal VAS_CHARGE_STATUS { get; set; }

@@ -22,6 +22,8 @@ namespace SCM.WMS7.Model.Models
         public decimal UNIT_PRICE { get; set; }
         public string VAS_CHARGE_ID { get; set; }
         public string VAS_CHARGE_UDF10 { get; set; }
+        public string VAS_CHARGE_UDF11 { get; set; }
+        public string VAS_CHARGE_UDF12 { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -27,6 +27,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string PRODUCTION_LINE { get; set; }
         public decimal QTY { get; set; }
+        public DateTime? REQUIRE_VAS_DATE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }

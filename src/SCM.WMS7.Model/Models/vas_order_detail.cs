@@ -63,6 +63,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? VAS_PICKED_QTY { get; set; }
         public decimal? VAS_QTY { get; set; }
         public int VAS_STATUS_SC { get; set; }
+        public string VOD_UDF1 { get; set; }
         public string WAVE_NO { get; set; }
         public string WH_ID { get; set; }
     }

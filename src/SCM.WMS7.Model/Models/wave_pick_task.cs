@@ -18,6 +18,7 @@ namespace SCM.WMS7.Model.Models
         public string CONTAINER_ID { get; set; }
         public string CONTAINER_TYPE { get; set; }
         public decimal CONTAINER_VOLUME { get; set; }
+        public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public DateTime? CREATED_TIME { get; set; }
         public string CREATED_USER_ID { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("work_group")]
     public partial class work_group
     {
+        public string IS_ACTIVE { get; set; }
         public string WORK_GROUP_ID { get; set; }
         public string WORK_GROUP_NAME { get; set; }
     }

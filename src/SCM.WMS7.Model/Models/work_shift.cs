@@ -10,7 +10,10 @@ namespace SCM.WMS7.Model.Models
     [Table("work_shift")]
     public partial class work_shift
     {
+        public string IS_ACTIVE { get; set; }
+        public string WORK_SHIFT_END_TIME { get; set; }
         public string WORK_SHIFT_ID { get; set; }
         public string WORK_SHIFT_NAME { get; set; }
+        public string WORK_SHIFT_START_TIME { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("zone")]
     public partial class zone
     {
+        public string AREA_ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string PICK_TO_LOC { get; set; }
         public string REMNANT_TS_LOC { get; set; }

@@ -18,6 +18,14 @@ namespace SCM.WMS7
             var obj = serviceProvider.ServiceProvider.IsRegistered(typeof(TService), registKey);
             return obj;
         }
+
+        /// <summary>
+        /// 已有实例时用它, 否则从容器取
+        /// </summary>
+        public static T CR<T>(this IWmsWorkContext unity, T instance)
+        {
+            return instance != null ? instance : unity.Resolve<T>();
+        }
     }
 
     /// <summary>

@@ -2,7 +2,7 @@ using Quantum.FrameWorkCore.AutofacManager;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Outbound.Wave;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using System.Collections.Generic;
 using SCM.WMS7.Model.Models;
 using Quantum.FrameWorkCore.BaseClass.Service;

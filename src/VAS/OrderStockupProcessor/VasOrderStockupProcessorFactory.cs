@@ -1,5 +1,5 @@
 using Quantum.FrameWorkCore.AutofacManager;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Inv;

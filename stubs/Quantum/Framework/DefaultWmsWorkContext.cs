@@ -45,6 +45,8 @@ namespace Quantum.Framework
         {
             if (type == typeof(IWmsWorkContext) || type == typeof(IWorkContext) || type == typeof(DefaultWmsWorkContext))
                 return this;
+            if (instances.TryGetValue(type, out var registered))
+                return registered;
             var service = serviceProvider.GetService(type);
             if (service != null)
                 return service;
@@ -82,6 +84,24 @@ namespace Quantum.Framework
         public T CR<T>(T instance = default(T))
         {
             return instance != null ? instance : Resolve<T>();
+        }
+
+        private readonly ConcurrentDictionary<Type, object> instances = new ConcurrentDictionary<Type, object>();
+
+        public void RegisterIfMissing<T>(T instance)
+        {
+            if (instance != null)
+                instances.TryAdd(typeof(T), instance);
+        }
+
+        public global::Quantum.FrameWorkCore.EFEx.CrudRepositoryBase GetRepository()
+        {
+            return Resolve<global::Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
+        public void CommitInNewConnection()
+        {
+            Commit(true);
         }
 
         public IWorkContextScope CreateScopeWithWorkContextForNewTask()

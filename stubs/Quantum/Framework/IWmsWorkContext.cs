@@ -42,6 +42,15 @@ namespace Quantum.Framework
         /// </summary>
         IWmsWorkContext CloneForBackThread(string whGid);
 
+        /// <summary>Makes <paramref name="instance"/> what this context resolves for T, unless T already resolves to one set this way.</summary>
+        void RegisterIfMissing<T>(T instance);
+
+        /// <summary>The repository over the database context of this context's scope.</summary>
+        global::Quantum.FrameWorkCore.EFEx.CrudRepositoryBase GetRepository();
+
+        /// <summary>Saves the pending changes of this context's own database context (a task scope has its own connection).</summary>
+        void CommitInNewConnection();
+
         /// <summary>The warehouse configuration of the scope (the scoped WHConfigQueryDTO).</summary>
         WHConfigQueryDTO GetWh();
 

@@ -19,6 +19,18 @@ namespace SCM.WMS7.Service.Common.InvCount.Random
         private ICacheInvRandomCountRuleRelatedData ruleRelatedData;
         private IRandomDimension dimension;
 
+        public RandomInvCountProcessor(IWmsWorkContext unity, ICacheInvRandomCountRuleRelatedData ruleRelatedData)
+        {
+            this.unity = unity;
+            this.ruleRelatedData = ruleRelatedData;
+        }
+
+        /// <summary>
+        /// The grouping of the registered rule's dimension (made for the rule on each use, so a
+        /// rule registered later is followed).
+        /// </summary>
+        private IRandomDimension Dimension => dimension = new RandomDimension.RandomDimensionFactory(unity).Create(Rule);
+
         private inv_random_count_rule Rule => ruleRelatedData.Get();
         /// <summary>
         /// Only system-random rules sample; every other type returns all the details.

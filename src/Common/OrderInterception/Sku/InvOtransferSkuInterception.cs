@@ -33,6 +33,14 @@ namespace SCM.WMS7.Service.Common.OrderInterception.Sku
         /// fail.
         /// </summary>
         private IInvOtransferProcessDataProvide DataProvide => base.DataProvide as IInvOtransferProcessDataProvide;
+
+        /// <summary>
+        /// The SKU owner of the transfer loaded by Prepare.
+        /// </summary>
+        protected override string GetOrderOwnerId()
+        {
+            return service.Order?.SKU_OWNER_ID;
+        }
         
         /// <summary>
         /// 获取订单的流程货品明细

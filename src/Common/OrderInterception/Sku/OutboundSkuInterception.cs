@@ -37,6 +37,14 @@ namespace SCM.WMS7.Service.Common.OrderInterception.Sku
             base.Prepare();
         }
 
+        /// <summary>
+        /// The SKU owner of the order registered by Prepare.
+        /// </summary>
+        protected override string GetOrderOwnerId()
+        {
+            return this.relatedData.GetOrder()?.SKU_OWNER_ID;
+        }
+
         private IOutboundProcessDataProvide DataProvide
         {
             get

@@ -53,6 +53,16 @@ namespace SCM.WMS7.Service.Common.Processor.BillingStatement
         }
 
         /// <summary>
+        /// Takes the repository, unit of work and base service of the work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = new BaseService();
+        }
+
+        /// <summary>
         /// 单据对象
         /// </summary>
         protected billing_rec_statement _order;

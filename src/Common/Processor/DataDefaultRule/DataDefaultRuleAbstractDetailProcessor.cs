@@ -25,8 +25,22 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
             // them), other than the SKU tables and the detail's own tables.
             this.primaryTableNames = Enumerable.Repeat(this, 1).SelectMany(n => n.ConstraintsTableNames).Except(skuTableNames).Except(CurrentTableNames);
         }
-        protected abstract string GetOwnerId<T>(T item);
-        protected abstract string GetSkuId<T>(T item);
+        /// <summary>
+        /// The owner of the item's SKU: its SKU_OWNER_ID, else its OWNER_ID.
+        /// </summary>
+        protected virtual string GetOwnerId<T>(T item)
+        {
+            var type = item?.GetType();
+            return (type?.GetProperty("SKU_OWNER_ID")?.GetValue(item) ?? type?.GetProperty("OWNER_ID")?.GetValue(item))?.ToString();
+        }
+
+        /// <summary>
+        /// The item's SKU_ID.
+        /// </summary>
+        protected virtual string GetSkuId<T>(T item)
+        {
+            return item?.GetType().GetProperty("SKU_ID")?.GetValue(item)?.ToString();
+        }
         protected abstract object GetPrimaryData<T>(T item, string tableName);
         /// <summary>
         /// SKU table names are checked first, so a name in both lists is read as SKU data; a name

@@ -7,7 +7,7 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Filter;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Filter.Infrastructure;
 using Quantum.FrameWorkCore.EFEx;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 

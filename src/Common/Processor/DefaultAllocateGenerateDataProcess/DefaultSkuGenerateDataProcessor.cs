@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;

@@ -18,7 +18,7 @@ using Quantum.FrameWorkCore.TypeEx.Extension;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.Common.Dtos;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -73,6 +73,11 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         protected decimal totalReceivedQty;
 
         /// <summary>
+        /// The quantity being received (totalReceivedQty).
+        /// </summary>
+        protected decimal aitv => totalReceivedQty;
+
+        /// <summary>
         /// 指定的收货的行
         /// </summary>
         protected List<decimal> lineIds;

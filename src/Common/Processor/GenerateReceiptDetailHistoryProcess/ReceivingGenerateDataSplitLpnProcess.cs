@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
     /// </summary>
     public class ReceivingGenerateDataSplitLpnProcess : DefaultReceivingGenerateDataProcess
     {
-        public ReceivingGenerateDataSplitLpnProcess(IWmsWorkContext unity, ReceivingProcessor processor, CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        public ReceivingGenerateDataSplitLpnProcess(IWmsWorkContext unity, ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this.skuPackService = unity.Resolve<ISkuPackService>();

@@ -29,7 +29,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
     /// </summary>
     public class CreateReceiptProcessor : AppServiceBase
     {
-        public CreateReceiptProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        public CreateReceiptProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this.relatedData = unity.Resolve<CacheReceiptRelatedData>();

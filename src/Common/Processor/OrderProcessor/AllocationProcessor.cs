@@ -24,7 +24,7 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Api;
 using System.Data;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 
 namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
 {
@@ -49,6 +49,10 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         private Dictionary<decimal, decimal?> lineIdData;
 
         public AllocationProcessor()
+        {
+        }
+
+        public AllocationProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
         {
         }
 

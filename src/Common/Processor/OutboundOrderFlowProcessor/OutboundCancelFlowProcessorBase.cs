@@ -23,7 +23,38 @@ namespace SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor
             this.unity = unity;
         }
 
-        public abstract void Exceute(string id);
+        /// <summary>
+        /// Takes the order back from the step: the order processor of the step cancels it, within
+        /// the caller's unit of work.
+        /// </summary>
+        public virtual void Exceute(string id)
+        {
+            var processor = CreateProcessor();
+            InitProcess(processor);
+            processor.Cancel(id);
+        }
+
+        /// <summary>
+        /// The order processor of Step.
+        /// </summary>
+        private OutboundFlowAbstratorProcessor CreateProcessor()
+        {
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Allocate)
+                return unity.Resolve<OrderProcessor.AllocationProcessor>();
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Stockup)
+                return unity.Resolve<OrderProcessor.StockupProcessor>();
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Pick)
+                return unity.Resolve<OrderProcessor.PickProcessor>();
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Review)
+                return unity.Resolve<OrderProcessor.ReviewProcessor>();
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Weight)
+                return unity.Resolve<OrderProcessor.WeightProcessor>();
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Shipping)
+                return unity.Resolve<OrderProcessor.ShippingProcessor>();
+            if (Step == SCM.WMS7.DTO.Enum.OrderOptionStep.Wave)
+                return unity.Resolve<OrderProcessor.WaveProcessor>();
+            throw new NotSupportedException($"No order processor cancels step {Step}.");
+        }
 
         public bool IsAutoExceuteNext => throw new NotImplementedException();
 

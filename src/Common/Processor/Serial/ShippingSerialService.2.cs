@@ -8,7 +8,7 @@ using Quantum.FrameWorkCore.WebUI;
 using SCM.Common;
 using SCM.Common.LDAP;
 using SCM.Contract.WMS7.IService;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Zensalor.Framework;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Other.Options;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;

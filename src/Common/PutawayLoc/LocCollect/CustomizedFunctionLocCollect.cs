@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
         List<KeyValuePair<string, string>> procParams;
         inv_move_detail _moveDetail;
         replenishment _repDetail;
+
+        /// <summary>
+        /// Takes the repository of the work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+        }
         public CustomizedFunctionLocCollect(Quantum.Framework.IWmsWorkContext unity, putaway_rule_detail ruleDetail, putaway_strategy strategy, sku sku, receipt_detail_history rdh, putaway_detail putawayDetail, List<string> invalidloc, string ruleCondition, inv_move_detail moveDetail, replenishment repDetail, decimal ptQty = 0)
         {
             _unity = unity;

@@ -47,6 +47,16 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
         //设置自定义存储过程参数
         private CustomizedProcOptions _customizedProcOptions;
 
+        /// <summary>
+        /// Takes the repository, owner cache and pack service of the work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _skuPackService = _unity.Resolve<SkuPackService>();
+        }
+
         #region 构造函数
 
         //构造函数

@@ -28,6 +28,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia.ProveMatchInvHistory
 		/// 工作单元操作
 		/// </summary>
 		protected UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+		protected MatchInvHistoryBaseProcess(Quantum.Framework.IWmsWorkContext unity)
+		{
+			_unity = unity;
+			_repo = unity.Resolve<CrudRepositoryBase>();
+			_unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+		}
 		/// <summary>
 		/// 需要验证的订单
 		/// </summary>

@@ -2,7 +2,7 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomsDeclaration.NORVERIA;
 using SCM.WMS7.DTO.Customization.LF;
 using SCM.WMS7.DTO.Query;

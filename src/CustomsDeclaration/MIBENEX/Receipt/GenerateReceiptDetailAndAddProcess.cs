@@ -9,6 +9,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Repository.Imp;
 using SCM.WMS7.Service.Inbound;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Receipt
 {

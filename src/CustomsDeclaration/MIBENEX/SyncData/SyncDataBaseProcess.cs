@@ -19,6 +19,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.SyncData
         protected TMSWebApiServiceClient _client;
         protected CacheShippingOrderRelatedData _relatedData;
         protected string WhId;
+
+        protected SyncDataBaseProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _client = new TMSWebApiServiceClient();
+            _relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            WhId = unity.GetWhGid();
+        }
         protected abstract void CheckIsSync();
         public abstract bool Process();
 

@@ -16,6 +16,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.SyncData
     public class SyncOrderHistoryProcess : SyncDataBaseProcess
     {
         private TMSOpenApiServiceClient _apiClient;
+
+        public SyncOrderHistoryProcess(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            _apiClient = new TMSOpenApiServiceClient();
+        }
         protected List<shipping_detail_history> DetailHistorys
         {
             get { return _relatedData.GetShippingHistoryDetails(); }

@@ -14,7 +14,7 @@ using SCM.WMS7.DTO.Extend;
 using SCM.WMS7.Service.Inv;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.InvMove
 {

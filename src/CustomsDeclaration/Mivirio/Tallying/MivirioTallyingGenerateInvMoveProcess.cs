@@ -8,7 +8,7 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.Service.Common.SuggestLoc;
 using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.ExceptionEx;

@@ -9,7 +9,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.StockupPick
     using Quantum.FrameWorkCore.EFEx.DynamicSearch;
     using Quantum.FrameWorkCore.ExceptionEx;
     using SCM.WMS7.DTO.Api;
-    using SCM.WMS7.DTO.AutoMapper;
+    using static SCM.WMS7.DTO.AutoMapper;
     using SCM.WMS7.DTO.Other;
     using SCM.WMS7.DTO.Query;
     using SCM.WMS7.Model.Models;

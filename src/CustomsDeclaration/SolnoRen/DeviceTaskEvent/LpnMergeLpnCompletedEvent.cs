@@ -31,6 +31,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
     {
         private BaseInfoService baseInfoService;
 
+        public LpnMergeLpnCompletedEvent(EventArgs args) : base(args)
+        {
+            baseInfoService = unityContainer.Resolve<BaseInfoService>();
+        }
+
         protected override void Handle()
         {
             // One device task can carry several source pallets, each one detail LPN.

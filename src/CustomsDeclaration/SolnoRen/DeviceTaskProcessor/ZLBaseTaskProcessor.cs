@@ -31,6 +31,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskProcessor
         protected DeviceTaskAppService _deviceTaskService;
         protected LocationService _locationService;
         protected ITaskDataProcessor _processor;
+
+        public BaseTaskProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _taskService = unity.Resolve<ITaskControlService>();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _locRelatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
+            _deviceTaskService = unity.Resolve<DeviceTaskAppService>();
+            _locationService = unity.Resolve<LocationService>();
+        }
         protected device_interactive_task Task => _taskService.Task;
         protected List<device_interactive_task_detail> TaskDetails { get => _taskService.Details; }
         protected ITaskDataProcessor Processor => _processor;
@@ -94,6 +103,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskProcessor
     {
 
         private InvMoveServiceNew _invMoveService;
+
+        public InvMoveAllocateTaskProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _invMoveService = unity.Resolve<InvMoveServiceNew>();
+        }
         public override void Execute()
         {
             // The reserved target location is released first, and then the move is confirmed at

@@ -25,6 +25,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     /// </summary>
     public class AutoCreateMaintenanceOrderService : BaseJobService<GenMaintenanceOrderDTO>
     {
+        public AutoCreateMaintenanceOrderService(IWmsWorkContext unityContainer) : base(unityContainer)
+        {
+        }
+
         WHConfigQueryDTO wareHouse;
         IMaintenancePlanService _maintenancePlanService;
         MaintenanceOrderAppService _maintenanceOrderAppService;

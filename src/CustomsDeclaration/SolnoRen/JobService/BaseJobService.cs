@@ -51,6 +51,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
 
         protected LpnDeviceTaskService lpnDeviceTaskService;
 
+        protected BaseJobService(IWmsWorkContext unityContainer)
+        {
+            this.unityContainer = unityContainer;
+            this.unitOfWorkWarp = unityContainer.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.dbContext = this.unitOfWorkWarp.UnitOfWork.DataContext;
+            this.repository = unityContainer.Resolve<CrudRepository>();
+            this.lpnDeviceTaskService = unityContainer.Resolve<LpnDeviceTaskService>();
+        }
+
         /// <summary>
         /// 设置请求参数
         /// </summary>

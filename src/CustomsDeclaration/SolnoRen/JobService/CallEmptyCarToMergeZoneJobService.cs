@@ -15,6 +15,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
 {
     public partial class CallEmptyCarToMergeZoneJobService : BaseJobService<CallEmptyCarToMergeZoneRequestDTO>
     {
+        public CallEmptyCarToMergeZoneJobService(IWmsWorkContext unityContainer) : base(unityContainer)
+        {
+        }
+
         /// <summary>
         /// 出库单号列表
         /// </summary>

@@ -16,6 +16,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
 {
     public partial class ContainerShippingGenerateWcsTaskService : BaseJobService<ContainerShippingGenerateWcSTaskDTO>
     {
+        public ContainerShippingGenerateWcsTaskService(IWmsWorkContext unityContainer) : base(unityContainer)
+        {
+        }
+
         /// <summary>
         /// 发货容器ID列表
         /// </summary>

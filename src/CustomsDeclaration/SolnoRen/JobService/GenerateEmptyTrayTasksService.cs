@@ -17,6 +17,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     /// </summary>
     public class GenerateEmptyTrayTasksService : BaseJobService<GenEmptyTrayTasksDTO>
     {
+        public GenerateEmptyTrayTasksService(IWmsWorkContext unityContainer) : base(unityContainer)
+        {
+        }
+
         private DeviceTaskAppService _deviceTaskService;
         protected override void Handle()
         {

@@ -3,7 +3,7 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomsDeclaration.SolnoRen;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
@@ -33,6 +33,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     /// </summary>
     public class ResidualMaterialReturnLocService : BaseJobService<RMReturnLocDTO>
     {
+        public ResidualMaterialReturnLocService(IWmsWorkContext unityContainer) : base(unityContainer)
+        {
+        }
+
         private DeviceTaskAppService _deviceTaskService;
 
         protected override Dictionary<string, object> BuildSearch()

@@ -64,6 +64,7 @@ using FENLARIA.WMS7.Service.Generate.IService;
 using FENLARIA.WMS7.Service.Generate;
 using FENLARIA.WMS7.Proxy.ThirdPary.SCMPSC;
 using FENLARIA.WMS7.Proxy.ThirdPary.SCMPSC.DTO;
+using SCM.WMS7.DTO;
 
 namespace FENLARIA.WMS7.Service
 {

@@ -14,6 +14,12 @@ public abstract partial class ParseQuickSearchBuildResponseBase : IParseQuickSea
     protected IMenuProcess process;
     protected IWmsWorkContext workContext;
 
+    protected ParseQuickSearchBuildResponseBase(IWmsWorkContext workContext)
+    {
+        this.workContext = workContext;
+        this.process = workContext.Resolve<IMenuProcess>();
+    }
+
     /// <summary>
     /// Sets the controller from the menu URL's second segment: "/Order/List" gives "Order". The URL
     /// must hold a slash.

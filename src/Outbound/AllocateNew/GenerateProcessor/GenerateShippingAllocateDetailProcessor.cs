@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Outbound.AllocateNew.Rule;
 using SCM.WMS7.Service.Outbound.AllocateNew.Rule.DTO;
 using SCM.WMS7.Service.Outbound.AllocateNew.Rule.Flow;
 using SCM.WMS7.Service.Round.InventoryLock;
-using SCM.WMS7.Utility;
 using SCM.WMS7.DeviceInteractive.Services;
 using SCM.WMS7.WorkClock;
 using Z.EntityFramework.Plus;

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Api.DBill
     {
         public List<UdfButton> ListButton { get; set; }
         public List<UdfDisplayForEdit> UdfDisplayForEditList { get; set; }
-        public List<UdfRecordSetLineEditDTO> UdfRecordSetLineList { get; set; }
+        public List<global::SCM.Configration.DTO.Udf.UdfRecordSetLine> UdfRecordSetLineList { get; set; }
         public string guid { get; set; }
         public string name { get; set; }
         public string tn { get; set; }

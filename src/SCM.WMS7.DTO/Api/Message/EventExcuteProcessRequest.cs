@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Api.Message
 {
     public class EventExcuteProcessRequest
     {
-        public string EventExcute { get; set; }
+        public global::SCM.Message.DTO.EventExcuteProcess.DTOEditEventAfterExcuteProcess EventExcute { get; set; }
         public EventExecuteProcessType ProcessType { get; set; }
     }
 }

@@ -1,9 +1,10 @@
 namespace SCM.WMS7.DTO.Api.Message
 {
-    public enum SendEmailAttachment
+    /// <summary>How an event's mail carries its attachment (IS_SEND_ATTACHMENT).</summary>
+    public static class SendEmailAttachment
     {
-        NotSend,
-        SendByFile,
-        SendByLink,
+        public const string NotSend = "NotSend";
+        public const string SendByFile = "SendByFile";
+        public const string SendByLink = "SendByLink";
     }
 }

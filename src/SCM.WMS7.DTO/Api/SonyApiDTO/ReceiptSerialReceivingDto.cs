@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Api.SonyApiDTO
         public string OrgSerialNo { get; set; }
         public string OwnerId { get; set; }
         public decimal Qty { get; set; }
-        public string ReceiptDetailEditDTO { get; set; }
+        public global::SCM.WMS7.DTO.Edit.ReceiptDetailEditDTO ReceiptDetailEditDTO { get; set; }
         public string ReceiptId { get; set; }
         public ReceivingSkuDTO ReceivingInfo { get; set; }
         public List<string> SerialList { get; set; }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Api.TBrarito
     {
         public decimal LineId { get; set; }
         public decimal? Qty { get; set; }
+        public string PickId { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Api.Telvovik
         public string isCaseIdPk { get; set; }
         public string isPalletReceiving { get; set; }
         public List<decimal> lineIds { get; set; }
-        public string orderEditDto { get; set; }
+        public global::SCM.WMS7.DTO.Edit.ShippingOrderEditDTO orderEditDto { get; set; }
         public string orderId { get; set; }
         public string ownerId { get; set; }
         public string palletSkuId { get; set; }
@@ -15,7 +15,7 @@ namespace SCM.WMS7.DTO.Api.Telvovik
         public string receiptId { get; set; }
         public ReceivingSkuDTO receivingInfo { get; set; }
         public string skuId { get; set; }
-        public string skuLot { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeEditDTO skuLot { get; set; }
         public string toCaseId { get; set; }
         public string toLoc { get; set; }
         public string toLpnId { get; set; }

@@ -5,7 +5,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Dorletix
     public class ShippingBarcodeEditDTO
     {
         public string BARCODE_ID { get; set; }
-        public string Map { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
 {
     public class QCConfirmDTO
     {
-        public string SAVE_DATA { get; set; }
-        public string SEARCH_DATA { get; set; }
+        public global::SCM.WMS7.DTO.Edit.QcInputDetailHistoryDTO SAVE_DATA { get; set; }
+        public global::SCM.WMS7.DTO.Edit.QcInputDetailHistoryDTO SEARCH_DATA { get; set; }
     }
 }

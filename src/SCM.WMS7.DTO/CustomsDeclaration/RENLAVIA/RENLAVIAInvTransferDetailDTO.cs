@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.RENLAVIA
 {
     public class RENLAVIAInvTransferDetailDTO
     {
-        public string LOT { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeDTO LOT { get; set; }
         public string SKU_ID { get; set; }
         public decimal? TRANSFER_QTY { get; set; }
         public UDFSettingDTO UDF { get; set; }

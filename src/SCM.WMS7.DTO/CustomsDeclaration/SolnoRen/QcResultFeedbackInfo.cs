@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SolnoRen
 {
     public class QcResultFeedbackInfo
     {
-        public List<billing_payable_detail> Details { get; set; }
+        public List<QcDetailResultDTO> Details { get; set; }
         public string ExternalReceiptId { get; set; }
         public string QcId { get; set; }
     }

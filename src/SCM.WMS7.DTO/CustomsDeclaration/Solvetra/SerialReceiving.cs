@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Solvetra
     {
         public string loc { get; set; }
         public string serialNo { get; set; }
-        public string skuLot { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeEditDTO skuLot { get; set; }
     }
 }

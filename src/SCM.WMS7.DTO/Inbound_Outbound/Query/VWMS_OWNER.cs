@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Inbound_Outbound.Query
 {
-    public static class VWMS_OWNER
+    public class VWMS_OWNER
     {
+        public string IS_ACTIVE { get; set; }
+        public string OWNER_NAME { get; set; }
     }
 }

@@ -3,8 +3,8 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.MIVETRO
 {
-    public class MIVETROReceiptDetailDTO
+    public class MIVETROReceiptDetailDTO : SCM.WMS7.DTO.Query.VReceiptDetailListQueryDTO
     {
-        public ReceiptEditDTO RECEIPT { get; set; }
+        public SCM.WMS7.DTO.Query.VReceiptListQueryDTO RECEIPT { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Upload.RedisWork
         public string PICK_ID { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
-        public string STATUS { get; set; }
+        public int STATUS { get; set; }
     }
 }

@@ -52,6 +52,16 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         /// </summary>
         protected NextNumGenService nextNumberGenService;
 
+        protected DisassemblyFlowAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.stepManager = unity.Resolve<ProcessStepManager>();
+            this.relatedData = unity.Resolve<IDisassemblyOrderRelatedData>();
+            this.oldUnitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            this.nextNumberGenService = NextNumGenService.GetInstance();
+        }
+
         /// <summary>
         /// 库存事务
         /// </summary>

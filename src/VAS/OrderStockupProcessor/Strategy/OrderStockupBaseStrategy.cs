@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quantum.Framework;
+using SCM.WMS7.DTO;
 
 namespace SCM.WMS7.Service.VAS.OrderStockupProcessor.Strategy
 {

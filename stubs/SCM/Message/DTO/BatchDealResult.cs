@@ -6,5 +6,7 @@ namespace SCM.Message.DTO
         public string Id { get; set; }
         public bool Type { get; set; }
         public string Message { get; set; }
+        /// <summary>The answering system's code for the outcome.</summary>
+        public int Code { get; set; }
     }
 }

@@ -7,7 +7,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.EFEx;
-using SCM.WMS7.Service.Common.QueryableExtensions;
 
 namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.SaveResult
 {

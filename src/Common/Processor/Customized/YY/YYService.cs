@@ -28,7 +28,7 @@ using SCM.WMS7.Service.WorkQueue;
 using SCM.WMS7.BaseInfo.Service;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Custom;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -10,7 +10,7 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Contract.TMS7.IService.Shipper;
 using SCM.WMS7.DTO.Attributes;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.GlobalException;
 using SCM.WMS7.DTO.LocationStrategy;

@@ -54,10 +54,31 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
         private List<inv_lot> _invLots;
         private List<location> _locations;
 
+        /// <summary>
+        /// A processor working in the current work context.
+        /// </summary>
+        public ConfirmProcessor() : this(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
         public ConfirmProcessor(IWmsWorkContext unity)
         {
             _unity = unity;
             InitByUnity();
+        }
+
+        /// <summary>
+        /// Takes the repository, unit of work wrap, caches and helpers of the work context.
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.OTRANSFER_STATUS, _unity);
+            _invCommonMethod = _unity.Resolve<InvCommonMethod>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _whModel = _unity.GetWh();
         }
 
         public void SetLotAttribute(List<lot_attribute> lotAttributes, List<lot_attribute> tolotAttributes = null)

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.
 {
     public class CalvinixSerialReceivingGenerateDataProcess : DefaultReceivingGenerateDataProcess
     {
-        public CalvinixSerialReceivingGenerateDataProcess(IWmsWorkContext unity, ReceivingProcessor processor, CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        public CalvinixSerialReceivingGenerateDataProcess(IWmsWorkContext unity, ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
             this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }

@@ -9,7 +9,6 @@ using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy;
 using SCM.WMS7.Service.Common.ShippingWaveStockupProcessor.LocGroup;
 using SCM.WMS7.Service.Common.ShippingWaveStockupProcessor.PackLevelGroup;
 using SCM.WMS7.Service.Common.ShippingWaveStockupRule;
-using SCM.WMS7.Service.Resource;
 using Quantum.FrameWorkCore.ConvertorEx;
 using Quantum.FrameWorkCore.DbProviderEx;
 using Quantum.FrameWorkCore.EFEx;

@@ -2,7 +2,7 @@ using Nest;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.Configration.DTO;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.DTO.AutoMapper;
+using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.DTO.CustomsDeclaration.TELTETEC;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Enum.Common.Enum
         public string billingRec { get; set; }
         public string billingRecDetail { get; set; }
         public string billingRecMac { get; set; }
-        public string billingRecStatus { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.BillingRecStatementStatusQueryDTO> billingRecStatus { get; set; }
         public string billingReceivable { get; set; }
         public string billingReceivableDetail { get; set; }
     }

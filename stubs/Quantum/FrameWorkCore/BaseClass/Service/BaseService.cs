@@ -64,7 +64,7 @@ namespace Quantum.FrameWorkCore.BaseClass.Service
         /// property's type. Returns false when the object has no such writable property or the value does not
         /// convert; with <paramref name="throwOnError"/> those cases throw instead.
         /// </summary>
-        public static bool CheckAndSetPropertyValue(object obj, string propertyName, object value, bool throwOnError)
+        public static bool CheckAndSetPropertyValue(object obj, string propertyName, object value, bool throwOnError = false)
         {
             if (obj == null || string.IsNullOrEmpty(propertyName))
             {

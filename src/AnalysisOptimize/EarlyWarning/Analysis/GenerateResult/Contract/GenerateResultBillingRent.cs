@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.Compare;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.QueryableExtensions;
 
 namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.GenerateResult.Contract
 {

@@ -22,6 +22,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using SCM.WMS7.DTO;
 
     public partial class ManualStockGenStockDataProcess : BaseService
     {

@@ -19,7 +19,6 @@ using FENLARIA.WMS7.Service.TransferOrders.YL;
 using FENLARIA.WMS7.ServiceAssis;
 using System;
 using System.Collections.Generic;
-using Quantum.Framework.WorkContextCoreResloveExtensions;
 using Quantum.FrameWorkCore.UserSession;
 using FENLARIA.WMS7.Service.CustomsDeclaration.ZENNETEC;
 
@@ -45,6 +44,13 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
 
         private IWmsWorkContext unity;
         private UnitOfWork<scmwmsContext> unitOfWork;
+
+        public QualityConfirmAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
         protected CrudRepositoryBase repo;
 
         private List<vinventory> invs;//库存明细

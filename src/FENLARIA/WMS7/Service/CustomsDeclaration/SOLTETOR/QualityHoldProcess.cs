@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.UserSession;
 using FENLARIA.WMS7.Service.CustomsDeclaration.ZENNETEC;
 using FENLARIA.WMS7.Service.TransferOrders.YL;
-using Quantum.Framework.WorkContextCoreResloveExtensions;
 
 namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
 {
@@ -36,6 +35,13 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
         protected CrudRepositoryBase repo;
         private IWmsWorkContext unity;
         private UnitOfWork<scmwmsContext> unitOfWork;
+
+        public QualityHoldProcess(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
         private List<tt_soltetor_quality> orders;
         private List<tt_soltetor_quality_detail> details;
 

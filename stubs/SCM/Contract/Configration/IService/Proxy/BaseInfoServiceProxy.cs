@@ -64,7 +64,7 @@ namespace SCM.Contract.Configration.IService.Proxy
         public List<HolidayQueryDTO> GetHolidayQuerydtoList(string day)
         {
             return SuiteStore.All<HolidayQueryDTO>()
-                .Where(h => h.HolidayDate.HasValue && h.HolidayDate.Value.ToString("yyyy-MM-dd") == day)
+                .Where(h => DateTime.TryParse(h.HolidayDate, out var date) && date.ToString("yyyy-MM-dd") == day)
                 .ToList();
         }
 

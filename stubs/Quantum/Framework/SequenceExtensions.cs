@@ -6,7 +6,7 @@ namespace Quantum.Framework
     using global::System.Collections.Generic;
     using global::System.Linq;
 
-    public static class CollectionExtensions
+    public static class SequenceExtensions
     {
         /// <summary>The items that are not null (nor, for text, empty or blank).</summary>
         public static IEnumerable<T> RemoveNull<T>(this IEnumerable<T> source)

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Quantum.Framework;
+using SCM.RoleManage.DTO;
+using SCM.WMS7.DTO.Enum;
+
+namespace SCM.WMS7.Service.Common
+{
+    /// <summary>
+    /// The CommonMethod statics in the extension form the code calls them in (value.Method(...)).
+    /// Each forwards to the CommonMethod static it mirrors.
+    /// </summary>
+    public static class CommonMethodExtensions
+    {
+        public static decimal GetDecValue(this decimal? value) => CommonMethod.GetDecValue(value);
+
+        public static decimal GetDecValue(this decimal value) => CommonMethod.GetDecValue(value);
+
+        public static decimal GetDecValue(this int? value) => CommonMethod.GetDecValue(value);
+
+        /// <summary>The value less each of the others (null counts as 0).</summary>
+        public static decimal GetDecReduce(this decimal? value, params decimal?[] others) => CommonMethod.GetDecReduce(Prepend(value, others));
+
+        public static decimal GetDecReduce(this decimal value, params decimal?[] others) => CommonMethod.GetDecReduce(Prepend(value, others));
+
+        public static decimal GetDecReduce(this decimal?[] values) => CommonMethod.GetDecReduce(values);
+
+        /// <summary>The value plus each of the others (null counts as 0).</summary>
+        public static decimal GetDecPlus(this decimal? value, params decimal?[] others) => CommonMethod.GetDecPlus(Prepend(value, others));
+
+        public static decimal GetDecPlus(this decimal?[] values) => CommonMethod.GetDecPlus(values);
+
+        /// <summary>The value divided by each of the others.</summary>
+        public static decimal GetDecDivide(this decimal? value, params decimal?[] others) => CommonMethod.GetDecDivide(Prepend(value, others));
+
+        public static decimal GetDecDivide(this decimal value, params decimal?[] others) => CommonMethod.GetDecDivide(Prepend(value, others));
+
+        public static decimal GetDecMultiply(this decimal?[] values) => CommonMethod.GetDecMultiply(values);
+
+        public static decimal ConverDecimalByUserSetting(this decimal value, UserSetting settingtype) => CommonMethod.ConverDecimalByUserSetting(value, settingtype);
+
+        public static DateTime GetDateTimeValue(this DateTime? value) => CommonMethod.GetDateTimeValue(value);
+
+        public static T ConvertNULL<T>(this T model, bool isInputLpnCase = true) => CommonMethod.ConvertNULL(model, isInputLpnCase);
+
+        public static T2 MapData<T1, T2>(this T1 t1, T2 t2, Dictionary<string, string> convertDic = null, string savetype = "", bool IsSavetypeForward = false, bool IsforceSavetype = false, bool NotNullUpdate = true, bool isZeroMap = false)
+            => CommonMethod.MapData(t1, t2, convertDic, savetype, IsSavetypeForward, IsforceSavetype, NotNullUpdate, isZeroMap);
+
+        public static string GenerateUniqueKey<T>(this T obj, params string[] fields) => CommonMethod.GenerateUniqueKey(obj, fields);
+
+        public static string GenerateUniqueKey(this string[] keyList) => CommonMethod.GenerateUniqueKey(keyList);
+
+        public static void CheckQty<T>(this T model) where T : new() => CommonMethod.CheckQty(model);
+
+        public static void CheckQty<T>(this List<T> list) where T : new() => CommonMethod.CheckQty(list);
+
+        public static string GetSqlIn(this IEnumerable<string> s) => CommonMethod.GetSqlIn(s);
+
+        public static string GetRealString(this string str) => CommonMethod.GetRealString(str);
+
+        public static bool CheckIsNull(this string value) => CommonMethod.CheckIsNull(value);
+
+        public static bool IsNullStr(this string str) => CommonMethod.IsNullStr(str);
+
+        public static decimal ConvertString2Decimal(this string str) => CommonMethod.ConvertString2Decimal(str);
+
+        public static decimal ConverDecimal(this string value, decimal decValue) => CommonMethod.ConverDecimal(value, decValue);
+
+        public static void CheckString(this string str, string desc) => CommonMethod.CheckString(str, desc);
+
+        public static string CoventLoc2DbValue(this string loc, IWmsWorkContext unity) => CommonMethod.CoventLoc2DbValue(loc, unity);
+
+        public static string ConvertSkuOwner(this string ownerId, IWmsWorkContext unity) => CommonMethod.ConvertSkuOwner(ownerId, unity);
+
+        public static WHConfigQueryDTO GetConvertWhModel(this Quantum.FrameWorkCore.CommonModels.DTO_WMS_WAREHOUSE_INFO whModel) => CommonMethod.GetConvertWhModel(whModel);
+
+        private static decimal?[] Prepend(decimal? value, decimal?[] others)
+        {
+            return new[] { value }.Concat(others ?? Array.Empty<decimal?>()).ToArray();
+        }
+    }
+}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Logger
-{
-    public class LogMessage
-    {
-    }
-}

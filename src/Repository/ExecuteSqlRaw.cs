@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Repository
-{
-    public class ExecuteSqlRaw
-    {
-    }
-}
