@@ -435,6 +435,31 @@ namespace SCM.WMS7.Service
         {
             return _baseDataEx.GetEditModel<SCM.WMS7.Model.Models.assembly_order, SCM.WMS7.DTO.Edit.AssemblyOrderEditDTO>(id);
         }
+
+        public List<AssemblyOrderQueryDTO> SearchAssemblyOrder(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<assembly_order, AssemblyOrderQueryDTO>(seachParameters);
+        }
+
+        public List<AssemblyDetailQueryDTO> GetAssemblyDetailQueryDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<assembly_detail, AssemblyDetailQueryDTO>(seachParameters);
+        }
+
+        public List<AssemblyBomDetailQueryDTO> GetAssemblyBomDetailQueryDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<assembly_bom_detail, AssemblyBomDetailQueryDTO>(seachParameters);
+        }
+
+        public List<AssemblyPickDetailQueryDTO> GetAssemblyPickDetailQueryDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<assembly_pick_detail, AssemblyPickDetailQueryDTO>(seachParameters);
+        }
+
+        public List<AssemblyPutawayDetailQueryDTO> GetAssemblyPutawayDetailQueryDto(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<assembly_putaway_detail, AssemblyPutawayDetailQueryDTO>(seachParameters);
+        }
     }
 
 }

@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service
         private List<SyncResult> CheckBarcode(string ruleid, List<BarcodeRuleDetailEditDTO> ruledetailList, string barcode)
         {
             List<SyncResult> listsyncResult = new List<SyncResult>();
-            List<decimal> lineids = ruledetailList.Select(s => s.LINE_ID).ToList();
+            List<decimal> lineids = ruledetailList.Select(s => s.LINE_ID.Value).ToList();
             // The filters for all lines are loaded in a single query and then split up by LINE_ID
             // for each line.
             var filterList = _crud.GetByQuery<barcode_rule_filter>(q => q.BARCODE_RULE_ID == ruleid && lineids.Contains(q.LINE_ID.Value));
@@ -455,7 +455,7 @@ namespace SCM.WMS7.Service
             foreach (var detailFilter in filterList)
             {
                 string constraintValue = detailFilter.FILTER_VALUE;
-                ICondition condition = ConditionOperateBuilder.Create(detailFilter.OPERATOR, typeof(string));
+                IConditionOperate condition = ConditionOperateBuilder.Create(detailFilter.OPERATOR, typeof(string));
                 if (!condition.IsMatch(barcode, constraintValue))
                 {
                     return false;

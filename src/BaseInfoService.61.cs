@@ -360,6 +360,14 @@ namespace SCM.WMS7.Service
         {
             return SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh).Resolve<SkuService>().GetSkuQueryByParam(searchParameters);
         }
+
+        /// <summary>
+        /// 查询商品关联供应商
+        /// </summary>
+        public List<SkuRelatedVendorQueryDTO> GetSkuRelatedVendorList(SearchParameters searchParameters)
+        {
+            return unity.Resolve<SkuService>().GetSkuRelatedVendorList(searchParameters);
+        }
     }
     #endregion
 }

@@ -34,7 +34,6 @@ using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Print;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Other;
-using SCM.WMS7.Mapper;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.CrudBase;

@@ -6,7 +6,6 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO;
 using Quantum.Architecture.CQRS;
 using SCM.WMS7.Model.Models;
-using SCM.Utility;
 using System.Linq.Dynamic;
 using SCM.Contract.ConvertValue;
 using Quantum.FrameWorkCore.EFEx;

@@ -12,7 +12,6 @@ using SCM.Contract.Common.Enum;
 using SCM.Contract.RoleManage.DTO.Role;
 using SCM.Framework.EFEx;
 using SCM.Framework.EFEx.Context;
-using SCM.Utility;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.BaseData;
 using SCM.WMS7.DTO.DataInterface.SO;

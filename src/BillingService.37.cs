@@ -9,7 +9,6 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using SCM.RoleManage.DTO;
 using SCM.RoleManage.Service.Common;
-using SCM.Utils;
 using SCM.WMS7.DTO.Common.CommonService;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

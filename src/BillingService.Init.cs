@@ -20,9 +20,13 @@ namespace SCM.WMS7.Service
         /// <summary>The database factory given to the constructor, else the work context's.</summary>
         private IDbFactory _dbFactory => _dbFactoryValue ??= _unity.Resolve<IDbFactory>();
 
-        public BillingService(IWmsWorkContext unity)
+        /// <summary>
+        /// Takes every other constructor's dependency too, so a container picks this one.
+        /// </summary>
+        public BillingService(IWmsWorkContext unity, IDbFactory dbFactory = null)
         {
             _unity = unity;
+            _dbFactoryValue = dbFactory;
             _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             _repo = unity.Resolve<CrudRepositoryBase>();

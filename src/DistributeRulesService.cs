@@ -129,7 +129,7 @@ namespace SCM.WMS7.Service
         public List<DistributeRuleQueryDTO> GetDistributeRuleQueryDTOByParam(SearchParameters seachParameters)
         {
             // The "PC" search mode is passed through to the shared query helper unchanged.
-            return _baseDataEx.GetQueryModeList<distribute_rule, DistributeRuleQueryDTO>(seachParameters, searchMode: "PC");
+            return _baseDataEx.GetQueryModeList<distribute_rule, DistributeRuleQueryDTO>(seachParameters, EquipmentType: "PC");
         }
         /// <summary>
         /// 新增数据

@@ -325,6 +325,18 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 分货初始化(单个收货明细)
+        /// </summary>
+        /// <param name="detail">收货明细</param>
+        /// <param name="totalDistributeQty">本次分货总量</param>
+        public void Init(receipt_detail detail, decimal totalDistributeQty)
+        {
+            _receiptDetail = detail;
+            _receiptDetails = new List<receipt_detail> { detail };
+            _totalDistributedQty = totalDistributeQty;
+        }
+
+        /// <summary>
         /// 注册分货规则
         /// </summary>
         /// <param name="distributeRuleId">分货规则ID</param>
@@ -599,6 +611,26 @@ namespace SCM.WMS7.Service
             }
 
             return list;
+        }
+
+        /// <summary>
+        /// 得到入库单历史信息: the registered histories (only the distributed LPN's when
+        /// distributing by LPN), else the received rows of the registered receipt line(s).
+        /// </summary>
+        private List<receipt_detail_history> GetReceiptHistory()
+        {
+            if (ReceiptHistoryData != null)
+            {
+                return DistributebyLpn ? ReceiptHistoryData.Where(n => n.LPN_ID == _distributeLpnId).ToList() : ReceiptHistoryData;
+            }
+            var historyCrud = _unity.Resolve<CrudRepository<receipt_detail_history>>();
+            if (_receiptDetail == null)
+            {
+                var receiptId = _receiptDetails.First().RECEIPT_ID;
+                var lineIds = _receiptDetails.Select(n => n.LINE_ID).ToList();
+                return historyCrud.GetByQuery(n => n.RECEIPT_ID == receiptId && lineIds.Contains(n.RECEIPT_LINE_ID) && n.RECEIVED_QTY > 0);
+            }
+            return historyCrud.GetByQuery(n => n.RECEIPT_ID == _receiptDetail.RECEIPT_ID && n.RECEIPT_LINE_ID == _receiptDetail.LINE_ID && n.RECEIVED_QTY > 0);
         }
 
         /// <summary>
@@ -1657,6 +1689,26 @@ namespace SCM.WMS7.Service
             foreach (var n in receiptDetails)
             {
                 UpdateReceiptStatus(n, isCancel, isComplated, null);
+            }
+        }
+
+        /// <summary>
+        /// 更新入库单明细分货状态: a locked line keeps its status; otherwise a cancel sets New, and a
+        /// distribution sets Complete when completion is asserted or the line is fully received,
+        /// else Processing. The distributed order lines do not change the status.
+        /// </summary>
+        private void UpdateReceiptStatus(receipt_detail detail, bool isCancel, bool? isComplated, List<DistributeDetailQueryDTO> distributedDetails)
+        {
+            if (detail == null || detail.DISTRIBUTE_STATUS_SC == ProcessStatus.Lock)
+            {
+                return;
+            }
+            var status = isCancel ? ProcessStatus.New
+                : (isComplated.GetValueOrDefault() || detail.RECEIPT_STATUS_SC == ReceiptStatus.Received ? ProcessStatus.Complete : ProcessStatus.Processing);
+            if (detail.DISTRIBUTE_STATUS_SC != status)
+            {
+                detail.DISTRIBUTE_STATUS_SC = status;
+                AutoFillModelData(detail);
             }
         }
 

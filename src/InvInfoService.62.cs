@@ -9,7 +9,6 @@ using SCM.Contract.Configration.IService;
 using SCM.Contract.WMS7.IService;
 using SCM.Contract.WebWork;
 using SCM.Contract.WebWork.IService;
-using SCM.WMS7.Mapper;
 using SCM.WMS7.Model;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Query;

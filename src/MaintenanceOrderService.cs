@@ -499,6 +499,101 @@ namespace SCM.WMS7.Service
             this.status = this.GetOrderStatus(orderId, currentStatus);
         }
 
+        public maintenance_order_status GetOrderStatus(string orderId, decimal currentStatus)
+        {
+            return _repo.GetByQuery<maintenance_order_status>(n => n.MAINTENANCE_ORDER_ID == orderId && n.STATUS == currentStatus).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// 保存维护保养单表头：单号为空或不存在时新建，否则修改
+        /// </summary>
+        public MaintenanceOrderEditDTO SaveMaintenanceOrder(MaintenanceOrderEditDTO MaintenanceOrderDto)
+        {
+            if (string.IsNullOrEmpty(MaintenanceOrderDto.MAINTENANCE_ORDER_ID) || this.Get(MaintenanceOrderDto.MAINTENANCE_ORDER_ID) == null)
+            {
+                MaintenanceOrderDto.MAINTENANCE_ORDER_ID = this.Create(MaintenanceOrderDto);
+            }
+            else
+            {
+                this.Edit(MaintenanceOrderDto);
+            }
+            return MaintenanceOrderDto;
+        }
+
+        /// <summary>
+        /// 释放维护保养单明细占用的库存hold（按外部单号+行号找到仍有hold数量的记录）
+        /// </summary>
+        public void UnHold(maintenance_order_detail detail)
+        {
+            var invFunction = _unity.Resolve<Inv.InvFunction>();
+            var holds = _crud.GetByQuery<inv_hold>(q => q.EXTERNAL_ORDER_ID == detail.MAINTENANCE_ORDER_ID && q.EXTERNAL_LINE_ID == detail.LINE_ID && q.HOLD_QTY > 0);
+            foreach (var hold in holds)
+            {
+                var invUnHold = WmsAutoMapper.Mapper.Map<inv_hold, InvHoldEditDTO>(hold);
+                invUnHold.UNHOLD_QTY = hold.HOLD_QTY;
+                invFunction.ExecuteInvUnHold(_unity, _unitofWork, invUnHold, user.UserID, false);
+            }
+        }
+
+        private MaintenanceOrderEditDTO GenerateOrderId(MaintenanceOrderEditDTO order)
+        {
+            if (string.IsNullOrEmpty(order.MAINTENANCE_ORDER_ID))
+            {
+                order.MAINTENANCE_ORDER_ID = _unity.Resolve<NextNumGenService>().GenNextNumStr("maintenance_order", CommonMethod.GetCurrentWhConfig(_unity));
+            }
+            return order;
+        }
+
+        private void SetDefault(MaintenanceOrderEditDTO order)
+        {
+            if (order.MAINTENANCE_ORDER_STATUS_SC == default)
+            {
+                order.MAINTENANCE_ORDER_STATUS_SC = (int)MaintenanceOrderEnum.MaintenanceOrderStatusEnum.CREATE;
+            }
+        }
+
+        private void SetDetailDefault(MaintenanceOrderDetailEditDTO detail)
+        {
+            if (detail.LINE_ID == default)
+            {
+                detail.LINE_ID = this.GenerateDetailMaxLineId();
+            }
+            if (detail.MAINTENANCE_ORDER_STATUS_SC == default)
+            {
+                detail.MAINTENANCE_ORDER_STATUS_SC = (int)MaintenanceOrderEnum.MaintenanceOrderStatusEnum.CREATE;
+            }
+        }
+
+        /// <summary>
+        /// 按系统代码MaintenanceOrderStatus生成订单状态记录，开放步骤记录执行人和时间
+        /// </summary>
+        private void CreateStatus(string orderId)
+        {
+            var whConfig = CommonMethod.GetCurrentWhConfig(_unity);
+            decimal seqNo = 10;
+            foreach (var item in CommonMethod.GetSysCodeDictonary("MaintenanceOrderStatus", _unity))
+            {
+                var orderStatus = new maintenance_order_status
+                {
+                    GUID = CommonMethod.GenerateGUID(),
+                    MAINTENANCE_ORDER_ID = orderId,
+                    SEQ_NO = seqNo,
+                    STATUS = Convert.ToInt32(item.Key),
+                    STATUS_NAME = item.Value,
+                    WH_ID = whConfig?.WH_GID
+                };
+                if (orderStatus.STATUS == (int)MaintenanceOrderEnum.MaintenanceOrderStatusEnum.CREATE)
+                {
+                    orderStatus.EXECUTE_BY = this.user.UserID;
+                    orderStatus.EXECUTE_B_DATE = DateTime.Now;
+                    orderStatus.EXECUTE_E_DATE = DateTime.Now;
+                }
+                BaseService.AutoFillModelData(orderStatus);
+                this.UnitOfWork.Insert(orderStatus);
+                seqNo += 10;
+            }
+        }
+
         #region 订单
         public string Create(MaintenanceOrderEditDTO order)
         {

@@ -5782,9 +5782,6 @@ namespace SCM.Util.Common { }
 namespace SCM.Util.Extensions { }
 namespace SCM.Util.Log { }
 namespace SCM.UtilLibrary.Implements { }
-namespace SCM.Utility { }
-namespace SCM.Utils { }
-namespace SCM.Utils.Common { }
 namespace SCM.WCS.Service.OperatorCommand { }
 namespace SCM.WCS9.Contract.Contract { }
 namespace SCM.WCS9.Contract.IService { }
@@ -9234,13 +9231,6 @@ namespace SCM.WMS7.MVC.Authorities { }
 namespace SCM.WMS7.Mail { }
 namespace SCM.WMS7.MainFlowService { }
 namespace SCM.WMS7.Manager { }
-namespace SCM.WMS7.Mapper { }
-namespace SCM.WMS7.Mapper.Common { }
-namespace SCM.WMS7.Mapper.Excel { }
-namespace SCM.WMS7.Mapper.Excel.BaseInfo { }
-namespace SCM.WMS7.Mapper.Excel.Basic.Cfg { }
-namespace SCM.WMS7.Mapper.Page.BaseInfo { }
-namespace SCM.WMS7.Mapper.Print { }
 namespace SCM.WMS7.MappingProfile { }
 namespace SCM.WMS7.MessageObj { }
 namespace SCM.WMS7.MessageQueue { }
@@ -14140,9 +14130,6 @@ namespace SCM.WMS7.UIDTO.Show { }
 namespace SCM.WMS7.Unims7 { }
 namespace SCM.WMS7.UntilsClass { }
 namespace SCM.WMS7.Util { }
-namespace SCM.WMS7.Utility.Extentions { }
-namespace SCM.WMS7.Utility.Html { }
-namespace SCM.WMS7.Utils.Ext { }
 namespace SCM.WMS7.Utilty.Extensions { }
 namespace SCM.WMS7.VO.SyncApi { }
 namespace SCM.WMS7.Validation.Validation.Schedule { }

@@ -196,6 +196,15 @@ namespace SCM.WMS7.Service
             return str;
         }
 
+        /// <summary>
+        /// 按仓库ID生成单号: the warehouse's configuration is looked up by its WH_GID; an empty
+        /// whid falls back to the session warehouse like a null wh.
+        /// </summary>
+        private string GenNextNumStrInside(string sTableName, string whid)
+        {
+            return GenNextNumStrInside(sTableName, string.IsNullOrEmpty(whid) ? null : CommonMethod.GetWHConfigByWHGID(whid));
+        }
+
         private string GenNextNumStrInside(string sTableName, WHConfigQueryDTO wh = null)
         {
             var nextValue = string.Empty;

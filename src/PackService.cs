@@ -41,6 +41,16 @@ namespace SCM.WMS7.Service
             base.AutoFillModelData(oraModel);
         }
 
+        /// <summary>
+        /// 包装信息修改推送消息: saved with the pack changes, only while PACK_INFO_MODIFY is registered.
+        /// </summary>
+        private void SendSavePackMessage(string packId)
+        {
+            var standardPostEventMessage = _unity.Resolve<Tools.MessageTool>();
+            standardPostEventMessage.RegisterStandardPostEventCode(Tools.StandardPostEventCode.PACK_INFO_MODIFY);
+            standardPostEventMessage.SaveStandardPostEventLog(new { PACK_ID = packId }, packId);
+        }
+
         #endregion
 
         #region 删除

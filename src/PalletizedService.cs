@@ -46,12 +46,32 @@ namespace SCM.WMS7.Service
         private Inbound.InboundCommonMethod _incommonmethod;
         private RoleManage.DTO.WHConfigQueryDTO _whModel;
 
+        public PalletizedService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _sysSetting = new Common.Cache.CacheSysSetting(unity);
+            _inboundFunctiion = unity.Resolve<Inbound.InboundFunction>();
+            _cacheOwner = unity.Resolve<CacheOwnerInfo>();
+            _incommonmethod = unity.Resolve<Inbound.InboundCommonMethod>();
+            _whModel = CommonMethod.GetWh(unity);
+        }
+
         /// <summary>
         /// 自动填充字段
         /// </summary>
         private void AutoFillModelData<T>(T data)
         {
             CommonMethod.AutoFillModelData(data, _unity);
+        }
+
+        /// <summary>
+        /// 记录当前收货单的操作日志
+        /// </summary>
+        private void SaveOperation(string operationName)
+        {
+            _incommonmethod.ReceiptOperation(_order.RECEIPT_ID, string.Empty, operationName, string.Empty, _unity, _unitofWork);
         }
         #region 属性
 

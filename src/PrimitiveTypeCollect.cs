@@ -54,7 +54,7 @@ namespace SCM.WMS7.Service
             {
                 if (Datetime2Type == null)
                 {
-                    Datetime2Type = typeof(MySql.Data.Types.MySqlDateTime);
+                    Datetime2Type = typeof(global::MySql.Data.Types.MySqlDateTime);
                 }
 
                 return Datetime2Type;

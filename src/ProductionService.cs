@@ -51,6 +51,19 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 初始化Unity的各种属性: every dependency comes from the same work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _whModel = WMS7.Service.Common.CommonMethod.GetWh(_unity);
+            _assemblyService = _unity.Resolve<AssemblyService>();
+            _disassemblyService = _unity.Resolve<DisassemblyService>();
+            _vasOrderService = _unity.Resolve<VasOrderService>();
+        }
+
+        /// <summary>
         /// 人工解析条码  一次拣多笔订单
         /// </summary>
         /// <param name="pickDto"></param>

@@ -216,6 +216,142 @@ namespace SCM.WMS7.Service
         /// </summary>
         private List<receipt_process_list> AllProcess => _repo.GetByQuery<receipt_process_list>(q => q.RECEIPT_ID == _order.RECEIPT_ID);
 
+        private IWmsWorkContext _unity;
+        private BaseDataServiceEx _baseDataEx;
+        private WMSCrudRepository _repo;
+        private UnitOfWork<scmwmsContext> _unitofWork;
+        private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
+        private CacheOwnerInfo _cacheOwner;
+        private SCM.WMS7.Service.Common.Cache.CacheSysSetting _sysSetting;
+        private SCM.WMS7.Service.Common.Cache.CacheRuleInfo ruleInfo;
+        private SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData _relatedData;
+        private Inbound.InboundFunction _inboundFunctiion;
+        private Inbound.InboundCommonMethod _incommonmethod;
+        private ReceivingProcessor _receivingProc;
+        private DataFieldModify _dataFieldModify;
+
+        private string _receiptId;
+        private receipt _order;
+        private receipt_udf _udf;
+        private List<receipt_detail> _details;
+        private List<receipt_detail_lot> _detailLots;
+        private List<receipt_detail_udf> _detailUdfs;
+        private List<receipt_equipment_detail> _receiptEquipmentDetails;
+        private List<ReceiptDetailEditDTO> _receiptDetails;
+        private List<receipt_detail_history> _receiptDetailHistories;
+        private SCM.WMS7.DTO.SystemSetting.PDASetting.ExtendInfoSetting<ReceiptDetailHistoryQueryDTO> _receiptDetailHistoryQueryExtendInfo;
+        private receipt_detail_history _rdh;
+        private List<billing_payable> _payables;
+        private List<billing_receivable> _receivables;
+        private bool _isPalletized;
+        private List<string> _nowReceivingOrderIds;
+        private List<receipt_detail_history> receivingInfo;
+
+        public ReceiptService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity)
+        {
+            _baseDataEx = baseDataEx;
+            _unity = unity;
+            _repo = unity.Resolve<WMSCrudRepository>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _cacheOwner = unity.Resolve<CacheOwnerInfo>();
+            _sysSetting = new SCM.WMS7.Service.Common.Cache.CacheSysSetting(unity);
+            ruleInfo = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheRuleInfo>();
+            _relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+            _inboundFunctiion = unity.Resolve<Inbound.InboundFunction>();
+            _incommonmethod = unity.Resolve<Inbound.InboundCommonMethod>();
+        }
+
+        /// <summary>
+        /// 收货处理器(首次使用时从工作上下文取得)
+        /// </summary>
+        private ReceivingProcessor receivingProc => _receivingProc ??= _unity.Resolve<ReceivingProcessor>();
+
+        private receipt Get(string receiptId)
+        {
+            return _repo.GetByID<receipt>(receiptId);
+        }
+
+        /// <summary>The transport row of the current receipt.</summary>
+        private receipt_transport GetTransport()
+        {
+            return _repo.GetByID<receipt_transport>(_order.RECEIPT_ID);
+        }
+
+        /// <summary>The trade partner row of the current receipt.</summary>
+        private receipt_trade_partner GetTradePartner()
+        {
+            return _repo.GetByID<receipt_trade_partner>(_order.RECEIPT_ID);
+        }
+
+        /// <summary>The arrival row of the current receipt.</summary>
+        private receipt_arrival GetArrival()
+        {
+            return _repo.GetByID<receipt_arrival>(_order.RECEIPT_ID);
+        }
+
+        /// <summary>
+        /// The lines of the current receipt, read on first use; Split hands the loaded lines to its clone.
+        /// </summary>
+        public List<receipt_detail> Details
+        {
+            get { return _details ??= _repo.GetByQuery<receipt_detail>(n => n.RECEIPT_ID == _order.RECEIPT_ID); }
+            private set { _details = value; }
+        }
+
+        /// <summary>The id of the receipt loaded by Init.</summary>
+        public string ReceiptId => _order?.RECEIPT_ID;
+
+        /// <summary>The lines of the receipt loaded by Init.</summary>
+        public List<receipt_detail> ReceiptDetailData => Details;
+
+        /// <summary>根据单号获取入库信息</summary>
+        public List<ReceiptQueryDTO> GetReceipts(List<string> Ids)
+        {
+            return WmsAutoMapper.Mapper.Map<List<v_receipt_list>, List<ReceiptQueryDTO>>(_repo.GetByQuery<v_receipt_list>(n => Ids.Contains(n.RECEIPT_ID), true, true));
+        }
+
+        /// <summary>根据单号获取入库明细</summary>
+        public List<ReceiptDetailQueryDTO> GetReceiptDetailsByIds(List<string> Ids)
+        {
+            return WmsAutoMapper.Mapper.Map<List<v_receipt_detail_list>, List<ReceiptDetailQueryDTO>>(_repo.GetByQuery<v_receipt_detail_list>(n => Ids.Contains(n.RECEIPT_ID), true, true));
+        }
+
+        public List<ReceiptTradePartnerQueryDto> GetReceiptTradePartnerQueryByParam(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<receipt_trade_partner, ReceiptTradePartnerQueryDto>(seachParameters);
+        }
+
+        public receipt_detail_udf GetReceiptDetailUdf(string receiptId, decimal lineId)
+        {
+            return _repo.GetByID<receipt_detail_udf>(receiptId, lineId);
+        }
+
+        public receipt_detail_lot GetReceiptDetailLot(string receiptId, decimal lineId)
+        {
+            return _repo.GetByID<receipt_detail_lot>(receiptId, lineId);
+        }
+
+        public List<receipt_equipment_detail> GetReceiptEquipmentDetails(List<string> receiptIds)
+        {
+            return _repo.GetByQuery<receipt_equipment_detail>(n => receiptIds.Contains(n.RECEIPT_ID));
+        }
+
+        /// <summary>
+        /// The process row of the current receipt (null while no receipt is loaded).
+        /// </summary>
+        private receipt_process Process => _order == null ? null : _repo.GetByID<receipt_process>(_order.RECEIPT_ID);
+
+        private List<receipt_detail_lot> DetailLots => _detailLots ??= _repo.GetByQuery<receipt_detail_lot>(n => n.RECEIPT_ID == _order.RECEIPT_ID);
+
+        private List<receipt_equipment_detail> ReceiptEquipmentDetails => _receiptEquipmentDetails ??= _repo.GetByQuery<receipt_equipment_detail>(n => n.RECEIPT_ID == _order.RECEIPT_ID);
+
+        /// <summary>
+        /// The udf row of the current receipt, read on first use (reset to null when another receipt
+        /// is loaded, or set to the row just created).
+        /// </summary>
+        private receipt_udf Udf => _udf ??= _repo.Get<receipt_udf>(n => n.RECEIPT_ID == _order.RECEIPT_ID);
+
         private List<ReceiptDetailEditDTO> ReceiptDetails
         {
             get

@@ -92,6 +92,44 @@ namespace SCM.WMS7.Service
         ILoadDataProvide dataProvide;
         #endregion
 
+        /// <summary>
+        /// Every dependency comes from the same work context, so they share its unit of work and warehouse.
+        /// </summary>
+        public ReviewService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitOfWork = _punitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _shippingOrderCrud = unity.Resolve<CrudRepository<shipping_order>>();
+            _shippingProcessCrud = unity.Resolve<CrudRepository<shipping_process>>();
+            _shippingProcessListCrud = unity.Resolve<CrudRepository<shipping_process_list>>();
+            _shippingTradePartnerCrud = unity.Resolve<CrudRepository<shipping_trade_partner>>();
+            _shippingOrderDetailCrud = unity.Resolve<CrudRepository<shipping_order_detail>>();
+            _shippingContainerFBCrud = unity.Resolve<CrudRepository<shipping_container_fbdetail>>();
+            _shippingPickDetailCrud = unity.Resolve<CrudRepository<shipping_pick_detail>>();
+            _skuBarcodeCrud = unity.Resolve<CrudRepository<sku_barcode>>();
+            _skuBarcodeListCrud = unity.Resolve<CrudRepository<sku_barcode_list>>();
+            _skuCrud = unity.Resolve<CrudRepository<sku>>();
+            _shippingPackingCrud = unity.Resolve<CrudRepository<shipping_packing>>();
+            _shippingPackingDetailCrud = unity.Resolve<CrudRepository<shipping_packing_detail>>();
+            _shippingPackingDetailListCrud = unity.Resolve<CrudRepository<shipping_packing_detail_list>>();
+            _customeruCrud = unity.Resolve<CrudRepository<customer>>();
+            _cartonCrud = unity.Resolve<CrudRepository<carton>>();
+            _cartonConstraintCrud = unity.Resolve<CrudRepository<carton_constraint>>();
+            _ownerCrud = unity.Resolve<CrudRepository<owner>>();
+            _waveDetailCrud = unity.Resolve<CrudRepository<wave_detail>>();
+            _shippingPrintRecordCrud = unity.Resolve<CrudRepository<shipping_print_record>>();
+            _printPointDetailCrud = unity.Resolve<CrudRepository<print_point_detail>>();
+            _carrierCrud = unity.Resolve<CrudRepository<carrier>>();
+            _lotattributeCrud = unity.Resolve<CrudRepository<lot_attribute>>();
+            _ofunction = unity.Resolve<OutboundFunction>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _oudboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _user = UserContext.GetLoginUser();
+            _userssid = UserContext.GetUserSessionID();
+            _wh = CommonMethod.GetWh(unity);
+        }
+
         #region 重写方法
         /// <summary>
         /// Fields are filled from the work context first, then by the base service.
@@ -100,6 +138,14 @@ namespace SCM.WMS7.Service
         {
             CommonMethod.AutoFillModelData(oraModel, _unity);
             base.AutoFillModelData((object)oraModel);
+        }
+
+        /// <summary>
+        /// 出库单更新后填充必要字段 (the tracked orders are saved with the next commit)
+        /// </summary>
+        public void ShippingOrderAutoFillModelData(List<string> shippingOrderIds)
+        {
+            _repo.GetByIDs<shipping_order>(x => x.SHIPPING_ORDER_ID, shippingOrderIds).ForEach(order => AutoFillModelData(order));
         }
 
         #endregion

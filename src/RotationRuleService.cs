@@ -164,6 +164,21 @@ namespace SCM.WMS7.Service
             }
             _unitofWork.Commit(true);
         }
+        /// <summary>
+        /// 保存分组的库存过滤条件: the group line's filters are replaced by the given ones.
+        /// </summary>
+        private void CreateGroupInvFilter(rotation_rule_group group, List<RotationRuleGroupInvFilterQueryDTO> invFilters)
+        {
+            _repo.Delete<rotation_rule_group_inv_filter>(x => x.ROTATION_RULE_ID == group.ROTATION_RULE_ID && x.LINE_ID == group.LINE_ID);
+            foreach (var invFilter in invFilters ?? new List<RotationRuleGroupInvFilterQueryDTO>())
+            {
+                var filter = WmsAutoMapper.Mapper.Map<RotationRuleGroupInvFilterQueryDTO, rotation_rule_group_inv_filter>(invFilter);
+                filter.ROTATION_RULE_ID = group.ROTATION_RULE_ID;
+                filter.LINE_ID = group.LINE_ID;
+                base.AutoFillModelData(filter);
+                _repo.Insert(filter);
+            }
+        }
         private Dictionary<string, string> GetGroupFields(RotationRuleGroupEditDTO groupDto)
         {
             // GROUP_FIELD is a comma-separated list; empty entries and repeats are dropped. Names

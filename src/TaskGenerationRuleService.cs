@@ -13,7 +13,6 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ExceptionEx = Quantum.FrameWorkCore.ExceptionEx;
 
 namespace SCM.WMS7.Service
 {

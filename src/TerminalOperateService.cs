@@ -33,6 +33,18 @@ namespace SCM.WMS7.Service
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
 
         /// <summary>
+        /// 填充审计字段用的服务基类(首次使用时创建)
+        /// </summary>
+        private Quantum.FrameWorkCore.BaseClass.Service.BaseService FillService => baseService ??= new Quantum.FrameWorkCore.BaseClass.Service.BaseService();
+
+        public TerminalOperateService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
+        /// <summary>
         /// 新建终端操作
         /// </summary>
         public string Create(TerminalOperateEditDTO record)

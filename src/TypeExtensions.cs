@@ -42,5 +42,13 @@ namespace SCM.WMS7.Service
 
             return null;
         }
+
+        /// <summary>
+        /// 判断类型是否为DateTime类型(含可空)
+        /// </summary>
+        public static bool IsDateTime(this Type type)
+        {
+            return Common.Utility.IsDateTime(type);
+        }
     }
 }

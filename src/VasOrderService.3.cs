@@ -205,6 +205,16 @@ namespace SCM.WMS7.Service
         #region 自定义方法
 
         /// <summary>
+        /// 获取VAS工单明细: all lines of the order when lineIds is null, else only the listed lines.
+        /// </summary>
+        private List<Model.Models.vas_order_detail> GetVasOrderDetails(string vasOrderId, List<decimal> lineIds = null)
+        {
+            return lineIds == null
+                ? _repo.GetByQuery<Model.Models.vas_order_detail>(n => n.VAS_ORDER_ID == vasOrderId)
+                : _repo.GetByQuery<Model.Models.vas_order_detail>(n => n.VAS_ORDER_ID == vasOrderId && lineIds.Contains(n.LINE_ID));
+        }
+
+        /// <summary>
         /// 获取VAS工单
         /// </summary>
         private Model.Models.vas_order GetVasOrderById(string vasOrderId)

@@ -68,6 +68,30 @@ namespace SCM.WMS7.Service
         private CrudRepository<import_setting> _importsettingCrud;
 
         /// <summary>
+        /// Every dependency comes from the same work context, so they share its unit of work and warehouse.
+        /// </summary>
+        public VasOrderService(IWmsWorkContext unity) : base(unity)
+        {
+            _unity = unity;
+            _unitOfWork = unity.Resolve<WMSUnitOfWork>();
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _repo = unity.Resolve<WMSCrudRepository>();
+            _invcommonMethod = _invCommonMethod = unity.Resolve<InvCommonMethod>();
+            _nextNumService = unity.Resolve<NextNumGenService>();
+            _user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            _invFunction = unity.Resolve<InvFunction>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _invTransRecord = unity.Resolve<InvTransRecord>();
+            _importsettingdetailCrud = unity.Resolve<CrudRepository<import_setting_detail>>();
+            _importsettingCrud = unity.Resolve<CrudRepository<import_setting>>();
+            _wh = CommonMethod.GetWh(unity);
+            _requirementService = unity.Resolve<IManufactureRequiredService>();
+            _planService = unity.Resolve<IManufacturePlanService>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+            vasOrderRelatedData = unity.Resolve<IVasOrderRelatedData>();
+        }
+
+        /// <summary>
         /// 当前登录用户
         /// </summary>
         public DTO_LOGIN_USER_INFO LoginUser

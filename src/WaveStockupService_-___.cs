@@ -20,7 +20,6 @@ using AutoMapper;
 using SCM.Contract.WMS7.IService;
 using Quantum.Framework.Core.Extension;
 using Quantum.FrameWorkCore.ExceptionEx;
-using SCM.WMS7.Utils.Ext;
 using SCM.WMS7.DTO.Main;
 using SCM.WMS7.DTO.Api;
 using SCM.WebUI.ViewModel;

@@ -723,5 +723,13 @@ namespace SCM.WMS7.Service.Billing
         {
             return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<billing_pay_statement, SCM.WMS7.DTO.Query.BillingPayStatementQueryDTO>(seachParameters);
         }
+
+        /// <summary>
+        /// 生成结算单号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("BILLING_PAY_STATEMENT");
+        }
     }
 }

@@ -1047,5 +1047,13 @@ namespace SCM.WMS7.Service.Billing
         {
             return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<billing_rec_statement, SCM.WMS7.DTO.Query.BillingRecStatementQueryDTO>(seachParameters);
         }
+
+        /// <summary>
+        /// 生成结算单号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("BILLING_REC_STATEMENT");
+        }
     }
 }

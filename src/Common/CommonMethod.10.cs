@@ -440,11 +440,11 @@ namespace SCM.WMS7.Service.Common
         /// <summary>
         /// 按条件构造查询条件: the first page of at most queryCount rows matching every item.
         /// </summary>
-        public static SearchParameters BuildSearchParameters(int queryCount, params ConditionItem[] parameters)
+        public static SearchParameters BuildSearchParameters(int? queryCount, params ConditionItem[] parameters)
         {
             var result = new SearchParameters();
             result.PageInfo.CurrentPage = 1;
-            result.PageInfo.PageSize = queryCount;
+            result.PageInfo.PageSize = queryCount ?? 9999;
             result.QueryModel.Items.AddRange(parameters);
             return result;
         }

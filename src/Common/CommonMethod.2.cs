@@ -464,6 +464,19 @@ namespace SCM.WMS7.Service.Common
         /// <param name="NotNullUpdate">非空数据才做更新</param>
         /// <param name="isZeroMap">仅当值为0进行映射</param>
         /// <returns>带入映射方案后的实体</returns>
+        /// <summary>
+        /// Maps t1 onto t2 like MapData, leaving the listed properties of t2 as they were.
+        /// </summary>
+        public static T2 MapData<T1, T2>(T1 t1, T2 t2, string[] ignoreFields)
+            where T2 : new()
+        {
+            var kept = (ignoreFields ?? new string[0]).Select(n => typeof(T2).GetProperty(n)).Where(n => n != null && n.CanWrite)
+                .Select(n => new { Property = n, Value = n.GetValue(t2) }).ToList();
+            MapData(t1, t2);
+            kept.ForEach(n => n.Property.SetValue(t2, n.Value));
+            return t2;
+        }
+
         public static T2 MapData<T1, T2>(T1 t1, T2 t2, Dictionary<string, string> convertDic = null, string savetype = "", bool IsSavetypeForward = false, bool IsforceSavetype = false, bool NotNullUpdate = true, bool isZeroMap = false)
             where T2 : new()
         {

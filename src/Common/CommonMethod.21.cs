@@ -239,9 +239,26 @@ namespace SCM.WMS7.Service.Common
         /// <param name="isauto">是否自动添加时间和操作人</param>
         /// <param name="isconvertnull">是否转换NULL为空字符</param>
         /// <param name="operateInfo">制单人信息</param>
-        public static void AutoFillModelData<T>(T oraModel, IWmsWorkContext unity, bool isauto = true, bool isconvertnull = true, OperateInfo operateInfo = null)
+        /// <param name="autoCreated">with isauto: stamp the created-by/at fields</param>
+        /// <param name="autoModified">with isauto: stamp the modified-by/at fields</param>
+        public static void AutoFillModelData<T>(T oraModel, IWmsWorkContext unity, bool isauto = true, bool isconvertnull = true, OperateInfo operateInfo = null, bool autoCreated = true, bool autoModified = true)
         {
-            if (isauto)
+            if (isauto && !(autoCreated && autoModified))
+            {
+                // Only the requested audit fields are stamped.
+                var userId = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.UserID;
+                if (autoCreated)
+                {
+                    BaseService.CheckAndSetPropertyValue(oraModel, "CREATED_DATE", DateTime.Now);
+                    BaseService.CheckAndSetPropertyValue(oraModel, "CREATED_BY", userId);
+                }
+                if (autoModified)
+                {
+                    BaseService.CheckAndSetPropertyValue(oraModel, "UPDATED_DATE", DateTime.Now);
+                    BaseService.CheckAndSetPropertyValue(oraModel, "UPDATED_BY", userId);
+                }
+            }
+            else if (isauto)
             {
                 // Base audit fields are filled before the other steps, so the warehouse and
                 // creator values set later overwrite anything it put there.
@@ -591,6 +608,11 @@ namespace SCM.WMS7.Service.Common
         public static void SetConvertWhModel(WHConfigQueryDTO wh)
         {
             SetConvertWhModel(GetConvertWhModel(wh));
+        }
+
+        public static void SetConvertWhModel(IWmsWorkContext context)
+        {
+            SetConvertWhModel(GetWh(context));
         }
 
         public static T GetPerRequestData<T>(string key) where T : class

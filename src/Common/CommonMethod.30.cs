@@ -26,7 +26,7 @@ using Quantum.FrameWorkCore.DynamicSearch.Model;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Extensions;
 using SCM.WMS7.DTO.Enum.SysModule;
-using Module = SCM.WMS7.DTO.Enum.Module;
+using Module = SCM.WMS7.DTO.Enum.SysModule.Module;
 
 namespace SCM.WMS7.Service.Common
 {
@@ -397,7 +397,7 @@ namespace SCM.WMS7.Service.Common
                 List<SCM.WMS7.DTO.Query.CloseOrderSettingDTO> list = JsonConvert.DeserializeObject<List<SCM.WMS7.DTO.Query.CloseOrderSettingDTO>>(comment);
                 if (list == null || list.Count == 0) return result;
 
-                result = list.FirstOrDefault(c => c.Module == module);
+                result = list.FirstOrDefault(c => c.Module == module.ToString());
             }
             catch (Exception ex)
             {

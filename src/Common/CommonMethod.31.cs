@@ -567,10 +567,10 @@ namespace SCM.WMS7.Service.Common
             {
                 bool IsIgnore = false;
 
-                object[] objAttrs = enumType.GetField(name).GetCustomAttributes(typeof(Contract.Common.WMS7.Other.EnumAttribute), true);
+                object[] objAttrs = enumType.GetField(name).GetCustomAttributes(typeof(SCM.Contract.Common.WMS7.Other.EnumAttribute), true);
                 if (objAttrs != null && objAttrs.Length > 0)
                 {
-                    IsIgnore = (objAttrs[0] as Contract.Common.WMS7.Other.EnumAttribute).IsIgnore;
+                    IsIgnore = (objAttrs[0] as SCM.Contract.Common.WMS7.Other.EnumAttribute).IsIgnore;
                 }
                 else
                 {

@@ -9,6 +9,7 @@ using Quantum.FrameWorkCore.CommonModels;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
+using SysModule = SCM.WMS7.DTO.Enum.SysModule;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using static Quantum.FrameWorkCore.WebUI.C;

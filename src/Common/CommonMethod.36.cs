@@ -546,7 +546,7 @@ namespace SCM.WMS7.Service.Common
 
 
         public static void Delete(IWmsWorkContext unity, Dictionary<Type, string> typeDic,
-            object[] vals)
+            params object[] vals)
         {
             var uof = unity.Resolve<UnitOfWork<scmwmsContext>>();
             foreach (var t in typeDic)
@@ -724,6 +724,21 @@ namespace SCM.WMS7.Service.Common
     /// </summary>
     /// <typeparam name="T">根据当前指定类型DTO</typeparam>
     /// <param name="Dto"></param>
+        /// <summary>
+        /// Sets the named properties of obj back to their default (null or 0).
+        /// </summary>
+        public static void ClearProperties<T>(T obj, params string[] fields)
+        {
+            foreach (var field in fields ?? new string[0])
+            {
+                var property = obj?.GetType().GetProperty(field);
+                if (property != null && property.CanWrite)
+                {
+                    property.SetValue(obj, property.PropertyType.IsValueType ? Activator.CreateInstance(property.PropertyType) : null);
+                }
+            }
+        }
+
         public static void ClearInDtoUserInfo<T>(T Dto)
         {
             ClearInDtoUserInfo(Dto, typeof(T));

@@ -491,5 +491,36 @@ namespace SCM.WMS7.Service.Common
             #endregion
             return lot;
         }
+
+        /// <summary>
+        /// Sets one template attribute on a new lot: the record's value first (with saveToVal also
+        /// null/empty values), else the template's inbound default when the lot still has none.
+        /// </summary>
+        private static void SetLotAttributeValue<T>(T objModel, System.Reflection.PropertyInfo customItem, System.Reflection.PropertyInfo lotItem, lot_template_detail templateItem, lot_attribute lot, bool saveToVal)
+        {
+            if (lotItem == null)
+            {
+                return;
+            }
+            if (customItem != null)
+            {
+                var val = customItem.GetValue(objModel);
+                if (saveToVal)
+                {
+                    lotItem.SetValue(lot, val);
+                }
+                else if (val != null && !string.IsNullOrEmpty(val.ToString())
+                    && (!(customItem.PropertyType == typeof(int) || customItem.PropertyType == typeof(int?) || customItem.PropertyType == typeof(decimal?) || customItem.PropertyType == typeof(decimal)) || decimal.Parse(val.ToString()) != decimal.Zero))
+                {
+                    lotItem.SetValue(lot, val);
+                }
+            }
+            var current = lotItem.GetValue(lot);
+            if ((current == null || string.IsNullOrEmpty(current.ToString())) && !string.IsNullOrEmpty(templateItem.LOT_ATTR_DEFAULT_IN))
+            {
+                var converter = System.ComponentModel.TypeDescriptor.GetConverter(lotItem.PropertyType);
+                lotItem.SetValue(lot, converter.ConvertFrom(templateItem.LOT_ATTR_DEFAULT_IN));
+            }
+        }
     }
 }

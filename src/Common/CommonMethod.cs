@@ -257,7 +257,7 @@ namespace SCM.WMS7.Service.Common
         /// 若没有新增权限 不可新增
         /// 若没有修改权限 将不能修改的字段恢复
         /// </summary>
-        public static object CheckUpdateData(string checktype, import_setting importsetting, object item, object model)
+        public static object CheckUpdateData(string checktype, import_setting importsetting, object item = null, object model = null)
         {
             if (importsetting == null)
             {

@@ -45,9 +45,10 @@ namespace SCM.WMS7.Service.Common
         public static T ConvertNULL<T>(this T model, bool isInputLpnCase = true) => CommonMethod.ConvertNULL(model, isInputLpnCase);
 
         public static T2 MapData<T1, T2>(this T1 t1, T2 t2, Dictionary<string, string> convertDic = null, string savetype = "", bool IsSavetypeForward = false, bool IsforceSavetype = false, bool NotNullUpdate = true, bool isZeroMap = false)
+            where T2 : new()
             => CommonMethod.MapData(t1, t2, convertDic, savetype, IsSavetypeForward, IsforceSavetype, NotNullUpdate, isZeroMap);
 
-        public static string GenerateUniqueKey<T>(this T obj, params string[] fields) => CommonMethod.GenerateUniqueKey(obj, fields);
+        public static string GenerateUniqueKey<T>(this T obj, params string[] fields) where T : class => CommonMethod.GenerateUniqueKey(obj, fields);
 
         public static string GenerateUniqueKey(this string[] keyList) => CommonMethod.GenerateUniqueKey(keyList);
 
@@ -72,6 +73,37 @@ namespace SCM.WMS7.Service.Common
         public static string CoventLoc2DbValue(this string loc, IWmsWorkContext unity) => CommonMethod.CoventLoc2DbValue(loc, unity);
 
         public static string ConvertSkuOwner(this string ownerId, IWmsWorkContext unity) => CommonMethod.ConvertSkuOwner(ownerId, unity);
+
+        public static T MapData<T>(this object t1, T t2, Dictionary<string, string> convertDic = null, string savetype = "", bool IsSavetypeForward = false, bool IsforceSavetype = false, bool NotNullUpdate = true, bool isZeroMap = false)
+            where T : new()
+            => CommonMethod.MapData<object, T>(t1, t2, convertDic, savetype, IsSavetypeForward, IsforceSavetype, NotNullUpdate, isZeroMap);
+
+        public static List<string> GetValueIsNotNullFields<T, TCheck>(this T dto, params string[] primaryNames) where T : new() => CommonMethod.GetValueIsNotNullFields<T, TCheck>(dto, primaryNames);
+
+        public static void ClearInDtoUserInfo<T>(this T dto) => CommonMethod.ClearInDtoUserInfo(dto);
+
+        public static bool DTOValueIsNull<T>(this T dto, params string[] primaryNames) where T : new() => CommonMethod.DTOValueIsNull(dto, primaryNames);
+
+        public static void ClearProperties<T>(this T obj, params string[] fields) => CommonMethod.ClearProperties(obj, fields);
+
+        public static void UpdateQty<T>(this T t1, decimal qty, params string[] keywordFields) => CommonMethod.UpdateQty(t1, qty, keywordFields);
+
+        public static T SaveDtoInfoPIM<T>(this T dtoModel, string orderType, string ownerId, string processType, Dictionary<string, string> fields, bool isInsert) => CommonMethod.SaveDtoInfoPIM(dtoModel, orderType, ownerId, processType, fields, isInsert);
+
+        public static void SetDefaultValueForNoCopy<T>(this T obj) where T : class => CommonMethod.SetDefaultValueForNoCopy(obj);
+
+        public static void BatchFillValue<T>(this T dto, Dictionary<string, string> items, string prefix = "") => CommonMethod.BatchFillValue(dto, items, prefix);
+
+        /// <summary>
+        /// The name in the naming <paramref name="to"/> (default snake): a snake target takes a
+        /// Pascal name, any other target a snake name.
+        /// </summary>
+        public static string MapField(this string name, SCM.WMS7.DTO.Enum.NamedMethod to = SCM.WMS7.DTO.Enum.NamedMethod.Underscore)
+        {
+            var from = to == SCM.WMS7.DTO.Enum.NamedMethod.Underscore || to == SCM.WMS7.DTO.Enum.NamedMethod.Snake || to == SCM.WMS7.DTO.Enum.NamedMethod.Captain2
+                ? SCM.WMS7.DTO.Enum.NamedMethod.Pascal : SCM.WMS7.DTO.Enum.NamedMethod.Snake;
+            return Utility.MapField(name, from, to);
+        }
 
         public static WHConfigQueryDTO GetConvertWhModel(this Quantum.FrameWorkCore.CommonModels.DTO_WMS_WAREHOUSE_INFO whModel) => CommonMethod.GetConvertWhModel(whModel);
 

@@ -765,7 +765,7 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         /// <param name="dtoType"></param>
         /// <returns></returns>
-        public static Dictionary<string, string> GetTableColumnByEditDTO(Type dtoType, bool useUdfResource, bool isFilterKeywordFields = true, params string[] excludeCoulums)
+        public static Dictionary<string, string> GetTableColumnByEditDTO(Type dtoType, bool useUdfResource = false, bool isFilterKeywordFields = true, params string[] excludeCoulums)
         {
             var keywordFieldType = new Type[] { Utility.DecimalType, Utility.NullableDecimalType };
             // Case-sensitive match on the CLR type name. Only a type named exactly

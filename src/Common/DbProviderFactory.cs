@@ -11,7 +11,7 @@ namespace SCM.WMS7.Service.Common
         {
             if (_db.IsMySql())
             {
-                return new MySql.Data.MySqlClient.MySqlParameter(name, val);
+                return new global::MySql.Data.MySqlClient.MySqlParameter(name, val);
             }
             return null;
         }

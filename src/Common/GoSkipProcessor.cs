@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.Common
                 }
                 if (skipSetting.DirectionType != null)
                 {
-                    field = DTO.ConvertValue.Utility.MapField(field, DTO.Enum.NamedMethod.Snake, DTO.Enum.NamedMethod.Pascal);
+                    field = SCM.WMS7.Service.Common.Utility.MapField(field, SCM.WMS7.DTO.Enum.NamedMethod.Snake, SCM.WMS7.DTO.Enum.NamedMethod.Pascal);
                 }
 
                 var fieldInfo = typeof(T).GetProperty(field);

@@ -196,6 +196,16 @@ namespace SCM.WMS7.Service.Common
             return (Details as List<sys_code_detail>)?? Details.ToList();
         }
 
+        /// <summary>
+        /// The current type's row for the code, read from the database rather than the cache.
+        /// </summary>
+        public sys_code_detail GetDBDetail(string code)
+        {
+            return (_unity ?? Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>())
+                .Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .Get<sys_code_detail>(n => n.SYS_CODE_TYPE == _type && n.SYS_CODE == code, true);
+        }
+
         public sys_code_detail GetDetail(string code)
         {
             return this.Details.FirstOrDefault(n => n.SYS_CODE == code);

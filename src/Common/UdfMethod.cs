@@ -39,7 +39,7 @@ namespace SCM.WMS7.Service.Common
             if (udfProperty != null && UserContext.IsLogin())
             {
                 //DFModel程序集简称 
-                var ormModelType = Base.GetOraModelAssemblyByShort(typeof(TDestination));
+                var ormModelType = Quantum.FrameWorkCore.WebUI.Base.GetOraModelAssemblyByShort(typeof(TDestination));
                 // The key is the entity keys concatenated with no separator, so composite keys
                 // such as ("1","23") and ("12","3") both give "123".
                 var primaryKeyString = GetPrimaryKeyString<TSource, TDestination>(srcModel, dataContext);
@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.Common
             if (udfProperty != null && UserContext.IsLogin())
             {
                 //DFModel程序集简称 
-                var ormModelType = Base.GetOraModelAssemblyByShort(typeof(TDestination));
+                var ormModelType = Quantum.FrameWorkCore.WebUI.Base.GetOraModelAssemblyByShort(typeof(TDestination));
                 var searchParam = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters
                 {
                     PageInfo = new PageInfo
@@ -133,7 +133,7 @@ namespace SCM.WMS7.Service.Common
                 var ttid = UserContext.GetLoginUser().TTID;
                 if (udfRecords != null && udfRecords.Any())
                 {
-                    string ormModelType = Base.GetOraModelAssemblyByShort(typeof(TDestination));
+                    string ormModelType = Quantum.FrameWorkCore.WebUI.Base.GetOraModelAssemblyByShort(typeof(TDestination));
                     // Blank values are dropped before saving. Two records whose set lines share a
                     // name make ToDictionary throw.
                     var udfData = udfRecords.Where(x => !string.IsNullOrEmpty(x.RecordValue)).ToDictionary(udfRecord => udfRecord.SetLine.Name, udfRecord => udfRecord.RecordValue);

@@ -29,6 +29,14 @@ namespace SCM.WMS7.Service.Common
 {
     public class Utility
     {
+        /// <summary>
+        /// Rewrites a property name from one naming to another (snake SHIPPING_ORDER_ID, Pascal
+        /// ShippingOrderId).
+        /// </summary>
+        public static string MapField(string name, SCM.WMS7.DTO.Enum.NamedMethod from, SCM.WMS7.DTO.Enum.NamedMethod to)
+        {
+            return SCM.WMS7.DTO.AutoMapper.MapName(name, from, to);
+        }
        
 
         /// <summary>

@@ -57,6 +57,7 @@ using System.Linq;
 using System.Web;
 using SCM.WMS7.Service.Common.ApplicationService.AppService;
 using Quantum.Framework.Core.Bll;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

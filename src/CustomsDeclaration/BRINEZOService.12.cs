@@ -36,6 +36,7 @@ using System.Collections.Concurrent;
 using SCM.Contract.Cloud;
 using Microsoft.AspNetCore.Http;
 using Quantum.WMS7.Service.Report;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

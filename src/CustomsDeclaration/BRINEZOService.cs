@@ -33,6 +33,8 @@ using SCM.WMS7.DTO.Api;
 using System.Text;
 using Quantum.FrameWorkCore.UserSession;
 using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
+using ManualStockGenStockDataProcess = SCM.WMS7.Service.CustomsDeclaration.BRINEZO.ManualStockGenStockDataProcess;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

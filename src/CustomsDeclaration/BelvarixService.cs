@@ -39,6 +39,7 @@ using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.CustomsDeclaration.Belvarix;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

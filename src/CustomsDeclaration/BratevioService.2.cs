@@ -346,7 +346,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // The OTR_ prefix matches the order's UDF column names, such as OTR_UDF7.
                     order.Extend(udfSetting, "OTR_");
                 }
-                _unity.Resolve<InvOtransferAppService>().Commit(null);
+                _unity.Resolve<InvOtransferAppService>().Commit((Action)null);
             }
         }
 

@@ -13,6 +13,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class CFBService : Common.ApplicationService.AppServiceBase
     {
+        public CFBService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unitOfWork;
+        }
+
         /// <summary>
         /// 获取订单移动任务拣货中的lot信息
         /// </summary>

@@ -294,5 +294,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(string.Format(C.R("{0}[{1}]{2}不存在或已删除"), C.R("QUALITY_ID"), id, C.R("GUID")));
             }
         }
+
+        /// <summary>
+        /// 没有质检单号时生成
+        /// </summary>
+        private DTO.Edit.QualityEditDTO GenerateOrderId(DTO.Edit.QualityEditDTO quality)
+        {
+            if (string.IsNullOrEmpty(quality.QUALITY_ID))
+            {
+                quality.QUALITY_ID = unity.Resolve<NextNumGenService>().GenNextNumStr("QUALITY", CommonMethod.GetCurrentWhConfig(unity));
+            }
+            return quality;
+        }
     }
 }

@@ -51,6 +51,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -80,6 +80,7 @@ using SCM.WMS7.Service.Inv;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

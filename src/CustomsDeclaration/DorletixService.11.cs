@@ -30,6 +30,9 @@ using SCM.Common.Service.Email;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.EFEx;
 using Microsoft.EntityFrameworkCore;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

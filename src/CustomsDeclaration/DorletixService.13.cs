@@ -28,6 +28,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -29,6 +29,7 @@ using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Tools;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -1550,6 +1551,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 throw new Exception($"订单{externalOrderId}对应明细除拣货、部分发货、发货状态之外，还包含其它状态明细，不允许处理");
             }
+        }
+
+        /// <summary>
+        /// Auto-commit is turned off so the caller's single commit covers all processor work.
+        /// </summary>
+        private void InitProcess(OutboundFlowAbstratorProcessor processor, ShippingOrderOptions options)
+        {
+            var cacheOrderData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            processor.DisabledAutoCommit();
+            processor.SetRelatedData(cacheOrderData);
+            processor.SetOptions(options);
+            processor.IsUsedNewUpdateOrder = true;
         }
 
         /// <summary>

@@ -52,6 +52,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class EVMENIXService : AppServiceBase
     {
+        public EVMENIXService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+        }
+
+        private CrudRepositoryBase repo => this.Unity.Resolve<CrudRepositoryBase>();
+
         /// <summary>
         /// 判断门店总拣标签是否有对应门店拣货任务，有正常拣，没有报错
         /// </summary>

@@ -44,6 +44,7 @@ using SCM.WMS7.Service.Pda;
 using System.Linq.Expressions;
 using SCM.WMS7.DTO.BatchTransfer.Commodity;
 using Module = SCM.WMS7.DTO.Enum.Module;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

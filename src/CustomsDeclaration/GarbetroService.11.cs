@@ -30,6 +30,7 @@ using Quantum.Applications.Caching;
 using Dapper;
 using SCM.CFG.DTO.BaseDTO;
 using SCM.CFG.DTO;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -200,6 +201,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 KEY_LOT = invdata.KEY_LOT
             };
             return nowAlloc;
+        }
+
+        /// <summary>
+        /// Auto-commit is turned off so the caller's single commit covers all processor work.
+        /// </summary>
+        private void InitProcess(OutboundFlowAbstratorProcessor processor, ShippingOrderOptions options)
+        {
+            var cacheOrderData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            processor.DisabledAutoCommit();
+            processor.SetRelatedData(cacheOrderData);
+            processor.SetOptions(options);
+            processor.IsUsedNewUpdateOrder = true;
         }
 
         /// <summary>

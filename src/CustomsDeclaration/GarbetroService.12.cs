@@ -45,6 +45,8 @@ using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Http;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

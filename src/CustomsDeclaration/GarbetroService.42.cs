@@ -27,6 +27,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
 using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -44,6 +44,7 @@ using SCM.WMS7.DTO.QueryParam.VPackDetail;
 using Quantum.Framework.WebApp;
 using SCM.WMS7.Model.Models.Mongo;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -61,6 +62,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWork<scmwmsContext> _unitofWork;
         private WHConfigQueryDTO _whModel;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap = null;
+        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         private BaseInfoService _baseInfoService;
         private Inbound.InboundFunction _inboundFunction;
         private OutboundInfoService _outboundInfoService;
@@ -222,6 +224,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // 更新波次
                 UpdateWave(pickProcess.Order?.WAVE_ID);
             }
+        }
+
+        /// <summary>
+        /// Auto-commit is turned off so the caller's single commit covers all processor work.
+        /// </summary>
+        private void InitProcess(OutboundFlowAbstratorProcessor processor, ShippingOrderOptions options)
+        {
+            var cacheOrderData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            processor.DisabledAutoCommit();
+            processor.SetRelatedData(cacheOrderData);
+            processor.SetOptions(options);
+            processor.IsUsedNewUpdateOrder = true;
         }
 
         private ShippingOrderOptions InitOptions()

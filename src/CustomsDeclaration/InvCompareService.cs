@@ -216,5 +216,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             repo.Update(_invcompare);
             UnitOfWork.Commit();
         }
+
+        /// <summary>
+        /// 没有盘点单号时按年度流水生成(GetNewInvTaskCode)
+        /// </summary>
+        private InvCompareEditDTO GenerateOrderId(InvCompareEditDTO invcompareDTO)
+        {
+            if (string.IsNullOrEmpty(invcompareDTO.INV_COUNT_NO))
+            {
+                invcompareDTO.INV_COUNT_NO = GetNewInvTaskCode();
+            }
+            return invcompareDTO;
+        }
     }
 }

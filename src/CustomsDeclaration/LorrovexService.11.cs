@@ -32,6 +32,7 @@ using Autofac.Core;
 using SCM.WMS7.DTO.Myso.Response;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration

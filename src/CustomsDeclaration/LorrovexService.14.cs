@@ -24,6 +24,7 @@ using System.Data;
 using System.Linq;
 using Quantum.FrameWorkCore;
 using Newtonsoft.Json;
+using static Quantum.FrameWorkCore.WebUI.C;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     /// <summary>

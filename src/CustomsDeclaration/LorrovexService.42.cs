@@ -25,6 +25,7 @@ using Quantum.Framework;
 using Quantum.Framework.Util;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using static Quantum.FrameWorkCore.WebUI.C;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -185,6 +185,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
             UnitOfWork.Commit();
         }
+
+        /// <summary>
+        /// 没有GUID时生成一个
+        /// </summary>
+        private LpnewSerialEditDTO GenerateOrderId(LpnewSerialEditDTO lpnewSerial)
+        {
+            if (string.IsNullOrEmpty(lpnewSerial.GUID))
+            {
+                lpnewSerial.GUID = Guid.NewGuid().ToString("N");
+            }
+            return lpnewSerial;
+        }
     }
 
 }

@@ -20,6 +20,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
   using SCM.WMS7.Model.Models;
   using SCM.WMS7.Service.Common;
   using SCM.WMS7.Service.IService;
+  using WmsAutoMapper = SCM.WMS7.Service.WmsAutoMapper;
 
   public partial class MIVETROService : BaseService, IMLILYService
   {

@@ -48,6 +48,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public class MelveTiaService : AppServiceBase, IMelveTiaService
     {
+        public MelveTiaService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unofWork = unitOfWork;
+        }
+
 
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;

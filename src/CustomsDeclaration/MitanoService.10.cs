@@ -44,6 +44,7 @@ using SCM.WMS7.DTO.Common.ProcessorDTO;
 using SCM.WMS7.DTO.Query.Wave;
 using SCM.WMS7.DTO.Resource.Query.Rule;
 using SCM.WMS7.Service.IService;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -28,7 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// Turns inbound cases into a receipt and creates or edits outbound orders that are allocated
     /// and picked in the same commit.
     /// </summary>
-    public partial class MivirioService : IMivirioService
+    public partial class MivirioService : SCM.WMS7.Service.IService.CustomsDeclaration.IMivirioService
     {
         UnitOfWork<scmwmsContext> _unitOfWork;
         UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;

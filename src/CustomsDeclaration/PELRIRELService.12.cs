@@ -56,6 +56,7 @@ using SCM.WMS7.Service.Common.DeviceInteractiveTask;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Tools;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

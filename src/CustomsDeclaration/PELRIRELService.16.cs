@@ -26,6 +26,7 @@ using System.Linq;
 using SCM.WMS7.Service.Common.ApplicationService;
 using Microsoft.EntityFrameworkCore.Storage;
 using SCM.WMS7.DTO.Edit;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -64,6 +64,7 @@ using System.Threading;
 using Quantum.FrameWorkCore.BaseClass;
 using SCM.WMS7.Proxy;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -35,7 +35,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.Contract.TMS7.IService.ITMSValue;
 using SCM.WMS7.Service.Common;
 using Quantum.FrameWorkCore.Uow;
-using Utility;
 using RelationalDatabaseFacadeExtensions = Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions;
 using SCM.Contract.Configration.IService.IServiceMethods;
 using SCM.Contract.Common.DTO.RedisPubSub;

@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWork<scmwmsContext> _unitofWork;
         private WHConfigQueryDTO _whModel;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         private ISkuPackService _skuPackService;
         private CacheOwnerInfo cacheOwnerInfo;
         private IShippingOrderService _orderService;

@@ -49,6 +49,8 @@ using SCM.RoleManage.DTO;
 using LogEx = Quantum.FrameWorkCore.Log.LogEx;
 using SCM.WMS7.Service.Tools;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -645,6 +647,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     throw;
                 }
             }
+        }
+
+        /// <summary>
+        /// Auto-commit is turned off so the caller's single commit covers all processor work.
+        /// </summary>
+        private void InitProcess(OutboundFlowAbstratorProcessor processor, ShippingOrderOptions options)
+        {
+            var cacheOrderData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            processor.DisabledAutoCommit();
+            processor.SetRelatedData(cacheOrderData);
+            processor.SetOptions(options);
+            processor.IsUsedNewUpdateOrder = true;
         }
 
         private ShippingOrderOptions InitOptions()

@@ -33,6 +33,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SolviriaService : AppServiceBase
     {
+        public SolviriaService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         #region 移库
 
         /// <summary>

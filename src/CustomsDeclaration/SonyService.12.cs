@@ -39,6 +39,7 @@ using SCM.WMS7.Model.MySqlModels;
 using SCM.WMS7.DTO.Api;
 using Serial = SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.DTO.Other;
+using DetailProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -46,6 +46,8 @@ using System.Text;
 using SCM.WMS7.DTO.Other;
 using ReviewProcessor = SCM.WMS7.Service.Common.Processor.ReviewProcessor;
 using WaveProcessor = SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor.WaveProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.AllocationProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -193,5 +193,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
 
+
+        /// <summary>
+        /// 没有附加费单号时生成
+        /// </summary>
+        private SurchargeEditDTO GenerateOrderId(SurchargeEditDTO surchargeDTO)
+        {
+            if (string.IsNullOrEmpty(surchargeDTO.SURCHARGE_ID))
+            {
+                surchargeDTO.SURCHARGE_ID = unity.Resolve<NextNumGenService>().GenNextNumStr("SURCHARGE", CommonMethod.GetCurrentWhConfig(unity));
+            }
+            return surchargeDTO;
+        }
     }
 }

@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // The same preProcess is registered below as both the generate and the pre-receiving
             // process, and it is given the receiving processor, so all of these steps work on one
             // instance.
-            preProcess.Init(receiptId, skuId, receivedQty, null, new Other.InvKeyDTO { LOC = loc });
+            preProcess.Init(receiptId, skuId, receivedQty, null, new DTO.Other.InvKeyDTO { LOC = loc });
             preProcess.SetProcess(receivingProcess);
             preProcess.SetDetailFilter(detailFilter);
             preProcess.SetFiles(files);

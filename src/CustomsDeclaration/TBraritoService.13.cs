@@ -23,7 +23,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using Utility;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -40,6 +40,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
         private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
+        private BaseService BaseService => baseService ??= unity.Resolve<BaseService>();
         private tt_transfer_order _transferOrder;
         private tt_transfer_order_detail _transferOrderDetail;
         private string id;

@@ -22,6 +22,7 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.WebUI;
 using C = Quantum.FrameWorkCore.WebUI.C;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class TelvovikService : BaseService, ITelvovikService

@@ -33,6 +33,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using SCM.WMS7.Service.Common.Processor;
+using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

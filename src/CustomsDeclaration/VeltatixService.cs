@@ -117,6 +117,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
 
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         private BaseInfoService _baseInfoService;
         private InboundFunction _inboundFunction;
         private OutboundInfoService _outboundInfoService;

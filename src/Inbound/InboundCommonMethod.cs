@@ -237,6 +237,15 @@ namespace SCM.WMS7.Service.Inbound
     }
 
     /// <summary>
+    /// 收货单状态: 由明细 (传入的明细, 否则该收货单的全部明细) 的状态汇总
+    /// </summary>
+    public int GetReceiptStatus(string receiptId, IWmsWorkContext unity, List<receipt_detail> details = null)
+    {
+      details = details ?? unity.Resolve<CrudRepositoryBase>().GetByQuery<receipt_detail>(d => d.RECEIPT_ID == receiptId);
+      return GetReceiptStatus(details.Select(d => d.RECEIPT_STATUS_SC).Distinct().ToList());
+    }
+
+    /// <summary>
     /// 获取明细状态
     /// </summary>
     public int GetReceiptDetailStatus(string receiptid, decimal lineid, IWmsWorkContext unity, receipt_detail receiptDetail = null
@@ -1648,6 +1657,53 @@ namespace SCM.WMS7.Service.Inbound
     public void AutoCloseReceipt(Model.Models.receipt receiptModel, string whGid, bool isForward)
     {
       SendReceivingMessage(receiptModel, whGid, isForward, null, null);
+    }
+
+    /// <summary>
+    /// 发送收货消息: records the receipt's status event (id, status, warehouse, whether it is a
+    /// cancel). With a unit of work the event goes into the warehouse event_log and is saved with
+    /// the caller's commit; without one it is sent at once.
+    /// </summary>
+    public void SendReceivingMessage(Model.Models.receipt order, string whGid = null, bool isForward = false, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap = null, IWmsWorkContext unity = null)
+    {
+      if (order == null)
+      {
+        return;
+      }
+      unity = unity ?? _unity;
+      var data = JsonConvert.JsonSerializer(new { order.RECEIPT_ID, order.RECEIPT_STATUS_SC, WH_GID = whGid, IsForward = isForward }, false);
+      if (unitOfWorkWrap != null)
+      {
+        MessageTool.SaveEventLogToWms("WMS", C.R("WMS收货状态更新"), data, UserContext.GetLoginUser(), unity, null, null, null, order.RECEIPT_ID);
+        return;
+      }
+      MessageTool.SaveEventLog("WMS", C.R("WMS收货状态更新"), data, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), null, null, null, order.RECEIPT_ID);
+    }
+
+    /// <summary>
+    /// 质检明细状态: 已检加免检数量达到预期数量, 且该明细的质检记录都已完成时为完成, 否则为质检中
+    /// </summary>
+    public int GetQcDetailStatus(string qcId, decimal lineId, IWmsWorkContext unity, qc_detail detail = null)
+    {
+      var crud = unity.Resolve<CrudRepositoryBase>();
+      detail = detail ?? crud.Get<qc_detail>(d => d.QC_ID == qcId && d.LINE_ID == lineId);
+      var histories = crud.GetByQuery<qc_detail_history>(h => h.QC_ID == qcId && h.QC_LINE_ID == lineId);
+      if (histories.Any(h => h.STATUS_SC != QcStatus.Complete))
+      {
+        return QcStatus.Processing;
+      }
+      return detail.QCD_QTY + detail.QCD_SKIP_QTY >= detail.EXPECTED_QTY ? QcStatus.Complete : QcStatus.Processing;
+    }
+
+    /// <summary>
+    /// 质检单状态: 明细状态一致时取该状态, 没有明细时为新建, 否则为质检中
+    /// </summary>
+    public int GetQcStatus(string qcid, IWmsWorkContext unity)
+    {
+      var statusList = unity.Resolve<CrudRepositoryBase>().GetByQuery<qc_detail>(q => q.QC_ID == qcid).Select(s => s.QC_STATUS_SC).Distinct().ToList();
+      if (statusList.Count == 1) return statusList[0];
+      if (statusList.Count == 0) return QcStatus.New;
+      return QcStatus.Processing;
     }
 
     /// <summary>

@@ -569,5 +569,102 @@ namespace SCM.WMS7.Service.Inbound
             UpdataSkuLoc(repo, sku_loc);
 
         }
+
+        /// <summary>
+        /// 更新入库单的上架进度: 上架明细的上架量汇总到 TOTAL_PUTAWAY_QTY; PT_STATUS_SC 在全部明细上架完成时为完成,
+        /// 有上架量或上架中的明细时为上架中, 否则为新建
+        /// </summary>
+        public void UpdateReceiptPTStatus(string receiptId, WHConfigQueryDTO wh = null)
+        {
+            var crud = _unity.Resolve<CrudRepositoryBase>();
+            var receiptModel = crud.GetByID<receipt>(receiptId);
+            if (receiptModel == null)
+            {
+                return;
+            }
+            var putawayDetails = crud.GetByQuery<putaway_detail>(d => d.RECEIPT_ID == receiptId, true, true);
+            receiptModel.TOTAL_PUTAWAY_QTY = putawayDetails.Sum(d => d.PUTAWAY_QTY ?? 0);
+            receiptModel.PT_STATUS_SC = putawayDetails.Any() && putawayDetails.All(d => d.PT_STATUS_SC == PutawayStatus.Complete || d.PT_STATUS_SC == PutawayStatus.Closed)
+                ? PutawayStatus.Complete
+                : receiptModel.TOTAL_PUTAWAY_QTY > 0 || putawayDetails.Any(d => d.PT_STATUS_SC == PutawayStatus.Processing) ? PutawayStatus.Processing : PutawayStatus.New;
+            crud.Update(receiptModel);
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
+        /// <summary>
+        /// 货品是否序列号管控: 货品规则 IS_SERIAL 为 Y 时返回 "Y", 否则 "N"
+        /// </summary>
+        public string checkSerailControl(IWmsWorkContext unity, string ownerId, string skuId)
+        {
+            var skuRule = unity.Resolve<CrudRepositoryBase>().Get<sku_rule>(r => r.OWNER_ID == ownerId && r.SKU_ID == skuId, true);
+            return "Y".Equals(skuRule?.IS_SERIAL) ? "Y" : "N";
+        }
+
+        /// <summary>
+        /// 货主没有维护序列号管控方式时不允许操作序列号
+        /// </summary>
+        public void checkOwnerSerailControl(IWmsWorkContext unity, string ownerId)
+        {
+            var ownerModel = unity.Resolve<CrudRepositoryBase>().Get<owner>(o => o.OWNER_ID == ownerId, true);
+            if (string.IsNullOrWhiteSpace(ownerModel?.SERIAL_CONTROL))
+            {
+                throw new BusinessException(string.Format(C.R("Processor_Serial_000024"), ownerId));
+            }
+        }
+
+        /// <summary>
+        /// 收货库位: 参数 SYS-10007 开启 (Y) 时取货品上次收货库位; 否则 (或没有上次收货库位时) 取货品规则的收货库位, 再取货主的收货库位
+        /// </summary>
+        public string GetReceivingLoc(IWmsWorkContext unity, owner_work_setting setting, sku sku, sku_loc skuLoc, sku_rule skuRule = null, owner ownerModel = null)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            setting = setting ?? CacheMethod.GetSetting("SYS-10007", sku?.OWNER_ID, unity);
+            if ("Y".Equals(setting?.VALUE) && !string.IsNullOrEmpty(skuLoc?.LAST_IN_LOC))
+            {
+                return skuLoc.LAST_IN_LOC;
+            }
+            skuRule = skuRule ?? crud.Get<sku_rule>(r => r.OWNER_ID == sku.OWNER_ID && r.SKU_ID == sku.SKU_ID, true);
+            if (!string.IsNullOrEmpty(skuRule?.IN_LOC))
+            {
+                return skuRule.IN_LOC;
+            }
+            ownerModel = ownerModel ?? crud.Get<owner>(o => o.OWNER_ID == sku.OWNER_ID, true);
+            return ownerModel?.IN_LOC;
+        }
+
+        /// <summary>
+        /// 上架后更新库存序列号的库位: 入库单该货品的序列号 (限定 LPN、箱号、序列号时按其筛选) 移到上架库位
+        /// </summary>
+        public void ExecutePutawayTaskUpdateInvSerial(IWmsWorkContext unity, string receiptId, string skuId, List<string> lpnIds, string caseId, string loc, List<string> serialNos = null)
+        {
+            var query = unity.Resolve<CrudRepositoryBase>().GetQueryableByQuery<inv_serial>(s => s.RECEIPT_ID == receiptId && s.SKU_ID == skuId, false);
+            if (lpnIds != null && lpnIds.Any())
+            {
+                query = query.Where(s => lpnIds.Contains(s.LPN_ID));
+            }
+            if (!string.IsNullOrEmpty(caseId))
+            {
+                query = query.Where(s => s.CASE_ID == caseId);
+            }
+            if (serialNos != null && serialNos.Any())
+            {
+                query = query.Where(s => serialNos.Contains(s.SERIAL_NO));
+            }
+            var serials = query.ToList();
+            if (serials.Count == 0)
+            {
+                return;
+            }
+            serials.ForEach(s => s.LOC = loc);
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
+        /// <summary>
+        /// 判断sku是不是停用了 (BaseInfoService.CheckSkuEnableStatu: it needs only the warehouse, so an instance without a context runs it)
+        /// </summary>
+        public void CheckSkuEnableStatu(List<string> skuIds, string ownerId, WHConfigQueryDTO wh)
+        {
+            new BaseInfoService(null).CheckSkuEnableStatu(skuIds, ownerId, wh);
+        }
     }
 }

@@ -373,47 +373,5 @@ namespace SCM.WMS7.Service.Inbound
 
         }
         #endregion
-
-        /// <summary>
-        /// 更新入库单的上架进度: 上架明细的上架量汇总到 TOTAL_PUTAWAY_QTY; PT_STATUS_SC 在全部明细上架完成时为完成,
-        /// 有上架量或上架中的明细时为上架中, 否则为新建
-        /// </summary>
-        public void UpdateReceiptPTStatus(string receiptId, WHConfigQueryDTO wh = null)
-        {
-            var crud = _unity.Resolve<CrudRepositoryBase>();
-            var receiptModel = crud.GetByID<receipt>(receiptId);
-            if (receiptModel == null)
-            {
-                return;
-            }
-            var putawayDetails = crud.GetByQuery<putaway_detail>(d => d.RECEIPT_ID == receiptId, true, true);
-            receiptModel.TOTAL_PUTAWAY_QTY = putawayDetails.Sum(d => d.PUTAWAY_QTY ?? 0);
-            receiptModel.PT_STATUS_SC = putawayDetails.Any() && putawayDetails.All(d => d.PT_STATUS_SC == PutawayStatus.Complete || d.PT_STATUS_SC == PutawayStatus.Closed)
-                ? PutawayStatus.Complete
-                : receiptModel.TOTAL_PUTAWAY_QTY > 0 || putawayDetails.Any(d => d.PT_STATUS_SC == PutawayStatus.Processing) ? PutawayStatus.Processing : PutawayStatus.New;
-            crud.Update(receiptModel);
-            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
-        }
-
-        /// <summary>
-        /// 货品是否序列号管控: 货品规则 IS_SERIAL 为 Y 时返回 "Y", 否则 "N"
-        /// </summary>
-        public string checkSerailControl(IWmsWorkContext unity, string ownerId, string skuId)
-        {
-            var skuRule = unity.Resolve<CrudRepositoryBase>().Get<sku_rule>(r => r.OWNER_ID == ownerId && r.SKU_ID == skuId, true);
-            return "Y".Equals(skuRule?.IS_SERIAL) ? "Y" : "N";
-        }
-
-        /// <summary>
-        /// 货主没有维护序列号管控方式时不允许操作序列号
-        /// </summary>
-        public void checkOwnerSerailControl(IWmsWorkContext unity, string ownerId)
-        {
-            var ownerModel = unity.Resolve<CrudRepositoryBase>().Get<owner>(o => o.OWNER_ID == ownerId, true);
-            if (string.IsNullOrWhiteSpace(ownerModel?.SERIAL_CONTROL))
-            {
-                throw new BusinessException(string.Format(C.R("Processor_Serial_000024"), ownerId));
-            }
-        }
     }
 }

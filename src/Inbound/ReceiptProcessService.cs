@@ -42,6 +42,7 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor.QC;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.DTO;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.Inbound
 {
@@ -83,6 +84,10 @@ namespace SCM.WMS7.Service.Inbound
         private CacheEquipmentManagementData equipmentData;
         private ReceiptCloseProcessor closeProcessor;
         private ReceiptCancelProcessor cancelProcessor;
+        private bool isUpdateStatusCommit = true;
+        private bool isCheckIsIntransit = true;
+        public ReceiptCloseProcessor CloseProcessor => closeProcessor ??= unity.Resolve<ReceiptCloseProcessor>();
+        private ReceiptCancelProcessor CancelProcessor => cancelProcessor ??= unity.Resolve<ReceiptCancelProcessor>();
 
 
 
@@ -961,6 +966,23 @@ namespace SCM.WMS7.Service.Inbound
                 return;
             MessageTool.SendEventLog(unity);
 
+        }
+
+        /// <summary>
+        /// 取消入库时通知 AMS 取消预约 (只通知需要预约的往来单位); a failed notification is logged and never aborts the cancel.
+        /// </summary>
+        public void SendCancelAMSAppointment()
+        {
+            if (this.RelatedData.GetPartner().IS_APPOINTMENT != "Y")
+                return;
+            try
+            {
+                MessageTool.SendEventMessage("AMS预约取消", this.OrderDTO, this.Order.INBOUND_ID);
+            }
+            catch (Exception e)
+            {
+                LogEx.LogInfo("发送入库[" + this.ReceiptId + "]取消预约消息失败:" + e.JsonSerializer(false));
+            }
         }
 
         private void SendAppointmentMessage()

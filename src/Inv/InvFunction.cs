@@ -30,6 +30,62 @@ namespace SCM.WMS7.Service.Inv
     {
         IWmsWorkContext _unity;
         IOperationLogProcessor _operationLogProcessor;
+
+        public InvFunction(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+        }
+
+        /// <summary>
+        /// 更新移库单头表状态: 关闭时置为已关闭并发出关闭消息, 否则按明细重新计算状态; 随后汇总移库量/确认量并提交.
+        /// 返回错误信息, 成功时为空. isItem: 调用来自明细级操作 (分配/取消分配), 状态同样按明细计算.
+        /// </summary>
+        public string UpdateInvMoveStatus(string moveid, int execStep = 0, bool isItem = false, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null, bool IsExcess = false)
+        {
+            var repo = _unity.Resolve<CrudRepositoryBase>();
+            var invCommonMethod = _unity.Resolve<InvCommonMethod>();
+            var moveModel = repo.GetByID<inv_move>(moveid);
+            int moveStatus;
+            if (execStep == InvMoveStatus.Closed)
+            {
+                moveStatus = InvMoveStatus.Closed;
+                SCM.WMS7.Service.Tools.MessageTool.SaveEventLog("WMS", C.R("Inv_000117"), Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(CommonMethod.MapData<inv_move, InvMoveEditDTO>(moveModel, new InvMoveEditDTO()), false),
+                    Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), null, null, null, moveid, wh);
+            }
+            else
+            {
+                moveStatus = invCommonMethod.GetInvMoveStatus(moveid, _unity, null, IsExcess);
+            }
+            var messageText = invCommonMethod.UpdateInvMoveStatus(moveid, moveStatus, execStep, _unity, false, IsExcess);
+            if (string.IsNullOrEmpty(messageText))
+            {
+                if (moveModel != null)
+                {
+                    var moveDetails = repo.GetByQuery<inv_move_detail>(q => q.MOVE_ID == moveid, true).ToList();
+                    moveModel.TOTAL_MOVE_QTY = moveDetails.Sum(s => s.MOVE_QTY);
+                    moveModel.TOTAL_CONFIRM_QTY = moveDetails.Sum(s => s.MOVE_CONFIRM_QTY);
+                }
+                _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            }
+            return messageText;
+        }
+
+        /// <summary>
+        /// 更新库存转移单头表状态: 关闭时置为已关闭, 否则按明细重新计算状态; 成功时提交. 返回错误信息, 成功时为空.
+        /// </summary>
+        public string UpdateInvTransferStatus(string transferid, int execStep, bool IsForward = false, IWmsWorkContext unity = null)
+        {
+            unity = unity ?? _unity;
+            var invCommonMethod = unity.Resolve<InvCommonMethod>();
+            var transferStatus = execStep == InvTransferStatus.Closed ? InvTransferStatus.Closed : invCommonMethod.GetInvTransferStatus(transferid, unity);
+            var messageText = invCommonMethod.UpdateInvTransferStatus(transferid, transferStatus, execStep, unity, IsForward);
+            if (string.IsNullOrEmpty(messageText))
+            {
+                unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            }
+            return messageText;
+        }
         string holdIdentity;
         /// <summary>
         /// 生成唯一的ID，现在用年月日时分秒表示，放到这个属性里，可能存在重复情况！！！

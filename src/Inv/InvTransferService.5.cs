@@ -61,6 +61,7 @@ using SCM.WMS7.Service.ParamConfig;
 using Match = System.Text.RegularExpressions.Match;
 using Quantum.Applications.Core;
 using SCM.WMS7.DTO.Api.EMPSDTO;
+using static Quantum.FrameWorkCore.WebUI.C;
 
 
 namespace SCM.WMS7.Service.Inv

@@ -207,6 +207,8 @@ namespace SCM.WMS7.Service.Inv
 		/// this instance. A record appears here only after something has been taken from it.
 		/// </summary>
 		private Dictionary<VInventory, decimal> UsedInvs => usedInvs ??= new Dictionary<VInventory, decimal>();
+		private Dictionary<VInventory, decimal> usedInvs;
+		private Dictionary<InvTransferDetailDTO, VInventory> detailInvRelations;
 
 		public decimal GetAvailableQty(VInventory inv)
 		{

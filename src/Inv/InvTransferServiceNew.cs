@@ -40,6 +40,102 @@ namespace SCM.WMS7.Service.Inv
     /// </summary>
     public partial class InvTransferServiceNew : BaseService, IInvTransferServiceNew
     {
+        private IWmsWorkContext unity;
+        private CrudRepositoryBase repo;
+        private UnitOfWorkWrap<scmwmsContext> unitofWork;
+        private SCM.WMS7.Service.Common.CacheOwnerInfo ownerInfo;
+        private SCM.WMS7.Service.Common.Cache.CacheLotData lotData;
+        private SCM.WMS7.Service.Common.Cache.CacheLocationData locData;
+        private SCM.WMS7.Service.Common.Cache.CacheParterData parterData;
+        private SCM.WMS7.Service.Common.Cache.CacheKeyLotData _keyLotInfo;
+        private List<lot_key_attribute> _skuKeyLotAttributes;
+        private List<lot_attribute> _skuLotAttributes;
+        private SCM.WMS7.Service.IService.ISkuPackService skuPackService;
+        private SCM.WMS7.Service.Tools.MessageTool message;
+        private InvFunction invFunction;
+        private SCM.WMS7.Service.Outbound.OutboundCommonMethod _commonMethod;
+        private InvTransferServiceOptions options;
+        private bool isCreate;
+        private inv_transfer order;
+        private List<inv_transfer_detail> details;
+        private List<inv_transfer_pick_detail> processData;
+        private List<string> toLocIds;
+        private Dictionary<inv_transfer_detail, decimal> assignDetails;
+        private Dictionary<inv_transfer_pick_detail, decimal> assignPickDetails;
+        private Dictionary<string, List<vinventory>> allInvs;
+        private Dictionary<string, decimal> invUseds;
+        private decimal _totalProcessQty;
+        private bool IsLoadData { get; set; }
+
+        /// <summary>
+        /// 设置的选项; without SetOptions the defaults apply
+        /// </summary>
+        private InvTransferServiceOptions Options => options ??= new InvTransferServiceOptions();
+
+        /// <summary>
+        /// 公共字段填充 (the service itself is the BaseService that fills them)
+        /// </summary>
+        private Quantum.FrameWorkCore.BaseClass.Service.BaseService FillService => this;
+
+        public InvTransferServiceNew(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            ownerInfo = unity.Resolve<SCM.WMS7.Service.Common.CacheOwnerInfo>();
+            lotData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLotData>();
+            locData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
+            parterData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheParterData>();
+            skuPackService = unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+            message = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            invFunction = unity.Resolve<InvFunction>();
+            _commonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+        }
+
+        /// <summary>
+        /// 当前库存转移单
+        /// </summary>
+        public inv_transfer Order => order;
+
+        /// <summary>
+        /// 当前库存转移单的明细 (首次读取时加载)
+        /// </summary>
+        public List<inv_transfer_detail> Details => details ??= repo.GetByQuery<inv_transfer_detail>(d => d.TRANSFER_ID == order.TRANSFER_ID);
+
+        /// <summary>
+        /// 当前库存转移单的拣货明细 (首次读取时加载)
+        /// </summary>
+        public List<inv_transfer_pick_detail> ProcessData => processData ??= repo.GetByQuery<inv_transfer_pick_detail>(p => p.TRANSFER_ID == order.TRANSFER_ID);
+
+        private List<inv_transfer_status> allProcess;
+
+        /// <summary>
+        /// 当前库存转移单的流程状态 (首次读取时加载)
+        /// </summary>
+        public List<inv_transfer_status> AllProcess => allProcess ??= repo.GetByQuery<inv_transfer_status>(s => s.ORDER_ID == order.TRANSFER_ID);
+
+        public void SetOptions(InvTransferServiceOptions options)
+        {
+            this.options = options;
+        }
+
+        /// <summary>
+        /// 载入库存转移单; its lines and picks load again on next use
+        /// </summary>
+        public void Init(string transferId)
+        {
+            order = repo.GetByID<inv_transfer>(transferId);
+            if (order == null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在"), C.R("TRANSFER_ID"), transferId));
+            }
+            isCreate = false;
+            details = null;
+            processData = null;
+            toLocIds = null;
+            allProcess = null;
+        }
+
         #region 取消分配
 
         /// <summary>

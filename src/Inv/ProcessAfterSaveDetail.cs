@@ -36,6 +36,13 @@ namespace SCM.WMS7.Service.Inv
         protected CrudRepositoryBase _repo;
         private IAttachmentValidation _attachmentValidationService;
 
+        protected ProcessAfterSaveDetail(IWmsWorkContext unity, IAttachmentValidation attachmentValidationService)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _attachmentValidationService = attachmentValidationService;
+        }
+
 
         /// <summary>
         /// Setting key whose JSON value holds one level per module.

@@ -178,4 +178,11 @@ public partial class OutboundFunction : BaseService {
     public void SetOrderGenerateDataProcess(Outbound.OrderGenerateData.IOrderGenerateData orderGenerateData) {
         this.orderGenerateData = orderGenerateData;
     }
+
+    /// <summary>
+    /// 判断sku是不是停用了 (BaseInfoService.CheckSkuEnableStatu: it needs only the warehouse, so an instance without a context runs it)
+    /// </summary>
+    public void CheckSkuEnableStatu(List<string> skuIds, string ownerId, SCM.RoleManage.DTO.WHConfigQueryDTO wh) {
+        new BaseInfoService(null).CheckSkuEnableStatu(skuIds, ownerId, wh);
+    }
 }

@@ -166,6 +166,14 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 生成多个装箱单号
+        /// </summary>
+        public List<string> GenerateIds(int count)
+        {
+            return _unity.Resolve<NextNumGenService>().GenNextNumStr("SHIPPING_CONTAINER", count, _unity);
+        }
+
+        /// <summary>
         /// 更新默认字段
         /// </summary>
         private void SetDefaultFields(shipping_container order)

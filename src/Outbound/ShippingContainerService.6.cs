@@ -405,5 +405,13 @@ namespace SCM.WMS7.Service.Outbound
         {
             return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<shipping_container, SCM.WMS7.DTO.Query.ShippingContainerQueryDTO>(seachParameters);
         }
+
+        /// <summary>
+        /// 查询装箱明细
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.ShippingContainerDetailQueryDTO> SearchDetail(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<shipping_container_detail, SCM.WMS7.DTO.Query.ShippingContainerDetailQueryDTO>(seachParameters);
+        }
     }
 }

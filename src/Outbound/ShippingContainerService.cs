@@ -584,5 +584,44 @@ namespace SCM.WMS7.Service.Outbound
         bool isDeleteAllDetails;
 
         bool _isCheckStatus;
+
+        /// <summary>
+        /// 操作日志: one operation row per shipping container; with isBatch the rows are saved with the
+        /// caller's unit of work, otherwise at once. A logging failure never fails the caller's operation.
+        /// </summary>
+        private void OperationLog(List<string> ids, string type, string operationType = "SHIPPING_CONTAINER", bool isBatch = false)
+        {
+            try
+            {
+                var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                service.AddOperationInfoNew(ids, string.Empty, "Outbound_000488", string.Empty, type, operationType, _unity.GetWhGid());
+                service.InsertOperation();
+                if (!isBatch)
+                {
+                    service.Save();
+                }
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
+        }
+
+        Dictionary<string, decimal> _maxLineIds = new Dictionary<string, decimal>();
+
+        /// <summary>
+        /// 当前装箱单的下一个明细行号: the first call reads the largest stored LINE_ID, later calls
+        /// count on from the last number given out, so lines built before a commit do not collide.
+        /// </summary>
+        private decimal GetMaxLineId()
+        {
+            var containerId = _order.SHIPPING_CONTAINER_ID;
+            if (!_maxLineIds.TryGetValue(containerId, out var lineId))
+            {
+                lineId = _repo.GetQueryableByQuery<shipping_container_detail>(d => d.SHIPPING_CONTAINER_ID == containerId, true).Max(d => d.LINE_ID) ?? 0;
+            }
+            _maxLineIds[containerId] = lineId + 1;
+            return lineId + 1;
+        }
     }
 }

@@ -1312,5 +1312,31 @@ namespace SCM.WMS7.Service.Outbound
         {
             this.detailUdf = detailUdf;
         }
+
+        /// <summary>
+        /// 生成装箱单号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_CONTAINER");
+        }
+
+        /// <summary>
+        /// 操作日志: one operation row per shipping container, saved at once; a logging failure never fails the caller's operation.
+        /// </summary>
+        private void OperationLog(List<string> ids, string type, string operationType = "SHIPPING_CONTAINER")
+        {
+            try
+            {
+                var service = unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                service.AddOperationInfoNew(ids, string.Empty, "Outbound_000488", string.Empty, type, operationType, unity.GetWhGid());
+                service.InsertOperation();
+                service.Save();
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
+        }
     }
 }

@@ -1,4 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
 using Quantum.Framework;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.Model.Models;
 
 namespace SCM.WMS7.Service.Outbound
 {
@@ -7,6 +11,31 @@ namespace SCM.WMS7.Service.Outbound
     {
         public ShippingPackingServiceNew(IWmsWorkContext unity) : base(unity)
         {
+        }
+
+        /// <summary>The carton rows (shipping_packing_detail) that match the search, one page of them.</summary>
+        public List<shipping_packing_detail> SearchPackingDetails(SearchParameters searchParameters)
+        {
+            return repo.GetByPage<shipping_packing_detail>(searchParameters).ToList();
+        }
+
+        /// <summary>The packed lines (shipping_packing_detail_list) that match the search, one page of them.</summary>
+        public List<shipping_packing_detail_list> SearchPackingDetailList(SearchParameters searchParameters)
+        {
+            return repo.GetByPage<shipping_packing_detail_list>(searchParameters).ToList();
+        }
+
+        /// <summary>The carton numbers packed for a shipping order, in carton number order.</summary>
+        public List<string> GetCartonNosByShippingOrderId(string shippingOrderId)
+        {
+            return repo.GetQueryableByQuery<shipping_packing_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId)
+                .Select(n => n.CARTON_NO).Distinct().OrderBy(n => n).ToList();
+        }
+
+        /// <summary>The packing order that holds the carton; null when no packing order has it.</summary>
+        public string GetShippingPackingIdByCartonNo(string cartonNo)
+        {
+            return GetShippingPackingIds(cartonNo).FirstOrDefault();
         }
     }
 }

@@ -1658,5 +1658,32 @@ namespace SCM.WMS7.Service.Outbound
             _sonyService = _unity.Resolve<SonyService>();
             _wh = _unity.GetWh();
         }
+
+        /// <summary>
+        /// 操作日志: one operation row per wave; IsSaveBaseCommit saves at once (otherwise with the
+        /// caller's unit of work), IsMulitLogin records the current login user on the rows. A logging
+        /// failure never fails the caller's operation.
+        /// </summary>
+        private void OperationLog(List<string> ids, string operationName, string type, string operationType, bool IsSaveBaseCommit = true, bool IsMulitLogin = false)
+        {
+            try
+            {
+                var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                if (IsMulitLogin)
+                {
+                    service.SetUserInfo(Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser());
+                }
+                service.AddOperationInfoNew(ids, string.Empty, operationName, string.Empty, type, operationType, _unity.GetWhGid());
+                service.InsertOperation();
+                if (IsSaveBaseCommit)
+                {
+                    service.Save();
+                }
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
+        }
     }
 }

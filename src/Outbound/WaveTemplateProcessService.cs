@@ -20,7 +20,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.CommonInterface;
 using SCM.WMS7.Service.Common.EFEx;
 using Panda.DynamicWebApi.Attributes;
-using DTO = SCM.WMS7.DTO.Edit.WaveTemplateEditDTOV1;
 using DbModel = SCM.WMS7.Model.Models.wave_template;
 using DTOEnum=SCM.WMS7.DTO.Enum;
 using System.Linq.Expressions;
@@ -28,6 +27,7 @@ using System.Reflection;
 
 namespace SCM.WMS7.Service.Outbound
 {
+    using DTO = SCM.WMS7.DTO.Edit.WaveTemplateEditDTOV1;
     public partial class WaveTemplateProcessService :  IWaveTemplateProcessService
     {
        

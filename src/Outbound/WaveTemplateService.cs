@@ -114,6 +114,14 @@ namespace SCM.WMS7.Service.Outbound
         private CrudRepositoryBase crud;
         private UnitOfWork<Model.Models.scmwmsContext> unitofWork;
 
+        public WaveTemplateService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            crud = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            crudMap = new Dictionary<string, MethodInfo>();
+        }
+
         /// <summary>
         /// 查询sql
         /// </summary>

@@ -664,6 +664,14 @@ namespace SCM.WMS7.Service.Review
             return WmsAutoMapper.Mapper.Map<List<sampling_container_task_detail>, List<SamplingContainerTaskDetailQueryDTO>>(taskDetailList);
         }
 
+
+        /// <summary>
+        /// 生成抽检箱号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("SAMPLING_CONTAINER");
+        }
     }
 
 }

@@ -2162,5 +2162,13 @@ namespace SCM.WMS7.Service.Review
             _punitOfWork.Commit(true);
         }
         #endregion
+
+        /// <summary>
+        /// 生成抽检任务号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("SAMPLING_CONTAINER_TASK");
+        }
     }
 }

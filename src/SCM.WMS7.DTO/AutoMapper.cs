@@ -313,7 +313,7 @@ namespace SCM.WMS7.DTO
             return false;
         }
 
-        /// <summary>The service layer's mapper, reached from the DTO side.</summary>
+        /// <summary>The service layer's mapper, reached from the DTO side (SCM.WMS7.DTO.AutoMapper.WmsAutoMapper.Mapper).</summary>
         public class WmsAutoMapper : global::SCM.WMS7.Service.WmsAutoMapper
         {
         }

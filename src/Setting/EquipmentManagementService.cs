@@ -335,6 +335,14 @@ namespace SCM.WMS7.Service.Setting
             this.filter = filter;
         }
 
+        /// <summary>
+        /// 全部设备 (SetFilter 设置了条件时只取符合条件的设备)
+        /// </summary>
+        public List<equipment_management> GetAll()
+        {
+            return _crud.GetByQuery<equipment_management>(filter ?? (n => true), true, true);
+        }
+
         public equipment_management GetById(string euqipmentId)
         {
             return _crud.GetByID<equipment_management>(euqipmentId);

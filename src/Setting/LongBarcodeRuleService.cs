@@ -38,6 +38,16 @@ namespace SCM.WMS7.Service.Setting
             analysisDTOType = new Lazy<Type>(() => typeof(DTO.Other.LongBarcodeAnalysisField));
         }
 
+        public LongBarcodeRuleService(IWmsWorkContext unity) : this()
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            baseService = unity.Resolve<BaseService>();
+        }
+
+        UnitOfWork<scmwmsContext> UnitofWork => unitofWork;
+
         Lazy<Type> analysisDTOType;
         public Type AnalysisDTOType => analysisDTOType.Value;
 

@@ -511,5 +511,13 @@ namespace SCM.WMS7.Service.SkuManage
             // Reached with no rules, or in prohibit mode when no date hit a rule.
             return true;
         }
+
+        /// <summary>
+        /// 生成货品供应商ID
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("SKU_VENDOR");
+        }
     }
 }

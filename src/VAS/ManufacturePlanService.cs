@@ -1033,5 +1033,13 @@ namespace SCM.WMS7.Service.VAS
             _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
             _baseDataEx = _unity.Resolve<IBaseDataServiceEx>();
         }
+
+        /// <summary>
+        /// 生成生产计划单号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("MANUFACTURE_PLAN");
+        }
     }
 }

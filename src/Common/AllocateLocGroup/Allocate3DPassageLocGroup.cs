@@ -110,5 +110,14 @@ namespace SCM.WMS7.Service.Common.AllocateLocGroup
             }
             return result;
         }
+
+        /// <summary>
+        /// The highest aisle number over all locations; 0 when no location has an aisle.
+        /// </summary>
+        private int GetLocMaxPassage()
+        {
+            var max = repo.GetQueryableByQuery<location>(x => x.PASSAGE > 0, false).Max(x => x.PASSAGE);
+            return max.HasValue ? Convert.ToInt32(max.Value) : 0;
+        }
     }
 }

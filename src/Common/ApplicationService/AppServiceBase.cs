@@ -61,6 +61,11 @@ public abstract class AppServiceBase : IAppService
         return this.unity.Resolve<T>();
     }
 
+    /// <summary>
+    /// The request's business-function data collector (one per work context scope).
+    /// </summary>
+    protected IBusinessFunctionDataCollectFactory DataCollectFactory => this.unity.Resolve<IBusinessFunctionDataCollectFactory>();
+
     public UnitOfWork<scmwmsContext> UnitOfWork => this.unitOfWork;
 
     public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => this.unitOfWorkWrap;

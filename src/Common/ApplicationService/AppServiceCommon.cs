@@ -1,5 +1,6 @@
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
+using Quantum.FrameWorkCore.Log;
 using Microsoft.EntityFrameworkCore;
 
 using Microsoft.EntityFrameworkCore.Storage;

@@ -10,6 +10,7 @@ using Quantum.Framework;
 
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Enum.SysModule;
+using Module = SCM.WMS7.DTO.Enum.SysModule.Module;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.IService;

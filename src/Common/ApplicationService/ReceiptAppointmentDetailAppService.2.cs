@@ -3,7 +3,6 @@ using Quantum.FrameWorkCore.Extension;
 using Quantum.FrameWorkCore.GuidEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.TimeEx;
-using SCM.WMS7.Mapper.Common;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;

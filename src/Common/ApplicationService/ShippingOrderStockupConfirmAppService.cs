@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
 
             //启动异步任务
-            new TaskContextWithWh(Unity).RunAsync(taskUnity => { taskUnity.Resolve<Tools.MessageTool>().SendEventLog(taskUnity); });
+            new TaskContextWithWh(Unity).RunAsync(taskUnity => { taskUnity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SendEventLog(taskUnity); });
             //保存之后 更新波次相关信息
             UpdateWave(WaveIds);
             return result;
@@ -510,7 +510,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
 
                 //启动异步任务
-                new TaskContextWithWh(Unity).RunAsync(taskUnity => { taskUnity.Resolve<Tools.MessageTool>().SendEventLog(taskUnity); });
+                new TaskContextWithWh(Unity).RunAsync(taskUnity => { taskUnity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SendEventLog(taskUnity); });
                 //保存之后 更新波次相关信息
                 UpdateWave(WaveIds);
                 return result;
@@ -971,7 +971,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         {
                             ScopedTask.Run(taskUnity =>
                             {
-                                taskUnity.Resolve<Tools.MessageTool>().SendEventLog(taskUnity);
+                                taskUnity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SendEventLog(taskUnity);
                             });
                         });
                     }

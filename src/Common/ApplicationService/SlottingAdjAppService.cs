@@ -133,7 +133,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         {
                             IS_OK = "Y"
                         });
-                        this.AppServiceCommon.Commit(this);
+                        AppServiceCommon.Commit(this);
                     }
                 }
                 catch (Exception ex)

@@ -58,6 +58,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private IWaveTemplateProcessService WaveTemplateProcess;
         private IWaveTemplateService waveTemplateService;
         private IBusinessFunctionDataCollectFactory dataCollectFactory;
+
+        /// <summary>The collector set by SetDataCollectFactory, else the work context's.</summary>
+        private IBusinessFunctionDataCollectFactory DataCollectFactory => dataCollectFactory ?? (dataCollectFactory = unity.Resolve<IBusinessFunctionDataCollectFactory>());
+
         public void SetDataCollectFactory(IBusinessFunctionDataCollectFactory dataCollectFactory)
         {
             this.dataCollectFactory = dataCollectFactory;

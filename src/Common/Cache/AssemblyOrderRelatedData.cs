@@ -293,6 +293,22 @@ namespace SCM.WMS7.Service.Common.Cache
             return picks;
         }
 
+        /// <summary>
+        /// The order's putaway lines, loaded once per registration.
+        /// </summary>
+        public List<assembly_putaway_detail> GetPutawayDetails()
+        {
+            if (!IsRegistered)
+            {
+                return new List<assembly_putaway_detail>();
+            }
+            if (putawayDetails == null)
+            {
+                putawayDetails = repo.GetByQuery<assembly_putaway_detail>(n => n.ASSEMBLY_ID == orderId, true, false);
+            }
+            return putawayDetails;
+        }
+
         public List<assembly_detail> GetDetails()
         {
             if (!IsRegistered)

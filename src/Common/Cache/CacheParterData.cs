@@ -16,6 +16,16 @@ namespace SCM.WMS7.Service.Common.Cache
         private Dictionary<string, carrier> _carrierMap;
         private Dictionary<string, vendor> _vendorMap;
         private Dictionary<string, TransportModeQueryDTO> _transportMap;
+
+        public CacheParterData(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _customerMap = new Dictionary<string, customer>();
+            _carrierMap = new Dictionary<string, carrier>();
+            _vendorMap = new Dictionary<string, vendor>();
+            _transportMap = new Dictionary<string, TransportModeQueryDTO>();
+        }
         /// <summary>
         /// Unknown ids are stored with a null value, so a missing record is looked up only once.
         /// </summary>
@@ -151,6 +161,26 @@ namespace SCM.WMS7.Service.Common.Cache
                 RegisterTransport(transportModeGid);
             }
             return _transportMap[transportModeGid];
+        }
+
+        public void RegisterTransport(params string[] transportModeGids)
+        {
+            var newIds = transportModeGids.Where(n => !_transportMap.ContainsKey(n)).Distinct().ToList();
+            if (newIds.Count == 0) { return; }
+            var search = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+            search.PageInfo.PageSize = newIds.Count;
+            search.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem
+            {
+                Field = "TransportModeGID",
+                Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.In,
+                Value = newIds.ToArray()
+            });
+            var modes = SCM.Contract.Configration.IService.Proxy.BaseInfoServiceProxy.GetInstance().GetQueryTransportModeModeList(ref search) ?? new List<TransportModeQueryDTO>();
+            // Ids with no matching mode are cached as null, so they are not looked up again.
+            foreach (var id in newIds)
+            {
+                _transportMap.Add(id, modes.FirstOrDefault(n => n.TransportModeGID == id));
+            }
         }
     }
 }

@@ -351,6 +351,21 @@ namespace SCM.WMS7.Service.Common.Cache
             // map stays.
             base.Reset();
             detailSkuIds = null;
+            lineIds = null;
+        }
+
+        private decimal[] lineIds;
+
+        /// <summary>The first registered line (0 when no line is registered).</summary>
+        public decimal LineId => lineIds != null && lineIds.Length > 0 ? lineIds[0] : 0;
+
+        /// <summary>
+        /// Narrows the current order to the given lines: GetDetails then returns only these lines
+        /// until another order is registered.
+        /// </summary>
+        public void RegisterLines(params decimal[] lineIds)
+        {
+            this.lineIds = lineIds;
         }
 
         public override bool HasMaxSeq
@@ -673,6 +688,10 @@ namespace SCM.WMS7.Service.Common.Cache
                         }
                     }
                 }
+            }
+            if (lineIds != null)
+            {
+                return details.Where(n => lineIds.Contains(n.LINE_ID)).ToList();
             }
             return details;
         }

@@ -236,6 +236,22 @@ namespace SCM.WMS7.Service.Common.Cache
             return GetStockups().Where(n => guids.Contains(n.GUID)).ToList();
         }
 
+        /// <summary>
+        /// The order's putaway lines, loaded once per registration.
+        /// </summary>
+        public List<disassembly_putaway_detail> GetPutawayDetails()
+        {
+            if (!IsRegistered)
+            {
+                return new List<disassembly_putaway_detail>();
+            }
+            if (putawayDetails == null)
+            {
+                putawayDetails = repo.GetByQuery<disassembly_putaway_detail>(n => n.DISASSEMBLY_ID == orderId, true, false);
+            }
+            return putawayDetails;
+        }
+
         public List<disassembly_pick_detail> GetPickDetails()
         {
             if(!IsRegistered)

@@ -33,6 +33,12 @@ namespace SCM.WMS7.Service.Common.Cache
 
         public string RuleId { get; private set; }
 
+        public GridPortRuleData(CrudRepositoryBase repo, IConstraintService constraintService)
+        {
+            this.repo = repo;
+            this.constraintService = constraintService;
+        }
+
         /// <summary>
         /// 是否已经注册缓存
         /// </summary>
@@ -132,6 +138,18 @@ namespace SCM.WMS7.Service.Common.Cache
             }
 
             return new List<constraints_detail>();
+        }
+
+        /// <summary>
+        /// The customer settings (customer to grid port) of the rule's line.
+        /// </summary>
+        public List<grid_port_rule_setting_detail> GetCustomerSettingDetails(decimal lineId)
+        {
+            if (!this.IsRegistered)
+            {
+                return new List<grid_port_rule_setting_detail>();
+            }
+            return this.repo.GetByQuery<grid_port_rule_setting_detail>(n => n.GRID_PORT_RULE_ID == this.RuleId && n.LINE_ID == lineId);
         }
 
         public List<constraints_detail> GetCustomerConstraints(decimal lineId)

@@ -255,6 +255,21 @@ namespace SCM.WMS7.Service.Common.Cache
             return invMoves;
         }
 
+        public List<abc_analysis_detail> GetAnalysisDetails(bool isAddRangeCacheData = false)
+        {
+            if (analysisDetails == null && IsRegistered)
+            {
+                analysisDetails = repo.GetByQuery<abc_analysis_detail>(a => a.ABC_ANALYSIS_ID == orderId);
+            }
+            var result = analysisDetails ?? new List<abc_analysis_detail>();
+            if (isAddRangeCacheData && IsRegistered && unitOfWorkWrap != null)
+            {
+                // Rows queued for insert in the unit of work are not in the database yet.
+                result = result.Concat(unitOfWorkWrap.GetByQuery<abc_analysis_detail>(a => a.ABC_ANALYSIS_ID == orderId, result)).ToList();
+            }
+            return result;
+        }
+
         public List<replenishment_setting_adj> GetReplenishmentSettings()
         {
             if (replenishmentSettings != null)

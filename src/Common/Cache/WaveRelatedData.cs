@@ -115,6 +115,17 @@ namespace SCM.WMS7.Service.Common.Cache
         /// <summary>
         /// 获取波次出库订单明细
         /// </summary>
+        /// <summary>
+        /// The execution order of the wave's orders: each order's wave line number, that is the
+        /// order in which it was added to the wave.
+        /// </summary>
+        public Dictionary<string, decimal> GetOrderSequence()
+        {
+            return GetDetails().Where(n => n.SHIPPING_ORDER_ID != null)
+                .GroupBy(n => n.SHIPPING_ORDER_ID)
+                .ToDictionary(g => g.Key, g => g.Min(n => n.LINE_ID ?? 0));
+        }
+
         public List<wave_detail> GetDetails()
         {
             // A list supplied through SetData counts as loaded, so no query runs for it.

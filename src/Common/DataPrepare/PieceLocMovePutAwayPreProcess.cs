@@ -29,6 +29,15 @@ namespace SCM.WMS7.Service.Common.DataPrepare
         private sku_piece_loc_optimize_adj adj;
         private List<inv_move_detail> details;
         private ISkuPieceLocOptimizeAdjService skuPieceLocOptimizeProcess;
+
+        public PieceLocMovePutAwayPreProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheInvMoveRelatedData>();
+            this.skuPieceLocOptimizeProcess = unity.Resolve<ISkuPieceLocOptimizeAdjService>();
+        }
+
         public void Init(string moveId, string skuId, string lpnId, string toLoc)
         {
             this.moveId = moveId;
@@ -52,6 +61,17 @@ namespace SCM.WMS7.Service.Common.DataPrepare
         {
             SetMoveInfo();
             SetPieceLocAdj();
+        }
+
+        /// <summary>
+        /// Loads the move and its lines of the SKU that can still be allocated and confirmed.
+        /// </summary>
+        private void SetMoveInfo()
+        {
+            relatedData.Register(moveId);
+            order = relatedData.GetOrder();
+            var statuses = new int[] { InvMoveStatus.New, InvMoveStatus.PartAllocated, InvMoveStatus.PartConfirmed };
+            details = relatedData.GetDetails().Where(a => a.SKU_ID == skuId && statuses.Contains(a.MOVE_STATUS_SC)).ToList();
         }
 
         private void SetPieceLocAdj()

@@ -11,7 +11,7 @@ using SCM.WMS7.Model.Models;
 namespace SCM.WMS7.Service.Common.DbContextFactory
 {
     /// <summary>
-    /// Only stores the work context; it has no other members.
+    /// Switches the work context's database to a warehouse's.
     /// </summary>
     public class WMSPublicSwitchDbContextFactory:IPublicSwitchDbContextFactory
     {
@@ -19,6 +19,15 @@ namespace SCM.WMS7.Service.Common.DbContextFactory
 
         public WMSPublicSwitchDbContextFactory(IWmsWorkContext container) {
             _container = container;
+        }
+
+        /// <summary>
+        /// The work context's warehouse configuration, database factory and warehouse become the
+        /// warehouse's (see ISwitchDbContextFactory).
+        /// </summary>
+        public void Switch(wh_config whModel)
+        {
+            _container.Resolve<SCM.WMS7.Service.Tools.ISwitchDbContextFactory>().Switch(whModel);
         }
     }
     public class WMSPublicDbContextFactory : IDbContextFactory

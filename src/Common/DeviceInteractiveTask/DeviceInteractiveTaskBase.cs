@@ -166,6 +166,56 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         }
 
         protected virtual bool IsIgroneOperation => false;
+
+        /// <summary>
+        /// Sends the device task registered for the operation (RegisterTaskInfo) with the master
+        /// and detail data, through the send task of the module and operation. Nothing is sent
+        /// when no task is registered for the operation or there is no data.
+        /// </summary>
+        public void SendTask<TMaster, TData>(string operation, TMaster master, TData data)
+        {
+            var taskInfo = GetTaskInfo(operation);
+            if (taskInfo == null || IsNoMatchData(data))
+            {
+                return;
+            }
+            var sendTask = GetSendTask(taskInfo);
+            sendTask.SetIsMulitOrder(isMulitOrder);
+            sendTask.SetCanMergeProcess(canMergeProcess);
+            sendTask.SetDefaultRule(defaultRule);
+            sendTask.SetDeviceInfo(ruleKey, equipment);
+            if (isUsingTask)
+            {
+                sendTask.UsingTask(task);
+            }
+            if (fromGroupTask != null)
+            {
+                sendTask.SetFromGroupTask(fromGroupTask);
+            }
+            sendTask.SendTask(taskInfo, master, data);
+            lastSendTask = sendTask;
+            _deviceInteractiveTaskId = sendTask.Task?.DEVICE_INTERACTIVE_TASK_ID;
+        }
+
+        /// <summary>
+        /// Binds the equipment given, else the equipment at the location (its device location)
+        /// or serving the location's passage; throws when the location has none.
+        /// </summary>
+        public void BindingEquipment(string loc, equipment_management equipment = null)
+        {
+            if (equipment == null)
+            {
+                var repo = unity.Resolve<CrudRepositoryBase>();
+                equipment = repo.Get<equipment_management>(n => n.DEVICE_LOC == loc, true);
+                var passage = equipment == null ? repo.GetByID<location>(loc)?.PASSAGE?.ToString() : null;
+                if (equipment == null && passage != null)
+                {
+                    equipment = repo.Get<equipment_management>(n => n.PASSAGE_ID == passage, true);
+                }
+            }
+            CheckHasBindingEquipment(loc, equipment);
+            SetDeviceInfo(equipment.DEVICE_TASK_RULE_ID, equipment);
+        }
         public void SetDeviceInfo(string ruleKey, equipment_management equipment)
         {
             this.ruleKey = ruleKey;
@@ -211,6 +261,30 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         {
             return data == null || (data is IList && (data as IList).Count == 0);
         }
+        /// <summary>
+        /// Operation codes; each value is its name, which with the module picks the send task
+        /// class "{Operation}Task".
+        /// </summary>
+        public static class Operator
+        {
+            public const string New = nameof(New);
+            public const string Stockup = nameof(Stockup);
+            public const string Allocate = nameof(Allocate);
+            public const string Pick = nameof(Pick);
+            public const string ReturnLoc = nameof(ReturnLoc);
+            public const string RoughcastOutBound = nameof(RoughcastOutBound);
+            public const string Carry = nameof(Carry);
+            public const string DistributionLineNearby = nameof(DistributionLineNearby);
+            public const string Create = nameof(Create);
+            public const string PelrirelReceiveRep = nameof(PelrirelReceiveRep);
+            public const string RoughcastWarehourseRep = nameof(RoughcastWarehourseRep);
+            public const string Edit = nameof(Edit);
+            public const string SolnoRenPutaway = nameof(SolnoRenPutaway);
+            public const string LightUp = nameof(LightUp);
+            public const string LightOff = nameof(LightOff);
+            public const string Udf = nameof(Udf);
+        }
+
         protected class OperationInfo
         {
             public string Operation { get; set; }

@@ -21,6 +21,11 @@ namespace SCM.WMS7.Service.Common.InvCountRuleStrategy
             this.unity = unity;
             repo = unity.GetRepository();
         }
+        protected InvInfoService GetInvInfoService()
+        {
+            return unity.Resolve<InvInfoService>();
+        }
+
         public abstract DTO.Enum.InvCountRuleStrategy Strategy { get; }
         protected abstract void CheckValid();
         #region 策略定义

@@ -65,6 +65,8 @@ namespace SCM.WMS7.Service.Common.LocConvergeAssign
         UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWork;
 
         IBusinessFunctionDataCollectFactory dataCollectFactory;
+
+        IBusinessFunctionDataCollectFactory DataCollectFactory => dataCollectFactory;
         public void SetDataCollectFactory(IBusinessFunctionDataCollectFactory dataCollectFactory) => this.dataCollectFactory = dataCollectFactory;
 
         public LocConvergeAssignProcess(IDataProvide dataProvide,

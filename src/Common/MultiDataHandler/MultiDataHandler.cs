@@ -13,6 +13,9 @@ namespace SCM.WMS7.Service.Common.MultiDataHandler
         private IWmsWorkContext _unity;
         private ForeachMultiDataHandler _hander;
 
+        /// <summary>Handles small batches one item at a time on this thread.</summary>
+        private ForeachMultiDataHandler OtherHandler => _hander ?? (_hander = _unity.Resolve<ForeachMultiDataHandler>());
+
         #region 扩展属性
         private int MulitThreadCount = 5;
         public int GroupCount => MulitThreadCount;

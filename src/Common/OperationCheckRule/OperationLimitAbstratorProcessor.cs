@@ -119,6 +119,45 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
             this.IsMultiTable = true;
         }
 
+        /// <summary>
+        /// Applies the conditions to the items held in each data's property <paramref name="propertyName"/>
+        /// (one item, or a list when <paramref name="isList"/>). Returns the data ids (IdField) of the
+        /// data with a matching item, or, with <paramref name="idField"/>, that field of the matching items.
+        /// </summary>
+        protected List<string> GetFilterIds<TItem>(IEnumerable<T> datas, string propertyName, QueryModel conditions, bool isList, string idField = null) where TItem : class
+        {
+            var result = new List<string>();
+            var property = typeof(T).GetProperty(propertyName);
+            if (property == null || datas == null)
+            {
+                return result;
+            }
+            var itemIdProperty = string.IsNullOrEmpty(idField) ? null : typeof(TItem).GetProperty(idField);
+            foreach (var data in datas)
+            {
+                var value = property.GetValue(data);
+                if (value == null)
+                {
+                    continue;
+                }
+                var items = isList ? (value as IEnumerable<TItem>) : new[] { value as TItem };
+                var matched = items.Where(n => n != null).AsQueryable().Where(conditions ?? new QueryModel()).ToList();
+                if (matched.Count == 0)
+                {
+                    continue;
+                }
+                if (itemIdProperty == null)
+                {
+                    result.Add(Convert.ToString(IdProperty.GetValue(data)));
+                }
+                else
+                {
+                    result.AddRange(matched.Select(n => Convert.ToString(itemIdProperty.GetValue(n))));
+                }
+            }
+            return result.Distinct().ToList();
+        }
+
         protected List<operation_check_rule> Rules
         {
             get

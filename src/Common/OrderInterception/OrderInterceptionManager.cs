@@ -23,6 +23,24 @@ namespace SCM.WMS7.Service.Common.OrderInterception
             this.unity = unity;
         }
 
+        /// <summary>
+        /// Registers the interceptions of the module: the SKU status check for outbound transfers;
+        /// the SKU status and order checks for the outbound modules.
+        /// </summary>
+        public void Init(SCM.WMS7.DTO.Enum.Module module)
+        {
+            orderInterceptions = new List<IOrderInterception>();
+            if (module == SCM.WMS7.DTO.Enum.Module.Otransfer || module == SCM.WMS7.DTO.Enum.Module.INVOTRANSFER || module == SCM.WMS7.DTO.Enum.Module.InvOtransferSku)
+            {
+                orderInterceptions.Add(unity.Resolve<Sku.InvOtransferSkuInterception>());
+            }
+            else
+            {
+                orderInterceptions.Add(unity.Resolve<Sku.OutboundSkuInterception>());
+                orderInterceptions.Add(unity.Resolve<Order.OutboundOrderInterception>());
+            }
+        }
+
         public void SetProvide(IProcessDataProvide dataProvide)
         {
             this.dataProvide = dataProvide;

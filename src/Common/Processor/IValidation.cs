@@ -9,7 +9,7 @@ namespace SCM.WMS7.Service.Common.Processor
         /// Validates an untyped value; the typed variant lets callers move to a concrete type
         /// gradually.
         /// </summary>
-        void Valid(object data);
+        void Valid(object data = null);
     }
 
     /// <summary>

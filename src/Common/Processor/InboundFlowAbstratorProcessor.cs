@@ -94,6 +94,7 @@ namespace SCM.WMS7.Service.Common.Processor
             this.sysSetting = unity.Resolve<Cache.CacheSysSetting>();
             this.ownerData = unity.Resolve<CacheOwnerInfo>();
             this.wh = unity.GetWh();
+            this.aipq = unity.Resolve<Cache.CacheReceiptRelatedData>();
             this._stepManager = new ProcessStepManager(ProcessStepManager.IN, unity);
             this.detailProcess = ResolveDetailProcess();
         }
@@ -993,8 +994,20 @@ namespace SCM.WMS7.Service.Common.Processor
 
         protected MessageTool MessageTool
         {
+            get { return messageTool ?? (messageTool = unity.Resolve<MessageTool>()); }
             set { messageTool = value; }
         }
+
+        protected ReceiptRelatedData relatedData { get => aipq; set => aipq = value; }
+
+        protected void RefreshNewRelatedData()
+        {
+            this.aipq = new Cache.CacheReceiptRelatedData(repo, unitofWorkWrap);
+        }
+
+        protected decimal totalQty { get => aipr; set => aipr = value; }
+
+        protected WHConfigQueryDTO Wh => wh;
 
         protected virtual void SaveMessage()
         {

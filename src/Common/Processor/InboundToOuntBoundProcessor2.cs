@@ -655,13 +655,13 @@ namespace SCM.WMS7.Service.Common.Processor
             if (_customer != null)
             {
                 // Copies only the customer properties whose names start with CUSTOMER_.
-                SCM.WMS7.DTO.AutoMapper.AutoMapper.Extend(_shippingOrder, _customer, string.Empty, false, null, _customer.GetType().GetPropertyInfosFromCache().Where(n => n.Name.StartsWith("CUSTOMER_")).Select(n => n.Name).ToArray());
+                SCM.WMS7.DTO.AutoMapper.Extend(_shippingOrder, _customer, string.Empty, false, null, _customer.GetType().GetPropertyInfosFromCache().Where(n => n.Name.StartsWith("CUSTOMER_")).Select(n => n.Name).ToArray());
             }
             if (IsMappingOrderUDF)
             {
                 // Copies UDF values from the receipt edit DTO under the SO and R prefixes. This
                 // needs SetReceiptEditDto when the flag is on.
-                SCM.WMS7.DTO.AutoMapper.AutoMapper.Extend(_shippingOrder, _receiptEditDTO, "SO", false, "R");
+                SCM.WMS7.DTO.AutoMapper.Extend(_shippingOrder, _receiptEditDTO, "SO", false, "R");
             }
         }
 
@@ -710,7 +710,7 @@ namespace SCM.WMS7.Service.Common.Processor
                     if (IsPassOnUdfDetail || PassOnUdfDetailNames != null)
                     {
                         string[] names = PassOnUdfDetailNames == null ? null : PassOnUdfDetailNames.ToArray();
-                        SCM.WMS7.DTO.AutoMapper.AutoMapper.Extend(model, rd, "SOD", false, "RD", names);
+                        SCM.WMS7.DTO.AutoMapper.Extend(model, rd, "SOD", false, "RD", names);
                     }
                     _shippingOrderDetails.Add(model);
                 }
@@ -740,7 +740,7 @@ namespace SCM.WMS7.Service.Common.Processor
                     if (IsPassOnUdfDetail || PassOnUdfDetailNames != null)
                     {
                         string[] names = PassOnUdfDetailNames == null ? null : PassOnUdfDetailNames.ToArray();
-                        SCM.WMS7.DTO.AutoMapper.AutoMapper.Extend(model, rd, "SOD", false, "RDH", names);
+                        SCM.WMS7.DTO.AutoMapper.Extend(model, rd, "SOD", false, "RDH", names);
                     }
                     _shippingOrderDetails.Add(model);
                 }

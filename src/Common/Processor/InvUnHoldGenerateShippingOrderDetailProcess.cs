@@ -30,7 +30,7 @@ namespace SCM.WMS7.Service.Common.Processor
             Invs = invs;
             // Pick allocation later looks up stock by this same key, so inventory and order
             // details must be keyed with the same InvKeyFields.
-            InvDic = Invs.GroupBy(n => n.GenerateUniqueKey(Const.ModelMutilKeyFields.InvKeyFields))
+            InvDic = Invs.GroupBy(n => n.GenerateUniqueKey(SCM.WMS7.DTO.Const.ModelMutilKeyFields.InvKeyFields))
                 .ToDictionary(n => n.Key, n => n.ToList());
             // Orders are built here, so each call appends another set to the list returned by
             // GetProcessData.
@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.Common.Processor
         public List<ShippingPickDetailQueryDTO> GetProcessData(List<shipping_order_detail> orderDetails)
         {
             var result = new List<ShippingPickDetailQueryDTO>();
-            var group = orderDetails.GroupBy(n => n.GenerateUniqueKey(Const.ModelMutilKeyFields.InvKeyFields));
+            var group = orderDetails.GroupBy(n => n.GenerateUniqueKey(SCM.WMS7.DTO.Const.ModelMutilKeyFields.InvKeyFields));
             foreach (var orderDetail in group)
             {
                 // The whole batch fails on the first key with no matching stock or with less

@@ -94,6 +94,11 @@ namespace SCM.WMS7.Service.Common.Processor
         /// <summary>
         /// The order options (the same value as orderOptions and Options).
         /// </summary>
+        protected ProcessStepManager aiqb => processStepManager;
+
+        /// <summary>The quantity processed by this run (the same value as AllProccessQty).</summary>
+        protected decimal aiqd { get => _allProccessQtyCount; set => _allProccessQtyCount = value; }
+
         protected ShippingOrderOptions aiqc
         {
             get { return orderOptions; }

@@ -113,10 +113,10 @@ namespace SCM.WMS7.Service.Common.Processor
             var invs = repo
                 .GetByPage<vinventory>(sp)
                 .ToList()
-                .GroupBy(n => n.GenerateUniqueKey(Const.ModelMutilKeyFields.InvKeyFields))
+                .GroupBy(n => n.GenerateUniqueKey(SCM.WMS7.DTO.Const.ModelMutilKeyFields.InvKeyFields))
                 .ToDictionary(n => n.Key, n => n.ToList());
             var result = new List<ShippingPickDetailQueryDTO>();
-            var group = orderDetails.GroupBy(n => n.GenerateUniqueKey(Const.ModelMutilKeyFields.InvKeyFields))
+            var group = orderDetails.GroupBy(n => n.GenerateUniqueKey(SCM.WMS7.DTO.Const.ModelMutilKeyFields.InvKeyFields))
                 .ToDictionary(k => k.Key, n => n.ToList());
 
             foreach (var item in group)

@@ -25,6 +25,8 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
 
         private CacheOwnerInfo _ownerInfo;
         private CacheReceiptRelatedData _relatedInfo;
+
+        private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase context => repository;
         public override DTO.Enum.ReceivingStrategy Strategy => DTO.Enum.ReceivingStrategy.BusinessScopeValidation;
         public override void Check()
         {

@@ -207,6 +207,15 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
            && n.SKU_ID == FirstData.SKU_ID);
         }
 
+        /// <summary>
+        /// The lot of the receipt line being received.
+        /// </summary>
+        private receipt_detail_lot GetDetailLot()
+        {
+            return repository.Get<receipt_detail_lot>(n => n.RECEIPT_ID == FirstData.RECEIPT_ID
+                                                        && n.LINE_ID == FirstData.RECEIPT_LINE_ID);
+        }
+
         private sku_rule GetSkuRule()
         {
             return repository.Get<sku_rule>(n => n.OWNER_ID == FirstData.SKU_OWNER_ID

@@ -648,5 +648,22 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupProcessor
             public vinventory Inv { get; set; }
             public decimal AvailableQty { get; set; }
         }
+
+        /// <summary>
+        /// The next stock-up line id of the order line: one past the highest so far (kept in
+        /// lineIdMap under "|order|line|"), starting at order line id * 10000 + 1.
+        /// </summary>
+        private decimal GetLineId(string shippingOrderId, decimal orderLineId)
+        {
+            var key = $"|{shippingOrderId}|{orderLineId}|";
+            lineIdMap.TryGetValue(key, out var lineId);
+            if (lineId == 0)
+            {
+                lineId = orderLineId * 10000;
+            }
+            lineId++;
+            lineIdMap[key] = lineId;
+            return lineId;
+        }
     }
 }

@@ -8,7 +8,6 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.AssemblyProcessor;
-using static SCM.WMS7.Service.Common.Processor.GenerateAssemblyOrderProcessor;
 using static SCM.WMS7.Service.Common.Processor.GenerateAssemblyOrderProcessor.BuildDetailProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia

@@ -182,5 +182,42 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 throw new BusinessException(C.R("输入到货量不能大于待到货量"));
             }
         }
+
+        /// <summary>
+        /// 更新入库单表头: 到货总数由明细汇总; 表头状态未过到货时按明细重算(全部到货为到货, 有到货为部分到货, 否则新建)
+        /// </summary>
+        private void UpdateReceipt()
+        {
+            var receiptDetails = relatedData.GetDetails().Select(d => d.LINE_ID == detail.LINE_ID ? detail : d).ToList();
+            Order.TOTAL_ARRIVED_QTY = receiptDetails.Sum(d => d.ARRIVED_QTY ?? 0);
+            if (Order.RECEIPT_STATUS_SC <= ReceiptStatus.Arrival)
+            {
+                Order.RECEIPT_STATUS_SC = receiptDetails.All(d => d.RECEIPT_STATUS_SC == ReceiptStatus.Arrival) ? ReceiptStatus.Arrival
+                    : Order.TOTAL_ARRIVED_QTY > 0 ? ReceiptStatus.PartArrival : ReceiptStatus.New;
+            }
+            repo.Update(Order);
+            unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// 本次到货登记为一行设备明细(到货数量即本次数量), 行号接着该单已有的最大行号
+        /// </summary>
+        private void AddReceiptEquipmentDetail()
+        {
+            equipmentdetail = new receipt_equipment_detail
+            {
+                RECEIPT_ID = receiptid,
+                LINE_ID = GenerateDetailMaxLineId(),
+                SKU_ID = Detail.SKU_ID,
+                SKU_NAME = Detail.SKU_NAME,
+                PACK_ID = Detail.PACK_ID,
+                EXTERNAL_RECEIPT_ID = Order.EXTERNAL_RECEIPT_ID,
+                WH_ID = Order.WH_ID,
+                ARRIVED_QTY = arrivalqty,
+                ACTUAL_ARRIVAL_DATE = System.DateTime.Now
+            };
+            new Quantum.FrameWorkCore.BaseClass.Service.BaseService().AutoFillModelData(equipmentdetail);
+            repo.Insert(equipmentdetail);
+        }
     }
 }

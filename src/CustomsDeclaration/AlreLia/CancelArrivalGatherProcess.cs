@@ -243,5 +243,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                         equipmentdetail.SKU_ID));
             }
         }
+
+        /// <summary>
+        /// 更新入库单表头: 到货总数由明细汇总; 表头状态未过到货时按明细重算(全部到货为到货, 有到货为部分到货, 否则新建)
+        /// </summary>
+        private void UpdateReceipt()
+        {
+            var receiptDetails = relatedData.GetDetails();
+            Order.TOTAL_ARRIVED_QTY = receiptDetails.Sum(d => d.ARRIVED_QTY ?? 0);
+            if (Order.RECEIPT_STATUS_SC <= ReceiptStatus.Arrival)
+            {
+                Order.RECEIPT_STATUS_SC = receiptDetails.All(d => d.RECEIPT_STATUS_SC == ReceiptStatus.Arrival) ? ReceiptStatus.Arrival
+                    : Order.TOTAL_ARRIVED_QTY > 0 ? ReceiptStatus.PartArrival : ReceiptStatus.New;
+            }
+            repo.Update(Order);
+            unitOfWork.Commit();
+        }
     }
 }

@@ -23,6 +23,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
   /// </summary>
     public partial class GKReceivingProcess : AppServiceBase
     {
+        public GKReceivingProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase repo;
         private ReceivingProcessor receivingProcessor;
         private SerialServiceNew serialServiceNew;

@@ -54,11 +54,17 @@ using Service.Common.Processor.DataAccess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 {
     public partial class QSReceivingProcess : AppServiceBase
     {
+        public QSReceivingProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase repo;
         private ReceivingProcessor receivingProcessor;
         private SerialServiceNew serialServiceNew;

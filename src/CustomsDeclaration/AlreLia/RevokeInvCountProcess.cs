@@ -125,6 +125,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             invCount = repo.GetByID<inv_count>(id);
         }
 
+        /// <summary>
+        /// 设置盘点明细数据
+        /// </summary>
+        private void SetInvCountDetail()
+        {
+            detail = repo.GetByID<inv_count_detail>(id, lineid);
+        }
+
         private void CheckInvCountDetailStatus()
         {
             // "REC" selects the recount rules; any other type value, including null, is checked

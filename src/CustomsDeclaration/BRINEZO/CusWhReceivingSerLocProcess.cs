@@ -91,5 +91,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
         public void Valid(List<receipt_detail_history> data)
         {
         }
+
+        /// <summary>
+        /// Checks the new location with the receiving location rules; a message stops the receiving.
+        /// </summary>
+        private void LocValidate(receipt_detail_history detail, location locationData)
+        {
+            var msg = _unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>().LocValidate(detail, locationData);
+            if (!string.IsNullOrEmpty(msg))
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(msg);
+            }
+        }
     }
 }

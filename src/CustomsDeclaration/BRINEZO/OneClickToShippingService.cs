@@ -30,6 +30,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
         /// 出货过程管理
         /// </summary>
         private ShippingProcessor shippingProcessor;
+        private MessageTool MessageTool => Unity.Resolve<MessageTool>();
+
+        public OneClickToShippingService(Quantum.Framework.IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repository = unity.Resolve<CrudRepositoryBase>();
+            this.allocationProcessor = unity.Resolve<AllocationProcessor>();
+            this.pickProcessor = unity.Resolve<PickProcessor>();
+            this.shippingProcessor = unity.Resolve<ShippingProcessor>();
+        }
         /// <summary>
         /// 一键出货
         /// </summary>

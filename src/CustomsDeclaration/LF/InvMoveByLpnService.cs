@@ -14,6 +14,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
 {
     public partial class InvMoveByLpnService : AppServiceBase
     {
+        public InvMoveByLpnService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         CrudRepositoryBase _repo;
         string lpnId;
         List<vinventory> inv;

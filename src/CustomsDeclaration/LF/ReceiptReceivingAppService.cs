@@ -14,6 +14,7 @@ using SCM.WMS7.DTO.Edit;
 using static SCM.WMS7.DTO.AutoMapper;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.LF
 {

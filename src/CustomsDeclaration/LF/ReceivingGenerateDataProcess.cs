@@ -33,6 +33,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
     /// </summary>
     public class ReceivingGenerateDataProcess : DefaultReceivingGenerateDataProcess
     {
+        public ReceivingGenerateDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        {
+        }
+
         ReceivingProcessor processor;
 
         protected CacheReceiptRelatedData relatedData;

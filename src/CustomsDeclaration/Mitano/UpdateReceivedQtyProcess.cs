@@ -55,6 +55,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mitano {
 
 		putaway_task_detail TaskDetail { get { return taskDetail ?? (taskDetail = repo.Get<putaway_task_detail>(x => x.FROM_GUID == guid)); } }
 
+		inv_lot_loc_lpn_case Inv { get { return inv ?? (inv = repo.GetByID<inv_lot_loc_lpn_case>(ReceiptDetailHistory.LOT, ReceiptDetailHistory.LOC, ReceiptDetailHistory.LPN_ID, ReceiptDetailHistory.CASE_ID)); } }
+
 		inv_lot InvLot { get { return invLot ?? (invLot = repo.GetByID<inv_lot>(Inv.LOT)); } }
 
 		inv_key_lot InvKeyLot { get { return invKeyLot ?? (invKeyLot = repo.GetByID<inv_key_lot>(Inv.KEY_LOT)); } }

@@ -31,5 +31,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mitano {
 			this.orderIds = orderIds;
 			this.lpnId = lpnId;
 		}
+
+		public WaveMergePickGenerateProcess(CrudRepositoryBase repo) {
+			this.repo = repo;
+		}
+
+		/// <summary>
+		/// The allocated picks of the orders (of the pallet, when one is given), each with the
+		/// allocated quantity to pick.
+		/// </summary>
+		public Dictionary<shipping_pick_detail, decimal> GetProcessData() {
+			var anyLpn = string.IsNullOrEmpty(lpnId);
+			var picks = repo.GetByQuery<shipping_pick_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.ALLOCATED_QTY > 0 && (anyLpn || n.LPN_ID == lpnId));
+			return picks.ToDictionary(n => n, n => n.ALLOCATED_QTY.GetValueOrDefault());
+		}
 	}
 }

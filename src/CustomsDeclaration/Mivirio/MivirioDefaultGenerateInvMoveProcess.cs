@@ -17,6 +17,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         protected Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         protected IWmsWorkContext unity;
 
+        public MivirioDefaultGenerateInvMoveProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
         protected List<vinventory> Invs;
         protected List<location> allLocations;
         protected List<location> locList;
@@ -31,6 +37,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         protected MivirioCommonProcess commonProcess;
         protected MivirioSuggestLocProcess suggestLocProcess;
         protected List<string> filterLocs;
+        protected const int _4LocCount = 4;
+        protected const int _8LocCount = 8;
 
         /// <summary>
         /// Ids are comma separated with no trimming, so "A, B" gives " B", which will not match.

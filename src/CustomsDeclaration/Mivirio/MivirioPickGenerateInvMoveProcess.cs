@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         /// </summary>
         List<shipping_pick_detail> shippingAllcateDetails;
 
+        /// <summary>
+        /// 货位排序处理 (its own instance, since the putdown flag is set for picking)
+        /// </summary>
+        private MivirioCommonProcess aijiProcess;
+        private MivirioCommonProcess aiji => aijiProcess ??= unity.Resolve<MivirioCommonProcess>();
+
         public MivirioPickGenerateInvMoveProcess(IWmsWorkContext unity) : base(unity)
         {
         }

@@ -84,5 +84,31 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
             // location, is still new, picking or partly reviewed.
             return repo.GetQueryableByQuery<shipping_container>(n => !shippingContainerIds.Contains(n.SHIPPING_CONTAINER_ID) && n.LOC_CONVERGE == locConverge && unreviewedStatus.Contains(n.STATUS)).Any();
         }
+
+        /// <summary>
+        /// Frees the converge locations of the reopened containers that this order's wave holds,
+        /// once no other container there waits for review (as QUARETORService does).
+        /// </summary>
+        private void ReleaseLocConvergeHoldByShippingContainerReviewed()
+        {
+            var waveId = repo.GetByID<shipping_order>(shippingOrderId)?.WAVE_ID;
+            var locHoldCache = repo.GetQueryableByQuery<shipping_container>(n => containerIds.Contains(n.SHIPPING_CONTAINER_ID) && !string.IsNullOrEmpty(n.LOC_CONVERGE), false)
+                .Select(n => new { n.LOC_CONVERGE, n.SHIPPING_CONTAINER_ID }).ToList()
+                .GroupBy(a => a.LOC_CONVERGE).ToDictionary(a => a.Key, v => v.Select(s => s.SHIPPING_CONTAINER_ID).ToList());
+            foreach (var locCache in locHoldCache)
+            {
+                if (IsReviewedAllBindingContainer(locCache.Value, locCache.Key))
+                {
+                    return;
+                }
+                var locConverge = repo.GetByID<location_converge>(locCache.Key);
+                if (locConverge == null || string.IsNullOrEmpty(waveId) || locConverge.LOC_UDF2 != waveId)
+                {
+                    continue;
+                }
+                locConverge.LOC_UDF2 = null;
+                unitOfWorkWrap.Update(locConverge);
+            }
+        }
     }
 }

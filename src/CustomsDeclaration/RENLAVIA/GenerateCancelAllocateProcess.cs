@@ -108,5 +108,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
                 throw new BusinessException( "出库订单" + shippingOrderId + "未查询到可取消的分配明细");
             }
         }
+
+        /// <summary>
+        /// Loads the order and its picks that still hold a positive allocation.
+        /// </summary>
+        private void SetRelationData()
+        {
+            this.order = _relatedData.GetOrder();
+            this.pickDetails = _relatedData.GetPicks().Where(p => p.ALLOCATED_QTY > 0).ToList();
+        }
     }
 }

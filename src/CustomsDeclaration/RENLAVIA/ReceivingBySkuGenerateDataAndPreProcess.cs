@@ -25,6 +25,7 @@ using Target.LocalTransferData.Service.Common;
 
 
 using static SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.DetailProcess;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 {
@@ -33,6 +34,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 	/// </summary>
 	public partial class ReceivingBySkuGenerateDataAndPreProcess : DefaultReceivingGenerateDataProcess, ICommandProcessor, IHasLotAttributeInfo
 	{
+		public ReceivingBySkuGenerateDataAndPreProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+		{
+		}
+
 		private CrudRepositoryBase repo;
 		private CacheOwnerInfo ownerInfo;
 		private LotAttributeInfo lotInfo;

@@ -30,6 +30,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
     /// </summary>
     public abstract class BaseInspectionService : AppServiceBase
     {
+        protected BaseInspectionService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// 仓储对象(保存)
         /// </summary>

@@ -10,6 +10,7 @@ using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.Common.EFEx;
 using System.Collections.Generic;
 using System.Linq;
+using static Quantum.FrameWorkCore.WebUI.C;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {

@@ -22,6 +22,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {
     public partial class LaunchOutboundStockupDeviceTask : AppServiceBase
     {
+        public LaunchOutboundStockupDeviceTask(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private CrudRepositoryBase _repo;
         private CacheShippingOrderRelatedData _shippingReatedData;
 

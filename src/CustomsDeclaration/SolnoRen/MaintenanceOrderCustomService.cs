@@ -792,7 +792,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             return retureValues;
         }
 
-        public MaintenanceOrderCustomService()
+        public MaintenanceOrderCustomService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         { }
 
 

@@ -158,6 +158,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
             var item = this.repo.Get<lot_attribute>(a => a.KEY_LOT == keyLot);
             return item;
         }
+
+        private SCM.WMS7.Service.Outbound.Inv.ISkuStockupInv GenerateSkuStockupInv()
+        {
+            var stocekupinv = unity.Resolve<SCM.WMS7.Service.Outbound.Inv.ISkuStockupInv>();
+            // Stock-up inventory is grouped by location and SKU for this owner and SKU only.
+            stocekupinv.Init(new List<string>() { "LOC", "SKU_ID" }, ownerid, new List<string>() { skuid });
+            return stocekupinv;
+        }
     }
     
 }

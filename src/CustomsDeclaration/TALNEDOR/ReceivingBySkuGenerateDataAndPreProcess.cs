@@ -12,11 +12,16 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.DTO;
 using SCM.WMS7.Service.Common;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
 {
     public partial class ReceivingBySkuGenerateDataAndPreProcess : DefaultReceivingGenerateDataProcess, ICommandProcessor, IHasLotAttributeInfo
     {
+        public ReceivingBySkuGenerateDataAndPreProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        {
+        }
+
         private decimal arrivedQty;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private CacheOwnerInfo ownerInfo;

@@ -19,6 +19,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 {
     public class ReceivingBySkuGenerateDataAndAddtionalProcess: DefaultReceivingGenerateDataProcess, IDataProcessor<receipt_detail_history>
     {
+        public ReceivingBySkuGenerateDataAndAddtionalProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        {
+        }
+
 
         #region 字段属性
 

@@ -17,6 +17,11 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
     /// </summary>
     public class ReplenishmentTemplateStdExec : ReplenishmentTemplateExecBase
     {
+        public ReplenishmentTemplateStdExec(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, SCM.WMS7.Service.Common.CacheOwnerInfo ownerInfo, SCM.WMS7.Service.IService.ISkuPackService skuPackService, SCM.WMS7.Service.InvInfoService invInfoService)
+            : base(unity, repo, ownerInfo, skuPackService, invInfoService)
+        {
+        }
+
         #region 变量
         private HashSet<ReplenishmentPreViewDTO> excludeDtos;
         private HashSet<ReplenishmentPreViewDTO> repDtos;

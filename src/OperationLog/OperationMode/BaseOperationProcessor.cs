@@ -27,6 +27,13 @@ namespace SCM.WMS7.Service.OperationLog.OperationMode
         /// 横切事务通用，无需判断，已经经过QS判断了
         /// </summary>
         UnitOfWork<scmwmsContext> _unitOfWork;
+
+        public BaseOperationProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
         private DTO_LOGIN_USER_INFO user;
         /// <summary>
         /// The login user is read once and then kept for the lifetime of this instance.

@@ -32,6 +32,14 @@ namespace SCM.WMS7.Service.Outbound.Review
         /// </summary>
         private bool isIdentifyOrderBySku;
 
+        public ShippingOrderLoadDataProvide(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            packingService = unity.Resolve<ShippingPackingServiceNew>();
+        }
+
         public virtual void Init(OutReviewOrderIdInfo orderIdInfo)
         {
             this.orderIdInfo = orderIdInfo;

@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Api
         public string OMS_ORDER_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal PRIORITY { get; set; }
+        public string PRIORITY { get; set; }
         public decimal? REQUIREMENT_QTY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }

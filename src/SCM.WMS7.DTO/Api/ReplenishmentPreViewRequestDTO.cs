@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Api
         public bool IsExceedRepLine { get; set; }
         public long ItemId { get; set; }
         public decimal? LineId { get; set; }
-        public object Lot { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeDTO Lot { get; set; }
         public string OwnerId { get; set; }
         public string Priority { get; set; }
         public decimal RepTaskQty { get; set; }

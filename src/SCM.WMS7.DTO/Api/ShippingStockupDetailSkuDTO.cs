@@ -19,5 +19,25 @@ namespace SCM.WMS7.DTO.Api
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
         public string DEFAULT_STOCKUP_RULE_ID { get; set; }
+
+        /// <summary>
+        /// The value, as text, of the field named <paramref name="field"/> (any case; a SSD_ or SOD_
+        /// prefix of the property is ignored, as stock-up rule fields are stored without it); null
+        /// when the line has no such field or it is empty.
+        /// </summary>
+        public string Decode(string field)
+        {
+            if (string.IsNullOrEmpty(field)) return null;
+            foreach (var prop in GetType().GetProperties())
+            {
+                var name = prop.Name;
+                if (string.Equals(name, field, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(name.Replace("SSD_", "").Replace("SOD_", ""), field, StringComparison.OrdinalIgnoreCase))
+                {
+                    return prop.GetValue(this)?.ToString();
+                }
+            }
+            return null;
+        }
     }
 }

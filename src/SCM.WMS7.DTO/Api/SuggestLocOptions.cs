@@ -14,5 +14,6 @@ namespace SCM.WMS7.DTO.Api
         public decimal? SuggestLocQty { get; set; }
         public List<decimal> putawayRuleLineIds { get; set; }
         public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel putawaySuggestLocFilter { get; set; }
+        public string AppendLocCondition { get; set; }
     }
 }

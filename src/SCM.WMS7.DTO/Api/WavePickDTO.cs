@@ -11,6 +11,6 @@ namespace SCM.WMS7.DTO.Api
         public string LPN_NO { get; set; }
         public string Loc { get; set; }
         public List<string> PickIds { get; set; }
-        public decimal? PickQty { get; set; }
+        public decimal PickQty { get; set; }
     }
 }

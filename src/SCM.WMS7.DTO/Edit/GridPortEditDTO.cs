@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public string RELATED_EQUIPMENT_CODE { get; set; }
         public int STATUS { get; set; }
-        public List<grid_port_order_filter> grid_port_order_filter { get; set; }
+        public List<GridPortOrderFilterEditDTO> grid_port_order_filter { get; set; }
     }
 }

@@ -150,5 +150,6 @@ namespace SCM.WMS7.DTO.Edit
         public string LOT_ATT40 { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }
         public string VENDOR_SKU_ID { get; set; }
+        public string BOM_SKU { get; set; }
     }
 }

@@ -44,7 +44,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RDL_UDF6 { get; set; }
         public string RDL_UDF9 { get; set; }
         public string RECEIPT_ID { get; set; }
-        public decimal RECEIPT_LINE_ID { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
         public string RECEIVED_BY { get; set; }
         public DateTime? RECEIVED_DATE { get; set; }
         public string SKU_ID { get; set; }

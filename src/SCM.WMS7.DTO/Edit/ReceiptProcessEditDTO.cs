@@ -8,5 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIPT_ID { get; set; }
         public List<StatusBar> ReceiptStatusList { get; set; }
         public string WH_ID { get; set; }
+        public string RECEIPT_OPERATION_FLOW { get; set; }
+        public bool FLOW_INITIALIZATION { get; set; }
     }
 }

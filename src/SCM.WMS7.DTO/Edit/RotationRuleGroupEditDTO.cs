@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     public class RotationRuleGroupEditDTO
     {
         public string GROUP_FIELD { get; set; }
-        public Func<shipping_order_detail, List<vinventory>, List<vinventory>> InvFilter { get; set; }
+        public List<SCM.WMS7.DTO.Query.RotationRuleGroupInvFilterQueryDTO> InvFilter { get; set; }
         public decimal LINE_ID { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public string TABLE_NAME { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingOrderLotNameDTO
     {
-        public string DropDownDatas { get; set; }
+        public List<SCM.WMS7.Service.ComonSql.DropDownData> DropDownDatas { get; set; }
         public string LOT_ATTR { get; set; }
         public string LOT_ATTR_LABEL { get; set; }
         public string LOT_ATTR_TYPE { get; set; }

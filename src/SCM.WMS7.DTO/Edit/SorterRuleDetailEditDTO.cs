@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
         public decimal? LINE_ID { get; set; }
-        public decimal SORTER_RULE_ID { get; set; }
-        public decimal SORTING_PORT { get; set; }
+        public string SORTER_RULE_ID { get; set; }
+        public string SORTING_PORT { get; set; }
     }
 }

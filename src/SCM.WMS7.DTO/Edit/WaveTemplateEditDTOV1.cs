@@ -14,5 +14,12 @@ namespace SCM.WMS7.DTO.Edit
         public string STOCKUP_RULE_ID { get; set; }
         public string WAVE_GENERATE_TIME { get; set; }
         public string WAVE_TEMPLATE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_REPLENISHMENT { get; set; }
+        public string IS_WAVE_AFTER_ALLOCATE { get; set; }
+        public decimal? WAVE_MAX_CUSTOMER_COUNT { get; set; }
+        public decimal? WAVE_ORDER_MAX_COUNT { get; set; }
+        public string WAVE_TYPE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

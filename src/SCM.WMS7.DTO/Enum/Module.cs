@@ -90,5 +90,6 @@ namespace SCM.WMS7.DTO.Enum
         LpnQuery,
         LPN,
         UDF,
+        Assets,
     }
 }

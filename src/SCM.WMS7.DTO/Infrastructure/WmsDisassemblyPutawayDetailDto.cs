@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Infrastructure
         public decimal? LINE_ID { get; set; }
         public string LOT { get; set; }
         public string OWNER_ID { get; set; }
-        public LpnLocationNew PROCESS_STATUS { get; set; }
+        public int PROCESS_STATUS { get; set; }
         public string PT_STATUS_SC { get; set; }
         public decimal? PUTAWAY_QTY { get; set; }
         public string SKU_ID { get; set; }
@@ -22,5 +22,6 @@ namespace SCM.WMS7.DTO.Infrastructure
         public string ORDER_CATEGORY { get; set; }
         public string PROCESS_STATUS_NAME { get; set; }
         public string ORDER_CATEGORY_NAME { get; set; }
+        public string INBOUND_TYPE { get; set; }
     }
 }

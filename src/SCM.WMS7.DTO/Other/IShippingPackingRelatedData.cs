@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Other
         shipping_packing GetPacking(string shippingOrderId);
         List<shipping_packing> GetPackings(List<string> shippingOrderIds);
         List<shipping_packing_detail_list> GetDetailList();
+        /// <summary>The packing orders that hold a carton with this number.</summary>
+        List<string> GetShippingPackingIds(string cartonNo);
     }
 }

@@ -14,5 +14,11 @@ namespace SCM.WMS7.DTO.Other
         public string SITE_ID { get; set; }
         public string TO_OWNER_ID { get; set; }
         public string TO_SITE_ID { get; set; }
+
+        /// <summary>A new object of <paramref name="type"/> with this line's values copied by name.</summary>
+        public object MapperTo(System.Type type)
+        {
+            return global::Quantum.FrameWorkCore.EFEx.AutoMapperTool.MapToType(this, type);
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Other
         public List<ConditionItem> Filter { get; set; }
         public List<string> Ids { get; set; }
         public string Module { get; set; }
-        public ShippingOrderEditDTO Order { get; set; }
+        public object Order { get; set; }
         public string OrderId { get; set; }
     }
 }

@@ -92,10 +92,10 @@ namespace SCM.WMS7.DTO.Other
         }
 
         /// <summary>
-        /// Makes skuId the current SKU; the filter, when given, narrows the receipt lines that
+        /// Makes skuId the current SKU (none: no SKU); the filter, when given, narrows the receipt lines that
         /// count for it (GetDetails then returns the SKU's lines that pass it).
         /// </summary>
-        public void RegisterSku(string skuId, global::System.Func<receipt_detail, bool> filter = null)
+        public void RegisterSku(string skuId = null, global::System.Func<receipt_detail, bool> filter = null)
         {
             SkuId = skuId;
             if (filter != null)

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public string ChnStatus { get; set; }
         public Dictionary<decimal, int> DetailStatus { get; set; }
-        public decimal? PalletizedLineId { get; set; }
+        public string PalletizedLineId { get; set; }
         public List<string> ReceiptDetailHistoryIds { get; set; }
         public string ReceiptID { get; set; }
         public object ReceivingInfo { get; set; }

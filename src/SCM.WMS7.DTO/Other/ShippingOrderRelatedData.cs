@@ -73,17 +73,21 @@ namespace SCM.WMS7.DTO.Other
 
         /// <summary>
         /// Makes orderId the current order. Registering another order drops the data read for the
-        /// previous one; registering the same order again keeps it unless reload is true.
+        /// previous one; registering the same order again keeps it unless a detail filter is given.
+        /// The filter, when given, limits the order lines read (GetDetails) to those that pass it.
         /// </summary>
-        public virtual void Register(string orderId, bool reload = false)
+        public virtual void Register(string orderId, Expression<System.Func<shipping_order_detail, bool>> detailFilter = null)
         {
-            if (!reload && orderId == OrderId)
+            if (detailFilter == null && orderId == OrderId)
             {
                 return;
             }
             Reset();
             OrderId = orderId;
+            registeredDetailFilter = detailFilter;
         }
+
+        private Expression<System.Func<shipping_order_detail, bool>> registeredDetailFilter;
 
         /// <summary>Makes the given order the current order and keeps its header.</summary>
         public virtual void Register(shipping_order order)
@@ -396,6 +400,10 @@ namespace SCM.WMS7.DTO.Other
             {
                 details = !IsRegistered ? new List<shipping_order_detail>()
                     : From(allDetails) ?? repo.GetByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == OrderId, true, IsNoTracking);
+                if (registeredDetailFilter != null)
+                {
+                    details = details.Where(registeredDetailFilter.Compile()).ToList();
+                }
             }
             return details;
         }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Other
     public class SonyBomInfo
     {
         public string BOM_UDF1 { get; set; }
-        public string Boms { get; set; }
+        public List<SonyBom> Boms { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class WaveRenturn
     {
-        public string LINE_COUNT { get; set; }
+        public decimal LINE_COUNT { get; set; }
         public decimal? SEQ_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }

@@ -2,5 +2,6 @@ namespace SCM.WMS7.DTO.Out
 {
     public class REPLOTATTRIBUTE
     {
+        public string LOT { get; set; }
     }
 }

@@ -32,5 +32,6 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string UOM_ID { get; set; }
+        public string RECEIVED_ID { get; set; }
     }
 }

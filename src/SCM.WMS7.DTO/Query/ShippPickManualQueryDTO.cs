@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string GUID { get; set; }
         public string LPN_ID { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
-        public string ORDER_STATUS_SC { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string ROUTE { get; set; }

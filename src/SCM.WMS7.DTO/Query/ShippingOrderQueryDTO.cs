@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     public class ShippingOrderQueryDTO
     {
         public DateTime? ACTUAL_SHIP_DATE { get; set; }
-        public string COMPLETED_SKU_COUNT { get; set; }
+        public decimal COMPLETED_SKU_COUNT { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string DOOR { get; set; }
@@ -33,5 +33,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? TOTAL_ORDER_QTY { get; set; }
         public decimal? TOTAL_PICKED_QTY { get; set; }
         public string LOC_CONVERGE { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string BY_COI_FLAG { get; set; }
     }
 }

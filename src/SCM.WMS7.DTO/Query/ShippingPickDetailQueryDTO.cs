@@ -66,7 +66,7 @@ namespace SCM.WMS7.DTO.Query
         public string REPLENISHMENT_STATUS { get; set; }
         public decimal? REVIEWED_QTY { get; set; }
         public decimal? SHIPPED_QTY { get; set; }
-        public string SHIPPINGORDER { get; set; }
+        public ShippingOrderQueryDTO SHIPPINGORDER { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_ORDER_PICK_ID { get; set; }
@@ -92,5 +92,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOT_ATTR02 { get; set; }
         public string ORDER_STATUS_DESCR { get; set; }
         public string SOD_UDF11 { get; set; }
+        public SkuQueryDTO SKU { get; set; }
+        public string UOM_NAME { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public DateTime? CREATED_DATE { get; set; }
         public DateTime? CREATE_DATE { get; set; }
-        public string FLAG { get; set; }
+        public bool FLAG { get; set; }
         public string SHIP_LAST_DATE { get; set; }
         public string TotalSeconds { get; set; }
     }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? AVAILABLE_QTY { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string EA_UOM_ID { get; set; }
-        public string EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public decimal LINE_ID { get; set; }

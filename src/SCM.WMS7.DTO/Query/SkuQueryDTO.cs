@@ -9,5 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_ID { get; set; }
         public string SKU_NAME { get; set; }
         public decimal? NET_WGT { get; set; }
+        public string SKU_SPEC { get; set; }
+        public string SKU_STYLE { get; set; }
     }
 }

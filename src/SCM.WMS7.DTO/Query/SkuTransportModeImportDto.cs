@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class SkuTransportModeImportDto
     {
-        public decimal? EFFECTIVE_DATE { get; set; }
+        public DateTime? EFFECTIVE_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? SHIPPING_LPN { get; set; }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
     public class SorterRuleQueryDTO
     {
         public string IS_ACTIVE { get; set; }
-        public decimal? SORTER_RULE_ID { get; set; }
+        public string SORTER_RULE_ID { get; set; }
         public decimal SORTER_RULE_UDF1 { get; set; }
     }
 }

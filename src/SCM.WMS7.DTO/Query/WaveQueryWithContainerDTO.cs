@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     public class WaveQueryWithContainerDTO
     {
         public string CUSTOMER_ID_LIST { get; set; }
-        public string TOTAL_PICKED_QTY { get; set; }
+        public decimal TOTAL_PICKED_QTY { get; set; }
         public decimal TOTAL_SCONTAINER_QTY { get; set; }
         public string WAVE_ID { get; set; }
         public string WAVE_SHIPPING_CONTAINER_PACK_LIST { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_contract_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(CONTRACT_ID), nameof(LINE_ID))]
     [Table("billing_contract_detail")]
     public partial class billing_contract_detail
     {

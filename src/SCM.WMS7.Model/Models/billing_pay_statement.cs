@@ -25,7 +25,7 @@ namespace SCM.WMS7.Model.Models
         public string O_BPS_UDF15 { get; set; }
         public string O_BPS_UDF16 { get; set; }
         public string O_BPS_UDF2 { get; set; }
-        public int O_BPS_UDF3 { get; set; }
+        public string O_BPS_UDF3 { get; set; }
         public string O_BPS_UDF4 { get; set; }
         public string O_BPS_UDF5 { get; set; }
         public string O_BPS_UDF6 { get; set; }

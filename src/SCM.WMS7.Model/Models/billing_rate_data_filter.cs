@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_rate_data_filter: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(RATE_ID), nameof(LINE_ID))]
     [Table("billing_rate_data_filter")]
     public partial class billing_rate_data_filter
     {

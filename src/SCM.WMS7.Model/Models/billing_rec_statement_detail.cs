@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_rec_statement_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(STATEMENT_ID), nameof(LINE_ID))]
     [Table("billing_rec_statement_detail")]
     public partial class billing_rec_statement_detail
     {

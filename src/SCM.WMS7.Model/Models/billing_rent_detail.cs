@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_rent_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(RENT_ID), nameof(LINE_ID))]
     [Table("billing_rent_detail")]
     public partial class billing_rent_detail
     {

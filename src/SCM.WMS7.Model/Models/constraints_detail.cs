@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table constraints_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(CONSTRAINT_ID), nameof(LINE_ID))]
     [Table("constraints_detail")]
     public partial class constraints_detail
     {

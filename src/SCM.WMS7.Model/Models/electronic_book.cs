@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table electronic_book: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(EBOOK_ID))]
     [Table("electronic_book")]
     public partial class electronic_book
     {

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table import_data: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("import_data")]
     public partial class import_data
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_constraint_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(INVCOUNT_ID), nameof(LINE_ID))]
     [Table("inv_count_constraint_detail")]
     public partial class inv_count_constraint_detail
     {

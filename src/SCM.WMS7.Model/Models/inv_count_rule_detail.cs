@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_rule_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(INVCOUNT_RULE_ID), nameof(SEQ_NO))]
     [Table("inv_count_rule_detail")]
     public partial class inv_count_rule_detail
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_serial: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(INVCOUNT_SERIAL_ID))]
     [Table("inv_count_serial")]
     public partial class inv_count_serial
     {

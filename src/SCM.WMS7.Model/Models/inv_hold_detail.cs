@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_hold_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(HOLD_ID), nameof(LINE_ID))]
     [Table("inv_hold_detail")]
     public partial class inv_hold_detail
     {

@@ -63,7 +63,7 @@ namespace SCM.WMS7.Model.Models
         public string SERIAL_GUID { get; set; }
         public string SERIAL_NO { get; set; }
         public string SERIAL_QR_CODE { get; set; }
-        public decimal SERIAL_STATUS { get; set; }
+        public int SERIAL_STATUS { get; set; }
         public string SERIAL_UDF1 { get; set; }
         public string SERIAL_UDF10 { get; set; }
         public string SERIAL_UDF2 { get; set; }

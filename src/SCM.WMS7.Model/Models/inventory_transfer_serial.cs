@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inventory_transfer_serial: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(TRANSFER_ID), nameof(LINE_ID), nameof(SERIAL_NO))]
     [Table("inventory_transfer_serial")]
     public partial class inventory_transfer_serial
     {

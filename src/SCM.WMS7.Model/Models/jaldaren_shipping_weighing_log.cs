@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table jaldaren_shipping_weighing_log: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("jaldaren_shipping_weighing_log")]
     public partial class jaldaren_shipping_weighing_log
     {

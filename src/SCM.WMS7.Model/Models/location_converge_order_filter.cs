@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table location_converge_order_filter: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(LOC_CONVERGE), nameof(LINE_ID))]
     [Table("location_converge_order_filter")]
     public partial class location_converge_order_filter
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table location_pick_route_authorization: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(PICK_ROUTE_ID), nameof(USER_ID))]
     [Table("location_pick_route_authorization")]
     public partial class location_pick_route_authorization
     {

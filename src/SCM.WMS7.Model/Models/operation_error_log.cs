@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table operation_error_log: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("operation_error_log")]
     public partial class operation_error_log
     {

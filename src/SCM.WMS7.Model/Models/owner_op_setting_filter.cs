@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table owner_op_setting_filter: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("owner_op_setting_filter")]
     public partial class owner_op_setting_filter
     {

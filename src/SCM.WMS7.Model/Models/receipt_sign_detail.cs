@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table receipt_sign_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("receipt_sign_detail")]
     public partial class receipt_sign_detail
     {

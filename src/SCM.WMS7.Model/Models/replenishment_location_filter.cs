@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table replenishment_location_filter: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(REPLENISHMENT_TEMPLATE_ID), nameof(LINE_ID))]
     [Table("replenishment_location_filter")]
     public partial class replenishment_location_filter
     {

@@ -1329,6 +1329,52 @@ namespace SCM.WMS7.Model.Models
                 b.HasNoKey();
                 b.ToView("vinv_transfer_pick_detail_list");
             });
+            // Tables the service layer inserts rows into without a key column of their own: an auto-increment ID.
+            modelBuilder.Entity<operation_error_log>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<replenishment_log>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<wave_log>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<jaldaren_shipping_weighing_log>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<receipt_sign_detail>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<vas_class_type>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<import_data>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<owner_op_setting_filter>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
+            modelBuilder.Entity<tt_erp_label>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
             OnModelCreatingPartial(modelBuilder);
         }
 

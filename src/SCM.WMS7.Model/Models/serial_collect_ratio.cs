@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table serial_collect_ratio: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(SERIAL_RULE_ID), nameof(LINE_ID))]
     [Table("serial_collect_ratio")]
     public partial class serial_collect_ratio
     {

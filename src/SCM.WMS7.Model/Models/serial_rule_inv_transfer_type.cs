@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table serial_rule_inv_transfer_type: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(RULE_ID), nameof(LINE_ID))]
     [Table("serial_rule_inv_transfer_type")]
     public partial class serial_rule_inv_transfer_type
     {

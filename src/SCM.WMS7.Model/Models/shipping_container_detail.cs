@@ -35,7 +35,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
-        public decimal TOTAL_VOLUME { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WAVE_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_intransit_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(INTRANSIT_ID), nameof(LINE_ID))]
     [Table("shipping_intransit_detail")]
     public partial class shipping_intransit_detail
     {

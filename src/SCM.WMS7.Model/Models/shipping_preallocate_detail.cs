@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_preallocate_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(PREALLOCATE_ID), nameof(LINE_ID))]
     [Table("shipping_preallocate_detail")]
     public partial class shipping_preallocate_detail
     {

@@ -12,7 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string BatchFillValue { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string CompareDiffFields { get; set; }

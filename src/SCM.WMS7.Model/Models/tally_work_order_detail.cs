@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tally_work_order_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(WORK_ORDER_ID), nameof(LINE_ID))]
     [Table("tally_work_order_detail")]
     public partial class tally_work_order_detail
     {

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tt_erp_label: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("tt_erp_label")]
     public partial class tt_erp_label
     {

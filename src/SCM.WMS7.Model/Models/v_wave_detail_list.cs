@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("v_wave_detail_list")]
     public partial class v_wave_detail_list
     {
+        public string CARRIER_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public int ORDER_STATUS_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table vas_class_type: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("vas_class_type")]
     public partial class vas_class_type
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table vas_putaway_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(VAS_PUTAWAY_GUID))]
     [Table("vas_putaway_detail")]
     public partial class vas_putaway_detail
     {

@@ -11,5 +11,8 @@ namespace SCM.WMS7.Model.Models
     public partial class vinv_lot_loc_lpn
     {
         public decimal INV_DAYS { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table wave_log: the columns the service layer reads and writes.</summary>
-    [Keyless]
     [Table("wave_log")]
     public partial class wave_log
     {

@@ -604,12 +604,13 @@ CREATE TABLE IF NOT EXISTS `billing_contract` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_contract_detail` (
-  `CONTRACT_ID` varchar(64) NULL,
+  `CONTRACT_ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_COPY` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NULL,
+  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `RATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`CONTRACT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_contract_payment_mode` (
@@ -699,7 +700,7 @@ CREATE TABLE IF NOT EXISTS `billing_pay_statement` (
   `O_BPS_UDF15` varchar(255) NULL,
   `O_BPS_UDF16` varchar(255) NULL,
   `O_BPS_UDF2` varchar(255) NULL,
-  `O_BPS_UDF3` int NOT NULL DEFAULT 0,
+  `O_BPS_UDF3` varchar(255) NULL,
   `O_BPS_UDF4` varchar(255) NULL,
   `O_BPS_UDF5` varchar(255) NULL,
   `O_BPS_UDF6` varchar(255) NULL,
@@ -895,8 +896,9 @@ CREATE TABLE IF NOT EXISTS `billing_rate_data_filter` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOGIC` text NULL,
   `OPERATOR` varchar(255) NULL,
-  `RATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `RATE_ID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`RATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rate_detail` (
@@ -926,8 +928,9 @@ CREATE TABLE IF NOT EXISTS `billing_rate_filter` (
   `LINE_ID` int NOT NULL DEFAULT 0,
   `LOGIC` text NULL,
   `OPERATOR` varchar(255) NULL,
-  `RATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `RATE_ID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`RATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rec_statement` (
@@ -965,8 +968,9 @@ CREATE TABLE IF NOT EXISTS `billing_rec_statement_detail` (
   `O_BRSD_UDF1` varchar(255) NULL,
   `RECEIVABLE_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0,
   `RECEIVABLE_ID` varchar(64) NULL,
-  `STATEMENT_ID` varchar(64) NULL,
-  `TAX_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0
+  `STATEMENT_ID` varchar(64) NOT NULL,
+  `TAX_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`STATEMENT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rec_statement_status` (
@@ -1099,11 +1103,12 @@ CREATE TABLE IF NOT EXISTS `billing_rent_detail` (
   `IS_BYRATE` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `RENT_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0,
-  `RENT_ID` varchar(64) NULL,
+  `RENT_ID` varchar(64) NOT NULL,
   `RENT_LOCATION` varchar(255) NULL,
   `RENT_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `UNIT_PRICE` decimal(18,6) NOT NULL DEFAULT 0,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`RENT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_service` (
@@ -1428,7 +1433,7 @@ CREATE TABLE IF NOT EXISTS `constraints` (
 
 CREATE TABLE IF NOT EXISTS `constraints_detail` (
   `CONDITIONS` varchar(255) NULL,
-  `CONSTRAINT_ID` varchar(64) NULL,
+  `CONSTRAINT_ID` varchar(64) NOT NULL,
   `FIELD_TABLE` varchar(255) NULL,
   `GROUP` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
@@ -1436,7 +1441,8 @@ CREATE TABLE IF NOT EXISTS `constraints_detail` (
   `TABLE_FIELD` varchar(255) NULL,
   `TABLE_FIELD_NAME` varchar(255) NULL,
   `TABLE_NAME_SC` varchar(64) NULL,
-  `VALUE` text NULL
+  `VALUE` text NULL,
+  PRIMARY KEY (`CONSTRAINT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `consumables_history` (
@@ -2269,7 +2275,8 @@ CREATE TABLE IF NOT EXISTS `electronic_book` (
   `GENERAL_TRADE` varchar(255) NULL,
   `OWNER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
-  `SUPERVISORY_TERM` varchar(255) NULL
+  `SUPERVISORY_TERM` varchar(255) NULL,
+  PRIMARY KEY (`EBOOK_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `equipment_cargo` (
@@ -2740,13 +2747,15 @@ CREATE TABLE IF NOT EXISTS `import` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `import_data` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `FIELD_ID` varchar(64) NULL,
   `IMPORT_SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `IMPORT_SETTING_ID` varchar(64) NULL,
   `IMPORT_SUB_TYPE` varchar(64) NULL,
   `IMPORT_TEMPLATE_ID` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `import_setting` (
@@ -3115,11 +3124,12 @@ CREATE TABLE IF NOT EXISTS `inv_count_constraint_detail` (
   `FILTER_GROUP` varchar(255) NULL,
   `FILTER_TABLE` varchar(255) NULL,
   `FILTER_VALUE` text NULL,
-  `INVCOUNT_ID` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NULL,
+  `INVCOUNT_ID` varchar(64) NOT NULL,
+  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOGIC` text NULL,
   `OPERATOR` varchar(255) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`INVCOUNT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_count_detail` (
@@ -3308,13 +3318,14 @@ CREATE TABLE IF NOT EXISTS `inv_count_rule` (
 
 CREATE TABLE IF NOT EXISTS `inv_count_rule_detail` (
   `FIELD_ID` varchar(64) NULL,
-  `INVCOUNT_RULE_ID` varchar(64) NULL,
+  `INVCOUNT_RULE_ID` varchar(64) NOT NULL,
   `IS_FST_COUNT_SCAN` varchar(64) NULL,
   `IS_FST_COUNT_TRACKING` varchar(64) NULL,
   `IS_REC_COUNT_SCAN` varchar(64) NULL,
   `IS_REC_COUNT_TRACKING` varchar(64) NULL,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`INVCOUNT_RULE_ID`, `SEQ_NO`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_count_serial` (
@@ -3327,7 +3338,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_serial` (
   `FST_TASK_ID` varchar(64) NULL,
   `INVCOUNT_DETAIL_TYPE` varchar(64) NULL,
   `INVCOUNT_ID` varchar(64) NULL,
-  `INVCOUNT_SERIAL_ID` varchar(64) NULL,
+  `INVCOUNT_SERIAL_ID` varchar(64) NOT NULL,
   `INVCOUNT_STATUS_SC` int NOT NULL DEFAULT 0,
   `IS_ADD` varchar(64) NULL,
   `IS_DIFF` varchar(64) NULL,
@@ -3341,7 +3352,8 @@ CREATE TABLE IF NOT EXISTS `inv_count_serial` (
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` varchar(255) NULL,
   `UPDATED_BY` varchar(255) NULL,
-  `UPDATED_DATE` datetime NULL
+  `UPDATED_DATE` datetime NULL,
+  PRIMARY KEY (`INVCOUNT_SERIAL_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_count_sort` (
@@ -3420,8 +3432,9 @@ CREATE TABLE IF NOT EXISTS `inv_hold` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_hold_detail` (
-  `HOLD_ID` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NULL
+  `HOLD_ID` varchar(64) NOT NULL,
+  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`HOLD_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_info_client` (
@@ -4070,7 +4083,7 @@ CREATE TABLE IF NOT EXISTS `inv_serial` (
   `SERIAL_GUID` varchar(64) NOT NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SERIAL_QR_CODE` varchar(64) NULL,
-  `SERIAL_STATUS` decimal(18,6) NOT NULL DEFAULT 0,
+  `SERIAL_STATUS` int NOT NULL DEFAULT 0,
   `SERIAL_UDF1` varchar(255) NULL,
   `SERIAL_UDF10` varchar(255) NULL,
   `SERIAL_UDF2` varchar(255) NULL,
@@ -4595,12 +4608,13 @@ CREATE TABLE IF NOT EXISTS `inventory_transfer_serial` (
   `ORDER_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `PACK_QTY` decimal(18,6) NULL,
   `SERIAL_FROM` varchar(255) NULL,
-  `SERIAL_NO` varchar(64) NULL,
+  `SERIAL_NO` varchar(64) NOT NULL,
   `SERIAL_QR_CODE` varchar(64) NULL,
   `SERIAL_STATUS` int NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
   `SKU_PROPERTY` varchar(255) NULL,
-  `TRANSFER_ID` varchar(64) NULL
+  `TRANSFER_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`TRANSFER_ID`, `LINE_ID`, `SERIAL_NO`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `item_material` (
@@ -4609,9 +4623,11 @@ CREATE TABLE IF NOT EXISTS `item_material` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `jaldaren_shipping_weighing_log` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `OPERATION_TYPE` varchar(64) NULL,
   `ORDER_ID` varchar(64) NULL,
-  `WEIGHT` decimal(18,6) NULL
+  `WEIGHT` decimal(18,6) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `label` (
@@ -5069,10 +5085,11 @@ CREATE TABLE IF NOT EXISTS `location_converge_order_filter` (
   `FILTER_VALUE` text NULL,
   `GROUP` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `LOC_CONVERGE` varchar(255) NULL,
+  `LOC_CONVERGE` varchar(64) NOT NULL,
   `LOGIC` text NULL,
   `OPERATOR` varchar(255) NULL,
-  `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0
+  `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`LOC_CONVERGE`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `location_converge_rule` (
@@ -5124,8 +5141,9 @@ CREATE TABLE IF NOT EXISTS `location_pick_route` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `location_pick_route_authorization` (
-  `PICK_ROUTE_ID` varchar(64) NULL,
-  `USER_ID` varchar(64) NULL
+  `PICK_ROUTE_ID` varchar(64) NOT NULL,
+  `USER_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`PICK_ROUTE_ID`, `USER_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `location_pick_route_container` (
@@ -5870,6 +5888,7 @@ CREATE TABLE IF NOT EXISTS `operation_check_rule_user` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `operation_error_log` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `OPEARTION_FUNCTION` varchar(255) NULL,
   `OPEARTION_INTERFACE_NAME` varchar(255) NULL,
   `OPEARTION_MODULE` varchar(255) NULL,
@@ -5877,7 +5896,8 @@ CREATE TABLE IF NOT EXISTS `operation_error_log` (
   `OPERATION_ERROR_CONTENT` text NULL,
   `OPERATION_NAME` varchar(255) NULL,
   `OPERATION_TYPE` varchar(64) NULL,
-  `ORDER_ID` varchar(64) NULL
+  `ORDER_ID` varchar(64) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `operation_rule_order_filter` (
@@ -6088,13 +6108,15 @@ CREATE TABLE IF NOT EXISTS `owner_op_setting` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `owner_op_setting_filter` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `CREATED_BY` varchar(255) NULL,
   `CREATED_DATE` datetime NULL,
   `FILTER_FIELD` varchar(255) NULL,
   `FILTER_TABLE` varchar(255) NULL,
   `FILTER_VALUE` text NULL,
   `OOPS_GUID` varchar(64) NULL,
-  `OPERATOR` varchar(255) NULL
+  `OPERATOR` varchar(255) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `owner_op_setting_list` (
@@ -7574,8 +7596,120 @@ CREATE TABLE IF NOT EXISTS `receipt_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_detail_cancel_history` (
+  `ALREADY_IN_USE_QTY` decimal(18,6) NULL,
+  `CASE_ID` varchar(64) NULL,
+  `COMPLETE_ON` datetime NULL,
+  `COMPLETE_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `CREATED_BY` varchar(255) NULL,
+  `CREATED_DATE` datetime NULL,
+  `DAMAGE_REASON_SC` varchar(64) NULL,
+  `DN_NO` varchar(64) NULL,
+  `EA_UOM_ID` varchar(64) NULL,
+  `EXPECTED_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `EXPIRE_DATE` datetime NULL,
+  `EXTERNAL_LINE_ID` decimal(18,6) NULL,
+  `EXTERNAL_LOT` varchar(64) NULL,
+  `EXTERNAL_RECEIPT_ID2` varchar(255) NULL,
+  `FACTORY_CODE` varchar(64) NULL,
+  `FIRST_RECEIPT_DATE` datetime NULL,
+  `GROSS_WGT` decimal(18,6) NULL,
+  `GUID` varchar(64) NOT NULL,
+  `HEIGHT` decimal(18,6) NOT NULL DEFAULT 0,
+  `HISTORY_ID` varchar(64) NULL,
   `IS_EDI_SYNC_FLG` varchar(64) NULL,
-  `IS_HISTORY_SYNC_FLG` varchar(64) NULL
+  `IS_GENERATE_PT` varchar(64) NULL,
+  `IS_GENERATE_QC` varchar(64) NULL,
+  `IS_HISTORY_SYNC_FLG` varchar(64) NULL,
+  `KEY` varchar(255) NULL,
+  `KEY_LOT` varchar(64) NULL,
+  `LENGTH` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` decimal(18,6) NULL,
+  `LOC` varchar(64) NULL,
+  `LOT` varchar(64) NULL,
+  `LOT_ATTR01` varchar(255) NULL,
+  `LOT_ATTR02` varchar(255) NULL,
+  `LOT_ATTR03` varchar(255) NULL,
+  `LOT_ATTR04` varchar(255) NULL,
+  `LOT_ATTR05` varchar(255) NULL,
+  `LOT_ATTR06` varchar(255) NULL,
+  `LOT_ATTR07` varchar(255) NULL,
+  `LOT_ATTR08` varchar(255) NULL,
+  `LOT_ATTR09` varchar(255) NULL,
+  `LOT_ATTR10` varchar(255) NULL,
+  `LOT_ATTR11` varchar(255) NULL,
+  `LOT_ATTR12` varchar(255) NULL,
+  `LOT_ATTR13` varchar(255) NULL,
+  `LOT_ATTR14` varchar(255) NULL,
+  `LOT_ATTR15` varchar(255) NULL,
+  `LOT_ATTR16` varchar(255) NULL,
+  `LOT_ATTR17` varchar(255) NULL,
+  `LOT_ATTR18` varchar(255) NULL,
+  `LOT_ATTR19` varchar(255) NULL,
+  `LOT_ATTR20` varchar(255) NULL,
+  `LOT_ATTR21` varchar(255) NULL,
+  `LOT_ATTR22` varchar(255) NULL,
+  `LOT_ATTR23` varchar(255) NULL,
+  `LOT_ATTR24` varchar(255) NULL,
+  `LOT_ATTR25` varchar(255) NULL,
+  `LOT_ATTR26` datetime NULL,
+  `LOT_ATTR27` datetime NULL,
+  `LOT_ATTR28` decimal(18,6) NULL,
+  `LOT_ATTR29` decimal(18,6) NULL,
+  `LOT_ATTR30` decimal(18,6) NULL,
+  `LPN` varchar(255) NULL,
+  `LPN_ID` varchar(64) NULL,
+  `NET_WGT` decimal(18,6) NULL,
+  `NEW_LINE_FLAG` tinyint(1) NOT NULL DEFAULT 0,
+  `OPERATION_DEVICE_TYPE` varchar(64) NULL,
+  `ORGINBOUND_ORDER_ID` varchar(64) NULL,
+  `OWNER_ID` varchar(64) NULL,
+  `PACK_ID` varchar(64) NULL,
+  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PRODUCE_DATE` datetime NULL,
+  `QC_LOT` varchar(64) NULL,
+  `RDH_UDF1` varchar(255) NULL,
+  `RDH_UDF10` varchar(255) NULL,
+  `RDH_UDF11` varchar(255) NULL,
+  `RDH_UDF2` varchar(255) NULL,
+  `RDH_UDF3` varchar(255) NULL,
+  `RDH_UDF4` varchar(255) NULL,
+  `RDH_UDF5` varchar(255) NULL,
+  `RDH_UDF6` varchar(255) NULL,
+  `RDH_UDF7` varchar(255) NULL,
+  `RDH_UDF8` varchar(255) NULL,
+  `RDH_UDF9` varchar(255) NULL,
+  `RDL_LINE_ID` varchar(64) NULL,
+  `REASON_DESCR` text NULL,
+  `REASON_ID` varchar(64) NULL,
+  `RECEIPT_DATE` datetime NULL,
+  `RECEIPT_ID` varchar(64) NULL,
+  `RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `RECEIPT_STATUS_SC` varchar(64) NULL,
+  `RECEIVED_QTY` decimal(18,6) NULL,
+  `RECEIVING_DATE` datetime NULL,
+  `RECEIVING_ON` datetime NULL,
+  `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `SKU_OWNER_ID` varchar(64) NULL,
+  `SKU_PROPERTY` varchar(255) NULL,
+  `SKU_SPEC` varchar(255) NULL,
+  `SKU_TYPE` varchar(64) NULL,
+  `STORAGE_LOCATION` varchar(255) NULL,
+  `TOTAL_GROSS_WGT` decimal(18,6) NULL,
+  `TOTAL_NET_WGT` decimal(18,6) NULL,
+  `TOTAL_VOLUME` decimal(18,6) NULL,
+  `TRANS_ID` varchar(64) NULL,
+  `UDF17` varchar(255) NULL,
+  `UNIT_PRICE` decimal(18,6) NOT NULL DEFAULT 0,
+  `UOM_ID` varchar(64) NULL,
+  `UPDATED_BY` varchar(255) NULL,
+  `UPDATED_DATE` datetime NULL,
+  `VENDOR_ID` varchar(64) NULL,
+  `VIRD_GUID` varchar(64) NULL,
+  `VOLUME` decimal(18,6) NULL,
+  `WH_ID` varchar(64) NULL,
+  `WIDTH` decimal(18,6) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
@@ -8134,8 +8268,10 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_sign_detail` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `RECEIPT_HISTORY_GUID` varchar(64) NULL,
-  `SIGN_QTY` int NOT NULL DEFAULT 0
+  `SIGN_QTY` int NOT NULL DEFAULT 0,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_trade_partner` (
@@ -8471,11 +8607,13 @@ CREATE TABLE IF NOT EXISTS `replenishment_location_filter` (
   `REPLENISHMENT_FILTER_VALUE` text NULL,
   `REPLENISHMENT_GROUP` varchar(255) NULL,
   `REPLENISHMENT_LOGIC` text NULL,
-  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`REPLENISHMENT_TEMPLATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `replenishment_log` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `OPERATING_STATUS` varchar(64) NULL,
   `REPLENISHMENT_IDENTITY` varchar(255) NULL,
   `REPLENISHMENT_TEMPLATE_ID` varchar(64) NULL,
@@ -8484,7 +8622,8 @@ CREATE TABLE IF NOT EXISTS `replenishment_log` (
   `REP_GEN_ORDER_COUNT` decimal(18,6) NOT NULL DEFAULT 0,
   `REP_QUERY_SKU_COUNT` decimal(18,6) NOT NULL DEFAULT 0,
   `TRANSACTION_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `replenishment_lot_filter` (
@@ -8495,8 +8634,9 @@ CREATE TABLE IF NOT EXISTS `replenishment_lot_filter` (
   `REPLENISHMENT_FILTER_VALUE` text NULL,
   `REPLENISHMENT_GROUP` varchar(255) NULL,
   `REPLENISHMENT_LOGIC` text NULL,
-  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`REPLENISHMENT_TEMPLATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `replenishment_order_filter` (
@@ -8507,8 +8647,9 @@ CREATE TABLE IF NOT EXISTS `replenishment_order_filter` (
   `REPLENISHMENT_FILTER_VALUE` text NULL,
   `REPLENISHMENT_GROUP` varchar(255) NULL,
   `REPLENISHMENT_LOGIC` text NULL,
-  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`REPLENISHMENT_TEMPLATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `replenishment_setting_adj` (
@@ -8526,8 +8667,9 @@ CREATE TABLE IF NOT EXISTS `replenishment_sku_filter` (
   `REPLENISHMENT_FILTER_VALUE` text NULL,
   `REPLENISHMENT_GROUP` varchar(255) NULL,
   `REPLENISHMENT_LOGIC` text NULL,
-  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `REPLENISHMENT_TEMPLATE_ID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`REPLENISHMENT_TEMPLATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `replenishment_template` (
@@ -8936,7 +9078,8 @@ CREATE TABLE IF NOT EXISTS `seal` (
 CREATE TABLE IF NOT EXISTS `serial_collect_ratio` (
   `BUSINESS_TYPE_SC` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `SERIAL_RULE_ID` varchar(64) NULL
+  `SERIAL_RULE_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`SERIAL_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `serial_intercept` (
@@ -9003,8 +9146,9 @@ CREATE TABLE IF NOT EXISTS `serial_rule_detail` (
 CREATE TABLE IF NOT EXISTS `serial_rule_inv_transfer_type` (
   `FROM_SKU_PROPERTY` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `RULE_ID` varchar(64) NULL,
-  `TO_SKU_PROPERTY` varchar(255) NULL
+  `RULE_ID` varchar(64) NOT NULL,
+  `TO_SKU_PROPERTY` varchar(255) NULL,
+  PRIMARY KEY (`RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `serial_rule_receipt_type` (
@@ -9019,10 +9163,11 @@ CREATE TABLE IF NOT EXISTS `serial_rule_receipt_type` (
   `IS_TRANSFER_CHECK` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `RECEIPT_TYPE_SC` varchar(64) NULL,
-  `RULE_ID` varchar(64) NULL,
+  `RULE_ID` varchar(64) NOT NULL,
   `TRANSFER_RECEIPT_FIELD` varchar(255) NULL,
   `TRANSFER_SHIPPING_FIELD` varchar(255) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `serial_rule_shipping_type` (
@@ -9035,9 +9180,10 @@ CREATE TABLE IF NOT EXISTS `serial_rule_shipping_type` (
   `IS_SHIPPING_CHECK` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `ORDER_TYPE_SC` varchar(64) NULL,
-  `RULE_ID` varchar(64) NULL,
+  `RULE_ID` varchar(64) NOT NULL,
   `SKU_PROPERTY` varchar(255) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shelf_life_rule` (
@@ -9173,7 +9319,7 @@ CREATE TABLE IF NOT EXISTS `shipping_container_detail` (
   `SKU_NAME` varchar(255) NULL,
   `TOTAL_GROSS_WGT` decimal(18,6) NULL,
   `TOTAL_NET_WGT` decimal(18,6) NULL,
-  `TOTAL_VOLUME` decimal(18,6) NOT NULL DEFAULT 0,
+  `TOTAL_VOLUME` decimal(18,6) NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WAVE_ID` varchar(64) NULL,
@@ -9233,8 +9379,106 @@ CREATE TABLE IF NOT EXISTS `shipping_container_type` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_detail_cancel_history` (
+  `AVAILABLE_CANCEL_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `CASE_ID` varchar(64) NULL,
+  `CREATED_BY` varchar(255) NULL,
+  `CREATED_DATE` datetime NULL,
+  `EA_UOM_ID` varchar(64) NULL,
+  `EDITDATE` datetime NULL,
   `EDI_HISTORY_SYNC_FLG` varchar(255) NULL,
-  `EDI_SYNC_FLG` varchar(255) NULL
+  `EDI_SYNC_FLG` varchar(255) NULL,
+  `EXPIRE_DATE` datetime NULL,
+  `EXTERNAL_LOT` varchar(64) NULL,
+  `FACTORY_CODE` varchar(64) NULL,
+  `GROSS_WGT` decimal(18,6) NOT NULL DEFAULT 0,
+  `IS_SHIPPING_INTRANSIT` varchar(64) NULL,
+  `KEY_LOT` varchar(64) NULL,
+  `LINE_NO` decimal(18,6) NOT NULL DEFAULT 0,
+  `LOC` varchar(64) NULL,
+  `LOT` varchar(64) NULL,
+  `LOT_ATTR01` varchar(255) NULL,
+  `LOT_ATTR02` varchar(255) NULL,
+  `LOT_ATTR03` varchar(255) NULL,
+  `LOT_ATTR04` varchar(255) NULL,
+  `LOT_ATTR05` varchar(255) NULL,
+  `LOT_ATTR06` varchar(255) NULL,
+  `LOT_ATTR07` varchar(255) NULL,
+  `LOT_ATTR08` varchar(255) NULL,
+  `LOT_ATTR09` varchar(255) NULL,
+  `LOT_ATTR10` varchar(255) NULL,
+  `LOT_ATTR11` varchar(255) NULL,
+  `LOT_ATTR12` varchar(255) NULL,
+  `LOT_ATTR13` varchar(255) NULL,
+  `LOT_ATTR14` varchar(255) NULL,
+  `LOT_ATTR15` varchar(255) NULL,
+  `LOT_ATTR16` varchar(255) NULL,
+  `LOT_ATTR17` varchar(255) NULL,
+  `LOT_ATTR18` varchar(255) NULL,
+  `LOT_ATTR19` varchar(255) NULL,
+  `LOT_ATTR20` varchar(255) NULL,
+  `LOT_ATTR21` varchar(255) NULL,
+  `LOT_ATTR22` varchar(255) NULL,
+  `LOT_ATTR23` varchar(255) NULL,
+  `LOT_ATTR24` varchar(255) NULL,
+  `LOT_ATTR25` varchar(255) NULL,
+  `LOT_ATTR26` datetime NULL,
+  `LOT_ATTR27` datetime NULL,
+  `LOT_ATTR28` decimal(18,6) NULL,
+  `LOT_ATTR29` decimal(18,6) NULL,
+  `LOT_ATTR30` decimal(18,6) NULL,
+  `LPN_ID` varchar(64) NULL,
+  `NET_WGT` decimal(18,6) NULL,
+  `ORDER_LINE_ID` decimal(18,6) NULL,
+  `ORDER_STATUS_SC` int NOT NULL DEFAULT 0,
+  `OWNER_ID` varchar(64) NULL,
+  `PACK_ID` varchar(64) NULL,
+  `PACK_QTY` decimal(18,6) NULL,
+  `PICKED_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PICK_ID` varchar(64) NULL,
+  `PRODUCE_DATE` datetime NULL,
+  `RECEIPT_DATE` datetime NULL,
+  `RECEIPT_ID` varchar(64) NULL,
+  `RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `SDH_UDF1` varchar(255) NULL,
+  `SDH_UDF10` varchar(255) NULL,
+  `SDH_UDF2` varchar(255) NULL,
+  `SDH_UDF3` varchar(255) NULL,
+  `SDH_UDF4` varchar(255) NULL,
+  `SDH_UDF5` varchar(255) NULL,
+  `SDH_UDF6` varchar(255) NULL,
+  `SDH_UDF7` varchar(255) NULL,
+  `SDH_UDF8` varchar(255) NULL,
+  `SDH_UDF9` varchar(255) NULL,
+  `SHIPPED_BY` varchar(255) NULL,
+  `SHIPPED_DATE` datetime NULL,
+  `SHIPPED_QTY` decimal(18,6) NULL,
+  `SHIPPING_HISTORY_ID` varchar(64) NOT NULL,
+  `SHIPPING_INTRANSIT_ID` varchar(64) NULL,
+  `SHIPPING_ORDER_ID` varchar(64) NULL,
+  `SHIPPING_ORDER_LINE` varchar(255) NULL,
+  `SHIP_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `SIGNER` varchar(255) NULL,
+  `SIGN_DATE` datetime NULL,
+  `SIGN_QTY` decimal(18,6) NULL,
+  `SIGN_STATUS` int NOT NULL DEFAULT 0,
+  `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `SKU_OWNER_ID` varchar(64) NULL,
+  `SKU_PROPERTY` varchar(255) NULL,
+  `STORAGE_LOCATION` varchar(255) NULL,
+  `TOTAL_GROSS_WGT` decimal(18,6) NULL,
+  `TOTAL_NET_WGT` decimal(18,6) NULL,
+  `TOTAL_VOLUME` decimal(18,6) NULL,
+  `TO_CASE_ID` varchar(64) NULL,
+  `TO_LOC` varchar(64) NULL,
+  `TO_LPN_ID` varchar(64) NULL,
+  `UOM_ID` varchar(64) NULL,
+  `UPDATED_BY` varchar(255) NULL,
+  `UPDATED_DATE` datetime NULL,
+  `VENDOR_ID` varchar(64) NULL,
+  `VOLUME` decimal(18,6) NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`SHIPPING_HISTORY_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_detail_history` (
@@ -9486,7 +9730,7 @@ CREATE TABLE IF NOT EXISTS `shipping_intransit_detail` (
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
-  `INTRANSIT_ID` varchar(64) NULL,
+  `INTRANSIT_ID` varchar(64) NOT NULL,
   `INTRANSIT_QTY` decimal(18,6) NULL,
   `INTRANSIT_STATUS` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
@@ -9533,7 +9777,8 @@ CREATE TABLE IF NOT EXISTS `shipping_intransit_detail` (
   `SKU_PROPERTY` varchar(255) NULL,
   `STORAGE_LOCATION` varchar(255) NULL,
   `UOM_ID` varchar(64) NULL,
-  `VENDOR_ID` varchar(64) NULL
+  `VENDOR_ID` varchar(64) NULL,
+  PRIMARY KEY (`INTRANSIT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_intransit_status` (
@@ -10219,7 +10464,7 @@ CREATE TABLE IF NOT EXISTS `shipping_preallocate_detail` (
   `PACK_QTY` decimal(18,6) NULL,
   `PREALLOCATED_QTY` decimal(18,6) NULL,
   `PREALLOCATED_STATUS_SC` int NOT NULL DEFAULT 0,
-  `PREALLOCATE_ID` varchar(64) NULL,
+  `PREALLOCATE_ID` varchar(64) NOT NULL,
   `PREALLOCATE_LEVEL_SC` varchar(64) NULL,
   `RULE_TYPE_SC` int NOT NULL DEFAULT 0,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
@@ -10232,7 +10477,8 @@ CREATE TABLE IF NOT EXISTS `shipping_preallocate_detail` (
   `SPDL_UDF4` varchar(255) NULL,
   `SPDL_UDF5` varchar(255) NULL,
   `UOM_ID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`PREALLOCATE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_print_record` (
@@ -11722,8 +11968,9 @@ CREATE TABLE IF NOT EXISTS `tally_work_order_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  `WORK_ORDER_ID` varchar(64) NULL,
-  `WORK_STATUS` int NOT NULL DEFAULT 0
+  `WORK_ORDER_ID` varchar(64) NOT NULL,
+  `WORK_STATUS` int NOT NULL DEFAULT 0,
+  PRIMARY KEY (`WORK_ORDER_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tally_work_packing_plan` (
@@ -12105,7 +12352,9 @@ CREATE TABLE IF NOT EXISTS `tt_dorletix_shipping_barcode` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_erp_label` (
-  `LPN_ID` varchar(64) NULL
+  `ID` bigint NOT NULL AUTO_INCREMENT,
+  `LPN_ID` varchar(64) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_lpnew_serial` (
@@ -12557,6 +12806,7 @@ CREATE TABLE IF NOT EXISTS `vas_charge_status` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `vas_class_type` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `FROM_LOT_ATTRIBUTE` varchar(255) NULL,
   `FROM_LOT_ATTRIBUTE_NAME` varchar(255) NULL,
   `GROUP_ID` varchar(64) NULL,
@@ -12564,7 +12814,8 @@ CREATE TABLE IF NOT EXISTS `vas_class_type` (
   `TO_LOT_ATTRIBUTE` varchar(255) NULL,
   `TO_LOT_ATTRIBUTE_NAME` varchar(255) NULL,
   `VAS_ORDER_ID` varchar(64) NULL,
-  `VAS_WORK_NAME` varchar(255) NULL
+  `VAS_WORK_NAME` varchar(255) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `vas_finish_detail` (
@@ -12908,8 +13159,9 @@ CREATE TABLE IF NOT EXISTS `vas_putaway_detail` (
   `VAS_DETAIL_ID` varchar(64) NULL,
   `VAS_FINISH_GUID` varchar(64) NULL,
   `VAS_ORDER_ID` varchar(64) NULL,
-  `VAS_PUTAWAY_GUID` varchar(64) NULL,
-  `WH_ID` varchar(64) NULL
+  `VAS_PUTAWAY_GUID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`VAS_PUTAWAY_GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `vas_status` (
@@ -13045,6 +13297,7 @@ CREATE TABLE IF NOT EXISTS `wave_detail_recall_record` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `wave_log` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
   `TRANSACTION_ID` varchar(64) NULL,
   `WAVE_EXECUTE_DATE` datetime NULL,
   `WAVE_GEN_ORDER_COUNT` decimal(18,6) NOT NULL DEFAULT 0,
@@ -13052,7 +13305,8 @@ CREATE TABLE IF NOT EXISTS `wave_log` (
   `WAVE_QUERY_ORDER_COUNT` decimal(18,6) NOT NULL DEFAULT 0,
   `WAVE_TEMPLATE_ID` varchar(64) NULL,
   `WAVE_TEMPLATE_NAME` varchar(255) NULL,
-  `WH_ID` varchar(64) NULL
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `wave_pallet_estimation` (
@@ -13798,6 +14052,16 @@ SELECT t1.`AREA_ID` AS `AREA_ID`,
   FROM `location` t0
   LEFT JOIN `zone` t1 ON t1.`ZONE_ID` = t0.`ZONE_ID`;
 
+CREATE OR REPLACE VIEW `v_lpn_detail` AS
+SELECT t0.`LPN_ID` AS `LPN_ID`,
+       t0.`OWNER_ID` AS `OWNER_ID`,
+       t0.`RECEIPT_EXTERNAL_ID` AS `RECEIPT_EXTERNAL_ID`,
+       t0.`SAP_LOT_NO` AS `SAP_LOT_NO`,
+       t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
+       t0.`SKU_ID` AS `SKU_ID`,
+       t0.`TO_LPN_ID` AS `TO_LPN_ID`
+  FROM `lpn_detail` t0;
+
 CREATE OR REPLACE VIEW `v_maintenance_detail_list` AS
 SELECT t0.`LINE_ID` AS `LINE_ID`,
        t0.`LOC` AS `LOC`,
@@ -13847,6 +14111,38 @@ SELECT CAST(NULL AS CHAR(255)) AS `CARTON_NO`,
        CAST(NULL AS CHAR(255)) AS `SHIPPING_PACKING_ID`,
        CAST(NULL AS DECIMAL(18,6)) AS `THEORY_WEIGHT`
   FROM `pack` t0;
+
+CREATE OR REPLACE VIEW `v_praccu_shipping_list` AS
+SELECT t2.`CARRIER_NAME` AS `CARRIER_NAME`,
+       t1.`CREATED_DATE` AS `CREATED_DATE`,
+       t2.`CUSTOMER_ADDRESS` AS `CUSTOMER_ADDRESS`,
+       t2.`CUSTOMER_COUNTY` AS `CUSTOMER_COUNTY`,
+       t1.`CUSTOMER_ID` AS `CUSTOMER_ID`,
+       t2.`CUSTOMER_NAME` AS `CUSTOMER_NAME`,
+       t2.`CUSTOMER_STATE` AS `CUSTOMER_STATE`,
+       CAST(NULL AS CHAR(255)) AS `DETAIL_CNT`,
+       t1.`EXTERNAL_ORDER_ID` AS `EXTERNAL_ORDER_ID`,
+       CAST(NULL AS CHAR(255)) AS `HAS_INJECT`,
+       t1.`IS_CANCEL` AS `IS_CANCEL`,
+       t0.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
+       t1.`ORDER_TYPE_SC` AS `ORDER_TYPE_SC`,
+       t1.`REQUEST_SHIP_DATE` AS `REQUEST_SHIP_DATE`,
+       t1.`RETURN_VENDOR_ID` AS `RETURN_VENDOR_ID`,
+       t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
+       t0.`SO_REMARK` AS `SO_REMARK`,
+       t0.`SO_UDF1` AS `SO_UDF1`,
+       t0.`SO_UDF11` AS `SO_UDF11`,
+       t0.`SO_UDF13` AS `SO_UDF13`,
+       t0.`SO_UDF15` AS `SO_UDF15`,
+       t0.`SO_UDF16` AS `SO_UDF16`,
+       t0.`SO_UDF2` AS `SO_UDF2`,
+       t0.`SO_UDF25` AS `SO_UDF25`,
+       t0.`SO_UDF7` AS `SO_UDF7`,
+       t3.`TRANSPORT_MODE_ID` AS `TRANSPORT_MODE_ID`
+  FROM `shipping_udf` t0
+  LEFT JOIN `shipping_order` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
+  LEFT JOIN `shipping_trade_partner` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
+  LEFT JOIN `shipping_transport` t3 ON t3.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
 
 CREATE OR REPLACE VIEW `v_putaway_task_detail` AS
 SELECT t0.`CREATED_DATE` AS `CREATED_DATE`,
@@ -14688,14 +14984,16 @@ SELECT CAST(NULL AS CHAR(255)) AS `GUID`,
   LEFT JOIN `lpn` t1 ON t1.`LPN_ID` = t0.`LPN_ID`;
 
 CREATE OR REPLACE VIEW `v_wave_detail_list` AS
-SELECT t0.`LINE_ID` AS `LINE_ID`,
-       t1.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
+SELECT t1.`CARRIER_ID` AS `CARRIER_ID`,
+       t0.`LINE_ID` AS `LINE_ID`,
+       t2.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t1.`TOTAL_ORDER_QTY` AS `TOTAL_ORDER_QTY`,
        t1.`TOTAL_STOCKUP_QTY` AS `TOTAL_STOCKUP_QTY`,
        t0.`WAVE_ID` AS `WAVE_ID`
   FROM `wave_detail` t0
-  LEFT JOIN `shipping_order` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
+  LEFT JOIN `wave` t1 ON t1.`WAVE_ID` = t0.`WAVE_ID`
+  LEFT JOIN `shipping_udf` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
 
 CREATE OR REPLACE VIEW `v_wave_pick_task_by_user` AS
 SELECT t0.`ASSIGN_BY` AS `ASSIGN_BY`,
@@ -14832,7 +15130,10 @@ SELECT t1.`EXPIRE_DATE` AS `EXPIRE_DATE`,
   LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`;
 
 CREATE OR REPLACE VIEW `vinv_lot_loc_lpn` AS
-SELECT 0 AS `INV_DAYS`
+SELECT 0 AS `INV_DAYS`,
+       t0.`INV_QTY` AS `INV_QTY`,
+       t0.`OWNER_ID` AS `OWNER_ID`,
+       t0.`SKU_ID` AS `SKU_ID`
   FROM `inv_lot_loc_lpn_case` t0;
 
 CREATE OR REPLACE VIEW `vinv_lot_loc_lpn_case` AS

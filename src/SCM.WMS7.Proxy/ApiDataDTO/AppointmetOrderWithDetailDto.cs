@@ -11,5 +11,6 @@ namespace SCM.WMS7.Proxy.ApiDataDTO
         public string VolumeUom { get; set; }
         public decimal PackageCount { get; set; }
         public decimal GrossWeight { get; set; }
+        public System.Collections.Generic.List<SCM.WMS7.DTO.Shipping.ShippingPack.AppointmetOrderDetail> Items { get; set; }
     }
 }

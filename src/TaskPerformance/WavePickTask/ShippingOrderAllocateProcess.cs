@@ -8,6 +8,7 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.CustomerLocConverge;
 using SCM.WMS7.Service.RulesFlow;
 using SCM.WMS7.Model.Models;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
 {

@@ -178,6 +178,36 @@ namespace Quantum.Framework
         public void Commit(bool acceptAllChangesOnSuccess = true)
         {
             this.GetDbContext().SaveChanges(acceptAllChangesOnSuccess);
+            PublishMessages();
+        }
+
+        private readonly List<global::Quantum.FrameWorkCore.WebUI.MessageInfo> messages = new List<global::Quantum.FrameWorkCore.WebUI.MessageInfo>();
+
+        /// <summary>Raised after a successful Commit with the messages registered on the context before it.</summary>
+        public static event Action<IWmsWorkContext, IReadOnlyList<global::Quantum.FrameWorkCore.WebUI.MessageInfo>> MessagesCommitted;
+
+        public void RegisterMessage(global::Quantum.FrameWorkCore.WebUI.MessageInfo message)
+        {
+            if (message == null)
+                throw new ArgumentNullException(nameof(message));
+            lock (messages)
+                messages.Add(message);
+        }
+
+        private void PublishMessages()
+        {
+            global::Quantum.FrameWorkCore.WebUI.MessageInfo[] committed;
+            lock (messages)
+            {
+                if (messages.Count == 0)
+                    return;
+                committed = messages.ToArray();
+                messages.Clear();
+            }
+            foreach (var message in committed)
+                global::Quantum.FrameWorkCore.Log.LogEx.LogBusinessByID(message.TransactionID ?? message.ID,
+                    "Message " + message.ID + " (warehouse " + message.WH_ID + "): " + global::Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(message.Message?.Info));
+            MessagesCommitted?.Invoke(this, committed);
         }
 
         public void Commit(Action afterCommit)

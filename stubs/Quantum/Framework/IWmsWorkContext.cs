@@ -42,6 +42,12 @@ namespace Quantum.Framework
         /// </summary>
         IWmsWorkContext CloneForBackThread(string whGid);
 
+        /// <summary>
+        /// Keeps the message until this context's changes are committed; after a successful Commit the kept
+        /// messages are published (DefaultWmsWorkContext.MessagesCommitted) and written to the business log.
+        /// </summary>
+        void RegisterMessage(global::Quantum.FrameWorkCore.WebUI.MessageInfo message);
+
         /// <summary>Makes <paramref name="instance"/> what this context resolves for T, unless T already resolves to one set this way.</summary>
         void RegisterIfMissing<T>(T instance);
 

@@ -1,5 +1,5 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: helpers on sequences that the
-// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings, ToSplit).
+// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToArrayDynamic).
 namespace Quantum.Framework
 {
     using global::System;
@@ -47,6 +47,18 @@ namespace Quantum.Framework
         public static string JoinStrings(this IEnumerable<string> source, string separator)
         {
             return source == null ? string.Empty : string.Join(separator, source);
+        }
+
+        /// <summary>The texts joined with the separator ("" for a null sequence).</summary>
+        public static string Join(this IEnumerable<string> source, string separator)
+        {
+            return JoinStrings(source, separator);
+        }
+
+        /// <summary>The items of an untyped sequence (a list, a query) as an object array.</summary>
+        public static object[] ToArrayDynamic(this global::System.Collections.IEnumerable source)
+        {
+            return source == null ? new object[0] : source.Cast<object>().ToArray();
         }
 
         /// <summary>The texts joined with the separator ("" for a null sequence).</summary>

@@ -38,5 +38,16 @@ namespace SCM.WMS7.Service.Common.Attachment.MouduleInfo
             this.loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
             this.unity = unity;
         }
+
+        public IMouduleInfo CreateMouduleInfoProvide(ModuleSourceInfo moduleSourceInfo)
+        {
+            switch (moduleSourceInfo.Relatedtype)
+            {
+                case SCM.WMS7.DTO.Enum.MercyType.ShippingPickDetail:
+                    return new ShippingPickDetailModuleInfo(unity, unity.Resolve<CrudRepositoryBase>());
+                default:
+                    throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"Unsupported attachment related type {moduleSourceInfo.Relatedtype}");
+            }
+        }
     }
 }

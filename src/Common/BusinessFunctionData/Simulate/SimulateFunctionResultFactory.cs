@@ -12,5 +12,20 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate
         {
             this.iocCotainer = iocCotainer;
         }
+
+        public ISimulateFunctionResult Create(SCM.WMS7.DTO.Enum.FunctionName functionName, string subDomain)
+        {
+            switch (functionName)
+            {
+                case SCM.WMS7.DTO.Enum.FunctionName.CreateWave:
+                    return iocCotainer.Resolve<WaveTemplate.CreateWaveSimulateResult>();
+                case SCM.WMS7.DTO.Enum.FunctionName.WaveAllocate:
+                    return iocCotainer.Resolve<WaveTemplate.WaveAllocateSimulateResult>();
+                case SCM.WMS7.DTO.Enum.FunctionName.WaveAllocateAndTask:
+                    return iocCotainer.Resolve<WaveTemplate.WaveAllocateAndTaskSimulateResult>();
+                default:
+                    return null;
+            }
+        }
     }
 }

@@ -11,6 +11,8 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate
     {
         private string id;
         private IBusinessFunctionDataCollectFactory dataCollectFactory;
+
+        protected IBusinessFunctionDataCollectFactory DataCollectFactory => dataCollectFactory;
         protected IWmsWorkContext iocCotainer;
 
         public abstract void Calculate();

@@ -38,5 +38,20 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.PushTask
             this.client = client;
             this.unity = unity;
         }
+
+        /// <summary>
+        /// Builds the DEC request of the tasks (one group per equipment) and posts it to WCS.
+        /// Tasks whose device type has no equipment are not sent.
+        /// </summary>
+        public void Push(System.Collections.Generic.List<string> taskIds)
+        {
+            var builder = unity.Resolve<SCM.WMS7.Service.WES.BuildDeviceTaskDECRequest>();
+            builder.Init(taskIds);
+            var request = builder.Build();
+            if (request.Count > 0)
+            {
+                client.PostTask(request);
+            }
+        }
     }
 }

@@ -56,6 +56,11 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask
         private string _deviceInteractiveTaskId;
         private device_interactive_task fromGroupTask;
         protected readonly ILocationManager locationManager;
+
+        /// <summary>The location manager (virtual/physical locations), under the names the send tasks use.</summary>
+        protected ILocationManager ExclusiveBusinessHelper => locationManager;
+
+        protected ILocationManager aiyg => locationManager;
         private List<device_interactive_task_detail> taskDetails;
 
         private Dictionary<string, List<device_interactive_task_detail>> allTaskDetails;
@@ -778,34 +783,6 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask
                 process.Execute();
 
                 task.TOTAL_TASK_QTY = totalTaskQty;
-            }
-        }
-
-        /// <summary>
-        /// 订单信息
-        /// </summary>
-        protected class OrderInfo
-        {
-            /// <summary>
-            /// 订单号
-            /// </summary>
-            public string OrderId { get; }
-
-            /// <summary>
-            /// 外部订单号
-            /// </summary>
-            public string ExternalOrderId { get; }
-
-            /// <summary>
-            /// 出货口位置
-            /// </summary>
-            public string ShippingPortLoc { get; }
-
-            public OrderInfo(string orderId, string externalOrderId, string shippingPortLoc)
-            {
-                OrderId = orderId;
-                ExternalOrderId = externalOrderId;
-                ShippingPortLoc = shippingPortLoc;
             }
         }
 

@@ -1,6 +1,46 @@
+using System.Collections.Generic;
+using System.Linq;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
+using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common.Processor.WavePickTaskProcess;
+
 namespace SCM.WMS7.Service.Common.EFEx.Warehouse
 {
-    public class WaveGeneratePickTaskProcessor
+    /// <summary>
+    /// Pick-task generator for one wave: the task rule is the one on the wave's template and the
+    /// orders are the wave's shipping orders. Everything else is the common generator.
+    /// </summary>
+    public class WaveGeneratePickTaskProcessor : GeneratePickTaskProcessorBase
     {
+        public WaveGeneratePickTaskProcessor(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
+        public string WaveId { get; private set; }
+
+        /// <summary>
+        /// Reads the wave, its template's GENERATE_TASK_RULE_ID and the wave's order ids, then
+        /// initialises the generator with them.
+        /// </summary>
+        public void Init(string waveId)
+        {
+            WaveId = waveId;
+            var w = unitOfWork.GetByQuery<wave>(x => x.WAVE_ID == waveId).FirstOrDefault();
+            if (w == null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("WAVE_ID"), waveId));
+            }
+            string ruleId = null;
+            if (!string.IsNullOrEmpty(w.WAVE_TEMPLATE_ID))
+            {
+                ruleId = unitOfWork.GetByQuery<wave_template>(x => x.WAVE_TEMPLATE_ID == w.WAVE_TEMPLATE_ID)
+                    .Select(x => x.GENERATE_TASK_RULE_ID).FirstOrDefault();
+            }
+            List<string> orderIds = unitOfWork.GetByQuery<wave_detail>(x => x.WAVE_ID == waveId)
+                .Select(x => x.SHIPPING_ORDER_ID).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
+            cacheTaskRuleData.Register(ruleId);
+            Init(ruleId, orderIds);
+        }
     }
 }

@@ -27,5 +27,10 @@ namespace SCM.WMS7.Service.Common.Interception.AOP
                 PreMessage(invocation);
                 invocation.Proceed();
         }
+
+        private void PreMessage(IInvocation invocation)
+        {
+            PreEventLog.Send(invocation, logMethodMap, logIdCount);
+        }
     }
 }

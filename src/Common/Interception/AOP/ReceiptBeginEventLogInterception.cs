@@ -31,5 +31,38 @@ namespace SCM.WMS7.Service.Common.Interception.AOP
         {
             return Type.EmptyTypes;
         }
+
+        public void Intercept(IInvocation invocation)
+        {
+            PreEventLog.Send(invocation, logMethodMap, logIdCount);
+            invocation.Proceed();
+        }
+    }
+
+    /// <summary>
+    /// Sends the standard pre (begin) event of an intercepted method before it runs.
+    /// </summary>
+    internal static class PreEventLog
+    {
+        /// <summary>
+        /// Only mapped methods log. The id is the first argument when it is a string (string
+        /// lists are joined with ","); each id and event is logged once per counter.
+        /// </summary>
+        public static void Send(IInvocation invocation, Dictionary<string, StandardPreEventCode> logMethodMap, LogIdCountAbstrator logIdCount)
+        {
+            if (!logMethodMap.TryGetValue(invocation.Method.Name, out var code))
+            {
+                return;
+            }
+            var first = invocation.Arguments.Length > 0 ? invocation.Arguments[0] : null;
+            var id = first as string ?? (first is IEnumerable<string> ids ? string.Join(",", ids) : null);
+            if (logIdCount.IsLoged(id, code.ToString()))
+            {
+                return;
+            }
+            var messageTool = Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>().Resolve<MessageTool>();
+            messageTool.RegisterStandardPreEventCode(code);
+            messageTool.SendPreStandardBeginEventLog(invocation.Arguments, id);
+        }
     }
 }

@@ -27,5 +27,11 @@ namespace SCM.WMS7.Service.Common.Interception.AOP
         {
             return Type.EmptyTypes;
         }
+
+        public void Intercept(IInvocation invocation)
+        {
+            PreEventLog.Send(invocation, logMethodMap, logIdCount);
+            invocation.Proceed();
+        }
     }
 }

@@ -43,6 +43,25 @@ namespace SCM.WMS7.Service.Common.LocConvergeAssign.Strategy
                 return taskDetails;
             }
         }
+        /// <summary>
+        /// The wave's pick lines, summed per order, customer and SKU.
+        /// </summary>
+        private List<TaskDetail> GetTaskDetails()
+        {
+            var picks = repo.GetByQuery<shipping_pick_detail>(n => n.WAVE_ID == waveId, true, true);
+            var orderIds = picks.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            var customers = repo.GetByQuery<shipping_order>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), true, true)
+                .ToDictionary(n => n.SHIPPING_ORDER_ID, n => n.CUSTOMER_ID);
+            return picks.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.SKU_ID })
+                .Select(n => new TaskDetail
+                {
+                    SHIPPING_ORDER_ID = n.Key.SHIPPING_ORDER_ID,
+                    CUSTOMER_ID = customers.TryGetValue(n.Key.SHIPPING_ORDER_ID, out var customerId) ? customerId : null,
+                    SKU_ID = n.Key.SKU_ID,
+                    QTY = n.Sum(m => m.QTY)
+                }).ToList();
+        }
+
         private void PrepareSkuData()
         {
             var ownerId = ownerInfo.OwnerId;

@@ -22,5 +22,15 @@ namespace SCM.WMS7.Service.Common.LocConvergeAssign.Strategy
         {
             this.unity = unity;
         }
+
+        public ILocConvergeAssignStrategy Create(location_converge_rule_detail rule)
+        {
+            if (ruleLimitStrategy == null)
+            {
+                ruleLimitStrategy = new LocConvergeAssignByRuleLimitStrategy(unity.Resolve<CacheOwnerInfo>(), unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>(), unity.Resolve<IDataProvide>(), rule);
+            }
+            ruleLimitStrategy.Init(rule);
+            return ruleLimitStrategy;
+        }
     }
 }

@@ -85,6 +85,14 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
             PrepareInvLocs(invs);
         }
 
+        /// <summary>
+        /// Loads the orders with their process data and detail lines into the order cache.
+        /// </summary>
+        protected virtual void PrepareOrder(List<v_shipping_detail_list> vdetails, List<string> orderIds)
+        {
+            relatedData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>());
+        }
+
         private void PrepareInvLocs(List<vinventory> invs)
         {
             List<string> locIds = invs.Select(n => n.LOC).Distinct().ToList();

@@ -53,6 +53,14 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
             this.PrepareSkuAndPack(details);
         }
 
+        /// <summary>
+        /// Loads the orders with their process data and detail lines into the order cache.
+        /// </summary>
+        private void PrepareOrder(List<wave_stockup_detail> details, List<string> shippingOrderIds)
+        {
+            relatedData.Fill(shippingOrderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>());
+        }
+
         private void PrepareSkuAndPack(List<wave_stockup_detail> vdetails)
         {
             // The SKU owner comes from the owner settings, not the detail row; the owner itself is

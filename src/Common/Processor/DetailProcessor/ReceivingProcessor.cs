@@ -875,6 +875,23 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             SendMessageToOMS(Data);
             _incommonmethod.SendReceivingMessage(Order, WhGID, IsForward);
         }
+
+        public void SendMessageToOMS(List<receipt_detail_history> histories)
+        {
+            if (Order.RECEIPT_FROM_SC == "FromOms" && !string.IsNullOrEmpty(Order.INBOUND_ID))
+            {
+                _incommonmethod.SyncUpdateOMSStatus(Unity, Order, RelatedData.GetDetails(), RelatedData.GetRDHs(), IsForward, ReceiptStep.Receiving, histories, DetailMessageTool);
+            }
+        }
+
+        public void SaveMessage(List<receipt_detail_history> histories)
+        {
+            DetailMessageTool.RegisterStandardPostEventCode(IsForward ? StandardPostEventCode.IN_POST_CANCEL_RECEIVING_HISTORY : StandardPostEventCode.IN_POST_RECEIVING);
+            foreach (var history in histories)
+            {
+                DetailMessageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<receipt_detail_history, ReceiptDetailHistoryEditDTO>(history), history.GUID, history.RECEIPT_ID);
+            }
+        }
         /// <summary>
         /// 初始化处理数据，一定要先设置，不然收货不会执行
         /// </summary>

@@ -1,4 +1,5 @@
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
@@ -23,6 +24,17 @@ namespace SCM.WMS7.Service.Common.Processor.GeneratePutawayDetailProcess
         public void Init(QueryModel query)
         {
             this.query = query;
+        }
+
+        /// <summary>
+        /// The New-status putaway details matching the query set by Init; their receipts are kept
+        /// for GetWebApiResult.
+        /// </summary>
+        public List<putaway_detail> GetProcessData()
+        {
+            var details = repo.GetQueryableByQuery<putaway_detail>(n => n.PT_STATUS_SC == PutawayStatus.New, false).Where(query ?? new QueryModel()).ToList();
+            receiptIds = details.Select(n => n.RECEIPT_ID).Distinct().ToList();
+            return details;
         }
 
         /// <summary>

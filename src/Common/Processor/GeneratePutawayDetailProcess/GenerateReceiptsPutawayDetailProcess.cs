@@ -24,5 +24,13 @@ namespace SCM.WMS7.Service.Common.Processor.GeneratePutawayDetailProcess
         {
             this.receiptIds = receiptIds;
         }
+
+        /// <summary>
+        /// The New-status putaway details of the receipts set by Init.
+        /// </summary>
+        public List<putaway_detail> GetProcessData()
+        {
+            return repo.GetByQuery<putaway_detail>(n => receiptIds.Contains(n.RECEIPT_ID) && n.PT_STATUS_SC == PutawayStatus.New, true, false);
+        }
     }
 }

@@ -77,6 +77,11 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         /// </summary>
         protected decimal aitv => totalReceivedQty;
 
+        /// <summary>The receipt's related data (the same as receiptCache).</summary>
+        protected CacheReceiptRelatedData aitu => receiptCache;
+
+        protected CacheReceiptRelatedData relatedData { get => receiptCache; set => receiptCache = value; }
+
         /// <summary>
         /// 指定的收货的行
         /// </summary>

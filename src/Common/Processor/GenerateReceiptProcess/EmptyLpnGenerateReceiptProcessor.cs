@@ -135,6 +135,17 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptProcess
         }
 
         /// <summary>
+        /// An empty pallet received back must not hold stock any more.
+        /// </summary>
+        private void CheckLpnInv(string lpnId)
+        {
+            if (this.repo.GetQueryableByQuery<vinventory>(x => x.LPN_ID == lpnId && x.INV_QTY > 0, false).Any())
+            {
+                throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]存在库存"), Quantum.FrameWorkCore.WebUI.C.R("LPN_ID"), lpnId));
+            }
+        }
+
+        /// <summary>
         /// 验证LOC
         /// </summary>
         /// <param name="loc"></param>

@@ -134,6 +134,19 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingOrderProcess
         }
 
         /// <summary>
+        /// Every pallet to ship must hold stock.
+        /// </summary>
+        private void CheckLpnHasInv(List<string> lpnIds)
+        {
+            var lpnsWithInv = repo.GetQueryableByQuery<vinventory>(x => lpnIds.Contains(x.LPN_ID) && x.INV_QTY > 0, false).Select(x => x.LPN_ID).Distinct().ToList();
+            var noInvLpnIds = lpnIds.Except(lpnsWithInv).ToList();
+            if (noInvLpnIds.Count > 0)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]没有库存"), C.R("LPN_ID"), noInvLpnIds.Plain(",")));
+            }
+        }
+
+        /// <summary>
         /// 检查托盘是否属于该物料
         /// </summary>
         private void CheckLpnSkuMatch(List<string> lpnIds, List<EmptyInvLpnQueryDTO> lpnInvs)

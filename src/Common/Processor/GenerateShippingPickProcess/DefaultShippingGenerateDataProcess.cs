@@ -50,13 +50,27 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
             relatedData.Register(shippingOrderId);
         }
         /// <summary>
+        /// 拣货明细与发货量: each pick line of the SKU (and filter) with the quantity it ships.
+        /// </summary>
+        public Dictionary<shipping_pick_detail, decimal> GetProcessData()
+        {
+            return CalcShippedQty();
+        }
+
+        /// <summary>
+        /// The order's pick lines of the SKU that match the filter.
+        /// </summary>
+        private List<shipping_pick_detail> Picks => Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(
+            relatedData.GetPicks().Where(n => string.IsNullOrEmpty(skuId) || n.SKU_ID == skuId).AsQueryable(), filter ?? new QueryModel()).ToList();
+
+        /// <summary>
         /// 计算拣货实际发货量
         /// </summary>
         private Dictionary<shipping_pick_detail, decimal> CalcShippedQty()
         {
             Dictionary<shipping_pick_detail, decimal> shippedDic = new Dictionary<shipping_pick_detail, decimal> { };
             CheckHasPickDetails();
-            var picks = relatedData.GetPicks();
+            var picks = Picks;
             var sort = picks
                 .Where(n => n.PICKED_QTY > 0).ToList();
             // A shipped quantity of zero means ship everything picked. For example, picks of 3 and
@@ -90,7 +104,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
         //检查是否存在拣货明细
         private void CheckHasPickDetails()
         {
-            if (relatedData.GetPicks().Count == 0)
+            if (Picks.Count == 0)
             {
                 throw new BusinessException(string.Format(C.R("该物料[{0}]没有满足条件的拣货明细,请检查!"), skuId));
             }

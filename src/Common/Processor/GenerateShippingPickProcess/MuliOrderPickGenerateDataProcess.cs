@@ -130,6 +130,22 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
             this.pickedQty = pickedQty;
         }
 
+        /// <summary>
+        /// The allocated pick lines of the SKU on the orders (New, part picked or part shipped),
+        /// narrowed by the filter, order by order.
+        /// </summary>
+        private List<shipping_pick_detail> SearchPicks()
+        {
+            var vaildStatus = new[] { SCM.WMS7.DTO.Enum.OrderStatus.New, SCM.WMS7.DTO.Enum.OrderStatus.PartPicked, SCM.WMS7.DTO.Enum.OrderStatus.PartShipped };
+            var query = repo.GetQueryableByQuery<shipping_pick_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.SKU_ID == skuId
+                && n.ALLOCATED_QTY > 0 && vaildStatus.Contains(n.ORDER_STATUS_SC), false);
+            if (filter != null)
+            {
+                query = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(query, filter);
+            }
+            return query.OrderBy(n => n.SHIPPING_ORDER_ID).ToList();
+        }
+
         private void CheckHasPickDetails(List<shipping_pick_detail> picks)
         {
             if (picks.Count == 0)

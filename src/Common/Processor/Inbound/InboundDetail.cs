@@ -112,6 +112,13 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
             private set => _baseService = value;
         }
 
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _baseService = new BaseService();
+        }
+
         #endregion
 
         /// <summary>

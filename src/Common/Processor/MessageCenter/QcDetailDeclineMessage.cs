@@ -84,5 +84,18 @@ namespace SCM.WMS7.Service.Common.Processor.MessageCenter
         {
             return Message;
         }
+
+        /// <summary>
+        /// The user who created the QC line; none when it has no creator.
+        /// </summary>
+        protected override List<string> GetMsgTo()
+        {
+            var results = new List<string>();
+            if (!string.IsNullOrEmpty(this.Message?.CREATED_BY))
+            {
+                results.Add(this.Message.CREATED_BY);
+            }
+            return results;
+        }
     }
 }

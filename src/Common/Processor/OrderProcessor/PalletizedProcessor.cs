@@ -41,6 +41,18 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             return detailProcessor;
         }
 
+        private void InitDetailProcessor()
+        {
+            if (detailProcessor == null)
+                detailProcessor = new SCM.WMS7.Service.Common.Processor.DetailProcessor.PalletizedProcessor(unity);
+        }
+
+        private void InitDetailProcessorNew()
+        {
+            if (detailProcessorNew == null)
+                detailProcessorNew = new SCM.WMS7.Service.Common.Processor.DetailProcessor.PalletizedProcessorNew(unity, new Quantum.FrameWorkCore.BaseClass.Service.BaseService(), unity.Resolve<SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<lpn>>());
+        }
+
         /// <summary>
         /// 用于测试新版码盘
         /// </summary>
@@ -425,6 +437,16 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         protected override void UpdateOrderUdf()
         {
 
+        }
+
+        public void Repair(string id)
+        {
+            RefreshNewRelatedData();
+            Init(id);
+            CheckExist();
+            var processStatus = new ReceiptProcessStatus(aipq as Cache.CacheReceiptRelatedData);
+            RepairDetail(processStatus);
+            RepireOrder(processStatus);
         }
 
         private void RepairDetail(IOrderProcessStatus processStatus)

@@ -53,6 +53,12 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             return detailProcessor;
         }
 
+        private void InitDetailProcessor()
+        {
+            if (detailProcessor == null)
+                detailProcessor = new DetailProcessor.ReceivingProcessor(unity);
+        }
+
         protected override List<receipt_detail> ProcessDetails
         {
             get
@@ -571,6 +577,16 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                 };
                 CommonMethod.ExecuteUpdateSqlCommand(unitofWork, "receipt", new Dictionary<string, object> { { "RECEIPT_DATE", null } }, dataWhere, unitofWorkWrap?.ExecuteSql);
             }
+        }
+
+        public void Repair(string id)
+        {
+            RefreshNewRelatedData();
+            Init(id);
+            CheckExist();
+            var processStatus = new ReceiptProcessStatus(aipq as Cache.CacheReceiptRelatedData);
+            RepairDetail(processStatus);
+            RepireOrder(processStatus);
         }
 
         private void RepairDetail(IOrderProcessStatus processStatus)

@@ -47,11 +47,6 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             detailProcessor.EnableUnitOfWorkWrap();
         }
 
-        /// <summary>
-        /// The quantity shipped by this run.
-        /// </summary>
-        private decimal aiqd;
-
         public decimal TotalShippedQty
         {
             get

@@ -61,6 +61,19 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             _skuRule = skuRule;
         }
         /// <summary>
+        /// Parses the serial set by SetParam: the format is checked first, then the SKU barcode part
+        /// against the SKU's barcodes, and the parsed fields are returned.
+        /// </summary>
+        public SCM.WMS7.DTO.Query.SerialEntity GS1SerialAnalysis()
+        {
+            _gs1SerialFormat = _gs1SerialFormat ?? InitGS1SerialFormat();
+            CheckSerialFormat();
+            var barcode = _gs1SerialFormat.First(n => n.FieldName == "SKU_BARCODE");
+            CheckSkuBarcode(_serialNo.Substring(barcode.Begin_Index, barcode.Length));
+            return BuildSerialEntity();
+        }
+
+        /// <summary>
         /// 校验
         /// </summary>
         /// <param name="skuBarcode"></param>

@@ -69,6 +69,19 @@ namespace SCM.WMS7.Service.Common.Processor.WCSProcessor
             Process();
         }
 
+        /// <summary>
+        /// The device task's details for the LPN; an empty LPN takes every detail of the task.
+        /// </summary>
+        protected virtual List<device_interactive_task_detail> GetTaskDetails(string taskId, string lpnId)
+        {
+            var query = repo.GetQueryableByQuery<device_interactive_task_detail>(n => n.DEVICE_INTERACTIVE_TASK_ID == taskId, false);
+            if (!string.IsNullOrEmpty(lpnId))
+            {
+                query = query.Where(n => n.LPN_ID == lpnId);
+            }
+            return query.ToList();
+        }
+
         #region 验证
         private void CheckDetailExist()
         {

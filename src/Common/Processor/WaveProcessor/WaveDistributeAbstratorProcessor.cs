@@ -60,6 +60,8 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
 
         private IBusinessFunctionDataCollectFactory dataCollectFactory;
 
+        protected IBusinessFunctionDataCollectFactory DataCollectFactory => dataCollectFactory;
+
         #endregion
 
         #region 属性

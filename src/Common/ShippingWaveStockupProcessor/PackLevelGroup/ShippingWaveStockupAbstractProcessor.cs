@@ -518,5 +518,22 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupProcessor.PackLevelGroup
                 return rps != null && rps.Count > 0;
             }
         }
+
+        /// <summary>
+        /// The next stock-up line id of the order line: one past the highest so far (kept in
+        /// lineIdMap under "|order|line|"), starting at order line id * 10000 + 1.
+        /// </summary>
+        private decimal GetLineId(string shippingOrderId, decimal orderLineId)
+        {
+            var key = $"|{shippingOrderId}|{orderLineId}|";
+            lineIdMap.TryGetValue(key, out var lineId);
+            if (lineId == 0)
+            {
+                lineId = orderLineId * 10000;
+            }
+            lineId++;
+            lineIdMap[key] = lineId;
+            return lineId;
+        }
     }
 }

@@ -64,6 +64,26 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CancelWavePickTaskStrategy
         private Dictionary<string, List<string>> processDetailMap;
 
         /// <summary>
+        /// Per remaining (processed) task id, the shipping orders its details belong to; built once
+        /// from GetProcessTaskIds.
+        /// </summary>
+        protected Dictionary<string, List<string>> ProcessDetailMap
+        {
+            get
+            {
+                if (processDetailMap == null)
+                {
+                    var processTaskIds = GetProcessTaskIds();
+                    processDetailMap = repo.GetQueryableByQuery<wave_pick_task_detail>(n => processTaskIds.Contains(n.TASK_ID), false)
+                        .Select(n => new { n.TASK_ID, n.SHIPPING_ORDER_ID }).ToList()
+                        .GroupBy(n => n.TASK_ID)
+                        .ToDictionary(n => n.Key, n => n.Select(m => m.SHIPPING_ORDER_ID).Distinct().ToList());
+                }
+                return processDetailMap;
+            }
+        }
+
+        /// <summary>
         /// 客户id
         /// </summary>
         private List<string> customerIds;

@@ -26,6 +26,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia.ProcessingNextNumberGen
             this.unitOfWorkWrap = unitOfWorkWrap;
         }
 
+        public string GenerateId(string id, string orderId)
+        {
+            if (!generateSerialNos.TryGetValue(orderId, out var generateSerialNo))
+            {
+                generateSerialNo = new GenerateSerialNo();
+                generateSerialNos.Add(orderId, generateSerialNo);
+            }
+            return generateSerialNo.Generate(id, () => GetOrderMaxCartonId(orderId));
+        }
+
         /// <summary>
         ///正在执行的单据下，最大箱号
         /// </summary>

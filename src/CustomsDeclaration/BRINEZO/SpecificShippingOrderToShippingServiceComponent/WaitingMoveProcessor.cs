@@ -28,6 +28,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
     /// </summary>
     internal class WaitingMoveProcessor : AppServiceBase
     {
+        public WaitingMoveProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
 
         public string EXTERNAL_MOVE_ID { get; set; }
         public List<string> MOVE_TYPES { get; set; }

@@ -27,6 +27,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
     /// </summary>
     partial class WaitingShippingOrderProcessor : AppServiceBase
     {
+        public WaitingShippingOrderProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            unityContainer = unity;
+            repository = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private IWmsWorkContext unityContainer;
         private CrudRepositoryBase repository;
         private scmwmsContext dataContext;

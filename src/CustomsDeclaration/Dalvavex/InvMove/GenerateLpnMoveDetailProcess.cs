@@ -59,5 +59,13 @@ namespace  SCM.WMS7.Service.CustomsDeclaration.Dalvavex.InvMove
         }
 
         #endregion
+
+        /// <summary>
+        /// The stock of the pallets that can still be moved (available quantity above zero).
+        /// </summary>
+        private List<vinventory> GetInvs()
+        {
+            return _repo.GetQueryableByQuery<vinventory>(x => _lpnIds.Contains(x.LPN_ID) && x.AVAILABLE_QTY > 0).ToList();
+        }
     }
 }

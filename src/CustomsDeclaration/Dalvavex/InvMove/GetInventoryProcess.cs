@@ -44,5 +44,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.InvMove
         }
 
 
+        /// <summary>
+        /// The available stock that the move lines name: same owner, SKU and location, and the
+        /// same lot and pallet where the line gives them.
+        /// </summary>
+        public List<vinventory> GetVinventories()
+        {
+            var details = _repo.GetByQuery<inv_move_detail>(x => x.MOVE_ID == _moveId && _lineIds.Contains(x.LINE_ID));
+            var skuIds = details.Select(x => x.SKU_ID).Distinct().ToList();
+            var locs = details.Select(x => x.LOC).Distinct().ToList();
+            var invs = _repo.GetQueryableByQuery<vinventory>(x => skuIds.Contains(x.SKU_ID) && locs.Contains(x.LOC) && x.AVAILABLE_QTY > 0).ToList();
+            return invs.Where(x => details.Any(d => d.OWNER_ID == x.OWNER_ID && d.SKU_ID == x.SKU_ID && d.LOC == x.LOC
+                && (string.IsNullOrEmpty(d.LOT) || d.LOT == x.LOT)
+                && (string.IsNullOrEmpty(d.LPN_ID) || d.LPN_ID == x.LPN_ID))).ToList();
+        }
     }
 }

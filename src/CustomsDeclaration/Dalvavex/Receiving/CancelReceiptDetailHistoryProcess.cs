@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Receiving
         IReceiptService receiptService;
         BaseInfoService baseInfoService;
         string receiptId;
+        List<string> guidList;
 
         List<ReceiptDetailHistoryQueryDTO> historyList;
         List<ReceiptDetailHistoryQueryDTO> skuHistoryList;

@@ -19,5 +19,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia.ProveMatchInvHistory
             // in the given order. Empty entries are skipped.
             return proveType.Split(',', System.StringSplitOptions.RemoveEmptyEntries).Select(x => CreateMatchProcess(x)).ToList();
         }
+
+        private IMatchInvHistory CreateMatchProcess(string proveType)
+        {
+            switch (proveType.Trim())
+            {
+                case "Receivable":
+                    return new ReceivableMatchInvHistoryProcess(_unity);
+                case "Payable":
+                    return new PayableMatchInvHistoryProcess(_unity);
+                default:
+                    throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"不支持的核销类型:{proveType}");
+            }
+        }
     }
 }

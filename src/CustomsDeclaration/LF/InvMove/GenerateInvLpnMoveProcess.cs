@@ -129,5 +129,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.InvMove
             return assignInvProvide;
         }
 
+
+        /// <summary>
+        /// Reads the movable stock (available quantity above zero) of the source pallets of the details.
+        /// </summary>
+        private void PreloadData()
+        {
+            lpnIds = moveDto?.DETAILS?.Select(x => x.LPN_ID).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList() ?? new List<string>();
+            Invs = _repo.GetQueryableByQuery<vinventory>(x => lpnIds.Contains(x.LPN_ID) && x.AVAILABLE_QTY > 0).ToList();
+        }
     }
 }

@@ -51,5 +51,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
 
             return search;
         }
+
+        /// <summary>
+        /// 符合查询条件 (原装载状态、CONTAINER_UDF1/2) 的容器改为目标装载状态; saved by the commit in Execute
+        /// </summary>
+        protected override void Handle()
+        {
+            var containers = repository.GetByPage<container>(BuildSearchParameters<container>(1, 9999)).ToList();
+            if (!containers.Any())
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogError("未查询到符合条件的容器");
+                return;
+            }
+            containers.ForEach(c =>
+            {
+                c.CONTAINER_LOAD_STATUS_SC = request.TO_CONTAINER_LOAD_STATUS_SC;
+                repository.Update(c);
+            });
+        }
     }
 }

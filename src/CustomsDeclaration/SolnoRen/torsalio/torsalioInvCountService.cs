@@ -24,6 +24,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.torsalio
 {
     public partial class torsalioInvCountService : AppServiceBase
     {
+        public torsalioInvCountService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         CacheInvCountRelatedData relatedData;
 
         List<InvCountDetailEditDTO> datas;

@@ -126,5 +126,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.InvMove
                 _locProcessor.CheckLocPositionIsExists(loc.Key, loc.Select(x => x.TO_POSITION).ToList());
             }
         }
+
+        /// <summary>
+        /// Reads the pallets of the request and their movable stock (available quantity above zero).
+        /// </summary>
+        private void PreloadData()
+        {
+            var lpnIds = _datas.Select(x => x.LPN_ID).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
+            Lpns = _repo.GetQueryableByQuery<lpn>(x => lpnIds.Contains(x.LPN_ID)).ToList();
+            Invs = _repo.GetQueryableByQuery<vinventory>(x => lpnIds.Contains(x.LPN_ID) && x.AVAILABLE_QTY > 0).ToList();
+        }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Enum.Common
     {
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
-        public string ORDER_DATAS { get; set; }
+        public List<ProductionPickOrderData> ORDER_DATAS { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -44,5 +44,6 @@ namespace SCM.WMS7.DTO.Enum.SysModule
         V_RECEIPT_DETAIL_LPN,
         WAVE,
         Wave,
+        库内,
     }
 }

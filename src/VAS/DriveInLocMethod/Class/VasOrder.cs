@@ -35,6 +35,17 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
         /// whose ids are in _orgPickIds.
         /// </summary>
         private List<vas_pick_detail> _nowPickDetails;
+
+        /// <summary>
+        /// 当前单据 (业务条件) 已分配未拣的拣货明细; Reset clears it and the next read loads it again.
+        /// </summary>
+        private List<vas_pick_detail> nowPickDetails => _nowPickDetails ??= global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo.GetQueryableByQuery<vas_pick_detail>(p => p.ALLOCATED_QTY > 0), _businessQuery).ToList();
+
+        /// <summary>
+        /// 需要进位的拣货明细: 当前单据已分配的明细中, 库存 (批次、库位、托盘、箱) 被托盘拣货占用 (BeReplacePickDatas) 的明细
+        /// </summary>
+        private List<vas_pick_detail> NeedReplacePickDetails => _needReplacePickDetails ??= global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo.GetQueryableByQuery<vas_pick_detail>(p => p.ALLOCATED_QTY > 0), _businessQuery).ToList()
+            .Where(p => BeReplacePickDatas.Any(b => b.LOT == p.LOT && b.LOC == p.LOC && b.LPN_ID == p.LPN_ID && b.CASE_ID == p.CASE_ID)).ToList();
         /// <summary>
         /// Lot attribute columns copied from the stock row onto a reworked pick line through
         /// Extend.

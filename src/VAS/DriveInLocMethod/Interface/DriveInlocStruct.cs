@@ -49,6 +49,22 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
         protected QueryModel _businessQuery;
         protected  NextNumGenService _nextNumGenService;
 
+        /// <summary>
+        /// 托盘库位上的库存 (SetInvQuery 的条件); shared between the chained instances by SetUpExecuteRes.
+        /// </summary>
+        public List<vinventory> InvDatas => _invDatas ??= global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo.GetQueryableByQuery<vinventory>(v => true, true), _invQuery).ToList();
+
+        /// <summary>
+        /// 入位链上的各业务 (出库、增值、组装、拆卸); Execute puts the type set by SetType first.
+        /// </summary>
+        protected List<ExecutePicks> ExecList => _execList ??= new List<ExecutePicks>
+        {
+            new ExecutePicks { type = typeof(Class.Shipping), ExecClass = new Class.Shipping(_unity), SeqNo = 1 },
+            new ExecutePicks { type = typeof(Class.VasOrder), ExecClass = new Class.VasOrder(_unity), SeqNo = 2 },
+            new ExecutePicks { type = typeof(Class.Assembly), ExecClass = new Class.Assembly(_unity), SeqNo = 3 },
+            new ExecutePicks { type = typeof(Class.Disassembly), ExecClass = new Class.Disassembly(_unity), SeqNo = 4 },
+        };
+
         protected DriveInlocStruct(IWmsWorkContext unity)
         {
             _unity = unity;

@@ -177,6 +177,16 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
 
         protected InvTransRecord invTransRecord;
 
+        protected VasOrderFlowAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.relatedData = unity.Resolve<IVasOrderRelatedData>();
+            this.oldUnitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this.invTransRecord = unity.Resolve<InvTransRecord>();
+        }
+
         protected List<vas_order_detail> AllOrderDetails
         {
             get

@@ -1,11 +1,11 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.CommonModels), which can't be had: the
-// logged-in user of a request, with the rights lists that src/ fills on first use (null = not loaded yet).
+// logged-in user of a request (a UserIdentity), with the rights lists that src/ fills on first use (null = not loaded yet).
 namespace Quantum.FrameWorkCore.CommonModels
 {
     using global::System.Collections.Generic;
     using global::System.Linq;
 
-    public class DTO_LOGIN_USER_INFO
+    public class DTO_LOGIN_USER_INFO : global::Quantum.FrameWorkCore.UserSession.UserIdentity
     {
         private List<DTO_WMS_WAREHOUSE_INFO> wmsWareHouses;
         private List<global::Quantum.FrameWorkCore.Cache.WAREHOUSE_RIGHT> whRights;

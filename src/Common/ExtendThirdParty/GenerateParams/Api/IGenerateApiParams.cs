@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.LargeLanguageModel.Parse;
 using Quantum.Applications.Infrastructure.DataValue;
 using Quantum.Applications.Infrastructure.DataValue.DTO;
 using System;

@@ -28,5 +28,18 @@ namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimize
         {
             this.unity = unity;
         }
+
+        public ISkuPieceLocOptimizeAdjFlowProcessor CreateProcess(int step)
+        {
+            if (step == SkuPieceLocOptimizeAdjStatus.Analysis)
+            {
+                return unity.Resolve<Flow.AnalysisProcessor>();
+            }
+            if (step == SkuPieceLocOptimizeAdjStatus.Adj)
+            {
+                return unity.Resolve<Flow.AdjProcessor>();
+            }
+            throw new BusinessException(string.Format(C.R("零拣位优化调整步骤[{0}]没有处理器"), step));
+        }
     }
 }

@@ -25,6 +25,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.LoadOrder
     {
         int status;
         private IWmsWorkContext unity;
+
+        private MessageTool MessageTool => unity.Resolve<MessageTool>();
         private BaseService fillService;
         private CrudRepositoryBase repo;
         DTO_LOGIN_USER_INFO user;

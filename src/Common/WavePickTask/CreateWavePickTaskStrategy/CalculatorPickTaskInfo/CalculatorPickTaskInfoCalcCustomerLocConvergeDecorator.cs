@@ -135,7 +135,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
 
         private SearchParameters BuildValidlocConvergeSearch()
         {
-            var search = CommonMethod.BuildSearchParameters(condition: new ConditionItem[]
+            var search = CommonMethod.BuildSearchParameters(new ConditionItem[]
             {
                 new ConditionItem {Field = "LOC_CONVERGE_STATUS", Value = LocConvergeStatus.Free},
                 new ConditionItem {Field = "LOC_CONVERGE_Mode", Value = LocConvergeStyle.Customer},

@@ -96,5 +96,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee.CalculateFee
             return service;
         }
 
+        /// <summary>
+        /// The fee process of the customs unit that the unit alias maps to, one per alias.
+        /// </summary>
+        private ICalculateFeeProcess GetService(string uomId)
+        {
+            if (_serviceMap.TryGetValue(uomId, out var service))
+            {
+                return service;
+            }
+            if (!_uomMap.TryGetValue(uomId, out var customsUom))
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"不支持的计费单位:{uomId}");
+            }
+            service = customsUom == "KG" ? new CalculateFeeByKGProcess() : new CalculateFeeByTProcess();
+            _serviceMap.Add(uomId, service);
+            return service;
+        }
     }
 }

@@ -28,6 +28,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Receipt.GenerateProcessor
     /// </summary>
     public class GenerateNonProduceReceiptDetailHistoryProcess : GenerateReceiptBaseProcess, IGenerateReceiptDetailHistoryProcess
     {
+        public GenerateNonProduceReceiptDetailHistoryProcess(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
         /// <summary>
         /// 缓存入库相关数据
         /// </summary>

@@ -20,6 +20,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Receipt.GenerateProcessor
 {
     public partial class GenerateProduceReceiptProcess : GenerateReceiptBaseProcess, IGenerateReceiptProcess
     {
+        public GenerateProduceReceiptProcess(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
         private string _ownerId;
 
         /// <summary>

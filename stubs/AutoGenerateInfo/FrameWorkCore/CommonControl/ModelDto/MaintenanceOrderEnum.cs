@@ -5,7 +5,8 @@ namespace AutoGenerateInfo.FrameWorkCore.CommonControl.ModelDto
     {
         public enum MaintenanceOrderStatusEnum
         {
-            CREATE,
+            /// <summary>Open: the status a new order and its lines start in.</summary>
+            CREATE = 10,
         }
     }
 }

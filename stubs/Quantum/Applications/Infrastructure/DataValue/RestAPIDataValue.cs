@@ -1,12 +1,10 @@
 // Stand-in for the maker's framework (Quantum.Applications.Infrastructure.DataValue), which can't be had: a
 // value that a customer's web API gives. The request object is POSTed as JSON to the address; the answer is
-// read into the response type, and the parser (an object with a public Parse(object)) picks the value out.
+// read into the response type, and the parser (IParse) picks the value out.
 namespace Quantum.Applications.Infrastructure.DataValue
 {
     using global::System;
-    using global::System.Linq;
     using global::System.Net.Http;
-    using global::System.Reflection;
     using global::System.Text;
 
     public class RestAPIDataValue
@@ -16,7 +14,7 @@ namespace Quantum.Applications.Infrastructure.DataValue
         private string address;
         private object request;
         private Type responseType;
-        private object parser;
+        private IParse parser;
 
         public void Init(string apiAddress)
         {
@@ -36,8 +34,8 @@ namespace Quantum.Applications.Infrastructure.DataValue
             this.responseType = responseType;
         }
 
-        /// <summary>The object whose Parse(object) turns the answer into the value (null: the answer is the value).</summary>
-        public void SetResponseParse(object parser)
+        /// <summary>The parser that turns the answer into the value (null: the answer is the value).</summary>
+        public void SetResponseParse(IParse parser)
         {
             this.parser = parser;
         }
@@ -57,18 +55,8 @@ namespace Quantum.Applications.Infrastructure.DataValue
                 object answer = responseType == null || responseType == typeof(string)
                     ? text
                     : global::Newtonsoft.Json.JsonConvert.DeserializeObject(text, responseType);
-                return parser == null ? answer : Parse(parser, answer);
+                return parser == null ? answer : parser.Parse(answer);
             }
-        }
-
-        private static object Parse(object parser, object answer)
-        {
-            var type = parser.GetType();
-            var method = type.GetMethod("Parse", BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(object) }, null)
-                         ?? type.GetInterfaces().Select(i => i.GetMethod("Parse", new[] { typeof(object) })).FirstOrDefault(m => m != null);
-            if (method == null)
-                throw new InvalidOperationException($"{type.FullName} has no Parse(object).");
-            return method.Invoke(parser, new[] { answer });
         }
     }
 }

@@ -38,5 +38,27 @@ namespace SCM.WMS7.Service.Common.Processor.ValidationFactory.Standard.ShippingO
             return this;
         }
 
+        /// <summary>
+        /// The order and the line must exist and be neither cancelled nor closed.
+        /// </summary>
+        public virtual IValidation Build()
+        {
+            var relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
+            var orderExists = new Validation.Standard.ShippingOrder.OrderExistsValidation(relatedData);
+            orderExists.Init(orderId);
+            var orderComplete = new Validation.Standard.ShippingOrder.OrderCompleteValidation(relatedData);
+            orderComplete.Init(orderId);
+            var detailExists = new Validation.Standard.ShippingOrder.OrderDetailExistsValidation(relatedData);
+            detailExists.Init(orderId, lineId);
+            var detailComplete = new Validation.Standard.ShippingOrder.OrderDetailCompleteValidation(relatedData);
+            detailComplete.Init(orderId, lineId);
+            var validation = new Validation.CompositeValidation();
+            validation.Add(orderExists);
+            validation.Add(orderComplete);
+            validation.Add(detailExists);
+            validation.Add(detailComplete);
+            return validation;
+        }
+
     }
 }

@@ -24,5 +24,27 @@ namespace SCM.WMS7.Service.Common.Processor.ValidationFactory.Standard.WaveTempl
         {
             this.unity = unity;
         }
+
+        private string templateId;
+
+        public TemplateCanExecuteFactory SetTemplateId(string templateId)
+        {
+            this.templateId = templateId;
+            return this;
+        }
+
+        /// <summary>The template must exist and be active.</summary>
+        public Processor.IValidation Build()
+        {
+            var waveTemplateData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheWaveTemplateData>();
+            var exists = new TemplateExistsValidation(waveTemplateData);
+            exists.Init(templateId);
+            var available = new TemplateAvailableValidation(waveTemplateData);
+            available.Init(templateId);
+            var validation = new Validation.CompositeValidation();
+            validation.Add(exists);
+            validation.Add(available);
+            return validation;
+        }
     }
 }

@@ -17,6 +17,11 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
 {
     public partial class QualityAppService : AppServiceBase
     {
+        public QualityAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         protected CrudRepositoryBase repo;
 
         private List<vinventory> invs;//库存明细

@@ -1,9 +1,8 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: declared from its uses in src/.
-
-namespace Quantum.FrameWorkCore.EFEx
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: resolving a service from a work
+// context, called as (Quantum.Framework.)WorkContextCoreResloveExtensions.Resolve<T>(unity).
+namespace Quantum.Framework
 {
     using global::System;
-    using global::Quantum.Framework;
 
     public static class WorkContextCoreResloveExtensions
     {

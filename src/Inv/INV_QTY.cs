@@ -1,6 +1,0 @@
-namespace SCM.WMS7.Service.Inv
-{
-    public interface INV_QTY
-    {
-    }
-}

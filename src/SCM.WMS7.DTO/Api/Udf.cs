@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Api
-{
-    public static class Udf
-    {
-    }
-}

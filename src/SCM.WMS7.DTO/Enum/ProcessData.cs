@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Enum
-{
-    public static class ProcessData
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.MAPS
-{
-    public static class CacheInvDatas
-    {
-    }
-}

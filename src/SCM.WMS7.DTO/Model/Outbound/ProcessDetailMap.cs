@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Model.Outbound
-{
-    public static class ProcessDetailMap
-    {
-    }
-}
