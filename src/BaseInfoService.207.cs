@@ -40,6 +40,7 @@ using SCM.WMS7.Service.Sync;
 using SCM.WMS7.DTO.SerialControl;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.Log;
+using SysModule = SCM.WMS7.DTO.Enum.SysModule;
 
 // ReSharper disable CheckNamespace
 namespace SCM.WMS7.Service

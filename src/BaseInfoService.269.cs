@@ -7,7 +7,6 @@ using Panda.DynamicWebApi.Attributes;
 using SCM.WMS7.Model.Context;
 using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.Util;
-using SCM.WMS7.Service.Post;
 using SCM.WMS7.Service.First;
 using Autofac.Util;
 using SCM.Contract.Message;

@@ -79,7 +79,6 @@ using SCM.WMS7.Service.Common.DefaultFormConfig;
 using SCM.WMS7.Service.Common.DianShang;
 using SCM.WMS7.Service.Common.ZhuanHuanGuanXi;
 using Nest;
-using SCM.WMS7.Service.Common.Save;
 using SCM.Contract.WMS7.Enums;
 using SCM.WMS7.DTO.CommandParamModel;
 using SCM.WMS7.CloudService.Model;

@@ -97,6 +97,14 @@ namespace SCM.WMS7.Service
 
         private DisassemblyOptions _disassemblyOptions;
 
+        /// <summary>
+        /// 设置拆卸选项 (read later, e.g. the operating device type)
+        /// </summary>
+        public void SetDissassemblyOptions(DisassemblyOptions disassemblyOptions)
+        {
+            _disassemblyOptions = disassemblyOptions;
+        }
+
         private bool _isCheckStatusLegal;
 
         private List<disassembly_status> _disassemblyStatuss;

@@ -757,7 +757,7 @@ namespace SCM.WMS7.Service
                 return manager;
             }
 
-            public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null, LockCondition condition = LockCondition.RetyThreeTimes, string skuId = null, string skuRelatedOrderId = null, string otherInfoStr = null)
+            public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null, LockCondition condition = LockCondition.RetyThreeTimes, string skuId = null, string skuRelatedOrderId = null, string otherInfoStr = null, string location = null)
             {
                 var manager = new QuantumLockManagerProxy(operation);
                 manager.lockedOrderId = orderId;
@@ -770,7 +770,9 @@ namespace SCM.WMS7.Service
                 {
                     manager.lockedSkuRelatedOrderId = skuRelatedOrderId;
                 }
-                manager.lockOtherInfoStr = otherInfoStr;
+                // A location (pallet, SKU place) joins the key after the other info, so locks on
+                // different locations of one order do not wait for each other.
+                manager.lockOtherInfoStr = string.IsNullOrEmpty(location) ? otherInfoStr : otherInfoStr + "@" + location;
                 return manager;
             }
 

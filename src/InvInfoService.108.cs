@@ -43,7 +43,6 @@ using SCM.WMS7.Service.Transfer.ImportErrorMessage;
 using System.Collections.Concurrent;
 using System.Dynamic;
 using System.Linq.Expressions;
-using Utility;
 
 namespace SCM.WMS7.Service
 {

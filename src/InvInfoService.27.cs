@@ -129,7 +129,7 @@ namespace SCM.WMS7.Service
             }
 
             var lifeSetting = CacheSysSetting.GetSettingValue(unity, "SYS-10109", po_entity.OWNER_ID);
-            var convertValue = ConvertValueRegister.ResolveConvertValue<Contract.ConvertValue.Configration.IPrivateSysCodeConvert>()
+            var convertValue = ConvertValueRegister.ResolveConvertValue<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>()
                 .GetConvertDictionary("LifeCycleType");
 
             var checkValidData = new List<InvAdjDetailImportDTO>();

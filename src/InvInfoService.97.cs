@@ -37,6 +37,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
+using SysModule = SCM.WMS7.DTO.Enum.SysModule;
 
 namespace SCM.WMS7.Service
 {

@@ -6715,7 +6715,6 @@ namespace SCM.WMS7.DTO.Controller.Response { }
 namespace SCM.WMS7.DTO.ConvertHelper { }
 namespace SCM.WMS7.DTO.ConvertUnitOfQty { }
 namespace SCM.WMS7.DTO.ConvertValue { }
-namespace SCM.WMS7.DTO.ConvertValue.Utility { }
 namespace SCM.WMS7.DTO.ConvertValue.WMS7 { }
 namespace SCM.WMS7.DTO.ConvertValueExtend { }
 namespace SCM.WMS7.DTO.Copy { }
@@ -10120,7 +10119,6 @@ namespace SCM.WMS7.Service.CenterApi { }
 namespace SCM.WMS7.Service.Chain { }
 namespace SCM.WMS7.Service.Chargeable { }
 namespace SCM.WMS7.Service.CheckInManage { }
-namespace SCM.WMS7.Service.CheckInventory { }
 namespace SCM.WMS7.Service.CityDiscern.Worker { }
 namespace SCM.WMS7.Service.Class { }
 namespace SCM.WMS7.Service.ClassExt { }
@@ -11418,7 +11416,6 @@ namespace SCM.WMS7.Service.Common.SPResult { }
 namespace SCM.WMS7.Service.Common.SPResult.Enum { }
 namespace SCM.WMS7.Service.Common.SQLGenerater { }
 namespace SCM.WMS7.Service.Common.Sampling { }
-namespace SCM.WMS7.Service.Common.Save { }
 namespace SCM.WMS7.Service.Common.Scanner { }
 namespace SCM.WMS7.Service.Common.SchedulPlan { }
 namespace SCM.WMS7.Service.Common.Schedule { }
@@ -11716,7 +11713,6 @@ namespace SCM.WMS7.Service.Common.WmsMethod.PackageMethod { }
 namespace SCM.WMS7.Service.Common.WmsMethod.ValidateShippingAStockup { }
 namespace SCM.WMS7.Service.Common.WmsSchedule.Unity { }
 namespace SCM.WMS7.Service.Common.WmsSession { }
-namespace SCM.WMS7.Service.Common.WorkContext { }
 namespace SCM.WMS7.Service.Common.WorkContextMsgQueue { }
 namespace SCM.WMS7.Service.Common.WorkLoading { }
 namespace SCM.WMS7.Service.Common.WorkMethod { }
@@ -11790,7 +11786,6 @@ namespace SCM.WMS7.Service.ConfirmUpload.Helper { }
 namespace SCM.WMS7.Service.ConnectionStringsConfigration { }
 namespace SCM.WMS7.Service.Const { }
 namespace SCM.WMS7.Service.Const.HDCH { }
-namespace SCM.WMS7.Service.Constants { }
 namespace SCM.WMS7.Service.ConstraintTrigger { }
 namespace SCM.WMS7.Service.Construct { }
 namespace SCM.WMS7.Service.Cont { }
@@ -12587,7 +12582,6 @@ namespace SCM.WMS7.Service.InventoryManagement { }
 namespace SCM.WMS7.Service.InventoryMgmt { }
 namespace SCM.WMS7.Service.InventoryMgmt.InvLotManage.RuleTool { }
 namespace SCM.WMS7.Service.InventoryQuery.InventoryTransactionActionProcessor { }
-namespace SCM.WMS7.Service.InventoryService.PoAutoCreateService { }
 namespace SCM.WMS7.Service.InventoryStrategyConfig { }
 namespace SCM.WMS7.Service.InventoryTrans { }
 namespace SCM.WMS7.Service.Invoice { }
@@ -13042,7 +13036,6 @@ namespace SCM.WMS7.Service.PortalSite { }
 namespace SCM.WMS7.Service.Portion { }
 namespace SCM.WMS7.Service.Pos { }
 namespace SCM.WMS7.Service.Position { }
-namespace SCM.WMS7.Service.Post { }
 namespace SCM.WMS7.Service.PreWave { }
 namespace SCM.WMS7.Service.Prescription.ProblemProcess { }
 namespace SCM.WMS7.Service.Pricing { }
@@ -13710,7 +13703,6 @@ namespace SCM.WMS7.Service.Tools.WMS7Config { }
 namespace SCM.WMS7.Service.Tools.WMSHttpRequest { }
 namespace SCM.WMS7.Service.Tpc { }
 namespace SCM.WMS7.Service.TraceMonitor.Contracts { }
-namespace SCM.WMS7.Service.Tracking { }
 namespace SCM.WMS7.Service.Trans { }
 namespace SCM.WMS7.Service.TransForms { }
 namespace SCM.WMS7.Service.Transaction { }
@@ -14306,8 +14298,6 @@ namespace TupleAdapters { }
 namespace UK.Infrastructure.Util { }
 namespace Unity.Lifetime { }
 namespace UserQueue { }
-namespace Utility { }
-namespace Utils { }
 namespace VALRIVIK.Common.CommonObject { }
 namespace VALRIVIK.DataCollecting.Standard.Business.Entities.ActionType { }
 namespace VALRIVIK.WMS.Standard { }

@@ -25,7 +25,6 @@ using SCM.WMS7.Service.Common.Rule;
 using SCM.WMS7.Service.Common.Security;
 using SCM.WMS7.Service.Common.Serialize;
 using SCM.WMS7.Service.Common.Workbench;
-using SCM.WMS7.Service.Common.WorkContext;
 using SCM.WMS7.Service.Cost;
 using SCM.WMS7.Service.Cost.Account;
 using SCM.WMS7.Service.Cost.OutboundBillCost;

@@ -251,7 +251,7 @@ namespace SCM.WMS7.Service
                     costInfoDto.BILL_TYPE = parm.ReceivableType;
                     costInfoDto.BILL_TYPE_DESCR = parm.ReceivableType == ReceivableType.Receivable ? C.R("应付") : C.R("应收");
                     costInfoDto.PAYMENT_MODE = billingreceMode.PAYMENT_MODE;
-                    var d = ConvertValueRegister.ResolveConvertValue<Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().GetConvertDictionary("PayMethod");
+                    var d = ConvertValueRegister.ResolveConvertValue<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().GetConvertDictionary("PayMethod");
                     costInfoDto.PAYMENT_MODE_DESCR = d.ContainsKey(billingreceMode.PAYMENT_MODE) ? d[billingreceMode.PAYMENT_MODE] : billingreceMode.PAYMENT_MODE;
                     costInfoDto.OMS_ID = outbondid;
                     costInfoDto.BILL_TOTAL = billingreceMode.TOTAL_RECEIVABLE_CHARGE.ToString();

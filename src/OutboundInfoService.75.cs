@@ -23,7 +23,6 @@ using SCM.WMS7.Model.Converter;
 using SCM.WMS7.DTO.WebWork.Response;
 using SCM.WMS7.DTO.WebWork.Business.Message;
 using SCM.WMS7.Service.UDPARM;
-using SCM.WMS7.Service.Tracking;
 using SCM.WMS7.Service.ExternalBusiness;
 using Quantum.Framework.Config;
 using SCM.WMS7.Service.MsgEntry;

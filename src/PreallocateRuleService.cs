@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<preallocate_rule> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
         {
-            SearchResult<preallocate_rule> result = this._crud.GetByPage<preallocate_rule>(searchParameters, "", false);
+            SearchResult<preallocate_rule> result = new SearchResult<preallocate_rule>(this._crud.GetByPage<preallocate_rule>(searchParameters, "", false));
             return result.ToList<preallocate_rule>();
         }
 

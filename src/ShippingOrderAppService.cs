@@ -1217,8 +1217,8 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
             var orderInfo = dataProvide.GetOrderIdInfo();
             var dt = DateTime.Now;
             var userModel = Unity.Resolve<RoleManage.DTO.WHConfigQueryDTO>();
-            var messageTool = Unity.Resolve<Tools.MessageTool>();
-            messageTool.RegisterStandardPreEventCode(Tools.StandardPreEventCode.OUT_PRE_CONTAINER_REVIEW_CHECK);
+            var messageTool = Unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            messageTool.RegisterStandardPreEventCode(SCM.WMS7.Service.Tools.StandardPreEventCode.OUT_PRE_CONTAINER_REVIEW_CHECK);
             messageTool.SendPreStandardBeginEventLog(new Message.DTO.WMSDTO.OutReviewOrderMessageDTO()
             {
                 WH_ID = userModel.WH_ID,
@@ -1226,7 +1226,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 ShippingOrderId = orderInfo.ShippingOrderId,
             }, orderInfo.OrderId, 30);
             // Logs how many seconds registering and sending the pre-event took.
-            LogEx.LogInfo($"调用前[{Tools.StandardPreEventCode.OUT_PRE_CONTAINER_REVIEW_CHECK.GetDescription()}]执行耗时:{(DateTime.Now - dt).TotalSeconds}");
+            LogEx.LogInfo($"调用前[{SCM.WMS7.Service.Tools.StandardPreEventCode.OUT_PRE_CONTAINER_REVIEW_CHECK.GetDescription()}]执行耗时:{(DateTime.Now - dt).TotalSeconds}");
         }
         protected void OrderManualProcess(string shippingOrderId, string processDescr, OutboundFlowAbstratorProcessor processor, Action processFunc, string skuId = null, decimal? lineId = null,
             Func<ShippingOrderOptions> initOptionsFunc = null)

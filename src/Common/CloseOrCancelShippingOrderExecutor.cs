@@ -172,7 +172,7 @@ namespace SCM.WMS7.Service.Common
                 // published snapshot carries lines only for those orders.
                 if (o.ORDER_STATUS_SC >= OrderStatus.Shipped)
                 {
-                    dto.ShippingOrderDetailList = Mapper.Map<List<shipping_order_detail>, List<ShippingOrderDetailEditDTO>>(shippingOrderDetailList.Where(w => w.SHIPPING_ORDER_ID == o.SHIPPING_ORDER_ID).ToList());
+                    dto.ShippingOrderDetailList = WmsAutoMapper.Mapper.Map<List<shipping_order_detail>, List<ShippingOrderDetailEditDTO>>(shippingOrderDetailList.Where(w => w.SHIPPING_ORDER_ID == o.SHIPPING_ORDER_ID).ToList());
                 }
                 return dto;
             }).ToList();
@@ -396,15 +396,15 @@ namespace SCM.WMS7.Service.Common
                 var shippingUdf = shippingUdfList.FirstOrDefault(u => u.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
                 if (shippingTransport != null)
                 {
-                    Mapper.Map<shipping_transport, ShippingOrderEditDTO>(shippingTransport, order);
+                    WmsAutoMapper.Mapper.Map<shipping_transport, ShippingOrderEditDTO>(shippingTransport, order);
                 }
                 if (shippingTradePartner != null)
                 {
-                    Mapper.Map<shipping_trade_partner, ShippingOrderEditDTO>(shippingTradePartner, order);
+                    WmsAutoMapper.Mapper.Map<shipping_trade_partner, ShippingOrderEditDTO>(shippingTradePartner, order);
                 }
                 if (shippingUdf != null)
                 {
-                    Mapper.Map<shipping_udf, ShippingOrderEditDTO>(shippingUdf, order);
+                    WmsAutoMapper.Mapper.Map<shipping_udf, ShippingOrderEditDTO>(shippingUdf, order);
                 }
                 // The snapshot is published on a background scope. It is looked up again by id,
                 // which finds the same DTO instance as order.
@@ -441,18 +441,18 @@ namespace SCM.WMS7.Service.Common
                     data.Add(CommonMethod.IsApiSyncTransData(unityContainer, order.OWNER_ID).ToString());
                     data.Add(order.SHIPPING_ORDER_ID);
                     var shippingOrderMessage = new ShippingOrderMessageDTO();
-                    Mapper.Map<ShippingOrderEditDTO, ShippingOrderMessageDTO>(order, shippingOrderMessage);
+                    WmsAutoMapper.Mapper.Map<ShippingOrderEditDTO, ShippingOrderMessageDTO>(order, shippingOrderMessage);
                     if (shippingTransport != null)
                     {
-                        Mapper.Map<shipping_transport, ShippingOrderMessageDTO>(shippingTransport, shippingOrderMessage);
+                        WmsAutoMapper.Mapper.Map<shipping_transport, ShippingOrderMessageDTO>(shippingTransport, shippingOrderMessage);
                     }
                     if (shippingTradePartner != null)
                     {
-                        Mapper.Map<shipping_trade_partner, ShippingOrderMessageDTO>(shippingTradePartner, shippingOrderMessage);
+                        WmsAutoMapper.Mapper.Map<shipping_trade_partner, ShippingOrderMessageDTO>(shippingTradePartner, shippingOrderMessage);
                     }
                     if (shippingUdf != null)
                     {
-                        Mapper.Map<shipping_udf, ShippingOrderMessageDTO>(shippingUdf, shippingOrderMessage);
+                        WmsAutoMapper.Mapper.Map<shipping_udf, ShippingOrderMessageDTO>(shippingUdf, shippingOrderMessage);
                     }
                     shippingOrderMessage.OPERATION_TYPE = Constant.TARGE_O;
                     shippingOrderMessage.OMS_ORDER_STATUS = Constant.TARGE_30;

@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.Common
 								receiptProcessListItem.Update(stepMpItem);
 								// The flow status is worked out from stepList after this step has
 								// been marked Complete, so the forced step counts as done.
-								rocordItem.RECEIPT_OPERATION_FLOW = GetOperationFlowStatus(id, rocordItem.RECEIPT_OPERATION_FLOW, stepList);
+								rocordItem.RECEIPT_OPERATION_FLOW = GetOperationFlowStatus(id, rocordItem.RECEIPT_OPERATION_FLOW, stepList, "IN");
 								receiptProcessItem.Update(rocordItem);
 								// The log call gets the same unit of work, so its entry is
 								// committed together with the status changes.

@@ -700,7 +700,7 @@ namespace SCM.WMS7.Service.Common
             }
         }
 
-        public static void SetDataDefault<T>(T data, List<DataDefaultProcessor.DataDefaultConfigSetting> defaultSettings, bool matchTable = true, Dictionary<Type, object> fromDatas = null)
+        public static void SetDataDefault<T>(T data, List<SCM.WMS7.Service.Common.Processor.DataDefaultProcessor.DataDefaultConfigSetting> defaultSettings, bool matchTable = true, Dictionary<Type, object> fromDatas = null)
         {
             if (data == null || defaultSettings == null)
             {

@@ -20,6 +20,7 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.WaveManagement;
 using SCM.WMS7.Service.WaveManagement;
 using SCM.WMS7.Service.Common.ApplicationService;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap;
+        private IWmsWorkContext CurrentUnity => _unity;
 
         /// <summary>
         /// 基础信息服务

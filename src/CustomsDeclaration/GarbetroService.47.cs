@@ -50,7 +50,6 @@ using SCM.WMS7.DTO.Metadata.Receipt;
 using SCM.WMS7.DTO.HandheldTerminal.Requests;
 using AutoMapper;
 using Quantum.WMSAppLib.QuateRa.Requests;
-using SCM.WMS7.Service.Constants;
 using SCM.WMS7.DTO.Basic.Common;
 using SCM.WMS7.DTO.QuateRa;
 using Microsoft.EntityFrameworkCore.Storage;

@@ -33,7 +33,6 @@ using SCM.Contract.Bill;
 using SCM.WMS7.Service.Return.AppService;
 using System.Net.Http;
 using Nest;
-using SCM.WMS7.Service.CheckInventory;
 using System.Collections.Concurrent;
 using Dapper;
 using Newtonsoft.Json;

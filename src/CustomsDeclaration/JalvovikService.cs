@@ -34,6 +34,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private List<ReceiptSerialDetailEditDTO> _nowSerialDatas;
         private List<receipt_detail_lot> _receiptDetailLots;
+        /// <summary>
+        /// 本次处理的结果 (SetNowSerial starts a new list for each batch)
+        /// </summary>
+        private List<SyncResult> renList;
 
         private ReceivingProcessor _receivingProc;
         private PutawayProcessor _putawayProcessor;
@@ -45,6 +49,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private void SetNowSerial(List<ReceiptSerialDetailEditDTO> datas)
         {
             _nowSerialDatas = datas;
+            renList = new List<SyncResult>();
         }
 
         /// <summary>

@@ -30,6 +30,7 @@ using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -59,6 +59,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
         private UnitOfWork<scmwmsContext> _unofWork;
+        private UnitOfWork<scmwmsContext> _unitofWork => _unofWork;
         private List<string> _cghtqdids;
         private List<purchase_contract> _purchaseContracts;
         private purchase_contract _purchaseContract;

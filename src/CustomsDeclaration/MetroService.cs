@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private SCM.WMS7.DTO.Query.MetroSerialPick pickDto;
 
         private List<SCM.WMS7.Model.Models.shipping_stockup_detail> _stockupDetails;
+        private List<SCM.WMS7.Model.Models.shipping_stockup_detail> StockupDetails => _stockupDetails;
         private List<SCM.WMS7.DTO.Api.ShippingWaveStockupDTO> execStockupDetails;
         private SCM.WMS7.Model.Models.inv_serial _invSerialData;
 

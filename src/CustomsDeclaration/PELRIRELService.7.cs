@@ -18,6 +18,7 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

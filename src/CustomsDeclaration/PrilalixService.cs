@@ -50,6 +50,7 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.CustomsDeclaration.Prilalix;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -58,6 +58,54 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SOLTETORService : BaseService, IYLLYService
     {
+        private IWmsWorkContext _unity;
+        private CrudRepositoryBase _repo;
+        private UnitOfWork<scmwmsContext> _unitofWork;
+        private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
+        private NextNumGenService _nextNumberGenService;
+        private SCM.WMS7.Service.Outbound.OutboundCommonMethod _outboundCommonMethod;
+        private SCM.WMS7.Service.Common.Processor.PickProcessor _pickProc;
+        private SCM.WMS7.Service.Common.Processor.AllocationProcessor _allocationProc;
+        private shipping_order _order;
+        private List<shipping_order_detail> _details;
+        private shipping_order_detail _detail;
+        private string _orderId;
+        private string _ownerId;
+        private string _skuId;
+        private string _lpnId;
+        private string _loc;
+        private bool _IsSerachLotAttr;
+        private bool _isNextLoc;
+        private List<int> _canPickStatus;
+        private QueryModel _queryModel;
+        private List<sku_rule> _skuRules;
+        private sku_rule _skuRule;
+        private List<vinventory> _vinventoies;
+        private List<shipping_stockup_detail> _stockupDetails;
+        private Dictionary<shipping_stockup_detail, decimal> _stockupDetailProcess;
+
+        /// <summary>
+        /// 货品货主 (taken from the stock being processed)
+        /// </summary>
+        private string OwnerId => _ownerId;
+
+        /// <summary>
+        /// 当前单据的备货明细
+        /// </summary>
+        private List<shipping_stockup_detail> StockupDetails => _stockupDetails;
+
+        public SOLTETORService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _outboundCommonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            _pickProc = unity.Resolve<SCM.WMS7.Service.Common.Processor.PickProcessor>();
+            _allocationProc = unity.Resolve<SCM.WMS7.Service.Common.Processor.AllocationProcessor>();
+        }
+
         #region 私有属性
 
         /// <summary>

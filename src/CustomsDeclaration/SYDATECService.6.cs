@@ -55,6 +55,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.ApplicationService;
 using SCM.WMS7.Service.CustomsDeclaration.SYDATEC;
 using SCM.RoleManage.DTO;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -15,7 +15,6 @@ using SCM.WMS7.Model.IModels;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO;
 using Quantum.SCM.Ext;
-using Utils;
 using SCM.WMS7.DTO.Panda;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.Common.Processor.Validation.Customized.SolnoRen;

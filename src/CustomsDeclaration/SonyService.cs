@@ -48,6 +48,7 @@ using ReviewProcessor = SCM.WMS7.Service.Common.Processor.ReviewProcessor;
 using WaveProcessor = SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor.WaveProcessor;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.AllocationProcessor;
 using ShippingProcessor = SCM.WMS7.Service.Common.Processor.ShippingProcessor;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -24,6 +24,7 @@ using Quantum.FrameWorkCore.WMSLogic;
 using Quantum.FrameWorkCore.WMSLogic.CommonMethod.LocationMethod;
 using Quantum.FrameWorkCore.WMSLogic.CommonMethod.LotMethod;
 using Quantum.FrameWorkCore.WMSLogic.CommonMethod.OrderMethod;
+using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -40,6 +41,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private decimal _weight;
         #endregion
         private DTO_LOGIN_USER_INFO loginUser;
+        /// <summary>
+        /// The database of the service's unit of work, for the raw log insert.
+        /// </summary>
+        private Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade Repository => unitOfWork.DataContext.Database;
 
         public jaldarenWeightingLogService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {

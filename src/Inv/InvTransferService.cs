@@ -41,6 +41,7 @@ namespace SCM.WMS7.Service.Inv
         private List<inv_transfer_pick_detail> _pickDetails;
         private List<inv_transfer_status> _allProcess;
         private inv_transfer_status _process;
+        private bool _isCheckFlowStatus = true;
         private inv_transfer_status _prevProcess;
         private readonly SysCodeSetting _sysCode;
         private int _orgStatus = 0;

@@ -22,6 +22,7 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
         private StatisticsRequest statisticsRequest;
         private terminal_operate_record strat;
         private terminal_operate_record end;
+        private List<terminal_operate_record> currenrGroupRecords = new List<terminal_operate_record>();
         public void Init(StatisticsRequest statisticsRequest)
         {
             this.statisticsRequest = statisticsRequest;

@@ -62,9 +62,15 @@ public abstract class AppServiceBase : IAppService
     }
 
     /// <summary>
-    /// The request's business-function data collector (one per work context scope).
+    /// The collector set by SetDataCollectFactory, else the work context's.
     /// </summary>
-    protected IBusinessFunctionDataCollectFactory DataCollectFactory => this.unity.Resolve<IBusinessFunctionDataCollectFactory>();
+    protected IBusinessFunctionDataCollectFactory DataCollectFactory => this.dataCollectFactory ?? (this.dataCollectFactory = this.unity.Resolve<IBusinessFunctionDataCollectFactory>());
+
+    /// <summary>The warehouse (WH_GID) of the service's work context.</summary>
+    protected string GetWhGid()
+    {
+        return CommonMethod.GetWhGid(this.unity);
+    }
 
     public UnitOfWork<scmwmsContext> UnitOfWork => this.unitOfWork;
 

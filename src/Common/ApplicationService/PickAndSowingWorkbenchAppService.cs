@@ -282,5 +282,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 });
             }
         }
+
+        /// <summary>The workbench service this application service drives.</summary>
+        private IPickAndSowingWorkbenchService GetService()
+        {
+            return this.unity.Resolve<IPickAndSowingWorkbenchService>();
+        }
     }
 }

@@ -60,7 +60,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             // ToList loads the page into memory before mapping, and the static Mapper needs a map
             // from print_point to PrintPointQueryDTO.
-            return Mapper.Map<List<print_point>, List<PrintPointQueryDTO>>(print_points.ToList());
+            return WmsAutoMapper.Mapper.Map<List<print_point>, List<PrintPointQueryDTO>>(print_points.ToList());
         }
     }
 }

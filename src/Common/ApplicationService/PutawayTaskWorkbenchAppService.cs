@@ -113,5 +113,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         }
 
+
+        /// <summary>The workbench service this application service drives.</summary>
+        private IPutawayTaskDetailWorkbenchService GetService()
+        {
+            return this.unity.Resolve<IPutawayTaskDetailWorkbenchService>();
+        }
     }
 }

@@ -183,5 +183,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 this.Commit();
             }
         }
+
+        /// <summary>The workbench service this application service drives.</summary>
+        private IPutawayWorkbenchService GetService()
+        {
+            return this.unity.Resolve<IPutawayWorkbenchService>();
+        }
     }
 }

@@ -262,11 +262,11 @@ namespace SCM.WMS7.Service.Common.Cache
 
                     // The header is mapped first. Transport, partner and udf are then mapped onto
                     // the same DTO, so they overwrite any members they share with it.
-                    Mapper.Map(order, dto);
+                    WmsAutoMapper.Mapper.Map(order, dto);
 
-                    Mapper.Map(GetTransports(), dto);
-                    Mapper.Map(GetPartner(), dto);
-                    Mapper.Map(GetUdf(), dto);
+                    WmsAutoMapper.Mapper.Map(GetTransports(), dto);
+                    WmsAutoMapper.Mapper.Map(GetPartner(), dto);
+                    WmsAutoMapper.Mapper.Map(GetUdf(), dto);
 
                     orderDtos.Add(OrderId, dto);
                 }
@@ -277,6 +277,36 @@ namespace SCM.WMS7.Service.Common.Cache
             return null;
         }
 
+        /// <summary>
+        /// Reads the current receipt's header, process rows and lines again from the database, so
+        /// the cached (tracked) rows carry the stored values.
+        /// </summary>
+        public void Reload()
+        {
+            if (!IsRegistered)
+            {
+                return;
+            }
+            var order = GetOrder();
+            if (order != null)
+            {
+                repo.Reload(order);
+            }
+            var orderProcess = GetOrderProcess();
+            if (orderProcess != null)
+            {
+                repo.Reload(orderProcess);
+            }
+            foreach (var process in GetAllProcess())
+            {
+                repo.Reload(process);
+            }
+            foreach (var detail in GetDetails())
+            {
+                repo.Reload(detail);
+            }
+        }
+
         public ReceiptDetailEditDTO BuilDetaildDTO()
         {
             if (IsRegistered)
@@ -284,9 +314,9 @@ namespace SCM.WMS7.Service.Common.Cache
                 // A detail view needs a selected line. Without one the method returns null.
                 if (LineId != null)
                 {
-                    var data = Mapper.Map<Model.Models.receipt_detail, ReceiptDetailEditDTO>(GetDetail(), new ReceiptDetailEditDTO());
-                    Mapper.Map(GetDetailUdf(), data);
-                    Mapper.Map(GetDetailLot(), data);
+                    var data = WmsAutoMapper.Mapper.Map<Model.Models.receipt_detail, ReceiptDetailEditDTO>(GetDetail(), new ReceiptDetailEditDTO());
+                    WmsAutoMapper.Mapper.Map(GetDetailUdf(LineId.Value), data);
+                    WmsAutoMapper.Mapper.Map(GetDetailLot(LineId.Value), data);
                     return data;
                 }
 

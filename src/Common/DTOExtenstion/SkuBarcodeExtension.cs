@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
                 {
                     // Each record gets its own new DTO instance; records without a barcode keep
                     // their current value.
-                    skuDtoPropInfo.SetValue(detailsDynamiceDicPair.Key, Mapper.Map<sku_barcode, object>(barcode, Activator.CreateInstance(this.dtoType)));
+                    skuDtoPropInfo.SetValue(detailsDynamiceDicPair.Key, WmsAutoMapper.Mapper.Map<sku_barcode, object>(barcode, Activator.CreateInstance(this.dtoType)));
                 }
             }
         }

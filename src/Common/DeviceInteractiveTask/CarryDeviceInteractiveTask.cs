@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
             {
                 // Each copy gets a fresh GUID and the new task id so it does not collide with the
                 // source detail; only the locations are recalculated.
-                var currTaskDetail = Mapper.Map<device_interactive_task_detail>(item);
+                var currTaskDetail = WmsAutoMapper.Mapper.Map<device_interactive_task_detail>(item);
                 currTaskDetail.GUID = CommonMethod.GenerateGUID();
                 currTaskDetail.DEVICE_INTERACTIVE_TASK_ID = task.DEVICE_INTERACTIVE_TASK_ID;
                 currTaskDetail.EXECUTE_STATUS = DeviceExcuteStatus.Created.Ordinal();

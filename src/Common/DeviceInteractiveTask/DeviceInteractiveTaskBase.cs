@@ -172,7 +172,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         /// and detail data, through the send task of the module and operation. Nothing is sent
         /// when no task is registered for the operation or there is no data.
         /// </summary>
-        public void SendTask<TMaster, TData>(string operation, TMaster master, TData data)
+        public virtual void SendTask<TMaster, TData>(string operation, TMaster master, TData data)
         {
             var taskInfo = GetTaskInfo(operation);
             if (taskInfo == null || IsNoMatchData(data))

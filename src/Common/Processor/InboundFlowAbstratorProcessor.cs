@@ -749,7 +749,15 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             if (isRefreshOrder && aipq != null)
             {
-                aipq.Reload();
+                if (aipq is Cache.CacheReceiptRelatedData cacheData)
+                {
+                    cacheData.Reload();
+                }
+                else
+                {
+                    // Dropping the cached rows makes the next reads go to the database.
+                    aipq.Reset();
+                }
             }
             this.aipr = totalQty;
         }
@@ -896,6 +904,27 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         #endregion 验证方法
+
+        /// <summary>
+        /// Readies the processor for a run inside the caller's unit of work: the options (default
+        /// InitOption) are set to track details and auto-commit is turned off.
+        /// </summary>
+        public virtual void Prepare(ReceiptOptions options)
+        {
+            options = options ?? InitOption();
+            options.TrackDetail = true;
+            SetOptions(options);
+            SetIsAutoCommit(false);
+        }
+
+        /// <summary>
+        /// Prepare plus the work context's receipt data, which the caller registers the receipt in.
+        /// </summary>
+        public void InitProcess(ReceiptOptions options = null)
+        {
+            Prepare(options);
+            SetRelatedData(unity.Resolve<Cache.CacheReceiptRelatedData>());
+        }
 
         public void SetIsUpdateOrder(bool isUpdateOrder)
         {

@@ -135,6 +135,8 @@ namespace SCM.WMS7.Service.Common.Processor
         /// </summary>
         private MessageTool messageTool;
 
+        protected MessageTool MessageTool => messageTool ?? (messageTool = unity.Resolve<MessageTool>());
+
         /// <summary>
         /// A processor working in the current work context.
         /// </summary>

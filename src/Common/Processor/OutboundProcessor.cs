@@ -149,6 +149,8 @@ namespace SCM.WMS7.Service.Common.Processor
         bool _isProcessIgnoreStatus;
         int[] _ignoreStatus;
         protected bool _isUpdateOrder;
+        protected bool _isUpdateStockup = true;
+        protected bool _isSaveAllocate = true;
         private DTO_LOGIN_USER_INFO _loginUser;
         private wave _wave;
         protected CacheOwnerInfo _cacheOwnerInfo;
@@ -434,6 +436,34 @@ namespace SCM.WMS7.Service.Common.Processor
                 _exceedQty ??= _outboundCommonMethod.CheckOrderExceedDeliver(_context, _detail.OWNER_ID, CommonMethod.GetDecValue(_detail.ORDER_QTY), 0, null, _sysSetting, _detail, null);
                 return _exceedQty.Value;
             }
+        }
+
+        /// <summary>
+        /// Makes the line the one to process. The order is the given one; without it the order set
+        /// through SetOrderData stays (it is read by the line's order id when none is set yet).
+        /// </summary>
+        public virtual void SetProcessData(shipping_order_detail detail, bool isEndProcess = true, bool isUpdateOrder = true, shipping_order order = null, bool isAutoCommit = true)
+        {
+            IsEndProcess = isEndProcess;
+            if (order != null || (_order == null && detail != null))
+            {
+                SetOrderData(order?.SHIPPING_ORDER_ID ?? detail.SHIPPING_ORDER_ID, order, isUpdateOrder, isAutoCommit);
+            }
+            else
+            {
+                _isUpdateOrder = isUpdateOrder;
+                _isAutoCommit = isAutoCommit;
+            }
+            SetDetailData(detail?.SHIPPING_ORDER_ID, detail?.LINE_ID ?? 0, detail);
+        }
+
+        /// <summary>
+        /// Registers the order and its line (read from the database).
+        /// </summary>
+        public void SetProcessData(string shippingOrderId, decimal lineId)
+        {
+            SetOrderData(shippingOrderId);
+            SetDetailData(shippingOrderId, lineId);
         }
 
         public void SetProcessData(shipping_order_detail detail, List<shipping_pick_detail> ParamPickDetails, bool isUpdateStockup = true, bool ismulexecSql = false, bool ismulexecDetailSql = false, bool isSaveAllocate = true, bool isAutoSaveOperation = true, bool isUpdateOrder = true)

@@ -101,7 +101,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 splitDetail.QCD_REMARK = "取样出库";
                 // The returned copy carries the entered unit and its pack size, while the saved
                 // split line carries the unit of the looked-up pack.
-                qc_detail item = Mapper.Map(splitDetail, new qc_detail());
+                qc_detail item = WmsAutoMapper.Mapper.Map(splitDetail, new qc_detail());
                 item.UOM_ID = uomId;
                 item.PACK_QTY = pack.PACK_QTY;
                 splitQcDetails.Add(item);

@@ -1260,7 +1260,7 @@ namespace SCM.WMS7.Service.Common.Processor
                     }
 
                     //重新组织数据
-                    List<vinventory> pickInvs = AutoMapper.Mapper.Map<List<vinventory>, List<vinventory>>(invs, new List<vinventory>());
+                    List<vinventory> pickInvs = WmsAutoMapper.Mapper.Map<List<vinventory>, List<vinventory>>(invs, new List<vinventory>());
                     // Quantities already handed out earlier in this processor for the same SKU are
                     // subtracted so that two pick lines never draw on the same stock.
                     FilterAllocatedInvs(pickInvs);
@@ -2758,7 +2758,7 @@ namespace SCM.WMS7.Service.Common.Processor
             // order-line filters. In both cases rows with a null PICKED_QTY are dropped.
             var stockupDatas = (_relatedData != null ? _relatedData.GetStockupDetails() : aiql.DataContext.shipping_stockup_detail.AsNoTracking().Where(q => q.SHIPPING_ORDER_ID == Detail.SHIPPING_ORDER_ID &&
             lineIds.Contains(q.LINE_ID) && q.ORDER_LINE_ID == Detail.LINE_ID).ToList()).Where(n => n.PICKED_QTY.HasValue);
-            return Mapper.Map<List<shipping_stockup_detail>, List<shipping_stockup_detail>>(stockupDatas.ToList());
+            return WmsAutoMapper.Mapper.Map<List<shipping_stockup_detail>, List<shipping_stockup_detail>>(stockupDatas.ToList());
         }
 
         #endregion

@@ -15,7 +15,6 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Search;
-using SCM.WMS7.Service.Common.Save;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Tools;
 using System;
@@ -207,15 +206,15 @@ namespace SCM.WMS7.Service.Common.ShippingOrderStatusUpdateProcessor
             var shippingUdf = relatedDataInfo.ShippingUdfList.FirstOrDefault(u=>u.SHIPPING_ORDER_ID==order.SHIPPING_ORDER_ID);
             if (shippingTransport != null)
             {
-                Mapper.Map(shippingTransport, shippingDto);
+                WmsAutoMapper.Mapper.Map(shippingTransport, shippingDto);
             }
             if (shippingTradePartner != null)
             {
-                Mapper.Map(shippingTradePartner, shippingDto);
+                WmsAutoMapper.Mapper.Map(shippingTradePartner, shippingDto);
             }
             if(shippingUdf != null)
             {
-                Mapper.Map(shippingUdf, shippingDto);
+                WmsAutoMapper.Mapper.Map(shippingUdf, shippingDto);
             }
             if(order.ORDER_STATUS_SC >= OrderStatus.Shipped)
             {

@@ -308,7 +308,7 @@ namespace SCM.WMS7.Service.Common.SuggestCarton
             {
                 // The carton lists are mapped into copies, so each group's lists are separate from
                 // the cached Cartons list.
-                skuGroup.CartonGroups.Add(Mapper.Map<List<carton>>(ruleCartons));
+                skuGroup.CartonGroups.Add(WmsAutoMapper.Mapper.Map<List<carton>>(ruleCartons));
             }
         }
 
@@ -323,7 +323,7 @@ namespace SCM.WMS7.Service.Common.SuggestCarton
             var surplusCartons = GetSurplusCartons(skuGroup.CartonGroups.SelectMany(x => x).ToList());
             if (surplusCartons.Any())
             {
-                skuGroup.CartonGroups.Add(Mapper.Map<List<carton>>(surplusCartons));
+                skuGroup.CartonGroups.Add(WmsAutoMapper.Mapper.Map<List<carton>>(surplusCartons));
             }
         }
 

@@ -34,7 +34,6 @@ using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.BusinessRule;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.Serial;
-using SCM.WMS7.Service.Common.Utility.SnowflakeIdUtility;
 using SCM.WMS7.Service.UIQuery;
 using SCM.WMS7.Setting.PrintTemplatePara;
 using SCM.WMS7.Setting.Setting.Setting;

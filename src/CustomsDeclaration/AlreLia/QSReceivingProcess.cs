@@ -40,8 +40,6 @@ using SCM.WMS7.Service.Common.Processor.BusinessRule;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceiveProcess;
 using SCM.WMS7.Service.Common.Processor.Serial;
-using SCM.WMS7.Service.Common.Utility.ExcelUtil;
-using SCM.WMS7.Service.Common.Utility.SnowflakeIdUtility;
 using SCM.WMS7.Service.Event;
 using SCM.WMS7.Service.UIQuery;
 using SCM.WMS7.Setting.PrintTemplatePara;

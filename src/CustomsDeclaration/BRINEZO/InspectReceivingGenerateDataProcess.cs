@@ -20,7 +20,7 @@ using SCM.WMS7.DTO.CustomsDeclaration.BRINEZO;
 using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.DTO.Api;
 using static Dapper.SqlMapper;
-using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
+using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
 {

@@ -104,5 +104,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
         {
             return this._receiptAppService.CreateReceiptAsPossible(this._receipts, "new");
         }
+
+        /// <summary>
+        /// The receipts already made for the imported external receipt IDs.
+        /// </summary>
+        protected override void LoadOrderInfo(IWmsWorkContext unity, List<string> externalIds)
+        {
+            this._orderInfo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetQueryableByQuery<receipt>(x => externalIds.Contains(x.EXTERNAL_RECEIPT_ID), false)
+                .Select(x => new ReceiptInfo { RECEIPT_ID = x.RECEIPT_ID, EXTERNAL_RECEIPT_ID = x.EXTERNAL_RECEIPT_ID, RECEIPT_STATUS_SC = x.RECEIPT_STATUS_SC })
+                .ToList();
+        }
     }
 }

@@ -102,5 +102,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
         {
             return this._shippingAppService.CreateShippinOrderAsPossible(this._shippingOrders);
         }
+
+        /// <summary>
+        /// The shipping orders already made for the imported external order IDs.
+        /// </summary>
+        protected override void LoadOrderInfo(IWmsWorkContext unity, List<string> externalIds)
+        {
+            this._orderInfo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetQueryableByQuery<shipping_order>(x => externalIds.Contains(x.EXTERNAL_ORDER_ID), false)
+                .Select(x => new ShippingOrderInfo { SHIPPING_ORDER_ID = x.SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID = x.EXTERNAL_ORDER_ID, ORDER_STATUS_SC = x.ORDER_STATUS_SC })
+                .ToList();
+        }
     }
 }

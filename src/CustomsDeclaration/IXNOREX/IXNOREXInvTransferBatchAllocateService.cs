@@ -168,5 +168,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
             // 120.
             palletQty = packQty * palletTiQty * palletHiQty;
         }
+
+        /// <summary>
+        /// 自定义分配库存: the stock in this customer's order (batch, then locations with the fewest pallets).
+        /// </summary>
+        public List<vinventory> AllocateStrategyExcute(List<vinventory> dataList, string allocateStrategyId, AllocateInvOptions options = null)
+        {
+            return SortInvs(dataList);
+        }
     }
 }

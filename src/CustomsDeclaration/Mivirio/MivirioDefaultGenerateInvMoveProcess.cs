@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         protected MivirioCommonProcess commonProcess;
         protected MivirioSuggestLocProcess suggestLocProcess;
         protected List<string> filterLocs;
+        protected const int _2LocCount = 2;
         protected const int _4LocCount = 4;
         protected const int _8LocCount = 8;
 

@@ -44,5 +44,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         }
 
 
+        /// <summary>
+        /// Puts the containers of the target pallets back to empty in the warehouse; a pallet with
+        /// no container, or one already empty, is skipped.
+        /// </summary>
+        public void Exceute()
+        {
+            foreach (var toLpnId in toLpnIds ?? new List<string>())
+            {
+                containerService.Init(toLpnId);
+                if (containerService.Order == null || containerService.Order.CONTAINER_LOAD_STATUS_SC == "10")
+                {
+                    continue;
+                }
+                containerService.EmptyLoadInTheWarehouse();
+            }
+        }
     }
 }

@@ -16,6 +16,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
 
         private WMSCrudRepository _repo;
         private string _lpnId;
+        /// <summary>
+        /// 空载在库 (CustomizedContainerService EmptyLoad / ContainerService.EmptyLoadInTheWarehouse)
+        /// </summary>
+        private const string _emptyLoadInWh = "10";
         public void Init(string lpnId)
         {
             _lpnId = lpnId;

@@ -12,6 +12,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         private WMSCrudRepository _repo;
 
         private string _lpnId;
+        /// <summary>
+        /// 上架中 (CustomizedContainerService Putawaying)
+        /// </summary>
+        private const string _putawayProcessing = "1020";
 
         public void Init(string lpnId)
         {

@@ -12,6 +12,7 @@ using SCM.WMS7.Service.Common.Processor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
 {

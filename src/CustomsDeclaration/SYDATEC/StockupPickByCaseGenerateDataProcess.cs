@@ -9,6 +9,7 @@ using System.Linq;
 using System.Collections.Generic;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Processor;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
 {

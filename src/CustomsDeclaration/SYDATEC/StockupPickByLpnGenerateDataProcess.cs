@@ -11,6 +11,7 @@ using System.Linq;
 using System.Collections.Generic;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
 {

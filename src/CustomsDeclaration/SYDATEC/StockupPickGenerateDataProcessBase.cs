@@ -12,6 +12,7 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Extra;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store;
 using SCM.WMS7.Service.Inv;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
 {

@@ -37,6 +37,7 @@ using SCM.WMS7.Service.LocationManage;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.Service.Common.EFEx;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {

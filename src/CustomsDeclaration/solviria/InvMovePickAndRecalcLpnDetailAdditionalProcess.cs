@@ -70,5 +70,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
                 throw new BusinessException(C.R("InboundInfoService_000234"));
             }
         }
+
+        /// <summary>
+        /// One new pallet number for the moved cartons.
+        /// </summary>
+        private string GenerateToLpnId()
+        {
+            var lpnNums = unity.Resolve<SCM.WMS7.Service.NextNumGenService>().GenNextNumStr("LPN_ID", 1, unity);
+            CheckLpnGenerateSucceed(lpnNums);
+            return lpnNums.First();
+        }
     }
 }

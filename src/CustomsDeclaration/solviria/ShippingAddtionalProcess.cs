@@ -325,5 +325,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
                 }
             }
         }
+
+        /// <summary>
+        /// The shipped orders grouped by their wave (orders without a wave are left out).
+        /// </summary>
+        private Dictionary<string, List<string>> GetWaveOrderIds()
+        {
+            return repo.GetQueryableByQuery<shipping_order>(x => orderIds.Contains(x.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(x.WAVE_ID))
+                .Select(x => new { x.WAVE_ID, x.SHIPPING_ORDER_ID }).ToList()
+                .GroupBy(x => x.WAVE_ID).ToDictionary(x => x.Key, x => x.Select(s => s.SHIPPING_ORDER_ID).ToList());
+        }
     }
 }

@@ -59,6 +59,12 @@ namespace SCM.WMS7.Service.Inbound.Qc
         bool qcCompulsoryCompletion;
         LotAttributeEditDTO lotAttribute;
         bool isUpdateOrderStaus;
+        bool isCheckConfirmStatus = true;
+        /// <summary>
+        /// 本次确认已用过的库存行 (数量为用后剩余), shared by all histories of one confirmation
+        /// </summary>
+        List<inv_lot_loc_lpn_case> cacheInvDatas;
+        List<inv_lot_loc_lpn_case> CacheInvDatas => cacheInvDatas ??= new List<inv_lot_loc_lpn_case>();
 
         /// <summary>
         /// 供create方法调用 更新收货明细的codc
@@ -311,6 +317,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             // Reset turns the confirm-status check back on, so SetNotCheckConfirmStatus lasts for
             // one run only.
             isCheckConfirmStatus = true;
+            cacheInvDatas = null;
             isUpdateOrderStaus = false;
             lotAttribute = null;
             qcResultSc = null;

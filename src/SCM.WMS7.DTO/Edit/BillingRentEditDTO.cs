@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? EXPIRATION_DATE { get; set; }
         public string IS_TAX_INCLUDED { get; set; }
         public string LAST_BILLING_DATE { get; set; }
-        public ReceivableType RECEIVABLE_TYPE_SC { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
         public int RENT_BEGIN_PERIOD { get; set; }
         public string RENT_ID { get; set; }
         public string RentDetailList { get; set; }

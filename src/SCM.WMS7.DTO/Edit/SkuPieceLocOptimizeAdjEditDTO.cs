@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? ABC_ANALYSIS_START_DATE { get; set; }
         public string ABC_RULE_ID { get; set; }
         public string AREA_ID { get; set; }
-        public SkuPieceLocOptimizeAdjStatus EXECUTE_STATUS { get; set; }
+        public int EXECUTE_STATUS { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

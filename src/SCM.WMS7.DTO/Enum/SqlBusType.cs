@@ -1,10 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum SqlBusType
+    /// <summary>The business keys of the database-specific SQL snippets DBSql.GetSqlByDB(context, busType) returns.</summary>
+    public static class SqlBusType
     {
-        ProduceDayWhere,
-        AllocateWhere,
-        OrderType,
-        PrintStatistic,
+        public const string ProduceDayWhere = "ProduceDayWhere";
+        public const string AllocateWhere = "AllocateWhere";
+        public const string OrderType = "OrderType";
+        public const string PrintStatistic = "PrintStatistic";
     }
 }

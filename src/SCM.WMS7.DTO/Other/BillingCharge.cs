@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Other
         public string CONTRAST_TYPE { get; set; }
         public IEnumerable<string> PAYABLE_IDS { get; set; }
         public IEnumerable<string> RECEIVABLE_IDS { get; set; }
-        public ReceivableType RECEIVABLE_TYPE_SC { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
         public decimal TOTAL_CHARGE { get; set; }
         public string TRANSACTION_ID { get; set; }
         public string rateitem { get; set; }

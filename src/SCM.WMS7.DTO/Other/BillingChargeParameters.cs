@@ -26,7 +26,7 @@ namespace SCM.WMS7.DTO.Other
         public string PaymentMode { get; set; }
         public string RateId { get; set; }
         public ReceivableInfo ReceivableInfo { get; set; }
-        public ReceivableType ReceivableType { get; set; }
+        public string ReceivableType { get; set; }
         public decimal? TOTAL_CONTRACT_CHARGE { get; set; }
         public string TableName { get; set; }
         public DateTime? TimePeriod { get; set; }

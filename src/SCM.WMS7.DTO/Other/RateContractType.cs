@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string ChargeType { get; set; }
         public string ObjectId { get; set; }
         public string PriceMethodId { get; set; }
-        public ReceivableType ReceiveType { get; set; }
+        public string ReceiveType { get; set; }
         public string TypeSC { get; set; }
     }
 }

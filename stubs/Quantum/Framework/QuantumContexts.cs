@@ -17,19 +17,19 @@ namespace Quantum.Framework.QuantumContexts
         public static IServiceProvider RootServiceProvider { get; set; }
 
         /// <summary>The work context of the running flow (request or task); null outside one.</summary>
-        public static IWorkContext CurrentWorkContext
+        public static IWmsWorkContext CurrentWorkContext
         {
-            get { return current.Value; }
+            get { return current.Value as IWmsWorkContext; }
             set { current.Value = value; }
         }
 
         /// <summary>The provider of the current work context's scope, else the root provider.</summary>
-        public static IServiceProvider ScopedServiceProvider => CurrentWorkContext?.ServiceProvider ?? RootServiceProvider;
+        public static IServiceProvider ScopedServiceProvider => current.Value?.ServiceProvider ?? RootServiceProvider;
 
         /// <summary>The current work context as T (null when there is none or it is not a T).</summary>
         public static T GetCurrentWorkContxt<T>() where T : class, IWorkContext
         {
-            return CurrentWorkContext as T;
+            return current.Value as T;
         }
 
         /// <summary>
@@ -75,8 +75,8 @@ namespace Quantum.Framework.QuantumContexts
         /// <summary>Makes <paramref name="workContext"/> current until the result is disposed, then restores the previous one.</summary>
         public static IDisposable Use(IWorkContext workContext)
         {
-            var previous = CurrentWorkContext;
-            CurrentWorkContext = workContext;
+            var previous = current.Value;
+            current.Value = workContext;
             return new Restore(previous);
         }
 
@@ -84,7 +84,7 @@ namespace Quantum.Framework.QuantumContexts
         {
             private readonly IWorkContext previous;
             public Restore(IWorkContext previous) { this.previous = previous; }
-            public void Dispose() { CurrentWorkContext = previous; }
+            public void Dispose() { current.Value = previous; }
         }
     }
 }
@@ -100,7 +100,7 @@ public static class QuantumContexts
             set { Quantum.Framework.QuantumContexts.Context.RootServiceProvider = value; }
         }
 
-        public static Quantum.Framework.IWorkContext CurrentWorkContext
+        public static Quantum.Framework.IWmsWorkContext CurrentWorkContext
         {
             get { return Quantum.Framework.QuantumContexts.Context.CurrentWorkContext; }
             set { Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = value; }

@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Repository
         {
             // Every task id gets the full Datas array, ungrouped, so each task sees all handed-in
             // details.
-            return taskIds.ToDictionary(k => k, v => Datas.Select(s => s as device_interactive_task_detail).ToArray());
+            return taskIds.ToDictionary(k => k, v => Datas.Select(s => (ITaskData)(s as device_interactive_task_detail)).ToArray());
         }
     }
 }

@@ -195,6 +195,16 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.RuleGroup
         /// <param name="location"></param>
         /// <param name="equ"></param>
         /// <returns></returns>
+        /// <summary>
+        /// The data that meets the equipment's constraint.
+        /// </summary>
+        private List<ITaskData> MatchConstraint(string constraintId, List<ITaskData> data)
+        {
+            var constraintMatchManager = unity.Resolve<SCM.WMS7.Service.Common.ConstraintMatch.ConstraintMatchManager>();
+            constraintMatchManager.SetDetails(constraintId);
+            return data.Where(n => constraintMatchManager.IsMatch(n)).ToList();
+        }
+
         private bool IsMatchLocation(v_location_distinct_area location, equipment_management equ)
         {
             var queryConditions = new List<ConditionItem>();

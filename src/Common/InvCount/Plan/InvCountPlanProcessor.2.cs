@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service.Common.InvCount.Plan
 
         private InvCountEditDTO GenerateInvCountEditDTO()
         {
-            var invCount = AutoMapper.Mapper.Map<InvCountEditDTO>(Plan);
+            var invCount = WmsAutoMapper.Mapper.Map<InvCountEditDTO>(Plan);
             invCount.INVCOUNT_REQUEST_DATE = GetRequestDate();
             // The new count never takes the plan's expiry date.
             invCount.EXPIRE_DATE = null;

@@ -277,7 +277,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
                 // deduction-cancel event fails later.
                 if (Order.IS_EDI_SYNC_OMS == "Y")//是否已同步OMS
                 {
-                    SCM.WMS7.Proxy.ApiDataDTO.BatchResult result = null;
+                    SCM.Message.DTO.BatchResult result = null;
                     try
                     {
                         var oms = SCM.WMS7.Proxy.ThirdParty.SCMOMSClient.GetInstance();

@@ -492,7 +492,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
                 //倒库存
                 _invTransRecord.ExecuteSpInventory(_unitofWork, history, "receipt_detail_history", "N", InvOperationType.ReceiptReceiving, -1 * CommonMethod.GetDecValue(history.RECEIVED_QTY), sqlfun: _unitofWorkWrap?.ExecuteSql);
                 //记录事件信息，他是根据GUID来的，所以事件信息也需要先记
-                DetailMessageTool.SaveStandardPostEventLog(AutoMapper.Mapper.Map<receipt_detail_history, ReceiptDetailHistoryEditDTO>(history), history.GUID, history.RECEIPT_ID);
+                DetailMessageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<receipt_detail_history, ReceiptDetailHistoryEditDTO>(history), history.GUID, history.RECEIPT_ID);
             }
             // Cancelled rows are copied into the cancel history table. The old EDI sync flag moves
             // to IS_HISTORY_SYNC_FLG, and IS_EDI_SYNC_FLG is reset to N so the cancel record is

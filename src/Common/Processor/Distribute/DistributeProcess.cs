@@ -21,6 +21,8 @@ using SCM.WMS7.Service.Common.DistributeOnlyStrategy;
 
 namespace SCM.WMS7.Service.Common.Processor.Distribute
 {
+    using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
+
     /// <summary>
     /// 入库分配
     /// </summary>

@@ -16,6 +16,8 @@ using SCM.WMS7.Service.Common.Processor.DetailProcessor;
 
 namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
 {
+    using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
+
     /// <summary>
     /// 默认多入库收货事务数据操作过程
     /// 不接收预收单，只接收作业数据

@@ -37,6 +37,8 @@ using System.Linq;
 
 namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
 {
+    using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
+
     /// <summary>
     /// 多预期单顺序收货
     /// </summary>

@@ -8,6 +8,8 @@ using SCM.WMS7.Service.Common.Processor.DetailProcessor;
 
 namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
 {
+    using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
+
     /// <summary>
     /// Builds receipt history from data that is already per receipt line, each key carrying its own
     /// line and quantity, so no pallet splitting happens here.

@@ -9,6 +9,8 @@ using SCM.WMS7.Service.IService;
 
 namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
 {
+    using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
+
     /// <summary>
     /// Spreads the received quantities of all lines across pallets of a fixed size; only the last
     /// pallet may be partial.

@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
             }
 
             var loginInfo = UserContext.GetLoginUser();
-            List<inv_serial> inserSerialList = Mapper.Map<List<shipping_serial_detail_history>, List<inv_serial>>(cancelSerialHistory);
+            List<inv_serial> inserSerialList = WmsAutoMapper.Mapper.Map<List<shipping_serial_detail_history>, List<inv_serial>>(cancelSerialHistory);
             foreach (var item in inserSerialList)
             {
                 // With a target pallet given, the returned serials move onto it. Otherwise they

@@ -607,7 +607,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             // One message is saved per pick line, after the event code has been registered.
             foreach (var item in pickTaskDetails)
             {
-                MessageTool.SaveStandardPostEventLog(Mapper.Map<shipping_pick_detail, ShippingPickDetailMessageDTO>(item), orderId);
+                MessageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<shipping_pick_detail, ShippingPickDetailMessageDTO>(item), orderId);
             }
         }
 

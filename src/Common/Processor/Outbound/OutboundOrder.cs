@@ -167,7 +167,7 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
         {
             // The unit row copies every field of the pick, then takes the EA pack's UOM and pack
             // size; a null pack size becomes 0.
-            var p = AutoMapper.Mapper.Map<DTO.Query.ShippingPickDetailQueryDTO,
+            var p = WmsAutoMapper.Mapper.Map<DTO.Query.ShippingPickDetailQueryDTO,
                 DTO.Query.ShippingPickDetailQueryDTO>(pick, new DTO.Query.ShippingPickDetailQueryDTO());
             p.ALLOCATED_QTY = splitQty;
             p.UOM_ID = skuPackService.EAPack.UOM_ID;
@@ -223,7 +223,7 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
         private void Split(List<DTO.Query.ShippingStockupDetailQueryDTO> splitPicks,
             DTO.Query.ShippingStockupDetailQueryDTO pick, decimal splitQty)
         {
-            var p = AutoMapper.Mapper.Map<DTO.Query.ShippingStockupDetailQueryDTO,
+            var p = WmsAutoMapper.Mapper.Map<DTO.Query.ShippingStockupDetailQueryDTO,
                 DTO.Query.ShippingStockupDetailQueryDTO>(pick, new DTO.Query.ShippingStockupDetailQueryDTO());
             p.STOCKUP_QTY = splitQty;
             ConvertEaPack(p);

@@ -80,6 +80,14 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         #region 私有方法
 
         /// <summary>
+        /// The next wave pick task number of the warehouse.
+        /// </summary>
+        protected string GenerateTaskId()
+        {
+            return unity.Resolve<NextNumGenService>().GenNextNumStr(NextNumGenService.WAVE_PICK_TASK, CommonMethod.GetWh(unity));
+        }
+
+        /// <summary>
         /// 生成拣货任务
         /// </summary>
         private List<wave_pick_task> CreatePickTask(List<WavePickTaskInfo> details, generate_task_rule_detail taskRuleDetail)

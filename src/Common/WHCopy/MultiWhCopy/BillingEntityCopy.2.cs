@@ -171,8 +171,8 @@ namespace SCM.WMS7.Service.Common.WHCopy.MultiWhCopy
                     // Only members of the edit DTO reach the existing row, and its other fields
                     // keep their target values.
                     var editDto = new BillingEntityEditDTO();
-                    Mapper.Map(item, editDto);
-                    Mapper.Map(editDto, exists);
+                    WmsAutoMapper.Mapper.Map(item, editDto);
+                    WmsAutoMapper.Mapper.Map(editDto, exists);
 
                     exists.CREATED_BY = createBy;
                     exists.CREATED_DATE = createDate;

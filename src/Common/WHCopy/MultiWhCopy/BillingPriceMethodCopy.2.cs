@@ -168,8 +168,8 @@ namespace SCM.WMS7.Service.Common.WHCopy.MultiWhCopy
                     var createDate = exists.CREATED_DATE;
 
                     var editDto = new BillingPriceMethodEditDTO();
-                    Mapper.Map(item, editDto);
-                    Mapper.Map(editDto, exists);
+                    WmsAutoMapper.Mapper.Map(item, editDto);
+                    WmsAutoMapper.Mapper.Map(editDto, exists);
 
                     exists.CREATED_BY = createBy;
                     exists.CREATED_DATE = createDate;

@@ -28,6 +28,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Allocate
         private CacheShippingOrderRelatedData relatedData;
         private CrudRepositoryBase repo;
         private List<vinventory> dataList;
+        /// <summary>
+        /// 无货位组的货位归入的分配组
+        /// </summary>
+        private const string noLocGroup = "NoLocGroup";
         List<vinventory> sortDataList;
         List<LocationGroupVinventory> invList;
         AllocateInvOptions allocateOptions;

@@ -31,6 +31,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Putaway
         string udf3;
         string height;
         MivirioCommonProcess process;
+        /// <summary>
+        /// 收货中/已收货的入库单才能上架
+        /// </summary>
+        readonly List<int> filterStatus = new List<int> { ReceiptStatus.PartReceived, ReceiptStatus.Received };
 
 
 

@@ -16,6 +16,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Tallying
 {
     public  class MivirioTallyingGenerateInvMoveProcess: MivirioDefaultGenerateInvMoveProcess
     {
+        /// <summary>
+        /// 货位放下标记处理 (the work context's location sorter)
+        /// </summary>
+        private MivirioCommonProcess putdownProcess => unity.Resolve<MivirioCommonProcess>();
+
         public MivirioTallyingGenerateInvMoveProcess(IWmsWorkContext _unity):base(_unity)
         {
            

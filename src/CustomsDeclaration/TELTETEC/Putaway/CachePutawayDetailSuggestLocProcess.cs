@@ -14,13 +14,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Putaway
     public class CachePutawayDetailSuggestLocProcess : IPutawayDetailSuggestLocProcess
 	{
 		/// <summary>
-		/// This is never assigned in the class, so Exceute relies on it being set from outside.
+		/// The work context's location volume cache, set by SetUnity before Exceute.
 		/// </summary>
 		private LocationVolumeCacheData _locationVolumeCacheData;
 		public CachePutawayDetailSuggestLocProcess()
 		{
 
 		}
+		public void SetUnity(IWmsWorkContext unity)
+		{
+			_locationVolumeCacheData = unity.Resolve<LocationVolumeCacheData>();
+		}
+
 		public void Exceute(putaway_detail putawayDetail, string loc)
 		{
 			_locationVolumeCacheData.CacheLpnSuggestLoc(putawayDetail, loc);

@@ -37,6 +37,13 @@ namespace FENLARIA.WMS7.Service
     /// </summary>
     public partial class BaseInfoService : BaseService, IService.IBaseInfoService, IService.IInternalBaseInfoService
     {
+        private readonly IWmsWorkContext unity;
+
+        public BaseInfoService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
+
         #region SKU
         #region SkuBarCode
         /// <summary>

@@ -60,7 +60,7 @@ namespace Quantum.FrameWorkCore.CommonModels
             UserContext.SetLogicalLoginUser(User);
             LogEx.SetTransactionId(TransactionId);
             if (WorkContext != null)
-                global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = WorkContext;
+                global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = WorkContext as IWmsWorkContext;
         }
 
         /// <summary>Puts back the session id, user, transaction id and work context the flow had before SetTaskContext.</summary>
@@ -72,7 +72,7 @@ namespace Quantum.FrameWorkCore.CommonModels
             UserContext.SetUserSessionID(previousSessionId);
             UserContext.SetLogicalLoginUser(previousUser);
             LogEx.SetTransactionId(previousTransactionId);
-            global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = previousWorkContext;
+            global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext = previousWorkContext as IWmsWorkContext;
         }
     }
 }

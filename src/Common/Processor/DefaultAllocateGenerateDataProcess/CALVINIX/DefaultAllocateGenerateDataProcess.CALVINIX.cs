@@ -58,7 +58,7 @@ namespace SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess.C
             {
                 return new List<ShippingPickDetailQueryDTO>();
             }
-            List<ShippingOrderDetailEditDTO> editDTOs = Mapper.Map<List<shipping_order_detail>, List<ShippingOrderDetailEditDTO>>(waitingAllocateDetails);
+            List<ShippingOrderDetailEditDTO> editDTOs = WmsAutoMapper.Mapper.Map<List<shipping_order_detail>, List<ShippingOrderDetailEditDTO>>(waitingAllocateDetails);
             // Owner and SKU come from the first detail, so all lines are expected to share them
             // for the lot template fields to apply.
             var ownerId = details.First().OWNER_ID;

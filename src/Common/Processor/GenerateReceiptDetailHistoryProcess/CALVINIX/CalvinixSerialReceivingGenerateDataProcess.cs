@@ -11,6 +11,8 @@ using SCM.WMS7.Model.Models;
 
 namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.CALVINIX
 {
+    using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor;
+
     public class CalvinixSerialReceivingGenerateDataProcess : DefaultReceivingGenerateDataProcess
     {
         public CalvinixSerialReceivingGenerateDataProcess(IWmsWorkContext unity, ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
@@ -95,7 +97,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.
                     CommonMethod.GenerateUniqueKey<ReceiptSerialDetailEditDTO>(g, lotTemplateFields.ToArray()))
                 .ToDictionary(k => k.Key, v => v.ToList());
 
-            var receiptDetails = Mapper.Map<List<receipt_detail>, List<ReceiptDetailEditDTO>>(receivingDetails);
+            var receiptDetails = WmsAutoMapper.Mapper.Map<List<receipt_detail>, List<ReceiptDetailEditDTO>>(receivingDetails);
             var receiptDetailHistories = new List<ReceiptDetailHistoryEditDTO>();
             foreach (var serial in serialGroups)
             {
@@ -329,7 +331,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.
         private List<ReceiptSerialDetailEditDTO> GenerateSerialDetailsByReceiptSerialDetails(
             List<receipt_serial_detail> serialMiddles)
         {
-            return Mapper.Map<List<receipt_serial_detail>, List<ReceiptSerialDetailEditDTO>>(serialMiddles);
+            return WmsAutoMapper.Mapper.Map<List<receipt_serial_detail>, List<ReceiptSerialDetailEditDTO>>(serialMiddles);
         }
     }
 }

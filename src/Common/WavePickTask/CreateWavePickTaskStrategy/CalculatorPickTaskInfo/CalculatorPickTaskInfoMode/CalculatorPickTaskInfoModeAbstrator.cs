@@ -509,6 +509,14 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         }
 
         /// <summary>
+        /// A new key grouping the pick lines of one task (the task number is given when the task is saved).
+        /// </summary>
+        protected string GenerateTaskId()
+        {
+            return CommonMethod.GenerateGUID();
+        }
+
+        /// <summary>
         /// 生成整托标记
         /// </summary>
         /// <returns>生成整托标记</returns>

@@ -46,6 +46,14 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             }
         }
 
+        /// <summary>
+        /// A new key grouping the pick lines of one task (the task number is given when the task is saved).
+        /// </summary>
+        protected string GenerateTaskId()
+        {
+            return CommonMethod.GenerateGUID();
+        }
+
         protected virtual void CalculatorTask(List<WavePickTaskInfo> details)
         {
             // Every detail of one location shares a single task id, including the one-unit details

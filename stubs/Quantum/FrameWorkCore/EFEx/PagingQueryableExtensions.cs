@@ -1,0 +1,30 @@
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: query.PageListAsync(...),
+// a page of a query with the count of the whole (counted by the database when the query is EF's).
+namespace Quantum.FrameWorkCore.EFEx
+{
+    using global::System.Linq;
+    using global::System.Threading;
+    using global::System.Threading.Tasks;
+    using global::Microsoft.EntityFrameworkCore;
+    using global::Microsoft.EntityFrameworkCore.Query;
+    using global::Quantum.FrameWorkCore.EFEx.DynamicSearch;
+
+    public static class PagingQueryableExtensions
+    {
+        public static async Task<PagedQuery<T>> PageListAsync<T>(this IQueryable<T> source, int skipCount, int pageSize, string sortField, string sortDirection,
+            bool isTotal = true, CancellationToken cancellationToken = default)
+        {
+            int count = 0;
+            if (isTotal)
+                count = source.Provider is IAsyncQueryProvider
+                    ? await source.CountAsync(cancellationToken).ConfigureAwait(false)
+                    : source.Count();
+            var query = QueryableSearcher.ApplySort(source, sortField, sortDirection);
+            if (skipCount > 0)
+                query = query.Skip(skipCount);
+            if (pageSize > 0 && pageSize < int.MaxValue)
+                query = query.Take(pageSize);
+            return new PagedQuery<T>(query, count);
+        }
+    }
+}
