@@ -232,7 +232,6 @@ namespace Microsoft.AspNetCore.Http.Internal { }
 namespace Microsoft.AspNetCore.JsonPatch.Internal { }
 namespace Microsoft.CodeAnalysis.Scripting { }
 namespace Microsoft.Extensions.DependencyInjection.ServiceLookup { }
-namespace Microsoft.OpenApi.Extensions { }
 namespace Microsoft.Practices.Unity { }
 namespace MimeKit { }
 namespace Minio.DataModel { }

@@ -336,5 +336,55 @@ namespace SCM.WMS7.Service
         {
             return _repo.GetByPage<receipt_detail>(seachParameters).ToList();
         }
+
+        public List<ReceiptDetailQueryDTO> SearchReceiptDetail(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<v_receipt_detail_list, ReceiptDetailQueryDTO>(seachParameters);
+        }
+
+        public List<v_receipt_detail_list> SearchReceiptDetail(SearchParameters seachParameters, string sqlWhere)
+        {
+            return _repo.GetByPage<v_receipt_detail_list>(seachParameters, sqlWhere).ToList();
+        }
+
+        public List<v_receipt_list> SearchReceipt(SearchParameters seachParameters, string sqlWhere)
+        {
+            return _repo.GetByPage<v_receipt_list>(seachParameters, sqlWhere).ToList();
+        }
+
+        public List<string> SearchReceiptIds(SearchParameters seachParameters, string sqlWhere)
+        {
+            return _repo.GetByPage<v_receipt_list>(seachParameters, sqlWhere).Select(n => n.RECEIPT_ID).ToList();
+        }
+
+        public List<string> SearchVReceiptIds(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel search)
+        {
+            return _repo.GetQueryableByQuery<v_receipt_list>().Where(search).Select(n => n.RECEIPT_ID).Distinct().ToList();
+        }
+
+        public List<string> SearchVReceiptDetailIds(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel search)
+        {
+            return _repo.GetQueryableByQuery<v_receipt_detail_list>().Where(search).Select(n => n.RECEIPT_ID).Distinct().ToList();
+        }
+
+        public List<VReceiptDetailListQueryDTO> SearchVReceiptDetails(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel search)
+        {
+            return WmsAutoMapper.Mapper.Map<List<v_receipt_detail_list>, List<VReceiptDetailListQueryDTO>>(_repo.GetQueryableByQuery<v_receipt_detail_list>().Where(search).ToList());
+        }
+
+        public List<ReceiptDetailHistoryQueryDTO> SearchReceiptHistory(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<receipt_detail_history, ReceiptDetailHistoryQueryDTO>(seachParameters);
+        }
+
+        public List<ReceiptAppointmentDetailQueryDTO> SearchReceiptAppointmentDetail(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<receipt_appointment_detail, ReceiptAppointmentDetailQueryDTO>(seachParameters);
+        }
+
+        public List<v_receipt_detail_lpn> SearchVReceiptDetailLpn(SearchParameters seachParameters)
+        {
+            return _repo.GetByPage<v_receipt_detail_lpn>(seachParameters).ToList();
+        }
     }
 }

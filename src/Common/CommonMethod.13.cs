@@ -431,6 +431,20 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// The owner's product codes that the scanned code stands for: the code itself when it is
+        /// a product code, and every product whose barcode it is.
+        /// </summary>
+        public static List<string> GetSkuIDBySkuBarcode(string ownerid, string skuid, IWmsWorkContext unity)
+        {
+            var crud = unity.Resolve<CrudRepository>();
+            var skuids = crud.GetByQuery<sku_barcode_list>(n => n.OWNER_ID == ownerid && (n.BARCODE == skuid || n.SKU_ID == skuid), isNoTracking: true)
+                .Select(n => n.SKU_ID).Distinct().ToList();
+            if (!skuids.Contains(skuid) && crud.GetByQuery<sku>(n => n.OWNER_ID == ownerid && n.SKU_ID == skuid, isNoTracking: true).Any())
+                skuids.Insert(0, skuid);
+            return skuids;
+        }
+
+        /// <summary>
         /// 获取真实商品ID
         /// </summary>
         /// <param name="ownerid">货主ID</param>

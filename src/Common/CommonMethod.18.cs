@@ -37,6 +37,73 @@ namespace SCM.WMS7.Service.Common
     public partial class CommonMethod
     {
         /// <summary>
+        /// The areas the user is granted (user_area), narrowed to AreaList when one is given;
+        /// ["NOT_RIGHT_AREA"] when none is left.
+        /// </summary>
+        public static List<string> GetAuthorizationAreas(DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh_id = null, bool refreshCache = false, IWmsWorkContext unity = null, List<string> AreaList = null)
+        {
+            unity = unity ?? UnityTool.GetUnityContainer(ref wh_id);
+            var userId = loginUser?.UserID;
+            var areas = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetByQuery<SCM.WMS7.Model.Models.user_area>(n => n.USER_ID == userId, isNoTracking: true)
+                .Select(n => n.AREA_ID).Distinct().ToList();
+            if (AreaList != null && AreaList.Count > 0)
+                areas = areas.Intersect(AreaList).ToList();
+            return areas.Count > 0 ? areas : new List<string> { "NOT_RIGHT_AREA" };
+        }
+
+        /// <summary>
+        /// The zones of the user's granted areas (area_detail), narrowed to zoneList when one is
+        /// given; the area marker passes through, ["NOT_RIGHT_ZONE"] when no zone is left.
+        /// </summary>
+        public static List<string> GetAuthorizationZones(DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null, bool refreshCache = false, IWmsWorkContext unity = null, List<string> AreaList = null, List<string> zoneList = null)
+        {
+            unity = unity ?? UnityTool.GetUnityContainer(ref wh);
+            var areas = GetAuthorizationAreas(loginUser, userssid, wh, refreshCache, unity, AreaList);
+            if (areas.FirstOrDefault() == "NOT_RIGHT_AREA")
+                return areas;
+            var zones = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetByQuery<SCM.WMS7.Model.Models.area_detail>(n => areas.Contains(n.AREA_ID), isNoTracking: true)
+                .Select(n => n.ZONE_ID).Distinct().ToList();
+            if (zoneList != null && zoneList.Count > 0)
+                zones = zones.Intersect(zoneList).ToList();
+            return zones.Count > 0 ? zones : new List<string> { "NOT_RIGHT_ZONE" };
+        }
+
+        /// <summary>
+        /// The locations in the user's granted zones, narrowed to locList and locs when given;
+        /// at the zone or area filter level the granted zones or areas themselves. The area and
+        /// zone markers pass through, ["NOT_RIGHT_LOC"] when no location is left.
+        /// </summary>
+        public static List<string> GetAuthorizationLocs(DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO whid = null, bool refreshCache = false, IWmsWorkContext unity = null, List<string> AreaList = null, List<string> zoneList = null, List<string> locList = null, AreaAuthFilterLevel filterLevel = AreaAuthFilterLevel.None, List<string> locs = null)
+        {
+            unity = unity ?? UnityTool.GetUnityContainer(ref whid);
+            if (filterLevel == AreaAuthFilterLevel.Area || filterLevel == AreaAuthFilterLevel.AREA)
+                return GetAuthorizationAreas(loginUser, userssid, whid, refreshCache, unity, AreaList);
+            var zones = GetAuthorizationZones(loginUser, userssid, whid, refreshCache, unity, AreaList, zoneList);
+            if (zones.FirstOrDefault() == "NOT_RIGHT_AREA" || zones.FirstOrDefault() == "NOT_RIGHT_ZONE"
+                || filterLevel == AreaAuthFilterLevel.Zone || filterLevel == AreaAuthFilterLevel.ZONE)
+                return zones;
+            var query = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetByQuery<SCM.WMS7.Model.Models.location>(n => zones.Contains(n.ZONE_ID), isNoTracking: true)
+                .Select(n => n.LOC);
+            if (locList != null && locList.Count > 0)
+                query = query.Intersect(locList);
+            if (locs != null && locs.Count > 0)
+                query = query.Intersect(locs);
+            var result = query.Distinct().ToList();
+            return result.Count > 0 ? result : new List<string> { "NOT_RIGHT_LOC" };
+        }
+
+        /// <summary>
+        /// The same with the work context passed as _unity.
+        /// </summary>
+        public static List<string> GetAuthorizationLocs(DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh, IWmsWorkContext _unity)
+        {
+            return GetAuthorizationLocs(loginUser, userssid, wh, false, _unity);
+        }
+
+        /// <summary>
         /// 添加查询范围 权限大区跟货位
         /// </summary>
         /// <param name="queryparameters"></param>

@@ -28,6 +28,16 @@ namespace SCM.WMS7.Service.Common
 {
     public partial class CommonMethod
     {
+        /// <summary>
+        /// The orders found on open pick lines, and the filter that keeps the stock-up rows of
+        /// those orders.
+        /// </summary>
+        public class utw
+        {
+            public List<string> shippingorderids = new List<string>();
+            public bool dsoq(ShippingStockupQuery s) => shippingorderids.Contains(s.SHIPPING_ORDER_ID);
+        }
+
         #region  获取单据
         /// <summary>
         /// 获取有权限的单据号

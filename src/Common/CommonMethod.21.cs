@@ -101,6 +101,16 @@ namespace SCM.WMS7.Service.Common
             return list;
         }
         /// <summary>
+        /// Each known owner's id mapped to the owner whose products it uses (SKU_OWNER_ID, or the
+        /// owner itself when none is set); unknown ids are left out.
+        /// </summary>
+        public static Dictionary<string, string> GetSkuOwnerMap(List<string> ownerIds, IWmsWorkContext unity)
+        {
+            var owners = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByQuery<owner>(n => ownerIds.Contains(n.OWNER_ID), isNoTracking: true);
+            return owners.GroupBy(n => n.OWNER_ID).ToDictionary(g => g.Key, g => string.IsNullOrEmpty(g.First().SKU_OWNER_ID) ? g.Key : g.First().SKU_OWNER_ID);
+        }
+
+        /// <summary>
         /// 转化货主
         /// </summary>
         /// <param name="ownerId"></param>

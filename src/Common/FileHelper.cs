@@ -13,7 +13,7 @@ namespace SCM.WMS7.Service.Common
         /// <param name="fileFullPath">文件路径</param>
         public static void DeleteFileAsyn(double delaySencods, string fileFullPath)
         {
-            Timer timer = new MyTimer(1000 * delaySencods, DeleteFileDelegate);
+            System.Timers.Timer timer = new MyTimer(1000 * delaySencods, DeleteFileDelegate);
             MyTimer myTmier = timer as MyTimer;
             myTmier.filePath = fileFullPath;
             timer.Start();

@@ -4,6 +4,7 @@ using Quantum.Framework.Core.StandardLib.WebUI.AttributeTool;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.EFEx.Udf;
+using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Reflection;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.WebUI;

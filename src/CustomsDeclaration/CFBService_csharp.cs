@@ -298,7 +298,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _TaskAssignProcess.AssignByUser(userId, null, conditionItems);
 
                     //提交事务
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
                 }
             }
             catch (Exception ex)

@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Commits are re-enabled just before the single commit of all the work above.
             UnitOfWorkWrap.ResetCommit();
-            AppServiceCommon.Commit(this, null);
+            AppServiceCommon.Commit(this);
 
             WmsLogInfo("结束：AllocationByLoc", "", System.DateTime.Now.Subtract(now).TotalSeconds.ToString());
         }

@@ -255,6 +255,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;
         }
 
+        /// <summary>
+        /// 已读取的仓库配置与货主 (cached for the life of the service)
+        /// </summary>
+        private List<WHConfigListQueryDTO> _whConfigList;
+        private List<owner> _ownerList;
+
         private owner GetCurrenOwner(string ownerID)
         {
 

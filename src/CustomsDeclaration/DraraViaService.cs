@@ -63,6 +63,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         UnitOfWork<scmwmsContext> _unitofWork;
         RoleManage.DTO.WHConfigQueryDTO _whModel;
         UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+        public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         BaseInfoService _baseInfoService;
         InboundFunction _inboundFunction;
         OutboundInfoService _outboundInfoService;

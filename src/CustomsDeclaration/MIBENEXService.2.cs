@@ -252,7 +252,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 syncDataProcess.Init(shippingOrderId);
                 syncDataProcess.Execute();
                 // No event message follows a sync, unlike the allocation commits.
-                AppServiceCommon.Commit(this, null);
+                AppServiceCommon.Commit(this);
             }
         }
         /// <summary>

@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UnitOfWorkWrap.ProhibitCommit();
             svc.LaunchInvMoveAllocateDeviceTask(request);
             invMove.MOVE_UDF9 = "Y";
-            AppServiceCommon.Commit(this, null);
+            AppServiceCommon.Commit(this);
         }
         #endregion
         #region 设备密集库需求
@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // Commits here only when no blocking pallets were found.
                 if (needMoveInv.IsEmpty())
                 {
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
                 }
             }
             // Worked example: 4 entries in NoLaunchLocGroups report 3 groups remaining.

@@ -513,7 +513,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         StockupComplete(newStockupDetails, shippingOrder, orderDetail);
                     }
                 }
-                AppServiceCommon.Commit(this, null);
+                AppServiceCommon.Commit(this);
             }
             return result;
         }
@@ -605,7 +605,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                 }
                 UnitOfWorkWrap.ResetCommit();
-                AppServiceCommon.Commit(this, null);
+                AppServiceCommon.Commit(this);
             }
             return result;
         }

@@ -16,7 +16,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
-        SCM.WMS7.Service.Common.Cache.CacheSysSetting sysSetting = new Common.Cache.CacheSysSetting();
+        SCM.WMS7.Service.Common.Cache.CacheSysSetting sysSetting;
+
+        public QUARETORReceiveTip(IWmsWorkContext unity, CrudRepositoryBase repo) : base(unity, repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            sysSetting = new Common.Cache.CacheSysSetting(unity);
+        }
 
         /// <summary>
         /// Returns an empty string when no tip applies: when the setting switch is off, or when

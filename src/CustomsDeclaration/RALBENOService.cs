@@ -89,6 +89,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> _unitofWork;
         private WHConfigQueryDTO _whModel;
         private UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> _unitOfWorkWrap;
+        public UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
         private BaseInfoService _baseInfoService;
         private InboundFunction _inboundFunction;
         private OutboundInfoService _outboundInfoService;

@@ -34,6 +34,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWork;
         private BaseService baseService;
+        private UnitOfWorkWrap<Model.Models.scmwmsContext> UnitOfWork => unitOfWork ??= unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+        private BaseService BaseService => baseService ??= new BaseService();
         #region 临时参数
         private tt_soltetor_quality quality;
         private string id;
@@ -315,5 +317,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
         #endregion
+
+        /// <summary>
+        /// 没有检验单号时生成
+        /// </summary>
+        private LYQualityEditDTO GenerateOrderId(LYQualityEditDTO quality)
+        {
+            if (string.IsNullOrEmpty(quality.QUALITY_ID))
+            {
+                quality.QUALITY_ID = unity.Resolve<SCM.WMS7.Service.NextNumGenService>().GenNextNumStr("QUALITY", CommonMethod.GetCurrentWhConfig(unity));
+            }
+            return quality;
+        }
     }
 }

@@ -638,7 +638,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var invMoveId = invMoveService.CreateAndOneClickProcess(obj.Item1, obj.Item2, InvMoveStatus.Confirmed);
                     msg.Add(invMoveId);
 
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
 
                     return string.Join(",", msg);
                 }

@@ -271,6 +271,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             public string CUSTOMER_ID { get; set; }
 
             public string PICK_LOC { get; set; }
+
+            public string SKU_ID { get; set; }
+
+            public string OWNER_ID { get; set; }
+
+            public bool IsCompleted { get; set; }
         }
 
         /// <summary>

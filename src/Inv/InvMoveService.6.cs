@@ -22,6 +22,7 @@ using SCM.WMS7.Model.RAW_SQL;
 using MySql.Data.MySqlClient;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.Inv
 {

@@ -120,6 +120,30 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 只处理指定的明细
+        /// </summary>
+        public void SetDetails(IEnumerable<inv_transfer_detail> details)
+        {
+            this.details = details.ToList();
+        }
+
+        /// <summary>
+        /// 只处理指定的拣货明细
+        /// </summary>
+        public void SetProcessData(List<inv_transfer_pick_detail> processData)
+        {
+            this.processData = processData;
+        }
+
+        /// <summary>
+        /// 指定拣货明细及其数量 (cancel/confirm only these)
+        /// </summary>
+        public void SetAssignPickDetails(Dictionary<inv_transfer_pick_detail, decimal> assignPickDetails)
+        {
+            this.assignPickDetails = assignPickDetails;
+        }
+
+        /// <summary>
         /// 载入库存转移单; its lines and picks load again on next use
         /// </summary>
         public void Init(string transferId)

@@ -29,6 +29,7 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.Framework.WebApi;
 using Quantum.FrameWorkCore.JsonEx;
 using SCM.Contract.WMS7.IService;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 
 namespace SCM.WMS7.Service.Outbound
 {
@@ -51,6 +52,10 @@ namespace SCM.WMS7.Service.Outbound
         /// 货主信息缓存
         /// </summary>
         private CacheOwnerInfo ownerInfo;
+        /// <summary>
+        /// 是否新建 (Create sets it; it chooses the create or update event)
+        /// </summary>
+        private bool isCreate;
         /// <summary>
         /// 往来单位信息缓存
         /// </summary>
@@ -588,6 +593,14 @@ namespace SCM.WMS7.Service.Outbound
                 editDTO.UpdateQty(0, "TOTAL_ORIGINAL_QTY", "TOTAL_ORDER_QTY", "CONTAINER_QTY", "TOTAL_STOCKUP_QTY");
             }
 
+        }
+
+        /// <summary>
+        /// 记录出库单标准消息 (the event code registered by Create or the update step)
+        /// </summary>
+        private void SaveStandardMessage()
+        {
+            this.messageTool.SaveStandardPostEventLog(this.orderDTO ?? this.Order.Map<shipping_order, ShippingOrderEditDTO>(), this.Order.SHIPPING_ORDER_ID);
         }
 
         /// <summary>

@@ -255,6 +255,25 @@ namespace SCM.WMS7.Service.Setting
         }
 
         /// <summary>
+        /// The rule's defaults; with lineId only those of that line (the rows DeleteDetailDefault(id, lineId) removes).
+        /// </summary>
+        public List<device_task_rule_default> GetDetailDefaults(string id, decimal? lineId = null)
+        {
+            QueryModel queryModel = new QueryModel
+            {
+                Items = new System.Collections.Generic.List<ConditionItem>()
+                {
+                    new ConditionItem(){ Field="DEVICE_TASK_RULE_ID" ,Value= id },
+                }
+            };
+            if (lineId != null)
+            {
+                queryModel.Items.Add(new ConditionItem() { Field = "LINE_ID", Value = lineId.Value });
+            }
+            return global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(repo.GetQueryableByQuery<device_task_rule_default>(x => true, true), queryModel).ToList();
+        }
+
+        /// <summary>
         /// A default belongs to an existing detail line. The rule and the line are both checked
         /// before the insert.
         /// </summary>

@@ -82,6 +82,14 @@ namespace SCM.WMS7.Service.Setting
         public task_dispatch_rule_detail_sort DetailDefault => detailDefault;
 
         /// <summary>
+        /// The rule's default sort rows; with lineId only those of that line.
+        /// </summary>
+        public List<task_dispatch_rule_detail_sort> GetDetailDefaultSorts(string id, decimal? lineId = null)
+        {
+            return repo.GetByQuery<task_dispatch_rule_detail_sort>(s => s.TASK_DISPATCH_RULE_ID == id && (lineId == null || s.LINE_ID == lineId), true, true);
+        }
+
+        /// <summary>
         ///     创建
         /// </summary>
         /// <param name="data"></param>

@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.OptimizeExecute
             {
                 orderProcessor.Cancel();
             }
-            AppServiceCommon.Commit(this, null);
+            AppServiceCommon.Commit(this);
         }
 
         List<IOrderProcessor> GetOrderProcessors()

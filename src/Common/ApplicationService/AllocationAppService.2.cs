@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // only to decide on kit routing. Each batch reloads its own lines in
             // queryBatchDataFunc.
             shippingRelatedData.Fill(new List<string> { shippingOrderId }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>(),
-                detailWhere: x => x.SHIPPING_ORDER_ID == shippingOrderId
+                detailFilter: x => x.SHIPPING_ORDER_ID == shippingOrderId
                 && x.ORDER_QTY > x.ALLOCATED_QTY + x.PICKED_QTY + x.SHIPPED_QTY && !invalidStatus.Contains(x.ORDER_STATUS_SC));
             shippingRelatedData.Register(shippingOrderId);
 
@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 var orderLineIds = batchProcess.GetProcessData();
                 shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
                 shippingRelatedData.Fill(new List<string> { shippingOrderId }, null, null, null, new List<shipping_order_detail>(),
-                    detailWhere: n => orderLineIds.Contains(n.LINE_ID));
+                    detailFilter: n => orderLineIds.Contains(n.LINE_ID));
                 shippingRelatedData.Register(shippingOrderId);
                 var batchDetails = shippingRelatedData.GetDetails();
                 if (batchDetails.Count == 0)
@@ -287,7 +287,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
             var invalidStatus = new[] { CommonStatus.Cancelled, CommonStatus.Closed };
             shippingRelatedData.Fill(new List<string> { shippingOrderId }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>(),
-                detailWhere: x => x.SHIPPING_ORDER_ID == shippingOrderId
+                detailFilter: x => x.SHIPPING_ORDER_ID == shippingOrderId
                         && x.ORDER_QTY > x.ALLOCATED_QTY + x.PICKED_QTY + x.SHIPPED_QTY && !invalidStatus.Contains(x.ORDER_STATUS_SC));
             shippingRelatedData.Register(shippingOrderId);
             if (lineIds != null)
@@ -346,7 +346,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     var orderLineIds = batchProcess.GetProcessData();
                     shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
                     shippingRelatedData.Fill(new List<string> { shippingOrderId }, null, null, null, new List<shipping_order_detail>(),
-                        detailWhere: n => orderLineIds.Contains(n.LINE_ID));
+                        detailFilter: n => orderLineIds.Contains(n.LINE_ID));
                     shippingRelatedData.Register(shippingOrderId);
                     var batchDetails = shippingRelatedData.GetDetails();
                     if (batchDetails.Count == 0)
@@ -484,7 +484,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         {
                             UpdateWave(shippingRelatedData.GetOrder());
                         }
-                        AppServiceCommon.Commit(this, null);
+                        AppServiceCommon.Commit(this);
                     }
                 }
                 return new List<SyncResult>() { new SyncResult() { IS_OK = "Y", DATA_ID = shippingOrderId } };
@@ -642,7 +642,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // the header before the order update.
             shippingRelatedData.IsNoTracking = true;
             shippingRelatedData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), orderDetails,
-                new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>(), detailWhere: detailFilter.GetExpression());
+                new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>(), detailFilter: detailFilter.GetExpression());
             if (!orderDetails.Any())
             {
                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("没有需要处理的订单");
@@ -833,7 +833,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     var orderDetails = new List<shipping_order_detail>();
                     var invalidStatus = new[] { CommonStatus.Cancelled, CommonStatus.Closed };
                     shippingRelatedData.Fill(new List<string> { shippingOrderId }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), orderDetails,
-                        detailWhere: n => orderLineIds.Contains(n.LINE_ID) &&
+                        detailFilter: n => orderLineIds.Contains(n.LINE_ID) &&
                     !invalidStatus.Contains(n.ORDER_STATUS_SC) && n.ORDER_QTY > n.ALLOCATED_QTY + n.PICKED_QTY + n.SHIPPED_QTY);
                     if (!orderDetails.Any())
                     {
@@ -850,7 +850,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         n => orderLineIds.Contains(n.LINE_ID));
                     allocationProc.SetProcessData(sourceData);
                     allocationProc.Exceute(shippingOrderId);
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
                     UpdateWave(allocationProc.Order.WAVE_ID);
                 }
             }
@@ -890,7 +890,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // No open-quantity condition is applied, because a line being cancelled can
                     // already be fully allocated.
                     shippingRelatedData.Fill(shippingOrderIdList, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), orderDetails,
-                        detailWhere: n => n.SKU_ID == skuId
+                        detailFilter: n => n.SKU_ID == skuId
                     && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                     if (!orderDetails.Any())
                     {
@@ -924,7 +924,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     {
                         customeCancelUpdateLotNumProcess.Exceute();
                     }
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
                     // Messages are sent only after the commit.
                     AppServiceCommon.SendMessage(Unity);
                     UpdateWave(allocationProc.Order.WAVE_ID);
@@ -1007,7 +1007,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var invalidStatus = new[] { CommonStatus.Cancelled, CommonStatus.Closed };
             shippingRelatedData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), orderDetails,
                 new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>(),
-                detailWhere: x => x.ORDER_QTY > x.ALLOCATED_QTY + x.PICKED_QTY + x.SHIPPED_QTY && !invalidStatus.Contains(x.ORDER_STATUS_SC));
+                detailFilter: x => x.ORDER_QTY > x.ALLOCATED_QTY + x.PICKED_QTY + x.SHIPPED_QTY && !invalidStatus.Contains(x.ORDER_STATUS_SC));
             if (!orderDetails.Any())
             {
                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("没有需要处理的订单");
@@ -1238,7 +1238,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         cancelAdditionalProcess.Data = sourceData;
                         cancelAdditionalProcess.Exceute(sourceData.Keys.ToList());
                     }
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
                     UpdateWave(allocationProc.Order.WAVE_ID);
                 }
             }

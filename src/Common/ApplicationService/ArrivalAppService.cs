@@ -29,7 +29,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 ArrivalService arrivalService = Unity.Resolve<ArrivalService>();
                 // The lock is keyed by receipt id, so two arrivals for the same receipt cannot run
                 // together; it is disposed when the block exits.
-                using (var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(MethodName: "Arrival", PrimaryKey: receiptId))
+                using (var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Arrival", orderId: receiptId))
                 {
                     quantumLock.SetWhId(CommonMethod.GetWhGid(Unity));
                     quantumLock.Lock();
@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             try
             {
                 ArrivalService arrivalService = Unity.Resolve<ArrivalService>();
-                using (var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(MethodName: "Arrival", PrimaryKey: ""))
+                using (var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Arrival", orderId: ""))
                 {
                     var whgid = CommonMethod.GetWhGid(Unity);
                     quantumLock.SetWhId(whgid);

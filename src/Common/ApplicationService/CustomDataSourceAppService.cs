@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 locker.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var gid in orderIds)
                 {
-                    locker.Init(gid, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                    locker.Init(gid, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
                     locker.Lock();
                 }
 
@@ -129,7 +129,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 locker.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var gid in orderIds)
                 {
-                    locker.Init(gid, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                    locker.Init(gid, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
                     locker.Lock();
                 }
 
@@ -162,7 +162,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 locker.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var gid in orderIds)
                 {
-                    locker.Init(gid, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                    locker.Init(gid, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
                     locker.Lock();
                 }
 

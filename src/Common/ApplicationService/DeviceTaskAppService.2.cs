@@ -619,7 +619,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // message, so an exception part way leaves the earlier tasks committed.
             foreach (var taskId in taskIDs)
             {
-                lockManager.Init(taskId, lockWaitTimeOut: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+                lockManager.Init(taskId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
                 lockManager.Lock();
             }
 
@@ -778,7 +778,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 var inventory = inventorys.FirstOrDefault();
 
-                var sku = crudRepository.GetByQuery<sku>(x => x.OWNER_ID == inventory.OWNER_ID && x.SKU_ID==inventory.SKU_ID, track: true)
+                var sku = crudRepository.GetByQuery<sku>(x => x.OWNER_ID == inventory.OWNER_ID && x.SKU_ID==inventory.SKU_ID, isTrack: true)
                            .FirstOrDefault();
 
                 // Every detail gets the same owner, SKU and name. When the SKU row is not found,
@@ -917,14 +917,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // throws before any order is shipped.
                 orderIds.ForEach(orderId =>
                 {
-                    lockManager.Init(orderId, lockWaitTimeOut: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+                    lockManager.Init(orderId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
                     lockManager.Lock();
                 });
                 // 因为出库单只有一个，所以一个一个的来处理
                 foreach (var groupDetail in pickDetailGroup)
                 {
                     var orderId = groupDetail.Key;
-                    taskRelatedData.Register<shipping_order_detail>(orderId);
+                    taskRelatedData.Register(orderId);
                     processor.SetRelatedData(taskRelatedData);
                     processor.SetIsProcessIgnoreStatus(true);
                     processor.SetProcessData(groupDetail.ToList());
@@ -987,7 +987,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             lockManager.SetWhId(CommonMethod.GetWhGid(unity));
             foreach (var taskId in taskIdList)
             {
-                lockManager.Init(taskId, lockWaitTimeOut: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+                lockManager.Init(taskId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
                 lockManager.Lock();
             }
             var taskControlService = unity.Resolve<TaskControlService>();

@@ -482,7 +482,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // The order-level lock retries three times before giving up.
             using var lockManager = QuantumLockManagerProxy.GetQuantumLockManager(VasOperationDesc.VasOrderStockupConfirm,
-                orderId, retryTimes: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                orderId, lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
             lockManager.Lock(whId: this.GetWhGid());
 
             using var lockManagerSku = QuantumLockManagerProxy.GetQuantumLockManager(VasOperationDesc.VasOrderStockupConfirm,

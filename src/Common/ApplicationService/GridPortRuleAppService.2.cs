@@ -7,6 +7,7 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Setting;
 using System;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
+using Quantum.FrameWorkCore.Log;
 using wmsEnum = SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Common.ApplicationService

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
+using Quantum.FrameWorkCore.Log;
 using wmsEnum = SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Common.ApplicationService

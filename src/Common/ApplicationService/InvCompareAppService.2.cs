@@ -1,4 +1,4 @@
-using Quantum.Applications.QuantumLock.QuantumLockManagerProxy;
+using static FunctionStatusProxyService.QuantumLockManagerProxy;
 using Quantum.Applications.QuantumLock;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Infrastructure.Const;

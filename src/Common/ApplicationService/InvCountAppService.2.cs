@@ -15,6 +15,7 @@ using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
+using Quantum.FrameWorkCore.Log;
 using wmsEnum = SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Common.ApplicationService

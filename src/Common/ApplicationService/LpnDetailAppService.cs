@@ -24,6 +24,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private CrudRepositoryBase repo;
         private IInvLpnDetailService _iInvLpnDetailService;
 
+        /// <summary>The LPN detail service of this request, resolved when not yet held.</summary>
+        private IInvLpnDetailService GetIInvLpnDetailService()
+        {
+            return _iInvLpnDetailService ?? (_iInvLpnDetailService = Unity.Resolve<IInvLpnDetailService>());
+        }
+
 
         /// <summary>
         /// Splits the batch into records to create and records to update, then reports one result
@@ -141,7 +147,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // Each distinct carton number is locked for this warehouse before any write.
                     foreach (var item in details.GroupBy(n => n.CASE_ID))
                     {
-                        quantumLockManager.Init(caseId: item.Key);
+                        quantumLockManager.Init(orderId: item.Key);
                         quantumLockManager.Lock();
                     }
                     // Commits are blocked while records are processed, so all successful creations
@@ -195,7 +201,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     quantumLockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                     foreach (var item in details.GroupBy(n => n.CASE_ID))
                     {
-                        quantumLockManager.Init(caseId: item.Key);
+                        quantumLockManager.Init(orderId: item.Key);
                         quantumLockManager.Lock();
                     }
                     UnitOfWorkWrap.ProhibitCommit();

@@ -69,6 +69,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private bool? isSplitPickDetail;
         private IGenerateShippingPickDetailByOrder generateProcessByOrder;
         private PickProcessor processor;
+        /// <summary>The pick processor of a call: processor when set, else resolved from the container.</summary>
+        private PickProcessor Processor => processor ?? Unity.Resolve<PickProcessor>();
 
         /// <summary>
         /// Runs once per pick call after the locks are taken and before the processors execute,
@@ -156,7 +158,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var serialService = Unity.Resolve<SerialServiceNew>();
             // The pick lock is keyed on order plus SKU, so two users can pick different SKUs of
             // the same order at once, but not the same SKU.
-            using (FunctionStatusProxyService.QuantumLockManagerProxy pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "Pick", shippingOrderId: shippingOrderId, skuId: skuId))
+            using (FunctionStatusProxyService.QuantumLockManagerProxy pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Pick", orderId: shippingOrderId, skuId: skuId))
             {
                 pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 pickLock.Lock();
@@ -166,7 +168,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 //注册一个空字段的缓存,实际需要在处理方法后获取
                 shippingRelatedData.Register(shippingOrderId);
                 //拣货中的序列号需要另外一个功能码处理,要不然无法判断序列号已经被拣货的情况
-                using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "SerialShipped", skuId: skuId))
+                using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "SerialShipped", skuId: skuId))
                 {
                     serialLock.SetWhId(CommonMethod.GetWhGid(Unity));
                     // Serial handling happens only when the caller asks for it. For a SKU that is
@@ -216,7 +218,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         // Only the lines being picked are loaded, and cancelled or closed lines
                         // are excluded. If every line is cancelled or closed, the check below
                         // throws.
-                        shippingRelatedData.Fill(new List<string>() { shippingOrderId }, orders, new List<shipping_process>(), new List<shipping_process_list>(), details, detailsExpression: n => orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                        shippingRelatedData.Fill(new List<string>() { shippingOrderId }, orders, new List<shipping_process>(), new List<shipping_process_list>(), details, detailFilter: n => orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                         if (!details.Any())
                         {
                             throw new BusinessException("没有需要处理的订单明细数据");
@@ -277,7 +279,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                         // The single commit point for everything above. Any exception before this
                         // line leaves nothing committed.
-                        AppServiceCommon.Commit(this, null);
+                        AppServiceCommon.Commit(this);
                     }
                     // The wave is updated after commit and after the processing counter is
                     // released. It uses the wave of the last order the processor handled.
@@ -296,14 +298,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var pickProc = Processor;
             var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
             var serialService = Unity.Resolve<SerialServiceNew>();
-            using (FunctionStatusProxyService.QuantumLockManagerProxy pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "Pick", skuId: skuId))
+            using (FunctionStatusProxyService.QuantumLockManagerProxy pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Pick", skuId: skuId))
             {
                 pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var shippingOrderId in shippingOrderIds)
                 {
                     // Each order is locked with the NoWait condition on the same SKU, before any
                     // data is generated.
-                    pickLock.Init(shippingOrderId, null, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId);
+                    pickLock.Init(shippingOrderId, null, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId);
                     pickLock.Lock();
                 }
 
@@ -325,13 +327,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     var details = new List<SCM.WMS7.Model.Models.shipping_order_detail>();
                     var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
                     // Lines are filtered by SKU, not by line id, across all the orders.
-                    shippingRelatedData.Fill(milShippingOrderIds, orders, new List<shipping_process>(), new List<shipping_process_list>(), details, detailsExpression: n => n.SKU_ID == skuId && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                    shippingRelatedData.Fill(milShippingOrderIds, orders, new List<shipping_process>(), new List<shipping_process_list>(), details, detailFilter: n => n.SKU_ID == skuId && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                     if (!details.Any())
                     {
                         throw new BusinessException("没有需要处理的订单明细数据");
                     }
                     //拣货中的序列号需锁定
-                    using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "SerialShipped", skuId: skuId))
+                    using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "SerialShipped", skuId: skuId))
                     {
                         serialLock.SetWhId(CommonMethod.GetWhGid(Unity));
                         // Owner and SKU owner come from the first loaded order, so all orders in
@@ -389,7 +391,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             additionalProcess.Data = picks;
                         }
                         additionalProcess?.Exceute(pickDetails);
-                        AppServiceCommon.Commit(this, null);
+                        AppServiceCommon.Commit(this);
                     }
                     // Only the last processed order's wave is updated.
                     UpdateWave(pickProc.Order.WAVE_ID);
@@ -414,12 +416,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             // This lock is per order only, with no SKU, so it blocks every SKU of each listed
             // order.
-            using (FunctionStatusProxyService.QuantumLockManagerProxy pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "Pick"))
+            using (FunctionStatusProxyService.QuantumLockManagerProxy pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Pick"))
             {
                 pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var shippingOrderId in milShippingOrderIds)
                 {
-                    pickLock.Init(shippingOrderId, null, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+                    pickLock.Init(shippingOrderId, null, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
                     pickLock.Lock();
                 }
 
@@ -441,7 +443,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // closed status.
                     cacheShippingOrderRelatedData.Fill(milShippingOrderIds, orders, new List<shipping_process>(), new List<shipping_process_list>(), details,
                         null, null, null, null, null, pickList, null,
-                        detailsExpression: n => lineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC),
+                        detailFilter: n => lineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC),
                         pickDetailsExpression: n => pickIds.Contains(n.PICK_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                     if (!details.Any())
                     {
@@ -451,7 +453,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     var groupPicks = pickDatas.Keys.GroupBy(g => new { g.OWNER_ID, g.SKU_OWNER_ID, g.SKU_ID });
                     foreach (var pick in groupPicks)
                     {
-                        using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "SerialShipped", skuId: pick.Key.SKU_ID))
+                        using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "SerialShipped", skuId: pick.Key.SKU_ID))
                         {
                             serialLock.SetWhId(CommonMethod.GetWhGid(Unity));
                             // Once a non-serial SKU clears IsSerialPicked, later groups in the
@@ -521,7 +523,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             acp(pickDatas.Keys.ToList());
                         }
                     }
-                    AppServiceCommon.Commit(this, null);
+                    AppServiceCommon.Commit(this);
                     // Each distinct wave among the loaded orders is updated once. Orders with a
                     // blank wave are skipped.
                     foreach (var g in orders.GroupBy(g => g.WAVE_ID))
@@ -575,7 +577,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // The cache is registered before locking here, unlike ManualPick, which registers
             // after.
             shippingRelatedData.Register(shippingOrderId);
-            using (var pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "Pick", shippingOrderId: shippingOrderId, skuId: skuId))
+            using (var pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Pick", orderId: shippingOrderId, skuId: skuId))
             {
                 pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 pickLock.Lock();
@@ -592,14 +594,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     var orders = new List<SCM.WMS7.Model.Models.shipping_order>();
                     var details = new List<SCM.WMS7.Model.Models.shipping_order_detail>();
                     var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
-                    shippingRelatedData.Fill(new List<string>() { shippingOrderId }, orders, new List<shipping_process>(), new List<shipping_process_list>(), details, detailsExpression: n => lineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                    shippingRelatedData.Fill(new List<string>() { shippingOrderId }, orders, new List<shipping_process>(), new List<shipping_process_list>(), details, detailFilter: n => lineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                     if (!details.Any())
                     {
                         throw new BusinessException("没有需要处理的订单明细数据");
                     }
                     //拣货中的序列号需要另外一个功能码处理,要不然无法判断序列号已经被拣货的情况
                     var order = shippingRelatedData.GetOrder();
-                    using (var serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "SerialShipped", skuId: skuId))
+                    using (var serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "SerialShipped", skuId: skuId))
                     {
                         serialLock.SetWhId(CommonMethod.GetWhGid(Unity));
                         if (orderOptions != null && orderOptions.IsSerialPicked && order != null)
@@ -671,7 +673,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         // The additional step receives the allocator's rows and no Data or split
                         // ids are set on it in this method.
                         additionalProcess?.Exceute(allcationProc.PickDetails);
-                        AppServiceCommon.Commit(this, null);
+                        AppServiceCommon.Commit(this);
                     }
                     UpdateWave(pickProc.Order.WAVE_ID);
                 }
@@ -710,12 +712,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var serialService = Unity.Resolve<SerialServiceNew>();
 
 
-            using (var pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "Pick"))
+            using (var pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Pick"))
             {
                 pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var shippingOrderId in shippingOrderIds)
                 {
-                    pickLock.Init(shippingOrderId, null, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId);
+                    pickLock.Init(shippingOrderId, null, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId);
                     pickLock.Lock();
                 }
                 var shippingOrderPicks = new Dictionary<string, Dictionary<shipping_pick_detail, decimal>>();
@@ -743,7 +745,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 List<string> serialNos = new List<string>();
                 UnitOfWorkWrap.ProhibitCommit();
                 //拣货中的序列号需要另外一个功能码处理,要不然无法判断序列号已经被拣货的情况
-                using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(functionCodeKey: "SerialShipped", skuId: skuId))
+                using (FunctionStatusProxyService.QuantumLockManagerProxy serialLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "SerialShipped", skuId: skuId))
                 {
                     serialLock.SetWhId(CommonMethod.GetWhGid(Unity));
                     if (serialEntities != null && serialEntities.Any())
@@ -779,7 +781,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                                 shippingOrderLock.Increment();
                                 var details = new List<SCM.WMS7.Model.Models.shipping_order_detail>();
                                 var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
-                                shippingRelatedData.Fill(new List<string>() { shippingOrderId }, new List<SCM.WMS7.Model.Models.shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), details, detailsExpression: n => orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                                shippingRelatedData.Fill(new List<string>() { shippingOrderId }, new List<SCM.WMS7.Model.Models.shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), details, detailFilter: n => orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                                 if (!details.Any())
                                 {
                                     throw new BusinessException("没有需要处理的订单明细数据");
@@ -817,7 +819,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
 
                 // One commit covers every order, so a failure on any order rolls back all of them.
-                AppServiceCommon.Commit(this, null);
+                AppServiceCommon.Commit(this);
                 UpdateWave(pickProc.Order.WAVE_ID);
             }
         }

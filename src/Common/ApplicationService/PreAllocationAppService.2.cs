@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
             // Only details in New status are cached here, and getBatchData groups this cached set,
             // so lines in any other status are never processed.
-            shippingRelatedData.Fill(new List<string> { shippingOrderId }, details: n => n.SHIPPING_ORDER_ID == shippingOrderId && validStatus.Contains(n.ORDER_STATUS_SC));
+            shippingRelatedData.Fill(new List<string> { shippingOrderId }, details: new List<shipping_order_detail>(), detailFilter: n => n.SHIPPING_ORDER_ID == shippingOrderId && validStatus.Contains(n.ORDER_STATUS_SC));
             //注册缓存
             shippingRelatedData.Register(shippingOrderId);
 
@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 // Reloads the cache with only this batch's lines, so later lookups see just the
                 // current batch.
-                shippingRelatedData.Fill(new List<string> { shippingOrderId }, details: n => orderLineIds.Contains(n.LINE_ID));
+                shippingRelatedData.Fill(new List<string> { shippingOrderId }, details: new List<shipping_order_detail>(), detailFilter: n => orderLineIds.Contains(n.LINE_ID));
 
                 //注册缓存
                 shippingRelatedData.Register(shippingOrderId);
@@ -224,7 +224,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 //.ToList()表达式转化不能使用OrderLineId.Contains(n.LINE_ID)
                 var orderLineIds = batchProcess.GetProcessData().Cast<decimal>().ToArray();
 
-                shippingRelatedData.Fill(new List<string> { shippingOrderId }, details: n => orderLineIds.Contains(n.LINE_ID));
+                shippingRelatedData.Fill(new List<string> { shippingOrderId }, details: new List<shipping_order_detail>(), detailFilter: n => orderLineIds.Contains(n.LINE_ID));
                 //注册缓存
                 shippingRelatedData.Register(shippingOrderId);
 

@@ -11,6 +11,7 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Service.Inbound.Qc;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Processor.MessageCenter;
+using QcProcessService = SCM.WMS7.Service.Inbound.Qc.QcProcessService;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Edit;

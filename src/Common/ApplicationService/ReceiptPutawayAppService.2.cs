@@ -31,6 +31,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using PutawayProcessor = SCM.WMS7.Service.Common.Processor.PutawayProcessor;
+using PutawayProcessService = SCM.WMS7.Service.Common.Processor.PutawayProcessService;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {

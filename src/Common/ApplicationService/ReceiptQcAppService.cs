@@ -150,6 +150,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
         }
 
+        private bool IsAutoCreatePutawayQcDetails(string receiptId)
+        {
+            // Only when the receipt's process has both putaway and putaway QC on (as PutawayService checks).
+            var rp = Unity.Resolve<CrudRepositoryBase>().GetByID<receipt_process>(receiptId);
+            return rp != null && rp.IS_RECEIPT_PUTAWAY == "Y" && rp.IS_RECEIPT_PTQC == "Y";
+        }
+
         private bool IsAutoCreateReceivingQcDetails(CacheReceiptRelatedData relatedData)
         {
             // Both must hold: owner setting SYS-10004 is on (default off when unset) and the

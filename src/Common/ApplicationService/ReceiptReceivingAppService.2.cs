@@ -945,9 +945,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             // A null list means every line. Serial details are filtered by the plain line ids.
             receiptRelatedData.Register(receiptId: receiptId,
-                                     whereReceiptDetail: d => lineIds == null || lineIds.Contains(d.LINE_ID),
-                                     whereReceiptDetailLpn: p => palletizedlineIds == null || palletizedlineIds.Contains(p.LINE_ID),
-                                     whereReceiptSerialDetail: s => lineIds == null || lineIds.Contains(s.RECEIPT_LINE_ID.Value)
+                                     detailFilter: d => lineIds == null || lineIds.Contains(d.LINE_ID),
+                                     lpnDetailFilter: p => palletizedlineIds == null || palletizedlineIds.Contains(p.LINE_ID),
+                                     serialDetailFilter: s => lineIds == null || lineIds.Contains(s.RECEIPT_LINE_ID.Value)
                                      );
 
             // Palletized receipts are received per LPN line, selected by palletizedlineIds. All
@@ -1132,8 +1132,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var processor = this.receivingProcessor ?? GetReceivingProcessor();
 
             receiptRelatedData.Register(receiptId: receiptId,
-                whereReceiptDetail: d => lineIds == null || lineIds.Contains(d.LINE_ID),
-                whereReceiptDetailLpn: p => palletizedlineIds == null || palletizedlineIds.Contains(p.LINE_ID)
+                detailFilter: d => lineIds == null || lineIds.Contains(d.LINE_ID),
+                lpnDetailFilter: p => palletizedlineIds == null || palletizedlineIds.Contains(p.LINE_ID)
                 );
 
             return service.ReceiptProcessAsPossible<receipt_detail_history, string>(

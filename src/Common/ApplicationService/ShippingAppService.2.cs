@@ -656,7 +656,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
         additionalProcess?.Exceute(sdhs);
-        AppServiceCommon.Commit(this, null);
+        AppServiceCommon.Commit(this);
         UpdateWave(waveIds);
     }
     }

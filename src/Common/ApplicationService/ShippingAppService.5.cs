@@ -285,14 +285,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 if (pickIds != null && pickIds.Count > 0)
                 {
                     shippingRelatedData.Fill(new List<string> { shippingOrderId }, null, null, null, new List<shipping_order_detail>(), null, null, null, null, null, new List<shipping_pick_detail>(),
-                        pickWhere: n => batchLineIds.Contains(n.ORDER_LINE_ID.Value) && n.PICKED_QTY > 0 && pickIds.Contains(n.PICK_ID),
-                        detailWhere: n => orderLineIds.Contains(n.LINE_ID));
+                        pickFilter: n => batchLineIds.Contains(n.ORDER_LINE_ID.Value) && n.PICKED_QTY > 0 && pickIds.Contains(n.PICK_ID),
+                        detailFilter: n => orderLineIds.Contains(n.LINE_ID));
                 }
                 else
                 {
                     shippingRelatedData.Fill(new List<string> { shippingOrderId }, null, null, null, new List<shipping_order_detail>(), null, null, null, null, null, new List<shipping_pick_detail>(),
-                        pickWhere: n => batchLineIds.Contains(n.ORDER_LINE_ID.Value) && n.PICKED_QTY > 0,
-                        detailWhere: n => orderLineIds.Contains(n.LINE_ID));
+                        pickFilter: n => batchLineIds.Contains(n.ORDER_LINE_ID.Value) && n.PICKED_QTY > 0,
+                        detailFilter: n => orderLineIds.Contains(n.LINE_ID));
                 }
                 // 处理库存属性
                 shippingRelatedData.FillLotAttr(new List<lot_attribute>());

@@ -91,6 +91,56 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         }
         /// <summary>
+        /// 操作流程初始化: auto-commit off (the caller commits once), the request's cached order
+        /// data and the given options.
+        /// </summary>
+        protected void InitProcess(OutboundFlowAbstratorProcessor processor, ShippingOrderOptions options)
+        {
+            processor.DisabledAutoCommit();
+            processor.SetRelatedData(Unity.Resolve<CacheShippingOrderRelatedData>());
+            processor.SetOptions(options);
+        }
+        /// <summary>
+        /// Commits the work of this service (see AppServiceCommon.Commit); completedFunc runs after
+        /// the commit.
+        /// </summary>
+        protected void Commit(Action completedFunc = null)
+        {
+            AppServiceCommon.Commit(this, completedFunc);
+        }
+        /// <summary>
+        /// The distinct LINE_IDs of the order details matching filter, only among lineIds when given.
+        /// </summary>
+        protected List<decimal> GetDetailProcessLineIds(Expression<Func<shipping_order_detail, bool>> filter, List<decimal> lineIds = null)
+        {
+            return GetProcessLineIds<shipping_order_detail>(filter, n => n.LINE_ID, lineIds);
+        }
+        /// <summary>
+        /// The distinct order line ids (select) of the rows matching filter: only among lineIds when
+        /// given, only rows with those PICK_IDs when pickIds is given, narrowed by query when given.
+        /// </summary>
+        protected List<decimal> GetProcessLineIds<T>(Expression<Func<T, bool>> filter, Expression<Func<T, decimal>> select, List<decimal> lineIds = null,
+            List<string> pickIds = null, Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query = null) where T : class
+        {
+            var holder = Unity.Resolve<CrudRepositoryBase>().GetQueryableByQuery(filter);
+            if (pickIds != null && pickIds.Any())
+            {
+                var lambda = new DefaultLambdaExpression<T>();
+                lambda.Contains("PICK_ID", pickIds);
+                holder = holder.Where(lambda.GetExpression());
+            }
+            if (query != null)
+            {
+                holder = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(holder, query);
+            }
+            var ids = holder.Select(select);
+            if (lineIds != null && lineIds.Any())
+            {
+                ids = ids.Where(n => lineIds.Contains(n));
+            }
+            return ids.Distinct().ToList();
+        }
+        /// <summary>
         /// 预处理数据（增加缓存）
         /// </summary>
         protected void PrepareCacheData(List<shipping_pick_detail> picks, bool hasInvLot = false)

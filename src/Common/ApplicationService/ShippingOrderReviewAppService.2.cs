@@ -133,8 +133,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var invalidStatus = new[] { CommonStatus.Cancelled, CommonStatus.Closed };
             shippingRelatedData.Fill(shippingOrderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(),
                 details: lineList, picks: new List<shipping_pick_detail>(),
-                whereDet: n => n.REVIEWED_QTY > 0 && !invalidStatus.Contains(n.ORDER_STATUS_SC),
-                wherePick: n => n.REVIEWED_QTY > 0 && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                detailFilter: n => n.REVIEWED_QTY > 0 && !invalidStatus.Contains(n.ORDER_STATUS_SC),
+                pickFilter: n => n.REVIEWED_QTY > 0 && !invalidStatus.Contains(n.ORDER_STATUS_SC));
             // If no reviewed, live detail exists for any of the ids, the whole call fails before
             // any order is touched, and no per-order results are returned.
             if (!lineList.Any())
@@ -314,8 +314,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 var shippingOrderIds = OrderReviewInfos.Select(x => x.ShippingOrderId).ToList();
 
                 var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
-                shippingRelatedData.Fill(shippingOrderIds, processList: new List<shipping_process_list>(),
-                    tradepartners: new List<shipping_trade_partner>());
+                shippingRelatedData.Fill(shippingOrderIds, process: new List<shipping_process_list>(),
+                    parters: new List<shipping_trade_partner>());
 
                 var provideFactory = Unity.Resolve<IWaveReviewProvideFactory>();
                 provideFactory.SetRelatedData(shippingRelatedData);
@@ -370,7 +370,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // or closed, are loaded.
                 shippingRelatedData.Fill(new List<string> { shippingOrderId }, null, null, null, null,
                     null, null, null, null, null, new List<shipping_pick_detail>(),
-                wherePick: n => n.PICKED_QTY > n.REVIEWED_QTY && !invailedStatus.Contains(n.ORDER_STATUS_SC));
+                pickFilter: n => n.PICKED_QTY > n.REVIEWED_QTY && !invailedStatus.Contains(n.ORDER_STATUS_SC));
 
                 shippingRelatedData.Register(shippingOrderId);
                 processor.IsUsedNewUpdateOrder = true;
@@ -462,7 +462,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     IsKeepSurplusReviewQty = true
                 });
                 var skuIds = orderReviewSkuInfos.Select(s => s.SkuId).Distinct().ToList();
-                shippingRelatedData.Fill(shippingOrderIds, picks: loadPicks, wherePick: n => n.PICKED_QTY > n.REVIEWED_QTY && skuIds.Contains(n.SKU_ID) &&
+                shippingRelatedData.Fill(shippingOrderIds, picks: loadPicks, pickFilter: n => n.PICKED_QTY > n.REVIEWED_QTY && skuIds.Contains(n.SKU_ID) &&
                 !invailedStatus.Contains(n.ORDER_STATUS_SC));
                 // Orders with no matching open picks produce no group and are skipped without
                 // error. The existence check only runs for orders that have picks.
@@ -504,7 +504,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     IsKeepSurplusReviewQty = true
                 });
                 var skuIds = orderReviewSkuInfos.Select(s => s.SkuId).Distinct().ToList();
-                shippingRelatedData.Fill(shippingOrderIds, picks: picks, wherePick: n => n.REVIEWED_QTY > 0 && skuIds.Contains(n.SKU_ID) && invailedStatus.Contains(n.ORDER_STATUS_SC));
+                shippingRelatedData.Fill(shippingOrderIds, picks: picks, pickFilter: n => n.REVIEWED_QTY > 0 && skuIds.Contains(n.SKU_ID) && invailedStatus.Contains(n.ORDER_STATUS_SC));
                 foreach (var orderReviewSkuInfo in orderReviewSkuInfos)
                 {
                     var reviewQty = orderReviewSkuInfo.ReviewQty;

@@ -967,7 +967,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         shippingStockupExtra?.GetExtraMethod(pickdata);
                         additionalProcess?.Exceute(pickdata);
                         // The event log is sent only when the commit succeeds.
-                        AppServiceCommon.Commit(this, onSuccessHandler: () =>
+                        AppServiceCommon.Commit(this, completedFunc: () =>
                         {
                             ScopedTask.Run(taskUnity =>
                             {

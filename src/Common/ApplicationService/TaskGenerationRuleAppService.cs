@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             using (QuantumLockManagerProxy quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager<TaskGenerationRuleOperationDesc>(TaskGenerationRuleOperationDesc.DetailDefaultProcess.ToString(), null, lockCondition: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 quantumLockManager.SetWhId(CommonMethod.GetWhGid(unity));
-                quantumLockManager.Init(detailDefault.DATA_DEFAULT_RULE_ID, detailDefault.LINE_ID, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+                quantumLockManager.Init(detailDefault.DATA_DEFAULT_RULE_ID, detailDefault.LINE_ID, QuantumLockManagerProxy.LockCondition.NoWait);
                 quantumLockManager.Lock();
                 GenerateDataDefaultRuleSettingEditDTO(detailDefault);
                 defaultRuleService.EditDefaultSetting(detailDefault);

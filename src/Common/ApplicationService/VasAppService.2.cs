@@ -41,6 +41,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DefaultStockupGenerateShippingAllocateDetailProcess = SCM.WMS7.Servic.VAS.VasOrder.GenerateProcess.DefaultStockupGenerateShippingAllocateDetailProcess;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {
@@ -91,7 +92,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // No order id exists yet, so the lock is keyed on the create operation and the
             // warehouse only. It retries once.
             using (var quantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderCreate,
-                   commonLockVal: null, lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                   skuId: null, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 quantumLockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 quantumLockManager.Lock();
@@ -101,7 +102,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 // Orders are idempotent per key. When an order already exists for the key, its id
                 // is returned and nothing new is created.
-                var vasOrder = Unity.Resolve<IIdempotentFactory>().Create(order);
+                var vasOrder = Unity.Resolve<IIdempotentFactory>().Create<vas_order>(order);
                 var idempotentKey = vasOrder.GetIdempotentKey();
                 var orderId = vasOrder.GetOrderId(idempotentKey);
                 if (!string.IsNullOrEmpty(orderId))
@@ -204,7 +205,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // The second lock narrows to this order and SKU. It is taken only after the
                 // order-level lock above, and both are held for the whole stockup.
                 using (var quantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager
-                       (SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockup, vasOrderId, commonLockVal: skuId))
+                       (SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockup, vasOrderId, skuId: skuId))
                 {
                     quantumLockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                     quantumLockManager.Lock();
@@ -259,7 +260,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // lock.
             using (var whLock =
                    FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockup, vasOrderId, 
-                   lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                   condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 whLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 whLock.Lock();
@@ -325,7 +326,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             using (var whLock =
                    FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockupConfirm, vasOrderId, 
-                   lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                   condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 whLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 whLock.Lock();
@@ -406,7 +407,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // This uses the same VasOrderStockup operation key as the stockup methods, and fails
             // at once under NoWait if that lock is held.
             using (var whLock =
-                   FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockup, vasOrderId, lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                   FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockup, vasOrderId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 whLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 whLock.Lock();
@@ -466,7 +467,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // Declared outside the lock so the results are returned after the lock is released.
             var result = new List<SyncResult>();
             using (var whLock =
-                   FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderCancelPick, id, lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                   FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderCancelPick, id, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 whLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 whLock.Lock();
@@ -545,7 +546,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // The order-level lock retries three times. The SKU lock below does not wait.
             using (var whLock =
-                   FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockupConfirm, vasOrderId, lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
+                   FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockupConfirm, vasOrderId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
             {
                 whLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 whLock.Lock();
@@ -553,7 +554,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // The SKU lock is built in every case but taken only when skuId is given. A null
                 // or blank skuId confirms across the whole order under the order lock alone.
                 using (var skuLock =
-            FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockupConfirm, vasOrderId, lockDataStateType: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, commonLockVal: skuId))
+            FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(SCM.WMS7.DTO.Enum.VasOperationDesc.VasOrderStockupConfirm, vasOrderId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId))
                 {
                     if (!string.IsNullOrWhiteSpace(skuId))
                     {

@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 // There is one commit for all lines. If any line throws, nothing here is committed
                 // and the exception is rethrown.
-                AppServiceCommon.Commit(this, null);
+                AppServiceCommon.Commit(this);
             }
             catch (System.Exception ex)
             {

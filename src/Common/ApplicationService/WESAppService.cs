@@ -162,7 +162,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // This lock name is shared with ManualPushDeviceTasks, so automatic and manual pushes
             // in one warehouse run one at a time. The expire time is 10 * 60 * 1000 = 600000.
-            var QuantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager<DeviceTaskOperationDesc>("DeviceTaskPush", lockRetryCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+            var QuantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager<DeviceTaskOperationDesc>("DeviceTaskPush", lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
             using (QuantumLockManager)
             {
                 QuantumLockManager.SetExpireTime(10 * 60 * 1000);
@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// <param name="taskIds"></param>
         public void ManualPushDeviceTasks(List<string> taskIds, bool checkIssuedMode = true)
         {
-            var QuantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager<DeviceTaskOperationDesc>("DeviceTaskPush", lockRetryCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+            var QuantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager<DeviceTaskOperationDesc>("DeviceTaskPush", lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
             using (QuantumLockManager)
             {
                 QuantumLockManager.SetExpireTime(10 * 60 * 1000);
@@ -265,7 +265,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     else
                         taskControlService.Reopen();
                 }
-                AppServiceCommon.Commit(this, null);
+                AppServiceCommon.Commit(this);
                 throw;
             }
         }

@@ -45,6 +45,7 @@ using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Service.TaskPerformance.WavePickTask;
+using Wave = SCM.WMS7.Service.Outbound.Wave;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
 {
@@ -1514,7 +1515,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 lockWaveId.SetWhId(CommonMethod.GetWhGid(unity));
                 lockWaveId.Lock();
-                var service = this.Unity.Resolve<ShippingOrder.ShippingOrderAppService>();
+                var service = this.Unity.Resolve<ShippingOrderAppService>();
                 service.SetPreProcess(waveAllocateWholeOrderProcessor);
                 service.SetAdditionalProcess(orderAdditionalProcess);
                 result.AddRange(service.WholeOrderCancelToNew(shippingOrderIds));

@@ -216,7 +216,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                                 CacheShippingOrderRelatedData taskShippingOrderCache = taskUnity.Resolve<CacheShippingOrderRelatedData>();
                                 CacheOwnerInfo cacheOwnerInfo = taskUnity.Resolve<CacheOwnerInfo>();
                                 var taskOrderDetailData = new List<shipping_order_detail>();
-                                taskShippingOrderCache.Fill(orderIds, taskOrderDetailData: taskOrderDetailData);
+                                taskShippingOrderCache.Fill(orderIds, details: taskOrderDetailData);
                                 foreach (var grp in taskOrderDetailData.GroupBy(n => n.OWNER_ID))
                                 {
                                     var skuIds = grp.Select(n => n.SKU_ID).Distinct().ToArray();
@@ -421,7 +421,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                                 // The task builds its own cache from orderIds and groups the
                                 // details by owner, so each owner's SKUs and SKU rules are loaded
                                 // once for the user-defined process.
-                                taskShippingOrderCache.Fill(orderIds, taskOrderDetailData: taskOrderDetailData);
+                                taskShippingOrderCache.Fill(orderIds, details: taskOrderDetailData);
                                 foreach (var grp in taskOrderDetailData.GroupBy(n => n.OWNER_ID))
                                 {
                                     var skuIds = grp.Select(n => n.SKU_ID).Distinct().ToArray();
@@ -547,7 +547,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 //添加路由轮询的模板
                 waveTemplateService.CreateTemplateRotation(rotaion);
             }
-            AppServiceCommon.Commit(this, null);
+            AppServiceCommon.Commit(this);
             return WaveTemplate.WAVE_TEMPLATE_ID;
         }
         /// <summary>
@@ -592,7 +592,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 //添加路由轮询的模板
                 waveTemplateService.CreateTemplateRotation(rotaion);
             }
-            AppServiceCommon.Commit(this, null);
+            AppServiceCommon.Commit(this);
             return WaveTemplate.WAVE_TEMPLATE_ID;
         }
 

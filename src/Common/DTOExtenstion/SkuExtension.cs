@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
             // The owner comes from SKU_OWNER_ID when the record has it, otherwise from OWNER_ID.
             if (ownderIdInfo == null)
             {
-                ownerIdInfo_for_scrtp = ReflectionTool.GetPropertyInfoFromCache(typeof(TSkuDTO), nameof(inbounditem.OWNER_ID));
+                ownerIdInfo_for_scrtp = ReflectionTool.GetPropertyInfoFromCache(typeof(TSkuDTO), nameof(sku.OWNER_ID));
             }
             foreach (var obj in objs)
             {

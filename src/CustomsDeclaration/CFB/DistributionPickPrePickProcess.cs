@@ -151,6 +151,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
 
     
   
+        /// <summary>
+        /// The store's pick lines named in the request that still hold an allocated quantity.
+        /// </summary>
+        private void SetPickDetail()
+        {
+            var pickIds = pickInfos.Where(a => a.PICK_IDS != null).SelectMany(a => a.PICK_IDS).Distinct().ToList();
+            pickDetails = repo.GetByQuery<v_shipping_pick_list>(a => pickIds.Contains(a.PICK_ID) && a.CUSTOMER_ID == customerId && a.ALLOCATED_QTY > 0);
+        }
     }
 
 }

@@ -174,5 +174,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
                 }
             }
         }
+
+        /// <summary>
+        /// 设置库位: reads the stock of these locations once; the LPN counts and the shipped
+        /// deductions work on these rows.
+        /// </summary>
+        public void SetLocs(List<string> locs)
+        {
+            this._vinventorys = this._repo.GetByQuery<vinventory>(x => locs.Contains(x.LOC));
+        }
     }
 }

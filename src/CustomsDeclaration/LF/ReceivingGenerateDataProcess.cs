@@ -33,7 +33,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
     /// </summary>
     public class ReceivingGenerateDataProcess : DefaultReceivingGenerateDataProcess
     {
-        public ReceivingGenerateDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        public ReceivingGenerateDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
         }
 

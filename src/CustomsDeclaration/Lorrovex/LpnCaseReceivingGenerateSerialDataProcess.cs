@@ -28,7 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
 {
     public partial class LpnCaseReceivingGenerateSerialDataProcess : DefaultReceivingGenerateDataProcess
     {
-        public LpnCaseReceivingGenerateSerialDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        public LpnCaseReceivingGenerateSerialDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
         }
 

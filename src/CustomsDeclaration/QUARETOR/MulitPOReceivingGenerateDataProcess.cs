@@ -18,6 +18,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         private QueryModel detailFilter;
         private CrudRepositoryBase repo;
 
+        public MulitPOReceivingGenerateDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         public void Init(List<ReceivingMulitPORequestDTO> mulitPOReceiptInfos, string skuId, ReceivingSkuDTO receivingSkuInfo = null, InvKeyDTO receivingInvInfo = null, QueryModel detailFilter = null)
         {
             this.detailFilter = detailFilter;

@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 	/// </summary>
 	public partial class ReceivingBySkuGenerateDataAndPreProcess : DefaultReceivingGenerateDataProcess, ICommandProcessor, IHasLotAttributeInfo
 	{
-		public ReceivingBySkuGenerateDataAndPreProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+		public ReceivingBySkuGenerateDataAndPreProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
 		{
 		}
 

@@ -32,6 +32,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
         CacheShippingOrderRelatedData shippingRelatedData;
         IWaveTaskRelatedData wavePickTaskRelatedData;
         UnitOfWork<scmwmsContext> unitofWork;
+
+        public TaskPickBySkuPreProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap,
+            CacheShippingOrderRelatedData shippingRelatedData) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unity = unity;
+            this.unitofWork = unitOfWork;
+            this.shippingRelatedData = shippingRelatedData;
+            this.wavePickTaskRelatedData = unity.Resolve<IWaveTaskRelatedData>();
+            this.allocationProc = unity.Resolve<Common.Processor.OrderProcessor.AllocationProcessor>();
+            this.detailProcessor = unity.Resolve<Common.Processor.AllocationProcessor>();
+        }
         string skuId;
 
         string taskId;

@@ -26,6 +26,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         private List<vinventory> _inventorys;
         private InvTransferServiceNew _invTransferService;
         private InvTransferEditDTO _invTransfer;
+        public QcResultFeedbackProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _invTransferService = unity.Resolve<InvTransferServiceNew>();
+        }
+
         protected override string QcType => QcFlow.Qc;
 
         /// <summary>

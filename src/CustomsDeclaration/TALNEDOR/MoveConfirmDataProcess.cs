@@ -113,5 +113,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
 
    
 
+        /// <summary>
+        /// The available stock at the detail's source: same owner, SKU and location, and the same
+        /// lot and pallet where the detail gives them.
+        /// </summary>
+        private void SetInvs()
+        {
+            if (detail == null)
+            {
+                invs = new List<vinventory>();
+                return;
+            }
+            var lot = detail.LOT;
+            var lpnId = detail.LPN_ID;
+            var anyLot = string.IsNullOrEmpty(lot);
+            var anyLpn = string.IsNullOrEmpty(lpnId);
+            invs = repo.GetByQuery<vinventory>(a => a.OWNER_ID == detail.OWNER_ID && a.SKU_ID == detail.SKU_ID && a.LOC == detail.LOC
+                && (anyLot || a.LOT == lot) && (anyLpn || a.LPN_ID == lpnId) && a.AVAILABLE_QTY > 0);
+        }
     }
 }

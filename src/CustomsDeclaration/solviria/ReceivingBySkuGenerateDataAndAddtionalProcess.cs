@@ -19,7 +19,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 {
     public class ReceivingBySkuGenerateDataAndAddtionalProcess: DefaultReceivingGenerateDataProcess, IDataProcessor<receipt_detail_history>
     {
-        public ReceivingBySkuGenerateDataAndAddtionalProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
+        public ReceivingBySkuGenerateDataAndAddtionalProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
         }
 

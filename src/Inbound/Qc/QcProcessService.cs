@@ -1689,7 +1689,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
         /// <param name="lineIds"></param>
         /// <param name="isGood"></param>
         /// <returns></returns>
-        public List<QcInputDetailHistoryDTO> GenrateDetailHistoryDatas(string qcId, List<decimal> lineIds, bool isGood, string damageReason)
+        public List<QcInputDetailHistoryDTO> GenrateDetailHistoryDatas(string qcId, List<decimal> lineIds, bool isGood, string damageReason = null)
         {
             var histories = Repo.GetQueryableByQuery<qc_detail>(a => a.QC_ID == qcId && lineIds.Contains(a.LINE_ID))
                 .Select(s => new QcInputDetailHistoryDTO

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string LOC_USAGE_SC { get; set; }
         public string PICK_TIME_RANGE { get; set; }
         public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
-        public SkuOutboundAnalysisStatus STATUS { get; set; }
+        public int STATUS { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

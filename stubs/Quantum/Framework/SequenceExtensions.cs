@@ -1,5 +1,5 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: helpers on sequences that the
-// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToArrayDynamic).
+// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToArrayDynamic, ToListDynamic).
 namespace Quantum.Framework
 {
     using global::System;
@@ -59,6 +59,12 @@ namespace Quantum.Framework
         public static object[] ToArrayDynamic(this global::System.Collections.IEnumerable source)
         {
             return source == null ? new object[0] : source.Cast<object>().ToArray();
+        }
+
+        /// <summary>The items of an untyped sequence (an array, a list) as a list of dynamic values.</summary>
+        public static List<dynamic> ToListDynamic(this global::System.Collections.IEnumerable source)
+        {
+            return source == null ? new List<dynamic>() : source.Cast<dynamic>().ToList();
         }
 
         /// <summary>The texts joined with the separator ("" for a null sequence).</summary>

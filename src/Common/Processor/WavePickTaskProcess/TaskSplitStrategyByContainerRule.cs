@@ -207,6 +207,17 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         /// Greedy fill: tasks go into the current container until it cannot take one more unit,
         /// then a new container is opened.
         /// </summary>
+        /// <summary>
+        /// Opens a new, empty container of the setting and the task bundle that goes with it.
+        /// </summary>
+        private IContainerArrange CreateOneArrange(ContainerSetting containerSetting, List<WavePickTaskInfo> datas)
+        {
+            IContainerArrange arrange = new ContainerArrange();
+            arrange.Init(containerSetting);
+            datas.Add(new WavePickTaskInfo { ContainerType = containerSetting.TYPE, ContainerVolumn = containerSetting.VOLUME_LIMIT });
+            return arrange;
+        }
+
         private List<WavePickTaskInfo> SplitByLimit(ContainerSetting containerSetting,
               List<WavePickTaskReturn> details)
         {

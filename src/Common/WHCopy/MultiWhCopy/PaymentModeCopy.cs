@@ -28,6 +28,62 @@ namespace SCM.WMS7.Service.Common.WHCopy.MultiWhCopy
         {
             this.idList = ids;
         }
+
+        /// <summary>
+        /// Copies the payment modes into every target warehouse (insert new, update existing by
+        /// PAYMENT_MODE_ID); one result per target, a failing target does not stop the others.
+        /// </summary>
+        public List<SyncResult> Copy()
+        {
+            if (whList == null || !whList.Any())
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"根据仓库ID[{string.Join(",", toWhIdsList)}]未查询到符合条件的目标仓库".R());
+            }
+            var list = fromUnity.Resolve<CrudRepositoryBase>().GetByQuery<payment_mode>(p => this.idList.Contains(p.PAYMENT_MODE_ID), true, true);
+            if (list == null || !list.Any())
+            {
+                return new List<SyncResult>() { new SyncResult() { IS_OK = "N", ERROR_MSG = $"未查询到来源仓库[{cuttentWhGid}]数据".R() } };
+            }
+            var result = new List<SyncResult>();
+            foreach (var toWhId in this.toWhIdsList)
+            {
+                var itemResult = new SyncResult() { IS_OK = "N" };
+                try
+                {
+                    if (!whList.Any(p => p.WH_GID == toWhId || p.WH_ID == toWhId))
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"仓库[{toWhId}]不存在或已删除".R());
+                    }
+                    using (var toUnity = UnityTool.GetCreateChildContainer(toWhId))
+                    {
+                        var toWorkContext = toUnity.WorkContext as IWmsWorkContext;
+                        var toCrud = toWorkContext.Resolve<CrudRepositoryBase>();
+                        var toDBContext = toWorkContext.Resolve<UnitOfWork<scmwmsContext>>();
+                        toDBContext.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
+                        var toData = GetToWhData<payment_mode>(toWorkContext, list.Select(p => p.PAYMENT_MODE_ID).Distinct().ToArray(), GetPrpertyInfo<payment_mode>("PAYMENT_MODE_ID"));
+                        var operateResult = OrgnizationInsertUpdateData(list, toData, toWhId);
+                        if (operateResult.Item1.Any())
+                        {
+                            toCrud.BatchInsert(operateResult.Item1.ToArray());
+                        }
+                        foreach (var item in operateResult.Item2)
+                        {
+                            toCrud.Update(item);
+                        }
+                        toDBContext.Commit(true);
+                        itemResult.IS_OK = "Y";
+                        itemResult.DATA_ID = toWhId;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    itemResult.ERROR_MSG = $"仓库[{toWhId}]复制失败,失败原因:{ex.Message}".R();
+                    LogEx.LogInfo(($"[payment_mode]从仓库[{cuttentWhGid}]复制到{toWhId}异常:" + JsonConvert.SerializeObject(ex)).R());
+                }
+                result.Add(itemResult);
+            }
+            return result;
+        }
         /// <summary>
         /// Returns (inserts, updates). Changes the source entities it is given, so the list must
         /// not be reused for another warehouse without reloading.

@@ -158,10 +158,10 @@ namespace SCM.WMS7.Service.Common.WHCopy.MultiWhCopy
 
                     // A new type brings all of its active source details as inserts. Throws if
                     // existFromDetails is null.
-                    var existFromDetailsbyType = existFromDetails.Where<sys_code_detail>(p => p.SYS_CODE_TYPE == item.SYS_CODE_TYPE).ToList();
-                    if (existFromDetailsbyType != null && existFromDetailsbyType.Any())
+                    var existFromDetailsbyNewType = existFromDetails.Where<sys_code_detail>(p => p.SYS_CODE_TYPE == item.SYS_CODE_TYPE).ToList();
+                    if (existFromDetailsbyNewType != null && existFromDetailsbyNewType.Any())
                     {
-                        foreach (var d in existFromDetailsbyType)
+                        foreach (var d in existFromDetailsbyNewType)
                         {
                             d.CREATED_BY = this.LoginUser.UserID;
                             d.CREATED_DATE = DateTime.Now;

@@ -57,6 +57,11 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
         public decimal PackQty { get; set; }
         public string PackId { get; set; }
         public decimal ContainerVolumn { get; set; }
+        public string ContainerType { get; set; }
+        /// <summary>
+        /// The pick lines bundled into this task when a wave's picks are split into tasks.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Other.WavePickTaskReturn> details { get; set; } = new List<SCM.WMS7.DTO.Other.WavePickTaskReturn>();
         public UDFSettingDTO Udf { get; set; }
         public string GroupKey { get; set; }
         /// <summary>

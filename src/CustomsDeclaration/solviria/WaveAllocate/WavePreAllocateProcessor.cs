@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate
         private SysCodeSetting sysCodeSetting;
         private List<shipping_preallocate_detail> details = new List<shipping_preallocate_detail>();
         private WavePreAllocatePrepareDataProcess prepareDataProcess;
+
+        public WavePreAllocateProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            nextNumberGenService = unity.Resolve<NextNumGenService>();
+            sysCodeSetting = new SysCodeSetting(unity);
+            ruleInfo = unity.Resolve<CacheRuleInfo>();
+            locationData = unity.Resolve<CacheLocationData>();
+        }
         private ISkuPackService skuPackService;
         private CacheRuleInfo ruleInfo;
         private CacheParterData parterData;

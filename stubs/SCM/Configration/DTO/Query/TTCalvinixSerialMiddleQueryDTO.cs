@@ -16,7 +16,7 @@ namespace SCM.Configration.DTO.Query
         public string ORDERCODE { get; set; }
         public string CODE { get; set; }
         public string NAME { get; set; }
-        public decimal? QTY { get; set; }
+        public decimal QTY { get; set; }
         public string UDF2 { get; set; }
         public string UDF3 { get; set; }
         public string UDF4 { get; set; }

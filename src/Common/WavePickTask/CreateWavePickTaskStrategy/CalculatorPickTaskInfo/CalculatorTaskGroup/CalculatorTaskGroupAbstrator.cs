@@ -481,5 +481,13 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         }
         #endregion
         #endregion
+
+        /// <summary>
+        /// A new key grouping the pick lines of one task (the task number is given when the task is saved).
+        /// </summary>
+        protected string GenerateTaskId()
+        {
+            return CommonMethod.GenerateGUID();
+        }
     }
 }
