@@ -119,6 +119,10 @@ namespace SCM.WMS7.Host
                     var resultProperty = task.GetType().GetProperty("Result");
                     result = target.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
                 }
+                // A method marked [UnitOfWork] saves the request's unit of work when it returns, as the
+                // framework's interception did.
+                if (Quantum.Framework.UnitOfWorkAttribute.IsUnitOfWork(target))
+                    ((Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>)context.RequestServices.GetService(typeof(Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>)))?.Commit();
                 await Write(context, StatusCodes.Status200OK, result);
             }
             catch (Exception ex)

@@ -26,7 +26,6 @@ using SCM.WMS7.Model;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Proxy.ApiClientEx;
 using SCM.WMS7.Service.Common;
-using SCM.WMS7.Service.Common.ApplicationService.Service.LoadIpPort;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.LogOperationService;
 using SCM.WMS7.Service.Common.Processor;

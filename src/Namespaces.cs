@@ -10210,7 +10210,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService.ObjectModel { }
 namespace SCM.WMS7.Service.Common.ApplicationService.Query { }
 namespace SCM.WMS7.Service.Common.ApplicationService.Resolve { }
 namespace SCM.WMS7.Service.Common.ApplicationService.Rule.AppExecuteBusinessRule { }
-namespace SCM.WMS7.Service.Common.ApplicationService.Service.LoadIpPort { }
 namespace SCM.WMS7.Service.Common.ApplicationService.ServiceContract { }
 namespace SCM.WMS7.Service.Common.ApplicationService.Shipping { }
 namespace SCM.WMS7.Service.Common.ApplicationService.ShippingPickDetailAppService { }

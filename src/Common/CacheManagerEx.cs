@@ -33,6 +33,14 @@ namespace SCM.WMS7.Service.Common
             this.unity = unity;
         }
 
+        /// <summary>
+        /// The cache manager over the work context of the current request.
+        /// </summary>
+        public static CacheManagerEx GetCurrentCacheManager()
+        {
+            return new CacheManagerEx(global::SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer());
+        }
+
         #region 用户授权
 
         public void SetUserLisense()

@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service.Common {
         /// BuildDTO and IsRegistered act on the owner and sku set here. A null or empty skuId makes
         /// BuildDTO return null.
         /// </summary>
-        public void RegisterSku(string ownerId, string skuId) {
+        public void RegisterSku(string ownerId, string skuId = null) {
             this.ownerId = ownerId;
             this.skuId = skuId;
         }

@@ -38,6 +38,31 @@ namespace SCM.WMS7.Service.Common
             public bool dsoq(ShippingStockupQuery s) => shippingorderids.Contains(s.SHIPPING_ORDER_ID);
         }
 
+        /// <summary>
+        /// The documents of the type (PK: shipping orders) that touch the locations the current
+        /// user is granted; null when area authorisation is off, i.e. no restriction. locList,
+        /// when given, is taken as the granted locations (zones outside the None level).
+        /// </summary>
+        public static List<string> ExecAddAuthAreaOrLocByOrderID(string type, WHConfigQueryDTO wh, IWmsWorkContext unity = null, List<string> AreaList = null, string execstep = null, List<string> locList = null, AreaAuthFilterLevel filterLevel = AreaAuthFilterLevel.None)
+        {
+            unity = unity ?? global::SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
+            if (!IsAreaAuthSwitchOn(unity))
+            {
+                return null;
+            }
+            var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            var sessionId = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
+            var locids = locList;
+            if (locids == null || locids.Count == 0)
+            {
+                locids = filterLevel == AreaAuthFilterLevel.None
+                    ? GetValidAuthorizationLocs(loginUser, sessionId, wh, false, unity, AreaList)
+                    : GetAuthorizationZones(loginUser, sessionId, wh, false, unity, AreaList);
+            }
+            string fieldName = null;
+            return OutRenturnMain(unity, unity.Resolve<UnitOfWork<scmwmsContext>>(), type, locids, loginUser?.UserID, ref fieldName, execstep, filterLevel);
+        }
+
         #region  获取单据
         /// <summary>
         /// 获取有权限的单据号

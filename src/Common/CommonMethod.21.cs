@@ -101,6 +101,112 @@ namespace SCM.WMS7.Service.Common
             return list;
         }
         /// <summary>
+        /// The owner's product, through the owner cache of the work context.
+        /// </summary>
+        public static sku GetSku(IWmsWorkContext unity, string ownerId, string skuId)
+        {
+            return unity.Resolve<CacheOwnerInfo>().GetSku(ownerId, skuId);
+        }
+
+        /// <summary>
+        /// The lot attribute fields of the product's lot template (lot_template_detail), narrowed
+        /// by the given conditions; empty when the product has no template.
+        /// </summary>
+        public static List<string> GetLotTemplateFields(IWmsWorkContext unity, string ownerId, string skuId, ef.QueryModel filter = null)
+        {
+            var templateId = GetSku(unity, ownerId, skuId)?.LOT_TEMPLATE_ID;
+            if (string.IsNullOrEmpty(templateId))
+                return new List<string>();
+            var query = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetQueryableByQuery<lot_template_detail>(n => n.LOT_TEMPLATE_ID == templateId, true);
+            if (filter != null)
+                query = query.Where(filter);
+            return query.Select(n => n.LOT_ATTR_FIELD).ToList();
+        }
+
+        /// <summary>
+        /// The setting row (owner_work_setting) of the code, for the owner when one is given.
+        /// </summary>
+        public static owner_work_setting GetSetting(string settingid, string ownerid = null, IWmsWorkContext unity = null)
+        {
+            return CacheMethod.GetSetting(settingid, ownerid, unity);
+        }
+
+        /// <summary>
+        /// Whether the value is filled (not null, empty, "N/A" or a zero/minimum value).
+        /// </summary>
+        public static bool IsPresence(string value)
+        {
+            return !CheckIsNull(value);
+        }
+
+        /// <summary>
+        /// The properties of T named in the list.
+        /// </summary>
+        public static PropertyInfo[] GetIncludeProperties<T>(T model, string[] names)
+        {
+            return typeof(T).GetProperties().Where(p => names.Contains(p.Name)).ToArray();
+        }
+
+        /// <summary>
+        /// The properties of T not named in the list.
+        /// </summary>
+        public static PropertyInfo[] GetExcludeProperties<T>(T model, string[] names)
+        {
+            return typeof(T).GetProperties().Where(p => !names.Contains(p.Name)).ToArray();
+        }
+
+        /// <summary>
+        /// Whether every one of the properties is empty on the model.
+        /// </summary>
+        public static bool IsEmty(object model, PropertyInfo[] properties)
+        {
+            return properties.All(p => CheckIsNull(Convert.ToString(p.GetValue(model))));
+        }
+
+        /// <summary>
+        /// Whether the two objects hold equal values in the properties; with onlyFilled, only the
+        /// properties filled on the first object are compared.
+        /// </summary>
+        public static bool Compare(object source, object target, PropertyInfo[] properties, bool onlyFilled)
+        {
+            foreach (var p in properties)
+            {
+                var value = Convert.ToString(p.GetValue(source));
+                if (onlyFilled && CheckIsNull(value))
+                    continue;
+                if (value != Convert.ToString(p.GetValue(target)))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The user the current request runs as.
+        /// </summary>
+        public static Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO GetLogicalLoginUser()
+        {
+            return UserContext.GetLoginUser();
+        }
+
+        /// <summary>
+        /// The name written to log rows for the current user (the user id when no name is set).
+        /// </summary>
+        public static string GetLogUserName()
+        {
+            var user = UserContext.GetLoginUser();
+            return string.IsNullOrEmpty(user?.UserName) ? user?.UserID : user.UserName;
+        }
+
+        /// <summary>
+        /// The object as JSON text.
+        /// </summary>
+        public static string SerializeObject(object obj)
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(obj);
+        }
+
+        /// <summary>
         /// Each known owner's id mapped to the owner whose products it uses (SKU_OWNER_ID, or the
         /// owner itself when none is set); unknown ids are left out.
         /// </summary>

@@ -30,6 +30,24 @@ namespace SCM.WMS7.Service.Common
     public class Utility
     {
         /// <summary>
+        /// All rows of T, kept in the cache under the warehouse and the cache name and read from
+        /// the database on first use.
+        /// </summary>
+        public static List<T> GetCacheData<T>(string cacheName, Quantum.Framework.IWmsWorkContext unity) where T : class
+        {
+            unity = unity ?? global::SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer();
+            var cache = Quantum.FrameWorkCore.Cache.CacheManager.GetCache();
+            var cacheKey = (CommonMethod.GetWh(unity)?.WH_GID ?? string.Empty) + cacheName.ToLower();
+            var data = cache.Get<List<T>>(cacheKey);
+            if (data == null)
+            {
+                data = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByQuery<T>(n => true, isNoTracking: true);
+                cache.Set(cacheKey, data);
+            }
+            return data;
+        }
+
+        /// <summary>
         /// Rewrites a property name from one naming to another (snake SHIPPING_ORDER_ID, Pascal
         /// ShippingOrderId).
         /// </summary>

@@ -178,6 +178,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 		private QueryModel _query;
 		private bool _isTaskQuery;
 		private bool _isAsyncPick;
+		private bool _isCheckNowUser;
 		private InboundCommonMethod _incommonMethod;
 		private OutboundFunction _outboundFunction;
 		private bool isUpdateWave;

@@ -83,6 +83,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWorkWrap;
 
         private AllocatedApiDTO _allocatedApiDto;
+        private string _orderId;
 
         private bool _isOverQty;
 

@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 sp.PageInfo.PageSize = 9999;
                 sp.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = "IS_ACTIVE", Method = QueryMethod.Equal, Value = "Y" });
                 sp.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = "TTID", Method = QueryMethod.Equal, Value = user.TTID });
-                List<SCM.RoleManage.DTO.WHConfigQueryDTO> whList = Contract.RoleManage.IService.Proxy.UserInfoServiceProxy.GetInstance().GetWHConfigData(sp);
+                List<SCM.RoleManage.DTO.WHConfigQueryDTO> whList = SCM.Contract.RoleManage.IService.Proxy.UserInfoServiceProxy.GetInstance().GetWHConfigData(sp);
                 SCM.WMS7.Service.Common.CommonMethod.CheckExtRight(user);
                 // The copy runs in the background and this method does not wait for it, so owner
                 // sync runs alongside it. The user and session id are captured first because the

@@ -77,6 +77,17 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
         #endregion
 
+        protected ThreeCarrierInterfaceAPIProxy(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            orderCache = new CacheShippingOrderRelatedData(repo, new SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>(unity, unitOfWork));
+            ownerInfoCache = new CacheOwnerInfo(unity);
+            parterCache = new CacheParterData(unity);
+            parseTemplateData = new ParseTemplateData();
+        }
+
         public ThreeCarrierInterfaceDTO Request
         {
             get

@@ -48,13 +48,13 @@ namespace FunctionStatusProxyService
         public string UniqueKey { get; set; }
 
         /// <summary>Lock lifetime in milliseconds, used by LockByTimeOut; unset means one minute.</summary>
-        public void SetExpireTime(int? expireTime)
+        public void SetExpireTime(int? expireTime = PerMinute)
         {
             this.expireTime = expireTime;
         }
 
         /// <summary>Only chooses which busy message is shown; the key is the same.</summary>
-        public void SetRelatedCondition(bool isRelatedCondition)
+        public void SetRelatedCondition(bool isRelatedCondition = true)
         {
             this.isRelatedCondition = isRelatedCondition;
         }
@@ -121,6 +121,13 @@ namespace FunctionStatusProxyService
                 throw new BusinessException(BusyMessage());
         }
 
+        /// <summary>Works in the given warehouse, then takes the lock as <see cref="Lock()"/> does.</summary>
+        public void Lock(string whId)
+        {
+            SetWhId(whId);
+            Lock();
+        }
+
         /// <summary>Takes the lock with the expire time as its lifetime, so it ends by itself.</summary>
         public void LockByTimeOut()
         {
@@ -181,7 +188,7 @@ namespace FunctionStatusProxyService
 
         public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null,
             LockCondition lockCondition = LockCondition.RetyThreeTimes, string skuId = null, string skuRelatedOrderId = null,
-            string otherInfoStr = null, object robj = null)
+            string otherInfoStr = null, object robj = null, string location = null)
         {
             var proxy = new QuantumLockManagerProxy(operation);
             proxy.lockedOrderId = orderId;
@@ -191,7 +198,9 @@ namespace FunctionStatusProxyService
             // The related order joins the key only when a SKU is given.
             if (!string.IsNullOrEmpty(proxy.lockedSkuId))
                 proxy.lockedSkuRelatedOrderId = skuRelatedOrderId;
-            proxy.lockOtherInfoStr = otherInfoStr;
+            // A location (pallet, SKU place) joins the key after the other info, so locks on different
+            // locations of one order do not wait for each other.
+            proxy.lockOtherInfoStr = string.IsNullOrEmpty(location) ? otherInfoStr : otherInfoStr + "@" + location;
             return proxy;
         }
 
@@ -222,17 +231,21 @@ namespace FunctionStatusProxyService
                 case LockCondition.RetryOneTimes:
                     return 3000;
                 case LockCondition.RetyThreeTimes:
+                case LockCondition.Global:
                     return 6000;
                 case LockCondition.RetryOneHundredMillisecond:
                     return 150;
                 case LockCondition.RetryPerSecond:
                     return PerSecond;
+                case LockCondition.Wait:
+                    // Waits as long as a holder may keep the lock.
+                    return ExpireMillisecondTime;
                 default:
                     return 0;
             }
         }
 
-        /// <summary>Locks the lines one by one, waiting up to three seconds each; false at the first that is busy.</summary>
+        /// <summary>Locks the lines one by one, waiting up to three seconds each (not at all for AnyOfList); false at the first that is busy.</summary>
         private bool LockGroup(Func<string, TimeSpan?, bool> take)
         {
             var started = DateTime.Now;
@@ -240,7 +253,7 @@ namespace FunctionStatusProxyService
             {
                 var lines = group.LineIds != null && group.LineIds.Count > 0 ? group.LineIds.Select(l => (decimal?)l).ToList() : new List<decimal?> { group.LineId };
                 foreach (var line in lines)
-                    if (!take(GetKey(group.OrderId, line, lockedSkuId), TimeSpan.FromMilliseconds(3000)))
+                    if (!take(GetKey(group.OrderId, line, lockedSkuId), TimeSpan.FromMilliseconds(condition == LockCondition.AnyOfList ? 0 : 3000)))
                         return false;
             }
             if ((DateTime.Now - started).TotalSeconds > 30)
@@ -272,6 +285,12 @@ namespace FunctionStatusProxyService
             RetryOneTimes = 2,
             RetryOneHundredMillisecond = 3,
             RetryPerSecond = 4,
+            /// <summary>Waits until the lock is free, up to the lock's lifetime.</summary>
+            Wait = 5,
+            /// <summary>Busy at once when any key of the list is held: no waiting.</summary>
+            AnyOfList = 6,
+            /// <summary>One lock of the operation for the whole warehouse (no order key); waits as RetyThreeTimes does.</summary>
+            Global = 7,
         }
 
         /// <summary>Operation names the files lock under.</summary>

@@ -660,6 +660,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             return true;
         }
 
+        /// <summary>Cache key (and atomic-lock name) of the manual move operation that is running.</summary>
+        private const string MoveManualProcessingDescr = "MoveManualProcessingDescr";
+
         /// <summary>
         /// 并发的错误
         /// </summary>
@@ -1470,7 +1473,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var lockManager = QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("InvMoveReceiveTask");
             try
             {
-                lockManager.SetWhId(CommonMethod.GetWhGid(taskUnity));
+                lockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var guid in guids)
                 {
                     lockManager.Init(guid);
@@ -1500,7 +1503,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var lockManager = QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("InvMoveConfirm");
             try
             {
-                lockManager.SetWhId(CommonMethod.GetWhGid(taskUnity));
+                lockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var moveId in moveIds)
                 {
                     lockManager.Init(moveId);
@@ -1508,7 +1511,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
 
                 UnitOfWorkWrap.ProhibitCommit();
-                var relatedData = taskUnity.Resolve<CacheInvMoveRelatedData>();
+                var relatedData = Unity.Resolve<CacheInvMoveRelatedData>();
                 // Requires SetGenerateProcess(IGeneratePickProcess) beforehand. The data is keyed
                 // by pick detail and grouped by MOVE_ID below.
                 var processData = generateProcess.GetProcessData();
@@ -1552,7 +1555,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var lockManager = QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("InvMoveAllocateAndConfirm");
             try
             {
-                lockManager.SetWhId(CommonMethod.GetWhGid(taskUnity));
+                lockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 foreach (var moveId in moveIds)
                 {
                     // Locks each order together with the SKU, matching the SKU filter applied to
@@ -1606,7 +1609,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var lockManager = QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("DeleteInvMoveDetail", moveId);
             try
             {
-                lockManager.SetWhId(CommonMethod.GetWhGid(taskUnity));
+                lockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 lockManager.Lock();
 
                 var retList = new List<SyncResult>();
@@ -1792,7 +1795,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var relatedData = Unity.Resolve<CacheInvMoveRelatedData>();
             using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("InvMoveAllocateAndConfirm", moveId))
             {
-                lockManager.SetWhId(CommonMethod.GetWhGid(taskUnity));
+                lockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 lockManager.Lock();
 
                 UnitOfWorkWrap.ProhibitCommit();

@@ -5,6 +5,7 @@ using System.Linq;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
@@ -430,7 +431,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var orders = repo.GetQueryableByQuery<maintenance_order>(n => planIds.Contains(n.MAINTENANCE_PLAN_ID) && ownerIds.Contains(n.OWNER_ID));
             // Keeps one order per plan and owner pair, the one with the highest
             // MAINTENANCE_ORDER_ID.
-            var ids = orders.GroupBy(n => new { n.MAINTENANCE_PLAN_ID, n.OWNER_ID }, n => n.MAINTENANCE_ORDER_ID).Select(n => n.Max(m => m.MAINTENANCE_ORDER_ID)).ToList();
+            var ids = orders.GroupBy(n => new { n.MAINTENANCE_PLAN_ID, n.OWNER_ID }, n => n.MAINTENANCE_ORDER_ID).Select(n => n.Max()).ToList();
             return repo.GetByQuery<maintenance_order>(n => ids.Contains(n.MAINTENANCE_ORDER_ID), true, false);
         }
 

@@ -444,7 +444,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     cacheShippingOrderRelatedData.Fill(milShippingOrderIds, orders, new List<shipping_process>(), new List<shipping_process_list>(), details,
                         null, null, null, null, null, pickList, null,
                         detailFilter: n => lineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC),
-                        pickDetailsExpression: n => pickIds.Contains(n.PICK_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                        pickFilter: n => pickIds.Contains(n.PICK_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC));
                     if (!details.Any())
                     {
                         throw new BusinessException("没有需要处理的订单明细数据");

@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     {
                         // Only the first suggested location is used. An empty one fails this
                         // detail, which is recorded with its line number, and the loop goes on.
-                        var suggestLocs = inboundFunction.CalcPutawaySuggestLoc(detail).FirstOrDefault();
+                        var suggestLocs = inboundFunction.CalcPutawaySuggestLoc(detail, 1).FirstOrDefault();
                         if (string.IsNullOrEmpty(suggestLocs))
                         {
                             throw new BusinessException("建议货位为空");
@@ -320,7 +320,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     //参数option设置部分
                     processService.SetOption(new PutawayOption { IsSplit = true, ToLpnId = toLpnId });
                     //特殊数据传参
-                    processService.SetParam(new PutawayDetailQueryDTO { LPN_ID = lpnId, SKU_ID = skuId, PUTAWAY_QTY = qty }, receiptIds: receiptIds, loc: loc);
+                    processService.SetParam(new PutawayDetailQueryDTO { LPN_ID = lpnId, SKU_ID = skuId, PUTAWAY_QTY = qty }, receiptIds: receiptIds, toLoc: loc);
                     //调用处理方式
                     processService.PutawayConfirm();
                     // PutawayTaskDetails is read only after PutawayConfirm has run.

@@ -77,7 +77,7 @@ public class ShippingEquipmentDetailAppService : AppServiceBase
     /// </summary>
     public void UpdateShippingEquipmentStatus(List<string> equipmentNos)
     {
-        var qLockManager = QuantumLockManagerProxy.GetQuantumLockManager<ShippingEquipmentDetailOperationDesc>("UpdateShippingEquipmentStatus", condition: QuantumLockManagerProxy.LockCondition.AnyOfList);
+        var qLockManager = QuantumLockManagerProxy.GetQuantumLockManager<ShippingEquipmentDetailOperationDesc>("UpdateShippingEquipmentStatus", lockCondition: QuantumLockManagerProxy.LockCondition.AnyOfList);
         try
         {
             var whGid = CommonMethod.GetWhGid(unity);

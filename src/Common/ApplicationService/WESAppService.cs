@@ -2,6 +2,7 @@ using Autofac.Features.Indexed;
 using FunctionStatusProxyService;
 using Newtonsoft.Json;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
@@ -286,6 +287,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         #endregion
 
         #region 消息
+        /// <summary>The request's message tool (scoped, so each call gets the same one).</summary>
+        private MessageTool MessageTool => Unity.Resolve<MessageTool>();
+
         private void SaveMessage(DeviceTaskMessageDTO data, StandardPostEventCode code, string secondGroup = "")
         {
             MessageTool.RegisterStandardPostEventCode(code);

@@ -50,6 +50,25 @@ namespace SCM.WMS7.Service.Common.LocStrategy
         {
             this.locModel = locModel;
         }
+
+        private string invsLoc;
+        private List<vinventory> invs;
+        /// <summary>
+        /// The stock now held at the location being checked, read once per location.
+        /// </summary>
+        protected List<vinventory> Invs
+        {
+            get
+            {
+                var loc = locModel?.LOC ?? locStrategyData?.Loc;
+                if (invs == null || invsLoc != loc)
+                {
+                    invsLoc = loc;
+                    invs = repo.GetByQuery<vinventory>(n => n.LOC == loc && n.INV_QTY > 0, isNoTracking: true);
+                }
+                return invs;
+            }
+        }
         /// <summary>
         /// 设置业务类型
         /// </summary>

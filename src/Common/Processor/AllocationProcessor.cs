@@ -480,6 +480,58 @@ namespace SCM.WMS7.Service.Common.Processor
 
         }
 
+        /// <summary>
+        /// Allocates the registered order line with the given pick rows: each row becomes a
+        /// shipping_pick_detail, its inventory is allocated, and the line and the order take the
+        /// allocated quantity. An empty list allocates nothing and only runs the checks.
+        /// </summary>
+        public void ManualExceute(List<ShippingPickDetailQueryDTO> picks)
+        {
+            CheckExist();
+            _pickDetails = new List<shipping_pick_detail>();
+            var seqNo = 1m;
+            foreach (var item in picks ?? new List<ShippingPickDetailQueryDTO>())
+            {
+                var pick = WmsAutoMapper.Mapper.Map<ShippingPickDetailQueryDTO, shipping_pick_detail>(item);
+                pick.WH_ID = pick.WH_ID ?? _detail.WH_ID;
+                pick.SHIPPING_ORDER_ID = _detail.SHIPPING_ORDER_ID;
+                pick.ORDER_LINE_ID = _detail.LINE_ID;
+                pick.ORDER_STATUS_SC = OrderStatus.New;
+                pick.PICKED_QTY = 0;
+                pick.REVIEWED_QTY = 0;
+                pick.SHIPPED_QTY = 0;
+                pick.EDI_SYNC_FLG = "N";
+                pick.SEQ_NO = seqNo++;
+                pick.TO_LOC = string.IsNullOrEmpty(pick.TO_LOC) ? aiqi.GetPickToLoc(pick.LOC, aiqh, false) : pick.TO_LOC;
+                pick.TO_LPN_ID = pick.TO_LPN_ID ?? pick.LPN_ID;
+                pick.TO_CASE_ID = pick.TO_CASE_ID ?? pick.CASE_ID;
+                if (string.IsNullOrEmpty(pick.PICK_ID))
+                {
+                    pick.PICK_ID = _nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL");
+                }
+                AutoFillModelData(pick);
+                SetDefaultValue(pick);
+                CommonMethod.ConvertNULL(pick, true);
+                UpdateInventory(aiqn, item);
+                _pickDetails.Add(pick);
+            }
+            if (_pickDetails.Count > 0)
+            {
+                aiql.DataContext.shipping_pick_detail.AddRange(_pickDetails);
+                UpdateDetail(_pickDetails);
+            }
+            CheckExceedDeliver();
+            CheckSkuExceed();
+            if (_isUpdateOrder)
+            {
+                UpdateOrder(true);
+            }
+            if (_isAutoCommit)
+            {
+                aiql.Commit();
+            }
+        }
+
         public void DetialExceute()
         {
             this.IsForward = false;

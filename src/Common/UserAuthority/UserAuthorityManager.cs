@@ -92,6 +92,33 @@ namespace SCM.WMS7.Service.Common.UserAuthority
             AddLocAuthorityMain(Field, locIds);
         }
 
+        /// <summary>
+        /// Adds, as a condition on the field, the ids among locIds (every granted one when none is
+        /// given) that the user is granted at the manager's filter level; when none of them is
+        /// granted the authority is marked invalid.
+        /// </summary>
+        private void AddLocAuthorityMain(string field, params string[] locIds)
+        {
+            if (!IsTurnOn)
+                return;
+            if (locAuthority == null)
+            {
+                locAuthority = new LocUserAuthority(unity);
+                locAuthority.SetAreaAuthFilterLevel(FilterLevel);
+            }
+            var granted = locAuthority.GetAuthority(locIds);
+            if (granted == null)
+            {
+                hasInvaildAuthority = true;
+                authorities.Add(invaildAuthority);
+            }
+            else if (locAuthority.HasAuthority)
+            {
+                authorities.Add(new ConditionItem { Field = field, Method = QueryMethod.In, Value = granted.ToArray() });
+            }
+            lastAuthorities = new List<ConditionItem>(authorities);
+        }
+
 
         /// <summary>
         /// 把用户权限添加到query里

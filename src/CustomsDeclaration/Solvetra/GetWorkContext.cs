@@ -245,6 +245,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
 
 
         /// <summary>
+        /// Loads the SKU, its rule and its UDF row for the owner and SKU set by InitParam.
+        /// </summary>
+        void InitSkuInfo()
+        {
+            _sku = _ownerInfo.GetSku(_ownerId, _skuId, false);
+            _skuRule = _ownerInfo.GetSkuRule(_ownerId, _skuId);
+            _skuUdf = _ownerInfo.GetSkuUdf(_ownerId, _skuId);
+        }
+
+        /// <summary>
+        /// Stock rows held on the current location.
+        /// </summary>
+        protected List<SCM.WMS7.Model.Models.inv_lot_loc_lpn_case> GetInventies()
+        {
+            var loc = _loctionModel.LOC;
+            return _repo.GetByQuery<SCM.WMS7.Model.Models.inv_lot_loc_lpn_case>(n => n.LOC == loc && n.INV_QTY > 0, true, true);
+        }
+
+        /// <summary>
         /// Current stock is summed per "owner|sku" key; the result is empty when nothing is held.
         /// </summary>
         protected Dictionary<string, decimal> InvQty()

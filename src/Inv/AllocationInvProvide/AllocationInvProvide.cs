@@ -38,7 +38,7 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
         /// </summary>
         private readonly string skuIdPlaceholder;
         /// <summary>
-        /// Assigned outside the shown code; this class never reads it directly.
+        /// Set by the constructor; used to resolve the rotation rule service.
         /// </summary>
         private IWmsWorkContext unity;
         private UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitofWork;
@@ -75,6 +75,16 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
         /// 库存条件附加方式使用or或新的分组 目前主要用于销售以及可出库计算，条件存在两个及以上需要组合的字段是才有or（目前只考虑两个字段）
         /// </summary>
         public bool IsUseOrNewGroup { get; set; }
+        public AllocationInvProvide(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.ruleInfo = unity.Resolve<CacheRuleInfo>();
+            this.invUsedService = unity.Resolve<IInvUsedService>();
+            this.sqlWhere = new StringBuilder();
+            this.skuIdPlaceholder = Guid.NewGuid().ToString("N");
+        }
         #region method
         #region private
         /// <summary>
@@ -106,6 +116,30 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
         public void SetAllSku()
         {
             this.isAllSku = true;
+        }
+        /// <summary>
+        /// Orders the stock by the active rows of the rotation rule, then by appendSort.
+        /// </summary>
+        public IAllocationInvProvide SetRotationRuleId(string rotationRuleId, List<Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo> appendSort = null)
+        {
+            var sorts = new List<string>();
+            if (!string.IsNullOrEmpty(rotationRuleId))
+            {
+                var details = this.ruleInfo.GetRatationRuleDetails(rotationRuleId).Where(n => n.IS_ACTIVE == "Y").OrderBy(o => o.EXECUTE_SEQ_NO).ToList();
+                var rotationSql = string.Join(",", details.Select(s => s.TABLE_NAME + "." + s.ROTATION_FIELD + " " + s.SORT_MODE_SC));
+                var joinStr = this.joinTable ?? string.Empty;
+                this.unity.Resolve<SCM.WMS7.Service.IService.IRotationRuleService>().ConvertRotatioinTable(details, ref joinStr, ref rotationSql);
+                this.joinTable = joinStr;
+                rotationSql = rotationSql.Replace("INV_LOT_LOC_LPN_CASE.AVAILABLE_QTY", "(INV_LOT_LOC_LPN_CASE.INV_QTY - INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY - INV_LOT_LOC_LPN_CASE.PICKED_QTY - INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY - INV_LOT_LOC_LPN_CASE.HOLD_QTY - INV_LOT_LOC_LPN_CASE.TAKEUP_QTY)");
+                if (!string.IsNullOrEmpty(rotationSql)) sorts.Add(rotationSql);
+            }
+            if (appendSort != null)
+            {
+                sorts.AddRange(appendSort.Where(n => !string.IsNullOrEmpty(n.SortField)).Select(n => (n.SortField + " " + n.SortDirection).Trim()));
+            }
+            this.orderBy = sorts.Count > 0 ? "ORDER BY " + string.Join(",", sorts) : null;
+            this.sql = null;
+            return this;
         }
         /// <summary>
         /// 设置库存条件

@@ -18,7 +18,7 @@ namespace SCM.WMS7.DTO.Api
         public MultiPlatformEditDTO MultiPlatformEditDto { get; set; }
         public string PRINT_ID { get; set; }
         public string PackingDetail { get; set; }
-        public List<object> PackingDetailList { get; set; }
+        public List<SCM.WMS7.DTO.Query.ShippingPackingDetailListQueryDTO> PackingDetailList { get; set; }
         public string ProductAttrsJson { get; set; }
         public string ReportValueInfo { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class passage
     {
         public decimal PASSAGE_ID { get; set; }
+        public decimal? PUTAWAY_BUFFER_QTY { get; set; }
         public string PUTAWAY_PORT_LOC { get; set; }
         public string PUTDOWN_PORT_LOC { get; set; }
         public string STATUS { get; set; }

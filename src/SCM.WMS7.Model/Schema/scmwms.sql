@@ -6322,6 +6322,7 @@ CREATE TABLE IF NOT EXISTS `palletized_rule` (
 
 CREATE TABLE IF NOT EXISTS `passage` (
   `PASSAGE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `PUTAWAY_BUFFER_QTY` decimal(18,6) NULL,
   `PUTAWAY_PORT_LOC` varchar(64) NULL,
   `PUTDOWN_PORT_LOC` varchar(64) NULL,
   `STATUS` varchar(64) NULL,

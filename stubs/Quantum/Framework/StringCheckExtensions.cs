@@ -1,5 +1,5 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: the string
-// checks that guard clauses use ("x".IsNotNullOrEmpty(), "x".IsNullOrEmpty()).
+// checks that guard clauses use ("x".IsNotNullOrEmpty(), "x".IsNullOrEmpty(), "x".IsNullOrWhiteSpace()).
 namespace Quantum.Framework
 {
     public static class StringCheckExtensions
@@ -12,6 +12,11 @@ namespace Quantum.Framework
         public static bool IsNullOrEmpty(this string value)
         {
             return string.IsNullOrEmpty(value);
+        }
+
+        public static bool IsNullOrWhiteSpace(this string value)
+        {
+            return string.IsNullOrWhiteSpace(value);
         }
     }
 }

@@ -26,6 +26,15 @@ namespace SCM.RoleManage.DTO
             }
         }
 
+        /// <summary>
+        /// The warehouse as the id the string overloads take (its suite-wide WH_GID, which they look the
+        /// configuration up by); null for no warehouse.
+        /// </summary>
+        public static implicit operator string(WHConfigQueryDTO wh)
+        {
+            return wh?.WH_GID;
+        }
+
         /// <summary>Whether stock of a locked lot is kept from use ("Lock"); null when the warehouse does not say.</summary>
         public string WH_IS_USE_LOT_LOCK { get; set; }
         public bool MQ_SWITCH { get; set; }
