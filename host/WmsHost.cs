@@ -57,6 +57,9 @@ namespace SCM.WMS7.Host
                 container.RegisterType<SCM.StandIns.SuiteSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuiteAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
+                container.RegisterType<SCM.StandIns.ConfigrationBaseInfoService>().As<SCM.Configration.Service.Interface.IBaseInfoService>().SingleInstance();
+                container.RegisterType<SCM.StandIns.EAPHandlerService595>().As<SCM.EAP.ServiceContract.Service.Interface.IEAPHandlerService595>().SingleInstance();
+                container.RegisterType<SCM.TMS7.Service.TMS7Service>().AsSelf().SingleInstance();
                 // The warehouse database of the request's unit of work, which BillingService resolves.
                 container.RegisterType<SCM.WMS7.DTO.Interface.DbFactory>().As<SCM.WMS7.DTO.Interface.IDbFactory>().InstancePerLifetimeScope();
                 if (containerRegisters.Length == 0)

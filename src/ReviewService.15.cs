@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service
         /// lists set here. noProcessStatus defines which order line statuses count as not
         /// reviewable.
         /// </summary>
-        private void Init(ShippingReviewApiEditDTO dto, string group)
+        private void Init(ShippingReviewApiEditDTO dto, string group = null)
         {
             _requestDto = dto;
             noProcessStatus = new List<int> { CommonStatus.Closed, CommonStatus.Cancelled };

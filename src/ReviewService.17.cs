@@ -330,7 +330,7 @@ namespace SCM.WMS7.Service
         }
 
 
-        public static void SendMessage(IWmsWorkContext unity)
+        public void SendMessage(IWmsWorkContext unity)
         {
             // Fire-and-forget: the display message is sent on a background task, and this method
             // does not wait for it to finish.

@@ -226,7 +226,7 @@ namespace SCM.WMS7.Service
             var useNewWay = setting != null && "Y".Equals(setting.VALUE);
             List<SyncResult> rt = null;//返回结果
             //以这个key为锁，保证在3600000毫秒内所有波次备货数据有强一致性
-            using var lck = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(key: "WaveStockup");
+            using var lck = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "WaveStockup");
             lck.SetWhId(CommonMethod.GetWhGid(this._unity));
             // The lock is keyed "WaveStockup" and scoped to the current warehouse by SetWhId, so
             // preparation in different warehouses does not block itself. 3600000 ms is one hour,

@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="businessType">业务类型</param>
         /// <param name="locStrategyData">库位策略数据</param>
         /// <param name="nowOrderLocStrategyDatas">当前单据的库位策略数据</param>
-        void LocValidateCheck(string loc, LocStrategyOperationType operationType, LocStrategyBusinessType businessType, LocStrategyData locStrategyData, List<LocStrategyData> nowOrderLocStrategyDatas);
+        void LocValidateCheck(string loc, LocStrategyOperationType operationType, LocStrategyBusinessType businessType, LocStrategyData locStrategyData, List<LocStrategyData> nowOrderLocStrategyDatas = null);
 
         /// <summary>
         /// 校验库位是否有未完成任务，如果有则不能操作

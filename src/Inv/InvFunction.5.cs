@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.Inv
             var invTransRecord = unity.Resolve<InvTransRecord>();
             var nnService = unity.Resolve<NextNumGenService>();
             var _service = unity.Resolve<InvHoldService>();
-            string user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            var user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
             string userssid = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
 
             //检查当前状态能否UnHold

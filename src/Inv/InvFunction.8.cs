@@ -189,7 +189,7 @@ namespace SCM.WMS7.Service.Inv
         /// Identity and audit columns in the exclusion list are never compared. It returns false on
         /// the first differing attribute and true when none differ.
         /// </summary>
-        public bool CheckFromAndToValue<T1, T2>(T1 fromModel, T2 toModel, string fromprefixstr, string tofromprefixstr)
+        public bool CheckFromAndToValue<T1, T2>(T1 fromModel, T2 toModel, string fromprefixstr = "FROM_", string tofromprefixstr = "TO_")
         {
             List<PropertyInfo> al = typeof(LotAttributeQueryDTO).GetProperties().ToList();
             List<PropertyInfo> fromInfo = typeof(T1).GetProperties().ToList();

@@ -2427,7 +2427,7 @@ namespace SCM.WMS7.Service.Inv
             {
                 repo.Update(order);
             }
-            Operation(Operation.NewDetail);
+            Operation(OperationLog.Operation.NewDetail);
             // These lines are exposed through InsertDetails after the commit.
             newDetails = addList;
             unitofWorkWrap.Insert(addList);

@@ -1717,7 +1717,7 @@ namespace SCM.WMS7.Service.LocationManage
         /// <param name="locStrategyData">货位分配策略参数</param>
         /// <param name="nowOrderLocStrategyDatas">当前分配货位列表，需要将当前订单之前已经分配过的货位和明细封装传入,在ms表中取数据</param>
         public void LocValidateCheck(string loc, LocStrategyOperationType operationType, LocStrategyBusinessType businessType,
-            LocStrategyData locStrategyData, List<LocStrategyData> nowOrderLocStrategyDatas)
+            LocStrategyData locStrategyData, List<LocStrategyData> nowOrderLocStrategyDatas = null)
         {
             // The location must be active and in OK status (unless the options skip the status
             // check) before any placement-rule validator runs.

@@ -44,6 +44,11 @@ namespace SCM.WMS7.Service.Outbound
         {
             this._unity = unity;
         }
+        /// <summary>Resolves a service from the work context this instance was made with.</summary>
+        public T Resolve<T>()
+        {
+            return _unity.Resolve<T>();
+        }
         public void SetIsWriteOperation(bool isWriteOperation)
         {
             this._isWriteOperation = isWriteOperation;

@@ -316,6 +316,21 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 更新分布流程: the order header as given (and its lines when given) stand for the stored
+        /// rows; the rest is read through repo.
+        /// </summary>
+        public void UpdateShippingOrderProcess(shipping_order order, IWmsWorkContext unity, CrudRepositoryBase repo = null, List<int> steps = null, List<shipping_order_detail> details = null)
+        {
+            var relatedData = new CacheShippingOrderRelatedData(repo ?? unity.Resolve<CrudRepositoryBase>(), new UnitOfWorkWrap<scmwmsContext>(unity));
+            relatedData.Register(order);
+            if (details != null)
+            {
+                relatedData.Fill(new List<string> { order.SHIPPING_ORDER_ID }, new List<shipping_order> { order }, details: details);
+            }
+            UpdateShippingOrderProcess(unity, relatedData, steps);
+        }
+
+        /// <summary>
         /// 更新分布流程 手持
         /// </summary>
         /// <param name="unity">unity</param>

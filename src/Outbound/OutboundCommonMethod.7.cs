@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service.Outbound
 
             // Any step name not listed below, including "Preallocate" itself, is treated as
             // Preallocate when the strategy validations are built.
-            OrderOptionStep stepType = OrderOptionStep.Preallocate;
+            int stepType = OrderOptionStep.Preallocate;
             switch (execstep)
             {
                 case "Stockup":
@@ -279,6 +279,29 @@ namespace SCM.WMS7.Service.Outbound
                 #endregion
             }
             return stBody;
+        }
+
+        /// <summary>
+        /// The owner's outbound validation rule detail of type "Before" + execstep that applies to
+        /// the detail line; without a line the first such rule detail is used. Null when none.
+        /// </summary>
+        public validation_ot_rule_detail GetValidationOTRule(IWmsWorkContext unity, string ownerId, string execstep, shipping_order_detail detaildata)
+        {
+            var reader = unity.Resolve<CrudRepositoryBase>();
+            var ownerModel = reader.GetByID<Model.Models.owner>(ownerId);
+            if (ownerModel == null || string.IsNullOrEmpty(ownerModel.VALIDATION_OT_RULE_ID))
+                return null;
+            var otRules = CacheMethod.GetValidationOtRuleDetail(ownerModel.VALIDATION_OT_RULE_ID, unity)?
+                .Where(f => f.VALIDATION_OT_TYPE_SC == "Before" + execstep).ToList();
+            if (otRules == null || otRules.Count == 0)
+                return null;
+            if (detaildata == null)
+                return otRules.FirstOrDefault();
+            var orderDto = new ShippingOrderEditDTO();
+            WmsAutoMapper.Mapper.Map(reader.GetByID<shipping_order>(detaildata.SHIPPING_ORDER_ID), orderDto);
+            var skuOwnerId = string.IsNullOrEmpty(detaildata.SKU_OWNER_ID) ? detaildata.OWNER_ID : detaildata.SKU_OWNER_ID;
+            var skuModel = reader.GetByID<sku>(skuOwnerId, detaildata.SKU_ID);
+            return ValidationOtOrderAndSkuFilter(unity, otRules, orderDto, skuModel, detaildata);
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.Outbound
         /// <param name="orderid">orderid</param>
         /// <param name="execstep">execstep</param>
         /// <param name="IsForward">IsForward</param>
-        public void CheckShippingOrderStatus(IWmsWorkContext unity, string orderid, int execstep, bool IsForward = false, bool IsCheckComplete = true, List<shipping_process_list> shippingprocessList = null, bool IsCheckExec = true, CacheSysSetting cacheSysSetting = null, ShippingOrderRelatedData relatedData = null, bool isCancelAllowNextPartProcess = true)
+        public void CheckShippingOrderStatus(IWmsWorkContext unity, string orderid, int execstep, bool IsForward = false, bool IsCheckComplete = true, List<shipping_process_list> shippingprocessList = null, bool isCheckExec = true, CacheSysSetting cacheSysSetting = null, ShippingOrderRelatedData relatedData = null, bool isCancelAllowNextPartProcess = true)
         {
             // The null test is already covered by IsNullOrWhiteSpace. Either way, an empty or
             // blank id is rejected before any data is loaded.
@@ -81,9 +81,9 @@ namespace SCM.WMS7.Service.Outbound
                 // A cancelled order is checked before the already-shipped check. So a cancelled
                 // order fails with the cancel message even when shipping is already complete.
                 CheckCancelOrderCanShipping(smodel, shippingprocessList);
-                // IsCheckExec false lets a step that is already Complete be run again, for example
+                // isCheckExec false lets a step that is already Complete be run again, for example
                 // a repeated confirm.
-                if (IsCheckExec && nowstatusModel.PROCESS_STATUS == ProcessStatus.Complete)
+                if (isCheckExec && nowstatusModel.PROCESS_STATUS == ProcessStatus.Complete)
                 {
                     throw new BusinessException(string.Format("Outbound_000234".R(), nowstatusModel.EXECUTE_OPSTEP_DESCR.R(), nowstatusModel?.EXECUTE_OPSTEP_DESCR.R()));
                 }
@@ -183,7 +183,7 @@ namespace SCM.WMS7.Service.Outbound
                 {
                     throw new BusinessException("Outbound_000233".R(), "FLOW000002");
                 }
-                if (IsCheckExec && nowstatusModel.PROCESS_STATUS == ProcessStatus.Complete)
+                if (isCheckExec && nowstatusModel.PROCESS_STATUS == ProcessStatus.Complete)
                 {
                     throw new BusinessException(string.Format("Outbound_000234".R(), nowstatusModel.EXECUTE_OPSTEP_DESCR.R(), nowstatusModel?.EXECUTE_OPSTEP_DESCR.R()), "FLOW000001");
                 }
@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service.Outbound
                 {
                     throw new BusinessException("Outbound_000233".R(), "FLOW000002");
                 }
-                if (IsCheckExec && nowstatusModel.PROCESS_STATUS == ProcessStatus.Complete)
+                if (isCheckExec && nowstatusModel.PROCESS_STATUS == ProcessStatus.Complete)
                 {
                     throw new BusinessException(string.Format("Outbound_000234".R(), nowstatusModel.EXECUTE_OPSTEP_DESCR.R(), nowstatusModel?.EXECUTE_OPSTEP_DESCR.R()), "FLOW000001");
                 }

@@ -88,6 +88,15 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             parseTemplateData = new ParseTemplateData();
         }
 
+        /// <summary>
+        /// Print data for a carrier's customised print area; null (no such area) unless a carrier
+        /// overrides it.
+        /// </summary>
+        protected virtual CustomizeAreaPrintInfo GetCustomizeAreaPrintInfo()
+        {
+            return null;
+        }
+
         public ThreeCarrierInterfaceDTO Request
         {
             get

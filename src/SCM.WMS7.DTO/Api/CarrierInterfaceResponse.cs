@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string CarrierInterfaceId { get; set; }
         public string CustomArea { get; set; }
-        public bool CustomizePrintInfo { get; set; }
+        public CustomizeAreaPrintInfo CustomizePrintInfo { get; set; }
         public PrintInfo Print { get; set; }
         public string PrintInfo { get; set; }
         public string PrintTemplateInfo { get; set; }

@@ -17,10 +17,10 @@ namespace SCM.WMS7.DTO.Api
         public bool IsUpdateWayBillInfo { get; set; }
         public MultiPlatformEditDTO MultiPlatformEditDto { get; set; }
         public string PRINT_ID { get; set; }
-        public string PackingDetail { get; set; }
+        public SCM.WMS7.DTO.Query.ShippingPackingDetailQueryDTO PackingDetail { get; set; }
         public List<SCM.WMS7.DTO.Query.ShippingPackingDetailListQueryDTO> PackingDetailList { get; set; }
         public string ProductAttrsJson { get; set; }
-        public string ReportValueInfo { get; set; }
+        public UDFSettingDTO ReportValueInfo { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_PACKING_ID { get; set; }
         public List<global::SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO> ShippingDetailList { get; set; }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.BillDto
         public DateTime? ExpireDate { get; set; }
         public string ExternalLot { get; set; }
         public string FactoryCode { get; set; }
-        public string GrossWgt { get; set; }
+        public decimal GrossWgt { get; set; }
         public string Guid { get; set; }
         public string KeyLot { get; set; }
         public decimal? LineId { get; set; }

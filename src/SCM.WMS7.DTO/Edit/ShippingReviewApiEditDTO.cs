@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PICK_ID { get; set; }
-        public decimal? REVIEWED_QTY { get; set; }
+        public decimal REVIEWED_QTY { get; set; }
         public decimal? SERIAL_LOAD_QTY { get; set; }
         public string SERIAL_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

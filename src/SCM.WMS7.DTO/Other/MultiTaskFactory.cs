@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Other
     /// </summary>
     public static class MultiTaskFactory
     {
-        public static List<TOut> GetResult<TIn, TOut>(IEnumerable<TIn> items, Func<TIn, int, IEnumerable<TOut>> func,
+        public static List<TOut> GetResult<TIn, TOut>(this IEnumerable<TIn> items, Func<TIn, int, IEnumerable<TOut>> func,
             Func<TIn, global::System.Exception, IEnumerable<TOut>> onError = null)
         {
             var list = items?.ToList() ?? new List<TIn>();

@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public string RELEASE_STATUS { get; set; }
         public string RELEASE_STATUS_CODE { get; set; }
         public decimal? STOCKUP_CASE { get; set; }
-        public int STOCKUP_LNUM { get; set; }
+        public decimal STOCKUP_LNUM { get; set; }
         public decimal? STOCKUP_VOL { get; set; }
         public decimal? STOCKUP_WGT { get; set; }
         public decimal? TARE3 { get; set; }

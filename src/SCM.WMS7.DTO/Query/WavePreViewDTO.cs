@@ -13,8 +13,12 @@ namespace SCM.WMS7.DTO.Query
         public string WAVE_ID { get; set; }
         public string WH_ID { get; set; }
         public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }
+        public decimal TOTAL_ALLOCATED_QTY { get; set; }
         public decimal TOTAL_GROSS_WGT { get; set; }
         public decimal TOTAL_ORDER_QTY { get; set; }
+        public decimal TOTAL_PICKED_QTY { get; set; }
+        public decimal TOTAL_REVIEWED_QTY { get; set; }
+        public decimal TOTAL_SHIPPED_QTY { get; set; }
         public decimal TOTAL_VOLUME { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? QTY_LIMIT { get; set; }
         public decimal TARE_WGT { get; set; }
         public decimal USE_SEQ { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public decimal? VOLUME_LIMIT { get; set; }
         public decimal WEIGHT_FACTOR { get; set; }
         public decimal? WEIGHT_LIMIT { get; set; }

@@ -10,6 +10,8 @@ namespace SCM.WMS7.Model.Models
     [Table("inv_lot_loc_lpn_case")]
     public partial class inv_lot_loc_lpn_case
     {
+        public string INV_ATTR { get; set; }
+        public string STATUS_SC { get; set; }
         public decimal ALLOCATED_QTY { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public int BATCH { get; set; }

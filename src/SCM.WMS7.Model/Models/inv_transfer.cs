@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("inv_transfer")]
     public partial class inv_transfer
     {
+        public string ORDER_CLOSE_REASON { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string EXTERNAL_TRANSFER_ID { get; set; }

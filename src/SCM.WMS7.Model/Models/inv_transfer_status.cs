@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("inv_transfer_status")]
     public partial class inv_transfer_status
     {
+        public string CREATED_BY { get; set; }
         public string EXECUTE_BY { get; set; }
         public DateTime? EXECUTE_B_DATE { get; set; }
         public DateTime? EXECUTE_E_DATE { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("replenishment_template")]
     public partial class replenishment_template
     {
+        public string ERROR_MSG { get; set; }
         public string AREA_EXCLUDES { get; set; }
         public string AREA_INCLUDES { get; set; }
         public string EXCLUSIVE_INV_STATUS_SC { get; set; }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? HEIGHT { get; set; }
         public decimal? LENGTH { get; set; }
         public decimal USED_QTY { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public decimal? VOLUME_LIMIT { get; set; }
         public decimal? WEIGHT_LIMIT { get; set; }
         public decimal? WIDTH { get; set; }

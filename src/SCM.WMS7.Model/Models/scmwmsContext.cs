@@ -44,6 +44,15 @@ namespace SCM.WMS7.Model.Models
         public DbConnection Connection { get; set; }
 
         /// <summary>A second context on this context's connection (work on both shares one connection).</summary>
+        /// <summary>Saves the tracked changes (the form src/InvInfoService.83.cs calls); returns the rows written.</summary>
+        public int Save()
+        {
+            return SaveChanges();
+        }
+
+        /// <summary>The replenishment templates, under the name src/InvInfoService.83.cs reads them by.</summary>
+        public DbSet<replenishment_template> Replenishment_template => replenishment_template;
+
         public scmwmsContext CloneUsingSameConnection()
         {
             return new scmwmsContext(Connection ?? Database.GetDbConnection());

@@ -20,7 +20,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
-        public decimal GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public string IS_SHIPPING_INTRANSIT { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_NO { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("v_sku_list")]
     public partial class v_sku_list
     {
+        public string SKU_CATEGORY_NAME { get; set; }
         public string ABC { get; set; }
         public string B_UDF5 { get; set; }
         public string CUSTOMER_ALIAS1 { get; set; }

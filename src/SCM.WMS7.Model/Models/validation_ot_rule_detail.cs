@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string IS_CHECK_SHELF_LIFE { get; set; }
         public decimal? LINE_ID { get; set; }
+        public decimal? OVER_SHIPP_PERCENT { get; set; }
         public int? PRODUCE_DATE_DAYS { get; set; }
         public string PROHIBIT_SKU_LIFE_CYCLE { get; set; }
         public string RULE_CALL_NAME { get; set; }

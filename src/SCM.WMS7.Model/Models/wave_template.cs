@@ -58,7 +58,7 @@ namespace SCM.WMS7.Model.Models
         public decimal ORDER_MIN_QTY { get; set; }
         public decimal ORDER_MIN_SKUCOUNT { get; set; }
         public string PICK_UNIT { get; set; }
-        public DateTime? PLAN_HANDLE_TIME { get; set; }
+        public decimal? PLAN_HANDLE_TIME { get; set; }
         public string PRE_ALLOCATE_RULE_ID { get; set; }
         public string PRINT_POINT_ID { get; set; }
         public string PRINT_POINT_NAME { get; set; }

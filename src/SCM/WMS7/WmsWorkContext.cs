@@ -26,6 +26,22 @@ namespace SCM.WMS7
         {
             return instance != null ? instance : unity.Resolve<T>();
         }
+
+        /// <summary>
+        /// 从容器取服务; name given resolves the registration under that name
+        /// </summary>
+        public static T Resolve<T>(IWmsWorkContext unity, string name = null)
+        {
+            return name == null ? unity.Resolve<T>() : unity.Resolve<T>(name);
+        }
+
+        /// <summary>
+        /// 从作用域取服务
+        /// </summary>
+        public static T Resolve<T>(IWorkContextScope scope)
+        {
+            return scope.Resolve<T>();
+        }
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface.Interface
             var existItem = this.cacheManagerEx.Get<string>(tokenCacheKey);
             if (!string.IsNullOrEmpty(existItem)) return existItem;
 
-            WebApiClient.CreateHttpClient($"cgi-bin/token?grant_type=client_credential&appid={appId}&secret={secret}", MethodType.GET);
+            WebApiClient.CreateHttpClient($"cgi-bin/token?grant_type=client_credential&appid={appId}&secret={secret}", MethodType.Get);
             var obj = WebApiClient.Invoke<object, WxVideoAccessToken>(null);
             var access_token = obj?.access_token;
             if (!string.IsNullOrEmpty(access_token))
@@ -68,7 +68,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface.Interface
 
         public List<WxVideoAccount> GetAcccount(string accessToken, string deliveryId)
         {
-            WebApiClient.CreateHttpClient($"channels/ec/logistics/ewaybill/biz/account/get?access_token={accessToken}", MethodType.POST);
+            WebApiClient.CreateHttpClient($"channels/ec/logistics/ewaybill/biz/account/get?access_token={accessToken}", MethodType.Post);
             var resp = WebApiClient.Invoke<object, WxVideoAccountListResponse>(new
             {
                 biz_types = deliveryId,
@@ -83,7 +83,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface.Interface
 
         public List<WxVideoPrintTotalTemplate> GetTemplate(string accessToken, string deliveryId)
         {
-            WebApiClient.CreateHttpClient($"channels/ec/logistics/ewaybill/biz/template/get?access_token={accessToken}", MethodType.POST);
+            WebApiClient.CreateHttpClient($"channels/ec/logistics/ewaybill/biz/template/get?access_token={accessToken}", MethodType.Post);
             var resp = WebApiClient.Invoke<object, WxVideoPrintTemplateListResponse>(new
             {
                 biz_type = deliveryId

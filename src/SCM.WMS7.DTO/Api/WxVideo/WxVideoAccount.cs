@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api.WxVideo
     public class WxVideoAccount
     {
         public string acct_id { get; set; }
-        public string sender_address { get; set; }
+        public WxVideoSenderAddress sender_address { get; set; }
         public string shop_id { get; set; }
     }
 }

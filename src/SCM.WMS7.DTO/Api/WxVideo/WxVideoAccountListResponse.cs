@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoAccountListResponse
     {
-        public string account_list { get; set; }
+        public List<WxVideoAccount> account_list { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoOrderCreate
     {
-        public string errcode { get; set; }
+        public int errcode { get; set; }
         public string errmsg { get; set; }
         public string print_info { get; set; }
         public string waybill_id { get; set; }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoPrintTemplateListResponse
     {
-        public decimal? total_template { get; set; }
+        public List<WxVideoPrintTotalTemplate> total_template { get; set; }
     }
 }

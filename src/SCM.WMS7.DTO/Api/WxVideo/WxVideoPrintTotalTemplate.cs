@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api.WxVideo
 {
     public class WxVideoPrintTotalTemplate
     {
-        public string template_list { get; set; }
+        public List<WxVideoPrintTemplate> template_list { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Other.OperationJobExecution
         public DateTime? ExpireDate { get; set; }
         public string ExternalLot { get; set; }
         public string FactoryCode { get; set; }
-        public string GrossWgt { get; set; }
+        public decimal GrossWgt { get; set; }
         public string Guid { get; set; }
         public string KeyLot { get; set; }
         public decimal? LineId { get; set; }
@@ -59,17 +59,17 @@ namespace SCM.WMS7.DTO.Other.OperationJobExecution
         public string SkuName { get; set; }
         public string SkuOwnerId { get; set; }
         public string SkuProperty { get; set; }
-        public string Status { get; set; }
+        public int Status { get; set; }
         public string StorageLocation { get; set; }
-        public string TotalGrossWgt { get; set; }
+        public decimal TotalGrossWgt { get; set; }
         public decimal TotalNetWgt { get; set; }
         public decimal TotalVolume { get; set; }
         public string TransId { get; set; }
-        public string UnitPrice { get; set; }
+        public decimal UnitPrice { get; set; }
         public string UomId { get; set; }
         public string VendorId { get; set; }
         public decimal Volume { get; set; }
         public string WmsId { get; set; }
-        public string WmsLineId { get; set; }
+        public decimal WmsLineId { get; set; }
     }
 }

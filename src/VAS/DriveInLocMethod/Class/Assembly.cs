@@ -436,7 +436,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
 
             assemblyPickDetail.LPN_ID = _pickLpnId;
             assemblyPickDetail.TO_LPN_ID = _pickLpnId;
-            AddPickMethodList(orgItem, (decimal)assemblyPickDetail.ALLOCATED_QTY, IsPick: 3, equItem: assemblyPickDetail);
+            AddPickMethodList(orgItem, (decimal)assemblyPickDetail.ALLOCATED_QTY, IsPick: 3, fromData: assemblyPickDetail);
 
             if (isCovered == false)
             {

@@ -228,9 +228,9 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
         /// </summary>
         /// <param name="data">对象</param>
         /// <param name="Qty"></param>
-        /// <param name="methodType">1 还原库存，2,分配进车要减分配数</param>
+        /// <param name="IsPick">1 还原库存，2,分配进车要减分配数</param>
         /// <param name="fromData">替代物料来源</param>
-        public void AddPickMethodList<T>(T data, decimal Qty, int methodType, T fromData = null) where T : class
+        public void AddPickMethodList<T>(T data, decimal Qty, int IsPick, T fromData = null) where T : class
         {
             // Fields are read by property name, so any T with the inventory-like names works. A
             // missing property yields null for that key.
@@ -250,7 +250,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
 
             // Rows are merged on LOT, LOC, LPN_ID and CASE_ID. Adding twice to the same key sums
             // the quantities instead of adding a new row.
-            if (methodType == 1)
+            if (IsPick == 1)
             {/*收回来的替代*/
                 PickMethodDataDTO renAddPick = RenInvDatas.FirstOrDefault(a =>
                     a.LOT == lotId && a.LOC == locId && a.LPN_ID == lpnId && a.CASE_ID == caseId);
@@ -264,7 +264,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
                     renAddPick.QTY += Qty;
                 }
             }
-            else if(methodType==2)
+            else if(IsPick==2)
             {/*不能匹配分配到订单*/
                 PickMethodDataDTO renAddPick = NeedAllocateInvDatas.FirstOrDefault(a =>
                    a.LOT == lotId && a.LOC == locId && a.LPN_ID == lpnId && a.CASE_ID == caseId);
@@ -281,7 +281,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
             }
             else
             {
-                // Any other methodType records a replacement pair. fromData is the pick being
+                // Any other IsPick value records a replacement pair. fromData is the pick being
                 // replaced, and data is the stock that replaces it.
                 var fromlotId = propertyInfo.FirstOrDefault(f => f.Name == nameof(vinventory.LOT))?.GetValue(fromData)
                     ?.ToString();
@@ -376,7 +376,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
             // The lock is keyed by the LOC value of the inventory query and does not wait. First
             // throws if the query has no LOC item.
             using (var _locker = QuantumLockManagerProxy.GetQuantumLockManager("ProductionPickDriveInLoc",
-                _invQuery.Items.First(f => f.Field == "LOC").Value.ToString(), type: QuantumLockManagerProxy.LockCondition.NoWait))
+                _invQuery.Items.First(f => f.Field == "LOC").Value.ToString(), lockCondition: QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 _locker.SetWhId(CommonMethod.GetWhGid(_unity));
                 _locker.Lock();

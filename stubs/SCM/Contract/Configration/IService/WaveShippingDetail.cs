@@ -3,7 +3,7 @@ namespace SCM.Contract.Configration.IService
 {
     public class WaveShippingDetail
     {
-        public string LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
     }
