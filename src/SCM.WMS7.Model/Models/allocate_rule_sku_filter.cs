@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string FILTER_VALUE { get; set; }
         public string GROUP { get; set; }
         public string GUID { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOGIC { get; set; }
         public string OPERATOR { get; set; }
         public decimal SEQ_NO { get; set; }
