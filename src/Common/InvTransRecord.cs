@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.Common
                 invMoveToTrans.UPDATED_DATE = time;
                 // The move header may be missing; the external order ID is then left null.
                 invMoveToTrans.EXTERNAL_ORDER_ID = invMove?.EXTERNAL_MOVE_ID;
-                invMoveToTrans.AutoFillModelData(unity, isToSql: true);
+                invMoveToTrans.AutoFillModelData(unity);
                 invMoveToTrans.ConvertNULL(true);
                 // Any type other than Increment writes the deduct record, and any type other than
                 // Decrease writes the add record, so Comprehensive writes both. The deduct record
@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service.Common
                     // lot, key lot, from fields, order and lot attributes, and only the ID, source
                     // type, target location, LPN, case and quantity are replaced. This copy must
                     // stay after the deduct record is complete.
-                    var invAddTrans = invMoveToTrans.MapData<inv_trans, inv_trans>();
+                    var invAddTrans = invMoveToTrans.MapData<inv_trans, inv_trans>(new inv_trans());
                     invAddTrans.SOURCE_TRANS_TYPE = SourceTransType.MoveAdd;
                     invAddTrans.TRANS_ID = transIds.Last();
                     invAddTrans.TO_LOC = invMovePickModel.TO_LOC;
@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.Common
                     invAddTrans.TRANS_QTY = moveqty == 0 ? invMovePickModel.MOVE_QTY : moveqty;
                     invAddTrans.CREATED_DATE = time;
                     invAddTrans.UPDATED_DATE = time;
-                    invAddTrans.AutoFillModelData(unity, isToSql: true);
+                    invAddTrans.AutoFillModelData(unity);
                     invAddTrans.ConvertNULL(true);
                     trans_list.Add(invAddTrans);
                 }
@@ -362,12 +362,12 @@ namespace SCM.WMS7.Service.Common
                 invTransToTrans.CREATED_DATE = time;
                 invTransToTrans.UPDATED_DATE = time;
                 invTransToTrans.EXTERNAL_ORDER_ID = transInv.EXTERNAL_TRANSFER_ID;
-                invTransToTrans.AutoFillModelData(unity, isToSql: true);
+                invTransToTrans.AutoFillModelData(unity);
                 invTransToTrans.ConvertNULL(true);
                 trans_list.Add(invTransToTrans);
 
                 //to
-                var invAddTrans = invTransToTrans.MapData<inv_trans, inv_trans>();
+                var invAddTrans = invTransToTrans.MapData<inv_trans, inv_trans>(new inv_trans());
                 invAddTrans.SOURCE_TRANS_TYPE = "TransferAdd";
                 invAddTrans.TRANS_ID = transIds[1];
                 invAddTrans.TO_LOC = invTransferPickModel.TO_LOC;
@@ -383,7 +383,7 @@ namespace SCM.WMS7.Service.Common
                 // Mapped last, so any member the mapping writes replaces the value set above on
                 // the add record.
                 WmsAutoMapper.Mapper.Map(tolot_attribute, invAddTrans);
-                invAddTrans.AutoFillModelData(unity, isToSql: true);
+                invAddTrans.AutoFillModelData(unity);
                 invAddTrans.ConvertNULL(true);
                 trans_list.Add(invAddTrans);
 
@@ -467,7 +467,7 @@ namespace SCM.WMS7.Service.Common
             invTrans.CREATED_DATE = time;
             invTrans.UPDATED_DATE = time;
             invTrans.EXTERNAL_ORDER_ID = invAdj.EXTERNAL_MOVE_ID;
-            invTrans.AutoFillModelData(unity, isToSql: true);
+            invTrans.AutoFillModelData(unity);
             invTrans.ConvertNULL(true);
             // The direct path goes through the repository and notifies. A supplied batch only
             // receives the record.

@@ -321,7 +321,7 @@ namespace SCM.WMS7.Service.Outbound
                             if (lotdatas == null)
                             {
                                 var lotIds = pickdetails.Select(s => s.LOT).Distinct().ToList();
-                                lotdatas = dbHelper.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), useNolock: true);
+                                lotdatas = dbHelper.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), enableNoLock: true);
                             }
                             // The lot numbers being checked are logged before validation, so a
                             // failure can be traced to its batch.
@@ -402,7 +402,7 @@ namespace SCM.WMS7.Service.Outbound
                             if (lotdatas == null)
                             {
                                 var lotIds = pickdetails.Select(s => s.LOT).Distinct().ToList();
-                                lotdatas = dbHelper.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), useNolock: true);
+                                lotdatas = dbHelper.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), enableNoLock: true);
                             }
                             LogEx.LogInfo($"出库验证规则,发货批次检查，批号：{string.Join(",", lotdatas.Select(s => s.LOT).ToArray())}");
                             foreach (var lot_attribute in lotdatas)

@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service.Outbound
             // when the caller gives no pick detail. Each strategy's Check may throw a
             // BusinessException, which ends validation before the shelf-life checks.
             var outstrategies = OutboundStrategyValidationBuilder.Builder(bustype, unity, vorule, detaildata,
-                new List<shipping_pick_detail>() { pickdetail }, shippingRelatedData);
+                new List<shipping_pick_detail>() { pickdetail }, shippingRelatedData, null, restrictStrategy);
 
             foreach (var item in outstrategies)
             {

@@ -388,7 +388,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 var ds = unitOfWorkWrap.GetByQuery<Model.Models.receipt_detail>(n => n.RECEIPT_ID == OrderId);
                 if (!string.IsNullOrEmpty(skuId))
                 {
-                    ds = ds.Where(n => n.SKU_ID == skuId);
+                    ds = ds.Where(n => n.SKU_ID == skuId).ToList();
                 }
                 var list = ds.ToList();
 
@@ -425,7 +425,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 var ds = unitOfWorkWrap.GetByQuery<Model.Models.receipt_detail_lot>(n => n.RECEIPT_ID == OrderId);
                 if (!string.IsNullOrEmpty(skuId))
                 {
-                    ds = ds.Where(n => n.SKU_ID == skuId);
+                    ds = ds.Where(n => n.SKU_ID == skuId).ToList();
                 }
                 var list = ds.ToList();
 

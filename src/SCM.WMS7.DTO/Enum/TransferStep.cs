@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum TransferStep
+    /// <summary>
+    /// Codes stored as text; the code uses the members as string constants.
+    /// </summary>
+    public static class TransferStep
     {
-        Transfer,
+        public const string Transfer = "Transfer";
     }
 }

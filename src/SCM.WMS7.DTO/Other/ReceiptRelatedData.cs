@@ -46,8 +46,8 @@ namespace SCM.WMS7.DTO.Other
         private receipt_udf udf;
         private receipt_process orderProcess;
         private List<receipt_process_list> process;
-        private List<receipt_detail> details;
-        private List<receipt_detail_lot> detailLots;
+        protected List<receipt_detail> details;
+        protected List<receipt_detail_lot> detailLots;
         private List<receipt_detail_udf> detailUdfs;
         private List<receipt_detail_history> historys;
         private List<receipt_detail_lpn> detailLpns;
@@ -66,8 +66,10 @@ namespace SCM.WMS7.DTO.Other
         protected Expression<global::System.Func<receipt_detail_lpn, bool>> lpnDetailFilter;
         protected Expression<global::System.Func<receipt_serial_detail, bool>> serialDetailFilter;
 
-        /// <summary>The registered SKU (RegisterSku).</summary>
-        public string SkuId { get; protected set; }
+        /// <summary>The registered SKU (RegisterSku) and the line filter registered with it.</summary>
+        protected string skuId;
+        protected global::System.Func<receipt_detail, bool> skuDetailFilter;
+        public string SkuId { get => skuId; protected set => skuId = value; }
 
         private CrudRepositoryBase Repo => repo ?? throw new global::System.InvalidOperationException(
             "ReceiptRelatedData was created without a repository, so it cannot read data that was not set.");
@@ -98,6 +100,7 @@ namespace SCM.WMS7.DTO.Other
         public void RegisterSku(string skuId = null, global::System.Func<receipt_detail, bool> filter = null)
         {
             SkuId = skuId;
+            skuDetailFilter = filter;
             if (filter != null)
             {
                 details = GetDetails().Where(n => n.SKU_ID == skuId).Where(filter).ToList();
@@ -272,6 +275,7 @@ namespace SCM.WMS7.DTO.Other
             putawayDetails = null;
             putawayTaskDetails = null;
             SkuId = null;
+            skuDetailFilter = null;
             qcOrder = null;
             qcDetails = null;
             qcDetailHistorys = null;
@@ -428,6 +432,12 @@ namespace SCM.WMS7.DTO.Other
                 }
             }
             return details;
+        }
+
+        /// <summary>The lines that pass the filter registered with the SKU (RegisterSku); all lines when none is.</summary>
+        protected List<receipt_detail> FilterDetail(List<receipt_detail> list)
+        {
+            return skuDetailFilter == null || list == null ? list : list.Where(skuDetailFilter).ToList();
         }
 
         public virtual List<receipt_detail> GetDetails(ICollection<decimal> lineIds)

@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Proc
         public decimal? P_GROSS_WGT { get; set; }
         public string P_IS_CHECK_INV { get; set; }
         public decimal? P_NET_WGT { get; set; }
-        public TransferStep P_OPERATION_TYPE { get; set; }
+        public string P_OPERATION_TYPE { get; set; }
         public decimal P_QTY { get; set; }
         public string P_TO_CASE_ID { get; set; }
         public string P_TO_KEY_LOT { get; set; }
@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Proc
         public string P_TO_LOT { get; set; }
         public string P_TO_LPN_ID { get; set; }
         public string P_TO_OWNER_ID { get; set; }
-        public decimal P_TO_QTY { get; set; }
+        public decimal? P_TO_QTY { get; set; }
         public string P_TO_SKU_ID { get; set; }
         public string P_TO_SKU_OWNER_ID { get; set; }
         public decimal? P_UNIT_PRICE { get; set; }

@@ -286,11 +286,13 @@ namespace Quantum.Framework
     /// <summary>Registration checks on a work context's service provider.</summary>
     public static class ServiceProviderRegistrationExtensions
     {
-        /// <summary>Whether a service is registered for the type (under the key, when one is given).</summary>
+        /// <summary>Whether a service is registered for the type (under the key, when one is given; a KeyParameter gives its name).</summary>
         public static bool IsRegistered(this IServiceProvider provider, Type serviceType, object key = null)
         {
             if (provider == null || serviceType == null)
                 return false;
+            if (key is KeyParameter keyParameter)
+                key = keyParameter.Key;
             if (provider.GetService(typeof(ILifetimeScope)) is ILifetimeScope scope)
                 return key == null ? scope.IsRegistered(serviceType) : scope.IsRegisteredWithKey(key, serviceType);
             if (key == null)

@@ -1,4 +1,3 @@
-using Org.BouncyCastle.Crypto.Parameters;
 using Dapper;
 using FluentFTP.Helpers;
 using Quantum.Framework;

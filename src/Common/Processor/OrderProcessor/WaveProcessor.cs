@@ -98,5 +98,38 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                 }
             }, initProcess);
         }
+
+        /// <summary>
+        /// Runs the user-defined next flow chosen from the first order on every order; initProcess gives
+        /// the flow its related and owner data. A failing order is only logged and the loop goes on.
+        /// </summary>
+        private void DoUdfNextFlow(List<string> orderIds, QueryModel queryModel, Action<IOutboundFlowProcessor> initProcess)
+        {
+            var worker = unity.Resolve<CustomizedProcessor.ICustomizedProcessorFactory>()?.CreateOutboundFlow(orderIds.First(), queryModel);
+            if (worker == null)
+            {
+                return;
+            }
+            if (initProcess != null)
+            {
+                initProcess(worker);
+            }
+            else
+            {
+                worker.SetRelatedData(unity.Resolve<Cache.CacheShippingOrderRelatedData>());
+                worker.SetOwnerData(unity.Resolve<CacheOwnerInfo>());
+            }
+            foreach (var orderId in orderIds)
+            {
+                try
+                {
+                    worker.Exceute(orderId);
+                }
+                catch (Exception ex)
+                {
+                    Quantum.FrameWorkCore.Log.LogEx.LogInfo(orderId + ",DoUdfNextFlow处理失败:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex, false));
+                }
+            }
+        }
     }
 }

@@ -293,7 +293,7 @@ namespace SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor
 
             // The operation flow is rebuilt from AllProcess after the wave step was reset to New,
             // so it reflects the cancelled wave.
-            Process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(_order.SHIPPING_ORDER_ID, Process.ORDER_OPERATION_FLOW, AllProcess);
+            Process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(_order.SHIPPING_ORDER_ID, Process.ORDER_OPERATION_FLOW, AllProcess, "OT");
 
             AutoFillModelData(Process);
             _repo.Update(Process);
@@ -324,6 +324,23 @@ namespace SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor
                 // deleted.
                 _outcommonmethod.UpdateWaveStatus(string.Empty, waveId, null, _unity, true);
             }
+        }
+
+        /// <summary>
+        /// Runs the wave status update for the loaded order.
+        /// </summary>
+        public override void Exceute() => Exceute(_order.SHIPPING_ORDER_ID);
+
+        /// <summary>
+        /// Takes the loaded order out of its wave.
+        /// </summary>
+        public override void CancelAll() => CancelShippingOrder(_order.SHIPPING_ORDER_ID);
+
+        /// <summary>
+        /// The wave flags of the order are written by CancelShippingOrder itself.
+        /// </summary>
+        protected override void UpdateOrderInfo()
+        {
         }
     }
 }

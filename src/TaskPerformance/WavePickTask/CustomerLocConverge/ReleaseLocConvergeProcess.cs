@@ -125,6 +125,25 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask.CustomerLocConverge
             return (loccgs, Dimension.Wave);
         }
 
+        /// <summary>
+        /// Frees the consolidation locations held by the records being closed.
+        /// </summary>
+        private void ReleaseLocConverge(List<wave_pick_task_customer_loc_cg> locCgs)
+        {
+            if (StringHelper.IsEmpty(locCgs))
+                return;
+
+            var query = new QueryModel
+            {
+                Items = new List<ConditionItem>
+                {
+                    new ConditionItem{Field=nameof(location_converge.LOC_CONVERGE),Method=QueryMethod.In, Value =locCgs.Select(s=>s.LOC_CONVERGE).Distinct()}
+                }
+            };
+
+            unitOfWorkWrap.BatchUpdate<location_converge>(query, x => new location_converge { LOC_CONVERGE_STATUS = LocConvergeStatus.Free });
+        }
+
         private void ReleaseWavePickTaskCustomerLocCg(List<wave_pick_task_customer_loc_cg> locCgs)
         {
             if (StringHelper.IsEmpty(locCgs))

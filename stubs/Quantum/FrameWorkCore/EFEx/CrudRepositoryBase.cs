@@ -99,10 +99,14 @@ namespace Quantum.FrameWorkCore.EFEx
         /// <summary>
         /// The entities matching exp. isContainEntityTypeKey orders them by the entity key, so
         /// that repeated reads come back in the same order. isTrack, when given, says whether the
-        /// context tracks them (it then stands for !isNoTracking).
+        /// context tracks them (it then stands for !isNoTracking). enableNoLock reads outside an open
+        /// transaction at READ UNCOMMITTED (SQL NOLOCK). withoutTracking, when given, stands for isNoTracking.
         /// </summary>
-        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? isTrack = null) where T : class
+        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? isTrack = null, bool enableNoLock = false, bool? withoutTracking = null) where T : class
         {
+            if (withoutTracking.HasValue) isNoTracking = withoutTracking.Value;
+            if (enableNoLock && Ctx.Database.CurrentTransaction == null)
+                using (Ctx.Database.BeginTransaction(IsolationLevel.ReadUncommitted)) return GetByQuery(exp, isContainEntityTypeKey, isNoTracking, isTrack);
             if (isTrack.HasValue) isNoTracking = !isTrack.Value;
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
             if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
