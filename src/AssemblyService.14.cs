@@ -30,7 +30,6 @@ using SCM.WMS7.Service.Common.DataStroage;
 using SCM.WMS7.Service.Common.Processor.Lot;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.FunctionLock;
-using SCM.WMS7.Service.FunctionStatus.Setting;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.Service.Stockup;
 using SCM.WMS7.Service.Tools;
@@ -544,7 +543,7 @@ namespace SCM.WMS7.Service
             // caller.
             ScopedTask.Run(taskUnity =>
             {
-                MessageTool.SaveEventLog("WMS", C.R("组装确认"), data, user, userssid, warehouse: taskUnity.GetWh());
+                MessageTool.SaveEventLog("WMS", C.R("组装确认"), data, user, userssid, wh: taskUnity.GetWh());
             });
         }
         /// <summary>
@@ -558,7 +557,7 @@ namespace SCM.WMS7.Service
             string data = JsonConvert.JsonSerializer(WmsAutoMapper.Mapper.Map<AssemblyOrderEditDTO>(_assemblyOrder), false);
             ScopedTask.Run(taskUnity =>
             {
-                MessageTool.SaveEventLog("WMS", C.R("组装取消"), data, user, userssid, warehouse: taskUnity.GetWh());
+                MessageTool.SaveEventLog("WMS", C.R("组装取消"), data, user, userssid, wh: taskUnity.GetWh());
             });
         }
         #endregion

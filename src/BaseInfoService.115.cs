@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service
                 {
                     try
                     {
-                        var osds = baseInfoService.GetByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == shippOrderId && n.OWNER_ID == hist.ToList().FirstOrDefault().OWNER_ID && n.SKU_ID == skuId, fullMatch: true, globalFilter: false);
+                        var osds = baseInfoService.GetByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == shippOrderId && n.OWNER_ID == hist.ToList().FirstOrDefault().OWNER_ID && n.SKU_ID == skuId);
                         var sysSet = CacheMethod.GetSysSetting("SYS-10010", unity);
                         if (sysSet != null && !string.IsNullOrEmpty(sysSet.VALUE))
                         {

@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service
                     //处理传进的外部发运单号
                     shippingorderid = outboundInfoService.GetIdByExtID(unity, externalid).FirstOrDefault();
                 }
-                recordList = pickRepository.GetByQuery(d => d.SHIPPING_ORDER_ID == shippingorderid, FromCache: true);
+                recordList = pickRepository.GetByQuery(d => d.SHIPPING_ORDER_ID == shippingorderid);
 
             }
             else
@@ -95,7 +95,7 @@ namespace SCM.WMS7.Service
                 // pickids is a comma list. The order id is taken from the first matching line, so
                 // all ids are expected to belong to one order.
                 var pickidlist = pickids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                recordList = pickRepository.GetByQuery(d => pickidlist.Contains(d.PICK_ID), FromCache: true);
+                recordList = pickRepository.GetByQuery(d => pickidlist.Contains(d.PICK_ID));
                 if (recordList.Count > 0) {
                     shippingorderid = recordList.FirstOrDefault().SHIPPING_ORDER_ID;
                 }
@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service
             var locs = new List<string>() { fromloc, toloc }.Where(w => !string.IsNullOrEmpty(w)).ToList();
             if (locs.Any())
             {
-                var l = locrepository.GetByQuery(q => locs.Contains(q.LOC) && q.IS_ACTIVE == "Y", FromCache: true);
+                var l = locrepository.GetByQuery(q => locs.Contains(q.LOC) && q.IS_ACTIVE == "Y");
                 if (!string.IsNullOrEmpty(fromloc))
                 {
                     // Locations are matched without regard to case. The stored spelling then
@@ -511,7 +511,7 @@ namespace SCM.WMS7.Service
                 decimal qtys = 0;
                 var pickRepository2 = childunity.Resolve<CrudRepository<v_shipping_pick_list>>();
                 var orderdetailRepository = childunity.Resolve<CrudRepository<shipping_order_detail>>();
-                var pickdetailqueryafter = pickRepository2.GetByQuery(d => d.SHIPPING_ORDER_ID == shippingorderid, FromCache: true);
+                var pickdetailqueryafter = pickRepository2.GetByQuery(d => d.SHIPPING_ORDER_ID == shippingorderid);
                 //处理后的拣货信息
                 var pickIds = recordList.Select(s => s.PICK_ID).ToList();    //本次拣货的ID
                 var pickdetailafterlist = pickdetailqueryafter.Where(w => pickIds.Contains(w.PICK_ID)).ToList(); //本次拣货的信息
@@ -524,7 +524,7 @@ namespace SCM.WMS7.Service
                 {
                     qtys = pickdetailafterlist.Sum(s => s.SHIPPED_QTY);
                 }
-                var shippingorderdetail = orderdetailRepository.GetByQuery(q => q.SHIPPING_ORDER_ID == shippingorderid, FromCache: true);
+                var shippingorderdetail = orderdetailRepository.GetByQuery(q => q.SHIPPING_ORDER_ID == shippingorderid);
                 var nexLocstr = string.Empty;
                 if (IsPick)
                 {

@@ -39,7 +39,7 @@ namespace SCM.WMS7.Service
                 //填充数据包装类
                 shippingPickService.SetRelatedData(pickDatas);
                 //根据拣货ID获取拣货明细
-                var pickDetails= unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_pick_detail>(n=> pickIds.Contains(n.PICK_ID),track:true);
+                var pickDetails= unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_pick_detail>(n=> pickIds.Contains(n.PICK_ID), asNoTracking: false);
                 List<IGrouping<string, shipping_pick_detail>> orderPicks = pickDetails.GroupBy(n => n.SHIPPING_ORDER_ID).ToList();
                 // Count mismatch can also come from one pick ID matching several detail rows, so
                 // the Except below decides whether IDs are really missing; duplicates in pickIds

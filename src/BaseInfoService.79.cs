@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service
             List<ShippingOrderPickSimpleDTO> DtoList = new List<ShippingOrderPickSimpleDTO>();
             // Only picking records in this container whose order is still below Reviewed count, so
             // a reused container does not bring back orders that were already reviewed.
-            List<shipping_pick_detail> SPD = rpick.GetByQuery(q => q.ORDER_STATUS_SC < OrderStatus.Reviewed && q.CARTON_BOX == ContainerId, withIncludes: false);
+            List<shipping_pick_detail> SPD = rpick.GetByQuery(q => q.ORDER_STATUS_SC < OrderStatus.Reviewed && q.CARTON_BOX == ContainerId);
             // With no matching picks the method returns an empty list, never null.
             if (SPD != null && SPD.Count > 0)
             {
@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service
                 List<string> shippingOrderId = SPD.Select(q => q.SHIPPING_ORDER_ID).ToList();
                 // The status is checked again on the order view, so an order is listed only while
                 // both its pick lines and the order itself are below Reviewed.
-                rshipping.GetByQuery(q => shippingOrderId.Contains(q.SHIPPING_ORDER_ID) && q.ORDER_STATUS_SC < OrderStatus.Reviewed, withIncludes: false)
+                rshipping.GetByQuery(q => shippingOrderId.Contains(q.SHIPPING_ORDER_ID) && q.ORDER_STATUS_SC < OrderStatus.Reviewed)
                     .ForEach(q =>
                     {
                         ShippingOrderPickSimpleDTO DTO = new ShippingOrderPickSimpleDTO

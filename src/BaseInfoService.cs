@@ -490,5 +490,19 @@ namespace SCM.WMS7.Service
         /// a separate key.
         /// </summary>
         private Dictionary<shipping_pick_detail, decimal> wavePickDatas;
+
+        /// <summary>
+        /// 条码解析序列号: the serial rule of the owner's SKU (the owner's rule when the SKU has
+        /// none) parses the scanned barcode into its serial numbers (SERIAL_NO_LIST).
+        /// </summary>
+        public SerialNOQueryDTO GetSerialByBarcode(string ownerId, string skuId, string barcode)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var skuRule = crud.GetByID<sku_rule>(ownerId, skuId);
+            var serialRuleId = string.IsNullOrEmpty(skuRule?.SERIAL_RULE_ID) ? crud.GetByID<owner>(ownerId)?.SERIAL_RULE_ID : skuRule.SERIAL_RULE_ID;
+            var serialRuleService = unity.Resolve<SerialRuleService>();
+            serialRuleService.SetParam(skuRule);
+            return serialRuleService.SerialAnalysisReturn(crud.GetByID<serial_rule>(serialRuleId), barcode);
+        }
     }
 }

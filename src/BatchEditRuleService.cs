@@ -355,7 +355,7 @@ namespace SCM.WMS7.Service
         private void InitUdfButton(BatchEditRuleEditDTO rule)
         {
             var login_user_info = UserContext.GetLoginUser();
-            udfbutton = SCMConfigrationClinet.GetInstance().GetUdfButtonEditDto(rule.BUTTON_ID, batchEditModel.TYPE_NAME, login_user_info.TTID);
+            udfbutton = SCMConfigrationClinet.GetInstance().GetUdfButtonEditDto(new object[] { rule.BUTTON_ID, batchEditModel.TYPE_NAME, login_user_info.TTID });
         }
 
         private void CheckEditModeExists()

@@ -144,7 +144,7 @@ namespace SCM.WMS7.Service
                         // needs no Insert call. A new rate is inserted instead.
                         WmsAutoMapper.Mapper.Map(editDto, rateModel);
                         AutoFillModelData(rateModel);
-                        this._operationLogProcessor.Log(new OperationInfo() { BussnessId = rateModel.RATE_ID, OperationModule = OperationModule.RATE, Operation = Common.OperationLog.Operation.Edit });
+                        this._operationLogProcessor.Log(new OperationInfo() { BussnessId = rateModel.RATE_ID, OperationModule = OperationModule.RATE, Operation = SCM.WMS7.Service.OperationLog.Operation.Edit });
                     }
                     else
                     {
@@ -152,7 +152,7 @@ namespace SCM.WMS7.Service
                         WmsAutoMapper.Mapper.Map(editDto, rateModel);
                         AutoFillModelData(rateModel);
                         rateRep.Insert(rateModel);
-                        this._operationLogProcessor.Log(new OperationInfo() { BussnessId = rateModel.RATE_ID, OperationModule = OperationModule.RATE, Operation = Common.OperationLog.Operation.New });
+                        this._operationLogProcessor.Log(new OperationInfo() { BussnessId = rateModel.RATE_ID, OperationModule = OperationModule.RATE, Operation = SCM.WMS7.Service.OperationLog.Operation.New });
                     }
 
                     #endregion

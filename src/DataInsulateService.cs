@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         public void SaveDataInsulate(DataInsulateEditDTO dataInsulateDTO, List<RuleSetValue> qtRuleSetValues)
         {
-            UserContext userContext = UserContext.GetLoginUser();
+            var userContext = UserContext.GetLoginUser();
 
             data_insulate oData = _dataInsulateRepository.GetByID(dataInsulateDTO.DI_ID);
 

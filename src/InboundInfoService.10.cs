@@ -46,7 +46,10 @@ namespace SCM.WMS7.Service
         /// 保存质检信息     
         /// </summary>
         /// <returns></returns>
-        public List<SyncResult> SaveQcConfirmInfo(List<qc_detail_history> qcDetailHistoryList, DTO_LOGIN_USER_INFO loginUser)
+        public List<SyncResult> SaveQcConfirmInfo(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null, bool isOneKeyQc = false)
+            => SaveQcConfirmInfo(obj as List<qc_detail_history>, loginUser, wh, isOneKeyQc);
+
+        public List<SyncResult> SaveQcConfirmInfo(List<qc_detail_history> qcDetailHistoryList, DTO_LOGIN_USER_INFO loginUser, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null, bool isOneKeyQc = false)
         {
             // Returns one result per input line. A failing line is reported with IS_OK "N" and
             // does not stop the remaining lines.
@@ -77,7 +80,7 @@ namespace SCM.WMS7.Service
                     // The additional confirm process runs only after the line saved without
                     // throwing. When no processor has been set, the null-conditional call skips
                     // it.
-                    SaveQcConfirmInfo(loginUser, qcDetailHistory, unity);
+                    SaveQcConfirmInfo(loginUser, qcDetailHistory, unity, isOneKeyQc);
                     //质检完成额外流程
                     qcConfirmAdditionalProcess?.Exceute(qcDetailHistory);
                     result.Add(new SyncResult()
@@ -117,6 +120,17 @@ namespace SCM.WMS7.Service
             {
                 rdh.QC_LOT = qcHistory.TO_LOT;
             }
+        }
+
+        /// <summary>
+        /// 可以收货: after the QC transfer the receipt history row takes the QC line's target lot
+        /// (SetRDHLot) and is updated; the caller commits.
+        /// </summary>
+        private void UpdateRDH(IWmsWorkContext unity, qc qcModel, qc_detail_history detailHistoryModel, receipt_detail_history rdh)
+        {
+            qcHistory = detailHistoryModel;
+            SetRDHLot(rdh);
+            unity.Resolve<CrudRepository<receipt_detail_history>>().Update(rdh);
         }
         #endregion 质检
 

@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service
             // built, so it can apply its defaults to the new task later in the transaction.
             putawayprocess.Init(id);
             putawayprocess.InitPutAwayDetails(new List<putaway_detail>() { putawaymodel });
-            putawayprocess.CreateTask(putawaymodel);
+            putawayprocess.InitTasks();
 
             // Rule failures here come back as the returned message text instead of an exception.
             // Callers treat an empty string as success and any other text as the failure reason.
@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service
                 }.JsonSerializer(),
                 loginUser,
                 sessionId,
-                warehouseId: whId, linkKey: receiptId);
+                billId: receiptId);
         }
 
         /// <summary>

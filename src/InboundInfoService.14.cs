@@ -25,6 +25,36 @@ public partial class InboundInfoService : BaseService,IInboundInfoService
 {
 
         /// <summary>
+        /// SaveWHDelegate worker: confirms one SKU's putaway tasks (obj is a List of
+        /// putaway_task_detail) in a child scope, committing each task; one result per task.
+        /// </summary>
+        public List<SyncResult> ExecutePutawayConfirm(object obj, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            var results = new List<SyncResult>();
+            using (var scope = UnityTool.GetCreateChildContainer(wh))
+            {
+                var unity = scope.WorkContext as IWmsWorkContext;
+                var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
+                var inboundFunction = unity.Resolve<InboundFunction>();
+                foreach (var ptd in (List<putaway_task_detail>)obj)
+                {
+                    try
+                    {
+                        inboundFunction.ExecutePutawayConfirm(unity, uow, ptd, wh);
+                        uow.Commit();
+                        results.Add(new SyncResult { WH_ID = ptd.WH_ID, DATA_ID = ptd.RECEIPT_ID, DATA_LINE_ID = ptd.PT_LINE_ID.ToString(), IS_OK = "Y" });
+                    }
+                    catch (Exception ex)
+                    {
+                        results.Add(new SyncResult { WH_ID = ptd.WH_ID, DATA_ID = ptd.RECEIPT_ID, DATA_LINE_ID = ptd.PT_LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return results;
+        }
+
+        /// <summary>
         /// Confirms putaway tasks for one receipt under a lock keyed on the receipt. With no line
         /// ids, every task still in Processing is confirmed; otherwise only tasks whose GUID is in
         /// the comma-separated list are. Quality-check creation runs after the lock is released and

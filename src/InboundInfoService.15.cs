@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service
                 // Keeps only successful results and maps each DATA_ID (receipt) to its
                 // DATA_LINE_IDs. For example, results (R1,"3"), (R1,"5"), (R2,"1") give
                 // R1→["3","5"] and R2→["1"].
-                Dictionary<string, List<string>> dicResultList = resultList.Where(c => c.IS_OK == "Y").Select(c => c).ToList().GroupBy(c => c.DATA_ID).ToDictionary(x => x.Key, y => y.Select(c => c.DATA_LINE_ID).ToList());
+                Dictionary<string, List<string>> dicResultList = resultList.Where(c => c.IS_OK == "Y").Select(c => c).ToList().GroupBy(c => (string)c.DATA_ID).ToDictionary(x => x.Key, y => y.Select(c => c.DATA_LINE_ID).ToList());
                 List<putaway_task_detail> putawayTaskListNew = new List<putaway_task_detail>();
                 foreach (KeyValuePair<string, List<string>> item in dicResultList)
                 {

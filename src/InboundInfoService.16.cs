@@ -24,6 +24,10 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class InboundInfoService : BaseService, IInboundInfoService
     {
+        /// <summary>Refreshing putaway lines is allowed only while the receipt may be put away.</summary>
+        private void Check(IWmsWorkContext workcontext, string receiptId)
+            => workcontext.Resolve<InboundFunction>().CheckReceiptStatus(workcontext, receiptId, SCM.WMS7.DTO.Enum.ReceiptStep.Putaway);
+
         public string RefreshPutaway(string id)
         {
             var Model = new { id };

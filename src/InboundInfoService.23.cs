@@ -193,7 +193,7 @@ namespace SCM.WMS7.Service
         /// 取消实际单据 并记录取消事件
         /// </summary>
         /// <returns></returns>
-        public string CancelReceiptByGarbetro(List<object[]> keyValues, IWmsWorkContext unity, bool notManualCancel = false, DTO.Edit.ReceiptUdfEditDTO udfEditDTO = null, string reason = null)
+        public string CancelReceipt(List<object[]> keyValues, IWmsWorkContext unity, bool notManualCancel = false, DTO.Edit.ReceiptUdfEditDTO udfEditDTO = null, string reason = null)
         {
             var user = UserContext.GetLoginUser();
             string result = string.Empty;
@@ -317,7 +317,7 @@ namespace SCM.WMS7.Service
                             //为了改善aop中传过去的方法中实体属性导致取消按钮响应时间过长的问题，进行的异步调用。引起的其他问题后续自行观察。
                             ScopedTask deleSyncThread = new ScopedTask(() =>
                             {
-                                Tools.MessageTool.SaveEventLog("WMS", "入库单取消", JsonConvert.JsonSerializer(rDto, false), user, userssid,whModel:whModel);
+                                Tools.MessageTool.SaveEventLog("WMS", "入库单取消", JsonConvert.JsonSerializer(rDto, false), user, userssid,wh:whModel);
                             });
                             deleSyncThread.Start();
 
@@ -399,7 +399,7 @@ namespace SCM.WMS7.Service
                 // stay uncommitted and the transaction is disposed without one.
                 if (string.IsNullOrEmpty(result))
                 {
-                    uow.Commit(DefaultEvents: true);
+                    uow.Commit(true);
                     tran.Commit();
                 }
             }

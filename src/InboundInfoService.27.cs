@@ -192,7 +192,7 @@ namespace SCM.WMS7.Service
             // Product data is saved for each new order before the orders are created.
             foreach (var dto in orders)
             {
-                CommonMethod.SaveDtoInfoPIM(dto, dto.RECEIPT_TYPE_SC, dto.SKU_OWNER_ID, "Receipt", CommonMethod.BuildReceiptPimDtoField());
+                CommonMethod.SaveDtoInfoPIM(dto, dto.RECEIPT_TYPE_SC, dto.SKU_OWNER_ID, "Receipt", CommonMethod.BuildReceiptPimDtoField(), true);
             }
   
             var resultInfos = receiptAppService.CreateReceiptAsPossible(orders, operation);
@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service
 
             // Only failures are returned, each as a two-item list of the data and the error
             // message; an empty list means everything saved.
-            return resultInfos.Where(w => w.IS_OK == "N").Select(n => new List<object> { n.DATA, n.ERROR_MSG }).ToList();
+            return resultInfos.Where(w => w.IS_OK == "N").Select(n => new List<object> { n.DATA, n.ERROR_MSG }).ToList<object>();
         }
 
 

@@ -434,7 +434,7 @@ namespace SCM.WMS7.Service
                             }
                             item.RECEIPT_STATUS_SC = ReceiptStatus.New.ToString();
                             item.PT_STATUS_SC = PutawayStatus.New.ToString();
-                            item.LOC_APPOINMENT_STATUS_SC = LocAppoinmentStatus.未预约.OrdinalCode();
+                            item.LOC_APPOINMENT_STATUS_SC = LocAppoinmentStatus.未预约.Ordinal();
 
                             // Default rules run after the source and statuses are set, so rules
                             // may depend on them.
@@ -444,7 +444,7 @@ namespace SCM.WMS7.Service
                                 receiptDataDefaultRuleInboundProcessor.Init(item.OWNER_ID);
                                 receiptDataDefaultRuleInboundProcessor.SetReceiptData(item);
                                 var receiptDataDefaultRuleSetting = receiptDataDefaultRuleInboundProcessor.GetDefaultSetting();
-                                item.SetDataDefault<ReceiptEditDTO>(receiptDataDefaultRuleSetting, false, CommonMethod.GetDefReceiptData(item));
+                                CommonMethod.SetDataDefault<ReceiptEditDTO>(item, receiptDataDefaultRuleSetting, false, CommonMethod.GetDefReceiptData(item));
                             }
 
                             // These flags are set before mapping, so any value the mapping writes
@@ -758,7 +758,7 @@ namespace SCM.WMS7.Service
                             }
 
                             //更新入库单流程信息
-                            inboundCommonMethod.ReceiptOperationNew(item.RECEIPT_ID, string.Empty, "InboundInfoService_000333", string.Empty, "InboundInfoService_000015", unity, unitOfWork: unitOfWork);
+                            inboundCommonMethod.ReceiptOperationNew(item.RECEIPT_ID, string.Empty, "InboundInfoService_000333", string.Empty, "InboundInfoService_000015", unity, unitOfWork);
 
                             // The session id is captured here because the quantity log runs as a
                             // background task.
@@ -861,7 +861,7 @@ namespace SCM.WMS7.Service
                             // The committed receipt is read back from the list view so the
                             // appointment check and message use the saved values.
                             var appointmentInfo = baseDataServiceEx.GetEditModel<v_receipt_list, ReceiptEditDTO>(x => x.RECEIPT_ID == item.RECEIPT_ID);
-                            TrySetIsAppointment(appointmentInfo, uniguser: user, unity: unity, unitOfWork: unitOfWork);
+                            TrySetIsAppointment(appointmentInfo, user, unity, unitOfWork);
 
                             var userssid = UserContext.GetUserSessionID();
 

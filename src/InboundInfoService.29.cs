@@ -64,6 +64,20 @@ namespace SCM.WMS7.Service
             return false;
         }
         #endregion
+        /// <summary>
+        /// 异步推送入库预约消息: only a receipt flagged IS_APPOINTMENT "Y" is sent; isCreate picks
+        /// the event name, the payload is the receipt either way.
+        /// </summary>
+        private void SendReceiptAppointmentMessage(ReceiptEditDTO receiptEditDto, SCM.RoleManage.DTO.WHConfigQueryDTO wh, DTO_LOGIN_USER_INFO user, string userssid, bool isCreate)
+        {
+            if ("Y" != receiptEditDto.IS_APPOINTMENT)
+            {
+                return;
+            }
+            var dataStr = Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(receiptEditDto, false);
+            ScopedTask.Run(taskUnity => MessageTool.SaveEventLog("WMS", C.R(isCreate ? "AMS预约推单" : "AMS预约推单入库更新"), dataStr, user, userssid, user.TTID, string.Empty, string.Empty, receiptEditDto.RECEIPT_ID, wh));
+        }
+
         private void TrySetIsAppointment(ReceiptEditDTO receiptEditDto, DTO_LOGIN_USER_INFO user, IWmsWorkContext unity,
             UnitOfWork<scmwmsContext> _unitofWork,
             bool isCommit = true)

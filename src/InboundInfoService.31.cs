@@ -115,7 +115,7 @@ namespace SCM.WMS7.Service
             {
                 // Despite its name, errorResults collects the DATA_ID of each successful batch;
                 // only these receipts are moved to the Receiving step.
-                errorResults = errorResults.Union(succAry.Select(s => s.DATA_ID).Distinct().ToList()).ToList();
+                errorResults = errorResults.Union(succAry.Select(s => (string)s.DATA_ID).Distinct().ToList()).ToList();
             }
             //转单据为已验收
             if (errorResults.Any())

@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service
             }
 
             //把任务批次的信息set到任务历史上
-            NonMap(rdhNew, lot);
+            rdhNew.NonMap(lot);
 
             //2018/10/18 增加库存属性OK的默认值
             if (string.IsNullOrEmpty(rdhNew.SKU_PROPERTY))

@@ -54,6 +54,18 @@ namespace SCM.WMS7.Service
 {
     public partial class InboundInfoService : BaseService, IInboundInfoService
     {
+        /// <summary>
+        /// Saves receipt lines in the current warehouse's unit of work and commits; the returned
+        /// rows are the lines that failed, each with its message.
+        /// </summary>
+        public List<object> SaveReceiptDetail(string operation, List<object> objectList)
+        {
+            var unity = Tools.UnityTool.GetUnityContainer();
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var result = SaveReceiptDetail(operation, objectList, null, unity, unitOfWork, null);
+            unitOfWork.Commit();
+            return result;
+        }
         public List<object> SaveReceiptDetail(string operation, List<object> objectList, Model.Models.receipt receiptmodel, IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, import_setting importsetting, bool allowExpectedQtyZero = false, bool createByPalletized = false, bool IsOrderInsert = false, bool isSetDefaultVal = true, bool isAllowSearchByExtnalLineId = true, bool isUpdateOrderInfo = true, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap = null)
         {
             // When no receipt is passed in, the receipt id comes from the first line, so

@@ -28,5 +28,12 @@ namespace SCM.WMS7.Service
             // IS_LOT_REQUIRED is exactly "Y"; no matching setting gives false.
             return ownerInfo.GetOwnerRpSettings(ownerID).FirstOrDefault(f => f.ORPS_GUID == process.ORPS_GUID)?.IS_LOT_REQUIRED == "Y";
         }
+
+        /// <summary>
+        /// Checks the line's lot attributes, as IReceiptService.CheckLotAttribute does for a
+        /// receipt line.
+        /// </summary>
+        private void CheckLotAttribute(Quantum.Framework.IWmsWorkContext unity, ReceiptDetailEditDTO item)
+            => unity.Resolve<IReceiptService>().CheckLotAttribute(item.RECEIPT_ID, item);
     }
 }

@@ -335,5 +335,14 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
+
+        /// <summary>
+        /// 获取订单类型: the receipt type, remapped by its ReceiptType code's SCD_UDF3 when that is set.
+        /// </summary>
+        private string GetOrderType(receipt receiptInfo, List<sys_code_detail> sysCodes)
+        {
+            var orderTypeDefinition = sysCodes.FirstOrDefault(n => n.SYS_CODE == receiptInfo.RECEIPT_TYPE_SC);
+            return !string.IsNullOrEmpty(orderTypeDefinition?.SCD_UDF3) ? orderTypeDefinition.SCD_UDF3 : receiptInfo.RECEIPT_TYPE_SC;
+        }
     }
 }

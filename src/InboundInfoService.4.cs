@@ -125,9 +125,7 @@ namespace SCM.WMS7.Service
             try
             {
                 var whcfg = container.Resolve<WHConfigQueryDTO>();
-                // Rows are read with uncommitted reads, so rows another transaction has not yet
-                // committed can be cancelled too.
-                var qcs = qcDetailHistorys.GetByQuery(q => listKey.Contains(q.GUID), isReadUncommitted: true);
+                var qcs = qcDetailHistorys.GetByQuery(q => listKey.Contains(q.GUID), true);
                 // The work is split by SKU_ID, one group per distinct SKU among the selected rows.
                 var clientIDs = qcs.Select(s => s.SKU_ID).ToList().Distinct().ToList<string>();
 
@@ -266,7 +264,7 @@ namespace SCM.WMS7.Service
                     qcDetailHistoryRepository.Update(oKqcRuleDetail);
                 }
                 //可退货合格数量
-                var qcDetail = qcDetailRepository.GetByQuery(q => q.QC_ID == qcid && q.LINE_ID == qcDetailHistory.QC_LINE_ID, isReadUncommitted: true).FirstOrDefault();
+                var qcDetail = qcDetailRepository.GetByQuery(q => q.QC_ID == qcid && q.LINE_ID == qcDetailHistory.QC_LINE_ID, true).FirstOrDefault();
                 qcDetail.GOOD_QTY = qcDetail.GOOD_QTY + qty;
                 // Good and damaged quantities move by the same amount, so their sum stays the
                 // same, e.g. good 8 and damaged 2 with qty 2 become 10 and 0.

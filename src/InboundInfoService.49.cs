@@ -32,6 +32,7 @@ using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.OperationRecord;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
+using Quantum.FrameWorkCore.JsonEx;
 
 namespace SCM.WMS7.Service
 {
@@ -71,7 +72,7 @@ namespace SCM.WMS7.Service
                     // Each receipt is locked under the "Receiving" key with NoWait, so a second
                     // caller on the same receipt does not queue behind this one; the lock is
                     // released when the using block ends.
-                    using (var lockservice = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", itemid, null, QuantumLockManagerProxy.LockCondition.NoWait))
+                    using (var lockservice = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", itemid, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
                     {
                         lockservice.SetWhId(CommonMethod.GetWhGid(unity));
                         // Expiry is 60 * 60 * 1000 = 3,600,000 ms, one hour, so a lock left by a

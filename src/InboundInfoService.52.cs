@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service
                 LogEx.LogInfo($"开始发送消息{msgId}");
                 var _SCMMessage = new DTOInsertPersonMsg()
                 {
-                    M_FROM = PersonMsgType.exportMsg,
+                    M_FROM = PersonMsgType.exportMsg.ToString(),
                     MSG_CONTENT = body,
                     M_TO = now_user.UserID,
                     IS_SYS = "Y",

@@ -276,6 +276,10 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>Manual receiving of one receipt line, looked up by receipt id and line id.</summary>
+        public string ManualReceiving(IWmsWorkContext unity, ReceiptDetailHistoryEditDTO rdhDTO, LotAttributeDTO lotAttrDTO, string receiptId, decimal lineId, ReceivingParameter para = null)
+            => ManualReceiving(unity, unity.Resolve<CrudRepository<receipt_detail>>().GetByID(receiptId, lineId), rdhDTO, lotAttrDTO, para, "手工收货");
+
         public string ManualReceiving(IWmsWorkContext unity, receipt_detail detail, ReceiptDetailHistoryEditDTO rdhDTO, LotAttributeDTO lotAttrDTO, ReceivingParameter para, string opertionName)
         {
             // A null detail returns null, so it cannot be told apart from a successful receipt.

@@ -46,8 +46,8 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using static SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy;
-using FuncWareHouse = SCM.WMS7.Service.FunctionStatusProxyService.FuncWareHouse;
 using JsonConvert = Newtonsoft.Json.JsonConvert;
+using Quantum.FrameWorkCore.JsonEx;
 
 namespace SCM.WMS7.Service
 {
@@ -182,7 +182,7 @@ namespace SCM.WMS7.Service
                 foreach (var item in rglist)
                 {
                     var receiptid = item.RECEIPT_ID;
-                    Model.Common.receipt_process options = generateRecevingOptionsProcess?.Generate(receiptid); ;
+                    Common.Processor.ReceiptOptions options = generateRecevingOptionsProcess?.Generate(receiptid); ;
                     var skus = new List<SyncResult>();
                     var errors = string.Empty;
                     try
@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service
                                 runningstatus.Add(meDelegate);
                             }
                             //等待线程执行完毕
-                            skus = MultiTaskFactory.GetResult<Object, SyncResult>(CommonMethod.ThreadExecLimit(threadparam, false, 0), (c, index) => SendResult(c, false));
+                            skus = MultiTaskFactory.GetResult<Object, SyncResult>(CommonMethod.ThreadExecLimit<List<object>>(threadparam, false, 0), (c, index) => ReceivingLines(c, user, userssid, wh, options));
                         }
 
                         result.AddRange(skus);

@@ -131,8 +131,8 @@ namespace SCM.WMS7.Service
                 // the same message as "all lines already received".
                 if (asnPalletList.Any())
                 {
-                    List<decimal> lineIds = asnPalletList.Select(s => s.RECEIPT_LINE_ID).Distinct().ToList();
-                    dexpression.Contains("LINE_ID", lineIds);
+                    List<decimal> palletLineIds = asnPalletList.Select(s => s.RECEIPT_LINE_ID).Distinct().ToList();
+                    dexpression.Contains("LINE_ID", palletLineIds);
                 }
                 else
                 {
@@ -277,11 +277,11 @@ namespace SCM.WMS7.Service
                                 dh.RECEIVED_QTY = pallet.PALLETIZED_QTY; //收货数量实际为托盘明细上的上架数量
                                 dh.RDL_LINE_ID = pallet.LINE_ID;
 
-                                var item_sku = cacheOwner.GetSku(item.SKU_OWNER_ID, item.SKU_ID);
-                                var skuLoc = cacheOwner.GetSkuLoc(item.SKU_OWNER_ID, item.SKU_ID);
+                                var palletSku = cacheOwner.GetSku(item.SKU_OWNER_ID, item.SKU_ID);
+                                var palletSkuLoc = cacheOwner.GetSkuLoc(item.SKU_OWNER_ID, item.SKU_ID);
 
 
-                                dh.LOC = string.IsNullOrEmpty(item.LOC) ? inboundFunction.GetReceivingLoc(unity, null, item_sku, skuLoc, cacheOwner.GetSkuRule(item.SKU_OWNER_ID, item.SKU_ID)) : item.LOC;
+                                dh.LOC = string.IsNullOrEmpty(item.LOC) ? inboundFunction.GetReceivingLoc(unity, null, palletSku, palletSkuLoc, cacheOwner.GetSkuRule(item.SKU_OWNER_ID, item.SKU_ID)) : item.LOC;
                                 dh.LOC = string.IsNullOrEmpty(tolocid) || tolocid.Equals("null") ? dh.LOC : tolocid;
                                 dh.LPN_ID = string.IsNullOrEmpty(tolpnid) ? item.LPN_ID : tolpnid;
 
@@ -377,9 +377,9 @@ namespace SCM.WMS7.Service
                                 {
                                     dh.RECEIPT_DATE = Convert.ToDateTime(ReceivingTime);//如果有更改收货时间上架
                                 }
-                                List<receipt_detail_history> skiplist = new List<receipt_detail_history>();
-                                skiplist.Add(dh);
-                                var res = inboundFunction.ReceivingRuleCheck(unity, skiplist, null, null, cr, cacheOwner, reqAct, true, cacheSetting);
+                                List<receipt_detail_history> palletSkipList = new List<receipt_detail_history>();
+                                palletSkipList.Add(dh);
+                                var palletRes = inboundFunction.ReceivingRuleCheck(unity, palletSkipList, null, null, cr, cacheOwner, reqAct, true, cacheSetting);
                                 if (!string.IsNullOrEmpty(reqAct.LpnId))
                                 {
                                     tolpnid = reqAct.LpnId;
@@ -388,20 +388,20 @@ namespace SCM.WMS7.Service
                                 // The first failed rule aborts the whole call, and the transaction
                                 // is rolled back in the catch. Otherwise the excess quantity of
                                 // the first passing result is used.
-                                if (res.FirstOrDefault(f => f.IS_OK == CoreConst.N) != null)
+                                if (palletRes.FirstOrDefault(f => f.IS_OK == CoreConst.N) != null)
                                 {
-                                    var errinfo = res.FirstOrDefault(f => f.IS_OK == CoreConst.N);
+                                    var errinfo = palletRes.FirstOrDefault(f => f.IS_OK == CoreConst.N);
                                     throw new BusinessException(errinfo.ERROR_MSG, errinfo.ERROR_MSG_CODE);
                                 }
-                                else if (res.FirstOrDefault(f => f.IS_OK == CoreConst.Y) != null)
+                                else if (palletRes.FirstOrDefault(f => f.IS_OK == CoreConst.Y) != null)
                                 {
-                                    excessqty = res.FirstOrDefault(f => f.IS_OK == CoreConst.Y).ExcessQty;
+                                    excessqty = palletRes.FirstOrDefault(f => f.IS_OK == CoreConst.Y).ExcessQty;
                                 }
-                                ReceivingParameter para = new ReceivingParameter
+                                ReceivingParameter palletPara = new ReceivingParameter
                                 {
                                     IsSkipShelfCheck = false
                                 };
-                                inboundFunction.ExecuteReceiving(unity, uow, receipt, item, rdl, dh, item_sku, null, null, null, wh, para, excessqty, null, ignoreSteps);
+                                inboundFunction.ExecuteReceiving(unity, uow, receipt, item, rdl, dh, palletSku, null, null, null, wh, palletPara, excessqty, null, ignoreSteps);
                                 if (reqAct.LpnWeight != null)
                                 {
                                     var lpnT = baseRepository.GetByID<lpn>(reqAct.LpnId);

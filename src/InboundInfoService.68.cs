@@ -182,7 +182,7 @@ namespace SCM.WMS7.Service
                     }
 
                     //收货过账
-                    inboundFunction.ExecuteReceiving(container, uow, enityReceipt, enityReceiptDetail, lot, history, sku);
+                    inboundFunction.ExecuteReceiving(container, uow, enityReceipt, enityReceiptDetail, lot, history, sku, null, null, null);
 
                     detailHistoryList.Add(history);
                 }

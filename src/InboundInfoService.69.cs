@@ -328,9 +328,9 @@ namespace SCM.WMS7.Service
                     //更新收货头信息总量
                     cacheReceiptInfo.Set(group.Key);
                     //使用收货明细进行收货
-                    var result = Receiving(unity, group.Key, details: group.ToList().ToDictionary(d => d, lotatt => lotatt.LotAttributeByRD()),
-                        srKeys: srKeys.Where(x => x.RECEIPT_ID.Equals(group.Key)).ToList(), options: null,
-                        operationType: C.R("收货至托盘/货位"), detailLots: detailLots.Where(x => (group.Select(d => d.RECEIPT_ID).ToArray().Contains(x.RECEIPT_ID) && group.Select(d => d.LINE_ID).ToArray().Contains(x.LINE_ID))).ToList(), cacheReceiptInfo: cacheReceiptInfo);
+                    var result = Receiving(unity, group.Key, detailLots: group.ToList().ToDictionary(d => d, lotatt => lotatt.LotAttributeByRD()),
+                        detailrdhs: srKeys.Where(x => x.RECEIPT_ID.Equals(group.Key)).ToList(), para: null,
+                        opertionName: C.R("收货至托盘/货位"), lotModels: detailLots.Where(x => (group.Select(d => d.RECEIPT_ID).ToArray().Contains(x.RECEIPT_ID) && group.Select(d => d.LINE_ID).ToArray().Contains(x.LINE_ID))).ToList(), receiptInfo: cacheReceiptInfo);
                     if (string.IsNullOrEmpty(result))
                     {
                         release.Add(new SyncResult()

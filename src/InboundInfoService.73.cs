@@ -221,7 +221,7 @@ namespace SCM.WMS7.Service
                 if (ptdcancel.PUTAWAY_QTY == Convert.ToDecimal(qty))  //对应上架数等于修改数,直接上架
                 {
                     ptdcancel.TO_LOC = loc;
-                    this.ManualPutaway(ptdcancel.RECEIPT_ID, ptdcancel.PT_LINE_ID.ToString(), loc, qty, guid: guid, lpn: lpn);
+                    this.ManualPutaway(ptdcancel.RECEIPT_ID, ptdcancel.PT_LINE_ID.ToString(), loc, qty, fromguid: guid, lpn: lpn);
                 }
 
                 // The moved quantity goes to loc. The remainder is put back at the snapshot's
@@ -229,9 +229,9 @@ namespace SCM.WMS7.Service
                 if (ptdcancel.PUTAWAY_QTY > Convert.ToDecimal(qty))  //对应上架数大于修改数，拆分为两行
                 {
                     //上架修改数且指定guid,lpn
-                    this.ManualPutaway(ptdcancel.RECEIPT_ID, ptdcancel.PT_LINE_ID.ToString(), loc, qty, guid: guid, lpn: lpn);
+                    this.ManualPutaway(ptdcancel.RECEIPT_ID, ptdcancel.PT_LINE_ID.ToString(), loc, qty, fromguid: guid, lpn: lpn);
                     //剩余上架数直接上架
-                    this.ManualPutaway(ptdcancel.RECEIPT_ID, ptdcancel.PT_LINE_ID.ToString(), ptdcancel.TO_LOC, (Convert.ToDecimal(ptdcancel.PUTAWAY_QTY) - Convert.ToDecimal(qty)).ToString(), guid: guid, lpn: lpn);
+                    this.ManualPutaway(ptdcancel.RECEIPT_ID, ptdcancel.PT_LINE_ID.ToString(), ptdcancel.TO_LOC, (Convert.ToDecimal(ptdcancel.PUTAWAY_QTY) - Convert.ToDecimal(qty)).ToString(), fromguid: guid, lpn: lpn);
                 }
                 // When qty exceeds the task quantity, no putaway is made above, but this log is
                 // still written.

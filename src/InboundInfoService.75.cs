@@ -223,26 +223,26 @@ namespace SCM.WMS7.Service
                 
                 // Every commit here runs inside the transaction opened by UpdateReceipt, so a
                 // later failure also rolls back these deletes.
-                unitOfWork.Commit(isScanUnitWork:true);//先删除数据,否则因数据以存在抛异常
+                unitOfWork.Commit(true);//先删除数据,否则因数据以存在抛异常
 
                 foreach (var item in receiptDetail)
                 {
                     // Any returned entry is an error row whose second element is the message.
                     // Throwing here aborts the whole edit, including the lines already recreated.
-                    var result = SaveReceiptDetail("", new List<object>() { item }, null, unity, unitOfWork, isScanUnitWork: false, isImport: false, isImportCaseDetail: false, isImportRepeatOrg: true);
+                    var result = SaveReceiptDetail("", new List<object>() { item }, null, unity, unitOfWork, null);
                     if (result != null && result.Count > 0)
                     {
                         var t = result[0] as List<object>;
                         if (t != null)
                             throw new BusinessException(Convert.ToString(t[1]));
                     }
-                    unitOfWork.Commit(isScanUnitWork: true);
+                    unitOfWork.Commit(true);
                 }
 
                 // This is the number of distinct SKU_ID values over the submitted lines. For
                 // example, lines with SKUs A, A and B give 2, and an empty list gives 0.
                 receiptNew.SKU_COUNT = receiptDetail.Select(p => p.SKU_ID).Distinct().Count();
-                unitOfWork.Commit(isScanUnitWork: true);
+                unitOfWork.Commit(true);
                 // SKU_COUNT is committed on the line above before this reload, otherwise the
                 // reload would discard it. The reload picks up any header changes made while
                 // saving the lines.

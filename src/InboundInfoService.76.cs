@@ -320,7 +320,7 @@ namespace SCM.WMS7.Service
             }
             if (editControl != null)
             {
-                RpSettingControl = new { ownerId, orderType, orderFrom, editEnumList = editControl };
+                RpSettingControl = new { Setting = editControl, OwnerId = ownerId, OrderType = orderType, OrderFrom = orderFrom };
             }
         }
 

@@ -138,7 +138,7 @@ namespace SCM.WMS7.Service
                 List<string> exceptFields = new List<string>() { "CREATED_BY", "CREATED_DATE", "UPDATED_BY", "UPDATED_DATE", "ORIGINAL_QTY"  };
                 compareFields = compareFields.Where(p => !exceptFields.Contains(p)).ToList();
 
-                List<string> diffFields = CommonMethod.CompareDiffFields(oldModel, newModel, compareFields.ToArray());
+                var diffFields = CommonMethod.CompareDiffFields(oldModel, newModel, compareFields.ToArray());
 
                 if (diffFields.Count > 0)
                     throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("InboundInfoService_000354"), ownerId, orderType, orderFromCN, editFieldsOfTip));

@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service
                         }
                         // The flow is computed after the arrival step is marked complete, so the
                         // in-memory list already shows that step as done.
-                        receipt.receipt_process.RECEIPT_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(receiptId, receipt.receipt_process.RECEIPT_OPERATION_FLOW, receiptProcessList);
+                        receipt.receipt_process.RECEIPT_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(receiptId, receipt.receipt_process.RECEIPT_OPERATION_FLOW, receiptProcessList, "IN");
                         commonMethod.ReceiptOperationNew(receiptId, string.Empty, C.R("InboundInfoService_000333"), "{1}", C.R("InboundInfoService_000113"), unity, unitOfWork);
                         // Appointments are only collected at this point. The external call happens
                         // after the commit.
@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service
                     {
                         // A Result that is not a BatchResult throws here and is handled by the
                         // catch below.
-                        var batchResult = ((BatchResult)Proxy.ThirdParty.SCMAMSClinet.GetInstance().ChangeAmsOrderDetailStatus(r)).Result;
+                        var batchResult = ((SCM.Message.DTO.BatchResult)Proxy.ThirdParty.SCMAMSClinet.GetInstance().ChangeAmsOrderDetailStatus(r)).Result;
                         batchResult.ForEach(t =>
                         {
                             if (!t.Type)

@@ -78,7 +78,7 @@ namespace SCM.WMS7.Service
                 // An LPN id with no stored record is skipped without error.
                 if (m != null)
                 {
-                    m = m.MapData(item);
+                    m = item.MapData(m);
                     crud.Update(m);
                 }
             }
@@ -113,7 +113,7 @@ namespace SCM.WMS7.Service
                     // here.
                     return new SyncResult {IS_OK = "N", ERROR_MSG = R("InboundInfoService_000238")};
                 }
-                receiptUdf = receiptUdf.MapData(udfDto);
+                receiptUdf = udfDto.MapData(receiptUdf);
                 crud.Update(receiptUdf);
             }
             // An empty list reaches here and reports success with nothing updated.

@@ -329,7 +329,7 @@ namespace SCM.WMS7.Service
                 // row's order and line.
                 var recceiptLine = receivedData.First(f => f.RECEIPT_ID == item.RECEIPT_ID && f.LINE_ID == item.LINE_ID);
                 var recceiptLotLine = receivedlotData.First(f => f.RECEIPT_ID == item.RECEIPT_ID && f.LINE_ID == item.LINE_ID);
-                var receivingData=_inboundFunction.GenerateReceiptDetailHistory(data: recceiptLine, lot: recceiptLotLine);
+                var receivingData=_inboundFunction.GenerateReceiptDetailHistory(recceiptLine, recceiptLotLine);
                 
                 // The property names given to Extend leave out every name containing _QTY or
                 // LINE_ID.
@@ -378,7 +378,7 @@ namespace SCM.WMS7.Service
                 // if either is missing.
                 var recceiptLine = receivedData1.First(f => f.RECEIPT_ID == item.RECEIPT_ID && f.LINE_ID == item.RECEIPT_LINE_ID);
                 var recceiptLotLine = receivedlotData.First(f => f.RECEIPT_ID == item.RECEIPT_ID && f.LINE_ID == item.RECEIPT_LINE_ID);
-                var receivingData=_inboundFunction.GenerateReceiptDetailHistory(data:recceiptLine, lpndata: item, lot: recceiptLotLine);
+                var receivingData=_inboundFunction.GenerateReceiptDetailHistory(recceiptLine, item, recceiptLotLine);
                 
                 if (toSaveDto != null)
                     receivingData.Extend(toSaveDto, null, false, null,

@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         private PtOptions ptOptions;
 
-        private object RpSettingControl;
+        private dynamic RpSettingControl;
 
         #endregion
 
@@ -359,6 +359,69 @@ namespace SCM.WMS7.Service
             var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             unity.Resolve<InboundCommonMethod>().ReceiptOperationNew(receiptid, operationstatus, operationname, operationlog, operationpar, unity, unitOfWork);
             unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// Deletes the receipt lines (each key: receipt id, line id) with their pallet, udf and lot
+        /// rows in the work context's unit of work; the caller commits.
+        /// </summary>
+        private void DeleteReceiptDetail(List<object[]> keyValues, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            foreach (var key in keyValues)
+            {
+                var receiptId = Convert.ToString(key[0]);
+                var lineId = Convert.ToDecimal(key[1]);
+                crud.Delete<receipt_detail_lpn>(n => n.RECEIPT_ID == receiptId && n.RECEIPT_LINE_ID == lineId);
+                crud.Delete<receipt_detail_udf>(n => n.RECEIPT_ID == receiptId && n.LINE_ID == lineId);
+                crud.Delete<receipt_detail_lot>(n => n.RECEIPT_ID == receiptId && n.LINE_ID == lineId);
+                crud.Delete<receipt_detail>(n => n.RECEIPT_ID == receiptId && n.LINE_ID == lineId);
+            }
+        }
+
+        /// <summary>
+        /// Saves imported serials (ImportInvSerialDTO rows) as inv_serial records of the session's
+        /// warehouse and commits; a row that fails is returned as [row, message] and not saved.
+        /// </summary>
+        private List<object> SaveInvSerial(List<object> objectList)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var errors = new List<object>();
+            foreach (ImportInvSerialDTO dto in objectList)
+            {
+                try
+                {
+                    var entity = CommonMethod.MapData(dto, new inv_serial());
+                    AutoFillModelData(entity);
+                    crud.Insert(entity);
+                }
+                catch (Exception ex)
+                {
+                    errors.Add(new List<object> { dto, ex.Message });
+                }
+            }
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            return errors;
+        }
+
+        /// <summary>
+        /// Rejects pallet lines that put two SKUs on one pallet which are mutually exclusive for
+        /// palletizing (SkuPalletizedMutexService), before the lines are saved.
+        /// </summary>
+        private void CheckPalletizedSkuMutex(IWmsWorkContext unity, List<receipt_detail_lpn> lpnLines)
+        {
+            var mutexService = unity.Resolve<Common.SkuMutex.SkuPalletizedMutexService>();
+            var skuIds = lpnLines.Select(n => n.SKU_ID).Distinct().ToList();
+            foreach (var sku in lpnLines.Select(n => new { OwnerId = string.IsNullOrEmpty(n.SKU_OWNER_ID) ? n.OWNER_ID : n.SKU_OWNER_ID, n.SKU_ID }).Distinct())
+            {
+                mutexService.InitSku(sku.OwnerId, sku.SKU_ID);
+                var mutexSkuId = mutexService.HasMutexSku ? skuIds.FirstOrDefault(s => s != sku.SKU_ID && mutexService.MutexSkuIds.Contains(s)) : null;
+                if (mutexSkuId != null)
+                {
+                    throw new BusinessException(string.Format(C.R("Outbound_001093"), sku.SKU_ID, mutexSkuId));
+                }
+            }
         }
 
         /// <summary>

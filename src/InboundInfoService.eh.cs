@@ -195,7 +195,7 @@ namespace SCM.WMS7.Service
                     ReceiptId = id,
                     LineId = lineid,
                     ReceivingType = string.IsNullOrWhiteSpace(lineid) ? ReceivingType.BatchReceiving : ReceivingType.BatchReceivingDetail
-                }.JsonSerializer());
+                }.JsonSerializer(), UserContext.GetLoginUser(), UserContext.GetUserSessionID());
                 var dal = unity.Resolve<CrudRepository<receipt_detail_lpn>>();
                 var search = new SearchParameters();
                 search.PageInfo.PageSize = 9999;

@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service
 
             //获取规则
             var invCountRule = _inv_countRuleRepository.GetByID(invCountModel.INVCOUNT_RULE_ID);
-            _inv_count_ruleDetailRepository.GetByQuery(q => q.INVCOUNT_RULE_ID == invCountModel.INVCOUNT_RULE_ID, setTracking: false);
+            _inv_count_ruleDetailRepository.GetByQuery(q => q.INVCOUNT_RULE_ID == invCountModel.INVCOUNT_RULE_ID, asNoTracking: true);
 
             bool systemSwitch = CacheSysSetting.IsSettingSwitchOn(unity, "SYS-10189");
             StringBuilder sbLocation = new StringBuilder();
@@ -547,7 +547,7 @@ namespace SCM.WMS7.Service
         //优化盘点单任务指派
         public void AssignTask(string invCountId, List<decimal> lineIds, string assignBy, DateTime? assignDate)
         {
-            var lines = _inv_count_detailRepository.GetByQuery(n => n.INVCOUNT_ID == invCountId && lineIds.Contains(n.LINE_ID), tracking: true);
+            var lines = _inv_count_detailRepository.GetByQuery(n => n.INVCOUNT_ID == invCountId && lineIds.Contains(n.LINE_ID), asNoTracking: false);
             // Lines that are not open are rejected before any field changes; ids that match no
             // line are skipped without an error.
             CheckDetailIsOpen(lines);

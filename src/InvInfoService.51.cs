@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service
 
                     // Only lines that still carry a moved quantity are loaded. GUIDs that are
                     // already at zero drop out here and get no per-line result.
-                    List<inv_move_pick_detail> list = moveDetailReop.GetByQuery(q => listKey.Contains(q.GUID) && q.MOVE_QTY > 0, prohibitZeroLock: true, prohibitUpdAndDel: false);
+                    List<inv_move_pick_detail> list = moveDetailReop.GetByQuery(q => listKey.Contains(q.GUID) && q.MOVE_QTY > 0);
                     List<string> list_sku = list.Select(s => s.SKU_ID).Distinct().ToList();
                     List<object> tasks = new List<object>();
 
@@ -327,7 +327,7 @@ namespace SCM.WMS7.Service
 
                     // Only lines still in Allocated status are confirmed. When none are left, the
                     // move is reported as already confirmed.
-                    List<inv_move_pick_detail> list = detailReop.GetByQuery(q => q.MOVE_ID == moveid && q.MOVE_STATUS_SC == (int)MoveStatusEnum.Allocated, prohibitZeroLock: true);
+                    List<inv_move_pick_detail> list = detailReop.GetByQuery(q => q.MOVE_ID == moveid && q.MOVE_STATUS_SC == (int)MoveStatusEnum.Allocated);
 
                     if (list == null || list.Count == 0)
                     {

@@ -218,7 +218,7 @@ namespace SCM.WMS7.Service
 
             var locsids = list2.Select(s => s.TO_LOC).Distinct().ToList();
             // Loads the target locations with tracking before the per-line validation below.
-            repos.GetByQuery<location>(q => locsids.Contains(q.LOC), needTracking: true);//预加载，
+            repos.GetByQuery<location>(q => locsids.Contains(q.LOC), asNoTracking: false);//预加载，
 
             ILocationService locationService = unity.Resolve<ILocationService>();
 
@@ -304,7 +304,7 @@ namespace SCM.WMS7.Service
                     // The extra processor runs on the pick details only after allocation and
                     // confirmation succeeded, and it commits through its own unit of work.
                     var uowLink = pubunity.Resolve<Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
-                    var dtl = unity.Resolve<CrudRepositoryBase>().GetByQuery<inv_move_pick_detail>(n => n.MOVE_ID == invmovedto.MOVE_ID, needTracking: true).ToList();
+                    var dtl = unity.Resolve<CrudRepositoryBase>().GetByQuery<inv_move_pick_detail>(n => n.MOVE_ID == invmovedto.MOVE_ID, asNoTracking: false).ToList();
                     this.InvMovePickAdditionalProcessor.Exceute(dtl);
                     uowLink.Commit();
                 }

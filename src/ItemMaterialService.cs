@@ -103,10 +103,10 @@ namespace SCM.WMS7.Service
                 .GetQueryableByQuery(d => d.IS_ACTIVE == "Y" && IMVendors.Contains(d.VENDOR_ID))
                 ;
             var imqcPnList = list.Select(d => d.IM_Pnno).Distinct().ToList();
-            var qcPnSku = _crud.DataContext.sku_qc.Where(d => imqcPnList.Contains(d.sku_id)).ToList();
+            var qcPnSku = _unitofWork.DataContext.sku_qc.Where(d => imqcPnList.Contains(d.sku_id)).ToList();
             // Loads every item row into memory so each line can be matched without a query per
             // line.
-            var SkuInfoList = _crud.DataContext.sku.ToList();
+            var SkuInfoList = _unitofWork.DataContext.sku.ToList();
             List<SkuQueryDTO> skuList = _baseInfoService.GetSkuList(parameters, config);
             parameters = new SearchParameters();
             parameters.PageInfo = new PageInfo()

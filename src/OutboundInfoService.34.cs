@@ -51,6 +51,7 @@ using Quantum.Framework.Infrastructure.Cache;
 
 namespace SCM.WMS7.Service
 {
+    using Model = SCM.WMS7.Model.Models;
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
 

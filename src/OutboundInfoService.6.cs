@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
                             repo_equipment_detail.Update(ed);
                             undf7 = ed.SHIPPING_EQUIPMENT_UDF7;
                         }
-                        base.ShippingOrderOperationNew(shippingOrderDto.SHIPPING_ORDER_ID, "OutboundInfoService_000285", "{1},{2}", string.Format("{0},{1}",
+                        this.ShippingOrderOperationNew(shippingOrderDto.SHIPPING_ORDER_ID, "OutboundInfoService_000285", "{1},{2}", string.Format("{0},{1}",
                                 "OutboundInfoService_000395",
                                 parm.ReceivableType == ReceivableType.Receivable ? "Processor_BillingVoucher_000012" : "Processor_BillingVoucher_000027"), "SHIPPING_ORDER");
                     }

@@ -6,6 +6,7 @@ using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.UserSession;
 using SCM.Contract.WebApi.Module.Mobile;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Enum;

@@ -304,7 +304,7 @@ namespace SCM.WMS7.Service
                     waveDetails.Add(detail);
                     dlineId++;
                     //生成订单操作记录
-                    service.ShippingOrderOperationNew(orderid, string.Empty, "OutboundInfoService_000019", string.Empty, "OutboundInfoService_000272", unityContainer, unitOfWork, WAVE_TYPE: "WAVE");
+                    service.ShippingOrderOperationNew(orderid, string.Empty, "OutboundInfoService_000019", string.Empty, "OutboundInfoService_000272", unityContainer, unitOfWork, operationType: "WAVE");
                 }
 
                 #endregion

@@ -199,7 +199,7 @@ namespace SCM.WMS7.Service
                 {
                     outboundCommonMethod.ShippingOrderOperationNew(shippingOrder.SHIPPING_ORDER_ID,
                         string.Empty, "OutboundInfoService_000019", string.Empty, //状态调整
-                                                                  "OutboundInfoService_000278", context, unitOfWork, waveID: "WAVE");  //取消出库单绑定波次
+                                                                  "OutboundInfoService_000278", context, unitOfWork, operationType: "WAVE");  //取消出库单绑定波次
 
                     // Once the status update for an order is logged, its key is cleared in memory
                     // before the batch commit below, so nothing later in this method may look up

@@ -367,7 +367,7 @@ namespace SCM.WMS7.Service
 
             // pickIds defaults to null, and whatever is passed is serialized as given, so callers
             // may leave it out. The title is supplied by the caller.
-            MessageTool.SaveBeginEventLog("WMS", title, JsonConvert.JsonSerializer(new { ShippingOrderId = shippingOrderId, Wh_Gid = gid, PickIds = pickIds }, false), user, sessionId, eventWh: CommonMethod.GetWh(unity));
+            MessageTool.SaveBeginEventLog("WMS", title, JsonConvert.JsonSerializer(new { ShippingOrderId = shippingOrderId, Wh_Gid = gid, PickIds = pickIds }, false), user, sessionId, whModel: CommonMethod.GetWh(unity));
         }
 
 

@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service
 
                 // The log text shows ORIGINAL_QTY as the old value, not the ORDER_QTY that held
                 // before this change.
-                commonMethod.ShippingOrderOperationNew(shippingOrder.SHIPPING_ORDER_ID, "成功", "部分分配拆单", $"行号:{item.LINE_ID}-订单数量由{item.ORIGINAL_QTY}修改为{item.ORDER_QTY}", string.Empty, _unity, _unitofWork, operationType: "SHIPPING_ORDER",unitOfWrap:unitOfWorkWrap);
+                commonMethod.ShippingOrderOperationNew(shippingOrder.SHIPPING_ORDER_ID, "成功", "部分分配拆单", $"行号:{item.LINE_ID}-订单数量由{item.ORIGINAL_QTY}修改为{item.ORDER_QTY}", string.Empty, _unity, _unitofWork, operationType: "SHIPPING_ORDER",unitOfWorkWrap:unitOfWorkWrap);
             }
 
             //订单工序状态修改为已操作

@@ -58,7 +58,7 @@ namespace SCM.WMS7.Service
                         AutoFillModelData(history);
                         historyRepository.Update(history);
                     }
-                    outboundCommonMethod.ShippingOrderOperationNew(item.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000001", string.Empty, "OutboundInfoService_000202", unity, uow, operationTable: "SHIPPING_INTRANSIT");
+                    outboundCommonMethod.ShippingOrderOperationNew(item.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000001", string.Empty, "OutboundInfoService_000202", unity, uow, operationType: "SHIPPING_INTRANSIT");
                 }
                 // Flush the unit of work before committing the transaction, so the history updates
                 // land inside it.

@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service {
                         // First throws if the record's order line was not loaded; the catch then
                         // rolls back that record and reports it as failed.
                         var outboundline = lineoutboundlist.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.LINE_ID == item.ORDER_LINE_ID);
-                        UpdateStockupBomInfo(outboundline, botlist, true, stockup: new List<shipping_stockup_detail>() { item}, repBase: repBase);
+                        UpdateStockupBomInfo(outboundline, botlist, true, nowStcokupDetails: new List<shipping_stockup_detail>() { item}, repo: repBase);
 
                         // The unit-of-work wrapper is committed before the database transaction,
                         // and the success result is added only after both commits.

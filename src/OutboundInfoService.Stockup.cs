@@ -147,7 +147,7 @@ namespace SCM.WMS7.Service
                 // Each per-SKU group goes to SaveCancelStockup on its own task, so different SKUs
                 // are cancelled concurrently. User and session are read inside the lambda for
                 // every group; the results come back as one flat list of per-line results.
-                var ThreadResult = SCM.WMS7.Service.Common.MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_stockup_detail>(itmcon), (item, index) => SaveCancelStockup(item: item, LoginUser: UserContext.GetLoginUser(), SessionID: UserContext.GetUserSessionID(), wh: wh));
+                var ThreadResult = SCM.WMS7.Service.Common.MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_stockup_detail>(itmcon), (item, index) => SaveCancelStockup(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh));
 
                 lstResult.AddRange(ThreadResult);
 
@@ -305,7 +305,7 @@ namespace SCM.WMS7.Service
                     alldelegate.Add(deleg);
                 }
 
-                var ThreadResult = SCM.WMS7.Service.Common.MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_stockup_detail>(itmcon), (item, index) => SaveCancelStockup(item: item, LoginUser: UserContext.GetLoginUser(), SessionID: UserContext.GetUserSessionID(), wh: wh));
+                var ThreadResult = SCM.WMS7.Service.Common.MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_stockup_detail>(itmcon), (item, index) => SaveCancelStockup(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh));
 
 
 

@@ -705,7 +705,7 @@ namespace SCM.WMS7.Service
 
                             // The status is computed from the updated in-memory line before it is
                             // written.
-                            ct.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(ct.RECEIPT_ID, ct.LINE_ID, _unity, ct, isGen: true);
+                            ct.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(ct.RECEIPT_ID, ct.LINE_ID, _unity, ct, usedDetailParam: true);
 
                             // The receipt line update must affect exactly one row. Any other count
                             // aborts the whole batch, and the transaction is rolled back.

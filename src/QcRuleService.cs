@@ -21,6 +21,7 @@ using System.Data;
 using System.Linq;
 using System.Transactions;
 using WmsAutoMapper;
+using UserIdentity = Quantum.FrameWorkCore.UserSession.UserIdentity;
 
 namespace SCM.WMS7.Service
 {

@@ -267,7 +267,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         private ReceivingProcessor receivingProc => _receivingProc ??= _unity.Resolve<ReceivingProcessor>();
 
-        private receipt Get(string receiptId)
+        public receipt Get(string receiptId)
         {
             return _repo.GetByID<receipt>(receiptId);
         }

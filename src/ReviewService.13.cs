@@ -232,7 +232,7 @@ namespace SCM.WMS7.Service
                 if (shippingPacking.PACKING_STATUS_SC == SCM.WMS7.DTO.Enum.OrderStatus.Reviewed)
                 {
                     commonService.ShippingOrderOperationNew(detailModel.SHIPPING_ORDER_ID, string.Empty,
-                        "ReviewService_000002", string.Empty, "ReviewService_000003", unity, _unitOfWork, tableName: "SHIPPING_ORDER");
+                        "ReviewService_000002", string.Empty, "ReviewService_000003", unity, _unitOfWork, operationType: "SHIPPING_ORDER");
                     // The order operation is committed separately, after the per-line commit, once
                     // the order is fully reviewed.
                     unity.CR(_unitOfWork).Commit();

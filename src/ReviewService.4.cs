@@ -277,7 +277,7 @@ namespace SCM.WMS7.Service
 
                     reviewModelList.Add(packDetailModel);
                     //修改复核数
-                    var orderModel = UpdateReviewQtyAndStatus(item.SHIPPING_ORDER_ID, item.PICK_ID, subQty, wmsWorkContext, 40, orderLineId: item.ORDER_LINE_ID ?? 0);
+                    var orderModel = UpdateReviewQtyAndStatus(item.SHIPPING_ORDER_ID, item.PICK_ID, subQty, wmsWorkContext, 40, orderlineid: item.ORDER_LINE_ID ?? 0);
                     if (orderModel != null)
                     {
                         if (reviewModel != null)

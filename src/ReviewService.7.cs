@@ -470,7 +470,7 @@ namespace SCM.WMS7.Service
                         }
                         // The event is saved in a separate scoped task, so it does not share this
                         // request's context.
-                        SCM.WMS7.DTO.ScopedTask.Run(taskUnity =>
+                        Quantum.Framework.ScopedTask.Run(taskUnity =>
                         {
                             //只保存预警info，通知
                             var json = JsonConvert.JsonSerializer(

@@ -69,7 +69,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
         //处理订单主线程锁
-        private FunctionStatusProxyService.QuantumLockManagerProxy currentLockManager;
+        private global::FunctionStatusProxyService.QuantumLockManagerProxy currentLockManager;
         private List<string> waveIds;
 
         /// <summary>

@@ -327,7 +327,7 @@ namespace SCM.WMS7.Service
 
             // The rule defaults are applied after the order and customer data are given to the
             // processor. The hard defaults below only fill fields still empty after this.
-            _processOrder.SetDataDefault(processor.GetDefaultSetting());
+            CommonMethod.SetDataDefault(_processOrder, processor.GetDefaultSetting());
             if (string.IsNullOrEmpty(_processOrder.WH_ID))
             {
                 _processOrder.WH_ID = _whModel.WH_GID;

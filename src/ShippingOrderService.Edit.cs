@@ -373,12 +373,12 @@ namespace SCM.WMS7.Service
                     }
 
                     //日志
-                    _commonMethod.ShippingOrderOperationNew(dataOrder.SHIPPING_ORDER_ID, string.Empty, "ReviewService_000002", string.Empty, "OutboundInfoService_000022", _unity, _unitofWork, operationTable: "SHIPPING_ORDER", unitOfWorkWrap: _unitOfWorkWrap);
+                    _commonMethod.ShippingOrderOperationNew(dataOrder.SHIPPING_ORDER_ID, string.Empty, "ReviewService_000002", string.Empty, "OutboundInfoService_000022", _unity, _unitofWork, operationType: "SHIPPING_ORDER", unitOfWorkWrap: _unitOfWorkWrap);
 
                     //记录运单日志
                     if (!string.IsNullOrEmpty(dataOrder.WAYBILL_NO))
                     {
-                        _commonMethod.ShippingOrderOperationNew(dataOrder.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000019", "{1}" + dataOrder.WAYBILL_NO, "OutboundInfoService_000020", _unity, _unitofWork, operationTable: "SHIPPING_ORDER", unitOfWorkWrap: _unitOfWorkWrap);
+                        _commonMethod.ShippingOrderOperationNew(dataOrder.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000019", "{1}" + dataOrder.WAYBILL_NO, "OutboundInfoService_000020", _unity, _unitofWork, operationType: "SHIPPING_ORDER", unitOfWorkWrap: _unitOfWorkWrap);
                     }
 
                     if (equipmentList.Any())
@@ -386,7 +386,7 @@ namespace SCM.WMS7.Service
                         // Equipment lines are added straight to the data context rather than
                         // through _unitOfWorkWrap. They are still written by the same Commit.
                         _unitofWork.DataContext.shipping_equipment_detail.AddRange(equipmentList);
-                        _commonMethod.ShippingOrderOperationNew(_processOrder.SHIPPING_ORDER_ID, string.Empty, C.R("BaseInfoService_000302"), string.Empty, "OutboundInfoService_000050", _unity, _unitofWork, operationTable: "SHIPPING_ORDER", unitOfWorkWrap: _unitOfWorkWrap);
+                        _commonMethod.ShippingOrderOperationNew(_processOrder.SHIPPING_ORDER_ID, string.Empty, C.R("BaseInfoService_000302"), string.Empty, "OutboundInfoService_000050", _unity, _unitofWork, operationType: "SHIPPING_ORDER", unitOfWorkWrap: _unitOfWorkWrap);
                     }
 
                     // The elapsed-time check runs just before commit, so an edit that has run too

@@ -287,6 +287,91 @@ namespace SCM.WMS7.Service.Billing
             return syncs;
         }
 
+        /// <summary>
+        /// 审核: each statement goes through the approval processor on its own; a failure is
+        /// recorded as IS_OK "N" with its message and the other IDs are still attempted.
+        /// </summary>
+        public List<SyncResult> Approved(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingPayStatement.ApprovedProcessor>();
+                processor.SetData(statementId);
+                processor.Exceute();
+            });
+        }
+
+        /// <summary>
+        /// 取消审核
+        /// </summary>
+        public List<SyncResult> CancelApproved(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingPayStatement.IApprovedProcessor>();
+                processor.SetData(statementId);
+                processor.Cancel();
+            });
+        }
+
+        /// <summary>
+        /// 关闭
+        /// </summary>
+        public List<SyncResult> Closed(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingPayStatement.ClosedProcessor>();
+                processor.SetData(statementId);
+                processor.Exceute();
+            });
+        }
+
+        /// <summary>
+        /// 提交: the submit processor only moves the status, so the change is committed here.
+        /// </summary>
+        public List<SyncResult> Submit(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<global::FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement.SubmitProcessor>();
+                processor.SetData(statementId);
+                processor.Exceute();
+                _unitofWork.Commit();
+            });
+        }
+
+        /// <summary>
+        /// 取消提交
+        /// </summary>
+        public List<SyncResult> CancelSubmit(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<global::FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement.SubmitProcessor>();
+                processor.SetData(statementId);
+                processor.Cancel();
+            });
+        }
+
+        private static List<SyncResult> ForEachStatement(List<string> statementIds, Action<string> process)
+        {
+            var syncs = new List<SyncResult>();
+            foreach (string statementId in statementIds)
+            {
+                try
+                {
+                    process(statementId);
+                    syncs.Add(new SyncResult() { DATA_ID = statementId, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    syncs.Add(new SyncResult() { DATA_ID = statementId, IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return syncs;
+        }
+
         public void Create(List<BillingPayStatementDetailEditDTO> dtos)
         {
             Create(dtos, true);
@@ -722,6 +807,23 @@ namespace SCM.WMS7.Service.Billing
         public List<SCM.WMS7.DTO.Query.BillingPayStatementQueryDTO> Search(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
         {
             return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<billing_pay_statement, SCM.WMS7.DTO.Query.BillingPayStatementQueryDTO>(seachParameters);
+        }
+
+        /// <summary>
+        /// 查询应付对账单明细
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.BillingPayStatementDetailQueryDTO> SearchDetail(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<SCM.WMS7.DTO.Query.BillingPayStatementDetailQueryDTO>>(_repo.GetByPage<billing_pay_statement_detail>(searchParameters).ToList());
+        }
+
+        /// <summary>
+        /// 获取明细, null when the line does not exist
+        /// </summary>
+        public BillingPayStatementDetailEditDTO GetDetail(string statementId, decimal lineId)
+        {
+            var detail = _repo.Get<billing_pay_statement_detail>(n => n.STATEMENT_ID == statementId && n.LINE_ID == lineId);
+            return detail == null ? null : WmsAutoMapper.Mapper.Map<billing_pay_statement_detail, BillingPayStatementDetailEditDTO>(detail);
         }
 
         /// <summary>

@@ -1049,6 +1049,131 @@ namespace SCM.WMS7.Service.Billing
         }
 
         /// <summary>
+        /// 审核: each statement goes through the approval processor on its own; a failure is
+        /// recorded as IS_OK "N" with its message and the other IDs are still attempted.
+        /// </summary>
+        public List<SyncResult> Approved(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingStatement.ApprovedProcessor>();
+                processor.SetData(statementId);
+                processor.Exceute();
+            });
+        }
+
+        /// <summary>
+        /// 取消审核
+        /// </summary>
+        public List<SyncResult> CancelApproved(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingStatement.IApprovedProcessor>();
+                processor.SetData(statementId);
+                processor.Cancel();
+            });
+        }
+
+        /// <summary>
+        /// 关闭
+        /// </summary>
+        public List<SyncResult> Closed(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingStatement.ClosedProcessor>();
+                processor.SetData(statementId);
+                processor.Exceute();
+            });
+        }
+
+        /// <summary>
+        /// 提交
+        /// </summary>
+        public List<SyncResult> Submit(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingStatement.SubmitProcessor>();
+                processor.SetData(statementId);
+                processor.Exceute();
+            });
+        }
+
+        /// <summary>
+        /// 取消提交
+        /// </summary>
+        public List<SyncResult> CancelSubmit(List<string> statementIds)
+        {
+            return ForEachStatement(statementIds, statementId =>
+            {
+                var processor = _unity.Resolve<Common.Processor.BillingStatement.SubmitProcessor>();
+                processor.SetData(statementId);
+                processor.Cancel();
+            });
+        }
+
+        private static List<SyncResult> ForEachStatement(List<string> statementIds, Action<string> process)
+        {
+            var syncs = new List<SyncResult>();
+            foreach (string statementId in statementIds)
+            {
+                try
+                {
+                    process(statementId);
+                    syncs.Add(new SyncResult() { DATA_ID = statementId, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    syncs.Add(new SyncResult() { DATA_ID = statementId, IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return syncs;
+        }
+
+        /// <summary>
+        /// 查询对账单明细
+        /// </summary>
+        public List<BillingRecStatementDetailQueryDTO> SearchDetail(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<BillingRecStatementDetailQueryDTO>>(_repo.GetByPage<billing_rec_statement_detail>(searchParameters).ToList());
+        }
+
+        /// <summary>
+        /// 获取明细, null when the line does not exist
+        /// </summary>
+        public BillingRecStatementDetailEditDTO GetDetail(string statementId, decimal lineId)
+        {
+            var detail = _repo.Get<billing_rec_statement_detail>(n => n.STATEMENT_ID == statementId && n.LINE_ID == lineId);
+            return detail == null ? null : WmsAutoMapper.Mapper.Map<billing_rec_statement_detail, BillingRecStatementDetailEditDTO>(detail);
+        }
+
+        /// <summary>
+        /// 查询支付记录
+        /// </summary>
+        public List<TeldefenStatementPaymentDto> SearchPaymentList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<TeldefenStatementPaymentDto>>(_repo.GetByPage<tt_teldefen_statement_payment>(searchParameters).ToList());
+        }
+
+        /// <summary>
+        /// 查询支付明细
+        /// </summary>
+        public List<StatementPaymentLineDTO> SearchPaymentLineList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<StatementPaymentLineDTO>>(_repo.GetByPage<tt_teldefen_statement_payment_line>(searchParameters).ToList());
+        }
+
+        /// <summary>
+        /// 查询退款记录
+        /// </summary>
+        public List<TeldefenStatementPaymentRefundDto> SearchPaymentRefundList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<TeldefenStatementPaymentRefundDto>>(_repo.GetByPage<tt_teldefen_statement_refund>(searchParameters).ToList());
+        }
+
+        /// <summary>
         /// 生成结算单号
         /// </summary>
         private string GenerateId()

@@ -870,5 +870,28 @@ namespace SCM.WMS7.Service.Common
             }
             return sp;
         }
+
+        /// <summary>
+        /// The same key OrGroup search, each item giving an Equal condition per field with the value
+        /// getValue(field, item); needGroup leaves out items whose values repeat an earlier item's.
+        /// </summary>
+        public static SearchParameters BuildKeyOrGroupSearchParameters<T>(IEnumerable<T> data, Func<string, T, object> getValue, bool needGroup, params string[] fields)
+        {
+            if (data == null)
+            {
+                return null;
+            }
+            var items = data.ToList();
+            var seen = new HashSet<string>();
+            return BuildKeyOrGroupSearchParameters(items, (a, key) =>
+            {
+                var values = fields.Select(f => getValue(f, a)).ToArray();
+                if (needGroup && !seen.Add(string.Join("|^|", values.Select(v => Convert.ToString(v)))))
+                {
+                    return new ConditionItem[0];
+                }
+                return fields.Select((f, j) => new ConditionItem(f, QueryMethod.Equal, values[j]) { OrGroup = key }).ToArray();
+            });
+        }
     }
 }

@@ -9,6 +9,8 @@ using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.Reflection;
 using Dapper;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
 namespace SCM.WMS7.Service.Common
 {
@@ -463,6 +465,21 @@ namespace SCM.WMS7.Service.Common
                     where = where.TrimStart().Substring(3);
             }
             return where;
+        }
+
+        /// <summary>
+        /// The condition for a lot date: the column falls on the day of the value. A null or unset
+        /// (DateTime.MinValue) value gives no condition, so the caller tries the default model.
+        /// The condition is written by the search's own SQL writer, as the queries around it do.
+        /// </summary>
+        private static string BuildDateWhere<T>(T model, object val, string prefixstr, PropertyInfo property)
+        {
+            if (!(val is DateTime date) || date == DateTime.MinValue)
+                return string.Empty;
+            var search = new SearchParameters();
+            search.QueryModel.Items.Add(new ConditionItem(property.Name, QueryMethod.GreaterThanOrEqual, date.Date) { Prefix = prefixstr });
+            search.QueryModel.Items.Add(new ConditionItem(property.Name, QueryMethod.LessThan, date.Date.AddDays(1)) { Prefix = prefixstr });
+            return " AND " + search.GetSqlWhere() + "  ";
         }
     }
 

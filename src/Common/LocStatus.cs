@@ -1,7 +1,8 @@
 namespace SCM.WMS7.Service.Common
 {
-    public enum LocStatus
+    /// <summary>Location and passage statuses (location.STATUS / passage.STATUS, strings): OK is "OK".</summary>
+    public static class LocStatus
     {
-        OK,
+        public const string OK = "OK";
     }
 }

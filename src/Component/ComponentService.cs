@@ -145,6 +145,15 @@ namespace SCM.WMS7.Service.Component
             }
         }
 
+        /// <summary>
+        /// The relation row of the rule set by Init, or null when the rule has none.
+        /// </summary>
+        private component_relation GetRelation()
+        {
+            var ruleType = componentRule.RuleType.OrdinalCode();
+            return repo.Get<component_relation>(x => x.RULE_TYPE == ruleType && x.RULE_ID == componentRule.RuleId);
+        }
+
         private IComponentRepository GetRepository(string type)
         {
             var componentType = type.ToEnum<ComponentType>();

@@ -564,7 +564,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             //直接确认上架
                             LogEx.LogInfo($"任务{item.GUID}确认上架");
-                            _inboundservice.PutawayConfirm(item.RECEIPT_ID, item.GUID, _user: null);
+                            _inboundservice.PutawayConfirm(item.RECEIPT_ID, item.GUID, wh: null);
                             result.Add(new SyncResult()
                             {
                                 DATA_ID = item.GUID,
@@ -604,7 +604,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     //自动取消收货
                                     var rpd = ptrp.FirstOrDefault();
                                     LogEx.LogInfo($"取消收货{rpd.GUID}");
-                                    var opt = _inboundservice.CancelReceiving(item.RECEIPT_ID, rpd.GUID, _user: null);
+                                    var opt = _inboundservice.CancelReceiving(item.RECEIPT_ID, rpd.GUID, wh: null);
                                     LogEx.LogInfo($"取消收货{opt}");
                                 }
                                 else
@@ -633,7 +633,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                                     //自动取消收货
                                     LogEx.LogInfo($"取消收货");
-                                    _inboundservice.CancelReceiving(item.RECEIPT_ID, arhd.GUID, _user: null);
+                                    _inboundservice.CancelReceiving(item.RECEIPT_ID, arhd.GUID, wh: null);
 
                                 }
                                 result.Add(new SyncResult() { DATA_ID = item.GUID, IS_OK = DictionaryKey.Ynyn.YES });
@@ -697,13 +697,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 _unitofWork.Commit(true);
 
                                 LogEx.LogInfo($"取消收货数据");
-                                var optc = _inboundservice.CancelReceiving(item.RECEIPT_ID, string.Join("|", aedts.Select(d => d.GUID)), _user: null);
+                                var optc = _inboundservice.CancelReceiving(item.RECEIPT_ID, string.Join("|", aedts.Select(d => d.GUID)), wh: null);
                                 LogEx.LogInfo($"取消收货完成:{JsonConvert.JsonSerializer(optc)}");
                                 // The task carrying the reported quantity is the one confirmed.
                                 // Device and confirm info are then stamped on it.
                                 var ptp = ptqn.Find(d => d.PUTAWAY_QTY == item.PUTAWAY_QTY);
                                 LogEx.LogInfo($"任务{ptp.GUID}确认上架");
-                                var optr = _inboundservice.PutawayConfirm(item.RECEIPT_ID, ptp.GUID, _user: null);
+                                var optr = _inboundservice.PutawayConfirm(item.RECEIPT_ID, ptp.GUID, wh: null);
                                 LogEx.LogInfo($"任务{ptp.GUID}确认上架完成:{JsonConvert.JsonSerializer(optr)}");
                                 ptp.CONFIRM_BY = item.CONFIRM_BY;
                                 ptp.CONFIRM_DATE = Convert.ToDateTime(item.CONFIRM_DATE);
@@ -1026,7 +1026,7 @@ ORDER BY DATE DESC
                     var orders = new List<shipping_order>();
                     var orderUdfs = new List<shipping_udf>();
                     var details = new List<shipping_order_detail>();
-                    rltService.Fill(orderKeys: orderIds, orders: orders, udfs: orderUdfs, details: details);
+                    rltService.Fill(ids: orderIds, orders: orders, udfs: orderUdfs, details: details);
 
                     foreach (var order in orders)
                     {

@@ -992,7 +992,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             using (QuantumLockManagerProxy qlockmgr = QuantumLockManagerProxy.GetQuantumLockManager(
                 "任务盘点",
                 dto.InvCountTaskId,
-                sku: dto.ScanData.SKU_ID,
+                skuId: dto.ScanData.SKU_ID,
                 lockCondition: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 qlockmgr.SetWhId(CommonMethod.GetWhGid(Unity));

@@ -410,7 +410,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 IsNoUsingSqlUpdatePick = true,
                 IsAlwaysKeepInvUsed=true
             });
-            service.ManualStockupConfirm(generateBO.OrderIds, trackData.SKU_ID, null, new InvKeyDTO(fromLoc: first.TO_LOC, fromLpn: first.TO_LPN_ID, fromCase: first.TO_CASE_ID));//备货一定会先出库
+            service.ManualStockupConfirm(generateBO.OrderIds, trackData.SKU_ID, null, new InvKeyDTO(loc: first.TO_LOC, lpnId: first.TO_LPN_ID, caseId: first.TO_CASE_ID));//备货一定会先出库
             PickStatusCheck(generateBO.OrderIds);//Pick数量检查
             return generateBO.StockupResult();
         }

@@ -358,7 +358,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             lockManager.SetWhId(unity.GetWhGid());
             foreach (string ReceiptId in ReceiptIds)
             {
-                lockManager.Init(ReceiptId, condition: QuantumLockManagerProxy.LockCondition.NoWait);
+                lockManager.Init(ReceiptId, lockCondition: QuantumLockManagerProxy.LockCondition.NoWait);
                 lockManager.Lock();
             }
             #endregion

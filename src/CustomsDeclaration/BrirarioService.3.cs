@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // rollback.
                         ScopedTask.Run((taskUnity) =>
                         {
-                            MessageTool.SaveEventLog("WMS", C.R("库存移动新建"), JsonConvert.JsonSerializer(invmovedto), user, userssid, _whModel: _whModel);
+                            MessageTool.SaveEventLog("WMS", C.R("库存移动新建"), JsonConvert.JsonSerializer(invmovedto), user, userssid, wh: _whModel);
                         });
                         // With several requests, DATA_ID and IS_OK hold the values of the last
                         // request processed.
@@ -339,7 +339,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
                         ScopedTask.Run((taskUnity) =>
                         {
-                            MessageTool.SaveEventLog("WMS", C.R("库存移动新建"), JsonConvert.JsonSerializer(invmovedto), user, userssid, _whModel: _whModel);
+                            MessageTool.SaveEventLog("WMS", C.R("库存移动新建"), JsonConvert.JsonSerializer(invmovedto), user, userssid, wh: _whModel);
                         });
                         dtoOutput.DATA_ID = moveID;
                         dtoOutput.IS_OK = "Y";

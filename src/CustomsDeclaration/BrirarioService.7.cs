@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // This reads every task in Processing for these receipts and parts, including ones
             // from earlier calls, so they are all confirmed here. Changes are tracked so the
             // confirm step can write them back. The list is ordered by receipt date.
-            var puw_all = repoPT.GetByQuery(w => receiptids.Contains(w.RECEIPT_ID) && skuids.Contains(w.SKU_ID) && w.PT_STATUS_SC == PutawayStatus.Processing, trackingChanges: true).OrderBy(x => x.RECEIPT_DATE).ToList();
+            var puw_all = repoPT.GetByQuery(w => receiptids.Contains(w.RECEIPT_ID) && skuids.Contains(w.SKU_ID) && w.PT_STATUS_SC == PutawayStatus.Processing, asNoTracking: false).OrderBy(x => x.RECEIPT_DATE).ToList();
             //更新上架任务表的上架目标
             List<putaway_task_detail> updatedtls = new List<putaway_task_detail>();
             if (puw_all != null && puw_all.Any())

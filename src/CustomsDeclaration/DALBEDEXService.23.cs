@@ -45,6 +45,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class DALBEDEXService : BaseService, IYLYNService, IAppService
     {
+        // Report data gathered across the warehouses by GetavaQty and the excuteSQL* methods.
+        private List<string> invsqls = new List<string>(), shippedqls = new List<string>(), locsqls = new List<string>(), lpnsqls = new List<string>(), lpnpacksqls = new List<string>();
+        private List<vinv_lot_loc_lpn_case> listinv = new List<vinv_lot_loc_lpn_case>();
+        private List<v_shipping_detail_list> listship = new List<v_shipping_detail_list>(), listships = new List<v_shipping_detail_list>();
+        private List<location> listloc = new List<location>();
+        private List<int> listlpn = new List<int>();
+        private List<pack_detail> listlpnpack = new List<pack_detail>();
+
         #region 入库收货
 
 

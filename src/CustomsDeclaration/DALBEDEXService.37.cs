@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 _unitofWork.Commit(true);
             }
           
-            putawaydetails = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == rtf.receiptID && p.RECEIPT_LINE_ID == rtf.lineID && p.PT_STATUS_SC == 10 , isNoTrack: true);
+            putawaydetails = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == rtf.receiptID && p.RECEIPT_LINE_ID == rtf.lineID && p.PT_STATUS_SC == 10 , isNoTracking: true);
 
             if (putawaydetails == null || !putawaydetails.Any()|| putawaydetails.FirstOrDefault(d=>d.PT_STATUS_SC==10)==null)
             {
@@ -182,14 +182,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                lineID=lineID
             };
           
-            List<putaway_detail> putawaydetails = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == rtf.receiptID && p.RECEIPT_LINE_ID == rtf.lineID && p.PT_STATUS_SC == 10, isNoTrack: true);
+            List<putaway_detail> putawaydetails = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == rtf.receiptID && p.RECEIPT_LINE_ID == rtf.lineID && p.PT_STATUS_SC == 10, isNoTracking: true);
 
             // With no pending rows, putaway is created for the whole receipt, not just this line.
             // The reloaded list can still be empty.
             if (putawaydetails == null || !putawaydetails.Any() )
             {
                 _inboundFunction.CreatePutaway(rtf.receiptID,_unity,_unitofWork); 
-                putawaydetails = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == rtf.receiptID && p.RECEIPT_LINE_ID == rtf.lineID && p.PT_STATUS_SC == 10,  isNoTrack: true);
+                putawaydetails = _repo.GetByQuery<putaway_detail>(p => p.RECEIPT_ID == rtf.receiptID && p.RECEIPT_LINE_ID == rtf.lineID && p.PT_STATUS_SC == 10,  isNoTracking: true);
             } 
 
             ScopedTask.Run(
@@ -208,13 +208,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<vinventory> GetinvInfoByLpnWithZero(string LPN)
         {
             // Unlike GetinvInfoByLpn, this also returns rows with zero available quantity.
-            return _repo.GetByQuery<vinventory>(p=>p.LPN_ID==LPN && p.AVAILABLE_QTY>=0,isNoTrack:true);
+            return _repo.GetByQuery<vinventory>(p=>p.LPN_ID==LPN && p.AVAILABLE_QTY>=0,isNoTracking:true);
         }
 
         public List<vinventory> GetInvInfoByLoc(string LOC)
         {
             // Filters on INV_QTY, so rows with stock that is not available are included.
-            return _repo.GetByQuery<vinventory>(p=>p.LOC==LOC && p.INV_QTY>0,isNoTrack:true);
+            return _repo.GetByQuery<vinventory>(p=>p.LOC==LOC && p.INV_QTY>0,isNoTracking:true);
         }
        
     }

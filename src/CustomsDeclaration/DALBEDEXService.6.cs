@@ -94,20 +94,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             string receiptDetail = "";
 
             //入库类型
-            var receiptTypeRef = _repo.GetByQuery<sys_code_detail>(d => d.SYS_CODE_TYPE == "ReceiptType" && d.IS_ACTIVE.Equals("Y"), showDel: false);
+            var receiptTypeRef = _repo.GetByQuery<sys_code_detail>(d => d.SYS_CODE_TYPE == "ReceiptType" && d.IS_ACTIVE.Equals("Y"));
 
             var whConfig = CommonMethod.GetWHConfigByWHGID(whgid);
 
-            var receiptdetails = _repo.GetByQuery<receipt_detail>(d => receiptids.Contains(d.RECEIPT_ID), showDel: false);
+            var receiptdetails = _repo.GetByQuery<receipt_detail>(d => receiptids.Contains(d.RECEIPT_ID));
 
             var skuIds = receiptdetails.Select(a => a.SKU_ID).Distinct().ToList();
 
-            var skuList = _repo.GetByQuery<sku>(a => skuIds.Contains(a.SKU_ID), showDel: false);
+            var skuList = _repo.GetByQuery<sku>(a => skuIds.Contains(a.SKU_ID));
 
             var packIds = skuList.Select(a => a.PACK_ID).Distinct().ToList();
 
-            var packDetails = _repo.GetByQuery<pack_detail>(a => packIds.Contains(a.PACK_ID) && a.PACK_LEVEL == "4", showDel: false);
-            var mtdetails = _repo.GetByQuery<receipt_detail_lpn>(d => receiptids.Contains(d.RECEIPT_ID), showDel: false);
+            var packDetails = _repo.GetByQuery<pack_detail>(a => packIds.Contains(a.PACK_ID) && a.PACK_LEVEL == "4");
+            var mtdetails = _repo.GetByQuery<receipt_detail_lpn>(d => receiptids.Contains(d.RECEIPT_ID));
 
 
             foreach (var item in res1)
@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             try
             {
-                var location = _repo.Get<location>(d => d.LOC == locationQueryDTO.LOC, showDel: false);
+                var location = _repo.Get<location>(d => d.LOC == locationQueryDTO.LOC);
                 // When no location matches, nothing is saved and the method still returns true.
                 if (location != null)
                 {

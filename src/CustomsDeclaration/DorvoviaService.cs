@@ -1834,7 +1834,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 foreach (var item in dtoDetails)
                 {
                     //需要锁定所有修改的唯一码
-                    quantumLockManager.Init(transferId, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, uniqueCode: item.TO_LOT_ATTR02);
+                    quantumLockManager.Init(transferId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, otherInfoStr: item.TO_LOT_ATTR02);
                     //锁定
                     quantumLockManager.Lock();
                 }

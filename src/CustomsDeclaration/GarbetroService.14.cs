@@ -284,7 +284,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                              JsonConvert.JsonSerializer(r, false),
                             LoginUser,
                             UserSSID,
-                            whModel: _whModel);
+                            wh: _whModel);
                     }).Start();
                 });
             }

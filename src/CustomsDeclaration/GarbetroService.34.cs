@@ -37,7 +37,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // IS_ALLOCATION_COMPLETED counts the same as NO.
             var batchWaveTaskLocConverges = _repo.GetByQuery<wave_pick_task_customer_loc_cg>(n => n.STATUS == CommonStatus.New
                  && n.PICK_MODE == wholeCaseMode
-                 && (n.IS_ALLOCATION_COMPLETED == SysConstants.NO || string.IsNullOrEmpty(n.IS_ALLOCATION_COMPLETED)), isUseAsNoTracking: true)
+                 && (n.IS_ALLOCATION_COMPLETED == SysConstants.NO || string.IsNullOrEmpty(n.IS_ALLOCATION_COMPLETED)), isNoTracking: true)
                  .GroupBy(n => n.WAVE_ID).ToArray();
             // If no wave has pending converge rows, the method returns an empty list and queries
             // nothing else.
@@ -58,7 +58,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // order.
                 var batchItem = item.Sort("LOC_CONVERGE", locConvergesMap.ToDictionary(n => n.Key, n => n.Value.CARGO_ORDER)).ThenBy(n => n.LOC_CONVERGE).ToList();
                 var waveTaskQuery = _repo.GetQueryableByQuery<wave_pick_task>(n => n.WAVE_ID == waveId && n.TASK_STATUS == waveTaskStatus
-                     && waveTaskWholeCaseModes.Contains(n.PICK_TASK_TYPE), isUseAsNoTracking: false);
+                     && waveTaskWholeCaseModes.Contains(n.PICK_TASK_TYPE), isNoTracking: false);
                 // Ordered by PICK_TASK_TYPE, so the task groups built below come out in mode
                 // order.
                 var waveTasks = waveTaskQuery.Select(n => new { n.TASK_ID, n.PICK_TASK_TYPE }).OrderBy(n => n.PICK_TASK_TYPE).ToList();

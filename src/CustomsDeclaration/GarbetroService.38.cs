@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             // The detail updates are committed before the container is flagged. The flag is
             // written in a second, separate commit.
-            _unitofWork.Commit(isUseTran: true);
+            _unitofWork.Commit(isUseTransaction: true);
 
             // The container is flagged even when no line had anything left, for example when every
             // line was already confirmed.
@@ -287,7 +287,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             model.SCONTAINER_UDF5 = "Y";
             model.SCONTAINER_UDF6 = LoginUser.UserName;
             model.SCONTAINER_UDF9 = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            _unitofWork.Commit(isUseTran: true);
+            _unitofWork.Commit(isUseTransaction: true);
         }
 
         public void RecordCancelOrderInfo(string id, string type, string udf9, string udf10)
@@ -316,7 +316,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Fills in the common audit fields before the insert.
             Common.CommonMethod.AutoFillModelData(model, _unity, true);
             _repo.Insert(model);
-            _unitofWork.Commit(isUseTran: true);
+            _unitofWork.Commit(isUseTransaction: true);
 
         }
     }

@@ -246,12 +246,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // All task locks are held together until DoOnlyPick returns and the manager is
             // disposed.
-            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", currPickGroupKey, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", currPickGroupKey, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 lock_manager.SetWhId(_unity.GetWhGid());
                 foreach (var taskId in taskIds)
                 {
-                    lock_manager.Init(taskId, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                    lock_manager.Init(taskId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
                     lock_manager.Lock();
                 }
                 DoOnlyPick();
@@ -320,7 +320,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckBingdingQty();
 
             // NoWait means a second operator on the same task fails at once instead of queueing.
-            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", _canPickTaskData.TASK_ID, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", _canPickTaskData.TASK_ID, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 lock_manager.SetWhId(_unity.GetWhGid());
                 lock_manager.Lock();
@@ -336,12 +336,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var pickLocs = CanBindingTaskDetails.Select(n => n.PICK_LOC).Distinct().ToList();
 
                 //没有事务也无所谓 绑定托盘
-                using (var lock_loc_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTaskProcessLoc", lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                using (var lock_loc_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTaskProcessLoc", lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
                 {
                     lock_loc_manager.SetWhId(_unity.GetWhGid());
                     foreach (var loc in pickLocs)
                     {
-                        lock_loc_manager.Init(loc, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        lock_loc_manager.Init(loc, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
                         lock_loc_manager.Lock();
                     }
                     _unity.Resolve<CacheLocationData>().Init(pickLocs);
@@ -367,7 +367,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // entered here.
             var pickQty = AllPickTaskDetails.Sum(n => n.PICKED_QTY);
             SetPickQty(pickQty ?? 0);
-            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", _canPickTaskData.TASK_ID, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            using (var lock_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTask", _canPickTaskData.TASK_ID, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 lock_manager.SetWhId(_unity.GetWhGid());
                 lock_manager.Lock();
@@ -378,12 +378,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     AssignTask();
                 }
                 var pickLocs = CanBindingTaskDetails.Select(n => n.PICK_LOC).Distinct().ToList();
-                using (var lock_loc_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTaskProcessLoc", lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                using (var lock_loc_manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PickTaskProcessLoc", lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
                 {
                     lock_loc_manager.SetWhId(_unity.GetWhGid());
                     foreach (var loc in pickLocs)
                     {
-                        lock_loc_manager.Init(loc, lock_condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        lock_loc_manager.Init(loc, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
                         lock_loc_manager.Lock();
                     }
                     _unity.Resolve<CacheLocationData>().Init(pickLocs);

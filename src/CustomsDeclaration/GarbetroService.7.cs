@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 options.InvTrans = new List<inv_trans>();
                 options.InvLots = invLots;
                 _skuPackService.Register(InvReadDatas.Select(s => s.PACK_ID).Distinct().ToList());
-                var codeGen = new Queue<string>(_nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL", CanPickTaskDetails.Count, _whModel: _whModel));
+                var codeGen = new Queue<string>(_nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL", CanPickTaskDetails.Count, wh: _whModel));
                 var ossList = new List<shipping_order>();
                 var ssdList = new List<shipping_order_detail>();
                 var sspList = new List<shipping_pick_detail>();

@@ -255,7 +255,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 						this.packids = new List<string>() { this.Sku.PACK_ID };
 					// An empty pack list falls back to the SKU's default pack, so CheckSku must
 					// have passed first; otherwise Sku is null here.
-					this._packDetails = this._repo.GetByQuery<pack_detail>(q => this.packids.Contains(q.PACK_ID), detached: true, logicFilter: false);
+					this._packDetails = this._repo.GetByQuery<pack_detail>(q => this.packids.Contains(q.PACK_ID), asNoTracking: true);
 				}
 				return this._packDetails;
 			}
@@ -410,7 +410,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 					// is cached after its first load.
 					this.SetPackid(inPackids.RemoveNull().Distinct().ToArray());
 
-					List<pack> packs = this._repo.GetByQuery<pack>(p => inPackids.Contains(p.PACK_ID), detached: true, logicFilter: false);
+					List<pack> packs = this._repo.GetByQuery<pack>(p => inPackids.Contains(p.PACK_ID), asNoTracking: true);
 					if (packs != null && packs.Any())
 					{
 						foreach (var p in packs)
@@ -620,7 +620,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 					// that changes to them are saved, and they are ordered by picked quantity,
 					// lowest first.
 					string taskid = this._canPickTaskData.TASK_ID;
-					this._allPickTaskDetails = this._repo.GetQueryableByQuery<wave_pick_task_detail>(q => q.TASK_ID == taskid, detached: false).OrderBy(o => o.PICKED_QTY).ToList();
+					this._allPickTaskDetails = this._repo.GetQueryableByQuery<wave_pick_task_detail>(q => q.TASK_ID == taskid, isNoTracking: false).OrderBy(o => o.PICKED_QTY).ToList();
 				}
 				return this._allPickTaskDetails;
 			}
@@ -635,7 +635,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 					string taskid = this._canPickTaskData.TASK_ID;
 					// Unlike AllPickTaskDetails, these rows are detached, so changes to them are
 					// not saved unless they are attached again.
-					this._wavePickTaskDetailList = this._repo.GetByQuery<wave_pick_task_detail>(q => q.TASK_ID == taskid, detached: true);
+					this._wavePickTaskDetailList = this._repo.GetByQuery<wave_pick_task_detail>(q => q.TASK_ID == taskid, asNoTracking: true);
 				}
 				return this._wavePickTaskDetailList;
 			}

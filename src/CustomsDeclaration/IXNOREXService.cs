@@ -176,7 +176,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         new List<string>() { orderId },
                         new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(),
                         details,
-                        whereDetails: n => orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                        detailFilter: n => orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)
                         );
                     if (!details.Any())
                     {
@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 relatedDataService.Fill(
                     shippingOrderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(),
                     new List<shipping_order_detail>(),
-                    whereDetails: n => !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                    detailFilter: n => !invalidStatus.Contains(n.ORDER_STATUS_SC)
                     );
                 foreach (var shippingOrderId in shippingOrderIds)
                 {

@@ -237,7 +237,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 try
                 {
                     //保存系统单据
-                    this._unitofWork.Commit(executeTransaction: true);
+                    this._unitofWork.Commit(isUseTransaction: true);
 
                     //提交生成入库单
                     syncResult = outboundService.SubmitShippingIntransit(syncResult.OTHER_INFO, whConfig, receiptType).FirstOrDefault();

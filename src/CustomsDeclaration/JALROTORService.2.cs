@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // The lock is keyed on order and case, so concurrent picks of the same case on the
                 // same order are serialized; disposal releases it after the commit.
-                using (FunctionStatusProxyService.QuantumLockManagerProxy lockServices = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", orderId, null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes, caseId))
+                using (FunctionStatusProxyService.QuantumLockManagerProxy lockServices = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, caseId))
                 {
                     //拣货、拣货装箱
                     cj();

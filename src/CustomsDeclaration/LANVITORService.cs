@@ -329,7 +329,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 NoUsedLot = true //批次处理可以不用
             });
 
-            using (QuantumLockManagerProxy qlm = QuantumLockManagerProxy.GetQuantumLockManager("Receiving", _receiptId, retryCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes, groupBy: _skuId))
+            using (QuantumLockManagerProxy qlm = QuantumLockManagerProxy.GetQuantumLockManager("Receiving", _receiptId, lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes, skuId: _skuId))
             {
                 qlm.SetWhId(CommonMethod.GetWhGid(unity));
                 qlm.Lock();

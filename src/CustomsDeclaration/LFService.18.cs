@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // location.
             using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager(
                 "SuggestPutawayLoc",
-                quantumLockType: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
             // 600000 ms is 10 minutes.
             quantumLockManager.SetExpireTime(600000);
             quantumLockManager.SetWhId(CommonMethod.GetWhGid(_unity));
@@ -135,7 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var invMoveService = _unity.Resolve<InvMoveByLpnService>();
             // The lock is keyed per pallet, so only requests on the same pallet contend. It is
             // taken before Init.
-            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("MoveCreateAndOnKeyConfirm", fromLpnId, quantumLockType: QuantumLockManagerProxy.LockCondition.NoWait);
+            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("MoveCreateAndOnKeyConfirm", fromLpnId, lockCondition: QuantumLockManagerProxy.LockCondition.NoWait);
             quantumLockManager.Lock();
             invMoveService.Init(fromLpnId,suggestZoneId, sugguestLoc, deviceFromLoc);
             invMoveService.Execute();
@@ -147,7 +147,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void ClearWaypointMarkers(WaypointMarkersDTO data)
         {
             // The lock is keyed by the source point.
-            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("ClearWaypointMarkers", data.FROM_POINT, quantumLockType: QuantumLockManagerProxy.LockCondition.NoWait);
+            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("ClearWaypointMarkers", data.FROM_POINT, lockCondition: QuantumLockManagerProxy.LockCondition.NoWait);
             quantumLockManager.Lock();
             //操作地址写入WH_ID,传入的前台传到后端WH_ID=托盘库位不用修改成仓库ID，mqtt的处理方法直接用用模式设置WH_ID
             data.WH_ID = CommonMethod.GetWhGid(_unity);
@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // The lock is keyed per pallet, so cancelling and moving different pallets do not
             // contend.
-            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("LFCancelPutaway", lpnId, quantumLockType: QuantumLockManagerProxy.LockCondition.NoWait);
+            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("LFCancelPutaway", lpnId, lockCondition: QuantumLockManagerProxy.LockCondition.NoWait);
             quantumLockManager.Lock();
             var service = _unity.Resolve<CancelDeviceTaskService>();
             service.Init(lpnId);
@@ -198,7 +198,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // The lock is keyed per shipping order.
             using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("CancelShippingTask",
-                data.SHIPPING_ORDER_ID, quantumLockType: QuantumLockManagerProxy.LockCondition.NoWait);
+                data.SHIPPING_ORDER_ID, lockCondition: QuantumLockManagerProxy.LockCondition.NoWait);
             quantumLockManager.Lock();
             //操作地址写入WH_ID,传入的前台传到后端WH_ID=托盘库位不用修改成仓库ID，mqtt的处理方法直接用用模式设置WH_ID
             data.WH_ID = CommonMethod.GetWhGid(_unity);
@@ -417,7 +417,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public string LpnSerialMove(InvMoveEditDTO moveDto , InvMoveOptions options)
         {
-            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager($"LF-LpnMove",quantumLockType: QuantumLockManagerProxy.LockCondition.NoWait);
+            using var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager($"LF-LpnMove",lockCondition: QuantumLockManagerProxy.LockCondition.NoWait);
             quantumLockManager.SetWhId(CommonMethod.GetWhGid(_unity));
             
             var appService = _unity.Resolve<InvMoveAppService>();

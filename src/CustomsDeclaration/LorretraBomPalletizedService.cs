@@ -64,6 +64,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private NextNumGenService _nextNumberGenService;
 
+        private List<receipt_detail_lpn> palletizedList = new List<receipt_detail_lpn>();
+
         private Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO LoginUser
         {
             get
@@ -236,7 +238,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                         // place gives 6 here and a new LPN for the remaining 3.
                                         if (ss == 0 || ss == ww)
                                         {
-                                            lpnId = _nextNumberGenService.GenNextNumStr(numKeyName: "LPN_ID", this._wh);
+                                            lpnId = _nextNumberGenService.GenNextNumStr(sTableName: "LPN_ID", this._wh);
                                             ss = 0;
                                         }
                                         if (palletizeQty + ss <= ww)

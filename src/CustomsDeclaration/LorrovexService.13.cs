@@ -17,6 +17,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class LorrovexService : BaseService, ILorrovexService
     {
+        // Stock-up lines not yet fully stocked up (the same set the other stock-up queries of this class build locally).
+        private readonly int[] uncompletedStatus = { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
+
         #region 公共方法
 
         /// <summary>

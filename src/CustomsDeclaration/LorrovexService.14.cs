@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var Serials = SerialCancelPicks.Select(x => x.SERIAL_NO).ToList();
 
             var inv_serials = serial_repo.GetByIDs(x=>x.SERIAL_GUID, serialnoslist);
-            var shipping_serial_history = history_repo.GetByQuery(x=> Serials.Contains(x.SERIAL_NO), noTracking: true);
+            var shipping_serial_history = history_repo.GetByQuery(x=> Serials.Contains(x.SERIAL_NO), isNoTracking: true);
 
             var orderids = shipping_serial_history.Select(x=>x.SHIPPING_ORDER_ID).ToList();
             var processlist = processRep.GetByIDs(x=>x.ORDER_ID, orderids);

@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     DeletePlanDetail(packingPlanDetail);
                     OrderUpdateWorkOrder(packingPlanDetail.First().WORK_ORDER_ID);
                     //提交事物
-                    _unitofWork.Commit(isTransaction: true);
+                    _unitofWork.Commit(isUseTransaction: true);
                     transaction.Commit();
                 }
                 catch (Exception ex)
@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     //添加工单操作记录
                     AddTallyWorkOrderOperation(workOrderId, string.Empty, TallyWorkOrderOperation.Revoke_Revoke_Order);
                     //提交事物
-                    _unitofWork.Commit(isTransaction: true);
+                    _unitofWork.Commit(isUseTransaction: true);
                     transaction.Commit();
                 }
                 catch (Exception ex)

@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="weighingVolume"></param>
         public void UpdateCaseContainerWithWeight(string caseId, WeighingVolumeDTO weighingVolume)
         {
-            var packingPlans = _repo.GetByQuery<tally_work_packing_plan>(c => c.PARENT_CASE_ID == caseId && c.IS_CHILD_CASE_ID == "Y" || c.CASE_ID == caseId && c.IS_CHILD_CASE_ID != "Y", ignoreQueryFilters: true);
+            var packingPlans = _repo.GetByQuery<tally_work_packing_plan>(c => c.PARENT_CASE_ID == caseId && c.IS_CHILD_CASE_ID == "Y" || c.CASE_ID == caseId && c.IS_CHILD_CASE_ID != "Y");
             if (packingPlans.IsEmpty())
             {
                 throw new BusinessException(C.R(""));

@@ -378,7 +378,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     //缓存挂载
                     cacheShippingOrderRelatedData.Register(group.Key);
-                    shippingOrderProcessService.AttachOrderDetails(group.ToList(), isReCalcWeightVol: false);
+                    shippingOrderProcessService.AttachOrderDetails(group.ToList(), "new");
                     shippingOrderProcessService.UpdateOrder(false);
 
                     //处理
@@ -528,7 +528,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // status update below is computed without them.
                     cacheShippingOrderRelatedData.GetShippingHistoryDetails().RemoveAll(r => shippingShipIds.Contains(r.SHIPPING_HISTORY_ID));
                     cacheShippingOrderRelatedData.GetPicks().RemoveAll(r => nowPickIds2.Contains(r.PICK_ID));
-                    IFlow flow = Unity.Resolve<OutboundFunction>();
+                    var flow = Unity.Resolve<OutboundFunction>();
                     // The order status is recomputed once per order, after its cache has been
                     // trimmed.
                     flow.UpdateShippingOrderStatus(Unity, cacheShippingOrderRelatedData);

@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (waveModel != null)
                 {
                     string shippingorderidlist = string.Join("','", orderidlist.ToArray());
-                    var orderdetaillist = orderdetailRep.GetQueryableByQuery(n => orderidlist.Contains(n.SHIPPING_ORDER_ID), isAsNoTracking: false).Select(n => new { n.SKU_ID, n.LPN_ID, n.CASE_ID, n.ORDER_QTY, n.PICKED_QTY, n.ALLOCATED_QTY, n.SHIPPED_QTY, n.REVIEWED_QTY, n.STOCKUP_QTY }).ToList();
+                    var orderdetaillist = orderdetailRep.GetQueryableByQuery(n => orderidlist.Contains(n.SHIPPING_ORDER_ID), isNoTracking: false).Select(n => new { n.SKU_ID, n.LPN_ID, n.CASE_ID, n.ORDER_QTY, n.PICKED_QTY, n.ALLOCATED_QTY, n.SHIPPED_QTY, n.REVIEWED_QTY, n.STOCKUP_QTY }).ToList();
                     // The wave status comes from the process rows of orders that are neither
                     // closed nor cancelled. If no such rows exist, the wave becomes Closed when
                     // any order is Closed, otherwise Cancelled, so a wave whose orders were all

@@ -119,10 +119,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             throw new Exception("lpn" + lastDetail.LPN_ID + "生成上架任务错误:" + receipts.FirstOrDefault(r => r.IS_OK == "N").ERROR_MSG);
                         }
 
-                        // The details are read untracked and past global query filters, so the
+                        // The details are read untracked, so the
                         // TO_LOC blanking for module 1 changes only what PutwayTask receives and
                         // is never saved.
-                        List<putaway_task_detail> ptDetail = _repo.GetByQuery<putaway_task_detail>(d => d.PT_LINE_ID == lastDetail.LINE_ID && d.RECEIPT_ID == lastDetail.RECEIPT_ID && d.RECEIPT_LINE_ID == lastDetail.RECEIPT_LINE_ID, useNoTracking: true, ignoreGlobalQueryFilters: true);
+                        List<putaway_task_detail> ptDetail = _repo.GetByQuery<putaway_task_detail>(d => d.PT_LINE_ID == lastDetail.LINE_ID && d.RECEIPT_ID == lastDetail.RECEIPT_ID && d.RECEIPT_LINE_ID == lastDetail.RECEIPT_LINE_ID, asNoTracking: true);
                         if (ptDetail == null || ptDetail.Count == 0)
                         {
                             throw new Exception("lpn" + lastDetail.LPN_ID + "未找到对应的上架任务信息");

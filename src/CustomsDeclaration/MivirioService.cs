@@ -839,26 +839,26 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var orderIds = laborDataDtoList.Select(p => p.ORDER_ID).Distinct().ToList();
 
             List<tt_mivirio_labor_data_statistics> data = _repo.GetByQuery<tt_mivirio_labor_data_statistics>(p =>
-                workOrderNos.Contains(p.WORK_ORDER_NO) && orderIds.Contains(p.ORDER_ID), tracking: true);
+                workOrderNos.Contains(p.WORK_ORDER_NO) && orderIds.Contains(p.ORDER_ID), asNoTracking: false);
 
             List<tt_mivirio_work_order> workOrderDatas = _repo.GetByQuery<tt_mivirio_work_order>(p =>
-                    workOrderNos.Contains(p.WORK_ORDER_NO), tracking: true);
+                    workOrderNos.Contains(p.WORK_ORDER_NO), asNoTracking: false);
 
             var receiptIds = laborDataDtoList.Where(n => n.OPERATION_METHOD == "入库").Select(p => p.ORDER_ID).Distinct().ToList();
             var shippingIds = laborDataDtoList.Where(n => n.OPERATION_METHOD == "出库").Select(p => p.ORDER_ID).Distinct().ToList();
 
             List<receipt> receiptModels = _repo.GetByQuery<receipt>(p =>
-                receiptIds.Contains(p.RECEIPT_ID), tracking: true);
+                receiptIds.Contains(p.RECEIPT_ID), asNoTracking: false);
 
             // Only line 1 is loaded, since its SKU name stands for the whole order.
             List<receipt_detail> receiptDetailModels = this._repo.GetByQuery<receipt_detail>(p =>
-                receiptIds.Contains(p.RECEIPT_ID) && p.LINE_ID == 1, tracking: true);
+                receiptIds.Contains(p.RECEIPT_ID) && p.LINE_ID == 1, asNoTracking: false);
 
             List<shipping_order> shippingModels = _repo.GetByQuery<shipping_order>(p =>
-                shippingIds.Contains(p.SHIPPING_ORDER_ID), tracking: true);
+                shippingIds.Contains(p.SHIPPING_ORDER_ID), asNoTracking: false);
 
             List<shipping_order_detail> shippingDetailModels = this._repo.GetByQuery<shipping_order_detail>(p =>
-                shippingIds.Contains(p.SHIPPING_ORDER_ID) && p.LINE_ID == 1, tracking: true);
+                shippingIds.Contains(p.SHIPPING_ORDER_ID) && p.LINE_ID == 1, asNoTracking: false);
 
             foreach (var laborData in laborDataDtoList)
             {
@@ -1188,7 +1188,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             invCountProcess.InvCount.INV_COUNT_UDF3 = putdownPortLoc;
 
             var lineIds = this.invCountProcess.LaunchInvCountDetail.Select(x => x.LINE_ID).ToList();
-            this.currentLaunchDetail = this._repo.GetByQuery<inv_count_detail>(x => x.INVCOUNT_ID == invCountId && lineIds.Contains(x.LINE_ID), tracking: true);
+            this.currentLaunchDetail = this._repo.GetByQuery<inv_count_detail>(x => x.INVCOUNT_ID == invCountId && lineIds.Contains(x.LINE_ID), asNoTracking: false);
             this.currentLaunchDetail.ForEach(x =>
             {
                 x.IS_CREATE_DEVICE_TASK = "Y";

@@ -40,7 +40,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 lockManager.SetWhId(Common.CommonMethod.GetWhGid(unity));
                 lockManager.Lock();
 
-                var receiptDetail = repo.Get<receipt_detail>(x => x.RECEIPT_ID == receiptId && x.SKU_ID == skuId, noTracking: false);
+                var receiptDetail = repo.Get<receipt_detail>(x => x.RECEIPT_ID == receiptId && x.SKU_ID == skuId, isNoTracking: false);
                 // Exactly the receipt line matching both receipt and SKU is received. If there is
                 // none, it fails before any rows are generated.
                 if (receiptDetail == null)

@@ -85,7 +85,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // the using block ends, which is after Commit.
                 foreach (var lineId in lineIds)
                 {
-                    quantumLockManager.Init(invCountId, lineId, QuantumLockManagerProxy.LockCondition.Retry);
+                    quantumLockManager.Init(invCountId, lineId, QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
                     quantumLockManager.Lock();
                 }
 
@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // after 600000 ms, which is 10 minutes.
             string key = request.OwnerId + request.SkuId + request.LpnId;
 
-            using (var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("SuggestPutawayLoc", key, null, QuantumLockManagerProxy.LockCondition.Retry))
+            using (var quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("SuggestPutawayLoc", key, null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
             {
                 quantumLockManager.SetExpireTime(600000); // 10分钟
                 quantumLockManager.SetWhId(CommonMethod.GetWhGid(Unity));
@@ -648,7 +648,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     SearchParameters searchParameters = new SearchParameters();
 
-                    CommonMethod.GetSqlWhereByModel<vinventory, shipping_stockup_detail>(searchParameters, vs, "", enableAND: false, whereFirst: false, isLikeMaster: true);
+                    CommonMethod.GetSqlWhereByModel<vinventory, shipping_stockup_detail>(searchParameters, vs, "");
                     
                     var matchResult = shippingStockupDetail.AsQueryable().Where(searchParameters.QueryModel).ToList();
 

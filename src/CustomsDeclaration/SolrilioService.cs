@@ -134,13 +134,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             receipt_arrival r_arrival = _repo.GetByID<receipt_arrival>(receiptId);
             receipt_trade_partner r_trade = _repo.GetByID<receipt_trade_partner>(receiptId);
             receipt_transport r_transport = _repo.GetByID<receipt_transport>(receiptId);
-            List<receipt_detail> receiptDetails = _repo.GetByQuery<receipt_detail>(x => x.RECEIPT_ID == receiptId, trackChanges: true);
+            List<receipt_detail> receiptDetails = _repo.GetByQuery<receipt_detail>(x => x.RECEIPT_ID == receiptId, asNoTracking: false);
             // An existing QC order for this receipt is reused rather than a second one created.
             // New lines attach to its QC_ID.
-            qc qcModel = _repo.Get<qc>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, trackChanges: false);
-            var receiptLot = _repo.GetByQuery<receipt_detail_lot>(x => x.RECEIPT_ID == receiptId, trackChanges: true);
+            qc qcModel = _repo.Get<qc>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, isNoTracking: true);
+            var receiptLot = _repo.GetByQuery<receipt_detail_lot>(x => x.RECEIPT_ID == receiptId, asNoTracking: false);
             List<string> skuIds = receiptDetails.Select(d => d.SKU_ID).Distinct().ToList();
-            List<sku_rule> skuRules = _repo.GetByQuery<sku_rule>(x => x.OWNER_ID == receiptModel.SKU_OWNER_ID && skuIds.Contains(x.SKU_ID), trackChanges: true);
+            List<sku_rule> skuRules = _repo.GetByQuery<sku_rule>(x => x.OWNER_ID == receiptModel.SKU_OWNER_ID && skuIds.Contains(x.SKU_ID), asNoTracking: false);
             try
             {
                 ReceiptEditDTO recepitEdit = new ReceiptEditDTO();
@@ -187,8 +187,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _unitOfWorkWrap.Insert<qc>(qcModel);
                 }
                 //表头的IS_GENERATE_QC暂定在插入明细的时候回写
-                List<qc_detail> qcDetailModels = _repo.GetByQuery<qc_detail>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, trackChanges: true);
-                List<v_receipt_detail> v_receipt_detail = _repo.GetByQuery<v_receipt_detail>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, trackChanges: true);
+                List<qc_detail> qcDetailModels = _repo.GetByQuery<qc_detail>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, asNoTracking: false);
+                List<v_receipt_detail> v_receipt_detail = _repo.GetByQuery<v_receipt_detail>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, asNoTracking: false);
                 // Line numbers continue after the highest existing QC line. For example, with
                 // lines 1 to 3 present, the next lines get 4, 5 and so on. Starting from 1 would
                 // collide with existing lines.
@@ -218,7 +218,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         && d.IS_ACTIVE.Equals("Y")
                         && d.IS_QC.Equals("Y")
                         && d.MAX_SKU_QTY >= item.EXPECTED_QTY
-                        && d.MIN_SKU_QTY <= item.EXPECTED_QTY, trackChanges: true).ToList();
+                        && d.MIN_SKU_QTY <= item.EXPECTED_QTY, asNoTracking: false).ToList();
                         // Picks one rule line from the candidates using the receipt header and
                         // this line's view row. The result can be null, which leaves the rule
                         // fields empty.
@@ -343,7 +343,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     qcModel.QC_STATUS_SC = QcStatus.Processing;
                     //质检步骤开始执行
-                    receipt_process_list receiptProcessList = _repo.Get<receipt_process_list>(n => n.RECEIPT_ID == receiptId && n.EXECUTE_RPSTEP_SC == 45, trackChanges: false);
+                    receipt_process_list receiptProcessList = _repo.Get<receipt_process_list>(n => n.RECEIPT_ID == receiptId && n.EXECUTE_RPSTEP_SC == 45, isNoTracking: true);
                     // The end date is cleared because the step is running again.
                     receiptProcessList.EXECUTE_E_DATE = null;
                     receiptProcessList.PROCESS_STATUS = ProcessStatus.Processing;
@@ -530,7 +530,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         public void RejectQc(string receiptId, string receiptLineId, string remark)
         {
-            qc qcModel = _repo.Get<qc>(d => d.RECEIPT_ID == receiptId, trackChanges: false);
+            qc qcModel = _repo.Get<qc>(d => d.RECEIPT_ID == receiptId, isNoTracking: true);
             if (qcModel == null)
             {
                 throw new Exception(string.Format("{0},质检单信息不存在或已被删除!", receiptId));
@@ -545,7 +545,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             string[] receiptLineIDs = receiptLineId.Split(",", StringSplitOptions.RemoveEmptyEntries);
             List<qc_detail> removeQcDetails = _repo.GetQueryableByQuery<qc_detail>(d =>
             d.RECEIPT_ID == receiptId
-            && receiptLineIDs.Contains(d.RECEIPT_LINE_ID.ToString()), trackChanges: false).ToList();
+            && receiptLineIDs.Contains(d.RECEIPT_LINE_ID.ToString()), isNoTracking: true).ToList();
             List<SyncResult> syncResults = new List<SyncResult>();
             var receiptDetailRepo = _unity.Resolve<CrudRepository<receipt_detail>>();
             var qcDetailRepo = _unity.Resolve<CrudRepository<qc_detail>>();
@@ -565,7 +565,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // everything together.
                 UnitOfWorkWrap.ProhibitCommit();
                 #region 清理质检明细
-                var recepitDetails = receiptDetailRepo.GetByQuery(n => receiptId == n.RECEIPT_ID && receiptLineIDs.Contains(n.LINE_ID.ToString()), trackChanges: true);
+                var recepitDetails = receiptDetailRepo.GetByQuery(n => receiptId == n.RECEIPT_ID && receiptLineIDs.Contains(n.LINE_ID.ToString()), asNoTracking: false);
                 foreach (var item in removeQcDetails)
                 {
                     item.DAMAGE_QTY = 0;

@@ -448,7 +448,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // The rows are tracked, so changing SKU_PROPERTY on an existing serial is saved along
             // with the context.
             var serialList = _repo.GetByQuery<inv_serial>(n => n.OWNER_ID == ownerId && n.SKU_ID == _skuId
-                           && serailNos.Contains(n.SERIAL_NO), isTracking: true);
+                           && serailNos.Contains(n.SERIAL_NO), asNoTracking: false);
             _addInvSerials = new List<inv_serial>();
             inv_serial serial;
             foreach (var invTransferSerial in _addInvTransferSerials)

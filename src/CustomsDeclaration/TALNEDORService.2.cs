@@ -409,7 +409,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Distinct keeps the order of first appearance. The full stockups list also goes to
             // the process, so each order and line pair stays available.
             var orderIds = stockups.Select(a => a.OrderId).Distinct().ToList();
-            var lineIds = stockups.Select(a => a.LineId).Distinct().ToList();
+            var lineIds = stockups.Select(a => (decimal)a.LineId).Distinct().ToList();
 
             var appService = this.Unity.Resolve<ShippingOrderStockupConfirmAppService>();
             var process = this.Unity.Resolve<WaveStockupPickGenerateDataProcess>();
@@ -706,11 +706,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var invCountDetails = repo.GetQueryableByQuery<inv_count_detail>(countDetailFilters.GetExpression());
             // A scan qty at or above the summed book qty of the matching details orders them by
-            // LOT ascending, and a scan qty below it orders them descending. A null INV_QTY counts
-            // as 0. Example: book rows of 5 and 3 give 8, so a scan of 10 walks lots ascending and
+            // LOT ascending, and a scan qty below it orders them descending.
+            // Example: book rows of 5 and 3 give 8, so a scan of 10 walks lots ascending and
             // a scan of 6 walks them descending. The queryable runs twice, once for the sum and
             // once for the list.
-            if (scanInfo.qty >= invCountDetails.Sum(a => a.INV_QTY.GetValueOrDefault()))
+            if (scanInfo.qty >= invCountDetails.Sum(a => a.INV_QTY))
             {
                 details = invCountDetails.OrderBy(a => a.LOT).ToList();
             }

@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Every LPN is locked under the same lock name before any work starts. The using
             // declaration releases the locks when the method returns or throws.
-            foreach (var i in datas) lockProxy.Init(i.LPN_ID).Lock();
+            foreach (var i in datas) { lockProxy.Init(i.LPN_ID); lockProxy.Lock(); }
 
             // Commits are prohibited for the work that follows. CancelPutaway is called after this
             // and commits its own cancellation through this.Commit().
@@ -225,7 +225,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // LpnMove and MultipleLpnMove use the same lock name, so a single move and a batch
             // move of the same LPN block each other. Each lock is retried three times.
-            foreach (var i in LpnMoveDTOs) lockProxy.Init(i.LPN_ID, retryType: QuantumLockManagerProxy.LockCondition.RetyThreeTimes).Lock();
+            foreach (var i in LpnMoveDTOs) { lockProxy.Init(i.LPN_ID, condition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes); lockProxy.Lock(); }
 
             var appService = Unity.Resolve<InvMoveAppService>();
             var process = Unity.Resolve<GenerateInvMoveProcess>();
@@ -397,7 +397,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             using QuantumLockManagerProxy lockProxy = QuantumLockManagerProxy.GetQuantumLockManager($"TELTETEC-LpnMove");
             lockProxy.SetWhId(Common.CommonMethod.GetWhGid(Unity));
 
-            foreach (var i in LpnMoveDTOs) lockProxy.Init(i.LPN_ID, retryType: QuantumLockManagerProxy.LockCondition.RetyThreeTimes).Lock();
+            foreach (var i in LpnMoveDTOs) { lockProxy.Init(i.LPN_ID, condition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes); lockProxy.Lock(); }
 
             var appService = Unity.Resolve<InvMoveAppService>();
             var process = Unity.Resolve<GenerateMultipleInvMoveProcess>();

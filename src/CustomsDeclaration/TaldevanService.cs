@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckOrderKeys(data);
             // The lock is keyed by external receipt id plus receipt type. NoWait means a
             // concurrent save for the same order is refused instead of queued.
-            using (var functionStatusProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager($"SaveReceiptHS", $"{data.EXTERNAL_RECEIPT_ID}", lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, extend1: data.RECEIPT_TYPE_SC))
+            using (var functionStatusProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager($"SaveReceiptHS", $"{data.EXTERNAL_RECEIPT_ID}", lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, otherInfoStr: data.RECEIPT_TYPE_SC))
             {
                 functionStatusProxy.SetWhId(CommonMethod.GetWhGid(Unity));
                 functionStatusProxy.Lock();
@@ -125,7 +125,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var receiptId = receipt.RECEIPT_ID?.Replace("\\", "\\\\").Replace("'", "''");
                     // Touches the header row inside the transaction so later work on this receipt
                     // sees it as modified, and the row is written first.
-                    repo.ExecuteSqlCommand($"UPDATE {TableName<receipt>()} SET UPDATED_DATE = NOW() WHERE RECEIPT_ID = '{receiptId}'");
+                    repo.ExecuteSqlCommand($"UPDATE {nameof(receipt)} SET UPDATED_DATE = NOW() WHERE RECEIPT_ID = '{receiptId}'");
                     var relatedData = Unity.Resolve<CacheReceiptRelatedData>();
                     var inboundMethod = Unity.Resolve<InboundCommonMethod>();
                     // Must be registered before GetUdf and detail loading, because they work

@@ -193,7 +193,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             DateTime createDate = DateTime.Now.Date.AddDays(-days).Date;
             // Rows are taken oldest first and capped at limitCount, so repeated runs move the
             // backlog forward in batches.
-            List<inventory_history> allNeedBackupData = _repo.GetQueryableByQuery<inventory_history>(c => c.CREATED_DATE < createDate, asNoTracking: false).OrderBy(c => c.CREATED_DATE).Take(limitCount).ToList();
+            List<inventory_history> allNeedBackupData = _repo.GetQueryableByQuery<inventory_history>(c => c.CREATED_DATE < createDate, isNoTracking: false).OrderBy(c => c.CREATED_DATE).Take(limitCount).ToList();
             LogEx.LogInfo($"查询库存快照记录:{allNeedBackupData.Count}条");
             if (allNeedBackupData.Count == 0)
             {

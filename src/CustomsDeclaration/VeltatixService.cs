@@ -496,13 +496,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // No match means a new receipt. It is created through the receipt app service, and
                 // any reply other than IS_OK "Y" becomes an exception carrying its message.
-                var response = _unity.Resolve<ReceiptAppService>().CreateReceiptAsPossible(new List<ReceiptEditDTO>() { _receipt }).FirstOrDefault();
+                var response = _unity.Resolve<ReceiptAppService>().CreateReceiptAsPossible(new List<ReceiptEditDTO>() { _receipt }, "new").FirstOrDefault();
                 if ("Y" != response?.IS_OK)
                 {
                     throw new BusinessException(response?.ERROR_MSG??"");
                 }
 
-                return response?.DATA_ID;
+                return response?.DATA_ID?.ToString();
             }
             else
             {

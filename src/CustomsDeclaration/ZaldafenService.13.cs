@@ -84,8 +84,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         && a.QC_STATUS_SC < QcStatus.Complete
                         && a.OWNER_ID == ownerId
                         && a.SKU_ID == skuId
-                        && a.QCD_UDF9 != "Y"
-                        , isPagination: false)
+                        && a.QCD_UDF9 != "Y")
                     .Select(a => a.LPN_ID)
                     .Distinct()
                     .ToList();
@@ -96,8 +95,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var qcdModels = _repo.GetByQuery<qc_detail>(a => a.QC_ID == qcId
                         && a.QC_STATUS_SC < QcStatus.Complete
                         && lpnIds.Contains(a.LPN_ID)
-                        && a.QCD_UDF9 != "Y"
-                        , isPagination: true);
+                        && a.QCD_UDF9 != "Y");
 
                 //将操作数据加入设备命令
                 var unitOfWork = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
@@ -303,7 +301,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // The receipt comes from the first line, so all lines passed in are expected to share
             // one receipt. An empty list makes First throw.
             string receiptId = putawayDetails.First().RECEIPT_ID;
-            return _repo.GetQueryableByQuery<putaway_task_detail>(n => n.RECEIPT_ID == receiptId && lineIds.Contains(n.PT_LINE_ID) && n.ASSIGN_BY == LoginUser.UserID, isPagination: false).AsNoTracking();
+            return _repo.GetQueryableByQuery<putaway_task_detail>(n => n.RECEIPT_ID == receiptId && lineIds.Contains(n.PT_LINE_ID) && n.ASSIGN_BY == LoginUser.UserID).AsNoTracking();
         }
 
 

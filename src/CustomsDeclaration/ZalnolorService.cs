@@ -35,7 +35,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Xml.Serialization;
-using EM = SCM.WMS7.Service.Common.SysCodeSetting.ExceptionMessage;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -121,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                 }
                 // Converts the values of the list according to configuration before returning.
-                waveList = (List<ApiWaveQueryDTO>)Quantum.FrameWorkCore.Utility.Extensions.ToConvertValue<List<ApiWaveQueryDTO>>(waveList, true);//按配置，来进行转化
+                waveList = (List<ApiWaveQueryDTO>)waveList.ToConvertValue<List<ApiWaveQueryDTO>>(true);//按配置，来进行转化
                 return waveList;
             }
             return new List<ApiWaveQueryDTO>();

@@ -158,6 +158,30 @@ namespace SCM.WMS7.Service.Implement
             }
             return result;
         }
+        /// <summary>
+        /// Derives the order's sign status from its lines: Signed when every line is signed, Open
+        /// when none has any sign-off, PartSigned otherwise.
+        /// </summary>
+        private void UpdateOrderSign(string orderId, List<shipping_detail_history> details)
+        {
+            var order = _shippingOrderCrud.GetByQuery(x => x.SHIPPING_ORDER_ID == orderId, true, false).FirstOrDefault();
+            if (order == null)
+            {
+                return;
+            }
+            if (details.All(x => x.SIGN_STATUS == OrderSignStatus.Signed))
+            {
+                order.SIGN_STATUS = OrderSignStatus.Signed;
+            }
+            else if (details.All(x => x.SIGN_STATUS == OrderSignStatus.Open))
+            {
+                order.SIGN_STATUS = OrderSignStatus.Open;
+            }
+            else
+            {
+                order.SIGN_STATUS = OrderSignStatus.PartSigned;
+            }
+        }
         private static string GenerateSignNum()
         {
             // Sign number is the current time to the second plus a value 0-99 from a random GUID

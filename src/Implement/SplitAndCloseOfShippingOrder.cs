@@ -99,11 +99,11 @@ namespace SCM.WMS7.Service.Implement
             // into the same DTO only when present, so a missing one leaves those fields at their
             // header-mapped values.
             if (transPort != null)
-                AutoMapper.Mapper.Map(transPort, shippingDto);
+                WmsAutoMapper.Mapper.Map(transPort, shippingDto);
             if (tradePartner != null)
-                AutoMapper.Mapper.Map(tradePartner, shippingDto);
+                WmsAutoMapper.Mapper.Map(tradePartner, shippingDto);
             if (orderudf != null)
-                AutoMapper.Mapper.Map(orderudf, shippingDto);
+                WmsAutoMapper.Mapper.Map(orderudf, shippingDto);
             if (orginOrderStatus >= OrderStatus.Shipped)
             {
                 shippingDto.ShippingOrderDetailList = AutoMapperTool.Map<List<shipping_order_detail>,
@@ -275,17 +275,17 @@ namespace SCM.WMS7.Service.Implement
                     // order's process rows.
                     x.GUID = Guid.NewGuid().ToString("N");
                     x.ORDER_ID = newOrderId;
-                    x.PROCESS_STATUS = x.SEQ_NO == _seqNoNew ? ProcessStatus.Complete.ToString() : ProcessStatus.New.ToString();
+                    x.PROCESS_STATUS = x.SEQ_NO == _seqNoNew ? ProcessStatus.Complete : ProcessStatus.New;
                     //设置需要执行的分割批次的操作
-                    if (x.EXECUTE_OPSTEP_SC == OrderStatus.New.ToString())
+                    if (x.EXECUTE_OPSTEP_SC == OrderStatus.New)
                     {
-                        x.PROCESS_STATUS = ProcessStatus.Complete.ToString();
+                        x.PROCESS_STATUS = ProcessStatus.Complete;
                         x.EXECUTE_B_DATE = DateTime.Now;
                         x.EXECUTE_E_DATE = DateTime.Now;
                     }
                     else
                     {
-                        x.PROCESS_STATUS = ProcessStatus.New.ToString();
+                        x.PROCESS_STATUS = ProcessStatus.New;
                         x.EXECUTE_B_DATE = null;
                         x.EXECUTE_E_DATE = null;
                     }
@@ -366,6 +366,24 @@ namespace SCM.WMS7.Service.Implement
             shippingOrderDTO.ShippingOrderDetailList = newShippingOrderDetailEditDTOs;
             // SKU_COUNT counts distinct SKUs, so two lines for the same SKU count once.
             shippingOrderDTO.SKU_COUNT = newShippingOrderDetailEditDTOs.Select(n => n.SKU_ID).Distinct().Count();
+        }
+
+        /// <summary>
+        /// The next split-order id for an id of the form "base" or "base-NN", numbered as
+        /// OutboundInfoService.CalcNewOrderId numbers them: the highest stored "base-NN" plus 1,
+        /// two digits below 10; "base-01" when no split exists yet.
+        /// </summary>
+        private string CreateSpiltOrderId(string orderId)
+        {
+            var ordernum = orderId.Split('-')[0];
+            var partOrder = "-01";
+            var max = _shippingOrderCrud.GetByQuery(x => x.SHIPPING_ORDER_ID.Contains(ordernum), true)?.OrderByDescending(d => d.SHIPPING_ORDER_ID)?.FirstOrDefault();
+            if (max != null && max.SHIPPING_ORDER_ID.Contains("-"))
+            {
+                var num = Convert.ToInt32(max.SHIPPING_ORDER_ID.Split('-')[1]) + 1;
+                partOrder = num < 10 ? $"-0{num}" : $"-{num}";
+            }
+            return ordernum + partOrder;
         }
 
         private void AssembleHeardInfo(shipping_order shippingOrder, ShippingOrderEditDTO shippingOrderDTO)

@@ -294,6 +294,7 @@ namespace SCM.WMS7.Service.Inbound
             _unitofWorkWrap.Commit();
         }
         private bool IsMoreTimesArrival = false;
+        private bool IsSetDefaultDetailArriveQty = true;
         public void SetMoreTimesArrival()
         {
             IsMoreTimesArrival = true;

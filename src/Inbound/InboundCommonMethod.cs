@@ -1718,6 +1718,39 @@ namespace SCM.WMS7.Service.Inbound
       public decimal UNAVAILABLE_QTY { get; set; }
     }
 
+    /// <summary>
+    /// The owner receipt setting whose filters the receipt satisfies (the last such setting in list order);
+    /// with none, the setting with the lowest EXECUTE_SEQ_NO.
+    /// </summary>
+    public owner_rp_setting ReturnSettngFilter<T>(IWmsWorkContext unity, T model, List<owner_rp_setting> rpsettinglist) where T : class
+    {
+      if (rpsettinglist == null || rpsettinglist.Count == 0)
+      {
+        return null;
+      }
+      var guids = rpsettinglist.Select(s => s.ORPS_GUID).ToList();
+      var allfilterlist = unity.Resolve<CrudRepository<owner_rp_setting_filter>>().GetByQuery(f => guids.Contains(f.ORPS_GUID));
+      var templist = new List<TempSettingFilter<owner_rp_setting>>();
+      for (int i = 0; i < rpsettinglist.Count; i++)
+      {
+        var item = rpsettinglist[i];
+        var tempFilter = allfilterlist.Where(w => w.ORPS_GUID == item.ORPS_GUID).ToList();
+        if (tempFilter.Any())
+        {
+          var queryTemp = tempFilter.ToRuleSetValue().SelectMany(n => n.AdjustSpecailOp()).ToSearchQuery();
+          if (Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new List<T> { model }.AsQueryable(), queryTemp, "").Any())
+          {
+            templist.Add(new TempSettingFilter<owner_rp_setting> { ExecSeqNO = item.EXECUTE_SEQ_NO ?? 1, SettingModel = item, MaxInt = i });
+          }
+        }
+      }
+      if (templist.Count > 0)
+      {
+        return templist.OrderByDescending(o => o.MaxInt).ThenBy(t => t.ExecSeqNO).First().SettingModel;
+      }
+      return rpsettinglist.OrderBy(o => o.EXECUTE_SEQ_NO).FirstOrDefault();
+    }
+
     #region 新td执行调度
     /// <summary>
     /// Matches the thread-context UpdateReceiptStatus overload, so it can be run as a delegate.

@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service.Inbound
 
             //数据缓存优化
             CacheOwnerInfo cacheOwner = context.Resolve<CacheOwnerInfo>();
-            cacheOwner.AddOwners(ownerid);
+            cacheOwner.AddOwners(new[] { ownerid });
             cacheOwner.AddSkus(ownerid, skuALl);
             cacheOwner.AddSkuRules(ownerid, skuALl);
 
@@ -797,7 +797,7 @@ namespace SCM.WMS7.Service.Inbound
 
                                 // Capacity is sized from the full received quantity, not the
                                 // remaining target.
-                                sugGountLoc = GetPutawayLocByStrategy(context, rule_, sku, recHis, putawaydetail, waitingModifyLocGroupKeys, MergeRuleCondition(ruleCondition, groupRuleCondition, putawayStrategy.GetRuleCondition()), out preCapacity, putawaydetail.RECEIVED_QTY ?? 0, putawayDetailList: PutawayTaskList);
+                                sugGountLoc = GetPutawayLocByStrategy(context, rule_, sku, recHis, putawaydetail, waitingModifyLocGroupKeys, MergeRuleCondition(ruleCondition, groupRuleCondition, putawayStrategy.GetRuleCondition()), out preCapacity, putawaydetail.RECEIVED_QTY ?? 0, allGenerateputawaytaskList: PutawayTaskList);
 
                                 Quantum.FrameWorkCore.Log.LogEx.LogInfo(C.R($"GeneratePutawayTask,入库单[{receipt?.RECEIPT_ID}]上架明细行号[{putawaydetail?.LINE_ID}]规则行号[{rule_.LINE_ID}]根据策略获取货位[{sugGountLoc.Count()}]个"));
 
@@ -980,7 +980,7 @@ namespace SCM.WMS7.Service.Inbound
                                         {
                                             pvm = validLocCapacity[sortLoc];
                                         }
-                                        var bvm = ThreadPutawayRuleLocValidate(sortLoc, transactionId, locStrategyValid, putawaydetail, rule_, sku, pvm, putawayTaskInfo.WH, suggestLocbakQty, skuPutawayMutexService: skuPutawayMutexService, generateTask: PutawayTaskList);
+                                        var bvm = ThreadPutawayRuleLocValidate(sortLoc, transactionId, locStrategyValid, putawaydetail, rule_, sku, pvm, putawayTaskInfo.WH, suggestLocbakQty, skuMutexService: skuPutawayMutexService, generatetaskList: PutawayTaskList);
                                         dicLogBusinessList[transactionId].Add(bvm.LOG);
                                         if (bvm.STATUS == StringEx.CONST_YES && putawayStrategy.IsVaildLoc(sortLoc))
                                         {

@@ -417,7 +417,7 @@ namespace SCM.WMS7.Service.Inbound
                                 predectLocList.AddRange(locList);
                             }
 
-                            dicLogBusinessList[transactionid].Add(C.R("Inbound_000057") + predectLocList.Plain(defind: ","));
+                            dicLogBusinessList[transactionid].Add(C.R("Inbound_000057") + predectLocList.Plain(separator: ","));
 
                             // Remaining quantity is received minus already put away. For example,
                             // 100 received and 30 put away leaves 70.

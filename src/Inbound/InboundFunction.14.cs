@@ -263,6 +263,17 @@ namespace SCM.WMS7.Service.Inbound
                 _crud.Insert<sku_loc>(skuloc);
             }
         }
+
+        /// <summary>
+        /// Same as UpdataSkuLoc(_crud, skuloc), run for the given user on the warehouse's own work context and saved at once.
+        /// </summary>
+        public void UpdataSkuLoc(sku_loc skuloc, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO user, string userssid, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
+        {
+            CommonMethod.SetLogicalLoginUser(user, userssid);
+            var crud = UnityTool.GetUnityContainer(wh).Resolve<CrudRepositoryBase>();
+            UpdataSkuLoc(crud, skuloc);
+            crud.SaveChanges();
+        }
         #endregion
 
 
@@ -281,6 +292,24 @@ namespace SCM.WMS7.Service.Inbound
                 //更新上架批次
                 UpdatePutawayDetailTransactionID(item.Value.RECEIPT_ID, item.Value.LINE_ID, item.Key, user, userssid, wh);
             }
+        }
+
+        /// <summary>
+        /// Sets TRANSACTION_ID of one putaway line (receipt + line) to the stock id, for the given user on the warehouse's own work context.
+        /// </summary>
+        private void UpdatePutawayDetailTransactionID(string receiptId, decimal lineId, string transactionId, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO user, string userssid, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
+        {
+            CommonMethod.SetLogicalLoginUser(user, userssid);
+            var crud = UnityTool.GetUnityContainer(wh).Resolve<CrudRepositoryBase>();
+            var detail = crud.Get<putaway_detail>(d => d.RECEIPT_ID == receiptId && d.LINE_ID == lineId);
+            if (detail == null)
+            {
+                return;
+            }
+            detail.TRANSACTION_ID = transactionId;
+            AutoFillModelData(detail);
+            crud.Update(detail);
+            crud.SaveChanges();
         }
     }
 }

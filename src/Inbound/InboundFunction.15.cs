@@ -26,7 +26,6 @@ using System.Data;
 using System.Dynamic;
 using System.Linq;
 using System.Linq.Expressions;
-using WorkunitDto = SCM.WMS7.Service.Common.CommonMethod.WorkunitDto;
 using System.Transactions;
 
 namespace SCM.WMS7.Service.Inbound

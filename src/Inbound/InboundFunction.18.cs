@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.Inbound
 
                     locList = new CustomizedFunctionLocCollect(unity, ptruledetail, ptstrategy, sku,
                         rdhmodel, putawayDetail, locInvalidList, rulecondition,
-                        PTQty: ptQty
+                        ptQty: ptQty
                     ).BuildLoc();
 
                     isSameStrategy = false;
@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service.Inbound
 
                     locList = new CustomizedProcLocCollect(unity, ptruledetail, ptstrategy, sku,
                        rdhmodel, putawayDetail, locInvalidList, rulecondition,
-                       PTQty: ptQty, allGenerateputawaytaskList: allGenerateputawaytaskList
+                       ptQty: ptQty, allGenerateputawaytaskList: allGenerateputawaytaskList
                     ).BuildLoc();
                     isSameStrategy = false;
                     #endregion

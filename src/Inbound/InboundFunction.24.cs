@@ -338,5 +338,30 @@ namespace SCM.WMS7.Service.Inbound
             receiptmodel.IS_GENERATE_QC = "Y";
             receiptRepository.Update(receiptmodel);
         }
+
+        /// <summary>
+        /// One receipt line with its lot and custom fields as an edit DTO, for the QC rule filters; null when the line does not exist.
+        /// </summary>
+        private ReceiptDetailEditDTO GetReceiptDetailDto(IWmsWorkContext unity, string receiptId, decimal? lineId)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var detail = repo.Get<receipt_detail>(d => d.RECEIPT_ID == receiptId && d.LINE_ID == lineId, true);
+            if (detail == null)
+            {
+                return null;
+            }
+            var dto = detail.MapTo<receipt_detail, ReceiptDetailEditDTO>();
+            var lot = repo.Get<receipt_detail_lot>(d => d.RECEIPT_ID == receiptId && d.LINE_ID == lineId, true);
+            if (lot != null)
+            {
+                lot.MapTo(dto);
+            }
+            var udf = repo.Get<receipt_detail_udf>(d => d.RECEIPT_ID == receiptId && d.LINE_ID == lineId, true);
+            if (udf != null)
+            {
+                udf.MapTo(dto);
+            }
+            return dto;
+        }
     }
 }

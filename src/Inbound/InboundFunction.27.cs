@@ -288,7 +288,7 @@ namespace SCM.WMS7.Service.Inbound
                                 // procedure runs, and both use the TO_ fields just filled in.
                                 tranUtil.InsertQcInvTrans(unity, _unitofWork, detailModel, item2, new lot_attribute() { SKU_PROPERTY = rdhisModel.SKU_PROPERTY }, 0, _unitofWorkWrap);
                                 tranUtil.ExecuteSpInventory(_unitofWork, item2, "qc_detail_history", "Y", InvOperationType.Transfer, CommonMethod.GetDecValue(item2.QC_QTY),
-                                    executeSql: _unitofWorkWrap?.ExecuteSql);
+                                    updateSql: _unitofWorkWrap?.ExecuteSql);
                             }
                         }
                     }

@@ -424,5 +424,22 @@ namespace SCM.WMS7.Service.Inbound
         }
 
         #endregion
+
+        /// <summary>
+        /// The location marked LpnLoc in the area of loc (loc's zone gives the area); null when there is none.
+        /// </summary>
+        private string GetVirtualLoc(string loc)
+        {
+            string sql = @"SELECT location.LOC FROM location 
+JOIN area_detail
+ON location.ZONE_ID = area_detail.ZONE_ID
+JOIN (SELECT area_detail.AREA_ID FROM location 
+JOIN area_detail
+ON location.ZONE_ID = area_detail.ZONE_ID
+WHERE  location.LOC = @loc) a
+ON area_detail.AREA_ID = a.AREA_ID
+WHERE location.LOC_USAGE_SC = 'LpnLoc'";
+            return _unity.Resolve<CrudRepositoryBase>().SqlQuery(sql, new MySqlConnector.MySqlParameter("@loc", loc)).FirstOrDefault();
+        }
     }
 }

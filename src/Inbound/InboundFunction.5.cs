@@ -128,8 +128,8 @@ namespace SCM.WMS7.Service.Inbound
             }
             else
             {
-                orders = receiptrepository.GetByIDs<string>(r => r.RECEIPT_ID, recites);
-                processes = receiptprocessrepository.GetByIDs<string>(r => r.RECEIPT_ID, recites);
+                orders = receiptrepository.GetByIDs(r => r.RECEIPT_ID, recites);
+                processes = receiptprocessrepository.GetByIDs(r => r.RECEIPT_ID, recites);
             }
             #endregion
 

@@ -499,7 +499,7 @@ namespace SCM.WMS7.Service.Inbound
 
                             // Locations left out of the LPN and case uniqueness checks. Inventory
                             // there does not block reuse of an ID.
-                            List<string> excludeLocs = BuildExcludeLocs(unity, ownerId);
+                            List<string> excludeLocs = BuildExcludeLocs(unity, ownerId).ToList();
 
                             #region 品店效期校验
                             // Strategy "10": every history needs a production date, and none may

@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service.Inbound
             MessageTool.RegisterStandardPostEventCode(StandardPostEventCode.IN_POST_CREATE_PUTAWAY_TASK);
             foreach (var task in taskDetails)
             {
-                MessageTool.SaveStandardPostEventLog(AutoMapper.Mapper.Map<putaway_task_detail, PutawayTaskDetailEditDTO>(task), Order.RECEIPT_ID);
+                MessageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<putaway_task_detail, PutawayTaskDetailEditDTO>(task), Order.RECEIPT_ID);
             }
         }
 

@@ -63,6 +63,15 @@ namespace SCM.WMS7.Service.Inv
         /// </summary>
         protected readonly UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> _unitofWorkWrap;
 
+        public InvCountServiceNew(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<WMSCrudRepository>();
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
+            ownerInfo = new CacheOwnerInfo(unity);
+            ruleInfo = new CacheRuleInfo(unity);
+        }
+
         #region 共用属性
 
 
@@ -88,7 +97,7 @@ namespace SCM.WMS7.Service.Inv
         /// <summary>
         /// 缓存--货主信息
         /// </summary>
-        CacheOwnerInfo ownerInfo = new CacheOwnerInfo();
+        CacheOwnerInfo ownerInfo;
 
         /// <summary>
         /// 缓存--库位信息
@@ -117,7 +126,7 @@ namespace SCM.WMS7.Service.Inv
         /// <summary>
         /// 缓存--规则
         /// </summary>
-        CacheRuleInfo ruleInfo = new CacheRuleInfo();
+        CacheRuleInfo ruleInfo;
 
         /// <summary>
         /// 货品所属货主

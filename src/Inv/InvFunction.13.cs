@@ -396,7 +396,7 @@ namespace SCM.WMS7.Service.Inv
             }
             // The transaction record and the inventory update both use the same pick row and
             // quantity, so the two stay in step.
-            invTransRecord.SaveMoveInvTrans(unity, _unitofWork, updateDetail, CommonMethod.GetDecValue(item.MOVE_QTY), TransType: TransType, inventoryExecuteType: inventoryExecuteType);
+            invTransRecord.SaveMoveInvTrans(unity, _unitofWork, updateDetail, CommonMethod.GetDecValue(item.MOVE_QTY), transType: TransType, inventoryExecuteType: inventoryExecuteType);
 
             invTransRecord.ExecuteSpInventory(_unitofWork, updateDetail, "inv_move_pick_detail", YesOrNo.Yes, InvOperationType.MoveConfirm, CommonMethod.GetDecValue(item.MOVE_QTY), null, true, null, null, inventoryExecuteType, unity);
 

@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service.Inv
             if (serializeControls.Contains(serialContrl) & IS_SERIAL)
             {
                 var serialList = unity.Resolve<CrudRepository<inv_move_serial_detail>>().GetByQuery(
-                   n => n.MOVE_ID.Equals(item.MOVE_ID) && n.LINE_ID.Equals(item.LINE_ID), enableTracking: true, filterStatus: false);
+                   n => n.MOVE_ID.Equals(item.MOVE_ID) && n.LINE_ID.Equals(item.LINE_ID), asNoTracking: false);
 
                 if (serialList.Any())
                 {

@@ -159,7 +159,7 @@ namespace SCM.WMS7.Service.Inv
             // Balances are updated by HOLD_QTY, after the hold and its transaction record are
             // queued.
             invTransRecord.ExecuteSpInventory(unitofWork.UnitOfWork, item, "InvHoldEditDTO", "N", InvOperationType.Hold,
-                 item.HOLD_QTY.GetDecValue(), execSqlFunc: unitofWork.ExecuteSql);
+                 item.HOLD_QTY.GetDecValue(), updateSql: unitofWork.ExecuteSql);
 
         }
         #endregion

@@ -135,7 +135,7 @@ namespace SCM.WMS7.Service.Inv
             // The stock procedure gets the cumulative released quantity, not only this call's
             // quantity, and runs through the unit-of-work SQL executor so it shares the pending
             // transaction.
-            _invTransRecord.ExecuteSpInventory(UnitOfWork, invHoldDto, "InvHoldEditDTO", "N", InvOperationType.Hold, CommonMethod.GetDecReduce(new decimal?[] { 0M, _invHold.UNHOLD_QTY }), sqlExecutor:UnitOfWorkWrap.ExecuteSql);
+            _invTransRecord.ExecuteSpInventory(UnitOfWork, invHoldDto, "InvHoldEditDTO", "N", InvOperationType.Hold, CommonMethod.GetDecReduce(new decimal?[] { 0M, _invHold.UNHOLD_QTY }), updateSql:UnitOfWorkWrap.ExecuteSql);
             SendUnHoldMessage(invHoldDto, false);
         }
 

@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service.Inv
                 // plus its line id, e.g. "<id>-42"; an existing id is reused, so repeated
                 // allocation of the line shares it.
                 var transaction_id = string.IsNullOrEmpty(invMoveDetail.TRANSACTION_ID) ? LogEx.GetTransactionId() + "-" + invMoveDetail.LINE_ID.ToString() : invMoveDetail.TRANSACTION_ID;
-                var pickDetailList = _invFucntion.ExecuteMoveAllocate(_unity, _unitofWork, invMoveDetail, loginUser.UserID, _wh, transaction_id: transaction_id);
+                var pickDetailList = _invFucntion.ExecuteMoveAllocate(_unity, _unitofWork, invMoveDetail, loginUser.UserID, _wh, busID: transaction_id);
                 invMoveDetail.TRANSACTION_ID = transaction_id;
                 // Each line is committed on its own, so a failure on a later line leaves earlier
                 // allocations in place and the log and status step below never run.
@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.Inv
         {
             var resultData = _repo.GetByPage<v_inv_move_detail>(searchParameters).ToList();
 
-            return Quantum.Framework.WmsAutoMapper.Mapper.Map<List<v_inv_move_detail>, List<InvMoveDetailQueryDTO>>(resultData);
+            return WmsAutoMapper.Mapper.Map<List<v_inv_move_detail>, List<InvMoveDetailQueryDTO>>(resultData);
         }
         #endregion
 
@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service.Inv
         {
             var resultData = _repo.GetByPage<v_inv_move_pick_detail>(searchParameters).ToList();
 
-            return Quantum.Framework.WmsAutoMapper.Mapper.Map<List<v_inv_move_pick_detail>, List<InvMovePickDetailQueryDTO>>(resultData);
+            return WmsAutoMapper.Mapper.Map<List<v_inv_move_pick_detail>, List<InvMovePickDetailQueryDTO>>(resultData);
         }
         #endregion
         #endregion

@@ -14,7 +14,7 @@ using SCM.WMS7.DTO.SC.Message;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.IService;
-using WmsAutoMapper = SCM.WMS7.DTO.AutoMapper.AutoMapper;
+using WmsAutoMapper = SCM.WMS7.Service.WmsAutoMapper;
 
 namespace SCM.WMS7.Service.Inv
 {

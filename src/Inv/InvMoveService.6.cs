@@ -399,17 +399,17 @@ namespace SCM.WMS7.Service.Inv
                         invdatas.Add(Invitem);
                     }
 
-                    // Inventory SQL is collected into Message through strategyArray and executed
+                    // Inventory SQL is collected into Message through updateSql and executed
                     // in batches after all lines are processed.
                     invrecord.ExecuteSpInventory(_unitofWork,
                           detailDto,
-                          EntityName: typeof(inv_move_detail).Name,
-                          biWithOutInvTrans: "Y",
-                          operationType: InvOperationType.Move,
-                          InvQty: InvMoveDetailPickModel.MOVE_QTY.GetDecValue(),
-                          averagePrice: null,
-                          convertType: true,
-                          strategyArray: Message
+                          objtype: typeof(inv_move_detail).Name,
+                          ischeckinv: "Y",
+                          operationtype: InvOperationType.Move,
+                          pqty: InvMoveDetailPickModel.MOVE_QTY.GetDecValue(),
+                          spinventory: null,
+                          isIgnoreId: true,
+                          updateSql: Message
                       );
                     SyncResult syncResult = null;
                     invrecord.SaveMoveInvTrans(_unity, _unitofWork, InvMoveDetailPickModel, InvMoveDetailPickModel.MOVE_QTY.GetValueOrDefault(), syncResult: syncResult);

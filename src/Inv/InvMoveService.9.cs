@@ -263,8 +263,8 @@ namespace SCM.WMS7.Service.Inv
                     // held is released.
                     foreach (var pickDetail in item)
                     {
-                        invTransRecord.ExecuteSpInventory(_unitofWork, pickDetail, program: "inv_move_pick_detail", isMinus: "N", operationType: InvOperationType.MoveAllocate,
-                             qty_ea: CommonMethod.GetDecReduce(0M, pickDetail.MOVE_QTY));
+                        invTransRecord.ExecuteSpInventory(_unitofWork, pickDetail, objtype: "inv_move_pick_detail", ischeckinv: "N", operationtype: InvOperationType.MoveAllocate,
+                             pqty: CommonMethod.GetDecReduce(0M, pickDetail.MOVE_QTY));
                         _repo.Delete(pickDetail);
                     }
                 }

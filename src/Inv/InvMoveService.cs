@@ -78,6 +78,7 @@ namespace SCM.WMS7.Service.Inv
         private List<putaway_strategy_sql> _putawayStrantegySqls;
         private Dictionary<string, string> _movePutawayRuleDic;
         private InvFunction _invFucntion;
+        private string _isSaveSerial;
         public void SetSaveSerial()
         {
             _isSaveSerial = "Y";

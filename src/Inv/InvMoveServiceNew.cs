@@ -385,7 +385,7 @@ namespace SCM.WMS7.Service.Inv
                 // dictionary lookup throws. Its value replaces pick.MOVE_QTY as the quantity
                 // posted, which allows a partial confirm of a pick line.
                 invTransRecord.ExecuteSpInventory(unitofWork, pick, "inv_move_pick_detail", postSave, strFunctionType, CommonMethod.GetDecValue(pickDatas != null ? pickDatas[pick] : pick.MOVE_QTY),
-                    null, true,this.unitofWorkWrap.ExecuteSql,inventoryExecuteType:inventoryExecuteType,unitofworkwrap:this.unitofWorkWrap);
+                    null, true,this.unitofWorkWrap.ExecuteSql,inventoryExecuteType:inventoryExecuteType,newUnitofWork:this.unitofWorkWrap);
             }
         }
 

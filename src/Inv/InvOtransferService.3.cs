@@ -237,7 +237,7 @@ namespace SCM.WMS7.Service.Inv
                         this._order.WH_ID.Split('.').LastOrDefault(), item.CHARGE_OBJECT_ID,item.CHARGE_OBJECT_NAME,
                         execName,
                         _user.UserID
-                    }.JsonSerializer(), _user, userssid, _whModel: _whModel);
+                    }.JsonSerializer(), _user, userssid, wh: _whModel);
                         });
                 }
             }

@@ -401,7 +401,7 @@ namespace SCM.WMS7.Service.Inv
 
         private void SaveCreateMessage()
         {
-            _message.SaveUdfPostEventLog(C.R("货权转移新建"), AutoMapper.Mapper.Map<inv_otransfer, InvOtransferEditDTO>(_invOtransfer, new InvOtransferEditDTO()), _invOtransfer.OTRANSFER_ID);
+            _message.SaveUdfPostEventLog(C.R("货权转移新建"), WmsAutoMapper.Mapper.Map<inv_otransfer, InvOtransferEditDTO>(_invOtransfer, new InvOtransferEditDTO()), _invOtransfer.OTRANSFER_ID);
         }
         private void Operation(Operation operation)
         {
@@ -618,7 +618,7 @@ namespace SCM.WMS7.Service.Inv
                     }
                 }
                 // The generic field checks run last, after the business rules above have passed.
-                Extensions.ToValidate(detail, true, 3);
+                detail.ToValidate(true, 3);
             }
         }
 

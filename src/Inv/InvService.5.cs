@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service.Inv
                 groupSize = 1;
             }
             var invNewList = new List<object>();
-            var process = new BatchProcess<inv_lot_loc_lpn_case>(processData: null, counts: invList.Count);
+            var process = new BatchProcess<inv_lot_loc_lpn_case>(data: null, batchCount: invList.Count);
             process.Reset(invList);
             process.DivideEqually(groupSize);
             while (!process.IsProcessEnd)

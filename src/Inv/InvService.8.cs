@@ -59,8 +59,7 @@ namespace SCM.WMS7.Service.Inv
 
     /// <summary>
     /// Preloads lot, owner, SKU and pack data for a set of inventory rows so later lookups hit the
-    /// caches. The fields _cacheOwnerInfo, _packService and _unity are never assigned here, so they
-    /// must be set before SetInvBaseInfo runs.
+    /// caches.
     /// </summary>
     public class cacheInvBaseData
     {
@@ -69,6 +68,13 @@ namespace SCM.WMS7.Service.Inv
         CacheOwnerInfo _cacheOwnerInfo;
         ISkuPackService _packService;
         IWmsWorkContext _unity;
+
+        public cacheInvBaseData(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _packService = unity.Resolve<ISkuPackService>();
+        }
 
         public void SetInvBaseInfo(List<inv_lot_loc_lpn_case> invDatas)
         {

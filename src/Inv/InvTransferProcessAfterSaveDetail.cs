@@ -49,7 +49,7 @@ namespace SCM.WMS7.Service.Inv
         /// </summary>
         protected override void SetOptions()
         {
-            _invTransferAppService.SetOptions(new DTO.Other.InvTransferServiceOptions
+            _invTransferAppService.SetOptions(new InvTransferServiceOptions
             {
                 IsAllowedPartAllocate = IsAllowedPartAllocate,
                 IsIgnoreStatusCheck = Options.IsIgnoreStatusCheck

@@ -227,9 +227,9 @@ namespace SCM.WMS7.Service.Inv
                             //库存执行
                             pickModel.TO_LOC = pick.TO_LOC;
                             invSp.ExecuteSpInventory(_unitofWork, pickModel, "inv_transfer_pick_detail", "Y", InvOperationType.TransferConfirm,
-                       CommonMethod.GetDecValue(pickModel.TRANSFER_QTY), rdsSql: _rdsAction);
+                       CommonMethod.GetDecValue(pickModel.TRANSFER_QTY), updateSql: _rdsAction);
                             //生成一条明细库存事务
-                            invSp.SaveTransferInvTrans(_unity, _unitofWork, pickModel, newLotAttrModel, invTrans: invTransList);
+                            invSp.SaveTransferInvTrans(_unity, _unitofWork, pickModel, newLotAttrModel, inlist: invTransList);
 
                             pickModel.TRANSFER_STATUS_SC = InvTransferStatus.Confirmed;
 

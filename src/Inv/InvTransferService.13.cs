@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.Inv
                 throw new BusinessException(C.R("InvTransferService_00004")); //该单据没有明细，无法分配
 
             var invTransRecord = _unity.Resolve<SCM.WMS7.Service.Common.InvTransRecord>();
-            var common = _unity.Resolve<SCM.WMS7.Service.ServerData.InvCommonMethod>();
+            var common = _unity.Resolve<SCM.WMS7.Service.Inv.InvCommonMethod>();
             var locationService = _unity.Resolve<ILocationService>();
 
             #region Transfer-生成拣货单、更新分配数量 -智能策略2.0

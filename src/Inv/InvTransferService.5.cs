@@ -178,7 +178,7 @@ namespace SCM.WMS7.Service.Inv
                     if (string.IsNullOrEmpty(_unity.Resolve<LotDiffProcessor>().SetPrefix("FROM_", "TO_", "PACK_ID", "SKU_ID").SetLotTemplate(_unity.Resolve<CacheOwnerInfo>().GetLotTemplateDetails(skuInfo.LOT_TEMPLATE_ID)).Format(sos.First())))
                     {
                         throw new BusinessException(
-                            SCM.WMS7.Service.Common.StringExtensions.FormatStr(R("InvTransferService_00003"), dto.lineid
+                            SCM.WMS7.Service.StringExtensions.FormatStr(R("InvTransferService_00003"), dto.lineid
                         ));
                     }
 

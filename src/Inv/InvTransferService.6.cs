@@ -27,6 +27,8 @@ using SCM.RoleManage.DTO;
 
 namespace SCM.WMS7.Service.Inv
 {
+    using static SCM.WMS7.DTO.Consts.FlagIsOrNo;
+
     public partial class InvTransferService : BaseService, IInvTransferService
     {
         /// <summary>

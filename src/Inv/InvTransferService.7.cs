@@ -258,7 +258,7 @@ namespace SCM.WMS7.Service.Inv
                 // A line is rejected when its source and destination location, LPN and case match
                 // and CheckFromAndToValue also holds for the other FROM_/TO_ fields.
                 if(detail.FROM_LOC == detail.TO_LOC && detail.FROM_LPN_ID == detail.TO_LPN_ID && detail.FROM_CASE_ID == detail.TO_CASE_ID
-                    && this.CheckFromAndToValue(detail, detail, prefixA: "FROM_", prefixB: "TO_"))
+                    && this.CheckFromAndToValue(detail, detail, fromprefixstr: "FROM_", tofromprefixstr: "TO_"))
                     throw new BusinessException(C.R("Inv_000223"));
                 //移动信息转移
                 var pick = detail.MapData<inv_transfer_detail, inv_transfer_pick_detail>(new inv_transfer_pick_detail(),
@@ -288,7 +288,7 @@ namespace SCM.WMS7.Service.Inv
                     pick.TO_LOC,
                     LocStrategyOperationType.Input,
                     LocStrategyBusinessType.TRANSFER,
-                    canUseData: new LocStrategyData
+                    locStrategyData: new LocStrategyData
                     {
                         Qty = pick.TRANSFER_QTY,
                         LpnId = pick.TO_LPN_ID,

@@ -232,9 +232,9 @@ namespace SCM.WMS7.Service.Inv
                     // of the confirmation. Example: a pick of 5 becomes -5.
                     pick.TRANSFER_QTY = pick.TRANSFER_QTY * flag;
 
-                    // PARAM_IS_COMMIT "N" leaves the inventory change inside the current unit of
+                    // ischeckinv "N" leaves the inventory change inside the current unit of
                     // work, so it is committed together with the line updates.
-                    invTransRecord.ExecuteSpInventory(_unitofWork, pick, "inv_transfer_pick_detail", PARAM_IS_COMMIT: "N", P_INVENTORY_OPERATION_TYPE: InvOperationType.TransferConfirm, P_EXECUTE_QTY: pick.TRANSFER_QTY.GetValueOrDefault());
+                    invTransRecord.ExecuteSpInventory(_unitofWork, pick, "inv_transfer_pick_detail", ischeckinv: "N", operationtype: InvOperationType.TransferConfirm, pqty: pick.TRANSFER_QTY.GetValueOrDefault());
 
                     invTransRecord.SaveTransferInvTrans(_unity, _unitofWork, pick, lot_attribute_org,pick.TRANSFER_QTY.GetValueOrDefault());
                     // With the negative quantity, the allocated quantity grows and the confirmed

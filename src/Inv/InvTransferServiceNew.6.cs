@@ -119,8 +119,8 @@ namespace SCM.WMS7.Service.Inv
                 // calls must stay paired and in this order.
                 lotData.Register(pickItem.LOT);
                 inv_lot lotItem = lotData.GetInvLot();
-                InvTransRecord.ExecuteSpInventory(invTrans: null, tsf: pickItem, tableName: "inv_transfer_pick_detail", invBoxRecordFlag: "N", type: InvOperationType.TransferAllocate,
-                    qty: CommonMethod.GetDecValue(pickItem.TRANSFER_QTY), transNum: null, isAllocated: false, ExecuteSql: unitofWork.ExecuteSql, lot: lotItem);
+                InvTransRecord.ExecuteSpInventory(_unitofWork: null, obj: pickItem, objtype: "inv_transfer_pick_detail", ischeckinv: "N", operationtype: InvOperationType.TransferAllocate,
+                    pqty: CommonMethod.GetDecValue(pickItem.TRANSFER_QTY), spinventory: null, isIgnoreId: false, updateSql: unitofWork.ExecuteSql, invLot: lotItem);
             }
 
             //1.更新订单状态(已分配+部分分配)

@@ -65,6 +65,11 @@ namespace SCM.WMS7.Service.Inv
         private Dictionary<string, List<vinventory>> allInvs;
         private Dictionary<string, decimal> invUseds;
         private decimal _totalProcessQty;
+        private InvTransRecord InvTransRecord;
+        private CacheInvTransferRelatedData relatedData;
+        private CacheInvTransferRelatedData cacheInvTransferRelatedData { get { relatedData.Register(order.TRANSFER_ID); return relatedData; } }
+        private IOperationLogProcessor operationLogProcessor;
+        private InvCommonMethod invCommonMethod;
         private bool IsLoadData { get; set; }
 
         /// <summary>
@@ -90,6 +95,10 @@ namespace SCM.WMS7.Service.Inv
             message = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
             invFunction = unity.Resolve<InvFunction>();
             _commonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            InvTransRecord = unity.Resolve<InvTransRecord>();
+            relatedData = unity.Resolve<CacheInvTransferRelatedData>();
+            operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+            invCommonMethod = unity.Resolve<InvCommonMethod>();
         }
 
         /// <summary>
@@ -216,11 +225,11 @@ namespace SCM.WMS7.Service.Inv
                     ? assignPickDetails[pick] : (pick.TRANSFER_QTY ?? 0);
                 // The quantity is passed as 0 minus qty, so the inventory procedure receives a
                 // negative movement that releases the reserved stock.
-                InvTransRecord.ExecuteSpInventory(order: null, orderDetail: pick,
-                    tableName: "inv_transfer_pick_detail", isAllot: "N", sourceBillType: InvOperationType.TransferAllocate,
-                    transQty: CommonMethod.GetDecReduce(new decimal?(0), new decimal?(qty)),
-                    transStatus: null, isuseEndDate: false,
-                    execSql: unitofWork.ExecuteSql,
+                InvTransRecord.ExecuteSpInventory(_unitofWork: null, obj: pick,
+                    objtype: "inv_transfer_pick_detail", ischeckinv: "N", operationtype: InvOperationType.TransferAllocate,
+                    pqty: CommonMethod.GetDecReduce(new decimal?(0), new decimal?(qty)),
+                    spinventory: null, isIgnoreId: false,
+                    updateSql: unitofWork.ExecuteSql,
                     invLot: invLot);
                 // A partial cancel keeps the unreleased remainder as a new pick in status New.
                 // With TRANSFER_QTY 10 and qty 4, a new pick of 6 is inserted, and the original
@@ -345,11 +354,11 @@ namespace SCM.WMS7.Service.Inv
                     {
                         qty = item.TRANSFER_QTY.GetValueOrDefault();
                     }
-                    InvTransRecord.ExecuteSpInventory(order: null, orderDetail: item,
-                        tableName: "inv_transfer_pick_detail", isAllot: "Y", sourceBillType: InvOperationType.TransferConfirm,
-                        transQty: (CommonMethod.GetDecValue(qty)),
-                        transStatus: null, isuseEndDate: false,
-                        execSql: unitofWork.ExecuteSql,
+                    InvTransRecord.ExecuteSpInventory(_unitofWork: null, obj: item,
+                        objtype: "inv_transfer_pick_detail", ischeckinv: "Y", operationtype: InvOperationType.TransferConfirm,
+                        pqty: (CommonMethod.GetDecValue(qty)),
+                        spinventory: null, isIgnoreId: false,
+                        updateSql: unitofWork.ExecuteSql,
                         invLot: invLot);
                     // The inventory transaction rows for this pick are collected and inserted as
                     // one batch.

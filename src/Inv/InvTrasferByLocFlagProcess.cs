@@ -13,7 +13,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Module = SCM.WMS7.DTO.Enum.Module;
+using Module = SCM.WMS7.DTO.Enum.SysModule.Module;
 
 namespace SCM.WMS7.Service.Inv
 {

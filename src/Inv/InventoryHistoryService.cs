@@ -391,7 +391,7 @@ namespace SCM.WMS7.Service.Inv
                     // committed.
                     repo.BatchInsert(historys.ToArray());
 
-                    unitofWork.Commit(isBeginTran: true);
+                    unitofWork.Commit(isUseTransaction: true);
                     syncResult = new SyncResult
                     {
                         IS_OK = ConstCode.YN_Y,
@@ -505,7 +505,7 @@ namespace SCM.WMS7.Service.Inv
                     // as the inserts.
                     repo.BatchDelete<inventory_history>(p => guids.Contains(p.GUID));
 
-                    unitofWork.Commit(isBeginTran: true);
+                    unitofWork.Commit(isUseTransaction: true);
                     syncResult = new SyncResult
                     {
                         IS_OK = ConstCode.YN_Y,

@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.Inv
             SetDefault(LpnDetailDto);
 
             // Mapping creates a new entity, replacing the null that Init loaded for the new GUID.
-            lpnDetail = AutoMapper.Mapper.Map<DTO.Edit.LpnDetailEditDTO, lpn_detail>(LpnDetailDto);
+            lpnDetail = WmsAutoMapper.Mapper.Map<DTO.Edit.LpnDetailEditDTO, lpn_detail>(LpnDetailDto);
 
             CommonMethod.ConvertNULL(lpnDetail, true);
             BaseService.AutoFillModelData(lpnDetail);
@@ -131,7 +131,7 @@ namespace SCM.WMS7.Service.Inv
             SetDefault(LpnDetailDto);
             // The DTO is mapped onto the tracked entity loaded by Init, so only mapped fields
             // overwrite the stored row.
-            AutoMapper.Mapper.Map(LpnDetailDto, lpnDetail);
+            WmsAutoMapper.Mapper.Map(LpnDetailDto, lpnDetail);
 
             CommonMethod.ConvertNULL(lpnDetail, true);
             // Unlike Create, this path does not refresh audit fields through AutoFillModelData.

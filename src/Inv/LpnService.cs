@@ -148,6 +148,25 @@ namespace SCM.WMS7.Service.Inv
             }
             UpdatePalletPosition(string.Empty);
         }
+
+        /// <summary>
+        /// Clearing is needed only when the LPN still has a pallet position.
+        /// </summary>
+        bool IsNeedClearLpnPalletPosition()
+        {
+            return !string.IsNullOrEmpty(lpn.PALLET_POSITION);
+        }
+
+        public void UpdatePalletPosition(string palletPosition)
+        {
+            CheckExist();
+            if (lpn.PALLET_POSITION == palletPosition)
+            {
+                return;
+            }
+            lpn.PALLET_POSITION = palletPosition;
+            baseService.AutoFillModelData(lpn);
+        }
         private void CheckExist()
         {
             if (lpn == null)

@@ -13,7 +13,7 @@ using SCM.WMS7.Service.IService;
 using System.Collections.Generic;
 using System.Linq;
 using SCM.WMS7.DTO.Enum.SysModule;
-using Module = SCM.WMS7.DTO.Enum.Module;
+using Module = SCM.WMS7.DTO.Enum.SysModule.Module;
 
 namespace SCM.WMS7.Service.Inv
 {

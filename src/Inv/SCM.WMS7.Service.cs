@@ -253,9 +253,9 @@ namespace SCM.WMS7.Service.Inv
                         CommonMethod.MapData(detail, new inv_move_detail());
                         // Inventory changes are appended to batchSql, not executed, so they only
                         // take effect when the batch runs after all lines pass.
-                        transRecord.ExecuteSpInventory(_unitofWork, pickdetail, "inv_move_pick_detail", "Y", SCM.WMS7.DTO.Enum.InvOperationType.MoveConfirm, CommonMethod.GetDecValue(pickdetail.MOVE_QTY), batchSql: batchSql, executeType: executeType, _unity: _unity);
+                        transRecord.ExecuteSpInventory(_unitofWork, pickdetail, "inv_move_pick_detail", "Y", SCM.WMS7.DTO.Enum.InvOperationType.MoveConfirm, CommonMethod.GetDecValue(pickdetail.MOVE_QTY), updateSql: batchSql, inventoryExecuteType: executeType, unity: _unity);
 
-                        transRecord.SaveMoveInvTrans(_unity, _unitofWork, pickdetail, pickdetail.MOVE_QTY ?? 0, trans_type: trans_type, executeType: executeType);
+                        transRecord.SaveMoveInvTrans(_unity, _unitofWork, pickdetail, pickdetail.MOVE_QTY ?? 0, transType: trans_type, inventoryExecuteType: executeType);
 
                         pickdetail.MOVE_STATUS_SC = SCM.WMS7.DTO.Enum.InvMoveStatus.Confirmed;
                         if (string.IsNullOrEmpty(Order.DEST_WH_GID))

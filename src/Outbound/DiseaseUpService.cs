@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service.Outbound
 
         private List<vinv_lot_loc_lpn_case> vinvs;
 
-        private InvFunction _invFucntion = new InvFunction();
+        private InvFunction _invFucntion => unity.Resolve<InvFunction>();
 
         /// <summary>
         /// 允许多类型操作的病单类型

@@ -233,7 +233,7 @@ namespace SCM.WMS7.Service.Outbound
 
             // Converts code fields into descriptions; the null check below follows it because the
             // edit model lookup may return nothing.
-            result = result.ToConvertValue<HandLabelOrderQueryDTO>(warn: true, level: 5);
+            result = result.ToConvertValue<HandLabelOrderQueryDTO>(true, 5);
             if (result != null)
             {
                 result.HandLabelOrderDetailList = new List<HandLabelOrderDetailQueryDTO>();
@@ -275,7 +275,7 @@ namespace SCM.WMS7.Service.Outbound
                     }
 
                     WmsAutoMapper.Mapper.Map<HandLabelOrderEditDTO, handlabel_order>(adto, model);
-                    CommonMethod.AutoFillModelData(model, _unity, isUpdate: true);
+                    CommonMethod.AutoFillModelData(model, _unity, autoCreated: false);
                     _repo.Update(model);
                     _unitofWork.Commit();
                 }

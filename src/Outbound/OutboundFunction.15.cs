@@ -263,8 +263,7 @@ namespace SCM.WMS7.Service.Outbound
                             {
                                 ////删除没有计费的历史快递数据
                                 if (commonRepository.GetQueryableByQuery<inventory_history>(
-                                        q => q.SHIPPING_ORDER_ID == orderId && q.IS_BILLING.Equals("Y"),
-                                        isWrite: false).Count() == 0)
+                                        q => q.SHIPPING_ORDER_ID == orderId && q.IS_BILLING.Equals("Y")).Count() == 0)
                                 {
                                     CommonMethod.ExecuteDeleteSqlCommand(workContext.UnitOfWork, "INVENTORY_HISTORY",
                                         "SHIPPING_ORDER_ID", orderId, workContext.ExecuteSql);
@@ -274,8 +273,7 @@ namespace SCM.WMS7.Service.Outbound
                             {
                                 //判断是否已经计费收费了
                                 bool flag = commonRepository.GetQueryableByQuery<inventory_history>(
-                                    q => q.SHIPPING_ORDER_ID == orderId && q.IS_BILLING.Equals("Y"),
-                                    isWrite: false).Count() == 0;
+                                    q => q.SHIPPING_ORDER_ID == orderId && q.IS_BILLING.Equals("Y")).Count() == 0;
                                 // A snapshot event is raised only when nothing is billed yet and
                                 // the order is fully shipped.
                                 if (flag && shippingOrder.ORDER_STATUS_SC.Equals(OrderStatus.Shipped))

@@ -133,11 +133,11 @@ namespace SCM.WMS7.Service.Outbound
 
             invTransRecord.ExecuteSpInventory(
                             _unitofWork: _unitofWork,
-                            _head: pickHead,
-                            tableName: nameof(shipping_pick_detail),
-                            isLot: "N",
-                            operationType: SCM.WMS7.DTO.Enum.InvOperationType.Shipping,
-                            qty: CommonMethod.GetDecReduce(0, item.SHIPPED_QTY)
+                            obj: pickHead,
+                            objtype: nameof(shipping_pick_detail),
+                            ischeckinv: "N",
+                            operationtype: SCM.WMS7.DTO.Enum.InvOperationType.Shipping,
+                            pqty: CommonMethod.GetDecReduce(0, item.SHIPPED_QTY)
                         );
 
             syncRes.Add(

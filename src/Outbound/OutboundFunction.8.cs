@@ -183,11 +183,11 @@ namespace SCM.WMS7.Service.Outbound
             // The quantity is passed as negative, 0 minus the cancelled quantity, so the pick
             // inventory figure is reversed by the amount cancelled.
             recordService.ExecuteSpInventory(_unitofWork,
-             baseTable: shippingPickModel
-             , sourceTable: "shipping_pick_detail"
-             , isHandExec: "N"
-             , operationType: InvOperationType.Pick
-             , qty: CommonMethod.GetDecReduce(0, CancelPickQty));
+             obj: shippingPickModel
+             , objtype: "shipping_pick_detail"
+             , ischeckinv: "N"
+             , operationtype: InvOperationType.Pick
+             , pqty: CommonMethod.GetDecReduce(0, CancelPickQty));
 
             syncResultList.Add(new SyncResult()
             {

@@ -98,14 +98,14 @@ namespace SCM.WMS7.Service.Outbound
                 sku skuInfo = _repo.Get<sku>(n => n.SKU_ID == pickSku.SkuId, false);
                 SkuPackService packService = new SkuPackService(_unity);
                 packService.Init(skuInfo.PACK_ID);
-                sku_pack sku_pack = packService.GetPack(pickSku.PackLevel, true);
+                var sku_pack = packService.GetPack(pickSku.PackLevel, true);
                 // The requested quantity is turned into base units using the pack level's
                 // PACK_QTY. For example, 2 at a level of 12 gives 24. A missing PACK_QTY gives 0.
                 pickSku.Qty = pickSku.Qty * sku_pack.PACK_QTY.GetValueOrDefault();
             }
 
             // 检查分配数量是否小于已分配数量
-            CheckSkuQuantity(skus);
+            CheckSkuQuantity(skus, false);
 
             // 有指定拣货明细情况下进行预处理拣货数据，如指定明细的拣货数据小于需求拣货数据，不在分配数量进行拣货，直接拣货指定拣货明细
             if (pickSku.PickIds != null && pickSku.PickIds.Count > 0)

@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service.Outbound
             }
             // SKU ids are split into batches of at most 10 ids; each batch is picked on its own
             // task, and a SKU's lines all go to the same batch.
-            var listPickdetailLimit = CommonMethod.ThreadExecLimit(skuids, false, 10).Select(s => s as List<string>).ToList();
+            var listPickdetailLimit = CommonMethod.ThreadExecLimit<string>(skuids, false, 10).Select(s => s as List<string>).ToList();
             // The session token is set again on this thread before the parallel tasks start, with
             // the session id captured earlier.
             UserContext.SetToken(userssid);
@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.Outbound
             }
             // Orders are batched the same way; each batch only receives the pick details whose
             // order id belongs to it, so an order is handled by exactly one task.
-            var list = CommonMethod.ThreadExecLimit(taskParams, false, 10).Select(s => s as List<string>).ToList();
+            var list = CommonMethod.ThreadExecLimit<string>(taskParams, false, 10).Select(s => s as List<string>).ToList();
             result = MultiTaskFactory.GetResult<List<string>, SyncResult>(list, (item, index) => StockupExecByOrder(execpickList.Where(w => item.Contains(w.SHIPPING_ORDER_ID)).ToList(), dicskuPickType, loginUser, userssid, whModel));
             #endregion
 
@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service.Outbound
                 }
                 // Containers are batched by id, and each batch gets only the pick details and
                 // stock-up lines whose target LPN is in it.
-                var list2 = CommonMethod.ThreadExecLimit(ids, false, 10).Select(s => s as List<string>).ToList();
+                var list2 = CommonMethod.ThreadExecLimit<string>(ids, false, 10).Select(s => s as List<string>).ToList();
                 UserContext.SetToken(userssid);
                 UserContext.GetToken();
                 // The result list is replaced here: the returned results are the per-container

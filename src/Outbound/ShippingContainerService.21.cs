@@ -364,7 +364,7 @@ namespace SCM.WMS7.Service.Outbound
                     // The update is conditioned on STATUS still being Review. A container whose
                     // status changed after it was loaded is therefore left untouched. No commit is
                     // issued in this method.
-                    _unitOfWorkWrap.BatchUpdate(model, n => new shipping_container { STATUS = ShippingContainerStatus.Shipped, UPDATED_BY = loginUser.UserID,
+                    _unitOfWorkWrap.BatchUpdate<shipping_container>(model, n => new shipping_container { STATUS = ShippingContainerStatus.Shipped, UPDATED_BY = loginUser.UserID,
                         UPDATED_DATE = DateTime.Now});
                     var containerStatus = containerStatusList.Find(x => x.ORDER_ID == item.SHIPPING_CONTAINER_ID);
                     if (containerStatus != null)
@@ -374,7 +374,7 @@ namespace SCM.WMS7.Service.Outbound
                         query.Items.Add(new ConditionItem { Field = "STATUS", Value = ShippingContainerStatus.Shipped });
                         // Touches only the Shipped status record of this container and also stamps
                         // the updater fields.
-                        _unitOfWorkWrap.BatchUpdate(query, n => new shipping_container_status
+                        _unitOfWorkWrap.BatchUpdate<shipping_container_status>(query, n => new shipping_container_status
                         {
                             EXECUTE_B_DATE = DateTime.Now, EXECUTE_E_DATE = DateTime.Now, EXECUTE_BY = loginUser.UserID,
                             UPDATED_BY=loginUser.UserID,UPDATED_DATE=DateTime.Now

@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.Outbound
             // When this setting is "Y", the container is dropped automatically only if PICK_MODE
             // is also empty. Any other value, or a missing setting, leaves out the PICK_MODE
             // condition. Both branches otherwise run the same steps.
-            var cfg = CacheMethod.GetSetting("SYS-Tbrarito-10002", _unity: _unity);
+            var cfg = CacheMethod.GetSetting("SYS-Tbrarito-10002", unity: _unity);
             if (cfg != null && !string.IsNullOrEmpty(cfg.VALUE) && cfg.VALUE.Trim().Equals("Y")) {
                 // A container is dropped together with its status rows only when it was not
                 // created manually, auto-removal is on, and every line is now empty. Otherwise its

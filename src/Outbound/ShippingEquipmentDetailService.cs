@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service.Outbound
             {
                 return;
             }
-            detail.Extend(udf, fieldPrefix: "SHIPPING_EQUIPMENT_");
+            detail.Extend(udf, prefix: "SHIPPING_EQUIPMENT_");
         }
     }
 }

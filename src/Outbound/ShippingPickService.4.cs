@@ -40,6 +40,10 @@ namespace SCM.WMS7.Service.Outbound
     {
         private sealed partial class jxt
         {
+            internal ShippingPickService buqn;
+            internal string waveId;
+            internal string shipOrderId;
+
             /// <summary>
             /// Returns only stock-up lines in status 10 or 20. The wave and order filters are added
             /// only when given, so with neither set every line in those statuses matches.

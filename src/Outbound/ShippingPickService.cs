@@ -49,7 +49,7 @@ namespace SCM.WMS7.Service.Outbound
 
         private OutboundInfoService _outboundService;
         private ShippingOrderRelatedData _relatedData;
-        private PickProcessor _processor;
+        private Common.Processor.OrderProcessor.PickProcessor _processor;
         private ShippingProcessor _shippingProcessor;
         private CacheOwnerInfo _ownerData;
         private IProducerConsumerCollection<string> _orderInvIds;
@@ -388,8 +388,8 @@ namespace SCM.WMS7.Service.Outbound
                 throw new BusinessException(C.R("Outbound_000396"));
             }
             CheckAndSetLoc(datas);
-            var allocationCancel = _unity.Resolve<AllocationProcessor>();
-            var pick = _unity.Resolve<PickProcessor>();
+            var allocationCancel = _unity.Resolve<Common.Processor.AllocationProcessor>();
+            var pick = _unity.Resolve<Common.Processor.PickProcessor>();
             var invmove = _unity.Resolve<InvMoveService>();
             var owenrCache = _unity.Resolve<CacheOwnerInfo>();
             var pickIds = datas.Select(s => s.PICK_ID).ToList();
@@ -541,8 +541,8 @@ namespace SCM.WMS7.Service.Outbound
         /// </summary>
         public void ShippOrderCancelPickByIds(shipping_order_detail shippingOrderDetail, bool cancelPick, bool cancelAllocation, decimal number)
         {
-            var allocationCancel = _unity.Resolve<AllocationProcessor>();
-            var pick = _unity.Resolve<PickProcessor>();
+            var allocationCancel = _unity.Resolve<Common.Processor.AllocationProcessor>();
+            var pick = _unity.Resolve<Common.Processor.PickProcessor>();
 
             var query = _repo.GetQueryableByQuery<shipping_pick_detail>(q => q.SHIPPING_ORDER_ID == shippingOrderDetail.SHIPPING_ORDER_ID
                                   && q.ORDER_LINE_ID == shippingOrderDetail.LINE_ID);
@@ -720,7 +720,7 @@ namespace SCM.WMS7.Service.Outbound
           _unitofWork = _unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
           _repo = _unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
           _outboundService = _unity.Resolve<OutboundInfoService>();
-          _processor = _unity.Resolve<PickProcessor>();
+          _processor = _unity.Resolve<Common.Processor.OrderProcessor.PickProcessor>();
           _shippingProcessor = _unity.Resolve<ShippingProcessor>();
 
           // Reading RelatedData here resolves it lazily, so both processors get the same instance

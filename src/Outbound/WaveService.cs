@@ -60,6 +60,7 @@ namespace SCM.WMS7.Service.Outbound
 
         private wave order;
         private wave_log log;
+        private bool isReloadStatus = true;
 
         #region 属性
         public bool IsReloadStatus

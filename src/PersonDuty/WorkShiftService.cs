@@ -189,6 +189,16 @@ namespace SCM.WMS7.Service.PersonDuty
                 throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]已存在"), Quantum.FrameWorkCore.WebUI.C.R("WORK_SHIFT_ID"), orderId));
         }
 
+        /// <summary>
+        /// Another shift (a different WORK_SHIFT_ID) may not have the same name.
+        /// </summary>
+        void CheckNameAleadyExist(WorkShiftEditDTO eidtDto)
+        {
+            var sameName = GetByName(eidtDto.WORK_SHIFT_NAME);
+            if (sameName != null && sameName.WORK_SHIFT_ID != eidtDto.WORK_SHIFT_ID)
+                throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]已存在"), Quantum.FrameWorkCore.WebUI.C.R("WORK_SHIFT_NAME"), eidtDto.WORK_SHIFT_NAME));
+        }
+
         void CheckReqired(WorkShiftEditDTO order)
         {
             // The checks run in ID, name, start time, end time order, so only the first empty

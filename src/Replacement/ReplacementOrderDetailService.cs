@@ -32,6 +32,7 @@ namespace SCM.WMS7.Service.Replacement
         private SysCodeSetting _replacementOrderStatus;
         private SysCodeSetting _replacementType;
         private string _replacementId;
+        private string _strDefaultValue = string.Empty;
         private ReplacementOrderDetailEditDTO _editDto;
         private IReplacementOrderService _iReplacementOrderService;
 

@@ -29,6 +29,46 @@ namespace SCM.WMS7.DTO
             return source;
         }
 
+        /// <summary>As <see cref="Extend{TSource, TExtend}(TSource, TExtend, string, bool, string, string[])"/> limited to the includeFields.</summary>
+        public static TSource Extend<TSource, TExtend>(this TSource source, TExtend extend, IEnumerable<string> includeFields, string prefix = null, bool isNullSet = false)
+        {
+            Copy(source, extend, prefix, isNullSet, null, includeFields?.ToArray(), null);
+            return source;
+        }
+
+        /// <summary>
+        /// Copies each property of <paramref name="extend"/> named fromPrefix + X onto the property toPrefix + X
+        /// of <paramref name="source"/> (every property when fromPrefix is empty); null values are skipped.
+        /// </summary>
+        public static TSource ExtendPrefixToOtherPrefix<TSource, TExtend>(this TSource source, TExtend extend, string fromPrefix, string toPrefix)
+        {
+            if (source == null || extend == null)
+            {
+                return source;
+            }
+            string[] only = null;
+            if (!string.IsNullOrEmpty(fromPrefix))
+            {
+                only = extend.GetType().GetPropertyInfosFromCache().Select(p => p.Name).Where(n => n.StartsWith(fromPrefix, StringComparison.Ordinal)).ToArray();
+                if (only.Length == 0)
+                {
+                    return source;
+                }
+            }
+            Copy(source, extend, toPrefix, false, fromPrefix, only, null);
+            return source;
+        }
+
+        /// <summary>As ExtendPrefixToOtherPrefix(extend, fromPrefix, toPrefix) for each pair fromPrefix => toPrefix.</summary>
+        public static TSource ExtendPrefixToOtherPrefix<TSource, TExtend>(this TSource source, TExtend extend, IDictionary<string, string> prefixes)
+        {
+            foreach (var pair in prefixes ?? new Dictionary<string, string>())
+            {
+                ExtendPrefixToOtherPrefix(source, extend, pair.Key, pair.Value);
+            }
+            return source;
+        }
+
         /// <summary>
         /// Copies the properties that <paramref name="extendType"/> declares from
         /// <paramref name="extend"/> onto the same-named properties that <paramref name="sourceType"/>

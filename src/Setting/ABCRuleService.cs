@@ -385,6 +385,26 @@ namespace SCM.WMS7.Service.Setting
                     C.R("ABC_ACCUMULATIVE_TOTAL_PERCENT"),accumulativeTotalPercent));
             }
         }
+        /// <summary>
+        /// 检验ABC种别在规则中唯一(编辑时不比较当前行)
+        /// </summary>
+        void CheckLevelExist(string level)
+        {
+            if (GetDetails(rule.ABC_RULE_ID).Any(n => n.LINE_ID != lineId && Convert.ToString(n.ABC_LEVEL) == level))
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]已存在"), C.R("ABC_LEVEL"), level));
+            }
+        }
+        /// <summary>
+        /// 检验累计百分比不能大于100
+        /// </summary>
+        void CheckAccumulativeTotalPercent(decimal accumulativeTotalPercent)
+        {
+            if (accumulativeTotalPercent > 100)
+            {
+                throw new BusinessException(string.Format(C.R("{0}不能大于{1}"), C.R("ABC_ACCUMULATIVE_TOTAL_PERCENT"), 100));
+            }
+        }
         #endregion
     }
 }

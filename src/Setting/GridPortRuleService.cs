@@ -162,6 +162,52 @@ namespace SCM.WMS7.Service.Setting {
             }
         }
 
+        /// <summary>
+        /// Deletes each rule with its lines, the lines' constraints and its setting details, and
+        /// reports per rule like DeleteGridPortRuleSettingDetail; the successful deletions are
+        /// committed together.
+        /// </summary>
+        public List<SyncResult> DeleteGridPortRule(List<string> ids) {
+            CheckListRequire("主键不能为空",ids);
+            gridPortRules = this.gridPortRuleRepository.GetByIDs(g => g.GRID_PORT_RULE_ID,ids);
+            bool success = false;
+            var results = new List<SyncResult>();
+            foreach (var id in ids) {
+                try {
+                    gridPortRule = gridPortRules.FirstOrDefault(f => f.GRID_PORT_RULE_ID == id);
+                    CheckExist(id);
+                    var details = repo.GetQueryableByQuery<grid_port_rule_detail>().Where(GetGridPortQueryModel(id)).ToList();
+                    DeleteConstraints(details);
+                    unitOfWork.Delete(repo.GetQueryableByQuery<grid_port_rule_setting_detail>().Where(GetGridPortQueryModel(id)).ToList());
+                    unitOfWork.Delete(details);
+                    gridPortRuleRepository.Delete(gridPortRule);
+                    success = true;
+                }
+                catch (Exception e) {
+                    LogEx.LogError("DeleteGridPortRule:删除失败"+e.Message);
+                    results.Add(new SyncResult() { IS_OK = "N", DATA_ID = id, ERROR_MSG = e.Message });
+                }
+            }
+            if (success) {
+                results.Add(new SyncResult(){IS_OK = "Y"});
+                unitOfWork.Commit();
+            }
+            return results;
+        }
+
+        /// <summary>
+        /// The customer and order constraints that the lines point to go with the lines.
+        /// </summary>
+        private void DeleteConstraints(List<grid_port_rule_detail> details) {
+            var constraintIds = details.SelectMany(d => new[] { d.CUSTOMER_CONSTRAINT_ID, d.SHIPPING_ORDER_CONSTRAINT_ID })
+                .Where(c => !string.IsNullOrEmpty(c)).Distinct().ToList();
+            if (constraintIds.Count == 0) {
+                return;
+            }
+            unitOfWork.Delete(repo.GetQueryableByQuery<constraints_detail>().Where(GetConstraninQueryModel(constraintIds)).ToList());
+            unitOfWork.Delete(repo.GetQueryableByQuery<constraints>().Where(GetConstraninQueryModel(constraintIds)).ToList());
+        }
+
         private void CheckStrRequire(string name,string val) {
             if (StringHelper.IsEmpty(val)) {
                 throw new BusinessException($"{C.R(name)}:不能为空");
@@ -230,6 +276,44 @@ namespace SCM.WMS7.Service.Setting {
             this.AutoFillModelData(data);
             this.gridPortRuleDetailRepository.Update(data);
             this.unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// Deletes the given lines of one rule with their constraints, reporting per line; the
+        /// successful deletions are committed together.
+        /// </summary>
+        public List<SyncResult> DeleteGridPortRuleDetail(string id, List<decimal> lineIds) {
+            CheckStrRequire("GRID_PORT_RULE_ID", id);
+            CheckListRequire("LINE_ID", lineIds);
+            InitGridPortRuleDetails(id, lineIds);
+            CheckGridPortRuleDetailExists();
+            bool success = false;
+            var results = new List<SyncResult>();
+            foreach (var lineId in lineIds) {
+                try {
+                    gridPortRuleDetail = gridPortRuleDetails.FirstOrDefault(f => f.LINE_ID == lineId);
+                    CheckGridPortRuleDetailExist();
+                    DeleteConstraints(new List<grid_port_rule_detail> { gridPortRuleDetail });
+                    gridPortRuleDetailRepository.Delete(gridPortRuleDetail);
+                    success = true;
+                }
+                catch (Exception e) {
+                    LogEx.LogError("DeleteGridPortRuleDetail:删除失败"+e.Message);
+                    results.Add(new SyncResult() { IS_OK = "N", DATA_ID = id, DATA_LINE_ID = lineId.ToString(), ERROR_MSG = e.Message });
+                }
+            }
+            if (success) {
+                results.Add(new SyncResult(){IS_OK = "Y"});
+                unitOfWork.Commit();
+            }
+            return results;
+        }
+
+        /// <summary>
+        /// The next line id of the rule loaded by Init: its highest LINE_ID plus 1.
+        /// </summary>
+        private decimal GenerateLineId() {
+            return GetGridPortRuleDetailMaxLineId(gridPortRule?.GRID_PORT_RULE_ID) + 1;
         }
 
         /// <summary>
@@ -382,6 +466,14 @@ namespace SCM.WMS7.Service.Setting {
                 unitOfWork.Commit();
             }
             return results;
+        }
+        /// <summary>
+        /// The line id for a new setting detail of the rule: the highest LINE_ID the rule's setting
+        /// details have, plus 1, so line ids stay unique across all of the rule's lines.
+        /// </summary>
+        private decimal GetGridPortRuleSettingDetailMaxLineId(string id, decimal? detailLineId) {
+            var maxLineId = repo.GetQueryableByQuery<grid_port_rule_setting_detail>(g => g.GRID_PORT_RULE_ID == id).Max(s => s.LINE_ID);
+            return maxLineId.GetValueOrDefault() + 1;
         }
         private void CheckGridPortRuleSettingDetailExist() {
             if (gridPortRuleSettingDetail == null) {

@@ -45,7 +45,7 @@ namespace SCM.WMS7.Service.Setting
             SetDefault(rule);
             // Because _model is null here, Map creates a new entity rather than filling an
             // existing one.
-            _model = AutoMapper.Mapper.Map(rule, _model);
+            _model = WmsAutoMapper.Mapper.Map(rule, _model);
             _infoService.AutoFillModelData<inv_random_count_rule>(_model);
             _repo.Insert(_model);
             _unitOfWorkWrap.Commit();
@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.Setting
             SetDefault(rule);
             // Unlike Create, this does not call AutoFillModelData, so audit fields are left as
             // they were loaded.
-            AutoMapper.Mapper.Map(rule, _model);
+            WmsAutoMapper.Mapper.Map(rule, _model);
             _unitOfWorkWrap.Commit();
         }
 

@@ -617,6 +617,184 @@ namespace SCM.WMS7.Service.Setting
             UnitofWork.Commit();
         }
 
+        public void Create(DTO.Edit.LongBarcodeRuleEditDTO rule)
+        {
+            CheckReqired(rule);
+            Init(rule.LONG_BARCODE_RULE_ID);
+            CheckAleadyExist();
+            SetDefault(rule);
+
+            this.rule = WmsAutoMapper.Mapper.Map<DTO.Edit.LongBarcodeRuleEditDTO, long_barcode_rule>(rule);
+            baseService.AutoFillModelData(this.rule);
+            repo.Insert(this.rule);
+            UnitofWork.Commit();
+        }
+
+        public void Edit(DTO.Edit.LongBarcodeRuleEditDTO rule)
+        {
+            CheckReqired(rule);
+            Init(rule.LONG_BARCODE_RULE_ID);
+            CheckExist();
+            SetDefault(rule);
+
+            WmsAutoMapper.Mapper.Map(rule, this.rule);
+            baseService.AutoFillModelData(this.rule);
+            repo.Update(this.rule);
+            UnitofWork.Commit();
+        }
+
+        /// <summary>
+        /// The new line takes a new GUID and the rule's highest LINE_ID plus 1.
+        /// </summary>
+        public string CreateDetail(DTO.Edit.LongBarcodeRuleDetailEditDTO ruleDetail)
+        {
+            CheckReqired(ruleDetail);
+            Init(ruleDetail.LONG_BARCODE_RULE_ID);
+            CheckExist();
+            SetDefault(ruleDetail);
+
+            detail = WmsAutoMapper.Mapper.Map<DTO.Edit.LongBarcodeRuleDetailEditDTO, long_barcode_rule_detail>(ruleDetail);
+            detail.GUID = CommonMethod.GenerateGUID();
+            detail.LINE_ID = GetDetailMaxLineId().GetValueOrDefault() + 1;
+            baseService.AutoFillModelData(detail);
+            repo.Insert(detail);
+            UnitofWork.Commit();
+            return detail.GUID;
+        }
+
+        /// <summary>
+        /// The line keeps its rule and LINE_ID, which its filters and analysis rows refer to.
+        /// </summary>
+        public void EditDetail(DTO.Edit.LongBarcodeRuleDetailEditDTO ruleDetail)
+        {
+            CheckReqired(ruleDetail);
+            Init(ruleDetail.LONG_BARCODE_RULE_ID);
+            InitDetail(ruleDetail.GUID);
+            CheckDetailExist();
+            SetDefault(ruleDetail);
+
+            var lineId = detail.LINE_ID;
+            WmsAutoMapper.Mapper.Map(ruleDetail, detail);
+            detail.LONG_BARCODE_RULE_ID = rule?.LONG_BARCODE_RULE_ID ?? detail.LONG_BARCODE_RULE_ID;
+            detail.LINE_ID = lineId;
+            baseService.AutoFillModelData(detail);
+            repo.Update(detail);
+            UnitofWork.Commit();
+        }
+
+        /// <summary>
+        /// Removes all filters of the line with this GUID.
+        /// </summary>
+        public void DeleteFilter(string guid)
+        {
+            InitDetail(guid);
+            CheckDetailExist();
+
+            var filters = GetDetailFilters();
+            if (filters.Count > 0)
+            {
+                UnitofWork.DataContext.long_barcode_rule_filter.RemoveRange(filters);
+            }
+            UnitofWork.Commit();
+        }
+
+        /// <summary>
+        /// Replaces the filters of the line with this GUID by the given conditions, in one commit.
+        /// </summary>
+        public void RefreshFilter(string guid, List<DTO.Other.ConstraintSetValue> filters)
+        {
+            InitDetail(guid);
+            CheckDetailExist();
+
+            var olds = GetDetailFilters();
+            if (olds.Count > 0)
+            {
+                UnitofWork.DataContext.long_barcode_rule_filter.RemoveRange(olds);
+            }
+            foreach (var f in filters ?? new List<DTO.Other.ConstraintSetValue>())
+            {
+                var filter = new long_barcode_rule_filter
+                {
+                    LONG_BARCODE_RULE_ID = detail.LONG_BARCODE_RULE_ID,
+                    LINE_ID = detail.LINE_ID,
+                    SEQ_NO = f.sortId,
+                    FILTER_TABLE = f.tableNameSC,
+                    FILTER_FIELD = f.filedName,
+                    OPERATOR = f.op,
+                    FILTER_VALUE = f.val,
+                    GROUP = f.group,
+                    LOGIC = f.logic
+                };
+                baseService.AutoFillModelData(filter);
+                UnitofWork.DataContext.long_barcode_rule_filter.Add(filter);
+            }
+            UnitofWork.Commit();
+        }
+
+        /// <summary>
+        /// The analysis row belongs to the rule line RULE_LINE_ID; it takes a new GUID and the
+        /// highest LINE_ID of that line's analysis rows plus 1.
+        /// </summary>
+        public string CreateAnalysis(DTO.Edit.LongBarcodeRuleAnalysisEditDTO ruleDetailAnalysis)
+        {
+            CheckReqired(ruleDetailAnalysis);
+            Init(ruleDetailAnalysis.LONG_BARCODE_RULE_ID);
+            CheckExist();
+            InitDetail(ruleDetailAnalysis.RULE_LINE_ID.Value);
+            CheckDetailExist();
+            CheckReqiredByType(ruleDetailAnalysis);
+
+            detailAnalysis = WmsAutoMapper.Mapper.Map<DTO.Edit.LongBarcodeRuleAnalysisEditDTO, long_barcode_rule_analysis>(ruleDetailAnalysis);
+            detailAnalysis.GUID = CommonMethod.GenerateGUID();
+            detailAnalysis.LINE_ID = GetDetailAnalysis().Select(n => n.LINE_ID).DefaultIfEmpty(0).Max() + 1;
+            baseService.AutoFillModelData(detailAnalysis);
+            repo.Insert(detailAnalysis);
+            UnitofWork.Commit();
+            return detailAnalysis.GUID;
+        }
+
+        public void EditAnalysis(DTO.Edit.LongBarcodeRuleAnalysisEditDTO ruleDetailAnalysis)
+        {
+            CheckReqired(ruleDetailAnalysis);
+            Init(ruleDetailAnalysis.LONG_BARCODE_RULE_ID);
+            CheckExist();
+            InitDetail(ruleDetailAnalysis.RULE_LINE_ID.Value);
+            CheckDetailExist();
+            InitAnalysis(ruleDetailAnalysis.GUID);
+            CheckAnalysisExist();
+            CheckReqiredByType(ruleDetailAnalysis);
+
+            var lineId = detailAnalysis.LINE_ID;
+            WmsAutoMapper.Mapper.Map(ruleDetailAnalysis, detailAnalysis);
+            detailAnalysis.LINE_ID = lineId;
+            baseService.AutoFillModelData(detailAnalysis);
+            repo.Update(detailAnalysis);
+            UnitofWork.Commit();
+        }
+
+        long_barcode_rule_detail GetDetail(string ruleId, decimal lineId)
+        {
+            return repo.Get<long_barcode_rule_detail>(n => n.LONG_BARCODE_RULE_ID == ruleId && n.LINE_ID == lineId);
+        }
+
+        /// <summary>
+        /// The filters of the current line (matched on rule id and LINE_ID).
+        /// </summary>
+        List<long_barcode_rule_filter> GetDetailFilters()
+        {
+            return repo.GetByQuery<long_barcode_rule_filter>(n => n.LONG_BARCODE_RULE_ID == detail.LONG_BARCODE_RULE_ID && n.LINE_ID == detail.LINE_ID);
+        }
+
+        /// <summary>
+        /// The analysis rows of the current line (RULE_LINE_ID is the line's LINE_ID), in position
+        /// order.
+        /// </summary>
+        List<long_barcode_rule_analysis> GetDetailAnalysis()
+        {
+            return repo.GetQueryableByQuery<long_barcode_rule_analysis>(n => n.LONG_BARCODE_RULE_ID == detail.LONG_BARCODE_RULE_ID && n.RULE_LINE_ID == detail.LINE_ID)
+                .OrderBy(n => n.START_INDEX).ToList();
+        }
+
         void CheckReqired(DTO.Edit.LongBarcodeRuleEditDTO rule)
         {
             if (string.IsNullOrEmpty(rule.LONG_BARCODE_RULE_ID))

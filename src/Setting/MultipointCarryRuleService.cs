@@ -65,7 +65,7 @@ namespace SCM.WMS7.Service.Setting
             CheckAleadyExist();
 
             SetDefault(edit);
-            _model = AutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleEditDTO, multipoint_carry_rule>(edit, _model);
+            _model = WmsAutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleEditDTO, multipoint_carry_rule>(edit, _model);
             _infoService.AutoFillModelData(_model);
             _repo.Insert(_model);
 
@@ -85,7 +85,7 @@ namespace SCM.WMS7.Service.Setting
             CheckExist();
 
             SetDefault(edit);
-            AutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleEditDTO, multipoint_carry_rule>(edit, _model);
+            WmsAutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleEditDTO, multipoint_carry_rule>(edit, _model);
             _infoService.AutoFillModelData(_model);
             _repo.Update(_model);
 
@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service.Setting
             CheckExist();
 
             edit.LINE_ID = GetMaxLineId(edit.CARRY_RULE_ID);
-            _modelDetail = AutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleDetailEditDTO, multipoint_carry_rule_detail>(edit);
+            _modelDetail = WmsAutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleDetailEditDTO, multipoint_carry_rule_detail>(edit);
             _infoService.AutoFillModelData(_modelDetail);
             _repo.Insert(_modelDetail);
 
@@ -195,7 +195,7 @@ namespace SCM.WMS7.Service.Setting
             CheckExist();
 
             InitDetail(edit.CARRY_RULE_ID, edit.LINE_ID);
-            AutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleDetailEditDTO, multipoint_carry_rule_detail>(edit, _modelDetail);
+            WmsAutoMapper.Mapper.Map<DTO.Edit.MultiPointCarryRuleDetailEditDTO, multipoint_carry_rule_detail>(edit, _modelDetail);
             _infoService.AutoFillModelData(_modelDetail);
             _repo.Update(_modelDetail);
 

@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service.Setting
 
             this.rule = WmsAutoMapper.Mapper.Map<RelayRuleSetEditDTO, relay_rule_set>(rule);
             this.rule.ConvertNULL(true);
-            this.rule.AutoFillModelData();
+            this.rule.AutoFillModelData(unity);
             UnitOfWork.Insert(this.rule);
             UnitOfWork.Commit();
         }
@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service.Setting
 
             WmsAutoMapper.Mapper.Map(rule, this.rule);
             this.rule.ConvertNULL(true);
-            this.rule.AutoFillModelData();
+            this.rule.AutoFillModelData(unity, false);
             repo.Update(this.rule);
             UnitOfWork.Commit();
         }
@@ -190,7 +190,7 @@ namespace SCM.WMS7.Service.Setting
             ruleDetail.GUID = CommonMethod.GenerateGUID();
             detail = WmsAutoMapper.Mapper.Map<RelayRuleSetDetailEditDTO, relay_rule_set_detail>(ruleDetail);
             rule.ConvertNULL(true);
-            detail.AutoFillModelData();
+            detail.AutoFillModelData(unity);
             repo.Insert(detail);
             UnitOfWork.Commit();
             return detail.GUID;
@@ -220,7 +220,7 @@ namespace SCM.WMS7.Service.Setting
 
             WmsAutoMapper.Mapper.Map<RelayRuleSetDetailEditDTO, relay_rule_set_detail>(ruleDetail, detail);
             rule.ConvertNULL(true);
-            detail.AutoFillModelData();
+            detail.AutoFillModelData(unity, false);
             repo.Update(detail);
             UnitOfWork.Commit();
         }

@@ -492,6 +492,31 @@ namespace SCM.WMS7.Service.Setting
             return repo.GetByID<task_dispatch_rule_detail_sort>(guId);
         }
 
+        /// <summary>
+        /// The sort rows of one rule line, in execution order.
+        /// </summary>
+        public List<task_dispatch_rule_detail_sort> GetDetailSort(string id, decimal lineId)
+        {
+            return repo.GetQueryableByQuery<task_dispatch_rule_detail_sort>(s => s.TASK_DISPATCH_RULE_ID == id && s.LINE_ID == lineId, true)
+                .OrderBy(s => s.EXECUTE_SEQ_NO).ToList();
+        }
+
+        public task_dispatch_rule_detail GetDetail(string id, decimal lineId)
+        {
+            return repo.Get<task_dispatch_rule_detail>(a => a.TASK_DISPATCH_RULE_ID == id && a.LINE_ID == lineId);
+        }
+
+        /// <summary>
+        /// The highest SORT_LINE_ID of the current rule line's sort rows, 0 when it has none.
+        /// </summary>
+        private decimal GetDetailDefaultMaxLineId()
+        {
+            return repo.GetQueryableByQuery<task_dispatch_rule_detail_sort>(s => s.TASK_DISPATCH_RULE_ID == rule.TASK_DISPATCH_RULE_ID && s.LINE_ID == detail.LINE_ID, false)
+                      .OrderByDescending(s => s.SORT_LINE_ID)
+                      .Select(s => s.SORT_LINE_ID)
+                      .FirstOrDefault();
+        }
+
         public List<task_dispatch_rule> Search(SearchParameters search)
         {
             return repo.GetByPage<task_dispatch_rule>(search).ToList();

@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.SkuManage
 
         private sku_lpn_setting _skuLpnSetting;
 
+        public ContainerSettingsService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitofWork, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud)
+        {
+            _unity = unity;
+            _unitofWork = unitofWork;
+            _baseDataEx = baseDataEx;
+            _crud = crud;
+        }
+
         /// <summary>
         /// Returns the mapped edit DTO for the setting with this ID, mapping whatever _crud.Get
         /// returns when no row matches.
@@ -142,6 +150,44 @@ namespace SCM.WMS7.Service.SkuManage
             // later one fails.
             _unitofWork.Commit(true);
             return new WebApiResult { ID = model.ID, EXEC_RESULT = "Y", ERROR_MSG = "保存成功" };
+        }
+
+        /// <summary>
+        /// The codes of the setting that the system does not know, joined with commas: the owner,
+        /// the item (for that owner), the pallet code (an item code) and, when given, the vendor.
+        /// Empty when all exist.
+        /// </summary>
+        private string CheckIdExsit(SkuLpnSettingNewEditDTO data)
+        {
+            var missing = new List<string>();
+            if (_crud.Get<owner>(x => x.OWNER_ID == data.OWNER_ID, true) == null)
+            {
+                missing.Add(data.OWNER_ID);
+            }
+            if (_crud.Get<sku>(x => x.OWNER_ID == data.OWNER_ID && x.SKU_ID == data.SKU_ID, true) == null)
+            {
+                missing.Add(data.SKU_ID);
+            }
+            if (_crud.Get<sku>(x => x.SKU_ID == data.LPN_CODE, true) == null)
+            {
+                missing.Add(data.LPN_CODE);
+            }
+            if (!string.IsNullOrWhiteSpace(data.VENDORID) && _crud.Get<vendor>(x => x.VENDOR_ID == data.VENDORID, true) == null)
+            {
+                missing.Add(data.VENDORID);
+            }
+            return string.Join(",", missing);
+        }
+
+        /// <summary>
+        /// Deletes the settings with these IDs in one commit.
+        /// </summary>
+        public bool DeleteSkuLpnSettings(List<string> ids)
+        {
+            var settings = _crud.GetByQuery<sku_lpn_setting>(x => ids.Contains(x.ID));
+            settings.ForEach(x => _crud.Delete(x));
+            _unitofWork.Commit(true);
+            return true;
         }
 
         /// <summary>

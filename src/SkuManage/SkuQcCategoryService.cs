@@ -159,6 +159,47 @@ namespace SCM.WMS7.Service.SkuManage
         }
 
         /// <summary>
+        /// 保存细表数据: a blank ID inserts a new line (new ID, next LINE_ID of the category), any
+        /// other ID edits that line. Like SaveSkuQcCategory, an empty string means success and a
+        /// failure comes back as its message.
+        /// </summary>
+        public string SaveSkuQcCategoryDetail(SkuQcCategoryDetailEditDTO dto)
+        {
+            string result = string.Empty;
+            try
+            {
+                if (System.String.IsNullOrWhiteSpace(dto.ID))
+                {
+                    var detail = WmsAutoMapper.Mapper.Map<SkuQcCategoryDetailEditDTO, sku_qc_category_detail>(dto);
+                    dto.ID = detail.ID = System.Guid.NewGuid().ToString("N");
+                    detail.LINE_ID = repository.GetQueryableByQuery<sku_qc_category_detail>(s => s.CATEGORY_ID == dto.CATEGORY_ID)
+                        .Select(s => (decimal?)s.LINE_ID).Max().GetValueOrDefault() + 1;
+                    AutoFillModelData(detail);
+                    repository.Insert<sku_qc_category_detail>(detail);
+                }
+                else
+                {
+                    var detail = repository.GetByID<sku_qc_category_detail>(dto.ID);
+                    if (null == detail)
+                    {
+                        throw new Exception(C.R("数据不存在"));
+                    }
+                    var lineId = detail.LINE_ID;
+                    WmsAutoMapper.Mapper.Map<SkuQcCategoryDetailEditDTO, sku_qc_category_detail>(dto, detail);
+                    detail.LINE_ID = lineId;
+                    AutoFillModelData(detail);
+                    repository.Update(detail);
+                }
+                unitofWork.Commit();
+            }
+            catch (Exception ex)
+            {
+                result = ex.Message;
+            }
+            return result;
+        }
+
+        /// <summary>
         /// 删除质检分类单据细表
         /// </summary>
         /// <param name="ids">ID集合</param>

@@ -21,6 +21,14 @@ namespace SCM.WMS7.Service.SkuManage
         IWmsWorkContext _unity;
         Common.UdfMethod _udfmethod;
         InvCommonMethod _invCommonMethod;
+        public SkuReplenishmentService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            _unity = unity;
+            _baseDataEx = baseDataEx;
+            _crud = crud;
+            _unitofWork = unitofWork;
+        }
+
         /// <summary>
         /// Fills the WMS context fields first, then the base service fields, so base values are set
         /// last.
@@ -54,6 +62,24 @@ namespace SCM.WMS7.Service.SkuManage
             var skuData = _crud.GetByID<sku>(OWNER_ID, SKU_ID);
             odata.SKU_NAME = skuData.SKU_NAME;
             return odata;
+        }
+
+        /// <summary>
+        /// Deletes the replenishment rows named by owner, SKU and line number, in one commit. Rows
+        /// that no longer exist are skipped.
+        /// </summary>
+        public bool DeleteSkuReplenishment(List<SkuReplenishmentQueryDTO> list)
+        {
+            foreach (var item in list)
+            {
+                var row = _crud.GetByID<sku_replenishment>(item.OWNER_ID, item.SKU_ID, item.LINE_ID.GetValueOrDefault());
+                if (row != null)
+                {
+                    _crud.Delete(row);
+                }
+            }
+            _unitofWork.Commit();
+            return true;
         }
     }
 }

@@ -31,6 +31,16 @@ namespace SCM.WMS7.Service.TaskPerformance
         List<lpn_detail> _details;
         LpnDetailEditDTO _editDto;
 
+        public InvLpnDetailService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, UdfMethod udfmethod)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+            this._unitofWorkWrap = unitofWorkWrap;
+            this._udfmethod = udfmethod;
+        }
+
         public void AutoFillModelData<T>(T oraModel)
         {
             CommonMethod.AutoFillModelData<T>(oraModel, this._unity, false, true);
@@ -102,6 +112,65 @@ namespace SCM.WMS7.Service.TaskPerformance
             }
         }
 
+        /// <summary>
+        /// Each pallet line counts as one unit. The whole pallet (isPalletRecciving) gives every
+        /// line that has no shipping order yet to the order; otherwise the first qty such lines.
+        /// Saved through the given work context.
+        /// </summary>
+        public void UpdateLpnDetailShippOrderId(string toLpnId, string shippOrderId, decimal qty, bool IsPalletRecciving, IWmsWorkContext _unity)
+        {
+            if (string.IsNullOrEmpty(toLpnId))
+            {
+                return;
+            }
+            var crud = _unity.Resolve<CrudRepositoryBase>();
+            var freeLines = crud.GetQueryableByQuery<lpn_detail>(s => s.TO_LPN_ID == toLpnId && (s.SHIPPING_ORDER_ID == null || s.SHIPPING_ORDER_ID == ""))
+                .OrderBy(s => s.CASE_ID).ToList();
+            var lines = IsPalletRecciving ? freeLines : freeLines.Take(decimal.ToInt32(Math.Ceiling(qty))).ToList();
+            if (lines.Count == 0)
+            {
+                return;
+            }
+            lines.ForEach(s => s.SHIPPING_ORDER_ID = shippOrderId);
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
+        /// <summary>
+        /// Frees the pallet's lines of this sku from the shipping order again.
+        /// </summary>
+        public void ClearLpnDetailShippOrderId(string toLpnId, string skuId, string shippingOrderId, IWmsWorkContext _unity)
+        {
+            if (string.IsNullOrEmpty(toLpnId))
+            {
+                return;
+            }
+            var crud = _unity.Resolve<CrudRepositoryBase>();
+            var lines = crud.GetByQuery<lpn_detail>(s => s.TO_LPN_ID == toLpnId && s.SKU_ID == skuId && s.SHIPPING_ORDER_ID == shippingOrderId);
+            if (lines.Count == 0)
+            {
+                return;
+            }
+            lines.ForEach(s => s.SHIPPING_ORDER_ID = string.Empty);
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
+        /// <summary>
+        /// Puts qty lines of the case (one unit each) onto the pallet toCaseId (their TO_LPN_ID,
+        /// which GetLpnDetailListByToLpnId looks up).
+        /// </summary>
+        public void UpdateLpnDetailToLpnId(string caseId, string toCaseId, decimal qty, IWmsWorkContext _unity)
+        {
+            var crud = _unity.Resolve<CrudRepositoryBase>();
+            var lines = crud.GetQueryableByQuery<lpn_detail>(s => s.CASE_ID == caseId && s.TO_LPN_ID != toCaseId)
+                .OrderBy(s => s.GUID).Take(decimal.ToInt32(Math.Ceiling(qty))).ToList();
+            if (lines.Count == 0)
+            {
+                return;
+            }
+            lines.ForEach(s => s.TO_LPN_ID = toCaseId);
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
         public List<LpnDetailQueryDTO> SearchLpnDetails(SearchParameters searchParameters)
         {
             return this._baseDataEx.GetQueryModeList<lpn_detail, LpnDetailQueryDTO>(searchParameters);
@@ -135,6 +204,14 @@ namespace SCM.WMS7.Service.TaskPerformance
                 throw new BusinessException(C.R("InvLpnDetailService_00002").FormatStr(C.R("QTY")));
             }
         }
+        private void CheckSku()
+        {
+            if (_crud.Get<sku>(n => n.OWNER_ID == _editDto.OWNER_ID && n.SKU_ID == _editDto.SKU_ID, true) == null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("SKU_ID"), _editDto.SKU_ID));
+            }
+        }
+
         /// <summary>
         /// Only lines in Created status may be written, both as requested and, for Edit, as already
         /// stored.

@@ -49,6 +49,15 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         private int _processDataCount;
         private bool _multiplatformname;
         private interface_setting _interfaceModel;
+
+        public CarrierApi_SFKDGJ(IWmsWorkContext unity) : base(unity)
+        {
+            _unity = unity;
+            _repo = this.repo;
+            _crud = this.repo;
+            _unitofWork = this.unitOfWork;
+            _punitOfWork = this.unitOfWork;
+        }
         #region 顺丰快递管家下单接口
         //请求消息结构体
         [DataContract]
@@ -402,7 +411,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 }
                 if (_carrier == null)
                 {
-                    _carrier = AutoMapper.Mapper.Map<carrier, CarrierEditDTO>(Carrier);
+                    _carrier = WmsAutoMapper.Mapper.Map<carrier, CarrierEditDTO>(Carrier);
                 }
 
                 if (string.IsNullOrWhiteSpace(_order.CUSTOMER_PHONE) && string.IsNullOrWhiteSpace(_order.CUSTOMER_FAX))

@@ -110,14 +110,14 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         /// Validates recipient phone and keys, posts OMS_EXPRESS_ORDER_CREATE, and returns the
         /// waybill number, plus the report ID when one is set.
         /// </summary>
-        public SCM.WMS7.DTO.Result<string> GetWayBill()
+        public Result<string> GetWayBill()
         {
             try
             {
                 //收货地址验证
                 if (string.IsNullOrWhiteSpace(_order.CUSTOMER_PHONE) && string.IsNullOrWhiteSpace(_order.CUSTOMER_FAX))
                 {
-                    return SCM.WMS7.DTO.Result<string>.CreateFail("收件人-电话与手机，必填一个!");
+                    return Result<string>.CreateFail("收件人-电话与手机，必填一个!");
                 }
                 var successMsg = string.Empty;
 
@@ -133,15 +133,15 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
                 // PackingDetail is never assigned above, so only a null settings object ends the
                 // call here, with an empty message.
-                if (!string.IsNullOrEmpty(PackingDetail) || settings == null) { return SCM.WMS7.DTO.Result<string>.CreateFail(PackingDetail); }
+                if (!string.IsNullOrEmpty(PackingDetail) || settings == null) { return Result<string>.CreateFail(PackingDetail); }
 
                 if (string.IsNullOrEmpty(settings.AppKey))
                 {
-                    return SCM.WMS7.DTO.Result<string>.CreateFail("申通下单接口，校验码【AppKey】不能为空！");
+                    return Result<string>.CreateFail("申通下单接口，校验码【AppKey】不能为空！");
                 }
                 if (string.IsNullOrEmpty(settings.AppSecret))
                 {
-                    return SCM.WMS7.DTO.Result<string>.CreateFail("申通下单接口，客户编码【AppSecret】不能为空！");
+                    return Result<string>.CreateFail("申通下单接口，客户编码【AppSecret】不能为空！");
                 }
 
                 var stoExpresType = 1;//申通订单类型
@@ -208,7 +208,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
                 if (!resultData.success)
                 {
-                    return SCM.WMS7.DTO.Result<string>.CreateFail("调用接口返回错误:" + resultData.errorMsg +
+                    return Result<string>.CreateFail("调用接口返回错误:" + resultData.errorMsg +
                         "日志ID：" + LogEx.GetTransactionId());
                 }
 
@@ -233,12 +233,12 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                     // call.
                     _udfSettingDto ??= new UDFSettingDTO();
 
-                    var successResult = SCM.WMS7.DTO.Result<string>.CreateSuccess(stoCode);
+                    var successResult = Result<string>.CreateSuccess(stoCode);
                     successResult.msg = successMsg;
                     return successResult;
                 }
 
-                return SCM.WMS7.DTO.Result<string>.CreateFail("调用接口返回错误:" + resultData.errorMsg +
+                return Result<string>.CreateFail("调用接口返回错误:" + resultData.errorMsg +
                     "日志ID：" + LogEx.GetTransactionId());
                 #endregion
                 #endregion
@@ -247,7 +247,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             {
                 // All failures, including network and JSON errors, come back as a failed result
                 // rather than an exception, tagged with the log transaction ID.
-                return SCM.WMS7.DTO.Result<string>.CreateFail("调用【创建订单】-获取运单号接口发生错误:" + ex.Message +
+                return Result<string>.CreateFail("调用【创建订单】-获取运单号接口发生错误:" + ex.Message +
                     "日志ID：" + LogEx.GetTransactionId());
             }
         }
@@ -347,7 +347,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
                 if (_carrier == null)
                 {
-                    _carrier = AutoMapper.Mapper.Map<carrier, CarrierEditDTO>(Carrier);
+                    _carrier = WmsAutoMapper.Mapper.Map<carrier, CarrierEditDTO>(Carrier);
                 }
                 #endregion
 

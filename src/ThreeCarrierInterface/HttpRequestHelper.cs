@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using Quantum.FrameWorkCore.BaseClass;
+using Quantum.FrameWorkCore.WCFEx.ToApi.Common.Converters;
 
 namespace SCM.WMS7.Service.ThreeCarrierInterface
 {

@@ -1239,10 +1239,10 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ISkuPieceLocOptimizeAdjFlowProcessor, Common.Processor.AnalysisOptimize.SkuPieceLocOptimizeAdj.Flow.ReplenishmentSettingAdjProcessor>(SkuPieceLocOptimizeAdjStatus.ReplenishmentSettingAdj.ToString());
             services.AddScoped<AnalysisOptimize.SkuOutboundAnalysis.ISkuOutboundAnalysisService, AnalysisOptimize.SkuOutboundAnalysis.SkuOutboundAnalysisService>();
             services.AddScoped<ISkuOutboundAnalysisRelatedData, SkuOutboundAnalysisRelatedData>();
-            services.AddScoped<Common.Repository.IShippingEquipmentDetailRepository, Common.Repository.ShippingEquipmentDetailRepository>();
+            services.AddScoped<Common.Repository.IShippingEquipmentDetailRepository, Common.Repository.Imp.ShippingEquipmentDetailRepository>();
             services.AddScoped<IShippingEquipmentDetailService, ShippingEquipmentDetailService>();
-            services.AddScoped<Common.Repository.ICustomizedFunctionRepository, Common.Repository.CustomizedFunctionRepository>();
-            services.AddScoped<Common.Repository.IVinventoryRepository, Common.Repository.VinventoryRepository>();
+            services.AddScoped<Common.Repository.ICustomizedFunctionRepository, Common.Repository.Imp.CustomizedFunctionRepository>();
+            services.AddScoped<Common.Repository.IVinventoryRepository, Common.Repository.Imp.VinventoryRepository>();
             // A scoped health check, so each check opens its own scope for database access.
             services.AddScoped<Quantum.Framework.Core.NetCore.HealthCheck.IPoolDatabaseHealthCheck, SCM.WMS7.Service.HealthCheck.PoolDatabaseHealthCheck>();
             services.AddScoped<ICacheInvCompareRelatedData, CacheInvCompareRelatedData>();

@@ -56,7 +56,7 @@ namespace SCM.WMS7.Service.VAS
                 return new List<ProductionStockupDetailQueryDTO>();
             }
 
-            var result = AutoMapper.Mapper.Map(datas, new List<ProductionStockupDetailQueryDTO>());
+            var result = WmsAutoMapper.Mapper.Map(datas, new List<ProductionStockupDetailQueryDTO>());
 
             // The callback fills plan and finish quantities, presumably only for the rows the skip
             // setting needs. The tracking field ids queried here are not used further in the shown

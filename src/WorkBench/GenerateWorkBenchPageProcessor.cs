@@ -25,7 +25,7 @@ namespace SCM.WMS7.Service.WorkBench
         /// </summary>
         public static object GetWorkBenchData(string module, equipment_work_bench_setting setting, Type type)
         {
-            return GetWorkBenchData(module, AutoMapper.Mapper.Map<equipment_work_bench_setting, List<EquipmentWorkBenchSettingQueryDTO>>(setting, new List<EquipmentWorkBenchSettingQueryDTO>()), type);
+            return GetWorkBenchData(module, WmsAutoMapper.Mapper.Map<equipment_work_bench_setting, List<EquipmentWorkBenchSettingQueryDTO>>(setting, new List<EquipmentWorkBenchSettingQueryDTO>()), type);
         }
 
         public static object GetWorkBenchData(string module, List<EquipmentWorkBenchSettingQueryDTO> settings, Type type)

@@ -70,18 +70,18 @@ namespace FunctionStatusProxyService
         }
 
         /// <summary>
-        /// Points the proxy at another target. retryscondition, when given, wins over lockCondition; robj, when
-        /// given with no skuId, stands for the SKU in the key.
+        /// Points the proxy at another target. retryscondition or condition, when given, wins over lockCondition;
+        /// robj, when given with no skuId, stands for the SKU in the key.
         /// </summary>
         public void Init(string orderId, decimal? lineId = null, LockCondition lockCondition = LockCondition.RetyThreeTimes, string skuId = null,
-            string otherInfoStr = null, LockCondition? retryscondition = null, object robj = null)
+            string otherInfoStr = null, LockCondition? retryscondition = null, object robj = null, LockCondition? condition = null)
         {
             lockedOrderId = orderId;
             lockedLineId = lineId;
             lockedSkuId = skuId ?? robj?.ToString();
             lockedSkuRelatedOrderId = null;
             lockOtherInfoStr = otherInfoStr;
-            condition = retryscondition ?? lockCondition;
+            this.condition = retryscondition ?? condition ?? lockCondition;
             expiredTime = null;
         }
 
@@ -188,12 +188,13 @@ namespace FunctionStatusProxyService
 
         public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null,
             LockCondition lockCondition = LockCondition.RetyThreeTimes, string skuId = null, string skuRelatedOrderId = null,
-            string otherInfoStr = null, object robj = null, string location = null)
+            string otherInfoStr = null, object robj = null, string location = null, LockCondition? condition = null)
         {
             var proxy = new QuantumLockManagerProxy(operation);
             proxy.lockedOrderId = orderId;
             proxy.lockedLineId = lineId;
-            proxy.condition = lockCondition;
+            // condition, when given, stands for lockCondition.
+            proxy.condition = condition ?? lockCondition;
             proxy.lockedSkuId = skuId ?? robj?.ToString();
             // The related order joins the key only when a SKU is given.
             if (!string.IsNullOrEmpty(proxy.lockedSkuId))
@@ -205,9 +206,9 @@ namespace FunctionStatusProxyService
         }
 
         public static QuantumLockManagerProxy GetQuantumLockManager<T>(string operation, string orderId = null, decimal? lineId = null,
-            LockCondition lockCondition = LockCondition.RetyThreeTimes, string skuId = null, string otherInfoStr = null)
+            LockCondition lockCondition = LockCondition.RetyThreeTimes, string skuId = null, string otherInfoStr = null, LockCondition? condition = null)
         {
-            var proxy = GetQuantumLockManager(operation, orderId, lineId, lockCondition, skuId, null, otherInfoStr);
+            var proxy = GetQuantumLockManager(operation, orderId, lineId, condition ?? lockCondition, skuId, null, otherInfoStr);
             proxy.SetDescrType<T>();
             return proxy;
         }

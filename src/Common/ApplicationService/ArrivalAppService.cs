@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             {
                                 // Falls back to the receipt's own warehouse when the current
                                 // warehouse id is null.
-                                messageTool.SaveUdfPostEventLog("入库单到货", new bw<string, string>(receipt.RECEIPT_ID, whgid ?? receipt.WH_ID));
+                                messageTool.SaveUdfPostEventLog("入库单到货", new { ReceiptCode = receipt.RECEIPT_ID, WarehouseCode = whgid ?? receipt.WH_ID });
                             }
                             // Event logs are committed before they are sent.
                             taskUnity.Resolve<UnitOfWorkWrap<scmwmsContext>>().Commit();

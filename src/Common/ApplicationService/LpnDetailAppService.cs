@@ -109,7 +109,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var map = details.GroupBy(n => n.OWNER_ID).ToDictionary(n => n.Key, n => n.Select(a => a.SKU_ID).Distinct().ToArray());
 
             var cacheOwnerInfo = this.Unity.Resolve<CacheOwnerInfo>();
-            cacheOwnerInfo.AddOwners(map.Keys.ToArray(), usePublic: false);
+            cacheOwnerInfo.AddOwners(map.Keys.ToArray());
             foreach (var item in map)
             {
                 cacheOwnerInfo.AddSkus(item.Key, item.Value);

@@ -138,7 +138,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 service.SetOptions(options);
                 // Only details still New or Processing are loaded, checked and confirmed.
                 int[] vaildStatus = { QcStatus.New, QcStatus.Processing };
-                var canQcDetails = this._repo.GetByQuery<qc_detail>(n => n.QC_ID == qcId && vaildStatus.Contains(n.QC_STATUS_SC), includeSlave: true);
+                var canQcDetails = this._repo.GetByQuery<qc_detail>(n => n.QC_ID == qcId && vaildStatus.Contains(n.QC_STATUS_SC));
                 service.SetCanQcDetail(canQcDetails);
 
                 foreach (var detail in service.CanQcDetails)
@@ -257,7 +257,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     inboundfunction.CheckReceiptStatus(Unity, service.Order.RECEIPT_ID, step, false);
                 }
                 int[] vaildStatus = { QcStatus.New, QcStatus.Processing };
-                var canQcDetails = this._repo.GetByQuery<qc_detail>(n => n.QC_ID == orderIdInfo.OrderId && vaildStatus.Contains(n.QC_STATUS_SC), includeSlave: true);
+                var canQcDetails = this._repo.GetByQuery<qc_detail>(n => n.QC_ID == orderIdInfo.OrderId && vaildStatus.Contains(n.QC_STATUS_SC));
                 service.SetCanQcDetail(canQcDetails);
                 service.MainManualEntryQcInfo(service.GenrateDetailHistoryDatas(orderIdInfo.OrderId, orderIdInfo.LineIds));
                 service.SetNotCheckConfirmStatus();

@@ -799,7 +799,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var repo = Unity.Resolve<CrudRepositoryBase>();
             //分配加锁 跟随出库单id
             using (var allocateLock =
-                   QuantumLockManagerProxy.GetQuantumLockManager("AutoAllocate", "", robj: skuId, invKey: lockInvKey))
+                   QuantumLockManagerProxy.GetQuantumLockManager("AutoAllocate", "", robj: skuId, otherInfoStr: lockInvKey))
             {
                 var workId = CommonMethod.GetWhGid(Unity);
                 allocateLock.SetWhId(workId);

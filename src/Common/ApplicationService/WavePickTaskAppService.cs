@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             // Completion flags are filled in before sorting, so the skip processor sees
             // IsCompleted on every line of the sorted list.
-            allPickTask.FillCompletedItem<PickInfo, string>(skipSetting);
+            allPickTask.FillCompletedItem((GoSkipSetting<string>)skipSetting, () => new PickInfo());
 
             //设置排序
             var cacheLocationData = Unity.Resolve<CacheLocationData>();

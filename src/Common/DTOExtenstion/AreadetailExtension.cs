@@ -37,7 +37,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
                
             }
 
-            var details = repo.GetByQuery<area_detail>(n => zoneIds.Contains(n.ZONE_ID), pageLimit: false);
+            var details = repo.GetByQuery<area_detail>(n => zoneIds.Contains(n.ZONE_ID));
 
             // When ZONE_IDs repeat, only the first DTO with that id is assigned, and it is
             // assigned more than once. The other DTOs with the same id get nothing.

@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
             // Order ids and line ids are filtered separately, so rows can cross-match (order A
             // line 2 when only A1 and B2 were asked); the exact pair is checked again below.
             List<v_shipping_detail_list> dbExistView = repo.GetByQuery<v_shipping_detail_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID)
-                && lineIds.Contains(n.LINE_ID), readOnly: true);
+                && lineIds.Contains(n.LINE_ID), isNoTracking: true);
 
             // With no matching rows there is nothing to assign.
             if (!dbExistView.Any()) return;

@@ -68,7 +68,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
             // The query is skipped only when the list was empty, since every DTO adds one id, even
             // a null or empty one.
             if (!orderIds.Any()) return;
-            List<v_shipping_list> dbExistView = repo.GetByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), readOnly: true);
+            List<v_shipping_list> dbExistView = repo.GetByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), isNoTracking: true);
 
             foreach (var prop in properties)
             {

@@ -121,10 +121,10 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
 
         /// <summary>
         /// Applies the conditions to the items held in each data's property <paramref name="propertyName"/>
-        /// (one item, or a list when <paramref name="isList"/>). Returns the data ids (IdField) of the
-        /// data with a matching item, or, with <paramref name="idField"/>, that field of the matching items.
+        /// (one item, or a list when <paramref name="checkList"/>). Returns the data ids (IdField) of the
+        /// data with a matching item, or, with <paramref name="field"/>, that field of the matching items.
         /// </summary>
-        protected List<string> GetFilterIds<TItem>(IEnumerable<T> datas, string propertyName, QueryModel conditions, bool isList, string idField = null) where TItem : class
+        protected List<string> GetFilterIds<TItem>(IEnumerable<T> datas, string propertyName, QueryModel conditions, bool checkList = false, string field = null) where TItem : class
         {
             var result = new List<string>();
             var property = typeof(T).GetProperty(propertyName);
@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
             {
                 return result;
             }
-            var itemIdProperty = string.IsNullOrEmpty(idField) ? null : typeof(TItem).GetProperty(idField);
+            var itemIdProperty = string.IsNullOrEmpty(field) ? null : typeof(TItem).GetProperty(field);
             foreach (var data in datas)
             {
                 var value = property.GetValue(data);
@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
                 {
                     continue;
                 }
-                var items = isList ? (value as IEnumerable<TItem>) : new[] { value as TItem };
+                var items = checkList ? (value as IEnumerable<TItem>) : new[] { value as TItem };
                 var matched = items.Where(n => n != null).AsQueryable().Where(conditions ?? new QueryModel()).ToList();
                 if (matched.Count == 0)
                 {

@@ -892,7 +892,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
                             seq_no++;
                             spickdetaillist.Add(shippingPickDetail);
-                            aiqn.ExecuteSpInventory(aiql, shippingPickDetail, "shipping_pick_detail", "N", InvOperationType.Allocate, Convert.ToDecimal(shippingPickDetail.ALLOCATED_QTY), null, execsql: idSql);
+                            aiqn.ExecuteSpInventory(aiql, shippingPickDetail, "shipping_pick_detail", "N", InvOperationType.Allocate, Convert.ToDecimal(shippingPickDetail.ALLOCATED_QTY), null, updateSql: idSql);
                         }
                         #endregion
 
@@ -1193,9 +1193,9 @@ namespace SCM.WMS7.Service.Common.Processor
                          "N",
                          InvOperationType.Allocate,
                          item.ALLOCATED_QTY,
-                         execsql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql,
+                         updateSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql,
                          inventoryExecuteType: this.InventoryExecuteType,
-                         unitOfWork: _isEnableUnitWorkWrap ? _unitOfWorkWrap : null
+                         newUnitofWork: _isEnableUnitWorkWrap ? _unitOfWorkWrap : null
                          );
 
         }

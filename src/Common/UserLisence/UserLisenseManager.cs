@@ -55,6 +55,14 @@ namespace SCM.WMS7.Service.Common.UserLisence
 
         private string _thenByStr;
 
+        private List<string> _checkArry;
+
+        /// <summary>Cleared by NoLocConvert.</summary>
+        private bool _isLocConvert = true;
+
+        /// <summary>Cleared by NoLimitTaskNum.</summary>
+        private bool _isLimitTaskNum = true;
+
         /// <summary>
         /// 不进行库位转换
         /// </summary>

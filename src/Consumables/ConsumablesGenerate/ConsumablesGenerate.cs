@@ -33,6 +33,12 @@ namespace SCM.WMS7.Service.Consumables.ConsumablesGenerate
         protected consumables_match_rule_detail ruleDetail;
         protected CartonSelfInfo cartonSelfInfo;//包材属性 用于所需要的指定条件
 
+        protected ConsumablesGenerate(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            baseService = unity.Resolve<BaseService>();
+        }
+
         public abstract IList SearchDetails(QueryModel search);
 
         /// <summary>

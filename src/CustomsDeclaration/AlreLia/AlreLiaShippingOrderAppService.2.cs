@@ -118,11 +118,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             // The outer lock is keyed by packing ID plus SKU, and the inner one by packing ID plus
             // carton number. Both are taken in this order before any data is read, and both are
             // released when the using blocks end.
-            using (FunctionStatusProxyService.QuantumLockManagerProxy lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PackingReview", shippingPackingId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, otherInfo: FunctionStatusProxyService.QuantumLockManagerProxy.GetOtherInfo("WholeCaseManualPacking", skuId)))
+            using (FunctionStatusProxyService.QuantumLockManagerProxy lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PackingReview", shippingPackingId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, otherInfoStr: FunctionStatusProxyService.QuantumLockManagerProxy.GetOtherInfo("WholeCaseManualPacking", skuId)))
             {
                 lockManager.SetWhId(CommonMethod.GetWhGid(Unity));
                 lockManager.Lock();
-                using (FunctionStatusProxyService.QuantumLockManagerProxy lockManagerPackingReview = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PackingReview", shippingPackingId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, otherInfo:FunctionStatusProxyService.QuantumLockManagerProxy.GetOtherInfo("CartonNo", cartonNo)))
+                using (FunctionStatusProxyService.QuantumLockManagerProxy lockManagerPackingReview = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("PackingReview", shippingPackingId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, otherInfoStr:FunctionStatusProxyService.QuantumLockManagerProxy.GetOtherInfo("CartonNo", cartonNo)))
                 {
                     lockManagerPackingReview.SetWhId(CommonMethod.GetWhGid(Unity));
                     lockManagerPackingReview.Lock();

@@ -51,6 +51,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 
         private List<receipt_serial_detail> receiptSerialDetail;
 
+        private List<receipt_serial_detail> ReceiptSerialDetail => receiptSerialDetail ??= repo.GetByQuery<receipt_serial_detail>(x => x.RECEIPT_ID == receiptId);
+
 
 
         public void Init(string receiptId)

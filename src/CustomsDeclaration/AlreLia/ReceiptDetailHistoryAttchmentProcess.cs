@@ -47,6 +47,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// </summary>
         private string guid;
 
+        private string isAttchment;
+
         #endregion
 
         public void Init(string guid)

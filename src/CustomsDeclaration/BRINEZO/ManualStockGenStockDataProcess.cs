@@ -4,6 +4,7 @@ using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Helper;
 using Quantum.FrameWorkCore.Log.Base;

@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
                 .Select(n => n.Key).ToList();//4获取重复的key
             if (serialNos.Count > 0)
             {
-                throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("序列号[{0}]重复"), serialNos.Plain(seperator: ",")));
+                throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("序列号[{0}]重复"), serialNos.Plain(separator: ",")));
             }
         }
 

@@ -97,7 +97,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
                         // The row is recorded before its stock is queried, so a later repeat of a
                         // row that failed is still reported as a duplicate.
                         existKeys.Add(item, strWhere);
-                        List<InventoryDTO> invInfos = invInfoService.GetInventoryByInvcount(id, order.OWNER_ID, strWhere: strWhere);
+                        List<InventoryDTO> invInfos = invInfoService.GetInventoryByInvcount(id, order.OWNER_ID, sqlWhere: strWhere);
 
                         if (invInfos == null || !invInfos.Any())
                         {

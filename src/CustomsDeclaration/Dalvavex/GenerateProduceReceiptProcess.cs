@@ -1,4 +1,4 @@
-using SCM.WMS7.Service.CustomsDeclaration.Beldebex.Inbound.BigBossOrderReceiving;
+using GenerateReceiptDetailProcess = SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailProcess;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.WMS7.DTO.CustomsDeclaration.DALVAVEX;

@@ -29,6 +29,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
         string targetLoc;
         bool isMultipleMove;
         bool isOnlyCreateDeviceTask, isOnlyCreateAllocation, isOnlyCreateMove;
+        string taskDetailUdf3;
         InvMoveServiceNew moveService = new InvMoveServiceNew();
         DeviceTaskAppService deviceTaskService = new DeviceTaskAppService();
 

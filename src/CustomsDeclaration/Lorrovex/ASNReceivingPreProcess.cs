@@ -235,7 +235,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                 item.TOTAL_PACKAGE = value;
             }
 
-            this.cacheRelatedData.SetData(equipments: equips.ToList());
+            this.cacheRelatedData.SetData(equips: equips.ToList());
         }
         /// <summary>
         /// 校验设备数量是否相当

@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
 
             // The status snapshot is untracked and taken once at Init, so later status changes are
             // not seen until Init runs again.
-            locations = repo.GetByQuery<location>(x => x.STATUS == locStatus, AsNoTracking: true);
+            locations = repo.GetByQuery<location>(x => x.STATUS == locStatus, isNoTracking: true);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Prilalix
 
         public List<ReceiptDetailHistoryEditDTO> GetProcessData()
         {
-            validation.Valid();
+            validation.Valid(null);
             CheckHasReceivingDetails();
 
             return CalcReceivedQty()

@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
             {
                 if (allDetailStatus == null)
                 {
-                    var details = _invCountRelatedData.GetDetails(null);
+                    var details = _invCountRelatedData.GetDetails();
                     // Cached lines are left out of the database query so their unsaved in-memory
                     // status is not overridden.
                     var lineIds = details.Select(x => x.LINE_ID).ToList();

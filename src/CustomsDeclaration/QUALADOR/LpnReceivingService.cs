@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
         {
             generateDataProcess.Init(detailQueryList, relatedData);
             receiptAppService.SetGenerateProcess(generateDataProcess);
-            List<string> receiptLineIds = detailQueryList.Select(c => c.RECEIPT_LINE_ID).ToList();
+            List<string> receiptLineIds = detailQueryList.Select(c => c.RECEIPT_LINE_ID.ToString()).ToList();
             receiptAppService.Receiving(receiptLineIds, null);
         }
     }

@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
             {
                 OWNER_ID = pick.OWNER_ID,
                 SKU_OWNER_ID = pick.SKU_OWNER_ID ?? pick.OWNER_ID,
-                TRANSFER_MODE_SC = TransferMode.RFTransfer,
+                TRANSFER_MODE_SC = "RFTransfer",
                 TRANSFER_TYPE_SC = "qcylh",
                 TRANSFER_REASON_SC = "qcylh",
                 ORDER_FROM_SC = OrderFrom.FromSystem,

@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
 			var lka = unitOfWork.GetByQuery<lot_key_attribute>(n => n.KEY_LOT == keyLot).FirstOrDefault();
 			// Reserves one serial per group for this lot in a single call; the count must match
 			// the number of groups indexed below.
-			var serials = serialNumberProcess.NextNumbers(lka, typeof(lot_key_attribute).GetProperty(nameof(lot_key_attribute.KEY_LOT)), keyLot, count, typeof(lot_key_attribute).GetProperty(nameof(lot_key_attribute.LKA_UDF1)));
+			var serials = serialNumberProcess.NextNumbers(lka, typeof(lot_key_attribute).GetProperty(nameof(lot_key_attribute.KEY_LOT)), keyLot, count, typeof(lot_key_attribute).GetProperty(nameof(lot_key_attribute.LKA_UDF1)), 9999);
 			var dict = data.ToDictionary(n => n.GUID, n => n);
 			for (int index = 0; index < count; index++)
 			{

@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
             qc_detail_history qcDetailHistoryModel = new qc_detail_history();
 
-            qcDetailHistoryModel = AutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qcdetailmodel);
+            qcDetailHistoryModel = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qcdetailmodel);
 
             qcDetailHistoryModel.GUID = Guid.NewGuid().ToString("N");
 
@@ -276,7 +276,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             UpdateReceiptDetail(redeiptDetail, new receipt_detail_udf() { RD_UDF10 = "0" });
             // A deep copy keeps the new line's DTO independent of the view row, so setting its
             // fields does not touch the source object.
-            var rdDetailforNew = CopyTool.DeepCopyByBinary(AutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(redeiptDetail));
+            var rdDetailforNew = CopyTool.DeepCopyByBinary(WmsAutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(redeiptDetail));
             // The caller supplies the new LINE_ID; together with RECEIPT_ID it must identify a
             // single row, because later updates match on that pair.
             rdDetailforNew.LINE_ID = LineId;
@@ -287,9 +287,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             rdDetailforNew.TOTAL_NET_WGT = (rdDetailforNew.NET_WGT ?? 0) * qty;
             rdDetailforNew.TOTAL_VOLUME = (rdDetailforNew.VOLUME ?? 0) * qty;
             rdDetailforNew.TOTAL_AMOUNT = (rdDetailforNew.UNIT_PRICE ?? 0) * qty;
-            var receiptDetailForNew = AutoMapper.Mapper.Map<ReceiptDetailEditDTO, receipt_detail>(rdDetailforNew);
-            var receiptDetailudfForNew = AutoMapper.Mapper.Map<ReceiptDetailEditDTO, receipt_detail_udf>(rdDetailforNew);
-            var receiptDetaillotForNew = AutoMapper.Mapper.Map<ReceiptDetailEditDTO, receipt_detail_lot>(rdDetailforNew);
+            var receiptDetailForNew = WmsAutoMapper.Mapper.Map<ReceiptDetailEditDTO, receipt_detail>(rdDetailforNew);
+            var receiptDetailudfForNew = WmsAutoMapper.Mapper.Map<ReceiptDetailEditDTO, receipt_detail_udf>(rdDetailforNew);
+            var receiptDetaillotForNew = WmsAutoMapper.Mapper.Map<ReceiptDetailEditDTO, receipt_detail_lot>(rdDetailforNew);
             // Null conversion is turned off here so that fields left null by the mapping stay null
             // on the inserted rows.
             CommonMethod.AutoFillModelData<receipt_detail>(receiptDetailForNew, Unity, true, false, null);
@@ -399,7 +399,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             new TaskContextWithWh(Unity).RunAsync(c =>
             {
                 //发送消息
-                c.SendMessage();
+                AppServiceCommon.SendMessage(c.Unity);
             });
         }
 

@@ -161,6 +161,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             return;
         }
+        /// <summary>
+        /// 提交后
+        /// </summary>
+        protected virtual void OnCommitted()
+        {
+            return;
+        }
 
         /// <summary>
         /// 统一提交

@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             foreach (var detail in Details)
             {
                 _qcDetail = QcDetails.FirstOrDefault(x => x.LINE_ID == detail.LineId);
-                var receiptLineId = _qcDetail.RECEIPT_LINE_ID;
+                var receiptLineId = _qcDetail.RECEIPT_LINE_ID.Value;
                 _receiptRelatedData.RegisterDetail(receiptLineId);
 
                 var receiptLineInvs = GetInvWithQcDetail();

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
     /// </summary>
     public enum AppointmentStatus
     {
+        Nothing = 0,
         [Description("拣货中")]
         Picking = 30,
         [Description("拣货完成")]

@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
         protected qc order;
         private List<qc_detail_history> history;
         private bool? isExemption;
+        private bool CheckQcDetailIsExist = true;
         private ReceiptEditDTO orderDTO;
         private DTO_LOGIN_USER_INFO _loginUser;
         protected WHConfigQueryDTO _whModel;

@@ -448,7 +448,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             _qcHistoryDatas.ForEach(f =>
             unitOfWork.Insert(_messageTool.GenerateEventLog("WMS", C.R("QC_RESULT_CREATE"), JsonConvert.JsonSerializer(AutoMapperTool.Map<qc_detail_history, QcDetailHistoryEditDTO>(f), false))));
 
-            unitOfWork.BatchUpdate(new QueryModel
+            unitOfWork.BatchUpdate<receipt_process_list>(new QueryModel
             {
                 Items = new List<ConditionItem>
                         {
@@ -473,7 +473,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 UPDATED_DATE = DateTime.Now,
             });
 
-            unitOfWork.BatchUpdate(new QueryModel
+            unitOfWork.BatchUpdate<qc>(new QueryModel
             {
                 Items = new List<ConditionItem>
                         {
@@ -491,7 +491,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 UPDATED_DATE = DateTime.Now,
             });
 
-            _inboundCommonMethod.ReceiptOperationNew(Order.RECEIPT_ID, string.Empty, "InboundInfoService_000358", string.Empty, "InboundInfoService_000359", unity, unitOfWork: unitOfWork);
+            _inboundCommonMethod.ReceiptOperationNew(Order.RECEIPT_ID, string.Empty, "InboundInfoService_000358", string.Empty, "InboundInfoService_000359", unity, unitofWorkWrap: unitOfWork);
         }
 
         void CheckQcQty(qc_detail qcDetail, QcInputDetailHistoryDTO history)
@@ -555,7 +555,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     goodModel.ConvertNULL();
                     goodModel.AutoFillModelData(unity);
                     goodModel.CheckQty();
-                    goodModel.Extend(item, udf: udf.ToArray());
+                    goodModel.Extend(item, fields: udf.ToArray());
                     if (!string.IsNullOrEmpty(item.SKU_PROPERTY))
                     {
                         goodModel.SKU_PROPERTY = item.SKU_PROPERTY;
@@ -578,7 +578,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     gAmage.ConvertNULL();
                     gAmage.AutoFillModelData(unity);
                     gAmage.CheckQty();
-                    gAmage.Extend(item, udf: udf.ToArray());
+                    gAmage.Extend(item, fields: udf.ToArray());
                     histories.Add(gAmage);
                     detail.DAMAGE_QTY = detail.DAMAGE_QTY + gAmage.QC_QTY;
                 }
@@ -593,7 +593,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     statistics.ConvertNULL();
                     statistics.AutoFillModelData(unity);
                     statistics.CheckQty();
-                    statistics.Extend(item, udf: udf.ToArray());
+                    statistics.Extend(item, fields: udf.ToArray());
                     histories.Add(statistics);
                     // Concession quantity counts toward GOOD_QTY and is recorded as "OK".
                     detail.GOOD_QTY = detail.GOOD_QTY + statistics.QC_QTY;
@@ -612,7 +612,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     historyModel.ConvertNULL();
                     historyModel.AutoFillModelData(unity);
                     historyModel.CheckQty();
-                    historyModel.Extend(item, udf: udf.ToArray());
+                    historyModel.Extend(item, fields: udf.ToArray());
                     histories.Add(historyModel);
                 }
 
@@ -633,7 +633,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     UPDATED_BY = userId,
                     UPDATED_DATE = DateTime.Now,
                 };
-                newsModel.Extend(item, udf: skuProperty.ToArray());
+                newsModel.Extend(item, fields: skuProperty.ToArray());
                 newsModel.RECEIVED_ID = detail.RECEIVED_ID;
                 // The line totals are written through a batch update keyed on QC_ID and LINE_ID,
                 // with only the fields set on newsModel.
@@ -726,7 +726,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 {
                     // Values entered on the screen overwrite the loaded history, except
                     // QC_LINE_ID, which is kept so the history stays tied to its QC detail line.
-                    f.Extend(qcDatas.First(q => q.GUID == f.GUID), udf: typeof(QcDetailHistoryEditDTO).GetProperties().Select(s => s.Name).Where(w => w != "QC_LINE_ID").ToArray());
+                    f.Extend(qcDatas.First(q => q.GUID == f.GUID), fields: typeof(QcDetailHistoryEditDTO).GetProperties().Select(s => s.Name).Where(w => w != "QC_LINE_ID").ToArray());
                 });
 
                 var lineIds = confirmQcHistoryDatas.Select(s => s.QC_LINE_ID).Distinct().ToList();
@@ -773,7 +773,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 if (ptQcTaskDetails.Any())
                 {
                     var receivingGuids = ptQcTaskDetails.Select(s => s.FROM_GUID).ToList();
-                    var qcReceivingDatas = Repo.GetByQuery<receipt_detail_history>(n => n.RECEIPT_ID == Order.RECEIPT_ID && receivingGuids.Contains(n.GUID), isAsNoTracking: true);
+                    var qcReceivingDatas = Repo.GetByQuery<receipt_detail_history>(n => n.RECEIPT_ID == Order.RECEIPT_ID && receivingGuids.Contains(n.GUID), isNoTracking: true);
                     nowConfirmDetailDatas.ForEach(f =>
                     {
                         // For put-away QC, a QC detail's RECEIVED_ID points at a put-away task
@@ -840,7 +840,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             var skuids = nowConfirmDetailDatas.Select(s => s.SKU_ID).Distinct().ToList();
             var skuDatas = Repo.GetByQuery<sku>(q => q.OWNER_ID == Order.OWNER_ID && skuids.Contains(q.SKU_ID));
             var lottempldateids = skuDatas.Select(s => s.LOT_TEMPLATE_ID).Distinct().ToList();
-            var lottemplatedetaillist = Repo.GetByQuery<lot_template_detail>(d => lottempldateids.Contains(d.LOT_TEMPLATE_ID), isAsNoTracking: true);
+            var lottemplatedetaillist = Repo.GetByQuery<lot_template_detail>(d => lottempldateids.Contains(d.LOT_TEMPLATE_ID), isNoTracking: true);
             var skulottempldatedic = new Dictionary<string, List<lot_template_detail>>();
             //批次有关的set从select查询的对象属性中 移除
             skuDatas.ForEach(f => skulottempldatedic.Add(f.OWNER_ID + "|" + f.SKU_ID, lottemplatedetaillist.Where(w => w.LOT_TEMPLATE_ID == f.LOT_TEMPLATE_ID).ToList()));
@@ -848,7 +848,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             Dictionary<string, string> keyLotCache = new Dictionary<string, string>();
             #region 批次表
             var lotIds = confirmQcHistoryDatas.Select(s => s.LOT).Distinct().ToList();
-            var lotDatas = Repo.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), isAsNoTracking: true);
+            var lotDatas = Repo.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), isNoTracking: true);
             // Histories are processed in LOT, LPN, case order so that the shared inventory cache
             // and the key-lot cache are used up in a fixed sequence.
             confirmQcHistoryDatas.OrderBy(o => o.LOT).ThenBy(o => o.LPN_ID).ThenBy(o => o.CASE_ID).ToList().ForEach(f =>
@@ -889,7 +889,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 // only after SetIsUpdateOrderStaus was called.
                 if (isUpdateOrderStaus)
                 {
-                    unitOfWork.BatchUpdate(new QueryModel
+                    unitOfWork.BatchUpdate<qc>(new QueryModel
                     {
                         Items = new List<ConditionItem>
                         {
@@ -909,7 +909,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 }
 
                 //质检过程改为完成 质检流程整体改为完成
-                List<receipt_process_list> processListDatas = Repo.GetByQuery<receipt_process_list>(q => q.RECEIPT_ID == Order.RECEIPT_ID, isAsNoTracking: true);
+                List<receipt_process_list> processListDatas = Repo.GetByQuery<receipt_process_list>(q => q.RECEIPT_ID == Order.RECEIPT_ID, isNoTracking: true);
                 var qcStepProcessData = processListDatas.FirstOrDefault(f => f.EXECUTE_RPSTEP_SC == qcStep);
                 if (qcStepProcessData != null)
                 {
@@ -918,7 +918,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     qcStepProcessData.EXECUTE_E_DATE = qcStatus == QcStatus.Complete ? DateTime.Now : (DateTime?)null;
                     qcStepProcessData.EXECUTE_B_DATE = qcStepProcessData.EXECUTE_B_DATE ?? DateTime.Now;
                     qcStepProcessData.PROCESS_STATUS = qcStatus;
-                    unitOfWork.BatchUpdate(new QueryModel
+                    unitOfWork.BatchUpdate<receipt_process_list>(new QueryModel
                     {
                         Items = new List<ConditionItem>
                        {
@@ -951,7 +951,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     // The overall flow status is worked out from the process rows read before this
                     // step was changed. It is written back as computed.
                     receiptProcess.RECEIPT_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(Order.RECEIPT_ID, receiptProcess.RECEIPT_OPERATION_FLOW, processListDatas, "IN", false);
-                    unitOfWork.BatchUpdate(new QueryModel
+                    unitOfWork.BatchUpdate<receipt_process>(new QueryModel
                     {
                         Items = new List<ConditionItem>
                        {
@@ -970,10 +970,10 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     });
                 }
             }
-            _inboundCommonMethod.ReceiptOperationNew(Order.RECEIPT_ID, string.Empty, "InboundInfoService_000358", string.Empty, "InboundInfoService_000274", unity, unitOfWork: unitOfWork);
+            _inboundCommonMethod.ReceiptOperationNew(Order.RECEIPT_ID, string.Empty, "InboundInfoService_000358", string.Empty, "InboundInfoService_000274", unity, unitofWorkWrap: unitOfWork);
 
             //质检单确认 质检结果 上架修改
-            _inboundFunction.PutawayConfirmUpdateQcReverse(unity, unitOfWork: unitOfWork, qdh: confirmQcHistoryDatas);
+            _inboundFunction.PutawayConfirmUpdateQcReverse(unity, _unitOfWork, qdhs: confirmQcHistoryDatas, unitOfWorkWrap: unitOfWork);
 
             _messageTool.RegisterStandardPostEventCode(StandardPostEventCode.QC_DETAIL_HISTORY_CONFIRM);
             confirmQcHistoryDatas.ForEach(f =>
@@ -1061,7 +1061,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             // This also pulls earlier histories of the same lots on this QC order: ones still
             // Processing, and Complete ones that did not change lot. That way results given in an
             // earlier confirmation also count toward the one-result-per-group rule.
-            qcLotExceptionReceivingDatas = Repo.GetByQuery<qc_detail_history>(q => q.QC_ID == Order.QC_ID && !guids.Contains(q.GUID) && lotIds.Contains(q.LOT) && ((q.LOT == q.TO_LOT && q.STATUS_SC == QcStatus.Complete) || q.STATUS_SC == QcStatus.Processing), isAsNoTracking: true);
+            qcLotExceptionReceivingDatas = Repo.GetByQuery<qc_detail_history>(q => q.QC_ID == Order.QC_ID && !guids.Contains(q.GUID) && lotIds.Contains(q.LOT) && ((q.LOT == q.TO_LOT && q.STATUS_SC == QcStatus.Complete) || q.STATUS_SC == QcStatus.Processing), isNoTracking: true);
             if (qcLotExceptionReceivingDatas.Any())
             {
                 qcLotExceptionReceivingDatas.AddRange(datas);
@@ -1078,7 +1078,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             lotIds = groupDatas.SelectMany(s => s.Select(s1 => s1.LOT)).Distinct().ToList();
             // Only stock rows with INV_QTY > 0 for the affected lots are compared, grouped by the
             // same key used for the histories.
-            var nowInvLotDatas = Repo.GetByQuery<vinventory>(g => lotIds.Contains(g.LOT) && g.INV_QTY > 0, isAsNoTracking: true).GroupBy(g => g.GenerateUniqueKey(groupFields.ToArray()));
+            var nowInvLotDatas = Repo.GetByQuery<vinventory>(g => lotIds.Contains(g.LOT) && g.INV_QTY > 0, isNoTracking: true).GroupBy(g => g.GenerateUniqueKey(groupFields.ToArray()));
 
             var nowINVGuids = groupDatas.Select(s => s.Key).ToList();
             foreach (var item in nowInvLotDatas)
@@ -1140,7 +1140,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     {
                         break;
                     }
-                    unitOfWork.BatchUpdate(new QueryModel
+                    unitOfWork.BatchUpdate<qc_detail_history>(new QueryModel
                     {
                         Items = new List<ConditionItem>
                        {
@@ -1178,7 +1178,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             }
             else
             {
-                unitOfWork.BatchUpdate(new QueryModel
+                unitOfWork.BatchUpdate<qc_detail_history>(new QueryModel
                 {
                     Items = new List<ConditionItem>
                        {
@@ -1445,7 +1445,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                                 }
                                 //扣减只传负数量，质检下,让渡下,样品消耗，样品转质检库存,库存下架，库存更改, 其余的正负数
                                 _invTransRecord.InsertQcInvTrans(unity, unitOfWork.UnitOfWork, detail, item, attributeModel, 0, unitOfWork);
-                                _invTransRecord.ExecuteSpInventory(unitOfWork.UnitOfWork, item, "qc_detail_history", "Y", InvOperationType.Transfer, CommonMethod.GetDecValue(item.QC_QTY), ExecuteSql: unitOfWork.ExecuteSql);
+                                _invTransRecord.ExecuteSpInventory(unitOfWork.UnitOfWork, item, "qc_detail_history", "Y", InvOperationType.Transfer, CommonMethod.GetDecValue(item.QC_QTY), updateSql: unitOfWork.ExecuteSql);
                             }
                         }
                     }
@@ -1465,7 +1465,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                         }
                         //扣减只传负数量，质检下,让渡下,样品消耗，样品转质检库存,库存下架，库存更改 全部移动, 其余的正负数
                         _invTransRecord.InsertQcInvTrans(unity, unitOfWork.UnitOfWork, detail, detailHistoryModel, attributeModel, 0, unitOfWork);
-                        _invTransRecord.ExecuteSpInventory(unitOfWork.UnitOfWork, detailHistoryModel, "qc_detail_history", "Y", InvOperationType.Transfer, CommonMethod.GetDecValue(detailHistoryModel.QC_QTY), ExecuteSql: unitOfWork.ExecuteSql);
+                        _invTransRecord.ExecuteSpInventory(unitOfWork.UnitOfWork, detailHistoryModel, "qc_detail_history", "Y", InvOperationType.Transfer, CommonMethod.GetDecValue(detailHistoryModel.QC_QTY), updateSql: unitOfWork.ExecuteSql);
                     }
                 }
 

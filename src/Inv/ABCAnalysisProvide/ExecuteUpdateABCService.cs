@@ -29,7 +29,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
 		private List<v_abc_analysis_detail> BuildAnalysisDetail(List<SkuPieceLocOptimizeAdjDetEditDTO> details)
 		{
 			// Maps into a new empty list, so an empty input gives an empty list.
-			return AutoMapper.Mapper.Map<List<SkuPieceLocOptimizeAdjDetEditDTO>, List<v_abc_analysis_detail>>(details, new List<v_abc_analysis_detail>());
+			return WmsAutoMapper.Mapper.Map<List<SkuPieceLocOptimizeAdjDetEditDTO>, List<v_abc_analysis_detail>>(details, new List<v_abc_analysis_detail>());
 		}
 	}
 }

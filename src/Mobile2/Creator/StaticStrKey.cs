@@ -13,7 +13,7 @@ namespace SCM.WMS7.Service.Mobile2.Creator
         public const string Single = "Single";
         public const string BusinessBorrow = "BusinessBorrow";
 
-        /// <summary>Receipt status 10.</summary>
-        public const int Des10 = 10;
+        /// <summary>Status 10 (new), for the string status columns of receipts and shipping orders.</summary>
+        public const string Des10 = "10";
     }
 }

@@ -60,7 +60,7 @@ namespace SCM.WMS7.Service.Outbound.Inv
         public void Register(string ruleId, ExcuteMode ExcuteMode = ExcuteMode.Allocate)
         {
             this.ruleId = ruleId;
-            ruleInfo.AddAllocateRules(ruleId);
+            ruleInfo.AddAllocateRules(new[] { ruleId });
             this.ExcuteMode = ExcuteMode;
         }
 

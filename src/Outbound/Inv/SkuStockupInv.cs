@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service.Outbound.Inv
         /// <returns></returns>
         private shipping_stockup_detail ToDetail(production_stockup_detail pDetail)
         {
-            var sDetail = AutoMapper.Mapper.Map<production_stockup_detail,
+            var sDetail = WmsAutoMapper.Mapper.Map<production_stockup_detail,
                 shipping_stockup_detail>(pDetail);
             // Production stockups are handled as shipping stockups, with the production order id
             // in SHIPPING_ORDER_ID.

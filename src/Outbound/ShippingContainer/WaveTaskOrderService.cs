@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.Outbound.ShippingContainer
             // Options are set before Generate so the generated container takes
             // relatedData.OrderId.
             service.SetOptions(new ShippingContainerOptions() { IsSetOrderId = true });
-            var sc = service.Generate(relatedData.OrderId);
+            var sc = service.Generate(relatedData.OrderId, null);
             // LPN and task come from Init, so Init must run before Create.
             sc.LPN_NO = lpnNo;
             sc.TASK_ID = taskId;

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Api
         public string IsAutoPrint { get; set; }
         public string IsCustomerZoneCombineInfoShow { get; set; }
         public string MonthCode { get; set; }
-        public string ObjectDic { get; set; }
+        public Dictionary<string, string> ObjectDic { get; set; } = new Dictionary<string, string>();
         public int PayType { get; set; }
         public string PrintData { get; set; }
         public string PrintReportID { get; set; }

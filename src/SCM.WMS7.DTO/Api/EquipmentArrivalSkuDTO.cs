@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public decimal? ArrivalQty { get; set; }
         public string PackId { get; set; }
-        public string PackLevels { get; set; }
+        public List<string> PackLevels { get; set; }
         public string SkuId { get; set; }
         public string SkuName { get; set; }
     }

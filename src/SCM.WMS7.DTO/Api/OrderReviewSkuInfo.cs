@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class OrderReviewSkuInfo
     {
-        public decimal? ReviewQty { get; set; }
+        public decimal ReviewQty { get; set; }
         public string ShippingOrderId { get; set; }
         public string ShippingPackingId { get; set; }
         public string SkuId { get; set; }

@@ -6,5 +6,9 @@ namespace SCM.WMS7.DTO.Api
     {
         public string EXTERNAL_LOT { get; set; }
         public int RECEIVING_TYPE { get; set; }
+        public string CASE_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string LPN_ID { get; set; }
+        public decimal ReceivedQty { get; set; }
     }
 }

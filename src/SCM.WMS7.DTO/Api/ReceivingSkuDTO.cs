@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Api
         public string CaseId { get; set; }
         public string EaUomId { get; set; }
         public string Exception { get; set; }
-        public string GrossWgt { get; set; }
+        public decimal? GrossWgt { get; set; }
         public bool IsReceived { get; set; }
         public string LpnId { get; set; }
         public decimal? LpnWeight { get; set; }
@@ -19,6 +19,6 @@ namespace SCM.WMS7.DTO.Api
         public List<SerialEntity> SerialList { get; set; }
         public string SkuId { get; set; }
         public string UomId { get; set; }
-        public decimal Volume { get; set; }
+        public decimal? Volume { get; set; }
     }
 }

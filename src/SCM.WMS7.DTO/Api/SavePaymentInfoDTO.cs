@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SavePaymentInfoDTO
     {
-        public string TeldefenReceiveStatementPayDtos { get; set; }
+        public List<TeldefenReceiveStatementPayDto> TeldefenReceiveStatementPayDtos { get; set; }
         public string TransNo { get; set; }
     }
 }

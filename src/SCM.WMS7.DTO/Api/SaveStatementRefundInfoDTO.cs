@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Api
     public class SaveStatementRefundInfoDTO
     {
         public string TransNo { get; set; }
-        public string YnjBrinetoSaveStatementRefundInfos { get; set; }
+        public List<YnjBrinetoSaveStatementRefundInfo> YnjBrinetoSaveStatementRefundInfos { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SearchParameter
     {
-        public string[] Ids { get; set; }
+        public List<string> Ids { get; set; }
         public string LineId { get; set; }
         public string objt { get; set; }
     }

@@ -6,9 +6,9 @@ namespace SCM.WMS7.DTO.Api
     {
         public bool IsAll { get; set; }
         public bool IsPLU { get; set; }
-        public bool IsPLUSku { get; set; }
+        public bool? IsPLUSku { get; set; }
         public string OwnerID { get; set; }
-        public decimal? Qty { get; set; }
+        public decimal Qty { get; set; }
         public string SkuId { get; set; }
         public string SkuOwnerID { get; set; }
     }

@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.BasicQuery
         public string LOC { get; set; }
         public int LOT_ATT01_COUNT { get; set; }
         public int? SKU_COUNT { get; set; }
-        public string KEY_LOT_LIST { get; set; }
+        public List<string> KEY_LOT_LIST { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using SCM.WMS7.DTO.Enum;
 using System;
+using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
     public class BillingRentEditDTO
@@ -17,7 +18,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIVABLE_TYPE_SC { get; set; }
         public int RENT_BEGIN_PERIOD { get; set; }
         public string RENT_ID { get; set; }
-        public string RentDetailList { get; set; }
+        public List<BillingRentDetailEditDTO> RentDetailList { get; set; }
         public decimal? STATUS { get; set; }
         public string TAX_CATEGORY { get; set; }
         public decimal? TAX_RATE { get; set; }

@@ -80,7 +80,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }
-        public string RECEIPT_STATUS_SC { get; set; }
+        public int RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public decimal? REJECTED_QTY { get; set; }
         public decimal RESIDUAL_QTY { get; set; }
@@ -105,5 +105,8 @@ namespace SCM.WMS7.DTO.Edit
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         public string KEY { get; set; }
+        public string RECEIVING_TYPE { get; set; }
+        public bool IsPrintingLpn { get; set; }
+        public bool IsExists { get; set; }
     }
 }

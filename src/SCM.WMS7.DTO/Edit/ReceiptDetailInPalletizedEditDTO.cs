@@ -49,7 +49,7 @@ namespace SCM.WMS7.DTO.Edit
         public string PO_ID { get; set; }
         public decimal? PO_LINE_ID { get; set; }
         public decimal PREQC_QTY { get; set; }
-        public string QTY_RECEIVING { get; set; }
+        public decimal QTY_RECEIVING { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal RECEIPT_LINE_ID { get; set; }

@@ -2,8 +2,8 @@ namespace SCM.WMS7.DTO.Enum
 {
     public class DimensionDTO
     {
-        public decimal? Count { get; set; }
-        public decimal? Volume { get; set; }
-        public decimal? Weight { get; set; }
+        public decimal Count { get; set; }
+        public decimal Volume { get; set; }
+        public decimal Weight { get; set; }
     }
 }

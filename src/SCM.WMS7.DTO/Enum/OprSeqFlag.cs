@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum OprSeqFlag
+    /// <summary>Flags passed as strings to the inventory procedures (ExecuteSpInventory's ischeckinv): N is "N".</summary>
+    public static class OprSeqFlag
     {
-        N,
+        public const string N = "N";
     }
 }

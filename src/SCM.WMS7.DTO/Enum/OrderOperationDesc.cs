@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class OrderOperationDesc
+    public sealed class OrderOperationDesc
     {
         public const string Allocate = "Allocate";
         public const string CancelShipping = "CancelShipping";

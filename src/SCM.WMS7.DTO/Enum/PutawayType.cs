@@ -1,9 +1,14 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum PutawayType
+    /// <summary>
+    /// Kinds of putaway, passed and compared as strings (GeneratePutawayLoc(..., string putawayType, ...),
+    /// putawayType == PutawayType.RepPutaway, PutawayType.ByAll.ToString() compared with PUTAWAY_TYPE_SC): each
+    /// value is its name.
+    /// </summary>
+    public static class PutawayType
     {
-        ByAll,
-        RepPutaway,
-        MovePutaway,
+        public const string ByAll = "ByAll";
+        public const string RepPutaway = "RepPutaway";
+        public const string MovePutaway = "MovePutaway";
     }
 }

@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class TorbezaResultCode
+    /// <summary>The result code of the Torbeza invoice service (TorbezaResult.code): 0 is success.</summary>
+    public enum TorbezaResultCode
     {
-        public const string Success = "Success";
+        Success = 0,
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Options
 {
-    public class PutawayTaskWorkbenchOptions
+    public class PutawayTaskWorkbenchOptions : WorkbenchOptions
     {
     }
 }

@@ -1,6 +1,7 @@
 using SCM.WMS7.DTO.Enum;
 using System;
 using System.Collections.Generic;
+using SCM.WMS7.Model.Models;
 namespace SCM.WMS7.DTO.Other
 {
     public class BillingCharge
@@ -9,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string BILLING_EXTERN_ORDER_ID { get; set; }
         public string BILLING_ORDER_ID { get; set; }
         public List<BillingChargeLine> BillingChargeLines { get; set; }
-        public string BillingRates { get; set; }
+        public List<v_contract_rate_charge> BillingRates { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public string CHARGE_OBJECT_NAME { get; set; }
         public string CONTRACT_ID { get; set; }

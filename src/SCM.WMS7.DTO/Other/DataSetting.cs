@@ -4,5 +4,6 @@ namespace SCM.WMS7.DTO.Other
     {
         public bool HasGUID { get; set; }
         public string ReferenceField { get; set; }
+        public string TableName { get; set; }
     }
 }

@@ -7,6 +7,8 @@ namespace SCM.WMS7.DTO.Other
         string ShippingPackingId { get; }
         List<shipping_packing_detail> GetDetails();
         void Register(string shippingPackingId);
+        /// <summary>Registers a packing order already read (null clears the registration).</summary>
+        void Register(shipping_packing order);
         shipping_packing GetOrder();
         shipping_packing GetPacking(string shippingOrderId);
         List<shipping_packing> GetPackings(List<string> shippingOrderIds);

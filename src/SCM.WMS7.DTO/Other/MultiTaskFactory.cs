@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace SCM.WMS7.DTO.Other
+namespace SCM.WMS7.Service.Common
 {
     /// <summary>
     /// Runs work on several threads: GetResult runs one call per item in parallel, waits for all
     /// of them and returns their results flattened in the order of the items; RunTask starts a
-    /// background task.
+    /// background task. (Named SCM.WMS7.Service.Common.MultiTaskFactory by the code that qualifies it.)
     /// </summary>
     public static class MultiTaskFactory
     {
@@ -41,6 +41,24 @@ namespace SCM.WMS7.DTO.Other
         public static global::System.Threading.Tasks.Task RunTask(global::System.Action action)
         {
             return global::System.Threading.Tasks.Task.Run(action);
+        }
+
+        /// <summary>
+        /// Runs action on a background task in a scope of its own, with a work context of that scope working in
+        /// the warehouse of <paramref name="unity"/> (as TaskContextWithWh does).
+        /// </summary>
+        public static global::System.Threading.Tasks.Task RunTask(global::Quantum.Framework.IWmsWorkContext unity, global::System.Action<global::Quantum.Framework.IWmsWorkContext> action)
+        {
+            var taskContext = new TaskContextWithWh(unity);
+            var task = new global::Quantum.Framework.ScopedTask(() =>
+            {
+                taskContext.SetTaskContext();
+                var context = global::Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<global::Quantum.Framework.IWmsWorkContext>();
+                CommonMethod.SetConvertWhModel(context);
+                action(context);
+            });
+            task.Start();
+            return task;
         }
     }
 }

@@ -6,6 +6,17 @@ namespace SCM.WMS7.DTO.Other
 {
     public class OpertaionLimitInfo
     {
+        public OpertaionLimitInfo()
+        {
+        }
+
+        public OpertaionLimitInfo(string module, string actionName, List<string> ids)
+        {
+            Module = module;
+            ActionName = actionName;
+            Ids = ids;
+        }
+
         public string ActionCRName { get; set; }
         public string ActionName { get; set; }
         public string DTOType { get; set; }

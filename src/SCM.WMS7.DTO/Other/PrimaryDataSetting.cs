@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class PrimaryDataSetting
     {
-        public string DataSettings { get; set; }
+        public List<DataSetting> DataSettings { get; set; }
         public bool IgnoreSysCreated { get; set; }
         public string PrimaryField { get; set; }
         public string TableName { get; set; }

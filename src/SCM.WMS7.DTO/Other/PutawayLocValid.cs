@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Other
         public List<string> LOC_KEY_LOT_LIST { get; set; }
         public int LOC_LPN_COUNT { get; set; }
         public string LOC_LPN_TYPE { get; set; }
-        public decimal? LOC_MAX_QTY { get; set; }
+        public decimal LOC_MAX_QTY { get; set; }
         public decimal LOC_QTY { get; set; }
         public decimal? LOC_REP_UNCONFIRM_QTY { get; set; }
         public List<string> LOC_SKU_CLASS_LIST { get; set; }
@@ -26,7 +26,7 @@ namespace SCM.WMS7.DTO.Other
         public string LOG { get; set; }
         public List<VInvLotLocLpnCaseQueryDTO> NOW_LOC_INV_DATAS { get; set; }
         public string STATUS { get; set; }
-        public string ZONE_LOCS { get; set; }
+        public List<string> ZONE_LOCS { get; set; }
         public LocationEditDTO location { get; set; }
     }
 }

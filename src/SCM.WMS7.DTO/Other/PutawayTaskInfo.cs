@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Other
         public bool AllowPartPutaway { get; set; }
         public string AssignRuleId { get; set; }
         public string GenerateType { get; set; }
-        public string GeneratedTasks { get; set; }
+        public List<putaway_task_detail> GeneratedTasks { get; set; }
         public bool IsAssigned { get; set; }
         public bool IsCheckInv { get; set; }
         public bool IsGenerateTask { get; set; }
@@ -32,6 +32,6 @@ namespace SCM.WMS7.DTO.Other
         public Quantum.Framework.IWmsWorkContext UnityContainer { get; set; }
         public WHConfigQueryDTO WH { get; set; }
         public string nextLocId { get; set; }
-        public string nextSuggestLocs { get; set; }
+        public List<string> nextSuggestLocs { get; set; }
     }
 }

@@ -482,6 +482,12 @@ namespace SCM.WMS7.DTO.Other
             return GetDetailLots().FirstOrDefault(n => n.LINE_ID == lineId);
         }
 
+        /// <summary>The lot of the registered line; null when no line is registered.</summary>
+        public receipt_detail_lot GetDetailLot()
+        {
+            return LineId.HasValue ? GetDetailLot(LineId.Value) : null;
+        }
+
         public List<receipt_detail_udf> GetDetailUdfs()
         {
             if (detailUdfs == null)
@@ -494,6 +500,12 @@ namespace SCM.WMS7.DTO.Other
         public receipt_detail_udf GetDetailUdf(decimal lineId)
         {
             return GetDetailUdfs().FirstOrDefault(n => n.LINE_ID == lineId);
+        }
+
+        /// <summary>The user fields of the registered line; null when no line is registered.</summary>
+        public receipt_detail_udf GetDetailUdf()
+        {
+            return LineId.HasValue ? GetDetailUdf(LineId.Value) : null;
         }
 
         /// <summary>The receiving history lines of the current receipt.</summary>
@@ -520,6 +532,12 @@ namespace SCM.WMS7.DTO.Other
                 detailLpns = IsRegistered ? Repo.GetByQuery<receipt_detail_lpn>(n => n.RECEIPT_ID == OrderId, true, IsNoTracking) : new List<receipt_detail_lpn>();
             }
             return detailLpns;
+        }
+
+        /// <summary>The LPN lines of the current receipt whose LINE_ID is one of lineIds.</summary>
+        public List<receipt_detail_lpn> GetRDLs(List<string> lineIds)
+        {
+            return GetRDLs().Where(n => lineIds != null && lineIds.Contains(n.LINE_ID)).ToList();
         }
 
         /// <summary>The serial lines of the current receipt.</summary>

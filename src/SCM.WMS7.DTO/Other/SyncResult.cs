@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string ERROR_MSG { get; set; }
         public string ERROR_MSG_CODE { get; set; }
         public global::System.Exception ExceptionInfo { get; set; }
-        public decimal? ExcessQty { get; set; }
+        public decimal ExcessQty { get; set; }
         public int ExecCount { get; set; }
         public int FailCount { get; set; }
         public bool IS_CANCEL { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Other
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal PACK_QTY { get; set; }
-        public decimal? PICKED_QTY { get; set; }
+        public decimal PICKED_QTY { get; set; }
         public string PICK_ID { get; set; }
         public string PREALLOCATE_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

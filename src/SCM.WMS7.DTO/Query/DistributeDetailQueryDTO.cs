@@ -29,7 +29,7 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
-        public decimal? Sequence { get; set; }
+        public decimal Sequence { get; set; }
         public decimal? TOTAL_DISTRIBUTED_QTY { get; set; }
         public string UOM_ID { get; set; }
         public string WAVE_ID { get; set; }

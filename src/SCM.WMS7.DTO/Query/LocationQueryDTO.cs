@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Query
 {
-    public struct LocationQueryDTO
+    public class LocationQueryDTO
     {
         public string IS_ACTIVE { get; set; }
         public string LOC { get; set; }

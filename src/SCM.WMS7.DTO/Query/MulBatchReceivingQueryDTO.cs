@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public string OWNER_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string LPN { get; set; }
     }
 }

@@ -4,8 +4,8 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingWhDetailQueryDTO
     {
-        public decimal? ALLOCATED_QTY { get; set; }
-        public decimal? AVAILABLE_QTY { get; set; }
+        public decimal ALLOCATED_QTY { get; set; }
+        public decimal AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public string COLUMN { get; set; }
         public string DOOR { get; set; }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public string LOC { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string TO_LOC_USAGE { get; set; }
     }
 }

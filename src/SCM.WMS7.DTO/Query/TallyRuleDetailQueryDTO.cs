@@ -9,5 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? CREATED_DATE { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
+        public string CLASSIFICATION_TYPE { get; set; }
+        public string TYPE_VALUE { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public decimal HOLD_QTY { get; set; }
-        public decimal? INV_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
         public string INV_WARNING_CODE { get; set; }
         public string INV_WARNING_STATUS { get; set; }
         public string KEY_LOT { get; set; }

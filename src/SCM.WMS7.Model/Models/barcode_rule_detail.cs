@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public int FIXED_LENGTH { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_MATCH_CUSTOMER_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public int MAX_LENGTH { get; set; }
         public int MIN_LENGTH { get; set; }
         public string PROCESS_LOGIC_SC { get; set; }

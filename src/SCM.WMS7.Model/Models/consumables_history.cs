@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string CONSUMABLES_NAME { get; set; }
         public string CONSUMP_CONFIRM { get; set; }
         public string GUID { get; set; }
-        public decimal IS_SUB_INV_QTY { get; set; }
+        public string IS_SUB_INV_QTY { get; set; }
         public string ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string REVERSE_MARKING { get; set; }

@@ -18,7 +18,7 @@ namespace SCM.WMS7.Model.Models
         public string CONSUMABLES_OWNER_ID { get; set; }
         public string DETAIL_GUID { get; set; }
         public string GUID { get; set; }
-        public decimal IS_SUB_INV_QTY { get; set; }
+        public string IS_SUB_INV_QTY { get; set; }
         public decimal LINE_ID { get; set; }
         public string ORDER_CONSTRAINT_ID { get; set; }
         public string ORDER_DETAIL_CONSTRAINT_ID { get; set; }

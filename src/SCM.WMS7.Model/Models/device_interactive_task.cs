@@ -43,10 +43,13 @@ namespace SCM.WMS7.Model.Models
         public string TASK_PUSH_MODE { get; set; }
         public string TASK_TYPE { get; set; }
         public decimal? TOTAL_EXECUTE_QTY { get; set; }
-        public decimal? TOTAL_TASK_QTY { get; set; }
+        public decimal TOTAL_TASK_QTY { get; set; }
         public string TO_LOC { get; set; }
         public string TRANSACTION_ID { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public int? VERSION { get; set; }
+
+        /// <summary>Whether the task is of the second version of device tasks (VERSION 2).</summary>
+        public bool IsV2() => VERSION == 2;
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     public partial class import_data
     {
         public string FIELD_ID { get; set; }
-        public decimal IMPORT_SEQ_NO { get; set; }
+        public decimal? IMPORT_SEQ_NO { get; set; }
         public string IMPORT_SETTING_ID { get; set; }
         public string IMPORT_SUB_TYPE { get; set; }
         public string IMPORT_TEMPLATE_ID { get; set; }

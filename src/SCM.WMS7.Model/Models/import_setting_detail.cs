@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string FIELD_NAME { get; set; }
         public string IMPORT_DEFAULT_VALUE { get; set; }
         public string IMPORT_NAME { get; set; }
-        public decimal IMPORT_SEQ_NO { get; set; }
+        public decimal? IMPORT_SEQ_NO { get; set; }
         public string IMPORT_SETTING_ID { get; set; }
         public string IMPORT_SUB_SHEET_NAME { get; set; }
         public string IMPORT_SUB_TYPE { get; set; }

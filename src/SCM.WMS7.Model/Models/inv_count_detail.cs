@@ -21,7 +21,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? COUNTED_DATE { get; set; }
         public decimal? COUNT_CASE_QTY { get; set; }
         public decimal COUNT_ED_QTY { get; set; }
-        public decimal COUNT_QTY { get; set; }
+        public decimal? COUNT_QTY { get; set; }
         public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
         public decimal? DIFF_QTY { get; set; }
         public string EA_UOM_ID { get; set; }

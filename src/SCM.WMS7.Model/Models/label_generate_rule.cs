@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string LABEL_RULE_NAME { get; set; }
         public string LABEL_RULE_TYPE { get; set; }
         public string LEADING_ZEROS { get; set; }
-        public string PRINT_NO { get; set; }
+        public int? PRINT_NO { get; set; }
         public string PRINT_REPORT_ID { get; set; }
         public decimal TOTAL_LENGTH { get; set; }
     }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string OPERATOR1 { get; set; }
         public string OPERATOR2 { get; set; }
         public string PRINT_TEMPLATE_ID { get; set; }
-        public string WEIGHT1 { get; set; }
-        public string WEIGHT2 { get; set; }
+        public decimal? WEIGHT1 { get; set; }
+        public decimal? WEIGHT2 { get; set; }
     }
 }

@@ -41,7 +41,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? LOAD_B_DATE { get; set; }
         public DateTime? LOAD_E_DATE { get; set; }
         public string LOAD_ID { get; set; }
-        public decimal LOAD_QTY { get; set; }
+        public decimal? LOAD_QTY { get; set; }
         public decimal? LOAD_SEQUENCE { get; set; }
         public string LOAD_STATUS { get; set; }
         public string LOAD_USER { get; set; }

@@ -11,12 +11,13 @@ namespace SCM.WMS7.Model.Models
     public partial class long_barcode_rule_analysis
     {
         public string DATETIME_FORMAT { get; set; }
-        public string DECIMAL_DIGITS { get; set; }
+        public decimal? DECIMAL_DIGITS { get; set; }
         public string GUID { get; set; }
-        public decimal LAST_INDEX { get; set; }
+        public decimal? LAST_INDEX { get; set; }
         public decimal LINE_ID { get; set; }
         public string LONG_BARCODE_RULE_ID { get; set; }
-        public string RULE_LINE_ID { get; set; }
-        public string START_INDEX { get; set; }
+        public decimal? RULE_LINE_ID { get; set; }
+        public decimal? START_INDEX { get; set; }
+        public string FIELD { get; set; }
     }
 }

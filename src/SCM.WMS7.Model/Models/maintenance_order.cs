@@ -11,7 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class maintenance_order
     {
         public decimal? ACTUAL_MAINTENANCE_QTY { get; set; }
-        public decimal EXPECT_MAINTENANCE_QTY { get; set; }
+        public decimal? EXPECT_MAINTENANCE_QTY { get; set; }
         public string IS_AUTO_HOLD { get; set; }
         public decimal MAINTAINED_LOC_QTY { get; set; }
         public DateTime? MAINTENANCE_DATE { get; set; }

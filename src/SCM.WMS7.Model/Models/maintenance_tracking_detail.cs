@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EXPIRE_DATE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string FACTORY_CODE { get; set; }
-        public decimal LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public string LOT_ATTR03 { get; set; }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string EA_UOM_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
-        public decimal LOSS_QTY { get; set; }
+        public decimal? LOSS_QTY { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }
         public decimal? ORDER_QTY { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("produce_scrap_rejects")]
     public partial class produce_scrap_rejects
     {
-        public decimal LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string PRODUCE_SCRAP_ID { get; set; }
     }
 }

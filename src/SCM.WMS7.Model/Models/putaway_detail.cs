@@ -112,7 +112,7 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
-        public decimal VOLUME { get; set; }
+        public decimal? VOLUME { get; set; }
         public string WH_ID { get; set; }
         public virtual List<putaway_task_detail> putaway_task_detail { get; set; } = new List<putaway_task_detail>();
     }

@@ -13,5 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string PUTAWAY_RULE_ID { get; set; }
         public string WH_ID { get; set; }
+
+        public virtual List<putaway_rule_paras_detail> putaway_rule_paras_detail { get; set; } = new List<putaway_rule_paras_detail>();
     }
 }

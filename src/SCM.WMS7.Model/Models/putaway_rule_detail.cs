@@ -69,7 +69,7 @@ namespace SCM.WMS7.Model.Models
         public string TO_ZONE_ID { get; set; }
         public string WH_ID { get; set; }
         [NotMapped]
-        public virtual List<putaway_rule> putaway_rule { get; set; } = new List<putaway_rule>();
+        public virtual putaway_rule putaway_rule { get; set; }
         public virtual List<putaway_rule_order_filter> putaway_rule_order_filter { get; set; } = new List<putaway_rule_order_filter>();
         public virtual List<putaway_rule_receiving_filter> putaway_rule_receiving_filter { get; set; } = new List<putaway_rule_receiving_filter>();
         public virtual List<putaway_rule_sku_filter> putaway_rule_sku_filter { get; set; } = new List<putaway_rule_sku_filter>();

@@ -106,6 +106,6 @@ namespace SCM.WMS7.Model.Models
         public string VIRD_GUID { get; set; }
         public string WH_ID { get; set; }
         [NotMapped]
-        public virtual List<qc_detail> qc_detail { get; set; } = new List<qc_detail>();
+        public virtual qc_detail qc_detail { get; set; }
     }
 }

@@ -77,7 +77,7 @@ namespace SCM.WMS7.Model.Models
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string QC_LOT { get; set; }
         public string RDH_UDF1 { get; set; }
@@ -113,7 +113,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? TOTAL_VOLUME { get; set; }
         public string TRANS_ID { get; set; }
         public string UDF17 { get; set; }
-        public decimal UNIT_PRICE { get; set; }
+        public decimal? UNIT_PRICE { get; set; }
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
@@ -123,6 +123,6 @@ namespace SCM.WMS7.Model.Models
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         [NotMapped]
-        public virtual List<receipt_detail> receipt_detail { get; set; } = new List<receipt_detail>();
+        public virtual receipt_detail receipt_detail { get; set; }
     }
 }

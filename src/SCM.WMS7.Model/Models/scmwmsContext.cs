@@ -1306,6 +1306,9 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<owner_rp_setting>().HasMany(x => x.owner_rp_setting_lists).WithOne().HasForeignKey("ORPS_GUID").HasPrincipalKey("ORPS_GUID");
             modelBuilder.Entity<pack>().HasMany(x => x.pack_detail).WithOne().HasForeignKey("PACK_ID").HasPrincipalKey("PACK_ID");
             modelBuilder.Entity<putaway_detail>().HasMany(x => x.putaway_task_detail).WithOne().HasForeignKey("RECEIPT_ID", "RECEIPT_LINE_ID").HasPrincipalKey("RECEIPT_ID", "RECEIPT_LINE_ID");
+            modelBuilder.Entity<putaway_rule_detail>().HasOne(x => x.putaway_rule).WithMany().HasForeignKey("PUTAWAY_RULE_ID").HasPrincipalKey("PUTAWAY_RULE_ID");
+            modelBuilder.Entity<putaway_rule>().HasMany(x => x.putaway_rule_paras_detail).WithOne().HasForeignKey("PUTAWAY_RULE_ID").HasPrincipalKey("PUTAWAY_RULE_ID");
+            modelBuilder.Entity<qc_detail_history>().HasOne(x => x.qc_detail).WithMany().HasForeignKey("QC_ID", "QC_LINE_ID").HasPrincipalKey("QC_ID", "LINE_ID");
             modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_order_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
             modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_receiving_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
             modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_sku_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
@@ -1315,7 +1318,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_trade_partner).WithOne().HasForeignKey<receipt_trade_partner>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_transport).WithOne().HasForeignKey<receipt_transport>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_udf).WithOne().HasForeignKey<receipt_udf>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
-            modelBuilder.Entity<receipt_detail>().HasMany(x => x.receipt_detail_history).WithOne().HasForeignKey("RECEIPT_ID", "LINE_ID").HasPrincipalKey("RECEIPT_ID", "LINE_ID");
+            modelBuilder.Entity<receipt_detail>().HasMany(x => x.receipt_detail_history).WithOne(x => x.receipt_detail).HasForeignKey("RECEIPT_ID", "LINE_ID").HasPrincipalKey("RECEIPT_ID", "LINE_ID");
             modelBuilder.Entity<shipping_order>().HasMany(x => x.shipping_order_detail).WithOne().HasForeignKey("SHIPPING_ORDER_ID").HasPrincipalKey("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_process).WithOne().HasForeignKey<shipping_process>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_trade_partner).WithOne().HasForeignKey<shipping_trade_partner>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");

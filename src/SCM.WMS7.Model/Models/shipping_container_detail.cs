@@ -20,7 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string MIX_CONTAINER_FLAG { get; set; }
         public string OWNER_ID { get; set; }
         public string PICK_ID { get; set; }
-        public decimal REVIEW_QTY { get; set; }
+        public decimal? REVIEW_QTY { get; set; }
         public string SCONTAINER_DUDF1 { get; set; }
         public string SCONTAINER_DUDF10 { get; set; }
         public string SCONTAINER_DUDF2 { get; set; }

@@ -136,5 +136,6 @@ namespace SCM.WMS7.Model.Models
         public virtual shipping_trade_partner shipping_trade_partner { get; set; }
         public virtual shipping_transport shipping_transport { get; set; }
         public virtual shipping_udf shipping_udf { get; set; }
+        public int SIGN_STATUS { get; set; }
     }
 }

@@ -114,7 +114,7 @@ namespace SCM.WMS7.Model.Models
         public string ROUTE { get; set; }
         public decimal? SCONTAINER_QTY { get; set; }
         public decimal? SEQ { get; set; }
-        public decimal SEQ_NO { get; set; }
+        public decimal? SEQ_NO { get; set; }
         public string SERIAL_NO { get; set; }
         public string SHIPPED_BY { get; set; }
         public DateTime? SHIPPED_DATE { get; set; }

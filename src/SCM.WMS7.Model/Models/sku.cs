@@ -59,7 +59,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public string SKU_NAME2 { get; set; }
         public string SKU_PROPERTY { get; set; }
-        public decimal SKU_SIZE { get; set; }
+        public string SKU_SIZE { get; set; }
         public string SKU_SPEC { get; set; }
         public string SKU_STYLE { get; set; }
         public string SKU_UDF1 { get; set; }
@@ -83,5 +83,6 @@ namespace SCM.WMS7.Model.Models
         public virtual sku_barcode sku_barcode { get; set; }
         public virtual sku_rule sku_rule { get; set; }
         public virtual sku_udf sku_udf { get; set; }
+        public string SHELF_LIFE { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class sorter_rule
     {
         public string IS_ACTIVE { get; set; }
-        public decimal? SORTER_RULE_ID { get; set; }
+        public string SORTER_RULE_ID { get; set; }
         public decimal SORTER_RULE_UDF1 { get; set; }
     }
 }

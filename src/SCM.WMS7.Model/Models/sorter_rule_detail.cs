@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string CUSTOMER_ID { get; set; }
         public decimal? LINE_ID { get; set; }
-        public decimal? SORTER_RULE_ID { get; set; }
+        public string SORTER_RULE_ID { get; set; }
         public decimal SORTING_PORT { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string FIELD { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
-        public decimal SORT_SC { get; set; }
+        public string SORT_SC { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class tt_dorletix_loc_lot_package_number
     {
         public string ID { get; set; }
-        public DateTime? INVCOUNT_DATE { get; set; }
+        public string INVCOUNT_DATE { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
     }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("v_inv_move_detail")]
     public partial class v_inv_move_detail
     {
-        public decimal MOVE_QTY { get; set; }
+        public decimal? MOVE_QTY { get; set; }
         public int MOVE_STATUS_SC { get; set; }
         public string MOVE_TYPE_SC { get; set; }
         public string OWNER_ID { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
-        public decimal WRITE_OFF_NUM { get; set; }
+        public string WRITE_OFF_NUM { get; set; }
         public decimal? WRITE_OFF_QTY { get; set; }
     }
 }

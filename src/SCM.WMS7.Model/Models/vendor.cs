@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string ADDRESS_BAR { get; set; }
         public string BANK_OF_ACCOUNT { get; set; }
         public string DOMAIN_NAME { get; set; }
-        public decimal EXAMINE_RATE { get; set; }
+        public decimal? EXAMINE_RATE { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_APPOINTMENT { get; set; }
         public string IS_SHIPPING_VOUCHER { get; set; }

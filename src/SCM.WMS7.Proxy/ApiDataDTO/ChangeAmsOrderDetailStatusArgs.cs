@@ -6,7 +6,7 @@ namespace SCM.WMS7.Proxy.ApiDataDTO
         public string DockName { get; set; }
         public int Status { get; set; }
         public bool Revocation { get; set; }
-        public DateTime? ChangedDate { get; set; }
+        public string ChangedDate { get; set; }
         public string[] Ids { get; set; }
     }
 }

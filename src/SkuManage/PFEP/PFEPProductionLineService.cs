@@ -32,6 +32,7 @@ namespace SCM.WMS7.Service.SkuManage.PFEP
         /// 当前登录用户
         /// </summary>
         private IWmsWorkContext unity;
+        private Quantum.FrameWorkCore.BaseClass.Service.BaseService FillService { get; } = new Quantum.FrameWorkCore.BaseClass.Service.BaseService();
 
         /// <summary>
         /// 构造方法

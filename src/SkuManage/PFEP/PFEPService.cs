@@ -38,6 +38,18 @@ namespace SCM.WMS7.Service.SkuManage.PFEP
         /// 静态数据缓存处理
         /// </summary>
         private CacheOwnerInfo ownerInfo;
+        private Quantum.FrameWorkCore.BaseClass.Service.BaseService FillService { get; } = new Quantum.FrameWorkCore.BaseClass.Service.BaseService();
+
+        /// <summary>
+        /// 构造方法
+        /// </summary>
+        public PFEPService(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWork, CrudRepositoryBase repo, CacheOwnerInfo ownerInfo)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.repo = repo;
+            this.ownerInfo = ownerInfo;
+        }
 
         /// <summary>
         /// 通过ID获取PFEP

@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service.SkuManage.PFEP
         /// 当前登录用户
         /// </summary>
         private IWmsWorkContext unity;
+        private Quantum.FrameWorkCore.BaseClass.Service.BaseService FillService { get; } = new Quantum.FrameWorkCore.BaseClass.Service.BaseService();
         /// <summary>
         /// 合作伙伴缓存处理类
         /// </summary>

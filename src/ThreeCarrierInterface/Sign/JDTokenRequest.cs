@@ -3,6 +3,6 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface.Sign
     public class JDTokenRequest
     {
         public string grant_type { get; set; }
-        public virtual DbSet<code> code { get; set; }
+        public string code { get; set; }
     }
 }

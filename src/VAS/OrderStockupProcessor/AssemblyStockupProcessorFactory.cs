@@ -87,6 +87,27 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor
             }
             return info;
         }
+
+        /// <summary>
+        /// Assigned inventory (SetAssignInv) is prepared from exactly that inventory; otherwise the
+        /// owner's allocation rule picks the inventory.
+        /// </summary>
+        public IOrderStockupProcessor Create()
+        {
+            var processor = workContext.Resolve<AssemblyStockupProcessor>();
+            if (assignInv != null)
+            {
+                var byInv = workContext.Resolve<Strategy.OrderStockupByInv>();
+                byInv.SetAssignInv(assignInv);
+                processor.SetStrategy(byInv);
+            }
+            else
+            {
+                var byRule = workContext.Resolve<Strategy.OrderStockupByRule>();
+                processor.SetStrategy(byRule);
+            }
+            return processor;
+        }
     }
 
 }

@@ -90,5 +90,28 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor
 
             return processData;
         }
+
+        /// <summary>
+        /// Assigned inventory (SetAssignInv) is prepared from exactly that inventory; otherwise the
+        /// owner's allocation rule picks the inventory, within the lot condition (SetLotCondition).
+        /// </summary>
+        public IOrderStockupProcessor Create()
+        {
+            var processor = workContext.Resolve<VasOrderStockupProcessor>();
+            processor.SetForceLotFields(forceLotFields ?? new List<string>());
+            if (assignInv != null)
+            {
+                var byInv = workContext.Resolve<Strategy.OrderStockupByInv>();
+                byInv.SetAssignInv(assignInv);
+                processor.SetStrategy(byInv);
+            }
+            else
+            {
+                var byRule = workContext.Resolve<Strategy.OrderStockupByRule>();
+                byRule.SetLotCondition(lotCondition);
+                processor.SetStrategy(byRule);
+            }
+            return processor;
+        }
     }
 }

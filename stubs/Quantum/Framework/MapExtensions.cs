@@ -69,5 +69,11 @@ namespace Quantum.Framework
         {
             return Map<TDestination>(source);
         }
+
+        /// <summary>As <see cref="MapTo{TSource, TDestination}(TSource)"/>; default(TDestination) when source is null.</summary>
+        public static TDestination TryMapTo<TSource, TDestination>(this TSource source)
+        {
+            return source == null ? default(TDestination) : Map<TSource, TDestination>(source);
+        }
     }
 }

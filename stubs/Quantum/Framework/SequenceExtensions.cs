@@ -61,10 +61,10 @@ namespace Quantum.Framework
             return source == null ? new object[0] : source.Cast<object>().ToArray();
         }
 
-        /// <summary>The items of an untyped sequence (an array, a list) as a list of dynamic values.</summary>
-        public static List<dynamic> ToListDynamic(this global::System.Collections.IEnumerable source)
+        /// <summary>The items of an untyped sequence (an array, a list) as a list of objects.</summary>
+        public static List<object> ToListDynamic(this global::System.Collections.IEnumerable source)
         {
-            return source == null ? new List<dynamic>() : source.Cast<dynamic>().ToList();
+            return source == null ? new List<object>() : source.Cast<object>().ToList();
         }
 
         /// <summary>The texts joined with the separator ("" for a null sequence).</summary>

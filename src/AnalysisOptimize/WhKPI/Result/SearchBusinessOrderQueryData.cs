@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Result
             CheckModelExist();
             IDynamicRepository resository = GenerateDynamicRepo();
             AppendConditionItem(search);
-            return AutoMapper.Mapper.Map(resository.GetByPage(search), typeof(System.Collections.Generic.List<>).MakeGenericType(ModelType), typeof(System.Collections.Generic.List<>).MakeGenericType(DTOType)) as IList;
+            return WmsAutoMapper.Mapper.Map(resository.GetByPage(search), typeof(System.Collections.Generic.List<>).MakeGenericType(ModelType), typeof(System.Collections.Generic.List<>).MakeGenericType(DTOType)) as IList;
         }
         private void AppendConditionItem(SearchParameters search)
         {

@@ -178,7 +178,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
             // Work is grouped per shipping order because allocation and picking are executed one
             // order at a time.
             var orderGroup = stockups.GroupBy(n => n.SHIPPING_ORDER_ID).ToArray();
-            using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager(lockKeys: "Pick"))
+            using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager("Pick"))
             {
                 lockManager.SetWhId(CommonMethod.GetWhGid(unity));
                 var orderId = orderGroup.Select(n => n.Key).ToList();

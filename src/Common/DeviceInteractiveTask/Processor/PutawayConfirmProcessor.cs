@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
 
             // All receipts in the batch are locked before any confirmation and stay locked until
             // every group is processed.
-            using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager(lockKeys: "Putaway"))
+            using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager("Putaway"))
             {
                 lockManager.SetWhId(CommonMethod.GetWhGid(unity));
                 var lockOrderIds = orderGroup.Select(n => n.Key).ToList();

@@ -131,7 +131,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
             {
                 return;
             }
-            service.DeleteReplenishment(replenishments.ToList());
+            service.DeleteReplenishment(string.Join(",", replenishments.Select(n => n.REPLENISHMENT_ID)));
         }
     }
 }

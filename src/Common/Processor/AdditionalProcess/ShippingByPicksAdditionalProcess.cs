@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
     /// </summary>
     public class ShippingByPicksAdditionalProcess : IDataProcessor<shipping_pick_detail>
     {
-        private ShippingProcessor _shippingProc;
+        private OrderProcessor.ShippingProcessor _shippingProc;
         public void Exceute(List<shipping_pick_detail> data)
         {
             if (data.IsEmpty())

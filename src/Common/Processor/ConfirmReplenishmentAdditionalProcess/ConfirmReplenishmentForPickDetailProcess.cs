@@ -58,7 +58,7 @@ namespace SCM.WMS7.Service.Common.Processor.ConfirmReplenishmentAdditionalProces
                 var d = ds.First();
                 // Goes through the old unit of work but with the wrapper's ExecuteSql, so the SQL
                 // joins the wrapper's transaction.
-                invTransRecord.ExecuteSpInventory(oldUnitOfWork, d, "shipping_pick_detail", "N", InvOperationType.Allocate, ds.Sum(n => n.ALLOCATED_QTY).GetValueOrDefault(), executeSql: unitOfWork.ExecuteSql);
+                invTransRecord.ExecuteSpInventory(oldUnitOfWork, d, "shipping_pick_detail", "N", InvOperationType.Allocate, ds.Sum(n => n.ALLOCATED_QTY).GetValueOrDefault(), updateSql: unitOfWork.ExecuteSql);
             }
         }
     }

@@ -490,7 +490,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
                 transrds.Add(trans);
                 history.TRANS_ID = trans.TRANS_ID;
                 //倒库存
-                _invTransRecord.ExecuteSpInventory(_unitofWork, history, "receipt_detail_history", "N", InvOperationType.ReceiptReceiving, -1 * CommonMethod.GetDecValue(history.RECEIVED_QTY), sqlfun: _unitofWorkWrap?.ExecuteSql);
+                _invTransRecord.ExecuteSpInventory(_unitofWork, history, "receipt_detail_history", "N", InvOperationType.ReceiptReceiving, -1 * CommonMethod.GetDecValue(history.RECEIVED_QTY), updateSql: _unitofWorkWrap?.ExecuteSql);
                 //记录事件信息，他是根据GUID来的，所以事件信息也需要先记
                 DetailMessageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<receipt_detail_history, ReceiptDetailHistoryEditDTO>(history), history.GUID, history.RECEIPT_ID);
             }
@@ -646,7 +646,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         }
         private void UpdateInventory(InvTransRecord invTransRecord, receipt_detail_history rdh)
         {
-            invTransRecord.ExecuteSpInventory(_unitofWork, rdh, "receipt_detail_history", "Y", InvOperationType.ReceiptReceiving, CommonMethod.GetDecValue(rdh.RECEIVED_QTY), sqlfun: _unitofWorkWrap?.ExecuteSql);
+            invTransRecord.ExecuteSpInventory(_unitofWork, rdh, "receipt_detail_history", "Y", InvOperationType.ReceiptReceiving, CommonMethod.GetDecValue(rdh.RECEIVED_QTY), updateSql: _unitofWorkWrap?.ExecuteSql);
         }
         public List<ReceiptDetailHistoryEditDTO> GenerateRDH(decimal? qty = null, string lpnId = null, string locId = null, ReceivingSkuDTO receivingSkuDto = null, string caseId = null, receipt_detail_lpn detailLpn = null)
         {

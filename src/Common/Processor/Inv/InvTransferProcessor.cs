@@ -415,7 +415,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                     , "N"
                     , InvOperationType.TransferAllocate
                     , CommonMethod.GetDecReduce(new decimal?[] { 0, pickModel.TRANSFER_QTY })
-                    , execType: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql
+                    , updateSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql
 
                 );
             }
@@ -662,8 +662,8 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                                 , "Y"
                                 , InvOperationType.TransferConfirm
                                 , CommonMethod.GetDecValue(pickInfo.TRANSFER_QTY)
-                                , execType: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql
-                                , lot: _relatedData.GetInvLot(pickInfoGroup.Key)
+                                , updateSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql
+                                , invLot: _relatedData.GetInvLot(pickInfoGroup.Key)
                             );
 
                             // The transaction records are only collected in inv_transs here. They

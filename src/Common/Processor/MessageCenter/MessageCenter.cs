@@ -48,6 +48,8 @@ namespace SCM.WMS7.Service.Common.Processor.MessageCenter
 
         private SkuPackService _skuPackService;
 
+        private bool _isCommit;
+
         /// <summary>
         /// 消息内容模板
         /// </summary>

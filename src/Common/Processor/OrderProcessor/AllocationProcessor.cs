@@ -48,6 +48,10 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
 
         private Dictionary<decimal, decimal?> lineIdData;
 
+        private decimal allocatedTotalQty;
+
+        private bool _isCheckInvVaild;
+
         public AllocationProcessor()
         {
         }

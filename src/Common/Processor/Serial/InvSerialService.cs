@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             isUsingNewService = true;
         }
 
-        public void SetProcessData(string ownerId, List<string> skuIds, string serialBusinessType)
+        public void SetProcessData(string ownerId, List<string> skuIds, string serialBusinessType = null)
         {
             _ownerId =ownerId ;
             _skuIds = skuIds;

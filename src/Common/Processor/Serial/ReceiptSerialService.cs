@@ -570,7 +570,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                                 // is reset to "N" at the end of the method.
                                 item.IS_EDI_SYNC_FLG = "Y";
 
-                                check -= item.PACK_QTY;
+                                check -= item.PACK_QTY.GetValueOrDefault();
                                 if (check == 0)
                                 {
                                     break;

@@ -85,7 +85,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Palletized
         {
             // Both receipts are loaded in one fill so the later Register calls for source and
             // target can be served from the same cache.
-            _relatedData.Fill(fromReceiptIds: new List<string>() { _fromReceiptId, _toReceiptId });
+            _relatedData.Fill(receiptIds: new List<string>() { _fromReceiptId, _toReceiptId });
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia.ProveMatchInvHistory
 
         private List<string> GetReceivableIds()
         {
-            var result = _repo.GetByPage(BuildSearchParameters<billing_receivable>(), GetSqlWhereValue(),true)
+            var result = _repo.GetByPage<billing_receivable>(BuildSearchParameters<billing_receivable>(), GetSqlWhereValue(),true)
                     .Select(x => x.RECEIVABLE_ID).ToList();
 
             return result;
@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia.ProveMatchInvHistory
 
         private List<string> GetPayableIds()
         {
-            var result = _repo.GetByPage(BuildSearchParameters<billing_payable>(), GetSqlWhereValue(), true)
+            var result = _repo.GetByPage<billing_payable>(BuildSearchParameters<billing_payable>(), GetSqlWhereValue(), true)
                     .Select(x => x.PAYABLE_ID).ToList();
             return result;
         }

@@ -28,7 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia.ProveMatchInvHistory
       // The query model must already hold an item for the primary key field, otherwise
       // FirstOrDefault yields null and the assignment throws.
       UpdateFlagQueryModel.Items.FirstOrDefault(x => x.Field == PrimaryKey).Value = Convert.ToString(PrimaryKeyProp.GetValue(_entity));
-      _unitOfWorkWrap.BatchUpdate(UpdateFlagQueryModel, x => new billing_receivable() { RECEIVABLE_UDF10 = "Y" });
+      _unitOfWorkWrap.BatchUpdate<billing_receivable>(UpdateFlagQueryModel, x => new billing_receivable() { RECEIVABLE_UDF10 = "Y" });
     }
 
     protected override void UpdateInvHistoryUdf(List<inventory_history> invHistorys)
@@ -39,7 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia.ProveMatchInvHistory
         // each pass.
         UpdateUdfQueryModel.Items.FirstOrDefault(x => x.Field == "GUID").Value = invHistory.GUID;
         var udfValue = GeneratesNewRecord(invHistory.INV_UDF1);
-        _unitOfWorkWrap.BatchUpdate(UpdateUdfQueryModel, x => new inventory_history() { INV_UDF1 = udfValue });
+        _unitOfWorkWrap.BatchUpdate<inventory_history>(UpdateUdfQueryModel, x => new inventory_history() { INV_UDF1 = udfValue });
       }
     }
 

@@ -1,3 +1,4 @@
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.CustomsDeclaration.MIBENEX;
@@ -28,7 +29,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Move
                     // Loaded once per instance and reused by later calls, so Init must run before
                     // the first read. Rows whose available quantity is null or not above zero are
                     // filtered out, which is why GetProcessData reads AVAILABLE_QTY with .Value.
-                    _invs = _repo.GetQueryableByQuery<vinventory>(x => x.LOC == _moveDTO.FromLoc && x.SKU_ID == _moveDTO.SkuId && x.AVAILABLE_QTY > (decimal?)0, _moveDTO.QueryModel ?? new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel(),"").AsNoTracking().ToList();
+                    _invs = _repo.GetQueryableByQuery<vinventory>(x => x.LOC == _moveDTO.FromLoc && x.SKU_ID == _moveDTO.SkuId && x.AVAILABLE_QTY > (decimal?)0).Where(_moveDTO.QueryModel ?? new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel(),"").AsNoTracking().ToList();
 
                 }
                 return _invs;

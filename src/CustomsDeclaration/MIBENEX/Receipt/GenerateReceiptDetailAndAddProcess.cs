@@ -38,7 +38,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Receipt
             // Fails if the inbound order does not exist, before anything is attached.
             _relatedData.GetOrder().CheckExists(SCM.WMS7.DTO.Enum.Tips.INBOUND_ORDER_NO_EXIST);
             processService.SetRelatedData(_relatedData);
-            processService.AttachReceiptDetails(BuildDetails());
+            processService.AttachReceiptDetails(BuildDetails(), "new");
             
             // The map is keyed by each processed line and holds its expected quantity; a null
             // EXPECTED_QTY throws here.

@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
             shipping_detail_lot detailLot = _relatedData.GetDetailLot(detail.LINE_ID);
             decimal needQty = CommonMethod.ConvertString2Decimal(detailLot.LOT_ATTR03);
             decimal order_qty = Math.Floor(CommonMethod.GetDecDivide(detail.ORDER_QTY, needQty));
-            List<vinventory> availableInvs = GetOrderDetailInvs(detailLot, detail.SKU_ID, showAllQty: true);
+            List<vinventory> availableInvs = GetOrderDetailInvs(detailLot, detail.SKU_ID, IsFilterOrderDetailInv: true);
             // Stock is checked in units, not base quantity, because AVAILABLE_QTY is compared with
             // the floored unit count.
             if (StringHelper.IsEmpty(availableInvs) || availableInvs.Sum((vinventory x) => x.AVAILABLE_QTY) < order_qty)
@@ -145,7 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
                 remainDataDetail.ORIGINAL_QTY = remainOrderQty;
                 remainDataDetail.LOT_ATTR03 = remainOrderQty.ToString("0.00");
                 remainDataDetail.LOT_ATTR04 = CommonMethod.ConvertString2Decimal(detailLot.LOT_ATTR04).ToString("0.00");
-                List<vinventory> remainInvs = GetOrderDetailInvs(remainDataDetail, detail.SKU_ID, showAllQty: true);
+                List<vinventory> remainInvs = GetOrderDetailInvs(remainDataDetail, detail.SKU_ID, IsFilterOrderDetailInv: true);
                 // Any row with at least one available unit of that lot size is enough, and the
                 // first such row supplies the location.
                 if (StringHelper.IsEmpty(remainInvs) || remainInvs.Sum((vinventory x) => x.AVAILABLE_QTY) < 1m)

@@ -39,12 +39,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
             _detailLot = _relatedData.GetDetailLot(_detail.LINE_ID);
             CheckDetail();
             CheckDetailLot(_detailLot);
-            List<vinventory> invs = GetOrderDetailInvs(_detailLot, _detail.SKU_ID, showAllQty: false);
+            List<vinventory> invs = GetOrderDetailInvs(_detailLot, _detail.SKU_ID, IsFilterOrderDetailInv: false);
             CheckInvQty(invs);
             return _allocationProc.GenerateShippingPickDetails(new List<shipping_order_detail>
             {
                 _detail
-            }, invs, _allocatePickInfo.PickQty, isProductMode: false);
+            }, invs, _allocatePickInfo.PickQty);
         }
 
         private void CheckDetail()

@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.LoadOrder
                 // One query runs per shipping order, reading the active database. Pick IDs from
                 // the whole load are applied to every order, and the order filter keeps the
                 // results to that order's own picks.
-                result.AddRange(_repo.GetByQuery<shipping_pick_detail>(c => c.SHIPPING_ORDER_ID == x.Key && pickIds.Contains(c.PICK_ID), isQueryActiveDB: true));
+                result.AddRange(_repo.GetByQuery<shipping_pick_detail>(c => c.SHIPPING_ORDER_ID == x.Key && pickIds.Contains(c.PICK_ID)));
             });
 
             return result;

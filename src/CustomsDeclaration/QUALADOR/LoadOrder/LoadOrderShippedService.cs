@@ -36,10 +36,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.LoadOrder
         /// </summary>
         private LoadOrderQueryDTO loadOrder { get; set; }
 
-        private LoadOrderAppService loadAppService = new LoadOrderAppService();
+        private LoadOrderAppService loadAppService;
 
-        private GenerateShippingPickDataProcess generateDataProcess = new GenerateShippingPickDataProcess();
-        private LoadOrderShipAdditionalProcess additionalProcess = new LoadOrderShipAdditionalProcess();
+        private GenerateShippingPickDataProcess generateDataProcess;
+        private LoadOrderShipAdditionalProcess additionalProcess;
+
+        public LoadOrderShippedService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, CrudRepositoryBase repo,
+            CacheLoadOrderRelatedData relatedData, LoadOrderAppService loadAppService, GenerateShippingPickDataProcess generateDataProcess, LoadOrderShipAdditionalProcess additionalProcess)
+        {
+            _unity = unity;
+            _unitOfWork = unitOfWork;
+            _unitOfWorkWrap = unitOfWorkWrap;
+            _repo = repo;
+            this.relatedData = relatedData;
+            this.loadAppService = loadAppService;
+            this.generateDataProcess = generateDataProcess;
+            this.additionalProcess = additionalProcess;
+        }
 
         /// <summary>
         /// 初始化

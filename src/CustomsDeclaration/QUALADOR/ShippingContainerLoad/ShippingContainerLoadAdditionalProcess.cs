@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.ShippingContainerLoad
         /// <summary>
         /// 附加数据处理
         /// </summary>
-        public void Action(List<load_order_detail> containerData)
+        public void Exceute(List<load_order_detail> containerData)
         {
             var pickIds = containerData.Select(s => s.PICK_ID).ToList();
 
@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.ShippingContainerLoad
             // Only PICK_UDF1 is copied, into LOD_UDF5. Lines with no matching pick get null.
             containerData.ForEach(f => { f.LOD_UDF5 = pickDetails.FirstOrDefault(f1 => f.PICK_ID == f1.PICK_ID)?.PICK_UDF1; });
             // The udf field is taken from the first pick only; this class does not read it back.
-            this.udf = pickDetails.FirstOrDefault()?.ConvertTo<UDFSettingDTO>();
+            this.udf = pickDetails.FirstOrDefault()?.MapTo<UDFSettingDTO>();
         }
     }
 }

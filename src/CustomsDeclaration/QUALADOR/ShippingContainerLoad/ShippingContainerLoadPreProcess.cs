@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.ShippingContainerLoad
             this.containerService.CheckExist();
 
             //检验容器的状态是否与实际匹配(不相符) 且可以自动修正   执行修正
-            this.containerService.CheckOrderStatus(ShippingContainerStatus.Load, isExceptionCorrect: true);
+            this.containerService.CheckOrderStatus(ShippingContainerStatus.Load);
         }
     }
 }

@@ -159,7 +159,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
                     }
 
                     this.unityContainer.Resolve<OutboundCommonMethod>().ShippingOrderOperationNew(shippingContainerData.SHIPPING_CONTAINER_ID, string.Empty,
-                    "Outbound_000381", string.Empty, "OutboundInfoService_000377", operationTableName: "SHIPPING_CONTAINER", unitOfWorkWarp: this.unitOfWorkWarp);
+                    "Outbound_000381", string.Empty, "OutboundInfoService_000377", this.unityContainer, null, operationType: "SHIPPING_CONTAINER", unitOfWorkWrap: this.unitOfWorkWarp);
                 }
             }
         }

@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskProcessor
                                             }
 
                                         }, false).DeviceInteractiveTaskId;
-                (Processor as OutboundStockupPickedProcessor).SetToInvKey(new InvKeyDTO(null, null, lpn: Container.CONTAINER_ID, null));
+                (Processor as OutboundStockupPickedProcessor).SetToInvKey(new InvKeyDTO(null, null, lpnId: Container.CONTAINER_ID, null));
             }
 
             // The call-out and the target LPN must be set before the base pick runs.

@@ -270,9 +270,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
         /// <returns></returns>
         protected List<container> GetContainers(List<string> Locs, bool isNoTracking = true)
         {
-            // Matches pallets on CONTAINER_UDF1 against the given values, reading with a lock and
-            // by default without change tracking.
-            return this.repository.GetByQuery<SCM.WMS7.Model.Models.container>(x => Locs.Contains(x.CONTAINER_UDF1), withLock: true, isNoTracking: isNoTracking);
+            // Matches pallets on CONTAINER_UDF1 against the given values, reading by default
+            // without change tracking.
+            return this.repository.GetByQuery<SCM.WMS7.Model.Models.container>(x => Locs.Contains(x.CONTAINER_UDF1), isNoTracking: isNoTracking);
         }
 
 

@@ -33,6 +33,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Search
         /// 是否使用SQL
         /// </summary>
         private bool _isUseSql;
+        protected SearchInventory(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _dbContext = unity.Resolve<scmwmsContext>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
         /// <summary>
         /// 获取数据
         /// </summary>

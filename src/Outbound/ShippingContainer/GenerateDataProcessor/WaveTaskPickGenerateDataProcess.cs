@@ -154,9 +154,9 @@ namespace SCM.WMS7.Service.Outbound.ShippingContainer.GenerateDataProcessor
             var pickIds = taskData.Keys.ToList();
             var outputShippingPickDetails = new List<shipping_pick_detail>();
             relatedData.Fill(
-                shippingOrderIds: ShippingOrderIds,
-                shippingPickDetails: outputShippingPickDetails,
-                predicate: n => pickIds.Contains(n.PICK_ID));
+                ids: ShippingOrderIds,
+                picks: outputShippingPickDetails,
+                pickFilter: n => pickIds.Contains(n.PICK_ID));
 
             // Each order pick line gets the total split onto its PICK_ID. Example: task lines of 3
             // and 2 under one PICK_ID give that shipping_pick_detail 5.

@@ -5,9 +5,9 @@ namespace SCM.WMS7.DTO.Api.Request
 {
     public class ReceivingBomDetailRequestDTO
     {
-        public string Sku { get; set; }
+        public SkuQueryDTO1 Sku { get; set; }
         public string SkuId { get; set; }
-        public string SkuUdf { get; set; }
+        public UDFSettingDTO SkuUdf { get; set; }
         public UDFSettingDTO Udf { get; set; }
         public decimal ReceivedQty { get; set; }
     }

@@ -1,3 +1,4 @@
+using SCM.WMS7.DTO.SysMgr;
 using SCM.WMS7.DTO.Edit;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.CALVINIX
@@ -9,7 +10,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.CALVINIX
         public string InvCountId { get; set; }
         public string LPN_ID { get; set; }
         public string Loc { get; set; }
-        public string ScanData { get; set; }
+        public InvCountScanDataModel ScanData { get; set; }
         public List<InvSerialEditDTO> SerialDtos { get; set; }
     }
 }

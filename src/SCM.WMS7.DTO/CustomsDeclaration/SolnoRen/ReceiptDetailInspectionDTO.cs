@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.SolnoRen
 {
     public class ReceiptDetailInspectionDTO
     {
-        public string INSPECTION_QTY { get; set; }
+        public decimal INSPECTION_QTY { get; set; }
         public string IS_URGENT { get; set; }
         public decimal? LINE_ID { get; set; }
         public string PRIORITY { get; set; }

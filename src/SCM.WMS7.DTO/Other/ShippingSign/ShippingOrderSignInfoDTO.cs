@@ -10,6 +10,6 @@ namespace SCM.WMS7.DTO.Other.ShippingSign
         public string ORDER_TYPE_SC { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public decimal? TOTAL_NOTSIGN_QTY { get; set; }
-        public decimal TOTAL_SIGN_QTY { get; set; }
+        public decimal? TOTAL_SIGN_QTY { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other.ShippingSign
     {
         public DateTime? ALLOCATED_DATE { get; set; }
         public decimal? ALLOCATED_QTY { get; set; }
-        public string Id { get; set; }
+        public long Id { get; set; }
         public decimal? PACK_QTY { get; set; }
         public string PICK_ID { get; set; }
         public string REMARK { get; set; }

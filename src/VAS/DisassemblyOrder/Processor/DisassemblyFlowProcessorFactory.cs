@@ -14,11 +14,21 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         private IWmsWorkContext unity;
 
         /// <summary>
-        /// Holds the work context only; no creation method is defined on this factory here.
+        /// The processors are registered by name, the step's code (ServiceRegister).
         /// </summary>
         public DisassemblyFlowProcessorFactory(IWmsWorkContext unity)
         {
             this.unity = unity;
+        }
+
+        public IDisassemblyFlowProcessor CreateProcess(int step)
+        {
+            return unity.Resolve<IDisassemblyFlowProcessor>(step.ToString());
+        }
+
+        public IDisassemblyCancelFlowProcessor CreateCancelProcess(int step)
+        {
+            return unity.Resolve<IDisassemblyCancelFlowProcessor>(step.ToString());
         }
     }
 }

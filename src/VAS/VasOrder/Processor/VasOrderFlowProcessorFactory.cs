@@ -23,11 +23,21 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
 
 
         /// <summary>
-        /// Only keeps the work context. This type shows no other members.
+        /// The processors are registered by name, the step's code (ServiceRegister).
         /// </summary>
         public VasOrderFlowProcessorFactory(IWmsWorkContext unity)
         {
             this.unity = unity;
+        }
+
+        public IVasOrderFlowProcessor CreateProcess(int step)
+        {
+            return unity.Resolve<IVasOrderFlowProcessor>(step.ToString());
+        }
+
+        public IVasOrderCancelFlowProcessor CreateCancelProcess(int step)
+        {
+            return unity.Resolve<IVasOrderCancelFlowProcessor>(step.ToString());
         }
     }
 }

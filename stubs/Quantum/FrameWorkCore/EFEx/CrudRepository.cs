@@ -78,16 +78,19 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.Query<T>(Ctx, sql, parameters);
         }
 
-        public List<T> GetByQuery(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false)
+        /// <summary>The entities matching exp; asNoTracking, when given, stands for isNoTracking.</summary>
+        public List<T> GetByQuery(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? asNoTracking = null)
         {
+            if (asNoTracking.HasValue) isNoTracking = asNoTracking.Value;
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
             if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
             return q.ToList();
         }
 
         /// <summary>The entities of another (or the same) type matching exp; see GetByQuery(exp).</summary>
-        public List<TEntity> GetByQuery<TEntity>(Expression<Func<TEntity, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false) where TEntity : class
+        public List<TEntity> GetByQuery<TEntity>(Expression<Func<TEntity, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? asNoTracking = null) where TEntity : class
         {
+            if (asNoTracking.HasValue) isNoTracking = asNoTracking.Value;
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
             if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
             return q.ToList();
@@ -113,6 +116,11 @@ namespace Quantum.FrameWorkCore.EFEx
         public IQueryable<T> GetQueryableByQuery(Expression<Func<T, bool>> exp, bool isNoTracking = false)
         {
             return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
+        }
+
+        public IQueryable<T> GetQueryableByQuery(Expression<Func<T, bool>> predicate)
+        {
+            return RepositoryCore.Filtered(Ctx, predicate, false);
         }
 
         public T Get(Expression<Func<T, bool>> exp, bool isNoTracking = false)

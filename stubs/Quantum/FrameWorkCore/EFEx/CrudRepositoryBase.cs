@@ -100,11 +100,12 @@ namespace Quantum.FrameWorkCore.EFEx
         /// The entities matching exp. isContainEntityTypeKey orders them by the entity key, so
         /// that repeated reads come back in the same order. isTrack, when given, says whether the
         /// context tracks them (it then stands for !isNoTracking). enableNoLock reads outside an open
-        /// transaction at READ UNCOMMITTED (SQL NOLOCK). withoutTracking, when given, stands for isNoTracking.
+        /// transaction at READ UNCOMMITTED (SQL NOLOCK). withoutTracking or asNoTracking, when given, stands for isNoTracking.
         /// </summary>
-        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? isTrack = null, bool enableNoLock = false, bool? withoutTracking = null) where T : class
+        public List<T> GetByQuery<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, bool? isTrack = null, bool enableNoLock = false, bool? withoutTracking = null, bool? asNoTracking = null) where T : class
         {
             if (withoutTracking.HasValue) isNoTracking = withoutTracking.Value;
+            if (asNoTracking.HasValue) isNoTracking = asNoTracking.Value;
             if (enableNoLock && Ctx.Database.CurrentTransaction == null)
                 using (Ctx.Database.BeginTransaction(IsolationLevel.ReadUncommitted)) return GetByQuery(exp, isContainEntityTypeKey, isNoTracking, isTrack);
             if (isTrack.HasValue) isNoTracking = !isTrack.Value;
@@ -161,6 +162,11 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
         }
 
+        public IQueryable<T> GetQueryableByQuery<T>(Expression<Func<T, bool>> predicate) where T : class
+        {
+            return RepositoryCore.Filtered(Ctx, predicate, false);
+        }
+
         public IQueryable<TResult> GetQueryableByQuery<T, TResult>(Expression<Func<T, bool>> exp, Expression<Func<T, TResult>> selector) where T : class
         {
             return RepositoryCore.Filtered(Ctx, exp, true).Select(selector);
@@ -199,9 +205,11 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking);
         }
 
-        public Task<List<T>> GetByPageAsync<T>(SearchParameters searchParameters, string sqlWhere = "", bool isNoTracking = false) where T : class
+        /// <summary>As GetByPage, on a task: the query of the page (its TotalCount is counted before it completes).</summary>
+        public Task<IQueryable<T>> GetByPageAsync<T>(SearchParameters searchParameters, string sqlWhere = "", bool isNoTracking = false, global::System.Threading.CancellationToken cancellationToken = default) where T : class
         {
-            return RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking).ToListAsync();
+            cancellationToken.ThrowIfCancellationRequested();
+            return Task.FromResult(RepositoryCore.BySearch<T>(Ctx, searchParameters, sqlWhere, isNoTracking));
         }
 
         public IQueryable<T> GetByPage<T>(Expression<Func<T, bool>> exp, PageInfo pageInfo, out int count, bool isGetTotalCount = true) where T : class

@@ -1,5 +1,6 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: query.PageListAsync(...),
 // a page of a query with the count of the whole (counted by the database when the query is EF's).
+// Also query.SafeToListAsync().
 namespace Quantum.FrameWorkCore.EFEx
 {
     using global::System.Linq;
@@ -11,6 +12,14 @@ namespace Quantum.FrameWorkCore.EFEx
 
     public static class PagingQueryableExtensions
     {
+        /// <summary>The rows of the query as a list: read asynchronously when the query is EF's, else at once; empty for a null query.</summary>
+        public static Task<global::System.Collections.Generic.List<T>> SafeToListAsync<T>(this IQueryable<T> source, CancellationToken cancellationToken = default)
+        {
+            if (source == null)
+                return Task.FromResult(new global::System.Collections.Generic.List<T>());
+            return source.Provider is IAsyncQueryProvider ? source.ToListAsync(cancellationToken) : Task.FromResult(source.ToList());
+        }
+
         public static async Task<PagedQuery<T>> PageListAsync<T>(this IQueryable<T> source, int skipCount, int pageSize, string sortField, string sortDirection,
             bool isTotal = true, CancellationToken cancellationToken = default)
         {

@@ -55,11 +55,12 @@ namespace Quantum.FrameWorkCore.Log
             /// work context; <see cref="Lock"/> takes it, Dispose releases it.
             /// </summary>
             public static QuantumLockManagerProxy GetQuantumLockManager(string operation, string orderId = null, decimal? lineId = null,
-                LockCondition lockCondition = LockCondition.RetyThreeTimes, string sku_id = null)
+                LockCondition lockCondition = LockCondition.RetyThreeTimes, string sku_id = null, LockCondition? condition = null)
             {
                 if (string.IsNullOrEmpty(operation))
                     throw new ArgumentException("No operation.", nameof(operation));
-                return new QuantumLockManagerProxy(operation, orderId, lineId, lockCondition, sku_id);
+                // condition, when given, stands for lockCondition.
+                return new QuantumLockManagerProxy(operation, orderId, lineId, condition ?? lockCondition, sku_id);
             }
 
             /// <summary>The warehouse (WH_GID) part of the key; set before <see cref="Lock"/>.</summary>

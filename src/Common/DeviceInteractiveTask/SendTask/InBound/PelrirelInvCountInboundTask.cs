@@ -58,7 +58,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.InBound
                     LOC = d.LOC,
                     LPN_ID = d.LPN_ID,
                     TO_LOC = d.TO_LOC,
-                    TASK_QTY = d.SHIPPED_QTY,
+                    TASK_QTY = d.SHIPPED_QTY.GetValueOrDefault(),
                     CASE_ID = "",
                     DITD_UDF1=d.PICK_UDF1,
                     DITD_UDF2=d.PICK_UDF2

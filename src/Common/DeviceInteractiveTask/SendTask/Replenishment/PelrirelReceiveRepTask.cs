@@ -47,7 +47,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.Replenishment
                     LOC = dto.LOC,
                     LPN_ID = dto.LPN_ID,
                     TO_LOC = dto.TO_LOC,
-                    TASK_QTY = dto.SHIPPED_QTY,
+                    TASK_QTY = dto.SHIPPED_QTY.GetValueOrDefault(),
                     CASE_ID = "",
                     DITD_UDF1 = dto.PICK_UDF1,
                     DITD_UDF2 = dto.PICK_UDF2

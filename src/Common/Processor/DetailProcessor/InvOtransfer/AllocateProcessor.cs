@@ -1023,8 +1023,8 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
                 // cancel.
                 decimal changeQty = pickdetail.OTRANSFER_QTY.GetDecValue() * factor;
                 _invTransRecord.ExecuteSpInventory(_unitofWorkWrap.UnitOfWork, pickdetail, nameof(inv_otransfer_opick_detail),
-                    "N", InvOperationType.TransferAllocate, changeQty, dBOptionForCheck: true,
-                    ExecuteSql: _unitofWorkWrap.ExecuteSql, inventoryExecuteType: inventoryExecuteType);
+                    "N", InvOperationType.TransferAllocate, changeQty,
+                    updateSql: _unitofWorkWrap.ExecuteSql, inventoryExecuteType: inventoryExecuteType);
             }
         }
 

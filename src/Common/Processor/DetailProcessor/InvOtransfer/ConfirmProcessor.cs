@@ -352,10 +352,10 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
                 pickNew.TO_OTRANSFER_QTY = (pick.TO_OTRANSFER_QTY * syb);
                 // passQty carries the sign. A cancel of 4 passes -4 together with type "N".
                 var passQty = CommonMethod.GetDecValue(pickNew.OTRANSFER_QTY);
-                _invTransRecord.ExecuteSpInventory(_unitofWorkWrap.UnitOfWork, pickNew, nameof(inv_otransfer_opick_detail), type: isCancel ? "N" : "Y",
-                    buildType: InvOperationType.TransferConfirm, passQty: passQty, isGenernateTran: true, sqlBuilder: _unitofWorkWrap.ExecuteSql,
-                    lotInfo: _invLots?.FirstOrDefault(n => n.LOT == pick.LOT), loctionExecute: inventoryExecuteType, toLot: null,
-                    toLotAttrbute: null, loc: _locations?.FirstOrDefault(n => n.LOC == pick.TO_LOC), toLoc: null);
+                _invTransRecord.ExecuteSpInventory(_unitofWorkWrap.UnitOfWork, pickNew, nameof(inv_otransfer_opick_detail), isCancel ? "N" : "Y",
+                    InvOperationType.TransferConfirm, passQty, updateSql: _unitofWorkWrap.ExecuteSql,
+                    invLot: _invLots?.FirstOrDefault(n => n.LOT == pick.LOT), inventoryExecuteType: inventoryExecuteType,
+                    toLocation: _locations?.FirstOrDefault(n => n.LOC == pick.TO_LOC));
             }
         }
 

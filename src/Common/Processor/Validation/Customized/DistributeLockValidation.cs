@@ -45,7 +45,7 @@ namespace SCM.WMS7.Service.Common.Processor.Validation.Customized
             var receiptIDs = data.Select(n => n.PICK_UDF3).ToList();
             // One untracked query loads every listed receipt's details, which the loop then
             // filters in memory.
-            var receiptDetails = repo.GetByQuery<receipt_detail>(n => receiptIDs.Contains(n.RECEIPT_ID),tracking:false);
+            var receiptDetails = repo.GetByQuery<receipt_detail>(n => receiptIDs.Contains(n.RECEIPT_ID),isNoTracking:true);
 
             // A receipt repeated in receiptIDs is checked again, with the same result.
             foreach (var receiptID in receiptIDs)

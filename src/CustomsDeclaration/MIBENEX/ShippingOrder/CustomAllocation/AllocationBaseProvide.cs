@@ -69,6 +69,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
         }
 
         /// <summary>
+        /// 可用库存: the owner's stock of the order's SKUs, outside the DOCK zone unless
+        /// ProhibitFilterInvByLoc was called, narrowed by SetExpression.
+        /// </summary>
+        protected virtual List<vinventory> GetInvs()
+        {
+            var ownerId = Order.OWNER_ID;
+            var skuIds = Details.Select(x => x.SKU_ID).Distinct().ToList();
+            var locIds = GetLocIdByZone();
+            var query = _repo.GetQueryableByQuery<vinventory>(x => x.OWNER_ID == ownerId && skuIds.Contains(x.SKU_ID) && x.AVAILABLE_QTY > 0 && !locIds.Contains(x.LOC), true);
+            if (_exp != null)
+            {
+                query = query.Where(_exp);
+            }
+            return query.ToList();
+        }
+
+        /// <summary>
+        /// 是否过滤库存库位
+        /// </summary>
+        private bool IsFilterInvByLoc = true;
+
+        /// <summary>
         /// 出库单明细
         /// </summary>
         private List<shipping_order_detail> _details;

@@ -61,6 +61,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
         protected IWaveDataProcessor WaveInvPrepareDataProcessor { get; private set; }
 
         private wave wave;
+
+        protected PreAllocateProcessorBase(IWmsWorkContext unity, AreaProcessManager manager, CacheLocationData locationData, CacheOwnerInfo ownerInfo, CacheShippingOrderRelatedData orderRelatedData, AreaInvDataProcessor areaInvGenerateData)
+        {
+            this.unity = unity;
+            this.manager = manager;
+            this.locationData = locationData;
+            this.ownerInfo = ownerInfo;
+            this.orderRelatedData = orderRelatedData;
+            this.areaInvGenerateData = areaInvGenerateData;
+            this.setting = new SettingProvider(unity, ownerInfo, orderRelatedData);
+        }
         #endregion
 
         #region 库存数据
@@ -180,7 +191,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
             // Upper bound of 30 areas per SKU; 30 is still allowed, 31 throws.
             if (areaCount > 30)
             {
-                throw new BusinessException(string.Format(C.R("{0}数目前最大支持30"), C.R(nameof(inventory.AREA_ID))));
+                throw new BusinessException(string.Format(C.R("{0}数目前最大支持30"), C.R(nameof(area.AREA_ID))));
             }
         }
 
@@ -320,8 +331,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
             {
                 // Available quantities are re-snapshotted per area, then restored after the trial,
                 // so one area's simulated allocation never consumes another's stock.
-                dataSnapshotService.Reset(nameof(inventory.AVAILABLE_QTY));
-                dataSnapshotService.Snapshot(invData.Value.ProductDataInvs.SelectMany(n => n.Value), nameof(inventory.AVAILABLE_QTY));
+                dataSnapshotService.Reset(nameof(vinventory.AVAILABLE_QTY));
+                dataSnapshotService.Snapshot(invData.Value.ProductDataInvs.SelectMany(n => n.Value), nameof(vinventory.AVAILABLE_QTY));
                 //库存不进行排序，由每个分配器按照规则排序
                 var data = allocateProcessor.CalcAllocateDatas(skuId, invData.Value, skuProcessData);
                 // An area is recorded with its allocation only when it alone covers every line;
@@ -363,8 +374,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
                 if (avaialbleQty >= totalQty)
                 {
                     var selected = merge.SelectMany(n => n.ProductDataInvs).SelectMany(n => n.Value);
-                    dataSnapshotService.Reset(nameof(inventory.AVAILABLE_QTY));
-                    dataSnapshotService.Snapshot(selected, nameof(inventory.AVAILABLE_QTY));
+                    dataSnapshotService.Reset(nameof(vinventory.AVAILABLE_QTY));
+                    dataSnapshotService.Snapshot(selected, nameof(vinventory.AVAILABLE_QTY));
                     var invData = this.areaInvGenerateData.MergeInvData(merge);
                     var map = allocateProcessor.CalcAllocateDatas(skuId, invData, skuProcessData);
                     var all = IsAllocateAll(skuProcessData);

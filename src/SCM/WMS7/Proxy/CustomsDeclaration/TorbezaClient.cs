@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Threading.Tasks;
 using System.Linq;
 using SCM.WMS7.Proxy.ApiClientEx;
@@ -361,9 +362,9 @@ namespace SCM.WMS7.Proxy.CustomsDeclaration
         /// <returns>List<OgReportEditDTO></returns>
         public List<SCM.WMS7.DTO.Edit.OgReportEditDTO> SearchOgReportDatas(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters, RoleManage.DTO.WHConfigQueryDTO whModel)
         {
-            // The third-to-last arguments are an empty string and false, and no login is used.
+            // The token is an empty string and isApis is false.
             var ret = ApiClient.Post<PageResult<SCM.WMS7.DTO.Edit.OgReportEditDTO>, Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters>(
-                WSPlugInUrl, "OGReport/SearchOgReportDatas", searchParameters, "", false, whModel, isLogin: false, isSSOLogin: false);
+                WSPlugInUrl, "OGReport/SearchOgReportDatas", searchParameters, "", false, whModel);
 
             if (ret.Success)
             {
@@ -384,7 +385,7 @@ namespace SCM.WMS7.Proxy.CustomsDeclaration
         public bool UpdateOgReportIsBill(List<string> ids, RoleManage.DTO.WHConfigQueryDTO whModel)
         {
             // Only a successful call whose value is true counts; any failure comes back as false.
-            var ret = ApiClient.Post<bool, List<string>>(WSPlugInUrl, "OGReport/UpdateOgReportIsBill", ids, "", true, whModel, isLogin: false, isSSOLogin: false);
+            var ret = ApiClient.Post<bool, List<string>>(WSPlugInUrl, "OGReport/UpdateOgReportIsBill", ids, "", true, whModel);
 
             return ret.Success && ret.v;
         }

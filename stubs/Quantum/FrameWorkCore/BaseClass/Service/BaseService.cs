@@ -41,8 +41,9 @@ namespace Quantum.FrameWorkCore.BaseClass.Service
         /// Fills the audit fields of a row from the logged-in user and the clock: CREATED_BY / CREATED_DATE
         /// when they are still empty (a new row), UPDATED_BY / UPDATED_DATE always, and TTID when it is empty.
         /// Fields the row type does not have are skipped; with no logged-in user only the dates are set.
+        /// With <paramref name="modify"/> (a change of an existing row) the CREATED_ fields are left alone.
         /// </summary>
-        public void AutoFillModelData<T>(T oraModel)
+        public void AutoFillModelData<T>(T oraModel, bool modify = false)
         {
             if (oraModel == null)
                 return;
@@ -51,8 +52,11 @@ namespace Quantum.FrameWorkCore.BaseClass.Service
             var user = UserContext.GetLoginUser();
             var userId = user?.UserID;
 
-            SetIfEmpty(type, oraModel, "CREATED_DATE", now);
-            SetIfEmpty(type, oraModel, "CREATED_BY", userId);
+            if (!modify)
+            {
+                SetIfEmpty(type, oraModel, "CREATED_DATE", now);
+                SetIfEmpty(type, oraModel, "CREATED_BY", userId);
+            }
             Set(type, oraModel, "UPDATED_DATE", now);
             if (userId != null)
                 Set(type, oraModel, "UPDATED_BY", userId);

@@ -1,7 +1,2 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.Utility.Extensions), which can't be had: declared from its uses in src/.
-namespace Quantum.FrameWorkCore.Utility.Extensions
-{
-    public class RemoveNull
-    {
-    }
-}
+// Quantum.FrameWorkCore.Utility.Extensions is a class, not a namespace: RemoveNull is one of its methods,
+// in stubs/Quantum/FrameWorkCore/Utility/Extensions.cs.

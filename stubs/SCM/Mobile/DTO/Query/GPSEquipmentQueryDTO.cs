@@ -5,5 +5,6 @@ namespace SCM.Mobile.DTO.Query
     {
         public string IS_BIND_WH { get; set; }
         public string GPS_NAME { get; set; }
+        public string GPS_ID { get; set; }
     }
 }

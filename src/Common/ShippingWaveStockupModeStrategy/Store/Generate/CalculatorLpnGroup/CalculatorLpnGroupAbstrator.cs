@@ -738,6 +738,9 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
                    || palletArrange.TotalCapacity.Qty > decimal.Zero && palletArrange.TotalCapacity.Qty < palletArrange.UsedCapacity.Qty + stockupArrange.Qty;
         }
 
+        /// <summary>The grouping key of locations without a LOC_GROUP.</summary>
+        private const string defaultLocPk = "";
+
         protected Dictionary<string, List<shipping_stockup_detail>> GetPkLogicalDetails(List<shipping_stockup_detail> details)
         {
             var result = new Dictionary<string, List<shipping_stockup_detail>>();

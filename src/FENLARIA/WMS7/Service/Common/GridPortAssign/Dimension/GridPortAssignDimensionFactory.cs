@@ -7,6 +7,7 @@ using Quantum.FrameWorkCore.WebUI;
 using FENLARIA.WMS7.DTO.Enum;
 using FENLARIA.WMS7.DTO.Extensions;
 using FENLARIA.WMS7.Model.Models;
+using SCM.WMS7.Service;
 
 namespace FENLARIA.WMS7.Service.Common.GridPortAssign.Dimension
 {

@@ -43,9 +43,9 @@ namespace FENLARIA.WMS7.Service.Common.GridPortAssign.Strategy
             // here instead of as a missing key at the final assignment loop.
             CheckCustomerNotSetPort(data, settings);
             var portIds = settings.Select(n => n.GRID_PORT_ID).Distinct().ToList();
-            // Chutes are fetched by id with the repository filter enabled, so filtered or deleted
-            // rows are absent and the existence check below reports them.
-            var portDicts = Repo.GetByQuery<grid_port>(n => portIds.Contains(n.GRID_PORT_ID), enableFilter: true)
+            // Chutes are fetched by id, so missing rows are absent and the existence check below
+            // reports them.
+            var portDicts = Repo.GetByQuery<grid_port>(n => portIds.Contains(n.GRID_PORT_ID))
             .ToDictionary(n => n.GRID_PORT_ID, n => n);
 
             var ports = portDicts.Values.ToList();

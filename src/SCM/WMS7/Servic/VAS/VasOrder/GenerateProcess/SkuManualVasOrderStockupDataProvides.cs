@@ -148,8 +148,8 @@ namespace SCM.WMS7.Servic.VAS.VasOrder.GenerateProcess
             allocationInvProvide.Init((relateData.GetOrder().SKU_OWNER_ID ?? relateData.GetOrder().OWNER_ID));
             allocationInvProvide.SetCondition(invKey);
             // The lot attributes are applied after the inventory key, so the stock query is
-            // narrowed by both; operNum is passed as null.
-            allocationInvProvide.SetCondition(skuLot, operNum: null);
+            // narrowed by both; no tracking lot fields are passed.
+            allocationInvProvide.SetCondition(skuLot, trackingLotFields: null);
             // Stock is fetched for the single SKU from Init only, whatever detail is passed in;
             // the detail argument is not read here.
             assignInvProvide.SetVinventories(allocationInvProvide.GetInvs(new List<string> { skuId }));
