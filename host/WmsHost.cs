@@ -11,6 +11,7 @@ using Microsoft.Extensions.Hosting;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.Framework.WorkContexts.WmsWorkContexts;
+using SCM.StandIns;
 
 namespace SCM.WMS7.Host
 {
@@ -73,6 +74,8 @@ namespace SCM.WMS7.Host
             var app = builder.Build();
             var catalog = ServiceCatalog.FromContainer(app.Services.GetAutofacRoot(), ServiceAssembly);
             app.MapServiceApi(catalog);
+            // The copilot's model (src/LargeLanguageModel), at the address ApiUrls:SCM.RoleManage.Apis names.
+            app.MapCopilotStandIn();
             return app;
         }
 

@@ -46,6 +46,10 @@ def partial_groups(srcdir):
     proj = open(_os.path.join(srcdir, 'SCM.WMS7.Service.csproj'), encoding='utf-8').read()
     i = proj.index('<ItemGroup Label="RepeatedCopies">')
     repeated = set(_re.findall(r'Remove="([^"]+)"', proj[i:proj.index('</ItemGroup>', i)]))
+    if '<ItemGroup Label="CannotCompile">' in proj:
+        # Pieces left out by themselves (README): they don't take their type's other pieces out.
+        k = proj.index('<ItemGroup Label="CannotCompile">')
+        repeated |= set(_re.findall(r'Remove="([^"]+)"', proj[k:proj.index('</ItemGroup>', k)]))
     groups = {k: g - repeated for k, g in groups.items()}
     by_file = {}
     for g in groups.values():

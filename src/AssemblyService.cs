@@ -344,7 +344,7 @@ namespace SCM.WMS7.Service
                 var pickDetail = new AssemblyPickDetailQueryDTO();
                 // Copies only the chosen group fields into a blank DTO, so the key depends on
                 // those fields alone; rows matching on them fall into one group.
-                pickDetail.Extend(item, paras: paras);
+                pickDetail.Extend(item, includeFields: paras);
                 string uniqueKey = pickDetail.GenerateUniqueKey();
                 if (!dic.ContainsKey(uniqueKey))
                 {
@@ -403,7 +403,7 @@ namespace SCM.WMS7.Service
                 // Same merge rule as the pick-line overload: only the chosen fields form the key,
                 // and assembly and putaway quantities are summed.
                 var pickDetail = new AssemblyDetailQueryDTO();
-                pickDetail.Extend(item, paras: paras);
+                pickDetail.Extend(item, includeFields: paras);
                 string uniqueKey = pickDetail.GenerateUniqueKey();
                 if (!dic.ContainsKey(uniqueKey))
                 {

@@ -24,7 +24,6 @@ using Quantum.FrameWorkCore.UserSession;
 using static Dapper.SqlMapper;
 using Quantum.FrameWorkCore.Consts;
 using Newtonsoft.Json;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using SCM.WMS7.DTO.Out;
 
 namespace SCM.WMS7.Service

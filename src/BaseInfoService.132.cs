@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service
 
             // Base predicate for the pick lines. Every later location, LPN, case, SKU and pickdto
             // condition is chained onto it, and it is compiled and applied in memory further down.
-            var where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(null, cons, isNot: false, isOrElse: false, autoAuthFilter: true);
+            var where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(null, cons, isEqual: true, IsAnd: true);
 
             if (!string.IsNullOrEmpty(fromloc))
             {
@@ -433,7 +433,7 @@ namespace SCM.WMS7.Service
                     if (IsPick && succ.Count > 0 && fromlpnid == tolpnid&&!CommonMethod.CheckIsNull(fromlpnid))
                     {
                         string ow = list.First().OWNER_ID;
-                        if (CacheSysSetting.IsSettingSwitchOn(unity, "LBL-SYS-10001", ow, defval: false))
+                        if (CacheSysSetting.IsSettingSwitchOn(unity, "LBL-SYS-10001", ow))
                         {
                             AutoCreateAndReviewShippingContainer(succ, tolpnid, unity, uow, ref newCaseIds);
                         }

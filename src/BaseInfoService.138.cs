@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service
                         {
                             // Each event is logged first, then sent in its own background scope.
                             // The response does not wait for the send to finish.
-                            MessageTool.SaveEventLog("WMS", C.R("中储-出库设备发货"), JsonConvert.JsonSerializer(item), UserData, SessionID, fun: wh);
+                            MessageTool.SaveEventLog("WMS", C.R("中储-出库设备发货"), JsonConvert.JsonSerializer(item), UserData, SessionID, wh: wh);
                             ScopedTask.Run(taskUnity =>
                             {
                                 taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity);
@@ -229,7 +229,7 @@ namespace SCM.WMS7.Service
             // Case picking reuses the shared pick-and-ship routine with isPick set, passing no
             // SKU, lot, quantity or allocation id.
             return PickAndShip(
-                isPick: true,
+                IsPick: true,
                 shippingorderid: shippingorderid,
                 fromloc: fromloc,
                 fromlpnid: "",
@@ -290,7 +290,7 @@ namespace SCM.WMS7.Service
             // Only the allocation id, quantity and warehouse settings are supplied; every
             // location, container and SKU argument is blank.
             return PickAndShip(
-                isPick: true,
+                IsPick: true,
                 shippingorderid: "",
                 fromloc: "",
                 fromlpnid: "",

@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service
             var owner = repo.First<owner>();
             // Lines past the 9999th are never fetched, and statuses from Shipped onwards are
             // excluded.
-            var searchParameters = CommonMethod.BuildSearchParameters(pageSize: 9999, new ConditionItem() { Field = "CASE_ID", Method = QueryMethod.In, Value = caseIds },
+            var searchParameters = CommonMethod.BuildSearchParameters(9999, new ConditionItem() { Field = "CASE_ID", Method = QueryMethod.In, Value = caseIds },
                 new ConditionItem() { Field = "ORDER_STATUS_SC", Method = QueryMethod.LessThan, Value = OrderStatus.Shipped });
             // Keeps only lines with quantity left to allocate, e.g. ordered 10, allocated 3,
             // picked 2, shipped 5 leaves 0 and the line is dropped.

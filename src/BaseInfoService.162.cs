@@ -92,7 +92,7 @@ namespace SCM.WMS7.Service
                 }
 
                 //取出库单货主
-                var waveData = shippingwaveService.Search(CommonMethod.BuildSearchParameters(dtoPageSize: 9999, conditions: new ConditionItem
+                var waveData = shippingwaveService.Search(CommonMethod.BuildSearchParameters(9999, new ConditionItem
                 {
                     Field = "WAVE_ID",
                     Method = QueryMethod.IN,

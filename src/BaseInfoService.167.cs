@@ -205,9 +205,9 @@ namespace SCM.WMS7.Service
                         // SHIPPED, for example 10-2-1-0 gives 7 per line.
                         ShippingOrderDetailQueryDTO _shippingOrderInfo = i.Value.First();
                         //当调用SKU分配规则的时候，直接调用该方法
-                        var filters = outboundCommonMethod.PublicAllocateFunc(allocateRuleId: shoToRule[_shippingOrderInfo], _shippingOrderInfo: _shippingOrderInfo,
-                            parameters: unity, _unitofWork: _unitofWork,
-                            number: i.Value.Sum(n => { return n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY; })) as Dictionary<allocate_rule_detail, string>;
+                        var filters = outboundCommonMethod.PublicAllocateFunc(ALLOCATE_RULE_ID: shoToRule[_shippingOrderInfo], allocateData: _shippingOrderInfo,
+                            unity: unity, _unitofWork: _unitofWork,
+                            SurplusQty: i.Value.Sum(n => { return n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY; })) as Dictionary<allocate_rule_detail, string>;
                         // Nothing is distributed and no result is added unless exactly one filter
                         // comes back. Such a group commits nothing and reports nothing.
                         if (filters != null && filters.Count == 1)
@@ -288,7 +288,7 @@ namespace SCM.WMS7.Service
             {
                 try
                 {
-                    outboundCommonMethod.UpdateWaveStatus(n.First().SHIPPING_ORDER_ID, parameters: unity, debug: true);
+                    outboundCommonMethod.UpdateWaveStatus(n.First().SHIPPING_ORDER_ID, unity: unity);
                 }
                 catch (Exception ex)
                 {

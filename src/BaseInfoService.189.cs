@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service
             //查询过滤 增加用户批次和序列号同时存在情况下的过滤   为了不影响通用性以及效率，这里只添加一次过滤即可
             UserLisenceMethod.UserLisenceSearch<v_shipping_list>(lisenceType, queryparameters, wh, null, null, null, filterLevel);
             //查询过滤 增加按照身份过滤
-            string shippingIdentityCondition = CommonMethod.FilterDataByUserIdentity<v_shipping_list, v_shipping_list>(queryparameters, mercyType != null ? mercyType : MercyType.Shipping, filterIsOwnerAdmin: false).ToString();
+            string shippingIdentityCondition = CommonMethod.FilterDataByUserIdentity<v_shipping_list, v_shipping_list>(queryparameters, mercyType != null ? mercyType : MercyType.Shipping, searchAllOwner: false).ToString();
             
             // 手工添加SQL条件
             if (!string.IsNullOrWhiteSpace(shippingIdentityCondition))

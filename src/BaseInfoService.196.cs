@@ -279,7 +279,7 @@ namespace SCM.WMS7.Service
                     ScopedTask.Run((taskUnity) =>
                     {
                         //记录日志
-                        MessageTool.SaveEventLog("WMS", C.R("质检结果确认"), new { QCID = qcid, WHGID = whgid }.JsonSerializer(), user, userssid, qcId: qcid, whid: CommonMethod.GetWh(taskUnity), isSync: false, isEvent: false);
+                        MessageTool.SaveEventLog("WMS", C.R("质检结果确认"), new { QCID = qcid, WHGID = whgid }.JsonSerializer(), user, userssid, billId: qcid, wh: CommonMethod.GetWh(taskUnity), isSync: false, isEvent: false);
 
                     });
 

@@ -98,13 +98,13 @@ namespace SCM.WMS7.Service
             var where = CommonMethod.ScreenListWhere<qc_detail>(null, new List<object[]> { new object[] { "QC_STATUS_SC", QcStatus.Complete } });
             if (!string.IsNullOrEmpty(fromlpnid))
             {
-                where = CommonMethod.ScreenListWhere(where, new List<object[]> { new object[] { "LPN_ID", fromlpnid } }, ignorcase: true, addcontains: false);
+                where = CommonMethod.ScreenListWhere(where, new List<object[]> { new object[] { "LPN_ID", fromlpnid } }, IsContains: false);
             }
 
 
             if (!string.IsNullOrEmpty(fromcaseid))
             {
-                where = CommonMethod.ScreenListWhere(where, new List<object[]> { new object[] { "CASE_ID", fromcaseid } }, ignorcase: true, addcontains: false);
+                where = CommonMethod.ScreenListWhere(where, new List<object[]> { new object[] { "CASE_ID", fromcaseid } }, IsContains: false);
             }
             // The filter is compiled and run in memory over the lines already loaded for this
             // check, not as a database query.
@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service
                 // remaining line, so this step needs at least one line left after the pallet and
                 // case filters.
                 skuID = CommonMethod.GetSkuIDBySkuBarcode("QA", qcid, QcList.FirstOrDefault().OWNER_ID, skuid, wh: wh);
-                where = CommonMethod.ScreenListWhere(where, new List<object[]> { new object[] { "SKU_ID", skuID } }, ignorcase: true, addcontains: false);
+                where = CommonMethod.ScreenListWhere(where, new List<object[]> { new object[] { "SKU_ID", skuID } }, IsContains: false);
                 // Lot narrowing only happens when a lot model is supplied and the helper accepts
                 // it; if that yields no lots the call fails instead of confirming unrelated lots.
                 if (skulot != null && CommonMethod.CheckModelIsNull(skulot))

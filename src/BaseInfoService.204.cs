@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service
                 // it stays false.
                 if (samplingContainerModel.STATUS.IsIn(SamplingContainerStatus.复核中.Ordinal().ToString(), SamplingContainerStatus.已复核.Ordinal().ToString()))
                 {
-                    result.SAMPLING_TASK_HAS_DIFF = samplingContainerTaskService.SearchSamplingContainerTaskDiff(CommonMethod.BuildSearchParameters(dataState: 1,
+                    result.SAMPLING_TASK_HAS_DIFF = samplingContainerTaskService.SearchSamplingContainerTaskDiff(CommonMethod.BuildSearchParameters(1,
                         new ConditionItem() { Field = "SAMPLING_TASK_ID", Value = samplingContainerModel.SAMPLING_TASK_ID })).Count() > 0;
                 }
                 #endregion
@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service
                     // The two conditions on SAMPLING_DIFF_REASON share OrGroup "reason": one has
                     // no value and the other is the empty string. The task closes only when this
                     // search finds no rows for the task.
-                    closeTask = samplingContainerTaskService.SearchSamplingContainerTaskDiff(CommonMethod.BuildSearchParameters(dataState: 1,
+                    closeTask = samplingContainerTaskService.SearchSamplingContainerTaskDiff(CommonMethod.BuildSearchParameters(1,
                         new ConditionItem() { Field = "SAMPLING_TASK_ID", Value = samplingContainerTaskId },
                         new ConditionItem() { Field = "SAMPLING_DIFF_REASON", OrGroup = "reason" },
                         new ConditionItem() { Field = "SAMPLING_DIFF_REASON", OrGroup = "reason", Value = "" })).Count() == 0;

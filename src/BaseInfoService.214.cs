@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service
                             // reservation uses the quantity already stored on the replenishment.
                             var loc = _lRespository.GetByID(replenishment.TO_LOC);
                             //1-预留库存量           
-                            CommonMethod.LocValidate(replenishment, "TO_LOC", _uow, loc, true, reservationQty: replenishment.REP_QTY);
+                            CommonMethod.LocValidate(replenishment, "TO_LOC", _uow, loc, true, baseQty: replenishment.REP_QTY);
                         }
                         catch(Exception ex)
                         {

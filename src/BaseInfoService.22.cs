@@ -602,7 +602,7 @@ namespace SCM.WMS7.Service
             var allpackids = packDetailDic.Keys.ToList();
             // The page size is set to the number of ids, so a single query returns every matching
             // pack.
-            var packList = _packservice.GetPackQueryDTOByParam(CommonMethod.BuildSearchParameters(all: allpackids.Count, conditions: new ConditionItem() { Field = "PACK_ID", Method = QueryMethod.IN, Value = allpackids }));
+            var packList = _packservice.GetPackQueryDTOByParam(CommonMethod.BuildSearchParameters(allpackids.Count, new ConditionItem() { Field = "PACK_ID", Method = QueryMethod.IN, Value = allpackids }));
 
             var packids = packList.Select(n => n.PACK_ID).ToList();
             //验证主数据是否存在，输出已经存在的 PACK_ID清单

@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service
                 packAdapt.Register2(packIds);
 
                 // 设置缓存
-                serv.SetCacheData(cachedInfo, packAdapt: packAdapt);
+                serv.SetCacheData(cachedInfo, skuPackService: packAdapt);
 
                 // This batch path marks the service as working on all container details, where the
                 // single-container path below filters detail lines by quantity.
@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service
                     // Containers are looked up by id from the requested list, so an id that was
                     // dropped or not found gives a null parcel to SetData.
                     var container = containers.FirstOrDefault(n => n.SHIPPING_CONTAINER_ID == shippingContainerId);
-                    serv.SetData(shippingContainerId, parcel: container);
+                    serv.SetData(shippingContainerId, order: container);
                     serv.SetContainerDetail(containerDetails.Where(n => n.SHIPPING_CONTAINER_ID == shippingContainerId).ToList());
                     serv.SetContainerStatus(containerStatus.Where(n => n.ORDER_ID == shippingContainerId).ToList());
 
@@ -299,7 +299,7 @@ namespace SCM.WMS7.Service
             packAdapt.Register2(packIds);
 
             // 设置缓存
-            serv.SetCacheData(cachedInfo, packAdapt: packAdapt);
+            serv.SetCacheData(cachedInfo, skuPackService: packAdapt);
             // The udf4 value is set once on the shared service and applies to every container
             // reviewed in this call.
             serv.SetUdf4(udf4);
@@ -334,7 +334,7 @@ namespace SCM.WMS7.Service
                         // 循环处理容器的复核
                         var container = containers.FirstOrDefault(n => n.SHIPPING_CONTAINER_ID == shippingContainerId);
 
-                        serv.SetData(shippingContainerId, parcel: container);
+                        serv.SetData(shippingContainerId, order: container);
 
                         #region [增加过滤复核数量=0的明细]
                         // Detail lines whose container quantity minus reviewed quantity is not

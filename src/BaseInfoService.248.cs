@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service
             }
             var accessUserInfo = UserContext.GetLoginUser();
             var sessionId = UserContext.GetUserSessionID();
-            var validAreaAndLocIds = CommonMethod.GetValidAuthorizationLocs(accessUserInfo, sessionId, config,false, unity,zoneIdList: string.IsNullOrEmpty(zoneid) ? null : zoneid.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList());
+            var validAreaAndLocIds = CommonMethod.GetValidAuthorizationLocs(accessUserInfo, sessionId, config,false, unity, zoneList: string.IsNullOrEmpty(zoneid) ? null : zoneid.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList());
             //主/收货权限,也要加到业务单的权限列表里面
             var loginIdLisenceKeyIDList = CommonMethod.ExecAddAuthAreaOrLocByOrderID("PK", config, unity, null, null, validAreaAndLocIds);
             if (loginIdLisenceKeyIDList != null)
@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service
                 //优先拣货品数量
                 if (isfirstpick == "Y")
                 {
-                    var waveInfos = shippingWaveService.Search(CommonMethod.BuildSearchParameters(9999, ConditionItems: new[]{
+                    var waveInfos = shippingWaveService.Search(CommonMethod.BuildSearchParameters(9999, new[]{
                                 new ConditionItem{
                                     Field="WAVE_ID",
                                     Method= QueryMethod.In,
@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service
                                 },
                             }));
                     var templateIds = waveInfos.Select(s => s.WAVE_TEMPLATE_ID).Distinct().ToList();
-                    var templates = shippingWaveService.GetWaveTemplateList(CommonMethod.BuildSearchParameters(9999, ConditionItems: new[]{
+                    var templates = shippingWaveService.GetWaveTemplateList(CommonMethod.BuildSearchParameters(9999, new[]{
                                 new ConditionItem{
                                     Field="WAVE_TEMPLATE_ID",
                                     Method= QueryMethod.In,

@@ -57,7 +57,7 @@ using SCM.WMS7.DTO.Cartonization.Process;
 
 namespace SCM.WMS7.Service
 {
-    public partial class BaseInfoService : BaseService<IBaseInfoService>, IBaseInfoService, IInternalBaseInfoService
+    public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
         #region 抽象接口实现
 

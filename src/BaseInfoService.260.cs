@@ -172,6 +172,13 @@ namespace SCM.WMS7.Service
         {
             return unity.Resolve<BaseDataServiceEx>().GetQueryModeList<receipt_serial_detail_history, ReceiptSerialDetailHistoryQueryDTO>(queryparameters).ToList();
         }
+        /// <summary>
+        /// 搜索收货明细: the receipt detail rows (v_receipt_detail_list) that match the search.
+        /// </summary>
+        public List<VReceiptDetailListQueryDTO> SearchVReceiptDetail(SearchParameters search)
+        {
+            return unity.Resolve<BaseDataServiceEx>().GetQueryModeList<v_receipt_detail_list, VReceiptDetailListQueryDTO>(search).ToList();
+        }
         public List<ReceiptDetailCancelHistoryQueryDTO> GetReceiptDetailCancelHistoryByQuery(SearchParameters queryparameters)
         {
             return unity.Resolve<BaseDataServiceEx>().GetQueryModeList<receipt_detail_cancel_history, ReceiptDetailCancelHistoryQueryDTO>(queryparameters).ToList();

@@ -38,7 +38,7 @@ namespace SCM.WMS7.Service
             var dic = new Dictionary<SkuQueryDTO, pack_detail>();
             var skuService = unity.Resolve<ISkuService>();
             var sP = unity.Resolve<ISkuPackService>();
-            var skus = skuService.GetSkuQueryByParam(CommonMethod.BuildSearchParameters(conditions: new ConditionItem()
+            var skus = skuService.GetSkuQueryByParam(CommonMethod.BuildSearchParameters(new ConditionItem()
             {
                 Field = $"{nameof(SkuQueryDTO.SKU_ID)}",
                 Value = skuIds,
@@ -292,7 +292,7 @@ namespace SCM.WMS7.Service
             }
             var os = unity.Resolve<ShippingContainerService>();
             //取得相关包裹明细信息
-            var details = os.SearchDetail(CommonMethod.BuildSearchParameters(conditions:
+            var details = os.SearchDetail(CommonMethod.BuildSearchParameters(
                  new[] { new ConditionItem
                      {
                          Field = nameof(ShippingContainerDetailQueryDTO.SHIPPING_CONTAINER_ID),
@@ -376,7 +376,7 @@ namespace SCM.WMS7.Service
                             repo.Update(shippingContainer);
 
                             osService.AddOperationInfoNew(new List<string> { shippingContainer.SHIPPING_CONTAINER_ID }, string.Empty,
-                          "WebApiService_000229", string.Empty, "WebApiService_000251", nameof(shipping_container).ToUpper(), whId: unity.GetWhGid());
+                          "WebApiService_000229", string.Empty, "WebApiService_000251", nameof(shipping_container).ToUpper(), whGid: unity.GetWhGid());
 
                             osService.InsertOperation();
                         }

@@ -167,12 +167,12 @@ namespace SCM.WMS7.Service
 
                     if (body.STATUS > targetstatus)
                     {
-                        _billingService.UpdatePayableStatus(billingidlist, targetstatus, isReStart: false);
+                        _billingService.UpdatePayableStatus(billingidlist, targetstatus, forward: false);
                     }
                     else if (body.STATUS < targetstatus)
                     {
 
-                        _billingService.UpdatePayableStatus(billingidlist, targetstatus, isReStart: true);
+                        _billingService.UpdatePayableStatus(billingidlist, targetstatus, forward: true);
                     }
                     else
                     {
@@ -188,11 +188,11 @@ namespace SCM.WMS7.Service
                     }
                     if (body.STATUS > targetstatus)
                     {
-                        _billingService.UpdateReceivableStatus(billingidlist, targetstatus, isReStart: false);
+                        _billingService.UpdateReceivableStatus(billingidlist, targetstatus, forward: false);
                     }
                     else if (body.STATUS < targetstatus)
                     {
-                        _billingService.UpdateReceivableStatus(billingidlist, targetstatus, isReStart: true);
+                        _billingService.UpdateReceivableStatus(billingidlist, targetstatus, forward: true);
                     }
                     else
                     {

@@ -436,7 +436,7 @@ namespace SCM.WMS7.Service
                 WmsAutoMapper.Mapper.Map(item, tempitem);
                 // ToConvertValue returns the converted object, so the result is reassigned. It
                 // converts nested members up to 5 levels deep.
-                tempitem = tempitem.ToConvertValue<VInvMoveSumSkuListQueryDTO>(deepInAttribute: true, maxDeepIn: 5);
+                tempitem = tempitem.ToConvertValue<VInvMoveSumSkuListQueryDTO>();
                 result.Add(tempitem);
             }
             return result;

@@ -475,7 +475,7 @@ namespace SCM.WMS7.Service
                             // The rule is merged after the put-away changes above, which compared
                             // against the old rule values. This merge uses isProhibitMapField,
                             // unlike the other MapData calls.
-                            skudata = SCM.WMS7.Service.Common.CommonMethod.MapData(sku_rulemodel, skudata, isProhibitMapField: true) as SkuEditDTO;
+                            skudata = SCM.WMS7.Service.Common.CommonMethod.MapData(sku_rulemodel, skudata) as SkuEditDTO;
                             if (importSetting != null)
                             {
                                 skudata = SCM.WMS7.Service.Common.CommonMethod.CheckUpdateData("UPDATE", importSetting, skudata, WmsAutoMapper.Mapper.Map(sku_rulemodel, new SkuEditDTO())) as SkuEditDTO;

@@ -113,7 +113,7 @@ namespace SCM.WMS7.Service
                                 // A fresh copy is taken because the stored row is deleted below;
                                 // the copy gets a new GUID, warehouse and sequence number when it
                                 // is re-inserted.
-                                opExistList.Add(item.MapData(new owner_op_setting_list(), isAddDefaultMapping: false, isNeedValid: false));
+                                opExistList.Add(item.MapData(new owner_op_setting_list()));
                             }
                         }
                     }
@@ -270,7 +270,7 @@ namespace SCM.WMS7.Service
                             var udfModel = udf.FirstOrDefault(f => f.EXECUTE_STEP_CODE == item.EXECUTE_STEP_SC.ToString());
                             if (udfModel != null)
                             {
-                                opExistList.Add(item.MapData(new owner_inv_setting_list(), isAddDefaultMapping: false, isNeedValid: false));
+                                opExistList.Add(item.MapData(new owner_inv_setting_list()));
                             }
                         }
                     }

@@ -492,6 +492,41 @@ namespace SCM.WMS7.Service
         private Dictionary<shipping_pick_detail, decimal> wavePickDatas;
 
         /// <summary>
+        /// 批量换算商品单位ID: each info's UOM_ID becomes the unit id of its pack's detail - the
+        /// detail with that UOM_ID, else the one whose UOM is the given value; a value that matches
+        /// no detail of the pack is left as it is.
+        /// </summary>
+        public void UsingWhUomId(List<PackDetailPrimaryInfo> infos)
+        {
+            var packIds = infos.Select(n => n.PACK_ID).Distinct().ToList();
+            var packDetails = unity.Resolve<CrudRepositoryBase>().GetByQuery<pack_detail>(d => packIds.Contains(d.PACK_ID));
+            foreach (var info in infos)
+            {
+                var detail = packDetails.FirstOrDefault(d => d.PACK_ID == info.PACK_ID && d.UOM_ID == info.UOM_ID)
+                    ?? packDetails.FirstOrDefault(d => d.PACK_ID == info.PACK_ID && d.UOM == info.UOM_ID);
+                if (detail != null)
+                {
+                    info.UOM_ID = detail.UOM_ID;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 按明细、SKU规则、货主规则的顺序取分配规则ID: the line's own rule, else its SKU rule's,
+        /// else its owner's (as OutboundFunction does for order lines).
+        /// </summary>
+        private string GetAllocateRuleId(string allocateRuleId, string ownerId, string skuId)
+        {
+            if (!string.IsNullOrEmpty(allocateRuleId))
+            {
+                return allocateRuleId;
+            }
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var skuRuleId = crud.GetByID<sku_rule>(ownerId, skuId)?.ALLOCATE_RULE_ID;
+            return !string.IsNullOrEmpty(skuRuleId) ? skuRuleId : crud.GetByID<owner>(ownerId)?.ALLOCATE_RULE_ID;
+        }
+
+        /// <summary>
         /// 条码解析序列号: the serial rule of the owner's SKU (the owner's rule when the SKU has
         /// none) parses the scanned barcode into its serial numbers (SERIAL_NO_LIST).
         /// </summary>

@@ -389,12 +389,12 @@ namespace SCM.WMS7.Service
 
         private void SendBillingReceivableMessage(IWmsWorkContext unity, StandardPostEventCode code, billing_receivable receivable)
         {
-            SendMessage(unity, code, AutoMapper.Mapper.Map(receivable, new BillingReceivableEditDTO()), receivable.RECEIVABLE_ID);
+            SendMessage(unity, code, WmsAutoMapper.Mapper.Map(receivable, new BillingReceivableEditDTO()), receivable.RECEIVABLE_ID);
         }
 
         private void SendBillingPayableMessage(IWmsWorkContext unity, StandardPostEventCode code, billing_payable payable)
         {
-            SendMessage(unity, code, AutoMapper.Mapper.Map(payable, new BillingPayableEditDTO()), payable.PAYABLE_ID);
+            SendMessage(unity, code, WmsAutoMapper.Mapper.Map(payable, new BillingPayableEditDTO()), payable.PAYABLE_ID);
         }
 
         /// <summary>

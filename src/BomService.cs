@@ -75,9 +75,9 @@ namespace SCM.WMS7.Service
             this.bomId = bomId;
 
             this.bom = _crud.GetByID<bom>(bomId);
-            // Lines are loaded with tracking on and autoCommit off, so later changes to them are
+            // Lines are loaded with tracking on, so later changes to them are
             // saved only by the caller's commit.
-            this.bomDetails = _crud.GetByQuery<bom_detail>(a => a.BOM_ID == bomId, generateTracking: true, autoCommit: false);
+            this.bomDetails = _crud.GetByQuery<bom_detail>(a => a.BOM_ID == bomId, asNoTracking: false);
         }
         public void Create(BomEditDTO bomDTO)
         {

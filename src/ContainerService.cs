@@ -44,6 +44,16 @@ namespace SCM.WMS7.Service
         /// 容器
         /// </summary>
         public container Order { get;private set; }
+
+        public ContainerService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<WMSCrudRepository>();
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+        }
        
         /// <summary>
         /// 更新状态

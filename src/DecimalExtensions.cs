@@ -104,6 +104,14 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// decimal?转成int, null as 0 (a Sum over decimal? gives decimal?)
+        /// </summary>
+        public static int ToIntNum(this decimal? d)
+        {
+            return (d ?? 0m).ToIntNum();
+        }
+
+        /// <summary>
         /// 转换为唯一值字符串，若无小数部分转换为整数
         /// </summary>
         /// <param name="d"></param>

@@ -691,7 +691,7 @@ namespace SCM.WMS7.Service
             var detailPakModel = _repo.GetByID<disassembly_detail>(info.DISASSEMBLY_ID, info.LINE_ID);
             decimal detailCount = 0;
 
-            var saveInfoModel = AutoMapper.Mapper.Map<WmsEditDisassemblyDetailDto, disassembly_detail>(info);
+            var saveInfoModel = WmsAutoMapper.Mapper.Map<WmsEditDisassemblyDetailDto, disassembly_detail>(info);
             SetModelRowData(detailPakModel, saveInfoModel);
 
             AutoFillModelData(detailPakModel);

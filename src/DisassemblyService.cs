@@ -681,7 +681,7 @@ namespace SCM.WMS7.Service
                 // on those fields merge. Grouping by SKU, for instance, merges two lines of 3 and
                 // 4 into one line of 7.
                 var tmpData = new DisassemblyDetailQueryDTO();
-                tmpData.Extend(demo, columnIds: columnIds);
+                tmpData.Extend(demo, includeFields: columnIds);
                 var key = tmpData.GenerateUniqueKey();
                 if (!tmpDataMap.ContainsKey(key))
                 {

@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service
             IWmsWorkContext workContext = UnityTool.GetUnityContainer();
             WorkContextCoreResloveExtensions.Resolve<UnitOfWork<scmwmsContext>>((IWorkContext)workContext);
             InboundFunction service = WorkContextCoreResloveExtensions.Resolve<InboundFunction>((IWorkContext)workContext);
-            BaseInfoService baseInfoService = WorkContextCoreResloveExtensions.Resolve<BaseInfoService>((IWorkContext)workContext);
+            IBaseInfoService baseInfoService = WorkContextCoreResloveExtensions.Resolve<IBaseInfoService>((IWorkContext)workContext);
             CacheOwnerInfo cacheOwnerInfo = WorkContextCoreResloveExtensions.Resolve<CacheOwnerInfo>((IWorkContext)workContext);
             CrudRepositoryBase crudRepo = WorkContextCoreResloveExtensions.Resolve<CrudRepositoryBase>((IWorkContext)workContext);
             List<object> errorResult = new List<object>();

@@ -183,6 +183,13 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 关闭入库单 (list form): closes each receipt whose id is the first key part, one by one as
+        /// CloseReceipt(receiptid, externalreceiptid) does; the returned messages are joined.
+        /// </summary>
+        public string CloseReceipt(List<object[]> keyValues)
+            => string.Join(";", keyValues.Select(k => CloseReceipt(Convert.ToString(k[0]), null)).Where(m => !string.IsNullOrEmpty(m)));
+
+        /// <summary>
         /// 接口关闭入库单根据入库单号
         /// 2020-06-05
         /// </summary>

@@ -446,7 +446,7 @@ namespace SCM.WMS7.Service
                     //receipt serial
                     if (receivingInfo.SerialList != null && receivingInfo.SerialList.Any())
                     {
-                        var baseInfoService = unity.Resolve<BaseInfoService>();
+                        var baseInfoService = unity.Resolve<IBaseInfoService>();
                         foreach (var serialItem in receivingInfo.SerialList)
                         {
                             SerialNOQueryDTO serialNoInfo = null;

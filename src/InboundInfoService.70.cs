@@ -2,7 +2,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.JsonEx;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using Quantum.Framework.WebApp;

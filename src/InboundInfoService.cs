@@ -383,7 +383,7 @@ namespace SCM.WMS7.Service
         /// Saves imported serials (ImportInvSerialDTO rows) as inv_serial records of the session's
         /// warehouse and commits; a row that fails is returned as [row, message] and not saved.
         /// </summary>
-        private List<object> SaveInvSerial(List<object> objectList)
+        public List<object> SaveInvSerial(List<object> objectList)
         {
             var unity = UnityTool.GetUnityContainer();
             var crud = unity.Resolve<CrudRepositoryBase>();
@@ -421,6 +421,40 @@ namespace SCM.WMS7.Service
                 {
                     throw new BusinessException(string.Format(C.R("Outbound_001093"), sku.SKU_ID, mutexSkuId));
                 }
+            }
+        }
+
+        /// <summary>
+        /// 生成上架任务: putaway tasks for the receipt's given putaway lines by the putaway strategy
+        /// (InboundFunction.GeneratePutawayTask), saved at once; each generated task's target
+        /// location goes to the suggest-location process set by SetPutawayDetailSuggestLocProcess,
+        /// when one is set. Lines that get no task are reported in a BusinessException.
+        /// </summary>
+        public void CreateTasks(IWmsWorkContext unity, string receiptId, List<putaway_detail> details)
+        {
+            var putawayTaskInfo = new PutawayTaskInfo
+            {
+                UnityContainer = unity,
+                WH = CommonMethod.GetWh(unity),
+                PutawayDetailList = details,
+                GenerateType = "putaway_task_detail",
+                IsGenerateTask = true,
+                Receipt_Id = receiptId,
+                PutawayTaskList = new List<putaway_task_detail>()
+            };
+            var results = unity.Resolve<InboundFunction>().GeneratePutawayTask(putawayTaskInfo);
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+            foreach (var task in putawayTaskInfo.PutawayTaskList)
+            {
+                var detail = details.FirstOrDefault(d => d.RECEIPT_ID == task.RECEIPT_ID && d.LINE_ID == task.PT_LINE_ID);
+                if (detail != null)
+                {
+                    putawayDetailSuggestLocProcess?.Exceute(detail, task.TO_LOC);
+                }
+            }
+            if (results.Any(n => n.IS_OK == "N"))
+            {
+                throw new BusinessException(string.Join(";", results.Where(n => n.IS_OK == "N").Select(n => n.ERROR_MSG)));
             }
         }
 

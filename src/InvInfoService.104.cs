@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service
 
                 // Each work item's output is cast back to its per-line result list.
                 result = MultiTaskFactory.GetResult(
-                    CommonMethod.ThreadExecLimit(tasklist, true), (o, i) =>
+                    CommonMethod.ThreadExecLimit<inv_otransfer_detail>(tasklist, true), (o, i) =>
                     {
                         return o as List<DTO.Other.SyncResult>;
                     });
@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service
                 }
 
                 result = MultiTaskFactory.GetResult(
-                    CommonMethod.ThreadExecLimit(tasklist, true), (o, i) =>
+                    CommonMethod.ThreadExecLimit<inv_otransfer_detail>(tasklist, true), (o, i) =>
                     {
                         return o as List<DTO.Other.SyncResult>;
                     });

@@ -329,6 +329,24 @@ namespace SCM.WMS7.Service
 
 		#region 库存序列号维护
 
+		/// <summary>
+		/// A serial number may be used once per owner and SKU: another serial record with the same
+		/// number that is not shipped yet blocks it (as InvSerialService.CheckInvSerialUnique).
+		/// </summary>
+		private void CheckInvSerialUnique(InvSerialEditDTO invSerialDTO)
+		{
+			var serialGuid = invSerialDTO.SERIAL_GUID ?? string.Empty;
+			if (_repo.GetQueryableByQuery<inv_serial>(n => n.SERIAL_NO == invSerialDTO.SERIAL_NO && n.OWNER_ID == invSerialDTO.OWNER_ID && n.SKU_ID == invSerialDTO.SKU_ID
+				&& n.SERIAL_GUID != serialGuid && n.SERIAL_STATUS != InvSerialStatus.Shipped).Any())
+			{
+				throw new BusinessException(string.Format(C.R("InvSerialService_Check5"), invSerialDTO.SERIAL_NO));
+			}
+		}
+
+		/// <summary>New serials are kept only for SKUs under serial control (sku_rule IS_SERIAL "Y").</summary>
+		private bool checkSaveInvSerial(string ownerId, string skuId)
+			=> _repo.GetByID<sku_rule>(ownerId, skuId)?.IS_SERIAL == "Y";
+
 		public void SaveInvSerial(InvSerialEditDTO invSerialDTO, UnitOfWork<scmwmsContext> _unitofWork = null)
 		{
 			var user = UserContext.GetLoginUser();

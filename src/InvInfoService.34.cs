@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service
             {
                 throw new BusinessException("InvAdjInvCountService_00020".GetI18nValue());
             }
-            _taskControlServ.CancelTaskData(deleteDetails.ToArray(), isCommit: false, isSendRabbit: true);
+            _taskControlServ.CancelTaskData(deleteDetails.ToArray(), false, true);
             _operationLogProcessor.Log(new OperationInfo() { BussnessId = countId, OperationModule = OperationModule.COUNT, Operation = Operation.DeleteDetail, IsCommit = false });
             // Held stock is released for the requested line ids, using the rule and sheet. This
             // happens before the lines are removed from the unit of work.

@@ -144,15 +144,15 @@ namespace SCM.WMS7.Service
             DTO_LOGIN_USER_INFO loginUserInfo = UserContext.GetLoginUser();
             //日志
             MessageTool.SaveEventLog(
-                 projectName: "WMS",
-                 content: "盘点提交完成",
-                 contextInfo: Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(new { countId = countId, warehouseID = whconfig.WH_GID }),
-                 loginUserInfo: loginUserInfo,
-                 sessionID: UserContext.GetUserSessionID(),
-                 tenantID: loginUserInfo?.TTID,
-                 exStringFilter: string.Empty,
-                 exIndexFilter: whconfig.WH_GID + "|" + countId,
-                 exBigStringFilter: countId
+                 sysId: "WMS",
+                 eventCode: "盘点提交完成",
+                 serializeString: Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(new { countId = countId, warehouseID = whconfig.WH_GID }),
+                 loginUser: loginUserInfo,
+                 userssid: UserContext.GetUserSessionID(),
+                 ttId: loginUserInfo?.TTID,
+                 createBy: string.Empty,
+                 group: whconfig.WH_GID + "|" + countId,
+                 billId: countId
                 );
             //完成
 

@@ -13,6 +13,13 @@ namespace SCM.WMS7.Service
 {
     public partial class InvInfoService : BaseService, SCM.WMS7.Service.IService.IOutboundInfoService
     {
+        /// <summary>盘点单: the count with the id (null when there is none).</summary>
+        private Model.Models.inv_count GetInvCount(string invCountId)
+            => _repo.GetByID<Model.Models.inv_count>(invCountId);
+
+        /// <summary>盘点明细: the count's lines of the detail type (FST/REC), only the given line ids when they are given.</summary>
+        private List<Model.Models.inv_count_detail> GetInvCountDetail(string invCountId, string type, List<decimal> lineIds = null)
+            => _repo.GetByQuery<Model.Models.inv_count_detail>(n => n.INVCOUNT_ID == invCountId && n.INVCOUNT_DETAIL_TYPE == type && (lineIds == null || lineIds.Contains(n.LINE_ID)));
         /// <summary>
         /// 执行盘点
         /// </summary>

@@ -384,8 +384,8 @@ namespace SCM.WMS7.Service
             var whId = CommonMethod.GetWhGid(unity);
 
             MessageTool.SaveEventLog("WMS", "移动单分配", JsonConvert.JsonSerializer(new { moveId, whId }, false), login, useSession,
-                        whId: whId,strDocCode:moveId,
-                        whCode: CommonMethod.GetWh(unity));
+                        billId: moveId,
+                        wh: CommonMethod.GetWh(unity));
         }
 
         /// <summary>
@@ -399,8 +399,7 @@ namespace SCM.WMS7.Service
 
             MessageTool.SaveEventLogs("WMS", "移动单分配", 
                 moveIds.Select(moveId => new Tuple<string, string>(JsonConvert.JsonSerializer(new { moveId, whId }, false), moveId)).ToList(),login, useSession,
-                        whId: whId,
-                        whCode: CommonMethod.GetWh(unity));
+                        whModel: CommonMethod.GetWh(unity));
         }
 
         /// <summary>
@@ -430,8 +429,8 @@ namespace SCM.WMS7.Service
             var useSession = Utility.GetUserSessionID();
             var whId = CommonMethod.GetWhGid(unity);
             MessageTool.SaveEventLog("WMS", "移动取消分配", JsonConvert.JsonSerializer(new { moveId, guid, whId }, false), login, useSession,
-                        strDocCode: moveId,
-                        whCode: CommonMethod.GetWh(unity));
+                        billId: moveId,
+                        wh: CommonMethod.GetWh(unity));
         }
     }
 

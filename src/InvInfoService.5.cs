@@ -292,11 +292,11 @@ namespace SCM.WMS7.Service
                         if (reptemplate.REPLENISHMENT_MODE == ReplenishmentMode.STD && CacheSysSetting.IsSettingSwitchOn(unity, "SYS-10201"))
                         {
                             //整箱补整箱才运作
-                            rds = ExecSTDReplenishmentLimitRepMax(query, reptemplate, logentity.TRANSACTION_ID, logdetail, logentity, unity, uof, false, isreset: true, orderLog: execService);
+                            rds = ExecSTDReplenishmentLimitRepMax(query, reptemplate, logentity.TRANSACTION_ID, logdetail, logentity, unity, uof, false, exec: execService);
                         }
                         else
                         {
-                            rds = ReplenishmentDisposeInv(query, reptemplate, logentity.TRANSACTION_ID, logdetail, logentity, unity, uof, false, isreset: true, orderLog: execService, oglog: orderLog);
+                            rds = ReplenishmentDisposeInv(query, reptemplate, logentity.TRANSACTION_ID, logdetail, logentity, unity, uof, false, exec: execService, orderLog: orderLog);
                         }
 
                         // REP_GEN_ORDER_COUNT is the number of results returned by the generation

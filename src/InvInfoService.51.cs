@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service
                 // different lines of one move can be cancelled by separate calls at the same time.
                 foreach (var key in listKey)
                 {
-                    interFuncLock.Init(moveid, keyword2: null, lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes,maxWaitTime:null,keyword3: key);
+                    interFuncLock.Init(moveid, null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes, null, key);
                     interFuncLock.Lock();
                 }
 
@@ -276,6 +276,17 @@ namespace SCM.WMS7.Service
         #endregion
 
         /// <summary>
+        /// The comma-separated pick line GUIDs (inv_move_pick_detail) grouped by their move order:
+        /// move id => its GUIDs, comma-separated again.
+        /// </summary>
+        private Dictionary<string, string> GetGroupDetailsByGuids(string guids)
+        {
+            var guidList = guids.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+            return _repo.GetByQuery<inv_move_pick_detail>(n => guidList.Contains(n.GUID))
+                .GroupBy(n => n.MOVE_ID).ToDictionary(g => g.Key, g => string.Join(",", g.Select(n => n.GUID)));
+        }
+
+        /// <summary>
         /// Groups the GUIDs by move and cancels each move in turn through CancelDetailAllocate.
         /// Each call takes its own move lock and deletes tasks. An empty input returns an empty
         /// list.
@@ -304,7 +315,7 @@ namespace SCM.WMS7.Service
             InvFunction invFun = wmsWorkContext.Resolve<InvFunction>();
             UnitOfWork<scmwmsContext> unitOfWork = wmsWorkContext.Resolve<UnitOfWork<scmwmsContext>>();
 
-            using (var interFuncLock = QuantumLockManagerProxy.GetQuantumLockManager(lockType: "MoveProcessing",
+            using (var interFuncLock = QuantumLockManagerProxy.GetQuantumLockManager(operation: "MoveProcessing",
                             lockCondition: QuantumLockManagerProxy.LockCondition.NoWait))
             {
 
@@ -317,7 +328,7 @@ namespace SCM.WMS7.Service
 
                 // Only the move id is locked here, with no line keyword, so confirm and the
                 // per-line cancels of the same move use the same MoveProcessing lock type.
-                interFuncLock.Init(moveid, keyword2: null, lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                interFuncLock.Init(moveid, null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
                 interFuncLock.Lock();
 
                 try

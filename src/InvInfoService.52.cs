@@ -248,7 +248,7 @@ namespace SCM.WMS7.Service
                     // entry. Each guid takes its own lock under the same move id.
                     cacheMg.Set(new string[] { "MoveProcessingDescr", moveid }, C.R("MOVE") + C.R("确认"), lockManager.ExpireSecondTime);
 
-                    lockManager.Init(moveid, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, null, m);
+                    lockManager.Init(moveid, null, QuantumLockManagerProxy.LockCondition.RetyThreeTimes, null, m);
                     lockManager.Lock();
                 }
 

@@ -233,7 +233,7 @@ namespace SCM.WMS7.Service
                 IxnorenMoveStockupOccupancyCheck(unity, inventories);
                 // Stock already locked for stockup is taken off USABLE_QTY. Records left with
                 // nothing usable are then dropped, and the shortage check uses what remains.
-                unity.Resolve<InvFunction>().ProcessStockupVinventory<InvQueryDTO>(inventories, tempdeatil.ownerid, ProcessStockupFunctionEnum.LockStockup.ToString(), unity, propertyName_ProcessStockupQty_InTempEntity: "USABLE_QTY", skuId: tempdeatil.skuid);
+                unity.Resolve<InvFunction>().ProcessStockupVinventory<InvQueryDTO>(inventories, tempdeatil.ownerid, ProcessStockupFunctionEnum.LockStockup.ToString(), unity, processFieldId: "USABLE_QTY", skuId: tempdeatil.skuid);
                 inventories = inventories.Where(n => n.USABLE_QTY > 0).ToList();
                 var inv_Qty = inventories.Sum(q => q.USABLE_QTY);
                 // The total is added before the shortage check. A failing line breaks out anyway,

@@ -237,7 +237,7 @@ namespace SCM.WMS7.Service
                             // The unit of work is saved before the explicit transaction is
                             // committed, so both the updates and the commit belong to the same
                             // transaction.
-                            uow.Commit(isEffected: true);
+                            uow.Commit(true);
                             serialTran.Commit();
                             // The event log runs as a separate task after the commit, so a logging
                             // failure does not undo the update.
@@ -435,8 +435,8 @@ namespace SCM.WMS7.Service
                 if (IsOnlyCreateOrder == ConstantParm.Y)
                 {
                     //移动确认
-                    SaveInvMoveComfirm(invmovedto, unity, uowObj, InvMoveActionCode.Create, isfine: true);
-                    SaveInvMoveComplated(listmovedetaildto, unity, uowObj, IsOnlyCreateOrder, isNeedMes: ConstantParm.N);
+                    SaveInvMoveComfirm(invmovedto, unity, uowObj, InvMoveActionCode.Create);
+                    SaveInvMoveComplated(listmovedetaildto, unity, uowObj, IsOnlyCreateOrder, IsSaveSerial: ConstantParm.N);
 
                     ScopedTask.Run(taskUnity =>
                     {
@@ -446,8 +446,8 @@ namespace SCM.WMS7.Service
                 else
                 {
                     invmovedto.TOTAL_CONFIRM_QTY = listmovedetaildto.Sum(s => s.MOVE_CONFIRM_QTY);
-                    SaveInvMoveComfirm(invmovedto, unity, uowObj, InvMoveStatus.Confirmed, isfine: true);
-                    SaveInvMoveComplated(listmovedetaildto, unity, uowObj, needExecute: ConstantParm.N, isNeedMes: ConstantParm.N);
+                    SaveInvMoveComfirm(invmovedto, unity, uowObj, InvMoveStatus.Confirmed);
+                    SaveInvMoveComplated(listmovedetaildto, unity, uowObj, IsOnlyCreateOrder: ConstantParm.N, IsSaveSerial: ConstantParm.N);
                     // Confirm mode relocates every serial found by the query. Target fields left
                     // empty keep the serial's current value.
                     foreach (var serial in serials)
@@ -476,7 +476,7 @@ namespace SCM.WMS7.Service
                 rt.IS_OK = ConstantParm.Y;
                 // The unit of work is saved before the transaction commits. IS_OK is set to Y
                 // earlier, but the catch resets it to N if the save or commit fails.
-                uowObj.Commit(isEffected: true);
+                uowObj.Commit(true);
                 tran.Commit();
                 rt.ERROR_MSG = Quantum.FrameWorkCore.WebUI.C.R("InvInfoService_000421");
             }

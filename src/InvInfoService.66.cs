@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service
                         transferItem.Extend(item, "TO_", false, "TO_");
                         // The request's own UDF and remark fields are not copied onto the
                         // generated lines.
-                        transferItem.Extend(item, exclude: new List<string> {
+                        transferItem.ExtendEX(item, new List<string> {
                                     "TRD_UDF1",
                                     "TRD_UDF2",
                                     "TRD_UDF3",
@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service
                     // Unlike the stock-based path, this Extend call uses only the "TO_" prefix,
                     // without the extra arguments.
                     transferItem.Extend(item, "TO_");
-                    transferItem.Extend(item, exclude: new List<string> {
+                    transferItem.ExtendEX(item, new List<string> {
                                     "TRD_UDF1",
                                     "TRD_UDF2",
                                     "TRD_UDF3",

@@ -239,7 +239,7 @@ namespace SCM.WMS7.Service
                 }
 
                 // With isOms false, holds whose CREATE_MODE is FromOms fail per line.
-                returnlist.AddRange(SaveExecuteUnHold(invholdlist, isOms: false));
+                returnlist.AddRange(SaveExecuteUnHold(invholdlist, IsOms: false));
                 //发送消息
                 CommonMethod.SendInvChangeMessage(invholdlist.Select(d => d.SKU_ID).Distinct().ToList(), "InvCancelHold", invholdlist.Select(d => (object)d).ToList());
             }
@@ -281,7 +281,7 @@ namespace SCM.WMS7.Service
                 // The release reason travels in the DTO's HOLD_REASON fields.
                 invholdlist.HOLD_REASON_DESCR = unHold_Reason_Descr;
                 invholdlist.HOLD_REASON_SC = Unhold_Reason_SCText;
-                returnlist.AddRange(SaveExecuteUnHold(new List<InvHoldEditDTO>() { invholdlist }, isOms: false));
+                returnlist.AddRange(SaveExecuteUnHold(new List<InvHoldEditDTO>() { invholdlist }, IsOms: false));
             }
             catch (Exception ex)
             {

@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service
             replenishment.TO_LPN_ID = oldReplenishment.TO_LPN_ID;
             replenishment.EXECUTE_BY = null;
             replenishment.EXECUTE_DATE = null;
-            AutoFillModelData(replenishment, isNew: true);
+            AutoFillModelData(replenishment);
             return replenishment;
         }
 
@@ -274,7 +274,7 @@ namespace SCM.WMS7.Service
                         }
                     }, true, "LOT", "LOC", "LPN_ID", "CASE_ID");
                    
-                    var invents = repo.GetByPage<vinventory>(searchparam, orderclause: "").ToList();
+                    var invents = repo.GetByPage<vinventory>(searchparam, sqlWhere: "").ToList();
                     // Allocation draws at most the remaining need of this one order line from that
                     // inventory.
                     var pickList = allocationProcessor.GenerateShippingPickDetails(new List<shipping_order_detail>() { od }, invents, unallocateQty, false);

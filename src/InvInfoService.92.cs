@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service
 
             // Limits the result to the imported locations, so only locations named in the file
             // come back.
-            locSb.AppendFormat(" AND LOCATION.LOC IN ('{0}')", locIds.Select(x => EscapeInvCountSqlValue(x)).ToList().Plain(_plainType: "','"));
+            locSb.AppendFormat(" AND LOCATION.LOC IN ('{0}')", locIds.Select(x => EscapeInvCountSqlValue(x)).ToList().Plain(null, "','"));
 
             locSql += locSb.ToString();
 
@@ -240,7 +240,7 @@ namespace SCM.WMS7.Service
             }
 
             // Limits the result to the imported product codes.
-            skuSb.AppendFormat(" AND SKU.SKU_ID IN ('{0}')", skuIds.Select(x => EscapeInvCountSqlValue(x)).ToList().Plain(_plainType: "','"));
+            skuSb.AppendFormat(" AND SKU.SKU_ID IN ('{0}')", skuIds.Select(x => EscapeInvCountSqlValue(x)).ToList().Plain(null, "','"));
 
             skuSql += skuSb.ToString();
 

@@ -109,7 +109,7 @@ namespace SCM.WMS7.Service
                     }
                     AutoFillModelData(inbound, true);
                     inbound.ConvertNULL(true);
-                    _ = crudInvModelRepository.Update(inbound);
+                    crudInvModelRepository.Update(inbound);
 
                     ScopedTask.Run(taskUnity => {
                         MessageTool.SaveEventLog(
@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service
                     // This must come after AutoFillModelData, because MOVE_DATE copies the
                     // CREATED_DATE that call fills in.
                     inbound.MOVE_DATE = inbound.CREATED_DATE;
-                    _ = crudInvModelRepository.Insert(inbound);
+                    crudInvModelRepository.Insert(inbound);
 
                     ScopedTask.Run(taskUnity => {
                         MessageTool.SaveEventLog(
@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service
                 #region 删除原有日志
                 // Old status rows for this order are deleted first so that the timeline below is
                 // rebuilt from scratch on every save and edits never duplicate steps.
-                _ = crudInvModelStatusRepository.Delete(d => d.ORDER_ID == InvModelDto.MOVE_ID);
+                crudInvModelStatusRepository.Delete(d => d.ORDER_ID == InvModelDto.MOVE_ID);
                 #endregion
 
                 #region 创建时间日志
@@ -216,7 +216,7 @@ namespace SCM.WMS7.Service
 
                         }
                         AutoFillModelData(status, true);
-                        _ = crudInvModelStatusRepository.Insert(status);
+                        crudInvModelStatusRepository.Insert(status);
                         orderNum += 10;
                     }
                 }
@@ -278,7 +278,7 @@ namespace SCM.WMS7.Service
             inbound.MOVE_DATE = inbound.CREATED_DATE;
             // This path always inserts and never looks for an existing order with the same
             // MOVE_ID.
-            _ = CrudRepo.Insert(inbound);
+            CrudRepo.Insert(inbound);
 
             var user = UserContext.GetLoginUser();
 
@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service
                     }
                     orderNum += 10;
                     AutoFillModelData(status, true);
-                    _ = CrudRepo.Insert(status);
+                    CrudRepo.Insert(status);
                 }
 
             }

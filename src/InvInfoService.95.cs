@@ -235,7 +235,7 @@ namespace SCM.WMS7.Service
         {
             // Only successful results count. For example (M1,"1",Y), (M1,"2",Y), (M2,"3",N) give
             // {M1:[1,2]}. DATA_LINE_ID must be numeric text.
-            return res.Where(x => x.IS_OK == "Y").GroupBy(x => x.DATA_ID).ToDictionary(x => x.Key, x => x.Select(n => n.DATA_LINE_ID.ToDecimal()).ToList());
+            return res.Where(x => x.IS_OK == "Y").GroupBy(x => (string)x.DATA_ID).ToDictionary(x => x.Key, x => x.Select(n => n.DATA_LINE_ID.ToDecimal()).ToList());
         }
 
         /// <summary>

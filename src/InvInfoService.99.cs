@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service
                 }
                 // Each result from TransferSaveAllocate becomes one entry tagged with its line id.
                 // It is marked "N" whenever its error message is non-empty.
-                resultStrings = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<inv_transfer_detail>(inBounds, true, 0), (q, x) => TransferSaveAllocate(q, wh).Select(s => new SyncResult()
+                resultStrings = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<inv_transfer_detail>(inBounds, true, 0), (q, x) => TransferSaveAllocate(q, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh).Select(s => new SyncResult()
                 {
                     WH_ID = "",
                     DATA_ID = transferid,

@@ -1036,8 +1036,8 @@ namespace SCM.WMS7.Service
                         .ToDictionary(n => n.SHIPPING_ORDER_ID, n => n.SEQ_NO.GetValueOrDefault());
                 // The lots already allocated to these lines are loaded, so allocation accounts for
                 // them.
-                shippingRelatedData.InitData(AlreadyAllocateInvs: _crud.GetByQuery<shipping_detail_lot>(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
-                    OldPickOrderIdGroupMaxSeqNos: oldPickOrderIdGroupMaxSeqNos);
+                shippingRelatedData.InitData(detailLots: _crud.GetByQuery<shipping_detail_lot>(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
+                    pickMaxSeqNoMap: oldPickOrderIdGroupMaxSeqNos);
             }
 
             var allocationProcessor = _unity.Resolve<AllocationProcessor>();

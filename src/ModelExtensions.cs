@@ -43,9 +43,9 @@ namespace SCM.WMS7.Service
         /// <param name="obj"></param>
         /// <param name="msg"></param>
         /// <exception cref="BusinessException"></exception>
-        public static void CheckExists<T>(this T obj, Tips tipsEnum = Tips.无, string msg = "")
+        public static T CheckExists<T>(this T obj, Tips tipsEnum = Tips.无, string msg = "")
         {
-            // Does nothing when the object exists. A null object always throws.
+            // Returns the object when it exists. A null object always throws.
             if (obj == null)
             {
                 // An explicit msg takes precedence over the tips enum.
@@ -61,6 +61,7 @@ namespace SCM.WMS7.Service
                 // The message is the localized tip followed by the localized "NO_DATA".
                 throw new BusinessException($"{tips},{C.R("NO_DATA")}");
             }
+            return obj;
         }
     }
 }

@@ -2614,7 +2614,6 @@ namespace Quantum.FrameWorkCore.Utility.ExpressionBuilder { }
 namespace Quantum.FrameWorkCore.Utility.ExpressionUtil { }
 namespace Quantum.FrameWorkCore.Utility.Expressions { }
 namespace Quantum.FrameWorkCore.Utility.Extension { }
-namespace Quantum.FrameWorkCore.Utility.Extensions { }
 namespace Quantum.FrameWorkCore.Utility.FileSyncMethod { }
 namespace Quantum.FrameWorkCore.Utility.Files { }
 namespace Quantum.FrameWorkCore.Utility.Grind { }

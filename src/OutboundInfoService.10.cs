@@ -71,6 +71,48 @@ namespace SCM.WMS7.Service
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
         /// <summary>
+        /// The SKUs of the shipped lines that are serial-controlled: sku_rule IS_SERIAL "Y" for the
+        /// line's SKU owner (its owner when that is empty).
+        /// </summary>
+        private List<string> GetIsSerialSku(IWmsWorkContext unity, List<shipping_detail_history> details)
+        {
+            Func<shipping_detail_history, string> ownerOf = d => string.IsNullOrEmpty(d.SKU_OWNER_ID) ? d.OWNER_ID : d.SKU_OWNER_ID;
+            var skuIds = details.Select(d => d.SKU_ID).Distinct().ToList();
+            var ownerIds = details.Select(ownerOf).Distinct().ToList();
+            var serialRules = unity.Resolve<CrudRepositoryBase>().GetByQuery<sku_rule>(r => r.IS_SERIAL == "Y" && skuIds.Contains(r.SKU_ID) && ownerIds.Contains(r.OWNER_ID));
+            return details.Where(d => serialRules.Any(r => r.SKU_ID == d.SKU_ID && r.OWNER_ID == ownerOf(d))).Select(d => d.SKU_ID).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// 出库单: the order with its trade partner, transport and udf fields as an edit DTO, as
+        /// ShippingPackingService reads it; an unknown id gives an empty DTO.
+        /// </summary>
+        public ShippingOrderEditDTO GetShippingOrder(string shippingorderid)
+        {
+            var result = new ShippingOrderEditDTO();
+            var order = _repo.GetByID<shipping_order>(shippingorderid);
+            if (order != null)
+            {
+                WmsAutoMapper.Mapper.Map(order, result);
+            }
+            var tradePartner = _repo.GetByID<shipping_trade_partner>(shippingorderid);
+            if (tradePartner != null)
+            {
+                WmsAutoMapper.Mapper.Map(tradePartner, result);
+            }
+            var transport = _repo.GetByID<shipping_transport>(shippingorderid);
+            if (transport != null)
+            {
+                WmsAutoMapper.Mapper.Map(transport, result);
+            }
+            var udf = _repo.GetByID<shipping_udf>(shippingorderid);
+            if (udf != null)
+            {
+                WmsAutoMapper.Mapper.Map(udf, result);
+            }
+            return result;
+        }
+        /// <summary>
         /// 生成入库订单
         /// </summary>
         /// <param name="id">出库单ID</param>

@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service
                     detail.UOM_ID = findPackDetail.UOM_ID;
                     // This stamps audit and extension fields on the detail before the update is
                     // queued.
-                    detail.AutoFillModelData(container, autoUpdateId: true, autoUpdateExtend: true);
+                    detail.AutoFillModelData(container);
                     repository.Update(detail);
                 }
                 unitWork.Commit();

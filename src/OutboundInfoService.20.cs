@@ -268,7 +268,7 @@ namespace SCM.WMS7.Service
                             //多线程分配
                             result = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_order_detail>(argObjecs, true), (arg, index) =>
                             {
-                                return SaveAllocateInfo(arg);
+                                return SaveAllocateInfo(arg, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh);
                             });
                         }
                         else

@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service
 
                     // Each SKU group is one parameter to SaveCancelAllocate, run in parallel with
                     // the same wh, and the per-item results become the returned list.
-                    retsyncresult = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(ParamUwows, true, 0), (param, index) => SaveCancelAllocate(param, index, wh), null);
+                    retsyncresult = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(ParamUwows, true, 0), (param, index) => SaveCancelAllocate(param, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh), null);
 
                     #endregion
 

@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service
                     return result;
                 }
                 //重新计算订单明细是否为完全分配
-                string strMsg = outboundFunction.UpdateOrderStatus(string.Join(",", validOrderIds), OrderOptionStep.Allocate, res: result, wh: wh);
+                string strMsg = outboundFunction.UpdateOrderStatus(string.Join(",", validOrderIds), OrderOptionStep.Allocate, false, result, wh);
                 if (!string.IsNullOrEmpty(strMsg))
                 {
                     result.Add(new SyncResult { WH_ID = "", DATA_ID = shippingOrderIds, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = C.R("VAS_000273") + "," + C.R("VAS_000274") + ":" + strMsg });
@@ -229,7 +229,7 @@ namespace SCM.WMS7.Service
                     "SHIPPING_ORDER");
 
                 //重新计算订单明细是否为完全分配
-                string strMsg = outboundFunction.UpdateOrderStatus(shippingorderid, OrderOptionStep.Allocate, res: result, wh: wh);
+                string strMsg = outboundFunction.UpdateOrderStatus(shippingorderid, OrderOptionStep.Allocate, false, result, wh);
                 // A non-empty message from the recalculation is appended as an extra failure. The
                 // per-pick results stay as they are.
                 if (!string.IsNullOrEmpty(strMsg))

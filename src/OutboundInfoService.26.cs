@@ -79,7 +79,7 @@ namespace SCM.WMS7.Service
                         var outboundFunction = unity.Resolve<Outbound.OutboundFunction>();
                         var uow = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
                         var uowWrap = unity.Resolve<Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
-                        var waveService = unity.Resolve<PickTask.WavePickTaskService>();
+                        var waveService = unity.Resolve<WavePickTaskService>();
                         var repository = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
                         var trans = uow.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
                         try

@@ -65,7 +65,7 @@ namespace SCM.WMS7.Service
             // are read.
             string errMsg = string.Empty;
             var loginUser = UserContext.GetLoginUser();
-            int userssid = UserContext.GetUserSessionID();
+            string userssid = UserContext.GetUserSessionID();
             IWmsWorkContext unity = unity2 ?? UnityTool.GetUnityContainer();
 
             //实例化

@@ -399,7 +399,7 @@ namespace SCM.WMS7.Service
 
 
                     //检查数据编码的方式转换
-                    CommonMethod.ConvertNULL<ShippingOrderEditDTO>(item1, isExtend:true);
+                    CommonMethod.ConvertNULL<ShippingOrderEditDTO>(item1, isInputLpnCase: true);
 
                     #region  检查参考单号是否重复
                     // The lock uses NoWait, so a key already held by another save fails at once
@@ -713,7 +713,7 @@ namespace SCM.WMS7.Service
                             sor = new shipping_order();
                             WmsAutoMapper.Mapper.Map(item1, sor);
                             this.AutoFillModelData<shipping_order>(sor);
-                            CommonMethod.ConvertNULL<shipping_order>(sor,isExtend:true);
+                            CommonMethod.ConvertNULL<shipping_order>(sor, isInputLpnCase: true);
 
                             itt1 = new shipping_transport();
                             WmsAutoMapper.Mapper.Map(item1, itt1);

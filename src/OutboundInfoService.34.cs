@@ -101,7 +101,7 @@ namespace SCM.WMS7.Service
                     keyValues.RemoveAt(i);
                     continue;
                 }
-                MessageTool.SaveBeginEventLog("WMS", C.R("出库单删除"), CommonMethod.MapData(order, new ShippingOrderEditDTO()).ToJson(false, false), iLoginUser, userSessionID, null, null, null, null);
+                MessageTool.SaveBeginEventLog("WMS", C.R("出库单删除"), CommonMethod.MapData(order, new ShippingOrderEditDTO()).ToJson(false), iLoginUser, userSessionID, null, null, null, null);
                 // Unless notManualDelete is set, only orders entered manually or imported may be
                 // deleted. The Equals call throws if ORDER_FROM_SC is null.
                 if (!notManualDelete && !order.ORDER_FROM_SC.Equals("FromManual") && !order.ORDER_FROM_SC.Equals("FromImport"))
@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service
 
                 // The operation log and event log are written before the order rows are deleted.
                 outboundCommon.ShippingOrderOperationNew(order.SHIPPING_ORDER_ID, string.Empty, "ReviewService_000002", string.Empty, "OutboundInfoService_000065", unity, unitofWork);
-                MessageTool.SaveEventLogToWms("WMS", C.R("出库单删除"), CommonMethod.MapData(order, new ShippingOrderEditDTO()).ToJson(false, false), iLoginUser, unity, null, null, null, order.SHIPPING_ORDER_ID);
+                MessageTool.SaveEventLogToWms("WMS", C.R("出库单删除"), CommonMethod.MapData(order, new ShippingOrderEditDTO()).ToJson(false), iLoginUser, unity, null, null, null, order.SHIPPING_ORDER_ID);
 
                 // Wave membership is collected here, and wave rows are released only after all the
                 // deletions.

@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service
                 // Each SKU group is saved by SavePickInfo in parallel under the thread limit; the
                 // merged results feed the status update and the final message.
                 sr = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<shipping_pick_detail>(objList),
-                    (s, i) => SavePickInfo((List<shipping_pick_detail>) s, wh));
+                    (s, i) => SavePickInfo((List<shipping_pick_detail>) s, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh));
 
                 #region 拣货成功,过账
 

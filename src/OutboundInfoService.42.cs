@@ -240,7 +240,7 @@ namespace SCM.WMS7.Service
                             var unBoxStautes = new List<int> { ShippingContainerStatus.New };
                             // When this setting is "Y" after trimming, containers already partly
                             // picked or picked can also be unpacked, not only new ones.
-                            var owner_pick = CacheMethod.GetSetting("SYS-Tbrarito-10002", context: context);
+                            var owner_pick = CacheMethod.GetSetting("SYS-Tbrarito-10002", unity: context);
                             if (owner_pick != null && !string.IsNullOrEmpty(owner_pick.VALUE) && owner_pick.VALUE.Trim() == "Y")
                             {
                                 unBoxStautes.Add(ShippingContainerStatus.PartPick);

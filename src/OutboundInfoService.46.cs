@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service
                 // reaching here.
                 resultlist = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(param), (ps, result) =>
                 {
-                    return DetailShipping(ps, user, userssid, wh);
+                    return SaveShippingInfo(ps, user, userssid, wh);
                 });
 
                 // When nothing was selected or no group produced a result, one failure entry is
@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service
 
                 resultlist = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(param), (ps, result) =>
                 {
-                    return DetailShipping(ps, user, userssid);
+                    return SaveShippingInfo(ps, user, userssid, wh);
                 });
                 if (resultlist.Count == 0) throw new BusinessException(C.R("OutboundInfoService_000175"));
 

@@ -63,8 +63,8 @@ namespace SCM.WMS7.Service
                 if (orderIds.Count > 0)
                 {
                     //提高速率，改成根据一个订单一把锁去锁，又不会影响业务规则。
-                    using (FunctionStatusProxyService.QuantumLockManagerProxy qlm = QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing",
-                        null, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                    using (var qlm = QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing",
+                        null, null, QuantumLockManagerProxy.LockCondition.NoWait))
                     {
                         var cacheManager = container.Resolve<CacheManagerEx>();
 

@@ -83,7 +83,7 @@ namespace SCM.WMS7.Service
                 // The lock is keyed by shipping order (Init below), so two cancellations of the
                 // same order never run the line reversal at the same time; it is released when
                 // this using block exits, including on the early returns.
-                using (FunctionStatusProxyService.QuantumLockManagerProxy qlm = Quantum.FrameWorkCore.BaseClass.Service.FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing"))
+                using (FunctionStatusProxyService.QuantumLockManagerProxy qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing"))
                 {
                     var cacheManagerEx = cxt.Resolve<Common.CacheManagerEx>();
                     var taskid = !string.IsNullOrEmpty(pickids) ? pickids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() : new List<string>();

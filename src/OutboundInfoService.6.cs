@@ -293,6 +293,9 @@ namespace SCM.WMS7.Service
         }
 
         #region 折扣行添加
+        /// <summary>The charge type of the discount row (优惠费用), the value initDiscountAmount uses too.</summary>
+        private const string chargType = "优惠费用";
+
         /// <summary>
         /// A discount row is added only when none of type chargType exists yet, the line's UDF7
         /// flag is exactly "Y", and the configured discount value is positive.

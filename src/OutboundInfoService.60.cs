@@ -40,7 +40,7 @@ namespace SCM.WMS7.Service
             var stockupDetails = new List<shipping_stockup_detail>();
             var groupStockupDict = new Dictionary<string, ShippingStockupDetailQueryDTO>();
             Dictionary<string, decimal> exceedStockupDict = null;
-            var shippingTradePartner = crud.Get<shipping_trade_partner>(q => q.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID, softDeleteState: false);
+            var shippingTradePartner = crud.Get<shipping_trade_partner>(q => q.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID);
             var stockupruleId = string.Empty;
             var skurule = crud.GetByID<sku_rule>(shippingOrder.OWNER_ID, shippingOrderDetail.SKU_ID);
             // The SKU-level stock-up rule takes priority, and the owner's rule is the fallback. If

@@ -62,10 +62,10 @@ namespace SCM.WMS7.Service
                 // Owner ids are first mapped to SKU-owner ids, so the SKU lookup can match a
                 // different owner key than the stock query, which filters on the raw ownerids.
                 var skuOwnerIds = CommonMethod.GetSkuOwnerMap(ownerids, unity).Values.ToList();
-                List<sku> skuList = skuRepository.GetByQuery(s => skuOwnerIds.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID), selectWarehouse: false).ToList();
+                List<sku> skuList = skuRepository.GetByQuery(s => skuOwnerIds.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID)).ToList();
 
                 List<ReplenishmentPreViewDTO> previewList = new List<ReplenishmentPreViewDTO>();
-                var lotloclpn_List = lotlocRepository.GetByQuery(s => ownerids.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID) && pickLocList.Contains(s.LOC), selectWarehouse: false).ToList();
+                var lotloclpn_List = lotlocRepository.GetByQuery(s => ownerids.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID) && pickLocList.Contains(s.LOC)).ToList();
 
                 // 补货预览的库存剔除已创建未完成拣货任务的的拣货任务占用库存
                 var skuCalQtys = wvcService.SerStockuoDetail(ownerids, skuids, pickLocList, null, null);

@@ -119,7 +119,7 @@ public partial class OutboundInfoService : BaseService, IOutboundInfoService
         try
         {
             #region 加表头无读锁
-            using (var quantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionName: "Stockup"))
+            using (var quantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Stockup"))
             {
                 quantumLockManager.SetWhId(CommonMethod.GetWhGid(unity));
                 // The lock expires after 1800 * 1000 ms = 30 minutes, so a crashed run cannot hold
@@ -129,7 +129,7 @@ public partial class OutboundInfoService : BaseService, IOutboundInfoService
                 {
                     // NoWait makes an order that is already locked fail at once, and it is
                     // reported as a failure instead of blocking the whole batch.
-                    quantumLockManager.Init(item, condition: LockCondition.NoWait);
+                    quantumLockManager.Init(item, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
                     try
                     {
                         quantumLockManager.Lock();

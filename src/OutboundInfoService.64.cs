@@ -55,8 +55,8 @@ namespace SCM.WMS7.Service
             var outboundService = unity.Resolve<OutboundFunction>();
             var interceptionManager = unity.Resolve<IOrderInterceptionManager>();
             var outboundProcessdata = unity.Resolve<IOutboundProcessDataProvide>();
-            interceptionManager.Init(SCM.WMS7.DTO.Enum.Module.OutboundOrder)
-                   .SetProvide(outboundProcessdata);
+            interceptionManager.Init(SCM.WMS7.DTO.Enum.Module.OutboundOrder);
+            interceptionManager.SetProvide(outboundProcessdata);
 
             List<SyncResult> backMsg = new List<SyncResult>();
             try

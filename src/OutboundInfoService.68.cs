@@ -259,11 +259,11 @@ namespace SCM.WMS7.Service
                         new WavePickOptions { IsSetToInv = true });
                         // Success and failure both return the mapped order in DATA and its id in
                         // DATA_ID.
-                        ret.Add(new SyncResult { IS_OK = "Y", DATA = AutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(shippingOrder, new ShippingOrderEditDTO()), DATA_ID = shippingOrder.SHIPPING_ORDER_ID, ERROR_MSG = C.R("OutboundInfoService_000373") });
+                        ret.Add(new SyncResult { IS_OK = "Y", DATA = WmsAutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(shippingOrder, new ShippingOrderEditDTO()), DATA_ID = shippingOrder.SHIPPING_ORDER_ID, ERROR_MSG = C.R("OutboundInfoService_000373") });
                     }
                     catch (Exception ex)
                     {
-                        ret.Add(new SyncResult { IS_OK = "N", DATA = AutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(shippingOrder, new ShippingOrderEditDTO()), DATA_ID = shippingOrder.SHIPPING_ORDER_ID, ERROR_MSG = ex.Message });
+                        ret.Add(new SyncResult { IS_OK = "N", DATA = WmsAutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(shippingOrder, new ShippingOrderEditDTO()), DATA_ID = shippingOrder.SHIPPING_ORDER_ID, ERROR_MSG = ex.Message });
                     }
                 }
             }

@@ -222,11 +222,11 @@ namespace SCM.WMS7.Service
                 // left to reach it through.
                 if (waveList.Count > 0)
                 {
-                    outboundCommonMethod.UpdateWaveStatus(waveDetailList: waveList.FirstOrDefault().SHIPPING_ORDER_ID, waveIds: "");
+                    outboundCommonMethod.UpdateWaveStatus(shippingorderid: waveList.FirstOrDefault().SHIPPING_ORDER_ID, waveid: "");
                 }
                 else
                 {
-                    outboundCommonMethod.UpdateWaveStatus(waveDetailList: "", waveIds: waveid);
+                    outboundCommonMethod.UpdateWaveStatus(shippingorderid: "", waveid: waveid);
                 }
                 result.Add(new SyncResult()
                 {

@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                     param.Add(newOrder);
 
                     LogEx.LogInfo(string.Format("部分分配拆单:新订单{0}开始新增-明细共{1}条", newOrder.SHIPPING_ORDER_ID, addOrderDetail.Count).R());
-                    var result = SaveShippingOrder("", param, unity, null, false, false, splitOrder: true);
+                    var result = SaveShippingOrder("", param, unity, null, false, false);
                     LogEx.LogInfo(("部分分配拆单:新订单" + newOrder.SHIPPING_ORDER_ID + "新增结束结果【" + result.JsonSerializer() + "】").R());
                     // Each entry in the save result is treated as a list whose last element is an
                     // error message. Any entry at all aborts this order.

@@ -46,7 +46,7 @@ namespace SCM.WMS7.Service
         {
             var wh = Unity;
 
-            var orderService = new OutboundOrder(wh);
+            var orderService = new Common.Processor.Outbound.OutboundOrder(wh);
             orderService.Init(shippingOrderId);
 
             // The OMS check runs before the step check, so a non-OMS order fails with that message
@@ -179,7 +179,7 @@ namespace SCM.WMS7.Service
             var wh = UnityTool.GetUnityContainer();
 
             var rsl = new List<SyncResult>();
-            var orderService = new OutboundOrder(wh);
+            var orderService = new Common.Processor.Outbound.OutboundOrder(wh);
             orderService.Init(shippingOrderId);
 
             // A non-OMS order does not throw. It returns one N entry keyed by the order id, and no
@@ -276,7 +276,7 @@ namespace SCM.WMS7.Service
         public List<SyncResult> OneKeyCancel(OrderDetailActionRequest shippingOrder)
         {
             var result = new List<SyncResult>();
-            var orderService = new OutboundOrder(Unity);
+            var orderService = new Common.Processor.Outbound.OutboundOrder(Unity);
             var ProcessorPicking = Unity.Resolve<PickProcessor>();
             var ProcessorAllocate = Unity.Resolve <AllocationProcessor>();
             var outboundUnitOfWork = Unity.Resolve<UnitOfWork<scmwmsContext>>();

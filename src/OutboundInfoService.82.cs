@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service
                 return;
             }
 
-            var wpro = unity.Resolve<ShippingOrderExtraProcessor.WaveProcessor>();
+            var wpro = unity.Resolve<Common.Processor.ShippingOrderExtraProcessor.WaveProcessor>();
 
             var waveGrps = waveDetails.GroupBy(p => p.WAVE_ID).ToDictionary(k => k.Key, v => v.ToList());
 
@@ -349,7 +349,7 @@ namespace SCM.WMS7.Service
                 ShippingOrderId = shippingOrderId,
                 PickId = pickId,
                 Wh_Gid = gid
-            }, false), user, sessionId, eventWh: CommonMethod.GetWh(unity));
+            }, false), user, sessionId, whModel: CommonMethod.GetWh(unity));
         }
 
         /// <summary>

@@ -108,7 +108,7 @@ namespace SCM.WMS7.Service
             var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
             var V_wavedetails = unity.Resolve<CrudRepository<v_wave_detail_list>>();
             var wavestatusrepo = unity.Resolve<CrudRepository<wave_status>>();
-            List<v_wave_detail_list> waveDetails = V_wavedetails.GetByQuery(p => p.WAVE_ID == waveid, loadProperties: false);
+            List<v_wave_detail_list> waveDetails = V_wavedetails.GetByQuery(p => p.WAVE_ID == waveid);
             if (waveDetails == null)
             {
                 return;
@@ -149,7 +149,7 @@ namespace SCM.WMS7.Service
         {
             var wavestatusrepo = unity.Resolve<CrudRepository<wave_status>>();
             var waverepo = unity.Resolve<CrudRepository<wave>>();
-            var iWave = waverepo.GetByQuery(p => p.WAVE_ID == Waveid, loadProperties: false).FirstOrDefault();
+            var iWave = waverepo.GetByQuery(p => p.WAVE_ID == Waveid).FirstOrDefault();
             var iWaveStatus = wavestatusrepo.GetByQuery(s => s.WAVE_ID == Waveid && s.STATUS == 80).FirstOrDefault();
             List<int> listWaveStatus = new List<int>()
             {
@@ -241,7 +241,7 @@ namespace SCM.WMS7.Service
             List<string> lineIds = lineids.Split(",").ToList();
             // Rows are loaded untracked, so a change is saved only through the explicit Update
             // call.
-            List<shipping_detail_history> details = _detail.GetByQuery(p => p.SHIPPING_ORDER_ID == id && lineIds.Contains(p.SHIPPING_HISTORY_ID), loadProperties: false, isNoTrack: true);
+            List<shipping_detail_history> details = _detail.GetByQuery(p => p.SHIPPING_ORDER_ID == id && lineIds.Contains(p.SHIPPING_HISTORY_ID), isNoTracking: true);
             foreach (var item in details)
             {
                 // Lines already flagged N are skipped and not rewritten.

@@ -151,7 +151,7 @@ namespace SCM.WMS7.Service
             var unitContainer = UnityTool.GetUnityContainer();
             var v_shipping_pick_list_Repository = unitContainer.Resolve<CrudRepository<v_shipping_pick_list>>();
             var shipping_trade_partner_Repository = unitContainer.Resolve<CrudRepository<shipping_trade_partner>>();
-            var crudRepositoryBase = unitContainer.Resolve<CrudRepository<v_shipping_pick_list>>();
+            var crudRepositoryBase = unitContainer.Resolve<CrudRepositoryBase>();
             List<v_shipping_pick_list> v_shipping_pick_lists = v_shipping_pick_list_Repository.GetByQuery(a => a.WAVE_ID == waveid && a.CUSTOMER_ID == customerid, true, false);
             var shipOrderIds = v_shipping_pick_lists.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
             // Only orders that still have a wave_detail row for this wave are kept. The pick rows

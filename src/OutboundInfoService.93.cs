@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service {
                 }
 
                 // Runs even when some records failed; the collected results are passed along.
-                var disUpdateResult = outboundfuncion.UpdateOrderStatus(shippingorderid, OrderOptionStep.Stockup, async: true, syncResult, wh);
+                var disUpdateResult = outboundfuncion.UpdateOrderStatus(shippingorderid, OrderOptionStep.Stockup, IsForward: true, syncResult, wh);
 
                 // A non-empty return value is an error message from the status update.
                 if (!string.IsNullOrEmpty(disUpdateResult)) {

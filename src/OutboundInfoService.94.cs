@@ -425,7 +425,7 @@ namespace SCM.WMS7.Service
                     // Each id in the list is locked in turn on one manager, all scoped to the
                     // warehouse set above. The locks stay held while InternalExecWave runs and end
                     // when the using block disposes the manager.
-                    lock_.Init(wavetemplateid, functionStatusLocker: $"WaveTemplate:{wavetemplateid}");
+                    lock_.Init(wavetemplateid, otherInfoStr: $"WaveTemplate:{wavetemplateid}");
                     lock_.Lock();
                 }
                 results.AddRange(InternalExecWave(waveTemplateIds,wh, shippingorderids));

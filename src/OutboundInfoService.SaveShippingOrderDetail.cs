@@ -267,7 +267,7 @@ namespace SCM.WMS7.Service
                         }
                         else
                         {
-                            shipping_orderdetailmodel = CommonMethod.GetImportSettingByKeys<shipping_order_detail, ShippingOrderDetailEditDTO>(orderDetailRepository, item.SHIPPING_ORDER_ID, item.LINE_ID);
+                            shipping_orderdetailmodel = CommonMethod.GetImportSettingByKeys<shipping_order_detail, ShippingOrderDetailEditDTO>(orderDetailRepository, new object[] { item.SHIPPING_ORDER_ID, item.LINE_ID });
                         }
                     }
 

@@ -197,7 +197,7 @@ namespace SCM.WMS7.Service
                         return ResList;
                     }
                     List<string> orderlist = new List<string>();
-                    var tempList = repoShippingOrder.GetByQuery(q => processOrderIds.Contains(q.SHIPPING_ORDER_ID), isEFTran: true);
+                    var tempList = repoShippingOrder.GetByQuery(q => processOrderIds.Contains(q.SHIPPING_ORDER_ID));
                     var setting = CacheMethod.GetSysSetting("SYS-AD-10001", unityContext); //自动分配是否按照创建时间
                     // With SYS-AD-10001 set to Y, older orders are allocated first by
                     // CREATED_DATE; otherwise query order is kept.
@@ -274,7 +274,7 @@ namespace SCM.WMS7.Service
                                     // Runs the shared status rules for the Allocate step; any
                                     // exception becomes this order's failure and the order is not
                                     // added to orderlist.
-                                    OutboundFunctionRefer.CheckShippingOrderStatus(unityContext, eachList.SHIPPING_ORDER_ID, OrderOptionStep.Allocate, isQueryish: true, lockCheck: true);
+                                    OutboundFunctionRefer.CheckShippingOrderStatus(unityContext, eachList.SHIPPING_ORDER_ID, OrderOptionStep.Allocate);
                                 }
                                 catch (Exception ex)
                                 {
@@ -331,7 +331,7 @@ namespace SCM.WMS7.Service
                             // Only open lines are fetched: outstanding quantity is order minus
                             // allocated, picked and shipped. For example 10 - 4 - 3 - 0 = 3 is
                             // included; 10 - 6 - 4 - 0 = 0 is not.
-                            var ls2 = repoShippingOrderdetail.GetByQuery(q => orderIdList.Contains(q.SHIPPING_ORDER_ID) && q.ORDER_QTY - q.ALLOCATED_QTY - q.PICKED_QTY - q.SHIPPED_QTY - 0 > 0 && q.ORDER_STATUS_SC != CommonStatus.Closed, isEFTran: true);
+                            var ls2 = repoShippingOrderdetail.GetByQuery(q => orderIdList.Contains(q.SHIPPING_ORDER_ID) && q.ORDER_QTY - q.ALLOCATED_QTY - q.PICKED_QTY - q.SHIPPED_QTY - 0 > 0 && q.ORDER_STATUS_SC != CommonStatus.Closed);
                             //数据处理
                             foreach (var q in ls2.GroupBy(n => n.SHIPPING_ORDER_ID))
                             {
@@ -384,7 +384,7 @@ namespace SCM.WMS7.Service
                     // A non-empty return is an error text; the update is retried once with the
                     // third argument set to false, and only a second failure is added to the
                     // results.
-                    str2 = OutboundFunctionRefer.UpdateOrderStatus(orderlist, OrderOptionStep.Allocate, resList: ResList, wh: wh);
+                    str2 = OutboundFunctionRefer.UpdateOrderStatus(orderlist, OrderOptionStep.Allocate, false, ResList, wh);
                     if (!string.IsNullOrEmpty(str2))
                     {
                         str2 = OutboundFunctionRefer.UpdateOrderStatus(orderlist, OrderOptionStep.Allocate, false, ResList, wh);
@@ -409,7 +409,7 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo("自动分配:处理波次整单分配".R());
                     int[] status = { OrderStatus.New, OrderStatus.PartAllocated };
                     //处理波次整单分配
-                    var partShippingOrderList = repoShippingOrder.GetByQuery(p => listKey.Contains(p.SHIPPING_ORDER_ID) && status.Contains((int)p.ORDER_STATUS_SC), isEFTran: true, isQueryish: true).Select(s => s.SHIPPING_ORDER_ID).ToList();
+                    var partShippingOrderList = repoShippingOrder.GetByQuery(p => listKey.Contains(p.SHIPPING_ORDER_ID) && status.Contains((int)p.ORDER_STATUS_SC)).Select(s => s.SHIPPING_ORDER_ID).ToList();
                     if (partShippingOrderList != null && partShippingOrderList.Any())
                     {
                         //处理波次整单取消分配

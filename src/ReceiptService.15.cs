@@ -230,6 +230,8 @@ namespace SCM.WMS7.Service
         }
 
 
+        private bool isAutoCommit = true;
+
         public void DisabledAutoCommit()
         {
             this.isAutoCommit = false;

@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service
             // Reloads the base rows for this receipt only, so line ids from the view cannot pull
             // in another receipt's lines.
             var receipts =
-                _repo.GetQueryableByQuery<receipt_detail>(x => searchDto.RECEIPT_ID == x.RECEIPT_ID && lienIds.Contains(x.LINE_ID), isAsNoTracking: true).ToList();
+                _repo.GetQueryableByQuery<receipt_detail>(x => searchDto.RECEIPT_ID == x.RECEIPT_ID && lienIds.Contains(x.LINE_ID), isNoTracking: true).ToList();
             var lockActions = new List<OrderDetailAction>()
             {
                 new OrderDetailAction()

@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service
             }
             var shippingOrderAppService = _unity.Resolve<ShippingOrderAppService>();
             List<shipping_order_detail> orderDetailsUpdated = new List<shipping_order_detail>();
-            var redisCacheLocker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Shipping", shippingOrder.SHIPPING_ORDER_ID, retryCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+            var redisCacheLocker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Shipping", shippingOrder.SHIPPING_ORDER_ID, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
             try
             {
                 redisCacheLocker.SetWhId(CommonMethod.GetWhGid(_unity));
@@ -359,7 +359,7 @@ namespace SCM.WMS7.Service
                     var whGid = CommonMethod.GetWhGid(_unity);
                     // This takes the same lock key as OneClickShipping, so both cannot work on one
                     // order at once. It retries only once, unlike that method's three tries.
-                    using (var redisCacheLocker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Shipping", order.SHIPPING_ORDER_ID, retryCondition: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                    using (var redisCacheLocker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Shipping", order.SHIPPING_ORDER_ID, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
                     {
                         redisCacheLocker.SetWhId(whGid);
                         redisCacheLocker.Lock();

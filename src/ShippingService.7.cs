@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                         // Differences must be taken before MapData copies the item onto the model;
                         // after the copy old and new values would match and nothing would be
                         // logged.
-                        differences.AddRange(shippingmodel.CompareDiffFields(item, fields));
+                        differences.AddRange(CommonMethod.CompareDiffFields(shippingmodel, item, fields));
                         item.MapData(shippingmodel, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                         CommonMethod.SetValueByWay(fieldInfoList, differences, shippingmodel);
                         // Decimal fields are rewritten from the recorded new value after MapData
@@ -267,14 +267,14 @@ namespace SCM.WMS7.Service
                         {
                             trans = new shipping_transport();
                             //差异处理,
-                            differences.AddRange(trans.CompareDiffFields(item, fields));
+                            differences.AddRange(CommonMethod.CompareDiffFields(trans, item, fields));
                             item.MapData(trans, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             tempShippingTransport.Insert(trans);
                         }
                         else
                         {
                             //差异处理,
-                            differences.AddRange(trans.CompareDiffFields(item, fields));
+                            differences.AddRange(CommonMethod.CompareDiffFields(trans, item, fields));
                             item.MapData(trans, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             CommonMethod.SetValueByWay(fieldInfoList, differences, trans);
                             tempShippingTransport.Update(trans);
@@ -284,13 +284,13 @@ namespace SCM.WMS7.Service
                         if (trade == null)
                         {
                             trade = new shipping_trade_partner();
-                            differences.AddRange(trade.CompareDiffFields(item, fields));
+                            differences.AddRange(CommonMethod.CompareDiffFields(trade, item, fields));
                             item.MapData(trade, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             tempShippingTradePartner.Insert(trade);
                         }
                         else
                         {
-                            differences.AddRange(trade.CompareDiffFields(item, fields));
+                            differences.AddRange(CommonMethod.CompareDiffFields(trade, item, fields));
                             item.MapData(trade, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             CommonMethod.SetValueByWay(fieldInfoList, differences, trade);
                             tempShippingTradePartner.Update(trade);
@@ -299,13 +299,13 @@ namespace SCM.WMS7.Service
                         if (udf == null)
                         {
                             udf = new shipping_udf();
-                            differences.AddRange(udf.CompareDiffFields(item, fields));
+                            differences.AddRange(CommonMethod.CompareDiffFields(udf, item, fields));
                             item.MapData(udf, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             tempCrud.Insert(udf);
                         }
                         else
                         {
-                            differences.AddRange(udf.CompareDiffFields(item, fields));
+                            differences.AddRange(CommonMethod.CompareDiffFields(udf, item, fields));
                             item.MapData(udf, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             CommonMethod.SetValueByWay(fieldInfoList, differences, udf);
                             tempCrud.Update(udf);

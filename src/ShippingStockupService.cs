@@ -171,7 +171,7 @@ namespace SCM.WMS7.Service
                 throw new BusinessException(C.R("Outbound_001142"));
             }
 
-            shippingRelatedData.Register(tempVal.SHIPPING_ORDER_ID, (Func<shipping_order_detail, bool>)null);
+            shippingRelatedData.Register(tempVal.SHIPPING_ORDER_ID, (Expression<Func<shipping_order_detail, bool>>)null);
             this._owner = this._ownerInfo.GetOwner(tempVal.OWNER_ID);
         }
         public void SetOrder(List<string> orderids)
@@ -455,7 +455,7 @@ namespace SCM.WMS7.Service
             var orderid = stockupDatas.First().SHIPPING_ORDER_ID;
             // Related data is switched to this order before it is handed to the processors, since
             // they share the same cache object.
-            shippingRelatedData.Register(orderid, (Func<shipping_order_detail, bool>)null);
+            shippingRelatedData.Register(orderid, (Expression<Func<shipping_order_detail, bool>>)null);
             var tradePartner = this.shippingRelatedData.GetParter();
 
             allocationProc.SetRelatedData(this.shippingRelatedData);
@@ -587,9 +587,9 @@ namespace SCM.WMS7.Service
 
         private List<ShippingPickDetailQueryDTO> GeneratePickDetails(List<shipping_stockup_detail> stockupDatas)
         {
-            var pickDetails = stockupProc.GeneratePickDetail(stockupDatas, _invDatas, ignoreTrackingField: this._ignoreTrackingField);
+            var pickDetails = stockupProc.GeneratePickDetail(stockupDatas, _invDatas, ignoreFields: this._ignoreTrackingField);
             // One pick id is generated per pick detail and handed out in order.
-            var pids = NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_PICK_DETAIL", pickDetails.Count, whModel: _whModel);
+            var pids = NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_PICK_DETAIL", pickDetails.Count, wh: _whModel);
             
             foreach (var item in pickDetails)
             {

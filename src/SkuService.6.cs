@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service
                         IS_ACTIVE = "Y",
                         IS_GLOBAL = "N"
                     };
-                    CommonMethod.AutoFillModelData(skuvendor, _unity, needCreator: true, needCreateTime: true);
+                    CommonMethod.AutoFillModelData(skuvendor, _unity, autoCreated: true);
                     _crud.Insert(skuvendor);
                     // The commit is forced per row so a failing insert cannot roll back rows that
                     // already succeeded.
@@ -172,7 +172,7 @@ namespace SCM.WMS7.Service
                     if (skuVendor != null)
                     {
                         skuVendor = WmsAutoMapper.Mapper.Map(vendor, skuVendor);
-                        CommonMethod.AutoFillModelData(skuVendor, _unity, needCreator: true, needCreateTime: true);
+                        CommonMethod.AutoFillModelData(skuVendor, _unity, autoCreated: true);
                         _crud.Update(skuVendor);
                     }
                     else
@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service
                         skuVendor = new sku_related_vendor();
                         skuVendor = WmsAutoMapper.Mapper.Map(vendor, skuVendor);
                         skuVendor.IS_GLOBAL = "N";
-                        CommonMethod.AutoFillModelData(skuVendor, _unity, needCreator: true, needCreateTime: true);
+                        CommonMethod.AutoFillModelData(skuVendor, _unity, autoCreated: true);
                         _crud.Insert(skuVendor);
                     }
                     // The commit is forced per row so one bad row does not undo the others.

@@ -1375,7 +1375,7 @@ namespace SCM.WMS7.Service
 
         private void GetTask(Expression<Func<device_interactive_task, bool>> expression)
         {
-            this._tasks = this._crud.GetQueryableByQuery(expression: expression).ToList();
+            this._tasks = this._crud.GetQueryableByQuery(predicate: expression).ToList();
         }
 
         private void CheckDetailStatus(int status, int orderStatus)
@@ -1552,7 +1552,7 @@ namespace SCM.WMS7.Service
 
         private void GetTaskDetail(Expression<Func<device_interactive_task_detail, bool>> exp)
         {
-            this._taskDetail = this._crud.GetQueryableByQuery(expression: exp).ToList();
+            this._taskDetail = this._crud.GetQueryableByQuery(predicate: exp).ToList();
         }
 
         private void CheckExist()

@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
         private void UpdateOrderStatus(int step, bool IsForward = true)
         {
             string statu = step.ToString();
-            var orderStatus = _repo.GetByQuery<vas_status>(s => s.ORDER_ID == _vasOrder.VAS_ORDER_ID && s.STATUS == statu, isTracking: true)
+            var orderStatus = _repo.GetByQuery<vas_status>(s => s.ORDER_ID == _vasOrder.VAS_ORDER_ID && s.STATUS == statu, asNoTracking: false)
                 .FirstOrDefault();
             if (orderStatus == null)
             {

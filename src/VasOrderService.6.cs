@@ -246,7 +246,7 @@ namespace SCM.WMS7.Service
                 var item0 = new VasFinishDetailQueryDTO();
                 // Only the grouping fields are copied into item0, so the key generated from it
                 // depends on those fields alone.
-                item0.Extend(item, mapProperty: mapProperty);
+                item0.Extend(item, includeFields: mapProperty);
                 var key = CommonMethod.GenerateUniqueKey(item0);
                 if (dic.ContainsKey(key) == false)
                     dic.Add(key, new List<VasFinishDetailQueryDTO>());

@@ -914,11 +914,11 @@ namespace SCM.WMS7.Service
 			CheckUnSelectFclLogoDetails(guIds);
 			// The new task starts as a copy of the original. SetDefault then gives it a fresh id,
 			// New status, no assignee and cleared creation fields.
-			var newTask = Create(AutoMapper.Mapper.Map(Task, new WavePickTaskEditDTO()));
+			var newTask = Create(WmsAutoMapper.Mapper.Map(Task, new WavePickTaskEditDTO()));
 			var newDetails = _relatedData.GetDetails();
 			// The selected lines are copied before DeleteDetails removes the originals. Creating
 			// first keeps the copies independent of the deleted entities.
-			CreateDetails(newTask, AutoMapper.Mapper.Map(newDetails, new List<wave_pick_task_detail>()));
+			CreateDetails(newTask, WmsAutoMapper.Mapper.Map(newDetails, new List<wave_pick_task_detail>()));
 			DeleteDetails();
 			// Insert, copy and delete share this one commit, so a failure leaves the original task
 			// unchanged.
@@ -945,7 +945,7 @@ namespace SCM.WMS7.Service
 		/// <returns></returns>
 		private wave_pick_task Generate(WavePickTaskEditDTO data)
 		{
-			return AutoMapper.Mapper.Map(data, new wave_pick_task());
+			return WmsAutoMapper.Mapper.Map(data, new wave_pick_task());
 		}
 
 		/// <summary>

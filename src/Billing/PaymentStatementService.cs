@@ -202,9 +202,10 @@ namespace SCM.WMS7.Service.Billing
             CheckExist();
             CheckOrderStatus();
 
-            // The totals and PAYABLE_STATUS are excluded because they are derived from the lines
-            // and from the linked payables. A client-sent value must not overwrite them.
-            SCM.WMS7.DTO.AutoMapper.Extend(dto, _order, excludeProperties: new string[] {
+            // The totals and PAYABLE_STATUS are derived from the lines and from the linked
+            // payables, so their stored values are copied onto the DTO first; a client-sent value
+            // therefore cannot overwrite them in the mapping below.
+            SCM.WMS7.DTO.AutoMapper.Extend(dto, _order, includeFields: new string[] {
                 nameof(billing_pay_statement.PAYABLE_STATUS),
                 nameof(billing_pay_statement.TOTAL_ORIGINAL_AMOUNT),
                 nameof(billing_pay_statement.TOTAL_TAX_AMOUNT),
@@ -465,9 +466,10 @@ namespace SCM.WMS7.Service.Billing
             {
                 throw new BusinessException(C.R("AssetsManager_000018")/*该数据以被删除，请刷新界面查看*/);
             }
-            // The line amounts are excluded so that an edit cannot change the figures copied from
-            // the payable. The other fields, such as ACTUAL_PAYMENT_AMOUNT, can still change.
-            SCM.WMS7.DTO.AutoMapper.Extend(dto, detail, excludeProperties: new string[] {
+            // The line amounts are copied from the stored line onto the DTO first, so an edit
+            // cannot change the figures copied from the payable. The other fields, such as
+            // ACTUAL_PAYMENT_AMOUNT, can still change.
+            SCM.WMS7.DTO.AutoMapper.Extend(dto, detail, includeFields: new string[] {
                 nameof(billing_pay_statement_detail.ORIGINAL_AMOUNT),
                 nameof(billing_pay_statement_detail.TAX_AMOUNT),
                 nameof(billing_pay_statement_detail.CONTRACT_AMOUNT),

@@ -41,7 +41,7 @@ namespace SCM.WMS7.Service.Common
         /// 操作时间
         /// </summary>
         private DateTime operationDateTime = DateTime.Now;
-        private UserInfo user = UserContext.GetLoginUser();
+        private Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
         private string userSessionId = UserContext.GetUserSessionID();
 
         /// <summary>

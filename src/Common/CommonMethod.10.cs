@@ -438,6 +438,59 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// Every row of T matching the conditions, read page by page (pageSize rows a page) in
+        /// sortField order; prefix is the conditions' table prefix.
+        /// </summary>
+        public static List<T> FetchAllData<T>(Quantum.Framework.IWmsWorkContext unity, List<ConditionItem> conditions, string sortField, int pageSize = 1000, bool isNoTracking = false, string prefix = "") where T : class
+        {
+            var query = new QueryModel();
+            if (conditions != null)
+            {
+                query.Items.AddRange(conditions);
+            }
+            var source = OrderBy(unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetQueryableByQuery<T>(n => true, isNoTracking).Where(query, prefix ?? ""), sortField);
+            if (pageSize <= 0)
+            {
+                return source.ToList();
+            }
+            var result = new List<T>();
+            for (var page = 0; ; page++)
+            {
+                var rows = source.Skip(page * pageSize).Take(pageSize).ToList();
+                result.AddRange(rows);
+                if (rows.Count < pageSize)
+                {
+                    return result;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The query sorted by a field list such as "PRIORITY DESC,CREATED_DATE" (property names,
+        /// ignoring case; DESC sorts descending); fields the type does not have are skipped.
+        /// </summary>
+        public static IQueryable<T> OrderBy<T>(IQueryable<T> source, string orderFields)
+        {
+            var first = true;
+            foreach (var sort in SplitSortField(orderFields))
+            {
+                var prop = typeof(T).GetProperty(sort.SortField ?? string.Empty, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+                if (prop == null)
+                {
+                    continue;
+                }
+                var param = System.Linq.Expressions.Expression.Parameter(typeof(T), "n");
+                var key = System.Linq.Expressions.Expression.Lambda(System.Linq.Expressions.Expression.Property(param, prop), param);
+                var desc = string.Equals(sort.SortDirection, "DESC", StringComparison.OrdinalIgnoreCase);
+                var method = first ? (desc ? "OrderByDescending" : "OrderBy") : (desc ? "ThenByDescending" : "ThenBy");
+                source = source.Provider.CreateQuery<T>(System.Linq.Expressions.Expression.Call(typeof(Queryable), method,
+                    new[] { typeof(T), prop.PropertyType }, source.Expression, System.Linq.Expressions.Expression.Quote(key)));
+                first = false;
+            }
+            return source;
+        }
+
+        /// <summary>
         /// 按条件构造查询条件: the first page of at most queryCount rows matching every item.
         /// </summary>
         public static SearchParameters BuildSearchParameters(int? queryCount, params ConditionItem[] parameters)

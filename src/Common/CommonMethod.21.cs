@@ -784,6 +784,42 @@ namespace SCM.WMS7.Service.Common
             return SetConvertDescription(new List<T>() { data }, unity, suffix, suffixDic).FirstOrDefault();
         }
 
+        /// <summary>
+        /// Fills, for each property with a ConvertValueAttribute, the text property named after it
+        /// (suffixDic[property], else property + suffix, "_DESC" by default) with the code's name.
+        /// </summary>
+        public static List<T> SetConvertDescription<T>(List<T> data, IWmsWorkContext unity, string suffix = null, Dictionary<string, string> suffixDic = null) where T : class
+        {
+            if (data == null || data.Count == 0)
+            {
+                return data;
+            }
+            foreach (var prop in typeof(T).GetProperties())
+            {
+                var attr = prop.GetCustomAttribute<Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValueAttribute>();
+                if (attr == null)
+                {
+                    continue;
+                }
+                var descName = suffixDic != null && suffixDic.ContainsKey(prop.Name) ? suffixDic[prop.Name] : prop.Name + (suffix ?? "_DESC");
+                var descProp = typeof(T).GetProperty(descName);
+                if (descProp == null || !descProp.CanWrite || descProp.PropertyType != typeof(string))
+                {
+                    continue;
+                }
+                var names = attr.GetKeyNameDictionary();
+                foreach (var item in data.Where(n => n != null))
+                {
+                    var key = Convert.ToString(prop.GetValue(item));
+                    if (key != null && names.TryGetValue(key, out var name))
+                    {
+                        descProp.SetValue(item, name);
+                    }
+                }
+            }
+            return data;
+        }
+
         public static void SetMultiSelectParameters(SearchParameters searchParameters, string multiPropName)
         {
             foreach (var fieldItem in searchParameters.QueryModel.Items.Where(q => q.Field.Contains(multiPropName)))

@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service.Common
         /// <param name="tableName">表名（翻译后）</param>
         /// <param name="execstep">执行步骤</param>
         /// <returns></returns>
-        public static string ConstraintsErrTemplateReplace(List<RuleSetValue> ruleSetValues, string errTemplateMsg, string tableName, string execstep)
+        public static string ConstraintsErrTemplateReplace(List<RuleSetValue> ruleSetValues, string errTemplateMsg, string tableName, string execstep = "")
         {
             // Step codes that have an entry in execstepName are swapped for their display name
             // before translation. Unknown codes are passed through unchanged.
@@ -145,7 +145,7 @@ namespace SCM.WMS7.Service.Common
         /// <param name="relatedkey"></param>
         /// <param name="relatedtype"></param>
         /// <returns></returns>
-        public static List<AttachmentQueryDTO> GetAttatchmentDataList(List<string> relatedkey, string relatedtype, List<ConditionItem> conditionItems = null)
+        public static List<AttachmentQueryDTO> GetAttatchmentDataList(List<string> relatedkey, string relatedtype = null, List<ConditionItem> conditionItems = null)
         {
             var dto_login_user_info = UserSession.UserContext.GetLoginUser();
             // The tenant condition keeps attachments of other tenants out of the result.

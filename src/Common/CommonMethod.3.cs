@@ -175,13 +175,13 @@ namespace SCM.WMS7.Service.Common
             }
         }
 
-        public static T ConvertNULL<T>(T model, bool isInputLpnCase = true)
+        public static T ConvertNULL<T>(T model, bool isInputLpnCase = true, bool autoConvertAllownull = false)
         {
             var properties = ReflectionTool.GetPropertyInfosFromCache(typeof(T));
             foreach (var property in properties)
             {
-                // Properties marked AllowNull are left exactly as given.
-                if (property.GetCustomAttribute<AllowNullAttribute>() != null)
+                // Properties marked AllowNull are left exactly as given, unless autoConvertAllownull.
+                if (!autoConvertAllownull && property.GetCustomAttribute<AllowNullAttribute>() != null)
                 {
                     continue;
                 }
@@ -418,7 +418,7 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        public static decimal ConverDecimal(string value, decimal decValue)
+        public static decimal ConverDecimal(string value, decimal decValue = 0)
         {
             // TryParse always overwrites decValue. A string that cannot be parsed returns 0, not
             // the value that was passed in.

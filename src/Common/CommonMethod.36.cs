@@ -663,6 +663,27 @@ namespace SCM.WMS7.Service.Common
 
         }
 
+        /// <summary>
+        /// The login user's data rights on TSource as a SQL condition without a leading AND, empty when
+        /// nothing limits the user: GetUserAuthorityCondition for each right (owner, customer, vendor,
+        /// carrier) whose column TSource has, written by the search's SQL writer. searchAllOwner leaves
+        /// the owner right out.
+        /// </summary>
+        public static StringBuilder FilterDataByUserIdentity<TDestination, TSource>(SearchParameters searchParameters, string mercyType, string terminal = "PC", bool searchAllOwner = false)
+        {
+            var rights = new Dictionary<string, string>
+            {
+                { SCM.RoleManage.DTO.CommonConst.OWNER, "OWNER_ID" },
+                { SCM.RoleManage.DTO.CommonConst.CUSTOMER, "CUSTOMER_ID" },
+                { SCM.RoleManage.DTO.CommonConst.VENDOR, "VENDOR_ID" },
+                { SCM.RoleManage.DTO.CommonConst.CARRIER, "CARRIER_ID" }
+            }.Where(r => typeof(TSource).GetProperty(r.Value) != null && !(searchAllOwner && r.Key == SCM.RoleManage.DTO.CommonConst.OWNER))
+             .ToDictionary(r => r.Key, r => r.Value);
+            var search = new SearchParameters();
+            search.QueryModel.Items.AddRange(GetUserAuthorityCondition(Quantum.Framework.QuantumContexts.Context.CurrentWorkContext as IWmsWorkContext, rights));
+            return new StringBuilder(search.GetSqlWhere());
+        }
+
 
         #region 数量求和
         public static Dictionary<string, decimal> DataColsSum<TModel>(

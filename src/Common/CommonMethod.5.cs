@@ -40,8 +40,12 @@ namespace SCM.WMS7.Service.Common
 {
     public partial class CommonMethod
     {
-        public static string GetOperationFlowStatus(string id, string flowStatus, object objprocessList, string flowType, bool IsNew = false)
+        public static string GetOperationFlowStatus(string id, string flowStatus, object objprocessList, string flowType = null, bool IsNew = false)
         {
+            // Without a flow type, the type of the process list tells it.
+            flowType ??= objprocessList is List<receipt_process_list> ? "IN" : objprocessList is List<shipping_process_list> ? "OT"
+                : objprocessList is List<inv_transfer_status> ? "INVTRANSFER" : objprocessList is List<inv_otransfer_status> ? "INVOTRANSFER"
+                : objprocessList is List<inv_move_status> ? "INVMOVE" : null;
             List<int> flowNotStatus = new List<int>() { CommonStatus.New, CommonStatus.Cancelled, CommonStatus.Closed };
             if (flowType == "IN")
             {

@@ -302,6 +302,12 @@ namespace SCM.WMS7.Service.Common
             }
         }
 
+        /// <summary>The same where clause with no default model (every set field counts).</summary>
+        public static string GetDtoToSearchSqlWhere<T, CheckT>(T model, string prefixstr, bool isStrLike = true)
+        {
+            return GetDtoToSearchSqlWhere<T, CheckT>(model, default(T), prefixstr, isStrLike);
+        }
+
         /// <summary>
         /// 动态Dto转化为sql where语句
         /// </summary>

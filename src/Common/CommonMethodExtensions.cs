@@ -13,6 +13,15 @@ namespace SCM.WMS7.Service.Common
     /// </summary>
     public static class CommonMethodExtensions
     {
+        public static List<object> ThreadExecLimit<T>(this List<object> threadparams, bool IsList = true, int threadCount = 0) where T : class
+            => CommonMethod.ThreadExecLimit<T>(threadparams, IsList, threadCount);
+
+        public static global::Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters BuildKeyOrGroupSearchParameters<T>(this IEnumerable<T> data, Func<string, T, object> getValue, bool needGroup, params string[] fields)
+            => CommonMethod.BuildKeyOrGroupSearchParameters(data, getValue, needGroup, fields);
+
+        public static string JsonGenerateOperationFlowStatus(this string orderOperationFlow, int step, int processStatus)
+            => CommonMethod.JsonGenerateOperationFlowStatus(orderOperationFlow, step, processStatus);
+
         public static decimal GetDecValue(this decimal? value) => CommonMethod.GetDecValue(value);
 
         public static decimal GetDecValue(this decimal value) => CommonMethod.GetDecValue(value);
@@ -42,7 +51,18 @@ namespace SCM.WMS7.Service.Common
 
         public static DateTime GetDateTimeValue(this DateTime? value) => CommonMethod.GetDateTimeValue(value);
 
-        public static T ConvertNULL<T>(this T model, bool isInputLpnCase = true) => CommonMethod.ConvertNULL(model, isInputLpnCase);
+        public static T ConvertNULL<T>(this T model, bool isInputLpnCase = true, bool autoConvertAllownull = false) => CommonMethod.ConvertNULL(model, isInputLpnCase, autoConvertAllownull);
+
+        public static string GetDBTableName(this string fieldName, params Type[] types) => CommonMethod.GetDBTableName(fieldName, types);
+
+        public static List<string> GetValueFields<T>(this T lot, bool isIncludeStringEmpty = false, params string[] propNames) where T : class
+            => CommonMethod.GetValueFields(lot, isIncludeStringEmpty, propNames);
+
+        public static List<T> SetConvertDescription<T>(this List<T> data, IWmsWorkContext unity, string suffix = null, Dictionary<string, string> suffixDic = null) where T : class
+            => CommonMethod.SetConvertDescription(data, unity, suffix, suffixDic);
+
+        public static List<T> FetchAllData<T>(this IWmsWorkContext unity, List<global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem> conditions, string sortField, int pageSize = 1000, bool isNoTracking = false, string prefix = "") where T : class
+            => CommonMethod.FetchAllData<T>(unity, conditions, sortField, pageSize, isNoTracking, prefix);
 
         public static T2 MapData<T1, T2>(this T1 t1, T2 t2, Dictionary<string, string> convertDic = null, string savetype = "", bool IsSavetypeForward = false, bool IsforceSavetype = false, bool NotNullUpdate = true, bool isZeroMap = false)
             where T2 : new()

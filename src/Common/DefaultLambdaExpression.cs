@@ -210,10 +210,11 @@ namespace SCM.WMS7.Service.Common
 		/// </summary>
 		/// <param name="propName"></param>
 		/// <param name="val"></param>
-		public void Append(string propName, object val)
+		public DefaultLambdaExpression<T> Append(string propName, object val)
 		{
 			PropertyInfo prop = ReflectionTool.GetPropertyInfoFromCache(typeof(T), propName);
 			Append(prop, val);
+			return this;
 		}
 
 		/// <summary>

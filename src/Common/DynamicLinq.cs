@@ -8,7 +8,7 @@ namespace SCM.WMS7.Service.Common
 	/// <summary>
 	/// 动态Linq
 	/// </summary>
-	public class DynamicLinq
+	public static class DynamicLinq
 	{
 		/// <summary>
 		/// 动态多重GroupBy
@@ -16,7 +16,7 @@ namespace SCM.WMS7.Service.Common
 		/// <param name="source"></param>
 		/// <param name="fieldNames">分组字段</param>
 		/// <returns></returns>
-		public static IEnumerable<IEnumerable<T>> DynamicGroupBy<T>(IEnumerable<T> source, List<string> fieldNames)
+		public static IEnumerable<IEnumerable<T>> DynamicGroupBy<T>(this IEnumerable<T> source, List<string> fieldNames)
 		{
 			var lambdaColumns = fieldNames.Select(x => DynamicLambda<T, object>(x)).ToArray();
 			Func<IEnumerable<T>, Func<T, object>[], IEnumerable<IEnumerable<T>>> inner = null;
@@ -43,7 +43,7 @@ namespace SCM.WMS7.Service.Common
 		/// <typeparam name="TSource"></typeparam>
 		/// <typeparam name="TResult"></typeparam>
 		/// <returns></returns>
-		public static Func<TSource, TResult> DynamicLambda<TSource, TResult>(string fieldName)
+		public static Func<TSource, TResult> DynamicLambda<TSource, TResult>(this string fieldName)
 		{
 			var param_Data_Expression = Expression.Parameter(typeof(TSource), "data");
 			var orderbyBody_Expression = Expression.PropertyOrField(param_Data_Expression, fieldName);

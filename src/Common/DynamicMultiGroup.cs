@@ -1,5 +1,6 @@
 using Quantum.FrameWorkCore.Reflection;
 using SCM.WMS7.Service.Common.Processor;
+using BillingPriceMethodGroup = SCM.WMS7.Service.Common.Processor.BillingPriceMethodGroup;
 using System;
 using System.Collections.Generic;
 using System.Linq;

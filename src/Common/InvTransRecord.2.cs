@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service.Common
         /// HoldAdd
         /// HoldSub
         /// </summary>
-        public void InsertInvHoldTrans(IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, inv_hold invHold, lot_attribute lotAttribute, vinventory sku, bool isHold, UnitOfWorkWrap<scmwmsContext> newUnitOfWork = null)
+        public void InsertInvHoldTrans(IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, inv_hold invHold, lot_attribute lotAttribute = null, vinventory sku = null, bool isHold = true, UnitOfWorkWrap<scmwmsContext> newUnitOfWork = null)
         {
             var repository = unity.Resolve<CrudRepositoryBase>();
             // A release is stored as a negative quantity. UNHOLD_QTY 5 gives TRANS_QTY -5, while
@@ -307,7 +307,7 @@ namespace SCM.WMS7.Service.Common
         /// Builds the same record as InsertInvHoldTrans but returns it without notifying or adding
         /// it, so the caller must do both.
         /// </summary>
-        public inv_trans BuildInvHoldTrans(IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, inv_hold invHold, lot_attribute lotAttribute, vinventory sku, bool isHold)
+        public inv_trans BuildInvHoldTrans(IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork, inv_hold invHold, lot_attribute lotAttribute = null, vinventory sku = null, bool isHold = true)
         {
             var repository = unity.Resolve<CrudRepositoryBase>();
             const int const_reduce = -1;

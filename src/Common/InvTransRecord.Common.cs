@@ -33,7 +33,7 @@ namespace SCM.WMS7.Service.Common
     {
         private List<inv_lot> invLots;
 
-        public void ExecuteSpInventory(UnitOfWork<scmwmsContext> _unitofWork, object obj, string objtype, string ischeckinv, string operationtype, decimal pqty, SP_INVENTORY_EXECUTE spinventory = null, bool isIgnoreId = false, StringBuilder updateSql = null, inv_lot invLot = null, InventoryExecuteType inventoryExecuteType = InventoryExecuteType.SINGLE_SKU_NORMAL, IWmsWorkContext unity = null, ILocationManager locationManager = null, location toLocation = null, UnitOfWorkWrap<scmwmsContext> newUnitofWork = null)
+        public void ExecuteSpInventory(UnitOfWork<scmwmsContext> _unitofWork, object obj, string objtype, string ischeckinv, string operationtype, decimal pqty, SP_INVENTORY_EXECUTE spinventory = null, bool isIgnoreId = false, StringBuilder updateSql = null, inv_lot invLot = null, InventoryExecuteType inventoryExecuteType = InventoryExecuteType.SINGLE_SKU_NORMAL, IWmsWorkContext unity = null, ILocationManager locationManager = null, location toLocation = null, UnitOfWorkWrap<scmwmsContext> newUnitofWork = null, string currentLot = null)
         {
             if (inventoryExecuteType == InventoryExecuteType.SINGLE_SKU_WRITE_OFF)
             {
@@ -75,6 +75,11 @@ namespace SCM.WMS7.Service.Common
                     if (pqty < 0 && !string.IsNullOrEmpty(modeltransview.QC_LOT))
                     {
                         tolot = modeltransview.QC_LOT;
+                    }
+                    // A lot given by the caller (e.g. the QC lot of the inspection) is the lot moved.
+                    if (!string.IsNullOrEmpty(currentLot))
+                    {
+                        tolot = currentLot;
                     }
 
                     spinventory.P_USER_ID = modeltransview.UPDATED_BY;

@@ -287,7 +287,7 @@ namespace SCM.WMS7.Service.Common
 
             if (constraintDetails != null)
             {
-                query = constraintDetails.ToRuleSetValue(autoAddExt: false).ToSearchQuery();
+                query = constraintDetails.ToRuleSetValue(false).ToSearchQuery();
                 skus = skus.Where(query, "");
             }
 

@@ -55,17 +55,6 @@ namespace SCM.WMS7.Service.Common
             }
         }
 
-        /// <summary>
-        /// Runs the action on a background task, in a scope of its own, with this context.
-        /// </summary>
-        public void RunAsync(Action<TaskContextWithWh> action)
-        {
-            new Quantum.Framework.ScopedTask(() =>
-            {
-                SetTaskContext();
-                action(this);
-            }).Start();
-        }
          
         public string OrderId
         {
@@ -91,6 +80,9 @@ namespace SCM.WMS7.Service.Common
             }
          
         }
+
+        /// <summary>The warehouse model the task was made from (whDto).</summary>
+        public WHConfigQueryDTO Model => wh;
 
 
         public void SetOrderId(string orderId)

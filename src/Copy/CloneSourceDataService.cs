@@ -132,10 +132,27 @@ namespace SCM.WMS7.Service.Copy
             // Creates a fresh instance of the same entity type, copies the fields across, then
             // clears the user-audit fields so the copy gets new ones.
             object newObj = Activator.CreateInstance(dataType);
-            DTO.AutoMapper.Extend(newObj, data, dataType, dataType, "", false, null, true);
+            DTO.AutoMapper.Extend(newObj, data, dataType, dataType);
             CommonMethod.ClearInDtoUserInfo(newObj, dataType);
             return newObj;
         }
+        /// <summary>
+        /// Loads the module's copy settings (copy_data_config).
+        /// </summary>
+        private void InitConfig()
+        {
+            config = CreateCopyConfigFactory.CreateInstance(unity.Resolve<CrudRepositoryBase>());
+            config.Init(moduleID);
+        }
+
+        /// <summary>
+        /// A repository of the table type, chosen at run time.
+        /// </summary>
+        private IDynamicRepository CreateRepo(Type tableType)
+        {
+            return (IDynamicRepository)unity.ServiceProvider.GetService(typeof(DynamicRepository<>).MakeGenericType(tableType));
+        }
+
         private void CheckRequire()
         {
             if (string.IsNullOrEmpty(fromID))

@@ -46,7 +46,7 @@ namespace SCM.WMS7.Service.Copy
         public IList GetByPage(SearchParameters search)
         {
             return repo
-                .GetByPage<T>(search)
+                .GetByPage(search)
                 .ToList();
         }
     }

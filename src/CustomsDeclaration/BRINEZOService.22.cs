@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Only the QCD_UDF* fields and QCD_REMARK are copied, and only from the
                         // group's first input line. Every line listed below receives those same
                         // values.
-                        qc_detailEntity.Extend(item.First(), null, false, updatePropertys: tempKeys.ToArray());
+                        qc_detailEntity.Extend(item.First(), includeFields: tempKeys.ToArray(), prefix: null, isNullSet: false);
                         UnitOfWorkWrap.BatchUpdate<qc_detail>(new QueryModel
                         {
                             Items = new List<ConditionItem> {

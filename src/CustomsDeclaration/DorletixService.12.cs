@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.ModelBase;
 using Quantum.FrameWorkCore.UserSession;
 using Quantum.FrameWorkCore.Utility;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.Cloud;
 using SCM.WMS7.DTO;

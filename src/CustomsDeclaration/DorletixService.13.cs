@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 // The lock is keyed by order id with the pallet attached and fails at once instead
                 // of waiting; it expires after 300000 ms (5 minutes).
-                using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager("Pick", id, condition: QuantumLockManagerProxy.LockCondition.NoWait, attachKey: lpnId))
+                using (var lockManager = QuantumLockManagerProxy.GetQuantumLockManager("Pick", id, condition: QuantumLockManagerProxy.LockCondition.NoWait, otherInfoStr: lpnId))
                 {
                     lockManager.SetWhId(CommonMethod.GetWhGid(_unity));
                     lockManager.SetExpireTime(300000);

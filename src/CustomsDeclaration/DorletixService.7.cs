@@ -10,7 +10,6 @@ using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.UnitOfWork;
 using Quantum.FrameWorkCore.UserSession;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.WebWork;

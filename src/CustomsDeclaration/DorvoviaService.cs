@@ -984,7 +984,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var dtoItem = dtoDetails.FirstOrDefault(p => p.LINE_ID == item.LINE_ID);
                 if (dtoItem != null)
                 {
-                    item.Extend(dtoItem, updateFields: updateFileds);
+                    item.Extend(dtoItem, includeFields: updateFileds);
                     AutoFillModelData(item);
                     if (isUpdate)
                     {
@@ -1004,7 +1004,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 foreach (var item in details)
                 {
-                    item.Extend(dtoDetail, updateFields: updateFileds);
+                    item.Extend(dtoDetail, includeFields: updateFileds);
                     AutoFillModelData(item);
                     _repo.Update(item);
                 }
@@ -1423,8 +1423,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         //维护缓存
                         cacheService.Fill(new List<string> { orderId }, new List<shipping_order> { order }, new List<shipping_process>(),
-                            new List<shipping_process_list>(), new List<shipping_order_detail>(), new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>(),
-                            skus: null, packs: null, vendors: null);
+                            new List<shipping_process_list>(), new List<shipping_order_detail>(), new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>());
 
                         cacheService.Register(orderId);
 

@@ -292,7 +292,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         //映射查询库存的属性
                         newTransfer.Extend(invp, "FROM_");
                         newTransfer.Extend(invp, "TO_");
-                        newTransfer.Extend(item, exclude: names.Where(w => w.Name.StartsWith("TO_")).Select(s => s.Name).ToArray());
+                        newTransfer.Extend(item, includeFields: names.Where(w => !w.Name.StartsWith("TO_")).Select(s => s.Name).ToArray());
                         newTransfer.LINE_ID = pickDetlineId++;
 
                         inv_transfer_pick_detail newpick = new inv_transfer_pick_detail();

@@ -7,7 +7,6 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.Utility;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using SCM.WMS7.Service.Common;
 using System;
 using System.Collections.Generic;

@@ -191,7 +191,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             //先拆分单
                             var skuStockFirst = WmsAutoMapper.Mapper.Map<shipping_stockup_detail, shipping_stockup_detail>(skuStockup);
                             //根据字段生成批次信息
-                            skuStockFirst.Extend(stockup, trackFields: trackFields);
+                            skuStockFirst.Extend(stockup, includeFields: trackFields);
                             decimal skuInvQty = CommonMethod.GetDecReduce(skuStockFirst.STOCKUP_QTY, skuStockFirst.PICKED_QTY);
                             //需要出的货是这次处理的哪个订单行的多少，只能处理对应的订单行的数据
                             decimal realPickQty = Math.Min(mustStock, skuInvQty);
@@ -305,13 +305,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         parent2.STOCKUP_QTY = offsetQty;
                         parent2.PICKED_QTY = offsetQty;
                         //插入父子表信息
-                        parent2.Extend(stockupChild, trackFields: trackFields);
+                        parent2.Extend(stockupChild, includeFields: trackFields);
                         stockups.Add(parent2);
                         //这个表是控制父表和子表的关联数据，
                         if (!insertParents.ContainsKey(stockupParent))
                         {
                             var child = new shipping_stockup_detail();
-                            child.Extend(stockupChild, trackFields: trackFields);//属性循环到其他属性
+                            child.Extend(stockupChild, includeFields: trackFields);//属性循环到其他属性
                             insertParents.Add(stockupParent, child);
                         }
 
@@ -339,7 +339,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         if (!insertParents.ContainsKey(stockupChild))
                         {
                             var child = new shipping_stockup_detail();
-                            child.Extend(stockupParent, trackFields: trackFields);
+                            child.Extend(stockupParent, includeFields: trackFields);
                             insertParents.Add(stockupChild, child);
                         }
                     }
@@ -347,7 +347,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // its first partner and not from the last one handled.
                     foreach (var item in insertParents)
                     {
-                        item.Key.Extend(item.Value, trackFields: trackFields);
+                        item.Key.Extend(item.Value, includeFields: trackFields);
                     }
 
                     if (waveStockupChildren.Count > 0)
@@ -365,7 +365,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             var waveinfos = new SearchParameters();
                             waveinfos.QueryModel.Items.Add(new ConditionItem("SHIPPING_ORDER_ID", QueryMethod.In, shippingChildIds.ToArray()));
                             waveinfos.QueryModel.Items.Add(new ConditionItem("STOCKUP_STATUS_SC", QueryMethod.In, new int[] { 10, 20 }));
-                            waveinfos.QueryModel.Items.AddRange(CommonMethod.BuildConditionItems(waveShippingList.First(), null, false, trackFields: trackFields).Items);
+                            waveinfos.QueryModel.Items.AddRange(CommonMethod.BuildConditionItems(waveShippingList.First(), null, false, fields: trackFields).Items);
                             var todayStockupList = _repo.GetQueryableByQuery<shipping_stockup_detail>()
                                 .Where(waveinfos.QueryModel).ToList().GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE_ID });
                             foreach (var data in todayStockupList)

@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 List<int> status = new List<int> { DTO.Enum.OrderStockupStatus.New, DTO.Enum.OrderStockupStatus.PartStockup };
 
                 List<shipping_stockup_detail> FullStockDetail = shippingDetailList.Where((s) =>
-                    IDEnumerable.Contains(status, s.STOCKUP_STATUS_SC.Value)).ToList();
+                    IDEnumerable.Contains(status, s.STOCKUP_STATUS_SC)).ToList();
 
                 List<shipping_stockup_detail> TotalPicDetail = shippingDetailList.Where(
                     s => s.STOCKUP_STATUS_SC == DTO.Enum.OrderStockupStatus.ThorStockup).ToList();

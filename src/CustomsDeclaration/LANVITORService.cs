@@ -353,7 +353,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         });
 
                         rdh.Extend<ReceiptDetailHistoryEditDTO, ReceiptDetailHistoryEditDTO>(item,
-                            udfNames: new List<string>() {
+                            includeFields: new List<string>() {
                                 "RDH_UDF1",
                                 "RDH_UDF2",
                                 "RDH_UDF3",
@@ -455,7 +455,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (rdhUdf != null)
                 {
                     history.Extend(rdhUdf,
-                        udfNames: new List<string>() {
+                        includeFields: new List<string>() {
                                 "RDH_UDF1",
                                 "RDH_UDF2",
                                 "RDH_UDF3",

@@ -2,7 +2,6 @@ using AutoMapper;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.UnitWork;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;

@@ -11,7 +11,6 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.UserSession;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.Contract.WebApi.Models;
 using SCM.RoleManage.DTO;

@@ -465,7 +465,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<ReceiptDetailEditDTO> ReceiveByLpnAndCase(string receiveType, string lpnId, List<ReceiptDetailEditDTO> list, string Loc, string receiptId, string serialFrom)
         {
             ASNReceivingService asnReceive = _unity.Resolve<ASNReceivingService>();
-            using (var lock1 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ReceiveByLpnAndCase", receiptId, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, lpnId: lpnId))
+            using (var lock1 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ReceiveByLpnAndCase", receiptId, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, otherInfoStr: lpnId))
             {
                 lock1.SetWhId(CommonMethod.GetWhGid(_unity));
                 lock1.Lock();

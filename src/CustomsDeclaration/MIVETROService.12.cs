@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Copies the incoming values onto the stored log, leaving out the UDF
                             // fields and EDI_SYNC_FLG. SDH_UDF5 was set to null just before, so
                             // the stored data source is not overwritten.
-                            dbshippinghistoryDto.Extend(item, excludeFields: udflist.ToArray());
+                            dbshippinghistoryDto.ExtendEX(item, udflist.ToArray());
                             _repo.Update(dbshippinghistoryDto);
                         }
                     }

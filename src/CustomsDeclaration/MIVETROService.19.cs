@@ -375,7 +375,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Expected quantity never drops below the original quantity; it stays
                             // raised only while the remaining palletized total exceeds it.
                             receiptdetail.EXPECTED_QTY = receiptdetail.PALLETIZED_QTY > receiptdetail.ORIGINAL_QTY ? receiptdetail.PALLETIZED_QTY : receiptdetail.ORIGINAL_QTY;
-                            receiptdetail.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(receiptdetail.RECEIPT_ID, receiptdetail.LINE_ID, _unity, receiptDetailMod: receiptdetail);
+                            receiptdetail.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(receiptdetail.RECEIPT_ID, receiptdetail.LINE_ID, _unity, receiptDetail: receiptdetail);
                             AutoFillModelData(receiptdetail);
                             receiptdetailrepository.Update(receiptdetail);
                         }

@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 List<string> taskType = new List<string>() { WavePickTaskMode.WholePallet.Ordinal().ToString(), WavePickTaskMode.WholeLpn.Ordinal().ToString() };
                 // Whole pallet and whole LPN tasks can only be claimed once UDF9 is "Y"; other
                 // task types are not checked.
-                if (_canPickTaskData.PICK_TASK_TYPE.IsIn(taskType) && _canPickTaskData.WAVE_PICK_TASK_UDF9 != "Y")
+                if (_canPickTaskData.PICK_TASK_TYPE.IsIn(taskType.ToArray()) && _canPickTaskData.WAVE_PICK_TASK_UDF9 != "Y")
                 {
                     throw new BusinessException("拣货任务还未处理完成,请联系管理员");
                 }

@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                 // One pick-detail id is reserved per task line and dequeued in loop order. The
                 // queue runs empty only if CanPickTaskDetails changes size between this call and
                 // the loop.
-                var pickDetailIds = new Queue<string>(_nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL", CanPickTaskDetails.Count, model: _whModel));
+                var pickDetailIds = new Queue<string>(_nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL", CanPickTaskDetails.Count, wh: _whModel));
                 var orders = new List<shipping_order>();
                 var details = new List<shipping_order_detail>();
                 var pickDetails = new List<shipping_pick_detail>();

@@ -241,7 +241,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // The success entry is added before the commits. If a commit throws,
                             // the catch adds an "N" entry for the same TRANSFER_ID.
                             str.Add(new SyncResult() { IS_OK = "Y", DATA_ID = s.TRANSFER_ID });
-                            _unitofWork.Commit(autoTrans:true);
+                            _unitofWork.Commit(isUseTransaction: true);
                             transaction.Commit();
                             // The OMS message is sent only after the database transaction has
                             // committed.

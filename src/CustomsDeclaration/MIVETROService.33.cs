@@ -105,11 +105,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             // Read before the reset further down, because that reset sets
                             // PICKED_QTY to 0.
-                            decimal needDeductSkuQty = item.PICKED_QTY;
+                            decimal needDeductSkuQty = (decimal)item.PICKED_QTY;
 
                             var toLpn = item.TO_LPN_ID;
 
-                            var detail = AutoMapperTool.Map<shipping_order_detail, ShippingOrderDetailEditDTO>(cacheComServ.GetDetail(item.ORDER_LINE_ID));
+                            var detail = AutoMapperTool.Map<shipping_order_detail, ShippingOrderDetailEditDTO>(cacheComServ.GetDetail((decimal)item.ORDER_LINE_ID));
 
                             item.Extend(detail);
 

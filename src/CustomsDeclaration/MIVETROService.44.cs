@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             else
             {
                 var detailEditDTO = new ShippingPickDetailEditDTO();
-                var invList = _outboundService.GetManualAllocateData(para.shippingorderid, lineid, detailEditDTO, new SearchParameters(), true, isAuto: false);
+                var invList = _outboundService.GetManualAllocateData(para.shippingorderid, lineid, detailEditDTO, new SearchParameters(), true);
                 if (invList == null || invList.Count == 0)
                 {
                     result.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = string.Format("未获取到{0} {1} 的库存信息", para.shippingorderid, para1.lineId) });

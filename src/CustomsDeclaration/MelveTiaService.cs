@@ -1658,7 +1658,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             throw new BusinessException(C.R($"入库订单{receipt.RECEIPT_ID},已收货"));
                         }
-                        msg = service.CloseReceipt(receipt.RECEIPT_ID);
+                        msg = service.CloseReceipt(receipt.RECEIPT_ID, null);
 
                         if (!string.IsNullOrEmpty(msg))
                         {

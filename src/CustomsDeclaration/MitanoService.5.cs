@@ -279,7 +279,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         throw new BusinessException("托盘"+cecj.LpnId+"未拣货");
                     }
-                    return GenerateMoveTaskByInvtoryinfo(lpninv, cecj.LpnId, suggestLoc: suggestLoc);
+                    return GenerateMoveTaskByInvtoryinfo(lpninv, cecj.LpnId, toLoc: suggestLoc);
                 }
                 // Statuses below Done other than Sended and Reverse produce no task and a null
                 // result.

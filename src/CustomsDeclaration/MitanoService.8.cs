@@ -181,7 +181,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // The lock is keyed on the pallet id under "Receiving" and is released when the using
             // block ends.
-            using (QuantumLockManagerProxy curLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", lpnId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            using (var curLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", lpnId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 curLock.SetWhId(CommonMethod.GetWhGid(_unity));
                 curLock.Lock();
@@ -251,7 +251,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public void CodeReceiving(string receiptId, decimal lineId,string skuId, decimal receivedQty, string lpnId, string loc, LotAttributeDTO skuLot)
         {
-            using (QuantumLockManagerProxy curLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", lpnId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            using (var curLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Receiving", lpnId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 curLock.SetWhId(CommonMethod.GetWhGid(_unity));
                 curLock.Lock();

@@ -1228,6 +1228,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
         }
+        private string omsOrderId;
+        private string udf1;
         public void UpdateOrderExternalId(string _omsOrderId, string _udf1)
         {
             this.omsOrderId = _omsOrderId;

@@ -361,7 +361,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // Order id and line id are tested against separate sets. A pick passes if its
                 // order is in one set and its line id is in the other, even when that pair did not
                 // come from the same detail.
-                pickQuery = pickQuery.Where(p => filterOrderIds.Contains(p.SHIPPING_ORDER_ID) && filterLineIds.Contains(p.ORDER_LINE_ID));
+                pickQuery = pickQuery.Where(p => filterOrderIds.Contains(p.SHIPPING_ORDER_ID) && filterLineIds.Contains((decimal)p.ORDER_LINE_ID));
             }
 
             // 过滤库位类型

@@ -644,7 +644,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // for each one.
                 processor.Init(item);
                 processor.SetRelatedData(relatedData);
-                result.AddRange(processor.GenerateRDH(qtyEa: null, lpnId: lpnId));
+                result.AddRange(processor.GenerateRDH(qty: null, lpnId: lpnId));
             }
             return result;
         }

@@ -514,10 +514,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void CloseShippingOrderDetail(string orderId, decimal lineId)
         {
             var order = _repo.Get<shipping_order>(p => p.SHIPPING_ORDER_ID == orderId, false);
-            order.CheckExists(tips: Tips.ORDER_UNEXISTS);
+            order.CheckExists(tipsEnum: Tips.ORDER_UNEXISTS);
             CheckOrderTypes(order);
             var detail = _repo.Get<v_shipping_detail_list>(p => p.SHIPPING_ORDER_ID == orderId && p.LINE_ID == lineId, false);
-            detail.CheckExists(tips: Tips.UNEXISTS);
+            detail.CheckExists(tipsEnum: Tips.UNEXISTS);
 
             CheckDetailOrderStatus(detail);
             var details = new List<v_shipping_detail_list>();

@@ -309,7 +309,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             catch (BusinessException ex)
             {
-                LogEx.LogInfo($"托盘号{ lpnCode }空托盘入库异常EmptyPalletsInStorage:" + ex.JsonSerializer(false));
+                LogEx.LogInfo($"托盘号{ lpnCode }空托盘入库异常EmptyPalletsInStorage:" + JsonEx.JsonConvert.JsonSerializer(ex, false));
                 return ex.Message ?? "";
             }
             catch (Exception ex)

@@ -573,7 +573,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // The order is mapped after the status change, so the logged notification carries
             // status 170.
-            ShippingOrderEditDTO shippingOrderEdit = AutoMapper.Mapper.Map<SCM.WMS7.Model.Models.shipping_order, ShippingOrderEditDTO>(order);
+            ShippingOrderEditDTO shippingOrderEdit = WmsAutoMapper.Mapper.Map<SCM.WMS7.Model.Models.shipping_order, ShippingOrderEditDTO>(order);
 
             // The event log is written in a separate scoped task and does not sit on this call's
             // path.

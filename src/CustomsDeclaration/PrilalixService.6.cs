@@ -272,11 +272,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 if (infos.ContainsKey(ByCoiFlag))
                 {
-                    infos[ByCoiFlag] += d.Value;
+                    infos[ByCoiFlag] += (decimal)d.Value;
                 }
                 else
                 {
-                    infos.Add(ByCoiFlag, d.Value);
+                    infos.Add(ByCoiFlag, (decimal)d.Value);
                 }
             }
             return infos;

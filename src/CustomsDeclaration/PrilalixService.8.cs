@@ -37,8 +37,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // putaway on the same combination fails instead of queuing behind this one.
             using (var fuctionLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ManualPutaway", loc,
              condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait,
-               condition2: skuId,
-               condition3: ownerId))
+               skuId: skuId,
+               otherInfoStr: ownerId))
             {
                 fuctionLock.SetWhId(CommonMethod.GetWhGid(_unity));
                 fuctionLock.Lock();

@@ -14,6 +14,7 @@ using System.Web;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using SCM.WMS7.DTO;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using QueryableExtensions = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions;
 using MySqlConnector;

@@ -112,14 +112,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                       null,
                       FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
             ContainerLoad.SetRelatedCondition(true);
-            ContainerLoad.SetWhId(CommonMethod.GetWhGid(unity)).Lock();
+            ContainerLoad.SetWhId(CommonMethod.GetWhGid(unity)); ContainerLoad.Lock();
 
             using var lpnComplted = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<ContainerOperationDesc>(
                  nameof(ContainerOperationDesc.ContainerPickCompleted),
                      lpnId,
                      null,
                      FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
-            lpnComplted.SetWhId(CommonMethod.GetWhGid(unity)).Lock();
+            lpnComplted.SetWhId(CommonMethod.GetWhGid(unity)); lpnComplted.Lock();
 
             var process = unity.Resolve<ContainerBindingLocConvergeAndPickedProcess>();
             process.Init(taskId, shippingOrderId, lpnId, locConverge);
@@ -148,14 +148,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                      null,
                      FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
             ContainerLoad.SetRelatedCondition(true);
-            ContainerLoad.SetWhId(CommonMethod.GetWhGid(unity)).Lock();
+            ContainerLoad.SetWhId(CommonMethod.GetWhGid(unity)); ContainerLoad.Lock();
 
             using var lpnComplted = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<ContainerOperationDesc>(
                         nameof(ContainerOperationDesc.ContainerPickCompleted),
                             lpnId,
                             null,
                             FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
-            lpnComplted.SetWhId(CommonMethod.GetWhGid(unity)).Lock();
+            lpnComplted.SetWhId(CommonMethod.GetWhGid(unity)); lpnComplted.Lock();
             var process = unity.Resolve<PickDetailBindingLocConvergeAndContainerPickedProcess>();
             process.Init(taskId, shippingOrderIds, lpnId, locConverge);
 
@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                        shippingContainerId,
                        null,
                        FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
-            reviewLock.SetWhId(CommonMethod.GetWhGid(unity)).Lock();
+            reviewLock.SetWhId(CommonMethod.GetWhGid(unity)); reviewLock.Lock();
 
 
             var containerProcess = unity.Resolve<ShippingContainerServiceNew>();
@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // The one lock object is re-targeted to each shipping container in turn, so every
                 // container is locked before it is read and reviewed.
-                reviewLock.Init(item.Key).Lock();
+                reviewLock.Init(item.Key); reviewLock.Lock();
                 containerProcess.Init(item.Key);
                 // Containers that are already reviewed are skipped and left out of the release
                 // list, so running this twice for an order releases nothing new the second time.

@@ -431,9 +431,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <returns></returns>
         public InvCountFilterQueryDTO GetInvCountFilterQuery()
         {
-            // The filter is read from system setting SYS-QUARETOR-10002 in the cache, with null as
-            // the fallback.
-            return CacheSysSetting.GetSettingValueDto<InvCountFilterQueryDTO>(unity, "SYS-QUARETOR-10002", null);
+            // The filter is read from system setting SYS-QUARETOR-10002 in the cache, for no
+            // particular owner; an empty setting gives an empty filter.
+            return (InvCountFilterQueryDTO)CacheSysSetting.GetSettingValueDto<InvCountFilterQueryDTO>(unity, "SYS-QUARETOR-10002", null);
         }
 
         /// <summary>

@@ -673,7 +673,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 ReceiptEditDTO msgData = new ReceiptEditDTO();
                 msgData.Extend<ReceiptEditDTO, receipt>(order);
                 msgData.ReceiptDetailHistoryList = new List<ReceiptDetailHistoryEditDTO>();
-                AutoMapper.Mapper.Map(processHistories, msgData.ReceiptDetailHistoryList);
+                WmsAutoMapper.Mapper.Map(processHistories, msgData.ReceiptDetailHistoryList);
                 // The event remark lists the distinct batch markers being reversed.
                 msgData.R_REMARK = string.Join(",", processHistories.Select(n => n.LOT_ATTR15).Distinct().ToList());
                 MessageTool.SaveBeginEventLog("WMS", isWholeOrder ? C.R("正泰新能入库冲销") : C.R("正泰新能收货明细冲销"), JsonConvert.JsonSerializer(msgData), UserContext.GetLoginUser(), UserContext.GetUserSessionID(), null, null, null, null, null,

@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 model.RECEIVED_QTY = details.Sum(x => x.RECEIVED_QTY.GetValueOrDefault());
 
-                model.LPN_QTY = Math.Floor(model.RECEIVED_QTY / skuRuls);
+                model.LPN_QTY = Math.Floor((decimal)(model.RECEIVED_QTY / skuRuls));
 
                 model.REMAIN_QTY = model.RECEIVED_QTY % skuRuls;
 
@@ -429,7 +429,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     var invList = _repo.SqlQuery<T_wms_inventory>(querySQL);
 
-                    listshp.AddRange(invList);
+                    listship.AddRange(invList);
                 });
 
                 listT.Add(t);

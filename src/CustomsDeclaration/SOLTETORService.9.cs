@@ -33,6 +33,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SOLTETORService : BaseService, IYLLYService
     {
+        private List<T_wms_inventory> listinv = new List<T_wms_inventory>(), listship = new List<T_wms_inventory>(), listships = new List<T_wms_inventory>();
+        private List<location> listloc = new List<location>();
+        private List<int> listlpn = new List<int>();
+        private List<pack_detail> listlpnpack = new List<pack_detail>();
+        private List<string> invsqls = new List<string>(), shippedqls = new List<string>(), locsqls = new List<string>(), lpnsqls = new List<string>(), lpnpacksqls = new List<string>();
+        private List<Task> listT = new List<Task>();
+
         public object GetDataView(List<string> whs, string startdataTime,string enddataTime, int pageindex, int pagesize)
         {
             // These result lists are instance fields, so they are emptied first to keep rows from

@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         receipt.InitialInspectQty = receiptUdfs[receipt.RECEIPT_ID];
                     }
                 }
-                receiptQueries.SetConvertDescription(unity, "_SC");
+                CommonMethod.SetConvertDescription(receiptQueries, unity, "_SC");
             }
             return receiptQueries;
         }
@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var expectedQty = details.Find(x => x.LINE_ID == detailUdf.LINE_ID)?.EXPECTED_QTY;
                 if (udf3 < expectedQty)
                 {
-                    var thisReceiveQty = Math.Min((decimal)expectedQty - udf3, receiveQty);
+                    var thisReceiveQty = Math.Min((decimal)expectedQty - udf3, (decimal)receiveQty);
                     detailUdf.RD_UDF3 = Convert.ToString(udf3 + thisReceiveQty);
                     detailUdf.RD_UDF4 = LoginUser.UserID;
                     detailUdf.RD_UDF5 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");

@@ -138,7 +138,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 decimal innerQty = innerCaseProcess.GetInnerPickedQty(innerCaseId);
                 // The cap uses only the first row's outstanding quantity, yet it is written to
                 // every row. For example, 5 outstanding and 8 picked gives 5 on each row.
-                innerQty = Math.Min(result.First().UNRECEIVED_QTY, innerQty);
+                innerQty = Math.Min((decimal)result.First().UNRECEIVED_QTY, innerQty);
                 foreach (var dto in result)
                 {
                     dto.INNER_CASE_ID = innerCaseId;

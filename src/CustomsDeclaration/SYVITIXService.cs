@@ -535,7 +535,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _outboundInfoService.CancelShipping(order.SHIPPING_ORDER_ID, _whModel);
             var message = _outboundInfoService.ShippingOrderStatusUpdate(
                 orderId.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList().Select(s => new object[] { s }).ToList(),
-                CommonStatus.Cancelled, null);
+                CommonStatus.Cancelled, wh: null);
             // The status update reports failure as a returned message, not as an exception. A
             // non-empty message stops the cancellation here.
             if (!string.IsNullOrEmpty(message))
@@ -1233,7 +1233,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void SetCheckOrder(CacheShippingOrderRelatedData relatedData, List<string> orderids)
         {
             List<v_shipping_list> vOrders = new List<v_shipping_list>();
-            relatedData.Fill(orderids: orderids, vOrders: vOrders);
+            relatedData.Fill(orderids, vorders: vOrders);
             if (vOrders == null || !vOrders.Any())
             {
                 throw new BusinessException(C.R("Outbound_001142"));
@@ -1350,7 +1350,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var udfSetting = new UDFSettingDTO();
             // The target location travels to the confirmation in UDF3.
             udfSetting.UDF3 = toLoc;
-            stockupService.ManualStockupConfirm(shippingOrderId, stockupDetailActDic, udfSetting: udfSetting, modeStrategy: saveVInvenStdDtoList);
+            stockupService.ManualStockupConfirm(shippingOrderId, stockupDetailActDic, udf: udfSetting, extraConditionBuild: saveVInvenStdDtoList);
         }
 
         public void SplitLpn(string ownerId, string skuId, string loc, string lpnId, string toLpnId, decimal pickedQty)
@@ -1452,7 +1452,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var messageTool = _unity.Resolve<MessageTool>();
 
             var dto = new BillingPayStatementEditDTO { STATEMENT_ID = statementIds, WH_ID = CommonMethod.GetWhGid(_unity) };
-            messageTool.SaveUdfPostEventLog("对账单付款流程申请", dto: dto);
+            messageTool.SaveUdfPostEventLog("对账单付款流程申请", data: dto);
         }
 
         /// <summary>
@@ -1576,7 +1576,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var messageTool = _unity.Resolve<MessageTool>();
 
             var dto = new BillingPayStatementEditDTO { STATEMENT_ID = ids, WH_ID = CommonMethod.GetWhGid(_unity) };
-            messageTool.SaveUdfPostEventLog("发票信息维护", dto: dto);
+            messageTool.SaveUdfPostEventLog("发票信息维护", data: dto);
 
             _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>().Commit();
         }

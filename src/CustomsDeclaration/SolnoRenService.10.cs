@@ -133,7 +133,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // same order fails at once instead of queuing.
             using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<LocationConvergeOperationDesc>("LocationConvergeSection"
                 , shippingOrderId
-                , lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                , condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 lockManager.SetWhId(CommonMethod.GetWhGid(unity));
                 lockManager.Lock();

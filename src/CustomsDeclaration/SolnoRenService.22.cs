@@ -55,8 +55,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     )
                 {
                     // 加锁
-                    using (var qmm = CommonMethod.GetQuantumLockManager(unity, "ShippingContainerPick", orderId, skuId: skuId))
+                    using (var qmm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerPick", orderId, skuId: skuId))
                     {
+                        qmm.SetWhId(CommonMethod.GetWhGid(unity));
                         qmm.Lock();
                         // Lines are read after the lock is taken, ordered by order line so the
                         // device receives them in line order.

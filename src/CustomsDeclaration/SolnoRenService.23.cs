@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         foreach (var group in groups)
                         {
                             var orderLineId = group.Key;
-                            stockupProcessor.SetProcessData(orderId, orderLineId);
+                            stockupProcessor.SetProcessData(orderId, (decimal)orderLineId);
                             detailQueries.AddRange(stockupProcessor.GeneratePickDetail(group.ToList(), true, true));
                         }
                         // The transaction is opened only after pick details are generated, so it

@@ -166,13 +166,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         result.Item1.IS_ALLOCATE_HOLD_TO_LOC = "Y";
                     }
                 }
-                using (var lock2 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("OneClickInvMove", toLoc: "ToLoc:" + toLoc))
+                using (var lock2 = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<InvMoveOperationDesc>("OneClickInvMove", otherInfoStr: "ToLoc:" + toLoc))
                 {
                     lock2.SetWhId(CommonMethod.GetWhGid(unity));
                     lock2.Lock();
                     foreach (var lpn in lpnIds)
                     {
-                        lock2.Init(lpn: "LPN:" + lpn, retryWaitTime: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        lock2.Init("LPN:" + lpn, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
                         lock2.Lock();
                     }
                     // The inventory rows read earlier are handed to the move service so it works

@@ -102,7 +102,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         // Each pass retargets the same proxy to one SKU of the order and locks it.
                         // Every SKU lock is taken before transport or partner is touched.
-                        proxy.Init(order.SHIPPING_ORDER_ID, skuGid: item);
+                        proxy.Init(order.SHIPPING_ORDER_ID, skuId: item);
                         proxy.SetWhId(CommonMethod.GetWhGid(unity));
                         proxy.Lock();
                     });
@@ -291,7 +291,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             // The lock is keyed on receipt plus SKU and retries once. It covers the whole
             // receiving call.
-            using (var proxy = QuantumLockManagerProxy.GetQuantumLockManager("Receiving", ReceivingDto.ReceiptId, skuGid: ReceivingDto.SkuId, mode: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+            using (var proxy = QuantumLockManagerProxy.GetQuantumLockManager("Receiving", ReceivingDto.ReceiptId, skuId: ReceivingDto.SkuId, condition: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 try
                 {
@@ -362,7 +362,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     C.R("SHIPPING_ORDER_ID"), shippingOrderId, C.R("SKU_ID"), skuId));
             }
 
-            using (var proxy = QuantumLockManagerProxy.GetQuantumLockManager("Pick", shippingOrderId, mode: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+            using (var proxy = QuantumLockManagerProxy.GetQuantumLockManager("Pick", shippingOrderId, condition: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 try
                 {
@@ -371,7 +371,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     proxy.Lock();
 
                     // This proxy is always created, but it is locked only when lpnNo is given.
-                    using (var tempProxy = QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerCreate", lpnNo, mode: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                    using (var tempProxy = QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerCreate", lpnNo, condition: QuantumLockManagerProxy.LockCondition.RetryOneTimes))
                     {
                         tempProxy.SetWhId(CommonMethod.GetWhGid(unity));
 

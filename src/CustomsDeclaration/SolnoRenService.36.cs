@@ -143,7 +143,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // containerFlag, and to 0 if there is none. So CONTAINER_WGT is never left null here.
             if (containerWgt.GetValueOrDefault() == 0)
             {
-                container.CONTAINER_WGT = repo.GetQueryableByQuery<carton>(n => n.CARTON_ID == containerFlag, false).Select(n => n.GROSS_WGT).FirstOrDefault() ?? 0;
+                container.CONTAINER_WGT = repo.GetQueryableByQuery<carton>(n => n.CARTON_ID == containerFlag, false).Select(n => (decimal?)n.GROSS_WGT).FirstOrDefault() ?? 0;
             }
             repo.Update(container);
             unitofWork.Commit();
@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             if (containerWgt.GetValueOrDefault() == 0)
             {
-                container.CONTAINER_WGT = repo.GetQueryableByQuery<carton>(n => n.CARTON_ID == containerFlag, false).Select(n => n.GROSS_WGT).FirstOrDefault() ?? 0;
+                container.CONTAINER_WGT = repo.GetQueryableByQuery<carton>(n => n.CARTON_ID == containerFlag, false).Select(n => (decimal?)n.GROSS_WGT).FirstOrDefault() ?? 0;
             }
             repo.Update(container);
         }

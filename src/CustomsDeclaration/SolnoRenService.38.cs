@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // The target is chosen before the lock is taken, and the lock is then held on that
             // chosen location.
-            string toLocId = GetZoneSkuNearEmptyLoc(owner.OWNER_ID, skuId, _zoneCode: "D");
+            string toLocId = GetZoneSkuNearEmptyLoc(owner.OWNER_ID, skuId, "D");
             if (string.IsNullOrEmpty(toLocId))
                 throw new BusinessException("目标货位无空货位");
 

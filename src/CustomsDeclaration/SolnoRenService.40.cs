@@ -129,7 +129,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     foreach (var stockup in groupedStockups)
                     {
                         var orderDetailId = stockup.Key;
-                        stockupProcessor.SetProcessData(shippingOrderId, orderDetailId, true, true);
+                        stockupProcessor.SetProcessData(shippingOrderId, (decimal)orderDetailId, true, true);
                         shippingPickDetails.AddRange(stockupProcessor.GeneratePickDetail(stockup.ToList(), true, true, false));
                     }
 

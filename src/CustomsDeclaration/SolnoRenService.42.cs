@@ -361,7 +361,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (qty - moveQty < 0) throw new BusinessException("货位数量超过操作数量,指定的SKU：" + x.SKU_ID + "有推荐" + qty + "操作数量：" + moveQty + ",请检查参数是否正确！");
                 if (moveFullLocDTO != null && moveQty > 0 && qty - moveQty >= 0)
                 {
-                    qty -= moveQty;
+                    qty -= (decimal)moveQty;
                     invMoveDetailEdits.Add(new InvMoveDetailEditDTO()
                     {
                         MOVE_ID = moveId,

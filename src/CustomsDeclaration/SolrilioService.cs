@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Picks one rule line from the candidates using the receipt header and
                         // this line's view row. The result can be null, which leaves the rule
                         // fields empty.
-                        ruleDetail = _inboundCommonMethod.QcRuleDetailFilter(_unity, qcRuleDetails, recepitEdit, AutoMapper.Mapper.Map<ReceiptDetailEditDTO>(v_receipt_detail.FirstOrDefault(n => n.LINE_ID == item.LINE_ID)));
+                        ruleDetail = _inboundCommonMethod.QcRuleDetailFilter(_unity, qcRuleDetails, recepitEdit, WmsAutoMapper.Mapper.Map<ReceiptDetailEditDTO>(v_receipt_detail.FirstOrDefault(n => n.LINE_ID == item.LINE_ID)));
                     }
                     //只有系统计算出来待生成质检的数量有值时才进行质检信息创建
                     decimal? receiptArriveQty = qcDetailModels.Where(n => n.RECEIPT_LINE_ID == item.LINE_ID).Sum(n => n.QC_QTY);

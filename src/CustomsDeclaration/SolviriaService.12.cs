@@ -60,9 +60,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         {
             using (var lok = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<WavePickTaskOperationDesc>("WavePickTaskPick",
-            taskId, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes,
+            taskId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes,
             skuId: skuId,
-            loc: loc))
+            otherInfoStr: loc))
             {
                 lok.SetWhId(CommonMethod.GetWhGid(Unity));
                 // The lock is keyed on task, SKU and location, so its warehouse id is set before
@@ -101,9 +101,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             , decimal pickedQty, UDFSettingDTO pickUdf)
         {
             using (var lok = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<WavePickTaskOperationDesc>("WavePickTaskPick",
-            taskId, lockCondition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes,
+            taskId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes,
             skuId: skuId,
-            loc: loc))
+            otherInfoStr: loc))
             {
                 lok.SetWhId(CommonMethod.GetWhGid(Unity));
                 lok.Lock();

@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             update.ClearInDtoUserInfo();
                             // User info is cleared before AutoFillModelData so that the fill sets
                             // fresh audit fields instead of copying the template's.
-                            update.AutoFillModelData(this.Unity, true, boolappfield: true);
+                            update.AutoFillModelData(this.Unity, true);
                             utDatas.Add(update);
                         }
                         // Inserts are keyed on WAVE_ID, AREA_ID and GRID_PORT_ID, with the same

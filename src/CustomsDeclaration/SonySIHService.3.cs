@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
                 List<string> orderIds = result.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
 
-                List<decimal> lineIds = result.Select(s => s.LINE_ID).Distinct().ToList();
+                var lineIds = result.Select(s => s.LINE_ID).Distinct().ToList();
 
                 // Filtering order ids and line ids separately can return rows from other order and
                 // line pairings. The per-item filter below narrows them to the exact pair.

@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                         // The flag goes back to 'N' on success as well as on failure, so the line
                         // can be picked up again by a later run.
-                        _unitofWork.DataContext.Database.ExecuteSqlCommand((RawSqlString)$"UPDATE SHIPPING_DETAIL_UDF SET SOD_UDF24='N' WHERE SHIPPING_ORDER_ID = {{0}} AND LINE_ID IN ({string.Join(",", szxys.ToArray())})", order.SHIPPING_ORDER_ID);                        _unitofWork.Commit();
+                        _unitofWork.DataContext.Database.ExecuteSqlRaw($"UPDATE SHIPPING_DETAIL_UDF SET SOD_UDF24='N' WHERE SHIPPING_ORDER_ID = {{0}} AND LINE_ID IN ({string.Join(",", szxys.ToArray())})", order.SHIPPING_ORDER_ID);                        _unitofWork.Commit();
                         tran.Commit();
                         res.Add(new SyncResult { IS_OK = "Y", DATA_ID = order.SHIPPING_ORDER_ID });
 

@@ -102,7 +102,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 // The line takes the smaller of its remaining and what is still requested. With 6
                 // left and 4 requested, this line takes 4.
-                thisQty = tempPickedQty > data.SHIPPED_QTY ? data.SHIPPED_QTY : tempPickedQty;
+                thisQty = tempPickedQty > data.SHIPPED_QTY ? (decimal)data.SHIPPED_QTY : tempPickedQty;
                 if (_serialEntity != null && _serialEntity.IsAllZero)
                 {
                     // Placeholder indexes follow the current parameter count, so ExecuteSqlRaw

@@ -69,13 +69,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             if (item.ORDER_FROM_SC == "FromManual" || detailData.ORDER_STATUS_SC == ReceiptStatus.New)
                             {
                                 
-                                detailData.Extend(ditem, ignorePrimaryKey:false, ignorePropertys:new[] { "LOC", "ALLOCATE_LOCS", "LPN_ID", "CASE_ID", "SKU_PROPERTY", "RECEIPT_ID", "RECEIPT_LINE_ID", "RECEIPT_DATE", "VENDOR_ID", "VENDOR_NAME", "DAMAGE_REASON_SC", "LENGTH", "WIDTH", "HEIGHT", "VOLUME", "GROSS_WGT", "NET_WGT", "UNIT_PRICE", "TOTAL_VOLUME", "TOTAL_GROSS_WGT", "TOTAL_NET_WGT", "TOTAL_AMOUNT", "ROTATION_RULE_ID", "PREALLOCATE_RULE_ID", "ALLOCATE_RULE_ID", "BUYER_PO", "PALLET_NO", "ALLOCATE_CONTROL", "ZONE_ID", "ORDER_QTY"});
-                                detailUdfData.Extend(ditem, ignorePrimaryKey: false, ignorePropertys: new[] { "SOD_UDF1", "SOD_UDF2", "SOD_UDF3", "SOD_UDF4", "SOD_UDF6", "SOD_UDF7","SOD_UDF8", "SOD_UDF9", "SOD_UDF10", "SOD_UDF10", "SOD_UDF11", "SOD_UDF12", "SOD_UDF13", "SOD_UDF14", "SOD_UDF15", "SOD_UDF16", "SOD_UDF17", "SOD_UDF18", "SOD_UDF19", "SOD_UDF20", "SOD_UDF21", "SOD_UDF22", "SOD_UDF23", "SOD_UDF24", "SOD_UDF25" });
+                                detailData.ExtendEX(ditem, new[] { "LOC", "ALLOCATE_LOCS", "LPN_ID", "CASE_ID", "SKU_PROPERTY", "RECEIPT_ID", "RECEIPT_LINE_ID", "RECEIPT_DATE", "VENDOR_ID", "VENDOR_NAME", "DAMAGE_REASON_SC", "LENGTH", "WIDTH", "HEIGHT", "VOLUME", "GROSS_WGT", "NET_WGT", "UNIT_PRICE", "TOTAL_VOLUME", "TOTAL_GROSS_WGT", "TOTAL_NET_WGT", "TOTAL_AMOUNT", "ROTATION_RULE_ID", "PREALLOCATE_RULE_ID", "ALLOCATE_RULE_ID", "BUYER_PO", "PALLET_NO", "ALLOCATE_CONTROL", "ZONE_ID", "ORDER_QTY"});
+                                detailUdfData.ExtendEX(ditem, new[] { "SOD_UDF1", "SOD_UDF2", "SOD_UDF3", "SOD_UDF4", "SOD_UDF6", "SOD_UDF7","SOD_UDF8", "SOD_UDF9", "SOD_UDF10", "SOD_UDF10", "SOD_UDF11", "SOD_UDF12", "SOD_UDF13", "SOD_UDF14", "SOD_UDF15", "SOD_UDF16", "SOD_UDF17", "SOD_UDF18", "SOD_UDF19", "SOD_UDF20", "SOD_UDF21", "SOD_UDF22", "SOD_UDF23", "SOD_UDF24", "SOD_UDF25" });
                                 _repo.Update(detailData);
                                 _repo.Update(detailUdfData);
 
                                 var lotData = lotDatas.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.LINE_ID == vDetailData.LINE_ID);
-                                lotData.Extend(ditem, ignorePrimaryKey: false, ignorePropertys: new[] { "LOT_ATTR01", "LOT_ATTR02", "LOT_ATTR03", "LOT_ATTR04", "LOT_ATTR05", "LOT_ATTR06", "LOT_ATTR07", "LOT_ATTR08", "LOT_ATTR09", "LOT_ATTR10", "LOT_ATTR11", "LOT_ATTR12", "LOT_ATTR13", "LOT_ATTR14", "LOT_ATTR15", "EXTERNAL_LOT", "PRODUCE_DATE", "EXPIRE_DATE", "SKU_PROPERTY", "VENDOR_ID" });
+                                lotData.ExtendEX(ditem, new[] { "LOT_ATTR01", "LOT_ATTR02", "LOT_ATTR03", "LOT_ATTR04", "LOT_ATTR05", "LOT_ATTR06", "LOT_ATTR07", "LOT_ATTR08", "LOT_ATTR09", "LOT_ATTR10", "LOT_ATTR11", "LOT_ATTR12", "LOT_ATTR13", "LOT_ATTR14", "LOT_ATTR15", "EXTERNAL_LOT", "PRODUCE_DATE", "EXPIRE_DATE", "SKU_PROPERTY", "VENDOR_ID" });
                                 _repo.Update(lotData);
                             }
                             else

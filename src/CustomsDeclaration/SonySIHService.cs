@@ -242,7 +242,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // below.
                     listCondition.Add(new RuleSetValue() { FiledValue = $"{item.TABLE_NAME_SC}.{item.TABLE_FIELD}", Group = item.GROUP.ToString(), Logic = item.CONDITIONS, Op = item.OPERATOR, Val = item.VALUE, SortId = index++ });
                 }
-                var sqlCond = QtRuleSet.BuildSqlWhereByRuleForDB(listCondition, null);
+                var sqlCond = QtRuleSet.BuildSqlWhereByRuleForDB(listCondition, null).ToString();
                 // The query is restricted to the single shipping order line in data, so the count
                 // is 0 or positive only for that line.
                 var sql = $"select count(0) from v_shipping_list as SHIPPING_ORDER join v_shipping_detail_list as SHIPPING_ORDER_DETAIL ON SHIPPING_ORDER.SHIPPING_ORDER_ID = SHIPPING_ORDER_DETAIL.SHIPPING_ORDER_ID " +

@@ -22,7 +22,6 @@ using SCM.WMS7.Service.Common;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Outbound;
 using SCM.WMS7.DTO.Other;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

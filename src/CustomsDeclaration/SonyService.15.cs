@@ -375,7 +375,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         LOT_ATTR15 = detailEditDto.LOT_ATTR15
                     }
                 };
-                receivingService.RecevingLine(detailEditDto.RECEIPT_ID, detailEditDto.LINE_ID, lotAttributeInfo, detailEditDto.EXPECTED_QTY);
+                receivingService.RecevingLine(detailEditDto.RECEIPT_ID, detailEditDto.LINE_ID, lotAttributeInfo, (decimal)detailEditDto.EXPECTED_QTY);
             }
         }
 

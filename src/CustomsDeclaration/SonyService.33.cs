@@ -45,8 +45,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // LOT_ATTR01 when set, otherwise the pick SKU) and location plus SKU property, so a
             // concurrent request for the same line fails at once instead of double-counting
             // completed quantities.
-            using (var quantumLockManager = Common.FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("补货建议生成移动单", replenishmentAdviceId,
-                lockCondition: Common.FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait,
+            using (var quantumLockManager = global::SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("补货建议生成移动单", replenishmentAdviceId,
+                condition: global::SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait,
                 skuId: string.IsNullOrEmpty(this._skuLot.LOT_ATTR01) ? this._invMovePickDetailParam.SKU_ID : this._skuLot.LOT_ATTR01,
                 uniqueValue3:this._invMovePickDetailParam.LOC +"-"+ this._skuLot.SKU_PROPERTY))
             {

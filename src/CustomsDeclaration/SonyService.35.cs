@@ -228,7 +228,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _moveType = moveType;
 
             //生成创建移动单对象
-            using (var lockObj = QuantumLockManagerProxy.GetQuantumLockManager("OneClickInvMove", _fromLoc, skuId: string.IsNullOrEmpty(_skuLot.LOT_ATTR01) ? _invMovePickDetailParam.SKU_ID : _skuLot.LOT_ATTR01, skuProperty: _skuLot.SKU_PROPERTY ?? "")
+            using (var lockObj = QuantumLockManagerProxy.GetQuantumLockManager("OneClickInvMove", _fromLoc, skuId: string.IsNullOrEmpty(_skuLot.LOT_ATTR01) ? _invMovePickDetailParam.SKU_ID : _skuLot.LOT_ATTR01, otherInfoStr: _skuLot.SKU_PROPERTY ?? "")
                 )
             {
                 lockObj.SetWhId(_whModel.WH_GID);

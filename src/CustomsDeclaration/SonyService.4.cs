@@ -282,7 +282,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                        "Pick",
                        _wave?.WAVE_ID,
                        condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait,
-                       rfFromLoc: fromLoc))
+                       location: fromLoc))
             {
                 quantumLock.SetWhId(_whModel.WH_GID);
                 quantumLock.Lock();

@@ -1069,9 +1069,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             if (savePackDatas.Any())
             {
-                LogEx.LogInfo("包装信息:" + JsonConvert.JsonSerializer(savePackDatas, false));
+                LogEx.LogInfo("包装信息:" + JsonEx.JsonConvert.JsonSerializer(savePackDatas, false));
                 _repo.BatchInsert(savePackDatas.ToArray());
-                LogEx.LogInfo("包装明细信息:" + JsonConvert.JsonSerializer(saveDetailDatas, false));
+                LogEx.LogInfo("包装明细信息:" + JsonEx.JsonConvert.JsonSerializer(saveDetailDatas, false));
                 _repo.BatchInsert(saveDetailDatas.ToArray());
                 // The header rows and detail rows are committed together. Nothing is written when
                 // every ID already exists.
@@ -1219,8 +1219,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 saveDatas.Add(mainData);
             }
 
-            LogEx.LogInfo("cancelDatas:" + JsonConvert.JsonSerializer(cancelDatas, false));
-            LogEx.LogInfo("saveDatas:" + JsonConvert.JsonSerializer(saveDatas, false));
+            LogEx.LogInfo("cancelDatas:" + JsonEx.JsonConvert.JsonSerializer(cancelDatas, false));
+            LogEx.LogInfo("saveDatas:" + JsonEx.JsonConvert.JsonSerializer(saveDatas, false));
             // Products and customers for all orders are created together in this one transaction
             // before any order is saved. If it fails, the error is logged and rolled back, and the
             // loop below still runs.
@@ -1323,7 +1323,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         #region 保存出库单业务数据
                         var errData = _outboundInfoService.SaveShippingOrder("", new List<object>() { sitem}, _unity, isNotConsoleMsg: false, isSync: true);
-                        LogEx.LogInfo("_outboundInfoService.SaveShippingOrder结果:" + JsonConvert.JsonSerializer(sitem, false));
+                        LogEx.LogInfo("_outboundInfoService.SaveShippingOrder结果:" + JsonEx.JsonConvert.JsonSerializer(sitem, false));
                         if (errData.Any())
                         {
                             // The message is the last element of the first error entry returned by

@@ -216,9 +216,9 @@ SearchParameters seachParameters, string PskuClassId, bool isAllinv)
                     APPOINTMENT_UDF1 = WOID,
                     APPOINTMENT_UDF2 = outPutQty.ITEMCODE,
                     APPOINTMENT_UDF3 = outPutQty.ITEMNAME,
-                    APPOINTMENT_UDF4 = outPutQty.QTY,
+                    APPOINTMENT_UDF4 = outPutQty.QTY?.ToString(),
                     APPOINTMENT_UDF5 = outPutQty.LINE,
-                    APPOINTMENT_UDF6 = outPutQty.CREATEDATE,
+                    APPOINTMENT_UDF6 = outPutQty.CREATEDATE?.ToString("yyyy-MM-dd HH:mm:ss"),
                     APPOINTMENT_UDF7 = outPutQty.Finisher,
                     APPOINTMENT_UDF8 = outPutQty.Completion_Time,
                     CREATED_BY = UserData.UserID,
@@ -240,7 +240,7 @@ SearchParameters seachParameters, string PskuClassId, bool isAllinv)
             // pushes of the same receipt.
             using (var lockerProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(
                             "SaveReceipt", receiptEditDTO.EXTERNAL_RECEIPT_ID, null,
-                            LockCondition.NoWait, null, null, receiptEditDTO.RECEIPT_TYPE_SC))
+                            FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, null, null, receiptEditDTO.RECEIPT_TYPE_SC))
             {
                 //单据锁过期时间(毫秒)
                 lockerProxy.SetExpireTime(5 * 60 * 1000);

@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // Lock key falls back to the case id when no order id is given; NoWait means a
             // concurrent pick on the same key fails at once instead of queuing.
-            using (QuantumLockManagerProxy qp = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<SCM.WMS7.DTO.Enum.OrderOperationDesc>(
+            using (var qp = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<SCM.WMS7.DTO.Enum.OrderOperationDesc>(
                 "ShippingStockupExec", shippingOrderId ?? caseId, null,
                 FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {

@@ -410,7 +410,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Amount in cents, zero-filled to 12 digits. For example, 123.4 becomes "123.40", then
             // "12340", then "000000012340". "f2" always gives two decimals, so removing the
             // separator multiplies by 100.
-            dto.TRANS_AMOUNT = posInfo.PayAmount.ToString("f2").Replace(".", "").PadLeft(12, '0');
+            dto.TRANS_AMOUNT = ((decimal)posInfo.PayAmount).ToString("f2").Replace(".", "").PadLeft(12, '0');
             dto.TRANS_DATE_OLD = DateTime.Now.ToString("yyyyMMdd");
             dto.TRANS_REFER_NO = "".PadLeft(12);
             dto.BILL_NO = "".PadLeft(6);

@@ -8,6 +8,7 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using System.Linq;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Query;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO;
 using System.Linq.Expressions;

@@ -130,7 +130,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var equiNos = equipments.Where(x => !string.IsNullOrEmpty(x.EQUIPMENT_NO)).Select(c => c.EQUIPMENT_NO).Distinct().ToList();
             #region 提取vequipQueryDto需要信息
             LogEx.LogInfo("GetVshippingEquipmentList 开始数据读取");
-            var vequipList = GetVshippingEquipmentList(orders, null, equiNos);
+            var vequipList = GetVshippingEquipmentList(orders, null, equiNos, null);
             LogEx.LogInfo("GetVshippingEquipmentList 数据读取返回：" + JsonConvert.SerializeObject(vequipList));
             #endregion
             foreach (var item in equipments)

@@ -206,7 +206,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // rows leave the live table and land in the backup in one commit.
             _repo.BatchDelete<inventory_history>(c => guids.Contains(c.GUID));
             //遍历插入到Back表中 
-            List<inventory_history_bak> addDatas = AutoMapper.Mapper.Map<List<inventory_history>, List<inventory_history_bak>>(allNeedBackupData);
+            List<inventory_history_bak> addDatas = WmsAutoMapper.Mapper.Map<List<inventory_history>, List<inventory_history_bak>>(allNeedBackupData);
             _repo.BatchInsert(addDatas.ToArray());
             _unitofWork.Commit(true);
             DateTime d = DateTime.Now;

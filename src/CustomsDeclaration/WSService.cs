@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         //如果没有拿到 则表示多出来行 获取清单最后一行
                         v_receipt_detail_list receiptDetail = rdh == null ? matchList.Last() : rdh.Obj;
                         //输入的数量
-                        decimal qty = rdh == null ? tmpDtoQty : rdh.Qty;
+                        decimal qty = rdh == null ? tmpDtoQty : (decimal)rdh.Qty;
 
                         decimal cutQty = 0;
                         if (tmpDtoQty >= qty)

@@ -49,7 +49,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // NoWait lock keyed by QC id and SKU. A second concurrent call for the same pair fails
             // instead of queuing behind the first.
             using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager
-                (FunctionName.QcCreateUdfDeviceTask, qcId, isWait: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId))
+                (FunctionName.QcCreateUdfDeviceTask.ToString(), qcId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId: skuId))
             {
                 //指定仓库级锁
                 lockManager.SetWhId(_whModel.WH_GID);
@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var deviceTaskId = string.Empty;
             //检查是否重复
             using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager
-                (FunctionName.GeneralPutawayTask, lpnId, isWait: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                (FunctionName.GeneralPutawayTask.ToString(), lpnId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 //指定仓库级锁
                 lockManager.SetWhId(_whModel.WH_GID);
@@ -314,7 +314,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <returns></returns>
         public object GeneratePutawayTask(string receiptId, string skuId, DTO.Edit.LotAttribute lotInfo)
         {
-            using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionName.GeneralPutawayTask, receiptId, isWait: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId: skuId))
+            using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionName.GeneralPutawayTask.ToString(), receiptId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId: skuId))
             {
                 //指定仓库级锁
                 lockManager.SetWhId(_whModel.WH_GID);
@@ -424,7 +424,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // Loaded with isChangeStatus false, then every matched task gets the same
             // shipping-port location in one commit.
-            var models = _repo.GetByIDs<device_interactive_task>(n => n.DEVICE_INTERACTIVE_TASK_ID, deviceInteractiveTaskIds, isChangeStatus: false);
+            var models = _repo.GetByIDs<device_interactive_task>(n => n.DEVICE_INTERACTIVE_TASK_ID, deviceInteractiveTaskIds);
             if (!models.Any())
             {
                 throw new BusinessException("没有需要处理的数据");

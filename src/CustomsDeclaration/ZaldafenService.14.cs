@@ -65,7 +65,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     UDF5 = detal.Key
                 };
-                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, deviceInteractiveOptions: deviceInteractiveRequest.Options);
+                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, options: deviceInteractiveRequest.Options);
                 deviceInteractiveTask.SetDeviceInfo("", equipment: equipmentManagement);
                 // Clones are sent here because the second loop rewrites LOC on the original
                 // details; sending the originals would make both tasks share the mutated rows.
@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     UDF5 = detal.Key
                 };
-                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, deviceInteractiveOptions: deviceInteractiveRequest.Options);
+                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, options: deviceInteractiveRequest.Options);
                 deviceInteractiveTask.SetDeviceInfo("", equipment: equipmentManagement);
                 // This mutates the caller's detail rows in place: after the call, LOC equals
                 // TO_LOC on every line sent as a drop-off.
@@ -147,7 +147,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     UDF5 = detal.Key
                 };
-                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, deviceInteractiveOptions: deviceInteractiveRequest.Options);
+                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, options: deviceInteractiveRequest.Options);
                 deviceInteractiveTask.SetDeviceInfo("", equipment: equipmentManagement);
                 // Cloned because the second loop overwrites LPN_ID on the original rows.
                 fromTasks = CloneDetail(detal.Value);
@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     UDF5 = detal.Key
                 };
-                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, deviceInteractiveOptions: deviceInteractiveRequest.Options);
+                deviceInteractiveTask.RegisterTaskInfo(operation: deviceInteractiveRequest.Operation, options: deviceInteractiveRequest.Options);
                 deviceInteractiveTask.SetDeviceInfo("", equipment: equipmentManagement);
                 detal.Value.ForEach(f => {
                     // In-place mutation: the caller's rows end with LPN_ID set to TO_LPN_ID.

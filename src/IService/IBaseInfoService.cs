@@ -36,5 +36,13 @@ namespace SCM.WMS7.Service.IService
         /// 取状态的显示文字: the display text of each status value, in the warehouse of whConfigDto.
         /// </summary>
         public List<SCM.Contract.Common.ConvertValueItem> GetConvertValueStatusText(List<SCM.Contract.Common.ConvertValueItem> properties, SCM.RoleManage.DTO.WHConfigQueryDTO whConfigDto);
+
+        void UsingWhUomId(List<SCM.WMS7.DTO.Api.PackDetailPrimaryInfo> infos);
+
+        List<object> SaveImport(string id, string operation, List<object> objectList);
+
+        SerialNOQueryDTO GetSerialByBarcode(string ownerId, string skuId, string barcode);
+
+        string checkedReceiptType(string ownerId, string skuId, List<string> serialList, SerialRuleEditDTO serialrule, string receipttype, string skuProperty, string orderId, Quantum.Framework.IWmsWorkContext _unity, string checktype = "RF");
     }
 }

@@ -273,7 +273,7 @@ namespace SCM.WMS7.Service.Implement
         {
             var item = AutoMapperTool.Map<shipping_detail_history, shipping_sign_detail>(detail);
             item.SIGN_NUM = GenerateSignNum();
-            item.SIGN_QTY = dto.SIGN_QTY;
+            item.SIGN_QTY = dto.SIGN_QTY.GetValueOrDefault();
             item.CREATED_BY = dto.SIGNER;
             item.CREATED_DATE = DateTime.Now;
             item.UPDATED_BY = dto.SIGNER;

@@ -26,6 +26,18 @@ namespace SCM.WMS7.Service.Inbound
 
         #region v3
         /// <summary>
+        /// The put-away state of each location (stock, counts, lists), with the tasks already
+        /// made in this run counted as claimed capacity.
+        /// </summary>
+        public List<PutawayLocValid> GetLocList(IWmsWorkContext unity, List<string> locList, putaway_detail detail, putaway_rule_detail item, sku skumodel, List<putaway_task_detail> generatetaskList)
+        {
+            var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            var userssid = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
+            var whConfig = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            return locList.Select(loc => GetPutawayLocValid(loc, detail, item, skumodel, generatetaskList, loginUser, userssid, whConfig)).ToList();
+        }
+
+        /// <summary>
         /// 获取推荐库位可放置LOC数据
         /// </summary>
         private PutawayLocValid GetPutawayLocValid(string loc, putaway_detail putawaydetail, putaway_rule_detail item, sku skumodel, List<putaway_task_detail> generatetaskList, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser, string userssid, SCM.RoleManage.DTO.WHConfigQueryDTO whConfig)

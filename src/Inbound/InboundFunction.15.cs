@@ -194,6 +194,20 @@ namespace SCM.WMS7.Service.Inbound
         }
         #endregion
 
+        /// <summary>
+        /// The location groups of the locations where the owner's SKU is in stock (same
+        /// location group put-away).
+        /// </summary>
+        private List<string> GetSkuInvLocGroupIds(IWmsWorkContext unity, string ownerId, string skuId)
+        {
+            var locs = unity.Resolve<CrudRepository<inv_lot_loc_lpn_case>>()
+                .GetQueryableByQuery(n => n.SKU_OWNER_ID == ownerId && n.SKU_ID == skuId && n.INV_QTY > 0, true)
+                .Select(n => n.LOC).Distinct().ToList();
+            return unity.Resolve<CrudRepository<location>>()
+                .GetQueryableByQuery(n => locs.Contains(n.LOC) && n.LOC_GROUP != null && n.LOC_GROUP != "", true)
+                .Select(n => n.LOC_GROUP).Distinct().ToList();
+        }
+
         #region 获得上架规则条件
         /// <summary>
         /// 获得上架规则条件

@@ -180,6 +180,45 @@ namespace SCM.WMS7.Service.Inbound//Inbound
             }
             return qdhmodelNewList;
         }
+
+        /// <summary>
+        /// The twin of ValidationInqcrdhFilter for receiving records: a record is kept when it has
+        /// no rule line, its rule line has no filters, or one of the filters is not met. A filter
+        /// names a field of the record, or with FILTER_TABLE "STK" a field of its lot's attributes.
+        /// </summary>
+        public List<receipt_detail_history> ValidationInRdhFilter(IWmsWorkContext unity, List<receipt_detail_history> rdhList)
+        {
+            var result = new List<receipt_detail_history>();
+            if (rdhList == null) return result;
+            var ruleDetailRepo = unity.Resolve<CrudRepository<validation_in_rule_detail>>();
+            var filterRepo = unity.Resolve<CrudRepository<validation_in_rule_rdh_filter>>();
+            var lotRepo = unity.Resolve<CrudRepository<lot_attribute>>();
+            foreach (var rdh in rdhList)
+            {
+                var ruleDetail = string.IsNullOrEmpty(rdh.VIRD_GUID) ? null : ruleDetailRepo.GetByQuery(s => s.GUID == rdh.VIRD_GUID).FirstOrDefault();
+                var filters = ruleDetail == null ? new List<validation_in_rule_rdh_filter>()
+                    : filterRepo.GetByQuery(q => q.VALIDATION_IN_RULE_ID == ruleDetail.VALIDATION_IN_RULE_ID && q.LINE_ID == ruleDetail.LINE_ID).OrderBy(q => q.SEQ_NO).ToList();
+                if (!filters.Any()) { result.Add(rdh); continue; }
+                var lot = filters.Any(f => f.FILTER_TABLE == "STK") ? lotRepo.GetByQuery(s => s.LOT == rdh.LOT).FirstOrDefault() : null;
+                var notMet = filters.Any(f =>
+                {
+                    object source = f.FILTER_TABLE == "STK" ? lot : rdh;
+                    var value = source?.GetType().GetProperty(f.FILTER_FIELD ?? string.Empty)?.GetValue(source)?.ToString();
+                    // As in ValidationInqcrdhFilter, an empty or "N/A" value never fails a filter.
+                    if (string.IsNullOrEmpty(value) || value == "N/A") return false;
+                    switch (f.OPERATOR)
+                    {
+                        case "==": return f.FILTER_VALUE != value;
+                        case "<>": return f.FILTER_VALUE == value;
+                        case "⊂": return !value.Contains(f.FILTER_VALUE);
+                        case "IN": return !f.FILTER_VALUE.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Contains(value);
+                        default: return false;
+                    }
+                });
+                if (notMet) result.Add(rdh);
+            }
+            return result;
+        }
         #endregion
     }
 }

@@ -303,5 +303,24 @@ namespace SCM.WMS7.Service.Inbound
 
             return qcmodel.QC_ID;
         }
+
+        /// <summary>
+        /// Puts a completed QC order back to processing when lines are added to it, and reopens
+        /// the receipt's process step of that QC (clearing its end date).
+        /// </summary>
+        private void UpdateQcToProcessing(IWmsWorkContext unity, qc qcmodel, int step)
+        {
+            qcmodel.QC_STATUS_SC = QcStatus.Processing;
+            unity.Resolve<CrudRepository<qc>>().Update(qcmodel);
+
+            var processListRepository = unity.Resolve<CrudRepository<receipt_process_list>>();
+            var process = processListRepository.GetByQuery(d => d.RECEIPT_ID == qcmodel.RECEIPT_ID && d.EXECUTE_RPSTEP_SC == step).FirstOrDefault();
+            if (process != null && process.PROCESS_STATUS == ProcessStatus.Complete)
+            {
+                process.PROCESS_STATUS = ProcessStatus.Processing;
+                process.EXECUTE_E_DATE = null;
+                processListRepository.Update(process);
+            }
+        }
     }
 }

@@ -73,6 +73,23 @@ namespace SCM.WMS7.Service.Inbound
             lineId = 0;
             details = null;
         }
+
+        private receipt_appointment_detail Get(string receiptId, decimal lineId)
+        {
+            return repo.GetByID<receipt_appointment_detail>(receiptId, lineId);
+        }
+
+        /// <summary>
+        /// The next LINE_ID of the receipt's appointment lines: the stored maximum is read once after Reset, then counted on.
+        /// </summary>
+        private decimal GenerateDetailMaxLineId(string receiptId)
+        {
+            if (lineId == 0)
+            {
+                lineId = repo.GetQueryableByQuery<receipt_appointment_detail>(d => d.RECEIPT_ID == receiptId).Max(d => (decimal?)d.LINE_ID) ?? 0;
+            }
+            return ++lineId;
+        }
         public receipt_appointment_detail Generate(ReceiptAppointmentDetailEditDTO data)
         {
             //设置月台预约状态默认值为新建

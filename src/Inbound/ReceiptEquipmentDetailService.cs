@@ -249,5 +249,22 @@ namespace SCM.WMS7.Service.Inbound
             return _repo.Get<receipt_equipment_detail>(a => a.RECEIPT_ID == receiptId && a.EQUIPMENT_NO == equipmentId,false);
         }
 
+        private receipt_equipment_detail Get(string receiptId, string equipmentId, decimal lineId)
+        {
+            return _repo.Get<receipt_equipment_detail>(a => a.RECEIPT_ID == receiptId && a.EQUIPMENT_NO == equipmentId && a.LINE_ID == lineId, false);
+        }
+
+        /// <summary>
+        /// The next LINE_ID of the receipt's equipment lines: the stored maximum is read once per receipt (Init resets it), then counted on.
+        /// </summary>
+        private decimal GenerateDetailMaxLineId()
+        {
+            if (lineId == 0)
+            {
+                lineId = GetDetailMaxLineId();
+            }
+            return ++lineId;
+        }
+
     }
 }

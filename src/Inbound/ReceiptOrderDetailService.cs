@@ -37,6 +37,13 @@ namespace SCM.WMS7.Service.Inbound
             this.InitByUnity();
         }
 
+        private void InitByUnity()
+        {
+            this._receiptService = _unity.Resolve<IReceiptService>();
+            this._repo = _unity.Resolve<CrudRepositoryBase>();
+            this._unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         public void SaveReceiptDetail(List<ReceiptDetailEditDTO> processData
             , v_receipt_detail_list oldReceiptDetail, bool useNew = false)
         {

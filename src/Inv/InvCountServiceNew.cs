@@ -991,7 +991,7 @@ namespace SCM.WMS7.Service.Inv
                 f.UOM_ID = skuPackService.EAPack.UOM_ID;
                 f.EA_UOM_ID = skuPackService.EAPack.UOM_ID;
                 f.PACK_QTY = skuPackService.EAPack.PACK_QTY > decimal.Zero ?
-                skuPackService.EAPack.PACK_QTY : qty;
+                skuPackService.EAPack.PACK_QTY.GetValueOrDefault() : qty;
             });
         }
 

@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.Inv
 					var shippingDetail = shippingDetails.First(n => n.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID && n.LINE_ID == detail.LINE_ID);
 					// Quantity already committed to the line, e.g. allocated 2, picked 3 and
 					// shipped 1 give 6.
-					detail.DISTRIBUTED_QTY = shippingDetail.ALLOCATED_QTY + shippingDetail.PICKED_QTY + shippingDetail.SHIPPED_QTY;
+					detail.DISTRIBUTED_QTY = shippingDetail.ALLOCATED_QTY.GetValueOrDefault() + shippingDetail.PICKED_QTY.GetValueOrDefault() + shippingDetail.SHIPPED_QTY.GetValueOrDefault();
 					var cust = customerList.FirstOrDefault(n => n.CUSTOMER_ID == detail.CUSTOMER_ID);
 					if (cust == null)
 					{
@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service.Inv
 				foreach (var detail in _distributeDetails)
 				{
 					var shippingDetail = shippingDetails.First(n => n.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID && n.LINE_ID == detail.LINE_ID);
-					detail.DISTRIBUTED_QTY = shippingDetail.ALLOCATED_QTY + shippingDetail.PICKED_QTY + shippingDetail.SHIPPED_QTY;
+					detail.DISTRIBUTED_QTY = shippingDetail.ALLOCATED_QTY.GetValueOrDefault() + shippingDetail.PICKED_QTY.GetValueOrDefault() + shippingDetail.SHIPPED_QTY.GetValueOrDefault();
 					// If no customer matched at all, priorities stay as mapped. If any matched,
 					// every line's customer must be among them, or this throws.
 					if (customerList.Any())

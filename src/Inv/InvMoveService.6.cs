@@ -278,7 +278,7 @@ namespace SCM.WMS7.Service.Inv
                     #region 赋值
                     // The pick record is mapped from the line before the line DTO is extended with
                     // this stock row.
-                    var InvMoveDetailPickModel = detailDto.MapData<InvMoveDetailEditDTO, inv_move_pick_detail>(new inv_move_pick_detail(), isDefault: true, convertNull: true);
+                    var InvMoveDetailPickModel = detailDto.MapData<InvMoveDetailEditDTO, inv_move_pick_detail>(new inv_move_pick_detail());
                     detailDto.Extend(Invitem);
 
                     // Every pick created here starts as Confirmed.
@@ -412,7 +412,7 @@ namespace SCM.WMS7.Service.Inv
                           updateSql: Message
                       );
                     SyncResult syncResult = null;
-                    invrecord.SaveMoveInvTrans(_unity, _unitofWork, InvMoveDetailPickModel, InvMoveDetailPickModel.MOVE_QTY.GetValueOrDefault(), syncResult: syncResult);
+                    invrecord.SaveMoveInvTrans(_unity, _unitofWork, InvMoveDetailPickModel, InvMoveDetailPickModel.MOVE_QTY.GetValueOrDefault());
                     #endregion
                     #endregion
                     //当累计数量>=分配的数量时，搜索结束
@@ -493,7 +493,7 @@ namespace SCM.WMS7.Service.Inv
                     string strategy = Message.ToString();
                     sqlArr.Add(strategy);
                 }
-                sqlArr.ForEach(f => _unitofWork.DataContext.Database.ExecuteSqlCommand(f));
+                sqlArr.ForEach(f => _unitofWork.DataContext.Database.ExecuteSqlRaw(f));
             }
 
             // Picks and inventory changes are committed before the status rows are touched, so the

@@ -79,6 +79,18 @@ namespace SCM.WMS7.Service.Inv
         private Dictionary<string, string> _movePutawayRuleDic;
         private InvFunction _invFucntion;
         private string _isSaveSerial;
+
+        public InvMoveService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.MOVE_STATUS, unity);
+            _invcommonMethod = unity.Resolve<InvCommonMethod>();
+            _cacheOwner = unity.Resolve<CacheOwnerInfo>();
+            _invFucntion = unity.Resolve<InvFunction>();
+        }
+
         public void SetSaveSerial()
         {
             _isSaveSerial = "Y";
@@ -330,7 +342,7 @@ namespace SCM.WMS7.Service.Inv
             //手动分配时判断数量
             foreach (var pickDetail in pickList)
             {
-                outCommonMethod.CheckQtyOverInvAvailableQty(_unity, pickDetail.ALLOCATED_QTY, pickDetail.LOT, pickDetail.LOC, pickDetail.LPN_ID, pickDetail.CASE_ID, R("ALLOCATED_QTY"));
+                outCommonMethod.CheckQtyOverInvAvailableQty(_unity, pickDetail.ALLOCATED_QTY.GetValueOrDefault(), pickDetail.LOT, pickDetail.LOC, pickDetail.LPN_ID, pickDetail.CASE_ID, R("ALLOCATED_QTY"));
             }
 
             // The line id arrives as a string and is converted to decimal to match LINE_ID; a
@@ -347,7 +359,7 @@ namespace SCM.WMS7.Service.Inv
             // confirmed, e.g. 100 - 30 - 20 = 50; the whole pick list must fit in it, so
             // allocating 60 here is refused.
             decimal oweQty = CommonMethod.GetDecReduce(new decimal?[] { thisDetail.MOVE_QTY, thisDetail.MOVE_ALLOCATED_QTY, thisDetail.MOVE_CONFIRM_QTY });
-            decimal allocateQty = pickList.Sum(p => p.ALLOCATED_QTY);
+            decimal allocateQty = pickList.Sum(p => p.ALLOCATED_QTY.GetValueOrDefault());
             if (oweQty < allocateQty)
             {
                 throw new BusinessException(string.Format(R("Inv_000213"), oweQty, allocateQty));

@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service.Inv
             // This is decided once, with the caller's container, before the task starts. When it
             // is true, the inventory sums below are skipped and empty lists are sent.
             var isApiSyncTranData = CommonMethod.IsApiSyncTransData(_unity, _order.OWNER_ID);
-            MultiTaskFactory.RunTask(() =>
+            Common.MultiTaskFactory.RunTask(() =>
             {
                 // Each task gets its own child container, so the repository resolved inside is
                 // separate from the caller's unit of work.

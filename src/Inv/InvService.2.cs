@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.Inv
                                 {
                                     var SkuOwnerID = detail.SKU_OWNER_ID ?? detail.OWNER_ID;
                                     processor.SetInventoryData(detail);
-                                    processor.SetSkuData(BuilderDTO<SkuEditDTO>(new object[] { _cacheOwnerInfo.GetSku(SkuOwnerID, detail.SKU_ID),
+                                    processor.SetSkuData(SCM.WMS7.DTO.AutoMapper.BuilderDTO<SkuEditDTO>(new object[] { _cacheOwnerInfo.GetSku(SkuOwnerID, detail.SKU_ID),
                                         _cacheOwnerInfo.GetSkuRule(SkuOwnerID, detail.SKU_ID),
                                         _cacheOwnerInfo.GetSkuUdf(SkuOwnerID, detail.SKU_ID),
                                         _cacheOwnerInfo.GetSkuAlias(SkuOwnerID, detail.SKU_ID)}));

@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service.Inv
                 // Each pick row is checked on its own against available inventory before any
                 // write, so a failure here throws to the caller instead of returning an IS_OK =
                 // "N" result.
-                outboundCommonMethod.CheckQtyOverInvAvailableQty(_unity, item.ALLOCATED_QTY, item.LOT, item.LOC, item.LPN_ID, item.CASE_ID, R("ALLOCATED_QTY"));
+                outboundCommonMethod.CheckQtyOverInvAvailableQty(_unity, item.ALLOCATED_QTY.GetValueOrDefault(), item.LOT, item.LOC, item.LPN_ID, item.CASE_ID, R("ALLOCATED_QTY"));
             }
 
             var transferDetail = Details.FirstOrDefault(s => s.TRANSFER_ID == transferid && s.LINE_ID.ToString() == lineid);

@@ -203,7 +203,7 @@ namespace SCM.WMS7.Service.Inv
                         // over the whole request, and it is written to the input line rather than
                         // the new detail.
                         inv.LINE_ID = lineID++;
-                        var detail = CommonMethod.MapData(item, new InvTransferDetailEditDTO(), prefix: "FROM_");
+                        var detail = CommonMethod.MapData(item, new InvTransferDetailEditDTO(), savetype: "FROM_");
                         LogEx.LogInfo(string.Format("RFTransfer,BuildDetails-MapData转换:耗时:{0}", (DateTime.Now - dtnow).TotalMilliseconds));
                         detail = CommonMethod.MapData(item, detail, prefix: "TO_");
                         detail.TO_LOC = item.LOC;
@@ -261,8 +261,7 @@ namespace SCM.WMS7.Service.Inv
                     && this.CheckFromAndToValue(detail, detail, fromprefixstr: "FROM_", tofromprefixstr: "TO_"))
                     throw new BusinessException(C.R("Inv_000223"));
                 //移动信息转移
-                var pick = detail.MapData<inv_transfer_detail, inv_transfer_pick_detail>(new inv_transfer_pick_detail(),
-                    withKey:false,withBaseInfo:true);
+                var pick = detail.MapData<inv_transfer_detail, inv_transfer_pick_detail>(new inv_transfer_pick_detail());
                 //手动检测到入库位置是否 等于 出库位置
                 // 手动分配
                 pick.TRANSFER_STATUS_SC = SCM.WMS7.DTO.Enum.CommonStatus.New;

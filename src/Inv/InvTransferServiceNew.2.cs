@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service.Inv
                 {
                     detail.UOM_ID = pack.UOM_ID;
                     detail.EA_UOM_ID = pack.UOM_ID;
-                    detail.PACK_QTY = pack.PACK_QTY;
+                    detail.PACK_QTY = pack.PACK_QTY.GetValueOrDefault();
                 }
             }
         }

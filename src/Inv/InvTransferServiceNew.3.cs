@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service.Inv
                 }
             }
 
-            invFunction.ProcessStockupVinventory(invs, detail.OWNER_ID, InventoryQuery.ToString(), unity
+            invFunction.ProcessStockupVinventory(invs, detail.OWNER_ID, ProcessStockupFunctionEnum.InventoryQuery.ToString(), unity
                 , "AVAILABLE_QTY", detail.SKU_ID, new Dictionary<string, List<string>>(), string.Empty);
 
             // Only stock with a positive available quantity after processing is offered for
@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service.Inv
         private lot_attribute GenerateToLotAttribute(inv_transfer_detail detail, inv_transfer_pick_detail pick)
         {
             var toLotAttribue = unity.Resolve<CacheLotData>();
-            var sourceDeail = detail.MapData<inv_transfer_detail, inv_transfer_detail>(new inv_transfer_detail(), ignoreNull: false);
+            var sourceDeail = detail.MapData<inv_transfer_detail, inv_transfer_detail>(new inv_transfer_detail(), NotNullUpdate: false);
             toLotAttribue.Register(pick.LOT);
             var fromLot = toLotAttribue.GetLot();
 

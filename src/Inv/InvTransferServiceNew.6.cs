@@ -48,13 +48,13 @@ namespace SCM.WMS7.Service.Inv
             // single bad pick stops the whole allocation.
             foreach (var pickData in pickList)
             {
-                _commonMethod.CheckQtyOverInvAvailableQty(unity, pickData.ALLOCATED_QTY, pickData.LOT, pickData.LOC, pickData.LPN_ID, pickData.CASE_ID, "ALLOCATED_QTY".R());
+                _commonMethod.CheckQtyOverInvAvailableQty(unity, pickData.ALLOCATED_QTY.GetValueOrDefault(), pickData.LOT, pickData.LOC, pickData.LPN_ID, pickData.CASE_ID, "ALLOCATED_QTY".R());
             }
             var d = Details.FirstOrDefault(n => n.LINE_ID == Convert.ToDecimal(lineid));
             // Quantity still open on the line; for example 100 ordered, 30 allocated and 20
             // confirmed leaves 50 to allocate.
             var detailQty = CommonMethod.GetDecReduce(d.TRANSFER_QTY, d.TRANSFER_ALLOCATED_QTY, d.TRANSFER_CONFIRM_QTY);
-            var allocateQty = pickList.Sum(p => p.ALLOCATED_QTY);
+            var allocateQty = pickList.Sum(p => p.ALLOCATED_QTY.GetValueOrDefault());
             // The sum of all picks must fit in the open quantity; picks for the same lot and
             // location are summed, not merged.
             CheckAvailableAllocateQty(detailQty, allocateQty);
@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service.Inv
 
                 // Copies line fields onto the pick with a FROM_ prefix, so the line's own fields
                 // become the source side of the pick.
-                var inv_transfer_pick_detail = CommonMethod.MapData(d, new SCM.WMS7.Model.Models.inv_transfer_pick_detail(), prefix: "FROM_");
+                var inv_transfer_pick_detail = CommonMethod.MapData(d, new SCM.WMS7.Model.Models.inv_transfer_pick_detail(), savetype: "FROM_");
                 inv_transfer_pick_detail.GUID = Guid.NewGuid().ToString("N");
                 inv_transfer_pick_detail.TRANSFER_ID = order.TRANSFER_ID;
                 inv_transfer_pick_detail.TRANSFER_STATUS_SC = InvTransferStatus.New;

@@ -395,7 +395,7 @@ namespace SCM.WMS7.Service.Inv
         /// <param name="closeOrderInfo">关闭单据原因</param>
         public void CheckCloseInfoIsRequired(CloseOrderInfo closeOrderInfo)
         {
-            var setting = CommonMethod.GetCloseOrderSetting(SysModule.Module.StockTransfers, unity);
+            var setting = CommonMethod.GetCloseOrderSetting(SCM.WMS7.DTO.Enum.SysModule.Module.StockTransfers, unity);
             if (setting.IsRequireReason)
             {
                 if (string.IsNullOrEmpty(closeOrderInfo?.CloseReason))

@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service.Inv
 
                 lis.ForEach(f =>
                 {
-                    _unitofWork.DataContext.Database.ExecuteSqlCommand(f);
+                    _unitofWork.DataContext.Database.ExecuteSqlRaw(f);
                 });
                 // The first commit saves entity changes after the raw batch; the second saves the
                 // order header, status and operation log. Both run inside the caller's database

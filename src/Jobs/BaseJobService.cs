@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service.Jobs
         /// <summary>
         /// 处理业务
         /// </summary>
-        protected abstract void Handle();
+        protected virtual void Handle() { }
         /// <summary>
         /// 设置Request对象
         /// </summary>

@@ -15,4 +15,13 @@ public class LargeLanguageQuariDex
     {
         this.workContext = workContext;
     }
+
+    /// <summary>
+    /// A new model client for one call: the ChatGPT-style client, whose address comes from the
+    /// settings.
+    /// </summary>
+    public IILargeLanguageModel CreateInstance()
+    {
+        return new ChatGptLargeLanguageModel(workContext);
+    }
 }

@@ -78,6 +78,10 @@ namespace SCM.WMS7.Service.LocationManage
         {
             return repo.GetByID<area>(areaId);
         }
+        public area_detail GetDetail(string areaId, decimal lineId)
+        {
+            return repo.GetByID<area_detail>(areaId, lineId);
+        }
         public List<area_detail> GetDetails(string areaId)
         {
             return repo.GetByQuery<area_detail>(n => n.AREA_ID == areaId, true, false);

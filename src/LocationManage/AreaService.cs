@@ -232,6 +232,42 @@ namespace SCM.WMS7.Service.LocationManage
 
 
         /// <summary>
+        /// 保存库区导入: like SaveImportAreaDetail, each row is checked and committed on its own and
+        /// the rejected rows come back as [row, message] pairs.
+        /// </summary>
+        public List<object> SaveImportArea(List<object> objectList)
+        {
+            var reList = new List<object>();
+            foreach (var obj in objectList)
+            {
+                var item = (obj as AreaImportDto).ToConvertValue<AreaImportDto>();
+                try
+                {
+                    if (string.IsNullOrWhiteSpace(item.AREA_ID))
+                    {
+                        reList.Add(new List<object>() { item, string.Format(C.R("{0}不能为空"), C.R("AREA_ID")) });
+                        continue;
+                    }
+                    if (_crud.GetByID<area>(item.AREA_ID) != null)
+                    {
+                        reList.Add(new List<object>() { item, string.Format(C.R("{0}[{1}]已存在"), C.R("AREA_ID"), item.AREA_ID) });
+                        continue;
+                    }
+                    var insertModel = new area();
+                    WmsAutoMapper.Mapper.Map(item, insertModel);
+                    AutoFillModelData(insertModel);
+                    _crud.Insert(insertModel);
+                    _unitofWork.Commit();
+                }
+                catch (Exception ex)
+                {
+                    reList.Add(new List<object>() { item, ex.Message });
+                }
+            }
+            return reList;
+        }
+
+        /// <summary>
         /// 保存导入
         /// </summary>
         public List<object> SaveImportAreaDetail(List<object> objectList)

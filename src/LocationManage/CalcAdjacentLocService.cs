@@ -10,6 +10,11 @@ namespace SCM.WMS7.Service.LocationManage
 
         private int startIndex;
 
+        public CalcAdjacentLocService(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         /// <summary>
         /// 设置起始行的位置下标
         /// </summary>
@@ -17,6 +22,21 @@ namespace SCM.WMS7.Service.LocationManage
         {
             this.startIndex = startIndex;
         }
+        /// <summary>
+        /// The given locations in the order CalcAdjacentLoc gives, their row being the location's
+        /// PT_LOGICAL_LOC; locations whose PT_LOGICAL_LOC is not a number are left out.
+        /// </summary>
+        public List<string> CalcAdjacentLocByPtLogicalLoc(List<string> locIds)
+        {
+            var indexLocMap = repo.GetQueryableByQuery<SCM.WMS7.Model.Models.location>(n => locIds.Contains(n.LOC))
+                .Select(n => new { n.LOC, n.PT_LOGICAL_LOC })
+                .ToList()
+                .Where(n => int.TryParse(n.PT_LOGICAL_LOC, out _))
+                .GroupBy(n => int.Parse(n.PT_LOGICAL_LOC))
+                .ToDictionary(g => g.Key, g => g.Select(n => n.LOC).ToList());
+            return CalcAdjacentLoc(indexLocMap);
+        }
+
         /// <param name="indexLocMap">key：行序号  Value：该行所有的货位集合</param>
         public List<string> CalcAdjacentLoc(Dictionary<int, List<string>> indexLocMap)
         {

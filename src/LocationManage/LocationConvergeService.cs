@@ -519,6 +519,22 @@ namespace SCM.WMS7.Service.LocationManage
         }
 
         /// <summary>
+        /// 修改UDF字段值 of the location loaded by Init; like Section and Occupy it leaves the
+        /// commit to the caller's unit of work. A null udf changes nothing.
+        /// </summary>
+        public void ChangeUdf(UDFSettingDTO udf)
+        {
+            if (udf == null)
+            {
+                return;
+            }
+            CheckExist();
+            SetUdf(udf);
+            UpdateUdf();
+            AutoFillModelData(locConverge);
+        }
+
+        /// <summary>
         /// 更新Udf对象
         /// </summary>
         void UpdateUdf()

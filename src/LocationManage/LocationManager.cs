@@ -3,6 +3,7 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Filter;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.CreateServiceLogic;
 using SCM.WMS7.Service.Common.CreateServiceSQL;
@@ -25,6 +26,14 @@ namespace SCM.WMS7.Service.LocationManage
         private CacheLocationData locData;
 
         private CrudRepositoryBase repo;
+
+        public LocationManager(IWmsWorkContext unity, IGrayBoxModeLocManager grayBox, CacheLocationData locData, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.grayBox = grayBox;
+            this.locData = locData;
+            this.repo = repo;
+        }
 
         public void Initialize(string ownerId)
         {
@@ -248,6 +257,33 @@ namespace SCM.WMS7.Service.LocationManage
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// 获取双深库位组的外侧库位: the slot of the pair whose DOUBLE_EXTENSION_RECORD is "10"
+        /// (the inner one is "20"), within the aisle when one is given.
+        /// </summary>
+        public location GetDoubleOutsideLoc(string locGroup, decimal? passage = null)
+        {
+            return repo.GetQueryableByQuery<location>(n => n.LOC_GROUP == locGroup && n.LOC_CATEGORY_SC == "Double" && n.DOUBLE_EXTENSION_RECORD == "10"
+                    && (passage == null || n.PASSAGE == passage))
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// 通过loc查询该loc中的lpn: the pallet on the slot that still holds stock, or null.
+        /// </summary>
+        public lpn GetLpnInv(string loc)
+        {
+            return repo.GetQueryableByQuery<lpn>(n => n.PALLET_POSITION == loc && n.INV_QTY > 0).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// 判断当前库位是是否已经有LPN了
+        /// </summary>
+        public bool HasLpnInv(string loc)
+        {
+            return GetLpnInv(loc) != null;
         }
 
         private void Init(string lpnId)

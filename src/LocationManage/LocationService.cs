@@ -1551,6 +1551,45 @@ namespace SCM.WMS7.Service.LocationManage
 
 
         /// <summary>
+        /// Whether the location exists with the given use (LOC_USAGE_SC), e.g. "StorageLoc".
+        /// </summary>
+        private bool HasLoc(string loc, string locUsage)
+        {
+            return _crud.GetQueryableByQuery<location>(n => n.LOC == loc && n.LOC_USAGE_SC == locUsage).Any();
+        }
+
+        /// <summary>
+        /// 通过条件获取库位信息: the locations of the area's zones (area_detail) and of the zone, each
+        /// condition applied only when given, narrowed to locationIds when given.
+        /// </summary>
+        public List<location> GetLocations(string areaId, string zoneid, List<string> locationIds = null)
+        {
+            var query = _crud.GetQueryableByQuery<location>();
+            if (!string.IsNullOrEmpty(areaId))
+            {
+                var zoneIds = _crud.GetQueryableByQuery<area_detail>(n => n.AREA_ID == areaId).Select(n => n.ZONE_ID).ToList();
+                query = query.Where(n => zoneIds.Contains(n.ZONE_ID));
+            }
+            if (!string.IsNullOrEmpty(zoneid))
+            {
+                query = query.Where(n => n.ZONE_ID == zoneid);
+            }
+            if (locationIds != null && locationIds.Count > 0)
+            {
+                query = query.Where(n => locationIds.Contains(n.LOC));
+            }
+            return query.ToList();
+        }
+
+        /// <summary>
+        /// 获取库位信息，圈选区域创建使用
+        /// </summary>
+        public List<LocationQueryDTO> GetLocationDtoList(string areaId, string zoneid, List<string> locationIds)
+        {
+            return WmsAutoMapper.Mapper.Map<List<location>, List<LocationQueryDTO>>(GetLocations(areaId, zoneid, locationIds));
+        }
+
+        /// <summary>
         /// 1.1	是存储货位
         /// </summary>
         public bool IsStorgLoc(string loc)
@@ -1757,6 +1796,35 @@ namespace SCM.WMS7.Service.LocationManage
             CheckUnfinishedPickTask();
             CheckUnfinishedReplenishmentTask();
             CheckUnfinishedStockupTask();
+        }
+
+        /// <summary>
+        /// 根据当前库位类型、状态、是否有待处理任务，检验是否可释放: the replenishment's source location
+        /// must exist and be active, and hold no unfinished pick or stock-up task and no other
+        /// unfinished replenishment. The result is IS_OK "N" with the reason when it may not be
+        /// released.
+        /// </summary>
+        public SyncResult ReleaseOfLocation(replenishment v)
+        {
+            try
+            {
+                SetParam(v.FROM_LOC);
+                CheckExist();
+                CheckIsActive();
+                CheckUnfinishedPickTask();
+                CheckUnfinishedStockupTask();
+                if (_crud.GetQueryableByQuery<replenishment>(n => n.FROM_LOC == _location.LOC && n.REPLENISHMENT_ID != v.REPLENISHMENT_ID
+                    && n.REPLENISHMENT_STATUS_SC != ReplenishmentStatus.Confirm.GetHashCode().ToString()
+                    && n.REPLENISHMENT_STATUS_SC != ReplenishmentStatus.Cancel.GetHashCode().ToString()).Any())
+                {
+                    throw new BusinessException(C.R("货位") + "[" + _location.LOC + "]" + C.R("存在未完成的") + C.R("补货任务"));
+                }
+                return new SyncResult { IS_OK = "Y", DATA_ID = v.REPLENISHMENT_ID };
+            }
+            catch (BusinessException ex)
+            {
+                return new SyncResult { IS_OK = "N", DATA_ID = v.REPLENISHMENT_ID, ERROR_MSG = ex.Message };
+            }
         }
 
         /// <summary>

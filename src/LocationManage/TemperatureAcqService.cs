@@ -26,6 +26,13 @@ namespace SCM.WMS7.Service.LocationManage
         UnitOfWork<scmwmsContext> _unitOfWork;
         CrudRepositoryBase _crud;
 
+        public TemperatureAcqService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, CrudRepositoryBase crud)
+        {
+            _unity = unity;
+            _unitOfWork = unitOfWork;
+            _crud = crud;
+        }
+
         /// <summary>
         /// 查询温度采集点
         /// </summary>
@@ -117,6 +124,17 @@ namespace SCM.WMS7.Service.LocationManage
             }
             return result;
         }
+        /// <summary>
+        /// 校验: a save needs the point's data.
+        /// </summary>
+        private void CheckData(TemperatureAcquisitionEditDTO tempAcqEditDto)
+        {
+            if (tempAcqEditDto == null)
+            {
+                throw new BusinessException(C.R("数据不能为空"));
+            }
+        }
+
         /// <summary>
         /// 根据ID获取温度采集点实体
         /// </summary>

@@ -17,6 +17,13 @@ namespace SCM.WMS7.Service.LocationManage
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
         private SCM.WMS7.Model.Models.zone _zone;
+
+        public ZoneProcessService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
         public string ZoneId { get; private set; }
 
         public SCM.WMS7.Model.Models.zone Zone
@@ -66,6 +73,15 @@ namespace SCM.WMS7.Service.LocationManage
             repo.Update(Zone);
         }
 
+
+        /// <summary>
+        /// Deletes the zone set by Init; like Create and Edit it leaves the commit to the caller.
+        /// </summary>
+        public void Delete()
+        {
+            CheckZoneExist();
+            repo.Delete(Zone);
+        }
 
         public void Init(string zoneId)
         {

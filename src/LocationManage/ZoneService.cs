@@ -85,5 +85,41 @@ namespace SCM.WMS7.Service.LocationManage
             _baseDataEx.SaveModel<zone, ZoneEditDTO>(model, model.ZONE_ID);
             return true;
         }
+
+        /// <summary>
+        /// 保存储区导入: each row is checked and committed on its own; the rejected rows come back
+        /// as [row, message] pairs.
+        /// </summary>
+        public List<object> SaveImportZone(List<object> objectList)
+        {
+            var reList = new List<object>();
+            foreach (var obj in objectList)
+            {
+                var item = (obj as ZoneImportDTO).ToConvertValue<ZoneImportDTO>();
+                try
+                {
+                    if (string.IsNullOrWhiteSpace(item.ZONE_ID))
+                    {
+                        reList.Add(new List<object>() { item, string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}不能为空"), Quantum.FrameWorkCore.WebUI.C.R("ZONE_ID")) });
+                        continue;
+                    }
+                    if (_crud.GetByID<zone>(item.ZONE_ID) != null)
+                    {
+                        reList.Add(new List<object>() { item, string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]已存在"), Quantum.FrameWorkCore.WebUI.C.R("ZONE_ID"), item.ZONE_ID) });
+                        continue;
+                    }
+                    var insertModel = new zone();
+                    WmsAutoMapper.Mapper.Map(item, insertModel);
+                    AutoFillModelData(insertModel);
+                    _crud.Insert(insertModel);
+                    _unitofWork.Commit();
+                }
+                catch (System.Exception ex)
+                {
+                    reList.Add(new List<object>() { item, ex.Message });
+                }
+            }
+            return reList;
+        }
     }
 }

@@ -76,5 +76,30 @@ namespace SCM.WMS7.Service.OperationLog
                 };
             }
         }
+
+        /// <summary>
+        /// The processor that stores the operation log of a module (CreateOperationInfo.OPERATION_TYPE)
+        /// in its area's table.
+        /// </summary>
+        public CreateOperation.ICreateOperation Create(string module)
+        {
+            if (InventoryModule.Contains(module))
+            {
+                return unity.Resolve<CreateOperation.InventoryOperationProcessor>();
+            }
+            if (BillingModule.Contains(module))
+            {
+                return unity.Resolve<CreateOperation.BillingOperationProcessor>();
+            }
+            if (ShippingModule.Contains(module))
+            {
+                return unity.Resolve<CreateOperation.ShippingOperationProcessor>();
+            }
+            if (DeviceInteractive.Contains(module))
+            {
+                return unity.Resolve<CreateOperation.DeviceInteractiveOperationProcessor>();
+            }
+            throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("操作日志模块[{0}]没有对应的记录方式"), module));
+        }
     }
 }

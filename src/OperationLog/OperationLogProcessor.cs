@@ -24,6 +24,13 @@ namespace SCM.WMS7.Service.OperationLog
         /// 记录自定义字段操作日志
         /// </summary>
         private UdfOperationProcessor udfOperationProcessor;
+        public OperationLogProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            defaultOperationProcessor = unity.Resolve<DefaultOperationProcessor>();
+            udfOperationProcessor = unity.Resolve<UdfOperationProcessor>();
+        }
+
         public void Log(OperationInfo operation)
         {
             defaultOperationProcessor.Log(operation);

@@ -442,7 +442,7 @@ namespace SCM.WMS7.Service.Outbound
             var daysHstatus = new List<string>() { HandoverStatus.New.ToString(), HandoverStatus.PartHandover.ToString() };
             // The date is compared in memory as text, so "today" means sheets created on the
             // server's current calendar day.
-            List<handover_order> HandoverOrderList = _repo.GetByQuery<handover_order>(q => daysHstatus.Contains(q.HANDOVER_STATUS)).Where(q => q.CREATED_DATE.ToString("yyyy-MM-dd") == DateTime.Now.ToString("yyyy-MM-dd")).ToList();
+            List<handover_order> HandoverOrderList = _repo.GetByQuery<handover_order>(q => daysHstatus.Contains(q.HANDOVER_STATUS)).Where(q => q.CREATED_DATE?.ToString("yyyy-MM-dd") == DateTime.Now.ToString("yyyy-MM-dd")).ToList();
             QueryHandoverList(HandoverList, carrierList, HandoverOrderList);
 
             return HandoverList;
@@ -461,7 +461,7 @@ namespace SCM.WMS7.Service.Outbound
             List<carrier> carrierList = GetGeneratrCarrier(orderList, handsOrders);
             // New sheets from earlier days are deleted before generation, so each carrier is
             // judged only by today's open sheets.
-            List<handover_order> HandoverOrderList = _repo.GetByQuery<handover_order>(q => q.HANDOVER_STATUS == HandoverStatus.New.ToString()).Where(q => q.CREATED_DATE.ToString("yyyy-MM-dd") != DateTime.Now.ToString("yyyy-MM-dd")).ToList();
+            List<handover_order> HandoverOrderList = _repo.GetByQuery<handover_order>(q => q.HANDOVER_STATUS == HandoverStatus.New.ToString()).Where(q => q.CREATED_DATE?.ToString("yyyy-MM-dd") != DateTime.Now.ToString("yyyy-MM-dd")).ToList();
             if (HandoverOrderList != null && HandoverOrderList.Count > 0)
             {
                 var handoverIds = HandoverOrderList.Select(s => s.HANDOVER_ID).ToList().Distinct().ToList();
@@ -469,7 +469,7 @@ namespace SCM.WMS7.Service.Outbound
                 _unitofWork.Commit();
             }
             var daysHstatus = new List<string>() { HandoverStatus.New.ToString(), HandoverStatus.PartHandover.ToString() };
-            List<handover_order> HandoverOrderList2 = _repo.GetByQuery<handover_order>(q => daysHstatus.Contains(q.HANDOVER_STATUS)).Where(q => q.CREATED_DATE.ToString("yyyy-MM-dd") == DateTime.Now.ToString("yyyy-MM-dd")).ToList();
+            List<handover_order> HandoverOrderList2 = _repo.GetByQuery<handover_order>(q => daysHstatus.Contains(q.HANDOVER_STATUS)).Where(q => q.CREATED_DATE?.ToString("yyyy-MM-dd") == DateTime.Now.ToString("yyyy-MM-dd")).ToList();
             // Summary counts are taken before new sheets are created. The created ones are
             // appended afterwards with CREATED_HANDOVER_NUM.
             QueryHandoverList(HandoverList, carrierList, HandoverOrderList2);
@@ -1197,7 +1197,7 @@ namespace SCM.WMS7.Service.Outbound
                     {
                         handoverdetail.WAYBILL_NO = p.WAYBILL_NO;
                     }
-                    handoverdetail.TOTAL_ORDER_QTY = p.CARTON_QTY;
+                    handoverdetail.TOTAL_ORDER_QTY = p.CARTON_QTY.GetValueOrDefault();
                     handoverdetail.WEIGHT = p.THEORY_WEIGHT;
                     handoverdetail.SOC_REMARK = shippingUdf != null ? shippingUdf.SO_REMARK : "";
                     handoverdetail.IS_EDI_SYNC = "N";

@@ -124,8 +124,7 @@ namespace SCM.WMS7.Service.Outbound
             // The status is recomputed after the allocation is reduced, because the check for New
             // below depends on it.
             shipDetail.ORDER_STATUS_SC = outboundCommon.GetShippingOrderDetailStatus(shipDetail.SHIPPING_ORDER_ID,
-                shipDetail.LINE_ID, unity, shipDetail, (List<vw_shipping_order_detail_qty_sum>)null,
-                (List<shipping_pick_detail>)null);
+                shipDetail.LINE_ID, unity, shipDetail);
 
             // This must be zeroed before the sum below, so that the pick line is deleted only when
             // its picked and shipped quantities are also 0.

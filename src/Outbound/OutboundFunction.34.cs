@@ -636,7 +636,7 @@ namespace SCM.WMS7.Service.Outbound
                                 ScopedTask.Run(taskUnity =>
                                 {
                                     MessageTool.SaveEventLog("WMS", Hint("Outbound_000282")//备货任务队列
-                                                                                           , JsonConvert.JsonSerializer(new string[] { waveModel.WAVE_ID, waveModel.WH_ID, wavetemplateModel.WAVE_TEMPLATE_ID }, false), loginUser, userssid, null, null, $"{waveModel.WH_ID}-备货");
+                                                                                           , JsonEx.JsonConvert.JsonSerializer(new string[] { waveModel.WAVE_ID, waveModel.WH_ID, wavetemplateModel.WAVE_TEMPLATE_ID }, false), loginUser, userssid, null, null, $"{waveModel.WH_ID}-备货");
                                 });
                             }
                         }
@@ -660,5 +660,8 @@ namespace SCM.WMS7.Service.Outbound
 
             return result;
         }
+
+        /// <summary>The message text of a resource key.</summary>
+        private string Hint(string key) => C.R(key);
     }
 }

@@ -382,10 +382,8 @@ namespace SCM.WMS7.Service.Outbound
 
                     // Only the order header and this single detail view are preloaded for the
                     // stockup inventory provider.
-                    cacheShippingOrderRelatedData.SetData(null, null, null, null, null, null, null, null, null, null,
-                                null, null, null, null, null,
-                                shipOrderListMdl,
-                                new List<v_shipping_detail_list>() { shippingDetailListview }, null);
+                    cacheShippingOrderRelatedData.SetData(vShippingList: shipOrderListMdl,
+                                shippingOrderDetailViews: new List<v_shipping_detail_list>() { shippingDetailListview });
 
                     IInvProvide invs = unity.Resolve<IShippingOrderDetailStockupInvProvideFactory>()
                    .Init(shippingDetailmodel)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Quantum.FrameWorkCore.Reflection;
 using Dapper;
 using Newtonsoft.Json;
 using Quantum.Framework;

@@ -274,14 +274,14 @@ namespace SCM.WMS7.Service.Outbound
             //检索所有的拣货明细.及订单
             var orderIds = _repo.GetQueryableByQuery<shipping_pick_detail>(n => pickIds.Contains(n.PICK_ID) && n.ALLOCATED_QTY > 0, false).Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
             //订单锁定
-            var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick",null,null, QuantumLockManagerProxy.LockCondition.NoWait);
+            var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick",null,null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
             try
             {
                 lockManager.SetWhId(_whModel.WH_GID);
                 foreach (var orderId in orderIds)
                 {
                     //this line can directly throw exception 
-                    lockManager.Init(orderId, null, QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                    lockManager.Init(orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
                     lockManager.Lock();
                 }
 
@@ -319,7 +319,7 @@ namespace SCM.WMS7.Service.Outbound
                 {
                     // The wave status update runs under its own no-wait lock keyed by wave id,
                     // released when the block ends.
-                    using (var waveLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<WaveOperationDesc>("UpdateWave", waveId, null, QuantumLockManagerProxy.LockCondition.NoWait))
+                    using (var waveLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager<WaveOperationDesc>("UpdateWave", waveId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
                     {
                         waveLock.SetWhId(_whModel.WH_GID);
                         waveLock.Lock();

@@ -173,6 +173,14 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
         /// <summary>
+        /// The weighed carton against its theoretical weight, with the difference settings of the packing order's owner.
+        /// </summary>
+        private void CheckWeightQtyDifferentSetting(OutReviewWeightInfoRequestDTO weightInfo)
+        {
+            CheckWeightQtyDifferentSetting(CommonMethod.GetDecValue(weightInfo.Weight), Detail.THEORY_WEIGHT, repo.GetByID<owner>(Order.OWNER_ID));
+        }
+
+        /// <summary>
         /// 检查称重量是否在系统设定差异内
         /// </summary>
         /// <param name="weight">实际称重</param>

@@ -666,6 +666,49 @@ namespace SCM.WMS7.Service.Review
 
 
         /// <summary>
+        /// 生成抽检任务: one New task (STATUS 10) per sampling container, for the container's customer
+        /// and shipping container, saved in one commit (inside the caller's transaction when it has
+        /// one). Unknown ids are skipped.
+        /// </summary>
+        public List<sampling_container_task> CreateTask(List<string> samplingContainerIds)
+        {
+            var user = UserContext.GetLoginUser();
+            var containers = _sampling_container_Repository.GetByQuery(n => samplingContainerIds.Contains(n.SAMPLING_CONTAINER_ID));
+            var tasks = new List<sampling_container_task>();
+            foreach (var container in containers)
+            {
+                var samplingTask = new sampling_container_task
+                {
+                    SAMPLING_TASK_ID = GenerateTaskId(),
+                    SAMPLING_CONTAINER_ID = container.SAMPLING_CONTAINER_ID,
+                    SHIPPING_CONTAINER_ID = container.SHIPPING_CONTAINER_ID,
+                    STATUS = 10,
+                    CUSTOMER_ID = container.CUSTOMER_ID,
+                    CUSTOMER_NAME = container.CUSTOMER_NAME,
+                    SAMPLING_BY = user.UserID,
+                    IS_VALUABLE = string.IsNullOrEmpty(container.IS_VALUABLE) ? "N" : container.IS_VALUABLE,
+                    IS_SAMPLING_DETAIL = "N"
+                };
+                AutoFillModelData(samplingTask);
+                _sampling_container_taskRepository.Insert(samplingTask);
+                tasks.Add(samplingTask);
+            }
+            if (tasks.Count > 0)
+            {
+                _punitOfWork.Commit();
+            }
+            return tasks;
+        }
+
+        /// <summary>
+        /// 生成抽检任务号
+        /// </summary>
+        private string GenerateTaskId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("SAMPLING_CONTAINER_TASK");
+        }
+
+        /// <summary>
         /// 生成抽检箱号
         /// </summary>
         private string GenerateId()

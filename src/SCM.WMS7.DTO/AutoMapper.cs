@@ -29,10 +29,43 @@ namespace SCM.WMS7.DTO
             return source;
         }
 
-        /// <summary>As <see cref="Extend{TSource, TExtend}(TSource, TExtend, string, bool, string, string[])"/> limited to the includeFields.</summary>
-        public static TSource Extend<TSource, TExtend>(this TSource source, TExtend extend, IEnumerable<string> includeFields, string prefix = null, bool isNullSet = false)
+        /// <summary>
+        /// As <see cref="Extend{TSource, TExtend}(TSource, TExtend, string, bool, string, string[])"/> limited to the
+        /// includeFields (a list of property names). The parameter is a plain IEnumerable so that a null third
+        /// argument still binds to the prefix overload (string is the more specific type).
+        /// </summary>
+        public static TSource Extend<TSource, TExtend>(this TSource source, TExtend extend, IEnumerable includeFields, string prefix = null, bool isNullSet = false)
         {
-            Copy(source, extend, prefix, isNullSet, null, includeFields?.ToArray(), null);
+            Copy(source, extend, prefix, isNullSet, null, includeFields?.OfType<string>().ToArray(), null);
+            return source;
+        }
+
+        /// <summary>
+        /// As Extend, but a text property keeps its current text: a non-empty value of extend is appended to it
+        /// after <paramref name="delimiter"/> (set as it is when the target is empty). Other properties are copied as
+        /// Extend copies them. fields, when given, limit the copy to those extend property names.
+        /// </summary>
+        public static TSource AppendExtend<TSource, TExtend>(this TSource source, TExtend extend, string prefix, bool isNullSet, string[] fields, string delimiter)
+        {
+            if (source == null || extend == null)
+            {
+                return source;
+            }
+            var texts = new Dictionary<string, string>();
+            foreach (var t in source.GetType().GetPropertyInfosFromCache().Where(p => p.PropertyType == typeof(string) && p.CanRead && p.GetIndexParameters().Length == 0))
+            {
+                texts[t.Name] = (string)t.GetValue(source);
+            }
+            Copy(source, extend, prefix, isNullSet, null, fields, null);
+            foreach (var t in source.GetType().GetPropertyInfosFromCache().Where(p => p.PropertyType == typeof(string) && p.CanWrite && texts.ContainsKey(p.Name)))
+            {
+                var before = texts[t.Name];
+                var now = (string)t.GetValue(source);
+                if (!string.IsNullOrEmpty(before) && !string.IsNullOrEmpty(now) && now != before)
+                {
+                    t.SetValue(source, before + delimiter + now);
+                }
+            }
             return source;
         }
 
@@ -186,6 +219,12 @@ namespace SCM.WMS7.DTO
         /// going to the destination property named as X rewritten from the <paramref name="from"/>
         /// naming to the <paramref name="to"/> naming (see <see cref="MapName"/>).
         /// </summary>
+        /// <summary>As the list form below, for one object (a new TDestination; default when source is null).</summary>
+        public static TDestination Map<TSource, TDestination>(TSource source, NamedMethod from, NamedMethod to) where TDestination : new()
+        {
+            return source == null ? default(TDestination) : Map<TSource, TDestination>(new[] { source }, from, to)[0];
+        }
+
         public static List<TDestination> Map<TSource, TDestination>(IEnumerable<TSource> source, NamedMethod from, NamedMethod to) where TDestination : new()
         {
             if (source == null)

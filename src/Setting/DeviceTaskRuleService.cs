@@ -209,6 +209,15 @@ namespace SCM.WMS7.Service.Setting
         }
 
         /// <summary>
+        /// The highest DETAIL_LINE_ID of the current detail line's defaults, 0 when it has none.
+        /// </summary>
+        private decimal GetDetailDefaultMaxLineId()
+        {
+            return repo.GetQueryableByQuery<device_task_rule_default>(a => a.DEVICE_TASK_RULE_ID == rule.DEVICE_TASK_RULE_ID && a.LINE_ID == detail.LINE_ID)
+                .OrderByDescending(a => a.DETAIL_LINE_ID).Select(a => (decimal?)a.DETAIL_LINE_ID).FirstOrDefault() ?? 0;
+        }
+
+        /// <summary>
         /// Adds one to the value from GetDetailDefaultMaxLineId to give the next DETAIL_LINE_ID.
         /// </summary>
         public decimal GenerateDetailDefaultMaxLineId()

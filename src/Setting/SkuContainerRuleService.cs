@@ -39,6 +39,12 @@ namespace SCM.WMS7.Service.Setting
         /// 规则Id
         /// </summary>
         private string _ruleId;
+        public SkuContainerRuleService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            _unity = unity;
+            _crud = crud;
+            _unitofWork = unitofWork;
+        }
         /// <summary>
         /// 新建规则
         /// </summary>
@@ -291,6 +297,42 @@ namespace SCM.WMS7.Service.Setting
         public List<sku_container_rule_order_filter> SearchOrderFilter(SearchParameters searchParameters)
         {
             return _crud.GetByPage<sku_container_rule_order_filter>(searchParameters).ToList();
+        }
+        /// <summary>
+        /// 批量新增货品过滤: each filter needs its rule line and the owner's sku, and is added once
+        /// per rule line; a failing filter is reported and the others are still added, in one commit.
+        /// </summary>
+        public List<SyncResult> CreateSkuFilter(List<SkuContainerRuleSkuFilterEditDTO> skuFilterList)
+        {
+            var results = new List<SyncResult>();
+            foreach (var skuFilter in skuFilterList)
+            {
+                try
+                {
+                    SetSkuContainerRuleDetail(skuFilter.SKU_CONTAINER_RULE_ID, skuFilter.LINE_ID);
+                    CheckDetailNoExist();
+                    if (_crud.Get<sku>(n => n.OWNER_ID == skuFilter.OWNER_ID && n.SKU_ID == skuFilter.SKU_ID, true) == null)
+                    {
+                        throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("SKU_ID"), skuFilter.SKU_ID));
+                    }
+                    if (_crud.Get<sku_container_rule_sku_filter>(n => n.SKU_CONTAINER_RULE_ID == skuFilter.SKU_CONTAINER_RULE_ID && n.LINE_ID == skuFilter.LINE_ID
+                        && n.OWNER_ID == skuFilter.OWNER_ID && n.SKU_ID == skuFilter.SKU_ID, true) != null)
+                    {
+                        throw new BusinessException(string.Format(C.R("{0}[{1}]已存在"), C.R("SKU_ID"), skuFilter.SKU_ID));
+                    }
+                    var filter = WmsAutoMapper.Mapper.Map<SkuContainerRuleSkuFilterEditDTO, sku_container_rule_sku_filter>(skuFilter);
+                    filter.GUID = CommonMethod.GenerateGUID();
+                    CommonMethod.AutoFillModelData(filter, _unity, true);
+                    _crud.Insert(filter);
+                    results.Add(new SyncResult { DATA_ID = skuFilter.SKU_ID, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    results.Add(new SyncResult { DATA_ID = skuFilter.SKU_ID, IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            _unitofWork.Commit();
+            return results;
         }
         /// <summary>
         /// 批量删除货品过滤

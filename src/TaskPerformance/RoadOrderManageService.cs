@@ -126,6 +126,33 @@ namespace SCM.WMS7.Service.TaskPerformance
         }
 
         /// <summary>
+        /// 保存送货单明细: like SaveRoadOrderEditDTO, an unknown line (by ROAD_ORDER_ID and LINE_ID)
+        /// is inserted, as the order's next LINE_ID, and a known one is changed in place.
+        /// </summary>
+        public bool SaveRoadOrderDetail(RoadOrderDetailEditDTO args)
+        {
+            road_order_detail detail = _crud.GetByID<road_order_detail>(args.ROAD_ORDER_ID, args.LINE_ID);
+            if (detail == null)
+            {
+                detail = new road_order_detail();
+                WmsAutoMapper.Mapper.Map<RoadOrderDetailEditDTO, road_order_detail>(args, detail);
+                detail.LINE_ID = _crud.GetQueryableByQuery<road_order_detail>(n => n.ROAD_ORDER_ID == args.ROAD_ORDER_ID)
+                    .Select(n => (decimal?)n.LINE_ID).Max().GetValueOrDefault() + 1;
+                AutoFillModelData(detail);
+                detail.ConvertNULL(true);
+                _crud.Insert<road_order_detail>(detail);
+            }
+            else
+            {
+                WmsAutoMapper.Mapper.Map<RoadOrderDetailEditDTO, road_order_detail>(args, detail);
+                AutoFillModelData(detail);
+                detail.ConvertNULL(true);
+            }
+            _unitofWork.Commit(true);
+            return true;
+        }
+
+        /// <summary>
         /// 删除明细
         /// </summary>
         /// <param name="roadDetailList"></param>

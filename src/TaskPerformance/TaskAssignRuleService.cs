@@ -267,6 +267,93 @@ namespace SCM.WMS7.Service.TaskPerformance
 
 
         /// <summary>
+        /// 保存任务分配规则: the edit DTO holds the header, its (single) detail line and the location
+        /// filters, as GetTaskAssignRuleEdit builds it. Header and detail are inserted or updated,
+        /// the filters are replaced; one commit.
+        /// </summary>
+        public bool SaveTaskAssignRule(TaskAssignRuleEditDTO taskAssignRuleEdit)
+        {
+            var ruleId = taskAssignRuleEdit.TASK_ASSIGN_RULE_ID;
+            if (string.IsNullOrEmpty(ruleId))
+            {
+                throw new BusinessException(string.Format(C.R("{0}不能为空"), C.R("TASK_ASSIGN_RULE_ID")));
+            }
+            var ruleModel = _crud.GetByID<task_assign_rule>(ruleId);
+            if (ruleModel == null)
+            {
+                ruleModel = Mapper.Map<TaskAssignRuleEditDTO, task_assign_rule>(taskAssignRuleEdit);
+                AutoFillModelData(ruleModel);
+                _crud.Insert(ruleModel);
+            }
+            else
+            {
+                Mapper.Map(taskAssignRuleEdit, ruleModel);
+                AutoFillModelData(ruleModel);
+            }
+
+            var detailModel = _crud.GetByQuery<task_assign_rule_detail>(c => c.TASK_ASSIGN_RULE_ID == ruleId).FirstOrDefault();
+            if (detailModel == null)
+            {
+                detailModel = Mapper.Map<TaskAssignRuleEditDTO, task_assign_rule_detail>(taskAssignRuleEdit);
+                detailModel.TASK_ASSIGN_RULE_ID = ruleId;
+                detailModel.LINE_ID = 1;
+                AutoFillModelData(detailModel);
+                _crud.Insert(detailModel);
+            }
+            else
+            {
+                var lineId = detailModel.LINE_ID;
+                Mapper.Map(taskAssignRuleEdit, detailModel);
+                detailModel.LINE_ID = lineId;
+                AutoFillModelData(detailModel);
+            }
+
+            _crud.Delete<task_assign_rule_filter>(c => c.TASK_ASSIGN_RULE_ID == ruleId);
+            decimal filterLineId = 0;
+            foreach (var filterDto in taskAssignRuleEdit.task_assign_rule_filter ?? new List<TaskAssignRuleFilterEditDTO>())
+            {
+                var filter = Mapper.Map<TaskAssignRuleFilterEditDTO, task_assign_rule_filter>(filterDto);
+                filter.TASK_ASSIGN_RULE_ID = ruleId;
+                filter.LINE_ID = ++filterLineId;
+                AutoFillModelData(filter);
+                _crud.Insert(filter);
+            }
+            _unitofWork.Commit();
+            return true;
+        }
+
+        /// <summary>
+        /// 删除任务分配规则 with its detail lines and filters; each rule is committed on its own and
+        /// a failure is reported for that id only.
+        /// </summary>
+        public List<SyncResult> DeleteTaskAssignRule(List<string> ids)
+        {
+            var result = new List<SyncResult>();
+            foreach (var id in ids)
+            {
+                try
+                {
+                    var ruleModel = _crud.GetByID<task_assign_rule>(id);
+                    if (ruleModel == null)
+                    {
+                        throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("TASK_ASSIGN_RULE_ID"), id));
+                    }
+                    _crud.Delete<task_assign_rule_filter>(c => c.TASK_ASSIGN_RULE_ID == id);
+                    _crud.Delete<task_assign_rule_detail>(c => c.TASK_ASSIGN_RULE_ID == id);
+                    _crud.Delete(ruleModel);
+                    _unitofWork.Commit();
+                    result.Add(new SyncResult { IS_OK = "Y", DATA_ID = id });
+                }
+                catch (Exception ex)
+                {
+                    _unitofWork.Reset();
+                    result.Add(new SyncResult { IS_OK = "N", ERROR_MSG = ex.Message, DATA_ID = id });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// 任务分配规则页面导入数据
         /// </summary>
         /// <param name="datas"></param>
@@ -766,6 +853,38 @@ namespace SCM.WMS7.Service.TaskPerformance
                 //分配拣货单任务时，任务分配类型必须设置为{0}。任务分配规则主键值:{1}，配置项:{2}
                 throw new BusinessException(string.Format(C.R("TaskPerformance_000841"), C.R("TASK_ASSIGN_RULE_ID"), rule.TASK_ASSIGN_RULE_ID, C.R("TASK_ASSIGN_TYPE")));
             }
+        }
+
+        /// <summary>
+        /// The rule detail must name a task assign mode that TaskAssignMode knows.
+        /// </summary>
+        private void CheckeTaskMode()
+        {
+            if (string.IsNullOrEmpty(RuleDetail.TASK_ASSIGN_MODE) || RuleDetail.TASK_ASSIGN_MODE.ToEnum<TaskAssignMode>() == null)
+            {
+                //任务规则中必须指定分配方式。任务分配规则主键值:{0}，配置项缺失:{1}
+                throw new BusinessException(string.Format(C.R("TaskPerformance_000840"), C.R("TASK_ASSIGN_RULE_ID"), rule.TASK_ASSIGN_RULE_ID, C.R("TASK_ASSIGN_MODE")));
+            }
+        }
+
+        /// <summary>
+        /// The pick tasks matching the rule's conditions, the caller's search and the rule's
+        /// location filters.
+        /// </summary>
+        private List<v_shipping_pick_assign_task> GetPickTasks(QueryModel taskSearch = null)
+        {
+            BuildConditions();
+            return Append(_crud.GetQueryableByQuery<v_shipping_pick_assign_task>(), taskSearch).ToList();
+        }
+
+        /// <summary>
+        /// The stock-up tasks matching the rule's conditions, the caller's search and the rule's
+        /// location filters.
+        /// </summary>
+        private List<v_shipping_stockup_assign_task> GetStockupTasks(QueryModel taskSearch = null)
+        {
+            BuildConditions();
+            return Append(_crud.GetQueryableByQuery<v_shipping_stockup_assign_task>(), taskSearch).ToList();
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace SCM.WMS7.Service.TaskPerformance
         /// <returns>用戶權限列表</returns>
         protected virtual List<WhUserLisence> GetUserLisenceByType()
         {
-            return _unity.Resolve<UserLisenceMethod>().GetUserLisenseByType(TaskProcessTypeEnum.PK);
+            return _unity.Resolve<UserLisenceMethod>().GetUserLisenseByType(TaskProcessTypeEnum.PK.ToString());
         }
 
         /// <summary>

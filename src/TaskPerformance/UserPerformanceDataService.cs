@@ -130,6 +130,23 @@ namespace SCM.WMS7.Service.TaskPerformance
         }
 
         /// <summary>
+        /// 批量保存: each record is saved as SaveUserPerformanceData does, a record without GUID as a
+        /// new one. The warehouse is the one this service was resolved for (the caller resolves it
+        /// from wh's container), so wh itself is not needed here.
+        /// </summary>
+        public void BatchSaveUserPerformanceData(List<UserPerformanceDataEditDTO> models, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
+        {
+            foreach (var model in models)
+            {
+                if (string.IsNullOrEmpty(model.GUID))
+                {
+                    model.GUID = CommonMethod.GenerateGUID();
+                }
+                SaveUserPerformanceData(model);
+            }
+        }
+
+        /// <summary>
         /// 用户绩效 批量导入
         /// </summary>
         /// <param name="items"></param>
@@ -172,7 +189,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                         sp.PageInfo.PageSize = 99999;
                         sp.QueryModel.Items.Add(new ConditionItem() { Field = "TTID", Method = QueryMethod.Equal, Value = loginUser.TTID });
                         sp.QueryModel.Items.Add(new ConditionItem() { Field = "UserID", Method = QueryMethod.Equal, Value = model.USER_ID });
-                        var user = ThirdParty.SCMRoleManageClinet.GetInstance().GetUsers(sp);
+                        var user = global::SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().GetUsers(sp);
                         if (user == null || user.Count == 0)
                         {
                             returnList.Add(new List<object> { item, C.R("TaskPerformance_000852") + model.USER_ID + C.R("TaskPerformance_000854") });

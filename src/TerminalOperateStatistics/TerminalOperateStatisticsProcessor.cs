@@ -167,7 +167,7 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
             };
 
             // Total span in seconds: scans at 10:00:00 and 10:02:30 give 150.
-            statisticsInfo.OPERATE_SECOND = Convert.ToDecimal((statisticsInfo.SCAN_END_TIME - statisticsInfo.SCAN_START_TIME).TotalSeconds);
+            statisticsInfo.OPERATE_SECOND = Convert.ToDecimal((statisticsInfo.SCAN_END_TIME - statisticsInfo.SCAN_START_TIME).GetValueOrDefault().TotalSeconds);
 
             // Walking newest first, each gap to the next older scan is added under the newer
             // record's label. A valid scan at 10:02:30 after one at 10:02:00 adds 30 effective
@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
 
                 if (records[i] == records.Last()) break;
 
-                var seconds = Convert.ToDecimal((records[i].SCAN_TIME - records[i + 1].SCAN_TIME).TotalSeconds);
+                var seconds = Convert.ToDecimal((records[i].SCAN_TIME - records[i + 1].SCAN_TIME).GetValueOrDefault().TotalSeconds);
 
                 if (records[i].LABEL == OperateStatisticLabel.有效.Code())
                     statisticsInfo.EFFECTIVE_OPERATE_SECOND = (statisticsInfo.EFFECTIVE_OPERATE_SECOND ?? 0) + seconds;

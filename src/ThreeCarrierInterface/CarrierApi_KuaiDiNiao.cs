@@ -564,7 +564,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             PropertyInfo[] propertyArray = t.GetProperties();//获取属性
             foreach (PropertyInfo pInfo in propertyArray)
             {
-                Type type = TypeUtil.GetUnNullableType(pInfo.PropertyType);
+                Type type = pInfo.PropertyType.GetUnNullableType();
 
                 if (type == typeof(CarrierInterfaceRequest) || type == typeof(CarrierInterfaceRequestItem))
                 {

@@ -53,6 +53,11 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
         protected SCM.RoleManage.DTO.WHConfigQueryDTO ahrj;
 
+        /// <summary>
+        /// The warehouse of the work context, resolved on first use.
+        /// </summary>
+        protected SCM.RoleManage.DTO.WHConfigQueryDTO WhModel => ahrj ?? (ahrj = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>());
+
         protected bool isUat;
         protected ParseTemplateData parseTemplateData;
 

@@ -736,7 +736,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 // match.
                 List<multi_platform> mupweihuia = multiPlatforms.Where(x => x.ORDER_SOURCE == _order.SHIPPING_ORDER_SOURCE_SC).OrderBy(z => z.EXECUTION_ORDER).ToList();
                 var model = _crud.GetByQuery<v_shipping_list>(n => n.SHIPPING_ORDER_ID == _orderId, true).FirstOrDefault();
-                List<decimal> lineIds = mupweihuia.Select(n => n.LINE_ID).ToList();
+                var lineIds = mupweihuia.Select(n => n.LINE_ID).ToList();
                 List<carrier_express_carrier_filter> carrierExpressCarrierFilters = _crud.GetByQuery<carrier_express_carrier_filter>(
                         n => n.CARRIER_ID == _carrierId && lineIds.Contains(n.LINE_ID)
                         , true);
@@ -839,7 +839,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 List<multi_platform> mupweihuia = multiPlatforms.Where(x => x.ORDER_SOURCE == _order.SHIPPING_ORDER_SOURCE_SC).OrderBy(z => z.EXECUTION_ORDER).ToList();
                 var model = _crud.GetByQuery<v_shipping_list>(n => n.SHIPPING_ORDER_ID == _orderId, true).FirstOrDefault();
 
-                List<decimal> lineIds = mupweihuia.Select(n => n.LINE_ID).ToList();
+                var lineIds = mupweihuia.Select(n => n.LINE_ID).ToList();
                 List<carrier_express_carrier_filter> carrierExpressCarrierFilters = _crud.GetByQuery<carrier_express_carrier_filter>(
                         n => n.CARRIER_ID == _carrierId && lineIds.Contains(n.LINE_ID)
                         , true);

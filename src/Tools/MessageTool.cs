@@ -198,8 +198,10 @@ namespace SCM.WMS7.Service.Tools
             => this.GenerateEventLog("WMS", eventCode, data, id, "");
 
         public void SavePostEventLog(string serializeString, string id = null, string secondGroup = null,
-            string sysid = null)
+            string sysid = null, string bizNo = null)
         {
+            // bizNo is the business number (bill id) under the name some callers use.
+            id ??= bizNo;
             if (!IsRegisterPostStandardEventLog)
             {
                 return;
@@ -283,17 +285,22 @@ namespace SCM.WMS7.Service.Tools
         /// </summary>
         public static void SaveEventLog(string sysId, string eventCode, string serializeString,
             DTO_LOGIN_USER_INFO loginUser, string userssid, string ttId = null, string createBy = null,
-            string group = null, string billId = null, WHConfigQueryDTO wh = null, bool isSync = false, bool isEvent = false)
+            string group = null, string billId = null, WHConfigQueryDTO wh = null, bool isSync = false, bool isEvent = false,
+            string whGid = null, string bussnessId = null)
         {
+            // bussnessId is the bill id under the name some callers use; whGid is the warehouse
+            // GID, kept on the event as its MERCY_GID.
+            billId ??= bussnessId;
             if (isSync || isEvent)
             {
                 var eventLog = GenerateEventLog(sysId, eventCode, serializeString, group, billId, ttId, createBy, loginUser, userssid);
+                eventLog.MERCY_GID = whGid;
                 SCMMessageClinet.GetInstance().AcceptAsynMsgs(new List<DTOEventLog> { WmsAutoMapper.Mapper.Map<event_log, DTOEventLog>(eventLog) });
                 return;
             }
 
             SaveEventLogs(sysId, eventCode, new List<Tuple<string, string>> { Tuple.Create(serializeString, billId) }, loginUser,
-                userssid, ttId, createBy, group, wh);
+                userssid, ttId, createBy, group, wh, whGid);
         }
 
         /// <summary>
@@ -629,8 +636,13 @@ namespace SCM.WMS7.Service.Tools
         /// </summary>
         public static void SaveEventLogs(string sysId, string eventCode, List<Tuple<string, string>> datas,
             DTO_LOGIN_USER_INFO loginUser, string userssid, string ttId = null, string createBy = null,
-            string group = null, WHConfigQueryDTO whModel = null, string mercyGid = null)
+            string group = null, WHConfigQueryDTO whModel = null, string mercyGid = null,
+            string whGid = null, WHConfigQueryDTO lgort = null, WHConfigQueryDTO wh = null)
         {
+            // whGid, lgort and wh are the names some callers use for the warehouse GID and the
+            // warehouse.
+            mercyGid ??= whGid;
+            whModel ??= wh ?? lgort;
             // A null or empty batch does nothing, which also keeps the First() calls below from
             // throwing.
             if (datas == null || datas.Count == 0)

@@ -910,6 +910,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IBratevioService, BratevioService>();
             services.AddScoped<IService.CustomsDeclaration.ISolrilioService, SolrilioService>();
             services.AddScoped<IService.CustomsDeclaration.IAlronorService, AlronorService>();
+            services.AddScoped<SCM.WMS7.DTO.CustomsDeclaration.Solviria.IConfigRelatedData, SCM.WMS7.DTO.CustomsDeclaration.Solviria.ConfigRelatedData>();
             services.AddScoped<IService.CustomsDeclaration.IDalvavexService, DalvavexService>();
             services.AddScoped<IService.CustomsDeclaration.ITelvimexService, TelvimexService>();
             services.AddScoped<IService.CustomsDeclaration.IIxlatraService, IxlatraService>();
@@ -1167,7 +1168,7 @@ namespace SCM.WMS7.Service.Tools
             // 分发排序
             services.AddScoped<SCM.WMS7.Service.Common.DistributeSort.IOrderPriorSortFactory, OrderPriorSortFactory>();
             // The only order-prior sort registered. A collection resolve returns one item.
-            services.AddScoped<IOrderPriorSort, CFBDistributeOrderPriorSort>();
+            services.AddScoped<IOrderPriorSort, EVMENIXDistributeOrderPriorSort>();
 
             //下单超频告警任务
             services.AddScoped<IPeriodManager, PeriodManager>();

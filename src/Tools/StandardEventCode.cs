@@ -656,10 +656,18 @@ namespace SCM.WMS7.Service.Tools
 
 
         /// <summary>
-        /// This is the last member. Append new post-event codes after it so existing values stay
-        /// unchanged.
+        /// Append new post-event codes after the last member so existing values stay unchanged.
         /// </summary>
         [Description("质检结果明细确认")]
         QC_DETAIL_HISTORY_CONFIRM,
+
+        /// <summary>
+        /// The device task completion code, in plain and V2 forms like the other device task codes.
+        /// </summary>
+        [Description("任务控制台完成")]
+        DEVICE_TASK_COMPLETED,
+
+        [Description("任务控制台完成V2")]
+        DEVICE_TASK_COMPLETEDV2,
     }
 }

@@ -447,7 +447,7 @@ namespace SCM.WMS7.Service.Tools
         /// <summary>
         /// 获取容器
         /// </summary>
-        public static IWmsWorkContext GetUnityContainer(WHConfigQueryDTO whModel)
+        public static IWmsWorkContext GetUnityContainer(this WHConfigQueryDTO whModel)
         {
 
             if (QuantumContexts.Context.CurrentWorkContext == null)

@@ -491,6 +491,30 @@ namespace SCM.WMS7.Service.VAS
         }
 
         /// <summary>
+        /// Only orders still in status 10 can be deleted.
+        /// </summary>
+        public void Delete(string manufactureRequiredId)
+        {
+            this.Init(manufactureRequiredId);
+
+            this.CheckExist();
+
+            this.CheckStatus(10);
+
+            this._repo.Delete(this._order);
+
+            this._unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// 生成生产需求单号
+        /// </summary>
+        private string GenerateId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr(NextNumGenService.MANUFACTURE_REQUIRED);
+        }
+
+        /// <summary>
         /// 检查状态是否合符要求
         /// </summary>
         /// <param name="status">例如：10，20</param>

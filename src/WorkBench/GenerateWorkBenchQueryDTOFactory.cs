@@ -12,9 +12,9 @@ namespace SCM.WMS7.Service.WorkBench
     {
         public static Type GetQueryDTOType(WorkBenchModule workBenchModule)
         {
-            // The query DTO type is looked up by the module's code among WorkBenchConfigBaseDTO
-            // types.
-            return CommonMethod.GetType<WorkBenchConfigBaseDTO>("WorkBenchConfigDTO", workBenchModule.Code());
+            // The query DTO type is "<module code>WorkBenchConfigDTO" in WorkBenchConfigBaseDTO's
+            // namespace.
+            return CommonMethod.GetType<WorkBenchConfigBaseDTO>(workBenchModule.Code(), "", "WorkBenchConfigDTO");
         }
 
         public static Type GetEditDTOType(WorkBenchModule workBenchModule)

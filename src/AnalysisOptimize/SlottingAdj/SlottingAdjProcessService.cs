@@ -358,6 +358,22 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SlottingAdj
             _repository.Update(Order);
         }
 
+        /// <summary>
+        /// Moves a New order and its lines to Started, stamping the Started step (Close then ends
+        /// it).
+        /// </summary>
+        public void Confirm()
+        {
+            _currStep = SlottingAdjStatus.Started.Ordinal();
+            CheckExists();
+            CheckOrderStatusIsNew();
+            foreach (var item in Details) item.SLOTTING_ADJ_STATUS = _currStep;
+            _order.SLOTTING_ADJ_STATUS = _currStep;
+            UpdateStatus();
+            _detailRepository.BatchUpdate(Details);
+            _repository.Update(Order);
+        }
+
         public List<SuggestPieceLocsDTO> SuggestPieceLocs(string id)
         {
             // Init reloads state when the id names a different order. _order must not be null
@@ -483,6 +499,20 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SlottingAdj
             return currentDetail.Select(x => x.LINE_ID).OrderByDescending(x => x).FirstOrDefault() + 1;
         }
 
+        /// <summary>
+        /// The new line of the order: next line id, a new GUID, status New.
+        /// </summary>
+        private slotting_adj_detail GenerateDetails(SlottingAdjDetailEditDTO detailEntity)
+        {
+            var item = WmsAutoMapper.Mapper.Map<SlottingAdjDetailEditDTO, slotting_adj_detail>(detailEntity);
+            item.SLOTTING_ADJ_ID = Order.SLOTTING_ADJ_ID;
+            item.GUID = Guid.NewGuid().ToString("N");
+            item.LINE_ID = MaxLineId;
+            _maxLineId = item.LINE_ID + 1;
+            item.SLOTTING_ADJ_STATUS = SlottingAdjStatus.New.Ordinal();
+            return item;
+        }
+
         private void SetDefault(SlottingAdjDetailEditDTO detailEntity)
         {
             if (detailEntity.SKU_NAME.IsNullOrEmpty()) detailEntity.SKU_NAME = _ownerInfo.GetSku(detailEntity.OWNER_ID, detailEntity.SKU_ID)?.SKU_NAME;
@@ -548,6 +578,11 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SlottingAdj
         public slotting_adj_detail GetDetail(string guid)
         {
             return _detailRepository.GetByID(guid);
+        }
+
+        public slotting_adj_detail GetDetail(string id, decimal lingId)
+        {
+            return _detailRepository.GetByQuery(x => x.SLOTTING_ADJ_ID == id && x.LINE_ID == lingId).FirstOrDefault();
         }
 
         public List<slotting_adj_detail> GetDetails(string id)

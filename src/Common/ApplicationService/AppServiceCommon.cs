@@ -87,6 +87,26 @@ public static class AppServiceCommon
     }
 
     /// <summary>
+    /// Commit for code that holds only a work context: its unit of work and wrap are committed as
+    /// an app service's are.
+    /// </summary>
+    public static void Commit(Quantum.Framework.IWmsWorkContext unity, Action? completedFunc = null)
+        => new WorkContextAppService(unity).Commit(completedFunc);
+
+    private sealed class WorkContextAppService : IAppService
+    {
+        public WorkContextAppService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            UnitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            UnitOfWorkWrap = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+        }
+
+        public Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> UnitOfWork { get; }
+
+        public SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap { get; }
+    }
+
+    /// <summary>
     /// Always opens a new transaction and runs action inside it, so work done by action rolls back
     /// with the rest.
     /// </summary>
@@ -198,7 +218,7 @@ public static class AppServiceCommon
         TaskContextWithWh context = new TaskContextWithWh(unity);
         context.RunAsync(o => 
         {
-            IWmsWorkContext unity = o.Unity.CloneForBackThread(o.__WHSEID);
+            IWmsWorkContext unity = context.Unity.CloneForBackThread(context.__WHSEID);
             EventMessagePublisher service = new EventMessagePublisher(unity);
             service.SendMsg();
         });
@@ -215,7 +235,7 @@ public static class AppServiceCommon
         TaskContextWithWh context=new TaskContextWithWh(unity);
         context.RunAsync(o => 
         {
-            IWmsWorkContext newUnity = o.Unity.CloneForBackThread(o.__WHSEID);
+            IWmsWorkContext newUnity = context.Unity.CloneForBackThread(context.__WHSEID);
             ISourceWorkContext sourceContext = new BackgroudThreadContext(newUnity);
             UnitOfWork<scmwmsContext>? unitOfWork = service.UnitOfWork;
             scmwmsContext dataContext = unitOfWork.DataContext;

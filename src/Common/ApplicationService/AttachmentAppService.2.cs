@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using Microsoft.AspNetCore.Http;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log;

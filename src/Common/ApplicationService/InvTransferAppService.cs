@@ -602,7 +602,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     UnitOfWorkWrap.ResetCommit();
                     UnitOfWorkWrap.Commit();
                     //判断SkuProperty和ToSkuProperty的属性变化才需要发送消息
-                    SCM.WMS7.Service.Tools.CommonMethod.SendInvChangeMessage(
+                    SCM.WMS7.Service.Common.CommonMethod.SendInvChangeMessage(
                         details.Where(d => d.FROM_SKU_PROPERTY != d.TO_SKU_PROPERTY)
                             .Select(d => d.SKU_ID).Distinct().ToList(), "InvTransfer", details.Select(d => (object)d).ToList());
                 }

@@ -46,7 +46,6 @@ using System.Threading;
 using Quantum.FrameWorkCore.JsonEx;
 using SCM.WMS7.Service.Common;
 using System.Collections.Concurrent;
-using SCM.WMS7.Service.Common.Processor.OutboundProcessor.Pack;
 using SCM.WMS7.Model;
 using SCM.WMS7.Service.Common.Processor.Outbound.ReleaseModel;
 using static SCM.WMS7.Service.Common.Processor.Outbound.CreateWaveProcessor;
@@ -130,7 +129,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         /// <param name="editDTOs"></param>
         /// <returns></returns>
-        public List<SyncResult> CreateReceiptAsPossible(List<ReceiptEditDTO> editDTOs, string operation)
+        public List<SyncResult> CreateReceiptAsPossible(List<ReceiptEditDTO> editDTOs, string operation = "new")
         {
             var result = new List<SyncResult>();
             if (editDTOs.Count == 0)

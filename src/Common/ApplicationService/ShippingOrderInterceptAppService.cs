@@ -38,6 +38,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     }
     public partial class ShippingOrderInterceptAppService : ShippingOrderAppService
     {
+        /// <summary>The resource text of the key.</summary>
+        private static string R(string key) => Quantum.FrameWorkCore.WebUI.C.R(key);
+
         public ShippingOrderInterceptAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this._repo = unity.Resolve<CrudRepositoryBase>();
@@ -89,12 +92,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             cacheRelate.Register(shippingOrderId);
             // The lock is keyed by order id, so two intercepts of the same order cannot run at
             // once; it is released in finally even when a step throws.
-            var quantumLock = Quantum.Framework.FunctionStatusProxyService
+            var quantumLock = FunctionStatusProxyService
                                 .QuantumLockManagerProxy
                                 .GetQuantumLockManager( "RevertPickAllocateMove", shippingOrderId);
             try
             {
-                quantumLock.SetWhId(Resource.CommonMethod.GetWhGid(Unity));
+                quantumLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 quantumLock.Lock();
 
                 // Commit is held back until AppServiceCommon.Commit, so every cancel step and the

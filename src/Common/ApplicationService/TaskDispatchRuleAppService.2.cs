@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             using var oSLock = GetQuantumLockManager("TaskDispatchRuleAddDetail", data.TASK_DISPATCH_RULE_ID);
             oSLock.SetWhId(CommonMethod.GetWhGid(this.Unity));
             oSLock.Lock();
-            var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
+            var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
             var contraintService = this.Unity.Resolve<ConstraintService>();
 
             UnitOfWorkWrap.ProhibitCommit();
@@ -65,7 +65,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public void EditDetailAsPossible(TaskDispatchRuleDetailEditDTO data)
         {
-            var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
+            var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 
             UnitOfWorkWrap.ProhibitCommit();
 
@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         public List<DTO.Other.SyncResult> DeleteAsPossible(List<string> ids)
         {
-            var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
+            var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 
             var result = new List<DTO.Other.SyncResult>();
             var success = false;
@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         public List<DTO.Other.SyncResult> DeleteDetailAsPossible(List<string> guIds)
         {
-            var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
+            var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 
             var result = new List<DTO.Other.SyncResult>();
             var success = false;
@@ -162,7 +162,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         public List<DTO.Other.SyncResult> DeleteDetailSortAsPossible(List<string> guIds)
         {
-            var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
+            var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 
             var result = new List<DTO.Other.SyncResult>();
             var success = false;
@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             oSLock.SetWhId(CommonMethod.GetWhGid(this.Unity));
             oSLock.Lock();
             var contraintService = this.Unity.Resolve<ConstraintService>();
-            var taskDispatchService = this.Unity.Resolve<Service.TaskDispatchRuleService>();
+            var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 
             UnitOfWorkWrap.ProhibitCommit();
             taskDispatchService.CreateDetailSort(data);

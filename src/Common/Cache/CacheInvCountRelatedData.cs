@@ -1,6 +1,7 @@
 using Quantum.Framework.ORM;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.Model.Mapper;
 using SCM.WMS7.Model.Models;
 using System;
@@ -14,7 +15,7 @@ namespace SCM.WMS7.Service.Common.Cache
     /// <summary>
     /// 盘点单相关缓存缓存直接
     /// </summary>
-    public class CacheInvCountRelatedData : ICacheInvCountRelatedData
+    public class CacheInvCountRelatedData : ICacheInvCountRelatedData, System.IDisposable
     {
         // 缓存仓储
         protected CrudRepositoryBase repo;
@@ -97,6 +98,25 @@ namespace SCM.WMS7.Service.Common.Cache
             this.sorts = null;
             // Reset clears per-order data only; allOrders and allDetails from Fill are kept.
             this.nowLineId = 0;
+        }
+
+        /// <summary>Drops the registered count's data (Reset).</summary>
+        public void Dispose()
+        {
+            this.Reset();
+        }
+
+        /// <summary>
+        /// The next detail LINE_ID of the registered count: the largest line id, read once, plus the
+        /// lines handed out since.
+        /// </summary>
+        public decimal GetNextLineId()
+        {
+            if (this.nowLineId == 0)
+            {
+                this.nowLineId = this.repo.GetQueryableByQuery<inv_count_detail>(x => x.INVCOUNT_ID == OrderId, false).Select(m => (decimal?)m.LINE_ID).Max() ?? 0;
+            }
+            return ++this.nowLineId;
         }
 
 

@@ -228,6 +228,12 @@ namespace SCM.WMS7.Service.Common.Cache
             return process;
         }
 
+        /// <summary>The lines of the current order that match the filter.</summary>
+        public List<inv_transfer_detail> GetDetails(Func<inv_transfer_detail, bool> filter)
+        {
+            return filter == null ? GetDetails() : GetDetails().Where(filter).ToList();
+        }
+
         /// <summary>The lines of the current order (as Fill loaded them, else read with the Register filter).</summary>
         public List<inv_transfer_detail> GetDetails()
         {

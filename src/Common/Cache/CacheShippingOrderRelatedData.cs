@@ -72,6 +72,17 @@ namespace SCM.WMS7.Service.Common.Cache
             this.unitOfWorkWrap = unitOfWorkWrap;
         }
 
+        /// <summary>With the repository and unit of work wrap of the work context.</summary>
+        public CacheShippingOrderRelatedData(Quantum.Framework.IWmsWorkContext unity)
+            : this(unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>(), unity.Resolve<UnitOfWorkWrap<scmwmsContext>>())
+        {
+        }
+
+        /// <summary>With the current work context.</summary>
+        public CacheShippingOrderRelatedData() : this(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>())
+        {
+        }
+
         public override bool IsNoTracking
         {
             get

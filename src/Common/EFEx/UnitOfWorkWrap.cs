@@ -1007,6 +1007,14 @@ namespace SCM.WMS7.Service.Common.EFEx
         }
 
         /// <summary>
+        /// An insert statement, run on commit with the statements executed before the last SQL.
+        /// </summary>
+        public void InsertBySql(string sql)
+        {
+            this.ExecuteBeforeSql.Append(sql.TrimEnd().TrimEnd(';')).Append(';');
+        }
+
+        /// <summary>
         /// 删除指定类型的所有数据
         /// </summary>
         /// <typeparam name="TEntity"></typeparam>

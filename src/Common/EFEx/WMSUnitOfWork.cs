@@ -30,6 +30,16 @@ namespace SCM.WMS7.Service.Common.EFEx
         }
 
         /// <summary>
+        /// Drops the tracked changes and the collected change histories (before a rollback), so
+        /// they are not saved by a later commit.
+        /// </summary>
+        public void Reset()
+        {
+            this.DataContext.ChangeTracker.Clear();
+            changeSubscriber.Reset();
+        }
+
+        /// <summary>
         /// Adds the order change histories collected since the last commit to the context, so
         /// they are saved with it.
         /// </summary>

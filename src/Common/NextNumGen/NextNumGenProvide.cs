@@ -47,7 +47,7 @@ namespace SCM.WMS7.Service.Common.NextNumGen
             }
             var numQueue = _nums[tableName];
             // The service is asked for exactly count numbers for this warehouse.
-            var numResult = _service.GenNextNumStr(tableName, count, _wh: this._wh);
+            var numResult = _service.GenNextNumStr(tableName, count, wh: this._wh);
             // When the service returns nothing the queue is left as it was.
             if (numResult.Count == 0)
             {

@@ -26,5 +26,20 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
             this.repo = repo;
             this.cacheOwnerInfo = cacheOwnerInfo;
         }
+
+        /// <summary>
+        /// The processor named {dtoTypeName}OperationLimitProcessor in this namespace (for example
+        /// ShippingOrderDTO gives ShippingOrderDTOOperationLimitProcessor), made with this factory's
+        /// services and an empty result; null when there is none.
+        /// </summary>
+        public IOperationLimitProcessor CreateInstance(string dtoTypeName)
+        {
+            var type = typeof(OperationRuleProcessorFactory).Assembly.GetType($"{typeof(OperationRuleProcessorFactory).Namespace}.{dtoTypeName}OperationLimitProcessor", false, true);
+            if (type == null || !typeof(IOperationLimitProcessor).IsAssignableFrom(type))
+            {
+                return null;
+            }
+            return (IOperationLimitProcessor)System.Activator.CreateInstance(type, unity, repo, cacheOwnerInfo, new SCM.WMS7.DTO.Other.OpertaionLimitResult { Results = new List<SCM.WMS7.DTO.Other.SyncResult>() });
+        }
     }
 }

@@ -54,6 +54,13 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             IsLastAllocate = lastAllocate;
         }
+
+        /// <summary>SetProcessData with whether this is the last allocation (SetLastAllocate).</summary>
+        public void SetProcessData(shipping_order_detail detail, bool isEndProcess, bool isUpdateOrder, bool isLastAllocate)
+        {
+            SetLastAllocate(isLastAllocate);
+            SetProcessData(detail, isEndProcess, isUpdateOrder);
+        }
         /// <summary>
         /// 是否使用外部传入的 detailAllocatedQty
         /// </summary>
@@ -979,6 +986,64 @@ namespace SCM.WMS7.Service.Common.Processor
             Cancel(GetPicks(Detail.SHIPPING_ORDER_ID, Detail.LINE_ID));
         }
 
+        /// <summary>The line's picks that are still only allocated (status New).</summary>
+        private List<shipping_pick_detail> GetPicks(string shippingOrderId, decimal lineId)
+        {
+            return aiqm.GetByQuery<shipping_pick_detail>(q => q.SHIPPING_ORDER_ID == shippingOrderId && q.ORDER_LINE_ID == lineId && q.ORDER_STATUS_SC == OrderStatus.New);
+        }
+
+        /// <summary>
+        /// Cancels the allocation of the picks of the line set by SetProcessData: their stock is
+        /// released, each pick is removed (or reset when it holds picked or shipped quantity), and
+        /// the allocated quantities of the line and, with isUpdateOrder, of the order are reduced.
+        /// </summary>
+        public void Cancel(List<shipping_pick_detail> picks)
+        {
+            CancelAllocate(picks, true, _isUpdateOrder);
+        }
+
+        /// <summary>
+        /// Cancels the allocation of the picks in the review flow (after the picking processor's
+        /// ReviewCancelPick): as Cancel, without the New-status check, and the order is updated
+        /// only at the end of the process (IsEndProcess), as ReviewCancelPick does.
+        /// </summary>
+        public void ReviewCancelAllocate(List<shipping_pick_detail> picks)
+        {
+            CancelAllocate(picks, false, IsEndProcess);
+        }
+
+        private void CancelAllocate(List<shipping_pick_detail> picks, bool checkStatus, bool updateOrder)
+        {
+            if (picks == null || picks.Count == 0)
+            {
+                return;
+            }
+            IsForward = true;
+            CheckExist();
+            CheckShippingOrderStatus(IsForward);
+            if (checkStatus)
+            {
+                picks.ForEach(CheckPickStatus);
+            }
+            _pickDetails = picks;
+            // The quantities are kept before the picks are reset, for the line and order updates.
+            _pickDetailsDic ??= picks.ToDictionary(n => n, n => n.ALLOCATED_QTY ?? 0);
+            UpdateDetail(picks);
+            foreach (var pick in picks)
+            {
+                CancelInventory(aiqn, pick);
+                RemoveOrResetPick(pick);
+            }
+            if (updateOrder)
+            {
+                UpdateOrder(true);
+            }
+            if (_isAutoCommit)
+            {
+                aiql.Commit();
+            }
+        }
+
         public void SetPickDetailDic(Dictionary<shipping_pick_detail, decimal> picks)
         {
             _pickDetailsDic = picks;
@@ -1093,7 +1158,7 @@ namespace SCM.WMS7.Service.Common.Processor
                         new Dictionary<string, decimal>() { { "TOTAL_ALLOCATED_QTY", deltaValue } },
                         new Dictionary<string, string>() { { "SHIPPING_ORDER_ID", shippingorderid } },
                         isCancel,
-                        isEnableUnintWork: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : null) != 1)
+                        execSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : null) != 1)
                     {
                         throw new BusinessException(C.R("Processor_000036"));
                     }
@@ -1192,7 +1257,7 @@ namespace SCM.WMS7.Service.Common.Processor
                          "shipping_pick_detail",
                          "N",
                          InvOperationType.Allocate,
-                         item.ALLOCATED_QTY,
+                         item.ALLOCATED_QTY.GetValueOrDefault(),
                          updateSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql,
                          inventoryExecuteType: this.InventoryExecuteType,
                          newUnitofWork: _isEnableUnitWorkWrap ? _unitOfWorkWrap : null

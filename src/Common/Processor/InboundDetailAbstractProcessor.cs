@@ -228,7 +228,7 @@ namespace SCM.WMS7.Service.Common.Processor
         }
         protected virtual List<int> GetAllDetailStatus()
         {
-            return RelatedData.GetOtherDetailStatus(Detail.LINE_ID);
+            return RelatedData.GetOtherDetailStatus(new[] { Detail.LINE_ID });
         }
 
         private Dictionary<decimal, decimal> detailReceivedQtyMap;

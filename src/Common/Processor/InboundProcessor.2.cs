@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
         protected CrudRepositoryBase aips;
 
-        private bool _isAutoCommit;
+        protected bool _isAutoCommit;
 
         public InboundProcessor(IWmsWorkContext unity)
         {
@@ -608,7 +608,7 @@ namespace SCM.WMS7.Service.Common.Processor
             _incommonmethod.ReceiptOperationNew(_detail.RECEIPT_ID, string.Empty, this.Description, string.Empty, operate, _unity, _unitofWork);
         }
 
-        protected bool SyncUpdateOrder { get; private set; }
+        protected bool SyncUpdateOrder { get; set; }
 
         protected abstract int Step { get; }
 

@@ -171,17 +171,17 @@ namespace SCM.WMS7.Service.Common.Processor
 		{
 			switch(process.PROCESS_STATUS)
 			{
-				case Model.Models.ProcessStatus.New:
+				case SCM.WMS7.DTO.Enum.ProcessStatus.New:
 					process.EXECUTE_E_DATE = null;
 					process.EXECUTE_B_DATE = null;
 					break;
-				case Model.Models.ProcessStatus.Processing:
+				case SCM.WMS7.DTO.Enum.ProcessStatus.Processing:
 					process.EXECUTE_E_DATE = null;
 					// An existing start time is kept, so going back to Processing does not reset
 					// when the step first began.
 					process.EXECUTE_B_DATE = process.EXECUTE_B_DATE == null ? DateTime.Now : process.EXECUTE_B_DATE;
 					break;
-				case Model.Models.ProcessStatus.Complete:
+				case SCM.WMS7.DTO.Enum.ProcessStatus.Complete:
 					process.EXECUTE_B_DATE = process.EXECUTE_B_DATE == null ? DateTime.Now : process.EXECUTE_B_DATE;
 					// The end time is stamped again on every Complete update.
 					process.EXECUTE_E_DATE = DateTime.Now; ;

@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.Common.Processor
         protected CacheSysSetting sysSetting;
 
         protected ShippingOrderRelatedData relatedData;
+        protected ShippingOrderRelatedData RelatedData => relatedData;
 
         protected CacheOwnerInfo ownerData;
 
@@ -949,6 +950,16 @@ namespace SCM.WMS7.Service.Common.Processor
         public void SetOptions(ShippingOrderOptions options)
         {
             orderOptions = options;
+        }
+
+        /// <summary>
+        /// Readies the processor for a run inside the caller's unit of work, as the inbound flow's
+        /// Prepare does: the options (default InitOption) are set and auto-commit is turned off.
+        /// </summary>
+        public virtual void Prepare(ShippingOrderOptions options)
+        {
+            SetOptions(options ?? InitOption());
+            SetIsAutoCommit(false);
         }
 
         public ShippingOrderOptions Options => orderOptions;

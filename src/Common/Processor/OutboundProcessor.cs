@@ -155,6 +155,9 @@ namespace SCM.WMS7.Service.Common.Processor
         private wave _wave;
         protected CacheOwnerInfo _cacheOwnerInfo;
         private CacheRuleInfo _cacheRuleInfo;
+
+        /// <summary>The rule data set by SetRuleData.</summary>
+        protected CacheRuleInfo CacheRuleInfo => _cacheRuleInfo;
         protected InvTransRecord _invTransRecord;
         protected bool _isCheckFlow;
         private IOrderInterceptionManager orderInterceptionManager;
@@ -191,6 +194,8 @@ namespace SCM.WMS7.Service.Common.Processor
             // With no options set, the full info update runs automatically.
             return _options == null || !_options.IsUsingStockupUpdateInfo;
         }
+
+        private List<vinventory> _cacheInvList;
 
         public List<vinventory> CacheInvList
         {
@@ -460,9 +465,10 @@ namespace SCM.WMS7.Service.Common.Processor
         /// <summary>
         /// Registers the order and its line (read from the database).
         /// </summary>
-        public void SetProcessData(string shippingOrderId, decimal lineId)
+        public void SetProcessData(string shippingOrderId, decimal lineId, bool isEndProcess = true, bool isUpdateOrder = true, shipping_order order = null, bool isAutoCommit = true)
         {
-            SetOrderData(shippingOrderId);
+            IsEndProcess = isEndProcess;
+            SetOrderData(shippingOrderId, order, isUpdateOrder, isAutoCommit);
             SetDetailData(shippingOrderId, lineId);
         }
 
@@ -757,7 +763,7 @@ namespace SCM.WMS7.Service.Common.Processor
             set { _orderProcess = value; }
         }
 
-        protected List<shipping_order_detail> AllDetails { set => _allDetails = value; }
+        protected List<shipping_order_detail> AllDetails { get => _allDetails; set => _allDetails = value; }
 
         protected List<shipping_serial_detail_history> AllShippingSerials { set => _allShippingSerials = value; }
 

@@ -1292,6 +1292,10 @@ namespace SCM.WMS7.Service.Common.Processor
             get { return CacheSysSetting.IsSettingSwitchOn(this._unity, "SYS-10005", this.Order.OWNER_ID) && this.IsExistNowProcess; }
         }
 
+        public List<putaway_detail> CreatePutaway(List<receipt_detail_history> datas) => CreatePutawayNew(datas);
+
+        public List<putaway_detail> CreatePutaway(List<qc_detail_history> datas) => CreatePutawayNew(datas);
+
         /// <summary>
         /// Returns an empty list when the process has no putaway step. Any source row already
         /// generated rejects the whole call.
@@ -1489,6 +1493,8 @@ namespace SCM.WMS7.Service.Common.Processor
 
 
 
+
+        public void AutoGeneratePutawayTask(List<putaway_detail> putawayDetailList, string receiptId = null) => NewAutoGeneratePutawayTask(putawayDetailList);
 
         /// <summary>
         /// Runs only when auto task creation was requested on this processor or the system switch

@@ -158,6 +158,7 @@ namespace SCM.WMS7.Service.Common.Processor
         #endregion
         #region 收货默认值处理
         private DataDefaultRuleReceiveDetailProcessor _dataDefaultReceiveDetailProcessor;
+        private DataDefaultRuleReceiveDetailProcessor dataDefaultRuleReceiveDetailProcessor => _dataDefaultReceiveDetailProcessor ??= _unity.Resolve<DataDefaultRuleReceiveDetailProcessor>();
 
         #endregion
 
@@ -219,6 +220,10 @@ namespace SCM.WMS7.Service.Common.Processor
         public ReceivingProcessor(CacheOwnerInfo cacheOwnerInfo) : base(cacheOwnerInfo)
         {
 
+        }
+
+        public ReceivingProcessor(IWmsWorkContext unity) : base(unity)
+        {
         }
 
         protected override void Reset()

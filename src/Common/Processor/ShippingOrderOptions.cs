@@ -291,6 +291,11 @@ namespace SCM.WMS7.Service.Common.Processor
         /// 校验订单是否被波次规划
         /// </summary>
         public bool IsCheckIsGeneratedWavePickTask { get; set; } = true;
+
+        /// <summary>
+        /// Whether an order whose picks reach the maximum allocate status must be re-allocated.
+        /// </summary>
+        public bool IsEnableMaxAllocatePickStatus { get; set; }
  
     }
 }

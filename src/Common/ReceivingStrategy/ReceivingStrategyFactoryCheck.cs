@@ -27,14 +27,14 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
             //   初检拦截器：
             //   手持机输入厂家批号时，如果配置了校验规则：如提示，则按照初检界面录入的厂家批号到初检录入表查询，如果不存在则提示：
             //      厂家批号与初检时不一致
-            if (this.PromptOptions == DTO.Enum.PromptOptions.Prompt)
+            if (this.PromptOptions == DTO.Enum.PromptOptions.Prompt.ToString())
             {
                 //   只判断EQUIPMENT_NO == SKU_ID && EQUIPMENT_UDF1 == EXTERNAL_LOT
                 var rdh = Data.First();
 
                 // EQUIPMENT_NO holds the SKU and EQUIPMENT_UDF1 holds the lot in the inspection
                 // table.
-                if (!context.GetQueryableByQuery<receipt_equipment_detail>(x => x.RECEIPT_ID == rdh.RECEIPT_ID && x.EQUIPMENT_NO == rdh.SKU_ID && x.EQUIPMENT_UDF1 == rdh.EXTERNAL_LOT, false).Any())
+                if (!repository.GetQueryableByQuery<receipt_equipment_detail>(x => x.RECEIPT_ID == rdh.RECEIPT_ID && x.EQUIPMENT_NO == rdh.SKU_ID && x.EQUIPMENT_UDF1 == rdh.EXTERNAL_LOT, false).Any())
                 {
                     throw new BusinessException("厂家批号与初检时不一致");
                 }

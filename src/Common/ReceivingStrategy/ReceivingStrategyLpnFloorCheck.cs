@@ -39,6 +39,8 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         /// 儲存Inventory資訊
         /// </summary>
         private List<vinventory> _invList;
+        /// <summary>The stock on the LPNs set by SetLpns, read once.</summary>
+        private List<vinventory> InvList => _invList ??= _repo.GetByQuery<vinventory>(n => lpnids.Contains(n.LPN_ID), true, true);
         /// <summary>
         /// lpnid
         /// </summary>

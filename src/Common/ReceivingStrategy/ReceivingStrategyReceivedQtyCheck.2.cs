@@ -25,7 +25,7 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         public override void Check()
         {
             // Runs only in Prompt mode; other modes skip the check.
-            if (PromptOptions == SCM.WMS7.DTO.Enum.PromptOptions.Prompt)
+            if (PromptOptions == SCM.WMS7.DTO.Enum.PromptOptions.Prompt.ToString())
             {
                 // A null received quantity counts as 0.
                 var receivedQty = this.Data.Sum(n => n.RECEIVED_QTY ?? 0);

@@ -286,7 +286,7 @@ namespace SCM.WMS7.Service.Common.Repository
                 }
             }
 
-            return repo.Search<shipping_container>(conditions, config2, page);
+            return RepositoryConditionUtil.Search<shipping_container>(repo, conditions, config2, page);
         }
     }
 }

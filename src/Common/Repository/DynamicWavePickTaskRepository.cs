@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service.Common.Repository
             isIncludeDetail = true;
 
             var t = typeof(wave_pick_task_detail);
-            config.IncludeTable(new TableDef
+            RepositoryConditionUtil.IncludeTable(config, new TableDef
             {
                 TableName = t.Name,
                 Relations = new List<TableRelation>
@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service.Common.Repository
             //那么在AddWhere的时候，可能会先添加Customer的where而后再添加Order的连接
             //为了解决这一问题，在添加Customer之前，强制添加一次shipping_trade_partner，确保连接顺序正常
             IncludeOrder(new List<Type> { typeof(shipping_trade_partner) });
-            config.IncludeTable(new TableDef
+            RepositoryConditionUtil.IncludeTable(config, new TableDef
             {
                 TableName = "customer",
                 Relations = new List<TableRelation>
@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service.Common.Repository
 
             // The table name comes from the CLR type name, so entity class names must match the
             // database table names.
-            config.IncludeTable(new TableDef
+            RepositoryConditionUtil.IncludeTable(config, new TableDef
             {
                 TableName = t.Name,
                 Relations = new List<TableRelation>
@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.Common.Repository
         {
             IncludeDetail();
 
-            config.IncludeTable(new TableDef
+            RepositoryConditionUtil.IncludeTable(config, new TableDef
             {
                 TableName = t.Name,
                 Relations = new List<TableRelation>
@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service.Common.Repository
             }
             isIncludeLoc = true;
 
-            config.IncludeTable(new TableDef
+            RepositoryConditionUtil.IncludeTable(config, new TableDef
             {
                 TableName = typeof(location).Name,
                 Relations = new List<TableRelation>
@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service.Common.Repository
             IncludeDetail();
             IncludeLocation();
 
-            config.IncludeTable(new TableDef
+            RepositoryConditionUtil.IncludeTable(config, new TableDef
             {
                 TableName = typeof(v_area_detail_distinct).Name,
                 Relations = new List<TableRelation>
@@ -277,7 +277,7 @@ namespace SCM.WMS7.Service.Common.Repository
         {
             // Results are mapped to TaskId, so the select list must keep only TASK_ID and
             // TASK_LINE_COUNT; where and havingWhere go straight through as strings.
-            return repo.Search<TaskId>(null, config, pageInfo, where: where, havingWhere: havingWhere).Select(n => n.TASK_ID).ToList();
+            return RepositoryConditionUtil.Search<TaskId>(repo, null, config, pageInfo, where, havingWhere).Select(n => n.TASK_ID).ToList();
         }
     }
 

@@ -26,6 +26,7 @@ namespace SCM.WMS7.Service.Common.Workbench
     {
         protected WMSCrudRepository repo;
         protected BaseService aily;
+        protected BaseService fillService => aily;
 
         public abstract string TypeDescription { get; }
         protected abstract string OrderId { get; }

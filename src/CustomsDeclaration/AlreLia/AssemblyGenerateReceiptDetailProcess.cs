@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                     var detail = new ReceiptDetailEditDTO();
                     // Copies matching properties from the pick detail, then overrides quantities
                     // and placement so the new line starts unlocated with no LPN or case.
-                    detail.Extend(f, properNames: string.Empty);
+                    detail.Extend(f);
                     // A null assembled quantity becomes an expected and original quantity of zero.
                     detail.ORIGINAL_QTY = f.ASSEMBLED_QTY ?? 0;
                     detail.EXPECTED_QTY = f.ASSEMBLED_QTY ?? 0;

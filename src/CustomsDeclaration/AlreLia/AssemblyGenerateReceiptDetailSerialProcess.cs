@@ -68,10 +68,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 foreach (var s in serial)
                 {
                     var serialDetail = new ReceiptSerialDetailEditDTO();
-                    serialDetail.Extend(s, properNames: string.Empty);
+                    serialDetail.Extend(s);
                     // Lot fields are copied after the serial's own, so on shared property names
                     // the lot values win.
-                    serialDetail.Extend(detailLot, properNames: string.Empty);
+                    serialDetail.Extend(detailLot);
                     serialDetail.RECEIPT_LINE_ID = detailLot.LINE_ID;
                     serialDetail.RECEIPT_ID = relatedData.OrderId;
                     serialDetail.ClearInDtoUserInfo();

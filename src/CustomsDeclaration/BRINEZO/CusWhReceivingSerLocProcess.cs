@@ -4,7 +4,6 @@ using Quantum.FrameWorkCore.BaseClass.Log;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Dapper;
 using Quantum.FrameWorkCore.Utility;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using SCM.Contract.WMS7.IService;
 using SCM.Contract.WMS7.IService.ConvertValue;
 using SCM.RoleManage.DTO;

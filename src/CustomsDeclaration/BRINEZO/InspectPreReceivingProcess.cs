@@ -2,7 +2,6 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.BaseClass.Service.Model;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.Log4Net;
-using Quantum.FrameWorkCore.Utility.Extensions;
 using SCM.RoleManage.DTO;
 using SCM.Contract.WMS7.IService.ConvertValue;
 using SCM.WMS7.DTO.Edit;

@@ -178,11 +178,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
                 var fromInv = WmsAutoMapper.Mapper.Map<vinventory, DTO.Query.InvQueryDTO>(a);
                 var detail = new DTO.Edit.InvTransferDetailEditDTO();
 
-                detail = CommonMethod.MapData(fromInv, detail, null, wrapKey: "FROM_");
+                detail = CommonMethod.MapData(fromInv, detail, null, savetype: "FROM_");
                 // FROM_ must be mapped before SKU_PROPERTY is changed. The TO_ side then differs
                 // only in that property.
                 fromInv.SKU_PROPERTY = skupro;
-                detail = CommonMethod.MapData(fromInv, detail, null, wrapKey: "TO_");
+                detail = CommonMethod.MapData(fromInv, detail, null, savetype: "TO_");
                 detail.TRANSFER_QTY = a.AVAILABLE_QTY;
                 details.Add(detail);
             }

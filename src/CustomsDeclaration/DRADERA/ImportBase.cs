@@ -121,6 +121,39 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
         protected abstract void LoadOrderInfo(IWmsWorkContext unity, List<string> externalIds);
 
         /// <summary>
+        /// The SKUs the imported rows name (owner, code, name), read like LoadOrderInfo in the task's own context.
+        /// </summary>
+        protected virtual void LoadSkuInfo(IWmsWorkContext unity, List<string> skuIds)
+        {
+            this._skuInfos = unity.Resolve<CrudRepositoryBase>()
+                .GetQueryableByQuery<sku>(x => skuIds.Contains(x.SKU_ID), false)
+                .Select(x => new SkuInfo { OWNER_ID = x.OWNER_ID, SKU_ID = x.SKU_ID, SKU_NAME = x.SKU_NAME })
+                .ToList();
+        }
+
+        /// <summary>
+        /// The vendors the imported rows name, with their active flag for FilterData.
+        /// </summary>
+        protected virtual void LoadVendorInfo(IWmsWorkContext unity, List<string> vendorIds)
+        {
+            this._vendorInfos = unity.Resolve<CrudRepositoryBase>()
+                .GetQueryableByQuery<vendor>(x => vendorIds.Contains(x.VENDOR_ID), false)
+                .Select(x => new VendorInfo { VENDOR_ID = x.VENDOR_ID, VENDOR_NAME = x.VENDOR_NAME, IS_ACTIVE = x.IS_ACTIVE })
+                .ToList();
+        }
+
+        /// <summary>
+        /// The customers the imported rows name, with their active flag for FilterData.
+        /// </summary>
+        protected virtual void LoadCustomerInfo(IWmsWorkContext unity, List<string> customerIds)
+        {
+            this._customerInfos = unity.Resolve<CrudRepositoryBase>()
+                .GetQueryableByQuery<customer>(x => customerIds.Contains(x.CUSTOMER_ID), false)
+                .Select(x => new CustomerInfo { CUSTOMER_ID = x.CUSTOMER_ID, CUSTOMER_NAME = x.CUSTOMER_NAME, IS_ACTIVE = x.IS_ACTIVE })
+                .ToList();
+        }
+
+        /// <summary>
         /// Validates each group on its first row only, so vendor and customer must be the same for
         /// all rows in a group.
         /// </summary>

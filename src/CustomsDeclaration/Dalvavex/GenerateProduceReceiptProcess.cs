@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 			List<receipt_detail> details = _relatedData.GetDetails();
 			// Each receipt detail is passed with its expected quantity as the quantity to
 			// palletize.
-			_generatePalletDataProcessor.Init(details.ToDictionary((receipt_detail x) => x, (receipt_detail x) => x.EXPECTED_QTY));
+			_generatePalletDataProcessor.Init(details.ToDictionary((receipt_detail x) => x, (receipt_detail x) => x.EXPECTED_QTY ?? 0));
 			return _generatePalletDataProcessor.Generate();
 		}
 

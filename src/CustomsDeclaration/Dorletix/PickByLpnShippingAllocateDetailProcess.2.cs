@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dorletix
         {
             var lotEditDto = relatedData.GetDetailLot(detail.LINE_ID);
             var lotEditQuery = lotEditDto.Map<shipping_detail_lot, LotAttributeEditDTO>();
-            QueryModel queryModel = CommonMethod.BuildConditionItems(lotEditQuery, notExsitEnable: true);
+            QueryModel queryModel = CommonMethod.BuildConditionItems(lotEditQuery);
             // The vendor filter applies only when the line names a vendor.
             if (!string.IsNullOrEmpty(detail.VENDOR_ID))//客户自有库存
                 queryModel.Items.Add(new ConditionItem() { Field = nameof(vinventory.VENDOR_ID), Method = QueryMethod.EQ, Value = detail.VENDOR_ID });

@@ -2,9 +2,11 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using SCM.RoleManage.DTO;
 using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.ApplicationService;
+using SCM.WMS7.Service.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,6 +108,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
             {
                 throw new BusinessException("仅开放、已发送、发送失败、执行失败任务可取消");
             }
+        }
+
+        /// <summary>
+        /// Posts the cancel of the pallet's device task to the device side (DEVICE_TASK_CANCEL), with the
+        /// task and its details, as the create message of SendDeviceInteractiveTaskBase does.
+        /// </summary>
+        void SaveMessage()
+        {
+            var task = _repo.GetByID<device_interactive_task>(_taskDetails.First().DEVICE_INTERACTIVE_TASK_ID);
+            var data = WmsAutoMapper.Mapper.Map<device_interactive_task, DeviceInterActiveTaskQueryDTO>(task);
+            data.Details = WmsAutoMapper.Mapper.Map<List<device_interactive_task_detail>, List<DeviceInterActiveTaskDetailQueryDTO>>(_taskDetails);
+            data.WH_GID = CommonMethod.GetWhGid(Unity);
+            var messageTool = Unity.Resolve<MessageTool>();
+            messageTool.RegisterStandardPostEventCode(StandardPostEventCode.DEVICE_TASK_CANCEL);
+            if (messageTool.IsRegisterPostStandardEventLog)
+                messageTool.SaveStandardPostEventLog(data, null, "DeviceTask");
         }
 
         void CheckLpnHasMultipleTask()

@@ -202,8 +202,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                         TRANSFER_QTY = qdh.QC_QTY,
                         TRD_UDF10 = qdh.GUID,
                     };
-                    AutoMapper.Extend(detailEditDTO, qdh, "FROM_", fieldMappings: ModelMutilKeyFields.InvKeyFields);
-                    AutoMapper.Extend(detailEditDTO, qdh, "TO_", fieldMappings: ModelMutilKeyFields.InvKeyFields);
+                    AutoMapper.Extend(detailEditDTO, qdh, includeFields: ModelMutilKeyFields.InvKeyFields, prefix: "FROM_");
+                    AutoMapper.Extend(detailEditDTO, qdh, includeFields: ModelMutilKeyFields.InvKeyFields, prefix: "TO_");
                     invs.AddRange(inventorys);
                     invtransfer.InvTransferDetails.Add(detailEditDTO);
                 }

@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                             }
                         }
                     });
-                    orgLpnData.Extend(lpnData, excludeNames: typeof(LpnEditDTO).GetProperties().Where(w => w.Name.StartsWith("LPN_UDF")).Select(s => s.Name).ToArray());
+                    orgLpnData.Extend(lpnData, includeFields: typeof(LpnEditDTO).GetProperties().Where(w => !w.Name.StartsWith("LPN_UDF")).Select(s => s.Name).ToArray());
                 }
             }
         }

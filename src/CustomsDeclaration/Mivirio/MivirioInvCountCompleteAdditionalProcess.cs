@@ -58,7 +58,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
             // inside the date window are loaded, so older rounds are ignored.
             sameLocGroupDeviceTasks = repo.GetByQuery<device_interactive_task>(x =>
                 lpnIds.Contains(x.LPN_ID) &&
-                x.DEVICE_TYPE == commonProcess.InvCountReturnLoc &&
+                x.DEVICE_TYPE == EquipmentCode.InvCountReturnLoc &&
                 x.CREATED_DATE >= createDate);
             movePickDetails = repo.GetByQuery<inv_move_pick_detail>(x =>
                 lpnIds.Contains(x.LPN_ID) &&

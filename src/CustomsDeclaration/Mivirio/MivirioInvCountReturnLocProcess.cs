@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
             deviceInteractiveTask = repo.GetByQuery<device_interactive_task>(x =>
                 lpnIds.Contains(x.LPN_ID) &&
                 x.CREATED_DATE>= createDate&&
-                x.DEVICE_TYPE == mivirioCommonProcess.InvCountReturnLoc).ToList();
+                x.DEVICE_TYPE == EquipmentCode.InvCountReturnLoc).ToList();
         }
 
         private void InitInvMove()

@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         private string _fewDaysAgo;
         //处理条数
         private string _processCount;
+        private int batchCount;
         //原产地
         private string _countryOfOrigin;
         //条件语句

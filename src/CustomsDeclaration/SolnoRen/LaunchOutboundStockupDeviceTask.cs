@@ -255,9 +255,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
             List<string> ShipppingOrderIds
                 = _repo.GetByPage<v_shipping_list>(
-                    model,
-                    orderFiled: string.Empty,
-                    asc: true
+                    model
                 )
                 .Select(x => x.SHIPPING_ORDER_ID)
                 .ToList();

@@ -295,7 +295,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                                     // The header's actual quantity grows by each confirmed line's
                                     // quantity. For example, an actual of 4 plus lines of 3 and 2
                                     // gives 9.
-                                    maintenanceOrderModel.ACTUAL_MAINTENANCE_QTY += f.MAINTENANCE_QTY;
+                                    maintenanceOrderModel.ACTUAL_MAINTENANCE_QTY += (decimal)f.MAINTENANCE_QTY;
                                 });
                         }
 
@@ -414,7 +414,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     // The line's quantity is read from the loaded rows, because the incoming DTOs
                     // do not carry MAINTENANCE_QTY.
                     var detail = orderDetails.First(a => a.MAINTENANCE_ORDER_ID == item.MAINTENANCE_ORDER_ID && a.LINE_ID == item.LINE_ID);
-                    DeleteDetail(item.MAINTENANCE_ORDER_ID, item.LINE_ID);
+                    DeleteDetail(item.MAINTENANCE_ORDER_ID, (decimal)item.LINE_ID);
                     // The header's expected quantity drops by the deleted line's quantity. For
                     // example, 10 minus 3 gives 7, and the status is then recalculated.
                     Edit(GenerateOrderEditDto(order, detail.MAINTENANCE_QTY.GetValueOrDefault(), false));

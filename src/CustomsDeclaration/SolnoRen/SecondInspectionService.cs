@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             var executeSql = VALVATRASql.GET_SECOND_INSPECTION_DATA.Replace("#WHERE#", whereSql).Replace("#LIMIT#", $"LIMIT {(search.PageInfo.CurrentPage - 1) * search.PageInfo.PageSize},{search.PageInfo.PageSize}");
             var result = _repo.SqlQuery<qc_detail_history>(executeSql);
 
-            return AutoMapper.Mapper.Map<List<qc_detail_history>, List<QcDetailHistoryQueryDTO>>(result);
+            return WmsAutoMapper.Mapper.Map<List<qc_detail_history>, List<QcDetailHistoryQueryDTO>>(result);
         }
 
         /// <summary>

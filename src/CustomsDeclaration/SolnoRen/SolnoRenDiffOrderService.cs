@@ -61,6 +61,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         //拣货单明细
         private List<v_shipping_pick_list> picks = null;
         private List<shipping_order_detail> currentdetails = null;
+        //存在差异的出库单明细
+        private List<shipping_order_detail> details = new List<shipping_order_detail>();
         private List<shipping_detail_lot> detailLots = null;
         private List<shipping_detail_udf> detailUdfs = null;
         private shipping_process orderProcess = null;

@@ -113,7 +113,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 // surplusQty is passed by ref, so the caller sees how much is still unassigned
                 // after the loop; each line subtracts exactly what it took, so the value never
                 // goes below zero while it starts non-negative.
-                surplusQty = surplusQty - stockupPickDetail.PICKED_QTY;
+                surplusQty = surplusQty - (decimal)stockupPickDetail.PICKED_QTY;
 
                 // Lot details are copied only when a lot is supplied; otherwise the picks carry no
                 // lot attributes.

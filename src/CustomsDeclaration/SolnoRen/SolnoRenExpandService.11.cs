@@ -315,7 +315,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 .ToList()
                 .Select(t =>
                 {
-                    var suggestLocationDTO = WmsAutoMapper.Mapper.Instance().Map<SuggestLocationDTO>(t);
+                    var suggestLocationDTO = WmsAutoMapper.Mapper.Map<SuggestLocationDTO>(t);
                     // This counts the task ids in the request, including duplicates. For example,
                     // three ids give "建议库位数:3".
                     suggestLocationDTO.sparecol1 = $"建议库位数:{suggectLocParamDTO.TaskIds.Count}";
@@ -459,7 +459,7 @@ WHERE task_locatin_item.rn = 1  ORDER BY TASK_ID DESC"
                         .ToList()
                         .Select(t =>
                         {
-                            var suggestLocationDTO = WmsAutoMapper.Mapper.Instance().Map<SuggestLocationDTO>(t);
+                            var suggestLocationDTO = WmsAutoMapper.Mapper.Map<SuggestLocationDTO>(t);
                             return suggestLocationDTO;
                         }).ToList();
 

@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 }
                 else
                 {
-                    payQty = pickData.SHIPPED_QTY;
+                    payQty = (decimal)pickData.SHIPPED_QTY;
                     pickData.SHIPPED_QTY = 0;
                 }
                 dicPayPick.Add(pick, payQty);

@@ -300,7 +300,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 { "body", bodyParameter }
             };
 
-            var webResponse = HttpRequestHelper.GetWebResponse(equipment.DEVICE_REQUEST_ADDRESS, postData);
+            var webResponse = HttpRequestHelper.GetWebResponse(equipment.DEVICE_REQUEST_ADDRESS, postData, true);
             var result = JsonConvert.DeserializeObject<ApiBaseResult>(webResponse);
             // Any reply whose flag is not true is raised as an error carrying the platform's msg.
             if (result.flag != true)

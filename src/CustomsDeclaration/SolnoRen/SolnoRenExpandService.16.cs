@@ -349,7 +349,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     decimal? qty = 0;
                     List<decimal> passageList_ = null;
                     passageList_ = !isPutawayByPassage_ ? null : passageList;
-                    var SuggestLocDto = GetSuggectLocResponse(ownerId, skuid, lpnid, receiptDetailHistorys.FirstOrDefault().RECEIPT_ID, receiptDetailHistorys.FirstOrDefault().GUID, qty, passage_, passageList_);
+                    var SuggestLocDto = GetSuggectLocResponse(ownerId, skuid, lpnid, receiptDetailHistorys.FirstOrDefault().RECEIPT_ID, receiptDetailHistorys.FirstOrDefault().GUID, (decimal)qty, passage_, passageList_);
                     var suggestLocs = SuggestLocDto.LocIds;
                     // This must run before task creation, because only the first suggested
                     // location is used as the target below.

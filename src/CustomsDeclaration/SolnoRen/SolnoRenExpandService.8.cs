@@ -83,10 +83,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     // LOC are blanked. After that, only the unique-key fields are copied back from
                     // the source row, so non-key fields from the first row do not leak into the
                     // merged result.
-                    mergeInv.Extend(stockupRule, needClear: true);
+                    mergeInv.Extend(stockupRule, isNullSet: true);
                     mergeInv.LOT = null;
                     mergeInv.LOC = null;
-                    mergeInv.Extend(inv, whiteFields: skuStockupInv.UniqueKeyFields);//赋值唯一键字段信息
+                    mergeInv.Extend(inv, includeFields: skuStockupInv.UniqueKeyFields);//赋值唯一键字段信息
                     mergeInvs.Add(mergeInv);
                     mergeInvDic[inv.SKU_ID].Add(invKey, mergeInv);
                     // Reserved stock is subtracted only once per merged key, when the key is first
@@ -537,7 +537,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
         public void WavePackingContainer(string waveId, string shippingContainerId, string skuId, decimal packQTY)
         {
-            using (var qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("WavePackingContainer", waveId, null, QuantumLockManagerProxy.LockCondition.NoWait, skuId))
+            using (var qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("WavePackingContainer", waveId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuId))
             {
                 qlm.SetWhId(CommonMethod.GetWhGid(unity));//加锁前设置对应仓库
                 qlm.Lock();//申请锁
@@ -581,7 +581,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             // The lock is keyed by source location and SKU, so moves of the same SKU out of the
             // same location do not overlap between the availability read and the confirm.
-            using (var qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CreatInvMoveAndConfirm", loc, null, QuantumLockManagerProxy.LockCondition.NoWait, skuid))
+            using (var qlm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CreatInvMoveAndConfirm", loc, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, skuid))
             {
                 qlm.SetWhId(CommonMethod.GetWhGid(unity));//加锁前设置对应仓库
                 qlm.Lock();//申请锁

@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 {
                     // NoWait is passed, and locking happens per order with the SKU as a qualifier;
                     // the stockup list is built before any lock is held.
-                    lockmanager.Init(orderId, condition: QuantumLockManagerProxy.LockCondition.NoWait, others: skuId);
+                    lockmanager.Init(orderId, condition: QuantumLockManagerProxy.LockCondition.NoWait, otherInfoStr: skuId);
                     lockmanager.Lock();
                 }
                 //拣货锁库存

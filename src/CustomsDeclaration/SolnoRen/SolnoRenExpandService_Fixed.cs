@@ -54,7 +54,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             LogEx.LogInfo("SolnoRenWcsPutWayNew开始执行WCS上架");
             CommonMethod.GetWh(unity);
 
-            using QuantumLockManagerProxy proxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("SolnoRenWcsPutWayNew", lpnid);
+            using var proxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("SolnoRenWcsPutWayNew", lpnid);
             proxy.SetWhId(CommonMethod.GetWhGid(unity));
             // The lock is keyed on the method name plus the LPN and scoped to the current
             // warehouse. Two calls for the same pallet run one at a time, so the open-task check
@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
             #region 提交
             LogEx.LogInfo($"SolnoRenWcsPutWayNew-数据提交");
-            AppServiceCommon.Commit();
+            AppServiceCommon.Commit(this);
             // The event log is sent asynchronously only after the commit, so a failure there
             // cannot roll back the committed tasks.
             new TaskContextWithWh(unity).RunAsync(taskUnity =>
@@ -265,7 +265,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             DeviceInteractiveTaskBase deviceInteractiveTask = unity.Resolve<DeviceInteractiveTaskBase>(Module.WMS_TO_WCS_PUTAWAY.ToString());
             LogEx.LogInfo("SendSolnoRenPutawayTask开始生成wcs任务2");
             CommonMethod.GetWh(unity);
-            deviceInteractiveTask.RegisterTaskInfo(Module.WMS_TO_WCS_PUTAWAY.ToString());
+            deviceInteractiveTask.RegisterTaskInfo(Module.WMS_TO_WCS_PUTAWAY.ToString(), null);
             deviceInteractiveTask.SendTask(Module.WMS_TO_WCS_PUTAWAY.ToString(), CurrentReceipt, tasks);
             // The task object is reset after sending, so a later resolve does not carry this
             // request's state.
@@ -324,7 +324,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             DeviceInteractiveTaskBase deviceInteractiveTask = unity.Resolve<DeviceInteractiveTaskBase>(Module.WMS_TO_WCS_LOCTRN.ToString());
             LogEx.LogInfo($"SendLocTask开始生成wcs任务2");
             CommonMethod.GetWh(unity);
-            deviceInteractiveTask.RegisterTaskInfo(Module.WMS_TO_WCS_LOCTRN.ToString());
+            deviceInteractiveTask.RegisterTaskInfo(Module.WMS_TO_WCS_LOCTRN.ToString(), null);
             // The first inventory row serves as the header, and every row for the LPN is sent as
             // detail.
             deviceInteractiveTask.SendTask(Module.WMS_TO_WCS_LOCTRN.ToString(), queryResult.First(), queryResult);

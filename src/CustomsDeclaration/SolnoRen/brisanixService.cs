@@ -196,8 +196,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 var processLists = new List<shipping_process_list>();
                 var details = new List<shipping_order_detail>();
                 var vDetails = new List<v_shipping_detail_list>();
-                relatedData.Fill(shippingOrderIds, orders, processes: processes, processLists: processLists
-                   , details: details, vDetails: vDetails);
+                relatedData.Fill(shippingOrderIds, orders, orderProcess: processes, process: processLists
+                   , details: details, vdetails: vDetails);
 
                 CacheSkuInfo(details);
 
@@ -324,7 +324,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 {
                     var data = new shipping_stockup_detail();
                     data.Extend(item);
-                    data.Extend(inv, includeProps: stockupRuleFields.ToArray());
+                    data.Extend(inv, includeFields: stockupRuleFields.ToArray());
                     data.ORDER_LINE_ID = item.LINE_ID;
                     data.LINE_ID = (item.LINE_ID * 10000) + (line++);
                     data.STOCKUP_QTY = Math.Min(item.ORDER_QTY ?? 0, inv.AVAILABLE_QTY ?? 0);

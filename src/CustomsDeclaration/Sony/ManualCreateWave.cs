@@ -165,6 +165,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
         /// 缓存波次执行的过程Info
         /// </summary>
         private StringBuilder sb;
+        private readonly string newLine = Environment.NewLine;
 
         private void InitData()
         {

@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC
     public partial class LocationVolumeCacheData
     {
         private readonly CrudRepositoryBase _repo;
+        private bool _isReloadLocInfo;
         private readonly CacheLocationData _locationData;
         private readonly LpnProcessor _lpnProcessor;
         private readonly LpnPositionValidation _lpnPositionValidation;

@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 
                 tempData.ForEach(f =>
                 {
-                    f.Extend(recevingData, udfProps: udfProps.ToArray());
+                    f.Extend(recevingData, includeFields: udfProps.ToArray());
                 });
 
                 return tempData;

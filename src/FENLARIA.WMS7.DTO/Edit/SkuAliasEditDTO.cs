@@ -1,4 +1,5 @@
-namespace FENLARIA.WMS7.DTO.Edit
+using FENLARIA.WMS7.DTO.Edit;
+namespace SCM.WMS7.DTO.Edit
 {
     public class SkuAliasEditDTO
     {

@@ -1,4 +1,5 @@
-namespace FENLARIA.WMS7.DTO.Query
+using FENLARIA.WMS7.DTO.Query;
+namespace SCM.WMS7.DTO.Query
 {
     public class SkuVendorQueryDTO
     {

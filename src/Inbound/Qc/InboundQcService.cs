@@ -866,6 +866,16 @@ namespace SCM.WMS7.Service.Inbound.Qc
         }
 
 
+        /// <summary>
+        /// The receipt history row takes the QC line's target lot (SetRDHLot) and is updated; the caller commits.
+        /// </summary>
+        private void UpdateRDH(qc qcModel, qc_detail_history detailHistoryModel, receipt_detail_history rdh)
+        {
+            qcHistory = detailHistoryModel;
+            SetRDHLot(rdh);
+            _repo.Update(rdh);
+        }
+
         private void SetRDHLot(receipt_detail_history rdh)
         {
             // This does nothing until a previous step's history record has been set.

@@ -978,7 +978,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
             _messageTool.RegisterStandardPostEventCode(StandardPostEventCode.QC_DETAIL_HISTORY_CONFIRM);
             confirmQcHistoryDatas.ForEach(f =>
             {
-                _messageTool.SaveStandardPostEventLog(AutoMapper.Mapper.Map<qc_detail_history, QcDetailHistoryEditDTO>(f), f.QC_ID, f.QC_ID);
+                _messageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<qc_detail_history, QcDetailHistoryEditDTO>(f), f.QC_ID, f.QC_ID);
             });
             _qcHistoryDatas = confirmQcHistoryDatas;
             _qcDetailsDatas = nowConfirmDetailDatas;
@@ -1499,6 +1499,15 @@ namespace SCM.WMS7.Service.Inbound.Qc
         void SetRDHLot(qc_detail_history detailHistoryModel, receipt_detail_history rdh)
         {
             rdh.QC_LOT = detailHistoryModel.TO_LOT;
+        }
+
+        /// <summary>
+        /// The receipt history row takes the QC line's target lot (SetRDHLot) and is updated with the unit of work.
+        /// </summary>
+        void UpdateRDH(qc_detail_history detailHistoryModel, receipt_detail_history rdh)
+        {
+            SetRDHLot(detailHistoryModel, rdh);
+            unitOfWork.Update(rdh);
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
                 var oldQuery = new QueryModel();
                 oldQuery.Items.AddRange(qm);
                 // Stock received from the day after the analysis end onward.
-                oldQuery.Items.Add(new ConditionItem() { Field = "RECEIPT_DATE", Method = QueryMethod.GreaterThanOrEqual, Value = order.ABC_ANALYSIS_END_DATE.AddDays(1) });
+                oldQuery.Items.Add(new ConditionItem() { Field = "RECEIPT_DATE", Method = QueryMethod.GreaterThanOrEqual, Value = order.ABC_ANALYSIS_END_DATE?.AddDays(1) });
 
                 //取ABC管理商品SKU库存信息查询条件
                 var skuOwnerList = new QueryModel();
@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
                 skuOwnerList.Items.Add(new ConditionItem() { Field = "RECEIPT_DATE", Method = QueryMethod.GreaterThanOrEqual, Value = order.ABC_ANALYSIS_START_DATE });
                 // The received range runs through the day after the end date, so receipts on that
                 // day count both here and in the after-end query.
-                skuOwnerList.Items.Add(new ConditionItem() { Field = "RECEIPT_DATE", Method = QueryMethod.LessThanOrEqual, Value = order.ABC_ANALYSIS_END_DATE.AddDays(1) });
+                skuOwnerList.Items.Add(new ConditionItem() { Field = "RECEIPT_DATE", Method = QueryMethod.LessThanOrEqual, Value = order.ABC_ANALYSIS_END_DATE?.AddDays(1) });
                 foreach (var skuOwner in referenceDetails.GroupBy(n => n.SKU_OWNER_ID))
                 {
                     var skuContractOwnerId = skuOwner.Key;

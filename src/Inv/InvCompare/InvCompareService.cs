@@ -12,6 +12,7 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.IService;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 
 namespace SCM.WMS7.Service.Inv.InvCompare
 {
@@ -47,6 +48,14 @@ namespace SCM.WMS7.Service.Inv.InvCompare
             }
 
             return repo.GetByPage<erp_inv_compare_detail>(searchParameters).ToList();
+        }
+
+        /// <summary>
+        /// The difference filter: lines whose ERP and WMS quantities are not equal.
+        /// </summary>
+        private System.Linq.Expressions.Expression<System.Func<erp_inv_compare_detail, bool>> BuildDiffCondition()
+        {
+            return d => d.ERP_INV_QTY != d.WMS_INV_QTY;
         }
 
         public List<erp_inv_compare_erp_inv> SearchERPInvs(SearchParameters searchParameters)

@@ -409,7 +409,7 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
             // The "REPLENISHMENT_" prefix is part of the lot filter field names that are split off
             // to map each rule to its column.
             var dynamic = lotFilters
-                .ToRuleSetValue(splitChar: "REPLENISHMENT_", containSplitChar: true, masterTable: nameof(SCM.WMS7.Model.Models.replenishment_template))
+                .ToRuleSetValue(prefix: "REPLENISHMENT_")
                 .SelectMany(n => n.AdjustSpecailOp())
                 .ToSearchQuery().Items;
             if (dynamic == null || !dynamic.Any())

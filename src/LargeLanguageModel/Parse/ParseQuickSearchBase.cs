@@ -97,7 +97,7 @@ public class ParseQuickSearchBase : ParseBase
 
     private void CheckFlag(QuickJumpModule moduleResult)
     {
-        if (!moduleResult.Flag)
+        if (moduleResult.Flag != true)
         {
             LogEx.LogInfo("模块解析失败:" + moduleResult.Msg);
             // Sends the user to the quick search module; a missing translation falls back to an

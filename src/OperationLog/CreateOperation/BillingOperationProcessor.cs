@@ -8,6 +8,12 @@ namespace SCM.WMS7.Service.OperationLog.CreateOperation
     public class BillingOperationProcessor : ICreateOperation
     {
         private CrudRepositoryBase repo;
+
+        public BillingOperationProcessor(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         public void SaveOperation(CreateOperationInfo operation)
         {
             var model = WmsAutoMapper.Mapper.Map<CreateOperationInfo, billing_operation>(operation);

@@ -8,6 +8,12 @@ namespace SCM.WMS7.Service.OperationLog.CreateOperation
     public class InventoryOperationProcessor : ICreateOperation
     {
         private CrudRepositoryBase repo;
+
+        public InventoryOperationProcessor(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         public void SaveOperation(CreateOperationInfo operation)
         {
             var model = WmsAutoMapper.Mapper.Map<CreateOperationInfo, inventory_operation>(operation);

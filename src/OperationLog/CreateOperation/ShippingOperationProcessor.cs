@@ -9,6 +9,12 @@ namespace SCM.WMS7.Service.OperationLog.CreateOperation
     {
         private CrudRepositoryBase repo;
 
+        public ShippingOperationProcessor(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
+
         public void SaveOperation(CreateOperationInfo operation)
         {
             var model = WmsAutoMapper.Mapper.Map<CreateOperationInfo, shipping_operation>(operation);

@@ -51,6 +51,18 @@ namespace SCM.WMS7.Service.OperationLog.OperationMode
         }
 
         /// <summary>
+        /// Stores the operation log through the processor of its module, and commits when asked.
+        /// </summary>
+        protected void CreateOperation(CreateOperationInfo operation, bool isCommit)
+        {
+            unity.Resolve<CreateOperationFactory>().Create(operation.OPERATION_TYPE).SaveOperation(operation);
+            if (isCommit)
+            {
+                _unitOfWork.Commit();
+            }
+        }
+
+        /// <summary>
         /// 替换，计算参数
         /// </summary>
         public static Tuple<string, string> ResourceKeyPlaceholderReplace(ref string operationLog, int count = 0)

@@ -460,7 +460,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
             // The new order is registered and seeded so that LogOperation can read Order.LOAD_ID
             // before anything is committed.
             relatedData.Register(model.LOAD_ID);
-            relatedData.SetData(model);
+            relatedData.SetData(model, new List<load_order_detail>());
 
             //发送消息
             SaveMessage("装车单新增", content);
@@ -573,6 +573,14 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
             var loginUser = UserContext.GetLoginUser();
             Tools.MessageTool.SaveEventLogToWms("WMS", C.R(eventCode), JsonConvert.SerializeObject(content ?? this.Order), loginUser,
                 this.workContext, loginUser?.TTID, null, this.Order.LOAD_ID, this.Order.LOAD_ID);
+        }
+
+        /// <summary>
+        /// A new load order number from the warehouse's LOAD_ORDER sequence.
+        /// </summary>
+        private string GeneralLoadId()
+        {
+            return NextNumGenService.GetInstance().GenNextNumStr("LOAD_ORDER", CommonMethod.GetWh(workContext));
         }
     }
 }

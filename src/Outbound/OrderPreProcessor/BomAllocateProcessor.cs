@@ -25,6 +25,7 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
 
         private string orderId;
         private CrudRepositoryBase repo;
+        private CrudRepositoryBase Repo => repo ??= iocContext.Resolve<CrudRepositoryBase>();
         private IWmsWorkContext iocContext;
         private bool? isBomAllocate;
         private UnitOfWork<scmwmsContext> unitOfWork;

@@ -2,9 +2,9 @@ namespace SCM.WMS7.DTO.Api
 {
     public class AssemblyOrderAssemblyApiDTO
     {
-        public string AssemblyExtendInfos { get; set; }
+        public List<AssemblyExtendInfo> AssemblyExtendInfos { get; set; }
         public decimal AssemblyQty { get; set; }
-        public string SerialNos { get; set; }
+        public List<string> SerialNos { get; set; }
         public string SkuId { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Api
         public string InterfaceUrl { get; set; }
         public string IsAutoPrint { get; set; }
         public string MonthCode { get; set; }
-        public KeyValuePair<string, string> ObjectDic { get; set; }
+        public Dictionary<string, string> ObjectDic { get; set; }
         public int PayType { get; set; }
         public string PrintReportID { get; set; }
         public CarrierInterfaceRequest RequestData { get; set; }

@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Api
+using SCM.WMS7.DTO.Api;
+namespace SCM.WMS7.DTO.Query
 {
     public class ReceiptDetailLpnQueryDTO3
     {

@@ -9,6 +9,6 @@ namespace SCM.WMS7.DTO.Api
         public string CASE_ID { get; set; }
         public string SKU_ID { get; set; }
         public string LPN_ID { get; set; }
-        public decimal ReceivedQty { get; set; }
+        public decimal? ReceivedQty { get; set; }
     }
 }

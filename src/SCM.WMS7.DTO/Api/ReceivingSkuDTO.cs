@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Api
         public bool AutoGenLpn { get; set; }
         public string CaseId { get; set; }
         public string EaUomId { get; set; }
-        public string Exception { get; set; }
+        public global::Quantum.FrameWorkCore.ExceptionEx.BusinessException Exception { get; set; }
         public decimal? GrossWgt { get; set; }
         public bool IsReceived { get; set; }
         public string LpnId { get; set; }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Api
         public string OwnerID { get; set; }
         public string PackLevel { get; set; }
         public List<string> PickIds { get; set; }
-        public decimal? Qty { get; set; }
+        public decimal Qty { get; set; }
         public string SkuId { get; set; }
         public string SkuOwnerID { get; set; }
         public string ToLPN { get; set; }

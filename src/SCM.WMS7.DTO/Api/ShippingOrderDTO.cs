@@ -1,6 +1,7 @@
+using SCM.WMS7.DTO.Api;
 using System;
 using System.Collections.Generic;
-namespace SCM.WMS7.DTO.Api
+namespace SCM.WMS7.DTO.Edit
 {
     public class ShippingOrderDTO
     {

@@ -25,6 +25,6 @@ namespace SCM.WMS7.DTO.Api
         public string SHIPPING_PACKING_ID { get; set; }
         public List<global::SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO> ShippingDetailList { get; set; }
         public string WayBillNo { get; set; }
-        public string multiPackageInfo { get; set; }
+        public MultiPackageInfo multiPackageInfo { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api
     public class UncompletedReplenishmentInvDTO
     {
         public decimal? INV_QTY { get; set; }
-        public decimal? UNCOMPLETED_AVAILABLE_QTY { get; set; }
+        public decimal UNCOMPLETED_AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }

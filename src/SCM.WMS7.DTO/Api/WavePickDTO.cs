@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class WavePickDTO
     {
-        public string SEGMENT_NO { get; set; }
+        public List<string> SEGMENT_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SkuId { get; set; }
         public string WaveId { get; set; }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_MOVE_ID { get; set; }
         public string IS_EDI_SYNC_FLG { get; set; }
         public string IS_REVIEWED { get; set; }
-        public string InvAdjDetailList { get; set; }
+        public List<InvAdjDetailEditFormDTO> InvAdjDetailList { get; set; }
         public string OWNER_ID { get; set; }
         public string REVIEWED_BY { get; set; }
         public string REVIEWED_DATE { get; set; }

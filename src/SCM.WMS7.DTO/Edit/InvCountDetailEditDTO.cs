@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public string COUNTED_BY { get; set; }
         public DateTime? COUNTED_DATE { get; set; }
         public decimal? COUNT_CASE_QTY { get; set; }
-        public decimal COUNT_QTY { get; set; }
+        public decimal? COUNT_QTY { get; set; }
         public decimal DIFF_QTY { get; set; }
         public string IC_DUDF1 { get; set; }
         public string IC_DUDF2 { get; set; }

@@ -50,7 +50,7 @@ namespace SCM.WMS7.DTO.Edit
         public string FROM_SKU_PROPERTY { get; set; }
         public string FROM_STORAGE_LOCATION { get; set; }
         public string FROM_VENDOR_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string INVOICE_TITLE { get; set; }
         public string InvoiceRemarks { get; set; }
         public string PAYEE { get; set; }
-        public int PAYEE_ACCOUNT { get; set; }
+        public string PAYEE_ACCOUNT { get; set; }
         public string PAYEE_BANK_CODE { get; set; }
         public string VENDOR_NAME { get; set; }
     }

@@ -57,7 +57,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? EXPENSE_CHARGE_DATE { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string EXTERNAL_ORDER_ID2 { get; set; }
-        public List<object> EquipmentDetailList { get; set; }
+        public List<ShippingEquipmentDetailEditDTO> EquipmentDetailList { get; set; }
         public string INCO_TERMS_SC { get; set; }
         public string INSPECT_STATUS_SC { get; set; }
         public string IS_ACTIVE { get; set; }

@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SHIPPING_ORDER_ID { get; set; }
         public string SIGNER { get; set; }
         public DateTime? SIGN_DATE { get; set; }
-        public decimal SIGN_NUM { get; set; }
+        public string SIGN_NUM { get; set; }
         public decimal? SIGN_QTY { get; set; }
     }
 }

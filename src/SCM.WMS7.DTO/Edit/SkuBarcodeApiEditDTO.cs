@@ -1,6 +1,7 @@
+using SCM.WMS7.DTO.Edit;
 using System;
 using System.Collections.Generic;
-namespace SCM.WMS7.DTO.Edit
+namespace SCM.WMS7.DTO.Query
 {
     public class SkuBarcodeApiEditDTO
     {

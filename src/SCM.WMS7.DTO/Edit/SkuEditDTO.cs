@@ -53,5 +53,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RETURN_LOC { get; set; }
         public List<SkuPackEditDTO> SkuPackList { get; set; }
         public List<SkuRelatedVendorEditDTO> SkuRelatedVendorList { get; set; }
+        public string SKU_UDF1 { get; set; }
+        public string SKU_UDF2 { get; set; }
     }
 }

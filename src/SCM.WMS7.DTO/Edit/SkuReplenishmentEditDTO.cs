@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CONSTRAINT_ID { get; set; }
         public string FROM_LOC_USAGE { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOC_GROUP { get; set; }
         public decimal? LOC_MAX_QTY { get; set; }

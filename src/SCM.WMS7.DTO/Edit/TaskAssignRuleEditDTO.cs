@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Edit
     public class TaskAssignRuleEditDTO
     {
         public string TASK_ASSIGN_RULE_ID { get; set; }
-        public string task_assign_rule_filter { get; set; }
+        public List<TaskAssignRuleFilterEditDTO> task_assign_rule_filter { get; set; }
     }
 }

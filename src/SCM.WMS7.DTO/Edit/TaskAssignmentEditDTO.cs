@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string ASSIGN_BY { get; set; }
         public DateTime? ASSIGN_DATE { get; set; }
         public string PickIds { get; set; }
-        public List<object> StockupDetailList { get; set; }
+        public List<ShippingStockupDetailEditDTO> StockupDetailList { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? CHARGE_QTY { get; set; }
         public string CHARGE_TYPE_SC { get; set; }
         public string IS_BYRATE { get; set; }
-        public decimal IS_TAX_INCLUDED { get; set; }
+        public string IS_TAX_INCLUDED { get; set; }
         public decimal? LINE_ID { get; set; }
         public string RATE_ID { get; set; }
         public string RATE_NAME { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Edit
         public List<VasChargeDetailEditDTO> DetailList { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string RECEIVABLE_TYPE_SC { get; set; }
-        public DateTime? VAS_BILLING_DATE { get; set; }
+        public DateTime VAS_BILLING_DATE { get; set; }
         public string VAS_CHARGE_ID { get; set; }
         public decimal VAS_CHARGE_STATUS { get; set; }
     }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string ADDRESS_BAR { get; set; }
         public string DOMAIN_NAME { get; set; }
-        public decimal EXAMINE_RATE { get; set; }
+        public decimal? EXAMINE_RATE { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_APPOINTMENT { get; set; }
         public string IS_SHIPPING_VOUCHER { get; set; }

@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum EntityStatus
+    /// <summary>Statuses of master data rows (location.STATUS and similar strings): OK is "OK".</summary>
+    public static class EntityStatus
     {
-        OK,
+        public const string OK = "OK";
     }
 }

@@ -1,8 +1,9 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum MIVETROReceivingType
+    /// <summary>Receiving types of the MIVETRO receiving, used as strings (compared with the receiving type codes); each value is its name.</summary>
+    public static class MIVETROReceivingType
     {
-        RECEIPT_DETAIL,
-        PALLETIZED_DETAIL,
+        public const string RECEIPT_DETAIL = "RECEIPT_DETAIL";
+        public const string PALLETIZED_DETAIL = "PALLETIZED_DETAIL";
     }
 }

@@ -15,5 +15,6 @@ namespace SCM.WMS7.DTO.Enum
         EditIp,
         Out,
         LockStockup,
+        InventoryQuery,
     }
 }

@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum SkuPieceLocOptimizeAdjStep
+    /// <summary>Step codes of a piece-location optimization adjustment (int), compared with the step codes: Open is 10, as SkuPieceLocOptimizeAdjStatus.Open.</summary>
+    public static class SkuPieceLocOptimizeAdjStep
     {
-        Open,
+        public const int Open = 10;
     }
 }

@@ -3,9 +3,9 @@ namespace SCM.WMS7.DTO.Exceptions
 {
     public class LocSkuValid
     {
-        public List<string> InvKeyLots { get; set; }
-        public decimal? InvQty { get; set; }
+        public virtual List<string> InvKeyLots { get; set; }
+        public decimal InvQty { get; set; }
         public bool IsGenerateVirualInv { get; set; }
-        public List<string> KeyLots { get; set; }
+        public virtual List<string> KeyLots { get; set; }
     }
 }

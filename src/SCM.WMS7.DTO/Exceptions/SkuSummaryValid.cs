@@ -4,9 +4,9 @@ namespace SCM.WMS7.DTO.Exceptions
 {
     public class SkuSummaryValid
     {
-        public List<String> InvSkuClassIds { get; set; }
-        public List<String> InvSkuGroupIds { get; set; }
-        public List<String> SkuClassIds { get; set; }
-        public List<String> SkuGroupIds { get; set; }
+        public virtual List<String> InvSkuClassIds { get; set; }
+        public virtual List<String> InvSkuGroupIds { get; set; }
+        public virtual List<String> SkuClassIds { get; set; }
+        public virtual List<String> SkuGroupIds { get; set; }
     }
 }

@@ -4,9 +4,9 @@ namespace SCM.WMS7.DTO.Front
 {
     public class OrderDetails
     {
-        public string ExternalLineIds { get; set; }
+        public List<string> ExternalLineIds { get; set; }
         public string ExternalOrderId { get; set; }
-        public List<decimal> LineIds { get; set; }
+        public List<decimal?> LineIds { get; set; }
         public string OrderId { get; set; }
     }
 }

@@ -1,5 +1,6 @@
+using SCM.WMS7.DTO.Model;
 using System;
-namespace SCM.WMS7.DTO.Model
+namespace SCM.WMS7.DTO.Edit
 {
     public class ImportSkuVendorDTO
     {

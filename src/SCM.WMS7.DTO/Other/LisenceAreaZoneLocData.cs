@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
-    public class LisenceAreaZoneLocData
+    public class LisenceAreaZoneLocData : LisenceRuleData
     {
         public List<string> AREA_IDS { get; set; }
         public List<string> CUSTOMER_TYPES { get; set; }
@@ -9,8 +9,6 @@ namespace SCM.WMS7.DTO.Other
         public List<string> LOC_IDS { get; set; }
         public decimal? MAX_TASK_COUNT { get; set; }
         public List<string> ORDER_TYPES { get; set; }
-        public string RULE_ID { get; set; }
-        public string TYPE { get; set; }
         public List<string> ZONE_IDS { get; set; }
     }
 }

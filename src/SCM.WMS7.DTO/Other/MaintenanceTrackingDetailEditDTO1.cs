@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Other
+using SCM.WMS7.DTO.Other;
+namespace SCM.WMS7.DTO.Edit
 {
     public class MaintenanceTrackingDetailEditDTO1
     {

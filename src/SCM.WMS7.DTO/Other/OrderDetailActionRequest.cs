@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class OrderDetailActionRequest
     {
-        public List<ShippingContainerOrderDTO> Orders { get; set; }
+        public List<OrderDetailActionOrder> Orders { get; set; }
         public string OperatorId { get; set; }
     }
 }

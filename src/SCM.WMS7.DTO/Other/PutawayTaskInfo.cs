@@ -4,7 +4,7 @@ using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
-namespace SCM.WMS7.DTO.Other
+namespace SCM.WMS7.Service.Common
 {
     public class PutawayTaskInfo
     {

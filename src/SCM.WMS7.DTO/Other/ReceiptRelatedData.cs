@@ -248,8 +248,8 @@ namespace SCM.WMS7.DTO.Other
             return query.ToList();
         }
 
-        /// <summary>Makes lineId the current line of the current receipt.</summary>
-        public void RegisterDetail(decimal lineId)
+        /// <summary>Makes lineId the current line of the current receipt (null: no current line).</summary>
+        public void RegisterDetail(decimal? lineId)
         {
             LineId = lineId;
         }
@@ -497,6 +497,12 @@ namespace SCM.WMS7.DTO.Other
             return detailUdfs;
         }
 
+        /// <summary>The user fields of the given lines of the current receipt.</summary>
+        public List<receipt_detail_udf> GetDetailUdfs(List<decimal> lineIds)
+        {
+            return GetDetailUdfs().Where(n => lineIds != null && lineIds.Contains(n.LINE_ID)).ToList();
+        }
+
         public receipt_detail_udf GetDetailUdf(decimal lineId)
         {
             return GetDetailUdfs().FirstOrDefault(n => n.LINE_ID == lineId);
@@ -522,6 +528,12 @@ namespace SCM.WMS7.DTO.Other
         public List<receipt_detail_history> GetRDHs(string guid)
         {
             return GetRDHs().Where(n => n.GUID == guid).ToList();
+        }
+
+        /// <summary>The receiving history lines of the current receipt that match the filter.</summary>
+        public List<receipt_detail_history> GetRDHs(global::System.Func<receipt_detail_history, bool> filter)
+        {
+            return filter == null ? GetRDHs() : GetRDHs().Where(filter).ToList();
         }
 
         /// <summary>The LPN lines (palletizing) of the current receipt.</summary>

@@ -1,6 +1,7 @@
+using SCM.WMS7.DTO.Other;
 using System;
 using System.Collections.Generic;
-namespace SCM.WMS7.DTO.Other
+namespace SCM.WMS7.DTO.Edit
 {
     public class RoadOrderDetailImportDTO
     {

@@ -53,6 +53,8 @@ namespace SCM.WMS7.DTO.Other
         private shipping_order order;
         private shipping_process orderProcess;
         private List<shipping_process_list> process;
+        private v_shipping_list vOrder;
+        private List<v_shipping_detail_list> vDetails;
         protected List<shipping_order_detail> details;
         private List<shipping_detail_lot> detailLots;
         private List<shipping_detail_udf> detailUdfs;
@@ -106,6 +108,8 @@ namespace SCM.WMS7.DTO.Other
         public virtual void Reset()
         {
             order = null;
+            vOrder = null;
+            vDetails = null;
             orderProcess = null;
             process = null;
             details = null;
@@ -131,32 +135,43 @@ namespace SCM.WMS7.DTO.Other
 
         /// <summary>
         /// Hands in data of the current order that the caller has already read; null leaves that
-        /// part to be read on first use.
+        /// part to be read on first use. vShippingList and shippingOrderDetailViews are the order's
+        /// view rows, which GetVOrder / GetVDetail(lineId) then return.
         /// </summary>
-        public virtual void SetData(shipping_order data1 = null, shipping_process data2 = null, List<shipping_process_list> data3 = null,
-            List<shipping_order_detail> data4 = null, List<shipping_order_detail> data5 = null, List<shipping_pick_detail> data6 = null,
+        public virtual void SetData(shipping_order order = null, shipping_process process = null, List<shipping_process_list> processLists = null,
+            List<shipping_order_detail> orderDetails = null, List<shipping_order_detail> data5 = null, List<shipping_pick_detail> picks = null,
             List<lot_attribute> data7 = null, shipping_trade_partner data8 = null, shipping_transport data9 = null, shipping_udf data10 = null,
-            List<shipping_stockup_detail> data11 = null, List<shipping_equipment_detail> data12 = null)
+            List<shipping_stockup_detail> data11 = null, List<shipping_equipment_detail> data12 = null,
+            v_shipping_list vShippingList = null, List<v_shipping_detail_list> shippingOrderDetailViews = null)
         {
-            if (data1 != null)
+            if (order != null)
             {
                 if (!IsRegistered)
                 {
-                    OrderId = data1.SHIPPING_ORDER_ID;
+                    OrderId = order.SHIPPING_ORDER_ID;
                 }
-                order = data1;
+                this.order = order;
             }
-            if (data2 != null) orderProcess = data2;
-            if (data3 != null) process = data3;
-            if (data4 != null) details = data4;
+            if (process != null) orderProcess = process;
+            if (processLists != null) this.process = processLists;
+            if (orderDetails != null) details = orderDetails;
             else if (data5 != null) details = data5;
-            if (data6 != null) Picks = data6;
+            if (picks != null) Picks = picks;
             if (data7 != null) FillNew(Picks, data7);
             if (data8 != null) { parter = data8; parterLoaded = true; }
             if (data9 != null) { transport = data9; transportLoaded = true; }
             if (data10 != null) { udf = data10; udfLoaded = true; }
             if (data11 != null) stockups = data11;
             if (data12 != null) equipments = data12;
+            if (vShippingList != null)
+            {
+                if (!IsRegistered)
+                {
+                    OrderId = vShippingList.SHIPPING_ORDER_ID;
+                }
+                vOrder = vShippingList;
+            }
+            if (shippingOrderDetailViews != null) vDetails = shippingOrderDetailViews;
         }
 
         /// <summary>
@@ -357,6 +372,10 @@ namespace SCM.WMS7.DTO.Other
 
         public v_shipping_list GetVOrder()
         {
+            if (vOrder != null && vOrder.SHIPPING_ORDER_ID == OrderId)
+            {
+                return vOrder;
+            }
             return IsRegistered ? repo.Get<v_shipping_list>(n => n.SHIPPING_ORDER_ID == OrderId, true) : null;
         }
 
@@ -439,6 +458,11 @@ namespace SCM.WMS7.DTO.Other
 
         public v_shipping_detail_list GetVDetail(decimal lineId)
         {
+            var handed = vDetails?.FirstOrDefault(n => n.SHIPPING_ORDER_ID == OrderId && n.LINE_ID == lineId);
+            if (handed != null)
+            {
+                return handed;
+            }
             return IsRegistered ? repo.Get<v_shipping_detail_list>(n => n.SHIPPING_ORDER_ID == OrderId && n.LINE_ID == lineId, true) : null;
         }
 
@@ -480,6 +504,20 @@ namespace SCM.WMS7.DTO.Other
                     : From(allPicks) ?? repo.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == OrderId, true, IsNoTracking);
             }
             return Picks;
+        }
+
+        /// <summary>
+        /// The pick lines matching the filter: among the picks of every filled order (and the current one) when
+        /// orders were filled, else among the current order's.
+        /// </summary>
+        public List<shipping_pick_detail> GetPicks(System.Func<shipping_pick_detail, bool> filter)
+        {
+            IEnumerable<shipping_pick_detail> source = GetPicks();
+            if (allPicks != null)
+            {
+                source = allPicks.Values.SelectMany(n => n).Concat(IsRegistered && !allPicks.ContainsKey(OrderId) ? source : Enumerable.Empty<shipping_pick_detail>());
+            }
+            return filter == null ? source.ToList() : source.Where(filter).ToList();
         }
 
         public virtual shipping_trade_partner GetParter()
@@ -556,30 +594,32 @@ namespace SCM.WMS7.DTO.Other
             return query.ToList();
         }
 
-        /// <summary>The container lines of the current order's picks, by pick id.</summary>
-        public Dictionary<string, List<shipping_container_detail>> GetShippingContainerDetails()
+        /// <summary>The containers (SHIPPING_CONTAINER_ID) holding each pick line of the current order, by pick id.</summary>
+        public Dictionary<string, List<string>> GetShippingContainerDetails()
         {
             if (!IsRegistered)
             {
-                return new Dictionary<string, List<shipping_container_detail>>();
+                return new Dictionary<string, List<string>>();
             }
             return repo.GetByQuery<shipping_container_detail>(n => n.SHIPPING_ORDER_ID == OrderId, true, true)
                 .Where(n => n.PICK_ID != null)
                 .GroupBy(n => n.PICK_ID)
-                .ToDictionary(n => n.Key, n => n.ToList());
+                .ToDictionary(n => n.Key, n => n.Select(d => d.SHIPPING_CONTAINER_ID).Distinct().ToList());
         }
 
-        /// <summary>The status of each container of the current order, by container id.</summary>
-        public Dictionary<string, int?> GetShippingContainerStatus()
+        /// <summary>
+        /// The work status rows (shipping_container_status, ORDER_ID = container id) of each container of the
+        /// current order, by container id; a container without rows has an empty list.
+        /// </summary>
+        public Dictionary<string, List<shipping_container_status>> GetShippingContainerStatus()
         {
             if (!IsRegistered)
             {
-                return new Dictionary<string, int?>();
+                return new Dictionary<string, List<shipping_container_status>>();
             }
-            var containerIds = GetShippingContainerDetails().Values.SelectMany(n => n).Select(n => n.SHIPPING_CONTAINER_ID).Distinct().ToList();
-            return repo.GetByQuery<shipping_container>(n => containerIds.Contains(n.SHIPPING_CONTAINER_ID), true, true)
-                .GroupBy(n => n.SHIPPING_CONTAINER_ID)
-                .ToDictionary(n => n.Key, n => (int?)n.First().STATUS);
+            var containerIds = GetShippingContainerDetails().Values.SelectMany(n => n).Distinct().ToList();
+            var rows = repo.GetByQuery<shipping_container_status>(n => containerIds.Contains(n.ORDER_ID), true, true);
+            return containerIds.ToDictionary(id => id, id => rows.Where(n => n.ORDER_ID == id).ToList());
         }
 
         /// <summary>The given pick ids that already have a container line.</summary>

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
     public class ShippingOrderUpdateResult
     {
         public string CHN_STATUS { get; set; }
-        public string IS_OK { get; set; }
+        public bool IS_OK { get; set; }
         public string MESSAGE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string STATUS { get; set; }

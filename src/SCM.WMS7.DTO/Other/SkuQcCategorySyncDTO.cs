@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     public class SkuQcCategorySyncDTO
     {
         public string CATEGORY_ID { get; set; }
-        public List<global::SCM.WMS7.DTO.Edit.SkuQcSettingDetailEditDTO> Details { get; set; }
+        public List<global::SCM.WMS7.DTO.Edit.SkuQcCategoryDetailEditDTO> Details { get; set; }
         public string WH_ID { get; set; }
     }
 }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.DTO.Other
         public string PREALLOCATE_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
-        public decimal? STOCKUP_LINE_ID { get; set; }
+        public string STOCKUP_LINE_ID { get; set; }
         public string UDF1 { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string LOC_GROUP { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
     public class WaveTemplateRotationDTO
     {
         public string FIELD_NAME { get; set; }
-        public decimal SORT_DIRECTION { get; set; }
+        public string SORT_DIRECTION { get; set; }
         public string TABLE_NAME { get; set; }
     }
 }

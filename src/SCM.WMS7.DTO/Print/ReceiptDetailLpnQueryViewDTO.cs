@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Print
+using SCM.WMS7.DTO.Print;
+namespace SCM.WMS7.DTO.Query
 {
     public class ReceiptDetailLpnQueryViewDTO
     {

@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Query
+using SCM.WMS7.DTO.Query;
+namespace SCM.WMS7.DTO.Edit
 {
     public class AreaDetailImportDTO
     {

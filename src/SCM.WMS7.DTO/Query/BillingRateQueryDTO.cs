@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Query
         public string CHARGE_TYPE_DESCR { get; set; }
         public string CHARGE_TYPE_SC { get; set; }
         public string RATE_ID { get; set; }
-        public string billingratedetail { get; set; }
+        public List<BillingRateDetailQueryDTO> billingratedetail { get; set; }
     }
 }

@@ -19,7 +19,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? QC_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public decimal? SKU_SIZE { get; set; }
+        public string SKU_SIZE { get; set; }
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }

@@ -1,6 +1,7 @@
+using SCM.WMS7.DTO.Query;
 using System;
 using System.Collections.Generic;
-namespace SCM.WMS7.DTO.Query
+namespace SCM.WMS7.DTO.Edit
 {
     public class PackDetailEdit1DTO
     {

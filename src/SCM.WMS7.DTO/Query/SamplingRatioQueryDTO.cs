@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Query
     public class SamplingRatioQueryDTO
     {
         public string LOGICAL_WH_ID { get; set; }
-        public decimal SAMPLING_RATIO_COEFFICIENT { get; set; }
+        public int SAMPLING_RATIO_COEFFICIENT { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Query
         public string GUID { get; set; }
         public string LIEF_CYCLE { get; set; }
         public decimal LINE_ID { get; set; }
-        public decimal MAX_SKU_MUTEX_COUNT { get; set; }
+        public int MAX_SKU_MUTEX_COUNT { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_CLASS_ID2 { get; set; }
         public string SKU_FEATURES { get; set; }

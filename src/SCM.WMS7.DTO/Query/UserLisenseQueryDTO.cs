@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Query
     public class UserLisenseQueryDTO
     {
         public string USER_ID { get; set; }
-        public string userlisensedetail { get; set; }
+        public List<UserLisenseDetailQueryDTO> userlisensedetail { get; set; }
     }
 }

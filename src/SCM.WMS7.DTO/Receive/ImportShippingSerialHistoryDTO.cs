@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Receive
+using SCM.WMS7.DTO.Receive;
+namespace SCM.WMS7.DTO.Edit
 {
     public class ImportShippingSerialHistoryDTO
     {

@@ -1,6 +1,7 @@
+using SCM.WMS7.DTO.Rule;
 using System;
 using System.Collections.Generic;
-namespace SCM.WMS7.DTO.Rule
+namespace SCM.WMS7.DTO.Query
 {
     public class SkuLpnSettingImportDto
     {

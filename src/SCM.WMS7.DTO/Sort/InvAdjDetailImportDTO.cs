@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Sort
+using SCM.WMS7.DTO.Sort;
+namespace SCM.WMS7.DTO.Edit
 {
     public class InvAdjDetailImportDTO
     {

@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.UserProfile
+using SCM.WMS7.DTO.UserProfile;
+namespace SCM.WMS7.DTO.Query
 {
     public class BottleManageDto
     {

@@ -4,12 +4,12 @@ namespace SCM.WMS7.DTO.WebMemberRelationInfo
 {
     public class SaveReceiptDifferenceOrderDetailDTO
     {
-        public int DifferenceNum { get; set; }
-        public string LineId { get; set; }
+        public decimal DifferenceNum { get; set; }
+        public decimal LineId { get; set; }
         public string Lot { get; set; }
         public string OwnerId { get; set; }
         public DateTime? ReceivingDate { get; set; }
-        public int ShipmentNum { get; set; }
+        public decimal ShipmentNum { get; set; }
         public string SkuId { get; set; }
         public string SkuName { get; set; }
         public string SubmitBy { get; set; }

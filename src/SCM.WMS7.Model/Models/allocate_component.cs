@@ -14,6 +14,6 @@ namespace SCM.WMS7.Model.Models
         public string ALLOCATE_STOP_CONDITION { get; set; }
         public string COMPONENT_CODE { get; set; }
         public string COMPONENT_ID { get; set; }
-        public decimal ORDER_DIFF_QTY { get; set; }
+        public string ORDER_DIFF_QTY { get; set; }
     }
 }

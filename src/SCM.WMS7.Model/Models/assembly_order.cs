@@ -42,7 +42,6 @@ namespace SCM.WMS7.Model.Models
         public int? STOCKUP_STATUS_SC { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string ToDTO { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
     }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_CONSUMABLES_OVER_ALLOCATE { get; set; }
         public string IS_GENERATED_TASK { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal LINE_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_LEVEL_VALUE_ID { get; set; }
         public string BILLING_PAYABLE_DETAIL_ID { get; set; }
         public decimal? BILLING_PRICE { get; set; }
-        public decimal BILLING_QTY { get; set; }
+        public decimal? BILLING_QTY { get; set; }
         public string CALCULATE_TYPE { get; set; }
         public string CHARGE_TYPE_SC { get; set; }
         public decimal CONTRACT_CHARGE { get; set; }

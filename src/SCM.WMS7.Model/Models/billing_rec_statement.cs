@@ -29,7 +29,7 @@ namespace SCM.WMS7.Model.Models
         public string STATEMENT_BY { get; set; }
         public DateTime? STATEMENT_DATE { get; set; }
         public string STATEMENT_ID { get; set; }
-        public int STATEMENT_STATUS { get; set; }
+        public long STATEMENT_STATUS { get; set; }
         public decimal TOTAL_ORIGINAL_AMOUNT { get; set; }
         public decimal TOTAL_TAX_AMOUNT { get; set; }
         public decimal? UNRECEIPTED_AMOUNT { get; set; }

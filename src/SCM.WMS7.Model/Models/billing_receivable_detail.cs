@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string BILLING_LEVEL_FILED { get; set; }
         public string BILLING_LEVEL_VALUE_ID { get; set; }
         public decimal? BILLING_PRICE { get; set; }
-        public decimal BILLING_QTY { get; set; }
+        public decimal? BILLING_QTY { get; set; }
         public string BILLING_RECEIVABLE_DETAIL_ID { get; set; }
         public string BILLING_TABLE { get; set; }
         public string CALCULATE_TYPE { get; set; }

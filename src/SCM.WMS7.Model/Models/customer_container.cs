@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string CUSTOMER_ID { get; set; }
         public int ID { get; set; }
         public string REMARK { get; set; }
-        public string SKU_COUNT_LIMIT { get; set; }
+        public int? SKU_COUNT_LIMIT { get; set; }
         public string UDF1 { get; set; }
         public string UDF2 { get; set; }
         public string UDF3 { get; set; }

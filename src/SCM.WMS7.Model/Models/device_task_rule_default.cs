@@ -19,5 +19,8 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string IS_MUST_EVALUATION { get; set; }
         public string TABLE_NAME { get; set; }
+        public string DEVICE_TASK_RULE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public decimal? DETAIL_LINE_ID { get; set; }
     }
 }

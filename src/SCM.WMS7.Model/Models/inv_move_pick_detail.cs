@@ -48,6 +48,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
         [NotMapped]
-        public virtual List<inv_move_detail> inv_move_detail { get; set; } = new List<inv_move_detail>();
+        public virtual inv_move_detail inv_move_detail { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string ALPHA_SUFFIX { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        public DateTime? DATE_FORMAT { get; set; }
+        public string DATE_FORMAT { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DATE_BASED { get; set; }
         public string IS_INCREASE_LENGTH { get; set; }

@@ -11,10 +11,10 @@ namespace SCM.WMS7.Model.Models
     public partial class location_pick_route
     {
         public string AREA_ID { get; set; }
-        public string ID { get; set; }
+        public int ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string LOC_GROUP_WH_STATUS { get; set; }
-        public decimal PACKAGE_LEVEL { get; set; }
+        public string PACKAGE_LEVEL { get; set; }
         public string PICK_ROUTE_ID { get; set; }
         public string PICK_ROUTE_NAME { get; set; }
         public string PICK_ROUTE_POSITION { get; set; }

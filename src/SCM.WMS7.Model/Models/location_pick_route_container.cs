@@ -12,10 +12,10 @@ namespace SCM.WMS7.Model.Models
     {
         public string CONTAINER_DESCRIPTION { get; set; }
         public string CONTAINER_SYS_CODE { get; set; }
-        public string ID { get; set; }
+        public int ID { get; set; }
         public string IS_MAIN { get; set; }
         public string PICK_ROUTE_ID { get; set; }
-        public string SKU_COUNT_LIMIT { get; set; }
+        public int? SKU_COUNT_LIMIT { get; set; }
         public string UDF1 { get; set; }
         public string UDF2 { get; set; }
         public string UDF3 { get; set; }

@@ -18,19 +18,19 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string FACTORY_CODE { get; set; }
-        public string FIELD_CREATED_BY { get; set; }
-        public DateTime? FIELD_CREATED_DATE { get; set; }
-        public string FIELD_EXTERNAL_LOT { get; set; }
-        public string FIELD_KEY_LOT { get; set; }
-        public string FIELD_LOT { get; set; }
-        public string FIELD_PACK_ID { get; set; }
-        public string FIELD_RECEIPT_ID { get; set; }
-        public decimal FIELD_RECEIPT_LINE_ID { get; set; }
-        public string FIELD_SKU_OWNER_ID { get; set; }
-        public string FIELD_UPDATED_BY { get; set; }
-        public DateTime? FIELD_UPDATED_DATE { get; set; }
-        public string FIELD_VENDOR_ID { get; set; }
-        public string FIELD_WH_ID { get; set; }
+        public const string FIELD_CREATED_BY = "CREATED_BY";
+        public const string FIELD_CREATED_DATE = "CREATED_DATE";
+        public const string FIELD_EXTERNAL_LOT = "EXTERNAL_LOT";
+        public const string FIELD_KEY_LOT = "KEY_LOT";
+        public const string FIELD_LOT = "LOT";
+        public const string FIELD_PACK_ID = "PACK_ID";
+        public const string FIELD_RECEIPT_ID = "RECEIPT_ID";
+        public const string FIELD_RECEIPT_LINE_ID = "RECEIPT_LINE_ID";
+        public const string FIELD_SKU_OWNER_ID = "SKU_OWNER_ID";
+        public const string FIELD_UPDATED_BY = "UPDATED_BY";
+        public const string FIELD_UPDATED_DATE = "UPDATED_DATE";
+        public const string FIELD_VENDOR_ID = "VENDOR_ID";
+        public const string FIELD_WH_ID = "WH_ID";
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public string KEY_LOT { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>

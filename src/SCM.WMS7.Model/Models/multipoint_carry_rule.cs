@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string CARRY_RULE_ID { get; set; }
         public string CARRY_RULE_NAME { get; set; }
-        public DateTime? GENERATE_TIME { get; set; }
+        public string GENERATE_TIME { get; set; }
         public string IS_ACTIVE { get; set; }
     }
 }

@@ -18,7 +18,7 @@ namespace SCM.WMS7.Model.Models
         public decimal ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_LEVEL { get; set; }
+        public string PACK_LEVEL { get; set; }
         public decimal PACK_QTY { get; set; }
         public decimal PICKED_QTY { get; set; }
         public string PRODUCTION_ORDER_ID { get; set; }

@@ -15,7 +15,6 @@ namespace SCM.WMS7.Model.Models
         public string Actionm { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string AutoMapper { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
@@ -92,7 +91,7 @@ namespace SCM.WMS7.Model.Models
         public int PT_STATUS_SC { get; set; }
         public string PUTAWAY_ID { get; set; }
         public decimal? PUTAWAY_QTY { get; set; }
-        public decimal RDL_LINE_ID { get; set; }
+        public string RDL_LINE_ID { get; set; }
         public DateTime? RECEIPT_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }

@@ -71,7 +71,7 @@ namespace SCM.WMS7.Model.Models
         public string WH_ID { get; set; }
         public string WORKBENCH { get; set; }
         [NotMapped]
-        public virtual List<owner> owner { get; set; } = new List<owner>();
+        public virtual owner owner { get; set; }
         public virtual receipt_arrival receipt_arrival { get; set; }
         public virtual List<receipt_detail> receipt_detail { get; set; } = new List<receipt_detail>();
         public virtual receipt_process receipt_process { get; set; }

@@ -26,7 +26,7 @@ namespace SCM.WMS7.Model.Models
         public string APPOINTMENT_UDF10 { get; set; }
         public string APPOINTMENT_UDF2 { get; set; }
         public string APPOINTMENT_UDF3 { get; set; }
-        public decimal? APPOINTMENT_UDF4 { get; set; }
+        public string APPOINTMENT_UDF4 { get; set; }
         public string APPOINTMENT_UDF5 { get; set; }
         public string APPOINTMENT_UDF6 { get; set; }
         public string APPOINTMENT_UDF7 { get; set; }

@@ -28,7 +28,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public DateTime? FIRST_RECEIPT_DATE { get; set; }
-        public decimal GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public decimal HEIGHT { get; set; }
         public string ID { get; set; }
         public string INBOUND_ID { get; set; }

@@ -44,5 +44,7 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string UOM_ID { get; set; }
+        public decimal PACK_QTY { get; set; }
     }
 }

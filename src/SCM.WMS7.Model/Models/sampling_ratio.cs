@@ -12,6 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string ID { get; set; }
         public string LOGICAL_WH_ID { get; set; }
-        public decimal SAMPLING_RATIO_COEFFICIENT { get; set; }
+        public int SAMPLING_RATIO_COEFFICIENT { get; set; }
     }
 }

@@ -1312,6 +1312,8 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_order_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
             modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_receiving_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
             modelBuilder.Entity<putaway_rule_detail>().HasMany(x => x.putaway_rule_sku_filter).WithOne().HasForeignKey("PUTAWAY_RULE_ID", "LINE_ID").HasPrincipalKey("PUTAWAY_RULE_ID", "LINE_ID");
+            modelBuilder.Entity<inv_move_pick_detail>().HasOne(x => x.inv_move_detail).WithMany().HasForeignKey("MOVE_ID", "LINE_ID").HasPrincipalKey("MOVE_ID", "LINE_ID");
+            modelBuilder.Entity<receipt>().HasOne(x => x.owner).WithMany().HasForeignKey("OWNER_ID").HasPrincipalKey("OWNER_ID");
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_arrival).WithOne().HasForeignKey<receipt_arrival>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
             modelBuilder.Entity<receipt>().HasMany(x => x.receipt_detail).WithOne(x => x.receipt).HasForeignKey("RECEIPT_ID").HasPrincipalKey("RECEIPT_ID");
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_process).WithOne().HasForeignKey<receipt_process>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");

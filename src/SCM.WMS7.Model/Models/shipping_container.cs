@@ -26,9 +26,9 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public string FN___LPN_NO { get; set; }
-        public string FN___SHIPPING_CONTAINER_ID { get; set; }
-        public string FN___STATUS { get; set; }
+        public const string FN___LPN_NO = "LPN_NO";
+        public const string FN___SHIPPING_CONTAINER_ID = "SHIPPING_CONTAINER_ID";
+        public const string FN___STATUS = "STATUS";
         public decimal? HEIGHT { get; set; }
         public string IS_EDI_SYNC { get; set; }
         public string IS_EDI_SYNC_FLAG { get; set; }

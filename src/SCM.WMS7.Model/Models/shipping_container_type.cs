@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string CONTAINER_SYS_CODE { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
-        public string ID { get; set; }
+        public int ID { get; set; }
         public decimal? SCONTAINER_QTY { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string UDF1 { get; set; }

@@ -61,7 +61,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? ORDER_LINE_ID { get; set; }
         public string ORIGINAL_SERIAL_NO { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string RECEIPT_ID { get; set; }
         public string SDH_GUID { get; set; }

@@ -39,7 +39,6 @@ namespace SCM.WMS7.Model.Models
         public string CUSTOMER_ZIP { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string CompareDiffFields { get; set; }
         public string IS_APPOINTMENT { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string UPDATED_BY { get; set; }

@@ -12,11 +12,9 @@ namespace SCM.WMS7.Model.Models
     {
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string AppendExtend { get; set; }
         public decimal CONTAINER_QTY { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string CompareDiffFields { get; set; }
         public string DEST_PORT { get; set; }
         public string DOOR { get; set; }
         public string DRIVER_NAME { get; set; }

@@ -12,7 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string CompareDiffFields { get; set; }
         public int ORDER_STATUS_SC { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

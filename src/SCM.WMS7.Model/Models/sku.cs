@@ -70,7 +70,7 @@ namespace SCM.WMS7.Model.Models
         public decimal STD_GROSS_WGT { get; set; }
         public decimal STD_NET_WGT { get; set; }
         public decimal? STORAGE_RATE { get; set; }
-        public string SURPLUS_FACTOR { get; set; }
+        public decimal? SURPLUS_FACTOR { get; set; }
         public decimal TARE_WGT { get; set; }
         public decimal TARE_WGT_UOM { get; set; }
         public string UOM { get; set; }

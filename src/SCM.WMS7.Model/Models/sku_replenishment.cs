@@ -20,7 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string IS_DYNAMIC { get; set; }
         public decimal IS_SKU_PRIORITY { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOC_GROUP { get; set; }
         public decimal? LOC_MAX_QTY { get; set; }

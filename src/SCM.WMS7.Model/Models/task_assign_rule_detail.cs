@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_ASSIGN_DIMENSION { get; set; }
         public string ORDER_TYPE_SC { get; set; }
         public string TASK_ASSIGN_MODE { get; set; }
-        public string TASK_ASSIGN_NUMBER { get; set; }
+        public decimal? TASK_ASSIGN_NUMBER { get; set; }
         public string TASK_ASSIGN_PRIOR { get; set; }
         public string TASK_ASSIGN_RULE_ID { get; set; }
         public string TASK_ASSIGN_TYPE { get; set; }

@@ -15,5 +15,8 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string SORT_SC { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
+        public decimal SORT_LINE_ID { get; set; }
+        public decimal? EXECUTE_SEQ_NO { get; set; }
+        public string TABLE_NAME { get; set; }
     }
 }

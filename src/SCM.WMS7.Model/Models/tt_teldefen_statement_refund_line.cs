@@ -11,7 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class tt_teldefen_statement_refund_line
     {
         public decimal LINE_ID { get; set; }
-        public decimal REFUND_AMOUNT { get; set; }
+        public decimal? REFUND_AMOUNT { get; set; }
         public string REFUND_DEAL_NO { get; set; }
         public string REFUND_REASON { get; set; }
         public string REFUND_SCALE { get; set; }

@@ -60,7 +60,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_LEVEL { get; set; }
         public string IS_CONTAIN_BREAK { get; set; }
         public string IS_COPY { get; set; }
-        public decimal IS_TAX_INCLUDED { get; set; }
+        public string IS_TAX_INCLUDED { get; set; }
         public string LAST_UPDATED_BY { get; set; }
         public string LAST_UPDATED_DTTM { get; set; }
         public string LOCATION_ID { get; set; }

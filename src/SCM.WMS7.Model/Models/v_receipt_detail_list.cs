@@ -24,7 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string EXTERNAL_RECEIPT_ID2 { get; set; }
         public string FACTORY_CODE { get; set; }
-        public decimal GROSS_WGT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
         public decimal? HEIGHT { get; set; }
         public decimal? LENGTH { get; set; }
         public decimal LINE_ID { get; set; }

@@ -13,5 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_ID { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string WAVE_ID { get; set; }
+        public string IS_ASSIGN { get; set; }
+        public string ASSIGN_BY { get; set; }
     }
 }

@@ -18,5 +18,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string WAVE_ID { get; set; }
         public string ZONE_ID { get; set; }
+        public string IS_DESIGNATE { get; set; }
+        public string DESIGNATE_BY { get; set; }
     }
 }

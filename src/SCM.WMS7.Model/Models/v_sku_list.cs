@@ -18,15 +18,15 @@ namespace SCM.WMS7.Model.Models
         public string FENCE_PSC { get; set; }
         public string FIRST_CHOICE_ALLOT_FROM_WH { get; set; }
         public string FREIGHT_CLASS_SC { get; set; }
-        public decimal GROSS_WGT { get; set; }
-        public decimal HEIGHT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
+        public decimal? HEIGHT { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_ASSEMBLED { get; set; }
         public string IS_SALE_PROMPTION { get; set; }
         public string IS_SERIAL { get; set; }
         public string IS_SHELF_LIFE { get; set; }
         public string IS_WEIGHTED { get; set; }
-        public decimal LENGTH { get; set; }
+        public decimal? LENGTH { get; set; }
         public string LIEF_CYCLE { get; set; }
         public string LOC_GROUP { get; set; }
         public int? MAX_INV_QTY { get; set; }
@@ -55,8 +55,8 @@ namespace SCM.WMS7.Model.Models
         public string SKU_UDF3 { get; set; }
         public string SKU_UDF5 { get; set; }
         public string TEMPERATURE_PSC { get; set; }
-        public decimal VOLUME { get; set; }
-        public decimal WIDTH { get; set; }
+        public decimal? VOLUME { get; set; }
+        public decimal? WIDTH { get; set; }
         public string ZONE_ID { get; set; }
     }
 }

@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? EDIT_TIME { get; set; }
         public string HOST_COMPANY_CODE { get; set; }
         public decimal INV_QTY { get; set; }
-        public decimal LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string LOC_ID { get; set; }
         public string LOT_ATT01 { get; set; }
         public string LOT_ATT02 { get; set; }

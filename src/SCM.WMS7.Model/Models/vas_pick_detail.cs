@@ -24,7 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_CREATE_DEVICE_TASK { get; set; }
         public string IS_EDI_SYNC { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LOT_ATTR13 { get; set; }

@@ -45,7 +45,7 @@ namespace SCM.WMS7.Model.Models
         public string TASK_UDF1 { get; set; }
         public string TASK_UDF2 { get; set; }
         public string TASK_UDF3 { get; set; }
-        public decimal TOTAL_CASE_QTY { get; set; }
+        public decimal? TOTAL_CASE_QTY { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WAVE_ID { get; set; }

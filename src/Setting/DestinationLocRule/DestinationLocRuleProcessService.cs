@@ -344,6 +344,10 @@ namespace SCM.WMS7.Service.Setting.DestinationLocRule
         {
             return _detailRepository.GetByQuery(x => x.DESTINATION_LOC_RULE_ID == ruleId, false);
         }
+        public List<destination_loc_rule_sort> GetDetailSorts(string ruleId, decimal lineId)
+        {
+            return _detailSortRepository.GetByQuery(x => x.DESTINATION_LOC_RULE_ID == ruleId && x.LINE_ID == lineId, false);
+        }
         #endregion
 
         #region Search

@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
         /// <summary>
         /// The unit of work shared with subclasses.
         /// </summary>
-        protected UnitOfWorkWrap<scmwmsContext> ahug;
+        protected UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
         public abstract void Cancel();
 

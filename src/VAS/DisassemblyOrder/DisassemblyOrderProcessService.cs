@@ -433,6 +433,24 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder
             LogOperation(Operation.NewDetail);
         }
 
+        /// <summary>
+        /// Checks one component line (quantities, SKU, BOM component, expected quantity), fills its
+        /// defaults and adds it to the order as the next LINE_ID.
+        /// </summary>
+        private void CreateBomDetail(DisassemblyBomDetailEditDTO dto)
+        {
+            CheckDetailRequire(dto);
+            CheckSkuExist(dto);
+            CheckBomDetailExist(dto);
+            CheckBomDetailQty(dto);
+            SetDetailDefault(dto);
+            var detail = WmsAutoMapper.Mapper.Map<DisassemblyBomDetailEditDTO, disassembly_bom_detail>(dto);
+            detail.LINE_ID = ++MaxBomDetailLineId;
+            detail.WH_ID = Order.WH_ID;
+            fillService.AutoFillModelData(detail);
+            unitOfWork.Insert(detail);
+        }
+
         private List<DisassemblyBomDetailEditDTO> BuildDetails()
         {
             // Standard mode builds its lines from the BOM and fails when the BOM has none; other
@@ -459,6 +477,18 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder
                 dto.DISASSEMBLY_BOM_QTY = Order.DISASSEMBLY_QTY * n.BOM_QTY;
                 return dto;
             }).ToList();
+        }
+
+        /// <summary>
+        /// 拆卸分配: runs the allocation step on the candidates given to
+        /// IDisassemblyAllocateDataProvide and returns the pick lines it created.
+        /// </summary>
+        public List<disassembly_pick_detail> Allocate()
+        {
+            CheckExist();
+            flowProcessorFactory.CreateProcess(DisassemblyOrderStep.Allocated).Exceute(Order.DISASSEMBLY_ID);
+            LogOperation(Operation.Allocation);
+            return unity.Resolve<Processor.AllocateProcessor.DisassmblyProcessResult>().Picks;
         }
 
         public void Stockup()

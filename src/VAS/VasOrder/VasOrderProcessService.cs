@@ -521,6 +521,18 @@ namespace SCM.WMS7.Service.VAS.VasOrder
             }
         }
 
+        /// <summary>
+        /// 加工分配: runs the allocation step on the candidates given to IVasOrderAllocateDataProvide
+        /// and returns the pick lines it created.
+        /// </summary>
+        public List<vas_pick_detail> Allocate()
+        {
+            CheckExist();
+            flowProcessorFactory.CreateProcess(VasOrderStep.Allocated).Exceute(Order.VAS_ORDER_ID);
+            LogOperation(Operation.Allocation);
+            return unity.Resolve<Processor.AllocateProcessor.VasOrderProcessResult>().Picks;
+        }
+
         public void Stockup()
         {
             CheckExist();

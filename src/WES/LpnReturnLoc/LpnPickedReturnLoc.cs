@@ -434,6 +434,50 @@ namespace SCM.WMS7.Service.WES.LpnReturnLoc
             }
         }
 
+        /// <summary>
+        /// The pallet has stock at the location.
+        /// </summary>
+        private bool LpnHasInv(string loc)
+        {
+            return repo.GetQueryableByQuery<vinventory>(n => n.LPN_ID == LpnId && n.LOC == loc && n.INV_QTY > 0, false).Any();
+        }
+
+        /// <summary>
+        /// The pallet holds no stock anywhere, so it goes back as an empty tray.
+        /// </summary>
+        private bool LpnIsEmpty
+        {
+            get { return !repo.GetQueryableByQuery<vinventory>(n => n.LPN_ID == LpnId && n.INV_QTY > 0, false).Any(); }
+        }
+
+        /// <summary>
+        /// Throws when a device task line of the pallet is neither succeeded nor cancelled.
+        /// </summary>
+        private void CheckLpnHasProcessingTask(string lpnId)
+        {
+            int succeed = DeviceExcuteStatus.Succeed.Ordinal();
+            int cancelled = DeviceExcuteStatus.Cancelled.Ordinal();
+            string taskId = repo.GetQueryableByQuery<device_interactive_task_detail>(
+                    n => n.LPN_ID == lpnId && n.EXECUTE_STATUS != succeed && n.EXECUTE_STATUS != cancelled, false)
+                .Select(n => n.DEVICE_INTERACTIVE_TASK_ID)
+                .FirstOrDefault();
+            if (!string.IsNullOrEmpty(taskId))
+            {
+                throw new BusinessException(string.Format(C.R("托盘[{0}]存在未完成的设备任务[{1}]"), lpnId, taskId));
+            }
+        }
+
+        /// <summary>
+        /// Where the pallet's most recent device task took it.
+        /// </summary>
+        private string GetLpnEmptyTrayLoc()
+        {
+            return repo.GetQueryableByQuery<device_interactive_task_detail>(n => n.LPN_ID == LpnId, false)
+                .OrderByDescending(n => n.CREATED_DATE)
+                .Select(n => n.TO_LOC)
+                .FirstOrDefault();
+        }
+
         private void CheckIpnHasInv(string loc)
         {
             if (!LpnHasInv(loc))

@@ -5,6 +5,7 @@ using Quantum.FrameWorkCore.WebUI;
 using Quantum.Framework;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.DTO.Query;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
@@ -28,6 +29,14 @@ namespace SCM.WMS7.Service.WES.LpnReturnLoc
     private List<putaway_task_detail> tasks;
 
     public override LpnReturnLocType Type => LpnReturnLocType.Putaway;
+
+    public LpnPutawayReturnLoc(IWmsWorkContext unity, CrudRepositoryBase repo, SCM.WMS7.Service.IService.ILocationManager locationService)
+      : base(unity, repo, locationService)
+    {
+      putawayProcessor = unity.Resolve<PutawayProcessor>();
+      inboundFunction = unity.Resolve<InboundFunction>();
+      relatedData = unity.Resolve<CacheReceiptRelatedData>();
+    }
 
     /// <summary>
     /// Also records the pallet id, so a later ReturnLoc call for the same pallet does not trigger
@@ -122,6 +131,35 @@ namespace SCM.WMS7.Service.WES.LpnReturnLoc
         }, Options.Passage.HasValue ? Convert.ToInt32(Options.Passage) : 0).LocIds.FirstOrDefault();
       }
       return inboundFunction.CalcPutawaySuggestLoc(putawayDetail, locFilter);
+    }
+
+    /// <summary>
+    /// Suggested locations for what is still to put away on the line, preferring the passage (0:
+    /// none).
+    /// </summary>
+    private SuggectLocResponseDTO GetSuggestLocs(putaway_detail putawayDetail, SuggestLocOptions options, int priorityPassage)
+    {
+      relatedData.Register(putawayDetail.RECEIPT_ID, null, null, null);
+      LotAttributeDTO lot = new LotAttributeDTO();
+      SCM.WMS7.DTO.AutoMapper.Extend(lot, putawayDetail);
+      return unity.Resolve<SCM.WMS7.Service.IService.IReceiptService>().CalcSuggestLocIds(new SuggestLocRequestDTO
+      {
+        OwnerId = putawayDetail.OWNER_ID,
+        SkuOwnerId = putawayDetail.SKU_OWNER_ID,
+        SkuId = putawayDetail.SKU_ID,
+        LpnId = putawayDetail.LPN_ID,
+        CaseId = putawayDetail.CASE_ID,
+        Lot = lot,
+        KeyLot = putawayDetail.KEY_LOT,
+        PackId = putawayDetail.PACK_ID,
+        Qty = CommonMethod.GetDecReduce(putawayDetail.RECEIVED_QTY, putawayDetail.PUTAWAY_QTY),
+        ReceiptId = putawayDetail.RECEIPT_ID,
+        PtLineId = putawayDetail.LINE_ID,
+        FromLoc = putawayDetail.LOC,
+        PriorityPassage = priorityPassage,
+        putawaySuggestLocFilter = options.putawaySuggestLocFilter,
+        CustomerId = relatedData.GetPartner()?.CUSTOMER_ID,
+      }, options);
     }
 
     private List<putaway_task_detail> GeneratePutawayTask(List<putaway_detail> details, string loc)

@@ -66,6 +66,24 @@ namespace SCM.WMS7.Service.WES.LpnReturnLoc
       return null;
     }
 
+    /// <summary>
+    /// A new return-location calculator of the type.
+    /// </summary>
+    private ILpnReturnLoc Create(LpnReturnLocType type)
+    {
+      switch (type)
+      {
+        case LpnReturnLocType.InvCount:
+          return unity.Resolve<LpnInvCountReturnLoc>();
+        case LpnReturnLocType.Pick:
+          return unity.Resolve<LpnPickedReturnLoc>();
+        case LpnReturnLocType.Putaway:
+          return unity.Resolve<LpnPutawayReturnLoc>();
+        default:
+          throw new BusinessException(string.Format(C.R("不支持上架类型:{0}"), type));
+      }
+    }
+
     private void CheckHasLpnReturnLocType(string lpnId, ILpnReturnLoc lpnReturnLoc)
     {
       if (lpnReturnLoc == null)

@@ -66,6 +66,9 @@ namespace Quantum.Framework
         /// <summary>The user the context works for: the one set with <see cref="SetUser"/>, else the session's.</summary>
         DTO_LOGIN_USER_INFO User { get; }
 
+        /// <summary>Same as <see cref="User"/>.</summary>
+        DTO_LOGIN_USER_INFO LoginUser => User;
+
         /// <summary>Makes <paramref name="user"/> the user this context works for.</summary>
         void SetUser(DTO_LOGIN_USER_INFO user);
 

@@ -43,6 +43,16 @@ namespace Quantum.Framework
             return result;
         }
 
+        /// <summary>Copies the values of the source (whatever its type) onto destination and returns destination.</summary>
+        public static TDestination Map<TDestination>(this object source, TDestination destination)
+        {
+            if (source == null)
+                return destination;
+            if (destination == null)
+                return Map<TDestination>(source);
+            return (TDestination)global::Quantum.FrameWorkCore.EFEx.AutoMapperTool.MapToType(source, destination.GetType(), destination);
+        }
+
         /// <summary>A new TDestination with the values of the source (whatever its type).</summary>
         public static TDestination Map<TDestination>(this object source)
         {
@@ -74,6 +84,24 @@ namespace Quantum.Framework
         public static TDestination TryMapTo<TSource, TDestination>(this TSource source)
         {
             return source == null ? default(TDestination) : Map<TSource, TDestination>(source);
+        }
+
+        /// <summary>Same as <see cref="Map{TSource, TDestination}(TSource)"/> (lists map element by element).</summary>
+        public static TDestination AutoMapper<TSource, TDestination>(this TSource source)
+        {
+            return Map<TSource, TDestination>(source);
+        }
+
+        /// <summary>Copies the values of the source onto destination (see <see cref="Map{TDestination}(object, TDestination)"/>).</summary>
+        public static void AutoMapper<TDestination>(this object source, TDestination destination)
+        {
+            Map(source, destination);
+        }
+
+        /// <summary>Copies the values of a row onto a DTO by property name and returns the DTO.</summary>
+        public static TDestination ToDTO<TDestination>(this object source, TDestination destination)
+        {
+            return Map(source, destination);
         }
     }
 }

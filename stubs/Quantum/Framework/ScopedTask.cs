@@ -30,6 +30,15 @@ namespace Quantum.Framework
             return Task.Factory.StartNew(body, null, default, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
         }
 
+        /// <summary>Runs <paramref name="action"/> with <paramref name="state"/> on the thread pool with the work context of a new scope.</summary>
+        public static Task Run<TState>(Action<IWmsWorkContext, TState> action, TState state)
+        {
+            if (action == null)
+                throw new ArgumentNullException(nameof(action));
+            var body = Wrap(s => action(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>(), (TState)s));
+            return Task.Factory.StartNew(body, state, default, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
+        }
+
         /// <summary>Runs <paramref name="func"/> on the thread pool with the work context of a new scope.</summary>
         public static Task<T> Run<T>(Func<IWmsWorkContext, T> func)
         {

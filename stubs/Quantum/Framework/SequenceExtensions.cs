@@ -1,5 +1,5 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: helpers on sequences that the
-// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToArrayDynamic, ToListDynamic).
+// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToJoinString, ToArrayDynamic, ToListDynamic).
 namespace Quantum.Framework
 {
     using global::System;
@@ -9,6 +9,12 @@ namespace Quantum.Framework
     public static class SequenceExtensions
     {
         /// <summary>The items that are not null (nor, for text, empty or blank).</summary>
+        /// <summary>A new list of the elements of source that are not null (an empty list for null).</summary>
+        public static List<T> RemoveNull<T>(this List<T> source)
+        {
+            return source == null ? new List<T>() : source.Where(n => n != null).ToList();
+        }
+
         public static IEnumerable<T> RemoveNull<T>(this IEnumerable<T> source)
         {
             if (source == null)
@@ -65,6 +71,12 @@ namespace Quantum.Framework
         public static List<object> ToListDynamic(this global::System.Collections.IEnumerable source)
         {
             return source == null ? new List<object>() : source.Cast<object>().ToList();
+        }
+
+        /// <summary>The texts joined with the separator character ("" for a null sequence).</summary>
+        public static string ToJoinString(this IEnumerable<string> items, char separator)
+        {
+            return items == null ? string.Empty : string.Join(separator, items);
         }
 
         /// <summary>The texts joined with the separator ("" for a null sequence).</summary>

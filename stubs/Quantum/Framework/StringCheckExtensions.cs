@@ -9,6 +9,12 @@ namespace Quantum.Framework
             return !string.IsNullOrEmpty(value);
         }
 
+        /// <summary>Same as <see cref="IsNotNullOrEmpty"/>.</summary>
+        public static bool IS_NOT_EMPTY(this string value)
+        {
+            return !string.IsNullOrEmpty(value);
+        }
+
         public static bool IsNullOrEmpty(this string value)
         {
             return string.IsNullOrEmpty(value);

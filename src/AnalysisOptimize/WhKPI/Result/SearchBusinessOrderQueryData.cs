@@ -78,6 +78,13 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Result
             AppendConditionItem(search);
             return WmsAutoMapper.Mapper.Map(resository.GetByPage(search), typeof(System.Collections.Generic.List<>).MakeGenericType(ModelType), typeof(System.Collections.Generic.List<>).MakeGenericType(DTOType)) as IList;
         }
+        /// <summary>
+        /// A repository of the business type's table (ModelType), chosen at run time.
+        /// </summary>
+        private IDynamicRepository GenerateDynamicRepo()
+        {
+            return (IDynamicRepository)wmsWorkContext.ServiceProvider.GetService(typeof(DynamicRepository<>).MakeGenericType(ModelType));
+        }
         private void AppendConditionItem(SearchParameters search)
         {
             search.QueryModel.Items.Add(new ConditionItem

@@ -325,7 +325,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Rule
         private void DTOExtend<TSource, TDestination>(TSource source, TDestination extend, List<string> noMappingFields)
         {
             var mapFields = source.GetType().GetProperties().Where(w => !noMappingFields.Contains(w.Name)).Select(s => s.Name).ToArray();
-            DTO.AutoMapper.Extend(source, extend, mapFields: mapFields);
+            DTO.AutoMapper.Extend(source, extend, includeFields: mapFields);
         }
     }
 }

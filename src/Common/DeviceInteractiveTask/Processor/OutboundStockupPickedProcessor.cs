@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
                         }
                         else
                         {
-                            ExecDetail.EXECUTE_QTY -= pick.PICKED_QTY;
+                            ExecDetail.EXECUTE_QTY -= pick.PICKED_QTY.GetValueOrDefault();
                         }
                     }
                     // A reported target pallet or case overrides the generated one; an empty value
@@ -295,6 +295,26 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
                 }.JsonSerializer(false), shippingOrderId)).ToList(),
                 userInfo,
                 sessionId, whGid: whGid, lgort: CommonMethod.GetWh(unity));
+        }
+        /// <summary>
+        /// Recomputes each wave's status with the current work context, as OutboundPickedProcessor
+        /// does; a failure is only logged.
+        /// </summary>
+        private void UpdateWave(IEnumerable<string> waveIds)
+        {
+            var taskUnity = global::QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+            try
+            {
+                var commonMethod = taskUnity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+                foreach (var waveId in waveIds)
+                {
+                    commonMethod.UpdateWaveStatus(string.Empty, waveId, null, taskUnity);
+                }
+            }
+            catch (Exception e)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(e.Message);
+            }
         }
     }
 }

@@ -223,5 +223,25 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         {
             Quantum.FrameWorkCore.Log.LogEx.LogInfo(message);
         }
+        /// <summary>
+        /// Recomputes each wave's status with the current work context, as OutboundPickedProcessor
+        /// does; a failure is only logged.
+        /// </summary>
+        private void UpdateWave(IEnumerable<string> waveIds)
+        {
+            var taskUnity = global::QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+            try
+            {
+                var commonMethod = taskUnity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+                foreach (var waveId in waveIds)
+                {
+                    commonMethod.UpdateWaveStatus(string.Empty, waveId, null, taskUnity);
+                }
+            }
+            catch (Exception e)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(e.Message);
+            }
+        }
     }
 }

@@ -20,6 +20,7 @@ namespace SCM.WMS7.Service.Common.GridPortOrder.Dimension
         private List<wave_pick_task_customer_split> groupData;
         private IWmsWorkContext wmsWorkContext;
         private CrudRepositoryBase repo;
+        private CrudRepositoryBase Repo => repo ??= wmsWorkContext.Resolve<CrudRepositoryBase>();
         /// <summary>
         /// Set by Init; GetGroupData reads it for the wave and port filters, so it must be set
         /// before GroupData is read.

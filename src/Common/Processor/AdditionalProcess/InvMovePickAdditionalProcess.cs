@@ -137,6 +137,9 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
         }
 
         DateTime _nowDt;
+        /// <summary>Fills the audit fields of a new row from the work context.</summary>
+        private void AutoFillModelData<T>(T oraModel) => CommonMethod.AutoFillModelData(oraModel, _unity);
+
         /// <summary>
         /// Lazily captured once, so the order, every status row and the confirm date share one
         /// timestamp within this instance.

@@ -30,6 +30,9 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
         /// </summary>
         private IWmsWorkContext _unity;
 
+        /// <summary>The work context (_unity).</summary>
+        protected IWmsWorkContext WorkContext => _unity;
+
         protected CrudRepositoryBase _repo;
 
         protected UnitOfWork<scmwmsContext> _unitofWork;

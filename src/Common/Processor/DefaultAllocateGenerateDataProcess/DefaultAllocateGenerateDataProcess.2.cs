@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess
 
             // Each order line that received picks is registered once, however many pick rows it
             // produced.
-            relatedData.RegisterLines(dtos.Select(n => n.ORDER_LINE_ID).Distinct().ToArray());
+            relatedData.RegisterLines(dtos.Select(n => n.ORDER_LINE_ID.GetValueOrDefault()).Distinct().ToArray());
             return dtos;
         }
 

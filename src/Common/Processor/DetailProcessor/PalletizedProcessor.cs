@@ -48,6 +48,9 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
 
         private ISkuPackService _skuPackService;
 
+        /// <summary>Resolves a service from the work context.</summary>
+        private T Resolve<T>() => _unity.Resolve<T>();
+
         public PalletizedProcessor(IWmsWorkContext unity) : base(unity)
         {
             _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();

@@ -52,6 +52,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         private List<inv_lot_loc_lpn_case> _nowInvDatas;
         private ICustomizeReceivingProcess customizeProcess;
         private DataDefaultRuleReceiveDetailProcessor _dataDefaultReceiveDetailProcessor;
+        private DataDefaultRuleReceiveDetailProcessor dataDefaultRuleReceiveDetailProcessor => _dataDefaultReceiveDetailProcessor ??= _unity.Resolve<DataDefaultRuleReceiveDetailProcessor>();
         private ILocationService locationService;
         private receipt_detail _detail;
         private List<receipt_serial_detail> _receiptSerialDetails;

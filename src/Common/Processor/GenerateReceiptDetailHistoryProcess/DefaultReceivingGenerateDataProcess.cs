@@ -79,6 +79,12 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         /// </summary>
         protected decimal aitv => totalReceivedQty;
 
+        /// <summary>The quantity being received (totalReceivedQty), under the name subclasses use.</summary>
+        protected decimal receivingQty { get => totalReceivedQty; set => totalReceivedQty = value; }
+
+        /// <summary>The same quantity under the other name subclasses use.</summary>
+        protected decimal receivedQty { get => totalReceivedQty; set => totalReceivedQty = value; }
+
         /// <summary>The receipt's related data (the same as receiptCache).</summary>
         protected CacheReceiptRelatedData aitu => receiptCache;
 

@@ -206,7 +206,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
 
             if (_isAutoCommit)
             {
-                UnitofWork.Commit(isAsync: true);
+                UnitofWork.Commit();
             }
         }
 

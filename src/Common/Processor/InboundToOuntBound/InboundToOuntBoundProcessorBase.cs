@@ -27,6 +27,7 @@ namespace SCM.WMS7.Service.Common.Processor.InboundToOuntBound
         protected Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
 
         private ReceiptRelatedData relatedData;
+        protected ReceiptRelatedData RelatedData => relatedData;
 
         private CacheOwnerInfo ownerInfo;
 

@@ -39,6 +39,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         }
 
 
+        private string preAllocateRuleId;
+
         /// <summary>
         /// 设置策略ID
         /// </summary>

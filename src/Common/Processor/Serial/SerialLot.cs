@@ -38,7 +38,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         /// <summary>
         /// 出库单商品ID
         /// </summary>
-        public decimal ORDER_LINE_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
         /// <summary>
         /// 序列号
         /// </summary>

@@ -280,7 +280,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             }
         }
 
-        public void SetProcessData(string orderId, string orderType, string ownerId, string skuId, string checkType, bool isNoCanRepeatScan = false, string suitCodeId = null)
+        public void SetProcessData(string orderId, string orderType, string ownerId, string skuId, string checkType = null, bool isNoCanRepeatScan = false, string suitCodeId = null)
         {
             _orderId = orderId;
             _orderType = orderType;

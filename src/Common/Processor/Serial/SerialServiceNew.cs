@@ -55,6 +55,11 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             this.repo = unity.Resolve<CrudRepositoryBase>();
         }
 
+        /// <summary>With the current work context.</summary>
+        public SerialServiceNew() : this(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>())
+        {
+        }
+
         private CrudRepositoryBase repo;
 
         List<SerialDetail> serials;
@@ -98,7 +103,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         /// </summary>
         /// <param name="ownerId"></param>
         /// <param name="skuId"></param>
-        public void Init(string ownerId, string skuId, string skuOwnerId)
+        public void Init(string ownerId, string skuId, string skuOwnerId = null)
         {
             this.ownerId = ownerId;
             this.skuId = skuId;

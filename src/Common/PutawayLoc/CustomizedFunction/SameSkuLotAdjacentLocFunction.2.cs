@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
    /// </summary>
    public class SameSkuLotAdjacentLocFunction:PutawayConfigureRuleStrategy
     {
+        private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase dataContext => aini;
         public SameSkuLotAdjacentLocFunction(IWmsWorkContext unity)
             :base(unity)
         {

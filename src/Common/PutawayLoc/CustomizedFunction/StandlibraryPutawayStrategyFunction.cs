@@ -67,6 +67,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
     /// </summary>
     public partial class StandlibraryPutawayStrategyFunction : PutawayStrategyBase, ICustomizedFunction
     {
+        private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _brepo => aini;
 
         #region 私有变量
         /// <summary>

@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
         {
             _repo = _unity.Resolve<CrudRepositoryBase>();
         }
-        public CustomizedFunctionLocCollect(Quantum.Framework.IWmsWorkContext unity, putaway_rule_detail ruleDetail, putaway_strategy strategy, sku sku, receipt_detail_history rdh, putaway_detail putawayDetail, List<string> invalidloc, string ruleCondition, inv_move_detail moveDetail, replenishment repDetail, decimal ptQty = 0)
+        public CustomizedFunctionLocCollect(Quantum.Framework.IWmsWorkContext unity, putaway_rule_detail ruleDetail, putaway_strategy strategy, sku sku, receipt_detail_history rdh, putaway_detail putawayDetail, List<string> invalidloc, string ruleCondition, inv_move_detail moveDetail = null, replenishment repDetail = null, decimal ptQty = 0)
         {
             _unity = unity;
             _ruleDetail = ruleDetail;

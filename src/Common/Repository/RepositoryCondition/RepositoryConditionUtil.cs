@@ -555,7 +555,7 @@ namespace SCM.WMS7.Service.Common.Repository.RepositoryCondition
                         sb.AppendFormat(" NOT IN ('{0}')", CommonMethod.GetSqlIn(setting.Val.Split(',').Select(n => EscapeSqlValue(n, escapeBackslash))));
                         break;
                     case ">":
-                        if (setting.Val.IsNumber())
+                        if (Utility.IsNumber(setting.Val))
                         {
                             sb.AppendFormat(" > {0}", setting.Val);
                         }
@@ -565,7 +565,7 @@ namespace SCM.WMS7.Service.Common.Repository.RepositoryCondition
                         }
                         break;
                     case "≥":
-                        if (setting.Val.IsNumber())
+                        if (Utility.IsNumber(setting.Val))
                         {
                             sb.AppendFormat(" >= {0}", setting.Val);
                         }
@@ -575,7 +575,7 @@ namespace SCM.WMS7.Service.Common.Repository.RepositoryCondition
                         }
                         break;
                     case "<":
-                        if (setting.Val.IsNumber())
+                        if (Utility.IsNumber(setting.Val))
                         {
                             sb.AppendFormat(" < {0}", setting.Val);
                         }
@@ -585,7 +585,7 @@ namespace SCM.WMS7.Service.Common.Repository.RepositoryCondition
                         }
                         break;
                     case "≤":
-                        if (setting.Val.IsNumber())
+                        if (Utility.IsNumber(setting.Val))
                         {
                             sb.AppendFormat(" <= {0}", setting.Val);
                         }

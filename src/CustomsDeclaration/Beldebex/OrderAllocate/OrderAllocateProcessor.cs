@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.OrderAllocate
 
                     // The generator may return less than asked for, so only the quantity actually
                     // produced is counted.
-                    allocateQty = Math.Min(allocateQty, data.Sum(n=>n.ALLOCATED_QTY));
+                    allocateQty = Math.Min(allocateQty, data.Sum(n=>n.ALLOCATED_QTY ?? 0));
                     if (allocateQty == decimal.Zero)
                     {
                         continue;
@@ -329,7 +329,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.OrderAllocate
             var clearDatas = new List<shipping_order_detail>();
             foreach (var item in data)
             {
-                var allocatedQty = item.Value.Sum(n => n.ALLOCATED_QTY);
+                var allocatedQty = item.Value.Sum(n => n.ALLOCATED_QTY ?? 0);
                 if (item.Key.LINE_ID == decimal.Zero)
                 {
                     //新建单据明细

@@ -22,7 +22,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
 
         public void SetPickData(PickDTO pickDTO)
         {
-            _pickQty = pickDTO.PickQty;
+            _pickQty = (decimal)pickDTO.PickQty;
             _pickIds = pickDTO.PickIds;
             _shippingOrderRelatedData.Register(pickDTO.ShippingOrderId, null);
         }

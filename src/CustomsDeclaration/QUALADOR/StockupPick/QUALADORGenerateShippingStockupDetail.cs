@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.StockupPick
 
                                 // Each scan row takes at most what is left, e.g. remaining 5,
                                 // scanned 8 gives 5 here and leaves 3 on the scan row.
-                                var processValue = Math.Min(waitProcessQty, kkitem.PICKED_QTY);
+                                var processValue = Math.Min(waitProcessQty, (decimal)kkitem.PICKED_QTY);
                                 process.Add(key, processValue);
 
                                 // The UDF is matched back later by reference to this key in
@@ -274,7 +274,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.StockupPick
                             // This runs only when an entry was added for this row, because a
                             // positive leftover requires at least one scan row to have been
                             // processed.
-                            process[process.Last().Key] = process[process.Last().Key] + kk.Sum(s => s.PICKED_QTY);
+                            process[process.Last().Key] = process[process.Last().Key] + (decimal)kk.Sum(s => s.PICKED_QTY);
                         }
                     }
                 }

@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
             locationConvergeInfo.Status = (int)CommonStatus.Closed;
             locationConvergeInfo.LocationConverge.LOC_CONVERGE_STATUS = (int)CommonStatus.Closed;
 
-            CommonMethod.AutoFillModelData(locationConvergeInfo.LocationConverge, unityContainer, isUpdate: true);
+            CommonMethod.AutoFillModelData(locationConvergeInfo.LocationConverge, unityContainer, autoCreated: false);
 
             return locationConvergeInfo;
         }

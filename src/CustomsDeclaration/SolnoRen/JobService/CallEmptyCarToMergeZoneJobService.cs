@@ -79,14 +79,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                     // Setting "1030" on the in-memory list item is what keeps the cart from being
                     // matched twice; removing it would let two orders book the same cart.
                     matchedContainer.CONTAINER_LOAD_STATUS_SC = "1030";
-                    CommonMethod.AutoFillModelData(matchedContainer, unityContainer, isUpdate: true);
+                    CommonMethod.AutoFillModelData(matchedContainer, unityContainer, autoCreated: false);
                     AddLog("更新出库单[" + shippingOrder.SHIPPING_ORDER_ID + "]车号[" + shippingOrder.TRAILER_NUMBER
                            + " -> " + matchedContainer.CONTAINER_ID + "]");
                     // The cart's CONTAINER_ID becomes the order's trailer number. The order query
                     // only admits orders with an empty trailer number, so this also keeps the
                     // order from being picked up again.
                     shippingTransport.TRAILER_NUMBER = matchedContainer.CONTAINER_ID;
-                    CommonMethod.AutoFillModelData(shippingTransport, unityContainer, isUpdate: true);
+                    CommonMethod.AutoFillModelData(shippingTransport, unityContainer, autoCreated: false);
                     AddLog("生成开放状态明细为空的出库容器");
                     // The outbound container is created before the device tasks, with the cart ID
                     // as LPN_NO and creation mode "30".

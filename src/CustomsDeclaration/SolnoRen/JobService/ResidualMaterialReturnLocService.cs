@@ -60,7 +60,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                 LogEx.LogError($"未查找到符合条件的货位");
                 return;
             }
-            var containers = GetContainers(locs, queryTM7: true);
+            var containers = GetContainers(locs);
             if (containers.Count == 0)
             {
                 LogEx.LogError($"根据货位未查找到容器");

@@ -524,7 +524,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.torsalio
                 Value = "Y"
             });
             // Searches only active users of the current tenant, with a cap of 9999 rows.
-            SearchParameters searchParameters = CommonMethod.BuildSearchParameters(maxRows: 9999, conditions: para.ToArray());
+            SearchParameters searchParameters = CommonMethod.BuildSearchParameters(9999, para.ToArray());
             var result = SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().SeachPageEntity(searchParameters);
             return result;
         }

@@ -18,6 +18,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Allocate
         private v_shipping_detail_list vDetail;
 
         private shipping_detail_lot detailLot;
+        private string LotAttr01 => detailLot?.LOT_ATTR01;
 
         private shipping_order_detail detail;
 

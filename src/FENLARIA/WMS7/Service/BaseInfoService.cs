@@ -67,8 +67,8 @@ namespace FENLARIA.WMS7.Service
             var repository = workContext.Resolve<CrudRepository<sku_vendor>>();
             //处理货主权限
             string[] funcCodes = new string[] { "OWNER" };
-            string ownerAuthorityCondition = CommonMethod.GetUserAuthorityCondition(workContext, funcCodes);
-            Dictionary<string, object> dicOwner = CommonMethod.ConvertSkuOwner(ownerAuthorityCondition, workContext);
+            var ownerAuthorityCondition = CommonMethod.GetUserAuthorityCondition(workContext, funcCodes);
+            var dicOwner = CommonMethod.ConvertSkuOwner(ownerAuthorityCondition, workContext);
             queryparameters.QueryModel.Items.AddRange(dicOwner);
             List<sku_vendor> list = repository.GetByPage(queryparameters).ToList();
             foreach (sku_vendor model in list)
@@ -114,8 +114,8 @@ namespace FENLARIA.WMS7.Service
         public void SaveSku(List<SkuEditDTO> item)
         {
             var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
-            var repository = unity.Resolve<CrudRepository<FENLARIA.WMS7.Model.Models.sku>>();
-            List<FENLARIA.WMS7.Model.Models.sku> saveModels = WmsAutoMapper.Mapper.Map<List<SkuEditDTO>, List<FENLARIA.WMS7.Model.Models.sku>>(item);
+            var repository = unity.Resolve<CrudRepository<sku>>();
+            List<sku> saveModels = WmsAutoMapper.Mapper.Map<List<SkuEditDTO>, List<sku>>(item);
 
             repository.BatchInsert(saveModels.ToArray());
         }
@@ -132,10 +132,10 @@ namespace FENLARIA.WMS7.Service
 
                 foreach (var item in skuAliasList)
                 {
-                    FENLARIA.WMS7.Model.Models.sku_alias skuAlias = dbSkuAliasList != null ? dbSkuAliasList.FirstOrDefault(s => s.OWNER_ID == item.OWNER_ID && s.SKU_ID == item.SKU_ID) : null;
+                    sku_alias skuAlias = dbSkuAliasList != null ? dbSkuAliasList.FirstOrDefault(s => s.OWNER_ID == item.OWNER_ID && s.SKU_ID == item.SKU_ID) : null;
                     if (skuAlias == null)
                     {
-                        skuAlias = new FENLARIA.WMS7.Model.Models.sku_alias();
+                        skuAlias = new sku_alias();
                         WmsAutoMapper.Mapper.Map(item, skuAlias);
                         AutoFillModelData(skuAlias);
                         repository.Insert(skuAlias);
@@ -280,7 +280,7 @@ namespace FENLARIA.WMS7.Service
 
             if (queryparameters != null && queryparameters.QueryModel != null)
             {
-                Dictionary<string, object> dic = CommonMethod.ConvertSkuOwner(queryparameters.QueryModel.Items, unity);
+                var dic = CommonMethod.ConvertSkuOwner(queryparameters.QueryModel.Items, unity);
             }
             List<v_sku_list> list = repository.GetByPage(queryparameters, sqlWhere).ToList();
             foreach (v_sku_list model in list)

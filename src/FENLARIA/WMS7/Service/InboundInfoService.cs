@@ -1,4 +1,5 @@
 using SCM.WMS7.Service.Common;
+using OrderProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using SCM.WMS7.Service.Tools;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
@@ -55,6 +56,8 @@ namespace FENLARIA.WMS7.Service
     /// </summary>
     public partial class InboundInfoService : BaseService, IInboundInfoService
     {
+        private string _cancelBy;
+
         #region 取消入库新旧版本兼容
 
 

@@ -75,6 +75,11 @@ namespace FENLARIA.WMS7.Service
     /// </summary>
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
+        private bool isWave;
+        private string AssignAllocateRuleId;
+        private string rotationRuleId;
+        private string waveIsWholeCancelAllocate;
+
         /// <summary>
         /// 保存分配结果信息
         /// </summary>

@@ -330,7 +330,7 @@ namespace FENLARIA.WMS7.Service
                     uowWrap.Commit();
                     // Messages are sent only after a successful commit, so nothing goes out for a
                     // batch that was rolled back.
-                    SendMessage(this.Unity);
+                    global::SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.SendMessage(unity);
                 }
 
             }

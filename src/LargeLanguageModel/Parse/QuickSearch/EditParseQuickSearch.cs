@@ -48,9 +48,25 @@ public partial class EditParseQuickSearch : ParseQuickSearchBuildResponseBase
         });
         // Zero or several matches throw, since an edit can open only one document.
         this.CheckModel(searchModel);
-        object first = searchModel.FirstDynamic();
+        object first = searchModel[0];
         string ss = first.GetType().GetProperty(key)?.GetValue(first)?.ToString();
         return ss;
+    }
+
+    /// <summary>
+    /// The first key field of the module's table.
+    /// </summary>
+    private string GetOrderIdFieldName(Type modelType)
+    {
+        return workContext.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetFindPrimaryKey(modelType).FirstOrDefault();
+    }
+
+    /// <summary>
+    /// A repository of the module's table, chosen at run time.
+    /// </summary>
+    private Copy.IDynamicRepository GenerateDynamicRepo(Type modelType)
+    {
+        return (Copy.IDynamicRepository)workContext.ServiceProvider.GetService(typeof(Copy.DynamicRepository<>).MakeGenericType(modelType));
     }
 
     private void CheckModel(System.Collections.IList model)

@@ -72,6 +72,30 @@ public abstract partial class ParseQuickSearchBuildResponseBase : IParseQuickSea
         return seach;
     }
 
+    /// <summary>
+    /// Asks the model to map the field names the user typed to the module's fields (the table
+    /// field prompt answers [{OrgField, ModuleField}]); a field that maps to none is rejected.
+    /// </summary>
+    private List<ConditionItem> AutoParseField(string menuName, Type dtoType, List<ConditionItem> seach)
+    {
+        var model = workContext.Resolve<LargeLanguageQuariDex>().CreateInstance();
+        var tableField = new CopilotMessage.TableFieldCopilotMessageProcessor();
+        tableField.Init(menuName, dtoType);
+        model.SetCopilotMessageProcessor(tableField);
+        var content = model.Call(string.Join(",", seach.Select(s => s.Field)))?.Content;
+        var fieldMaps = string.IsNullOrEmpty(content)
+            ? new List<Dictionary<string, string>>()
+            : content.ToExtractJsonObject<List<Dictionary<string, string>>>() ?? new List<Dictionary<string, string>>();
+        foreach (var item in seach)
+        {
+            string moduleField = null;
+            fieldMaps.FirstOrDefault(f => f.TryGetValue("OrgField", out var orgField) && orgField == item.Field)?.TryGetValue("ModuleField", out moduleField);
+            CheckFieldExist(moduleField, item.Field);
+            item.Field = moduleField;
+        }
+        return seach;
+    }
+
     private void CheckFieldExist(string moduleField, string field)
     {
         if (string.IsNullOrWhiteSpace(moduleField))

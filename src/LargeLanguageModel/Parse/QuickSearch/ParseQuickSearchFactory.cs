@@ -15,4 +15,21 @@ public class ParseQuickSearchFactory
     {
         this.workContext = workContext;
     }
+
+    /// <summary>
+    /// The response builder of the operation the model returned (the prompt asks for Create, Edit
+    /// or Search); anything else is treated as a search.
+    /// </summary>
+    public IParseQuickSearchBuildResponse CreateInteract(string operation)
+    {
+        if (string.Equals(operation, "Create", StringComparison.OrdinalIgnoreCase) || string.Equals(operation, "Created", StringComparison.OrdinalIgnoreCase))
+        {
+            return workContext.Resolve<CreateParseQuickSearch>();
+        }
+        if (string.Equals(operation, "Edit", StringComparison.OrdinalIgnoreCase))
+        {
+            return workContext.Resolve<EditParseQuickSearch>();
+        }
+        return workContext.Resolve<SearchParseQuickSearch>();
+    }
 }

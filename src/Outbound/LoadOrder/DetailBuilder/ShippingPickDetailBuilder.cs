@@ -106,15 +106,15 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.DetailBuilder
                   LOAD_SEQUENCE = null,
 
                   //出货明细
-                  ITEM_ID = orderRelatedData.GetDetail().ITEM_ID,
-                  RKEY = orderRelatedData.GetDetail().RKEY,
-                  DEST_CODE = orderRelatedData.GetDetail().DEST_CODE,
-                  DEST_NAME = orderRelatedData.GetDetail().DEST_NAME,
-                  DEST_PROVINCE = orderRelatedData.GetDetail().DEST_PROVINCE,
-                  DEST_CITY = orderRelatedData.GetDetail().DEST_CITY,
-                  DEST_DISTRICT = orderRelatedData.GetDetail().DEST_DISTRICT,
-                  DEST_ADDRESS = orderRelatedData.GetDetail().DEST_ADDRESS,
-                  DEST_ZIP_CODE = orderRelatedData.GetDetail().DEST_ZIP_CODE
+                  ITEM_ID = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).ITEM_ID,
+                  RKEY = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).RKEY,
+                  DEST_CODE = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_CODE,
+                  DEST_NAME = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_NAME,
+                  DEST_PROVINCE = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_PROVINCE,
+                  DEST_CITY = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_CITY,
+                  DEST_DISTRICT = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_DISTRICT,
+                  DEST_ADDRESS = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_ADDRESS,
+                  DEST_ZIP_CODE = orderRelatedData.GetDetail(n.SHIPPING_ORDER_LINE_ID).DEST_ZIP_CODE
 
               };
               // Set after construction because it depends on the detail's own quantities.

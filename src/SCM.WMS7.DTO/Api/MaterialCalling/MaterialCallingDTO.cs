@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api.MaterialCalling
     {
         public string ExternalId { get; set; }
         public bool IsDeductMaterial { get; set; }
-        public string Materials { get; set; }
+        public List<global::SCM.WMS7.DTO.Api.ShippingOrder.Shippings.Detials.MaterialDTO> Materials { get; set; }
         public string ProductLineId { get; set; }
     }
 }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Api.QC
     {
         public string QcReason { get; set; }
         public string QcType { get; set; }
-        public decimal? Qty { get; set; }
+        public decimal Qty { get; set; }
     }
 }

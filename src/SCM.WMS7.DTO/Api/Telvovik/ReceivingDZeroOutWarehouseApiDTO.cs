@@ -4,8 +4,8 @@ namespace SCM.WMS7.DTO.Api.Telvovik
 {
     public class ReceivingDZeroOutWarehouseApiDTO
     {
-        public string isCaseIdPk { get; set; }
-        public string isPalletReceiving { get; set; }
+        public bool isCaseIdPk { get; set; }
+        public bool isPalletReceiving { get; set; }
         public List<decimal> lineIds { get; set; }
         public global::SCM.WMS7.DTO.Edit.ShippingOrderEditDTO orderEditDto { get; set; }
         public string orderId { get; set; }

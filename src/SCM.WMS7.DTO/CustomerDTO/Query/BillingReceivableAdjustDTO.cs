@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.CustomerDTO.Query
+using SCM.WMS7.DTO.CustomerDTO.Query;
+namespace SCM.WMS7.DTO.Edit
 {
     public class BillingReceivableAdjustDTO
     {

@@ -12,7 +12,7 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
         public string RD_UDF7 { get; set; }
         public string RECEIPT_ID { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
-        public string SERIAL_NUMBER { get; set; }
+        public int SERIAL_NUMBER { get; set; }
         public string WARNING { get; set; }
         public string SKU_ID { get; set; }
     }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Customization.Telvimex
     public class OneClickShippingDTO
     {
         public string ExternalId { get; set; }
-        public List<object> OneClickShippingDetails { get; set; }
+        public List<OneClickShippingDetailDTO> OneClickShippingDetails { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.QUALADOR
 {
     public class PreQcRequestDTO
     {
-        public decimal? LineId { get; set; }
+        public List<decimal?> LineId { get; set; }
         public string ReceiptId { get; set; }
     }
 }

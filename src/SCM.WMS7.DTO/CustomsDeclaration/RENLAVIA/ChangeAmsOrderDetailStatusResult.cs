@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.CustomsDeclaration.RENLAVIA
 {
-    public class ChangeAmsOrderDetailStatusResult
+    public class ChangeAmsOrderDetailStatusResult : global::SCM.Message.DTO.BatchResult
     {
     }
 }

@@ -1,7 +1,10 @@
+using SCM.RoleManage.DTO;
+
 namespace SCM.WMS7.DTO.CustomsDeclaration.Solviria
 {
     public interface IConfigRelatedData
     {
-        object GetWarehouseConfig(string wH_GID);
+        /// <summary>The configuration of the warehouse wH_GID.</summary>
+        WHConfigQueryDTO GetWarehouseConfig(string wH_GID);
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Solviria
 {
     public class ShipmentLine
     {
-        public List<PackageItem> items { get; set; }
+        public List<Items> items { get; set; }
         public string orderMovementId { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.TELTETEC
 {
     public class ShippingPickResponseDTO
     {
-        public lpn Lpn { get; set; }
-        public string ShippingPickDetail { get; set; }
+        public global::SCM.WMS7.DTO.Query.LpnQueryDTO Lpn { get; set; }
+        public global::SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO ShippingPickDetail { get; set; }
     }
 }

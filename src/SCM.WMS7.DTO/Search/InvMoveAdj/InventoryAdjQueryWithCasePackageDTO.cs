@@ -1,4 +1,5 @@
-namespace SCM.WMS7.DTO.Search.InvMoveAdj
+using SCM.WMS7.DTO.Search.InvMoveAdj;
+namespace SCM.WMS7.DTO.Query
 {
     public class InventoryAdjQueryWithCasePackageDTO
     {

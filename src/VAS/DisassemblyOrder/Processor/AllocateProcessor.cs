@@ -105,6 +105,41 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         /// 更新库存
         /// </summary>
         /// <param name="pick"></param>
+        /// <summary>
+        /// Allocates the supplied pick candidates; the new pick lines are handed back through the
+        /// request's DisassmblyProcessResult.
+        /// </summary>
+        protected override void DoProcess()
+        {
+            CheckHasProcessData();
+            unity.Resolve<DisassmblyProcessResult>().Picks = Allocate(ProcessData);
+        }
+
+        /// <summary>
+        /// A new pick line of the order for one candidate, numbered after the order's last pick
+        /// line, with nothing handed over, picked or disassembled yet.
+        /// </summary>
+        private disassembly_pick_detail CreatePick(ShippingPickDetailQueryDTO item)
+        {
+            CheckHasAllocatedQty(item);
+            var pick = WmsAutoMapper.Mapper.Map<ShippingPickDetailQueryDTO, disassembly_pick_detail>(item);
+            pick.DISASSEMBLY_PICK_ID = GenerateId(item);
+            pick.DISASSEMBLY_ID = Order.DISASSEMBLY_ID;
+            pick.WH_ID = Order.WH_ID;
+            pick.TO_LOC = Order.DISASSEMBLY_LOC;
+            pick.OWNER_ID = Order.OWNER_ID;
+            pick.SKU_OWNER_ID = Order.SKU_OWNER_ID;
+            pick.LINE_ID = ++MaxLineId;
+            pick.DISASSEMBLY_STATUS = AssemblyOrderStatus.New.ToString();
+            pick.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
+            pick.HAVDOVER_QTY = 0;
+            pick.PICKED_QTY = 0;
+            pick.DISASSEMBLED_QTY = 0;
+            FillService.AutoFillModelData(pick);
+            unitOfWork.Insert(pick);
+            return pick;
+        }
+
         private void UpdateInventory(disassembly_pick_detail pick)
         {
             // The inventory routine works on shipping_pick_detail, so the disassembly pick is
@@ -146,7 +181,7 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         {
             // Adds the allocated quantities of the processed rows to the order total. An empty
             // list adds 0.
-            decimal pickQty = ProcessData.Sum(n => n.ALLOCATED_QTY);
+            decimal pickQty = ProcessData.Sum(n => n.ALLOCATED_QTY).GetValueOrDefault();
             Order.ALLOCATED_QTY += pickQty;
         }
 

@@ -144,7 +144,7 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
             // under the shipping_pick_detail table name.
             var pickDetail = WmsAutoMapper.Mapper.Map<disassembly_pick_detail, shipping_pick_detail>(pick);
             invTransRecord.ExecuteSpInventory(oldUnitOfWork, pickDetail, "shipping_pick_detail", "Y", InvOperationType.Pick
-                , pick.PICKED_QTY.GetValueOrDefault(), null, execSql: unitOfWork.ExecuteSql);
+                , pick.PICKED_QTY.GetValueOrDefault(), null, updateSql: unitOfWork.ExecuteSql);
         }
 
         /// <summary>

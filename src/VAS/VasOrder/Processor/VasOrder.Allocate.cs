@@ -50,6 +50,16 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
         }
 
         /// <summary>
+        /// Allocates the supplied pick candidates; the new pick lines are handed back through the
+        /// request's VasOrderProcessResult.
+        /// </summary>
+        protected override void DoProcess()
+        {
+            CheckHasProcessData();
+            unity.Resolve<VasOrderProcessResult>().Picks = Allocate(ProcessData);
+        }
+
+        /// <summary>
         /// 分配
         /// </summary>
         /// <param name="dtos"></param>
@@ -113,7 +123,7 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
             pick.SKU_OWNER_ID = Order.SKU_OWNER_ID;
             // LINE_ID comes from the DTO's ORDER_LINE_ID, not from the mapped value, and is the
             // key that matches the pick to its order line.
-            pick.LINE_ID = item.ORDER_LINE_ID.ToIntNum();
+            pick.LINE_ID = item.ORDER_LINE_ID.GetValueOrDefault().ToIntNum();
             pick.VAS_STATUS_SC = DisassemblyOrderStatus.New;
             pick.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
             // A new pick starts with nothing handed over, picked or serviced; only ALLOCATED_QTY

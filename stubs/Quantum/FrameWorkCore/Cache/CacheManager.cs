@@ -6,7 +6,7 @@ namespace Quantum.FrameWorkCore.Cache
     using global::System.Collections.Concurrent;
     using global::Quantum.FrameWorkCore.Cache.Interface;
 
-    public class CacheManager : global::Quantum.Framework.Core.StandardLib.Utility.CacheQuantum, ICache
+    public class CacheManager : global::Quantum.Framework.Core.StandardLib.Utility.CacheQuantum, ICache, ICacheProvider
     {
         private static readonly CacheManager instance = new CacheManager();
 

@@ -7,5 +7,6 @@ namespace Quantum.FrameWorkCore.CommonModels
         public string ParentID { get; set; }
         public string MenuName { get; set; }
         public string DefaultUrl { get; set; }
+        public string SysID { get; set; }
     }
 }

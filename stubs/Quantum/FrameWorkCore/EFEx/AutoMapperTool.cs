@@ -21,6 +21,13 @@ namespace Quantum.FrameWorkCore.EFEx
         private static readonly ConcurrentDictionary<(Type, Type), (PropertyInfo from, PropertyInfo to)[]> Plans =
             new ConcurrentDictionary<(Type, Type), (PropertyInfo, PropertyInfo)[]>();
 
+        /// <summary>A copy of source (a new object of its type with the same property values).</summary>
+        public static T Map<T>(T source)
+        {
+            if (source == null) return default(T);
+            return (T)MapObject(source, source.GetType(), null, 0);
+        }
+
         public static TDestination Map<TSource, TDestination>(TSource source)
         {
             if (source == null) return default(TDestination);

@@ -38,6 +38,12 @@ namespace Quantum.FrameWorkCore.EFEx
             Context = factory.GetDBContext();
         }
 
+        /// <summary>A repository over the context of the unit of work.</summary>
+        public CrudRepositoryBase(IUnitOfWork unitOfWork)
+        {
+            Context = (unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork))).DbContext;
+        }
+
         internal CrudRepositoryBase(DbContext context)
         {
             Context = context ?? throw new ArgumentNullException(nameof(context));
@@ -114,11 +120,11 @@ namespace Quantum.FrameWorkCore.EFEx
             return q.ToList();
         }
 
-        public Task<List<T>> GetByQueryAsync<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false) where T : class
+        public Task<List<T>> GetByQueryAsync<T>(Expression<Func<T, bool>> exp, bool isContainEntityTypeKey = true, bool isNoTracking = false, global::System.Threading.CancellationToken cancellationToken = default) where T : class
         {
             var q = RepositoryCore.Filtered(Ctx, exp, isNoTracking);
             if (isContainEntityTypeKey) q = RepositoryCore.OrderByKey(Ctx, q);
-            return q.ToListAsync();
+            return q.ToListAsync(cancellationToken);
         }
 
         /// <summary>The entities matching exp, read without tracking.</summary>

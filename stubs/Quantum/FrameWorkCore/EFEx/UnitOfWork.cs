@@ -17,8 +17,10 @@ namespace Quantum.FrameWorkCore.EFEx
     /// committed; otherwise Commit(true) saves inside a transaction of its own. When saving
     /// fails the transaction is rolled back and the error goes to the caller.
     /// </summary>
-    public class UnitOfWork<TContext> where TContext : DbContext
+    public class UnitOfWork<TContext> : IUnitOfWork where TContext : DbContext
     {
+        DbContext IUnitOfWork.DbContext => DataContext;
+
         private readonly IDbContextFactory factory;
         private TContext context;
         private readonly List<(IWorkContext unity, List<object> entities)> notifications = new List<(IWorkContext, List<object>)>();

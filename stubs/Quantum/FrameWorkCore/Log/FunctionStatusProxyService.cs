@@ -35,6 +35,8 @@ namespace Quantum.FrameWorkCore.Log
             private readonly LockCondition condition;
             private readonly string skuId;
             private string whId;
+            private int? expireTime;
+            private bool isRelatedCondition;
 
             private QuantumLockManagerProxy(string operation, string orderId, decimal? lineId, LockCondition condition, string skuId)
             {
@@ -63,6 +65,18 @@ namespace Quantum.FrameWorkCore.Log
                 return new QuantumLockManagerProxy(operation, orderId, lineId, condition ?? lockCondition, sku_id);
             }
 
+            /// <summary>Milliseconds the lock lives once taken (expires on its own after that); null: held until released, renewed meanwhile.</summary>
+            public void SetExpireTime(int? expireTime)
+            {
+                this.expireTime = expireTime;
+            }
+
+            /// <summary>Whether the lock is held for a related condition: only the busy message names it so; the key is the same.</summary>
+            public void SetRelatedCondition(bool isRelatedCondition = true)
+            {
+                this.isRelatedCondition = isRelatedCondition;
+            }
+
             /// <summary>The warehouse (WH_GID) part of the key; set before <see cref="Lock"/>.</summary>
             public void SetWhId(string whId)
             {
@@ -76,8 +90,20 @@ namespace Quantum.FrameWorkCore.Log
             public void Lock()
             {
                 var key = UniqueKey;
-                if (manager.TryGetLockWithRenewal(key, TimeSpan.FromMilliseconds(Timeout(condition))) == null)
-                    throw new BusinessException(global::Quantum.FrameWorkCore.WebUI.C.R(operation) + ":" + key, "LOCKED");
+                var wait = TimeSpan.FromMilliseconds(Timeout(condition));
+                var taken = expireTime.HasValue
+                    ? manager.TryGetLockWithExpiration(key, TimeSpan.FromMilliseconds(expireTime.Value), wait)
+                    : manager.TryGetLockWithRenewal(key, wait);
+                if (taken == null)
+                {
+                    if (!isRelatedCondition)
+                        throw new BusinessException(global::Quantum.FrameWorkCore.WebUI.C.R(operation) + ":" + key, "LOCKED");
+                    // The busy message of a related-condition lock, as FunctionStatusProxyService.QuantumLockManagerProxy words it.
+                    throw new BusinessException(string.Format(global::Quantum.FrameWorkCore.WebUI.C.R("FunctionStatusProxyService_000019"),
+                        orderId, global::Quantum.FrameWorkCore.WebUI.C.R(operation),
+                        lineId.HasValue ? global::Quantum.FrameWorkCore.WebUI.C.R("FunctionStatusProxyService_000020") : string.Empty,
+                        !string.IsNullOrEmpty(orderId) ? ":" : string.Empty, skuId ?? string.Empty), "LOCKED");
+                }
             }
 
             private static int Timeout(LockCondition condition)

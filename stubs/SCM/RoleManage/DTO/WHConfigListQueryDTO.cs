@@ -8,5 +8,6 @@ namespace SCM.RoleManage.DTO
         public string LOGIC_CODE { get; set; }
         public string LOGIC_ORZ_CODE { get; set; }
         public string WHCONFIGLIST_UDF4 { get; set; }
+        public string WHCONFIGLIST_UDF2 { get; set; }
     }
 }

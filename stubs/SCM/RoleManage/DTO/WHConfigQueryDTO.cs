@@ -76,5 +76,6 @@ namespace SCM.RoleManage.DTO
         public string WHCONFIGUDF8 { get; set; }
         public string TTID { get; set; }
         public string IS_ACTIVE { get; set; } = "Y";
+        public string WHCONFIGUDF1 { get; set; }
     }
 }

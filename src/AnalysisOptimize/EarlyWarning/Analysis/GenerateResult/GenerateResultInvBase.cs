@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.DTO.Enum.EarlyWarning;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.Compare;
 using SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.Summary;
@@ -31,6 +33,24 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.GenerateResult
         {
             this.repo = repo;
             this.summaryFactory = summaryFactory;
+        }
+
+        /// <summary>
+        /// Loads the stock of the rule's conditions, sums it up per the rule detail, keeps the rows
+        /// that match and returns them tagged with the rule.
+        /// </summary>
+        public override IList<IEarlyWarningResult> Generate()
+        {
+            var conditions = new List<ConditionItem>(Conditions ?? new List<ConditionItem>());
+            AppendConditions(conditions);
+            PrepareSkuInfos(GetSkuIds(conditions).ToList());
+            var query = repo.GetQueryableByQuery<vinventory>()
+                .Where(new QueryModel() { Items = conditions })
+                .AsNoTracking();
+            var invs = Filter(Summary(query));
+            var results = WmsAutoMapper.Mapper.Map<List<early_warning_result_inv>>(invs);
+            BindRuleInfo(results);
+            return results.ConvertAll(x => (IEarlyWarningResult)x);
         }
 
         /// <summary>

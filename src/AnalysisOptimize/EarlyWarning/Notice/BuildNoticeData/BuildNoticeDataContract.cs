@@ -21,6 +21,15 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.BuildNoticeData
             this.repo = repo;
         }
 
+        /// <summary>
+        /// The results the rule's last run saved.
+        /// </summary>
+        protected override IList<IEarlyWarningResult> GetResults(string ruleId)
+        {
+            return repo.GetByQuery<early_warning_result_contract>(x => x.EARLY_WARNING_RULE_ID == ruleId, isNoTracking: true)
+                .ConvertAll(x => (IEarlyWarningResult)x);
+        }
+
         protected override List<ResultGroupInfo> GroupResults(early_warning_rule_notice ruleNotice)
         {
             // For example, two Owner rows for the same charge object and one Vendor row give two

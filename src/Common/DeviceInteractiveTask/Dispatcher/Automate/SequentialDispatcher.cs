@@ -15,6 +15,9 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher.Automate
 	/// </summary>
 	public class SequentialDispatcher : AutomateDispatcherBase
 	{
+		private ILocationManager locationService;
+		private ISequentialStrategyFactory factory;
+
 		#region 构造函数
 		public SequentialDispatcher(ILocationManager locationService, ISequentialStrategyFactory factory, IDeviceInteractiveTaskNewRepository repo, ITaskRelatedData relatedData) : base(repo, relatedData)
 		{

@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
         private InvCommonMethod _invCommonMethod;
         private InvTransRecord _invTransRecord;
         private CacheInvMoveRelatedData relatedData;
+        protected CacheInvMoveRelatedData RelatedData => relatedData;
         private CacheOwnerInfo ownerInfo;
         private InventoryExecuteType inventoryExecuteType;
         private InvFunction _invFucntion;

@@ -81,6 +81,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
         /// 相关缓存数据
         /// </summary>
         private CacheInvOtransferRelatedData relatedData;
+        protected CacheInvOtransferRelatedData RelatedData => relatedData;
 
         /// <summary>
         /// 货主信息

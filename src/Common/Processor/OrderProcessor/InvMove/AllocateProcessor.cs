@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
         private SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove.AllocateProcessor detailProcessor;
         private Dictionary<inv_move_detail, List<inv_move_pick_detail>> processData;
         private List<inv_move_detail> details;
+        private List<inv_move_detail> ProcessDetails => details;
         /// <summary>
         /// SKU id to (key built from LOT, LOC, LPN_ID and CASE_ID, to quantity reserved in this
         /// run).

@@ -24,6 +24,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
         private SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove.ConfirmProcessor detailProcessor;
         private Dictionary<inv_move_detail, List<inv_move_pick_detail>> processData;
         private List<inv_move_detail> details;
+        private List<inv_move_detail> ProcessDetails => details;
         public override int Step
         {
             get

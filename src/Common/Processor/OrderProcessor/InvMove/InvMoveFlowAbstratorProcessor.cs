@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
         protected CacheSysSetting sysSetting;
 
         private CacheInvMoveRelatedData relatedData;
+        public CacheInvMoveRelatedData RelatedData => relatedData;
         protected CacheOwnerInfo ownerData;
         protected CacheRuleInfo cacheRuleInfo;
 
@@ -143,6 +144,9 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
 
         protected bool IsProcessIgnoreStatus { get => isProcessIgnoreStatus; set => isProcessIgnoreStatus = value; }
 
+        /// <summary>Set by SetIgnoreUpdateOrder: the order header is not updated.</summary>
+        protected bool ProhibitUpdateOrder { get; set; }
+
         protected owner Owner
         {
             get
@@ -196,6 +200,38 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
             DoProcess(id);
         }
 
+        /// <summary>
+        /// Runs the step (or, with isCancel, its cancel) on the order, as the outbound flow does:
+        /// the checks, the step itself, the order update, the event log and the commit.
+        /// </summary>
+        private void DoProcess(string id, bool isCancel = false)
+        {
+            Init(id);
+            CheckExist();
+            if (isCancel)
+            {
+                PreCancelProcess();
+            }
+            else
+            {
+                PreProcessor();
+            }
+            CheckStatus();
+            CheckProcessDetails();
+            LoadSerials();
+            if (isCancel)
+            {
+                CancelProcessor();
+            }
+            else
+            {
+                Processor();
+            }
+            UpdateMoveOrder();
+            SendEventLog();
+            Commit();
+        }
+
 
         protected virtual void Reset()
         {
@@ -207,6 +243,9 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
             totalQty = 0m;
             serials = null;
         }
+
+        /// <summary>On until SetIsAutoCommit(false); Commit writes only when it is on or forced.</summary>
+        private bool isAutoCommit = true;
 
         public void SetIsAutoCommit(bool isAutoCommit)
         {

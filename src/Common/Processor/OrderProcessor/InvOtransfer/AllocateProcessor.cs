@@ -20,6 +20,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
 
         private Dictionary<inv_otransfer_detail, List<inv_otransfer_opick_detail>> processData;
         private List<inv_otransfer_detail> details;
+        private List<inv_otransfer_detail> ProcessDetails => details;
 
         private Dictionary<string, Dictionary<string, decimal>> skuAllocatedInvs;
         /// <summary>

@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
         
         private CacheInvOtransferRelatedData relatedData;
 
-        protected CacheInvOtransferRelatedData RelatedData => relatedData;
+        public CacheInvOtransferRelatedData RelatedData => relatedData;
         protected CacheOwnerInfo ownerData;
 
         protected CacheRuleInfo cacheRuleInfo;
@@ -251,6 +251,40 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
             DoProcess(id, false);
         }
 
+        /// <summary>
+        /// Runs the step (or, with isCancel, its cancel) on the order, as the outbound flow does:
+        /// the checks, the step itself, the order update, the event log and the commit.
+        /// </summary>
+        private void DoProcess(string id, bool isCancel)
+        {
+            Init(id);
+            CheckExist();
+            if (isCancel)
+            {
+                PreCancelProcess();
+            }
+            else
+            {
+                PreProcessor();
+            }
+            CheckStatus();
+            CheckProcessDetails();
+            if (isCancel)
+            {
+                CancelProcessor();
+            }
+            else
+            {
+                Processor();
+            }
+            UpdateOtransferOrder();
+            SendEventLog();
+            Commit();
+        }
+
+        /// <summary>Set by SetIgnoreUpdateOrder: the order's status is taken from the loaded lines only.</summary>
+        protected bool ProhibitUpdateOrder { get; set; }
+
 
         protected virtual void Reset()
         {            
@@ -261,6 +295,9 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
            allDetailStatus = null;
            totalQty = 0;
         }
+
+        /// <summary>On until SetIsAutoCommit(false); Commit writes only when it is on or forced.</summary>
+        private bool isAutoCommit = true;
 
         public void SetIsAutoCommit(bool isAutoCommit)
         {

@@ -15,6 +15,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction.STD
     /// </summary>
     public class ReferenceShortFunction: PutawayConfigureRuleStrategy
     {
+        private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase dataContext => aini;
         /// <summary>
         /// Once filled, by SetLocs or by the first BuildLoc call, this list is reused by later
         /// calls on the same instance.

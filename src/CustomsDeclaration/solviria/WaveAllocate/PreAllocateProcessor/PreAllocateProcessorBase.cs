@@ -244,7 +244,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
             this.waveGenerateProcessData = waveGenerateProcessData;
         }
 
-        protected AllocateProcessorFactory AllocateProcessorFactory { set => this.allocateProcessorFactory = value; }
+        protected AllocateProcessorFactory AllocateProcessorFactory { get => this.allocateProcessorFactory ?? (this.allocateProcessorFactory = unity.Resolve<AllocateProcessorFactory>()); set => this.allocateProcessorFactory = value; }
 
         public void SetWaveDataInvPrepareData(IWaveDataProcessor waveDataProcessor)
         {

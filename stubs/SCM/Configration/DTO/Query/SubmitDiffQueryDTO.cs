@@ -3,6 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class SubmitDiffQueryDTO
     {
-        public string RECEIPT_LINE_ID { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
+        public string REMARK { get; set; }
     }
 }

@@ -25,7 +25,7 @@ namespace SCM.WMS7.Service.Common.Processor.Validation.Standard.ShippingOrder
         /// <summary>
         /// The code "OT000001" goes with the exception so callers can identify this failure.
         /// </summary>
-        public void Valid(object data)
+        public void Valid(object data = null)
         {
             if (shippingOrderRelatedData.GetOrder() == null)
             {

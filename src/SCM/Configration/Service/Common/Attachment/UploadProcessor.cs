@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using Microsoft.AspNetCore.Http;
 using Quantum.Framework;
 using Quantum.FrameWorkCore;
@@ -90,13 +89,13 @@ namespace SCM.Configration.Service.Common.Attachment
             CreateAttachmentInfo();
         }
 
-        private Dictionary<DataDefaultProcessor.TableProperty, System.Reflection.PropertyInfo> BuildPropertyInfo()
+        private Dictionary<TableProperty, System.Reflection.PropertyInfo> BuildPropertyInfo()
         {
             System.Type editType = typeof(AttachmentInfoEditDTO);
 
-            return new Dictionary<DataDefaultProcessor.TableProperty, System.Reflection.PropertyInfo>()
+            return new Dictionary<TableProperty, System.Reflection.PropertyInfo>()
             {
-                { DataDefaultProcessor.TableProperty.PrimaryField, editType.GetPropertyInfoFromCache("GUID") }
+                { TableProperty.PrimaryField, editType.GetPropertyInfoFromCache("GUID") }
             };
         }
 
@@ -121,7 +120,7 @@ namespace SCM.Configration.Service.Common.Attachment
 
         private void Upload()
         {
-            using (var ftp = new QuantumFile.QuantumFtp((QuantumFile.ClientInfo)SCMConfigrationClinet.GetInstance().GetFtpInfo()))
+            using (var ftp = new Quantum.FrameWorkCore.FileEx.QuantumFile.QuantumFtp(SCMConfigrationClinet.GetInstance().GetFtpInfo()))
             {
                 foreach (var file in files)
                 {
@@ -143,7 +142,7 @@ namespace SCM.Configration.Service.Common.Attachment
         {
             // Every file record starts as a mapped copy of the shared base record, so changes to
             // one do not affect the others.
-            var result = WmsAutoMapper.Mapper.Map<AttachmentInfoEditDTO>(baseAttachmentInfo);
+            var result = SCM.WMS7.Service.WmsAutoMapper.Mapper.Map<AttachmentInfoEditDTO>(baseAttachmentInfo);
             result.ATTACHMENT_NAME = file.FileName;
             result.ATTACHMENT_FORMAT = OperImage.GetFileExt(file.FileName);
             result.FILE_PATH = ftpPath + remoteName;

@@ -1,4 +1,6 @@
 using SCM.WMS7.DTO.Enum;
+using SCM.WMS7.Service;
+using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Service.Common.GridPortAssign;
 using Quantum.FrameWorkCore.WebUI;

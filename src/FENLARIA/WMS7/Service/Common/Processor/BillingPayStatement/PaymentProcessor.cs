@@ -1,3 +1,4 @@
+using SCM.WMS7.Service;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Service.Common.Processor.BillingPayStatement;

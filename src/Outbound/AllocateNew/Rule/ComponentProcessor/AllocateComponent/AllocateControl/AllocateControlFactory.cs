@@ -3,7 +3,8 @@ using Quantum.Framework;
 namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.AllocateComponent.AllocateControl
 {
     /// <summary>
-    /// Holds only the work context here and has no other members.
+    /// Makes the allocate control of a component: the tolerance control when the component sets
+    /// an allocate difference quantity, otherwise the exact control.
     /// </summary>
     public class AllocateControlFactory : IAllocateControlFactory
     {
@@ -13,5 +14,14 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         {
             this.workContext = workContext;
         }       
+
+        public IAllocateControl Create(allocate_component component)
+        {
+            AllocateControlBase control = component.ALLOCATE_DIFF_QTY.HasValue
+                ? workContext.Resolve<OffsetQtyAllocateControl>()
+                : workContext.Resolve<NormalAllocateControl>();
+            control.Init(component);
+            return control;
+        }
     }
 }

@@ -5,8 +5,8 @@ using SCM.WMS7.Model.Models;
 namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.FilterComponent.Group
 {
     /// <summary>
-    /// Factory for inventory groupers. It keeps the work context, and no creation logic is shown
-    /// here.
+    /// Factory for inventory groupers: by the component's rotation rule group fields, or one
+    /// group when the component has no rotation rule.
     /// </summary>
     public class InvGroupFactory : IInvGroupFactory
     {
@@ -17,5 +17,15 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.FilterCo
             this.workContext = workContext;
         }
 
+        public IInvGroup CreateGroup(inv_filter_component compontent)
+        {
+            if (string.IsNullOrEmpty(compontent?.ROTATION_RULE_ID))
+            {
+                return workContext.Resolve<EmptyInvGroup>();
+            }
+            var group = workContext.Resolve<FieldInvGroup>();
+            group.Init(compontent.ROTATION_RULE_ID);
+            return group;
+        }
     }
 }
