@@ -173,7 +173,7 @@ public partial class InboundInfoService : BaseService,IInboundInfoService
                         // repeated call does not create them twice.
                         if (scope.Resolve<CrudRepositoryBase>().GetQueryableByQuery<putaway_task_detail>(q => q.RECEIPT_ID == receiptid && guids.Contains(q.GUID) && (q.IS_GENERATE_QC == "N" || q.IS_GENERATE_QC == null)).Any())
                         {
-                            qcservce.AutoCreatePutawayQcDetails(receiptid, guids);
+                            qcservce.AutoCreatePutawayQcDetails(receiptid, lstallPTD);
                         }
                     }
                 }

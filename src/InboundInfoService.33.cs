@@ -340,8 +340,8 @@ namespace SCM.WMS7.Service
                     }
 
                     //存在新行，处理匹配入库明细表
-                    var receiptDetailList1 = receiptDetailList.Where(w => w.SKU_PROPERTY == SKU_PROPERTYEnum.OK.ToString() && ((w.RECEIPT_TYPE_SC != ReceiptType.EC
-                    && w.EXPECTED_QTY > w.RECEIVED_QTY) || (w.RECEIPT_TYPE_SC == ReceiptType.EC && w.RECEIVED_QTY == 0))).ToList();
+                    var receiptDetailList1 = receiptDetailList.Where(w => w.SKU_PROPERTY == SKU_PROPERTYEnum.OK.ToString() && ((w.RECEIPT_TYPE_SC != ReceiptType.EC.ToString()
+                    && w.EXPECTED_QTY > w.RECEIVED_QTY) || (w.RECEIPT_TYPE_SC == ReceiptType.EC.ToString() && w.RECEIVED_QTY == 0))).ToList();
                     if (receiptDetailList1.Count > 0)
                     {
                         //放入开始编辑的行集合

@@ -362,6 +362,18 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 收货单操作记录 (operation name and log text, no status) in the warehouse of wh, the
+        /// session's when null, saved at once (InboundCommonMethod.ReceiptOperation writes the row).
+        /// </summary>
+        public void ReceiptOperation(string receiptId, string operationName, string operationLog, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unity.Resolve<InboundCommonMethod>().ReceiptOperation(receiptId, null, operationName, operationLog, unity, unitOfWork);
+            unitOfWork.Commit();
+        }
+
+        /// <summary>
         /// Deletes the receipt lines (each key: receipt id, line id) with their pallet, udf and lot
         /// rows in the work context's unit of work; the caller commits.
         /// </summary>
@@ -510,6 +522,83 @@ namespace SCM.WMS7.Service
             if (unitOfWork == null)
             {
                 unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            }
+        }
+
+        /// <summary>
+        /// 库存操作日志: writes an inventory operation record (operation name and text) in the
+        /// warehouse whose id is given, and saves it at once (InvCommonMethod.InventoryOperation
+        /// writes the same row).
+        /// </summary>
+        public void InventoryOperationRecord(string whId, string operationName, string operationLog)
+        {
+            var unity = UnityTool.GetUnityContainer(whId);
+            var loginUser = UserContext.GetLoginUser();
+            var log = "【" + operationName + "】" + operationLog;
+            unity.Resolve<CrudRepository<inventory_operation>>().Insert(new inventory_operation
+            {
+                OPERATION_ID = Guid.NewGuid().ToString("N"),
+                OPERATION_USER = loginUser.UserID,
+                OPERATION_USER_NAME = loginUser.UserName,
+                OPERATION_DATE = DateTime.Now,
+                OPERATION_STATUS = C.R("Processor_BillingVoucher_000011"),
+                OPERATION_NAME = operationName,
+                OPERATION_LOG = log.Length > 200 ? log.Substring(0, 200) : log,
+                WH_ID = whId
+            });
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>
+        /// 收货后自动执行下个流程: runs the step that follows receiving (the receiving processor's
+        /// NextAutoExecFlow) for the received history rows: Qc creates the receiving QC, Putaway
+        /// creates the putaway lines and returns them for their tasks. The caller creates the
+        /// putaway QC (isReceiptPtqc) itself, after the tasks.
+        /// </summary>
+        private List<putaway_detail> AutoExecuteNextFlowAfterReceiving(IWmsWorkContext unity, UnitOfWork<scmwmsContext> uow, string receiptId, int nextFlow, InboundFunction function, List<receipt_detail_history> historyList, string isReceiptPtqc)
+        {
+            if (historyList == null || historyList.Count == 0)
+            {
+                return new List<putaway_detail>();
+            }
+            if (nextFlow == ReceiptStep.Qc)
+            {
+                function.CreateReceivingQc(historyList, unity);
+                return new List<putaway_detail>();
+            }
+            if (nextFlow == ReceiptStep.Putaway)
+            {
+                return function.CreatePutaway(historyList, unity, uow);
+            }
+            return new List<putaway_detail>();
+        }
+
+        /// <summary>
+        /// 组托明细行: palletizes one group of receipt lines (a List&lt;object&gt; of receipt_detail
+        /// from MultiTask.SplitInputObjects) by the palletizing rules in a scope of its own and saves
+        /// it, as ReceiptPalletizedAppService.AutoPalletizedAsPossible does for a group.
+        /// </summary>
+        private void PalletizedLines(object lines)
+        {
+            var details = ((List<object>)lines).Cast<receipt_detail>().ToList();
+            if (details.Count == 0)
+            {
+                return;
+            }
+            using (var scope = UnityTool.GetCreateChildContainer())
+            {
+                var unity = scope.GetWorkContext<IWmsWorkContext>();
+                var receiptId = details[0].RECEIPT_ID;
+                var lineIds = details.Select(d => d.LINE_ID).ToList();
+                var relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+                relatedData.Register(receiptId, d => lineIds.Contains(d.LINE_ID));
+                var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PalletizedProcessor>();
+                processor.SetIsAutoCommit(false);
+                processor.SetRelatedData(relatedData);
+                processor.SetProcessDetailData(relatedData.GetDetails(lineIds));
+                processor.SetIsUpdateOrder(false);
+                processor.Exceute(receiptId);
+                unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
             }
         }
     }

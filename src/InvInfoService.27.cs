@@ -361,6 +361,32 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 关闭库存调整单: the adjustment and its lines go to Closed and the close is logged, saved
+        /// at once (BatchClosedInvAdj has checked that the order exists and may be closed).
+        /// </summary>
+        private void ClosedInvAdj(string adjId)
+        {
+            var adj = _repo.GetByID<inv_adj>(adjId);
+            adj.ADJ_STATUS_SC = CommonStatus.Closed;
+            this.AutoFillModelData(adj, true);
+            _repo.Update(adj);
+            foreach (var line in _inv_adj_detailRepository.GetByQuery(q => q.ADJ_ID == adjId))
+            {
+                line.ADJ_STATUS_SC = CommonStatus.Closed;
+                this.AutoFillModelData(line, true);
+                _inv_adj_detailRepository.Update(line);
+            }
+            operationLog.Log(new OperationInfo
+            {
+                BussnessId = adjId,
+                Operation = Operation.Close,
+                OperationModule = OperationModule.ADJUSTMENT,
+                Status = OperationStatus.Success
+            });
+            _punitOfWork.Commit();
+        }
+
+        /// <summary>
         /// A closed order is always rejected. When allowed statuses are passed, any other status is
         /// also rejected, and the error message lists the allowed status names.
         /// </summary>

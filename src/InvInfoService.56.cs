@@ -342,5 +342,65 @@ namespace SCM.WMS7.Service
 
         #endregion
         #endregion
+
+        /// <summary>
+        /// Registers eventCode with the work context's MessageTool and logs the begin event of data
+        /// under it (as AppServiceBase.SendPreStandardBeginEventLog does).
+        /// </summary>
+        private void SendPreStandardBeginEventLog(IWmsWorkContext unity, object data, SCM.WMS7.Service.Tools.StandardPreEventCode eventCode)
+        {
+            var mqTool = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            mqTool.RegisterStandardPreEventCode(eventCode);
+            mqTool.SendPreStandardBeginEventLog(data);
+        }
+
+        /// <summary>
+        /// 生成初盘明细消息: queues the event of the count's first-count lines
+        /// (StandardPostEventCode.IN_POST_INVCOUNT_CREATE_FST) as an event_log row in the caller's
+        /// unit of work, saved with its commit and pushed later by MessageTool.SendEventLog, as the
+        /// recount step does with IN_POST_INVCOUNT_CREATE_REC.
+        /// </summary>
+        private void SaveGenFirstMessage(string invCountId)
+        {
+            var msgTool = pubunity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            pubunity.Resolve<UnitOfWorkWrap<scmwmsContext>>().Insert(msgTool.GenerateEventLog("WMS", C.R(SCM.WMS7.Service.Tools.StandardPostEventCode.IN_POST_INVCOUNT_CREATE_FST.GetDescription()), new { INVCOUNT_ID = invCountId, WH_GID = CommonMethod.GetWhGid(pubunity) }, invCountId));
+        }
+
+        /// <summary>
+        /// The holds the count placed (EXTERNAL_ORDER_ID is the count) on the given SKUs that wait
+        /// for or are pending release, the statuses GetInvHoldsByAdjDetail takes for a count's holds.
+        /// </summary>
+        private List<inv_hold> GetInvHoldList(string invCountId, List<string> skuIds)
+        {
+            var statuses = new List<int>() { InvHoldStatus.WaitRelease.Ordinal(), InvHoldStatus.PendingRelease.Ordinal() };
+            return pubunity.Resolve<CrudRepositoryBase>().GetByQuery<inv_hold>(n => n.EXTERNAL_ORDER_ID == invCountId && skuIds.Contains(n.SKU_ID) && statuses.Contains(n.HOLD_STATUS_SC));
+        }
+
+        /// <summary>
+        /// 删除补货移动单: the move order of a deleted replenishment is dropped with its allocation
+        /// cancelled and its lines deleted (InvMoveServiceNew.DeleteFromAllocate), in the caller's
+        /// work context, whose unit of work it saves with.
+        /// </summary>
+        private void DeleteInvMoveOrder(string moveId, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            unity.Resolve<InvMoveServiceNew>().DeleteFromAllocate(moveId);
+        }
+
+        /// <summary>
+        /// 填充单位: each new adjustment line gets the units of its pack: UOM_ID the pack level of
+        /// its UOM_ID (the each level when it names none of the pack's levels) and EA_UOM_ID the
+        /// each level, as InvMoveTRService.SetDefault fills move lines.
+        /// </summary>
+        private void FullUomId(List<inv_adj_detail> details)
+        {
+            var skuPackService = pubunity.Resolve<ISkuPackService>();
+            foreach (var detail in details.Where(d => !string.IsNullOrEmpty(d.PACK_ID)))
+            {
+                skuPackService.Init(detail.PACK_ID);
+                var pack = (string.IsNullOrEmpty(detail.UOM_ID) ? null : skuPackService.GetPackByUom(detail.UOM_ID)) ?? skuPackService.EAPack;
+                detail.EA_UOM_ID = skuPackService.EAPack?.UOM_ID ?? detail.EA_UOM_ID;
+                detail.UOM_ID = pack?.UOM_ID ?? detail.UOM_ID;
+            }
+        }
     }
 }

@@ -198,5 +198,31 @@ namespace SCM.WMS7.Service
             var result = SaveAllocateInfo(obj, loginUser, userssid, null,wh);
             return result;
         }
+
+        /// <summary>
+        /// 保存分配结果信息: allocates the given order lines (obj is a List&lt;shipping_order_detail&gt;)
+        /// under the caller's user, through Allocate(orderIds, lineIds, wh), which allocates them
+        /// order by order in scopes of their own. summaryOrderIds (orders allocated by SKU summary
+        /// in a wave) is not given by any caller here (null).
+        /// </summary>
+        public List<SyncResult> SaveAllocateInfo(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, List<string> summaryOrderIds, WHConfigQueryDTO wh = null)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            var details = (List<shipping_order_detail>)obj;
+            if (wh == null)
+            {
+                wh = CommonMethod.GetWh(UnityTool.GetUnityContainer());
+            }
+            return Allocate(details.Select(d => d.SHIPPING_ORDER_ID).Distinct().ToList(), details.Select(d => d.LINE_ID).Distinct().ToList(), wh);
+        }
+
+        /// <summary>
+        /// 按货品分配: allocates one group of order lines (a List&lt;shipping_order_detail&gt; of one SKU)
+        /// under the current user, as SaveAllocateInfo.
+        /// </summary>
+        private List<SyncResult> AllocateSKU(object details, WHConfigQueryDTO wh)
+        {
+            return SaveAllocateInfo(details, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh);
+        }
     }
 }

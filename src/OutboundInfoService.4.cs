@@ -214,6 +214,47 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// 订单取消: each key's element 0 is a shipping order id; the order is cancelled whole
+        /// (CancelShippingOrderDetail, which commits per order). Returns the failure texts, empty
+        /// when every order was cancelled. The remaining flags of the callers do not change this path.
+        /// </summary>
+        public string CancelOrder(List<object[]> keyValues, IWmsWorkContext unity, bool isCheck = true, SCM.WMS7.DTO.Edit.ShippingOrderUdfEditDTO shippingOrderUdfEditDTO = null, OperateInfo operateInfo = null, bool isCheckProcessList = false, bool isOmsSyncStatus = true, bool isOpentrans = true, bool externalCall = true, bool cancelByInStockCancel = false)
+        {
+            string returnMessage = string.Empty;
+            var crudRepo = unity.Resolve<CrudRepositoryBase>();
+            var orderIds = keyValues.Where(k => k != null && k.Length > 0).Select(k => k[0].ToString()).ToList();
+            foreach (var orderModel in crudRepo.GetByQuery<shipping_order>(o => orderIds.Contains(o.SHIPPING_ORDER_ID)))
+            {
+                try
+                {
+                    var orderDetails = crudRepo.GetByQuery<shipping_order_detail>(d => d.SHIPPING_ORDER_ID == orderModel.SHIPPING_ORDER_ID);
+                    if (isCheck)
+                        CancelCheck(unity, orderModel, orderDetails, true);
+                    if (operateInfo != null)
+                    {
+                        orderModel.ORDER_CANCELLATION_REASON = operateInfo.Reason;
+                        orderModel.ORDER_CANCELLED_BY = operateInfo.UserId;
+                    }
+                    if (shippingOrderUdfEditDTO != null)
+                    {
+                        var udf = crudRepo.Get<shipping_udf>(u => u.SHIPPING_ORDER_ID == orderModel.SHIPPING_ORDER_ID);
+                        if (udf != null)
+                        {
+                            WmsAutoMapper.Extend(udf, shippingOrderUdfEditDTO);
+                            crudRepo.Update(udf);
+                        }
+                    }
+                    CancelShippingOrderDetail(unity, orderModel, orderDetails, false, true);
+                }
+                catch (Exception ex)
+                {
+                    returnMessage += ex.Message + ";";
+                }
+            }
+            return returnMessage;
+        }
+
         public void SendMessage(IWmsWorkContext unity)
         {
             MultiTaskFactory.RunTask(unity, (u) =>

@@ -370,7 +370,148 @@ namespace SCM.WMS7.Service
             MessageTool.SaveBeginEventLog("WMS", title, JsonConvert.JsonSerializer(new { ShippingOrderId = shippingOrderId, Wh_Gid = gid, PickIds = pickIds }, false), user, sessionId, whModel: CommonMethod.GetWh(unity));
         }
 
+        /// <summary>
+        /// 发送发货消息: the shipping event (StandardPostEventCode.OUT_POST_SHIPPING) of each given
+        /// order whose id is listed, one event per order, like SendOrderAllocatedMessage.
+        /// </summary>
+        public void ShippingSendMessage(List<shipping_order> orders, List<string> shippingOrderIds, WHConfigQueryDTO wh, DTO_LOGIN_USER_INFO user, string userssid)
+        {
+            SendOrderEventLogs(UnityTool.GetUnityContainer(ref wh), StandardPostEventCode.OUT_POST_SHIPPING, orders.Where(o => shippingOrderIds.Contains(o.SHIPPING_ORDER_ID)).ToList(), user, userssid);
+        }
 
+        /// <summary>
+        /// 发送拣货消息: the pick event (StandardPostEventCode.OUT_POST_PICK) of each given order whose
+        /// id is listed.
+        /// </summary>
+        public void ShippingPickSendMessage(List<shipping_order> orders, List<string> shippingOrderIds, WHConfigQueryDTO wh, DTO_LOGIN_USER_INFO user, string userssid)
+        {
+            SendOrderEventLogs(UnityTool.GetUnityContainer(ref wh), StandardPostEventCode.OUT_POST_PICK, orders.Where(o => shippingOrderIds.Contains(o.SHIPPING_ORDER_ID)).ToList(), user, userssid);
+        }
 
+        /// <summary>
+        /// 发送取消拣货消息: the cancel-pick event (StandardPostEventCode.OUT_POST_CANCEL_PICK) of each
+        /// listed order.
+        /// </summary>
+        public void ShippingCancelPickSendMessage(List<string> shippingOrderIds, WHConfigQueryDTO wh, DTO_LOGIN_USER_INFO user, string userssid)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            SendOrderEventLogs(unity, StandardPostEventCode.OUT_POST_CANCEL_PICK, unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order>(o => shippingOrderIds.Contains(o.SHIPPING_ORDER_ID), true, true), user, userssid);
+        }
+
+        /// <summary>
+        /// 发送取消发货消息: the cancel-shipping event (StandardPostEventCode.OUT_POST_CANCEL_SHIPPING)
+        /// of each listed order.
+        /// </summary>
+        public void ShippingCancelSendMessage(List<string> shippingOrderIds, WHConfigQueryDTO wh, DTO_LOGIN_USER_INFO user, string userssid)
+        {
+            ShippingCancelSendMessage(shippingOrderIds, UnityTool.GetUnityContainer(ref wh), user, userssid);
+        }
+
+        /// <summary>
+        /// 发送取消发货消息 in the given work context (a background scope).
+        /// </summary>
+        public void ShippingCancelSendMessage(List<string> shippingOrderIds, IWmsWorkContext unity, DTO_LOGIN_USER_INFO user, string userssid)
+        {
+            SendOrderEventLogs(unity, StandardPostEventCode.OUT_POST_CANCEL_SHIPPING, unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order>(o => shippingOrderIds.Contains(o.SHIPPING_ORDER_ID), true, true), user, userssid);
+        }
+
+        /// <summary>
+        /// One event per order (the order as ShippingOrderEditDTO, its id as bill id) under the
+        /// event's description, in one batch.
+        /// </summary>
+        private void SendOrderEventLogs(IWmsWorkContext unity, StandardPostEventCode code, List<shipping_order> orders, DTO_LOGIN_USER_INFO user, string userssid)
+        {
+            if (orders == null || orders.Count == 0)
+            {
+                return;
+            }
+            var kvps = orders.Map<List<shipping_order>, List<ShippingOrderEditDTO>>().Select(x => new Tuple<string, string>(JsonConvert.JsonSerializer(x, false), x.SHIPPING_ORDER_ID)).ToList();
+            MessageTool.SaveEventLogs("WMS", code.GetDescription(), kvps, user, userssid, null, null, CommonMethod.GetWhGid(unity), CommonMethod.GetWh(unity), null);
+        }
+
+        /// <summary>
+        /// 更新业务日志: records the order line as it stands after an automatic allocation attempt
+        /// in the business log under its business id (order-line), for the user to look up, as
+        /// CommonMethod.LogBusiness does for its lists; run in a background task with the captured
+        /// user and session.
+        /// </summary>
+        public void UpdateBusinessLog(shipping_order_detail item, string businessId, DTO_LOGIN_USER_INFO user, string userssid, WHConfigQueryDTO wh)
+        {
+            CommonMethod.SetLogicalLoginUser(user, userssid);
+            LogEx.LogBusinessByID(businessId, JsonConvert.JsonSerializer(new { item.SHIPPING_ORDER_ID, item.LINE_ID, item.SKU_ID, item.ORDER_QTY, item.ALLOCATED_QTY, item.ORDER_STATUS_SC, WH_ID = wh?.WH_ID }, false));
+        }
+
+        /// <summary>
+        /// 操作记录日志: an operation record of the given type for each id, saved at once, as
+        /// WaveStockupService.OperationLog writes it; isToRequest writes it through the request's
+        /// work context instead of the service's own. A logging failure never fails the caller.
+        /// </summary>
+        private void OperationLog(List<string> ids, string type, string operationType, bool isToRequest = false)
+        {
+            try
+            {
+                var unity = isToRequest ? UnityTool.GetUnityContainer() : this.Unity;
+                var service = unity.Resolve<IShippingOperationService>();
+                service.AddOperationInfoNew(ids, string.Empty, "Outbound_000488", string.Empty, type, operationType, CommonMethod.GetWhGid(unity));
+                service.InsertOperation();
+                service.Save();
+            }
+            catch (Exception ex)
+            {
+                LogEx.LogDebug(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 拣货获取运单号: each listed order that has no waybill number yet gets one of its carrier
+        /// (shipping_trade_partner.CARRIER_ID) for the pick step (wayBillGenTime "30"), as
+        /// OutboundFunction does at allocation ("20"); saved at once.
+        /// </summary>
+        public void PickBuildWayBillNO(List<string> shippingOrderIds, WHConfigQueryDTO wh)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var outboundCommon = unity.Resolve<Outbound.OutboundCommonMethod>();
+            foreach (var order in crud.GetByQuery<shipping_order>(o => shippingOrderIds.Contains(o.SHIPPING_ORDER_ID)))
+            {
+                var partner = crud.GetByID<shipping_trade_partner>(order.SHIPPING_ORDER_ID);
+                if (!string.IsNullOrEmpty(order.WAYBILL_NO) || partner == null || string.IsNullOrEmpty(partner.CARRIER_ID))
+                {
+                    continue;
+                }
+                var waybillNo = outboundCommon.BuildWayBillNO(partner.CARRIER_ID, 1, "30", order, wh, unity).FirstOrDefault();
+                if (!string.IsNullOrEmpty(waybillNo))
+                {
+                    order.WAYBILL_NO = waybillNo;
+                    AutoFillModelData(order);
+                    crud.Update(order);
+                }
+            }
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>
+        /// 设置跟方案绑定的预套规则: for an order in a wave whose template is found, the template's
+        /// pre-allocation rule (PRE_ALLOCATE_RULE_ID, into AssignAllocateRuleId) and rotation rule
+        /// (ROTATION_RULE, into rotationRuleId), which the caller then hands to OutboundFunction; an
+        /// order outside a wave leaves both as they are.
+        /// </summary>
+        private void SetWaveTemplateRule(IWmsWorkContext unity, string shippingOrderId)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var order = crud.GetByID<shipping_order>(shippingOrderId);
+            if (order == null || string.IsNullOrEmpty(order.WAVE_ID))
+            {
+                return;
+            }
+            var waveModel = crud.GetByID<wave>(order.WAVE_ID);
+            var template = waveModel == null || string.IsNullOrEmpty(waveModel.WAVE_TEMPLATE_ID) ? null : crud.GetByID<wave_template>(waveModel.WAVE_TEMPLATE_ID);
+            if (template == null)
+            {
+                return;
+            }
+            AssignAllocateRuleId = string.IsNullOrEmpty(template.PRE_ALLOCATE_RULE_ID) ? null : template.PRE_ALLOCATE_RULE_ID;
+            rotationRuleId = template.ROTATION_RULE;
+        }
     }
 }

@@ -751,5 +751,101 @@ namespace SCM.WMS7.Service
 
             return resultObjectList;
         }
+
+        /// <summary>
+        /// 把某些明细根据BOM拆分: with the owner's setting SYS-10180 on, each line whose SKU has a BOM
+        /// that may be split (SPLIT_CONTORL contains "20") becomes one line per component, its
+        /// quantities times BOM_QTY and BOM_SKU the kit SKU; the other lines come first, unchanged
+        /// (as ShippingOrderService.InitBomDetail does for a new order).
+        /// </summary>
+        private List<ShippingOrderDetailEditDTO> InitBomDetail(List<ShippingOrderDetailEditDTO> models, IWmsWorkContext unity)
+        {
+            var first = models.FirstOrDefault();
+            if (first == null || !"Y".Equals(CacheSysSetting.GetSettingValue(unity, "SYS-10180", string.IsNullOrEmpty(first.SKU_OWNER_ID) ? first.OWNER_ID : first.SKU_OWNER_ID)))
+            {
+                return models;
+            }
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var skuIds = models.Select(s => s.SKU_ID).ToList();
+            var bomList = crud.GetByQuery<bom>(b => skuIds.Contains(b.SKU_ID) && b.SPLIT_CONTORL.Contains("20"), true, false);
+            if (bomList.Count == 0)
+            {
+                return models;
+            }
+            var bomIds = bomList.Select(d => d.BOM_ID).ToList();
+            var bomDetails = crud.GetByQuery<bom_detail>(b => bomIds.Contains(b.BOM_ID), true, false);
+            var bomSkus = bomList.Select(d => d.SKU_ID).ToList();
+            var result = models.Where(d => !bomSkus.Contains(d.SKU_ID)).ToList();
+            foreach (var bomModel in bomList)
+            {
+                foreach (var line in models.Where(d => d.SKU_ID == bomModel.SKU_ID))
+                {
+                    foreach (var component in bomDetails.Where(b => b.BOM_ID == bomModel.BOM_ID))
+                    {
+                        var newLine = line.QtCopy();
+                        newLine.SKU_ID = component.COMPONENT_SKU_ID;
+                        newLine.SKU_NAME = component.COMPONENT_SKU_NAME;
+                        newLine.ORDER_QTY = component.BOM_QTY * newLine.ORDER_QTY;
+                        newLine.ORIGINAL_QTY = component.BOM_QTY * newLine.ORIGINAL_QTY;
+                        newLine.BOM_SKU = line.SKU_ID;
+                        result.Add(newLine);
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The stored order line (with its lot and udf rows) as ShippingOrderDetailEditDTO: the old
+        /// line that the edit control compares the edited one with.
+        /// </summary>
+        private ShippingOrderDetailEditDTO GenerateShippingOrderDetailEditDTO(IWmsWorkContext unity, string shippingOrderId, decimal lineId)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var dto = WmsAutoMapper.Mapper.Map<shipping_order_detail, ShippingOrderDetailEditDTO>(crud.Get<shipping_order_detail>(d => d.SHIPPING_ORDER_ID == shippingOrderId && d.LINE_ID == lineId, true));
+            var lot = crud.Get<shipping_detail_lot>(d => d.SHIPPING_ORDER_ID == shippingOrderId && d.LINE_ID == lineId, true);
+            if (lot != null)
+            {
+                WmsAutoMapper.Mapper.Map(lot, dto);
+            }
+            var udf = crud.Get<shipping_detail_udf>(d => d.SHIPPING_ORDER_ID == shippingOrderId && d.LINE_ID == lineId, true);
+            if (udf != null)
+            {
+                WmsAutoMapper.Mapper.Map(udf, dto);
+            }
+            return dto;
+        }
+
+        /// <summary>
+        /// 修改出库明细: saves the submitted lines of the order through SaveShippingOrderDetail (a
+        /// stored line of the same LINE_ID is updated, any other is added); with isFullAmountUpdate
+        /// the stored lines are deleted first (DeleteShippingOrderDetail), so the submitted lines
+        /// become the order's lines, as UpdateReceiptDetail does for receipts. A rejected line stops
+        /// the update with its message.
+        /// </summary>
+        private void UpdateShippingOrderDetail(shipping_order orderModel, List<ShippingOrderDetailEditDTO> details, IWmsWorkContext unity, bool isFullAmountUpdate)
+        {
+            if (details == null)
+            {
+                return;
+            }
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            if (isFullAmountUpdate)
+            {
+                var keys = unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order_detail>(d => d.SHIPPING_ORDER_ID == orderModel.SHIPPING_ORDER_ID)
+                    .Select(d => new object[] { d.SHIPPING_ORDER_ID, d.LINE_ID }).ToList();
+                var deleteError = DeleteShippingOrderDetail(keys, unity, unitOfWork);
+                if (!string.IsNullOrEmpty(deleteError))
+                {
+                    throw new BusinessException(deleteError);
+                }
+                unitOfWork.Commit(true);
+            }
+            var rejected = SaveShippingOrderDetail(string.Empty, details.Cast<object>().ToList(), orderModel, unity, unitOfWork)?.OfType<List<object>>().FirstOrDefault();
+            if (rejected != null)
+            {
+                throw new BusinessException(Convert.ToString(rejected[1]));
+            }
+        }
     }
 }

@@ -543,5 +543,24 @@ namespace SCM.WMS7.Service
 
             #endregion 拆分单用初代框架的自定义赋值方式
         }
+
+        /// <summary>
+        /// The id of a new split receipt, numbered as OutboundInfoService.CalcNewOrderId numbers
+        /// split shipping orders: "base-01" when no split exists yet, otherwise the highest stored
+        /// "base-NN" plus 1 (two digits up to 09).
+        /// </summary>
+        private string CreateSpiltOrderId(string orderId)
+        {
+            string ordernum = orderId.Split('-')[0];
+            string partOrder = "-01";
+            receipt max = _repo.GetByQuery<receipt>(x => x.RECEIPT_ID.Contains(ordernum), true)?.OrderByDescending(d => d.RECEIPT_ID)?.FirstOrDefault();
+            if (max != null && max.RECEIPT_ID.Contains("-"))
+            {
+                int num = Convert.ToInt32(max.RECEIPT_ID.Split('-')[1]);
+                ordernum = max.RECEIPT_ID.Split('-')[0];
+                partOrder = num < 9 ? $"-0{num + 1}" : $"-{num + 1}";
+            }
+            return ordernum + partOrder;
+        }
     }
 }

@@ -268,7 +268,7 @@ namespace SCM.WMS7.Service
             orderModel.WAYBILL_NO,
             OrderOptionStep.Cancelled.ToString(),
             _ToLoc
-          }.JsonSerializer(), user, userssid, shippingPackingID: orderModel.SHIPPING_ORDER_ID);
+          }.JsonSerializer(), user, userssid, billId: orderModel.SHIPPING_ORDER_ID);
         }
        );
       }

@@ -483,7 +483,7 @@ namespace SCM.WMS7.Service
                             FUNCTION = OrderOptionStep.Cancelled.ToString(),
                             TOLOC = _ToLoc
                         });
-                            MessageTool.SaveEventLog("WMS", C.R("ReviewService_000036"), json, user: user, ssid: userssid, docNo: orderModel.SHIPPING_ORDER_ID);
+                            MessageTool.SaveEventLog("WMS", C.R("ReviewService_000036"), json, loginUser: user, userssid: userssid, billId: orderModel.SHIPPING_ORDER_ID);
                         });
                     }
                     editDto = orderModel;

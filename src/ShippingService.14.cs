@@ -327,7 +327,7 @@ namespace SCM.WMS7.Service
             {
                 // Line statuses are recomputed after the pick and stockup rows have been changed
                 // in memory. The warehouse config is resolved once and reused for every line.
-                item.ORDER_STATUS_SC = outboundCommonMethod.GetShippingOrderDetailStatus(item.SHIPPING_ORDER_ID, item.LINE_ID, _unity, data: item, defConfig: config);
+                item.ORDER_STATUS_SC = outboundCommonMethod.GetShippingOrderDetailStatus(item.SHIPPING_ORDER_ID, item.LINE_ID, _unity, shippingOrderDetail: item, wh: config);
             }
 
             // The close step must be reset to New before the order status is derived, because

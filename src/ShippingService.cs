@@ -424,7 +424,7 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        OutboundCommonMethod.ShippingOrderOperationNew(shippingorderid, string.Empty, "OutboundInfoService_000032", string.Empty, "BaseInfoService_000065", _unity,unitOfWorkWrap:unitOfWorkWrap);
+                        OutboundCommonMethod.ShippingOrderOperationNew(shippingorderid, string.Empty, "OutboundInfoService_000032", string.Empty, "BaseInfoService_000065", _unity, null, unitOfWorkWrap:unitOfWorkWrap);
                     }
                 }
                 var shippingProcess = _crud.GetByQuery<shipping_process_list>(q => q.ORDER_ID == shippingOrderIds && q.EXECUTE_OPSTEP_SC == CommonStatus.Closed).FirstOrDefault();

@@ -461,7 +461,7 @@ namespace SCM.WMS7.Service.Billing
                     // agree until someone edits the receivable side.
                     receivableDetial.CONTRACT_PRICE = receivableDetial.BILLING_PRICE;
                     receivableDetial.RECEIVABLE_STATUS_SC = CommonStatus.New.ToString();
-                    receivableDetial.ORIGINAL_BILLING_QTY = receivableDetial.BILLING_QTY;
+                    receivableDetial.ORIGINAL_BILLING_QTY = receivableDetial.BILLING_QTY.GetValueOrDefault();
                     receivableDetial.CONTRACT_CHARGE = bcline.CHARGE;
                     receivableDetial.RECEIVABLE_CHARGE = bcline.CHARGE;
                     receivableDetial.IS_SYS = "Y";
@@ -655,7 +655,7 @@ namespace SCM.WMS7.Service.Billing
                                 receivableDetial.LINE_ID = lineId;
                                 receivableDetial.CONTRACT_PRICE = receivableDetial.BILLING_PRICE;
                                 receivableDetial.RECEIVABLE_STATUS_SC = CommonStatus.New.ToString();
-                                receivableDetial.ORIGINAL_BILLING_QTY = receivableDetial.BILLING_QTY;
+                                receivableDetial.ORIGINAL_BILLING_QTY = receivableDetial.BILLING_QTY.GetValueOrDefault();
                                 receivableDetial.CONTRACT_CHARGE = bcline.CHARGE;
                                 receivableDetial.RECEIVABLE_CHARGE = bcline.CHARGE;
                                 receivableDetial.IS_SYS = "Y";

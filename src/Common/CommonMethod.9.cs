@@ -302,10 +302,17 @@ namespace SCM.WMS7.Service.Common
             }
         }
 
-        /// <summary>The same where clause with no default model (every set field counts).</summary>
-        public static string GetDtoToSearchSqlWhere<T, CheckT>(T model, string prefixstr, bool isStrLike = true)
+        /// <summary>
+        /// The same where clause with no default model (every set field counts); isTrue is isStrLike, columns (when
+        /// given) are the only fields searched. The clause is written for MySQL whatever SqlType says.
+        /// </summary>
+        public static string GetDtoToSearchSqlWhere<T, CheckT>(T model, string prefixstr = "", bool isTrue = true, string SqlType = "MYSQL", List<string> notSearchFeilds = null, params string[] columns)
         {
-            return GetDtoToSearchSqlWhere<T, CheckT>(model, default(T), prefixstr, isStrLike);
+            if (columns != null && columns.Length > 0)
+            {
+                notSearchFeilds = (notSearchFeilds ?? new List<string>()).Concat(typeof(CheckT).GetProperties().Select(p => p.Name).Where(n => !columns.Contains(n))).ToList();
+            }
+            return GetDtoToSearchSqlWhere<T, CheckT>(model, default(T), prefixstr, isTrue, notSearchFeilds);
         }
 
         /// <summary>

@@ -86,7 +86,10 @@ namespace SCM.WMS7.Service.Common
 
         public static decimal ConvertString2Decimal(this string str) => CommonMethod.ConvertString2Decimal(str);
 
-        public static decimal ConverDecimal(this string value, decimal decValue) => CommonMethod.ConverDecimal(value, decValue);
+        public static decimal ConverDecimal(this string value, decimal decValue = 0) => CommonMethod.ConverDecimal(value, decValue);
+
+        public static string GetDtoToSearchSqlWhere<T, CheckT>(this T model, string prefixstr = "", bool isTrue = true, string SqlType = "MYSQL", List<string> notSearchFeilds = null, params string[] columns)
+            => CommonMethod.GetDtoToSearchSqlWhere<T, CheckT>(model, prefixstr, isTrue, SqlType, notSearchFeilds, columns);
 
         public static void CheckString(this string str, string desc) => CommonMethod.CheckString(str, desc);
 

@@ -24,7 +24,17 @@ namespace SCM.WMS7.Service.Common
             this.unity = unity;
             this.wh = unity?.GetWh();
             this.__WHSEID = unity?.GetWhGid();
+            // The tenant and user are captured while the request's login context is available.
+            var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            TenentCode = loginUser?.TTID;
+            UserID = loginUser?.UserID;
         }
+
+        /// <summary>The tenant of the user the task was made for.</summary>
+        public string TenentCode { get; }
+
+        /// <summary>The user the task was made for.</summary>
+        public string UserID { get; }
 
         /// <summary>
         /// The work context the task was made from.

@@ -222,6 +222,16 @@ namespace SCM.WMS7.Service.Common
             }
             return models;
         }
+        /// <summary>
+        /// The users with an active license; GetUserLisenseByType(type) then drops those without
+        /// a rule of that type.
+        /// </summary>
+        private List<string> GetAllUserIds(string type)
+        {
+            var _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            return _unitofWork.DataContext.user_lisense.AsNoTracking().Where(f => f.IS_ACTIVE == "Y").Select(f => f.USER_ID).Distinct().ToList();
+        }
+
         private void SetUserId(string userId)
         {
             this.userId = userId;

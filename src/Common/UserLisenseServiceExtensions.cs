@@ -18,5 +18,28 @@ namespace SCM.WMS7.Service.Common
         {
             return stockups.Select(n => n.ToAssignTaskRuleVO(unity)).ToList();
         }
+
+        /// <summary>
+        /// The stock-up line as a row of the v_shipping_stockup_assign_task view: its order, line,
+        /// SKU, location and designation, with the zone of the location and the area of that zone.
+        /// </summary>
+        public static v_shipping_stockup_assign_task ToAssignTaskRuleVO(this shipping_stockup_detail stockup, IWmsWorkContext unity)
+        {
+            var locationData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
+            var zoneId = string.IsNullOrEmpty(stockup.LOC) ? null : locationData.GetLocation(stockup.LOC)?.ZONE_ID;
+            return new v_shipping_stockup_assign_task
+            {
+                SHIPPING_ORDER_ID = stockup.SHIPPING_ORDER_ID,
+                LINE_ID = stockup.LINE_ID,
+                OWNER_ID = stockup.OWNER_ID,
+                SKU_ID = stockup.SKU_ID,
+                WAVE_ID = stockup.WAVE_ID,
+                LOC = stockup.LOC,
+                ZONE_ID = zoneId,
+                AREA_ID = locationData.GetAreaIdByZoneId(zoneId),
+                IS_DESIGNATE = stockup.IS_DESIGNATE,
+                DESIGNATE_BY = stockup.DESIGNATE_BY
+            };
+        }
     }
 }

@@ -1443,7 +1443,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var statusWhere = new List<int> { OrderStatus.Picked, OrderStatus.PartShipped };
 
                         //取出拣货明细
-                        var pickDetails = cacheService.GetPicks(s => orderDetails.Select(d => d.LINE_ID).Distinct().Contains(s.ORDER_LINE_ID) && statusWhere.Contains(s.ORDER_STATUS_SC));
+                        var pickDetails = cacheService.GetPicks(s => orderDetails.Select(d => d.LINE_ID).Distinct().Contains(s.ORDER_LINE_ID ?? 0) && statusWhere.Contains(s.ORDER_STATUS_SC));
 
                         //存在拣货明细时取消拣货和分配并拆分行
                         if (pickDetails.Any())

@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             var order = orders.First(f => f.SHIPPING_ORDER_ID == item.Key);
                             var orderDetail = details.First(f => f.SHIPPING_ORDER_ID == item.Key && f.LINE_ID == ditem.Key);
-                            _pickProc.SetProcessData(order, orderDetail);
+                            _pickProc.SetProcessData(orderDetail, order: order);
                             _pickProc.UpdateWave = false;
                             _pickProc.HasStockup = false;
                             _pickProc.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = false });

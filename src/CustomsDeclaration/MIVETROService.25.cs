@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // from receipt detail. Both sources use the same case and LPN conditions.
                     if (_recevingType == "PALLETIZED_DETAIL")
                     {
-                        receiptIdList = baseInfoService.GetPalletizedDetailGeneral(serCaseIdList, _whModel)
+                        receiptIdList = baseInfoService.GetPalletizedDetailGeneral(serCaseIdList, _whModel, true, null)
                           .Select(x => x.RECEIPT_ID).ToList();
                     }
                     else

@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var wavemodel = wplist.FirstOrDefault(x => x.WAVE_TEMPLATE_ID == waveTemplateid)?.SORTER_RULE;
                 if (!String.IsNullOrEmpty(wavemodel))
                 {
-                    wavemodel = _repo.GetByQuery<sorter_rule>(x => x.SORTER_RULE_ID == wavemodel).FirstOrDefault()?.SORTER_RULE_UDF1;
+                    wavemodel = _repo.GetByQuery<sorter_rule>(x => x.SORTER_RULE_ID == wavemodel).FirstOrDefault()?.SORTER_RULE_UDF1.ToString();
                     var claimstockupwhldlist = new List<string>();
                     var message = string.Empty;
                     // The claim list is passed in empty. A null or empty result ends work for this

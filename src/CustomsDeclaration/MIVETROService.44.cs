@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="dto"></param>
         private void FillDate(ShippingOrderDetailEditDTO dto)
         {
-            CommonMethod.AutoFillModelData(dto, _unity, isForDb: true, isIgnoreAfterDate: true);
+            CommonMethod.AutoFillModelData(dto, _unity);
         }
 
         /// <summary>

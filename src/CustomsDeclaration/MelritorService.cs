@@ -515,7 +515,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             // A missing volume or weight on the receipt line is stored back as 0.
                             // The tracked receipt row is saved with that 0 by the final commit.
-                            receipt.VOLUME = receipt.VOLUME ?? 0;
                             receipt.GROSS_WGT = receipt.GROSS_WGT ?? 0;
 
                             item.VOLUME = receipt.VOLUME;
@@ -537,7 +536,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 // point to one order line, the last matching receipt line decides
                                 // that line's values.
                                 shippingDetailItem.TOTAL_VOLUME = receipt.VOLUME * shippingDetailItem.SHIPPED_QTY;
-                                shippingDetailItem.TOTAL_GROSS_WGT = receipt.GROSS_WGT * shippingDetailItem.SHIPPED_QTY;
+                                shippingDetailItem.TOTAL_GROSS_WGT = (receipt.GROSS_WGT ?? 0) * (shippingDetailItem.SHIPPED_QTY ?? 0);
                             }
 
                         }

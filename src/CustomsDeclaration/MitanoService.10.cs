@@ -162,9 +162,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
 
                 this._repo.BatchInsert<receipt_serial_detail>(receipt_serial_list.ToArray());
-                // LPN and login checks are skipped here because the LPN was already checked at the
-                // start, and the call runs with no logged-in user.
-                _unity.Resolve<ReceiptAppService>().ReceivingAsPossible(rdhList,dicCacheDatas: byLineIdLotInfoDic,ignoreLogin:true,ignoreCheckLpn:true);
+                _unity.Resolve<ReceiptAppService>().ReceivingAsPossible(rdhList, lotInfos: byLineIdLotInfoDic);
 
                 // The "Y" flag is set on every history row of the whole receipt, not only the rows
                 // from this call, and this commit happens only when the flag is given.

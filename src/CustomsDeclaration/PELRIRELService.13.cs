@@ -267,7 +267,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     // The equipment is bound by the pallet's source location rather than looked up
                     // by type as in the receipt methods.
-                    device.BindingEquipment(gr.Key.LOC, null);
+                    device.BindingEquipment(gr.Key.LOC);
 
                     device.RegisterTaskInfo(reqDto.Operation, reqDto.Options);
 

@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     // The same task object serves every group, so the device binding and
                     // registration are set again for each pallet before sending.
-                    so.BindingEquipment(gr.Key.LOC, null);
+                    so.BindingEquipment(gr.Key.LOC);
                     so.RegisterTaskInfo(apiInfo.Operation, apiInfo.Options);//注册任务信息
 
                     so.SendTask<device_interactive_task, List<device_interactive_task_detail>>(apiInfo.Operation, deviceTask, dtos);//生成任务

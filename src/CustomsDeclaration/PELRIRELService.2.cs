@@ -7,6 +7,7 @@ using Quantum.Framework.Core.CommonModels;
 using Quantum.Framework.Core.Guard;
 using Quantum.Framework.WebApp;
 using Quantum.FrameWorkCore;
+using Quantum.FrameWorkCore.JsonEx;
 using Quantum.FrameWorkCore.BaseClass.DTO;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.CommonModels;

@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //发任务至wcs
             msg_lpn.ForEach(d =>
             {
-                MessageTool.SaveEventLog(typeof(Tools.MessageTool), "WMS", C.R("川仪半托-WCS入库任务"), Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(d),
+                MessageTool.SaveEventLog("WMS", C.R("川仪半托-WCS入库任务"), Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(d),
         LoginUser, Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), LoginUser.TTID, string.Empty, string.Empty, string.Format("{0}|{1}", d.RECEIPT_ID, d.LPN_ID));
             });
             // An empty string means every line was received; otherwise each problem line is

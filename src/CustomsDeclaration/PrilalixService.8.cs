@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     };
                     // All available stock at the location is moved, not just the requested
                     // quantity. The remainder of the request is then taken from pending tasks.
-                    var result = service.GenerateByInvs(Temp, invs, new InvKey { LOC = toLoc }, udfsSttings: udf, quantity: invQty);
+                    var result = service.GenerateByInvs(Temp, invs, new InvKey { LOC = toLoc }, udf: udf, moveQty: invQty);
                     var invResult = service.CreateAndOneClickConfirm(result.Item1, result.Item2);
                     syncResult.Add(new SyncResult { IS_OK = "Y", DATA_ID = invResult, OTHER_INFO = "移动" });
                     // For example, a request of 10 with 4 available at the location leaves 6 to
@@ -144,16 +144,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             if (det.TO_LOC != toLoc)
                             {
                                 //扣减原库记录
-                                recod.ExecuteSpInventory(_unitofWork, det, "putaway_task_detail", IsExecute: "N",
-                                       invOperType:SCM.WMS7.DTO.Enum.InvOperationType.PutawayTask, trxqtyval: -1 * CommonMethod.GetDecValue(det.PUTAWAY_QTY),
-                                       IsExec: true, unitofWorkWrap: unitOfWorkWrap);
+                                recod.ExecuteSpInventory(_unitofWork, det, "putaway_task_detail", "N",
+                                       SCM.WMS7.DTO.Enum.InvOperationType.PutawayTask, -1 * CommonMethod.GetDecValue(det.PUTAWAY_QTY),
+                                       newUnitofWork: unitOfWorkWrap);
                                 // TO_LOC is changed only after the deduction, so the negative
                                 // entry is booked at the task's old location and the positive
                                 // entry at the target.
                                 det.TO_LOC = toLoc;
-                                recod.ExecuteSpInventory(_unitofWork, det, "putaway_task_detail", IsExecute: "Y",
-                                       invOperType: SCM.WMS7.DTO.Enum.InvOperationType.PutawayTask, trxqtyval: CommonMethod.GetDecValue(det.PUTAWAY_QTY),
-                                       IsExec: true, unitofWorkWrap: unitOfWorkWrap);
+                                recod.ExecuteSpInventory(_unitofWork, det, "putaway_task_detail", "Y",
+                                       SCM.WMS7.DTO.Enum.InvOperationType.PutawayTask, CommonMethod.GetDecValue(det.PUTAWAY_QTY),
+                                       newUnitofWork: unitOfWorkWrap);
                             }
                         }
                     }

@@ -80,6 +80,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private QueryModel _queryModel;
         private List<sku_rule> _skuRules;
         private sku_rule _skuRule;
+        /// <summary>The loaded rule of the current SKU (_skuId) among _skuRules.</summary>
+        private sku_rule SkuRule => _skuRules?.FirstOrDefault(n => n.SKU_ID == _skuId);
         private List<vinventory> _vinventoies;
         private List<shipping_stockup_detail> _stockupDetails;
         private Dictionary<shipping_stockup_detail, decimal> _stockupDetailProcess;

@@ -1000,7 +1000,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 detail.PAYABLE_STATUS_SC = CommonStatus.New.ToString();
                 // The original billing quantity keeps the amount mapped at insert, so later edits
                 // to BILLING_QTY can be compared against it.
-                detail.ORIGINAL_BILLING_QTY = detail.BILLING_QTY;
+                detail.ORIGINAL_BILLING_QTY = detail.BILLING_QTY ?? 0;
                 detail.IS_SYS = "Y";
                 AutoFillModelData(detail);
                 UnitOfWorkWrap.Insert(detail);

@@ -229,7 +229,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         data.RECEIPT_STATUS_SC = details
                                    .Where(x => x.RECEIPT_ID == data.RECEIPT_ID && x.LINE_ID == data.LINE_ID)
-                                   .FirstOrDefault()?.RECEIPT_STATUS_SC;
+                                   .FirstOrDefault()?.RECEIPT_STATUS_SC.ToString();
                     });
                 }
                 // Receipt id, line id, units and pack come from the first line; the expected and

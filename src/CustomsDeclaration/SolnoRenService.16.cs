@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 ScopedTask TK = new ScopedTask(() =>
                 {
                     task.SetTaskContext();
-                    _incommonmethod.SyncUpdateOMSStatus(unity, receiptmodel, receiptdetaillist);
+                    _incommonmethod.SyncUpdateOMSStatus(unity, receiptmodel, receiptdetaillist, null, true);
                 });
                 TK.Start();
             }

@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             Dictionary<string, string> orderTypeDictionary = CommonMethod.GetSysCodeDictonary("ShippingOrderType", unity);
             var userConvert = ConvertValueRegister.ResolveConvertValue<IConvertUserId>();
             CommonMethod.SetConvertWhModel(CommonMethod.GetWh(unity));
-            var allDic = (userConvert as IConvertValue).GetConvertDictionary();
+            var allDic = (userConvert as IConvertValue).GetConvertDictionary(null);
             int pageSize = search.PageInfo.PageSize;
             // The offset is computed before pageSize is defaulted, so a zero page size gives
             // offset 0 and then 10 rows. Example: page 3 of size 20 gives offset 40.

@@ -20,6 +20,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using RepositoryCondition = SCM.WMS7.Service.Common.Repository.RepositoryCondition;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

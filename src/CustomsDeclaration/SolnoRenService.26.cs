@@ -1,5 +1,6 @@
     using FunctionStatusProxyService;
 using SCM.WMS7.Service;
+using RepositoryCondition = SCM.WMS7.Service.Common.Repository.RepositoryCondition;
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     using Dapper;
@@ -205,7 +206,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 try
                 {
                     var invMoveDto = new InvMoveDTO() { ownerid = ownerId, moveTypeSc = "Normal", moveReasonSc = "AddMove" };
-                    var generateByInvsResult = invMoveService.GenerateByInvs(invMoveDto, invs, new InvKey() { LOC = invLoc });
+                    var generateByInvsResult = invMoveService.GenerateByInvs(invMoveDto, invs, new InvKey() { LOC = invLoc }, null);
                     //添加移动出库库存
                     invMoveService.SetInvMoveInvs(invs);
                     invMoveService.CreateAndOneClickAllocate(generateByInvsResult.Item1, generateByInvsResult.Item2);

@@ -95,7 +95,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         throw new BusinessException("目标货位无空货位");  
                     }  
                     //生成移动单、移动单明细  
-                    var moves = invMoveService.GenerateByInvs(invMove, invs, new InvKey() { LOC = emptyLoc });  
+                    var moves = invMoveService.GenerateByInvs(invMove, invs, new InvKey() { LOC = emptyLoc }, null);  
                     // The target location is locked with NoWait so a concurrent status change
                     // fails this group rather than blocking; the lock is released when the using
                     // block ends.

@@ -350,7 +350,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             UpdatePackingInfo(shippingContainerService, containerFlag, containerWgt);
 
                             // 复核
-                            shippingContainerService.AllPcReview();
+                            shippingContainerService.AllPcReview("N");
 
                             scontainerIdList.Add(scontainerId);
                             // The reviewed container models are kept so that all boxes can be

@@ -149,7 +149,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     foreach (var item in list)
                     {
                         var lineID = item.Key;
-                        stockupProcessor.SetProcessData(shippingOrderId, lineID);
+                        stockupProcessor.SetProcessData(shippingOrderId, lineID.Value);
                         shippingPickDetailQueryDTOs.AddRange(stockupProcessor.GeneratePickDetail(item.ToList()));
                     }
                     // Allocation, pick, packing and serial scan share one transaction, so a
@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     LPN_ID = CommonMethod.GetRealString(lpnId),
                     TO_LPN_ID = CommonMethod.GetRealString(toLpnId)
                 };
-                surplusQty -= dto.PICKED_QTY;
+                surplusQty -= dto.PICKED_QTY ?? 0;
                 stockups.Add(dto);
                 // Stops once the quantity is fully allocated, so later lines get no zero-quantity
                 // records.

@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // The area pool replaces the stock list, so only rows returned by the area and
             // production-date limit take part in the later steps.
-            invDatas = areallocateInvPoolData.AreaData.SelectMany(s => s.Value).ToList();
+            invDatas = areallocateInvPoolData.AreaData.SelectMany(s => s.Value.ProductDataInvs.Values.SelectMany(v => v)).ToList();
 
             #endregion
 

@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     List<shipping_detail_history> hisDetails = new List<shipping_detail_history>();
                     foreach (var ditem in item)
                     {
-                        pickProcessor.SetProcessData(ditem.SHIPPING_ORDER_ID, ditem.LINE_ID, null);
+                        pickProcessor.SetProcessData(ditem.SHIPPING_ORDER_ID, ditem.LINE_ID);
                         pickProcessor.SetOptions(opt);
                         pickProcessor.Exceute();
                         pickDetails.AddRange(pickProcessor.PickDetails);

@@ -198,7 +198,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                     // The condition list is turned into a string predicate over SerialRatioEditDto
                     // properties and applied to the mapped lines in memory, not in the database.
-                    var whereResult = editDto.Where(QtRuleSet.BuildSqlWhereByRule(listCondition, null, typeof(SerialRatioEditDto)).ToString()).FirstOrDefault();
+                    var whereResult = editDto.Where(QtRuleSet.BuildSqlWhereByRule(listCondition).ToString()).FirstOrDefault();
                     return whereResult;
                 }
             }

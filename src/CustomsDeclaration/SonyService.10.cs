@@ -30,7 +30,7 @@ using SCM.WMS7.Service.Common.Processor.OrderProcessor;
 using Microsoft.EntityFrameworkCore.Internal;
 using SCM.WMS7.Service.Common.Processor.Serial;
 using SCM.WMS7.Service.IService;
-using ShippingProcessor = SCM.WMS7.Service.Common.Processor.ShippingProcessor;
+using ShippingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

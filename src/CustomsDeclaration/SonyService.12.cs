@@ -19,7 +19,7 @@ using Quantum.FrameWorkCore.Constants;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Enum;
 using Wmssd = SCM.WMS7.DTO;
-using static SCM.WMS7.Service.Common.Processor.DetailProcessor.ShippingProcessor.JsonToModel;
+
 using System.Transactions;
 using System.Data;
 using Quantum.FrameWorkCore.Conditions;

@@ -397,8 +397,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             false, new List<SyncResult>
                             {
                                 new SyncResult {DATA_ID = _orderId, IS_OK = "Y"}
-                            }, loginUser: UserContext.GetLoginUser(), sessionId: UserContext.GetUserSessionID(),
-                            shippingOrderOptions: new ShippingOrderOptions
+                            }, loginUser: UserContext.GetLoginUser(), userssid: UserContext.GetUserSessionID(),
+                            options: new ShippingOrderOptions
                             {
                                 OrderStatus = _order.ORDER_STATUS_SC
                             });

@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
             //更新订单当前进度
-            process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(order.SHIPPING_ORDER_ID, process.ORDER_OPERATION_FLOW, processList, OrderOptionStep.OT);
+            process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(order.SHIPPING_ORDER_ID, process.ORDER_OPERATION_FLOW, processList, "OT");
             _repo.Update(process);
             // This commits the whole reopen as one unit: pick deletes, detail and order resets,
             // and the process row.

@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     throw new BusinessException(errormsg);
                 }
                 //保存调拨信息
-                var achList = _invInfoService.SaveInvTransferInfoDetail("", editInvList, _unity, null, allocation, _unitofWork, "Y", recomputeFlag: true);
+                var achList = _invInfoService.SaveInvTransferInfoDetail("", editInvList, _unity, null, allocation, _unitofWork, "Y");
                 if (achList.Any())
                 {
                     // Any line that is not "Y" fails the whole order; the messages of all lines

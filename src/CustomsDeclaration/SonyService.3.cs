@@ -192,7 +192,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Each row's kit count is its component quantity divided by BOM_QTY, rounded down. For
             // example, 7 picked and 3 shipped with BOM_QTY 2 gives 5 kits ordered, 3 picked and 1
             // shipped. Only rows with a positive BOM_QTY take part.
-            var result = list.Where(w => w.BOM_QTY > 0).Select(s => new { ORDER_SUIT_QTY = Math.Floor((s.PICKED_QTY + s.SHIPPED_QTY) / s.BOM_QTY), PICKED_SUIT_QTY = Math.Floor(s.PICKED_QTY / s.BOM_QTY), SHIPPED_SUIT_QTY = Math.Floor(s.SHIPPED_QTY / s.BOM_QTY), s.ORDER_STATUS_SC, s.ORDER_STATUS_SC_DESCR });
+            var result = list.Where(w => w.BOM_QTY > 0).Select(s => new { ORDER_SUIT_QTY = Math.Floor((decimal)((s.PICKED_QTY + s.SHIPPED_QTY) / s.BOM_QTY)), PICKED_SUIT_QTY = Math.Floor((decimal)(s.PICKED_QTY / s.BOM_QTY)), SHIPPED_SUIT_QTY = Math.Floor((decimal)(s.SHIPPED_QTY / s.BOM_QTY)), s.ORDER_STATUS_SC, s.ORDER_STATUS_SC_DESCR });
             return new SonyShippingBomDataQuery()
             {
                 SHIPPING_ORDER_ID = first.SHIPPING_ORDER_ID,
@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 SKU_ID = first.LOT_ATTR01,
                 LOT_ATTR01 = first.LOT_ATTR01,
 
-                ORDER_QTY = Math.Floor(first.ORDER_QTY / first.BOM_QTY),
+                ORDER_QTY = Math.Floor((decimal)(first.ORDER_QTY / first.BOM_QTY)),
                 PICKED_QTY = result.Min(m => m.ORDER_SUIT_QTY) - result.Min(m => m.SHIPPED_SUIT_QTY),
                 SHIPPED_QTY = result.Min(m => m.SHIPPED_SUIT_QTY),
 

@@ -198,8 +198,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _toLoc = _invtransferModel.TR_UDF9;
                     _invTransferDetail = _repo.GetQueryableByQuery<inv_transfer_detail>(n => n.TRANSFER_ID == _transactionId, false).ToList();
                     _transferPickDetails = _repo.GetByQuery<inv_transfer_pick_detail>(n => n.TRANSFER_ID == _transactionId, false);
-                    _pickQuery = new List<InvTransferPickDetailQueryDTO>();
-                    _transferPickDetails.MapperList(_pickQuery);
+                    _pickQuery = WmsAutoMapper.Mapper.Map<List<inv_transfer_pick_detail>, List<InvTransferPickDetailQueryDTO>>(_transferPickDetails);
 
                     if (_createInvMoveOperation.IsCreateMoveOrder)
                     {
@@ -285,7 +284,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SetInv();
             // Inventory is passed in ascending INV_QTY order, so rows with the smallest quantity
             // come first.
-            var invDtos = _invList.MapperList<vinventory_std, InvQueryDTO>().OrderBy(q => q.INV_QTY).ToList();
+            var invDtos = WmsAutoMapper.Mapper.Map<List<vinventory_std>, List<InvQueryDTO>>(_invList).OrderBy(q => q.INV_QTY).ToList();
             var roleInvConfig = _invInfoService.MoveForRF(invDtos, _whModel.WH_GID, _invMovePickDetailParam.MOVE_QTY, _invMovePickDetailParam.TO_LOC, _invMovePickDetailParam.TO_CASE_ID, _invMovePickDetailParam.TO_LPN_ID, _whModel);
             if (roleInvConfig.IS_OK == "N")
                 throw new BusinessException(roleInvConfig.ERROR_MSG);
@@ -303,7 +302,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     LogEx.LogInfo(C.R("WebApiService_000143:") + e.Message);
                 }
             }
-            return roleInvConfig.DATA_ID;
+            return roleInvConfig.DATA_ID?.ToString();
         }
 
         /// <summary>

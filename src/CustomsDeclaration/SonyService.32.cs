@@ -122,7 +122,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             foreach (var orderProcessData in orderLineIdDict)
                             {
-                                shippingProcessor.SetProcessData(shippingOrderId, orderProcessData.Value);
+                                shippingProcessor.SetProcessData(shippingOrderId, orderProcessData.Key.Value);
                                 shippingProcessor.Exceute(orderProcessData.Value);
                             }
                             // The box type is written to SO_UDF33 only if a shipping_udf row

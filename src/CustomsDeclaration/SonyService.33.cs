@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             using (var quantumLockManager = global::SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("补货建议生成移动单", replenishmentAdviceId,
                 condition: global::SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait,
                 skuId: string.IsNullOrEmpty(this._skuLot.LOT_ATTR01) ? this._invMovePickDetailParam.SKU_ID : this._skuLot.LOT_ATTR01,
-                uniqueValue3:this._invMovePickDetailParam.LOC +"-"+ this._skuLot.SKU_PROPERTY))
+                otherInfoStr:this._invMovePickDetailParam.LOC +"-"+ this._skuLot.SKU_PROPERTY))
             {
                 quantumLockManager.SetWhId(this._whModel.WH_GID);
                 quantumLockManager.Lock();

@@ -405,7 +405,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var login = SCM.WMS7.Service.Common.Utility.GetLoginUser();
                 var sessionId = SCM.WMS7.Service.Common.Utility.GetUserSessionID();
                 string whId = CommonMethod.GetWhGid(_unity);
-                MessageTool.SaveEventLog("WMS", typeName, messageDto.JsonSerializer(), login, sessionId, whId: whId);
+                MessageTool.SaveEventLog("WMS", typeName, messageDto.JsonSerializer(), login, sessionId, whGid: whId);
             }
             catch (Exception ex)
             {

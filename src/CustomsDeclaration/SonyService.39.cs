@@ -167,7 +167,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // The log entry runs on the same unit of work as the deletes, so it commits or rolls
             // back with them.
-            inboundCommon.ReceiptOperation(receiptId, "VAS_000002".R(), "ReviewService_000002".R(), "OutboundInfoService_000065".R(), unity, unitofWork: unitofWork);
+            inboundCommon.ReceiptOperation(receiptId, "VAS_000002".R(), "ReviewService_000002".R(), "OutboundInfoService_000065".R(), unity, unitofWork);
 
         }
         /// <summary>

@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // not undone if it fails.
             if (!string.IsNullOrEmpty(_wave?.WAVE_ID))
             {
-                _outboundCommonMethod.UpdateWaveStatus(waveId: _wave?.WAVE_ID, whModel: _whModel, unitofWork: _unity);
+                _outboundCommonMethod.UpdateWaveStatus(null, waveid: _wave?.WAVE_ID, wh: _whModel, unity: _unity);
             }
         }
 

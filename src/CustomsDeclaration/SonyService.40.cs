@@ -462,7 +462,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // including orders that were not in New status.
                     this._outboundCommonMethod.ShippingOrderOperationNew(order.SHIPPING_ORDER_ID,
                                 string.Empty,
-                                OutboundOperationType.Outbound_000112,
+                                OutboundOperationType.Outbound_000112.ToString(),
                                 "{1}{2}",
                                 $"{ResouseKeyConstant.BaseInfoService_000066},{OutboundOperationType.Outbound_000112}",
                                 _unity, this._unitofWork, null, null,

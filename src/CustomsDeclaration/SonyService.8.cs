@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     moveDetail.MOVE_STATUS_SC = InvMoveStatus.New;
                     // The transfer line id is kept as text with no decimals so the move row can be
                     // traced back to it.
-                    moveDetail.MOVED_UDF1 = line.Key.ToString("F0");
+                    moveDetail.MOVED_UDF1 = line.Key?.ToString("F0");
                     moveDetail.SKU_PROPERTY = transferLine.TO_SKU_PROPERTY;
                     moveDetail.LOC = transferLine.FROM_LOC;
                     moveDetail.LPN_ID = transferLine.FROM_LPN_ID;

@@ -1322,7 +1322,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
 
                         #region 保存出库单业务数据
-                        var errData = _outboundInfoService.SaveShippingOrder("", new List<object>() { sitem}, _unity, isNotConsoleMsg: false, isSync: true);
+                        var errData = _outboundInfoService.SaveShippingOrder("", new List<object>() { sitem}, _unity);
                         LogEx.LogInfo("_outboundInfoService.SaveShippingOrder结果:" + JsonEx.JsonConvert.JsonSerializer(sitem, false));
                         if (errData.Any())
                         {
@@ -1401,9 +1401,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             if(temOrderData != null)
                             {
                                 var temOrderDetailist = allShippingOrderDetailData.Where(n => n.SHIPPING_ORDER_ID == orderId).ToList();
-                                // isCommit is false so that the cancellation and the 'C' flag are
-                                // committed together below.
-                                _outboundInfoService.CancelShippingOrderDetail(_unity, temOrderData, temOrderDetailist, isCommit: false, isDeleteTemp: true);
+                                _outboundInfoService.CancelShippingOrderDetail(_unity, temOrderData, temOrderDetailist);
                             }
 
                             #region 更新标志

@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // as 12 open and 12 picked. It is computed before StockupPickBySku changes any row.
             var canCompletePick = _repo.GetQueryableByQuery<shipping_stockup_detail>(n => n.TO_LPN_ID == pickInfo.TO_LPN_ID
                          && stockupStatus.Contains(n.STOCKUP_STATUS_SC)).Sum(n => n.STOCKUP_QTY - n.PICKED_QTY) == pickedQty;
-            StockupPickBySku(stockups, pickedQty, containerId: pickInfo.TO_LPN_ID, canCompletePick: canCompletePick);
+            StockupPickBySku(stockups, pickedQty, null, shippingContainerId: pickInfo.TO_LPN_ID, isContainerPickCompleted: canCompletePick);
             return canCompletePick;
         }
         private List<shipping_stockup_detail> SortByPKLoc(List<shipping_stockup_detail> stockups)

@@ -138,7 +138,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             foreach (var item in dcodDetails)
             {
-                decimal qty = item.Qty;
+                decimal qty = item.Qty ?? 0;
                 // The quantity fills open lines of the SKU in SEED_NO order. With Qty 10 and lines
                 // with 4 and 8 still open, it takes 4 from the first and 6 from the second.
                 // Anything beyond the total open quantity is dropped without error.

@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 receipt.TOTAL_REJECTED_QTY = decimal.Zero;
                 receipt.TOTAL_VOLUME = decimal.Zero;
                 receipt.PT_STATUS_SC = CommonStatus.New.ToString();
-                receipt.IS_APPOINTMENT = BooleanValue.N.ToString();
+                receipt.IS_APPOINTMENT = "N";
                 receiptList.Add(receipt);
             }
             return receiptList;

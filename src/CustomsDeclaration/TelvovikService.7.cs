@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var cache = _unity.Resolve<CacheOwnerInfo>();
                 cache.RegisterSku(ownerId, skuId);
 
-                List<decimal> orderLineIds = stockups.Select(n => n.ORDER_LINE_ID).Distinct().ToList();
+                List<decimal> orderLineIds = stockups.Select(n => n.ORDER_LINE_ID.Value).Distinct().ToList();
                 var relateData = _unity.Resolve<CacheShippingOrderRelatedData>();
                 // Only the order lines named in stockups are loaded into the related-data cache,
                 // and later queries read from that set.
@@ -69,7 +69,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (qty != 0) throw new BusinessException("此接口不支持非0参数");
 
                 var details = relateData.GetDetails(orderLineIds);
-                var stockupDetails = relateData.GetStockupDetails(n => orderLineIds.Contains(n.ORDER_LINE_ID.Value));
+                var stockupDetails = relateData.GetStockupDetails().Where(n => orderLineIds.Contains(n.ORDER_LINE_ID.Value)).ToList();
                 // Undo is refused when any stock-up row of these lines has been picked, or when no
                 // stock-up row exists.
                 if (!stockupDetails.Any() || stockupDetails.Any(n => n.PICKED_QTY > 0))

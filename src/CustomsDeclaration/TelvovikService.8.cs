@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     h => param.orderLineIds.Contains(h.LINE_ID));
 
                 //查询备货明细
-                List<shipping_stockup_detail> vStockupDetail = param.relateData.GetStockupDetails(n => param.lineIds.Contains(n.LINE_ID));
+                List<shipping_stockup_detail> vStockupDetail = param.relateData.GetStockupDetails().Where(n => param.lineIds.Contains(n.LINE_ID)).ToList();
 
                 sku skuInfo = cached.GetSku(param.ownerId, param.skuId, false);
                 var locs = stockups.Select(n => n.LOC).Distinct().ToList();
@@ -132,8 +132,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     foreach (var spalletStockupDetail in stockups.GroupBy(n => n.ORDER_LINE_ID))
                     {
                         var lineId_1 = spalletStockupDetail.Key;
-                        var orderDetail = param.relateData.GetDetail(lineId_1);
-                        var stockupDetailMount = param.relateData.GetStockupDetails(n => n.ORDER_LINE_ID == lineId_1);
+                        var orderDetail = param.relateData.GetDetail(lineId_1.Value);
+                        var stockupDetailMount = param.relateData.GetStockupDetails().Where(n => n.ORDER_LINE_ID == lineId_1).ToList();
                         if (orderDetail.ORDER_QTY != qty)
                         {
                             // Shrinking is only defined for a single stockup line per order line;
@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             }
                             else
                             {
-                                qtyLeft = qtyLeft - item.PICKED_QTY;
+                                qtyLeft = qtyLeft - item.PICKED_QTY.GetValueOrDefault();
                             }
                         }
                         else

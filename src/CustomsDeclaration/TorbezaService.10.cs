@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             AppServiceCommon.Commit(() =>
             {
-                allocationProc.Process();
+                allocationProc.Exceute(orderDetailData.SHIPPING_ORDER_ID);
             },_unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.AllocationAppService>());
         }
 

@@ -102,7 +102,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         // A detached copy is made so that changing PICKED_QTY on it leaves the
                         // tracked entity in dbData untouched.
-                        var newModel = CommonMethod.MapData(item, new shipping_pick_detail(), data: default, includeExp: "", isResetCreateInof: false, isResetModifyInfo: false, isResetDomain: true, isResetStatus: false);
+                        var newModel = CommonMethod.MapData(item, new shipping_pick_detail());
 
                         // Rows are taken in ascending quantity order until the remainder reaches
                         // zero. Each row either uses its whole PICKED_QTY or, as the last row,
@@ -160,16 +160,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     // The full dbData set is passed in, not just this device's
                                     // rows, so the processor sees every pick detail of the order
                                     // when it validates and completes it.
-                                    processor.SetProcessData(
-                                        shippingOrderId: detailGroup.Key.SHIPPING_ORDER_ID,
-                                        orderLineId: detailGroup.Key.ORDER_LINE_ID.Value,
-                                        pickDetails: dbData,
-                                        useUserInputData: true,
-                                        includeChildDetail: false,
-                                        includeStock: false,
-                                        validateRequest: true,
-                                        isOrderCmpleted: true,
-                                        isCheckInventoryQty: false);
+                                    processor.SetProcessData(detailGroup.Key.SHIPPING_ORDER_ID, detailGroup.Key.ORDER_LINE_ID.Value);
                                     processor.SetAllPickDetails(dbData);
                                     // deliverOrder adds up this device's picked quantity across
                                     // all lines of the order. It is then passed to UpdateOrderInfo
@@ -338,7 +329,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                         catch (Exception err)
                         {
-                            throw new BusinessException($"附件上传失败,原因:{err.Message}", err);
+                            throw new BusinessException($"附件上传失败,原因:{err.Message}");
                         }
                     }
 

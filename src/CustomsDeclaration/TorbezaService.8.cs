@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     if (pd.PICK_UDF2.ToDecimalOrNull().HasValue)
                     {
-                        pd.AREA_ID = pd.PICK_UDF2.ToDecimalOrNull().Value;
+                        pd.AREA_ID = pd.PICK_UDF2.ToDecimalOrNull().Value.ToString();
                     }
                 }
             });

@@ -365,6 +365,54 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// 获取仓库信息
         /// </summary>
         /// <returns></returns>
+        /// <summary>
+        /// Runs the stock statements (invsqls) on the scope's connection into listinv.
+        /// </summary>
+        public static void SQLWMSINV(this IWmsWorkContext unity)
+        {
+            var rows = QueryAll<vinv_lot_loc_lpn_case>(unity, invsqls);
+            lock (listinv) { listinv.AddRange(rows); }
+        }
+
+        /// <summary>
+        /// Runs the shipping statements (shippedqls) into listship.
+        /// </summary>
+        public static void SQLWMSSHIP(this IWmsWorkContext unity)
+        {
+            var rows = QueryAll<v_shipping_detail_list>(unity, shippedqls);
+            lock (listship) { listship.AddRange(rows); }
+        }
+
+        /// <summary>
+        /// Runs the location counts (locsqls) into listloc.
+        /// </summary>
+        public static void SQLWMLOC(this IWmsWorkContext unity)
+        {
+            var rows = QueryAll<int>(unity, locsqls);
+            lock (listloc) { listloc.AddRange(rows); }
+        }
+
+        /// <summary>
+        /// Runs the pallet counts (lpnsqls) into listlpn.
+        /// </summary>
+        public static void SQLWMLPN(this IWmsWorkContext unity)
+        {
+            var rows = QueryAll<int>(unity, lpnsqls);
+            lock (listlpn) { listlpn.AddRange(rows); }
+        }
+
+        private static List<T> QueryAll<T>(IWmsWorkContext unity, List<string> sqls)
+        {
+            var connection = Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.GetDbConnection(
+                unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>().DataContext.Database);
+            var rows = new List<T>();
+            foreach (var sql in sqls.ToList())
+            {
+                rows.AddRange(connection.Query<T>(sql));
+            }
+            return rows;
+        }
+
         public static List<DTO_WMS_WAREHOUSE_INFO> GetListWmsWareHouses()
         {
             return UserContext.GetLoginUser().GetListWmsWareHouses();

@@ -95,6 +95,30 @@ namespace SCM.WMS7.Service.Filter
         }
 
         /// <summary>
+        /// The request must run in a warehouse.
+        /// </summary>
+        private void CheckWarehouseExist()
+        {
+            if (string.IsNullOrEmpty(unity.GetWhGid()))
+            {
+                throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("WMSBaseApiController_000135"));
+            }
+        }
+
+        /// <summary>
+        /// The limit processor of the DTO type ({DTOType}OperationLimitProcessor); null when there
+        /// is none.
+        /// </summary>
+        private IOperationLimitProcessor GetOperationLimitProcessor(OpertaionLimitInfo opertaionLimitInfo)
+        {
+            if (string.IsNullOrEmpty(opertaionLimitInfo.DTOType))
+            {
+                return null;
+            }
+            return unity.Resolve<OperationRuleProcessorFactory>().CreateInstance(opertaionLimitInfo.DTOType);
+        }
+
+        /// <summary>
         /// 初始话依赖注入
         /// </summary>
         private void InitUnity()

@@ -109,6 +109,25 @@ namespace SCM.WMS7.Service.Filter
 
 
         /// <summary>
+        /// The request must run in a warehouse.
+        /// </summary>
+        private void CheckWarehouseExist(IWmsWorkContext unity)
+        {
+            if (string.IsNullOrEmpty(unity.GetWhGid()))
+            {
+                throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("WMSBaseApiController_000135"));
+            }
+        }
+
+        /// <summary>
+        /// The tip provider of the attribute's module; null when the module has none.
+        /// </summary>
+        private ITip GetTipProcessor(IWmsWorkContext unity)
+        {
+            return unity.Resolve<ITipMouduleFactory>().CreateTipProvide(module);
+        }
+
+        /// <summary>
         /// 生成新的提示结果
         /// </summary>
         /// <param name="context"></param>

@@ -93,6 +93,8 @@ namespace SCM.WMS7.Service.Inv
         /// 已捞批次数据--盘点请求的货位库存捞取批次库存
         /// </summary>
         List<SaveInvCountDetailEditDTO> nowInvCountDatas;
+        /// <summary>The count line UDF fields (IC_DUDF*) taken over from the page data.</summary>
+        private static readonly List<string> udfFields = typeof(SaveInvCountDetailEditDTO).GetProperties().Select(p => p.Name).Where(n => n.StartsWith("IC_DUDF")).ToList();
 
         /// <summary>
         /// 缓存--货主信息
@@ -205,7 +207,7 @@ namespace SCM.WMS7.Service.Inv
         /// </summary>
         /// <param name="invcountId"></param>
         /// <param name="countType"></param>
-        public void SetParam(string invcountId, string countType)
+        public void SetParam(string invcountId, string countType = null)
         {
             // Resetting clears the page lines and the status map, so the map is rebuilt for the
             // new count type.

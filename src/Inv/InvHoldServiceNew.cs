@@ -129,7 +129,7 @@ namespace SCM.WMS7.Service.Inv
             _invHold.UNHOLD_DATE = DateTime.Now;
             _invHold.CheckQty();
             //冻结交易记录
-            UnitOfWorkWrap.Insert(_invTransRecord.BuildInvHoldTrans(Unity, UnitOfWork, _invHold));
+            UnitOfWorkWrap.Insert(_invTransRecord.BuildInvHoldTrans(Unity, UnitOfWork, _invHold, isHold: false));
             //解冻执行调用sp
             var invHoldDto = WmsAutoMapper.Mapper.Map<inv_hold, InvHoldEditDTO>(_invHold);
             // The stock procedure gets the cumulative released quantity, not only this call's
@@ -137,6 +137,20 @@ namespace SCM.WMS7.Service.Inv
             // transaction.
             _invTransRecord.ExecuteSpInventory(UnitOfWork, invHoldDto, "InvHoldEditDTO", "N", InvOperationType.Hold, CommonMethod.GetDecReduce(new decimal?[] { 0M, _invHold.UNHOLD_QTY }), updateSql:UnitOfWorkWrap.ExecuteSql);
             SendUnHoldMessage(invHoldDto, false);
+        }
+
+        /// <summary>
+        /// Records the "inventory unhold" event of the release in the background, as
+        /// InvInfoService.SendUnHoldMessage does; isSync is SaveEventLog's isSync.
+        /// </summary>
+        private void SendUnHoldMessage(InvHoldEditDTO invHoldEditDTO, bool isSync)
+        {
+            DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
+            var userssid = UserContext.GetUserSessionID();
+            ScopedTask.Run(taskUnity =>
+            {
+                SCM.WMS7.Service.Tools.MessageTool.SaveEventLog(nameof(WmsWorkContext.WMS), C.R("库存解冻"), Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(invHoldEditDTO), user, userssid, null, null, null, null, CommonMethod.GetWh(taskUnity), isSync);
+            });
         }
 
         /// <summary>

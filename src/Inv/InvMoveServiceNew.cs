@@ -1635,7 +1635,7 @@ namespace SCM.WMS7.Service.Inv
         /// <param name="invmove"></param>
         /// <param name="invs"></param>
         /// <returns></returns>
-        public Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>> GenerateByInvs(InvMoveDTO invmove, List<vinventory> invs, InvKey toInvInfo, UDFSettingDTO udf, decimal? moveQty = null)
+        public Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>> GenerateByInvs(InvMoveDTO invmove, List<vinventory> invs, InvKey toInvInfo, UDFSettingDTO udf = null, decimal? moveQty = null)
         {
             var details = this.GenerateDetailByInvs(invmove, invs, toInvInfo, moveQty);
             return this.Generate(invmove, details, udf);
@@ -2454,6 +2454,18 @@ namespace SCM.WMS7.Service.Inv
         {
             // Needs order to be set, since the custom fields are saved against it.
             unity.Resolve<UdfMethod>().SaveUdfData<inv_move, InvMoveEditDTO>(order, dto, unitofWork.DataContext);
+        }
+
+        /// <summary>
+        /// The move order and lines built from the header and line information, as GenerateByLpn
+        /// builds them.
+        /// </summary>
+        public Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>> Generate(InvMoveDTO invmove, List<InvMoveDetailDTO> details, UDFSettingDTO udf = null)
+        {
+            var processor = unity.Resolve<InvMoveProcessor>();
+            processor.SetUdf(udf);
+            processor.Init(invmove, details);
+            return new Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>>(processor.OrderDTO, processor.DetailDTOs);
         }
 
         /// <summary>

@@ -286,6 +286,43 @@ namespace SCM.WMS7.Service.Inv
             }
             return defaultOwnerProcesses;
         }
+        /// <summary>
+        /// Loads the owner and the target owner into the owner cache in one query, before they
+        /// are checked.
+        /// </summary>
+        private void RegistOwner()
+        {
+            ownerInfo.AddOwners(new[] { _invOtransferEditDTO.OWNER_ID, _invOtransferEditDTO.TO_OWNER_ID });
+        }
+
+        /// <summary>
+        /// On create, blank mode, reason, type and source take the defaults the other transfer
+        /// orders use (Normal / FromManual), so the owner setting checks can read them.
+        /// </summary>
+        private void SetDefaultValue(bool isCreate)
+        {
+            if (!isCreate)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(_invOtransferEditDTO.OTRANSFER_MODE_SC))
+            {
+                _invOtransferEditDTO.OTRANSFER_MODE_SC = "Normal";
+            }
+            if (string.IsNullOrEmpty(_invOtransferEditDTO.OTRANSFER_REASON_SC))
+            {
+                _invOtransferEditDTO.OTRANSFER_REASON_SC = "Normal";
+            }
+            if (string.IsNullOrEmpty(_invOtransferEditDTO.OTRANSFER_TYPE_SC))
+            {
+                _invOtransferEditDTO.OTRANSFER_TYPE_SC = "Normal";
+            }
+            if (string.IsNullOrEmpty(_invOtransferEditDTO.ORDER_FROM_SC))
+            {
+                _invOtransferEditDTO.ORDER_FROM_SC = "FromManual";
+            }
+        }
+
         private void GeneralOtransferId()
         {
             if (string.IsNullOrEmpty(_invOtransferEditDTO.OTRANSFER_ID))

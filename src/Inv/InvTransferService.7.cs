@@ -205,13 +205,13 @@ namespace SCM.WMS7.Service.Inv
                         inv.LINE_ID = lineID++;
                         var detail = CommonMethod.MapData(item, new InvTransferDetailEditDTO(), savetype: "FROM_");
                         LogEx.LogInfo(string.Format("RFTransfer,BuildDetails-MapData转换:耗时:{0}", (DateTime.Now - dtnow).TotalMilliseconds));
-                        detail = CommonMethod.MapData(item, detail, prefix: "TO_");
+                        detail = CommonMethod.MapData(item, detail, savetype: "TO_");
                         detail.TO_LOC = item.LOC;
                         detail.TO_LPN_ID = item.LPN_ID;
                         detail.TO_CASE_ID = item.CASE_ID;
                         // Mapping the requested line last lets its TO_ fields override the stock
                         // record's location, LPN and case copied just above.
-                        detail = CommonMethod.MapData(inv, detail, prefix: "TO_");
+                        detail = CommonMethod.MapData(inv, detail, savetype: "TO_", IsforceSavetype: true);
                         LogEx.LogInfo(string.Format("RFTransfer,BuildDetails-MapData转换-to:耗时:{0}", (DateTime.Now - dtnow).TotalMilliseconds));
                         // Takes the smaller of what is still owed and this record's usable
                         // quantity, e.g. owed 7 over records of 3 and 10 gives lines of 3 then 4,

@@ -178,6 +178,46 @@ namespace SCM.WMS7.Service.Inv
             return invs.Where(n => n.AVAILABLE_QTY > 0).ToList();
         }
 
+        /// <summary>
+        /// The stock the line names exactly (lot, location, LPN and case), so no rotation order
+        /// is applied.
+        /// </summary>
+        private List<vinventory> GetAppointInvs(inv_transfer_detail detail)
+        {
+            return GetInvs(detail, null);
+        }
+
+        /// <summary>
+        /// The stock matching the line's owner, SKU and the FROM_ values it gives (lot, location,
+        /// LPN, case, lot attributes), with available quantity, in the rotation rule's order when
+        /// one is given. Stock set with SetInvs is filtered instead of read.
+        /// </summary>
+        private List<vinventory> GetInvs(inv_transfer_detail detail, string rotationRuleId)
+        {
+            var key = new vinventory { OWNER_ID = detail.OWNER_ID, SKU_ID = detail.SKU_ID };
+            var detailProperties = typeof(inv_transfer_detail).GetProperties().ToDictionary(p => p.Name);
+            foreach (var property in typeof(vinventory).GetProperties().Where(p => p.CanWrite))
+            {
+                if (detailProperties.TryGetValue("FROM_" + property.Name, out var fromProperty) && fromProperty.PropertyType == property.PropertyType)
+                {
+                    property.SetValue(key, fromProperty.GetValue(detail));
+                }
+            }
+            var queryModel = invCommonMethod.GetSearchParaByModel(key).QueryModel;
+            if (presetInvs != null)
+            {
+                return Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(presetInvs.AsQueryable(), queryModel).ToList();
+            }
+            var query = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(repo.GetQueryableByQuery<vinventory>(n => n.AVAILABLE_QTY > 0, true), queryModel);
+            if (!string.IsNullOrEmpty(rotationRuleId))
+            {
+                var conditionManager = unity.Resolve<InvConditionManager>();
+                conditionManager.SetConditions(new InvConditionOption { ROTATION_RULE_ID = rotationRuleId, HAS_AVAILABLE_QTY_FIELD = true, NEED_TABLE_NAME = false });
+                query = System.Linq.Dynamic.Core.DynamicQueryableExtensions.OrderBy(query, conditionManager.GetSort());
+            }
+            return query.ToList();
+        }
+
         private bool IsAppointInv(inv_transfer_detail detail)
         {
             // All four source fields must be non-empty. If any one is missing, the line falls back

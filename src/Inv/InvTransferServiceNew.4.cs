@@ -541,6 +541,160 @@ namespace SCM.WMS7.Service.Inv
             });
         }
 
+        /// <summary>
+        /// 创建库存转移单: the header and its process steps (from the owner's inventory setting,
+        /// else the default flow) are saved; it becomes the current order.
+        /// </summary>
+        public string Create(InvTransferEditDTO dto)
+        {
+            isCreate = true;
+            CheckRequired(dto);
+            CheckOwnerExist(dto.OWNER_ID);
+            CheckOmsOrderDuplicate(dto.OMS_TRANSFER_ID);
+            GenerateOrder(dto);
+            details = new List<inv_transfer_detail>();
+            processData = new List<inv_transfer_pick_detail>();
+
+            var ownerInvSetting = GetOwnerInvSetting();
+            if (ownerInvSetting != null)
+            {
+                var settingDetails = repo.GetQueryableByQuery<owner_inv_setting_list>(d => d.INV_PS_GUID == ownerInvSetting.INV_PS_GUID, false).OrderBy(o => o.SEQ_NO).ToList();
+                CheckOwnerInvSetting(ownerInvSetting, settingDetails);
+                allProcess = GenerateStatusByOwnerSetting(ownerInvSetting, settingDetails);
+            }
+            else
+            {
+                allProcess = GenerateStatusByDefault();
+            }
+            order.INV_PS_GUID = ownerInvSetting != null ? ownerInvSetting.INV_PS_GUID : string.Empty;
+            order.INV_TRANSFER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(order.TRANSFER_ID, order.INV_TRANSFER_OPERATION_FLOW, allProcess, "INVTRANSFER", true);
+
+            unitofWork.Insert(order);
+            unitofWork.Insert(allProcess);
+            Operation(SCM.WMS7.Service.OperationLog.Operation.New);
+            SaveCreateMessage(dto);
+            unitofWork.Commit();
+            return order.TRANSFER_ID;
+        }
+
+        /// <summary>
+        /// 新增明细 to the current order (split over the stock unless IsNotCheckInv); the order's
+        /// total quantity grows by the new lines.
+        /// </summary>
+        public void CreateDetails(List<InvTransferDetailEditDTO> detailDtos)
+        {
+            CheckExist();
+            CheckOrderCanEdit();
+            LoadDataInfo(detailDtos);
+            allInvs ??= new Dictionary<string, List<vinventory>>();
+            invUseds ??= new Dictionary<string, decimal>();
+
+            var newDetails = Options.IsNotCheckInv ? GenerateDetailsNotCheckInv(detailDtos) : GenerateDetails(detailDtos);
+            unitofWork.Insert(newDetails);
+            order.TOTAL_TRANSFER_QTY = order.TOTAL_TRANSFER_QTY.GetValueOrDefault() + newDetails.Sum(n => n.TRANSFER_QTY.GetValueOrDefault());
+            // On create the new lines are all the order has; otherwise the lines load again on
+            // next use.
+            details = isCreate ? newDetails : null;
+
+            Operation(SCM.WMS7.Service.OperationLog.Operation.NewDetail);
+            unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// The stock the next allocation takes from, instead of reading the inventory view.
+        /// </summary>
+        public void SetInvs(List<vinventory> invs)
+        {
+            this.presetInvs = invs;
+        }
+
+        private List<vinventory> presetInvs;
+
+        /// <summary>
+        /// 分配: allocates the open quantity of the current order's lines (or of the lines given
+        /// with their quantities) from stock, moves the stock to allocated and updates the order.
+        /// </summary>
+        public void Allocate()
+        {
+            var toStatus = InvTransferStatus.Allocated;
+            CheckExist();
+            CheckFlow(toStatus);
+            CheckStatusCanAllocate();
+            CheckHasDetailData();
+            CheckWavePickTaskDoing();
+            CheckToLocValid(toStatus);
+
+            var allocateDetails = (assignDetails != null && assignDetails.Any() ? assignDetails.Keys.ToList() : Details)
+                .Where(n => !InvalidStatus.Contains(n.TRANSFER_STATUS_SC) && GetCanAllocateQty(n) > 0).ToList();
+            AllocateLoadDataInfo(allocateDetails);
+            allInvs ??= new Dictionary<string, List<vinventory>>();
+
+            var pickDetails = new List<inv_transfer_pick_detail>();
+            decimal processAllocatedQty = 0;
+            foreach (var detail in allocateDetails)
+            {
+                // The picks are staged on the unit of work by AllocateGeneratePick.
+                var picks = AllocateGeneratePick(detail);
+                var qty = picks.Sum(n => n.TRANSFER_QTY.GetValueOrDefault());
+                UpdateDetailAllocate(detail, qty);
+                repo.Update(detail);
+                processAllocatedQty += qty;
+                pickDetails.AddRange(picks);
+            }
+
+            BuildCacheLotAttribute(pickDetails);
+            foreach (var pickItem in pickDetails)
+            {
+                lotData.Register(pickItem.LOT);
+                InvTransRecord.ExecuteSpInventory(_unitofWork: null, obj: pickItem, objtype: "inv_transfer_pick_detail", ischeckinv: "N", operationtype: InvOperationType.TransferAllocate,
+                    pqty: CommonMethod.GetDecValue(pickItem.TRANSFER_QTY), spinventory: null, isIgnoreId: false, updateSql: unitofWork.ExecuteSql, invLot: lotData.GetInvLot());
+            }
+
+            UpdateOrderAllocate(processAllocatedQty);
+            unitofWork.Commit();
+            _totalProcessQty += processAllocatedQty;
+        }
+
+        /// <summary>
+        /// 检查单据流程状态: the order's flow must hold the step and it must not be finished yet.
+        /// </summary>
+        private void CheckFlow(int flowStatus, bool isForward = false)
+        {
+            if (Options.IsIgnoreStatusCheck)
+            {
+                return;
+            }
+            invCommonMethod.CheckInvTransferStatus(unity, order.TRANSFER_ID, flowStatus, isForward, AllProcess);
+        }
+
+        /// <summary>
+        /// 检查目标库位: on allocation the lines' target locations, on confirmation the picks'
+        /// ones, must exist and be usable.
+        /// </summary>
+        private void CheckToLocValid(int step)
+        {
+            var locIds = step == InvTransferStatus.Confirmed ? ToLocIds : Details.Select(n => n.TO_LOC).Distinct().ToList();
+            foreach (var locId in (locIds ?? new List<string>()).Where(n => !CommonMethod.CheckIsNull(n)))
+            {
+                CheckLocExist(locId);
+            }
+        }
+
+        /// <summary>
+        /// 更新单据分配状态 and the allocation step after lines were allocated; nothing changes
+        /// when nothing was allocated or the options leave the order alone.
+        /// </summary>
+        private void UpdateOrderAllocate(decimal allocatedQty)
+        {
+            if ((options != null && !options.IsUpdateOrder) || allocatedQty <= 0)
+            {
+                return;
+            }
+            UpdateOrderAllocatedStatus();
+            UpdateOrderProcess(InvTransferStatus.Allocated, order.TRANSFER_STATUS_SC == InvTransferStatus.Allocated);
+            Operation(SCM.WMS7.Service.OperationLog.Operation.Allocation);
+        }
+
         public void CreateAndOneClickConfirm(InvTransferEditDTO dto)
         {
             // Order matters: the header must exist before its lines, and lines must be allocated

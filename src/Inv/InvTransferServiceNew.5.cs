@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service.Inv
 	{
 		private void RepairDetail()
 		{
-			var pickDetailsDic = PickDetails.GroupBy(n => n.LINE_ID).ToDictionary(n => n.Key, n => n.ToArray());
+			var pickDetailsDic = ProcessData.GroupBy(n => n.LINE_ID).ToDictionary(n => n.Key, n => n.ToArray());
 			foreach (var detail in Details)
 			{
 				RepairDetailQty(detail, pickDetailsDic);
@@ -121,6 +121,24 @@ namespace SCM.WMS7.Service.Inv
 			RepireOrderQty();
 			RepireProcess();
 			RepireOrderStatus();
+		}
+
+		/// <summary>
+		/// Rebuilds the dates of the allocate and confirm steps from the lines.
+		/// </summary>
+		private void RepireProcess()
+		{
+			foreach (var item in AllProcess.Where(n => n.STATUS == InvTransferStatus.Allocated || n.STATUS == InvTransferStatus.Confirmed))
+			{
+				if (item.STATUS == InvTransferStatus.Allocated)
+				{
+					RepireAllocateProcess(item);
+				}
+				else
+				{
+					RepireConfirmProcess(item);
+				}
+			}
 		}
 
 		private void RepireOrderQty()
@@ -313,6 +331,18 @@ namespace SCM.WMS7.Service.Inv
 		{
 			List<InvTransferDetailDTO> tmpDetails = GenerateDetailByInvs(order, invs, toInvInfo, toSkuLot, moveQty,null);
 			return this.Generate(order, tmpDetails,udf);
+		}
+
+		/// <summary>
+		/// The transfer order and lines built from the header and line information by the
+		/// transfer processor (with the UDF settings), as InvMoveServiceNew builds move orders.
+		/// </summary>
+		private Tuple<InvTransferEditDTO, List<InvTransferDetailEditDTO>> Generate(InvTransferDTO order, List<InvTransferDetailDTO> details, UDFSettingDTO udf)
+		{
+			var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.Inv.InvTransferProcessor>();
+			processor.SetUdf(udf);
+			processor.Init(order, details);
+			return new Tuple<InvTransferEditDTO, List<InvTransferDetailEditDTO>>(processor.OrderDTO, processor.DetailDTOs);
 		}
 
 		private int GetDetailStatus(inv_transfer_detail detail)

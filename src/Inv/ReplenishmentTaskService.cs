@@ -659,7 +659,7 @@ namespace SCM.WMS7.Service.Inv
                     && IsWholeLpnQty(n)
                     && n.INV_QTY == n.AVAILABLE_QTY).ToList();
                 }
-                else if (skuRep.REPLENISHEMEN_LEVEL == DTO.Enum.SkuReplenishmenLevel.LpnName.Ordinal().ToDigit())//优先补整LPN一箱
+                else if (skuRep.REPLENISHMEN_LEVEL == DTO.Enum.SkuReplenishmenLevel.LpnName.Ordinal().ToDigit())//优先补整LPN一箱
                 {
                     return skuRepInvs.Where(n => !string.IsNullOrEmpty(n.LPN_ID.GetRealString()) &&
                     n.INV_QTY == n.AVAILABLE_QTY).ToList();
@@ -667,6 +667,18 @@ namespace SCM.WMS7.Service.Inv
             }
             //else 补货整箱（暂时没有支持到，代码支持也移除）
             return skuRepInvs;
+        }
+
+        /// <summary>
+        /// Whether the stock row holds whole pallets: its quantity is a whole number of the
+        /// pack's LPN (pallet) quantity, as the receiving side tests a whole LPN.
+        /// </summary>
+        private bool IsWholeLpnQty(vinventory inv)
+        {
+            var packService = _unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+            packService.Init(inv.PACK_ID);
+            var lpnPackQty = packService.LpnPack?.PACK_QTY ?? 0;
+            return lpnPackQty > 0 && inv.INV_QTY % lpnPackQty == 0;
         }
 
         public List<replenishment> Search(SearchParameters searchParameters)

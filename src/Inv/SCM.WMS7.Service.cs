@@ -358,9 +358,9 @@ namespace SCM.WMS7.Service.Inv
                 // 修改主表数据
 
                 _repo.Update(_order);
-                // Line statuses were just written through SQL, so confirmed-line validation is
-                // skipped and the order status is recalculated from the lines.
-                UpdateOrderStatus(targetStatus, validateConfirmDetail: false, isCalMVStatus: true);
+                // Line statuses were set on the lines above (and written through SQL), so the
+                // order status is recalculated from the lines.
+                UpdateOrderStatus(targetStatus);
 
                 var operateStatusName = _sysCode.GetDetailName(targetStatus.ToString());
                 operationLog.UdfLog(new UdfOperationInfo()

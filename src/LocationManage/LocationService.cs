@@ -1596,6 +1596,14 @@ namespace SCM.WMS7.Service.LocationManage
         {
             return this.HasLoc(loc, "StorageLoc");
         }
+
+        /// <summary>
+        /// The location may hold several pallets (MAX_LPN_QTY above 1).
+        /// </summary>
+        public bool HasMulitLpn(string loc)
+        {
+            return _crud.GetQueryableByQuery<location>(n => n.LOC == loc && n.MAX_LPN_QTY > 1).Any();
+        }
     
         #endregion
 

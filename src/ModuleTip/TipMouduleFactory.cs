@@ -21,5 +21,14 @@ namespace SCM.WMS7.Service.ModuleTip
             this.unity = unity;
 
         }
+
+        /// <summary>
+        /// The tip of the module: the class {module}Tip of this namespace (a Tip), null when the
+        /// module has none.
+        /// </summary>
+        public ITip CreateTipProvide(TipModule module)
+        {
+            return Common.CommonMethod.MakeInstance<Tip>(module.ToString(), "", "Tip", unity, unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>());
+        }
     }
 }

@@ -1233,7 +1233,7 @@ namespace SCM.WMS7.Service.Outbound
                     PackageInfo detail = new PackageInfo()
                     {
                         WAYBILL_NO = detailItem.WAYBILL_NO,
-                        WAYBILL_STATUS_SC = detailItem.CARTON_STATUS,
+                        WAYBILL_STATUS_SC = detailItem.CARTON_STATUS.ToString(),
                         WAYBILL_STATUS_SC_DESC = detailItem.CARTON_STATUS_DESC,
                     };
                     packageInfo.Add(detail);

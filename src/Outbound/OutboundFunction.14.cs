@@ -365,7 +365,7 @@ namespace SCM.WMS7.Service.Outbound
 
                             #region 更新订单状态图
                             LogEx.LogInfo(string.Format("订单：{0},更新状态图", shippingorderid));
-                            CommonMethod.UpdateShippingOrderProcess(shippingorderid, shippingmodel, beforeStatus, orderStatus, ExecStep, taskUnity, IsForward, oddlStatus, ErrorMsg: string.Join(",", syncResultFalidListByShippingOrderId.Select(s => s.ERROR_MSG)));
+                            CommonMethod.UpdateShippingOrderProcess(shippingorderid, shippingmodel, beforeStatus, orderStatus, ExecStep, taskUnity, IsForward, oddlStatus, operationlog: string.Join(",", syncResultFalidListByShippingOrderId.Select(s => s.ERROR_MSG)));
                             #endregion
 
                             #region 生成发货消息

@@ -235,7 +235,7 @@ namespace SCM.WMS7.Service.Outbound
                     #endregion
                     LogEx.LogInfo($"订单：{shippingorderid},更新状态图");
                     // Only the first failure message among this order's results is passed on.
-                    commonFunc.UpdateShippingOrderProcess(shippingorderid, order, originalStatus, status, ExecStep, unity, IsForward, messageType, errorMsg: msgResfailList.Any() ? msgResfailList.First().ERROR_MSG : "");
+                    commonFunc.UpdateShippingOrderProcess(shippingorderid, order, originalStatus, status, ExecStep, unity, IsForward, messageType, operationlog: msgResfailList.Any() ? msgResfailList.First().ERROR_MSG : "");
                     // Each order is committed on its own, so orders already done stay committed
                     // when a later one fails.
                     outUnitOfWork.Commit(true);

@@ -352,7 +352,7 @@ namespace SCM.WMS7.Service.Replacement
                         // the details are processed. All of this stays inside the same
                         // transaction.
                         this._replacementOrder.REPLACEMENT_ORDER_STATUS = ReplacementOrderStatus.Confirm;
-                        CommonMethod.AutoFillModelData<replacement_order>(this._replacementOrder, _unity, isNewOrEdit: true, isSystemFill: true);
+                        CommonMethod.AutoFillModelData<replacement_order>(this._replacementOrder, _unity);
 
                         ProcessReplacementOrderDetail();
 

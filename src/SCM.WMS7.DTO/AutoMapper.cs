@@ -123,6 +123,28 @@ namespace SCM.WMS7.DTO
         }
 
         /// <summary>
+        /// Sets each named property of <paramref name="model"/> to null (its default for a non-nullable value type)
+        /// and returns the model; names the model does not have are skipped.
+        /// </summary>
+        public static T Clear<T>(this T model, IEnumerable<string> fields)
+        {
+            if (model == null || fields == null)
+            {
+                return model;
+            }
+            var type = model.GetType();
+            foreach (var name in fields)
+            {
+                var p = type.GetPropertyInfoFromCache(name);
+                if (p != null && p.CanWrite && p.GetIndexParameters().Length == 0)
+                {
+                    p.SetValue(model, p.PropertyType.IsValueType && Nullable.GetUnderlyingType(p.PropertyType) == null ? Activator.CreateInstance(p.PropertyType) : null);
+                }
+            }
+            return model;
+        }
+
+        /// <summary>
         /// Copies every property of <paramref name="extend"/> onto the same-named property of
         /// <paramref name="source"/>, null values included, except the excluded names.
         /// </summary>

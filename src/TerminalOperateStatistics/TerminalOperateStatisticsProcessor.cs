@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
 
         private QueryModel BuildConditions()
         {
-            var queryModel = CommonMethod.BuildConditionItems(statisticsRequest, needFindableCheck: true);
+            var queryModel = CommonMethod.BuildConditionItems(statisticsRequest);
             // Records already flagged by SetTag are left out.
             queryModel.Items.Add(new ConditionItem { Field = "IS_STATISTICS", Method = QueryMethod.NotEqual, Value = "Y" });
             return queryModel;

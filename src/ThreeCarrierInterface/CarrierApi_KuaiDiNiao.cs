@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 }
 
                 // A non-empty owner system setting overrides every goods name chosen above.
-                string kuaidiniao_goods_name = GetSysSettingValue(_owner.OWNER_ID, "SYS-10168");
+                string kuaidiniao_goods_name = SCM.WMS7.Service.Common.Cache.CacheSysSetting.GetSettingValue(_unity, "SYS-10168", _owner.OWNER_ID);
                 if (!string.IsNullOrEmpty(kuaidiniao_goods_name))
                 {
                     goodsName = kuaidiniao_goods_name;

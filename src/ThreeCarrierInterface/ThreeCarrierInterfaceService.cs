@@ -186,6 +186,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         private ThreeCarrierInterfaceDTO _request;
         private ReviewService _reviewService;
         private bool _isProcessWaybillInfo;
+        private bool _isCaseGetWayBill;
         private bool _IsWaveOrOrder;
         #endregion
 
@@ -219,6 +220,31 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             _isProcessWaybillInfo = isProcessWaybillInfo;
             Reset();
             SetOrder();
+        }
+
+        /// <summary>
+        /// Sets all parameters from one request DTO: the ids through the overload above (which
+        /// resets and loads the order), then the request's own flags and preloaded data.
+        /// </summary>
+        public void SetParam(ThreeCarrierInterfaceDTO param)
+        {
+            SetParam(param.SHIPPING_PACKING_ID, param.CARTON_NO, param.CARRIER_ID, param.SHIPPING_ORDER_ID, param.CARTON_WEIGHT ?? 0, null, param.IS_WAVE);
+            _request = param;
+            _isCaseGetWayBill = param.IsCaseGetWayBill;
+            _isInterfaceInvoke = param.IsInterfaceInvoke;
+            _packingDetail = param.PackingDetail;
+            _packingDetailList = param.PackingDetailList;
+            _shippingDetailList = param.ShippingDetailList;
+            _reportValueInfo = param.ReportValueInfo;
+            _multiPackageInfo = param.multiPackageInfo;
+            _IsMultiPackage = param.multiPackageInfo != null;
+            _ProductAttrsJson = param.ProductAttrsJson;
+            _productAttrs = string.IsNullOrEmpty(param.ProductAttrsJson) ? null : JsonConvert.DeserializeObject<List<ProductAttrs>>(param.ProductAttrsJson);
+            _IsUpdateWayBillInfo = param.IsUpdateWayBillInfo;
+            _WayBillNo = param.WayBillNo;
+            _CpCode = param.CpCode;
+            printId = param.PRINT_ID;
+            matchMultiPlatform = param.MultiPlatformEditDto;
         }
 
         private void SetWhInfo(SCM.RoleManage.DTO.WHConfigQueryDTO whModel)

@@ -253,6 +253,15 @@ namespace SCM.WMS7.Service.Tools
         }
 
         /// <summary>
+        /// Raises the post events saved so far (the warehouse's waiting event_log rows) once the
+        /// caller's changes are committed.
+        /// </summary>
+        public void BuildPostEvents()
+        {
+            SendEventLog(this.unity);
+        }
+
+        /// <summary>
         /// Pushes the event logs waiting in the warehouse's event_log (only those of eventGids when
         /// given) to the message centre and deletes the ones sent. A failed push is logged and the
         /// rows stay for the next call.

@@ -117,6 +117,29 @@ namespace SCM.WMS7.Service.VAS
             return processData;
         }
 
+        /// <summary>
+        /// The order's stock-up lines of this production type and SKU that still have quantity
+        /// to pick.
+        /// </summary>
+        private List<production_stockup_detail> GetStockupDetail()
+        {
+            var type = Type.Code();
+            return wmsWorkContext.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByQuery<production_stockup_detail>(n =>
+                n.PRODUCTION_ORDER_ID == orderId && n.PRODUCTION_TYPE == type && n.SKU_ID == skuId && n.STOCKUP_QTY > n.PICKED_QTY);
+        }
+
+        /// <summary>
+        /// Stock of the owner that matches the confirmed inventory key and the tracked lot fields.
+        /// </summary>
+        private IAllocationInvProvide GetAllocationInvProvide(List<string> skus)
+        {
+            var provide = wmsWorkContext.Resolve<IAllocationInvProvide>();
+            provide.Init(ownerId);
+            provide.SetCondition(invKey);
+            provide.SetCondition(skuLot, TrackFields.ToArray(), null);
+            return provide;
+        }
+
         private void CheckStockupQtyEnough(List<production_stockup_detail> details)
         {
             var needStockupQty = details.Sum(s => s.STOCKUP_QTY - s.PICKED_QTY);
@@ -190,8 +213,11 @@ namespace SCM.WMS7.Service.VAS
             var dynamicWhere = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel();
             // Only attributes whose rule detail has IS_STOCKUP_TRACKING "Y" become conditions, so
             // untracked lot and inventory fields never narrow the match.
-            dynamicWhere.Items.AddRange(skuLot.BuildConditionItems<LotAttributeDTO>(trackFields: TrackFields.ToArray()).Items);
-            dynamicWhere.Items.AddRange(invKey.BuildConditionItems<InvKey>(trackFields: TrackFields.ToArray()).Items);
+            if (TrackFields.Count > 0)
+            {
+                dynamicWhere.Items.AddRange(CommonMethod.BuildConditionItems(skuLot, null, true, TrackFields.ToArray()).Items);
+                dynamicWhere.Items.AddRange(CommonMethod.BuildConditionItems(invKey, null, true, TrackFields.ToArray()).Items);
+            }
             return stockups.AsQueryable().Where(dynamicWhere).ToList();
         }
     }

@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service.WebUI
 
     private void GetUdfEditInCache(OraModelAttribute attrOraModel)
     {
-      udfDisplayFors = UdfDisplayForEditSet.GetUdfEditInCache(Base.GetShortAssemblyQualifiedName(attrOraModel.OraModel));
+      udfDisplayFors = UdfDisplayForEditSet.GetUdfEditInCache(Quantum.FrameWorkCore.WebUI.Base.GetShortAssemblyQualifiedName(attrOraModel.OraModel));
     }
   }
 }

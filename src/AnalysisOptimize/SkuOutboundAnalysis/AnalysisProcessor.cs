@@ -2,6 +2,7 @@ using Quantum.FrameWorkCore.AppManage;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.DB;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Constant;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
@@ -38,6 +39,12 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SkuOutboundAnalysis
         /// 出库统计过去时间范围
         /// </summary>
         private string[] pickTimeRange;
+
+        public AnalysisProcessor(CrudRepositoryBase repo, BaseService baseService)
+        {
+            this.repo = repo;
+            this.baseService = baseService;
+        }
 
         /// <summary>
         /// 初始化分析者
@@ -205,6 +212,55 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SkuOutboundAnalysis
             return skuAnalysisPicks;
         }
 
+
+        /// <summary>
+        /// One line per replenishment setting (owner, SKU, location) of the locations the order's
+        /// zone / usage conditions select.
+        /// </summary>
+        private List<sku_outbound_analysis_detail> BuildAnalysisDetails()
+        {
+            var locIds = repo.GetQueryableByQuery<location>().Where(BuildLocSearch()).Select(x => x.LOC).ToList();
+            CheckIsMoreMaxLocCount(locIds.Count);
+            var details = new List<sku_outbound_analysis_detail>();
+            // Batches keep the IN lists short.
+            BatchProcess<string> batchProcess = new BatchProcess<string>(locIds, 1000);
+            while (batchProcess.IsProcessEnd == false)
+            {
+                var batchLocIds = batchProcess.GetProcessData();
+                details.AddRange(repo.GetQueryableByQuery<sku_replenishment>(x => batchLocIds.Contains(x.LOC), true)
+                    .Select(x => new { x.OWNER_ID, x.SKU_ID, x.LOC }).Distinct().ToList()
+                    .Select(x => new sku_outbound_analysis_detail
+                    {
+                        SKU_OUTBOUND_ANALYSIS_ID = order.SKU_OUTBOUND_ANALYSIS_ID,
+                        OWNER_ID = x.OWNER_ID,
+                        SKU_ID = x.SKU_ID,
+                        LOC = x.LOC
+                    }));
+            }
+            return details;
+        }
+
+        /// <summary>
+        /// SKU names keyed by owner and SKU.
+        /// </summary>
+        private Dictionary<string, string> GetSkuNames(List<string> skuIds)
+        {
+            return repo.GetQueryableByQuery<v_sku_list>(x => skuIds.Contains(x.SKU_ID), true)
+                .Select(x => new { x.OWNER_ID, x.SKU_ID, x.SKU_NAME }).ToList()
+                .GroupBy(x => CommonMethod.GenerateUniqueKey(x.OWNER_ID, x.SKU_ID))
+                .ToDictionary(x => x.Key, x => x.First().SKU_NAME);
+        }
+
+        /// <summary>
+        /// The latest receipt date up to the execute time, keyed by owner and SKU.
+        /// </summary>
+        private Dictionary<string, DateTime?> GetSkuLastInboundDates(List<string> skuIds)
+        {
+            return repo.GetQueryableByQuery<receipt_detail_history>(x => skuIds.Contains(x.SKU_ID) && x.RECEIPT_DATE <= executeTime, true)
+                .GroupBy(x => new { x.OWNER_ID, x.SKU_ID })
+                .Select(x => new { x.Key.OWNER_ID, x.Key.SKU_ID, RECEIPT_DATE = x.Max(n => n.RECEIPT_DATE) }).ToList()
+                .ToDictionary(x => CommonMethod.GenerateUniqueKey(x.OWNER_ID, x.SKU_ID), x => x.RECEIPT_DATE);
+        }
 
         /// <summary>
         /// 构建货位查询条件

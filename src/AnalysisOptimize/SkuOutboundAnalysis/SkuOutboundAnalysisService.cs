@@ -29,6 +29,17 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SkuOutboundAnalysis
         #endregion
 
 
+        public SkuOutboundAnalysisService(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo,
+            UnitOfWorkWrap<scmwmsContext> unitOfWork, ISkuOutboundAnalysisRelatedData relatedData,
+            Quantum.FrameWorkCore.BaseClass.Service.BaseService baseService)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.relatedData = relatedData;
+            this.baseService = baseService;
+        }
+
         /// <summary>
         /// Read through relatedData on every access, so Init must register an id before any action
         /// or check touches Order.
@@ -62,6 +73,44 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SkuOutboundAnalysis
         #endregion
 
         #region actions
+
+        /// <summary>
+        /// A new Open analysis with its process steps; the caller commits.
+        /// </summary>
+        public string Create(SkuOutboundAnalysisEditDTO editDTO)
+        {
+            CheckRequired(editDTO);
+            SetDefault(editDTO);
+            var order = WmsAutoMapper.Mapper.Map<SkuOutboundAnalysisEditDTO, sku_outbound_analysis>(editDTO);
+            order.SKU_OUTBOUND_ANALYSIS_ID = NextNumGenService.GetInstance().GenNextNumStr("SKU_OUTBOUND_ANALYSIS", CommonMethod.GetWh(unity));
+            baseService.AutoFillModelData(order);
+            unitOfWork.Insert(order);
+            CreateStatus(order.SKU_OUTBOUND_ANALYSIS_ID);
+            return order.SKU_OUTBOUND_ANALYSIS_ID;
+        }
+
+        /// <summary>
+        /// Runs the analysis of an Executing order (in the background task that Executing starts):
+        /// its lines replace the earlier ones, the Executing step is stamped, and it commits.
+        /// </summary>
+        public void Execute()
+        {
+            CheckExists();
+            if (Order.STATUS != SkuOutboundAnalysisStatus.Executing)
+            {
+                throw new BusinessException(string.Format(C.R("订单:[{0}],非执行中状态不允许操作"), relatedData.OrderId));
+            }
+
+            var processor = unity.Resolve<AnalysisProcessor>();
+            processor.Init(Order);
+            var details = processor.Execute();
+
+            var orderId = Order.SKU_OUTBOUND_ANALYSIS_ID;
+            unitOfWork.Delete(repo.GetByQuery<sku_outbound_analysis_detail>(x => x.SKU_OUTBOUND_ANALYSIS_ID == orderId));
+            unitOfWork.Insert(details);
+            UpdateOrderProcess(SkuOutboundAnalysisStatus.Executing);
+            unitOfWork.Commit();
+        }
 
 
         /// <summary>

@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             SEQ_NO = n.Max(m => m.SEQ_NO)
                         }).ToList()
                         .ToDictionary(n => n.SHIPPING_ORDER_ID, n => n.SEQ_NO.GetValueOrDefault());
-                    shippingRelatedData.InitData(queryLots: _repo.GetByQuery<shipping_detail_lot>(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
+                    shippingRelatedData.InitData(detailLots: _repo.GetByQuery<shipping_detail_lot>(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
                         pickMaxSeqNoMap: pickMaxSeqNoMap);
                 }
 
@@ -368,7 +368,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                                 SEQ_NO = n.Max(m => m.SEQ_NO)
                             }).ToList()
                             .ToDictionary(n => n.SHIPPING_ORDER_ID, n => n.SEQ_NO.GetValueOrDefault());
-                        shippingRelatedData.InitData(queryLots: _repo.GetByQuery<shipping_detail_lot>(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
+                        shippingRelatedData.InitData(detailLots: _repo.GetByQuery<shipping_detail_lot>(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
                             pickMaxSeqNoMap: pickMaxSeqNoMap);
                     }
                 };
@@ -702,7 +702,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         return;
                     }
                     shippingRelatedData.InitData(
-                        queryLots: detailLots.Where(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)).ToList(),
+                        detailLots: detailLots.Where(n => n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)).ToList(),
                         pickMaxSeqNoMap: pickMaxSeqNoMap);
                 };
 
@@ -1062,7 +1062,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         if (detailOrders.Count == 0)
                             continue;
 
-                        shippingRelatedData.InitData(queryLots: detailLots.Where(n => n.SHIPPING_ORDER_ID == shippingOrderId).ToList(), pickMaxSeqNoMap: pickMaxSeqNoMap);
+                        shippingRelatedData.InitData(detailLots: detailLots.Where(n => n.SHIPPING_ORDER_ID == shippingOrderId).ToList(), pickMaxSeqNoMap: pickMaxSeqNoMap);
                         allocationProc.DisabledAutoCommit();
                         allocationProc.SetRelatedData(shippingRelatedData);
                         allocationProc.SetOwnerData(cacheOwenr);

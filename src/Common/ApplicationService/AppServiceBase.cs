@@ -88,6 +88,17 @@ public abstract class AppServiceBase : IAppService
     }
 
     /// <summary>
+    /// Registers eventCode with the work context's MessageTool and logs the begin event of data
+    /// under it (as InboundInfoService does).
+    /// </summary>
+    protected void SendPreStandardBeginEventLog(IWmsWorkContext unity, object data, SCM.WMS7.Service.Tools.StandardPreEventCode eventCode)
+    {
+        var mqTool = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+        mqTool.RegisterStandardPreEventCode(eventCode);
+        mqTool.SendPreStandardBeginEventLog(data);
+    }
+
+    /// <summary>
     /// 统一发送消息
     /// </summary>
     protected void SendEventMessage()
@@ -98,7 +109,7 @@ public abstract class AppServiceBase : IAppService
         {
             // The background task uses a context cloned for its warehouse instead of the caller's
             // context.
-            IWmsWorkContext unity = o.Unity.CloneForBackThread(o.__WHSEID);
+            IWmsWorkContext unity = context.Unity.CloneForBackThread(context.__WHSEID);
             EventMessagePublisher service = new EventMessagePublisher(unity);
             service.SendMsg();
         });

@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
                     else
                     {
-                        processLineIds = details.Where(n => queryDto.ExternalLineIds.Contains(n.EXTERNAL_LINE_ID))
+                        processLineIds = details.Where(n => queryDto.ExternalLineIds.Any(x => decimal.TryParse(x, out var externalLineId) && externalLineId == n.EXTERNAL_LINE_ID))
                         .Select(n => n.LINE_ID).Distinct().ToList();
                     }
                     if (!processLineIds.Any())

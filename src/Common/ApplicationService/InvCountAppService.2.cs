@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 lockHandle.Lock();
                 UnitOfWorkWrap.ProhibitCommit();
 
-                additionalProcess?.Exceute();
+                additionProcess?.Exceute();
                 var service = Unity.Resolve<InvInfoService>();
                 service.EnableNewUnitWork = true;
                 service.GenFirstCountDetail(invCountId, null, null, null, null, false ,null, filterProcess);
@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 lockHandle.Lock();
                 UnitOfWorkWrap.ProhibitCommit();
 
-                additionalProcess?.Exceute();
+                additionProcess?.Exceute();
                 var service = Unity.Resolve<InvInfoService>();
                 service.EnableNewUnitWork = true;
                 service.GenSecondCountDetailByTask(invCountId, taskId);

@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;

@@ -146,6 +146,16 @@ namespace SCM.WMS7.Service.Common.Cache
 
             this.orderId = orderId;
         }
+
+        /// <summary>
+        /// Drops what is cached for the order and registers it again, so the next reads go to the
+        /// database.
+        /// </summary>
+        public void Refresh(string orderId)
+        {
+            Register(null);
+            Register(orderId);
+        }
         /// <summary>
         /// 获取处理单
         /// </summary>

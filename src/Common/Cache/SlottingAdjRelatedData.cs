@@ -77,6 +77,16 @@ namespace SCM.WMS7.Service.Common.Cache
         }
 
         /// <summary>
+        /// Drops what is cached for the order and registers it again, so the next GetOrder or
+        /// GetDetails reads the database (after the order's rows were written).
+        /// </summary>
+        public void Refresh(string orderId)
+        {
+            Reset();
+            OrderId = orderId;
+        }
+
+        /// <summary>
         /// Only loads what the caller asks for: each non-null list is appended to in place, and a
         /// null list skips its query. An empty or null id list does nothing.
         /// </summary>

@@ -131,6 +131,29 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         /// task, while the device task type and equipment come from the rule detail. It always
         /// starts in the Created status.
         /// </summary>
+        /// <summary>
+        /// For each equipment code of the rule details: the equipment's device task rule line for
+        /// this task's module (as GetCarryRuleId resolves it); codes without one are left out.
+        /// </summary>
+        Dictionary<string, device_task_rule_detail> GetEquipTaskRules(List<multipoint_carry_rule_detail> ruleDetails)
+        {
+            var codes = ruleDetails.Select(n => n.EQUIPMENT_CODE).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
+            var result = new Dictionary<string, device_task_rule_detail>();
+            if (codes.Count == 0) return result;
+            var equipments = repo.GetByQuery<equipment_management>(x => codes.Contains(x.EQUIPMENT_CODE), isNoTracking: true);
+            var taskRuleIds = equipments.Select(n => n.DEVICE_TASK_RULE_ID).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
+            var taskRules = repo.GetByQuery<device_task_rule_detail>(x => taskRuleIds.Contains(x.DEVICE_TASK_RULE_ID) && x.MODULE == Task.MODULE, isNoTracking: true);
+            foreach (var equipment in equipments)
+            {
+                var taskRule = taskRules.FirstOrDefault(n => n.DEVICE_TASK_RULE_ID == equipment.DEVICE_TASK_RULE_ID);
+                if (taskRule != null && !result.ContainsKey(equipment.EQUIPMENT_CODE))
+                {
+                    result.Add(equipment.EQUIPMENT_CODE, taskRule);
+                }
+            }
+            return result;
+        }
+
         device_interactive_task GenerateTask(multipoint_carry_rule_detail ruleDetail, device_task_rule_detail taskRule)
         {
             var task = new device_interactive_task()

@@ -216,6 +216,29 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
             CheckHasBindingEquipment(loc, equipment);
             SetDeviceInfo(equipment.DEVICE_TASK_RULE_ID, equipment);
         }
+        /// <summary>
+        /// As BindingEquipment(loc), counting only the equipment that matches the conditions
+        /// (without conditions: as BindingEquipment(loc)).
+        /// </summary>
+        public void BindingEquipment(string loc, Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel equipmentConditions)
+        {
+            if (equipmentConditions == null)
+            {
+                BindingEquipment(loc);
+                return;
+            }
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var equipments = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(repo.GetQueryableByQuery<equipment_management>(n => true, true), equipmentConditions, "");
+            var equipment = equipments.FirstOrDefault(n => n.DEVICE_LOC == loc);
+            var passage = equipment == null ? repo.GetByID<location>(loc)?.PASSAGE?.ToString() : null;
+            if (equipment == null && passage != null)
+            {
+                equipment = equipments.FirstOrDefault(n => n.PASSAGE_ID == passage);
+            }
+            CheckHasBindingEquipment(loc, equipment);
+            SetDeviceInfo(equipment.DEVICE_TASK_RULE_ID, equipment);
+        }
+
         public void SetDeviceInfo(string ruleKey, equipment_management equipment)
         {
             this.ruleKey = ruleKey;

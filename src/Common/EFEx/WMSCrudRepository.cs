@@ -51,6 +51,12 @@ namespace SCM.WMS7.Service.Common.EFEx
             Notify(entity, OrderChangeTopic.UPDATE);
         }
 
+        /// <summary>Runs the statement on the repository's database; returns the rows affected.</summary>
+        public int SqlExecute(string sql)
+        {
+            return ExecuteSqlCommand(sql);
+        }
+
         private void Notify(object obj, OrderChangeTopic topic)
         {
             try

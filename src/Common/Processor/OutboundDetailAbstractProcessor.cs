@@ -804,6 +804,12 @@ namespace SCM.WMS7.Service.Common.Processor
             SendOMSStatusMessage(order);
         }
 
+        /// <summary>The OMS status message of order (see OutboundProcessor.SendOMSStatusMessage).</summary>
+        protected void SendOMSStatusMessage(shipping_order order)
+        {
+            OutboundProcessor.SendOMSStatusMessage(_unity, order, _isForward);
+        }
+
         private void Commit(bool forceCommit = false)
         {
             // forceCommit commits even when auto-commit is disabled; the wrapped changes are

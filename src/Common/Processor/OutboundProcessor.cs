@@ -1197,6 +1197,35 @@ namespace SCM.WMS7.Service.Common.Processor
             SendMessage();
         }
 
+        /// <summary>
+        /// Sends the order's status to the OMS through OutboundFunction.SyncUpdateOMSStatus (as
+        /// the order status update does): only for orders from the OMS and while SendOmsMessage
+        /// is on; the order's lines, shipping histories and the owner's stock of its SKUs go with it.
+        /// </summary>
+        public void SendOMSStatusMessage(shipping_order order)
+        {
+            if (SendOmsMessage)
+            {
+                SendOMSStatusMessage(_context, order, IsForward);
+            }
+        }
+
+        /// <summary>The OMS status message of order (see SendOMSStatusMessage(order)).</summary>
+        public static void SendOMSStatusMessage(IWmsWorkContext unity, shipping_order order, bool isForward)
+        {
+            if (order == null || order.ORDER_FROM_SC != "FromOms" || string.IsNullOrEmpty(order.OUTBOUND_ID))
+            {
+                return;
+            }
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var function = unity.Resolve<OutboundFunction>();
+            var details = repo.GetByQuery<shipping_order_detail>(d => d.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
+            var histories = repo.GetByQuery<shipping_detail_history>(h => h.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
+            var invs = CommonMethod.GetInvSumByOwnerSkuList(unity, order.OWNER_ID, string.Join("','", details.Select(d => d.SKU_ID).Distinct()));
+            var group = function.GetShippingOrderOMSStatusGroup(unity, order.SHIPPING_ORDER_ID);
+            function.SyncUpdateOMSStatus(order, details, histories, isForward, invs, group, Utility.GetLoginUser(), Utility.GetUserSessionID(), unity);
+        }
+
         protected bool IsFromOMS(shipping_order order = null)
         {
             // An order counts as coming from OMS only when its source code is "FromOms" and it has

@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
             var vendors = skuVendorService.Search(para);
             // Active type-1 vendors still in validity that reject the produce dates stop receipt
             // with IN000001.
-            if (vendors.Count > 0 && !skuVendorService.IsVaild(vendors, dates))
+            if (vendors.Count > 0 && !skuVendorService.IsVaild(vendors, dates, true))
             {
                 throw new BusinessException(C.R("ReceivingStrategy_000009"), "IN000001");
             }

@@ -14,6 +14,15 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
     public partial class ShippingWaveStoreMulitLotStockupStrategy : ShippingWaveStockupModeStrategyBase, IShippingWaveStockupModeStrategy
     {
         #region MyRegion
+        /// <summary>Registers the locations with the location cache, so later reads come from it.</summary>
+        private void CacheLocInfo(List<string> locIds)
+        {
+            unity.Resolve<CacheLocationData>().RegisterIds(locIds);
+        }
+
+        /// <summary>The same for the locations of the stock being merged.</summary>
+        private void CacheInvLocInfo(List<string> locIds) => CacheLocInfo(locIds);
+
         /// <summary>
         /// Collapses each SKU's stock rows into one row per location, pallet (only where kept) and
         /// tracking batch. It then reserves what open replenishment tasks and existing stock-up
@@ -112,7 +121,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                         };
                         // The remaining fields come from the first row of the group. The
                         // quantities are then overwritten with group totals.
-                        SCM.WMS7.DTO.AutoMapper.Extend(newInv, inv, uniqueKeys: uniqueKeys);
+                        SCM.WMS7.DTO.AutoMapper.Extend(newInv, inv, includeFields: uniqueKeys);
 
                         // For example, rows with 10 and 5 available at the same location and batch
                         // become one row with 15.

@@ -384,7 +384,7 @@ namespace SCM.WMS7.Service.Common.SkuLotQc
             qd.UPDATED_DATE = DateTime.Now;
             qd.QC_STATUS_SC = QcStatus.Processing;
             var entityData = new qc_detail();
-            entityData.Extend(qd, null, updateDetailUdfFields: updateDetailUdfFields.ToArray());
+            entityData.Extend(qd, updateDetailUdfFields.ToArray(), null);
             // The update is keyed by QC_ID and LINE_ID, so only the single detail line is written.
             UnitOfWorkWrap.BatchUpdate(new QueryModel
             {
@@ -409,7 +409,7 @@ namespace SCM.WMS7.Service.Common.SkuLotQc
                 //破损处理
                 GenrateQcHistorys(x.DAMAGE_QTY.Value, "DAMAGE", qdhs, detailList);
                 //让步处理
-                GenrateQcHistorys(x.CONCESSION_QTY, "OK", qdhs, detailList, x.CONCESSION_REASON);
+                GenrateQcHistorys(x.CONCESSION_QTY.GetValueOrDefault(), "OK", qdhs, detailList, x.CONCESSION_REASON);
                 return qdhs;
             }).ToList();
         }

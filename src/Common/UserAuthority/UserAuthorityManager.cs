@@ -121,6 +121,30 @@ namespace SCM.WMS7.Service.Common.UserAuthority
 
 
         /// <summary>
+        /// Adds, as an OWNER_ID condition, the owners among ownerIds (every granted one when none is
+        /// given) that the user is granted; when none of them is granted the authority is marked
+        /// invalid. Without an owner restriction for the user nothing is added.
+        /// </summary>
+        public void AddOwnerAuthority(params string[] ownerIds)
+        {
+            if (ownerAuthority == null)
+            {
+                ownerAuthority = new OwnerUserAuthority(unity);
+            }
+            var granted = ownerAuthority.GetAuthority(ownerIds ?? new string[0]);
+            if (granted == null)
+            {
+                hasInvaildAuthority = true;
+                authorities.Add(invaildAuthority);
+            }
+            else if (ownerAuthority.HasAuthority)
+            {
+                authorities.Add(new ConditionItem { Field = "OWNER_ID", Method = QueryMethod.In, Value = granted.ToArray() });
+            }
+            lastAuthorities = new List<ConditionItem>(authorities);
+        }
+
+        /// <summary>
         /// 把用户权限添加到query里
         /// </summary>
         public void Append<T>(DefaultLambdaExpression<T> lambda)

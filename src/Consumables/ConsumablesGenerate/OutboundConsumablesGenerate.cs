@@ -34,8 +34,9 @@ namespace SCM.WMS7.Service.Consumables.ConsumablesGenerate
 
         public override IList SearchConstraintFilter(QueryModel search, IList datas)
         {
-            // Expects the rows from SearchDetails; any other list type reaches the filter as null.
-            var result = CommonMethod.ConstraintFilters(search, datas as List<v_shipping_packing_detail_list>).ToList();
+            // Expects the rows from SearchDetails; they are filtered in memory by the constraint's
+            // query model.
+            var result = (datas as List<v_shipping_packing_detail_list>).AsQueryable().Where(search).ToList();
             return result;
         }
 

@@ -140,6 +140,46 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 throw new BusinessException("入库明细不存在或已被删除");
             }
         }  
+
+        /// <summary>
+        /// The line can only be cleared while it still has scanned serials.
+        /// </summary>
+        private void CheckSerialExist()
+        {
+            if (!repo.GetQueryableByQuery<receipt_serial_detail>(x => x.RECEIPT_ID == receiptId && x.RECEIPT_LINE_ID == lineId, false).Any())
+            {
+                throw new BusinessException("序列号不存在或已被删除");
+            }
+        }
+
+        /// <summary>
+        /// 删除该明细扫描的序列号
+        /// </summary>
+        private void DeleteSerialDetails()
+        {
+            repo.BatchDelete<receipt_serial_detail>(x => x.RECEIPT_ID == receiptId && x.RECEIPT_LINE_ID == lineId);
+        }
+
+        /// <summary>
+        /// 原明细: the lowest other line of the receipt with the same spec in Arrival status and no
+        /// scanned quantity (empty RD_UDF5); for sales returns and "tran" receipts also the same
+        /// external lot, as QSCreateSerialDetailProcess chose it. Null when there is none.
+        /// </summary>
+        private receipt_detail GetBaseReceiptDetail()
+        {
+            var query = repo.GetQueryableByQuery<v_receipt_detail_list>(x => x.RECEIPT_ID == receiptId &&
+                                                                            x.LINE_ID != lineId &&
+                                                                            x.RD_UDF10 == Specs &&
+                                                                            x.RECEIPT_STATUS_SC == ReceiptStatus.Arrival &&
+                                                                            string.IsNullOrEmpty(x.RD_UDF5), false);
+            if (IsReturnOrder)
+            {
+                var externalLot = ExternalLot;
+                query = query.Where(x => x.EXTERNAL_LOT == externalLot);
+            }
+            var baseLineId = query.OrderBy(x => x.LINE_ID).Select(x => (decimal?)x.LINE_ID).FirstOrDefault();
+            return baseLineId == null ? null : repo.GetByID<receipt_detail>(receiptId, baseLineId);
+        }
     }
 
     public partial class QSCreateSerialDetailProcess
@@ -306,6 +346,48 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             newDetail.CREATED_BY = newDetail.UPDATED_BY = this.loginUser.UserID;
             newDetail.CREATED_DATE = newDetail.UPDATED_DATE = DateTime.Now;
             repo.Insert(newDetail);
+        }
+
+        /// <summary>
+        /// 创建新明细批次: the base line's lot on the new line, with the lot fields of the first serial,
+        /// as IncreaseQty applies them.
+        /// </summary>
+        private void CreateDetailLot()
+        {
+            var newLot = WmsAutoMapper.Mapper.Map<receipt_detail_lot>(repo.GetByID<receipt_detail_lot>(receiptId, BaseReceiptDetail.LINE_ID));
+            newLot.LINE_ID = LineId;
+            SCM.WMS7.DTO.AutoMapper.Extend(newLot, serialDetails.First(), string.Empty, false, null);
+            repo.Insert(newLot);
+        }
+
+        /// <summary>
+        /// 创建新明细扩展属性: the base line's attributes on the new line, RD_UDF5 holding the scanned
+        /// quantity and the temperatures taken from the latest history of the spec.
+        /// </summary>
+        private void CreateDetailUdf()
+        {
+            var newUdf = WmsAutoMapper.Mapper.Map<receipt_detail_udf>(repo.GetByID<receipt_detail_udf>(receiptId, BaseReceiptDetail.LINE_ID));
+            newUdf.LINE_ID = LineId;
+            newUdf.RD_UDF5 = Convert.ToString(SerialNoQty);
+            FillTemperature(newUdf);
+            repo.Insert(newUdf);
+        }
+
+        /// <summary>
+        /// The line already scanned for this spec (RD_UDF5 set, Arrival status) with the same external
+        /// lot and produce date as the scanned serials; null when there is none and a line is split off.
+        /// </summary>
+        private v_receipt_detail_list MatchDetail()
+        {
+            var produceDate = serialDetails.First().PRODUCE_DATE;
+            return repo.GetQueryableByQuery<v_receipt_detail_list>(x => x.RECEIPT_ID == receiptId &&
+                                                                       x.RD_UDF10 == specs &&
+                                                                       x.EXTERNAL_LOT == externalLot &&
+                                                                       x.PRODUCE_DATE == produceDate &&
+                                                                       x.RECEIPT_STATUS_SC == ReceiptStatus.Arrival &&
+                                                                       !string.IsNullOrEmpty(x.RD_UDF5), false)
+                .OrderBy(x => x.LINE_ID)
+                .FirstOrDefault();
         }
 
         private void DecreaseBaseDetailQty()

@@ -162,6 +162,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             });
         }
 
+        /// <summary>
+        /// The pallet pack quantity of each pack (PACK_QTY at PACK_LEVEL "4", as the other AlreLia
+        /// processes read it); packs without that level are left out.
+        /// </summary>
+        private Dictionary<string, decimal> GetLpnPackQtyMap(List<string> packIds)
+        {
+            return repo.GetQueryableByQuery<pack_detail>(x => packIds.Contains(x.PACK_ID) && x.PACK_LEVEL == "4", false)
+                .ToList()
+                .ToDictionary(x => x.PACK_ID, x => x.PACK_QTY ?? 0);
+        }
+
         private Dictionary<string, v_sku_list> GetSerialSkus(List<string> productTypes)
         {
             var skuIds = PickDetails.Select(x => x.SKU_ID).Distinct().ToList();

@@ -7,6 +7,7 @@ using Quantum.FrameWorkCore.Util;
 using static SCM.WMS7.DTO.AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Edit;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore;
@@ -43,6 +44,37 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
             this.invFilter = invFilter;
             this.serialNos = serialNos;
         }
+        public GenerateInvMoveProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
+        /// <summary>
+        /// Reads the pallet's available stock (narrowed by invFilter), checks it against the target
+        /// pallet, and builds the move lines by serial number when serials are given, otherwise by
+        /// quantity; moveQty must be covered in full.
+        /// </summary>
+        public List<InvMoveDetailEditDTO> GetProcessData()
+        {
+            var query = repo.GetQueryableByQuery<vinventory>(p => p.LPN_ID == fromLpnId && p.AVAILABLE_QTY > 0, false);
+            if (invFilter != null)
+            {
+                query = query.Where(invFilter, "");
+            }
+            invs = query.ToList();
+            var toLpnId = toInvkey?.LPN_ID;
+            var toInvs = string.IsNullOrEmpty(toLpnId) ? null : repo.GetByQuery<vinventory>(p => p.LPN_ID == toLpnId, true, true);
+            CheckSame(invs, toInvs);
+            if (!invs.Any())
+            {
+                CheckMoveQty(moveQty);
+            }
+            var details = serialNos != null && serialNos.Any() ? GenereateMoveDetailsBySerialNos() : GenereateMoveDetails();
+            CheckMoveQty(moveQty);
+            return details;
+        }
+
         void CheckMoveQty(decimal moveQty)
         {
             // Throws when any quantity is still left, so callers pass what remains after

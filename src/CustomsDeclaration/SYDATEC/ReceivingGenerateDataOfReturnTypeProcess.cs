@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
             {
                 lambda.Contains(nameof(receipt_detail.LINE_ID), lineIds);
             }
-            relatedData.RegisterSku(skuId, lambda.GetExpression());
+            relatedData.RegisterSku(skuId, lambda.GetExpression().Compile());
 
             isCalcQty = !receivedQty.HasValue;
             // A missing quantity is passed on as zero; isCalcQty remembers that it was missing, so

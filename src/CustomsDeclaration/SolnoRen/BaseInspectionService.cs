@@ -399,7 +399,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             new TaskContextWithWh(Unity).RunAsync(c =>
             {
                 //发送消息
-                AppServiceCommon.SendMessage(c.Unity);
+                AppServiceCommon.SendMessage(c);
             });
         }
 

@@ -405,7 +405,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                             }
                         }
                     };
-                    service.LaunchDeviceTask(module: Module.SimpleMode, req, putawayTasks.Cast<TaskData.ITaskData>().ToList());
+                    service.LaunchDeviceTask(Module.SimpleMode, req, putawayTasks.Cast<SCM.WMS7.Model.TaskData.ITaskData>().ToList());
                     // The task ID and target location are taken from the first task only, so one
                     // shared device task and destination are assumed for the pallet.
                     taskId = putawayTasks.FirstOrDefault().DEVICE_INTERACTIVE_TASK_ID;

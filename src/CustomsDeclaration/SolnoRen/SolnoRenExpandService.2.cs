@@ -68,8 +68,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 var lineIds = shippingOrderLineQueryable.OrderBy(x => x.LINE_ID).Select(x => x.LINE_ID).ToList();
                 // Only stockup details in status 10 or 20 are picked, and only for the lines left
                 // after filtering.
-                var stockupDetails = shippingRelatedData.GetStockupDetails(x => lineIds.Contains(x.ORDER_LINE_ID.Value)
-                    && new[] { 10, 20 }.Contains(x.STOCKUP_STATUS_SC));
+                var stockupDetails = shippingRelatedData.GetStockupDetails().Where(x => lineIds.Contains(x.ORDER_LINE_ID.Value)
+                    && new[] { 10, 20 }.Contains(x.STOCKUP_STATUS_SC)).ToList();
                 if (stockupDetails.IsEmpty())
                 {
                     throw new Exception("未匹配到备货明细数据");

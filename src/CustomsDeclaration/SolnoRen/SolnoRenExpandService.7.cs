@@ -341,12 +341,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 			// The container is first set without a status for the review step. It is then set
 			// again as Shipped before Shipped() runs, so this order matters. Turning off
 			// IsCheckStatus lets a PartPick container be shipped.
-			shippingService.SetData(ShippingContainerId, container: contain);
+			shippingService.SetData(ShippingContainerId, order: contain);
 			shippingService.IsCheckStatus = false;
 
 			shippingService.AllPcReview("N", "N", "N");
 
-			shippingService.SetData(ShippingContainerId, containerStatus: ShippingContainerStatus.Shipped, container: contain);
+			shippingService.SetData(ShippingContainerId, status: ShippingContainerStatus.Shipped, order: contain);
 
 			shippingService.Shipped();
 

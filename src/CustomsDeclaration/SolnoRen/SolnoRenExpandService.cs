@@ -399,7 +399,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             string wh_gid = CommonMethod.GetWhGid(unity);
             Tools.MessageTool.SaveEventLogs("WMS", "移动单分配",
              moveIds.Select(moveId => new Tuple<string, string>
-                    (new { SOURCE_ID = moveId, WH_GID = wh_gid }.JsonSerializer(), moveId)).ToList(), LoginUser, userID, migratrionid: wh_gid);
+                    (new { SOURCE_ID = moveId, WH_GID = wh_gid }.JsonSerializer(), moveId)).ToList(), LoginUser, userID, whGid: wh_gid);
         }
 
         private ShippingWaveStockupDTO GetNeedPickStoupDetail(string lpnId, string skuId, decimal pickedQty, out List<shipping_stockup_detail> stockupDetails)

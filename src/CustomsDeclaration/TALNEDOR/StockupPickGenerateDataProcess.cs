@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         public List<RepeatKeyValuePair<shipping_stockup_detail, decimal>> GetProcessData()
         {
             // 获取所有未完成的备货明细
-            stockups = shippingRelatedData.GetStockupDetails(q => lineIds.Contains(q.LINE_ID) && uncompletedStatus.Contains(q.STOCKUP_STATUS_SC));
+            stockups = shippingRelatedData.GetStockupDetails().Where(q => lineIds.Contains(q.LINE_ID) && uncompletedStatus.Contains(q.STOCKUP_STATUS_SC)).ToList();
 
             Validation();
             return CalcStockupQty();

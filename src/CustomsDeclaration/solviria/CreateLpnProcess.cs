@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private int num;
         private bool checkOrderStatus;
         private bool checkOrderHasLpn;
-        private List<v_receipt_detail> details;
+        private List<v_receipt_detail_list> details;
         private receipt_udf receiptUdf;
         private List<lpn_detail> lpnDetails;
         private List<pack_detail> packDetails;
@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             // details must be loaded before the pack rows, which are looked up by the details'
             // PACK_IDs.
             this.relatedData.Register(receiptid);
-            this.details = relatedData.GetVDetails(this.BuildQuery());
+            this.details = relatedData.GetVDetails().AsQueryable().Where(this.BuildQuery()).ToList();
             this.lpnDetails = this.GetLpnDetail();
             this.packDetails = this.GetPackDetails();
             this.SetLastPileNumber();
@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             return result;
         }
 
-        private List<LpnDetailEditDTO> GenerateLpnDetails(v_receipt_detail detail, int num)
+        private List<LpnDetailEditDTO> GenerateLpnDetails(v_receipt_detail_list detail, int num)
         {
             var result = new List<LpnDetailEditDTO>();
             for (var i = 0; i < num; i++)
@@ -283,7 +283,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
       /// given lot, or else the detail's LOT_ATTR01), then the pile number. The same lot choice is
       /// used for PRODUCT_LOT_NO and PRODUCE_DATE.
       /// </summary>
-      private string GenerateLpn(v_receipt_detail detail, string pileNumber)
+      private string GenerateLpn(v_receipt_detail_list detail, string pileNumber)
         {
             return this.whConfig.WHCONFIGUDF2
                     + detail.SKU_ID + (string.IsNullOrWhiteSpace(this.productLot) ? detail.LOT_ATTR01 : this.productLot)

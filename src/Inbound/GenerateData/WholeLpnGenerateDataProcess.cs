@@ -18,6 +18,25 @@ namespace SCM.WMS7.Service.Inbound.GenerateData
 
         private  string receivingLoc;
 
+        public WholeLpnGenerateDataProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this._repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.inboundFunction = unity.Resolve<InboundFunction>();
+        }
+
+        /// <summary>
+        /// One receiving record for each receipt line on the given LPNs that still has quantity
+        /// to receive (see GenerateRDH).
+        /// </summary>
+        public List<ReceiptDetailHistoryEditDTO> GetProcessData()
+        {
+            var details = _repo.GetQueryableByQuery<receipt_detail>(d => lpnIds.Contains(d.LPN_ID) && (d.RECEIVED_QTY ?? 0) < (d.EXPECTED_QTY ?? 0), true).ToList();
+            var receiptIds = details.Select(d => d.RECEIPT_ID).Distinct().ToList();
+            var detailLots = _repo.GetQueryableByQuery<receipt_detail_lot>(l => receiptIds.Contains(l.RECEIPT_ID), true).ToList();
+            return details.SelectMany(d => GenerateRDH(d, detailLots.FirstOrDefault(l => l.RECEIPT_ID == d.RECEIPT_ID && l.LINE_ID == d.LINE_ID))).ToList();
+        }
+
         /// <summary>
         /// This must run before GenerateRDH so that receivingLoc is set.
         /// </summary>

@@ -5,8 +5,8 @@ using SCM.WMS7.Service.IService;
 namespace SCM.WMS7.Service.Inbound.Putaway
 {
     /// <summary>
-    /// Holds only the work context; it exposes no members of its own, so it adds nothing to how
-    /// putaway orders are loaded.
+    /// Keeps the putaway order data providers of this scope, one per order id info: an LPN
+    /// provider for LPN ids, a receipt provider otherwise.
     /// </summary>
     public class LoadDataProvideManager : ILoadDataProvideManager
     {
@@ -14,6 +14,23 @@ namespace SCM.WMS7.Service.Inbound.Putaway
         public LoadDataProvideManager(IWmsWorkContext unity)
         {
             this.unity = unity;
+        }
+
+        private readonly System.Collections.Generic.Dictionary<string, ILoadDataProvide> provides = new System.Collections.Generic.Dictionary<string, ILoadDataProvide>();
+
+        public ILoadDataProvide GetProvide(SCM.WMS7.DTO.Api.Request.PutawayOrderIdInfo orderId)
+        {
+            return provides.TryGetValue(orderId.Type + "|" + orderId.OrderId, out var provide) ? provide : CreateProvide(orderId);
+        }
+
+        public ILoadDataProvide CreateProvide(SCM.WMS7.DTO.Api.Request.PutawayOrderIdInfo orderIdInfo)
+        {
+            ILoadDataProvide provide = orderIdInfo.Type == SCM.WMS7.DTO.Enum.PutawayOrderIdType.Lpn
+                ? unity.Resolve<LpnLoadDataProvide>()
+                : unity.Resolve<ReceiptLoadDataProvide>();
+            provide.Init(orderIdInfo);
+            provides[orderIdInfo.Type + "|" + orderIdInfo.OrderId] = provide;
+            return provide;
         }
     }
 }

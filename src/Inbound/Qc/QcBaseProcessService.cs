@@ -460,6 +460,44 @@ namespace SCM.WMS7.Service.Inbound.Qc
         }
 
         /// <summary>
+        /// The QC rule line that sets a QC line's sampling: from the SKU's QC rule (the owner's
+        /// when the SKU has none; none when the SKU is not checked), the active checking lines for
+        /// the receipt type whose SKU quantity range holds the quantity to check, narrowed by the
+        /// rule filters (as InboundFunction.CreateReceiptQc picks it).
+        /// </summary>
+        protected qc_rule_detail GetCalcQCQtyRuleDetail(qc_detail detail)
+        {
+            var skuRule = ownerData.GetSkuRule(detail.OWNER_ID, detail.SKU_ID);
+            if (skuRule?.IS_QC == "N")
+            {
+                return null;
+            }
+            var qcRuleId = !string.IsNullOrEmpty(skuRule?.QC_RULE_ID) ? skuRule.QC_RULE_ID : ownerData.GetOwner(detail.OWNER_ID)?.QC_RULE_ID;
+            if (string.IsNullOrEmpty(qcRuleId) || Receipt == null)
+            {
+                return null;
+            }
+            var qty = detail.QC_SKIP_QTY ?? 0;
+            var ruleDetails = ruleData.GetQcRuleDetails(qcRuleId).Where(d => d.RECEIPT_TYPE_SC != null && d.RECEIPT_TYPE_SC.Contains(Receipt.RECEIPT_TYPE_SC)
+                && d.IS_ACTIVE == "Y" && d.IS_QC == "Y" && d.MAX_SKU_QTY >= qty && d.MIN_SKU_QTY <= qty).ToList();
+            if (!ruleDetails.Any())
+            {
+                return null;
+            }
+            var detailDto = AutoMapper.BuilderDTO<ReceiptDetailEditDTO>(RelatedData.GetDetail(detail.RECEIPT_LINE_ID.GetValueOrDefault()));
+            return unity.Resolve<InboundCommonMethod>().QcRuleDetailFilter(unity, ruleDetails, OrderDTO, detailDto);
+        }
+
+        /// <summary>
+        /// Rebuilds the receipt's operation flow from its process steps after a step changed.
+        /// </summary>
+        private void UpdateOrderFlow()
+        {
+            var receiptProcess = RelatedData.GetOrderProcess();
+            receiptProcess.RECEIPT_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(receiptProcess.RECEIPT_ID, receiptProcess.RECEIPT_OPERATION_FLOW, RelatedData.GetAllProcess(), "IN");
+        }
+
+        /// <summary>
         /// 計算QC Qty
         /// </summary>
         /// <param name="qcRuleDetail"></param>

@@ -228,7 +228,7 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
                     inv.Extend(stockupRuleDetailDTO, string.Empty, true);
                     inv.LOT = null;
                     inv.LOC = null;
-                    inv.Extend(item, string.Empty, rootMatch: false, emptyFields: skuStockupInv.UniqueKeyFields);
+                    inv.Extend(item, string.Empty, false, null, skuStockupInv.UniqueKeyFields);
                     newInvs.Add(inv);
                     dicInvs[item.SKU_ID].Add(invKey, inv);
                     // Stock-up quantity is subtracted only once per key, when the merged row is

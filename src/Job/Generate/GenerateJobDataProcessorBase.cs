@@ -48,6 +48,22 @@ namespace SCM.WMS7.Service.Job.Generate
             };
         }
 
+        /// <summary>
+        /// The trigger of the rule's timer (timerId, see Init), bound to this job's key.
+        /// </summary>
+        public QrtzTriggersEditDTO GenerateTrigger()
+        {
+            var timerManager = this.unity.Resolve<SCM.WMS7.Service.Timer.ITimerManager>();
+            timerManager.Init(this.timerId);
+            var trigger = timerManager.GenerateJobTrigger();
+            var key = GenerateJobKey();
+            trigger.TRIGGER_NAME = key.TRIGGER_NAME;
+            trigger.TRIGGER_GROUP = key.TRIGGER_GROUP;
+            trigger.JOB_NAME = key.JOB_NAME;
+            trigger.JOB_GROUP = key.JOB_GROUP;
+            return trigger;
+        }
+
         public QrtzJobDetailsEditDTO GenerateDetail()
         {
             var key = GenerateJobKey();

@@ -1,5 +1,6 @@
 using SCM.Contract.Common;
 using SCM.WMS7.Service.IService;
+using SCM.WMS7.Service.Common;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -28,6 +28,35 @@ namespace SCM.WMS7.Service.Outbound.SortingWorkBench
             this.unitOfWork = unitOfWork;
             this.unity = unity;
         }
+
+        /// <summary>
+        /// The user's saved setting of that type, or null when there is none.
+        /// </summary>
+        public UserOperationSettingDTO GetSetting(string userID, UserOperationSettingType? settingType)
+        {
+            var model = repo.GetQueryableByQuery<user_operation_setting>(n => n.USER_ID == userID && n.Type == settingType, true).FirstOrDefault();
+            return model == null ? null : WmsAutoMapper.Mapper.Map<user_operation_setting, UserOperationSettingDTO>(model);
+        }
+
+        /// <summary>
+        /// Saves the setting of the user and type named in the data: the existing one is
+        /// updated, otherwise one is created.
+        /// </summary>
+        public void SaveSetting(UserOperationSettingDTO data)
+        {
+            CheckDataExist(data);
+            CheckDataRequired(data);
+            var model = repo.GetQueryableByQuery<user_operation_setting>(n => n.USER_ID == data.USER_ID && n.Type == data.Type, false).FirstOrDefault();
+            if (model == null)
+            {
+                CreateSetting(data);
+            }
+            else
+            {
+                EditSetting(data, model);
+            }
+            unitOfWork.Commit();
+        }
         private void EditSetting(UserOperationSettingDTO edit, user_operation_setting model)
         {
             WmsAutoMapper.Mapper.Map(edit, model);

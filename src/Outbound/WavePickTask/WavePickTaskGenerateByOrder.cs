@@ -25,6 +25,16 @@ namespace SCM.WMS7.Service.Outbound.WavePickTask
             this.orderId = orderId;
         }
 
+        /// <summary>
+        /// The lines of task id for the order that are still at pick status New, each with its
+        /// quantity (as WavePickTaskService.GenerateProcessData builds the cancel data).
+        /// </summary>
+        public Dictionary<wave_pick_task_detail, decimal> GenerateProcessData(string id)
+        {
+            return repo.GetQueryableByQuery<wave_pick_task_detail>(a => a.TASK_ID == id && a.SHIPPING_ORDER_ID == orderId && a.PICK_STATUS == (decimal)SCM.WMS7.DTO.Enum.OrderStatus.New, false)
+                .ToList().ToDictionary(k => k, v => v.PICKED_QTY ?? 0);
+        }
+
         public List<string> GetProcessTaskIds()
         {
             // Task ids are deduplicated because one task can hold several detail rows for the same

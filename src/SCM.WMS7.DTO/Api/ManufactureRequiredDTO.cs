@@ -6,9 +6,9 @@ namespace SCM.WMS7.DTO.Api
     public class ManufactureRequiredDTO
     {
         public string EXTERNAL_ORDER_ID { get; set; }
-        public ManufactureRequiredFromType MANUFACTURE_REQUIRED_FROM_SC { get; set; }
+        public string MANUFACTURE_REQUIRED_FROM_SC { get; set; }
         public string MANUFACTURE_REQUIRED_ID { get; set; }
-        public ManufactureRequiredOrderType MANUFACTURE_REQUIRED_TYPE_SC { get; set; }
+        public string MANUFACTURE_REQUIRED_TYPE_SC { get; set; }
         public string MANUFACTURE_STANDARD_PROCESSES { get; set; }
         public decimal? OMS_LINE_ID { get; set; }
         public string OMS_ORDER_ID { get; set; }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Api
     {
         public bool Disabled { get; set; }
         public bool? IsLimitTaskNum { get; set; }
-        public bool? Type { get; set; }
+        public global::SCM.WMS7.DTO.Enum.UserLisenseType Type { get; set; }
     }
 }

@@ -19,5 +19,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string FILE { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -20,5 +20,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SOURCE_ORDER_ID { get; set; }
         public string ASSOCIATED_ID { get; set; }
         public string FILE { get; set; }
+        public string ABNORMAL_WORK_ORDER_ID { get; set; }
     }
 }

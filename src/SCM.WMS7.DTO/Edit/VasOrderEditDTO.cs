@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EXTERNAL_VAS_ID { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
         public string OMS_VAS_ID { get; set; }
-        public ManufactureRequiredFromType ORDER_FROM_SC { get; set; }
+        public string ORDER_FROM_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PRODUCTION_LINE { get; set; }
         public DateTime? REQUIRE_VAS_DATE { get; set; }

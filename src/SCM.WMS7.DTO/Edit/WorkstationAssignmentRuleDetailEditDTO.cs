@@ -10,5 +10,9 @@ namespace SCM.WMS7.DTO.Edit
         public string ORDER_CONSTRAINT_ID { get; set; }
         public List<ConstraintsDetailEditDTO> OrderConstraintDetails { get; set; }
         public string WS_ASSIGNMENT_RULE_ID { get; set; }
+        public string SORT_FIELD1 { get; set; }
+        public string SORT_SC1 { get; set; }
+        public string SORT_FIELD2 { get; set; }
+        public string SORT_SC2 { get; set; }
     }
 }

@@ -1,8 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ManufactureRequiredFromType
+    /// <summary>Sources of a manufacture requirement (string codes, compared with "FromSo" / "FromOms"): each value is its name.</summary>
+    public static class ManufactureRequiredFromType
     {
-        FromSo,
-        FromManufacture,
+        public const string FromSo = "FromSo";
+        public const string FromOms = "FromOms";
+        public const string FromManufacture = "FromManufacture";
     }
 }

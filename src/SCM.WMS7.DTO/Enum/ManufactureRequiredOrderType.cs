@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum ManufactureRequiredOrderType
+    /// <summary>Order types of a manufacture requirement (MANUFACTURE_REQUIRED_TYPE_SC, a string code): each value is its name.</summary>
+    public static class ManufactureRequiredOrderType
     {
-        Outbound,
+        public const string Outbound = "Outbound";
     }
 }

@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum OrderSourceType
+    /// <summary>Order source codes passed as strings (its one use is the ischeckinv argument of ExecuteSpInventory): NEW_ORDER is its name.</summary>
+    public static class OrderSourceType
     {
-        NEW_ORDER,
+        public const string NEW_ORDER = "NEW_ORDER";
     }
 }

@@ -19,11 +19,11 @@ namespace SCM.WMS7.DTO.Other
         public string CONTRAST_CHARGE_TYPE { get; set; }
         public DateTime? CONTRAST_DATE { get; set; }
         public string CONTRAST_TYPE { get; set; }
-        public IEnumerable<string> PAYABLE_IDS { get; set; }
-        public IEnumerable<string> RECEIVABLE_IDS { get; set; }
+        public List<string> PAYABLE_IDS { get; set; }
+        public List<string> RECEIVABLE_IDS { get; set; }
         public string RECEIVABLE_TYPE_SC { get; set; }
         public decimal TOTAL_CHARGE { get; set; }
         public string TRANSACTION_ID { get; set; }
-        public string rateitem { get; set; }
+        public List<v_contract_rate_charge> rateitem { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Other
         public string LOC { get; set; }
         public int LOC_CASE_COUNT { get; set; }
         public decimal LOC_COUNT { get; set; }
-        public string LOC_GROUP_LIST { get; set; }
+        public List<string> LOC_GROUP_LIST { get; set; }
         public List<string> LOC_KEY_LOT_LIST { get; set; }
         public int LOC_LPN_COUNT { get; set; }
         public string LOC_LPN_TYPE { get; set; }

@@ -28,7 +28,7 @@ namespace SCM.WMS7.DTO.Other
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
-        public decimal? SHIPPED_QTY { get; set; }
+        public decimal SHIPPED_QTY { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_OP { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -570,6 +570,12 @@ namespace SCM.WMS7.DTO.Other
             return equipments;
         }
 
+        /// <summary>The shipping history lines of the current order that match the filter.</summary>
+        public List<shipping_detail_history> GetShippingHistoryDetails(Expression<System.Func<shipping_detail_history, bool>> filter)
+        {
+            return filter == null ? GetShippingHistoryDetails() : GetShippingHistoryDetails().AsQueryable().Where(filter).ToList();
+        }
+
         public List<shipping_detail_history> GetShippingHistoryDetails()
         {
             if (historys == null)

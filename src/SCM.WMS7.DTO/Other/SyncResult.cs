@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
     public class SyncResult
     {
         public object DATA { get; set; }
-        public object DATA_ID { get; set; }
+        public string DATA_ID { get; set; }
         public string DATA_LINE_ID { get; set; }
         public string ERROR_MSG { get; set; }
         public string ERROR_MSG_CODE { get; set; }

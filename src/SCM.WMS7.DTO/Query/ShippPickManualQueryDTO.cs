@@ -23,5 +23,6 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LPN_ID { get; set; }
         public string UOM_ID { get; set; }
         public string WH_ID { get; set; }
+        public decimal AVAILABLE_QTY { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string DOOR { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string IS_EDI_SYNC_T { get; set; }
-        public string LINE_COUNT { get; set; }
+        public decimal? LINE_COUNT { get; set; }
         public string ORDER_FROM_SC { get; set; }
         public string ORDER_STATUS_DESC { get; set; }
         public int ORDER_STATUS_SC { get; set; }

@@ -83,7 +83,7 @@ namespace SCM.WMS7.DTO.Query
         public string TO_LPN_ID { get; set; }
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
-        public string WAVE_LINE_ID { get; set; }
+        public decimal? WAVE_LINE_ID { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
         public string CUST_ORDER_ID { get; set; }
@@ -94,5 +94,6 @@ namespace SCM.WMS7.DTO.Query
         public string SOD_UDF11 { get; set; }
         public SkuQueryDTO SKU { get; set; }
         public string UOM_NAME { get; set; }
+        public string P_SKU_CLASS_SC { get; set; }
     }
 }

@@ -15,5 +15,6 @@ namespace SCM.WMS7.DTO.WebMemberRelationInfo
         public string SubmitBy { get; set; }
         public string UomId { get; set; }
         public string WmsDetailRemark { get; set; }
+        public string SubmitTel { get; set; }
     }
 }

@@ -24,5 +24,6 @@ namespace SCM.WMS7.Model.Models
         public string FILE { get; set; }
         public decimal LINE_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string GUID { get; set; }
     }
 }

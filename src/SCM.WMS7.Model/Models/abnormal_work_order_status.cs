@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table abnormal_work_order_status: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ABNORMAL_WORK_ORDER_ID))]
+    [PrimaryKey(nameof(ABNORMAL_WORK_ORDER_ID), nameof(STATUS))]
     [Table("abnormal_work_order_status")]
     public partial class abnormal_work_order_status
     {

@@ -11,7 +11,8 @@ namespace SCM.WMS7.Model.Models
     public partial class bno
     {
         public string customerid { get; set; }
-        public string shippingorderids { get; set; }
+        [NotMapped]
+        public List<string> shippingorderids { get; set; }
         public string skuid { get; set; }
     }
 }

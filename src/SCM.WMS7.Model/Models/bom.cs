@@ -23,6 +23,6 @@ namespace SCM.WMS7.Model.Models
         public string SKU_OWNER_ID { get; set; }
         public string SPLIT_CONTORL { get; set; }
         public string VERSION_NO { get; set; }
-        public string bom_detail { get; set; }
+        public virtual List<bom_detail> bom_detail { get; set; } = new List<bom_detail>();
     }
 }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public string PERIOD_SETTING_ID { get; set; }
         public int? PLAN_EXEC_COUNT { get; set; }
         public int STATUS { get; set; }
-        public decimal? TIME_REQUIREMENT_DAYS { get; set; }
+        public int? TIME_REQUIREMENT_DAYS { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
     }

@@ -12,11 +12,9 @@ namespace SCM.WMS7.Model.Models
     {
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string Clear { get; set; }
         public string EA_UOM_ID { get; set; }
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string ExtendEX { get; set; }
         public string FROM_CASE_ID { get; set; }
         public DateTime? FROM_EXPIRE_DATE { get; set; }
         public string FROM_EXTERNAL_LOT { get; set; }

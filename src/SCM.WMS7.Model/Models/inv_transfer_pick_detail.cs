@@ -40,5 +40,6 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public decimal? CONFIRM_QTY { get; set; }
     }
 }

@@ -66,7 +66,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_ID { get; set; }
         public decimal PICK_QTY { get; set; }
         public string PICK_TYPE { get; set; }
-        public decimal PLAN_LOAD_QTY { get; set; }
+        public decimal? PLAN_LOAD_QTY { get; set; }
         public string PLT_ID { get; set; }
         public string RKEY { get; set; }
         public string ROUTE_ID { get; set; }

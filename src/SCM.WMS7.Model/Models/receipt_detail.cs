@@ -75,7 +75,7 @@ namespace SCM.WMS7.Model.Models
         public string ORIGINAL_SKU_PROPERTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public decimal? PALLETIZED_QTY { get; set; }
         public string PO_ID { get; set; }
         public decimal? PO_LINE_ID { get; set; }

@@ -1296,6 +1296,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<vreplacement_sku_detail>().ToView("vreplacement_sku_detail");
             modelBuilder.Entity<vscr_sku_filter_list>().ToView("vscr_sku_filter_list");
             modelBuilder.Entity<vw_shipping_order_detail_qty_sum>().ToView("vw_shipping_order_detail_qty_sum");
+            modelBuilder.Entity<bom>().HasMany(x => x.bom_detail).WithOne().HasForeignKey("BOM_ID").HasPrincipalKey("BOM_ID");
             modelBuilder.Entity<barcode_rule>().HasMany(x => x.barcode_rule_detail).WithOne().HasForeignKey("BARCODE_RULE_ID").HasPrincipalKey("BARCODE_RULE_ID");
             modelBuilder.Entity<import_setting>().HasMany(x => x.import_setting_detail).WithOne(x => x.import_setting).HasForeignKey("IMPORT_SETTING_ID", "IMPORT_TEMPLATE_ID").HasPrincipalKey("IMPORT_SETTING_ID", "IMPORT_TEMPLATE_ID");
             modelBuilder.Entity<inv_lot>().HasOne(x => x.lot_attribute).WithOne().HasForeignKey<lot_attribute>("LOT").HasPrincipalKey<inv_lot>("LOT");

@@ -12,6 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string CATEGORY_ID { get; set; }
         public string ID { get; set; }
+        public string IS_ACTIVE { get; set; }
         public string WH_ID { get; set; }
     }
 }

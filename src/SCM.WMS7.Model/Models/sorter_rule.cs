@@ -12,6 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string IS_ACTIVE { get; set; }
         public string SORTER_RULE_ID { get; set; }
-        public decimal SORTER_RULE_UDF1 { get; set; }
+        public string SORTER_RULE_UDF1 { get; set; }
     }
 }

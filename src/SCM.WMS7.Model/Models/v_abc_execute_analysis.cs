@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string OWNER_ID { get; set; }
         public DateTime? PICKED_DATE { get; set; }
-        public decimal SHIPPED_QTY { get; set; }
+        public decimal? SHIPPED_QTY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }

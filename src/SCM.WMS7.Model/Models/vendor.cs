@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("vendor")]
     public partial class vendor
     {
-        public int ACCOUNT_NUMBER { get; set; }
+        public string ACCOUNT_NUMBER { get; set; }
         public string ADDRESS_BAR { get; set; }
         public string BANK_OF_ACCOUNT { get; set; }
         public string DOMAIN_NAME { get; set; }

@@ -68,7 +68,7 @@ namespace SCM.WMS7.Model.Models
         public string ROW_VERSION { get; set; }
         public string SKU_CONSTRAINT_ID { get; set; }
         public string SMALL_WAVE_TEMPLATE_ID { get; set; }
-        public decimal? SORTER_RULE { get; set; }
+        public string SORTER_RULE { get; set; }
         public string STOCKUP_RULE_ID { get; set; }
         public string STORE_EXCUTE_PRIORITY { get; set; }
         public string STORE_STOCKUP_ORDER { get; set; }

@@ -13,5 +13,8 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
         public string WS_ASSIGNMENT_RULE_ID { get; set; }
+        public string FIELD { get; set; }
+        public string SORT_SC { get; set; }
+        public decimal? EXECUTE_SEQ_NO { get; set; }
     }
 }

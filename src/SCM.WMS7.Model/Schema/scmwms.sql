@@ -104,6 +104,7 @@ CREATE TABLE IF NOT EXISTS `abnormal_work_order_detail` (
   `FILE` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
+  `GUID` varchar(64) NULL,
   PRIMARY KEY (`ABNORMAL_WORK_ORDER_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -116,7 +117,7 @@ CREATE TABLE IF NOT EXISTS `abnormal_work_order_status` (
   `STATUS_NAME` varchar(64) NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
-  PRIMARY KEY (`ABNORMAL_WORK_ORDER_ID`)
+  PRIMARY KEY (`ABNORMAL_WORK_ORDER_ID`, `STATUS`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `advise_carton_info` (
@@ -130,7 +131,7 @@ CREATE TABLE IF NOT EXISTS `allocate_component` (
   `ALLOCATE_STOP_CONDITION` text NULL,
   `COMPONENT_CODE` varchar(64) NULL,
   `COMPONENT_ID` varchar(64) NOT NULL,
-  `ORDER_DIFF_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `ORDER_DIFF_QTY` varchar(255) NULL,
   PRIMARY KEY (`COMPONENT_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -289,7 +290,6 @@ CREATE TABLE IF NOT EXISTS `assembly_bom_detail` (
   `SKU_NAME` varchar(255) NULL,
   `STOCKUP_QTY` decimal(18,6) NULL,
   `STOCKUP_STATUS_SC` int NOT NULL DEFAULT 0,
-  `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`ASSEMBLY_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -402,7 +402,6 @@ CREATE TABLE IF NOT EXISTS `assembly_order` (
   `SKU_NAME` varchar(255) NULL,
   `SKU_OWNER_ID` varchar(64) NULL,
   `STOCKUP_STATUS_SC` int NULL,
-  `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`ASSEMBLY_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -421,7 +420,7 @@ CREATE TABLE IF NOT EXISTS `assembly_pick_detail` (
   `IS_CONSUMABLES_OVER_ALLOCATE` varchar(64) NULL,
   `IS_GENERATED_TASK` varchar(64) NULL,
   `KEY_LOT` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` decimal(18,6) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
@@ -787,7 +786,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
   `BILLING_PAYABLE_DETAIL_ID` varchar(64) NOT NULL,
   `BILLING_PRICE` decimal(18,6) NULL,
-  `BILLING_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `BILLING_QTY` decimal(18,6) NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
   `CONTRACT_CHARGE` decimal(18,6) NOT NULL DEFAULT 0,
@@ -953,7 +952,7 @@ CREATE TABLE IF NOT EXISTS `billing_rec_statement` (
   `STATEMENT_BY` varchar(255) NULL,
   `STATEMENT_DATE` datetime NULL,
   `STATEMENT_ID` varchar(64) NOT NULL,
-  `STATEMENT_STATUS` int NOT NULL DEFAULT 0,
+  `STATEMENT_STATUS` bigint NOT NULL DEFAULT 0,
   `TOTAL_ORIGINAL_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0,
   `TOTAL_TAX_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0,
   `UNRECEIPTED_AMOUNT` decimal(18,6) NULL,
@@ -1043,7 +1042,7 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `BILLING_LEVEL_FILED` varchar(255) NULL,
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
   `BILLING_PRICE` decimal(18,6) NULL,
-  `BILLING_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `BILLING_QTY` decimal(18,6) NULL,
   `BILLING_RECEIVABLE_DETAIL_ID` varchar(64) NOT NULL,
   `BILLING_TABLE` varchar(255) NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
@@ -1153,7 +1152,6 @@ CREATE TABLE IF NOT EXISTS `billing_table` (
 
 CREATE TABLE IF NOT EXISTS `bno` (
   `customerid` varchar(255) NULL,
-  `shippingorderids` varchar(255) NULL,
   `skuid` varchar(255) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1171,7 +1169,6 @@ CREATE TABLE IF NOT EXISTS `bom` (
   `SKU_OWNER_ID` varchar(64) NULL,
   `SPLIT_CONTORL` varchar(255) NULL,
   `VERSION_NO` varchar(64) NULL,
-  `bom_detail` varchar(255) NULL,
   PRIMARY KEY (`BOM_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1453,7 +1450,7 @@ CREATE TABLE IF NOT EXISTS `consumables_history` (
   `CONSUMABLES_NAME` varchar(255) NULL,
   `CONSUMP_CONFIRM` varchar(255) NULL,
   `GUID` varchar(64) NOT NULL,
-  `IS_SUB_INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `IS_SUB_INV_QTY` varchar(64) NULL,
   `ORDER_ID` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `REVERSE_MARKING` varchar(255) NULL,
@@ -1486,7 +1483,7 @@ CREATE TABLE IF NOT EXISTS `consumables_match_rule_setting` (
   `CONSUMABLES_OWNER_ID` varchar(64) NULL,
   `DETAIL_GUID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
-  `IS_SUB_INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `IS_SUB_INV_QTY` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `ORDER_CONSTRAINT_ID` varchar(64) NULL,
   `ORDER_DETAIL_CONSTRAINT_ID` varchar(64) NULL,
@@ -1614,7 +1611,7 @@ CREATE TABLE IF NOT EXISTS `customer_container` (
   `CUSTOMER_ID` varchar(64) NULL,
   `ID` int NOT NULL DEFAULT 0,
   `REMARK` text NULL,
-  `SKU_COUNT_LIMIT` varchar(255) NULL,
+  `SKU_COUNT_LIMIT` int NULL,
   `UDF1` varchar(255) NULL,
   `UDF2` varchar(255) NULL,
   `UDF3` varchar(255) NULL,
@@ -1834,7 +1831,7 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task` (
   `TASK_PUSH_MODE` varchar(255) NULL,
   `TASK_TYPE` varchar(64) NULL,
   `TOTAL_EXECUTE_QTY` decimal(18,6) NULL,
-  `TOTAL_TASK_QTY` decimal(18,6) NULL,
+  `TOTAL_TASK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `TO_LOC` varchar(64) NULL,
   `TRANSACTION_ID` varchar(64) NULL,
   `UPDATED_DATE` datetime NULL,
@@ -1908,6 +1905,9 @@ CREATE TABLE IF NOT EXISTS `device_task_rule_default` (
   `GUID` varchar(64) NOT NULL,
   `IS_MUST_EVALUATION` varchar(64) NULL,
   `TABLE_NAME` varchar(255) NULL,
+  `DEVICE_TASK_RULE_ID` varchar(64) NULL,
+  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `DETAIL_LINE_ID` decimal(18,6) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -2749,7 +2749,7 @@ CREATE TABLE IF NOT EXISTS `import` (
 CREATE TABLE IF NOT EXISTS `import_data` (
   `ID` bigint NOT NULL AUTO_INCREMENT,
   `FIELD_ID` varchar(64) NULL,
-  `IMPORT_SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
+  `IMPORT_SEQ_NO` decimal(18,6) NULL,
   `IMPORT_SETTING_ID` varchar(64) NULL,
   `IMPORT_SUB_TYPE` varchar(64) NULL,
   `IMPORT_TEMPLATE_ID` varchar(64) NULL,
@@ -2782,7 +2782,7 @@ CREATE TABLE IF NOT EXISTS `import_setting_detail` (
   `FIELD_NAME` varchar(255) NULL,
   `IMPORT_DEFAULT_VALUE` text NULL,
   `IMPORT_NAME` varchar(255) NULL,
-  `IMPORT_SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
+  `IMPORT_SEQ_NO` decimal(18,6) NULL,
   `IMPORT_SETTING_ID` varchar(64) NOT NULL,
   `IMPORT_SUB_SHEET_NAME` varchar(255) NULL,
   `IMPORT_SUB_TYPE` varchar(64) NULL,
@@ -3144,7 +3144,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_detail` (
   `COUNTED_DATE` datetime NULL,
   `COUNT_CASE_QTY` decimal(18,6) NULL,
   `COUNT_ED_QTY` decimal(18,6) NOT NULL DEFAULT 0,
-  `COUNT_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `COUNT_QTY` decimal(18,6) NULL,
   `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NULL,
   `DIFF_QTY` decimal(18,6) NULL,
   `EA_UOM_ID` varchar(64) NULL,
@@ -3273,7 +3273,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_plan` (
   `PERIOD_SETTING_ID` varchar(64) NULL,
   `PLAN_EXEC_COUNT` int NULL,
   `STATUS` int NOT NULL DEFAULT 0,
-  `TIME_REQUIREMENT_DAYS` decimal(18,6) NULL,
+  `TIME_REQUIREMENT_DAYS` int NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   PRIMARY KEY (`INV_COUNT_PLAN_ID`)
@@ -4368,8 +4368,6 @@ CREATE TABLE IF NOT EXISTS `inv_transfer_batch_status` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_transfer_detail` (
-  `EA_UOM_ID` varchar(64) NULL,
-  `FROM_CASE_ID` varchar(64) NULL,
   `FROM_EXPIRE_DATE` datetime NULL,
   `FROM_EXTERNAL_LOT` varchar(64) NULL,
   `FROM_FACTORY_CODE` varchar(64) NULL,
@@ -4515,6 +4513,7 @@ CREATE TABLE IF NOT EXISTS `inv_transfer_pick_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
+  `CONFIRM_QTY` decimal(18,6) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -4649,7 +4648,7 @@ CREATE TABLE IF NOT EXISTS `label` (
 CREATE TABLE IF NOT EXISTS `label_generate_rule` (
   `ALPHA_SUFFIX` varchar(255) NULL,
   `CREATED_DATE` datetime NULL,
-  `DATE_FORMAT` datetime NULL,
+  `DATE_FORMAT` varchar(255) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_DATE_BASED` varchar(64) NULL,
   `IS_INCREASE_LENGTH` varchar(64) NULL,
@@ -4660,7 +4659,7 @@ CREATE TABLE IF NOT EXISTS `label_generate_rule` (
   `LABEL_RULE_NAME` varchar(255) NULL,
   `LABEL_RULE_TYPE` varchar(64) NULL,
   `LEADING_ZEROS` varchar(255) NULL,
-  `PRINT_NO` varchar(64) NULL,
+  `PRINT_NO` int NULL,
   `PRINT_REPORT_ID` varchar(64) NULL,
   `TOTAL_LENGTH` decimal(18,6) NOT NULL DEFAULT 0,
   PRIMARY KEY (`LABEL_RULE_ID`)
@@ -4679,8 +4678,8 @@ CREATE TABLE IF NOT EXISTS `label_printing_setting` (
   `OPERATOR1` varchar(255) NULL,
   `OPERATOR2` varchar(255) NULL,
   `PRINT_TEMPLATE_ID` varchar(64) NULL,
-  `WEIGHT1` varchar(255) NULL,
-  `WEIGHT2` varchar(255) NULL,
+  `WEIGHT1` decimal(18,6) NULL,
+  `WEIGHT2` decimal(18,6) NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -4809,7 +4808,7 @@ CREATE TABLE IF NOT EXISTS `load_order_detail` (
   `LOAD_B_DATE` datetime NULL,
   `LOAD_E_DATE` datetime NULL,
   `LOAD_ID` varchar(64) NOT NULL,
-  `LOAD_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `LOAD_QTY` decimal(18,6) NULL,
   `LOAD_SEQUENCE` decimal(18,6) NULL,
   `LOAD_STATUS` varchar(64) NULL,
   `LOAD_USER` varchar(255) NULL,
@@ -4834,7 +4833,7 @@ CREATE TABLE IF NOT EXISTS `load_order_detail` (
   `PICK_ID` varchar(64) NULL,
   `PICK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `PICK_TYPE` varchar(64) NULL,
-  `PLAN_LOAD_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PLAN_LOAD_QTY` decimal(18,6) NULL,
   `PLT_ID` varchar(64) NULL,
   `RKEY` varchar(255) NULL,
   `ROUTE_ID` varchar(64) NULL,
@@ -5123,10 +5122,10 @@ CREATE TABLE IF NOT EXISTS `location_detail` (
 
 CREATE TABLE IF NOT EXISTS `location_pick_route` (
   `AREA_ID` varchar(64) NULL,
-  `ID` varchar(64) NULL,
+  `ID` int NOT NULL DEFAULT 0,
   `IS_ACTIVE` varchar(64) NULL,
   `LOC_GROUP_WH_STATUS` varchar(64) NULL,
-  `PACKAGE_LEVEL` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACKAGE_LEVEL` varchar(255) NULL,
   `PICK_ROUTE_ID` varchar(64) NOT NULL,
   `PICK_ROUTE_NAME` varchar(255) NULL,
   `PICK_ROUTE_POSITION` varchar(255) NULL,
@@ -5153,10 +5152,10 @@ CREATE TABLE IF NOT EXISTS `location_pick_route_authorization` (
 CREATE TABLE IF NOT EXISTS `location_pick_route_container` (
   `CONTAINER_DESCRIPTION` text NULL,
   `CONTAINER_SYS_CODE` varchar(64) NULL,
-  `ID` varchar(64) NOT NULL,
+  `ID` int NOT NULL DEFAULT 0,
   `IS_MAIN` varchar(64) NULL,
   `PICK_ROUTE_ID` varchar(64) NULL,
-  `SKU_COUNT_LIMIT` varchar(255) NULL,
+  `SKU_COUNT_LIMIT` int NULL,
   `UDF1` varchar(255) NULL,
   `UDF2` varchar(255) NULL,
   `UDF3` varchar(255) NULL,
@@ -5182,13 +5181,14 @@ CREATE TABLE IF NOT EXISTS `long_barcode_rule` (
 
 CREATE TABLE IF NOT EXISTS `long_barcode_rule_analysis` (
   `DATETIME_FORMAT` varchar(255) NULL,
-  `DECIMAL_DIGITS` varchar(255) NULL,
+  `DECIMAL_DIGITS` decimal(18,6) NULL,
   `GUID` varchar(64) NOT NULL,
-  `LAST_INDEX` decimal(18,6) NOT NULL DEFAULT 0,
+  `LAST_INDEX` decimal(18,6) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LONG_BARCODE_RULE_ID` varchar(64) NULL,
-  `RULE_LINE_ID` varchar(64) NULL,
-  `START_INDEX` varchar(255) NULL,
+  `RULE_LINE_ID` decimal(18,6) NULL,
+  `START_INDEX` decimal(18,6) NULL,
+  `FIELD` varchar(255) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -5233,19 +5233,6 @@ CREATE TABLE IF NOT EXISTS `lot_attribute` (
   `EXTERNAL_LOT` varchar(64) NULL,
   `EXTERNAL_RECEIPT_ID` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
-  `FIELD_CREATED_BY` varchar(255) NULL,
-  `FIELD_CREATED_DATE` datetime NULL,
-  `FIELD_EXTERNAL_LOT` varchar(64) NULL,
-  `FIELD_KEY_LOT` varchar(64) NULL,
-  `FIELD_LOT` varchar(64) NULL,
-  `FIELD_PACK_ID` varchar(64) NULL,
-  `FIELD_RECEIPT_ID` varchar(64) NULL,
-  `FIELD_RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `FIELD_SKU_OWNER_ID` varchar(64) NULL,
-  `FIELD_UPDATED_BY` varchar(255) NULL,
-  `FIELD_UPDATED_DATE` datetime NULL,
-  `FIELD_VENDOR_ID` varchar(64) NULL,
-  `FIELD_WH_ID` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
   `KEY_LOT` varchar(64) NULL,
   `LOC` varchar(64) NULL,
@@ -5506,7 +5493,7 @@ CREATE TABLE IF NOT EXISTS `lpn_loc_used` (
 
 CREATE TABLE IF NOT EXISTS `maintenance_order` (
   `ACTUAL_MAINTENANCE_QTY` decimal(18,6) NULL,
-  `EXPECT_MAINTENANCE_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `EXPECT_MAINTENANCE_QTY` decimal(18,6) NULL,
   `IS_AUTO_HOLD` varchar(64) NULL,
   `MAINTAINED_LOC_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `MAINTENANCE_DATE` datetime NULL,
@@ -5616,7 +5603,7 @@ CREATE TABLE IF NOT EXISTS `maintenance_tracking_detail` (
   `EXPIRE_DATE` datetime NULL,
   `EXTERNAL_LOT` varchar(64) NULL,
   `FACTORY_CODE` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` int NOT NULL DEFAULT 0,
   `LOT_ATTR01` varchar(255) NULL,
   `LOT_ATTR02` varchar(255) NULL,
   `LOT_ATTR03` varchar(255) NULL,
@@ -5774,7 +5761,7 @@ CREATE TABLE IF NOT EXISTS `multi_platform` (
 CREATE TABLE IF NOT EXISTS `multipoint_carry_rule` (
   `CARRY_RULE_ID` varchar(64) NOT NULL,
   `CARRY_RULE_NAME` varchar(255) NULL,
-  `GENERATE_TIME` datetime NULL,
+  `GENERATE_TIME` varchar(255) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`CARRY_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -6360,13 +6347,13 @@ CREATE TABLE IF NOT EXISTS `period_setting` (
   `EXEC_PERIOD` varchar(255) NULL,
   `EXEC_TIME` varchar(255) NULL,
   `LAST_EXE_DATE` datetime NULL,
-  `MONTH_COUNTDOWN_DAYS` decimal(18,6) NOT NULL DEFAULT 0,
+  `MONTH_COUNTDOWN_DAYS` int NOT NULL DEFAULT 0,
   `MONTH_EXEC_DAYOFWEEK` varchar(255) NULL,
   `MONTH_EXEC_MODE` varchar(255) NULL,
   `MONTH_EXEC_TIMENUMBER` int NOT NULL DEFAULT 0,
   `MONTH_EXEC_TIMEUNIT` varchar(255) NULL,
   `PERIOD_SETTING_ID` varchar(64) NOT NULL,
-  `QUARTER_COUNTDOWN_DAYS` decimal(18,6) NOT NULL DEFAULT 0,
+  `QUARTER_COUNTDOWN_DAYS` int NOT NULL DEFAULT 0,
   `QUARTER_EXEC_DAYOFWEEK` varchar(255) NULL,
   `QUARTER_EXEC_MODE` varchar(255) NULL,
   `QUARTER_EXEC_TIMENUMBER` int NOT NULL DEFAULT 0,
@@ -6556,7 +6543,7 @@ CREATE TABLE IF NOT EXISTS `produce_scrap_loss_detail` (
   `EA_UOM_ID` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
-  `LOSS_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `LOSS_QTY` decimal(18,6) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
   `ORDER_QTY` decimal(18,6) NULL,
@@ -6573,7 +6560,7 @@ CREATE TABLE IF NOT EXISTS `produce_scrap_loss_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `produce_scrap_rejects` (
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` int NOT NULL DEFAULT 0,
   `PRODUCE_SCRAP_ID` varchar(64) NOT NULL,
   PRIMARY KEY (`PRODUCE_SCRAP_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -6641,7 +6628,7 @@ CREATE TABLE IF NOT EXISTS `production_stockup_detail` (
   `ORDER_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_LEVEL` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACK_LEVEL` varchar(255) NULL,
   `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `PICKED_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `PRODUCTION_ORDER_ID` varchar(64) NULL,
@@ -6677,7 +6664,6 @@ CREATE TABLE IF NOT EXISTS `purchase_order_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `putaway_detail` (
-  `CASE_ID` varchar(64) NULL,
   `CREATED_DATE` datetime NULL,
   `EA_UOM_ID` varchar(64) NULL,
   `EXPIRE_DATE` datetime NULL,
@@ -6753,7 +6739,7 @@ CREATE TABLE IF NOT EXISTS `putaway_detail` (
   `PT_STATUS_SC` int NOT NULL DEFAULT 0,
   `PUTAWAY_ID` varchar(64) NULL,
   `PUTAWAY_QTY` decimal(18,6) NULL,
-  `RDL_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `RDL_LINE_ID` varchar(64) NULL,
   `RECEIPT_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NOT NULL,
   `RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
@@ -6773,7 +6759,7 @@ CREATE TABLE IF NOT EXISTS `putaway_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `VENDOR_ID` varchar(64) NULL,
-  `VOLUME` decimal(18,6) NOT NULL DEFAULT 0,
+  `VOLUME` decimal(18,6) NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`RECEIPT_ID`, `RECEIPT_LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -6873,6 +6859,7 @@ CREATE TABLE IF NOT EXISTS `putaway_rule_paras_detail` (
   `VALUE_FIELD_NAME` varchar(255) NULL,
   `VALUE_TABLE` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
+  `PUTAWAY_STRATEGY_ID` varchar(64) NULL,
   PRIMARY KEY (`PUTAWAY_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -7467,7 +7454,7 @@ CREATE TABLE IF NOT EXISTS `receipt_appointment_detail` (
   `APPOINTMENT_UDF10` varchar(255) NULL,
   `APPOINTMENT_UDF2` varchar(255) NULL,
   `APPOINTMENT_UDF3` varchar(255) NULL,
-  `APPOINTMENT_UDF4` decimal(18,6) NULL,
+  `APPOINTMENT_UDF4` varchar(255) NULL,
   `APPOINTMENT_UDF5` varchar(255) NULL,
   `APPOINTMENT_UDF6` varchar(255) NULL,
   `APPOINTMENT_UDF7` varchar(255) NULL,
@@ -7518,7 +7505,7 @@ CREATE TABLE IF NOT EXISTS `receipt_detail` (
   `EXTERNAL_LINE_ID` decimal(18,6) NULL,
   `EXTERNAL_RECEIPT_ID` varchar(64) NULL,
   `FIRST_RECEIPT_DATE` datetime NULL,
-  `GROSS_WGT` decimal(18,6) NOT NULL DEFAULT 0,
+  `GROSS_WGT` decimal(18,6) NULL,
   `HEIGHT` decimal(18,6) NOT NULL DEFAULT 0,
   `ID` varchar(64) NULL,
   `INBOUND_ID` varchar(64) NULL,
@@ -7559,12 +7546,12 @@ CREATE TABLE IF NOT EXISTS `receipt_detail` (
   `ORIGINAL_SKU_PROPERTY` varchar(255) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(18,6) NULL,
   `PALLETIZED_QTY` decimal(18,6) NULL,
   `PO_ID` varchar(64) NULL,
   `PO_LINE_ID` decimal(18,6) NULL,
   `PREQC_QTY` decimal(18,6) NOT NULL DEFAULT 0,
-  `QTY_RECEIVING` varchar(255) NULL,
+  `QTY_RECEIVING` decimal(18,6) NOT NULL DEFAULT 0,
   `RECEIPT_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NOT NULL,
   `RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
@@ -7785,7 +7772,7 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
   `ORGINBOUND_ORDER_ID` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(18,6) NULL,
   `PRODUCE_DATE` datetime NULL,
   `QC_LOT` varchar(64) NULL,
   `RDH_UDF1` varchar(255) NULL,
@@ -7821,7 +7808,7 @@ CREATE TABLE IF NOT EXISTS `receipt_detail_history` (
   `TOTAL_VOLUME` decimal(18,6) NULL,
   `TRANS_ID` varchar(64) NULL,
   `UDF17` varchar(255) NULL,
-  `UNIT_PRICE` decimal(18,6) NOT NULL DEFAULT 0,
+  `UNIT_PRICE` decimal(18,6) NULL,
   `UOM_ID` varchar(64) NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
@@ -8057,6 +8044,8 @@ CREATE TABLE IF NOT EXISTS `receipt_equipment_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
+  `UOM_ID` varchar(64) NULL,
+  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   PRIMARY KEY (`RECEIPT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -9062,7 +9051,7 @@ CREATE TABLE IF NOT EXISTS `sampling_container_task_diff` (
 CREATE TABLE IF NOT EXISTS `sampling_ratio` (
   `ID` varchar(64) NOT NULL,
   `LOGICAL_WH_ID` varchar(64) NULL,
-  `SAMPLING_RATIO_COEFFICIENT` decimal(18,6) NOT NULL DEFAULT 0,
+  `SAMPLING_RATIO_COEFFICIENT` int NOT NULL DEFAULT 0,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -9239,9 +9228,6 @@ CREATE TABLE IF NOT EXISTS `shipping_container` (
   `CREATED_DATE` datetime NULL,
   `CUSTOMER_ID` varchar(64) NULL,
   `CUSTOMER_NAME` varchar(255) NULL,
-  `FN___LPN_NO` varchar(64) NULL,
-  `FN___SHIPPING_CONTAINER_ID` varchar(64) NULL,
-  `FN___STATUS` varchar(64) NULL,
   `HEIGHT` decimal(18,6) NULL,
   `IS_EDI_SYNC` varchar(64) NULL,
   `IS_EDI_SYNC_FLAG` varchar(64) NULL,
@@ -9310,7 +9296,7 @@ CREATE TABLE IF NOT EXISTS `shipping_container_detail` (
   `MIX_CONTAINER_FLAG` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `PICK_ID` varchar(64) NULL,
-  `REVIEW_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `REVIEW_QTY` decimal(18,6) NULL,
   `SCONTAINER_DUDF1` varchar(255) NULL,
   `SCONTAINER_DUDF10` varchar(255) NULL,
   `SCONTAINER_DUDF2` varchar(255) NULL,
@@ -9371,7 +9357,7 @@ CREATE TABLE IF NOT EXISTS `shipping_container_type` (
   `CONTAINER_SYS_CODE` varchar(64) NULL,
   `CREATED_BY` varchar(255) NULL,
   `CREATED_DATE` datetime NULL,
-  `ID` varchar(64) NOT NULL,
+  `ID` int NOT NULL DEFAULT 0,
   `SCONTAINER_QTY` decimal(18,6) NULL,
   `SHIPPING_CONTAINER_ID` varchar(64) NULL,
   `UDF1` varchar(255) NULL,
@@ -9843,7 +9829,6 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `CUSTOMER_ID` varchar(64) NULL,
   `CUSTOMER_STATUS_SC` varchar(64) NULL,
   `CUST_ORDER_ID` varchar(64) NULL,
-  `DEST_WH_GID` varchar(64) NULL,
   `DEST_WH_ID` varchar(64) NULL,
   `DISEASE_TYPE_SC` varchar(64) NULL,
   `EXPENSE_CHARGE_DATE` datetime NULL,
@@ -9941,6 +9926,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `WAYBILL_NO` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
   `WORK_SHIFT` varchar(255) NULL,
+  `SIGN_STATUS` int NOT NULL DEFAULT 0,
   PRIMARY KEY (`SHIPPING_ORDER_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -10422,7 +10408,7 @@ CREATE TABLE IF NOT EXISTS `shipping_pick_detail` (
   `ROUTE` varchar(255) NULL,
   `SCONTAINER_QTY` decimal(18,6) NULL,
   `SEQ` decimal(18,6) NULL,
-  `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
+  `SEQ_NO` decimal(18,6) NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SHIPPED_BY` varchar(255) NULL,
   `SHIPPED_DATE` datetime NULL,
@@ -10586,7 +10572,7 @@ CREATE TABLE IF NOT EXISTS `shipping_serial_detail_history` (
   `ORDER_LINE_ID` decimal(18,6) NULL,
   `ORIGINAL_SERIAL_NO` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(18,6) NULL,
   `PRODUCE_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NULL,
   `SDH_GUID` varchar(64) NOT NULL,
@@ -10626,9 +10612,9 @@ CREATE TABLE IF NOT EXISTS `shipping_sign_detail` (
   `REMARK` text NULL,
   `SHIPPING_HISTORY_ID` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
-  `SHIPPING_SIGN_DETAIL_ID` varchar(64) NOT NULL,
-  `SIGN_NUM` decimal(18,6) NOT NULL DEFAULT 0,
-  `SIGN_QTY` decimal(18,6) NULL,
+  `SHIPPING_SIGN_DETAIL_ID` varchar(64) NULL,
+  `SIGN_NUM` varchar(255) NULL,
+  `SIGN_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `UDF1` varchar(255) NULL,
   `UDF2` varchar(255) NULL,
   `UDF3` varchar(255) NULL,
@@ -10636,7 +10622,8 @@ CREATE TABLE IF NOT EXISTS `shipping_sign_detail` (
   `UDF5` varchar(255) NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
-  PRIMARY KEY (`SHIPPING_SIGN_DETAIL_ID`)
+  `Id` bigint NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_sort_detail` (
@@ -10768,7 +10755,7 @@ CREATE TABLE IF NOT EXISTS `shipping_stockup_detail` (
   `STOCKUP_QTY` decimal(18,6) NULL,
   `STOCKUP_STATUS_SC` int NOT NULL DEFAULT 0,
   `STOCKUP_STOCK_STATUS` varchar(64) NULL,
-  `TASK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `TASK_QTY` decimal(18,6) NULL,
   `TO_LPN_ID` varchar(64) NULL,
   `UNIT_ID` varchar(64) NULL,
   `UOM_ID` varchar(64) NULL,
@@ -10809,7 +10796,6 @@ CREATE TABLE IF NOT EXISTS `shipping_trade_partner` (
   `CUSTOMER_REF` varchar(255) NULL,
   `CUSTOMER_STATE` varchar(255) NULL,
   `CUSTOMER_ZIP` varchar(255) NULL,
-  `IS_APPOINTMENT` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NOT NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
@@ -10818,8 +10804,6 @@ CREATE TABLE IF NOT EXISTS `shipping_trade_partner` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_transport` (
-  `CONTAINER_QTY` decimal(18,6) NOT NULL DEFAULT 0,
-  `DEST_PORT` varchar(255) NULL,
   `DOOR` varchar(255) NULL,
   `DRIVER_NAME` varchar(255) NULL,
   `INCO_TERMS_SC` varchar(64) NULL,
@@ -10841,7 +10825,6 @@ CREATE TABLE IF NOT EXISTS `shipping_transport` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_udf` (
-  `ORDER_STATUS_SC` int NOT NULL DEFAULT 0,
   `SHIPPING_CONTAINER_ID` varchar(64) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NOT NULL,
   `SO_REMARK` text NULL,
@@ -10938,7 +10921,7 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `SKU_NAME` varchar(255) NULL,
   `SKU_NAME2` varchar(255) NULL,
   `SKU_PROPERTY` varchar(255) NULL,
-  `SKU_SIZE` decimal(18,6) NOT NULL DEFAULT 0,
+  `SKU_SIZE` varchar(255) NULL,
   `SKU_SPEC` varchar(255) NULL,
   `SKU_STYLE` varchar(255) NULL,
   `SKU_UDF1` varchar(255) NULL,
@@ -10949,7 +10932,7 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `STD_GROSS_WGT` decimal(18,6) NOT NULL DEFAULT 0,
   `STD_NET_WGT` decimal(18,6) NOT NULL DEFAULT 0,
   `STORAGE_RATE` decimal(18,6) NULL,
-  `SURPLUS_FACTOR` varchar(255) NULL,
+  `SURPLUS_FACTOR` decimal(18,6) NULL,
   `TARE_WGT` decimal(18,6) NOT NULL DEFAULT 0,
   `TARE_WGT_UOM` decimal(18,6) NOT NULL DEFAULT 0,
   `UOM` varchar(255) NULL,
@@ -10958,6 +10941,7 @@ CREATE TABLE IF NOT EXISTS `sku` (
   `WH_ID` varchar(64) NULL,
   `WIDTH` decimal(18,6) NULL,
   `WIDTH_UOM` varchar(64) NULL,
+  `SHELF_LIFE` varchar(255) NULL,
   PRIMARY KEY (`OWNER_ID`, `SKU_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -11263,7 +11247,7 @@ CREATE TABLE IF NOT EXISTS `sku_mutex_rule_detail` (
   `GUID` varchar(64) NOT NULL,
   `LIEF_CYCLE` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `MAX_SKU_MUTEX_COUNT` decimal(18,6) NOT NULL DEFAULT 0,
+  `MAX_SKU_MUTEX_COUNT` int NOT NULL DEFAULT 0,
   `SKU_CLASS_ID` varchar(64) NULL,
   `SKU_CLASS_ID2` varchar(255) NULL,
   `SKU_FEATURES` varchar(255) NULL,
@@ -11375,6 +11359,7 @@ CREATE TABLE IF NOT EXISTS `sku_putaway` (
 CREATE TABLE IF NOT EXISTS `sku_qc_category` (
   `CATEGORY_ID` varchar(64) NULL,
   `ID` varchar(64) NOT NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -11729,15 +11714,15 @@ CREATE TABLE IF NOT EXISTS `slotting_adj_status` (
 
 CREATE TABLE IF NOT EXISTS `sorter_rule` (
   `IS_ACTIVE` varchar(64) NULL,
-  `SORTER_RULE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `SORTER_RULE_UDF1` decimal(18,6) NOT NULL DEFAULT 0,
+  `SORTER_RULE_ID` varchar(64) NOT NULL,
+  `SORTER_RULE_UDF1` varchar(255) NULL,
   PRIMARY KEY (`SORTER_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sorter_rule_detail` (
   `CUSTOMER_ID` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `SORTER_RULE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `SORTER_RULE_ID` varchar(64) NOT NULL,
   `SORTING_PORT` decimal(18,6) NOT NULL DEFAULT 0,
   PRIMARY KEY (`SORTER_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -12050,7 +12035,7 @@ CREATE TABLE IF NOT EXISTS `task_assign_rule_detail` (
   `ORDER_ASSIGN_DIMENSION` varchar(255) NULL,
   `ORDER_TYPE_SC` varchar(64) NULL,
   `TASK_ASSIGN_MODE` varchar(255) NULL,
-  `TASK_ASSIGN_NUMBER` varchar(255) NULL,
+  `TASK_ASSIGN_NUMBER` decimal(18,6) NULL,
   `TASK_ASSIGN_PRIOR` varchar(255) NULL,
   `TASK_ASSIGN_RULE_ID` varchar(64) NOT NULL,
   `TASK_ASSIGN_TYPE` varchar(64) NULL,
@@ -12132,8 +12117,11 @@ CREATE TABLE IF NOT EXISTS `task_dispatch_rule_detail_sort` (
   `FIELD` varchar(255) NULL,
   `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `SORT_SC` decimal(18,6) NOT NULL DEFAULT 0,
+  `SORT_SC` varchar(64) NULL,
   `TASK_DISPATCH_RULE_ID` varchar(64) NULL,
+  `SORT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `EXECUTE_SEQ_NO` decimal(18,6) NULL,
+  `TABLE_NAME` varchar(255) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -12337,7 +12325,7 @@ CREATE TABLE IF NOT EXISTS `tt_dorlerix_carrier_config_line` (
 
 CREATE TABLE IF NOT EXISTS `tt_dorletix_loc_lot_package_number` (
   `ID` varchar(64) NOT NULL,
-  `INVCOUNT_DATE` datetime NULL,
+  `INVCOUNT_DATE` varchar(255) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   PRIMARY KEY (`ID`)
@@ -12483,7 +12471,7 @@ CREATE TABLE IF NOT EXISTS `tt_teldefen_statement_refund` (
 
 CREATE TABLE IF NOT EXISTS `tt_teldefen_statement_refund_line` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `REFUND_AMOUNT` decimal(18,6) NOT NULL DEFAULT 0,
+  `REFUND_AMOUNT` decimal(18,6) NULL,
   `REFUND_DEAL_NO` varchar(64) NULL,
   `REFUND_REASON` varchar(255) NULL,
   `REFUND_SCALE` varchar(255) NULL,
@@ -12652,7 +12640,7 @@ CREATE TABLE IF NOT EXISTS `validation_in_rule_detail` (
   `LIEF_CYCLE_NO_RECEIPT` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `NONE_CASE_SC` varchar(64) NULL,
-  `NONE_LPN_SC` varchar(64) NULL,
+  `NONE_LPN_SC` int NOT NULL DEFAULT 0,
   `OVERAGE_BENCHMAKE` varchar(255) NULL,
   `PERCENT_OVERAGE_ASN` int NULL,
   `RECEIVING_STRATEGY` varchar(255) NULL,
@@ -13003,7 +12991,7 @@ CREATE TABLE IF NOT EXISTS `vas_order_detail` (
   `EDIT_TIME` datetime NULL,
   `HOST_COMPANY_CODE` varchar(64) NULL,
   `INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` int NOT NULL DEFAULT 0,
   `LOC_ID` varchar(64) NULL,
   `LOT_ATT01` varchar(255) NULL,
   `LOT_ATT02` varchar(255) NULL,
@@ -13068,7 +13056,7 @@ CREATE TABLE IF NOT EXISTS `vas_pick_detail` (
   `IS_CREATE_DEVICE_TASK` varchar(64) NULL,
   `IS_EDI_SYNC` varchar(64) NULL,
   `KEY_LOT` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` int NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LOT_ATTR13` varchar(255) NULL,
@@ -13187,11 +13175,11 @@ CREATE TABLE IF NOT EXISTS `vas_status` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `vendor` (
-  `ACCOUNT_NUMBER` int NOT NULL DEFAULT 0,
+  `ACCOUNT_NUMBER` varchar(255) NULL,
   `ADDRESS_BAR` varchar(255) NULL,
   `BANK_OF_ACCOUNT` varchar(255) NULL,
   `DOMAIN_NAME` varchar(255) NULL,
-  `EXAMINE_RATE` decimal(18,6) NOT NULL DEFAULT 0,
+  `EXAMINE_RATE` decimal(18,6) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_APPOINTMENT` varchar(64) NULL,
   `IS_SHIPPING_VOUCHER` varchar(64) NULL,
@@ -13359,7 +13347,7 @@ CREATE TABLE IF NOT EXISTS `wave_pick_task` (
   `TASK_UDF1` varchar(255) NULL,
   `TASK_UDF2` varchar(255) NULL,
   `TASK_UDF3` varchar(255) NULL,
-  `TOTAL_CASE_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `TOTAL_CASE_QTY` decimal(18,6) NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WAVE_ID` varchar(64) NULL,
@@ -13548,7 +13536,7 @@ CREATE TABLE IF NOT EXISTS `wave_template` (
   `ROW_VERSION` varchar(255) NULL,
   `SKU_CONSTRAINT_ID` varchar(64) NULL,
   `SMALL_WAVE_TEMPLATE_ID` varchar(64) NULL,
-  `SORTER_RULE` decimal(18,6) NULL,
+  `SORTER_RULE` varchar(255) NULL,
   `STOCKUP_RULE_ID` varchar(64) NULL,
   `STORE_EXCUTE_PRIORITY` varchar(255) NULL,
   `STORE_STOCKUP_ORDER` varchar(255) NULL,
@@ -13751,7 +13739,9 @@ CREATE TABLE IF NOT EXISTS `work_shift` (
 
 CREATE TABLE IF NOT EXISTS `workstation_assignment_rule` (
   `IS_ACTIVE` varchar(64) NULL,
-  `MODULE` varchar(255) NULL
+  `MODULE` varchar(255) NULL,
+  `WS_ASSIGNMENT_RULE_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`WS_ASSIGNMENT_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `workstation_assignment_rule_detail` (
@@ -13773,6 +13763,9 @@ CREATE TABLE IF NOT EXISTS `workstation_assignment_rule_sort` (
   `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `WS_ASSIGNMENT_RULE_ID` varchar(64) NULL,
+  `FIELD` varchar(255) NULL,
+  `SORT_SC` varchar(64) NULL,
+  `EXECUTE_SEQ_NO` decimal(18,6) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -13815,7 +13808,7 @@ SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
 CREATE OR REPLACE VIEW `v_abc_execute_analysis` AS
 SELECT CAST(NULL AS CHAR(255)) AS `OWNER_ID`,
        CAST(NULL AS DATETIME) AS `PICKED_DATE`,
-       0 AS `SHIPPED_QTY`,
+       CAST(NULL AS DECIMAL(18,6)) AS `SHIPPED_QTY`,
        CAST(NULL AS CHAR(255)) AS `SHIPPING_ORDER_ID`,
        CAST(NULL AS CHAR(255)) AS `SKU_ID`,
        CAST(NULL AS CHAR(255)) AS `SKU_OWNER_ID`
@@ -13832,7 +13825,7 @@ SELECT t0.`AREA` AS `AREA`,
        t0.`CONTAINER_ID` AS `CONTAINER_ID`,
        t1.`CONTAINER_TYPE` AS `CONTAINER_TYPE`,
        t1.`CONTAINER_VOLUME_LIMIT` AS `CONTAINER_VOLUME_LIMIT`,
-       CAST(NULL AS CHAR(255)) AS `CONTAINER_V_L_COEFFICIENT`,
+       CAST(NULL AS DECIMAL(18,6)) AS `CONTAINER_V_L_COEFFICIENT`,
        t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
        t2.`IS_ACTIVE` AS `IS_ACTIVE`
   FROM `area_container` t0
@@ -14099,7 +14092,7 @@ CREATE OR REPLACE VIEW `v_maintenance_tracking_return_list` AS
 SELECT t1.`GUID` AS `GUID`,
        t0.`RECEIPT_ID` AS `RECEIPT_ID`,
        CAST(NULL AS DECIMAL(18,6)) AS `RECEIVED_QTY`,
-       0 AS `WRITE_OFF_NUM`,
+       CAST(NULL AS CHAR(255)) AS `WRITE_OFF_NUM`,
        CAST(NULL AS DECIMAL(18,6)) AS `WRITE_OFF_QTY`
   FROM `maintenance_tracking` t0
   LEFT JOIN `receipt_validation_detail` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
@@ -14131,7 +14124,7 @@ SELECT t2.`CARRIER_NAME` AS `CARRIER_NAME`,
        t1.`EXTERNAL_ORDER_ID` AS `EXTERNAL_ORDER_ID`,
        CAST(NULL AS CHAR(255)) AS `HAS_INJECT`,
        t1.`IS_CANCEL` AS `IS_CANCEL`,
-       t0.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
+       t1.`ORDER_STATUS_SC` AS `ORDER_STATUS_SC`,
        t1.`ORDER_TYPE_SC` AS `ORDER_TYPE_SC`,
        t1.`REQUEST_SHIP_DATE` AS `REQUEST_SHIP_DATE`,
        t1.`RETURN_VENDOR_ID` AS `RETURN_VENDOR_ID`,
@@ -14588,7 +14581,7 @@ SELECT t0.`ACTUAL_SHIP_DATE` AS `ACTUAL_SHIP_DATE`,
        t2.`CUSTOMER_REF` AS `CUSTOMER_REF`,
        t2.`CUSTOMER_STATE` AS `CUSTOMER_STATE`,
        t2.`CUSTOMER_ZIP` AS `CUSTOMER_ZIP`,
-       t3.`DEST_PORT` AS `DEST_PORT`,
+       CAST(NULL AS CHAR(255)) AS `DEST_PORT`,
        t0.`DEST_WH_ID` AS `DEST_WH_ID`,
        t0.`DISEASE_TYPE_SC` AS `DISEASE_TYPE_SC`,
        t3.`DOOR` AS `DOOR`,
@@ -14701,7 +14694,9 @@ SELECT t0.`CARTON_NO` AS `CARTON_NO`,
 CREATE OR REPLACE VIEW `v_shipping_pick_assign_task` AS
 SELECT t0.`PICK_ID` AS `PICK_ID`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
-       t0.`WAVE_ID` AS `WAVE_ID`
+       t0.`WAVE_ID` AS `WAVE_ID`,
+       t0.`IS_ASSIGN` AS `IS_ASSIGN`,
+       t0.`ASSIGN_BY` AS `ASSIGN_BY`
   FROM `shipping_pick_detail` t0;
 
 CREATE OR REPLACE VIEW `v_shipping_pick_list` AS
@@ -14854,7 +14849,9 @@ SELECT CAST(NULL AS CHAR(255)) AS `AREA_ID`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
        t0.`WAVE_ID` AS `WAVE_ID`,
-       t1.`ZONE_ID` AS `ZONE_ID`
+       t1.`ZONE_ID` AS `ZONE_ID`,
+       t0.`IS_DESIGNATE` AS `IS_DESIGNATE`,
+       t0.`DESIGNATE_BY` AS `DESIGNATE_BY`
   FROM `shipping_stockup_detail` t0
   LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`;
 
@@ -14880,7 +14877,7 @@ SELECT t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
        t0.`STOCKUP_STATUS_SC` AS `STOCKUP_STATUS_SC`,
        t0.`WAVE_ID` AS `WAVE_ID`
   FROM `shipping_stockup_detail` t0
-  LEFT JOIN `shipping_udf` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
+  LEFT JOIN `shipping_order` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
   LEFT JOIN `location` t2 ON t2.`LOC` = t0.`LOC`;
 
 CREATE OR REPLACE VIEW `v_shipping_stockup_detail_info` AS
@@ -15001,7 +14998,7 @@ SELECT t1.`CARRIER_ID` AS `CARRIER_ID`,
        t0.`WAVE_ID` AS `WAVE_ID`
   FROM `wave_detail` t0
   LEFT JOIN `wave` t1 ON t1.`WAVE_ID` = t0.`WAVE_ID`
-  LEFT JOIN `shipping_udf` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
+  LEFT JOIN `shipping_order` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`;
 
 CREATE OR REPLACE VIEW `v_wave_pick_task_by_user` AS
 SELECT t0.`ASSIGN_BY` AS `ASSIGN_BY`,

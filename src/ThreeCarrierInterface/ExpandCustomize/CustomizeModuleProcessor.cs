@@ -183,6 +183,14 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface.ExpandCustomize
                 throw new BusinessException(MoudleType.Name + C.R("不包含") + C.R("字段") + exceptFileds.Plain());
         }
 
+        /// <summary>
+        /// A repository of the module's table type (MoudleType), chosen at run time.
+        /// </summary>
+        private IDynamicRepository CreateRepo(Type modelType)
+        {
+            return (IDynamicRepository)_unity.ServiceProvider.GetService(typeof(DynamicRepository<>).MakeGenericType(modelType));
+        }
+
         private IList GetData(IDynamicRepository repo)
         {
             // Rows are always limited to this order id under the module's key column. Only 出货 and

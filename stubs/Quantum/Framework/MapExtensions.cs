@@ -103,5 +103,15 @@ namespace Quantum.Framework
         {
             return Map(source, destination);
         }
+
+        /// <summary>Copies the properties named in props from source onto the same-named properties of target and returns target.</summary>
+        public static TDest MapModel<TSrc, TDest>(this TSrc source, TDest target, global::System.Collections.Generic.List<global::System.Reflection.PropertyInfo> props)
+        {
+            if (source == null || target == null || props == null)
+                return target;
+            foreach (var prop in props)
+                target.SetValue(prop.Name, ((object)source).GetValue(prop.Name));
+            return target;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the maker's framework (Quantum.Framework), which can't be had: "KEY".R(), "KEY".ServiceValue() and "KEY".WithMessage(),
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: "KEY".R(), "KEY".Resolve(), "KEY".ServiceValue() and "KEY".WithMessage(),
 // the text of a resource key on the key itself, for the files that import no Quantum.FrameWorkCore.WebUI (there is no resource text:
 // the key is its own text, see C.R). Beside CResourceExtensions.R(this string, params object[]) of WebUI the
 // call without arguments binds here (normal form before expanded params), so files with both stay unambiguous.
@@ -9,6 +9,12 @@ namespace Quantum.Framework
     public static class ResourceExtensions
     {
         public static string R(this string key)
+        {
+            return C.R(key);
+        }
+
+        /// <summary>The text of a resource key (see C.R: the key itself), as "KEY".Resolve().</summary>
+        public static string Resolve(this string key)
         {
             return C.R(key);
         }

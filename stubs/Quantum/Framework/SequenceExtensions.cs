@@ -1,5 +1,5 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: helpers on sequences that the
-// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToJoinString, ToArrayDynamic, ToListDynamic).
+// application calls as extension methods (RemoveNull, ForEach, IsNotEmpty, IsNullOrEmpty, JoinStrings / Join, ToSplit, ToJoinString, ToDictionS, ToArrayDynamic, ToListDynamic).
 namespace Quantum.Framework
 {
     using global::System;
@@ -71,6 +71,21 @@ namespace Quantum.Framework
         public static List<object> ToListDynamic(this global::System.Collections.IEnumerable source)
         {
             return source == null ? new List<object>() : source.Cast<object>().ToList();
+        }
+
+        /// <summary>A dictionary of the source by key; a key that repeats keeps its first value (no exception).</summary>
+        public static Dictionary<TKey, TValue> ToDictionS<T, TKey, TValue>(this IEnumerable<T> source, Func<T, TKey> key, Func<T, TValue> value)
+        {
+            var result = new Dictionary<TKey, TValue>();
+            if (source == null)
+                return result;
+            foreach (var item in source)
+            {
+                var k = key(item);
+                if (k != null && !result.ContainsKey(k))
+                    result.Add(k, value(item));
+            }
+            return result;
         }
 
         /// <summary>The texts joined with the separator character ("" for a null sequence).</summary>

@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Common.Subscriber.OrderChange;
 using SCM.WMS7.DTO.Api.Attachment;
 using System.Collections.Generic;
 

@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
                      repo.GetByQuery<receipt_detail_udf>(q => ((q.RECEIPT_ID == relatedData.OrderId) && (q.LINE_ID == detail.LINE_ID)), true));
             }
             relatedData.AttachDetails(new List<receipt_detail>() { detail });
-            var receivingProcessor = unity.Resolve<ReceivingProcessor>();
+            var receivingProcessor = unity.Resolve<OrderProcessor.ReceivingProcessor>();
 
             // Status checks and the palletized-flow partial-receiving check are switched off on
             // the shared options object, so the caller's options also keep these flags afterwards.

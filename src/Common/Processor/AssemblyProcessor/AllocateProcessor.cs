@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         {
             // Groups by ORDER_LINE_ID, and each BOM detail's LINE_ID must be one of these keys, or
             // the indexer throws KeyNotFoundException.
-            var groups = picks.GroupBy(n => n.ORDER_LINE_ID).ToDictionary(n => n.Key, n => n.ToList());
+            var groups = picks.GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault()).ToDictionary(n => n.Key, n => n.ToList());
             var lineIds = groups.Keys.ToList();
             var details = relatedData.GetBomDetails(lineIds);
             // Replaces any earlier process data instead of merging with it.

@@ -297,6 +297,12 @@ namespace SCM.WMS7.Service.Common.Processor.BillingStatement
         /// </summary>
         protected List<billing_rec_statement_status> _allProcess;
 
+        /// <summary>The statement's steps in SEQ_NO order (as UpdateOrder reads them).</summary>
+        private List<billing_rec_statement_status> GetProcesses()
+        {
+            return _unity.Resolve<CrudRepository<billing_rec_statement_status>>().GetQueryableByQuery(n => n.ORDER_ID == _order.STATEMENT_ID, false).OrderBy(n => n.SEQ_NO).ToList();
+        }
+
         /// <summary>
         /// 当前用户
         /// </summary>
@@ -360,7 +366,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingStatement
             }
             if (paras.Length > 0)
             {
-                if (!paras.Contains(_order.STATEMENT_STATUS)) //单据不是当前步骤执行所需的状态
+                if (!paras.Contains((int)_order.STATEMENT_STATUS)) //单据不是当前步骤执行所需的状态
                 {
                     // With one allowed status the message names both that status and the step;
                     // with several it gives a generic message.

@@ -52,7 +52,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
                     this.RateDetail, Detail.BILLING_QTY.Value, CommonMethod.GetDecValue(VContractRate.LOW_CHARGE),
                     this.VContractRate.DECIMAL_DISPOSE_SC, this.VContractRate.CALCULATE_TYPE,
                     this.VContractRate.IS_TAX_INCLUDED, this.VContractRate.TAX_CATEGORY, CommonMethod.GetDecValue( this.VContractRate.TAX_RATE),
-                    billingChargeLine, priceMethod);
+                    billingChargeLine, priceMethod, true);
             this.Detail.BILLING_QTY = billingChargeLine.BILLING_QTY;
             // The refreshed values overwrite both the contract and the payable fields, so any
             // earlier manual change to the payable charge or quantity is lost.
@@ -178,7 +178,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
                     model.LINE_ID = lineId;
                     model.CONTRACT_PRICE = model.BILLING_PRICE;
                     model.PAYABLE_STATUS_SC = CommonStatus.New.ToString();
-                    model.ORIGINAL_BILLING_QTY = model.BILLING_QTY;
+                    model.ORIGINAL_BILLING_QTY = model.BILLING_QTY.GetValueOrDefault();
                     model.CONTRACT_CHARGE = c.CHARGE;
                     model.PAYABLE_CHARGE = c.CHARGE;
                     model.IS_SYS = "Y";

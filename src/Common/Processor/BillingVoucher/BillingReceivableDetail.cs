@@ -147,6 +147,24 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
         }
 
 
+        /// <summary>The holiday types (HOLIDAY_TYPE) of the rate line lineId of rate rateId.</summary>
+        protected string GetHolidayType(string rateId, decimal lineId)
+        {
+            return _repo.Get<billing_rate_detail>(n => n.RATE_ID == rateId && n.LINE_ID == lineId)?.HOLIDAY_TYPE;
+        }
+
+        /// <summary>
+        /// The rate line of the detail's rate: the level line it was charged by (LEVEL_LINE_ID),
+        /// else the rate's first line.
+        /// </summary>
+        private billing_rate_detail GetRateDetail()
+        {
+            var rateId = _detail.RATE_ID;
+            var levelLineId = _detail.LEVEL_LINE_ID;
+            return _repo.GetByQuery<billing_rate_detail>(n => n.RATE_ID == rateId)
+                .OrderBy(n => levelLineId.HasValue && n.LINE_ID == levelLineId.Value ? 0 : 1).ThenBy(n => n.LINE_ID).FirstOrDefault();
+        }
+
         private v_contract_rate_charge GetContractRate()
         {
             var contractId = Order.CONTRACT_ID;

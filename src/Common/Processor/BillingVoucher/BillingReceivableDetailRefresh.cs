@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
                     model.LINE_ID = lineId;
                     model.CONTRACT_PRICE = model.BILLING_PRICE;
                     model.RECEIVABLE_STATUS_SC = CommonStatus.New.ToString();
-                    model.ORIGINAL_BILLING_QTY = model.BILLING_QTY;
+                    model.ORIGINAL_BILLING_QTY = model.BILLING_QTY.GetValueOrDefault();
                     model.CONTRACT_CHARGE = item.CHARGE;
                     model.RECEIVABLE_CHARGE = item.CHARGE;
                     // Marks these lines as produced by the system rather than entered by hand.

@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service.Common.Processor.CustomizedProcessor
                             // one call.
                             sps.PageInfo.PageSize = 9999;
                             /*自动生成SearchParameters查询参数Where语句*/
-                            CommonMethod.GetSqlWhereByModel<shipping_order_detail, vinventory>(sps, detail, pallet: false, noCase: false, allocate: true);
+                            CommonMethod.GetSqlWhereByModel<shipping_order_detail, vinventory>(sps, detail, "", false);
                             sps.QueryModel.Items.Add(new ConditionItem("AVAILABLE_QTY", QueryMethod.Equal, (object)0)); /*AVAILABLE_QTY = 0*/
                             if (sps.QueryModel.Items.FirstOrDefault(f => f.Field == "PACK_ID") != null)
                             {

@@ -30,6 +30,14 @@ namespace SCM.WMS7.Service.Common.Processor.Inbounds
         public PalletizedProcessor(IWmsWorkContext unity) : base(unity)
         {
         }
+
+        /// <summary>
+        /// As PutawayProcessor.CancelAll: only sets reverse direction; nothing else is cancelled here.
+        /// </summary>
+        public override void CancelAll(string id)
+        {
+            IsForward = true;
+        }
  
         protected override int Step
         {

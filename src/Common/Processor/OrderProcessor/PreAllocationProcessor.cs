@@ -331,12 +331,12 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             if (IsForward)
             {
                 outcommonmethod.ShippingOrderOperationNew(orderId, string.Empty, "OutboundInfoService_000102",
-                    resultstr + "{1},{2}", "VAS_001310,OutboundInfoService_000103", unity, unitofWork, operationSource: "SHIPPING_ORDER", unitOfWorkWrap: unitOfWorkWrap);
+                    resultstr + "{1},{2}", "VAS_001310,OutboundInfoService_000103", unity, unitofWork, operationType: "SHIPPING_ORDER", unitOfWorkWrap: unitOfWorkWrap);
             }
             else
             {
                 outcommonmethod.ShippingOrderOperationNew(orderId, string.Empty, "OutboundInfoService_000032",
-                    resultstr + "{1},{2}", "VAS_001310,OutboundInfoService_000099", unity, unitofWork, operationSource: "SHIPPING_ORDER", unitOfWorkWrap: unitOfWorkWrap);
+                    resultstr + "{1},{2}", "VAS_001310,OutboundInfoService_000099", unity, unitofWork, operationType: "SHIPPING_ORDER", unitOfWorkWrap: unitOfWorkWrap);
             }
 
         }

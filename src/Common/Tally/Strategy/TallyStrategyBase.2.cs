@@ -31,7 +31,7 @@ namespace SCM.WMS7.Service.Common.Tally.Strategy
         {
             this.unity = unity;
             repo = unity.Resolve<CrudRepositoryBase>();
-            wareId = unity.LoginUser.WAREHOUSE_ID;
+            wareId = unity.LoginUser.WHID;
         }
         public virtual void Init(TallyRequestDTO request)
         {

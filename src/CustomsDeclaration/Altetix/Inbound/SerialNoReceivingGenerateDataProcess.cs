@@ -49,6 +49,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Altetix.Inbound
         private InvKeyDTO _invKey;
         private List<ReceiptDetailHistoryEditDTO> rdhs;
 
+        public SerialNoReceivingGenerateDataProcess(IWmsWorkContext unity, CrudRepositoryBase repo, ReceivingProcessor processor, CacheReceiptRelatedData relatedData)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.processor = processor;
+            this.relatedData = relatedData;
+        }
+
         private List<receipt_serial_detail> _serialDetails;
         public List<receipt_serial_detail> SerialDetails
         {
@@ -80,6 +88,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Altetix.Inbound
 
             Register();
             Execute();
+        }
+
+        /// <summary>
+        /// Makes the receipt current with only the requested lines of the SKU that are not yet fully
+        /// received, the lines CheckReceivingQty and GetReceiptProcessData work on.
+        /// </summary>
+        private void Register()
+        {
+            var lineIds = _lineIds;
+            var skuId = _skuId;
+            relatedData.Register(_receiptId, d => lineIds.Contains(d.LINE_ID) && d.SKU_ID == skuId && (d.RECEIVED_QTY ?? 0) < (d.EXPECTED_QTY ?? 0));
         }
 
         private void Execute()

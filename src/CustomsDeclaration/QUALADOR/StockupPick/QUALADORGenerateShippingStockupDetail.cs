@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.StockupPick
                 var param = new SearchParameters();
                 // SKU_NAME and PACK_ID are left out of the generated match, so the inventory
                 // filter does not compare on them.
-                CommonMethod.GetSqlWhereByModel<shipping_stockup_detail, vinventory>(param, item, extraNoConditions: new List<string> { "SKU_NAME", "PACK_ID" });
+                CommonMethod.GetSqlWhereByModel<shipping_stockup_detail, vinventory>(param, item, notSearchFeilds: new List<string> { "SKU_NAME", "PACK_ID" });
                 var newInv = invData.AsQueryable().Where(param.QueryModel).ToList();
 
                 if (newInv != null && newInv.Any())

@@ -292,6 +292,17 @@ namespace FENLARIA.WMS7.Service
 
             return result;
         }
+
+        /// <summary>
+        /// 取消入库(新版): the receipts (key[0] = RECEIPT_ID) are cancelled through the cancel processor by
+        /// ReceiptAppService.CancelReceipt (lock, cancel, operation record, commit, messages). An error throws;
+        /// the empty string is the success result, as in CancelReceipt.
+        /// </summary>
+        private string CancelReceiptNew(List<object[]> keyValues, IWmsWorkContext unity, OrderProcessor.ReceiptCancelProcessOptions options)
+        {
+            unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.ReceiptAppService>().CancelReceipt(keyValues.Select(n => Convert.ToString(n[0])).ToList(), options);
+            return string.Empty;
+        }
         #endregion
 
         /// <summary>
@@ -302,7 +313,7 @@ namespace FENLARIA.WMS7.Service
         {
             CrudRepository<receipt> receiptRepository = unity.Resolve<CrudRepository<receipt>>(); //入库单对象
             CrudRepository<sys_code_detail> sysCodeRepository = unity.Resolve<CrudRepository<sys_code_detail>>();
-            var outboundService = unity.Resolve<OutboundInfoService>();
+            var outboundService = unity.Resolve<SCM.WMS7.Service.OutboundInfoService>();
             var result = new List<object>();
             var shippingodrder = new ShippingOrderEditDTO();
             CrudRepository<shipping_order> shippingRepository = unity.Resolve<CrudRepository<shipping_order>>();

@@ -103,7 +103,7 @@ namespace FENLARIA.WMS7.Service
 
                 // The summary processor only sees lines whose order id is in summaryOrderIds; a
                 // null list disables summary allocation altogether.
-                allocateSummaryProcessor.Init(crudRepo, models.Where(n => summaryOrderIds.Contains(n.SHIPPING_ORDER_ID)).ToArray());
+                allocateSummaryProcessor.Init(crudRepo, models.Where(n => summaryOrderIds.Contains(n.SHIPPING_ORDER_ID)).ToArray(), null);
             }
 
 

@@ -39,6 +39,25 @@ public partial class UserSettingManage : IUserSettingManage
     }
 
     /// <summary>
+    /// The date range calculator of the range the user chose (Week / Month / Quarter); null for
+    /// any other.
+    /// </summary>
+    private ICalculateDateRange GetDateRangeInstance(Enum dateRange)
+    {
+        switch (dateRange.ToString())
+        {
+            case "Week":
+                return new WeekCalculateDateRange();
+            case "Month":
+                return new MonthCalculateDateRange();
+            case "Quarter":
+                return new QuarterCalculateDateRange();
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>
     /// 获取用户操作设置
     /// </summary>
     /// <returns></returns>

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api.SOLTETOR
 {
     public class ReasonDetail
     {
-        public string LINE_IDS { get; set; }
+        public List<decimal> LINE_IDS { get; set; }
         public string REASON { get; set; }
     }
 }

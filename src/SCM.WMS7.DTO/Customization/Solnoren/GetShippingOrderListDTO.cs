@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
 {
     public class GetShippingOrderListDTO
     {
-        public string AreaidList { get; set; }
+        public List<string> AreaidList { get; set; }
         public string Execstep { get; set; }
         public int PageIndex { get; set; }
         public int PageSize { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.RENLAVIA
 {
     public class RENLAVIAInvTransferDTO
     {
-        public List<InvMoveDetailEditDTO> DETAILS { get; set; }
+        public List<RENLAVIAInvTransferDetailDTO> DETAILS { get; set; }
         public string EXTERNAL_TRANSFER_ID { get; set; }
         public string OWNER_ID { get; set; }
         public UDFSettingDTO UDF { get; set; }

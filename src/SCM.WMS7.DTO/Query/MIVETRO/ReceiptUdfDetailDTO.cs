@@ -21,12 +21,12 @@ namespace SCM.WMS7.DTO.Query.MIVETRO
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
-        public string COMPLETE_ON { get; set; }
+        public DateTime? COMPLETE_ON { get; set; }
         public string DN_NO { get; set; }
         public string ORGINBOUND_ORDER_ID { get; set; }
         public string REASON_DESCR { get; set; }
         public string REASON_ID { get; set; }
-        public string RECEIVING_ON { get; set; }
+        public DateTime? RECEIVING_ON { get; set; }
         public string SKU_TYPE { get; set; }
     }
 }

@@ -39,5 +39,13 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.GenerateProcess
         /// </summary>
         protected override ProductionType Type { get { return ProductionType.Disassembly; } }
         #endregion
+
+        /// <summary>
+        /// Pick rows of the disassembly order for the stock taken.
+        /// </summary>
+        protected override List<ShippingPickDetailQueryDTO> Builder(Dictionary<vinventory, decimal> vins, SCM.WMS7.DTO.Other.PackDetailKey packDetail, production_stockup_detail stock)
+        {
+            return wmsWorkContext.Resolve<DataBuilder.IDisassemblyAllocateDataBuilder>().Builder(relatedData.GetOrder(), vins, packDetail, stock);
+        }
     }
 }

@@ -78,6 +78,15 @@ namespace SCM.WMS7.Service.VAS.VasOrder.GenerateProcess
             return vasOrderService.GetLotAttrDefault(Mapper.Map<vas_order_detail, VasOrderDetailEditDTO>(detail, new VasOrderDetailEditDTO())).Select(s => s.Key).ToList();
         }
 
+        /// <summary>
+        /// Pick rows of the VAS order line the stock-up line belongs to (its ORDER_LINE_ID).
+        /// </summary>
+        protected override List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> Builder(Dictionary<vinventory, decimal> vins, SCM.WMS7.DTO.Other.PackDetailKey packDetail, production_stockup_detail stock)
+        {
+            vas_order_detail detail = relatedData.GetDetails().FirstOrDefault(d => d.LINE_ID == stock.ORDER_LINE_ID);
+            return wmsWorkContext.Resolve<Common.Processor.AssemblyProcessor.DataBuilder.IVasOrderAllocateDataBuilder>().Builder(detail, vins, packDetail, stock);
+        }
+
         public List<string> BuildTrackFields(List<string> trackFields, List<string> forceLotFields)
         {
             return trackFields.Union(forceLotFields).ToList();

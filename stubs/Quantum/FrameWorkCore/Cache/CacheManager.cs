@@ -30,19 +30,23 @@ namespace Quantum.FrameWorkCore.Cache
             return instance;
         }
 
-        public void Set<T>(string key, T value)
+        /// <summary>Stores the value (an in-memory write, which cannot fail: true).</summary>
+        public bool Set<T>(string key, T value)
         {
             Store(key, value, null);
+            return true;
         }
 
-        public void Set<T>(string key, T value, DateTime expiresAt)
+        public bool Set<T>(string key, T value, DateTime expiresAt)
         {
             Store(key, value, expiresAt);
+            return true;
         }
 
-        public void Set<T>(string key, T value, TimeSpan? lifetime)
+        public bool Set<T>(string key, T value, TimeSpan? lifetime)
         {
             Store(key, value, lifetime.HasValue ? DateTime.Now.Add(lifetime.Value) : (DateTime?)null);
+            return true;
         }
 
         public bool Add<T>(string key, T value)

@@ -1,6 +1,6 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx), which can't be had: query.PageListAsync(...),
 // a page of a query with the count of the whole (counted by the database when the query is EF's).
-// Also query.SafeToListAsync().
+// Also query.SafeToListAsync() and query.Pagation(pageInfo).
 namespace Quantum.FrameWorkCore.EFEx
 {
     using global::System.Linq;
@@ -12,6 +12,12 @@ namespace Quantum.FrameWorkCore.EFEx
 
     public static class PagingQueryableExtensions
     {
+        /// <summary>The rows of one page of the query as pageInfo says (sort, page, size); with IsGetTotalCount the count of the whole goes into pageInfo.TotalCount.</summary>
+        public static global::System.Collections.Generic.List<T> Pagation<T>(this IQueryable<T> query, PageInfo pageInfo)
+        {
+            return RepositoryCore.Page(query, pageInfo, out _, pageInfo != null && pageInfo.IsGetTotalCount).ToList();
+        }
+
         /// <summary>The rows of the query as a list: read asynchronously when the query is EF's, else at once; empty for a null query.</summary>
         public static Task<global::System.Collections.Generic.List<T>> SafeToListAsync<T>(this IQueryable<T> source, CancellationToken cancellationToken = default)
         {

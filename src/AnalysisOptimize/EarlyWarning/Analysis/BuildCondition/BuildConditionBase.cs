@@ -2,6 +2,7 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.BuildCondition
 {
@@ -32,6 +33,21 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.BuildCondition
             // The base condition is only the rule line's constraints; subclasses add their own
             // filters on top.
             return BuildConstraintCondition(ruleDetail.CONSTRAINT_ID);
+        }
+
+        /// <summary>
+        /// The conditions of the constraint's lines (none when the rule line has no constraint).
+        /// </summary>
+        protected List<ConditionItem> BuildConstraintCondition(string constraintId)
+        {
+            if (string.IsNullOrEmpty(constraintId))
+            {
+                return new List<ConditionItem>();
+            }
+            var constraints = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetByQuery<constraints_detail>(x => x.CONSTRAINT_ID == constraintId, isNoTracking: true)
+                .OrderBy(x => x.LINE_ID).ToList();
+            return BuildConstraintCondition(constraints);
         }
 
         protected virtual List<ConditionItem> BuildConstraintCondition(List<constraints_detail> constraints)

@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
             if (Rule.QUERY_CYCLE == QueryPeriod.DayCount.OrdinalCode())
             {
                 var end = Rule.INCLUDING_TODAY == "Y" ? DateTime.Now : DateTime.Today.AddMilliseconds(-1);
-                var start = end.Date.AddDays(1 - Rule.QUERY_DAYS.GetValueOrDefault());
+                var start = end.Date.AddDays((double)(1 - Rule.QUERY_DAYS.GetValueOrDefault()));
                 return new DateRange { StartDate = start, EndDate = end };
             }
             else

@@ -164,7 +164,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
 
             //获取单据信息
             var parameters = CommonMethod.BuildSearchParameters(9999, conditions.ToArray());
-            return unity.Resolve<BaseInfoService>().SearchReceipt(parameters);
+            return unity.Resolve<BaseInfoService>().GetReceiptListByQuery(parameters, CommonMethod.GetWh(unity));
         }
 
         /// <summary>

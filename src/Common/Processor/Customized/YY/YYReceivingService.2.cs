@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
             receiptCons.Add(new ConditionItem("RECEIPT_TYPE_SC", QueryMethod.EqualTo, this._receiptType));
             receiptCons.Add(new ConditionItem("RECEIPT_STATUS_SC", QueryMethod.In, this._statusList.ToArray()));
             // A page size of 9999 caps how many receipts are considered.
-            return this.unity.Resolve<BaseInfoService>().SearchReceipt(CommonMethod.BuildSearchParameters(9999, receiptCons.ToArray()));
+            return this.unity.Resolve<BaseInfoService>().GetReceiptListByQuery(CommonMethod.BuildSearchParameters(9999, receiptCons.ToArray()), CommonMethod.GetWh(this.unity));
             #endregion
         }
 

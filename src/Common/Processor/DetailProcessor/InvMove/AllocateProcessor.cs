@@ -173,6 +173,20 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
         }
 
         /// <summary>
+        /// Takes the repository, unit of work wrap, caches and helpers of the work context (as the
+        /// InvOtransfer detail processors do).
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.MOVE_STATUS, _unity);
+            _invCommonMethod = _unity.Resolve<InvCommonMethod>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+        }
+
+        /// <summary>
         /// 设置处理全局数据之前重置数据
         /// </summary>
         private void BeginReset()

@@ -66,6 +66,21 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
             this.inventoryExecuteType = inventoryExecuteType;
             BeginReset();
         }
+        /// <summary>
+        /// Takes the repository, unit of work wrap, caches and helpers of the work context (as the
+        /// InvOtransfer detail processors do).
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<WMSCrudRepository>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.MOVE_STATUS, _unity);
+            _invCommonMethod = _unity.Resolve<InvCommonMethod>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _invFucntion = _unity.Resolve<InvFunction>();
+        }
+
         private void BeginReset()
         {
             this._pickDetailList = null;
@@ -131,6 +146,27 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
                 }
             }
         }
+        /// <summary>
+        /// Confirms the line's picks given by SetPickDetails (else its picks still New): every pick
+        /// is checked first, then its stock is posted (UpdateInventory) and it is marked confirmed
+        /// (ConfirmPick); last the picked total moves from allocated to confirmed on the line.
+        /// A pick is confirmed with its whole MOVE_QTY.
+        /// </summary>
+        public void Exceute()
+        {
+            CheckExist();
+            CheckDetailStatus(InvMoveStatus.Allocated, InvMoveStatus.PartAllocated, InvMoveStatus.PartConfirmed);
+            CheckConfirmQty();
+            var picks = pickDetails != null
+                ? pickDetails.Keys.ToList()
+                : GetPicks(p => p.LINE_ID == Detail.LINE_ID && p.MOVE_STATUS_SC == InvMoveStatus.New);
+            picks.ForEach(CheckPickStatus);
+            UpdateInventory(picks, false);
+            picks.ForEach(ConfirmPick);
+            PickDetails.AddRange(picks);
+            UpdateDetail(false);
+        }
+
         /// <summary>
         /// 取消
         /// </summary>

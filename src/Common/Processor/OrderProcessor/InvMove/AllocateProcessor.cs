@@ -149,7 +149,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
             this.ProcessDetails.ForEach(n =>
             {
                 // With no movable-quantity map, 0 is passed as the limit.
-                this.detailProcessor.SetProcessData(n, needQty: true, this.inventoryExecuteType, this.canMoveDatas == null ? 0 : this.canMoveDatas[n]);
+                this.detailProcessor.SetProcessData(n, isAutoAllocate: true, this.inventoryExecuteType, this.canMoveDatas == null ? 0 : this.canMoveDatas[n]);
 
                 if (this.SkuAllocatedInvs != null && this.SkuAllocatedInvs.ContainsKey(n.SKU_ID))
                 {
@@ -197,7 +197,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
 
             this.ProcessDetails.ForEach(n =>
             {
-                this.detailProcessor.SetProcessData(n, needQty: true, this.inventoryExecuteType, 0);
+                this.detailProcessor.SetProcessData(n, isAutoAllocate: true, this.inventoryExecuteType, 0);
                 // Needs processData keyed by each line, from SetCancelProcessData. A missing line
                 // throws.
                 this.detailProcessor.SetPicks(this.processData[n]);

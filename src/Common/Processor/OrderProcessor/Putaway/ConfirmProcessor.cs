@@ -19,6 +19,8 @@ using SCM.WMS7.Contract.IService;
 using SCM.WMS7.Service.Common.Processor.DetailProcessor.Putaway;
 using System.Linq.Expressions;
 using Quantum.Framework.WebApp;
+using Quantum.FrameWorkCore.JsonEx;
+using SCM.WMS7.Service.Common.Cache;
 
 namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
 {
@@ -28,6 +30,15 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
         private Dictionary<putaway_task_detail, decimal> taskProcessData;
         private Dictionary<receipt_detail, List<putaway_task_detail>> processData;
         private Tuple<List<putaway_detail>, List<putaway_task_detail>, List<decimal>> processPutawayData;
+
+        /// <summary>The receipt data of the flow (the context's CacheReceiptRelatedData).</summary>
+        private CacheReceiptRelatedData ReceiptInitPutawayPaper => this.aipq as CacheReceiptRelatedData;
+
+        private void InitDetailProcessor()
+        {
+            if (detailProcessor == null)
+                detailProcessor = new DetailProcessor.Putaway.ConfirmProcessor(unity);
+        }
 
         public ConfirmProcessor(IWmsWorkContext unity) : base(unity)
         {
@@ -194,7 +205,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
                     // task.
                     ScopedTask.Run((IWmsWorkContext taskUnity) =>
                     {
-                        MessageTool.SaveEventLog("WMS", "上架确认", item.JsonSerializer(), user, ssid, receiptId: receiptId, wh: wh);
+                        MessageTool.SaveEventLog("WMS", "上架确认", item.JsonSerializer(), user, ssid, billId: receiptId, wh: wh);
                     });
                 }
             }
@@ -226,7 +237,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
 
         protected override void UpdateOrderStatus()
         {
-            detailProcessor.UpdateOrderProcess();
+            detailProcessor.UpdateOrderProcess(null);
         }
 
         public IInboundFlowProcessor DisabledAutoCommit()
@@ -239,6 +250,11 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
         protected override void UpdateOrderUdf()
         {
 
+        }
+
+        /// <summary>The detail processor adds the put-away quantity to the receipt itself.</summary>
+        protected override void UpdateOrderInfo()
+        {
         }
     }
 }

@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
             LotAttributeDTO dto = new LotAttributeDTO() ;
             // Only the tracking fields are copied onto the lot, so the replenishment preview is
             // built from the stocking rule's fields.
-            dto.Extend(inv, trackingfields: traceFields);
+            dto.Extend(inv, includeFields: traceFields);
             replenishmentPreViewRequestDTO.Lot = dto;
             return replenishmentPreViewRequestDTO;
         }
@@ -292,7 +292,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
                         {
                             // Only the extra fields are overwritten, with the first original row's
                             // values. The other fields keep the allocated row's values.
-                            invTemp.Extend(grp.First(), trackingfields: diffFields.ToArray());//使用备货规则的库存替换
+                            invTemp.Extend(grp.First(), includeFields: diffFields.ToArray());//使用备货规则的库存替换
                             dict.Add(invTemp, grp.ToList());
 
                             // The loop stops as soon as the allocated row's quantity is used up,

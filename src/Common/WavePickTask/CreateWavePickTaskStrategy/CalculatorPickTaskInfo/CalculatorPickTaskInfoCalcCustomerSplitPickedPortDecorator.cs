@@ -78,7 +78,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                             GUID = CommonMethod.GenerateGUID(),
                             WAVE_ID = Wave.WAVE_ID,
                             CUSTOMER_ID = sorterRuleDetail.CUSTOMER_ID,
-                            GRID_PORT_ID = sorterRuleDetail.SORTING_PORT
+                            GRID_PORT_ID = sorterRuleDetail.SORTING_PORT.ToString()
                         });
                     }
                 }

@@ -400,9 +400,8 @@ namespace SCM.WMS7.Proxy.CustomsDeclaration
         /// <returns>List<SMTHTInfoQueryDTO></returns>
         public List<SCM.WMS7.DTO.Query.SMTHTInfoQueryDTO> SearchSMTHTDatas(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters, RoleManage.DTO.WHConfigQueryDTO whModel)
         {
-            // Unlike the OgReport search, this one is sent with isLogin true.
             var ret = ApiClient.Post<PageResult<SCM.WMS7.DTO.Query.SMTHTInfoQueryDTO>, Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters>(
-                WSPlugInUrl, "SMTHTInfo/SearchSMTHTDatas", searchParameters, "", false, whModel, isLogin: true, isSSOLogin: false);
+                WSPlugInUrl, "SMTHTInfo/SearchSMTHTDatas", searchParameters, "", false, whModel);
 
             if (ret.Success)
             {

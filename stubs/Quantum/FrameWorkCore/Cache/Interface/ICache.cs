@@ -6,14 +6,14 @@ namespace Quantum.FrameWorkCore.Cache.Interface
 
     public interface ICache
     {
-        /// <summary>Stores the value under the key (replacing any), without expiry.</summary>
-        void Set<T>(string key, T value);
+        /// <summary>Stores the value under the key (replacing any), without expiry; whether it was stored.</summary>
+        bool Set<T>(string key, T value);
 
         /// <summary>Stores the value under the key until <paramref name="expiresAt"/>.</summary>
-        void Set<T>(string key, T value, DateTime expiresAt);
+        bool Set<T>(string key, T value, DateTime expiresAt);
 
         /// <summary>Stores the value under the key for <paramref name="lifetime"/> (null: no expiry).</summary>
-        void Set<T>(string key, T value, TimeSpan? lifetime);
+        bool Set<T>(string key, T value, TimeSpan? lifetime);
 
         /// <summary>Stores the value only when the key holds nothing; true when it was stored.</summary>
         bool Add<T>(string key, T value);

@@ -56,11 +56,11 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
         }
 
         /// <summary>
-        /// The sort as field to direction ("ASC" or "DESC"), in the order given.
+        /// The sort, one PageInfo per field with its SortField and SortDirection ("ASC" or "DESC"), in the order given.
         /// </summary>
-        public Dictionary<string, string> SplitSortField()
+        public List<PageInfo> SplitSortField()
         {
-            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var result = new List<PageInfo>();
             if (string.IsNullOrWhiteSpace(SortField))
             {
                 return result;
@@ -76,7 +76,16 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                 }
                 string dir = parts.Length > 1 ? parts[1] : (dirs.Length > i ? dirs[i] : (dirs.Length > 0 ? dirs[dirs.Length - 1] : "ASC"));
                 dir = dir.Trim().StartsWith("DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
-                result[parts[0]] = dir;
+                // A field named twice keeps its last direction, in its first place.
+                var existing = result.Find(n => string.Equals(n.SortField, parts[0], StringComparison.OrdinalIgnoreCase));
+                if (existing != null)
+                {
+                    existing.SortDirection = dir;
+                }
+                else
+                {
+                    result.Add(new PageInfo { SortField = parts[0], SortDirection = dir });
+                }
             }
             return result;
         }

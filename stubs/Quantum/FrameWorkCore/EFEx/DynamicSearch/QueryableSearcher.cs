@@ -400,11 +400,11 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             IOrderedQueryable<T> ordered = null;
             foreach (var pair in sort)
             {
-                var prop = FindProperty(typeof(T), pair.Key);
+                var prop = FindProperty(typeof(T), pair.SortField);
                 if (prop == null) continue;
                 var param = Expression.Parameter(typeof(T), "x");
                 var lambda = Expression.Lambda(Expression.Property(param, prop), param);
-                bool desc = pair.Value == "DESC";
+                bool desc = pair.SortDirection == "DESC";
                 string method = first ? (desc ? nameof(Queryable.OrderByDescending) : nameof(Queryable.OrderBy))
                     : (desc ? nameof(Queryable.ThenByDescending) : nameof(Queryable.ThenBy));
                 var call = Expression.Call(typeof(Queryable), method, new[] { typeof(T), prop.PropertyType },
