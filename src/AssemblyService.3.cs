@@ -594,7 +594,7 @@ namespace SCM.WMS7.Service
             }
             // Status and the new pick details are saved together by the single Commit below;
             // nothing is written before this point.
-            UpdateOrderStatus(AssemblyOrderStep.Allocated, isPrevent: true);
+            UpdateOrderStatus(AssemblyOrderStep.Allocated, IsForward: true);
             _unitofWork.Commit();
         }
         public string SaveDetail(AssemblyDetailEditDTO assemblyDetailDto)

@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service
                     foreach (var item in shippingpicklist)
                     {
                         //检查库存量
-                        _outboundcommonMethod.CheckQtyOverInvAvailableQty(_unity, item.ALLOCATED_QTY, item.LOT, item.LOC, item.LPN_ID, item.CASE_ID, STDC.R("ALLOCATED_QTY"));
+                        _outboundcommonMethod.CheckQtyOverInvAvailableQty(_unity, item.ALLOCATED_QTY.GetValueOrDefault(), item.LOT, item.LOC, item.LPN_ID, item.CASE_ID, STDC.R("ALLOCATED_QTY"));
                     }
 
                     // All rows are treated as one BOM line: only the first row's ORDER_LINE_ID is
@@ -166,6 +166,58 @@ namespace SCM.WMS7.Service
         public void SetIsCanAllocate()
         {
             IsCanAllocate = true;
+        }
+
+        /// <summary>
+        /// 取消分配: cancels the allocation of the given pick rows (all of one assembly order, each
+        /// still New) in one transaction, like ManualAllocateAssembly allocates them; returns an
+        /// empty string, or the error message after a rollback.
+        /// </summary>
+        public string CancelAllocateAssembly(List<string> assemblyPickId)
+        {
+            string resultMessage = string.Empty;
+            using (IDbContextTransaction transaction = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    if (assemblyPickId == null || assemblyPickId.Count <= 0) { throw new BusinessException(STDC.R("VAS_000028")); }
+                    List<assembly_pick_detail> picks = _repo.GetByQuery<assembly_pick_detail>(n => assemblyPickId.Contains(n.ASSEMBLY_PICK_ID), true, false);
+                    CheckPickExist(picks.FirstOrDefault());
+                    Init(picks[0].ASSEMBLY_ID);
+                    CheckExist();
+                    foreach (var pick in picks)
+                    {
+                        CheckPickStatus(pick);
+                        CancelAllocate(pick);
+                    }
+                    UpdateOrderStatus(AssemblyOrderStatus.Allocated, false);
+                    _unitofWork.Commit();
+                    transaction.Commit();
+                }
+                catch (Exception ex)
+                {
+                    transaction.Rollback();
+                    resultMessage = ex.Message;
+                }
+            }
+            return resultMessage;
+        }
+
+        /// <summary>
+        /// Cancels the allocation of the given pick lines of the assembly order (those still New),
+        /// through the per-pick CancelAllocate, and steps the order status back; the caller commits.
+        /// </summary>
+        public void CancelAllocate(string assemblyId, List<decimal> lineIds, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            Init(assemblyId);
+            CheckExist();
+            string newStatus = AssemblyOrderStatus.New.ToString();
+            List<assembly_pick_detail> picks = _repo.GetByQuery<assembly_pick_detail>(n => n.ASSEMBLY_ID == assemblyId && n.LINE_ID.HasValue && lineIds.Contains(n.LINE_ID.Value) && n.ASSEMBLY_STATUS == newStatus, true, false);
+            foreach (var pick in picks)
+            {
+                CancelAllocate(pick, unitOfWorkWrap);
+            }
+            UpdateOrderStatus(AssemblyOrderStep.Allocated, false);
         }
 
         /// <summary>

@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service
             var err = string.Empty;
             var importmodels = new List<object>();
             var ids = new List<string>();
+            var OwnerId = "";
             var sOrderList = coreServices.GetByQuery<shipping_order>(x => orderIds.Contains(x.SHIPPING_ORDER_ID), true);
 
             Dictionary<string, string> rk_O_Ids = new Dictionary<string, string>();
@@ -66,7 +67,7 @@ namespace SCM.WMS7.Service
                 List<shipping_detail_lot> sDetailLots = coreServices.GetByQuery<shipping_detail_lot>(s => sOrderIds.Contains(s.SHIPPING_ORDER_ID), true);
                 List<shipping_detail_udf> sDetailsUdfs = coreServices.GetByQuery<shipping_detail_udf>(s => sOrderIds.Contains(s.SHIPPING_ORDER_ID), true);
 
-                var OwnerId = "";
+                OwnerId = "";
                 foreach (shipping_order sorder in sOrderList)
                 {
                     ShippingOrderEditDTO S_Order = new ShippingOrderEditDTO
@@ -197,7 +198,7 @@ namespace SCM.WMS7.Service
 
             if (retResult != null && retResult.Count > 0)
             {
-                foreach (var result in retResult)
+                foreach (List<object> result in retResult)
                 {
                     // Only results whose first element is a ReceiptEditDTO whose RECEIPT_ID
                     // appears in rk_O_Ids get a key prefix. rk_O_Ids is never filled in this

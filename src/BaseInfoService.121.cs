@@ -32,6 +32,14 @@ namespace SCM.WMS7.Service
     {
         #region 同步产品分类(共用方法)
         /// <summary>
+        /// The one-by-one form of SyncSkuClass (isBatch false), the SyncDelegate of sku classes.
+        /// </summary>
+        private List<SyncResult> SyncSkuClass(List<object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return SyncSkuClass(objList, WhConfigDto, loginUser, userssid, false);
+        }
+
+        /// <summary>
         /// 产品分类信息同步
         /// </summary>
         /// <param name="objList"></param>

@@ -12,6 +12,7 @@ using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.Log;
 using Quantum.FrameWorkCore.WebUI;
+using Quantum.FrameWorkCore.JsonEx;
 using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api;
 using SCM.WMS7.Model.Models;
@@ -65,7 +66,7 @@ namespace SCM.WMS7.Service
                     // the same location is not.
                     if (locProItem == null)
                     {
-                        throw new BusinessException(string.Format(WebApiService_000349, loc, data.JsonSerializer(false, false)));
+                        throw new BusinessException(string.Format(C.R("WebApiService_000349"), loc, data.JsonSerializer(false, false)));
                     }
                     //查询位置缺货商品下的补货任务
                     var loclist = replenishmentList?.FindAll(p => p.SKU_ID == locProItem.ProCode && p.TO_LOC == loc && replenishmentStatusList.Contains(p.REPLENISHMENT_STATUS_SC));
@@ -89,7 +90,7 @@ namespace SCM.WMS7.Service
                             if (haveReply == null || !haveReply.Any())
                             {
                                 //记录系统日志
-                                LogEx.LogBusiness(String.Format(WebApiService_000350,
+                                LogEx.LogBusiness(String.Format(C.R("WebApiService_000350"),
                                     loc, locProItem.ProCode, waveList.JsonSerializer(false, false)));
                             }
                         }
@@ -97,7 +98,7 @@ namespace SCM.WMS7.Service
                         {
                             // A stock-up line whose wave cannot be found aborts the whole report,
                             // including locations not yet processed.
-                            throw new BusinessException(string.Format(WebApiService_000351, loc, code, data.JsonSerializer(false, false)));
+                            throw new BusinessException(string.Format(C.R("WebApiService_000351"), loc, code, data.JsonSerializer(false, false)));
                         }
                     }
                     else
@@ -110,7 +111,7 @@ namespace SCM.WMS7.Service
             }
             else
             {
-                throw new BusinessException(string.Format(WebApiService_000352, code, data.JsonSerializer(false, false)));
+                throw new BusinessException(string.Format(C.R("WebApiService_000352"), code, data.JsonSerializer(false, false)));
             }
         }
     }

@@ -96,7 +96,7 @@ namespace SCM.WMS7.Service
 							// under different rules still merge into the first group found.
 							KeyValuePair<lot_attribute, List<DTO.Query.ShippingOrderDetailQueryDTO>> matchedEntry = (
 								from n in lotAttributes
-								where CommonMethod.Compare<lot_attribute>(n.Key, lotAttribute, null, false)
+								where CommonMethod.Compare(n.Key, lotAttribute, null, false)
 								select n).FirstOrDefault<KeyValuePair<lot_attribute, List<DTO.Query.ShippingOrderDetailQueryDTO>>>();
 							// A default KeyValuePair has a null Key, so this reference comparison
 							// is true only when no existing lot group matched the mapped

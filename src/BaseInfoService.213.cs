@@ -253,7 +253,7 @@ namespace SCM.WMS7.Service
         /// The saved details are discarded here. Internal callers that need them use
         /// SaveJsonAndOutDetail.
         /// </summary>
-        public string SaveJson(string operation, string objlistjson, WHConfigQueryDTO wh)
+        public string SaveJson(string operation, string objlistjson, WHConfigQueryDTO wh = null)
         {
             List<object> outdetaillist = new List<object>();//如果内部要使用需要用SaveJsonAndOutDetail
             return SaveJson2(operation, objlistjson, wh, out outdetaillist);

@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service
                     var packids = pickSumList.Select(n => n.PACK_ID).Distinct().ToList();
                     // Only packing levels with a positive quantity are kept, so levels of zero or
                     // no quantity never reach the row.
-                    var packlist = ToListWithNoLock(cr.GetByQuery<pack_detail>(q => packids.Contains(q.PACK_ID) && q.PACK_QTY > (int?)0));
+                    var packlist = cr.GetByQuery<pack_detail>(q => packids.Contains(q.PACK_ID) && q.PACK_QTY > (int?)0, enableNoLock: true);
                     var packdetails = WmsAutoMapper.Mapper.Map<List<pack_detail>, List<PackDetailQueryDTO>>(packlist);
 
                     // Ids may repeat here; Contains still matches each record once.

@@ -300,5 +300,22 @@ namespace SCM.WMS7.Service
 
         }
         #endregion
+
+        /// <summary>
+        /// Clears the cached rows of TModel (CacheMethod.ClearCache); isReload loads them again.
+        /// </summary>
+        private void ClearCache<TModel>(bool isReload = true) where TModel : class
+        {
+            CacheMethod.ClearCache<TModel>(isReload);
+        }
+
+        /// <summary>
+        /// 删除备货规则: the stock-up rules whose ids are the first element of each key, with their
+        /// details (IStockupRuleService.DeleteStockupRuleById, which saves at once).
+        /// </summary>
+        private void DeleteStockupRule(List<object[]> keyValues)
+        {
+            unity.Resolve<IStockupRuleService>().DeleteStockupRuleById(keyValues);
+        }
     }
 }

@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         public WebApiResult CrossReceivingByLPN(string tolpnid, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
         {
-            var loginInfo = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser<SCM.RoleManage.DTO.LoginInfo>();
+            var loginInfo = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
             var userSessionId = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
 
             var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();

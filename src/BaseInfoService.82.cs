@@ -448,6 +448,67 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Deletes the units of measure whose ids are the elements of each string[] item, one result row per
+        /// item, as SyncDeleteLotTemplate does for lot templates. No reference check is made.
+        /// </summary>
+        private List<SyncResult> SyncDeleteUom(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            List<SyncResult> srList = new List<SyncResult>();
+            using (var rootScope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
+            {
+                var repository = rootScope.Resolve<CrudRepositoryBase>();
+                UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
+                foreach (object item in objList ?? new List<object>())
+                {
+                    string[] delItem = item as string[];
+                    try
+                    {
+                        repository.Delete<uom>(d => delItem.Contains(d.UOM_ID));
+                        uow.Commit(true);
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return srList;
+        }
+
+        /// <summary>
+        /// Deletes the BOMs (with their components) whose ids are the elements of each string[] item, one result row per
+        /// item, as SyncDeleteLotTemplate does for lot templates. No reference check is made.
+        /// </summary>
+        private List<SyncResult> SyncDeleteBom(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            List<SyncResult> srList = new List<SyncResult>();
+            using (var rootScope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
+            {
+                var repository = rootScope.Resolve<CrudRepositoryBase>();
+                UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
+                foreach (object item in objList ?? new List<object>())
+                {
+                    string[] delItem = item as string[];
+                    try
+                    {
+                        repository.Delete<bom_detail>(d => delItem.Contains(d.BOM_ID));
+                        repository.Delete<bom>(d => delItem.Contains(d.BOM_ID));
+                        uow.Commit(true);
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return srList;
+        }
+
+        /// <summary>
         /// Inserts or updates lot attribute codes, which are keyed by group and code.
         /// </summary>
         private List<SyncResult> SyncLotAttrCode(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)

@@ -97,7 +97,7 @@ namespace SCM.WMS7.Service
                     if (string.IsNullOrEmpty(pricepara.BILL_DATE))
                     {
                         // 通过费用杂项获取费用计费所需要的时间参数
-                        GetPaymentID<T>(unity, pricepara.TypeSC, pricepara.ObjectId, rateType.BusinessType, ref pricepara);
+                        GetPaymentID(unity, pricepara.TypeSC, pricepara.ObjectId, rateType.BusinessType, ref pricepara);
                         // 获取计费日期
                         var prGetBillingDate = typeof(T).GetPropertyInfosFromCache().FirstOrDefault(f => f.Name == pricepara.BILL_DATE_FIELD);
                         if (prGetBillingDate != null)

@@ -169,6 +169,58 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 插入计费日期: records now as the rent's last billing date (read by IsBillingRent) and saves it.
+        /// </summary>
+        public void SetLastBillingDate(Quantum.Framework.IWmsWorkContext unity, string rentId)
+        {
+            var repository = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            var rent = repository.GetByID<billing_rent>(rentId);
+            if (rent == null)
+            {
+                return;
+            }
+            rent.LAST_BILLING_DATE = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            repository.Update(rent);
+            unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>
+        /// 获取合同费率: with a document, the rates valid on its bill date (GetRaleDatasByBillDate)
+        /// that its rate filters accept (the search check of FilterContactRateCharge unless
+        /// bcParam.IsSearchCheck is off); without one, the effective rates of the contract object
+        /// valid today, for the caller to filter. Newest contracts first when isOrderByContractDateDesc.
+        /// </summary>
+        public List<v_contract_rate_charge> GetRateByQueryString<T>(Quantum.Framework.IWmsWorkContext unity, RateContractType type, T editDTO, bool isOrderByContractDateDesc, BillingChargeParameters bcParam = null)
+        {
+            var repository = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            if (editDTO == null)
+            {
+                var now = DateTime.Now;
+                var contractId = bcParam?.ContractId;
+                var rateId = bcParam?.RateId;
+                var current = repository.GetQueryableByQuery<v_contract_rate_charge>(q => q.CHARGE_OBJECT_ID == type.ObjectId && q.CONTRACT_TYPE_SC == type.TypeSC && q.STATUS == 30
+                    && (string.IsNullOrEmpty(type.BusinessType) || q.BILLING_BUSINESS_TYPE_SC == type.BusinessType)
+                    && (string.IsNullOrEmpty(type.ChargeType) || q.CHARGE_TYPE_SC == type.ChargeType)
+                    && (string.IsNullOrEmpty(type.ReceiveType) || q.RECEIVABLE_TYPE_SC == type.ReceiveType)
+                    && (string.IsNullOrEmpty(type.PriceMethodId) || q.PRICE_METHOD_ID == type.PriceMethodId)
+                    && (string.IsNullOrEmpty(contractId) || q.CONTRACT_ID == contractId)
+                    && (string.IsNullOrEmpty(rateId) || q.RATE_ID == rateId)
+                    && q.EFFECTIVE_DATE <= now && q.EXPIRATION_DATE >= now
+                    && (q.RATE_EFFECTIVE_DATE == null || q.RATE_EFFECTIVE_DATE <= now)
+                    && (q.RATE_EXPIRATION_DATE == null || q.RATE_EXPIRATION_DATE >= now), true).ToList();
+                return isOrderByContractDateDesc ? current.OrderByDescending(r => r.EFFECTIVE_DATE).ToList() : current;
+            }
+            var rates = GetRaleDatasByBillDate(unity, type, editDTO, bcParam);
+            var rateIds = rates.Select(r => r.RATE_ID).Distinct().ToList();
+            var filters = rateIds.Count == 0 ? new List<billing_rate_filter>() : repository.GetByQuery<billing_rate_filter>(f => rateIds.Contains(f.RATE_ID));
+            foreach (var rate in rates.ToList())
+            {
+                FilterContactRateCharge(editDTO, rates, rate, filters.Where(f => f.RATE_ID == rate.RATE_ID).ToList(), bcParam?.IsSearchCheck ?? true);
+            }
+            return isOrderByContractDateDesc ? rates.OrderByDescending(r => r.EFFECTIVE_DATE).ToList() : rates;
+        }
+
+        /// <summary>
         /// Removes rate from rateList when editDTO does not satisfy the rate's filter conditions;
         /// an empty filterList keeps the rate.
         /// </summary>

@@ -325,6 +325,16 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 分货初始化 without a SKU: showOnlyDistributable keeps GetDetail to the rows still to
+        /// distribute; otherwise it gives the rows already distributed.
+        /// </summary>
+        public void Init(List<receipt_detail> details, bool showOnlyDistributable)
+        {
+            Init(details, (string)null);
+            _includeDistributed = !showOnlyDistributable;
+        }
+
+        /// <summary>
         /// 分货初始化(单个收货明细)
         /// </summary>
         /// <param name="detail">收货明细</param>

@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service
         public FunctionStatus FunctionCurrentStatus { get; private set; }
 
         /// <summary>
+        /// Outbound constraints whose names serve as lock operations (nameof).
+        /// </summary>
+        public enum OutboundCaseConstrain
+        {
+            LoadShiped,
+        }
+
+        /// <summary>
         /// 手动上锁时，如果已经上锁则进行提示
         /// Default:true
         /// </summary>

@@ -377,7 +377,7 @@ namespace SCM.WMS7.Service
         /// Deletes the receipt lines (each key: receipt id, line id) with their pallet, udf and lot
         /// rows in the work context's unit of work; the caller commits.
         /// </summary>
-        private void DeleteReceiptDetail(List<object[]> keyValues, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        public void DeleteReceiptDetail(List<object[]> keyValues, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
         {
             var crud = unity.Resolve<CrudRepositoryBase>();
             foreach (var key in keyValues)
@@ -600,6 +600,142 @@ namespace SCM.WMS7.Service
                 processor.Exceute(receiptId);
                 unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
             }
+        }
+
+        /// <summary>
+        /// 拆分上架任务: splits qty off the task into a new task (a copy with a new GUID, same
+        /// location) and keeps the rest on the task; the task's booked stock moves with it (reversed
+        /// on the task, added on the new one), as MoveTask does for a partial move. The caller saves.
+        /// putawayDetail is the putaway line both tasks belong to.
+        /// </summary>
+        public putaway_task_detail SplitPutawayTask(putaway_detail putawayDetail, putaway_task_detail task, decimal? splitQty)
+        {
+            var qty = splitQty.GetValueOrDefault();
+            var unity = UnityTool.GetUnityContainer();
+            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var uowWrap = unity.Resolve<Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            var invTrans = unity.Resolve<InvTransRecord>();
+            invTrans.ExecuteSpInventory(uow, task, "putaway_task_detail", "N", InvOperationType.PutawayTask, (-1) * qty, null, true, uowWrap.ExecuteSql, null);
+            var newTask = CopyTask(task, unity);
+            newTask.PUTAWAY_QTY = qty;
+            task.PUTAWAY_QTY = CommonMethod.GetDecReduce(task.PUTAWAY_QTY, qty);
+            unity.Resolve<CrudRepositoryBase>().Insert(newTask);
+            invTrans.ExecuteSpInventory(uow, newTask, "putaway_task_detail", "Y", InvOperationType.PutawayTask, qty, null, true, uowWrap.ExecuteSql, null);
+            return newTask;
+        }
+
+        /// <summary>
+        /// A new task (not saved) for the task's quantity at the confirmed location and, when one
+        /// is given, target pallet: the task copied with a new GUID.
+        /// </summary>
+        public putaway_task_detail BuildNewTask(putaway_task_detail task, string loc, string toLpnId)
+        {
+            var newTask = CopyTask(task, UnityTool.GetUnityContainer());
+            newTask.TO_LOC = loc;
+            newTask.TO_LPN_LOC = loc;
+            newTask.SUGGEST_LOC = loc;
+            if (!string.IsNullOrEmpty(toLpnId))
+            {
+                newTask.TO_LPN_ID = toLpnId;
+            }
+            return newTask;
+        }
+
+        /// <summary>
+        /// 重建上架任务: the putaway line's task is replaced by the rebuilt one (BuildNewTask): the
+        /// old task's booked stock is reversed and the task deleted, the new one inserted and its
+        /// stock booked at its location, as MoveTask moves a task. The caller saves.
+        /// </summary>
+        public void ReCreatedPutawayDetailTask(putaway_detail putawayDetail, putaway_task_detail oldTask, putaway_task_detail newTask)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var uowWrap = unity.Resolve<Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            var crudRepo = unity.Resolve<CrudRepositoryBase>();
+            var invTrans = unity.Resolve<InvTransRecord>();
+            invTrans.ExecuteSpInventory(uow, oldTask, "putaway_task_detail", "N", InvOperationType.PutawayTask, (-1) * oldTask.PUTAWAY_QTY.GetValueOrDefault(), null, true, uowWrap.ExecuteSql, null);
+            crudRepo.Delete(oldTask);
+            crudRepo.Insert(newTask);
+            invTrans.ExecuteSpInventory(uow, newTask, "putaway_task_detail", "Y", InvOperationType.PutawayTask, newTask.PUTAWAY_QTY.GetValueOrDefault(), null, true, uowWrap.ExecuteSql, null);
+        }
+
+        /// <summary>A copy of the task with a new GUID and fresh audit fields.</summary>
+        private static putaway_task_detail CopyTask(putaway_task_detail task, IWmsWorkContext unity)
+        {
+            var newTask = new putaway_task_detail();
+            SCM.WMS7.DTO.AutoMapper.Extend(newTask, task);
+            CommonMethod.ClearInDtoUserInfo(newTask);
+            newTask.GUID = CommonMethod.GenerateGUID();
+            CommonMethod.AutoFillModelData(newTask, unity);
+            return newTask;
+        }
+
+        /// <summary>
+        /// 小批量分配 of one receipt's lines: each line that has received goods is distributed to the
+        /// open orders by its owner's distribute rule (owner.DISTRIBUTE_RULE_ID, the rule
+        /// InvDistributeService takes when none is given) through DistributeService.ConfirmOnly with
+        /// its received quantity, as the distribute-on-receiving step of BaseInfoService does; each
+        /// line in its own transaction, one result per line.
+        /// </summary>
+        public List<SyncResult> DistributeOnly(List<receipt_detail> details, IWmsWorkContext unity)
+        {
+            var result = new List<SyncResult>();
+            var work = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var distributeService = unity.Resolve<DistributeService>();
+            foreach (var detail in details.Where(d => d.RECEIPT_STATUS_SC == ReceiptStatus.PartReceived || d.RECEIPT_STATUS_SC == ReceiptStatus.Received))
+            {
+                var syncResult = new SyncResult { WH_ID = "", DATA_ID = detail.RECEIPT_ID, DATA_LINE_ID = detail.LINE_ID.ToString(), IS_OK = "Y" };
+                using (var transaction = work.DataContext.Database.BeginTransaction())
+                {
+                    try
+                    {
+                        var ownerModel = crud.GetByID<owner>(detail.OWNER_ID);
+                        distributeService.RegisterRule(ownerModel?.DISTRIBUTE_RULE_ID);
+                        distributeService.Init(detail, detail.RECEIVED_QTY.GetValueOrDefault());
+                        distributeService.ConfirmOnly();
+                        transaction.Commit();
+                    }
+                    catch (Exception ex)
+                    {
+                        transaction.Rollback();
+                        syncResult.IS_OK = "N";
+                        syncResult.ERROR_MSG = ex.Message;
+                    }
+                }
+                result.Add(syncResult);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 创建收货质检: the receiving QC of each given receipt (InboundFunction.CreateReceivingQc),
+        /// saved after each; returns the messages it gives, empty when there are none.
+        /// </summary>
+        public string CreateReceiptQc(List<string> receiptIds)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var function = unity.Resolve<InboundFunction>();
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var message = string.Empty;
+            foreach (var receiptId in receiptIds)
+            {
+                message += function.CreateReceivingQc(receiptId, unity);
+                unitOfWork.Commit();
+            }
+            return message;
+        }
+
+        /// <summary>
+        /// Deletes the receipt lines (each key: receipt id, line id) in the session's warehouse and
+        /// saves at once.
+        /// </summary>
+        public void DeleteReceiptDetail(List<object[]> keyValues)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            DeleteReceiptDetail(keyValues, unity, unitOfWork);
+            unitOfWork.Commit();
         }
     }
 }

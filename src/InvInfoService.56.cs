@@ -379,9 +379,9 @@ namespace SCM.WMS7.Service
         /// <summary>
         /// 删除补货移动单: the move order of a deleted replenishment is dropped with its allocation
         /// cancelled and its lines deleted (InvMoveServiceNew.DeleteFromAllocate), in the caller's
-        /// work context, whose unit of work it saves with.
+        /// work context (already that of the warehouse wh), whose unit of work it saves with.
         /// </summary>
-        private void DeleteInvMoveOrder(string moveId, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        public void DeleteInvMoveOrder(string moveId, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
         {
             unity.Resolve<InvMoveServiceNew>().DeleteFromAllocate(moveId);
         }
@@ -401,6 +401,29 @@ namespace SCM.WMS7.Service
                 detail.EA_UOM_ID = skuPackService.EAPack?.UOM_ID ?? detail.EA_UOM_ID;
                 detail.UOM_ID = pack?.UOM_ID ?? detail.UOM_ID;
             }
+        }
+
+        /// <summary>The merge number (REPLENISHMENT_MERGE) drawn for the owner group of replenishments being completed.</summary>
+        private string mergeId;
+
+        /// <summary>
+        /// 保存库存转移明细 (the batch save's form): the InvTransferDetailEditDTO rows go through
+        /// SaveInvTransferInfoDetail; each failed row comes back as [row, message].
+        /// </summary>
+        public List<object> SaveInvTransferInfo(string operation, List<object> objectList)
+        {
+            var results = SaveInvTransferInfoDetail(operation, objectList.Select(o => o as InvTransferDetailEditDTO).ToList());
+            return results.Where(r => r.IS_OK == "N").Select(r => (object)new List<object> { r.DATA, r.ERROR_MSG }).ToList();
+        }
+
+        /// <summary>
+        /// 保存库存移动明细 (the batch save's form): the InvMoveDetailEditDTO rows go through
+        /// SaveInvMoveInfo; each failed row comes back as [row, message].
+        /// </summary>
+        public List<object> SaveInvMoveInfo(string operation, List<object> objectList)
+        {
+            var results = SaveInvMoveInfo(operation, objectList.Select(o => o as InvMoveDetailEditDTO).ToList());
+            return results.Where(r => r.IS_OK == "N").Select(r => (object)new List<object> { r.DATA, r.ERROR_MSG }).ToList();
         }
     }
 }

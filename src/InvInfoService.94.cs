@@ -112,8 +112,8 @@ namespace SCM.WMS7.Service
                     // This is the SKU's total outstanding quantity across its lines. Outstanding
                     // amounts of 5 and 3 ask for 8.
                     var total = categorySku.Sum(s => s.MOVE_QTY-s.MOVE_ALLOCATED_QTY - s.MOVE_CONFIRM_QTY);
-                    List<Service.DTO.CustomClass.CoreModal.InvMoveAllocateQuery> allocateQueryCtp = new List<Service.DTO.CustomClass.CoreModal.InvMoveAllocateQuery>();
-                    allocateQueryCtp.Add(new Service.DTO.CustomClass.CoreModal.InvMoveAllocateQuery
+                    List<DTO.CustomClass.CoreModal.InvMoveAllocateQuery> allocateQueryCtp = new List<DTO.CustomClass.CoreModal.InvMoveAllocateQuery>();
+                    allocateQueryCtp.Add(new DTO.CustomClass.CoreModal.InvMoveAllocateQuery
                     {
                         wh_id = categorySku[0].WH_ID,
                         allocate_result = total,
@@ -133,7 +133,7 @@ namespace SCM.WMS7.Service
                         // not allocate.
                         for (int index = 0; index < categorySku.Count && isAllocate; index++)
                         {
-                            Service.DTO.CustomClass.CoreModal.MoveBeAllocated beAllocated = new Service.DTO.CustomClass.CoreModal.MoveBeAllocated();
+                            DTO.CustomClass.CoreModal.MoveBeAllocated beAllocated = new DTO.CustomClass.CoreModal.MoveBeAllocated();
                             beAllocated.BussinessId = categorySku[index].MOVE_ID;
                             beAllocated.PassLineId = categorySku[index].LINE_ID;
                             beAllocated.TransNo = q.TRANS_NO;

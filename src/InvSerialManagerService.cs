@@ -876,6 +876,13 @@ namespace SCM.WMS7.Service
         #endregion
 
         #region 发送消息
+        private void SendStandardMessage()
+        {
+            // Nothing is sent unless a standard event code was registered by SaveMessage.
+            if (!messageTool.IsRegisterPostStandardEventLog) { return; }
+            messageTool.SendEventLog(_unity);
+        }
+
         public void SendMessage()
         {
             new TaskContextWithWh(_unity).RunAsync(taskUnity => SendStandardMessage());
@@ -900,6 +907,28 @@ namespace SCM.WMS7.Service
             {
                 throw new BusinessException(string.Format(QuantumFrameworkString.R("{0}不能为空"), QuantumFrameworkString.R("SKU_ID")));
             }
+        }
+
+        /// <summary>
+        /// A serial number may be used once per owner and SKU: another serial record with the same
+        /// number that is not shipped yet blocks it (as InvInfoService's check of the same name).
+        /// </summary>
+        private void CheckInvSerialUnique(InvSerialEditDTO editDto)
+        {
+            var serialGuid = editDto.SERIAL_GUID ?? string.Empty;
+            if (_crud.GetQueryableByQuery<inv_serial>(n => n.SERIAL_NO == editDto.SERIAL_NO && n.OWNER_ID == editDto.OWNER_ID && n.SKU_ID == editDto.SKU_ID
+                && n.SERIAL_GUID != serialGuid && n.SERIAL_STATUS != InvSerialStatus.Shipped).Any())
+            {
+                throw new BusinessException(string.Format(QuantumFrameworkString.R("InvSerialService_Check5"), editDto.SERIAL_NO));
+            }
+        }
+
+        /// <summary>New records take the SKU name, the session warehouse and SERIAL_FROM "Manual" (as InvInfoService.SaveInvSerial).</summary>
+        private void SetDefault(InvSerialEditDTO editDto)
+        {
+            editDto.SKU_NAME = _crud.GetQueryableByQuery<sku>(n => n.OWNER_ID == editDto.OWNER_ID && n.SKU_ID == editDto.SKU_ID).Select(n => n.SKU_NAME).FirstOrDefault();
+            editDto.WH_ID = SCM.WMS7.Contract.Common.CommonHelper.GetWarehouseFromSession().WH_ID;
+            editDto.SERIAL_FROM = "Manual";
         }
 
         private void CheckAleadyExist()

@@ -1200,7 +1200,7 @@ namespace SCM.WMS7.Service
             #region 冲销库存历史
             foreach (var detailInfo in receiptDetailEdits)
             {
-                var item = ReceiptDetail.FirstOrDefault(n => n.RECEIPT_ID == detailInfo.RECEIPT_ID && n.LINE_ID == detailInfo.LINE_ID);
+                var item = _receiptDetails.FirstOrDefault(n => n.RECEIPT_ID == detailInfo.RECEIPT_ID && n.LINE_ID == detailInfo.LINE_ID);
                 // Lines with no positive received quantity, or with no matching receipt line,
                 // produce no history row.
                 if (!(detailInfo.RECEIVED_QTY <= 0) && item != null)

@@ -13692,7 +13692,6 @@ namespace SCM.WMS7.Service.Tools.TimeLineLog { }
 namespace SCM.WMS7.Service.Tools.TraceLogModule { }
 namespace SCM.WMS7.Service.Tools.TsRedis { }
 namespace SCM.WMS7.Service.Tools.UserTool { }
-namespace SCM.WMS7.Service.Tools.Utils.ExcelForHelperEx.ExcelFile.NPOI { }
 namespace SCM.WMS7.Service.Tools.Validate { }
 namespace SCM.WMS7.Service.Tools.Validation { }
 namespace SCM.WMS7.Service.Tools.VariableUtils { }

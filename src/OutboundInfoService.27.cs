@@ -719,9 +719,9 @@ namespace SCM.WMS7.Service
                                 ScopedTask.Run(vWorkContext2 =>
                                 {
                                     //将当前用户信息记录到当前的工作作用域容器中新创建的工作上下文容器实例中
-                                    vWorkContext2.RegisterIfMissing<LoginUser>(loginUser);
+                                    vWorkContext2.RegisterIfMissing(loginUser);
 
-                                    MessageService.CallService(para, shippingOrder.OWNER_ID, true, group);
+                                    SCM.Message.Service.MessageService.CallService(para, shippingOrder.OWNER_ID, true, group);
                                 });
 
                                 var message = new ShippingOrderMessageDTO();
@@ -759,7 +759,7 @@ namespace SCM.WMS7.Service
                                 ScopedTask.Run(vWorkContext2 =>
                                 {
                                     //将当前用户信息记录到当前的工作作用域容器中新创建的工作上下文容器实例中
-                                    vWorkContext2.RegisterIfMissing<LoginUser>(loginUser);
+                                    vWorkContext2.RegisterIfMissing(loginUser);
 
                                     MsgService.CallMessage("ShippingOrderMessage", "ShippingOrderMessage", new List<object>() {
                                         message
@@ -786,7 +786,7 @@ namespace SCM.WMS7.Service
                             ScopedTask.Run(vWorkContext2 =>
                             {
                                 //将当前用户信息记录到当前的工作作用域容器中新创建的工作上下文容器实例中
-                                vWorkContext2.RegisterIfMissing<LoginUser>(loginUser);
+                                vWorkContext2.RegisterIfMissing(loginUser);
                                 //替代料自动结算
                                 AutoSettlementReplaceTransaction(vWorkContext2,para);
                             });

@@ -282,6 +282,7 @@ namespace SCM.WMS7.Service
                 }
             }
             Dictionary<string, ShippingWhDetailQueryDTO> stockupSumdataTemp = stockupSumdata.Where(t => t.Value.AVAILABLE_QTY > 0).ToDictionary(v => v.Key, v => v.Value);
+            var stockupDetailList = new List<ShippingWhDetailQueryDTO>();
             stockupSumdataTemp.Keys.ToList().ForEach(keys =>
             {
                 stockupDetailList.Add(stockupSumdata[keys]);

@@ -513,5 +513,82 @@ namespace SCM.WMS7.Service
             AssignAllocateRuleId = string.IsNullOrEmpty(template.PRE_ALLOCATE_RULE_ID) ? null : template.PRE_ALLOCATE_RULE_ID;
             rotationRuleId = template.ROTATION_RULE;
         }
+
+        /// <summary>
+        /// 自动指派备货任务: the stock-up lines are assigned to users by the task licences
+        /// (IUserLisenseService.AutoAssignOrderStockupTask, tasks of every warehouse counted) and
+        /// each order's location convergence is recomputed from the assignment, as the stock-up
+        /// steps of this class do; the caller commits.
+        /// </summary>
+        public void AutoAssignOrderStockupTask(List<shipping_stockup_detail> stockupDetails, List<shipping_order> orders, IWmsWorkContext unity)
+        {
+            var userLisenseService = unity.Resolve<IUserLisenseService>();
+            userLisenseService.IsIncludeAllWarehouseTask = true;
+            userLisenseService.AutoAssignOrderStockupTask(stockupDetails.ToAssignTaskRuleVO(unity));
+            foreach (var order in orders)
+            {
+                order.LOC_CONVERGE = userLisenseService.GenerateLocConvergeByAutoAssign(order);
+                AutoFillModelData(order);
+            }
+        }
+
+        /// <summary>
+        /// 明细取消分配 by pick ids: the picks are grouped by their order and each order's picks go
+        /// through DetailCancelAllocate(orderId, pickIds, wh) in the work context's warehouse.
+        /// </summary>
+        public List<SyncResult> DetailCancelAllocate(List<string> pickIds, IWmsWorkContext unity)
+        {
+            var result = new List<SyncResult>();
+            var wh = CommonMethod.GetWh(unity);
+            foreach (var order in unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID), true, true).GroupBy(p => p.SHIPPING_ORDER_ID))
+            {
+                result.AddRange(DetailCancelAllocate(order.Key, string.Join(",", order.Select(p => p.PICK_ID)), wh));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 明细取消发运 by pick ids: the picks are grouped by their order and each order's picks go
+        /// through DetailCancelShipping(orderId, null, pickIds, null, wh) in the work context's
+        /// warehouse.
+        /// </summary>
+        public List<SyncResult> DetailCancelShipping(List<string> pickIds, IWmsWorkContext unity)
+        {
+            var result = new List<SyncResult>();
+            var wh = CommonMethod.GetWh(unity);
+            foreach (var order in unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID), true, true).GroupBy(p => p.SHIPPING_ORDER_ID))
+            {
+                result.AddRange(DetailCancelShipping(order.Key, null, string.Join(",", order.Select(p => p.PICK_ID)), null, wh));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The work of one SKU group of shipped lines (a List&lt;shipping_detail_history&gt;) when
+        /// shipping is cancelled: a serial-controlled SKU is reversed by SaveSerialCancelShipping,
+        /// any other by SaveCancelShipping, the choice made when the groups are built
+        /// (GetIsSerialSku); under the current user.
+        /// </summary>
+        private List<SyncResult> SaveCancelShippingCallBack(IWmsWorkContext unity, int index, object group, WHConfigQueryDTO wh)
+        {
+            var user = UserContext.GetLoginUser();
+            var userssid = UserContext.GetUserSessionID();
+            return GetIsSerialSku(unity, (List<shipping_detail_history>)group).Any()
+                ? SaveSerialCancelShipping(group, user, userssid, wh)
+                : SaveCancelShipping(group, user, userssid, wh);
+        }
+
+        /// <summary>
+        /// 删除订单明细 in the session's warehouse, saved at once (as the delete of the batch save
+        /// does); returns the messages of the lines that could not be deleted.
+        /// </summary>
+        public string DeleteShippingOrderDetail(List<object[]> keyValues)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var message = DeleteShippingOrderDetail(keyValues, unity, unitOfWork);
+            unitOfWork.Commit();
+            return message;
+        }
     }
 }

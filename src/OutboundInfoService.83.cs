@@ -79,7 +79,7 @@ namespace SCM.WMS7.Service
             mt.RegisterStandardPostEventCode(StandardPostEventCode.OUT_POST_CREATE_PICK_TASK);
             foreach (var pickTaskDetail in pickTaskDetails)
             {
-                mt.SaveStandardPostEventLog<ShippingPickDetailMessageDTO>(
+                mt.SaveStandardPostEventLog(
                     Mapper.Map<shipping_pick_detail, ShippingPickDetailMessageDTO>(pickTaskDetail),
                     pickTaskDetails.FirstOrDefault().SHIPPING_ORDER_ID);
             }

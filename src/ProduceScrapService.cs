@@ -288,7 +288,7 @@ namespace SCM.WMS7.Service
             // over-allocated ones.
             List<assembly_bom_detail> orderBomList = _repo.GetByQuery<assembly_bom_detail>(p => p.ASSEMBLY_ID == orderEditDTO.PRODUCE_ORDER_ID && p.IS_CONSUMABLES.Equals("Y")).ToList();
             List<decimal> orderBomLineIds = orderBomList.Select(p => p.LINE_ID).Distinct().ToList();
-            List<assembly_pick_detail> pickList = _repo.GetByQuery<assembly_pick_detail>(p => p.ASSEMBLY_ID == orderEditDTO.PRODUCE_ORDER_ID && orderBomLineIds.Contains(p.LINE_ID) && p.IS_CONSUMABLES_OVER_ALLOCATE.Equals("Y")).ToList();
+            List<assembly_pick_detail> pickList = _repo.GetByQuery<assembly_pick_detail>(p => p.ASSEMBLY_ID == orderEditDTO.PRODUCE_ORDER_ID && p.LINE_ID.HasValue && orderBomLineIds.Contains(p.LINE_ID.Value) && p.IS_CONSUMABLES_OVER_ALLOCATE.Equals("Y")).ToList();
             // When there are no such picks the order is saved with no loss lines at all.
             if (pickList == null || pickList.Count <= 0)
             {

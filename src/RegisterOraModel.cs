@@ -601,7 +601,7 @@ namespace SCM.WMS7.Service
                 dbc.AddModelDto<SCM.WMS7.Model.Models.review_pack_constraint_filter, SCM.WMS7.DTO.Query.ReviewPackingConstraintFilterQueryDTO>();
                 // This is an Edit-named DTO in the Query namespace over
                 // review_packing_effect_filter. Match it by full name.
-                dbc.AddModelDto<SCM.WMS7.Model.Models.review_packing_effect_filter, SCM.WMS7.DTO.Query.ReviewPackingEffectFilterEditDTO>();
+                dbc.AddModelDto<SCM.WMS7.Model.Models.review_packing_effect_filter, SCM.WMS7.DTO.Edit.ReviewPackingEffectFilterEditDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.review_packing_effect_filter, SCM.WMS7.DTO.Query.ReviewPackingEffectFilterQueryDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.review_packing_rule, SCM.WMS7.DTO.Edit.ReviewPackingRuleEditDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.review_packing_rule, SCM.WMS7.DTO.Query.ReviewPackingRuleQueryDTO>();
@@ -695,7 +695,7 @@ namespace SCM.WMS7.Service
                 dbc.AddModelDto<SCM.WMS7.Model.Models.sku, SCM.WMS7.DTO.Edit.SkuEditDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.sku, SCM.WMS7.DTO.Query.SaleForecastSkuQueryDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.sku, SCM.WMS7.DTO.Query.SkuQueryDTO>();
-                dbc.AddModelDto<SCM.WMS7.Model.Models.sku, SCM.WMS7.DTO.Query.SkuQueryDTO1>();
+                dbc.AddModelDto<SCM.WMS7.Model.Models.sku, SCM.WMS7.DTO.Api.Request.SkuQueryDTO1>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.sku_barcode, SCM.WMS7.DTO.Edit.SkuBarcodeEditDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.sku_barcode_list, SCM.WMS7.DTO.Edit.SkuBarcodeListEditDTO>();
                 dbc.AddModelDto<SCM.WMS7.Model.Models.sku_barcode_list, SCM.WMS7.DTO.Query.SkuBarcodeListQueryDTO>();

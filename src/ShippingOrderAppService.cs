@@ -310,10 +310,10 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                     var nowDetails = details.Where(n => n.SHIPPING_ORDER_ID == shippingOrderId).ToList();
                     relatedData.Register(shippingOrderId);
                     relatedData.SetData(
-                        data1: orders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == shippingOrderId),
-                        data2: orderProcesss.FirstOrDefault(n => n.ORDER_ID == shippingOrderId),
-                        data3: allProcesss.Where(n => n.ORDER_ID == shippingOrderId).ToList(),
-                        data4: nowDetails
+                        order: orders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == shippingOrderId),
+                        process: orderProcesss.FirstOrDefault(n => n.ORDER_ID == shippingOrderId),
+                        processLists: allProcesss.Where(n => n.ORDER_ID == shippingOrderId).ToList(),
+                        orderDetails: nowDetails
                     );
                     // When the order was filtered out, the processor still runs with the options
                     // set for the previous order.
@@ -372,6 +372,22 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
             TaskContextExtensions.RunAsync(new TaskContextWithWh(this.unity), (orderIds, taskUnity) => {
                 SendOrderStockupedMessage(taskUnity, orderIds as IEnumerable<string>);
             }, shippingOrderIds);
+        }
+
+        /// <summary>
+        /// 发送订单备货成功消息: one "出库单备货" event entry per order found in v_shipping_list
+        /// (as OutboundInfoService writes it).
+        /// </summary>
+        private void SendOrderStockupedMessage(IWmsWorkContext unity, IEnumerable<string> shippingOrderIds)
+        {
+            var user = UserContext.GetLoginUser();
+            var sessionId = UserContext.GetUserSessionID();
+            var whid = CommonMethod.GetWhGid(unity);
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var soeDTOs = global::SCM.WMS7.Service.WmsAutoMapper.Mapper.Map<List<v_shipping_list>, List<ShippingOrderEditDTO>>(
+                crud.GetByIDs<v_shipping_list>(x => x.SHIPPING_ORDER_ID, shippingOrderIds.ToList(), false));
+            var kvps = soeDTOs.Select(x => new Tuple<string, string>(Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(x, false), x.SHIPPING_ORDER_ID)).ToList();
+            global::SCM.WMS7.Service.Tools.MessageTool.SaveEventLogs("WMS", "出库单备货", kvps, user, sessionId, null, null, whid, CommonMethod.GetWh(unity), null);
         }
 
         /// <summary>

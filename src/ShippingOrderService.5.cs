@@ -64,6 +64,104 @@ namespace SCM.WMS7.Service
             return this.detail;
         }
 
+        /// <summary>
+        /// 新增明细 to the order registered through Init(orderId): the order's status and flow are
+        /// checked, each line is defaulted, checked and numbered after the largest line as
+        /// CreateOrder does, saved with its lot and UDF rows, and the order totals, SKU count and
+        /// status are brought up to date (UpdateOrder). The last new line is left in detail.
+        /// </summary>
+        public void CreateOrderDetailsNew(List<ShippingOrderDetailEditDTO> orderDetail)
+        {
+            CheckExist();
+            isForward = true;
+            this._processOrder = WmsAutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(order);
+            this._processOrder.ShippingOrderDetailList = orderDetail;
+            this._existOrderDetails = null;
+            Reset();
+            RegisterSysSetting();
+            CheckOrderStatus();
+            CheckOrderFlow();
+            CheckRepeatSkuExist(orderDetail);
+            FullSkuOwnerId(orderDetail, this._processOrder.SKU_OWNER_ID);
+            // Lines added earlier by this service may not be in the stored details yet.
+            var lastLineId = _maxLineId;
+            SetMaxOrderLineId();
+            _maxLineId = Math.Max(_maxLineId, lastLineId);
+
+            var newDetails = new List<shipping_order_detail>();
+            foreach (var detailDto in orderDetail)
+            {
+                SetDefaultValue(detailDto, _processOrder);
+                CheckSkuExist(detailDto);
+                CheckSku(detailDto);
+                CheckVendorExist(detailDto);
+                CheckPackExist(detailDto);
+                SetDetailValue(detailDto);
+                CheckSkuInv(detailDto, null);
+                detailDto.SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID;
+                detailDto.LINE_ID = decimal.Add(_maxLineId, 1);
+                _maxLineId = detailDto.LINE_ID;
+
+                var detailModel = new shipping_order_detail();
+                WmsAutoMapper.Mapper.Map(detailDto, detailModel);
+                CommonMethod.AutoFillModelData(detailModel, _unity);
+                CommonMethod.ConvertNULL(detailModel, true);
+                CheckOrderDetailControlSetting(detailModel);
+                var detailLot = new shipping_detail_lot();
+                WmsAutoMapper.Mapper.Map(detailDto, detailLot);
+                CommonMethod.SetLotAttrDefault2(_unity, detailLot, "OT", detailModel.SKU_OWNER_ID, detailModel.OWNER_ID, detailModel.SKU_ID);
+                CommonMethod.AutoFillModelData(detailLot, _unity);
+                var detailUdf = new shipping_detail_udf();
+                WmsAutoMapper.Mapper.Map(detailDto, detailUdf);
+                CommonMethod.AutoFillModelData(detailUdf, _unity);
+                _unitOfWorkWrap.Insert(new List<shipping_order_detail> { detailModel });
+                _unitOfWorkWrap.Insert(new List<shipping_detail_lot> { detailLot });
+                _unitOfWorkWrap.Insert(new List<shipping_detail_udf> { detailUdf });
+                _outboundInfoService.SaveLotAttrConstraint(detailDto, _unity);
+                newDetails.Add(detailModel);
+                this.detail = detailModel;
+            }
+            if (newDetails.Count > 0)
+            {
+                UpdateOrder(newDetails.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// 新增明细: the same work as CreateOrderDetailsNew (the SKU count follows IsNewVersion in UpdateOrder).
+        /// </summary>
+        public void CreateOrderDetail(List<ShippingOrderDetailEditDTO> orderDetail)
+        {
+            CreateOrderDetailsNew(orderDetail);
+        }
+
+        /// <summary>
+        /// 删除一个明细 of the order registered through Init(orderId): only an open line (New, not
+        /// stocked up, nothing preallocated) of an editable order; its lot and UDF rows go with it
+        /// and the order totals, SKU count and status are brought up to date (UpdateOrder).
+        /// </summary>
+        public void DeleteDetail(shipping_order_detail detail)
+        {
+            CheckExist();
+            isForward = false;
+            RegisterSysSetting();
+            CheckOrderStatus();
+            CheckOrderDetailOpen(detail);
+            this.detail = detail;
+            var detailLot = relatedData.GetDetailLot(detail.LINE_ID);
+            if (detailLot != null)
+            {
+                _crud.Delete(detailLot);
+            }
+            var detailUdf = relatedData.GetDetailUdf(detail.LINE_ID);
+            if (detailUdf != null)
+            {
+                _crud.Delete(detailUdf);
+            }
+            _crud.Delete(detail);
+            UpdateOrder(detail);
+        }
+
         public void SetSkuInfo(ShippingOrderDetailEditDTO detailDto)
         {
             ChangeSku(detailDto, detailDto.SKU_ID);

@@ -54,6 +54,50 @@ namespace SCM.WMS7.Service
                 return _invSkuGroup;
             }
         }
+
+        /// <summary>
+        /// 出库明细集合，键为SKU，值为本单已有明细的订单数量（与库存集合同一批SKU）。
+        /// </summary>
+        private Dictionary<string, decimal?> DetailSkuGroup
+        {
+            get
+            {
+                if (_detailSkuGroup == null)
+                {
+                    string orderId = _processOrder.SHIPPING_ORDER_ID;
+                    List<string> skuIds = _processOrder.ShippingOrderDetailList.Select(n => n.SKU_ID).Distinct().ToList();
+                    _detailSkuGroup = _crud.GetQueryableByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == orderId && skuIds.Contains(n.SKU_ID)).GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.Sum(p => p.ORDER_QTY));
+                }
+
+                return _detailSkuGroup;
+            }
+        }
+
+        /// <summary>
+        /// 推荐并保存建议箱型 of the order registered through Init(orderId), for its carrier
+        /// (OutboundFunction.GetRecommendedCartonType saves the advice rows and ADVISE_CARTON).
+        /// </summary>
+        public void RecommendAndSaveOrderAdviseCarton()
+        {
+            CheckExist();
+            var carrierId = relatedData.GetParter()?.CARRIER_ID;
+            _unity.Resolve<SCM.WMS7.Service.Outbound.OutboundFunction>().GetRecommendedCartonType(relatedData.OrderId, carrierId, _unity);
+        }
+
+        /// <summary>
+        /// 构建出库订单关联数据: registers the saved order and its rows as the current order of the
+        /// related-data cache (as ShippingOrderProcessService does after creating an order).
+        /// </summary>
+        private void BuildShippingRelatedData(shipping_order order, shipping_process process, List<shipping_process_list> processLists,
+            shipping_trade_partner parter, shipping_transport transport, shipping_udf udf,
+            List<shipping_order_detail> details, List<shipping_detail_lot> detailLots, List<shipping_detail_udf> detailUdfs)
+        {
+            relatedData.Register(order.SHIPPING_ORDER_ID, null);
+            relatedData.SetData(order, process, processLists, details, null, null, null, parter, transport, udf);
+            relatedData.InitData(new List<shipping_order>() { order }, process == null ? null : new List<shipping_process>() { process }, processLists,
+                parter == null ? null : new List<shipping_trade_partner>() { parter }, transport == null ? null : new List<shipping_transport>() { transport },
+                udf == null ? null : new List<shipping_udf>() { udf }, details, detailLots: detailLots, detailUdfs: detailUdfs);
+        }
         #endregion
         public void IsCanCelCondition(QueryModel queryModel, string val, QueryMethod queryMethod = QueryMethod.Equal)
         {

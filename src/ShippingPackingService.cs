@@ -462,6 +462,91 @@ namespace SCM.WMS7.Service
         #endregion
 
         #region Field
+        /// <summary>
+        /// 初始化Unity的各种属性: every dependency comes from the same work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _unitofWork = _unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            _repo = _unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _outboundService = _unity.Resolve<OutboundInfoService>();
+            reviewService = _unity.Resolve<ReviewService>();
+            _function = _unity.Resolve<SCM.WMS7.Service.Outbound.OutboundFunction>();
+            _outboundCommonMethod = _unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            _reviewPackingRuleService = _unity.Resolve<ReviewPackingRuleService>();
+            _cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _nextNumberGenService = _unity.Resolve<NextNumGenService>();
+            _whModel = _unity.Resolve<RoleManage.DTO.WHConfigQueryDTO>();
+            messageTool = _unity.Resolve<MessageTool>();
+        }
+
+        /// <summary>
+        /// 操作记录日志 (as WaveStockupService.OperationLog): saved at once unless isCommit is false;
+        /// a logging failure never fails the caller's operation.
+        /// </summary>
+        private void OperationLog(List<string> ids, string type, string operationType = "SHIPPING_PACKAGE", bool isCommit = true)
+        {
+            try
+            {
+                var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                service.AddOperationInfoNew(ids, string.Empty, "Outbound_000488", string.Empty, type, operationType, CommonMethod.GetWhGid(_unity));
+                service.InsertOperation();
+                if (isCommit)
+                {
+                    service.Save();
+                }
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 取消复核的出库单操作记录 (the entry ReviewService writes when it cancels a review), with
+        /// the cancelled cartons as its text.
+        /// </summary>
+        private void ShippingOrderOperationLog(string shippingOrderId, List<string> cartonNos)
+        {
+            _outboundCommonMethod.ShippingOrderOperationNew(shippingOrderId, string.Empty, "Outbound_000112", string.Join(",", cartonNos ?? new List<string>()), "OutboundInfoService_000381", _unity);
+        }
+
+        /// <summary>
+        /// 取消复核标准消息 (as ReviewService does): saved with the caller's unit of work, only when
+        /// the ORDER_CANCEL_REVIEW event is subscribed.
+        /// </summary>
+        private void SaveCancelReviewMessage(string shippingPackingId, string shippingOrderId)
+        {
+            messageTool.RegisterStandardPostEventCode(StandardPostEventCode.ORDER_CANCEL_REVIEW);
+            if (!messageTool.IsRegisterPostStandardEventLog)
+            {
+                return;
+            }
+            var requestDto = new SCM.Message.DTO.WMSDTO.CancelReviewMessageDTO();
+            requestDto.SHIPPING_ORDER_ID = shippingOrderId;
+            requestDto.SHIPPING_PACKING_ID = shippingPackingId;
+            requestDto.whgid = CommonMethod.GetWhGid(_unity);
+            requestDto.WH_ID = CommonMethod.GetWhGid(_unity);
+            requestDto.OWNER_ID = _repo.GetByID<Model.Models.shipping_order>(shippingOrderId)?.OWNER_ID;
+            messageTool.SaveStandardPostEventLog(requestDto, shippingOrderId);
+        }
+
+        /// <summary>
+        /// 订单拦截: runs the shipping order interception rules on the packing list's order (as
+        /// ReviewService does before it reviews a carton).
+        /// </summary>
+        private void InterceptOrder()
+        {
+            var orderInterceptionManager = _unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager>();
+            orderInterceptionManager.Init(SCM.WMS7.DTO.Enum.Module.SHIPPING);
+            orderInterceptionManager.SetProvide(_unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide>());
+            orderInterceptionManager.Intercept(_shippingPackingOrder.SHIPPING_ORDER_ID);
+        }
+
+        /// <summary>货品复核互斥服务 (resolved on first use).</summary>
+        private SkuReviewMutexService SkuMutexService => _skuMutexService ??= _unity.Resolve<SkuReviewMutexService>();
+
         private Quantum.Framework.IWmsWorkContext _unity;
 
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext> _unitofWork;

@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service
     {
         /// <summary>
         /// Ships an external order in one step: sets line quantities and lot values from the
-        /// request, then allocates and releases the order, all under a per-order lock. Failures
+        /// request, then allocates, picks and ships the order, all under a per-order lock. Failures
         /// after the lock is taken come back as IS_OK "N" rather than an exception.
         /// </summary>
         public SyncResult OneClickShipping(OneClickShippingDTO oneClickShippingDTO)
@@ -192,7 +192,7 @@ namespace SCM.WMS7.Service
                         // Quantities are summed per LINE_ID. Each detail is added to the list once
                         // per matching request line, so repeated request lines for the same detail
                         // count its final quantity more than once.
-                        shippingOrderAppService.ManualProcessShippingOrderNoCommit(shippingOrder.SHIPPING_ORDER_ID, orderDetailsUpdated.GroupBy(n => n.LINE_ID).ToDictionary(n => n.Key, n => n.Sum(p => p.ORDER_QTY)));
+                        shippingOrderAppService.ManualProcessShippingOrderNoCommit(shippingOrder.SHIPPING_ORDER_ID, orderDetailsUpdated.GroupBy(n => n.LINE_ID).ToDictionary(n => n.Key, n => n.Sum(p => p.ORDER_QTY)), OrderStatus.Shipped);
                         // This clears the app service's commit state before its own commit, so the
                         // allocation work is flushed into the same database transaction.
                         shippingOrderAppService.UnitOfWorkWrap.ResetCommit();

@@ -108,6 +108,22 @@ namespace SCM.WMS7.Service
             InitUnity();
         }
 
+        /// <summary>
+        /// 初始化Unity的各种属性: every dependency comes from the same work context.
+        /// </summary>
+        private void InitUnity()
+        {
+            _repo = Unity.Resolve<CrudRepositoryBase>();
+            _ownerInfo = Unity.Resolve<CacheOwnerInfo>();
+            shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
+            stockupProc = Unity.Resolve<StockupProcessor>();
+            allocationProc = Unity.Resolve<AllocationProcessor>();
+            pickProc = Unity.Resolve<PickProcessor>();
+            shippingProc = Unity.Resolve<ShippingProcessor>();
+            containerService = Unity.Resolve<ShippingContainerService>();
+            _serialService = Unity.Resolve<SerialServiceNew>();
+        }
+
         public CacheShippingOrderRelatedData CacheOrderRelatedData => this.shippingRelatedData;
 
         public void SetParam(string orderId, List<StockupParamDTO> searchDatas, StockupParamDTO trackingData, bool isWave = false, bool isShip = false, bool isExactMatchOrder = false)

@@ -685,6 +685,31 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// True when the available inventory of the line's owner and SKU (matching the lot values
+        /// that are given) is less than the quantity the line still needs after allocatedQty.
+        /// </summary>
+        private bool IsLackInvQty(shipping_order_detail detail, decimal allocatedQty, LotAttributeDTO lot)
+        {
+            var needQty = (detail.ORDER_QTY ?? 0m) - allocatedQty;
+            if (needQty <= 0m)
+            {
+                return false;
+            }
+            var query = _crud.GetQueryableByQuery<vinventory>(v => v.OWNER_ID == detail.OWNER_ID && v.SKU_ID == detail.SKU_ID, true);
+            foreach (var prop in lot == null ? new PropertyInfo[0] : typeof(LotAttributeDTO).GetProperties().Where(p => p.PropertyType == typeof(string)).ToArray())
+            {
+                var value = (string)prop.GetValue(lot);
+                var name = prop.Name;
+                if (string.IsNullOrEmpty(value) || typeof(vinventory).GetProperty(name) == null)
+                {
+                    continue;
+                }
+                query = query.Where(v => global::Microsoft.EntityFrameworkCore.EF.Property<string>(v, name) == value);
+            }
+            return query.Sum(v => v.AVAILABLE_QTY ?? 0m) < needQty;
+        }
+
+        /// <summary>
         /// 批量保存方法(只提供给工具组使用，前台不提供批量保存接口)
         /// </summary>
         /// <param name="skuReplaceEditDTOs"></param>

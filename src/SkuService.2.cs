@@ -701,5 +701,30 @@ namespace SCM.WMS7.Service
             // list means every item was saved.
             return errorLogList;
         }
+
+        /// <summary>
+        /// An item without a pack or lot template takes its owner's (the owner fallback of
+        /// BaseInfoService.SetSkuDefaultRule); an unknown owner is reported by SaveSku itself.
+        /// </summary>
+        private void SetDefault(SkuEditDTO item)
+        {
+            if (string.IsNullOrEmpty(item.OWNER_ID))
+            {
+                return;
+            }
+            var ownerModel = _crud.GetByID<owner>(item.OWNER_ID);
+            if (ownerModel == null)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(item.PACK_ID))
+            {
+                item.PACK_ID = ownerModel.PACK_ID;
+            }
+            if (string.IsNullOrEmpty(item.LOT_TEMPLATE_ID))
+            {
+                item.LOT_TEMPLATE_ID = ownerModel.LOT_TEMPLATE_ID;
+            }
+        }
     }
 }

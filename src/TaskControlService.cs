@@ -1612,6 +1612,17 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// 保存标准消息: the current task under the standard post event code, keyed by its task id
+        /// (as InvSerialManagerService.SaveMessage saves a serial).
+        /// </summary>
+        private void SaveMessage(StandardPostEventCode code, string secondGroup)
+        {
+            var messageTool = this._unity.Resolve<MessageTool>();
+            messageTool.RegisterStandardPostEventCode(code);
+            messageTool.SaveStandardPostEventLog(this._task, this._task.DEVICE_INTERACTIVE_TASK_ID, secondGroup);
+        }
+
         private void CheckCanReOpenStatus()
         {
             if (this._task.EXECUTE_STATUS.IsIn(DeviceExcuteStatus.Open.Ordinal(), DeviceExcuteStatus.Succeed.Ordinal(), DeviceExcuteStatus.Cancelled.Ordinal(), DeviceExcuteStatus.SendToDeviceSucceed.Ordinal(),

@@ -34,6 +34,15 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Hands the changed entities to the unit of work's subscribers (UnitOfWork.Notify), so
+        /// they reach the change listeners once the next Commit has saved them.
+        /// </summary>
+        public static void Notify(UnitOfWork<scmwmsContext> unitOfWork, Quantum.Framework.IWmsWorkContext unity, System.Collections.Generic.List<object> entities)
+        {
+            unitOfWork.Notify(unity, entities);
+        }
+
+        /// <summary>
         /// 删除EF里的实体，重新加载数据库最新的值
         /// </summary>
         /// <param name="unitOfWork">EF事务对象</param>

@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.Common.WavePickTask.CancelWavePickTaskStrategy;
 using AutoMapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
@@ -134,6 +133,15 @@ namespace SCM.WMS7.Service
 			CheckTaskNotAssign();
 			Operation("TaskPerformance_WavePickTask_000206", false, taskId);
 			UpdateTaskStatus(WaveTaskStatus.New);
+		}
+
+		/// <summary>
+		/// 批量取消分配拣货任务（解除与操作员绑定）: the same work as CancelAssigned.
+		/// </summary>
+		/// <param name="taskIds">任务ID</param>
+		public void CancelTasks(List<string> taskIds)
+		{
+			CancelAssigned(taskIds);
 		}
 
 		/// <summary>
@@ -866,6 +874,37 @@ namespace SCM.WMS7.Service
 		}
 
 		/// <summary>
+		/// 删除波次拣货任务: the wave's pick tasks and their details.
+		/// </summary>
+		/// <param name="waveId"></param>
+		public void DeleteByWaveId(string waveId)
+		{
+			var taskIds = _crud.GetQueryableByQuery<wave_pick_task>(a => a.WAVE_ID == waveId, true).Select(a => a.TASK_ID).ToList();
+			_crud.BatchDelete<wave_pick_task_detail>(a => taskIds.Contains(a.TASK_ID));
+			_crud.BatchDelete<wave_pick_task>(a => a.WAVE_ID == waveId);
+			this._unitofWorkWrap.Commit();
+		}
+
+		/// <summary>
+		/// Frees the consolidation locations (as ReleaseLocConvergeProcess does for closed records).
+		/// </summary>
+		private void ReleaseLocConverge(List<string> locConverges)
+		{
+			if (locConverges == null || locConverges.Count == 0)
+			{
+				return;
+			}
+			var query = new QueryModel
+			{
+				Items = new List<ConditionItem>
+				{
+					new ConditionItem { Field = nameof(location_converge.LOC_CONVERGE), Method = QueryMethod.In, Value = locConverges.Distinct().ToList() }
+				}
+			};
+			this._unitofWorkWrap.BatchUpdate<location_converge>(query, x => new location_converge { LOC_CONVERGE_STATUS = LocConvergeStatus.Free });
+		}
+
+		/// <summary>
 		/// 删除客户格口关系
 		/// </summary>
 		/// <param name="waveId"></param>
@@ -978,6 +1017,14 @@ namespace SCM.WMS7.Service
 				f.CREATED_BY = null;
 				AutoFillModelData(f);
 			});
+		}
+
+		/// <summary>
+		/// The next wave pick task number of the warehouse (as GeneratePickTaskProcessorBase.GenerateTaskId).
+		/// </summary>
+		private string GenerateTaskId()
+		{
+			return _unity.Resolve<NextNumGenService>().GenNextNumStr(NextNumGenService.WAVE_PICK_TASK, CommonMethod.GetWh(_unity));
 		}
 
 		/// <summary>

@@ -152,6 +152,14 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// 按批次序号(从0开始)取该批次的数据; 超出范围返回空集合
+        /// </summary>
+        public List<T> ImportDataListByBatch(int batchIndex)
+        {
+            return _data.Skip(batchIndex * _pageInfo.PageSize).Take(_pageInfo.PageSize).ToList();
+        }
+
+        /// <summary>
         /// 分配份数
         /// </summary>
         public void DivideEqually(int cardinal)

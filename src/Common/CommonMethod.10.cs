@@ -503,6 +503,26 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// 按条件构造查询条件: the first page of at most pageSize rows matching every item.
+        /// </summary>
+        public static SearchParameters BuildSearchParameters(ConditionItem[] parameters, int pageSize)
+        {
+            return BuildSearchParameters((int?)pageSize, parameters);
+        }
+
+        /// <summary>
+        /// 按已有查询条件构造: the same paging and a new list holding the source's items, so items
+        /// added to the result leave the source as it is.
+        /// </summary>
+        public static SearchParameters BuildSearchParameters(SearchParameters source)
+        {
+            var result = BuildSearchParameters(source.PageInfo.PageSize, source.QueryModel.Items.ToArray());
+            result.PageInfo.CurrentPage = source.PageInfo.CurrentPage;
+            result.PageInfo.IsPaging = source.PageInfo.IsPaging;
+            return result;
+        }
+
+        /// <summary>
         /// 按条件构造查询条件: at most 9999 rows.
         /// </summary>
         public static SearchParameters BuildSearchParameters(params ConditionItem[] parameters)

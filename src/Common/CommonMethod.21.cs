@@ -166,10 +166,12 @@ namespace SCM.WMS7.Service.Common
 
         /// <summary>
         /// Whether the two objects hold equal values in the properties; with onlyFilled, only the
-        /// properties filled on the first object are compared.
+        /// properties filled on the first object are compared. No properties given compares every
+        /// public property of the source's type.
         /// </summary>
         public static bool Compare(object source, object target, PropertyInfo[] properties, bool onlyFilled)
         {
+            properties ??= source.GetType().GetProperties();
             foreach (var p in properties)
             {
                 var value = Convert.ToString(p.GetValue(source));

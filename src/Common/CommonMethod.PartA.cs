@@ -493,6 +493,50 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// 导出数据: 当前上下文中按查询条件(含分页)取 TModel 的记录, 映射为 TDto;
+        /// caseName / templateId 是导出用例和模板, 决定导出的列, 不改变取到的数据
+        /// </summary>
+        public static List<TDto> PubExportData<TDto, TModel>(SearchParameters searchParameters, string caseName, string templateId) where TModel : class
+        {
+            var unity = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer();
+            var rows = unity.Resolve<CrudRepositoryBase>().GetByPage<TModel>(searchParameters, "", true).ToList();
+            return WmsAutoMapper.Mapper.Map<List<TModel>, List<TDto>>(rows);
+        }
+
+        /// <summary>
+        /// 收货后同步执行下个流程(生成收货质检, 或生成上架明细和上架任务): 以该入库单的收货记录,
+        /// 由收货流程处理器执行 DoNextAutoExecFlowSync, 再提交工作单元
+        /// </summary>
+        public static void ReceivingDoNextAutoExecFlowSync(IWmsWorkContext unity, string receiptId, List<receipt_detail_history> histories,
+            SCM.WMS7.Service.Common.PutawayLoc.IPutawayDetailSuggestLocProcess putawayDetailSuggestLocProcess = null, SCM.WMS7.Service.Common.Processor.ReceiptOptions options = null)
+        {
+            if (histories == null || histories.Count == 0)
+            {
+                return;
+            }
+            var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor>();
+            processor.InitProcess(options);
+            processor.Init(receiptId);
+            processor.SetData(histories);
+            processor.SetPutawayDetailSuggestLocProcess(putawayDetailSuggestLocProcess);
+            processor.DoNextAutoExecFlowSync();
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>
+        /// 检查批次和批次键: 按对象的批属性查找批次(及其批次键), 没有则生成 (GetOrGenerateLot);
+        /// 没有上下文时用当前上下文. isSupplierNullCheckLot / isCheckKeyLotType / isKeyLotOn 是调用方
+        /// 传入的开关, 批次键总由 GetOrGenerateLot 按货品的批次模板处理.
+        /// </summary>
+        public static lot_attribute GetCheckLotAndKeyLot<T>(T objModel, string transType, string prefixstr = "", SCM.RoleManage.DTO.WHConfigQueryDTO wh = null, IWmsWorkContext unity = null,
+            bool isCheckLot = true, bool saveToVal = false, bool isNewUnitOfWork = false, lot_attribute defaultLotAttribute = null,
+            bool isSupplierNullCheckLot = true, bool isCheckKeyLotType = false, bool isKeyLotOn = false)
+        {
+            unity ??= SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer();
+            return GetOrGenerateLot(objModel, transType, prefixstr, wh, unity, isCheckLot, saveToVal, isNewUnitOfWork, true, defaultLotAttribute);
+        }
+
+        /// <summary>
         /// Sets one template attribute on a new lot: the record's value first (with saveToVal also
         /// null/empty values), else the template's inbound default when the lot still has none.
         /// </summary>

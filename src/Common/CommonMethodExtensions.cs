@@ -47,6 +47,11 @@ namespace SCM.WMS7.Service.Common
 
         public static decimal GetDecMultiply(this decimal?[] values) => CommonMethod.GetDecMultiply(values);
 
+        /// <summary>The value times each of the others (as CommonMethod.GetDecMultiply).</summary>
+        public static decimal GetDecMultiply(this decimal? value, params decimal?[] others) => CommonMethod.GetDecMultiply(Prepend(value, others));
+
+        public static decimal GetDecMultiply(this decimal value, params decimal?[] others) => CommonMethod.GetDecMultiply(Prepend(value, others));
+
         public static decimal ConverDecimalByUserSetting(this decimal value, UserSetting settingtype) => CommonMethod.ConverDecimalByUserSetting(value, settingtype);
 
         public static DateTime GetDateTimeValue(this DateTime? value) => CommonMethod.GetDateTimeValue(value);
@@ -67,6 +72,76 @@ namespace SCM.WMS7.Service.Common
         public static T2 MapData<T1, T2>(this T1 t1, T2 t2, Dictionary<string, string> convertDic = null, string savetype = "", bool IsSavetypeForward = false, bool IsforceSavetype = false, bool NotNullUpdate = true, bool isZeroMap = false)
             where T2 : new()
             => CommonMethod.MapData(t1, t2, convertDic, savetype, IsSavetypeForward, IsforceSavetype, NotNullUpdate, isZeroMap);
+
+        /// <summary>
+        /// Copies the source's properties onto the target's same-named writable properties and returns the target:
+        /// every property when <paramref name="fields"/> is empty, else the comma-separated list. A null DateTime
+        /// value is skipped with <paramref name="isIgnoreNullDate"/>, a null or empty string with
+        /// <paramref name="isIgnoreNullString"/>, and a null decimal is written as 0 with <paramref name="isDecimalNotNull"/>.
+        /// Only plain values (text, numbers, dates, bool, enums, Guid) are copied.
+        /// </summary>
+        public static T2 MapData<T1, T2>(this T1 source, T2 target, string fields, bool isIgnoreNullDate, bool isIgnoreNullString, bool isDecimalNotNull)
+        {
+            if (source == null || target == null)
+            {
+                return target;
+            }
+            var only = string.IsNullOrWhiteSpace(fields) ? null
+                : new HashSet<string>(fields.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Trim()), StringComparer.OrdinalIgnoreCase);
+            var flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
+            foreach (var from in source.GetType().GetProperties(flags).Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
+            {
+                if (only != null && !only.Contains(from.Name))
+                {
+                    continue;
+                }
+                var to = target.GetType().GetProperty(from.Name, flags);
+                if (to == null || !to.CanWrite || to.GetIndexParameters().Length > 0)
+                {
+                    continue;
+                }
+                var toType = Nullable.GetUnderlyingType(to.PropertyType) ?? to.PropertyType;
+                var fromType = Nullable.GetUnderlyingType(from.PropertyType) ?? from.PropertyType;
+                if (!IsPlain(toType) || !IsPlain(fromType))
+                {
+                    continue;
+                }
+                var value = from.GetValue(source);
+                if (value == null)
+                {
+                    if (toType == typeof(DateTime) && isIgnoreNullDate) continue;
+                    if (toType == typeof(string) && isIgnoreNullString) continue;
+                    if (toType == typeof(decimal) && isDecimalNotNull) { to.SetValue(target, 0m); continue; }
+                    if (to.PropertyType.IsValueType && Nullable.GetUnderlyingType(to.PropertyType) == null) continue;
+                    to.SetValue(target, null);
+                    continue;
+                }
+                if (value is string text && text.Length == 0 && isIgnoreNullString && toType == typeof(string))
+                {
+                    continue;
+                }
+                try
+                {
+                    if (!toType.IsInstanceOfType(value))
+                    {
+                        value = toType.IsEnum ? Enum.Parse(toType, value.ToString(), true)
+                            : toType == typeof(Guid) ? Guid.Parse(value.ToString())
+                            : Convert.ChangeType(value, toType, System.Globalization.CultureInfo.InvariantCulture);
+                    }
+                    to.SetValue(target, value);
+                }
+                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException || ex is ArgumentException)
+                {
+                    // A value that does not convert to the target column's type is left out.
+                }
+            }
+            return target;
+        }
+
+        private static bool IsPlain(Type type)
+        {
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid);
+        }
 
         public static string GenerateUniqueKey<T>(this T obj, params string[] fields) where T : class => CommonMethod.GenerateUniqueKey(obj, fields);
 
@@ -129,6 +204,66 @@ namespace SCM.WMS7.Service.Common
         }
 
         public static WHConfigQueryDTO GetConvertWhModel(this Quantum.FrameWorkCore.CommonModels.DTO_WMS_WAREHOUSE_INFO whModel) => CommonMethod.GetConvertWhModel(whModel);
+
+        public static List<T> OrderByType<T>(this IEnumerable<T> list, List<global::Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo> sorts) => CommonMethod.OrderByType(list, sorts);
+
+        public static List<T> OrderByType<T>(this IEnumerable<T> list, global::Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo pageInfo) => CommonMethod.OrderByType(list, pageInfo);
+
+        public static List<T> ExecAddAuthAreaOrLoc<T>(this List<T> models, WHConfigQueryDTO wh, List<string> AreaList = null) => CommonMethod.ExecAddAuthAreaOrLoc(models, wh, AreaList);
+
+        public static List<string> GetFieldValues<T>(this T lot, params string[] propNames) where T : class => CommonMethod.GetFieldValues(lot, propNames);
+
+        public static decimal GetPackQtyByPackLevel(this global::Quantum.FrameWorkCore.EFEx.CrudRepository<pack_detail> packdetailCrud, string packid, string packlevel) => CommonMethod.GetPackQtyByPackLevel(packdetailCrud, packid, packlevel);
+
+        public static T SetLotAttrDefault<T>(this T model, IWmsWorkContext unity, string whtype, string skuownerid, string ownerid, string skuid) where T : new() => CommonMethod.SetLotAttrDefault(unity, model, whtype, skuownerid, ownerid, skuid);
+
+        public static lot_attribute GetOrGenerateLot<T>(this T objModel, string transType, string prefixstr = "", WHConfigQueryDTO wh = null, IWmsWorkContext unity = null, bool isCheckLot = true, bool saveToVal = false, bool isNewUnitOfWork = false, bool isModifyReceiptDate = true,
+            lot_attribute defaultLotAttribute = null, Cache.CacheKeyLotData cacheKeyLotInfo = null, List<lot_key_attribute> skuKeyLotAttributes = null, List<lot_attribute> skuLotAttributes = null)
+            => CommonMethod.GetOrGenerateLot(objModel, transType, prefixstr, wh, unity, isCheckLot, saveToVal, isNewUnitOfWork, isModifyReceiptDate, defaultLotAttribute, cacheKeyLotInfo, skuKeyLotAttributes, skuLotAttributes);
+
+        public static lot_attribute GetCheckLotAndKeyLot<T>(this T objModel, string transType, string prefixstr = "", WHConfigQueryDTO wh = null, IWmsWorkContext unity = null,
+            bool isCheckLot = true, bool saveToVal = false, bool isNewUnitOfWork = false, lot_attribute defaultLotAttribute = null,
+            bool isSupplierNullCheckLot = true, bool isCheckKeyLotType = false, bool isKeyLotOn = false)
+            => CommonMethod.GetCheckLotAndKeyLot(objModel, transType, prefixstr, wh, unity, isCheckLot, saveToVal, isNewUnitOfWork, defaultLotAttribute, isSupplierNullCheckLot, isCheckKeyLotType, isKeyLotOn);
+
+        /// <summary>The lot attributes of a receipt line (its same-named columns copied onto a new LotAttributeEditDTO).</summary>
+        public static SCM.WMS7.DTO.Query.LotAttributeEditDTO LotAttributeByRD(this receipt_detail detail)
+        {
+            return detail == null ? null : SCM.WMS7.DTO.AutoMapper.Extend(new SCM.WMS7.DTO.Query.LotAttributeEditDTO(), detail);
+        }
+
+        /// <summary>
+        /// ToConvertValue with a bind mode: CopyNew converts a copy of the model (the input is left as it is);
+        /// any other mode converts the model itself.
+        /// </summary>
+        public static T ToConvertValue<T>(this T model, bool toText, ConvertBindDataMode mode) where T : class
+        {
+            var target = mode == ConvertBindDataMode.CopyNew && model != null
+                ? Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(model))
+                : model;
+            return global::Quantum.Framework.ConvertValueExtensions.ToConvertValue(target, toText);
+        }
+
+        /// <summary>Runs <paramref name="action"/> on <paramref name="obj"/> and returns it (fluent set-up of a new object).</summary>
+        public static T Actionm<T>(this T obj, Action<T> action)
+        {
+            action(obj);
+            return obj;
+        }
+
+        public static bool Compare(this object source, object target, System.Reflection.PropertyInfo[] properties, bool onlyFilled) => CommonMethod.Compare(source, target, properties, onlyFilled);
+
+        /// <summary>True when every public readable property of the two objects has equal values.</summary>
+        public static bool Compare<T>(this T obj, T other)
+        {
+            if (obj == null || other == null)
+            {
+                return obj == null && other == null;
+            }
+            return typeof(T).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0)
+                .All(p => Equals(p.GetValue(obj), p.GetValue(other)));
+        }
 
         private static decimal?[] Prepend(decimal? value, decimal?[] others)
         {

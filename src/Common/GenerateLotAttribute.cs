@@ -106,6 +106,15 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// Key lots are also searched in the work context's unit-of-work wrap, so rows inserted
+        /// there and not yet saved are found.
+        /// </summary>
+        public void EnableNewUnitOfWork()
+        {
+            unitOfWork = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
+        /// <summary>
         /// Must run before GenerateAndSetKeyLot or GenerateAndSetLot. Key-lot fields are the subset
         /// of details whose LOT_ATTR_MANDATORY_KEY is exactly "Y".
         /// </summary>

@@ -208,7 +208,7 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         /// <param name="source"></param>
         /// <returns></returns>
-        public static void FillCompletedItem<T, TSkip>(this List<T> items, GoSkipSetting<TSkip> skipSetting, Func<T> fillAction) where T : class
+        public static void FillCompletedItem<T>(this List<T> items, GoSkipSetting skipSetting, Func<T> fillAction) where T : class
         {
             // The fill only runs for a position lookup with no Direction set. If no current item
             // matches Position, the filler's result is added, and the setting is switched to
@@ -240,7 +240,7 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         /// <param name="source"></param>
         /// <returns></returns>
-        public static void FillCompletedItem<T, TSkip>(this List<T> items, GoSkipSetting<TSkip> skipSetting, Func<List<T>> fillAction) where T : class
+        public static void FillCompletedItem<T>(this List<T> items, GoSkipSetting skipSetting, Func<List<T>> fillAction) where T : class
         {
             if (skipSetting == null || fillAction == null || skipSetting.Position == null || skipSetting.Direction != null)
             {

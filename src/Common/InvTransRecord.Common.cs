@@ -679,6 +679,30 @@ namespace SCM.WMS7.Service.Common
 
 
 
+        /// <summary>
+        /// 收货交易: 生成一条收货交易(GenerateReceiptInvTran)并保存, 返回交易号;
+        /// 有工作单元时加入其上下文, 否则直接写入
+        /// </summary>
+        public string InsertReceiptInvTrans(IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork,
+            receipt_detail detailmodel, receipt_detail_history rdhmodel, string sourcetranstype = "ReceiptAdd", decimal reiecvingqty = 0, CacheSysSetting sysSetting = null)
+        {
+            if (unity == null)
+            {
+                unity = UnityTool.GetUnityContainer();
+            }
+            var invTran = GenerateReceiptInvTran(unity, _unitofWork, detailmodel, rdhmodel, sourcetranstype, reiecvingqty, sysSetting);
+            if (_unitofWork != null)
+            {
+                _unitofWork.DataContext.inv_trans.Add(invTran);
+            }
+            else
+            {
+                unity.Resolve<CrudRepository<inv_trans>>().Insert(invTran);
+            }
+            Notify(unity, invTran);
+            return invTran.TRANS_ID;
+        }
+
         public void SubmitReceiptInvTrans(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, List<inv_trans> invTrans)
         {
             if (invTrans == null || invTrans.Count == 0)
@@ -975,6 +999,50 @@ namespace SCM.WMS7.Service.Common
 
         #endregion
 
+
+        /// <summary>
+        /// 上架交易: 扣减/增加两条交易, 交易号取自 transIds(扣减第一个, 增加第二个),
+        /// 体积重量单价取自 invLot; unitOfWorkWrap 为空时直接加入上下文
+        /// </summary>
+        public void InsertPutawayInvTrans(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap,
+            putaway_task_detail ptdmodel, decimal putawayqty, List<string> transIds, inv_lot invLot)
+        {
+            var qty = putawayqty == 0 ? ptdmodel.PUTAWAY_QTY : putawayqty;
+            var receipt = unity.Resolve<CrudRepository<receipt>>().GetByID(ptdmodel.RECEIPT_ID);
+
+            var transModelSub = GeneratePutawaySubInvTrans(ptdmodel, unity);
+            transModelSub.TRANS_ID = transIds[0];
+            transModelSub.SOURCE_TRANS_TYPE = "PutawaySub";
+            transModelSub.FROM_LOT = transModelSub.TO_LOT = ptdmodel.LOT;
+            transModelSub.FROM_LOC = transModelSub.TO_LOC = ptdmodel.LOC;
+            transModelSub.FROM_LPN_ID = transModelSub.TO_LPN_ID = ptdmodel.LPN_ID;
+            transModelSub.FROM_CASE_ID = transModelSub.TO_CASE_ID = ptdmodel.CASE_ID;
+            transModelSub.FROM_KEY_LOT = transModelSub.TO_KEY_LOT = ptdmodel.KEY_LOT;
+            transModelSub.TRANS_QTY = -qty;
+            transModelSub.EXTERNAL_ORDER_ID = receipt == null ? "" : receipt.EXTERNAL_RECEIPT_ID;
+            if (invLot != null)
+            {
+                transModelSub.VOLUME = invLot.VOLUME;
+                transModelSub.GROSS_WGT = invLot.GROSS_WGT;
+                transModelSub.NET_WGT = invLot.NET_WGT;
+                transModelSub.UNIT_PRICE = invLot.UNIT_PRICE;
+            }
+
+            var transModelAdd = CommonMethod.MapData<inv_trans, inv_trans>(transModelSub, new inv_trans(), null, "",
+                false, false, true);
+            transModelAdd.TRANS_ID = transIds[1];
+            transModelAdd.SOURCE_TRANS_TYPE = "PutawayAdd";
+            transModelAdd.TO_LOT = ptdmodel.TO_LOT;
+            transModelAdd.TO_LOC = ptdmodel.TO_LOC;
+            transModelAdd.TO_LPN_ID = ptdmodel.TO_LPN_ID;
+            transModelAdd.TO_CASE_ID = ptdmodel.TO_CASE_ID;
+            transModelAdd.TO_KEY_LOT = ptdmodel.TO_KEY_LOT;
+            transModelAdd.TRANS_QTY = qty;
+            CommonMethod.AutoFillModelData(transModelAdd, unity);
+
+            InsertPutawayInvTrans(unity, unitOfWorkWrap == null ? unity.Resolve<UnitOfWork<scmwmsContext>>() : null,
+                transModelSub, transModelAdd, unitOfWorkWrap);
+        }
 
         #region ---------putaway----------
 

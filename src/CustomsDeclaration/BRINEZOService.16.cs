@@ -1,5 +1,5 @@
 using FunctionStatusProxyService;
-using Quantum.Applications.QuantumLock.QuantumLockManagerProxy;
+using static FunctionStatusProxyService.QuantumLockManagerProxy;
 using SCM.WMS7.Service;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;

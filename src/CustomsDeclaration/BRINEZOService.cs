@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 var receiptEntity = repo.GetByID<receipt>(receiptId);
 
-                return SCM.WMS7.Service.Common.ApplicationService.WmsAutoMapper.Mapper.Map<receipt, ReceiptQueryDTO>(receiptEntity);
+                return SCM.WMS7.Service.WmsAutoMapper.Mapper.Map<receipt, ReceiptQueryDTO>(receiptEntity);
 
             }
 

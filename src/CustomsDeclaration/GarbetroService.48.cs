@@ -521,7 +521,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             lockObj.SetWhId(CommonMethod.GetWhGid(this._unity));
                             foreach (var locConverage in locConvergeGroup2)
                             {
-                                lockObj.Init(locConverage.Key,timeout:FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
+                                lockObj.Init(locConverage.Key,condition:FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes);
                                 lockObj.Lock();
                             }
                             containerDatas.ForEach(f =>

@@ -145,7 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
                         #endregion
-                        var palletizedProcessor = _unity.Resolve<PalletizedProcessor>();
+                        var palletizedProcessor = _unity.Resolve<Common.Processor.Inbounds.PalletizedProcessor>();
                         palletizedProcessor.SetOpertionName(C.R("手工码盘"));
                         // The processor does not commit on its own; the single commit happens at
                         // the end.

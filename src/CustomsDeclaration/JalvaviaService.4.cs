@@ -239,7 +239,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     //把库位占了
                     try
                     {
-                        this.OccupyFreeLoc(stockups.First().LOC, ownerId, skuId);
+                        this.OccupyFreeLoc(stockups.First().LOC, ownerId, skuId, true);
                     }
                     catch (Exception ex)
                     {
@@ -266,8 +266,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     foreach (var it in locIds)
                     {
                         //锁定补货完成的越库补货
-                        replenishmentProxy.Init(lockToken: it,conditon: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes,
-                        ownerId: skuId);
+                        replenishmentProxy.Init(orderId: it,condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes,
+                        skuId: skuId);
                         replenishmentProxy.Lock();
                     }
 

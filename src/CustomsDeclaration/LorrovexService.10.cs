@@ -61,12 +61,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // The rest of the row's fields are copied from the first line of the group, so
                 // fields that vary between lines show only that line's value.
                 var controlDetail = detail.FirstOrDefault();
-                var detailStockDto = AutoMapper.Mapper.Map<shipping_stockup_detail, ShippingStockupDetailSkuDTO>(controlDetail);
+                var detailStockDto = WmsAutoMapper.Mapper.Map<shipping_stockup_detail, ShippingStockupDetailSkuDTO>(controlDetail);
                 detailStockDto.STOCKUP_QTY = detail.Sum(s => s.STOCKUP_QTY);
                 detailStockDto.PICKED_QTY = detail.Sum(s => s.PICKED_QTY);
                 // Each item and owner pair is expected to have at most one rule. Without one, the
                 // mapped SKU_RULE is whatever the mapper gives for null.
-                detailStockDto.SKU_RULE = AutoMapper.Mapper.Map<sku_rule, SkuRuleEditDTO>(skuRuleList.FirstOrDefault(s => s.SKU_ID == detailStockDto.SKU_ID && s.OWNER_ID == detailStockDto.OWNER_ID));
+                detailStockDto.SKU_RULE = WmsAutoMapper.Mapper.Map<sku_rule, SkuRuleEditDTO>(skuRuleList.FirstOrDefault(s => s.SKU_ID == detailStockDto.SKU_ID && s.OWNER_ID == detailStockDto.OWNER_ID));
                 var loc = locList.FirstOrDefault(n => n.LOC == detailStockDto.LOC);
 
                 // The logical location is set only when the location row exists and has one.

@@ -158,7 +158,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 throw new Exception($"{C.R("EPC:")}{l.LPN_ID}{C.R(",未找到订单对应行")}");
                             }
-                            l.LINE_ID = line_value;
+                            l.LINE_ID = line_value.ToString();
                         });
                         foreach (var _item in addLpnList)
                         {

@@ -62,6 +62,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private ReceiptPutawayProcess deviceTaskProcess;
         private ReceiptPutawayProcess receiptPutawayProcess;
         private MivirioCommonProcess mivirioCommonProcess;
+        /// <summary>LPN_UDF5 marker of a pallet taken down for counting (set by MivirioInvCountAdditionalProcess).</summary>
+        private const string invCountPutdown = "盘点下架";
         private MivirioInvCountProcess invCountProcess;
         private string invCountId;
         private string invCountDetailType;

@@ -754,7 +754,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // The "#" format prints an empty string for zero, so zero is written as "0"
             // explicitly.
-            shippingPackingDetail.SPD_UDF1 = reviewSummary.UnReviewQty == 0 ? "0" : reviewSummary.UnReviewQty.ToString("#");//未复核数量
+            shippingPackingDetail.SPD_UDF1 = reviewSummary.UnReviewQty == 0 ? "0" : reviewSummary.UnReviewQty?.ToString("#");//未复核数量
             shippingPackingDetail.SPD_UDF2 = reviewSummary.ReviewedQty == 0 ? "0" : reviewSummary.ReviewedQty.ToString("#");//已复核数量
             shippingPackingDetail.SPD_UDF3 = shippingOrderDto.ADVISE_CARTON;
             return shippingPackingDetail;

@@ -671,7 +671,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     foreach (var cse in item.CaseIds ?? new List<string>())
                     {
-                        functionStatusProxy.Init(item.ReceiptId, null, QuantumLockManagerProxy.LockCondition.NoWait, caseId: cse);
+                        functionStatusProxy.Init(item.ReceiptId, null, QuantumLockManagerProxy.LockCondition.NoWait, otherInfoStr: cse);
                         functionStatusProxy.Lock();
                     }
                 }

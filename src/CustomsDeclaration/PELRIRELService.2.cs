@@ -55,7 +55,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
 using ReceivingProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor;
-using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
+using AllocationProcessor = SCM.WMS7.Service.Common.Processor.AllocationProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

@@ -164,7 +164,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             foreach (var d in item.Value)
                             {
                                 //上架
-                                bool result = putawayProcessor.ManualPutaway(d.LINE_ID, d.LOC, d.RECEIVED_QTY, null, "");
+                                putawayProcessor.ManualPutaway(d.LINE_ID, d.LOC, d.RECEIVED_QTY, null, "");
                                 // The task detail created by each put-away is collected for the
                                 // confirmation step.
                                 putawayTaskDetails.Add(putawayProcessor.InsertPutawayTaskDetail);

@@ -618,8 +618,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void StockupComplete(List<shipping_stockup_detail> stockupList, shipping_order order, shipping_order_detail orderDetail)
         {
             List<shipping_stockup_detail> newStockupDetail = new List<shipping_stockup_detail>();
-            _stockupProc.SetOrderData(order.SHIPPING_ORDER_ID, default(decimal?), false, true);
-            _stockupProc.SetDetailData(order.SHIPPING_ORDER_ID, orderDetail.LINE_ID, default(decimal?));
+            _stockupProc.SetOrderData(order.SHIPPING_ORDER_ID, null, false, true);
+            _stockupProc.SetDetailData(order.SHIPPING_ORDER_ID, orderDetail.LINE_ID, null);
             foreach (var item in stockupList)
             {
                 if (item.STOCKUP_STATUS_SC == OrderStockupStatus.New || item.STOCKUP_STATUS_SC == OrderStockupStatus.PartStockup)

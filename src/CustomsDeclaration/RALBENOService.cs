@@ -347,7 +347,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     // Each lot row takes the status of the detail line with the same receipt and
                     // line id. It stays null if none matches.
-                    data.RECEIPT_STATUS_SC = details.Where(x => x.RECEIPT_ID == ((ReceiptDetailLotQueryDTO)data).RECEIPT_ID && x.LINE_ID == ((ReceiptDetailLotQueryDTO)data).LINE_ID).FirstOrDefault()?.RECEIPT_STATUS_SC;
+                    data.RECEIPT_STATUS_SC = details.Where(x => x.RECEIPT_ID == ((ReceiptDetailLotQueryDTO)data).RECEIPT_ID && x.LINE_ID == ((ReceiptDetailLotQueryDTO)data).LINE_ID).FirstOrDefault()?.RECEIPT_STATUS_SC.ToString();
                 });
             }
 

@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             else
             {
                 histData = Mapper.Map(histModel, histData);
-                histData.RECEIPT_STATUS_SC = receiptdetailmodel.RECEIPT_STATUS_SC.ToString();
+                histData.RECEIPT_STATUS_SC = receiptdetailmodel.RECEIPT_STATUS_SC;
                 histData.EXPECTED_QTY = receiptdetailmodel.EXPECTED_QTY.Value;
                 histData.RECEIVED_QTY = receiptdetailmodel.RECEIVED_QTY;
                 histData.DAMAGE_REASON_SC = receiptdetailmodel.DAMAGE_REASON_SC;

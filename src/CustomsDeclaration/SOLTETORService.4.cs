@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var tempStockupDetail = new List<shipping_pick_detail>();
                         foreach (var item in item1)
                         {
-                            _allocationProc.SetProcessData(item.SHIPPING_ORDER_ID, item.LINE_ID, null, true, true, true);
+                            _allocationProc.SetProcessData(item.SHIPPING_ORDER_ID, item.LINE_ID);
                             _allocationProc.SetOptions(processOption);
 
                             var allocateDto = new List<ShippingPickDetailQueryDTO>(); //记录本次分配的待拣配数据
@@ -260,7 +260,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         foreach (var item in item1)
                         {
 
-                            _allocationProc.SetProcessData(item.SHIPPING_ORDER_ID, item.LINE_ID, null, true, true, true);
+                            _allocationProc.SetProcessData(item.SHIPPING_ORDER_ID, item.LINE_ID);
                             _allocationProc.SetOptions(processOption);
 
                             var allocateDto = stockupDetailDto.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(); //记录本次分配的待拣配数据

@@ -78,11 +78,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private bool _isNextLoc;
         private List<int> _canPickStatus;
         private QueryModel _queryModel;
+        private List<v_shipping_detail_list> _canPickOrderDetail;
+        private List<SCM.WMS7.DTO.Api.PickInfo> _pickInfo;
         private List<sku_rule> _skuRules;
         private sku_rule _skuRule;
         /// <summary>The loaded rule of the current SKU (_skuId) among _skuRules.</summary>
         private sku_rule SkuRule => _skuRules?.FirstOrDefault(n => n.SKU_ID == _skuId);
         private List<vinventory> _vinventoies;
+        /// <summary>The inventory rows loaded into _vinventoies (shared, so quantities taken stay taken).</summary>
+        private List<vinventory> Vinventoies => _vinventoies;
         private List<shipping_stockup_detail> _stockupDetails;
         private Dictionary<shipping_stockup_detail, decimal> _stockupDetailProcess;
 

@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // All pallets are read in one query, and the rows are split per pallet inside the
             // loop.
             var fromLpns = lpnSkuInfos.Select(n => n.LPN_ID).ToArray();
-            var condition = CommonMethod.BuildSearchParameters(ConditionItem.Create(vinventory.FD_LPN_ID, QueryMethod.In, fromLpns));
+            var condition = CommonMethod.BuildSearchParameters(ConditionItem.Create(nameof(vinventory.FD_LPN_ID), QueryMethod.In, fromLpns));
             // 不分页
             condition.PageInfo.IsPaging = false;
             var arr_vinventorys = svcInv.VSearch(condition);

@@ -172,7 +172,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             shippingContainerService.Attached(pickDetails, false);
 
             //检查出货订单的推荐装车取消入驻仓库装车状态是否自动修改
-            if (containerService.Order.CONTAINER_LOAD_STATUS_SC != ContainerLoadStatus.PartUploaded)
+            if (containerService.Order.CONTAINER_LOAD_STATUS_SC != ContainerLoadStatus.PartUploaded.OrdinalCode())
             {
                 containerService.FullLoadInTheWarehouse();
             }
@@ -234,7 +234,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (invMoveDTO == null)
                 {
                     invMoveDTO = new InvMoveDTO();
-                    invMoveDTO.moveTypeSc = MoveType.Normal;
+                    invMoveDTO.moveTypeSc = MoveType.Normal.ToString();
                 }
 
                 invMoveDTO.ownerid = owner.OWNER_ID;
@@ -324,7 +324,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (invMoveDTO == null)
                 {
                     invMoveDTO = new InvMoveDTO();
-                    invMoveDTO.moveTypeSc = MoveType.Normal;
+                    invMoveDTO.moveTypeSc = MoveType.Normal.ToString();
                 }
 
                 invMoveDTO.ownerid = owner.OWNER_ID;

@@ -60,7 +60,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             // Published even when no tracking number came back, so the order is
                             // still marked picked without a seal number.
-                            SCM.WMS7.Service.Interface.ShippingOrderService.OrderNodeStatusChangeMQPublisher(unity, shippingDto, userssid, user);
+                            SCM.WMS7.Service.ShippingOrderService.OrderNodeStatusChangeMQPublisher(unity, shippingDto, userssid, user);
                         }).Start();
                     }
 

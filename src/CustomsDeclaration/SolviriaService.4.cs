@@ -195,7 +195,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             var prm = pickGroups.Where(g => item.SKU_ID == g.Key.SKU_ID
                             && item.WAREHOUSE_ID == g.Key.WAREHOUSE_ID
-                            && $"{sod_udf19}" == g.Key.SHIPPING_ORDER_LINE_NUM
+                            && $"{sod_udf19}" == g.Key.SHIPPING_ORDER_LINE_NUM.ToString()
                              && sod_udf19 == g.Key.SHIPPING_ORDER_ID
                             ).ToList();
 

@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     a.Lock();
                     try
                     {
-                        serialProcessor.Scan(serialNo, skuLot.SKU_PROPERTY, checkCode, isMobileScan: false, isAssignSerialShip: isAssignSerialShip);
+                        serialProcessor.Scan(serialNo, skuLot.SKU_PROPERTY, checkCode, isAssignSerialShip: isAssignSerialShip);
 
                         // OwnerId must be set only after the serial processor has been
                         // initialised, otherwise that initialisation clears it again.

@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Each order is locked under a condition that carries the SSCC. Two different
                     // cases on the same order can therefore be allocated at once, while the same
                     // case on the same order cannot.
-                    lockManger.Init(orderId, conditions: $"CASE_ID:{SSCC}");
+                    lockManger.Init(orderId, otherInfoStr: $"CASE_ID:{SSCC}");
                     lockManger.Lock();
                 }
                 // The transaction starts only after every order lock is held. If a lock cannot be
@@ -233,7 +233,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     foreach (var caseId in SSCC)
                     {
-                        lockManger.Init(orderId, conditions: $"CASE_ID:{caseId}");
+                        lockManger.Init(orderId, otherInfoStr: $"CASE_ID:{caseId}");
                         lockManger.Lock();
                     }
                 }

@@ -304,7 +304,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     processor.SetStockup(currentGroup);
                     // The quantity passed is the picked total of this order's stockup lines, not
                     // pickedQty.
-                    processor.Exceute(currentGroup.Sum(x=>x.PICKED_QTY));// 手動分配數量
+                    processor.Exceute(currentGroup.Sum(x=>x.PICKED_QTY) ?? 0);// 手動分配數量
                 }
 
                 // The batched operations are flushed once, after every order is processed, and

@@ -198,7 +198,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 try
                 {
-                    OccupyFreeLoc(stockups.First().LOC, ownerId, skuId);
+                    OccupyFreeLoc(stockups.First().LOC, ownerId, skuId, false);
                 }
                 catch (Exception ex)
                 {

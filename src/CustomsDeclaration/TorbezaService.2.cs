@@ -499,5 +499,32 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         #endregion
+
+        /// <summary>
+        /// Saves the POS request as a pos_trans_request_record row. It runs on a background task,
+        /// so it uses its own scope and commits by itself.
+        /// </summary>
+        private void AsyncRecordPosRequestData(PosTransRequestRecordEditDTO dto, DTO_LOGIN_USER_INFO loginUser, string userSsid, WHConfigQueryDTO wh)
+        {
+            SavePosRecord<PosTransRequestRecordEditDTO, pos_trans_request_record>(dto, wh);
+        }
+
+        /// <summary>
+        /// Saves the POS reply as a pos_trans_reponse_record row, in the same way as the request.
+        /// </summary>
+        private void AsyncRecordPosResponseData(PosTransReponseRecordEditDTO dto, DTO_LOGIN_USER_INFO loginUser, string userSsid, WHConfigQueryDTO wh)
+        {
+            SavePosRecord<PosTransReponseRecordEditDTO, pos_trans_reponse_record>(dto, wh);
+        }
+
+        private static void SavePosRecord<TDto, TEntity>(TDto dto, WHConfigQueryDTO wh) where TEntity : class
+        {
+            using (var scope = Tools.UnityTool.GetCreateChildContainer(ref wh))
+            {
+                var taskUnity = scope.WorkContext as IWmsWorkContext;
+                taskUnity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().Insert(WmsAutoMapper.Mapper.Map<TDto, TEntity>(dto));
+                taskUnity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>().Commit();
+            }
+        }
     }
 }

@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 };
                 // Lot attributes are copied onto every generated line only when a lot is supplied.
                 if (lot != null) stockup.Extend(lot);
-                surplusQty -= stockup.PICKED_QTY;
+                surplusQty -= stockup.PICKED_QTY ?? 0;
                 stockups.Add(stockup);
                 // Exact zero ends the loop; a line with nothing left to pick adds a zero-quantity
                 // entry and the loop moves on.

@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (containerWgt.GetValueOrDefault() == 0)
             {
                 //查询外部箱号的重量，赋值到打包箱
-                packingInfo.CONTAINER_WGT = _repo.GetQueryableByQuery<carton>(n => n.CARTON_ID == containerFlag).Select(n => n.GROSS_WGT).FirstOrDefault().GetValueOrDefault();
+                packingInfo.CONTAINER_WGT = _repo.GetQueryableByQuery<carton>(n => n.CARTON_ID == containerFlag).Select(n => n.GROSS_WGT).FirstOrDefault();
             }
             _repo.Update<shipping_container>(packingInfo);
         }

@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="fromprefixstr">字段1的前缀</param>
         /// <param name="tofromprefixstr">字段2的前缀</param>
         /// <returns></returns>
-        private bool CheckFromAndToValue<T1, T2>(T1 fromModel, T2 toModel, string fromprefixstr, string tofromprefixstr)
+        private bool CheckFromAndToValue<T1, T2>(T1 fromModel, T2 toModel, string fromprefixstr = "FROM_", string tofromprefixstr = "TO_")
         {
             // Warehouse, owner, SKU, lot keys, pack, vendor and audit fields are left out. Only
             // the remaining lot attributes decide whether the source and target batch details

@@ -600,6 +600,19 @@ namespace SCM.WMS7.Service.Inbound
             }
         }
 
+        /// <summary>
+        /// The arrival may not exceed what the receipt still expects of the SKU (expected less
+        /// arrived, over its lines).
+        /// </summary>
+        private void CheckArrivalQtyMoreExpectedQty(EquipmentArrivalSkuDTO skuInfo)
+        {
+            var openQty = Details.Where(x => x.SKU_ID == skuInfo.SkuId).Sum(x => Math.Max((x.EXPECTED_QTY ?? 0) - (x.ARRIVED_QTY ?? 0), 0));
+            if (skuInfo.ArrivalQty > openQty)
+            {
+                throw new BusinessException(string.Format(C.R("ArrivalService_Check4"), skuInfo.SkuId));
+            }
+        }
+
         private void CheckArrivalQtyMoreZero(EquipmentArrivalSkuDTO skuInfo)
         {
             if (skuInfo.ArrivalQty <= 0)

@@ -219,6 +219,18 @@ namespace SCM.WMS7.Service.Inbound//Inbound
             }
             return result;
         }
+
+        /// <summary>
+        /// 质检确认后生成上架明细: the confirmed QC line gets its put-away line through the
+        /// put-away processor (nothing when the receipt's flow has no put-away step).
+        /// </summary>
+        public void GeneratePutawayDetailAfterQc(qc_detail_history qcDetailHistory, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null, IWmsWorkContext unity = null)
+        {
+            unity ??= SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
+            var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.PutawayProcessor>();
+            processor.SetProcessData(qcDetailHistory.RECEIPT_ID, false);
+            processor.CreatePutaway(new List<qc_detail_history> { qcDetailHistory });
+        }
         #endregion
     }
 }

@@ -737,7 +737,7 @@ namespace SCM.WMS7.Service.Inbound
 
         private void SaveStandardMessage()
         {
-            MessageTool.SaveStandardPostEventLog<ReceiptEditDTO>(OrderDTO, this.ReceiptId);
+            MessageTool.SaveStandardPostEventLog(OrderDTO, this.ReceiptId);
         }
 
         private void SaveOMSMessage()

@@ -38,6 +38,58 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// The one location suggested for moving the line (its SKU, LPN, case and quantity, as
+        /// InvMoveServiceNew.GetInvMoveSuggestLocs asks for it), limited by locFilter when given.
+        /// Throws code "PT000001" when no location can be suggested.
+        /// </summary>
+        public string CalcInvMoveSuggestLoc(inv_move_detail invMoveDetail, QueryModel locFilter = null)
+        {
+            return SuggestMoveLoc(invMoveDetail, locFilter, null);
+        }
+
+        /// <summary>
+        /// Sets the line's target location to the one the putaway rule suggests for it.
+        /// </summary>
+        private void MoveSuggestToLoc(IWmsWorkContext unity, inv_move_detail invMoveDetail, string putawayRuleId)
+        {
+            invMoveDetail.TO_LOC = SuggestMoveLoc(invMoveDetail, null, putawayRuleId);
+        }
+
+        private string SuggestMoveLoc(inv_move_detail invMoveDetail, QueryModel locFilter, string putawayRuleId)
+        {
+            var ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            var skuOwnerId = string.IsNullOrWhiteSpace(invMoveDetail.SKU_OWNER_ID) ? invMoveDetail.OWNER_ID : invMoveDetail.SKU_OWNER_ID;
+            var request = new SCM.WMS7.DTO.Api.SuggestLocRequestDTO()
+            {
+                SkuOwnerId = skuOwnerId,
+                OwnerId = invMoveDetail.OWNER_ID,
+                SkuId = invMoveDetail.SKU_ID,
+                LpnId = invMoveDetail.LPN_ID,
+                CaseId = invMoveDetail.CASE_ID,
+                FromLoc = invMoveDetail.LOC,
+                Qty = invMoveDetail.MOVE_QTY.GetValueOrDefault(),
+                putawaySuggestLocFilter = locFilter
+            };
+            var sku = ownerInfo.GetSku(invMoveDetail.OWNER_ID, invMoveDetail.SKU_ID, false);
+            if (sku == null)
+            {
+                throw new BusinessException(string.Format(R.R("InvMoveServiceNew_00002"), invMoveDetail.OWNER_ID, invMoveDetail.SKU_ID));
+            }
+            request.PutInDimension = new DimensionDTO
+            {
+                Volume = sku.VOLUME.GetValueOrDefault() * request.Qty,
+                Weight = sku.GROSS_WGT.GetValueOrDefault() * request.Qty,
+                Count = request.Qty
+            };
+            var response = _unity.Resolve<IInvMoveService>().CalcSuggestLocIds(request, new SCM.WMS7.DTO.Api.SuggestLocOptions() { SuggestLocQty = 1, PutawayRuleId = putawayRuleId });
+            if (response == null || response.LocIds == null || !response.LocIds.Any())
+            {
+                throw new BusinessException(R.R("InvMoveServiceNew_00003"), "PT000001");
+            }
+            return response.LocIds.First();
+        }
+
+        /// <summary>
         /// 更新移库单头表状态: 关闭时置为已关闭并发出关闭消息, 否则按明细重新计算状态; 随后汇总移库量/确认量并提交.
         /// 返回错误信息, 成功时为空. isItem: 调用来自明细级操作 (分配/取消分配), 状态同样按明细计算.
         /// </summary>

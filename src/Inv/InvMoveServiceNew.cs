@@ -1018,6 +1018,114 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 分配: every line with quantity still to allocate takes stock (the given rows, else the
+        /// inventory view) through GeneratePicks; stock already taken by earlier lines of the same
+        /// SKU in this run is left out. The picks are saved, the stock is moved to allocated and
+        /// the lines, the order status and the allocate step follow.
+        /// </summary>
+        public void Allocate(List<vinventory> invs = null, bool isNotCheckStatus = false)
+        {
+            var invTransRecord = this.unity.Resolve<InvTransRecord>();
+            var invcommonMethod = this.unity.Resolve<InvCommonMethod>();
+            if (invs != null)
+            {
+                this.invs = invs;
+            }
+            CheckExist();
+            if (!isNotCheckStatus)
+            {
+                CheckOrderStatus(InvMoveStatus.New, InvMoveStatus.PartAllocated);
+            }
+            var allPicks = new List<inv_move_pick_detail>();
+            foreach (var detail in this.Details.Where(d => CommonMethod.GetDecReduce(d.MOVE_QTY, d.MOVE_ALLOCATED_QTY, d.MOVE_CONFIRM_QTY) > 0).ToList())
+            {
+                this.invKeyQtyDatas = SkuAllocatedInvs.TryGetValue(detail.SKU_ID, out var allocatedInvs) ? allocatedInvs : null;
+                var picks = GeneratePicks(this.invs, invTransRecord, invcommonMethod, detail);
+                RecordAlreadyAllocateInvs(detail.SKU_ID, picks);
+                var qty = picks.Sum(p => p.MOVE_QTY.GetValueOrDefault());
+                if (qty > 0)
+                {
+                    detail.MOVE_ALLOCATED_QTY = detail.MOVE_ALLOCATED_QTY.GetValueOrDefault() + qty;
+                    detail.MOVE_STATUS_SC = detail.MOVE_CONFIRM_QTY.GetValueOrDefault() > 0 ? InvMoveStatus.PartConfirmed
+                        : detail.MOVE_ALLOCATED_QTY >= detail.MOVE_QTY ? InvMoveStatus.Allocated : InvMoveStatus.PartAllocated;
+                    this.AutoFillModelData(detail);
+                    if (!isCreate && this.isAutoCommit)
+                    {
+                        repo.Update(detail);
+                    }
+                }
+                allPicks.AddRange(picks);
+            }
+            this.invKeyQtyDatas = null;
+            unitofWorkWrap.Insert(allPicks);
+            UpdateInventory(invTransRecord, allPicks, InvMoveStatus.Allocated);
+            order.MOVE_STATUS_SC = GetOrderStatus();
+            this.AutoFillModelData(this.order);
+            UpdateStatus(InvMoveStatus.Allocated, IsCompleted(InvMoveStatus.Allocated));
+            if (!isCreate && this.isAutoCommit)
+            {
+                repo.Update(order);
+            }
+            Operation(OperationLog.Operation.Allocation);
+            unitofWorkWrap.Commit();
+            this.allocatedPicks = allPicks;
+        }
+
+        /// <summary>The picks made by the last Allocate.</summary>
+        private List<inv_move_pick_detail> allocatedPicks;
+
+        /// <summary>
+        /// Creates the move with its lines and allocates it; with step Confirmed the picks just
+        /// made are confirmed as well.
+        /// </summary>
+        private string CreateAndOneClickProcess(InvMoveEditDTO dto, List<InvMoveDetailEditDTO> detailDtos, int step)
+        {
+            var moveId = Create(dto);
+            CreateDetails(detailDtos);
+            Allocate();
+            if (step == InvMoveStatus.Confirmed)
+            {
+                SetProcessData(this.allocatedPicks);
+                Confirm();
+            }
+            return moveId;
+        }
+
+        /// <summary>
+        /// 取消分配: the New picks of the order (or those set with SetProcessData) give their
+        /// stock back (the allocation posted negative, as InvMoveService.DetailsDelete does), are
+        /// deleted, and the lines, the order status and the allocate step follow.
+        /// </summary>
+        public void CancelAllocate()
+        {
+            var invTransRecord = this.unity.Resolve<InvTransRecord>();
+            CheckExist();
+            CheckOrderStatus(InvMoveStatus.PartAllocated, InvMoveStatus.Allocated, InvMoveStatus.PartConfirmed);
+            CheckAllowedMoveCancelAllocate();
+            var processDatas = this.picks ?? repo.GetByQuery<inv_move_pick_detail>(q => q.MOVE_ID == order.MOVE_ID && q.MOVE_STATUS_SC == InvMoveStatus.New);
+            CheckHasProcessData(processDatas);
+            foreach (var pick in processDatas)
+            {
+                invTransRecord.ExecuteSpInventory(unitofWork, pick, "inv_move_pick_detail", "N", InvOperationType.MoveAllocate, CommonMethod.GetDecReduce(0, pick.MOVE_QTY),
+                    null, true, this.unitofWorkWrap.ExecuteSql, newUnitofWork: this.unitofWorkWrap);
+                var detail = this.Details.First(d => d.LINE_ID == pick.LINE_ID);
+                detail.MOVE_ALLOCATED_QTY = detail.MOVE_ALLOCATED_QTY.GetValueOrDefault() - pick.MOVE_QTY.GetValueOrDefault();
+                detail.MOVE_STATUS_SC = detail.MOVE_CONFIRM_QTY.GetValueOrDefault() > 0 ? InvMoveStatus.PartConfirmed
+                    : detail.MOVE_ALLOCATED_QTY.GetValueOrDefault() > 0 ? InvMoveStatus.PartAllocated : InvMoveStatus.New;
+                this.AutoFillModelData(detail);
+                repo.Update(detail);
+                unitofWorkWrap.Delete(pick);
+            }
+            order.MOVE_STATUS_SC = GetOrderStatus();
+            this.AutoFillModelData(this.order);
+            // The allocate step is reopened; it is cleared when nothing is allocated any more.
+            UpdateStatus(InvMoveStatus.Allocated, !this.Details.Any(d => d.MOVE_ALLOCATED_QTY.GetValueOrDefault() > 0 || d.MOVE_CONFIRM_QTY.GetValueOrDefault() > 0), true);
+            repo.Update(order);
+            Operation(OperationLog.Operation.CancelAllocation);
+            unitofWorkWrap.Commit();
+        }
+
+        /// <summary>
         /// An order with no lines is New. When all lines share one status, the order takes that
         /// status. With mixed statuses, the highest one decides: Confirmed becomes PartConfirmed
         /// and Allocated becomes PartAllocated. For example, lines in {Allocated, Confirmed} give
@@ -2556,6 +2664,34 @@ namespace SCM.WMS7.Service.Inv
                     throw new BusinessException(C.R("InvMoveServiceNew_00013").FormatStr(C.R("LPN_ID"), lpnId));
                 }
             }
+        }
+
+        /// <summary>
+        /// The standard post event of the step for the picks processed (the move confirm event;
+        /// other steps have none).
+        /// </summary>
+        private void SendEventLog(List<inv_move_pick_detail> processDatas, int step)
+        {
+            if (step != InvMoveStatus.Confirmed)
+            {
+                return;
+            }
+            var message = this.unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            message.RegisterStandardPostEventCode(SCM.WMS7.Service.Tools.StandardPostEventCode.INV_MOVE_CONFIRM);
+            message.SaveStandardPostEventLog(processDatas, this.order.MOVE_ID);
+        }
+
+        /// <summary>
+        /// The picks' target locations must exist and be active, unless the target the caller
+        /// gave is the one the picks already had (isSameToLoc).
+        /// </summary>
+        private void CheckToLocValid(List<inv_move_pick_detail> processDatas, bool isSameToLoc)
+        {
+            if (isSameToLoc)
+            {
+                return;
+            }
+            CheckToLocExists(processDatas.Select(p => p.TO_LOC).Where(l => !string.IsNullOrEmpty(l)).Distinct().ToList());
         }
 
         public void CheckToLocExists(List<string> locIds)

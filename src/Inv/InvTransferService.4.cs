@@ -153,6 +153,30 @@ namespace SCM.WMS7.Service.Inv
 
 
         /// <summary>
+        /// 推送OMS: for an order that came from OMS, its confirmed quantities, the owner's stock of
+        /// its SKUs and its picks go to OMS in the background (SyncUpdateOMSStatus), grouped by
+        /// the order's warehouse as the owner transfer's OMS messages are.
+        /// </summary>
+        public void SendOMSMessage()
+        {
+            if (_order == null || _order.ORDER_FROM_SC != "FromOms" || string.IsNullOrEmpty(_order.OMS_TRANSFER_ID))
+            {
+                return;
+            }
+            var user = loginUser;
+            var userssid = UserContext.GetUserSessionID();
+            var order = _order;
+            var details = Details;
+            var picks = PickDetails;
+            ScopedTask.Run(taskUnity =>
+            {
+                var skuIds = details.Select(d => d.SKU_ID).Distinct().ToArray();
+                var invs = CommonMethod.GetInvSumByOwnerSkuList(taskUnity, order.OWNER_ID, string.Join("','", skuIds));
+                SyncUpdateOMSStatus(taskUnity, order, details, picks, invs, order.WH_ID, user, userssid);
+            });
+        }
+
+        /// <summary>
         /// 同步信息给OMS库存转移
         /// </summary>
         /// <param name="unity"></param>

@@ -684,7 +684,7 @@ namespace SCM.WMS7.Service.Inv
         /// 更新单据分配状态 and the allocation step after lines were allocated; nothing changes
         /// when nothing was allocated or the options leave the order alone.
         /// </summary>
-        private void UpdateOrderAllocate(decimal allocatedQty)
+        public void UpdateOrderAllocate(decimal allocatedQty)
         {
             if ((options != null && !options.IsUpdateOrder) || allocatedQty <= 0)
             {

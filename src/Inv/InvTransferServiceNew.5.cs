@@ -337,7 +337,7 @@ namespace SCM.WMS7.Service.Inv
 		/// The transfer order and lines built from the header and line information by the
 		/// transfer processor (with the UDF settings), as InvMoveServiceNew builds move orders.
 		/// </summary>
-		private Tuple<InvTransferEditDTO, List<InvTransferDetailEditDTO>> Generate(InvTransferDTO order, List<InvTransferDetailDTO> details, UDFSettingDTO udf)
+		public Tuple<InvTransferEditDTO, List<InvTransferDetailEditDTO>> Generate(InvTransferDTO order, List<InvTransferDetailDTO> details, UDFSettingDTO udf)
 		{
 			var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.Inv.InvTransferProcessor>();
 			processor.SetUdf(udf);

@@ -129,6 +129,79 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 批量处理时由调用方提供的数据 (the order's related data and caches already loaded).
+        /// </summary>
+        public void SetReleaseData(CacheInvTransferRelatedData relatedData)
+        {
+            this.relatedData = relatedData;
+        }
+
+        public void SetIsLoadData(bool isLoadData)
+        {
+            this.IsLoadData = isLoadData;
+        }
+
+        public void SetCacheLocation(SCM.WMS7.Service.Common.Cache.CacheLocationData locData)
+        {
+            this.locData = locData;
+        }
+
+        public void SetOwnerInfo(SCM.WMS7.Service.Common.CacheOwnerInfo ownerInfo)
+        {
+            this.ownerInfo = ownerInfo;
+        }
+
+        public void SetCacheLotAttribute(SCM.WMS7.Service.Common.Cache.CacheLotData lotData)
+        {
+            this.lotData = lotData;
+        }
+
+        public void SetCacheKeyLotAttribute(SCM.WMS7.Service.Common.Cache.CacheKeyLotData keyLotInfo)
+        {
+            this._keyLotInfo = keyLotInfo;
+        }
+
+        public void SetSkuLotAttribute(List<lot_attribute> skuLotAttributes)
+        {
+            this._skuLotAttributes = skuLotAttributes;
+        }
+
+        public void SetSkuKeyLotAttribute(List<lot_key_attribute> skuKeyLotAttributes)
+        {
+            this._skuKeyLotAttributes = skuKeyLotAttributes;
+        }
+
+        /// <summary>
+        /// The quantity allocated or confirmed by all Allocate()/Confirm() calls of this instance.
+        /// </summary>
+        public decimal GetProcessQty()
+        {
+            return this._totalProcessQty;
+        }
+
+        /// <summary>
+        /// 只处理指定的明细, each with the quantity to allocate.
+        /// </summary>
+        public void SetDetails(Dictionary<inv_transfer_detail, decimal> assignDetails)
+        {
+            this.assignDetails = assignDetails;
+            this.details = assignDetails.Keys.ToList();
+        }
+
+        /// <summary>
+        /// 以已载入的库存转移单为当前单据; its lines and picks load again on next use.
+        /// </summary>
+        public void Init(inv_transfer order)
+        {
+            this.order = order;
+            isCreate = false;
+            details = null;
+            processData = null;
+            toLocIds = null;
+            allProcess = null;
+        }
+
+        /// <summary>
         /// 只处理指定的明细
         /// </summary>
         public void SetDetails(IEnumerable<inv_transfer_detail> details)

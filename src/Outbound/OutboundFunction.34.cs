@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service.Outbound
         /// <param name="notWaveID">状态为锁定、创单不符合发货出去的出货单号</param>
         /// <param name="wh"></param>
         /// <returns>成功有返回数据</returns>
-        public bool UpdateWaveExecRes(string waveactionid, List<string> notWaveID, WHConfigQueryDTO wh = null, List<string> waveids = null)
+        public bool UpdateWaveExecRes(string waveactionid, List<string> notWaveID = null, WHConfigQueryDTO wh = null, List<string> waveids = null)
         {
             var outorderList = new List<shipping_order>();
             using (IWorkContextScope scope = UnityTool.GetCreateChildContainer(ref wh))

@@ -401,7 +401,7 @@ namespace SCM.WMS7.Service.Outbound
 
                     var shippingDetailModel = _shipping_detail_lotRepository.GetByID(shippingDetailmodel.SHIPPING_ORDER_ID, shippingDetailmodel.LINE_ID);
 
-                    CalculatorStockupInfo.CalculatorStockupInfoBuilder.Create(unity, shipOrderListMdl, skuStockupUsedInvQtys);
+                    SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Order.CalculatorStockupInfo.CalculatorStockupInfoBuilder.Create(unity, shipOrderListMdl, skuStockupUsedInvQtys);
 
                     foreach (List<vinventory> invdata in invs.GetInvs())
                     {

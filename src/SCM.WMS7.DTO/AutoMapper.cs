@@ -41,6 +41,17 @@ namespace SCM.WMS7.DTO
         }
 
         /// <summary>
+        /// Copies the properties of <paramref name="extend"/> onto the same-named properties of
+        /// <paramref name="source"/> except the <paramref name="excludeProperties"/>; with
+        /// <paramref name="isExplicitMap"/> null values are written too (every value is mapped), otherwise skipped.
+        /// </summary>
+        public static TSource Extend<TSource, TExtend>(this TSource source, TExtend extend, bool isExplicitMap, string[] excludeProperties)
+        {
+            Copy(source, extend, null, isExplicitMap, null, null, excludeProperties);
+            return source;
+        }
+
+        /// <summary>
         /// As Extend, but a text property keeps its current text: a non-empty value of extend is appended to it
         /// after <paramref name="delimiter"/> (set as it is when the target is empty). Other properties are copied as
         /// Extend copies them. fields, when given, limit the copy to those extend property names.

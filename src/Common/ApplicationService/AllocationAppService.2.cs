@@ -101,6 +101,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private IGenerateShippingAllocateDetailProcess generateProcess;
         private IGenerateShippingPickDetailProcess generateCancelProcess;
         private IPickAdditionProcess cancelAdditionalProcess;
+        /// <summary>Runs after a cancel, before its commit (set by SetCustomeCancelUpdateLotNumProcess).</summary>
+        private ICommandProcessor customeCancelUpdateLotNumProcess;
+        public void SetCustomeCancelUpdateLotNumProcess(ICommandProcessor process) => customeCancelUpdateLotNumProcess = process;
         private ICommandProcessor preProcess;
         private AllocationProcessor allocationProcessor;
         /// <summary>
@@ -821,7 +824,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // throws.
                 var sourceData = generateProcess.GetProcessData();
                 CheckHasDetails(sourceData);
-                orderLineIds = sourceData.Select(p => p.ORDER_LINE_ID).Distinct().ToList();
+                orderLineIds = sourceData.Select(p => p.ORDER_LINE_ID.GetValueOrDefault()).Distinct().ToList();
                 using (FunctionStatusProxyService.QuantumAtomicCacheManagerProxy atomicCache = FunctionStatusProxyService.QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<OrderOperationDesc>("ShippingOrderManualProcessing", shippingOrderId))
                 {
                     atomicCache.SetWhId(CommonMethod.GetWhGid(Unity));
@@ -980,7 +983,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 try
                 {
-                    Stockup(new List<string> { stockupOrderId });
+                    Stockup(new List<string> { stockupOrderId }, null);
                 }
                 catch (Exception ex)
                 {

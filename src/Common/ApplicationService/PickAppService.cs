@@ -539,6 +539,36 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
         /// <summary>
+        /// 取消拣货: 生成处理给出的拣货记录及数量反向执行拣货流程, 前置和附加处理同拣货, 最后统一提交
+        /// </summary>
+        public void CancelPickToNew(string shippingOrderId, string skuId = null, ShippingOrderOptions orderOptions = null)
+        {
+            var pickProc = Processor;
+            var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
+            using (var pickLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(operation: "Pick", orderId: shippingOrderId, skuId: skuId))
+            {
+                pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
+                pickLock.Lock();
+                UnitOfWorkWrap.ProhibitCommit();
+                shippingRelatedData.Register(shippingOrderId);
+                preProcess?.Exceute();
+                var picks = generateProcess.GetProcessData();
+                CheckHasCancelPicks(picks);
+                var options = orderOptions ?? InitOptions();
+                InitProcess(pickProc, options);
+                pickProc.SetProcessData(picks);
+                pickProc.Cancel(shippingOrderId);
+                if (additionalProcess != null)
+                {
+                    additionalProcess.Data = picks;
+                }
+                additionalProcess?.Exceute(pickProc.PickDetails);
+                AppServiceCommon.Commit(this);
+            }
+            UpdateWave(pickProc.Order.WAVE_ID);
+        }
+
+        /// <summary>
         /// The overloads differ only in collection type. RepeatKeyValuePair lists may hold the same
         /// pick row more than once.
         /// </summary>
@@ -697,7 +727,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // The flag is reset only when ManualPick returns normally.
             isDirectShipping = true;
-            ManualPick(shippingOrderIds, orderOptions, toInvKey);
+            ManualPick(shippingOrderIds, null, orderOptions, toInvKey);
             isDirectShipping = false;
         }
         #endregion

@@ -320,7 +320,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     //参数option设置部分
                     processService.SetOption(new PutawayOption { IsSplit = true, ToLpnId = toLpnId });
                     //特殊数据传参
-                    processService.SetParam(new PutawayDetailQueryDTO { LPN_ID = lpnId, SKU_ID = skuId, PUTAWAY_QTY = qty }, receiptIds: receiptIds, toLoc: loc);
+                    processService.SetParam(new PutawayDetailQueryDTO { LPN_ID = lpnId, SKU_ID = skuId, PUTAWAY_QTY = qty }, skuLot: null, suggestLoc: null, receiptIds: receiptIds, toLoc: loc);
                     //调用处理方式
                     processService.PutawayConfirm();
                     // PutawayTaskDetails is read only after PutawayConfirm has run.

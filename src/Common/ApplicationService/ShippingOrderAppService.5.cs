@@ -158,6 +158,21 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
 
+        /// <summary>
+        /// 预处理数据（增加缓存）: 货主这些货品的出库货品信息; 给出出库单时, 再把该单这些货品的拣货批次的批属性加入缓存
+        /// </summary>
+        protected void PrepareCacheData(CrudRepositoryBase repo, CacheShippingOrderRelatedData relatedData, string shippingOrderId, string ownerId, string[] skuIds)
+        {
+            PrepareSkuData(ownerId, skuIds);
+            if (string.IsNullOrEmpty(shippingOrderId))
+            {
+                return;
+            }
+            var picks = relatedData.GetPicks().Where(n => n.SHIPPING_ORDER_ID == shippingOrderId && skuIds.Contains(n.SKU_ID)).ToList();
+            var lotIds = picks.Select(n => n.LOT).Distinct().ToList();
+            relatedData.Fill(picks, repo.GetByQuery<lot_attribute>(n => lotIds.Contains(n.LOT)));
+        }
+
         private void PrepareSkuData(string ownerId, string[] skuIds)
         {
             Unity.Resolve<CacheOwnerInfo>().CacheOutboundSkuInfos(ownerId, skuIds);

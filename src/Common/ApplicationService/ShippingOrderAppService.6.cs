@@ -32,7 +32,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // A missing allocation default falls back to AllInvalid.
             assignInv = assignInv ?? AssignInvDefault.AllInvalid;
             // The operator is stamped in the caller's context before any task starts.
-            details.ForEach(e => e.OPERATOR_USER = unity.UserId());
+            details.ForEach(e => e.OPERATOR_USER = unity.UserId);
 
             // Each order's lines get their own scoped task. The call blocks on Result until every
             // order finishes, and returns one result per order.
@@ -60,6 +60,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // The event log is sent on a separate task context and is not awaited.
             TaskContextExtensions.RunAsync(new TaskContextWithWh(unity), taskUnity => taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity, null));
         }
+
+        /// <summary>The flow processors of an automatic shipping run and its per-order results (read by RunSyncMethod).</summary>
+        private List<OutboundFlowAbstratorProcessor> processors;
+        private List<SyncResult> processResult;
 
         private SyncResult RunSyncMethod(IWmsWorkContext taskUnity, string shippingOrderId, List<shipping_pick_detail> details, int[] invalidStatus)
         {

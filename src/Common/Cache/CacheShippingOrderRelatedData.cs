@@ -560,6 +560,43 @@ namespace SCM.WMS7.Service.Common.Cache
             return detailSkuIds;
         }
 
+        /// <summary>
+        /// Adds picks (such as those just allocated) to the cached picks and keeps the lot
+        /// attributes of their lots: those in lotAttrs, plus the missing ones read into lotAttrs.
+        /// </summary>
+        public void Fill(List<shipping_pick_detail> picks, List<lot_attribute> lotAttrs)
+        {
+            if (picks == null)
+            {
+                return;
+            }
+            this.picks ??= new List<shipping_pick_detail>();
+            this.picks.AddRange(picks.Where(n => !this.picks.Contains(n)).ToList());
+            allPicks = this.picks.GroupBy(n => n.SHIPPING_ORDER_ID).ToDictionary(n => n.Key, n => n.ToList());
+            AttachPicks(this.picks);
+            if (lotAttrs == null)
+            {
+                return;
+            }
+            var knownLots = lotAttrs.Select(n => n.LOT).ToHashSet();
+            var lots = picks.Select(n => n.LOT).Where(n => !string.IsNullOrEmpty(n) && !knownLots.Contains(n)).Distinct().ToList();
+            if (lots.Count > 0)
+            {
+                lotAttrs.AddRange(repo.GetByQuery<lot_attribute>(n => lots.Contains(n.LOT), true, true));
+            }
+            this.lotAttrs ??= new List<lot_attribute>();
+            lotAttrMap ??= new Dictionary<string, lot_attribute>();
+            foreach (var lotAttr in lotAttrs.Where(n => n.LOT != null))
+            {
+                if (!lotAttrMap.ContainsKey(lotAttr.LOT))
+                {
+                    this.lotAttrs.Add(lotAttr);
+                }
+                lotAttrMap[lotAttr.LOT] = lotAttr;
+            }
+            base.FillNew(picks, lotAttrs);
+        }
+
         public void FillLotAttr(List<lot_attribute> lotAttrs)
         {
             // Runs even when lotAttrs is null, and uses the current picks list, which may also be

@@ -40,6 +40,25 @@ namespace SCM.WMS7.Service.Common.DataProcessor
         /// </summary>
         private vinventory UniqueInv => invs.FirstOrDefault();
 
+        public PickByInvUniqueKeyProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.allocationProc = unity.Resolve<AllocationProcessor>();
+        }
+
+        /// <summary>
+        /// 库存唯一码对应的库存: 唯一字段(库存字段名)等于唯一码的库存
+        /// </summary>
+        private void SetUniqueInvs()
+        {
+            InitField();
+            CheckField();
+            var search = CommonMethod.BuildSearchParameters(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = field, Value = uniqueKey });
+            invs = repo.GetByPage<vinventory>(search).ToList();
+        }
+
         public void Init(string shippingOrderId, decimal qty, InvUniqueDTO invUnique)
         {
             this.qty = qty;
@@ -106,7 +125,7 @@ namespace SCM.WMS7.Service.Common.DataProcessor
                 var detailLot = WmsAutoMapper.Mapper.Map<LotAttributeDTO>(detail);
                 // Only properties set on the detail are compared, so a line with no lot attributes
                 // matches any inventory of that SKU and owner.
-                if (detailLot.Compare(inv, detailLot.GetProperties().Where(p => detailLot.IsNotEmpty(p)).ToArray())) details.Add(detail);
+                if (CommonMethod.Compare(detailLot, inv, typeof(LotAttributeDTO).GetProperties(), true)) details.Add(detail);
             }
         }
 

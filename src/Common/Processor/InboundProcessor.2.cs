@@ -387,7 +387,7 @@ namespace SCM.WMS7.Service.Common.Processor
                         {
                             MessageTool.SaveEventLog("WMS", C.R("WMS转仓状态更新"),
                   new[] { receipt.RECEIPT_ID, receipt.FROM_WH_GID, intransitStatus, lineids, receivingqtys, receiptDate }.JsonSerializer(),
-                  loginUser, userssid, whGID: taskUnity.GetWh());
+                  loginUser, userssid, wh: taskUnity.GetWh());
                         });
 
                     }
@@ -415,7 +415,7 @@ namespace SCM.WMS7.Service.Common.Processor
                             {
                                 MessageTool.SaveEventLog("WMS", C.R("WMS转仓状态更新"),
                     new[] { receipt.RECEIPT_ID, receipt.FROM_WH_GID, intransitStatus, lineids, receivingqtys, null }.JsonSerializer(),
-                    loginUser, userssid, whGID: taskUnity.GetWh());
+                    loginUser, userssid, wh: taskUnity.GetWh());
                             });
                         }
                     }
@@ -443,7 +443,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
                         ScopedTask.Run(taskUnity =>
                         {
-                            taskUnity.Resolve<InboundCommonMethod>().SyncUpdateOMSStatus(taskUnity, receipt, details, wmsHistoryList, IsForward, newWmsHistoryList:newWmsHistoryList);
+                            taskUnity.Resolve<InboundCommonMethod>().SyncUpdateOMSStatus(taskUnity, receipt, details, wmsHistoryList, IsForward, wmsNewHistoryList:newWmsHistoryList);
                         });
                     }
 

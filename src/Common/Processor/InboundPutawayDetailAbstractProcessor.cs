@@ -145,6 +145,13 @@ namespace SCM.WMS7.Service.Common.Processor
 		{
 		}
 
+        /// <summary>The step status the receipt's putaway status gives (as UpdateOrderProcess sets it).</summary>
+        protected override int GetProcessStatus()
+        {
+            if (Order.PT_STATUS_SC == PutawayStatus.Processing) return ProcessStatus.Processing;
+            return Order.PT_STATUS_SC == PutawayStatus.Complete ? ProcessStatus.Complete : ProcessStatus.New;
+        }
+
 		protected override void UpdateOrderProcess()
 		{
             UpdateOrderProcess(null);

@@ -488,6 +488,17 @@ namespace SCM.WMS7.Service.Common.Processor
             }
         }
 
+        /// <summary>
+        /// Saves a reversed putaway task (CancelConfirm): its stock is taken back from the target
+        /// (UpdateInventory, a negative Putaway posting) and the task row is written.
+        /// </summary>
+        private void Save(putaway_task_detail task)
+        {
+            UpdateInventory(_invTransRecord, task);
+            CommonMethod.AutoFillModelData(task, _unity, true, false);
+            _repo.Update(task);
+        }
+
         private void UpdateInventory(InvTransRecord invTransRecord, putaway_task_detail task)
         {
             invTransRecord.ExecuteSpInventory(_unitofWork,
@@ -892,90 +903,7 @@ namespace SCM.WMS7.Service.Common.Processor
             LogEx.LogInfo(C.R("上架状态检查"));
             CheckPutawayDetailStatus(detail);
             LogEx.LogInfo(C.R("组织上架明细"));
-            var task = new putaway_task_detail()
-            {
-                WH_ID = Order.WH_ID,
-                GUID = Guid.NewGuid().ToString("N"),
-                RECEIPT_ID = detail.RECEIPT_ID,
-                PT_LINE_ID = detail.LINE_ID,
-                RECEIPT_LINE_ID = detail.RECEIPT_LINE_ID,
-                FROM_GUID = "",
-                FROM_TABLE = "",
-                PT_STATUS_SC = PutawayStatus.Processing,
-                OWNER_ID = detail.OWNER_ID,
-                SKU_OWNER_ID = detail.SKU_OWNER_ID,
-                SKU_ID = detail.SKU_ID,
-                SKU_NAME = detail.SKU_NAME,
-                PACK_ID = detail.PACK_ID,
-                UOM_ID = detail.UOM_ID,
-                EA_UOM_ID = detail.EA_UOM_ID,
-                PACK_QTY = detail.PACK_QTY,
-                LOT = detail.LOT,
-                KEY_LOT = detail.KEY_LOT,
-                PUTAWAY_QTY = Convert.ToDecimal(qty),
-                LOC = detail.LOC,
-                LPN_ID = detail.LPN_ID,
-                CASE_ID = detail.CASE_ID,
-                LOT_ATTR01 = detail.LOT_ATTR01,
-                LOT_ATTR02 = detail.LOT_ATTR02,
-                LOT_ATTR03 = detail.LOT_ATTR03,
-                LOT_ATTR04 = detail.LOT_ATTR04,
-                LOT_ATTR05 = detail.LOT_ATTR05,
-                LOT_ATTR06 = detail.LOT_ATTR06,
-                LOT_ATTR07 = detail.LOT_ATTR07,
-                LOT_ATTR08 = detail.LOT_ATTR08,
-                LOT_ATTR09 = detail.LOT_ATTR09,
-                LOT_ATTR10 = detail.LOT_ATTR10,
-                LOT_ATTR11 = detail.LOT_ATTR11,
-                LOT_ATTR12 = detail.LOT_ATTR12,
-                LOT_ATTR13 = detail.LOT_ATTR13,
-                LOT_ATTR14 = detail.LOT_ATTR14,
-                LOT_ATTR15 = detail.LOT_ATTR15,
-                LOT_ATTR16 = detail.LOT_ATTR16,
-                LOT_ATTR17 = detail.LOT_ATTR17,
-                LOT_ATTR18 = detail.LOT_ATTR18,
-                LOT_ATTR19 = detail.LOT_ATTR19,
-                LOT_ATTR20 = detail.LOT_ATTR20,
-                LOT_ATTR21 = detail.LOT_ATTR21,
-                LOT_ATTR22 = detail.LOT_ATTR22,
-                LOT_ATTR23 = detail.LOT_ATTR23,
-                LOT_ATTR24 = detail.LOT_ATTR24,
-                LOT_ATTR25 = detail.LOT_ATTR25,
-                LOT_ATTR26 = detail.LOT_ATTR26,
-                LOT_ATTR27 = detail.LOT_ATTR27,
-                LOT_ATTR28 = detail.LOT_ATTR28,
-                LOT_ATTR29 = detail.LOT_ATTR29,
-                LOT_ATTR30 = detail.LOT_ATTR30,
-                FACTORY_CODE = detail.FACTORY_CODE,
-                STORAGE_LOCATION = detail.STORAGE_LOCATION,
-                EXTERNAL_LOT = detail.EXTERNAL_LOT,
-                PRODUCE_DATE = detail.PRODUCE_DATE,
-                EXPIRE_DATE = detail.EXPIRE_DATE,
-                SKU_PROPERTY = detail.SKU_PROPERTY,
-                RECEIPT_DATE = detail.RECEIPT_DATE,
-                VENDOR_ID = detail.VENDOR_ID,
-                VOLUME = detail.VOLUME,
-                GROSS_WGT = detail.GROSS_WGT,
-                NET_WGT = detail.NET_WGT,
-                UNIT_PRICE = detail.UNIT_PRICE,
-                SUGGEST_LOC = string.IsNullOrEmpty(suggestPTLoc)?loc: suggestPTLoc,
-                TO_LOC = loc,
-                TO_LPN_LOC = loc,
-                TO_CASE_ID = detail.CASE_ID,
-                TO_KEY_LOT = detail.KEY_LOT,
-                TO_LOT = detail.LOT,
-                TO_LPN_ID = detail.LPN_ID,
-                ASSIGN_BY = "",
-                ASSIGN_DATE = DateTime.Now,
-                CONFIRM_BY = "",
-                CONFIRM_DATE = DateTime.Now,
-                GET_BY = "",
-                GET_DATE = DateTime.Now,
-                IS_ASSIGN = "",
-                IS_GET_TASK = "",
-                PRIORITY = string.IsNullOrWhiteSpace(priority) ? "" : priority,
-                REQUIRED_PUTAWAY_DATE = DateTime.Now,
-            };
+            var task = BuildTask(detail, loc, qty, priority, suggestPTLoc);
             // Null fields are converted before auto-fill and insert, so the saved task does not
             // carry nulls there.
             CommonMethod.ConvertNULL(task);
@@ -1553,6 +1481,185 @@ namespace SCM.WMS7.Service.Common.Processor
             this._putawayTaskDetailList = taskDetailList;
         }
 
+        /// <summary>
+        /// The suggested locations and the putaway rule line for one putaway line: its receipt,
+        /// owner, SKU, pallet, case, key lot, pack, physical property and the quantity still to put
+        /// away go to IReceiptService.CalcSuggestLocIds with options (the request is built as
+        /// DefaultGroupPutawayDetailSuggestLocProcess builds it for a group of lines).
+        /// </summary>
+        public SuggectLocResponseDTO GetSuggestLocs(putaway_detail detail, SuggestLocOptions options)
+        {
+            var request = new SuggestLocRequestDTO()
+            {
+                ReceiptId = detail.RECEIPT_ID,
+                OwnerId = detail.OWNER_ID,
+                SkuOwnerId = detail.SKU_OWNER_ID ?? detail.OWNER_ID,
+                SkuId = detail.SKU_ID,
+                LpnId = CommonMethod.GetRealString(detail.LPN_ID) ?? string.Empty,
+                CaseId = CommonMethod.GetRealString(detail.CASE_ID) ?? string.Empty,
+                KeyLot = detail.KEY_LOT,
+                PackId = detail.PACK_ID,
+                PtLineId = detail.LINE_ID,
+                Qty = CommonMethod.GetDecReduce(detail.RECEIVED_QTY, detail.PUTAWAY_QTY),
+                Lot = new LotAttributeDTO()
+                {
+                    SKU_PROPERTY = string.IsNullOrEmpty(detail.SKU_PROPERTY) ? "OK" : detail.SKU_PROPERTY
+                }
+            };
+            return _unity.Resolve<SCM.WMS7.Service.IService.IReceiptService>().CalcSuggestLocIds(request, options);
+        }
+
+        /// <summary>
+        /// A new putaway task (Processing) for qty of the putaway line to loc, carrying the line's
+        /// SKU, lot, pallet and case (as ManualPutaway builds it).
+        /// </summary>
+        private putaway_task_detail BuildTask(putaway_detail detail, string loc, decimal? qty, string priority = null, string suggestPTLoc = "")
+        {
+            return new putaway_task_detail()
+            {
+                WH_ID = Order.WH_ID,
+                GUID = Guid.NewGuid().ToString("N"),
+                RECEIPT_ID = detail.RECEIPT_ID,
+                PT_LINE_ID = detail.LINE_ID,
+                RECEIPT_LINE_ID = detail.RECEIPT_LINE_ID,
+                FROM_GUID = "",
+                FROM_TABLE = "",
+                PT_STATUS_SC = PutawayStatus.Processing,
+                OWNER_ID = detail.OWNER_ID,
+                SKU_OWNER_ID = detail.SKU_OWNER_ID,
+                SKU_ID = detail.SKU_ID,
+                SKU_NAME = detail.SKU_NAME,
+                PACK_ID = detail.PACK_ID,
+                UOM_ID = detail.UOM_ID,
+                EA_UOM_ID = detail.EA_UOM_ID,
+                PACK_QTY = detail.PACK_QTY,
+                LOT = detail.LOT,
+                KEY_LOT = detail.KEY_LOT,
+                PUTAWAY_QTY = Convert.ToDecimal(qty),
+                LOC = detail.LOC,
+                LPN_ID = detail.LPN_ID,
+                CASE_ID = detail.CASE_ID,
+                LOT_ATTR01 = detail.LOT_ATTR01,
+                LOT_ATTR02 = detail.LOT_ATTR02,
+                LOT_ATTR03 = detail.LOT_ATTR03,
+                LOT_ATTR04 = detail.LOT_ATTR04,
+                LOT_ATTR05 = detail.LOT_ATTR05,
+                LOT_ATTR06 = detail.LOT_ATTR06,
+                LOT_ATTR07 = detail.LOT_ATTR07,
+                LOT_ATTR08 = detail.LOT_ATTR08,
+                LOT_ATTR09 = detail.LOT_ATTR09,
+                LOT_ATTR10 = detail.LOT_ATTR10,
+                LOT_ATTR11 = detail.LOT_ATTR11,
+                LOT_ATTR12 = detail.LOT_ATTR12,
+                LOT_ATTR13 = detail.LOT_ATTR13,
+                LOT_ATTR14 = detail.LOT_ATTR14,
+                LOT_ATTR15 = detail.LOT_ATTR15,
+                LOT_ATTR16 = detail.LOT_ATTR16,
+                LOT_ATTR17 = detail.LOT_ATTR17,
+                LOT_ATTR18 = detail.LOT_ATTR18,
+                LOT_ATTR19 = detail.LOT_ATTR19,
+                LOT_ATTR20 = detail.LOT_ATTR20,
+                LOT_ATTR21 = detail.LOT_ATTR21,
+                LOT_ATTR22 = detail.LOT_ATTR22,
+                LOT_ATTR23 = detail.LOT_ATTR23,
+                LOT_ATTR24 = detail.LOT_ATTR24,
+                LOT_ATTR25 = detail.LOT_ATTR25,
+                LOT_ATTR26 = detail.LOT_ATTR26,
+                LOT_ATTR27 = detail.LOT_ATTR27,
+                LOT_ATTR28 = detail.LOT_ATTR28,
+                LOT_ATTR29 = detail.LOT_ATTR29,
+                LOT_ATTR30 = detail.LOT_ATTR30,
+                FACTORY_CODE = detail.FACTORY_CODE,
+                STORAGE_LOCATION = detail.STORAGE_LOCATION,
+                EXTERNAL_LOT = detail.EXTERNAL_LOT,
+                PRODUCE_DATE = detail.PRODUCE_DATE,
+                EXPIRE_DATE = detail.EXPIRE_DATE,
+                SKU_PROPERTY = detail.SKU_PROPERTY,
+                RECEIPT_DATE = detail.RECEIPT_DATE,
+                VENDOR_ID = detail.VENDOR_ID,
+                VOLUME = detail.VOLUME,
+                GROSS_WGT = detail.GROSS_WGT,
+                NET_WGT = detail.NET_WGT,
+                UNIT_PRICE = detail.UNIT_PRICE,
+                SUGGEST_LOC = string.IsNullOrEmpty(suggestPTLoc)?loc: suggestPTLoc,
+                TO_LOC = loc,
+                TO_LPN_LOC = loc,
+                TO_CASE_ID = detail.CASE_ID,
+                TO_KEY_LOT = detail.KEY_LOT,
+                TO_LOT = detail.LOT,
+                TO_LPN_ID = detail.LPN_ID,
+                ASSIGN_BY = "",
+                ASSIGN_DATE = DateTime.Now,
+                CONFIRM_BY = "",
+                CONFIRM_DATE = DateTime.Now,
+                GET_BY = "",
+                GET_DATE = DateTime.Now,
+                IS_ASSIGN = "",
+                IS_GET_TASK = "",
+                PRIORITY = string.IsNullOrWhiteSpace(priority) ? "" : priority,
+                REQUIRED_PUTAWAY_DATE = DateTime.Now,
+            };
+        }
+
+        /// <summary>
+        /// Creates the putaway task of the line to loc for qty (default: what is received and not yet
+        /// tasked, RECEIVED_QTY - PUTAWAY_QTY), as ManualPutaway does but left to the caller to
+        /// commit: the task is added (through the separate unit of work when one is set), the stock
+        /// is moved to the task (PutawayTask), and the line's tasked quantity and status follow.
+        /// isGenerateDeviceTask marks the task for a device task. Returns the created tasks.
+        /// </summary>
+        public List<putaway_task_detail> CreateTask(putaway_detail detail, string loc, bool isGenerateDeviceTask = false, decimal? qty = null)
+        {
+            var taskQty = qty ?? CommonMethod.GetDecReduce(detail.RECEIVED_QTY, detail.PUTAWAY_QTY);
+            if (taskQty <= 0)
+            {
+                return new List<putaway_task_detail>();
+            }
+            CheckPutawayDetailStatus(detail);
+            var task = BuildTask(detail, loc, taskQty);
+            task.IS_CREATE_DEVICE_TASK = isGenerateDeviceTask ? DIC_YORN.YES : DIC_YORN.NO;
+            CommonMethod.ConvertNULL(task);
+            CommonMethod.AutoFillModelData(task, _unity, true);
+            if (newUnitofWork != null)
+            {
+                newUnitofWork.Insert(task);
+            }
+            else
+            {
+                _repo.Insert(task);
+            }
+            PutawayTaskDetailList.Add(task);
+            _invTransRecord.ExecuteSpInventory(_unitofWork, task, "putaway_task_detail", DIC_YORN.YES, InvOperationType.PutawayTask,
+                CommonMethod.GetDecValue(task.PUTAWAY_QTY), updateSql: newUnitofWork?.ExecuteSql);
+            detail.PT_STATUS_SC = ProcessStatus.Processing;
+            detail.PUTAWAY_QTY = detail.PUTAWAY_QTY.GetValueOrDefault() + taskQty;
+            if (newUnitofWork != null)
+            {
+                newUnitofWork.Update(detail);
+            }
+            else
+            {
+                _repo.Update(detail);
+            }
+            return new List<putaway_task_detail> { task };
+        }
+
+        /// <summary>
+        /// The tasks of each group of putaway lines to its location (CreateTask per line).
+        /// </summary>
+        public List<putaway_task_detail> CreateTasks(Dictionary<List<putaway_detail>, string> locWithPutawayDetails, string receiptId)
+        {
+            var tasks = new List<putaway_task_detail>();
+            foreach (var item in locWithPutawayDetails)
+            {
+                foreach (var detail in item.Key.Where(n => n.RECEIPT_ID == receiptId || string.IsNullOrEmpty(receiptId)))
+                {
+                    tasks.AddRange(CreateTask(detail, item.Value));
+                }
+            }
+            return tasks;
+        }
+
         private void SendPutawayTaskMessage(IWmsWorkContext unity,string receiptId)
         {
             var loginUser = Utility.GetLoginUser();
@@ -1609,6 +1716,17 @@ namespace SCM.WMS7.Service.Common.Processor
                 n.PUTAWAY_RULE_ID == ruleId &&
                 n.IS_ACTIVE == DIC_YORN.YES);
             return this.CalcSuggestLoc(query, ruleId, ruleDetails);
+        }
+
+        /// <summary>
+        /// The suggested locations of request under putaway rule ruleId, limited to the lines of
+        /// ruleDetails (IReceiptService.CalcSuggestLocIds tries them in their sequence order).
+        /// </summary>
+        private List<string> CalcSuggestLoc(SuggestLocRequestDTO request, string ruleId, List<putaway_rule_detail> ruleDetails)
+        {
+            CheckPutawayRuleExists(ruleDetails, ruleId);
+            var options = new SuggestLocOptions { PutawayRuleId = ruleId, putawayRuleLineIds = ruleDetails.Select(n => n.LINE_ID).ToList() };
+            return _unity.Resolve<SCM.WMS7.Service.IService.IReceiptService>().CalcSuggestLocIds(request, options).LocIds;
         }
 
         private void CheckPutawayRuleExists(List<putaway_rule_detail> ruleDetails, string ruleId)

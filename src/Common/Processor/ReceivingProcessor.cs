@@ -789,6 +789,23 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
+        /// 生成并设置收货记录的批次键和批次, 新生成的批次键和批次写入数据库
+        /// </summary>
+        private void GenerateLotAttribute(List<receipt_detail_history> rdhs, sku skuModel)
+        {
+            var keylots = GenerateLotAttributeService.GenerateAndSetKeyLot(rdhs);
+            var lots = GenerateLotAttributeService.GenerateAndSetLot(rdhs);
+            foreach (var keylot in keylots)
+            {
+                _repo.Insert(keylot);
+            }
+            foreach (var lot in lots)
+            {
+                _repo.Insert(lot);
+            }
+        }
+
+        /// <summary>
         /// 单据状态
         /// </summary>
         /// <param name="process"></param>
@@ -1014,6 +1031,120 @@ namespace SCM.WMS7.Service.Common.Processor
         private void UpdateInventory(InvTransRecord invTransRecord, receipt_detail_history rdh)
         {
             invTransRecord.ExecuteSpInventory(_unitofWork, rdh, "receipt_detail_history", IsTure.Y, InvOperationType.ReceiptReceiving, rdh.RECEIVED_QTY.GetDecValue(),null, true, _ismulexecSql? _execSql:null);
+        }
+
+        /// <summary>
+        /// 保存一条收货记录的收货交易并增加库存
+        /// </summary>
+        private void Save(receipt_detail_history rdh)
+        {
+            var invTransRecord = _unity.Resolve<InvTransRecord>();
+            SaveTrans(invTransRecord, rdh);
+            UpdateInventory(invTransRecord, rdh);
+        }
+
+        /// <summary>
+        /// 最终入库库位更新到货品库位(LAST_IN_LOC), 没有货品库位时新建
+        /// </summary>
+        private void UpdataSkuLoc(string loc)
+        {
+            var model = _unity.Resolve<CacheOwnerInfo>().GetSkuLoc(_detail.OWNER_ID, _detail.SKU_ID);
+            if (model != null)
+            {
+                model.LAST_IN_LOC = loc;
+                CommonMethod.AutoFillModelData(model, _unity);
+                _repo.Update(model);
+            }
+            else
+            {
+                model = new sku_loc
+                {
+                    OWNER_ID = _detail.OWNER_ID,
+                    SKU_ID = _detail.SKU_ID,
+                    LAST_IN_LOC = loc
+                };
+                CommonMethod.AutoFillModelData(model, _unity);
+                _repo.Insert(model);
+            }
+        }
+
+        /// <summary>
+        /// 收货互斥: 同批收货的货品之间, 以及收货库位上已有库存的货品, 不能有互斥货品
+        /// </summary>
+        private void CheckSkuMutex(List<ReceiptDetailHistoryEditDTO> rdhs)
+        {
+            _skuMutexService ??= _unity.Resolve<SkuReceivingMutexService>();
+            var skuIds = rdhs.Select(n => n.SKU_ID).Distinct().ToList();
+            foreach (var rdh in rdhs)
+            {
+                _skuMutexService.InitSku(string.IsNullOrEmpty(rdh.SKU_OWNER_ID) ? rdh.OWNER_ID : rdh.SKU_OWNER_ID, rdh.SKU_ID);
+                if (!_skuMutexService.HasMutexSku)
+                {
+                    continue;
+                }
+                var mutexSkuIds = _skuMutexService.MutexSkuIds.ToList();
+                var mutexSkuId = skuIds.FirstOrDefault(s => s != rdh.SKU_ID && mutexSkuIds.Contains(s));
+                if (mutexSkuId == null && !string.IsNullOrEmpty(rdh.LOC))
+                {
+                    mutexSkuId = _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(d => d.LOC == rdh.LOC && d.INV_QTY > 0 && mutexSkuIds.Contains(d.SKU_ID), false)
+                        .Select(d => d.SKU_ID).FirstOrDefault();
+                }
+                if (mutexSkuId != null)
+                {
+                    throw new BusinessException(string.Format(C.R("Outbound_001093"), rdh.SKU_ID, mutexSkuId));
+                }
+            }
+        }
+
+        /// <summary>
+        /// 检查收货库位(STAGE 不检查): 库位存在, 不允许混货品/混批次的库位上没有其他货品/批次的库存, 并通过货位分配策略校验
+        /// </summary>
+        private void CheckLoc(receipt_detail_history rdh)
+        {
+            if (rdh.LOC.Equals("STAGE"))
+            {
+                return;
+            }
+            var locationModel = _repo.GetByID<location>(rdh.LOC);
+            if (locationModel == null)
+            {
+                throw new BusinessException("[" + rdh.LOC + "]" + C.R("Processor_DetailProcessor_000017"));
+            }
+            if (locationModel.IS_MIXSKU == "N" && _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(d => d.LOC == rdh.LOC && d.INV_QTY > 0 && d.SKU_ID != rdh.SKU_ID, false).Any())
+            {
+                throw new BusinessException(rdh.LOC + "," + C.R("Processor_DetailProcessor_000018"));
+            }
+            if (locationModel.IS_MIXLOT == "N" && _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(d => d.LOC == rdh.LOC && d.INV_QTY > 0 && d.KEY_LOT != rdh.KEY_LOT, false).Any())
+            {
+                throw new BusinessException(rdh.LOC + "," + C.R("Processor_DetailProcessor_000019"));
+            }
+            _unity.Resolve<SCM.WMS7.Service.IService.ILocationService>().LocValidateCheck(rdh.LOC, LocStrategyOperationType.IN_SHACK, LocStrategyBusinessType.IN_PUTAWAY, new LocStrategyData
+            {
+                Qty = rdh.RECEIVED_QTY,
+                LpnId = rdh.LPN_ID,
+                CaseId = rdh.CASE_ID,
+                SkuId = rdh.SKU_ID,
+                OwnerId = rdh.OWNER_ID,
+                Loc = rdh.LOC,
+                KeyLot = rdh.KEY_LOT,
+                OrderId = rdh.RECEIPT_ID
+            });
+        }
+
+        /// <summary>
+        /// 取消收货前检查库存: 该收货记录所在库存的可用量不少于收货数量
+        /// </summary>
+        private void CheckInventory(receipt_detail_history item)
+        {
+            if (Options != null && Options.IsNoCheckInv)
+            {
+                return;
+            }
+            var model = _repo.GetByQuery<inv_lot_loc_lpn_case>(f => f.LOT == item.LOT && f.LOC == item.LOC && f.LPN_ID == item.LPN_ID && f.CASE_ID == item.CASE_ID).FirstOrDefault();
+            if (model == null || model.INV_QTY - model.ALLOCATED_QTY - model.HOLD_QTY - model.PICKED_QTY - model.PUTAWAY_QTY - model.TAKEUP_QTY < item.RECEIVED_QTY)
+            {
+                throw new BusinessException(C.R("Processor_000095"));
+            }
         }
 
         private void CheckReceiptStatus()

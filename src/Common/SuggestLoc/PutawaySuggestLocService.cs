@@ -173,6 +173,36 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             return results;
         }
 
+        /// <summary>
+        /// 用货位分配策略(上架/入库)校验候选库位, 校验不通过的库位剔除
+        /// </summary>
+        List<string> ValidateLocUsingPutawayStrategy(List<string> locIds, SuggestLocRequestDTO request)
+        {
+            var locationService = unity.Resolve<SCM.WMS7.Service.IService.ILocationService>();
+            return locIds.Where(loc =>
+            {
+                try
+                {
+                    locationService.LocValidateCheck(loc, LocStrategyOperationType.Putaway, LocStrategyBusinessType.Inbound, new LocStrategyData
+                    {
+                        Qty = request.Qty,
+                        LpnId = request.LpnId,
+                        CaseId = request.CaseId,
+                        SkuId = request.SkuId,
+                        OwnerId = request.OwnerId,
+                        Loc = loc,
+                        KeyLot = request.KeyLot,
+                        OrderId = request.ReceiptId
+                    });
+                    return true;
+                }
+                catch (Quantum.FrameWorkCore.ExceptionEx.BusinessException)
+                {
+                    return false;
+                }
+            }).ToList();
+        }
+
         void CheckPutawayStrategyExist(putaway_strategy putawayStrategy)
         {
             if (putawayStrategy == null)

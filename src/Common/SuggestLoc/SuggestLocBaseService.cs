@@ -197,7 +197,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
         {
             if (Options.SuggestLocBatchCount == 0)
             {
-                return Options.SuggestLocQty * 10;
+                return global::System.Convert.ToInt32((object)Options.SuggestLocQty) * 10;
             }
 
             return Options.SuggestLocBatchCount;
@@ -441,6 +441,65 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                     throw new BusinessException(String.Format("{0},检查失败,失败信息：{1}", constraint.ConstraintName, constraint.InvaildMsg));
                 }
             }
+        }
+
+        /// <summary>
+        /// The suggested locations for request: the strategy's candidates (GetSuggestLocIds),
+        /// narrowed to AssignLocIds and ordered with earlier suggestions first (SortLoc), are checked
+        /// in batches of GetSuggestLocBatchCount against the constraints of InitConstraintSetting on
+        /// each location's stock; the first Options.SuggestLocQty that pass are returned. With a
+        /// quantity-limit constraint (InitLimitQtyConstraintSetting) only one location may be asked
+        /// for and its limit goes to LimitQty. AfterSuggestLoc then locks and remembers the result.
+        /// </summary>
+        public List<String> CalcSuggestLocIds(SuggestLocRequestDTO request)
+        {
+            Reset();
+            priorityLocIds ??= new List<String>();
+            locLockInvs ??= new Dictionary<String, Dictionary<String, List<vinventory>>>();
+            request.KeyLot = GetKeyLot(request);
+            var result = new List<String>();
+            var locIds = SortLoc(FilterLocIds(GetSuggestLocIds(request) ?? new List<String>(), request));
+            if (locIds.Count == 0)
+            {
+                return result;
+            }
+
+            var provide = new SuggestLocLocInvVailditionDataServiceProvide(this);
+            provide.SetTempInvs(locLockInvs);
+            provide.SetSku(request.OwnerId, request.SkuOwnerId, request.SkuId);
+            provide.SetPutIn(request.PutInDimension, request.Qty, request.KeyLot, request.LpnId, request.CaseId);
+            var constraints = SuggectLocConstraintBuilder.Builder(InitConstraintSetting(), provide, request);
+            var limitQtyConstraint = SuggectLocLimitQtyConstraintBuilder.Builder(InitLimitQtyConstraintSetting(), provide, request);
+            CheckSuggestLocQty(limitQtyConstraint);
+
+            var suggestLocQty = Math.Max(1, global::System.Convert.ToInt32((object)Options.SuggestLocQty));
+            var batchCount = Math.Max(1, GetSuggestLocBatchCount());
+            for (int i = 0; i < locIds.Count && result.Count < suggestLocQty; i += batchCount)
+            {
+                var batch = locIds.Skip(i).Take(batchCount).ToList();
+                provide.Init(batch);
+                foreach (var locId in batch)
+                {
+                    provide.Register(locId);
+                    try
+                    {
+                        CheckConstraint(constraints);
+                        CheckAndSetLimitQtyConstraint(limitQtyConstraint);
+                    }
+                    catch (BusinessException ex)
+                    {
+                        LogEx.LogInfo("货位[" + locId + "]不可推荐:" + ex.Message);
+                        continue;
+                    }
+                    result.Add(locId);
+                    if (result.Count >= suggestLocQty)
+                    {
+                        break;
+                    }
+                }
+            }
+            AfterSuggestLoc(result, request);
+            return result;
         }
 
         private Dictionary<String, object> GenerateLotDic(object objModel, List<lot_template_detail> lotTemplates)
@@ -784,6 +843,135 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                                 }
                             }
                         }
+                    }
+                }
+            }
+
+            /// <summary>
+            /// The SKUs in stock per cached location: by the stock rows' LOC, or in gray-box mode by
+            /// the pallet position of the rows' LPN (as GrayBoxBuildLocInvInfo groups them).
+            /// </summary>
+            private Dictionary<String, List<String>> GetLocInvSkuIds()
+            {
+                if (!IsGrayBox)
+                {
+                    var locs = locInvValidDic.Keys.ToList();
+                    return parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locs.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false)
+                        .Select(n => new { n.LOC, n.SKU_ID }).Distinct().ToList()
+                        .GroupBy(n => n.LOC).ToDictionary(n => n.Key, n => n.Select(m => m.SKU_ID).Distinct().ToList());
+                }
+                var lpns = grayBoxLpnDic.Values.SelectMany(n => n).Distinct().ToList();
+                return parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false)
+                    .Select(n => new { n.LPN_ID, n.SKU_ID }).Distinct().ToList()
+                    .Where(n => lpnDic.ContainsKey(n.LPN_ID) && lpnDic[n.LPN_ID] != null)
+                    .GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION).ToDictionary(n => n.Key, n => n.Select(m => m.SKU_ID).Distinct().ToList());
+            }
+
+            /// <summary>
+            /// Sets, on every cached location, the distinct values that getValue gives for the SKUs in
+            /// stock (setInv) and the same plus the value of the SKU being put away (setAll), like the
+            /// key lots in BuildLocInvSkuKeyLot.
+            /// </summary>
+            private void SetLocInvSkuValues(Func<List<String>, Dictionary<String, String>> getValues, Action<SkuSummaryValid, List<String>> setInv, Action<SkuSummaryValid, List<String>> setAll)
+            {
+                var locSkus = GetLocInvSkuIds();
+                var skuIds = locSkus.Values.SelectMany(n => n).ToList();
+                if (!String.IsNullOrEmpty(skuId)) skuIds.Add(skuId);
+                var values = getValues(skuIds.Distinct().ToList());
+                String own = !String.IsNullOrEmpty(skuId) && values.ContainsKey(skuId) ? values[skuId] : null;
+                foreach (var item in locInvValidDic)
+                {
+                    if (item.Value.SkuSummary == null) continue;
+                    var invValues = (locSkus.ContainsKey(item.Key) ? locSkus[item.Key] : new List<String>())
+                        .Where(values.ContainsKey).Select(n => values[n]).Where(n => !String.IsNullOrEmpty(n)).Distinct().ToList();
+                    setInv(item.Value.SkuSummary, invValues);
+                    var allValues = new List<String>(invValues);
+                    if (!String.IsNullOrEmpty(own) && !allValues.Contains(own)) allValues.Add(own);
+                    setAll(item.Value.SkuSummary, allValues);
+                }
+            }
+
+            /// <summary>The item groups (sku_rule.SKU_GROUP1, as LocStrategySkuGroupCountLimit reads them) per location.</summary>
+            private void BuildLocInvSummarySkuGroupId()
+            {
+                SetLocInvSkuValues(ids => parent.ainh.GetQueryableByQuery<sku_rule>(n => ids.Contains(n.SKU_ID), false).Select(n => new { n.SKU_ID, n.SKU_GROUP1 }).ToList()
+                        .GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.First().SKU_GROUP1),
+                    (summary, v) => summary.InvSkuGroupIds = v, (summary, v) => summary.SkuGroupIds = v);
+            }
+
+            /// <summary>The item classes (sku.SKU_CLASS_ID, as LocStrategySkuTypeCountLimit reads them) per location.</summary>
+            private void BuildLocInvSummarySkuClassId()
+            {
+                SetLocInvSkuValues(ids => parent.ainh.GetQueryableByQuery<sku>(n => ids.Contains(n.SKU_ID), false).Select(n => new { n.SKU_ID, n.SKU_CLASS_ID }).ToList()
+                        .GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.First().SKU_CLASS_ID),
+                    (summary, v) => summary.InvSkuClassIds = v, (summary, v) => summary.SkuClassIds = v);
+            }
+
+            private void GrayBoxBuildLocInvSummarySkuGroupId() => BuildLocInvSummarySkuGroupId();
+
+            private void GrayBoxBuildLocInvSummarySkuClassId() => BuildLocInvSummarySkuClassId();
+
+            /// <summary>
+            /// Sets, on every cached location, the distinct non-empty values of field (LPN_ID / CASE_ID)
+            /// of its stock rows; in gray-box mode the LPN ids are the location's pallets.
+            /// </summary>
+            private void SetLocInvKeys(Func<inv_lot_loc_lpn_case, String> field, Action<LocInvValid, List<String>> set, bool isLpn)
+            {
+                Dictionary<String, List<String>> byLoc;
+                if (IsGrayBox && isLpn)
+                {
+                    byLoc = grayBoxLpnDic;
+                }
+                else if (IsGrayBox)
+                {
+                    var lpns = grayBoxLpnDic.Values.SelectMany(n => n).Distinct().ToList();
+                    byLoc = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false).ToList()
+                        .Where(n => lpnDic.ContainsKey(n.LPN_ID) && lpnDic[n.LPN_ID] != null)
+                        .GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION).ToDictionary(n => n.Key, n => n.Select(field).ToList());
+                }
+                else
+                {
+                    var locs = locInvValidDic.Keys.ToList();
+                    byLoc = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locs.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).ToList()
+                        .GroupBy(n => n.LOC).ToDictionary(n => n.Key, n => n.Select(field).ToList());
+                }
+                foreach (var item in locInvValidDic)
+                {
+                    var keys = byLoc.ContainsKey(item.Key) ? byLoc[item.Key] : new List<String>();
+                    set(item.Value, keys.Where(n => !String.IsNullOrEmpty(n) && n != "N/A").Distinct().ToList());
+                }
+            }
+
+            private void BuildLocInvLpnId() => SetLocInvKeys(n => n.LPN_ID, (loc, v) => loc.LpnIds = v, true);
+
+            private void BuildLocInvCaseId() => SetLocInvKeys(n => n.CASE_ID, (loc, v) => loc.CaseIds = v, false);
+
+            /// <summary>
+            /// As BuildLocInvSkuKeyLot, for gray-box mode: the key lots of the stock on each location's
+            /// pallets, per owner and SKU, plus the key lot being put away.
+            /// </summary>
+            private void GrayBoxBuildLocInvSkuKeyLot()
+            {
+                var lpns = grayBoxLpnDic.Values.SelectMany(n => n).Distinct().ToList();
+                var rows = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false)
+                    .Select(n => new { n.LPN_ID, n.OWNER_ID, n.SKU_ID, n.KEY_LOT }).Distinct().ToList()
+                    .Where(n => lpnDic.ContainsKey(n.LPN_ID) && lpnDic[n.LPN_ID] != null)
+                    .GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION);
+                foreach (var item in rows)
+                {
+                    if (!locInvValidDic.ContainsKey(item.Key)) continue;
+                    var locInvInfo = locInvValidDic[item.Key];
+                    foreach (var skuItem in item.GroupBy(n => CommonMethod.GenerateUniqueKey(n.OWNER_ID, n.SKU_ID)))
+                    {
+                        if (!locInvInfo.LocSkuVaild.ContainsKey(skuItem.Key)) continue;
+                        var invKeyLots = skuItem.Select(n => n.KEY_LOT).Distinct().ToList();
+                        locInvInfo.LocSkuVaild[skuItem.Key].InvKeyLots = invKeyLots;
+                        var keyLots = new List<String>(invKeyLots);
+                        if (!String.IsNullOrEmpty(keyLot) && !keyLots.Contains(keyLot))
+                        {
+                            keyLots.Add(keyLot);
+                        }
+                        locInvInfo.LocSkuVaild[skuItem.Key].KeyLots = keyLots;
                     }
                 }
             }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.Service.Common.WHCopy
         /// </summary>
         protected List<T> GetFromWhData<T>() where T : class, new()
         {
-            return setting.GetFromCrud<T>().GetAll();
+            return setting.GetFromCrud<T>().GetByQuery(n => true, true, false);
         }
 
         protected List<T> GetFromWhData<T>(Expression<Func<T, bool>> exp) where T : class, new()

@@ -28,6 +28,18 @@ namespace SCM.WMS7.Service.Common.WHSetting
             this.toUnity = UnityTool.GetUnityContainer(ref towh);
         }
 
+        /// <summary>The repository of T in the source warehouse (the copies read from it).</summary>
+        public Quantum.FrameWorkCore.EFEx.CrudRepository<T> GetFromCrud<T>() where T : class, new()
+        {
+            return fromUnity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<T>>();
+        }
+
+        /// <summary>The repository of T in the target warehouse (the copies write to it).</summary>
+        public Quantum.FrameWorkCore.EFEx.CrudRepository<T> GetToCrud<T>() where T : class, new()
+        {
+            return toUnity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<T>>();
+        }
+
 
     }
 }

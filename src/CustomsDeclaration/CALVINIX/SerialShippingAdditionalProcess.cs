@@ -104,11 +104,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
             lotAttrService.Init(lots);
             // Picks carry only a lot id. Mapping the cached lot onto each DTO fills in the
             // attribute fields the key is built from.
-            var pickDetailDto = AutoMapper.Mapper.Map<List<shipping_pick_detail>, List<ShippingPickDetailQueryDTO>>(data);
+            var pickDetailDto = WmsAutoMapper.Mapper.Map<List<shipping_pick_detail>, List<ShippingPickDetailQueryDTO>>(data);
             foreach (var item in pickDetailDto)
             {
                 lotAttrService.Register(item.LOT);
-                AutoMapper.Mapper.Map(lotAttrService.GetLot(), item);
+                WmsAutoMapper.Mapper.Map(lotAttrService.GetLot(), item);
             }
 
             //根据库存条件分组

@@ -755,7 +755,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
                     // 准备将区域放到出库单订单的表头
                     UpdateOrderUdf(orderId, stockups.Select(n => n.LOC).Distinct().ToList());
                     var order = new ShippingOrderEditDTO();
-                    AutoMapper.Mapper.Map(vorders.FirstOrDefault(x => x.SHIPPING_ORDER_ID == orderId), order);
+                    WmsAutoMapper.Mapper.Map(vorders.FirstOrDefault(x => x.SHIPPING_ORDER_ID == orderId), order);
                     // 处理成功的订单保存备货日志
                     MessageTool.SaveEventLogToWms("WMS", "出库单备货", JsonSerializer.Serialize(order), login, unity, null, null, orderId);
                     unitOfWorkWrap.ResetCommit();

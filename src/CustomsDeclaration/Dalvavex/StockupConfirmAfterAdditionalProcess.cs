@@ -106,7 +106,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
             // Locks per waybill number within the warehouse so that concurrent confirmations do
             // not build load orders for the same waybill at once.
-            using (var loadOrderLock = Quantum.Applications.QuantumLock.QuantumLockManagerProxy.GetQuantumLockManager("ContainerLoad", vorder.WAYBILL_NO))
+            using (var loadOrderLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ContainerLoad", vorder.WAYBILL_NO))
             {
                 loadOrderLock.SetWhId(unity.GetWhGid());
                 loadOrderLock.Lock();

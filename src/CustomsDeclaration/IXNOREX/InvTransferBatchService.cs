@@ -515,7 +515,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
         public void EditInvTransferInfoDetail(InvTransferBatchDetailEditDTO detailDto)
         {
             var detail = repo.GetByID<inv_transfer_detail>(detailDto.TRANSFER_ID, detailDto.LINE_ID);
-            var oldDetailDto = AutoMapper.Mapper.Map<inv_transfer_detail, InvTransferDetailEditDTO>(detail);
+            var oldDetailDto = WmsAutoMapper.Mapper.Map<inv_transfer_detail, InvTransferDetailEditDTO>(detail);
             var invTransfer = repo.GetByID<inv_transfer>(detailDto.TRANSFER_ID);
             if (invTransfer != null)
             {
@@ -540,7 +540,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
             oldDetailDto = CommonMethod.MapData(detailDto, oldDetailDto, null, "", false);
             SetTransferDetailMode(oldDetailDto);
 
-            AutoMapper.Mapper.Map<InvTransferDetailEditDTO, inv_transfer_detail>(oldDetailDto, detail);
+            WmsAutoMapper.Mapper.Map<InvTransferDetailEditDTO, inv_transfer_detail>(oldDetailDto, detail);
             AutoFillModelData(detail);
             repo.Update(detail);
 
@@ -570,7 +570,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
                 invTransferServiceNew.Init(invTransfer);
             }
 
-            InvTransferDetailEditDTO transferDetailEditDto = AutoMapper.Mapper.Map<InvTransferBatchDetailEditDTO, InvTransferDetailEditDTO>(detailDto);
+            InvTransferDetailEditDTO transferDetailEditDto = WmsAutoMapper.Mapper.Map<InvTransferBatchDetailEditDTO, InvTransferDetailEditDTO>(detailDto);
             invTransferServiceNew.CreateDetails(new List<InvTransferDetailEditDTO> { transferDetailEditDto });
 
             //更新拣货单头总库存调拨批次数量
@@ -607,7 +607,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
         /// <param name="toinvTransferModel"></param>
         private void SetTransferDetailMode(InvTransferDetailEditDTO toinvTransferModel)
         {
-            var invTransferModel = AutoMapper.Mapper.Map<inv_transfer_detail, InvTransferDetailEditDTO>(repo.GetByID<inv_transfer_detail>(toinvTransferModel.TRANSFER_ID, toinvTransferModel.LINE_ID));
+            var invTransferModel = WmsAutoMapper.Mapper.Map<inv_transfer_detail, InvTransferDetailEditDTO>(repo.GetByID<inv_transfer_detail>(toinvTransferModel.TRANSFER_ID, toinvTransferModel.LINE_ID));
             var tempOwnerId = invTransferModel.OWNER_ID;
             // Looks up the SKU under SKU_OWNER_ID when it is set and differs from OWNER_ID.
             if (!string.IsNullOrWhiteSpace(invTransferModel.SKU_OWNER_ID) && invTransferModel.SKU_OWNER_ID != tempOwnerId)

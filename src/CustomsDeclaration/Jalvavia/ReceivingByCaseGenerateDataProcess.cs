@@ -68,8 +68,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia
             {
                 processor.Init(n.Key);
                 processor.SetRelatedData(relatedData);
-                return processor.GenerateRDH(receivingQty: n.Value, receivingLpnId: receivingInvInfo?.LPN_ID, receivingLocId: receivingInvInfo?.LOC, receivingSkuInfo: receivingSkuInfo, caseId: receivingInvInfo?.CASE_ID);
+                return processor.GenerateRDH(qty: n.Value, lpnId: receivingInvInfo?.LPN_ID, locId: receivingInvInfo?.LOC, receivingSkuDto: receivingSkuInfo, caseId: receivingInvInfo?.CASE_ID);
             }).ToList();
+        }
+
+        /// <summary>
+        /// 自动生成LPN: with AutoGenLpn set and no LPN given, one LPN_ID number is generated, as the
+        /// receiving of InboundInfoService does, and it becomes the pallet the case is received onto.
+        /// </summary>
+        private void AutoGenLpnId()
+        {
+            if (receivingSkuInfo == null || !receivingSkuInfo.AutoGenLpn)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(receivingSkuInfo.LpnId))
+            {
+                var lpnIds = unity.Resolve<NextNumGenService>().GenNextNumStr("LPN_ID", 1, unity, CommonMethod.GetWh(unity));
+                if (lpnIds.Count != 1)
+                {
+                    throw new BusinessException(C.R("InboundInfoService_000234"));
+                }
+                receivingSkuInfo.LpnId = lpnIds[0];
+            }
+            receivingInvInfo.LPN_ID = receivingSkuInfo.LpnId;
         }
 
         private Dictionary<receipt_detail, decimal> CalcReceivedQty()

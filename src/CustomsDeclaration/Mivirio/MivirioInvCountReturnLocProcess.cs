@@ -33,6 +33,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         List<inv_move_detail> invMoveDetail;
         inv_move_detail currentMoveDetail;
         MivirioCommonProcess mivirioCommonProcess;
+        /// <summary>LPN_UDF5 marker of a pallet taken down for counting (set by MivirioInvCountAdditionalProcess).</summary>
+        const string lpnUdf5 = "盘点下架";
         MivirioInvMoveAppService invMoveService;
         CacheInvMoveRelatedData relatedData;
         /// <summary>

@@ -125,7 +125,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
             }
             else
             {
-                equipMentService.Update<receipt_equipment_detail>(
+                equipMentService.Update(
                 x => new receipt_equipment_detail
                 {
                     EQIPMENT_STATUS = "11"

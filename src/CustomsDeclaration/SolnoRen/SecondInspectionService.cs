@@ -22,6 +22,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
         }
 
+        /// <summary>The second inspection is the QC step after the pre-QC of FirstInspectionService.</summary>
+        protected override string QcType => QcFlow.Qc;//设置质检类型
+
         /// <summary>
         /// 查询二次报检数据
         /// </summary>

@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         {
             this.taskId = taskId;
             this.pickData = pickData;
-            pickQty = pickData.PICKED_QTY;
+            pickQty = pickData.PICKED_QTY ?? 0;
         }
 
         private void SetPickDatas()

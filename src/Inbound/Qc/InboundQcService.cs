@@ -544,6 +544,14 @@ namespace SCM.WMS7.Service.Inbound.Qc
 
 
         /// <summary>
+        /// The put-away line of a confirmed QC line (see InboundFunction.GeneratePutawayDetailAfterQc).
+        /// </summary>
+        private void GeneratePutawayDetailAfterQc(qc_detail_history qcDetailHistory, WHConfigQueryDTO wh)
+        {
+            _inboundfunction.GeneratePutawayDetailAfterQc(qcDetailHistory, wh, _unity);
+        }
+
+        /// <summary>
         /// 添加收货操作日志
         /// </summary>
         /// <param name="qcIds"></param>

@@ -342,6 +342,17 @@ namespace SCM.WMS7.Service.Outbound.Inv
             return waveStockups;
         }
 
+        /// <summary>
+        /// The owner's replenishments of these SKUs whose confirmed quantity is not yet all taken
+        /// by stock-ups (REP_CONFIRM_QTY above EXCESS_STOCKUP_QTY), which ReCalcLoc moves the
+        /// stock-ups onto.
+        /// </summary>
+        private List<replenishment> GetReplenishments(string ownerId, List<string> skuIds)
+        {
+            return repo.GetQueryableByQuery<replenishment>(n => n.OWNER_ID == ownerId && skuIds.Contains(n.SKU_ID)
+                && (n.REP_CONFIRM_QTY ?? 0) > (n.EXCESS_STOCKUP_QTY ?? 0), false).ToList();
+        }
+
         private string[] GetRepTraceFields()
         {
             // The copy leaves traceFields unchanged, since it still keys the stockups and

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Api
 {
-    public class CreateWaveSameSkuRevokeAdditionProcess
+    public class CreateWaveSameSkuRevokeAdditionProcess : global::SCM.WMS7.DTO.WMSCoreService.DTO.CreateWaveAdditionProcessBase
     {
     }
 }

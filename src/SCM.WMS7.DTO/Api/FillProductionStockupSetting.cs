@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public bool IsBim { get; set; }
         public string OrderId { get; set; }
-        public string ProductionStockupDetailDto { get; set; }
+        public global::SCM.WMS7.DTO.Query.ProductionStockupDetailQueryDTO ProductionStockupDetailDto { get; set; }
         public ProductionType ProductionType { get; set; }
         public string Query { get; set; }
     }

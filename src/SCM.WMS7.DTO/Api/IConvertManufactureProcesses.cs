@@ -1,9 +1,14 @@
+using System.Collections.Generic;
+
 namespace SCM.WMS7.DTO.Api
 {
     public interface IConvertManufactureProcesses
     {
         bool HasType(string mANUFACTURE_REQUIRED_TYPE_SC);
-        string GetConvertDictionary();
+        /// <summary>The process codes of the type set by SetType with their display text.</summary>
+        Dictionary<string, string> GetConvertDictionary();
         void SetType(string mANUFACTURE_REQUIRED_TYPE_SC);
+        /// <summary>The entry of a manufacture-required type: its standard process (Key), text (Value) and the type it links to (Link).</summary>
+        (string Key, string Value, string Link) GetType(string type);
     }
 }

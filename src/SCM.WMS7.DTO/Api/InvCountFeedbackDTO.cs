@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api
     public class InvCountFeedbackDTO
     {
         public InvCountQueryDTO invCount { get; set; }
-        public string invCountDetail { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.InvCountDetailQueryDTO> invCountDetail { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api
     public class InvTransferFeedbackDTO
     {
         public InvTransferQueryDTO invTransfer { get; set; }
-        public string invTransferDetail { get; set; }
+        public List<global::SCM.WMS7.DTO.Query.InvTransferDetailQueryDTO> invTransferDetail { get; set; }
     }
 }

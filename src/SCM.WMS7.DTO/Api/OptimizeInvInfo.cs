@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api
     {
         public string InvMoveType { get; set; }
         public string LocCategory { get; set; }
-        public string LocGroups { get; set; }
+        public List<string> LocGroups { get; set; }
         public decimal Optimize1MaxLocUsedQty { get; set; }
         public decimal Optimize2MaxLocUsedQty { get; set; }
         public string ZoneWithZone2MinPTLogical { get; set; }

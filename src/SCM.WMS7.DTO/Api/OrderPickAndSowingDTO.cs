@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
-    public class OrderPickAndSowingDTO
+    public class OrderPickAndSowingDTO : global::SCM.WMS7.DTO.Workbench.SkuPickDTO
     {
         public string AbSide { get; set; }
         public string LocId { get; set; }
@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Api
         public decimal? PickedQty { get; set; }
         public string SkuId { get; set; }
         public string SkuName { get; set; }
-        public string Sowings { get; set; }
+        public List<OrderPickQtyDTO> Sowings { get; set; }
         public string UomId { get; set; }
     }
 }

@@ -15,9 +15,11 @@ namespace SCM.WMS7.DTO.Api
         public string IS_HB { get; set; }
         public string LOT_NUM { get; set; }
         public string LPN_PROPERTY { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeDTO LotAttribute { get; set; }
         public string OWNER_ID { get; set; }
         public string PICK_LOC_SEQ { get; set; }
         public string PICK_LOC_TYPE { get; set; }
+        public decimal PICK_QTY { get; set; }
         public decimal? PICK_STATUS { get; set; }
         public string PICK_TIPS { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Api
         public List<string> GroupLotFields { get; set; }
         public bool IsDirectCreate { get; set; }
         public bool IsSplit { get; set; }
-        public decimal? PalletQty { get; set; }
+        public decimal PalletQty { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class SaleShippingOrder
     {
-        public string shippingOrderDetailEditDTOs { get; set; }
+        public List<global::SCM.WMS7.DTO.Edit.ShippingOrderDetailEditDTO> shippingOrderDetailEditDTOs { get; set; }
         public string shippingOrderEditDTO { get; set; }
     }
 }

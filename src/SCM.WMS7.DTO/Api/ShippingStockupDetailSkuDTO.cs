@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Api
         public string PK_LOGICAL_LOC { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public string SKU_RULE { get; set; }
+        public global::SCM.WMS7.DTO.Edit.SkuRuleEditDTO SKU_RULE { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public int? STOCKUP_STATUS_SC { get; set; }
         public string UOM_ID { get; set; }

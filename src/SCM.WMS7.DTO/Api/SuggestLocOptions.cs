@@ -11,7 +11,7 @@ namespace SCM.WMS7.DTO.Api
         public bool IsSuggestedPrioriry { get; set; }
         public string PutawayRuleId { get; set; }
         public int SuggestLocBatchCount { get; set; }
-        public decimal? SuggestLocQty { get; set; }
+        public int SuggestLocQty { get; set; }
         public List<decimal> putawayRuleLineIds { get; set; }
         public global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel putawaySuggestLocFilter { get; set; }
         public string AppendLocCondition { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Customization
 {
     public class TorbezaSilverWeightingAcceptanceEditDTO
     {
-        public string DIFF_VALUE { get; set; }
+        public decimal? DIFF_VALUE { get; set; }
         public string FUTURES_GRID { get; set; }
         public string FUTURES_LAYER { get; set; }
         public string FUTURES_LOC { get; set; }

@@ -36,7 +36,7 @@ namespace SCM.WMS7.DTO.Edit
         public string TAX_CATEGORY { get; set; }
         public decimal? TAX_CHARGE { get; set; }
         public decimal? TAX_RATE { get; set; }
-        public DateTime TIME_PERIOD { get; set; }
+        public string TIME_PERIOD { get; set; }
         public string WH_ID { get; set; }
     }
 }

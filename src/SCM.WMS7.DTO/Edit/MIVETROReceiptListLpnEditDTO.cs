@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Edit
     public class MIVETROReceiptListLpnEditDTO
     {
         public string EXTERNAL_RECEIPT_ID { get; set; }
-        public List<char> LPN_LIST { get; set; }
+        public List<string> LPN_LIST { get; set; }
     }
 }

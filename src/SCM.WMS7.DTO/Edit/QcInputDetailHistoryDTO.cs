@@ -10,6 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string DAMAGE_REASON_SC { get; set; }
         public decimal? GOOD_QTY { get; set; }
         public decimal LINE_ID { get; set; }
+        public string LPN_ID { get; set; }
         public decimal? QCD_QTY { get; set; }
         public string QCD_REMARK { get; set; }
         public string QCD_UDF2 { get; set; }

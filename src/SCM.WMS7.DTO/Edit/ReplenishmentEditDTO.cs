@@ -24,7 +24,7 @@ namespace SCM.WMS7.DTO.Edit
         public string EQUIPMENT_CODE { get; set; }
         public string ERROR_CODE { get; set; }
         public decimal? EXCESS_STOCKUP_QTY { get; set; }
-        public int EXCESS_STOCKUP_STATUS_SC { get; set; }
+        public string EXCESS_STOCKUP_STATUS_SC { get; set; }
         public string EXECUTE_BY { get; set; }
         public DateTime? EXECUTE_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }

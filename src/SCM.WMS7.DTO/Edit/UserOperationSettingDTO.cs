@@ -4,9 +4,9 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class UserOperationSettingDTO
     {
-        public string CONFIG { get; set; }
+        public object CONFIG { get; set; }
         public string PAGE_CONFIG { get; set; }
-        public bool? Type { get; set; }
+        public UserOperationSettingType? Type { get; set; }
         public string USER_ID { get; set; }
     }
 }

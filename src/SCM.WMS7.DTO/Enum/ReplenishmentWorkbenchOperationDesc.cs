@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public static class ReplenishmentWorkbenchOperationDesc
+    public class ReplenishmentWorkbenchOperationDesc
     {
         public const string PutawayWorkbenchProcessing = "PutawayWorkbenchProcessing";
     }

@@ -1,12 +1,18 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum SerialStatus
+    /// <summary>
+    /// Serial status codes written to the int SERIAL_STATUS columns (receipt and inventory serial
+    /// rows), taken from the receipt and inventory serial codes: Received 30 (ReceiptSerialStatus),
+    /// a cancelled receipt back to New 10, Shipped 60, Fregn (frozen) 90 and ok 100 (InvSerialStatus);
+    /// Removal, which no code class numbers, takes the next free code.
+    /// </summary>
+    public static class SerialStatus
     {
-        Received,
-        CancelReceiving,
-        Removal,
-        Fregn,
-        ok,
-        Shipped,
+        public const int Received = ReceiptSerialStatus.Received;
+        public const int CancelReceiving = ReceiptSerialStatus.New;
+        public const int Shipped = InvSerialStatus.Shipped;
+        public const int Fregn = InvSerialStatus.Freeze;
+        public const int ok = InvSerialStatus.正常;
+        public const int Removal = 110;
     }
 }

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Options
 {
-    public class OrderPickAndSowingGridPortDTO
+    public class OrderPickAndSowingGridPortDTO : global::SCM.WMS7.DTO.Workbench.SkuPickDTO
     {
-        public string Sowings { get; set; }
+        public List<global::SCM.WMS7.DTO.Workbench.OrderSowingGridPortDTO> Sowings { get; set; }
     }
 }

@@ -1,6 +1,6 @@
 namespace SCM.WMS7.DTO.Options
 {
-    public static class PickAndSowingWorkbenchOperationDesc
+    public class PickAndSowingWorkbenchOperationDesc
     {
         public const string PickAndSowingWorkbenchProcessing = "PickAndSowingWorkbenchProcessing";
     }

@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Other
         public bool IsBuildRate { get; set; }
         public bool IsCashChangeToWaitingPay { get; set; }
         public bool IsCreatedVoucher { get; set; }
-        public bool IsSearchCheck { get; set; }
+        public bool IsSearchCheck { get; set; } = true;
         public bool IsShippingEquipmentFomatQty { get; set; }
         public bool IsTakeOne { get; set; }
         public bool IsVoucherPersistence { get; set; }

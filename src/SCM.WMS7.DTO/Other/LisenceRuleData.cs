@@ -13,7 +13,7 @@ namespace SCM.WMS7.DTO.Other
         public string ORDER_TYPE_SC { get; set; }
         public string RULE_ID { get; set; }
         public string TASK_ASSIGN_MODE { get; set; }
-        public string TASK_ASSIGN_NUMBER { get; set; }
+        public decimal? TASK_ASSIGN_NUMBER { get; set; }
         public int? TASK_ASSIGN_PRIOR { get; set; }
         public decimal? TASK_ASSIGN_SEQUENCE { get; set; }
         public string TASK_ASSIGN_STRATEGY { get; set; }

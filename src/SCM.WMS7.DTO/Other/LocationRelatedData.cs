@@ -17,10 +17,20 @@ namespace SCM.WMS7.DTO.Other
         private readonly HashSet<string> _missing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<decimal, passage> _passages = new Dictionary<decimal, passage>();
         private Dictionary<string, string> _zoneAreas;
+        private string[] _fields;
 
         protected LocationRelatedData(CrudRepositoryBase repo)
         {
             _repo = repo ?? throw new ArgumentNullException(nameof(repo));
+        }
+
+        /// <summary>
+        /// Names the location columns the reads need: later loads select only those and LOC (the
+        /// other properties of the cached rows stay empty). No fields means whole rows.
+        /// </summary>
+        public virtual void SetPropery(params string[] fields)
+        {
+            _fields = (fields ?? new string[0]).Where(f => !string.IsNullOrEmpty(f)).ToArray();
         }
 
         /// <summary>The current location (set by Register).</summary>
@@ -106,11 +116,24 @@ namespace SCM.WMS7.DTO.Other
                 .Where(s => !string.IsNullOrEmpty(s) && !_locations.ContainsKey(s) && !_missing.Contains(s))
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (need.Count == 0) return;
-            foreach (var l in _repo.GetByQuery<location>(n => need.Contains(n.LOC), true, true))
+            var query = _repo.GetQueryableByQuery<location>(n => need.Contains(n.LOC), true);
+            foreach (var l in _fields != null && _fields.Length > 0 ? query.Select(Selector(_fields)).ToList() : query.ToList())
             {
                 _locations[l.LOC] = l;
             }
             foreach (var s in need.Where(s => !_locations.ContainsKey(s))) _missing.Add(s);
+        }
+
+        /// <summary>n => new location { LOC = n.LOC, F1 = n.F1, ... } for the named columns.</summary>
+        private static System.Linq.Expressions.Expression<Func<location, location>> Selector(IEnumerable<string> fields)
+        {
+            var n = System.Linq.Expressions.Expression.Parameter(typeof(location), "n");
+            var bindings = new[] { nameof(location.LOC) }.Concat(fields).Distinct(StringComparer.OrdinalIgnoreCase)
+                .Select(f => typeof(location).GetProperty(f))
+                .Where(p => p != null && p.CanRead && p.CanWrite)
+                .Select(p => (System.Linq.Expressions.MemberBinding)System.Linq.Expressions.Expression.Bind(p, System.Linq.Expressions.Expression.Property(n, p)));
+            var body = System.Linq.Expressions.Expression.MemberInit(System.Linq.Expressions.Expression.New(typeof(location)), bindings);
+            return System.Linq.Expressions.Expression.Lambda<Func<location, location>>(body, n);
         }
     }
 }

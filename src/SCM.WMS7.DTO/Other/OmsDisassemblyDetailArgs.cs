@@ -65,7 +65,7 @@ namespace SCM.WMS7.DTO.Other
         public string PtStatusSc { get; set; }
         public DateTime? ReceiptDate { get; set; }
         public string ReceiptId { get; set; }
-        public string ReceiptLineId { get; set; }
+        public decimal ReceiptLineId { get; set; }
         public string SkuId { get; set; }
         public string SkuName { get; set; }
         public string SkuOwnerId { get; set; }

@@ -27,7 +27,7 @@ namespace SCM.WMS7.DTO.Other
         public string StorageMode { get; set; }
         public string TableField { get; set; }
         public string TableName { get; set; }
-        public DateTime TimePeriod { get; set; }
+        public string TimePeriod { get; set; }
         public string TypeSC { get; set; }
         public bool isSaveKeyValue { get; set; }
         public string saveField { get; set; }

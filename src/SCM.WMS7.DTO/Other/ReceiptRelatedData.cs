@@ -60,6 +60,7 @@ namespace SCM.WMS7.DTO.Other
         private List<putaway_detail> putawayDetails;
         private List<putaway_task_detail> putawayTaskDetails;
         private Expression<global::System.Func<v_receipt_detail_list, bool>> vDetailFilter;
+        private global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel vDetailQueryFilter;
 
         /// <summary>Filters kept by Register for the subclasses; detailFilter narrows the details read.</summary>
         protected Expression<global::System.Func<receipt_detail, bool>> detailFilter;
@@ -214,6 +215,23 @@ namespace SCM.WMS7.DTO.Other
             vDetailFilter = filter;
         }
 
+        /// <summary>Sets the view-line filter as a dynamic query model (applied by GetVDetails).</summary>
+        public void SetVDetailFilter(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel filter)
+        {
+            vDetailQueryFilter = filter;
+        }
+
+        /// <summary>The view lines of the current receipt that meet the query conditions (and the filters set before).</summary>
+        public List<v_receipt_detail_list> GetVDetails(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel filter)
+        {
+            var rows = GetVDetails().AsQueryable();
+            if (filter != null)
+            {
+                rows = global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(rows, filter);
+            }
+            return rows.ToList();
+        }
+
         /// <summary>The view lines of the current receipt that pass the filter (and the filter set before).</summary>
         public List<v_receipt_detail_list> GetVDetails(Expression<global::System.Func<v_receipt_detail_list, bool>> filter = null)
         {
@@ -225,6 +243,10 @@ namespace SCM.WMS7.DTO.Other
             if (vDetailFilter != null)
             {
                 query = query.Where(vDetailFilter);
+            }
+            if (vDetailQueryFilter != null)
+            {
+                query = global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(query, vDetailQueryFilter);
             }
             if (filter != null)
             {
@@ -534,6 +556,13 @@ namespace SCM.WMS7.DTO.Other
         public List<receipt_detail_history> GetRDHs(global::System.Func<receipt_detail_history, bool> filter)
         {
             return filter == null ? GetRDHs() : GetRDHs().Where(filter).ToList();
+        }
+
+        /// <summary>The receiving history lines of the current receipt with the given GUIDs.</summary>
+        public List<receipt_detail_history> GetRDHs(string[] guids)
+        {
+            var set = new HashSet<string>(guids ?? new string[0]);
+            return GetRDHs().Where(n => n.GUID != null && set.Contains(n.GUID)).ToList();
         }
 
         /// <summary>The LPN lines (palletizing) of the current receipt.</summary>

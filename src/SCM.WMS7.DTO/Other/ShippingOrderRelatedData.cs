@@ -82,14 +82,31 @@ namespace SCM.WMS7.DTO.Other
         {
             if (detailFilter == null && orderId == OrderId)
             {
+                if (registeredLineIds != null)
+                {
+                    registeredLineIds = null;
+                    details = null;
+                }
                 return;
             }
             Reset();
             OrderId = orderId;
             registeredDetailFilter = detailFilter;
+            registeredLineIds = null;
         }
 
         private Expression<System.Func<shipping_order_detail, bool>> registeredDetailFilter;
+        private List<decimal> registeredLineIds;
+
+        /// <summary>
+        /// Limits the lines of the current order that GetDetails reads to <paramref name="lineIds"/>
+        /// (null: all lines again). Registering an order clears it.
+        /// </summary>
+        public virtual void RegisterLines(IEnumerable<decimal> lineIds)
+        {
+            registeredLineIds = lineIds?.Distinct().ToList();
+            details = null;
+        }
 
         /// <summary>Makes the given order the current order and keeps its header.</summary>
         public virtual void Register(shipping_order order)
@@ -275,6 +292,17 @@ namespace SCM.WMS7.DTO.Other
             }
         }
 
+        /// <summary>Reads the order list view rows (v_shipping_list) of the given orders into <paramref name="orders"/>.</summary>
+        public void Fill(List<string> ids, List<v_shipping_list> orders)
+        {
+            if (ids == null || ids.Count == 0 || orders == null)
+            {
+                return;
+            }
+            var distinctIds = ids.Distinct().ToList();
+            orders.AddRange(repo.GetByQuery<v_shipping_list>(n => distinctIds.Contains(n.SHIPPING_ORDER_ID), true, true));
+        }
+
         /// <summary>
         /// Reads, for the orders of the given picks, their details and the lot attributes of the
         /// picked lots into the lists passed (when not null).
@@ -422,6 +450,10 @@ namespace SCM.WMS7.DTO.Other
                 if (registeredDetailFilter != null)
                 {
                     details = details.Where(registeredDetailFilter.Compile()).ToList();
+                }
+                if (registeredLineIds != null)
+                {
+                    details = details.Where(n => registeredLineIds.Contains(n.LINE_ID)).ToList();
                 }
             }
             return details;

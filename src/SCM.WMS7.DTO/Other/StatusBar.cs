@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Other
         public string StatusNotSelHtml { get; set; }
         public string StatusSelHtml { get; set; }
         public string StatusValue { get; set; }
-        public string idxInt { get; set; }
+        public int idxInt { get; set; }
         public string idxName { get; set; }
     }
 }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal INV_CASE_QTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }

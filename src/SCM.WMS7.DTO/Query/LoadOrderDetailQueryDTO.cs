@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query
     public class LoadOrderDetailQueryDTO
     {
         public string EXTERNAL_ORDER_ID { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string LOAD_ID { get; set; }
         public string LOAD_ORDER_ID { get; set; }
         public decimal LOAD_QTY { get; set; }

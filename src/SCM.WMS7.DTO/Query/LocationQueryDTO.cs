@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string PK_LOGICAL_LOC { get; set; }
         public string STATUS { get; set; }
         public string ZONE_ID { get; set; }
-        public string ZONE_INFO { get; set; }
+        public ZoneQueryDTO ZONE_INFO { get; set; }
         public string LocationID { get; set; }
         public decimal? LOAD_FACTOR { get; set; }
         public string LocationName { get; set; }

@@ -4,6 +4,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class PackDetailQueryDTO
     {
+        public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
         public string PACK_NAME { get; set; }
         public decimal? PACK_QTY { get; set; }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string ALLO_STRATEGY { get; set; }
         public List<vinventory> ASSIGN_INVS { get; set; }
-        public string AVAILABLE_BOX { get; set; }
+        public decimal AVAILABLE_BOX { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public decimal? CASE_FINISHED_QTY { get; set; }
         public decimal CASE_QTY { get; set; }
@@ -42,9 +42,9 @@ namespace SCM.WMS7.DTO.Query
         public string PRIPRITY { get; set; }
         public string RECEIPT_LPN_ID { get; set; }
         public string REPLENISHMENT_BATCH { get; set; }
-        public string REP_BOX { get; set; }
+        public decimal REP_BOX { get; set; }
         public decimal? REP_QTY { get; set; }
-        public string REP_TASK_BOX { get; set; }
+        public decimal REP_TASK_BOX { get; set; }
         public decimal? REP_TASK_QTY { get; set; }
         public bool RESTRICT_MATCH_REP_TASK { get; set; }
         public string SALES_TYPE { get; set; }

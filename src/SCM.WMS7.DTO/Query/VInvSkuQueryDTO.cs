@@ -28,6 +28,6 @@ namespace SCM.WMS7.DTO.Query
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
         public string GUID { get; set; }
-        public string INVENTORY_CASE { get; set; }
+        public decimal? INVENTORY_CASE { get; set; }
     }
 }

@@ -28,6 +28,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? STOCKUP_QTY { get; set; }
         public string UOM_ID { get; set; }
         public string WAVE_ID { get; set; }
-        public string WAVE_LINE_ID { get; set; }
+        public decimal? WAVE_LINE_ID { get; set; }
     }
 }

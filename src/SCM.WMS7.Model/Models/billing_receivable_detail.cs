@@ -42,7 +42,7 @@ namespace SCM.WMS7.Model.Models
         public string TAX_CATEGORY { get; set; }
         public decimal? TAX_CHARGE { get; set; }
         public decimal? TAX_RATE { get; set; }
-        public DateTime TIME_PERIOD { get; set; }
+        public string TIME_PERIOD { get; set; }
         public string WH_ID { get; set; }
     }
 }

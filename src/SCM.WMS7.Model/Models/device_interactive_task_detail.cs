@@ -43,6 +43,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SRC_LINE_NO { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
         public decimal TASK_QTY { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }

@@ -107,6 +107,7 @@ namespace SCM.WMS7.Model.Models
         public string STORAGE_LOCATION { get; set; }
         public string TASK_ASSIGN_RULE_ID { get; set; }
         public decimal? TASK_ASSIGN_RULE_LINE_ID { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
         public DateTime? TO_EXPIRE_DATE { get; set; }
         public string TO_EXTERNAL_LOT { get; set; }
         public DateTime? TO_PRODUCE_DATE { get; set; }

@@ -85,10 +85,10 @@ namespace SCM.WMS7.Model.Models
         public string START_LOC { get; set; }
         public string STATUS { get; set; }
         public string STORE_BILL_ID { get; set; }
-        public decimal TOTAL_GROSS_WGT { get; set; }
+        public decimal? TOTAL_GROSS_WGT { get; set; }
         public decimal? TOTAL_NET_WGT { get; set; }
         public decimal TOTAL_QTY { get; set; }
-        public decimal TOTAL_VOLUME { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
         public string TRAN_MODE { get; set; }
         public string UOM { get; set; }
         public string UOM_ID { get; set; }

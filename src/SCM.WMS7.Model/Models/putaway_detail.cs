@@ -12,9 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
-        public string Actionm { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
         public string CASE_ID { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }

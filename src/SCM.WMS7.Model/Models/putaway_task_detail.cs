@@ -104,6 +104,7 @@ namespace SCM.WMS7.Model.Models
         public string STORAGE_LOCATION { get; set; }
         public string SUGGEST_LOC { get; set; }
         public string SUGGEST_LPN { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_KEY_LOT { get; set; }
         public string TO_LOC { get; set; }

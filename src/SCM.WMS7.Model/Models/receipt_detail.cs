@@ -64,9 +64,6 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATT39 { get; set; }
         public string LOT_ATT40 { get; set; }
         public string LPN_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
-        public string LotAttributeByRD { get; set; }
         public string MODEL_PACK_QTY_STR { get; set; }
         public decimal? NET_WGT { get; set; }
         public string NO_PO_IMPORTED { get; set; }

@@ -27,7 +27,7 @@ namespace SCM.WMS7.Model.Models
         public string EQUIPMENT_CODE { get; set; }
         public string ERROR_CODE { get; set; }
         public decimal? EXCESS_STOCKUP_QTY { get; set; }
-        public int EXCESS_STOCKUP_STATUS_SC { get; set; }
+        public string EXCESS_STOCKUP_STATUS_SC { get; set; }
         public string EXECUTE_BY { get; set; }
         public DateTime? EXECUTE_DATE { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
@@ -137,6 +137,7 @@ namespace SCM.WMS7.Model.Models
         public string STORAGE_LOCATION { get; set; }
         public string STRATA_GROUP { get; set; }
         public string STRATA_ID { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
         public string TASK_TYPE_SC { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_KEY_LOT { get; set; }

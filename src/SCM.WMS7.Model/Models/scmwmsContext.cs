@@ -819,6 +819,7 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<sku_replace> sku_replace { get; set; }
         public virtual DbSet<sku_replenishment> sku_replenishment { get; set; }
         public virtual DbSet<sku_replenishment_detail> sku_replenishment_detail { get; set; }
+        public virtual DbSet<sku_qc> sku_qc { get; set; }
         public virtual DbSet<sku_rule> sku_rule { get; set; }
         public virtual DbSet<sku_shelf_rule> sku_shelf_rule { get; set; }
         public virtual DbSet<sku_stat> sku_stat { get; set; }

@@ -137,6 +137,7 @@ namespace SCM.WMS7.Model.Models
         public int STATUS { get; set; }
         public decimal? STOCKUP_LINE_ID { get; set; }
         public string STOP { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }

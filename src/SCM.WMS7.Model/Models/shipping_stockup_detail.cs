@@ -122,6 +122,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? STOCKUP_QTY { get; set; }
         public int STOCKUP_STATUS_SC { get; set; }
         public string STOCKUP_STOCK_STATUS { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
         public decimal? TASK_QTY { get; set; }
         public string TO_LPN_ID { get; set; }
         public string UNIT_ID { get; set; }

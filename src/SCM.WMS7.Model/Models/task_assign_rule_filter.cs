@@ -16,8 +16,11 @@ namespace SCM.WMS7.Model.Models
         public string GROUP { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOGIC { get; set; }
+        public int OPERATE_METHOD { get; set; }
         public string OPERATOR { get; set; }
         public string RULE_FIELD { get; set; }
+        public string RULE_VALUE { get; set; }
+        public string RULE_VALUE2 { get; set; }
         public decimal SEQ_NO { get; set; }
         public string TASK_ASSIGN_RULE_ID { get; set; }
     }

@@ -12,5 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string GUID { get; set; }
         public string PAGE_CONFIG { get; set; }
+        public string USER_ID { get; set; }
+        public global::SCM.WMS7.DTO.Edit.UserOperationSettingType? Type { get; set; }
     }
 }

@@ -1067,7 +1067,7 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `TAX_CATEGORY` varchar(255) NULL,
   `TAX_CHARGE` decimal(18,6) NULL,
   `TAX_RATE` decimal(18,6) NULL,
-  `TIME_PERIOD` datetime NOT NULL DEFAULT '1900-01-01 00:00:00',
+  `TIME_PERIOD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`BILLING_RECEIVABLE_DETAIL_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -1873,6 +1873,7 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task_detail` (
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` varchar(255) NULL,
   `SRC_LINE_NO` varchar(64) NULL,
+  `TASK_GENERATION_RULE` varchar(255) NULL,
   `TASK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `TO_CASE_ID` varchar(64) NULL,
   `TO_LOC` varchar(64) NULL,
@@ -3018,6 +3019,23 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_status` (
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `inv_arrange_whdetail` (
+  `ARRANGE_ID` varchar(64) NULL,
+  `AVAILABLE_COUNT` decimal(18,6) NOT NULL DEFAULT 0,
+  `AVAILABLE_QTY` decimal(18,6) NULL,
+  `GUID` varchar(64) NOT NULL,
+  `LOC` varchar(64) NULL,
+  `LOT_ATTR07` varchar(255) NULL,
+  `LOT_ATTR15` varchar(255) NULL,
+  `OWNER_ID` varchar(64) NULL,
+  `OWNER_NAME` varchar(255) NULL,
+  `SEQ_NO` decimal(18,6) NULL,
+  `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`GUID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `inv_count` (
   `ADJUST_TYPE` varchar(64) NULL,
   `AREA_ID` varchar(64) NULL,
@@ -3230,6 +3248,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_detail` (
   `STORAGE_LOCATION` varchar(255) NULL,
   `TASK_ASSIGN_RULE_ID` varchar(64) NULL,
   `TASK_ASSIGN_RULE_LINE_ID` decimal(18,6) NULL,
+  `TASK_GENERATION_RULE` varchar(255) NULL,
   `TO_EXPIRE_DATE` datetime NULL,
   `TO_EXTERNAL_LOT` varchar(64) NULL,
   `TO_PRODUCE_DATE` datetime NULL,
@@ -3758,6 +3777,7 @@ CREATE TABLE IF NOT EXISTS `inv_move_pick_detail` (
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` varchar(255) NULL,
   `SKU_OWNER_ID` varchar(64) NULL,
+  `TASK_GENERATION_RULE` varchar(255) NULL,
   `TO_CASE_ID` varchar(64) NULL,
   `TO_LOC` varchar(64) NULL,
   `TO_LPN_ID` varchar(64) NULL,
@@ -4852,10 +4872,10 @@ CREATE TABLE IF NOT EXISTS `load_order_detail` (
   `START_LOC` varchar(64) NULL,
   `STATUS` varchar(64) NULL,
   `STORE_BILL_ID` varchar(64) NULL,
-  `TOTAL_GROSS_WGT` decimal(18,6) NOT NULL DEFAULT 0,
+  `TOTAL_GROSS_WGT` decimal(18,6) NULL,
   `TOTAL_NET_WGT` decimal(18,6) NULL,
   `TOTAL_QTY` decimal(18,6) NOT NULL DEFAULT 0,
-  `TOTAL_VOLUME` decimal(18,6) NOT NULL DEFAULT 0,
+  `TOTAL_VOLUME` decimal(18,6) NULL,
   `TRAN_MODE` varchar(255) NULL,
   `UOM` varchar(255) NULL,
   `UOM_ID` varchar(64) NULL,
@@ -7039,6 +7059,7 @@ CREATE TABLE IF NOT EXISTS `putaway_task_detail` (
   `STORAGE_LOCATION` varchar(255) NULL,
   `SUGGEST_LOC` varchar(64) NULL,
   `SUGGEST_LPN` varchar(255) NULL,
+  `TASK_GENERATION_RULE` varchar(255) NULL,
   `TO_CASE_ID` varchar(64) NULL,
   `TO_KEY_LOT` varchar(64) NULL,
   `TO_LOC` varchar(64) NULL,
@@ -8424,7 +8445,7 @@ CREATE TABLE IF NOT EXISTS `replenishment` (
   `EQUIPMENT_CODE` varchar(64) NULL,
   `ERROR_CODE` varchar(64) NULL,
   `EXCESS_STOCKUP_QTY` decimal(18,6) NULL,
-  `EXCESS_STOCKUP_STATUS_SC` int NOT NULL DEFAULT 0,
+  `EXCESS_STOCKUP_STATUS_SC` varchar(64) NULL,
   `EXECUTE_BY` text NULL,
   `EXECUTE_DATE` datetime NULL,
   `EXPIRE_DATE` datetime NULL,
@@ -8531,6 +8552,7 @@ CREATE TABLE IF NOT EXISTS `replenishment` (
   `STORAGE_LOCATION` text NULL,
   `STRATA_GROUP` text NULL,
   `STRATA_ID` varchar(64) NULL,
+  `TASK_GENERATION_RULE` text NULL,
   `TASK_TYPE_SC` varchar(64) NULL,
   `TO_CASE_ID` varchar(64) NULL,
   `TO_KEY_LOT` varchar(64) NULL,
@@ -10431,6 +10453,7 @@ CREATE TABLE IF NOT EXISTS `shipping_pick_detail` (
   `STATUS` int NOT NULL DEFAULT 0,
   `STOCKUP_LINE_ID` decimal(18,6) NULL,
   `STOP` varchar(255) NULL,
+  `TASK_GENERATION_RULE` varchar(255) NULL,
   `TO_CASE_ID` varchar(64) NULL,
   `TO_LOC` varchar(64) NULL,
   `TO_LPN_ID` varchar(64) NULL,
@@ -10755,6 +10778,7 @@ CREATE TABLE IF NOT EXISTS `shipping_stockup_detail` (
   `STOCKUP_QTY` decimal(18,6) NULL,
   `STOCKUP_STATUS_SC` int NOT NULL DEFAULT 0,
   `STOCKUP_STOCK_STATUS` varchar(64) NULL,
+  `TASK_GENERATION_RULE` text NULL,
   `TASK_QTY` decimal(18,6) NULL,
   `TO_LPN_ID` varchar(64) NULL,
   `UNIT_ID` varchar(64) NULL,
@@ -11354,6 +11378,14 @@ CREATE TABLE IF NOT EXISTS `sku_putaway` (
   `SKU_ID` varchar(64) NOT NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`OWNER_ID`, `SKU_ID`, `LOC`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+CREATE TABLE IF NOT EXISTS `sku_qc` (
+  `pnno` varchar(64) NOT NULL,
+  `sku_id` varchar(64) NOT NULL,
+  `sqcdescr` varchar(255) NULL,
+  `sqcodat` varchar(255) NULL,
+  PRIMARY KEY (`sku_id`, `pnno`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sku_qc_category` (
@@ -12051,8 +12083,11 @@ CREATE TABLE IF NOT EXISTS `task_assign_rule_filter` (
   `GROUP` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOGIC` text NULL,
+  `OPERATE_METHOD` int NOT NULL DEFAULT 0,
   `OPERATOR` varchar(255) NULL,
   `RULE_FIELD` varchar(255) NULL,
+  `RULE_VALUE` text NULL,
+  `RULE_VALUE2` varchar(255) NULL,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `TASK_ASSIGN_RULE_ID` varchar(64) NOT NULL,
   PRIMARY KEY (`TASK_ASSIGN_RULE_ID`, `LINE_ID`)
@@ -12585,6 +12620,8 @@ CREATE TABLE IF NOT EXISTS `user_lisense_detail` (
 CREATE TABLE IF NOT EXISTS `user_operation_setting` (
   `GUID` varchar(64) NOT NULL,
   `PAGE_CONFIG` varchar(255) NULL,
+  `USER_ID` varchar(64) NULL,
+  `Type` int NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -13999,7 +14036,7 @@ SELECT t1.`AVAILABLE_QTY` AS `AVAILABLE_QTY`,
 
 CREATE OR REPLACE VIEW `v_inv_light_detail` AS
 SELECT t0.`OWNER_ID` AS `OWNER_ID`
-  FROM `abc_analysis_detail` t0;
+  FROM `inv_arrange_whdetail` t0;
 
 CREATE OR REPLACE VIEW `v_inv_move_detail` AS
 SELECT t0.`MOVE_QTY` AS `MOVE_QTY`,

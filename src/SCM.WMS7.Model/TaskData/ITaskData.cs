@@ -15,6 +15,9 @@ namespace SCM.WMS7.Model.TaskData
         /// <summary>Whether a device task was created for the row ("C" once it is unlinked).</summary>
         string IS_CREATE_DEVICE_TASK { get; set; }
 
+        /// <summary>The task generation rule the row was made by (set for rows of the second task data version).</summary>
+        string TASK_GENERATION_RULE { get; set; }
+
         string GetOrderId();
 
         decimal? GetDetailLineId();

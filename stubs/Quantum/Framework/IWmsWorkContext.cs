@@ -33,6 +33,9 @@ namespace Quantum.Framework
         /// <summary>Same as <see cref="GetWhGid"/>.</summary>
         string WarehouseId { get; }
 
+        /// <summary>The context's common data (its warehouse as WhGid), for callers that read it late-bound.</summary>
+        object CommonInterface => new WorkContextCommonInterface(GetWhGid());
+
         /// <summary>Makes this context work in the given warehouse (WH_GID).</summary>
         void SetWhGid(string whGid);
 

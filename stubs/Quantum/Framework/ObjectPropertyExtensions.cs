@@ -35,6 +35,12 @@ namespace Quantum.Framework
             property.SetValue(obj, value);
         }
 
+        /// <summary>Same as <see cref="SetValue"/> (the name some callers use).</summary>
+        public static void SetProperty(this object obj, string propertyName, object value)
+        {
+            SetValue(obj, propertyName, value);
+        }
+
         private static PropertyInfo Find(object obj, string propertyName)
         {
             if (obj == null || string.IsNullOrEmpty(propertyName))

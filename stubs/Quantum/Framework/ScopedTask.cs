@@ -47,6 +47,33 @@ namespace Quantum.Framework
                 default, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
         }
 
+        /// <summary>
+        /// Runs <paramref name="action"/> with <paramref name="state"/> on the thread pool, handing it the work
+        /// context current when the task was created (the action makes its own scope from it); the creator's
+        /// session, user and transaction id flow in. A failure is written to the log.
+        /// </summary>
+        public static Task RunNew<TState>(Action<IWorkContext, TState> action, TState state)
+        {
+            if (action == null)
+                throw new ArgumentNullException(nameof(action));
+            var captured = Capture();
+            return Task.Factory.StartNew(s =>
+            {
+                UserContext.SetUserSessionID(captured.SessionId);
+                UserContext.SetLogicalLoginUser(captured.User);
+                LogEx.SetTransactionId(captured.TransactionId);
+                try
+                {
+                    action(captured.Parent, (TState)s);
+                }
+                catch (global::System.Exception ex)
+                {
+                    LogEx.LogError("Background task failed", ex);
+                    throw;
+                }
+            }, state, default, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
+        }
+
         private static Action<object> Wrap(Action<object> action)
         {
             if (action == null)

@@ -54,6 +54,19 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         }
 
         /// <summary>
+        /// 逐行分配: 生成拣货明细并占用库存, 累加BOM明细的分配数量
+        /// </summary>
+        protected override void DoProcess()
+        {
+            CheckHasProcessData();
+            foreach (var item in ProcessData)
+            {
+                var picks = Allocate(item.Key, item.Value);
+                UpdateBomDetail(item.Key, picks);
+            }
+        }
+
+        /// <summary>
         /// 分配明细
         /// </summary>
         /// <returns></returns>

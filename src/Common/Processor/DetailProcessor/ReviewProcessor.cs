@@ -202,6 +202,29 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         }
 
         /// <summary>
+        /// 本行全部可复核的拣货: 已拣未复核的拣货, 数量为拣货量减复核量
+        /// </summary>
+        public void SetAllProcessData()
+        {
+            this.picks = RelatedData.GetPicks(n => n.ORDER_LINE_ID == Detail.LINE_ID && (n.PICKED_QTY ?? 0) - (n.REVIEWED_QTY ?? 0) > 0)
+                .ToDictionary(n => n, n => (n.PICKED_QTY ?? 0) - (n.REVIEWED_QTY ?? 0));
+        }
+
+        /// <summary>
+        /// 未给出拣货时的处理数据: 复核时为本行可复核的拣货(SetAllProcessData), 取消复核时为本行已复核的拣货, 数量为复核量
+        /// </summary>
+        public void SetProcessData()
+        {
+            if (this.IsForward)
+            {
+                this.SetAllProcessData();
+                return;
+            }
+            this.picks = RelatedData.GetPicks(n => n.ORDER_LINE_ID == Detail.LINE_ID && (n.REVIEWED_QTY ?? 0) > 0)
+                .ToDictionary(n => n, n => n.REVIEWED_QTY ?? 0);
+        }
+
+        /// <summary>
         /// 复核的时候，以拣货详情为单位
         /// </summary>
         /// <param name="data"></param>

@@ -116,6 +116,57 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             }
         }
 
+        /// <summary>
+        /// 发货: 每条拣货按给出的数量从拣货量转入发货量, 拣货全部发完为已发货, 否则部分发货; 发货量为这些数量之和
+        /// </summary>
+        protected override void Process()
+        {
+            this.CheckExist();
+            foreach (var pick in this.picks.Keys)
+            {
+                var qty = this.picks[pick];
+                pick.SHIPPED_QTY = (pick.SHIPPED_QTY ?? 0) + qty;
+                pick.PICKED_QTY = (pick.PICKED_QTY ?? 0) - qty;
+                pick.ORDER_STATUS_SC = pick.PICKED_QTY > 0 ? OrderStatus.PartShipped : OrderStatus.Shipped;
+                pick.SHIPPED_DATE = DateTime.Now;
+                this.AutoFillModelData(pick);
+            }
+            this.shippedQty = this.picks.Values.Sum();
+        }
+
+        /// <summary>
+        /// 取消发货: 每条拣货按给出的数量从发货量退回拣货量, 没有发货量时回到已拣货
+        /// </summary>
+        protected override void CancelProcess()
+        {
+            this.CheckExist();
+            foreach (var pick in this.picks.Keys)
+            {
+                var qty = this.picks[pick];
+                pick.SHIPPED_QTY = (pick.SHIPPED_QTY ?? 0) - qty;
+                pick.PICKED_QTY = (pick.PICKED_QTY ?? 0) + qty;
+                pick.ORDER_STATUS_SC = pick.SHIPPED_QTY > 0 ? OrderStatus.PartShipped : OrderStatus.Picked;
+                if (pick.SHIPPED_QTY <= 0)
+                {
+                    pick.SHIPPED_DATE = null;
+                }
+                this.AutoFillModelData(pick);
+            }
+            this.shippedQty = this.picks.Values.Sum();
+        }
+
+        /// <summary>
+        /// 上一步(拣货)的状态: 拣货量与发货量合计达到订单量为完成, 否则处理中
+        /// </summary>
+        protected override int GetPreviousProcessStatus()
+        {
+            if ((this.Detail.PICKED_QTY ?? 0) + (this.Detail.SHIPPED_QTY ?? 0) >= this.Detail.ORDER_QTY)
+            {
+                return ProcessStatus.Complete;
+            }
+            return ProcessStatus.Processing;
+        }
+
         public override void DoSomethingAftherReceipt()
         {
             // Runs the shared post-shipping work for the whole order, passing the direction so

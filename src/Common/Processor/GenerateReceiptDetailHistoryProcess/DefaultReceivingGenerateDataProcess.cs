@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         /// <summary>
         /// The quantity being received (totalReceivedQty).
         /// </summary>
-        protected decimal aitv => totalReceivedQty;
+        protected decimal aitv { get => totalReceivedQty; set => totalReceivedQty = value; }
 
         /// <summary>The quantity being received (totalReceivedQty), under the name subclasses use.</summary>
         protected decimal receivingQty { get => totalReceivedQty; set => totalReceivedQty = value; }
@@ -450,6 +450,45 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         protected virtual List<receipt_detail> GetDetails()
         {
             return receiptCache.GetDetails();
+        }
+
+        /// <summary>
+        /// 自动生成 count 个 LPN 号(LPN_ID 流水号), 生成的个数不对时报错
+        /// </summary>
+        protected List<string> AutoGenLpnId(int count)
+        {
+            var lpnIds = unity.Resolve<SCM.WMS7.Service.NextNumGenService>().GenNextNumStr("LPN_ID", count, unity, CommonMethod.GetWh(unity));
+            if (lpnIds.Count != count)
+            {
+                throw new BusinessException(C.R("InboundInfoService_000234"));
+            }
+            return lpnIds;
+        }
+
+        /// <summary>
+        /// 自动生成LPN: with AutoGenLpn set and no LPN given, one LPN_ID number is generated (as the
+        /// receiving of InboundInfoService does) and becomes the pallet the quantity is received onto.
+        /// </summary>
+        protected void AutoGenLpnId()
+        {
+            if (receivingSkuInfo == null || !receivingSkuInfo.AutoGenLpn)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(receivingSkuInfo.LpnId))
+            {
+                var lpnIds = unity.Resolve<SCM.WMS7.Service.NextNumGenService>().GenNextNumStr("LPN_ID", 1, unity, CommonMethod.GetWh(unity));
+                if (lpnIds.Count != 1)
+                {
+                    throw new BusinessException(C.R("InboundInfoService_000234"));
+                }
+                receivingSkuInfo.LpnId = lpnIds[0];
+            }
+            if (receivingInvInfo == null)
+            {
+                receivingInvInfo = new InvKeyDTO();
+            }
+            receivingInvInfo.LPN_ID = receivingSkuInfo.LpnId;
         }
 
         /// <summary>

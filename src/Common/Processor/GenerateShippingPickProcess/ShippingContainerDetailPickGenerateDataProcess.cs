@@ -28,6 +28,29 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
         decimal lineId;
         string pickId;
         decimal? pickedQty;
+
+        public ShippingContainerDetailPickGenerateDataProcess(IWmsWorkContext unity, CacheShippingOrderRelatedData relatedData,
+            CrudRepositoryBase repo, IShippingContainerServiceNew shippingContainerService)
+        {
+            this.unity = unity;
+            this.relatedData = relatedData;
+            this.repo = repo;
+            this.shippingContainerService = shippingContainerService;
+        }
+
+        /// <summary>
+        /// Loads the container line and its pick line, takes the quantity to cancel and checks them.
+        /// </summary>
+        public void Exceute()
+        {
+            detail = repo.GetByID<shipping_container_detail>(shippingContainerService.OrderId, lineId);
+            pick = string.IsNullOrEmpty(pickId) ? null : repo.GetByID<shipping_pick_detail>(pickId);
+            if (detail != null)
+            {
+                SetPickedQty();
+            }
+            Validate();
+        }
         /// <summary>
         /// The container id goes straight to the container service; the other values are only
         /// stored here.
@@ -81,7 +104,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
                 picks.Add(pick);
             }
             relatedData.Register(detail.SHIPPING_ORDER_ID);
-            relatedData.SetData(null, null, null, null, null, picks, null, null, null, null, null, null, null, null, null, null, null, null);
+            relatedData.SetData(picks: picks);
             var  dic = CalcPickedQty();
             relatedData.RegisterLines(dic.Select(n => n.Key.ORDER_LINE_ID.Value).Distinct().ToArray());
             return dic;

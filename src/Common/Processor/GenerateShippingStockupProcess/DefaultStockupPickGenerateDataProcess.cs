@@ -300,6 +300,33 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingStockupProcess
         }
 
         /// <summary>
+        /// The stock the stock-up picks are allocated from: rows of the stock-ups' owners and the SKU
+        /// (at loc when given) matching the lot conditions, the from-inventory key (SetFromInvKey) and
+        /// the inventory filter (SetInvFilter).
+        /// </summary>
+        private List<vinventory> GetVinventories(QueryModel lotQuery)
+        {
+            var ownerIds = _data.Values.SelectMany(v => v).Select(v => v.Key.OWNER_ID).Distinct().ToList();
+            var lambda = new DefaultLambdaExpression<vinventory>(n => ownerIds.Contains(n.OWNER_ID) && n.SKU_ID == skuId && n.INV_QTY > 0);
+            if (!string.IsNullOrEmpty(loc))
+            {
+                lambda.Append("LOC", loc);
+            }
+            if (_fromInvKeyDto != null)
+            {
+                if (!string.IsNullOrEmpty(_fromInvKeyDto.LOC)) lambda.Append("LOC", _fromInvKeyDto.LOC);
+                if (!string.IsNullOrEmpty(_fromInvKeyDto.LPN_ID)) lambda.Append("LPN_ID", _fromInvKeyDto.LPN_ID);
+                if (!string.IsNullOrEmpty(_fromInvKeyDto.CASE_ID)) lambda.Append("CASE_ID", _fromInvKeyDto.CASE_ID);
+            }
+            var invs = repo.GetQueryableByQuery(lambda.GetExpression()).Where(lotQuery);
+            if (invFilter != null)
+            {
+                invs = invs.Where(invFilter);
+            }
+            return invs.ToList();
+        }
+
+        /// <summary>
         /// 设置库存
         /// </summary>
         /// <param name="invs"></param>

@@ -195,7 +195,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
             #region 序列号从表
             if (editDTO.SerialDetailList != null && editDTO.SerialDetailList.Count > 0)
             {
-                var errorData2 = inboundService.SaveSerialDetail(operation, editDTO.SerialDetailList, order, Unity, UnitOfWork);
+                var errorData2 = inboundService.SaveSerialDetail(operation, editDTO.SerialDetailList, order, Unity, UnitOfWork, null);
                 if (errorData2.Count > 0)
                 {
                     throw new BusinessException(Convert.ToString(((List<object>)errorData2.LastOrDefault()).LastOrDefault()));

@@ -69,6 +69,42 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
         public QueryModel Filter { get; set; }
         public List<string> LpnIds { get; set; }
         public bool IsManualDoNextAutoExecFlow { get; set; }
+
+        /// <summary>
+        /// 异步执行下个流程: 手工执行下个流程时保存的每张入库单的收货记录, 各在后台任务中执行
+        /// </summary>
+        public List<System.Threading.Tasks.Task> DoNextAutoExecFlow()
+        {
+            var tasks = new List<System.Threading.Tasks.Task>();
+            if (_dataMap == null)
+            {
+                return tasks;
+            }
+            foreach (var item in _dataMap)
+            {
+                var receiptId = item.Key;
+                var histories = item.Value;
+                tasks.Add(_unity.RunAsync(taskUnity => CommonMethod.ReceivingDoNextAutoExecFlowSync(taskUnity, receiptId, histories)));
+            }
+            _dataMap = null;
+            return tasks;
+        }
+
+        /// <summary>
+        /// 同步执行下个流程: 手工执行下个流程时保存的每张入库单的收货记录
+        /// </summary>
+        public void DoNextAutoExecFlowSync()
+        {
+            if (_dataMap == null)
+            {
+                return;
+            }
+            foreach (var item in _dataMap)
+            {
+                CommonMethod.ReceivingDoNextAutoExecFlowSync(_unity, item.Key, item.Value);
+            }
+            _dataMap = null;
+        }
         /// <summary>
         /// 收货箱选项
         /// </summary>

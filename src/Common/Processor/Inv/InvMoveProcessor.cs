@@ -55,6 +55,24 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
             InitByUnity();
         }
 
+        /// <summary>
+        /// Takes the repository, unit of work, services, caches and the logged-in user of the work
+        /// context (as the move detail processors do).
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _invService = _unity.Resolve<InvInfoService>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.MOVE_STATUS, _unity);
+            _invCommonMethod = _unity.Resolve<InvCommonMethod>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            operationLogProcessor = _unity.Resolve<IOperationLogProcessor>();
+            cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _user = Utility.GetLoginUser();
+            _userssId = Utility.GetUserSessionID();
+        }
+
         public List<inv_move_detail> DetailList
         {
             get
@@ -335,6 +353,46 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                 }
 
             }
+        }
+
+        /// <summary>
+        /// 检查库位: 给出的来源库位和要检查的目标库位必须存在
+        /// </summary>
+        private void CheckLoc(InvMoveDetailDTO moveInfo)
+        {
+            if (!string.IsNullOrEmpty(moveInfo.fromloc) && _repo.GetByID<location>(moveInfo.fromloc) == null)
+            {
+                throw new BusinessException("[" + moveInfo.fromloc + "]" + C.R("Processor_DetailProcessor_000017"));
+            }
+            if (moveInfo.isCheckToLoc && _repo.GetByID<location>(moveInfo.toloc) == null)
+            {
+                throw new BusinessException("[" + moveInfo.toloc + "]" + C.R("Processor_DetailProcessor_000017"));
+            }
+        }
+
+        /// <summary>
+        /// 来源库存: 货主、货品以及给出的来源库位/LPN/箱号/批次的库存
+        /// </summary>
+        private List<InvQueryDTO> GetInvs(InvMoveDetailDTO moveInfo)
+        {
+            var query = _repo.GetQueryableByQuery<vinventory>(n => n.OWNER_ID == moveInfo.ownerid && n.SKU_ID == moveInfo.skuid, false);
+            if (!string.IsNullOrEmpty(moveInfo.fromloc))
+            {
+                query = query.Where(n => n.LOC == moveInfo.fromloc);
+            }
+            if (!string.IsNullOrEmpty(moveInfo.fromlpnid))
+            {
+                query = query.Where(n => n.LPN_ID == moveInfo.fromlpnid);
+            }
+            if (!string.IsNullOrEmpty(moveInfo.fromcaseid))
+            {
+                query = query.Where(n => n.CASE_ID == moveInfo.fromcaseid);
+            }
+            if (moveInfo.lots != null && moveInfo.lots.Count > 0)
+            {
+                query = query.Where(n => moveInfo.lots.Contains(n.LOT));
+            }
+            return WmsAutoMapper.Mapper.Map<List<vinventory>, List<InvQueryDTO>>(query.ToList());
         }
 
         private void CheckReqired(InvMoveDetailDTO moveInfo)

@@ -40,6 +40,25 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
             _unity = unity;
             InitByUnity();
         }
+
+        /// <summary>
+        /// Takes the repository, units of work, services and caches of the work context (the user
+        /// and session are read lazily by their properties).
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitOfWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _invTransferService = _unity.Resolve<InvTransferService>();
+            _whModel = CommonMethod.GetWh(_unity);
+            _nextNumberGenService = _unity.Resolve<NextNumGenService>();
+            _invcommonMethod = _unity.Resolve<InvCommonMethod>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.TRANSFER_STATUS, _unity);
+            _operationLogProcessor = _unity.Resolve<IOperationLogProcessor>();
+            _invFunction = _unity.Resolve<InvFunction>();
+            _execSql = new StringBuilder();
+        }
         protected IWmsWorkContext _unity;
 
         #endregion
@@ -818,7 +837,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
         /// <returns></returns>
         private lot_attribute GenerateToLot(inv_transfer_detail detail, lot_attribute lot)
         {
-            var detailClone = CommonMethod.MapData<inv_transfer_detail, inv_transfer_detail>(detail, new inv_transfer_detail(), isIgnoreAutoFill: true);
+            var detailClone = CommonMethod.MapData<inv_transfer_detail, inv_transfer_detail>(detail, new inv_transfer_detail());
 
             #region 设置属性
             // For each text attribute, an empty TO value is filled from the source lot only when
@@ -1135,7 +1154,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                     , LoginUser
                     , userssid
                     , group: group
-                    , poNo: maindata.OMS_TRANSFER_ID
+                    , billId: maindata.OMS_TRANSFER_ID
                 );
             }
             catch (Exception ex) { LogEx.LogDebug(ex.Message); }
@@ -1273,6 +1292,17 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
         /// 验证字段值是否传入
         /// </summary>
         /// <param name="detail"></param>
+        /// <summary>
+        /// 检查库位: 给出的目标库位必须存在
+        /// </summary>
+        private void CheckLoc(InvTransferDetailDTO detail)
+        {
+            if (!string.IsNullOrEmpty(detail.toLoc) && _repo.GetByID<location>(detail.toLoc) == null)
+            {
+                throw new BusinessException("[" + detail.toLoc + "]" + C.R("Processor_DetailProcessor_000017"));
+            }
+        }
+
         private void CheckReqired(InvTransferDetailDTO detail)
         {
             if (String.IsNullOrEmpty(detail.ownerId))

@@ -279,6 +279,18 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             this.SendEventLog(this.pickDetails.SelectMany(x => x.Value).ToList());
         }
 
+        /// <summary>
+        /// 主件明细本次未分配时, 以其已有的拣货记录加入 pickDetails, 供配件按主件的拣货分配
+        /// </summary>
+        private void AddOrderPickDetails(shipping_order_detail orderDetail)
+        {
+            if (!this.pickDetails.ContainsKey(orderDetail))
+            {
+                this.pickDetails.Add(orderDetail, this.relatedData.GetPicks()
+                    .Where(n => n.SHIPPING_ORDER_ID == orderDetail.SHIPPING_ORDER_ID && n.ORDER_LINE_ID == orderDetail.LINE_ID).ToList());
+            }
+        }
+
         private List<shipping_order_detail> CheckMathCaseAllocate(shipping_order_detail detail, List<shipping_stockup_detail> stockupDatas)
         {
             List<shipping_order_detail> noCaseAloocateDetails = new List<shipping_order_detail>();
@@ -638,7 +650,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
 
         public void SetProcessData(List<ShippingPickDetailQueryDTO> processData)
         {
-            this.processData = processData.GroupBy(n => n.ORDER_LINE_ID).ToDictionary(n => n.Key, n => n.ToList());
+            this.processData = processData.GroupBy(n => n.ORDER_LINE_ID).ToDictionary(n => n.Key.GetValueOrDefault(), n => n.ToList());
         }
 
         public void SetWavePickTask(bool isWavePickTask)
@@ -658,6 +670,22 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         public void SetProcessData(List<shipping_pick_detail> pickDetails)
         {
             this._pickDetails = pickDetails.GroupBy(n => n.ORDER_LINE_ID).ToDictionary(n => n.Key.GetValueOrDefault(), n => n.ToList());
+        }
+
+        /// <summary>
+        /// Cancels the allocation of the picks with these PICK_IDs: per shipping order, its picks
+        /// are set as the process data and the order's allocation is cancelled (Cancel). The
+        /// caller commits (auto-commit is off on this processor when it commits itself).
+        /// </summary>
+        public void RemoveAllocated(List<string> pickIds)
+        {
+            if (pickIds == null || pickIds.Count == 0) return;
+            var picks = repo.GetByQuery<shipping_pick_detail>(n => pickIds.Contains(n.PICK_ID));
+            foreach (var orderPicks in picks.GroupBy(n => n.SHIPPING_ORDER_ID))
+            {
+                SetProcessData(orderPicks.ToList());
+                Cancel(orderPicks.Key);
+            }
         }
 
         private Dictionary<shipping_pick_detail, decimal> pickDatas;
@@ -919,6 +947,34 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         {
             // This never returns null, even before Processor has run.
             return processResult ?? new List<SyncResult>();
+        }
+
+        /// <summary>
+        /// 一条分配结果在一个订单明细上的拣货数据: 库存的批次、库位、LPN、箱号, 明细的单号、行号、货品、包装, 分配数量
+        /// </summary>
+        private ShippingPickDetailQueryDTO GenerateShippingPickDetail(shipping_order_detail detail, AllocateResultData item, decimal allocatedQty)
+        {
+            var inv = item.Inv;
+            return new ShippingPickDetailQueryDTO
+            {
+                ORDER_STATUS_SC = OrderStatus.New.ToString(),
+                ALLOCATED_QTY = allocatedQty,
+                LOC = inv.LOC,
+                LOT = inv.LOT,
+                KEY_LOT = inv.KEY_LOT,
+                LPN_ID = inv.LPN_ID,
+                CASE_ID = inv.CASE_ID,
+                WH_ID = detail.WH_ID,
+                SHIPPING_ORDER_ID = detail.SHIPPING_ORDER_ID,
+                ORDER_LINE_ID = detail.LINE_ID,
+                OWNER_ID = detail.OWNER_ID,
+                SKU_ID = detail.SKU_ID,
+                SKU_NAME = detail.SKU_NAME,
+                PACK_ID = detail.PACK_ID,
+                PACK_QTY = detail.PACK_QTY.GetValueOrDefault(),
+                UOM_ID = detail.UOM_ID,
+                EA_UOM_ID = detail.EA_UOM_ID
+            };
         }
 
         /// <summary>

@@ -409,7 +409,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         /// <param name="stockups"></param>
         public void SetStockups(List<ShippingWaveStockupDTO> stockups, List<shipping_stockup_detail> stockupDetails = null)
         {
-            this.releatedStockups = stockups.GroupBy(n => n.ORDER_LINE_ID)
+            this.releatedStockups = stockups.GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault())
                 .ToDictionary(n => n.Key, n => n.ToList());
             if (stockupDetails != null)
             {
@@ -487,6 +487,17 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                 else
                     throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("库存不足，请核对"));
             }
+        }
+
+        /// <summary>
+        /// 拣货库位上未完成的补货任务(同货品)
+        /// </summary>
+        private List<replenishment> GetReshipments(List<shipping_pick_detail> pickDetails)
+        {
+            var locs = pickDetails.Select(p => p.LOC).Distinct().ToList();
+            var skuIds = pickDetails.Select(p => p.SKU_ID).Distinct().ToList();
+            var completedStatus = new[] { ReplenishmentStatus.Conmplete.ToString(), ReplenishmentStatus.Closed.ToString() };
+            return repo.GetQueryableByQuery<replenishment>(n => locs.Contains(n.TO_LOC) && skuIds.Contains(n.SKU_ID) && !completedStatus.Contains(n.REPLENISHMENT_STATUS_SC), false).ToList();
         }
 
         private List<vinventory> GetInvs(List<shipping_pick_detail> pickDetails)

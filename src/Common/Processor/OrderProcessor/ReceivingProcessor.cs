@@ -515,6 +515,90 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             this.customizeGenreatePutawayTaskProcess = customizeGenreatePutawayTaskProcess;
         }
 
+        /// <summary>
+        /// 收货后自动执行的下个流程: 质检开启时为质检(SYS-10004 开启), 否则上架开启时为上架(SYS-10005 开启)
+        /// </summary>
+        private int? GetAutoExecNextFlow()
+        {
+            var process = relatedData.GetOrderProcess();
+            if (process == null)
+            {
+                return null;
+            }
+            if (process.IS_RECEIPT_QC == "Y")
+            {
+                return Cache.CacheSysSetting.IsSettingSwitchOn(unity, "SYS-10004", Order?.OWNER_ID) ? ReceiptStep.Qc : (int?)null;
+            }
+            if (process.IS_RECEIPT_PUTAWAY == "Y")
+            {
+                return Cache.CacheSysSetting.IsSettingSwitchOn(unity, "SYS-10005", Order?.OWNER_ID) ? ReceiptStep.Putaway : (int?)null;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 同步执行收货后的下个流程(本次收货记录): 质检 -> 生成收货质检; 上架 -> 生成上架明细(经定制的生成上架任务处理),
+        /// 自动生成上架任务, 任务库位交给建议库位处理
+        /// </summary>
+        public void DoNextAutoExecFlowSync()
+        {
+            var histories = Data;
+            if (histories.Count == 0)
+            {
+                return;
+            }
+            var receiptId = histories[0].RECEIPT_ID;
+            var nextFlow = GetAutoExecNextFlow();
+            if (nextFlow == ReceiptStep.Qc)
+            {
+                inboundfunction.CreateReceivingQc(histories, unity);
+            }
+            else if (nextFlow == ReceiptStep.Putaway)
+            {
+                var putawayProcessor = new PutawayProcessor(unity);
+                putawayProcessor.SetProcessData(receiptId);
+                var putawayDetails = putawayProcessor.CreatePutaway(histories);
+                if (customizeGenreatePutawayTaskProcess != null)
+                {
+                    putawayDetails = customizeGenreatePutawayTaskProcess.Exceute(putawayDetails);
+                }
+                if (putawayDetails == null || putawayDetails.Count == 0)
+                {
+                    return;
+                }
+                putawayProcessor.AutoGeneratePutawayTask(putawayDetails);
+                if (putawayDetailSuggestLocProcess != null)
+                {
+                    putawayDetailSuggestLocProcess.SetUnity(unity);
+                    var lineIds = putawayDetails.Select(d => d.LINE_ID).ToList();
+                    foreach (var task in repo.GetByQuery<putaway_task_detail>(t => t.RECEIPT_ID == receiptId && lineIds.Contains(t.PT_LINE_ID)))
+                    {
+                        var detail = putawayDetails.FirstOrDefault(d => d.LINE_ID == task.PT_LINE_ID);
+                        if (detail != null)
+                        {
+                            putawayDetailSuggestLocProcess.Exceute(detail, task.TO_LOC);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 异步执行收货后的下个流程: 每张入库单的本次收货记录在后台任务(新的上下文)中执行 DoNextAutoExecFlowSync
+        /// </summary>
+        public List<System.Threading.Tasks.Task> DoNextAutoExecFlow()
+        {
+            var tasks = new List<System.Threading.Tasks.Task>();
+            var suggestLocProcess = putawayDetailSuggestLocProcess;
+            foreach (var group in Data.GroupBy(n => n.RECEIPT_ID))
+            {
+                var receiptId = group.Key;
+                var histories = group.ToList();
+                tasks.Add(unity.RunAsync(taskUnity => CommonMethod.ReceivingDoNextAutoExecFlowSync(taskUnity, receiptId, histories, suggestLocProcess)));
+            }
+            return tasks;
+        }
+
         public void SetPutawayDetailSuggestLocProcess(IPutawayDetailSuggestLocProcess putawayDetailSuggestLocProcess)
         {
             this.putawayDetailSuggestLocProcess = putawayDetailSuggestLocProcess;

@@ -163,6 +163,19 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             return ret;
         }
         /// <summary>
+        /// 生成拣货过账数据: 按拣货明细的已分配/拣货/复核/发货数量分配复核量
+        /// </summary>
+        public Dictionary<shipping_pick_detail, decimal> GenerateProcessData(List<shipping_pick_detail> picks, decimal reviewQty)
+        {
+            return this.GenerateProcessData(picks.ToDictionary(n => n, n => new OrderQty
+            {
+                ALLOCATED_QTY = n.ALLOCATED_QTY ?? 0,
+                PICKED_QTY = n.PICKED_QTY ?? 0,
+                REVIEWED_QTY = n.REVIEWED_QTY ?? 0,
+                SHIPPED_QTY = n.SHIPPED_QTY ?? 0
+            }), reviewQty);
+        }
+        /// <summary>
         /// 根据复核量查找
         /// </summary>
         /// <param name="shippingOrderId">出库单Id</param>
@@ -248,7 +261,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         {
             // The order is intercepted before the checks, so it stays intercepted even when a
             // check then throws.
-            this.InterceptOrder();
+            this.InterceptOrder(false);
             this.CheckExist();
             try
             {

@@ -8,7 +8,6 @@ using Quantum.FrameWorkCore.UserSession;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.Enum;
-using SCM.WMS7.Service.Tools.Utils.ExcelForHelperEx.ExcelFile.NPOI;
 
 namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
 {

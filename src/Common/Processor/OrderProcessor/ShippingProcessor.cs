@@ -27,6 +27,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         {
             this.shippingOrderProcessService = unity.Resolve<Service.Outbound.IShippingOrderProcessService>();
             this._nextNumGenProvide = unity.Resolve<NextNumGenProvide>();
+            detailProcessor = new SCM.WMS7.Service.Common.Processor.ShippingProcessor(unity);
         }
 
         Service.Outbound.IShippingOrderProcessService shippingOrderProcessService;
@@ -516,6 +517,30 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             if (Options == null || !Options.IsSendMessageEnableSequence)
             {
                 detailProcessor.SendMessageToOMS();
+            }
+        }
+
+        /// <summary>
+        /// Applies the owner's shipping detail history default rules (ShippingDetailHistory) to the
+        /// histories made in this run, with the order and the history's order line as rule sources
+        /// (as OutboundFunction does for a single shipment). Nothing happens without rule settings.
+        /// </summary>
+        private void SetDataDefaultOrderDetailHistory()
+        {
+            if (histories == null || histories.Count == 0) return;
+            var rule = unity.Resolve<DataDefaultRule.DataDefaultRuleShippingDetailHistoryProcessor>();
+            rule.Init(Order.OWNER_ID, null);
+            if (!rule.HasSetting) return;
+            var order = relatedData.BuildOrderDTO();
+            foreach (var history in histories)
+            {
+                rule.SetShippingOrderDetailHistoryData(history);
+                rule.SetShippingOrderData(order);
+                if (history.ORDER_LINE_ID.HasValue)
+                {
+                    rule.SetShippingOrderDetailData(relatedData.BuildOrderDetailDTONew(history.ORDER_LINE_ID.Value));
+                }
+                rule.SetDataDefault(history);
             }
         }
 

@@ -676,6 +676,31 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             return pickDetails;
         }
 
+        /// <summary>
+        /// Applies the owner's stock-up detail default rules (StockupDetail) to the stock-up rows made
+        /// in this run, with the order and the row's order line as rule sources (as the manual stock-up
+        /// in OutboundInfoService does). Nothing happens when the owner has no rule settings.
+        /// </summary>
+        private void SetDataDefaultStockupDetail()
+        {
+            var stockups = StockupDetails;
+            if (stockups.Count == 0) return;
+            var rule = unity.Resolve<DataDefaultRule.DataDefaultRuleStockupDetailProcessor>();
+            rule.Init(Order.OWNER_ID, null);
+            if (!rule.HasSetting) return;
+            var order = relatedData.BuildOrderDTO();
+            foreach (var stockup in stockups)
+            {
+                rule.SetShippingOrderData(order);
+                if (stockup.ORDER_LINE_ID.HasValue)
+                {
+                    rule.SetShippingOrderDetailData(relatedData.BuildOrderDetailDTONew(stockup.ORDER_LINE_ID.Value));
+                }
+                rule.SetShippingOrderStockupDetailData(stockup);
+                rule.SetDataDefault(stockup);
+            }
+        }
+
         private void CheckHasStockups(List<shipping_stockup_detail> stockups)
         {
             if (stockups.Count == 0)

@@ -110,6 +110,25 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
             InitByUnity();
         }
 
+        /// <summary>
+        /// Takes the repository, unit of work and helpers of the work context.
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _outcommonmethod = _unity.Resolve<OutboundCommonMethod>();
+            _baseService = new BaseService();
+        }
+
+        /// <summary>
+        /// Loads the stock-up details of the order line.
+        /// </summary>
+        private void InitShippingStockupDetail(string shippingOrderId, decimal lineId)
+        {
+            _stockupDetails = _repo.GetByQuery<shipping_stockup_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.ORDER_LINE_ID == lineId);
+        }
+
         public void SetNotSyncOrder()
         {
             _syncOrder = false;

@@ -191,6 +191,16 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
         }
 
         /// <summary>
+        /// 明细全部拆出: 明细置为取消, 记录操作人
+        /// </summary>
+        private void CancelShippingDetail(string userId)
+        {
+            Detail.ORDER_STATUS_SC = CommonStatus.Cancelled;
+            Detail.UPDATED_BY = userId;
+            Detail.UPDATED_DATE = DateTime.Now;
+        }
+
+        /// <summary>
         /// Quantity that has to stay on the line: shipped plus picked, with null read as 0.
         /// </summary>
         protected virtual decimal GetDetailQty()

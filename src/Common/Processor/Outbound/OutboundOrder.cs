@@ -25,6 +25,11 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
             InitByUnity();
         }
 
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
         public shipping_order Order
         {
             get
@@ -147,9 +152,9 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
             List<DTO.Query.ShippingPickDetailQueryDTO> splitPicks = new List<DTO.Query.ShippingPickDetailQueryDTO>();
             foreach (var pick in picks)
             {
-                if (IsNeedSplit(detail.UOM_ID, pick.ALLOCATED_QTY))
+                if (IsNeedSplit(detail.UOM_ID, pick.ALLOCATED_QTY ?? 0))
                 {
-                    var splitQty = GetSplitQty(detail.UOM_ID, pick.ALLOCATED_QTY);
+                    var splitQty = GetSplitQty(detail.UOM_ID, pick.ALLOCATED_QTY ?? 0);
                     pick.ALLOCATED_QTY = pick.ALLOCATED_QTY - splitQty;
                     Split(splitPicks, pick, splitQty);
                 }
@@ -207,9 +212,9 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
             List<DTO.Query.ShippingStockupDetailQueryDTO> splitPicks = new List<DTO.Query.ShippingStockupDetailQueryDTO>();
             foreach (var pick in stockups)
             {
-                if (IsNeedSplit(detail.UOM_ID, pick.STOCKUP_QTY))
+                if (IsNeedSplit(detail.UOM_ID, pick.STOCKUP_QTY ?? 0))
                 {
-                    var splitQty = GetSplitQty(detail.UOM_ID, pick.STOCKUP_QTY);
+                    var splitQty = GetSplitQty(detail.UOM_ID, pick.STOCKUP_QTY ?? 0);
                     pick.STOCKUP_QTY = pick.STOCKUP_QTY - splitQty;
                     Split(splitPicks, pick, splitQty);
                 }

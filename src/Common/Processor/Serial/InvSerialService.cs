@@ -536,6 +536,15 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         }
 
         /// <summary>
+        /// 新建库存序列号: 序列号不能已存在, 按序列号明细生成(新建状态)后经工作单元写入
+        /// </summary>
+        public void Create(List<SerialDetail> serials)
+        {
+            CheckSerialUnique(serials);
+            _newUnitofWork.Insert(Generate(serials));
+        }
+
+        /// <summary>
         /// Each SERIAL_NO must be unique within the input, or ToDictionary throws. Lot, inventory
         /// and UDF values are copied onto the mapped records, a GUID is assigned when none is
         /// present, and the status always starts as New.

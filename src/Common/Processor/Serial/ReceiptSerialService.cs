@@ -248,6 +248,31 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         }
 
         /// <summary>
+        /// 扫描序列号: 为入库单该货品新建序列号收货历史; 允许重复扫描时略过已有的序列号, 否则已有即报错;
+        /// 需要检查数量时, 扫描数不能超过待收数量
+        /// </summary>
+        public void ScanSerial(List<string> serialNos, string skuProperty)
+        {
+            _analyzeSerials = serialNos;
+            _receiptSerialDetailHistorys = null;
+            if (_isCanRepectScan)
+            {
+                ExceptExistSerials();
+            }
+            else
+            {
+                CheckSerialHistoryExist();
+            }
+            if (_isCheckScanQty)
+            {
+                CheckScanQty();
+            }
+            var histories = new List<receipt_serial_detail_history>();
+            BuildReceiptSerialDetailHistory(histories, skuProperty);
+            BatchCreate(histories);
+        }
+
+        /// <summary>
         /// 删除序列号历史
         /// </summary>
         /// <param name="analyzeSerials"></param>

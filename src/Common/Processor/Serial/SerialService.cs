@@ -543,6 +543,40 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         }
 
         /// <summary>
+        /// 解析序列号条码(按货主、货品的条码规则, 见 BaseInfoService.GetSerialByBarcode)
+        /// </summary>
+        protected SerialNOQueryDTO GetSerialByBarcode(string serialNo)
+        {
+            return _unity.Resolve<SCM.WMS7.Service.IService.IBaseInfoService>().GetSerialByBarcode(_ownerId, _skuId, serialNo);
+        }
+
+        /// <summary>
+        /// 指定序列号发货只适用于单行出库单: 订单有多行时报错
+        /// </summary>
+        protected void CheckOrderDetailSingle()
+        {
+            if (_crud.GetQueryableByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == _orderId, false).Count() > 1)
+            {
+                throw new BusinessException(C.R("出库订单" + _orderId + "不是单行订单,不能指定序列号发货"));
+            }
+        }
+
+        /// <summary>
+        /// 序列号拦截(发货作业拦截类型): 被拦截的序列号记入 InterceptSerials, 并从本次扫描中剔除
+        /// </summary>
+        protected void ProcessInterceptSerial()
+        {
+            var interceptService = _unity.Resolve<SCM.WMS7.Service.IService.IInvSerialManagerService>();
+            interceptService.SetParam(_analyzeSerials, _orderId, _orderType, new List<string> { _skuId }, _ownerId, SysCodeSetting.SHIPPING_SERIAL_INTERCEP_TTYPE);
+            _interceptSerials = interceptService.SerialInterceptProcess() ?? new List<string>();
+            if (_interceptSerials.Count > 0)
+            {
+                _analyzeSerials = _analyzeSerials.Except(_interceptSerials).ToList();
+                _serialEntities = _serialEntities.Where(n => _analyzeSerials.Contains(n.SERIAL_NO)).ToList();
+            }
+        }
+
+        /// <summary>
         /// 验证指定的序列号是否匹配分配的
         /// </summary>
         protected void CheckMatchAssignSerial()

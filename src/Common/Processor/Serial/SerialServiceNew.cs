@@ -440,6 +440,61 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         }
 
         /// <summary>
+        /// 拣货明细及拣货数量转为序列号批次(批属性、订单行、拣货ID、数量)
+        /// </summary>
+        private List<SerialLot> BuildSerialLots(Dictionary<shipping_pick_detail, decimal> picks)
+        {
+            var lotIds = picks.Keys.Select(n => n.LOT).Distinct().ToList();
+            var lots = repo.GetByQuery<lot_attribute>(n => lotIds.Contains(n.LOT)).ToDictionary(n => n.LOT);
+            return picks.Select(n => new SerialLot
+            {
+                Lot = n.Key.LOT != null && lots.TryGetValue(n.Key.LOT, out var lot) ? lot : null,
+                OrderLineId = n.Key.ORDER_LINE_ID.GetValueOrDefault(),
+                ReferenceId = n.Key.PICK_ID,
+                SerialQty = (int)n.Value
+            }).ToList();
+        }
+
+        /// <summary>
+        /// 根据拣货明细及拣货数量生成出库明细(按批属性匹配库存序列号)
+        /// </summary>
+        public List<OutboundSerialDetail> GenerateOrderDetails(string shippingOrderId, Dictionary<shipping_pick_detail, decimal> picks, Dictionary<string, decimal> serialNosWithPackQty, List<string> lotMatchFields, UDFSettingDTO udf = null)
+        {
+            return GenerateOrderDetails(shippingOrderId, BuildSerialLots(picks), serialNosWithPackQty, lotMatchFields, udf);
+        }
+
+        /// <summary>
+        /// 不校验库存序列号: 按拣货明细顺序把序列号(连同箱数量)分给各拣货行
+        /// </summary>
+        public List<OutboundSerialDetail> GenerateDetailsNoInvSerial(string shippingOrderId, Dictionary<shipping_pick_detail, decimal> picks, Dictionary<string, decimal> serialNosWithPackQty, UDFSettingDTO udf = null)
+        {
+            CheckQtyMatch(picks.Values.Sum(), serialNosWithPackQty, R("拣货"));
+            var details = new List<OutboundSerialDetail>();
+            var serials = serialNosWithPackQty.ToList();
+            int index = 0;
+            foreach (var pick in picks)
+            {
+                decimal remain = pick.Value;
+                while (remain > 0 && index < serials.Count)
+                {
+                    var serial = serials[index++];
+                    details.Add(new OutboundSerialDetail
+                    {
+                        SHIPPING_ORDER_ID = shippingOrderId,
+                        ORDER_LINE_ID = pick.Key.ORDER_LINE_ID,
+                        REFERENCE_GUID = pick.Key.PICK_ID,
+                        PickInfo = pick.Key,
+                        SERIAL_NO = serial.Key,
+                        PACK_QTY = serial.Value,
+                        UDF = udf
+                    });
+                    remain -= serial.Value;
+                }
+            }
+            return details;
+        }
+
+        /// <summary>
         /// 根据调整批次拣货明细生成出库明细
         /// </summary>
         public List<OutboundSerialDetail> GenerateOrderDetails(string shippingOrderId, List<SerialLot> lots, Dictionary<string, decimal> serialNosWithPackQty, List<string> lotMatchFields, UDFSettingDTO udf = null)

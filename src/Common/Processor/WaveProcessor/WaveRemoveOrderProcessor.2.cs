@@ -345,7 +345,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
         /// </summary>
         public void CancelAllocate()
         {
-            var outboundController = Unity.Resolve<AllocationProcessor>();
+            var outboundController = Unity.Resolve<OrderProcessor.AllocationProcessor>();
             var details = repo.GetByIDs<shipping_pick_detail>(x => x.SHIPPING_ORDER_ID, RemoveOrderIds);
             // The filter from SetDetailCondition is applied in memory after every pick detail of
             // the removed orders is loaded, so only the chosen lines are cancelled.
@@ -373,7 +373,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
         /// </summary>
         public void CancelStockup()
         {
-            var outboundController = Unity.Resolve<StockupProcessor>();
+            var outboundController = Unity.Resolve<OrderProcessor.StockupProcessor>();
             var details = repo.GetByIDs<shipping_stockup_detail>(x => x.SHIPPING_ORDER_ID, RemoveOrderIds);
             if (queryModel != null && queryModel.Items.Any())
             {

@@ -207,6 +207,15 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
             return new List<string>();
         }
 
+        /// <summary>
+        /// 调用自定义存储过程(CALL_NAME), 参数按位置 @p0, @p1 ... 绑定, 返回第一列的库位
+        /// </summary>
+        private List<string> CallProc(Dictionary<string, object> pparams)
+        {
+            string sql = $"CALL {CustomizedFunction.CALL_NAME}({string.Join(",", pparams.Keys.Select(k => "@" + k))})";
+            return _repo.SqlQuery<string>(sql, pparams);
+        }
+
         //拼接自定义存储过程参数
         private Dictionary<string, object> BuildParams()
         {
@@ -357,7 +366,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
         private object GetFieldValue(string tableName, string field)
         {
             //类型或成员名称
-            PropertyInfo pro = t.GetProperty(MapField(tableName, NamedMethod.Captain2, NamedMethod.Captain1), BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+            PropertyInfo pro = t.GetProperty(Utility.MapField(tableName, NamedMethod.Captain2, NamedMethod.Captain1), BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
             if (pro == null)
                 return null;
             object proobj = pro.GetValue(this);

@@ -541,6 +541,41 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CancelWavePickTaskStrategy
         #region 获取需要回滚的波次任务
 
         /// <summary>
+        /// 集合-非任务相关: 取消的任务涉及的客户不再有剩余任务时, 删除其波次集货位关系
+        /// </summary>
+        private void CancelWavePickTaskCustomerLocConverge()
+        {
+            var waveId = WaveId;
+            var cancelCustomerIds = GetCancelledCustomerIds();
+            repo.BatchDelete<wave_pick_task_customer_loc_cg>(n => n.WAVE_ID == waveId && cancelCustomerIds.Contains(n.CUSTOMER_ID));
+        }
+
+        /// <summary>
+        /// 分播墙格口: 取消的任务涉及的客户不再有剩余任务时, 删除其波次客户格口关系
+        /// </summary>
+        private void CancelWavePickTaskSplitGridPort()
+        {
+            var waveId = WaveId;
+            var cancelCustomerIds = GetCancelledCustomerIds();
+            repo.BatchDelete<wave_pick_task_customer_split>(n => n.WAVE_ID == waveId && cancelCustomerIds.Contains(n.CUSTOMER_ID));
+        }
+
+        /// <summary>
+        /// 取消的任务涉及的客户中, 剩余任务里没有的客户
+        /// </summary>
+        private List<string> GetCancelledCustomerIds()
+        {
+            if (IsAllCancel)
+            {
+                return CustomerIds;
+            }
+            var processTaskIds = GetProcessTaskIds();
+            var keepCustomerIds = repo.GetQueryableByQuery<wave_pick_task_detail>(n => processTaskIds.Contains(n.TASK_ID), false)
+                .Select(n => n.CUSTOMER_ID).Distinct().ToList();
+            return CustomerIds.Where(n => !keepCustomerIds.Contains(n)).ToList();
+        }
+
+        /// <summary>
         /// 获取处理的任务
         /// </summary>
         /// <returns></returns>

@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Palletized
         {
             // Copies the histories and detaches them from the source receipt by clearing line ids
             // and GUID so they save as new rows.
-            var newDtos = SCM.WMS7.Service.Common.WmsAutoMapper.Mapper.Map<List<receipt_detail_history>, List<ReceiptDetailHistoryEditDTO>>(historys);
+            var newDtos = SCM.WMS7.Service.WmsAutoMapper.Mapper.Map<List<receipt_detail_history>, List<ReceiptDetailHistoryEditDTO>>(historys);
             foreach (var dto in newDtos)
             {
                 dto.ResetRecordInfo();

@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.StockupPick
         private IWmsWorkContext unity;
         private DefaultAssignInvProvide assignInv;
         private List<Tuple<shipping_stockup_detail, UDFSettingDTO>> udfDatas = null;
+        private int[] uncompletedStatus = new[] { SCM.WMS7.DTO.Enum.OrderStockupStatus.New, SCM.WMS7.DTO.Enum.OrderStockupStatus.PartStockup };//未结束
 
         /// <summary>
         /// 初始化

@@ -325,7 +325,7 @@ namespace FENLARIA.WMS7.Service
                                     // The allocated message is sent only after the commit, so
                                     // receivers never see an allocation that could still roll
                                     // back.
-                                    SendOrderDetailAllocatedMessage(childUnity, item.WH_ID, item.SHIPPING_ORDER_ID, item.LINE_ID.ToString());
+                                    childUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().SendOrderDetailAllocatedMessage(childUnity, item.WH_ID, item.SHIPPING_ORDER_ID, item.LINE_ID.ToString());
                                 }
                                 catch (Exception ex)
                                 {
@@ -375,7 +375,7 @@ namespace FENLARIA.WMS7.Service
                                 //自动分配失败的，把该数据的明细ID，记录到注册表日志表，让客户自己看的，无需自动循环分配
                                 ScopedTask.Run((taskUnity) =>
                                 {
-                                    UpdateBusinessLog(item, businessId, loginUser, userssid, wh);
+                                    taskUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().UpdateBusinessLog(item, businessId, loginUser, userssid, wh);
                                 });
                             }
                         }
@@ -393,6 +393,29 @@ namespace FENLARIA.WMS7.Service
         public void SetWaveIsWholeCancelAllocate(string waveIsWholeCancelAllocate)
         {
             this.waveIsWholeCancelAllocate = waveIsWholeCancelAllocate;
+        }
+
+        /// <summary>
+        /// 设置跟方案绑定的预套规则: for an order in a wave whose template is found, the template's
+        /// pre-allocation rule (into AssignAllocateRuleId) and rotation rule (into rotationRuleId),
+        /// as the standard OutboundInfoService does; an order outside a wave leaves both as they are.
+        /// </summary>
+        private void SetWaveTemplateRule(IWmsWorkContext unity, string shippingOrderId)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var order = crud.GetByID<shipping_order>(shippingOrderId);
+            if (order == null || string.IsNullOrEmpty(order.WAVE_ID))
+            {
+                return;
+            }
+            var waveModel = crud.GetByID<wave>(order.WAVE_ID);
+            var template = waveModel == null || string.IsNullOrEmpty(waveModel.WAVE_TEMPLATE_ID) ? null : crud.GetByID<wave_template>(waveModel.WAVE_TEMPLATE_ID);
+            if (template == null)
+            {
+                return;
+            }
+            AssignAllocateRuleId = string.IsNullOrEmpty(template.PRE_ALLOCATE_RULE_ID) ? null : template.PRE_ALLOCATE_RULE_ID;
+            rotationRuleId = template.ROTATION_RULE;
         }
     }
 }

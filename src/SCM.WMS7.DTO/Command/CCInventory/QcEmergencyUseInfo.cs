@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Command.CCInventory
 {
     public class QcEmergencyUseInfo
     {
-        public string Info { get; set; }
-        public string OrderIdInfos { get; set; }
+        public global::SCM.WMS7.DTO.CustomsDeclaration.SYDATEC.QcEmergencyUseEditDTO Info { get; set; }
+        public List<global::SCM.WMS7.DTO.Api.OrderIdInfo> OrderIdInfos { get; set; }
     }
 }

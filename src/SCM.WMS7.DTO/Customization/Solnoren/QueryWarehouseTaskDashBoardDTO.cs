@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Customization.Solnoren
     {
         public string ORDER_STATUS { get; set; }
         public string ORDER_STATUS_SC { get; set; }
-        public string SERIAL_NUMBER { get; set; }
+        public int SERIAL_NUMBER { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }
 }

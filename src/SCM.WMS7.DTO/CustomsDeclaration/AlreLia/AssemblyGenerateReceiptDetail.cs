@@ -1,10 +1,14 @@
+using System.Collections.Generic;
+using SCM.WMS7.Model.Models;
+
 namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
 {
+    /// <summary>A receipt line made from an assembly: the assembly line, its picks and its serials.</summary>
     public class AssemblyGenerateReceiptDetail
     {
-        public string AssemblyDetail { get; set; }
-        public string AssemblyPickDetails { get; set; }
-        public string AssemblySerialDetails { get; set; }
+        public assembly_detail AssemblyDetail { get; set; }
+        public List<assembly_pick_detail> AssemblyPickDetails { get; set; }
+        public List<assembly_serial_detail> AssemblySerialDetails { get; set; }
         public decimal LineId { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.AlreLia
 {
     public class ShippingDTO
     {
-        public string CartonNos { get; set; }
+        public List<string> CartonNos { get; set; }
         public string OrderId { get; set; }
     }
 }

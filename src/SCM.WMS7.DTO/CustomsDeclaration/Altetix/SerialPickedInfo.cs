@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Altetix
     {
         public decimal? CART_NUMBER_QTY { get; set; }
         public string CASE_QTY { get; set; }
-        public string SERIAL_PICKED_DETAIL { get; set; }
+        public List<SerialPickedDetailInfo> SERIAL_PICKED_DETAIL { get; set; }
         public int SERIAL_QTY { get; set; }
     }
 }

@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Ixnorex
         public decimal? WaveAllocatedQty { get; set; }
         public decimal? WavePickedQty { get; set; }
         public List<PickInfoWithLocInfo> pickInfo { get; set; }
-        public string waveInfo { get; set; }
+        public global::SCM.WMS7.DTO.Query.WaveQueryDTO waveInfo { get; set; }
     }
 }

@@ -1,6 +1,3 @@
-namespace SCM.WMS7.DTO.InternalCall.Parameter
-{
-    public static class CalculatorStockupInfo
-    {
-    }
-}
+// CalculatorStockupInfo is no type of SCM.WMS7.DTO.InternalCall.Parameter: the code means the namespace
+// SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Order.CalculatorStockupInfo
+// (CalculatorStockupInfo.CalculatorStockupInfoBuilder.Create(...)), which a class of this name hid.

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Mobile.API
 {
     public class OrLineByWmsLoadingDTO
     {
-        public string ORL_COUNT { get; set; }
+        public decimal ORL_COUNT { get; set; }
         public decimal PACKAGE_COUNT { get; set; }
         public string PACKAGE_COUNT_UOM { get; set; }
         public string PACKAGE_REMARK { get; set; }

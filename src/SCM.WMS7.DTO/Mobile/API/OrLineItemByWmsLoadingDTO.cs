@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Mobile.API
         public string OLI_UDF9 { get; set; }
         public decimal? OLI_VOLUME { get; set; }
         public decimal? OLI_WEIGHT { get; set; }
-        public string ORL_COUNT { get; set; }
+        public decimal ORL_COUNT { get; set; }
         public decimal? WIDTH { get; set; }
     }
 }

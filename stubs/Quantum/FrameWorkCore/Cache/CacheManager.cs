@@ -84,15 +84,31 @@ namespace Quantum.FrameWorkCore.Cache
             return default(T);
         }
 
-        public T GetHash<T>(string key)
+        public global::System.Collections.Generic.Dictionary<string, T> GetHash<T>(string key)
         {
-            return Get<T>(key);
+            var hash = Get<global::System.Collections.Generic.Dictionary<string, T>>(key);
+            if (hash == null)
+                return new global::System.Collections.Generic.Dictionary<string, T>();
+            lock (hash)
+                return new global::System.Collections.Generic.Dictionary<string, T>(hash);
         }
 
-        public void SetHash<T>(string key, T value)
+        public void SetHash<T>(string key, string field, T value)
         {
-            Set(key, value);
+            lock (hashLock)
+            {
+                var hash = Get<global::System.Collections.Generic.Dictionary<string, T>>(key);
+                if (hash == null)
+                {
+                    hash = new global::System.Collections.Generic.Dictionary<string, T>();
+                    Set(key, hash);
+                }
+                lock (hash)
+                    hash[field] = value;
+            }
         }
+
+        private readonly object hashLock = new object();
 
         public bool ContainsKey(string key)
         {

@@ -178,6 +178,12 @@ namespace Quantum.FrameWorkCore.EFEx
             RepositoryCore.Update(Ctx, entity);
         }
 
+        /// <summary>Updates an entity of any type through the same context.</summary>
+        public void Update<TEntity>(TEntity entity) where TEntity : class
+        {
+            RepositoryCore.Update(Ctx, entity);
+        }
+
         public void Delete(T entity)
         {
             RepositoryCore.Remove(Ctx, entity);

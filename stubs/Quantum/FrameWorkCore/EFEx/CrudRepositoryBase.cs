@@ -49,6 +49,25 @@ namespace Quantum.FrameWorkCore.EFEx
             Context = context ?? throw new ArgumentNullException(nameof(context));
         }
 
+        private object unitOfWorkOfContext;
+
+        /// <summary>
+        /// The unit of work over this repository's context: a UnitOfWork&lt;TContext&gt; of the context's own type
+        /// (typed dynamic here, as the stand-in does not know the application's context type).
+        /// </summary>
+        public dynamic unitOfWork
+        {
+            get
+            {
+                if (unitOfWorkOfContext == null)
+                {
+                    var ctx = Ctx;
+                    unitOfWorkOfContext = Activator.CreateInstance(typeof(UnitOfWork<>).MakeGenericType(ctx.GetType()), ctx);
+                }
+                return unitOfWorkOfContext;
+            }
+        }
+
         private DbContext Ctx
         {
             get
@@ -176,6 +195,15 @@ namespace Quantum.FrameWorkCore.EFEx
         public IQueryable<TResult> GetQueryableByQuery<T, TResult>(Expression<Func<T, bool>> exp, Expression<Func<T, TResult>> selector) where T : class
         {
             return RepositoryCore.Filtered(Ctx, exp, true).Select(selector);
+        }
+
+        /// <summary>The rows of T that meet the query model's conditions, projected by <paramref name="selector"/>.</summary>
+        public IQueryable<TResult> GetQueryableByQuery<T, TResult>(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query, Expression<Func<T, TResult>> selector, bool isNoTracking = false) where T : class
+        {
+            var rows = RepositoryCore.Query<T>(Ctx, isNoTracking);
+            if (query != null)
+                rows = global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(rows, query);
+            return rows.Select(selector);
         }
 
         public IQueryable<T> GetIQueryable<T>() where T : class
@@ -373,6 +401,46 @@ namespace Quantum.FrameWorkCore.EFEx
                 return;
             }
             CopyColumns(entity, existing, KeyNames(typeof(T)), ignoreProperties, ignoreNull);
+            RepositoryCore.Update(Ctx, existing);
+        }
+
+        /// <summary>
+        /// Sets defaults on <paramref name="entity"/> from a main row of another type: each of
+        /// <paramref name="fields"/> is copied from <paramref name="main"/> (same column name; a null value
+        /// is skipped when <paramref name="ignoreNull"/>). Then the entity is inserted, or, when a row with its
+        /// key already exists, that row takes its columns and is updated.
+        /// </summary>
+        public void InsertOrUpdate<T>(T entity, object main, List<string> fields, bool ignoreNull) where T : class
+        {
+            if (entity == null) throw new ArgumentNullException(nameof(entity));
+            if (main != null && fields != null)
+            {
+                foreach (var name in fields)
+                {
+                    var from = main.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                    if (from == null || !from.CanRead) continue;
+                    var value = from.GetValue(main);
+                    if (value == null && ignoreNull) continue;
+                    SetIfExists(entity, from.Name, value);
+                }
+            }
+            var keyNames = KeyNames(typeof(T));
+            var keyProps = Ctx.Model.FindEntityType(typeof(T))?.FindPrimaryKey()?.Properties;
+            T existing = null;
+            if (keyProps != null && keyProps.Count > 0)
+            {
+                var keyValues = keyProps.Select(k => typeof(T).GetProperty(k.Name)?.GetValue(entity)).ToArray();
+                if (keyValues.All(v => v != null))
+                {
+                    existing = Ctx.Set<T>().Find(keyValues);
+                }
+            }
+            if (existing == null || ReferenceEquals(existing, entity))
+            {
+                if (existing == null) RepositoryCore.Add(Ctx, entity);
+                return;
+            }
+            CopyColumns(entity, existing, keyNames, null, ignoreNull);
             RepositoryCore.Update(Ctx, existing);
         }
 

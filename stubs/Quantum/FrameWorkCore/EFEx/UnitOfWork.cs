@@ -42,6 +42,12 @@ namespace Quantum.FrameWorkCore.EFEx
         {
         }
 
+        /// <summary>A unit of work over the given context.</summary>
+        public UnitOfWork(TContext context)
+        {
+            this.context = context ?? throw new ArgumentNullException(nameof(context));
+        }
+
         public UnitOfWork(IDbContextFactory factory)
         {
             this.factory = factory ?? throw new ArgumentNullException(nameof(factory));
@@ -100,6 +106,16 @@ namespace Quantum.FrameWorkCore.EFEx
         public virtual void Commit()
         {
             Commit(true);
+        }
+
+        /// <summary>
+        /// Commit(isUseTransaction) as called with the flags by name: this unit of work always
+        /// commits when asked (<paramref name="forceCommit"/> is then already met) and numbers no
+        /// sequences of its own at commit (nothing for <paramref name="skipSequence"/> to skip).
+        /// </summary>
+        public void Commit(bool isUseTransaction = true, bool forceCommit = false, bool skipSequence = false)
+        {
+            Commit(isUseTransaction);
         }
 
         /// <summary>

@@ -45,7 +45,8 @@ namespace Quantum.FrameWorkCore.WebUI
                         openGroup = group;
                     }
                 }
-                sb.Append(Condition(FieldName(row.FiledValue, fieldNameMap, tableAlias), row.Op, row.Val));
+                var field = row.IsIgnoreParseField ? row.FiledValue.Trim() : FieldName(row.FiledValue, fieldNameMap, tableAlias);
+                sb.Append(Condition(field, row.Method != null ? row.Method.ToString() : row.Op, row.Val, row.Value2));
             }
             if (openGroup != null)
                 sb.Append(')');
@@ -91,34 +92,41 @@ namespace Quantum.FrameWorkCore.WebUI
             return items.Count == 0 ? "('')" : "(" + string.Join(",", items) + ")";
         }
 
-        private static string Condition(string field, string op, string value)
+        private static string Condition(string field, string op, string value, string value2 = null)
         {
             switch ((op ?? "==").Trim().ToUpperInvariant())
             {
                 case "<>":
+                case "NOTEQUAL":
                 case "!=":
                 case "NE":
                     return value == null ? field + " IS NOT NULL" : "(" + field + " <> " + Quote(value) + " OR " + field + " IS NULL)";
                 case ">":
+                case "GREATERTHAN":
                 case "GT":
                     return field + " > " + Quote(value);
                 case "<":
+                case "LESSTHAN":
                 case "LT":
                     return field + " < " + Quote(value);
                 case "≥":
                 case ">=":
+                case "GREATERTHANOREQUAL":
                 case "GE":
                     return field + " >= " + Quote(value);
                 case "≤":
                 case "<=":
+                case "LESSTHANOREQUAL":
                 case "LE":
                     return field + " <= " + Quote(value);
                 case "⊂":
                 case "LIKE":
+                case "CONTAINS":
                 case "CN":
                     return field + " LIKE " + LikeQuote(value);
                 case "⊄":
                 case "NOTLIKE":
+                case "NOTCONTAINS":
                 case "NC":
                     return "(" + field + " NOT LIKE " + LikeQuote(value) + " OR " + field + " IS NULL)";
                 case "IN":
@@ -126,6 +134,9 @@ namespace Quantum.FrameWorkCore.WebUI
                 case "NOTIN":
                 case "NI":
                     return "(" + field + " NOT IN " + InList(value) + " OR " + field + " IS NULL)";
+                case "BETWEEN":
+                case "BT":
+                    return field + " BETWEEN " + Quote(value) + " AND " + Quote(value2);
                 default:
                     return value == null ? field + " IS NULL" : field + " = " + Quote(value);
             }

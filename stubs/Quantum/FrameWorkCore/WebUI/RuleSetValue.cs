@@ -21,5 +21,20 @@ namespace Quantum.FrameWorkCore.WebUI
 
         /// <summary>How the row joins the one before it: AND (default) or OR.</summary>
         public string Logic { get; set; }
+
+        /// <summary>The field, under its other name (the same as FiledValue).</summary>
+        public string Field { get => FiledValue; set => FiledValue = value; }
+
+        /// <summary>The operator as an enum member (its name, e.g. Equal, In, Between); when set it is used in place of Op.</summary>
+        public global::System.Enum Method { get; set; }
+
+        /// <summary>The value, under its other name (the same as Val).</summary>
+        public string Value { get => Val; set => Val = value; }
+
+        /// <summary>The upper bound of a Between row.</summary>
+        public string Value2 { get; set; }
+
+        /// <summary>Use the field as written: no renaming by the field map and no table alias.</summary>
+        public bool IsIgnoreParseField { get; set; }
     }
 }

@@ -17,6 +17,6 @@ namespace SCM.RoleManage.DTO
         public string USERINFO_UDF2 { get; set; }
         public string Mobile { get; set; }
         public string TTID { get; set; }
-        public string UserInfoId { get; set; }
+        public int UserInfoId { get; set; }
     }
 }

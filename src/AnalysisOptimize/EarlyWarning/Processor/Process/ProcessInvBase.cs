@@ -38,6 +38,16 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Processor.Process
 			Process(processData);
 		}
 
+		/// <summary>
+		/// The stock results the analysis saved for this rule line.
+		/// </summary>
+		private List<early_warning_result_inv> GetProcessData()
+		{
+			var ruleId = RuleDetail.EARLY_WARNING_RULE_ID;
+			var lineId = RuleDetail.LINE_ID;
+			return repo.GetByQuery<early_warning_result_inv>(x => x.EARLY_WARNING_RULE_ID == ruleId && x.EARLY_WARNING_RULE_LINE_ID == lineId);
+		}
+
 		protected abstract void Process(List<early_warning_result_inv> processData);
 	}
 }

@@ -61,6 +61,9 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
         /// <param name="isCheckLocGroupEnableByLoc"></param>
         public void SetIsCheckLocGroupEnableByLoc(bool isCheckLocGroupEnableByLoc) => _isCheckLocGroupEnableByLoc = isCheckLocGroupEnableByLoc;
 
+        // Checked unless a caller turns it off (BaseInfoService.169.cs sets false).
+        private bool _isCheckLocGroupEnableByLoc = true;
+
         public decimal? HalfFlag { get; protected set; }
 
         protected TwowayRestrict TwowayRestrict1 { get => twowayRestrict; set => twowayRestrict = value; }
@@ -108,6 +111,18 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             {
                 throw new BusinessException(string.Format(C.R("Processor_Customized_Jalvovik_000005"), C.R("RECEIPT_ID"), relatedData.OrderId));
             }
+        }
+
+        /// <summary>
+        /// 上架LPN数: 上架数量 / 货品存储频率(STORAGE_RATE), 向上取整
+        /// </summary>
+        protected virtual decimal CalcLpnCount()
+        {
+            CheckExistReceipt();
+            CheckExistReceiptDetail();
+            var sku = ownerInfo.GetSku(putawayLocInfo.OwnerId, putawayLocInfo.SkuId);
+            CheckStorageRate(sku);
+            return Math.Ceiling(relatedData.PutawayQty / sku.STORAGE_RATE.Value);
         }
 
         public void Exceute(PutawayLocInfo putawayLocInfo)

@@ -30,9 +30,74 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Sony
         public ShippingProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
         {
             this._nextNumGenProvide = unity.Resolve<NextNumGen.NextNumGenProvide>();
+            detailProcessor = new Processor.ShippingProcessor(unity);
         }
 
         private Processor.ShippingProcessor detailProcessor;
+
+        protected override OutboundProcessor DetailProcessor => detailProcessor;
+
+        /// <summary>
+        /// Ships the given picks (or, without SetProcessData, the picked ones) line by line in SKU
+        /// order, then saves the whole order once; any failure resets the whole order.
+        /// </summary>
+        protected override void Processor()
+        {
+            detailProcessor.SetRelatedData(relatedData);
+            detailProcessor.ResetAllDetailInfo();
+            CheckExist();
+            CheckShippingOrderStatus();
+            if (processDataDic == null)
+            {
+                processDataDic = GenerateProcessData(relatedData.GetPicks().Where(n => new[] { OrderStatus.Picked, OrderStatus.PartOrderLoading, OrderStatus.OrderLoading, OrderStatus.Reviewed }.Contains(n.ORDER_STATUS_SC)).ToList());
+            }
+            if (processDataDic == null)
+            {
+                return;
+            }
+            histories = new List<shipping_detail_history>();
+            try
+            {
+                foreach (var detail in processDicKeyOrderBySku)
+                {
+                    var processData = processDataDic[detail];
+                    detailProcessor.SetProcessData(detail, true, false, Order, IsAutoCommit);
+                    List<string> generateSeq = null;
+                    if (orderInvIds != null)
+                    {
+                        generateSeq = new List<string>();
+                        for (int i = 0; i < processData.Count; i++)
+                        {
+                            if (orderInvIds.TryTake(out string nipd))
+                            {
+                                generateSeq.Add(nipd);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        generateSeq = _nextNumGenProvide.GetNextNum(NextNumGenService.INV_TRANS, processData.Count);
+                    }
+                    detailProcessor.SetProcessRelatedData(GetUdf(), GetParter(), GetTransport(), null, Owner, GetSku(detail.SKU_ID),
+                        GetSkuRule(detail.SKU_ID), GetLotAttributes(processData.Select(p => p.LOT).Distinct().ToList()),
+                        null, AllDetails, OrderProcess, AllProcess, generateSeq);
+                    if (processPickDataDic != null && processPickDataDic.ContainsKey(detail.LINE_ID))
+                    {
+                        detailProcessor.SetPickDetails(processPickDataDic[detail.LINE_ID]);
+                    }
+                    detailProcessor.Exceute(processData);
+                    pickDetails.Add(detail, detailProcessor.PickInfos);
+                    histories.AddRange(detailProcessor.Data);
+                    totalQty += detailProcessor.PickInfos.Sum(n => n.Key.GetDetailQty(n.Value));
+                }
+                detailProcessor.SaveWholeOrder(true);
+            }
+            catch (Exception)
+            {
+                detailProcessor.ResetWholeOrder(true);
+                throw;
+            }
+        }
         /// <summary>
         /// Keyed by order line id, with a missing id read as 0; each inner map holds the quantity
         /// to ship per pick record.

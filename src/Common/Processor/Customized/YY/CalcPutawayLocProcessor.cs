@@ -95,6 +95,18 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                 throw new BusinessException(String.Format(Resource_C.R("Processor_Customized_Jalvovik_000005"), Resource_C.R("RECEIPT_ID"), relatedData.OrderId));
         }
 
+        /// <summary>
+        /// 上架LPN数: 上架数量 / 货品存储频率(STORAGE_RATE), 向上取整
+        /// </summary>
+        protected virtual decimal CalcLpnCount()
+        {
+            CheckExistReceipt();
+            CheckExistReceiptDetail();
+            var sku = ownerInfo.GetSku(putawayLocInfo.OwnerId, putawayLocInfo.SkuId);
+            CheckStorageRate(sku);
+            return Math.Ceiling(relatedData.PutawayQty / sku.STORAGE_RATE.Value);
+        }
+
         public void Exceute(PutawayLocInfo putawayLocInfo)
         {
             if (putawayLocInfo == null)

@@ -187,6 +187,15 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
         }
 
         /// <summary>
+        /// 库位、LPN、箱号均与目标相同的拣货不移动任何库存
+        /// </summary>
+        private void CheckToLoc(List<inv_move_pick_detail> picks)
+        {
+            if (picks.Any(n => n.LOC == n.TO_LOC && n.LPN_ID == n.TO_LPN_ID && n.CASE_ID == n.TO_CASE_ID))
+                throw new BusinessException(C.R("InvInfoService_000376"));
+        }
+
+        /// <summary>
         /// 设置处理全局数据之前重置数据
         /// </summary>
         private void BeginReset()

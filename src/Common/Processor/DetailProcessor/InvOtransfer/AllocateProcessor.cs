@@ -165,6 +165,30 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
         }
 
         /// <summary>
+        /// Takes the repository, unit of work wrap, caches and helpers of the work context.
+        /// </summary>
+        private void InitByUnity()
+        {
+            _repo = _unity.Resolve<CrudRepositoryBase>();
+            _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.OTRANSFER_STATUS, _unity);
+            _invCommonMethod = _unity.Resolve<InvCommonMethod>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _sysSettingService = new CacheSysSetting(_unity);
+            _invfunction = _unity.Resolve<InvFunction>();
+        }
+
+        /// <summary>
+        /// 库位、LPN、箱号均与目标相同的配货不移动任何库存
+        /// </summary>
+        private void CheckToLoc(List<inv_otransfer_opick_detail> picks)
+        {
+            if (picks.Any(n => n.LOC == n.TO_LOC && n.LPN_ID == n.TO_LPN_ID && n.CASE_ID == n.TO_CASE_ID))
+                throw new BusinessException(C.R("InvInfoService_000376"));
+        }
+
+        /// <summary>
         /// 设置参数
         /// </summary>
         /// <param name="options"></param>

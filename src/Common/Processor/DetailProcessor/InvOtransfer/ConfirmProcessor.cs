@@ -258,6 +258,50 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
         }
 
 
+        /// <summary>
+        /// 确认: 生成目标批次, 变更库存并记交易, 拣货明细置为已确认, 更新明细的分配/确认数量
+        /// </summary>
+        public void Exceute()
+        {
+            CheckExist();
+            CheckDetailStatus(InvOtransferStatus.Allocated, InvOtransferStatus.PartAllocated, InvOtransferStatus.PartConfirmed);
+            CheckConfirmQty();
+            var picks = pickDetails != null
+                ? pickDetails.Keys.ToList()
+                : GetPicks(p => p.LINE_ID == Detail.LINE_ID && p.OTRANSFER_STATUS_SC == InvOtransferStatus.New);
+            InitTolotAttribute();
+            FillingPick(picks);
+            UpdateInventory(picks, false);
+            ExecuteInvAndTran(picks);
+            picks.ForEach(p => _repo.Update(p));
+            PickDetails.AddRange(picks);
+            UpdateDetail(false);
+        }
+
+        /// <summary>
+        /// 取消确认: 冲回库存和交易, 拣货明细回到新建, 数量从确认退回分配
+        /// </summary>
+        public void Cancel()
+        {
+            CheckExist();
+            CheckDetailStatus(InvOtransferStatus.Confirmed, InvOtransferStatus.PartConfirmed);
+            var picks = pickDetails != null
+                ? pickDetails.Keys.ToList()
+                : GetPicks(p => p.LINE_ID == Detail.LINE_ID && p.OTRANSFER_STATUS_SC == InvOtransferStatus.Confirmed);
+            UpdateInventory(picks, true);
+            var invTrans = new List<inv_trans>();
+            CancelPicks(picks, invTrans);
+            if (_isEnableUnitWorkWrap)
+            {
+                _unitofWorkWrap.Insert(invTrans);
+                picks.ForEach(p => _unitofWorkWrap.Update(p));
+            }
+            else
+                picks.ForEach(p => _repo.Update(p));
+            PickDetails.AddRange(picks);
+            UpdateDetail(true);
+        }
+
         private void BeginReset()
         {
             // Clearing the list means the next PickDetails access starts a fresh empty list for
@@ -403,7 +447,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
                 f.OTRANSFER_STATUS_SC = InvOtransferStatus.Confirmed;
                 // The target attribute is found by TO_LOT, so FillingPick must have run on these
                 // picks first. Otherwise the lookup finds nothing.
-                _invTransRecord.SaveOtransferInvTrans(_unity, _unitofWorkWrap.UnitOfWork, f, _lotAttributes.FirstOrDefault(n => n.LOT == f.LOT), _toLotAttributes.FirstOrDefault(n => n.LOT == f.TO_LOT), LoginUser.UserID, passQty: CommonMethod.GetDecValue(f.OTRANSFER_QTY), sqlBuilder: _unitofWorkWrap, relatedData: relatedData);
+                _invTransRecord.SaveOtransferInvTrans(_unity, _unitofWorkWrap.UnitOfWork, f, _lotAttributes.FirstOrDefault(n => n.LOT == f.LOT), _toLotAttributes.FirstOrDefault(n => n.LOT == f.TO_LOT), LoginUser.UserID, otransferqty: CommonMethod.GetDecValue(f.OTRANSFER_QTY), _unitofWorkWrap: _unitofWorkWrap, relatedData: relatedData);
             });
         }
     }

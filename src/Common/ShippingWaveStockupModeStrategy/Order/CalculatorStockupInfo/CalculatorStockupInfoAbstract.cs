@@ -94,5 +94,21 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Order.Calculat
             // way.
             return Create(unity, vshippingOrder.CUSTOMER_ID, stockupUsedInvQtys, null);
         }
+
+        /// <summary>
+        /// A customer with a lot-kinds limit (SHIPPING_LOT_KINDS_QTY) gets the lot-kinds
+        /// calculator, any other the one-by-one calculator; both share stockupUsedInvQtys.
+        /// </summary>
+        public static CalculatorStockupInfoAbstract Create(IWmsWorkContext unity, string customerId, Dictionary<InvKey, decimal> stockupUsedInvQtys, StockupOptions options)
+        {
+            var customer = string.IsNullOrEmpty(customerId) ? null : unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByID<customer>(customerId);
+            CalculatorStockupInfoAbstract calculator = customer != null && customer.SHIPPING_LOT_KINDS_QTY.GetValueOrDefault() > 0
+                ? new CalculatorStockupInfoLotKinds()
+                : new CalculatorStockupInfoOnebyOne();
+            calculator.SetCustomer(customer);
+            calculator.SetStockupUsedInvQtys(stockupUsedInvQtys);
+            calculator.SetOptions(options);
+            return calculator;
+        }
     }
 }

@@ -77,6 +77,35 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
         }
 
         /// <summary>
+        /// 按箱转库(整箱-储区)和按件转库(整件分拣到拣货位)的分组, 按模板开关
+        /// </summary>
+        private List<CalculatorLpnGroupAbstrator> BuildGroups()
+        {
+            var groups = new List<CalculatorLpnGroupAbstrator>();
+            if (IsCaseValid)
+            {
+                groups.Add(new CalculatorLpnCaseInStorateLocGroup(unity));
+            }
+            if (IsPieceValid)
+            {
+                groups.Add(new CalculatorLpnCaseInPieceLocGroup(unity));
+            }
+            return groups;
+        }
+
+        /// <summary>
+        /// 生成转库LPN抽检明细并加入保存
+        /// </summary>
+        private void InsertStockupToLpnDtls(List<shipping_stockup_detail> details)
+        {
+            StockupToLpnDtls = BuildToLpns(details);
+            if (StockupToLpnDtls.Count > 0)
+            {
+                unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>().Insert(StockupToLpnDtls);
+            }
+        }
+
+        /// <summary>
         /// One row per non-empty TO_LPN_ID; the wave comes from the first detail, so all details
         /// are assumed to share one wave.
         /// </summary>

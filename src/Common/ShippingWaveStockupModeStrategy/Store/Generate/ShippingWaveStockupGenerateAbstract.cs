@@ -55,6 +55,25 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 
         public Dictionary<string, decimal> LineIdMap { get; set; }
 
+        /// <summary>
+        /// The next stock-up line id of the stock-up's order line: one past the highest so far
+        /// (kept in LineIdMap under "|order|line|"), starting at order line id * 10000 + 1.
+        /// </summary>
+        public virtual decimal GetLineMaxLineId(shipping_stockup_detail stockup)
+        {
+            LineIdMap ??= new Dictionary<string, decimal>();
+            var orderLineId = stockup.ORDER_LINE_ID.GetValueOrDefault();
+            var key = $"|{stockup.SHIPPING_ORDER_ID}|{orderLineId}|";
+            LineIdMap.TryGetValue(key, out var lineId);
+            if (lineId == 0)
+            {
+                lineId = orderLineId * 10000;
+            }
+            lineId++;
+            LineIdMap[key] = lineId;
+            return lineId;
+        }
+
 
         protected CacheOwnerInfo OwnerData
         {

@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor {
             }
             var invProvide = allocationInvProvide;
             invProvide.Init(AllocateInfo.OwnerId);
-            invProvide.SetCondition(AllocateInfo.LotCondition);
+            invProvide.SetCondition(AllocateInfo.LotCondition, null);
             return invProvide.GetInvs(new List<string>() { AllocateInfo.SkuId });
         }
 

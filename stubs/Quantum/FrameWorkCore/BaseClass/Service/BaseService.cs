@@ -31,6 +31,14 @@ namespace Quantum.FrameWorkCore.BaseClass.Service
             }
         }
 
+        private ServiceLogger logger;
+
+        /// <summary>The service's logger (lines go to the framework log, marked with the service's name).</summary>
+        public ServiceLogger Logger => logger ??= new ServiceLogger(GetType().Name);
+
+        /// <summary>Whether the service narrows its queries to what the login user is authorised for.</summary>
+        public bool IsUseUserAuth { get; set; }
+
         /// <summary>Stops the operation with a business error carrying the message.</summary>
         protected void ThrowWMSBusinessException(string message)
         {

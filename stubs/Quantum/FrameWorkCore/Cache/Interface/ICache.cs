@@ -27,10 +27,11 @@ namespace Quantum.FrameWorkCore.Cache.Interface
         /// <summary>As <see cref="Get{T}(string)"/>; with <paramref name="remove"/> the entry is taken out of the cache.</summary>
         T Get<T>(string key, bool remove);
 
-        /// <summary>The value stored with <see cref="SetHash{T}"/> (or Set) under the key; default(T) when missing.</summary>
-        T GetHash<T>(string key);
+        /// <summary>The fields of the hash under the key (field name to value); empty when missing.</summary>
+        global::System.Collections.Generic.Dictionary<string, T> GetHash<T>(string key);
 
-        void SetHash<T>(string key, T value);
+        /// <summary>Sets one field of the hash under the key (the hash is made when missing).</summary>
+        void SetHash<T>(string key, string field, T value);
 
         bool ContainsKey(string key);
 

@@ -103,6 +103,39 @@ namespace SCM.WMS7.Service.Common.Processor.Validation.Standard.LoadOrder
         }
 
         /// <summary>
+        /// 检查集装箱模式-订单处理完成: 订单已全部拣货, 且拣货箱里的数量不少于拣货数量
+        /// </summary>
+        private void CheckAllOrderProcessCompleted(load_order data)
+        {
+            List<string> shippingOrderIds = repo.GetQueryableByQuery<load_order_detail>(n => n.LOAD_ID == data.LOAD_ID).Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            CheckOrderAllPicked(shippingOrderIds);
+
+            var containerQty = containerService.GetShippingContainerQty(shippingOrderIds);
+            var pickedQty = repo.GetQueryableByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID)).
+                Select(n => new { n.SHIPPING_ORDER_ID, n.TOTAL_PICKED_QTY }).ToList();
+            List<string> notCompleted = pickedQty.Where(n => !containerQty.TryGetValue(n.SHIPPING_ORDER_ID, out decimal qty) || qty < n.TOTAL_PICKED_QTY)
+                .Select(n => n.SHIPPING_ORDER_ID).ToList();
+            if (notCompleted.Count > 0)
+            {
+                throw new BusinessException(string.Format(C.R("Processor_Validation_Standard_LoadOrder_000001"), C.R("SHIPPING_ORDER_ID"), string.Join(",", notCompleted)));
+            }
+        }
+
+        /// <summary>
+        /// 检查订单已全部拣货(分配数量已清空)
+        /// </summary>
+        private void CheckOrderAllPicked(List<string> shippingOrderIds)
+        {
+            List<string> notPicked = repo.GetQueryableByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && n.TOTAL_ALLOCATED_QTY > 0)
+                .Select(n => n.SHIPPING_ORDER_ID).ToList();
+            if (notPicked.Count > 0)
+            {
+                //亲爱的用户，出货订单 "{0}:{1}" 未完全下架，未完全下架的出货订单不能出货。
+                throw new BusinessException(string.Format(C.R("Processor_Validation_Standard_LoadOrder_000001"), C.R("SHIPPING_ORDER_ID"), string.Join(",", notPicked)));
+            }
+        }
+
+        /// <summary>
         /// 检查集装箱模式-集装箱装车完成
         /// </summary>
         /// <param name="data"></param>

@@ -139,7 +139,7 @@ namespace SCM.Contract.RoleManage.IService.Proxy
                 CustomerID = user.Customers.FirstOrDefault(),
                 VendorID = user.Vendors.FirstOrDefault(),
                 TTID = user.TTID,
-                UserInfoId = user.UserInfoId
+                UserInfoId = int.TryParse(user.UserInfoId, out var userInfoId) ? userInfoId : 0
             };
         }
 

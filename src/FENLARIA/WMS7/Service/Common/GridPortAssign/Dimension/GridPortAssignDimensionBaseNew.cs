@@ -61,5 +61,14 @@ namespace FENLARIA.WMS7.Service.Common.GridPortAssign.Dimension
 		{
 			this.assignType = assignType;
 		}
+
+		/// <summary>
+		/// The grid-port assignments already stored (wave_pick_task_customer_split) that match the
+		/// filter; the dimensions' RemoveAssinged drop the results already assigned.
+		/// </summary>
+		protected List<SCM.WMS7.Model.Models.wave_pick_task_customer_split> GetAssigned(System.Linq.Expressions.Expression<System.Func<SCM.WMS7.Model.Models.wave_pick_task_customer_split, bool>> filter)
+		{
+			return repo.GetByQuery(filter);
+		}
 	}
 }

@@ -9,6 +9,7 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using FENLARIA.WMS7.DTO.Enum;
+using AssignPortResult = FENLARIA.WMS7.DTO.Enum.AssignPortResult;
 using FENLARIA.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;

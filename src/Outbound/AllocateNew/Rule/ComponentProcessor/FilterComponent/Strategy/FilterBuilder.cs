@@ -37,9 +37,9 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.FilterCo
                 nameof(inv_filter_component.LPN_STATUS),
                 nameof(inv_filter_component.LPN_INV_STATUS)));
             list.AddRange(component.ToConstraintDetails("receipt", true, null, nameof(inv_filter_component.RECEIPT_STATUS_SC)));
-            // Forced-matching constraints are built with false, while every entity block above
+            // Forced-matching constraints (lot attribute fields that must be empty) are built with false, while every entity block above
             // passes true.
-            list.AddRange(component.FORCED_MATCHING.ToEmptyConstraintDetails(false));            
+            list.AddRange(component.FORCED_MATCHING.ToEmptyConstraintDetails<lot_attribute>(false));            
             return list;
         }
     }

@@ -1,0 +1,9 @@
+namespace SCM.Contract.WMS7.Service
+{
+    /// <summary>
+    /// Inventory transactions sent through the message queue.
+    /// </summary>
+    public interface IInventoryTransactionMq
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCM.WMS7.DTO.Enum
+{
+    public enum InvMoveStatusEnum2
+    {
+        NotAllocated,
+    }
+}

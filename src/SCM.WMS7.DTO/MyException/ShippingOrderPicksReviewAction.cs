@@ -1,0 +1,6 @@
+namespace SCM.WMS7.DTO.MyException
+{
+    public class ShippingOrderPicksReviewAction
+    {
+    }
+}
