@@ -96,9 +96,11 @@ namespace SCM.WMS7.Host
         {
             container.AddScoped(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory), typeof(Quantum.FrameWorkCore.EFEx.DbContextFactory<SCM.WMS7.Model.Models.scmwmsContext>))
                 .AddScoped<SCM.WMS7.Model.Models.scmwmsContext>()
-                .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>))
                 .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.CrudRepository<>))
                 .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.CrudRepositoryBase));
+            // The unit of work over the scope's context factory, as the repositories use it.
+            container.RegisterType<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>()
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
         }
 
         /// <summary>
