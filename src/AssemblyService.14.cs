@@ -463,7 +463,7 @@ namespace SCM.WMS7.Service
                     // DelAssemblySerialDetail.
                     assemblySerialDetail.GUID = Guid.NewGuid().ToString("N");
                     //子表Id
-                    assemblySerialDetail.ASSEMBLY_LINE_ID = item.LINE_ID;
+                    assemblySerialDetail.ASSEMBLY_LINE_ID = item.LINE_ID.Value;
                     // 拣货明细id
                     assemblySerialDetail.ASSEMBLY_PICK_ID = item.ASSEMBLY_PICK_ID;
                     AutoFillModelData(assemblySerialDetail);

@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service
                     if (detail != null && detail.ORDER_QTY != qty)
                     {
                         stockup.PICKED_QTY = ptStockQty;
-                        UpdatePalletSkuShippingOrderDetail(crudRepository, searchConditionModel.orderId, searchConditionModel.lineid, searchConditionModel.asbl.skuid, stockup.PICKED_QTY);
+                        UpdatePalletSkuShippingOrderDetail(crudRepository, searchConditionModel.orderId, searchConditionModel.lineid.GetValueOrDefault(), searchConditionModel.asbl.skuid, stockup.PICKED_QTY.GetValueOrDefault());
                         ptStockQty = 0;
                     }
                 }
@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service
                         }
                         else
                         {
-                            ptStockQty -= stockup.PICKED_QTY;
+                            ptStockQty -= stockup.PICKED_QTY ?? 0;
                         }
                     }
                     else
@@ -261,7 +261,7 @@ namespace SCM.WMS7.Service
                     // Runs only after the transaction commits, so a failure here is not rolled
                     // back and leaves the orders picked without their license-plate link.
                     lpnDetailSrvice.UpdateLpnDetailShippOrderId(toLpn, s.SHIPPING_ORDER_ID,
-                        s.PICKED_QTY, IsPalletPick, unity);
+                        s.PICKED_QTY.GetValueOrDefault(), IsPalletPick, unity);
                 }
 
 

@@ -65,7 +65,7 @@ namespace SCM.WMS7.Service
             QtyReal = 0;
             // The return value depends only on this sum: true only when every callback row for
             // this line reported zero.
-            decimal allQty = data.Where(c => c.SHIPPING_ORDER_ID == SHIPPING_ORDER_ID && c.line == line).Sum(c => c.QtyReal);
+            decimal allQty = data.Where(c => c.SHIPPING_ORDER_ID == SHIPPING_ORDER_ID && c.line == line).Sum(c => c.QtyReal) ?? 0;
             decimal LINE_ID = Convert.ToDecimal(line);
             var shippingOrderDetails = shippingOrderDetailsRepository.Get(c => c.SHIPPING_ORDER_ID == SHIPPING_ORDER_ID && c.LINE_ID == LINE_ID, false);
             var shippingOrder = shipping_orderRepository.Get(c => c.SHIPPING_ORDER_ID == SHIPPING_ORDER_ID, false);
@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service
             shipping_pick_detail shippingPickDetail = pickData.ShippingPickDetails.First();
             decimal Conversion = CommonMethod.GetDecValue(packDetails.First(p => shippingPickDetail.PACK_ID == p.PACK_ID && p.UOM_ID == pickData.Unit).PACK_QTY);
             // For example, QtyReal 2 in a unit whose PACK_QTY is 12 gives 24.
-            return pickData.QtyReal * Conversion;
+            return (pickData.QtyReal * Conversion) ?? 0;
         }
 
         

@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service
                     // first unchanged. For example, QtyReal 3 with PackQty 12 gives needQty 36.
                     if (first)
                     {
-                        needQty = needQty * pickItem.PackQty;
+                        needQty = (needQty * pickItem.PackQty) ?? 0;
                         first = false;
                     }
                     var skuInfo = skuService.GetValidRule(details[0].OWNER_ID, pickItem.ProCode);

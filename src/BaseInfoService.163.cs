@@ -115,7 +115,7 @@ namespace SCM.WMS7.Service
                             // 10-2-0-0 and 5-0-1-0 ask for 12. The rule is taken from the first
                             // line only, so every line in a group is assumed to share that rule
                             // key.
-                            var result = commonMethodService.PublicAllocateFunc(allocateRuleMap[temp], temp, groupitem.Value.Sum(n => (n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY)), nweworkContext, ufw) as Dictionary<allocate_rule_detail, string>;
+                            var result = commonMethodService.PublicAllocateFunc(allocateRuleMap[temp], temp, groupitem.Value.Sum(n => (n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY)).GetValueOrDefault(), nweworkContext, ufw) as Dictionary<allocate_rule_detail, string>;
                             // Allocation output is used only when exactly one rule detail comes
                             // back. Null, empty or multi-entry results skip the group, and no pick
                             // lines are built for it.

@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service
 								// e.g. order 10, allocated 2, picked 1, shipped 0 gives 7 per
 								// line. The rule id is taken from the first line only, so lines
 								// merged from other rules use that rule.
-								Dictionary<allocate_rule_detail, string> allocateResult = outboundCommonMethod.PublicAllocateFunc(allocateRuleMap[first], first, lotGroup.Value.Sum<DTO.Query.ShippingOrderDetailQueryDTO>((DTO.Query.ShippingOrderDetailQueryDTO n) => n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY), workContext, unitOfWork, "", null, "", "", "Allocate", null, null, null) as Dictionary<allocate_rule_detail, string>;
+								Dictionary<allocate_rule_detail, string> allocateResult = outboundCommonMethod.PublicAllocateFunc(allocateRuleMap[first], first, lotGroup.Value.Sum<DTO.Query.ShippingOrderDetailQueryDTO>((DTO.Query.ShippingOrderDetailQueryDTO n) => n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY).GetValueOrDefault(), workContext, unitOfWork, "", null, "", "", "Allocate", null, null, null) as Dictionary<allocate_rule_detail, string>;
 								// Only a single allocation result is distributed; any other
 								// outcome, including null, commits nothing and adds no result for
 								// this group.

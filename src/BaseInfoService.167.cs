@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service
                         //当调用SKU分配规则的时候，直接调用该方法
                         var filters = outboundCommonMethod.PublicAllocateFunc(ALLOCATE_RULE_ID: shoToRule[_shippingOrderInfo], allocateData: _shippingOrderInfo,
                             unity: unity, _unitofWork: _unitofWork,
-                            SurplusQty: i.Value.Sum(n => { return n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY; })) as Dictionary<allocate_rule_detail, string>;
+                            SurplusQty: i.Value.Sum(n => { return n.ORDER_QTY - n.ALLOCATED_QTY - n.PICKED_QTY - n.SHIPPED_QTY; }).GetValueOrDefault()) as Dictionary<allocate_rule_detail, string>;
                         // Nothing is distributed and no result is added unless exactly one filter
                         // comes back. Such a group commits nothing and reports nothing.
                         if (filters != null && filters.Count == 1)

@@ -193,7 +193,7 @@ namespace SCM.WMS7.Service
                     // sent twice, the first request's quantity is used.
                     var SubtractQty =
                         item.ORDER_QTY.Value - SplitShippingDetailses.First(c => c.ShippingOrderId == item.SHIPPING_ORDER_ID && c.LineId == item.LINE_ID).SubtractQty;
-                    var res = SplitShippingOrderDetail(item, SubtractQty, userID);
+                    var res = SplitShippingOrderDetail(item, SubtractQty.GetValueOrDefault(), userID);
                     result.Result.Add(res);
 
                     // A failure in the order operation call is only logged and does not change the

@@ -197,7 +197,7 @@ namespace SCM.WMS7.Service
                         // never undoes or fails the decline.
                         foreach (var qc in crudContext.GetByQuery<qc_detail>(n => n.RECEIPT_ID == detail.RECEIPT_ID && n.RECEIPT_LINE_ID == detail.LINE_ID, true, false))
                         {
-                            qcMsg.SetQcData(qc.QC_ID, qc.LINE_ID, qty);
+                            qcMsg.SetQcData(qc.QC_ID, qc.LINE_ID, qty.GetValueOrDefault());
                             qcMsg.Push();
                             qcMsg.Send();
                         }
@@ -291,7 +291,7 @@ namespace SCM.WMS7.Service
                     .Distinct()
                     .ToList()
                 };
-                summaryItem.DISTRIBUTE_STATUS_DESC = GetDistributeStatus(summaryItem.DISTRIBUTED_QTY, summaryItem.ORDER_QTY);
+                summaryItem.DISTRIBUTE_STATUS_DESC = GetDistributeStatus(summaryItem.DISTRIBUTED_QTY, summaryItem.ORDER_QTY.GetValueOrDefault());
                 summaryList.Add(summaryItem);
             }
             return summaryList;

@@ -240,7 +240,7 @@ namespace SCM.WMS7.Service
 
                          // Any line reporting IS_OK "N" throws, which rolls back every line
                          // written in this call, so the lines are applied all or none.
-                         List<SyncResult> syncres =   inboundFunction.ExecuteQcInputAndConfirm(_context, _WmsUnity, detailqc, wh, damagereason, remark, out history);
+                         List<SyncResult> syncres =   inboundFunction.ExecuteQcInputAndConfirm(_context, _WmsUnity, detailqc, wh, damagereason, remark, ref history);
 
                          if (syncres.FirstOrDefault(f => f.IS_OK == "N") != null)
                          {

@@ -345,7 +345,7 @@ namespace SCM.WMS7.Service
                             carrierExpres.GUID = Guid.NewGuid().ToString();
                             carrierExpres.WH_ID = user.WHID;
                             carrierExpres.CARRIER_ID = multiPlatformEditDTO.CARRIER_ID;
-                            carrierExpres.LINE_ID = multiPlatformEditDTO.LINE_ID;
+                            carrierExpres.LINE_ID = multiPlatformEditDTO.LINE_ID ?? 0;
                             carrierExpres.SEQ_NO = seq;
                             carrierExpres.OPERATOR = o.op;
                             carrierExpres.FILTER_TABLE = o.tableValueSC;

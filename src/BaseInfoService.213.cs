@@ -147,7 +147,7 @@ namespace SCM.WMS7.Service
                     // The list is reset only for RECEIPT and SHIPPING_ORDER. For other operations,
                     // ExecResult still returns the previous call's results.
                     execResult = new List<SyncResult>();
-                    results = _inboundInfoService.SaveReceipt("", obj, unity, wh, isPreview: false, execResult: execResult, isCheckUserExist: true);
+                    results = _inboundInfoService.SaveReceipt("", obj, unity, wh, res: execResult);
                     break;
 
                 //*入库商品通知明细
@@ -160,7 +160,7 @@ namespace SCM.WMS7.Service
                     receiptDetailUnitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
 
                     var receiptDetailEditList = JsonConvert.DeserializeObject<List<ReceiptDetailEditDTO>>(objlistjson);
-                    results = _inboundInfoService.SaveReceiptDetail("", receiptDetailEditList.ToList<object>(), null, unity, receiptDetailUnitOfWork, null, false, false, false, isMergeLine: true, isCheckUserExist: true);
+                    results = _inboundInfoService.SaveReceiptDetail("", receiptDetailEditList.ToList<object>(), null, unity, receiptDetailUnitOfWork, null, false, false, false);
                     #region 201906新增需求
 
                     // The header flag is copied only when every line carries the same
@@ -195,7 +195,7 @@ namespace SCM.WMS7.Service
                     // The conversion flag set on this service reaches only the shipping order
                     // path.
                     _outboundInfoService.SetIsConvertValue(this._isConvertValue);
-                    results = _outboundInfoService.SaveShippingOrder("", obj, unity, wh, isCheckLock: false, isPreview: false, execResult: execResult, isCheckUserExist: true);
+                    results = _outboundInfoService.SaveShippingOrder("", obj, unity, wh, res: execResult);
                     break;
 
                 //出库商品通知明细
@@ -204,8 +204,7 @@ namespace SCM.WMS7.Service
                     var shippingOrderDetailUnitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
                     shippingOrderDetailUnitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
                     var shippingOrderDetailEditList = JsonConvert.DeserializeObject<List<ShippingOrderDetailEditDTO>>(objlistjson);
-                    results = _outboundInfoService.SaveShippingOrderDetail("", shippingOrderDetailEditList.ToList<object>(), null, unity, shippingOrderDetailUnitOfWork, null, null, null, null,
-                        isCheckSUMPer: false, isPreview: false, isJCQty: true, isMergeLine: true, isCheckUserExist: true);
+                    results = _outboundInfoService.SaveShippingOrderDetail("", shippingOrderDetailEditList.ToList<object>(), null, unity, shippingOrderDetailUnitOfWork, null, null, null, null);
                     shippingOrderDetailUnitOfWork.Commit();
                     break;
 

@@ -288,7 +288,7 @@ namespace SCM.WMS7.Service
                         detailTemp.LINE_ID = lineId;
                         detailTemp.CONTRACT_PRICE = detailTemp.BILLING_PRICE;
                         detailTemp.RECEIVABLE_STATUS_SC = CommonStatus.New.ToString();
-                        detailTemp.ORIGINAL_BILLING_QTY = detailTemp.BILLING_QTY;
+                        detailTemp.ORIGINAL_BILLING_QTY = detailTemp.BILLING_QTY ?? 0;
                         //相关计费约束值处理
                         var rateModel = rates.FirstOrDefault(f => f.RATE_ID == chargeLine.RATE_ID);
                         if (rateModel != null)

@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
                 foreach (var group in groupListReceiptDetail)
                 {
                     ReceiptDetailQueryDTO detail = group.First();
-                    decimal receivedQty = group.Sum(n => n.RECEIVED_QTY);
+                    decimal receivedQty = group.Sum(n => n.RECEIVED_QTY) ?? 0;
                     // With isReceiving null every group passes; true keeps groups whose summed
                     // received quantity is non-zero, including negative sums; false keeps groups
                     // whose sum is zero or negative.

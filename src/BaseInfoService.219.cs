@@ -122,8 +122,8 @@ namespace SCM.WMS7.Service
             // from other orders or lines inside that range are filtered out by the exact match in
             // the loop. For example, lines 3 and 7 fetch udf rows 3 through 7.
             var minMaxLineId = shippingDetailList.OrderBy(n => n.LINE_ID);
-            decimal minLineId = minMaxLineId.First().LINE_ID;
-            decimal maxLineId = minMaxLineId.Last().LINE_ID;
+            decimal minLineId = minMaxLineId.First().LINE_ID ?? 0;
+            decimal maxLineId = minMaxLineId.Last().LINE_ID ?? 0;
 
             var waveDetailData = CrudRepositoryBase.GetByQuery<shipping_detail_udf>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && n.LINE_ID >= minLineId && n.LINE_ID <= maxLineId, true);
 
@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service
                 && n.LINE_ID == shippingDetail.LINE_ID);
                 if (updateModel == null)
                 {
-                    throw new BusinessException(C.R("ReviewService_000002") + ":" + shippingDetail.SHIPPING_ORDER_ID + C.R("BillingService_000092") + ":" + shippingDetail.LINE_ID.ToString("F0") +
+                    throw new BusinessException(C.R("ReviewService_000002") + ":" + shippingDetail.SHIPPING_ORDER_ID + C.R("BillingService_000092") + ":" + shippingDetail.LINE_ID.GetValueOrDefault().ToString("F0") +
                        C.R("WebApiService_000202"));//srv.WebApi_000219 -生成分配请求失败，模拟分配未找到订单信息
                 }
                 // Clearing the mark on each order line releases it from this receipt line's

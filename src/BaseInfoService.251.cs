@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service
                                 if (tmpinv > stockupqty)
                                 {
                                     invitem.PICKED_QTY = CommonMethod.GetDecPlus(invitem.PICKED_QTY, stockupqty);
-                                    tmpinv = tmpinv - stockupqty;
+                                    tmpinv = (tmpinv - stockupqty) ?? 0;
                                     stockupqty = 0;
                                 }
                                 else

@@ -106,7 +106,7 @@ namespace SCM.WMS7.Service {
 				// If the filter drops entries, only lines that still have a distribute are kept.
 				// If it drops all of them, the method throws below.
 				if (oldDistributes.Count != distributes.Count) {
-					lineIds = distributes.Select(n => n.RECEIPT_LINE_ID).ToList();
+					lineIds = distributes.Select(n => n.RECEIPT_LINE_ID.GetValueOrDefault()).ToList();
 					receiptDetailList = receiptDetailList.Where(n => lineIds.Contains(n.LINE_ID)).ToList();
 				}
 			}

@@ -410,7 +410,7 @@ namespace SCM.WMS7.Service
                     SHIPPING_CONTAINER_ID = shippingContainerId,
                     SKU_ID = skuData.SKU_ID,
                     SKU_NAME = skuData.SKU_NAME,
-                    SCONTAINER_QTY = n.Sum(m => m.SCONTAINER_QTY.GetValueOrDefault()),
+                    SCONTAINER_QTY = (int)n.Sum(m => m.SCONTAINER_QTY.GetValueOrDefault()),
                 };
             }).ToList();
         }

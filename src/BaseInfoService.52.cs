@@ -151,7 +151,7 @@ namespace SCM.WMS7.Service
                     // check below unless it ships zero.
                     decimal? invqty = vinv_std_filters.Sum(n => n.AVAILABLE_QTY);
 
-                    decimal itemqty = itemdata.Value.Sum(n => n.SHIPPED_QTY);
+                    decimal itemqty = itemdata.Value.Sum(n => n.SHIPPED_QTY) ?? 0;
                     // Checked against quantity still unclaimed in memory. For example, with 10
                     // available and 4 taken by an earlier group, a group shipping 7 fails because
                     // 6 remain.
@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
                         // the order later.
                         shipping_order_detail speorderdetail = speorderdetails.FirstOrDefault(n => n.LINE_ID == itemkey.ORDER_LINE_ID);
                         decimal ALLOCATED_QTY = 0;
-                        decimal ALLOCATED_QTY_Ttl = itemkey.SHIPPED_QTY;
+                        decimal ALLOCATED_QTY_Ttl = itemkey.SHIPPED_QTY ?? 0;
                         // Stock is consumed greedily in list order. For example, shipping 12
                         // against rows of 5 and 10 gives picks of 5 and 7, leaving 0 and 3.
                         foreach (var inv in vinv_std_filters)

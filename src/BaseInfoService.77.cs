@@ -250,7 +250,7 @@ namespace SCM.WMS7.Service {
 					result.LOC_CONVERGE = shippingOrderModel.LOC_CONVERGE;
 					// PICK_IDS holds only the chosen order's tasks from pickDetailList, so each is
 					// new, unboxed and in a piece location of this zone.
-					result.PICK_IDS = pickDetailList.Where(q => q.SHIPPING_ORDER_ID == shippingOrderModel.SHIPPING_ORDER_ID).Select(a => a.PICK_ID).ToArray();
+					result.PICK_IDS = pickDetailList.Where(q => q.SHIPPING_ORDER_ID == shippingOrderModel.SHIPPING_ORDER_ID).Select(a => a.PICK_ID).ToList();
 				}
 			}
 			#endregion

@@ -96,7 +96,7 @@ namespace SCM.WMS7.Service
                         {
 
                             //按客户合同查询
-                            var rates = base.GetRateByQueryString(unity, item.RateType, editDTO, true, bcParam);//有可能存在多个合同
+                            var rates = this.GetRateByQueryString(unity, item.RateType, editDTO, true, bcParam);//有可能存在多个合同
                             if (rates != null && rates.Count > 0)
                             {
                                 // One rate type can match rates from several contracts. Each
@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service
                                     #endregion 如果计费业务类型不是仓储，同时计费日期存在,则验证合同的有效、失效时间
 
                                     //计算费用
-                                    base.CalculationBillCharge(logBld, unity, bcpBuild.BusinessType, //主业务类型
+                                    this.CalculationBillCharge(logBld, unity, bcpBuild.BusinessType, //主业务类型
                                                                     newRates, //合同费率信息
                                                                     null,
                                                                     priceMethodPara, //计价单位
@@ -323,7 +323,7 @@ namespace SCM.WMS7.Service
                         {
 
                             //按客户合同查询
-                            var rates = base.GetRateByQueryString(unity, item.RateType, editDTO, true, bcParam);//有可能存在多个合同
+                            var rates = this.GetRateByQueryString(unity, item.RateType, editDTO, true, bcParam);//有可能存在多个合同
                             if (rates != null && rates.Count > 0)
                             {
                                 primaryQuery = rates.Select(q => q.CONTRACT_ID).Distinct().ToList();
@@ -381,7 +381,7 @@ namespace SCM.WMS7.Service
                                     #endregion 如果计费业务类型不是仓储，同时计费日期存在,则验证合同的有效、失效时间
 
                                     //计算费用
-                                    base.CalculationBillCharge(logBld, unity, bcpBuild.BusinessType, //主业务类型
+                                    this.CalculationBillCharge(logBld, unity, bcpBuild.BusinessType, //主业务类型
                                                                     newRates, //合同费率信息
                                                                     null,
                                                                     priceMethodPara, //计价单位

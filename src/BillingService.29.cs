@@ -375,7 +375,7 @@ namespace SCM.WMS7.Service
                     payableDetail.LINE_ID = line;
                     payableDetail.CONTRACT_PRICE = payableDetail.BILLING_PRICE;
                     payableDetail.PAYABLE_STATUS_SC = CommonStatus.New.ToString();
-                    payableDetail.ORIGINAL_BILLING_QTY = payableDetail.BILLING_QTY;
+                    payableDetail.ORIGINAL_BILLING_QTY = payableDetail.BILLING_QTY ?? 0;
                     payableDetail.CONTRACT_CHARGE = bcl.CHARGE;
                     payableDetail.PAYABLE_CHARGE = bcl.CHARGE;
                     payableDetail.ORIGINAL_CHARGE = bcl.ORIGINAL_CHARGE;

@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
                     detail.LINE_ID = lineId;
                     detail.CONTRACT_PRICE = detail.BILLING_PRICE;
                     detail.RECEIVABLE_STATUS_SC = CommonStatus.New.ToString();
-                    detail.ORIGINAL_BILLING_QTY = detail.BILLING_QTY;
+                    detail.ORIGINAL_BILLING_QTY = detail.BILLING_QTY ?? 0;
                     detail.CONTRACT_CHARGE = line.CHARGE;
                     detail.RECEIVABLE_CHARGE = line.CHARGE;
                     detail.ORIGINAL_CHARGE = line.ORIGINAL_CHARGE;
@@ -387,6 +387,16 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// 保存标准消息: the bill under the standard post event code, keyed by its id.
+        /// </summary>
+        private void SendMessage(IWmsWorkContext unity, StandardPostEventCode code, object data, string dataId)
+        {
+            var messageTool = unity.Resolve<MessageTool>();
+            messageTool.RegisterStandardPostEventCode(code);
+            messageTool.SaveStandardPostEventLog(data, dataId);
+        }
+
         private void SendBillingReceivableMessage(IWmsWorkContext unity, StandardPostEventCode code, billing_receivable receivable)
         {
             SendMessage(unity, code, WmsAutoMapper.Mapper.Map(receivable, new BillingReceivableEditDTO()), receivable.RECEIVABLE_ID);
@@ -395,6 +405,15 @@ namespace SCM.WMS7.Service
         private void SendBillingPayableMessage(IWmsWorkContext unity, StandardPostEventCode code, billing_payable payable)
         {
             SendMessage(unity, code, WmsAutoMapper.Mapper.Map(payable, new BillingPayableEditDTO()), payable.PAYABLE_ID);
+        }
+
+        /// <summary>
+        /// 获得结算方式 of the charge's contract (contract type, charge object, business type and
+        /// contract of the calculated charge).
+        /// </summary>
+        public string GetPaymentID(IWmsWorkContext unity, BillingCharge billCharge, PriceMethodPara para)
+        {
+            return GetPaymentID(unity, billCharge.CONTRACT_TYPE_SC, billCharge.CHARGE_OBJECT_ID, billCharge.BILLING_BUSINESS_TYPE_SC, ref para, billCharge.CONTRACT_ID);
         }
 
         /// <summary>
@@ -599,6 +618,40 @@ namespace SCM.WMS7.Service
             }
 
             return vBillCharge;
+        }
+
+        /// <summary>
+        /// 计算并生成费用: the charges of the contract rates (CalculationOfBillCharge) for the business
+        /// type and external order, saved as a receivable or, for a payable rate, a payable (as the
+        /// rent billing does); the calculation log is appended to log.
+        /// </summary>
+        public BillingCharge CalculationBillCharge(System.Text.StringBuilder log, IWmsWorkContext unity, string billingBusinessType, List<v_contract_rate_charge> contractRateList, List<string> serviceTypes, PriceMethodPara para, string externOrderId, BillingChargeParameters bcParam = null, WHConfigQueryDTO whconfig = null)
+        {
+            if (bcParam == null)
+            {
+                bcParam = new BillingChargeParameters();
+            }
+            var chargeLog = new List<string>();
+            var billCharge = CalculationOfBillCharge(unity, chargeLog, contractRateList, serviceTypes, para, bcParam, whconfig);
+            billCharge.BILLING_BUSINESS_TYPE_SC = billingBusinessType;
+            billCharge.BILLING_EXTERN_ORDER_ID = externOrderId;
+            chargeLog.ForEach(n => log?.AppendLine(n));
+            if (billCharge.BillingChargeLines == null || billCharge.BillingChargeLines.Count == 0)
+            {
+                return billCharge;
+            }
+
+            bcParam.IsBuildRate = true;
+            billCharge.TRANSACTION_ID = DateTime.Now.ToString("yyMMddHHmmssffffff");
+            if (billCharge.RECEIVABLE_TYPE_SC == ReceivableType.Receivable)
+            {
+                SaveBillingReceivable(unity, billCharge, para, bcParam, whconfig);
+            }
+            else
+            {
+                SaveBillingPayable(unity, billCharge, para, bcParam, whconfig);
+            }
+            return billCharge;
         }
     }
 }

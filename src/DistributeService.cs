@@ -69,6 +69,15 @@ namespace SCM.WMS7.Service
         private DistributeRuleService _ruleService;
 
         /// <summary>
+        /// _unity and _ruleService were read but set nowhere: taken from the work context.
+        /// </summary>
+        public DistributeService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _ruleService = new DistributeRuleService(unity.Resolve<CrudRepositoryBase>());
+        }
+
+        /// <summary>
         /// 指定出库单一起分货
         /// </summary>
         private List<shipping_order_detail> _shippingOrders;

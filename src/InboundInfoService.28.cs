@@ -765,7 +765,7 @@ namespace SCM.WMS7.Service
                             var userssid = UserContext.GetUserSessionID();
                             //客户单号更新日志
                             ScopedTask.Run(t => SCM.WMS7.Service.Common.Log.LogMethod.SyncQtyLogByPalletized(receiptmodel.RECEIPT_ID, unity, unitOfWork,
-                        null, userssid));
+                        null, null, userssid));
                         }
                         // Custom field data is saved on both the insert and update paths, into the
                         // same context as the rest of the receipt.

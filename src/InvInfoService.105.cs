@@ -22,7 +22,7 @@ using SCM.WMS7.Service.Tools;
 using SCM.WMS7.Service.Common.PageConfigurationData;
 using SCM.WMS7.Service.Common.UserFieldInformation;
 using SCM.WMS7.Service.Inv.InvFunctionParameter.InvSearchParameter;
-using static SCM.WMS7.Service.Inv.InvCommonMethod.Models;
+using static SCM.WMS7.Service.Inv.InvCommonMethod;
 using Quantum.FrameWorkCore.BaseClass;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.BaseClass.Service;

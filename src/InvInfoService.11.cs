@@ -1,4 +1,5 @@
 using System;
+using Quantum.FrameWorkCore.JsonEx;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
@@ -56,7 +57,7 @@ namespace SCM.WMS7.Service
             InboundFunction inboundFunction = unity.Resolve<InboundFunction>();
             InvFunction invFunction = unity.Resolve<InvFunction>();
             string _sessionUserID = UserContext.GetUserSessionID();
-            string _loginUser = UserContext.GetLoginUser();
+            string _loginUser = UserContext.GetLoginUser().UserID;
 
             List<replenishment> newReplenishmentList = new List<replenishment>();
 

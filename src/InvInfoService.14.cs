@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service
                                     // With a last outbound on the 1st and SLUGGISH_DAYS 10, the
                                     // limit date is the 11th. The item counts as sluggish only
                                     // from the 12th.
-                                    if (invTrans.TRANS_DATE.Date.AddDays((double)skuModel.SLUGGISH_DAYS.Value) < System.DateTime.Now.Date)
+                                    if (invTrans.TRANS_DATE.GetValueOrDefault().Date.AddDays((double)skuModel.SLUGGISH_DAYS.Value) < System.DateTime.Now.Date)
                                     {
                                         overSluggishDaySkuList.Add(itemRes);
                                     }
@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service
                                     // the time of day, and requires strictly more than
                                     // SLUGGISH_DAYS. For example, 10 days 23 hours gives Days =
                                     // 10, which is not greater than 10, so the item is kept.
-                                    if (((decimal)(System.DateTime.Now - invTrans.TRANS_DATE).Days) > skuModel.SLUGGISH_DAYS)
+                                    if (((decimal)(System.DateTime.Now - invTrans.TRANS_DATE.GetValueOrDefault()).Days) > skuModel.SLUGGISH_DAYS)
                                     {
                                         overSluggishDaySkuList.Add(itemRes);
                                     }

@@ -183,7 +183,7 @@ namespace SCM.WMS7.Service
                         {
                             // Synced serials always arrive in Normal status, and their QR code
                             // equals the serial number.
-                            n.SERIAL_STATUS = Convert.ToDecimal(EnumOrder.InvSerialStatus.Normal);
+                            n.SERIAL_STATUS = Convert.ToInt32(EnumOrder.InvSerialStatus.Normal);
                             n.SERIAL_QR_CODE = n.SERIAL_NO; //同步是指序列号值一样
                             AutoFillModelData(n, true);
                         });

@@ -239,6 +239,20 @@ namespace SCM.WMS7.Service
         #region 获取序列号账本信息
 
         /// <summary>
+        /// 序列号账本: the owner's serials of the SKU, of the status given (every status when
+        /// SERIAL_STATUS is empty)
+        /// </summary>
+        private List<InvSerialQueryDTO> GetInvSerialAllQuery(InvSerialApiEditDTO serialDto)
+        {
+            var serials = Resolve<CrudRepository<inv_serial>>().GetByQuery(s => s.OWNER_ID == serialDto.OWNER_ID && s.SKU_ID == serialDto.SKU_ID, true, false);
+            if (!string.IsNullOrEmpty(serialDto.SERIAL_STATUS))
+            {
+                serials = serials.Where(s => s.SERIAL_STATUS.ToString() == serialDto.SERIAL_STATUS).ToList();
+            }
+            return WmsAutoMapper.Mapper.Map<List<inv_serial>, List<InvSerialQueryDTO>>(serials);
+        }
+
+        /// <summary>
         /// 获取序列号账本信息，序列号必须是开放状态
         /// </summary>
         /// <param name="serialDto">序列号查询实体</param>

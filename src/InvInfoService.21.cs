@@ -216,7 +216,7 @@ namespace SCM.WMS7.Service
                                 map.IS_ADD = "Y";
                                 map.IS_WITHOUT_OVERAGE = "Y";
                                 map.IS_DIFF = "Y";
-                                map.INVCOUNT_STATUS_SC = InvCountStatus.Counted.ToString();
+                                map.INVCOUNT_STATUS_SC = InvCountStatus.Counted;
                                 ComAdd.Add(WmsAutoMapper.Mapper.Map<SaveInvCountDetailEditDTO, inv_count_detail>(map));
                                 maxlineid++;
                             }

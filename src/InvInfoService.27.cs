@@ -208,7 +208,7 @@ namespace SCM.WMS7.Service
 
                     // A decrease may not exceed the available quantity, even when it fits within
                     // the on-hand quantity. With available 4, a DIFF_QTY of -5 is rejected.
-                    if (item.DIFF_QTY < decimal.Zero && Math.Abs(item.DIFF_QTY) > availableQty)
+                    if (item.DIFF_QTY < decimal.Zero && Math.Abs(item.DIFF_QTY.GetValueOrDefault()) > availableQty)
                     {
                         throw new BusinessException(string.Format(C.R("InvInfoService_000434"), availableQty));
                     }

@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service
 
                         // A non-positive EA pack quantity falls back to 1, so PACK_QTY is always
                         // at least 1 on this branch.
-                        invCountDetailModel.PACK_QTY = EAPack.PACK_QTY > 0 ? EAPack.PACK_QTY : egePackQty;
+                        invCountDetailModel.PACK_QTY = EAPack.PACK_QTY > 0 ? EAPack.PACK_QTY.GetValueOrDefault() : egePackQty;
                     }
                     else
                     {

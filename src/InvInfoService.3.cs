@@ -276,6 +276,14 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 外部单号及行号对应的已保留库存清单
+        /// </summary>
+        public List<inv_hold> GetHoldQtyByExtId(string extOrderId, List<decimal> lineIds)
+        {
+            return Resolve<CrudRepository<inv_hold>>().GetByQuery(h => h.EXTERNAL_ORDER_ID == extOrderId && h.EXTERNAL_LINE_ID.HasValue && lineIds.Contains(h.EXTERNAL_LINE_ID.Value), true, false);
+        }
+
+        /// <summary>
         /// 批量保存库存快照
         /// </summary>
         /// <param name="InventoryHistoryList"></param>
@@ -357,8 +365,8 @@ namespace SCM.WMS7.Service
                             // level "4" pack quantities, rounded to 2 places; e.g. INV_QTY 250
                             // with 24 per case gives CASE_QTY 10.42. A zero pack quantity gives 0
                             // instead of a divide-by-zero.
-                            InvDto.LPN_QTY = LpnQty == 0 ? 0 : Decimal.Round(InvDto.INV_QTY / LpnQty, 2);
-                            InvDto.CASE_QTY = CaseQty == 0 ? 0 : Decimal.Round(InvDto.INV_QTY / CaseQty, 2);
+                            InvDto.LPN_QTY = LpnQty == 0 ? 0 : Decimal.Round(InvDto.INV_QTY.GetValueOrDefault() / LpnQty, 2);
+                            InvDto.CASE_QTY = CaseQty == 0 ? 0 : Decimal.Round(InvDto.INV_QTY.GetValueOrDefault() / CaseQty, 2);
                         }
                         else
                         {

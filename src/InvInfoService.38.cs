@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                             adjD.INV_QTY = 0;
                             // With no existing row to build on, the target quantity is the overage
                             // itself, starting from zero.
-                            adjD.ADJ_QTY = countDetail.DIFF_QTY;
+                            adjD.ADJ_QTY = countDetail.DIFF_QTY.GetValueOrDefault();
                         }
                         else
                         {
@@ -230,10 +230,10 @@ namespace SCM.WMS7.Service
                             adjD.INV_QTY = inventory.INV_QTY;
                             // ADJ_QTY is the target quantity after adjustment, not the change. For
                             // example, 12 on hand with a difference of +3 gives 15.
-                            adjD.ADJ_QTY = inventory.INV_QTY + countDetail.DIFF_QTY;
+                            adjD.ADJ_QTY = inventory.INV_QTY + countDetail.DIFF_QTY.GetValueOrDefault();
                         }
 
-                        adjD.DIFF_QTY = countDetail.DIFF_QTY;
+                        adjD.DIFF_QTY = countDetail.DIFF_QTY.GetValueOrDefault();
                         adjD.ADJ_DETAIL_UDF1 = countDetail.IC_DUDF1;
                         adjD.ADJ_DETAIL_UDF2 = countDetail.IC_DUDF2;
                         adjD.ADJ_DETAIL_UDF3 = countDetail.IC_DUDF3;
@@ -323,7 +323,7 @@ namespace SCM.WMS7.Service
                                 adjD.INV_QTY = inventory.INV_QTY;
                                 adjD.ADJ_QTY =
                                     CommonMethod.GetDecReduce(inventory.INV_QTY, tempQty);
-                                adjD.DIFF_QTY = -tempQty;
+                                adjD.DIFF_QTY = -tempQty.GetValueOrDefault();
                                 // Takes the capped amount off the shortage still to spread. For
                                 // example, a shortage of 10 against lots with 4 and 8 available
                                 // gives lines of -4 and -6, and leaves 0.

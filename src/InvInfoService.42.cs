@@ -28,7 +28,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         private inv_count_detail GetWithoutOvergeDetailData(inv_count invCount, string type, string loc, InvCountScanPara scanInfo, decimal? lineId = null)
         { 
-            var detailCrud = pubunity.CR<inv_count_detail>();
+            var detailCrud = pubunity.CR<CrudRepository<inv_count_detail>>();
             var baseCrud = pubunity.Resolve<CrudRepositoryBase>();
             var skuPackSrv = pubunity.Resolve<ISkuPackService>();
 
@@ -44,8 +44,8 @@ namespace SCM.WMS7.Service
             inv_count_difference_rule? invCountDifferenceRule = null;
             if (!string.IsNullOrEmpty(scanInfo.skuid))
             {
-                var baseCrudDiffer = pubunity.CR<inv_count_difference_rule>();
-                var skuRuleCrud = pubunity.CR<sku_rule>();
+                var baseCrudDiffer = pubunity.CR<CrudRepository<inv_count_difference_rule>>();
+                var skuRuleCrud = pubunity.CR<CrudRepository<sku_rule>>();
                 var skuRule = skuRuleCrud.GetByID(invCount.SKU_OWNER_ID, scanInfo.skuid);//查货权的element值或者基础规则
 
                 if (!string.IsNullOrEmpty(skuRule.INVCOUNT_DIFFER_RULE_ID))
@@ -58,8 +58,8 @@ namespace SCM.WMS7.Service
                 }
             }
 
-            var invLocLpnCaseCrud = pubunity.CR<vinventory_location>();
-            var lotCrud = pubunity.CR<lot_attribute>();
+            var invLocLpnCaseCrud = pubunity.CR<CrudRepository<vinventory_location>>();
+            var lotCrud = pubunity.CR<CrudRepository<lot_attribute>>();
 
             var lotExp = new DefaultLambdaExpression<lot_attribute>();
             lotExp.Build(new lot_attribute()
@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service
             // query finds nothing.
             var overageInv = GetOverageInv(invLocLpnCaseCrud, isNextLotOverage, overageLocExpBase);
 
-            var skuCrud = pubunity.CR<sku>();
+            var skuCrud = pubunity.CR<CrudRepository<sku>>();
             // A positive lineId is reused; otherwise the next number is max LINE_ID + 1 within
             // this count and detail type, e.g. lines 1..4 give 5, and no lines give 1.
             var templindId = lineId != null && lineId > 0 ? lineId.GetValueOrDefault() : GetNextLineId(detailCrud, n => n.INVCOUNT_ID == invCount.INVCOUNT_ID && n.INVCOUNT_DETAIL_TYPE == type);
@@ -237,7 +237,7 @@ namespace SCM.WMS7.Service
                 return GenerateInvCountDetail(invCount, type, loc, null, templindId, null, skuInfo, null, scanInfo, skuPackSrv.EAPack, "E");
             }
 
-            var attrCrud = pubunity.CR<lot_attribute>();
+            var attrCrud = pubunity.CR<CrudRepository<lot_attribute>>();
 
             var skuData = skuCrud.GetByID(overageInv.SKU_OWNER_ID, overageInv.SKU_ID);
             var attr = attrCrud.GetByID(overageInv.LOT);
@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service
                 PACK_ID = attr != null ? attr.PACK_ID : sku.PACK_ID,
                 UOM_ID = packEAData != null ? packEAData.UOM_ID : "EA",
                 EA_UOM_ID = packEAData != null ? packEAData.UOM_ID : "EA",
-                PACK_QTY = packEAData != null && packEAData.PACK_QTY > 0 ? packEAData.PACK_QTY : defaultPackQty,
+                PACK_QTY = packEAData != null && packEAData.PACK_QTY > 0 ? packEAData.PACK_QTY.GetValueOrDefault() : defaultPackQty,
                 OWNER_ID = attr != null ? attr.OWNER_ID : invCount.OWNER_ID,
                 SKU_OWNER_ID = attr != null ? attr.SKU_OWNER_ID : invCount.SKU_OWNER_ID,
                 PRODUCE_DATE = attr != null ? attr.PRODUCE_DATE : scanInfo.producedate,

@@ -415,6 +415,14 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 盘点单某一状态的状态记录(inv_count_status, tracked)
+        /// </summary>
+        private inv_count_status GetInvCountStatus(string invCountId, int status)
+        {
+            return pubunity.CR<CrudRepository<inv_count_status>>().Get(s => s.ORDER_ID == invCountId && s.STATUS == status, false);
+        }
+
+        /// <summary>
         /// 验证并获取盘点进程状态
         /// </summary>
         /// <param name="invCountId"></param>
@@ -519,7 +527,7 @@ namespace SCM.WMS7.Service
             {
                 invCountDetail.UOM_ID = eaPack.UOM_ID;
                 invCountDetail.EA_UOM_ID = eaPack.UOM_ID;
-                invCountDetail.PACK_QTY = eaPack.PACK_QTY > 0 ? eaPack.PACK_QTY : diffQty;
+                invCountDetail.PACK_QTY = eaPack.PACK_QTY > 0 ? eaPack.PACK_QTY.GetValueOrDefault() : diffQty;
             }
             else
             {

@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service
             #endregion
 
             var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
-            LoginUserDTO user = UserContext.GetLoginUser();
+            var user = UserContext.GetLoginUser();
             // Detail and serial inserts share one transaction. Any failure rolls both back and
             // rethrows only the exception message as a BusinessException.
             using (var tran = uow.DataContext.Database.BeginTransaction())

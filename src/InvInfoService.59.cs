@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
             }
 
             var searchserialdto = new SearchParameters();
-            SCM.WMS7.Service.Common.CommonMethod.GetSqlWhereByModel<InvSerialMoveDTO, inv_serial>(searchserialdto, serialDto, serialDto.OR_GROUP);
+            SCM.WMS7.Service.Common.CommonMethod.GetSqlWhereByModel<InvSerialMoveListDTO, inv_serial>(searchserialdto, serialDto, serialDto.OR_GROUP);
             if (serialDto.SERIAL_NO_LIST != null && serialDto.SERIAL_NO_LIST.Count > 0)
             {
                 searchserialdto.QueryModel.Items.Add(new ConditionItem() { Field = "SERIAL_NO", Method = QueryMethod.ContainedIn, Value = serialDto.SERIAL_NO_LIST.ToArray() });
@@ -143,7 +143,7 @@ namespace SCM.WMS7.Service
                 serialDto.LOC = serialDto.FROM_LOC;
             }
             var searchDTO = new SearchParameters();
-            SCM.WMS7.Service.Common.CommonMethod.GetSqlWhereByModel<InvSerialMoveDTO, vinventory>(searchDTO, serialDto);
+            SCM.WMS7.Service.Common.CommonMethod.GetSqlWhereByModel<InvSerialMoveListDTO, vinventory>(searchDTO, serialDto);
             // Inventory is narrowed to the owners, SKUs, locations and pallets of the serials
             // found. Because each field is matched on its own, a combination of values that no
             // single serial has can still match.

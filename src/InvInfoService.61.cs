@@ -199,7 +199,7 @@ namespace SCM.WMS7.Service
             // Remaining quantity is move minus allocated minus confirmed. For example, 100, 30 and
             // 20 leave 50, so picks totalling 60 are rejected.
             decimal originMoveQty = CommonMethod.GetDecReduce(detail.MOVE_QTY, detail.MOVE_ALLOCATED_QTY, detail.MOVE_CONFIRM_QTY);
-            decimal pickListTotalQty = pickList.Sum(p => p.ALLOCATED_QTY);
+            decimal pickListTotalQty = pickList.Sum(p => p.ALLOCATED_QTY.GetValueOrDefault());
 
             if (originMoveQty < pickListTotalQty)
             {

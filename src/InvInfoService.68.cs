@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
             // Runs on a worker thread, so the login user and session captured on the request
             // thread are set again here before any service is resolved.
             CommonMethod.SetLogicalLoginUser(loginUser, userssid);
-            var cache = CacheFactory.CacheManager.GetCache();
+            var cache = global::Quantum.FrameWorkCore.Cache.CacheManager.GetCache();
             var paramwh = CommonHelper.GetWarehouseFromSession();
 
             foreach (var item in instanceList)

@@ -48,8 +48,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using static SCM.WMS7.Service.FunctionStatus.FunctionStatusProxyService;
-using static SCM.WMS7.Service.FunctionStatus.FunctionStatusProxyService.QuantumLockManagerProxy;
+using FunctionStatusProxyService;
+using static FunctionStatusProxyService.QuantumLockManagerProxy;
 
 namespace SCM.WMS7.Service
 {

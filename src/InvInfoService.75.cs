@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service
                     InvOTransferDto.OTRANSFER_ID = nextNumGen.GenNextNumStr("INV_OTRANSFER", wh);//方便后续进行赋值
 
                     var invOTransfer = new inv_otransfer();
-                    invOTransfer = invOTransfer.Map<InvOtransferEditDTO, inv_otransfer>(InvOTransferDto);
+                    invOTransfer = InvOTransferDto.Map<InvOtransferEditDTO, inv_otransfer>(invOTransfer);
 
                     // The status is set after mapping so it overrides anything the caller sent.
                     invOTransfer.OTRANSFER_STATUS_SC = InvOtransferStatus.New;
@@ -255,7 +255,7 @@ namespace SCM.WMS7.Service
                     otransferRep.Insert(invOTransfer);
 
                     // 记录事件
-                    ScopedTask.Run(taskUnity => MessageTool.SaveEventLog("WMS", C.R("货权转移新建"), InvOTransferDto.SerializeToJson(), user, userssid, null, null, null, null, wh));
+                    ScopedTask.Run(taskUnity => MessageTool.SaveEventLog("WMS", C.R("货权转移新建"), InvOTransferDto.ToJson(), user, userssid, null, null, null, null, wh));
 
                     if (InvOTransferDto.detailList != null && InvOTransferDto.detailList.Count > 0)
                     {
@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service
                             }
 
                             var inv_otransferDetail = new inv_otransfer_detail();
-                            inv_otransferDetail = inv_otransferDetail.Map<InvOtransferDetailEditDTO, inv_otransfer_detail>(d);
+                            inv_otransferDetail = d.Map<InvOtransferDetailEditDTO, inv_otransfer_detail>(inv_otransferDetail);
                             // The original quantity records the requested quantity at creation, so
                             // later changes to OTRANSFER_QTY can be compared against it.
                             inv_otransferDetail.ORIGINAL_QTY = inv_otransferDetail.OTRANSFER_QTY; //初始化数量赋值

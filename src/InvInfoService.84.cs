@@ -369,7 +369,7 @@ WHERE
                 sort = " ORDER BY " + sort;
             }
             var lpns = invs.Select(n => n.LPN_ID).Distinct().ToList();
-            where = " AND " + new List<string>() { where, $"INV_LOT_LOC_LPN_CASE.LPN_ID IN ('{CommonMethod.GetSqlIn(lpns)}')" }.UnionWhere();
+            where = " AND " + SCM.WMS7.Service.Common.Repository.RepositoryCondition.RepositoryConditionUtil.UnionWhere(new List<string>() { where, $"INV_LOT_LOC_LPN_CASE.LPN_ID IN ('{CommonMethod.GetSqlIn(lpns)}')" });
             var sql = DBSql.GetRepInvSql("GET_REP_INV_ALL", unitOfWork.DataContext.Database, null, new[] { firstInv.OWNER_ID, firstInv.SKU_ID, where, sort });
             var dic = invs.ToDictionary(n => CommonMethod.GenerateUniqueKey(n.LOT, n.LOC, n.LPN_ID, n.CASE_ID), n => n);
             var keys = CommonMethod.GetDataObjectList<InvKey>(unitOfWork.DataContext, sql);

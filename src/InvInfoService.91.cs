@@ -379,7 +379,7 @@ namespace SCM.WMS7.Service
             // A negative DIFF_QTY may not remove more than INV_QTY. With INV_QTY 5, a DIFF_QTY of
             // -5 passes and -7 is rejected. Any negative ADJ_QTY is rejected as well. All of these
             // checks run before the transaction opens.
-            if ((detailModel.DIFF_QTY < 0 && Math.Abs(detailModel.DIFF_QTY.Value) > detailModel.INV_QTY) ||
+            if ((detailModel.DIFF_QTY < 0 && Math.Abs(detailModel.DIFF_QTY) > detailModel.INV_QTY) ||
                 detailModel.ADJ_QTY < 0)
             {
                 throw new Exception(C.R("InvInfoService_000452"));
@@ -668,7 +668,7 @@ namespace SCM.WMS7.Service
                 {
                 MessageTool.SaveEventLog("WMS", C.R("库存盘点编辑"), JsonConvert.JsonSerializer(invCountDTO),
                     user, userssid,
-                    model.INVCOUNT_ID, model.INVCOUNT_DATE, user.UserName, null, whModel, false, false);
+                    model.INVCOUNT_ID, model.INVCOUNT_DATE?.ToString("yyyy-MM-dd HH:mm:ss"), user.UserName, null, whModel, false, false);
                 });
                 //保存自定义字段
                 pubunity.CR<UdfMethod>(_udfmethod).SaveUdfData(model, invCountDTO, pubunity.CR<WMSUnitOfWork>(_punitOfWork).DataContext);
@@ -696,7 +696,7 @@ namespace SCM.WMS7.Service
                 {
                 MessageTool.SaveEventLog("WMS", C.R("库存盘点新增"), JsonConvert.JsonSerializer(invCountDTO),
                     user, userssid,
-                    entity.INVCOUNT_ID, entity.INVCOUNT_DATE, user.UserName, null, whModel, false, false);
+                    entity.INVCOUNT_ID, entity.INVCOUNT_DATE?.ToString("yyyy-MM-dd HH:mm:ss"), user.UserName, null, whModel, false, false);
                 });
                 //保存自定义字段
                 pubunity.CR<UdfMethod>(_udfmethod).SaveUdfData(entity, invCountDTO, pubunity.CR<WMSUnitOfWork>(_punitOfWork).DataContext);

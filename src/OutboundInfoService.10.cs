@@ -84,6 +84,20 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Takes the serial-controlled SKUs' lines out of the list (they are cancelled through
+        /// SaveSerialCancelShipping, not SaveCancelShipping).
+        /// </summary>
+        private void CheckIsSerialSku(IWmsWorkContext unity, List<shipping_detail_history> details)
+        {
+            if (details == null || details.Count == 0)
+            {
+                return;
+            }
+            var serialSkuIds = GetIsSerialSku(unity, details);
+            details.RemoveAll(d => serialSkuIds.Contains(d.SKU_ID));
+        }
+
+        /// <summary>
         /// 出库单: the order with its trade partner, transport and udf fields as an edit DTO, as
         /// ShippingPackingService reads it; an unknown id gives an empty DTO.
         /// </summary>

@@ -373,5 +373,18 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// 删除出库单的箱及其箱明细
+        /// </summary>
+        private void RefreshShippacking(List<string> orderIds)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var packingRepository = unity.Resolve<CrudRepository<shipping_packing>>();
+            var packingIds = packingRepository.GetByQuery(p => orderIds.Contains(p.SHIPPING_ORDER_ID), true, false).Select(p => p.SHIPPING_PACKING_ID).ToList();
+            unity.Resolve<CrudRepository<shipping_packing_detail>>().Delete(d => packingIds.Contains(d.SHIPPING_PACKING_ID) || orderIds.Contains(d.SHIPPING_ORDER_ID));
+            packingRepository.Delete(p => packingIds.Contains(p.SHIPPING_PACKING_ID));
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
     }
 }

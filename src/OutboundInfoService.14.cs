@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service
             }
             catch (Exception ex)
             {
-                this.Logger().LogError(ex);
+                this.Logger.LogError(ex);
             }
             return failIds;
         }

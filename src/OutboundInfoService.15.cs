@@ -283,7 +283,7 @@ namespace SCM.WMS7.Service
 
                     //订单量
                     newOne.ORDER_QTY = item.ORDER_QTY;
-                    newOne.TOTAL_GROSS_WGT = item.TOTAL_GROSS_WGT;
+                    newOne.TOTAL_GROSS_WGT = item.TOTAL_GROSS_WGT.GetValueOrDefault();
                     newOne.TOTAL_NET_WGT = item.TOTAL_NET_WGT;
                     newOne.TOTAL_VOLUME = item.TOTAL_VOLUME;
                     newOne.TOTAL_AMOUNT = item.TOTAL_AMOUNT;

@@ -175,13 +175,12 @@ namespace SCM.WMS7.Service
                         shippingTradePartners,
                         shippingTransports,
                         shippingUdfs,
-                        shippingOrderRemarks: null,
-                        orderMaterialFares: null,
-                        orderRefusedAgreeFares: null,
-                        confirmingOrderFares: null,
-                        outboundFares: null,
-                        shippingOrderDetails,
-                        stockUps: null);
+                        picks: null,
+                        detailWithLineIds: null,
+                        stockupDetails: null,
+                        equipmentDetails: null,
+                        lotAttrs: null,
+                        details: shippingOrderDetails);
 
                     // Only the loaded orders whose ids appear in skuSummaryOrderIds are flagged;
                     // ids that were not loaded are ignored.

@@ -147,10 +147,11 @@ namespace SCM.WMS7.Service
                     var shippingTdadePartners = new List<shipping_trade_partner>();
                     var shippingTransports = new List<shipping_transport>();
                     var shippingUdfs = new List<shipping_udf>();
-                    dataPrepare.Init(shippingOrderIds, shippingOrders: shippingOrders,
-                        shippingProcesses: shippingProcesses, shippingProcessLists: ShippingProcessLists,
-                        shippingTradePartners: shippingTdadePartners, shippingTransports: shippingTransports,
-                        shippingUdfs: shippingUdfs, shippingOrderDetails: shippingOrderDetails);
+                    dataPrepare.Init(shippingOrderIds, orders: shippingOrders,
+                        orderProcess: shippingProcesses, process: ShippingProcessLists,
+                        parters: shippingTdadePartners, transports: shippingTransports,
+                        udfs: shippingUdfs, picks: null, detailWithLineIds: null, stockupDetails: null,
+                        equipmentDetails: null, lotAttrs: null, details: shippingOrderDetails);
                     LogEx.LogInfo(C.R("按门店自动分配:单线程-初始化数据"));
 
                     // Only lines with open quantity left, meaning order minus allocated, picked
@@ -190,7 +191,7 @@ namespace SCM.WMS7.Service
                             // Interception runs before allocation for every order in the group, so
                             // the processor only works from lines that can still be allocated
                             // after interceptions are applied.
-                            allocateProcessor.Init(crudRepositoryBase, currentOrderDetails);
+                            allocateProcessor.Init(crudRepositoryBase, currentOrderDetails, null);
                             var allocateData = allocateProcessor.GetCanAllocateDetails(currentOrderDetails.ToArray()).ToList();
                             // If any line in the store group carries a kit SKU, the lines are
                             // grouped by BOM_SKU. This keeps each kit's components together, so

@@ -557,7 +557,7 @@ namespace SCM.WMS7.Service
             if (ret.Count == 0)
             {
                 unitOfWorkWrap.Commit();
-                base.SendMessage(this.Unity);
+                this.Unity.Resolve<MessageTool>().SendEventLog(this.Unity);
             }
             //创建ISsueHandQty
             if (ret.Count == 0 && removedIsShippedId.Any())

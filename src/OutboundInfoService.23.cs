@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service
         /// <param name="nowMainAllocateDetail">当前主品的分配明细</param>
         /// <param name="stockupDatas">备货明细</param>
         /// <param name="nowAllocateQty">此次计算出库单明细的可分配的总数量</param>
-        private void CheckMathCaseAllocate(shipping_order_detail detail, v_shipping_detail_list nowDetailViewData, List<bom_detail> BomDetails, List<lpn_bom> LpnBomDatas, List<shipping_order_detail> nowMethodDetails, shipping_pick_detail nowMainAllocateDetail, List<shipping_stockup_detail> stockupDatas, ref decimal nowAllocateQty)
+        public void CheckMathCaseAllocate(shipping_order_detail detail, v_shipping_detail_list nowDetailViewData, List<bom_detail> BomDetails, List<lpn_bom> LpnBomDatas, List<shipping_order_detail> nowMethodDetails, shipping_pick_detail nowMainAllocateDetail, List<shipping_stockup_detail> stockupDatas, ref decimal nowAllocateQty)
         {
             //既然存在combo，这个Combo必然由主品Sku构成
             var mainBomPlanType = BomDetails.Any(a => a.BOM_ID == detail.BOM_SKU && a.IS_MAIN_CONPONENT == "Y");
@@ -202,7 +202,7 @@ namespace SCM.WMS7.Service
         /// <param name="detail"></param>
         /// <param name="bomDetails"></param>
         /// <param name="IsForward"></param>
-        private void UpdateAllocateBomInfo(shipping_order_detail detail, List<bom_detail> bomDetails, bool IsForward, List<shipping_pick_detail> nowAllcoateDetails, CrudRepositoryBase repo)
+        public void UpdateAllocateBomInfo(shipping_order_detail detail, List<bom_detail> bomDetails, bool IsForward, List<shipping_pick_detail> nowAllcoateDetails, CrudRepositoryBase repo)
         {
             // Lines that are not kits, and kit components that are not the main one, leave set
             // counts untouched; only the main component tracks sets per pallet.

@@ -152,7 +152,7 @@ namespace SCM.WMS7.Service
                 outboundFunc.CheckOrderDetailSkuProperty(shippingOrderDetail, shippingpicklist, unity);
 
                 //检查出库单状态
-                var status = commonMethod.GetShippingOrderDetailStatus(shippingpicklist[0].SHIPPING_ORDER_ID, shippingpicklist[0].ORDER_LINE_ID, unity);
+                var status = commonMethod.GetShippingOrderDetailStatus(shippingpicklist[0].SHIPPING_ORDER_ID, shippingpicklist[0].ORDER_LINE_ID.GetValueOrDefault(), unity);
 
                 decimal? allocQty = shippingOrderDetail.ORDER_QTY;
                 //可分配数量
@@ -209,7 +209,7 @@ namespace SCM.WMS7.Service
                     //检查库存可用数量 
                     commonMethod.CheckQtyOverInvAvailableQty(
                         unity,
-                        pickline.ALLOCATED_QTY,
+                        pickline.ALLOCATED_QTY.GetValueOrDefault(),
                         pickline.LOT,
                         pickline.LOC,
                         pickline.LPN_ID,

@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service
                             // The status is written back even when no stock matched, in which case
                             // the line keeps the status it was read with.
                             work.BatchUpdate<shipping_order_detail>(
-                                queryModel: new QueryModel
+                                condition: new QueryModel
                                 {
                                     Items = new List<ConditionItem>
                                     {
@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
                                         }
                                     }
                                 },
-                                setValues: n => new shipping_order_detail
+                                updateFactory: n => new shipping_order_detail
                                 {
                                     WARNING_STATUS = item.WARNING_STATUS,
                                     UPDATED_DATE = DateTime.Now,

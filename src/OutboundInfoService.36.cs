@@ -213,7 +213,7 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo("校验码：EXP_RECE_CREATE_ORDER");
                     LogEx.LogInfo("时间戳：" + timeStamp );
                     LogEx.LogInfo("签名：" + msgDigest );
-                    string result = HttpRequestHelper.GetWebResponse(url, headers);
+                    string result = HttpRequestHelper.GetWebResponse(url, headers, true);
                     LogEx.LogInfo("顺丰接口返回结果：" + result + "");
 
                     var response = JsonConvert.DeserializeObject<OrderResponse>(result);

@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service
         {
             // Lock with NoWait so a second cancel or processing call on the same order fails at
             // once instead of queuing behind this one.
-            using (QuantumLockManagerProxy lm = GetLock(FunctionStatus.ShippingOrderProcessing, orderModel.SHIPPING_ORDER_ID, null, QuantumLockManagerProxy.LockCondition.NoWait))
+            using (QuantumLockManagerProxy lm = QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderProcessing", orderModel.SHIPPING_ORDER_ID, null, QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 // 1800000 ms is 30 minutes. This caps how long the lock can stay held if it is
                 // never released.

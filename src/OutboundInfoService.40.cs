@@ -268,8 +268,8 @@ namespace SCM.WMS7.Service
                     foreach (var o in orderlist.orderlist)
                     {
                         //记录订单操作历史
-                        outboundCommonMethod.ShippingOrderOperationNew(o, string.Empty, ExceptionMessage: string.Empty,
-                            Operation2: "OutboundInfoService_000160", scope: ctx, uow: uow);
+                        outboundCommonMethod.ShippingOrderOperationNew(o, string.Empty, string.Empty, string.Empty,
+                            "OutboundInfoService_000160", ctx, uow);
                     }
                     // History rows are committed before equipment notice and messages are sent, so
                     // those run only after the cancel is saved.

@@ -274,7 +274,7 @@ namespace SCM.WMS7.Service
                         if (item.Any())
                         {
                             var ordermodel = orderrulelist.FirstOrDefault(n => n.SHIPPING_ORDER_ID == item.Key);
-                            shippingSerialService.SetProcessData(item.Key, item.First().OWNER_ID);
+                            shippingSerialService.SetProcessData(item.Key, item.First().OWNER_ID, null);
                             // The serial count check runs only when scanning may not be skipped
                             // and the order's shipping_udf exists with SO_UDF23 other than "Y"; a
                             // missing shipping_udf row skips the check.

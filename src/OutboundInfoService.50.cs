@@ -181,8 +181,9 @@ namespace SCM.WMS7.Service
                         }
                     }
                     // tasks and taskm are filled in step, one pair per SKU, so the list at index i
-                    // is meant for the delegate at index i.
-                    list = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<shipping_detail_history>(tasks, true), x => taskm.Select(s => s(x)).ToList());
+                    // is meant for the delegate at index i (the lists are not merged into
+                    // batches, which would break that pairing).
+                    list = MultiTaskFactory.GetResult<object, SyncResult>(tasks, (x, i) => taskm[i](x, _user, _userssid, _w));
 
                     // An empty result means no line was reversed, for example no selected row had
                     // SHIPPED_QTY > 0. A failure row is added so the caller never gets an empty

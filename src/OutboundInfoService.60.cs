@@ -211,7 +211,7 @@ namespace SCM.WMS7.Service
                             if (unUsedPieceExceedsQty < exceedQty)
                                 throw new BusinessException(string.Format(C.R("OutboundInfoService_000129"),
                                     locid, exceedInfo.AVAILABLE_QTY, exceedInfo.STORAGE_REPLENISHMENT_UNCONFIRM_QTY, exceedInfo.STOCKUP_QTY, locNotContainStockUpQty, exceedQty, unUsedPieceExceedsQty));
-                            unUsedPieceExceedsQty -= exceedQty;
+                            unUsedPieceExceedsQty -= exceedQty.GetValueOrDefault();
                             // Add throws if a location repeats. This is avoided because
                             // execptionPieceLocs comes from Intersect, which returns distinct
                             // locations.
@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                             throw new BusinessException(string.Format(C.R("OutboundInfoService_000130"),
                                 locid, exceedInfo.AVAILABLE_QTY, exceedInfo.STORAGE_REPLENISHMENT_UNCONFIRM_QTY, exceedInfo.STOCKUP_QTY, locNotContainStockUpQty));
                         }
-                        exceedStockupDict.Add(locid, exceedQty);
+                        exceedStockupDict.Add(locid, exceedQty.GetValueOrDefault());
                     }
                 }
             }

@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service
             // (B,2) also load (A,2) and (B,1) if they exist, so each item below matches on both
             // keys.
             List<string> orderIds = shippingOrderDetailQueryDTOs.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
-            List<decimal> lineIds = shippingOrderDetailQueryDTOs.Select(s => s.LINE_ID).Distinct().ToList();
+            List<decimal> lineIds = shippingOrderDetailQueryDTOs.Select(s => s.LINE_ID.GetValueOrDefault()).Distinct().ToList();
             var ssc_order_details = ssc_CrudRepository.GetByQuery<shipping_order_detail>(c => orderIds.Contains(c.SHIPPING_ORDER_ID) && lineIds.Contains(c.LINE_ID));
             var ssc_detail_udfs = ssc_CrudRepository.GetByQuery<shipping_detail_udf>(c => orderIds.Contains(c.SHIPPING_ORDER_ID) && lineIds.Contains(c.LINE_ID));
             foreach (var item in shippingOrderDetailQueryDTOs)

@@ -101,6 +101,40 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// 按备货明细创建拣货任务
+        /// </summary>
+        void CreatePickTask(IWmsWorkContext unity, List<shipping_stockup_detail> stockupDetails)
+        {
+            try
+            {
+                unity.Resolve<WaveAppService>().ManualCreateWavePickTask(stockupDetails);
+            }
+            catch (Exception ex)
+            {
+                LogExExt.LogFullException("手工备货生成拣货任务失败:", ex);
+            }
+        }
+
+        /// <summary>
+        /// 拆分分配明细: splitQty moves off the allocated pick row into a new pick row (a new
+        /// PICK_ID, the rest copied), which is returned; the caller commits.
+        /// </summary>
+        public shipping_pick_detail SaveSplitAllocateDetail(IWmsWorkContext unity, string pickId, decimal splitQty)
+        {
+            var pickRepo = unity.Resolve<CrudRepository<shipping_pick_detail>>();
+            var pick = pickRepo.GetByID(pickId);
+            var newPick = CommonMethod.MapData(pick, new shipping_pick_detail());
+            newPick.PICK_ID = unity.Resolve<NextNumGenService>().GenNextNumStr("SHIPPING_PICK_DETAIL");
+            newPick.ALLOCATED_QTY = splitQty;
+            pick.ALLOCATED_QTY = CommonMethod.GetDecReduce(pick.ALLOCATED_QTY, splitQty);
+            AutoFillModelData(newPick);
+            AutoFillModelData(pick, true);
+            pickRepo.Insert(newPick);
+            pickRepo.Update(pick);
+            return newPick;
+        }
+
 
         static string GetOrderBy(string sortField)
         {

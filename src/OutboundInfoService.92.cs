@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service
                 // Available quantity is cleared before the key is turned into the query filter.
                 keys.AVAILABLE_QTY = 0;
                 var avlist = GetInvs(unity.Resolve<CrudRepositoryBase>(), keys);
-                serv.SetProcessData(shippingOrder, shippingOrderDetail, avlist, stock.STOCKUP_QTY, LineIdMap);
+                serv.SetProcessData(shippingOrder, shippingOrderDetail, avlist, stock.STOCKUP_QTY.GetValueOrDefault(), LineIdMap);
                 serv.Stockup();
                 //保存分配的关系
                 LineIdMap = serv.LineIdMap;

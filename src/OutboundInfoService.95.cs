@@ -48,6 +48,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Dynamic;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Transactions;
 using System.Xml.Serialization;
@@ -207,7 +208,7 @@ namespace SCM.WMS7.Service
                 relatedData.SetData(shippingOrders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
                     processes.FirstOrDefault(n => n.ORDER_ID == orderId),
                     process_lists.Where(n => n.ORDER_ID == orderId).ToList(),
-                    workdetails, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+                    workdetails, null, null, null, null, null, null, null, null, null, null);
                 // A failing order is only logged and the loop goes on. The caller never learns
                 // which orders failed.
                 try

@@ -91,6 +91,19 @@ namespace SCM.WMS7.Service {
             Receiving(receivingDatas);
         }
 
+        /// <summary>
+        /// 收货: the built receiving rows go through the receiving processor receipt line by
+        /// receipt line, as DetailReceiving does (the processor saves each line).
+        /// </summary>
+        private void Receiving(List<ReceiptDetailHistoryEditDTO> receivingDatas)
+        {
+            foreach (var group in receivingDatas.GroupBy(n => new { n.RECEIPT_ID, LINE_ID = n.LINE_ID.GetValueOrDefault() }))
+            {
+                receivingProc.SetProcessData(group.Key.RECEIPT_ID, group.Key.LINE_ID);
+                receivingProc.Exceute(group.ToList());
+            }
+        }
+
         //批量收货
         public  void NewReceiving2(List<BtachReceivingDataParamDTO> datas, bool isStrSplitMatching) {
             if (datas == null || !datas.Any())

@@ -287,7 +287,7 @@ namespace SCM.WMS7.Service
             var copyFileds = lotAttrFileds;
             copyFileds.AddRange(recevingUdfFileds);
             copyFileds.AddRange(recevingToFileds);
-            SCM.WMS7.DTO.AutoMapper.Extend(datas, skuItem, copyFiled: copyFileds.ToArray());
+            SCM.WMS7.DTO.AutoMapper.Extend(datas, skuItem, includeFields: copyFileds.ToArray());
 
             return new List<ReceiptDetailHistoryEditDTO> { datas };
         }
@@ -332,7 +332,7 @@ namespace SCM.WMS7.Service
 
                             // Only lot attribute fields are copied from the incoming record, and
                             // all other stored values are kept.
-                            SCM.WMS7.DTO.AutoMapper.Extend(f, datas.First(f1 => f1.GUID == f.GUID), copyFiled: lotAttrFileds.ToArray());
+                            SCM.WMS7.DTO.AutoMapper.Extend(f, datas.First(f1 => f1.GUID == f.GUID), includeFields: lotAttrFileds.ToArray());
 
                             f.UPDATED_BY = user.UserID;
                             f.UPDATED_DATE = DateTime.Now;

@@ -27,7 +27,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using static SCM.WMS7.Service.Common.CommonMethod;
-using static SCM.WMS7.Service.Common.CommonMethod.CommonModelMethod;
 
 namespace SCM.WMS7.Service
 {

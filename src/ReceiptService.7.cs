@@ -227,6 +227,33 @@ namespace SCM.WMS7.Service
         private SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData _relatedData;
         private Inbound.InboundFunction _inboundFunctiion;
         private Inbound.InboundCommonMethod _incommonmethod;
+
+        // Field lists read by the receiving code (declared nowhere; the same lists as
+        // MIVETROService's): lot attribute columns, receiving UDF columns, receiving target columns.
+        private List<string> lotAttrFileds = new List<string>()
+        {
+            "LOT_ATTR01", "LOT_ATTR02", "LOT_ATTR03", "LOT_ATTR04","LOT_ATTR05","LOT_ATTR06",
+            "LOT_ATTR07","LOT_ATTR08", "LOT_ATTR09", "LOT_ATTR10","LOT_ATTR11","LOT_ATTR12",
+            "LOT_ATTR13","LOT_ATTR14", "LOT_ATTR15", "EXTERNAL_LOT","PRODUCE_DATE","EXPIRE_DATE",
+            "SKU_PROPERTY","VENDOR_ID"
+        };
+        private List<string> recevingUdfFileds = new List<string>()
+        {
+            "RDH_UDF1","RDH_UDF2", "RDH_UDF3","RDH_UDF4", "RDH_UDF5", "RDH_UDF6", "RDH_UDF7","RDH_UDF8", "RDH_UDF9", "RDH_UDF10"
+        };
+        private List<string> recevingToFileds = new List<string>() { "TO_LOC", "TO_LPN_ID", "TO_CASE_ID" };
+        // The detail fields CheckReceiptDetails requires to be filled.
+        private List<string> receiptDetailCheckFields = new List<string>();
+
+        /// <summary>
+        /// 操作日志 of the current receipt: operationPar holds the comma-separated resource keys (and
+        /// texts) the log template's {1}, {2}... show; the first of them names the operation.
+        /// </summary>
+        private void SaveOperation(string operationPar, bool isSuccess = true, string operationLog = "{1}")
+        {
+            var status = SCM.WMS7.Service.EnumExtensions.Description(isSuccess ? SCM.WMS7.Service.OperationLog.OperationStatus.Success : SCM.WMS7.Service.OperationLog.OperationStatus.Failure);
+            _incommonmethod.ReceiptOperationNew(_order.RECEIPT_ID, status, operationPar.Split(',')[0], operationLog, operationPar, _unity, _unitofWork);
+        }
         private ReceivingProcessor _receivingProc;
         private DataFieldModify _dataFieldModify;
 
@@ -343,6 +370,8 @@ namespace SCM.WMS7.Service
         private receipt_process Process => _order == null ? null : _repo.GetByID<receipt_process>(_order.RECEIPT_ID);
 
         private List<receipt_detail_lot> DetailLots => _detailLots ??= _repo.GetByQuery<receipt_detail_lot>(n => n.RECEIPT_ID == _order.RECEIPT_ID);
+
+        private List<receipt_detail_udf> DetailUdfs => _detailUdfs ??= GetDetailUdfs(_order.RECEIPT_ID);
 
         private List<receipt_equipment_detail> ReceiptEquipmentDetails => _receiptEquipmentDetails ??= _repo.GetByQuery<receipt_equipment_detail>(n => n.RECEIPT_ID == _order.RECEIPT_ID);
 

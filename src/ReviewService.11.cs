@@ -325,13 +325,13 @@ namespace SCM.WMS7.Service
 
                     // Only the order is passed to Update explicitly. The other entities changed
                     // above are saved only as far as the unit of work tracks them.
-                    CommonMethod.AutoFillModelData(orderModel, workContext, dataPermissions: true, isUpdate: true);
+                    CommonMethod.AutoFillModelData(orderModel, workContext, autoCreated: false);
                     baseRepository.Update(orderModel);
                     unitOfWork.Commit();
                 }
                 catch (Exception ex)
                 {
-                    LogEx.LogInfo("UpdateWeightStatusWayBill 更新数据异常" + ex.JsonSerializer());
+                    LogEx.LogInfo("UpdateWeightStatusWayBill 更新数据异常" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex));
                 }
             }
         }

@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service
                 //只取消自己的复核
                 if (!string.IsNullOrEmpty(ischeckuser) && ischeckuser == "Y")
                 {
-                    selectshippingPackingDetailEntityList = selectshippingPackingDetailEntityList.Where(u => u.CREATED_BY == user).ToList();
+                    selectshippingPackingDetailEntityList = selectshippingPackingDetailEntityList.Where(u => u.CREATED_BY == user.UserID).ToList();
                 }
                 // Thrown when no carton number matches, or when the user filter removes every
                 // match. Partial matches go ahead without error.

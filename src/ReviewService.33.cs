@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service
             var cartonNos = repo.GetQueryableByQuery<shipping_packing_detail>(a => a.SHIPPING_PACKING_ID == packId, false).Select(s => s.CARTON_NO).ToList();
 
             var pickUserInfo = UserContext.GetLoginUser();
-            outboundService.CheckShippingOrderStatus(unity, shippingOrderId, OrderOptionStep.Review, isCheckisHold: true);
+            outboundService.CheckShippingOrderStatus(unity, shippingOrderId, OrderOptionStep.Review);
             var userSessionID = UserContext.GetUserSessionID();
             var shippingOrderDetailDB = _repoShippingOrderDetail.GetByQuery(q => q.SHIPPING_ORDER_ID == shippingOrderId).ToList();
             var transaction = _unitOfWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
@@ -97,9 +97,9 @@ namespace SCM.WMS7.Service
                 }
                 foreach (var item in shippingOrderDetailDB)
                 {
-                    // Every line of the order goes back to Picked with its RF columns cleared, not
+                    // Every line of the order goes back to Picked, not
                     // only the lines that were in this package.
-                    UpdatePickDetialStatusAsync(item.SHIPPING_ORDER_ID, string.Empty, 0, pickUserInfo, userSessionID, unity, OrderStatus.Picked, null, item.LINE_ID, false, isCleanRFColumns: true);
+                    UpdatePickDetialStatusAsync(item.SHIPPING_ORDER_ID, string.Empty, 0, pickUserInfo, userSessionID, unity, OrderStatus.Picked, null, item.LINE_ID, false);
                 }
                 _commonMethod.ShippingOrderOperationNew(shippingOrderId, string.Empty, "Outbound_000112", string.Empty, "OutboundInfoService_000381", unity);
                 _SerailServiceNew.CancelReveiw(shippingOrderId, cartonNos);
@@ -162,7 +162,7 @@ namespace SCM.WMS7.Service
                 {
                     // The status check runs inside the transaction, so one order that fails it
                     // undoes the deletes already done for every earlier package.
-                    outboundService.CheckShippingOrderStatus(_unity, shippingPacking.SHIPPING_ORDER_ID, OrderOptionStep.Review, isCheckisHold: true);
+                    outboundService.CheckShippingOrderStatus(_unity, shippingPacking.SHIPPING_ORDER_ID, OrderOptionStep.Review);
                     CommonMethod.ExecuteDeleteSqlCommand(_unitOfWork, "SHIPPING_PACKING_DETAIL_LIST", "SHIPPING_PACKING_ID", shippingPacking.SHIPPING_PACKING_ID);
                     CommonMethod.ExecuteDeleteSqlCommand(_unitOfWork, "SHIPPING_PACKING_DETAIL", "SHIPPING_PACKING_ID", shippingPacking.SHIPPING_PACKING_ID);
                     CommonMethod.ExecuteDeleteSqlCommand(_unitOfWork, "SHIPPING_PACKING", "SHIPPING_PACKING_ID", shippingPacking.SHIPPING_PACKING_ID);
@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service
                     // package.
                     foreach (var item in shippingOrderDetailDB.Where(w => w.SHIPPING_ORDER_ID == shippingPacking.SHIPPING_ORDER_ID))
                     {
-                        UpdatePickDetialStatusAsync(item.SHIPPING_ORDER_ID, string.Empty, 0, pickUserInfo, userSessionID, _unity, OrderStatus.Picked, null, item.LINE_ID, false, isCleanRFColumns: true);
+                        UpdatePickDetialStatusAsync(item.SHIPPING_ORDER_ID, string.Empty, 0, pickUserInfo, userSessionID, _unity, OrderStatus.Picked, null, item.LINE_ID, false);
                     }
 
                 }

@@ -256,12 +256,12 @@ namespace SCM.WMS7.Service
                     {
                         // The waybill is taken from the packing record found by order id. This
                         // assumes that a packing record already exists for the order.
-                        var shippingPackingModel = _repo.Get<shipping_packing>(p => p.SHIPPING_ORDER_ID == shippingOrderId);
+                        var orderPackingModel = _repo.Get<shipping_packing>(p => p.SHIPPING_ORDER_ID == shippingOrderId);
                         packDetailModel = new shipping_packing_detail();
                         packDetailModel.SHIPPING_PACKING_ID = shippingPackingId;
                         packDetailModel.CARTON_NO = cartonNo;
                         packDetailModel.SHIPPING_ORDER_ID = item.SHIPPING_ORDER_ID;
-                        packDetailModel.WAYBILL_NO = shippingPackingModel.WAYBILL_NO;
+                        packDetailModel.WAYBILL_NO = orderPackingModel.WAYBILL_NO;
                         packDetailModel.CARTON_TYPE = CartonType;
                         packDetailModel.CARTON_QTY = subQty;
                         packDetailModel.IS_ACTIVE = "Y";
@@ -505,6 +505,23 @@ namespace SCM.WMS7.Service
 
             _unitOfWork.Commit();
             return WmsAutoMapper.Mapper.Map<shipping_packing_detail, ShippingPackingDetailEditDTO>(packDeatilCopy);
+        }
+
+        // The three below add the scanned quantity to the stored total in the database; the
+        // callers Reload the row afterwards to read the new total.
+        private void UpdatePackingDetailListQty(shipping_packing_detail_list model, decimal qty)
+        {
+            _repo.ExecuteSqlCommand("UPDATE shipping_packing_detail_list SET PACKING_QTY = IFNULL(PACKING_QTY, 0) + {0} WHERE GUID = {1}", qty, model.GUID);
+        }
+
+        private void UpdatePackingDetailQty(shipping_packing_detail model, decimal qty)
+        {
+            _repo.ExecuteSqlCommand("UPDATE shipping_packing_detail SET PACKING_QTY = PACKING_QTY + {0} WHERE SHIPPING_PACKING_ID = {1} AND CARTON_NO = {2}", qty, model.SHIPPING_PACKING_ID, model.CARTON_NO);
+        }
+
+        private void UpdatePackingQty(shipping_packing model, decimal qty)
+        {
+            _repo.ExecuteSqlCommand("UPDATE shipping_packing SET TOTAL_PACKING_QTY = IFNULL(TOTAL_PACKING_QTY, 0) + {0} WHERE SHIPPING_PACKING_ID = {1}", qty, model.SHIPPING_PACKING_ID);
         }
     }
 }

@@ -281,8 +281,7 @@ namespace SCM.WMS7.Service
                                 userssid,
                                 unity,
                                 OrderStatus.Reviewed,
-                                lineId: shippingorderdetailModel.LINE_ID,
-                                saveLog: false);
+                                orderlineid: shippingorderdetailModel.LINE_ID);
                             // The returned list holds one entry per carton, in the order the
                             // cartons were created.
                             list.Add(new ShippingPackingDetailEditDTO

@@ -101,6 +101,27 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 根据条码获取订单拣货明细: as GetWaveOrderDetailByBarCode, for the one order.
+        /// </summary>
+        private List<shipping_pick_detail> GetPickDetailByBarCode(IWmsWorkContext unity, string shippingOrderId, string skuBarCode, string pickId = null)
+        {
+            string _skuId = GetSkuIdByBarcode(unity, shippingOrderId, skuBarCode);
+            if (string.IsNullOrEmpty(_skuId))
+            {
+                return new List<shipping_pick_detail>();
+            }
+
+            int[] notIncludeStatus = { OrderStatus.Reviewed, CommonStatus.Cancelled, CommonStatus.Closed };
+            var res = _repo.GetQueryableByQuery<shipping_pick_detail>(q => q.SHIPPING_ORDER_ID == shippingOrderId && q.SKU_ID == _skuId && !notIncludeStatus.Contains(q.ORDER_STATUS_SC));
+            if (!string.IsNullOrEmpty(pickId))
+            {
+                List<string> pickIds = pickId.Split(new[] { ",", }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                res = res.Where(n => pickIds.Contains(n.PICK_ID));
+            }
+            return res.ToList();
+        }
+
+        /// <summary>
         /// Reviewed, cancelled and closed lines are left out, so an already reviewed line is never
         /// returned.
         /// </summary>

@@ -1218,10 +1218,58 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                     break;
                 }
             }
+            // OrderProcessAsPossible reads the result as ProcessResult and TotalQty.
             return new
             {
-                processResult,
-                totalQty
+                ProcessResult = processResult,
+                TotalQty = totalQty
+            };
+        }
+
+        /// <summary>
+        /// 整单批处理: every line of the order is filled at once and all groups are processed under
+        /// one commit, so the order is done whole or, on a failure, not at all.
+        /// </summary>
+        protected object BatchProcessWholeOrder<T>(string shippingOrderId, List<decimal> processLineIds, Func<IEnumerable<IGrouping<decimal, T>>> processGroupFunc, Action<BatchProcess<decimal>> batchProcessFillAction, Func<List<T>, decimal> batchProcessFunc, CacheManagerEx cacheManager, int expireSecondTime)
+        {
+            var processResult = new List<SyncResult>();
+            decimal totalQty = 0;
+            var concurrentMessage = GetConcurrencyMsg(shippingOrderId, cacheManager);
+            var batchProcess = new BatchProcess<decimal>(processLineIds, processLineIds.Count);
+            batchProcessFillAction(batchProcess);
+            try
+            {
+                // As in BatchProcess: no manual operation may be using the order.
+                using (var quantumLockProxy = FunctionStatusProxyService.QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<OrderOperationDesc>("ShippingOrderManualProcessing", shippingOrderId))
+                {
+                    quantumLockProxy.SetWhId(CommonMethod.GetWhGid(unity));
+                    quantumLockProxy.SetOperatorDescr(cacheManager.Get<string>(new[] { "ShippingOrderManualProcessingDescr", shippingOrderId }));
+                    quantumLockProxy.MakesureNoUsing(FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                }
+
+                UnitOfWorkWrap.ProhibitCommit();
+                foreach (var group in processGroupFunc())
+                {
+                    totalQty += batchProcessFunc(group.ToList());
+                }
+                AppServiceCommon.Commit(this, concurrentMessage);
+                completedProcess?.Exceute();
+            }
+            catch (Exception eq)
+            {
+                UnitOfWorkWrap.Reset();
+                totalQty = 0;
+                processResult.Add(new SyncResult()
+                {
+                    IS_OK = "N",
+                    DATA_ID = shippingOrderId,
+                    ERROR_MSG = eq.Message
+                });
+            }
+            return new
+            {
+                ProcessResult = processResult,
+                TotalQty = totalQty
             };
         }
         /// <summary>
@@ -1320,7 +1368,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
             {
                 FillOrderDataFunc = shippingOrderId =>
                 {
-                    shippingRelatedData.Fill(new[] { shippingOrderId }, invalidStatus);
+                    shippingRelatedData.Fill(new List<string> { shippingOrderId }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>(), new List<shipping_trade_partner>(), new List<shipping_transport>(), picks: new List<shipping_pick_detail>(), detailFilter: n => !(invalidStatus.Contains(n.ORDER_STATUS_SC)), pickFilter: n => n.PICKED_QTY > 0 && !(invalidStatus.Contains(n.ORDER_STATUS_SC)));
                 };
                 // Per-order mode loads data one order at a time, so only the order count decides
                 // paging. There is no up-front check for empty data in this mode.

@@ -366,7 +366,7 @@ namespace SCM.WMS7.Service
 
                         foreach (var item in shippingOrderDetail)
                         {
-                            processorFactory.SetProcessData(item, true, true, null, isAutoPack: true);
+                            processorFactory.SetProcessData(item, true, true, null);
                             processorFactory.Exceute();
                         }
                         // Only pick details in New status are redirected to the outbound point and

@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
                     }
                     // The wave status is recomputed only after all of its shipping orders are
                     // reopened.
-                    method.UpdateWaveStatus(string.Empty, _waveId, whConfigQueryDTO, _unity, saveDataChangeTrace: false);
+                    method.UpdateWaveStatus(string.Empty, _waveId, whConfigQueryDTO, _unity);
                     _unitofWork.Commit();
                 }
 

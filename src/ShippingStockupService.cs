@@ -856,6 +856,35 @@ namespace SCM.WMS7.Service
             _stockupExecDatas = details;
         }
 
+        /// <summary>
+        /// The stockup lines of the wave, or of the order(s), still to be picked (STOCKUP_QTY above PICKED_QTY).
+        /// </summary>
+        private void SearchSetStockupDatas()
+        {
+            if (_waveData != null)
+            {
+                var waveId = _waveData.WAVE_ID;
+                this._stockupDatas = this._repo.GetByQuery<shipping_stockup_detail>(q => q.WAVE_ID == waveId && q.STOCKUP_QTY > (q.PICKED_QTY ?? 0), true);
+                return;
+            }
+
+            // A single id may be an external or SO number: the order SetOrder found is used.
+            var orderIds = _orderId.Split(',').ToList();
+            if (orderIds.Count == 1)
+            {
+                orderIds = new List<string> { shippingRelatedData.GetOrder().SHIPPING_ORDER_ID };
+            }
+            this._stockupDatas = this._repo.GetByQuery<shipping_stockup_detail>(q => orderIds.Contains(q.SHIPPING_ORDER_ID) && q.STOCKUP_QTY > (q.PICKED_QTY ?? 0), true);
+        }
+
+        /// <summary>
+        /// The lines still to be picked after the stockup ran, for StockupResult's completion checks.
+        /// </summary>
+        private void StockupResultSetStockupDatas()
+        {
+            this.SearchSetStockupDatas();
+        }
+
         private void SearchSetStockupInvDatas()
         {
             var searchParameters = GetSearchParameters();

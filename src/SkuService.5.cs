@@ -322,6 +322,22 @@ namespace SCM.WMS7.Service
             }
         }
 
+        // Same duplicate rule as the import (SaveSkuReplenishment): another line of the owner, SKU
+        // and from/to usage with the same LOC (or, both without LOC, the same LOC_GROUP).
+        private void CheckSkuRepDuplcate(SkuReplenishmentEditDTO skuRepDto)
+        {
+            var sameUsageSkuRep = _crud.GetByQuery<sku_replenishment>(x => x.OWNER_ID == skuRepDto.OWNER_ID && x.SKU_ID == skuRepDto.SKU_ID &&
+                x.FROM_LOC_USAGE == skuRepDto.FROM_LOC_USAGE && x.TO_LOC_USAGE == skuRepDto.TO_LOC_USAGE && x.LINE_ID != skuRepDto.LINE_ID);
+            if ((string.IsNullOrEmpty(skuRepDto.LOC) && sameUsageSkuRep.Any(n => string.IsNullOrEmpty(n.LOC))) || sameUsageSkuRep.Any(n => n.LOC == skuRepDto.LOC))
+            {
+                throw new BusinessException(C.R("SkuManage_000737"));
+            }
+            if (string.IsNullOrEmpty(skuRepDto.LOC) && ((string.IsNullOrEmpty(skuRepDto.LOC_GROUP) && sameUsageSkuRep.Any(n => string.IsNullOrEmpty(n.LOC_GROUP))) || sameUsageSkuRep.Any(n => n.LOC_GROUP == skuRepDto.LOC_GROUP)))
+            {
+                throw new BusinessException(C.R("SkuManage_000738"));
+            }
+        }
+
         /// <summary>
         /// The product's location record (LAST_PT_LOC, the last putaway location, among its fields)
         /// in the warehouse of WhConfigDto.

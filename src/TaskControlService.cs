@@ -68,6 +68,24 @@ namespace SCM.WMS7.Service
         private List<device_interactive_task> _tasks = null;
         #endregion
 
+        /// <summary>
+        /// The fields below were read but set nowhere: taken from the warehouse's container.
+        /// </summary>
+        public TaskControlService(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._crud = unity.Resolve<CrudRepositoryBase>();
+            this._unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this._baseService = this;
+            this._cache = unity.Resolve<CacheDeviceInteractiveTaskData>();
+            this._relatedData = unity.Resolve<ITaskRelatedData>();
+            this.deviceTaskRepository = new DeviceInteractiveTaskHistoryRepository(unity, this._crud);
+            this.vDeviceTaskRepository = new VDeviceInteractiveTaskHistoryRepository(unity, this._crud);
+            this.deviceTaskDetailRepository = new DeviceInteractiveTaskDetailHistoryRepository(unity, this._crud);
+            this.deviceTaskRespRepository = new DeviceInteractiveTaskRespHistoryRepository(unity, this._crud);
+            this.InitDeviceTaskStatusEventCode();
+        }
+
         public ITaskControlService CanDeleteProcessTask()
         {
             this.isCanDeleteProcessTask = true;
@@ -846,6 +864,27 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// 取消: releases the held target locations and marks the task and its details Cancelled.
+        /// </summary>
+        public void Cancel()
+        {
+            this.CheckExist();
+            this.CheckCanCancelStatus();
+            this.CancelToLocHold();
+
+            this._task.EXECUTE_STATUS = DeviceExcuteStatus.Cancelled.Ordinal();
+            this._baseService.AutoFillModelData(this._task);
+            this._unitofWorkWrap.Update(this._task);
+
+            foreach (var detail in this.Details)
+            {
+                detail.EXECUTE_STATUS = DeviceExcuteStatus.Cancelled.Ordinal();
+                this._baseService.AutoFillModelData(detail);
+                this._unitofWorkWrap.Update(detail);
+            }
+        }
+
         public void Delete()
         {
             this.CheckExist();
@@ -1595,6 +1634,37 @@ namespace SCM.WMS7.Service
             }
         }
 
+        /// <summary>
+        /// A task in process (any status but Open, Succeed, Cancelled, Failed, as in
+        /// GetProcessingTaskIds) is deleted only after CanDeleteProcessTask().
+        /// </summary>
+        private void CheckCanDeleteStatus()
+        {
+            if (!this.isCanDeleteProcessTask)
+            {
+                this.CheckStatus(DeviceExcuteStatus.Open, DeviceExcuteStatus.Succeed, DeviceExcuteStatus.Cancelled, DeviceExcuteStatus.Failed);
+            }
+        }
+
+        /// <summary>
+        /// The reported result must be reachable from the task's current status.
+        /// </summary>
+        private void CheckCanExcuteSendResult(DeviceExcuteStatus status)
+        {
+            this.CheckStatus(status.Ordinal(), this._task.EXECUTE_STATUS);
+        }
+
+        /// <summary>
+        /// As DeviceTaskAppService.CancelAdditionProcessor: the LPN of the first detail is cancelled.
+        /// </summary>
+        private void CancelAdditionProcessor(device_interactive_task task, List<device_interactive_task_detail> details)
+        {
+            if (details.Count > 0)
+            {
+                this._unity.Resolve<SCM.WMS7.Service.Common.DeviceInteractiveTask.AdditionProcessor.LpnProcessor.IDeviceLpnProcessor>().Cancel(task, details[0].LPN_ID);
+            }
+        }
+
         private void CheckStatus(params DeviceExcuteStatus[] status)
         {
             // The stored int is cast to the enum, so an unknown value simply fails the check.
@@ -1728,6 +1798,48 @@ namespace SCM.WMS7.Service
         public void ResponseFail()
         {
             this.ExecuteResponse(ExecuteStatus.Failed);
+        }
+
+        /// <summary>
+        /// Sets the status of the task's open response.
+        /// </summary>
+        private void ExecuteResponse(ExecuteStatus status)
+        {
+            this._relatedData.Register(this._taskId);
+            var response = this._relatedData.GetResponse();
+            if (response == null)
+            {
+                return;
+            }
+
+            response.EXECUTE_STATUS = status.Ordinal();
+            this._unitofWorkWrap.Update(response);
+        }
+
+        /// <summary>
+        /// 添加响应信息: a new open response line of the current task holding the message.
+        /// </summary>
+        public device_interactive_task_resp AddResponse<T>(T response) where T : class
+        {
+            this._relatedData.Register(this._taskId);
+            var taskResponse = new device_interactive_task_resp
+            {
+                DEVICE_INTERACTIVE_TASK_ID = this._taskId,
+                LINE_ID = this.GenerateResponseMaxLineId(),
+                EXECUTE_STATUS = ExecuteStatus.Open.Ordinal(),
+                RESPONSE_MESSAGE = this._relatedData.GetResponseMessage(response),
+                CREATED_DATE = DateTime.Now
+            };
+            this._relatedData.AddResponse(taskResponse);
+            return taskResponse;
+        }
+
+        /// <summary>
+        /// 添加响应信息: the request, the response and the call direction in one response line.
+        /// </summary>
+        public device_interactive_task_resp AddResponse<TRequest, TRespone>(TRequest requestMsg, TRespone responseMsg, CallDirectionInfo callDirectionInfo) where TRequest : class
+        {
+            return this.AddResponse(new { CALL_DIRECTION = this.GenerateCallDirection(callDirectionInfo), REQUEST = requestMsg, RESPONSE = responseMsg });
         }
 
         private string GenerateCallDirection(CallDirectionInfo callDirectionInfo)

@@ -46,6 +46,24 @@ namespace SCM.WMS7.Service
 		private WavePickTaskDetailHistoryRepository wavePickDetailRepository;
 
 		/// <summary>
+		/// The fields above were read but set nowhere: taken from the warehouse's work context.
+		/// </summary>
+		public WavePickTaskService(IWmsWorkContext unity)
+		{
+			_unity = unity;
+			_crud = unity.Resolve<CrudRepositoryBase>();
+			_unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+			_unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+			_baseDataEx = unity.Resolve<BaseDataServiceEx>();
+			_nextNumberGenService = unity.Resolve<NextNumGenService>();
+			_relatedData = unity.Resolve<IWaveTaskRelatedData>();
+			_cacheRelatedData = unity.Resolve<CacheWaveTaskRelatedData>();
+			_outcommonmethod = unity.Resolve<OutboundCommonMethod>();
+			wavePickRepository = new WavePickTaskHistoryRepository(unity, _crud);
+			wavePickDetailRepository = new WavePickTaskDetailHistoryRepository(unity, _crud);
+		}
+
+		/// <summary>
 		/// 波次拣货任务
 		/// </summary>
 		public wave_pick_task Task

@@ -713,6 +713,18 @@ namespace SCM.WMS7.Service.Common
             unitOfWorkWrap.Insert(invTrans);
         }
 
+        /// <summary>The same without a wrap: the transactions are inserted through the context's repository.</summary>
+        public void SubmitReceiptInvTrans(IWmsWorkContext unity, List<inv_trans> invTrans)
+        {
+            if (invTrans == null || invTrans.Count == 0)
+            {
+                return;
+            }
+
+            var repository = unity.Resolve<CrudRepository<inv_trans>>();
+            invTrans.ForEach(n => repository.Insert(n));
+        }
+
         public void SetInvLots(List<inv_lot> invLots)
         {
             this.invLots = invLots;

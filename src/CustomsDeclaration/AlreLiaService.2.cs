@@ -579,7 +579,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // registered arrivals.
             decimal? arrivedQty = repo.GetQueryableByQuery<receipt_equipment_detail>(x => x.RECEIPT_ID == receiptId && x.SKU_ID == skuId).Sum(x => x.ARRIVED_QTY);
             decimal? doneQty = repo.GetQueryableByQuery<receipt_detail>(x => x.RECEIPT_ID == receiptId && x.SKU_ID == skuId).Sum(x => x.RECEIVED_QTY + x.REJECTED_QTY);
-            decimal declineQty = declines.Sum(x => x.Qty);
+            decimal declineQty = declines.Sum(x => x.Qty ?? 0);
             // The declines are checked together against arrived minus received and rejected. For
             // example, 10 arrived and 7 already done allow at most 3 across all entries in
             // declines.

@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var req = new List<ReceiptEditDTO>();
                 // Here RETURN_QTY is above the summed stock, so the absolute value is just the
                 // surplus; for 12 returned against 9 on hand the receipt is for 3.
-                var qty2 = Math.Abs(item.RETURN_QTY - useQty);
+                var qty2 = Math.Abs((item.RETURN_QTY ?? 0) - useQty);
                 var re = new ReceiptEditDTO
                 {
                     RECEIPT_TYPE_SC = receiptType,

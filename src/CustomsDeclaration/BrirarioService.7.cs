@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 String failShow = string.Empty;
                 foreach (var item in ReceiptSimplifys)
                 {
-                    decimal puwQty = item.PutawayQty;
+                    decimal puwQty = item.PutawayQty ?? 0;
                     // Before any task is built, the requested quantity is checked against the
                     // total open quantity over all given receipts for the part. The first part
                     // that is short stops the loop, and the method returns that message without

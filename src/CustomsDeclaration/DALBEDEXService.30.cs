@@ -357,7 +357,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _item.LINE_ID = index;
                     _item.CONTRACT_PRICE = _item.BILLING_PRICE;
                     _item.PAYABLE_STATUS_SC = CommonStatus.New.ToString();
-                    _item.ORIGINAL_BILLING_QTY = _item.BILLING_QTY;
+                    _item.ORIGINAL_BILLING_QTY = _item.BILLING_QTY ?? 0;
                     _item.CONTRACT_CHARGE = item.CHARGE;
                     _item.PAYABLE_CHARGE = item.CHARGE;
                     _item.ORIGINAL_CHARGE = item.ORIGINAL_CHARGE;

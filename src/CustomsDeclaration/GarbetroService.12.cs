@@ -246,7 +246,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var container = _taskContainers.First(s => s.WAVE_TASK_ID == pinfo.Key);
                     this.SetTaskData(task);
                     var pickids = pinfo.Value.Select(s => s.PICK_ID).ToArray();
-                    _pickInfo.Add(pinfo.Key, pinfo.Value.Sum(s => s.ALLOCATED_QTY));
+                    _pickInfo.Add(pinfo.Key, pinfo.Value.Sum(s => s.ALLOCATED_QTY ?? 0));
                     _containerService.SetData(container.SHIPPING_CONTAINER_ID);
                     // Only the issue details whose pick ids belong to this task are attached to
                     // this task's container.

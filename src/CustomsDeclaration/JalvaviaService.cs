@@ -575,7 +575,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 PACK_ID = skuDatas.Where(s => s.SKU_ID == m.SKU_ID).FirstOrDefault()?.PACK_ID,
                 UOM = skuDatas.Where(s => s.SKU_ID == m.SKU_ID).FirstOrDefault()?.UOM,
                 UOM_QTY = AppCore.GetInstance().TransferQty(_skuPackService, _repo.GetByQuery<sku>(x => x.SKU_ID == m.SKU_ID).First()?.PACK_ID, _repo.GetByQuery<sku>(x => x.SKU_ID == m.SKU_ID).First()?.STANDARD_UOM, 1), //取标准单位下该料号的汇率
-                UOM_RATE = AppCore.GetInstance().TransferRateAccurate(_skuPackService, _repo.GetByQuery<sku>(x => x.SKU_ID == m.SKU_ID).First()?.PACK_ID, _repo.GetByQuery<sku>(x => x.SKU_ID == m.SKU_ID).First()?.STANDARD_UOM, sku.DEFAULT_UOM, PackType.M),
+                UOM_RATE = AppCore.GetInstance().TransferRateAccurate(_skuPackService, _repo.GetByQuery<sku>(x => x.SKU_ID == m.SKU_ID).First()?.PACK_ID, _repo.GetByQuery<sku>(x => x.SKU_ID == m.SKU_ID).First()?.STANDARD_UOM, skuDatas.Where(s => s.SKU_ID == m.SKU_ID).FirstOrDefault()?.DEFAULT_UOM, PackType.M),
                 APPOINT_QTY = m.AVAILABLE_QTY.GetValueOrDefault(),
                 APPOINT_DETAIL_VALUE = m.AVAILABLE_QTY.GetValueOrDefault() * sOrder.ORDER_VALUE,
                 OTHER_REF2 = skuDatas.Where(s => s.SKU_ID == m.SKU_ID).FirstOrDefault()?.SKU_UDF1,

@@ -472,7 +472,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         stockupSumdata[item] = CommonMethod.GetDecReduce(qty, pick.ALLOCATED_QTY);
                         stockupQty = 0;
                     }
-                    detailAllocatedQty += pick.ALLOCATED_QTY;
+                    detailAllocatedQty += pick.ALLOCATED_QTY ?? 0;
 
                     pick.EDI_SYNC_FLG = "N";
                     pick.ORDER_LINE_ID = stockup.ORDER_LINE_ID.Value;

@@ -151,7 +151,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             quantumLockManager.Lock();
             //操作地址写入WH_ID,传入的前台传到后端WH_ID=托盘库位不用修改成仓库ID，mqtt的处理方法直接用用模式设置WH_ID
             data.WH_ID = CommonMethod.GetWhGid(_unity);
-            _unity.Resolve<MessageTool>().SaveUdfPostEventLog("清空点位标记", data, dataId: data.FROM_POINT, data.FROM_POINT);
+            _unity.Resolve<MessageTool>().SaveUdfPostEventLog("清空点位标记", data, id: data.FROM_POINT, data.FROM_POINT);
             // The device message is sent inside the Commit callback, on a separate task context
             // with its own resolved MessageTool.
             AppServiceCommon.Commit(_unity, () =>
@@ -203,7 +203,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //操作地址写入WH_ID,传入的前台传到后端WH_ID=托盘库位不用修改成仓库ID，mqtt的处理方法直接用用模式设置WH_ID
             data.WH_ID = CommonMethod.GetWhGid(_unity);
 
-            _unity.Resolve<MessageTool>().SaveUdfPostEventLog("取消出库任务",data, dataId:data.SHIPPING_ORDER_ID, data.SHIPPING_ORDER_ID);
+            _unity.Resolve<MessageTool>().SaveUdfPostEventLog("取消出库任务",data, id:data.SHIPPING_ORDER_ID, data.SHIPPING_ORDER_ID);
             // The device message is sent inside the Commit callback, on a separate task context
             // with its own resolved MessageTool.
             AppServiceCommon.Commit(_unity, () =>
@@ -308,7 +308,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     break;
             }
 
-            _unity.Resolve<MessageTool>().SaveUdfPostEventLog("任务下发至备货区", dataDto, dataId: orderId);
+            _unity.Resolve<MessageTool>().SaveUdfPostEventLog("任务下发至备货区", dataDto, id: orderId);
             AppServiceCommon.Commit(this, () =>
             {
                 AppServiceCommon.SendMessage(_unity);

@@ -209,7 +209,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             }
                             else
                             {
-                                dic.Add(pick, canPickQty);
+                                dic.Add(pick, canPickQty ?? 0);
                                 canPickQty = 0;
                             }
 

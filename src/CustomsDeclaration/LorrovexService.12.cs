@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 for (int i = 0; i < item.PICKED_QTY; i++)
                 {
-                    list.Add(item.ORDER_LINE_ID);
+                    list.Add(item.ORDER_LINE_ID ?? 0);
                 }
             }
 

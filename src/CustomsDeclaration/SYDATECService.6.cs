@@ -396,7 +396,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     foreach (var item in dto.OrderIdInfos)
                     {
-                        cache.InitQcDetail(item.QC_ID, item.LINE_IDS);
+                        cache.InitQcDetail(item.QC_ID, item.LINE_IDS.ToArray());
                         foreach (var item1 in item.LINE_IDS)
                         {
                             var qcDetailInfo = cache.Get(item1);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 
 namespace SCM.WMS7.Service.Outbound
@@ -11,6 +12,29 @@ namespace SCM.WMS7.Service.Outbound
     {
         public ShippingPackingServiceNew(IWmsWorkContext unity) : base(unity)
         {
+        }
+
+        /// <summary>The packing order is reviewed: its status has reached Reviewed (packed total equal to the order total) or a later step.</summary>
+        public bool IsReviewedCompleted
+        {
+            get { return Order != null && Order.PACKING_STATUS_SC >= OrderStatus.Reviewed; }
+        }
+
+        /// <summary>Every active carton of the packing order is closed (CARTON_STATUS Complete); false when it has none.</summary>
+        public bool IsDeatailAllSealPackingCompleted
+        {
+            get
+            {
+                if (Order == null)
+                {
+                    return false;
+                }
+                var cartons = (shippingPackingRelatedData != null && shippingPackingRelatedData.ShippingPackingId == Order.SHIPPING_PACKING_ID
+                        ? shippingPackingRelatedData.GetDetails()
+                        : repo.GetByQuery<shipping_packing_detail>(n => n.SHIPPING_PACKING_ID == Order.SHIPPING_PACKING_ID))
+                    .Where(n => n.IS_ACTIVE != "N").ToList();
+                return cartons.Count > 0 && cartons.All(n => n.CARTON_STATUS == CartonStatus.Complete);
+            }
         }
 
         /// <summary>The carton rows (shipping_packing_detail) that match the search, one page of them.</summary>

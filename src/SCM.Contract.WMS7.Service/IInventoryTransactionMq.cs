@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using SCM.WMS7.DTO.Enum;
 namespace SCM.Contract.WMS7.Service
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace SCM.Contract.WMS7.Service
     /// </summary>
     public interface IInventoryTransactionMq
     {
+        /// <summary>
+        /// Sends the SKUs' fixed-location adjustment made by the given putaway task line; the returned task
+        /// sends it when started.
+        /// </summary>
+        Task LocAdjust(B2BSkuLoc[] skuLocs, decimal ptLineId, LpnLocation lpnLocation, SetLocTypeOperate operate);
     }
 }

@@ -101,6 +101,17 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
+        /// 抖音授权: exchanges the authorisation code for an access token, uses it for this
+        /// instance and records it on the carrier interface (CIS_UDF1, expiry in CIS_UDF2).
+        /// </summary>
+        public void AuthorizeToken()
+        {
+            DouYinReponse<DouYinToken> token = GetToken(args);
+            args.Common.AccessToken = token.data.access_token;
+            new ThreeCarrierECommercePlatformAuthManager(unity).RecordToken(CarrierInterface, token.data.access_token, DateTime.Now.AddSeconds(token.data.expires_in));
+        }
+
+        /// <summary>
         /// 获取token
         /// </summary>
         private DouYinReponse<DouYinToken> GetToken(Args args)

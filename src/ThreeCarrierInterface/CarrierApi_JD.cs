@@ -149,6 +149,17 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
+        /// 京东授权: exchanges the authorisation code for an access token, uses it for this
+        /// instance and records it on the carrier interface (CIS_UDF1, expiry in CIS_UDF2).
+        /// </summary>
+        public void AuthorizeToken()
+        {
+            JDTokenReponse token = GetToken(args);
+            args.Common.AccessToken = token.access_token;
+            new ThreeCarrierECommercePlatformAuthManager(unity).RecordToken(CarrierInterface, token.access_token, null);
+        }
+
+        /// <summary>
         /// 获取京东令牌
         /// </summary>
         /// <param name="args"></param>

@@ -99,6 +99,17 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
+        /// 京东快递授权: exchanges the authorisation code for an access token, uses it for this
+        /// instance and records it on the carrier interface (CIS_UDF1, expiry in CIS_UDF2).
+        /// </summary>
+        public void AuthorizeToken()
+        {
+            JDWLTokenReponse token = GetToken(args);
+            args.Common.AccessToken = token.accessToken;
+            new ThreeCarrierECommercePlatformAuthManager(unity).RecordToken(CarrierInterface, token.accessToken, token.accessExpire);
+        }
+
+        /// <summary>
         /// 获取京东token
         /// </summary>
         /// <returns></returns>

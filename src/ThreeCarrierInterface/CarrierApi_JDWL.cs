@@ -215,6 +215,17 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             return args as JDWLCommonArgs;
         }
 
+        /// <summary>
+        /// 京东物流授权: exchanges the authorisation code for an access token, uses it for this
+        /// instance and records it on the carrier interface (CIS_UDF1, expiry in CIS_UDF2).
+        /// </summary>
+        public void AuthorizeToken()
+        {
+            JDWLTokenReponse token = GetToken(args);
+            args.Common.AccessToken = token.accessToken;
+            new ThreeCarrierECommercePlatformAuthManager(unity).RecordToken(CarrierInterface, token.accessToken, token.accessExpire);
+        }
+
         private JDWLTokenReponse GetToken(Args args)
         {
             var common = GetCommonArgs(args.Common);

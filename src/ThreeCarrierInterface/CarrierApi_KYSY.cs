@@ -268,6 +268,19 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
+        /// This carrier has no cloud-print request (like CaiNiao): no print body and no print signature.
+        /// </summary>
+        protected override Dictionary<string, string> BuilderPrintBodyParam(Args args)
+        {
+            return null;
+        }
+
+        protected override string GetOriginalPrintSignStr(Args args)
+        {
+            return null;
+        }
+
+        /// <summary>
         /// 获取待签名原字符串
         /// </summary>
         /// <returns></returns>

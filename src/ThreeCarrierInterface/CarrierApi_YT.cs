@@ -84,6 +84,19 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
+        /// This carrier has no cloud-print request (like CaiNiao): no print body and no print signature.
+        /// </summary>
+        protected override Dictionary<string, string> BuilderPrintBodyParam(Args args)
+        {
+            return null;
+        }
+
+        protected override string GetOriginalPrintSignStr(Args args)
+        {
+            return null;
+        }
+
+        /// <summary>
         /// The parts are joined as data, method, version, secret with no separators; the carrier
         /// rebuilds the same string, so any reordering fails verification.
         /// </summary>

@@ -233,6 +233,7 @@ namespace FunctionStatusProxyService
                     return 3000;
                 case LockCondition.RetyThreeTimes:
                 case LockCondition.Global:
+                case LockCondition.AND:
                     return 6000;
                 case LockCondition.RetryOneHundredMillisecond:
                     return 150;
@@ -292,6 +293,14 @@ namespace FunctionStatusProxyService
             AnyOfList = 6,
             /// <summary>One lock of the operation for the whole warehouse (no order key); waits as RetyThreeTimes does.</summary>
             Global = 7,
+            /// <summary>The key joins those this proxy already holds (one per Init and Lock, all kept until release); waits as RetyThreeTimes does.</summary>
+            AND = 8,
+        }
+
+        /// <summary>Operations locked by name (the name is the lock's operation).</summary>
+        public enum LockArgsKeys
+        {
+            ShippingStockupConfirmPick,
         }
 
         /// <summary>Operation names the files lock under.</summary>

@@ -810,7 +810,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 var expression = lambda.GetExpression();
 
-                var rdhs = relatedData.GetRDHs(expression);
+                var rdhs = relatedData.GetRDHs(expression.Compile());
 
                 // An empty match raises an error instead of committing a cancel that changes
                 // nothing.

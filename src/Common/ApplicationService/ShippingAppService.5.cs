@@ -27,6 +27,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary>
     public partial class ShippingAppService : ShippingOrderAppService
     {
+        // The shipping processor BatchShipping and WaveShipping run every group through, and the
+        // histories WaveShipping collects (cleared at its start).
+        private ShippingProcessor _shippingProc;
+        private ShippingProcessor shippingProc => _shippingProc ??= this.Unity.Resolve<ShippingProcessor>();
+        private readonly List<shipping_detail_history> sdhs = new List<shipping_detail_history>();
+
         /// <summary>
         /// 批量发货及备货发货业务
         /// </summary>
@@ -40,7 +46,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             int[] invalidStatus = new[] { (int)ShippingOrderStatus.Cancel, (int)ShippingOrderStatus.Closed };
             // Cancelled and closed orders are dropped here. Only the remaining ids go on to be
             // shipped.
-            List<shipping_order> orders = UnitOfWorkWrap.DataContext.shipping_order.Where(n => ids.Contains(n.SHIPPING_ORDER_ID) && !invalidStatus.Contains(n.STATUS)).ToList();
+            List<shipping_order> orders = UnitOfWorkWrap.DataContext.shipping_order.Where(n => ids.Contains(n.SHIPPING_ORDER_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)).ToList();
             if (orders == null || orders.Count == 0)
             {
                 // null rather than an empty list is returned when no order is left. Cancelled and
@@ -107,7 +113,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         // passed on as null.
                         shippingProc.SetProcessData(picks);
                         shippingProc.Exceute(shippingOrderId);
-                        additionalProcess?.Exceute();
+                        additionalProcess?.Exceute(shippingProc.Data);
                         #endregion
 
                         // 统一提交
@@ -345,6 +351,31 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
             );
             return 0;
+        }
+
+        /// <summary>按仓库+库存组织+业务ID 查询出库单明细: the details of the given orders.</summary>
+        private List<shipping_order_detail> BatchGetAllShippingOrderDetails(List<string> shippingOrderIds)
+        {
+            return UnitOfWorkWrap.UnitOfWork.GetRepository().GetByQuery<shipping_order_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID));
+        }
+
+        /// <summary>The details of one order.</summary>
+        private List<shipping_order_detail> BatchGetShippingOrderDetails(string shippingOrderId)
+        {
+            return BatchGetAllShippingOrderDetails(new List<string> { shippingOrderId });
+        }
+
+        /// <summary>
+        /// Refreshes the status of each wave the shipped orders belong to (as the wave and order
+        /// services do through OutboundCommonMethod.UpdateWaveStatus).
+        /// </summary>
+        private void UpdateWaveStatus(List<string> waveIds)
+        {
+            var commonMethod = this.Unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            foreach (var waveId in waveIds)
+            {
+                commonMethod.UpdateWaveStatus("", waveId, CommonMethod.GetWh(this.Unity), this.Unity, true);
+            }
         }
     }
 }

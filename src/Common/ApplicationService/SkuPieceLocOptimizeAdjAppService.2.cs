@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         /// <param name="id"></param>
         /// <param name="workContext"></param>
-        public void ABCAnalysis(string id, IWorkContextCore workContext = null)
+        public void ABCAnalysis(string id, IWorkContext workContext = null)
         {
             // With no context given, as in a direct call, the analysis runs in this service's own
             // context.

@@ -77,6 +77,9 @@ namespace SCM.WMS7.Service.Common.EFEx
         //非删除和新增，先提交
         public UnitOfWork<T> UnitOfWork { get; set; }
 
+        /// <summary>The DbContext of UnitOfWork (queries that run with the wrap's tracking).</summary>
+        public T DataContext => UnitOfWork.DataContext;
+
         private IWmsWorkContext unity;
         public IWmsWorkContext IocContext { get { return unity; } }
 

@@ -1009,6 +1009,99 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
+        /// The line's picks this run works on: when cancelling (IsForward) those holding picked
+        /// quantity, when picking those holding allocated quantity.
+        /// </summary>
+        private List<shipping_pick_detail> GetPicks(string shippingOrderId, decimal lineId)
+        {
+            if (IsForward)
+            {
+                return _repository.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.ORDER_LINE_ID == lineId && n.PICKED_QTY > 0);
+            }
+            return _repository.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.ORDER_LINE_ID == lineId && n.ALLOCATED_QTY > 0);
+        }
+
+        /// <summary>
+        /// Splits a new pick line (new PICK_ID, nothing picked or shipped yet) off the pick: with
+        /// a quantity it takes that much of the allocation, without one all that is still
+        /// allocated. The caller saves the new line.
+        /// </summary>
+        private shipping_pick_detail Split(shipping_pick_detail pick, decimal? qty = null)
+        {
+            var splitQty = qty ?? pick.ALLOCATED_QTY.GetValueOrDefault();
+            var newPick = WmsAutoMapper.Mapper.Map<shipping_pick_detail, shipping_pick_detail>(pick);
+            newPick.PICK_ID = nextNumGenProvide.GetNextNum("SHIPPING_PICK_DETAIL");
+            newPick.ALLOCATED_QTY = splitQty;
+            newPick.PICKED_QTY = 0;
+            newPick.SHIPPED_QTY = 0;
+            newPick.PICKED_BY = null;
+            newPick.PICKED_DATE = null;
+            pick.ALLOCATED_QTY = CommonMethod.GetDecReduce(new decimal?[] { pick.ALLOCATED_QTY, splitQty });
+            _baseService.AutoFillModelData(newPick);
+            return newPick;
+        }
+
+        /// <summary>
+        /// Moves the stock of the quantity this run handles on the pick (its pickDetails value; a
+        /// line split off in this run, not a key there, handles its whole picked quantity) and
+        /// writes the inventory transactions: the pick pair when picking, the cancel pair when
+        /// cancelling (IsForward).
+        /// </summary>
+        private void Save(shipping_pick_detail pick)
+        {
+            decimal qty;
+            if (pickDetails == null || !pickDetails.TryGetValue(pick, out qty))
+            {
+                qty = pick.PICKED_QTY.GetValueOrDefault();
+            }
+            UpdateInventory(_invTransRecord, pick, qty);
+            var wrap = _isEnableUnitWorkWrap ? _unitOfWorkWrap : null;
+            if (IsForward)
+            {
+                _invTransRecord.SaveCancelPickInvTrans(_context, _unitOfWork, pick, qty, wrap);
+            }
+            else
+            {
+                _invTransRecord.SavePickInvTrans(_context, _unitOfWork, pick, qty, unitOfWorkWrap: wrap);
+            }
+        }
+
+        /// <summary>
+        /// 检查复核容器信息: a pick already bound to a shipping container cannot be taken back,
+        /// unless the options ignore containers (as ShippingProcessor.CheckShippingContainer).
+        /// </summary>
+        private void CheckShippingContainerReviewed(List<shipping_pick_detail> picks)
+        {
+            if (_options != null && _options.IsIgnoreContainer)
+            {
+                return;
+            }
+            if (picks.Any(n => SCM.WMS7.Service.Outbound.ShippingContainerService.IsBind(n)))
+            {
+                throw new BusinessException(C.R("Processor_000108"));
+            }
+        }
+
+        /// <summary>
+        /// 取消拣货串号: for a serial-managed SKU, the serials scanned (still New) on the pick's
+        /// order line and lot are released, as CancelSerialShip does for the whole order.
+        /// </summary>
+        private void CancelSerials(shipping_pick_detail pick)
+        {
+            if (IsSerial == false) { return; }
+            var serialHistorys = GetSerialHistorys().Where(n => n.ORDER_LINE_ID == pick.ORDER_LINE_ID && n.LOT == pick.LOT
+                && n.SHIPPING_SERIAL_STATUS == DTO.Enum.ShippingOrderSerialStatus.New).ToList();
+            if (serialHistorys.Any())
+            {
+                serialHistorys.ForEach(f => { _repository.Delete(f); });
+                foreach (var item in GetInvSerial(serialHistorys.Select(n => n.SERIAL_NO).ToList()))
+                {
+                    item.SERIAL_STATUS = DTO.Enum.ShippingOrderSerialStatus.New;
+                }
+            }
+        }
+
+        /// <summary>
         /// 取消串号出库
         /// </summary>
         public void CancelSerialShip()

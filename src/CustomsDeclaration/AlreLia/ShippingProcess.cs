@@ -29,12 +29,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         //入参
         private string orderId;
         /// <summary>
-        /// Stored by Init but not read by the checks shown here.
+        /// Stored by Init; Shipping passes it to ShippingAdditionalProcess.
         /// </summary>
         private string trailerNumber;
         private List<string> cartonNos;
 
         private List<string> packingCartonNos;
+
+        public ShippingProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            packingService = unity.Resolve<ShippingPackingServiceNew>();
+        }
         /// <summary>
         /// Loaded once per order and cached; Execute resets the field to null for each order so the
         /// next order reloads its own cartons.
@@ -82,6 +89,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             }
 
             Shipping();
+        }
+
+        /// <summary>
+        /// Ships the checked orders whole; ShippingAdditionalProcess writes the trailer number and
+        /// driver onto their transport rows before the shipment is committed.
+        /// </summary>
+        private void Shipping()
+        {
+            List<string> orderIds = shippings.Select(x => x.OrderId).ToList();
+            var additionalProcess = unity.Resolve<ShippingAdditionalProcess>();
+            additionalProcess.Init(orderIds, trailerNumber);
+            var shippingAppService = unity.Resolve<Common.ApplicationService.ShippingAppService>();
+            shippingAppService.SetAdditionalProcess(additionalProcess);
+            shippingAppService.Shipping(orderIds);
         }
 
         /// <summary>

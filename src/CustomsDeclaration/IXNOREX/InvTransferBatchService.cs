@@ -1815,7 +1815,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
                     }
                     var allocationSum = allocates.Sum(s => s.ALLOCATED_QTY);
                     var picks = invTransferServiceNew.ManualAllocate(allocates, detail.LINE_ID);
-                    allocatedQty += allocationSum;
+                    allocatedQty += allocationSum ?? 0;
                     pickedQty = CommonMethod.GetDecReduce(pickedQty, allocationSum);
                     pickQty = CommonMethod.GetDecReduce(pickQty, allocationSum);
                     allocatedPicks.AddRange(picks);
@@ -1872,7 +1872,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
             var newOrderDTO = new InvTransferBatchEditDTO();
             WmsAutoMapper.Mapper.Map(order, newOrderDTO);
             newOrderDTO.TRANSFER_BATCH_ID = string.Empty;
-            newOrderDTO.TRANSFER_BATCH_STATUS_SC = CommonStatus.New.ToString();
+            newOrderDTO.TRANSFER_BATCH_STATUS_SC = CommonStatus.New;
             newOrderDTO.EXTERNAL_TRANSFER_ID = string.Empty;
             newOrderDTO.EXTERNAL_TRANSFER_ID2 = string.Empty;
             newOrderDTO.OMS_TRANSFER_ID = string.Empty;

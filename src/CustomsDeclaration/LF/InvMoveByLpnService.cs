@@ -17,6 +17,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
         public InvMoveByLpnService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             _repo = unity.Resolve<CrudRepositoryBase>();
+            moveService = unity.Resolve<InvMoveServiceNew>();
+            deviceTaskService = unity.Resolve<DeviceTaskAppService>();
         }
 
         CrudRepositoryBase _repo;
@@ -30,8 +32,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
         bool isMultipleMove;
         bool isOnlyCreateDeviceTask, isOnlyCreateAllocation, isOnlyCreateMove;
         string taskDetailUdf3;
-        InvMoveServiceNew moveService = new InvMoveServiceNew();
-        DeviceTaskAppService deviceTaskService = new DeviceTaskAppService();
+        InvMoveServiceNew moveService;
+        DeviceTaskAppService deviceTaskService;
+        // The configured U6/U6-3/U7/U7-1/U8 zones and their transfer locations (assigned nowhere in the first commit).
+        string u6Loc, u6ZoneId, u6ThreeLoc, u6ThreeZoneId, u7ZoneId, u7OneZoneId, u7OneLoc, u8Loc, u8ZoneId;
 
         public void Init(string _lpnId, string _suggestZoneId, string _suggestLoc, string _targetLoc)
         {

@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
         {
             this.scanData = scanData;
             this.trackData = trackData;
-            pickQty = scanData.PICKED_QTY;
+            pickQty = scanData.PICKED_QTY ?? 0;
             var stockupRuleId = ownerInfo.GetSkuRule(scanData.OWNER_ID, scanData.SKU_ID)?.STOCKUP_RULE_ID
                 ?? ownerInfo.GetOwner(scanData.OWNER_ID, false)?.STOCKUP_RULE_ID;
 

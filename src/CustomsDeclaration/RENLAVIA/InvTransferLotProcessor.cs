@@ -173,5 +173,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 				throw new BusinessException("货品" + requestDetail.SKU_ID + "转移量大于库存可用量");
 			}
 		}
+
+		/// <summary>
+		/// The owner's available stock of the line's SKU with the line's lot attributes 01 and 02.
+		/// </summary>
+		private List<vinventory> GetInvs(RENLAVIAInvTransferDetailDTO requestDetail)
+		{
+			return repo.GetByQuery<vinventory>(x => x.OWNER_ID == request.OWNER_ID && x.SKU_ID == requestDetail.SKU_ID
+				&& x.LOT_ATTR01 == requestDetail.LOT.LOT_ATTR01 && x.LOT_ATTR02 == requestDetail.LOT.LOT_ATTR02
+				&& x.AVAILABLE_QTY > 0).ToList();
+		}
 	}
 }

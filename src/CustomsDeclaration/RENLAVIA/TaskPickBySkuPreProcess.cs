@@ -243,5 +243,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
             });//标识为超分的
             return ls;
         }
+
+        List<vinventory> GetInvs()
+        {
+            // As SkuPickedPreProcess: the same SKU at the first pick's location, lot attributes
+            // 01, 02 and 05 of that pick's lot, positive availability only.
+            return repo.GetByQuery<vinventory>(x => x.SKU_ID == skuId
+             && x.LOC == pickdetails.Select(a => a.LOC).First()
+             && x.LOT_ATTR01 == lot.LOT_ATTR01
+             && x.LOT_ATTR02 == lot.LOT_ATTR02
+             && x.LOT_ATTR05 == lot.LOT_ATTR05
+            && x.AVAILABLE_QTY > 0).ToList();
+        }
     }
 }

@@ -197,6 +197,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
             }
         }
 
+        private void CheckCaseHasInvQty()
+        {
+            if (!string.IsNullOrEmpty(innerCaseId))//按内包装
+            {
+                return;
+            }
+
+            // Returning a whole case is allowed only once every inner pack of it has been picked
+            // over, like the inner-pack check below.
+            if (!invCaseProcess.GetInners(caseId).All(invCaseProcess.IsPickedOver))
+            {
+                throw new BusinessException(string.Format(C.R("箱码管理中箱号[{0}]还有库存不允许退货入库"), caseId));
+            }
+        }
+
         private void CheckInnerCaseHasInvQty()
         {
             if (string.IsNullOrEmpty(innerCaseId))//按整箱

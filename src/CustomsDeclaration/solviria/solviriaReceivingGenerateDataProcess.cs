@@ -118,6 +118,32 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         }
 
         /// <summary>
+        /// 自动生成LPN (as DefaultReceivingGenerateDataProcess): with AutoGenLpn set and no LPN given,
+        /// one LPN_ID number is generated and becomes the pallet the quantity is received onto.
+        /// </summary>
+        private void AutoGenLpnId()
+        {
+            if (receivingSkuInfo == null || !receivingSkuInfo.AutoGenLpn)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(receivingSkuInfo.LpnId))
+            {
+                var lpnIds = unity.Resolve<SCM.WMS7.Service.NextNumGenService>().GenNextNumStr("LPN_ID", 1, unity, CommonMethod.GetWh(unity));
+                if (lpnIds.Count != 1)
+                {
+                    throw new BusinessException(C.R("InboundInfoService_000234"));
+                }
+                receivingSkuInfo.LpnId = lpnIds[0];
+            }
+            if (receivingInvInfo == null)
+            {
+                receivingInvInfo = new InvKeyDTO();
+            }
+            receivingInvInfo.LPN_ID = receivingSkuInfo.LpnId;
+        }
+
+        /// <summary>
         /// 生成GRN数据
         /// </summary>
         public virtual List<ReceiptDetailHistoryEditDTO> GetProcessData()

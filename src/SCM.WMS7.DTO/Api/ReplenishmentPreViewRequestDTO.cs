@@ -21,7 +21,7 @@ namespace SCM.WMS7.DTO.Api
         public string Sloc { get; set; }
         public shipping_stockup_detail Stockup { get; set; }
         public vinventory StockupInv { get; set; }
-        public string ToLocInvs { get; set; }
+        public List<SCM.WMS7.Model.Models.vinventory> ToLocInvs { get; set; }
         public string ToLocPlaceHolder { get; set; }
         public UDFSettingDTO UDFSetting { get; set; }
         public string WavetempId { get; set; }

@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BillingContractEditDTO
     {
-        public string BillingContractPayment { get; set; }
+        public List<BillingContractPaymentDTO> BillingContractPayment { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public string CHARGE_OBJECT_NAME { get; set; }
         public string COMPANY_ID { get; set; }

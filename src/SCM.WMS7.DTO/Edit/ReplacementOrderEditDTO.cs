@@ -7,6 +7,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string LOGISTICS_CENTER { get; set; }
         public string REPLACEMENT_ORDER_ID { get; set; }
-        public ReplacementOrderStatus REPLACEMENT_ORDER_STATUS { get; set; }
+        public int? REPLACEMENT_ORDER_STATUS { get; set; }
     }
 }

@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum PreAllocateStatus
+    /// <summary>
+    /// Status codes of a pre-allocation line (int columns): Closed is 150, as the other statuses' Closed.
+    /// </summary>
+    public static class PreAllocateStatus
     {
-        Closed,
+        public const int Closed = 150;
     }
 }

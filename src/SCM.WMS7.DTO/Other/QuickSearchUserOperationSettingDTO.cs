@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Other
 {
     public class QuickSearchUserOperationSettingDTO
     {
-        public string BusinessDateSearch { get; set; }
+        public SCM.WMS7.DTO.Enum.QuickSearchDateRange? BusinessDateSearch { get; set; }
     }
 }

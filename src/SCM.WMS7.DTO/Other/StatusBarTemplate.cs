@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Other
     {
         public bool IsDefault { get; set; }
         public string StatusField { get; set; }
-        public string StatusHtml { get; set; }
+        public StatusHtmlTemplate StatusHtml { get; set; }
         public string StatusName { get; set; }
     }
 }

@@ -59,7 +59,7 @@ namespace SCM.WMS7.DTO.Query
         public string STRATA_ID { get; set; }
         public string TASK_FUNC_TYPE_ID { get; set; }
         public string TASK_TYPE { get; set; }
-        public string TO_LOC_INVS { get; set; }
+        public List<SCM.WMS7.Model.Models.vinventory> TO_LOC_INVS { get; set; }
         public string TO_LOC_PLACEHOLDER { get; set; }
         public string TO_LOC_USAGE { get; set; }
         public UDFSettingDTO UDfSetting { get; set; }

@@ -23,6 +23,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PK_LOGICAL_LOC { get; set; }
+        public decimal? REQUIRED_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string SDSTOCK_DETAIL_KEY { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

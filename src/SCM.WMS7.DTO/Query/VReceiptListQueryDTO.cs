@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Query
         public string IS_EDI_SYNC_FLG { get; set; }
         public string OWNER_ID { get; set; }
         public string RECEIPT_ID { get; set; }
+        public string RECEIPT_TYPE_SC { get; set; }
     }
 }

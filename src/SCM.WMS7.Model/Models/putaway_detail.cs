@@ -84,6 +84,7 @@ namespace SCM.WMS7.Model.Models
         public string PAD_UDF2 { get; set; }
         public string PAD_UDF9 { get; set; }
         public decimal PP { get; set; }
+        public int PROCESS_STATUS { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public int PT_STATUS_SC { get; set; }
         public string PUTAWAY_ID { get; set; }

@@ -78,6 +78,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
+        public int PROCESS_STATUS { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string QC_LOT { get; set; }
         public string RDH_UDF1 { get; set; }

@@ -94,6 +94,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
+        public decimal? QTY_TO_BE_MOVED { get; set; }
         public string PACTH_NO { get; set; }
         public decimal? PIECE_FINISHED_QTY { get; set; }
         public decimal? PIECE_ORDER_QTY { get; set; }

@@ -46,6 +46,8 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         private List<receipt_detail_history> _data;
         private List<ReceiptDetailHistoryEditDTO> _dealData;
         private LocationRelatedData _locData;
+        // The location data SetLocData hands in; without one, the warehouse's location cache.
+        private LocationRelatedData LocData => _locData ??= _unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
         private LotAttributeInfo _lotInfo;
         private List<receipt_detail_history> _cancelData;
         private List<receipt_serial_detail_history> _cancelSerialData;
@@ -201,7 +203,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         {
             if (IsForward)
             {
-                Detail.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(Detail.RECEIPT_ID, Detail.LINE_ID, Unity, Detail, execqty: 0);
+                Detail.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(Detail.RECEIPT_ID, Detail.LINE_ID, Unity, Detail, receivedQty: 0);
                 return;
             }
             Detail.RECEIPT_STATUS_SC = _stepManager.GetStepStatus(Step, GetProcessStatus());
@@ -1056,7 +1058,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
                     throw new BusinessException("[" + rdh.LOC + "]" + C.R("Processor_DetailProcessor_000017"));
                 }
                 LocValidate(rdh, Location);
-                LocationService.LocValidateCheck(rdh.LOC, DTO.Enum.LocStrategyOperationType.IN_SHACK, DTO.Enum.LocStrategyBusinessType.IN_PUTAWAY, new DTO.Other.LocStrategyData
+                _unity.Resolve<ILocationService>().LocValidateCheck(rdh.LOC, DTO.Enum.LocStrategyOperationType.IN_SHACK, DTO.Enum.LocStrategyBusinessType.IN_PUTAWAY, new DTO.Other.LocStrategyData
                 {
                     Qty = rdh.RECEIVED_QTY,
                     LpnId = rdh.LPN_ID,

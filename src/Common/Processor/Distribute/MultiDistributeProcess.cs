@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
             // taken from the first detail.
             CheckShippingContainerCustomer(detailReceives);
 
-            var receivingProcessor = _unity.Resolve<ReceivingProcessor>();
+            var receivingProcessor = _unity.Resolve<OrderProcessor.ReceivingProcessor>();
             var allocationProcessor = _unity.Resolve<AllocationProcessor>();
             var pickProcessor = _unity.Resolve<PickProcessor>();
             var orderOption = new ShippingOrderOptions

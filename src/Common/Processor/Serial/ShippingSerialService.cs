@@ -338,6 +338,75 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             Commit();
         }
 
+        /// <summary>
+        /// 扫描序列号: the counterpart of CancelScanSerial - the stock serials become WaitingShipping
+        /// and a New shipping serial history row is recorded for each one on the order; a given
+        /// container is bound to them (SSHD_UDF1) as BindingContainer does.
+        /// </summary>
+        public void ScanSerial(List<string> serialNos, string shippingContainerId = null, string skuProperty = null, bool isCheck = true, bool isCheckInvSerial = true, bool ignoreQtyCheck = false)
+        {
+            _analyzeSerials = serialNos;
+            _skuProperty = skuProperty;
+            if (_isCanRepectScan)
+            {
+                var recorded = _crud.GetByQuery<shipping_serial_detail_history>(n => n.SHIPPING_ORDER_ID == _orderId && serialNos.Contains(n.SERIAL_NO)).Select(n => n.SERIAL_NO).ToList();
+                _analyzeSerials = serialNos.Except(recorded).ToList();
+            }
+            else
+            {
+                CheckSerialHistoryExist();
+            }
+            _invSerialService.SetSerialsProcessData(_analyzeSerials, _ownerId, _skuId);
+            _invSerials = _invSerialService.InvSerials;
+            if (isCheckInvSerial)
+            {
+                _invSerialService.CheckInvSerial();
+            }
+            if (isCheck && !ignoreQtyCheck)
+            {
+                SetPickDetail();
+                CheckSerialShippedQty();
+            }
+
+            var histories = new List<shipping_serial_detail_history>();
+            foreach (var serialNo in _analyzeSerials)
+            {
+                var invSerial = _invSerials.FirstOrDefault(n => n.SERIAL_NO == serialNo);
+                var history = invSerial == null ? new shipping_serial_detail_history() : WmsAutoMapper.Mapper.Map(invSerial, new shipping_serial_detail_history());
+                history.SERIAL_GUID = Guid.NewGuid().ToString();
+                history.SERIAL_NO = serialNo;
+                history.SHIPPING_ORDER_ID = _orderId;
+                history.OWNER_ID = _ownerId;
+                history.SKU_ID = _skuId ?? history.SKU_ID;
+                history.SKU_PROPERTY = skuProperty ?? history.SKU_PROPERTY;
+                history.SERIAL_NO_GROUP = history.SERIAL_NO_GROUP ?? serialNo;
+                history.SHIPPING_SERIAL_STATUS = ShippingOrderSerialStatus.New;
+                history.SSHD_UDF1 = shippingContainerId;
+                _baseService.AutoFillModelData(history);
+                histories.Add(history);
+                if (invSerial != null)
+                {
+                    // As CancelScanSerial undoes it: a held serial (70) keeps its status and
+                    // records the new one in SERIAL_UDF1.
+                    if (invSerial.SERIAL_STATUS == InvSerialStatus.Hold)
+                    {
+                        invSerial.SERIAL_UDF1 = InvSerialStatus.WaitingShipping.ToString();
+                    }
+                    else
+                    {
+                        invSerial.SERIAL_STATUS = InvSerialStatus.WaitingShipping;
+                    }
+                    _crud.Update(invSerial);
+                }
+            }
+            if (histories.Any())
+            {
+                _crud.BatchInsert(histories.ToArray());
+            }
+            // As in CancelScanSerial, the changes persist here only when auto-commit is on.
+            Commit();
+        }
+
         private List<string> GetSerials(List<string> serialList)
         {
             // A given list is returned unchanged. Only a null list with IsSupportNoSerial loads
@@ -1556,6 +1625,42 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
             var result = CancelShippingBySerialQty(cancelledShippingHistoryDetails);
             return result;
+        }
+
+        /// <summary>
+        /// Cancels, order line by order line, the shipping of each history row's quantity (the
+        /// pack quantity of its cancelled serials) and returns the history rows cancelled. A row
+        /// cancelled in part is written back with the rest of its shipped quantity.
+        /// </summary>
+        private List<shipping_detail_history> CancelShippingBySerialQty(Dictionary<shipping_detail_history, decimal> historyQtys)
+        {
+            var cancelled = new List<shipping_detail_history>();
+            var rests = new List<shipping_detail_history>();
+            var processor = new ShippingProcessor(_unity);
+            foreach (var line in historyQtys.GroupBy(g => new { g.Key.SHIPPING_ORDER_ID, g.Key.ORDER_LINE_ID }))
+            {
+                foreach (var item in line)
+                {
+                    var restQty = item.Key.SHIPPED_QTY.GetValueOrDefault() - item.Value;
+                    if (restQty > 0)
+                    {
+                        var rest = WmsAutoMapper.Mapper.Map(item.Key, new shipping_detail_history());
+                        rest.SHIPPED_QTY = restQty;
+                        rests.Add(rest);
+                        item.Key.SHIPPED_QTY = item.Value;
+                    }
+                }
+                var histories = line.Select(s => s.Key).ToList();
+                processor.SetProcessData(line.Key.SHIPPING_ORDER_ID, line.Key.ORDER_LINE_ID.GetValueOrDefault());
+                processor.Cancel(histories);
+                cancelled.AddRange(histories);
+            }
+            if (rests.Any())
+            {
+                rests.ForEach(r => _crud.Insert(r));
+                _unitofWork.Commit(true);
+            }
+            return cancelled;
         }
 
         public virtual IEnumerable<shipping_pick_detail> GetPickDetailBySerialHistory(shipping_serial_detail_history history)

@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
         public void Init(CacheShippingOrderRelatedData shippingRelatedData, List<StockupParamDTO> scanDatas, StockupParamDTO trackData)
         {
             this.scanDatas = scanDatas;
-            pickQty = scanDatas.Sum(s => s.PICKED_QTY);
+            pickQty = scanDatas.Sum(s => s.PICKED_QTY ?? 0);
             this.trackData = trackData;
             this.shippingRelatedData = shippingRelatedData;
             ownerId = shippingRelatedData.VOrders.First().OWNER_ID;

@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
 
                     if (pickDetailDTO.Any())
                     {
-                        orderGroup.ShippingDetailLineAllocatedInfoList = pickDetailDTO.Select(x => new ShippingDetailLineAllocatedInfo { LineId = x.ORDER_LINE_ID, AllocatedQty = x.ALLOCATED_QTY }).ToList();
+                        orderGroup.ShippingDetailLineAllocatedInfoList = pickDetailDTO.Select(x => new ShippingDetailLineAllocatedInfo { LineId = x.ORDER_LINE_ID ?? 0, AllocatedQty = x.ALLOCATED_QTY ?? 0 }).ToList();
                         // Only rows with a positive allocation go forward. The per-line info still
                         // records zero-quantity rows for logging.
                         allocateds.AddRange(pickDetailDTO.Where(x => x.ALLOCATED_QTY > 0));
@@ -307,14 +307,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
                         LogEx.LogInfo($"组织返回拣货信息：{matchResult.JsonSerializer()}");
                         // Only the amount actually allocated is subtracted from the line and added
                         // to the quota usage, so a shortfall leaves quota for later lines.
-                        detailActualQty -= matchResult.Sum(s => s.ALLOCATED_QTY);
+                        detailActualQty -= matchResult.Sum(s => s.ALLOCATED_QTY ?? 0);
                         if (alloatedDict.ContainsKey(skuKey))
                         {
-                            alloatedDict[skuKey] += matchResult.Sum(s => s.ALLOCATED_QTY);
+                            alloatedDict[skuKey] += matchResult.Sum(s => s.ALLOCATED_QTY ?? 0);
                         }
                         else
                         {
-                            alloatedDict.Add(skuKey, matchResult.Sum(s => s.ALLOCATED_QTY));
+                            alloatedDict.Add(skuKey, matchResult.Sum(s => s.ALLOCATED_QTY ?? 0));
                         }
                         results.AddRange(matchResult);
                         // Once the line is fully covered, the remaining source keys are skipped.

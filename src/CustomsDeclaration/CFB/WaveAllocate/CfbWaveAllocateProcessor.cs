@@ -794,7 +794,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
                     // Accumulates allocation in original-SKU units, e.g. 4 allocated at ratio 3
                     // adds 12; this is the quantity CalcSkuIdsBySkuReplace subtracts on the next
                     // pass.
-                    this.orderDetailAllocateQty[tempDetail] = this.orderDetailAllocateQty[tempDetail] + n.ALLOCATED_QTY * n.REPLACE_RATIO_QTY.Value;
+                    this.orderDetailAllocateQty[tempDetail] = this.orderDetailAllocateQty[tempDetail] + (n.ALLOCATED_QTY ?? 0) * n.REPLACE_RATIO_QTY.Value;
                 });
             }
 

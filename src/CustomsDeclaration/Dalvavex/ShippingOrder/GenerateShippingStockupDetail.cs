@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.ShippingOrder
             this.scanData = scanData;
             this.trackData = trackData;
 
-            pickQty = scanData.PICKED_QTY;
+            pickQty = scanData.PICKED_QTY ?? 0;
             //优先货品
             string stockupRuleId = ownerInfo.GetSkuRule(scanData.OWNER_ID, scanData.SKU_ID)?.STOCKUP_RULE_ID;
             if (stockupRuleId == null)

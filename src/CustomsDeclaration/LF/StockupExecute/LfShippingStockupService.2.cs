@@ -90,8 +90,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.StockupExecute
         /// <param name="loc"></param>
         /// <param name="lpnId"></param>
         /// <param name="skuId"></param>
-        /// <param name="pickQty"></param>
-        public void Init(string shippingOrderId, string loc, string lpnId, string skuId, decimal pickQty) 
+        /// <param name="pickQty">left at 0 when the stock is only searched (SearchStockupDetail)</param>
+        public void Init(string shippingOrderId, string loc, string lpnId, string skuId, decimal pickQty = 0) 
         {
             this.shippingOrderId = shippingOrderId;
             this.lpnId = lpnId;

@@ -20,6 +20,37 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
 
         public List<string> PickIds { get; private set; }
 
+        public GenerateProductShippingPickDetailProcess(CacheShippingOrderRelatedData shippingOrderRelatedData)
+        {
+            _shippingOrderRelatedData = shippingOrderRelatedData;
+        }
+
+        /// <summary>
+        /// Spreads the picked quantity over the order's allocated picks (those named in the pick
+        /// data, when it names any), in order, each up to its allocated quantity; PickIds are the
+        /// picks that received a quantity.
+        /// </summary>
+        public Dictionary<shipping_pick_detail, decimal> GetProcessData()
+        {
+            CheckPickQty();
+            var result = new Dictionary<shipping_pick_detail, decimal>();
+            decimal surplusQty = _pickQty;
+            var picks = _shippingOrderRelatedData.GetPicks()
+                .Where(x => (x.ALLOCATED_QTY ?? 0) > 0 && (_pickIds == null || _pickIds.Count == 0 || _pickIds.Contains(x.PICK_ID)));
+            foreach (var pick in picks)
+            {
+                if (surplusQty <= 0)
+                {
+                    break;
+                }
+                decimal qty = Math.Min(pick.ALLOCATED_QTY ?? 0, surplusQty);
+                result.Add(pick, qty);
+                surplusQty -= qty;
+            }
+            PickIds = result.Keys.Select(x => x.PICK_ID).ToList();
+            return result;
+        }
+
         public void SetPickData(PickDTO pickDTO)
         {
             _pickQty = (decimal)pickDTO.PickQty;

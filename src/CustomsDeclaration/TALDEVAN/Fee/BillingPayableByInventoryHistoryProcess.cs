@@ -24,6 +24,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
         CacheLocationData cacheLocationData;
         CacheOwnerInfo cacheOwnerInfo;
 
+        public BillingPayableByInventoryHistoryProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            cacheLocationData = new CacheLocationData(unity);
+            cacheOwnerInfo = new CacheOwnerInfo(unity);
+        }
+
         public void Init(List<inventory_history> list)
         {
             var locIds = list.Select(c => c.LOC).Distinct().ToList();
@@ -49,6 +57,26 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
             Init(list);
 
             CreateBillingPayable();
+        }
+
+        /// <summary>
+        /// One payable adjustment per owner and day, over the rows on locations that are not
+        /// system-created, saved through the billing service.
+        /// </summary>
+        private void CreateBillingPayable()
+        {
+            var billingService = unity.Resolve<BillingService>();
+            foreach (var historys in historyDic.Values)
+            {
+                var rows = FilterNotSysLoc(historys);
+                if (!rows.Any())
+                {
+                    continue;
+                }
+                var dto = BuildBillingPayable(rows);
+                dto.BillingPayableDetailList = BuildBillingPayableDetail(rows);
+                billingService.SaveBillingPayable(dto);
+            }
         }
 
         /// <summary>

@@ -26,6 +26,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
 
         CacheOwnerInfo cacheOwnerInfo;
 
+        public BillingPayableGenerateDataProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            cacheOwnerInfo = new CacheOwnerInfo(unity);
+        }
+
         public void Init(List<receipt_detail_history> list)
         {
             // Groups lines by receipt so each receipt becomes one payable header with its lines as
@@ -60,6 +67,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
 
             Init(list);
             CreateBillingPayable();
+        }
+
+        /// <summary>
+        /// One payable adjustment per receipt, with its lines as details, saved through the
+        /// billing service.
+        /// </summary>
+        private void CreateBillingPayable()
+        {
+            var billingService = unity.Resolve<BillingService>();
+            foreach (var lines in receiptDic.Values)
+            {
+                var dto = BuildBillingPayable(lines);
+                dto.BillingPayableDetailList = BuildBillingPayableDetail(lines);
+                billingService.SaveBillingPayable(dto);
+            }
         }
 
         public BillingPayableAdjustDTO BuildBillingPayable(List<receipt_detail_history> list)

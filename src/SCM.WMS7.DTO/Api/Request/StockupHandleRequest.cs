@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api.Request
 {
     public class StockupHandleRequest
     {
-        public string OrderIdInfos { get; set; }
+        public List<StockupOrderIdInfo> OrderIdInfos { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Api.Zalteza
 {
     public class UpdateTransportInfoDTO
     {
-        public string OrderExts { get; set; }
+        public List<UpdateTransportOrderExtDTO> OrderExts { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
 {
     public class OpenApiSearchParameter
     {
-        public string pageInfo { get; set; }
-        public string queryModel { get; set; }
+        public OpenApiPageInfo pageInfo { get; set; } = new OpenApiPageInfo();
+        public OpenApiQueryModel queryModel { get; set; } = new OpenApiQueryModel();
     }
 }

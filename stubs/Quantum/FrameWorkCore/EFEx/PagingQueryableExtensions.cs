@@ -26,6 +26,12 @@ namespace Quantum.FrameWorkCore.EFEx
             return source.Provider is IAsyncQueryProvider ? source.ToListAsync(cancellationToken) : Task.FromResult(source.ToList());
         }
 
+        /// <summary>The page of the query (sorted, skip rows, take rows) with the count of the whole in total, as Pagination&lt;T&gt;.PageList does.</summary>
+        public static IQueryable<T> PageList<T>(this IQueryable<T> query, int skip, int take, string sortField, string sortDirection, out int total, bool isTotal = true)
+        {
+            return Pagination<T>.PageList(query, skip, take, sortField, sortDirection, out total, isTotal);
+        }
+
         public static async Task<PagedQuery<T>> PageListAsync<T>(this IQueryable<T> source, int skipCount, int pageSize, string sortField, string sortDirection,
             bool isTotal = true, CancellationToken cancellationToken = default)
         {

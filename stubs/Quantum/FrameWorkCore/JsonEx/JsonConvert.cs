@@ -27,6 +27,12 @@ namespace Quantum.FrameWorkCore.JsonEx
             return global::Newtonsoft.Json.JsonConvert.SerializeObject(obj, Settings(ignoreNull));
         }
 
+        /// <summary>Serializes an object to JSON as above; indented lays the JSON out over indented lines.</summary>
+        public static string JsonSerializer(this object obj, bool ignoreNull, bool indented)
+        {
+            return global::Newtonsoft.Json.JsonConvert.SerializeObject(obj, indented ? Formatting.Indented : Formatting.None, Settings(ignoreNull));
+        }
+
         /// <summary>Same as <see cref="JsonSerializer"/>.</summary>
         public static string SerializeObject(object obj)
         {

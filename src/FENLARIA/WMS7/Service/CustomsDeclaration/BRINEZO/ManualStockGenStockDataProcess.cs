@@ -115,6 +115,48 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
             return ruleDetails.Where(n => n.IS_STOCKUP_TRACKING == "Y").Select(n => n.FIELD_ID).ToArray();
         }
 
+        /// <summary>
+        /// As the SCM copy of this process: the SKU's available stock matching the search, oldest
+        /// receipt first, less what open stock-up lines (status 10, 20) of the SKU still hold.
+        /// </summary>
+        private List<vinventory> GetInvs()
+        {
+            var invs = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo.GetQueryableByQuery<vinventory>(x => x.SKU_ID == _detail.SKU_ID && x.AVAILABLE_QTY > 0, true), _searchQuery, "").OrderBy(x => x.RECEIPT_DATE).ToList();
+            var querySpec = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(_repo.GetQueryableByQuery<shipping_stockup_detail>(x => x.SKU_ID == _detail.SKU_ID && new[] { 10, 20 }.Contains(x.STOCKUP_STATUS_SC), false), _searchQuery, "");
+            var needQty = querySpec.Sum(x => x.STOCKUP_QTY - x.PICKED_QTY);
+            foreach (var inv in invs)
+            {
+                if (needQty <= 0)
+                {
+                    break;
+                }
+                if (needQty >= inv.AVAILABLE_QTY)
+                {
+                    needQty -= (decimal)inv.AVAILABLE_QTY;
+                    inv.AVAILABLE_QTY = 0;
+                }
+                else
+                {
+                    inv.AVAILABLE_QTY -= needQty;
+                    needQty = 0;
+                }
+            }
+            return invs.Where(x => x.AVAILABLE_QTY > 0).ToList();
+        }
+
+        /// <summary>
+        /// The receipt history row the stock came from (receipt, line, LPN, lot and SKU).
+        /// </summary>
+        private receipt_detail_history GetReceiptDetailHistory(vinventory inv)
+        {
+            return _repo.GetQueryableByQuery<receipt_detail_history>
+                (x => x.RECEIPT_ID == inv.RECEIPT_ID &&
+                      x.RECEIPT_LINE_ID == inv.RECEIPT_LINE_ID &&
+                      x.LPN_ID == inv.LPN_ID &&
+                      x.LOT == inv.LOT &&
+                      x.SKU_ID == inv.SKU_ID, false).FirstOrDefault();
+        }
+
         private decimal GetMaxLinId()
         {
             var queryable = _repo.GetQueryableByQuery<shipping_stockup_detail>(x => x.SHIPPING_ORDER_ID == _relatedData.OrderId);
@@ -166,7 +208,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
                 details.STOCKUP_QTY = Math.Min(vinventory.AVAILABLE_QTY.Value, stockQty);
                 details.PICKED_QTY = 0;
                 details.LINE_ID = maxLineId++;
-                details.Extend(vinventory, trackFields: trackFields);
+                details.Extend(vinventory, fields: trackFields);
                 AutoFillModelData(details);
                 stockQty = CommonMethod.GetDecReduce(stockQty, details.STOCKUP_QTY);
                 _shippingStockDetails.Add(details);

@@ -62,5 +62,37 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.DALBEDEX
         {
             SearchQualityExt();
         }
+
+        /// <summary>
+        /// As the SCM copy of this process: up to 9999 notices with order status 20, quality status
+        /// 10 and a non-empty Q_UDF1.
+        /// </summary>
+        protected void SearchQuality()
+        {
+            var service = this.unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLYNQualityService>();
+            var para = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+            para.PageInfo.PageSize = 9999;
+            para.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "ORDER_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = "20" });
+            para.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "QUALITY_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = "10" });
+            para.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "Q_UDF1", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Not_In, Value = new object[] { "", null } });
+            orders = service.Search(para) ?? new List<tt_dalbedex_quality>();
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityHoldProcess.SearchQuality:count" + orders.Count);
+        }
+
+        /// <summary>
+        /// As the SCM copy: the notices with order status 20 and quality status 10 whose Q_UDF3
+        /// says the stock is already frozen (已冻结).
+        /// </summary>
+        protected void SearchQualityExt()
+        {
+            var service = this.unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLYNQualityService>();
+            var para = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+            para.PageInfo.PageSize = 9999;
+            para.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "ORDER_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = "20" });
+            para.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "QUALITY_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = "10" });
+            para.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "Q_UDF3", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Contains, Value = "已冻结" });
+            orders = service.Search(para) ?? new List<tt_dalbedex_quality>();
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityHoldProcess.SearchQualityExt:count" + orders.Count);
+        }
     }
 }

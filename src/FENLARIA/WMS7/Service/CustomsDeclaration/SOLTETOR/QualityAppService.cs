@@ -27,6 +27,111 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
         private List<vinventory> invs;//库存明细
         private LYQualityEditDTO order;//订单抬头
 
+        /// <summary>
+        /// The lot statuses (LOT_ATTR07) a notice may cover, as in the SCM copy of this service.
+        /// </summary>
+        private List<string> skuStatue = new List<string>() { "待检", "合格" };
+
+        /// <summary>
+        /// As the SCM copy: creates the notice and one detail line per matched stock row, committed together.
+        /// </summary>
+        protected void Create()
+        {
+            var service = Unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLLYQualityService>();
+            try
+            {
+                // Commit is held off while the header and all detail lines are created, then
+                // re-enabled just before the single commit. A failure resets the unit of work
+                // instead.
+                this.UnitOfWorkWrap.ProhibitCommit();
+                service.Create(order);
+                foreach (var item in GenerateDetails())
+                {
+                    // The query matched LOT_ATTR04 against this same lot, so the value agrees with
+                    // the mapped one.
+                    item.PRODUCT_LOT = order.PRODUCT_LOT;
+                    service.CreateDetail(item);
+                }
+                UnitOfWorkWrap.ResetCommit();
+                AppServiceCommon.Commit(this);
+            }
+            catch (Exception e)
+            {
+                this.UnitOfWorkWrap.Reset();
+                Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityAppService.Create:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(e));
+                throw new BusinessException(C.R(e.Message));
+            }
+        }
+
+        /// <summary>
+        /// As the SCM copy: the stock rows with quantity of the notice's SKU, factory and lot whose
+        /// lot status may be covered, narrowed by the notice's optional dates, team and machine.
+        /// </summary>
+        protected void GetVinv()
+        {
+            var orders = new List<vinventory>();
+            foreach (var item in repo.GetByQuery<vinventory>(p => p.SKU_ID == order.SKU_ID &&
+            p.LOT_ATTR02 == order.FACTORY && p.LOT_ATTR04 == order.PRODUCT_LOT && p.INV_QTY > 0 &&
+            skuStatue.Contains(p.LOT_ATTR07)
+            ))
+            {
+                // Only the calendar day is compared, so the time of day is ignored. The same
+                // applies to PRODUCE_DATE.
+                if (order.RECEIPT_DATE != null && order.RECEIPT_DATE.Value.ToString("yyyy-MM-dd") != item.RECEIPT_DATE.Value.ToString("yyyy-MM-dd"))
+                {
+                    continue;
+                }
+                if (!string.IsNullOrEmpty(order.PRODUCTION_TEAM) && item.LOT_ATTR05 != order.PRODUCTION_TEAM)
+                {
+                    continue;
+                }
+                if (!string.IsNullOrEmpty(order.MACHINE_NUMBER) && item.LOT_ATTR06 != order.MACHINE_NUMBER)
+                {
+                    continue;
+                }
+                if (order.PRODUCE_DATE != null && order.PRODUCE_DATE.Value.ToString("yyyy-MM-dd") != item.PRODUCE_DATE.Value.ToString("yyyy-MM-dd"))
+                {
+                    continue;
+                }
+                // The validity window filter applies only when both START_DATE and END_DATE are
+                // set and neither is DateTime.MinValue; otherwise it is ignored.
+                if (order.START_DATE != null && order.START_DATE.Value != DateTime.MinValue &&
+                    order.END_DATE != null && order.END_DATE.Value != DateTime.MinValue)
+                {
+                    // When the window is active, batches with a missing or unparseable start or
+                    // end date are skipped.
+                    if (string.IsNullOrEmpty(item.LOT_ATTR08) || !DateTime.TryParse(item.LOT_ATTR08, out DateTime TP1)
+                    || string.IsNullOrEmpty(item.LOT_ATTR09) || !DateTime.TryParse(item.LOT_ATTR09, out DateTime TP2)
+                        )
+                    {
+                        continue;
+                    }
+                    // Both the batch's start date (LOT_ATTR08) and end date (LOT_ATTR09) must fall
+                    // inside the order's window, inclusive at both ends. A batch valid from the
+                    // 5th to the 20th passes a window from the 1st to the 31st, but a batch valid
+                    // from the 5th to the 40th does not.
+                    if (TP1 < order.START_DATE)
+                    {
+                        continue;
+                    }
+                    if (TP1 > order.END_DATE)
+                    {
+                        continue;
+                    }
+                    if (order.START_DATE > TP2)
+                    {
+                        continue;
+                    }
+                    if (TP2 > order.END_DATE)
+                    {
+                        continue;
+                    }
+                }
+                orders.Add(item);
+            }
+            invs = orders;
+        }
+
 
         /// <summary>
         /// The notice comes in as an edit DTO rather than a stored row, so its id and status are

@@ -87,6 +87,39 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
             Confirm();//确认操作
         }
 
+        /// <summary>
+        /// As the DALBEDEX confirm service: the notice header and its lines by id.
+        /// </summary>
+        protected void GetOrder()
+        {
+            order = unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLLYQualityService>().Get(id);
+        }
+
+        protected void GetOrderDetails()
+        {
+            details = unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLLYQualityService>().GetDetails(id);
+        }
+
+        /// <summary>
+        /// As the DALBEDEX confirm service: releases the whole held quantity of every matched stock
+        /// row (BuildUnHoldEdit with qty 0) under one yyyyMMddHHmmss identity, committed once.
+        /// </summary>
+        protected void UnHold()
+        {
+            var invService = unity.Resolve<SCM.WMS7.Service.Inv.InvFunction>();
+            UnitOfWorkWrap.ProhibitCommit();
+            var time = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+            decimal oddQty = 0;
+            foreach (var item in invs.Where(a => a.HOLD_QTY > 0).ToList())
+            {
+                var invHold = BuildUnHoldEdit(0, item, ref oddQty);
+                invHold.HOLD_IDENTITY = time;
+                invService.ExecuteInvUnHold(unity, unitOfWork, invHold, LoginUser.UserID, true);
+            }
+            UnitOfWorkWrap.ResetCommit();
+            SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.Commit(this);
+        }
+
         protected void ResetVinv()
         {
             GetVinv();

@@ -53,5 +53,21 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
         {
             SearchQuality();
         }
+
+        /// <summary>
+        /// As the SCM copy of this process: up to 9999 notices with order status 20, quality
+        /// status 10 and a non-empty Q_UDF1.
+        /// </summary>
+        protected void SearchQuality()
+        {
+            var service = this.unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLLYQualityService>();
+            var sp = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+            sp.PageInfo.PageSize = 9999;
+            sp.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "ORDER_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = "20" });
+            sp.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "QUALITY_STATUS_SC", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, Value = "10" });
+            sp.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem() { Field = "Q_UDF1", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.NotIn, Value = new object[] { "", null } });
+            orders = service.Search(sp) ?? new List<tt_soltetor_quality>();
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityHoldProcess.SearchQuality:count" + orders.Count);
+        }
     }
 }
