@@ -470,5 +470,49 @@ namespace SCM.WMS7.Service
                 trans.Dispose();
             }
         }
+
+        /// <summary>
+        /// The put-away lines the batch put-away builds (BuildPutawayDetails).
+        /// </summary>
+        private List<assembly_putaway_detail> _processPutawayDetails;
+
+        /// <summary>
+        /// 构建上架明细: one put-away line for each assembly line of _processData with the quantity
+        /// BuildPorcessDetails gave it, from the line's stock to the target TO_LOC, laid out as the
+        /// single put-away lays it out; the lines are confirmed at once (Complete).
+        /// </summary>
+        private void BuildPutawayDetails()
+        {
+            _processPutawayDetails = new List<assembly_putaway_detail>();
+            foreach (var pair in _processData)
+            {
+                var sourceDetail = pair.Key;
+                var putawayDetail = new assembly_putaway_detail
+                {
+                    WH_ID = sourceDetail.WH_ID,
+                    ASSEMBLY_PICK_ID = _genService.GenNextNumStr("ASSEMBLY_PICK_DETAIL", null),
+                    ASSEMBLY_ID = sourceDetail.ASSEMBLY_ID,
+                    ASSEMBLY_DETAIL_NUM = sourceDetail.ASSEMBLY_DETAIL_NUM,
+                    LINE_ID = sourceDetail.LINE_ID,
+                    PT_STATUS_SC = PutawayStatus.Complete.ToString(),
+                    OWNER_ID = sourceDetail.OWNER_ID,
+                    SKU_OWNER_ID = sourceDetail.SKU_OWNER_ID,
+                    SKU_ID = sourceDetail.SKU_ID,
+                    SKU_NAME = sourceDetail.SKU_NAME,
+                    PUTAWAY_QTY = pair.Value,
+                    LOC = sourceDetail.LOC,
+                    LPN_ID = sourceDetail.LPN_ID,
+                    CASE_ID = sourceDetail.CASE_ID,
+                    LOT = sourceDetail.LOT,
+                    KEY_LOT = sourceDetail.KEY_LOT,
+                    TO_LOC = _putawayDto.TO_LOC,
+                    TO_CASE_ID = sourceDetail.CASE_ID,
+                    TO_LPN_ID = sourceDetail.LPN_ID,
+                };
+                CommonMethod.ConvertNULL(putawayDetail, true);
+                this.AutoFillModelData(putawayDetail);
+                _processPutawayDetails.Add(putawayDetail);
+            }
+        }
     }
 }

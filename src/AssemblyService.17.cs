@@ -271,5 +271,40 @@ namespace SCM.WMS7.Service
 			return responseMsg;
 		}
 		#endregion
+
+		/// <summary>
+		/// 撤销计费: deletes the billing invoice (business type of the assembly order billing) of each
+		/// billed assembly order and marks it unbilled, one transaction an order, as the other order
+		/// services revoke theirs; a failure is reported in that order's result.
+		/// </summary>
+		public List<SyncResult> RevokerBillingInvoice(List<string> assemblyIds)
+		{
+			var result = new List<SyncResult>();
+			var billingService = _unity.Resolve<BillingService>();
+			foreach (var order in _repo.GetByQuery<assembly_order>(x => assemblyIds.Contains(x.ASSEMBLY_ID)))
+			{
+				using var tran = _unitofWork.DataContext.Database.BeginTransaction();
+				try
+				{
+					if (order.IS_BILLING != "Y")
+					{
+						throw new BusinessException(string.Format(C.R("Inv_000176"), order.ASSEMBLY_ID));
+					}
+					billingService.DeleteBillingInvoice(order.ASSEMBLY_ID, new SCM.WMS7.Service.Common.Processor.BillingCharge.BillingChargeParaBuildAssemblyOrder().BusinessType);
+					order.IS_BILLING = "N";
+					_repo.Update(order);
+					_unitofWork.Commit();
+					tran.Commit();
+					result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = order.ASSEMBLY_ID });
+					billingService.SendMessageForDeleteBillingInvoice();
+				}
+				catch (Exception ex)
+				{
+					tran.Rollback();
+					result.Add(new SyncResult() { IS_OK = "N", DATA_ID = order.ASSEMBLY_ID, ERROR_MSG = ex.Message });
+				}
+			}
+			return result;
+		}
 	}
 }

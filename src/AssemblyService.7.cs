@@ -333,7 +333,7 @@ namespace SCM.WMS7.Service
                 // pickedQty.
                 pickDto.PICKED_QTY = 0;
                 var model = new SearchParameters();
-                CommonMethod.GetSqlWhereByModel(model, pickDto);
+                CommonMethod.GetSqlWhereByModel<AssemblyPickDetailEditDTO, assembly_pick_detail>(model, pickDto);
                 var nowPickds = orgPickds.AsQueryable().Where(model.QueryModel).ToList();
 
                 if (nowPickds.Any())

@@ -511,7 +511,7 @@ namespace SCM.WMS7.Service
                         var temp = item as LoadTransferDetailDTO;
                         loadTransferDetails.Add(temp);
                     }
-                    foreach (var item in (loadOrderService.AddLoadLoadTransferDetail(loadTransferDetails)))
+                    foreach (var item in (loadOrderService.AddLoadLoadTransferDetail(loadTransferDetails, false)))
                     {
                         // Unlike the other cases, this keeps every item whose IS_OK is not "Y", so
                         // an empty or unexpected status is also reported as a failure.

@@ -335,6 +335,16 @@ namespace SCM.WMS7.Service
         {
             return UpdateShippingOrderSatus(shippingorderids, wh, null);
         }
+
+        /// <summary>
+        /// 重算出库单数量和状态(逗号分隔的出库单号); steps 为要执行的步骤, null 为全部
+        /// </summary>
+        public WebApiResult UpdateShippingOrderSatus(string shippingorderids, WHConfigQueryDTO wh, List<int> steps)
+        {
+            var container = UnityTool.GetUnityContainer(ref wh);
+            var err = container.Resolve<SCM.WMS7.Service.Outbound.OutboundFunction>().UpdateShippingOrderSatus(shippingorderids, wh, steps, container);
+            return new WebApiResult { EXEC_RESULT = string.IsNullOrEmpty(err) ? "Y" : "N", ERROR_MSG = err };
+        }
         
     }
 }

@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service
             //拣货区查询条件
             if (!pickAreaidlist.IsEmpty())
             {
-                var locDto = this.unity.Resolve<ILocationService>().GetLocationDtoList(string.Join(",", pickAreaidlist.ToArray()));
+                var locDto = pickAreaidlist.SelectMany(areaId => this.unity.Resolve<ILocationService>().GetLocationDtoList(areaId, null, null)).ToList();
 
                 if (locDto != null && locDto.Count > 0)
                 {

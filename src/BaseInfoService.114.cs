@@ -54,7 +54,7 @@ namespace SCM.WMS7.Service
         {
            Quantum.Framework.IWmsWorkContext currwork= SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
             var _crud = currwork.Resolve<CrudRepositoryBase>();
-            LoginUserInfo loginUser = UserContext.GetLoginUser();
+            Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser = UserContext.GetLoginUser();
             // A page size of 9999 loads all matching receipt rows in one page; only the first is
             // used.
             var qmodel = new SearchParameters(){

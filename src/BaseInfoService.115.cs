@@ -203,12 +203,12 @@ namespace SCM.WMS7.Service
                                 // time. IsNotReloadDetail keeps the processors working on this
                                 // in-memory detail instead of reloading it.
                                 AllocationProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
-                                AllocationProcessor.SetProcessData(detail, true, true, globalFilter: true);
+                                AllocationProcessor.SetProcessData(detail, true, true);
                                 AllocationProcessor.ManualExceute(new List<ShippingPickDetailQueryDTO> { pickDTO });
                                 PickDetails = AllocationProcessor.PickDetails;
 
                                 PickProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
-                                PickProcessor.SetProcessData(detail, true, true, globalFilter: true);
+                                PickProcessor.SetProcessData(detail, true, true);
                                 PickProcessor.ManualExceute(PickDetails);
                                 // This commits the unit of work after each row, but it still runs
                                 // inside the explicit transaction. A later failure therefore rolls

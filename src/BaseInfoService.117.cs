@@ -41,7 +41,7 @@ namespace SCM.WMS7.Service
             // An empty orderIds, or no wave details, returns an empty list rather than throwing.
             if (orderIds.Count > 0)
             {
-                var details = _waveService.GetDetails(orderIds);
+                var details = _waveService.GetDetails(orderIds, null, null);
                 if (!details.IsEmpty())
                 {
                     var ownerIds = details.Select(s => s.OWNER_ID).Distinct().ToList();

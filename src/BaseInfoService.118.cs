@@ -161,15 +161,13 @@ namespace SCM.WMS7.Service
                     foreach (var stockupDetail in stockup.GroupBy(g => new { g.SHIPPING_ORDER_ID, g.ORDER_LINE_ID }))
                     {
                         var theout_ = stockupDetail.ToList();
-                        allocationProcessor.SetProcessData(stockupDetail.Key.SHIPPING_ORDER_ID, stockupDetail.Key.ORDER_LINE_ID);
+                        allocationProcessor.SetProcessData(stockupDetail.Key.SHIPPING_ORDER_ID, stockupDetail.Key.ORDER_LINE_ID.GetValueOrDefault());
                         if (allocationProcessor.Detail == null)
                         {
                             throw new BusinessException(C.R("VAS_000007"));
                         }
 
-                        // The pick details are built from the current detail, filtering occupied
-                        // stock and recomputing quantities before allocation.
-                        stockupProcessor.SetProcessData(allocationProcessor.Detail, filterOccu: true, computeQty: true);
+                        stockupProcessor.SetProcessData(allocationProcessor.Detail);
                         //按托盘编号生成拣货单
                         var pudetials = stockupProcessor.GeneratePickDetail(theout_, false, true, false);
                         if (!string.IsNullOrEmpty(toLpn))

@@ -444,6 +444,29 @@ namespace SCM.WMS7.Service
             return errorList;
         }
 
+        /// <summary>
+        /// 导入商品上架库位: each SkuPutawayEditDTO row is saved through ISkuService.SaveSkuPutawayLoc; a
+        /// row that fails comes back as [row, message]
+        /// </summary>
+        public List<object> SaveSkuPutawayLoc(string operation, List<object> objectList)
+        {
+            var skuService = UnityTool.GetUnityContainer().Resolve<ISkuService>();
+            List<object> errorList = new List<object>();
+            foreach (var item in objectList)
+            {
+                var model = (item as SkuPutawayEditDTO).ToConvertValue();
+                try
+                {
+                    skuService.SaveSkuPutawayLoc(model);
+                }
+                catch (Exception ex)
+                {
+                    errorList.Add(new List<object> { model, ex.Message });
+                }
+            }
+            return errorList;
+        }
+
         public List<object> SaveCustomer(string operation, List<object> objectList) 
         {
             var workContext = UnityTool.GetUnityContainer();
@@ -507,6 +530,38 @@ namespace SCM.WMS7.Service
             // The customer cache is cleared once after the loop, even when every record failed.
             CacheMethod.ClearCache<customer>(true, null);
             return errorList;
+        }
+
+        /// <summary>
+        /// 保存生产设计审核状态: one production_statistical_status row per ProductionStatisticalProcessStatus
+        /// value, named by its "ProductionStatistical" sys code; the first step (sys code "10") is
+        /// stamped with the current user and time (as FENLARIA's BaseInfoService does)
+        /// </summary>
+        public void SaveProductionStatisticalStatus(string productionStatisticalId)
+        {
+            var userInfo = UserSession.UserContext.GetLoginUser();
+            var now = DateTime.Now;
+            var sysCodeDetailRepository = unity.Resolve<CrudRepository<sys_code_detail>>();
+            var statusRepository = unity.Resolve<CrudRepository<production_statistical_status>>();
+            foreach (var field in typeof(ProductionStatisticalProcessStatus).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+            {
+                var sysCodeDetail = sysCodeDetailRepository.GetByID("ProductionStatistical", field.GetValue(null).ToString());
+                var model = new production_statistical_status()
+                {
+                    GUID = Guid.NewGuid().ToString("N"),
+                    ORDER_ID = productionStatisticalId,
+                    STATUS = int.Parse(sysCodeDetail.SYS_CODE),
+                    STATUS_NAME = sysCodeDetail.SYS_CODE_DESCR_CH,
+                    SEQ_NO = sysCodeDetail.SEQ_NO
+                };
+                if (sysCodeDetail.SYS_CODE == "10")
+                {
+                    model.EXECUTE_BY = userInfo.UserID;
+                    model.EXECUTE_DATE = now;
+                }
+                AutoFillModelData(model);
+                statusRepository.Insert(model);
+            }
         }
     }
 }

@@ -204,6 +204,29 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
+        /// <summary>
+        /// 输入代码是否存在: the owner, the owner's SKU, the vendor and the LPN code (a SKU of the owner)
+        /// of the setting all exist
+        /// </summary>
+        private bool CheckIdExsit(SkuLpnSettingEditDTO data, IWmsWorkContext unity)
+        {
+            var skuRepository = unity.Resolve<CrudRepository<sku>>();
+            return unity.Resolve<CrudRepository<owner>>().GetQueryableByQuery(c => c.OWNER_ID == data.OWNER_ID).Any()
+                && skuRepository.GetQueryableByQuery(c => c.OWNER_ID == data.OWNER_ID && c.SKU_ID == data.SKU_ID).Any()
+                && unity.Resolve<CrudRepository<vendor>>().GetQueryableByQuery(c => c.VENDOR_ID == data.VENDORID).Any()
+                && skuRepository.GetQueryableByQuery(c => c.OWNER_ID == data.OWNER_ID && c.SKU_ID == data.LPN_CODE).Any();
+        }
+
+        /// <summary>
+        /// 输入代码是否存在: the owner, the vendor and the SKU of the bottle record exist (each checked when given)
+        /// </summary>
+        private bool CheckIdBottleManageExsit(BottleManageEditDTO data, IWmsWorkContext unity)
+        {
+            return (string.IsNullOrEmpty(data.OWNER_ID) || unity.Resolve<CrudRepository<owner>>().GetQueryableByQuery(c => c.OWNER_ID == data.OWNER_ID).Any())
+                && (string.IsNullOrEmpty(data.VENDORID) || unity.Resolve<CrudRepository<vendor>>().GetQueryableByQuery(c => c.VENDOR_ID == data.VENDORID).Any())
+                && (string.IsNullOrEmpty(data.SKU_ID) || unity.Resolve<CrudRepository<sku>>().GetQueryableByQuery(c => c.SKU_ID == data.SKU_ID).Any());
+        }
+
         public WebApiResult SaveSkuLpnSetting(SkuLpnSettingEditDTO data, IWmsWorkContext unity, DTO_LOGIN_USER_INFO user)
         {
             // Unknown codes are rejected before any lookup or write.

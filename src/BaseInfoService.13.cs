@@ -255,6 +255,19 @@ namespace SCM.WMS7.Service
         }
         
         /// <summary>
+        /// 删除序列号: the shipping serial records of the order and SKU with the given serial numbers
+        /// </summary>
+        public void DeleteShippingSerial(List<string> serialList, string skuId, string orderId, IWmsWorkContext _unity)
+        {
+            if (serialList == null || serialList.Count == 0)
+            {
+                return;
+            }
+            _unity.Resolve<CrudRepositoryBase>().Delete<shipping_serial_detail_history>(n => n.SHIPPING_ORDER_ID == orderId && n.SKU_ID == skuId && serialList.Contains(n.SERIAL_NO));
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>
         /// Validates a scanned serial barcode for shipping and returns the serial numbers it
         /// resolves to. Any failed check throws a BusinessException. For SKUs without serial
         /// control, the scanned value is returned unchanged.

@@ -192,8 +192,8 @@ namespace SCM.WMS7.Service
                         var arealist = areadetaillist.Where(f => f.ZONE_ID == tempItem.ZONE_ID).ToList();
                         if (arealist != null && arealist.Any())
                         {
-                            // A zone can belong to several areas, so AREA_ID holds a list.
-                            tempItem.AREA_ID = arealist.Select(s => s.AREA_ID).ToList();
+                            // A zone can belong to several areas, so AREA_ID holds them comma-separated.
+                            tempItem.AREA_ID = string.Join(",", arealist.Select(s => s.AREA_ID));
                         }
                     }
                     result.Add(tempItem);

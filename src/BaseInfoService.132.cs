@@ -162,13 +162,13 @@ namespace SCM.WMS7.Service
             {
                 var cond = new List<object[]>();
                 cond.Add(new object[] { "LOC", fromloc });
-                where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
             }
             if (!string.IsNullOrEmpty(fromlpnid))
             {
                 var cond = new List<object[]>();
                 cond.Add(new object[] { "LPN_ID", fromlpnid });
-                where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
             }
             // The target LPN narrows the lines only when shipping. When picking, it is only
             // written onto the lines.
@@ -178,7 +178,7 @@ namespace SCM.WMS7.Service
                 {
                     var cond = new List<object[]>();
                     cond.Add(new object[] { "TO_LPN_ID", tolpnid });
-                    where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                    where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
                 }
 
             }
@@ -187,7 +187,7 @@ namespace SCM.WMS7.Service
             {
                 var cond = new List<object[]>();
                 cond.Add(new object[] { "CASE_ID", fromcaseid });
-                where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
             }
             // Every non-null, non-blank string property and every positive decimal property of
             // pickdto becomes an equality condition on the pick column of the same name. Zero and
@@ -207,13 +207,13 @@ namespace SCM.WMS7.Service
                     {
                         var cond = new List<object[]>();
                         cond.Add(new object[] { dbproperty.Name, property.ToString().Trim() });
-                        where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                        where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
                     }
                     else if (dbproperty.PropertyType == typeof(decimal) && decimal.TryParse(property.ToString().Trim(), out d) && d > Convert.ToDecimal(0))
                     {
                         var cond = new List<object[]>();
                         cond.Add(new object[] { dbproperty.Name, Convert.ToDecimal(property) });
-                        where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                        where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
                     }
 
 
@@ -236,7 +236,7 @@ namespace SCM.WMS7.Service
 
                 var cond = new List<object[]>();
                 cond.Add(new object[] { "SKU_ID", skuid });
-                where = where.ScreenListWhere(cond, isNot: false, isOrElse: false, autoAuthFilter: true);
+                where = Common.CommonMethod.ScreenListWhere<shipping_pick_detail>(where, cond, isEqual: true, IsAnd: true);
 
                 // A lot attribute that matches no lot stops the call here rather than silently
                 // ignoring the lot filter.
@@ -416,7 +416,7 @@ namespace SCM.WMS7.Service
                             var pk2 = pickRepository.GetByID(pk.PICK_ID);
                             if (pk2 != null)
                             {
-                                pickUdf.Extend<shipping_pick_detail, ShippingPickApiEditDTO>(pk2);
+                                pk2.Extend<shipping_pick_detail, ShippingPickApiEditDTO>(pickUdf);
                                 pickRepository.Update(pk2);
                             }
                         }

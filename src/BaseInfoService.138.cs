@@ -138,8 +138,7 @@ namespace SCM.WMS7.Service
                     {
                         shp.SetProcessData(model.SHIPPING_ORDER_ID,
                             model.ORDER_LINE_ID.Value,
-                            pick_details,
-                            isShipByLine: true);
+                            pick_details);
                         var models = pds.Where(w => w.SHIPPING_ORDER_ID == model.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == model.ORDER_LINE_ID).ToList();
 
                         // The shipped rows' quantities are summed across all lines so the order
@@ -242,8 +241,7 @@ namespace SCM.WMS7.Service
                 toloc: toloc,
                 wh: wh,
                 externalid: externalid,
-                allocateid: "",
-                userids: null,
+                pickids: "",
                 areaidlist: areaidlist);
 
 
@@ -303,7 +301,7 @@ namespace SCM.WMS7.Service
                 toloc: "",
                 wh: wh,
                 externalid: "",
-                allocateid: allocateid);
+                pickids: allocateid);
         }
 
         /// <summary>

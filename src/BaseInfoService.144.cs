@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service
 
                     throw new BusinessException("WebApiService_000120".R());
                 }
-                vowner ownerModel = _ownerCrud.GetByID(shippingOrder.OWNER_ID);
+                owner ownerModel = _ownerCrud.GetByID(shippingOrder.OWNER_ID);
                 if (ownerModel == null)
                 {
 

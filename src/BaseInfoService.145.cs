@@ -24,6 +24,17 @@ namespace SCM.WMS7.Service
     public partial class BaseInfoService : BaseService, IService.IBaseInfoService, IService.IInternalBaseInfoService
     {
         /// <summary>
+        /// 更新波次信息: 出库单属于波次时异步更新波次状态
+        /// </summary>
+        private void UpdateWaveInfo()
+        {
+            if (!string.IsNullOrWhiteSpace(_order?.WAVE_ID))
+            {
+                unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>().AsyncUpdateWaveStatus(_order.WAVE_ID, _whConfig);
+            }
+        }
+
+        /// <summary>
         /// shipping运作_根据SKU(序列号扫描)
         /// </summary>
         /// <param name="orderId"></param>

@@ -85,7 +85,6 @@ using FunctionStatusProxyService;
 using SCM.WMS7.Service.Common.CustomExceptions;
 using SCM.WMS7.Service.Common.EvenIT;
 using SCM.WMS7.Repository.WmsProcedure;
-using static SCM.WMS7.Service.Common.CommonMethod.CustomExpress;
 using StackExchange.Redis;
 using SCM.WMS7.Service.Cache;
 using SCM.WMS7.Service.Common.Processor;
@@ -204,7 +203,7 @@ namespace SCM.WMS7.Service
                     new List<Model.Models.shipping_process>(),
                     new List<Model.Models.shipping_process_list>(),
                     new List<Model.Models.shipping_order_detail>(),
-                    details: n => lineIds.Contains(n.LINE_ID)
+                    detailFilter: n => lineIds.Contains(n.LINE_ID)
                     );
                 //填充完毕后，注册，开始写如缓存
                 cacheShpData.Register(shippingOrderId);

@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service
                             if (receiptDetail == lastDetail)
                                 conditions.SyncUpdateOrder = true;
                             var lot = lots.FirstOrDefault(n => n.RECEIPT_ID == receiptDetail.RECEIPT_ID && n.LINE_ID == receiptDetail.LINE_ID);
-                            receivingProcessor.SetPara(para, transactionCode: "手工收货");
+                            receivingProcessor.SetPara(false, para, "手工收货");
                             receivingProcessor.SetProcessData(receiptDetail, lot, null, true);
                             receivingProcessor.SetOptions(conditions);
                             receivingProcessor.Exceute();

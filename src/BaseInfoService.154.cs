@@ -555,7 +555,7 @@ namespace SCM.WMS7.Service
 
                 service.SetData(transferId, 0);
 
-                return service.AllocateV2(transferId);
+                return service.Allocate();
             });
 
         }
@@ -650,7 +650,7 @@ namespace SCM.WMS7.Service
 
                 service.SetData(transferId, 0);
 
-                return service.ConfirmV2(transferId);
+                return service.Confirm();
             });
         }
 

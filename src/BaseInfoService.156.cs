@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service
 
 
                     IMultiDataHandler multiDataHandler = new MultiThreadMultiDataHandler(unity);
-                    int mulitThreadCount = CommonMethod.GetSubModuleThreadsCount(unity, nameof(IShippingService.ShippingAccordingWithOrder), 5);
+                    int mulitThreadCount = CommonMethod.GetSubModuleThreadsCount(unity, nameof(IShippingPickService.ShippingAccordingWithOrder), 5);
                     multiDataHandler.SetThreadCount(mulitThreadCount);
                     List<shipping_order> shippingOrders = new List<shipping_order>();
                     List<shipping_order_detail> shippingOrderDetails = new List<shipping_order_detail>();

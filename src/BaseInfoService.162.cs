@@ -259,14 +259,13 @@ namespace SCM.WMS7.Service
                     string execTimeStr;
                     try
                     {
-                        // All pick lines receive the same generated number string, so every pick
-                        // line of this wave shares one SHIPPING_ORDER_PICK_ID; the count passed is
-                        // pickDatas.Count.
+                        // One number is generated per pick line (the count passed is
+                        // pickDatas.Count), and each line takes its own SHIPPING_ORDER_PICK_ID.
                         var pickDetailNos = NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_PICK_DETAIL", pickDatas.Count, null, wh);
 
                         pickDatas.ForEach(x =>
                         {
-                            x.SHIPPING_ORDER_PICK_ID = pickDetailNos;
+                            x.SHIPPING_ORDER_PICK_ID = pickDetailNos[pickDatas.IndexOf(x)];
                         });
 
                         // Result is replaced here, not appended to; any earlier entries are

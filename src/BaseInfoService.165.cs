@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service
                     // Narrows the shared related data to this order's lines that are still in
                     // Created status, still have open quantity and were requested in the wave.
                     shippingRelatedData.Register(shippingOrderId, n => (n.ORDER_QTY - (n.ALLOCATED_QTY + n.PICKED_QTY + n.SHIPPED_QTY) > 0) &&
-                           n.ORDER_STATUS == OutboundStatus.Created.FormatSS() && lineIds.Contains(n.ORDER_LINE_ID));
+                           n.ORDER_STATUS_SC == OrderStatus.New && lineIds.Contains(n.LINE_ID));
 
                     var orders = shippingRelatedData.GetDetails();
                     // An order with no qualifying lines is skipped without a result entry, so the

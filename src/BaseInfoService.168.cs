@@ -207,9 +207,7 @@ namespace SCM.WMS7.Service
             }
 
             var allocationProcessor = unity.Resolve<AllocationProcessor>();
-            // The pick is allowed to be smaller than the order, so a partial quantity can be
-            // taken.
-            allocationProcessor.SetProcessData(shippingOrder.SHIPPING_ORDER_ID, shippingOrder.LINE_ID, isPickLessThenOrder:true);
+            allocationProcessor.SetProcessData(shippingOrder.SHIPPING_ORDER_ID, shippingOrder.LINE_ID);
             allocationProcessor.SetOptions(new ShippingOrderOptions()
             {
                 AssignCreateTime = createdDate

@@ -365,5 +365,25 @@ Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem
             // The third argument is null, and the SQL filter goes through in fourth position.
             return GetAllSkuList(queryparameters,wh,null, sqlWhere);
         }
+
+        /// <summary>
+        /// 获取SKU信息(按查询条件和SQL条件分页读取 v_sku_list)
+        /// </summary>
+        public List<VSkuListQueryDTO> GetAllSkuList(SearchParameters queryparameters, WHConfigQueryDTO wh, IWmsWorkContext unity, string sqlWhere)
+        {
+            if (unity == null)
+            {
+                unity = UnityTool.GetUnityContainer(ref wh);
+            }
+            var repository = unity.Resolve<CrudRepository<v_sku_list>>();
+            var result = new List<VSkuListQueryDTO>();
+            foreach (v_sku_list model in repository.GetByPage(queryparameters, sqlWhere).ToList())
+            {
+                VSkuListQueryDTO dto = new VSkuListQueryDTO();
+                WmsAutoMapper.Mapper.Map<v_sku_list, VSkuListQueryDTO>(model, dto);
+                result.Add(dto.ToConvertValue<VSkuListQueryDTO>());
+            }
+            return result;
+        }
     }
 }

@@ -269,7 +269,7 @@ namespace SCM.WMS7.Service
                                 if (item.RECEIPT_STATUS_SC == ReceiptStatus.PartReceived || item.RECEIPT_STATUS_SC == ReceiptStatus.Received)
                                 {
 
-                                    distrService.Init(item, item.RECEIVED_QTY.GetValueOrDefault(), false, false, "", false);
+                                    distrService.Init(item, item.RECEIVED_QTY.GetValueOrDefault());
 
                                     distrService.SetOptions(null, options2);
 
@@ -313,7 +313,7 @@ namespace SCM.WMS7.Service
         {
      
             // Each order id is wrapped as a one-element parameter row for the status update.
-            string errorMsg = _outboundInfoService.ShippingOrderStatusUpdate(orderIDList.Select(s => new object[] { s }).ToList(), CommonStatus.Closed, null, null, null, null);
+            string errorMsg = _outboundInfoService.ShippingOrderStatusUpdate(orderIDList.Select(s => new object[] { s }).ToList(), CommonStatus.Closed, (SCM.RoleManage.DTO.WHConfigQueryDTO)null, null, null, null);
             return errorMsg;
         }
         /// <summary>

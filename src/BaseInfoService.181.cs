@@ -307,7 +307,7 @@ namespace SCM.WMS7.Service
         /// <param name="userId"></param>
         public void SplitShippingOrderDetails(string shippingOrderId, decimal lineId, decimal SubtractQty, string userId)
         {
-            var wmsInterface = new OutboundOrder(unity);
+            var wmsInterface = new Common.Processor.Outbound.OutboundOrder(unity);
             wmsInterface.Init(shippingOrderId);
             var detailSplitService = unity.Resolve<OutboundDetailPickSplit>();
             detailSplitService.Order = wmsInterface.Order;

@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service
                 PACK_QTY = d.PACK_QTY,
                 UOM_ID = d.UOM_ID
             };
-            var distribute = SearchDistribute(d.RECEIPT_ID, d.SKU_ID);
+            var distribute = SearchDistribute(d.RECEIPT_ID, d.SKU_ID, null, null);
             foreach (var row in distribute)
             {
                 var status = Convert.ToInt32(row.ORDER_STATUS_SC);

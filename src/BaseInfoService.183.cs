@@ -295,7 +295,7 @@ namespace SCM.WMS7.Service
             // The self-comparison only gives a base query for the dynamic QueryModel filter. The
             // skip is (CurrentPage - 1) * PageSize, so page 3 of size 20 skips 40. Only the total
             // count is handed back, in PageInfo.TotalCount.
-            var data = Pagination<bottle_manage>.PageList(daPackRepository.GetQueryableByQuery<bottle_manage>(x => x.GUID == x.GUID).Where(searchParameter.QueryModel), (searchParameter.PageInfo.CurrentPage - 1) * searchParameter.PageInfo.PageSize, searchParameter.PageInfo.PageSize, searchParameter.PageInfo.SortField, searchParameter.PageInfo.SortDirection, out pager, true).ToList();
+            var data = Pagination<bottle_manage>.PageList(daPackRepository.GetQueryableByQuery(x => x.GUID == x.GUID).Where(searchParameter.QueryModel), (searchParameter.PageInfo.CurrentPage - 1) * searchParameter.PageInfo.PageSize, searchParameter.PageInfo.PageSize, searchParameter.PageInfo.SortField, searchParameter.PageInfo.SortDirection, out pager, true).ToList();
             searchParameter.PageInfo.TotalCount = pager;
             return searchParameter;
         }
@@ -309,7 +309,7 @@ namespace SCM.WMS7.Service
 
             // Same count-only paging as for bottles: the page rows are not returned, only
             // PageInfo.TotalCount is filled.
-            var data = Pagination<sku_lpn_setting>.PageList(daPackRepository.GetQueryableByQuery<sku_lpn_setting>(x => x.ID == x.ID).Where(searchParameter.QueryModel), (searchParameter.PageInfo.CurrentPage - 1) * searchParameter.PageInfo.PageSize, searchParameter.PageInfo.PageSize, searchParameter.PageInfo.SortField, searchParameter.PageInfo.SortDirection, out pager, true).ToList();
+            var data = Pagination<sku_lpn_setting>.PageList(daPackRepository.GetQueryableByQuery(x => x.ID == x.ID).Where(searchParameter.QueryModel), (searchParameter.PageInfo.CurrentPage - 1) * searchParameter.PageInfo.PageSize, searchParameter.PageInfo.PageSize, searchParameter.PageInfo.SortField, searchParameter.PageInfo.SortDirection, out pager, true).ToList();
             searchParameter.PageInfo.TotalCount = pager;
             return searchParameter;
         }
@@ -356,7 +356,7 @@ namespace SCM.WMS7.Service
             var bottleManagesRepository = unity.Resolve<CrudRepository<bottle_manage>>();
             // Loaded without tracking, so changing the GUID and inserting adds a new row and the
             // source row stays as it was.
-            var dbData = bottleManagesRepository.GetQueryableByQuery<bottle_manage>(p => p.GUID == ids).AsNoTracking().ToList().FirstOrDefault();
+            var dbData = bottleManagesRepository.GetQueryableByQuery(p => p.GUID == ids).AsNoTracking().ToList().FirstOrDefault();
 
             if (dbData == null)
             {

@@ -27,6 +27,32 @@ namespace SCM.WMS7.Service
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
         /// <summary>
+        /// 托盘号: the explicit tolpnid, else the receiving info's LpnId, else one generated LPN_ID number
+        /// when AutoGenLpn is set, else empty (as InboundInfoService chooses the receiving pallet)
+        /// </summary>
+        private string GenLpn(ReceivingSkuDTO receivingInfo, string tolpnid)
+        {
+            if (!string.IsNullOrEmpty(tolpnid) || receivingInfo == null)
+            {
+                return tolpnid;
+            }
+            if (!string.IsNullOrEmpty(receivingInfo.LpnId))
+            {
+                return receivingInfo.LpnId;
+            }
+            if (receivingInfo.AutoGenLpn)
+            {
+                var lpnList = unity.Resolve<NextNumGenService>().GenNextNumStr("LPN_ID", 1, null, unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>());
+                if (lpnList.Count != 1)
+                {
+                    throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InboundInfoService_000234"));
+                }
+                return lpnList[0];
+            }
+            return tolpnid;
+        }
+
+        /// <summary>
         /// Fills the missing receipt fields on the matching serial history rows and returns them
         /// mapped to edit DTOs.
         /// </summary>

@@ -261,7 +261,7 @@ namespace SCM.WMS7.Service
                         // Any line reporting IS_OK "N" throws, which sends control to the catch
                         // block. The staged changes of all lines are then reset, not just those of
                         // the failing line.
-                        var excmsg = inboundfunction.ExecuteQcInputAndConfirm(container, _unitofWork, tmpdetailModel, wh, INPUT_DAMAGE_REASON, INPUT_REMARK, out models, _unitofWork2);
+                        var excmsg = inboundfunction.ExecuteQcInputAndConfirm(container, _unitofWork, tmpdetailModel, wh, INPUT_DAMAGE_REASON, INPUT_REMARK, ref models, _unitofWork2);
                         if (excmsg.FirstOrDefault(f => f.IS_OK == "N") != null)
                         {
                             throw new BusinessException(excmsg.FirstOrDefault(f => f.IS_OK == "N").ERROR_MSG);

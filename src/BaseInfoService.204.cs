@@ -83,7 +83,7 @@ namespace SCM.WMS7.Service
                 #region 格口抽检记录
                 var samplingContainerTaskDetails = samplingContainerTaskService.GetSamplingContainerTaskDetails(samplingContainerModel.SAMPLING_TASK_ID);
                 // A finished container keeps the piece and case counts at their defaults.
-                if (samplingContainerModel.STATUS != SamplingContainerStatus.已结束.Ordinal().ToString())
+                if (samplingContainerModel.STATUS.ToString() != SamplingContainerStatus.已结束.Ordinal().ToString())
                 {
                     string caseType = SamplingTaskType.整箱.ToString();
                     // Grouping on a bool gives at most two groups, so each total below is set at
@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service
                 #region 格口抽检差异记录
                 // The diff flag is only looked up while reviewing or reviewed; in any other status
                 // it stays false.
-                if (samplingContainerModel.STATUS.IsIn(SamplingContainerStatus.复核中.Ordinal().ToString(), SamplingContainerStatus.已复核.Ordinal().ToString()))
+                if (samplingContainerModel.STATUS.ToString().IsIn(SamplingContainerStatus.复核中.Ordinal().ToString(), SamplingContainerStatus.已复核.Ordinal().ToString()))
                 {
                     result.SAMPLING_TASK_HAS_DIFF = samplingContainerTaskService.SearchSamplingContainerTaskDiff(CommonMethod.BuildSearchParameters(1,
                         new ConditionItem() { Field = "SAMPLING_TASK_ID", Value = samplingContainerModel.SAMPLING_TASK_ID })).Count() > 0;

@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service
             var ownerId = invs[0].OWNER_ID;
             // 处理库存货主 扣除已被分配出去的数量
             unity.Resolve<InvFunction>().ProcessStockupVinventory(invs, ownerId,
-                ProcessStockupFunctionEnum.AllocateUpdateAvailableQtyNoTask.ToString(), unity);
+                ProcessStockupFunctionEnum.AllocateUpdateAvailableQtyNoTask.ToString(), unity, "AVAILABLE_QTY");
 
             // 大于0的库存数据
             invs = invs.Where(n => n.AVAILABLE_QTY > 0).ToList();

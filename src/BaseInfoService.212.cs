@@ -145,7 +145,7 @@ namespace SCM.WMS7.Service
             // The large page size makes one page hold every matching row, so paging does not hide
             // tasks from assignment or merging.
             queryparameters.PageInfo.PageSize = 99999;
-            var replist_cur = _replenishmentCrud.GetByPage(queryparameters).ToList().Map<replenishment, ReplenishmentQueryWithLocaltionDTO>(true);
+            var replist_cur = _replenishmentCrud.GetByPage(queryparameters).ToList().Map<replenishment, ReplenishmentQueryWithLocaltionDTO>();
             RepQueryList.AddRange(replist_cur);
             ReplenishmentMapLocation(repCrudBase, RepQueryList);
             if (_taskqty > 0)//非所有直接获取
@@ -172,10 +172,10 @@ namespace SCM.WMS7.Service
                     });
                     //加载没有分配的补货单
                     var repQuery = _replenishmentCrud.GetByPage(queryIds).ToList();
-                    var newList = repQuery.Map<replenishment, ReplenishmentQueryWithLocaltionDTO>(true).ToList();
+                    var newList = repQuery.Map<replenishment, ReplenishmentQueryWithLocaltionDTO>().ToList();
                     ReplenishmentMapLocation(repCrudBase, newList);
                     //截取要判断是否超过欲分配任务数，否则补货任务会超格
-                    newList = newList.OrderByType(NewPageInfos).Take(_taskqty).ToList();
+                    newList = newList.OrderByType(NewPageInfos.ToList()).Take(_taskqty).ToList();
 
                     // Only these tracked entities are written back, so only the unassigned tasks
                     // that made it into the capped list get assigned to the user; the tasks
@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service
                 }
                 // The combined list is sorted again so that existing and newly assigned tasks
                 // follow one priority order before merging.
-                var qrylist = RepQueryList.OrderByType(NewPageInfos);
+                var qrylist = RepQueryList.OrderByType(NewPageInfos.ToList());
                 qrylist = RepMergeList(_replenishmentTempCrud, SysSetting89, qrylist);
                 return qrylist;
             }

@@ -561,7 +561,7 @@ namespace SCM.WMS7.Service
                     return;
                 }
                 unity.Resolve<InboundInfoService>();
-                var receivingProcess = unity.Resolve<ReceivingProcessor>();
+                var receivingProcess = unity.Resolve<SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor>();
                 foreach (var item in rdata)
                 {
                     //入库单

@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service
         public string UnShelveReplenishment(string replenishmentid, string TransitLoc, decimal repqty,string uomid,WHConfigQueryDTO wh)
         {
             string json = string.Empty;
-            string loginuser = UserContext.GetLoginUser();
+            string loginuser = UserContext.GetLoginUser().UserID;
 
             var wctx = UnityTool.GetUnityContainer(ref wh);
 

@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service
                 // InvalidOperationException if a pick has no line id.
                 var actions = picks.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE_ID }).Select(n => new OrderDetailAction() { OrderId = n.Key.SHIPPING_ORDER_ID, LineId = n.Key.ORDER_LINE_ID.Value })
                                                               .ToList();
-                using (var urh = Lock.QuantumLockManagerProxy.GetQuantumLockManager("Pick", actions))
+                using (var urh = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", actions))
                 {
                     urh.SetWhId(SCM.WMS7.Service.Common.CommonMethod.GetWhGid(this.unity));
                     // The lock is held before the transaction begins and is released only when urh

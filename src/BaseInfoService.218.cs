@@ -347,5 +347,56 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// 根据条码得到SKU信息: the first v_sku_list row of the owner (its SKU owner) whose SKU the barcode
+        /// resolves to, with the lot template lines (isgetlottemplate "Y", without RECEIPT_ID /
+        /// RECEIPT_LINE_ID / SKU_PACK) and the pack lines (isgetpacldetail "Y"); null when none.
+        /// </summary>
+        public VSkuListQueryDTO GetSkuInfoByBarcode(string ownerid, string skuid, string isgetlottemplate, string isgetpacldetail, SCM.RoleManage.DTO.WHConfigQueryDTO wh, IWmsWorkContext unity)
+        {
+            if (unity == null)
+            {
+                unity = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
+            }
+            ownerid = CommonMethod.ConvertSkuOwner(ownerid, unity);
+            List<string> skuids = CommonMethod.GetSkuIDBySkuBarcode(ownerid, skuid, unity);
+            var skuList = unity.Resolve<CrudRepository<v_sku_list>>().GetByQuery(s => skuids.Contains(s.SKU_ID));
+            if (!string.IsNullOrEmpty(ownerid))
+            {
+                skuList = skuList.Where(w => w.OWNER_ID == ownerid).ToList();
+            }
+            if (skuList.Count == 0)
+            {
+                return null;
+            }
+            VSkuListQueryDTO skudto = new VSkuListQueryDTO();
+            WmsAutoMapper.Mapper.Map<v_sku_list, VSkuListQueryDTO>(skuList[0], skudto);
+            skudto = skudto.ToConvertValue<VSkuListQueryDTO>();
+            if (isgetlottemplate == "Y")
+            {
+                var lotTemplateDetails = unity.Resolve<CrudRepository<lot_template_detail>>().GetByQuery(s => s.LOT_TEMPLATE_ID == skudto.LOT_TEMPLATE_ID)
+                    .Where(s => s.LOT_ATTR_FIELD != "RECEIPT_ID" && s.LOT_ATTR_FIELD != "RECEIPT_LINE_ID" && s.LOT_ATTR_FIELD != "SKU_PACK")
+                    .OrderBy(n => n.LOT_ATTR_SEQNO).ToList();
+                skudto.LotTemplateDetailList = WmsAutoMapper.Mapper.Map<List<lot_template_detail>, List<LotTemplateDetailQueryDTO>>(lotTemplateDetails);
+            }
+            if (isgetpacldetail == "Y")
+            {
+                var pack = unity.Resolve<CrudRepository<pack>>().GetByID(skudto.PACK_ID);
+                var packDetails = unity.Resolve<CrudRepository<pack_detail>>().GetByQuery(s => s.PACK_ID == skudto.PACK_ID);
+                var packDetailDtos = WmsAutoMapper.Mapper.Map<List<pack_detail>, List<PackDetailQueryDTO>>(packDetails);
+                packDetailDtos.ForEach(item => item.PACK_NAME = pack?.PACK_NAME);
+                skudto.PackDetailList = packDetailDtos;
+            }
+            return skudto;
+        }
+
+        /// <summary>
+        /// 客户查询(按查询条件)
+        /// </summary>
+        private List<CustomerQueryDTO> SearchCustomer(SearchParameters searchParameters)
+        {
+            return unity.Resolve<SCM.WMS7.Service.IService.ICustomersService>().GetCustomerQueryDTOByParam(searchParameters);
+        }
     }
 }

@@ -275,7 +275,8 @@ namespace SCM.WMS7.Service
                     continue;
                 }
 
-                disService.Init(receiptDetail, avail, _distributeReleId: allocateRuleId);
+                disService.RegisterRule(allocateRuleId);
+                disService.Init(receiptDetail, avail);
 
                 var actual = disService.CalcDistributeQty(bom);
 

@@ -321,5 +321,35 @@ namespace SCM.WMS7.Service
             // validation has a default of null, so callers must pass it or this call throws.
             validation.Valid(shippickdetails);
         }
+
+        /// <summary>
+        /// 按LPN查询拣货明细: lpns / skuIds / status / toLpns 为空时不过滤该项, orderBy 为排序字段名(如 "LOT")
+        /// </summary>
+        private List<ShippingPickDetailQueryDTO> SearchPicks(List<string> lpns, List<string> skuIds, string orderBy, List<int> status, List<string> toLpns)
+        {
+            var query = Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AsNoTracking(unity.Resolve<UnitOfWork<scmwmsContext>>().DataContext.v_shipping_pick_list);
+            if (lpns != null && lpns.Count > 0)
+                query = query.Where(w => lpns.Contains(w.LPN_ID));
+            if (skuIds != null && skuIds.Count > 0)
+                query = query.Where(w => skuIds.Contains(w.SKU_ID));
+            if (status != null && status.Count > 0)
+                query = query.Where(w => status.Contains(w.ORDER_STATUS_SC));
+            var toLpnIds = toLpns?.Where(w => !string.IsNullOrEmpty(w)).ToList();
+            if (toLpnIds != null && toLpnIds.Count > 0)
+                query = query.Where(w => toLpnIds.Contains(w.TO_LPN_ID));
+            if (!string.IsNullOrEmpty(orderBy))
+                query = query.OrderBy(o => Microsoft.EntityFrameworkCore.EF.Property<object>(o, orderBy));
+            return WmsAutoMapper.Mapper.Map<List<v_shipping_pick_list>, List<ShippingPickDetailQueryDTO>>(query.ToList());
+        }
+
+        /// <summary>
+        /// 包装在该包装级别的换算数量, 没有该级别时为0
+        /// </summary>
+        private decimal GetPackQty(string packId, string packLevel)
+        {
+            var skuPackService = new SkuManage.SkuPackService(unity);
+            skuPackService.Init(packId);
+            return GetPackQty(skuPackService.GetPackDetailsByID(), packLevel);
+        }
     }
 }

@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service
                                 if (!string.IsNullOrEmpty(packLevel))
                                 {
                                     sp2.PACK_QTY = GetPackQty(row.PACK_ID, packLevel);
-                                    sp2.UOM_ID = GetPackDetail2(row.PACK_ID, packLevel).UOM_ID;
+                                    sp2.UOM_ID = GetPackDetail(row.PACK_ID, packLevel).UOM_ID;
                                 }
                                 else
                                 {

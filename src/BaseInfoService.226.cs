@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service
 
                 var histories = new List<receipt_detail_history> { history };
 
-                List<ReceivingStrategyValidation> validations = ReceivingStrategyValidationBuilder.Builder(unity, rule, histories, true, sku, skuRule, promptOptions);
+                List<ReceivingStrategyValidation> validations = ReceivingStrategyValidationBuilder.Builder(unity, rule, histories, true, sku, skuRule, promptOptions).ToList();
                 // A null or empty strategys list keeps every validation the rule produces.
                 if (strategys != null && strategys.Any())
                 {

@@ -339,7 +339,7 @@ namespace SCM.WMS7.Service
 
             if (unUseQty> remainQty)
             {
-                throw new BusinessException(string.Format(C.R("WebApiService_000392"),unUseQty.ToString("F3"), remainQty.GetValueOrDefault().ToString("F3")));
+                throw new BusinessException(string.Format(C.R("WebApiService_000392"),unUseQty.GetValueOrDefault().ToString("F3"), remainQty.GetValueOrDefault().ToString("F3")));
             }
 
             var dbTransaction = _unitofWork.DataContext.Database.BeginTransaction();

@@ -297,7 +297,7 @@ namespace SCM.WMS7.Service
                                     // applies when it is strictly greater than days. Example:
                                     // today the 10th, last transaction on the 3rd gives 7, so rows
                                     // are removed when days is 6 but kept when days is 7.
-                                    var intDay = nowDate.Subtract(inv_Trans.TRANS_DATE.Date).Days;
+                                    var intDay = nowDate.Subtract(inv_Trans.TRANS_DATE.GetValueOrDefault().Date).Days;
                                     if (intDay > days)
                                     {//删除
                                         repo.Delete(x => x.OWNER_ID == Owner_Sku.OWNER_ID && x.SKU_ID == Owner_Sku.SKU_ID);

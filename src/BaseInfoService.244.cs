@@ -210,7 +210,7 @@ namespace SCM.WMS7.Service
                         var tt = i.ToList();
                         var qty = i.Sum(n => n.PICKED_QTY);
                         //先分配获取order
-                        allocateProcessor.SetProcessData(i.Key.SHIPPING_ORDER_ID, i.Key.ORDER_LINE_ID);
+                        allocateProcessor.SetProcessData(i.Key.SHIPPING_ORDER_ID, i.Key.ORDER_LINE_ID.GetValueOrDefault());
                         // Allocation must find the order line. Without it there is no detail to
                         // build picks against.
                         if (allocateProcessor.Detail == null)

@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service
 
             // The sort order set here decides the order in which customers first appear in the
             // grouped result.
-            waveShippingOrders = CommonMethod.OrderBy<WaveDetailQueryDTO>(waveShippingOrders, pageInfo);
+            waveShippingOrders = CommonMethod.OrderByType<WaveDetailQueryDTO>(waveShippingOrders, pageInfo);
             List<ShippingContainerDetailQueryDTO> containerDetails = null;
             // Container rows are fetched only when asked for. Otherwise containerDetails stays
             // null, and each row's SCONTAINER_QTY keeps its default.

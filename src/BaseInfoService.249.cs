@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service
                     // A container id that does not resolve to an existing shipping container
                     // empties the result rather than returning unfiltered lines. Callers that pass
                     // shippingContainerMustGen as false skip this check.
-                    if (!string.IsNullOrEmpty(shippingContainerId) && SearchShippingContainer(null, shippingContainerId) == null)
+                    if (!string.IsNullOrEmpty(shippingContainerId) && SearchShippingContainer(null, shippingContainerId, false) == null)
                     {
                         query.Clear();
                     }

@@ -256,5 +256,14 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// 出库单明细: the lines of the given shipping orders, as query DTOs
+        /// </summary>
+        private List<SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO> GetShippingorderdetailDtos(CrudRepositoryBase crud, List<string> orderIds)
+        {
+            var details = crud.GetByQuery<shipping_order_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), true);
+            return WmsAutoMapper.Mapper.Map<List<shipping_order_detail>, List<SCM.WMS7.DTO.Query.ShippingOrderDetailQueryDTO>>(details);
+        }
     }
 }

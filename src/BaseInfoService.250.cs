@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service
                 // When no sort field is given, lines sort by logical location, then location, then
                 // LPN, then SKU.
                 sortField = string.IsNullOrWhiteSpace(sortField) ? "PK_LOGICAL_LOC,LOC,LPN_ID,SKU_ID" : sortField;
-                var result = resultListNew.AsQueryable().OrderedQueryable<ShippingStockupDetailSkuDTO>(sortField).ToList();
+                var result = CommonMethod.OrderBy(resultListNew.AsQueryable(), sortField).ToList();
                 if (!string.IsNullOrEmpty(nowLoc))
                 {
                     // FindLastIndex returns -1 when no line is at nowLoc, so indexOf becomes 0 and

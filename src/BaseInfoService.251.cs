@@ -30,7 +30,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         private List<ShippingStockupDetailQueryDTO> SortShippingStockupDetails(List<ShippingStockupDetailQueryDTO> stockupDetails, string startLoc, string sortField = null)
         {
-            stockupDetails = CommonMethod.OrderedQueryable(stockupDetails.AsQueryable(), string.IsNullOrWhiteSpace(sortField) ? $"{nameof(WaveQueryDetailDTO.PK_LOGICAL_LOC)},{nameof(WaveQueryDetailDTO.LOC)},{nameof(WaveQueryDetailDTO.LPN_ID)},{nameof(WaveQueryDetailDTO.SKU_ID)}" : sortField).ToList();
+            stockupDetails = CommonMethod.OrderBy(stockupDetails.AsQueryable(), string.IsNullOrWhiteSpace(sortField) ? $"{nameof(WaveQueryDetailDTO.PK_LOGICAL_LOC)},{nameof(WaveQueryDetailDTO.LOC)},{nameof(WaveQueryDetailDTO.LPN_ID)},{nameof(WaveQueryDetailDTO.SKU_ID)}" : sortField).ToList();
 
             // 统一获取moveloc后面的记录集
             if (!string.IsNullOrEmpty(startLoc))

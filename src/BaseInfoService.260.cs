@@ -173,6 +173,14 @@ namespace SCM.WMS7.Service
             return unity.Resolve<BaseDataServiceEx>().GetQueryModeList<receipt_serial_detail_history, ReceiptSerialDetailHistoryQueryDTO>(queryparameters).ToList();
         }
         /// <summary>
+        /// 入库单查询: the receipts (v_receipt_list) of the search, as IReceiptService.SearchReceipt gives them
+        /// </summary>
+        public List<v_receipt_list> SearchReceipt(SearchParameters search)
+        {
+            return unity.Resolve<IReceiptService>().SearchReceipt(search, string.Empty);
+        }
+
+        /// <summary>
         /// 搜索收货明细: the receipt detail rows (v_receipt_detail_list) that match the search.
         /// </summary>
         public List<VReceiptDetailListQueryDTO> SearchVReceiptDetail(SearchParameters search)

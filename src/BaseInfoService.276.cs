@@ -137,9 +137,9 @@ namespace SCM.WMS7.Service
             {
                 DefaultLambdaExpression<area_detail> lambda = new DefaultLambdaExpression<area_detail>();
                 if (StringUtil.IsNotNullOrWhiteSpace(areaId))
-                    lambda.Contains<string>("AREA_ID", areaId);
+                    lambda.Contains<string>("AREA_ID", areaId.Split(',').ToList());
                 if (StringUtil.IsNotNullOrWhiteSpace(zoneId))
-                    lambda.Contains<string>("ZONE_ID", zoneId);
+                    lambda.Contains<string>("ZONE_ID", zoneId.Split(',').ToList());
                 Expression<Func<area_detail, bool>> expression = lambda.GetExpression();
                 List<string> zoneIds = crudRepositoryBase.GetQueryableByQuery<area_detail>(expression, false).Select<area_detail, string>((Expression<Func<area_detail, string>>)(x => x.ZONE_ID)).ToList<string>();
                 // No zone matches the area or zone given, so return an empty list without querying

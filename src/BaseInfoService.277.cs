@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service
             // MOVE_UDF1 is matched with Contains, so a location code that sits inside a longer one
             // matches both. A null TransitLoc throws at Trim. Only the first returned move is
             // used.
-            var invmovelst = _invmovelCrud.CR().GetByQuery(m => m.MOVE_UDF1.Contains(TransitLoc.Trim()) && (m.MOVE_STATUS_SC == 10 || m.MOVE_STATUS_SC == 20 || m.MOVE_STATUS_SC == 25)).ToList();
+            var invmovelst = _invmovelCrud.GetByQuery(m => m.MOVE_UDF1.Contains(TransitLoc.Trim()) && (m.MOVE_STATUS_SC == 10 || m.MOVE_STATUS_SC == 20 || m.MOVE_STATUS_SC == 25)).ToList();
             inv_move invmove = new inv_move();
             List<inv_move_detail> invmovedetaillst = new List<inv_move_detail>();
             if (invmovelst != null && invmovelst.Count > 0)
@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
             // move, details are queried by that blank instance's MOVE_ID.
             if (invmove != null)
             {
-                invmovedetaillst = _invmovedetailCrud.CR().GetByQuery(m => m.MOVE_ID == invmove.MOVE_ID);
+                invmovedetaillst = _invmovedetailCrud.GetByQuery(m => m.MOVE_ID == invmove.MOVE_ID);
             }
             if (invmovedetaillst != null && invmovedetaillst.Count > 0)
             {
@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service
                 //检查补货箱单位
                 if (uomid != null && !string.IsNullOrWhiteSpace(uomid))
                 {
-                    var um = uomid.GetUom(unity);
+                    var um = CacheMethod.GetUom(uomid, unity);
                     if (um == null)
                     {
                         checkErrorMessage += string.Format(C.R("WebApiService_000309 "), uomid);
@@ -369,7 +369,7 @@ namespace SCM.WMS7.Service
                 else
                 {
                     //查找源库存
-                    var sourceinv = _vinvCrud.CR().GetByQuery(s => owerids.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID)
+                    var sourceinv = _vinvCrud.GetByQuery(s => owerids.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID)
                     && fromlocs.Contains(s.LOC) && s.INV_QTY > 0).ToList();
                     // The LPN filter applies only when at least one task has a real LPN. Rows on
                     // other LPNs are then dropped.

@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service
                     // The lot generator is set before the assembly detail is created from the
                     // received list.
                     ser.SetGenerateLot(generateLot);
-                    ser.CreatedAssemblyDetail(assemblyId, order.RECEIVED_LIST);
+                    ser.CreatedAssemblyDetail(assemblyId, order.RECEIVED_LIST, null);
                     ser.ExeAssemblyOrder(assemblyId);
                     // Extra processors run inside the same transaction, so a failure in any of
                     // them undoes the whole assembly order.

@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service {
 			// The QC check runs before anything is distributed, using the case of the first line.
 			CheckQcHistoryCompleted(receiptId, receiptDetailList.First().CASE_ID);
 
-			var distributes = SearchDistribute(receiptId, customerId: customerId, searchSummary: true, varietyCompatible: false, linkWithLineId: lineIds.ToArray());
+			var distributes = SearchDistribute(receiptId, null, customerId, null, lineIds: lineIds.ToArray());
 			var receiptDetailResultList = new List<receipt_detail>();
 			var distributeResultList = new List<DistributeDetailQueryDTO>();
 			foreach (var receiptDetail in receiptDetailList) {
@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service {
 			sysSetting.CacheDistributeConfirmSetting(receiptDetailList.First().OWNER_ID);
 
 			var processor = unity.Resolve<IMultiDistributeProcess>();
-			processor.InitReceivingInfo(receiptDetailList);
+			processor.InitReceivingInfo(receiptDetailList, null);
 			processor.ShippingContainerId = shippingContainerId;
 			processor.SetSysSetting(sysSetting);
 			processor.Confirm(distributes);
@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service {
 			}
 			lineIds = receiptDetailList.Select(n => n.LINE_ID).ToList();
 
-			var distributes = SearchDistribute(receiptId, customerId: customerId, searchSummary: true, varietyCompatible: false, linkWithLineId: lineIds.ToArray());
+			var distributes = SearchDistribute(receiptId, null, customerId, null, lineIds: lineIds.ToArray());
 			if (filter != null) {
 				var oldDistributes = distributes;
 				distributes = filter.Filter(distributes);
@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service {
 			sysSetting.CacheDistributeConfirmSetting(receiptDetailList.First().OWNER_ID);
 
 			var processor = unity.Resolve<IMultiDistributeProcess>();
-			processor.InitReceivingInfo(receiptDetailList);
+			processor.InitReceivingInfo(receiptDetailList, null);
 			processor.ShippingContainerId = shippingContainerId;
 			processor.SetSysSetting(sysSetting);
 			processor.InvKey = invKey;

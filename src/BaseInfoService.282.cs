@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service
             var detail = unity.Resolve<CrudRepositoryBase>().Get<receipt_serial_detail_history>(n => n.RECEIPT_ID == history.RECEIPT_ID
          && n.SKU_ID == history.SKU_ID && n.OWNER_ID == history.OWNER_ID && n.SERIAL_NO == _cartonNo);
             receiptSerialService.SetParam(detail);
-            var rsdhEdit = WmsAutoMapper.Mapper.Map<receipt_serial_detail_history, ReceiptSerialDetailHistoryEditDTO>(detail, new());
+            var rsdhEdit = WmsAutoMapper.Mapper.Map<receipt_serial_detail_history, ReceiptSerialDetailHistoryEditDTO>(detail, new ReceiptSerialDetailHistoryEditDTO());
             rsdhEdit.Extend(history);
             rsdhEdit.RDH_GUID = history.GUID;
             // One carton registers exactly one full case, the same case quantity checked before

@@ -575,7 +575,7 @@ namespace SCM.WMS7.Service
             var distributeService = unity.Resolve<DistributeService>();
             // The distributor is seeded with the remaining quantity and the single rule. The
             // result is read as the quantity left undistributed, as used in the RD_UDF5 total.
-            distributeService.Init(receiptDetailModel, cRecQty, null, false, distributeRule);
+            distributeService.Init(receiptDetailModel, cRecQty.GetValueOrDefault(), null, false, distributeRule);
 
             var distributeQty = distributeService.CalcDistributeQty(distributeDetailList);
             // The line-id range limits the udf query. Rows inside the range that do not belong to

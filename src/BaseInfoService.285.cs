@@ -133,7 +133,7 @@ namespace SCM.WMS7.Service
                 SHIPPING_CONTAINER_TYPE = containerType,
                 PICK_MODE = pickMode,
                 STATUS = (int)SCM.WMS7.DTO.Enum.ShippingContainerStatus.New,
-                CONTAINER_CREATION_MODE=(int)SCM.WMS7.DTO.Enum.ShippingContainerCreateMode.EDI
+                CONTAINER_CREATION_MODE=SCM.WMS7.DTO.Enum.ShippingContainerCreateMode.EDI
             };
 
             return editDto;
@@ -344,7 +344,7 @@ namespace SCM.WMS7.Service
             {
                 // Uses the found id, since the search may have been by LPN only.
                 service.SetData(result.SHIPPING_CONTAINER_ID);
-                result.TOTAL_PICKED_CASE_QTY = service.CalcTotalPickCase();
+                result.TOTAL_PICKED_CASE_QTY = service.CalcTotalPickCase(null);
             }
             return result;
         }

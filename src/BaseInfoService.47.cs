@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service
                             svcDist.Initialize(item1.ToList(), ownerXdisributes[ds.First().OWNER_ID], null);
 
                             // 计算分货
-                            svcDist.CalcDistributeQty(eqty);
+                            svcDist.CalcDistributeQty(eqty.GetValueOrDefault());
 
                             // 保存分货量到明细UDF
                             svcDist.RecordDistributeQtyToUdf(10, ExecSql);

@@ -144,7 +144,7 @@ namespace SCM.WMS7.Service
                             // A New step shows no date even when EXECUTE_DATE holds a value,
                             // because on this table EXECUTE_DATE is read without a null check and
                             // cannot signal "not yet done".
-                            var executedDate = item.PROCESS_STATUS == DTO.Enum.ProcessStatus.New ? string.Empty : item.EXECUTE_DATE.ToString("yyyy/MM/dd HH:mm:ss");
+                            var executedDate = item.PROCESS_STATUS == DTO.Enum.ProcessStatus.New ? string.Empty : item.EXECUTE_DATE?.ToString("yyyy/MM/dd HH:mm:ss");
                             var status = item.STATUS_ID.ToString();
                             statusBarParas.Add(new StatusBarPara()
                             {
@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
                         var invoiceStatusList = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<Model.Models.billing_pay_statement_status>>().GetQueryableByQuery(sv => sv.ORDER_ID.Equals(id)).OrderBy(ob => ob.SEQ_NO).ToList();
                         foreach (var item in invoiceStatusList)
                         {
-                            var executedDate = item.PROCESS_STATUS == DTO.Enum.ProcessStatus.New ? string.Empty : item.EXECUTE_DATE.ToString("yyyy/MM/dd HH:mm:ss");
+                            var executedDate = item.PROCESS_STATUS == DTO.Enum.ProcessStatus.New ? string.Empty : item.EXECUTE_DATE?.ToString("yyyy/MM/dd HH:mm:ss");
                             var status = item.STATUS_ID.ToString();
                             statusBarParas.Add(new StatusBarPara()
                             {

@@ -607,7 +607,7 @@ namespace SCM.WMS7.Service
             {
                 dtoType = DDLHelper.GetType(tableName);
             }
-            var result = AutoMapper.Mapper.Map<List<TableField>, List<TableFieldQueryDTO>>(DDLHelper.GetTableFieldByEditDTO(dtoType, null), new List<TableFieldQueryDTO>());
+            var result = WmsAutoMapper.Mapper.Map<List<TableField>, List<TableFieldQueryDTO>>(DDLHelper.GetTableFieldByEditDTO(dtoType, null, false), new List<TableFieldQueryDTO>());
             return result;
         }
 

@@ -247,6 +247,112 @@ namespace SCM.WMS7.Service
             return result;
         }
         /// <summary>
+        /// 拷贝一页数据: rows of T read from the source warehouse (the page and sort of search) are
+        /// inserted into the target warehouse; returns the rows read.
+        /// </summary>
+        private List<T> CopyRows<T>(IWmsWorkContext from, IWmsWorkContext to, SearchParameters search) where T : class, new()
+        {
+            var rows = from.Resolve<CrudRepository<T>>().GetByPage(search).ToList();
+            var toRepository = to.Resolve<CrudRepository<T>>();
+            foreach (var row in rows)
+            {
+                var model = CommonMethod.MapData<T, T>(row, new T());
+                AutoFillModelData(model);
+                toRepository.Insert(model);
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// 拷贝一页 T (and, when detailField is given, every TDetail row of the copied keys) from
+        /// fromwh into towh, as SaveCopyQcRule does for QC rules; one CopyResult, failures reported
+        /// in it.
+        /// </summary>
+        private List<CopyResult> SaveCopyPage<T, TDetail>(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid,
+            string keyField, Func<T, string> key) where T : class, new() where TDetail : class, new()
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            using var fromScope = UnityTool.GetCreateChildContainer(ref fromwh);
+            using var toScope = UnityTool.GetCreateChildContainer(ref towh);
+            var from = fromScope.WorkContext as IWmsWorkContext;
+            var to = toScope.WorkContext as IWmsWorkContext;
+            try
+            {
+                var search = new SearchParameters();
+                search.PageInfo.SortField = keyField;
+                search.PageInfo.PageSize = PageSize;
+                search.PageInfo.CurrentPage = PageIndex;
+                var rows = CopyRows<T>(from, to, search);
+                if (typeof(TDetail) != typeof(T) && rows.Count > 0)
+                {
+                    var detailSearch = new SearchParameters();
+                    detailSearch.PageInfo.PageSize = int.MaxValue;
+                    detailSearch.QueryModel.Items.Add(new ConditionItem { Field = keyField, Method = QueryMethod.In, Value = rows.Select(key).Distinct().ToArray() });
+                    CopyRows<TDetail>(from, to, detailSearch);
+                }
+                to.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+                return new List<CopyResult> { new CopyResult { TO_TABLE_NAME = typeof(T).Name, COPY_COUNT = rows.Count, IS_OK = "Y", ERROR_MSG = "" } };
+            }
+            catch (Exception ex)
+            {
+                return new List<CopyResult> { new CopyResult { TO_TABLE_NAME = typeof(T).Name, COPY_COUNT = 0, IS_OK = "N", ERROR_MSG = ex.Message } };
+            }
+        }
+
+        /// <summary>保存系统代码: one page of sys_code with the sys_code_detail rows of those types.</summary>
+        private List<CopyResult> SaveCopySysCode(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return SaveCopyPage<sys_code, sys_code_detail>(fromwh, towh, PageSize, PageIndex, loginUser, userssid, nameof(sys_code.SYS_CODE_TYPE), n => n.SYS_CODE_TYPE);
+        }
+
+        /// <summary>保存系统设置: one page of sys_setting.</summary>
+        private List<CopyResult> SaveCopySysSetting(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return SaveCopyPage<sys_setting, sys_setting>(fromwh, towh, PageSize, PageIndex, loginUser, userssid, nameof(sys_setting.SYS_SETTING_ID), n => n.SYS_SETTING_ID);
+        }
+
+        /// <summary>保存约束规则: one page of constraints with their constraints_detail rows.</summary>
+        private List<CopyResult> SaveCopyConstraints(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return SaveCopyPage<constraints, constraints_detail>(fromwh, towh, PageSize, PageIndex, loginUser, userssid, nameof(constraints.CONSTRAINT_ID), n => n.CONSTRAINT_ID);
+        }
+
+        /// <summary>保存码盘规则: one page of palletized_rule.</summary>
+        private List<CopyResult> SaveCopyPalletizedRule(WHConfigQueryDTO fromwh, WHConfigQueryDTO towh, int PageSize, int PageIndex, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            return SaveCopyPage<palletized_rule, palletized_rule>(fromwh, towh, PageSize, PageIndex, loginUser, userssid, nameof(palletized_rule.PALLETIZED_RULE_ID), n => n.PALLETIZED_RULE_ID);
+        }
+
+        /// <summary>
+        /// 清空目标库货主数据: the owner setting tables SaveCopyOwner copies, then OWNER; an empty
+        /// string means the delete succeeded, as ClearSkuData.
+        /// </summary>
+        private string ClearOwnerData(WHConfigQueryDTO towh)
+        {
+            string result = string.Empty;
+            using (var scopeto = UnityTool.GetCreateChildContainer(ref towh))
+            {
+                UnitOfWork<scmwmsContext> uowto = scopeto.Resolve<UnitOfWork<scmwmsContext>>();
+                try
+                {
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_alr_setting; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_type_setting; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_rp_setting_list; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_rp_setting; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_op_setting_list; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_op_setting; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner_work_setting; ");
+                    uowto.DataContext.Database.ExecuteSqlRaw(" DELETE FROM owner; ");
+                    uowto.Commit();
+                }
+                catch (Exception ex)
+                {
+                    result = string.Format(C.R("BaseInfoService_000166"), ex.Message);
+                }
+            }
+            return result;
+        }
+        /// <summary>
         /// obj is expected to be a List&lt;object&gt; holding the source DTO, the target DTO, the
         /// row count and a fourth item that is not used here. A different shape fails on the first
         /// cast or index.

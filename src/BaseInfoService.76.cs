@@ -1042,5 +1042,32 @@ namespace SCM.WMS7.Service
             // extra failure entries on top of an item's own result.
             return result;
         }
+
+        /// <summary>
+        /// 构建物料条码清单: per sku_barcode row, its SKU_ID and every non-empty B_UDF barcode become one
+        /// sku_barcode_list row (each barcode once per SKU), as the item barcode list is built on save
+        /// </summary>
+        private List<sku_barcode_list> GetSkuBarcodeList(List<sku_barcode> skuBarcodes, IWmsWorkContext unity)
+        {
+            var result = new List<sku_barcode_list>();
+            var udfItems = typeof(sku_barcode).GetProperties().Where(w => w.Name.Contains("B_UDF")).ToList();
+            foreach (var skuBarcode in skuBarcodes)
+            {
+                var barcodes = new List<string> { skuBarcode.SKU_ID };
+                barcodes.AddRange(udfItems.Select(u => Convert.ToString(u.GetValue(skuBarcode))));
+                foreach (var barcode in barcodes.Where(b => !string.IsNullOrEmpty(b)).Distinct())
+                {
+                    result.Add(new sku_barcode_list()
+                    {
+                        GUID = Guid.NewGuid().ToString("N"),
+                        OWNER_ID = skuBarcode.OWNER_ID,
+                        SKU_ID = skuBarcode.SKU_ID,
+                        IS_SKU_BARCODE = "Y",
+                        BARCODE = barcode,
+                    });
+                }
+            }
+            return result;
+        }
     }
 }

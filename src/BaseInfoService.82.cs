@@ -481,6 +481,195 @@ namespace SCM.WMS7.Service
         /// Deletes the BOMs (with their components) whose ids are the elements of each string[] item, one result row per
         /// item, as SyncDeleteLotTemplate does for lot templates. No reference check is made.
         /// </summary>
+        /// <summary>
+        /// 按成品SKU取BOM: the owner's BOM of the SKU (an active one first) with its lines; Bom is null and
+        /// Details empty when the SKU has none
+        /// </summary>
+        public SCM.WMS7.DTO.BomInfo GetBomInfoByBomSku(string ownerId, string skuId)
+        {
+            var repository = unity.Resolve<CrudRepositoryBase>();
+            var bom = repository.GetByQuery<bom>(n => n.OWNER_ID == ownerId && n.SKU_ID == skuId, true)
+                .OrderByDescending(n => n.IS_ACTIVE == "Y").FirstOrDefault();
+            return new SCM.WMS7.DTO.BomInfo
+            {
+                Bom = bom,
+                Details = bom == null ? new List<bom_detail>() : repository.GetByQuery<bom_detail>(n => n.BOM_ID == bom.BOM_ID, true)
+            };
+        }
+
+        /// <summary>
+        /// 同步箱型(CartonEditDTO): 不存在则新增, 存在则按同步字段设置更新
+        /// </summary>
+        private List<SyncResult> SyncCartonGroup(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            List<SyncResult> srList = new List<SyncResult>();
+            using (var rootScope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
+            {
+                CrudRepository<carton> cartonRepository = rootScope.Resolve<CrudRepository<carton>>();
+                UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
+                foreach (object item in objList ?? new List<object>())
+                {
+                    CartonEditDTO dto = CommonMethod.MapData<Object, CartonEditDTO>(item, new CartonEditDTO());
+                    try
+                    {
+                        var exists = cartonRepository.GetByID(dto.CARTON_ID);
+                        if (exists == null)
+                        {
+                            carton model = CommonMethod.MapData<CartonEditDTO, carton>(dto, new carton());
+                            AutoFillModelData(model);
+                            CommonMethod.ConvertNULL(model);
+                            cartonRepository.Insert(model);
+                        }
+                        else
+                        {
+                            new CommonMethod().MapDataByWhFieldSetting(dto, exists, "carton", "SYNC");
+                            AutoFillModelData(exists);
+                            CommonMethod.ConvertNULL(exists);
+                        }
+                        uow.Commit(true);
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = dto.CARTON_ID, IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = dto.CARTON_ID, IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return srList;
+        }
+
+        /// <summary>
+        /// 删除箱型: each item is the string[] of CARTON_IDs to delete (as SyncDeleteBom)
+        /// </summary>
+        private List<SyncResult> SyncDeleteCartonGroup(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            List<SyncResult> srList = new List<SyncResult>();
+            using (var rootScope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
+            {
+                var repository = rootScope.Resolve<CrudRepositoryBase>();
+                UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
+                foreach (object item in objList ?? new List<object>())
+                {
+                    string[] delItem = item as string[];
+                    try
+                    {
+                        repository.Delete<carton>(d => delItem.Contains(d.CARTON_ID));
+                        uow.Commit(true);
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return srList;
+        }
+
+        /// <summary>
+        /// 同步BOM表头(BomEditDTO): 不存在则新增, 存在则按同步字段设置更新
+        /// </summary>
+        private List<SyncResult> SyncBom(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            List<SyncResult> srList = new List<SyncResult>();
+            using (var rootScope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
+            {
+                CrudRepository<bom> bomRepository = rootScope.Resolve<CrudRepository<bom>>();
+                UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
+                foreach (object item in objList ?? new List<object>())
+                {
+                    BomEditDTO dto = CommonMethod.MapData<Object, BomEditDTO>(item, new BomEditDTO());
+                    try
+                    {
+                        var exists = bomRepository.GetByID(dto.BOM_ID);
+                        if (exists == null)
+                        {
+                            bom model = CommonMethod.MapData<BomEditDTO, bom>(dto, new bom());
+                            AutoFillModelData(model);
+                            CommonMethod.ConvertNULL(model);
+                            bomRepository.Insert(model);
+                        }
+                        else
+                        {
+                            new CommonMethod().MapDataByWhFieldSetting(dto, exists, "bom", "SYNC");
+                            AutoFillModelData(exists);
+                            CommonMethod.ConvertNULL(exists);
+                        }
+                        uow.Commit(true);
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = dto.BOM_ID, IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = dto.BOM_ID, IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return srList;
+        }
+
+        /// <summary>
+        /// 同步BOM及其明细(BomInfo): 表头和明细不存在则新增, 存在则更新
+        /// </summary>
+        private List<SyncResult> SyncBomInfo(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            List<SyncResult> srList = new List<SyncResult>();
+            using (var rootScope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
+            {
+                CrudRepository<bom> bomRepository = rootScope.Resolve<CrudRepository<bom>>();
+                CrudRepository<bom_detail> bomDetailRepository = rootScope.Resolve<CrudRepository<bom_detail>>();
+                UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
+                foreach (object item in objList ?? new List<object>())
+                {
+                    SCM.WMS7.DTO.BomInfo info = CommonMethod.MapData<Object, SCM.WMS7.DTO.BomInfo>(item, new SCM.WMS7.DTO.BomInfo());
+                    var bomId = info.Bom?.BOM_ID;
+                    try
+                    {
+                        var exists = bomRepository.GetByID(bomId);
+                        if (exists == null)
+                        {
+                            AutoFillModelData(info.Bom);
+                            CommonMethod.ConvertNULL(info.Bom);
+                            bomRepository.Insert(info.Bom);
+                        }
+                        else
+                        {
+                            new CommonMethod().MapDataByWhFieldSetting(info.Bom, exists, "bom", "SYNC");
+                            AutoFillModelData(exists);
+                            CommonMethod.ConvertNULL(exists);
+                        }
+                        foreach (var detail in info.Details ?? new List<bom_detail>())
+                        {
+                            detail.BOM_ID = bomId;
+                            var existsDetail = bomDetailRepository.GetByID(detail.BOM_ID, detail.COMPONENT_SKU_ID);
+                            if (existsDetail == null)
+                            {
+                                AutoFillModelData(detail);
+                                CommonMethod.ConvertNULL(detail);
+                                bomDetailRepository.Insert(detail);
+                            }
+                            else
+                            {
+                                new CommonMethod().MapDataByWhFieldSetting(detail, existsDetail, "bom_detail", "SYNC");
+                                AutoFillModelData(existsDetail);
+                                CommonMethod.ConvertNULL(existsDetail);
+                            }
+                        }
+                        uow.Commit(true);
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = bomId, IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        srList.Add(new SyncResult { WH_ID = WhConfigDto.WH_GID, DATA_ID = bomId, IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                }
+            }
+            return srList;
+        }
+
         private List<SyncResult> SyncDeleteBom(List<Object> objList, WHConfigQueryDTO WhConfigDto, DTO_LOGIN_USER_INFO loginUser, string userssid)
         {
             CommonMethod.SetLogicalLoginUser(loginUser, userssid);

@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service
                 foreach (var work in recordGroup.GroupBy(c => new { c.Code, c.Line }))
                 {
                     // 判断作业重复扫描
-                    var isContinue = this.ProccessOneLine(data, recordGroup.Key, work.Key.Line
+                    var isContinue = this.ProccessOneLine(data, recordGroup.Key, work.Key.Line.ToDecimalOrNull()
                         , crudOrderDetail, crudShippingOrder, processor, packDetailList
                         , wareHouse, crudPickDetail, out procQty, orderIdList);
                     if (isContinue)

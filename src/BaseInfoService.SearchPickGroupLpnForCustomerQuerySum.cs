@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service
                                     // When a level is given, the quantity and unit follow that
                                     // pack level. Otherwise they stay as stored on the pick line.
                                     newshippingPickDTO.PACK_QTY = GetPackQty(newItem.PACK_ID,packLevel);//换算比例(SUB_PACK_QTY)
-                                    newshippingPickDTO.UOM_ID = GetPackDetail2(newItem.PACK_ID, packLevel).UOM_ID;//包装单位，随换算比例和PACK_LEVEL变化
+                                    newshippingPickDTO.UOM_ID = GetPackDetail(newItem.PACK_ID, packLevel).UOM_ID;//包装单位，随换算比例和PACK_LEVEL变化
                                 }
                                 else
                                 {

@@ -67,7 +67,7 @@ namespace SCM.WMS7.Service
             // 检查参数
             this.CheckContractRateParam(rateDTO, unity2);
 
-            CacheClient cache = CacheManager.GetCache();
+            var cache = CacheManager.GetCache();
 
             // An explicit wh argument takes precedence over the warehouse held in the session.
             var WHModel = wh ?? CommonHelper.GetWarehouseFromSession();
@@ -427,7 +427,7 @@ namespace SCM.WMS7.Service
                 var repo = unity2.Resolve<CrudRepositoryBase>();
                 var logProcessor = unity2.Resolve<IOperationLogProcessor>();
 
-                CacheClient cache = CacheManager.GetCache();
+                var cache = CacheManager.GetCache();
 
                 var billintRateModel = repo.GetByID<billing_rate>(rateDTO.RATE_ID);
                 #region 计价设置 新增修改

@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service
             {
                 constraintDetails = new List<ConstraintsDetailEditDTO>();
             }
-            CacheRepository cache = CacheManager.GetCache();
+            var cache = CacheManager.GetCache();
             // Missing warehouse or container fall back to the current session, which is how the
             // direct (non-background) call works.
             if (wh == null)
@@ -241,7 +241,7 @@ namespace SCM.WMS7.Service
             //事务1 租用合同
             List<object> Msg = new List<object>();
             var user = UserContext.GetLoginUser();
-            CacheRepository cache = CacheManager.GetCache();
+            var cache = CacheManager.GetCache();
             var wh = CommonHelper.GetWarehouseFromSession();
             var unity = UnityTool.GetUnityContainer(wh?.WH_GID ?? string.Empty);
             CrudRepository<billing_rent> billingRentCrud = unity.Resolve<CrudRepository<billing_rent>>();
@@ -371,7 +371,7 @@ namespace SCM.WMS7.Service
         {
             CommonMethod.SetLogicalLoginUser(loginUser, userssid);
             List<object> Msg = new List<object>();
-            CacheRepository cache = CacheManager.GetCache();
+            var cache = CacheManager.GetCache();
             // The child container gives this task its own database scope for the target warehouse
             // and is disposed when the copy ends.
             using (var scope = UnityTool.GetCreateChildContainer(ref whModel))

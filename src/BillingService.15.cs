@@ -447,5 +447,40 @@ namespace SCM.WMS7.Service
             }
             return list;
         }
+
+        /// <summary>
+        /// Whether the charge object chargeObjectId exists as the kind of object the contract type
+        /// names (owner, customer, vendor, carrier or billing entity); chargeObjectName gets its
+        /// name. An unknown contract type has no charge object.
+        /// </summary>
+        private bool ExistChargeObject(string contractType, string chargeObjectId, ref string chargeObjectName, IWmsWorkContext unity)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            switch (contractType)
+            {
+                case BillObjectType.Owner:
+                    var ownerModel = repo.Get<owner>(o => o.OWNER_ID == chargeObjectId);
+                    chargeObjectName = ownerModel?.OWNER_NAME;
+                    return ownerModel != null;
+                case BillObjectType.Customer:
+                    var customerModel = repo.Get<customer>(o => o.CUSTOMER_ID == chargeObjectId);
+                    chargeObjectName = customerModel?.CUSTOMER_NAME;
+                    return customerModel != null;
+                case BillObjectType.Vendor:
+                    var vendorModel = repo.Get<vendor>(o => o.VENDOR_ID == chargeObjectId);
+                    chargeObjectName = vendorModel?.VENDOR_NAME;
+                    return vendorModel != null;
+                case BillObjectType.Carrier:
+                    var carrierModel = repo.Get<carrier>(o => o.CARRIER_ID == chargeObjectId);
+                    chargeObjectName = carrierModel?.CARRIER_NAME;
+                    return carrierModel != null;
+                case BillObjectType.Entity:
+                    var entityModel = repo.Get<billing_entity>(o => o.BILLING_ENTITY_ID == chargeObjectId);
+                    chargeObjectName = entityModel?.BILLING_ENTITY_NAME;
+                    return entityModel != null;
+                default:
+                    return false;
+            }
+        }
     }
 }

@@ -743,5 +743,37 @@ namespace SCM.WMS7.Service
             taskContextWh.RunAsync((wc => { }));
             return sb.ToString();
         }
+
+        /// <summary>
+        /// Marks as billed (IS_BILLING "Y") the unbilled inventory history rows of the day invDay
+        /// that match keyFilter (column name and value, e.g. OWNER_ID), the conditions of
+        /// attachSearch and the row condition condStr of the billed rate (the condition the caller
+        /// tested the day's rows with). The rows are saved here, so nothing is left for
+        /// updateSqls (the statements SyncBillingMark runs afterwards).
+        /// </summary>
+        public void SetInventoryHistory(IWmsWorkContext unity, string invDay, Dictionary<string, string> keyFilter, SearchParameters attachSearch, string condStr, List<string> updateSqls = null)
+        {
+            var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            IQueryable<inventory_history> query = unitOfWork.DataContext.inventory_history.Where(h => h.INV_DAY == invDay && h.IS_BILLING != "Y");
+            if (attachSearch != null)
+            {
+                query = global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(query, attachSearch);
+            }
+            IEnumerable<inventory_history> rows = query.ToList();
+            foreach (var key in keyFilter ?? new Dictionary<string, string>())
+            {
+                var property = typeof(inventory_history).GetProperty(key.Key);
+                rows = rows.Where(h => Equals(property.GetValue(h)?.ToString(), key.Value));
+            }
+            if (!string.IsNullOrWhiteSpace(condStr))
+            {
+                rows = global::System.Linq.Dynamic.Core.DynamicQueryableExtensions.Where(rows.AsQueryable(), condStr);
+            }
+            foreach (var row in rows.ToList())
+            {
+                row.IS_BILLING = "Y";
+            }
+            unitOfWork.DataContext.SaveChanges();
+        }
     }
 }

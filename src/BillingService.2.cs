@@ -60,7 +60,7 @@ namespace SCM.WMS7.Service
         /// <param name="adjustDTO"></param>
         /// <param name="operation"></param>
         /// <returns></returns>
-        public string SavePayableAjust(BillingPayableAdjustDTO adjustDTO, string operation)
+        public string SavePayableAjust(BillingPayableAdjustDTO adjustDTO, string operation = "")
         {
             string payableID = adjustDTO.PAYABLE_ID;
             if (string.IsNullOrEmpty(payableID))
@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
                 pDetail.PAYABLE_STATUS_SC = CommonStatus.New.ToString();
                 // The original quantity is kept so later adjustments to the billed quantity can be
                 // compared against what was first billed.
-                pDetail.ORIGINAL_BILLING_QTY = pDetail.BILLING_QTY;
+                pDetail.ORIGINAL_BILLING_QTY = pDetail.BILLING_QTY.GetValueOrDefault();
                 pDetail.IS_SYS = "Y";
                 AutoFillModelData(pDetail);
                 _unitOfWorkWrap.Insert<billing_payable_detail>(pDetail);

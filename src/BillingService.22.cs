@@ -428,5 +428,41 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+
+        /// <summary>
+        /// Sets the billed flag IS_BILLING of the move order moveId to flag; it is saved with the
+        /// caller's commit.
+        /// </summary>
+        private void SetInvMove(IWmsWorkContext unity, string moveId, string flag)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var move = repo.GetByID<inv_move>(moveId);
+            move.IS_BILLING = flag;
+            repo.Update(move);
+        }
+
+        /// <summary>
+        /// Sets the billed flag IS_BILLING of the transfer order transferId to flag; it is saved
+        /// with the caller's commit.
+        /// </summary>
+        private void SetInvTransfer(IWmsWorkContext unity, string transferId, string flag)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var transfer = repo.GetByID<inv_transfer>(transferId);
+            transfer.IS_BILLING = flag;
+            repo.Update(transfer);
+        }
+
+        /// <summary>
+        /// Sets the billed flag IS_BILLING of the ownership transfer order otransferId to flag; it
+        /// is saved with the caller's commit.
+        /// </summary>
+        private void SetInvOtransfer(IWmsWorkContext unity, string otransferId, string flag)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var otransfer = repo.GetByID<inv_otransfer>(otransferId);
+            otransfer.IS_BILLING = flag;
+            repo.Update(otransfer);
+        }
     }
 }

@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service
             var receivableDetails = _unity.CR(_billingReceivableDetailCrud).GetByQuery(ro => ro.RECEIVABLE_ID == id, true, false);
             receivable.TOTAL_RECEIVABLE_CHARGE = receivableDetails.Select(scl => scl.RECEIVABLE_CHARGE).Sum();
             receivable.TOTAL_ORIGINAL_BILLING_QTY = receivableDetails.Select(n => n.ORIGINAL_BILLING_QTY).Sum();
-            receivable.TOTAL_BILLING_QTY = receivableDetails.Select(n => n.BILLING_QTY).Sum();
+            receivable.TOTAL_BILLING_QTY = receivableDetails.Select(n => n.BILLING_QTY).Sum().GetValueOrDefault();
             receivable.TOTAL_TAX_CHARGE = receivableDetails.Select(n => n.TAX_CHARGE).Sum();
 
             _operationLogProcessor.UdfLog(new UdfOperationInfo() { BussnessId = receivable.RECEIVABLE_ID, OperationModule = OperationModule.RECEIVABLE, OperationLog = "#BillingService_000061#" });
@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service
             var payableDetails = _unity.CR(_billingPayableDetailCrud).GetByQuery(ro => ro.PAYABLE_ID == id, true, false);
             payable.TOTAL_RPAYABLE_CHARGE = payableDetails.Select(scl => scl.PAYABLE_CHARGE).Sum();
             payable.TOTAL_ORIGINAL_BILLING_QTY = payableDetails.Select(n => n.ORIGINAL_BILLING_QTY).Sum();
-            payable.TOTAL_BILLING_QTY = payableDetails.Select(n => n.BILLING_QTY).Sum();
+            payable.TOTAL_BILLING_QTY = payableDetails.Select(n => n.BILLING_QTY).Sum().GetValueOrDefault();
 
             _operationLogProcessor.UdfLog(new UdfOperationInfo() { BussnessId = id, OperationModule = OperationModule.PAYABLE, OperationLog = "#BillingService_000062#" });
             _unity.CR(this._unitOfWork).Commit(true);

@@ -31,7 +31,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using static SCM.WMS7.Service.Common.Processor.BillingPriceMethodGroup;
+using SCM.WMS7.Service.Common.Processor.BillingPriceMethodGroup;
 
 namespace SCM.WMS7.Service
 {

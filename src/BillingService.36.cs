@@ -249,6 +249,27 @@ namespace SCM.WMS7.Service
 
             return totalCharge;
         }
+        /// <summary>
+        /// The charge lines of the quantity qty on the rate's levels, as CalcChargeDetailService
+        /// computes them from the contract rate's calculate type, decimals and tax; isGetLow applies
+        /// the rate's minimum charge.
+        /// </summary>
+        private List<BillingChargeLine> CaclChargeLines(List<string> busList, List<billing_rate_detail> rateLevels, v_contract_rate_charge contractRate, billing_price_method priceMethod, decimal qty, IWmsWorkContext unity, bool isGetLow)
+        {
+            var calc = new global::SCM.WMS7.Service.Billing.CalcChargeDetailService();
+            calc.SetParam(new global::SCM.WMS7.DTO.Other.Billing.CalcChargeDetailParamDTO
+            {
+                busList = busList,
+                rateLevels = rateLevels,
+                contractRate = contractRate,
+                priceMethodModel = priceMethod,
+                billingQty = qty,
+                isGetLow = isGetLow
+            });
+            calc.CalChargeByRateLevel();
+            return calc.GetBillingChargeLines();
+        }
+
 
         /// <summary>
         /// 通过费率明细计算费用

@@ -240,6 +240,18 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Writes the business log lines of one billing run under its transaction id, each
+        /// headed by the billing business type and the billed order.
+        /// </summary>
+        private void SaveLog(string billingBusinessType, string billingOrderId, string transactionId, List<string> logLines)
+        {
+            foreach (var line in logLines)
+            {
+                LogEx.LogInfoByTransactionId(billingBusinessType + " " + billingOrderId + ": " + line, transactionId, false, true);
+            }
+        }
+
+        /// <summary>
         /// 构建对比费用
         /// </summary>
         /// <param name="billingCharge"></param>

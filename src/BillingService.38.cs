@@ -286,6 +286,16 @@ namespace SCM.WMS7.Service
         {
             return this._dbFactory.Context.billing_payable.FirstOrDefault(w => w.PAYABLE_ID == id);
         }
+
+        /// <summary>
+        /// The payable whose lines are linked to the receivable receivable_id (through the
+        /// lines' RECEIVABLE_ID), or null when no payable line is.
+        /// </summary>
+        public billing_payable GetPayableByReceivable(string receivable_id)
+        {
+            var payableId = this._dbFactory.Context.billing_payable_detail.Where(w => w.RECEIVABLE_ID == receivable_id).Select(s => s.PAYABLE_ID).FirstOrDefault();
+            return payableId == null ? null : GetPayableById(payableId);
+        }
         public decimal GetPayableDetailsCharge(billing_receivable receivable) {
 
             List < billing_payable_detail > payable_Details = new List<billing_payable_detail>();

@@ -132,6 +132,9 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class BillingService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, IAppService
     {
+        /// <summary>The service's work context: its warehouse, user and tenant.</summary>
+        private IWmsWorkContext WorkContext => _unity;
+
         /// <summary>
         /// 添加计费合同结算方式
         /// </summary>

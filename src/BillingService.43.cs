@@ -246,8 +246,61 @@ namespace SCM.WMS7.Service
         }
 
        
+        #region 同步到各仓
+        /// <summary>
+        /// Set on a BillingService that repeats a change in one more warehouse, so that it does not
+        /// pass the change on again (GetWhList gives it no warehouses).
+        /// </summary>
+        private bool _isWarehouseCopy;
+
+        /// <summary>
+        /// Repeats a save or delete of this service in the warehouse of whModel, as the given user,
+        /// on a BillingService of that warehouse's work context.
+        /// </summary>
+        private void InWarehouse(WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid, Action<BillingService> action)
+        {
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            using (var workScope = SCM.WMS7.Service.Tools.UnityTool.GetCreateChildContainer(whModel))
+            {
+                var service = workScope.Resolve<BillingService>();
+                service._isWarehouseCopy = true;
+                action(service);
+            }
+        }
+
+        private void SaveRateLevel(BillingRateDetailEditDTO rateDetailDTO, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid, bool isGlobalWh, List<ConstraintsDetailEditDTO> constraintDetails)
+        {
+            InWarehouse(whModel, loginUser, userssid, s => s.SaveRateLevel(rateDetailDTO, s._unity, null, isGlobalWh, null, constraintDetails));
+        }
+
+        private void DeleteContract(List<string> Ids, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid, bool isGlobalWh)
+        {
+            InWarehouse(whModel, loginUser, userssid, s => s.DeleteContract(Ids, s._unity, null, isGlobalWh));
+        }
+
+        private void DeleteContractNew(List<string> Ids, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid, bool isGlobalWh)
+        {
+            InWarehouse(whModel, loginUser, userssid, s => s.DeleteContractNew(Ids, s._unity, null, isGlobalWh));
+        }
+
+        private void DeleteContractDetail(string id, List<decimal> lineIds, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid, bool isGlobalWh)
+        {
+            InWarehouse(whModel, loginUser, userssid, s => s.DeleteContractDetail(id, string.Join(",", lineIds), s._unity, null, isGlobalWh));
+        }
+
+        private void SaveRentContract(BillingRentEditDTO rentDTO, WHConfigQueryDTO whModel, DTO_LOGIN_USER_INFO loginUser, string userssid)
+        {
+            InWarehouse(whModel, loginUser, userssid, s => s.SaveRentContract(rentDTO));
+        }
+        #endregion
+
         public List<WHConfigQueryDTO> GetWhList(bool isGlobalWh = false)
         {
+            // A warehouse copy passes nothing on.
+            if (_isWarehouseCopy)
+            {
+                return new List<WHConfigQueryDTO>();
+            }
             CacheManager cache = CacheManager.GetCache();
             var userinfo = UserContext.GetLoginUser();
             DTO_WMS_WAREHOUSE_INFO TempwhModel = null;

@@ -117,6 +117,33 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Deletes the rates Ids (all must still be New) with their filters, constraints and
+        /// levels, and for main-contract rates their contract lines, in the work context unity2
+        /// (the service's own when null). The caller commits, together with its own deletes.
+        /// </summary>
+        public void DeleteContractRate(List<string> Ids, IWmsWorkContext unity2, DTO_WMS_WAREHOUSE_INFO wh = null, bool isGlobalWh = false)
+        {
+            var unity = unity2 ?? _unity;
+            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var dataList = unity.Resolve<CrudRepositoryBase>().GetByQuery<v_contract_rate_list>(ro => Ids.Contains(ro.RATE_ID));
+            foreach (v_contract_rate_list item in dataList)
+            {
+                if (item.STATUS.Value != (decimal)ProcessStatus.New)
+                {
+                    throw new Exception(item.CONTRACT_ID + C.R("BaseInfoService_000303") + C.R("BillingService_000006"));
+                }
+                if (item.CONTRACT_CLAUSSE_SC == "20")
+                {
+                    CommonMethod.ExecuteDeleteSqlCommand(uow, "BILLING_CONTRACT_DETAIL", "RATE_ID", item.RATE_ID);
+                }
+                CommonMethod.ExecuteDeleteSqlCommand(uow, "BILLING_RATE_FILTER", "RATE_ID", item.RATE_ID);
+                CommonMethod.ExecuteDeleteSqlCommand(uow, "BILLING_RATE_CONSTRAINT", "RATE_ID", item.RATE_ID);
+                CommonMethod.ExecuteDeleteSqlCommand(uow, "BILLING_RATE_DETAIL", "RATE_ID", item.RATE_ID);
+                CommonMethod.ExecuteDeleteSqlCommand(uow, "BILLING_RATE", "RATE_ID", item.RATE_ID);
+            }
+        }
+
+        /// <summary>
         /// Each Ids entry is read as [RATE_ID, LINE_ID] through ToString, so every array needs at
         /// least two non-null elements. A null unity2 falls back to the service's own context.
         /// </summary>
@@ -148,7 +175,7 @@ namespace SCM.WMS7.Service
                 }
                 uow.Commit();
             }
-            if (isGlobalWh || base.GetSyncSysSet(""))
+            if (isGlobalWh || GetSyncSysSet(""))
             {
                 // User and session id are read here on the calling thread and handed to each task,
                 // which runs outside the request.

@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service
                                    // User info is cleared before mapping so that AutoFillModelData
                                    // stamps the current user on the copy.
                                    detail.ClearInDtoUserInfo();
-                                   var d = CommonMethod.MapData(detail, new billing_rate_detail(), null, notSetNull: false, overWrite: true, ignorCase: false);
+                                   var d = CommonMethod.MapData(detail, new billing_rate_detail());
                                    AutoFillModelData(d);
                                    d.WH_ID = whModel.WH_GID;
                                    saveratedetaildatas.Add(d);
@@ -136,7 +136,7 @@ namespace SCM.WMS7.Service
                                // itself after AutoFillModelData, not the mapped copy d.
                                constraint.RATE_ID = f.RATE_ID;
                                constraint.ClearInDtoUserInfo();
-                               var d = CommonMethod.MapData(constraint, new billing_rate_constraint(), null, notSetNull: false, overWrite: true, ignorCase: false);
+                               var d = CommonMethod.MapData(constraint, new billing_rate_constraint());
                                AutoFillModelData(constraint);
                                constraint.WH_ID = whModel.WH_GID;
                                saverateconstraintdatas.Add(constraint);
@@ -149,7 +149,7 @@ namespace SCM.WMS7.Service
                            {
                                filter.RATE_ID = f.RATE_ID;
                                filter.ClearInDtoUserInfo();
-                               var d = CommonMethod.MapData(filter, new billing_rate_filter(), null, notSetNull: false, overWrite: true, ignorCase: false);
+                               var d = CommonMethod.MapData(filter, new billing_rate_filter());
                                AutoFillModelData(d);
                                d.WH_ID = whModel.WH_GID;
                                saverateFilterdatas.Add(d);
@@ -164,14 +164,14 @@ namespace SCM.WMS7.Service
                                // here.
                                filter.RATE_ID = f.RATE_ID;
                                filter.ClearInDtoUserInfo();
-                               var d = CommonMethod.MapData(filter, new billing_rate_data_filter(), null, notSetNull: false, overWrite: true, ignorCase: false);
+                               var d = CommonMethod.MapData(filter, new billing_rate_data_filter());
                                AutoFillModelData(d);
                                saverateDataFilterdatas.Add(d);
                            });
                        }
                        #endregion
                        f.ClearInDtoUserInfo();
-                       var m = CommonMethod.MapData(f, new billing_rate(), null, notSetNull: false, overWrite: true, ignorCase: false);
+                       var m = CommonMethod.MapData(f, new billing_rate());
                        // Only the rate header is tied to the target contract. Its children are
                        // linked through RATE_ID.
                        m.CONTRACT_ID = id;

@@ -408,5 +408,18 @@ namespace SCM.WMS7.Service
 		}
 
 
+		/// <summary>
+		/// Adds [item, reason] to retList when the row names a charge object that is not an
+		/// existing object of its contract type, and returns retList.
+		/// </summary>
+		private List<object> CheckContractType(object item, string contractType, string chargeObjectId, string chargeObjectName, List<object> retList)
+		{
+			string existingName = string.Empty;
+			if (!string.IsNullOrEmpty(chargeObjectId) && !ExistChargeObject(contractType, chargeObjectId, ref existingName, _unity))
+			{
+				retList.Add(new List<object> { item, string.Format("{0},{1},{2}!", contractType, chargeObjectId, C.R("BillingService_000015")) });
+			}
+			return retList;
+		}
 	}
 }

@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service
                     qtyInfo.AllocatedQty += currentAllocatedQty;
                     _unitofWork.Commit();
                     // The status is updated only after this row's allocation has been committed.
-                    UpdateOrderStatus(DisassemblyOrderStatus.Allocated, IsCommitted: true);
+                    UpdateOrderStatus(DisassemblyOrderStatus.Allocated, IsForward: true);
                     _operationLogProcessor.Log(new OperationInfo { BussnessId = order.DISASSEMBLY_ID, OperationModule = OperationModule.DISASSEMBLY, Operation = Operation.AutoAllocation });
                 }, out var resultString);
                 if (!string.IsNullOrEmpty(resultString))
@@ -203,7 +203,7 @@ namespace SCM.WMS7.Service
                 {
                     // Each requested quantity is checked against the available stock at its lot,
                     // location, LPN and case before anything is committed.
-                    _outboundCommonMethod.CheckQtyOverInvAvailableQty(_unity, shippingOrder.ALLOCATED_QTY, shippingOrder.LOT, shippingOrder.LOC, shippingOrder.LPN_ID, shippingOrder.CASE_ID, C.R("ALLOCATED_QTY"));
+                    _outboundCommonMethod.CheckQtyOverInvAvailableQty(_unity, shippingOrder.ALLOCATED_QTY.GetValueOrDefault(), shippingOrder.LOT, shippingOrder.LOC, shippingOrder.LPN_ID, shippingOrder.CASE_ID, C.R("ALLOCATED_QTY"));
                 }
                 // An order with no BOM lines is rejected, because there are no components to take
                 // it apart into.
@@ -354,7 +354,7 @@ namespace SCM.WMS7.Service
                         // is recalculated.
                         _unitofWork.Commit();
 
-                        UpdateOrderStatus(DisassemblyOrderStatus.Picked, IsCommitted: true);
+                        UpdateOrderStatus(DisassemblyOrderStatus.Picked, IsForward: true);
 
                     }, out var resultString);
                     // The error entry keeps both the order id and the line id, so a failure can be

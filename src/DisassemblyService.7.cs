@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service
             //扣减数量
             pickDto.PICKED_QTY = 0;
             SearchParameters search = new SearchParameters();
-            CommonMethod.GetSqlWhereByModel(search, pickDto);
+            CommonMethod.GetSqlWhereByModel<DisassemblyPickDetailEditDTO, disassembly_pick_detail>(search, pickDto);
             var pickDetials = restPick.AsQueryable().Where(search.QueryModel).ToList();
             if (pickDetials.Any())
             {
@@ -195,7 +195,7 @@ namespace SCM.WMS7.Service
                     // The new row is a copy of the original line with its own number. It carries
                     // only the picked quantity (allocated 0), so the original keeps the unpicked
                     // remainder.
-                    newPick = CommonMethod.MapData(orgPickData, new disassembly_pick_detail(), isSetValueNull: true);
+                    newPick = CommonMethod.MapData(orgPickData, new disassembly_pick_detail());
                     newPick.DISASSEMBLY_PICK_ID = NextNumGenService.GetInstance().GenNextNumStr("DISASSEMBLY_PICK_DETAIL", _wh);
                     newPick.TO_LPN_ID = nowPickData.TO_LPN_ID;
                     newPick.TO_CASE_ID = nowPickData.TO_CASE_ID;
@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                 //已经拣货并且原始分配数量大于本次分配数量或者纸箱、货位不同时新加明细
                 if ((orgPickData.ALLOCATED_QTY > nowPickData.ALLOCATED_QTY) || (orgPickData.TO_LPN_ID != nowPickData.TO_LPN_ID || orgPickData.TO_CASE_ID != nowPickData.TO_CASE_ID || orgPickData.TO_LOC != nowPickData.TO_LOC))
                 {
-                    newPick = CommonMethod.MapData(orgPickData, new disassembly_pick_detail(), isSetValueNull: true);
+                    newPick = CommonMethod.MapData(orgPickData, new disassembly_pick_detail());
                     newPick.DISASSEMBLY_PICK_ID = NextNumGenService.GetInstance().GenNextNumStr("DISASSEMBLY_PICK_DETAIL", _wh);
                     newPick.TO_LPN_ID = nowPickData.TO_LPN_ID;
                     newPick.TO_CASE_ID = nowPickData.TO_CASE_ID;

@@ -391,5 +391,14 @@ namespace SCM.WMS7.Service
                 throw new BusinessException("上架数量大于可上架数量");
             }
         }
+
+        /// <summary>
+        /// The detail line lineId of the disassembly order disassemblyId (tracked, so changes are
+        /// saved with the commit), or null when there is none.
+        /// </summary>
+        private disassembly_detail GetDisassemblyDetail(string disassemblyId, decimal? lineId)
+        {
+            return _repo.Get<disassembly_detail>(d => d.DISASSEMBLY_ID == disassemblyId && d.LINE_ID == lineId);
+        }
     }
 }

@@ -327,5 +327,43 @@ namespace SCM.WMS7.Service
 
             return result;
         }
+
+        /// <summary>
+        /// 构建上架明细: one put-away line for each disassembly line of _processData with the
+        /// quantity BuildPorcessDetails gave it, from the line's stock to the target TO_LOC, laid
+        /// out as the single put-away lays it out; the lines are confirmed at once (Complete).
+        /// </summary>
+        private void BuildPutawayDetails()
+        {
+            _processPutawayDetails = new List<disassembly_putaway_detail>();
+            foreach (var pair in _processData)
+            {
+                var disassemblyDetail = pair.Key;
+                var ptdmodel = new disassembly_putaway_detail
+                {
+                    WH_ID = disassemblyDetail.WH_ID,
+                    DISASSEMBLY_PICK_ID = _genService.GenNextNumStr("DISASSEMBLY_PICK_DETAIL", null),
+                    DISASSEMBLY_ID = disassemblyDetail.DISASSEMBLY_ID,
+                    LINE_ID = disassemblyDetail.LINE_ID,
+                    PT_STATUS_SC = PutawayStatus.Complete.ToString(),
+                    OWNER_ID = disassemblyDetail.OWNER_ID,
+                    SKU_OWNER_ID = disassemblyDetail.SKU_OWNER_ID,
+                    SKU_ID = disassemblyDetail.SKU_ID,
+                    SKU_NAME = disassemblyDetail.SKU_NAME,
+                    PUTAWAY_QTY = pair.Value,
+                    LOC = disassemblyDetail.LOC,
+                    LPN_ID = disassemblyDetail.LPN_ID,
+                    CASE_ID = disassemblyDetail.CASE_ID,
+                    LOT = disassemblyDetail.LOT,
+                    KEY_LOT = disassemblyDetail.KEY_LOT,
+                    TO_LOC = _putawayDto.TO_LOC,
+                    TO_CASE_ID = disassemblyDetail.CASE_ID,
+                    TO_LPN_ID = disassemblyDetail.LPN_ID,
+                };
+                ptdmodel.ConvertNULL(true);
+                this.AutoFillModelData(ptdmodel);
+                _processPutawayDetails.Add(ptdmodel);
+            }
+        }
     }
 }

@@ -743,5 +743,40 @@ namespace SCM.WMS7.Service
         {
             throw new BusinessException(message);
         }
+
+        /// <summary>
+        /// 撤销计费: deletes the billing invoice (business type of the disassembly order billing) of each
+        /// billed disassembly order and marks it unbilled, one transaction an order, as the other order
+        /// services revoke theirs; a failure is reported in that order's result.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Other.SyncResult> RevokerBillingInvoice(List<string> disassemblyIds)
+        {
+            var result = new List<SCM.WMS7.DTO.Other.SyncResult>();
+            var billingService = _unity.Resolve<BillingService>();
+            foreach (var order in _repo.GetByQuery<disassembly_order>(x => disassemblyIds.Contains(x.DISASSEMBLY_ID)))
+            {
+                using var tran = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    if (order.IS_BILLING != "Y")
+                    {
+                        throw new BusinessException(string.Format(C.R("Inv_000176"), order.DISASSEMBLY_ID));
+                    }
+                    billingService.DeleteBillingInvoice(order.DISASSEMBLY_ID, new SCM.WMS7.Service.Common.Processor.BillingCharge.BillingChargeParaBuildDisassemblyOrder().BusinessType);
+                    order.IS_BILLING = "N";
+                    _repo.Update(order);
+                    _unitofWork.Commit();
+                    tran.Commit();
+                    result.Add(new SCM.WMS7.DTO.Other.SyncResult() { IS_OK = "Y", DATA_ID = order.DISASSEMBLY_ID });
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception ex)
+                {
+                    tran.Rollback();
+                    result.Add(new SCM.WMS7.DTO.Other.SyncResult() { IS_OK = "N", DATA_ID = order.DISASSEMBLY_ID, ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
     }
 }

@@ -356,6 +356,59 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 分货初始化 with the query flags: includeDistributed picks the rows already distributed
+        /// (true) or those still to distribute (false; null keeps the default), includeAllData also
+        /// lists orders that are closed, cancelled or shipped, includeReceiptLineId gives each row its
+        /// receipt line.
+        /// </summary>
+        public void Init(receipt_detail detail, decimal totalDistributeQty, bool? includeDistributed, bool includeAllData = false, bool includeReceiptLineId = false)
+        {
+            Init(detail, totalDistributeQty);
+            SetQueryFlags(includeDistributed, includeAllData, includeReceiptLineId);
+        }
+
+        /// <summary>
+        /// 分货初始化 with the query flags (see the single-line form) and the distribution rule.
+        /// </summary>
+        public void Init(receipt_detail detail, decimal totalDistributeQty, bool? includeDistributed, bool includeAllData, string distributeRuleId)
+        {
+            Init(detail, totalDistributeQty, includeDistributed, includeAllData);
+            RegisterRule(distributeRuleId);
+        }
+
+        /// <summary>
+        /// 分货初始化 of several lines with the query flags (see the single-line form).
+        /// </summary>
+        public void Init(List<receipt_detail> details, bool? includeDistributed, bool includeAllData = false, bool includeReceiptLineId = false)
+        {
+            Init(details, (string)null);
+            SetQueryFlags(includeDistributed, includeAllData, includeReceiptLineId);
+        }
+
+        /// <summary>
+        /// 分货初始化 of one receipt line read by its key, for its received quantity.
+        /// </summary>
+        public void Init(string receiptId, decimal lineId)
+        {
+            var detail = _unity.Resolve<CrudRepositoryBase>().GetByID<receipt_detail>(receiptId, lineId);
+            if (detail == null)
+            {
+                throw new BusinessException(string.Format(C.R("Inbound_000179"), receiptId + "_" + lineId));
+            }
+            Init(detail, detail.RECEIVED_QTY ?? 0);
+        }
+
+        private void SetQueryFlags(bool? includeDistributed, bool includeAllData, bool includeReceiptLineId)
+        {
+            if (includeDistributed.HasValue)
+            {
+                _includeDistributed = includeDistributed.Value;
+            }
+            _includeAllData = includeAllData;
+            _includeReceiptLineId = includeReceiptLineId;
+        }
+
+        /// <summary>
         /// 注册分货规则
         /// </summary>
         /// <param name="distributeRuleId">分货规则ID</param>

@@ -36,6 +36,14 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// WMS functions whose names serve as lock operations.
+        /// </summary>
+        public static class WmsFunctionStatusEnum
+        {
+            public const string OneKeyQc = nameof(OneKeyQc);
+        }
+
+        /// <summary>
         /// 手动上锁时，如果已经上锁则进行提示
         /// Default:true
         /// </summary>
@@ -758,6 +766,38 @@ namespace SCM.WMS7.Service
             {
                 return otherInfo.Key + ":" + otherInfo.Value;
             }
+            /// <summary>
+            /// A lock put together step by step: the function (operation) and the keys (order ids) it locks.
+            /// </summary>
+            public static QuantumLockBuilder GetQuantumLockBuilder()
+            {
+                return new QuantumLockBuilder();
+            }
+
+            public class QuantumLockBuilder
+            {
+                private string operation;
+                private List<string> keys = new List<string>();
+
+                public QuantumLockBuilder WithFunction(string operation)
+                {
+                    this.operation = operation;
+                    return this;
+                }
+
+                public QuantumLockBuilder WithKeys(params string[] keys)
+                {
+                    this.keys.AddRange(keys);
+                    return this;
+                }
+
+                public QuantumLockManagerProxy Build()
+                {
+                    return keys.Count == 1 ? GetQuantumLockManager(operation, keys[0])
+                        : GetQuantumLockManager(operation, keys.Select(k => new OrderDetailAction { OrderId = k }).ToList());
+                }
+            }
+
             public static QuantumLockManagerProxy GetQuantumLockManager(string operation, List<OrderDetailAction> groupKeys)
             {
                 var manager = new QuantumLockManagerProxy(operation);

@@ -393,5 +393,34 @@ namespace SCM.WMS7.Service
             }
             return errorList;
         }
+
+        /// <summary>
+        /// 导入码盘(MIVETRO): as SavePalletized, each vReceiptDetailLpnEditDTO row goes through
+        /// SaveManualPalletizedForMIVETRO; a failed row comes back as [row, message]
+        /// </summary>
+        public List<object> SavePalletizedForMIVETRO(string id, string operation, List<object> objectList)
+        {
+            IWmsWorkContext unity = UnityTool.GetUnityContainer();
+            List<object> errorList = new List<object>();
+            if (objectList.Count > 0)
+            {
+                owner_work_setting setData = CacheMethod.GetSetting("SYS-ZC-00003", string.Empty, unity);
+                bool iso = setData != null && !string.IsNullOrEmpty(setData.VALUE) && setData.VALUE.Equals(SCMConstants.FLAG_Y);
+                foreach (var i in objectList)
+                {
+                    vReceiptDetailLpnEditDTO edit = (i as vReceiptDetailLpnEditDTO).ToConvertValue<vReceiptDetailLpnEditDTO>(false, ConvertBindDataMode.CopyNew);
+                    if (edit != null)
+                    {
+                        string rLpn = SaveManualPalletizedForMIVETRO(edit, id, null, SCMConstants.FLAG_Y, iso ? SCMConstants.FLAG_Y : SCMConstants.FLAG_N, SCMConstants.FLAG_N, SCMConstants.FLAG_Y);
+                        if (!string.IsNullOrEmpty(rLpn))
+                        {
+                            errorList.Add(new List<object>() { i, rLpn });
+                        }
+                    }
+                }
+                ReceiptOperationNew(id, "InboundInfoService_000155", string.Empty, "InboundInfoService_000183", null, null);
+            }
+            return errorList;
+        }
     }
 }

@@ -116,12 +116,12 @@ namespace SCM.WMS7.Service
                 if (seachParameters.QueryModel.Items.Count > 0)
                 {
                     //是当前模板包含非SKU维度的筛选项目
-                    seachParameters.QueryModel.Items.Add(CommonMethod.ConvertSkuOwner(new ConditionItem
+                    seachParameters.QueryModel.Items.AddRange(CommonMethod.ConvertSkuOwner(new List<ConditionItem> { new ConditionItem
                     {
                         Field = "OWNER_ID",
                         Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.in1,
                         Value = retReps.Select(s => s.OWNER_ID).ToArray(),
-                    }, context));
+                    } }, context));
                     // The page size is raised so the rule query effectively returns every match
                     // instead of one page.
                     seachParameters.PageInfo.PageSize = 99999;

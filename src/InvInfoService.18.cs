@@ -39,6 +39,23 @@ namespace SCM.WMS7.Service
 	{
 		#region 补货
 
+		/// <summary>
+		/// 移动单单头: 按补货任务生成(新单号, 货主取补货任务, 外部单号为补货任务号, 状态新建)
+		/// </summary>
+		public InvMoveEditDTO SetInvMoveInfo(replenishment replenishment, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
+		{
+			return new InvMoveEditDTO
+			{
+				MOVE_ID = NextNumGenService.GetInstance().GenNextNumStr("INV_MOVE", wh),
+				WH_ID = replenishment.WH_ID,
+				OWNER_ID = replenishment.OWNER_ID,
+				SKU_OWNER_ID = replenishment.SKU_OWNER_ID,
+				EXTERNAL_MOVE_ID = replenishment.REPLENISHMENT_ID,
+				MOVE_STATUS_SC = InvMoveStatus.New,
+				MOVE_DATE = DateTime.Now
+			};
+		}
+
 		public List<InvMoveDetailEditDTO> SetInvMoveDetailInfo(List<replenishment> spDetail, string moveId, IWmsWorkContext unity, bool isMatchInvPackId = false)
 		{
 			var user = UserContext.GetLoginUser();

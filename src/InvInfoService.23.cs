@@ -433,5 +433,16 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
+
+        /// <summary>
+        /// 库存转补货库存: a ReplenishmentRenturnInv copy of the inventory row, registered in invMap so
+        /// the quantities left after the tasks are written back onto the original row
+        /// </summary>
+        private ReplenishmentRenturnInv ConvertInvToReplInv(vinventory inv)
+        {
+            var repInv = new ReplenishmentRenturnInv(inv);
+            invMap?.Add(repInv, inv);
+            return repInv;
+        }
     }
 }

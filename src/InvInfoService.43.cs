@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service
                             // In overwrite mode every line is zeroed first, so the spread below
                             // starts from nothing. A null INV_QTY is taken as 0.
                             dct.COUNT_QTY = 0;
-                            if (!dct.INV_QTY.HasValue) dct.INV_QTY = 0;
+                            if (!((decimal?)dct.INV_QTY).HasValue) dct.INV_QTY = 0;
                         }
                     }
                     else
@@ -136,7 +136,7 @@ namespace SCM.WMS7.Service
                             // Nulls are set to 0 so that the differences and sums in the spread
                             // are not null.
                             if (!dt.COUNT_QTY.HasValue) dt.COUNT_QTY = 0;
-                            if (!dt.INV_QTY.HasValue) dt.INV_QTY = 0;
+                            if (!((decimal?)dt.INV_QTY).HasValue) dt.INV_QTY = 0;
                         }
                     }
                     // Runs the spread only when diffQty2 is zero on arrival at this branch. In the

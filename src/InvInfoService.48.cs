@@ -286,5 +286,19 @@ namespace SCM.WMS7.Service
             }
             return "";
         }
+
+        /// <summary>
+        /// 删除托盘明细: the lpn_detail rows of the given keys (GUID), committed together
+        /// </summary>
+        public void DeleteLpnDetail(List<object[]> keyValues)
+        {
+            IWmsWorkContext unityContext = UnityTool.GetUnityContainer();
+            var lpnDetailCrud = unityContext.Resolve<CrudRepository<lpn_detail>>();
+            foreach (var keyValue in keyValues)
+            {
+                lpnDetailCrud.Delete(keyValue);
+            }
+            unityContext.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
     }
 }

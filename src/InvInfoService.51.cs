@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service
                         // task, and lines of other SKUs are filtered out by the Contains check
                         // below.
                         if (string.IsNullOrEmpty(tem_lineIds))
-                            celIds = entityList.Where(w => w.SKU_ID == entityList.First().SKU_ID).Select(s => s.LINE_ID).ToList();
+                            celIds = entityList.Where(w => w.SKU_ID == entityList.First().SKU_ID).Select(s => s.LINE_ID.ToString()).ToList();
                         else
                         {
                             // A single line id, with no comma, switches on single-detail handling:
@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service
 
                         //批量取消分配前先取消分配任务
                         var entityDetails = (from ld in entityList
-                                             where celIds.Contains(ld.LINE_ID)
+                                             where celIds.Contains(ld.LINE_ID.ToString())
                                              select ld).ToList();
                         // Tasks are cancelled per distinct bin of the selected lines before the
                         // allocation is reset.
@@ -190,7 +190,7 @@ namespace SCM.WMS7.Service
                             {
                                 WH_ID = line.WH_ID,
                                 DATA_ID = line.MOVE_ID,
-                                DATA_LINE_ID = line.LINE_ID,
+                                DATA_LINE_ID = line.LINE_ID.ToString(),
                                 IS_OK = "Y",
                                 ERROR_MSG = ""
                             });

@@ -362,7 +362,7 @@ namespace SCM.WMS7.Service
                 // Any error from allocation onwards, including a BusinessException raised in this
                 // block, lands here and triggers another delete attempt. Failed deletes are only
                 // logged, so the original message is what gets rethrown.
-                throw new BusinessException(ex.Message, ex);
+                throw new BusinessException(ex.Message);
             }
             return new SyncResult { IS_OK = "Y", DATA_ID = orderID };
         }

@@ -407,6 +407,37 @@ namespace SCM.WMS7.Service
         private string mergeId;
 
         /// <summary>
+        /// EXCEL导入库存转移明细: 单据须为新建且尚无明细, 明细的转移单号为空时取 id, 不同单号时拒绝; 保存同 SaveInvTransferInfo
+        /// </summary>
+        public List<object> SaveImportInvTransferInfo(string id, string operation, List<object> invTransferDetailList)
+        {
+            if (string.IsNullOrEmpty(id))
+            {
+                throw new BusinessException(C.R("TRANSFER_ID") + " " + C.R("VAS_000357"));
+            }
+            var cntx = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer();
+            var transfer = cntx.Resolve<CrudRepository<inv_transfer>>().GetByID(id);
+            if (transfer == null || transfer.TRANSFER_STATUS_SC != CommonStatus.New)
+            {
+                throw new BusinessException(C.R("InboundInfoService_000048"));
+            }
+            if (cntx.Resolve<CrudRepository<inv_transfer_detail>>().GetByQuery(q => q.TRANSFER_ID == id, true, true).Count > 0)
+            {
+                throw new BusinessException(C.R("InvInfoService_000466"));
+            }
+            foreach (var obj in invTransferDetailList)
+            {
+                var line = obj as InvTransferDetailEditDTO;
+                if (!string.IsNullOrEmpty(line.TRANSFER_ID) && id != line.TRANSFER_ID)
+                {
+                    return new List<object> { line, C.R("TRANSFER_ID") + ":" + line.TRANSFER_ID + "," + id + "," + C.R("InvInfoService_000361") };
+                }
+                line.TRANSFER_ID = id;
+            }
+            return SaveInvTransferInfo(operation, invTransferDetailList);
+        }
+
+        /// <summary>
         /// 保存库存转移明细 (the batch save's form): the InvTransferDetailEditDTO rows go through
         /// SaveInvTransferInfoDetail; each failed row comes back as [row, message].
         /// </summary>

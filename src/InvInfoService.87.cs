@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service
                 m.REPLENISHMENT_BATCH = replenishmentPreView.REPLENISHMENT_BATCH;
                 m.TASK_TYPE_SC = Enum.Parse<ReplenishmentTaskType>(replenishmentPreView.TASK_TYPE);
                 m.PRIORITY_LEVEL = replenishmentPreView.PRIORITY_LEVEL;
-                m.REPLENISHMENT_STATUS_SC = ReplenishmentStatus.New;
+                m.REPLENISHMENT_STATUS_SC = ReplenishmentStatus.New.ToString();
                 m.REPLENISHMENT_TEMPLATE = repTemplate.TEMPLATE_ID;
                 m.TRANS_COUNT = 1;
                 m.PACTH_NO = replenishmentPreView.PACTH_NO;

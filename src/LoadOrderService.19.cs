@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service
                     UpdateShippingPickDetail(loadOrderDetails);
                 }
 
-                if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10096", role: null, forceReload: false))
+                if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10096"))
                 {
                    
                         OrderLoadingProcessor process = _unity.Resolve<OrderLoadingProcessor>();
@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
             var pickIds = odDto.Select(p => p.PICK_ID).Distinct().ToList();
 
             // The destination-warehouse check only runs when switch SYS-10217 is on.
-            if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10217", role: null, forceReload: false))
+            if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10217"))
             {
                 CheckLoadOrderDestWh(pickIds);
             }
@@ -247,7 +247,7 @@ namespace SCM.WMS7.Service
 
             CheckOrderHasLoadFlow(loadOrderDetails);
 
-            if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10096", role: null, forceReload: false))
+            if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10096"))
             {
                 
                     OrderLoadingProcessor process = _unity.Resolve<OrderLoadingProcessor>();
@@ -332,5 +332,24 @@ namespace SCM.WMS7.Service
             return result;
         }
 
+
+        /// <summary>
+        /// When setting SYS-10096 is on, every order of the load lines that has a shipping_process
+        /// row must allow loading (IS_ORDER_LOADING "Y"), as the LPN load check does; orders with
+        /// no such row pass.
+        /// </summary>
+        private void CheckOrderHasLoadFlow(List<load_order_detail> loadOrderDetails)
+        {
+            if (!CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10096"))
+            {
+                return;
+            }
+            var orderIds = loadOrderDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+            var processes = _repo.GetByQuery<shipping_process>(q => orderIds.Contains(q.ORDER_ID));
+            if (processes.Any(p => p.IS_ORDER_LOADING != "Y"))
+            {
+                throw new BusinessException(C.R("Outbound_000110"));
+            }
+        }
     }
 }

@@ -121,6 +121,29 @@ namespace SCM.WMS7.Service
             _unitofWork.Commit();
         }     
         /// <summary>
+        /// 新增装车单: AddLoadingPlanNoTransaction in one transaction, rolled back as a whole when
+        /// any part fails.
+        /// </summary>
+        public string AddLoadingPlan(LoadOrderPlan adto, bool isOnlyAdd = false)
+        {
+            using (var tran = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    var loadId = AddLoadingPlanNoTransaction(adto, isOnlyAdd);
+                    tran.Commit();
+                    return loadId;
+                }
+                catch
+                {
+                    tran.Rollback();
+                    _unitofWork.Reset();
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
         /// 无事务处理新增装车单
         /// </summary>
         public string AddLoadingPlanNoTransaction(LoadOrderPlan adto, bool isOnlyAdd = false)

@@ -99,6 +99,19 @@ namespace SCM.WMS7.Service
             }
         }
         /// <summary>
+        /// Confirms the seals of each load and seal type listed (MualOKSeal per pair), giving the
+        /// results of all of them.
+        /// </summary>
+        public List<SyncResult> MualAllSeal(List<LoadSealEditDTO> list)
+        {
+            var syncs = new List<SyncResult>();
+            foreach (var pair in list.Select(s => new { s.LOAD_ID, s.SEAL_TYPE }).Distinct())
+            {
+                syncs.AddRange(MualOKSeal(pair.LOAD_ID, pair.SEAL_TYPE));
+            }
+            return syncs;
+        }
+        /// <summary>
         /// 替换
         /// </summary>
         /// <param name="loadId"></param>
@@ -365,6 +378,15 @@ namespace SCM.WMS7.Service
             }
 
             return ShippingByPickIds(orderIds, validations);
+        }
+
+        /// <summary>
+        /// Ships the whole load loadId: every pick on its load lines.
+        /// </summary>
+        public Action Shiped(string loadId, List<IValidation> customzedValidations = null)
+        {
+            var pickIds = _repo.GetByQuery<load_order_detail>(n => n.LOAD_ID == loadId).Select(n => n.PICK_ID).Distinct().ToList();
+            return Shiped(loadId, pickIds, customzedValidations);
         }
 
         public Action Shiped(string loadId,

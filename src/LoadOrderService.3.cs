@@ -508,5 +508,46 @@ namespace SCM.WMS7.Service
             CompleteLoad(_loadOrder, null, LoadOrderDetails);
         }
 
+
+        /// <summary>
+        /// The status a container had before currentStatus: of its status steps, the last one
+        /// (by SEQ_NO) before the currentStatus step that was reached (has a start date); null
+        /// when there is none.
+        /// </summary>
+        private int? GetPreviousStatus(int currentStatus, List<shipping_container_status> statuses)
+        {
+            var current = statuses.FirstOrDefault(s => s.STATUS == currentStatus);
+            return statuses
+                .Where(s => s.STATUS != currentStatus && (current == null || s.SEQ_NO < current.SEQ_NO) && s.EXECUTE_B_DATE != null)
+                .OrderByDescending(s => s.SEQ_NO)
+                .Select(s => (int?)s.STATUS)
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Sets the containers containerIds to status and stamps the start and end of that status
+        /// step of each (the reverse of what cancelling a load clears).
+        /// </summary>
+        private void UpdateShippingContainerStatus(List<string> containerIds, int status)
+        {
+            var containers = _repo.GetByQuery<shipping_container>(q => containerIds.Contains(q.SHIPPING_CONTAINER_ID));
+            var containerStatuses = _repo.GetByQuery<shipping_container_status>(q => containerIds.Contains(q.ORDER_ID) && q.STATUS == status);
+            foreach (var container in containers)
+            {
+                container.STATUS = status;
+                AutoFillModelData(container);
+                _repo.Update(container);
+
+                var containerStatus = containerStatuses.FirstOrDefault(f => f.ORDER_ID == container.SHIPPING_CONTAINER_ID);
+                if (containerStatus != null)
+                {
+                    containerStatus.EXECUTE_B_DATE = containerStatus.EXECUTE_B_DATE ?? DateTime.Now;
+                    containerStatus.EXECUTE_E_DATE = DateTime.Now;
+                    containerStatus.EXECUTE_BY = _user.UserID;
+                    AutoFillModelData(containerStatus);
+                    _repo.Update(containerStatus);
+                }
+            }
+        }
     }
 }

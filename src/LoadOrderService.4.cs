@@ -158,7 +158,7 @@ namespace SCM.WMS7.Service
                         }
                         //修改装车明细和装车单的状态
                         CheckCustomerShippingContainerCompleted(loadid);
-                        var loadOrderDetails = GetDetails(loadid);
+                        var loadOrderDetails = GetDetails(loadid, null);
                         // The order is completed only when all detail lines share one status equal
                         // to loadStatus. With mixed statuses, or with no lines at all, the order
                         // is skipped silently and gives no result entry.

@@ -197,7 +197,7 @@ namespace SCM.WMS7.Service
                         // does not roll back the shipment.
                         ScopedTask.Run(ctx =>
                         {
-                            Resolve<TMS7.Service.TMS7Service>(ctx).MessageLoadOrderShipped(messageDto);
+                            ctx.Resolve<TMS7.Service.TMS7Service>().MessageLoadOrderShipped(messageDto);
                         });
                         // Success is reported per load with line id "0", meaning the whole load
                         // rather than a line.

@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
                                 loadOrders,
                                 loadOrderDetail,
                                 shippings,
-                                customzedValidations, isCheckWIP: true);
+                                customzedValidations);
 
 
                                 //事务提交
@@ -285,7 +285,7 @@ namespace SCM.WMS7.Service
                             loadOrders,
                             loadOrderDetail,
                             shippings,
-                            customzedValidations, isCheckWIP: true);
+                            customzedValidations);
 
                             //增加日志
                             _loadOrder.WH_ID = whModel.WH_GID;

@@ -46,7 +46,7 @@ namespace SCM.WMS7.Service
 
             // The order status local is not read again in this method; the load and its details
             // are marked with LoadOrderStatus.Shipped directly further down.
-            OrderStatusEnum orderShipStatus = OrderStatus.Shipped;
+            int orderShipStatus = OrderStatus.Shipped;
             string shipStatus = LoadOrderStatus.Shipped.ToString();
 
             // The processor is configured once and then reused for every order line; per-line data

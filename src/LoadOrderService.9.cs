@@ -192,6 +192,50 @@ namespace SCM.WMS7.Service
             }
         }
         /// <summary>
+        /// 取消出货单LoadOrder: cancels the loading of every loaded line of the load as
+        /// CancelLoadByLineIds does for chosen lines (lines back to New with no loaded quantity, the
+        /// order loading cancelled when the load flow SYS-10096 is on, the Load status step
+        /// cleared) and sets the load back to New. The changes are saved; the caller holds the
+        /// transaction and writes the log and event.
+        /// </summary>
+        public void CancelLoadMain(load_order loadorder)
+        {
+            var loadId = loadorder.LOAD_ID;
+            var loadorderdetails = _repo.GetByQuery<load_order_detail>(c => c.LOAD_ID == loadId && c.LOAD_STATUS == LoadOrderStatus.Load.ToString(), true);
+            var loadedDetails = loadorderdetails.Where(d => d.LOAD_QTY != 0).ToList();
+            foreach (var detail in loadorderdetails)
+            {
+                detail.LOAD_QTY = 0;
+                detail.LOAD_STATUS = LoadOrderStatus.New.ToString();
+                AutoFillModelData<load_order_detail>(detail);
+            }
+            _unitofWork.Commit(true);
+
+            if (CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10096"))
+            {
+                OrderLoadingProcessor processor = _unity.Resolve<OrderLoadingProcessor>();
+                processor.SetProcessData(loadedDetails);
+                processor.Cancel(loadId);
+            }
+
+            var loadstatus = _repo.Get<load_status>(s => s.ORDER_ID == loadId && s.STATUS == LoadOrderStatus.Load, false);
+            if (loadstatus != null)
+            {
+                loadstatus.EXECUTE_B_DATE = null;
+                loadstatus.EXECUTE_E_DATE = null;
+                loadstatus.EXECUTE_BY = string.Empty;
+                loadstatus.UPDATED_DATE = DateTime.Now;
+                loadstatus.UPDATED_BY = User.UserID;
+            }
+
+            loadorder.LOAD_STATUS = LoadOrderStatus.New.ToString();
+            loadorder.UPDATED_BY = User.UserID;
+            loadorder.UPDATED_DATE = DateTime.Now;
+            _repo.Update(loadorder);
+            _unitofWork.Commit(true);
+        }
+
+        /// <summary>
         /// Cancels loading for chosen lines of one order. The order id is taken from the first item
         /// only. Errors are returned as an "N" result rather than thrown.
         /// </summary>

@@ -43,7 +43,7 @@ namespace SCM.WMS7.Service
         /// 记录Log list格式
         /// </summary>
         /// <param name="obj"></param>
-        public static void LogList(IList obj)
+        public static void LogList(this IList obj)
         {
             // The list is wrapped in ActionResultData before it is serialized.
             LogEx.LogInfo(JsonConvert.JsonSerializer(new ActionResultData<IList>(obj), false));
@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service
         /// 记录Log Object
         /// </summary>
         /// <param name="obj"></param>
-        public static void LogObject(object obj)
+        public static void LogObject(this object obj)
         {
             LogEx.LogInfo(JsonConvert.JsonSerializer(obj, false));
         }
@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service
         /// 记录Log list
         /// </summary>
         /// <param name="obj"></param>
-        public static void LogObject(IList obj)
+        public static void LogObject(this IList obj)
         {
             // An IList argument binds to this overload rather than LogObject(object), so it is
             // logged wrapped in ActionResultData.

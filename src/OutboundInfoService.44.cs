@@ -344,11 +344,10 @@ namespace SCM.WMS7.Service
                         actionParams.Add(pickdetail_temp);
                         methods.Add(saveWorkReceipt);
                     }
-                    // methods and saveWorkReceipt are filled but only actionParams is passed; each
-                    // task calls outboundFunction.Shipping with the user captured before the
-                    // threads start.
+                    // Each task runs the SaveShippingInfo work collected above (saveWorkReceipt) on its
+                    // SKU's lines, with the user captured before the threads start.
                     IEnumerable<SyncResult> multires = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(actionParams, true),
-                        (p, i) => outboundFunction.Shipping(p as List<shipping_pick_detail>, condition, user.VALUE, userssid, outboundFunction, wh));
+                        (p, i) => SaveShippingInfo(p, user, userssid, wh, condition));
 
                     result.AddRange(multires);
 

@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service
                 result = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<shipping_pick_detail>(values, true), (p, index) =>
                 {
                     var pickDetails = p as List<shipping_pick_detail>;
-                    return SaveShippingInfo(uow, pickDetails, soRepo, sodRepo, spdRepo);
+                    return SaveShippingInfo(pickDetails, user, userssid, wh);
                 });
                 #endregion
                 // With no saved results the method returns early, so statuses, write-back and

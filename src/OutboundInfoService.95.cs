@@ -279,7 +279,7 @@ namespace SCM.WMS7.Service
                 seachParameters.QueryModel.Items.Add(new ConditionItem() { Field = "IS_ORDER_WAVE", Method = QueryMethod.Equal, OrGroup = "WAVE", Value = "Y" });
                 seachParameters.QueryModel.Items.Add(new ConditionItem() { Field = "IS_ORDER_WAVE_AFTER_ALLOCATE", Method = QueryMethod.Equal, OrGroup = "WAVE", Value = "Y" });
                 var service = unity.Resolve<ShippingOrderService>();
-                service.IsCanCelCondition(seachParameters.QueryModel);
+                service.IsCanCelCondition(seachParameters.QueryModel, "N");
                 var result = repository3.GetByPage(seachParameters);
                 return WmsAutoMapper.Mapper.Map<List<v_shipping_list>, List<ShippingOrderQueryDTO>>(result.ToList());
             }

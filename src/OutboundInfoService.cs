@@ -97,6 +97,53 @@ namespace SCM.WMS7.Service
             shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
         }
         /// <summary>
+        /// 手动拣货: picks the given allocated pick lines (the quantity per PICK_ID from picHtyDic when
+        /// given, otherwise the whole allocated quantity) through PickAppService.ManualPick; one
+        /// result per order.
+        /// </summary>
+        public List<SyncResult> ManualPickInfo(List<shipping_pick_detail> picks, DTO_LOGIN_USER_INFO user, string userssid, Dictionary<string, decimal> picHtyDic = null, bool isDistributeSource = false)
+        {
+            var result = new List<SyncResult>();
+            foreach (var orderPicks in picks.GroupBy(p => p.SHIPPING_ORDER_ID))
+            {
+                try
+                {
+                    var pickDatas = orderPicks.ToDictionary(p => p, p => picHtyDic != null && picHtyDic.ContainsKey(p.PICK_ID) ? picHtyDic[p.PICK_ID] : p.ALLOCATED_QTY.GetValueOrDefault());
+                    _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.PickAppService>().ManualPick(pickDatas);
+                    result.Add(new SyncResult { DATA_ID = orderPicks.Key, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    result.Add(new SyncResult { DATA_ID = orderPicks.Key, IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 替代发货: the source orders of a replacement take the given order status (200: replaced -
+        /// allocation then refuses them, see OutboundFunction.CheckReplaceStatus). The caller commits.
+        /// </summary>
+        public void SonyUpdateShippingStatus(List<string> shippingOrderIds, int status)
+        {
+            foreach (var order in _repo.GetByQuery<shipping_order>(o => shippingOrderIds.Contains(o.SHIPPING_ORDER_ID)))
+            {
+                order.ORDER_STATUS_SC = status;
+                CommonMethod.AutoFillModelData(order, _unity);
+                _repo.Update(order);
+            }
+        }
+
+        /// <summary>
+        /// 波次整单取消分配: "Y" makes CancelAllocate treat the orders of a wave as a whole (see
+        /// OutboundInfoService.26.cs).
+        /// </summary>
+        public void SetWaveIsWholeCancelAllocate(string waveIsWholeCancelAllocate)
+        {
+            this.waveIsWholeCancelAllocate = waveIsWholeCancelAllocate;
+        }
+
+        /// <summary>
         /// 标记全订单
         /// </summary>
         /// <param name="isWholeOrder"></param>

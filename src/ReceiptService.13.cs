@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.CustomsDeclaration.DRADERA;
 using System;
 using System.Collections.Generic;
 using System.Linq;

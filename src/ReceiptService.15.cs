@@ -277,7 +277,7 @@ namespace SCM.WMS7.Service
                 if (inRuleIds.Any())
                 {
                     // Rules with IS_GENERATE_LPN set to Y do not raise this message.
-                    if (_repo.GetQueryableByQuery<validation_in_rule_detail>(x => inRuleIds.Contains(x.VALIDATION_IN_RULE_ID) && x.NONE_LPN_SC == (int)PromptOptions.Prompt && x.IS_GENERATE_LPN != "Y").Any())
+                    if (_repo.GetQueryableByQuery<validation_in_rule_detail>(x => inRuleIds.Contains(x.VALIDATION_IN_RULE_ID) && x.NONE_LPN_SC == PromptOptions.Prompt.ToString() && x.IS_GENERATE_LPN != "Y").Any())
                     {
                         msg += C.R("ReceiptService_Check26");
                     }
@@ -290,7 +290,7 @@ namespace SCM.WMS7.Service
                 var inRuleIds = GetValidationInRuleIds(noneCaseReceiptDetails.First().OWNER_ID, noneCaseReceiptDetails.Select(x => x.SKU_ID).ToList());
                 if (inRuleIds.Any())
                 {
-                    if (_repo.GetQueryableByQuery<validation_in_rule_detail>(x => inRuleIds.Contains(x.VALIDATION_IN_RULE_ID) && x.NONE_CASE_SC == (int)PromptOptions.Prompt).Any())
+                    if (_repo.GetQueryableByQuery<validation_in_rule_detail>(x => inRuleIds.Contains(x.VALIDATION_IN_RULE_ID) && x.NONE_CASE_SC == PromptOptions.Prompt.ToString()).Any())
                     {
                         msg += C.R("ReceiptService_Check27");
                     }

@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service
             {
                 // One detail can yield several history records. Each is built from the remaining
                 // quantity set above.
-                rdh.AddRange(rpro.GenerateRDH(rdDetail, rdDetail.RECEIVED_QTY,loc: loc));
+                rdh.AddRange(rpro.GenerateRDH(rdDetail, rdDetail.RECEIVED_QTY,locId: loc));
             }
             return rdh;
         }

@@ -331,7 +331,7 @@ namespace SCM.WMS7.Service
                         SkuOwnerID = string.IsNullOrEmpty(listSku.SKU_OWNER_ID) ? listSku.OWNER_ID : listSku.SKU_OWNER_ID,
                         Qty = listOrder.Sum(n => n.DISTRIBUTE_QTY),
                         IsPLU = false
-                    }, false, Genkey: null, operationid: null);
+                    }, false);
                     // The container id is recorded before review, so a review failure returns
                     // immediately and the id is reported in DATA_ID.
                     containerIds.Add(containerId);

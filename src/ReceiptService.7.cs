@@ -272,7 +272,8 @@ namespace SCM.WMS7.Service
         private List<billing_receivable> _receivables;
         private bool _isPalletized;
         private List<string> _nowReceivingOrderIds;
-        private List<receipt_detail_history> receivingInfo;
+        // Read by CylaTroService after ReceivingBySku (the records the last receiving booked).
+        internal List<receipt_detail_history> receivingInfo;
 
         public ReceiptService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity)
         {
@@ -380,6 +381,233 @@ namespace SCM.WMS7.Service
         /// is loaded, or set to the row just created).
         /// </summary>
         private receipt_udf Udf => _udf ??= _repo.Get<receipt_udf>(n => n.RECEIPT_ID == _order.RECEIPT_ID);
+
+        /// <summary>
+        /// 验证箱号不存在: an LPN that still holds stock can't take an empty-container receipt.
+        /// </summary>
+        private void CheckLpnInv(string lpnId)
+        {
+            if (_repo.GetQueryableByQuery<vinventory>(x => x.LPN_ID == lpnId && x.INV_QTY > 0, false).Any())
+            {
+                throw new BusinessException(string.Format(WebUI.C.R("{0}[{1}]存在库存"), WebUI.C.R("LPN_ID"), lpnId));
+            }
+        }
+
+        /// <summary>The stock of those SKUs on the LPN (complete-set receiving adds it to the received parts).</summary>
+        private List<vinventory> GetInventorys(string lpnId, List<string> skuIds)
+        {
+            return _repo.GetByQuery<vinventory>(x => x.LPN_ID == lpnId && skuIds.Contains(x.SKU_ID) && x.AVAILABLE_QTY > 0);
+        }
+
+        /// <summary>
+        /// 完成收货: receives the parts onto the receipt's open lines of their SKUs
+        /// (CompleteReceivingGenerateDataProcess) and, for a complete set, recalculates the LPN's BOM
+        /// (CompleteReceivingAdditionalProcess).
+        /// </summary>
+        public void CompleteReceiving(CompleteReceivingInfo receivingInfo, CompleteInfo completeInfo = null)
+        {
+            var appService = _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.ReceiptReceivingAppService>();
+            var generate = _unity.Resolve<SCM.WMS7.Service.Common.Receiving.CompleteReceiving.CompleteReceivingGenerateDataProcess>();
+            generate.SetReceivingInfo(receivingInfo);
+            appService.SetGenerateProcess(generate);
+            if (completeInfo != null)
+            {
+                var additional = _unity.Resolve<SCM.WMS7.Service.Common.Receiving.CompleteReceiving.CompleteReceivingAdditionalProcess>();
+                additional.SetCompleteInfo(completeInfo);
+                appService.SetAdditionalProcess(additional);
+            }
+            appService.Receiving(receivingInfo.RECEIPT_ID);
+        }
+
+        /// <summary>再次下传: sends the receipt's status and receiving records to the OMS again.</summary>
+        private void SendOmsMessage()
+        {
+            _incommonmethod.SyncUpdateOMSStatus(_unity, _order, Details, null, true);
+        }
+
+        /// <summary>获取入库接收单的信息: the receiving records of those receipts.</summary>
+        public List<ReceiptDetailHistoryQueryDTO> GetReceivingByIds(List<string> Ids)
+        {
+            return WmsAutoMapper.Mapper.Map<List<receipt_detail_history>, List<ReceiptDetailHistoryQueryDTO>>(_repo.GetByQuery<receipt_detail_history>(n => Ids.Contains(n.RECEIPT_ID), true, true));
+        }
+
+        /// <summary>获得收货信息: the receiving records of the receipt.</summary>
+        public List<object> GetReceivingInfos(string receiptId)
+        {
+            return GetReceivingByIds(new List<string> { receiptId }).Cast<object>().ToList();
+        }
+
+        /// <summary>更新入库明细的物品性质</summary>
+        public void updateReceiptDetailSkuProperty(string receiptID, List<decimal> lineIDs, string SkuProterty)
+        {
+            foreach (var detail in _repo.GetByQuery<receipt_detail>(n => n.RECEIPT_ID == receiptID && lineIDs.Contains(n.LINE_ID)))
+            {
+                detail.SKU_PROPERTY = SkuProterty;
+                detail.AutoFillModelData(_unity, true);
+                _repo.Update(detail);
+            }
+            _unitofWork.Commit();
+        }
+
+        /// <summary>关闭入库单明细 (lineids comma-separated), through the receipt process's CloseDetail.</summary>
+        public List<SyncResult> CloseDetail(string receiptid, string lineids)
+        {
+            var result = new List<SyncResult>();
+            try
+            {
+                List<decimal> lineIds = lineids.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).ToList();
+                var process = _unity.Resolve<SCM.WMS7.Service.Inbound.IReceiptProcessService>();
+                process.Init(receiptid);
+                process.CloseDetail(lineIds);
+                _unitofWork.Commit();
+                result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = receiptid, DATA_LINE_ID = lineids });
+            }
+            catch (Exception ex)
+            {
+                result.Add(new SyncResult() { IS_OK = "N", DATA_ID = receiptid, DATA_LINE_ID = lineids, ERROR_MSG = ex.Message });
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 红冲: deletes the billing invoice of each billed receipt and marks it unbilled, one
+        /// transaction a receipt; a failure is reported in that receipt's result.
+        /// </summary>
+        public List<SyncResult> RevokerBillingInvoice(List<string> receiptIds)
+        {
+            var result = new List<SyncResult>();
+            var billingService = _unity.Resolve<BillingService>();
+            foreach (var receiptModel in _repo.GetByQuery<receipt>(x => receiptIds.Contains(x.RECEIPT_ID)))
+            {
+                using IDbContextTransaction tran = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    if (SCM.WMS7.DTO.SystemSetting.PDASetting.WorkContextCommon.WMS_YES != receiptModel.IS_BILLING)
+                    {
+                        throw new BusinessException(string.Format(WebUI.C.R("Inv_000176"), receiptModel.RECEIPT_ID));
+                    }
+                    billingService.DeleteBillingInvoice(receiptModel.RECEIPT_ID, BillBusinessType.Inbound);
+                    receiptModel.IS_BILLING = SCM.WMS7.DTO.SystemSetting.PDASetting.WorkContextCommon.WMS_NO;
+                    _repo.Update(receiptModel);
+                    _unitofWork.Commit();
+                    tran.Commit();
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = receiptModel.RECEIPT_ID });
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception ex)
+                {
+                    tran.Rollback();
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = receiptModel.RECEIPT_ID, ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 查询入库订单列表: the v_receipt_list rows the search selects, filtered by the user's data
+        /// rights for that pre-arrangement type and device (BaseDataServiceEx.GetQueryModeList's defaults when not given).
+        /// </summary>
+        public List<VReceiptListQueryDTO> SearchReceiptAll(SearchParameters seachParameters, string EquipmentType = null, string MercyType = null)
+        {
+            return _baseDataEx.GetQueryModeList<v_receipt_list, VReceiptListQueryDTO>(seachParameters, MercyType ?? "", null, EquipmentType ?? "PC");
+        }
+
+        /// <summary>
+        /// 批次必录检查: every lot attribute the SKU's lot template marks mandatory on receipt
+        /// (LOT_ATTR_MANDATORY_IN) must be filled on the line, as InboundFunction.CheckMandatoryLotAttribute
+        /// checks it on a receiving record.
+        /// </summary>
+        public void CheckLotAttribute(string receiptId, ReceiptDetailEditDTO detaillotmodel)
+        {
+            var ownerId = string.IsNullOrEmpty(detaillotmodel.SKU_OWNER_ID) ? detaillotmodel.OWNER_ID : detaillotmodel.SKU_OWNER_ID;
+            var skuModel = _repo.Get<sku>(s => s.OWNER_ID == ownerId && s.SKU_ID == detaillotmodel.SKU_ID);
+            var lotTemplateDetails = skuModel == null ? new List<lot_template_detail>() : _repo.GetByQuery<lot_template_detail>(d => d.LOT_TEMPLATE_ID == skuModel.LOT_TEMPLATE_ID);
+            CheckLotTemplateDetailExist(lotTemplateDetails);
+            var missing = lotTemplateDetails.Where(x =>
+            {
+                if (x.LOT_ATTR_MANDATORY_IN != "Y")
+                {
+                    return false;
+                }
+                var pi = typeof(ReceiptDetailEditDTO).GetProperty(x.LOT_ATTR_FIELD);
+                var value = pi?.GetValue(detaillotmodel);
+                return pi != null && (value == null || string.IsNullOrEmpty(value.ToString()));
+            }).Select(x => string.IsNullOrEmpty(x.LOT_ATTR_LABEL) ? WebUI.C.R(x.LOT_ATTR_FIELD) : x.LOT_ATTR_LABEL).ToList();
+            if (missing.Any())
+            {
+                throw new BusinessException(WebUI.C.R("Subscriber_000001") + "[" + detaillotmodel.SKU_ID + "]" + WebUI.C.R("批次属性") + "[" + string.Join(",", missing) + "]" + WebUI.C.R("必输项为空"));
+            }
+        }
+
+        /// <summary>
+        /// 增加拒收明细: declines the quantities on the receipt line (InboundDetailDecline), committing
+        /// itself unless DisabledAutoCommit was called.
+        /// </summary>
+        public void Decline(string receiptId, decimal lineId, List<ReceiptDetailDeclineDTO> declines, ReceiptDeclineOptions options = null)
+        {
+            var decline = _unity.Resolve<SCM.WMS7.Service.Common.Processor.Inbound.IInboundDetailDecline>();
+            decline.Init(receiptId, lineId);
+            if (options != null)
+            {
+                decline.SetOptions(options);
+            }
+            decline.SetIsAutoCommit(isAutoCommit);
+            decline.Decline(declines);
+        }
+
+        /// <summary>取消拒收: the rejected quantity of each line (lineIds comma-separated) goes back to 0.</summary>
+        public List<SyncResult> CancelReject(string Id, string lineIds)
+        {
+            var result = new List<SyncResult>();
+            foreach (var lineId in lineIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                try
+                {
+                    UpdateRejectedQty(Id, decimal.Parse(lineId), 0);
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = Id, DATA_LINE_ID = lineId });
+                }
+                catch (Exception ex)
+                {
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = Id, DATA_LINE_ID = lineId, ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 获取入库单的虚加单数据: the shipping order lines the receipt line can still be distributed to
+        /// (DistributeService under the owner's distribution rule), in packs (ConvertQty, a missing pack size counting 1 as in the confirm, which
+        /// turns them back).
+        /// </summary>
+        public List<VirtualAdditionQueryDTO> GetVirtualAdditionData(string receiptid, string lineid)
+        {
+            var detail = _repo.GetByID<receipt_detail>(receiptid, decimal.Parse(lineid));
+            if (detail == null)
+            {
+                return new List<VirtualAdditionQueryDTO>();
+            }
+            var distributeService = new DistributeService(_unity);
+            distributeService.Init(detail, 0, false);
+            distributeService.RegisterRule(_repo.GetByID<owner>(detail.OWNER_ID)?.DISTRIBUTE_RULE_ID);
+            var details = distributeService.GetDetail().Select(d => new VirtualAdditionQueryDTO
+            {
+                SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID,
+                LINE_ID = d.LINE_ID,
+                CUSTOMER_ID = d.CUSTOMER_ID,
+                OWNER_ID = d.OWNER_ID,
+                SKU_OWNER_ID = d.SKU_OWNER_ID,
+                SKU_ID = d.SKU_ID,
+                ORDER_QTY = d.ORDER_QTY,
+                DISTRIBUTED_QTY = d.DISTRIBUTED_QTY,
+                DISTRIBUTE_QTY = d.DISTRIBUTE_QTY,
+                PACK_ID = d.PACK_ID,
+                PACK_QTY = d.PACK_QTY > 0 ? d.PACK_QTY.Value : 1,
+                UOM_ID = d.UOM_ID,
+                EA_UOM_ID = d.EA_UOM_ID
+            }).ToList();
+            ConvertQty(details, true);
+            return details;
+        }
 
         private List<ReceiptDetailEditDTO> ReceiptDetails
         {

@@ -165,5 +165,23 @@ namespace SCM.WMS7.Service
                 LogEx.LogError(e.Message);
             }
         }
+
+        /// <summary>
+        /// 第1步 获取序列号: the serial numbers the request passes (SERIAL_NO, comma-separated for several).
+        /// </summary>
+        private void SetSerialNo()
+        {
+            _serialNos = (_requestDto.SERIAL_NO ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
+        }
+
+        /// <summary>
+        /// 第3步: records the matched stock serials as reviewed on the order (SerialService.ScanSerialNos).
+        /// </summary>
+        private void ScanSerialNos()
+        {
+            var serialService = _unity.Resolve<SCM.WMS7.Service.Common.Processor.Serial.SerialService>();
+            serialService.SetProcessData(_requestDto.SHIPPING_ORDER_ID, null, _requestDto.OWNER_ID, _requestDto.SKU_ID);
+            serialService.ScanSerialNos(_invSerials, false, _requestDto.SERIAL_NO);
+        }
     }
 }

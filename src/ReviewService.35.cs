@@ -317,5 +317,22 @@ namespace SCM.WMS7.Service
                 throw new BusinessException(id + R("ReviewService_000090"));
             }
         }
+
+        /// <summary>
+        /// 更新扫描复核缓存的订单: the order head cached for barcode review (BarCodeSingle keeps the
+        /// first one added) is replaced by the saved order, and its cached lines are dropped so the
+        /// next scan reads them again.
+        /// </summary>
+        private void UpdateScanSkuBarCodeOrder(string shippingOrderId)
+        {
+            var barCodeSingle = SCM.WMS7.Service.Review.BarCodeSingle.GetInstance();
+            barCodeSingle.RemoveOrder(shippingOrderId);
+            barCodeSingle.RemoveOrderDetailDic(shippingOrderId);
+            var order = _unity.Resolve<CrudRepositoryBase>().GetByID<shipping_order>(shippingOrderId);
+            if (order != null)
+            {
+                barCodeSingle.AddOrderDic(shippingOrderId, WmsAutoMapper.Mapper.Map<shipping_order, SCM.WMS7.DTO.Edit.ShippingOrderEditDTO>(order));
+            }
+        }
     }
 }

@@ -251,6 +251,63 @@ namespace SCM.WMS7.Service
 		}
 
 		/// <summary>
+		/// 移动单头: the move that takes the order's picked stock back; EXTERNAL_MOVE_ID is the order
+		/// (RevertPickAllocateMove checks it so an order is moved once), EXTERNAL_MOVE_ID2 its external id.
+		/// </summary>
+		private InvMoveEditDTO SetInvMoveInfo(shipping_pick_detail pick, string externalOrderId)
+		{
+			return new InvMoveEditDTO
+			{
+				WH_ID = pick.WH_ID,
+				OWNER_ID = pick.OWNER_ID,
+				SKU_OWNER_ID = pick.SKU_OWNER_ID,
+				EXTERNAL_MOVE_ID = pick.SHIPPING_ORDER_ID,
+				EXTERNAL_MOVE_ID2 = externalOrderId,
+				MOVE_STATUS_SC = InvMoveStatus.New,
+				MOVE_DATE = DateTime.Now
+			};
+		}
+
+		/// <summary>
+		/// 移动明细: one line a pick record, moving its picked quantity from where the pick put it
+		/// (TO_LOC / TO_LPN_ID / TO_CASE_ID) to toLoc; lineIds gets the line numbers.
+		/// </summary>
+		private List<InvMoveDetailEditDTO> SetInvMoveDetailInfo(List<shipping_pick_detail> picks, string moveId, string toLoc, IWmsWorkContext unity, out List<string> lineIds)
+		{
+			lineIds = new List<string>();
+			var details = new List<InvMoveDetailEditDTO>();
+			decimal lineId = 1;
+			foreach (var pick in picks)
+			{
+				details.Add(new InvMoveDetailEditDTO
+				{
+					WH_ID = pick.WH_ID,
+					MOVE_ID = moveId,
+					LINE_ID = lineId,
+					MOVE_STATUS_SC = InvMoveStatus.New,
+					OWNER_ID = pick.OWNER_ID,
+					SKU_OWNER_ID = pick.SKU_OWNER_ID,
+					SKU_ID = pick.SKU_ID,
+					LOT = pick.LOT,
+					KEY_LOT = pick.KEY_LOT,
+					LOC = pick.TO_LOC,
+					LPN_ID = pick.TO_LPN_ID,
+					CASE_ID = pick.TO_CASE_ID,
+					TO_LOC = toLoc,
+					PACK_ID = pick.PACK_ID,
+					UOM_ID = pick.UOM_ID,
+					EA_UOM_ID = pick.EA_UOM_ID,
+					MOVE_QTY = pick.PICKED_QTY,
+					REF_ID = pick.SHIPPING_ORDER_ID,
+					REF_DETAIL_ID = pick.PICK_ID
+				});
+				lineIds.Add(lineId.ToString());
+				lineId++;
+			}
+			return details;
+		}
+
+		/// <summary>
 		/// 设置上架详情
 		/// </summary>
 		/// <param name="shippingpickdetail"></param>

@@ -72,6 +72,67 @@ namespace SCM.WMS7.Service
     public partial class ShippingService : IShippingService, IAppService
     {
         /// <summary>
+        /// 撤销计费请求: deletes the billing invoice of each billed order and marks it unbilled, one
+        /// transaction an order; a failure is reported in that order's result.
+        /// </summary>
+        public List<SyncResult> RevokerBillingInvoice(List<string> orderIds)
+        {
+            var result = new List<SyncResult>();
+            var billingService = _unity.Resolve<BillingService>();
+            foreach (var order in _crud.GetByQuery<shipping_order>(x => orderIds.Contains(x.SHIPPING_ORDER_ID)))
+            {
+                using var tran = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    if (order.IS_BILLING != "Y")
+                    {
+                        throw new BusinessException(string.Format(C.R("Inv_000176"), order.SHIPPING_ORDER_ID));
+                    }
+                    billingService.DeleteBillingInvoice(order.SHIPPING_ORDER_ID, BillBusinessType.Outbound);
+                    order.IS_BILLING = "N";
+                    _crud.Update(order);
+                    _unitofWork.Commit();
+                    tran.Commit();
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = order.SHIPPING_ORDER_ID });
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception ex)
+                {
+                    tran.Rollback();
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = order.SHIPPING_ORDER_ID, ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 上传MES: sends the current status of each OMS order again (as ReceiptService.SendMes
+        /// does for receipts), through OutboundProcessor.SendOMSStatusMessage.
+        /// </summary>
+        public List<SyncResult> SendMes(List<string> sids)
+        {
+            var result = new List<SyncResult>();
+            foreach (var sid in sids)
+            {
+                try
+                {
+                    var order = _crud.GetByID<shipping_order>(sid);
+                    if (order == null || order.ORDER_FROM_SC != "FromOms" || string.IsNullOrEmpty(order.OUTBOUND_ID))
+                    {
+                        throw new BusinessException(C.R("Processor_000113"));
+                    }
+                    SCM.WMS7.Service.Common.Processor.OutboundProcessor.SendOMSStatusMessage(_unity, order, true);
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = sid, DATA_LINE_ID = "1" });
+                }
+                catch (Exception ex)
+                {
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = sid, DATA_LINE_ID = "1", ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Ships an external order in one step: sets line quantities and lot values from the
         /// request, then allocates, picks and ships the order, all under a per-order lock. Failures
         /// after the lock is taken come back as IS_OK "N" rather than an exception.

@@ -264,5 +264,28 @@ namespace SCM.WMS7.Service
             return _crud.GetByPage<sku_replenishment>(search).ToList();
         }
         #endregion
+
+        /// <summary>
+        /// 方案目标货位类型: a fixed-location replenishment needs its LOC, a rule-assigned one the
+        /// SKU's replenishment putaway rule (as the wave's exceed-allocate replenishment checks it).
+        /// </summary>
+        private void CheckSkuRepToLocType(DTO.Edit.SkuReplenishmentEditDTO skuRep)
+        {
+            if (skuRep.TO_LOC_TYPE == SCM.WMS7.DTO.Enum.SkuReplenishmentToLocType.Fixed.OrdinalCode())
+            {
+                if (string.IsNullOrEmpty(skuRep.LOC))
+                {
+                    throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("{0}[{1}]固定补货时{2}不能为空"), C.R("SKU_ID"), skuRep.SKU_ID, C.R("LOC")));
+                }
+            }
+            else if (skuRep.TO_LOC_TYPE == SCM.WMS7.DTO.Enum.SkuReplenishmentToLocType.Rule.OrdinalCode())
+            {
+                var skuRule = _ownerInfo.GetSkuRule(skuRep.OWNER_ID, skuRep.SKU_ID);
+                if (string.IsNullOrEmpty(skuRule?.REP_PUTAWAY_RULE_ID))
+                {
+                    throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("{0}[{1}]动态补货时{2}不能为空"), C.R("SKU_ID"), skuRep.SKU_ID, C.R("REP_PUTAWAY_RULE_ID")));
+                }
+            }
+        }
     }
 }

@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service
                 // turned into search conditions, so stock is matched on the line's attributes plus
                 // AVAILABLE_QTY > 0.
                 vinventory vasOrderDetail = WmsAutoMapper.Mapper.Map<vas_order_detail, vinventory>(detailModel);
-                SearchParameters searchParaByModel = invCommonMethod.GetSearchParaByModel<vinventory>(vasOrderDetail, false);
+                SearchParameters searchParaByModel = invCommonMethod.GetSearchParaByModel<vinventory>(vasOrderDetail);
                 searchParaByModel.QueryModel.Items.Add(new ConditionItem
                 {
                     Field = "AVAILABLE_QTY",
@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service
                     // filters them.
                     if (invItem.AVAILABLE_QTY != 0m)
                     {
-                        vas_pick_detail vasPickDetail = CommonMethod.MapData<vas_order_detail, vas_pick_detail>(item);
+                        vas_pick_detail vasPickDetail = CommonMethod.MapData<vas_order_detail, vas_pick_detail>(item, new vas_pick_detail());
                         LogEx.LogInfo("无分配规则组织分配明细1:" + JsonEx.JsonConvert.JsonSerializer(invItem, false));
                         vasPickDetail.Extend(invItem);
                         LogEx.LogInfo("无分配规则组织分配明细2-1:" + JsonEx.JsonConvert.JsonSerializer(invItem, false));

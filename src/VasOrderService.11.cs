@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service
                                     LogEx.LogInfo("分配规则组织分配明细3:" + JsonConvert.JsonSerializer(singlePick));
                                     resultPickList.Add(singlePick);
                                     // 分配库存
-                                    _invTransRecord.ExecuteSpInventory(_unitOfWork, singlePick, "vas_pick_detail", "N", InvOperationType.Allocate, qty: singlePick.ALLOCATED_QTY.GetDecValue(), resultProcessInvInfoSql: processInvSql);
+                                    _invTransRecord.ExecuteSpInventory(_unitOfWork, singlePick, "vas_pick_detail", "N", InvOperationType.Allocate, singlePick.ALLOCATED_QTY.GetDecValue(), updateSql: processInvSql);
                                     // Once the need is met, this leaves the row loop, and isBreak
                                     // then leaves the rule-detail loop, so no later rule detail
                                     // allocates more.

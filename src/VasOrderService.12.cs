@@ -67,6 +67,26 @@ namespace SCM.WMS7.Service
             return VasStatus.New;
         }
 
+        /// <summary>
+        /// The status of the order line lineId of vasOrderId: PartPutaway or Putaway once its
+        /// finished goods are (partly) put away, otherwise the status its quantities give
+        /// (GetDetailStatus).
+        /// </summary>
+        public int GetVasOrderDetailStatus(string vasOrderId, string lineId, IWmsWorkContext unity, vas_order_detail detail)
+        {
+            var line = decimal.Parse(lineId);
+            var putawayQty = unity.Resolve<CrudRepositoryBase>().GetByQuery<vas_finish_detail>(f => f.VAS_ORDER_ID == vasOrderId && f.LINE_ID == line).Sum(f => f.PUTAWAY_QTY.GetValueOrDefault());
+            if (putawayQty > 0 && putawayQty >= detail.VAS_QTY)
+            {
+                return VasStatus.Putaway;
+            }
+            if (putawayQty > 0)
+            {
+                return VasStatus.PartPutaway;
+            }
+            return GetDetailStatus(detail);
+        }
+
 
         /// <summary>
         /// 批量保存增值单明细

@@ -198,6 +198,48 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 完工确认 of received.VASED_QTY of the SKU received.SKU_ID on the order vasOrderId: the
+        /// quantity is finished on the order's picked lines of that SKU (of the received lot, when
+        /// LotInfo is given) in turn, each up to its picked quantity (FinishConfirm per line), and
+        /// the order status follows. Fails when these lines have less picked than received. The
+        /// changes are saved; the caller commits its transaction.
+        /// </summary>
+        public List<vas_finish_detail> FinishConfirm(string vasOrderId, VasOrderReceivedReqeustDTO received)
+        {
+            Init(vasOrderId);
+            int[] pickStatus = new int[] { VasStatus.Picked, VasStatus.PartVas, VasStatus.PartPicked };
+            var picks = _repo.GetByQuery<vas_pick_detail>(q => q.VAS_ORDER_ID == vasOrderId && q.SKU_ID == received.SKU_ID && pickStatus.Contains(q.VAS_STATUS_SC) && q.PICKED_QTY > 0);
+            if (received.LotInfo != null)
+            {
+                var exp = new DefaultLambdaExpression<vas_pick_detail>();
+                exp.Build(WmsAutoMapper.Mapper.Map<LotAttributeDTO, vas_pick_detail>(received.LotInfo));
+                if (exp.HasExpression())
+                {
+                    picks = picks.Where(exp.GetExpression().Compile()).ToList();
+                }
+            }
+            decimal rest = received.VASED_QTY.GetValueOrDefault();
+            if (rest <= decimal.Zero || picks.Sum(p => p.PICKED_QTY.GetValueOrDefault()) < rest)
+            {
+                throw new BusinessException(C.R("VAS_000308"));
+            }
+            var finishDetails = new List<vas_finish_detail>();
+            foreach (var pick in picks)
+            {
+                if (rest <= decimal.Zero)
+                {
+                    break;
+                }
+                var qty = Math.Min(pick.PICKED_QTY.GetValueOrDefault(), rest);
+                rest -= qty;
+                finishDetails.Add(FinishConfirm(pick, qty, received));
+            }
+            UpdateOrderStatus(VasStatus.Vas);
+            _unitOfWork.Commit();
+            return finishDetails;
+        }
+
+        /// <summary>
         /// This posts one finish for a single pick line. It creates the finish record, moves stock
         /// into the finish target, and shifts vasedQty from picked to processed on both the pick
         /// line and the order detail.

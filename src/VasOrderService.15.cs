@@ -265,5 +265,21 @@ namespace SCM.WMS7.Service
 
 			return WmsAutoMapper.Mapper.Map<List<vas_order>, List<VasOrderQueryDTO>>(result);
 		}
+
+		/// <summary>
+		/// The BOM component rows of the kit SKU skuId of the owner ownerId.
+		/// </summary>
+		private List<bom_detail> GetBomDetailList(string ownerId, string skuId)
+		{
+			return _repo.GetByQuery<bom_detail>(b => b.OWNER_ID == ownerId && b.SKU_ID == skuId);
+		}
+
+		/// <summary>
+		/// The SKU rules of the owner's SKUs skuIds.
+		/// </summary>
+		private List<sku_rule> GetSkuRuleList(string ownerId, List<string> skuIds)
+		{
+			return _repo.GetByQuery<sku_rule>(r => r.OWNER_ID == ownerId && skuIds.Contains(r.SKU_ID));
+		}
 	}
 }

@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service
             }
             var result = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<vas_order_detail>(listObj), (s, i) =>
             {
-                return SaveAllocate(s, CommonMethod.GetWorkContext().LoginUserInfo.Clone(), SessionHelper.UserSsid, wh);
+                return SaveAllocate(s, CommonMethod.GetLogicalLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh);
             });
             return result;
         }
@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service
 
                 ResList = MultiTaskFactory.GetResult(resobj, (s, i) => 
                 {
-                    return SaveCancelAllocate(s, CommonMethod.GetWorkContext().LoginUserInfo);
+                    return SaveCancelAllocate(s, CommonMethod.GetLogicalLoginUser());
                 });
                 if (ResList.Count == 0)
                 {
@@ -353,5 +353,36 @@ namespace SCM.WMS7.Service
             return _repo.GetQueryableByQuery<vas_pick_detail>(x => x.VAS_ORDER_ID == id).Select(x => x.VAS_PICK_GUID).ToList();
         }
         #endregion
+
+        /// <summary>
+        /// Cancels the allocation of the pick line pickDetail in the work context unity, the
+        /// reverse of ExecuteVasAllocate: its allocated stock is released, the order line's
+        /// VAS_ALLOCATED_QTY lowered by it and the line's status worked out again, and the pick
+        /// line deleted. The caller commits.
+        /// </summary>
+        private void ExecuteVasCancelAllocate(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, vas_pick_detail pickDetail, string userID)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var invTransRecord = unity.Resolve<InvTransRecord>();
+            var pick = repo.GetByID<vas_pick_detail>(pickDetail.VAS_PICK_GUID);
+            var detail = repo.GetByID<vas_order_detail>(pick.VAS_ORDER_ID, pick.LINE_ID);
+            detail.VAS_ALLOCATED_QTY = CommonMethod.GetDecReduce(detail.VAS_ALLOCATED_QTY, pick.ALLOCATED_QTY);
+            detail.VAS_STATUS_SC = GetVasOrderDetailStatus(detail.VAS_ORDER_ID, detail.LINE_ID.ToString(), unity, detail);
+            repo.Update(detail);
+            invTransRecord.ExecuteSpInventory(unitOfWork, pick, "vas_pick_detail", "N", InvOperationType.Allocate, CommonMethod.GetDecReduce(0, pick.ALLOCATED_QTY));
+            pick.UPDATED_BY = userID;
+            repo.Delete(pick);
+        }
+
+        /// <summary>
+        /// Re-reads the order and its lines after their allocations were cancelled (in their own
+        /// contexts) and moves the order status back to what the quantities give.
+        /// </summary>
+        private void ResetVasOrderStatus()
+        {
+            _repo.Reload(_vasOrder);
+            Details.ForEach(d => _repo.Reload(d));
+            UpdateOrderStatus(VasStatus.Allocated, false);
+        }
     }
 }

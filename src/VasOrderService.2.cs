@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service
                 originalDetail = new vas_order_detail();
                 WmsAutoMapper.Mapper.Map(detailEditDTO, originalDetail);
                 AutoFillModelData(originalDetail);
-                CommonMethod.ConvertNULL(originalDetail, insertDefaultValue: true);
+                CommonMethod.ConvertNULL(originalDetail);
                 _repo.Insert(originalDetail);
                 _operationLogProcessor.Log(new OperationInfo() { BussnessId = detailEditDTO.VAS_ORDER_ID, OperationModule = OperationModule.VAS, Operation = SCM.WMS7.Service.OperationLog.Operation.NewDetail });
             }
@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service
             {
                 WmsAutoMapper.Mapper.Map(detailEditDTO, originalDetail);
                 AutoFillModelData(originalDetail);
-                CommonMethod.ConvertNULL(originalDetail, insertDefaultValue: true);
+                CommonMethod.ConvertNULL(originalDetail);
                 _repo.Update(originalDetail);
                 _operationLogProcessor.Log(new OperationInfo() { BussnessId = detailEditDTO.VAS_ORDER_ID, OperationModule = OperationModule.VAS, Operation = SCM.WMS7.Service.OperationLog.Operation.EditDetail });
             }
@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service
                     originalDetail = new vas_order_detail();
                     WmsAutoMapper.Mapper.Map(detailEditDTO, originalDetail);
                     AutoFillModelData(originalDetail);
-                    CommonMethod.ConvertNULL(originalDetail, insertDefaultValue: true);
+                    CommonMethod.ConvertNULL(originalDetail);
                     _repo.Insert(originalDetail);
                     _operationLogProcessor.Log(new OperationInfo() { BussnessId = detailEditDTO.VAS_ORDER_ID, OperationModule = OperationModule.VAS, Operation = SCM.WMS7.Service.OperationLog.Operation.NewDetail });
                 }
@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
                 {
                     WmsAutoMapper.Mapper.Map(detailEditDTO, originalDetail);
                     AutoFillModelData(originalDetail);
-                    CommonMethod.ConvertNULL(originalDetail, insertDefaultValue: true);
+                    CommonMethod.ConvertNULL(originalDetail);
                     _repo.Update(originalDetail);
                     _operationLogProcessor.Log(new OperationInfo() { BussnessId = detailEditDTO.VAS_ORDER_ID, OperationModule = OperationModule.VAS, Operation = SCM.WMS7.Service.OperationLog.Operation.EditDetail });
                 }
@@ -328,6 +328,16 @@ namespace SCM.WMS7.Service
         {
             return _baseDataEx.GetQueryModeList<vas_class_type, VasClassTypeQueryDTO>(searchParameters, "", null, "PC");
         }
+        /// <summary>
+        /// The lot template rows of the SKU as the two-argument form gives them, read in the
+        /// warehouse of the work context unity.
+        /// </summary>
+        public List<LotTemplateDetailQueryDTO> GetLotTemplateDetail(string ownerId, string skuId, IWmsWorkContext unity)
+        {
+            var service = unity == null || unity == _unity ? this : unity.Resolve<VasOrderService>();
+            return service.GetLotTemplateDetail(ownerId, skuId);
+        }
+
         /// <summary>
         /// Returns null when either id is empty or the SKU is not found, and an empty list when the
         /// SKU has no lot template.

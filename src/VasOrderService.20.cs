@@ -85,7 +85,7 @@ namespace SCM.WMS7.Service
             ret = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<vas_pick_detail>(objList), (d, i) =>
             {
                 List<vas_pick_detail> t = d as List<vas_pick_detail>;
-                return saveList[i](t, CommonMethod.GetLogicalLoginUser(), HttpContextFactory.Current.GetUserIdentifier());
+                return saveList[i](t, CommonMethod.GetLogicalLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID());
             });
             //通知OMS完工明细
             var finishDetailList = new List<vas_finish_detail>();
@@ -221,7 +221,7 @@ namespace SCM.WMS7.Service
             ret = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<vas_finish_detail>(objList), (d, i) =>
             {
                 List<vas_finish_detail> t = d as List<vas_finish_detail>;
-                return saveList[i](t, CommonMethod.GetLogicalLoginUser(), HttpContextFactory.Current.GetUserIdentifier());
+                return saveList[i](t, CommonMethod.GetLogicalLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID());
             });
             var finishDetailList = new List<vas_finish_detail>();
             ret.Where(p => p.IS_OK == "Y").ToList().ForEach(p =>
@@ -280,5 +280,58 @@ namespace SCM.WMS7.Service
             return ret;
         }
 
+
+        /// <summary>
+        /// Matches SaveDelegate: cancels the finish of each finish line in obj (a
+        /// List&lt;vas_finish_detail&gt; of one SKU) through ExecuteCancelFinishConfirm, each line in
+        /// its own child container and transaction, as SaveFinishConfirm confirms them; the result
+        /// of a line carries the reversal record as DATA.
+        /// </summary>
+        public List<SyncResult> SaveCancelFinishConfirm(object obj, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh = null)
+        {
+            List<SyncResult> ret = new List<SyncResult>();
+            List<vas_finish_detail> list = obj as List<vas_finish_detail>;
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            foreach (var item in list)
+            {
+                using (var childScope = UnityTool.GetCreateChildContainer(ref wh))
+                {
+                    UnitOfWork<scmwmsContext> uow = (childScope.WorkContext as Quantum.Framework.IWmsWorkContext).Resolve<UnitOfWork<scmwmsContext>>();
+                    IDbContextTransaction transaction = uow.DataContext.Database.BeginTransaction();
+                    try
+                    {
+                        var detail = ExecuteCancelFinishConfirm(childScope.WorkContext as Quantum.Framework.IWmsWorkContext, uow, item, loginUser.UserID);
+                        uow.Commit(true);
+                        transaction.Commit();
+                        ret.Add(new SyncResult() { WH_ID = item.WH_ID, DATA_ID = item.VAS_ORDER_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "Y", ERROR_MSG = "", DATA = detail });
+                    }
+                    catch (Exception ex)
+                    {
+                        uow.Reset();
+                        transaction.Rollback();
+                        ret.Add(new SyncResult() { WH_ID = item.WH_ID, DATA_ID = item.VAS_ORDER_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                    finally
+                    {
+                        transaction.Dispose();
+                    }
+                }
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Re-reads the order vasOrderId and its lines (the per-line work saved them in its own
+        /// contexts) and sets the order status from their quantities (UpdateOrderStatus); the
+        /// finish step is stamped as reached while any finished quantity is left, and cleared
+        /// when a cancel took it all back.
+        /// </summary>
+        private void UpdateVasOrderStatus(string vasOrderId)
+        {
+            Init(vasOrderId);
+            _repo.Reload(_vasOrder);
+            Details.ForEach(d => _repo.Reload(d));
+            UpdateOrderStatus(VasStatus.Vas, Details.Sum(d => d.VASED_QTY.GetValueOrDefault()) > decimal.Zero);
+        }
     }
 }

@@ -127,8 +127,8 @@ namespace SCM.WMS7.Service
             //庫存處理
             invTransReocrd.SaveVasPickInvTrans(unity, _unitOfWork, p, CommonMethod.GetDecValue(item.ALLOCATED_QTY));
             //VAS庫存扣除
-            invTransReocrd.ExecuteSpInventory(_unitOfWork: _unitOfWork, item: p, table_name: "vas_pick_detail", isNeedProvider: "Y", 
-                invOperationType: DTO.Enum.InvOperationType.Pick, execQty: CommonMethod.GetDecValue(item.ALLOCATED_QTY));
+            invTransReocrd.ExecuteSpInventory(_unitOfWork, p, "vas_pick_detail", "Y", 
+                DTO.Enum.InvOperationType.Pick, CommonMethod.GetDecValue(item.ALLOCATED_QTY));
         }
 
         /// <summary>
@@ -211,8 +211,8 @@ namespace SCM.WMS7.Service
             //庫存處理
             invTransReocrd.SaveCancelVasPickInvTrans(unity, _unitOfWork, p, CommonMethod.GetDecValue(item.PICKED_QTY));
             //VAS庫存扣除
-            invTransReocrd.ExecuteSpInventory(_unitOfWork: _unitOfWork, item: p, table_name: "vas_pick_detail", isNeedProvider: "Y",
-                invOperationType: DTO.Enum.InvOperationType.Pick, execQty: CommonMethod.GetDecReduce(0, item.PICKED_QTY));
+            invTransReocrd.ExecuteSpInventory(_unitOfWork, p, "vas_pick_detail", "Y",
+                DTO.Enum.InvOperationType.Pick, CommonMethod.GetDecReduce(0, item.PICKED_QTY));
         }
 
         /// <summary>
@@ -397,10 +397,10 @@ namespace SCM.WMS7.Service
                 //庫存處理
                 invTransReocrd.SaveVasFinishConfirmInvTrans(unity, _unitOfWork, vasFinishDetail, lotRess, Decimal.Zero);
                 //VAS庫存扣除
-                invTransReocrd.ExecuteSpInventory(_unitOfWork: _unitOfWork, item: vasFinishDetail,
-                    table_name: "vas_finish_detail", isNeedProvider: "Y",
-                    invOperationType: DTO.Enum.InvOperationType.TransferPickConfirm,
-                    execQty: CommonMethod.GetDecValue(vasFinishDetail.VASED_QTY));
+                invTransReocrd.ExecuteSpInventory(_unitOfWork, vasFinishDetail,
+                    "vas_finish_detail", "Y",
+                    DTO.Enum.InvOperationType.TransferPickConfirm,
+                    CommonMethod.GetDecValue(vasFinishDetail.VASED_QTY));
                 return vasFinishDetail;
             }
         }

@@ -317,7 +317,7 @@ namespace SCM.WMS7.Service
                     orderdetails.Sum(p => p.VAS_PICKED_QTY);
                     orderdetails.Sum(p => p.VASED_QTY);
                     orderdetails.Sum(p => p.VAS_QTY);
-                    base.UpdateOrderStatus(SCM.WMS7.DTO.Enum.VasStatus.Allocated, true);
+                    UpdateOrderStatus(SCM.WMS7.DTO.Enum.VasStatus.Allocated, true);
                     // The operation status and the log text come from the counts of successful and
                     // failed results collected so far.
                     var opStatus = Common.CommonMethod.ConvertOperationStatus(syncResult.Where(w => w.IS_OK == "Y").Count(), syncResult.Where(w => w.IS_OK == "N").Count());
@@ -383,7 +383,7 @@ namespace SCM.WMS7.Service
                     detailModels.Sum(p => p.VAS_PICKED_QTY);
                     detailModels.Sum(p => p.VASED_QTY);
                     detailModels.Sum(p => p.VAS_QTY);
-                    base.UpdateOrderStatus(SCM.WMS7.DTO.Enum.VasStatus.Allocated, true);
+                    UpdateOrderStatus(SCM.WMS7.DTO.Enum.VasStatus.Allocated, true);
                     var opStatus = Common.CommonMethod.ConvertOperationStatus(syncResult.Where(w => w.IS_OK == "Y").Count(), syncResult.Where(w => w.IS_OK == "N").Count());
                     _operationLogProcessor.UdfLog(new OperationLog.UdfOperationInfo()
                     {

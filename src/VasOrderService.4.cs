@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service
                     //验证总分配量
                     foreach (var item in shippingpicklist)
                     {
-                        _outboundCommonMethod.CheckQtyOverInvAvailableQty(_unity, item.ALLOCATED_QTY, item.LOT, item.LOC, item.LPN_ID, item.CASE_ID, C.R("ALLOCATED_QTY"));
+                        _outboundCommonMethod.CheckQtyOverInvAvailableQty(_unity, item.ALLOCATED_QTY.GetValueOrDefault(), item.LOT, item.LOC, item.LPN_ID, item.CASE_ID, C.R("ALLOCATED_QTY"));
                     }
 
                     var vasOrder = GetVasOrderById(shippingpicklist[0].SHIPPING_ORDER_ID);
@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service
                         vasOrderdetail.VAS_ALLOCATED_QTY = CommonMethod.GetDecPlus(vasOrderdetail.VAS_ALLOCATED_QTY, each.ALLOCATED_QTY);
 
                         CommonMethod.CheckQty(newPicklist);
-                        newPicklist.ConvertNULL<vas_pick_detail>(blNull: true);
+                        newPicklist.ConvertNULL<vas_pick_detail>();
                         AutoFillModelData(newPicklist);
                         _repo.Insert(newPicklist);
 

@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service
                         pick.CREATED_DATE = DateTime.Now;
                         pick.UPDATED_BY = this.LoginUser.UserID;
                         pick.UPDATED_DATE = DateTime.Now;
-                        pick.ConvertNULL(isFull: true);
+                        pick.ConvertNULL();
                         var detail = details.FirstOrDefault(s => s.LINE_ID == pick.LINE_ID);//查询出拣货对应的出库单明细数据
                         detail.VAS_ALLOCATED_QTY = CommonMethod.GetDecReduce(detail.VAS_ALLOCATED_QTY, orgAllocated);//更新分配量
                         detail.VAS_PICKED_QTY = CommonMethod.GetDecPlus(detail.VAS_PICKED_QTY, orgAllocated);//更新拣货量
@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service
             }
             orgPickData.UPDATED_BY = this.LoginUser.UserID;
             orgPickData.UPDATED_DATE = DateTime.Now;
-            orgPickData.ConvertNULL(isFull: true);
+            orgPickData.ConvertNULL();
             _repo.Update(orgPickData);
 
             if (res != null)
@@ -431,6 +431,41 @@ namespace SCM.WMS7.Service
             this._planService.MANUFACTURE_END_DATE = DateTime.Now;
             this._planService.Completed(this.ManufacturePlan.MANUFACTURE_PLAN_ID);
             this._requirementService.Completed(this.ManufacturePlan.MANUFACTURE_REQUIRED_ID);
+        }
+
+        /// <summary>
+        /// 撤销计费: deletes the billing invoice (business type of the VAS order billing) of each
+        /// billed VAS order and marks it unbilled, one transaction an order, as the other order
+        /// services revoke theirs; a failure is reported in that order's result.
+        /// </summary>
+        public List<SyncResult> RevokerBillingInvoice(List<string> vasOrderIds)
+        {
+            var result = new List<SyncResult>();
+            var billingService = _unity.Resolve<BillingService>();
+            foreach (var order in _repo.GetByQuery<vas_order>(x => vasOrderIds.Contains(x.VAS_ORDER_ID)))
+            {
+                using var tran = _unitOfWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    if (order.IS_BILLING != "Y")
+                    {
+                        throw new BusinessException(string.Format(C.R("Inv_000176"), order.VAS_ORDER_ID));
+                    }
+                    billingService.DeleteBillingInvoice(order.VAS_ORDER_ID, new SCM.WMS7.Service.Common.Processor.BillingCharge.BillingChargeParaBuildVasOrder().BusinessType);
+                    order.IS_BILLING = "N";
+                    _repo.Update(order);
+                    _unitOfWork.Commit();
+                    tran.Commit();
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = order.VAS_ORDER_ID });
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception ex)
+                {
+                    tran.Rollback();
+                    result.Add(new SyncResult() { IS_OK = "N", DATA_ID = order.VAS_ORDER_ID, ERROR_MSG = ex.Message });
+                }
+            }
+            return result;
         }
     }
 }

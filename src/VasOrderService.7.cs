@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service
                 //指定订单行的VAS明细行
                 var vodInSodLineList = vasOrderLineList.Where(p => p.SHIPPING_ORDER_ID == sodDetail.SHIPPING_ORDER_ID && p.ORDER_LINE_ID == sodDetail.LINE_ID).ToList();
                 var vdLineIdList = vodInSodLineList.Select(p => p.LINE_ID).ToList();
-                var vfdInSodLineList = finishList.Where(p => vdLineIdList.Contains(p.LINE_ID)).ToList();//vas成品明细
+                var vfdInSodLineList = finishList.Where(p => vdLineIdList.Contains((int)p.LINE_ID)).ToList();//vas成品明细
                 var shippingPickDetailQueryDTOList = new List<ShippingPickDetailQueryDTO>();//分配预捡入参
                 foreach (var vas in vfdInSodLineList)
                 {

@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service
             {
                 var isSuccess = ResList.Where(w => w.IS_OK == "Y").Count();
                 var isFail = ResList.Where(w => w.IS_OK == "N").Count();
-                var status = isSuccess.ConvertOperationStatus(isFail);
+                var status = CommonMethod.ConvertOperationStatus(isSuccess, isFail);
                 _operationLogProcessor.UdfLog(new UdfOperationInfo()
                 {
                     BussnessId = vasOrder.VAS_ORDER_ID,
@@ -374,7 +374,8 @@ namespace SCM.WMS7.Service
         private void GetVasDetail()
         {
             var searchParameters = new SearchParameters();
-            searchParameters.GetSqlWhereByModel<VasPutawayDetailQueryDTO, vas_finish_detail>(_putawayDto, include: true);
+            // TO_LOC is the target location, not a filter on the finish lines (as in the single put-away).
+            CommonMethod.GetSqlWhereByModel<VasPutawayDetailQueryDTO, vas_finish_detail>(searchParameters, _putawayDto, notSearchFeilds: new List<string> { "TO_LOC" });
             searchParameters.QueryModel.Items.Add(new ConditionItem() { Field = "PT_STATUS_SC", Method = QueryMethod.In, Value = new string[] { "10", "20" } });
             if (_filter != null && _filter.Items != null && _filter.Items.Any())
             {

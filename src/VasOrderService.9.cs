@@ -276,5 +276,51 @@ namespace SCM.WMS7.Service {
 		}
 
 		#endregion
+
+		/// <summary>
+		/// 构建上架明细: the requested PUTAWAY_QTY (all that is open when none is given) spread over
+		/// the finish lines in turn, each taking up to what it still has to put away
+		/// (VASED_QTY - PUTAWAY_QTY), as put-away lines of its stock to the target TO_LOC, laid
+		/// out as the single put-away lays them out.
+		/// </summary>
+		private void BuildPutawayDetails() {
+			this._processPutawayDetails = new List<vas_putaway_detail>();
+			decimal rest = this._putawayDto.PUTAWAY_QTY ?? this._vasDetails.Sum(n => CommonMethod.GetDecReduce(n.VASED_QTY, n.PUTAWAY_QTY));
+			foreach (var finishDetail in this._vasDetails) {
+				var open = CommonMethod.GetDecReduce(finishDetail.VASED_QTY, finishDetail.PUTAWAY_QTY);
+				if (rest <= decimal.Zero) {
+					break;
+				}
+				if (open <= decimal.Zero) {
+					continue;
+				}
+				var qty = Math.Min(open, rest);
+				rest -= qty;
+				var putawayItem = new vas_putaway_detail() {
+					WH_ID = finishDetail.WH_ID,
+					VAS_PUTAWAY_GUID = Guid.NewGuid().ToString("N"),
+					VAS_FINISH_GUID = finishDetail.VAS_FINISH_GUID,
+					VAS_DETAIL_ID = finishDetail.VAS_DETAIL_ID,
+					VAS_ORDER_ID = finishDetail.VAS_ORDER_ID,
+					LINE_ID = finishDetail.LINE_ID,
+					PT_STATUS_SC = PutawayStatus.Complete.ToString(),
+					OWNER_ID = finishDetail.OWNER_ID,
+					SKU_ID = finishDetail.SKU_ID,
+					SKU_NAME = finishDetail.SKU_NAME,
+					PUTAWAY_QTY = qty,
+					LOC = finishDetail.TO_LOC,
+					LPN_ID = finishDetail.TO_LPN_ID,
+					CASE_ID = finishDetail.TO_CASE_ID,
+					LOT = finishDetail.TO_LOT,
+					KEY_LOT = finishDetail.TO_KEY_LOT,
+					TO_LOC = this._putawayDto.TO_LOC,
+					TO_LPN_ID = finishDetail.TO_LPN_ID,
+					TO_CASE_ID = finishDetail.TO_CASE_ID,
+					SKU_OWNER_ID = finishDetail.SKU_OWNER_ID,
+				}.ConvertNULL();
+				AutoFillModelData(putawayItem);
+				this._processPutawayDetails.Add(putawayItem);
+			}
+		}
 	}
 }

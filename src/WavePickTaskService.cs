@@ -852,6 +852,147 @@ namespace SCM.WMS7.Service
 		}
 
 		/// <summary>
+		/// 单个产品拣货: each task line's PICKED_QTY is its quantity still open to pick; the line is
+		/// marked picked with the quantity given, and any rest stays open on a copy of the line.
+		/// </summary>
+		public void Picked(Dictionary<wave_pick_task_detail, decimal> taskData)
+		{
+			PickedDetails(taskData, null);
+			RefreshTaskStatus(taskData.Keys.Select(s => s.TASK_ID).Distinct().ToList());
+		}
+
+		/// <summary>
+		/// 多个产品拣货: taskData is grouped by PICK_ID; where the pick processor split the pick line
+		/// (splitPickIds: new PICK_ID -> PICK_ID it came from), the picked task lines follow the new line.
+		/// </summary>
+		public void Picked(Dictionary<string, Dictionary<wave_pick_task_detail, decimal>> taskData, Dictionary<string, string> splitPickIds)
+		{
+			foreach (var pickData in taskData)
+			{
+				var newPickId = splitPickIds?.Where(w => w.Value == pickData.Key).Select(s => s.Key).FirstOrDefault();
+				PickedDetails(pickData.Value, newPickId);
+			}
+			RefreshTaskStatus(taskData.Values.SelectMany(s => s.Keys).Select(s => s.TASK_ID).Distinct().ToList());
+		}
+
+		private void PickedDetails(Dictionary<wave_pick_task_detail, decimal> taskData, string newPickId)
+		{
+			foreach (var item in taskData)
+			{
+				var detail = item.Key;
+				var openQty = detail.PICKED_QTY ?? 0;
+				if (item.Value < openQty)
+				{
+					var rest = new wave_pick_task_detail();
+					SCM.WMS7.DTO.AutoMapper.Extend(rest, detail);
+					rest.GUID = CommonMethod.GenerateGUID();
+					rest.PICKED_QTY = openQty - item.Value;
+					AutoFillModelData(rest);
+					_crud.Insert(rest);
+					detail.PICKED_QTY = item.Value;
+				}
+				detail.PICK_STATUS = (decimal)OrderStatus.Picked;
+				if (!string.IsNullOrEmpty(newPickId))
+				{
+					detail.PICK_ID = newPickId;
+				}
+				AutoFillModelData(detail);
+				_crud.Update(detail);
+			}
+		}
+
+		/// <summary>
+		/// 取消产品拣货: a task line cancelled for its whole open quantity is cancelled and its pick
+		/// line can be turned into a task again; a part leaves the rest open on the line.
+		/// </summary>
+		public void Cancel(Dictionary<wave_pick_task_detail, decimal> taskData)
+		{
+			var cancelledPickIds = new List<string>();
+			foreach (var item in taskData)
+			{
+				var detail = item.Key;
+				var openQty = detail.PICKED_QTY ?? 0;
+				if (item.Value >= openQty)
+				{
+					detail.PICK_STATUS = (decimal)CommonStatus.Cancelled;
+					if (!string.IsNullOrEmpty(detail.PICK_ID))
+					{
+						cancelledPickIds.Add(detail.PICK_ID);
+					}
+				}
+				else
+				{
+					detail.PICKED_QTY = openQty - item.Value;
+				}
+				AutoFillModelData(detail);
+				_crud.Update(detail);
+			}
+			if (cancelledPickIds.Any())
+			{
+				ResetPick(cancelledPickIds.Distinct().ToList(), _unitofWorkWrap);
+			}
+			RefreshTaskStatus(taskData.Keys.Select(s => s.TASK_ID).Distinct().ToList());
+		}
+
+		/// <summary>
+		/// A task's status follows its lines: none left but cancelled ones - Cancelled, all picked -
+		/// Picked, otherwise Picking (as OutboundInfoService does when lines leave a wave).
+		/// </summary>
+		private void RefreshTaskStatus(List<string> taskIds)
+		{
+			foreach (var task in _crud.GetByQuery<wave_pick_task>(w => taskIds.Contains(w.TASK_ID), true))
+			{
+				var tracked = _unitofWork.DataContext.ChangeTracker.Entries<wave_pick_task_detail>()
+					.Where(w => w.Entity.TASK_ID == task.TASK_ID && w.State != Microsoft.EntityFrameworkCore.EntityState.Deleted).Select(s => s.Entity).ToList();
+				var trackedGuids = tracked.Select(s => s.GUID).ToList();
+				var taskDetails = _crud.GetByQuery<wave_pick_task_detail>(w => w.TASK_ID == task.TASK_ID && !trackedGuids.Contains(w.GUID), true);
+				taskDetails.AddRange(tracked);
+				var pickStatus = taskDetails.Where(w => w.PICK_STATUS != (decimal)CommonStatus.Cancelled).Select(s => s.PICK_STATUS).Distinct().ToList();
+				if (pickStatus.Count == 0)
+				{
+					task.TASK_STATUS = WaveTaskStatus.Cancelled;
+				}
+				else if (pickStatus.Count == 1 && pickStatus.First() == (decimal)OrderStatus.Picked)
+				{
+					task.TASK_STATUS = WaveTaskStatus.Picked;
+				}
+				else
+				{
+					task.TASK_STATUS = WaveTaskStatus.Picking;
+				}
+				AutoFillModelData(task);
+				_crud.Update(task);
+			}
+		}
+
+		/// <summary>
+		/// 重置发货订单备货状态: the orders (and the given lines, or all their lines) go back to
+		/// stock-up status New.
+		/// </summary>
+		public void ResetStockup(List<SCM.WMS7.DTO.Api.OrderIdInfo> orderIdInfos)
+		{
+			foreach (var info in orderIdInfos)
+			{
+				var order = _crud.Get<shipping_order>(o => o.SHIPPING_ORDER_ID == info.OrderId);
+				if (order == null)
+				{
+					continue;
+				}
+				order.STOCKUP_STATUS_SC = OrderStockupStatus.New;
+				AutoFillModelData(order);
+				_crud.Update(order);
+				var lineIds = info.LineIds ?? info.LINE_IDS;
+				foreach (var detail in _crud.GetByQuery<shipping_order_detail>(d => d.SHIPPING_ORDER_ID == info.OrderId && (lineIds == null || lineIds.Contains(d.LINE_ID))))
+				{
+					detail.STOCKUP_STATUS_SC = OrderStockupStatus.New;
+					AutoFillModelData(detail);
+					_crud.Update(detail);
+				}
+			}
+			_unitofWork.Commit(true);
+		}
+
+		/// <summary>
 		/// 取消(待确认)
 		/// </summary>
 		/// <param name="item"></param>

@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service
                     if (field == "SHIPPING_ORDER_ID")
                         return d.SHIPPING_ORDER_ID;
                     return d.LINE_ID;
-                }, isGroup: false, "SHIPPING_ORDER_ID", "ORDER_LINE_ID");
+                }, needGroup: false, "SHIPPING_ORDER_ID", "ORDER_LINE_ID");
 
                 var pieceList = _repo.GetByPage<shipping_stockup_detail>(searchParameters).ToList();
 

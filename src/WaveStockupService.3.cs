@@ -482,5 +482,20 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+
+        /// <summary>
+        /// 库存备货先扣筛选条件: the IS_ALLOCATE_STRATEGY_FIRST flag ("N" when unset) of the line's allocate
+        /// rule, or of the SKU rule's allocate rule when the line names none.
+        /// </summary>
+        private string GetIsAllocateStrategyFirst(string ownerId, string skuId, string allocateRuleId)
+        {
+            var ruleId = string.IsNullOrEmpty(allocateRuleId) ? _repo.GetByID<sku_rule>(ownerId, skuId)?.ALLOCATE_RULE_ID : allocateRuleId;
+            if (string.IsNullOrEmpty(ruleId))
+            {
+                return "N";
+            }
+            var ruleDetail = _repo.GetByQuery<allocate_rule_detail>(n => n.ALLOCATE_RULE_ID == ruleId).OrderBy(n => n.EXECUTE_SEQ_NO).FirstOrDefault();
+            return ruleDetail?.IS_ALLOCATE_STRATEGY_FIRST ?? "N";
+        }
     }
 }

@@ -926,7 +926,7 @@ namespace SCM.WMS7.Service.Billing
         private void CheckReceivableStatus(List<billing_receivable> receivables)
         {
 
-            var validStatus = new[] { ReceivableStatus.Confirmed, ReceivableStatus.Invoiced };
+            var validStatus = new[] { (decimal)ReceivableStatus.Confirmed, (decimal)ReceivableStatus.Invoiced };
             if (receivables.Any(n => !validStatus.Contains(n.STATUS)))
             {
                 throw new BusinessException(

@@ -701,6 +701,34 @@ namespace SCM.WMS7.Service.Common {
 
         #region 缓存数据
 
+        #region AddWarehouse
+
+        //仓库（WH_GID）、仓库配置
+        private readonly Dictionary<string, SCM.RoleManage.DTO.WHConfigQueryDTO> _warehouses = new Dictionary<string, SCM.RoleManage.DTO.WHConfigQueryDTO>();
+
+        /// <summary>
+        /// 缓存仓库配置（按 WH_GID）
+        /// </summary>
+        public void AddWarehouse(params string[] warehouseIds) {
+            foreach (var warehouseId in warehouseIds.Where(n => !string.IsNullOrEmpty(n)).Distinct()) {
+                if (!_warehouses.ContainsKey(warehouseId)) {
+                    _warehouses.Add(warehouseId, CommonMethod.GetWHConfigByWHGID(warehouseId));
+                }
+            }
+        }
+
+        /// <summary>
+        /// 已缓存仓库的公司
+        /// </summary>
+        public string GetCompanyId(string warehouseId) {
+            if (string.IsNullOrEmpty(warehouseId)) {
+                return null;
+            }
+            return _warehouses.TryGetValue(warehouseId, out var wh) ? wh?.COMPANY_ID : null;
+        }
+
+        #endregion
+
         #region AddSkus
 
         /// <summary>

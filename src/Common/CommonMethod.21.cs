@@ -359,7 +359,8 @@ namespace SCM.WMS7.Service.Common
         /// <param name="operateInfo">制单人信息</param>
         /// <param name="autoCreated">with isauto: stamp the created-by/at fields</param>
         /// <param name="autoModified">with isauto: stamp the modified-by/at fields</param>
-        public static void AutoFillModelData<T>(T oraModel, IWmsWorkContext unity, bool isauto = true, bool isconvertnull = true, OperateInfo operateInfo = null, bool autoCreated = true, bool autoModified = true)
+        /// <param name="wareHouseIdControl">false leaves the model's WH_ID as it is</param>
+        public static void AutoFillModelData<T>(T oraModel, IWmsWorkContext unity, bool isauto = true, bool isconvertnull = true, OperateInfo operateInfo = null, bool autoCreated = true, bool autoModified = true, bool wareHouseIdControl = true)
         {
             if (isauto && !(autoCreated && autoModified))
             {
@@ -384,7 +385,7 @@ namespace SCM.WMS7.Service.Common
             }
             PropertyInfo[] propertyInfos = ReflectionTool.GetPropertyInfosFromCache(typeof(T));
             PropertyInfo property = propertyInfos.FirstOrDefault(f => f.Name == "WH_ID");
-            if (property != null)
+            if (wareHouseIdControl && property != null)
             {
                 try
                 {

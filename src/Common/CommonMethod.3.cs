@@ -317,6 +317,15 @@ namespace SCM.WMS7.Service.Common
             return data;
         }
         /// <summary>
+        /// 对象上该属性的值不为空（非 null，也非空字符串）
+        /// </summary>
+        public static bool IsNotEmpty(object obj, System.Reflection.PropertyInfo property)
+        {
+            var value = property.GetValue(obj);
+            return value != null && !(value is string s && s.Length == 0);
+        }
+
+        /// <summary>
         /// 采用replace 替换allowquery的方式，解决LPN_ID=N/A情况下databasesave中使用sqlbulkcopy存储LPN_ID=N/A错误
         /// </summary>
         /// <param name="Value"></param>

@@ -13,6 +13,12 @@ namespace SCM.WMS7.Service.Common
     /// </summary>
     public static class CommonMethodExtensions
     {
+        /// <summary>The value of the property on obj is neither null nor an empty string.</summary>
+        public static bool IsNotEmpty(this object obj, System.Reflection.PropertyInfo property) => CommonMethod.IsNotEmpty(obj, property);
+
+        /// <summary>The public properties of obj's type.</summary>
+        public static System.Reflection.PropertyInfo[] GetProperties(this object obj) => obj.GetType().GetProperties();
+
         public static List<object> ThreadExecLimit<T>(this List<object> threadparams, bool IsList = true, int threadCount = 0) where T : class
             => CommonMethod.ThreadExecLimit<T>(threadparams, IsList, threadCount);
 

@@ -93,6 +93,19 @@ namespace SCM.WMS7.Service.Common
             return string.IsNullOrEmpty(str);
         }
 
+        public static bool IsNotEmpty(string str)
+        {
+            return !string.IsNullOrEmpty(str);
+        }
+
+        /// <summary>
+        /// 两个字符串相等
+        /// </summary>
+        public static bool IsEquals(string a, string b)
+        {
+            return string.Equals(a, b);
+        }
+
         public static bool IsEmpty(this IList list)
         {
             if (list == null || list.Count < 1)

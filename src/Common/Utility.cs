@@ -66,6 +66,14 @@ namespace SCM.WMS7.Service.Common
             return UserContext.GetLoginUser();
         }
 
+        /// <summary>
+        /// 获取登陆用户名
+        /// </summary>
+        public static string GetUserName()
+        {
+            return GetLoginUser()?.UserName;
+        }
+
         public static string GetUserSessionID()
         {
              return UserContext.GetUserSessionID();

@@ -257,5 +257,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             });
         }
+
+        /// <summary>
+        /// A processor of the type, resolved from this service's work context.
+        /// </summary>
+        private T CreateProcessor<T>()
+        {
+            return Unity.Resolve<T>();
+        }
     }
 }

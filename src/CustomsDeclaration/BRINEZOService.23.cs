@@ -125,7 +125,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 invCountDetail.UOM_ID = eaPackUnit.UOM_ID;
                 invCountDetail.EA_UOM_ID = eaPackUnit.UOM_ID;
-                invCountDetail.PACK_QTY = eaPackUnit.PACK_QTY > 0 ? eaPackUnit.PACK_QTY : stockup;//包装个数取成箱的包装个数作为默认,为0或空时不应该
+                invCountDetail.PACK_QTY = eaPackUnit.PACK_QTY > 0 ? eaPackUnit.PACK_QTY.Value : stockup;//包装个数取成箱的包装个数作为默认,为0或空时不应该
             }
             else
             {
@@ -266,7 +266,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 conditionSql.AppendFormat(" AND LOCATION.LOC NOT IN ('{0}')", generatedLocs.Select(EscapeSqlValue).ToList().Plain());//NOT IN 反选
             }
             var sql = skuSqlTempalate + conditionSql.ToString();
-            LogInfo("GetDataSql:" + sql);
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("GetDataSql:" + sql);
             var data = repo.SqlQuery<LocationEditDTO>(sql).Select(x => x.LOC).ToList();
             return data;
         }
@@ -344,7 +344,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void SetCheckOrder(CacheShippingOrderRelatedData relatedData, List<string> orderids)
         {
             var vOrders = new List<v_shipping_list>();
-            relatedData.Fill(orderids, vOrders: vOrders);
+            relatedData.Fill(orderids, orders: vOrders);
             if (vOrders == null || !vOrders.Any())
             {
                 throw new BusinessException(C.R("Outbound_001142"));

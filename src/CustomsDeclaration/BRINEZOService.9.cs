@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     EXTERNAL_MOVE_ID = item.WORK_ORDER_ID,
                     DETAILS = new List<InvMoveDetailEditDTO>()
                 };
-                var qty2 = item.RETURN_QTY;
+                var qty2 = item.RETURN_QTY.GetValueOrDefault();
                 mv.DETAILS = GenerateIMD(inv, ref qty2);
                 // Every line moves to the item's return location and carries its external lot.
                 mv.DETAILS.ForEach(c =>

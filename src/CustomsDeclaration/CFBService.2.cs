@@ -34,6 +34,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// matches. With a location, the line is matched directly; without one, the skip setting
         /// steps through lines in logical location order.
         /// </summary>
+        /// <summary>
+        /// This service's work context (the pieces call it WorkContext and WorkCtx).
+        /// </summary>
+        private IWmsWorkContext WorkContext => Unity;
+
+        private IWmsWorkContext WorkCtx => Unity;
+
         public object SearchPickThenSowPickInfos(string taskId, string loc, string skuId, GoSkipSetting skipSetting)
         {
             var cacheOwnerInfo = this.WorkContext.Resolve<CacheOwnerInfo>();

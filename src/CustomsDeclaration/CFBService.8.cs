@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 string ownerId = returnValue.First().OwnerId;
                 string[] skus = returnValue.Select(n => n.SkuId).Distinct().ToArray();
 
-                var ownerInfo = _iWorkContextAccessor.WorkContext.Resolve<CacheOwnerInfo>();
+                var ownerInfo = this.WorkContext.Resolve<CacheOwnerInfo>();
                 ownerInfo.AddSkus(ownerId, skus);
 
                 // A SKU not found, or a null quantity, volume or weight, gives 0. For example, 3

@@ -316,7 +316,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // other prefix an empty list is passed on.
             if (operFormat == "SkuReplaceEditDTO")
             {
-                var list = JsonConvert.DeserializeObject<List<SkuReplaceEditDTO>>(objectList.ToJson());
+                var list = JsonConvert.DeserializeObject<List<SkuReplaceEditDTO>>(Quantum.FrameWorkCore.JsonEx.JsonConvert.ToJson(objectList));
                 objList.AddRange(list);
             }
             return svc.SaveImport(id, operation, objList);
@@ -673,8 +673,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     n.TASK_UDF1,
                     n.TASK_UDF2,
                     n.TASK_UDF3,
-                    statusName = sysStatus.GetDescription(n.TASK_STATUS.ToString()),
-                    typeName = sysType.GetDescription(n.TASK_TYPE.ToString()),
+                    statusName = sysStatus.GetDetailName(n.TASK_STATUS.ToString()),
+                    typeName = sysType.GetDetailName(n.TASK_TYPE.ToString()),
                     orders = groupData[n.TASK_ID].Select(x => new
                     {
                         x.SHIPPING_ORDER_ID,
@@ -695,8 +695,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         x.WO_UDF3,
                         soInfo = orders.Where(y=>y.SHIPPING_ORDER_ID == x.SHIPPING_ORDER_ID).First(),
                         locname = locations.Where(y => y.LOC == x.PICK_LOC).First().LOC_NAME,
-                        typeName = orderType.GetDescription(x.WO_TYPE.ToString()),
-                        statusName = sysStatus.GetDescription(x.WO_STATUS.ToString()),
+                        typeName = orderType.GetDetailName(x.WO_TYPE.ToString()),
+                        statusName = sysStatus.GetDetailName(x.WO_STATUS.ToString()),
                     })
                 }).Cast<object>().ToList();
             }

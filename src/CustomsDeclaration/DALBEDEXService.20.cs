@@ -52,7 +52,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var _nowShippingOrderId = shippingOrderId;
             string _rt = "";
 
-            string user =UserContext.GetLoginUser();
+            var user =UserContext.GetLoginUser();
             string sessionId = UserContext.GetUserSessionID();
             var whConfig = _unity.Resolve<WHConfigQueryDTO>();
             var syncResultList = new List<SyncResult>();

@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void DamagedProcess(string shippingOrderId, string skuId, string toLoc, decimal damagedQty, string lpnId, string caseId, UDFSettingDTO udfSetting)
         {
             // The lock key uses the CancelPick name, the order and the SKU.
-            using (var locker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(nameof(CancelPick), shippingOrderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, skuId))
+            using (var locker = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CancelPick", shippingOrderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, skuId))
             {
                 try
                 {
@@ -147,15 +147,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     #region 取消夹层发起单据整托补货
 
                     // Only picks of this SKU that have a picked quantity are loaded for the order.
-                    cacheOrderRelatedData.Register(shippingOrderId, n =>
-                    {
-                        if (n.SKU_ID == skuId)
-                        {
-                            return n.PICKED_QTY > 0;
-                        }
-
-                        return false;
-                    });
+                    cacheOrderRelatedData.Register(shippingOrderId, n => n.SKU_ID == skuId && n.PICKED_QTY > 0);
 
                     var order = cacheOrderRelatedData.GetOrder();
                     order.CheckExists(Tips.ORDER_DATA_NOT_EXIST);

@@ -17,7 +17,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
         #region 建议拣货
 
-        private IEnumerable<object> SearchInvs(QueryModel search)
+        private IEnumerable<dynamic> SearchInvs(QueryModel search)
         {
             // Only positive quantities in identified containers are kept; these conditions are
             // appended to the caller's query model, so calling twice adds them twice.

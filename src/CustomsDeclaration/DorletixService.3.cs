@@ -282,7 +282,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             }
 
                             pickDetailDto.EDI_SYNC_FLG = Common.DTFlag.N.ToString();
-                            pickDetailDto.ORDER_LINE_ID = detail.LINE_ID ?? string.Empty;
+                            pickDetailDto.ORDER_LINE_ID = detail.LINE_ID;
 
                             pickDetailQueryDtos.Add(pickDetailDto);
 

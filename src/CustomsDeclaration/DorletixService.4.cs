@@ -390,5 +390,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return result;
         }
+
+        /// <summary>
+        /// 生成收货记录: the receiving records of the lines, each for its RECEIVED_QTY (set by the
+        /// caller), at the given location, as ReceiptService builds them.
+        /// </summary>
+        private List<ReceiptDetailHistoryEditDTO> GenerateRDH(List<receipt_detail> details, string loc = null)
+        {
+            var rdh = new List<ReceiptDetailHistoryEditDTO>();
+            var rpro = _unity.Resolve<ReceivingProcessor>();
+            foreach (var rdDetail in details)
+            {
+                rdh.AddRange(rpro.GenerateRDH(rdDetail, rdDetail.RECEIVED_QTY, locId: loc));
+            }
+            return rdh;
+        }
     }
 }

@@ -32,7 +32,6 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.DTO.Deliver;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Api;
-using SCM.WMS7.Service.CommonService.EnumExtension;
 using Quantum.Framework.IdEx;
 using SCM.WMS7.Service.Inv;
 using SCM.WMS7.Service.Common.Processor.InventoryProcessor;
@@ -423,7 +422,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public object GetPickShippingOrderInfo(string id)
         {
             var order = _repo.Get<v_shipping_list>(a => a.SHIPPING_ORDER_ID == id, false);
-            var orderDto = WmsAutoMapper.Mapper.Map<v_shipping_list, ShippingOrderQueryDTO>(order).ToConvertValue<ShippingOrderQueryDTO>(isApplyEnum: true);
+            var orderDto = WmsAutoMapper.Mapper.Map<v_shipping_list, ShippingOrderQueryDTO>(order).ToConvertValue<ShippingOrderQueryDTO>(toText: true);
             var stockups = _repo.GetByQuery<shipping_stockup_detail>(a => a.SHIPPING_ORDER_ID == id, true, false);
             List<string> lpn_ids = GetFilterIds(string.Empty,id);
 

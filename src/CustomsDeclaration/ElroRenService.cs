@@ -273,6 +273,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="skuId">sku+条形码</param>
         /// <param name="skuProperty">批次号</param>
         /// <returns></returns>
+        /// <summary>
+        /// The SKU and batch (SKU_PROPERTY) filters on the stock, each only when given.
+        /// </summary>
+        private DefaultLambdaExpression<vinventory> GetLambda(string skuId, string skuProperty)
+        {
+            var lambda = new DefaultLambdaExpression<vinventory>(n => true);
+            if (!string.IsNullOrEmpty(skuId))
+            {
+                lambda.Append(nameof(vinventory.SKU_ID), skuId);
+            }
+            if (!string.IsNullOrEmpty(skuProperty))
+            {
+                lambda.Append(nameof(vinventory.SKU_PROPERTY), skuProperty);
+            }
+            return lambda;
+        }
+
         public ApiResult<object> GetInvBySkuAndOwner(string inventoryId, string skuId, string skuProperty, string FactoryId)
         {
             var inv = new List<object>();

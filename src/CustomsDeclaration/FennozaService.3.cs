@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException($"没有找到供应商[{vendorId}]数据");
             }
 
-            return GetUdfUrl(buttonId, (vendorDTO.VENDOR_UDF1, vendorDTO.VENDOR_UDF2, vendorDTO.VENDOR_UDF3, vendorDTO.VENDOR_UDF4, vendorDTO.VENDOR_UDF5));
+            return GetUdfUrl(buttonId, (vendorDTO.VENDOR_UDF1, vendorDTO.VENDOR_UDF2, vendorDTO.VENDOR_UDF3, vendorDTO.VENDOR_UDF4, vendorDTO.VENDOR_UDF5.ToString()));
         }
 
         /// <summary>

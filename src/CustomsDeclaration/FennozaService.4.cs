@@ -285,5 +285,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     UpdateWaveStatus(waveIdList);
             }
         }
+
+        /// <summary>
+        /// 更新波次汇总及状态 of each wave.
+        /// </summary>
+        private void UpdateWaveStatus(List<string> waveIds)
+        {
+            var outboundCommonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            foreach (var waveId in waveIds.Where(n => !string.IsNullOrEmpty(n)).Distinct())
+            {
+                outboundCommonMethod.UpdateWaveStatus("", waveId, CommonMethod.GetWh(unity), unity, true);
+            }
+        }
     }
 }

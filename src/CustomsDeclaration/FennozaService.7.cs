@@ -224,9 +224,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // Codes with no description entry fall back to the raw code, so the description is
                 // never left empty for a known row.
-                n.ORDER_STATUS_DESC = statusDic.ContainsKey(n.ORDER_STATUS_SC)
-                    ? statusDic[n.ORDER_STATUS_SC]
-                    : n.ORDER_STATUS_SC;
+                n.ORDER_STATUS_DESC = statusDic.ContainsKey(n.ORDER_STATUS_SC.ToString())
+                    ? statusDic[n.ORDER_STATUS_SC.ToString()]
+                    : n.ORDER_STATUS_SC.ToString();
                 n.ORDER_TYPE_DESC = orderTypeDic.ContainsKey(n.ORDER_TYPE_SC)
                     ? orderTypeDic[n.ORDER_TYPE_SC]
                     : n.ORDER_TYPE_SC;

@@ -377,7 +377,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private void WaveStockUp(List<SyncResult> results, List<string> waveIDList)
         {
             if (waveIDList != null && waveIDList.Any()){
-                var appStockupService = new WaveAppService(_unity);
+                var appStockupService = _unity.Resolve<WaveAppService>();
                 waveIDList.ForEach(waveID =>
                 {
                     try
@@ -435,7 +435,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private void WaveAllocated(List<SyncResult> results, List<string> waveIDList)
         {
             if (waveIDList != null && waveIDList.Any()) {
-                var appAllocatedService = new WaveAppService(_unity);
+                var appAllocatedService = _unity.Resolve<WaveAppService>();
                 waveIDList.ForEach(waveID =>
                 {
                     try
@@ -613,6 +613,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             , TABLE_NAME_SC = "LOT_ATTRIBUTE"
             , TABLE_FIELD_NAME = "生产日期"
             };
+        }
+
+        /// <summary>
+        /// 库存不足check: the stock of the SKU at the location (narrowed to the given lots) must
+        /// cover the quantity to pick.
+        /// </summary>
+        private void CheckInventory(QueryModel queryModel, string skuId, string loc, decimal pickQty, List<int> uncompletedStockupStatus)
+        {
+            var invQty = _repo.GetQueryableByQuery<vinventory>(n => n.LOC == loc && n.SKU_ID == skuId, true).Where(queryModel, "").Sum(n => (decimal?)n.INV_QTY) ?? 0;
+            if (invQty < pickQty)
+            {
+                throw new BusinessException($"货位{loc}货品{skuId}库存不足");
+            }
         }
 
         /// <summary>

@@ -689,5 +689,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             _unitOfWorkWrap.Commit();
         }
+
+        /// <summary>
+        /// 更新波次汇总及状态, under the wave's UpdateWave lock (as the shipping order app service does).
+        /// </summary>
+        private void UpdateWave(string waveId)
+        {
+            if (string.IsNullOrEmpty(waveId)) return;
+            using (var quantumLockProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("UpdateWave", waveId,
+                null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                quantumLockProxy.SetWhId(CommonMethod.GetWhGid(_unity));
+                quantumLockProxy.Lock();
+                _unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>().UpdateWaveStatus("", waveId, CommonMethod.GetWh(_unity), _unity, true);
+            }
+        }
     }
 }

@@ -388,5 +388,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             string strMessage = IsOccupy ? "占用" : "释放";
             throw new BusinessException(C.R("货位[" + locCurrent.LOC + "]格子[" + locCurrent.LOCATION_UDF1 + "]" + strMessage + "货位失败,请检查!"));
         }
+
+        /// <summary>
+        /// The neighbour location takes the new status (occupied or available); saved with the
+        /// caller's unit of work.
+        /// </summary>
+        private void UpdateLocationStatus(location loc, string status)
+        {
+            loc.STATUS = status;
+            _repo.Update(loc);
+        }
     }
 }

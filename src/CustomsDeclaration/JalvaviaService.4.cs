@@ -384,5 +384,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+
+        /// <summary>
+        /// 更新波次汇总及状态 of each wave, under the wave's UpdateWave lock (as the shipping order app
+        /// service does).
+        /// </summary>
+        private void UpdateWave(IEnumerable<string> waveIds)
+        {
+            if (waveIds == null) return;
+            foreach (var waveId in waveIds.Where(n => !string.IsNullOrEmpty(n)).Distinct())
+            {
+                using (var quantumLockProxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("UpdateWave", waveId,
+                    null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+                {
+                    quantumLockProxy.SetWhId(CommonMethod.GetWhGid(_unity));
+                    quantumLockProxy.Lock();
+                    _unity.Resolve<OutboundCommonMethod>().UpdateWaveStatus("", waveId, CommonMethod.GetWh(_unity), _unity, true);
+                }
+            }
+        }
     }
 }

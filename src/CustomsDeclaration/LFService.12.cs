@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             dto.ForEach(n =>
             {
                 // An unknown status or type code is shown as the raw code instead of a label.
-                n.ORDER_STATUS_DESC = statusDic.ContainsKey(n.ORDER_STATUS_SC) ? statusDic[n.ORDER_STATUS_SC] : n.ORDER_STATUS_SC;
+                n.ORDER_STATUS_DESC = statusDic.ContainsKey(n.ORDER_STATUS_SC.ToString()) ? statusDic[n.ORDER_STATUS_SC.ToString()] : n.ORDER_STATUS_SC.ToString();
                 n.ORDER_TYPE_DESC = orderTypeDic.ContainsKey(n.ORDER_TYPE_SC) ? orderTypeDic[n.ORDER_TYPE_SC] : n.ORDER_TYPE_SC;
             });
             return dto;
@@ -139,6 +139,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // line supplies the key BOM info.
             return GetKeyBomInfo(rdls.FirstOrDefault(d => d.SKU_ID == skuID), list);
 
+        }
+        /// <summary>
+        /// The receipt detail row (view) of the key BOM pallet line.
+        /// </summary>
+        private VReceiptDetailListQueryDTO GetKeyBomInfo(receipt_detail_lpn keyBom, List<VReceiptDetailListQueryDTO> details)
+        {
+            return details.FirstOrDefault(d => d.RECEIPT_ID == keyBom.RECEIPT_ID && d.LINE_ID == keyBom.RECEIPT_LINE_ID);
         }
         private List<VReceiptDetailListQueryDTO> GetReceiptDetailDTOList(List<receipt_detail_lpn> rdls)
         {

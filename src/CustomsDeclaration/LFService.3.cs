@@ -33,6 +33,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class LFService : BaseService, ILFService, IAppService
     {
+        /// <summary>
+        /// 生产使用二维码更新并扣减库存: the finished VAS, assembly and disassembly orders of the
+        /// owners write their serials back and deduct the consumed stock, in that order; one result
+        /// per item processed.
+        /// </summary>
+        public List<BatchDealResultDTO> QrProdUseUpdateAndDeductInventory(string whgid, string qrWhgid, List<string> ownerIds)
+        {
+            var crudInvSerial = _unity.Resolve<CrudRepository<inv_serial>>();
+            var crudVinventory = _unity.Resolve<CrudRepository<vinventory>>();
+            var invTransRecord = _unity.Resolve<InvTransRecord>();
+            var userId = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.UserID;
+
+            var result = new List<BatchDealResultDTO>();
+            result.AddRange(VasOrderInventoryAdj(whgid, qrWhgid, ownerIds, crudInvSerial, crudVinventory, invTransRecord, userId));
+            result.AddRange(AssemblyOrderInventoryAdj(whgid, qrWhgid, ownerIds, crudInvSerial, crudVinventory, invTransRecord, userId));
+            result.AddRange(DisAssemblyOrderInventoryAdj(whgid, qrWhgid, ownerIds, crudInvSerial, crudVinventory, invTransRecord, userId));
+            return result;
+        }
+
         #region 品质判定_更新电子卷标
         private List<BatchDealResultDTO> VasOrderInventoryAdj(string whgId, string qrWhgid, List<string> ownerIds, CrudRepository<inv_serial> crudInvSerial, CrudRepository<vinventory> crudVinventory, InvTransRecord invTransRecord, string userId)
         {

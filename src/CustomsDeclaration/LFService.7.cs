@@ -131,6 +131,41 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// 出库的侧位法 (drive-in location): on a DriveIn location the picks of the order are moved
+        /// onto the pallet actually taken, as VasOrderService does for VAS picks.
+        /// </summary>
+        private void DriveInLocMethod(ShippingPickDetailQueryDTO pickDto)
+        {
+            if (string.IsNullOrEmpty(pickDto.LOC)) return;
+            pickDto.LOC = CommonMethod.CoventLoc2DbValue(pickDto.LOC, _unity);
+            var loc = _repo.GetByID<location>(pickDto.LOC);
+            if (loc == null || loc.LOC_CATEGORY_SC != "DriveIn") return;
+
+            var innerController = _unity.Resolve<SCM.WMS7.Service.VAS.DriveInLocMethod.Class.Shipping>();
+            var invQuery = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel()
+            {
+                Items = new List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem>()
+                {
+                    new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("LOC", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.LOC),
+                    new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("OWNER_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.OWNER_ID),
+                    new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("SKU_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.SKU_ID),
+                }
+            };
+            innerController.SetInvQuery(invQuery);
+            var businessQuery = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel()
+            {
+                Items = new List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem>(invQuery.Items)
+                {
+                    new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("SHIPPING_ORDER_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.SHIPPING_ORDER_ID),
+                }
+            };
+            innerController.SetBusinessQuery(businessQuery);
+            innerController.SerPickInfo(pickDto.LPN_ID, pickDto.PICKED_QTY.GetValueOrDefault());
+            innerController.SetType<shipping_pick_detail>();
+            innerController.Execute();
+        }
+
+        /// <summary>
         /// 根据SKU拣货
         /// </summary>
         /// <param name="pickDto">拣货对象</param>
@@ -183,7 +218,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var pickDetail = new List<shipping_pick_detail>();
                     foreach (var detail in details)
                     {
-                        pickProcessor.SetProcessData(order, detail);
+                        pickProcessor.SetProcessData(detail, order: order);
                         // Wave update is switched off per line; the wave is refreshed once after
                         // the transaction ends.
                         pickProcessor.UpdateWave = false;

@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // passed by ref, so the container call may replace it.
             using (var ctx = UnityTool.GetCreateChildContainer(ref wh))
             {
-                var unity = ctx.WorkContext as SCM.WMS7.Service.Tools.wmsWorkContext;
+                var unity = ctx.WorkContext as IWmsWorkContext;
                 var uow = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
                 var repo = unity.Resolve<CrudRepositoryBase>();
                 try
@@ -385,6 +385,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // original message.
                 throw new BusinessException(("更新电子卷标数据错误:" + ex.Message).R());
             }
+        }
+
+        /// <summary>
+        /// 校验库位: the location must exist; Loc is set to its stored form.
+        /// </summary>
+        private void CheckLoc(ref string Loc)
+        {
+            if (string.IsNullOrEmpty(Loc))
+            {
+                throw new BusinessException(C.R(Quantum.FrameWorkCore.Common.Constants.MessageResource.Msg0000031));
+            }
+            var inventory_loc = _repo.GetByID<location>(Loc);
+            if (inventory_loc == null)
+            {
+                throw new BusinessException(string.Format(C.R(Quantum.FrameWorkCore.Common.Constants.MessageResource.Msg0000059), Loc));
+            }
+            Loc = inventory_loc.LOC;
         }
         #endregion
 

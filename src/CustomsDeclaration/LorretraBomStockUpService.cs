@@ -265,7 +265,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // The Stockup lock with NoWait is taken before inventory is read, so figures
                 // computed in memory are not changed by another reservation until commit.
-                using (FunctionStatusProxyService.QuantumLockManagerProxy qLockMan = QuantumLockManagerProxy.GetQuantumLockManager("Stockup", null, null, QuantumLockManagerProxy.LockCondition.NoWait, null, null, null))
+                using (var qLockMan = QuantumLockManagerProxy.GetQuantumLockManager("Stockup", null, null, QuantumLockManagerProxy.LockCondition.NoWait, null, null, null))
                 {
                     qLockMan.SetWhId(CommonMethod.GetWhGid(this._unity));
 
@@ -313,7 +313,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             else
             {
                 var allocateAppService = this._unity.Resolve<ShippingOrderAppService>();
-                allocateAppService.Stockup(new List<string> { id });
+                allocateAppService.Stockup(new List<string> { id }, null);
             }
         }
 
@@ -571,6 +571,65 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
             return canStockQty;
+        }
+
+        /// <summary>
+        /// 缓存备货信息: per owner and SKU, the unfinished stockup lines (status 10/20 with an
+        /// unpicked quantity) of the order's SKUs, as the wave order stockup strategy caches them.
+        /// </summary>
+        private void CacheStockupInfo(List<shipping_order_detail> details)
+        {
+            this.stockupeds = new Dictionary<string, Dictionary<string, List<shipping_stockup_detail>>>();
+            foreach (var propItem in details.GroupBy(n => n.OWNER_ID))
+            {
+                var ownerId = propItem.Key;
+                var skuIds = propItem.Select(n => n.SKU_ID).Distinct().ToArray();
+                this.stockupeds.Add(ownerId, this._repo.GetByQuery<shipping_stockup_detail>(n => n.OWNER_ID == ownerId
+                && skuIds.Contains(n.SKU_ID) && new[] { 10, 20 }.Contains(n.STOCKUP_STATUS_SC)
+                && (n.STOCKUP_QTY - n.PICKED_QTY) > (decimal?)0, true, true).GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList()));
+            }
+        }
+
+        /// <summary>
+        /// The available stock of the order's owner (main items, components and ordinary SKUs).
+        /// </summary>
+        private List<vinventory> GetAllInvs()
+        {
+            string ownerId = this._order.OWNER_ID;
+            return _repo.GetByQuery<vinventory>(p => p.OWNER_ID == ownerId && p.AVAILABLE_QTY > 0, true);
+        }
+
+        /// <summary>
+        /// 生成备货明细: a New stockup line of the order line over the inventory row; the tracked
+        /// fields take the row's values, and LINE_ID continues from _lineId.
+        /// </summary>
+        private shipping_stockup_detail Geneate(shipping_order order, v_shipping_detail_list detail, vinventory inv, decimal stockUpQty)
+        {
+            var stockup = new shipping_stockup_detail
+            {
+                OWNER_ID = detail.OWNER_ID,
+                SKU_OWNER_ID = detail.SKU_OWNER_ID,
+                SKU_ID = detail.SKU_ID,
+                SKU_NAME = detail.SKU_NAME,
+                WH_ID = detail.WH_ID,
+                SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID,
+                ORDER_LINE_ID = detail.LINE_ID,
+                CUSTOMER_ID = detail.CUSTOMER_ID,
+                WAVE_ID = detail.WAVE_ID,
+                STOCKUP_STATUS_SC = OrderStockupStatus.New,
+                STOCKUP_QTY = stockUpQty,
+                PICKED_QTY = 0,
+                LINE_ID = _lineId++
+            };
+            foreach (var trackField in this.trackFields)
+            {
+                var pi = this.trackInvFields?.FirstOrDefault(n => n.Name == trackField.Name);
+                if (pi != null)
+                {
+                    trackField.SetValue(stockup, pi.GetValue(inv, null));
+                }
+            }
+            return stockup;
         }
 
         private List<shipping_stockup_detail> GenerateStockUpDetail(shipping_order order, Dictionary<v_shipping_detail_list, decimal> details, List<vinventory> invList)

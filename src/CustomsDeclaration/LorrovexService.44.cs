@@ -223,7 +223,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var result = new List<InvMoveQueryDTO>();
             foreach (var queryDto in queryDtos)
             {
-                var newDto = queryDto.ToConvertValue<InvMoveQueryDTO>(autoFormat: true);
+                var newDto = queryDto.ToConvertValue<InvMoveQueryDTO>(toText: true);
                 result.Add(newDto);
             }
             return result;

@@ -546,5 +546,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return responseList;
         }
+
+        /// <summary>
+        /// Fills the lines in list order, each up to its open quantity (expected minus received),
+        /// until the amount is used up; receivedQty comes back as what could not be placed.
+        /// </summary>
+        private List<ReceiptDetailHistoryEditDTO> GenerateRDH(List<receipt_detail> details, ref decimal receivedQty)
+        {
+            var rdh = new List<ReceiptDetailHistoryEditDTO>();
+            var rProcessor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.ReceivingProcessor>();
+            foreach (var detail in details)
+            {
+                var canBeReceived = CommonMethod.GetDecReduce(detail.EXPECTED_QTY, detail.RECEIVED_QTY);
+                if (canBeReceived >= receivedQty)
+                {
+                    rdh.AddRange(rProcessor.GenerateRDH(detail, receivedQty, null, null, null));
+                    receivedQty = 0;
+                    break;
+                }
+                rdh.AddRange(rProcessor.GenerateRDH(detail, canBeReceived, null, null, null));
+                receivedQty -= canBeReceived;
+                if (receivedQty == 0)
+                    break;
+            }
+            return rdh;
+        }
     }
 }

@@ -81,6 +81,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private decimal? _reviewQty;
         private List<string> _serialNos;
         private string _reveiewType;
+        // 复核类型: the scanned code types, as SN_TYPE holds them.
+        private const string serialNo = "SERIAL_NO", nineCode = "NINE_CODE", childCase = "CHILD_CASE";
         private DTO_LOGIN_USER_INFO LoginUser => Utility.GetLoginUser();
         public List<SyncResult> ModifyReceiptHistoryData(List<ReceiptDetailHistoryEditDTO> datas)
         {

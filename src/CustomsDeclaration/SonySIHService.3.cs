@@ -399,6 +399,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+        /// <summary>
+        /// Parses the scanned barcode into its serials for the owner and SKU into _serialEntity.
+        /// </summary>
+        private void ScanSerial(string ownerId, string skuId, string fromSerialNo)
+        {
+            _serialEntity = _unity.Resolve<SCM.WMS7.Service.IService.IBaseInfoService>().GetSerialByBarcode(ownerId, skuId, fromSerialNo);
+        }
+
         private List<shipping_serial_detail_history> GetShippingSerialDetailHistoryDatas(SearchParameters search)
         {
             List<shipping_serial_detail_history> result = new List<shipping_serial_detail_history>();

@@ -384,5 +384,45 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+
+        public List<SCM.WMS7.DTO.Query.VReceiptListQueryDTO> GetSoResultList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return WmsAutoMapper.Mapper.Map<List<v_receipt_list>, List<SCM.WMS7.DTO.Query.VReceiptListQueryDTO>>(_repo.GetByPage<v_receipt_list>(search).ToList());
+        }
+
+        public List<SCM.WMS7.DTO.Query.ReceiptDetailQueryDTO> SearchReceiptDetailAsync(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return WmsAutoMapper.Mapper.Map<List<receipt_detail>, List<SCM.WMS7.DTO.Query.ReceiptDetailQueryDTO>>(_repo.GetByPage<receipt_detail>(search).ToList());
+        }
+
+        /// <summary>
+        /// Receiving twin of IsShowVerificationCodeByShipping: whether the verification code may be
+        /// shown, from how many serials the receipt line of this SKU has collected against the
+        /// receipt collection ratio.
+        /// </summary>
+        public string IsShowVerificationCodeReceiving(SCM.WMS7.DTO.Api.SonyApiDTO.ReceiptSerialReceivingDto receiptSerialReceivingDto)
+        {
+            int configValue = 100;
+            var data = receiptSerialReceivingDto;
+            var detail = _repo.GetByQuery<v_receipt_detail_list>(q => q.RECEIPT_ID == data.ReceiptId && q.SKU_ID == data.SkuId, true, true)
+                .FirstOrDefault(q => data.LineId == null || q.LINE_ID == data.LineId);
+            if (detail == null)
+            {
+                throw new BusinessException(C.R("未查询到符合条件的订单明细"));
+            }
+            _cacheOwnerInfo.GetSku(detail.OWNER_ID, detail.SKU_ID, false);
+            SerialRatioEditDto ratio = GetCollectionRatio(detail.OWNER_ID, detail.SKU_ID, detail.EXPECTED_QTY.GetValueOrDefault(), detail.RECEIPT_TYPE_SC, "RECEIPT");
+            if (ratio == null)
+            {
+                return ForceReceivingCodeType.NoCodeRuleSettingsFound.ToString();
+            }
+            var serTotalQty = _repo.GetByQuery<receipt_serial_detail_history>(q => q.RECEIPT_ID == detail.RECEIPT_ID && q.SKU_ID == detail.SKU_ID, true, false)
+                .Sum(s => s.PACK_QTY);
+            if (serTotalQty < (detail.EXPECTED_QTY.GetValueOrDefault() * ratio.COLLECT_RATIO) / configValue)
+            {
+                return ForceReceivingCodeType.Allowed.ToString();
+            }
+            return ForceReceivingCodeType.NotAllowed.ToString();
+        }
     }
 }

@@ -192,6 +192,34 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// 保存sku: each new SKU uses the pack of its own id (saved before by SavePackList) and gets a
+        /// SKU rule with the owner's serial rule.
+        /// </summary>
+        private void SaveSkuList(string ownerId, string serialRuleId, List<string> skuIds)
+        {
+            List<sku> saveSkus = skuIds.Select(s => new sku() { OWNER_ID = ownerId, SKU_ID = s, SKU_NAME = s, PACK_ID = s, IS_ACTIVE = "Y" }).ToList();
+            List<sku_rule> saveSkuRules = skuIds.Select(s => new sku_rule() { OWNER_ID = ownerId, SKU_ID = s, SKU_NAME = s, SERIAL_RULE_ID = serialRuleId }).ToList();
+            _repo.BatchInsert<sku>(saveSkus.ToArray());
+            _repo.BatchInsert<sku_rule>(saveSkuRules.ToArray());
+            _unitofWork.Commit(true);
+        }
+
+        /// <summary>
+        /// 保存供应商: only vendor ids not stored yet are inserted, named by their id.
+        /// </summary>
+        private void SaveVendor(List<string> vendorIds)
+        {
+            vendorIds = vendorIds.Where(w => !string.IsNullOrEmpty(w)).ToList();
+            List<string> nowVendorIds = _repo.GetByQuery<vendor>(q => vendorIds.Contains(q.VENDOR_ID), true, false).Select(s => s.VENDOR_ID).ToList();
+            List<vendor> saveVendors = vendorIds.Where(w => !nowVendorIds.Contains(w)).Select(s => new vendor() { VENDOR_ID = s, VENDOR_NAME = s, IS_ACTIVE = "Y", DOMAIN_NAME = "PUBLIC" }).ToList();
+            if (saveVendors.Any())
+            {
+                _repo.BatchInsert<vendor>(saveVendors.ToArray());
+                _unitofWork.Commit(true);
+            }
+        }
+
+        /// <summary>
         /// 生成收货单状态描述
         /// </summary>
         /// <param name="codeDetails"></param>

@@ -473,6 +473,34 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+
+        /// <summary>
+        /// Receives the serials as SerialReceiving does, but without its scan checks (repeat,
+        /// quantity and rule checks of ScanSerial): the serial details are saved and the stock is
+        /// received in one transaction.
+        /// </summary>
+        public void ForceReceiving(ReceiptSerialReceivingDto serialReceivingDto)
+        {
+            if (string.IsNullOrEmpty(serialReceivingDto.ReceiptId) && !string.IsNullOrEmpty(serialReceivingDto.ExternalId))
+            {
+                serialReceivingDto.ReceiptId = _inboundInfoService.GetIdByExtID(_unity, serialReceivingDto.ExternalId).FirstOrDefault();
+            }
+            using (var dbcxtTransaction = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    _inboundInfoService.SaveSerialDetailAndReceiving(serialReceivingDto.ReceiptId, serialReceivingDto.SkuId, serialReceivingDto.OwnerId, serialReceivingDto.SkuLot, serialReceivingDto.ToLpnId, serialReceivingDto.ToCaseId, serialReceivingDto.ToLocId, serialReceivingDto.Qty, serialReceivingDto.ReceivingInfo, serialReceivingDto.SerialList, "RF", serialReceivingDto.ExternalId);
+                    _unitofWork.Commit(true);
+                    dbcxtTransaction.Commit();
+                }
+                catch (Exception)
+                {
+                    this._unitofWork.Reset();
+                    dbcxtTransaction.Rollback();
+                    throw;
+                }
+            }
+        }
         #endregion
     }
 }

@@ -58,6 +58,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Adds a pallet row (a carton of the order's packing list, numbered by CARTON_NO or else by
+        /// the pallet number) and returns its carton number.
+        /// </summary>
+        public string SaveGroupPllentDetail(ShippingPackingDetailEditDTO shippingPackingDetailEditDTO)
+        {
+            CheckShippingPackingDetailDto(shippingPackingDetailEditDTO);
+            var shippingPacking = _repo.Get<shipping_packing>(p => p.SHIPPING_ORDER_ID == shippingPackingDetailEditDTO.SHIPPING_ORDER_ID);
+            var shippingPackingDetail = new shipping_packing_detail();
+            WmsAutoMapper.Mapper.Map<ShippingPackingDetailEditDTO, shipping_packing_detail>(shippingPackingDetailEditDTO, shippingPackingDetail);
+            shippingPackingDetail.SHIPPING_PACKING_ID = shippingPacking.SHIPPING_PACKING_ID;
+            shippingPackingDetail.CARTON_NO = string.IsNullOrEmpty(shippingPackingDetailEditDTO.CARTON_NO) ? shippingPackingDetailEditDTO.CONTAINER_ID : shippingPackingDetailEditDTO.CARTON_NO;
+            if (_repo.GetByID<shipping_packing_detail>(shippingPackingDetail.SHIPPING_PACKING_ID, shippingPackingDetail.CARTON_NO) != null)
+            {
+                throw new BusinessException("装箱单" + shippingPacking.SHIPPING_PACKING_ID + "箱号" + shippingPackingDetail.CARTON_NO + "已存在");
+            }
+            AutoFillModelData(shippingPackingDetail);
+            _repo.Insert(shippingPackingDetail);
+            _unitofWork.Commit();
+            return shippingPackingDetail.CARTON_NO;
+        }
+
+        public List<VShippingPackingDetailListQueryDTO> SearchShippingPackingDetailList(SearchParameters searchParameters)
+        {
+            return WmsAutoMapper.Mapper.Map<List<v_shipping_packing_detail_list>, List<VShippingPackingDetailListQueryDTO>>(_repo.GetByPage<v_shipping_packing_detail_list>(searchParameters).ToList());
+        }
+
+        /// <summary>
         /// Adds a SKU quantity to a carton. If the packing list already has a row for the same
         /// carton and SKU, the quantity is added to that row. Otherwise a new row is built from the
         /// order's pick details.

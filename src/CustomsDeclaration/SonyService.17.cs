@@ -420,6 +420,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Sets line lineId of the current order (_orderId) to the status its picks give now.
+        /// </summary>
+        private void UpdateShippingOrderDetailStatus(decimal lineId)
+        {
+            var orderDetail = _repo.GetByID<shipping_order_detail>(_orderId, lineId);
+            orderDetail.ORDER_STATUS_SC = _outboundCommonMethod.GetShippingOrderDetailStatus(_orderId, lineId, _unity, orderDetail, _whModel);
+            _repo.Update(orderDetail);
+        }
+
+        /// <summary>
         /// 落箱流程处理
         /// </summary>
         /// <param name="shippingProcessList">流程列表</param>

@@ -336,6 +336,40 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit(true);
         }
 
+        /// <summary>
+        /// Finishes the work order with the received quantities, under Sony's LotAttr14 option.
+        /// </summary>
+        public void FinishVasOrder(string vasOrderId, SCM.WMS7.DTO.Api.VasOrderReceivedReqeustDTO received)
+        {
+            var vasService = _unity.Resolve<IVasOrderService>();
+            vasService.Init(vasOrderId);
+            vasService.CheckExist();
+            FinishVasOrderProcess(vasOrderId, vasService, new List<SCM.WMS7.DTO.Api.VasOrderReceivedReqeustDTO>() { received });
+        }
+
+        /// <summary>
+        /// Saves a batch of work orders, each through the work order service.
+        /// </summary>
+        public void SonyCSMCSaveVasOrder(List<VasOrderEditDTO> vasOrderEditDTO)
+        {
+            var vasService = _unity.Resolve<IVasOrderService>();
+            foreach (var vasOrder in vasOrderEditDTO)
+            {
+                vasService.SaveVasOrder(vasOrder);
+            }
+        }
+
+        /// <summary>
+        /// 工单拣货: confirms the pick of the work order named in pickDto.
+        /// </summary>
+        public void VasOrderPicked(VasPickDetailEditDTO pickDto)
+        {
+            var vasService = _unity.Resolve<IVasOrderService>();
+            vasService.Init(pickDto.VAS_ORDER_ID);
+            vasService.CheckExist();
+            vasService.ConfirmPick(pickDto);
+        }
+
         private void FinishVasOrderProcess(string vasOrderId, IVasOrderService vasService, List<SCM.WMS7.DTO.Api.VasOrderReceivedReqeustDTO> receivedList)
         {
             // All received lines for the VAS order are confirmed in one database transaction; one

@@ -134,6 +134,49 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Serial form of CTOSkuReplenishmentScan: the scanned serials count as the scan quantity and
+        /// are recorded as shipped serials of the order's pick of this SKU (and SKU property).
+        /// </summary>
+        public ReplenishmentScanResultDTO CTOSerialSkuReplenishmentScan(string orderId, string skuId, SCM.WMS7.DTO.Query.LotAttributeDTO skuLot, string caseId, string scanSerialNo)
+        {
+            _skuId = skuId;
+            _orderId = orderId;
+            _caseId = caseId;
+            _order = _repo.GetByID<shipping_order>(_orderId);
+            CheckOrderExist();
+            CheckOrderStatus(OrderStatus.Picked, OrderStatus.PartShipped, OrderStatus.Shipped);
+            _ownerId = _order.SKU_OWNER_ID;
+            GetPrintDetail();
+            CheckPrindDetail();
+            _serialQuery = _unity.Resolve<SCM.WMS7.Service.IService.IBaseInfoService>().GetSerialByBarcode(_ownerId, _skuId, scanSerialNo);
+            CheckShippedSerial();
+            _scanQty = Convert.ToInt32(_serialQuery.SERIAL_NO_COUNT);
+            CheckScanQty();
+            var skuProperty = skuLot?.SKU_PROPERTY;
+            var pickDetail = _repo.GetQueryableByQuery<v_shipping_pick_list>(n => n.SHIPPING_ORDER_ID == _orderId && n.SKU_ID == _skuId
+                && (string.IsNullOrEmpty(skuProperty) || n.SKU_PROPERTY == skuProperty), true).FirstOrDefault();
+            if (pickDetail == null)
+            {
+                throw new BusinessException(("订单" + _orderId + ",货品[" + _skuId + "]未找到拣货明细").R());
+            }
+            using (var tran = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    ReplenishmentScanProcessSerial(pickDetail, scanSerialNo);
+                    tran.Commit();
+                    return BuildReplenishmentScanResultDTO();
+                }
+                catch (Exception ex)
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                    throw new BusinessException(ex.Message ?? "");
+                }
+            }
+        }
+
+        /// <summary>
         /// 检查当前序列号是否出库
         /// </summary>
         private void CheckShippedSerial()

@@ -265,6 +265,39 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return DateTime.Now.ToString("yyyyMMddHHmmssfffff");
         }
 
+        /// <summary>
+        /// Holds the whole available quantity of every inventory row the search finds (at most
+        /// maxProcessCount rows), in parallel batches.
+        /// </summary>
+        public void ExecuteInvHold(SearchParameters searchParameters, string createMode, string operateType, string holdReasonSc = "", string holdReasonDescr = "", int maxProcessCount = 100000)
+        {
+            ProcessInvHoldListThread(BuildInvHoldEdits(searchParameters, createMode, operateType, holdReasonSc, holdReasonDescr, maxProcessCount));
+        }
+
+        /// <summary>
+        /// Releases the whole held quantity of every inventory row the search finds (at most
+        /// maxProcessCount rows), in parallel batches.
+        /// </summary>
+        public void ExecuteInvUnHold(SearchParameters searchParameters, string createMode, string operateType, string holdReasonSc = "", string holdReasonDescr = "", int maxProcessCount = 100000)
+        {
+            ProcessInvUnHoldListThread(BuildInvHoldEdits(searchParameters, createMode, operateType, holdReasonSc, holdReasonDescr, maxProcessCount));
+        }
+
+        private List<InvHoldEditDTO> BuildInvHoldEdits(SearchParameters searchParameters, string createMode, string operateType, string holdReasonSc, string holdReasonDescr, int maxProcessCount)
+        {
+            var holdService = _unity.Resolve<InvHoldService>();
+            holdService._createMode = createMode;
+            searchParameters.PageInfo.CurrentPage = 1;
+            searchParameters.PageInfo.PageSize = maxProcessCount;
+            var edits = new List<InvHoldEditDTO>();
+            decimal oddQty = 0;
+            foreach (var inventory in holdService.GetInvHoldDatas(searchParameters, operateType))
+            {
+                edits.Add(holdService.BuildEdit(operateType, 0, inventory, ref oddQty, holdReasonSc, holdReasonDescr));
+            }
+            return edits;
+        }
+
         private void ProcessInvHoldListThread(List<InvHoldEditDTO> invHoldDetailList)
         {
             if (invHoldDetailList == null || !invHoldDetailList.Any())
@@ -336,6 +369,48 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 return ProcessInvUnHoldList(item, LoginUser, UserSSID, _whModel);
             });
+        }
+
+        private List<SyncResult> ProcessInvHoldList(List<InvHoldEditDTO> invHoldDetailList, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh)
+        {
+            return ProcessInvHoldLines(invHoldDetailList, loginUser, wh, (invFun, unity, uow, item) => invFun.ExecuteInvHold(unity, uow, item, loginUser.UserID));
+        }
+
+        private List<SyncResult> ProcessInvUnHoldList(List<InvHoldEditDTO> invUnHoldDetailList, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh)
+        {
+            return ProcessInvHoldLines(invUnHoldDetailList, loginUser, wh, (invFun, unity, uow, item) => invFun.ExecuteInvUnHold(unity, uow, item, loginUser.UserID, true));
+        }
+
+        /// <summary>
+        /// Runs one batch on its own scope of the warehouse, since the batches run in parallel. Each
+        /// line is committed alone; a failing line is rolled back and reported as "N".
+        /// </summary>
+        private List<SyncResult> ProcessInvHoldLines(List<InvHoldEditDTO> items, DTO_LOGIN_USER_INFO loginUser, WHConfigQueryDTO wh,
+            Action<InvFunction, IWmsWorkContext, UnitOfWork<scmwmsContext>, InvHoldEditDTO> execute)
+        {
+            var results = new List<SyncResult>();
+            using var container = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainerByWareHouse(loginUser, wh);
+            var unity = container.GetWorkContext<IWmsWorkContext>();
+            var invFun = container.Resolve<InvFunction>();
+            var uow = container.Resolve<UnitOfWork<scmwmsContext>>();
+            foreach (var item in items)
+            {
+                using var tran = uow.DataContext.Database.BeginTransaction();
+                try
+                {
+                    execute(invFun, unity, uow, item);
+                    uow.Commit(true);
+                    tran.Commit();
+                    results.Add(new SyncResult() { WH_ID = wh?.WH_GID, DATA_ID = item.HOLD_ID ?? item.LOT, DATA_LINE_ID = "1", IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    tran.Rollback();
+                    uow.Reset();
+                    results.Add(new SyncResult() { WH_ID = wh?.WH_GID, DATA_ID = item.HOLD_ID ?? item.LOT, DATA_LINE_ID = "1", IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return results;
         }
     }
 }

@@ -225,6 +225,41 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+
+        /// <summary>
+        /// qty of the source pick's picked stock goes to the target pick's order line, as a new
+        /// pick row split off the source.
+        /// </summary>
+        private void SaveSplitPickDetail(shipping_pick_detail fromPickDetail, shipping_pick_detail toPickDetail, decimal qty)
+        {
+            var newPick = CommonMethod.MapData(fromPickDetail, new shipping_pick_detail());
+            newPick.PICK_ID = _unity.Resolve<NextNumGenService>().GenNextNumStr("SHIPPING_PICK_DETAIL");
+            newPick.SHIPPING_ORDER_ID = toPickDetail.SHIPPING_ORDER_ID;
+            newPick.ORDER_LINE_ID = toPickDetail.ORDER_LINE_ID;
+            newPick.ALLOCATED_QTY = 0;
+            newPick.PICKED_QTY = qty;
+            fromPickDetail.PICKED_QTY = CommonMethod.GetDecReduce(fromPickDetail.PICKED_QTY, qty);
+            _outboundInfoService.CalculatePickDetailStatus(newPick);
+            _outboundInfoService.CalculatePickDetailStatus(fromPickDetail);
+            AutoFillModelData(newPick);
+            _repo.Insert(newPick);
+            _repo.Update(fromPickDetail);
+        }
+
+        /// <summary>
+        /// qty of the target pick's allocation goes to the source order line (fromOrderId, lineId),
+        /// which takes over the stock still to pick.
+        /// </summary>
+        private void SaveSplitAllocatedDetail(shipping_pick_detail toPickDetail, decimal qty, string fromOrderId, decimal? lineId)
+        {
+            var newPick = _outboundInfoService.SaveSplitAllocateDetail(_unity, toPickDetail.PICK_ID, qty);
+            newPick.SHIPPING_ORDER_ID = fromOrderId;
+            newPick.ORDER_LINE_ID = lineId;
+            newPick.PICKED_QTY = 0;
+            _outboundInfoService.CalculatePickDetailStatus(newPick);
+            _outboundInfoService.CalculatePickDetailStatus(toPickDetail);
+        }
+
         /// <summary>
         /// Header totals are always the sum of the given lines. The given list has to hold all of
         /// the order's lines, or the totals will be understated.

@@ -96,7 +96,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
                 #region 按照下单时间先后处理的问题
-                // Rebuilt on every call, because ExecPickNew reads this field. Add throws on a
+                // Rebuilt on every call, because ExecPick reads this field. Add throws on a
                 // repeated key, so each pick line must appear only once across the groups.
                 _processPickDic = new Dictionary<shipping_pick_detail, decimal>();
 
@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             if (processQty <= 0) break;
 
                             var tmpProQty = processQty >= pick.ALLOCATED_QTY ? pick.ALLOCATED_QTY : processQty;
-                            // The recorded amount is what ExecPickNew will pick from that line. A
+                            // The recorded amount is what ExecPick will pick from that line. A
                             // null result is stored as 0.
                             _processPickDic.Add(pick, tmpProQty ?? 0);
                             processQty = CommonMethod.GetDecReduce(processQty, tmpProQty);
@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 // Must run after _processPickDic is filled and while the wave locks are still
                 // held.
-                ExecPickNew();
+                ExecPick();
 
                 #region 一些q返回信息
                 // A child container is used so the status queries below read the state after the

@@ -171,5 +171,57 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // An empty input list returns an empty error list.
             return errorList;
         }
+
+        public List<SCM.WMS7.DTO.Query.MachiningConditionQueryDTO> GetMachiningConditionList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return WmsAutoMapper.Mapper.Map<List<tt_sony_machining_condition>, List<SCM.WMS7.DTO.Query.MachiningConditionQueryDTO>>(_repo.GetByPage<tt_sony_machining_condition>(search).ToList());
+        }
+
+        /// <summary>
+        /// Saves one machining condition: a new GUID inserts it, a known one updates its flags.
+        /// Type and value together stay unique, as in ImportMachiningCondition.
+        /// </summary>
+        public void SaveMachiningConditionList(SCM.WMS7.DTO.Edit.MachiningConditionEditDTO machiningConditionEditDTO)
+        {
+            DTO_LOGIN_USER_INFO user = UserContext.GetLoginUser();
+            var dto = machiningConditionEditDTO;
+            if (string.IsNullOrEmpty(dto.MAINTENANCE_TYPE) || string.IsNullOrEmpty(dto.MAINTENANCE_VALUE))
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("维护类型或类型值不能为空");
+            }
+            var model = string.IsNullOrEmpty(dto.GUID) ? null : _repo.GetByID<tt_sony_machining_condition>(dto.GUID);
+            if (_repo.GetQueryableByQuery<tt_sony_machining_condition>(n => n.MAINTENANCE_TYPE == dto.MAINTENANCE_TYPE && n.MAINTENANCE_VALUE == dto.MAINTENANCE_VALUE && n.GUID != dto.GUID).Any())
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"条件类型{dto.MAINTENANCE_TYPE},类型值{dto.MAINTENANCE_VALUE}已存在");
+            }
+            if (model == null)
+            {
+                model = new tt_sony_machining_condition()
+                {
+                    GUID = Guid.NewGuid().ToString(),
+                    CREATED_BY = user.UserName,
+                    CREATED_DATE = DateTime.Now
+                };
+                _repo.Insert(model);
+            }
+            model.MAINTENANCE_TYPE = dto.MAINTENANCE_TYPE;
+            model.MAINTENANCE_VALUE = dto.MAINTENANCE_VALUE;
+            model.IS_ACTIVE = string.IsNullOrEmpty(dto.IS_ACTIVE) ? "Y" : dto.IS_ACTIVE;
+            model.RECEIVING_FROZEN = string.IsNullOrEmpty(dto.RECEIVING_FROZEN) ? "Y" : dto.RECEIVING_FROZEN;
+            model.UPDATED_BY = user.UserName;
+            model.UPDATED_DATE = DateTime.Now;
+            _unitofWork.Commit(true);
+        }
+
+        public void DeleteMachiningCondition(List<string> ids)
+        {
+            _repo.Delete<tt_sony_machining_condition>(n => ids.Contains(n.GUID));
+            _unitofWork.Commit(true);
+        }
+
+        public List<SCM.WMS7.DTO.Query.SkuClassQueryDTO> GetSkuClassListByPage(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return WmsAutoMapper.Mapper.Map<List<sku_class>, List<SCM.WMS7.DTO.Query.SkuClassQueryDTO>>(_repo.GetByPage<sku_class>(search, "", false).ToList());
+        }
     }
 }

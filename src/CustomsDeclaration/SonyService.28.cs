@@ -236,6 +236,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// True when the transfer has a line for this SKU leaving FromLoc and the location holds
+        /// that SKU with the line's source property.
+        /// </summary>
+        public bool CheckSkuAndSkuProperty(string transferId, string FromLoc, string SkuId)
+        {
+            try
+            {
+                var properties = _repo.GetByQuery<inv_transfer_detail>(x => x.TRANSFER_ID == transferId && x.FROM_LOC == FromLoc && x.SKU_ID == SkuId)
+                    .Select(x => x.FROM_SKU_PROPERTY).Distinct().ToList();
+                if (!properties.Any()) return false;
+                return _repo.GetQueryableByQuery<vinventory>(x => x.LOC == FromLoc && x.SKU_ID == SkuId && properties.Contains(x.SKU_PROPERTY), true).Any();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// 获得对应SKU信息
         /// </summary>
         /// <param name="SkuId"></param>

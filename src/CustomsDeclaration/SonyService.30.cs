@@ -162,6 +162,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._invList = null;
         }
 
+        /// <summary>
+        /// Loads the available stock at the move's location for its owner (and LPN, SKU property and
+        /// kit grade when given). A kit move keeps every SKU, the callers narrow it to the
+        /// components; a plain move takes only the requested SKU.
+        /// </summary>
+        private void SetInv()
+        {
+            var loc = CommonMethod.CoventLoc2DbValue(_invMovePickDetailParam.LOC, _unity);
+            var ownerId = _invMovePickDetailParam.OWNER_ID;
+            var skuId = string.IsNullOrEmpty(_bomId) ? _invMovePickDetailParam.SKU_ID : null;
+            var lpnId = _invMovePickDetailParam.LPN_ID;
+            var skuProperty = _skuLot?.SKU_PROPERTY;
+            var lotAttr01 = _skuLot?.LOT_ATTR01;
+            _invList = _repo.GetQueryableByQuery<vinventory_std>(n => n.LOC == loc && n.OWNER_ID == ownerId && n.AVAILABLE_QTY > 0
+                    && (string.IsNullOrEmpty(skuId) || n.SKU_ID == skuId)
+                    && (string.IsNullOrEmpty(lpnId) || n.LPN_ID == lpnId)
+                    && (string.IsNullOrEmpty(skuProperty) || n.SKU_PROPERTY == skuProperty)
+                    && (string.IsNullOrEmpty(lotAttr01) || n.LOT_ATTR01 == lotAttr01), true)
+                .ToList();
+        }
+
         private void CheckInv()
         {
             if (!_invList.Any())

@@ -32,6 +32,41 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
     public partial class SonyService : BaseService, ISonyService, ICustomizedImport
     {
+        /// <summary>
+        /// 调拨执行: confirms the move's picks that match pickQuery and the lot, under the move's
+        /// lock; a failure is rolled back and returned as IS_OK "N".
+        /// </summary>
+        public SyncResult InvMoveConfirm(string moveId, InvMovePickDetailQueryDTO pickQuery, LotAttributeDTO skuLot)
+        {
+            var move = _repo.GetByID<inv_move>(moveId);
+            if (move == null)
+                throw new BusinessException("移动单" + moveId + ",数据不存在或已删除");
+            InvMoveService invMoveService = _unity.Resolve<InvMoveService>();
+            invMoveService.SetData(moveId, 0);
+            pickQuery.MOVE_ID = moveId;
+            using (var lockObj = QuantumLockManagerProxy.GetQuantumLockManager("InvMoveConfirm", move.MOVE_ID))
+            {
+                lockObj.SetWhId(CommonMethod.GetWhGid(_unity));
+                lockObj.Lock();
+                using (var tran = _unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted))
+                {
+                    try
+                    {
+                        invMoveService.CheckProcessReuslt(invMoveService.DetailsConfirmMain(pickQuery, skuLot));
+                        _unitofWork.Commit();
+                        tran.Commit();
+                        return new SyncResult { IS_OK = "Y", DATA_ID = moveId };
+                    }
+                    catch (Exception e)
+                    {
+                        LogEx.LogError(e);
+                        Rollback(_unitofWork, tran);
+                        return new SyncResult { IS_OK = "N", DATA_ID = moveId, ERROR_MSG = e.Message };
+                    }
+                }
+            }
+        }
+
         /// <summary> 
         /// 套装出库
         /// </summary>
@@ -320,6 +355,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Several move ids are returned joined by commas, e.g. "M1,M2"; the single-SKU path
             // returns one id.
             return string.Join(",", moveIds);
+        }
+
+        /// <summary>
+        /// Creates the move order _moveEdit with the given lines (all of _moveDetails by default)
+        /// and, when _createInvMoveOperation asks for a confirmed order, confirms them against the
+        /// stock at once. _moveEdit.MOVE_ID then holds the new order's id.
+        /// </summary>
+        private void ProcessInvMove(List<InvMoveDetailEditDTO> details = null)
+        {
+            if (_createInvMoveOperation == null || !_createInvMoveOperation.IsCreateMoveOrder)
+            {
+                return;
+            }
+            details = details ?? _moveDetails;
+            var moveService = _unity.Resolve<InvMoveService>();
+            moveService.SetData(_moveEdit, true);
+            _moveEdit.MOVE_ID = moveService.Order.MOVE_ID;
+            details.ForEach(n => n.MOVE_ID = _moveEdit.MOVE_ID);
+            var detailResults = moveService.AddDetails(details);
+            if (detailResults.Any(n => n.IS_OK == "N"))
+            {
+                throw new BusinessException(string.Join(",", detailResults.Where(n => n.IS_OK == "N").Select(n => n.ERROR_MSG).Distinct().ToList()));
+            }
+            if (_createInvMoveOperation.MoveOrderStatus == InvMoveStatus.Confirmed)
+            {
+                moveService.AddComplatedDetailsBySearchInvDatas(details);
+            }
         }
         #endregion
 

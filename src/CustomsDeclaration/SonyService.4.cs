@@ -317,6 +317,52 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Kit form of WavePickByLoc: picks qty kits of skuId at the location, i.e. qty times each
+        /// component's BOM_QTY from that component's tasks, in one transaction.
+        /// </summary>
+        public void BomWavePickByLoc(List<string> pickIds, string fromLoc, decimal qty, string ownerId, string skuId)
+        {
+            SetWave(pickIds);
+
+            using (var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(
+                       "Pick",
+                       _wave?.WAVE_ID,
+                       condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait,
+                       location: fromLoc))
+            {
+                quantumLock.SetWhId(_whModel.WH_GID);
+                quantumLock.Lock();
+
+                SetShippingPickTask(pickIds);
+                SetFromLoc(fromLoc);
+                CheckLoc(_fromLocModel);
+                SetBomDetail(ownerId, skuId);
+                CheckBomDetailExist(_bomDetailList);
+                _shippingPickDetailList = _shippingPickDetailList?.Where(p => p.LOC == _fromLocModel.LOC).ToList();
+                CheckShippingPickDetail(_shippingPickDetailList);
+
+                using (var objTran = _unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
+                {
+                    try
+                    {
+                        foreach (var bomDetail in _bomDetailList)
+                        {
+                            WavePick(_shippingPickDetailList.Where(p => p.SKU_ID == bomDetail.COMPONENT_SKU_ID).ToList(), qty * bomDetail.BOM_QTY);
+                        }
+                        _unitofWork.Commit();
+                        objTran.Commit();
+                    }
+                    catch (Exception)
+                    {
+                        _unitofWork.Reset();
+                        objTran.Rollback();
+                        throw;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Fills the pick map greedily in list order: each task takes up to its ALLOCATED_QTY until
         /// the requested quantity runs out. E.g. allocations 5, 5, 5 with pickQty 8 give 5 and 3,
         /// and the third task is left out.

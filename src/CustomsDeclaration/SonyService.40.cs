@@ -539,6 +539,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             return n.RECEIPT_ID == this._receipt.RECEIPT_ID;
         }
+
+        /// <summary>
+        /// Builds the charges of the unbilled documents the query selects (CreateInvoiceService).
+        /// </summary>
+        public void CreateInvoice(string execType, int takeCount, int threadCount, Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel queryModel)
+        {
+            LogEx.LogInfo(new SCM.WMS7.Service.CustomsDeclaration.Sony.CreateInvoiceService(_unity).CreateInvoice(execType, takeCount, threadCount, queryModel));
+        }
     }
     
 }

@@ -106,6 +106,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             _shippingPickDetailList = pickDetailList;
         }
+
+        public void SetShippingPickTask(List<string> pickIdList)
+        {
+            SetShippingPickTaskData(_repo.GetByQuery<shipping_pick_detail>(p => pickIdList.Contains(p.PICK_ID)));
+        }
         public void SetBomDetail(string ownerId, string skuId)
         {
             // Loads the kit components for the owner and SKU; CheckBomDetailExist rejects an empty

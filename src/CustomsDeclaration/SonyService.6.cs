@@ -294,6 +294,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Scans and ships the serial for the order, owner, SKU and check type stored by
+        /// SetProcessData, then runs the kit step for a BOM name.
+        /// </summary>
+        public void ProcessSerial(string serialNo, string skuProperty, string checkCode)
+        {
+            var serialService = _unity.Resolve<SCM.WMS7.Service.Common.Processor.Serial.SerialService>();
+            serialService.SetProcessData(_orderId, _orderType, _ownerId, _skuId, _checkType);
+            serialService.Scan(serialNo, skuProperty, checkCode);
+            _serialQuery = serialService.SerialQuery;
+            _interceptSerials = serialService.InterceptSerials;
+            _existSerials = serialService.ExistSerials;
+            _pickDetails = GetPickDetails(_orderId);
+            ProcessBom();
+        }
+
+        /// <summary>
         /// 重置数据
         /// </summary>
         private void Reset()

@@ -343,6 +343,62 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         #endregion
 
+        #region TransferConfirmAndCreateMove 转移确认并生成移动单
+        /// <summary>
+        /// Confirms _transferQty of the transfer's lines for the SKU, source location and the two
+        /// SKU properties set by SetTransferConfirmAndCreateMoveParam, records the scanned serials,
+        /// and moves the transferred stock to _toLoc with a confirmed move order, in one
+        /// transaction.
+        /// </summary>
+        public InvTransferQueryDTO TransferConfirmAndCreateMove()
+        {
+            SetInvTransfer();
+            CheckInvTransferExist();
+            _invTransferDetail = _repo.GetByQuery<inv_transfer_detail>(n => n.TRANSFER_ID == _transactionId && n.FROM_LOC == _fromLoc
+                && n.SKU_ID == _skuId && n.FROM_SKU_PROPERTY == _fromSkuProperty && n.TO_SKU_PROPERTY == _toSkuProperty);
+            CheckInvTransferDetailExist();
+            CheckTransferQty();
+            SetInvTransferPickDetail();
+            BuildInvTransferPickDetailQueryDTO();
+            setInvTransferSerial();
+            CheckSerialNo();
+            SetInvMove();
+            BuildInvMoveEditDto();
+            BuildInvMoveDetailEditDto();
+            _createInvMoveOperation = _createInvMoveOperation ?? new DTO.Api.CreateInvMoveOperation
+            {
+                IsCreateMoveOrder = true,
+                MoveOrderStatus = InvMoveStatus.Confirmed
+            };
+            var invTransferService = _unity.Resolve<SCM.WMS7.Service.Inv.InvTransferService>();
+            using (var transaction = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    invTransferService.SetData(_invtransferModel, 0);
+                    var syncResults = invTransferService.ManualConfirm(_pickQuery);
+                    if (syncResults.Any(n => n.IS_OK == "N"))
+                        throw new BusinessException(string.Join(",", syncResults.Where(n => n.IS_OK == "N").Select(n => n.ERROR_MSG).Distinct().ToList()));
+                    BuildInvTransferSerial();
+                    BuildInvSerial();
+                    if (_addInvTransferSerials != null && _addInvTransferSerials.Any())
+                        _repo.BatchInsert(_addInvTransferSerials.ToArray());
+                    if (_addInvSerials != null && _addInvSerials.Any())
+                        _repo.BatchInsert(_addInvSerials.ToArray());
+                    ProcessInvMove();
+                    _unitofWork.Commit(true);
+                    transaction.Commit();
+                }
+                catch (Exception)
+                {
+                    Rollback(_unitofWork, transaction);
+                    throw;
+                }
+            }
+            return WmsAutoMapper.Mapper.Map(_repo.GetByID<inv_transfer>(_transactionId), new InvTransferQueryDTO());
+        }
+        #endregion
+
         #region  CheckSerialNo 检查序列号是否存在
         /// <summary>
         ///  检查序列号是否存在

@@ -923,6 +923,47 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// 发货容器关联单拣货: the plain-SKU twin of ShippingContainerSuitPickAttach - picks pickSku
+        /// into the container from the wave's (or else the order's) picks in one transaction.
+        /// </summary>
+        public void ShippingContainerPickAttach(string customerId, string waveId, string shippingContainerId, ShippingContainerPickSkuDTO pickSku, string shippingOrderId)
+        {
+            ShippingContainerAllReviewLock(shippingContainerId);
+            var containerService = new ShippingContainerService(_unity);
+            using (var lockMgr = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerPick", shippingContainerId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, pickSku?.SkuId, shippingOrderId))
+            {
+                lockMgr.SetWhId(CommonMethod.GetWhGid(_unity));
+                if (!string.IsNullOrEmpty(shippingContainerId))
+                {
+                    lockMgr.Lock();
+                }
+                using (var tran = _unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted))
+                {
+                    try
+                    {
+                        containerService.SetData(shippingContainerId, customerId);
+                        if (!string.IsNullOrEmpty(waveId))
+                        {
+                            containerService.SetPickShippingOrderIds(_unity.Resolve<IShippingWaveService>().GetDetails(waveId).Select(n => n.SHIPPING_ORDER_ID).ToList());
+                        }
+                        else if (!string.IsNullOrEmpty(shippingOrderId))
+                        {
+                            containerService.SetPickShippingOrderIds(new List<string>() { shippingOrderId });
+                        }
+                        containerService.OnlyAttachContainer();
+                        containerService.Pick(pickSku, false);
+                        tran.Commit();
+                    }
+                    catch (Exception)
+                    {
+                        tran.Rollback();
+                        throw;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// 查询打印关系明细数据
         /// </summary>
         private void GetPrintDetail()
@@ -1042,6 +1083,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private static string SqlEscape(string value)
         {
             return value?.Replace("\\", "\\\\").Replace("'", "''");
+        }
+
+        /// <summary>
+        /// Only SKUs not already in the sku table for their owner are inserted, after their pack IDs
+        /// through CheckSavePackDatas.
+        /// </summary>
+        private void CheckSaveSku(List<ShippingOrderEditDTO> datas)
+        {
+            var details = datas.SelectMany(s => s.ShippingOrderDetailList).Where(w => !string.IsNullOrEmpty(w.SKU_ID))
+                .GroupBy(g => new { g.OWNER_ID, g.SKU_ID }).Select(g => g.First()).ToList();
+            CheckSavePackDatas(details.Where(w => !string.IsNullOrEmpty(w.PACK_ID)).Select(s => s.PACK_ID).Distinct().ToList());
+            var skuIds = details.Select(s => s.SKU_ID).Distinct().ToList();
+            var nowSkus = _repo.GetByQuery<sku>(q => skuIds.Contains(q.SKU_ID)).Select(s => s.OWNER_ID + "|" + s.SKU_ID).ToList();
+            var saveSkuDatas = details.Where(w => !nowSkus.Contains(w.OWNER_ID + "|" + w.SKU_ID)).Select(s => new sku()
+            {
+                OWNER_ID = s.OWNER_ID,
+                SKU_ID = s.SKU_ID,
+                SKU_NAME = s.SKU_NAME,
+                PACK_ID = s.PACK_ID,
+                IS_ACTIVE = "Y",
+            }).ToList();
+            if (saveSkuDatas.Any())
+            {
+                LogEx.LogInfo("货品信息:" + JsonEx.JsonConvert.JsonSerializer(saveSkuDatas, false));
+                _repo.BatchInsert(saveSkuDatas.ToArray());
+                _unitofWork.Commit();
+            }
         }
 
         /// <summary>

@@ -166,6 +166,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+        /// <summary>
+        /// Creates in the warehouse one split shipping order sent by the transport system; returns
+        /// the new order id.
+        /// </summary>
+        public string TMSSplitShippingOrderSyncToWms(ShippingOrderEditDTO order)
+        {
+            IShippingOrderService shippingOrderService = _unity.Resolve<IShippingOrderService>();
+            return shippingOrderService.CreateOrder(order);
+        }
+
         public string CreatedOrderAndShipped(ShippingOrderEditDTO order)
         {
             //1-创建订单 -- > 已分配 --已拣货  (状态到这里就行了)

@@ -28,6 +28,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class TelvovikService : BaseService, ITelvovikService
     {
+        /// <summary>
+        /// Receives qty of the SKU into toLoc from the given receipt lines (ReceivingBySKUWithoutUom
+        /// in this warehouse); a receiving message is thrown.
+        /// </summary>
+        public ReceivingResult ReceivingBySku(string receiptId, string skuId, SCM.WMS7.DTO.Query.LotAttributeEditDTO skuLot, string toLoc, decimal qty, List<decimal> lineIds, ReceivingSkuDTO receivingInfo)
+        {
+            string message = string.Empty;
+            var lot = skuLot == null ? null : WmsAutoMapper.Mapper.Map<SCM.WMS7.DTO.Query.LotAttributeEditDTO, LotAttributeDTO>(skuLot);
+            var result = ReceivingBySKUWithoutUom(receiptId, skuId, lot, toLoc, qty, _unity.Resolve<WHConfigQueryDTO>(), ref message, _unity, lineIds, null, receivingInfo);
+            if (!string.IsNullOrEmpty(message))
+            {
+                throw new BusinessException(message);
+            }
+            return result;
+        }
+
         #region 根据品规+任意数量+匹配条件收货
         public ReceivingResult ReceivingBySKUWithoutUom(string asnid,
              string skuid,

@@ -48,6 +48,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 	public partial class TelvovikService : Quantum.FrameWorkCore.BaseClass.Service.BaseService, SCM.WMS7.Service.IService.CustomsDeclaration.ITelvovikService
     {
         /// <summary>
+        /// Picks a whole pallet of one SKU for the order (given by its id, or else by its external
+        /// id): the order's open stock-up lines of that SKU go through ShippingOrderStockupPick.
+        /// </summary>
+        public void ShippingOrderPalletSku(string shippOrderId, string exterOrderId, string skuId, decimal qty)
+        {
+            var order = string.IsNullOrEmpty(shippOrderId)
+                ? _repo.GetQueryableByQuery<shipping_order>(n => n.EXTERNAL_ORDER_ID == exterOrderId).FirstOrDefault()
+                : _repo.GetByID<shipping_order>(shippOrderId);
+            if (order == null || (!string.IsNullOrEmpty(exterOrderId) && order.EXTERNAL_ORDER_ID != exterOrderId))
+            {
+                throw new BusinessException(C.R($"出库单{shippOrderId},{exterOrderId}不存在"));
+            }
+            var stockups = WmsAutoMapper.Mapper.Map<List<shipping_stockup_detail>, List<ShippingWaveStockupDTO>>(
+                _repo.GetByQuery<shipping_stockup_detail>(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID && n.SKU_ID == skuId && n.PICKED_QTY < n.STOCKUP_QTY));
+            if (!stockups.Any())
+            {
+                throw new BusinessException(C.R("未查询到符合条件的备货明细,请检查!"));
+            }
+            ShippingOrderStockupPick(order.SHIPPING_ORDER_ID, null, stockups, qty, true, new UDFSettingDTO());
+        }
+
+        /// <summary>
 		/// 暂存出库操作执行 MainNoCommit
 		/// </summary>
 		/// <param name="qty">拣货量</param>
@@ -234,6 +256,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // that would otherwise defer it; still under the order lock.
                 _unitOfWorkWrap.Commit();
             }
+        }
+
+        /// <summary>
+        /// The stock-up line to execute: a copy of the order's stock-up row the DTO stands for,
+        /// picking the DTO's PICKED_QTY (the stored row itself is not changed).
+        /// </summary>
+        private shipping_stockup_detail CreateStockupDetailsFromShippingWaveDTO(string skuId, shipping_order order, ShippingWaveStockupDTO stockup, CacheShippingOrderRelatedData relateData)
+        {
+            var stockupDetail = new shipping_stockup_detail();
+            var orgStockupDetail = relateData.GetStockupDetails().FirstOrDefault(n => n.LINE_ID == stockup.LINE_ID);
+            if (orgStockupDetail != null)
+            {
+                stockupDetail.Extend(orgStockupDetail);
+            }
+            else
+            {
+                WmsAutoMapper.Mapper.Map(stockup, stockupDetail);
+            }
+            stockupDetail.SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID;
+            stockupDetail.SKU_ID = skuId;
+            stockupDetail.PICKED_QTY = stockup.PICKED_QTY;
+            return stockupDetail;
         }
 
         void UpdateLpnDetail(List<lpn_detail> lpnDetails, decimal qty, string shippingOrderId)

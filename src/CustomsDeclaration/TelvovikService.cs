@@ -37,6 +37,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         protected UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> _unitOfWorkWrap;
 
+        /// <summary>
+        /// 根据出货单获取发货托盘数量: each line of the orders with its shipment quantity (the
+        /// line's ORDER_QTY, which UpdateShippingPallertInfosDistributePick sets).
+        /// </summary>
+        public List<ShippingPallertQueryDTO> GetShippingPallertInfos(string[] shippingIds)
+        {
+            return _repo.GetQueryableByQuery<shipping_order_detail>(s => shippingIds.Contains(s.SHIPPING_ORDER_ID), true)
+                .Select(s => new ShippingPallertQueryDTO { SHIPPING_ORDER_ID = s.SHIPPING_ORDER_ID, LINE_ID = s.LINE_ID, SHIPMENT_QTY = s.ORDER_QTY })
+                .ToList();
+        }
+
         #region 出库单调拨件数修改
 
         /// <summary>

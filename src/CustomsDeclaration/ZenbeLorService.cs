@@ -668,6 +668,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         ///     验证是否存在库存
         /// </summary>
         /// <param name="invList"></param>
+        /// <summary>
+        /// Available stock of the case when a case number is given, otherwise of the SKU; the
+        /// quantity is split over it later (OrganizationInvDictory).
+        /// </summary>
+        private List<vinventory> GetInvList(string caseNo, string skuId, decimal qty)
+        {
+            if (!string.IsNullOrEmpty(caseNo))
+            {
+                return _repo.GetByQuery<vinventory>(p => p.CASE_ID == caseNo && p.AVAILABLE_QTY > 0).ToList();
+            }
+            return _repo.GetByQuery<vinventory>(p => p.SKU_ID == skuId && p.AVAILABLE_QTY > 0).ToList();
+        }
+
         private void CheckInvExists(List<vinventory> invList)
         {
             if (invList == null || !invList.Any())

@@ -1,4 +1,3 @@
-using SCM.WMS7.Service.CustomsDeclaration.DRADERA;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using SCM.WMS7.DTO.Api;

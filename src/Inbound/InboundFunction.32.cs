@@ -309,6 +309,29 @@ namespace SCM.WMS7.Service.Inbound
             this.options = options;
         }
 
+        /// <summary>
+        /// 收货序列号: for each received line of a serial-controlled SKU, the receipt's serial
+        /// numbers still New on that line are received against it (SerialServiceNew, as
+        /// ReceiptReceivingAppService.ReceivingSerial does); the caller commits.
+        /// </summary>
+        public void SerialReceiving(IWmsWorkContext unity, List<receipt_detail_history> rdhs, ReceiptRelatedData recData)
+        {
+            var serialService = unity.Resolve<SCM.WMS7.Service.Common.Processor.Serial.SerialServiceNew>();
+            var receiptSerialDetails = recData.GetRSDs().Where(n => n.SERIAL_STATUS == ReceiptSerialStatus.New).ToList();
+            foreach (var g in rdhs.GroupBy(n => n.RECEIPT_LINE_ID))
+            {
+                var modelHistory = g.First();
+                serialService.Init(modelHistory.OWNER_ID, modelHistory.SKU_ID, modelHistory.SKU_OWNER_ID);
+                if (!serialService.IsSerialSku())
+                {
+                    continue;
+                }
+                var serialMap = receiptSerialDetails.Where(n => n.RECEIPT_LINE_ID == g.Key).ToDictionary(n => n.SERIAL_NO, n => n.PACK_QTY.GetValueOrDefault());
+                serialService.SetProcessData(serialService.GenerateDetails(g.ToList(), serialMap));
+                serialService.Receiving();
+            }
+        }
+
 
         /// <summary>
         /// 檢查獲取的庫位是否符合此項收貨明細的規則 

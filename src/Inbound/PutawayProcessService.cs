@@ -156,6 +156,41 @@ namespace SCM.WMS7.Service.Inbound
             SaveMessage(Tasks);
         }
 
+        /// <summary>
+        /// 创建批量任务: one put-away task per detail to the same location, each for what is left
+        /// to put away.
+        /// </summary>
+        public void CreateTasks(List<putaway_detail> details, string actualLoc)
+        {
+            foreach (var detail in details)
+            {
+                CreateTask(detail, actualLoc);
+            }
+        }
+
+        /// <summary>
+        /// Every task's target location must pass the inbound put-away location strategy for its
+        /// quantity, LPN, case and SKU (as InboundFunction does before booking stock).
+        /// </summary>
+        private void CheckToLocVaild(List<putaway_task_detail> tasks)
+        {
+            var locationService = unity.Resolve<ILocationService>();
+            foreach (var task in tasks)
+            {
+                locationService.LocValidateCheck(task.TO_LOC, LocStrategyOperationType.Putaway, LocStrategyBusinessType.Inbound, new LocStrategyData()
+                {
+                    Qty = task.PUTAWAY_QTY,
+                    LpnId = task.TO_LPN_ID,
+                    CaseId = task.TO_CASE_ID,
+                    SkuId = task.SKU_ID,
+                    OwnerId = task.OWNER_ID,
+                    Loc = task.TO_LOC,
+                    KeyLot = task.KEY_LOT,
+                    OrderId = task.RECEIPT_ID
+                });
+            }
+        }
+
         private void CheckToLocIsEmpty(string toLoc)
         {
             if (string.IsNullOrEmpty(toLoc))

@@ -418,6 +418,211 @@ namespace SCM.WMS7.Service.Inv
             return repo.GetByQuery<inv_adj_status>(s => s.ORDER_ID == adjId);
         }
 
+        /// <summary>
+        /// 确认调整单: the order is checked (exists, has lines, reviewed when SYS-10009 asks for it,
+        /// quantities valid) and its lines (those of SetDetailFilter, else all New ones) are
+        /// confirmed by InvInfoService.ConfirmInvAdjDetail, which posts the stock, updates the
+        /// statuses and commits; the first failed line is raised.
+        /// </summary>
+        public void Confirm(string adjId, bool iscommt = false)
+        {
+            Init(adjId);
+            CheckExist();
+            CheckHasDetail();
+            CheckAdjIsReviewed();
+            CheckAdjQty();
+            var lines = (detailFilter == null ? Details : Details.AsQueryable().Where(detailFilter).ToList())
+                .Where(n => n.ADJ_STATUS_SC == InvAdjStatus.New).Select(n => n.LINE_ID.ToString()).ToList();
+            var failed = unity.Resolve<InvInfoService>().ConfirmInvAdjDetail(adjId, string.Join(",", lines)).FirstOrDefault(n => n.IS_OK != "Y");
+            // The cached order and lines are stale once the confirmation has been saved.
+            order = null;
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+        }
+
+        /// <summary>
+        /// 创建并一键确认: creates the header, adds its details and confirms them.
+        /// </summary>
+        public string CreateAndOneClickConfirm(InvAdjEditDTO dto, List<InvAdjDetailQueryDTO> dtos)
+        {
+            var id = Create(dto);
+            CreateDetails(dtos);
+            Confirm(id, true);
+            return id;
+        }
+
+        /// <summary>
+        /// 解冻调整单的冻结库存: the count holds of the order's lines (those of SetDetailFilter, else
+        /// all) are released in full and saved (InvHoldServiceNew.BatchExecuteInvUnHold); no hold
+        /// is an error unless SetIsNotException(true); the first failed release is raised.
+        /// </summary>
+        public void UnHoldInvs(string invAdjId)
+        {
+            Init(invAdjId);
+            var adjDetails = detailFilter == null ? Details : Details.AsQueryable().Where(detailFilter).ToList();
+            var holds = GetInvHoldsByAdjDetail(adjDetails);
+            CheckHoldExist(holds);
+            if (holds.Count == 0)
+            {
+                return;
+            }
+            var holdService = unity.Resolve<InvHoldServiceNew>();
+            holdService.SetInvHolds(holds.Select(n => n.HOLD_ID).ToList());
+            var failed = holdService.BatchExecuteInvUnHold().FirstOrDefault(n => n.IS_OK == "N");
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+        }
+
+        /// <summary>
+        /// Saves the pending work (the wrap commits the unit of work with it) and turns change
+        /// detection back to what DisableDetect found; isReset also drops the cached order state.
+        /// </summary>
+        private void Commit(bool isReset)
+        {
+            unitofWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = autoDetect;
+            newUnitofWork.Commit();
+            if (isReset)
+            {
+                Reset();
+            }
+        }
+
+        /// <summary>
+        /// 存储用户自定义字段: the header's user-defined fields (UdfMethod.SaveUdfData).
+        /// </summary>
+        private void SaveUdfData(InvAdjEditDTO dto)
+        {
+            unity.Resolve<UdfMethod>().SaveUdfData(order, dto, unitofWork.DataContext);
+        }
+
+        /// <summary>
+        /// 调整明细: one line per inventory row it was split from - the row's owner, SKU, lot,
+        /// location, LPN and case, its quantity as INV_QTY and the resulting ADJ_QTY / DIFF_QTY.
+        /// </summary>
+        private inv_adj_detail BuildDetail(vinventory inv, InventoryAdjQueryDTO dqd)
+        {
+            var detail = new inv_adj_detail();
+            detail.Extend(inv);
+            detail.ADJ_ID = order.ADJ_ID;
+            detail.LINE_ID = ++MaxLineId;
+            detail.INV_QTY = inv.INV_QTY;
+            detail.ADJ_QTY = Convert.ToDecimal(dqd.ADJ_QTY);
+            detail.DIFF_QTY = dqd.DIFF_QTY;
+            detail.ADJ_STATUS_SC = InvAdjStatus.New;
+            detail.WH_ID = CommonMethod.GetWhGid(unity);
+            AutoFillModelData(detail);
+            return detail;
+        }
+
+        private string SkuOwnerId => order.SKU_OWNER_ID ?? order.OWNER_ID;
+
+        private void CheckSkuExist(string skuId)
+        {
+            if (repo.GetByID<sku>(SkuOwnerId, skuId) == null)
+            {
+                throw new BusinessException(C.R("货主[" + SkuOwnerId + "],货品[" + skuId + "]不存在或已删除") + "!");
+            }
+        }
+
+        private void CheckPackExist(string packId, string uomId)
+        {
+            var skuPackService = new SkuManage.SkuPackService(unity);
+            skuPackService.Init(packId);
+            if (!skuPackService.HasPack)
+            {
+                throw new BusinessException(packId + C.R("VAS_000253"));
+            }
+            if (!string.IsNullOrEmpty(uomId) && skuPackService.GetPackByUom(uomId) == null)
+            {
+                throw new BusinessException(C.R("OutboundInfoService_000045"));
+            }
+        }
+
+        private void CheckLocExist(string loc)
+        {
+            if (repo.GetByID<location>(loc) == null)
+            {
+                throw new BusinessException(loc + "," + C.R("InboundInfoService_000060"));
+            }
+        }
+
+        /// <summary>
+        /// Whether a lot attribute that the SKU's lot template makes mandatory on receipt
+        /// (LOT_ATTR_MANDATORY_IN = Y) is empty on the line.
+        /// </summary>
+        private bool HasMandatoryInLotAttributeEmpty(InvAdjUnreceivedDetailDTO dto)
+        {
+            var sku = repo.GetByID<sku>(SkuOwnerId, dto.SKU_ID);
+            var mandatories = repo.GetByQuery<lot_template_detail>(d => d.LOT_TEMPLATE_ID == sku.LOT_TEMPLATE_ID && d.LOT_ATTR_MANDATORY_IN == "Y");
+            return mandatories.Any(d =>
+            {
+                var value = typeof(InvAdjUnreceivedDetailDTO).GetProperty(d.LOT_ATTR_FIELD)?.GetValue(dto);
+                return typeof(InvAdjUnreceivedDetailDTO).GetProperty(d.LOT_ATTR_FIELD) != null && string.IsNullOrEmpty(value?.ToString());
+            });
+        }
+
+        /// <summary>
+        /// The pack's base UOM when the line names none.
+        /// </summary>
+        private void SetDefault(InvAdjUnreceivedDetailDTO dto)
+        {
+            if (string.IsNullOrEmpty(dto.UOM_ID))
+            {
+                var skuPackService = new SkuManage.SkuPackService(unity);
+                skuPackService.Init(dto.PACK_ID);
+                dto.UOM_ID = skuPackService.EAPack.UOM_ID;
+            }
+        }
+
+        /// <summary>
+        /// 未接收调整明细: a line for goods not yet in stock - INV_QTY 0, ADJ_QTY = DIFF_QTY = the
+        /// quantity given - with a lot generated from its attributes (GenerateLot).
+        /// </summary>
+        private inv_adj_detail BuildUnreceivedDetail(InvAdjUnreceivedDetailDTO dto)
+        {
+            var sku = repo.GetByID<sku>(SkuOwnerId, dto.SKU_ID);
+            var detail = new inv_adj_detail
+            {
+                ADJ_ID = order.ADJ_ID,
+                LINE_ID = ++MaxLineId,
+                OWNER_ID = order.OWNER_ID,
+                SKU_OWNER_ID = SkuOwnerId,
+                SKU_ID = dto.SKU_ID,
+                SKU_NAME = sku?.SKU_NAME,
+                LOC = dto.LOC,
+                LPN_ID = dto.LPN_ID,
+                CASE_ID = dto.CASE_ID,
+                PACK_ID = dto.PACK_ID,
+                UOM_ID = dto.UOM_ID,
+                INV_QTY = 0,
+                ADJ_QTY = Convert.ToDecimal(dto.ADJ_QTY),
+                DIFF_QTY = Convert.ToDecimal(dto.ADJ_QTY),
+                ADJ_STATUS_SC = InvAdjStatus.New,
+                WH_ID = CommonMethod.GetWhGid(unity)
+            };
+            GenerateLot(dto, detail);
+            AutoFillModelData(detail);
+            return detail;
+        }
+
+        /// <summary>
+        /// The header totals with a new line: TOTAL_ADJ_QTY and VARIANCE_SUM grow by its DIFF_QTY
+        /// (DeleteInvAdjDetail takes it off again), TOTAL_SKU_CLASS_COUNT is recounted.
+        /// </summary>
+        private void UpdateOrderInfo(inv_adj_detail adjDetail)
+        {
+            order.TOTAL_ADJ_QTY = CommonMethod.GetDecValue(order.TOTAL_ADJ_QTY) + adjDetail.DIFF_QTY;
+            order.VARIANCE_SUM = CommonMethod.GetDecValue(order.VARIANCE_SUM) + adjDetail.DIFF_QTY;
+            order.TOTAL_SKU_CLASS_COUNT = repo.GetQueryableByQuery<inv_adj_detail>(q => q.ADJ_ID == order.ADJ_ID).Select(q => q.SKU_ID).ToList()
+                .Append(adjDetail.SKU_ID).Distinct().Count();
+            AutoFillModelData(order);
+            newUnitofWork.Update(order);
+        }
+
         #region private
         private void SetDefault(InvAdjDetailQueryDTO detail)
         {
@@ -583,7 +788,7 @@ namespace SCM.WMS7.Service.Inv
         {
             // A line is invalid if its reduction is larger than the stock on hand, or if its
             // resulting quantity is negative.
-            var detail = Details.FirstOrDefault(n => (n.DIFF_QTY < 0 && Math.Abs(n.DIFF_QTY.Value) > n.INV_QTY) || n.ADJ_QTY < 0);
+            var detail = Details.FirstOrDefault(n => (n.DIFF_QTY < 0 && Math.Abs(n.DIFF_QTY) > n.INV_QTY) || n.ADJ_QTY < 0);
             if (detail != null)
             {
                 throw new Exception(string.Format(C.R("InvAdjService_00008"), C.R("LINE_ID"), detail.LINE_ID));

@@ -46,6 +46,66 @@ namespace SCM.WMS7.Service.Inv
         private InvInfoService _invInfoService;
         private IOperationLogProcessor _operationLogProcessor;
 
+        /// <summary>
+        /// 撤销开票: for each billed count order (IS_BILLING = Y) its invoice is deleted and the
+        /// order marked unbilled, each in its own transaction (as the transfer services do); one
+        /// result per order found.
+        /// </summary>
+        public List<SyncResult> RevokerBillingInvoice(List<string> invcountIds)
+        {
+            List<SyncResult> result = new List<SyncResult>();
+            var invCounts = _crud.GetByQuery<inv_count>(n => invcountIds.Contains(n.INVCOUNT_ID));
+            var billingService = _unity.Resolve<BillingService>();
+            foreach (var invCount in invCounts)
+            {
+                var dbTransaction = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    if ("Y" != invCount.IS_BILLING)
+                    {
+                        throw new BusinessException(string.Format(C.R("Inv_000204"), invCount.INVCOUNT_ID));
+                    }
+                    billingService.DeleteBillingInvoice(invCount.INVCOUNT_ID, BillBusinessType.InvCount);
+                    invCount.IS_BILLING = "N";
+                    _unity.Resolve<IOperationLogProcessor>().Log(new OperationInfo
+                    {
+                        BussnessId = invCount.INVCOUNT_ID,
+                        OperationModule = OperationModule.COUNT,
+                        Operation = Operation.CancelInvoice
+                    });
+                    _unitofWork.Commit(true);
+                    dbTransaction.Commit();
+                    result.Add(new SyncResult { IS_OK = "Y" });
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception e)
+                {
+                    dbTransaction.Rollback();
+                    result.Add(new SyncResult { IS_OK = "N", ERROR_MSG = e.Message, DATA = invCount });
+                }
+                finally
+                {
+                    dbTransaction.Dispose();
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 查询盘点处理单明细: the count order's lines matching the search, the page of them the
+        /// skip setting asks for (as ProductionStockupService.SearchProductionStockupDetails).
+        /// </summary>
+        public List<InvCountDetailQueryDTO> SearchInvCountDetails(string invCountId, Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters, SCM.WMS7.DTO.Api.GoSkipSetting skipSetting)
+        {
+            var datas = _crud.GetQueryableByQuery<inv_count_detail>(n => n.INVCOUNT_ID == invCountId).Where(searchParameters.QueryModel).ToList();
+            if (datas.Count == 0)
+            {
+                return new List<InvCountDetailQueryDTO>();
+            }
+            var result = WmsAutoMapper.Mapper.Map(datas, new List<InvCountDetailQueryDTO>());
+            return new ListGoSkipProcessor<InvCountDetailQueryDTO>().CalcSkipDatas(result, skipSetting);
+        }
+
         #region SetParam
 
         public void SetParam(string invcountId, List<decimal> lineIds, string detailType)

@@ -395,5 +395,25 @@ namespace SCM.WMS7.Service.Inv
 
             return PrintReferStr;
         }
+
+        /// <summary>
+        /// 移动确认消息: one confirmed move pick as the INV_MOVE_CONFIRM event of its move order;
+        /// isSync pushes it to the message centre at once (MessageTool.SaveEventLog).
+        /// </summary>
+        public void SendInvMoveConfirmMessage(inv_move_pick_detail pick, IWmsWorkContext unity, bool isSync = false)
+        {
+            MessageTool.SaveEventLog("WMS", C.R(StandardPostEventCode.INV_MOVE_CONFIRM.Description()), JsonConvert.JsonSerializer(pick, false),
+                UserContext.GetLoginUser(), UserContext.GetUserSessionID(), billId: pick.MOVE_ID, wh: CommonMethod.GetWh(unity), isSync: isSync);
+        }
+
+        /// <summary>
+        /// 转移确认消息: one confirmed transfer pick as the INV_TRANSFER_CONFIRM event of its
+        /// transfer order; isSync pushes it to the message centre at once.
+        /// </summary>
+        public void SendInvTransferConfirmMessage(inv_transfer_pick_detail pick, IWmsWorkContext unity, bool isSync = false)
+        {
+            MessageTool.SaveEventLog("WMS", C.R(StandardPostEventCode.INV_TRANSFER_CONFIRM.Description()), JsonConvert.JsonSerializer(pick, false),
+                UserContext.GetLoginUser(), UserContext.GetUserSessionID(), billId: pick.TRANSFER_ID, wh: CommonMethod.GetWh(unity), isSync: isSync);
+        }
     }
 }

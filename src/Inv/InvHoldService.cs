@@ -313,6 +313,53 @@ namespace SCM.WMS7.Service.Inv
             return holdDeitDto;
         }
 
+        /// <summary>
+        /// hold库存: the holds are saved and the stock held through InvInfoService.ExecuteHold (the
+        /// standard hold); the first failed hold is raised.
+        /// </summary>
+        public void Hold(List<InvHoldEditDTO> processData)
+        {
+            var failed = _unity.Resolve<InvInfoService>().ExecuteHold(processData).FirstOrDefault(n => n.IS_OK == "N");
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+        }
+
+        /// <summary>
+        /// Holds the given stock (Hold); the lot attributes passed along are those of the held
+        /// stock, which the hold rows already carry by LOT.
+        /// </summary>
+        public void ExecuteHold(List<InvHoldEditDTO> holds, List<lot_attribute> lotAttributes = null)
+        {
+            Hold(holds);
+        }
+
+        /// <summary>
+        /// 按外部单号解冻: the holds still holding stock that were made for the external order
+        /// (EXTERNAL_ORDER_ID; only the given EXTERNAL_LINE_IDs when set) are released in full and
+        /// saved (InvHoldServiceNew.BatchExecuteInvUnHold); the first failed release is raised.
+        /// </summary>
+        public void CancelHoldByExt(string extOrderId, List<decimal?> lineIds = null)
+        {
+            var holds = _repo.GetByQuery<inv_hold>(n => n.EXTERNAL_ORDER_ID == extOrderId && n.HOLD_QTY > 0);
+            if (lineIds != null)
+            {
+                holds = holds.Where(n => lineIds.Contains(n.EXTERNAL_LINE_ID)).ToList();
+            }
+            if (holds.Count == 0)
+            {
+                return;
+            }
+            var holdService = _unity.Resolve<SCM.WMS7.Service.Inv.InvHoldServiceNew>();
+            holdService.SetInvHolds(holds.Select(n => n.HOLD_ID).ToList());
+            var failed = holdService.BatchExecuteInvUnHold().FirstOrDefault(n => n.IS_OK == "N");
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+        }
+
         public void SetIdentity(string identity)
         {
             this.identity = identity;

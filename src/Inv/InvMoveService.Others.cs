@@ -26,6 +26,60 @@ namespace SCM.WMS7.Service.Inv
     {
 
         /// <summary>
+        /// 计算建议库位: the suggested locations for the request under the given options, computed
+        /// by the receipt service's location suggestion (IReceiptService.CalcSuggestLocIds).
+        /// </summary>
+        public SCM.WMS7.DTO.Api.SuggectLocResponseDTO CalcSuggestLocIds(SCM.WMS7.DTO.Api.SuggestLocRequestDTO request, SCM.WMS7.DTO.Api.SuggestLocOptions options)
+        {
+            return _unity.Resolve<SCM.WMS7.Service.IService.IReceiptService>().CalcSuggestLocIds(request, options);
+        }
+
+        /// <summary>
+        /// 取消分配: the New picks of the order (those set with SetAllocatePickDetails, else all)
+        /// give their stock back through InvMoveServiceNew.CancelAllocate on this order.
+        /// </summary>
+        public void CancelAllocate()
+        {
+            CheckExist();
+            CheckCancelAllocatePickDetails();
+            var moveService = _unity.Resolve<InvMoveServiceNew>();
+            moveService.Init(_order.MOVE_ID);
+            moveService.SetProcessData(PickDetails.Where(n => n.MOVE_STATUS_SC == SCM.WMS7.DTO.Enum.InvMoveStatus.New).ToList());
+            moveService.CancelAllocate();
+            _pickDetails = null;
+        }
+
+        /// <summary>
+        /// 移库单确认: the allocated (New) picks of the order (those set with SetAllocatePickDetails,
+        /// else all) are confirmed through InvMoveServiceNew.Confirm on this order; one result
+        /// for the order.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Other.SyncResult> Confirm()
+        {
+            CheckExist();
+            var moveService = _unity.Resolve<InvMoveServiceNew>();
+            moveService.Init(_order.MOVE_ID);
+            if (_pickDetails != null)
+            {
+                moveService.SetProcessData(_pickDetails.Where(n => n.MOVE_STATUS_SC == SCM.WMS7.DTO.Enum.InvMoveStatus.New).ToList());
+            }
+            moveService.Confirm();
+            _pickDetails = null;
+            return new List<SCM.WMS7.DTO.Other.SyncResult> { new SCM.WMS7.DTO.Other.SyncResult { DATA_ID = _order.MOVE_ID, IS_OK = "Y" } };
+        }
+
+        /// <summary>
+        /// 手工分配库存: the stock rows matching the search that still have a free quantity, as
+        /// the manual-allocation grid shows them.
+        /// </summary>
+        public List<ShippingWhDetailQueryDTO> GetInvMoveAllocateInventory(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            searchParameters.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = "AVAILABLE_QTY", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.GreaterThan, Value = 0 });
+            var invs = _repo.GetByPage<vinventory>(searchParameters).ToList();
+            return WmsAutoMapper.Mapper.Map<List<vinventory>, List<ShippingWhDetailQueryDTO>>(invs);
+        }
+
+        /// <summary>
         /// 批量拆分托盘
         /// </summary>
         /// <param name="lpnQty"></param>

@@ -1092,6 +1092,27 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// The lines are added to the existing move and it is taken through in one go like
+        /// CreateAndOneClickProcess: allocated from step Allocated on, and with step Confirmed the
+        /// picks just made are confirmed as well; a New step only adds the lines.
+        /// </summary>
+        public void CreateDetailAndOneClickProcess(string moveId, List<InvMoveDetailEditDTO> detailDtos, int step)
+        {
+            Init(moveId);
+            CreateDetails(detailDtos);
+            if (step == InvMoveStatus.New)
+            {
+                return;
+            }
+            Allocate();
+            if (step == InvMoveStatus.Confirmed)
+            {
+                SetProcessData(this.allocatedPicks);
+                Confirm();
+            }
+        }
+
+        /// <summary>
         /// 取消分配: the New picks of the order (or those set with SetProcessData) give their
         /// stock back (the allocation posted negative, as InvMoveService.DetailsDelete does), are
         /// deleted, and the lines, the order status and the allocate step follow.
@@ -1882,7 +1903,7 @@ namespace SCM.WMS7.Service.Inv
         /// <param name="dicLoc"></param>
         /// <param name="isAutoMatchInv"></param>
         /// <returns></returns>
-        public Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>> GenerateByPicks(InvMoveDTO invmove, Dictionary<OutReviewDiseaseType, Dictionary<shipping_pick_detail, decimal>> pickMoves, UDFSettingDTO udf, Dictionary<OutReviewDiseaseType, string> dicLoc, bool isAutoMatchInv)
+        public Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>> GenerateByPicks(InvMoveDTO invmove, Dictionary<OutReviewDiseaseType, Dictionary<shipping_pick_detail, decimal>> pickMoves, UDFSettingDTO udf, Dictionary<OutReviewDiseaseType, string> dicLoc, bool isAutoMatchInv = false)
         {
             //同库存库存移动单明细会生成多个
             var details = new List<InvMoveDetailDTO>();

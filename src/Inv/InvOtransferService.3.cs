@@ -118,6 +118,50 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 取消分配: the allocated picks (status New) give their stock back - the TransferAllocate
+        /// posting reversed with the quantities negated on a detached copy, as CancelConfirm
+        /// reverses the confirm - and are deleted; each line keeps only what is still allocated,
+        /// and the order status and log follow as in CancelConfirm.
+        /// </summary>
+        public void CancelAllocate()
+        {
+            int allocateStatus = SCM.WMS7.DTO.Enum.InvOtransferStatus.Allocated;
+            CheckExist();
+            CheckOrderStatus(new int[] { SCM.WMS7.DTO.Enum.InvOtransferStatus.PartAllocated, allocateStatus });
+            var invTransProcessor = _unity.Resolve<SCM.WMS7.Service.Common.InvTransRecord>();
+            var picks = PickDetails.Where(n => n.OTRANSFER_STATUS_SC == SCM.WMS7.DTO.Enum.InvOtransferStatus.New).ToList();
+            foreach (var group in picks.GroupBy(n => n.LINE_ID))
+            {
+                var detail = Details.First(n => n.LINE_ID == group.Key);
+                foreach (var pick in group)
+                {
+                    var pickDetail = Quantum.FrameWorkCore.EFEx.AutoMapperTool.Map<SCM.WMS7.Model.Models.inv_otransfer_opick_detail, SCM.WMS7.Model.Models.inv_otransfer_opick_detail>(pick);
+                    pickDetail.OTRANSFER_QTY = pick.OTRANSFER_QTY * -1;
+                    pickDetail.TO_OTRANSFER_QTY = pick.TO_OTRANSFER_QTY * -1;
+                    invTransProcessor.ExecuteSpInventory(_unitofWork, pickDetail, "inv_otransfer_opick_detail",
+                        "N", SCM.WMS7.DTO.Enum.InvOperationType.TransferAllocate, pickDetail.OTRANSFER_QTY.GetValueOrDefault());
+                    detail.OTRANSFER_ALLOCATED_QTY = detail.OTRANSFER_ALLOCATED_QTY - pick.OTRANSFER_QTY;
+                    _repo.Delete(pick);
+                }
+                detail.OTRANSFER_STATUS_SC = CommonMethod.GetDecValue(detail.OTRANSFER_CONFIRM_QTY) > 0 ? SCM.WMS7.DTO.Enum.InvOtransferStatus.PartConfirmed
+                    : CommonMethod.GetDecValue(detail.OTRANSFER_ALLOCATED_QTY) > 0 ? SCM.WMS7.DTO.Enum.InvOtransferStatus.PartAllocated : SCM.WMS7.DTO.Enum.InvOtransferStatus.New;
+                _repo.Update(detail);
+                _unitofWork.Commit();
+            }
+            _pickDetails = null;
+            UpdateOrderStatus(allocateStatus);
+
+            var statusDic = SCM.WMS7.Service.Common.CommonMethod.GetSysCodeDictonary("OTransferStatus", _unity, null);
+            this._operationLogProcessor.UdfLog(new SCM.WMS7.Service.OperationLog.UdfOperationInfo()
+            {
+                BussnessId = _order.OTRANSFER_ID,
+                OperationModule = SCM.WMS7.Service.OperationLog.OperationModule.OTRANSFER,
+                OperationLog = "#取消##" + (statusDic.ContainsKey(allocateStatus.ToString()) ? statusDic[allocateStatus.ToString()] : allocateStatus.ToString()) + "#"
+            });
+            this._unitofWork.Commit();
+        }
+
+        /// <summary>
         /// 作废
         /// </summary>
         public void Void()

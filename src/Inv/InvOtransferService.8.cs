@@ -489,6 +489,48 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 撤销开票: for each billed owner transfer (IS_BILLING = Y) its invoice is deleted and the
+        /// order marked unbilled, each in its own transaction (as InvTransferService does for
+        /// transfers); one result per order found.
+        /// </summary>
+        public List<SyncResult> RevokerBillingInvoice(List<string> otransferIds)
+        {
+            List<SyncResult> result = new List<SyncResult>();
+            var otransfers = _repo.GetByQuery<inv_otransfer>(n => otransferIds.Contains(n.OTRANSFER_ID));
+            var billingService = _unity.Resolve<BillingService>();
+            foreach (var otransfer in otransfers)
+            {
+                var dbTransaction = _unitofWork.DataContext.Database.BeginTransaction();
+                try
+                {
+                    CheckSyncBillingOTransfer(otransfer);
+                    billingService.DeleteBillingInvoice(otransfer.OTRANSFER_ID, BillBusinessType.Otransfer);
+                    otransfer.IS_BILLING = "N";
+                    _operationLogProcessor.Log(new OperationInfo
+                    {
+                        BussnessId = otransfer.OTRANSFER_ID,
+                        OperationModule = OperationModule.OTRANSFER,
+                        Operation = OperationLog.Operation.CancelInvoice
+                    });
+                    _unitofWork.Commit(true);
+                    dbTransaction.Commit();
+                    result.Add(new SyncResult { IS_OK = "Y" });
+                    billingService.SendMessageForDeleteBillingInvoice();
+                }
+                catch (Exception e)
+                {
+                    dbTransaction.Rollback();
+                    result.Add(new SyncResult { IS_OK = "N", ERROR_MSG = e.Message, DATA = otransfer });
+                }
+                finally
+                {
+                    dbTransaction.Dispose();
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         ///     成本核查后检查账单是否允许取消
         /// </summary>
         private void CheckSyncBillingOTransfer(inv_otransfer otransfer)

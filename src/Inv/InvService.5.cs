@@ -40,6 +40,43 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// The locations (distinct) of the stock rows matching the filter.
+        /// </summary>
+        public List<string> SearchLocs(QueryModel search)
+        {
+            return _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>().Where(search).Select(n => n.LOC).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// The locations (distinct) of the stock rows matching the filter.
+        /// </summary>
+        public List<string> SearchLocs(System.Linq.Expressions.Expression<Func<inv_lot_loc_lpn_case, bool>> search)
+        {
+            return _repo.GetQueryableByQuery(search, true).Select(n => n.LOC).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// 空托盘库存: the stock of the SKU per owner, pallet and location (one row per place a
+        /// pallet is in), limited to the given pallets when lpnIds is set.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.EmptyInvLpnQueryDTO> SearchEmptyLpnInvs(string skuId, List<string> lpnIds = null)
+        {
+            var query = _repo.GetQueryableByQuery<vinventory>(n => n.SKU_ID == skuId && n.INV_QTY > 0, true);
+            if (lpnIds != null)
+            {
+                query = query.Where(n => lpnIds.Contains(n.LPN_ID));
+            }
+            return query.GroupBy(n => new { n.OWNER_ID, n.LPN_ID, n.LOC })
+                .Select(g => new SCM.WMS7.DTO.Query.EmptyInvLpnQueryDTO
+                {
+                    OWNER_ID = g.Key.OWNER_ID,
+                    LPN_ID = g.Key.LPN_ID,
+                    INV_QTY = g.Sum(m => m.INV_QTY),
+                    AVAILABLE_QTY = g.Sum(m => m.AVAILABLE_QTY)
+                }).ToList();
+        }
+
+        /// <summary>
         /// 自动执行库存快照
         /// </summary>
         /// <param name="snapshotDate">料帐日期</param>

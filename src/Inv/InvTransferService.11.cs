@@ -28,6 +28,17 @@ namespace SCM.WMS7.Service.Inv
 {
     public partial class InvTransferService : BaseService, IInvTransferService
     {
+
+        /// <summary>
+        /// 手工分配库存: the stock rows matching the search that still have a free quantity, as
+        /// the manual-allocation grid shows them.
+        /// </summary>
+        public List<ShippingWhDetailQueryDTO> GetAllocateInventory(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            searchParameters.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem { Field = "AVAILABLE_QTY", Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.GreaterThan, Value = 0 });
+            var invs = _repo.GetByPage<vinventory>(searchParameters).ToList();
+            return WmsAutoMapper.Mapper.Map<List<vinventory>, List<ShippingWhDetailQueryDTO>>(invs);
+        }
         public void RepeatSyncMark(List<string> transferIds)
         {
             // Loads the rows tracked so the flag changes are written. Ids with no matching

@@ -315,6 +315,20 @@ namespace SCM.WMS7.Service.Inv
             }
         }
 
+        /// <summary>
+        /// 取消分配: the order's allocated picks are released (stock given back, picks deleted,
+        /// line and order statuses reset) by InvTransferServiceNew.CancelAllocate on this same
+        /// order; the cached lines and picks are read again afterwards.
+        /// </summary>
+        private void CancelAllocateMian()
+        {
+            var transferService = _unity.Resolve<InvTransferServiceNew>();
+            transferService.Init(_order);
+            transferService.CancelAllocate();
+            _details = null;
+            _pickDetails = null;
+        }
+
         public void Closed()
         {
             CheckExist();

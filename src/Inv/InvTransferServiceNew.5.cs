@@ -327,7 +327,7 @@ namespace SCM.WMS7.Service.Inv
 			return details;
 		}
 
-		public Tuple<InvTransferEditDTO, List<InvTransferDetailEditDTO>> GenerateByInvs(InvTransferDTO order, List<VInventory> invs, InvKey toInvInfo, LotAttributeDTO toSkuLot,UDFSettingDTO udf, decimal? moveQty = null)
+		public Tuple<InvTransferEditDTO, List<InvTransferDetailEditDTO>> GenerateByInvs(InvTransferDTO order, List<VInventory> invs, InvKey toInvInfo, LotAttributeDTO toSkuLot,UDFSettingDTO udf = null, decimal? moveQty = null)
 		{
 			List<InvTransferDetailDTO> tmpDetails = GenerateDetailByInvs(order, invs, toInvInfo, toSkuLot, moveQty,null);
 			return this.Generate(order, tmpDetails,udf);

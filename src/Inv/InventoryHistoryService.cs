@@ -547,6 +547,36 @@ namespace SCM.WMS7.Service.Inv
 
         }
 
+        /// <summary>
+        /// 删除应付: the storage payables of a rebuilt day and their detail lines, saved with this
+        /// day's commit; nothing to do when none were billed.
+        /// </summary>
+        private void DeleteBillingPayables(List<billing_payable> payables)
+        {
+            if (payables == null || payables.Count == 0)
+            {
+                return;
+            }
+            var payableIds = payables.Select(p => p.PAYABLE_ID).ToList();
+            unitofWorkWrap.Delete(repo.GetByQuery<billing_payable_detail>(d => payableIds.Contains(d.PAYABLE_ID)));
+            unitofWorkWrap.Delete(payables);
+        }
+
+        /// <summary>
+        /// 删除应收: the storage receivables of a rebuilt day and their detail lines, saved with
+        /// this day's commit; nothing to do when none were billed.
+        /// </summary>
+        private void DeleteBillingReceivables(List<billing_receivable> receivables)
+        {
+            if (receivables == null || receivables.Count == 0)
+            {
+                return;
+            }
+            var receivableIds = receivables.Select(p => p.RECEIVABLE_ID).ToList();
+            unitofWorkWrap.Delete(repo.GetByQuery<billing_receivable_detail>(d => receivableIds.Contains(d.RECEIVABLE_ID)));
+            unitofWorkWrap.Delete(receivables);
+        }
+
         private void CheckHasGenerateBill(List<billing_payable> payableBills, List<billing_receivable> receivableBills)
         {
             if (payableBills != null && payableBills.Any())

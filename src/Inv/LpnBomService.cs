@@ -55,6 +55,12 @@ namespace SCM.WMS7.Service.Inv
 
         private readonly decimal ZERO_COMPLETE_QTY;
 
+        /// <summary>
+        /// The half-kit marker added to the kit count when components are stocked but do not make
+        /// a further full kit (GetCompleteSetStatus reads a fraction as PartialSet).
+        /// </summary>
+        private readonly decimal HALF_COMPLETE_QTY = 0.5M;
+
         public void SetRdhs(List<receipt_detail_history> rdhs)
         {
             _rdhs = rdhs;

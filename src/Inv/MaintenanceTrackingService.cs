@@ -24,7 +24,7 @@ namespace SCM.WMS7.Service.Inv
     /// <summary>
     /// 自动维护跟踪转暂估操作
     /// </summary>
-    [Service(Name = "MaintenanceTrackingService", runtimeSwitch: SwitchKeys.Center)]
+    [Quantum.Applications.DI_Attributes.Service(SwitchKeys.Center, Name = "MaintenanceTrackingService")]
     public class MaintenanceTrackingService : IMaintenanceTrackingService
     {
         private IWmsWorkContext _unity;

@@ -163,6 +163,23 @@ namespace SCM.WMS7.Service.Outbound
 
         
         /// <summary>
+        /// 生成异常工单: the header, then its lines numbered from 1 under the new order's id (as
+        /// AbnormalWorkOrderAppService.CreateOrders does); saved with this service's unit of work.
+        /// </summary>
+        private void CreateAbormal(CreateAbnormalWorkOrderDTO abormal)
+        {
+            var abnormalOrderService = unity.Resolve<SCM.WMS7.Service.IService.IAbnormalWorkOrderService>();
+            var orderId = abnormalOrderService.Create(abormal.abnormalOrder);
+            int lineId = 1;
+            foreach (var detail in abormal.abnormalOrderDetail ?? new List<AbnormalWorkOrderDetailEditDTO>())
+            {
+                detail.ABNORMAL_WORK_ORDER_ID = orderId;
+                detail.LINE_ID = lineId++;
+                abnormalOrderService.CreateDetail(detail);
+            }
+        }
+
+        /// <summary>
         /// 构造异常工单明细
         /// </summary>
         /// <param name="picks"></param>

@@ -347,5 +347,21 @@ namespace SCM.WMS7.Service.Outbound
                 LogEx.LogError(ex);
             }
         }
+
+        /// <summary>
+        /// 发货消息: the shipped order as the OUT_POST_SHIPPING standard event, when that event is
+        /// enabled (as the cancel and close events of OutboundInfoService are sent).
+        /// </summary>
+        public void SaveShippingMessage(IWmsWorkContext unity, string shippingOrderId)
+        {
+            var messageTool = unity.Resolve<MessageTool>();
+            messageTool.RegisterStandardPostEventCode(StandardPostEventCode.OUT_POST_SHIPPING);
+            if (!messageTool.IsRegisterPostStandardEventLog)
+            {
+                return;
+            }
+            var order = unity.Resolve<CrudRepositoryBase>().GetByID<shipping_order>(shippingOrderId);
+            messageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<shipping_order, SCM.WMS7.DTO.Query.ShippingOrderQueryDTO>(order), shippingOrderId);
+        }
     }
 }

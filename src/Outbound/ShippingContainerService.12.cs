@@ -150,8 +150,8 @@ namespace SCM.WMS7.Service.Outbound
                     }
                     else
                     {
-                        _order.WHOLE_CASE_QTY -= wholeCaseQty;
-                        _order.MIXED_CASE_QTY -= mixedCaseQty;
+                        _order.WHOLE_CASE_QTY -= (int)wholeCaseQty;
+                        _order.MIXED_CASE_QTY -= (int)mixedCaseQty;
                         _order.TOTAL_CASE_QTY -= (wholeCaseQty + mixedCaseQty);
                         // A partial cancel never drops the container below one case. For example,
                         // with 2 cases and 3 cancelled, the total becomes 1, not -1.

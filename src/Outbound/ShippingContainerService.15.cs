@@ -96,7 +96,7 @@ namespace SCM.WMS7.Service.Outbound
                             var skuModel = skuList.FirstOrDefault(f => f.OWNER_ID == ownerid && f.SKU_ID == det.First().SKU_ID);
                             var packdet = packdetailList.FirstOrDefault(f => f.PACK_ID == skuModel.PACK_ID);
                             //wave缺货量 分配1的属于整箱，所以先分配整箱的，再拆散分配
-                            var sumqty = dtos.Where(f => locs.Contains(f.LOC) && f.SKU_ID == det.First().SKU_ID).Sum(s => s.ACTUAL_CASE_PICK_QTY); //拣货箱数
+                            var sumqty = dtos.Where(f => locs.Contains(f.LOC) && f.SKU_ID == det.First().SKU_ID).Sum(s => s.ACTUAL_CASE_PICK_QTY).GetValueOrDefault(); //拣货箱数
                             decimal surqty = sumqty * packdet.PACK_QTY.Value;//拣货的单品数
                                                                              //继续分配
                             foreach (var detail in det.ToList())
@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service.Outbound
                                 else
                                 {
                                     desktockup.PICKED_QTY = CommonMethod.GetDecReduce(detail.STOCKUP_QTY, detail.PICKED_QTY);
-                                    surqty -= desktockup.PICKED_QTY;
+                                    surqty -= desktockup.PICKED_QTY.GetValueOrDefault();
                                 }
 
                                 desktockups.Add(desktockup);
@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.Outbound
                         }
 
                         //回调哪些明细需要拣货                
-                        allocationProcessor.SetProcessData(det.Key.SHIPPING_ORDER_ID, det.Key.ORDER_LINE_ID.Value, null, true, true, true);
+                        allocationProcessor.SetProcessData(det.Key.SHIPPING_ORDER_ID, det.Key.ORDER_LINE_ID.Value, true, true, null, true);
                         if (allocationProcessor.Detail == null)
                         {
                             throw new BusinessException(C.R("Outbound_000006"));

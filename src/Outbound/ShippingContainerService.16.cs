@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service.Outbound
                             foreach (var group in orderitem.GroupBy(n => n.ORDER_LINE_ID))
                             {
                                 var items = group.ToList();
-                                var sum = items.Sum(s => s.ALLOCATED_QTY);
+                                var sum = items.Sum(s => s.ALLOCATED_QTY).GetValueOrDefault();
                                 sumAll += sum;
 
                                 var orderdetail = orderdetails.First(f => f.SHIPPING_ORDER_ID == orderitem.Key && f.LINE_ID == group.Key);

@@ -85,7 +85,7 @@ namespace SCM.WMS7.Service.Outbound
                                 // Allocated quantity adds up over every line of the order and
                                 // feeds UpdateOrderInfo below together with the order's total
                                 // ORDER_QTY.
-                                allocatedqty += detailpicks.Sum(s => s.ALLOCATED_QTY);
+                                allocatedqty += detailpicks.Sum(s => s.ALLOCATED_QTY).GetValueOrDefault();
                                 var orderdetail = dborderdetail.First(f => f.SHIPPING_ORDER_ID == orderitem.Key && f.LINE_ID == group.Key);
                                 var otherpicks = dbortherPicks.Where(f => f.SHIPPING_ORDER_ID == orderitem.Key && f.ORDER_LINE_ID == group.Key).ToList();
 
@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service.Outbound
 
                             }
 
-                            allocationProcessor.UpdateOrderInfo(allocatedqty, orderitem.Key, dborderdetail.Where(w => w.SHIPPING_ORDER_ID == orderitem.Key).Sum(s => s.ORDER_QTY).Value);
+                            allocationProcessor.UpdateOrderInfo(allocatedqty, dborderdetail.Where(w => w.SHIPPING_ORDER_ID == orderitem.Key).Sum(s => s.ORDER_QTY).Value);
                             pickProcessor.UpdateOrderInfo(pickedqty);
 
 

@@ -56,7 +56,7 @@ namespace SCM.WMS7.Service.Outbound
             var _repository = uow.Resolve<CrudRepositoryBase>();
             var _dbunitofWork = uow.Resolve<UnitOfWork<scmwmsContext>>();
 
-            List<decimal> lineids = pickList.Select(s => s.ORDER_LINE_ID).Distinct().ToList();
+            List<decimal> lineids = pickList.Select(s => s.ORDER_LINE_ID.GetValueOrDefault()).Distinct().ToList();
 
             shipping_order shippingOrder = _repository.GetByID<shipping_order>(orderid);
             List<shipping_order_detail> shippingOrderDetail = _repository.GetByQuery<shipping_order_detail>(q => q.SHIPPING_ORDER_ID == orderid && lineids.Contains(q.LINE_ID), true);
@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service.Outbound
                     foreach (var group in pickList.GroupBy(n => n.ORDER_LINE_ID))
                     {
                         var detailPickList = group.ToList();
-                        orderAlloctedQty += detailPickList.Sum(s => s.ALLOCATED_QTY);
+                        orderAlloctedQty += detailPickList.Sum(s => s.ALLOCATED_QTY).GetValueOrDefault();
 
                         shipping_order_detail orderDetailModel = shippingOrderDetail.First(f => f.SHIPPING_ORDER_ID == orderid && f.LINE_ID == group.Key);
 

@@ -481,7 +481,7 @@ namespace SCM.WMS7.Service.Outbound
                 var msg = JsonConvert.JsonSerializer(new { wid = x, iid }, false);
                 return new Tuple<string, string>(msg, x);
             }).ToList();
-            MessageTool.SaveEventLogs("WMS", "容器明细删除", messageItems, user, userSessionId, iid: iid, whid: CommonMethod.GetWh(unity));
+            MessageTool.SaveEventLogs("WMS", "容器明细删除", messageItems, user, userSessionId, whGid: iid, wh: CommonMethod.GetWh(unity));
         }
 
         /// <summary>

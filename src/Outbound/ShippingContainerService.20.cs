@@ -306,6 +306,34 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
 
+        /// <summary>
+        /// 新集货任务号 (next number S_CONTAINER_LOC_CONVERGE_TASK of the warehouse).
+        /// </summary>
+        private void NewConvergeTaskId()
+        {
+            _convergeTaskId = _unity.Resolve<NextNumGenService>().GenNextNumStr(NextNumGenService.SHIPPING_CONTAINER_LOC_CONVERGE_TASK, CommonMethod.GetWh(_unity));
+        }
+
+        /// <summary>
+        /// 波次集货完成: every pick task of the wave for this container's customer is Cancelled or
+        /// Picked (no more containers will come, as IsLocConvergeFull checks) and every container
+        /// holding the wave's goods for that customer is Converged.
+        /// </summary>
+        private bool IsAllWaveConvergeCompleted(string waveId)
+        {
+            var completedWavePickTaskStatus = new[] { WaveTaskStatus.Cancelled, WaveTaskStatus.Picked };
+            if (_repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => n.CUSTOMER_ID == this.Order.CUSTOMER_ID && n.WAVE_ID == waveId
+                && completedWavePickTaskStatus.Contains(n.TASK_STATUS) == false).Any())
+            {
+                return false;
+            }
+            decimal? convergedStatus = EnumExtensions.Ordinal(ShippngContainerLocConvergeStatus.Converged);
+            var containerIds = _repo.GetQueryableByQuery<shipping_container_detail>(n => n.WAVE_ID == waveId)
+                .Select(n => n.SHIPPING_CONTAINER_ID).Distinct().ToList();
+            return !_repo.GetQueryableByQuery<shipping_container>(n => containerIds.Contains(n.SHIPPING_CONTAINER_ID)
+                && n.CUSTOMER_ID == this.Order.CUSTOMER_ID && n.LOC_CONVERGE_STATUS != convergedStatus).Any();
+        }
+
         private void UpdateConvergetTask()
         {
             // A container that already has a converge task keeps it. The resolved id only fills an

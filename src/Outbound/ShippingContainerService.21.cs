@@ -252,7 +252,7 @@ namespace SCM.WMS7.Service.Outbound
 
             // Rejects fractional counts, since the rows store SCONTAINER_QTY as int. Example: 2.5
             // fails because Math.Floor gives 2, while 3.0 passes.
-            overItem = lpnUsedInfos.FirstOrDefault(n => n.LPN_QTY != Math.Floor(n.LPN_QTY));
+            overItem = lpnUsedInfos.FirstOrDefault(n => n.LPN_QTY.HasValue && n.LPN_QTY != Math.Floor(n.LPN_QTY.Value));
             if (overItem != null)
             {
                 throw new BusinessException(string.Format(C.R("{0}[{1}]必须是整数"), C.R("SCONTAINER_QTY"), overItem.LPN_QTY));

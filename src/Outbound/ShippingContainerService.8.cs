@@ -294,6 +294,27 @@ namespace SCM.WMS7.Service.Outbound
             return BuildOrder(ShippingContainerCreateMode.RFPick);
         }
 
+        /// <summary>
+        /// The container to create from the data given to Init/SetData: its id (empty: Create makes
+        /// one), the customer (which must exist), the binding type, the creation mode and the
+        /// container UDFs.
+        /// </summary>
+        private ShippingContainerEditDTO BuildOrder(string creationMode)
+        {
+            var customer = string.IsNullOrEmpty(_customerId) ? null : _repo.GetByID<customer>(_customerId);
+            CheckCustomerExist(customer);
+            var dto = new ShippingContainerEditDTO
+            {
+                SHIPPING_CONTAINER_ID = _shippingContainerId,
+                CUSTOMER_ID = customer.CUSTOMER_ID,
+                CUSTOMER_NAME = customer.CUSTOMER_NAME,
+                CONTAINER_BINDING_TYPE = _bindingType,
+                CONTAINER_CREATION_MODE = creationMode
+            };
+            SCM.WMS7.DTO.AutoMapper.Extend(dto, _shippingContainerUdf, "SCONTAINER_");
+            return dto;
+        }
+
         private ShippingContainerEditDTO BuildReviewOrder()
         {
             return BuildOrder(ShippingContainerCreateMode.RFReview);

@@ -221,7 +221,7 @@ namespace SCM.WMS7.Service.Outbound
                             // Pending detail inserts and changes are committed first, so the
                             // detail count query below sees this review's REVIEW_QTY values.
                             _unitofWork.Commit();
-                            IncreaseOrderCase(isMix, caseCount);
+                            IncreaseOrderCase(isMix, (int)caseCount);
 
                             CommonMethod.AutoFillModelData(_order, _unity, true, true);
 

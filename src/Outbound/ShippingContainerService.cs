@@ -607,6 +607,76 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
 
+        /// <summary>
+        /// 操作日志 with the caller's unit of work: the rows go into unitOfWorkWrap (null: the
+        /// service's own) and are saved at once only when isCommit is set and isBatch is not.
+        /// </summary>
+        private void OperationLog(List<string> ids, string type, string operationType, bool isCommit, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, bool isBatch = false)
+        {
+            try
+            {
+                var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                service.AddOperationInfoNew(ids, string.Empty, "Outbound_000488", string.Empty, type, operationType, _unity.GetWhGid());
+                service.InsertOperation(unitOfWorkWrap);
+                if (isCommit && !isBatch)
+                {
+                    service.Save();
+                }
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 波次补货: the replenishment of one SKU of a wave for the locations its stock-up lines
+        /// were taken from, in the given work context (BaseInfoService.ExcReplenishment).
+        /// </summary>
+        private void ExcReplenishment(IWmsWorkContext unity, string waveId, string skuId, List<string> locs)
+        {
+            unity.Resolve<BaseInfoService>().ExcReplenishment(waveId, skuId, locs);
+        }
+
+        /// <summary>
+        /// The owner's SKUs of those ids, with their packs registered in skuPackService so its
+        /// Init(packId) needs no further query.
+        /// </summary>
+        public List<sku> RegisterAndGetSku(string ownerId, List<string> skuIds, ISkuPackService skuPackService)
+        {
+            var skus = _repo.GetQueryableByQuery<sku>(n => n.OWNER_ID == ownerId && skuIds.Contains(n.SKU_ID), true).ToList();
+            skuPackService.Register(skus.Select(n => n.PACK_ID).Distinct().ToList());
+            return skus;
+        }
+
+        /// <summary>
+        /// 更新发货容器头 by the lines just added: when the first goods go into an empty container
+        /// it takes the order-loading flag of their shipping order's process (as
+        /// ShippingContainerServiceNew.UpdateOrderInfo); runs before the totals are added.
+        /// </summary>
+        private void UpdateOrderByNewDetails(List<shipping_container_detail> newDetails)
+        {
+            if (newDetails == null || newDetails.Count == 0 || _order.TOTAL_QTY > 0)
+            {
+                return;
+            }
+            var process = _repo.GetByID<shipping_process>(newDetails.First().SHIPPING_ORDER_ID);
+            _order.IS_ORDER_LOAD = process?.IS_ORDER_LOADING ?? "N";
+        }
+
+        /// <summary>
+        /// 出库单在拣货箱里面的数量统计: the quantity of each order held in containers
+        /// (SCONTAINER_QTY summed per order); an order in no container has no entry.
+        /// </summary>
+        public Dictionary<string, decimal> GetShippingContainerQty(List<string> shippingOrderIds)
+        {
+            return _repo.GetQueryableByQuery<shipping_container_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID), true)
+                .Select(n => new { n.SHIPPING_ORDER_ID, n.SCONTAINER_QTY })
+                .GroupBy(n => n.SHIPPING_ORDER_ID)
+                .Select(n => new { n.Key, SCONTAINER_QTY = n.Sum(m => m.SCONTAINER_QTY) })
+                .ToDictionary(n => n.Key, n => n.SCONTAINER_QTY.GetValueOrDefault());
+        }
+
         Dictionary<string, decimal> _maxLineIds = new Dictionary<string, decimal>();
 
         /// <summary>

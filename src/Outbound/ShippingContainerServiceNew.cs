@@ -687,6 +687,64 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 容器明细: one line per pick with the quantity given for it, numbered on from the
+        /// container's largest stored LINE_ID, carrying the detail UDFs of SetDetailUdf.
+        /// </summary>
+        private List<shipping_container_detail> GenerateContainerDetails(Dictionary<shipping_pick_detail, decimal> pickDetails)
+        {
+            var containerId = this.Order.SHIPPING_CONTAINER_ID;
+            var lineId = repo.GetQueryableByQuery<shipping_container_detail>(d => d.SHIPPING_CONTAINER_ID == containerId, true).Max(d => d.LINE_ID) ?? 0;
+            return pickDetails.Where(n => n.Value > 0).Select(n =>
+            {
+                var detail = new shipping_container_detail
+                {
+                    SHIPPING_CONTAINER_ID = containerId,
+                    LINE_ID = ++lineId,
+                    OWNER_ID = n.Key.OWNER_ID,
+                    SKU_ID = n.Key.SKU_ID,
+                    SKU_NAME = n.Key.SKU_NAME,
+                    LOT = n.Key.LOT,
+                    SHIPPING_ORDER_ID = n.Key.SHIPPING_ORDER_ID,
+                    PICK_ID = n.Key.PICK_ID,
+                    WAVE_ID = n.Key.WAVE_ID,
+                    SCONTAINER_QTY = n.Value,
+                    WH_ID = this.Order.WH_ID
+                };
+                detail.Extend(detailUdf, "SCONTAINER_D");
+                return detail;
+            }).ToList();
+        }
+
+        /// <summary>
+        /// 生成容器: the header UDFs (SCONTAINER_UDFn) are set on the container DTO that Create
+        /// takes.
+        /// </summary>
+        private ShippingContainerEditDTO Generate(ShippingContainerEditDTO dto, UDFSettingDTO udf)
+        {
+            dto.Extend(udf, "SCONTAINER_");
+            return dto;
+        }
+
+        /// <summary>
+        /// 集货位必须存在
+        /// </summary>
+        void CheckLocConvergeVaild(string locConverge)
+        {
+            if (repo.GetByID<location_converge>(locConverge) == null)
+            {
+                throw new BusinessException(string.Format(C.R("集货位[{0}]不存在"), locConverge));
+            }
+        }
+
+        /// <summary>
+        /// 容器明细: one line of a container by its line id.
+        /// </summary>
+        public shipping_container_detail GetDetail(string shippingContainerId, decimal? lineId)
+        {
+            return repo.GetByID<shipping_container_detail>(shippingContainerId, lineId);
+        }
+
+        /// <summary>
         /// 获取本次创建（新增&修改时）的明细
         /// </summary>
         /// <returns></returns>

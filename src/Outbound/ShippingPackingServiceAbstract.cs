@@ -184,6 +184,12 @@ namespace SCM.WMS7.Service.Outbound
         {
             this.shippingPackingRelatedData = shippingPackingRelatedData;
         }
+        /// <summary>The shipping order data of the review (its process list gives ReviewProcess).</summary>
+        public void SetRelatedData(ShippingOrderRelatedData orderRelatedData)
+        {
+            this.orderRelatedData = orderRelatedData;
+        }
+
         public List<string> GetShippingPackingIds(string cartonNo)
         {
             return ShippingPackingRelatedData.GetShippingPackingIds(cartonNo);

@@ -188,8 +188,8 @@ namespace SCM.WMS7.Service.Outbound
                                 List<InvMoveDetailEditDTO> inmoveDetails = new List<InvMoveDetailEditDTO>();
                                 stockDetailChildren.ForEach(delegate (shipping_stockup_detail item)
                                 {
-                                    inmoveDetails.Add(this.GenInvMoveDetail(item, toloc));
-                                    this.CancelStock(item);
+                                    inmoveDetails.Add(this.CreateInvMoveDetail(item, toloc));
+                                    this.CancelStockupDetail(item);
                                     if (!OrderIds.Contains(item.SHIPPING_ORDER_ID))
                                     {
                                         OrderIds.Add(item.SHIPPING_ORDER_ID);

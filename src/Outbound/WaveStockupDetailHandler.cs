@@ -182,6 +182,14 @@ namespace SCM.WMS7.Service.Outbound
 
         private readonly Dictionary<string, CapacityInfo> DicCONTAINER_TYPE;
 
+        /// <summary>
+        /// 容器类型名称: the display name of a container type code (system code ContainersType).
+        /// </summary>
+        private string GetContainerName(IWmsWorkContext unity, string containerType)
+        {
+            return new SysCodeSetting(SysCodeSetting.CONTAINERS_TYPE, unity).GetDetailName(containerType);
+        }
+
         // 处理容器类型
         private void ProcessingContainer(IWmsWorkContext taskUnity,VWaveStockupDetailQueryDTO dto, string dicKey)
         {
@@ -195,7 +203,7 @@ namespace SCM.WMS7.Service.Outbound
                 var curToPackList = dicAllocationContainer[performLocation];
                 if (curToPackList.Any()) {
                     curToPackList.Add(dto);
-                    var stockupByContainer = _totalCapacityGenerate.CurToPackQtyALLocation(taskUnity, dto.CUSTOMER_ID, dto.LOC_GROUP_ID.GetValue<string>(), curToPackList);
+                    var stockupByContainer = _totalCapacityGenerate.CurToPackQtyALLocation(taskUnity, dto.CUSTOMER_ID, dto.LOC_GROUP_ID, curToPackList);
                     string containerId = string.Empty;
                     if (stockupByContainer.ContainsKey(dto.PackInfo))
                     {

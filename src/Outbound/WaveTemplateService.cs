@@ -305,6 +305,29 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// The sort asked for by the page (one or more "field [ASC|DESC]") follows the template's
+        /// own rotations, each field under the table that declares it.
+        /// </summary>
+        private void AppendRotations(PageInfo pageInfo)
+        {
+            if (pageInfo == null)
+            {
+                return;
+            }
+            decimal seqNo = Rotations.Count > 0 ? Rotations.Max(n => n.SEQ_NO) : 0;
+            foreach (var sort in pageInfo.SplitSortField())
+            {
+                Rotations.Add(new WaveTemplateRotationDTO
+                {
+                    TABLE_NAME = GetTableName(sort.SortField),
+                    FIELD_NAME = sort.SortField,
+                    SORT_DIRECTION = sort.SortDirection,
+                    SEQ_NO = ++seqNo
+                });
+            }
+        }
+
+        /// <summary>
         /// 通过字段名获取表名
         /// </summary>
         /// <param name="name">字段名</param>
@@ -510,6 +533,42 @@ namespace SCM.WMS7.Service.Outbound
             return waves;
         }
         /// <summary>
+        /// 按限制拆分: the orders grouped by the template's generation mode and cut into waves by
+        /// its limits (max orders, SKUs, ...), each wave with a new id - SplitSimilarToWave
+        /// without the similarity.
+        /// </summary>
+        public Dictionary<string, List<WavePreViewDTO>> SplitToWave(List<v_shipping_list> vOrders, List<WaveRenturn> waveReturns, WHConfigQueryDTO wh = null)
+        {
+            if (IsWaveMaxCount(0))
+            {
+                return new Dictionary<string, List<WavePreViewDTO>>();
+            }
+            if (wh == null)
+            {
+                wh = CommonMethod.GetWh(unity);
+            }
+
+            Dictionary<string, List<WavePreViewDTO>> waves = SplitByGenMode(vOrders, waveReturns);
+            FillInfo(waves, vOrders);
+            waves = SplitByLimit(waves);
+            GenerateWaveId(wh, waves);
+            return waves;
+        }
+
+        /// <summary>
+        /// One new wave number (WAVE) per split wave, set on every order of it.
+        /// </summary>
+        private void GenerateWaveId(WHConfigQueryDTO wh, Dictionary<string, List<WavePreViewDTO>> waves)
+        {
+            var nextNumGenService = unity.Resolve<NextNumGenService>();
+            foreach (var wave in waves)
+            {
+                var waveId = nextNumGenService.GenNextNumStr("WAVE", wh);
+                wave.Value.ForEach(n => n.WAVE_ID = waveId);
+            }
+        }
+
+        /// <summary>
         /// SKU订单明细
         /// </summary>
         /// <param name="waves"></param>
@@ -678,6 +737,18 @@ namespace SCM.WMS7.Service.Outbound
         #endregion
 
         #region 波次条件判断
+        /// <summary>
+        /// 未处理波次数: the template's waves still New, which count against WAVE_ORDER_MAX_COUNT.
+        /// </summary>
+        private int UnDealWaveCount
+        {
+            get
+            {
+                var newStatus = SCM.WMS7.DTO.Enum.WaveStatus.New.ToString();
+                return crud.GetQueryableByQuery<wave>(n => n.WAVE_TEMPLATE_ID == template.WAVE_TEMPLATE_ID && n.WAVE_STATUS_SC == newStatus, true).Count();
+            }
+        }
+
         /// <summary>
         /// 是否超过最大波次限制数量
         /// </summary>
@@ -1038,6 +1109,14 @@ namespace SCM.WMS7.Service.Outbound
         {
             decimal? maxLineId = crud.GetQueryableByQuery<wave_template_rotation>(n => n.WAVE_TEMPLATE_ID == id, false).OrderByDescending(n => n.LINE_ID).Select(n => n.LINE_ID).FirstOrDefault();
             return maxLineId;
+        }
+
+        /// <summary>
+        /// 获取出库分拣组: one rotation line of a template.
+        /// </summary>
+        public wave_template_rotation GetRotation(string id, decimal lineId)
+        {
+            return crud.GetByID<wave_template_rotation>(id, lineId);
         }
 
         private decimal GenerateRotationMaxLineId(string id)

@@ -292,7 +292,8 @@ namespace SCM.WMS7.DTO
         /// <summary>
         /// Rewrites a property name from one naming to another: the snake namings (Underscore, Snake,
         /// 蛇形, Captain2: SHIPPING_ORDER_ID) and the Pascal namings (PascalCase, Pascal, 驼峰, Title,
-        /// Captain1: ShippingOrderId). Any other pair leaves the name as it is.
+        /// Captain1: ShippingOrderId); From names the entity's snake naming, To the DTO's Pascal naming.
+        /// Any other pair leaves the name as it is.
         /// </summary>
         public static string MapName(string name, NamedMethod from, NamedMethod to)
         {
@@ -321,9 +322,9 @@ namespace SCM.WMS7.DTO
             return name;
         }
 
-        private static bool IsSnake(NamedMethod m) => m == NamedMethod.Underscore || m == NamedMethod.Snake || m == NamedMethod.蛇形 || m == NamedMethod.Captain2;
+        private static bool IsSnake(NamedMethod m) => m == NamedMethod.From || m == NamedMethod.Underscore || m == NamedMethod.Snake || m == NamedMethod.蛇形 || m == NamedMethod.Captain2;
 
-        private static bool IsPascal(NamedMethod m) => m == NamedMethod.PascalCase || m == NamedMethod.Pascal || m == NamedMethod.驼峰 || m == NamedMethod.Title || m == NamedMethod.Captain1;
+        private static bool IsPascal(NamedMethod m) => m == NamedMethod.To || m == NamedMethod.PascalCase || m == NamedMethod.Pascal || m == NamedMethod.驼峰 || m == NamedMethod.Title || m == NamedMethod.Captain1;
 
         private static void Copy(object target, object extend, string prefix, bool isNullSet, string ePrefix, string[] only, string[] except)
         {

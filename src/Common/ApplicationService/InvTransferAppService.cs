@@ -107,6 +107,66 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.confirmPreProcess = confirmPreProcess;
         }
 
+        /// <summary>按编辑数据创建调拨单并一键分配、确认</summary>
+        /// <param name="order">调拨单（含明细 InvTransferDetails）</param>
+        public void OnekeyConfirm(SCM.WMS7.DTO.Edit.InvTransferEditDTO order)
+        {
+            var transferProc = Unity.Resolve<InvTransferServiceNew>();
+            transferProc.SetOptions(options ?? new Inv.InvTransferServiceOptions());
+            transferProc.CreateAndOneClickConfirm(order);
+        }
+
+        /// <summary>按编辑数据创建调拨单并一键分配</summary>
+        /// <param name="order">调拨单（含明细 InvTransferDetails）</param>
+        public void OnekeyAllocate(SCM.WMS7.DTO.Edit.InvTransferEditDTO order)
+        {
+            var transferProc = Unity.Resolve<InvTransferServiceNew>();
+            transferProc.SetOptions(options ?? new Inv.InvTransferServiceOptions());
+            transferProc.Create(order);
+            transferProc.CreateDetails(order.InvTransferDetails);
+            transferProc.Allocate();
+        }
+
+        /// <summary>删除调拨单的指定明细行</summary>
+        public void DeleteDetails(string invTransferId, List<decimal> lineIds)
+        {
+            var transferProc = Unity.Resolve<InvTransferServiceNew>();
+            transferProc.SetOptions(options ?? new Inv.InvTransferServiceOptions());
+            transferProc.Init(invTransferId);
+            transferProc.DeleteDetails(lineIds);
+        }
+
+        /// <summary>分配调拨单的指定明细行（失败时抛出）</summary>
+        public void AllocateByLineIds(string invTransferId, List<decimal> lineIds)
+        {
+            TransferAllocateAsPossible(invTransferId, lineIds);
+        }
+
+        /// <summary>关闭调拨单（按 SetOptions 设置的调拨配置）</summary>
+        /// <param name="invTransferId">调拨单</param>
+        public void CloseTransfer(string invTransferId)
+        {
+            var transferProc = Unity.Resolve<InvTransferServiceNew>();
+            transferProc.SetOptions(options ?? new Inv.InvTransferServiceOptions());
+            transferProc.Init(invTransferId);
+            transferProc.Close();
+        }
+
+        /// <summary>按上架任务生成库存调拨单并一键确认（同收货单上架确认的库位标记调拨）</summary>
+        /// <param name="receiptId">收货单</param>
+        /// <param name="tasks">已确认的上架任务</param>
+        /// <param name="isCommit">是否立即提交</param>
+        public void CreatInvTrasferByPutawayTaskOneKeyConfirm(string receiptId, List<putaway_task_detail> tasks, bool isCommit)
+        {
+            var invPutawayProcess = unity.Resolve<PutawayInvTrasferByLocFlagProcess>();
+            invPutawayProcess.InitData(receiptId, tasks);
+            invPutawayProcess.InvTrasferOneKeyConfirm();
+            if (isCommit)
+            {
+                Commit();
+            }
+        }
+
         /// <summary>构建库存唯一键</summary>
         /// <param name="fromInvInfo">库存对象</param>
         /// <returns>库存唯一键</returns>

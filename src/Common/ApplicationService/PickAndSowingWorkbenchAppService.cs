@@ -283,6 +283,18 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
         }
 
+        /// <summary>
+        /// 更新拣货订单所在波次的状态（OutboundCommonMethod 按订单找到其波次）
+        /// </summary>
+        private void UpdateWave(IEnumerable<string> shippingOrderIds)
+        {
+            var commonMethod = this.unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            foreach (var shippingOrderId in shippingOrderIds.Distinct())
+            {
+                commonMethod.UpdateWaveStatus(shippingOrderId, string.Empty, null, this.unity, true);
+            }
+        }
+
         /// <summary>The workbench service this application service drives.</summary>
         private IPickAndSowingWorkbenchService GetService()
         {

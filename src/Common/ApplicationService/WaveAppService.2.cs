@@ -862,7 +862,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // In assembly-order mode lines are identified by ORDER_LINE_ID, otherwise by
             // STOCKUP_LINE_ID, and a null id becomes 0. There is one OrderIdInfo per shipping
             // order, with its PICK_IDs as GuIds.
-            var isAssemblyOperation = operationMode == OrderOperationMode.AssemblyOrder;
+            var isAssemblyOperation = operationMode == OrderOperationMode.AssemblyOrder.ToString();
             return pickTaskProcessData.Select(s => new
             {
                 SHIPPING_ORDER_ID = s.Key.SHIPPING_ORDER_ID,
@@ -884,7 +884,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // Example: in ShippingOrder mode, an empty PICK_ID on the first detail gives the mode
             // followed by "Stockup", and any other value gives "Allocate". Only the first detail
             // is checked, and an empty dictionary throws from First.
-            if (taskOperationMode == OrderOperationMode.ShippingOrder)
+            if (taskOperationMode == OrderOperationMode.ShippingOrder.ToString())
             {
                 return taskOperationMode + (string.IsNullOrEmpty(pickTaskProcessData.First().Key.PICK_ID)
                            ? "Stockup"

@@ -59,6 +59,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private IWaveTemplateService waveTemplateService;
         private IBusinessFunctionDataCollectFactory dataCollectFactory;
 
+        public WaveTemplateAppService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitOfWorkWrap = unity.Resolve<EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.functionStatusProxy = unity.Resolve<IFunctionStatusProxyService>();
+            this.WaveTemplateProcess = unity.Resolve<IWaveTemplateProcessService>();
+            this.waveTemplateService = unity.Resolve<IWaveTemplateService>();
+        }
+
         /// <summary>The collector set by SetDataCollectFactory, else the work context's.</summary>
         private IBusinessFunctionDataCollectFactory DataCollectFactory => dataCollectFactory ?? (dataCollectFactory = unity.Resolve<IBusinessFunctionDataCollectFactory>());
 
@@ -453,6 +464,37 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
             return rtn;
         }
+        /// <summary>
+        /// 重算订单的作业流程（ORDER_OPERATION_FLOW）：附加处理改过流程的订单
+        /// </summary>
+        private void RefreshOrderFlow(List<string> orderIds)
+        {
+            foreach (var orderId in orderIds.Distinct())
+            {
+                var process = repo.GetByQuery<shipping_process>(n => n.SHIPPING_ORDER_ID == orderId).FirstOrDefault();
+                if (process == null)
+                {
+                    continue;
+                }
+                var processList = repo.GetByQuery<shipping_process_list>(n => n.ORDER_ID == orderId);
+                process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(orderId, process.ORDER_OPERATION_FLOW, processList, "OT");
+                repo.Update(process);
+            }
+        }
+
+        /// <summary>
+        /// 更新生成的波次状态
+        /// </summary>
+        private void UpdateWaveStatus(List<string> waveIds, wave_template template)
+        {
+            var outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            var wh = CommonMethod.GetWh(unity);
+            foreach (var waveId in waveIds.Distinct())
+            {
+                outboundCommonMethod.UpdateWaveStatus(string.Empty, waveId, wh, unity, true);
+            }
+        }
+
         /// <summary>
         /// Trial-allocates, then trial-removes, each order for the visual-allocatable and
         /// cancellable modes, and drops the orders those trials report. Every other mode, and an

@@ -564,7 +564,7 @@ namespace SCM.WMS7.Service.Common.Cache
         /// Adds picks (such as those just allocated) to the cached picks and keeps the lot
         /// attributes of their lots: those in lotAttrs, plus the missing ones read into lotAttrs.
         /// </summary>
-        public void Fill(List<shipping_pick_detail> picks, List<lot_attribute> lotAttrs)
+        public override void Fill(List<shipping_pick_detail> picks, List<lot_attribute> lotAttrs)
         {
             if (picks == null)
             {

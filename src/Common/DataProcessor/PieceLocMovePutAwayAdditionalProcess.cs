@@ -125,6 +125,14 @@ namespace SCM.WMS7.Service.Common.DataProcessor
             flowProcessor.Exceute(adj.SKU_PIECE_LOC_OPTIMIZE_ADJ_ID);
         }
 
+        /// <summary>
+        /// 上架移动步骤执行后零拣位优化调整单的执行状态
+        /// </summary>
+        private int GetPutawayMoveStatus()
+        {
+            return skuPieceLocOptimizeProcess.Get(adj.SKU_PIECE_LOC_OPTIMIZE_ADJ_ID).EXECUTE_STATUS;
+        }
+
         private void UpdateSkuReplenishment()
         {
             skuReplenishments.ForEach(a=> a.LOC = pickDetails.First().TO_LOC);

@@ -25,6 +25,7 @@ using Quantum.FrameWorkCore.EFEx.CommonQuery;
 using Quantum.Config;
 using SCM.Contract.Configration.IService;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Common;
 using SCM.WMS7.DTO;
 using Quantum.Framework.WebAppUtility.Tools;
@@ -242,6 +243,23 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
             var taskdatepo = WorkContextExtensions.Resolve<ITaskDataRepository>(unity, CommonMethod.GenerateUniqueKey(deviceTaskRequestDTO.Options.Module, deviceTaskRequestDTO.Operation));
             return taskdatepo;
 
+        }
+
+        /// <summary>
+        /// 根据任务类型获取任务库位取法：模块+操作注册了专属的（如入库上架取 TO_LOC）则用之，否则用默认的
+        /// </summary>
+        /// <param name="deviceTaskRequestDTO"></param>
+        /// <returns></returns>
+        private ITaskLoc BuildTaskLoc(DeviceInteractiveTaskRequestDTO deviceTaskRequestDTO)
+        {
+            try
+            {
+                return unity.Resolve<ITaskLoc>(CommonMethod.GenerateUniqueKey(deviceTaskRequestDTO.Options.Module, deviceTaskRequestDTO.Operation));
+            }
+            catch (InvalidOperationException)
+            {
+                return unity.Resolve<ITaskLoc>();
+            }
         }
 
         public List<string> GetLocIds(string locGroup)

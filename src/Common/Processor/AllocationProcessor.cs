@@ -539,6 +539,38 @@ namespace SCM.WMS7.Service.Common.Processor
             }
         }
 
+        /// <summary>
+        /// When ManualExceute made no pick details: the given stock rows as new pick details of the
+        /// order line (mapped as ManualExceute maps them, without allocating inventory or saving),
+        /// for the pick processor to pick and save directly.
+        /// </summary>
+        public List<shipping_pick_detail> NoAllicationQTY(List<ShippingPickDetailQueryDTO> inputs, shipping_order_detail orderLine)
+        {
+            var seqNo = 1m;
+            var picks = new List<shipping_pick_detail>();
+            foreach (var item in inputs ?? new List<ShippingPickDetailQueryDTO>())
+            {
+                var pick = WmsAutoMapper.Mapper.Map<ShippingPickDetailQueryDTO, shipping_pick_detail>(item);
+                pick.WH_ID = pick.WH_ID ?? orderLine.WH_ID;
+                pick.SHIPPING_ORDER_ID = orderLine.SHIPPING_ORDER_ID;
+                pick.ORDER_LINE_ID = orderLine.LINE_ID;
+                pick.ORDER_STATUS_SC = OrderStatus.New;
+                pick.PICKED_QTY = 0;
+                pick.REVIEWED_QTY = 0;
+                pick.SHIPPED_QTY = 0;
+                pick.SEQ_NO = seqNo++;
+                pick.TO_LPN_ID = pick.TO_LPN_ID ?? pick.LPN_ID;
+                pick.TO_CASE_ID = pick.TO_CASE_ID ?? pick.CASE_ID;
+                if (string.IsNullOrEmpty(pick.PICK_ID))
+                {
+                    pick.PICK_ID = _nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL");
+                }
+                AutoFillModelData(pick);
+                picks.Add(pick);
+            }
+            return picks;
+        }
+
         public void DetialExceute()
         {
             this.IsForward = false;

@@ -589,6 +589,46 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
+        /// 保存出库单（主单、运输、往来单位、UDF）、明细、处理进度与流程，并提交
+        /// </summary>
+        private void Save()
+        {
+            var unitOfWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var baseService = _unity.Resolve<BaseService>();
+
+            var order = WmsAutoMapper.Mapper.Map<ShippingOrderEditDTO, shipping_order>(_shippingOrder);
+            baseService.AutoFillModelData(order);
+            _repo.Insert(order);
+            var transport = WmsAutoMapper.Mapper.Map<ShippingOrderEditDTO, shipping_transport>(_shippingOrder);
+            baseService.AutoFillModelData(transport);
+            _repo.Insert(transport);
+            var tradePartner = WmsAutoMapper.Mapper.Map<ShippingOrderEditDTO, shipping_trade_partner>(_shippingOrder);
+            baseService.AutoFillModelData(tradePartner);
+            _repo.Insert(tradePartner);
+            var udf = WmsAutoMapper.Mapper.Map<ShippingOrderEditDTO, shipping_udf>(_shippingOrder);
+            baseService.AutoFillModelData(udf);
+            _repo.Insert(udf);
+
+            foreach (var detailDto in _shippingOrderDetails)
+            {
+                var detail = WmsAutoMapper.Mapper.Map<ShippingOrderDetailEditDTO, shipping_order_detail>(detailDto);
+                baseService.AutoFillModelData(detail);
+                _repo.Insert(detail);
+            }
+
+            baseService.AutoFillModelData(_shippingOrderProcess);
+            _repo.Insert(_shippingOrderProcess);
+            foreach (var process in _shippingOrderProcessList)
+            {
+                baseService.AutoFillModelData(process);
+                _repo.Insert(process);
+            }
+
+            unitOfWork.DataContext.SaveChanges();
+            unitOfWork.Commit(true);
+        }
+
+        /// <summary>
         /// 从出库单明细计算汇总信息
         /// </summary>
         private void CalculateTotalFromDetail()

@@ -372,7 +372,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 }
                 else
                 {
-                    putawayQty = tmpPutawayQty;
+                    putawayQty = tmpPutawayQty.GetValueOrDefault();
                 }
 
                 putaway_task_detail taskDetail = new putaway_task_detail();

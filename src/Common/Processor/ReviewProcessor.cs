@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service.Common.Processor
             if (this.Detail.REVIEWED_QTY < 0)
                 this.Detail.REVIEWED_QTY = 0;
             
-            this.Detail.ORDER_STATUS_SC = this._outcommonmethod.GetShippingOrderDetailStatus(Detail.SHIPPING_ORDER_ID, Detail.LINE_ID, this._unity, Detail, whModel: this._whModel);
+            this.Detail.ORDER_STATUS_SC = this._outcommonmethod.GetShippingOrderDetailStatus(Detail.SHIPPING_ORDER_ID, Detail.LINE_ID, this._unity, Detail, wh: this._whModel);
          
             this._repo.Update(this.Detail);
         }
@@ -447,6 +447,60 @@ namespace SCM.WMS7.Service.Common.Processor
             CommonMethod.ExecuteDeleteSqlCommand(this._unitofWork, "SHIPPING_PACKING_DETAIL_LIST", "SHIPPING_PACKING_ID", this.PackingOrder.SHIPPING_PACKING_ID);
             CommonMethod.ExecuteDeleteSqlCommand(this._unitofWork, "SHIPPING_PACKING_DETAIL", "SHIPPING_PACKING_ID", this.PackingOrder.SHIPPING_PACKING_ID);
             CommonMethod.ExecuteDeleteSqlCommand(this._unitofWork, "SHIPPING_PACKING", "SHIPPING_PACKING_ID", this.PackingOrder.SHIPPING_PACKING_ID);
+        }
+
+        /// <summary>
+        /// 订单复核：SetReviewQty 的数量依次加到当前明细行已拣未复核的拣货明细上（Cancel 的正向）
+        /// </summary>
+        public override void Exceute()
+        {
+            CheckExist();
+            IsForward = false;
+            CheckShippingOrderStatus(IsForward);
+            foreach (shipping_pick_detail pd in this.PickDetails.Where(w => w.ORDER_LINE_ID == Detail.LINE_ID))
+            {
+                if (_reviewQty <= 0)
+                {
+                    break;
+                }
+                decimal canReviewQty = CommonMethod.GetDecReduce(pd.PICKED_QTY, pd.REVIEWED_QTY);
+                if (canReviewQty <= 0)
+                {
+                    continue;
+                }
+                decimal qty = Math.Min(canReviewQty, _reviewQty);
+                pd.REVIEWED_QTY = CommonMethod.GetDecPlus(pd.REVIEWED_QTY, qty);
+                _reviewQty = CommonMethod.GetDecReduce(_reviewQty, qty);
+                pd.ORDER_STATUS_SC = this._outcommonmethod.GetShippingPickdetailStatus(pd.PICK_ID, this._unity, pd);
+                _repo.Update(pd);
+            }
+            UpdateDetail();
+            UpdateOrderInfo();
+            this._unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// 整单复核：每个明细行复核其全部已拣未复核数量
+        /// </summary>
+        public void Exceute(string orderId)
+        {
+            Init(orderId);
+            CheckExist();
+            foreach (shipping_order_detail detail in this.Details.ToList())
+            {
+                SetProcessData(detail);
+                SetReviewQty(this.PickDetails.Where(w => w.ORDER_LINE_ID == detail.LINE_ID).Sum(s => CommonMethod.GetDecReduce(s.PICKED_QTY, s.REVIEWED_QTY)));
+                Exceute();
+            }
+        }
+
+        /// <summary>
+        /// 修改订单已复核量、状态与复核流程
+        /// </summary>
+        protected override void UpdateOrderInfo()
+        {
+            UpdateOrder();
+            UpdateOrderProcess();
         }
 
         /// <summary>

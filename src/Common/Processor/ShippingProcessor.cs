@@ -170,6 +170,20 @@ namespace SCM.WMS7.Service.Common.Processor
             return _repository.GetByQuery<shipping_pick_detail>(n => pickIds.Contains(n.PICK_ID));
         }
 
+        private List<shipping_pick_detail> GetPicks(string shippingOrderId, decimal lineId)
+        {
+            if (_relatedData != null)
+            {
+                return _relatedData.GetPicks().Where(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.ORDER_LINE_ID == lineId).ToList();
+            }
+            return _repository.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.ORDER_LINE_ID == lineId);
+        }
+
+        private List<shipping_detail_history> GetHistorys(string shippingOrderId, decimal lineId)
+        {
+            return _repository.GetByQuery<shipping_detail_history>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.ORDER_LINE_ID == lineId);
+        }
+
         private List<lot_attribute> GetLotAttributes(List<string> lotIds)
         {
             if (_lotData.IsRegisteredLots(lotIds))

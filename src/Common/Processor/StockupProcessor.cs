@@ -1002,7 +1002,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
                     // PICKED_QTY on the incoming DTO carries the quantity the caller wants to
                     // pick.
-                    decimal pickQty = childStockup.PICKED_QTY;
+                    decimal pickQty = childStockup.PICKED_QTY ?? 0;
 
                     //非强匹配的情况无法知道用户传入的信息是哪个批属维度。需要这儿组织查询条件
                     if (invs == null || isCheckRepeat)
@@ -1781,7 +1781,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 }
                 // The amounts build up across calls until Reset; they are not cleared between
                 // order lines of the same SKU.
-                invUsed[skuPick.Key] += skuPick.Sum(n => n.ALLOCATED_QTY);
+                invUsed[skuPick.Key] += skuPick.Sum(n => n.ALLOCATED_QTY ?? 0);
             }
         }
 
@@ -2141,6 +2141,22 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
+        /// 按接收的备货数据生成备货明细：每条数据的拣货量加到同行号的备货行上
+        /// </summary>
+        /// <param name="stockups">接收的备货数据</param>
+        /// <returns>备货明细</returns>
+        private List<shipping_stockup_detail> GenerateStockups(List<ShippingWaveStockupDTO> stockups)
+        {
+            var lineIds = stockups.Select(n => n.LINE_ID).Distinct().ToList();
+            var stockupss = _stockupMasterRepository.GetByQuery<shipping_stockup_detail>(q => q.SHIPPING_ORDER_ID == Detail.SHIPPING_ORDER_ID && q.ORDER_LINE_ID == Detail.LINE_ID && lineIds.Contains(q.LINE_ID), true, false).ToList();
+            foreach (shipping_stockup_detail stockup in stockupss)
+            {
+                stockup.PICKED_QTY = CommonMethod.GetDecPlus(stockup.PICKED_QTY, stockups.Where(n => n.LINE_ID == stockup.LINE_ID).Sum(n => n.PICKED_QTY ?? 0));
+            }
+            return stockupss;
+        }
+
+        /// <summary>
         /// 生成备货明细
         /// </summary>
         /// <param name="pickQty">要备货的数量</param>
@@ -2448,6 +2464,28 @@ namespace SCM.WMS7.Service.Common.Processor
                 this.sql = sql;
                 this.commonMethod = commonMethod;
             }
+
+            /// <summary>
+            /// 按分配规则行的查询脚本获取库存
+            /// </summary>
+            public List<vinventory> GetInvs()
+            {
+                return CommonMethod.GetDataObjectList<vinventory>(process._unitOfWork.DataContext, sql);
+            }
+        }
+
+        /// <summary>
+        /// 根据订单获取相应的库存：明细分配规则的每一行一个延迟查询，按规则行顺序
+        /// </summary>
+        public List<Lazy<List<vinventory>>> GetInvs()
+        {
+            var commonMethod = unity.Resolve<OutboundCommonMethod>();
+            var ruleDetailSqls = commonMethod.PublicAllocateFunc(_stockupOptions?.AllocateRuleId ?? Detail.ALLOCATE_RULE_ID, Detail, GetCanStockupQty(), unity, _unitOfWork, LoginUserId) as Dictionary<allocate_rule_detail, string>;
+            if (ruleDetailSqls == null)
+            {
+                return new List<Lazy<List<vinventory>>>();
+            }
+            return ruleDetailSqls.Select(n => new Lazy<List<vinventory>>(CreateFunc(n.Key, n.Value, commonMethod))).ToList();
         }
 
         /// <summary>
@@ -2664,7 +2702,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 var stockupParam = stockupList.FirstOrDefault(n => n.LINE_ID == stockup.LINE_ID);
 
                 //需要分配的数量
-                var stockupQty = stockup.PICKED_QTY;
+                var stockupQty = stockup.PICKED_QTY ?? 0;
 
                 foreach (vinventory inv in invs)
                 {

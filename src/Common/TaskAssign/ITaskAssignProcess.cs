@@ -35,6 +35,6 @@ namespace SCM.WMS7.Service.Common.TaskAssign
         /// 按规则分配
         /// </summary>
         /// <param name="ruleId"></param>
-        void AssignByRule(string ruleId, List<ConditionItem> additionalConditions);
+        void AssignByRule(string ruleId, List<ConditionItem> additionalConditions = null);
     }
 }

@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.Common.TaskAssign
         /// <summary>
         /// 传入规则进行指派
         /// </summary>
-        public void AssignByRule(string ruleId, List<ConditionItem> additionalConditions)
+        public void AssignByRule(string ruleId, List<ConditionItem> additionalConditions = null)
         {
             string mode = TaskAssignRuleMode.Assgin.Code();
             // Rule assignment only uses the rule when it is active and in Assgin mode.

@@ -30,6 +30,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private string receiptId;
         private decimal lineId;
 
+        public QSCancelReceivingAdditionalProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
+
         /// <summary>
         /// This only stores the receipt key and line. No data is loaded at this point.
         /// </summary>
@@ -37,6 +43,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         {
             this.receiptId = receiptId;
             this.lineId = lineId;
+        }
+
+        /// <summary>
+        /// 撤销序列号: the serial numbers scanned on the cancelled receipt line are removed with the
+        /// cancelled receiving.
+        /// </summary>
+        public void Exceute(List<receipt_detail_history> data)
+        {
+            repo.BatchDelete<receipt_serial_detail>(x => x.RECEIPT_ID == receiptId && x.RECEIPT_LINE_ID == lineId);
         }
     }
     

@@ -24,7 +24,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Brirario
         private NextNumGenService _nextNumGenService;
         private BaseService _fillService;
         private v_shipping_list Order { get { return this._relatedData.GetVOrder(); } }
-        private List<shipping_pick_detail> PickDetails { get { return this._relatedData.GetPicks(); } }
+        private List<shipping_pick_detail> PickDetails { get { return this._relatedData.GetPicks().Where(p => _pickIds == null || _pickIds.Contains(p.PICK_ID)).ToList(); } }
+        private List<string> _pickIds;
 
         public List<shipping_detail_udf> DetailUdfs;
         public GenerateShippingPickDetailProcess(CacheShippingOrderRelatedData relatedData,
@@ -37,6 +38,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Brirario
             this._nextNumGenService = nextNumGenService;
             this._fillService = fillService;
         }
+        /// <summary>
+        /// The order and the pick lines (of that order) whose differences are handled.
+        /// </summary>
+        public void Init(string shippingOrderId, List<string> pickIds)
+        {
+            this._relatedData.Register(shippingOrderId);
+            this._pickIds = pickIds;
+        }
+
         public Dictionary<shipping_pick_detail, decimal> GetProcessData()
         {
             CheckOrder();

@@ -162,19 +162,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             // 出库订单明细
             var detailModel = WmsAutoMapper.Mapper.Map<ShippingOrderDetailEditDTO, shipping_order_detail>(editDto);
             CommonMethod.ConvertNULL(detailModel, true);
-            CommonMethod.AutoFillModelData(detailModel, unity, isCreate: true, isAddMark: true);
+            CommonMethod.AutoFillModelData(detailModel, unity, autoCreated: true, autoModified: true);
             repo.Insert<shipping_order_detail>(detailModel);
 
             // 批次
             var lotModel = WmsAutoMapper.Mapper.Map<ShippingOrderDetailEditDTO, shipping_detail_lot>(editDto);
             CommonMethod.ConvertNULL(lotModel, true);
-            CommonMethod.AutoFillModelData(lotModel, unity, isCreate: true, isAddMark: true);
+            CommonMethod.AutoFillModelData(lotModel, unity, autoCreated: true, autoModified: true);
             repo.Insert<shipping_detail_lot>(lotModel);
 
             // 附表
             var udfModel = WmsAutoMapper.Mapper.Map<ShippingOrderDetailEditDTO, shipping_detail_udf>(editDto);
             CommonMethod.ConvertNULL(udfModel, true);
-            CommonMethod.AutoFillModelData(udfModel, unity, isCreate: true, isAddMark: true);
+            CommonMethod.AutoFillModelData(udfModel, unity, autoCreated: true, autoModified: true);
             repo.Insert<shipping_detail_udf>(udfModel);
 
             // 根据明细更新订单总量总金额,total在controller验证中不会通过
@@ -271,6 +271,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
                                             .OrderByDescending(n => n.LINE_ID)
                                             .Select(n => n.LINE_ID)
                                             .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// 删除已经同步成功的明细: the existing lines of the SKU and external line (the template the
+        /// imported lines were made from) are removed with their lot and udf rows.
+        /// </summary>
+        private void DeleteSkuDetails()
+        {
+            foreach (var item in skuDetails)
+            {
+                repo.Delete<shipping_order_detail>(item.SHIPPING_ORDER_ID, item.LINE_ID);
+                repo.Delete<shipping_detail_lot>(item.SHIPPING_ORDER_ID, item.LINE_ID);
+                repo.Delete<shipping_detail_udf>(item.SHIPPING_ORDER_ID, item.LINE_ID);
+            }
         }
 
         private void ReSetCurrentData()

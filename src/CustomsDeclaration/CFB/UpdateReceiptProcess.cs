@@ -22,6 +22,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         private IWmsWorkContext unity;
         private UnitOfWork<scmwmsContext> unitofWork;
 
+        public UpdateReceiptProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWork = unitofWork;
+        }
+
         public void Init(CFBReceiptDTO receiptDto)
         {
             exId = receiptDto.EXTERNAL_RECEIPT_ID;
@@ -82,6 +89,34 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             }
         }
 
+
+        /// <summary>
+        /// The receipt's expected total over its lines that are not cancelled (the changed lines are
+        /// the tracked ones, so the sum sees their new quantities).
+        /// </summary>
+        private void UpdateTotalQty()
+        {
+            var allDetails = repo.GetByQuery<receipt_detail>(a => a.RECEIPT_ID == receipt.RECEIPT_ID, true, false);
+            receipt.TOTAL_EXPECTED_QTY = allDetails.Where(a => a.RECEIPT_STATUS_SC != CommonStatus.Cancelled).Sum(a => a.EXPECTED_QTY ?? 0);
+        }
+
+        /// <summary>
+        /// Header status from the lines: all lines cancelled cancels the receipt; when every line
+        /// left is received, the receipt is received; otherwise the status stays.
+        /// </summary>
+        private void UpdateStatus()
+        {
+            var allDetails = repo.GetByQuery<receipt_detail>(a => a.RECEIPT_ID == receipt.RECEIPT_ID, true, false);
+            var activeDetails = allDetails.Where(a => a.RECEIPT_STATUS_SC != CommonStatus.Cancelled).ToList();
+            if (!activeDetails.Any())
+            {
+                receipt.RECEIPT_STATUS_SC = CommonStatus.Cancelled;
+            }
+            else if (activeDetails.All(a => a.RECEIPT_STATUS_SC == ReceiptStatus.Received))
+            {
+                receipt.RECEIPT_STATUS_SC = ReceiptStatus.Received;
+            }
+        }
 
         /// <summary>
         ///     设置Receipt

@@ -827,6 +827,39 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
             }
         }
 
+        public List<SyncResult> FailResults { get => this.processResult?.Where(n => n.IS_OK == "N").ToList(); }
+
+        /// <summary>
+        /// 缓存备货信息: per owner and SKU, the unfinished stockup lines (status 10/20 with an
+        /// unpicked quantity) of the lines' SKUs, as the wave order stockup strategy caches them.
+        /// </summary>
+        private void CacheStockupInfo(List<shipping_order_detail> details)
+        {
+            this.stockupeds = new Dictionary<string, Dictionary<string, List<shipping_stockup_detail>>>();
+            foreach (var propItem in details.GroupBy(n => n.OWNER_ID))
+            {
+                var ownerId = propItem.Key;
+                var skuIds = propItem.Select(n => n.SKU_ID).Distinct().ToArray();
+                this.stockupeds.Add(ownerId, this.repo.GetByQuery<shipping_stockup_detail>(n => n.OWNER_ID == ownerId
+                && skuIds.Contains(n.SKU_ID) && new[] { 10, 20 }.Contains(n.STOCKUP_STATUS_SC)
+                && (n.STOCKUP_QTY - n.PICKED_QTY) > (decimal?)0, true, true).GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList()));
+            }
+        }
+
+        /// <summary>
+        /// 获取明细对应的可用库存: the available stock of the lines' owners and SKUs.
+        /// </summary>
+        private void CacheInvs(List<shipping_order_detail> details)
+        {
+            invs = new List<vinventory>();
+            foreach (var propItem in details.GroupBy(n => n.OWNER_ID))
+            {
+                var ownerId = propItem.Key;
+                var skuIds = propItem.Select(n => n.SKU_ID).Distinct().ToList();
+                invs.AddRange(this.repo.GetByQuery<vinventory>(n => n.OWNER_ID == ownerId && skuIds.Contains(n.SKU_ID) && n.AVAILABLE_QTY > 0, true));
+            }
+        }
+
         /// <summary>
         /// 设置备货必须条件
         /// </summary>

@@ -149,13 +149,37 @@ namespace SCM.WMS7.Service.CustomsDeclaration.EVMENIX
             var pickIds = taskData.Keys.ToList();
             var shippings = new List<shipping_pick_detail>();
             shippingRelatedData.Fill(ShippingOrderIds, 
-                pickDatasRef: shippings,
-                pickSearchExp:(n)=> pickIds.Contains(n.PICK_ID)
+                picks: shippings,
+                pickFilter:(n)=> pickIds.Contains(n.PICK_ID)
                 );
 
             // Each shipping pick line gets the sum of the quantities allocated to all of its task
             // lines. For example, two task lines of 3 and 2 on one PICK_ID give 5.
             return shippings.ToDictionary(n => n, n => taskData[n.PICK_ID].Values.Sum());
+        }
+
+        /// <summary>
+        /// Registers the task with the search (task, SKU, location, lot) and loads the task and its
+        /// matching detail lines, as ContainerBindingPickedProcess does.
+        /// </summary>
+        private void SetWavePickTask()
+        {
+            var search = BuildSearch();
+            wavePickTaskRelatedData.Register(taskId, search);
+            task = wavePickTaskRelatedData.GetTask();
+            var guids = wavePickTaskRelatedData.GetVDetails().Select(a => a.GUID).Distinct().ToList();
+            taskDetails = repo.GetByQuery<wave_pick_task_detail>(a => guids.Contains(a.GUID));
+        }
+
+        /// <summary>
+        /// The task lines (from TaskData) behind the given pick lines.
+        /// </summary>
+        private List<wave_pick_task_detail> GetWavePickTaskDetail(List<shipping_pick_detail> data)
+        {
+            return data.Where(p => taskData != null && taskData.ContainsKey(p.PICK_ID))
+                .SelectMany(p => taskData[p.PICK_ID].Keys)
+                .Distinct()
+                .ToList();
         }
 
         private void SetLabel()

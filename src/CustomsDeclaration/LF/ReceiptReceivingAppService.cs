@@ -68,6 +68,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
             this.receivingProcessor = receivingProcessor;
         }
 
+        /// <summary>
+        /// Receives the pallet lines through the generate processes set per receipt and SKU (key
+        /// "RECEIPT_ID|lines|SKU_ID"), runs the additional process on each result and commits once.
+        /// </summary>
+        public void ManualReceivingByReceiptDetailLpn(List<receipt_detail_lpn> receiptLpnDetailList)
+        {
+            var processor = this.receivingProcessor ?? this.Unity.Resolve<ReceivingProcessor>();
+            UnitOfWorkWrap.ProhibitCommit();
+            foreach (var item in generateDic)
+            {
+                string receiptId = item.Key.Split('|')[0];
+                var processData = item.Value.GetProcessData();
+                CheckHasRdhs(processData, receiptId);
+
+                processor.InitProcess();
+                processor.SetCustomizeProcess(customizeProcess);
+                preReceivingProcess?.Exceute();
+                processor.SetProcessData(processData);
+                processor.Exceute(receiptId);
+                additionalProcess?.Exceute(processor.Data);
+            }
+            this.Commit();
+        }
+
         private void CheckHasRdhs(List<ReceiptDetailHistoryEditDTO> rdhs, string receiptId = null)
         {
             // Rejects a receipt with no receivable detail rows. A null list throws from Any

@@ -347,6 +347,50 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
         }
 
         /// <summary>
+        /// 查找要处理的备货明细数据: the order's unfinished stock-up lines of the SKU, narrowed by the
+        /// fields set on trackData.
+        /// </summary>
+        private List<Model.Models.shipping_stockup_detail> SearchShippingDetailStockUp()
+        {
+            var orderId = shippingOrderData.GetOrder().SHIPPING_ORDER_ID;
+            var uncompleted = new[] { SCM.WMS7.DTO.Enum.OrderStockupStatus.New, SCM.WMS7.DTO.Enum.OrderStockupStatus.PartStockup };
+            var search = new global::Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
+            if (trackData != null)
+            {
+                CommonMethod.GetSqlWhereByModel<DTO.Other.StockupParamDTO, Model.Models.shipping_stockup_detail>(search, trackData);
+            }
+            var query = repo.GetQueryableByQuery<Model.Models.shipping_stockup_detail>(o => o.SHIPPING_ORDER_ID == orderId
+                    && uncompleted.Contains(o.STOCKUP_STATUS_SC) && o.SKU_ID == skuId);
+            query = global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(query, search.QueryModel);
+            return query.OrderBy(o => o.LINE_ID).ToList();
+        }
+
+        /// <summary>
+        /// 设置库存项用库存查询条件: the available stock of the SKU at the scanned location, pallet and
+        /// case (those given).
+        /// </summary>
+        private void SetInvDatas()
+        {
+            assignInv = new Service.Inv.AssignInvDefault();
+            var loc = scanData.LOC;
+            var lpnId = scanData.LPN_ID;
+            var caseId = scanData.CASE_ID;
+            var invs = repo.GetQueryableByQuery<vinventory>(a => a.OWNER_ID == ownerId && a.SKU_ID == skuId && a.AVAILABLE_QTY > 0);
+            if (!string.IsNullOrEmpty(loc)) invs = invs.Where(a => a.LOC == loc);
+            if (!string.IsNullOrEmpty(lpnId)) invs = invs.Where(a => a.LPN_ID == lpnId);
+            if (!string.IsNullOrEmpty(caseId)) invs = invs.Where(a => a.CASE_ID == caseId);
+            assignInv.SetVinventories(invs.ToList());
+        }
+
+        /// <summary>
+        /// The stock is taken at the scanned location, pallet and case.
+        /// </summary>
+        public DTO.Other.InvKeyDTO GetExtraCondition(Common.RepeatKeyValuePair<Model.Models.shipping_stockup_detail, decimal> stockup)
+        {
+            return new DTO.Other.InvKeyDTO(scanData.LOC, scanData.LPN_ID, scanData.CASE_ID);
+        }
+
+        /// <summary>
         /// 获取货位库存数量
         /// </summary>
         /// <returns></returns>

@@ -490,5 +490,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                 h.EXPIRE_DATE = calculateExpireDate(h);
             });
         }
+
+        /// <summary>
+        /// 检验箱号是否唯一: a case number already in the receiving history cannot be received again.
+        /// </summary>
+        void CheckCaseNo()
+        {
+            if (string.IsNullOrEmpty(caseNo))
+            {
+                return;
+            }
+            if (repo.GetQueryableByQuery<receipt_detail_history>(q => q.CASE_ID == caseNo).Any())
+            {
+                throw new BusinessException(string.Format(C.R("箱号{0}已存在"), caseNo));
+            }
+        }
     }
 }

@@ -59,6 +59,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
         private LotAttributeEditDTO toLotAttribute;
         private List<vinventory> invs;
         private InvTransferServiceNew invTransferService;
+        /// <summary>
+        /// The lot attributes this change may set (as UpdateQcDetail and GenerateToLot apply them).
+        /// </summary>
+        private readonly List<string> uniqueFieldsList = new List<string> { "EXTERNAL_LOT", "LOT_ATTR02", "LOT_ATTR08", "PRODUCE_DATE", "EXPIRE_DATE" };
         #endregion
 
         /// <summary>
@@ -255,6 +259,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
                 relatedData.Register(this.qcInfo.RECEIPT_ID);
                 this.ptDetails = relatedData.GetPutawayTaskDetails();
             }
+        }
+
+        /// <summary>
+        /// 查询库存方法: the stock received on the selected QC lines (their receipt lines and lots).
+        /// </summary>
+        private void Invs()
+        {
+            if (this.qcInfo == null || this.qcDetails == null)
+            {
+                return;
+            }
+            var receiptId = this.qcInfo.RECEIPT_ID;
+            var receiptLineIds = this.qcDetails.Select(a => a.RECEIPT_LINE_ID).Distinct().ToList();
+            var lots = this.qcDetails.Select(a => a.LOT).Distinct().ToList();
+            this.invs = repo.GetByQuery<vinventory>(a => a.RECEIPT_ID == receiptId && receiptLineIds.Contains(a.RECEIPT_LINE_ID) && lots.Contains(a.LOT) && a.INV_QTY > 0);
         }
 
         private void CheckQc()

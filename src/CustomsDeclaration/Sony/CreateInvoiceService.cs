@@ -32,6 +32,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
         private IWmsWorkContext unity;
         private WHConfigQueryDTO whconfig;
         public delegate string CreateInvoiceDelegate(WHConfigQueryDTO WhConfigDto, string execType, List<object> obj, DTO_LOGIN_USER_INFO loginUser, string userssid);
+
+        public CreateInvoiceService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            whconfig = unity.Resolve<WHConfigQueryDTO>();
+        }
         /// <summary>
         /// Selects unbilled documents of each requested type, locks them, splits them into at most
         /// threadCount batches and builds charges batch by batch through ThreadCreateInvoice. Each

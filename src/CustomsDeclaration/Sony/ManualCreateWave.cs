@@ -345,6 +345,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
 
 
 
+        /// <summary>
+        /// Allocates the orders (the standard automatic allocation); one result per outcome, keyed by
+        /// order id.
+        /// </summary>
+        private List<SyncResult> AllocationOrder(List<string> orderIds)
+        {
+            return _unity.Resolve<SCM.WMS7.Service.OutboundInfoService>().AutoAllocate(string.Join(",", orderIds), _whModel, _unity);
+        }
+
         private void FillLikuFlag(wave waveModel, List<string> tempOrderIds)
         {
             //分流LIKU位置

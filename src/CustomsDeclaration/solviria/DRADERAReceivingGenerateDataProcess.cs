@@ -678,5 +678,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         {
             CaseIds.Enqueue(data);
         }
+
+        /// <summary>
+        /// Queues count new LPN ids from the warehouse's LPN_ID number sequence.
+        /// </summary>
+        private void AddLpns(int count)
+        {
+            if (count <= 0) return;
+            unity.Resolve<NextNumGenService>().GenNextNumStr("LPN_ID", count, unity, CommonMethod.GetWh(unity)).ForEach(AddLpns);
+        }
+
+        /// <summary>
+        /// Queues count new case ids from the warehouse's CASE_ID number sequence.
+        /// </summary>
+        private void AddCaseIds(int count)
+        {
+            if (count <= 0) return;
+            unity.Resolve<NextNumGenService>().GenNextNumStr("CASE_ID", count, unity, CommonMethod.GetWh(unity)).ForEach(AddCaseIds);
+        }
     }
 }

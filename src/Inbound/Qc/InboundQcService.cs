@@ -374,7 +374,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                             // and inventory posting see it; it is restored further down before
                             // UpdateRDH runs.
                             receiptDetailModel.SKU_PROPERTY = string.IsNullOrEmpty(detailHistoryModel.QC_RESULT_SC) ? QcResult.Ok : detailHistoryModel.QC_RESULT_SC;
-                            var checkLotModel = receiptDetailModel.GetCheckLotAndKeyLot(StockTransType.TR);
+                            var checkLotModel = receiptDetailModel.GetCheckLotAndKeyLot(TransType.TR);
                             var lot = string.Empty;
                             var keyLot = String.Empty;
                             if (checkLotModel != null)

@@ -31,5 +31,27 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
 			// Maps into a new empty list, so an empty input gives an empty list.
 			return WmsAutoMapper.Mapper.Map<List<SkuPieceLocOptimizeAdjDetEditDTO>, List<v_abc_analysis_detail>>(details, new List<v_abc_analysis_detail>());
 		}
+
+		/// <summary>
+		/// The analysed ABC level of each line becomes its SKU's ABC code (sku_rule.ABC, which the
+		/// rotation analysis reads as ORIGINAL_SKU_ABC); saved by the caller's commit.
+		/// </summary>
+		public void Execute(List<v_abc_analysis_detail> vdetails)
+		{
+			var repo = unity.Resolve<CrudRepositoryBase>();
+			var unitOfWorkWrap = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+			var ownerIds = vdetails.Select(n => n.SKU_OWNER_ID).Distinct().ToArray();
+			var skuIds = vdetails.Select(n => n.SKU_ID).Distinct().ToArray();
+			var skuRules = repo.GetByQuery<sku_rule>(n => ownerIds.Contains(n.OWNER_ID) && skuIds.Contains(n.SKU_ID));
+			foreach (var detail in vdetails)
+			{
+				var skuRule = skuRules.FirstOrDefault(s => s.OWNER_ID == detail.SKU_OWNER_ID && s.SKU_ID == detail.SKU_ID);
+				if (skuRule != null)
+				{
+					skuRule.ABC = System.Convert.ToString(detail.ABC_ANALYSIS_LEVEL);
+					unitOfWorkWrap.Update(skuRule);
+				}
+			}
+		}
 	}
 }

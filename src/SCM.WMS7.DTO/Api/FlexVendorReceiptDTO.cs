@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Api
         public string RD_UDF4 { get; set; }
         public string RD_UDF6 { get; set; }
         public string RD_UDF7 { get; set; }
-        public DateTime RD_UDF8 { get; set; }
+        public string RD_UDF8 { get; set; }
         public string RD_UDF9 { get; set; }
         public string R_UDF10 { get; set; }
         public string SKU_ID { get; set; }

@@ -32,7 +32,7 @@ namespace SCM.WMS7.DTO.Api
         public string LOAD_UDF7 { get; set; }
         public string LOAD_UDF8 { get; set; }
         public string LOAD_UDF9 { get; set; }
-        public string LoadPlanDetailList { get; set; }
+        public List<SCM.WMS7.DTO.Query.LoadPlanDetailQueryDto> LoadPlanDetailList { get; set; }
         public List<LoadTransferDetailEditDTO> LoadTransferDetailList { get; set; }
         public string VIN_NUMBER { get; set; }
         public string WH_ID { get; set; }

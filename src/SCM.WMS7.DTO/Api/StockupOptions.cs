@@ -14,6 +14,6 @@ namespace SCM.WMS7.DTO.Api
         public bool IsWholeOrderLpnStockUp { get; set; }
         public bool PickBySkipStep { get; set; }
         public string StockupRuleId { get; set; }
-        public string StockupType { get; set; }
+        public StockupOptionType? StockupType { get; set; }
     }
 }

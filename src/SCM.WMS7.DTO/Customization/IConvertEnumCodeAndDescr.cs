@@ -1,7 +1,9 @@
+using Quantum.FrameWorkCore.WebUI.AttributeTool;
+
 namespace SCM.WMS7.DTO.Customization
 {
-    public interface IConvertEnumCodeAndDescr
+    /// <summary>The converter of a code type's codes to their descriptions (GetConvertDictionary(type): code -> description).</summary>
+    public interface IConvertEnumCodeAndDescr : IConvertValue
     {
-        string GetConvertDictionary(string futuresStandardType);
     }
 }

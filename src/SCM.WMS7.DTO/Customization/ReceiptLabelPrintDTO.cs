@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Customization
 {
     public class ReceiptLabelPrintDTO
     {
-        public DateTime? LPN_PRINT_TIME { get; set; }
+        public int? LPN_PRINT_TIME { get; set; }
         public decimal? LPN_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public decimal? LINE_ID { get; set; }

@@ -18,6 +18,6 @@ namespace SCM.WMS7.DTO.Edit
         public List<BillingContractPaymentModeEditDTO> Payment_Modes { get; set; }
         public decimal? STATUS { get; set; }
         public string WH_ID { get; set; }
-        public string ContractSatusList { get; set; }
+        public List<SCM.WMS7.Model.Models.billing_contract_status> ContractSatusList { get; set; }
     }
 }

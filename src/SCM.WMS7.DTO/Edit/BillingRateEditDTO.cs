@@ -4,8 +4,8 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BillingRateEditDTO
     {
-        public string BillRateDataFilterList { get; set; }
-        public string BillRateFilterList { get; set; }
+        public List<BillingRateDataFilterEditDTO> BillRateDataFilterList { get; set; }
+        public List<BillingRateFilterEditDTO> BillRateFilterList { get; set; }
         public string CHARGE_TYPE_SC { get; set; }
         public string CONTRACT_ID { get; set; }
         public DateTime? EFFECTIVE_DATE { get; set; }

@@ -23,6 +23,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TAX_CATEGORY { get; set; }
         public decimal? TAX_RATE { get; set; }
         public string WH_ID { get; set; }
-        public string RentSatusList { get; set; }
+        public List<SCM.WMS7.Model.Models.billing_contract_status> RentSatusList { get; set; }
     }
 }

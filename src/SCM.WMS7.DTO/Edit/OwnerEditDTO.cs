@@ -40,6 +40,6 @@ namespace SCM.WMS7.DTO.Edit
         public string VALIDATION_IN_RULE_ID { get; set; }
         public string VALIDATION_OT_RULE_ID { get; set; }
         public string WH_ID { get; set; }
-        public string CREDIT_LIMIT { get; set; }
+        public decimal? CREDIT_LIMIT { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public string PRODUCTION_PROCEDURE { get; set; }
         public string PRODUCTION_SHIFT_ID { get; set; }
         public string PRODUCTION_STATISTICAL_ID { get; set; }
-        public string STATUS { get; set; }
+        public int STATUS { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class ReceiptLpnEditDTO
     {
-        public decimal? LINE_ID { get; set; }
+        public string LINE_ID { get; set; }
         public string RECEIPT_ID { get; set; }
     }
 }

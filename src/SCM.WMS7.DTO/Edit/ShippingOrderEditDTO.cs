@@ -96,6 +96,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string RETURN_VENDOR_ID { get; set; }
         public string RETURN_VENDOR_NAME { get; set; }
+        public string ROUTE { get; set; }
         public string SERVICE_TYPE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SHIPPING_ORDER_SOURCE_SC { get; set; }

@@ -20,5 +20,6 @@ namespace SCM.WMS7.DTO.Edit
         public string WAVE_ID { get; set; }
         public string WAYBILL_NO { get; set; }
         public List<ShippingPackingDetailEditDTO> packingdetail { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -29,7 +29,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ROTATION_RULE_ID { get; set; }
         public string SERIAL_RULE_ID { get; set; }
         public decimal? SHELF_LIFE_DAYS { get; set; }
-        public decimal SHELF_LIFE_IN_DAYS { get; set; }
+        public decimal? SHELF_LIFE_IN_DAYS { get; set; }
         public int? SHELF_LIFE_OT_DAYS { get; set; }
         public string SKU_CLASS_ID { get; set; }
         public string SKU_CLASS_ID2 { get; set; }

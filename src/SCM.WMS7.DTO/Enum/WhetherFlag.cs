@@ -1,7 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public enum WhetherFlag
+    /// <summary>The Y flag of the Y/N columns.</summary>
+    public static class WhetherFlag
     {
-        Y,
+        public const string Y = "Y";
     }
 }

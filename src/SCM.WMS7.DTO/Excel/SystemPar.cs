@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Excel
     {
         public int OPERATION_TYPE { get; set; }
         public string OPERATION_TYPE_NAME { get; set; }
-        public decimal? OPERATION_USER { get; set; }
+        public string OPERATION_USER { get; set; }
         public string OWNER_ID { get; set; }
         public string RECEIPT_SHIPMENT_ORDER_ID { get; set; }
         public TaskType TASK_TYPE { get; set; }

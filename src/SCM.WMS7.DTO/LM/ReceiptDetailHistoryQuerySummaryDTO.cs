@@ -17,7 +17,7 @@ namespace SCM.WMS7.DTO.LM
         public decimal? PACK_QTY { get; set; }
         public string RECEIPT_ID { get; set; }
         public string RECEIPT_STATUS_DESC { get; set; }
-        public int RECEIPT_STATUS_SC { get; set; }
+        public string RECEIPT_STATUS_SC { get; set; }
         public decimal? RECEIVED_QTY { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.LM
     public class ShippingWaveDistributeConfirmGroupByCustomerRequest
     {
         public List<ShippingWaveDistributeConfirmGroupByCustomerDTO> DISTRIBUTE_CUSTOMER_LIST { get; set; }
-        public List<InvMoveSkuInfoDTO> SKU_INFO { get; set; }
+        public SCM.WMS7.DTO.Query.VSkuListQueryDTO SKU_INFO { get; set; }
     }
 }

@@ -38,6 +38,31 @@ namespace SCM.WMS7.Service.Common
             return tasks.SelectMany(t => t.Result).ToList();
         }
 
+        /// <summary>
+        /// Runs saveDelegates[i](parameters[i], the login user, the session id) for every i - in parallel when
+        /// <paramref name="isParallel"/>, else one after another - and gives each call's result, in order.
+        /// </summary>
+        public static List<object> CreateTasks(this List<global::SCM.WMS7.Service.Tools.SaveDelegate> saveDelegates, List<object> parameters, bool isParallel)
+        {
+            var user = global::Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            var ssid = global::Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
+            var delegates = saveDelegates ?? new List<global::SCM.WMS7.Service.Tools.SaveDelegate>();
+            if (!isParallel)
+            {
+                return delegates.Select((d, i) => (object)d(parameters[i], user, ssid)).ToList();
+            }
+            var tasks = delegates.Select((d, i) => global::System.Threading.Tasks.Task.Run(() => (object)d(parameters[i], user, ssid))).ToArray();
+            try
+            {
+                global::System.Threading.Tasks.Task.WaitAll(tasks);
+            }
+            catch (AggregateException ex) when (ex.InnerExceptions.Count == 1)
+            {
+                global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            }
+            return tasks.Select(t => t.Result).ToList();
+        }
+
         public static global::System.Threading.Tasks.Task RunTask(global::System.Action action)
         {
             return global::System.Threading.Tasks.Task.Run(action);

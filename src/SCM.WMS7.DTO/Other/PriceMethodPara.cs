@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class PriceMethodPara
     {
-        public decimal? AmountQty { get; set; }
+        public decimal AmountQty { get; set; }
         public string BILL_DATE { get; set; }
         public string BILL_DATE_FIELD { get; set; }
         public string ConstraintID { get; set; }

@@ -24,8 +24,8 @@ namespace SCM.WMS7.DTO.Other
         public string ToLpnId { get; set; }
         public Quantum.Framework.IWmsWorkContext UnityContainer { get; set; }
         public WHConfigQueryDTO WH { get; set; }
-        public decimal? PtQty { get; set; }
-        public string nextSuggestLocs { get; set; }
+        public string PtQty { get; set; }
+        public List<string> nextSuggestLocs { get; set; }
         public string suggestLoc { get; set; }
     }
 }

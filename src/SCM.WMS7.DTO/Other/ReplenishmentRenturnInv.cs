@@ -5,6 +5,16 @@ namespace SCM.WMS7.DTO.Other
 {
     public class ReplenishmentRenturnInv : global::SCM.WMS7.DTO.Out.REPLOTATTRIBUTE
     {
+        public ReplenishmentRenturnInv()
+        {
+        }
+
+        /// <summary>A copy of the inventory row's fields (the row itself is not changed).</summary>
+        public ReplenishmentRenturnInv(global::SCM.WMS7.Model.Models.vinventory inv)
+        {
+            global::SCM.WMS7.DTO.AutoMapper.Extend(this, inv);
+        }
+
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }

@@ -329,6 +329,20 @@ namespace SCM.WMS7.DTO.Other
             }
         }
 
+        /// <summary>
+        /// Adds the picks (such as those just allocated) to the data held and keeps the lot attributes of
+        /// their lots (GetLotAttr).
+        /// </summary>
+        public virtual void Fill(List<shipping_pick_detail> picks, List<lot_attribute> lotAttrs)
+        {
+            if (picks == null)
+            {
+                return;
+            }
+            AttachPicks(picks);
+            FillNew(picks, lotAttrs);
+        }
+
         /// <summary>Keeps the lot attributes for GetLotAttr.</summary>
         protected void FillNew(List<shipping_pick_detail> picks, List<lot_attribute> lotAttrs)
         {

@@ -1,7 +1,16 @@
+using System;
+
 namespace SCM.WMS7.DTO.Print
 {
-    public class EfEntityToDtoMappingAttribute
+    /// <summary>Names the DTO types that are built from the entity it marks.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class EfEntityToDtoMappingAttribute : Attribute
     {
-        public string DtoTypes { get; set; }
+        public EfEntityToDtoMappingAttribute(params Type[] dtoTypes)
+        {
+            DtoTypes = dtoTypes ?? new Type[0];
+        }
+
+        public Type[] DtoTypes { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class EvtatroEngineerVinvQueryDTO
     {
-        public decimal AVAILABLEQTY { get; set; }
+        public decimal? AVAILABLEQTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }

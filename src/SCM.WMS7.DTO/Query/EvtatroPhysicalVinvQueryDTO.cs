@@ -2,7 +2,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class EvtatroPhysicalVinvQueryDTO
     {
-        public decimal AVAILABLEQTY { get; set; }
+        public decimal? AVAILABLEQTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string LOT_ATTR03 { get; set; }
         public string LOT_ATTR04 { get; set; }

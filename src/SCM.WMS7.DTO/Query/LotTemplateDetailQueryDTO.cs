@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public Dictionary<string, string> DicDropDownData { get; set; }
         public string LOT_ATTR_FIELD { get; set; }
-        public string LOT_ATTR_SEQNO { get; set; }
+        public decimal? LOT_ATTR_SEQNO { get; set; }
         public string LOT_ATTR_TYPE { get; set; }
         public string LOT_ATTR_VALUE { get; set; }
     }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? ALLOCATED_QTY { get; set; }
         public string EXTERNAL_LOT { get; set; }
-        public string IS_LOC { get; set; }
+        public int IS_LOC { get; set; }
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
         public string OWNER_ID { get; set; }

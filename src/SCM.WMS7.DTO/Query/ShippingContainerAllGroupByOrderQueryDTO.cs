@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingContainerAllGroupByOrderQueryDTO
     {
-        public object Container { get; set; }
+        public ShippingContainerQueryDTO Container { get; set; }
         public List<ShippingContainerOrderDTO> Orders { get; set; }
     }
 }

@@ -13,6 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public string SHIPPING_CONTAINER_ID { get; set; }
         public int? STATUS { get; set; }
         public string STATUS_DESC { get; set; }
+        public decimal? TOTAL_QTY { get; set; }
         public int? WHOLE_CASE_QTY { get; set; }
         public string LOC_CONVERGE { get; set; }
         public string SHIPPING_CONTAINER_TYPE { get; set; }

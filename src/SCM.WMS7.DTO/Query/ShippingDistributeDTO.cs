@@ -9,14 +9,14 @@ namespace SCM.WMS7.DTO.Query
         public string CUSTOMER_COUNT { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
-        public decimal? DISTRIBUTED_QTY { get; set; }
-        public decimal? DISTRIBUTE_QTY { get; set; }
+        public decimal DISTRIBUTED_QTY { get; set; }
+        public decimal DISTRIBUTE_QTY { get; set; }
         public string GRID_PORT_ID { get; set; }
         public string LPN_ID { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public string PICKED_COMPLETE { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public decimal? SEQ_NO { get; set; }

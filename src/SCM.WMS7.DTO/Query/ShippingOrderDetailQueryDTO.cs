@@ -6,6 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? ALLOCATED_QTY { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
+        public string BUYER_PO { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public decimal? LINE_ID { get; set; }

@@ -19,6 +19,7 @@ namespace SCM.WMS7.DTO.Query
         public string ORDER_TYPE_SC { get; set; }
         public string OUTBOUND_ID { get; set; }
         public string OWNER_ID { get; set; }
+        public string PRIORITY { get; set; }
         public DateTime? REQUEST_ARRIVAL_DATE { get; set; }
         public DateTime? REQUEST_SHIP_DATE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
@@ -26,6 +27,7 @@ namespace SCM.WMS7.DTO.Query
         public string SO_UDF3 { get; set; }
         public string SO_UDF35 { get; set; }
         public string SO_UDF6 { get; set; }
+        public decimal? TOTAL_STOCKUP_QTY { get; set; }
         public string WAVE_ID { get; set; }
         public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }
         public string STOP { get; set; }

@@ -10,6 +10,8 @@ namespace SCM.WMS7.DTO.Query
         public decimal ALLOCATE_RULE_LINE_ID { get; set; }
         public string AREA_ID { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
+        public string BATCH_CONSOLIDATED_PICK { get; set; }
+        public string BEHOLD { get; set; }
         public string CARTON_TYPE { get; set; }
         public string CASE_ID { get; set; }
         public string CREATED_BY { get; set; }

@@ -6,6 +6,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? AVAILABLE_QTY { get; set; }
         public string CUSTOMER_ID { get; set; }
+        public decimal? DEMAND_QTY { get; set; }
         public string EA_UOM_ID { get; set; }
         public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
@@ -23,6 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PK_LOGICAL_LOC { get; set; }
+        public decimal? QTY { get; set; }
         public decimal? REQUIRED_QTY { get; set; }
         public DateTime? PRODUCE_DATE { get; set; }
         public string SDSTOCK_DETAIL_KEY { get; set; }

@@ -8,6 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
+        public string RD_UDF9 { get; set; }
         public string RECEIPT_ID { get; set; }
         public SkuQueryDTO SKU { get; set; }
         public string SKU_ID { get; set; }

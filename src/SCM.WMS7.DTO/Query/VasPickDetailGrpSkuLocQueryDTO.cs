@@ -5,6 +5,7 @@ namespace SCM.WMS7.DTO.Query
     public class VasPickDetailGrpSkuLocQueryDTO
     {
         public decimal? ALLOCATED_QTY { get; set; }
+        public long IS_LOC { get; set; }
         public string LOC { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string SKU_ID { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal EXECUTE_SEQ_NO { get; set; }
         public string IS_ACTIVE { get; set; }
         public decimal LINE_ID { get; set; }
-        public decimal SORT_MODE_SC { get; set; }
+        public string SORT_MODE_SC { get; set; }
         public string WAVE_SORT_FIELD { get; set; }
         public string WAVE_TEMPLATE_ID { get; set; }
     }

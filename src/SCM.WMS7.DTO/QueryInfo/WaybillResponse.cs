@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.QueryInfo
 {
     public class WaybillResponse
     {
-        public string wLogisticsPreResponse { get; set; }
+        public List<LogisticsPreResponse> wLogisticsPreResponse { get; set; }
     }
 }

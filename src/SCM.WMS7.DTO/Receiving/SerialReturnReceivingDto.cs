@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Receiving
     {
         public string tolpnid { get; set; }
         public List<SCM.Configration.DTO.Query.TtLfInvSerialQueryDTO> ttLfInvSerialList { get; set; }
-        public string ttfInvSerial { get; set; }
+        public TtfInvSerial ttfInvSerial { get; set; }
     }
 }

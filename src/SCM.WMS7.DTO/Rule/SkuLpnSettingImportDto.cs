@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string LPN_CODE { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
-        public string STANDARD_NUMBER { get; set; }
+        public decimal STANDARD_NUMBER { get; set; }
         public string VENDORID { get; set; }
     }
 }

@@ -2,9 +2,10 @@ namespace SCM.WMS7.DTO.Share
 {
     public static class EnumLog
     {
-        public static class OperationCode
+        /// <summary>The operations the event log records (OPERATION_TYPE holds the member as an int).</summary>
+        public enum OperationCode
         {
-            public const string InvAdjInvCount = "InvAdjInvCount";
+            InvAdjInvCount,
         }
     }
 }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.UDF
     public class ShippingOrderPodArgsDTO
     {
         public string batchNo { get; set; }
-        public string externalLineId { get; set; }
+        public decimal? externalLineId { get; set; }
         public string externalOrderId { get; set; }
         public string isQp { get; set; }
         public string reason { get; set; }

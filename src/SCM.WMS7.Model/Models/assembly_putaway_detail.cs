@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table assembly_putaway_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ASSEMBLY_ID))]
+    [PrimaryKey(nameof(ASSEMBLY_PICK_ID))]
     [Table("assembly_putaway_detail")]
     public partial class assembly_putaway_detail
     {

@@ -22,6 +22,7 @@ namespace SCM.WMS7.Model.Models
         public string INVOICE_NO { get; set; }
         public string INVOICE_TYPE { get; set; }
         public string IS_EDI_SYNC_OMS { get; set; }
+        public decimal PAYABLE_CHARGE { get; set; }
         public DateTime? PAYABLE_DATE { get; set; }
         public string PAYABLE_ID { get; set; }
         public string PAYABLE_UDF10 { get; set; }
@@ -31,6 +32,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? STATEMENT_DATE { get; set; }
         public string STATEMENT_ID { get; set; }
         public decimal STATUS { get; set; }
+        public decimal TAX_CHARGE { get; set; }
         public decimal TOTAL_BILLING_QTY { get; set; }
         public decimal TOTAL_CONTRACT_CHARGE { get; set; }
         public decimal TOTAL_ORIGINAL_BILLING_QTY { get; set; }

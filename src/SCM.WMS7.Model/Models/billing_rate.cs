@@ -22,7 +22,7 @@ namespace SCM.WMS7.Model.Models
         public string RATE_NAME { get; set; }
         public string ST_RATE_ID { get; set; }
         public string TAX_CATEGORY { get; set; }
-        public decimal TAX_RATE { get; set; }
+        public decimal? TAX_RATE { get; set; }
         public string TIME_FRAME_ID { get; set; }
         public string WH_ID { get; set; }
     }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table disassembly_putaway_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(DISASSEMBLY_ID), nameof(LINE_ID))]
+    [PrimaryKey(nameof(DISASSEMBLY_PICK_ID))]
     [Table("disassembly_putaway_detail")]
     public partial class disassembly_putaway_detail
     {

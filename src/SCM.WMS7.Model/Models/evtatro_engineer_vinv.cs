@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("evtatro_engineer_vinv")]
     public partial class evtatro_engineer_vinv
     {
-        public decimal AVAILABLEQTY { get; set; }
+        public decimal? AVAILABLEQTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string LOC { get; set; }
         public string LOT_ATTR01 { get; set; }

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("evtatro_physical_vinv")]
     public partial class evtatro_physical_vinv
     {
-        public decimal AVAILABLEQTY { get; set; }
+        public decimal? AVAILABLEQTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string LOT_ATTR03 { get; set; }
         public string LOT_ATTR04 { get; set; }

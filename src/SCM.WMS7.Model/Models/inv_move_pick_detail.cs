@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("inv_move_pick_detail")]
     public partial class inv_move_pick_detail
     {
+        public string BIN_ID { get; set; }
         public string CASE_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }

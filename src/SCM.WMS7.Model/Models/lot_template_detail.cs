@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR_MANDATORY_KEY { get; set; }
         public string LOT_ATTR_NO { get; set; }
         public string LOT_ATTR_RF_VISIBLE { get; set; }
-        public string LOT_ATTR_SEQNO { get; set; }
+        public decimal? LOT_ATTR_SEQNO { get; set; }
         public string LOT_ATTR_TYPE { get; set; }
         public string LOT_ATTR_VALUE { get; set; }
         public string LOT_ATTR_WEB_VISIBLE { get; set; }

@@ -19,7 +19,7 @@ namespace SCM.WMS7.Model.Models
         public string BOM_VALIDATION_RULE_ID { get; set; }
         public string CARTON_GROUP { get; set; }
         public string CARTON_RULE_ID { get; set; }
-        public string CREDIT_LIMIT { get; set; }
+        public decimal? CREDIT_LIMIT { get; set; }
         public string DATA_DEFAULT_RULE_ID { get; set; }
         public string DECOMPOSING_IN_RULE_ID { get; set; }
         public string DESCR_C { get; set; }

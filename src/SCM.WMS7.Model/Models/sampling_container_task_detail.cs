@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public string DETAIL_COLLECTION_TYPE { get; set; }
         public string GUID { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal QTY_EACH { get; set; }
+        public decimal? QTY_EACH { get; set; }
         public string ROW_VERSION { get; set; }
         public string SAMPLING_CONTAINER_ID { get; set; }
         public decimal? SAMPLING_SKU_QTY { get; set; }

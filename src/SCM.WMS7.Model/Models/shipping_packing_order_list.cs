@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_packing_order_list: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SHIPPING_PACKING_ID))]
+    [PrimaryKey(nameof(SHIPPING_PACKING_ID), nameof(SHIPPING_ORDER_ID))]
     [Table("shipping_packing_order_list")]
     public partial class shipping_packing_order_list
     {

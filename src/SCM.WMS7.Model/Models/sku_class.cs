@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_TRACK_VENDOR { get; set; }
         public string LOT_TEMPLATE_ID { get; set; }
         public string MOVE_PUTAWAY_RULE_ID { get; set; }
-        public decimal OUTBOUND_SHELFLIFE_BL { get; set; }
+        public decimal? OUTBOUND_SHELFLIFE_BL { get; set; }
         public string PACK_ID { get; set; }
         public string PALLETIZED_RULE_ID { get; set; }
         public string PREALLOCATE_RULE_ID { get; set; }

@@ -61,7 +61,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? SERIAL_LENGTH { get; set; }
         public string SERIAL_RULE_ID { get; set; }
         public decimal? SHELF_LIFE_DAYS { get; set; }
-        public decimal SHELF_LIFE_IN_DAYS { get; set; }
+        public decimal? SHELF_LIFE_IN_DAYS { get; set; }
         public int? SHELF_LIFE_OT_DAYS { get; set; }
         public string SHELF_LIFE_TYPE_SC { get; set; }
         public string SKU_GROUP1 { get; set; }

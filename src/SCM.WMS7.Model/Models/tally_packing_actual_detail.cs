@@ -16,7 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string IS_REVIEW { get; set; }
         public string NINE_CODE { get; set; }
-        public decimal ORDER_LINE_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
         public string PACKING_DETAIL_GUID { get; set; }
         public string PACKING_PLAN_GUID { get; set; }
         public decimal? PACKING_QTY { get; set; }

@@ -17,7 +17,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? CREATED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
         public string GUID { get; set; }
-        public decimal ORDER_LINE_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
         public string PACKING_PLAN_GUID { get; set; }
         public decimal PACKING_QTY { get; set; }
         public string PACK_ID { get; set; }

@@ -46,7 +46,7 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR14 { get; set; }
         public string LOT_ATTR15 { get; set; }
         public string LPN_ID { get; set; }
-        public decimal NET_WGT { get; set; }
+        public decimal? NET_WGT { get; set; }
         public DateTime? ORDER_DATE { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public int ORDER_STATUS_SC { get; set; }

@@ -14,7 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
-        public decimal PICKED_QTY { get; set; }
+        public decimal? PICKED_QTY { get; set; }
         public string PICK_TASK_TYPE { get; set; }
         public string REPLENISHMENT_TASK_ID { get; set; }
         public string SKU_ID { get; set; }

@@ -26,7 +26,7 @@ namespace SCM.WMS7.Model.Models
         public string LIEF_CYCLE_NO_RECEIPT { get; set; }
         public decimal? LINE_ID { get; set; }
         public string NONE_CASE_SC { get; set; }
-        public int NONE_LPN_SC { get; set; }
+        public string NONE_LPN_SC { get; set; }
         public string OVERAGE_BENCHMAKE { get; set; }
         public int? PERCENT_OVERAGE_ASN { get; set; }
         public string RECEIVING_STRATEGY { get; set; }

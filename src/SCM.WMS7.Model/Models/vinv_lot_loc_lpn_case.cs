@@ -27,6 +27,7 @@ namespace SCM.WMS7.Model.Models
         public string LOT_ATTR06 { get; set; }
         public string LOT_ATTR15 { get; set; }
         public string LPN_ID { get; set; }
+        public decimal? NET_WGT { get; set; }
         public string OWNER_ID { get; set; }
         public string OWNER_NAME { get; set; }
         public string PACK_ID { get; set; }

@@ -31,7 +31,7 @@ namespace SCM.WMS7.Model.Models
         public string PICK_AREA { get; set; }
         public string PICK_TASK_TYPE { get; set; }
         public string REMARKS { get; set; }
-        public int REPLENISHMENT_STATUS { get; set; }
+        public string REPLENISHMENT_STATUS { get; set; }
         public decimal SUM_QTY { get; set; }
         public decimal SUM_VOLUME { get; set; }
         public decimal SUM_WEIGHT { get; set; }

@@ -23,7 +23,7 @@ namespace SCM.WMS7.Model.Models
         public int? ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
         public string PICK_AREA { get; set; }
         public string PICK_ID { get; set; }

@@ -13,7 +13,7 @@ namespace SCM.WMS7.Model.Models
         public decimal EXECUTE_SEQ_NO { get; set; }
         public string IS_ACTIVE { get; set; }
         public decimal LINE_ID { get; set; }
-        public decimal SORT_MODE_SC { get; set; }
+        public string SORT_MODE_SC { get; set; }
         public string WAVE_SORT_FIELD { get; set; }
         public string WAVE_TEMPLATE_ID { get; set; }
     }

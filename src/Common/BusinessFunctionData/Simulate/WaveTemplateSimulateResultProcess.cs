@@ -375,7 +375,7 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate
                                 allocateOutput.Details = waveOrderData.Details.GroupBy(n => n.SKU_ID).Select(n =>
                                 {
                                     var orderQty = n.Sum(m => m.ORDER_QTY).GetValueOrDefault();
-                                    var allocateQty = pickDtos.Where(m => m.SKU_ID == n.Key).Sum(m => m.ALLOCATED_QTY) + n.Sum(m => m.ALLOCATED_QTY + m.PICKED_QTY + m.SHIPPED_QTY).GetValueOrDefault();
+                                    var allocateQty = pickDtos.Where(m => m.SKU_ID == n.Key).Sum(m => m.ALLOCATED_QTY).GetValueOrDefault() + n.Sum(m => m.ALLOCATED_QTY + m.PICKED_QTY + m.SHIPPED_QTY).GetValueOrDefault();
                                     return new WaveAllocateResultDetailDTO
                                     {
                                         SkuId = n.Key,
@@ -443,7 +443,7 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate
                                     var allocatedQty = allocateInvOutput.Details == null ? 0 : allocateInvOutput.Details.Where(m => m.SkuId == n).Sum(m => m.AllocatedQty);
 
                                     // 这边不需区分标箱订单与超量订单已分配的情况，统一取订单已分配的即可
-                                    var allocateQty = pickDtos.Where(m => m.SKU_ID == n).Sum(m => m.ALLOCATED_QTY + m.PICKED_QTY + m.SHIPPED_QTY);
+                                    var allocateQty = pickDtos.Where(m => m.SKU_ID == n).Sum(m => m.ALLOCATED_QTY + m.PICKED_QTY + m.SHIPPED_QTY).GetValueOrDefault();
 
                                     return new WaveAllocateResultDetailDTO
                                     {

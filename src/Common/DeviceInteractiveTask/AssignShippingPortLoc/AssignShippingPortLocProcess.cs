@@ -1,6 +1,7 @@
 using Quantum.Framework;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.Model.Models;
@@ -114,6 +115,14 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc
             // type has a value.
             if (ruleDetails.Any()) return FilterRuleDetailByOutLocType(ruleDetails);
             return null;
+        }
+
+        /// <summary>
+        /// 第一个抽象出库类型有值的规则明细
+        /// </summary>
+        private exit_assign_rule_detail FilterRuleDetailByOutLocType(List<exit_assign_rule_detail> ruleDetails)
+        {
+            return ruleDetails.FirstOrDefault(n => !string.IsNullOrEmpty(n.OUT_LOC_TYPE));
         }
 
         /// <summary>

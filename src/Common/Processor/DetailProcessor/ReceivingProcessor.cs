@@ -451,6 +451,41 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             }
         }
         /// <summary>
+        /// 删除收货历史生成的质检明细
+        /// </summary>
+        private void CancelReceivingDelQc(receipt_detail_history history)
+        {
+            if (history.IS_GENERATE_QC != "Y")
+            {
+                return;
+            }
+            foreach (var qc in _repo.GetByQuery<qc_detail>(q => q.RECEIPT_ID == history.RECEIPT_ID && q.RECEIVED_ID == history.GUID))
+            {
+                _repo.Delete(qc);
+            }
+        }
+
+        /// <summary>
+        /// 删除收货历史生成的上架明细及其上架任务（LoadPutawayData 已加载）
+        /// </summary>
+        private void CancelReceivingDelPt(receipt_detail_history history)
+        {
+            if (history.IS_GENERATE_PT != "Y" || _putawayDetailList == null)
+            {
+                return;
+            }
+            var pts = _putawayDetailList.Where(p => p.FROM_GUID == history.GUID).ToList();
+            foreach (var task in _putawayTaskDetailList.Where(t => pts.Any(p => p.LINE_ID == t.PT_LINE_ID)).ToList())
+            {
+                _repo.Delete(task);
+            }
+            foreach (var pt in pts)
+            {
+                _repo.Delete(pt);
+            }
+        }
+
+        /// <summary>
         /// 加载库存表相关数据
         /// </summary>
         private void LoadInvData()

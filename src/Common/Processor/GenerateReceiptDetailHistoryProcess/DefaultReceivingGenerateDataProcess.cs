@@ -85,6 +85,9 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         /// <summary>The same quantity under the other name subclasses use.</summary>
         protected decimal receivedQty { get => totalReceivedQty; set => totalReceivedQty = value; }
 
+        /// <summary>The receiving detail processor (detailProcessor), under the name subclasses use.</summary>
+        protected ReceivingProcessor receivingProcessor => detailProcessor;
+
         /// <summary>The receipt's related data (the same as receiptCache).</summary>
         protected CacheReceiptRelatedData aitu => receiptCache;
 

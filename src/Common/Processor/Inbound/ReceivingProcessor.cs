@@ -581,7 +581,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
                             if (_serialNos.Count  >= sum)
                             {
                                 ReceiptSerialService serialService = this._unity.Resolve<ReceiptSerialService>();
-                                serialService.SetProcessData(iter.Key, receiving.Order.RECEIPT_ID);
+                                serialService.SetProcessData(iter.Key, receiving.Order.OWNER_ID, data.First().SKU_ID);
                                 List<string> receivedSerialNos = _serialNos.Take((int)sum).ToList();
                                 _serialNos.RemoveAll(receivedSerialNos);
                                 serialService.Receiving(data, receivedSerialNos);

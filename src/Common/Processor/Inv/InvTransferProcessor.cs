@@ -199,6 +199,19 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
             _relatedData = relatedData;
         }
 
+        /// <summary>
+        /// 分配 SetReleaseData 设置的调拨单的明细（同 InvTransferAppService.TransferAllocateAsPossible 交给 InvTransferServiceNew 分配）
+        /// </summary>
+        public void Allocate()
+        {
+            CheckOrderExist();
+            var transferProc = _unity.Resolve<InvTransferServiceNew>();
+            transferProc.SetReleaseData(_relatedData);
+            transferProc.Init(_relatedData.GetOrder());
+            transferProc.SetDetails(_relatedData.GetDetails());
+            transferProc.Allocate();
+        }
+
         public void SetOperation(InvtransferOperation operation)
         {
             _operation = operation;

@@ -280,6 +280,29 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         }
 
         /// <summary>
+        /// 本次分配生成的拣货明细按货主的分配明细数据默认规则赋值（订单、订单行为规则来源）；无规则设置时不处理
+        /// </summary>
+        private void SetDataDefaultStockupDetail()
+        {
+            var picks = this.pickDetails.SelectMany(x => x.Value).ToList();
+            if (picks.Count == 0) return;
+            var rule = unity.Resolve<DataDefaultRule.DataDefaultRuleAllocationDetailProcessor>();
+            rule.Init(Order.OWNER_ID, null);
+            if (!rule.HasSetting) return;
+            var order = relatedData.BuildOrderDTO();
+            foreach (var pick in picks)
+            {
+                rule.SetShippingOrderData(order);
+                if (pick.ORDER_LINE_ID.HasValue)
+                {
+                    rule.SetShippingOrderDetailData(relatedData.BuildOrderDetailDTONew(pick.ORDER_LINE_ID.Value));
+                }
+                rule.SetShippingOrderAllocationDetailData(pick);
+                rule.SetDataDefault(pick);
+            }
+        }
+
+        /// <summary>
         /// 主件明细本次未分配时, 以其已有的拣货记录加入 pickDetails, 供配件按主件的拣货分配
         /// </summary>
         private void AddOrderPickDetails(shipping_order_detail orderDetail)

@@ -1176,6 +1176,18 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         }
 
         /// <summary>
+        /// 出库单序列号采集事件：每个序列号一条
+        /// </summary>
+        private void SaveMessage(List<shipping_serial_detail_history> historys)
+        {
+            var messageTool = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            foreach (var history in historys)
+            {
+                messageTool.SaveUdfPostEventLog("出库单序列号采集", WmsAutoMapper.Mapper.Map<shipping_serial_detail_history, SCM.WMS7.DTO.Edit.ShippingSerialDetailHistoryEditDTO>(history), history.SERIAL_NO);
+            }
+        }
+
+        /// <summary>
         /// 检查序列号是否为空
         /// </summary>
         /// <param name="serials2"></param>

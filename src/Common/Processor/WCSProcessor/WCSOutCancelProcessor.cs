@@ -82,6 +82,16 @@ namespace SCM.WMS7.Service.Common.Processor.WCSProcessor
         }
 
 
+        /// <summary>
+        /// 取消出库任务的拣货明细的分配（随本处理器的工作单元提交）
+        /// </summary>
+        private void CancelAllocate()
+        {
+            var allocationProcessor = this.unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor>();
+            allocationProcessor.DisabledAutoCommit();
+            allocationProcessor.RemoveAllocated(PickDetails.Select(x => x.PICK_ID).ToList());
+        }
+
         #region 验证
         private void CheckExceptionTypeExist()
         {

@@ -25,6 +25,8 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         protected UnitOfWorkWrap<scmwmsContext> unitOfWork;
         private generate_task_rule_detail _taskRuleDetail;
         private List<relay_rule_set_detail> _relayRuleDetails;
+        /// <summary>任务维度字段（TASK_DIMENSION），合并组的键由它们生成</summary>
+        private List<string> _groupFields = new List<string>();
         public void Init(generate_task_rule_detail taskRuleDetail)
         {
             _taskRuleDetail = taskRuleDetail;

@@ -21,6 +21,10 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
     /// </summary>
     public class WaveAllocateProcessor : WaveDistributeAbstratorProcessor
     {
+        public WaveAllocateProcessor(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
         #region Others
         /// <summary>
         /// 波次单子下的所有明细，适用于已完成的波次，重算分配
@@ -162,7 +166,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
                 {
                     foreach (var spd in spds)
                     {
-                        invUsedService.Record(CommonMethod.GenerateUniqueKey(spd, ModelMutilKeyFields.InvKeyFields), spd.ALLOCATED_QTY);
+                        invUsedService.Record(CommonMethod.GenerateUniqueKey(spd, ModelMutilKeyFields.InvKeyFields), spd.ALLOCATED_QTY.GetValueOrDefault());
                     }
                 }
                 var allocateResultCollection = allocateResult as List<ShippingPickDetailQueryDTO>;

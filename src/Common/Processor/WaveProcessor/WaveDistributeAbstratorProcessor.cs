@@ -218,6 +218,46 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
             this.SaveMessage(waveId);
         }
 
+        /// <summary>
+        /// 订单明细分组
+        /// </summary>
+        protected virtual SCM.WMS7.Service.Outbound.Order.IOrderDetailGroup GetDetailGroup()
+        {
+            return this.unity.Resolve<SCM.WMS7.Service.Outbound.Order.IOrderDetailGroup>();
+        }
+
+        /// <summary>
+        /// 超额分配处理（备货处理器用备货的超额分配）
+        /// </summary>
+        protected virtual IWaveExceedAllocateProcess GetOverAllocateProcess()
+        {
+            return new WaveAllocateExceedAllocateProcess(this.unity, this.ownerInfo, this.waveTemplateData, this.relatedData);
+        }
+
+        /// <summary>
+        /// 分配规则库存提供
+        /// </summary>
+        protected virtual IAllocationRuleInvProvide GetAllocationRuleInvProvide()
+        {
+            return this.unity.Resolve<IAllocationRuleInvProvide>();
+        }
+
+        /// <summary>
+        /// 分配库存提供
+        /// </summary>
+        protected virtual IAllocationInvProvide GetAllocationInvProvide()
+        {
+            return this.unity.Resolve<IAllocationInvProvide>();
+        }
+
+        /// <summary>
+        /// 保存波次的事件消息（事件编码为 EventCode）
+        /// </summary>
+        protected virtual void SaveMessage(string waveId)
+        {
+            this.unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SaveUdfPostEventLog(C.R(this.EventCode), this.relatedData.GetOrder(), waveId);
+        }
+
         protected ProcessResult CalcuateOrderAndGroup(string waveId)
         {
             // The wave must be registered, and the detail filter set, before details are read. The

@@ -40,6 +40,20 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
         private ISkuStockupInv skuStockupInv;
         #endregion
 
+        public WaveStockupProcessor(IWmsWorkContext unity) : base(unity)
+        {
+        }
+
+        protected override ExceedAllocate.IWaveExceedAllocateProcess GetOverAllocateProcess()
+        {
+            return new ExceedAllocate.WaveStockupExceedAllocateProcess(unity, ownerInfo, waveTemplateData, relatedData);
+        }
+
+        /// <summary>
+        /// 备货库存【已备货数量与库存掩码】
+        /// </summary>
+        private ISkuStockupInv SkuStockupInv => skuStockupInv ?? (skuStockupInv = unity.Resolve<ISkuStockupInv>());
+
         #region 属性
         /// <summary>
         /// 不在分配库存处理器中记录已分配库存

@@ -25,5 +25,15 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
             this.waveTemplateData = waveTemplateData;
             this.ruleInfo = ruleInfo;
         }
+
+        /// <summary>
+        /// 创建波次备货处理器（波次单登记后）
+        /// </summary>
+        /// <param name="waveId">波次单</param>
+        public WaveStockupProcessor CreateProcessor(string waveId)
+        {
+            waveRelatedData.Register(waveId);
+            return unity.Resolve<WaveStockupProcessor>();
+        }
     }
 }

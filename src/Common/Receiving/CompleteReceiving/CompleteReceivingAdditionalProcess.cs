@@ -18,11 +18,13 @@ namespace SCM.WMS7.Service.Common.Receiving.CompleteReceiving
     /// </summary>
     public class CompleteReceivingAdditionalProcess : IDataProcessor<receipt_detail_history>
     {
-        /// <summary>
-        /// Not assigned in this class; Exceute fails unless it is set from elsewhere.
-        /// </summary>
         private ILpnBomService _bomService;
         private CompleteInfo _completeInfo;
+
+        public CompleteReceivingAdditionalProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _bomService = unity.Resolve<ILpnBomService>();
+        }
 
         public void SetCompleteInfo(CompleteInfo completeInfo)
         {

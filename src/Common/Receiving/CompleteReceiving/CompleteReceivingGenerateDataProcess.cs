@@ -27,6 +27,13 @@ namespace SCM.WMS7.Service.Common.Receiving.CompleteReceiving
         private string _receiptId;
         private List<string> _skuIds;
 
+        public CompleteReceivingGenerateDataProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _processor = unity.Resolve<ReceivingProcessor>();
+            _relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// Must be called before GetProcessData; it fixes the receipt, the SKU list and the cached
         /// lines.

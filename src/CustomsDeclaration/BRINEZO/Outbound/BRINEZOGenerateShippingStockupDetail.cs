@@ -163,6 +163,40 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
                 .ToList();
         }
 
+        /// <summary>
+        /// The stock-up lines in the order sequence of OrderIds, then by location.
+        /// </summary>
+        private List<shipping_stockup_detail> SortByOrderAndLoc(List<shipping_stockup_detail> stockups)
+        {
+            var orderIds = OrderIds;
+            return stockups.OrderBy(s => orderIds.IndexOf(s.SHIPPING_ORDER_ID)).ThenBy(s => s.LOC).ToList();
+        }
+
+        /// <summary>
+        /// 设置商品库存: the inventory rows that match the stock-up lines (by their own fields, as
+        /// the other customers' stock-up pick does), for GetInvQty and the assignment.
+        /// </summary>
+        private void SetInvDatas(List<shipping_stockup_detail> stockupDatas)
+        {
+            this.assignInv = new AssignInvDefault();
+
+            var skuIds = stockupDatas.Select(s => s.SKU_ID).Distinct().ToList();
+            var locs = stockupDatas.Select(s => s.LOC).Distinct().ToList();
+            var lpnIds = stockupDatas.Select(s => s.LPN_ID).Distinct().ToList();
+            var caseIds = stockupDatas.Select(s => s.CASE_ID).Distinct().ToList();
+            var invData = this.repo.GetQueryableByQuery<vinventory>(a => skuIds.Contains(a.SKU_ID) && locs.Contains(a.LOC)
+                && lpnIds.Contains(a.LPN_ID) && caseIds.Contains(a.CASE_ID)).ToList();
+
+            var newInvData = new List<vinventory>();
+            foreach (var item in stockupDatas)
+            {
+                var param = new SearchParameters();
+                CommonMethod.GetSqlWhereByModel<shipping_stockup_detail, vinventory>(param, item, notSearchFeilds: new List<string> { "SKU_NAME", "PACK_ID" });
+                newInvData.AddRange(invData.AsQueryable().Where(param.QueryModel).Where(n => !newInvData.Contains(n)).ToList());
+            }
+            this.assignInv.SetVinventories(newInvData);
+        }
+
         private decimal GetInvQty()
         {
             return assignInv.GetVinventories().Sum(s => s.AVAILABLE_QTY) ?? 0;
@@ -247,7 +281,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
                     }
 
                     //获取拣货数，保证有效
-                    decimal calcQty = Math.Min(qty, scanData.PICKED_QTY);
+                    decimal calcQty = Math.Min(qty, scanData.PICKED_QTY ?? 0);
 
                     result.Add(newItem, calcQty);
                     udfDatas.Add(new Tuple<shipping_stockup_detail, UDFSettingDTO>(newItem, new UDFSettingDTO()

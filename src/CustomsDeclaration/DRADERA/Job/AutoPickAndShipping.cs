@@ -76,6 +76,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Job
             }            
         }
 
+        /// <summary>
+        /// 自动拣货: the allocated orders are picked; failures are logged per order.
+        /// </summary>
+        private void Pick()
+        {
+            var results = Unity.Resolve<global::SCM.WMS7.Service.OutboundInfoService>().AutoPick(string.Join(",", _shippingOrderIds));
+            ProcessResult(results, "拣货");
+        }
+
+        /// <summary>
+        /// 自动发货: the orders are shipped; AutoShippingAddtionalProcess updates the location labels
+        /// of the shipped pallets. Failures are logged per order.
+        /// </summary>
+        private void Shipping()
+        {
+            var service = Unity.Resolve<global::SCM.WMS7.Service.Common.ApplicationService.ShippingAppService>();
+            var additionalProcess = Unity.Resolve<global::SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.AutoShippingAddtionalProcess>();
+            additionalProcess.SetLocLabelProcessService(Unity.Resolve<LocLabelProcessService>());
+            service.SetAdditionalProcess(additionalProcess);
+            var results = service.BatchShipping(_shippingOrderIds);
+            ProcessResult(results, "发货");
+        }
+
         private void ProcessResult(List<SyncResult> results, string operation)
         {
             // Failures are only logged and do not stop the job. The log uses DATA_ID and falls

@@ -316,7 +316,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
             };
             // 转化成单类处理可能导致 LF那边通知不了我们.
 
-            string strParent = parent.GetDescription();
+            string strParent = parent?.GetDescription();
             // The flag is set from the stored HTTP detail status of each row, not from pushRt. A
             // row with no matching detail keeps its current flag.
             foreach (var pageData in this.nowPushDatas)

@@ -24,6 +24,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Receipt
 
         private decimal _receivedQty;
 
+        public GenerateReceiptDetailHistoryProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            _lpnRepository = unity.Resolve<LpnRepository>();
+            _processor = unity.Resolve<ReceivingProcessor>();
+        }
+
+        /// <summary>
+        /// Takes the receipt, SKU, quantity and pallet to receive: loads the receipt's open lines of
+        /// that SKU, and the pallet goes on every history row.
+        /// </summary>
+        public void SetReceivingData(ReceivingDTO receivingInfo)
+        {
+            _receivingInfo = receivingInfo;
+            _receivedQty = receivingInfo.ReceivedQty;
+            _relatedData.Register(receivingInfo.ReceiptId, n => n.SKU_ID == receivingInfo.SkuId && n.EXPECTED_QTY > n.RECEIVED_QTY);
+            _lotAttribute = new LotAttribute { LPN_ID = receivingInfo.LpnId };
+        }
+
         /// <summary>
         /// Spreads the received quantity over open lines in the order GetDetails returns them,
         /// filling each line up to its remaining quantity.

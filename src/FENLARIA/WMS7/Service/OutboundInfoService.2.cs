@@ -200,7 +200,7 @@ namespace FENLARIA.WMS7.Service
                                 #region 逻辑处理
                                 // A failed kit check records an N result for this group and skips
                                 // allocation; qty may be adjusted by the check through ref.
-                                CheckMathCaseAllocate(item, orderDetail, lstBomData, lstLpnBom, models, l.First(), lstStockUpData.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref qty);
+                                Resolve<SCM.WMS7.Service.OutboundInfoService>().CheckMathCaseAllocate(item, orderDetail, lstBomData, lstLpnBom, models, l.First(), lstStockUpData.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref qty);
                                 #endregion
                             }
                             catch (Exception ex)
@@ -286,7 +286,7 @@ namespace FENLARIA.WMS7.Service
                                     if (isMain && lstPickDetail != null && lstPickDetail.Any())
                                     {
                                         lstOutsideShippingPickDetail.AddRange(lstPickDetail);
-                                        UpdateAllocateBomInfo(item, lstBomData, false, lstPickDetail, childRequest);
+                                        childUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().UpdateAllocateBomInfo(item, lstBomData, false, lstPickDetail, childRequest);
                                     }
 
                                     // A failure here, after ResetCommit and

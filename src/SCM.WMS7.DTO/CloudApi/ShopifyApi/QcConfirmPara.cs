@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.CloudApi.ShopifyApi
         public string DAMAGE_QTY { get; set; }
         public string DAMAGE_REASON { get; set; }
         public string GOOD_QTY { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public string LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LPN_ID { get; set; }
         public string REMARK { get; set; }

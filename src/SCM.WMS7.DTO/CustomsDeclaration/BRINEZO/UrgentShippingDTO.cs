@@ -4,8 +4,8 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
 {
     public class UrgentShippingDTO
     {
-        public string INVENTORY_SEARCH { get; set; }
-        public string SHIPPING_ORDER_DETAIL_LIST { get; set; }
-        public decimal? SHIPPING_QTY { get; set; }
+        public UrgentShippingInventorySearchDTO INVENTORY_SEARCH { get; set; }
+        public List<UrgentShippingOrderDetailDTO> SHIPPING_ORDER_DETAIL_LIST { get; set; }
+        public decimal SHIPPING_QTY { get; set; }
     }
 }

@@ -1,6 +1,13 @@
 namespace SCM.WMS7.DTO.Enum.QuickSearch
 {
-    public class BasicDataSearchType
+    /// <summary>The basic-data modules the quick search looks in (one data source repository each).</summary>
+    public enum BasicDataSearchType
     {
+        Carrier,
+        Customer,
+        Owner,
+        Sku,
+        SysSetting,
+        Vendor,
     }
 }

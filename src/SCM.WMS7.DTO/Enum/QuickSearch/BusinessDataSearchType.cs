@@ -1,6 +1,19 @@
 namespace SCM.WMS7.DTO.Enum.QuickSearch
 {
-    public class BusinessDataSearchType
+    /// <summary>The business-data modules the quick search looks in (one data source repository each).</summary>
+    public enum BusinessDataSearchType
     {
+        AssemblyOrder,
+        DisassemblyOrder,
+        InvAdj,
+        InvCount,
+        InvMove,
+        InvTransfer,
+        LoadOrder,
+        Receipt,
+        ShippingContainer,
+        ShippingOrder,
+        VasOrder,
+        Wave,
     }
 }

@@ -1,32 +1,44 @@
+using System;
+using System.Collections.Generic;
+
 namespace SCM.WMS7.DTO.Query.Authorize
 {
+    /// <summary>The billing_payable_detail row as sent to OMS (the columns in Pascal case).</summary>
     public class BillingPayableDetailDTO
     {
-        public string BILLING_LEVEL_FILED { get; set; }
-        public string BILLING_LEVEL_VALUE_ID { get; set; }
-        public string BILLING_PAYABLE_DETAIL_ID { get; set; }
-        public decimal? BILLING_PRICE { get; set; }
-        public decimal BILLING_QTY { get; set; }
-        public string CALCULATE_TYPE { get; set; }
-        public string CHARGE_TYPE_SC { get; set; }
-        public decimal CONTRACT_CHARGE { get; set; }
-        public decimal? CONTRACT_PRICE { get; set; }
-        public string IS_SYS { get; set; }
-        public decimal? LEVEL_LINE_ID { get; set; }
-        public decimal LINE_ID { get; set; }
-        public decimal LOW_CHARGE { get; set; }
-        public decimal ORIGINAL_BILLING_QTY { get; set; }
-        public decimal? ORIGINAL_CHARGE { get; set; }
-        public decimal? PAYABLE_CHARGE { get; set; }
-        public string PAYABLE_ID { get; set; }
-        public string PAYABLE_STATUS_SC { get; set; }
-        public string PRICE_METHOD_ID { get; set; }
-        public string RATE_ID { get; set; }
-        public string RECEIVED_ID { get; set; }
-        public string TAX_CATEGORY { get; set; }
-        public decimal? TAX_CHARGE { get; set; }
-        public decimal? TAX_RATE { get; set; }
-        public string TIME_PERIOD { get; set; }
-        public string WH_ID { get; set; }
+        public string BillingLevelFiled { get; set; }
+        public string BillingLevelValueId { get; set; }
+        public string BillingPayableDetailId { get; set; }
+        public decimal? BillingPrice { get; set; }
+        public decimal? BillingQty { get; set; }
+        public string CalculateType { get; set; }
+        public string ChargeTypeName { get; set; }
+        public string ChargeTypeSc { get; set; }
+        public decimal ContractCharge { get; set; }
+        public decimal? ContractPrice { get; set; }
+        public string IsSys { get; set; }
+        public decimal? LevelLineId { get; set; }
+        public decimal LineId { get; set; }
+        public decimal LowCharge { get; set; }
+        public decimal OriginalBillingQty { get; set; }
+        public decimal? OriginalCharge { get; set; }
+        public decimal? PayableCharge { get; set; }
+        public string PayableDremark { get; set; }
+        public string PayableDudf1 { get; set; }
+        public string PayableDudf2 { get; set; }
+        public string PayableDudf3 { get; set; }
+        public string PayableDudf4 { get; set; }
+        public string PayableDudf5 { get; set; }
+        public string PayableId { get; set; }
+        public string PayableStatusSc { get; set; }
+        public string PriceMethodId { get; set; }
+        public string RateId { get; set; }
+        public string ReceivableId { get; set; }
+        public string ReceivedId { get; set; }
+        public string TaxCategory { get; set; }
+        public decimal? TaxCharge { get; set; }
+        public decimal? TaxRate { get; set; }
+        public string TimePeriod { get; set; }
+        public string WhId { get; set; }
     }
 }

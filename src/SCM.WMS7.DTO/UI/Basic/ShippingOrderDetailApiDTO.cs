@@ -4,6 +4,7 @@ namespace SCM.WMS7.DTO.UI.Basic
 {
     public class ShippingOrderDetailApiDTO
     {
-        public string EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
+        public decimal? ORDER_QTY { get; set; }
     }
 }

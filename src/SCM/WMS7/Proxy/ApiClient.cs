@@ -535,6 +535,14 @@ namespace SCM.WMS7.Proxy
     internal static class JsonHelper
     {
         /// <summary>
+        /// 序列化为json字符串
+        /// </summary>
+        public static string ToJson(object obj)
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(obj);
+        }
+
+        /// <summary>
         /// 判断json格式是否正确
         /// </summary>
         /// <param name="strInput">要判断的字符串</param>

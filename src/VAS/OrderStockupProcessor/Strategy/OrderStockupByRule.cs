@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor.Strategy
             ruleInvProvide.Register(allocateRuleId, ExcuteMode.Process);
             // The optional lot condition set through SetLotCondition narrows the inventory
             // considered.
-            return ruleInvProvide.GetRuleDetails(processData.OWNER_ID, condition: lotCondition, rotationRuleId: rotationRuleId);
+            return ruleInvProvide.GetRuleDetails(processData.OWNER_ID, lot: lotCondition, rotationRuleId: rotationRuleId);
         }
 
         public void SetLotCondition(LotAttributeDTO lotCondition)

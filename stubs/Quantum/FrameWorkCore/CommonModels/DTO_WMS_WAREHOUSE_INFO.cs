@@ -3,6 +3,7 @@ namespace Quantum.FrameWorkCore.CommonModels
 {
     public class DTO_WMS_WAREHOUSE_INFO
     {
+        public string WHCONFIGUDF1 { get; set; }
         public string WH_GID { get; set; }
         public string WH_ID { get; set; }
         public string WH_NAME { get; set; }

@@ -17,6 +17,13 @@ namespace Quantum.FrameWorkCore.ExceptionEx
             this.MesssageCode = messsageCode;
         }
 
+        /// <summary>A business error with a numeric message code (kept as its text in <see cref="MesssageCode"/>).</summary>
+        public BusinessException(string message, int messsageCode)
+            : base(message)
+        {
+            this.MesssageCode = messsageCode.ToString();
+        }
+
         /// <summary>The code of the message (such as "PT000001"); null when none was given.</summary>
         public string MesssageCode { get; set; }
 

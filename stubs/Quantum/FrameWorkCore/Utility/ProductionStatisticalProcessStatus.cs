@@ -1,8 +1,10 @@
-// Stand-in for the maker's framework (Quantum.FrameWorkCore.Utility), which can't be had: declared from its uses in src/.
+// Stand-in for the maker's framework (Quantum.FrameWorkCore.Utility), which can't be had: the status codes of a
+// production statistical order (production_statistical.STATUS, an int; the sys codes of code type
+// "ProductionStatistical", "10" being the first status).
 namespace Quantum.FrameWorkCore.Utility
 {
-    public enum ProductionStatisticalProcessStatus
+    public static class ProductionStatisticalProcessStatus
     {
-        New,
+        public const int New = 10;
     }
 }

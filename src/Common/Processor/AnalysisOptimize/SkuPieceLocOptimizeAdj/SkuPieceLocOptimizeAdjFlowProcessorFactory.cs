@@ -31,13 +31,15 @@ namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimize
 
         public ISkuPieceLocOptimizeAdjFlowProcessor CreateProcess(int step)
         {
-            if (step == SkuPieceLocOptimizeAdjStatus.Analysis)
+            switch (step)
             {
-                return unity.Resolve<Flow.AnalysisProcessor>();
-            }
-            if (step == SkuPieceLocOptimizeAdjStatus.Adj)
-            {
-                return unity.Resolve<Flow.AdjProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.Analysis: return unity.Resolve<Flow.AnalysisProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.Adj: return unity.Resolve<Flow.AdjProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.PutDownMove: return unity.Resolve<Flow.PutDownMoveProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.PutawayMove: return unity.Resolve<Flow.PutawayMoveProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.Slotting: return unity.Resolve<Flow.SlottingProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.ReplenishmentSettingAdj: return unity.Resolve<Flow.ReplenishmentSettingAdjProcessor>();
+                case SkuPieceLocOptimizeAdjStatus.Closed: return unity.Resolve<Flow.ClosedProcessor>();
             }
             throw new BusinessException(string.Format(C.R("零拣位优化调整步骤[{0}]没有处理器"), step));
         }

@@ -695,7 +695,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.TorleRo
 					orgUdf.R_UDF19 = null;
 					orgUdf.R_UDF20 = null;
 					orgUdf.RECEIPT_ID = null;
-					udf = CommonMethod.MapData(orgUdf, udf, (string fieldName) => fieldName, "R_", true);
+					udf = CommonMethod.MapData(orgUdf, udf, null, "R_", true);
 				}
 
 				var order = GenerateReceipt(udf, item.Value);

@@ -204,6 +204,17 @@ namespace SCM.WMS7.Proxy.ThirdParty
                 throw new Exception(result.msg);
         }
 
+        /// <summary>
+        /// Saves the attachment set in the configuration service; only Success and msg are read.
+        /// </summary>
+        public void SaveAttachmentSet(List<AttachmentEditDTO> attachmentList)
+        {
+            var result = ApiClient.Post<object, List<AttachmentEditDTO>>(PublicConst.ConfigrationApiUrl, "Attachment/SaveSet", attachmentList, "");
+
+            if (result.Success == false)
+                throw new Exception(result.msg);
+        }
+
         public void SaveUdfButton(UdfButtonEditDTO udfButtonEditDto, string action)
         {
 

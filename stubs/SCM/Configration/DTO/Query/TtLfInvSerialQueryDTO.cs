@@ -3,6 +3,7 @@ namespace SCM.Configration.DTO.Query
 {
     public class TtLfInvSerialQueryDTO
     {
+        public global::System.DateTime? CREATED_DATE { get; set; }
         public string SERIAL_NO { get; set; }
     }
 }

@@ -50,5 +50,10 @@ namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimize
             // The step counts as complete as soon as any detail row exists.
             return relatedData.GetDetails().Any();
         }
+
+        protected override bool IsStepNotInComplate()
+        {
+            return !relatedData.GetDetails().Any();
+        }
     }
 }

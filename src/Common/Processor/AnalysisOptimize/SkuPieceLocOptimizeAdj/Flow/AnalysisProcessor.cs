@@ -57,5 +57,18 @@ namespace SCM.WMS7.Service.Common.Processor.AnalysisOptimize.SkuPieceLocOptimize
             // GetAnalysisDetails takes it, or when SetIsComplate(true) was called.
             return relatedData.GetAnalysisDetails(false).Any() || isComplate;
         }
+
+        protected override bool IsStepNotInComplate()
+        {
+            return !relatedData.GetAnalysisDetails(false).Any() && !isComplate;
+        }
+
+        /// <summary>
+        /// 重新分析前清除本单的ABC分析结果
+        /// </summary>
+        private void ClearAbcAnalysisResult()
+        {
+            abcAnalysisService.DeleteDetails(relatedData.OrderId);
+        }
     }
 }

@@ -118,6 +118,49 @@ namespace SCM.Configration.Service.Common.Attachment
             }
         }
 
+        private IDataDefaultProcessor defaultData;
+        private IDataDefaultProcessor DefaultData => defaultData ??= unity.Resolve<IDataDefaultProcessor>();
+
+        /// <summary>
+        /// Same-named copy for every basic property from the business record of the module, keyed
+        /// by the base record's GUID.
+        /// </summary>
+        private void SetDefaultData()
+        {
+            var tableProvide = unity.Resolve<TableDataFactory>().Create(moduleInfo.Module);
+            tableProvide.InitDefaultData(baseAttachmentInfo);
+            tableProvide.InitPropertyInfo(BuildPropertyInfo());
+            DefaultData.InitDataRegister(tableProvide);
+            DefaultData.InitRule(CommonMethod.GetBasicProperties<AttachmentInfoEditDTO>().Select(s => new DataDefaultConfigSetting()
+            {
+                FIELD = s.Name,
+                FROM_FIELD = s.Name,
+            }).ToList());
+            DefaultData.SetDataDefault(moduleInfo.Module, new object[] { baseAttachmentInfo.GUID }, baseAttachmentInfo);
+        }
+
+        /// <summary>
+        /// The module's configured defaults: a fixed value, or a copy from another table and field.
+        /// </summary>
+        private void FillDefaultValue()
+        {
+            var settingDefaults = GetAttachmentSettingDefaults();
+            if (settingDefaults == null || !settingDefaults.Any())
+            {
+                return;
+            }
+            DefaultData.InitRule(settingDefaults.Select(s => new DataDefaultConfigSetting()
+            {
+                DEFAULT_VALUE = s.FIXED_DEFAULT_VALUE,
+                FIELD = s.FIELD,
+                FROM_FIELD = s.FROM_FIELD,
+                FROM_TABLE = s.FROM_TABLE_NAME,
+                TABLE = s.TABLE_NAME,
+                IS_MUST_EVALUATION = s.IS_MUST_EVALUATION
+            }).ToList());
+            DefaultData.SetDataDefault(baseAttachmentInfo);
+        }
+
         private void Upload()
         {
             using (var ftp = new Quantum.FrameWorkCore.FileEx.QuantumFile.QuantumFtp(SCMConfigrationClinet.GetInstance().GetFtpInfo()))
