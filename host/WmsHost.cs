@@ -95,10 +95,13 @@ namespace SCM.WMS7.Host
         private static void RegisterFramework(ContainerBuilder container)
         {
             container.AddScoped(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory), typeof(Quantum.FrameWorkCore.EFEx.DbContextFactory<SCM.WMS7.Model.Models.scmwmsContext>))
-                .AddScoped<SCM.WMS7.Model.Models.scmwmsContext>()
-                .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.CrudRepository<>))
-                .AddScoped(typeof(Quantum.FrameWorkCore.EFEx.CrudRepositoryBase));
-            // The unit of work over the scope's context factory, as the repositories use it.
+                .AddScoped<SCM.WMS7.Model.Models.scmwmsContext>();
+            // The repositories and the unit of work over the scope's context factory (each has other
+            // one-argument constructors too).
+            container.RegisterGeneric(typeof(Quantum.FrameWorkCore.EFEx.CrudRepository<>))
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+            container.RegisterType<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
             container.RegisterType<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>()
                 .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
         }
