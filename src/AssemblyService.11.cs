@@ -472,11 +472,6 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// The put-away lines the batch put-away builds (BuildPutawayDetails).
-        /// </summary>
-        private List<assembly_putaway_detail> _processPutawayDetails;
-
-        /// <summary>
         /// 构建上架明细: one put-away line for each assembly line of _processData with the quantity
         /// BuildPorcessDetails gave it, from the line's stock to the target TO_LOC, laid out as the
         /// single put-away lays it out; the lines are confirmed at once (Complete).

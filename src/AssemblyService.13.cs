@@ -173,6 +173,62 @@ namespace SCM.WMS7.Service
             return resultList;
         }
 
+        /// <summary>
+        /// Adds the component line adto to its order, or, when the order already has a line with
+        /// its LINE_ID, overwrites that line's quantities and main-component flag (as
+        /// DisassemblyService.AddDisassemblyBomDetail does). Nothing is committed: the caller
+        /// commits or discards. Gives the line id.
+        /// </summary>
+        public string AddAssemblyBomDetail(AssemblyBomDetailEditDTO adto)
+        {
+            if (_assemblyOrder == null || _assemblyOrder.ASSEMBLY_ID != adto.ASSEMBLY_ID)
+            {
+                Init(adto.ASSEMBLY_ID);
+            }
+            CheckExist();
+            var modelData = BomDetails.FirstOrDefault(n => n.LINE_ID == adto.LINE_ID);
+            if (modelData == null)
+            {
+                modelData = WmsAutoMapper.Mapper.Map<AssemblyBomDetailEditDTO, assembly_bom_detail>(adto);
+                modelData.IS_MAIN_CONPONENT = string.IsNullOrEmpty(adto.IS_MAIN_CONPONENT) ? "N" : adto.IS_MAIN_CONPONENT;
+                AutoFillModelData(modelData);
+                _repo.Insert(modelData);
+                _operationLogProcessor.Log(new OperationInfo() { BussnessId = adto.ASSEMBLY_ID, OperationModule = OperationModule.ASSEMBLY, Operation = Operation.NewDetail });
+            }
+            else
+            {
+                modelData.ASSEMBLY_BOM_QTY = adto.ASSEMBLY_BOM_QTY;
+                modelData.BOM_QTY = adto.BOM_QTY;
+                modelData.IS_MAIN_CONPONENT = string.IsNullOrEmpty(adto.IS_MAIN_CONPONENT) ? "N" : adto.IS_MAIN_CONPONENT;
+                AutoFillModelData(modelData);
+                _repo.Update(modelData);
+                _operationLogProcessor.Log(new OperationInfo() { BussnessId = adto.ASSEMBLY_ID, OperationModule = OperationModule.ASSEMBLY, Operation = Operation.EditDetail });
+            }
+            return adto.LINE_ID.ToString();
+        }
+
+        /// <summary>
+        /// Adds the component lines adtos to the order of the first one, numbered after its highest
+        /// LINE_ID, and commits (as DisassemblyService.AddDisassemblyBomDetail(list) does).
+        /// </summary>
+        public void AddAssemblyBomDetails(List<AssemblyBomDetailEditDTO> adtos)
+        {
+            if (adtos == null || !adtos.Any())
+            {
+                return;
+            }
+            Init(adtos.First().ASSEMBLY_ID);
+            decimal lineId = BomDetails.Count > 0 ? BomDetails.Max(n => n.LINE_ID) : 0;
+            foreach (var item in adtos)
+            {
+                var bomDetail = WmsAutoMapper.Mapper.Map<AssemblyBomDetailEditDTO, assembly_bom_detail>(item);
+                bomDetail.LINE_ID = ++lineId;
+                AutoFillModelData(bomDetail);
+                _repo.Insert(bomDetail);
+            }
+            _unitofWork.Commit();
+        }
+
         private void CheckBomDetailExist()
         {
             if (StringHelper.IsEmpty(BomDetails))

@@ -306,5 +306,23 @@ namespace SCM.WMS7.Service
 			}
 			return result;
 		}
+
+		/// <summary>
+		/// Hands over the picked lines of assembly order v.ORDER_ID on the LPN v.LPN_ID (their
+		/// TO_LPN_ID): each one still New gets HANDOVER_STATUS_SC Handover; gives the pick lines
+		/// handed over (ASSEMBLY_PICK_IDs, comma-separated).
+		/// </summary>
+		public string UpdateAssemblyPickDetailQueryDto(HandoverDTO v)
+		{
+			var picks = _repo.GetByQuery<assembly_pick_detail>(q => q.ASSEMBLY_ID == v.ORDER_ID && q.TO_LPN_ID == v.LPN_ID && q.PICKED_QTY > 0 && q.HANDOVER_STATUS_SC == HandOverStatusEnum.New);
+			foreach (var pick in picks)
+			{
+				pick.HANDOVER_STATUS_SC = HandoverStatus.Handover;
+				AutoFillModelData(pick);
+				_repo.Update(pick);
+			}
+			_unitofWork.Commit();
+			return string.Join(",", picks.Select(p => p.ASSEMBLY_PICK_ID));
+		}
 	}
 }

@@ -342,6 +342,97 @@ namespace SCM.WMS7.Service
             return result;
         }
 
+        /// <summary>
+        /// The picks of an automatic allocation: one New assembly_pick_detail per matched stock row
+        /// of the BOM line, numbered from ids (the batch the caller fetched, one per row), inserted
+        /// and its stock allocated, as ManualAllocateAssembly books a manual pick. The caller
+        /// commits.
+        /// </summary>
+        private List<assembly_pick_detail> Allocate(assembly_bom_detail detail, List<ShippingPickDetailQueryDTO> pickDtos, List<string> ids)
+        {
+            var invTrans = _unity.Resolve<InvTransRecord>();
+            var picks = new List<assembly_pick_detail>();
+            for (int i = 0; i < pickDtos.Count; i++)
+            {
+                var pick = WmsAutoMapper.Mapper.Map<ShippingPickDetailQueryDTO, assembly_pick_detail>(pickDtos[i]);
+                pick.ASSEMBLY_PICK_ID = ids[i];
+                pick.ASSEMBLY_ID = _assemblyOrder.ASSEMBLY_ID;
+                pick.WH_ID = _assemblyOrder.WH_ID;
+                pick.TO_LOC = _assemblyOrder.ASSEMBLY_LOC;
+                pick.LINE_ID = detail.LINE_ID;
+                pick.ASSEMBLY_STATUS = AssemblyOrderStatus.New.ToString();
+                pick.HANDOVER_STATUS_SC = HandOverStatusEnum.New;
+                pick.IS_CONSUMABLES_OVER_ALLOCATE = "N";
+                pick.PICKED_QTY = 0;
+                pick.ASSEMBLED_QTY = 0;
+                AutoFillModelData(pick);
+                _repo.Insert(pick);
+                invTrans.ExecuteSpInventory(_unitofWork, pick.MapTo<shipping_pick_detail>(), "shipping_pick_detail", "N", InvOperationType.Allocate, pick.ALLOCATED_QTY.GetValueOrDefault());
+                picks.Add(pick);
+            }
+            return picks;
+        }
+
+        /// <summary>
+        /// Picks the whole allocation of each pick line: its allocated quantity becomes picked
+        /// quantity, it is marked Picked, and the pick is posted to inventory (the BOM lines
+        /// follow in UpdateBomDetails).
+        /// </summary>
+        private void Picks(List<assembly_pick_detail> picks)
+        {
+            var invTrans = _unity.Resolve<InvTransRecord>();
+            foreach (var pick in picks)
+            {
+                var qty = pick.ALLOCATED_QTY.GetValueOrDefault();
+                pick.PICKED_QTY = CommonMethod.GetDecPlus(pick.PICKED_QTY, qty);
+                pick.ALLOCATED_QTY = 0;
+                pick.ASSEMBLY_STATUS = AssemblyOrderStatus.Picked.ToString();
+                AutoFillModelData(pick);
+                _repo.Update(pick);
+                invTrans.SaveAssemblyInvTrans(_unity, _unitofWork, pick, qty);
+                invTrans.ExecuteSpInventory(_unitofWork, pick.MapTo<shipping_pick_detail>(), "shipping_pick_detail", "Y", InvOperationType.Pick, qty);
+            }
+        }
+
+        /// <summary>
+        /// Picks each component pick (a detached copy holding the quantity to pick) for which a
+        /// matching row exists in picks, as MoveConsumables moves the consumables: the line is
+        /// raised or split (MethodPickData), the BOM line's allocated quantity becomes picked
+        /// quantity, and inventory is posted as a pick.
+        /// </summary>
+        private void Picks(List<assembly_pick_detail> noTrackpicks, List<assembly_pick_detail> picks, List<assembly_bom_detail> bomDetails)
+        {
+            var invTrans = _unity.Resolve<InvTransRecord>();
+            foreach (var pick in noTrackpicks)
+            {
+                var realPick = picks.FirstOrDefault(f => f.ASSEMBLY_PICK_ID == pick.ASSEMBLY_PICK_ID);
+                if (realPick == null)
+                {
+                    continue;
+                }
+                var pickData = MethodPickData(realPick, pick);
+                var bomD = bomDetails.FirstOrDefault(s => s.LINE_ID == pick.LINE_ID);
+                bomD.ALLOCATED_QTY = CommonMethod.GetDecReduce(bomD.ALLOCATED_QTY, pick.ALLOCATED_QTY);
+                bomD.PICKED_QTY = CommonMethod.GetDecPlus(bomD.PICKED_QTY, pick.ALLOCATED_QTY);
+                invTrans.SaveAssemblyInvTrans(_unity, _unitofWork, pickData, CommonMethod.GetDecValue(pick.ALLOCATED_QTY));
+                invTrans.ExecuteSpInventory(_unitofWork, pickData.MapTo<shipping_pick_detail>(), "shipping_pick_detail", "Y", InvOperationType.Pick, pick.ALLOCATED_QTY.GetValueOrDefault());
+            }
+        }
+
+        /// <summary>
+        /// Checks that the order's field (a column name from VerifyFields) still holds in the
+        /// database the value the loaded order has, so a change made meanwhile stops the step.
+        /// </summary>
+        private void Verify(WMSCrudRepository repo, assembly_order order, string field)
+        {
+            var stored = repo.GetByQuery<assembly_order>(n => n.ASSEMBLY_ID == order.ASSEMBLY_ID, true, true).FirstOrDefault();
+            var property = typeof(assembly_order).GetProperty(field);
+            if (stored == null || !Equals(property.GetValue(stored), property.GetValue(order)))
+            {
+                throw new BusinessException(string.Format("{0}[{1}],{2}", C.R("ASSEMBLY_ID"), order.ASSEMBLY_ID, C.R(field)));
+            }
+        }
+
         private void UpdateDetail(assembly_bom_detail d, List<assembly_pick_detail> items)
         {
             d.ALLOCATED_QTY = d.ALLOCATED_QTY ?? 0;

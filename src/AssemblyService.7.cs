@@ -254,6 +254,34 @@ namespace SCM.WMS7.Service
                     throw new BusinessException(string.Format(C.R("VAS_000047"), C.R("IS_INHERIT_LOT"), C.R("BOM_QTY") + C.R("VAS_000048")) + detail_qty.ToString());
         }
 
+        /// <summary>
+        /// The lots the finished goods inherit from the inherit-lot BOM line, with the quantity
+        /// each gives, up to qty (BOM quantity 1, so one component unit gives one finished unit):
+        /// the line's picked, not yet assembled quantity, lot by lot in pick order.
+        /// </summary>
+        Dictionary<LotAttributeEditDTO, decimal> GetInheritBomDetailQtyMatch(decimal qty)
+        {
+            var result = new Dictionary<LotAttributeEditDTO, decimal>();
+            var picks = _repo.GetByQuery<assembly_pick_detail>(n => n.ASSEMBLY_ID == _assemblyOrder.ASSEMBLY_ID && n.LINE_ID == inheritLotBomDetail.LINE_ID && n.PICKED_QTY > 0);
+            foreach (var lotPicks in picks.GroupBy(n => n.LOT))
+            {
+                if (qty <= 0)
+                {
+                    break;
+                }
+                var lotQty = lotPicks.Sum(n => CommonMethod.GetDecReduce(n.PICKED_QTY, n.ASSEMBLED_QTY));
+                if (lotQty <= 0)
+                {
+                    continue;
+                }
+                var takeQty = lotQty > qty ? qty : lotQty;
+                var lotAttribute = _repo.GetByID<lot_attribute>(lotPicks.Key);
+                result.Add(WmsAutoMapper.Mapper.Map<lot_attribute, LotAttributeEditDTO>(lotAttribute), takeQty);
+                qty -= takeQty;
+            }
+            return result;
+        }
+
         #endregion
 
         #region 操作相关
@@ -289,6 +317,46 @@ namespace SCM.WMS7.Service
                     return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("组装拣货失败,失败信息") + string.Format(":{0}", 0), ex.Message) };
                 }
             }
+        }
+
+        /// <summary>
+        /// The drive-in (侧位法) pick of an assembly order, as VasOrderService does for VAS picks: on a
+        /// DriveIn location the order's picks are moved onto the pallet actually taken (Assembly
+        /// drive-in controller). Gives the warehouse the pick runs in.
+        /// </summary>
+        private WHConfigQueryDTO DriveInLocMethod(AssemblyPickDetailEditDTO pickDto)
+        {
+            if (!string.IsNullOrEmpty(pickDto.LOC))
+            {
+                pickDto.LOC = CommonMethod.CoventLoc2DbValue(pickDto.LOC, _unity);
+                var loc = _repo.GetByID<location>(pickDto.LOC);
+                if (loc != null && loc.LOC_CATEGORY_SC == "DriveIn")
+                {
+                    var innerController = _unity.Resolve<SCM.WMS7.Service.VAS.DriveInLocMethod.Class.Assembly>();
+                    var invQuery = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel()
+                    {
+                        Items = new List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem>()
+                        {
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("LOC", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.LOC),
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("OWNER_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.OWNER_ID),
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("SKU_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.SKU_ID),
+                        }
+                    };
+                    innerController.SetInvQuery(invQuery);
+                    var businessQuery = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel()
+                    {
+                        Items = new List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem>(invQuery.Items)
+                        {
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("ASSEMBLY_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.ASSEMBLY_ID),
+                        }
+                    };
+                    innerController.SetBusinessQuery(businessQuery);
+                    innerController.SerPickInfo(pickDto.LPN_ID, pickDto.PICKED_QTY.GetValueOrDefault());
+                    innerController.SetType<assembly_pick_detail>();
+                    innerController.Execute();
+                }
+            }
+            return CommonMethod.GetWh(_unity);
         }
 
         /// <summary>

@@ -304,5 +304,21 @@ namespace SCM.WMS7.Service
             DeleteAssemblyDetail(Details);
             UpdateOrderStatus(AssemblyOrderStatus.Assemlby, false);
         }
+
+        /// <summary>
+        /// The pick lines with those of the requested lot attributes (_lotAttributeDto) first, each
+        /// part in its given order, so the quantity is taken from the requested lot before others.
+        /// </summary>
+        private List<assembly_pick_detail> SortByLotAssemblyPickDetail(List<assembly_pick_detail> pickDetails)
+        {
+            var exp = new DefaultLambdaExpression<assembly_pick_detail>();
+            exp.Build(WmsAutoMapper.Mapper.Map(_lotAttributeDto, new assembly_pick_detail()));
+            if (!exp.HasExpression())
+            {
+                return pickDetails;
+            }
+            var isRequestedLot = exp.GetExpression().Compile();
+            return pickDetails.Where(isRequestedLot).Concat(pickDetails.Where(p => !isRequestedLot(p))).ToList();
+        }
     }
 }

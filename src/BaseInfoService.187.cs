@@ -263,23 +263,23 @@ namespace SCM.WMS7.Service
 
 
             List<ShippingOrderQueryDTO> dtoFinalList = new List<ShippingOrderQueryDTO>();
-            // Equals is called on each row's own PRIORITY_CODE, so every row needs a non-null
+            // Equals is called on each row's own PRIORITY, so every row needs a non-null
             // code. The result keeps only High, then Middle, then Low, with each group in page
             // order. Rows with any other code are left out. This is why the count can be smaller
             // than the page that was read.
-            List<ShippingOrderQueryDTO> HighDTOList = dtoListTemp.Where(s => s.PRIORITY_CODE.Equals("High")).ToList();
+            List<ShippingOrderQueryDTO> HighDTOList = dtoListTemp.Where(s => s.PRIORITY.Equals("High")).ToList();
             if (HighDTOList != null && HighDTOList.Count > 0)
             {
                 dtoFinalList.AddRange(HighDTOList);
             }
 
-            List<ShippingOrderQueryDTO> MiddleDTOList = dtoListTemp.Where(s => s.PRIORITY_CODE.Equals("Middle")).ToList();
+            List<ShippingOrderQueryDTO> MiddleDTOList = dtoListTemp.Where(s => s.PRIORITY.Equals("Middle")).ToList();
             if (MiddleDTOList != null && MiddleDTOList.Count > 0)
             {
                 dtoFinalList.AddRange(MiddleDTOList);
             }
 
-            List<ShippingOrderQueryDTO> LowDTOList = dtoListTemp.Where(s => s.PRIORITY_CODE.Equals("Low")).ToList();
+            List<ShippingOrderQueryDTO> LowDTOList = dtoListTemp.Where(s => s.PRIORITY.Equals("Low")).ToList();
             if (LowDTOList != null && LowDTOList.Count > 0)
             {
                 dtoFinalList.AddRange(LowDTOList);

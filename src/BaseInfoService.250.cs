@@ -43,7 +43,7 @@ namespace SCM.WMS7.Service
                 var cache = unity.Resolve<CacheOwnerInfo>();
                 var grpOwner = data.GroupBy(n => n.OWNER_ID);
                 // Owners and their SKU rules must be loaded into the cache before
-                // GetSkuRuleByOwner is called below.
+                // GetSkuRule is called below.
                 cache.AddOwners(grpOwner.Select(n => n.Key).ToArray(), false);
                 foreach (var item in grpOwner)
                 {
@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service
                     var defaultRuleId = n.First().DEFAULT_STOCKUP_RULE_ID;
                     // When the owner's cache maps the default rule to another rule, that rule is
                     // used. Otherwise the default rule id is kept.
-                    var skuStock = cache.GetSkuRuleByOwner(n.Key.OWNER_ID, defaultRuleId);
+                    var skuStock = cache.GetSkuRule(n.Key.OWNER_ID, defaultRuleId);
                     if (skuStock != null)
                     {
                         return skuStock.STOCKUP_RULE_ID;

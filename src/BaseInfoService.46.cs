@@ -410,7 +410,7 @@ namespace SCM.WMS7.Service
                                 Method = QueryMethod.EqualTo,
                                 Value = firstdata.LOT_ATTR01
                             });
-                            decimal recqty = receiptService.SearchReceiptHistory(sp).Sum(s => s.RECEIVED_QTY); ;
+                            decimal recqty = receiptService.SearchReceiptHistory(sp).Sum(s => s.RECEIVED_QTY).GetValueOrDefault(); ;
                             // For example, R_UDF8 "100" with 60 and 40 received gives 100 ≥ 100,
                             // so rMsg is set. Otherwise rMsg is left as the caller passed it.
                             if (recqty >= bomqty)

@@ -554,17 +554,17 @@ namespace SCM.WMS7.Service
                 {
                     // Math.Ceiling rounds any fraction up. A ratio of 1 on 150 days gives 1.5,
                     // stored as 2.
-                    item.SHELF_LIFE_OT_DAYS = Math.Ceiling(item.SHELF_LIFE_DAYS.Value * (minclass.OUTBOUND_SHELFLIFE_BL.Value / 100));
+                    item.SHELF_LIFE_OT_DAYS = (int?)Math.Ceiling(item.SHELF_LIFE_DAYS.Value * (minclass.OUTBOUND_SHELFLIFE_BL.Value / 100));
                 }
                 else if (!string.IsNullOrEmpty(item.SKU_CLASS_ID2) && centerclass != null)
                 {
                     if (centerclass.OUTBOUND_SHELFLIFE_BL > 0)
                     {
-                        item.SHELF_LIFE_OT_DAYS = Math.Ceiling(item.SHELF_LIFE_DAYS.Value * (centerclass.OUTBOUND_SHELFLIFE_BL.Value / 100));
+                        item.SHELF_LIFE_OT_DAYS = (int?)Math.Ceiling(item.SHELF_LIFE_DAYS.Value * (centerclass.OUTBOUND_SHELFLIFE_BL.Value / 100));
                     }
                     else if (!string.IsNullOrEmpty(centerclass.SKU_CLASS_ID_PARENT) && maxclass != null && maxclass.OUTBOUND_SHELFLIFE_BL > 0)
                     {
-                        item.SHELF_LIFE_OT_DAYS = Math.Ceiling(item.SHELF_LIFE_DAYS.Value * (maxclass.OUTBOUND_SHELFLIFE_BL.Value / 100));
+                        item.SHELF_LIFE_OT_DAYS = (int?)Math.Ceiling(item.SHELF_LIFE_DAYS.Value * (maxclass.OUTBOUND_SHELFLIFE_BL.Value / 100));
                     }
                 }
             }

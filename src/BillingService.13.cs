@@ -55,6 +55,17 @@ namespace SCM.WMS7.Service
         #region 升级 3.0
         #region 计价设置
         /// <summary>
+        /// Checks what the rate saves rely on: a rate DTO with its RATE_ID, the key the stored rate,
+        /// its details, filters and constraint are read and replaced by.
+        /// </summary>
+        private void CheckContractRateParam(BillingRateEditDTO rateDTO, IWmsWorkContext unity)
+        {
+            if (rateDTO == null || string.IsNullOrEmpty(rateDTO.RATE_ID))
+            {
+                throw new BusinessException(C.R("RATE_ID") + C.R("不能为空"));
+            }
+        }
+        /// <summary>
         /// Saves a contract rate in the current warehouse, then, when isGlobalWh is set or the sync
         /// setting is on, queues a copy for each other warehouse. whids can narrow that list of
         /// warehouses.

@@ -180,6 +180,25 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Gets the fee totals again from the detail lines (UpdateReceivableTotal /
+        /// UpdatePayableTotal) for the bills of a billing order and business type whose STATUS is
+        /// one of statuses: receivables when isReceivable, otherwise payables.
+        /// </summary>
+        public void RegetFeeAmt(List<decimal> statuses, string billingOrderId, string businessType, bool isReceivable)
+        {
+            if (isReceivable)
+            {
+                var ids = _unity.CR(_billingReceivableCrud).GetByQuery(q => q.BILLING_ORDER_ID == billingOrderId && q.BILLING_BUSINESS_TYPE_SC == businessType && statuses.Contains(q.STATUS), true, false).Select(q => q.RECEIVABLE_ID).ToList();
+                ids.ForEach(UpdateReceivableTotal);
+            }
+            else
+            {
+                var ids = _unity.CR(_billingPayableCrud).GetByQuery(q => q.BILLING_ORDER_ID == billingOrderId && q.BILLING_BUSINESS_TYPE_SC == businessType && statuses.Contains(q.STATUS), true, false).Select(q => q.PAYABLE_ID).ToList();
+                ids.ForEach(UpdatePayableTotal);
+            }
+        }
+
+        /// <summary>
         ///  保存附加费用
         ///  返回 总金额,实际总金额
         /// </summary>

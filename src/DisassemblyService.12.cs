@@ -125,6 +125,37 @@ namespace SCM.WMS7.Service
             }
         }
         /// <summary>
+        /// The disassembly confirm event (拆卸确认) of the order, as AssemblyService sends its
+        /// assembly confirm: the order as it is now, logged on a background task.
+        /// </summary>
+        private void SendDisassemblyMessage()
+        {
+            SaveDisassemblyEventLog(C.R("拆卸确认"));
+        }
+
+        /// <summary>
+        /// The disassembly cancel event (拆卸取消) of the order, as AssemblyService sends its
+        /// assembly cancel.
+        /// </summary>
+        private void SendCancelDisassemblyMessage()
+        {
+            SaveDisassemblyEventLog(C.R("拆卸取消"));
+        }
+
+        private void SaveDisassemblyEventLog(string eventCode)
+        {
+            // The user, the session and the serialized order are read on the calling thread,
+            // before the background task starts.
+            var user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            var userssid = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
+            string data = Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(WmsAutoMapper.Mapper.Map<DisassemblyOrderEditDTO>(_disassemblyOrder), false);
+            ScopedTask.Run(taskUnity =>
+            {
+                MessageTool.SaveEventLog("WMS", eventCode, data, user, userssid, wh: taskUnity.GetWh());
+            });
+        }
+
+        /// <summary>
         /// 发送作业完成的明细给OMS
         /// </summary>
         private void SendFinishDetailMessageToOms(bool IsForword)

@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service
                 // through errMsg rather than thrown, so the remaining ids are still processed.
                 this.Commit(() =>
                 {
-                    this.UpdateDisassemblyStatus(order, DisassemblyOrderStatus.Cancelled, true);
+                    this.UpdateDisassemblyStatus(order, DisassemblyOrderStatus.Cancelled, true, new KeyValuePair<Func<bool>, int>(() => true, DisassemblyOrderStatus.Cancelled));
                     _operationLogProcessor.Log(new OperationInfo()
                     {
                         BussnessId = order.DISASSEMBLY_ID,

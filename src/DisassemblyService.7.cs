@@ -47,6 +47,45 @@ namespace SCM.WMS7.Service
     public partial class DisassemblyService : BaseService, IDisassemblyService
     {
         /// <summary>
+        /// The drive-in (侧位法) pick of a disassembly order, as VasOrderService does for VAS picks: on a
+        /// DriveIn location the order's picks are moved onto the pallet actually taken (Disassembly
+        /// drive-in controller).
+        /// </summary>
+        private void DriveInLocMethod(DisassemblyPickDetailEditDTO pickDto)
+        {
+            if (!string.IsNullOrEmpty(pickDto.LOC))
+            {
+                pickDto.LOC = CommonMethod.CoventLoc2DbValue(pickDto.LOC, _unity);
+                var loc = _repo.GetByID<location>(pickDto.LOC);
+                if (loc != null && loc.LOC_CATEGORY_SC == "DriveIn")
+                {
+                    var innerController = _unity.Resolve<SCM.WMS7.Service.VAS.DriveInLocMethod.Class.Disassembly>();
+                    var invQuery = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel()
+                    {
+                        Items = new List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem>()
+                        {
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("LOC", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.LOC),
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("OWNER_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.OWNER_ID),
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("SKU_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.SKU_ID),
+                        }
+                    };
+                    innerController.SetInvQuery(invQuery);
+                    var businessQuery = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel()
+                    {
+                        Items = new List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem>(invQuery.Items)
+                        {
+                            new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem("DISASSEMBLY_ID", Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.Equal, pickDto.DISASSEMBLY_ID),
+                        }
+                    };
+                    innerController.SetBusinessQuery(businessQuery);
+                    innerController.SerPickInfo(pickDto.LPN_ID, pickDto.PICKED_QTY.GetValueOrDefault());
+                    innerController.SetType<disassembly_pick_detail>();
+                    innerController.Execute();
+                }
+            }
+        }
+
+        /// <summary>
         /// 拣货
         /// </summary>
         /// <param name="pickDto"></param>
@@ -170,6 +209,31 @@ namespace SCM.WMS7.Service
             });
 
             _unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// Picks each pick line (a detached copy holding the quantity taken now) for which a
+        /// tracked row exists in entitys: the line is raised or split (MethodPickData), the
+        /// order's allocated quantity becomes picked quantity, and the pick is posted to
+        /// inventory with its transaction, as the disassembly PickProcessor does.
+        /// </summary>
+        private void Picks(List<disassembly_pick_detail> noTrackPicks, List<disassembly_pick_detail> entitys)
+        {
+            var invTrans = _unity.Resolve<InvTransRecord>();
+            foreach (var pick in noTrackPicks)
+            {
+                var realPick = entitys.FirstOrDefault(f => f.DISASSEMBLY_PICK_ID == pick.DISASSEMBLY_PICK_ID);
+                if (realPick == null)
+                {
+                    continue;
+                }
+                var qty = pick.ALLOCATED_QTY.GetValueOrDefault();
+                var pickData = MethodPickData(realPick, pick);
+                _disassemblyOrder.ALLOCATED_QTY = CommonMethod.GetDecReduce(_disassemblyOrder.ALLOCATED_QTY, qty);
+                _disassemblyOrder.PICKED_QTY = CommonMethod.GetDecPlus(_disassemblyOrder.PICKED_QTY, qty);
+                _unitofWork.DataContext.inv_trans.AddRange(invTrans.GenerateDisassemblyInvTrans(_unity, _unitofWork, pickData, qty, _disassemblyOrder));
+                invTrans.ExecuteSpInventory(_unitofWork, pickData.MapTo<shipping_pick_detail>(), "shipping_pick_detail", "Y", InvOperationType.Pick, qty);
+            }
         }
 
         /// <summary>

@@ -400,5 +400,14 @@ namespace SCM.WMS7.Service
         {
             return _repo.Get<disassembly_detail>(d => d.DISASSEMBLY_ID == disassemblyId && d.LINE_ID == lineId);
         }
+
+        /// <summary>
+        /// The BOM line lineId of the disassembly order disassemblyId (tracked, so changes are
+        /// saved with the commit), or null when there is none.
+        /// </summary>
+        private disassembly_bom_detail GetDisassemblyBOMDetail(string disassemblyId, decimal lineId)
+        {
+            return _repo.Get<disassembly_bom_detail>(d => d.DISASSEMBLY_ID == disassemblyId && d.LINE_ID == lineId);
+        }
     }
 }

@@ -778,5 +778,23 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// Hands over the picked lines of disassembly order v.ORDER_ID on the LPN v.LPN_ID (their
+        /// TO_LPN_ID): each one still New gets HANDOVER_STATUS_SC Handover; gives the pick lines
+        /// handed over (DISASSEMBLY_PICK_IDs, comma-separated).
+        /// </summary>
+        public string UpdateDisassemblyPickDetailQueryDto(SCM.WMS7.DTO.Other.HandoverDTO v)
+        {
+            var picks = _repo.GetByQuery<disassembly_pick_detail>(q => q.DISASSEMBLY_ID == v.ORDER_ID && q.TO_LPN_ID == v.LPN_ID && q.PICKED_QTY > 0 && q.HANDOVER_STATUS_SC == HandOverStatusEnum.New);
+            foreach (var pick in picks)
+            {
+                pick.HANDOVER_STATUS_SC = HandoverStatus.Handover;
+                AutoFillModelData(pick);
+                _repo.Update(pick);
+            }
+            _unitofWork.Commit();
+            return string.Join(",", picks.Select(p => p.DISASSEMBLY_PICK_ID));
+        }
     }
 }

@@ -362,6 +362,21 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 批量更新码盘明细: the given receipt_detail_lpn rows (changed by the caller) are saved in the
+        /// context's unit of work and committed
+        /// </summary>
+        public void BatchUpdateReceiptDetailLpn(IWmsWorkContext unity, List<receipt_detail_lpn> receiptDetailLpns)
+        {
+            var repository = unity.Resolve<CrudRepository<receipt_detail_lpn>>();
+            foreach (var detailLpn in receiptDetailLpns)
+            {
+                base.AutoFillModelData(detailLpn, true);
+                repository.Update(detailLpn);
+            }
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>
         /// 收货单操作记录 (operation name and log text, no status) in the warehouse of wh, the
         /// session's when null, saved at once (InboundCommonMethod.ReceiptOperation writes the row).
         /// </summary>

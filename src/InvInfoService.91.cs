@@ -156,6 +156,45 @@ namespace SCM.WMS7.Service
         #endregion
 
 
+        /// <summary>
+        /// 删除库存调整单: each key's adjustment (still New and not reviewed) with its lines, the holds of
+        /// its lines released first as the line delete does
+        /// </summary>
+        public void DeleteInvAdj(List<object[]> keyValues)
+        {
+            var rep = pubunity.Resolve<CrudRepositoryBase>();
+            var invAdjService = pubunity.Resolve<Inv.InvAdjService>();
+            foreach (var keyValue in keyValues)
+            {
+                var adjId = Convert.ToString(keyValue[0]);
+                var adjModel = _inv_adjRepository.GetByID(adjId);
+                if (adjModel == null)
+                {
+                    throw new Exception(C.R("InvInfoService_000429"));
+                }
+                if (adjModel.IS_REVIEWED == "Y")
+                {
+                    throw new Exception(C.R("InvInfoService_000446"));
+                }
+                if (adjModel.ADJ_STATUS_SC != InvAdjStatus.New)
+                {
+                    throw new BusinessException(C.R("InboundInfoService_000028"));
+                }
+                invAdjService.SetIsNotException(true);
+                invAdjService.UnHoldInvs(adjId);
+                rep.Delete<inv_adj_detail>(d => d.ADJ_ID == adjId);
+                rep.Delete<inv_adj_status>(d => d.ORDER_ID == adjId);
+                _inv_adjRepository.Delete(adjModel);
+                operationLog.Log(new OperationInfo
+                {
+                    BussnessId = adjId,
+                    Operation = Operation.Delete,
+                    OperationModule = OperationModule.ADJUSTMENT,
+                    Status = OperationStatus.Success
+                });
+            }
+            this._punitOfWork.Commit();
+        }
         #region 库存调整审核
         /// <summary>
         /// 库存调整审核

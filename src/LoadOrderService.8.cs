@@ -229,10 +229,10 @@ namespace SCM.WMS7.Service
 
                         foreach (var orderLinePicks in orderDetailPick.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE }))
                         {
-                            // Picks the shipping service does not allow are dropped; if none of a
+                            // Picks that may not ship (see IsPickAllowed) are dropped; if none of a
                             // line's picks remain, the line is not posted and uses no transaction
                             // numbers.
-                            var orderPicks = orderLinePicks.Where(n => this.shippingService.IsPickAllowed(n, shippingOrder)).ToList();
+                            var orderPicks = orderLinePicks.Where(n => this.IsPickAllowed(n, shippingOrder)).ToList();
 
                             if (orderPicks.Any())
                             {
@@ -333,7 +333,7 @@ namespace SCM.WMS7.Service
                                                         null);
 
                         processor.UpdateOrder(false);
-                        SaveShippingMessage(_unity, item.SHIPPING_ORDER_ID);
+                        _outboundFunction.SaveShippingMessage(_unity, item.SHIPPING_ORDER_ID);
                     }
                 }
 
@@ -388,6 +388,15 @@ namespace SCM.WMS7.Service
                 };
             }
             return null;
+        }
+
+        /// <summary>
+        /// A pick may ship with its order while it still holds picked quantity and neither it nor
+        /// the order is shipped in full, closed or cancelled (statuses below Shipped).
+        /// </summary>
+        private bool IsPickAllowed(shipping_pick_detail pick, shipping_order order)
+        {
+            return pick.PICKED_QTY > 0 && pick.ORDER_STATUS_SC < OrderStatus.Shipped && order.ORDER_STATUS_SC < OrderStatus.Shipped;
         }
     }
 }

@@ -315,14 +315,14 @@ namespace SCM.WMS7.Service
                     {
                         // Extra replenishment lines are set up for preview only when the setting
                         // is "Y", a wave template is given, and piece-location overruns were
-                        // recorded. The overrun quantity is passed in Lot.
+                        // recorded. The overrun quantity is passed in RepTaskQty.
                         exceedStockupPres = exceedStockupDict.Select(p => new ReplenishmentPreViewRequestDTO()
                             {
                                 WavetempId = wavetemp.WAVETEMP_ID,
                                 OwnerId = shippingOrderDetail.OWNER_ID,
                                 SkuId = shippingOrderDetail.SKU_ID,
                                 Sloc = p.Key,
-                                Lot = p.Value,
+                                RepTaskQty = p.Value,
                                 ItemId = default(long),
                                 BillNo = string.Empty,
                                 IsExceedRepLine = true

@@ -564,6 +564,47 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// 明细拣货确认 by pick ids: the picks are grouped by their order and each order's picks go
+        /// through DetailAutoPick(orderId, pickIds, wh: wh) in the work context's warehouse; its message
+        /// (empty = success) becomes the order's result.
+        /// </summary>
+        public List<SyncResult> DetailAutoPick(List<string> pickIds, IWmsWorkContext unity)
+        {
+            var result = new List<SyncResult>();
+            var wh = CommonMethod.GetWh(unity);
+            foreach (var order in unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID), true, true).GroupBy(p => p.SHIPPING_ORDER_ID))
+            {
+                var msg = DetailAutoPick(order.Key, string.Join(",", order.Select(p => p.PICK_ID)), wh: wh);
+                result.Add(new SyncResult { DATA_ID = order.Key, IS_OK = string.IsNullOrEmpty(msg) ? "Y" : "N", ERROR_MSG = msg });
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 明细取消拣货 by pick ids: per order through DetailCancelPick(orderId, pickIds, wh) in the work
+        /// context's warehouse; its message (empty = success) becomes the order's result.
+        /// </summary>
+        public List<SyncResult> DetailCancelPick(List<string> pickIds, IWmsWorkContext unity)
+        {
+            var result = new List<SyncResult>();
+            var wh = CommonMethod.GetWh(unity);
+            foreach (var order in unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID), true, true).GroupBy(p => p.SHIPPING_ORDER_ID))
+            {
+                var msg = DetailCancelPick(order.Key, string.Join(",", order.Select(p => p.PICK_ID)), wh);
+                result.Add(new SyncResult { DATA_ID = order.Key, IS_OK = string.IsNullOrEmpty(msg) ? "Y" : "N", ERROR_MSG = msg });
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 明细取消拣货 of the given pick lines (by their PICK_ID).
+        /// </summary>
+        public List<SyncResult> DetailCancelPick(List<shipping_pick_detail> picks, IWmsWorkContext unity)
+        {
+            return DetailCancelPick(picks.Select(p => p.PICK_ID).Distinct().ToList(), unity);
+        }
+
+        /// <summary>
         /// The work of one SKU group of shipped lines (a List&lt;shipping_detail_history&gt;) when
         /// shipping is cancelled: a serial-controlled SKU is reversed by SaveSerialCancelShipping,
         /// any other by SaveCancelShipping, the choice made when the groups are built

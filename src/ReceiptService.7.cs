@@ -601,12 +601,38 @@ namespace SCM.WMS7.Service
                 DISTRIBUTED_QTY = d.DISTRIBUTED_QTY,
                 DISTRIBUTE_QTY = d.DISTRIBUTE_QTY,
                 PACK_ID = d.PACK_ID,
-                PACK_QTY = d.PACK_QTY > 0 ? d.PACK_QTY.Value : 1,
+                PACK_QTY = d.PACK_QTY > 0 ? d.PACK_QTY : 1,
                 UOM_ID = d.UOM_ID,
                 EA_UOM_ID = d.EA_UOM_ID
             }).ToList();
             ConvertQty(details, true);
             return details;
+        }
+
+        /// <summary>
+        /// 批量编辑长宽高: each row's length, width and height go onto its receipt line; one result a row
+        /// (a failed one carries the row in DATA), and one commit for the rows found.
+        /// </summary>
+        public List<SyncResult> BatchMeasureReceiptDetail(List<ReceiptDetailMeasureDTO> receiptDetailMeasureList)
+        {
+            var result = new List<SyncResult>();
+            foreach (var item in receiptDetailMeasureList)
+            {
+                var detail = _repo.GetByID<receipt_detail>(item.RECEIPT_ID, item.LINE_ID);
+                if (detail == null)
+                {
+                    result.Add(new SyncResult() { IS_OK = "N", DATA = item, DATA_ID = item.RECEIPT_ID, DATA_LINE_ID = item.LINE_ID.ToString(), ERROR_MSG = string.Format(WebUI.C.R("Inbound_000179"), item.RECEIPT_ID + "_" + item.LINE_ID) });
+                    continue;
+                }
+                detail.LENGTH = item.LENGTH;
+                detail.WIDTH = item.WIDTH;
+                detail.HEIGHT = item.HEIGHT;
+                detail.AutoFillModelData(_unity, true);
+                _repo.Update(detail);
+                result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = item.RECEIPT_ID, DATA_LINE_ID = item.LINE_ID.ToString() });
+            }
+            _unitofWork.Commit();
+            return result;
         }
 
         private List<ReceiptDetailEditDTO> ReceiptDetails

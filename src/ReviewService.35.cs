@@ -334,5 +334,27 @@ namespace SCM.WMS7.Service
                 barCodeSingle.AddOrderDic(shippingOrderId, WmsAutoMapper.Mapper.Map<shipping_order, SCM.WMS7.DTO.Edit.ShippingOrderEditDTO>(order));
             }
         }
+
+        /// <summary>
+        /// Weighs the carton (ScanCartonWeight, with its checks) and records its waybill number on the
+        /// packing detail.
+        /// </summary>
+        public SCM.WMS7.DTO.Other.SyncResult UpdatePackingDetailWeightAndWayBill(SCM.WMS7.DTO.Api.ScanCartonWeightDto data)
+        {
+            var message = ScanCartonWeight(data.SHIPPING_PACKING_ID, data.CARTON_NO, data.GROSS_WGT);
+            if (!string.IsNullOrEmpty(message))
+            {
+                return new SCM.WMS7.DTO.Other.SyncResult() { IS_OK = "N", DATA_ID = data.SHIPPING_PACKING_ID, DATA_LINE_ID = data.CARTON_NO, ERROR_MSG = message };
+            }
+            var detail = _repo.GetByID<shipping_packing_detail>(data.SHIPPING_PACKING_ID, data.CARTON_NO);
+            if (detail != null && !string.IsNullOrEmpty(data.WAYBILL_NO))
+            {
+                detail.WAYBILL_NO = data.WAYBILL_NO;
+                this.AutoFillModelData(detail);
+                _repo.Update(detail);
+                _punitOfWork.Commit();
+            }
+            return new SCM.WMS7.DTO.Other.SyncResult() { IS_OK = "Y", DATA_ID = data.SHIPPING_PACKING_ID, DATA_LINE_ID = data.CARTON_NO };
+        }
     }
 }

@@ -706,7 +706,7 @@ namespace SCM.WMS7.Service
         /// An item without a pack or lot template takes its owner's (the owner fallback of
         /// BaseInfoService.SetSkuDefaultRule); an unknown owner is reported by SaveSku itself.
         /// </summary>
-        private void SetDefault(SkuEditDTO item)
+        public void SetDefault(SkuEditDTO item)
         {
             if (string.IsNullOrEmpty(item.OWNER_ID))
             {

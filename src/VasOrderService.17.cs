@@ -375,6 +375,30 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
+        /// Resets each order line's VAS_ALLOCATED_QTY to what its remaining pick lines still hold
+        /// (the cancels ran in their own contexts) and saves it; gives the lines (LINE_IDs,
+        /// comma-separated) whose stored quantity was out of step, empty when all agreed.
+        /// </summary>
+        private string ResetVasAllocate()
+        {
+            var picks = _repo.GetByQuery<vas_pick_detail>(q => q.VAS_ORDER_ID == _vasOrder.VAS_ORDER_ID);
+            var resetLines = new List<int>();
+            foreach (var detail in Details)
+            {
+                _repo.Reload(detail);
+                var allocatedQty = picks.Where(p => p.LINE_ID == detail.LINE_ID).Sum(p => p.ALLOCATED_QTY.GetValueOrDefault());
+                if (detail.VAS_ALLOCATED_QTY.GetValueOrDefault() != allocatedQty)
+                {
+                    detail.VAS_ALLOCATED_QTY = allocatedQty;
+                    _repo.Update(detail);
+                    resetLines.Add(detail.LINE_ID);
+                }
+            }
+            _unitOfWork.SaveChanges();
+            return string.Join(",", resetLines);
+        }
+
+        /// <summary>
         /// Re-reads the order and its lines after their allocations were cancelled (in their own
         /// contexts) and moves the order status back to what the quantities give.
         /// </summary>

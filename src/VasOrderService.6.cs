@@ -467,5 +467,23 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// Hands over the picked VAS pick lines on the LPN v.LPN_ID (their TO_LPN_ID): each one
+        /// still New gets HANDOVER_STATUS_SC Handover; gives the VAS orders handed over,
+        /// comma-separated.
+        /// </summary>
+        public string VasHandoverByLpn(HandoverDTO v)
+        {
+            var picks = _repo.GetByQuery<vas_pick_detail>(q => q.TO_LPN_ID == v.LPN_ID && q.PICKED_QTY > 0 && q.HANDOVER_STATUS_SC == HandOverStatusEnum.New);
+            foreach (var pick in picks)
+            {
+                pick.HANDOVER_STATUS_SC = HandoverStatus.Handover;
+                AutoFillModelData(pick);
+                _repo.Update(pick);
+            }
+            _unitOfWork.Commit();
+            return string.Join(",", picks.Select(p => p.VAS_ORDER_ID).Distinct());
+        }
     }
 }

@@ -1249,6 +1249,31 @@ namespace SCM.WMS7.Service
 		}
 
 		/// <summary>
+		/// 检查装箱标识是否有剩余: task lines that share a (non-empty) packing mark with the selected
+		/// lines, within the same tasks, must be selected as well (as CheckUnSelectFclLogoDetails checks
+		/// for the loaded task).
+		/// </summary>
+		public void FclLogoIsSurplusExist(List<string> guids)
+		{
+			var selected = _crud.GetQueryableByQuery<wave_pick_task_detail>(w => guids.Contains(w.GUID) && w.FCL_LOGO != null && w.FCL_LOGO != "", false)
+				.Select(s => new { s.TASK_ID, s.FCL_LOGO }).Distinct().ToList();
+			if (selected.IsEmpty())
+			{
+				return;
+			}
+			var taskIds = selected.Select(s => s.TASK_ID).Distinct().ToList();
+			var fclLogos = selected.Select(s => s.FCL_LOGO).Distinct().ToList();
+			var surplus = _crud.GetQueryableByQuery<wave_pick_task_detail>(w => taskIds.Contains(w.TASK_ID) && !guids.Contains(w.GUID) && fclLogos.Contains(w.FCL_LOGO), false)
+				.Select(s => new { s.TASK_ID, s.FCL_LOGO }).Distinct().ToList()
+				.Where(w => selected.Any(a => a.TASK_ID == w.TASK_ID && a.FCL_LOGO == w.FCL_LOGO))
+				.Select(s => s.FCL_LOGO).Distinct().ToList();
+			if (surplus.Count > 0)
+			{
+				throw new BusinessException(string.Format(C.R("具有相同装箱标识:[{0}]的任务明细需要一并拆分"), string.Join(",", surplus)));
+			}
+		}
+
+		/// <summary>
 		/// 检查任务明细是否全部拆分
 		/// </summary>
 		private void CheckTaskDetailIsAllSplit(List<string> guIds)

@@ -192,6 +192,7 @@ namespace SCM.WMS7.Service.Billing
 
         #endregion
         #region 重算计费对象费用
+#if CANNOT_COMPILE // nothing calls it (interface member wrapped too); it calls FilterRate, written nowhere
         /// <summary>
         /// 重算计费对象费用
         /// </summary>
@@ -435,6 +436,7 @@ namespace SCM.WMS7.Service.Billing
                 ERROR_MSG = C.R("Billing_000034")
             };
         }
+#endif
 
         #endregion
         #region 根据计价结果生成Detail

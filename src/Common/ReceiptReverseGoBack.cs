@@ -190,6 +190,43 @@ namespace  SCM.WMS7.Service.Common
         CrudRepositoryBase _crud;
         IWmsWorkContext _unity;
         public bool IsSetCustomStep { get; set; }
+
+        /// <summary>
+        /// The work context and its repository.
+        /// </summary>
+        public ReceiptReverseGoBack(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<CrudRepositoryBase>();
+        }
+
+        /// <summary>
+        /// Each processing step of the receipt (other than New, Closed and Cancelled) that has no
+        /// processor yet gets a custom step processor (ReceiptCustomProcessor), which resets that
+        /// step when the order is reversed from its current status.
+        /// </summary>
+        private void SetCustomStepProcessor(string receiptId)
+        {
+            _processInfo ??= new List<ReceiptStepProcessorInfo>();
+            var skipSteps = new int[] { DTO.Enum.OrderStatus.New, DTO.Enum.OrderOptionStep.Closed, DTO.Enum.OrderOptionStep.Cancelled };
+            foreach (receipt_process_list p in GetReceiptProcessList(receiptId).Where(n => !skipSteps.Contains(n.EXECUTE_RPSTEP_SC)))
+            {
+                if (_processInfo.Any(n => n.Step == p.EXECUTE_RPSTEP_SC))
+                {
+                    continue;
+                }
+                var processor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.ReceiptCustomProcessor>();
+                processor.CustomStep = p.EXECUTE_RPSTEP_SC;
+                processor.CustomStepDescription = p.EXECUTE_RPSTEP_DESCR;
+                _processInfo.Add(new ReceiptStepProcessorInfo
+                {
+                    Step = p.EXECUTE_RPSTEP_SC,
+                    Status = new List<int> { _order.RECEIPT_STATUS_SC },
+                    IsNeedProcess = true,
+                    Processor = processor
+                });
+            }
+        }
         /// <summary>
         /// Init swaps in the order and clears the cached details and process list, so the next
         /// access reloads them.

@@ -1167,6 +1167,7 @@ ORDER BY DATE DESC
             }
         }
 
+#if CANNOT_COMPILE // private, never called (IADService.PgGroupSplitOrder, its entry, is implemented nowhere); CreateSpiltOrderId and ShippingOrderProcessService.AttachOrderDetails are written nowhere
         /// <summary>
         /// 订单的拆分(波次内的拆分)
         /// 分组依据:UDF10，生成订单的id：原订单+“-”+序号
@@ -1342,6 +1343,7 @@ ORDER BY DATE DESC
                 shippingOrderProcessService.UpdateOrder(isFillOrder: nePickDetail.Any());//分拆后
             }
         }
+#endif
 
         /// <summary>
         /// 创建波次明细

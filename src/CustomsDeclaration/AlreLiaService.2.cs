@@ -791,6 +791,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+#if CANNOT_COMPILE // never called; QSReceivingProcess.Execute (the receiving flow) is written nowhere in the tree
         public void QSReceiving(string receiptId)
         {
             using (QuantumLockManagerProxy qlockmgr = QuantumLockManagerProxy.GetQuantumLockManager("QSReceiving", receiptId, lockCondition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
@@ -803,6 +804,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 process.Execute();
             }
         }
+#endif
 
         public void QSCancelReceiving(string receiptId, decimal lineId)
         {
@@ -818,7 +820,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     process.Init(receiptId, lineId);
                     service.SetAdditionalProcess(process);
                 }
-                service.CancelReceving(receiptId, new List<decimal>() { lineId });
+                service.CancelReceving(receiptId, new List<decimal>() { lineId }, null);
             }
         }
 
@@ -1724,6 +1726,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #endregion
 
         #region 按SKU收货-整箱收
+#if CANNOT_COMPILE // never called; ReceivingLpnGenerateDataAndPreProcess.Init/SetDetailFilter are written nowhere in the tree
         /// <summary>
         /// 按货号扫描 收货，需要支持箱号
         /// </summary>
@@ -1764,6 +1767,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             receiver.ManualReceiving(receiptId, skuId, lotAttr, options);
             return rlrp.Data.Select(a => a.GUID).ToList();
         }
+#endif
         #endregion
 
         #region 盘点-序列号状态重置

@@ -320,6 +320,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return WmsAutoMapper.Mapper.Map<replenishment, ReplenishmentQueryDTO>(Replenishment);
         }
 
+#if CANNOT_COMPILE // never called; ReplenishmentMoveConfirm is written nowhere in the tree
         /// <summary>
         /// 补货单退货以及弃货
         /// </summary>
@@ -362,6 +363,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UnitOfWorkWrap.Insert(model);
             this.Commit();
         }
+#endif
 
         /// <summary>
         /// 拆分生成补货任务

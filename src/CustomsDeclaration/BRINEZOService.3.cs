@@ -157,6 +157,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; CreateMoveAndConfirmNew and ajcw are written nowhere in the tree
         /// <summary>
         /// 质检结果操作
         /// </summary>
@@ -235,6 +236,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             this.Commit();
         }
+#endif
 
     }
 }

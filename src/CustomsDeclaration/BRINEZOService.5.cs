@@ -358,6 +358,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; GetQcItemByQcDetail is written nowhere in the tree
         /// <summary>
         /// 根据批次号+商品ID获取明细
         /// </summary>
@@ -373,6 +374,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // GetQcDetailBySkuIdAndLot.
             return GetQcItemByQcDetail(list, qcType).ToList();
         }
+#endif
 
         /// <summary>
         /// 保存质检特征数据

@@ -46,7 +46,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // The lock is keyed by pallet, so two destruction samplings on the same pallet cannot
             // run at the same time.
-            using (var lockObj = CommonMethod.GetQuantumLockManagerProxy(using_key, using_value))
+            using (var lockObj = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(using_key, using_value))
             {
 
                 lockObj.SetWhId(unity.GetWhGid());

@@ -41,6 +41,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private IWmsWorkContext WorkCtx => Unity;
 
+#if CANNOT_COMPILE // never called; GetTaskSkuLotInfo is written nowhere in the tree
         public object SearchPickThenSowPickInfos(string taskId, string loc, string skuId, GoSkipSetting skipSetting)
         {
             var cacheOwnerInfo = this.WorkContext.Resolve<CacheOwnerInfo>();
@@ -121,5 +122,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return null;
             }
         }
+#endif
     }
 }

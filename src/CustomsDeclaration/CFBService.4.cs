@@ -14,6 +14,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class CFBService : AppServiceBase
     {
         #region 分播 taskId:任务号 loc:集货位或包裹号
+#if CANNOT_COMPILE // never called; GetTaskPickedSkuLotInfo is written nowhere in the tree
         public object SearchPickedThenSowPickInfos(string taskId, string loc, string skuId,
             GoSkipSetting skipSetting)
         {
@@ -118,6 +119,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
         }
+#endif
 
         #endregion
     }

@@ -52,6 +52,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
 
          #region 获取拣货库位
+#if CANNOT_COMPILE // never called; DbObject.Db (another data framework) and the pick view types it reads are written nowhere in the tree
         /// <summary>
         /// 获取拣货库位
         /// </summary>
@@ -414,10 +415,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             }
         }
+#endif
 
         #endregion
 
         #region 获取拣货商品列表
+#if CANNOT_COMPILE // never called; DbObject.Db (another data framework) and the pick view types it reads are written nowhere in the tree
         /// <summary>
         /// 获取拣货商品列表
         /// </summary>
@@ -674,11 +677,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
         #endregion
 
 
         #region 获取拣货任务自动跳转设置
 
+#if CANNOT_COMPILE // never called; DbObject.Db (another data framework) and the pick view types it reads are written nowhere in the tree
         /// <summary>
         /// 获取拣货任务自动跳转设置
         /// </summary>
@@ -1058,12 +1063,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         #endregion
 
 
 
         #region 拣货任务库位列表详情
+#if CANNOT_COMPILE // never called; DbObject.Db (another data framework) and the pick view types it reads are written nowhere in the tree
         /// <summary>
         /// 拣货任务库位列表详情
         /// </summary>
@@ -1260,9 +1267,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 };
             }
         }
+#endif
         #endregion
 
         #region 拣货商品（否必真实的拣货）
+#if CANNOT_COMPILE // never called; DbObject.Db and PickLogic3.Pick (another data framework) are written nowhere in the tree
         [Description("拣货商品（否必真实的拣货）")]
         public bool pick(List<string> whid, string pickTaskId,
            string skuId, decimal pickQty,
@@ -1293,6 +1302,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
         #endregion
     }
 

@@ -435,11 +435,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 countDetails.Select(d => d.LINE_ID);
                 List<InvCountDetailEditDTO> dtos = new List<InvCountDetailEditDTO>();
                 Mapper.Map(countDetails,dtos);
-                // Blank quantities become 0 in the copies saved as first counts. The tracked
-                // entities keep their own values.
+                // A blank count quantity becomes 0 in the copies saved as first counts (INV_QTY is
+                // never blank). The tracked entities keep their own values.
                 dtos.ForEach(d =>
                 {
-                    d.INV_QTY = d.INV_QTY ?? 0;
                     d.COUNT_QTY = d.COUNT_QTY ?? 0;
                 });
                 countDetails.ForEach(d =>

@@ -311,6 +311,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+#if CANNOT_COMPILE // never called; DRADERAReceivingGenerateDataProcess.Init is written nowhere in the tree
         /// <summary>
         /// 收货
         /// </summary>
@@ -338,6 +339,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Datas holds the history rows the process produced during ManualReceiving.
             return process.Datas;
         }
+#endif
 
         public void InvAdjAuditPreCheck(string invAdjId, string loc)
         {
@@ -460,6 +462,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             svc.ModificationLocUdf("可出库");
             AppServiceCommon.Commit(this);
         }
+#if CANNOT_COMPILE // never called; WavePickService.SplitPickAndCreateMoveOneKeyConfirm and BuildResult are written nowhere in the tree
         /// <summary>
         /// 波次分配（自定义）XFL不釆用批量接口
         /// </summary>
@@ -486,6 +489,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return wpProcessor.BuildResult();
         }
+#endif
 
         /// <summary>
         /// 创建波次分配（自定义）

@@ -377,6 +377,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit(true);
         }
 
+#if CANNOT_COMPILE // never called; OutboundInfoService.SplitAndClose is written nowhere (how a PartShipped order is split is shown nowhere)
         /// <summary>
         /// 整单分配并切割
         /// </summary>
@@ -391,6 +392,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 outService.SplitAndClose(new List<string> { shippingOrderId });
             }
         }
+#endif
 
         /// <summary>
         /// 新增入库单明細

@@ -41,6 +41,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class DorletixService : BaseService, IDorletixService, IAppService
     {
+#if CANNOT_COMPILE // never called and in no interface; StockupProcessor/AllocationProcessor/PickProcessor have no (unity, x) constructors, and CacheShippingOrderRelatedData.ParterData, AllocationOptions.IsUsedNewUpdateOrder/SkipStep are written nowhere
         /// <summary>
         /// Builds extra picks for each order in ShippingOrderIds from its stock-up rows, then
         /// attaches the resulting picks to a load order. Allocation and pick auto-commit are turned
@@ -178,6 +179,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             }
         }
+#endif
+#if CANNOT_COMPILE // called only by the uncalled CreateAdditionalPick above; IWmsWorkContext.Reference and LoadOrderService.CreateNewLoadOrder are written nowhere
         private string GetOrCreateLoadOrder(LoadOrderService loadOrderService, CacheShippingOrderRelatedData shippingReatedData)
         {
             #region 1.Loadingid
@@ -193,5 +196,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return Loaditem;
             #endregion
         }
+#endif
     }
 }

@@ -2175,5 +2175,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 UnitOfWorkWrap.Commit();
             }
         }
+
+        /// <summary>
+        /// 取消分配: releases the stock allocated to the given lines of the transfer, as the cancel
+        /// step of the other confirm flow in this class does (cache of the allocated lines and their
+        /// picks, then InvTransferServiceNew.CancelAllocate).
+        /// </summary>
+        private void CancelAllocate(string transferId, List<inv_transfer_detail> cancelDetails)
+        {
+            var cacheService = _unity.Resolve<CacheInvTransferRelatedData>();
+            var detailExpression = new DefaultLambdaExpression<inv_transfer_detail>(n => n.TRANSFER_ALLOCATED_QTY > 0);
+            var pickExpression = new DefaultLambdaExpression<inv_transfer_pick_detail>();
+            var cancelLineIds = cancelDetails.Select(p => p.LINE_ID).ToList();
+            detailExpression.Contains("LINE_ID", cancelLineIds);
+            pickExpression.Contains("LINE_ID", cancelLineIds);
+            cacheService.Fill(new List<string> { transferId }, new List<inv_transfer>(), new List<inv_transfer_status>(),
+                new List<inv_transfer_detail>(), new List<inv_transfer_pick_detail>(), null,
+                detailExpression.GetExpression(), pickExpression.GetExpression());
+            cacheService.Register(transferId, null, null);
+            invTransferServiceNew.SetOptions(new InvTransferServiceOptions { IsUpdateOrder = true, IsIgnoreStatusCheck = true, IsNotCheckInv = true });
+            if (cacheService.GetOrder() != null)
+            {
+                cacheService.FillInvLot(new List<inv_lot>());
+                cacheService.FillLotAttri(new List<lot_attribute>());
+                cacheService.FillLocation(new List<location>());
+            }
+            invTransferServiceNew.SetReleaseData(cacheService);
+            invTransferServiceNew.CancelAllocate();
+        }
     }
 }

@@ -183,6 +183,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var Packing = GeneratePacking(ShippingOrder.SHIPPING_ORDER_ID, ShippingOrder.Map<v_shipping_list, ShippingOrderEditDTO>());
             return OrganizationData(ShippingOrderQueryDTO, Packing, ShippingDetailQueryDTOList);
         }
+        /// <summary>
+        /// 生成箱号: opens a packing carton of the order to review into, as the standard review does
+        /// (ReviewService.ExecSavePackDetail, which numbers and saves the carton).
+        /// </summary>
+        private ShippingPackingDetailEditDTO GeneratePacking(string shippingOrderId, ShippingOrderEditDTO order)
+        {
+            return _unity.Resolve<ReviewService>().ExecSavePackDetail(shippingOrderId);
+        }
         private ReviewOrderInfo OrganizationData(ShippingOrderQueryDTO Order, ShippingPackingDetailEditDTO ShippingPackingDetail = null, List<ShippingOrderDetailQueryDTO> ShippingOrderDetails = null, int OrderCount = 0, int ReviewCount = 0, string IS_SERIAL = "")
         {
             return new ReviewOrderInfo()

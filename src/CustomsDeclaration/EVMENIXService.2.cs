@@ -135,7 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // behind the first.
             using (var quantumLock =
                    QuantumLockManagerProxy.GetQuantumLockManager<ContainerOperationDesc>(
-                       FunctionName.ContainerPick,
+                       FunctionName.ContainerPick.ToString(),
                        shippingContainerId,
                        lockCondition: QuantumLockManagerProxy.LockCondition.NoWait))
             {
@@ -528,7 +528,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // the lock is taken.
             using (var quantumLock =
                    QuantumLockManagerProxy.GetQuantumLockManager<ContainerOperationDesc>(
-                       FunctionName.ContainerPick,
+                       FunctionName.ContainerPick.ToString(),
                        customerId,
                        lockCondition: QuantumLockManagerProxy.LockCondition.NoWait))
             {

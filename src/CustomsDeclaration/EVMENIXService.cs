@@ -52,6 +52,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class EVMENIXService : AppServiceBase
     {
+#if CANNOT_COMPILE // private, never called; Repo.GetSqlObjList, GetWHListByUser and sysSetting are written nowhere in the tree
         private object sennd(List<wave_pick_task> waves)
         {
             var wave_ids = waves.Select(m => m.WAVE_ID).ToList();
@@ -112,6 +113,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
             return data;
         }
+#endif
     }
 
 }

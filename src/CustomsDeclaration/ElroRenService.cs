@@ -594,7 +594,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         foreach (var item in orderDetailDatas)
                         {
                             _pickProc.SkipStep = null;
-                            _pickProc.SetProcessData(null, item.Key, null, shouldUpdatePick: false, true); //修改拣货部分
+                            _pickProc.SetProcessData(null, item.Key, null, ismulexecSql: false, true); //修改拣货部分
                             _pickProc.AllDetailStatus = null;
                             _pickProc.UpdateOrderStatus2();
                             _pickProc.UpdateOrderInfo(item.Value);

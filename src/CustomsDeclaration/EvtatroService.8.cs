@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     vinventory vinventory = new vinventory();
                     vinventory.Extend(f, prefix: "FROM_");
-                    CommonMethod.GetSqlWhereByModel(tempSearch, vinventory, "", false, false, false, true, null, false);
+                    CommonMethod.GetSqlWhereByModel<vinventory, vinventory>(tempSearch, vinventory, "", false, false, false, true, null, false);
                 });
                 var locGroups = tempSearch.QueryModel.Items.GroupBy(g => g.Field);
                 SearchParameters parameters = new SearchParameters();//为了方便查询库存所以将库存的及会用到的库存类型的条件用OR匹配到一起
@@ -261,7 +261,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     SearchParameters search = new SearchParameters();
                     vinventory vinventory = new vinventory();
                     vinventory.Extend(item, prefix: "FROM_");
-                    CommonMethod.GetSqlWhereByModel(search, vinventory, "", false, false, false, true, null, false);//后续扣可用库存，注意使用inv_qty_表匹配结果重新查询
+                    CommonMethod.GetSqlWhereByModel<vinventory, vinventory>(search, vinventory, "", false, false, false, true, null, false);//后续扣可用库存，注意使用inv_qty_表匹配结果重新查询
                     search.QueryModel.Items.RemoveAll(d => new List<string>() { nameof(vinventory.SKU_NAME), nameof(vinventory.PACK_ID), nameof(vinventory.SKU_OWNER_ID) }.Contains(d.Field));//去除库存会用到货品原来的条件
                     var invs_ = allinvs.AsQueryable().Where(search.QueryModel);
                     //为了防止AVAILABLE_QTY为负数，并且引起计算错误，这里只取可用数量大于0的库存
@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         });
                         newpickinvs.Add(newpick);
                         serviceHelper.ExecuteSpInventory(unitofWork, newpick, nameof(EvtatroDBSchemas.inv_transfer_pick_detail), C.yn_n, InvOperationType.TransferAllocate, CommonMethod.GetDecValue(newpick.TRANSFER_QTY),
-                    loginUserDto: null, ignoreBaseQty: false, operateString: operateString);
+                    updateSql: operateString);
 
                         newTransfer.TRANSFER_QTY = newpick.TRANSFER_QTY;
                         newTransfer.TRANSFER_ALLOCATED_QTY = newTransfer.TRANSFER_ALLOCATED_QTY + newpick.TRANSFER_QTY;

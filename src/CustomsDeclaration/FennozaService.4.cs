@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class FennozaService : BaseService
     {
+#if CANNOT_COMPILE // never called; ITaskControlService.UpdateTaskExecuteAsync and DeliverException are written nowhere in the tree
         /// <summary>
         /// 播种墙快灭
         /// </summary>
@@ -285,6 +286,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     UpdateWaveStatus(waveIdList);
             }
         }
+#endif
 
         /// <summary>
         /// 更新波次汇总及状态 of each wave.

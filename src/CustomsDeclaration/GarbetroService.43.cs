@@ -95,6 +95,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit();
         }
 
+#if CANNOT_COMPILE // never called; GetMultiSkuOrders/GetSingleSkuOrders/GetAllSingleSkuOrders are written nowhere in the tree
         /// <summary>
         /// 校验波次id的订单完成情况
         /// </summary>
@@ -119,6 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 CommonMethod.CheckMsg(shipping_order == null || !shipping_order.Any(), $"波次单{waveId}内未查询到需要复核的单品单件订单，请检查！");
             }
         }
+#endif
 
         /// <summary>
         /// 构建查询model
@@ -153,6 +155,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return query.ToList();
         }
 
+#if CANNOT_COMPILE // never called; GetMultiSkuOrders/GetSingleSkuOrders/GetAllSingleSkuOrders are written nowhere in the tree
         /// <summary>
         /// 按条码扫描获取波次内订单
         /// </summary>
@@ -192,7 +195,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return shippingOrders;
         }
+#endif
 
+#if CANNOT_COMPILE // never called; GetMultiSkuOrders/GetSingleSkuOrders/GetAllSingleSkuOrders are written nowhere in the tree
         /// <summary>
         /// 获取波次单明细
         /// </summary>
@@ -218,7 +223,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<string> orderIds = shippingOrders.Select(p => p.SHIPPING_ORDER_ID).Distinct().ToList();
             return _repo.GetByQuery<shipping_order_detail>(p => orderIds.Contains(p.SHIPPING_ORDER_ID));
         }
+#endif
 
+#if CANNOT_COMPILE // never called; GetMultiSkuOrders/GetSingleSkuOrders/GetAllSingleSkuOrders are written nowhere in the tree
         /// <summary>
         /// 获取波次单包装明细
         /// </summary>
@@ -245,7 +252,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // the two true arguments go to the repository and their meaning is not shown here.
             return _repo.GetByQuery<shipping_packing_detail>(q => orderIds.Contains(q.SHIPPING_ORDER_ID) && q.CARTON_STATUS < 30, true, true);
         }
+#endif
 
+#if CANNOT_COMPILE // never called; GetMultiSkuOrders/GetSingleSkuOrders/GetAllSingleSkuOrders are written nowhere in the tree
         /// <summary>
         /// 获取波单次下复核信息
         /// </summary>
@@ -295,7 +304,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return shippingOrderPackingDetailReviews;
         }
+#endif
 
+#if CANNOT_COMPILE // never called; GetMultiSkuOrders/GetSingleSkuOrders/GetAllSingleSkuOrders are written nowhere in the tree
         /// <summary>
         /// 获取波单次下订单信息
         /// </summary>
@@ -348,6 +359,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return orderGoodsDetailViews;
         }
+#endif
 
         #region 共通方法
         /// <summary>

@@ -172,6 +172,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return msg;
         }
 
+#if CANNOT_COMPILE // never called; CommonMethod.DeletePickToLightData and WCSApiInvokeHelper.HttpPostInvokeWCS are written nowhere in the tree
         /// <summary>
         /// 补货回传
         /// </summary>
@@ -389,5 +390,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+#endif
     }
 }

@@ -359,6 +359,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; CreateShippingContainerGroupCustomer is written nowhere in the tree
         /// <summary>
         /// 新建Sku拣货任务
         /// </summary>
@@ -422,6 +423,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 lockManager?.Dispose();
             }
         }
+#endif
 
         private string CreateLabel()
         {

@@ -134,9 +134,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var pickGroup = _repo.GetQueryableByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId, false).GroupBy(n => n.SHIPPING_ORDER_ID).Select(n=>new {SHIPPING_ORDER_ID=n.Key, SEQ_NO=n.Max(m=>m.SEQ_NO)}).ToList().ToDictionary(n => n.SHIPPING_ORDER_ID, n=>n.SEQ_NO.GetValueOrDefault());
 
                 shippingRelatedData.InitData(
-                    lotDetails: _repo.GetByQuery<shipping_detail_lot>(n =>
+                    detailLots: _repo.GetByQuery<shipping_detail_lot>(n =>
                         n.SHIPPING_ORDER_ID == shippingOrderId && orderLineIds.Contains(n.LINE_ID)),
-                    pickMaxSeqNoDic: pickGroup
+                    pickMaxSeqNoMap: pickGroup
                     );
             }
 
@@ -215,10 +215,26 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 new TaskContextWithWh(_unity).RunAsync(n =>
                 {
                     //消息推送到mns
-                    CommonMessage.SendMessage(n);
+                    AppServiceCommon.SendMessage(n);
                 });
                 return receiptEditDto.RECEIPT_ID;
             }
+        }
+
+        /// <summary>
+        /// 生成并收货入库单 without committing (both callers ResetCommit and Commit after it): the
+        /// receipt is created as ReceiptAppService.CreateReceiptAsPossible creates one
+        /// (CreateReceiptProcessor), then all its lines are received
+        /// (ReceiptReceivingAppService.Receiving); the new id is set on the DTO, which the callers read.
+        /// </summary>
+        private void CreatedReceiptAndReceivingNoCommit(ReceiptEditDTO receiptEditDto)
+        {
+            _unitOfWorkWrap.ProhibitCommit();
+            var processor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.Inbound.CreateReceiptProcessor>();
+            processor.PrepareData(new List<ReceiptEditDTO> { receiptEditDto });
+            processor.Create(receiptEditDto, "new");
+            receiptEditDto.RECEIPT_ID = _unity.Resolve<SCM.WMS7.Service.Inbound.IReceiptProcessService>().ReceiptId;
+            _unity.Resolve<ReceiptReceivingAppService>().Receiving(receiptEditDto.RECEIPT_ID);
         }
 
         private void CheckHasRdhs(List<ReceiptDetailHistoryEditDTO> rdhs, string receiptId = null)
@@ -422,7 +438,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 new TaskContextWithWh(_unity).RunAsync(n =>
                 {
                     //消息推送到mns
-                    CommonMessage.SendMessage(n);
+                    AppServiceCommon.SendMessage(n);
                 });
             }
         }

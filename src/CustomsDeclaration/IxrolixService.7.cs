@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class IxrolixService
     {
+#if CANNOT_COMPILE // never called; UnitOfWorkWrap.AddTryFinallyAction/AddTryCatchAction/RepeatActionExInvoke are written nowhere in the tree
         /// <summary>
         /// 同步运单(海关)单据
         /// </summary>
@@ -235,5 +236,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // There is one entry per flagged line; lines that pass add nothing.
             return resList;
         }
+#endif
     }
 }

@@ -255,6 +255,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; OrderOperationServiceProxy.GetInstance, CacheUserInfo.GetUserData, EntityService.ShippingAllocationService and ValueRecord.UpdateYyFacilityTracking are written nowhere
         /// <summary>
         /// 保存订单数据
         /// </summary>
@@ -312,6 +313,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //数据加载
             ValueRecord.UpdateYyFacilityTracking(orderDatas);
         }
+#endif
 
         /// <summary>
         /// 验证自定义校验规则

@@ -17,6 +17,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class JALROTORService : BaseService, Common.ApplicationService.IAppService
     {
+#if CANNOT_COMPILE // never called; the PutawayTaskStatus values it compares STATUS_SC with have no codes anywhere in the tree
         public object CheckLpnPutawayDollyInfo(string receiptType, SearchParameters searchParameters)
         {
             // A null Value throws here, not the business error below.
@@ -107,6 +108,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             };
 
         }
+#endif
 
 
         /// <summary>

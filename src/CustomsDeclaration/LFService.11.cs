@@ -159,6 +159,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         #endregion
 
+#if CANNOT_COMPILE // public, never called; SetStockupDetail/CheckStockupDetail/SetReleaseData/SetInventory/CheckDetailInv/FilterStockupDetail/Tracking/ProcessPickByLpn/UpdateOrderUdf are written nowhere in the tree
         public void PickByLpnFromStockup()
         {
             _orderId = _allocatedApiDto.SHIPPING_ORDER_ID;
@@ -213,6 +214,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 currentLockManager?.Dispose();
             }
         }
+#endif
 
         /// <summary>
         /// 统一处理查询参数
@@ -314,6 +316,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }).ToList<object>();
         }
 
+#if CANNOT_COMPILE // public, never called; SetStockupDetail/CheckStockupDetail/SetReleaseData/SetInventory/CheckInv/Tracking/ProcessPickByLpn/UpdateOrderUdf are written nowhere in the tree
         /// <summary>
         /// 拣货方式 ZoneLPN
         /// 按lpn上架，拣货阶段，拣lpn并组盘发货
@@ -360,6 +363,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw;
             }
         }
+#endif
 
         /// <summary>
         /// 根据出库单明细生成拣货数据

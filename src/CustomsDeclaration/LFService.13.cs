@@ -335,19 +335,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         #endregion
         #region 异步下发
+#if CANNOT_COMPILE // private, never called; CreateQcOrder is written nowhere in the tree
         private void CreateQcOrderAsync()
         {
             // The work runs in the background in a new warehouse task context, so the caller's
             // context and transaction are not shared and errors do not reach the caller.
             TaskContextExtensions.RunAsync(new TaskContextWithWh(_unity), _ => { CreateQcOrder(); });
         }
+#endif
         #endregion
+#if CANNOT_COMPILE // private, never called; AssemblyList is written nowhere in the tree
         private void AssemblyListAsync()
         {
             // Runs AssemblyList in the background in its own warehouse task context, apart from
             // the caller's transaction.
             TaskContextExtensions.RunAsync(new TaskContextWithWh(_unity), _ => { AssemblyList(); });
         }
+#endif
         private void SendMessage()
         {
             AppServiceCommon.SendMessage(_unity);

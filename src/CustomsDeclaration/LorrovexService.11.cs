@@ -44,7 +44,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             CheckShippingDiseaseType(orderId);
             decimal pickTotalQty = 0;
-            using (var lkm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionEnum.FunctionStatusMenu.Pick, orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId))
+            using (var lkm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionEnum.FunctionStatusMenu.Pick.ToString(), orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId))
             {
                 var stockupDatas = SearchShippingDetailStockUp(orderId, skuId, loc);
                
@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void StockupPickCheck(string orderId, string loc, string lpnId, string caseId, string skuId, decimal pickQty)
         {
             CheckShippingDiseaseType(orderId);
-            using (var lkm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionEnum.FunctionStatusMenu.Pick, orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId))
+            using (var lkm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionEnum.FunctionStatusMenu.Pick.ToString(), orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId))
             {
                 lkm.SetWhId(CommonMethod.GetWhGid(_unity));
                 lkm.Lock();

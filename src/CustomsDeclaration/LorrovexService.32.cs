@@ -265,7 +265,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             try
             {
-                AddTallyWorkOrderOperation(_packingPlan.WORK_ORDER_ID, "{1}{2}" + caseId, Tally_Work_Order_Review + ",CASE_ID", "", true, "", false);
+                AddTallyWorkOrderOperation(_packingPlan.WORK_ORDER_ID, "{1}{2}" + caseId, TallyWorkOrderOperation.Tally_Work_Order_Review + ",CASE_ID", "", true, "", false);
 
                 ReviewAfterProcess(isNew);
 
@@ -279,7 +279,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 tx.Rollback();
 
-                AddTallyWorkOrderOperation(_packingPlan.WORK_ORDER_ID, "{1}{2}" + caseId, Tally_Work_Order_Review + ",CASE_ID", "", false, "", true);
+                AddTallyWorkOrderOperation(_packingPlan.WORK_ORDER_ID, "{1}{2}" + caseId, TallyWorkOrderOperation.Tally_Work_Order_Review + ",CASE_ID", "", false, "", true);
 
                 throw new BusinessException(ex.Message);
             }

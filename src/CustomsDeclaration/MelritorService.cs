@@ -51,6 +51,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         InboundCommonMethod _incommonmethod;
         OutboundInfoService _outboundInfoService;
 
+        public MelritorService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _cacheLocInfo = unity.Resolve<CacheLocInfo>();
+            _allocationProc = unity.Resolve<AllocationProcessor>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _serviceReceipt = unity.Resolve<ReceiptService>();
+            _inboundservice = unity.Resolve<InboundInfoService>();
+            _skuPackService = unity.Resolve<SkuPackService>();
+            _incommonmethod = unity.Resolve<InboundCommonMethod>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+        }
+
         /// <summary>
         /// 当前登录用户
         /// </summary>

@@ -37,6 +37,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private CrudRepositoryBase _repo;
         private UnitOfWork<Model.Models.scmwmsContext> _unitofWork;
 
+        public MetroService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            _containerService = unity.Resolve<SCM.WMS7.Service.Outbound.ShippingContainerService>();
+            _skuPackService = unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+            _outboundCommonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+        }
+
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
         private string waveId;
         private bool _isNextCustomer;

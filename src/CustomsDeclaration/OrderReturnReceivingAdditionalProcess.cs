@@ -18,6 +18,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private SerialServiceNew serialServiceNew = null;
         private InvSerialService invSerialService = null;
 
+        public OrderReturnReceivingAdditionalProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWorkWrap = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            serialServiceNew = unity.Resolve<SerialServiceNew>();
+            invSerialService = unity.Resolve<InvSerialService>();
+        }
+
         public void Init(List<ShippingSerialDetailHistoryQueryDTO> serialDtos)
         {
             this.serialDtos = serialDtos;

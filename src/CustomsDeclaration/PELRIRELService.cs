@@ -70,6 +70,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private SCM.RoleManage.DTO.WHConfigQueryDTO _wh;
         private QueryModel _queryModel;
 
+        public PELRIRELService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            skuPackService = unity.Resolve<ISkuPackService>();
+            invInfoService = unity.Resolve<InvInfoService>();
+            _wh = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+        }
+
         public void SetQueryModel(QueryModel queryModel)
         {
             _queryModel = queryModel;

@@ -146,6 +146,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         OutboundCommonMethod _outboundCommonMethod;
 
+        public PRIRORIOService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _incommonmethod = unity.Resolve<InboundCommonMethod>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _inboundservice = unity.Resolve<InboundInfoService>();
+            _pickProc = unity.Resolve<PickProcessor>();
+            _allocationProc = unity.Resolve<AllocationProcessor>();
+            _stockupProc = unity.Resolve<StockupProcessor>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+        }
+
         public List<object> GetReceiptOrder(SearchParameters searchParameters)
         {
             List<object> list = new List<object>();

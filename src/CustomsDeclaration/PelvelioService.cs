@@ -37,6 +37,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public UnitOfWork<scmwmsContext> UnitOfWork => _unitofWork;
 
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => unitOfWorkWrap;
+
+        public PelvelioService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _invService = unity.Resolve<InvService>();
+        }
         #endregion
 
 

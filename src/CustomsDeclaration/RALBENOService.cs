@@ -101,6 +101,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private string defaultOwnerId;
         private List<vinventory_std> invs;
         private Dictionary<receipt_detail_history, Dictionary<vinventory, decimal>> _dicWriteOfffData;
+
+        public RALBENOService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
+            _baseInfoService = unity.Resolve<BaseInfoService>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _baseDataEx = unity.Resolve<IBaseDataServiceEx>();
+            cache = Quantum.FrameWorkCore.Cache.CacheManager.GetCache();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
         public UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> UnitOfWork
         {
             get { return _unitofWork; }

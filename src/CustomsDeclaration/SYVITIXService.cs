@@ -111,6 +111,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private PickProcessor _pickProc;
         private InvMoveService _invMoveService;
 
+        public SYVITIXService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _baseInfoService = unity.Resolve<BaseInfoService>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _cacheLocInfo = unity.Resolve<CacheLocInfo>();
+            _allocationProc = unity.Resolve<AllocationProcessor>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _serviceReceipt = unity.Resolve<ReceiptService>();
+            _inboundservice = unity.Resolve<InboundInfoService>();
+            _skuPackService = unity.Resolve<SkuPackService>();
+            _incommonmethod = unity.Resolve<InboundCommonMethod>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _shippingContainerService = unity.Resolve<ShippingContainerService>();
+            _pickProc = unity.Resolve<PickProcessor>();
+            _invMoveService = unity.Resolve<InvMoveService>();
+        }
+
         public UnitOfWork<scmwmsContext> UnitOfWork
         {
             get

@@ -31,6 +31,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private SerialServiceNew serialServiceNew;
         private InvSerialService invSerialService;
 
+        public SerialMiddleReceivingAdditionalProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            serialServiceNew = unity.Resolve<SerialServiceNew>();
+            invSerialService = unity.Resolve<InvSerialService>();
+        }
+
 
         public void Init(List<Configration.DTO.Query.TTCalvinixSerialMiddleQueryDTO> serialMiddles)
         {

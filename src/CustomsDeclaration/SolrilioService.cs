@@ -84,6 +84,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private NextNumGenService _nextNumberGenService;
         private bool _IsScanPick;
 
+        public SolrilioService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _orderService = unity.Resolve<IShippingOrderService>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+            dataDefaultProcessor = unity.Resolve<DataDefaultRuleQcDetailProcessor>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+        }
+
         /// <summary>
         /// Rejects a missing receipt, one with zero expected quantity, a closed or cancelled
         /// receipt, and one whose header already has QC generated. The null check must stay first,

@@ -65,6 +65,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => unitOfWorkWrap;
 
         private WHConfigQueryDTO _whModel = null;
+
+        public SolvetraService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+        }
         #region  入库单自动收货
         /// <summary>
         /// Creates one receipt per serial number from its pre-imported serial record, then receives

@@ -91,6 +91,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private SerialNOQueryDTO _serialEntity = null;
 
+        public SonySIHService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _receiptSerialService = unity.Resolve<ReceiptSerialService>();
+            _receiptRelatedData = unity.Resolve<ReceiptRelatedData>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+        }
+
         /// <summary>
         /// 获取采集比例规则
         /// </summary>

@@ -142,6 +142,36 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Resolves the services and processors the operations below share from the work context.
+        /// </summary>
+        public SonyService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _allocationProc = unity.Resolve<AllocationProcessor>();
+            _pickProc = unity.Resolve<PickProcessor>();
+            _shippingProc = unity.Resolve<ShippingProcessor>();
+            _waveProc = unity.Resolve<WaveProcessor>();
+            _reviewProc = unity.Resolve<ReviewProcessor>();
+            _orderPickProc = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _shippingService = unity.Resolve<ShippingService>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _invMoveService = unity.Resolve<InvMoveService>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _baseInfoService = unity.Resolve<BaseInfoService>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _outboundFunction = unity.Resolve<OutboundFunction>();
+            _loadOrderService = unity.Resolve<ILoadOrderService>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+        }
+
+        /// <summary>
         /// 初始化订单相关对象
         /// </summary>
         /// <param name="shipingOrderId"></param>

@@ -58,6 +58,38 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             return repo.GetByID<tt_transfer_order>(id);
         }
+
+        /// <summary>
+        /// A transfer order line by its order id and line id.
+        /// </summary>
+        public tt_transfer_order_detail GetDetail(string id, decimal lineID)
+        {
+            return repo.Get<tt_transfer_order_detail>(d => d.TRANSFER_ORDER_ID == id && d.LINE_ID == lineID);
+        }
+
+        /// <summary>
+        /// A new order without an id takes the next TT_TRANSFER_ORDER number.
+        /// </summary>
+        private TTTransferOrderEditDTO GenerateOrderId(TTTransferOrderEditDTO transferOrderDTO)
+        {
+            if (string.IsNullOrEmpty(transferOrderDTO.TRANSFER_ORDER_ID))
+            {
+                transferOrderDTO.TRANSFER_ORDER_ID = unity.Resolve<NextNumGenService>().GenNextNumStr("TT_TRANSFER_ORDER");
+            }
+            return transferOrderDTO;
+        }
+
+        /// <summary>
+        /// A line without a line id takes the order's next line number.
+        /// </summary>
+        private TTTransferOrderDetailEditDTO GenerateLineID(TTTransferOrderDetailEditDTO transferOrderDetailDTO)
+        {
+            if (transferOrderDetailDTO.LINE_ID == 0)
+            {
+                transferOrderDetailDTO.LINE_ID = GetNewLineiD(transferOrderDetailDTO.TRANSFER_ORDER_ID);
+            }
+            return transferOrderDetailDTO;
+        }
         public void Init(string id)
         {
             this.id = id;

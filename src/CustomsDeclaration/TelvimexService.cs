@@ -71,6 +71,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
+        public TelvimexService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         /// <summary>
         /// 取消已发货的运单序列号状态
         /// </summary>

@@ -37,6 +37,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         protected UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> _unitOfWorkWrap;
 
+        public TelvovikService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+        }
+
         /// <summary>
         /// 根据出货单获取发货托盘数量: each line of the orders with its shipment quantity (the
         /// line's ORDER_QTY, which UpdateShippingPallertInfosDistributePick sets).

@@ -45,6 +45,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private SCM.RoleManage.DTO.WHConfigQueryDTO _wh;
 
+        public TorbezaService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseDataEx = unity.Resolve<IBaseDataServiceEx>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<WMS7.Model.Models.scmwmsContext>>();
+            _wh = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+        }
+
         private DTO_LOGIN_USER_INFO _user;
         private DTO_LOGIN_USER_INFO LoginUser
         {

@@ -133,6 +133,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private CacheShippingOrderRelatedData _shippingRelatedData;
         private CacheReceiptRelatedData _receiptRelatedData;
 
+        public VeltatixService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _baseInfoService = unity.Resolve<BaseInfoService>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _orderService = unity.Resolve<IShippingOrderService>();
+            _receiptService = unity.Resolve<IReceiptProcessService>();
+            _shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            _receiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         public void SetOrder(ShippingOrderEditDTO order)
         {
             _order = order;

@@ -24,6 +24,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         CrudRepositoryBase _repo;
         UnitOfWork<scmwmsContext> _unitofWork;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+
+        public ZaltezaService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap
         {
             get

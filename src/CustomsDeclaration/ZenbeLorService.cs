@@ -81,6 +81,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private StockupProcessor stockupProc;
 
+        public ZenbeLorService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _inboundCommond = unity.Resolve<InboundCommonMethod>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            allocationProc = unity.Resolve<AllocationProcessor>();
+            stockupProc = unity.Resolve<StockupProcessor>();
+        }
+
         #region 任务加入
         /// <summary>
         /// 描述：筛选有入库设备且未回写R_UDF30的入库单，按其库存创建库存转移单（TO_LOT_ATTR01=Y），

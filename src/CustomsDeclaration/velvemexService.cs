@@ -67,6 +67,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel = null;
+
+        public velvemexService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            _inboundCommond = unity.Resolve<InboundCommonMethod>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+        }
         #endregion [property]
 
         #region 库存修正

@@ -47,12 +47,14 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SetData(inv_move order, int specstatus = 0);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消分配
         /// </summary>
         /// <param name="transferid"></param>
         /// <param name="processStatus"></param>
         void CancelConfirm();
+#endif
 
 
         /// <summary>

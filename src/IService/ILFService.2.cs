@@ -27,6 +27,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         void SaveQR(List<sku_tc_qr> qrlists);
 
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         /// <summary>
         /// 盘点服务端脚本：移动SKU对应的COMM3字段为地点编码的库存记录的COMM4字段值为QR表盘点匹配
         /// </summary>
@@ -34,13 +35,17 @@ namespace SCM.WMS7.Service.IService
         /// <param name="LocationList"></param>
         /// <returns></returns>
         void MoveUpdateQr(string[] SkuList, string[] LocationList);
+#endif
 
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         /// <summary>
         /// 更新电子标签
         /// </summary>
         /// <param name="qrlist"></param>
         void UpdateElectronicLabel(sku_tc_qr qrlist);
+#endif
 
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         /// <summary>
         /// 外部批次库存移库
         /// JY团队：(按单个LPN单)
@@ -64,6 +69,7 @@ namespace SCM.WMS7.Service.IService
         void LPScrapLabelInvMoveByExternalLot(string qrWhgid, string ownerId, List<SkuQueryDTO> skuList, List<string> externalLotList,
             string loc, string toLoc, KeyValuePair<bool, decimal?> kvScrapQty, 
             List<sku_tc_qr> skuQrList, List<string> skuQrInsertList, List<string> skuQrUpdateList);
+#endif
 
         /// <summary>
         /// 提供给JY团队
@@ -117,10 +123,12 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<BatchDealResultDTO> ReturnOrderUpdateSkuTcQr(string whgid, string qrWhgid, List<string> ownerIds, List<string> OrderType);
 
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         /// <summary>
         /// Takes a single sku_tc_qr row, not a list.
         /// </summary>
         void AutoPick(sku_tc_qr qrlist);
+#endif
 
         /// <summary>
         /// 销帐

@@ -14,9 +14,12 @@ namespace SCM.WMS7.Service.IService
     public interface ILFService
     {
         void SaveQR(List<sku_tc_qr> qrlists);
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         void MoveUpdateQr(string[] SkuList, string[] LocationList);
         void UpdateElectronicLabel(sku_tc_qr qrlist);
+#endif
 
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         /// <summary>
         /// LF工厂按批次报废标签整单转储
         /// </summary>
@@ -34,6 +37,7 @@ namespace SCM.WMS7.Service.IService
         void LPScrapLabelInvMoveByExternalLot(string qrWhgid, string ownerId, List<SkuQueryDTO> skuList,
             List<string> externalLotList, string loc, string toLoc, KeyValuePair<bool, decimal?> kvScrapQty, List<sku_tc_qr> skuQrList,
             List<string> skuQrInsertList, List<string> skuQrUpdateList);
+#endif
         //cp序列号入库
         void SetSerialDetachingData(SerialDetachingDTO data);
         /// <summary>
@@ -69,7 +73,9 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         /// 
         List<BatchDealResultDTO> ReturnOrderUpdateSkuTcQr(string whgid, string qrWhgid, List<string> ownerIds, List<string> OrderType);
+#if CANNOT_COMPILE // implemented by no class and called by nothing in the tree
         void AutoPick(sku_tc_qr qrlist);
+#endif
 
         void SkuTcQrWriteOff(string whgid, string qrWhgid, TcQrWriteOffDTO writeOffDTO);
 

@@ -15,12 +15,14 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         WebApiResult SaveEditAmountObject(ReceivableParam param, string id);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 重新计算应收规则id
         /// </summary>
         /// <param name="param">报表参数</param>
         /// <param name="receivableInfo">应收金额信息</param>
         void ReCalcBillingChargeId(ReceivableParam param, ReceivableInfo receivableInfo);
+#endif
 
         /// <summary>
         /// 删除金额对象
@@ -69,10 +71,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SendMessage(List<string> ids);
 
+#if CANNOT_COMPILE // nobody calls it; its only implementation cannot compile (see Billing/ReceivableService.cs)
         /// <summary>
         /// 重新计算应收规则id(应收单无序列号添加检查)
         /// </summary>
         SyncResult ReCalcBillingChargeByRPId(ReceivableParam param);
+#endif
         #endregion
 
     }

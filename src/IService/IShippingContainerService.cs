@@ -68,7 +68,9 @@ namespace SCM.WMS7.Service.IService
         /// the search parameters.
         /// </summary>
         List<ShippingContainerQueryDTO> Search(SearchParameters seachParameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         List<ShippingContainerQueryDTO> SearchEliminateOrder(SearchParameters seachParameters, QueryModel query = null);
+#endif
         List<ShippingContainerDetailQueryDTO> SearchDetail(SearchParameters seachParameters);
         List<ShippingContainerDetailQueryDTO> GetDetails(string shippingContainerId);
         /// <summary>
@@ -220,12 +222,14 @@ namespace SCM.WMS7.Service.IService
         Dictionary<string, decimal> GetShippingContainerQty(List<string> shippingOrderIds);
 
         #region 接口
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取拣货箱信息
         /// </summary>
         /// <param name="shippingOrderIds">单据</param>
         /// <returns></returns>
         List<ShippingContainerInfoBySku> GetShippingContainerInfo(List<string> shippingOrderIds);
+#endif
         #endregion
 
         /// <summary>
@@ -293,10 +297,12 @@ namespace SCM.WMS7.Service.IService
 
         void SendReviewMessage(List<shipping_container> shippingContainerList);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Works out how the container's LPN settings are used for the given container type.
         /// </summary>
         List<SkuLpnSettingUsedInfoDTO> CalcSkuLpnSettingUsedInfo(string shippingContainerType);
+#endif
 
         /// <summary>
         /// Applies the usage worked out above; isDeleteContainerType also removes the container
@@ -308,10 +314,12 @@ namespace SCM.WMS7.Service.IService
 
         List<ShippingContainerTypeQueryDTO> GetContainerType(string shippingContainerId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Result of an RFID check for a container, returned as a string.
         /// </summary>
         string ReceivingRDIFCheckResult(RFIDCheckResultContanerToRFIDInfo param);
+#endif
 
         void SetBindingType(string bindingType);
 

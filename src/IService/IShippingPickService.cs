@@ -69,10 +69,12 @@ namespace SCM.WMS7.Service.IService
         /// <returns>下架作业</returns>
         List<shipping_pick_detail> Get(List<string> pickId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Pick details together with their lot data.
         /// </summary>
         List<ShippingPickDetailWithLotQueryDTO> SearchDetailWithLot(SearchParameters searchParameters);
+#endif
 
         /// <summary>
         /// Works out how much of sowingQty each pick record takes for the order and SKU, limited to
@@ -80,10 +82,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         Dictionary<shipping_pick_detail, decimal> CalcSowingQty(string shippingOrderId, string skuId, List<string> toLpnIds, decimal sowingQty);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Pick details with lot data.
         /// </summary>
         List<ShippingPickDetailWithLotQueryDTO> SearchPickDetailWithLot(SearchParameters searchParameters);
+#endif
         /// <summary>
         /// 取消分配
         /// </summary>
@@ -147,10 +151,12 @@ namespace SCM.WMS7.Service.IService
         /// <param name="orderid">订单号</param>
         /// <param name="datas">.</param>
         void  CancelPickByIds(string orderid, List<CancelPickDetailsDTO> datas);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Cancels picks by id for the given shipping order.
         /// </summary>
         void ShippOrderCancelPickByIds(string orderid, List<CancelPickDetailsDTO> datas);
+#endif
         /// <summary>
         /// 多库位定制化使用
         /// </summary>
@@ -158,6 +164,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="where"></param>
         /// <returns></returns>
         List<string> GetShippingOrderIds(QueryModel search,string where);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 集跨单快速分配取消分配
         /// </summary>
@@ -165,6 +172,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="qty">取消的数量</param>
         /// <returns></returns>
         void CancelAllocate(string pickId, decimal qty);
+#endif
 
         /// <summary>
         /// 集跨单快速分配根据拣货箱获取订单绑定分拣口的SKU相关信息
@@ -178,11 +186,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         ShippingPickDetailEditSkipDTO SearchOrderPickDetailByLoc(string shippingOrderId, QueryModel search, GoSkipSetting skipSetting);
 
+#if CANNOT_COMPILE // nobody calls it; its only implementation cannot compile (see ShippingPickService.3.cs)
         /// <summary>
         /// Completes picking of the shipping order in the wave and moves stock as described by
         /// invMove.
         /// </summary>
         void OrderPickComplete(string waveId,string shipOrderId,InvMoveEditDTO invMove);
+#endif
         #endregion
     }
 }

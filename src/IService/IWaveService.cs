@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <param name="templateId">模板ID</param>
         /// <param name="shippingOrderIds">待添加的出库订单ID列表</param>
-        void Create(string templateId, List<string> shippingOrderIds,wave_log log=null);
+        string Create(string templateId, List<string> shippingOrderIds,wave_log log=null);
         /// <summary>
         /// 获取聚合根
         /// </summary>

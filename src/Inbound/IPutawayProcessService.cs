@@ -68,10 +68,12 @@ namespace SCM.WMS7.Service.Inbound
         /// <param name="qty">创建数量</param>
         void CreateTask(putaway_detail detail, putaway_detail  ptmodel,List<putaway_task_detail> detailTasks, decimal? qty = null);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 执行任务确认
         /// </summary>
         void ConfirmTask();
+#endif
 
         /// <summary>
         /// 设置默认值

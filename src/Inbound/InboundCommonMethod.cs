@@ -972,6 +972,40 @@ namespace SCM.WMS7.Service.Inbound
       return RtnMsg;
     }
 
+    /// <summary>
+    /// 获取自动执行的步骤 (as OutboundCommonMethod.IsUdfAutoNextProcess for shipping): the step after the given one
+    /// (SEQ_NO + 10; - 10 when going back) and the CALL_NAME of the check function the owner's receipt flow sets on it
+    /// (owner_rp_setting_udf.CHECK_FUNCTION -> customized_function); null when none is set.
+    /// </summary>
+    private Tuple<string, receipt_process_list> IsUdfAutoNextProcess(IWmsWorkContext unity, receipt_process receiptProcess, List<receipt_process_list> processList, receipt_process_list processModel, bool IsForward = false)
+    {
+      var stepModel = processList.FirstOrDefault(q => q.SEQ_NO == processModel.SEQ_NO + (IsForward ? -10 : 10));
+      if (stepModel == null || receiptProcess == null)
+      {
+        return null;
+      }
+      var stepCode = stepModel.EXECUTE_RPSTEP_SC.ToString();
+      var udf = unity.Resolve<CrudRepository<owner_rp_setting_udf>>().GetByQuery(q => q.ORPS_GUID == receiptProcess.ORPS_GUID && q.EXECUTE_STEP_CODE == stepCode).FirstOrDefault();
+      if (udf == null || string.IsNullOrEmpty(udf.CHECK_FUNCTION))
+      {
+        return null;
+      }
+      var function = unity.Resolve<CrudRepository<customized_function>>().GetByID(udf.CHECK_FUNCTION);
+      return string.IsNullOrEmpty(function?.CALL_NAME) ? null : Tuple.Create(function.CALL_NAME, stepModel);
+    }
+
+    /// <summary>
+    /// 质检确认校验: the receipt's QC orders must all be complete (QC_STATUS_SC Complete) before its next step runs.
+    /// </summary>
+    private void QcConfrimCheck(string receiptid, receipt_process_list nextStep, IWmsWorkContext unity)
+    {
+      var openQcIds = unity.Resolve<CrudRepositoryBase>().GetByQuery<qc>(q => q.RECEIPT_ID == receiptid && q.QC_STATUS_SC != QcStatus.Complete).Select(q => q.QC_ID).ToList();
+      if (openQcIds.Count > 0)
+      {
+        throw new BusinessException(string.Format(C.R("质检单[{0}]未完成,不能执行[{1}]"), string.Join(",", openQcIds), nextStep.EXECUTE_RPSTEP_DESCR));
+      }
+    }
+
     private void CheckProcessList(IWmsWorkContext unity, List<receipt_process_list> oldProcess,
       List<receipt_process_list> newProcess)
     {

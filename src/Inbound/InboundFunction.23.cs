@@ -29,6 +29,7 @@ namespace SCM.WMS7.Service.Inbound
 {
     public partial class InboundFunction : BaseService
     {
+#if CANNOT_COMPILE // nothing calls it; it runs an undeclared task delegate cceoptional
         /// <summary>
         /// Creates the quality-check order for a receipt, or reuses the one it already has, and
         /// adds check lines for its receipt lines. Returns the check order's ID. The receipt must
@@ -303,6 +304,7 @@ namespace SCM.WMS7.Service.Inbound
 
             return qcmodel.QC_ID;
         }
+#endif
 
         /// <summary>
         /// Puts a completed QC order back to processing when lines are added to it, and reopens

@@ -445,5 +445,19 @@ namespace SCM.WMS7.Service.Inbound
             //2. 设置商品属性的默认值和自动矫正值
             SetLotAttrDefaultValueForSkuProperty(unity, rdhmodel);
         }
+
+        /// <summary>
+        /// 设置商品属性的默认值: a received line without a SKU_PROPERTY takes the one of its receipt line, else the SKU's own.
+        /// </summary>
+        public void SetLotAttrDefaultValueForSkuProperty(IWmsWorkContext unity, receipt_detail_history rdhmodel)
+        {
+            if (!string.IsNullOrEmpty(rdhmodel.SKU_PROPERTY))
+            {
+                return;
+            }
+            var receiptDetail = unity.Resolve<CrudRepositoryBase>().GetByQuery<receipt_detail>(n => n.RECEIPT_ID == rdhmodel.RECEIPT_ID && n.LINE_ID == rdhmodel.RECEIPT_LINE_ID).FirstOrDefault();
+            rdhmodel.SKU_PROPERTY = !string.IsNullOrEmpty(receiptDetail?.SKU_PROPERTY) ? receiptDetail.SKU_PROPERTY
+                : unity.Resolve<CacheOwnerInfo>().GetSku(!string.IsNullOrEmpty(rdhmodel.SKU_OWNER_ID) ? rdhmodel.SKU_OWNER_ID : rdhmodel.OWNER_ID, rdhmodel.SKU_ID, false)?.SKU_PROPERTY;
+        }
     }
 }

@@ -548,5 +548,33 @@ namespace SCM.WMS7.Service.Inbound
             }
             return ret;
         }
+
+        /// <summary>
+        /// 第三方验证 (the receiving twin of OutboundCommonMethod.ExtendThirdPartyValidate): when the matched receiving rule
+        /// line names an API address or a procedure, each received line is sent to it (IExtendThirdPartyProcessor with the
+        /// receiving-validation parameters); a non-empty answer is the error, thrown for the first failing line.
+        /// </summary>
+        private void ExtendThirdPartyValidate(IWmsWorkContext unity, validation_in_rule_detail rule, List<receipt_detail_history> histories)
+        {
+            if (string.IsNullOrEmpty(rule?.API_ADDRESS) && string.IsNullOrEmpty(rule?.RULE_CALL_NAME))
+            {
+                return;
+            }
+            var setting = new SCM.WMS7.Service.Common.ExtendThirdParty.DTO.ExtendThirdPartySettingDTO { PROC_NAME = rule.RULE_CALL_NAME, API_ADDRESS = rule.API_ADDRESS };
+            var generator = unity.Resolve<SCM.WMS7.Service.Common.ExtendThirdParty.IExtendThirdPartyProcessor>();
+            foreach (var history in histories)
+            {
+                var procParams = unity.Resolve<SCM.WMS7.Service.Common.ExtendThirdParty.GenerateParams.Proc.GenerateReceivingValidationProcParams>();
+                var apiParams = unity.Resolve<SCM.WMS7.Service.Common.ExtendThirdParty.GenerateParams.Api.GenerateReceivingValidationApiParams>();
+                procParams.Init(history);
+                apiParams.Init(history);
+                generator.SetParams(procParams, apiParams);
+                var errMes = generator.Execute(setting)?.ToString();
+                if (!string.IsNullOrEmpty(errMes))
+                {
+                    throw new BusinessException(errMes);
+                }
+            }
+        }
     }
 }

@@ -415,5 +415,41 @@ namespace SCM.WMS7.Service.Inv
             MessageTool.SaveEventLog("WMS", C.R(StandardPostEventCode.INV_TRANSFER_CONFIRM.Description()), JsonConvert.JsonSerializer(pick, false),
                 UserContext.GetLoginUser(), UserContext.GetUserSessionID(), billId: pick.TRANSFER_ID, wh: CommonMethod.GetWh(unity), isSync: isSync);
         }
+
+        /// <summary>
+        /// The confirmed transfer records (OTRANSFER_STATUS_SC 30) of the order with the target lot's attributes, for the OMS status message - as InvOtransferService.GetOwnerTransferConfirmList builds its HistoryArgs.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Edit.BillingEdits.OwnerTransferDetailHistoryDto> GetOTHistoryList(IWmsWorkContext unity, inv_otransfer order)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var picks = repo.GetByQuery<inv_otransfer_opick_detail>(q => q.OTRANSFER_ID == order.OTRANSFER_ID && q.OTRANSFER_STATUS_SC == 30);
+            var details = repo.GetByQuery<inv_otransfer_detail>(q => q.OTRANSFER_ID == order.OTRANSFER_ID);
+            var lots = picks.Select(s => s.TO_LOT).ToList();
+            var lotAttrs = repo.GetByQuery<lot_attribute>(x => lots.Contains(x.LOT));
+            return picks.Select(x =>
+            {
+                var attr = lotAttrs.FirstOrDefault(o => o.LOT == x.TO_LOT);
+                var dto = new SCM.WMS7.DTO.Edit.BillingEdits.OwnerTransferDetailHistoryDto
+                {
+                    ReceiptId = attr?.RECEIPT_ID, ReceiptLineId = attr?.RECEIPT_LINE_ID, Guid = x.GUID, WhId = x.WH_ID,
+                    OtransferId = order.OMS_TRANSFER_ID, LineId = details.FirstOrDefault(o => o.LINE_ID == x.LINE_ID)?.OMS_TRANSFER_LINE_ID ?? 0,
+                    WmsOtransferId = x.OTRANSFER_ID, WmsLineId = x.LINE_ID, OtransferStatusSc = x.OTRANSFER_STATUS_SC,
+                    OwnerId = x.OWNER_ID, SkuOwnerId = x.SKU_OWNER_ID, SkuId = x.SKU_ID, SkuName = x.SKU_NAME,
+                    ToOwnerId = x.TO_OWNER_ID, ToSkuOwnerId = x.TO_SKU_OWNER_ID, ToSkuId = x.TO_SKU_ID, ToSkuName = x.TO_SKU_NAME,
+                    OtransferQty = x.OTRANSFER_QTY ?? 0, ToOtransferQty = x.TO_OTRANSFER_QTY ?? 0,
+                    KeyLot = x.KEY_LOT, Loc = x.LOC, Lot = x.LOT, LpnId = x.LPN_ID, CaseId = x.CASE_ID, UomId = x.UOM_ID, EaUomId = x.EA_UOM_ID, PackId = x.PACK_ID,
+                    ToLot = x.TO_LOT, ToKeyLot = x.TO_KEY_LOT, ToLoc = x.TO_LOC, ToLpnId = x.TO_LPN_ID, ToCaseId = x.TO_CASE_ID, PackQty = x.PACK_QTY ?? 0,
+                    ToFactoryCode = attr?.FACTORY_CODE, ToStorageLocation = attr?.STORAGE_LOCATION, ToExternalLot = attr?.EXTERNAL_LOT, ToSkuProperty = attr?.SKU_PROPERTY,
+                    ToProduceDate = attr?.PRODUCE_DATE ?? new DateTime(1900, 1, 1), ToExpireDate = attr?.EXPIRE_DATE ?? new DateTime(1900, 1, 1), ToVendorId = attr?.VENDOR_ID,
+                    CreatedBy = x.CREATED_BY, CreatedDate = x.CREATED_DATE ?? new DateTime(1900, 1, 1), UpdatedBy = x.UPDATED_BY, UpdatedDate = x.UPDATED_DATE ?? new DateTime(1900, 1, 1)
+                };
+                // ToLotAttr01..30 take LOT_ATTR01..30 of the target lot.
+                for (var i = 1; attr != null && i <= 30; i++)
+                {
+                    typeof(SCM.WMS7.DTO.Edit.BillingEdits.OwnerTransferDetailHistoryDto).GetProperty($"ToLotAttr{i:00}").SetValue(dto, typeof(lot_attribute).GetProperty($"LOT_ATTR{i:00}").GetValue(attr));
+                }
+                return dto;
+            }).ToList();
+        }
     }
 }

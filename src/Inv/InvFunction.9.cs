@@ -238,6 +238,17 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// The stock-side replenishment candidates (GetRepInvSql, as the query without SKU replenishment rows runs it) under each given condition, kept to the owner/SKU pairs of the given SKU replenishment rows.
+        /// </summary>
+        private List<ReplenishmentRenturn> GetReplenishmentRenturn(IWmsWorkContext unity, replenishment_template reptemplateModel, Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade database, List<sku_replenishment> skuRepModelList, string[] sqlInvWheres)
+        {
+            var repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<ReplenishmentRenturn>>();
+            var keys = skuRepModelList.Select(n => (n.OWNER_ID, n.SKU_ID)).ToHashSet();
+            return sqlInvWheres.SelectMany(w => repo.SqlQuery(GetRepInvSql(reptemplateModel.REPLENISHMENT_MODE, database, 1, w), null))
+                .Where(n => keys.Contains((n.OWNER_ID, n.SKU_ID))).ToList();
+        }
+
+        /// <summary>
         /// 通过lot构建Where语句
         /// </summary>
         /// <param name="lotFilters"></param>

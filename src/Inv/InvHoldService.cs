@@ -371,6 +371,44 @@ namespace SCM.WMS7.Service.Inv
             this.skuId = skuId;
         }
 
+        /// <summary>
+        /// 获取需要hold的库存: the stock of the owner/SKU set by SetOwnerSku (any when unset) with a free quantity, less the rows (LOT/LOC/LPN_ID/CASE_ID) a hold of this reason still holds.
+        /// </summary>
+        public List<vinventory> GetNeedHoldInvsByReason(string reason)
+        {
+            var invs = _repo.GetByQuery<vinventory>(n => (string.IsNullOrEmpty(ownerId) || n.OWNER_ID == ownerId) && (string.IsNullOrEmpty(skuId) || n.SKU_ID == skuId) && n.AVAILABLE_QTY > 0);
+            var held = _repo.GetByQuery<inv_hold>(n => n.HOLD_REASON_SC == reason && n.HOLD_QTY > 0 && (string.IsNullOrEmpty(ownerId) || n.OWNER_ID == ownerId) && (string.IsNullOrEmpty(skuId) || n.SKU_ID == skuId))
+                .Select(n => (n.LOT, n.LOC, n.LPN_ID, n.CASE_ID)).ToHashSet();
+            return invs.Where(n => !held.Contains((n.LOT, n.LOC, n.LPN_ID, n.CASE_ID))).ToList();
+        }
+
+        /// <summary>
+        /// 生成需要HOLD库存的数据: the stock GetNeedHoldInvsByReason gives, narrowed by the lot-attribute filter (checked complete when isOnlyLotFilter), one hold of the reason per row
+        /// (its whole QTY when isInvQty, else its free quantity), stamped with the identity set by SetIdentity.
+        /// </summary>
+        public List<InvHoldEditDTO> GenerateProcessData(string reason, QueryModel filter, bool isOnlyLotFilter = false, bool isInvQty = false, string reasonDesc = null)
+        {
+            if (isOnlyLotFilter)
+            {
+                CheckLotFilterExist(filter);
+            }
+            var invs = GetNeedHoldInvsByReason(reason);
+            if (filter != null)
+            {
+                invs = invs.AsQueryable().Where(filter).ToList();
+            }
+            CheckInv(invs);
+            decimal oddQty = 0;
+            return invs.Select(n =>
+            {
+                var hold = BuildEdit("Hold", 0, n, ref oddQty, reason, reasonDesc);
+                if (isInvQty)
+                    hold.HOLD_QTY = n.QTY;
+                hold.HOLD_IDENTITY = identity;
+                return hold;
+            }).ToList();
+        }
+
 
 
         /// <summary>

@@ -565,6 +565,16 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 按照配置规则收集库位: the locations of the ConfigureRule strategy, as InboundFunction.GetPutawayLocByConfigureRule collects
+        /// them for putaway (it reads the rule line's parameters, parDetailList, through the rule it belongs to).
+        /// </summary>
+        private List<string> GetPutawayLocByConfigureRule(IWmsWorkContext unity, putaway_rule_detail ptruledetail, List<putaway_rule_paras_detail> parDetailList,
+            putaway_strategy stragety, sku sku, List<string> locInvalidList, string rulecondition)
+        {
+            return unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>().GetPutawayLocByConfigureRule(unity, ptruledetail, stragety, sku, null, locInvalidList, rulecondition);
+        }
+
+        /// <summary>
         /// 获取储位集合
         /// </summary>
         /// <param name="locList"></param>

@@ -69,6 +69,27 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 添加完成明细: the lines the move holds (after SetData/AddDetails) are allocated (AllocateMain) and confirmed at once; the unit of work is committed again when isCommit (callers passing false commit it themselves).
+        /// </summary>
+        public void AddComplatedDetails(bool isCommit = true)
+        {
+            AddAllocateDetails();
+            Confirm();
+            if (isCommit)
+                _unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// 添加分配明细: the lines the move holds are allocated (AllocateMain); a failed line throws its message. No code in the tree shows what triggerDirectZero or the second flag change, so both only pass through as the callers give them.
+        /// </summary>
+        public void AddAllocateDetails(bool triggerDirectZero = false, bool secondFlag = false)
+        {
+            var failed = AllocateMain().FirstOrDefault(n => n.IS_OK == "N");
+            if (failed != null)
+                throw new BusinessException(failed.ERROR_MSG);
+        }
+
+        /// <summary>
         /// 手工分配库存: the stock rows matching the search that still have a free quantity, as
         /// the manual-allocation grid shows them.
         /// </summary>

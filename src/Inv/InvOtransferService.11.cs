@@ -165,6 +165,60 @@ namespace SCM.WMS7.Service.Inv
                        , userssid, null, null, null, null, _whModel));
         }
 
+        /// <summary>
+        /// The confirmed transfer records of this order, read through the given (task) container (InvFunction.GetOTHistoryList).
+        /// </summary>
+        private List<SCM.WMS7.DTO.Edit.BillingEdits.OwnerTransferDetailHistoryDto> BuildMessageHistoryArgs(IWmsWorkContext unity)
+        {
+            return unity.Resolve<InvFunction>().GetOTHistoryList(unity, _order);
+        }
+
+        /// <summary>
+        /// 分配消息: as SendConfirmMessage does, the OMS status event of an order from OMS (here with the allocated status and no confirmed records yet) and the WMS event log of the order.
+        /// </summary>
+        private void SendAllocateMessage()
+        {
+            SendStatusMessage("货权转移分配");
+        }
+
+        /// <summary>
+        /// 取消消息: as SendConfirmMessage does, the OMS status event of an order from OMS (with the status the cancel left) and the WMS event log of the order.
+        /// </summary>
+        private void SendCancelMessage()
+        {
+            SendStatusMessage("货权转移取消");
+        }
+
+        /// <summary>
+        /// The OMS status-update event (the layout SendConfirmMessage uses: type, process status, OMS id, order status, user, line args, history, api-sync flag) for an order from OMS, then the WMS event log named eventName.
+        /// </summary>
+        private void SendStatusMessage(string eventName)
+        {
+            var userssid = UserContext.GetUserSessionID();
+            var user = User;
+            if (_order.ORDER_FROM_SC == "FromOms")
+            {
+                var isApiSyncTranData = CommonMethod.IsApiSyncTransData(_unity, _order.OWNER_ID);
+                var orglist = isApiSyncTranData ? new List<InvSumByOwnerSku>() : CommonMethod.GetInvSumByOwnerSkuList(_unity, Details.First().OWNER_ID, string.Join("','", Details.Select(s => s.SKU_ID).Distinct()));
+                var tolist = isApiSyncTranData ? new List<InvSumByOwnerSku>() : CommonMethod.GetInvSumByOwnerSkuList(_unity, Details.First().TO_OWNER_ID, string.Join("','", Details.Select(s => s.TO_SKU_ID).Distinct()));
+                var para = new List<string>
+                {
+                    "OTRANSFER",
+                    "30",
+                    _order.OMS_TRANSFER_ID,
+                    _order.OTRANSFER_STATUS_SC.ToString(),
+                    user.UserID,
+                    BuildMessageArgs(orglist, tolist).JsonSerializer(),
+                    BuildMessageHistoryArgs(_unity).JsonSerializer(),
+                    isApiSyncTranData.ToString()
+                };
+                ScopedTask.Run(logUnity => MessageTool.SaveEventLog("OMS", C.R("OMS订单状态更新"), para.JsonSerializer(), user, userssid, null, null, _order.WH_ID, _order.OMS_TRANSFER_ID, _whModel));
+            }
+            ScopedTask.Run(taskUnity => MessageTool.SaveEventLog("WMS", eventName,
+                       WmsAutoMapper.Mapper.Map<inv_otransfer, InvOtransferEditDTO>(_order).JsonSerializer(), user
+                       , userssid, null, null, null, null, _whModel));
+        }
+
         private OmsOTransferUdfDTO GenerateOmsOTransferUdfData(inv_otransfer order)
         {
             return new OmsOTransferUdfDTO

@@ -396,6 +396,76 @@ namespace SCM.WMS7.Service.Inv
              .Select(n => n.LINE_ID).OrderByDescending(n => n).FirstOrDefault());
         }
 
+        /// <summary>
+        /// 设置失效日期: a line with a target produce date and no target expire date gets the produce date plus the
+        /// shelf-life days of the SKU rule (as receiving sets EXPIRE_DATE from PRODUCE_DATE).
+        /// </summary>
+        private void SetExpireDate(inv_transfer_detail detail)
+        {
+            if (detail.TO_PRODUCE_DATE == null || detail.TO_PRODUCE_DATE == DateTime.MinValue || (detail.TO_EXPIRE_DATE != null && detail.TO_EXPIRE_DATE != DateTime.MinValue))
+                return;
+            var shelfLifeDays = ownerInfo.GetSkuRule(detail.SKU_OWNER_ID, string.IsNullOrEmpty(detail.TO_SKU_ID) ? detail.SKU_ID : detail.TO_SKU_ID)?.SHELF_LIFE_DAYS;
+            if (shelfLifeDays > 0)
+                detail.TO_EXPIRE_DATE = detail.TO_PRODUCE_DATE.Value.AddDays((double)shelfLifeDays.Value);
+        }
+
+        /// <summary>
+        /// One entered line split over the stock it may take (GetAllocateInvs, in the rotation rule's order): a line per
+        /// stock row with that row's lot, location, LPN and case as FROM_ values and the quantity taken from it, numbered on from lineId.
+        /// </summary>
+        private List<inv_transfer_detail> GenerateDetailsByInv(inv_transfer_detail detail, string rotationRuleId, ref decimal lineId)
+        {
+            var invs = this.GetAllocateInvs(detail, rotationRuleId);
+            this.CheckHasInvs(invs);
+            this.CheckInvEnough(invs, detail);
+            var needQty = detail.TRANSFER_QTY.GetValueOrDefault();
+            var details = new List<inv_transfer_detail>();
+            foreach (var inv in this.CustomerProcessInvsByStrage(invs, detail))
+            {
+                var qty = Math.Min(needQty, inv.AVAILABLE_QTY.GetValueOrDefault());
+                if (qty <= 0)
+                    continue;
+                var line = detail.MapData<inv_transfer_detail, inv_transfer_detail>(new inv_transfer_detail(), NotNullUpdate: false);
+                line.FROM_LOT = inv.LOT;
+                line.FROM_KEY_LOT = inv.KEY_LOT;
+                line.FROM_LOC = inv.LOC;
+                line.FROM_LPN_ID = inv.LPN_ID;
+                line.FROM_CASE_ID = inv.CASE_ID;
+                line.TRANSFER_QTY = qty;
+                line.LINE_ID = lineId++;
+                details.Add(line);
+                needQty -= qty;
+                if (needQty == decimal.Zero)
+                    break;
+            }
+            return details;
+        }
+
+        /// <summary>
+        /// With Options.CustomerProcessInvsByAllocateStrategyId set (a customer's transfer), the candidate stock in the
+        /// order of that allocation strategy (OutboundFunction.AllocateStrategyCustomizedProcess); else as it is.
+        /// </summary>
+        private List<vinventory> CustomerProcessInvsByStrage(List<vinventory> invs, inv_transfer_detail detail)
+        {
+            if (string.IsNullOrEmpty(Options.CustomerProcessInvsByAllocateStrategyId))
+                return invs;
+            return unity.Resolve<SCM.WMS7.Service.Outbound.OutboundFunction>().AllocateStrategyCustomizedProcess(invs, Options.CustomerProcessInvsByAllocateStrategyId, unity,
+                new SCM.WMS7.Service.Setting.AllocateRule.AllocateInvOptions { OrderId = detail.TRANSFER_ID, LineId = detail.LINE_ID, Qty = this.GetCanAllocateQty(detail) });
+        }
+
+        /// <summary>
+        /// The line must change the stock: the same location, LPN and case with the same lot attributes on the FROM_ and
+        /// TO_ side is refused (Inv_000223, as InvTransferService.AddComplatedDetails refuses it).
+        /// </summary>
+        private void CheckLotDiffer(inv_transfer_detail detail)
+        {
+            if (detail.FROM_LOC == detail.TO_LOC && detail.FROM_LPN_ID == detail.TO_LPN_ID && detail.FROM_CASE_ID == detail.TO_CASE_ID
+                && invFunction.CheckFromAndToValue(detail, detail, "FROM_", "TO_"))
+            {
+                throw new BusinessException(C.R("Inv_000223"));
+            }
+        }
+
         private List<inv_transfer_pick_detail> AllocateGeneratePick(inv_transfer_detail detail)
         {
             this.CheckSkuEnable(detail);

@@ -217,6 +217,22 @@ namespace SCM.WMS7.Service.Outbound
         /// </summary>
         /// <param name="id">交接标签表ID</param>
         /// <returns>交接标签表对象</returns>
+        /// <summary>
+        /// 码托单查询: the hand-label orders matching the search.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.HandLabelOrderQueryDTO> SearchHandLabelOrder(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<handlabel_order, SCM.WMS7.DTO.Query.HandLabelOrderQueryDTO>(seachParameters);
+        }
+
+        /// <summary>
+        /// 码托单明细查询: the hand-label order lines matching the search.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.HandLabelOrderDetailQueryDTO> GetHandLabelOrderDetailList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<handlabel_order_detail, SCM.WMS7.DTO.Query.HandLabelOrderDetailQueryDTO>(seachParameters);
+        }
+
         public HandLabelOrderEditDTO GetHandLabelOrderEditDTOById(string id)
         {
             return _baseDataEx.GetEditModel<handlabel_order, HandLabelOrderEditDTO>(id);

@@ -179,6 +179,22 @@ namespace SCM.WMS7.Service.Outbound
             return dto;
         }
 
+        /// <summary>
+        /// 交接单查询: the handover orders matching the search.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.HandoverOrderQueryDTO> SearchHandoverOrder(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<handover_order, SCM.WMS7.DTO.Query.HandoverOrderQueryDTO>(seachParameters);
+        }
+
+        /// <summary>
+        /// 交接单明细查询: the handover order lines matching the search.
+        /// </summary>
+        public List<HandoverOrderDetailQueryDTO> GetHandoverOrderDetailList(SearchParameters seachParameters)
+        {
+            return _baseDataEx.GetQueryModeList<handover_order_detail, HandoverOrderDetailQueryDTO>(seachParameters);
+        }
+
         public SCM.WMS7.DTO.Query.HandoverOrderQueryDTO GetHandoverOrderQueryDTOById(string handId)
         {
             var dto = _baseDataEx.GetEditModel<handover_order, SCM.WMS7.DTO.Query.HandoverOrderQueryDTO>(handId);

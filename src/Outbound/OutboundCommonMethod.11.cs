@@ -548,5 +548,23 @@ namespace SCM.WMS7.Service.Outbound
 			WmsAutoMapper.Mapper.Map(shipping_detail_udf, shippingOrderDetailEditDTO);
 			return shippingOrderDetailEditDTO;
 		}
+
+        /// <summary>
+        /// 物流财务校验 (step "10" allocating, "20" shipping the order): only an owner run under logistics finance
+        /// (owner.IS_LOGISTICS_FINANCE "Y") is checked - its receivables not yet settled on a statement (no STATEMENT_ID)
+        /// must stay within its CREDIT_LIMIT; any other owner passes.
+        /// </summary>
+        public bool CheckLogisticsFinance(string ownerId, string shippingOrderId, string step, IWmsWorkContext unity)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var owner = repo.GetByID<owner>(ownerId);
+            if (owner == null || owner.IS_LOGISTICS_FINANCE != "Y")
+            {
+                return true;
+            }
+            var openCharge = repo.GetQueryableByQuery<billing_receivable>(r => r.OWNER_ID == ownerId && (r.STATEMENT_ID == null || r.STATEMENT_ID == ""))
+                .Sum(r => r.TOTAL_RECEIVABLE_CHARGE) ?? 0;
+            return openCharge <= owner.CREDIT_LIMIT.GetValueOrDefault();
+        }
     }
 }

@@ -29,7 +29,7 @@ namespace SCM.WMS7.Service.Outbound
         /// <summary>
         /// 构建定制化执行处理类
         /// </summary>
-        private Dictionary<String, IAllocateCustomizedProcess> BuildCustomizedProcess(IWmsWorkContext workContext, List<allocate_rule_detail> ruleDetailList)
+        internal Dictionary<String, IAllocateCustomizedProcess> BuildCustomizedProcess(IWmsWorkContext workContext, List<allocate_rule_detail> ruleDetailList)
         {
             // 获取规则明细中 使用定制化类型的列表 取CALL_NAME
             // 没有就返回

@@ -349,6 +349,79 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 按取消记录拦截订单 (MarkOrderCancelFlagByCencelRecord): an order for which a cancel request
+        /// was recorded (order_cancel_record with its EXTERNAL_ORDER_ID and ORDER_TYPE_SC) is flagged
+        /// cancelled and not allowed to ship, so the checks after this call stop it; businessType
+        /// names the operation being intercepted. isSave saves the flags at once (the callers
+        /// that pass ids read the orders again afterwards).
+        /// </summary>
+        public void InterceptOrderByCancelOrderRecord(IWmsWorkContext unity, List<shipping_order> orders, string businessType, bool isSave = false)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var externalOrderIds = orders.Where(n => !string.IsNullOrEmpty(n.EXTERNAL_ORDER_ID)).Select(n => n.EXTERNAL_ORDER_ID).Distinct().ToList();
+            if (externalOrderIds.Count == 0)
+            {
+                return;
+            }
+            var records = repo.GetByQuery<order_cancel_record>(n => externalOrderIds.Contains(n.EXTERNAL_ORDER_ID));
+            var cancelledOrders = orders.Where(o => records.Any(r => r.EXTERNAL_ORDER_ID == o.EXTERNAL_ORDER_ID && r.ORDER_TYPE_SC == o.ORDER_TYPE_SC)).ToList();
+            foreach (var order in cancelledOrders)
+            {
+                order.IS_CANCEL = "Y";
+                order.IS_SHIPPING_ALLOWED = "N";
+                if (isSave)
+                {
+                    repo.Update(order);
+                }
+            }
+            if (isSave && cancelledOrders.Count > 0)
+            {
+                unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+            }
+        }
+
+        /// <summary>
+        /// 分配定制化处理: for a rule line whose logic is a customised class (PROCESS_LOGIC_SC "CustomizedDll"), the class
+        /// registered for its RULE_CALL_NAME (OutboundCommonMethod.BuildCustomizedProcess) filters the candidate stock of the
+        /// order line; other rule lines leave the stock as it is.
+        /// </summary>
+        public List<vinventory> AllocateCustomizedProcess(List<vinventory> invs, allocate_rule_detail ruleDetail, IWmsWorkContext unity, shipping_order_detail detail)
+        {
+            var processes = unity.Resolve<OutboundCommonMethod>().BuildCustomizedProcess(unity, new List<allocate_rule_detail> { ruleDetail });
+            if (!processes.TryGetValue(ruleDetail.RULE_CALL_NAME ?? string.Empty, out var process) || process == null)
+            {
+                return invs;
+            }
+            process.SetProcessData(detail);
+            process.PreProcess();
+            return process.Filter(invs);
+        }
+
+        /// <summary>
+        /// 分配策略定制化处理: the candidate stock in the order of the allocation strategy (its ORDER_BY, with
+        /// @ALLOCATEDQTY the quantity of the options) through AllocateInvProcessor.CustomizedProcessInv; unchanged without a strategy.
+        /// </summary>
+        public List<vinventory> AllocateStrategyCustomizedProcess(List<vinventory> invs, string allocateStrategyId, IWmsWorkContext unity, SCM.WMS7.Service.Setting.AllocateRule.AllocateInvOptions options = null)
+        {
+            var processor = new SCM.WMS7.Service.Setting.AllocateRule.AllocateInvProcessor(unity);
+            if (options != null)
+            {
+                processor.SetOptions(options);
+            }
+            processor.SetAllocateStrategy(allocateStrategyId, options?.Qty ?? 0);
+            return processor.CustomizedProcessInv(invs);
+        }
+
+        /// <summary>
+        /// The orders of those ids, intercepted as above.
+        /// </summary>
+        public void InterceptOrderByCancelOrderRecord(IWmsWorkContext unity, List<string> shippingOrderIds, string businessType, bool isSave = false)
+        {
+            var orders = unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID));
+            InterceptOrderByCancelOrderRecord(unity, orders, businessType, isSave);
+        }
+
+        /// <summary>
         /// 发货消息: the shipped order as the OUT_POST_SHIPPING standard event, when that event is
         /// enabled (as the cancel and close events of OutboundInfoService are sent).
         /// </summary>

@@ -336,5 +336,21 @@ namespace SCM.WMS7.Service.Outbound
                 }
             }
         }
+
+        /// <summary>
+        /// Whether the transferred order carries serial-managed goods (a SKU of its lines that InvSerialService.IsSerialSku
+        /// says is serial-managed), so that its shipped serials go into the in-transit receipt.
+        /// </summary>
+        private bool IsIntransitSerial(IWmsWorkContext unity, shipping_order shippingOrder)
+        {
+            var serialService = unity.Resolve<SCM.WMS7.Service.Common.Processor.Serial.InvSerialService>();
+            return unity.Resolve<CrudRepository<shipping_order_detail>>().GetByQuery(d => d.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID)
+                .Select(d => (OwnerId: string.IsNullOrEmpty(d.SKU_OWNER_ID) ? d.OWNER_ID : d.SKU_OWNER_ID, d.SKU_ID)).Distinct()
+                .Any(d =>
+                {
+                    serialService.SetSerialsProcessData(null, d.OwnerId, d.SKU_ID);
+                    return serialService.IsSerialSku();
+                });
+        }
     }
 }

@@ -330,6 +330,36 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 波次模板过滤条件: the template's filter rows (WAVE_FILTER_TABLE.WAVE_FILTER_FIELD OPERATOR WAVE_FILTER_VALUE, joined
+        /// by WAVE_LOGIC and bracketed by WAVE_GROUP, in LINE_ID order) on the given tables, as " AND (...)"; with isnull a row
+        /// also lets a NULL column through. No rows on those tables give an empty condition.
+        /// </summary>
+        private string RenWaveWhere<T>(List<T> filters, Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade database, List<Type> tables, bool isnull = false)
+        {
+            string Read(T row, string name) => typeof(T).GetProperty(name)?.GetValue(row)?.ToString();
+            var tableNames = tables.Select(t => t.Name.ToUpper()).ToList();
+            var rules = (filters ?? new List<T>())
+                .Where(f => tableNames.Contains((Read(f, "WAVE_FILTER_TABLE") ?? string.Empty).ToUpper()))
+                .Select(f => new Quantum.FrameWorkCore.WebUI.RuleSetValue
+                {
+                    SortId = Convert.ToInt32(Read(f, "LINE_ID")),
+                    FiledValue = Read(f, "WAVE_FILTER_TABLE") + "." + Read(f, "WAVE_FILTER_FIELD"),
+                    Group = Read(f, "WAVE_GROUP"),
+                    Logic = Read(f, "WAVE_LOGIC"),
+                    Op = Read(f, "OPERATOR"),
+                    Val = Read(f, "WAVE_FILTER_VALUE")
+                }).OrderBy(r => r.SortId).ToList();
+            if (rules.Count == 0)
+            {
+                return string.Empty;
+            }
+            var where = isnull
+                ? string.Join(" AND ", rules.Select(r => $"({new[] { r }.BuildSqlWhereByRuleForDB()} OR {r.FiledValue} IS NULL)"))
+                : rules.BuildSqlWhereByRuleForDB().ToString();
+            return $" AND ({where}) ";
+        }
+
+        /// <summary>
         /// 特殊查询条件
         /// </summary>
         /// <param name="waveModel"></param>

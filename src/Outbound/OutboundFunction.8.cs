@@ -200,5 +200,27 @@ namespace SCM.WMS7.Service.Outbound
             // Only one result is ever added, so the first element is the whole outcome.
             return syncResultList[0];
         }
+
+        /// <summary>
+        /// 取消拣货串号 (as PickProcessor.CancelSerials): the serials scanned (still New) on the pick's order line and lot are
+        /// released - their shipping serial history is deleted and the inventory serials go back to New.
+        /// </summary>
+        private void CancelSerials(shipping_pick_detail pick)
+        {
+            var repository = _unity.Resolve<CrudRepositoryBase>();
+            var serialHistorys = repository.GetByQuery<shipping_serial_detail_history>(n => n.SHIPPING_ORDER_ID == pick.SHIPPING_ORDER_ID && n.ORDER_LINE_ID == pick.ORDER_LINE_ID
+                && n.LOT == pick.LOT && n.SHIPPING_SERIAL_STATUS == ShippingOrderSerialStatus.New);
+            if (serialHistorys.Count == 0)
+            {
+                return;
+            }
+            var serialNos = serialHistorys.Select(n => n.SERIAL_NO).ToList();
+            serialHistorys.ForEach(f => repository.Delete(f));
+            foreach (var serial in repository.GetByQuery<inv_serial>(n => n.OWNER_ID == pick.OWNER_ID && n.SKU_ID == pick.SKU_ID && serialNos.Contains(n.SERIAL_NO)))
+            {
+                serial.SERIAL_STATUS = ShippingOrderSerialStatus.New;
+                repository.Update(serial);
+            }
+        }
     }
 }

@@ -279,6 +279,53 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// PC一键复核: every line of the container (those set with SetContainerDetail when they are the full set) is reviewed
+        /// in full (REVIEW_QTY = SCONTAINER_QTY). With isCheckQty the container quantity of each pick must first be covered by
+        /// its picked quantity; with isUpdateStatus the container then goes to Review as Revewed() does, with isProcessSampling
+        /// "Y" its sampling container is generated, and with isUnitofWorkCommit "Y" the work is committed. isFlg (move
+        /// part-picked containers to Pick first) is done by the callers before this call.
+        /// </summary>
+        public void AllPcReview(string isFlg, string isProcessSampling = "Y", string isUnitofWorkCommit = "Y", bool isUpdateStatus = true, bool isCheckQty = true)
+        {
+            CheckExist();
+            var details = _isAllContainerDetails && _containerDetails != null ? _containerDetails : GetDetailsById(_order.SHIPPING_CONTAINER_ID);
+            if (isCheckQty)
+            {
+                var pickIds = details.Select(n => n.PICK_ID).Distinct().ToList();
+                var picks = _repo.GetByQuery<shipping_pick_detail>(n => pickIds.Contains(n.PICK_ID));
+                foreach (var group in details.GroupBy(n => n.PICK_ID))
+                {
+                    var pick = picks.FirstOrDefault(n => n.PICK_ID == group.Key);
+                    if (pick == null || group.Sum(n => n.SCONTAINER_QTY.GetValueOrDefault()) > pick.PICKED_QTY.GetValueOrDefault())
+                    {
+                        throw new BusinessException(string.Format(C.R("Outbound_000327"), group.First().SKU_ID));
+                    }
+                }
+            }
+            foreach (var detail in details.Where(n => n.REVIEW_QTY.GetValueOrDefault() < n.SCONTAINER_QTY.GetValueOrDefault()))
+            {
+                detail.REVIEW_QTY = detail.SCONTAINER_QTY;
+                AutoFillModelData(detail);
+                _repo.Update(detail);
+            }
+            if (isUpdateStatus && _order.STATUS != ShippingContainerStatus.Review)
+            {
+                _status = ShippingContainerStatus.Review;
+                CheckOrderStatus(_status, true);
+                UpdateOrderStatus(_status, true);
+                this.AutoFillModelData(_order);
+            }
+            if (isProcessSampling == "Y")
+            {
+                GenerateSamplingContainerInfo();
+            }
+            if (isUnitofWorkCommit == "Y")
+            {
+                _unitofWork.Commit();
+            }
+        }
+
+        /// <summary>
         /// RFID复核
         /// </summary>
         public void RFIDRevewed()

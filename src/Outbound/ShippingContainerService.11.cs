@@ -369,6 +369,25 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
 
+        /// <summary>
+        /// 绑定序列号: the serials scanned for the new container lines (New shipping serial histories of the same order, SKU
+        /// and lot that are in no container yet) are bound to the container - CARTON_NO takes the container id.
+        /// </summary>
+        private void BindingSerials(List<shipping_container_detail> containerDetails)
+        {
+            foreach (var detail in containerDetails)
+            {
+                var histories = _repo.GetByQuery<shipping_serial_detail_history>(h => h.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID && h.SKU_ID == detail.SKU_ID
+                    && h.LOT == detail.LOT && h.SHIPPING_SERIAL_STATUS == 10 && (h.CARTON_NO == null || h.CARTON_NO == ""));
+                foreach (var history in histories)
+                {
+                    history.CARTON_NO = detail.SHIPPING_CONTAINER_ID;
+                    AutoFillModelData(history);
+                    _repo.Update(history);
+                }
+            }
+        }
+
         private void AddInvSerial()
         {
             inv_serial invSerial = _repo.Get<inv_serial>(g => g.SERIAL_NO == _serialNo, false);

@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.Outbound
     public partial class ShippingContainerService : BaseService, IShippingContainerService
     {
         #region 一次点多箱出库代码
+#if CANNOT_COMPILE // nothing calls it (the old multi-container stock-up); it runs SQL nobody shows (BraritoSql.LOGIN_USER) and names members nowhere written
         private List<SyncResult> ContainerListStockupExec_old(List<shipping_container> containerList)
         {
             if (!containerList.Any())
@@ -342,6 +343,7 @@ namespace SCM.WMS7.Service.Outbound
 
             return resList;
         }
+#endif
         #endregion
     }
 }

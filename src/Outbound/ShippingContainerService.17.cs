@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service.Outbound
     public partial class ShippingContainerService : BaseService, IShippingContainerService
     {
         #region 周转箱按订单备货
+#if CANNOT_COMPILE // nothing calls it; it calls StockupExecGrpSku and BuildContainer, written nowhere
         private List<SyncResult> ContainerListStockupExec(List<shipping_container> containerList)
         {
             #region 数据校验 
@@ -200,6 +201,7 @@ namespace SCM.WMS7.Service.Outbound
             }
             return result;
         }
+#endif
         #endregion
 
 

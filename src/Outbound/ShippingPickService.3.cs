@@ -159,6 +159,7 @@ namespace SCM.WMS7.Service.Outbound
             return null;
         }
 
+#if CANNOT_COMPILE // nothing calls it (interface member wrapped too); it calls GetStockUpInfo(4 args), written nowhere
         /// <summary>
         /// 订单拣货完成.并占集货道区
         /// 拣货车维度的订单完成
@@ -267,6 +268,7 @@ namespace SCM.WMS7.Service.Outbound
                 }
             }
         }
+#endif
 
 
         public void BatchPickedPickIds(List<string> pickIds)

@@ -224,6 +224,33 @@ namespace SCM.WMS7.Service.Outbound
             return result;
         }
 
+        /// <summary>
+        /// Spreads sowingQty over the order's picks of the SKU on the given target LPNs, each taking at most its unsown picked quantity (PICKED_QTY - SOWING_QTY).
+        /// </summary>
+        public Dictionary<shipping_pick_detail, decimal> CalcSowingQty(string shippingOrderId, string skuId, List<string> toLpnIds, decimal sowingQty)
+        {
+            var result = new Dictionary<shipping_pick_detail, decimal>();
+            var picks = _repo.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.SKU_ID == skuId && toLpnIds.Contains(n.TO_LPN_ID) && n.PICKED_QTY > n.SOWING_QTY);
+            foreach (var pick in picks.OrderBy(n => n.PICK_ID))
+            {
+                if (sowingQty <= 0)
+                    break;
+                var qty = Math.Min(sowingQty, pick.PICKED_QTY.GetValueOrDefault() - pick.SOWING_QTY);
+                result.Add(pick, qty);
+                sowingQty -= qty;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Splits splitQty units off the pick through OutboundInfoService.SaveSplitPickDetail, which takes packs when the pick has a PACK_QTY.
+        /// </summary>
+        private shipping_pick_detail SaveSplitShippingPickDetail(IWmsWorkContext unity, string pickId, decimal? splitQty)
+        {
+            var packQty = _repo.GetByID<shipping_pick_detail>(pickId)?.PACK_QTY;
+            return _outboundService.SaveSplitPickDetail(unity, pickId, splitQty.GetValueOrDefault() / (packQty > 0 ? packQty.Value : 1));
+        }
+
 
         /// <summary>
         /// 与订单一起分拣
@@ -696,7 +723,7 @@ namespace SCM.WMS7.Service.Outbound
           // model, so the caller's object is changed too.
           searchParameters.QueryModel.Items.AddRange(CommonMethod.GetUserAuthorityCondition(_unity, "OWNER"));
           ///权限过滤
-          return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<shipping_pick_detail, ShippingPickDetailQueryDTO>(searchParameters, pickType: "PC");
+          return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<shipping_pick_detail, ShippingPickDetailQueryDTO>(searchParameters, EquipmentType: "PC");
        }
 
        /// <summary>

@@ -80,5 +80,21 @@ namespace SCM.WMS7.Service.Outbound
         {
             return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<SCM.WMS7.Model.Models.wave, SCM.WMS7.DTO.Query.WaveQueryDTO>(seachParameters);
         }
+
+        /// <summary>
+        /// 查询明细: the wave lines (orders of the waves) matching the search.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.WaveDetailQueryDTO> SearchDetail(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<SCM.WMS7.Model.Models.v_wave_detail_list, SCM.WMS7.DTO.Query.WaveDetailQueryDTO>(search);
+        }
+
+        /// <summary>
+        /// 获取波次模板列表
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.WaveTemplateQueryDTO> GetWaveTemplateList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<SCM.WMS7.Model.Models.wave_template, SCM.WMS7.DTO.Query.WaveTemplateQueryDTO>(search);
+        }
     }
 }

@@ -23,6 +23,14 @@ namespace SCM.WMS7.Service.Outbound
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext> _unitofWork;
 
+        /// <summary>
+        /// 获取动态列表数据: the pallet estimations matching the search.
+        /// </summary>
+        public List<WavePalletEstimationQueryDTO> GetPalletEstimationList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters)
+        {
+            return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<wave_pallet_estimation, WavePalletEstimationQueryDTO>(searchParameters);
+        }
+
         public WavePalletEstimationService(IWmsWorkContext unity)
         {
             _unity = unity;

@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service.Outbound
         /// <summary>
         /// 生成波次单
         /// </summary>
-        public void Create(string templateId, List<string> shippingOrderIds, wave_log log = null)
+        public string Create(string templateId, List<string> shippingOrderIds, wave_log log = null)
         {
             // Order of steps matters. The header is built first, then the lines that reference it,
             // then the status rows, and messages are registered last.
@@ -128,6 +128,120 @@ namespace SCM.WMS7.Service.Outbound
             CreateStatus(templateId, shippingOrderIds);
 
             this.RegisterMessage(shippingOrderIds);
+            return order.WAVE_ID;
+        }
+
+        /// <summary>
+        /// 记录生成波次日志: the log of one wave run of the template (transaction id and identity from the time, as
+        /// OutboundInfoService.ExecWave builds it); SetLogData fills its counts and Create stamps its identity on the waves.
+        /// </summary>
+        public wave_log CreateLog(string templateId)
+        {
+            log = new wave_log
+            {
+                TRANSACTION_ID = DateTime.Now.ToString("yyyyMMddHHmmssffff") + new Random().Next(0, 99).ToString().PadLeft(2, '0'),
+                WH_ID = CommonMethod.GetWhGid(unity),
+                WAVE_IDENTITY = DateTime.Now.ToString("yyyyMMddHHmmssffff"),
+                WAVE_EXECUTE_DATE = DateTime.Now,
+                WAVE_TEMPLATE_ID = templateId,
+                WAVE_TEMPLATE_NAME = repo.GetByID<wave_template>(templateId)?.WAVE_TEMPLATE_NAME
+            };
+            return log;
+        }
+
+        /// <summary>
+        /// 生成波次单头: the wave of the orders - the wave id the orders already carry (set when they were grouped), else
+        /// a new WAVE number - with the template's settings (as OutboundFunction builds a wave header), the order totals
+        /// (UpdateOrderInfos), the log's identity and the UDF values set with SetWaveUdfValue; saved with the unit of work.
+        /// </summary>
+        private wave CreateOrder(string templateId, List<string> shippingOrderIds, wave_log log)
+        {
+            this.log = log ?? this.log;
+            var template = repo.GetByID<wave_template>(templateId);
+            var waveId = repo.GetByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID)).Select(n => n.WAVE_ID).FirstOrDefault(n => !string.IsNullOrEmpty(n));
+            var waveModel = new wave
+            {
+                WAVE_ID = !string.IsNullOrEmpty(waveId) ? waveId : unity.Resolve<NextNumGenService>().GenNextNumStr(Quantum.FrameWorkCore.Enum.ManualSeqKeyCodeEnum.WAVE.ToString(), null),
+                WAVE_STATUS_SC = OrderStatus.New.ToString(),
+                WAVE_TEMPLATE_ID = templateId,
+                WAVE_TEMPLATE_NAME = template?.WAVE_TEMPLATE_NAME,
+                WAVE_TYPE = template?.WAVE_TYPE,
+                WAVE_OPERATION_MODE = template?.WAVE_OPERATION_MODE,
+                WAVE_STOCKUP_MODE = template?.WAVE_STOCKUP_MODE,
+                CARRIER_ID = template?.CARRIER_ID,
+                CARRIER_NAME = template?.CARRIER_NAME,
+                PRINT_POINT_ID = template?.PRINT_POINT_ID,
+                PRINT_POINT_NAME = template?.PRINT_POINT_NAME,
+                IS_ALLOCATE_WAYBILL = template?.IS_ALLOCATE_WAYBILL,
+                IS_PRINT_ORDERDETAIL = template?.IS_PRINT_ORDERDETAIL,
+                IS_PRINT_ORDERINVOICE = template?.IS_PRINT_ORDERINVOICE,
+                IS_PRINT_WAYBILL = template?.IS_PRINT_WAYBILL,
+                WAVE_IDENTITY = this.log?.WAVE_IDENTITY ?? string.Empty,
+                WH_ID = CommonMethod.GetWhGid(unity)
+            };
+            if (waveUdfValue != null)
+            {
+                waveModel.WAVE_UDF1 = waveUdfValue.WAVE_UDF1 ?? waveModel.WAVE_UDF1;
+                waveModel.WAVE_UDF2 = waveUdfValue.WAVE_UDF2 ?? waveModel.WAVE_UDF2;
+                waveModel.WAVE_UDF3 = waveUdfValue.WAVE_UDF3 ?? waveModel.WAVE_UDF3;
+                waveModel.WAVE_UDF5 = waveUdfValue.WAVE_UDF5 ?? waveModel.WAVE_UDF5;
+                waveModel.WAVE_UDF6 = waveUdfValue.WAVE_UDF6 ?? waveModel.WAVE_UDF6;
+                waveModel.WAVE_UDF10 = waveUdfValue.WAVE_UDF10 ?? waveModel.WAVE_UDF10;
+            }
+            UpdateOrderInfos(waveModel, shippingOrderIds);
+            CommonMethod.AutoFillModelData(waveModel, unity);
+            unitOfWork.Insert<wave>(waveModel);
+            return waveModel;
+        }
+
+        /// <summary>
+        /// 生成波次状态: the wave's step rows (as OutboundFunction builds them: Created, Stockup, PickedDone, CheckDone,
+        /// PackDone and WaveFinished of the OrderStatus codes; a large-sales wave has no check or pack step), Created done now.
+        /// </summary>
+        private void CreateStatus(string templateId, List<string> shippingOrderIds)
+        {
+            var steps = new List<int> { (int)OrderOptionStep.Created, (int)OrderOptionStep.Stockup, (int)OrderOptionStep.PickedDone, (int)OrderOptionStep.CheckDone, (int)OrderOptionStep.PackDone, (int)OrderOptionStep.WaveFinished };
+            if (order.WAVE_TYPE == WaveType.LargeSales)
+            {
+                steps.Remove((int)OrderOptionStep.CheckDone);
+                steps.Remove((int)OrderOptionStep.PackDone);
+            }
+            var names = CommonMethod.GetSysCodeDictonary("OrderStatus", unity);
+            foreach (var step in steps)
+            {
+                var status = new wave_status
+                {
+                    GUID = Guid.NewGuid().ToString("N"),
+                    SEQ_NO = step,
+                    STATUS = step,
+                    STATUS_NAME = names.TryGetValue(step.ToString(), out var name) ? name?.ToString() : step.ToString(),
+                    WAVE_ID = order.WAVE_ID,
+                    WH_ID = order.WH_ID
+                };
+                if (step == (int)OrderOptionStep.Created)
+                {
+                    status.EXECUTE_BY = LoginUser?.UserID;
+                    status.EXECUTE_B_DATE = DateTime.Now;
+                    status.EXECUTE_E_DATE = DateTime.Now;
+                }
+                CommonMethod.AutoFillModelData(status, unity);
+                unitOfWork.Insert<wave_status>(status);
+            }
+        }
+
+        /// <summary>
+        /// The wave-created message of the new wave and its orders, registered on the work context so it is sent with the commit.
+        /// </summary>
+        private void RegisterMessage(List<string> shippingOrderIds)
+        {
+            unity.RegisterMessage(new MessageInfo
+            {
+                ID = order.WAVE_ID + Guid.NewGuid().ToString("N"),
+                LoginCustomer = LoginUser,
+                UserSession = UserContext.GetUserSessionID(),
+                WH_ID = order.WH_ID,
+                Message = new Quantum.FrameWorkCore.WebUI.Message.MessageOperationInfo() { Info = new { order.WAVE_ID, ShippingOrderIds = shippingOrderIds } }
+            });
         }
 
         /// <summary>

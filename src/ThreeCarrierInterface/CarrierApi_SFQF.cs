@@ -28,6 +28,16 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         private IWmsWorkContext _unity;
             
         private RoleManage.DTO.WHConfigQueryDTO _whModel;
+
+        public CarrierApi_SFQF(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._punitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this._crud = unity.Resolve<CrudRepositoryBase>();
+            this._unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this._whModel = unity.Resolve<RoleManage.DTO.WHConfigQueryDTO>();
+        }
         private UDFSettingDTO _udfSettingDto;
 
         private CarrierEditDTO _carrier;

@@ -1485,6 +1485,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
         #endregion
+#if CANNOT_COMPILE // private, called nowhere; skuService.HandlingSkuCache is in the tree nowhere
         /// <summary>
         /// 更新入库单明细SKU主数据缓存（空库房保存入库单、库房转储入库单、转储预约单生成入库单时需调用）
         /// </summary>
@@ -1496,7 +1497,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 taskUnity.Resolve<skuService>().HandlingSkuCache();
             });
         }
+#endif
 
+#if CANNOT_COMPILE // private, called nowhere; skuService.HandlingLoadPlanSkuCache is in the tree nowhere
         /// <summary>
         /// 更新装车计划明细SKU主数据缓存（班组年底分配入库单、库房转储入库单、转储预约单生成入库单时需调用）
         /// </summary>
@@ -1507,6 +1510,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 taskUnity.Resolve<skuService>().HandlingLoadPlanSkuCache();
             });
         }
+#endif
 
         /// <summary>
         /// 推送先进先出导出MES合格品告警信息队列
@@ -1520,6 +1524,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             });
         }
 
+#if CANNOT_COMPILE // private, called nowhere; IReceiptProcessService.CalcuateReceiptClose is in the tree nowhere
         /// <summary>
         /// 推送计算收货单自动关闭时间队列
         /// </summary>
@@ -1531,6 +1536,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 taskUnity.Resolve<IReceiptProcessService>().CalcuateReceiptClose();
             });
         }
+#endif
 
         /// <summary>
         /// 入库单更新先进先出告警信息队列,推送先进先出告警信息SC到AGVMQMES系统队列

@@ -238,6 +238,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
         /// <summary>
+        /// 整单发货（同 ShippingWholeOrderNew）
+        /// </summary>
+        public List<SyncResult> ShippingWholeOrder(List<string> shippingOrderIds)
+        {
+            return ShippingWholeOrderNew(shippingOrderIds);
+        }
+
+        /// <summary>
         /// 走优化发货，发货单全发
         /// </summary>     
         public List<SyncResult> ShippingWholeOrderNew(List<string> shippingOrderIds)
@@ -448,12 +456,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         // their wave ID, so only those waves are refreshed at the end.
                         if (canExecuteWholeShipped)
                         {
-                            shippingProc.OrderProcess(shippingOrderId);
+                            shippingProc.Exceute(shippingOrderId);
                             waveIds.Add(process.Header.WAVE_ID);
                         }
                         else
                         {
-                            shippingProc.OrderProcess(shippingOrderId);
+                            shippingProc.Exceute(shippingOrderId);
                         }
 
                         t1.Stop();

@@ -187,7 +187,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     (int)ShippingOrderStatus.Closed, (int)ShippingOrderStatus.Shipped,
                     (int)ShippingOrderStatus.Cancel
                 };
-                List<string> pickIds = DBWhere(shippingOrderOptions).ToList();
+                List<string> pickIds = DBWhere(shippingOrderOptions, shippingOrder.SHIPPING_ORDER_ID).ToList();
                 if (pickIds == null || pickIds.Count == 0)
                 {
                     // An order skipped here does not set result. When every order is skipped,
@@ -260,6 +260,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             return result;
         }
 
+#if CANNOT_COMPILE // private, called nowhere; its line batching (LineMultiProcess/LoopBatch) is written nowhere
         /// <summary>
         /// 发货处理，只处理对应拣货明细
         /// </summary>
@@ -351,6 +352,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
             );
             return 0;
+        }
+#endif
+
+        /// <summary>
+        /// The pick ids of the order still to ship: its pick rows with picked quantity above zero.
+        /// </summary>
+        private IQueryable<string> DBWhere(ShippingOrderOptions options, string shippingOrderId)
+        {
+            return UnitOfWorkWrap.UnitOfWork.DataContext.shipping_pick_detail
+                .Where(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.PICKED_QTY > 0)
+                .Select(n => n.PICK_ID);
         }
 
         /// <summary>按仓库+库存组织+业务ID 查询出库单明细: the details of the given orders.</summary>

@@ -543,6 +543,49 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// Throws when the function status is locked and its locked ids include this template. The
         /// message shows the template id and the lock time.
         /// </summary>
+        /// <summary>
+        /// Allocates the order in the given scope with the template's allocation and rotation
+        /// rules; an order already part allocated may stay part allocated.
+        /// </summary>
+        private void Allocate(string orderId, wave_template template, IWmsWorkContext scopedUnity, bool isPartAllocated)
+        {
+            scopedUnity.Resolve<AllocationAppService>().AutoAllocateAsPossible(orderId, null, new ShippingOrderAllocationOptions
+            {
+                AllocateRuleId = template.ALLOCATED_RULE_ID,
+                RotationRuleId = template.ROTATION_RULE,
+                AllowPartAllocation = isPartAllocated
+            });
+        }
+
+        /// <summary>
+        /// Runs the template's wave removal over the orders in the given scope (as WaveAppService
+        /// removes orders from a wave) and gives back the orders it removed.
+        /// </summary>
+        private List<string> RemoveShippingOrder(List<string> orderIds, wave_template template, IWmsWorkContext scopedUnity)
+        {
+            var processor = scopedUnity.Resolve<WaveRemoveOrderProcessor>();
+            processor.Init(orderIds, template);
+            processor.Exceute();
+            return processor.RemoveOrderIds ?? new List<string>();
+        }
+
+        /// <summary>
+        /// Creates the template's waves (CreateWaves) and gives back the ids of the waves it made;
+        /// a failure is thrown as the business error it reported.
+        /// </summary>
+        private List<string> SimulateCreateWave(string templateId)
+        {
+            var waveIdsBefore = repo.GetQueryableByQuery<wave>(n => n.WAVE_TEMPLATE_ID == templateId, false).Select(n => n.WAVE_ID).ToList();
+            var results = CreateWaves(new List<string> { templateId });
+            var failed = results.FirstOrDefault(n => n.IS_OK == "N");
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+            return repo.GetQueryableByQuery<wave>(n => n.WAVE_TEMPLATE_ID == templateId, false).Select(n => n.WAVE_ID).ToList()
+                .Except(waveIdsBefore).ToList();
+        }
+
         private void CheckWaveTemplateIsLocked(FunctionStatus functionStatus, string waveTemplateId)
         {
             if (functionStatus.IsLocked && functionStatus.DataIDList.Contains(waveTemplateId))

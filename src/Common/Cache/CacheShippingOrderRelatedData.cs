@@ -117,6 +117,17 @@ namespace SCM.WMS7.Service.Common.Cache
         public bool IsUsingUnitWorkCache { get; private set; }
 
         /// <summary>
+        /// Loads the orders with their process, partners, transport, UDFs, details, picks and
+        /// shipping histories, the last three narrowed by the filters.
+        /// </summary>
+        public void Fill(List<string> ids, Expression<Func<shipping_order_detail, bool>> detailFilter, Expression<Func<shipping_pick_detail, bool>> pickFilter, Expression<Func<shipping_detail_history, bool>> historyDetailsFilter)
+        {
+            Fill(ids, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>(),
+                new List<shipping_trade_partner>(), new List<shipping_transport>(), new List<shipping_udf>(), null, null, new List<shipping_pick_detail>(), new List<shipping_detail_history>(),
+                detailFilter, pickFilter, historyDetailsFilter);
+        }
+
+        /// <summary>
         /// 填充数据
         /// </summary>
         /// <param name="ids"></param>

@@ -343,6 +343,28 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             this.isWavePickTask = isWavePickTask;
         }
+
+        /// <summary>
+        /// For wave pick-task allocation (SetWavePickTask(true)): the order line's quantity held by
+        /// wave pick task rows not picked yet - the sum of their task quantity (PICKED_QTY, as the
+        /// task generator writes it) over the line's rows still in status New; otherwise 0.
+        /// </summary>
+        private decimal WavePickTaskUnpickedQty
+        {
+            get
+            {
+                if (!isWavePickTask || _detail == null)
+                {
+                    return 0;
+                }
+                var orderId = _detail.SHIPPING_ORDER_ID;
+                decimal? lineId = _detail.LINE_ID;
+                decimal newStatus = OrderStatus.New;
+                return aiql.DataContext.wave_pick_task_detail
+                    .Where(n => n.SHIPPING_ORDER_ID == orderId && n.ORDER_LINE_ID == lineId && n.PICK_STATUS == newStatus)
+                    .Sum(n => n.PICKED_QTY) ?? 0;
+            }
+        }
         private void CheckMatchInventory(List<ShippingPickDetailQueryDTO> spds, String id)
         {
             if (IsLastAllocate)

@@ -435,6 +435,26 @@ namespace SCM.WMS7.Service.Common.Processor
             return result;
         }
 
+        /// <summary>
+        /// The pallets given (LPN_ID) must each still have an open putaway line (New or
+        /// Processing), since the tasks below are read by them.
+        /// </summary>
+        private void CheckLpn()
+        {
+            if (!_lpnIds.Any())
+            {
+                return;
+            }
+            var status = new List<int> { PutawayStatus.New, PutawayStatus.Processing };
+            var openLpnIds = _repo.GetQueryableByQuery<putaway_detail>(p => _lpnIds.Contains(p.LPN_ID) && status.Contains(p.PT_STATUS_SC), false)
+                .Select(p => p.LPN_ID).Distinct().ToList();
+            var noTaskLpnIds = _lpnIds.Except(openLpnIds).ToList();
+            if (noTaskLpnIds.Count > 0)
+            {
+                throw new BusinessException(string.Format(C.R("扫描托盘[{0}]无上架任务,请检查!"), string.Join(",", noTaskLpnIds)));
+            }
+        }
+
         private void SetTargetLoc()
         {
             _targetLoc = _repo.GetByID<location>(_toLoc);

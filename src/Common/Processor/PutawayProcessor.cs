@@ -1399,6 +1399,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 });
             }).ToList();
         }
+#if CANNOT_COMPILE // private, called nowhere (callers use the List overload); SysPar(string), GeneratePutawayTaskParseNew and GeneratePutawayTaskParseResultHandle are in the tree nowhere
         private void NewAutoGeneratePutawayTask(short optType)
         {
             ExecuteSpResult spresult;
@@ -1418,6 +1419,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
             GeneratePutawayTaskParseResultHandle(spresult, optType);
         }
+#endif
 
 
 

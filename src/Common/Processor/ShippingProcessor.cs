@@ -1320,6 +1320,27 @@ namespace SCM.WMS7.Service.Common.Processor
         /// Setting SYS-10174 turns the OMS message off.
         /// </summary>
         public override bool SendOmsMessage => !CacheSysSetting.IsSettingSwitchOn(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>(), "SYS-10174", null, false);
+        /// <summary>
+        /// The stock change message of the order's shipping (CommonMethod.SendInvChangeMessage, as
+        /// the other shipping paths send it): after shipping its shipped pick rows ("ShippingOk"),
+        /// after a shipping cancel its shipping history rows ("ShippingCancel").
+        /// </summary>
+        private void SendInventoryHistoryMessage(shipping_order order)
+        {
+            var repo = _context.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            var orderId = order.SHIPPING_ORDER_ID;
+            if (!IsForward)
+            {
+                var picks = repo.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == orderId && n.SHIPPED_QTY > 0);
+                CommonMethod.SendInvChangeMessage(picks.Select(n => n.SKU_ID).Distinct().ToList(), "ShippingOk", picks.Select(n => (object)n).ToList());
+            }
+            else
+            {
+                var histories = repo.GetByQuery<shipping_detail_history>(n => n.SHIPPING_ORDER_ID == orderId);
+                CommonMethod.SendInvChangeMessage(histories.Select(n => n.SKU_ID).Distinct().ToList(), "ShippingCancel", histories.Select(n => (object)n).ToList());
+            }
+        }
+
         protected override void SendAsyncMessage(shipping_order order, object data)
         {
             SendInventoryHistoryMessage(order);

@@ -669,7 +669,7 @@ namespace SCM.WMS7.Service.Common.Processor
         /// 创建备货明细
         /// </summary>
         /// <param name="stockupList">备货行信息</param>
-        private void CreateDetails(List<shipping_stockup_detail> stockupList)
+        public void CreateDetails(List<shipping_stockup_detail> stockupList)
         {
             //备货数据传入
             var stockupListToInserts = stockupList;
@@ -2138,6 +2138,57 @@ namespace SCM.WMS7.Service.Common.Processor
 
             _relatedData.SetStockupMaxLineId(Detail.LINE_ID, lineId);
             return lineId;
+        }
+
+        /// <summary>
+        /// New stock-up lines of the current order line (Detail) for qty from the given stock rows,
+        /// in list order (as AllocationProcessor.MatchInventory matches picks): each row gives at
+        /// most its available quantity, its location, lot, LPN, case and lot attributes; the pack
+        /// (when given) sets unit and pack level. The lines are returned, not saved.
+        /// </summary>
+        public List<shipping_stockup_detail> GenerateStockups(List<vinventory> invs, decimal qty, pack_detail packDetail, string wholeCaseFlag, string cartonId, string isCreateDeviceTask)
+        {
+            var fields = typeof(SCM.WMS7.DTO.Edit.LotAttributeStockupDetailEditDTO).GetProperties().Select(n => n.Name)
+                .Concat(new[] { nameof(vinventory.LOC), nameof(vinventory.LOT), nameof(vinventory.LPN_ID), nameof(vinventory.CASE_ID) }).Distinct().ToArray();
+            var stockups = new List<shipping_stockup_detail>();
+            foreach (var inv in invs)
+            {
+                if (qty <= 0)
+                {
+                    break;
+                }
+                var stockupQty = Math.Min(qty, inv.AVAILABLE_QTY.GetValueOrDefault());
+                if (stockupQty <= 0)
+                {
+                    continue;
+                }
+                qty -= stockupQty;
+                var stockup = new shipping_stockup_detail();
+                SCM.WMS7.DTO.AutoMapper.Extend(stockup, inv, null, false, null, fields);
+                stockup.WH_ID = Detail.WH_ID;
+                stockup.OWNER_ID = Detail.OWNER_ID;
+                stockup.SKU_OWNER_ID = Detail.SKU_OWNER_ID ?? Detail.OWNER_ID;
+                stockup.SKU_ID = Detail.SKU_ID;
+                stockup.SKU_NAME = Detail.SKU_NAME;
+                stockup.SHIPPING_ORDER_ID = Detail.SHIPPING_ORDER_ID;
+                stockup.ORDER_LINE_ID = Detail.LINE_ID;
+                stockup.LINE_ID = GetLineId();
+                stockup.PACK_ID = Detail.PACK_ID;
+                stockup.UOM_ID = packDetail?.UOM_ID ?? Detail.UOM_ID;
+                stockup.PACK_QTY = packDetail?.PACK_QTY ?? Detail.PACK_QTY;
+                stockup.PACK_LEVEL = packDetail?.PACK_LEVEL;
+                stockup.EA_UOM_ID = Detail.EA_UOM_ID;
+                stockup.STOCKUP_QTY = stockupQty;
+                stockup.PICKED_QTY = 0;
+                stockup.STOCKUP_STATUS_SC = OrderStockupStatus.New;
+                stockup.RELEASE_STATUS = "10";
+                stockup.FCL_LOGO = wholeCaseFlag;
+                stockup.CARTON_ID = cartonId;
+                stockup.IS_CREATE_DEVICE_TASK = isCreateDeviceTask;
+                CommonMethod.AutoFillModelData(stockup, unity, true, true, null);
+                stockups.Add(stockup);
+            }
+            return stockups;
         }
 
         /// <summary>

@@ -604,7 +604,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             }
             else
             {
-                invs = GetVinventory(allSkuIds, rotationRuleList);
+                invs = GetVinventory(allSkuIds, allocatedRuleDetail?.IS_ALLOCATE_STRATEGY_FIRST ?? "N", rotationRuleList);
             }
             // Inventory is grouped per SKU. SKUs with no rows get no key, which
             // GenerateStockupDetails reports as a failure.
@@ -971,6 +971,100 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
         {
             this.options = options;
             return this;
+        }
+
+        /// <summary>
+        /// Stock-up by SKU, as the ZALMEZO strategy runs it but without distribution per customer:
+        /// rule, the wave's open lines per SKU, free stock, stock-up lines, then save and statuses.
+        /// </summary>
+        public void Stockup()
+        {
+            Reset();
+            var ruleDetail = GetAllocateRule();
+            CheckHasAllocateRule(ruleDetail);
+            var orderIds = service.AllOrderIds;
+            var orderDetails = GetWaveOrderStockupDetails(WaveId);
+            CheckStockupDetails(orderDetails);
+            allOrderDetails = skuOrderDetails.SelectMany(n => n.Value).ToList();
+            allSkuIds = skuOrderDetails.Keys.ToList();
+            skuInvs = GetSkuInvs(ruleDetail);
+            CheckHasInvs(skuInvs);
+            skuInvs = CalcStockupInvs(skuInvs);
+            CheckHasInvs(skuInvs);
+            CacheSkuInfo(allSkuIds);
+            SetOrderLineMap(orderIds);
+            var stockups = GenerateStockupDetails(orderDetails);
+            NewStockups = stockups;
+            if (stockups.Count == 0 || !IsCommit)
+            {
+                return;
+            }
+            repo.BatchInsert(stockups.ToArray());
+            using (var tran = unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    Commit();
+                    UpdateShippOrderStatus(stockups);
+                    unitofWork.Commit();
+                    this.stockupService.UpdateWaveStatusById(service.Order, service.AllOrderIds);
+                    unitofWork.Commit();
+                    tran.Commit();
+                }
+                catch
+                {
+                    tran.Rollback();
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The highest stock-up line id of each order line of the orders, keyed "|order|line|".
+        /// </summary>
+        protected virtual void SetOrderLineMap(List<string> orderIds)
+        {
+            this.lineIdMap = repo.GetQueryableByQuery<shipping_stockup_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID))
+                .GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE_ID })
+                .Select(n => new { n.Key.SHIPPING_ORDER_ID, n.Key.ORDER_LINE_ID, LINE_ID = n.Max(m => m.LINE_ID) })
+                .ToList()
+                .ToDictionary(n => $"|{n.SHIPPING_ORDER_ID}|{n.ORDER_LINE_ID}|", n => Math.Floor(n.LINE_ID));
+        }
+
+        /// <summary>
+        /// One row per SKU over the wave's open order lines (as the ZALMEZO strategy selects them):
+        /// the quantity still to stock up is ordered minus stocked up.
+        /// </summary>
+        protected virtual List<WaveOrderStockupDetail> GetWaveOrderStockupDetails(string waveId)
+        {
+            var invalidWarningStatus = (int)WarningStatus.Freeze.Ordinal();
+            var invalidStatus = new List<int> { CommonStatus.Cancelled, CommonStatus.Closed, OrderStatus.Allocated, OrderStatus.Picked, OrderStatus.Shipped };
+            skuOrderDetails = repo.GetQueryableByQuery<v_shipping_detail_list>(
+                n => n.WAVE_ID == waveId
+                && !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                && n.IS_MANUAL_STOCKUP == "N"
+                && n.ORIGINAL_QTY > n.STOCKUP_QTY
+                && n.WARNING_STATUS != invalidWarningStatus, true)
+                .ToList().GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
+            var orderDetails = new List<WaveOrderStockupDetail>();
+            var sortNo = 0;
+            foreach (var skuOrder in skuOrderDetails)
+            {
+                var detail = new WaveOrderStockupDetail
+                {
+                    SortNo = ++sortNo,
+                    SKU_ID = skuOrder.Key,
+                    ORIGINAL_QTY = skuOrder.Value.Sum(n => n.ORDER_QTY),
+                    STOCKUP_QTY = skuOrder.Value.Sum(n => n.STOCKUP_QTY),
+                    DISTRIBUTED_QTY = 0,
+                    PALLET_QTY = 0,
+                    PACK_ID = skuOrder.Value.FirstOrDefault()?.PACK_ID,
+                    OWNER_ID = skuOrder.Value.FirstOrDefault()?.OWNER_ID
+                };
+                detail.DISTRIBUTE_QTY = detail.ORIGINAL_QTY.GetValueOrDefault() - detail.STOCKUP_QTY.GetValueOrDefault();
+                orderDetails.Add(detail);
+            }
+            return orderDetails;
         }
     }
 }

@@ -231,6 +231,25 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             toLocUniqueKeys = null;
         }
 
+        /// <summary>
+        /// The wave's order lines still to stock up: order not cancelled, closed, allocated, picked
+        /// or shipped, not manual stock-up, ordered more than stocked up.
+        /// </summary>
+        private List<v_shipping_detail_list> GetOrderDetails(string waveId)
+        {
+            return repo.GetByQuery<v_shipping_detail_list>(n => n.WAVE_ID == waveId && !invalidStatus.Contains(n.ORDER_STATUS_SC) && n.IS_MANUAL_STOCKUP == "N" && n.ORIGINAL_QTY > n.STOCKUP_QTY, true, true);
+        }
+
+        /// <summary>
+        /// The owner's stock-ups of the SKUs not yet completed (status 10/20 with quantity still to
+        /// pick), as the SKU strategy reads them.
+        /// </summary>
+        private List<shipping_stockup_detail> GetUnCompletedStockups(List<string> skuIds)
+        {
+            var ownerId = Owner.OWNER_ID;
+            return repo.GetByQuery<shipping_stockup_detail>(q => q.OWNER_ID == ownerId && skuIds.Contains(q.SKU_ID) && new[] { 10, 20 }.Contains(q.STOCKUP_STATUS_SC) && (q.STOCKUP_QTY - q.PICKED_QTY) > 0);
+        }
+
         public void Stockup()
         {
             var owner = Owner;

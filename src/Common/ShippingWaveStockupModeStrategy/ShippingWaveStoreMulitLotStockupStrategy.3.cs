@@ -49,6 +49,30 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             return result;
         }
 
+        /// <summary>
+        /// Distribution when the template sets a pick unit (no distribution rule): each SKU's free
+        /// stock goes to its lines in order, each line up to what it still needs.
+        /// </summary>
+        private List<WaveOrderStockupDetail> DistributeByPickUnit(List<WaveOrderStockupDetail> detailGroupCustomer, Dictionary<string, SkuInv> skuInvSummarys)
+        {
+            var result = new List<WaveOrderStockupDetail>();
+            foreach (var group in detailGroupCustomer.GroupBy(n => n.SKU_ID))
+            {
+                var availableQty = skuInvSummarys.ContainsKey(group.Key) ? skuInvSummarys[group.Key].AVAILABLE_QTY.GetValueOrDefault() : 0;
+                foreach (var detail in group)
+                {
+                    var needQty = detail.ORIGINAL_QTY.GetValueOrDefault() - detail.DISTRIBUTED_QTY.GetValueOrDefault();
+                    detail.DISTRIBUTE_QTY = Math.Max(0, Math.Min(needQty, availableQty));
+                    availableQty -= detail.DISTRIBUTE_QTY.GetValueOrDefault();
+                    if (detail.DISTRIBUTE_QTY > 0)
+                    {
+                        result.Add(detail);
+                    }
+                }
+            }
+            return result;
+        }
+
         protected virtual void CheckOrderDetailAndInv(List<WaveOrderStockupDetail> detailGroupCustomer, Dictionary<string, SkuInv> skuInvSummarys)
         {
 

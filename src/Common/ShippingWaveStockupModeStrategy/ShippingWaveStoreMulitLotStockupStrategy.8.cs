@@ -312,6 +312,26 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             }
             return allInvInfos;
         }
+
+        /// <summary>
+        /// The owner's available stock of the SKUs (in the template's stock-up location usages when
+        /// it names some), filtered as the wave's location filters say; as the store strategy reads it.
+        /// </summary>
+        public IQueryable<vinventory> GetInvSearch(List<string> skuIds)
+        {
+            var ownerId = Owner.OWNER_ID;
+            var locUsages = LocUsages;
+            IQueryable<vinventory> search;
+            if (locUsages != null && locUsages.Count > 0)
+            {
+                search = repo.GetQueryableByQuery<vinventory>(s => s.OWNER_ID == ownerId && skuIds.Contains(s.SKU_ID) && locUsages.Contains(s.LOC) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK", false);
+            }
+            else
+            {
+                search = repo.GetQueryableByQuery<vinventory>(s => s.OWNER_ID == ownerId && skuIds.Contains(s.SKU_ID) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK", false);
+            }
+            return Filters(search);
+        }
         /// <summary>
         /// 获取库存
         /// </summary>

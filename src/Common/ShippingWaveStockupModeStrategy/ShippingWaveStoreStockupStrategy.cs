@@ -150,6 +150,25 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             locUsages = null;
         }
 
+        /// <summary>
+        /// Stock-up by store: the wave's lines distributed per customer, the stock-up lines saved,
+        /// then the order and wave statuses, as the sibling strategies do.
+        /// </summary>
+        public void Stockup()
+        {
+            Reset();
+            var detailsByCustomer = DistributeByCustomer();
+            CheckDistribute(detailsByCustomer);
+            CreateStockupDetails(detailsByCustomer);
+            if (stockupDetails == null || stockupDetails.Count == 0)
+            {
+                return;
+            }
+            UpdateShippOrderStatus();
+            stockupService.UpdateWaveStatusById(service.Order, service.AllOrderIds);
+            unitofWork.Commit(true);
+        }
+
         private void UpdateShippOrderStatus()
         {
             if (!unitofWork.DataContext.ChangeTracker.AutoDetectChangesEnabled)
@@ -447,7 +466,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     {
                         var otherStockupDetail = (otherStockupDetails.ContainsKey(skuId) ? otherStockupDetails[skuId] : null) ?? new List<StockupUsedInfo>();
                         var skuProcessors = ShippingWaveStockupProcessorBuilder.Build(repo, Template, service.StockupRuleTrackFilters.Select(n => n.FIELD_ID).ToList(), lineIdMap,
-                              ownerInfo, newDetails, SkuOwnerId, replenishments.Where(n => n.SKU_ID == skuId).ToList(), FilterPicLocation, locationRelatedData, false, false, null, null, service.StockupRule);
+                              ownerInfo, newDetails, SkuOwnerId, replenishments.Where(n => n.SKU_ID == skuId).ToList(), FilterPicLocation, locs, false, false, null, null, service.StockupRule);
                         var customerOrderDetails = skuCustomerOrderDetails[skuId];
                         var skuCustomerStockupDetail = new Dictionary<string, List<shipping_stockup_detail>>();
                         foreach (var p in skuProcessors)
@@ -700,7 +719,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     {
                         var skuOrderDetail = skuOrderDetails[skuId];
 
-                        var groupDetails = Filters(GetOtherStockupDetail(skuId, skuOrderDetail, otherFilterColumns));
+                        var groupDetails = Filters(GetOtherStockupDetail(new List<string> { skuId }, skuOrderDetail, otherFilterColumns).ToList());
                         CalcValidOtherStockupDetails(groupDetails);
                         var groupStockupDetails = groupDetails.GroupBy(n => n.LOC);
                         otherStockupDetails.Add(skuId, groupStockupDetails.Select(n => new StockupUsedInfo() { LOC = n.Key, STOCKUP_QTY = n.Sum(m => m.STOCKUP_QTY).GetValueOrDefault() }).ToList());

@@ -76,6 +76,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
         private List<string> allSkuIds;
 
         private Dictionary<string, decimal> lineIdMap;
+        private Dictionary<string, List<vinventory>> skuInvsCache = new Dictionary<string, List<vinventory>>();
         protected Dictionary<GroupInfo, List<v_shipping_detail_list>> skuOrderDetails;
         private Dictionary<string, List<vinventory>> skuInvs;
         private Dictionary<string, List<shipping_stockup_detail>> stockupeds;
@@ -156,7 +157,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
         public void Stockup()
         {
-
+            Reset();
             Quantum.FrameWorkCore.Log.LogEx.LogInfo("开始备货");
             //获取分配规则
             Quantum.FrameWorkCore.Log.LogEx.LogInfo("获取分配规则");
@@ -415,6 +416,18 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             }
         }
 
+        /// <summary>
+        /// The highest stock-up line id of each order line of the orders, keyed "|order|line|".
+        /// </summary>
+        private void SetOrderLineMap(List<string> orderIds)
+        {
+            this.lineIdMap = repo.GetQueryableByQuery<shipping_stockup_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID))
+                .GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE_ID })
+                .Select(n => new { n.Key.SHIPPING_ORDER_ID, n.Key.ORDER_LINE_ID, LINE_ID = n.Max(m => m.LINE_ID) })
+                .ToList()
+                .ToDictionary(n => $"|{n.SHIPPING_ORDER_ID}|{n.ORDER_LINE_ID}|", n => Math.Floor(n.LINE_ID));
+        }
+
         protected virtual List<WaveOrderStockupDetail> GetWaveOrderStockupDetails(string waveId)
         {
             var invalidWarningStatus = (int)WarningStatus.Freeze.Ordinal();
@@ -526,7 +539,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             }
             else
             {
-                queryableElements = GetVinventory(allSkuIds, rotationRuleList);
+                queryableElements = GetVinventory(allSkuIds, allocatedRuleDetail?.IS_ALLOCATE_STRATEGY_FIRST ?? "N", rotationRuleList);
             }
             return queryableElements.GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
         }

@@ -51,8 +51,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// Builds one detail per LOT_ATTR09 group whose distinct component SKUs match the BOM
         /// exactly; the assembled quantity is the smallest whole-set count over all components.
         /// </summary>
-        public List<AssemblyProcessor.AssemblyDetailList> GenerateDatas(List<assembly_pick_detail> assemblyPickDetails) {
-            var details = new List<AssemblyProcessor.AssemblyDetailList>();
+        public List<AssemblyDetailList> GenerateDatas(List<assembly_pick_detail> assemblyPickDetails) {
+            var details = new List<AssemblyDetailList>();
             // 取得组装单头
             assembly_order order = relatedData.GetOrder();
             // 获取组装件的所有子件货品
@@ -100,9 +100,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                     isComplete = true;
                 }
                 if (isComplete) {
-                    details.Add(new AssemblyProcessor.AssemblyDetailList() {
+                    details.Add(new AssemblyDetailList() {
                         Picks = assemblyPickOfLotGrps.ToDictionary(t => t, v => v.PICKED_QTY.GetValueOrDefault()),
-                        Detail = new AssemblyProcessor.AssemblyDetailInList() {
+                        Detail = new AssemblyDetailInList() {
                             AssembledQty = quantities.Min(m => m),
                             Inv = detailInv,
                             Lot = new LotAttributeEditDTO() {
@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// attribute-tagged picks first and untagged manual picks for any shortfall; throws
         /// BusinessException when picks are missing or do not match the BOM.
         /// </summary>
-        public AssemblyProcessor.AssemblyDetailList GenerateData() {
+        public AssemblyDetailList GenerateData() {
             // 取得组装单头
             assembly_order order = relatedData.GetOrder();
             // 获取子件货品
@@ -214,9 +214,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 }
             }
 
-            return new AssemblyProcessor.AssemblyDetailList() {
+            return new AssemblyDetailList() {
                 Picks = details,
-                Detail = new AssemblyProcessor.AssemblyDetailInList() {
+                Detail = new AssemblyDetailInList() {
                     AssembledQty = quantities.Max(m => m),
                     Inv = detailInv,
                     Lot = new LotAttributeEditDTO() {
@@ -260,6 +260,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 assemblyDetailUniqueNumber = lotAttr09;
             }
         }
+
+        /// <summary>
+        /// A new LOT_ATTR09 when none was given: it is also the assembly detail's unique number, so a new GUID.
+        /// </summary>
+        private string GenerateLotAttr09() => CommonMethod.GenerateGUID();
 
         /// <summary>
         /// 计算组装数量,组装数量最小为BOM数量的倍数

@@ -242,11 +242,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             }
         }
 
+#if CANNOT_COMPILE // private, never called; ProcessInBackground is written nowhere in the tree
         private void RunInBackground()
         {
             // ProcessInBackground runs in a task context built from Unity, so it runs apart from
             // the caller's flow.
             TaskContextExtensions.RunAsync(new TaskContextWithWh(Unity), ProcessInBackground);
         }
+#endif
     }
 }

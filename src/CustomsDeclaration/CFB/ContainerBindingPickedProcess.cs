@@ -61,6 +61,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         }
 
 
+#if CANNOT_COMPILE // never called (the class is used nowhere); it runs Process below
         /// <summary>
         /// Runs in a fixed order: load the related rows, validate them, then update them.
         /// Validation reads fields that SetRelationData fills, so it must run second.
@@ -71,6 +72,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             Validation();
             Process();
         }
+#endif
 
         /// <summary>
         /// The pick lines are looked up by the PICK_IDs of the task details, so SetWavePickTask
@@ -93,6 +95,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             CheckPickQty();
         }
 
+#if CANNOT_COMPILE // called only by the uncalled Exceute above; UpdatePickDetail is written nowhere in the tree
         /// <summary>
         /// UpdateTaskDetail must run before UpdateTask. UpdateTask counts details by the marker
         /// value that UpdateTaskDetail writes.
@@ -105,6 +108,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             UpdatePickDetail();
             UpdateLabel();
         }
+#endif
 
         private void UpdateTaskPickUdf(List<wave_pick_task_detail> taskPicks)
         {

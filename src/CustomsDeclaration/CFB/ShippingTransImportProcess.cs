@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             this.importOrderData = importOrderData;
         }
 
+#if CANNOT_COMPILE // never called (the class is used nowhere); FilterCurrentWhData and SaveData are written nowhere in the tree
         public List<SyncResult> Exceute()
         {
             // Only rows for the current warehouse are processed; the other rows are passed over.
@@ -41,6 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
 
             return SaveData(currentData, orders, orderTrans);
         }
+#endif
 
         private void ChangeOrder(ShippingTransImportDTO importOrder, shipping_transport orderTran)
         {

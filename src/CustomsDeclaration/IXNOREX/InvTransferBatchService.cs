@@ -1561,6 +1561,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
         }       
 
         /// <summary>
+        /// 下一个货位: keeps the rows at the location next to loc in the direction nextVal names
+        /// (a LocDirection), as the other batch-pick searches of the tree do (ILocationService.CalcNextLoc).
+        /// </summary>
+        private List<InvTransferBatchPickDetailGroupDTO> ProcessNextLoc(List<InvTransferBatchPickDetailGroupDTO> detailList, string nextVal, string loc)
+        {
+            if (detailList == null || !detailList.Any())
+            {
+                return detailList;
+            }
+            var locList = detailList.Select(n => n.LOC).Distinct().ToList();
+            var locationService = unity.Resolve<ILocationService>();
+            var direction = (LocDirection)Enum.Parse(typeof(LocDirection), nextVal);
+            var nextLoc = locationService.CalcNextLoc(locList, loc, direction);
+            return detailList.Where(n => n.LOC == nextLoc).ToList();
+        }
+
+        /// <summary>
         /// 是否为存储区
         /// </summary>
         /// <param name="loc">货位</param>

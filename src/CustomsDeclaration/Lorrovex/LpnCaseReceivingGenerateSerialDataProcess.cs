@@ -277,6 +277,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
             }
         }
 
+#if CANNOT_COMPILE // never called (the class is used nowhere); LoadDetailLineIds and CheckLotAttrNew are written nowhere in the tree
         public void PreCheck()
         {
             CheckSerial();
@@ -291,6 +292,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
             CheckCaseAndLpnNo();
             CheckCaseSku();
         }
+#endif
         /// <summary>
         /// 检测批次DC是否符合要求以及日期是否规范、同步带入批次生产日期
         /// </summary>

@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MelveTia
         CrudRepositoryBase repo;
 
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext> unitOfWork;
+
+        public GalvoRio21CodeGenerateShippingEquipmentProcessData(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
+        }
         private List<ShippingEquipmentDetailEditDTO> processDatas;
 
         /// <summary>

@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mitano
         private CrudRepositoryBase repo;
 
         private WHConfigQueryDTO wh;
+
+        public SyncReceiptToWCSProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            repo = unity.Resolve<CrudRepositoryBase>();
+            wh = unity.Resolve<WHConfigQueryDTO>();
+        }
         private List<string> systemIds;
 
         private List<v_receipt_list> receipts;

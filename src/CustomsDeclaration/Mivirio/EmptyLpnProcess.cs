@@ -52,6 +52,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         /// </summary>
         private MivirioCommonProcess commonProcess;
         
+
+        public EmptyLpnProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.commonProcess = unity.Resolve<MivirioCommonProcess>();
+        }
         #endregion
 
         #region 基本方法

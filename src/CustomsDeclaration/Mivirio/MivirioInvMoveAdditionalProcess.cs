@@ -20,6 +20,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         BaseService baseService;
         bool isHoldLoc;
         MivirioCommonProcess commonProcess;
+
+        public MivirioInvMoveAdditionalProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.baseService = unity.Resolve<BaseService>();
+            this.commonProcess = unity.Resolve<MivirioCommonProcess>();
+        }
         public void SetHoldLoc(bool _isHoldLoc)
         {
             isHoldLoc = _isHoldLoc;

@@ -16,6 +16,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
     {
         private IWorkContext _unity;
         private CrudRepositoryBase repo;
+
+        public ReceiptPutawayAdditionProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         private List<receipt_detail_history> rdhList;
         private string lpnId;
         private lpn lpnData;

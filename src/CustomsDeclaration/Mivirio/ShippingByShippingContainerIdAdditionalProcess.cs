@@ -23,6 +23,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
+
+        public ShippingByShippingContainerIdAdditionalProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         private string shippingContainerId;
         private DTO_LOGIN_USER_INFO loginUser;
 

@@ -32,6 +32,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
 
         ReceiptReceivingAppService receiptAppService;
 
+
+        public LpnReceivingService(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._unitOfWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this.receiptAppService = unity.Resolve<ReceiptReceivingAppService>();
+        }
         Lorrovex.CacheReceiptRelatedDataExtension relatedData;
         LpnReceivingGenerateDataProcess generateDataProcess;
 

@@ -41,6 +41,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
 
         private CrudRepositoryBase _repo;
 
+
+        public QcReplenishmentProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
         private List<Model.Models.qc_detail> qcDetails;
 
         #endregion

@@ -25,6 +25,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYVITIX
         private IWmsWorkContext unity;
         private InvHoldService invHoldService;
 
+        public ReveivingInvHoldProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            invHoldService = unity.Resolve<InvHoldService>();
+            // Any BaseService fills the audit fields; the hold service is one.
+            autofillService = invHoldService;
+        }
+
         public void Exceute(List<receipt_detail_history> data)
         {
             // Returns with nothing to do on null, empty, or no row whose SKU_PROPERTY is exactly

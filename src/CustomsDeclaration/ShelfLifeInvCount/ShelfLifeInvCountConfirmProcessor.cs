@@ -30,6 +30,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.ShelfLifeInvCount
         /// </summary>
         private InvTransferServiceNew invTransferService;
 
+
+        public ShelfLifeInvCountConfirmProcessor(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.invCountService = unity.Resolve<InvCountServiceNew>();
+            this.invTransferService = unity.Resolve<InvTransferServiceNew>();
+        }
         #endregion
 
 

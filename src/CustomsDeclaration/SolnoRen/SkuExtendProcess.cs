@@ -35,6 +35,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+
+        public SkuExtendProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         private bool _isExist;
 
         /// <summary>

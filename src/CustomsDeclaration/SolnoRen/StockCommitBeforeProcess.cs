@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         /// 统一工单。
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        public StockCommitBeforeProcess(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         /// <summary>
         /// 本次选项备货选项
         /// </summary>

@@ -18,6 +18,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         private CacheReceiptRelatedData _relatedData;
         private Common.CacheOwnerInfo _ownerInfo;
 
+
+        public UrgentMaterialProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this._relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this._ownerInfo = unity.Resolve<Common.CacheOwnerInfo>();
+        }
         private List<ReceiptDetailInspectionDTO> _rInspectionDetails;
         private List<tt_valvatra_emergency_lack_material> _eLackMaterials;
         private List<v_receipt_detail> vReceiptDetails;

@@ -18,6 +18,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         /// 缓存库位数据信息
         /// </summary>
         private CacheLocationData _cacheLocationData;
+
+        public VerifyLocation(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _cacheLocationData = unity.Resolve<CacheLocationData>();
+        }
         private const string locationType = "虚拟货位";
         public void VerifyIsHoldToLoc(InvMoveEditDTO invMoveEditDTO,Service.Inv.InvMoveOptions options, string loc,location location = null)
         {

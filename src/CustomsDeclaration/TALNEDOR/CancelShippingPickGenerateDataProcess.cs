@@ -24,6 +24,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         private CacheShippingOrderRelatedData relatedData;
         private CrudRepositoryBase repo;
 
+
+        public CancelShippingPickGenerateDataProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         private List<string> pickIds;
         private string orderId;
         private string skuId;

@@ -30,6 +30,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         private List<decimal> lineIds;
         Quantum.Framework.IWmsWorkContext unity;
         CacheReceiptRelatedData relatedData;
+
+        public PutawayGenerateDataAndPreProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
         List<putaway_detail> details;
 
         public void Exceute()

@@ -25,6 +25,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         private List<FilesDTO> files;
         private List<receipt_detail> details;
         Quantum.Framework.IWmsWorkContext unity;
+
+        public ReceiveAttachmentInfo(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         public void Init(List<FilesDTO> files, List<receipt_detail> details)
         {
             this.files = files;

@@ -21,6 +21,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         IWmsWorkContext unity;
         CacheShippingOrderRelatedData releatedDate;
 
+
+        public WaveFilterProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.releatedDate = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
         /// <summary>
         /// 过滤
         /// </summary>

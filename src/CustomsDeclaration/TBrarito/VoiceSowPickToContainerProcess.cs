@@ -36,6 +36,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
         List<string> orderIds;
         CacheShippingOrderRelatedData relatedData;
         IShippingContainerServiceNew containerService;
+
+        public VoiceSowPickToContainerProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.containerService = unity.Resolve<IShippingContainerServiceNew>();
+        }
         public void Init(VoiceSowPickDTO pickDTO, List<string> orderIds)
         {
             this.pickDTO = pickDTO;

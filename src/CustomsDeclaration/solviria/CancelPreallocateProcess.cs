@@ -49,6 +49,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         /// </summary>
         private CacheShippingOrderRelatedData relatedData;
 
+
+        public CancelPreallocateProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
         /// <summary>
         /// 波次明细
         /// </summary>

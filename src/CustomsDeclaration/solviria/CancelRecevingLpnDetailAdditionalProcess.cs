@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
+
+        public CancelRecevingLpnDetailAdditionalProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         private string receiptId;
         private List<lpn_detail> lpnDetails;
         private List<receipt_detail_history> datas;

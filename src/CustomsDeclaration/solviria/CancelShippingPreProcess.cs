@@ -22,6 +22,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private CrudRepositoryBase _repo;
         private CacheOwnerInfo _ownerInfo;
 
+
+        public CancelShippingPreProcess(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
         private Dictionary<string, List<lpn_detail>> _lpnDetailsGroup;
 
         private List<shipping_detail_history> _shippingHistorys;

@@ -48,6 +48,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private List<string> orderIds;
         private CancelStockupFlowProcessor cancelStockupFlowProcessor;
 
+
+        public StockupTransformPreallocateProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.function = unity.Resolve<OutboundFunction>();
+            this.nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this.cancelStockupFlowProcessor = unity.Resolve<CancelStockupFlowProcessor>();
+        }
         /// <summary>
         /// All orders share one ReadCommitted transaction; a failure on any order rolls back every
         /// order in the list, including ones already committed to the unit of work.

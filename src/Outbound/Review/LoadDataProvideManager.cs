@@ -15,6 +15,31 @@ namespace SCM.WMS7.Service.Outbound.Review
             this.unity = unity;
         }
 
+        /// <summary>
+        /// The provider of a scanned id: a shipping order (its id or external id), else a shipping
+        /// container (id or LPN), else a target LPN, the first whose LoadOrder finds it; an id
+        /// none knows falls to the empty provider, whose ValidateAndInterceptOrder rejects it.
+        /// </summary>
+        public ILoadDataProvide GetProvide(string orderId)
+        {
+            var provides = new List<ILoadDataProvide>
+            {
+                new ShippingOrderLoadDataProvide(unity),
+                new ShippingContainerLoadDataProvide(unity),
+                new ToLpnLoadDataProvide(unity)
+            };
+            foreach (var provide in provides)
+            {
+                if (provide.LoadOrder(orderId))
+                {
+                    return provide;
+                }
+            }
+            ILoadDataProvide emptyProvide = new ShippingEmptyLoadDataProvide(unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>());
+            emptyProvide.LoadOrder(orderId);
+            return emptyProvide;
+        }
+
         /// <inheritdoc />
         public ILoadDataProvide CreateProvide(OutReviewOrderIdInfo orderIdInfo)
         {

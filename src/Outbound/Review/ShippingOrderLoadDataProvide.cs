@@ -80,6 +80,27 @@ namespace SCM.WMS7.Service.Outbound.Review
 
         }
 
+        /// <summary>
+        /// The scanned order must be at a status that allows reviewing it (the order is
+        /// intercepted first: ReviewProcessor.CheckOrderCanReviewAndIntercept), or, when
+        /// weighing is allowed, weighing it (WeightProcessor.CheckOrderCanWeight).
+        /// </summary>
+        public virtual void ValidateAndInterceptOrder(bool isCanWeight)
+        {
+            if (isCanWeight)
+            {
+                var weightProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.WeightProcessor>();
+                weightProcessor.SetRelatedData(relatedData);
+                weightProcessor.Init(relatedData.OrderId);
+                weightProcessor.CheckOrderCanWeight();
+                return;
+            }
+            var reviewProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.ReviewProcessor>();
+            reviewProcessor.SetRelatedData(relatedData);
+            reviewProcessor.Init(relatedData.OrderId);
+            reviewProcessor.CheckOrderCanReviewAndIntercept();
+        }
+
         protected string GetShippingPackingId()
         {
             string shippingPackingId = null;

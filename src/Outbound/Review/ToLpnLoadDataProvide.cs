@@ -74,6 +74,20 @@ namespace SCM.WMS7.Service.Outbound.Review
             this.orderIdInfo.ShippingPackingId = GetShippingPackingId();
         }
 
+        /// <summary>
+        /// The shipping orders picked onto the target LPN (only those with the SKU when one is
+        /// given).
+        /// </summary>
+        private List<string> GetShippingOrderIds(string toLpnId, string skuId)
+        {
+            var picks = repo.GetQueryableByQuery<shipping_pick_detail>(n => n.TO_LPN_ID == toLpnId, false);
+            if (!string.IsNullOrEmpty(skuId))
+            {
+                picks = picks.Where(n => n.SKU_ID == skuId);
+            }
+            return picks.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+        }
+
         public override void ValidateAndInterceptOrder(bool isCanWeight)
         {
             // Validation is skipped while the order is still ambiguous; it runs after

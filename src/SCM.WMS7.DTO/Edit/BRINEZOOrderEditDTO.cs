@@ -1,10 +1,10 @@
+using System.Collections.Generic;
+
 namespace SCM.WMS7.DTO.Edit
 {
-    public class BRINEZOOrderEditDTO
+    /// <summary>A shipping order sent for update, with its lines (each marked new or update).</summary>
+    public class BRINEZOOrderEditDTO : ShippingOrderEditDTO
     {
-        public string EXTERNAL_ORDER_ID2 { get; set; }
-        public string ORDER_TYPE_SC { get; set; }
-        public string SHIPPING_ORDER_ID { get; set; }
-        public string brinezoDetails { get; set; }
+        public List<BRINEZOOrderDetailEditDTO> brinezoDetails { get; set; }
     }
 }

@@ -108,5 +108,6 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIVING_TYPE { get; set; }
         public bool IsPrintingLpn { get; set; }
         public bool IsExists { get; set; }
+        public string X_RECEIVING_LOC { get; set; }
     }
 }

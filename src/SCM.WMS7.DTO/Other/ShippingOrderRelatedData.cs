@@ -596,6 +596,12 @@ namespace SCM.WMS7.DTO.Other
             return udf;
         }
 
+        /// <summary>The stock-up lines of the registered order that match <paramref name="filter"/>.</summary>
+        public List<shipping_stockup_detail> GetStockupDetails(Func<shipping_stockup_detail, bool> filter)
+        {
+            return filter == null ? GetStockupDetails() : GetStockupDetails().Where(filter).ToList();
+        }
+
         public List<shipping_stockup_detail> GetStockupDetails()
         {
             if (stockups == null)

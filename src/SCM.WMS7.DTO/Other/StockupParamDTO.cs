@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Other
         public decimal? ORDER_LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public decimal? PICKED_QTY { get; set; }
-        public string PICK_UDF { get; set; }
+        public SCM.WMS7.DTO.Edit.ShippingPickApiEditDTO PICK_UDF { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string TO_CASE_ID { get; set; }

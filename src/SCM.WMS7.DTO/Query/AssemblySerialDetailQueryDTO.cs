@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Query
         public string GUID { get; set; }
         public string LOT_ATTR09 { get; set; }
         public string OWNER_ID { get; set; }
-        public decimal PACK_QTY { get; set; }
+        public decimal? PACK_QTY { get; set; }
         public string SERIAL_NO { get; set; }
         public int SERIAL_STATUS { get; set; }
         public string SKU_ID { get; set; }

@@ -20,7 +20,7 @@ namespace SCM.WMS7.DTO.Query
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public string PACK_LEVEL { get; set; }
-        public decimal? PACK_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
         public string PALLET_NO { get; set; }
         public decimal Priority { get; set; }
         public decimal? RECEIPT_LINE_ID { get; set; }

@@ -1,7 +1,7 @@
 using System;
 namespace SCM.WMS7.DTO.Query
 {
-    public class InvCountDetailQueryDTO
+    public class InvCountDetailQueryDTO : SCM.WMS7.DTO.Api.IsDataCompleted
     {
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
@@ -16,6 +16,7 @@ namespace SCM.WMS7.DTO.Query
         public string INVCOUNT_ID { get; set; }
         public decimal INV_CASE_QTY { get; set; }
         public decimal INV_QTY { get; set; }
+        public bool IsCompleted { get; set; }
         public string KEY_LOT { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }

@@ -21,6 +21,6 @@ namespace SCM.WMS7.DTO.Query
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
-        public decimal YEAR_MONTH_DAY { get; set; }
+        public string YEAR_MONTH_DAY { get; set; }
     }
 }

@@ -4,9 +4,9 @@ namespace SCM.WMS7.DTO.Query
 {
     public class ShippingDistributeDTO
     {
-        public string BULK_COUNT { get; set; }
-        public string CASE_COUNT { get; set; }
-        public string CUSTOMER_COUNT { get; set; }
+        public decimal BULK_COUNT { get; set; }
+        public decimal CASE_COUNT { get; set; }
+        public int CUSTOMER_COUNT { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
         public decimal DISTRIBUTED_QTY { get; set; }
@@ -18,12 +18,13 @@ namespace SCM.WMS7.DTO.Query
         public string PACK_ID { get; set; }
         public decimal PACK_QTY { get; set; }
         public string PICKED_COMPLETE { get; set; }
+        public int PICKED_CUSTOMER_COUNT { get; set; }
         public decimal? PICKED_QTY { get; set; }
-        public decimal? SEQ_NO { get; set; }
+        public decimal SEQ_NO { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
-        public string SURPLUS_BULK_COUNT { get; set; }
-        public string SURPLUS_CASE_COUNT { get; set; }
+        public decimal SURPLUS_BULK_COUNT { get; set; }
+        public decimal SURPLUS_CASE_COUNT { get; set; }
         public string UOM_ID { get; set; }
     }
 }

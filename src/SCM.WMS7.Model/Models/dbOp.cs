@@ -1,14 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.EntityFrameworkCore;
-
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table dbOp: the columns the service layer reads and writes.</summary>
-    [Keyless]
-    [Table("dbOp")]
-    public partial class dbOp
+    /// <summary>A repository over the database context of the current scope (another name for CrudRepositoryBase).</summary>
+    public partial class dbOp : Quantum.FrameWorkCore.EFEx.CrudRepositoryBase
     {
     }
 }

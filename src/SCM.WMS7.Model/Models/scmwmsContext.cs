@@ -308,7 +308,6 @@ namespace SCM.WMS7.Model.Models
         public virtual DbSet<data_insulate_rule> data_insulate_rule { get; set; }
         public virtual DbSet<data_insulate_user> data_insulate_user { get; set; }
         public virtual DbSet<data_update_setting> data_update_setting { get; set; }
-        public virtual DbSet<dbOp> dbOp { get; set; }
         public virtual DbSet<decomposing_in_rule> decomposing_in_rule { get; set; }
         public virtual DbSet<decomposing_in_rule_detail> decomposing_in_rule_detail { get; set; }
         public virtual DbSet<delivery_request> delivery_request { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("validation_in_rule_detail")]
     public partial class validation_in_rule_detail
     {
+        public string API_ADDRESS { get; set; }
         public string APPROACHING_EXPIRE_SC { get; set; }
         public string BUYOUT_VALIDATION_SC { get; set; }
         public string CONSTRAINTS_EXCUTE_MODEL { get; set; }
@@ -30,6 +31,7 @@ namespace SCM.WMS7.Model.Models
         public string OVERAGE_BENCHMAKE { get; set; }
         public int? PERCENT_OVERAGE_ASN { get; set; }
         public string RECEIVING_STRATEGY { get; set; }
+        public string RULE_CALL_NAME { get; set; }
         public string TEMPLATE_MSG { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VALIDATION_IN_RULE_ID { get; set; }

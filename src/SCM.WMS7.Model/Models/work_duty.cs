@@ -10,7 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("work_duty")]
     public partial class work_duty
     {
-        public decimal DUTY_DAY { get; set; }
+        public DateTime DUTY_DAY { get; set; }
         public string PERSONNEL_ID { get; set; }
         public string PLATFORM_ID { get; set; }
         public string WH_ID { get; set; }

@@ -259,47 +259,4 @@ namespace Quantum.Framework
                 paras[key] = value;
         }
     }
-
-    /// <summary>A container scope with its work context; disposing it disposes the scope's services.</summary>
-    public class WorkContextScope : IWorkContextScope
-    {
-        private readonly IServiceScope scope;
-        private int disposed;
-
-        public WorkContextScope(IServiceScope scope, IWorkContext workContext)
-        {
-            this.scope = scope;
-            this.WorkContext = workContext;
-        }
-
-        public IWorkContext WorkContext { get; }
-
-        public T Resolve<T>() => WorkContext.Resolve<T>();
-
-        public T GetWorkContext<T>() where T : class, IWorkContext => WorkContext as T;
-
-        public void Dispose()
-        {
-            if (global::System.Threading.Interlocked.Exchange(ref disposed, 1) == 0)
-                scope?.Dispose();
-        }
-    }
-
-    /// <summary>Registration checks on a work context's service provider.</summary>
-    public static class ServiceProviderRegistrationExtensions
-    {
-        /// <summary>Whether a service is registered for the type (under the key, when one is given; a KeyParameter gives its name).</summary>
-        public static bool IsRegistered(this IServiceProvider provider, Type serviceType, object key = null)
-        {
-            if (provider == null || serviceType == null)
-                return false;
-            if (key is KeyParameter keyParameter)
-                key = keyParameter.Key;
-            if (provider.GetService(typeof(ILifetimeScope)) is ILifetimeScope scope)
-                return key == null ? scope.IsRegistered(serviceType) : scope.IsRegisteredWithKey(key, serviceType);
-            if (key == null)
-                return provider.GetService(typeof(IServiceProviderIsService)) is IServiceProviderIsService isService && isService.IsService(serviceType);
-            return provider.GetService(typeof(IServiceProviderIsKeyedService)) is IServiceProviderIsKeyedService isKeyed && isKeyed.IsKeyedService(serviceType, key);
-        }
-    }
 }

@@ -153,19 +153,4 @@ namespace Quantum.Framework
         /// <summary>The key the session authenticates with (its token, else its session id).</summary>
         string ConnectWmsAuthKey => global::Quantum.FrameWorkCore.UserSession.UserContext.GetToken() ?? Identity?.Ssid;
     }
-
-    /// <summary>Who the work is done for.</summary>
-    public interface IWorkContextIdentity
-    {
-        string UserId { get; }
-        string UserName { get; }
-        /// <summary>The user's session id.</summary>
-        string Ssid { get; }
-    }
-
-    /// <summary>The tenant the work belongs to.</summary>
-    public interface IWorkContextTenant
-    {
-        string Ttid { get; }
-    }
 }

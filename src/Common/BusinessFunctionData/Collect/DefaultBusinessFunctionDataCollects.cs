@@ -53,6 +53,19 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Collect
         }
 
         /// <summary>
+        /// The collect of the function; a function not collected yet gets a NotExist placeholder
+        /// (no steps), which a later Add replaces.
+        /// </summary>
+        public IBusinessFunctionDataCollect Get(FunctionName functionName)
+        {
+            if (!this.dataCollects.ContainsKey(functionName))
+            {
+                this.dataCollects.Add(functionName, new NotExistBusinessFunctionDataCollect { Name = functionName });
+            }
+            return this.dataCollects[functionName];
+        }
+
+        /// <summary>
         /// Keeps the earliest start time of each step before removing the collect, so a rerun can
         /// report the original start.
         /// </summary>

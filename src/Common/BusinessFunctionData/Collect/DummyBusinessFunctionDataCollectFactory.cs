@@ -18,6 +18,11 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Collect
         }
 
         /// <summary>
+        /// 不采集：每个功能都是空采集
+        /// </summary>
+        public IBusinessFunctionDataCollects Data => this.data ?? (this.data = new DummyBusinessFunctionDataCollects(new EmptyBusinessFunctionDataCollect(new EmptyBusinessFunctionStepDataCollect())));
+
+        /// <summary>
         /// Returns whatever the dummy collects give for the step; the step is looked up, not
         /// created.
         /// </summary>

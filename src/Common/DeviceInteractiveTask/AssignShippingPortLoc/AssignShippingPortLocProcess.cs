@@ -138,6 +138,29 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc
         }              
 
         /// <summary>
+        /// The port the matched rule detail gives (OUT_LOC): the port itself when it names one,
+        /// the next in turn when it lists several (polling), none when it is empty.
+        /// </summary>
+        private string GetAssignShippingPortLoc(exit_assign_rule_detail ruleDetail)
+        {
+            Strategy.StrategyBase strategy;
+            if (string.IsNullOrEmpty(ruleDetail.OUT_LOC))
+            {
+                strategy = new Strategy.NoneStrategy(unity);
+            }
+            else if (ruleDetail.OUT_LOC.Contains(','))
+            {
+                strategy = new Strategy.PollingStrategy(unity);
+            }
+            else
+            {
+                strategy = new Strategy.ConstraintStrategy(unity);
+            }
+            strategy.Init(task, ruleDetail);
+            return strategy.GetShippingPortLoc();
+        }
+
+        /// <summary>
         /// 筛选约束成功的规则明细
         /// </summary>
         private List<exit_assign_rule_detail> FilterRuleDetailByConstraints()

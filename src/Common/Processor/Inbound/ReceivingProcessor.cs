@@ -123,6 +123,44 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
             _weightList = weightList;
         }
 
+        /// <summary>
+        /// One history row per received unit, each unit taking the next weight of the weight list
+        /// (in Id order) as its gross weight; a unit with no weight left keeps the row's. Totals
+        /// are those of the single unit.
+        /// </summary>
+        private List<ReceiptDetailHistoryEditDTO> SplitDetailByWeight(List<ReceiptDetailHistoryEditDTO> rdhs)
+        {
+            var weights = _weightList.OrderBy(n => n.Id).ToList();
+            var weightIndex = 0;
+            var result = new List<ReceiptDetailHistoryEditDTO>();
+            foreach (var rdh in rdhs)
+            {
+                var units = (int)Math.Ceiling(rdh.RECEIVED_QTY.GetValueOrDefault());
+                for (int i = 0; i < units; i++)
+                {
+                    var unit = SCM.WMS7.DTO.AutoMapper.Extend(new ReceiptDetailHistoryEditDTO(), rdh);
+                    unit.RECEIVED_QTY = Math.Min(1, rdh.RECEIVED_QTY.GetValueOrDefault() - i);
+                    if (rdh.QTY.HasValue)
+                    {
+                        unit.QTY = unit.RECEIVED_QTY;
+                    }
+                    if (i > 0 && !string.IsNullOrEmpty(rdh.GUID))
+                    {
+                        unit.GUID = CommonMethod.GenerateGUID();
+                    }
+                    if (weightIndex < weights.Count)
+                    {
+                        unit.GROSS_WGT = weights[weightIndex++].Weight;
+                    }
+                    unit.TOTAL_GROSS_WGT = unit.RECEIVED_QTY * unit.GROSS_WGT;
+                    unit.TOTAL_NET_WGT = unit.RECEIVED_QTY * unit.NET_WGT;
+                    unit.TOTAL_VOLUME = unit.RECEIVED_QTY * unit.VOLUME;
+                    result.Add(unit);
+                }
+            }
+            return result;
+        }
+
         private string _uomId { get; set; }
         /// <summary>
         /// 设置包装

@@ -544,6 +544,19 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             }
         }
 
+        /// <summary>
+        /// Sends the order's OMS message here unless message sequencing is on; with sequencing it
+        /// is sent right after (as the allocation and pick order processors split it), so it goes
+        /// out exactly once.
+        /// </summary>
+        private void SendMessage()
+        {
+            if (Options == null || !Options.IsSendMessageEnableSequence)
+            {
+                detailProcessor.SendMessageToOMS();
+            }
+        }
+
         protected override void SaveOtherInfo()
         {
             if (Options != null && Options.IsBatchDealDetail)

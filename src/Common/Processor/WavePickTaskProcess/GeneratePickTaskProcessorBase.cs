@@ -77,6 +77,56 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         /// </summary>
         public List<generate_task_rule_detail> DataUsingDetails { get; private set; }
 
+        /// <summary>
+        /// Generates the pick tasks of the orders by the task rule. Per active rule detail, in
+        /// EXECUTE_SEQ_NO order: the rule's query (repository of its bill type and mode) gives the
+        /// lines, kept when they have no task yet and pass the detail filter; the data-set process
+        /// runs over them; they are grouped by the detail's TASK_DIMENSION fields, relay-merged,
+        /// split by the detail's container rule (else one task per group), saved as tasks and
+        /// marked as tasked.
+        /// </summary>
+        public List<wave_pick_task> Exceute()
+        {
+            Validate();
+            var rule = cacheTaskRuleData.GetTaskRule();
+            var detailProcess = new DetailProcessFactory(unity).Create(rule);
+            var crud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            var tasks = new List<wave_pick_task>();
+            DataUsingDetails = new List<generate_task_rule_detail>();
+            foreach (var ruleDetail in cacheTaskRuleData.GetTaskRuleDetails().Where(n => n.IS_ACTIVE != "N").OrderBy(n => n.EXECUTE_SEQ_NO))
+            {
+                var repository = new Repository.WavePickTaskRepository.WavePickTaskRepositoryFactory(unity).Create(rule);
+                repository.Init(ruleDetail, orderIds);
+                var details = detailProcess.FilterDetails(crud.SqlQuery<WavePickTaskReturn>(repository.GetSql(), null));
+                if (detailFilter != null)
+                {
+                    details = details.Where(detailFilter).ToList();
+                }
+                if (details.Count == 0)
+                {
+                    continue;
+                }
+                detailDataSetProcess?.Exceute(details);
+                DataUsingDetails.Add(ruleDetail);
+                var dimensions = (ruleDetail.TASK_DIMENSION ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries);
+                var groups = details.GroupBy(n => CommonMethod.GenerateUniqueKey(n, dimensions)).ToList();
+                var merge = new MergeGroupDataProcess(unity);
+                merge.Init(ruleDetail);
+                groups = merge.Merge(groups);
+                TaskSplitStrategyBase splitStrategy = string.IsNullOrEmpty(ruleDetail.TASK_CONTAINER_RULE_ID)
+                    ? new TaskSplitStrategyByNone(unity)
+                    : new TaskSplitStrategyByContainerRule(unity);
+                splitStrategy.SetRule(ruleDetail);
+                foreach (var group in groups)
+                {
+                    tasks.AddRange(CreatePickTask(splitStrategy.Split(group.ToList()), ruleDetail));
+                }
+                detailProcess.SetCreateTasked(details);
+            }
+            CheckDataUsingDetailsExist();
+            return tasks;
+        }
+
         #region 私有方法
 
         /// <summary>

@@ -27,6 +27,17 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         private List<relay_rule_set_detail> _relayRuleDetails;
         /// <summary>任务维度字段（TASK_DIMENSION），合并组的键由它们生成</summary>
         private List<string> _groupFields = new List<string>();
+
+        /// <summary>
+        /// The repository, relay rule cache and unit of work of the work context.
+        /// </summary>
+        public MergeGroupDataProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+            this.cacheRelayRuleData = unity.Resolve<CacheRelayRuleData>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         public void Init(generate_task_rule_detail taskRuleDetail)
         {
             _taskRuleDetail = taskRuleDetail;
@@ -124,6 +135,15 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
 
             return result;
         }
+        /// <summary>
+        /// The tasks of the group that the relay rule takes: those in one of the rule's areas.
+        /// </summary>
+        private List<WavePickTaskReturn> GetConstraintTasks(List<WavePickTaskReturn> tasks)
+        {
+            var areaIds = _relayRuleDetails.Select(a => a.AREA_ID).ToList();
+            return tasks.Where(n => areaIds.Contains(n.AREA_ID)).ToList();
+        }
+
         private bool IsNeedMerge()
         {
             return !string.IsNullOrEmpty(_taskRuleDetail.RELAY_RULE_ID) &&

@@ -23,6 +23,28 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
     {
         public WaveAllocateProcessor(IWmsWorkContext unity) : base(unity)
         {
+            detailProcessor = unity.Resolve<AllocationProcessor>();
+            invUsedService = unity.Resolve<IInvUsedService>();
+            SetOptions(detailProcessor);
+        }
+
+        /// <summary>
+        /// Saves the wave's allocation: the exceed picks get their replenishment, then each order
+        /// line takes its pick rows through the allocation processor (inventory allocated, line and
+        /// order updated).
+        /// </summary>
+        protected override void Process()
+        {
+            SetExceedInfo();
+            foreach (var orderPicks in shippingPickDetails.GroupBy(n => n.SHIPPING_ORDER_ID))
+            {
+                orderRelatedData.Register(orderPicks.Key);
+                foreach (var linePicks in orderPicks.GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault()))
+                {
+                    detailProcessor.SetProcessData(orderRelatedData.GetDetail(linePicks.Key));
+                    detailProcessor.ManualExceute(linePicks.ToList());
+                }
+            }
         }
 
         #region Others

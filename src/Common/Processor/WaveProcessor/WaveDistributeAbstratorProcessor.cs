@@ -761,6 +761,35 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
             }
         }
 
+        /// <summary>
+        /// Spreads the SKU's free stock (the rows' available quantity) over the lines by the
+        /// template's distribution rule at the allocation rule's package level; each line's share
+        /// becomes the quantity it waits for.
+        /// </summary>
+        protected virtual void DistributeByRule(string skuId, List<WaveOrderDistributeInfo> distributeInfos, List<vinventory> invs, allocate_rule_detail rule)
+        {
+            var ruleService = this.unity.Resolve<DistributeRuleService>();
+            ruleService.RegisterRule(this.waveTemplateData.Template.DISTRIBUTE_RULE_ID);
+            var lines = distributeInfos.ToDictionary(n => n, n => new DistributeDetailQueryDTO
+            {
+                WAVE_ID = n.WAVE_ID,
+                SHIPPING_ORDER_ID = n.SHIPPING_ORDER_ID,
+                LINE_ID = n.LINE_ID.GetValueOrDefault(),
+                CUSTOMER_ID = n.CUSTOMER_ID,
+                OWNER_ID = n.OWNER_ID,
+                SKU_OWNER_ID = n.SKU_OWNER_ID,
+                SKU_ID = skuId,
+                PACK_ID = n.PACK_ID,
+                ORDER_QTY = n.ORDER_QTY,
+                DISTRIBUTED_QTY = n.DISTRIBUTED_QTY
+            });
+            ruleService.CalcDistributeQty(invs.Sum(n => n.AVAILABLE_QTY.GetValueOrDefault()), lines.Values.ToList(), rule?.PACKAGE_LEVEL_SC);
+            foreach (var line in lines)
+            {
+                line.Key.WAIT_DISTRIBUTE_QTY = line.Value.DISTRIBUTE_QTY;
+            }
+        }
+
         private void CheckDistributeRule(string distriRuleId)
         {
             if (string.IsNullOrEmpty(distriRuleId))

@@ -42,6 +42,120 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
 
         public WaveStockupProcessor(IWmsWorkContext unity) : base(unity)
         {
+            detailProcessor = unity.Resolve<StockupProcessor>();
+            flagStockupCreateDeviceTask = unity.Resolve<IFlagStockupCreateDeviceTask>();
+        }
+
+        /// <summary>
+        /// The waves handled by the last CreateExcessAllocate, for ExcessAllocateComplete.
+        /// </summary>
+        private List<string> excessWaveIds;
+
+        /// <summary>
+        /// Saves the wave's stock-up lines order line by order line through the stock-up processor
+        /// (wave lines with LINE_ID 0 go to wave_stockup_detail), adds them to the lines' and
+        /// orders' stock-up quantities and statuses, then commits.
+        /// </summary>
+        protected override void Process()
+        {
+            detailProcessor.SetSupportWaveStockupDetail(true);
+            foreach (var orderStockups in stockups.GroupBy(n => n.SHIPPING_ORDER_ID))
+            {
+                orderRelatedData.Register(orderStockups.Key);
+                foreach (var lineStockups in orderStockups.GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault()))
+                {
+                    var lines = lineStockups.ToList();
+                    lines.ForEach(n => n.WAVE_ID = relatedData.WaveId);
+                    detailProcessor.SetProcessData(orderRelatedData.GetDetail(lineStockups.Key));
+                    detailProcessor.CreateDetails(lines);
+                    detailProcessor.UpdateDetail();
+                    detailProcessor.UpdateOrderInfo(lines.Sum(n => n.STOCKUP_QTY.GetValueOrDefault()));
+                }
+                detailProcessor.UpdateOrderStatus();
+            }
+            unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// The waves holding wave stock-up lines of the replenishment's owner and SKU, when the
+        /// replenishment can feed excess stock-up (done or closed, moved, excess status open).
+        /// </summary>
+        public List<string> GetExcessAllocateWaveIds(string replenishmentId)
+        {
+            var rep = unitOfWork.GetByQuery<replenishment>(n => n.REPLENISHMENT_ID == replenishmentId).FirstOrDefault();
+            if (rep == null || !IsExcessAllocateOpenRep(rep))
+            {
+                return new List<string>();
+            }
+            return unitOfWork.GetByQuery<wave_stockup_detail>(n => n.OWNER_ID == rep.OWNER_ID && n.SKU_ID == rep.SKU_ID)
+                .Select(n => n.WAVE_ID).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// Turns the wave stock-up lines waiting on the replenishment into order stock-up lines:
+        /// per wave, its lines of the replenishment's owner and SKU are prepared (orders, SKUs,
+        /// packs); whole-case lines (FCL_LOGO) take whole groups, the others take pieces, out of
+        /// the replenishment's confirmed quantity not yet used; the new lines are saved, used-up
+        /// wave lines deleted and the replenishment completed once used up.
+        /// </summary>
+        public void CreateExcessAllocate(List<string> waveIds, string replenishmentId, AdditionalProcess.WaveExcessStockupPrepareDataProcess process)
+        {
+            excessWaveIds = waveIds;
+            var rep = unitOfWork.GetByQuery<replenishment>(n => n.REPLENISHMENT_ID == replenishmentId).FirstOrDefault();
+            if (rep == null || !IsExcessAllocateOpenRep(rep))
+            {
+                return;
+            }
+            var reps = new List<replenishment> { rep };
+            var skuPackService = unity.Resolve<ISkuPackService>();
+            var skuOwnerId = ownerInfo.GetOwner(rep.OWNER_ID, false)?.SKU_OWNER_ID;
+            foreach (var waveId in waveIds)
+            {
+                var details = unitOfWork.GetByQuery<wave_stockup_detail>(n => n.WAVE_ID == waveId && n.OWNER_ID == rep.OWNER_ID && n.SKU_ID == rep.SKU_ID)
+                    .Where(n => n.STOCKUP_QTY.GetValueOrDefault() > 0).ToList();
+                if (details.Count == 0)
+                {
+                    continue;
+                }
+                process.Exceute(details);
+                var hasLpnId = details.Any(n => !string.IsNullOrEmpty(n.LPN_ID));
+                var newStockups = new List<shipping_stockup_detail>();
+                var wholeCaseStockups = details.Where(n => !string.IsNullOrEmpty(n.FCL_LOGO)).ToList();
+                if (wholeCaseStockups.Count > 0)
+                {
+                    GenerateFlcWholeCase(reps, newStockups, skuPackService, hasLpnId, skuOwnerId, wholeCaseStockups);
+                }
+                var pieceStockups = details.Where(n => string.IsNullOrEmpty(n.FCL_LOGO)).ToList();
+                if (pieceStockups.Count > 0)
+                {
+                    GenerateEA(pieceStockups, reps, newStockups, skuPackService, hasLpnId, skuOwnerId, 1);
+                }
+                TransferDetails(details, newStockups);
+            }
+            UpdateReplenishments(reps);
+        }
+
+        /// <summary>
+        /// After CreateExcessAllocate is committed: the stock-up status of each of its waves is
+        /// worked out again from its orders.
+        /// </summary>
+        public void ExcessAllocateComplete()
+        {
+            if (excessWaveIds == null)
+            {
+                return;
+            }
+            var stockupService = unity.Resolve<IWaveStockupService>() as WaveStockupService;
+            foreach (var waveId in excessWaveIds)
+            {
+                var waveOrder = unitOfWork.GetByQuery<wave>(n => n.WAVE_ID == waveId).FirstOrDefault();
+                if (waveOrder == null)
+                {
+                    continue;
+                }
+                var orderIds = unitOfWork.GetByQuery<wave_detail>(n => n.WAVE_ID == waveId).Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+                stockupService.UpdateWaveStatusById(waveOrder, orderIds);
+            }
         }
 
         protected override ExceedAllocate.IWaveExceedAllocateProcess GetOverAllocateProcess()

@@ -41,8 +41,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
         private wave_template template;
         private List<v_shipping_list> orders;
         /// <summary>
-        /// Never assigned here, so Repo returns null unless a subclass sets the field some other
-        /// way.
+        /// The work context's repository, set by the constructor.
         /// </summary>
         private CrudRepositoryBase repo = null;
 
@@ -57,6 +56,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
             this.aimo = unity.Resolve<CacheLocationData>();
             this.lotData = unity.Resolve<CacheLotData>();
             this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
         }
 
         #region 属性/索引

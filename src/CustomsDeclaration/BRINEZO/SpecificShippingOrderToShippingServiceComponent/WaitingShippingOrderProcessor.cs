@@ -79,6 +79,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
             set { orderDetailList = value; }
         }
         List<v_shipping_detail_list> orderDetailList;
+
+        /// <summary>
+        /// The order's lines that are not cancelled or closed.
+        /// </summary>
+        private List<v_shipping_detail_list> GetOrderDetailList()
+        {
+            var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
+            return repository.GetByQueryAsync<v_shipping_detail_list>(q => q.SHIPPING_ORDER_ID == SHIPPING_ORDER_ID && !invalidStatus.Contains(q.ORDER_STATUS_SC), true).Result;
+        }
         /// <summary>
         /// 获取入库单号
         /// </summary>

@@ -34,6 +34,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
         private CrudRepositoryBase _repo;
 
         private Dictionary<string, List<SkuReplaceRatioQty>> skuReplaces;
+
+        /// <summary>
+        /// Sets up what the members below read and nothing else sets: the repository, the SKU pack
+        /// service and the storage location usages (the "StorageLoc" code the tree gives for storage
+        /// locations, beside the PieceLoc/CasePieceLoc pick usages listed in BuildInvsByReplenishment).
+        /// </summary>
+        public CfbWaveAllocateProcessor(IWmsWorkContext unity) : base(unity)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            skuPackService = unity.Resolve<ISkuPackService>();
+            storageLocUsage = new List<string> { "StorageLoc" };
+        }
         protected override void SetOptions(AllocationProcessor detailProcessor)
         {
             detailProcessor.SetOptions(new ShippingOrderOptions() { IsSupportReplaceSku = true });
@@ -859,6 +871,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
             }
 
             return skuInvs;
+        }
+
+        /// <summary>
+        /// The expiry cut-off for an order's SKU, as GroupInvByCustomerType works it out: the order's
+        /// REQUEST_ARRIVAL_DATE plus the SKU's day count (SKU_UDF4 for a Transfer order, otherwise
+        /// SKU_UDF3 for a franchise customer and SKU_UDF2 for the others); null when the order has no
+        /// arrival date or the SKU no day count.
+        /// </summary>
+        private DateTime? GetExDate(string orderId, string skuId, string ownerId)
+        {
+            var order = _repo.Get<shipping_order>(n => n.SHIPPING_ORDER_ID == orderId, false);
+            if (order?.REQUEST_ARRIVAL_DATE == null)
+            {
+                return null;
+            }
+            sku_udf skuUdf = ownerInfo.GetSkuUdf(ownerId, skuId);
+            string days = order.ORDER_TYPE_SC == "Transfer" ? skuUdf?.SKU_UDF4
+                : GetCustomType(order.CUSTOMER_ID) == "1" ? skuUdf?.SKU_UDF3 : skuUdf?.SKU_UDF2;
+            if (string.IsNullOrEmpty(days))
+            {
+                return null;
+            }
+            return order.REQUEST_ARRIVAL_DATE.Value.AddDays(int.Parse(days)).Date;
         }
 
         private List<vinventory> BuildInvsByReplenishment(List<vinventory> skuInvs, sku_replenishment skuRep)

@@ -309,11 +309,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Palletized
         }
 
 
+#if CANNOT_COMPILE // private, never called; CancelFromReceiptWork is written nowhere in the tree
         private void OldMethod()
         {
             // Runs CancelFromReceiptWork asynchronously inside a warehouse task context.
             new TaskContextWithWh(Unity).RunAsync(new Action<IWmsWorkContext>(CancelFromReceiptWork));
         }
+#endif
 
     }
 }

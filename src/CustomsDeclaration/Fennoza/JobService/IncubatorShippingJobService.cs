@@ -185,6 +185,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Fennoza.JobService
             locationData.Init(locations);
         }
 
+        /// <summary>
+        /// 获取符合条件的发货容器: the shipping containers not yet passed on, i.e. whose
+        /// IS_EDI_SYNC_FLAG is not the "Y" that UpdateContainerInfo sets after a run.
+        /// </summary>
+        private List<shipping_container> GetShippingContainerList()
+        {
+            return repo.GetQueryableByQuery<shipping_container>(x => x.IS_EDI_SYNC_FLAG != "Y", false).ToList();
+        }
+
+        /// <summary>
+        /// 处理出库单: creates each generated outbound order through the shipping order service.
+        /// </summary>
+        private void OrderProcess(List<ShippingOrderEditDTO> shippingOrderDtos)
+        {
+            shippingOrderDtos.ForEach(x => shippingOrderService.CreateOrder(x));
+        }
+
         protected override void Handle()
         {
             //1、获取符合条件的发货容器

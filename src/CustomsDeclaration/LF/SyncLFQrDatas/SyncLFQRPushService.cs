@@ -44,10 +44,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
         /// <returns></returns>
         public virtual List<sku_tc_qr> GetQRDatas(SearchParameters para, DatabaseEnum dataSource = DatabaseEnum.Read)
         {
-            var query = repo.GetQueryableByQuery<sku_tc_qr>(para.QueryModel);
+            var query = repo.GetQueryableByQuery<sku_tc_qr>().Where(para.QueryModel);
             return query.ToList();
         }
 
+#if CANNOT_COMPILE // never called (LFService.18 pushes through PushDatas); LFSynDataDetailHttpService.ProcessPushDatas is written nowhere in the tree
         /// <summary>
         /// 生成推送的数据
         /// </summary>
@@ -69,6 +70,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
             this.UpdateQrFlag(pushRt);
             return;
         }
+#endif
 
         /// <summary>
         /// 生成推送的数据 这个是基类 需要子类初始化这个 this.nowType 推送不同的状态
@@ -234,6 +236,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
         }
 
         #region EIT特有处理
+#if CANNOT_COMPILE // never called; LFSynDataDetailHttpService has no (repo, nowType) constructor anywhere in the tree
         /// <summary>
         /// 获取子类对象
         /// </summary>
@@ -267,6 +270,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
            
             return child;
         }
+#endif
 
         /// <summary>
         /// 数据仓库
@@ -332,11 +336,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
                 // is pushed again next run.
                 var status = detailHttp.First().status == true ? this.HasPushSignal : this.NoPushSignal;
 
-                repo.UpdateRange<sku_tc_qr, decimal>(pageData.LINE_ID,
-                a => new sku_tc_qr
-                {
-                    FLAG = status
-                }, nu => nu);
+                pageData.FLAG = status;
+                repo.Update(pageData);
             }
            
         }

@@ -12,6 +12,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
     {
         private CrudRepositoryBase _repo;
 
+
+        public GenerateShippingPickDetailProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+        }
         public List<PickAndShipDTO> _datas;
 
         public void SetData(List<PickAndShipDTO> datas)

@@ -111,6 +111,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.InvCount
         List<string> launcLpnIds;
         private MivirioSuggestLocProcess suggestLocProcess;
         private MivirioCommonProcess mivirioCommonProcess;
+
+        public MivirioInvCountProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.suggestLocProcess = unity.Resolve<MivirioSuggestLocProcess>();
+            this.mivirioCommonProcess = unity.Resolve<MivirioCommonProcess>();
+        }
         /// <summary>
         ///  数据初始化
         /// </summary>

@@ -19,6 +19,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Pick
         MivirioCommonProcess commonProcess;
        
 
+
+        public MivirioPickAdditionalProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.commonProcess = unity.Resolve<MivirioCommonProcess>();
+        }
         public void Exceute(List<inv_move_pick_detail> data)
         {
             InitLocation(data);

@@ -21,6 +21,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.LoadOrder
         private string loadId;
         private CacheLoadOrderRelatedData cacheRelatedData;
 
+
+        public GenerateShippingPickDataProcess(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this.cacheRelatedData = unity.Resolve<CacheLoadOrderRelatedData>();
+        }
         /// <summary>
         /// 初始化
         /// </summary>

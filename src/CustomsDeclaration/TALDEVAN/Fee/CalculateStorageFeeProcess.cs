@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
         CacheLocationData cacheLocData;
         CacheOwnerInfo cacheOwnerInfo;
 
+
+        public CalculateStorageFeeProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.cacheLocData = unity.Resolve<CacheLocationData>();
+            this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
         List<string> AllUomIds => factory.AllUomIds;
         CalculateFeeProcessFactory factory;
 

@@ -30,6 +30,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Putaway
         private ReceivingProcessor _receivingProcessor;
         private IReceiptProcessService _receiptProcessService;
 
+
+        public CancelPutawayProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this._erpLabelProcessor = unity.Resolve<ErpLabelProcessor>();
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this._putawayProcessor = unity.Resolve<PutawayProcessor>();
+            this._receivingProcessor = unity.Resolve<ReceivingProcessor>();
+            this._receiptProcessService = unity.Resolve<IReceiptProcessService>();
+        }
         private List<string> _lpnIds;
         private List<tt_erp_label> _erpDatas;
         private List<receipt_detail_history> _receiptDetailHistorys;

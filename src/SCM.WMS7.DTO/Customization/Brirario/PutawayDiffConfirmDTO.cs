@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Customization.Brirario
     public class PutawayDiffConfirmDTO
     {
         public decimal? DiffQty { get; set; }
-        public string Receiptids { get; set; }
+        public List<string> Receiptids { get; set; }
         public string Skuid { get; set; }
     }
 }

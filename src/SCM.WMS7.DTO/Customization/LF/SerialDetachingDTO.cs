@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Customization.LF
 {
     public class SerialDetachingDTO
     {
-        public List<InvMoveDetailEditDTO> DETAILS { get; set; }
+        public List<SCM.WMS7.DTO.Undefined.SerialDetachingDetailDTO> DETAILS { get; set; }
         public string OWNER_ID { get; set; }
         public string QR_CODE { get; set; }
         public string SKU_ID { get; set; }

@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.BRINEZO
         public string LOT_ATTR01 { get; set; }
         public string LOT_ATTR02 { get; set; }
         public decimal? MIN_PACK_QTY { get; set; }
-        public decimal? PRODUCT_LINE { get; set; }
+        public string PRODUCT_LINE { get; set; }
         public decimal? PRODUCT_LINEID_TICKET_SEQ_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_NAME { get; set; }

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.Bellevo
     public class QuickPutawayDTO
     {
         public decimal? PutawayQty { get; set; }
-        public string Receiptids { get; set; }
+        public List<string> Receiptids { get; set; }
         public string Skuid { get; set; }
     }
 }

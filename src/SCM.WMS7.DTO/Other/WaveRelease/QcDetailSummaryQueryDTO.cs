@@ -9,7 +9,7 @@ namespace SCM.WMS7.DTO.Other.WaveRelease
         public string QC_RESULT_SC_DESCRIPTION { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string SKU_PROPERTY_DESCRIPTION { get; set; }
-        public LpnLocationNew STATUS_SC { get; set; }
+        public string STATUS_SC { get; set; }
         public string STATUS_SC_DESCRIPTION { get; set; }
         public string TEMP_STATUS_SC { get; set; }
     }

@@ -133,23 +133,4 @@ namespace Quantum.FrameWorkCore.DistributedLock
             return h.ExpiresAt.HasValue && h.ExpiresAt.Value <= DateTime.UtcNow;
         }
     }
-
-    /// <summary>One hold of a key; disposing it releases the hold.</summary>
-    public sealed class QuantumLock : IDisposable
-    {
-        private QuantumLockManager manager;
-
-        public QuantumLock(QuantumLockManager manager, string key)
-        {
-            this.manager = manager;
-            Key = key;
-        }
-
-        public string Key { get; }
-
-        public void Dispose()
-        {
-            Interlocked.Exchange(ref manager, null)?.Release(Key);
-        }
-    }
 }

@@ -32,14 +32,4 @@ namespace Quantum.FrameWorkCore.EFEx
             context = null;
         }
     }
-
-    internal static class AmbientDbContextFactory
-    {
-        /// <summary>The IDbContextFactory of the current work context's scope, or null outside one.</summary>
-        internal static IDbContextFactory Current()
-        {
-            var work = global::Quantum.Framework.QuantumContexts.Context.CurrentWorkContext;
-            return work == null ? null : work.Resolve<IDbContextFactory>();
-        }
-    }
 }

@@ -33,20 +33,4 @@ namespace Quantum.FrameWorkCore.WebUI
             };
         }
     }
-
-    /// <summary>The data of a jqGrid page.</summary>
-    public class QtGridData<T>
-    {
-        public int page { get; set; }
-        public int total { get; set; }
-        public int records { get; set; }
-        public List<QtGridRow<T>> rows { get; set; }
-    }
-
-    /// <summary>One jqGrid row: its id and the record.</summary>
-    public class QtGridRow<T>
-    {
-        public string id { get; set; }
-        public T cell { get; set; }
-    }
 }

@@ -367,6 +367,25 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.TorleRo
 			return result2;
 		}
 
+		/// <summary>
+		/// Creates the missing SKU under the FLEX owner (SkuService.SaveSku with its defaults, named
+		/// by its id) and makes it known to the owner cache; a rejected save is a business error.
+		/// </summary>
+		private FlexVendorReceiptDTO CreateSku(FlexVendorReceiptDTO receiptInfo)
+		{
+			var ownerId = FlexEbook.OWNER_ID;
+			var errors = unity.Resolve<SCM.WMS7.Service.IService.ISkuService>().SaveSku(new List<SkuEditDTO>
+			{
+				new SkuEditDTO { OWNER_ID = ownerId, SKU_ID = receiptInfo.SKU_ID, SKU_NAME = receiptInfo.SKU_ID }
+			});
+			if (errors != null && errors.Count > 0)
+			{
+				throw new BusinessException(string.Join(",", errors.OfType<List<object>>().Select(n => n.LastOrDefault())));
+			}
+			ownerInfo.AddSkus(ownerId, new[] { receiptInfo.SKU_ID });
+			return receiptInfo;
+		}
+
 		private void CheckVendorInvoiceUnqiue(string vendorId, string invoice)
 		{
 			if (string.IsNullOrEmpty(invoice))

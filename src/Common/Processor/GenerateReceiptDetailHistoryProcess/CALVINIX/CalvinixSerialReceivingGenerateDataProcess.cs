@@ -164,9 +164,9 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.
                     detailDto.UOM_ID = item.UOM_ID;
                     detailDto.EA_UOM_ID = item.EA_UOM_ID;
                     detailDto.PACK_QTY = item.PACK_QTY;
-                    detailDto.LENGTH = item.LENGTH;
-                    detailDto.WIDTH = item.WIDTH;
-                    detailDto.HEIGHT = item.HEIGHT;
+                    detailDto.LENGTH = item.LENGTH.GetValueOrDefault();
+                    detailDto.WIDTH = item.WIDTH.GetValueOrDefault();
+                    detailDto.HEIGHT = item.HEIGHT.GetValueOrDefault();
                     detailDto.VOLUME = item.VOLUME;
                     detailDto.GROSS_WGT = item.GROSS_WGT;
                     detailDto.NET_WGT = item.NET_WGT;

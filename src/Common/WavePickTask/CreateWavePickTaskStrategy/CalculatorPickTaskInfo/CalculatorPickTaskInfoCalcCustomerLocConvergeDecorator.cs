@@ -66,6 +66,69 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             }
         }
 
+        /// <summary>
+        /// Each customer of the wave (in route order, see SortCustomer) takes the next free customer
+        /// converge point (GetLocConverges, page by page) with its pick volume; too few free points
+        /// is a business error.
+        /// </summary>
+        private void CalcCustomerLocConvergeByCustomer()
+        {
+            var customerIds = SortCustomer(Orders.Select(n => n.CUSTOMER_ID).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList());
+            var volumes = GetPickTaskCustomerVolume();
+            customerLocConverges = new List<wave_pick_task_customer_loc_cg>();
+            var freeLocConverges = new Queue<location_converge>();
+            foreach (var customerId in customerIds)
+            {
+                if (freeLocConverges.Count == 0)
+                {
+                    GetLocConverges().ForEach(freeLocConverges.Enqueue);
+                }
+                if (freeLocConverges.Count == 0)
+                {
+                    throw new BusinessException(string.Format("WavePickTask_CreateWavePickTaskStrategy_000064".R(), "LOC_CONVERGE".R()));
+                }
+                customerLocConverges.Add(new wave_pick_task_customer_loc_cg
+                {
+                    GUID = CommonMethod.GenerateGUID(),
+                    WAVE_ID = Wave.WAVE_ID,
+                    CUSTOMER_ID = customerId,
+                    LOC_CONVERGE = freeLocConverges.Dequeue().LOC_CONVERGE,
+                    VOLUME = volumes.ContainsKey(customerId) ? volumes[customerId] : 0,
+                    STATUS = CommonStatus.New,
+                    PICK_MODE = "ALL"
+                });
+            }
+        }
+
+        /// <summary>
+        /// Customer add-on orders: each customer of the wave keeps the converge point it already has
+        /// in the other waves not closed or cancelled; no such wave, or no point for these
+        /// customers there, is a business error.
+        /// </summary>
+        private void CalcCustomerLocConvergeByCustomerAppend()
+        {
+            var customerIds = Orders.Select(n => n.CUSTOMER_ID).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
+            var closedStatus = new[] { WaveStatus.Closed.ToString(), WaveStatus.Cancelled.ToString() };
+            var waveId = Wave.WAVE_ID;
+            var waveIds = Repo.GetQueryableByQuery<wave>(n => n.WAVE_ID != waveId && !closedStatus.Contains(n.WAVE_STATUS_SC), false)
+                .Select(n => n.WAVE_ID).ToList();
+            CheckWaveCanByCustomerAppend(waveIds);
+            var existing = Repo.GetByQuery<wave_pick_task_customer_loc_cg>(n => waveIds.Contains(n.WAVE_ID) && customerIds.Contains(n.CUSTOMER_ID));
+            CheckLocConvergeCanByCustomerAppend(existing, waveIds, customerIds);
+            var volumes = GetPickTaskCustomerVolume();
+            customerLocConverges = existing.GroupBy(n => n.CUSTOMER_ID)
+                .Select(n => new wave_pick_task_customer_loc_cg
+                {
+                    GUID = CommonMethod.GenerateGUID(),
+                    WAVE_ID = waveId,
+                    CUSTOMER_ID = n.Key,
+                    LOC_CONVERGE = n.First().LOC_CONVERGE,
+                    VOLUME = volumes.ContainsKey(n.Key) ? volumes[n.Key] : 0,
+                    STATUS = CommonStatus.New,
+                    PICK_MODE = "ALL"
+                }).ToList();
+        }
+
         private void CalcCustomerLocConvergeByWave()
         {
             CheckWaveHasLocConverge();

@@ -37,8 +37,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.Inbound.BigBossOrderRecei
             // 2.5 kg gross times 4 units removes 10 kg.
             var totalGrossWgt = CommonMethod.GetDecMultiply(_detail.GROSS_WGT.GetValueOrDefault(), totalQty);
             var totalNetWgt = CommonMethod.GetDecMultiply(_detail.NET_WGT.GetValueOrDefault(), totalQty);
-            var totalVolume = CommonMethod.GetDecMultiply(_detail.VOLUME.GetValueOrDefault(), totalQty);
-            var totalAmount = CommonMethod.GetDecMultiply(_detail.UNIT_PRICE.GetValueOrDefault(), totalQty);
+            var totalVolume = CommonMethod.GetDecMultiply(_detail.VOLUME, totalQty);
+            var totalAmount = CommonMethod.GetDecMultiply(_detail.UNIT_PRICE, totalQty);
 
             //修改入库明细
             _detail.EXPECTED_QTY -= totalQty;

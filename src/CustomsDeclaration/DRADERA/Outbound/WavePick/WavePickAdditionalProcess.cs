@@ -61,6 +61,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
             _waveRelatedData = waveRelatedData;
         }
 
+#if CANNOT_COMPILE // never called (the class is used nowhere); LoadInvData is written nowhere in the tree
         public void Exceute()
         {
             // With no pre-pick stock there is nothing to move and no move document is made.
@@ -74,7 +75,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
             //拣货前库存数据移到PCN区货位
             CreateMoveOneKeyConfirm();
         }
+#endif
 
+#if CANNOT_COMPILE // called only by the uncalled Exceute above; InvMoveServiceNew.CreateAndOneClickProcess is not accessible from here
         private void CreateMoveOneKeyConfirm( )
         {
             // Auto commit is off, so the move is committed together with the caller's unit of
@@ -94,6 +97,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
                 _invMoveService.CreateDetailAndOneClickProcess(invMove.MOVE_ID, _invMoveDetails, InvMoveStatus.Confirmed);
             }
         }
+#endif
 
         private void BuildInvMoveDetailInfo()
         {

@@ -11,37 +11,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     using global::System.Reflection;
     using global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
-    /// <summary>How a condition compares, after the many spellings of QueryMethod are folded.</summary>
-    internal enum CompareKind
-    {
-        Skip,
-        Equal,
-        NotEqual,
-        GreaterThan,
-        GreaterThanOrEqual,
-        LessThan,
-        LessThanOrEqual,
-        Contains,
-        NotContains,
-        StartsWith,
-        EndsWith,
-        In,
-        NotIn,
-        IsNull,
-        IsNotNull,
-        NullOrEmpty,
-    }
-
-    internal sealed class ValueHolder<TValue>
-    {
-        public ValueHolder(TValue value)
-        {
-            Value = value;
-        }
-
-        public TValue Value { get; }
-    }
-
     internal static class QueryableSearcher
     {
         private static readonly Dictionary<string, CompareKind> Kinds = BuildKinds();

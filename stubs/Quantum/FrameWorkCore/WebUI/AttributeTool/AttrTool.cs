@@ -38,30 +38,4 @@ namespace Quantum.FrameWorkCore.WebUI.AttributeTool
             return attribute;
         }
     }
-
-    /// <summary>Lists entity/DTO pairs of one database context for AttrTool.</summary>
-    public sealed class ModelDtoRegistrar<TContext>
-    {
-        private readonly Action<Type, Type> add;
-
-        public ModelDtoRegistrar(Action<Type, Type> add)
-        {
-            this.add = add;
-        }
-
-        /// <summary>Links <typeparamref name="TDto"/> to the entity <typeparamref name="TModel"/>.</summary>
-        public ModelDtoRegistrar<TContext> AddModelDto<TModel, TDto>()
-        {
-            add(typeof(TModel), typeof(TDto));
-            return this;
-        }
-
-        /// <summary>Links both DTOs (for example the edit and the batch-edit DTO) to the entity <typeparamref name="TModel"/>.</summary>
-        public ModelDtoRegistrar<TContext> AddModelDto<TModel, TDto, TDto2>()
-        {
-            add(typeof(TModel), typeof(TDto));
-            add(typeof(TModel), typeof(TDto2));
-            return this;
-        }
-    }
 }

@@ -30,29 +30,4 @@ namespace Quantum.Framework.WorkContexts.WmsWorkContexts
             return services;
         }
     }
-
-    /// <summary>Puts the work-context middleware first in the pipeline and records the root provider.</summary>
-    public class WmsWorkContextStartupFilter : IStartupFilter
-    {
-        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
-        {
-            return app =>
-            {
-                QuantumContexts.Context.RootServiceProvider = app.ApplicationServices;
-                global::Quantum.FrameWorkCore.Log.LogEx.LoggerFactory = app.ApplicationServices.GetService<global::Microsoft.Extensions.Logging.ILoggerFactory>();
-                app.Use(async (httpContext, nextMiddleware) =>
-                {
-                    PerRequestData.Clear();
-                    var ssid = httpContext.Request.Headers[WmsWorkContextServiceCollectionExtensions.SessionIdName].ToString();
-                    if (string.IsNullOrEmpty(ssid))
-                        httpContext.Request.Cookies.TryGetValue(WmsWorkContextServiceCollectionExtensions.SessionIdName, out ssid);
-                    UserContext.SetUserSessionID(string.IsNullOrEmpty(ssid) ? null : ssid);
-                    var workContext = httpContext.RequestServices.GetService<IWmsWorkContext>();
-                    using (QuantumContexts.Context.Use(workContext))
-                        await nextMiddleware();
-                });
-                next(app);
-            };
-        }
-    }
 }

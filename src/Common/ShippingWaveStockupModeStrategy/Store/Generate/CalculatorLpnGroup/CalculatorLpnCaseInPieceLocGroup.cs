@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
             var location = LocData.GetLocation();
             // An empty STOCKUP_MODE counts as CASE; the detail must also sit in a location used as
             // a piece location.
-            return (string.IsNullOrEmpty(detail.STOCKUP_MODE) || detail.STOCKUP_MODE == nameof(ShippingStockupMode.CASE)) && location.LOC_USAGE_SC == nameof(LocType.PieceLoc);
+            return (string.IsNullOrEmpty(detail.STOCKUP_MODE) || detail.STOCKUP_MODE == nameof(ShippingStockupMode.CASE)) && location.LOC_USAGE_SC == "PieceLoc";
         }
 
         protected override PalletArrange GeneratePalletArrange(string pkLogical)

@@ -65,10 +65,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 							new
 							{
 								Customer = customer,
-								group.Key.SKU_OWNER_ID,
-								group.Key.SKU_ID,
+								SkuOwnerId = group.Key.SKU_OWNER_ID,
+								SkuId = group.Key.SKU_ID,
 								group.Key.LOC,
-								PACK_ID = group.First().PACK_ID
+								PackId = group.First().PACK_ID
 							},
 							group.ToList()
 						);
@@ -104,7 +104,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 			order.TotalPalletQty = GetPalletQty();
 			if (TotalCapacityGenerate != null)
 			{
-				order.TotalCapacity = TotalCapacityGenerate.Generate(DateGroupKey.Customer.CUSTOMER_ID, DateGroupKey, pkLogical);
+				order.TotalCapacity = TotalCapacityGenerate.Generate(DateGroupKey.Customer.CUSTOMER_ID, pkLogical);
 			}
 			else
 			{

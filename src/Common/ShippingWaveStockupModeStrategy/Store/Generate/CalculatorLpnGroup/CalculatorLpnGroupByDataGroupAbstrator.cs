@@ -20,7 +20,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
         /// <summary>
         /// 通过GroupData方法传入自定义的Key，用于区分数据属性，再通过自定义Key确定使用容器
         /// </summary>
-        protected object DateGroupKey => dateGroupKey;
+        protected dynamic DateGroupKey => dateGroupKey;
 
         /// <summary>
         /// 通过groupby属性分组缓存

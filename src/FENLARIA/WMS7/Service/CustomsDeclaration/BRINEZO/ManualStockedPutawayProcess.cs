@@ -21,6 +21,13 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
         private readonly IWmsWorkContext _unity;
         private readonly CrudRepositoryBase _repo;
         private readonly PutawayProcessor _putawayProcessor;
+
+        public ManualStockedPutawayProcess(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._putawayProcessor = unity.Resolve<PutawayProcessor>();
+        }
         private Dictionary<receipt_detail_history, decimal> _receiptHistoryDic;
         private Dictionary<string, List<putaway_task_detail>> _putawayDetaildic;
 

@@ -8,19 +8,4 @@ namespace Quantum.Framework.Core.StandardLib.InternalIOC
 
         public static StandardTool ToolInstanst => instance;
     }
-
-    public class StandardTool
-    {
-        /// <summary>The setting AppSettings:{key}, else {key}; null when not set.</summary>
-        public string this[string key] => GetAppSetting(key);
-
-        /// <summary>The setting AppSettings:{key}, else {key}; null when not set.</summary>
-        public string GetAppSetting(string key)
-        {
-            if (string.IsNullOrEmpty(key))
-                return null;
-            var config = global::Quantum.FrameWorkCore.QuantumFrameWorkCoreConfig.Configuration;
-            return config["AppSettings:" + key] ?? config[key];
-        }
-    }
 }

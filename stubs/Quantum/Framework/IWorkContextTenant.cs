@@ -1,0 +1,15 @@
+// Stand-in for the maker's framework (Quantum.Framework), which can't be had: the WMS work context that
+// services resolve their collaborators from, per request and per warehouse.
+namespace Quantum.Framework
+{
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::Quantum.FrameWorkCore.CommonModels;
+    using global::SCM.RoleManage.DTO;
+
+    /// <summary>The tenant the work belongs to.</summary>
+    public interface IWorkContextTenant
+    {
+        string Ttid { get; }
+    }
+}
