@@ -1,6 +1,0 @@
-namespace SCM.WMS7.DTO.Setting
-{
-    public class AlronorService
-    {
-    }
-}
