@@ -319,7 +319,9 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IHandLabelOrderService, HandLabelOrderService>();
             services.AddScoped<IWaveStockupService, WaveStockupService>();
             services.AddScoped<IShippingPackingService, ShippingPackingService>();
+#if CANNOT_COMPILE // no class implements IWaveLpnPlanDetailService
             services.AddScoped<IWaveLpnPlanDetailService, WaveLpnPlanDetailService>();
+#endif
             services.AddScoped<IWavePalletEstimationService, WavePalletEstimationService>();
             services.AddScoped<IShippingWaveService, ShippingWaveService>();
             services.AddScoped<IInvService, InvService>();
@@ -486,7 +488,9 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ILpnLocUsedService, LpnLocUsedService>();
             services.AddScoped<IBideService, BideService>();
             services.AddScoped<IPelvelioService, PelvelioService>();
+#if CANNOT_COMPILE // no class implements ITallyWorkPackingPlanService
             services.AddScoped<IService.ITallyWorkOrderService.ITallyWorkPackingPlanService, TallyWorkOrderService.TallyWorkPackingPlanService>();
+#endif
             services.AddScoped<IService.ITallyWorkOrderService.ITallyWorkPackingPlanDetailService, TallyWorkOrderService.TallyWorkPackingPlanDetailService>();
             services.AddScoped<IZaldafenService, ZaldafenService>();
             services.AddScoped<Common.Processor.OrderProcessor.IOneClickShippingProcess, Common.Processor.OrderProcessor.OneClickShippingProcess>();
@@ -909,7 +913,9 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IVeltatixService, VeltatixService>();
             services.AddScoped<IBratevioService, BratevioService>();
             services.AddScoped<IService.CustomsDeclaration.ISolrilioService, SolrilioService>();
+#if CANNOT_COMPILE // no class implements IAlronorService
             services.AddScoped<IService.CustomsDeclaration.IAlronorService, AlronorService>();
+#endif
             services.AddScoped<SCM.WMS7.DTO.CustomsDeclaration.Solviria.IConfigRelatedData, SCM.WMS7.DTO.CustomsDeclaration.Solviria.ConfigRelatedData>();
             services.AddScoped<IService.CustomsDeclaration.IDalvavexService, DalvavexService>();
             services.AddScoped<IService.CustomsDeclaration.ITelvimexService, TelvimexService>();
@@ -947,9 +953,13 @@ namespace SCM.WMS7.Service.Tools
                 .AddScoped<IShippingOrderDetailAllocateInvProvideFactory, ShippingOrderDetailAllocateInvProvideFactory>()
                 .AddScoped<ITaskContainerRuleRelatedData, CacheTaskContainerRuleRelatedData>()
                 .AddScoped<IContainerSettingDataProvideFactory, ContainerSettingDataProvideFactory>()
+#if CANNOT_COMPILE // no class implements IContainerSettingMatchFactory (nor IContainerSettingMatch)
                 .AddScoped<IContainerSettingMatchFactory, ContainerSettingMatchFactory>()
+#endif
                 .AddScoped<IContainerArrange, ContainerArrange>()
+#if CANNOT_COMPILE // no class implements ITaskContainerCapacityFactory (nor ITaskContainerCapacity)
                 .AddScoped<ITaskContainerCapacityFactory, TaskContainerCapacityFactory>()
+#endif
                 .AddScoped<IDimensionDataSource, SkuDimensionDataSource>(EnumExtensions.OrdinalCode(DimensionDataSource.Sku))
                 .AddScoped<IDimensionDataSource, DetailDimensionDataSource>(EnumExtensions.OrdinalCode(DimensionDataSource.Detail))
                 .AddScoped<ISkuIdDataSource, SkuIdDataSource>()
@@ -1262,7 +1272,9 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IGenerateKPIDataFactory, GenerateKPIDataFactory>();
             services.AddScoped<IDataSourceRepositoryFactory, DataSourceRepositoryFactory>();
             services.AddScoped<ICalculateScoreFactory, CalculateScoreFactory>();
+#if CANNOT_COMPILE // no class implements ICalculateDeductionScoreFatory (nor ICalculateDeductionScore)
             services.AddScoped<ICalculateDeductionScoreFatory, CalculateDeductionScoreFatory>();
+#endif
             services.AddScoped<ICalculateResultProcessor, CalculateResultProcessor>();
             services.AddScoped<ICalculateOperatorProcessor, CalculateOperatorProcessor>();
             services.AddScoped<IInvCountAccuracyFactory, InvCountAccuracyFactory>();
@@ -1276,8 +1288,12 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IWorkstationAssignmentRuleRelatedData, WorkstationAssignmentRuleRelatedData>();
             services.AddScoped<IExtendThirdPartyProcessor, ExtendThirdPartyProcessor>();
             services.AddScoped<IGridPortOrderDataProcessor, GridPortOrderDataProcessor>();
+#if CANNOT_COMPILE // no class implements IPutawayTaskDetailWorkbenchService
             services.AddScoped<IPutawayTaskDetailWorkbenchService, PutawayTaskDetailWorkbenchService>();
+#endif
+#if CANNOT_COMPILE // no class implements IAssignWorkbenchOrderDataPreLoadProcessor
             services.AddScoped<IAssignWorkbenchOrderDataPreLoadProcessor, AssignWorkbenchOrderDataPreLoadProcessor>();
+#endif
             services.AddScoped<ILargeLanguageModelProcessor, LargeLanguageModelProcessor>();
             services.AddScoped<IJobProcessorService, JobProcessorService>();
             services.AddScoped<ITimerManager, TimerManager>();
@@ -1302,7 +1318,9 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IReplenishmentWorkbenchService, ReplenishmentWorkbenchService>();
             services.AddScoped<IPickAndSowingWorkbenchService, PickAndSowingWorkbenchService>();
             services.AddScoped<IDataSourceFactory, DataSourceFactory>();
+#if CANNOT_COMPILE // no class implements IDataMappingFactory (nor IDataMapping)
             services.AddScoped<IDataMappingFactory, DataMappingFactory>();
+#endif
             services.AddScoped<IAssignWorkbenchProcessor, AssignWorkbenchProcessor>();
             services.AddScoped<IStrategyFacade, StrategyFacade>();
             services.AddScoped<ITaskDimensionFactory, TaskDimensionFactory>();
