@@ -1355,5 +1355,13 @@ namespace SCM.WMS7.Service
            };
         }
         #endregion
+
+        /// <summary>
+        /// 正泰新能条码规则: one customer's barcode format; its layout is shown nowhere in the tree.
+        /// </summary>
+        public object ralbenoBarCodeRule(string BarCode, BarcodeRuleDetailEditDTO ruleModel, string barcodetype)
+        {
+            throw new NotSupportedException("BarcodeRuleService.ralbenoBarCodeRule is not in this tree.");
+        }
     }
 }

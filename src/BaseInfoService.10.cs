@@ -735,5 +735,23 @@ namespace SCM.WMS7.Service
             return result;
         }
         #endregion
+
+        /// <summary>
+        /// Import of SKU names in several languages (SkuMultipleLanguageDTO): neither that DTO nor a table of translated
+        /// SKU names is in this tree.
+        /// </summary>
+        private List<object> SaveSkuTranslate(string operation, List<object> thread)
+        {
+            throw new NotSupportedException("BaseInfoService.SaveSkuTranslate is not in this tree.");
+        }
+
+        /// <summary>
+        /// Import of SKU class names in several languages (SkuClassMultipleLanguageDTO): neither that DTO nor a table
+        /// of translated SKU class names is in this tree.
+        /// </summary>
+        private List<object> SaveSkuClassTranslate(string operation, List<object> thread)
+        {
+            throw new NotSupportedException("BaseInfoService.SaveSkuClassTranslate is not in this tree.");
+        }
     }
 }

@@ -387,6 +387,15 @@ namespace SCM.WMS7.Service
             // have run.
             multiTask.BuildBigException(result);
         }        
+
+        /// <summary>
+        /// Generates the fixed-bound location rule (固定绑定货格) of one SKU (a SkuQueryDTO) for MultiTaskInitRule: which
+        /// location a SKU is bound to and where the rule is kept is not shown in this tree.
+        /// </summary>
+        private void InitRule(object sku)
+        {
+            throw new NotSupportedException("BaseInfoService.InitRule is not in this tree.");
+        }
         #endregion
     }
 }

@@ -225,5 +225,32 @@ namespace SCM.WMS7.Service
 
             }
         }
+
+        /// <summary>
+        /// Saves the serials of one received line: each serial takes the location, lot and key lot of
+        /// the history row it was grouped into (RDH_GUID), is stored as a received serial history row
+        /// and enters serial stock as a new serial. The caller commits.
+        /// </summary>
+        private void SaveDetailSerials(List<ReceiptSerialDetailHistoryEditDTO> serials, List<ReceiptDetailHistoryEditDTO> histories, IWmsWorkContext unity)
+        {
+            foreach (var serial in serials)
+            {
+                var history = histories.First(h => h.GUID == serial.RDH_GUID);
+                serial.LOC = history.LOC;
+                serial.LOT = history.LOT;
+                serial.KEY_LOT = history.KEY_LOT;
+                serial.RECEIPT_SERIAL_STATUS = ReceiptSerialStatus.Received;
+                serial.SERIAL_GUID = string.IsNullOrEmpty(serial.SERIAL_GUID) ? Quantum.FrameWorkCore.Other.GuidTool.Next() : serial.SERIAL_GUID;
+                CommonMethod.AutoFillModelData(serial, unity);
+            }
+            var whId = CommonMethod.GetWhGid(unity);
+            var rows = WmsAutoMapper.Mapper.Map<List<ReceiptSerialDetailHistoryEditDTO>, List<receipt_serial_detail_history>>(serials);
+            rows.ForEach(n => n.WH_ID = whId);
+            var invSerials = WmsAutoMapper.Mapper.Map<List<receipt_serial_detail_history>, List<inv_serial>>(rows);
+            invSerials.ForEach(n => { n.WH_ID = whId; n.SERIAL_STATUS = CommonStatus.New; n.SERIAL_FROM = C.R("BaseInfoService_000023"); });
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            crud.BatchInsert(rows.ToArray());
+            crud.BatchInsert(invSerials.ToArray());
+        }
     }
 }

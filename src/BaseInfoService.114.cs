@@ -387,5 +387,16 @@ namespace SCM.WMS7.Service
             shipp.ORDER_QTY = desqty;
             return shipp;
         }
+
+        /// <summary>
+        /// Hands the shipped transfer orders on to their destination warehouse: the in-transit records
+        /// and the receipts there (OutboundInfoService.CreateIntransitAndReceipt, which reads the orders
+        /// itself). Returns the collected error messages, empty when every order went through.
+        /// </summary>
+        private string OutTranferInOrer(List<string> shippingOrderIds, CrudRepositoryBase crud, WHConfigQueryDTO wh, string waveId)
+        {
+            var failures = UnityTool.GetUnityContainer(ref wh).Resolve<OutboundInfoService>().CreateIntransitAndReceipt(shippingOrderIds);
+            return string.Join(";", failures.Select(f => f.ERROR_MSG));
+        }
     }
 }

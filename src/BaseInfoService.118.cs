@@ -277,5 +277,19 @@ namespace SCM.WMS7.Service
 
             return "";
         }
+
+        /// <summary>
+        /// Checks the quantity against the LPN detail of the case: when the case (TO_CASE_ID) has LPN
+        /// detail rows, qty may not exceed their total QTY.
+        /// </summary>
+        private void CheckCaseLpnDetailValidQty(string caseId, decimal qty)
+        {
+            var details = unity.Resolve<CrudRepositoryBase>().GetByQuery<lpn_detail>(s => s.TO_CASE_ID == caseId);
+            var caseQty = details.Sum(s => s.QTY ?? 0);
+            if (details.Count > 0 && qty > caseQty)
+            {
+                throw new BusinessException(C.R("PICKED_QTY") + $":{qty} > {caseId}:{caseQty}");
+            }
+        }
     }
 }

@@ -352,5 +352,22 @@ namespace SCM.WMS7.Service
 
             return result;
         }
+
+        /// <summary>
+        /// Saves the LPN detail rows copied from the shipping warehouse into the warehouse of the
+        /// given context (each row a new GUID, created fields filled) and commits; one result row a
+        /// saved LPN detail.
+        /// </summary>
+        private List<SyncResult> SyncLpnDetail(List<lpn_detail> rows, IWmsWorkContext unity)
+        {
+            rows.ForEach(row =>
+            {
+                row.GUID = Quantum.FrameWorkCore.Other.GuidTool.Next();
+                CommonMethod.AutoFillModelData(row, unity);
+            });
+            unity.Resolve<CrudRepositoryBase>().BatchInsert(rows.ToArray());
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+            return rows.Select(row => new SyncResult { DATA_ID = row.LPN_ID, DATA_LINE_ID = row.CASE_ID, IS_OK = "Y", ERROR_MSG = "" }).ToList();
+        }
     }
 }

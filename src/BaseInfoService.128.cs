@@ -339,5 +339,22 @@ namespace SCM.WMS7.Service
 
 
 
+
+        /// <summary>
+        /// Scheduled step "auto allocate": the New orders the search selects are allocated through
+        /// OutboundInfoService.AutoAllocate, which checks their stock; the failures are logged.
+        /// </summary>
+        private void AutoAllocateInvCheck(string functionName, WHConfigQueryDTO wh, SearchParameters queryparameters)
+        {
+            queryparameters.QueryModel.Items.Add(new ConditionItem() { Field = "ORDER_STATUS_SC", Method = QueryMethod.Equal, Value = OrderStatus.New });
+            var unity = SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
+            var orderIds = unity.Resolve<CrudRepository<shipping_order>>().GetByPage(queryparameters).Select(s => s.SHIPPING_ORDER_ID).ToList();
+            if (orderIds.Count == 0)
+            {
+                return;
+            }
+            var results = unity.Resolve<OutboundInfoService>().AutoAllocate(string.Join(",", orderIds), wh);
+            LogEx.LogInfo(functionName + ":" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(results.Where(r => r.IS_OK == "N").ToList(), false));
+        }
     }
 }

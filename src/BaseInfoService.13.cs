@@ -368,5 +368,41 @@ namespace SCM.WMS7.Service
             }
             return analyzeSerialList;
         }
+
+        /// <summary>
+        /// Checks scanned serials against the shipping type of the serial rule for the order type, as
+        /// SerialService does (CheckSerialRuleShippingTypeSkuProperty / ReceivingRecord): the SKU property
+        /// must be one the type lists, and when the type asks for a receiving record (RF: scan check,
+        /// otherwise shipping check) every serial must be in serial stock with status 10. Returns the
+        /// error message, empty when the check passed.
+        /// </summary>
+        private string checkSerialRuleShip(List<string> serials, string serialRuleId, string orderType, string skuProperty, IWmsWorkContext unity, string checkType)
+        {
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var shippingType = crud.GetByQuery<serial_rule_shipping_type>(t => t.RULE_ID == serialRuleId && t.ORDER_TYPE_SC == orderType).FirstOrDefault();
+            if (shippingType == null)
+            {
+                return string.Empty;
+            }
+            if (!string.IsNullOrEmpty(shippingType.SKU_PROPERTY) && !string.IsNullOrEmpty(skuProperty) && !shippingType.SKU_PROPERTY.Split(',').Contains(skuProperty))
+            {
+                return C.R($"货品属性[{skuProperty}]和序列号出库类型货品属性[{shippingType.SKU_PROPERTY}]不匹配");
+            }
+            if (shippingType.IS_RECEIVING_RECORD_CHECK == "Y" && (checkType == "RF" ? shippingType.IS_SCAN_CHECK == "Y" : shippingType.IS_SHIPPING_CHECK == "Y"))
+            {
+                var invSerials = crud.GetByQuery<inv_serial>(n => serials.Contains(n.SERIAL_NO));
+                var missing = serials.Except(invSerials.Select(n => n.SERIAL_NO)).ToList();
+                if (missing.Count > 0)
+                {
+                    return string.Format(C.R("Processor_Serial_000050"), string.Join(",", missing));
+                }
+                var illegal = invSerials.Where(n => !n.SERIAL_STATUS.Equals(10)).Select(n => n.SERIAL_NO).ToList();
+                if (illegal.Count > 0)
+                {
+                    return string.Format(C.R("Processor_Serial_000051"), string.Join(",", illegal));
+                }
+            }
+            return string.Empty;
+        }
     }
 }

@@ -313,5 +313,18 @@ namespace SCM.WMS7.Service
             return GetShippingStockupDetailByOrderAndScanInfo(shippingorderid, fromloc, scandic, wh, externalid);
         }
 
+
+        /// <summary>
+        /// Item-level pick of the SKU at the location: the shared pick-and-ship routine with IsPick set;
+        /// an allocation record, when given, is picked by its PICK_ID. The user ids are those the
+        /// callers notify and play no part in the pick itself.
+        /// </summary>
+        private string MainPickBySku(string shippingorderid, string fromloc, string skuid, LotAttributeDTO skulot, string qty, string tolpnid, string tocaseid,
+            string toloc, WHConfigQueryDTO wh, string externalid, List<string> userids, ShippingPickApiDTO pickdto, List<string> areaidlist,
+            shipping_pick_detail allocate, string packid, string uomid, string fromlpnid)
+        {
+            return PickAndShip(true, shippingorderid, fromloc, fromlpnid ?? "", "", skuid, skulot, qty, tolpnid, tocaseid, toloc, wh, externalid,
+                allocate?.PICK_ID ?? "", pickdto, areaidlist, null, null, packid, uomid);
+        }
     }
 }

@@ -285,5 +285,53 @@ namespace SCM.WMS7.Service
         }
         #endregion
 
+
+        /// <summary>
+        /// Voice report "Mark": the reported records are only noted for the container; the tree keeps
+        /// no mark state on stock-up or pick lines, so they go to the business log.
+        /// </summary>
+        private void DoPickMark(List<PickByVoiceDTO> data, string code)
+        {
+            LogEx.LogBusiness(code + ":" + JsonConvert.JsonSerializer(data));
+        }
+
+        /// <summary>Voice report "Abolish": the reported records are voided, so the picks made from them are cancelled (DoCancel).</summary>
+        private void DoPickAbolish(List<PickByVoiceDTO> data, string code)
+        {
+            DoCancel(data, code);
+        }
+
+        /// <summary>
+        /// Voice header "Cancel": the picks made from the reported records (DROP_ID = record ID, as
+        /// DoPickDone sets it) are cancelled through the pick processor, per order line.
+        /// </summary>
+        private void DoCancel(List<PickByVoiceDTO> data, string code)
+        {
+            var voiceIds = data.Select(d => d.ID).ToList();
+            var picks = unity.Resolve<CrudRepository<shipping_pick_detail>>().GetByQuery(p => voiceIds.Contains(p.DROP_ID));
+            var pickProcessor = unity.Resolve<PickProcessor>();
+            foreach (var line in picks.Where(p => p.ORDER_LINE_ID.HasValue).GroupBy(p => new { p.SHIPPING_ORDER_ID, p.ORDER_LINE_ID }))
+            {
+                pickProcessor.SetProcessData(line.Key.SHIPPING_ORDER_ID, line.Key.ORDER_LINE_ID.Value);
+                pickProcessor.Cancel(line.ToList());
+            }
+        }
+
+        /// <summary>Voice header "Complete": the container's picking is finished, so a container still New or part picked becomes picked.</summary>
+        private void DoComplete(string code)
+        {
+            var containerRepo = unity.Resolve<CrudRepository<shipping_container>>();
+            var container = containerRepo.Get(p => p.SHIPPING_CONTAINER_ID == code);
+            if (container == null)
+            {
+                throw new BusinessException(string.Format(C.R("WebApiService_000342"), code, string.Empty));
+            }
+            if (container.STATUS == ShippingContainerStatus.New || container.STATUS == ShippingContainerStatus.PartPick)
+            {
+                container.STATUS = ShippingContainerStatus.Pick;
+                AutoFillModelData(container);
+                containerRepo.Update(container);
+            }
+        }
     }
 }

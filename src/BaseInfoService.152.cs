@@ -114,5 +114,14 @@ namespace SCM.WMS7.Service
                 throw new BusinessException(string.Format(C.R("WebApiService_000352"), code, data.JsonSerializer(false, false)));
             }
         }
+
+        /// <summary>
+        /// Flags an open replenishment at a location reported short by voice picking as an exception (DoPickDeficit):
+        /// replenishment has no exception status or flag whose value this tree shows.
+        /// </summary>
+        private void UpdateReplenishmentToExp(replenishment rep)
+        {
+            throw new NotSupportedException("BaseInfoService.UpdateReplenishmentToExp is not in this tree.");
+        }
     }
 }

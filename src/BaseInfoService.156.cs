@@ -262,7 +262,7 @@ namespace SCM.WMS7.Service
                     rtId.AddRange(rtnMsg);
                     // This uses orderIds as it stands after regrouping, which holds only orders
                     // that had detail rows.
-                    _outboundFunction.CancelFlagOrderSendPersonalMessage(unity, orderIds);
+                    _outboundFunction.CancelFlagOrderSendPersonalMessage(unity.Resolve<CrudRepositoryBase>().GetByQuery<shipping_order>(s => orderIds.Contains(s.SHIPPING_ORDER_ID)));
                     return rtId;
                 }
                 finally

@@ -385,5 +385,17 @@ Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem
             }
             return result;
         }
+
+        /// <summary>
+        /// Owners for the search in the warehouse, a page of owner rows read through the user-rights
+        /// filter (CommonMethod.FilterDataByUserIdentity, with its searchAllOwner flag).
+        /// </summary>
+        private List<OwnerQueryDTO> GetOwnerListNew(SearchParameters queryparameters, WHConfigQueryDTO wh, bool searchAllOwner)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var filter = CommonMethod.FilterDataByUserIdentity<OwnerQueryDTO, owner>(queryparameters, "", "PC", searchAllOwner);
+            var rows = unity.Resolve<CrudRepositoryBase>().GetByPage<owner>(queryparameters, filter.ToString()).ToList();
+            return WmsAutoMapper.Mapper.Map<List<owner>, List<OwnerQueryDTO>>(rows);
+        }
     }
 }

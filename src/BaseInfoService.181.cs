@@ -397,5 +397,28 @@ namespace SCM.WMS7.Service
             }
             return checkedShippingOrderDetails;
         }
+
+        /// <summary>
+        /// Saves returned serials read from QR codes: each enters serial stock (inv_serial, in the
+        /// warehouse, a new SERIAL_GUID when it has none) and is recorded as a receipt serial history
+        /// row of its receipt with the given receipt-serial status (30: received); commits.
+        /// </summary>
+        private void SaveQrSerialData(List<inv_serial> serials, SCM.RoleManage.DTO.WHConfigQueryDTO wh, int receiptSerialStatus)
+        {
+            var work = UnityTool.GetUnityContainer(ref wh);
+            var whId = CommonMethod.GetWhGid(work);
+            serials.ForEach(s =>
+            {
+                s.WH_ID = whId;
+                s.SERIAL_GUID = string.IsNullOrEmpty(s.SERIAL_GUID) ? Quantum.FrameWorkCore.Other.GuidTool.Next() : s.SERIAL_GUID;
+                CommonMethod.AutoFillModelData(s, work);
+            });
+            var histories = WmsAutoMapper.Mapper.Map<List<inv_serial>, List<receipt_serial_detail_history>>(serials);
+            histories.ForEach(h => { h.WH_ID = whId; h.RECEIPT_SERIAL_STATUS = receiptSerialStatus; });
+            var crud = work.Resolve<CrudRepositoryBase>();
+            crud.BatchInsert(serials.ToArray());
+            crud.BatchInsert(histories.ToArray());
+            work.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
     }
 }

@@ -372,7 +372,7 @@ namespace SCM.WMS7.Service
                         {
                             List<putaway_task_detail> execlist = longList.Where(
                                 w => w.RECEIPT_ID == item.RECEIPT_ID && w.RECEIPT_LINE_ID == item.RECEIPT_LINE_ID && w.PT_LINE_ID == item.LINE_ID).ToList();
-                            _invFunc.ExecutePutawayTask(item.RECEIPT_ID, item, execlist, loginInfo.UserID, wh);
+                            item.putaway_task_detail = execlist; _invFunc.ExecutePutawayTask(item.RECEIPT_ID, new List<putaway_detail> { item }, loginInfo.UserID, wh);
                         }
                         catch (Exception ex)
                         {
@@ -521,7 +521,7 @@ namespace SCM.WMS7.Service
                             var putawayTasks = _repository.GetQueryableByQuery<putaway_task_detail>(q => q.RECEIPT_ID == receiptitem && (q.IS_GENERATE_QC == "N" || q.IS_GENERATE_QC == null));
                             if (putawayTasks.Any())
                             {
-                                appQcService.AutoCreatePutawayQcDetails(receiptitem, new List<string>(), null);
+                                appQcService.AutoCreatePutawayQcDetails(receiptitem, null);
                             }
                         }
                         catch (Exception ex)

@@ -313,6 +313,52 @@ namespace SCM.WMS7.Service
         /// 配置参数
         /// </summary>
         public InvMoveOptions Options { get; set; }
+
+        /// <summary>
+        /// Checks, before stock is moved, that none of it still waits for putaway: a row whose receipt
+        /// (RECEIPT_ID) has an open putaway line (New or Processing) on the same LPN and lot cannot move.
+        /// </summary>
+        private void CheckCanMoveBeforePutaway(List<vinventory> invs)
+        {
+            var receiptIds = invs.Where(i => !string.IsNullOrEmpty(i.RECEIPT_ID)).Select(i => i.RECEIPT_ID).Distinct().ToList();
+            if (receiptIds.Count == 0)
+            {
+                return;
+            }
+            var openPutaways = unity.Resolve<CrudRepositoryBase>().GetByQuery<putaway_detail>(p => receiptIds.Contains(p.RECEIPT_ID)
+                && (p.PT_STATUS_SC == PutawayStatus.New || p.PT_STATUS_SC == PutawayStatus.Processing));
+            var waiting = invs.FirstOrDefault(i => openPutaways.Any(p => p.RECEIPT_ID == i.RECEIPT_ID && p.LPN_ID == i.LPN_ID && p.LOT == i.LOT));
+            if (waiting != null)
+            {
+                throw new BusinessException(C.R("RECEIPT_ID") + ":" + waiting.RECEIPT_ID + "," + C.R("LPN_ID") + ":" + waiting.LPN_ID + "," + C.R("PT_STATUS_SC"));
+            }
+        }
+
+        /// <summary>Fills RECEIPT_ID of the given stock rows from their lot (lot_attribute.RECEIPT_ID) and returns them.</summary>
+        private List<vinventory> AddVinventoryReceiptId(List<vinventory> invs)
+        {
+            var lots = invs.Select(i => i.LOT).Distinct().ToList();
+            var lotReceipts = unity.Resolve<CrudRepositoryBase>().GetByQuery<lot_attribute>(l => lots.Contains(l.LOT))
+                .GroupBy(l => l.LOT).ToDictionary(g => g.Key, g => g.First().RECEIPT_ID);
+            invs.ForEach(i => i.RECEIPT_ID = lotReceipts.TryGetValue(i.LOT, out var receiptId) ? receiptId : null);
+            return invs;
+        }
+
+        /// <summary>
+        /// Sends the stock notice to each of the given users: an event of the notice's path (task
+        /// mode) carrying the notice, for the order it names, addressed (group) to the user.
+        /// </summary>
+        private void TransWmsNoticModel(WMS7NoticeModel notice, List<DTOQueryUserInfo> users, IWmsWorkContext unity, bool isSync)
+        {
+            var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            var ssid = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
+            var wh = unity.Resolve<WHConfigQueryDTO>();
+            foreach (var user in users)
+            {
+                SCM.WMS7.Service.Tools.MessageTool.SaveEventLog("WMS", notice.noticePath.ToString(), notice.JsonSerializer(), loginUser, ssid,
+                    loginUser.TTID, loginUser.UserID, user.UserID, notice.orderNo, wh, isSync);
+            }
+        }
     }
 
 

@@ -17,10 +17,12 @@ namespace SCM.WMS7.Service
 {
     public partial class BaseInfoService : BaseService, IBaseInfoService, IInternalBaseInfoService
     {
+#if CANNOT_COMPILE // nothing calls it; BatchPassOrDenyJob.Execute (a remote batch audit of transport-planning orders) is not in this tree
         public void ExecuteBatchPassOrDenyJob(string TTID, string AuthUrl, string JTWLUrl)
         {
             BatchPassOrDenyJob.Execute(TTID, AuthUrl, JTWLUrl);
         }
+#endif
 
         public void ExecuteSyncInvSerial(string TTID)
         {
@@ -379,6 +381,26 @@ namespace SCM.WMS7.Service
 
                     ExtSyncQrList(token, skutcQrsDic, qrsDic, dbconnQr, db, url);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The WMS id of an order already imported from OMS, null when none was: orderType names the order
+        /// ("INV_TRANSFER": the inv_transfer whose OMS_TRANSFER_ID is omsOrderId).
+        /// </summary>
+        public string GetWmsOrderIDByOmsOrderID(string orderType, string omsOrderId, WHConfigQueryDTO wh)
+        {
+            if (string.IsNullOrEmpty(omsOrderId))
+            {
+                return null;
+            }
+            var repo = UnityTool.GetUnityContainer(ref wh).Resolve<global::Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            switch (orderType)
+            {
+                case "INV_TRANSFER":
+                    return repo.GetByQuery<inv_transfer>(n => n.OMS_TRANSFER_ID == omsOrderId).Select(n => n.TRANSFER_ID).FirstOrDefault();
+                default:
+                    throw new NotSupportedException("GetWmsOrderIDByOmsOrderID: " + orderType);
             }
         }
     }

@@ -376,5 +376,20 @@ namespace SCM.WMS7.Service
             return Message;
         }
 
+        /// <summary>
+        /// Picks the given stock-up lines of a wave (of the order shippingOrderId, when given) through the wave pick
+        /// process (IWavePickProcess: SetData, InitPickInfo, StockupPick in its own transaction), as OutboundInfoService
+        /// confirms an order's stock-up picks.
+        /// </summary>
+        public void ShippingWaveStockupPick(string waveId, string customerId, string shippingContainerId, List<ShippingWaveStockupDTO> stockups,
+            string pickTolpnId, InventoryRestrictDTO inventoryRestrict, string shippingOrderId, WavePickOptions options = null)
+        {
+            var process = unity.Resolve<IWavePickProcess>();
+            process.Options = options;
+            process.SetData(waveId);
+            process.InitPickInfo(customerId, shippingContainerId, pickTolpnId, inventoryRestrict);
+            process.StockupPick(string.IsNullOrEmpty(shippingOrderId) ? stockups : stockups.Where(s => s.SHIPPING_ORDER_ID == shippingOrderId).ToList());
+        }
+
     }
 }

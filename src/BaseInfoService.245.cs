@@ -51,24 +51,24 @@ namespace SCM.WMS7.Service
 
                     decimal? sumqty = cnlis.Sum(s => { return s.STOCKUP_QTY; });
                     decimal? pickedqty = cnlis.Sum(s => { return s.PICKED_QTY; });
-                    int cnstatus = (int)shippingcontainerstatus.Picking;
+                    int cnstatus = (int)ShippingContainerStatus.PartPick;
                     if (pickedqty == sumqty)
                     {
-                        cnstatus = (int)shippingcontainerstatus.Complete;
+                        cnstatus = (int)ShippingContainerStatus.Pick;
                     }
                     else
-                        cnstatus = (int)shippingcontainerstatus.Picking;
+                        cnstatus = (int)ShippingContainerStatus.PartPick;
                     if (Iscompel == "Y")
                     {
-                        cnstatus = (int)shippingcontainerstatus.Complete;
+                        cnstatus = (int)ShippingContainerStatus.Pick;
                     }
-                    var cns = cnsrepo.GetByQuery(s => s.ORDER_ID == shippcontainer.SHIPPING_CONTAINER_ID && s.STATUS == (int)shippingcontainerstatus.Complete).FirstOrDefault();
+                    var cns = cnsrepo.GetByQuery(s => s.ORDER_ID == shippcontainer.SHIPPING_CONTAINER_ID && s.STATUS == (int)ShippingContainerStatus.Pick).FirstOrDefault();
                     if (cns != null)
                     {
                         if (IsUpdateContainerStatus)
                         {
                         
-                            if (cnstatus == (int)shippingcontainerstatus.Picking)
+                            if (cnstatus == (int)ShippingContainerStatus.PartPick)
                             {
                           
                                 cns.EXECUTE_B_DATE = DateTime.Now;
@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service
                             shippcontainer.STATUS = cnstatus;
                             cnrepo.Update(shippcontainer);
                         }
-                        if (cnstatus == (int)shippingcontainerstatus.Complete)
+                        if (cnstatus == (int)ShippingContainerStatus.Pick)
                         {
                             foreach (var detail in cnlis)
                             {

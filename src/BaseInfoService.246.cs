@@ -291,5 +291,15 @@ namespace SCM.WMS7.Service
                 throw new BusinessException(ex.Message);
             }
         }
+
+        /// <summary>
+        /// Asks for the inbound putaway of the LPN again after its putaway or move allocation was cancelled at the WCS'
+        /// request (Jalvovik WCS, message time msgTime): what the retry does and what InboundResultApiDTO carries back
+        /// (it has no fields in this tree) is not shown.
+        /// </summary>
+        private DTO.Api.InboundResultApiDTO JalvovikWcsGetInBoundPutawayReTry(string lpnId, DateTime msgTime)
+        {
+            throw new NotSupportedException("BaseInfoService.JalvovikWcsGetInBoundPutawayReTry is not in this tree.");
+        }
     }
 }

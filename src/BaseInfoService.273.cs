@@ -18,7 +18,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 
-using StringHelper = System.StringExtensions;
+using StringHelper = Quantum.Framework.StringCheckExtensions;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.RoleManage.DTO;

@@ -161,5 +161,19 @@ namespace SCM.WMS7.Service {
 			processor.ContainerValidation = containerValidation;
 			processor.Confirm(distributes);
 		}
+
+		/// <summary>
+		/// Checks that the QC of the case on the receipt is done: a QC line of that receipt and case
+		/// still New or Processing stops the distribution.
+		/// </summary>
+		private void CheckQcHistoryCompleted(string receiptId, string caseId)
+		{
+			var openQc = unity.Resolve<CrudRepositoryBase>().GetByQuery<qc_detail>(q => q.RECEIPT_ID == receiptId && q.CASE_ID == caseId
+				&& q.QC_STATUS_SC < SCM.WMS7.DTO.Enum.QcStatus.Complete);
+			if (openQc.Count > 0)
+			{
+				throw new BusinessException(C.R("RECEIPT_ID") + ":" + receiptId + "," + C.R("CASE_ID") + ":" + caseId + "," + C.R("QC_STATUS_SC"));
+			}
+		}
 	}
 }

@@ -978,5 +978,23 @@ namespace SCM.WMS7.Service
         }
         #endregion
         #endregion
+
+        /// <summary>
+        /// Links a receivable of a receipt-tracking inventory charge to its near-end summary detail (近端汇总明细): no
+        /// near-end summary table or link column is in this tree.
+        /// </summary>
+        private void SyncOwnerNearEndSummary(billing_receivable receivable)
+        {
+            throw new NotSupportedException("BaseInfoService.SyncOwnerNearEndSummary is not in this tree.");
+        }
+
+        /// <summary>
+        /// Links a payable of a receipt-tracking inventory charge to its near-end summary detail (近端汇总明细): no
+        /// near-end summary table or link column is in this tree.
+        /// </summary>
+        private void SyncOwnerNearEndSummary(billing_payable payable)
+        {
+            throw new NotSupportedException("BaseInfoService.SyncOwnerNearEndSummary is not in this tree.");
+        }
     }
 }

@@ -545,5 +545,14 @@ namespace SCM.WMS7.Service
             }
             return new WebApiResult() { EXEC_RESULT = "Y", ID = resultid, };
         }
+
+        /// <summary>
+        /// Bills the receipt equipment lines named by the keys "{LINE_ID}-{EQUIPMENT_NO}" (RDL_UDF6) after a pallet
+        /// save: which rate and which charge an equipment line bears is not shown in this tree.
+        /// </summary>
+        private void BillEquipment(List<string> equipmentSumKeys, IWmsWorkContext context)
+        {
+            throw new NotSupportedException("BaseInfoService.BillEquipment is not in this tree.");
+        }
     }
 }

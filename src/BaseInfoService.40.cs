@@ -282,5 +282,38 @@ namespace SCM.WMS7.Service
             // Forwards to the newer routine, passing null for its additional argument.
             return UpdateShippingTransportModeByOmsOrderIdNew(omsShippingIds, tmsShipmentId, transportModeId, null, wh, out error);
         }
+
+        /// <summary>
+        /// Records the TMS change on the orders whose external (OMS) order id is given: the shipment id
+        /// on the order, the transport mode on its shipping transport row (added when it has none);
+        /// commits. error lists the OMS ids no order carries; false when there are such ids.
+        /// </summary>
+        private bool UpdateShippingTransportModeByOmsOrderIdNew(List<string> omsShippingIds, string tmsShipmentId, string transportModeId, string transportModeGid, WHConfigQueryDTO wh, out string error)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var orders = crud.GetByQuery<shipping_order>(s => omsShippingIds.Contains(s.EXTERNAL_ORDER_ID));
+            var orderIds = orders.Select(s => s.SHIPPING_ORDER_ID).ToList();
+            var transports = crud.GetByQuery<shipping_transport>(t => orderIds.Contains(t.SHIPPING_ORDER_ID));
+            foreach (var order in orders)
+            {
+                order.TMS_SHIPMENT_ID = tmsShipmentId;
+                AutoFillModelData(order);
+                crud.Update(order);
+                var transport = transports.FirstOrDefault(t => t.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
+                if (transport == null)
+                {
+                    transport = new shipping_transport { SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID };
+                    crud.Insert(transport);
+                }
+                transport.TRANSPORT_MODE_ID = transportModeId;
+                transport.TRANSPORT_MODE_GID = transportModeGid ?? transport.TRANSPORT_MODE_GID;
+                AutoFillModelData(transport);
+            }
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+            var missing = omsShippingIds.Except(orders.Select(s => s.EXTERNAL_ORDER_ID)).ToList();
+            error = missing.Count > 0 ? C.R("EXTERNAL_ORDER_ID") + ":" + string.Join(",", missing) : string.Empty;
+            return missing.Count == 0;
+        }
     }
 }

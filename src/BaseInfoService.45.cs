@@ -271,7 +271,7 @@ namespace SCM.WMS7.Service
                                 {
                                     foreach (var receiptid in appointmentreceiptids)
                                     {
-                                        using (var messageservice = BaseInfoService.CreateBaseService(wmscontext))
+                                        var messageservice = wmscontext.Resolve<BaseInfoService>();
                                         {
                                             messsageModel.Messageuisource = System.Net.Dns.GetHostName();
                                             var msg = new MessageInfo();
@@ -286,7 +286,7 @@ namespace SCM.WMS7.Service
                                             msg.WH_ID = wh.WH_ID;
                                             msg.CustomerID = wh.CustomerId;
                                             msg.Message = new Quantum.FrameWorkCore.WebUI.Message.MessageOperationInfo() { Info = new object() };
-                                            msg.TransactionID = JwtFormatExtension.GetIdClaimOrCreate();
+                                            msg.TransactionID = Quantum.FrameWorkCore.Other.GuidTool.Next();
                                             wmscontext.RegisterMessage(msg);
                                             // The message is committed before its log entry is
                                             // written, and the log is committed separately. A log
@@ -348,5 +348,14 @@ namespace SCM.WMS7.Service
         }
 
 
+
+        /// <summary>
+        /// Writes one business log line (bill INVENTORY_NO, action, remark) as an operation record of
+        /// that receipt in the context's unit of work; the caller commits.
+        /// </summary>
+        private void WriteLogDetail(WriteLogModelDTO log, IWmsWorkContext unity)
+        {
+            unity.Resolve<InboundCommonMethod>().ReceiptOperation(log.INVENTORY_NO, string.Empty, log.ACTION, log.REMARK, unity, unity.Resolve<UnitOfWork<scmwmsContext>>());
+        }
     }
 }

@@ -1026,14 +1026,14 @@ namespace SCM.WMS7.Service
                         var remainSkuIdList = skuIds.Except(existSkuIdList);
                         if (remainSkuIdList.Any())
                         {
-                            skuStatitic.Create(remainSkuIdList.Select(n => new sku_stat()
+                            skuStatitic.BatchInsert(remainSkuIdList.Select(n => new sku_stat()
                             {
-                                WH_ID = taskWorkContext.WhID,
+                                WH_ID = taskWorkContext.WHID,
                                 STAT_DATE = statDate,
                                 OWNER_ID = ownerId,
                                 SKU_ID = n
                             }).AsEnumerable());
-                            skuStatitic.GetUnitOfWork().Commit(commitOnSaveChanges: true);
+                            taskWorkContext.Commit(true);
                         }
                     }
                 });

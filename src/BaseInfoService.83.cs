@@ -298,5 +298,12 @@ namespace SCM.WMS7.Service
         #endregion
 
         #endregion
+
+        /// <summary>The order's pick lines of the SKU that still wait for review (picked more than reviewed).</summary>
+        private List<v_shipping_pick_list> GetShippingReviewData(ShippingReviewApiEditDTO query)
+        {
+            return unity.Resolve<CrudRepositoryBase>().GetByQuery<v_shipping_pick_list>(p => p.SHIPPING_ORDER_ID == query.SHIPPING_ORDER_ID
+                && p.SKU_ID == query.SKU_ID && p.PICKED_QTY > p.REVIEWED_QTY);
+        }
     }
 }

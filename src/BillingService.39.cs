@@ -251,9 +251,9 @@ namespace SCM.WMS7.Service
                     {
                         CONTRACT_ID = t.CONTRACT_ID,
                         PAYMENT_MODE_ID = t.PAYMENT_MODE_ID,
-                        CREATED_BY = WorkContext.LoginUserName,
-                        CLIENT_ID = WorkContext.ClientID,
-                        WH_ID = WorkContext.WhID
+                        CREATED_BY = WorkContext.User?.UserName,
+                        CLIENT_ID = WorkContext.User?.TTID,
+                        WH_ID = WorkContext.WHID
                     });
                 });
             });
@@ -262,6 +262,31 @@ namespace SCM.WMS7.Service
             // a value of 1 here means every group passed and was queued for insert.
             mwr.OperationResult = 1;
             return mwr;
+        }
+
+        /// <summary>
+        /// Imports contract payment modes (BillingContractPaymentModeEditDTO rows): each contract's
+        /// rows are checked and added by AddBillingContractPaymentMode and committed; the rows of a
+        /// contract that fails come back as [model, message] pairs, as the other imports report
+        /// their failures.
+        /// </summary>
+        public List<object> SaveImportBillContractPayMode(List<object> objectList)
+        {
+            var range = new List<object>();
+            var dtos = objectList.Select(o => (o as BillingContractPaymentModeEditDTO).ToConvertValue<BillingContractPaymentModeEditDTO>()).ToList();
+            foreach (var contractRows in dtos.GroupBy(d => d.CONTRACT_ID))
+            {
+                try
+                {
+                    AddBillingContractPaymentMode(contractRows.ToList());
+                    WorkContext.Commit();
+                }
+                catch (Exception ex)
+                {
+                    contractRows.ToList().ForEach(d => range.Add(new List<object> { d, ex.Message }));
+                }
+            }
+            return range;
         }
     }
 }

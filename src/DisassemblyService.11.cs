@@ -34,6 +34,36 @@ namespace SCM.WMS7.Service
     /// </summary>
     public partial class DisassemblyService : BaseService, IDisassemblyService
     {
+        /// <summary>
+        /// 执行收货和上架 by whole order: each order's pick lines that hold picked quantity go
+        /// through DisassemblyConfirmComplete, which breaks them down into their components, posts
+        /// the stock and commits; the results of every order are returned, and an order that
+        /// cannot be read is reported against its id.
+        /// </summary>
+        public List<SyncResult> ExeDisassemblyOrder(List<string> disassemblyIds)
+        {
+            var results = new List<SyncResult>();
+            if (disassemblyIds == null)
+            {
+                return results;
+            }
+            foreach (var disassemblyId in disassemblyIds)
+            {
+                try
+                {
+                    Init(disassemblyId);
+                    CheckExist();
+                    var pickDtos = PickDetails.Where(p => p.PICKED_QTY > 0).Select(p => WmsAutoMapper.Mapper.Map<disassembly_pick_detail, DisassemblyPickDetailQueryDTO>(p)).ToList();
+                    results.AddRange(DisassemblyConfirmComplete(pickDtos));
+                }
+                catch (Exception ex)
+                {
+                    results.Add(new SyncResult() { DATA_ID = disassemblyId, IS_OK = strN, ERROR_MSG = ex.Message });
+                }
+            }
+            return results;
+        }
+
         #region 生产-拆装完成接口
 
         /// <summary>

@@ -190,6 +190,102 @@ namespace SCM.WMS7.Service
             _unitofWork.Commit();
         }
 
+        /// <summary>
+        /// Adds the component lines to the order of the first entry, numbered after its highest
+        /// LINE_ID, each checked (owner and SKU given and known, then CreateDetail's order and
+        /// quantity checks) and inserted; stops at the first failure. Nothing is committed: the
+        /// caller commits or discards (as AssemblyService.BatchSaveAssemblyBomDetail).
+        /// </summary>
+        public List<SyncResult> BatchSaveDisassemblyBomDetail(List<DisassemblyBomDetailEditDTO> disassemblyBomDetailDtoList)
+        {
+            List<SyncResult> resultList = new List<SyncResult>();
+            List<string> skuIds = disassemblyBomDetailDtoList.Select(p => p.SKU_ID).Distinct().ToList();
+            List<sku> skus = _repo.GetByQuery<sku>(p => skuIds.Contains(p.SKU_ID), true, false);
+            Init(disassemblyBomDetailDtoList.First().DISASSEMBLY_ID);
+            CheckExist();
+            decimal lineId = BomDetails.Count == 0 ? 0 : BomDetails.Max(p => p.LINE_ID);
+            foreach (DisassemblyBomDetailEditDTO bomDetailDto in disassemblyBomDetailDtoList)
+            {
+                try
+                {
+                    if (string.IsNullOrEmpty(bomDetailDto.OWNER_ID))
+                    {
+                        throw new ExceptionEx.BusinessException(C.R("VAS_000106"));
+                    }
+                    if (string.IsNullOrEmpty(bomDetailDto.SKU_ID))
+                    {
+                        throw new ExceptionEx.BusinessException(C.R("VAS_000107"));
+                    }
+                    sku sku = skus.FirstOrDefault(p => p.OWNER_ID == bomDetailDto.OWNER_ID && p.SKU_ID == bomDetailDto.SKU_ID);
+                    if (sku == null)
+                    {
+                        throw new ExceptionEx.BusinessException(C.R("VAS_000116"));
+                    }
+                    if (string.IsNullOrEmpty(bomDetailDto.SKU_NAME))
+                    {
+                        bomDetailDto.SKU_NAME = sku.SKU_NAME;
+                    }
+                    bomDetailDto.LINE_ID = ++lineId;
+                    CreateDetail(bomDetailDto, _disassemblyOrder);
+                    resultList.Add(new SyncResult { DATA = bomDetailDto, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    resultList.Add(new SyncResult { DATA = bomDetailDto, IS_OK = "N", ERROR_MSG = ex.Message });
+                    return resultList;
+                }
+            }
+            return resultList;
+        }
+
+        /// <summary>
+        /// Replaces the whole component list of a non-standard New order inside one database
+        /// transaction (as AssemblyService.SaveAssemblyBomDetail does): the lines are forced onto
+        /// the order's owner, the old lines deleted and the new ones added by
+        /// BatchSaveDisassemblyBomDetail; one failed line rolls everything back.
+        /// </summary>
+        public List<SyncResult> SaveDisassemblyBomDetail(List<DisassemblyBomDetailEditDTO> disassemblyBomDetailDtoList)
+        {
+            Init(disassemblyBomDetailDtoList.First().DISASSEMBLY_ID);
+            CheckExist();
+            CheckOrderStatus(DisassemblyOrderStatus.New);
+            if (IsStandardMode)
+            {
+                throw new ExceptionEx.BusinessException(string.Format(C.R("VAS_000119"), _disassemblyOrder.DISASSEMBLY_ID));
+            }
+            List<SyncResult> resultList = new List<SyncResult>();
+            using (var transaction = _unitofWork.DataContext.Database.BeginTransaction())
+            {
+                try
+                {
+                    disassemblyBomDetailDtoList.ForEach(p =>
+                    {
+                        p.OWNER_ID = _disassemblyOrder.OWNER_ID;
+                    });
+                    _repo.Delete<disassembly_bom_detail>(p => p.DISASSEMBLY_ID == _disassemblyOrder.DISASSEMBLY_ID);
+                    _unitofWork.Commit();
+                    Reset();
+                    resultList.AddRange(BatchSaveDisassemblyBomDetail(disassemblyBomDetailDtoList));
+                    if (resultList.All(p => p.IS_OK == "Y"))
+                    {
+                        _unitofWork.Commit();
+                        transaction.Commit();
+                    }
+                    else
+                    {
+                        transaction.Rollback();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _unitofWork.Reset();
+                    transaction.Rollback();
+                    resultList.Add(new SyncResult { DATA = disassemblyBomDetailDtoList.First(), IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return resultList;
+        }
+
         private void CreateDetail(DisassemblyBomDetailEditDTO adto, disassembly_order order)
         {
             CheckDisassemblyOrder(order, null, null);

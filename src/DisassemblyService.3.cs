@@ -25,6 +25,63 @@ namespace SCM.WMS7.Service
 {
     public partial class DisassemblyService : BaseService, IDisassemblyService
     {
+        /// <summary>
+        /// Saves each imported order (as AssemblyService.BatchSaveAssemblyOrder does): owner and
+        /// SKU must be known, the SKU name and (from the production line) the disassembly and
+        /// put-away locations are filled in when empty, an order whose EXTERNAL_DISASSEMBLY_ID is
+        /// known keeps that order's id, and AddDisassemblyOrder saves it; a failing row is
+        /// recorded and the next one goes on.
+        /// </summary>
+        public List<SyncResult> BatchSaveDisassemblyOrder(List<DisassemblyOrderEditDTO> disassemblyDtoList)
+        {
+            var results = new List<SyncResult>();
+            var ownerIds = disassemblyDtoList.Select(p => p.OWNER_ID).Distinct().ToList();
+            var skuIds = disassemblyDtoList.Select(p => p.SKU_ID).Distinct().ToList();
+            var externalOrderIds = disassemblyDtoList.Select(p => p.EXTERNAL_DISASSEMBLY_ID).Distinct().ToList();
+            var productionLineIds = disassemblyDtoList.Select(p => p.PRODUCTION_LINE).Distinct().ToList();
+            var skus = _repo.GetByQuery<sku>(p => skuIds.Contains(p.SKU_ID), true).ToList();
+            var owners = _repo.GetByQuery<owner>(p => ownerIds.Contains(p.OWNER_ID), true).ToList();
+            var disassemblys = _repo.GetByQuery<disassembly_order>(p => externalOrderIds.Contains(p.EXTERNAL_DISASSEMBLY_ID), true).ToList();
+            var productionLines = _repo.GetByQuery<production_line>(p => productionLineIds.Contains(p.PRODUCTION_LINE_ID), true).ToList();
+            foreach (var dto in disassemblyDtoList)
+            {
+                try
+                {
+                    if (!owners.Any(p => p.OWNER_ID == dto.OWNER_ID))
+                    {
+                        throw new BusinessException(C.R("VAS_000115"));
+                    }
+                    var sku = skus.FirstOrDefault(p => p.OWNER_ID == dto.OWNER_ID && p.SKU_ID == dto.SKU_ID);
+                    if (sku == null)
+                    {
+                        throw new BusinessException(C.R("VAS_000116"));
+                    }
+                    if (string.IsNullOrEmpty(dto.SKU_NAME))
+                    {
+                        dto.SKU_NAME = sku.SKU_NAME;
+                    }
+                    var productionLine = productionLines.FirstOrDefault(p => p.PRODUCTION_LINE_ID == dto.PRODUCTION_LINE);
+                    if (productionLine != null)
+                    {
+                        dto.DISASSEMBLY_LOC = string.IsNullOrEmpty(dto.DISASSEMBLY_LOC) ? productionLine.PRODUCTION_LOC : dto.DISASSEMBLY_LOC;
+                        dto.DISASSEMBLY_PUTAWAY_LOC = string.IsNullOrEmpty(dto.DISASSEMBLY_PUTAWAY_LOC) ? productionLine.COMPLETE_LOC : dto.DISASSEMBLY_PUTAWAY_LOC;
+                    }
+                    var disassemblyEntity = disassemblys.FirstOrDefault(p => p.EXTERNAL_DISASSEMBLY_ID == dto.EXTERNAL_DISASSEMBLY_ID);
+                    if (!string.IsNullOrEmpty(dto.EXTERNAL_DISASSEMBLY_ID) && disassemblyEntity != null)
+                    {
+                        dto.DISASSEMBLY_ID = disassemblyEntity.DISASSEMBLY_ID;
+                    }
+                    AddDisassemblyOrder(dto, new AssemblyOrderParameter());
+                    results.Add(new SyncResult() { DATA = dto, IS_OK = "Y" });
+                }
+                catch (Exception ex)
+                {
+                    results.Add(new SyncResult() { DATA = dto, IS_OK = "N", ERROR_MSG = ex.Message });
+                }
+            }
+            return results;
+        }
+
         #region 操作
         public string AddDisassemblyOrder(DisassemblyOrderEditDTO dto, AssemblyOrderParameter param, bool IsBde = false)
         {
@@ -295,6 +352,86 @@ namespace SCM.WMS7.Service
             {
                 throw new BusinessException(C.R("已存在备货明细不允许进行分配"));
             }
+        }
+
+        /// <summary>
+        /// Reopens closed orders (as AssemblyService.CancelCloseOrder does): back to Putaway when
+        /// the Putaway step really ended, otherwise to Disassemlby, and the Closed step's times are
+        /// cleared; each order commits on its own and a failure is recorded against its id.
+        /// </summary>
+        public List<SyncResult> CancelCloseOrder(List<string> disassemblyIdList)
+        {
+            List<SyncResult> result = new List<SyncResult>();
+            foreach (string disassemblyId in disassemblyIdList)
+            {
+                var syncResult = new SyncResult() { IS_OK = "N", DATA_ID = disassemblyId };
+                try
+                {
+                    Init(disassemblyId);
+                    CheckExist();
+                    _isCheckStatusLegal = false;
+                    CheckOrderStatus(DisassemblyOrderStatus.Closed);
+                    var statusRecord = DisassemblyStatusList.FirstOrDefault(p => p.STATUS == DisassemblyOrderStatus.Putaway && p.EXECUTE_E_DATE != null && p.EXECUTE_E_DATE != DateTime.MinValue);
+                    if (statusRecord != null)
+                        UpdateOrderStatus(DisassemblyOrderStatus.Putaway, true);
+                    else
+                        UpdateOrderStatus(DisassemblyOrderStatus.Disassemlby, true);
+                    statusRecord = DisassemblyStatusList.FirstOrDefault(p => p.STATUS == DisassemblyOrderStatus.Closed);
+                    statusRecord.EXECUTE_B_DATE = null;
+                    statusRecord.EXECUTE_E_DATE = null;
+                    AutoFillModelData(statusRecord);
+                    _repo.Update(statusRecord);
+                    _unitofWork.Commit();
+                    syncResult.IS_OK = "Y";
+                }
+                catch (Exception ex)
+                {
+                    syncResult.ERROR_MSG = ex.Message;
+                }
+                result.Add(syncResult);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Automatic allocation of the order with no lots named (the overload below with lots
+        /// null).
+        /// </summary>
+        public List<SyncResult> AutoAllocate(string disassemblyId)
+        {
+            return AutoAllocate(disassemblyId, null);
+        }
+
+        /// <summary>
+        /// Resets IS_EDI_SYNC from "Y" to "N" on each order, so it is sent again (as
+        /// AssemblyService.ModifySyncFlag does); each order commits on its own and a failure is
+        /// recorded against its id.
+        /// </summary>
+        public List<SyncResult> ModifySyncFlag(List<string> idList)
+        {
+            List<SyncResult> resultList = new List<SyncResult>();
+            foreach (var disassemblyId in idList)
+            {
+                SyncResult result = new SyncResult { IS_OK = "N", DATA_ID = disassemblyId };
+                try
+                {
+                    Init(disassemblyId);
+                    CheckExist();
+                    if (_disassemblyOrder.IS_EDI_SYNC != "Y")
+                    {
+                        throw new BusinessException(C.R("VAS_000120"));
+                    }
+                    _disassemblyOrder.IS_EDI_SYNC = "N";
+                    _unitofWork.Commit();
+                    result.IS_OK = "Y";
+                }
+                catch (Exception ex)
+                {
+                    result.ERROR_MSG = disassemblyId + "," + ex.Message;
+                }
+                resultList.Add(result);
+            }
+            return resultList;
         }
 
         /// <summary>

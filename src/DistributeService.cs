@@ -488,7 +488,7 @@ namespace SCM.WMS7.Service
         /// </summary>
         /// <param name="customerId">供应商ID</param>
         /// <param name="page">分页对象</param>
-        public void SetDetailCondition(string customerId, PageInfo page)
+        public void SetDetailCondition(string customerId, PageInfo page = null)
         {
             _customerId = customerId;
             _page = page;
@@ -1979,6 +1979,76 @@ namespace SCM.WMS7.Service
             /// 忽略之前的收货
             /// </summary>
             public bool IgnoneDistributed { get; set; }
+        }
+
+        /// <summary>
+        /// 分货初始化 by receipts: the lines of the given receipts for the SKU, registered as Init(details, skuId) does.
+        /// </summary>
+        public void Init(List<string> receiptIds, string skuId)
+        {
+            var details = _unity.Resolve<CrudRepository<receipt_detail>>().GetByQuery(n => receiptIds.Contains(n.RECEIPT_ID) && n.SKU_ID == skuId);
+            Init(details, skuId);
+        }
+
+        /// <summary>
+        /// The received history rows of the registered receipt lines that are not distributed yet: per receipt,
+        /// its received rows less what the distribution picks of those lines (PICK_UDF3/PICK_UDF4) already took,
+        /// as GetReceiptHistory and RemoveDistributed do for one receipt.
+        /// </summary>
+        public List<receipt_detail_history> BuildUndistributedHistorys()
+        {
+            var historyCrud = _unity.Resolve<CrudRepository<receipt_detail_history>>();
+            var pickCrud = _unity.Resolve<CrudRepository<shipping_pick_detail>>();
+            var result = new List<receipt_detail_history>();
+            foreach (var g in _receiptDetails.GroupBy(n => n.RECEIPT_ID))
+            {
+                var lineIds = g.Select(n => n.LINE_ID).ToList();
+                var lineIdTexts = lineIds.Select(n => n.ToString()).ToArray();
+                var histories = historyCrud.GetByQuery(n => n.RECEIPT_ID == g.Key && lineIds.Contains(n.RECEIPT_LINE_ID) && n.RECEIVED_QTY > 0);
+                var picks = pickCrud.GetByQuery(n => n.PICK_UDF3 == g.Key && lineIdTexts.Contains(n.PICK_UDF4));
+                result.AddRange(RemoveDistributed(histories, picks));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The quantity already distributed per receipt line: what the distribution picks of the line
+        /// (PICK_UDF3 = receipt, PICK_UDF4 = line) hold allocated, picked and shipped, as RemoveDistributed
+        /// subtracts it; lines without such picks are left out.
+        /// </summary>
+        public Dictionary<receipt_detail, decimal> SearchDistributedQty(List<receipt_detail> details)
+        {
+            var result = new Dictionary<receipt_detail, decimal>();
+            if (details == null || details.Count == 0)
+            {
+                return result;
+            }
+            var receiptIds = details.Select(n => n.RECEIPT_ID).Distinct().ToList();
+            var picks = _unity.Resolve<CrudRepository<shipping_pick_detail>>().GetByQuery(n => receiptIds.Contains(n.PICK_UDF3));
+            foreach (var detail in details)
+            {
+                var lineId = detail.LINE_ID.ToString();
+                var linePicks = picks.Where(n => n.PICK_UDF3 == detail.RECEIPT_ID && n.PICK_UDF4 == lineId).ToList();
+                if (linePicks.Count > 0 && !result.ContainsKey(detail))
+                {
+                    result.Add(detail, linePicks.Sum(n => (n.ALLOCATED_QTY ?? 0) + (n.PICKED_QTY ?? 0) + (n.SHIPPED_QTY ?? 0)));
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 确认分货: confirms the distribution of the given rows (ConfirmOnly). The lot change asked at shipping
+        /// (lotAttr / partLotInfo, "出货时要变更的LOT信息") is shown nowhere in the tree, so a confirm that asks for
+        /// one is refused rather than confirmed without it.
+        /// </summary>
+        public void Confirm(LotAttributeEditDTO lotAttr, List<DistributeDetailQueryDTO> details, LotAttributeDTO partLotInfo = null)
+        {
+            if (lotAttr != null || partLotInfo != null)
+            {
+                throw new NotSupportedException("DistributeService.Confirm with a lot change is not in this tree.");
+            }
+            ConfirmOnly(details);
         }
     }
 }

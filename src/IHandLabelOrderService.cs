@@ -73,7 +73,9 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         List<SyncResult> CloseHandlabelOrder(List<string> handoverIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> UpdatePrintHandLabels(List<string> orderIds);
+#endif
 
         void PackageCodeTray(PackageCodeTrayRequest requestDto);
         void DeleteCodeTrayPackages(List<string> cartonNos);

@@ -116,12 +116,14 @@ namespace SCM.WMS7.Service
         SyncResult HandoverConfirm(string handoverId, string HandoverType);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 交接面单包裹
         /// </summary>
         /// <param name="handoverId"></param>
         /// <param name="handLabelId"></param>
         void BatchHandover(string handoverId, string handLabelId);
+#endif
 
         /// <summary>
         /// 根据运单核交接单

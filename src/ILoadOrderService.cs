@@ -311,12 +311,14 @@ namespace SCM.WMS7.Service
         Dictionary<string, decimal> GetCustomerContainerQty(List<string> loadIds);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it; nothing shows what the count and the text per key are
         /// <summary>
         /// 根据 出库单单号统计数量
         /// </summary>
         /// <param name="loadIds"></param>
         /// <returns></returns>
         Dictionary<string, System.Tuple<int, string>> GetLpnQty(List<string> loadIds);
+#endif
 
 
         /// <summary>

@@ -752,5 +752,72 @@ namespace SCM.WMS7.Service
             DeleteReceiptDetail(keyValues, unity, unitOfWork);
             unitOfWork.Commit();
         }
+
+        /// <summary>
+        /// Totals the receipt's pallet rows onto its equipment lines: each key "{LINE_ID}-{EQUIPMENT_NO}"
+        /// (RDL_UDF6 of receipt_detail_lpn) gives its receipt_equipment_detail line TOTAL_PACKAGE = the
+        /// summed QTY of the rows carrying it, as the shipping side totals its picks per equipment line;
+        /// commits.
+        /// </summary>
+        internal void SumReceiptLPNToEquipment(string receiptId, List<string> equipmentKeys, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
+        {
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var lpns = crud.GetByQuery<receipt_detail_lpn>(l => l.RECEIPT_ID == receiptId && equipmentKeys.Contains(l.RDL_UDF6));
+            foreach (var equipment in crud.GetByQuery<receipt_equipment_detail>(e => e.RECEIPT_ID == receiptId))
+            {
+                var key = string.Format("{0}-{1}", Convert.ToInt32(equipment.LINE_ID), equipment.EQUIPMENT_NO);
+                if (equipmentKeys.Contains(key))
+                {
+                    equipment.TOTAL_PACKAGE = lpns.Where(l => l.RDL_UDF6 == key).Sum(l => l.QTY);
+                    crud.Update(equipment);
+                }
+            }
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit(true);
+        }
+
+        /// <summary>Writes the executed putaway task of the named scheme (e.g. "PutawayExec") to the business log.</summary>
+        internal void LogSchemeExec(string scheme, putaway_task_detail task)
+        {
+            LogEx.LogInfo(scheme + ":" + JsonConvert.JsonSerializer(task, false));
+        }
+
+        /// <summary>
+        /// Re-targets a putaway task to the confirmed location: the task is rebuilt there
+        /// (BuildNewTask) and replaces the old one with its booked stock (ReCreatedPutawayDetailTask);
+        /// returns the new task for the caller to confirm. The caller saves.
+        /// </summary>
+        public putaway_task_detail ManualPutawayTask(putaway_detail putawayDetail, putaway_task_detail taskDetail, string loc)
+        {
+            var newTask = BuildNewTask(taskDetail, loc, null);
+            ReCreatedPutawayDetailTask(putawayDetail, taskDetail, newTask);
+            return newTask;
+        }
+
+        /// <summary>
+        /// Cancels the receipt of a TMS order (BaseInfoService.29 CancelReceiptAndShippingOrderForTMS): receipt keeps no
+        /// TMS order or shipment id (only shipping_order has TMS_ORDER_ID / TMS_SHIPMENT_ID), so which receipt belongs
+        /// to the TMS order is not shown in this tree.
+        /// </summary>
+        public SyncResult CancelReceiptForTMS(TMSOrderReqeustDTO tmsOrder, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            throw new NotSupportedException("InboundInfoService.CancelReceiptForTMS is not in this tree.");
+        }
+
+        /// <summary>
+        /// 替代收货: the source receipts of a replacement are marked replaced - order status 200, the code the same
+        /// replacement gives its replaced shipping orders (OutboundInfoService.SonyUpdateShippingStatus). The caller commits.
+        /// </summary>
+        public void SonyUpdateReplacedStatus(List<string> receiptIds)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            foreach (var r in repo.GetByQuery<receipt>(n => receiptIds.Contains(n.RECEIPT_ID)))
+            {
+                r.RECEIPT_STATUS_SC = 200;
+                CommonMethod.AutoFillModelData(r, unity);
+                repo.Update(r);
+            }
+        }
     }
 }

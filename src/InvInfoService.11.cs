@@ -697,5 +697,32 @@ namespace SCM.WMS7.Service
             return sta;
         }
         #endregion 补货生成
+
+        /// <summary>
+        /// LPN filter of a template's sources: with FROM_INV_LPN_FULL_LOADRATIO (a percent, 0-100) set, keeps only the
+        /// sources whose pallet load ratio - available qty / (case qty (pack level 3) x TI x HI (pack level 4)) of the
+        /// lot's pack - is below it, as the manual search's 整托比 condition (DynamicInvLpnFullLoadratioExpressionConditionSetting) does.
+        /// </summary>
+        private List<ReplenishmentRenturnInv> LpnReplenishmentFilter(IWmsWorkContext unity, replenishment_template repTemplate, List<ReplenishmentRenturnInv> invs)
+        {
+            var ratio = repTemplate?.FROM_INV_LPN_FULL_LOADRATIO;
+            if (invs == null || invs.Count == 0 || ratio == null || ratio <= 0 || ratio > 100)
+            {
+                return invs;
+            }
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var lots = invs.Select(n => n.LOT).Where(n => n != null).Distinct().ToList();
+            var lotPacks = repo.GetByQuery<lot_attribute>(n => lots.Contains(n.LOT)).GroupBy(n => n.LOT).ToDictionary(g => g.Key, g => g.First().PACK_ID);
+            var packIds = lotPacks.Values.Distinct().ToList();
+            var packs = repo.GetByQuery<pack_detail>(n => packIds.Contains(n.PACK_ID) && (n.PACK_LEVEL == "3" || n.PACK_LEVEL == "4"));
+            return invs.Where(inv =>
+            {
+                if (inv.LOT == null || !lotPacks.TryGetValue(inv.LOT, out var packId)) return false;
+                var casePack = packs.FirstOrDefault(p => p.PACK_ID == packId && p.PACK_LEVEL == "3");
+                var lpnPack = packs.FirstOrDefault(p => p.PACK_ID == packId && p.PACK_LEVEL == "4");
+                if (!(casePack?.PACK_QTY > 0 && lpnPack?.PALLET_TI > 0 && lpnPack?.PALLET_HI > 0)) return false;
+                return inv.AVAILABLE_QTY.GetValueOrDefault() / (casePack.PACK_QTY.Value * lpnPack.PALLET_TI.Value * lpnPack.PALLET_HI.Value) < ratio.Value / 100m;
+            }).ToList();
+        }
     }
 }

@@ -606,5 +606,70 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+
+        /// <summary>
+        /// The move orders that carry the confirmed replenishment tasks' stock from source to target:
+        /// a task's own move order (MOVE_ID, made when the task took up stock) or one created and
+        /// allocated for it now (CreateInvMoveOrderAndAllocated). Returns the move ids, which
+        /// InvMoveAccomplishAsync confirms afterwards; isNewInvMove tells whether one was created here.
+        /// </summary>
+        private List<string> ReplenishmentMove(WHConfigQueryDTO wh, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, List<replenishment> replenishments, out bool isNewInvMove)
+        {
+            isNewInvMove = false;
+            var moveIds = new List<string>();
+            foreach (var rep in replenishments)
+            {
+                if (string.IsNullOrEmpty(rep.MOVE_ID))
+                {
+                    rep.MOVE_ID = CreateInvMoveOrderAndAllocated(rep, unity, unitOfWork);
+                    isNewInvMove = true;
+                }
+                if (!moveIds.Contains(rep.MOVE_ID))
+                {
+                    moveIds.Add(rep.MOVE_ID);
+                }
+            }
+            return moveIds;
+        }
+
+        /// <summary>Confirms a replenishment's move order in the given (background) scope; failures are logged.</summary>
+        private void InvMoveAccomplishAsync(IWmsWorkContext unity, string moveId)
+        {
+            var results = unity.Resolve<InvInfoService>().Confirm(new List<string> { moveId }, unity.Resolve<WHConfigQueryDTO>());
+            var failures = results.Where(r => r.IS_OK == "N").ToList();
+            if (failures.Count > 0)
+            {
+                LogEx.LogInfo(moveId + ":" + string.Join(";", failures.Select(f => f.ERROR_MSG)));
+            }
+        }
+
+        /// <summary>
+        /// Marks a confirmed replenishment task complete, as ReplenishmentServiceNew completes a task
+        /// after its move: status Conmplete, executed by the user now, audit fields filled.
+        /// </summary>
+        private void SetCompletedReplenishment(replenishment rep)
+        {
+            rep.REPLENISHMENT_STATUS_SC = ReplenishmentStatus.Conmplete.ToString();
+            rep.EXECUTE_BY = UserContext.GetLoginUser()?.UserID;
+            rep.EXECUTE_DATE = DateTime.Now;
+            AutoFillModelData(rep);
+        }
+
+        /// <summary>
+        /// Stamps a replenishment of a merged owner group with its merge data: replenishment has no merge column and
+        /// nothing in this tree shows what is written.
+        /// </summary>
+        private void SetReplenishmentMergeInfo(replenishment rep)
+        {
+            throw new NotSupportedException("InvInfoService.SetReplenishmentMergeInfo is not in this tree.");
+        }
+
+        /// <summary>
+        /// Copies a processed replenishment into its history: no processed-history table is in this tree.
+        /// </summary>
+        private void CopyReplenishmentToProcessedHistory(replenishment rep)
+        {
+            throw new NotSupportedException("InvInfoService.CopyReplenishmentToProcessedHistory is not in this tree.");
+        }
     }
 }

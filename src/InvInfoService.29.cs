@@ -405,6 +405,7 @@ namespace SCM.WMS7.Service
         }
 
 
+#if CANNOT_COMPILE // nothing calls it; its log fields (CacheViewAccessor.GetSingleViewCache, MODEL.BaseModule, IWmsWorkContext.CurrentWarehouse/FacilityId/DeviceNo) exist nowhere
         void SendEventLog()
         {
             // The event log is written in a background task, so failures are only logged and never
@@ -473,6 +474,7 @@ namespace SCM.WMS7.Service
             });
 
         }
+#endif
 
 
 
@@ -501,5 +503,13 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
+
+        /// <summary>Keeps the random sample of the count details that the random count rule selects (RandomInvCountProcessor).</summary>
+        private List<inv_count_detail> FilterByRandomRule(string ruleId, List<inv_count_detail> details)
+        {
+            var processor = pubunity.Resolve<SCM.WMS7.Service.Common.InvCount.Random.RandomInvCountProcessor>();
+            processor.Init(ruleId);
+            return processor.Filter(details);
+        }
     }
 }

@@ -369,5 +369,18 @@ namespace SCM.WMS7.Service
 
             return new SyncResult { IS_OK = string.IsNullOrEmpty(MsgString) ? "Y" : "N", ERROR_MSG = MsgString };
         }
+
+        /// <summary>
+        /// Releases the count's holds at the step when the rule holds stock and releases it at the
+        /// status transfer: UnHolodWhenTransferConfirm, which keeps them held on Confirmed once a count
+        /// adjustment exists.
+        /// </summary>
+        private void UnHolodInvsExceptInvAdjWhenTransferConfirm(int step, InvHoldService invHoldService, inv_count_rule rule, inv_count invCount, List<decimal> detailLines)
+        {
+            if (rule.IS_INV_HOLD == "Y" && rule.UNHOLD_TIME == UnholdTime.Transfer.Ordinal().ToString())
+            {
+                UnHolodWhenTransferConfirm(step, invHoldService, invCount, detailLines);
+            }
+        }
     }
 }

@@ -446,5 +446,12 @@ namespace SCM.WMS7.Service
 
       #endregion
 
+
+      /// <summary>Fills the imported count line from its pack: CASE_LEVEL_QTY is the case pack quantity (0 without a case level), as the count itself fills it.</summary>
+      private void FullInvCountDetail(IWmsWorkContext unity, InvCountDetailQueryDTO detailDto, ISkuPackService skuPackService)
+      {
+          skuPackService.Init(detailDto.PACK_ID);
+          detailDto.CASE_LEVEL_QTY = skuPackService.CasePack?.PACK_QTY ?? 0;
+      }
   }
 }

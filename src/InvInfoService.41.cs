@@ -308,5 +308,47 @@ namespace SCM.WMS7.Service
             }
             return results;
         }
+
+        /// <summary>
+        /// The count's lines of the detail type at the location (and of the count task, when given)
+        /// that match the scan: SKU, LPN, case, lot, external lot and SKU property where the scan
+        /// gives them.
+        /// </summary>
+        private List<Model.Models.inv_count_detail> SearchInvCountDetails(string invCountId, string type, string loc, DTO.Other.InvCountScanPara scanInfo,
+            Quantum.FrameWorkCore.EFEx.CrudRepository<Model.Models.inv_count_detail> invCountDetailDbSet, Model.Models.inv_count invCount, string invCountTaskId)
+        {
+            string skuId = scanInfo.skuid, lpnId = scanInfo.lpnId, caseId = scanInfo.caseid, lot = scanInfo.lot, externalLot = scanInfo.externallot, skuProperty = scanInfo.skuproperty;
+            return invCountDetailDbSet.GetByQuery(d => d.INVCOUNT_ID == invCountId && d.INVCOUNT_DETAIL_TYPE == type
+                && (string.IsNullOrEmpty(loc) || d.LOC == loc)
+                && (string.IsNullOrEmpty(invCountTaskId) || d.INVCOUNT_TASK_ID == invCountTaskId)
+                && (string.IsNullOrEmpty(skuId) || d.SKU_ID == skuId)
+                && (string.IsNullOrEmpty(lpnId) || d.LPN_ID == lpnId)
+                && (string.IsNullOrEmpty(caseId) || d.CASE_ID == caseId)
+                && (string.IsNullOrEmpty(lot) || d.LOT == lot)
+                && (string.IsNullOrEmpty(externalLot) || d.EXTERNAL_LOT == externalLot)
+                && (string.IsNullOrEmpty(skuProperty) || d.SKU_PROPERTY == skuProperty));
+        }
+
+        /// <summary>
+        /// The zero-stock lines of the count at the location (INV_QTY 0, of the count task when
+        /// given): what a scan matches when no stocked line does.
+        /// </summary>
+        private List<Model.Models.inv_count_detail> MatchZeroInvCountDetails(string invCountId, string type, string loc, DTO.Other.InvCountScanPara scanInfo, string invCountTaskId)
+        {
+            return _repo.GetByQuery<Model.Models.inv_count_detail>(d => d.INVCOUNT_ID == invCountId && d.INVCOUNT_DETAIL_TYPE == type
+                && d.LOC == loc && d.INV_QTY == 0
+                && (string.IsNullOrEmpty(invCountTaskId) || d.INVCOUNT_TASK_ID == invCountTaskId));
+        }
+
+        /// <summary>
+        /// The count rule's fields that a count of this detail type does not track
+        /// (IS_FST_COUNT_TRACKING / IS_REC_COUNT_TRACKING not "Y"); the stock lookup leaves them out.
+        /// </summary>
+        private List<string> ExcludeInvFields(IWmsWorkContext unity, string invCountRuleId, string type)
+        {
+            return unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByQuery<Model.Models.inv_count_rule_detail>(r => r.INVCOUNT_RULE_ID == invCountRuleId)
+                .Where(r => (type == DTO.Enum.InvCountType.REC ? r.IS_REC_COUNT_TRACKING : r.IS_FST_COUNT_TRACKING) != "Y")
+                .Select(r => r.FIELD_ID).ToList();
+        }
     }
 }

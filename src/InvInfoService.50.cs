@@ -210,5 +210,80 @@ namespace SCM.WMS7.Service
             }
             return res;
         }
+
+        /// <summary>
+        /// Allocates the given move lines (one SKU group, a List of inv_move_detail) one by one, each in
+        /// its own child container and transaction through InvFunction.ExecuteMoveAllocate, as the
+        /// transfer and owner-transfer allocations do; one result row a line.
+        /// </summary>
+        private List<SyncResult> SaveAllocateByType(object obj, WHConfigQueryDTO wh)
+        {
+            var result = new List<SyncResult>();
+            var userId = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.UserID;
+            foreach (var item in (List<inv_move_detail>)obj)
+            {
+                using (var scope = UnityTool.GetCreateChildContainer(ref wh))
+                {
+                    var workContext = scope.WorkContext as IWmsWorkContext;
+                    var unitOfWork = workContext.Resolve<UnitOfWork<scmwmsContext>>();
+                    var trans = unitOfWork.DataContext.Database.BeginTransaction();
+                    try
+                    {
+                        workContext.Resolve<InvFunction>().ExecuteMoveAllocate(workContext, unitOfWork, item, userId, wh);
+                        unitOfWork.Commit(true);
+                        trans.Commit();
+                        result.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.MOVE_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        trans.Rollback();
+                        result.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.MOVE_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                    finally
+                    {
+                        trans.Dispose();
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Cancels the allocation of the given move pick lines (a List of inv_move_pick_detail) one by
+        /// one, each in its own child container and transaction through
+        /// InvFunction.ExecuteMoveCancelAllocate, as TransferSaveCancelAllocate does for transfers; one
+        /// result row a line.
+        /// </summary>
+        private List<SyncResult> SaveCancelAllocate(object obj, Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO wh, bool isDeleteTask)
+        {
+            var result = new List<SyncResult>();
+            CommonMethod.SetLogicalLoginUser(loginUser, userssid);
+            foreach (var item in (List<inv_move_pick_detail>)obj)
+            {
+                using (var scope = UnityTool.GetCreateChildContainer(ref wh))
+                {
+                    var workContext = scope.WorkContext as IWmsWorkContext;
+                    var unitOfWork = workContext.Resolve<UnitOfWork<scmwmsContext>>();
+                    var trans = unitOfWork.DataContext.Database.BeginTransaction();
+                    try
+                    {
+                        workContext.Resolve<InvFunction>().ExecuteMoveCancelAllocate(workContext, unitOfWork, item, loginUser.UserID, isDeleteTask);
+                        unitOfWork.Commit(true);
+                        trans.Commit();
+                        result.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.MOVE_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "Y", ERROR_MSG = "" });
+                    }
+                    catch (Exception ex)
+                    {
+                        trans.Rollback();
+                        result.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.MOVE_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = ex.Message });
+                    }
+                    finally
+                    {
+                        trans.Dispose();
+                    }
+                }
+            }
+            return result;
+        }
     }
 }

@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service
     {
         #region 单明细取消分配
 
+#if CANNOT_COMPILE // written against another system's data layer (inv_info_client, ProcessSteps, ExchangeMessage, CacheKeys, BIN_ID); callers are customer files outside the build
             /// <summary>
         /// 取消库存分配，返回操作结果
         /// </summary>
@@ -101,7 +102,7 @@ namespace SCM.WMS7.Service
 
                         // The list is re-read through this task's repository, so the updates below
                         // are tracked by this task's unit of work.
-                        entityList = detailReop.Resolve(entityList);
+                        entityList = detailReop.GetByIDs(n => n.GUID, entityList.Select(n => n.GUID));
                         var processType = OperationStatus.Success;
 
                         List<string> celIds = new List<string>();
@@ -171,7 +172,7 @@ namespace SCM.WMS7.Service
                             if (inv_info_client != null)
                                 inv_info_client.PROCESS_STEPS_STATUS = (int)ProcessStepsredstatus.Canceled;
                         }
-                        detailReop.Update2025(entityList, true);
+                        entityList.ForEach(detailReop.Update);
                         //RabbitMQ推送更新
                         if (entityList.First().MOVE_TYPE.Equals((decimal)MoveTypeEnum.GI))
                             foreach (var e in entityList)
@@ -273,6 +274,7 @@ namespace SCM.WMS7.Service
 
             return listPercl;
         }
+#endif
         #endregion
 
         /// <summary>
@@ -286,6 +288,7 @@ namespace SCM.WMS7.Service
                 .GroupBy(n => n.MOVE_ID).ToDictionary(g => g.Key, g => string.Join(",", g.Select(n => n.GUID)));
         }
 
+#if CANNOT_COMPILE // calls only CancelDetailAllocate (left out above); nothing calls it
         /// <summary>
         /// Groups the GUIDs by move and cancels each move in turn through CancelDetailAllocate.
         /// Each call takes its own move lock and deletes tasks. An empty input returns an empty
@@ -303,6 +306,7 @@ namespace SCM.WMS7.Service
             }
             return listPercl;
         }
+#endif
 
         /// <summary>
         /// 确认
@@ -429,6 +433,15 @@ namespace SCM.WMS7.Service
                 }
             }
             return listPercl;
+        }
+
+        /// <summary>
+        /// Adds the out-lock task of a pick line moved by an optimisation list when the SKU property is changed by
+        /// system setting (BaseInfoService.207): no out-lock task, its table or its fields are shown in this tree.
+        /// </summary>
+        internal void AddOutLockTask(inv_move_pick_detail pickDetail)
+        {
+            throw new NotSupportedException("InvInfoService.AddOutLockTask is not in this tree.");
         }
     }
 }

@@ -345,5 +345,39 @@ namespace SCM.WMS7.Service
             }
             return rlist;
         }
+
+        /// <summary>
+        /// Creates the transfer-in move of a confirmed move that has a destination warehouse: the
+        /// destination warehouse builds it from this move (CreateInvMoveTROrder). The confirm paths
+        /// pass isChecked = true, having checked the status and destination already.
+        /// </summary>
+        private void CreateTROrder(string moveId, bool isChecked)
+        {
+            var unity = UnityTool.GetUnityContainer();
+            var move = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByID<inv_move>(moveId);
+            if (!isChecked && (move == null || move.MOVE_STATUS_SC != InvMoveStatus.Confirmed || string.IsNullOrEmpty(move.DEST_WH_GID)))
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(moveId + "," + C.R("InvInfoService_000374"));
+            }
+            new SCM.WMS7.Proxy.ThirdParty.WMSWebApiServiceClient(move.DEST_WH_GID).CreateInvMoveTROrder(
+                new SCM.WMS7.DTO.Api.Request.TRInvMoveRequestDTO { MoveId = moveId, SourceWhGid = CommonMethod.GetWhGid(unity) });
+        }
+
+        /// <summary>
+        /// Checks that the move can be confirmed by hand: it exists and is neither New (nothing
+        /// allocated), Confirmed nor Closed.
+        /// </summary>
+        private void CheckCanManualConfirm(IWmsWorkContext unity, string moveId)
+        {
+            var move = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByID<inv_move>(moveId);
+            if (move == null)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(moveId + "," + C.R("VAS_000348"));
+            }
+            if (move.MOVE_STATUS_SC == InvMoveStatus.New || move.MOVE_STATUS_SC == InvMoveStatus.Confirmed || move.MOVE_STATUS_SC == InvMoveStatus.Closed)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(moveId + "," + C.R("InvInfoService_000374"));
+            }
+        }
     }
 }

@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service
                 // Stock is ordered by ascending quantity, so the smallest records are used up
                 // first.
                 List<InvQueryDTO> inventories = WmsAutoMapper.Mapper.Map<List<vinventory>, List<InvQueryDTO>>(repository).OrderBy(q => q.INV_QTY).ToList();
-                IxnorenMoveStockupOccupancyCheck(unity, inventories);
+                CjbMoveStockupOccupancyCheck(unity, inventories);
                 // Stock already locked for stockup is taken off USABLE_QTY. Records left with
                 // nothing usable are then dropped, and the shortage check uses what remains.
                 unity.Resolve<InvFunction>().ProcessStockupVinventory<InvQueryDTO>(inventories, tempdeatil.ownerid, ProcessStockupFunctionEnum.LockStockup.ToString(), unity, processFieldId: "USABLE_QTY", skuId: tempdeatil.skuid);

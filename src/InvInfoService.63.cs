@@ -180,12 +180,12 @@ namespace SCM.WMS7.Service
 
         private void SendMessage(IWmsWorkContext unity)
         {
-            // Sends the work context option to WMS on a background task, so the caller does not
+            // Sends the work context's "Option" parameter (GetPara) to WMS on a background task, so the caller does not
             // wait for it.
             new TaskContextWithWh(unity).RunAsync((work) =>
             {
                 var sendMessageService = work.Resolve<IMessageService>();
-                sendMessageService.SendMessageToWms(JsonConvert.JsonSerializer(work.WorkContext.Option));
+                sendMessageService.SendMessageToWms(JsonConvert.JsonSerializer(work.GetPara("Option")));
             });
         }
         #endregion

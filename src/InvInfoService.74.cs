@@ -419,5 +419,23 @@ namespace SCM.WMS7.Service
             return msg;
         }
         #endregion 保存货权信息
+
+        /// <summary>
+        /// Refuses an owner transfer whose external number another owner transfer of the same owner
+        /// already carries (one not voided); nothing is checked without an external number.
+        /// </summary>
+        private void CheckDuplicate(IWmsWorkContext unity, InvOtransferEditDTO dto)
+        {
+            if (string.IsNullOrWhiteSpace(dto.EXTERNAL_OTRANSFER_ID))
+            {
+                return;
+            }
+            var exists = unity.Resolve<CrudRepositoryBase>().GetByQuery<inv_otransfer>(o => o.EXTERNAL_OTRANSFER_ID == dto.EXTERNAL_OTRANSFER_ID
+                && o.OWNER_ID == dto.OWNER_ID && o.OTRANSFER_ID != dto.OTRANSFER_ID && o.OTRANSFER_STATUS_SC != InvOtransferStatus.Voided);
+            if (exists.Count > 0)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(C.R("EXTERNAL_OTRANSFER_ID") + ":" + dto.EXTERNAL_OTRANSFER_ID + "," + C.R("OTRANSFER_ID") + ":" + exists[0].OTRANSFER_ID);
+            }
+        }
     }
 }

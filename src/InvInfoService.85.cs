@@ -466,5 +466,12 @@ namespace SCM.WMS7.Service
 
             }
         }
+
+        /// <summary>The line ids of the count (only those given, when given) whose counted quantity differs from the stock (DIFF_QTY not 0).</summary>
+        private List<decimal?> FilterDiffLineIds(inv_count invCount, List<decimal> detailLines)
+        {
+            return _repo.GetByQuery<inv_count_detail>(d => d.INVCOUNT_ID == invCount.INVCOUNT_ID && (detailLines == null || detailLines.Contains(d.LINE_ID))
+                && d.DIFF_QTY.HasValue && d.DIFF_QTY != 0).Select(d => (decimal?)d.LINE_ID).Distinct().ToList();
+        }
     }
 }

@@ -56,12 +56,12 @@ namespace SCM.WMS7.Service
             var isCreateMoveOrder = invFunctionSvc.WhetherReplenishmentTaskesUpInventory(unity, repTemplate);
             replenishments.ForEach(m =>
             {
-                // Each row calls CalculateRepNumber separately, so every replenishment gets its
-                // own ID even when they share a template.
-                m.REPLENISHMENT_ID = GetRepId(RTBase.WAVE, repTemplate.TEMPLATE_ID, CalculateRepNumber(repTemplate, logList, unity));
-                m.REPLENISHMENT_TYPE_SC = Enum.Parse<ReplenishmentType>(unity.Resolve<RepFunction>().DefineReplenishType(replenishmentPreView.TASK_FUNC_TYPE_ID));
+                // Each row takes its own number from the REPLENISHMENT sequence, so every
+                // replenishment gets its own ID even when they share a template.
+                m.REPLENISHMENT_ID = _nextNumberGenService.GenNextNumStr("REPLENISHMENT");
+                m.REPLENISHMENT_TYPE_SC = unity.Resolve<RepFunction>().DefineReplenishType(replenishmentPreView.TASK_FUNC_TYPE_ID);
                 m.REPLENISHMENT_BATCH = replenishmentPreView.REPLENISHMENT_BATCH;
-                m.TASK_TYPE_SC = Enum.Parse<ReplenishmentTaskType>(replenishmentPreView.TASK_TYPE);
+                m.TASK_TYPE_SC = replenishmentPreView.TASK_TYPE;
                 m.PRIORITY_LEVEL = replenishmentPreView.PRIORITY_LEVEL;
                 m.REPLENISHMENT_STATUS_SC = ReplenishmentStatus.New.ToString();
                 m.REPLENISHMENT_TEMPLATE = repTemplate.TEMPLATE_ID;
@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service
                 m.ORDINATE_CHECK_STATUS = "OK";
                 // This runs before the insert, so anything it sets on m is saved with the row.
                 if (isCreateMoveOrder)
-                    CreateMoveOrderByReplenishment(m);
+                    m.MOVE_ID = CreateInvMoveOrderAndAllocated(m, unity, unitOfWork);
 
                 unitOfWork.Repository<replenishment>().InsertIgnoreUdf(m);
             });

@@ -124,6 +124,7 @@ namespace SCM.WMS7.Service
             var mal = Crud.GetByWhere<Lifecycle>(n => n.PROCESS_ID == lifecycle_MasterModel.PROCESS_ID).FirstOrDefault();
             return mal == null || mal.UUID == lifecycle_MasterModel.UUID;
         }
+#if CANNOT_COMPILE // nothing calls it; GenParameterConditionList and SearchParameters.OrderInfo are written nowhere
         /// <summary>
         /// 生命周期全面分析查询语句生成函数.
         /// </summary>
@@ -148,6 +149,7 @@ namespace SCM.WMS7.Service
             
             return items;
         }
+#endif
 
         /// <summary>
         /// 获取生命周期标题
@@ -205,6 +207,7 @@ namespace SCM.WMS7.Service
             return detail == null || detail.UUID == lifecycle_DetailModel.UUID;
         }
 
+#if CANNOT_COMPILE // nothing calls it; GenParameterConditionList and SearchParameters.OrderInfo are written nowhere
         /// <summary>
         /// 生命周期明细全面分析查询语句生成函数.
         /// </summary>
@@ -228,6 +231,7 @@ namespace SCM.WMS7.Service
                 BaseDataEx.GetQueryModeList<Lifecycle_Detail, Lifecycle_DetailDTO>(seachParameters.PageInfo, seachParameters.OrderInfo, paramConditions());
             return items;
         }
+#endif
 
         /// <summary>
         /// 获取生命周期明细

@@ -358,17 +358,6 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// LPN count per shipping order on the given loads: the distinct LPN_IDs of its load lines,
-        /// with the loads (LOAD_IDs, comma-separated) those lines are on.
-        /// </summary>
-        public Dictionary<string, Tuple<int, string>> GetLpnQty(List<string> loadIds)
-        {
-            var details = _repo.GetQueryableByQuery<load_order_detail>(n => loadIds.Contains(n.LOAD_ID)).ToList();
-            return details.GroupBy(n => n.SHIPPING_ORDER_ID)
-                .ToDictionary(g => g.Key, g => Tuple.Create(g.Select(n => n.LPN_ID).Distinct().Count(), string.Join(",", g.Select(n => n.LOAD_ID).Distinct())));
-        }
-
-        /// <summary>
         /// 更新运输,保险金额等信息
         /// </summary>
         /// <param name="carrierInfo">运输信息DTO</param>
@@ -420,10 +409,10 @@ namespace SCM.WMS7.Service
                     // the service's _loadOrder.
                     var loadOrder = _loadOrder;
 
-                    loadOrder.AuthKey = taskUnity.ConnectWmsAuthKey;
-                    loadOrder.LangId = taskUnity.CurrentLangId;
-                    loadOrder.LoginUserID = taskUnity.CurrentUserId;
-                    loadOrder.Ip = taskUnity.LoginIp;
+                    loadOrder.AuthKey = Quantum.FrameWorkCore.UserSession.UserContext.GetToken() ?? taskUnity.Identity?.Ssid;
+                    loadOrder.LangId = taskUnity.User?.LANG;
+                    loadOrder.LoginUserID = taskUnity.UserId;
+                    loadOrder.Ip = Quantum.FrameWorkCore.BaseClass.ServiceLocator.HttpContext?.Connection?.RemoteIpAddress?.MapToIPv4().ToString();
 
                 });
             }

@@ -34,6 +34,49 @@ namespace SCM.WMS7.Service
     public partial class LoadOrderService : BaseService, ILoadOrderService, IUdfEntity
     {
         /// <summary>
+        /// 一键装车: loads every line of a New or PartLoad load order that is not loaded yet with
+        /// its planned quantity (LOAD_QTY = PLAN_LOAD_QTY, status Load), starts the order's Load
+        /// step and sets the order PartLoad, as a line-by-line load does (UpdateLoadOrderStatus),
+        /// so that CompleteLoad can finish it.
+        /// </summary>
+        public void OneKeyLoad(load_order loadOrder, List<load_order_detail> loadOrderDetailList)
+        {
+            if (loadOrder == null)
+                throw new BusinessException(String.Format(C.R("Outbound_000006")));
+            if (loadOrder.LOAD_STATUS != LoadOrderStatus.New.ToString() && loadOrder.LOAD_STATUS != LoadOrderStatus.PartLoad.ToString())
+                throw new BusinessException(string.Format("{0}," + C.R("Outbound_000063"), loadOrder.LOAD_ID));
+
+            _user = UserContext.GetLoginUser();
+            var openStatus = new[] { LoadOrderStatus.New.ToString(), LoadOrderStatus.PartLoad.ToString() };
+            foreach (var detail in loadOrderDetailList.Where(d => openStatus.Contains(d.LOAD_STATUS)))
+            {
+                detail.LOAD_QTY = detail.PLAN_LOAD_QTY;
+                detail.LOAD_STATUS = LoadOrderStatus.Load.ToString();
+                detail.UPDATED_BY = _user.UserID;
+                detail.UPDATED_DATE = DateTime.Now;
+                _repo.Update(detail);
+            }
+
+            var statusRecord = _repo.Get<load_status>(s => s.ORDER_ID == loadOrder.LOAD_ID && s.STATUS == LoadOrderStatus.Load, false);
+            if (statusRecord != null && (statusRecord.EXECUTE_B_DATE == null || statusRecord.EXECUTE_B_DATE == default(DateTime)))
+            {
+                statusRecord.EXECUTE_B_DATE = DateTime.Now;
+                statusRecord.EXECUTE_BY = _user.UserID;
+                statusRecord.UPDATED_DATE = DateTime.Now;
+                statusRecord.UPDATED_BY = _user.UserID;
+                _repo.Update(statusRecord);
+            }
+            if (null == loadOrder.LOAD_DATE)
+            {
+                loadOrder.LOAD_DATE = DateTime.Now;
+                loadOrder.LOAD_BY = _user.UserID;
+            }
+            loadOrder.LOAD_STATUS = LoadOrderStatus.PartLoad.ToString();
+            _repo.Update(loadOrder);
+            _unitofWork.Commit();
+        }
+
+        /// <summary>
         /// 装车单完成
         /// </summary>
         /// <param name="loadOrder"></param>

@@ -222,6 +222,15 @@ namespace SCM.WMS7.Service
             return retsyncresult;
         }
         #endregion
+
+        /// <summary>
+        /// Records the "exception" of picks whose cancel-allocate release succeeded. What that record is (its
+        /// table, columns or target) is shown nowhere in the tree.
+        /// </summary>
+        private void ExecException(List<shipping_pick_detail> successPickDetails)
+        {
+            throw new NotSupportedException("OutboundInfoService.ExecException is not in this tree.");
+        }
     }
     #endregion
 }

@@ -243,5 +243,14 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>
+        /// Drops the tables kept for the given shipping orders through ICreateTableService, an empty
+        /// stand-in of an outside system: which tables and how is shown nowhere in the tree.
+        /// </summary>
+        private void BatchDeleteAll(ICreateTableService createTableService, List<string> shippingOrderIds)
+        {
+            throw new NotSupportedException("OutboundInfoService.BatchDeleteAll is not in this tree.");
+        }
     }
 }

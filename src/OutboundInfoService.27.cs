@@ -761,9 +761,9 @@ namespace SCM.WMS7.Service
                                     //将当前用户信息记录到当前的工作作用域容器中新创建的工作上下文容器实例中
                                     vWorkContext2.RegisterIfMissing(loginUser);
 
-                                    MsgService.CallMessage("ShippingOrderMessage", "ShippingOrderMessage", new List<object>() {
+                                    vWorkContext2.Resolve<SCM.Message.Service.MessageService>().Send("ShippingOrderMessage", new List<object>() {
                                         message
-                                    }, true);
+                                    });
                                 });
 
                             }
@@ -824,5 +824,23 @@ namespace SCM.WMS7.Service
         }
 
         #endregion
+
+        /// <summary>
+        /// Automatic settlement of substitute materials (替代料自动结算) for the warehouses given (SYS-10067):
+        /// what is settled and where is shown nowhere in the tree.
+        /// </summary>
+        private void AutoSettlementReplaceTransaction(IWmsWorkContext unity, List<string> para)
+        {
+            throw new NotSupportedException("OutboundInfoService.AutoSettlementReplaceTransaction is not in this tree.");
+        }
+
+        /// <summary>
+        /// The follow-up allocation and picking task of an order after a manual allocation: its rules are
+        /// shown nowhere in the tree.
+        /// </summary>
+        private void toNopatentAllocateAndPickingTask(IWmsWorkContext unity, string shippingOrderId)
+        {
+            throw new NotSupportedException("OutboundInfoService.toNopatentAllocateAndPickingTask is not in this tree.");
+        }
     }
 }

@@ -408,11 +408,11 @@ namespace SCM.WMS7.Service
                             // captures its own order.
                             var shippingDto = new { kv.SHIPPING_ORDER_ID, kv.WH_ID };
                             ScopedTask.Run((unity) =>
-                                       unity.Resolve<MessageService>().Send(ActionType.ShippingOrder_Change_Add, shippingDto)
+                                       unity.Resolve<SCM.Message.Service.MessageService>().Send(ActionType.ShippingOrder_Change_Add, shippingDto)
                                        );
                             var shippingOrderEdit = Mapper.Map<shipping_order, ShippingOrderEditDTO>(kv);
                             ScopedTask.Run((unity) =>
-                                       unity.Resolve<MessageService>().Send(ActionType.ShippingOrder_Change_Modify, shippingOrderEdit)
+                                       unity.Resolve<SCM.Message.Service.MessageService>().Send(ActionType.ShippingOrder_Change_Modify, shippingOrderEdit)
                                        );
                         }
                         foreach (string orderno in shippingorder)
@@ -459,5 +459,13 @@ namespace SCM.WMS7.Service
             return result;
         }
         #endregion 发货检查并发货更新
+
+        /// <summary>
+        /// Real-time synchronisation of a shipping order (异步实时同步) to a target the tree shows nowhere.
+        /// </summary>
+        private void UpdateBatchOrder(string shippingOrderId)
+        {
+            throw new NotSupportedException("OutboundInfoService.UpdateBatchOrder is not in this tree.");
+        }
     }
 }

@@ -324,5 +324,14 @@ namespace SCM.WMS7.Service
             }
             return res;
         }
+
+        /// <summary>
+        /// Notifies the change of the given orders (通知改变的订单) with a message, table name and two flags:
+        /// whom it notifies and what the flags mean is shown nowhere in the tree.
+        /// </summary>
+        private void NotityALL(List<string> orderIds, string message, string tableName, bool flag1, bool flag2)
+        {
+            throw new NotSupportedException("OutboundInfoService.NotityALL is not in this tree.");
+        }
     }
 }

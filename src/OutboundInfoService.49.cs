@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service
 {
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
+#if CANNOT_COMPILE // nothing calls it; the ShippingExceptionContext it builds is written nowhere
         public List<SyncResult> CancelShipping(OrderDetailActionRequest shippingOrders, SCM.RoleManage.DTO.WHConfigQueryDTO wh = null)
         {
             var result = new List<SyncResult>();
@@ -293,5 +294,6 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+#endif
     }
 }

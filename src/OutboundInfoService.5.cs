@@ -81,6 +81,7 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+#if CANNOT_COMPILE // nothing calls it; CalculationUpdateEquipment is written nowhere
         public List<SyncResult> CancelAllocateShippingEquPack(string shippingorderid, string pickids, RoleManage.DTO.WHConfigQueryDTO wh = null)
         {
             var syncResult = new List<SyncResult>();
@@ -185,5 +186,6 @@ namespace SCM.WMS7.Service
             }
             return syncResult;
         }
+#endif
     }
 }

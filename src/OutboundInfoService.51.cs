@@ -332,5 +332,20 @@ namespace SCM.WMS7.Service
             }
             return result;
         }
+
+        /// <summary>Outbound integration record kinds: no file shows their codes, so each is its name.</summary>
+        private enum OutboundIntegrationType
+        {
+            DeleteOrder
+        }
+
+        /// <summary>
+        /// Queues outbound integration records for the given shipped lines: no integration table or target is shown in
+        /// the tree.
+        /// </summary>
+        private void AddIntegrationOutBoundDetail(IWmsWorkContext unity, List<shipping_detail_history> details, OutboundIntegrationType type)
+        {
+            throw new NotSupportedException("OutboundInfoService.AddIntegrationOutBoundDetail is not in this tree.");
+        }
     }
 }

@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service
 {
     public partial class OutboundInfoService : BaseService, IOutboundInfoService
     {
+#if CANNOT_COMPILE // nothing calls it; CheckOwnerInv and AddDiscountFeedReceiveDetail are written nowhere
         /// <summary>
         /// 保用费用信息
         /// </summary>
@@ -291,6 +292,7 @@ namespace SCM.WMS7.Service
 
             return costInfoDto;
         }
+#endif
 
         #region 折扣行添加
         /// <summary>The charge type of the discount row (优惠费用), the value initDiscountAmount uses too.</summary>

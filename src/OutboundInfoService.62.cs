@@ -361,4 +361,22 @@ public partial class OutboundInfoService : BaseService, IOutboundInfoService
 
         return ResList;
     }
+
+    /// <summary>
+    /// The work of one line group of AutoStockup: its stock-up (SaveStockupInfo) under the current
+    /// user, as OutboundInfoService.64 runs each group.
+    /// </summary>
+    private List<SyncResult> FilterResult(object group, int index)
+    {
+        return SaveStockupInfo(group, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID());
+    }
+
+    /// <summary>
+    /// The acknowledgement of a stocked-up order (checked with false, processed with true): what an "ack" is
+    /// and what it returns beyond IsAck is shown nowhere in the tree.
+    /// </summary>
+    private dynamic ProcessAck(string shippingOrderId, bool process)
+    {
+        throw new NotSupportedException("OutboundInfoService.ProcessAck is not in this tree.");
+    }
 }

@@ -794,5 +794,34 @@ namespace SCM.WMS7.Service
 
             return reuslt;
         }
+
+        /// <summary>
+        /// The locations of the warehouse-control system (WCS) with their area and X coordinate, read by the
+        /// WCS stock-up message: which system holds them and how they are read is shown nowhere in the tree.
+        /// </summary>
+        private List<(string LOC_AREA_ID, string X_COORD)> LocInfos()
+        {
+            throw new NotSupportedException("OutboundInfoService.LocInfos is not in this tree.");
+        }
+
+        /// <summary>
+        /// Creates an empty pallet for a stocked-up case in the warehouse-control system ("C5"): its table and
+        /// values are shown nowhere in the tree.
+        /// </summary>
+        private void CreateEmptyPallet(string caseId, decimal? qty, decimal emptyQty, string mcId, string seedLocId, string whId,
+            string seedWallId, CrudRepositoryBase crud, string userName, string isModwise = null)
+        {
+            throw new NotSupportedException("OutboundInfoService.CreateEmptyPallet is not in this tree.");
+        }
+
+        /// <summary>
+        /// Creates the warehouse-control system's move-inventory order for a stocked-up record (SCM.WCS9 move
+        /// inventory request): its fields and target are shown nowhere in the tree.
+        /// </summary>
+        private void CreateMoveInventoryOrder(v_shipping_stockup_detail_info stockInfo, Dictionary<string, mc_order_bill> orders,
+            IWmsWorkContext unity, List<(string LOC_AREA_ID, string X_COORD)> locs)
+        {
+            throw new NotSupportedException("OutboundInfoService.CreateMoveInventoryOrder is not in this tree.");
+        }
     }
 }

@@ -98,6 +98,7 @@ namespace SCM.WMS7.Service
             public bool IsStandardWaveTemplateExec { get; set; } = true;
         }
         #region 一键备货确认拣货
+#if CANNOT_COMPILE // nothing calls it; AllocateAndPick(5 args) is written nowhere
         /// <summary>
         /// 一键备货确认拣货
         /// </summary>
@@ -200,6 +201,7 @@ namespace SCM.WMS7.Service
                 }
             }
         }
+#endif
         #endregion
     }
 }

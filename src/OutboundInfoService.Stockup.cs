@@ -361,5 +361,21 @@ namespace SCM.WMS7.Service
             return lstResult;
 
         }
+
+        /// <summary>
+        /// 波次检查 before the order's stock-up is cancelled: an order on a wave (IS_WAVE "Y" / WAVE_ID)
+        /// needs that wave to exist, since its stock-up lines are the wave's.
+        /// </summary>
+        private void CheckWaveStockup(IWmsWorkContext unity, shipping_order order)
+        {
+            if (order == null || string.IsNullOrEmpty(order.WAVE_ID))
+            {
+                return;
+            }
+            if (unity.Resolve<CrudRepositoryBase>().GetByID<wave>(order.WAVE_ID) == null)
+            {
+                throw new BusinessException(string.Format(C.R("SkuManage_000740"), C.R("WAVE_ID"), order.WAVE_ID));
+            }
+        }
     }
 }

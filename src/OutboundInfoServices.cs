@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service
     {
 
 
+#if CANNOT_COMPILE // nothing calls it; CheckWaveStatus is written nowhere
         /// <summary>
         /// Deletes the waves in a comma-separated id list as one all-or-nothing batch. Every
         /// rejected wave gets its own "N" result. On success a single "Y" row carries the whole
@@ -254,6 +255,7 @@ namespace SCM.WMS7.Service
 
             return outResult;
         }
+#endif
 
         /// <summary>
         /// Takes the orders off their wave: IS_WAVE becomes "N" and WAVE_ID empty. The caller's

@@ -35,6 +35,20 @@ namespace SCM.WMS7.Service
 
         UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
 
+        /// <summary>
+        /// The fields above are read but were set nowhere: taken from the caller (BaseInfoService.16 /
+        /// .22 build it this way), the unit-of-work wrap from the same work context.
+        /// </summary>
+        public PackService(BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, IWmsWorkContext unity, UdfMethod udfmethod)
+        {
+            _baseDataEx = baseDataEx;
+            _crud = crud;
+            _unitofWork = unitofWork;
+            _unity = unity;
+            _udfmethod = udfmethod;
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         public void AutoFillModelData<T>(T oraModel)
         {
             CommonMethod.AutoFillModelData(oraModel, _unity);

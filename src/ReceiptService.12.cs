@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service
                     guidlist.Add(data.GUID);
                 }
             }
-            var putawaydetails = receiptdetaildatas.Where(s => s.SKU_SPEC == RecEipttSkuType.GENERAL_GOODS).ToList();
+            var putawaydetails = receiptdetaildatas.Where(s => s.SKU_SPEC == RecEipttSkuType.GENERAL_GOODS.ToString()).ToList();
             if (putawaydetails.Any())
             {
                 var owhansettiing = CacheMethod.GetSetting("SYS-10008", _order.OWNER_ID, _unity);
@@ -98,7 +98,7 @@ namespace SCM.WMS7.Service
                 {
                     // When SYS-10008 is set to yes for the owner, only lines with an OK SKU
                     // property get putaway lines.
-                    putawaydetails = putawaydetails.Where(s => s.SKU_PROPERTY == RecEipttSkuType.SKU_PROPERTY_OK).ToList();
+                    putawaydetails = putawaydetails.Where(s => s.SKU_PROPERTY == RecEipttSkuType.SKU_PROPERTY_OK.ToString()).ToList();
                 }
                 if (putawaydetails.Any())
                 {
@@ -160,7 +160,7 @@ namespace SCM.WMS7.Service
 
 
             //不生成上架的设置为已处理
-            foreach (var receiptdetaildata in receiptdetaildatas.Where(s => s.SKU_SPEC != RecEipttSkuType.GENERAL_GOODS).ToList())
+            foreach (var receiptdetaildata in receiptdetaildatas.Where(s => s.SKU_SPEC != RecEipttSkuType.GENERAL_GOODS.ToString()).ToList())
             {
                 receiptdetaildata.IS_GENERATE_PT = WorkContextCommon.WMS_NO;
                 _repo.Update(receiptdetaildata);

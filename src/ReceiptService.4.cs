@@ -303,7 +303,7 @@ namespace SCM.WMS7.Service
                         // Any error rows returned abort the split. Only the first message is
                         // shown, and the throw rolls back the deletes and total changes made
                         // above.
-                        var retuns = service.SaveReceiptDetail("", insertModels.ToList<object>(), _order, _unity, _unitofWork, isNeedCountSKU: false, isCreate: false);
+                        var retuns = service.SaveReceiptDetail("", insertModels.ToList<object>(), _order, _unity, _unitofWork, null, IsOrderInsert: false);
 
                         if (retuns.Any())
                         {

@@ -356,5 +356,15 @@ namespace SCM.WMS7.Service
             }
             return new SCM.WMS7.DTO.Other.SyncResult() { IS_OK = "Y", DATA_ID = data.SHIPPING_PACKING_ID, DATA_LINE_ID = data.CARTON_NO };
         }
+
+        /// <summary>
+        /// 一键复核: reviews the whole picked quantity of the order in one step - the one-key packing
+        /// (OnekeyPacking, which ReviewService.7 also names 一键复核) in the work context's warehouse,
+        /// the given carton number carried on the new carton.
+        /// </summary>
+        public SCM.WMS7.DTO.Other.WebApiResult OnekeyReview(string shippingorderid, string cartonno, string cartonNo = null, SCM.WMS7.DTO.Api.UDFSettingDTO uDFSettingDTO = null)
+        {
+            return OnekeyPacking(shippingorderid, cartonno, CommonMethod.GetWh(_unity), null);
+        }
     }
 }

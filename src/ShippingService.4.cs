@@ -239,5 +239,15 @@ namespace SCM.WMS7.Service
 
             this.CheckErrorMsg(errorList);
         }
+
+        /// <summary>
+        /// 出货平台，出库单导入 (the import of ShippingOrderDetailImportDTO lines). The checks above are its
+        /// checks, but what each SHIPPING_OP (Outbound_000410 / Outbound_000411, keys only) does to an order is
+        /// shown nowhere in the tree.
+        /// </summary>
+        public System.Collections.Generic.List<object> SaveImportShipping(System.Collections.Generic.List<object> ImporData)
+        {
+            throw new System.NotSupportedException("ShippingService.SaveImportShipping is not in this tree.");
+        }
     }
 }

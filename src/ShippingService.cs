@@ -107,6 +107,23 @@ namespace SCM.WMS7.Service
         }
         public bool IsSetCustomStep { get; set; } = false; 
         /// <summary>
+        /// The work context and what the class reads from it (the class had no constructor, so its fields stayed
+        /// null). The step processors start empty; SetCustomStepProcessor adds the order's steps.
+        /// </summary>
+        public ShippingService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _shippingcontainerservice = unity.Resolve<ShippingContainerService>();
+            _processInfo = new List<ShippingStepProcessorInfo>();
+        }
+        /// <summary>
         /// 设置自定义Bom插件
         /// </summary>
         public void SetAdditionalProcess(IDisassemblyBomAdditionalProcess<shipping_order_detail> process)
@@ -549,5 +566,33 @@ namespace SCM.WMS7.Service
             }
         }
         #endregion
+
+        /// <summary>
+        /// Each processing step of the order (other than New, Closed and Cancelled) that has no processor yet
+        /// gets a custom step processor (CustomProcessor), which resets that step when the order is reversed
+        /// from its current status - as ReceiptReverseGoBack does for receipts.
+        /// </summary>
+        private void SetCustomStepProcessor(string shippingOrderId)
+        {
+            _processInfo ??= new List<ShippingStepProcessorInfo>();
+            var skipSteps = new int[] { OrderStatus.New, OrderOptionStep.Closed, OrderOptionStep.Cancelled };
+            foreach (var p in AllProcess.Where(n => n.ORDER_ID == shippingOrderId && !skipSteps.Contains(n.EXECUTE_OPSTEP_SC)))
+            {
+                if (_processInfo.Any(n => n.Step == p.EXECUTE_OPSTEP_SC))
+                {
+                    continue;
+                }
+                var processor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.CustomProcessor>();
+                processor.CustomStep = p.EXECUTE_OPSTEP_SC;
+                processor.CustomStepDescription = p.EXECUTE_OPSTEP_DESCR;
+                _processInfo.Add(new ShippingStepProcessorInfo
+                {
+                    Step = p.EXECUTE_OPSTEP_SC,
+                    Status = new List<int> { _order.ORDER_STATUS_SC },
+                    IsNeedProcess = true,
+                    Processor = processor
+                });
+            }
+        }
     }
 }

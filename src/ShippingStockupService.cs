@@ -231,6 +231,21 @@ namespace SCM.WMS7.Service
 
         }
 
+        /// <summary>
+        /// 校验输入货位: every location the stock-up rows name must exist, since the inventory search
+        /// after it looks the stock up by those locations.
+        /// </summary>
+        private void CheckLocInputSysVal()
+        {
+            var locs = this._searchDatas.Select(s => s.LOC).Distinct().ToList();
+            var existing = _repo.GetQueryableByQuery<location>(l => locs.Contains(l.LOC), false).Select(l => l.LOC).ToList();
+            var missing = locs.Except(existing).ToList();
+            if (missing.Any())
+            {
+                throw new BusinessException(string.Format(C.R("SkuManage_000740"), C.R("LOC"), string.Join(",", missing)));
+            }
+        }
+
         private void CheckCacheStockupRule()
         {
             _stockupRuleDetails = new List<stockup_rule_detail>();
@@ -527,7 +542,7 @@ namespace SCM.WMS7.Service
                     }
 
                     // Every pick detail is passed with its picked quantity, null counted as zero.
-                    var serialDetails = _serialService.GenerateDetails(orderid, this.pickProc.PickDetails.ToDictionary(t => t, v => v.PICKED_QTY.GetValueOrDefault()), this._serialNos);
+                    var serialDetails = _serialService.GenerateDetails(orderid, this.pickProc.PickDetails.ToDictionary(t => t, v => v.PICKED_QTY.GetValueOrDefault()), this._serialNos, new List<string>());
                     _serialService.SetProcessData(serialDetails);
                     _serialService.Pick();
                 }
@@ -1013,6 +1028,18 @@ namespace SCM.WMS7.Service
             {
                 throw new BusinessException(C.R("备货量不能小于拣货量"));
             }
+        }
+
+        /// <summary>
+        /// 自动指派备货任务: the stock-up lines are assigned to users by the task licences
+        /// (IUserLisenseService.AutoAssignOrderStockupTask, tasks of every warehouse counted), as
+        /// OutboundInfoService.AutoAssignOrderStockupTask does; the caller commits.
+        /// </summary>
+        public void AutoAssignOrderStockupTask(List<shipping_stockup_detail> stockupDetails)
+        {
+            var userLisenseService = Unity.Resolve<IUserLisenseService>();
+            userLisenseService.IsIncludeAllWarehouseTask = true;
+            userLisenseService.AutoAssignOrderStockupTask(stockupDetails.ToAssignTaskRuleVO(Unity));
         }
     }
 }

@@ -707,5 +707,20 @@ namespace SCM.WMS7.Service
 
             return result;
         }
+
+        /// <summary>
+        /// Guards a caller-supplied SQL text before it runs as a query (GetDataTableBySql): only one
+        /// SELECT statement passes - no ';' and none of the data- or schema-changing keywords.
+        /// </summary>
+        public static void CheckSql(this string sql)
+        {
+            var text = (sql ?? string.Empty).Trim();
+            if (!Regex.IsMatch(text, @"^select\b", RegexOptions.IgnoreCase)
+                || text.Contains(";")
+                || Regex.IsMatch(text, @"\b(insert|update|delete|drop|alter|create|truncate|grant|revoke|call|exec|execute)\b", RegexOptions.IgnoreCase))
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(Quantum.FrameWorkCore.WebUI.C.R("SQL") + ":" + sql);
+            }
+        }
     }
 }

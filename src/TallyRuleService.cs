@@ -197,6 +197,18 @@ namespace SCM.WMS7.Service
             return dic;
         }
 
+        /// <summary>
+        /// 校验分类类型: the detail's CLASSIFICATION_TYPE must be one of the types the rule allows
+        /// (GetClassificationType of its TALLY_RULES_ID).
+        /// </summary>
+        private void CheckTypeValueIsTrue(TallyRuleDetailEditDTO edit)
+        {
+            if (!GetClassificationType(edit.TALLY_RULES_ID).Contains(edit.CLASSIFICATION_TYPE))
+            {
+                throw new BusinessException(string.Format(C.R("SkuManage_000740"), C.R("CLASSIFICATION_TYPE"), edit.CLASSIFICATION_TYPE));
+            }
+        }
+
         private List<sys_code_detail> GetCodeDetail()
         {
             var codeList = _crud.GetByQuery<sys_code_detail>(s => s.SYS_CODE_TYPE == "TallyClass" && s.IS_ACTIVE.Equals("Y")).OrderBy(p => p.SEQ_NO).ToList();

@@ -246,5 +246,77 @@ namespace SCM.WMS7.Service
             return syncResults;
         }
 
+
+        /// <summary>
+        /// 二次计算低周转商品: with part-all-pick on and a carton set, the orders' not yet released stock-up lines
+        /// (other than PICK mode) of SKUs whose rule is air-embargoed (IS_AIR_EMBARGO = Y) become PIECE lines
+        /// marked "LowTurnover" - what ShippingStockupCalculatorLowTurnoverSkuDecorator does to generated lines.
+        /// </summary>
+        private void RecalculationLowTurnoverStockupDetail(wave_template wavetemp, List<string> orderIds)
+        {
+            if (wavetemp.IS_PART_ALL_PICK != FlagEnum.Y.ToString() || string.IsNullOrEmpty(wavetemp.CARTON_ID))
+            {
+                return;
+            }
+            var pickMode = EnumStockupMode.PICK.ToString();
+            var details = _repo.GetByQuery<shipping_stockup_detail>(s => orderIds.Contains(s.SHIPPING_ORDER_ID) && s.STOCKUP_MODE != pickMode && s.RELEASE_STATUS != "20", true).ToList();
+            foreach (var g in details.GroupBy(s => !string.IsNullOrEmpty(s.SKU_OWNER_ID) ? s.SKU_OWNER_ID : s.OWNER_ID))
+            {
+                var skuIds = g.Select(s => s.SKU_ID).Distinct().ToList();
+                var embargoSkuIds = _repo.GetByQuery<sku_rule>(r => r.OWNER_ID == g.Key && skuIds.Contains(r.SKU_ID) && r.IS_AIR_EMBARGO == "Y", true).Select(r => r.SKU_ID).ToList();
+                foreach (var detail in g.Where(s => embargoSkuIds.Contains(s.SKU_ID)))
+                {
+                    detail.STOCKUP_MODE = EnumStockupMode.PIECE.ToString();
+                    detail.SSD_UDF1 = "LowTurnover";
+                    _repo.Update(detail);
+                }
+            }
+            _unitofWork.Commit(true);
+        }
+
+        /// <summary>
+        /// 到池的波次整合LPN: with LPN split on, the orders' not yet released stock-up lines that go into one target
+        /// container (TO_LPN_ID) share one PICK_AREA, the distinct usage codes (LOC_USAGE_SC) of the locations
+        /// feeding that container in first-seen order - what ShippingStockupCalculateToLpnPickAreaDecorator does
+        /// to generated lines.
+        /// </summary>
+        private void CalculateToLpnPickArea(wave_template wavetemp, List<string> orderIds)
+        {
+            if (wavetemp.IS_LPN_SPLIT != "Y")
+            {
+                return;
+            }
+            var details = _repo.GetByQuery<shipping_stockup_detail>(s => orderIds.Contains(s.SHIPPING_ORDER_ID) && s.RELEASE_STATUS != "20", true).ToList();
+            var allLocs = details.Select(s => s.LOC).Distinct().ToList();
+            var locations = _repo.GetByQuery<location>(l => allLocs.Contains(l.LOC), true).ToList();
+            foreach (var containerDetail in details.GroupBy(s => s.TO_LPN_ID))
+            {
+                var pickAreas = new List<string>();
+                foreach (var loc in containerDetail.Select(s => s.LOC).Distinct())
+                {
+                    var location = locations.FirstOrDefault(l => l.LOC == loc);
+                    if (location != null && !pickAreas.Contains(location.LOC_USAGE_SC))
+                    {
+                        pickAreas.Add(location.LOC_USAGE_SC);
+                    }
+                }
+                var pickAreaStr = string.Join(",", pickAreas);
+                foreach (var stockupDetail in containerDetail)
+                {
+                    stockupDetail.PICK_AREA = pickAreaStr;
+                    _repo.Update(stockupDetail);
+                }
+            }
+            _unitofWork.Commit(true);
+        }
+
+        /// <summary>
+        /// 保存拣选后播种备货明细: the pick-then-sow stock-up builder the tree has is SavePickThenSowStockupDetail2Lpn
+        /// (WaveStockUpService.4), which holds no step of its own for the LPN, so the plain form runs it.
+        /// </summary>
+        private List<shipping_stockup_detail> SavePickThenSowStockupDetail(wave_template wavetemp, List<string> orderids, List<WaveOrderStockupDetail> waveOrderStockupDetailDto)
+        {
+            return SavePickThenSowStockupDetail2Lpn(wavetemp, orderids, waveOrderStockupDetailDto);
+        }
     }
 }

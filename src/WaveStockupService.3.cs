@@ -497,5 +497,65 @@ namespace SCM.WMS7.Service
             var ruleDetail = _repo.GetByQuery<allocate_rule_detail>(n => n.ALLOCATE_RULE_ID == ruleId).OrderBy(n => n.EXECUTE_SEQ_NO).FirstOrDefault();
             return ruleDetail?.IS_ALLOCATE_STRATEGY_FIRST ?? "N";
         }
+
+        /// <summary>
+        /// 判截拣货和配送储位: every SKU/customer item of the owner that has order lines needs a pick
+        /// location - its replenishment locations, narrowed to the constraint-preferred ones as the
+        /// stock-up below does - so that no part of the owner is stocked when one item has none.
+        /// Gives the messages of the items without one (empty when all have one).
+        /// </summary>
+        private string CheckPicLocList(List<v_shipping_detail_list> details, IEnumerable<SCM.WMS7.DTO.Other.WaveOrderStockupDetail> ownerdata, List<sku_replenishment> skurepList, List<constraints_detail> constraintslist)
+        {
+            var messages = new List<string>();
+            foreach (var item in ownerdata)
+            {
+                var shippingdetailInfos = details.Where(n => n.CUSTOMER_ID == item.CUSTOMER_ID && n.SKU_ID == item.SKU_ID).ToList();
+                if (shippingdetailInfos.Count < 1)
+                {
+                    continue;
+                }
+                var picLoc = skurepList.Where(s => s.OWNER_ID == item.OWNER_ID && s.SKU_ID == item.SKU_ID).Select(q => q.LOC).Distinct().ToList();
+                var pickingLocationList = FilterPicLocation(shippingdetailInfos, constraintslist, skurepList);
+                if (pickingLocationList != null && pickingLocationList.Count > 0)
+                {
+                    picLoc = picLoc.Intersect(pickingLocationList).ToList();
+                }
+                else if (constraintslist.Count > 0)
+                {
+                    picLoc.Clear();
+                }
+                if (picLoc.Count < 1 || string.IsNullOrEmpty(picLoc.FirstOrDefault()))
+                {
+                    messages.Add(string.Format(C.R("Outbound_000528"), item.OWNER_ID, item.SKU_ID));
+                }
+            }
+            return string.Join(";", messages.Distinct());
+        }
+
+        /// <summary>
+        /// Readies the stock to deduct for stock-up: every inventory row of the given owners and SKUs (and of the
+        /// given locations, when a list is given) with available quantity becomes one group of invSkudics, keyed
+        /// by the row's key (LOT, LOC, LPN_ID, CASE_ID) and holding the row with its available quantity as the
+        /// working quantity the callers decrease (they subtract what is already stocked up themselves). Returns
+        /// the inventory fields the callers copy onto the stock-up lines: LOC and the rule's lot-attribute fields.
+        /// </summary>
+        private T DedInvStockup<T>(List<v_shipping_detail_list> lines, List<stockup_rule_detail> ruleDetails, List<string> lotAttrFields,
+            List<vinventory> invs, Dictionary<string, Dictionary<vinventory, decimal>> invSkudics, List<string> ownerIds, List<string> skuIds,
+            List<string> locs, List<shipping_stockup_detail> stockups) where T : IEnumerable<PropertyInfo>
+        {
+            foreach (var inv in invs.Where(v => ownerIds.Contains(v.OWNER_ID) && skuIds.Contains(v.SKU_ID)
+                && (locs == null || locs.Contains(v.LOC)) && v.AVAILABLE_QTY > 0))
+            {
+                var key = string.Join("|", inv.LOT, inv.LOC, inv.LPN_ID, inv.CASE_ID);
+                if (!invSkudics.ContainsKey(key))
+                {
+                    invSkudics.Add(key, new Dictionary<vinventory, decimal> { { inv, inv.AVAILABLE_QTY.Value } });
+                }
+            }
+            var fieldNames = new List<string> { nameof(vinventory.LOC) };
+            fieldNames.AddRange(lotAttrFields ?? new List<string>());
+            IEnumerable<PropertyInfo> fields = typeof(vinventory).GetProperties().Where(p => fieldNames.Contains(p.Name)).ToList();
+            return (T)fields;
+        }
     }
 }

@@ -192,7 +192,6 @@ namespace SCM.WMS7.Service.Billing
 
         #endregion
         #region 重算计费对象费用
-#if CANNOT_COMPILE // nothing calls it (interface member wrapped too); it calls FilterRate, written nowhere
         /// <summary>
         /// 重算计费对象费用
         /// </summary>
@@ -436,7 +435,16 @@ namespace SCM.WMS7.Service.Billing
                 ERROR_MSG = C.R("Billing_000034")
             };
         }
-#endif
+        /// <summary>
+        /// 筛选费率: narrows the contract's rates in place to the rate the charge parameters name (RateId, when set) and drops
+        /// the copied rates the SYS-10056 setting excludes (CommonMethod.EliminateRate, as the storage charge does).
+        /// </summary>
+        private void FilterRate(List<v_contract_rate_charge> rateList, BillingChargeParameters parameters)
+        {
+            var kept = CommonMethod.EliminateRate(rateList, _unity).Where(r => string.IsNullOrEmpty(parameters.RateId) || r.RATE_ID == parameters.RateId).ToList();
+            rateList.Clear();
+            rateList.AddRange(kept);
+        }
 
         #endregion
         #region 根据计价结果生成Detail

@@ -327,6 +327,15 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// Drops the cached rows of the current receipt (called after the commit), so the next read loads
+        /// the saved state.
+        /// </summary>
+        public void Flush()
+        {
+            Reset();
+        }
+
+        /// <summary>
         /// 重置数据
         /// </summary>
         private void Reset()

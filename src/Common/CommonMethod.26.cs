@@ -45,6 +45,56 @@ namespace SCM.WMS7.Service.Common
         /// operation type. Every failure, including a bad payload, is logged and swallowed, so the
         /// caller's business operation never fails because of the sync.
         /// </summary>
+        /// <summary>
+        /// The option-list lot attributes of the SKU's lot template (rows of type 40/50 whose
+        /// LOT_ATTR_VALUE names a code group) on dto: with toName a stored code becomes its code
+        /// name (as the lot attribute screens show it), otherwise a code name given becomes its
+        /// code. Other values stay as they are; codes may be handed in preloaded.
+        /// </summary>
+        public static void ConvertDtoLotOptions<T>(string ownerId, string skuId, T dto, IWmsWorkContext unity, bool toName = false, List<lot_attribute_code> codes = null)
+        {
+            if (dto == null)
+            {
+                return;
+            }
+            var ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            ownerInfo.AddSkus(ownerId, new[] { skuId });
+            var skuModel = ownerInfo.GetSku(ownerId, skuId, false);
+            if (skuModel == null || string.IsNullOrEmpty(skuModel.LOT_TEMPLATE_ID))
+            {
+                return;
+            }
+            ownerInfo.AddLotTemplateDetails(new[] { skuModel.LOT_TEMPLATE_ID });
+            var optionDetails = ownerInfo.GetLotTemplateDetails(skuModel.LOT_TEMPLATE_ID)
+                .Where(n => (n.LOT_ATTR_TYPE == "40" || n.LOT_ATTR_TYPE == "50") && !string.IsNullOrEmpty(n.LOT_ATTR_VALUE)).ToList();
+            if (optionDetails.Count == 0)
+            {
+                return;
+            }
+            var groupIds = optionDetails.Select(n => n.LOT_ATTR_VALUE).Distinct().ToList();
+            codes ??= unity.Resolve<CrudRepositoryBase>().GetByQuery<lot_attribute_code>(n => groupIds.Contains(n.GROUP_ID) && n.IS_ACTIVE == "Y");
+            foreach (var detail in optionDetails)
+            {
+                var property = typeof(T).GetProperty(detail.LOT_ATTR_FIELD ?? string.Empty);
+                if (property == null || property.PropertyType != typeof(string) || !property.CanWrite)
+                {
+                    continue;
+                }
+                var value = property.GetValue(dto) as string;
+                if (string.IsNullOrEmpty(value))
+                {
+                    continue;
+                }
+                var code = toName
+                    ? codes.FirstOrDefault(n => n.GROUP_ID == detail.LOT_ATTR_VALUE && n.CODE_ID == value)
+                    : codes.FirstOrDefault(n => n.GROUP_ID == detail.LOT_ATTR_VALUE && n.CODE_NAME == value);
+                if (code != null)
+                {
+                    property.SetValue(dto, toName ? code.CODE_NAME : code.CODE_ID);
+                }
+            }
+        }
+
         public static void SendInvChangeMessage(List<string> skuIDs, string oprationType, List<object> data = null)
         {
             try

@@ -275,5 +275,16 @@ namespace SCM.WMS7.Service.Common
         {
             return new[] { value }.Concat(others ?? Array.Empty<decimal?>()).ToArray();
         }
+
+        /// <summary>
+        /// The check character appended to a generated document number: the tree shows no algorithm,
+        /// so it is the GS1 mod-10 check digit over the number's digits (weights 3,1,3,... from the right).
+        /// </summary>
+        public static string ComputeCheckCode(this string number)
+        {
+            var digits = (number ?? string.Empty).Where(char.IsDigit).Select(c => c - '0').Reverse().ToList();
+            var sum = digits.Select((d, i) => i % 2 == 0 ? d * 3 : d).Sum();
+            return ((10 - sum % 10) % 10).ToString();
+        }
     }
 }

@@ -10,6 +10,29 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         public const string SYS_NAME = "WMS";
 
+        /// <summary>
+        /// Stock-up rule types (v_shipping_stockup_detail_info.RULE_TYPE). No file shows their stored codes, so each
+        /// code is its name.
+        /// </summary>
+        public static class RuleType
+        {
+            public const string LIFO = nameof(LIFO);
+            public const string FIFO = nameof(FIFO);
+            public const string FEFO = nameof(FEFO);
+            public const string LP拣货 = nameof(LP拣货);
+            public const string CASE拣货 = nameof(CASE拣货);
+            public const string 按订单拣货 = nameof(按订单拣货);
+            public const string 按件拣货 = nameof(按件拣货);
+            public const string 按箱拣货 = nameof(按箱拣货);
+            public const string 多货整车拣货 = nameof(多货整车拣货);
+            public const string 多货零担拣货 = nameof(多货零担拣货);
+        }
+
+        /// <summary>
+        /// The location area of the inventory-merge area, sent to WCS beside "CP1" (OutboundInfoService.66: "获取 CP1 和C5").
+        /// </summary>
+        public const string InventoryMergeLocAreaID = "C5";
+
         public const string Y = "Y";
         public const string YES = "Y";
         public const string NO = "N";

@@ -280,5 +280,14 @@ namespace SCM.WMS7.Service.Common
                                 isFilterZeroInv ? "AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0" : string.Empty,
                                                                     ownerId, skuId, whereAndorderBy);
         }
+
+        /// <summary>
+        /// Refused: how the manual-allocate stock query differs when the gray-box switch SYS-10189 is on
+        /// (virtual locations) is not shown in this tree, and new SQL may not inline the owner and SKU.
+        /// </summary>
+        public static string GetGrayBoxAllocate(string ownerId, string skuId, string whereAndorderBy)
+        {
+            throw new NotSupportedException("DBSql.GetGrayBoxAllocate is not in this tree.");
+        }
     }
 }

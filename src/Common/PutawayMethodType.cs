@@ -16,6 +16,10 @@ namespace SCM.WMS7.Service.Common
         /// <summary>
         /// 按SKU
         /// </summary>
-        SKU
+        SKU,
+        /// <summary>
+        /// 无PKD策略 (BaseInfoService.193)
+        /// </summary>
+        Random
     }
 }

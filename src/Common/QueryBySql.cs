@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Dapper;
 using Quantum.Framework;
 using Quantum.FrameWorkCore.Setting;
@@ -13,8 +15,7 @@ using Quantum.FrameWorkCore.DB;
 namespace SCM.WMS7.Service.Common{
 /// <summary>
 /// Fills a QueryBySql entity with the search SQL, count SQL and result entity types for a named
-/// query type. _querySqlEntity must be assigned before Init is called, or Init throws on the first
-/// line.
+/// query type, and runs that SQL (GetQueryModeList).
 /// </summary>
 public class QueryBySql
     {
@@ -33,6 +34,48 @@ public class QueryBySql
         private UnitOfWork<scmwmsContext> _unitofWork;
         #endregion
         #region 方法
+        /// <summary>
+        /// The work context, its repository and an empty query entity.
+        /// </summary>
+        public QueryBySql(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _querySqlEntity = new DTO.Other.QueryBySqlEntity();
+        }
+
+        /// <summary>
+        /// Runs the search SQL Init chose: the search's conditions (each field qualified by the
+        /// first of the query's entity types that has it), the user's data rights for mercyType on
+        /// the equipment type (PC when none), the extra where fragment, the search's sort and page;
+        /// the rows come back as TDto.
+        /// </summary>
+        public IEnumerable<TDto> GetQueryModeList<TModel, TDto>(SearchParameters searchParameters, string mercyType, string equipmentType, string extraWhere) where TModel : class
+        {
+            var where = new StringBuilder();
+            var searchWhere = CommonMethod.GetSearchSqlWhere(_querySqlEntity.EntityTypes, searchParameters);
+            if (!string.IsNullOrWhiteSpace(searchWhere))
+            {
+                where.Append(" AND ").Append(searchWhere);
+            }
+            var authWhere = CommonMethod.FilterDataByUserIdentity<TDto, TModel>(searchParameters, mercyType, string.IsNullOrEmpty(equipmentType) ? "PC" : equipmentType).ToString();
+            if (!string.IsNullOrWhiteSpace(authWhere))
+            {
+                where.Append(" AND ").Append(authWhere);
+            }
+            if (!string.IsNullOrWhiteSpace(extraWhere))
+            {
+                where.Append(" AND ").Append(extraWhere);
+            }
+            var page = searchParameters.PageInfo;
+            var orderBy = string.IsNullOrEmpty(page.SortField) ? string.Empty : " ORDER BY " + page.SortField;
+            var limit = page.IsPaging && page.PageSize > 0 && page.PageSize < int.MaxValue
+                ? $" LIMIT {Math.Max(page.CurrentPage - 1, 0) * page.PageSize},{page.PageSize}"
+                : string.Empty;
+            var rows = _repo.SqlQuery<TModel>(string.Format(_querySqlEntity.SearchSql, where, orderBy, limit), null);
+            return WmsAutoMapper.Mapper.Map<List<TModel>, List<TDto>>(rows.ToList());
+        }
+
         public void Init(string queryType)
         {
             // The query type is stored before Full runs because Full selects its SQL by reading it

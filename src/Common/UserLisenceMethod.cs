@@ -378,6 +378,30 @@ namespace SCM.WMS7.Service.Common
         /// <param name="areaList">查询参数中的区域</param>
         /// <param name="zoneList">查询参数中的仓位</param>
         /// <param name="locList">查询参数中的库位</param>
+        /// <summary>
+        /// The shipping order ids (SHIPPING_ORDER_ID of the T rows) the user's licence of that type
+        /// allows, read through the licence search UserLisenceSearch builds over T; null when the
+        /// licence restricts nothing.
+        /// </summary>
+        public static List<string> RenUserLisenceKeyID<T>(string type, WHConfigQueryDTO wh, List<string> areaIdList = null, List<string> zoneIdList = null, List<string> locList = null, AreaAuthFilterLevel levels = AreaAuthFilterLevel.AREA) where T : class
+        {
+            var search = new SearchParameters();
+            UserLisenceSearch<T>(type, search, wh, areaIdList, zoneIdList, locList, levels);
+            if (search.QueryModel.Items.Count == 0)
+            {
+                return null;
+            }
+            var unity = UnityTool.GetUnityContainer(ref wh);
+            var keyProperty = typeof(T).GetProperty("SHIPPING_ORDER_ID");
+            return unity.Resolve<CrudRepositoryBase>().GetQueryableByQuery<T>(n => true, false)
+                .Where(search.QueryModel, "")
+                .ToList()
+                .Select(n => Convert.ToString(keyProperty.GetValue(n)))
+                .Where(n => !string.IsNullOrEmpty(n))
+                .Distinct()
+                .ToList();
+        }
+
         public static void UserLisenceSearch<T>(string type, SearchParameters search, WHConfigQueryDTO wh, List<string> areaList = null, List<string> zoneList = null, List<string> locList = null, AreaAuthFilterLevel filterLevel = AreaAuthFilterLevel.AREA)
         {
 

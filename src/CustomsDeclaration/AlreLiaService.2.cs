@@ -98,6 +98,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #region 单据生成扩展
 
         #region 收货使用的方法
+#if CANNOT_COMPILE // never called; ReceivingGenerateDataAndPreProcess (an empty placeholder) has no Init/SetProcess/SetDetailFilter/SetSkuInfo/SetLotAttributeInfo anywhere in the tree
         /// <summary>
         /// 通过货号收货
         /// </summary>
@@ -152,6 +153,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //返回
             return rdh.Data.Select(a => a.GUID).ToList();
         }
+#endif
 
         /// <summary>
         /// 获取货品已收数量
@@ -963,6 +965,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #endregion
 
         #region 取消复核
+#if CANNOT_COMPILE // never called; SerialNoCancelReviewProcessor (an empty placeholder) has no Init/Exceute anywhere in the tree
         /// <summary>
         /// 取消复核
         /// </summary>
@@ -983,6 +986,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 reviewService.CancleReview(shippingPackingId, shippingOrderId);
             }
         }
+#endif
         #endregion
 
         #region 执行盘点
@@ -1012,6 +1016,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; InvInfoService.CloseInvCountTaskDetails is written nowhere (nothing shows what closing a count task's lines sets)
         public void CloseTask(string invCountId, string taskId, string invCountDetailType)
         {
             using (QuantumLockManagerProxy qlockmgr = QuantumLockManagerProxy.GetQuantumLockManager(
@@ -1039,6 +1044,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 this.Commit();
             }
         }
+#endif
         #endregion
 
         #region 组套创建收货单明细
@@ -1704,6 +1710,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #endregion
 
         #region 穿梭车上架
+#if CANNOT_COMPILE // never called; ShuttlePutawayProcessor (an empty placeholder) has no Init/Execute anywhere in the tree
         /// <summary>
         /// 穿梭车上架
         /// </summary>
@@ -1723,6 +1730,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 process.Execute();
             }
         }
+#endif
         #endregion
 
         #region 按SKU收货-整箱收
@@ -1796,6 +1804,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 自动分配
 
+#if CANNOT_COMPILE // never called (AlreLiaService is used nowhere); the same-SKU revoke step it sets (CreateWaveSameSkuRevokeAdditionProcess) is known nowhere and is no ICreateWaveAdditionProcess
         /// <summary>
         /// 自动分配
         /// </summary>
@@ -1858,6 +1867,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return results;
         }
+#endif
         #endregion
 
         #region 盘点取消

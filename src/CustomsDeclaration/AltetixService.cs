@@ -192,6 +192,19 @@ var whereCondition = _repo.GetQueryableByQuery<v_receipt_list>(c => c.R_UDF7 != 
         }
 
         /// <summary>
+        /// Saves the sample shipping orders built for these receipts (nothing else saves them) and
+        /// allocates each, so their picks can go out to the handhelds.
+        /// </summary>
+        private void ExecuteAllocated(List<string> receiptIds)
+        {
+            if (shippingOrderList.Count == 0) return;
+            _unity.Resolve<OutboundInfoService>().SaveShippingOrder(string.Empty, shippingOrderList.ToList<object>(), _unity, null, true);
+            var orderIds = _repo.GetQueryableByQuery<shipping_order>(c => receiptIds.Contains(c.EXTERNAL_ORDER_ID)).Select(c => c.SHIPPING_ORDER_ID).ToList();
+            var allocationAppService = _unity.Resolve<AllocationAppService>();
+            orderIds.ForEach(id => allocationAppService.AutoAllocateAsPossible(id));
+        }
+
+        /// <summary>
         /// 生成出库订单
         /// </summary>
         private void BuildShippingOrder()

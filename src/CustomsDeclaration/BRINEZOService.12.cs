@@ -42,6 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class BRINEZOService : AppServiceBase
     {
+#if CANNOT_COMPILE // never called; the Stockup(details, loc, line ids) it calls is written nowhere in the tree
         /// <summary>
         /// 出库单定时备货
         /// </summary>
@@ -160,5 +161,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             LogEx.LogInfo("本次备货结束");
         }
+#endif
     }
 }

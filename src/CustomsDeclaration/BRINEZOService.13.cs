@@ -145,7 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     LOT_ATTR01 = item.Key.LOT_ATTR01,
                     EXTERNAL_LOT= first_item.EXTERNAL_LOT,
                     SOD_UDF29 = items.Min(o => o.PRODUCT_LINE)?.ToString(),
-                    SOD_UDF30 = items.Min(o => o.PRODUCT_LINEID_TICKET_SEQ_NO)?.ToString(),
+                    SOD_UDF30 = items.Min(o => o.PRODUCT_LINEID_TICKET_SEQ_NO).ToString(),
                     SHIPPING_ORDER_ID = string.Join(",", items.OrderBy(n=>n.PRODUCT_LINE).ThenBy(n=>n.PRODUCT_LINEID_TICKET_SEQ_NO) .Select(s => s.SHIPPING_ORDER_ID).Distinct().ToArray()),
                     SKU = AutoMapperTool.Map<sku, SCM.WMS7.DTO.Query.SkuQueryDTO>(cacheSkuInfo.GetSku(item.Key.OWNER_ID, item.Key.SKU_ID)),
                     PACK_ID=first_item.PACK_ID,

@@ -273,6 +273,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
 
+#if CANNOT_COMPILE // never called; ReplenishmentMoveConfirm is written nowhere in the tree
         /// <summary>
         /// 补货单确认 存在拆分也可能完成
         /// </summary>
@@ -319,6 +320,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
             return WmsAutoMapper.Mapper.Map<replenishment, ReplenishmentQueryDTO>(Replenishment);
         }
+#endif
 
 #if CANNOT_COMPILE // never called; ReplenishmentMoveConfirm is written nowhere in the tree
         /// <summary>

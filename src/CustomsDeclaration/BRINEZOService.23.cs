@@ -369,6 +369,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+#if CANNOT_COMPILE // never called; PickStatusCheck is written nowhere in the tree
         /// <summary>
         /// 备货
         /// </summary>
@@ -414,7 +415,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             PickStatusCheck(generateBO.OrderIds);//Pick数量检查
             return generateBO.StockupResult();
         }
+#endif
 
+#if CANNOT_COMPILE // never called (BRINEZOService.18 holds the repeat that is not built); ConvertAttrCode.GetConvertDictionary is written nowhere in the tree
         /// <summary>
         /// 质检明细单查询
         /// </summary>
@@ -548,5 +551,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
             return list;
         }
+#endif
     }
 }

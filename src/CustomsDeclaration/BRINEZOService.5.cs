@@ -391,6 +391,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CommonSaveQcDetail(qcDetail, detailDto, qcType, qcRemark, isConcession, concessionReason);
         }
 
+#if CANNOT_COMPILE // never called; it runs CommonSaveQcDetailNew, left out below
         /// <summary>
         /// 保存质检特征数据_新加方法
         /// </summary>
@@ -407,6 +408,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var qcDetail = GetQcDetail(inspectId, "", true);
             CommonSaveQcDetailNew(qcDetail, detailDto, qcType, qcRemark, isConcession, concessionReason);
         }
+#endif
 
         /// <summary>
         /// This writes one inspection stage's result for the SKU and batch in detailDto. It then

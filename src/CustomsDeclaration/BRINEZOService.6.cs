@@ -155,6 +155,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #region 单据处理
 
         #region 通用方法
+#if CANNOT_COMPILE // called only by the uncalled SaveQcDetailNew (BRINEZOService.5); CreateMoveAndConfirmNew is written nowhere in the tree
         private void CommonSaveQcDetailNew(List<qc_detail> qcDetail, QcDetailEditDTO detailDto, string qcType, string qcRemark, bool isConcession = false, string concessionReason = "")
         {
             // For any type other than "1", lines that carry a QCD_REMARK but no appearance result
@@ -227,6 +228,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             AppServiceCommon.Commit(this);
         }
+#endif
         #endregion
 
         #region 出库单通关处理

@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class BRINEZOService: AppServiceBase
     {
+#if CANNOT_COMPILE // called only by the uncalled RFSaveMaterialReturn; OnclickShipping is written nowhere in the tree
         /// <summary>
         /// PC保存
         ///退料单
@@ -72,6 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 OnclickMove(item, ownerId, moveTypes.FirstOrDefault(), itemLine?.PRODUCTION_LOC, extOrderIds);
             }
         }
+#endif
 
         private void OnclickReceive(MaterialReturn item, string ownerId, string receiptType, string productionLoc, List<string> extOrderIds, string receiveLoc)
         {
@@ -344,6 +346,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+#if CANNOT_COMPILE // never called; it runs SaveMaterialReturn, left out above
         /// <summary>
         /// RF保存
         ///退料单
@@ -374,6 +377,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 SaveMaterialReturn(productline, workShift, orderDate, materialList);
             }
         }
+#endif
         private List<MaterialReturn> CalculationReturnQty(List<MaterialReturn> materialList)
         {
             var isCalculation = true;

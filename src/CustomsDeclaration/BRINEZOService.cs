@@ -513,6 +513,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             dbContext = this.unitOfWork.DataContext;
         }
 
+#if CANNOT_COMPILE // never called (BRINEZOService.21 holds the repeat that is not built); ManualStockedPutawayProcess.Exceute is written nowhere in the tree
         public void StockupAndPutaway(string OrderId, decimal LineId, decimal StockQty, QueryModel SearchQuery)
         {
             var stockupProcess = unity.Resolve<StockupProcessor>();
@@ -562,5 +563,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 manualStockedPutawayService.PutawayConfirm();
             });
         }
+#endif
     }
 }

@@ -133,6 +133,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// The pick lines (pick view) allocated on this pallet: ScanLpn groups them by order and line.
+        /// </summary>
+        public List<v_shipping_pick_list> GetPickedByLPN(string LPN)
+        {
+            return _repo.GetByQuery<v_shipping_pick_list>(p => p.LPN_ID == LPN);
+        }
+
+        /// <summary>
+        /// The pick detail rows on this pallet, which ScanLpn hands to the pick processor per line.
+        /// </summary>
+        public List<shipping_pick_detail> GetPickedDetailByLPN(string LPN)
+        {
+            return _repo.GetByQuery<shipping_pick_detail>(p => p.LPN_ID == LPN);
+        }
+
+        /// <summary>
         /// 获取库位
         /// </summary>
         /// <returns></returns>

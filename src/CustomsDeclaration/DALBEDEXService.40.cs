@@ -251,11 +251,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                  skuType = " substr(INV_LOT_LOC_LPN_CASE.SKU_ID,0,1)!= '2' ";
             }
-           inventories = service.GetInventoryByInvcount(invCountEditDTO.INVCOUNT_ID, invCountEditDTO.OWNER_ID, skuType: skuType);
+           inventories = service.GetInventoryByInvcount(invCountEditDTO.INVCOUNT_ID, invCountEditDTO.OWNER_ID, sqlWhere: skuType);
             switch (Type)
             {
                 case "FST":
-                    service.GenFirstCountDetail2(invCountEditDTO.INVCOUNT_ID, invCountEditDTO.OWNER_ID, inventories: inventories);
+                    service.GenFirstCountDetail(invCountEditDTO.INVCOUNT_ID, invCountEditDTO.OWNER_ID, inventorylist: inventories);
                     invcounts.INV_COUNT_UDF1 = invCountEditDTO.INV_COUNT_UDF1;
                     invcounts.INV_COUNT_UDF2 = invCountEditDTO.INV_COUNT_UDF2;
                     invcounts.INV_COUNT_UDF3 = invCountEditDTO.INV_COUNT_UDF3;
@@ -481,7 +481,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
 
 
-                _invInfoService.GenFirstCountDetail2(inv_cout.INVCOUNT_ID, inv_cout.OWNER_ID, null, null, inv, false, "");//生成初盘
+                _invInfoService.GenFirstCountDetail(inv_cout.INVCOUNT_ID, inv_cout.OWNER_ID, null, null, inv, false);//生成初盘
 
         }
 

@@ -362,6 +362,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; it runs GenerateShippingAllocateDetailAndPreProcess, whose CheckHasOrder/CalcHoldLocIds/PrepareSkuAndPack/PrepareLocation/equipmentWeight are written nowhere in the tree
         /// <summary>
         /// 创建转库出库明细（波次分配优化过）
         /// </summary>
@@ -406,6 +407,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             locSvc.Hold(dataBuilder.HoldLocIds);
             AppServiceCommon.Commit(this);
         }
+#endif
 
 
         /// <summary>
@@ -491,6 +493,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 #endif
 
+#if CANNOT_COMPILE // never called; DraderaWaveAllocateProcessor (an empty placeholder) has no SetDataProcessor/Exceute anywhere in the tree
         /// <summary>
         /// 创建波次分配（自定义）
         /// </summary>
@@ -545,6 +548,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw;
             }
         }
+#endif
         private void UpdateWaveStatus(string waveId)
         {
             try

@@ -153,7 +153,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // messages.
             if (string.IsNullOrEmpty(msg))
             {
-                receiptAction.ReceiptOperation(id, C.R("BillingService_000085"), C.R("InboundInfoService_000001"), null, null);
+                receiptAction.ReceiptOperation(id, C.R("BillingService_000085"), C.R("InboundInfoService_000001"), null);
             }
 
             return msg;

@@ -449,7 +449,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // numeric.
             var ints = lpn_ids.Select(c => Convert.ToDecimal(c)).ToList();
             // Only stock-up rows whose LINE_ID is among the filtered line ids are kept.
-            stockups = stockups.Where(a => a.LINE_ID.QuantumPredicate(ints)).ToList();
+            stockups = stockups.Where(a => ints.Contains(a.LINE_ID)).ToList();
             // Only picks that have actually picked something are counted, and Loc_count lists each
             // of their LPN ids once.
             var picks = _repo.GetByQuery<shipping_pick_detail>(a => a.SHIPPING_ORDER_ID == id

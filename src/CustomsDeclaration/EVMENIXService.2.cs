@@ -495,6 +495,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return shippingContainerId;
         }
 
+#if CANNOT_COMPILE // never called (EVMENIXService is used nowhere); the field udfSettingDto and a PickAppService.ManualPick(List<string> orderIds) form are written nowhere, and List<EVMENIXCasePickDTO> is no List<CFBCasePickDTO>
         /// <summary>
         /// 门店托盘分货
         /// </summary>
@@ -537,6 +538,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 pickAppService.ManualPick(pickGenerateProcess.ShippingOrderIds);
             }
         }
+#endif
 
         /// <summary>
         /// 根据出库单id刷新时效
@@ -558,7 +560,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Among the rows matched by search, the one with the latest REQUEST_ARRIVAL_DATE is
             // used. For example, rows dated the 3rd and the 5th give the 5th.
-            var result = this.repo.GetQueryableByQuery<v_shipping_list>(search)
+            var result = this.repo.GetQueryableByQuery<v_shipping_list>().Where(search)
                 .OrderByDescending(a => a.REQUEST_ARRIVAL_DATE).FirstOrDefault();
             // No matching source row is not an error. The order is left unchanged and only a log
             // entry is written.

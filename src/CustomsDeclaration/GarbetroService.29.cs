@@ -269,6 +269,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;
         }
         /// <summary>
+        /// Throws unless every customer consolidation record of this point is Completed (the status
+        /// SetPickLocConverge gives a point once it is full), before its totes are flagged finished.
+        /// </summary>
+        public void CheckShippingContainerCustomerLocConvergeCompleted(string locConverge)
+        {
+            var completed = ShippngContainerLocConvergeStatus.Completed.Ordinal();
+            if (_repo.GetQueryableByQuery<wave_pick_task_customer_loc_cg>(n => n.LOC_CONVERGE == locConverge && n.STATUS != completed).Any())
+            {
+                throw new BusinessException(C.R("LOC_CONVERGE") + " " + locConverge);
+            }
+        }
+
+        /// <summary>
         /// 更新集卡口客户出库数据
         /// </summary>
         /// <param name="locConverge"></param>

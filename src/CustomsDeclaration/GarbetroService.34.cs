@@ -56,7 +56,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // Orders a wave's converge rows by the CARGO_ORDER of their location_converge,
                 // then by LOC_CONVERGE as a tie-break. The allocators receive this list in this
                 // order.
-                var batchItem = item.Sort("LOC_CONVERGE", locConvergesMap.ToDictionary(n => n.Key, n => n.Value.CARGO_ORDER)).ThenBy(n => n.LOC_CONVERGE).ToList();
+                var batchItem = item.Sort("LOC_CONVERGE", locConvergesMap.ToDictionary(n => n.Key, n => (int)n.Value.CARGO_ORDER)).ThenBy(n => n.LOC_CONVERGE).ToList();
                 var waveTaskQuery = _repo.GetQueryableByQuery<wave_pick_task>(n => n.WAVE_ID == waveId && n.TASK_STATUS == waveTaskStatus
                      && waveTaskWholeCaseModes.Contains(n.PICK_TASK_TYPE), isNoTracking: false);
                 // Ordered by PICK_TASK_TYPE, so the task groups built below come out in mode

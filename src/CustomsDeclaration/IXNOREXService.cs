@@ -546,6 +546,56 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return GetSkuCasePieceLoc(pickinfo.SKU_ID, pickinfo.SKU_OWNER_ID, pickinfo.LOC);
         }
 
+        /// <summary>
+        /// Runs the DTO extensions named in SetSearchParam over the grouped rows (as PELRIRELService does).
+        /// </summary>
+        private void AddExtension<T>(string extension, List<T> data)
+        {
+            if (!string.IsNullOrEmpty(extension))
+            {
+                foreach (var soe in _baseInfoService.GetExtensionFactory().CreateInstance<T>(extension))
+                {
+                    soe.Extend(_repo, data);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Loads the available stock of these owners' SKUs held in locations of the given usage,
+        /// which calculateStorageLoc chooses from.
+        /// </summary>
+        private void BuildInv(List<string> ownerIds, List<string> skuIds, string locUsage)
+        {
+            var locIds = _repo.GetQueryableByQuery<location>(n => n.LOC_USAGE_SC == locUsage).Select(n => n.LOC).ToList();
+            _vinentories = _repo.GetQueryableByQuery<vinv_lot_loc_lpn_case>(n => ownerIds.Contains(n.OWNER_ID) && skuIds.Contains(n.SKU_ID) && n.AVAILABLE_QTY > 0 && locIds.Contains(n.LOC)).ToList();
+        }
+
+        /// <summary>
+        /// The owner's stock of the SKU that the caller's inventory filter selects, to allocate the
+        /// manual pick from; with saved pick info the stock is already allocated, so it need not be available.
+        /// </summary>
+        private List<vinventory> GetAssignVinventory(string ownerId, string skuId, QueryModel invFilter, bool isSavePickInfo)
+        {
+            var query = _repo.GetQueryableByQuery<vinventory>(n => n.OWNER_ID == ownerId && n.SKU_ID == skuId && (isSavePickInfo || n.AVAILABLE_QTY > 0));
+            if (invFilter != null)
+            {
+                query = query.Where(invFilter);
+            }
+            return query.ToList();
+        }
+
+        /// <summary>
+        /// The SKU's piece pick face: the location of its active replenishment settings towards a
+        /// CasePieceLoc/PieceLoc usage, the given location first when it is one of them; empty when none.
+        /// </summary>
+        public string GetSkuCasePieceLoc(string skuId, string ownerId, string locId)
+        {
+            var usages = new[] { SkuReplenishmentToLocUsage.CasePieceLoc, SkuReplenishmentToLocUsage.PieceLoc };
+            var locs = _repo.GetQueryableByQuery<sku_replenishment>(n => n.SKU_ID == skuId && n.OWNER_ID == ownerId && n.IS_ACTIVE == "Y" && usages.Contains(n.TO_LOC_USAGE))
+                .OrderBy(n => n.SEQ_NO).Select(n => n.LOC).ToList();
+            return locs.Contains(locId) ? locId : locs.FirstOrDefault() ?? string.Empty;
+        }
+
         private List<PickInfoWithLocInfo> BuildPickInfo(List<WavePickDetailSumQueryDTO> pickInfo)
         {
             var pickInfos = new List<PickInfoWithLocInfo>();

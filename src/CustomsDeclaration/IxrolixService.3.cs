@@ -48,6 +48,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             });
         }
 
+#if CANNOT_COMPILE // never called; SetStockupSearch is written nowhere in the tree
         public List<ShippingStockupDetailQueryDTO> SearchShippingStockupDetails(SearchParameters stockupparameters, List<string> orderIds,bool isNext,string loc)
         {
             if (orderIds == null || orderIds.Count == 0)
@@ -214,6 +215,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return mainResult ?? new List<ShippingStockupDetailQueryDTO>();
         }
+#endif
 
         /// <summary>
         /// 按拣货逻辑，默里货位排名排序

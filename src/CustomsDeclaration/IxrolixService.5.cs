@@ -30,6 +30,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class IxrolixService
     {
 
+#if CANNOT_COMPILE // never called; SetStockupSearch, GetStockupTrackFields and StockupProcessor.GetInvByStockup are written nowhere in the tree
         /// <summary>
         /// 订单备货拣货
         /// </summary>
@@ -572,5 +573,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 locker?.Dispose();
             }
         }
+#endif
     }
 }

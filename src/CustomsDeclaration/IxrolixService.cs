@@ -51,6 +51,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
         #region 判断订单是否允许分配
+#if CANNOT_COMPILE // never called; ShippingAppService.AllocationPipeline and the shipping_process retry columns (PROCESS_STATUS, LAST_OP_DT, RETRY_TIME_INTERVAL) it reads are written nowhere in the tree
         /// <summary>
         /// 判断订单是否允许分配
         /// 分配条件：订单状态未取消，未完成，未进行分配操作，且满足波次条件的订单；
@@ -152,6 +153,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return resList;
         }
+#endif
         #endregion
         #region
 

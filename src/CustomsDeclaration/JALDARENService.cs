@@ -449,11 +449,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 });
 
                 //处理过已发运订单，状态改成已取消，并添加订单日志
-                outboundFunction.CancelShippingOrderIsWave(newOrderIds, uofw);
+                outboundFunction.CancelShippingOrderIsWave(newOrderIds, Unity);
                 foreach (var closeOrder in closeOrderIds)
                 {
                     outboundCommon.ShippingOrderOperationNew(closeOrder.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000019", string.Empty
-                          , "OutboundInfoService_000278", uofw, uofw, null, null, "WAVE", null);
+                          , "OutboundInfoService_000278", Unity, uofw, null, null, "WAVE", null);
 
                     closeOrder.SHIPPING_ORDER_ID = null;
                     CommonMethod.AutoFillModelData(closeOrder, Unity, true, true);

@@ -276,12 +276,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             result.ForEach(n => {
                 // The sort below uses this display text, so changing either wording also changes
                 // the order.
-                n.ORDER_STATUS_SC = string.IsNullOrEmpty(n.SO_UDF3) ? "开放" : "已指派";
+                n.ORDER_STATUS_DESC = string.IsNullOrEmpty(n.SO_UDF3) ? "开放" : "已指派";
             });
 
             //单据排序：优先按照订单状态升序，再按照预计出库日期升序
 
-            return result.OrderBy(n => n.ORDER_STATUS_SC).ThenBy(n => n.REQUEST_SHIP_DATE).ToList();
+            return result.OrderBy(n => n.ORDER_STATUS_DESC).ThenBy(n => n.REQUEST_SHIP_DATE).ToList();
         }
 
         //PDA同GROUP的订单，根据是否有开关分别展示
@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             //处理订单状态：SO_UDF3 有值返回已指派，否则返回开放
             result.ForEach(n => {
-                n.ORDER_STATUS_SC = string.IsNullOrEmpty(n.SO_UDF3) ? "开放" : "已指派";
+                n.ORDER_STATUS_DESC = string.IsNullOrEmpty(n.SO_UDF3) ? "开放" : "已指派";
             });
 
            

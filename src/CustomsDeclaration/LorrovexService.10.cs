@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var dto = new ShippingStockupDetailQueryDTO();
                 WmsAutoMapper.Mapper.Map(controlDetail, dto);
                 // .Value throws if the sums come back null.
-                dto.PICKED_QTY = item.Sum(s => s.PICKED_QTY).Value;
+                dto.PICKED_QTY = item.Sum(s => s.PICKED_QTY);
                 dto.STOCKUP_QTY = item.Sum(s => s.STOCKUP_QTY).Value;
                 resultDtoList.Add(dto);
             }

@@ -190,7 +190,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public void RefreshOrderStatus(string tallyWorkId)
         {
-            using (FunctionStatusProxyService.QuantumLockManagerProxy Lock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("RevokeReview", tallyWorkId, null, LockCondition.RetyThreeTimes))
+            using (FunctionStatusProxyService.QuantumLockManagerProxy Lock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("RevokeReview", tallyWorkId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
             {
                 Lock.SetWhId(CommonMethod.GetWhGid(_unity)); //设置DB读取所需信息
                 Lock.Lock(); //执行并发控制

@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var childCases = ScanningInfos.Where(x => x.SN_TYPE == "CHILD_CASE").ToList();
                         var childSN = ScanningInfos.Where(x => x.SN_TYPE == "SERIAL_NO").ToList();
                         if (childSN.Any()) {
-                            CheckSerialNoDiff(OrderId , childSN.Select(x=>x.SN).ToList());
+                            CheckSerialNoDiff(OrderId , childSN.Select(x=>x.SN).ToList(), true);
                         }
                         var nineCode = ScanningInfos.Where(x => x.SN_TYPE == "NINE_CODE").ToList();
                         if (null != nineCode && nineCode.Any())

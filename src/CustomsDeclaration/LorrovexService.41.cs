@@ -108,7 +108,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (IsOnlySaveUdf)
             {
                 //仅保存Udf值
-                var propertys = ReflectionTool.GetPropertyInfosFromCache(typeof(TallyWorkOrderEditDTO));
+                var propertys = ReflectionTool.GetPropertyInfosFromCache(typeof(TallyWorkOrderEditDTO)).ToArray();
                 propertys = propertys.Where(x => x.Name.Contains("WORK_ORDER_UDF")).ToArray();
 
 

@@ -293,7 +293,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         public void CreateShippingOrderForDamageSku(string receiptId)
         {
-            string orderType = OrderType.BLP;
+            string orderType = OrderType.BLP.ToString();
             var receipt = _repo.GetByID<receipt>(receiptId);
             if (receipt == null)
             {

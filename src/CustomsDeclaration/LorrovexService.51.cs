@@ -448,7 +448,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (SearchLot != null)
             {
                 var searchLotModel = new SearchParameters();
-                searchLotModel.GetSqlWhereByModel<LotAttributeDTO, receipt_detail_lot>(SearchLot, "", false,false, false, false);
+                CommonMethod.GetSqlWhereByModel<LotAttributeDTO, receipt_detail_lot>(searchLotModel, SearchLot, "", false,false, false, false);
                 query = query.Where(searchLotModel.QueryModel);
             }
             //收货的单据行Id

@@ -109,12 +109,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var invoice = detail.First();
             //说明已经称重完毕
-            if (invoice.WORK_STATUS == TallyWorkStatus.Weigh.ToString())
+            if (invoice.WORK_STATUS == TallyWorkStatus.Weigh)
             {
                 throw new BusinessException(C.R(""));
             }
             //不是复核状态的 提示
-            if (invoice.WORK_STATUS != TallyWorkStatus.Review.ToString())
+            if (invoice.WORK_STATUS != TallyWorkStatus.Review)
             {
                 throw new BusinessException(String.Format(C.R(""), invoice.CASE_ID));
             }

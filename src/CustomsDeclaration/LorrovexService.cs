@@ -215,7 +215,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
 
              
-                result = CreateShippingContainer(pickedListFinal, lpn, copyIsAssign: true,weight:weight);
+                result = CreateShippingContainer(pickedListFinal, lpn, isLpnPickReview: true,weight:weight);
 
                 _unitofWork.Commit();
                 transaction.Commit();

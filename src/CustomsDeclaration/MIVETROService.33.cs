@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class MIVETROService : BaseService, IMLILYService
     {
+#if CANNOT_COMPILE // private, nothing calls it; CheckOrder/CheckPickData/AllocationPick are in no file
         /// <summary>
         /// Runs one pick task for container lpnId: lines are grouped by shipping order, and each
         /// order is processed on its own. A failure on one line or one order adds an "N" result to
@@ -316,5 +317,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
     }
 }

@@ -628,7 +628,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // Only allocated details flagged PICK_UDF9 "Y" are shipped.
             var pickDetails = _repo.GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID) && p.ALLOCATED_QTY > 0 && p.PICK_UDF9 == "Y");
-            CheckListExists(pickDetails);
+            pickDetails.CheckListExists(Tips.PICK_DATA_NOT_EXIST);
 
             PickToShipped(pickDetails);
         }
@@ -708,11 +708,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         item.CaseIds = new List<string>();
                     }
-                    cache.Register(item.ReceiptId, detailExp: n => item.CaseIds.Contains(n.CASE_ID) && volidStatus.Contains(n.RECEIPT_STATUS_SC));
+                    cache.Register(item.ReceiptId, detailFilter: n => item.CaseIds.Contains(n.CASE_ID) && volidStatus.Contains(n.RECEIPT_STATUS_SC));
                     var rdhs = GetProcessData(cache, lpnId);
                     CheckHasRdhs(rdhs, item.ReceiptId);
                     processor.SetProcessData(rdhs);
-                    processor.Exceute(receiptId: item.ReceiptId);
+                    processor.Exceute(id: item.ReceiptId);
                     // The processor is reused, so each receipt's results are collected before the
                     // next receipt is run.
                     doNextRdhs.AddRange(processor.Data);

@@ -329,7 +329,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Only details that still have allocated quantity and are not cancelled or closed are
             // loaded.
             cacheShippingOrderRelatedData.Fill(orderIds,
-                wheExp_details: n => n.ALLOCATED_QTY > 0 && !invalidStatus.Contains(n.ORDER_STATUS_SC));
+                detailFilter: n => n.ALLOCATED_QTY > 0 && !invalidStatus.Contains(n.ORDER_STATUS_SC));
 
             using QuantumLockManagerProxy op = QuantumLockManagerProxy.GetQuantumLockManager("AutoPick",
                         processPicks.GroupBy(n => n.SHIPPING_ORDER_ID)

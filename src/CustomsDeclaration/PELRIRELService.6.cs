@@ -98,5 +98,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // reported on its own line.
             return msg;
         }
+
+        /// <summary>
+        /// The stock (available quantity above zero) on the given pallets, for CYBatchReceving.
+        /// </summary>
+        public List<vinventory> GetinvInfoByLpn(List<string> LPN)
+        {
+            return _repo.GetByQuery<vinventory>(p => LPN.Contains(p.LPN_ID) && p.AVAILABLE_QTY > 0, true, true);
+        }
+
+        /// <summary>
+        /// The CYTJF allocation strategy (ICustomizedAllocateStrategy): LPN + nearest match, as
+        /// PELRIREL.LpnNearestMatchAllocateStrategy does it.
+        /// </summary>
+        public List<vinventory> AllocateStrategyExcute(List<vinventory> dataList, string allocateStrategyId, SCM.WMS7.Service.Setting.AllocateRule.AllocateInvOptions options = null)
+        {
+            ICustomizedAllocateStrategy strategy = new PELRIREL.LpnNearestMatchAllocateStrategy(_unity);
+            return strategy.AllocateStrategyExcute(dataList, allocateStrategyId, options);
+        }
     }
 }

@@ -632,7 +632,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     // The message is sent only after both commits, so a rolled-back re-putaway
                     // never produces a message.
-                    SendMessage($"RF立库收货上架".C(), new { InPosition = inboundPosition, LPN_ID = lpnId, LOC = sugPutawayLoc, WarehouseCode = _wh.WH_GID }.JsonSerializer(), $"{_wh.WH_GID}|{lpnId}", lpnId ?? "", nameof(LpnRePutaway) + "[立库取消上架重新上架]");
+                    SendMessage($"RF立库收货上架".R(), new { InPosition = inboundPosition, LPN_ID = lpnId, LOC = sugPutawayLoc, WarehouseCode = _wh.WH_GID }.JsonSerializer(), $"{_wh.WH_GID}|{lpnId}", lpnId ?? "", nameof(LpnRePutaway) + "[立库取消上架重新上架]");
                 }
                 catch (Exception ex)
                 {

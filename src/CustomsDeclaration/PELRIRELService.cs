@@ -306,7 +306,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // A line without its own pack falls back to the SKU's pack from the owner cache.
                 if (string.IsNullOrEmpty(packId))
                 {
-                    SkuCache skuCache = cacheOwnerInfo.GetSku(detail.OWNER_ID, detail.SKU_ID);
+                    var skuCache = cacheOwnerInfo.GetSku(detail.OWNER_ID, detail.SKU_ID);
                     packId = skuCache.PACK_ID;
                 }
                 skuPackService.Init(packId);

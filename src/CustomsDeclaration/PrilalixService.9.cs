@@ -156,6 +156,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return groupList.First();
         }
 
+#if CANNOT_COMPILE // private, nothing calls it; dbhelper/UpdateEntity/addTask are in no file
         /// <summary>
         /// 更新 ASRS订单状态
         /// </summary>
@@ -184,5 +185,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 dbhelper.ExecuteSqlString($" update allocate_store_alloc set  ALLOC_QTY=FEFO01_DATE where ORDER_ID ='{safeOrderId}'");
             });
         }
+#endif
     }
 }

@@ -1412,7 +1412,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             invService.Create(invMove);
             var invMoveDetails = OrganizationInvMoveDetails(ownerId, skuId, toLpnId, pickedQty, availableInvList);
             invService.CreateDetails(invMoveDetails);
-            invService.Allocate(isRecreate: false);
+            invService.Allocate();
             invService.Confirm();
             _unitofWorkWrap.ResetCommit();
             _unitofWorkWrap.Commit();

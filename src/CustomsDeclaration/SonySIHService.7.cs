@@ -154,6 +154,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+        /// <summary>
+        /// 删除短拣数据: the picks of this order whose shipment was just reversed are un-picked and
+        /// their allocation released (after the reversal is saved), so the line is open again.
+        /// </summary>
+        private void CancelAllocatePick(v_shipping_detail_list detailData, List<shipping_detail_history> histoies)
+        {
+            _unitofWork.Commit();
+            var pickIds = histoies.Where(h => h.SHIPPING_ORDER_ID == detailData.SHIPPING_ORDER_ID && !string.IsNullOrEmpty(h.PICK_ID))
+                .Select(h => h.PICK_ID).Distinct().ToList();
+            if (!pickIds.Any())
+            {
+                return;
+            }
+            var pickService = _unity.Resolve<ShippingPickService>();
+            var results = pickService.CancelPick(pickIds);
+            results.AddRange(pickService.CancelAllocate(pickIds));
+            if (results.Any(n => n.IS_OK == "N"))
+            {
+                throw new BusinessException(string.Join(",", results.Where(n => n.IS_OK == "N").Select(n => n.ERROR_MSG).Distinct()));
+            }
+        }
+
         public void AddOrderDetail(SonySIHSerialShippingDTO data)
         {
             CheckSerialShippingData(data);

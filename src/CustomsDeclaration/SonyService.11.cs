@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 try
                 {
 
-                    shippingProcessor.SetProcessData(orderPickDetails, skulot, airframeShippedQty);
+                    shippingProcessor.SetProcessData(GetShipPickQtys(orderPickDetails, skulot, airframeShippedQty));
                     LogEx.LogInfo($"ShippedBySkuNew-GeneratePickInfo:{(DateTime.Now - now).TotalMilliseconds}ms");
                     using (IDbContextTransaction transaction = _unitofWork.DataContext.Database.BeginTransaction())
                     {
@@ -267,6 +267,32 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 quantumLock?.Dispose();
             }
+        }
+
+        /// <summary>
+        /// The pick rows a scan ships, in the dictionary form the shipping processor takes: qty units
+        /// taken in list order from the picked rows whose lot has every non-empty attribute of skuLot,
+        /// each row up to its PICKED_QTY.
+        /// </summary>
+        private Dictionary<shipping_pick_detail, decimal> GetShipPickQtys(List<shipping_pick_detail> picks, LotAttributeDTO skuLot, decimal qty)
+        {
+            var lotIds = picks.Select(p => p.LOT).Distinct().ToList();
+            var lotAttrs = _repo.GetByQuery<lot_attribute>(l => lotIds.Contains(l.LOT)).ToDictionary(l => l.LOT);
+            var lotProps = (skuLot == null ? new System.Reflection.PropertyInfo[0] : typeof(LotAttributeDTO).GetProperties())
+                .Select(p => new { Prop = typeof(lot_attribute).GetProperty(p.Name), Value = p.GetValue(skuLot) })
+                .Where(p => p.Prop != null && p.Value != null && !(p.Value is string v && v.Length == 0)).ToList();
+            var result = new Dictionary<shipping_pick_detail, decimal>();
+            foreach (var pick in picks)
+            {
+                if (qty <= 0)
+                    break;
+                if (lotProps.Any() && (!lotAttrs.TryGetValue(pick.LOT, out var attr) || lotProps.Any(p => !Equals(p.Prop.GetValue(attr), p.Value))))
+                    continue;
+                var take = Math.Min(qty, pick.PICKED_QTY ?? 0);
+                result.Add(pick, take);
+                qty -= take;
+            }
+            return result;
         }
     }
 }

@@ -49,6 +49,26 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _repo.Insert<wave_detail_recall_record>(relation);
         }
 
+        /// <summary>
+        /// Writes the order's history row (shipping_operation, as ShippingOrderOperation does) for a
+        /// cut or recall: the operation (the calling method) and the order's status and wave after it.
+        /// Runs on a background task after commit, so it uses that task's own work context.
+        /// </summary>
+        private void RecordOrderHistoryInBg(string shippingOrderId, [System.Runtime.CompilerServices.CallerMemberName] string operationName = null)
+        {
+            var unity = QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+            var order = unity.Resolve<CrudRepositoryBase>().GetByID<shipping_order>(shippingOrderId);
+            if (order == null)
+            {
+                return;
+            }
+            var operation = new ShippingOrderOperation(unity, null);
+            operation.AddOperationInfo(order.SHIPPING_ORDER_ID, order.ORDER_STATUS_SC.ToString(), operationName,
+                $"ORDER_STATUS_SC:{order.ORDER_STATUS_SC} WAVE_ID:{order.WAVE_ID}");
+            operation.InsertOperation();
+            unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>().Commit();
+        }
+
         private void OnlyOrderToOpen(shipping_order order, List<shipping_order_detail> details, shipping_process process, List<shipping_process_list> processList)
         {
             // Pick details are removed before quantities are zeroed, so no pick line is left
@@ -356,6 +376,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             foreach (var vasOrder in vasOrderEditDTO)
             {
                 vasService.SaveVasOrder(vasOrder);
+            }
+        }
+
+        /// <summary>
+        /// 仓储上架通知: confirms the work order putaway row the notice names.
+        /// </summary>
+        public void VasPutawayConfirm(SCM.WMS7.DTO.Query.VasPutawayDetailQueryDTO putawayDto)
+        {
+            var results = _unity.Resolve<IVasOrderService>().DetailPutawayConfirm(new List<string>() { putawayDto.VAS_PUTAWAY_GUID });
+            if (results.Any(n => n.IS_OK == "N"))
+            {
+                throw new BusinessException(string.Join(",", results.Where(n => n.IS_OK == "N").Select(n => n.ERROR_MSG).Distinct()));
             }
         }
 

@@ -386,5 +386,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+        /// <summary>
+        /// The collision's transfer: the stock the manual receipt received (per SKU, its received
+        /// quantity) is transferred and confirmed with LOT_ATTR01 set to the EDI order's external
+        /// receipt id, through SaveSonyInvTransferOrder.
+        /// </summary>
+        private WebApiResult CreatTransfer(string receiptId, string ownerId, WHConfigQueryDTO wh, string externalReceiptId)
+        {
+            var transfer = new SCM.WMS7.DTO.Edit.InvTransferEditDTO
+            {
+                OWNER_ID = ownerId,
+                WH_ID = wh.WH_GID,
+                ORDER_FROM_SC = "FromManual",
+                TR_UDF1 = receiptId,
+                TR_UDF2 = externalReceiptId,
+                InvTransferDetails = _repo.GetByQuery<receipt_detail>(x => x.RECEIPT_ID == receiptId && x.RECEIVED_QTY > 0)
+                    .GroupBy(x => new { x.SKU_ID, x.PACK_ID })
+                    .Select(g => new SCM.WMS7.DTO.Edit.InvTransferDetailEditDTO
+                    {
+                        OWNER_ID = ownerId,
+                        WH_ID = wh.WH_GID,
+                        SKU_ID = g.Key.SKU_ID,
+                        PACK_ID = g.Key.PACK_ID,
+                        TRANSFER_QTY = g.Sum(x => x.RECEIVED_QTY)
+                    }).ToList()
+            };
+            return SaveSonyInvTransferOrder(transfer, _unity, externalReceiptId, "Y");
+        }
+
     }
 }

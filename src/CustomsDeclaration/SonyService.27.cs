@@ -219,6 +219,38 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit(true);
         }
 
+        /// <summary>
+        /// Sets the ABC class of each row's SKU rule (owner + SKU); one result per row, a row that
+        /// fails does not stop the others.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Other.SyncResult> BatchImportSkuABC(List<SCM.WMS7.DTO.CustomsDeclaration.Sony.ImportSkuRuleABCDto> importSkuData)
+        {
+            var results = new List<SCM.WMS7.DTO.Other.SyncResult>();
+            foreach (var item in importSkuData)
+            {
+                try
+                {
+                    var skuRule = _repo.GetByID<sku_rule>(item.OWNER_ID, item.SKU_ID);
+                    if (skuRule == null)
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"货主[{item.OWNER_ID}]货品[{item.SKU_ID}]未维护货品规则");
+                    }
+                    skuRule.ABC = item.ABC;
+                    skuRule.ABC_VALUE = item.ABC_VALUE;
+                    AutoFillModelData(skuRule, true);
+                    _repo.Update(skuRule);
+                    _unitofWork.Commit(true);
+                    results.Add(new SCM.WMS7.DTO.Other.SyncResult() { DATA_ID = item.SKU_ID, IS_OK = "Y" });
+                }
+                catch (Exception e)
+                {
+                    _unitofWork.Reset();
+                    results.Add(new SCM.WMS7.DTO.Other.SyncResult() { DATA_ID = item.SKU_ID, IS_OK = "N", ERROR_MSG = e.Message });
+                }
+            }
+            return results;
+        }
+
         public List<SCM.WMS7.DTO.Query.SkuClassQueryDTO> GetSkuClassListByPage(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search)
         {
             return WmsAutoMapper.Mapper.Map<List<sku_class>, List<SCM.WMS7.DTO.Query.SkuClassQueryDTO>>(_repo.GetByPage<sku_class>(search, "", false).ToList());

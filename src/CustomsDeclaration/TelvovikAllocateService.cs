@@ -45,6 +45,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private List<string> upLocIds;
         private List<string> downLocIds;
 
+        /// <summary>
+        /// Resolves the repository, owner cache and pack service the strategy reads from the work context.
+        /// </summary>
+        public TelvovikAllocateService(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            crud = unity.Resolve<CrudRepositoryBase>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            packService = unity.Resolve<ISkuPackService>();
+        }
+
         public List<vinventory> AllocateStrategyExcute(List<vinventory> dataList, string allocateStrategyId, AllocateInvOptions options = null)
         {
             if (dataList == null || !dataList.Any())

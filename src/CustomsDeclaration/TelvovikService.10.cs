@@ -292,5 +292,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException("D+0 订单：" + exterOrderId + "，货品：" + skuId + "获取到多条明细");
             }
         }
+
+        /// <summary>
+        /// Runs the task triggers for the order changes just committed (the order_change_history rows
+        /// the unit of work wrote for the new order): the WES order-change run, called as
+        /// OrderChangeHistoryModify does, on the background work context.
+        /// </summary>
+        private void SynTaskProcessAsync(IWmsWorkContext context)
+        {
+            var client = new SCM.WMS7.Proxy.ThirdParty.WMSApisServiceClient(context.Identity.Ssid, CommonMethod.GetWhGid(context));
+            client.OrderChangeRetry();
+        }
     }
 }

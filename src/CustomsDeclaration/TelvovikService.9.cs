@@ -338,6 +338,39 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(string.Format(C.R(msg), C.R("RECEIPT_ID"), receiptId));
             }
         }
+
+        /// <summary>
+        /// Ships a D0 receipt's order out (setting CompleteDZeroReceivingShipOut), after the commit on the
+        /// background work context under the caller's session: the order's picked rows (picks, else those
+        /// of the lots in pickDetails) go through the shipping processor; returns the order's totals after it.
+        /// </summary>
+        private ShippingResult DZeroOutWarehouseFinishRule(string orderId, List<ShippingPickDetailQueryDTO> pickDetails, List<shipping_pick_detail> picks,
+            CacheShippingOrderRelatedData relatedData, ShippingOrderOptions options, string userId, string ssid)
+        {
+            UserContext.SetContext(ssid);
+            var worker = QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+            var repo = worker.Resolve<CrudRepositoryBase>();
+            var lots = pickDetails.Select(n => n.LOT).Distinct().ToList();
+            picks = picks ?? repo.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == orderId && lots.Contains(n.LOT) && n.PICKED_QTY > 0).ToList();
+            if (picks.Any())
+            {
+                var shippingProcessor = worker.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor>();
+                if (options != null)
+                    shippingProcessor.SetOptions(options);
+                shippingProcessor.SetProcessData(picks);
+                shippingProcessor.Exceute(orderId);
+            }
+            var order = repo.GetByID<shipping_order>(orderId);
+            return new ShippingResult
+            {
+                SHIPPING_ORDER_ID = orderId,
+                STATUS = order?.ORDER_STATUS_SC.ToString(),
+                TOTAL_ORDER_QTY = order?.TOTAL_ORDER_QTY.ToString(),
+                TOTAL_ALLOCATED_QTY = order?.TOTAL_ALLOCATED_QTY.ToString(),
+                TOTAL_PICKED_QTY = order?.TOTAL_PICKED_QTY.ToString(),
+                TOTAL_SHIPPED_QTY = order?.TOTAL_SHIPPED_QTY.ToString()
+            };
+        }
         #endregion
     }
 }

@@ -26,21 +26,29 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<ChangeData> GetChangeReceiptShippingData(int MethodType);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void DeleteShippingOrder(string externalOrderId);
+#endif
 
         void UpdateShippingOrderUdfFields(ShippingOrderApiDTO udfEditDto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void AllocateAndSplitOrder(string ownerIds, string orderTypes, string searchStatus, int execStep, int orderCount, int execDays, string orderIds, string orderSearchWhere, bool isSplit);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes the same batch parameters as AllocateAndSplitOrder, plus detailSearchWhere and a
         /// pgGroup flag in place of isSplit.
         /// </summary>
         void PgGroupSplitOrder(string ownerIds, string orderTypes, string searchStatus, int execStep, int orderCount, int execDays, string orderIds, string orderSearchWhere, string detailSearchWhere, bool pgGroup);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// isSplit matches the flag on AllocateAndSplitOrder.
         /// </summary>
         void AutoRepairShippingOrderStatus(int execCount, int execDays, string orderIds, bool isSplit);
+#endif
     }
 }

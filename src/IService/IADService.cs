@@ -66,10 +66,12 @@ namespace SCM.WMS7.Service.IService
         #endregion
 
         #region /ShippingOrder/Delete接口
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 删除出库回仓关联关系
         /// </summary>
         void DeleteShippingOrder(string externalOrderId);
+#endif
         #endregion
 
         #region /ShippingOrder/UpdateUdfFieldsByBarCode接口
@@ -81,6 +83,7 @@ namespace SCM.WMS7.Service.IService
         #endregion
 
         #region /ShippingOrder/BatchAllocateForceByOrderNo接口
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 出库请求分配-强制=》批量分配
         /// </summary>
@@ -95,7 +98,9 @@ namespace SCM.WMS7.Service.IService
         /// <param name="isSplit"></param>
         void AllocateAndSplitOrder(string ownerIds, string orderTypes, string searchStatus,
             int execStep, int orderCount, int execDays, string orderIds, string orderSearchWhere, bool isSplit);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 劈高分组分单
         /// </summary>
@@ -111,9 +116,11 @@ namespace SCM.WMS7.Service.IService
         /// <param name="pgGroup"></param>
         void PgGroupSplitOrder(string ownerIds, string orderTypes, string searchStatus, 
             int execStep, int orderCount, int execDays, string orderIds, string orderSearchWhere, string detailSearchWhere, bool pgGroup);
+#endif
 
         #endregion
         #region /ShippingOrder/CloseOrderByOrderNo接口
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 自动回仓
         /// </summary>
@@ -122,6 +129,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="orderIds"></param>
         /// <param name="isSplit"></param>
         void AutoRepairShippingOrderStatus(int execCount, int execDays, string orderIds, bool isSplit);
+#endif
         #endregion
 
         #endregion

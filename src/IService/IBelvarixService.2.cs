@@ -17,17 +17,21 @@ namespace SCM.WMS7.Service.IService
         /// <returns>List<LpnCaseRecevingDTO></returns>
         List<LpnCaseRecevingDTO> GetSkuLotAndPackCount(string receiptId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 检查扫描的箱子是否重复扫描
         /// </summary>
         /// <param name="caseId"></param>
         /// <returns></returns>
         string CheckReceiveCase(string caseId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// receivingQty is decimal. The result comes back as a string.
         /// </summary>
         string LpnCaseRecevingCheck(string receiptId, string skuId, decimal receivingQty);
+#endif
 
         /// <summary>
         /// 箱子收货
@@ -48,11 +52,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<GalvenexQcQueryDTO> GetGalvenexQcQueryData(string receiptId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// lineId is decimal, not string.
         /// </summary>
         void CreateReceiptQcAndConfirmQc(string receiptId, decimal lineId,  QcDetailQueryDTO qcDetail, QcDetailHistoryQueryDTO qcDetailHistory);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// （由于原来的LC_StockupPick方法SKU的变量都写死了，所有重新写了该方法）
         /// 整箱拣货
@@ -66,6 +73,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuId"></param>
         /// <param name="pickedQty"></param>
         void LpnCaseStockupPick(string shippingOrderId, string loc, string lpnId, string toLpnId, string caseId, string toCaseId, string skuId, decimal pickedQty);
+#endif
 
         /// <summary>
         /// weight arrives as a string, and the result is a Tuple&lt;string, object&gt;.

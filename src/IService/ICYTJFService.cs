@@ -12,7 +12,9 @@ namespace SCM.WMS7.Service.IService
     public interface ICYTJFService
     {
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void CYReceiptReceving(string loc, List<CYReceiptDetail> details);
+#endif
 
 
         /// <summary>
@@ -35,11 +37,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void LpnReceving(string lpnId, string lpnStatus, string temporaryPosition, string inboundPosition, List<SCM.WMS7.DTO.Edit.ReceiptDetailHistoryEditDTO> recevingDetailList, int locCount, bool isRepPutaway);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns an int count, so callers compare it directly against the locCount they pass to
         /// LpnReceving.
         /// </summary>
         int GetAvailableLocCount();
+#endif
 
         string BackInStorage(string lpnid, string inbound, string lpnStatus, string pickType);
 
@@ -62,7 +66,9 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         string CYMoveSave(List<CYInvDetail> details, string loc, string from_lpn, string to_lpn, string sku_ids, string type, string inbound);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         string CYInvMoveConfirm(string moveId);
+#endif
 
         List<SCM.WMS7.Model.Models.vinventory> GetinvInfoByLpn(List<string> LPN);
 
@@ -78,7 +84,9 @@ namespace SCM.WMS7.Service.IService
 
         string CYBatchReceving(List<SCM.WMS7.DTO.Edit.ReceiptDetailHistoryEditDTO> receiptDetailHistories, string Inbound);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void LpnPutawayConfirm(string lpnId, string putawayLoc);
+#endif
 
         void LpnRePutaway(string lpnId, string putawayLoc, string inboundPosition);
 
@@ -106,7 +114,9 @@ namespace SCM.WMS7.Service.IService
 
         void ReceiptConfirm(string lpnId, string inboundPosition);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void MoveLpnCallOut(string lpnId, string outboundPosition, string taskType, string fromLoc, string toLoc);
+#endif
 
         void AutoCreateReceipt(string ORDER_STATUS_SC, string ORDER_TYPE_SC, string IsAutoReceiving, string IsClearLpn);
 
@@ -142,7 +152,9 @@ namespace SCM.WMS7.Service.IService
 
         void LpnPickRoughcastWarehourse(string fromLpnId, string toLpnId, string outboundLpnStatus, string lpnStatus, string inboundPosition, List<SCM.WMS7.DTO.Edit.ShippingPickDetailEditDTO> pickList);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         string LpnReturnInRoughcastWarehourse(string lpnId, string inPort);
+#endif
 
         string RoughcastAGVReceipt(string lpnId, string inPort, string agvinPort, string receipt);
 

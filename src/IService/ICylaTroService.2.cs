@@ -13,12 +13,14 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface ICylaTroService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 装配单创建
         /// </summary>
         /// <param name="AssemblyOrders"></param>
         /// <returns></returns>
         List<SyncResult> CreateAssemblyOrders(List<AssemblyOrderEditDTO> AssemblyOrders);
+#endif
 
         /// <summary>
         /// 查询用
@@ -34,6 +36,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         CylaTroAssemblySerialQtyQuery GetAssemblySerialQty(string id);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 组装完成
         /// </summary>
@@ -42,6 +45,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lotAttr"></param>
         /// <returns></returns>
         void ExeAssemblyOrder(string assemblyId, List<AssemblyOrderReceivedReqeustDTO> receiveds, LotAttributeEditDTO lotAttr);
+#endif
 
         /// <summary>
         /// 查询制令单序列号及子ID是否绑定完成

@@ -14,14 +14,18 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface ICylaTroService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> CreateAssemblyOrders(List<AssemblyOrderEditDTO> AssemblyOrders);
+#endif
         List<AssemblyOrderQueryDTO> GetAssemblyOrder(SearchParameters parameters);
         CylaTroAssemblySerialQtyQuery GetAssemblySerialQty(string id);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Executes the assembly using the received lines, with the lot attributes applied to the
         /// output.
         /// </summary>
         void ExeAssemblyOrder(string assemblyId,List<AssemblyOrderReceivedReqeustDTO> receiveds, LotAttributeEditDTO lotAttr);
+#endif
         /// <summary>
         /// Tells whether serial binding for an assembly detail is complete.
         /// </summary>

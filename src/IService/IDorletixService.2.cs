@@ -51,11 +51,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SuggestLocQueryDTO> SearchReturnReceiptLoc(bool loctype);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// LPN退货收货
         /// </summary>
         /// <returns></returns>
         void ReturnReceivingForLpn(string receiptid,string loc,List<string>lpns);
+#endif
 
         /// <summary>
         /// LPN退货收货验证回流区入库
@@ -70,11 +72,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         public List<object> GetShippingOrderInfo();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 库区聚合度
         /// </summary>
         /// <returns></returns>
         List<object> GetLocConvergePercentage();
+#endif
 
         /// <summary>
         /// 获取移库明细，单人操作一个移库单
@@ -169,19 +173,23 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SaveShippingBarcode(ShippingBarcodeEditDTO editDto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据id获取清单详情
         /// </summary>
         /// <param name="id"></param>
         /// <returns></returns>
         public object GetInvOtransferDetail(string loc,int currentPage = 1, int pageSize = 10);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取最早待移位库位
         /// </summary>
         /// <param name="code"></param>
         /// <returns></returns>
         object GetInvOtransferInfo(string code,string loc);
+#endif
 
         /// <summary>
         /// One udf1 value goes with the whole list of transfer lines.
@@ -214,11 +222,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SaveShippingEmployee(string id, List<EmployDto> Employees);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣货单序号导入
         /// </summary>
         /// <param name="PickPieceImportDTOS"></param>
         List<SyncResult> SaveLoadTransferDetail (List<TransferPieceImportDTO> TransferPieceImportDTOS);
+#endif
 
         /// <summary>
         /// 获取最近的收货单Id
@@ -240,10 +250,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<SyncResult> GenerateIntransitAndReceipt(List<string> OrderIds, string OrderType);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// ExceuteDays is an int count of days for the given owner.
         /// </summary>
         void AutoReleaseStockInventory(string OwnerId, int ExceuteDays);
+#endif
 
         /// <summary>
         /// LineID is a list of decimal line numbers. lpn, loc and vendorID default to empty
@@ -257,15 +269,19 @@ namespace SCM.WMS7.Service.IService
         object GetvInvtoryView(string shippingOrderID, decimal LineID, string LOC, string queryType = "20");
         List<object> GetShippingDetailInfoByWave(string waveID);
         List<object> GetShippingPickInfoByWave(string waveID);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// lpn defaults to an empty string, as in AllcationAndPickByOrderID.
         /// </summary>
         List<SyncResult> AllcationAndPickByWaveID(string waveID, string lpn = "");
+#endif
         /// <summary>
         /// Takes an order id and a wave id together.
         /// </summary>
         List<object> GetPickDetailList(string shippingOrderID, string waveID);
+#if CANNOT_COMPILE // nobody implements or calls it
         void ReceiptAttachReceiptDetails(string receiptid, List<ReceiptDetailEditDTO> details);
+#endif
         /// <summary>
         /// Takes a QueryModel, not the SearchParameters used elsewhere in this file.
         /// </summary>
@@ -275,9 +291,11 @@ namespace SCM.WMS7.Service.IService
         /// Returns nothing and takes the search together with one location.
         /// </summary>
         void CheckLocAllowMixLot(DynamicSearch.SearchParameters search, string loc);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Order and LPN only; no location or line numbers.
         /// </summary>
         void AllcationAndPickByLpn(string shippingOrderID, string lpn);
+#endif
     }
 }

@@ -46,6 +46,7 @@ namespace SCM.WMS7.Service.IService
         /// Takes one bool that selects the location type.
         /// </summary>
         List<SuggestLocQueryDTO> SearchReturnReceiptLoc(bool loctype);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 退货拉托组托方法
         /// </summary>
@@ -53,6 +54,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="loc"></param>
         /// <param name="lpns"></param>
         void ReturnReceivingForLpn(string receiptid, string loc, List<string> lpns);
+#endif
 
 
         /// <summary>
@@ -66,10 +68,12 @@ namespace SCM.WMS7.Service.IService
         /// Returns untyped rows.
         /// </summary>
         List<object> GetShippingOrderInfo();
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns untyped rows.
         /// </summary>
         List<object> GetLocConvergePercentage();
+#endif
         /// <summary>
         /// otransferStatus and isCombine are passed through with the LPN.
         /// </summary>
@@ -135,15 +139,19 @@ namespace SCM.WMS7.Service.IService
         /// Saves one shipping barcode.
         /// </summary>
         void SaveShippingBarcode(ShippingBarcodeEditDTO editDto);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Paged; page starts at 1 and page size defaults to 10.
         /// </summary>
         object GetInvOtransferDetail(string loc, int currentPage = 1, int pageSize = 10);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes a code and a location.
         /// </summary>
         object GetInvOtransferInfo(string code,string loc);
+#endif
 
         /// <summary>
         /// udf1 applies to every line passed.
@@ -176,7 +184,9 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SaveShippingEmployee(string id, List<EmployDto> Employees);
         //转货通知明细导入
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> SaveLoadTransferDetail(List<TransferPieceImportDTO> TransferPieceImportDTOS);
+#endif
 
         /// <summary>
         /// Takes a line type and returns a receipt view.
@@ -198,10 +208,12 @@ namespace SCM.WMS7.Service.IService
         /// OrderType is applied to every id passed; returns one SyncResult per outcome.
         /// </summary>
         List<SyncResult> GenerateIntransitAndReceipt(List<string> OrderIds, string OrderType);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// ExceuteDays is passed as an int with the owner id.
         /// </summary>
         void AutoReleaseStockInventory(string OwnerId, int ExceuteDays);
+#endif
 
         /// <summary>
         /// WMS出库波次分配及拣货方法
@@ -247,7 +259,9 @@ namespace SCM.WMS7.Service.IService
         /// <param name="waveID"></param>
         /// <returns></returns>
 
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> AllcationAndPickByWaveID(string waveID, string lpn="");
+#endif
         /// <summary>
         ///根据订单ID和波次ID查询拣货明细
         /// </summary>
@@ -256,10 +270,12 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<object> GetPickDetailList(string shippingOrderID, string waveID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Attaches detail rows to one receipt.
         /// </summary>
         void ReceiptAttachReceiptDetails(string receiptid,List<ReceiptDetailEditDTO> details);
+#endif
 
         /// <summary>
         /// Returns untyped summarised inventory.
@@ -279,12 +295,14 @@ namespace SCM.WMS7.Service.IService
         void CheckLocAllowMixLot(SearchParameters search,string loc);
 
         
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 按托出库
         /// </summary>
         /// <param name="shippingOrderID"></param>
         /// <param name="lpn"></param>
         void AllcationAndPickByLpn(string shippingOrderID, string lpn);
+#endif
         #endregion
 
     }

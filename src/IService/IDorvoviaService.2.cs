@@ -16,11 +16,13 @@ namespace SCM.WMS7.Service.IService
         /// <param name="transferId"></param>
         /// <param name="details"></param>
         void BorrowConfirm(string transferId, List<InvTransferDetailEditDTO> details);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消分配并删除
         /// </summary>
         /// <param name="details"></param>
         void CancelAllocateAndDelete(string transferId, List<InvTransferDetailEditDTO> details);
+#endif
         /// <summary>
         /// 抛光拿
         /// </summary>
@@ -102,10 +104,12 @@ namespace SCM.WMS7.Service.IService
         /// both.
         /// </summary>
         void BorrowConfirmNew(string transferId, List<InvTransferDetailEditDTO> details);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 库存移动
         /// </summary>
         /// <param name="details"></param>
         void InvTransferConfirm(List<SCM.WMS7.DTO.Edit.InvTransferDetailEditDTO> details);
+#endif
     }
 }

@@ -18,12 +18,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="details"></param>
         void BorrowConfirm(string transferId, List<InvTransferDetailEditDTO> details);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消分配对应库存解冻，删除负库存，清空分配单的字段
         /// </summary>
         /// <param name="transferId"></param>
         /// <param name="details"></param>
         void CancelAllocateAndDelete(string transferId, List<InvTransferDetailEditDTO> details);
+#endif
 
         /// <summary>
         /// 修磨报工审核确认
@@ -112,6 +114,8 @@ namespace SCM.WMS7.Service.IService
         /// Separate from BorrowConfirm. Callers must choose which borrow-confirm path to use.
         /// </summary>
         void BorrowConfirmNew(string transferId, List<InvTransferDetailEditDTO> details);
+#if CANNOT_COMPILE // nobody implements or calls it
         void InvTransferConfirm(List<InvTransferDetailEditDTO> details);
+#endif
     }
 }

@@ -59,6 +59,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> SaveShippingOrder(ShippingOrderEditDTO shippingorderEditDTO);
         void SyncInvData(int days);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         ///数量异动， 差异调整（配货完成数量）
         /// </summary>
@@ -68,6 +69,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="Shipping"></param>
         /// <returns></returns>
         List<SyncResult> CustomShipping(string shippingOrderId, bool Allocate, bool Pick, bool Shipping);
+#endif
 
         /// <summary>
         /// 数量异动， 差异调整（配货完成数量）
@@ -84,13 +86,16 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> OneClickReceiptShipping(ReceiptEditDTO dto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消出库单
         /// </summary>
         /// <param name="shippingOrderId"></param>
         /// <returns></returns>
         List<SyncResult> CancelOrDeleteShippingOrder(string shippingOrderId, bool isDeleteOrder, bool isCancelOrder, bool isDeleteDetail);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 保存库区-库位
         /// </summary>
@@ -98,13 +103,16 @@ namespace SCM.WMS7.Service.IService
         /// <param name="locationEditDTO"></param>
         /// <returns></returns>
         List<SyncResult> SaveZoneLocation(ZoneEditDTO zoneEditDTO, LocationEditDTO locationEditDTO);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 一键异常签收
         /// </summary>
         /// <param name="shippingorderEditDTO"></param>
         /// <returns></returns>
         List<SyncResult> OneClickShipping(ShippingOrderEditDTO shippingorderEditDTO);
+#endif
 
 
         /// <summary>
@@ -126,11 +134,13 @@ namespace SCM.WMS7.Service.IService
         /// below.
         /// </summary>
         void InvTransferAllocateComplate(InvTransferEditDTO data, bool isAllTransfer, string autoCreateID = "Y");
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// This is the search-driven variant and returns a SyncResult list. It takes neither
         /// isAllTransfer nor autoCreateID, so those are decided by the implementation.
         /// </summary>
         List<SyncResult> InvTransferAllocateComplateExec(SearchParameters search);
+#endif
 
         /// <summary>
         /// 保存出库单，并生成出入库工单

@@ -36,11 +36,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         public void SyncInvData(int days);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 定制的出库相关的几个过        
         /// 包含分配  拣货  担保
         /// </summary>
         public List<SyncResult> CustomShipping(string shippingOrderId, bool Allocate, bool Pick, bool Shipping);
+#endif
 
         /// <summary>
         /// 定制的出库相关的几个过       
@@ -53,17 +55,23 @@ namespace SCM.WMS7.Service.IService
         /// </summary>       
         public List<SyncResult> OneClickReceiptShipping(ReceiptEditDTO dto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据出库单删除出库单相关的数据
         /// </summary>
         public List<SyncResult> CancelOrDeleteShippingOrder(string shippingOrderId, bool isDeleteOrder, bool isCancelOrder, bool isDeleteDetail);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// A zone and a location are saved in one call and return a single list of results.
         /// </summary>
         public List<SyncResult> SaveZoneLocation(ZoneEditDTO zoneEditDTO, LocationEditDTO locationEditDTO);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         public List<SyncResult> OneClickShipping(ShippingOrderEditDTO shippingorderEditDTO);
+#endif
 
         public List<InvTransferQueryResult> GetInvTransferAndFirstDetail(SearchParameters param, string buttonID = null);
 
@@ -81,10 +89,12 @@ namespace SCM.WMS7.Service.IService
         public void InvTransferAllocateComplate(InvTransferEditDTO data, bool isAllTransfer, string autoCreateID = "Y");
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 自动执行 移库单的完成分配操作
         /// </summary>
         public List<SyncResult> InvTransferAllocateComplateExec(SearchParameters search);
+#endif
 
         /// <summary>
         /// 根据入库单创建出库单、然后分配

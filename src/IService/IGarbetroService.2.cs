@@ -80,10 +80,12 @@ namespace SCM.WMS7.Service.IService
         /// <param name="cartonNos">播种墙配送完成后的订单集合</param>
         void AssignTasksByCartons(List<string> cartonNos);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取当前刚拣选的任务明细（已经按 出库口 库位 排序后的结果）
         /// </summary>
         List<PickGroupLocDataDTO<List<WavePickTaskDetailQueryDTO>>> GetCurrentTaskDetails();
+#endif
         /// <summary>
         /// 获取任务对应明细
         /// </summary>
@@ -172,30 +174,36 @@ namespace SCM.WMS7.Service.IService
         /// 0拣
         /// </summary>
         void ZeroPick();
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 短拣
         /// </summary>
         void ZeroShortage();
+#endif
 
         /// <summary>
         /// 设置拣选箱
         /// </summary>
         void UpdateShippingContainer(string newCartonNo = null, ShippingContainerMoveSkuDTO moveSku = null);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 通过拣选注册，如果不是自己的任务，强制拣商品
         /// </summary>
         void SetPickTaskByQuery(string lpnid);
+#endif
         /// <summary>
         /// 根据任务ID查找符合条件的记录（前两个动态查询默认就为任务ID）
         /// </summary>
         /// <param name="searchParam">参数</param>
         List<v_wave_pick_task_detail_list> SearchTaskDetail(SearchParameters searchParam);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣选箱扫描-集货
         /// </summary>
         /// <param name="shippingContainerId">拣选箱Id</param>
         void ScanShippingContainerToConverge(string shippingContainerId);
+#endif
 
 
         /// <summary>
@@ -205,11 +213,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns>返回操作结果</returns>
         List<SyncResult> AssignShippingContainerSorting(List<AssignSortingDto> assignList);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消上架和重上架
         /// </summary>
         /// <param name="putawayTaskDetail">上架任务明细</param>
         void CancelPutawayAndReputaway(PutawayTaskDetailEditDTO putawayTaskDetail);
+#endif
         /// <summary>
         /// 设备故障推动恢复逻辑
         /// </summary>
@@ -245,11 +255,13 @@ namespace SCM.WMS7.Service.IService
         /// 交叉出库生成单据
         /// </summary>
         void CrossDockingCreateOrder(ReceiptEditDTO receiptEditDTO, List<PriraTixShippingDetail> shippingOrderDetailList);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 整包出库完成
         /// </summary>
         /// <returns>整包生成</returns>
         List<Tuple<string, string, string>> InterEndPalnoTaskC2W(List<WcsReplenishmentConfirmDTO> dto, out List<SyncResult> rsp);
+#endif
 
         /// <summary>
         /// 设置是否自动集货
@@ -314,12 +326,14 @@ namespace SCM.WMS7.Service.IService
 
         #region 手持分拨
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询收货分拨已经完成的记录
         /// </summary>
         /// <param name="lpnId">外部容器号</param>
         /// <returns>已完成的分拨结果</returns>
         List<ReceiptHistoryDistributeDTO> SearchReceiptHistoryDistributeDatas(string lpnId);
+#endif
         /// <summary>
         /// 查询出库分拨数据
         /// </summary>
@@ -453,6 +467,7 @@ namespace SCM.WMS7.Service.IService
         /// 拣选库存
         /// </summary>
         void ExecInvCount(decimal qty = 0);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣选箱拣选完成
         /// 先过账
@@ -461,6 +476,7 @@ namespace SCM.WMS7.Service.IService
         /// 最后拣选完成
         /// </summary>
         void ShippingContainerPicked(List<string> ShippingContainerIds);
+#endif
         /// <summary>
         /// 盘点查询
         /// NGCODE:INVCOUNTTASK_NOLOCORLOTINV: 没有合适的库存或已无需要盘点的库存;
@@ -818,12 +834,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="Palno">集货播种波次ID</param>
         void CreateSowingshippingContainer(List<string> ids, string sku, string Backquant, string Userid, string Boxcode, string CustomerId, string Palno);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 装车交接单获取订单列表
         /// </summary>
         /// <param name="loadOrderId">交接单编码</param>
         /// <return>订单列表信息</return>
         object LoadOderShipped(string loadOrderId);
+#endif
         /// <summary>
         /// 设置任务查询判断，每一条任务生成不同的拣选数据
         /// </summary>
@@ -860,6 +878,7 @@ namespace SCM.WMS7.Service.IService
         string SearchCustomerLocConverge(string customerId);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 批次补充信息页面取值
         /// </summary>
@@ -867,6 +886,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="whOrderEndTime">截单时间</param>
         /// <returns>返回结果</returns>
         object GetTordenixInformation(string customerId, string whOrderEndTime);
+#endif
 
         /// <summary>
         /// 创建sku包装
@@ -874,11 +894,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuPackDto">sku包装数量</param>
         void CreateSkuPackData(GarbetroSkuPackData skuPackDto,bool isUpdateSkuVolumeWeight);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 一键复核
         /// </summary>
         /// <param name="shippingContainerIds">一键复核的id</param>
         void CheckShippingContainerOneKeyReview(List<string> shippingContainerIds);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 动态盘点批次校验
         /// </summary>
@@ -886,6 +909,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="invCountDetailType">盘点任务Type</param>
         /// <param name="lot">批次信息</param>
         void CheckDynamicCountSameLots(string invCountId,string invCountDetailType, LotAttributeDTO lot);
+#endif
 
         /// <summary>
         /// 拥塞拣选详情一键复核（拣选端）
@@ -893,17 +917,22 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void ZeroPickAndPlusShortagePick();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 校验任务间隔秒数
         /// NGCODE:CHECKTASKINTERVALSECONDS_ERROR:[WhInfo:WHID]中【用户:userid】上次拣货时间【PickDate】在配置的时间间隔【TaskIntervalSeconds】之外。请稍后再试!!
         /// </summary>
         void CheckTaskIntervalSeconds(List<string> pickTaskTypes);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         ///最短路径规则规划路线
         /// </summary>
         /// <param name="orders">出库单</param>
         List<ShippingOrderQueryDTO> UpdateDistributeUser(List<ShippingOrderQueryDTO> orders);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取商品接收记录存储信息
         /// </summary>
@@ -915,6 +944,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns>BaleCase      捆扎标识</returns>
         /// <returns>StockingFlag  备货标识</returns>
         object GetSampingInfo(string ownerId, string skuId, decimal qty, List<string> receiptIds);
+#endif
 
         /// <summary>
         /// 更新收货明细自定义栏位信息

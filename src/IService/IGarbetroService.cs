@@ -85,11 +85,13 @@ namespace SCM.WMS7.Service.IService
         /// <param name="cartonNos"></param>
         void AssignTasksByCartons(List<string> cartonNos);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取任务集下的所有明细
         /// </summary>
         /// <returns></returns>
         List<PickGroupLocDataDTO<List<WavePickTaskDetailQueryDTO>>> GetCurrentTaskDetails();
+#endif
 
         /// <summary>
         /// 获取任务下的所有明细
@@ -182,20 +184,24 @@ namespace SCM.WMS7.Service.IService
         /// 0库存执行拣
         /// </summary>
         void ZeroPick();
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 0库存缺货
         /// </summary>
         void ZeroShortage();
+#endif
         /// <summary>
         /// Both arguments are optional and default to null. Passing neither updates the container
         /// with the stored state only; passing a new carton number or a SKU to move redirects the
         /// update.
         /// </summary>
         void UpdateShippingContainer(string newCartonNo = null, ShippingContainerMoveSkuDTO moveSku = null);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Selects the pick task from a pallet id and stores it as the current task context.
         /// </summary>
         void SetPickTaskByQuery(string lpnid);
+#endif
 
         /// <summary>
         /// 搜索任务明细
@@ -204,11 +210,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<v_wave_pick_task_detail_list> SearchTaskDetail(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParam);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 扫描出货箱
         /// </summary>
         /// <param name="shippingContainerId"></param>
         void ScanShippingContainerToConverge(string shippingContainerId);
+#endif
 
 
         /// <summary>
@@ -217,12 +225,14 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<SyncResult> AssignShippingContainerSorting(List<AssignSortingDto> assignList);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 上架取消，创建PA任务
         /// 先改上架明细状态为PA取消，然后创建PA任务
         /// </summary>
         /// <param name="putawayTaskDetail"></param>
         void CancelPutawayAndReputaway(PutawayTaskDetailEditDTO putawayTaskDetail);
+#endif
 
         /// <summary>
         /// 出库设备故障(一键缺货)
@@ -243,11 +253,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<SyncResult> InterTransfeTaskC2W(List<DTO.Customization.WcsFullCaseReplenishmentConfirmDTO> dto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns string triples alongside per-item results. The results come through the out
         /// parameter, so callers must read rsp as well as the return value.
         /// </summary>
         List<Tuple<string, string, string>> InterEndPalnoTaskC2W(List<DTO.Customization.WcsReplenishmentConfirmDTO> dto, out List<SyncResult> rsp);
+#endif
 
         /// <summary>
         /// 自动合流
@@ -340,11 +352,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<string> CreateInvMove(ApiInvDTO InvDTO);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询收货缺件未分配明细
         /// </summary>
         /// <returns></returns>
         List<ReceiptHistoryDistributeDTO> SearchReceiptHistoryDistributeDatas(string lpnId);
+#endif
 
         /// <summary>
         /// 查询出库未分配缺件明细
@@ -483,11 +497,13 @@ namespace SCM.WMS7.Service.IService
         /// <param name="qty"></param>
         void ExecInvCount(decimal qty = 0);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 整箱拣货
         /// </summary>
         /// <param name="ShippingContainerIds"></param>
         void ShippingContainerPicked(List<string> ShippingContainerIds);
+#endif
 
         /// <summary>
         /// 查询随机盘点明细头信息(RandomCount)
@@ -810,12 +826,14 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void CreateSowingshippingContainer(List<string> ids, string sku, string Backquant, string Userid, string Boxcode, string CustomerId, string Palno);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 返回装载信息
         /// </summary>
         /// <param name="loadOrderId"></param>
         /// <returns></returns>
         object LoadOderShipped(string loadOrderId);
+#endif
 
         /// <summary>
         /// 是否是查询语句
@@ -855,6 +873,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         string SearchCustomerLocConverge(string customerId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取物流信息
         /// </summary>
@@ -862,6 +881,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="whOrderEndTime"></param>
         /// <returns></returns>
         object GetTordenixInformation(string customerId, string whOrderEndTime);
+#endif
 
         /// <summary>
         /// 保存在库SKU数据
@@ -870,37 +890,47 @@ namespace SCM.WMS7.Service.IService
         /// <param name="isUpdateSkuVolumeWeight"></param>
         void CreateSkuPackData(GarbetroSkuPackData skuPackDto, bool isUpdateSkuVolumeWeight);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 一键合流复核(普通合流复核 + 客户容器复核)
         /// </summary>
         /// <param name="shippingContainerIds"></param>
         void CheckShippingContainerOneKeyReview(List<string> shippingContainerIds);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Checks whether a dynamic count detail has lots matching the given lot attributes. The
         /// count id and detail type together identify the target.
         /// </summary>
         void CheckDynamicCountSameLots(string invCountId, string invCountDetailType, LotAttributeDTO lot);
+#endif
 
         /// <summary>
         /// 一键缺货+拣货（含0库存）
         /// </summary>
         void ZeroPickAndPlusShortagePick();
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Enforces a minimum interval between tasks of the given pick task types.
         /// </summary>
         void CheckTaskIntervalSeconds(List<string> pickTaskTypes);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 更新VAS发运波次明细中的配送员
         /// </summary>
         /// <param name="orders"></param>
         /// <returns></returns>
         List<ShippingOrderQueryDTO> UpdateDistributeUser(List<ShippingOrderQueryDTO> orders);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns sampling information for an owner's SKU and quantity across the given receipts.
         /// The result is untyped, so callers must know its shape.
         /// </summary>
         object GetSampingInfo(string ownerId, string skuId, decimal qty, List<string> receiptIds);
+#endif
         /// <summary>
         /// Applies the UDF settings to the details of one SKU on each listed receipt.
         /// </summary>

@@ -34,18 +34,22 @@ namespace SCM.WMS7.Service.IService
         /// <param name="sqlWhere">拼接sql查询条件</param>
         List<SyncResult> WaveAutoStockUp(SearchParameters search, string sqlWhere);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 波次自动备货
         /// </summary>
         /// <param name="waveID">波次号</param>
         /// <param name="excuteMode">执行方式，1：异步执行，0：同步执行</param>
         List<SyncResult> WaveAutoStockUp(string waveID, int excuteMode);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 领取波次备货组设置
         /// </summary>
         /// <param name="query">波次信息</param>
         void AssginStockupTask(QueryModel query);
+#endif
 
         /// <summary>
         /// 库存批次更新

@@ -30,6 +30,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> WaveAutoStockUp(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search, string sqlWhere);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 波次商城订单自动备货
         /// </summary>
@@ -37,12 +38,15 @@ namespace SCM.WMS7.Service.IService
         /// <param name="excuteMode">执行模式 1:模拟执行 2:正式执行</param>
         /// <returns></returns>
         List<SyncResult> WaveAutoStockUp(string waveID, int excuteMode);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 备货任务分配
         /// </summary>
         /// <param name="query"></param>
         void AssginStockupTask(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query);
+#endif
 
         /// <summary>
         /// 更新库存批次属性

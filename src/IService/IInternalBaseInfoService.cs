@@ -12,6 +12,7 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IInternalBaseInfoService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 检查收货端序列号
         /// </summary>
@@ -23,6 +24,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="checkType"></param>
         /// <returns></returns>
         SerialNOQueryDTO CheckSerialReceipt(string skuId, string ownerId, string serialNum,  string orderType, string skuProperty, IWmsWorkContext _unity, string orderId, string checkType);
+#endif
 
         /// <summary>
         /// 检查出库端序列号
@@ -37,6 +39,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="checkType"></param>
         /// <returns></returns>
         List<String> CheckSerialShip(string skuId, string ownerId, string serialNum,  string orderType, string skuProperty, IWmsWorkContext _unity, string orderId, string checkType);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 出库序列号检查后处理
         /// </summary>
@@ -46,6 +49,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuProperty"></param>
         /// <param name="_unity"></param>
         void CheckSerialShipAfter(List<string> serialList, string orderId, string skuId,string skuProperty, IWmsWorkContext _unity);
+#endif
         /// <summary>
         /// 删除序列号
         /// </summary>

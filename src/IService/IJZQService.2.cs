@@ -12,16 +12,20 @@ namespace SCM.WMS7.Service.IService
 {
     public interface IJZQService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// The same three lists (area, row, zone) also go to SetSearchParam.
         /// </summary>
         List<string> GetShippingOrderIDList(SearchParameters Search, List<string> areaidlist, List<string> rowList, List<string> zoneList);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 更新立即仓表体ReceivableAmount为0的应收单中的费用
         /// </summary>
         /// <returns></returns>
         List<SyncResult> RefreshReceivableAmount();
+#endif
 
 
         /// <summary>
@@ -45,9 +49,13 @@ namespace SCM.WMS7.Service.IService
 
         string GetSkuCasePieceLoc(string skuId, string ownerId, string locId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         string GetSuggestLoc(string receiptId, string skuId, string lpnId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void FreeLocation(string shippingOrderId);
+#endif
 
         void AddLocationLpnCount(string loc, string receiptId);
 

@@ -12,15 +12,19 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IJZQService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// The area, row and zone lists narrow the orders returned.
         /// </summary>
         List<string> GetShippingOrderIDList(SearchParameters Search, List<string> areaidlist, List<string> rowList, List<string> zoneList);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 复核后定时更新应收金额
         /// </summary>
         List<SCM.WMS7.DTO.Other.SyncResult> RefreshReceivableAmount();
+#endif
 
         /// <summary>
         /// A null pickQty leaves the quantity to the service; isSavePickInfo chooses whether picks
@@ -69,15 +73,19 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         string GetSkuCasePieceLoc(string skuId, string ownerId, string locId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Suggests a putaway location for a container of this sku on this receipt.
         /// </summary>
         string GetSuggestLoc(string receiptId, string skuId, string lpnId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Releases the locations held by the shipping order.
         /// </summary>
         void FreeLocation(string shippingOrderId);
+#endif
 
         /// <summary>
         /// 更新库位的lpncount

@@ -34,12 +34,14 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <param name="loadId"></param>
         LPNPickLoadResultDataDTO CancelLPNPickLoadScan(string loadId,string lpnId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拒绝确认回传订单（单号拒绝）
         /// </summary>
         /// <param name="pickIdLis">wave_pick_task_id，pickId</param>
         /// <returns></returns>
         string RefusedConfirmToReceipt(List<string> pickIdLis);
+#endif
         /// <summary>
         /// 单纯的拒绝回传SH021订单，不走其他任何逻辑（用于修复原先拒绝回传的逻辑有BUG，数据没有回传到SH021）
         /// </summary>
@@ -79,12 +81,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         object CheckLpnByLoc( string Loc,  string LpnId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 判断是否已经拣货完成
         /// </summary>
         /// <param name="pickInfo"></param>
         /// <returns></returns>
         bool IsPickCarryOut(ShippingStockupPickInfo pickInfo);
+#endif
 
         /// <summary>
         /// 商超Lp是否已经做样品拣货操作
@@ -100,12 +104,14 @@ namespace SCM.WMS7.Service.IService
         void SetContainerInfo(ShippingContainerEditDTO containerInfo);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 扩展拆零出库拣货明细
         /// </summary>
         /// <param name="pickInfo"></param>
         /// <param name="lot"></param>
         bool StockupPickExten(ShippingStockupPickInfo pickInfo, decimal pickedQty, LotAttributeDTO lot);
+#endif
 
         /// <summary>
         /// 批量获取波次明细并修改波次明细的PackUDF8和Packudf9
@@ -133,12 +139,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="platformId"></param>
         void UsingPlatform(string loadId, string platformId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据货位容器编码进行拣货（只会拣货Toloc类型为货位容器的拣货明细单据）
         /// </summary>
         /// <param name="containerId"></param>
         /// <param name="skuLpnSettingUsedInfos"></param>
         void ShippingContainerPick(string containerId, List<SkuLpnSettingUsedInfoDTO> skuLpnSettingUsedInfos);
+#endif
 
         /// <summary>
         /// 更新计费表UDF数据
@@ -188,9 +196,11 @@ namespace SCM.WMS7.Service.IService
          void UpdatePayBillingIDToInvHistoryPayBillingID(string hisguid, string billingID);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Paged by pageInfo over the given billing receivable ids; rows come back untyped.
         /// </summary>
         IEnumerable<object> GetInventoryHistoryInfos(IEnumerable<string> billingReceivableIds, PageInfo pageInfo);
+#endif
     }
 }

@@ -34,11 +34,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         LPNPickLoadResultDataDTO CancelLPNPickLoadScan(string loadId, string lpnId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Handles refused picks; one variant returns a receipt id and the other only a success
         /// flag.
         /// </summary>
         string RefusedConfirmToReceipt(List<string> pickIdLis);
+#endif
         bool RefusedConfirm(List<string> pickIdLis);
 
         /// <summary>
@@ -62,16 +64,20 @@ namespace SCM.WMS7.Service.IService
         /// Checks an LPN against the location it is expected at.
         /// </summary>
         object CheckLpnByLoc(string Loc, string LpnId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Checks that run before a stock-up pick is confirmed.
         /// </summary>
         bool IsPickCarryOut(ShippingStockupPickInfo pickInfo);
+#endif
         bool IsSampled(string toLpnId);
         void SetContainerInfo(ShippingContainerEditDTO containerInfo);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Stock-up pick with the picked quantity and the lot attributes to apply.
         /// </summary>
         bool StockupPickExten(ShippingStockupPickInfo pickInfo, decimal pickedQty, LotAttributeDTO lot);
+#endif
 
         /// <summary>
         /// Updates the pack user fields for the given ids.
@@ -87,10 +93,12 @@ namespace SCM.WMS7.Service.IService
         void ReleasePlatform(string loadId, string platformId);
         void UsingPlatform(string loadId, string platformId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Each setting describes how a SKU fills an LPN in the container.
         /// </summary>
         void ShippingContainerPick(string containerId, List<SkuLpnSettingUsedInfoDTO> skuLpnSettingUsedInfos);
+#endif
         /// <summary>
         /// Fills billing receivable user fields from customer info for one payable.
         /// </summary>
@@ -123,9 +131,11 @@ namespace SCM.WMS7.Service.IService
         /// Links an inventory history row to a payable billing id.
         /// </summary>
         void UpdatePayBillingIDToInvHistoryPayBillingID(string hisguid, string billingID);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Results are paged by the page info passed in.
         /// </summary>
         IEnumerable<dynamic> GetInventoryHistoryInfos(IEnumerable<string> billingReceivableIds, PageInfo pageInfo);
+#endif
     }
 }

@@ -39,12 +39,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="bomIds">如果担保信息，则只计算bomid相应的单品包</param>
         void RecalculateLpnBomInfo(List<string> lpnIds = null,List<string> bomIds = null);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取完成类操作之前的完成数量信息（用于每种单品包第一个托盘的处理结果的传回）
         /// </summary>
         /// <param name="CompleteType">完成类型（拣货完成、补货完成、返工入库完成）--需要后确定 鉴于BomTO中是一个LPN对应一个条码，顾不再需要分品种统计</param>
         /// <returns></returns>
         List<CompleteLpnInfoDTO> GetCompleteLpnInfo(string CompleteType);
+#endif
 
         /// <summary>
         /// Ties this service to the caller's unit of work so that its writes commit together with

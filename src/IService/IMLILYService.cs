@@ -46,11 +46,13 @@ namespace SCM.WMS7.Service.IService
         /// Also parameterless, so it depends on the same state set before it.
         /// </summary>
         void ExecuteSubmitReceiving();
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 打印单
         /// </summary>
         /// <returns></returns>
         List<MIVETROReceivingPrintSumDTO> ReceivingPrintDatas();
+#endif
 
         /// <summary>
         /// Both arguments are optional and default to null, so callers may pass neither.
@@ -75,7 +77,9 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SetIsBom(bool IsBom = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void BatchSaveShippingOrders(List<ShippingOrderEditDTO> datas);
+#endif
 
         void QCUpdateReceivingDetails(List<MIVETROReveivingUpdateDTO> datas);
 
@@ -240,20 +244,24 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> WavePickTaskDetailsAutoPicked();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 生成装箱作业
         /// </summary>
         void AutoGenerateShippingPacking();
+#endif
 
         /// <summary>
         /// Moves stock by LPN using one move DTO.
         /// </summary>
         void MoveByLpn(InvMoveEditDTO moveDto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Builds print rows from the same move DTO that MoveByLpn takes.
         /// </summary>
         List<MIVETROReceivingPrintSumDTO> MovePrintDatas(InvMoveEditDTO moveDto);
+#endif
 
         /// <summary>
         /// Identifies the row by receipt, line and SKU.
@@ -300,7 +308,9 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         SyncResult CheckOverPick(WaveStockupPickSubmitDTO pick);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         string CheckPickDataToStep(WaveStockupPickSubmitDTO pick);
+#endif
 
         MIVETROWavePickPrintInfoDTO GetWavePickPrintData(WaveStockupPickSubmitDTO data);
 
@@ -319,11 +329,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<SyncResult> OverReceivingCheck();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 修改包装方式
         /// </summary>
         /// <param name="data"></param>
         void RfUpdatePalletizedQty(ReceiptDetailLpnEditDTO data);
+#endif
 
         /// <summary>
         /// 获取入库单的建议库位
@@ -332,20 +344,26 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         ReceiptSearchSuggestLoc GetDatasSuggestLoc2(string lpn);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns a string instead of throwing, so callers must inspect the text.
         /// </summary>
         string MoveLpnCheck(string loc, string lpn, string tolpn);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns one SyncResult per item.
         /// </summary>
         List<SyncResult> BatchSaveReceiptLpnReceivingByLpn(List<ReceiptDetailLpnEditDTO> receiptDetailLpnEditDTOs);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Creates moves from shipping pick detail rows.
         /// </summary>
         List<SyncResult> OrderPickMoveCreate(List<ShippingPickDetailQueryDTO> shippingPickDetails);
+#endif
 
         /// <summary>
         /// 自动装箱
@@ -360,34 +378,44 @@ namespace SCM.WMS7.Service.IService
         /// <param name="waveTemplateid"></param>
         void WaveTemplateStockup(List<string> waveTemplateid);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 更新unhold单状态
         /// </summary>
         /// <param name="ids"></param>
         void UpdateInvHoldEdiFlg(List<string> ids, string type = "");
+#endif
 
         /// <summary>
         /// Paged query filtered by owner, SKU and location.
         /// </summary>
         List<VInvLotLocLpnCaseQueryDTOEx> SearchReplenishmentInventory(string ownerId, string skuId, string loc, PageInfo page);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// produceDate may be null, and toLoc sets where the replenishment goes.
         /// </summary>
         void CreateReplenishment(string ownerId, string skuId, string loc, string lotAttr01, string lotAttr02, DateTime? produceDate, decimal repTaskQty, string toLoc);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns a string. EditShippingOrder returns nothing.
         /// </summary>
         string CreateShippingOrder(ShippingOrderEditDTO order);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Has no return value, unlike CreateShippingOrder and SaveShippingOrder.
         /// </summary>
         void EditShippingOrder(ShippingOrderEditDTO order);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns a string, like CreateShippingOrder.
         /// </summary>
         string SaveShippingOrder(ShippingOrderEditDTO order);
+#endif
     }
 }

@@ -19,7 +19,9 @@ namespace SCM.WMS7.Service.IService
         List<SyncResult> BatchProcessDataTrackingDetail(List<ImportMaintenanceTrackingDTO> trackingDetails);
         List<SyncResult> SaveMaintenanceTracking(List<MaintenanceTrackingEditDTO> trackingList);
         List<SyncResult> TrackingOrderConfirm();
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> TrackingOrderWriteOff(string orderId, List<ReceiptDetailEditDTO> receiptDetails);
+#endif
         /// <summary>
         /// ownerId is an out parameter, so C# requires it to be assigned on every normal return.
         /// </summary>

@@ -105,12 +105,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="limitDays"></param>
         void AutoOutbound(int limitCount, int limitDays);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询器械核销单信息
         /// </summary>
         /// <param name="param"></param>
         /// <returns></returns>
         List<TkShippingEquipmentDetailQueryDTO> SearchShippingEquipment(SearchParameters param);
+#endif
 
         /// <summary>
         /// Saves the scanned equipment numbers carried on the query rows.

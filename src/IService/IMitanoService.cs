@@ -90,11 +90,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <param name="lpn">容器号</param>
         string GetTargetLocation(string lpn);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 通知AMS生成小车调度任务
         /// </summary>
         /// <param name="shippingOrderId">出库单号</param>
         void AllocateDeviceTask(string shippingOrderId);
+#endif
         /// <summary>
         /// 推送预约单到AMS
         /// </summary>
@@ -139,7 +141,9 @@ namespace SCM.WMS7.Service.IService
         List<PackEditDTO> GetPackListBySkuAndOwnerId(string skuId, string ownerId);
 
         ApiResult CheckPushOrderCount(string receiptId, string skuId, decimal lineId, decimal receivedQty);
+#if CANNOT_COMPILE // nobody implements or calls it
         string PushOrderToWcs(string receiptId, decimal lineId, decimal receivedQty, string pushDataJsonStr);
+#endif
 
         /// <summary>
         /// 上架到一楼
@@ -160,12 +164,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="loc">库位</param>
         void InvCountGrant(string invCountId, string invCountTaskId, string loc);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取包装明细
         /// </summary>
         /// <param name="PackId"></param>
         /// <returns></returns>
         List<PackDetailQueryDTO> GetPackDetailList(string PackId);
+#endif
 
         void WCSCancelPutaway(string lpnId, string exceptionType, string taskId);
 
@@ -173,24 +179,34 @@ namespace SCM.WMS7.Service.IService
 
         void DetailAllocate(List<detail> detail);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void CancelAllocateCheck(string orderId, string pickId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void DeleteDeviceTaskDetail(string orderId, string detailId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// WMS取消收货任务(名称不能改，WCS调用)
         /// </summary>
         /// <param name="receiptId"></param>
         void CancelReceiving(string receiptId, List<string> receiptHistoryGuids);
+#endif
 
         List<MitanoReceiptDetailHistoryQueryDTO> GetReceivingHistorys(string exId, string lpnId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 冻结货
         /// </summary>
         /// <param name="receiptId"></param>
         /// <param name="lpnId"></param>
         void InvHold(string receiptId, string lpnId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         void WaveMergePick(string waveId, string lpnId, string skuId);
+#endif
     }
 }

@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<v_mivirio_fee_detail> GetChargeTypeDetails(SearchParameters searchParameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据报价策略计算价格
         /// </summary>
@@ -44,12 +45,15 @@ namespace SCM.WMS7.Service.IService
         /// <param name="orderId">订单id</param>
         /// <returns></returns>
         decimal CalcCostByPriceMethod(string priceMethodId, string orderId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 计算增值服务费
         /// </summary>
         /// <param name="vasChargeId"></param>
         void RecordVasCharge(string vasChargeId);
+#endif
 
         /// <summary>
         /// 调用老TMS拣货/上架包材使用类型
@@ -86,11 +90,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void UpdateInventoryHistoryInvoiceId(string billingId, string guids);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Keyed only by the shipping container id and returns nothing, so callers get no result
         /// object back.
         /// </summary>
         void ShippingByShippingContainerId(string shippingContainerId);
+#endif
 
         /// <summary>
         /// Takes one owner and a list of SKU ids, and returns one SkuZoneAreaEmptyLocInfo list for

@@ -16,7 +16,9 @@ namespace SCM.WMS7.Service.IService
         /// the caller.
         /// </summary>
         string CloseReceipt(string receiptIds);
+#if CANNOT_COMPILE // nobody implements or calls it
         string ReceiveReceipt(string receiptId, decimal lineId, decimal? qty, string skuProperty, DateTime? productDate, string loc);
+#endif
 
         #endregion
 
@@ -31,7 +33,9 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         string PickShipping(string shippingOrderId, decimal lineId, string skuId, string loc, decimal qty, string skuClass2, DateTime? productDate, string iscancleStockup);
         List<object> ShippingStockupDetails(string shippingOrderId);
+#if CANNOT_COMPILE // nobody implements or calls it
         object GetShippingOrderInfo(string shippingOrderId);
+#endif
 
         string SavePickShipping(string shippingOrderId, List<RePickDetail> RePickDetails);
 

@@ -68,6 +68,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="samplingResult"></param>
         void PutawaySampling(string receiptId, string samplingResult);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取上架任务
         /// </summary>
@@ -78,7 +79,9 @@ namespace SCM.WMS7.Service.IService
         /// <param name="logId"></param>
         /// <returns></returns>
         object PutawayTask(string receiptId, string skuId, LotAttributeEditDTO lot, decimal putawayQty, string logId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 确认上架
         /// </summary>
@@ -88,6 +91,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="putawayQty"></param>
         /// <param name="loc"></param>
         void PutawayConfirm(string receiptId, string skuId, LotAttributeEditDTO lot, decimal putawayQty, string loc);
+#endif
 
         /// <summary>
         /// 退单订单信息查询
@@ -168,10 +172,12 @@ namespace SCM.WMS7.Service.IService
         /// <param name="isConvertValue"></param>
         void SetIsConvertValue(bool isConvertValue);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Creates shipping orders in bulk and returns a list of strings.
         /// </summary>
         List<string> BatchCreateShippingOrder(List<ShippingOrderEditDTO> orders);
+#endif
 
         /// <summary>
         /// 获取库存信息

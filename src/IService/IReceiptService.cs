@@ -154,12 +154,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns>入库合作伙伴实体列表</returns>
         List<ReceiptTradePartnerQueryDto> GetReceiptTradePartnerQueryByParam(SearchParameters seachParameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 订单一键发运-(同时执行拒收出库、收货上架、出库发运、应收生成、入库出库关单)
         /// </summary>
         /// <param name="receiptIds"></param>
         /// <returns></returns>
         List<SyncResult> OneClickShipping(List<string> receiptIds);
+#endif
 
         #endregion
 
@@ -199,6 +201,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<VirtualAdditionQueryDTO> GetVirtualAdditionData(string receiptid, string lineid);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 编辑虚加单
         /// </summary>
@@ -206,6 +209,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lineid"></param>
         /// <returns></returns>
         ReceiptVirtualAdditionEditDTO VirtualAdditionEditData(string receiptid, string lineid);
+#endif
 
         /// <summary>
         /// 虚加单确认
@@ -346,12 +350,14 @@ namespace SCM.WMS7.Service.IService
 
         #region 签批
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 快速签批
         /// </summary>
         /// <param name="dataDto">签批入参Model</param>
         /// <returns></returns>
         SyncResult ReceiptToOtransfer(ReceiptToOtransferDto dataDto);
+#endif
 
         #endregion 签批
 

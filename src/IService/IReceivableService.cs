@@ -71,12 +71,10 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SendMessage(List<string> ids);
 
-#if CANNOT_COMPILE // nobody calls it; its only implementation cannot compile (see Billing/ReceivableService.cs)
         /// <summary>
         /// 重新计算应收规则id(应收单无序列号添加检查)
         /// </summary>
         SyncResult ReCalcBillingChargeByRPId(ReceivableParam param);
-#endif
         #endregion
 
     }

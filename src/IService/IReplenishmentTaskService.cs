@@ -94,6 +94,7 @@ namespace SCM.WMS7.Service.IService
 
         void SetOptions(ReplenishmentPreviewOptions options);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 货位库存排序
         /// </summary>
@@ -105,12 +106,14 @@ namespace SCM.WMS7.Service.IService
             wave wave,
             wave_template waveTemplate,
             bool needGroupInv);
+#endif
 
         /// <summary>
         /// 拣货触发预补货
         /// </summary>
         /// <param name="skuLocInvs"></param>
         void PickTriggerPreReplenishment(List<SkuLocVinventory> skuLocInvs);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣货触发预补货
         /// </summary>
@@ -118,6 +121,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuId"></param>
         /// <param name="locIds"></param>
         void PickTriggerPreReplenishment(string ownerId,string skuId, List<string> locIds);
+#endif
 
         /// <summary>
         /// Looks up pick details by move id.

@@ -16,9 +16,11 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<InvCompareDetail> GetDataList(InvCompare invCompare);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// All ids travel in one string.
         /// </summary>
         void CheckPickDetailLot(string ids);
+#endif
     }
 }

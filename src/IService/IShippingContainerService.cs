@@ -174,10 +174,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SetOperationStatus(params int[] status);
 
+#if CANNOT_COMPILE // nobody calls it; its implementation runs ContainerListStockupExec_old, which cannot compile (see ShippingContainerService.16.cs)
         /// <summary>
         /// Confirms picking for whole containers by id, one result per container.
         /// </summary>
         List<SyncResult> AllConfirmPick(List<string> ids);
+#endif
 
         /// <summary>
         /// Confirms picking for selected manual-pick rows, one result per row.

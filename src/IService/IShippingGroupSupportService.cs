@@ -44,10 +44,12 @@ namespace SCM.WMS7.Service.IService
         /// Pack service supplied by the caller.
         /// </summary>
         void SetPackService(ISkuPackService skuPackService);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Builds a shipping plan from the parameters set beforehand.
         /// </summary>
         void CreateShippingPlan();
+#endif
         /// <summary>
         /// 获取出库订单中单个商品需要几托
         /// </summary>

@@ -216,18 +216,22 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> DisassemblyBom(string id, List<decimal> lineIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 套件拆解(拆解成新出库单)
         /// </summary>
         /// <param name="id">出库单Id</param>
         /// <param name="lineIds">需要拆解的明细行Id</param>
         void DisassemblyBomToNewOrder(string id, List<decimal> lineIds);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 一键出库(根据登录人默认仓库)
         /// </summary>
         /// <param name="shippingOrderIds">需要出库的出库单Id列表</param>
         /// <returns></returns>
         List<SyncResult> OneClickShipping(List<string> shippingOrderIds);
+#endif
 
         /// <summary>
         /// Loads the order by id before the other calls that depend on an initialised order.
@@ -270,16 +274,20 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> ShippingContainerShipped(List<string> ids, bool isUpdateLocation = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 指定出库单及Sku拣货至暂存区
         /// </summary>
         void OrderShipBySku(string shippingOrderId, string skuId, decimal? shipQty, DTO.Api.InvKey invOption);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Ships the given wave onto the target LPN, using the passed warehouse configuration, and
         /// returns a single result instead of a list.
         /// </summary>
         SyncResult ShipByWaveAndLPN(string waveId, string toLpnId, RoleManage.DTO.WHConfigQueryDTO wh);
+#endif
 
         /// <summary>
         /// 自定义api 一键出库
@@ -293,12 +301,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<LocationQueryDTO> GetLocations(List<string> locUsages, bool isNoTracking = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据容器类型获取容器
         /// </summary>
         /// <param name="lpnType"></param>
         /// <returns></returns>
         List<InvLpnQueryDTO> GetInvByLpnType(string lpnType);
+#endif
 
 
         /// <summary>

@@ -89,10 +89,12 @@ namespace SCM.WMS7.Service.IService
         void UpdateSkuUdf(UDFSettingDTO udf);
         List<SkuQueryDTO> GetSkuByClassIds(List<string> skuQuery);
         void CreateSkuBarcode(List<SkuBarcodeListQueryDTO> barcodeDtoList);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Area ids come as one string while item ids come as a list.
         /// </summary>
         List<SkuInventoryDTO> GetZoneSkuInventoryList(List<string> skuids, string areaids);
+#endif
         string GetPackId(string ownerId,string skuId);
 
     }

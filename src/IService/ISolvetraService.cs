@@ -17,8 +17,11 @@ namespace SCM.WMS7.Service.IService
         #region 收货       
         List<SyncResult> CreatedAndReceiving(List<SerialReceiving> serialReceivings);
         BarCodeResolveDTO BarCodeCheckAnalysis(string barcode);
+#if CANNOT_COMPILE // nobody implements or calls it
         LocationQueryDTO GetSuggestLoc(string ownerId, string skuId, string tempLocUsage, decimal putawayQty);
+#endif
         void UpdateLocationUdf(string loc, UDFSettingDTO UdfSetting);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据推荐库位上架（序列号）
         /// </summary>
@@ -28,6 +31,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="suggestLoc"></param>
         /// <param name="isCheckLoc"></param>
         void PutawayDetailConfirmBySerailNos(string ownerId, string skuId, List<string> serialNos, string suggestLoc, bool isCheckLoc = true);
+#endif
         #endregion
 
         #region 拣货、缺货、分配
@@ -38,7 +42,9 @@ namespace SCM.WMS7.Service.IService
 
         string SerialReplace(string fromSerial, string toSerial, bool IsCheckSerialInStock, string oldAssetCode, string newAssetCode);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void ManualShipWithNoPick(List<ManualShipExecute> details, ShippingOrderAllocationOptions options);
+#endif
         #endregion
 
         List<ShippingResult> ShippingOrderStatusUpdate(List<string> keyValues, int StatusStr);

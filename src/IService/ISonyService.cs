@@ -384,10 +384,12 @@ namespace SCM.WMS7.Service.IService
         List<SyncResult> RedirectedPickInfo(List<string> orderIds); //重新分配 根据ordername 和skuid分配容器
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Cuts each order and returns case ids.
         /// </summary>
         List<string> CuttingOrderRetBackCaseID(List<string> shippingOrderIds);
+#endif
 
         List<SyncResult> ProcessBomPickInfo(List<string> orderIds); //mark shipping 页面加bom拣货，根据捆绑规则生成bom gourping 信息到shippingpickdetail
 
@@ -438,10 +440,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void SonyCSMCSaveVasOrder(List<VasOrderEditDTO> vasOrderEditDTO);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Line is a decimal key, and type selects which flag to update.
         /// </summary>
         void SonyCSMCUpdateReceiptFlag(string id, decimal line, string type);
+#endif
 
         /// <summary>
         /// Returns one SyncResult per imported SKU row.
@@ -583,12 +587,14 @@ namespace SCM.WMS7.Service.IService
         List<B2CPickInfo> GetB2CPickInfo(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters param);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Receives one serial into the given case and location.
         /// </summary>
         SCM.WMS7.DTO.Other.ReceivingResult SerialReceiving(string receiptId, string skuId, LotAttributeDTO skuLot,
             string toCaseId, string toLoc,
             ReceivingSkuDTO receivingInfo, SerialNOQueryDTO serialInfo);
+#endif
 
 
         #region 调拨操作
@@ -704,10 +710,12 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<SyncResult> BatchCancelShippingOrder(List<string> externalOrderIds, bool isCheckOrderStatus);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Shares its signature with FinishVasOrder.
         /// </summary>
         void DpFinishVasOrder(string vasOrderId, VasOrderReceivedReqeustDTO received);
+#endif
 
         
 

@@ -110,8 +110,12 @@ namespace SCM.WMS7.Service.IService
         /// container.
         /// </summary>
         List<SamplingContainerDetailQueryDTO> SearchSamplingDetailInfo(string shippingContainerId);
+#if CANNOT_COMPILE // nobody implements or calls it
         void SamplingConfirm(string shippingContainerId, List<SamplingContainerDetailDto> samplingDetailList);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<object> SearchShippingStockupToLpnLocUsages(List<string> toLpnIds);
+#endif
         void StockupWholeLpnPick(string lpnId, string toLpnId);
         void StockupWholeLpnVLMPick(string lpnId, string toLpnId);
         /// <summary>
@@ -119,10 +123,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         bool StockupPick(ShippingStockupPickInfo pickInfo, decimal pickedQty, LotAttributeDTO lot);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Has the same signature as StockupPick, so callers choose between them by name only.
         /// </summary>
         bool StockupPickExten(ShippingStockupPickInfo pickInfo, decimal pickedQty, LotAttributeDTO lot);
+#endif
 
         bool IsPickCarryOut(ShippingStockupPickInfo pickInfo);
         /// <summary>
@@ -162,7 +168,9 @@ namespace SCM.WMS7.Service.IService
 
         List<SSCCReceiptDetailInfo> GetSSCCReceiptDetails(string SSCC, string receiptId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SSCCOrderInfo> GetSSCCOrderInfos(string SSCC);
+#endif
 
         /// <summary>
         /// Receives several SSCCs against one receipt and returns a list of ids.
@@ -173,9 +181,13 @@ namespace SCM.WMS7.Service.IService
 
         void SSCCPick(List<string> shippingOrderIds,List<string> SSCC, string shippingContainerId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void DelSowingResult(string CartonNo);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void ShippingContainerPick(string containerId, List<SkuLpnSettingUsedInfoDTO> skuLpnSettingUsedInfos);
+#endif
 
         /// <summary>
         /// Stores weights and the received quantity on the instance for a later receiving call.
@@ -190,10 +202,14 @@ namespace SCM.WMS7.Service.IService
         List<string> GetLocationConvergeIds(string containerId);
 
         //分配拣货
+#if CANNOT_COMPILE // nobody implements or calls it
         void YLAllocateAndPick(string shippingOrderId, decimal lineId, decimal allocateQty, string udf1);
+#endif
 
         //分拣并装箱
+#if CANNOT_COMPILE // nobody implements or calls it
         void PickAndAttachContainer(PickAndAttachContainerDto data);
+#endif
 
         //拣一件商品
         void YLDetailPick(string shippingOrderId,List<YLPickDetailDTO> detailDTOs);
@@ -223,10 +239,12 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<string> SearchWaves(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters search);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes wave ids such as those returned by SearchWaves.
         /// </summary>
         void SynchronizationWaveStatus(List<string> ids);
+#endif
 
         #endregion 按波次下电子标签
 

@@ -78,6 +78,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         WayBillResponseDTO ToWayBillResponse(CarrierInterfaceResponse response);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 触发三方接口
         /// </summary>
@@ -85,6 +86,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="targerUrl"></param>
         /// <returns></returns>
         string GetThreeInterfaceResult(List<object> data, string targerUrl);
+#endif
 
         /// <summary>
         /// 设置是否记录运单号

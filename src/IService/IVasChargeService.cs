@@ -11,12 +11,14 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IVasChargeService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 撤销账单
         /// </summary>
         /// <param name="invcountIds"></param>
         /// <returns></returns>
         List<SyncResult> RevokerBillingInvoice(List<string> invcountIds);
+#endif
 
         /// <summary>
         /// SaveOrCreate
@@ -26,11 +28,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         string SaveVasCharge(List<VasChargeEditDTO> vasChargs, bool IsExamine);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 保存新增的费用明细
         /// </summary>
         /// <param name="vasCharg"></param>
         /// <returns></returns>
         string AddVasCharge(VasChargeEditDTO vasCharg);
+#endif
     }
 }

@@ -19,8 +19,13 @@ namespace SCM.WMS7.Service.IService
         /// Receipt rows in the batch are tied to the given receipt detail history guid.
         /// </summary>
         List<WebApiResult> BatchImportRecepit(string receiptDetailHistoryGuid, List<ImportReceiptDTO> recepitDtos);
+#if CANNOT_COMPILE // nobody implements or calls it
         string CreatReceipt(ReceiptEditDTO receiptEditDTO);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<object> ImportReceiptDetail(string operation, List<ReceiptDetailEditDTO> ReceiptDetails);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// When IsAllocation is true, the transfer details are also allocated after import.
         /// </summary>
@@ -28,11 +33,14 @@ namespace SCM.WMS7.Service.IService
                     List<InvTransferDetailEditDTO> InvTransferDetails,
                     List<SkuEditDTO> Skus,
                     bool IsAllocation);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// IsAllocation has the same meaning here as for transfer imports.
         /// </summary>
         List<SyncResult> ImportShippingOrderDetail(List<ShippingOrderDetailEditDTO> ShippingOrderDetailEdits, bool IsAllocation);
+#endif
 
     }
 }

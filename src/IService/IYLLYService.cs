@@ -11,31 +11,41 @@ namespace SCM.WMS7.Service.IService
 {
     public interface IYLLYService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Stores the order, SKU and location that the parameterless members such as Pick,
         /// CheckLpnInfo and GetInventoiesByLotAttribute read, so it must be called before them.
         /// </summary>
         void SetParam(string orderId, string skuId, string loc, string isNextLoc = null, string lpnId = null, List<int> statusList = null,decimal lineID = 0);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Overload that keys the following case-based calls, such as GetInventoiesByCaseId and
         /// CheckAndGetPickInventoiesByCaseId, on a single case id.
         /// </summary>
         void SetParam(string caseId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Overload that loads a batch of pick lines for a later Pick or StockupPick call.
         /// </summary>
         void SetParam(List<PickInfo> pickInfo);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes no arguments, so it validates the LPN stored by the last SetParam call.
         /// </summary>
         void CheckLpnInfo();
+#endif
 
         List<ShippingStockupDetailQueryDTOEx> GetShippingStockupDetails(SearchParameters searchParameters);
         List<ShippingStockupDetailQueryDTOEx> GetGroupShippingStockupDetails(SearchParameters searchParameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         List<VInventoryQueryDTOEx> GetInventoiesByCaseId();
+#endif
         List<VInventoryQueryDTOEx> GetInventoiesByLotAttribute();
         List<ShippingOrderDetailQueryDTOEx> GetShippingOrderDetails(SearchParameters searchParameters);
         List<ShippingOrderDetailQueryDTOEx> GetGroupShippingOrderDetails(SearchParameters searchParameters);
@@ -67,25 +77,37 @@ namespace SCM.WMS7.Service.IService
         List<ReceiptSkuQueryDTO> GetReceiptForLPNReceiving(SearchParameters searchParameters);
         List<ReceiptDetailSkuQueryDTO> GetReceiptDetailForLPNReceiving(SearchParameters searchParameters);
         SCM.WMS7.DTO.Query.LpnDetailQueryDTO GetLPNInfoForLPNReceiving(string lpnId);
+#if CANNOT_COMPILE // nobody implements or calls it
         void SaveLPNReceiving(string receiptId, decimal lineId, string lpnId, decimal? receiveQty, string produceLot, DateTime? produceDate);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// putawayqty arrives as a string. externalid and lineid default to empty strings, not
         /// null.
         /// </summary>
         void PutawayByLPN(string receiptid, string caseid, string lpnid, string ownerid, string skuid, SCM.WMS7.DTO.Query.LotAttributeDTO skulot, string suggestLoc, string actualptloc, string putawayqty, SCM.RoleManage.DTO.WHConfigQueryDTO wh, string externalid = "", string lineid = "", bool isSplit = false, bool isAssign = false);
+#endif
         List<ReceiptDetailHistoryRemainQueryDTO> GetLPNReceivingDetail(SearchParameters searchParameters);
         #endregion
+#if CANNOT_COMPILE // nobody implements or calls it
         object GetShippingOrder(SearchParameters searchParameters);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         object GetShippingOrderInfo(string shippingOrderId);
+#endif
         void UploadCode(string shippingOrderId, List<string> codes);
         List<object> GetShippingOrderReason(string shippingOrderId);
         void ConfirmShippingOrderReason(string shippingOrderId, List<SCM.WMS7.DTO.Api.SOLTETOR.ReasonDetail> REASONS);
 
         object GetDataView(List<string> whs, string startdataTime, string enddataTime, int pageindex, int pagesize);
         object GetDataLOCLPNView(List<string> whs);
+#if CANNOT_COMPILE // nobody implements or calls it
         void QualityHold();
+#endif
         DTO.Edit.ReceiptDetailHistoryEditDTO GetRecevingModelByReceipt(string RECEIPT_ID, decimal LINE_ID);
+#if CANNOT_COMPILE // nobody implements or calls it
         void BindLPNToPutWayDteail(List<DTO.Other.BatchPutawayPara> batchputawaypara);
+#endif
 
         /// <summary>
         /// Picks the given quantity of the stock that matches the lot attributes, using the order

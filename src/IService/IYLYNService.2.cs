@@ -28,23 +28,33 @@ namespace SCM.WMS7.Service.IService
 {
     public interface IYLYNService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         object GetBoxCodeParsing(string Code, string whgid);
+#endif
         object GetBoxNoCodeParsing(string Code);
         List<object> GetProductReceipt(SearchParameters queryModel, string whgid, string receiptProductType, string operationdetail = "");
+#if CANNOT_COMPILE // nobody implements or calls it
         bool CheckLPNIsEnable(string lpn);
+#endif
         bool CheckEditReceiptDetail(string lpn, string receipt);
         ReceiptDetailEditYN CarReceivingByLpn(string lpnId);
         void CheckLpnDetail(string LpnID, string CaseID);
         bool SaveLoc(LocationQueryDTO locationQueryDTO);
         List<inv_loc_middle> GetLocUtilization(string fromWhids, string sqlWhere);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// The work context is passed in by the caller rather than injected, so the hold and
         /// transfer run under whatever context the caller supplies.
         /// </summary>
         bool ExecuteHoldAndTransfer(List<InvQueryDTO> invList, Quantum.Framework.IWmsWorkContext _unity);
+#endif
         bool SaveLpnDetail(List<lpn_detail> detailEditDTOs);
+#if CANNOT_COMPILE // nobody implements or calls it
         bool AppendReceiptDetail(List<ReceiptDetailEditDTO> Details);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         bool DeleteLpnDetail(List<string> Codes, string receipt);
+#endif
         List<lpn_detail> GetLpnDetailByReceiptID(string receipt);
         /// <summary>
         /// lineId is nullable here, unlike most line ids in this interface.
@@ -70,12 +80,18 @@ namespace SCM.WMS7.Service.IService
         List<putaway_detail> GetputwaydetailByLpn(string lpn);
         List<vinventory> GetinvInfoByLpn(string LPN);
         List<vinventory> GetInvInfoByLoc(string LOC);
+#if CANNOT_COMPILE // nobody implements or calls it
         List<vinventory> GetInvInfoByLpnLoc(string LPN,string LOC);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<object> GetLpnStatusByLocOrLpn(string LPN, string LOC);
+#endif
         List<lot_attribute_code> GetlotCodeByLot(string SKUID);
         List<shipping_order> GetNewShippingOrder(SearchParameters searchParameters);
         object GetShippingOrderStockupQty(string waybillNo, string tnNo,string sord);
+#if CANNOT_COMPILE // nobody implements or calls it
         void AllocationByLpn(string Lpn, string wayno,string sord,string trno, decimal Qty);
+#endif
         void AllocationByLoc(string loc, string wayno, string sord);
         List<object> GetLpnInvInfo(string Lpn, string wayno,string sord,string trno,vinventory info, string CUSTOMER_ID);
         List<object> GetLocStockupInfo(string Loc,string wayno);
@@ -89,8 +105,12 @@ namespace SCM.WMS7.Service.IService
         List<vinventory> GetinvInfoByLpnWithZero(string LPN);
         List<v_shipping_pick_list> GetPickedByLPN(string LPN);
         List<shipping_pick_detail> GetPickedByOrderID(string SHIPPING_ORDER_ID);
+#if CANNOT_COMPILE // nobody implements or calls it
         List<vinventory> GetinvInfoByKeyLot(string KeyLot);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<v_shipping_pick_list> GetPickedBySkuID(string SkuID);
+#endif
         List<Model.Models.location> GetLoction(string Type);
         object QueryReceiptDetailByID(string receipt, decimal lineID);
         bool GeneratePurchaseOrder(string receipt, decimal lineID, decimal qty, string remark, string returnCase);
@@ -129,10 +149,16 @@ namespace SCM.WMS7.Service.IService
         /// inside that object.
         /// </summary>
         SearchParameters GetSkuTransportModeListCount(SearchParameters queryparameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         SearchParameters GetSkuMaterialListCount(SearchParameters queryparameters);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         SearchParameters GetSkuMaterialCostListCount(SearchParameters queryparameters);
+#endif
         SkuMaterialEditDTO GetSkuMaterialEditDTO(string id);
+#if CANNOT_COMPILE // nobody implements or calls it
         string DeleteSkuMaterial(List<String> Ids);
+#endif
         /// <summary>
         /// IsActive is passed as a string, not a bool.
         /// </summary>
@@ -143,7 +169,9 @@ namespace SCM.WMS7.Service.IService
 
         List<SkuMaterialCostQueryDTO> GetSkuMaterialCostList(SearchParameters queryparameters);
         SkuMaterialCostEditDTO GetSkuMaterialCostEditDTO(string id);
+#if CANNOT_COMPILE // nobody implements or calls it
         string DeleteSkuMaterialCost(List<String> Ids);
+#endif
         string SaveSkuMaterialCost(SkuMaterialCostEditDTO data);
         string SaveSkuMaterialCostCreate(SkuMaterialCostCreateDTO data);
         /// <summary>
@@ -173,7 +201,9 @@ namespace SCM.WMS7.Service.IService
         string ShippingOrderResultReturn(List<AllcationLpn> lpn,string shippingorderid,decimal shippingorderline, bool isPick, bool isShipping);
         string UpdateOutboundOrder(List<OrderList> orderList);
         string InvHoldOrder(List<ShippingPickDetailQueryDTO> orderList, List<VPalletizedDetailListQueryDTO> receiptIDs,string opration);
+#if CANNOT_COMPILE // nobody implements or calls it
         void SaveReceiptDetail(string type, List<object> objs);
+#endif
         object GetDirectShippingOrder(SearchParameters queryparameters);
         List<DirectShippingOrderDetail> GetDirectShippingOrderDetail(SearchParameters queryparameters);
         void UpdateMonthPlatform(string waybillNo, string customerId, string monthPlatform);
@@ -207,7 +237,9 @@ namespace SCM.WMS7.Service.IService
         /// <param name="receiptdetailLpnEditDTO"></param>
         /// <returns></returns>
         bool ChekcReceiptDetailLpnByLpnIsExist(ReceiptDetailLpnEditDTO receiptdetailLpnEditDTO);
+#if CANNOT_COMPILE // nobody implements or calls it
         void UpdateReceiptDetailLpn(ReceiptDetailLpnEditDTO receiptdetailLpnEditDTO);
+#endif
         lpn GetLpnInfoByID(string lpn);
 
 
@@ -217,21 +249,29 @@ namespace SCM.WMS7.Service.IService
 
         bool CheckLocInvIsWholePick(string waybillNo, string TrailerNumber, string CustomerrID, string Sku, string Loc);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 托收 根据容器码
         /// </summary>
         /// <param name="lpnId"></param>
         /// <param name="receiptIds"></param>
         List<SyncResult> BatchPalletizedReceivingByLpn(String lpnId, List<String> receiptIds,string loc);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> CancleReceivingByLpn(string lpnId, List<string> receiptIds);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes the same lpnId and receiptIds pair as the palletized receiving and putaway calls.
         /// </summary>
         string GetSuggestLoc(string lpnId,List<string> receiptIds);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         List<SyncResult> PalletizedPutawayByLpn(string lpnId, List<string> receiptIds, string loc);
+#endif
 
         /// <summary>
         /// productDate is required here, while lpn is optional and defaults to null.
@@ -240,7 +280,9 @@ namespace SCM.WMS7.Service.IService
 
         void UnHoldProductInvtransfer(string lots);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void WavePick(string waveId, string skuId, string loc, decimal pickQty, List<String> pickIds, string toLpnId);
+#endif
 
         /// <summary>
         /// IsAutoAuditCredence defaults to false, so callers must pass true explicitly to get that
@@ -261,6 +303,7 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         CarrierInterfaceResponse GetWayBill(ThreeCarrierInterfaceDTO threeCarrierInterfaceDTO);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 托盘备货
         /// </summary>
@@ -270,6 +313,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="pickQty">拣货数量</param>
         /// <returns></returns>
         string WaveStockupPickByLpn(string waveID, string Loc, string Lpn, decimal pickQty);
+#endif
 
         /// <summary>
         /// 同步动碰规则动碰信息

@@ -15,14 +15,18 @@ namespace SCM.WMS7.Service.IService
     public interface IYLYNService
     {
         #region 热度板相关
+#if CANNOT_COMPILE // nobody implements or calls it
         object GetBoxCodeParsing(string Code, string whgid);
+#endif
         object GetBoxNoCodeParsing(string Code);
         #endregion
 
         #region 收货
         List<object> GetProductReceipt(SearchParameters queryModel, string whgid, string receiptProductType, string operationdetail = "");
 
+#if CANNOT_COMPILE // nobody implements or calls it
         bool CheckLPNIsEnable(string lpn);
+#endif
 
         // 收货明细编辑验证
         bool CheckEditReceiptDetail(string lpn, string receipt);
@@ -38,20 +42,26 @@ namespace SCM.WMS7.Service.IService
 
 
         List<inv_loc_middle> GetLocUtilization(string fromWhids, string sqlWhere);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes the work context as a parameter instead of resolving it, so the caller decides
         /// which context the hold and transfer run under.
         /// </summary>
         bool ExecuteHoldAndTransfer(List<InvQueryDTO> invList, Quantum.Framework.IWmsWorkContext _unity);
+#endif
 
         bool SaveLpnDetail(List<lpn_detail> detailEditDTOs);
         #endregion
 
+#if CANNOT_COMPILE // nobody implements or calls it
         bool AppendReceiptDetail(List<DTO.Edit.ReceiptDetailEditDTO> Details);
+#endif
 
 
         #region 收货
+#if CANNOT_COMPILE // nobody implements or calls it
         bool DeleteLpnDetail(List<string> Codes, string receipt);
+#endif
         List<lpn_detail> GetLpnDetailByReceiptID(string receipt);
         /// <summary>
         /// lineId is nullable, so the LPN alone can drive the putaway.
@@ -94,8 +104,12 @@ namespace SCM.WMS7.Service.IService
 
         List<vinventory> GetinvInfoByLpn(string LPN);
         List<vinventory> GetInvInfoByLoc(string LOC);
+#if CANNOT_COMPILE // nobody implements or calls it
         List<vinventory> GetInvInfoByLpnLoc(string LPN, string LOC);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<object> GetLpnStatusByLocOrLpn(string LPN, string LOC);
+#endif
         List<lot_attribute_code> GetlotCodeByLot(string SKUID);
 
         #endregion
@@ -119,10 +133,12 @@ namespace SCM.WMS7.Service.IService
         #region 出库订单
         List<shipping_order> GetNewShippingOrder(SearchParameters searchParameters);
         object GetShippingOrderStockupQty(string waybillNo, string tnNo, string sord);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Allocates a fixed Qty from one LPN against the waybill, sord and trno combination.
         /// </summary>
         void AllocationByLpn(string Lpn, string wayno, string sord, string trno, decimal Qty);
+#endif
         void AllocationByLoc(string loc, string wayno, string sord);
         List<object> GetLpnInvInfo(string Lpn, string wayno, string sord, string trno, vinventory info, string CUSTOMER_ID);
         List<object> GetLocStockupInfo(string Loc, string wayno);
@@ -136,12 +152,16 @@ namespace SCM.WMS7.Service.IService
         List<v_shipping_pick_list> GetPickedByLPN(string LPN);
         List<shipping_pick_detail> GetPickedByOrderID(string SHIPPING_ORDER_ID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 通过Lotconfig04，05关键
         /// </summary>
         /// <param name="KeyLot"></param>
         List<vinventory> GetinvInfoByKeyLot(string KeyLot);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<v_shipping_pick_list> GetPickedBySkuID(string SkuID);
+#endif
         List<location> GetLoction(string Type);
 
         #endregion
@@ -210,18 +230,22 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         SearchParameters GetSkuTransportModeListCount(SearchParameters queryparameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 物料消耗对照表总数
         /// </summary>
         /// <param name="queryparameters"></param>
         /// <returns></returns>
         SearchParameters GetSkuMaterialListCount(SearchParameters queryparameters);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Count for the material cost list, returned on the SearchParameters like the other count
         /// methods.
         /// </summary>
         SearchParameters GetSkuMaterialCostListCount(SearchParameters queryparameters);
+#endif
 
         /// <summary>
         /// 获取编辑对象
@@ -230,12 +254,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         DTO.Edit.SkuMaterialEditDTO GetSkuMaterialEditDTO(string id);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 删除
         /// </summary>
         /// <param name="Ids"></param>
         /// <returns></returns>
         string DeleteSkuMaterial(List<string> Ids);
+#endif
 
         /// <summary>
         /// 激活
@@ -277,12 +303,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         DTO.Edit.SkuMaterialCostEditDTO GetSkuMaterialCostEditDTO(string id);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 删除
         /// </summary>
         /// <param name="Ids"></param>
         /// <returns></returns>
         string DeleteSkuMaterialCost(List<string> Ids);
+#endif
 
         /// <summary>
         /// 保存
@@ -400,10 +428,12 @@ namespace SCM.WMS7.Service.IService
         string InvHoldOrder(List<DTO.Query.ShippingPickDetailQueryDTO> orderList, List<DTO.Query.VPalletizedDetailListQueryDTO> receiptIDs, string opration);
         #endregion
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// type decides how the untyped objs are read when saving.
         /// </summary>
         void SaveReceiptDetail(string type, List<object> objs);
+#endif
         #region 跨境直邮
 
         /// <summary>
@@ -465,7 +495,9 @@ namespace SCM.WMS7.Service.IService
         object GetPalletizedDetailGroupInfoByReceiptID(string receiptID);
 
         bool ChekcReceiptDetailLpnByLpnIsExist(ReceiptDetailLpnEditDTO receiptdetailLpnEditDTO);
+#if CANNOT_COMPILE // nobody implements or calls it
         void UpdateReceiptDetailLpn(ReceiptDetailLpnEditDTO receiptdetailLpnEditDTO);
+#endif
 
         lpn GetLpnInfoByID(string lpn);
         void UpdateLpn(string lpnId, string udf1);
@@ -479,14 +511,22 @@ namespace SCM.WMS7.Service.IService
         bool CheckLocInvIsWholePick(string waybillNo, string TrailerNumber, string CustomerrID, string Sku, string Loc);
         #endregion
         #region 管理器收货、上架
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns one SyncResult per receipt, so a failure on one receipt can be reported without
         /// hiding the others.
         /// </summary>
         List<DTO.Other.SyncResult> BatchPalletizedReceivingByLpn(string lpnId, List<string> receiptIds, string loc);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<DTO.Other.SyncResult> CancleReceivingByLpn(string lpnId, List<string> receiptIds);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         string GetSuggestLoc(string lpnId, List<string> receiptIds);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<DTO.Other.SyncResult> PalletizedPutawayByLpn(string lpnId, List<string> receiptIds, string loc);
+#endif
         #endregion
 
 
@@ -502,6 +542,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lots"></param>
         void UnHoldProductInvtransfer(string lots);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 波次拣货
         /// </summary>
@@ -512,6 +553,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="pickIds"></param>
         /// <param name="toLpnId"></param>
         void WavePick(string waveId, string skuId, string loc, decimal pickQty, List<string> pickIds, string toLpnId);
+#endif
         #endregion
 
 
@@ -524,12 +566,14 @@ namespace SCM.WMS7.Service.IService
 
 
         #region 联运物流三方对接
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 江苏空运获取运单号
         /// </summary>
         /// <param name="shippingOrderId"></param>
         /// <returns></returns>
         string ProcessOrderJDYCDXSWaybillNo(string shippingOrderId);
+#endif
         /// <summary>
         /// 获取物流运单号(没有真正对接，提供方规则)
         /// </summary>
@@ -538,6 +582,7 @@ namespace SCM.WMS7.Service.IService
         DTO.Api.CarrierInterfaceResponse GetWayBill(ThreeCarrierInterfaceDTO threeCarrierInterfaceDTO);
         #endregion
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// pick时将托上lpn的inv加进来
         /// </summary>
@@ -546,6 +591,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="Lpn"></param>
         /// <param name="pickQty"></param>
         string WaveStockupPickByLpn(string waveID, string Loc, string Lpn, decimal pickQty);
+#endif
 
         #region DM规则
         /// <summary>

@@ -24,11 +24,13 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IZGWLService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 出结入单
         /// </summary>
         /// <param name="mesOrderList">mes传输进来的移库单信息</param>
         List<object> GenerateMESMoveOrder(List<MESOrderDTO> mesOrderList);
+#endif
 
 
         /// <summary>
@@ -36,10 +38,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<object> AllocateMESLockingOrder(List<string> orderIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据调拨单ID生成正常调拨单
         /// </summary>
         List<object> GenerateNormalMoveByMesMoveId(List<string> mesMoveIds);
+#endif
 
         /// <summary>
         /// The receipt is looked up by external receipt id together with the vendor id, not by the
@@ -63,20 +67,26 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<object> ReceiptPreQcResult(string qcId, string skuId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 打印单据
         /// </summary>
         List<object> GetZLCodeDatas(List<RfUdfPrintDTO> rfUdfs);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 引用打印
         /// </summary>
         List<object> GetOBTADEXCodeDatas(List<RfUdfPrintDTO> rfUdfs);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 打印引用
         /// </summary>
         List<object> GetSYCodeDatas(List<RfUdfPrintDTO> rfUdfs);
+#endif
 
         /// <summary>
         /// 获取发运箱明细 为了打印发运箱明细做的
@@ -93,25 +103,33 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         ReviewSkuEntity ScanMultiSku(string orderId, string packingId, string cartonNo, string skuBarCode, string rQty);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 分批复核
         /// </summary>
         List<SyncResult> PartialReview(string shippingContainerId, decimal lineId, decimal reviewQty);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 波次查询
         /// </summary>
         /// <param name="sqlWhere">外部sql过滤条件</param>
         List<object> SearchWaves(SearchParameters param, string sqlWhere);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 发货单历史单据查询
         /// </summary>
         List<object> SearchShippingDetaiHistorys(SearchParameters param);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 批量出库签收
         /// </summary>
         void BatchShippingOrderSign(List<ShippingSignDetailDTO> shippingSignDetailDTOList);
+#endif
     }
 }

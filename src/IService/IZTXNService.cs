@@ -42,39 +42,55 @@ namespace SCM.WMS7.Service.IService
         public List<ReceiptQueryDTO> GetReceiptQueryDTOList(SearchParameters search,
             List<string> skuIds, int minReceiptStatus);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         public bool Receiving(string receiptId, string skuId, string lpnId,
                                 string loc, LotAttributeDTO skuLot, ReceivingSkuDTO receivingSku, decimal qty);
+#endif
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         public string CloseReceiptByReceiptIdAndSkuId(string receiptId, string skuId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         public string BatchReceving(string asnid, List<ReceiptDetailHistoryEditDTO> hislist,
             WHConfigQueryDTO wh, string externalid);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         public void OutBoundChargeAgainst(string orderID);
+#endif
         public void CancelReceiving(string receiptId, List<string> historyIds);
         public void ReceiptConfirmPostForPC(string receiptId, string hittoryID);
         public List<SyncResult> AllcationAndPickByCase(string shippingOrderID, string skuID, string loc, List<string> caseID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Both type-code lists narrow which locations may be suggested for the LPN within the
         /// given area.
         /// </summary>
         public string GetSuggestLoc(string lpnId, string areaId, List<string> locFromTaskTypescs, List<string> locFromSameLotTypescs);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         public string OneKeyReceivingPutaway(List<string> lpnIds, string putawayLoc);
+#endif
 
         public void NoReferenceReceiptCheck(string receiptType);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 深圳新基地专用
         /// 按拣货情况进行装车
         /// </summary>
         public List<SyncResult> LoadOrderShippingByPickIds(string loadId, List<string> pickIds);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Interface members are public by default in C#, so this member is public like the others
         /// that carry the modifier.
         /// </summary>
         string SaveLoadeOrder(LoadOrderEditDTO loadOrderDTO);
+#endif
 
     }
 }

@@ -22,7 +22,9 @@ namespace SCM.WMS7.Service.IService
 
         void UpdateLotAttribute(string receiptId, string skuId, List<SkuSprayingInfo> skuLot);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         string CreateReceivingQc(string receiptId);
+#endif
 
         List<object> SearchQcOrder(string externalReceiptId, string vendorId, string skuId);
 

@@ -34,6 +34,15 @@ namespace SCM.WMS7.Service.Implement
         private readonly CrudRepository<inv_otransfer> _invOtransferCrud;
 
         /// <summary>
+        /// Sets the work context and resolves the repository the members read (never assigned before).
+        /// </summary>
+        public InvOtransferHandler(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _invOtransferCrud = unity.Resolve<CrudRepository<inv_otransfer>>();
+        }
+
+        /// <summary>
         /// 装配单据头
         /// </summary>
         /// <param name="dto"></param>

@@ -42,6 +42,28 @@ namespace SCM.WMS7.Service.Implement
         private Quantum.Framework.IWmsWorkContext _unity;
         private CrudRepository _repo;
 
+        /// <summary>
+        /// Sets the work context and resolves the repositories the members read (never assigned before).
+        /// </summary>
+        public InventoryService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _inv_count_detailCrud = unity.Resolve<CrudRepository<inv_count_detail>>();
+            _repo = unity.Resolve<CrudRepository>();
+        }
+
+        /// <summary>
+        /// RF盘点汇总: the total counted quantity (Compute) of the count detail rows the request selects, read page by page.
+        /// isUpdateInventory: what it would refresh is shown nowhere (the RF caller passes it on); the total is read either way.
+        /// </summary>
+        public InvCountRes CheckInventory(SearchParameters request, bool isUpdateInventory = false)
+        {
+            var response = new InvCountRes();
+            var details = CommonMethod.BatchSearchProcess(search => _inv_count_detailCrud.GetByPage(search, "", true).ToList(), request.QueryModel, 1000);
+            Compute(response, details);
+            return response;
+        }
+
 
         /// <summary>
         /// 排序

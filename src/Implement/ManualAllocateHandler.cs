@@ -26,6 +26,16 @@ namespace SCM.WMS7.Service.Implement
         private readonly CrudRepository<shipping_detail_lot> _shippingDetailLotCrud;
 
         /// <summary>
+        /// Sets the work context and resolves the repositories the members read (never assigned before).
+        /// </summary>
+        public ManualAllocateHandler(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _shippingOrderDetailCrud = unity.Resolve<CrudRepository<shipping_order_detail>>();
+            _shippingDetailLotCrud = unity.Resolve<CrudRepository<shipping_detail_lot>>();
+        }
+
+        /// <summary>
         /// 获取发货单明细拣货数据
         /// </summary>
         /// <param name="shippingorderid"></param>

@@ -1187,6 +1187,16 @@ namespace SCM.WMS7.Service.Inbound
     }
 
     /// <summary>
+    /// The receipt's status check by its id: the receipt is loaded into CacheReceiptInfo and checked by ReceiptStatusValidateNew.
+    /// </summary>
+    public string ReceiptStatusValidate(string receiptId, IWmsWorkContext unity, bool isCheckPreQc = true, bool isPalletized = true)
+    {
+      var receiptInfo = unity.Resolve<CacheReceiptInfo>();
+      receiptInfo.Set(receiptId);
+      return ReceiptStatusValidateNew(receiptInfo, isCheckPreQc, isPalletized);
+    }
+
+    /// <summary>
     /// 判断质检是否通过
     /// </summary>
     /// <param name="receiptInfo"></param>

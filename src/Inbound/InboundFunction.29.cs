@@ -425,5 +425,44 @@ namespace SCM.WMS7.Service.Inbound
             }
             return msg;
         }
+
+        /// <summary>
+        /// The status form of UpdateSyncStatus: the receipt (isMain) or its lines of lineids (type "IN") get the sync flag
+        /// IS_EDI_SYNC_FLG = status, and with isUpdateMain the receipt too once all its lines carry it. Errors come back as
+        /// the returned text; the caller commits.
+        /// </summary>
+        public string UpdateSyncOrderStatus(IWmsWorkContext unity, string type, string receiptid, string lineids, string status, bool isMain = true, bool isUpdateMain = false)
+        {
+            try
+            {
+                var receiptRepos = unity.Resolve<CrudRepository<receipt>>();
+                var order = receiptRepos.GetByID(receiptid);
+                if (!isMain && type == "IN")
+                {
+                    var detailRepos = unity.Resolve<CrudRepository<receipt_detail>>();
+                    var lineIds = (lineids ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(decimal.Parse).ToList();
+                    var details = detailRepos.GetByQuery(q => q.RECEIPT_ID == receiptid).ToList();
+                    foreach (var detail in details.Where(d => lineIds.Contains(d.LINE_ID)))
+                    {
+                        detail.IS_EDI_SYNC_FLG = status;
+                        detailRepos.Update(detail);
+                    }
+                    if (!isUpdateMain || details.Count == 0 || details.Any(d => d.IS_EDI_SYNC_FLG != status))
+                    {
+                        return string.Empty;
+                    }
+                }
+                if ((isMain || type == "IN") && order != null)
+                {
+                    order.IS_EDI_SYNC_FLG = status;
+                    receiptRepos.Update(order);
+                }
+                return string.Empty;
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
     }
 }

@@ -51,6 +51,16 @@ namespace SCM.WMS7.Service.Inbound
         }
 
         /// <summary>
+        /// Executes the given task lines of one putaway line: the line takes them as its tasks and goes through the
+        /// list form (as BaseInfoService.195 does it by hand).
+        /// </summary>
+        public void ExecutePutawayTask(string receiptid, putaway_detail putawayDetail, List<putaway_task_detail> taskDetails, string userID, WHConfigQueryDTO wh = null)
+        {
+            putawayDetail.putaway_task_detail = taskDetails;
+            ExecutePutawayTask(receiptid, new List<putaway_detail> { putawayDetail }, userID, wh);
+        }
+
+        /// <summary>
         ///  执行上架任务
         /// </summary>
         public void ExecutePutawayTask(string receiptid, List<putaway_detail> putaway_detailList, string userID, WHConfigQueryDTO wh = null, List<PutawayStrategyProvider> putawayStrategyProviders = null)

@@ -12,6 +12,19 @@ namespace SCM.WMS7.Service.Inv
     public class AssignInvDefault : IAssignInv
     {
         Dictionary<vinventory, decimal> invs;
+
+        /// <summary>
+        /// A provider under which no stock is valid (no inventory rows): the fallback when a caller hands none.
+        /// </summary>
+        public static AssignInvDefault AllInvalid
+        {
+            get
+            {
+                var assignInv = new AssignInvDefault();
+                assignInv.SetVinventories(new List<vinventory>());
+                return assignInv;
+            }
+        }
         public void SetVinventories(List<vinventory> invs)
         {
             // AVAILABLE_QTY must be non-null on every item. Duplicate references throw.

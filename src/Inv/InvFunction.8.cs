@@ -451,5 +451,43 @@ namespace SCM.WMS7.Service.Inv
                 return dto;
             }).ToList();
         }
+
+        /// <summary>
+        /// 更新同步状态: the inventory document of that type ("TRANSFER" inv_transfer, "OTRANSFER" inv_otransfer, "MOVE"
+        /// inv_move, "ADJ" inv_adj) is flagged as synced (IS_EDI_SYNC_FLG "Y", as InboundFunction.UpdateSyncStatus flags a
+        /// receipt); the caller commits.
+        /// </summary>
+        public void UpdateSyncStatus(IWmsWorkContext unity, string type, string id)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            object header = type switch
+            {
+                "TRANSFER" => repo.GetByID<inv_transfer>(id),
+                "OTRANSFER" => repo.GetByID<inv_otransfer>(id),
+                "MOVE" => repo.GetByID<inv_move>(id),
+                "ADJ" => repo.GetByID<inv_adj>(id),
+                _ => null
+            };
+            var flag = header?.GetType().GetProperty("IS_EDI_SYNC_FLG");
+            if (flag == null)
+            {
+                return;
+            }
+            flag.SetValue(header, "Y");
+            unity.Resolve<UnitOfWork<scmwmsContext>>().DataContext.Update(header);
+        }
+
+        /// <summary>
+        /// 库存转移取消分配 (one allocated pick of a transfer): the pick's allocation is given back through
+        /// InvTransferServiceNew.CancelAllocate on its order, with only that pick (its whole TRANSFER_QTY) assigned.
+        /// The unit of work and user are the caller's (the caller commits and runs under that user's session).
+        /// </summary>
+        public void ExecuteTransferCancelAllocate(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, inv_transfer_pick_detail pick, string userId)
+        {
+            var transferService = unity.Resolve<InvTransferServiceNew>();
+            transferService.Init(pick.TRANSFER_ID);
+            transferService.SetAssignPickDetails(new Dictionary<inv_transfer_pick_detail, decimal> { { pick, pick.TRANSFER_QTY.GetValueOrDefault() } });
+            transferService.CancelAllocate();
+        }
     }
 }

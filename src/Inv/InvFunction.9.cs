@@ -238,6 +238,90 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 补货模板库存条件: the inventory condition of the replenishment template, built as GetReplenishmentSerachRes builds
+        /// its stock-side condition (the template's inventory, SKU, location, area and SKU-rule columns, then its SKU,
+        /// location and lot filter rows).
+        /// </summary>
+        public string GetTemplateWhere(IWmsWorkContext unity, replenishment_template reptemplateModel)
+        {
+            var templateId = reptemplateModel.REPLENISHMENT_TEMPLATE_ID;
+            var repSkuFilter = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<replenishment_sku_filter>>().GetByQuery(q => q.REPLENISHMENT_TEMPLATE_ID == templateId).ToList();
+            var repLocFilter = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<replenishment_location_filter>>().GetByQuery(q => q.REPLENISHMENT_TEMPLATE_ID == templateId).ToList();
+            var repLotFilter = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByQuery<replenishment_lot_filter>(q => q.REPLENISHMENT_TEMPLATE_ID == templateId).ToList();
+            var sqlInvWhere = RenRepSearchWhere<inv_lot_loc_lpn_case>(reptemplateModel, false, true);
+            sqlInvWhere += RenRepSearchWhere<sku>(reptemplateModel, false, true, sqlInvWhere);
+            sqlInvWhere += RenRepSearchWhere<location>(reptemplateModel, false, true, sqlInvWhere);
+            sqlInvWhere += RenRepSearchWhere<area_detail>(reptemplateModel, false, true, sqlInvWhere);
+            sqlInvWhere += RenRepSearchWhere<sku_rule>(reptemplateModel, false, true, sqlInvWhere);
+            sqlInvWhere += RenRepSkuFilterWhere(repSkuFilter);
+            sqlInvWhere += RenRepLocFilterWhere(repLocFilter);
+            sqlInvWhere += GenerateReplenishmentTemplateLotFilterWhere(repLotFilter, reptemplateModel);
+            return sqlInvWhere;
+        }
+
+        /// <summary>
+        /// 是否补货任务占用库存: read from the template's REPLENISHMENT_EDIT_SETTING (IsNeedAllocatedInv: a prohibit-edit template
+        /// replenishes from allocated inventory, so its tasks hold that stock); with no template, whether any active template is set so.
+        /// </summary>
+        public bool WhetherReplenishmentTaskesUpInventory(IWmsWorkContext unity, replenishment_template repTemplate = null)
+        {
+            if (repTemplate != null)
+                return repTemplate.IsNeedAllocatedInv();
+            return unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<replenishment_template>>().GetQueryableByQuery(n => n.IS_ACTIVE == "Y", true)
+                .AsEnumerable().Any(n => n.IsNeedAllocatedInv());
+        }
+
+        /// <summary>
+        /// 补货数量: the need of one SKU replenishment line from DBSql NEW_SKU_REPLENISHMENT (stock at the line's location) or, with
+        /// isRepQty, NEW_REPLENISHMENT_QTY (open tasks only), their _ORDER forms for ORDER templates. {0} narrows the open tasks to the
+        /// line's location, {1} selects the line (and the owner's stock at its location), {2} is the template's order condition, {3} the
+        /// quantity (STD: up to LOC_MAX_QTY as the SKU_REPLENISHMENT SQL computes it; ORDER: the open order quantity not covered), {4} the
+        /// stock at the line's location, {5}/{6} the stock-up lines and tasks of the owner/SKU (stock-up forms).
+        /// </summary>
+        public List<ReplenishmentRenturn> GetRepQtySerachRes(IWmsWorkContext unity, sku_replenishment skuRep, replenishment_template repTemplate, string ownerId, string orderWhere, List<string> logList, bool isRepQty = false)
+        {
+            var isOrder = repTemplate.REPLENISHMENT_MODE?.Trim().ToUpper() == "ORDER";
+            string repQty;
+            if (isOrder)
+                repQty = isRepQty ? "IFNULL(B.O_QTY,0)-SUM(IFNULL(REPLENISHMENT.REP_TASK_QTY,0))"
+                    : "IFNULL(B.O_QTY,0)-(SUM(VINV_LOT_LOC_LPN_CASE.AVAILABLE_QTY)+IFNULL(A.REP_TASK_QTY,0))";
+            else
+                repQty = isRepQty ? "CASE WHEN SUM(IFNULL(REPLENISHMENT.REP_TASK_QTY,0))<= SKU_REPLENISHMENT.LOC_MIN_QTY THEN SKU_REPLENISHMENT.LOC_MAX_QTY-(SUM(IFNULL(REPLENISHMENT.REP_TASK_QTY,0))) ELSE 0 END AS REP_QTY"
+                    : "CASE WHEN (SUM(VINV_LOT_LOC_LPN_CASE.AVAILABLE_QTY)+IFNULL(A.REP_TASK_QTY,0))<= SKU_REPLENISHMENT.LOC_MIN_QTY THEN SKU_REPLENISHMENT.LOC_MAX_QTY-(SUM(VINV_LOT_LOC_LPN_CASE.AVAILABLE_QTY)+IFNULL(A.REP_TASK_QTY,0)) ELSE 0 END AS REP_QTY";
+            var sqlName = (isRepQty ? "NEW_REPLENISHMENT_QTY" : "NEW_SKU_REPLENISHMENT") + (isOrder ? "_ORDER" : "");
+            return QueryRepQty(unity, sqlName, skuRep, ownerId, orderWhere, logList, isRepQty, repQty);
+        }
+
+        /// <summary>
+        /// 备货补货数量: GetRepQtySerachRes for a wave's stock-up (DBSql SKU_REPLENISHMENT_STOCKUP_ORDER / REPLENISHMENT_QTY_STOCKUP_ORDER:
+        /// the stock at the line's location less what open stock-up lines hold). invWhere (the template's inventory condition over
+        /// INV_LOT_LOC_LPN_CASE/SKU/LOCATION) has no place in these statements: the line already fixes owner, SKU and location.
+        /// </summary>
+        public List<ReplenishmentRenturn> GetRepQtySerachResStockup(IWmsWorkContext unity, sku_replenishment skuRep, replenishment_template repTemplate, string ownerId, string orderWhere, List<string> logList, string invWhere, bool isRepQty = false)
+        {
+            var repQty = isRepQty ? "(IFNULL(B.O_QTY,0)+IFNULL(B.STOCKUP_QTY,0))-SUM(IFNULL(REPLENISHMENT.REP_TASK_QTY,0))"
+                : "IFNULL(B.O_QTY,0)-((CASE WHEN SUM(IFNULL(VINV_LOT_LOC_LPN_CASE.AVAILABLE_QTY,0)-IFNULL(D.STOCKUP_QTY,0))>0 THEN SUM(IFNULL(VINV_LOT_LOC_LPN_CASE.AVAILABLE_QTY,0)-IFNULL(D.STOCKUP_QTY,0)) ELSE 0 END)+IFNULL(A.REP_TASK_QTY,0))";
+            return QueryRepQty(unity, isRepQty ? "REPLENISHMENT_QTY_STOCKUP_ORDER" : "SKU_REPLENISHMENT_STOCKUP_ORDER", skuRep, ownerId, orderWhere, logList, isRepQty, repQty);
+        }
+
+        /// <summary>The {0}-{6} conditions of the replenishment quantity statements (values as @parameters) and the query.</summary>
+        private List<ReplenishmentRenturn> QueryRepQty(IWmsWorkContext unity, string sqlName, sku_replenishment skuRep, string ownerId, string orderWhere, List<string> logList, bool isRepQty, string repQty)
+        {
+            var hasLoc = !string.IsNullOrEmpty(skuRep.LOC);
+            var taskWhere = hasLoc ? " AND REPLENISHMENT.TO_LOC = @repLoc " : "";
+            var lineWhere = " AND SKU_REPLENISHMENT.OWNER_ID = @repSkuOwnerId AND SKU_REPLENISHMENT.SKU_ID = @repSkuId AND SKU_REPLENISHMENT.LINE_ID = @repLineId ";
+            if (!isRepQty)
+                lineWhere += " AND VINV_LOT_LOC_LPN_CASE.OWNER_ID = @invOwnerId " + (hasLoc ? " AND VINV_LOT_LOC_LPN_CASE.LOC = @repLoc " : "");
+            var stockWhere = hasLoc ? "VINV.LOC = @repLoc" : "1=1";
+            var stockupWhere = " AND ssd.OWNER_ID = @invOwnerId AND ssd.SKU_ID = @repSkuId ";
+            var db = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            var sql = DBSql.GetRepInvSql(sqlName, db.DataContext.Database, 1, taskWhere, lineWhere, orderWhere ?? "", repQty, stockWhere, stockupWhere, taskWhere);
+            CommonMethod.InsertLog(logList, C.R("Inv_000128"), false, lineWhere, orderWhere ?? "");
+            return unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepository<ReplenishmentRenturn>>().SqlQuery(sql,
+                new { repLoc = skuRep.LOC, repSkuOwnerId = skuRep.OWNER_ID, repSkuId = skuRep.SKU_ID, repLineId = skuRep.LINE_ID, invOwnerId = ownerId });
+        }
+
+        /// <summary>
         /// The stock-side replenishment candidates (GetRepInvSql, as the query without SKU replenishment rows runs it) under each given condition, kept to the owner/SKU pairs of the given SKU replenishment rows.
         /// </summary>
         private List<ReplenishmentRenturn> GetReplenishmentRenturn(IWmsWorkContext unity, replenishment_template reptemplateModel, Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade database, List<sku_replenishment> skuRepModelList, string[] sqlInvWheres)

@@ -1078,7 +1078,7 @@ namespace SCM.WMS7.Service.Inv
         /// Creates the move with its lines and allocates it; with step Confirmed the picks just
         /// made are confirmed as well.
         /// </summary>
-        private string CreateAndOneClickProcess(InvMoveEditDTO dto, List<InvMoveDetailEditDTO> detailDtos, int step)
+        public string CreateAndOneClickProcess(InvMoveEditDTO dto, List<InvMoveDetailEditDTO> detailDtos, int step)
         {
             var moveId = Create(dto);
             CreateDetails(detailDtos);

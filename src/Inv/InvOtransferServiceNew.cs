@@ -786,5 +786,66 @@ namespace SCM.WMS7.Service.Inv
 
         private bool IsLoadData;
         #endregion
+
+        /// <summary>
+        /// The services and caches the members above read (none of them was assigned anywhere), resolved from the work context
+        /// as InvMoveServiceNew resolves its own.
+        /// </summary>
+        public InvOtransferServiceNew(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitofWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.invCommonMethod = unity.Resolve<InvCommonMethod>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.invTransRecord = unity.Resolve<InvTransRecord>();
+            this.invFunction = unity.Resolve<InvFunction>();
+            this._nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this._whConfig = CommonMethod.GetWh(unity);
+            this._operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+            this._message = unity.Resolve<MessageTool>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.parterData = unity.Resolve<CacheParterData>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.lotData = unity.Resolve<CacheLotData>();
+            this._uniqueKeyFields = new List<string>();
+        }
+
+        /// <summary>
+        /// 查重字段: the order's upstream number (EXTERNAL_OTRANSFER_ID) when the order carries one - an upstream owner transfer
+        /// sent twice is the duplicate CheckDuplicate and GetUniqueKey guard against; no field (no check) otherwise.
+        /// </summary>
+        public void BuildDuplicateFields()
+        {
+            _uniqueKeyFields = new List<string>();
+            if (!string.IsNullOrEmpty(_invOtransferEditDTO?.EXTERNAL_OTRANSFER_ID))
+            {
+                _uniqueKeyFields.Add("EXTERNAL_OTRANSFER_ID");
+            }
+        }
+
+        /// <summary>
+        /// 一键确认: allocates and confirms the owner transfer (InvOtransferService.AllocateToConfirm: allocation, the cost check
+        /// when the order's status flow has it, confirmation) on the order of the related data; the first failure stops it.
+        /// isCommit false leaves the commit to the caller.
+        /// </summary>
+        public void OneClickConfirm(string otransferId, bool isCommit = true)
+        {
+            var service = unity.Resolve<InvOtransferService>();
+            var order = _relatedData?.GetOrder();
+            if (order != null && order.OTRANSFER_ID == otransferId)
+                service.SetData(order);
+            else
+                service.SetData(otransferId);
+            var result = service.AllocateToConfirm();
+            if (result.IS_OK == "N")
+            {
+                throw new BusinessException(result.ERROR_MSG);
+            }
+            if (isCommit)
+            {
+                unitofWork.Commit();
+            }
+        }
     }
 }

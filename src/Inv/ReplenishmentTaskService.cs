@@ -321,6 +321,7 @@ namespace SCM.WMS7.Service.Inv
             };
         }
 
+#if CANNOT_COMPILE // nothing calls it; GenerateStdPre and GenerateOrderPre are written nowhere
         public List<ReplenishmentPreViewDTO> GeneratePreByTemplate()
         {
             // Change tracking is switched off for the rest of this unit of work. Entities changed
@@ -344,6 +345,7 @@ namespace SCM.WMS7.Service.Inv
             }
             return null;
         }
+#endif
 
         private void LogReplenishment()
         {
@@ -382,6 +384,26 @@ namespace SCM.WMS7.Service.Inv
         }
 
         public List<vinventory> InvMoveInvs { get; set; }
+
+        /// <summary>
+        /// 上架库存处理: turns the previews into replenishment tasks drawn from stock (InvInfoService.ReplenishmentDisposeInv under
+        /// this service's template: stock excluded as Init's isExcludeInv says, invs - else InvMoveInvs - as the stock to draw on,
+        /// part LPN stock per AllowLpnPartAvailable); the first failure is thrown.
+        /// </summary>
+        public void DisposeInv(List<ReplenishmentPreViewDTO> repPres, List<vinventory> invs = null)
+        {
+            if (repPres == null || !repPres.Any())
+            {
+                return;
+            }
+            var results = _unity.Resolve<InvInfoService>().ReplenishmentDisposeInv(repPres, _template, DateTime.Now.ToString("yyyyMMddHHmmssffff"), _logInfo ?? new List<string>(),
+                new replenishment_log(), _unity, _unitofWork, _isExcludeInv, invs ?? InvMoveInvs, true, AllowLpnPartAvailable);
+            var failed = results?.FirstOrDefault(n => n.IS_OK == "N");
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+        }
 
         /// <summary>
         /// 结存库存状态
@@ -721,6 +743,30 @@ namespace SCM.WMS7.Service.Inv
         {
             public decimal? REP_TASK_QTY { get; set; }
             public string LOC { get; set; }
+        }
+
+        /// <summary>
+        /// 库位可用量: the available quantity (vinventory AVAILABLE_QTY) summed per location over the stock the query selects.
+        /// </summary>
+        private List<ReplenishmentInv> SearchInvAvailableQty(QueryModel query)
+        {
+            return _crud.GetQueryableByQuery<vinventory>().Where(query)
+                .GroupBy(n => n.LOC)
+                .Select(g => new ReplenishmentInv { LOC = g.Key, AVAILABLE_QTY = g.Sum(n => n.AVAILABLE_QTY) })
+                .ToList();
+        }
+
+        /// <summary>
+        /// 未完成补货量: the task quantity (REP_TASK_QTY) summed per target location over the replenishments the query selects
+        /// that are not completed (not Conmplete/Closed, as PickTriggerPreReplenishment tells them apart).
+        /// </summary>
+        private List<ReplenishmentReplenishment> SearchReplenishmentUnCompletedQty(QueryModel query)
+        {
+            var completedStatus = new[] { ReplenishmentStatus.Conmplete.ToString(), ReplenishmentStatus.Closed.ToString() };
+            return _crud.GetQueryableByQuery<replenishment>(n => !completedStatus.Contains(n.REPLENISHMENT_STATUS_SC)).Where(query)
+                .GroupBy(n => n.TO_LOC)
+                .Select(g => new ReplenishmentReplenishment { LOC = g.Key, REP_TASK_QTY = g.Sum(n => n.REP_TASK_QTY) })
+                .ToList();
         }
 
         /// <summary>

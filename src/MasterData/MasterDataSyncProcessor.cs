@@ -53,6 +53,15 @@ namespace SCM.WMS7.Service.MasterData
             setting = null;
         }
 
+        /// <summary>
+        /// The stored rows that a sync removes: all of them when the configured method is Cover (what comes in
+        /// replaces what is stored), none with the other methods, which keep the stored rows.
+        /// </summary>
+        public List<T> GetRemoveDatas(IQueryable<T> datas)
+        {
+            return Setting == MasterDataSyncMethod.Cover.Code() ? datas.ToList() : new List<T>();
+        }
+
         // 是否同步
         public bool IsCanSync(bool idMatched)
         {

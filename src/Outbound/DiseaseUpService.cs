@@ -608,5 +608,58 @@ namespace SCM.WMS7.Service.Outbound
             List<string> skuIds = movePickDetails.Select(s => s.SKU_ID).Distinct().ToList();
             return orderRelatedData.GetDetails(g => skuIds.Contains(g.SKU_ID));
         }
+
+        /// <summary>
+        /// The services the members above read (none was assigned anywhere), resolved from the work context; the disease types
+        /// that move stock are Breaking and CargoShortage (as Excute describes them).
+        /// </summary>
+        public DiseaseUpService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.allocationProc = unity.Resolve<AllocationProcessor>();
+            this.pickProc = unity.Resolve<PickProcessor>();
+            this.moveServiceNew = unity.Resolve<InvMoveServiceNew>();
+            this.allowDiseaseTypes = new[] { OutReviewDiseaseType.Breaking.ToString(), OutReviewDiseaseType.CargoShortage.ToString() };
+        }
+
+        /// <summary>
+        /// 设置请求数据: the review's disease-up request that Excute works on.
+        /// </summary>
+        public void SetProcessData(OutReviewDiseaseUpRequestDTO data)
+        {
+            processRequset = data;
+        }
+
+        private string externalMoveOrderId;
+
+        /// <summary>
+        /// 初始化移库联动: the shipping order a confirmed move was made for (the move's EXTERNAL_MOVE_ID) and the move's picked lines.
+        /// </summary>
+        public void Init(string externalMoveId, List<inv_move_pick_detail> pickDetails)
+        {
+            externalMoveOrderId = externalMoveId;
+            movePickDetails = pickDetails;
+        }
+
+        /// <summary>
+        /// 自动触发出库单分配拣货: once the move has brought the stock (picked lines given), the shipping order is allocated
+        /// (OutboundInfoService.AutoAllocate) and its allocation picked (AutoPick); the first failure is thrown.
+        /// </summary>
+        public void Pick()
+        {
+            if (string.IsNullOrEmpty(externalMoveOrderId) || movePickDetails == null || !movePickDetails.Any())
+                return;
+            var wh = CommonMethod.GetWh(unity);
+            var outboundService = unity.Resolve<OutboundInfoService>();
+            var failed = outboundService.AutoAllocate(externalMoveOrderId, wh, unity).FirstOrDefault(r => r.IS_OK == "N")
+                ?? outboundService.AutoPick(externalMoveOrderId, wh).FirstOrDefault(r => r.IS_OK == "N");
+            if (failed != null)
+            {
+                throw new BusinessException(failed.ERROR_MSG);
+            }
+        }
     }
 }

@@ -53,11 +53,13 @@ public interface IShippingOrderProcessService: IHasWhService
     /// </summary>
     void AttachOrderDetails(List<ShippingOrderDetailEditDTO> details, string operation,bool IsCheckStatus=true);
 
+#if CANNOT_COMPILE // nobody implements or calls it
     /// <summary>
     /// 编辑出库订单
     /// </summary>
     /// <param name="editDTO"></param>
     void Edit(ShippingOrderEditDTO editDTO);
+#endif
 
     /// <summary>
     /// 更新订单
@@ -95,6 +97,7 @@ public interface IShippingOrderProcessService: IHasWhService
     /// </summary>
     void PrepareData(List<ShippingOrderEditDTO> editDTOs);
 
+#if CANNOT_COMPILE // nobody implements or calls it
     /// <summary>
     /// Stock-up, StockupAutoAssign, Allocate, Pick and Shipping each work from the shared
     /// related-data cache.
@@ -108,6 +111,7 @@ public interface IShippingOrderProcessService: IHasWhService
     void Pick(CacheShippingOrderRelatedData relatedData);
 
     void Shipping(CacheShippingOrderRelatedData relatedData);
+#endif
 
 
 }

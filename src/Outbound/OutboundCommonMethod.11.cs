@@ -566,5 +566,22 @@ namespace SCM.WMS7.Service.Outbound
                 .Sum(r => r.TOTAL_RECEIVABLE_CHARGE) ?? 0;
             return openCharge <= owner.CREDIT_LIMIT.GetValueOrDefault();
         }
+
+        /// <summary>
+        /// 更新在途单流程: the in-transit order's status row of that step (shipping_intransit_status.STATUS, one row per
+        /// IntransitStatus code) is marked done now by the current user; with isReturn (the step is taken back) its execution
+        /// is cleared. The caller commits.
+        /// </summary>
+        public void UpdateShippingIntransitProcess(string intransitId, int status, IWmsWorkContext unity, bool isReturn)
+        {
+            var repo = unity.Resolve<CrudRepository<shipping_intransit_status>>();
+            foreach (var step in repo.GetByQuery(n => n.INTRANSIT_ID == intransitId && n.STATUS == status))
+            {
+                step.EXECUTE_BY = isReturn ? null : Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.UserID;
+                step.EXECUTE_B_DATE = isReturn ? null : step.EXECUTE_B_DATE ?? DateTime.Now;
+                step.EXECUTE_E_DATE = isReturn ? null : DateTime.Now;
+                repo.Update(step);
+            }
+        }
     }
 }

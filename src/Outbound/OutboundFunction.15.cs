@@ -413,6 +413,55 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 校验商品属性: when the order line asks for a SKU property (SKU_PROPERTY), every stock row chosen for it by hand
+        /// must carry that property; the first row that does not stops the allocation.
+        /// </summary>
+        public void CheckOrderDetailSkuProperty(shipping_order_detail detail, List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> picks, IWmsWorkContext unity)
+        {
+            if (string.IsNullOrEmpty(detail?.SKU_PROPERTY))
+            {
+                return;
+            }
+            var wrong = picks.FirstOrDefault(p => p.SKU_PROPERTY != detail.SKU_PROPERTY);
+            if (wrong != null)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("商品属性不符:订单行要求[{0}],库存[{1}]"), detail.SKU_PROPERTY, wrong.SKU_PROPERTY));
+            }
+        }
+
+        /// <summary>
+        /// 取消发运后更新容器状态 (the reverse of ShippingContainerService.UpdateStatusToShipping, run when shipping needs no
+        /// loading, SYS-10068 off): the Shipped containers holding lines of those orders go back to Review and their Shipped
+        /// status row is cleared; saved at once.
+        /// </summary>
+        public void CheckUpdateContainerStatus(List<string> shippingOrderIds, string userId, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
+        {
+            var repo = _unity.Resolve<CrudRepositoryBase>();
+            var containerIds = repo.GetByQuery<shipping_container_detail>(x => shippingOrderIds.Contains(x.SHIPPING_ORDER_ID)).Select(x => x.SHIPPING_CONTAINER_ID).Distinct().ToList();
+            if (containerIds.Count == 0)
+            {
+                return;
+            }
+            var containers = repo.GetByQuery<shipping_container>(x => containerIds.Contains(x.SHIPPING_CONTAINER_ID) && x.STATUS == ShippingContainerStatus.Shipped);
+            var shippedSteps = repo.GetByQuery<shipping_container_status>(x => containerIds.Contains(x.ORDER_ID) && x.STATUS == ShippingContainerStatus.Shipped);
+            foreach (var container in containers)
+            {
+                container.STATUS = ShippingContainerStatus.Review;
+                container.UPDATED_BY = userId;
+                container.UPDATED_DATE = DateTime.Now;
+                repo.Update(container);
+                foreach (var step in shippedSteps.Where(x => x.ORDER_ID == container.SHIPPING_CONTAINER_ID))
+                {
+                    step.EXECUTE_BY = null;
+                    step.EXECUTE_B_DATE = null;
+                    step.EXECUTE_E_DATE = null;
+                    repo.Update(step);
+                }
+            }
+            _unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
+        /// <summary>
         /// The orders of those ids, intercepted as above.
         /// </summary>
         public void InterceptOrderByCancelOrderRecord(IWmsWorkContext unity, List<string> shippingOrderIds, string businessType, bool isSave = false)
@@ -435,6 +484,60 @@ namespace SCM.WMS7.Service.Outbound
             }
             var order = unity.Resolve<CrudRepositoryBase>().GetByID<shipping_order>(shippingOrderId);
             messageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<shipping_order, SCM.WMS7.DTO.Query.ShippingOrderQueryDTO>(order), shippingOrderId);
+        }
+
+        /// <summary>
+        /// 订单明细可分配库存: the allocatable stock of the line's owner and SKU (DBSql GETMANUALALLOCATE, as StockVinventory reads it)
+        /// less what open stock-up lines hold (StockVinventory, ALLOCATE) - the candidate stock handed to the allocate-inventory
+        /// pre-processor. detailView is the line's v_shipping_detail_list row (not needed: the stock is read by owner and SKU).
+        /// </summary>
+        public List<vinventory> GetAllocateInvs(IWmsWorkContext unity, shipping_order_detail detail, v_shipping_detail_list detailView, List<string> logList)
+        {
+            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var sql = DBSql.GetOutBoundSql("GETMANUALALLOCATE", uow.DataContext.Database, detail.OWNER_ID, detail.SKU_ID, "");
+            var invs = CommonMethod.GetDataObjectList<vinventory>(uow.DataContext, sql);
+            return StockVinventory(detail, invs, unity.Resolve<OutboundCommonMethod>(), unity, uow, logList ?? new List<string>(), OrderOperationType.ALLOCATE);
+        }
+
+        /// <summary>
+        /// 波次自动补货: the allocated orders (comma-joined ids) that sit in a wave whose wave template has IS_REPLENISHMENT "Y" and a
+        /// REPLENISHMENT_TEMPLATE_ID get that replenishment template run over them (InvInfoService.ExecReplenishment, as
+        /// AllocateTriggerReplenishment does) under the caller's user and session; a failure is logged, the allocation stands.
+        /// </summary>
+        public void WaveAutoReplenisment(string shippingOrderIds, DTO_LOGIN_USER_INFO user, string sessionId, SCM.RoleManage.DTO.WHConfigQueryDTO wh)
+        {
+            var orderIds = (shippingOrderIds ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (!orderIds.Any())
+                return;
+            var repo = _unity.Resolve<CrudRepositoryBase>();
+            var waveOrders = repo.GetQueryableByQuery<wave_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID)).Select(n => new { n.WAVE_ID, n.SHIPPING_ORDER_ID }).ToList();
+            var waveIds = waveOrders.Select(n => n.WAVE_ID).Distinct().ToList();
+            var waves = repo.GetQueryableByQuery<wave>(n => waveIds.Contains(n.WAVE_ID)).Select(n => new { n.WAVE_ID, n.WAVE_TEMPLATE_ID }).ToList();
+            var templateIds = waves.Select(n => n.WAVE_TEMPLATE_ID).Distinct().ToList();
+            var templates = repo.GetQueryableByQuery<wave_template>(n => templateIds.Contains(n.WAVE_TEMPLATE_ID) && n.IS_REPLENISHMENT == "Y" && n.REPLENISHMENT_TEMPLATE_ID != null && n.REPLENISHMENT_TEMPLATE_ID != "").ToList();
+            foreach (var group in templates.GroupBy(t => t.REPLENISHMENT_TEMPLATE_ID))
+            {
+                var groupWaveIds = waves.Where(w => group.Any(t => t.WAVE_TEMPLATE_ID == w.WAVE_TEMPLATE_ID)).Select(w => w.WAVE_ID).ToList();
+                var groupOrderIds = waveOrders.Where(o => groupWaveIds.Contains(o.WAVE_ID)).Select(o => o.SHIPPING_ORDER_ID).Distinct().ToList();
+                var results = _unity.Resolve<InvInfoService>().ExecReplenishment(group.Key, groupOrderIds, wh, null, _unity);
+                foreach (var failed in results.Where(r => r.IS_OK == "N"))
+                {
+                    LogEx.LogInfo($"自动分配:波次自动补货{group.Key}-{failed.DATA_ID}:{failed.ERROR_MSG}({user?.UserID},{sessionId})");
+                }
+            }
+        }
+
+        /// <summary>
+        /// 发送分配消息: after an auto allocation, the allocated message of every order (OutboundInfoService.SendOrderAllocatedMessage,
+        /// as the other allocation paths send it under the same "自动分配:发送分配消息" step).
+        /// </summary>
+        public void ExecuteOutboundTask(List<string> shippingOrderIds, IWmsWorkContext unity)
+        {
+            var service = unity.Resolve<OutboundInfoService>();
+            foreach (var shippingOrderId in shippingOrderIds)
+            {
+                service.SendOrderAllocatedMessage(unity, shippingOrderId);
+            }
         }
     }
 }

@@ -310,6 +310,15 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// The id form: reads the orders by id and sends their intercept messages as the list form does.
+        /// </summary>
+        public void CancelFlagOrderSendPersonalMessage(IWmsWorkContext unity, List<string> shippingOrderIds)
+        {
+            if (shippingOrderIds == null || !shippingOrderIds.Any()) { return; }
+            CancelFlagOrderSendPersonalMessage(unity.Resolve<CrudRepository<shipping_order>>().GetByQuery(p => shippingOrderIds.Contains(p.SHIPPING_ORDER_ID)));
+        }
+
+        /// <summary>
         /// Sends one personal intercept message per order flagged IS_CANCEL "Y". A null or empty
         /// list, or a list with no flagged orders, sends nothing.
         /// </summary>

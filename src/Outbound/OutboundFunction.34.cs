@@ -117,6 +117,23 @@ namespace SCM.WMS7.Service.Outbound
             }
         }
         /// <summary>
+        /// 获取波次订单并标记执行号: the template's candidate orders (GetWaveSerachRes; only the given orders when ids are
+        /// passed) go into listWave and are stamped with a new wave action id (WaveUpdateActionID), by which the later steps
+        /// of the run (UpdateWaveExecRes) find them; returns that id.
+        /// </summary>
+        public string GetUpdateOrderWaveActionID(wave_template template, List<string> logList, ref List<WaveRenturn> listWave, WHConfigQueryDTO wh, List<string> shippingOrderIds = null)
+        {
+            string orderby = null;
+            listWave = GetWaveSerachRes(_unity, template.WAVE_TEMPLATE_ID, logList, ref orderby, shippingOrderIds);
+            var waveActionId = Guid.NewGuid().ToString("N");
+            if (listWave.Count > 0)
+            {
+                WaveUpdateActionID(listWave.Select(w => w.SHIPPING_ORDER_ID).Distinct().ToList(), waveActionId, null, wh);
+            }
+            return waveActionId;
+        }
+
+        /// <summary>
         /// 修改出货单关联ID
         /// </summary>
         public void WaveUpdateActionID(List<string> orderList, string waveactionid, string iswave, WHConfigQueryDTO wh = null)

@@ -493,5 +493,44 @@ namespace SCM.WMS7.Service.Outbound
             }
             return resultMsg;
         }
+
+        /// <summary>
+        /// The status form of UpdateSyncStatus: the order (isMain: IS_EDI_SYNC) or its lines of lineids (IS_EDI_SYNC_FLG) get
+        /// the sync status given, and with isUpdateMain the order too once all its lines carry it. Errors come back as the
+        /// returned text; the caller commits.
+        /// </summary>
+        public string UpdateSyncOrderStatus(IWmsWorkContext unity, string shippingorderid, string lineids, string status, bool isMain = true, bool isUpdateMain = false)
+        {
+            try
+            {
+                var orderCrud = unity.Resolve<CrudRepository<shipping_order>>();
+                if (!isMain)
+                {
+                    var detailCrud = unity.Resolve<CrudRepository<shipping_order_detail>>();
+                    var lineIds = (lineids ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).Select(decimal.Parse).ToList();
+                    var details = detailCrud.GetByQuery(q => q.SHIPPING_ORDER_ID == shippingorderid).ToList();
+                    foreach (var detail in details.Where(d => lineIds.Contains(d.LINE_ID)))
+                    {
+                        detail.IS_EDI_SYNC_FLG = status;
+                        detailCrud.Update(detail);
+                    }
+                    if (!isUpdateMain || details.Count == 0 || details.Any(d => d.IS_EDI_SYNC_FLG != status))
+                    {
+                        return string.Empty;
+                    }
+                }
+                var order = orderCrud.GetByID(shippingorderid);
+                if (order != null)
+                {
+                    order.IS_EDI_SYNC = status;
+                    orderCrud.Update(order);
+                }
+                return string.Empty;
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
     }
 }

@@ -324,6 +324,7 @@ namespace SCM.WMS7.Service.Outbound
         }
         #endregion
         #region 同步接口用7.1 使用原来接口 7.2使用批量接口
+#if CANNOT_COMPILE // nothing calls it (interface member wrapped too); it runs ContainerListStockupExec_old, which runs SQL nobody shows (BraritoSql.LOGIN_USER)
         /// <summary>
         /// 批量确认拣货完成 API用
         /// </summary>
@@ -370,6 +371,7 @@ namespace SCM.WMS7.Service.Outbound
             }
             return result;
         }
+#endif
 
         /// <summary>
         /// 批量确认拣货完成 WEBAPP用

@@ -39,7 +39,7 @@ namespace SCM.WMS7.Service.Outbound
     public partial class ShippingContainerService : BaseService, IShippingContainerService
     {
         #region 一次点多箱出库代码
-#if CANNOT_COMPILE // nothing calls it (the old multi-container stock-up); it runs SQL nobody shows (BraritoSql.LOGIN_USER) and names members nowhere written
+#if CANNOT_COMPILE // only AllConfirmPick (also left out) calls it; it runs SQL nobody shows (BraritoSql.LOGIN_USER) and names members nowhere written
         private List<SyncResult> ContainerListStockupExec_old(List<shipping_container> containerList)
         {
             if (!containerList.Any())

@@ -409,6 +409,15 @@ namespace SCM.WMS7.Service.Outbound
             return new int[] { ShippingContainerStatus.New, ShippingContainerStatus.PartPick, ShippingContainerStatus.Pick };
         }
 
+        /// <summary>
+        /// Whether the container goes through the review step: its process rows (shipping_container_status) include the
+        /// Review status.
+        /// </summary>
+        public bool IsIncludeReviewProcess(string shippingContainerId)
+        {
+            return repo.GetQueryableByQuery<shipping_container_status>(n => n.ORDER_ID == shippingContainerId && n.STATUS == ShippingContainerStatus.Review, false).Any();
+        }
+
         public bool HasDetail()
         {
             if (this.Order == null)

@@ -782,6 +782,110 @@ namespace SCM.WMS7.Service.Outbound
             MulitOrdePackingProhibitShippingAllowed(orderId);
         }
 
+        /// <summary>
+        /// The services and caches the members above read (none was assigned anywhere), resolved from the work context as
+        /// InvMoveServiceNew resolves its own.
+        /// </summary>
+        public ShippingOrderProcessService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<WMSCrudRepository>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.parterData = unity.Resolve<Common.Cache.CacheParterData>();
+            this.sysSetting = unity.Resolve<CacheSysSetting>();
+            this.commonmethod = unity.Resolve<OutboundCommonMethod>();
+            this.messageTool = unity.Resolve<MessageTool>();
+            this.processDetails = new List<shipping_order_detail>();
+        }
+
+        /// <summary>
+        /// 处理默认值: the goods owner falls back to the order owner (Create then reads the owner settings by SKU_OWNER_ID, as
+        /// ShippingOrderService.FullSkuOwnerId does) and a new order starts in status New.
+        /// </summary>
+        private void SetDefault(ShippingOrderEditDTO editDTO)
+        {
+            editDTO.SKU_OWNER_ID = string.IsNullOrEmpty(editDTO.SKU_OWNER_ID) ? editDTO.OWNER_ID : editDTO.SKU_OWNER_ID;
+            editDTO.ORDER_STATUS_SC = OrderStatus.New.ToString();
+        }
+
+        /// <summary>
+        /// 附加明细: with action "new" the lines become lines of the current order - each DTO mapped onto shipping_order_detail,
+        /// shipping_detail_lot and shipping_detail_udf as Create maps the header, in status New, numbered after the order's
+        /// last line when it carries no LINE_ID - and the lines UpdateOrder then sums. isCreate (the interface's IsCheckStatus):
+        /// the order must still be New.
+        /// </summary>
+        public void AttachOrderDetails(List<ShippingOrderDetailEditDTO> details, string action = "new", bool isCreate = true)
+        {
+            if (details == null || !details.Any() || action != "new")
+            {
+                return;
+            }
+            var order = this.Order;
+            if (isCreate && order.ORDER_STATUS_SC != OrderStatus.New)
+            {
+                throw new BusinessException(C.R("ORDER_STATUS_SC") + ":" + order.ORDER_STATUS_SC);
+            }
+            var lineId = repo.GetQueryableByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID).Select(n => (decimal?)n.LINE_ID).Max() ?? 0;
+            lineId = Math.Max(lineId, this.processDetails.Select(n => (decimal?)n.LINE_ID).Max() ?? 0);
+            foreach (var editDTO in details)
+            {
+                editDTO.SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID;
+                editDTO.OWNER_ID = order.OWNER_ID;
+                editDTO.SKU_OWNER_ID = string.IsNullOrEmpty(editDTO.SKU_OWNER_ID) ? order.SKU_OWNER_ID : editDTO.SKU_OWNER_ID;
+                editDTO.WH_ID = order.WH_ID;
+                editDTO.ORDER_STATUS_SC = OrderStatus.New.ToString();
+                editDTO.LINE_ID = editDTO.LINE_ID > 0 ? editDTO.LINE_ID : ++lineId;
+                lineId = Math.Max(lineId, editDTO.LINE_ID);
+
+                var detail = new shipping_order_detail();
+                editDTO.Map<ShippingOrderDetailEditDTO, shipping_order_detail>(detail);
+                detail.AutoFillModelData(unity);
+                unitOfWork.Insert(detail);
+
+                var detailLot = new shipping_detail_lot();
+                editDTO.Map<ShippingOrderDetailEditDTO, shipping_detail_lot>(detailLot);
+                detailLot.AutoFillModelData(unity);
+                unitOfWork.Insert(detailLot);
+
+                var detailUdf = new shipping_detail_udf();
+                editDTO.Map<ShippingOrderDetailEditDTO, shipping_detail_udf>(detailUdf);
+                detailUdf.AutoFillModelData(unity);
+                unitOfWork.Insert(detailUdf);
+
+                this.processDetails.Add(detail);
+            }
+        }
+
+        /// <summary>
+        /// 更新订单状态: the order's flow (shipping_process / shipping_process_list of the related data) is recomputed from its
+        /// lines (OutboundCommonMethod.UpdateShippingOrderProcess); an order still New is left alone unless isMustUpdateStatus.
+        /// </summary>
+        private void UpdateOrderStatus(bool isMustUpdateStatus)
+        {
+            if (this.Order.ORDER_STATUS_SC == OrderStatus.New && !isMustUpdateStatus)
+            {
+                return;
+            }
+            this.commonmethod.UpdateShippingOrderProcess(this.unity, this.relatedData);
+        }
+
+        /// <summary>
+        /// 多单装箱禁止发货校验 (run when an order is cancelled, "取消订单时检查取消是否可以被允许"): an order packed in a packing
+        /// order together with other orders (shipping_packing_order_list) may not be cancelled on its own - the shared cartons
+        /// would ship without it; the message names that packing order.
+        /// </summary>
+        private void MulitOrdePackingProhibitShippingAllowed(string orderId)
+        {
+            var packingIds = repo.GetQueryableByQuery<shipping_packing_order_list>(n => n.SHIPPING_ORDER_ID == orderId).Select(n => n.SHIPPING_PACKING_ID).Distinct().ToList();
+            var sharedPackingId = repo.GetQueryableByQuery<shipping_packing_order_list>(n => packingIds.Contains(n.SHIPPING_PACKING_ID) && n.SHIPPING_ORDER_ID != orderId).Select(n => n.SHIPPING_PACKING_ID).FirstOrDefault();
+            if (sharedPackingId != null)
+            {
+                throw new BusinessException(C.R("SHIPPING_PACKING_ID") + ":" + sharedPackingId + "," + C.R("SHIPPING_ORDER_ID") + ":" + orderId);
+            }
+        }
+
         public WHConfigQueryDTO WhConfig
         {
             get

@@ -269,6 +269,27 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 拣货并发运: per order, the given pick rows are picked (PickProcessor, as ConfirmAccordingWithOrder does) and then
+        /// shipped (ShippingProcessor with the same rows), under the related data set with SetRelatedData.
+        /// </summary>
+        public void PickAndShippingByPickIds(List<string> pickIds)
+        {
+            CheckPickIds(pickIds);
+            var picks = _repo.GetByQuery<shipping_pick_detail>(n => pickIds.Contains(n.PICK_ID));
+            CheckPicks(pickIds, picks);
+            foreach (var order in picks.GroupBy(n => n.SHIPPING_ORDER_ID))
+            {
+                _processor.SetRelatedData(RelatedData);
+                _processor.SetProcessData(order.ToList());
+                _processor.SetOptions(new ShippingOrderOptions { IsNotReloadDetail = true });
+                _processor.Exceute(order.Key);
+                _shippingProcessor.SetRelatedData(RelatedData);
+                _shippingProcessor.SetProcessData(order.ToList());
+                _shippingProcessor.Exceute(order.Key);
+            }
+        }
+
+        /// <summary>
         /// 按订单分拣出库
         /// </summary>
         public void ShippingAccordingWithOrder(string orderId)

@@ -96,5 +96,14 @@ namespace SCM.WMS7.Service.Outbound
         {
             return _unity.Resolve<BaseDataServiceEx>().GetQueryModeList<SCM.WMS7.Model.Models.wave_template, SCM.WMS7.DTO.Query.WaveTemplateQueryDTO>(search);
         }
+
+        /// <summary>
+        /// 先拣后播备货: the pick-then-sow stock-up lines of the wave's orders for the wave template, built and saved by
+        /// WaveStockupService.SavePickThenSowStockupDetail2Lpn (the one pick-then-sow stock-up builder the tree has).
+        /// </summary>
+        public List<shipping_stockup_detail> StockupByPickThenShow(List<WaveOrderStockupDetail> details)
+        {
+            return _unity.Resolve<SCM.WMS7.Service.WaveStockupService>().SavePickThenSowStockupDetail2Lpn(Template, details.Select(d => d.SHIPPING_ORDER_ID).Distinct().ToList(), details);
+        }
     }
 }

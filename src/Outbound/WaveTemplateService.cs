@@ -1024,6 +1024,25 @@ namespace SCM.WMS7.Service.Outbound
             return returns;
         }
 
+        /// <summary>
+        /// 波次订单查询 (batch operation from the UI): the template's candidate orders (OutboundFunction.GetWaveSerachRes),
+        /// narrowed to the orders of the order list view (v_shipping_list) that also match the UI's conditions when any are given.
+        /// </summary>
+        public List<WaveRenturn> SearchWaveRenturn(string templateId, List<Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem> conditions)
+        {
+            var logList = new List<string>();
+            string orderby = null;
+            var returns = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundFunction>().GetWaveSerachRes(unity, templateId, logList, ref orderby);
+            if (conditions == null || conditions.Count == 0)
+            {
+                return returns;
+            }
+            var query = new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel { Items = conditions };
+            var orderIds = Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(crud.GetQueryableByQuery<v_shipping_list>(), query)
+                .Select(n => n.SHIPPING_ORDER_ID).ToList();
+            return returns.Where(r => orderIds.Contains(r.SHIPPING_ORDER_ID)).ToList();
+        }
+
         public List<WaveRenturn> SearchWaveRenturn(List<string> shippingOrderIds)
         {
             return shippingOrderIds.Select(x => new WaveRenturn() { SHIPPING_ORDER_ID = x }).ToList();

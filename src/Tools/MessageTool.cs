@@ -262,6 +262,15 @@ namespace SCM.WMS7.Service.Tools
         }
 
         /// <summary>
+        /// 发送买家消息: run on a background task after packing (ShippingPackingService.SendMessage) - pushes the messages the
+        /// packing saved and that wait in the warehouse's event_log (SendEventLog).
+        /// </summary>
+        public static void SendMsgToBuyer(IWmsWorkContext unity)
+        {
+            unity.Resolve<MessageTool>().SendEventLog(unity);
+        }
+
+        /// <summary>
         /// Pushes the event logs waiting in the warehouse's event_log (only those of eventGids when
         /// given) to the message centre and deletes the ones sent. A failed push is logged and the
         /// rows stay for the next call.

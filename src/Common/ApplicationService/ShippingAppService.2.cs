@@ -151,9 +151,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                  // 获取发货明细
                  () =>
                  {
-                     return shippingRelatedData.GetDetailLines(shippingOrderId)
-                         .Where(n => lineIds != null ? lineIds.Contains(n.LINE_NO) : true)
-                         .Select(n => n.LINE_NO)
+                     shippingRelatedData.Register(shippingOrderId);
+                     return shippingRelatedData.GetDetails()
+                         .Where(n => lineIds != null ? lineIds.Contains(n.LINE_ID) : true)
+                         .Select(n => n.LINE_ID)
                          .ToList();
                  },
                  // 获取拣货单
@@ -166,6 +167,20 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                  false,
                  false
                  );
+        }
+
+        /// <summary>
+        /// 手工发货: ships what the generate process (SetGenerateProcess) gives for the order, under the
+        /// order's manual-processing lock (SKU- or line-wide when given).
+        /// </summary>
+        public void ManualShipping(string shippingOrderId, string skuId, decimal? lineId)
+        {
+            var shippingProc = this.Unity.Resolve<ShippingProcessor>();
+            OrderManualProcess(shippingOrderId, "手工发货", shippingProc, () =>
+            {
+                shippingProc.SetProcessData(shippingPickGenerateProcess.GetProcessData());
+                shippingProc.Exceute(shippingOrderId);
+            }, skuId, lineId);
         }
 
         /// <summary>
@@ -205,9 +220,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                  // 获取发货明细
                  () =>
                  {
-                     return shippingRelatedData.GetDetailLines(shippingOrderId)
-                         .Where(n => lineIds != null ? lineIds.Contains(n.LINE_NO) : true)
-                         .Select(n => n.LINE_NO)
+                     shippingRelatedData.Register(shippingOrderId);
+                     return shippingRelatedData.GetDetails()
+                         .Where(n => lineIds != null ? lineIds.Contains(n.LINE_ID) : true)
+                         .Select(n => n.LINE_ID)
                          .ToList();
                  },
                  // 获取发货历史明细
@@ -224,7 +240,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                      // Selection rests only on the history ID filter.
                      return cancelShippingPreProcess.FillHistory(null, -1, (h) =>
                      {
-                         return shippingHistoryIds.Contains(h.HISTORY_ID);
+                         return shippingHistoryIds.Contains(h.SHIPPING_HISTORY_ID);
                      });
                  },
                  // 批量执行取消发货
@@ -314,14 +330,184 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             this.MarkOrderCancelFlagByCencelRecord(shippingOrderIds);
             this.UnitOfWorkWrap.UsingNewTracking();
-            // All orders of the batch go through one lock wrap and one optimized executor call.
+            // All orders of the batch go through one lock wrap and one whole-order shipping run.
             return this.OrderProcessLockWrap(
                 shippingOrderIds,
                 (lock_ex) =>
                 {
-                    return new WholeShippingOptimizeExecutor(lock_ex, Unity, shippingOrderIds, batchProcess).ExecuteShippingWholeOrder();
+                    return ExecuteShippingWholeOrderLocked(lock_ex, shippingOrderIds, batchProcess);
                 }
                 );
+        }
+
+        /// <summary>
+        /// The whole-order shipping of one batch under the order lock (the body of ExecuteShippingWholeOrder in the
+        /// repeated copy ShippingAppService.cs): ships each order's picks and commits per order.
+        /// </summary>
+        private List<SyncResult> ExecuteShippingWholeOrderLocked(FunctionStatusProxyService.QuantumLockManagerProxy lockManager, List<string> shippingOrderIds, WholeOrderBatchProcess batchProcess)
+        {
+            Stopwatch sw = new Stopwatch();
+            sw.Start();
+            LogEx.LogInfo($"出库单{shippingOrderIds.First()}ShippingWholeOrder发货开始");
+            List<SyncResult> results = new List<SyncResult>();
+
+            var repo = this.Unity.Resolve<CrudRepositoryBase>();
+            //预处理整单发货发货数据
+            var shippingProc = this.Unity.Resolve<ShippingProcessor>();
+            var shippingRelatedData = this.Unity.Resolve<CacheShippingOrderRelatedData>();
+            shippingProc.NewLastestWholeShipped();
+
+            var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
+
+            var details = new List<shipping_order_detail>();
+            var picks = new List<shipping_pick_detail>();
+
+            // In batch mode a null order is registered first, before Fill loads the data.
+            if (batchProcess.LargeLineBatchDealData != null)
+            {
+                ((ShippingOrderRelatedData)shippingRelatedData).Register((shipping_order)null);
+            }
+
+            shippingRelatedData.Fill(
+                shippingOrderIds,
+                new List<shipping_order>(),
+                new List<shipping_process>(),
+                new List<shipping_process_list>(),
+                details,
+                new List<shipping_trade_partner>(),
+                new List<shipping_transport>(),
+                new List<shipping_udf>(),
+                null,
+                null,
+                picks,
+                null,
+                null,
+                n => n.PICKED_QTY > default(int) && !invalidStatus.Contains(n.ORDER_STATUS_SC),
+                null,
+                null,
+                null,
+                null,
+                null);
+
+            // If no order has picked stock, an empty list is returned and nothing is committed.
+            if (!picks.Any())
+            {
+                return results;
+            }
+
+            PrepareCacheData(picks, false);
+            var options = InitOptions();
+            options.IsDealWhloleDetail = true;
+            options.IsNewSendMessage = true;
+            options.IsNoUsingSqlUpdatePick = true;
+            options.IsUpdateOrderNotBySql = true;
+            options.IsExecuteDetailTimestamp = false;
+            options.ProhibitUpdateOrder = false;
+            // This starts as true in batch mode. It is switched off when an order's last batch is
+            // reached.
+            options.IsBatchDealDetail = batchProcess.LargeLineBatchDealData != null;
+            InitProcess(shippingProc, options);
+
+
+            var orderDetailActions = GetOrderDetailProcess(picks);
+            // Tracked data is committed and detached per order when large-line data exists or an
+            // order needs splitting. This keeps each transaction short.
+            var sdHasAnyPickByOrder = batchProcess.HasLargeLineCountData || IsOrderNeedDetached(orderDetailActions);
+            //批量处理线数据,有批量处理数据或者需要分片处理的数据,托管,及时保存事务,避免事务过长
+
+            UnitOfWorkWrap.SetDetachedCommitted(sdHasAnyPickByOrder);
+
+
+            foreach (var process in orderDetailActions)
+            {
+
+                // Commits are blocked at the start of each order, so the only commit is the
+                // explicit AppServiceCommon.Commit for that order.
+                UnitOfWorkWrap.ProhibitCommit();
+                var shippingOrderId = process.OrderId;
+                try
+                {
+                    var processLineIds = process.LineIds;
+                    shippingRelatedData.Register(shippingOrderId, null);
+                    List<shipping_pick_detail> orderPicks = null;
+                    if (shippingRelatedData.GetOrder() != null)
+                    {
+                        orderPicks = shippingRelatedData.GetPicks();
+                        if (batchProcess.LargeLineBatchDealData != null)
+                        {
+                            //按批次限制获取线数据
+                            if (processLineIds.Count > batchProcess.LargeLineBatchDealData.BatchDealLimit)
+                            {
+                                // Only the lowest-numbered line ids up to BatchDealLimit are
+                                // shipped in this call, and the picks are cut to match. For
+                                // example, with 2500 pending lines and a limit of 1000, lines are
+                                // sorted ascending, the first 1000 ship, and IsBatchDealCompleted
+                                // stays unset.
+                                processLineIds = processLineIds.OrderBy(n => n).Take(batchProcess.LargeLineBatchDealData.BatchDealLimit).ToList();
+                                orderPicks = orderPicks.Where(n => processLineIds.Contains(n.ORDER_LINE_ID.Value)).ToList();
+                            }
+                            else
+                            {
+                                // The remaining lines fit in one batch, so this pass is marked as
+                                // the last one and detail batching is turned off for it.
+                                batchProcess.LargeLineBatchDealData.IsBatchDealCompleted = true;//结束标记
+                                options.IsBatchDealDetail = false;
+                            }
+                        }
+
+                        var currentDetails = shippingRelatedData.GetDetails().Where(n => processLineIds.Contains(n.LINE_ID)).ToList();
+                        UnitOfWorkWrap.Trackings(currentDetails);
+                        UnitOfWorkWrap.Trackings(orderPicks);
+                        TrackingOrder(shippingRelatedData);
+                    }
+                    shippingProc.SetProcessData(orderPicks);
+                    shippingProc.Exceute(shippingOrderId);
+
+
+                    // The optional hook runs on this order's histories before the lock check and
+                    // the commit, so a failure in it rolls the order back.
+                    additionalProcess?.Exceute(shippingProc.Histories);
+                    // Lock expiry is checked before committing. An expired lock throws here, so
+                    // this order's changes are reset instead of being committed without the lock.
+                    if (lockManager.IsExpired)
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("锁定超时,请重试");
+                    }
+                    AppServiceCommon.Commit(this);
+                    results.Add(new SyncResult() { IS_OK = "Y", ShippingOrderId = shippingOrderId });
+                    // The wave is recorded only after a successful commit. Waves are refreshed
+                    // once, after the loop.
+                    AddWaveId(shippingProc.Order.WAVE_ID);
+
+                }
+                catch (Exception ex)
+                {
+                    // This discards the tracked changes of the failed order, so the next order's
+                    // commit does not carry them.
+                    UnitOfWorkWrap.Reset();
+                    results.Add(new SyncResult() { IS_OK = "N", ShippingOrderId = shippingOrderId, ERROR_MSG = ex.Message });
+
+                    LogEx.LogInfo($"整单发货错误[{shippingOrderId}]");
+                    LogEx.LogError(ex);
+
+                }
+                // Once the lock has expired, the remaining orders are skipped. They get no
+                // SyncResult entry, so the result list can be shorter than the number of orders.
+                if (lockManager.IsExpired)
+                {
+                    break;
+                }
+
+            }
+
+            // The event log is sent asynchronously after all orders, on a separate task context.
+            TaskContextExtensions.RunAsync(new TaskContextWithWh(this.Unity), (taskUnity) =>
+            {
+                taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity, null);
+            });
+            UpdateWave(WaveIds);
+            LogEx.LogInfo($"出库单{shippingOrderIds.First()}ShippingWholeOrder发货耗时【{sw.ElapsedMilliseconds}】");
+            return results;
         }
 
         /// <summary>

@@ -26,6 +26,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
     public partial class ShippingOrderAppService : IAppService
     {
+        /// <summary>
+        /// The wave's allocation pre-processor (whole-order allocation) handed over by the wave
+        /// service; kept for the orders this service works on.
+        /// </summary>
+        public void SetPreProcess(Processor.AdditionalProcess.IWaveAllocatePreProcessor preProcess)
+        {
+            this.wavePreProcess = preProcess;
+        }
+
+        protected Processor.AdditionalProcess.IWaveAllocatePreProcessor wavePreProcess;
+
         /// <inheritdoc/>
         public List<SyncResult> BatchShippingStockup(List<shipping_order_detail> details, int[] exceptStatus, int[] stockupStatus, AssignInvDefault assignInv, List<shipping_order> orders, CacheOwnerInfo _cacheOwnerInfo, CacheRuleInfo _cacheRuleInfo, StockupOptions options = null)
         {

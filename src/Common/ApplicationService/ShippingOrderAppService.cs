@@ -50,17 +50,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.preProcess = preProcess;
         }
 
-        /// <summary>
-        /// The wave's allocation pre-processor (whole-order allocation) handed over by the wave
-        /// service; kept for the orders this service works on.
-        /// </summary>
-        public void SetPreProcess(Processor.AdditionalProcess.IWaveAllocatePreProcessor preProcess)
-        {
-            this.wavePreProcess = preProcess;
-        }
-
-        protected Processor.AdditionalProcess.IWaveAllocatePreProcessor wavePreProcess;
-
         public void SetAdditionalProcess(ICommandProcessor additionalProcess)
         {
             this.additionalProcess = additionalProcess;

@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     signEditDtoList.Add(detail);
                 }
                 UpdateOrderSign(orderId, signEditDtoList);
-                AddOperation(Service.OperationLog.Operation.SalesOrder_签收, orderId);
+                AddOperation(Service.OperationLog.Operation.Sign, orderId);
                 // Commits are allowed again only after every write is queued, then one commit
                 // saves them all while the lock is still held.
                 UnitOfWorkWrap.ResetCommit();
@@ -188,6 +188,31 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]已经有签收信息不允许整单签收"), Quantum.FrameWorkCore.WebUI.C.R("SHIPPING_ORDER_ID"), order.SHIPPING_ORDER_ID));
             }
+        }
+
+        /// <summary>
+        /// The sign pre-event (OUT_PRE_SIGN) for the order, sent before signing as the other pre-send
+        /// messages are.
+        /// </summary>
+        private void SignOrderPreSendMessage(string orderId)
+        {
+            var whConfig = Unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            var messageTool = Unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            messageTool.RegisterStandardPreEventCode(SCM.WMS7.Service.Tools.StandardPreEventCode.OUT_PRE_SIGN);
+            messageTool.SendPreStandardBeginEventLog(new { WH_ID = whConfig.WH_ID, SHIPPING_ORDER_ID = orderId }, orderId, 30);
+        }
+
+        /// <summary>
+        /// Logs the operation against the shipping order.
+        /// </summary>
+        private void AddOperation(Service.OperationLog.Operation operation, string orderId)
+        {
+            Unity.Resolve<Service.OperationLog.IOperationLogProcessor>().Log(new Service.OperationLog.OperationInfo
+            {
+                BussnessId = orderId,
+                OperationModule = Service.OperationLog.OperationModule.SHIPPING_ORDER,
+                Operation = operation
+            });
         }
     }
 }

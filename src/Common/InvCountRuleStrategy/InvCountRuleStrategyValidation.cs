@@ -76,5 +76,20 @@ namespace SCM.WMS7.Service.Common.InvCountRuleStrategy
 
     public class InvCountRuleStrategyValidationBuilder
     {
+        /// <summary>
+        /// The strategy validations (one per InvCountRuleStrategy, resolved from unity) that apply at the step,
+        /// each given the rule, the count order and the prompt options.
+        /// </summary>
+        public static IEnumerable<InvCountRuleStrategyValidation> Builder(int step, IWmsWorkContext unity, inv_count_rule rule, inv_count order, string promptOptions)
+        {
+            var validations = new List<InvCountRuleStrategyValidation> { unity.Resolve<InvCountRuleStrategyDiffClose>() };
+            foreach (var validation in validations.Where(n => n.IsVaildStep(step)))
+            {
+                validation.SetRule(rule);
+                validation.SetInvCountData(order);
+                validation.SetPromptOptions(promptOptions);
+                yield return validation;
+            }
+        }
     }
 }

@@ -497,6 +497,17 @@ namespace SCM.WMS7.Service.Common.Processor
             }
         }
 
+        /// <summary>
+        /// The (order, line, picks) form by key: the order and its line are read as
+        /// SetProcessData(string, decimal, ...) reads them, then set up as the entity form does.
+        /// </summary>
+        public void SetProcessData(string shippingOrderId, decimal lineId, List<shipping_pick_detail> ParamPickDetails, bool ismulexecSql = false, bool isSaveAllocate = true, bool isAutoCommit = true, bool isAutoSaveOperation = true, bool ismulexecDetailSql = false, bool isUpdateOrder = true)
+        {
+            var order = _repository.GetByQuery<shipping_order>(n => n.SHIPPING_ORDER_ID == shippingOrderId).FirstOrDefault();
+            var detail = _repository.GetByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.LINE_ID == lineId).FirstOrDefault();
+            SetProcessData(order, detail, ParamPickDetails, ismulexecSql, isSaveAllocate, isAutoCommit, isAutoSaveOperation, ismulexecDetailSql, isUpdateOrder);
+        }
+
         public void SetProcessData(shipping_order order, shipping_order_detail detail, List<shipping_pick_detail> ParamPickDetails, bool ismulexecSql = false, bool isSaveAllocate = true, bool isAutoCommit = true, bool isAutoSaveOperation = true, bool ismulexecDetailSql = false, bool isUpdateOrder = true)
         {
             _allPickDetails = ParamPickDetails;

@@ -28,6 +28,29 @@ namespace SCM.WMS7.Service.Common.WHSetting
             this.toUnity = UnityTool.GetUnityContainer(ref towh);
         }
 
+        /// <summary>
+        /// Runs every copy of this setting (source warehouse to target warehouse) and saves the
+        /// target warehouse's changes; false when a copy fails (the failure is logged and nothing
+        /// is saved).
+        /// </summary>
+        public bool Copy()
+        {
+            try
+            {
+                foreach (var copy in copys)
+                {
+                    copy.Copy();
+                }
+                toUnity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>().Commit();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogError(ex);
+                return false;
+            }
+        }
+
         /// <summary>The repository of T in the source warehouse (the copies read from it).</summary>
         public Quantum.FrameWorkCore.EFEx.CrudRepository<T> GetFromCrud<T>() where T : class, new()
         {

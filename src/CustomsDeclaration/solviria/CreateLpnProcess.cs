@@ -134,6 +134,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             this.SetWhConfig();
         }
 
+        /// <summary>
+        /// The current warehouse's configuration (its WHCONFIGUDF2 prefixes the generated LPN ids).
+        /// </summary>
+        private void SetWhConfig()
+        {
+            this.whConfig = CommonMethod.GetCurrentWhConfig(this.unity);
+        }
+
         private QueryModel BuildQuery()
         {
             var query = new QueryModel();

@@ -30,18 +30,22 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="sqlWhere"></param>
         void CreateSimpleShippingOrder(string receiptTypeSc, string ownerId, string receiptStatusSc, string shippingTypeSc, string sqlWhere);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取SN号收货信息（蓝牙盒）
         /// </summary>
         /// <param name="invKey"></param>
         /// <returns></returns>
         object GetSerialNoReceivingInfo(InvKeyDTO invKey);
+#endif
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// SN收货存储（蓝牙盒）
         /// </summary>
         /// <param name="serialNoReceivingData"></param>
         void SerialNoReceiving(SerialNoReceivingDataDTO serialNoReceivingData, InvKeyDTO invKey, ReceiptOptions options);
+#endif
     }
 }

@@ -22,17 +22,21 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         void CreateSimpleShippingOrder(string receiptTypeSc, string ownerId, string receiptStatusSc, string shippingTypeSc, string sqlWhere);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 序列号入库 信息
         /// </summary>
         object GetSerialNoReceivingInfo(InvKeyDTO invKey);
+#endif
 
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 序列号收货 
         /// </summary>
         void SerialNoReceiving(SerialNoReceivingDataDTO serialNoReceivingData, InvKeyDTO invKey, ReceiptOptions options);
+#endif
 
 
     }

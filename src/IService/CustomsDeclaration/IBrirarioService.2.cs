@@ -50,21 +50,25 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         SyncResult MoveListNewBySku(List<InvMoveDTO> invmoves, RoleManage.DTO.WHConfigQueryDTO wh,string IsOnlyCreateOrder = "N", string IsToCaseInv = "N");
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 构建收货后响应结果
         /// </summary>
         ReceivingResult BuildReceivingResult();
+#endif
 
         /// <summary>
         /// 自动添加待QC和上架记录
         /// </summary>
         void AutoAddQcOrPutaway();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes one InvMoveEditDTO and returns one SyncResult, unlike MoveListNewBySku, which
         /// takes a list of moves.
         /// </summary>
         SyncResult CreatMoveAndAllocate(InvMoveEditDTO invMoveDTO, RoleManage.DTO.WHConfigQueryDTO wh);
+#endif
 
         /// <summary>
         /// 汇总移库明细和任务分组的数据
@@ -75,6 +79,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <returns></returns>
         List<InvmoveListDTO> GetInvMoveDetailList(string LOC, string MOVE_ID, string EXTERNAL_MOVE_ID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取移库单的明细汇总 +货位
         /// </summary>
@@ -84,6 +89,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="wh"></param>
         /// <returns></returns>
         List<SyncResult> GetMoveDetailList(string moveid, string TO_LOC, string FROM_LOC, RoleManage.DTO.WHConfigQueryDTO wh);
+#endif
 
         /// <summary>
         /// 批量保存收货明细批次属性
@@ -93,12 +99,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         List<object> BatchReceivingLotAttributeBySku(List<LotAttributeSkuImportDTO> lotAttributeSkuImportDTOs);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取上架明细数据
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
         PutawayDetailsQueryResult GetPutawayDetails(List<string> ids, string sku, RoleManage.DTO.WHConfigQueryDTO wh, string Lastloc);
+#endif
 
 
 
@@ -115,12 +123,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         WebApiResult PutawayConfirm(List<ReceiptSimplifyDTO> ReceiptSimplifys, decimal qty, string loc, RoleManage.DTO.WHConfigQueryDTO wh, List<String> AllReceiptIds);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取上架不一致明细数据
         /// </summary>
         /// <param name="ids"></param>
         /// <returns></returns>
         List<PutawayDiffQueryResult> GetPutawayDiffDetails(List<string> ids, RoleManage.DTO.WHConfigQueryDTO wh);
+#endif
 
 
         /// <summary>

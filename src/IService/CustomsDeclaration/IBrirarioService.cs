@@ -34,48 +34,58 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// Both options are "Y"/"N" strings defaulting to "N".
         /// </summary>
         SyncResult MoveListNewBySku(List<InvMoveDTO> invmoves, WHConfigQueryDTO wh, string IsOnlyCreateOrder = "N", string IsToCaseInv = "N");
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取收货结果并清空相关属性
         /// </summary>
         ReceivingResult BuildReceivingResult();
+#endif
 
         /// <summary>
         /// Takes no arguments, so it acts only on the state left by the preceding receiving calls.
         /// </summary>
         void AutoAddQcOrPutaway();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 作业创建移库单并分配
         /// </summary>
         SyncResult CreatMoveAndAllocate(InvMoveEditDTO invMoveDTO, WHConfigQueryDTO wh);
+#endif
         /// <summary>
         /// 入库单上架汇总
         /// </summary>
         List<InvmoveListDTO> GetInvMoveDetailList(string LOC, string MOVE_ID, string EXTERNAL_MOVE_ID);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns one result per processed detail instead of a single result.
         /// </summary>
         List<SyncResult> GetMoveDetailList(string moveid, string TO_LOC, string FROM_LOC, WHConfigQueryDTO wh);
+#endif
 
         ///<summary>
         ///批量上架的Sku扫配属性
         ///</summary>
         List<object> BatchReceivingLotAttributeBySku(List<LotAttributeSkuImportDTO> lotAttributeSkuImportDTOs);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据单号集合合并上架商品数据
         /// </summary>
         PutawayDetailsQueryResult GetPutawayDetails(List<string> ids, string sku, WHConfigQueryDTO wh, string Lastloc);
+#endif
 
         /// <summary>
         /// 按单上架上架操作
         /// </summary>
         WebApiResult PutawayConfirm(List<ReceiptSimplifyDTO> ReceiptSimplifys, decimal qty, string loc, WHConfigQueryDTO wh, List<string> AllReceiptIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 上架差异商品
         /// </summary>
         List<PutawayDiffQueryResult> GetPutawayDiffDetails(List<string> ids, WHConfigQueryDTO wh);
+#endif
 
         ///<summary>
         ///上架差异确认

@@ -28,10 +28,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void UpdateReceiptDetailLotByQeury(QueryModel filter, LotAttributeEditDTO lotAttribute);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Outcomes come back as a SyncResult list rather than a single value.
         /// </summary>
         List<SyncResult> WholeTrailerStockup(string vehicleNumber, string sortNo);
+#endif
 
         /// <summary>
         /// damagedQty and replaceQty are separate, so the replacement amount need not equal the
@@ -49,7 +51,9 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void UpdateShippingOrder(ShippingOrderEditDTO order);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void FreeLocation(string shippingOrderId);
+#endif
 
         /// <summary>
         /// 装车 - 更新配载单的运输方式、车牌号、司机姓名和udf
@@ -61,15 +65,19 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         List<WorkDutyCompositeDto> SearchWorkDutyCompositeList(List<string> whgids, DateTime workDutyDate);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Saves many disassembly rows for one transfer and returns a SyncResult list.
         /// </summary>
         List<SyncResult> SaveInvTransferDisassemblys(List<InvTransferDisassemblyDTO> infos, string transferID);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// The line arrives as a string, unlike the decimal line ids used elsewhere.
         /// </summary>
         List<SyncResult> DeleteInvTransferDisassembly(string strLine, string transferID);
+#endif
 
         void ReplaceLpnDetail(string transferID);
 
@@ -85,10 +93,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
 
         void CrossWarehouseDelivery(string id);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// The two checks and LoadOrderShipped are all keyed by load id alone.
         /// </summary>
         void CheckLoadOrderPickedComplete(string loadId);
+#endif
 
         void CheckLoadOrderShippedComplete(string loadId);
 

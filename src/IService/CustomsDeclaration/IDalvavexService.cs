@@ -36,11 +36,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void ProcessShippingOrdderInvFlag(string shippingOrderId);
         void UpdateReceiptDetailLotByQeury(QueryModel filter, LotAttributeEditDTO lotAttribute);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Stocks up a whole trailer by vehicle number and sort number; outcomes are returned per
         /// item rather than thrown.
         /// </summary>
         List<SyncResult> WholeTrailerStockup(string vehicleNumber, string sortNo);
+#endif
         /// <summary>
         /// 货品报损 用损坏的货品，货品分配生成shippingOrderAllocationDetail,
         /// 再用shippingOrderAllocationDetail补进shippingOrderDetail
@@ -51,10 +53,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void AllocateToPick(string shippingOrderId, string ownerId, string skuId, decimal pickQty, QueryModel invFilter);
         void UpdateShippingOrder(ShippingOrderEditDTO order);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 解除SO预占库位
         /// </summary>
         void FreeLocation(string shippingOrderId);
+#endif
         /// <summary>
         /// Applies the same UDF, waybill, vehicle and driver values to every order the search
         /// matches.
@@ -64,16 +68,20 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// Returns duty composites for several warehouses on one date.
         /// </summary>
         List<WorkDutyCompositeDto> SearchWorkDutyCompositeList(List<string> whgids, DateTime workDutyDate);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Each entry in the returned list reports the outcome for one item, so a batch can partly
         /// succeed.
         /// </summary>
         List<SyncResult> SaveInvTransferDisassemblys(List<InvTransferDisassemblyDTO> infos, string transferID);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Lines are passed as one string, so the caller must use the separator the implementation
         /// expects.
         /// </summary>
         List<SyncResult> DeleteInvTransferDisassembly(string strLine, string transferID);
+#endif
         void ReplaceLpnDetail(string transferID);
         /// <summary>
         /// 根据caseid获取LpnDetailLayer信息
@@ -90,10 +98,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void DamagedProcess(string shippingOrderId, string skuId, string toLoc, decimal damagedQty, string lpnId, string caseId, UDFSettingDTO udfSetting);
         void CrossWarehouseDelivery(string id);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Load拣货完成生成拣货点清
         /// </summary>
         void CheckLoadOrderPickedComplete(string loadId);
+#endif
         /// <summary>
         /// 装车完成出库
         /// 1.调用装车完成出库接口：POST /api/Load/LoadShipped

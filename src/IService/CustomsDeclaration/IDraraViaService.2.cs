@@ -25,26 +25,32 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
 
         List<ShippingPackingDetailListQueryDTO> GetWaveReviewInfo(SearchParameters seachParameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// IsWave is a string flag, not a bool, as it is in OrderReview and GetPrintInfo.
         /// </summary>
         WebApiResult OnekeyReview(string OrderId, string cartonNo, string IsWave);
+#endif
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消复核
         /// </summary>
         WebApiResult CancelReview(SearchParameters seachParameters);
+#endif
 
         /// <summary>
         /// 订单复核
         /// </summary>
         WebApiResult OrderReview(string shippingorderid, string cartonno, string skuid, List<string> serialList, decimal reviewQty,string IsWave,string Isserial,decimal weightqty,string ShippingPackingId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 检查复核数量
         /// </summary>
         void CheckReviewCount(string OrderId, string Skuid, decimal Reviewqty);
+#endif
 
         /// <summary>
         /// 更新订单重量
@@ -57,10 +63,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         List<string> GetShippingOrderById(string SHIPPING_ORDER_ID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取打印信息
         /// </summary>
         List<PrintLableQueryDTO> GetPrintInfo(string orderId, string IsWave);
+#endif
 
         /// <summary>
         /// 获取中通子包号

@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="seachParameters"></param>
         /// <returns></returns>
         List<ShippingPackingDetailListQueryDTO> GetWaveReviewInfo(SearchParameters seachParameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 订单一键复核
         /// </summary>
@@ -44,13 +45,16 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="IsWave"></param>
         /// <returns></returns>
         WebApiResult OnekeyReview(string OrderId, string cartonNo, string IsWave);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消复核
         /// </summary>
         /// <param name="seachParameters"></param>
         /// <returns></returns>
         WebApiResult CancelReview(SearchParameters seachParameters);
+#endif
         /// <summary>
         /// 订单复核
         /// </summary>
@@ -62,12 +66,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="ShippingPackingId"></param>
         /// <returns></returns>
         WebApiResult OrderReview(string shippingorderid, string cartonno, string skuid, List<string> serialList, decimal reviewQty, string IsWave, string Isserial, decimal weightqty, string ShippingPackingId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据订单和物料校验复核总数和出货总数
         /// </summary>
         /// <param name="OrderId"></param>
         /// <param name="Skuid"></param>
         void CheckReviewCount(string OrderId, string Skuid, decimal Reviewqty);
+#endif
         /// <summary>
         /// 更新标准重量
         /// </summary>
@@ -81,11 +87,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         /// <param name="SHIPPING_ORDER_ID"></param>
         List<string> GetShippingOrderById(string SHIPPING_ORDER_ID);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询打印信息
         /// </summary>
         /// <returns></returns>
         List<PrintLableQueryDTO> GetPrintInfo(string orderId,string IsWave);
+#endif
         /// <summary>
         /// 查询承运商运单
         /// </summary>

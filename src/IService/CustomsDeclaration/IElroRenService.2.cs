@@ -34,11 +34,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         ApiResult<object> GetInvBySkuAndOwner(string inventoryId, string skuId, string skuProperty, string FactoryId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 新增普通到货通知单回调接口
         /// </summary>
         /// <param name="receiptOrderLists"></param>
         ApiResult<string> SaveReceiptOrderTypeEqSales(List<ReceiptEditDTO> receiptOrderLists);
+#endif
 
         /// <summary>
         /// Returns model entities, fully qualified, for several shipping orders at once.

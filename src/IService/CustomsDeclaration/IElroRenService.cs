@@ -49,12 +49,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="FactoryId"></param>
         /// <returns></returns>
         ApiResult<object> GetInvBySkuAndOwner(string inventoryId, string skuId, string skuProperty, string FactoryId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 业务类型等于销售订单的收货单
         /// </summary>
         /// <param name="receiptOrderLists"></param>
         /// <returns></returns>
         ApiResult<string> SaveReceiptOrderTypeEqSales(List<ReceiptEditDTO> receiptOrderLists);
+#endif
 
         /// <summary>
         /// Returns every detail line of the given shipping orders.

@@ -21,18 +21,22 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void DeleteAttachmentAfterProcess(string countId, bool isHaveAttachment);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Creating and shipping happen in one call; the returned string is the only result handed
         /// back.
         /// </summary>
         string CreatedShippingOrderAndShipped(ShippingOrderEditDTO order);
+#endif
 
         string CreatedReceiptAndReceiving(ReceiptEditDTO order);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes only the receipt id; nothing is returned.
         /// </summary>
         void ReceivingDZeroOut(string receiptId);
+#endif
 
         ShippingOrderEditDTO GetShippingOrderEditDto(string orderId);
 

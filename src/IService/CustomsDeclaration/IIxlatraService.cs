@@ -21,20 +21,24 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
     {
         void UpdateInvCountUdf(string countId, UDFSettingDTO udfSetting);
         void DeleteAttachmentAfterProcess(string countId, bool isHaveAttachment);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Creates a shipping order from the DTO and ships it in the same call; returns a string
         /// result.
         /// </summary>
         string CreatedShippingOrderAndShipped(ShippingOrderEditDTO order);
+#endif
         /// <summary>
         /// IB调用生成SGASN并直接收货
         /// </summary>
         string CreatedReceiptAndReceiving(ReceiptEditDTO order);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Receiving step for the given receipt id; the exact effect is defined by the
         /// implementation.
         /// </summary>
         void ReceivingDZeroOut(string receiptId);
+#endif
         ShippingOrderEditDTO GetShippingOrderEditDto(string orderId);
         /// <summary>
         /// The attachment flag is passed as a string, not a bool, so callers must use the values

@@ -114,6 +114,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="isSerial">是否序列号</param>
         /// <param name="SerialDataList">序列号</param>
         void LpnCaseReceving(string receiptId, string lpnId, string caseNo, string skuId, string poId, decimal receivingQty, bool isSerial, List<ReceiptSerialDetailHistoryEditDTO> SerialDataList, LotAttributeDTO lot, string loc, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "", LpnEditDTO lpnData = null);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Lpn+箱入库(新方法)
         /// </summary>
@@ -132,12 +133,15 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="serialFrom">来源类型</param>
         /// <param name="lpnData">lpn数据</param>
         void LpnCaseRecevingNew(string receiptId, string lpnId, string caseNo, string skuId, string poId, decimal receivingQty, bool isSerial, List<ReceiptSerialDetailHistoryEditDTO> SerialDataList, LotAttributeDTO lot, string loc, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "", LpnEditDTO lpnData = null);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Despite the Is prefix, the result is a string, so callers read its content instead of
         /// testing a boolean.
         /// </summary>
         string IsReceivingComplete(string receiptId);
+#endif
 
         #region 发运复核
         /// <summary>
@@ -192,10 +196,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         object ScanSerialStockupPick(string orderId, string skuId, string loc, List<string> serials);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 校验SKU和箱号的关系
         /// </summary>
         object CheckSkuCase(string orderId, string skuId, string loc, string caseId, string lpnId);
+#endif
 
         /// <summary>
         /// 获取备货或拣货信息
@@ -333,45 +339,61 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="caseIds">箱号集合</param>
         List<SyncResult> RevokeWeightByCase(List<string> caseIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 备货
         /// </summary>
         List<SyncResult> Stockup(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 配货
         /// </summary>
         List<SyncResult> Allocate(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣货
         /// </summary>
         List<SyncResult> Pick(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 发运
         /// </summary>
         List<SyncResult> Shipping(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消备货
         /// </summary>
         List<SyncResult> CancelStockup(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消配货
         /// </summary>
         List<SyncResult> CancelAllocate(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消拣货
         /// </summary>
         List<SyncResult> CancelPick(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消发运
         /// </summary>
         List<SyncResult> CancelShipping(string tallyWorkId);
+#endif
 
         /// <summary>
         /// Keyed by tally work ID and returns one SyncResult.
@@ -402,12 +424,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         #endregion
 
         #region 出库序列号拣
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据发运单id 及序列号获取序列号信息
         /// </summary>
         /// <param name="OrderId">发运ID</param>
         /// <param name="SerialNo">序列号</param>
         object GetInvSerialInfo(string OrderId, string SerialNo);
+#endif
 
         /// <summary>
         /// 取消拣货
@@ -563,10 +587,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         List<object> GetPlanDetails(List<string> loadIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询理货装车发运
         /// </summary>
         List<LoadOrderDetailQueryDTO> GetLoadOrderDetailsSummary(List<string> loadIds, string vinNumber, PageInfo pageInfo);
+#endif
 
         /// <summary>
         /// 理货直发 - 批量装车

@@ -125,16 +125,20 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="serialFrom"></param>
         /// <param name="lpnData"></param>
         void LpnCaseReceving(string receiptId, string lpnId, string caseNo, string skuId, string poId, decimal receivingQty, bool isSerial, List<ReceiptSerialDetailHistoryEditDTO> SerialDataList, LotAttributeDTO lot, string loc, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "", LpnEditDTO lpnData = null);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 新版lpncase收货接口-解决部分缺陷
         /// </summary>
         void LpnCaseRecevingNew(string receiptId, string lpnId, string caseNo, string skuId, string poId, decimal receivingQty, bool isSerial, List<ReceiptSerialDetailHistoryEditDTO> SerialDataList, LotAttributeDTO lot, string loc, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "", LpnEditDTO lpnData = null);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 是否收货完成
         /// </summary>
         /// <param name="receiptId"></param>
         /// <returns></returns>
         string IsReceivingComplete(string receiptId);
+#endif
         /// <summary>
         /// 按出货订单和lpn获取是否需要扫箱箱号和是否需要校验批次、货值信息
         /// </summary>
@@ -196,6 +200,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="serials"></param>
         /// <returns></returns>
         object ScanSerialStockupPick(string orderId, string skuId, string loc, List<string> serials);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 备货自动拣货(拣货区)
         /// </summary>
@@ -205,6 +210,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="lpnId"></param>
         /// <returns></returns>
         object CheckSkuCase(string orderId, string skuId, string loc, string caseId, string lpnId);
+#endif
         /// <summary>
         /// 查询出货备货明细
         /// </summary>
@@ -354,55 +360,71 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
 
         #region 步骤
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 备货
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> Stockup(string tallyWorkId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 分配
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> Allocate(string tallyWorkId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣货
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> Pick(string tallyWorkId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 出货
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> Shipping(string tallyWorkId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 撤销备货
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> CancelStockup(string tallyWorkId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 撤销分配
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> CancelAllocate(string tallyWorkId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 撤销拣货
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> CancelPick(string tallyWorkId);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 撤销出货
         /// </summary>
         /// <param name="tallyWorkId"></param>
         /// <returns></returns>
         List<SyncResult> CancelShipping(string tallyWorkId);
+#endif
 
         /// <summary>
         /// 总单关闭
@@ -436,6 +458,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="datas"></param>
         /// <param name="orderid"></param>
         void UpdateTallyWorkDetailQty(List<UpdateTallyWorkDetailQtyDTO> datas, string orderid);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 扫描序列号返回理货明细
         /// </summary>
@@ -443,6 +466,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="SerialNo"></param>
         /// <returns></returns>
         object GetInvSerialInfo(string OrderId, string SerialNo);
+#endif
 
         /// <summary>
         /// 序列号另产品取消拣货
@@ -609,6 +633,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="loadIds"></param>
         /// <returns></returns>
         List<object> GetPlanDetails(List<string> loadIds);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// ode按识别号分类
         /// </summary>
@@ -617,6 +642,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="pageInfo"></param>
         /// <returns></returns>
         List<LoadOrderDetailQueryDTO> GetLoadOrderDetailsSummary(List<string> loadIds, string vinNumber, PageInfo pageInfo);
+#endif
         /// <summary>
         /// Loads containers for the given load orders onto one vehicle and returns an int count.
         /// When isCompleteLoad is true, the call also marks the load as finished rather than only

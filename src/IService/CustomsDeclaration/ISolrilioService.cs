@@ -9,10 +9,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
     /// </summary>
     public interface ISolrilioService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Records partial arrival for the listed receipt details only.
         /// </summary>
         void ReceiptPartArrival(string receiptId, System.Collections.Generic.List<ReceiptDetailEditDTO> details);
+#endif
         /// <summary>
         /// Creates a pre-quality-check record for the receipt.
         /// </summary>
@@ -28,11 +30,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
          /// <param name="scanInfo"></param>
          /// <param name="invCountTaskId"></param>
          void SetInvcountTaskParam(string invcountDetailType, string invcountId, string loc = null, InvCountScanPara scanInfo = null, string invCountTaskId = null, string ownerId = null, string skuId = null, InvCountEditDTO invCountEditDTO = null);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 确认盘差单
         /// </summary>
         /// <returns></returns>
         string ExecInvCount(decimal qty = 0);
+#endif
 
         /// <summary>
         /// Rejects quality for one receipt line and records the remark.

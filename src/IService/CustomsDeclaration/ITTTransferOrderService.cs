@@ -53,14 +53,18 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// 类似于收货按钮
         /// </summary>
         void ShippingOrderHC(string id);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Queries warehouse inventory for a transfer; TargetOwnerID names the owner the stock
         /// would move to.
         /// </summary>
         List<InvTransferDataQueryDTO> QueryWhInvByWh(SearchParameters serachpara, string TargetOwnerID);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Generates a receipt from the shipping order of the given transfer order id.
         /// </summary>
         void GenralReceiptByYCShippingOrder(string id);
+#endif
     }
 }

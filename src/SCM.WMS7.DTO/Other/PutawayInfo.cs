@@ -16,7 +16,7 @@ namespace SCM.WMS7.DTO.Other
         public bool IsSameSkuLpnToSameLoc { get; set; }
         public string LPN_Id { get; set; }
         public string Owner_Id { get; set; }
-        public string PutawayMethodType { get; set; }
+        public SCM.WMS7.Service.Common.PutawayMethodType PutawayMethodType { get; set; }
         public List<string> ReceiptIds { get; set; }
         public string Receipt_Id { get; set; }
         public string SKU_Id { get; set; }

@@ -4,6 +4,7 @@ namespace SCM.WMS7.DTO.Other
 {
     public class ReplenishmentRenturn
     {
+        public string IS_LOW_MIN { get; set; }
         public decimal? LINE_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PRIPRITY { get; set; }

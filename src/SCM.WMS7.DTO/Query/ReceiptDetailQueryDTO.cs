@@ -9,6 +9,8 @@ namespace SCM.WMS7.DTO.Query
         public int DISTRIBUTE_STATUS_SC { get; set; }
         public string EA_UOM_ID { get; set; }
         public decimal? EXPECTED_QTY { get; set; }
+        /// <summary>The quantity of the line already distributed (DistributeService.SearchDistributedQty); not a column.</summary>
+        public decimal? DISTRIBUTED_QTY { get; set; }
         public string EXTERNAL_RECEIPT_ID { get; set; }
         public decimal LINE_ID { get; set; }
         public string LOC { get; set; }

@@ -27,6 +27,8 @@ namespace SCM.WMS7.DTO.Query
         public string SO_UDF3 { get; set; }
         public string SO_UDF35 { get; set; }
         public string SO_UDF6 { get; set; }
+        public decimal? TOTAL_ALLOCATED_QTY { get; set; }
+        public decimal? TOTAL_SHIPPED_QTY { get; set; }
         public decimal? TOTAL_STOCKUP_QTY { get; set; }
         public string WAVE_ID { get; set; }
         public List<ShippingOrderDetailQueryDTO> orderdetail { get; set; }

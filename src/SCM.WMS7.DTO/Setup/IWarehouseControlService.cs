@@ -4,6 +4,6 @@ namespace SCM.WMS7.DTO.Setup
 {
     public interface IWarehouseControlService
     {
-        object SendCancelAllocateReleaseAsync(string shippingorderid, List<shipping_pick_detail> successPickDetails);
+        System.Threading.Tasks.Task<object> SendCancelAllocateReleaseAsync(string shippingorderid, List<shipping_pick_detail> successPickDetails);
     }
 }

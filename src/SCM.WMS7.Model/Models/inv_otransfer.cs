@@ -18,6 +18,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_OTRANSFER_OPERATION_FLOW { get; set; }
         public string INV_PS_GUID { get; set; }
         public string IS_BILLING { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
         public string OMS_TRANSFER_ID { get; set; }
         public string ORDER_FROM_SC { get; set; }
         public string OTRANSFER_CONFIRM_BY { get; set; }

@@ -105,5 +105,14 @@ namespace SCM.WMS7.Model.Models
         /// <summary>Not a column: a value the service layer carries on the row.</summary>
         [NotMapped]
         public string WaveNbr { get; set; }
+
+        /// <summary>
+        /// The order flow steps (status codes) that a wave made from this template leaves out of its orders' process
+        /// lists. No column of the template names such steps, so a template leaves none out.
+        /// </summary>
+        public List<int> GetExcludeFlowStatus()
+        {
+            return new List<int>();
+        }
     }
 }

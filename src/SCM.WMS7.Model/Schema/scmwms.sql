@@ -441,8 +441,8 @@ CREATE TABLE IF NOT EXISTS `assembly_pick_detail` (
 
 CREATE TABLE IF NOT EXISTS `assembly_putaway_detail` (
   `ASSEMBLY_DETAIL_NUM` decimal(18,6) NOT NULL DEFAULT 0,
-  `ASSEMBLY_ID` varchar(64) NOT NULL,
-  `ASSEMBLY_PICK_ID` varchar(64) NULL,
+  `ASSEMBLY_ID` varchar(64) NULL,
+  `ASSEMBLY_PICK_ID` varchar(64) NOT NULL,
   `CASE_ID` varchar(64) NULL,
   `KEY_LOT` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
@@ -461,7 +461,7 @@ CREATE TABLE IF NOT EXISTS `assembly_putaway_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`ASSEMBLY_ID`)
+  PRIMARY KEY (`ASSEMBLY_PICK_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `assembly_serial_detail` (
@@ -471,7 +471,7 @@ CREATE TABLE IF NOT EXISTS `assembly_serial_detail` (
   `GUID` varchar(64) NOT NULL,
   `LOT_ATTR09` varchar(255) NULL,
   `OWNER_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(18,6) NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SERIAL_STATUS` int NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
@@ -759,6 +759,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable` (
   `INVOICE_NO` varchar(64) NULL,
   `INVOICE_TYPE` varchar(64) NULL,
   `IS_EDI_SYNC_OMS` varchar(64) NULL,
+  `PAYABLE_CHARGE` decimal(18,6) NOT NULL DEFAULT 0,
   `PAYABLE_DATE` datetime NULL,
   `PAYABLE_ID` varchar(64) NOT NULL,
   `PAYABLE_UDF10` varchar(255) NULL,
@@ -768,6 +769,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable` (
   `STATEMENT_DATE` datetime NULL,
   `STATEMENT_ID` varchar(64) NULL,
   `STATUS` decimal(18,6) NOT NULL DEFAULT 0,
+  `TAX_CHARGE` decimal(18,6) NOT NULL DEFAULT 0,
   `TOTAL_BILLING_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `TOTAL_CONTRACT_CHARGE` decimal(18,6) NOT NULL DEFAULT 0,
   `TOTAL_ORIGINAL_BILLING_QTY` decimal(18,6) NOT NULL DEFAULT 0,
@@ -854,7 +856,7 @@ CREATE TABLE IF NOT EXISTS `billing_rate` (
   `RATE_NAME` varchar(255) NULL,
   `ST_RATE_ID` varchar(64) NULL,
   `TAX_CATEGORY` varchar(255) NULL,
-  `TAX_RATE` decimal(18,6) NOT NULL DEFAULT 0,
+  `TAX_RATE` decimal(18,6) NULL,
   `TIME_FRAME_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
   PRIMARY KEY (`RATE_ID`)
@@ -2109,10 +2111,10 @@ CREATE TABLE IF NOT EXISTS `disassembly_pick_detail` (
 
 CREATE TABLE IF NOT EXISTS `disassembly_putaway_detail` (
   `CASE_ID` varchar(64) NULL,
-  `DISASSEMBLY_ID` varchar(64) NOT NULL,
-  `DISASSEMBLY_PICK_ID` varchar(64) NULL,
+  `DISASSEMBLY_ID` varchar(64) NULL,
+  `DISASSEMBLY_PICK_ID` varchar(64) NOT NULL,
   `KEY_LOT` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` decimal(18,6) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
@@ -2130,7 +2132,7 @@ CREATE TABLE IF NOT EXISTS `disassembly_putaway_detail` (
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
   `ZONE_ID` varchar(64) NULL,
-  PRIMARY KEY (`DISASSEMBLY_ID`, `LINE_ID`)
+  PRIMARY KEY (`DISASSEMBLY_PICK_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `disassembly_status` (
@@ -2393,7 +2395,7 @@ CREATE TABLE IF NOT EXISTS `event_log` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `evtatro_engineer_vinv` (
-  `AVAILABLEQTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `AVAILABLEQTY` decimal(18,6) NULL,
   `INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LOT_ATTR01` varchar(255) NULL,
@@ -2425,7 +2427,7 @@ CREATE TABLE IF NOT EXISTS `evtatro_engineer_vinv` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `evtatro_physical_vinv` (
-  `AVAILABLEQTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `AVAILABLEQTY` decimal(18,6) NULL,
   `INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `LOT_ATTR03` varchar(255) NULL,
   `LOT_ATTR04` varchar(255) NULL,
@@ -3485,7 +3487,7 @@ CREATE TABLE IF NOT EXISTS `inv_loc_middle` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  `YEAR_MONTH_DAY` decimal(18,6) NOT NULL DEFAULT 0,
+  `YEAR_MONTH_DAY` varchar(255) NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -3746,6 +3748,7 @@ CREATE TABLE IF NOT EXISTS `inv_move_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_move_pick_detail` (
+  `BIN_ID` varchar(64) NULL,
   `CASE_ID` varchar(64) NULL,
   `CREATED_BY` varchar(255) NULL,
   `CREATED_DATE` datetime NULL,
@@ -3830,6 +3833,7 @@ CREATE TABLE IF NOT EXISTS `inv_otransfer` (
   `INV_OTRANSFER_OPERATION_FLOW` text NULL,
   `INV_PS_GUID` varchar(64) NULL,
   `IS_BILLING` varchar(64) NULL,
+  `IS_EDI_SYNC_FLG` varchar(64) NULL,
   `OMS_TRANSFER_ID` varchar(64) NULL,
   `ORDER_FROM_SC` varchar(64) NULL,
   `OTRANSFER_CONFIRM_BY` varchar(255) NULL,
@@ -5354,7 +5358,7 @@ CREATE TABLE IF NOT EXISTS `lot_template_detail` (
   `LOT_ATTR_MANDATORY_KEY` varchar(255) NULL,
   `LOT_ATTR_NO` varchar(64) NULL,
   `LOT_ATTR_RF_VISIBLE` varchar(255) NULL,
-  `LOT_ATTR_SEQNO` varchar(255) NULL,
+  `LOT_ATTR_SEQNO` decimal(18,6) NULL,
   `LOT_ATTR_TYPE` varchar(64) NULL,
   `LOT_ATTR_VALUE` text NULL,
   `LOT_ATTR_WEB_VISIBLE` varchar(255) NULL,
@@ -5953,7 +5957,7 @@ CREATE TABLE IF NOT EXISTS `owner` (
   `BOM_VALIDATION_RULE_ID` varchar(64) NULL,
   `CARTON_GROUP` varchar(255) NULL,
   `CARTON_RULE_ID` varchar(64) NULL,
-  `CREDIT_LIMIT` varchar(255) NULL,
+  `CREDIT_LIMIT` decimal(18,6) NULL,
   `DATA_DEFAULT_RULE_ID` varchar(64) NULL,
   `DECOMPOSING_IN_RULE_ID` varchar(64) NULL,
   `DESCR_C` varchar(255) NULL,
@@ -8267,12 +8271,12 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
   `PACK_QTY` decimal(18,6) NULL,
   `PRODUCE_DATE` datetime NULL,
   `RDH_GUID` varchar(64) NULL,
-  `RECEIPT_ID` varchar(64) NOT NULL,
+  `RECEIPT_ID` varchar(64) NULL,
   `RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `RECEIPT_SERIAL_STATUS` int NOT NULL DEFAULT 0,
   `RSDH_UDF1` varchar(255) NULL,
   `RSDH_UDF3` varchar(255) NULL,
-  `SERIAL_GUID` varchar(64) NULL,
+  `SERIAL_GUID` varchar(64) NOT NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SERIAL_QR_CODE` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
@@ -8281,7 +8285,7 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
   `STORAGE_LOCATION` varchar(255) NULL,
   `VENDOR_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`RECEIPT_ID`)
+  PRIMARY KEY (`SERIAL_GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_sign_detail` (
@@ -9047,7 +9051,7 @@ CREATE TABLE IF NOT EXISTS `sampling_container_task_detail` (
   `DETAIL_COLLECTION_TYPE` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
   `OWNER_ID` varchar(64) NULL,
-  `QTY_EACH` decimal(18,6) NOT NULL DEFAULT 0,
+  `QTY_EACH` decimal(18,6) NULL,
   `ROW_VERSION` varchar(255) NULL,
   `SAMPLING_CONTAINER_ID` varchar(64) NULL,
   `SAMPLING_SKU_QTY` decimal(18,6) NULL,
@@ -10304,9 +10308,9 @@ CREATE TABLE IF NOT EXISTS `shipping_packing_detail_list` (
 
 CREATE TABLE IF NOT EXISTS `shipping_packing_order_list` (
   `PACKING_STATUS_SC` int NOT NULL DEFAULT 0,
-  `SHIPPING_ORDER_ID` varchar(64) NULL,
+  `SHIPPING_ORDER_ID` varchar(64) NOT NULL,
   `SHIPPING_PACKING_ID` varchar(64) NOT NULL,
-  PRIMARY KEY (`SHIPPING_PACKING_ID`)
+  PRIMARY KEY (`SHIPPING_PACKING_ID`, `SHIPPING_ORDER_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_pallet_plan` (
@@ -11030,7 +11034,7 @@ CREATE TABLE IF NOT EXISTS `sku_class` (
   `IS_TRACK_VENDOR` varchar(64) NULL,
   `LOT_TEMPLATE_ID` varchar(64) NULL,
   `MOVE_PUTAWAY_RULE_ID` varchar(64) NULL,
-  `OUTBOUND_SHELFLIFE_BL` decimal(18,6) NOT NULL DEFAULT 0,
+  `OUTBOUND_SHELFLIFE_BL` decimal(18,6) NULL,
   `PACK_ID` varchar(64) NULL,
   `PALLETIZED_RULE_ID` varchar(64) NULL,
   `PREALLOCATE_RULE_ID` varchar(64) NULL,
@@ -11565,7 +11569,7 @@ CREATE TABLE IF NOT EXISTS `sku_rule` (
   `SERIAL_LENGTH` decimal(18,6) NULL,
   `SERIAL_RULE_ID` varchar(64) NULL,
   `SHELF_LIFE_DAYS` decimal(18,6) NULL,
-  `SHELF_LIFE_IN_DAYS` decimal(18,6) NOT NULL DEFAULT 0,
+  `SHELF_LIFE_IN_DAYS` decimal(18,6) NULL,
   `SHELF_LIFE_OT_DAYS` int NULL,
   `SHELF_LIFE_TYPE_SC` varchar(64) NULL,
   `SKU_GROUP1` varchar(255) NULL,
@@ -11894,7 +11898,7 @@ CREATE TABLE IF NOT EXISTS `tally_packing_actual_detail` (
   `GUID` varchar(64) NOT NULL,
   `IS_REVIEW` varchar(64) NULL,
   `NINE_CODE` varchar(64) NULL,
-  `ORDER_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `ORDER_LINE_ID` decimal(18,6) NULL,
   `PACKING_DETAIL_GUID` varchar(64) NULL,
   `PACKING_PLAN_GUID` varchar(64) NULL,
   `PACKING_QTY` decimal(18,6) NULL,
@@ -11916,7 +11920,7 @@ CREATE TABLE IF NOT EXISTS `tally_packing_plan_detail` (
   `CREATED_DATE` datetime NULL,
   `EA_UOM_ID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
-  `ORDER_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `ORDER_LINE_ID` decimal(18,6) NULL,
   `PACKING_PLAN_GUID` varchar(64) NULL,
   `PACKING_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `PACK_ID` varchar(64) NULL,
@@ -12664,6 +12668,7 @@ CREATE TABLE IF NOT EXISTS `validation_in_rule` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `validation_in_rule_detail` (
+  `API_ADDRESS` text NULL,
   `APPROACHING_EXPIRE_SC` varchar(64) NULL,
   `BUYOUT_VALIDATION_SC` varchar(64) NULL,
   `CONSTRAINTS_EXCUTE_MODEL` varchar(255) NULL,
@@ -12680,10 +12685,11 @@ CREATE TABLE IF NOT EXISTS `validation_in_rule_detail` (
   `LIEF_CYCLE_NO_RECEIPT` varchar(255) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `NONE_CASE_SC` varchar(64) NULL,
-  `NONE_LPN_SC` int NOT NULL DEFAULT 0,
+  `NONE_LPN_SC` varchar(64) NULL,
   `OVERAGE_BENCHMAKE` varchar(255) NULL,
   `PERCENT_OVERAGE_ASN` int NULL,
   `RECEIVING_STRATEGY` varchar(255) NULL,
+  `RULE_CALL_NAME` varchar(255) NULL,
   `TEMPLATE_MSG` text NULL,
   `UPDATED_DATE` datetime NULL,
   `VALIDATION_IN_RULE_ID` varchar(64) NOT NULL,
@@ -13373,7 +13379,7 @@ CREATE TABLE IF NOT EXISTS `wave_pick_task` (
   `PICK_AREA` varchar(255) NULL,
   `PICK_TASK_TYPE` varchar(64) NULL,
   `REMARKS` text NULL,
-  `REPLENISHMENT_STATUS` int NOT NULL DEFAULT 0,
+  `REPLENISHMENT_STATUS` varchar(64) NULL,
   `SUM_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `SUM_VOLUME` decimal(18,6) NOT NULL DEFAULT 0,
   `SUM_WEIGHT` decimal(18,6) NOT NULL DEFAULT 0,
@@ -13451,7 +13457,7 @@ CREATE TABLE IF NOT EXISTS `wave_pick_task_detail` (
   `ORDER_STATUS_SC` int NULL,
   `OWNER_ID` varchar(64) NULL,
   `PACK_ID` varchar(64) NULL,
-  `PACK_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `PACK_QTY` decimal(18,6) NULL,
   `PICKED_QTY` decimal(18,6) NULL,
   `PICK_AREA` varchar(255) NULL,
   `PICK_ID` varchar(64) NULL,
@@ -13493,15 +13499,64 @@ CREATE TABLE IF NOT EXISTS `wave_status` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `wave_stockup_detail` (
+  `CASE_ID` varchar(64) NULL,
+  `CREATED_BY` varchar(255) NULL,
+  `CREATED_DATE` datetime NULL,
+  `CUSTOMER_ID` varchar(64) NULL,
+  `EA_UOM_ID` varchar(64) NULL,
+  `EXPIRE_DATE` datetime NULL,
+  `EXTERNAL_LOT` varchar(64) NULL,
   `FCL_LOGO` varchar(255) NULL,
   `GUID` varchar(64) NOT NULL,
+  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
+  `LOT` varchar(64) NULL,
+  `LOT_ATTR01` varchar(255) NULL,
+  `LOT_ATTR02` varchar(255) NULL,
+  `LOT_ATTR03` varchar(255) NULL,
+  `LOT_ATTR04` varchar(255) NULL,
+  `LOT_ATTR05` varchar(255) NULL,
+  `LOT_ATTR06` varchar(255) NULL,
+  `LOT_ATTR07` varchar(255) NULL,
+  `LOT_ATTR08` varchar(255) NULL,
+  `LOT_ATTR09` varchar(255) NULL,
+  `LOT_ATTR10` varchar(255) NULL,
+  `LOT_ATTR11` varchar(255) NULL,
+  `LOT_ATTR12` varchar(255) NULL,
+  `LOT_ATTR13` varchar(255) NULL,
+  `LOT_ATTR14` varchar(255) NULL,
+  `LOT_ATTR15` varchar(255) NULL,
+  `LOT_ATTR16` varchar(255) NULL,
+  `LOT_ATTR17` varchar(255) NULL,
+  `LOT_ATTR18` varchar(255) NULL,
+  `LOT_ATTR19` varchar(255) NULL,
+  `LOT_ATTR20` varchar(255) NULL,
+  `LOT_ATTR21` varchar(255) NULL,
+  `LOT_ATTR22` varchar(255) NULL,
+  `LOT_ATTR23` varchar(255) NULL,
+  `LOT_ATTR24` varchar(255) NULL,
+  `LOT_ATTR25` varchar(255) NULL,
+  `LOT_ATTR26` datetime NULL,
+  `LOT_ATTR27` datetime NULL,
+  `LOT_ATTR28` decimal(18,6) NULL,
+  `LOT_ATTR29` decimal(18,6) NULL,
+  `LOT_ATTR30` decimal(18,6) NULL,
   `LPN_ID` varchar(64) NULL,
   `ORDER_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `OWNER_ID` varchar(64) NULL,
+  `PACK_ID` varchar(64) NULL,
+  `PACK_LEVEL` varchar(255) NULL,
+  `PACK_QTY` decimal(18,6) NULL,
+  `PRODUCE_DATE` datetime NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `SKU_OWNER_ID` varchar(64) NULL,
+  `SKU_PROPERTY` varchar(255) NULL,
   `STOCKUP_QTY` decimal(18,6) NULL,
+  `UOM_ID` varchar(64) NULL,
+  `UPDATED_BY` varchar(255) NULL,
+  `UPDATED_DATE` datetime NULL,
   `WAVE_ID` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -13656,7 +13711,7 @@ CREATE TABLE IF NOT EXISTS `wave_template_rotation` (
   `EXECUTE_SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `IS_ACTIVE` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `SORT_MODE_SC` decimal(18,6) NOT NULL DEFAULT 0,
+  `SORT_MODE_SC` varchar(64) NULL,
   `WAVE_SORT_FIELD` varchar(255) NULL,
   `WAVE_TEMPLATE_ID` varchar(64) NOT NULL,
   PRIMARY KEY (`WAVE_TEMPLATE_ID`, `LINE_ID`)
@@ -13754,7 +13809,7 @@ CREATE TABLE IF NOT EXISTS `wh_kpi_rule_time_effectiveness` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `work_duty` (
-  `DUTY_DAY` decimal(18,6) NOT NULL DEFAULT 0,
+  `DUTY_DAY` datetime NOT NULL DEFAULT '1900-01-01 00:00:00',
   `PERSONNEL_ID` varchar(64) NULL,
   `PLATFORM_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
@@ -13835,7 +13890,9 @@ CREATE OR REPLACE VIEW `v_abc_analysis_detail` AS
 SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
        t0.`ABC_ANALYSIS_LEVEL` AS `ABC_ANALYSIS_LEVEL`,
        t0.`ORIGINAL_SKU_ABC` AS `ORIGINAL_SKU_ABC`,
-       t0.`SEQ_NO` AS `SEQ_NO`
+       t0.`SEQ_NO` AS `SEQ_NO`,
+       t0.`SKU_ID` AS `SKU_ID`,
+       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`
   FROM `abc_analysis_detail` t0;
 
 CREATE OR REPLACE VIEW `v_abc_analysis_detail_list` AS
@@ -14222,7 +14279,7 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`SKU_NAME` AS `SKU_NAME`,
        t0.`UOM_ID` AS `UOM_ID`
   FROM `receipt_detail` t0
-  LEFT JOIN `receipt_serial_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`
+  LEFT JOIN `receipt_detail_lpn` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID` AND t1.`LINE_ID` = t0.`LINE_ID`
   LEFT JOIN `receipt_detail_udf` t2 ON t2.`RECEIPT_ID` = t0.`RECEIPT_ID` AND t2.`LINE_ID` = t0.`LINE_ID`;
 
 CREATE OR REPLACE VIEW `v_receipt_detail_history` AS
@@ -14327,7 +14384,7 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`VOLUME` AS `VOLUME`,
        t0.`WIDTH` AS `WIDTH`
   FROM `receipt_detail` t0
-  LEFT JOIN `receipt_serial_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`
+  LEFT JOIN `receipt_detail_lpn` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID` AND t1.`LINE_ID` = t0.`LINE_ID`
   LEFT JOIN `receipt_detail_udf` t2 ON t2.`RECEIPT_ID` = t0.`RECEIPT_ID` AND t2.`LINE_ID` = t0.`LINE_ID`
   LEFT JOIN `receipt` t3 ON t3.`RECEIPT_ID` = t0.`RECEIPT_ID`;
 
@@ -15129,22 +15186,22 @@ SELECT t1.`CUSTOMER_ID` AS `CUSTOMER_ID`,
   LEFT JOIN `wave_pallet_estimation` t1 ON t1.`WAVE_ID` = t0.`WAVE_ID`;
 
 CREATE OR REPLACE VIEW `v_wave_stockup_detail` AS
-SELECT t1.`CONTAINER_TYPE` AS `CONTAINER_TYPE`,
-       t2.`CUSTOMER_ID` AS `CUSTOMER_ID`,
-       t2.`CUSTOMER_NAME` AS `CUSTOMER_NAME`,
+SELECT t3.`CONTAINER_TYPE` AS `CONTAINER_TYPE`,
+       t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
+       t1.`CUSTOMER_NAME` AS `CUSTOMER_NAME`,
        t0.`GUID` AS `GUID`,
        t1.`IS_SAMPLED` AS `IS_SAMPLED`,
-       t1.`LOC_CONVERGE` AS `LOC_CONVERGE`,
-       t3.`LOC_GROUP` AS `LOC_GROUP`,
+       t3.`LOC_CONVERGE` AS `LOC_CONVERGE`,
+       t4.`LOC_GROUP` AS `LOC_GROUP`,
        CAST(NULL AS CHAR(255)) AS `LOC_GROUP_ID`,
-       CAST(NULL AS DECIMAL(18,6)) AS `PALLET_VOLUME_LIMIT`,
-       CAST(NULL AS DECIMAL(18,6)) AS `PALLET_WEIGHT_LIMIT`,
-       CAST(NULL AS CHAR(255)) AS `PICK_AREA`,
+       t1.`PALLET_VOLUME_LIMIT` AS `PALLET_VOLUME_LIMIT`,
+       t1.`PALLET_WEIGHT_LIMIT` AS `PALLET_WEIGHT_LIMIT`,
+       t2.`PICK_AREA` AS `PICK_AREA`,
        CAST(NULL AS CHAR(255)) AS `PICK_MODE`,
-       t3.`PK_LOGICAL_LOC` AS `PK_LOGICAL_LOC`,
+       t4.`PK_LOGICAL_LOC` AS `PK_LOGICAL_LOC`,
        CAST(NULL AS CHAR(255)) AS `PREC_VOLUME`,
        CAST(NULL AS CHAR(255)) AS `PREC_WEIGHT`,
-       CAST(NULL AS CHAR(255)) AS `RELEASE_STATUS`,
+       t2.`RELEASE_STATUS` AS `RELEASE_STATUS`,
        CAST(NULL AS CHAR(255)) AS `RELEASE_STATUS_CODE`,
        CAST(NULL AS CHAR(255)) AS `STOCKUP_CASE`,
        0 AS `STOCKUP_LNUM`,
@@ -15152,13 +15209,14 @@ SELECT t1.`CONTAINER_TYPE` AS `CONTAINER_TYPE`,
        CAST(NULL AS CHAR(255)) AS `STOCKUP_WGT`,
        CAST(NULL AS CHAR(255)) AS `TARE3`,
        CAST(NULL AS CHAR(255)) AS `TO_LOC_ID`,
-       CAST(NULL AS CHAR(255)) AS `TO_LPN_ID`,
+       t2.`TO_LPN_ID` AS `TO_LPN_ID`,
        CAST(NULL AS DECIMAL(18,6)) AS `VOLUME3`,
        t0.`WAVE_ID` AS `WAVE_ID`
   FROM `wave_stockup_detail` t0
-  LEFT JOIN `wave_stockup_lpn_sampled_dtl` t1 ON t1.`WAVE_ID` = t0.`WAVE_ID`
-  LEFT JOIN `shipping_trade_partner` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
-  LEFT JOIN `location` t3 ON t3.`LOC` = t0.`LOC`;
+  LEFT JOIN `customer` t1 ON t1.`CUSTOMER_ID` = t0.`CUSTOMER_ID`
+  LEFT JOIN `shipping_stockup_detail` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID` AND t2.`LINE_ID` = t0.`LINE_ID`
+  LEFT JOIN `wave_stockup_lpn_sampled_dtl` t3 ON t3.`WAVE_ID` = t0.`WAVE_ID`
+  LEFT JOIN `location` t4 ON t4.`LOC` = t0.`LOC`;
 
 CREATE OR REPLACE VIEW `vinv_lot` AS
 SELECT t1.`EXPIRE_DATE` AS `EXPIRE_DATE`,
@@ -15199,6 +15257,7 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        t0.`LOT_ATTR06` AS `LOT_ATTR06`,
        t0.`LOT_ATTR15` AS `LOT_ATTR15`,
        t0.`LPN_ID` AS `LPN_ID`,
+       t2.`NET_WGT` AS `NET_WGT`,
        t0.`OWNER_ID` AS `OWNER_ID`,
        t2.`OWNER_NAME` AS `OWNER_NAME`,
        t1.`PACK_ID` AS `PACK_ID`,
@@ -15218,7 +15277,7 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
        t1.`ZONE_ID` AS `ZONE_ID`
   FROM `inv_lot_loc_lpn_case` t0
   LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`
-  LEFT JOIN `owner` t2 ON t2.`OWNER_ID` = t0.`OWNER_ID`;
+  LEFT JOIN `sku` t2 ON t2.`OWNER_ID` = t0.`SKU_OWNER_ID` AND t2.`SKU_ID` = t0.`SKU_ID`;
 
 CREATE OR REPLACE VIEW `vinv_sku` AS
 SELECT t0.`INV_QTY` AS `INV_QTY`,

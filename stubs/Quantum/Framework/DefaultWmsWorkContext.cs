@@ -242,8 +242,6 @@ namespace Quantum.Framework
 
         public DateTime SysDate => DateTime.Now;
 
-        public IReadOnlyDictionary<string, object> Option => paras;
-
         public object GetPara(string key)
         {
             return key != null && paras.TryGetValue(key, out var v) ? v : null;

@@ -107,50 +107,5 @@ namespace Quantum.Framework
         object GetPara(string key);
 
         void SetPara(string key, object value);
-
-        /// <summary>The values put on the context with <see cref="SetPara"/> (the context's options).</summary>
-        IReadOnlyDictionary<string, object> Option { get; }
-
-        /// <summary>This context (for callers written against the framework's wrapper).</summary>
-        IWmsWorkContext WorkContext => this;
-
-        /// <summary>Same as <see cref="GetWhGid"/>.</summary>
-        string CurrentWarehouse => GetWhGid();
-
-        /// <summary>Same as <see cref="GetWhGid"/>.</summary>
-        string WhID => GetWhGid();
-
-        /// <summary>The code (WH_ID) of the context's warehouse.</summary>
-        string WarehouseCode => GetWh()?.WH_ID;
-
-        /// <summary>The owner the context's warehouse works for (its OwnerId).</summary>
-        string WhOwner => GetWh()?.OwnerId;
-
-        /// <summary>The facility (LOCATION_ID) of the context's warehouse.</summary>
-        string FacilityId => GetWh()?.LOCATION_ID;
-
-        /// <summary>The device (PDA) the request comes from, as put on the context with SetPara("DeviceNo", ...).</summary>
-        string DeviceNo => GetPara("DeviceNo") as string;
-
-        /// <summary>The client address of the request, as put on the context with SetPara("LoginIp", ...).</summary>
-        string LoginIp => GetPara("LoginIp") as string;
-
-        /// <summary>The name of the user the context works for.</summary>
-        string LoginName => User?.UserName;
-
-        /// <summary>Same as <see cref="LoginName"/>.</summary>
-        string LoginUserName => LoginName;
-
-        /// <summary>Same as <see cref="UserId"/>.</summary>
-        string CurrentUserId => UserId;
-
-        /// <summary>The language of the user the context works for.</summary>
-        string CurrentLangId => User?.LANG ?? global::Quantum.FrameWorkCore.UserSession.UserContext.GetUserLanguages();
-
-        /// <summary>The client (tenant, TTID) the context works for.</summary>
-        string ClientID => User?.TTID;
-
-        /// <summary>The key the session authenticates with (its token, else its session id).</summary>
-        string ConnectWmsAuthKey => global::Quantum.FrameWorkCore.UserSession.UserContext.GetToken() ?? Identity?.Ssid;
     }
 }

@@ -30,6 +30,18 @@ namespace SCM.WMS7.Service.Common.InvCount.GenerateDetail
         {
         }
 
+        /// <summary>
+        /// The next count task numbers of the warehouse (INVCOUNT_TASK), count of them.
+        /// </summary>
+        private List<string> GenerateTaskIds(int count)
+        {
+            if (count <= 0)
+            {
+                return new List<string>();
+            }
+            return unity.Resolve<NextNumGenService>().GenNextNumStr(NextNumGenService.INVCOUNT_TASK, count, unity, CommonMethod.GetWh(unity));
+        }
+
         public bool IsValid
         {
             get

@@ -42,6 +42,52 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         {
             detailProcessor.SetPara(null, false, false, false);
         }
+
+        /// <summary>
+        /// Starts the processor afresh on the order (Init: state reset, order registered).
+        /// </summary>
+        public void NewReInit(string shippingOrderId)
+        {
+            Init(shippingOrderId);
+        }
+
+        /// <summary>
+        /// Ships the registered order's picked lines (the step's Processor, without the header
+        /// update and commit, which the caller does).
+        /// </summary>
+        public void NewProcessData()
+        {
+            Processor();
+        }
+
+        /// <summary>
+        /// Ships the given order's picked lines: its data is set on the related data, at most
+        /// maxCount picks with picked quantity are taken, then the step's Processor runs (the
+        /// caller updates the header and commits).
+        /// </summary>
+        public void NewProcessData(shipping_order order, List<shipping_order_detail> details, List<shipping_pick_detail> picks, int maxCount, List<shipping_process_list> processes)
+        {
+            relatedData.SetData(order, relatedData.GetOrderProcess(), processes, details);
+            SetProcessData(picks.Where(n => n.PICKED_QTY > 0).Take(maxCount).ToList());
+            Processor();
+        }
+
+        /// <summary>
+        /// The quantity the run shipped.
+        /// </summary>
+        public decimal GetTotalQty()
+        {
+            return TotalShippedQty;
+        }
+
+        /// <summary>
+        /// Whether the order belongs to a wave whose status is to be updated, with that wave's id.
+        /// </summary>
+        public bool IsUpdateWaveId(out string waveId)
+        {
+            waveId = Order?.WAVE_ID;
+            return !string.IsNullOrEmpty(waveId);
+        }
         public void NewLastestWholeShipped()
         {
             detailProcessor.SetPara(null, false, false, false);
@@ -829,6 +875,16 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             // The OMS flag is set only when the options request the new messaging.
             messageDto.IS_SEND_OMS_MSG = aiqc != null && aiqc.IsNewSendMessage;
             MessageTool.SaveStandardPostEventLog(messageDto, orderId, orderId);
+        }
+
+        /// <summary>
+        /// Whether the order's picks have reached the "maximum allocate pick status" that makes the order be
+        /// allocated again. Nothing in the tree shows that status, and no caller turns the check on
+        /// (ShippingOrderOptions.IsEnableMaxAllocatePickStatus is never set), so a call refuses.
+        /// </summary>
+        public bool IsMaxAllocatePickStatusProxyValidate()
+        {
+            throw new NotSupportedException("The maximum allocate pick status is not in this tree.");
         }
     }
 }

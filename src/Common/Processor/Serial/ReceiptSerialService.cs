@@ -396,6 +396,31 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         }
 
         /// <summary>
+        /// Saves the serials and receives per receipt of the rows SetProcessData was given (with the
+        /// SetReceivingMothed value): one SyncResult per receipt, N with the error when that receipt fails.
+        /// </summary>
+        public List<SyncResult> SaveReceiptSerialAndReceivingNew()
+        {
+            var results = new List<SyncResult>();
+            var all = _receiptSerialDetailHistoryEditDtos;
+            foreach (var group in all.GroupBy(n => n.RECEIPT_ID))
+            {
+                try
+                {
+                    SetProcessData(group.ToList());
+                    SaveReceiptSerialAndReceiving(receivingMothed);
+                    results.Add(new SyncResult { IS_OK = "Y", DATA_ID = group.Key });
+                }
+                catch (Exception ex)
+                {
+                    results.Add(new SyncResult { IS_OK = "N", DATA_ID = group.Key, ERROR_MSG = ex.Message });
+                }
+            }
+            SetProcessData(all);
+            return results;
+        }
+
+        /// <summary>
         /// 保存序列号历史并收货
         /// </summary>
         /// <param name="receivingMothed"></param>

@@ -88,6 +88,45 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
         bool isNotCheckInvSerialStatus;
 
+        /// <summary>
+        /// Putaway of received serials: the serials of the receiving rows (receipt_detail_history
+        /// GUIDs) still at the row's receiving location move to toLoc, row by row, until qty (their
+        /// pack quantities, 1 each when none) is moved; the changes are committed.
+        /// </summary>
+        public void PutawayNew(List<string> receivingGuids, string toLoc, decimal qty)
+        {
+            var remainQty = qty;
+            var rdhs = repo.GetByQuery<receipt_detail_history>(n => receivingGuids.Contains(n.GUID));
+            foreach (var rdh in rdhs)
+            {
+                if (remainQty <= 0)
+                {
+                    break;
+                }
+                var serialsAtLoc = repo.GetByQuery<inv_serial>(n => n.RECEIPT_ID == rdh.RECEIPT_ID && n.RECEIPT_LINE_ID == rdh.RECEIPT_LINE_ID && n.LOC == rdh.LOC);
+                foreach (var serial in serialsAtLoc)
+                {
+                    if (remainQty <= 0)
+                    {
+                        break;
+                    }
+                    serial.LOC = toLoc;
+                    CommonMethod.AutoFillModelData(serial, unity);
+                    unitofWork.Update(serial);
+                    remainQty -= serial.PACK_QTY.GetValueOrDefault() > 0 ? serial.PACK_QTY.Value : 1;
+                }
+            }
+            unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// The putaway of received serials under the older name (see PutawayNew).
+        /// </summary>
+        public void Putaway(List<string> receivingGuids, string toLoc, decimal qty)
+        {
+            PutawayNew(receivingGuids, toLoc, qty);
+        }
+
         public void SetOptions(SerialOptions options)
         {
             this.options = options;

@@ -467,5 +467,22 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         {
             return _shippingOrder;
         }
+
+        /// <summary>
+        /// The order set by SetProcessData must exist and not be flagged cancelled (IS_CANCEL), as
+        /// the outbound steps check it before going on.
+        /// </summary>
+        public void OrderCancelCheck()
+        {
+            var order = _crud.GetByID<shipping_order>(_orderId);
+            if (order == null)
+            {
+                throw new BusinessException(C.R("出库订单[" + _orderId + "]不存在"));
+            }
+            if (order.IS_CANCEL == "Y")
+            {
+                throw new BusinessException(string.Format(C.R("Outbound_001247"), order.SHIPPING_ORDER_ID, C.R("复核")), "OT000003");
+            }
+        }
     }
 }

@@ -348,6 +348,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate
             return details;
         }
 
+        /// <summary>
+        /// One pre-allocation row of the order line for each inventory record, with the quantity given, filled as
+        /// OutboundFunction fills its pre-allocation rows (the line's owner, SKU, pack and units; the record's key
+        /// lot), under a new pre-allocation id.
+        /// </summary>
+        private List<shipping_preallocate_detail> GenerateDetails(shipping_order_detail detail, List<vinventory> invs, decimal qty, pack_detail packDetail, UDFSettingDTO udf)
+        {
+            return invs.Select(inv => new shipping_preallocate_detail
+            {
+                PREALLOCATE_ID = GeneratId(),
+                SHIPPING_ORDER_ID = detail.SHIPPING_ORDER_ID,
+                ORDER_LINE_ID = detail.LINE_ID,
+                OWNER_ID = detail.OWNER_ID,
+                SKU_ID = detail.SKU_ID,
+                SKU_NAME = detail.SKU_NAME,
+                SKU_PROPERTY = detail.SKU_PROPERTY,
+                EA_UOM_ID = detail.EA_UOM_ID,
+                UOM_ID = detail.UOM_ID,
+                PACK_ID = detail.PACK_ID,
+                PACK_QTY = detail.PACK_QTY,
+                WH_ID = detail.WH_ID,
+                KEY_LOT = inv.KEY_LOT,
+                PREALLOCATED_QTY = qty,
+                PREALLOCATED_STATUS_SC = PreallocateStatus.Complete,
+            }).ToList();
+        }
+
         protected override void GenerateDetails(WaveOrderDistributeInfo data, List<AllocateInvData> allocationDatas, IList allocateResult, bool isExceedAllocate = false)
         {
             var preDetails = GeneratePreDetails(data, allocationDatas, isExceedAllocate);

@@ -3,6 +3,6 @@ namespace SCM.WMS7.DTO.Query.IXROLIX
     public static class IntegerConstant
     {
         public const int One = 1;
-        public const string Zero = "Zero";
+        public const int Zero = 0;
     }
 }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Query.Owner
 {
     public class ModifyDataInfo
     {
-        public string ModifyDetailInfos { get; set; }
+        public List<ModifyDetailInfo> ModifyDetailInfos { get; set; }
         public string ORDER_ID { get; set; }
     }
 }

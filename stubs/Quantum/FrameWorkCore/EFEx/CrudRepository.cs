@@ -124,11 +124,6 @@ namespace Quantum.FrameWorkCore.EFEx
             return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
         }
 
-        public IQueryable<TEntity> GetQueryableByQuery<TEntity>(Expression<Func<TEntity, bool>> exp, bool isNoTracking = false) where TEntity : class
-        {
-            return RepositoryCore.Filtered(Ctx, exp, isNoTracking);
-        }
-
         public IQueryable<T> GetQueryableByQuery(Expression<Func<T, bool>> predicate)
         {
             return RepositoryCore.Filtered(Ctx, predicate, false);
@@ -184,12 +179,6 @@ namespace Quantum.FrameWorkCore.EFEx
             RepositoryCore.AddRange(Ctx, entites);
         }
 
-        /// <summary>Inserts the entities (saved by the next commit).</summary>
-        public void Create(IEnumerable<T> entities)
-        {
-            BatchInsert(entities);
-        }
-
         public void Update(T entity)
         {
             RepositoryCore.Update(Ctx, entity);
@@ -231,26 +220,6 @@ namespace Quantum.FrameWorkCore.EFEx
         public int ExecuteSqlCommand(string sql, params object[] parameters)
         {
             return RepositoryCore.Execute(Ctx, sql, parameters);
-        }
-
-        /// <summary>
-        /// The same rows read again, by their keys, through this repository's context (so that changes made to
-        /// them are tracked by this repository's unit of work); rows that no longer exist are left out.
-        /// </summary>
-        public List<T> Resolve(List<T> entities)
-        {
-            var key = Ctx.Model.FindEntityType(typeof(T))?.FindPrimaryKey()
-                      ?? throw new InvalidOperationException(typeof(T).Name + " has no key to read its rows again by.");
-            return (entities ?? new List<T>())
-                .Select(e => RepositoryCore.Find<T>(Ctx, key.Properties.Select(p => p.PropertyInfo.GetValue(e)).ToArray()))
-                .Where(e => e != null)
-                .ToList();
-        }
-
-        /// <summary>A unit of work over this repository's context, to commit what the repository changed.</summary>
-        public UnitOfWork<DbContext> GetUnitOfWork()
-        {
-            return new UnitOfWork<DbContext>(Ctx);
         }
     }
 }

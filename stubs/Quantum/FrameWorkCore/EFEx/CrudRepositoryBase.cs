@@ -198,13 +198,6 @@ namespace Quantum.FrameWorkCore.EFEx
         }
 
         /// <summary>The rows of T that meet the query model's conditions, projected by <paramref name="selector"/>.</summary>
-        /// <summary>The rows that match the dynamic-search conditions (all rows when <paramref name="query"/> is null).</summary>
-        public IQueryable<T> GetQueryableByQuery<T>(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query, bool isNoTracking = false) where T : class
-        {
-            var rows = RepositoryCore.Query<T>(Ctx, isNoTracking);
-            return query == null ? rows : global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(rows, query);
-        }
-
         public IQueryable<TResult> GetQueryableByQuery<T, TResult>(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query, Expression<Func<T, TResult>> selector, bool isNoTracking = false) where T : class
         {
             var rows = RepositoryCore.Query<T>(Ctx, isNoTracking);

@@ -111,10 +111,9 @@ namespace Quantum.FrameWorkCore.EFEx
         /// <summary>
         /// Commit(isUseTransaction) as called with the flags by name: this unit of work always
         /// commits when asked (<paramref name="forceCommit"/> is then already met) and numbers no
-        /// sequences of its own at commit (nothing for <paramref name="skipSequence"/> to skip), and the
-        /// saved changes are always committed (<paramref name="commitOnSaveChanges"/>).
+        /// sequences of its own at commit (nothing for <paramref name="skipSequence"/> to skip).
         /// </summary>
-        public void Commit(bool isUseTransaction = true, bool forceCommit = false, bool skipSequence = false, bool commitOnSaveChanges = true)
+        public void Commit(bool isUseTransaction = true, bool forceCommit = false, bool skipSequence = false)
         {
             Commit(isUseTransaction);
         }

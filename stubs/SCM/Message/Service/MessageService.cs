@@ -24,5 +24,22 @@ namespace SCM.Message.Service
             SuiteStore.Put(sent);
             return sent;
         }
+
+        /// <summary>
+        /// Sends a change message (the action, e.g. ShippingOrder_Change_Add, and its data) to the message
+        /// system; gives back what was sent.
+        /// </summary>
+        public SuiteSentData Send<TAction>(TAction action, object data)
+        {
+            var sent = new SuiteSentData
+            {
+                System = "Message",
+                Action = action?.ToString(),
+                Data = data,
+                Time = DateTime.Now,
+            };
+            SuiteStore.Put(sent);
+            return sent;
+        }
     }
 }

@@ -77,6 +77,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
             this.replenishments = new Dictionary<vinventory, List<replenishment>>();
             this.exceedAllocateUnCompletedInvs = new Dictionary<string, Dictionary<string, List<vinventory>>>();
             this.invUniqueKeyInvs = new Dictionary<string, List<vinventory>>();
+            this.dataSnapshotService = new DataSnapshotService();
         }
         protected string[] trackingLotFields;
 
@@ -165,6 +166,45 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
         public void SetInvProcess(AllocateInvProcessor allocateInvProcess)
         {
             this.allocateInvProcess = allocateInvProcess;
+        }
+
+        /// <summary>
+        /// The stock allocation logic SetInvProcess handed in.
+        /// </summary>
+        public AllocateInvProcessor AllocateInvProcess => allocateInvProcess;
+
+        /// <summary>
+        /// Points the replenishment task service at the wave template's replenishment template
+        /// (REPLENISHMENT_TEMPLATE_ID, the setting GetNotAllowExceedAllocatedReason names).
+        /// </summary>
+        private void InitRepTaskService()
+        {
+            repTaskService.Init(waveTemplateData.GetWaveTemplate().REPLENISHMENT_TEMPLATE_ID);
+        }
+
+        /// <summary>
+        /// Creates the replenishment tasks of the previews Allocate collected (GeneratePre then DisposeInv, as
+        /// the stock-up strategies do) with the given excess stock-up status, and keeps the wave's
+        /// replenishments out of each source stock for GetReplenshmentId.
+        /// </summary>
+        public void CreateReplenishment(string excessStockupStatus)
+        {
+            if (exceedAllocates == null || exceedAllocates.Count == 0)
+            {
+                return;
+            }
+
+            repTaskService.ExcessStockupStatus = excessStockupStatus;
+            repTaskService.DisposeInv(repTaskService.GeneratePre(exceedAllocates.SelectMany(n => n.Value).ToList(), diffFields));
+
+            var waveId = relatedData.WaveId;
+            var waveReps = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByQuery<replenishment>(n => n.WAVE_ID == waveId);
+
+            foreach (var inv in exceedAllocates.Keys)
+            {
+                replenishments[inv] = waveReps.Where(n => n.FROM_LOC == inv.LOC && n.FROM_LOT == inv.LOT
+                    && n.FROM_LPN_ID == inv.LPN_ID && n.FROM_CASE_ID == inv.CASE_ID).ToList();
+            }
         }
 
         public void Init(string skuOwnerId, string skuId, List<allocate_rule_detail> rules, List<vinventory> invs, LotAttributeDTO trackingLot = null,string[] trackingLotFields = null, string[] uniqueKeyFields = null, ReplenishmentTaskOptions options=null)

@@ -104,6 +104,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.GridPortAssign.Strategy
                 n.Value.Select(m => dataAreaGroups[m.AREA_ID]).ToList())).ToList();
         }
 
+        /// <summary>
+        /// The wave's pick-task quantity per area: SUM_QTY of its wave_pick_task rows, by PICK_AREA.
+        /// </summary>
+        private Dictionary<string, decimal> GetAreaTaskQtys(string waveId)
+        {
+            return Repo.GetQueryableByQuery<wave_pick_task>(n => n.WAVE_ID == waveId, false)
+                .GroupBy(n => n.PICK_AREA)
+                .Select(n => new { AREA_ID = n.Key, QTY = n.Sum(m => m.SUM_QTY) })
+                .ToList()
+                .ToDictionary(n => n.AREA_ID, n => n.QTY);
+        }
+
         private void CheckAreaTypeSettingExists(List<sys_code_detail> boundaries,List<string > areaTypeIds)
         {
             // Fewer matching settings than types means some type has no threshold; the types left

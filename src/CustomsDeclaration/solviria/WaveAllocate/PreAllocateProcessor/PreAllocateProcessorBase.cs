@@ -251,6 +251,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
             this.WaveInvPrepareDataProcessor = waveDataProcessor;
         }
 
+        /// <summary>
+        /// The owner's stock for the pre-allocation: the allocation inventory provider bound to the
+        /// owner, filtered by the lot condition and ordered by the rotation rule when one is set.
+        /// </summary>
+        protected SCM.WMS7.Service.Inv.AllocationInvProvide.IAllocationInvProvide GetAllocationInvProvide(QueryModel lotCondition)
+        {
+            var provide = unity.Resolve<SCM.WMS7.Service.Inv.AllocationInvProvide.IAllocationInvProvide>();
+            provide.Init(Owner.OWNER_ID);
+            provide.SetLotCondition(lotCondition);
+            if (!string.IsNullOrEmpty(RotationRuleId))
+            {
+                provide.SetRotationRuleId(RotationRuleId);
+            }
+            return provide;
+        }
+
         protected List<string> GetSalePromptionSkuIds(List<string> allSkuIds)
         {
             // Promotion lookup uses the SKU owner when set, otherwise the owner itself.

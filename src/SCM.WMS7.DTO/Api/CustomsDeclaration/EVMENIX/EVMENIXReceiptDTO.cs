@@ -1,7 +1,10 @@
 namespace SCM.WMS7.DTO.Api.CustomsDeclaration.EVMENIX
 {
-    public class EVMENIXReceiptDTO
+    /// <summary>
+    /// An EVMENIX receipt update: the CFB receipt (EXTERNAL_RECEIPT_ID and its DETAILS), handed to the CFB
+    /// receipt flow (UpdateReceiptProcess.Init(CFBReceiptDTO)).
+    /// </summary>
+    public class EVMENIXReceiptDTO : global::SCM.WMS7.DTO.CustomsDeclaration.CFB.CFBReceiptDTO
     {
-        public string EXTERNAL_RECEIPT_ID { get; set; }
     }
 }

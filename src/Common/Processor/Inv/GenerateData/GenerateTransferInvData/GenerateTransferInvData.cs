@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv.GenerateData.GenerateTransferInv
             // can still show up on two pages.
             if (!_isDbPaging)
             {
-                return vinvsReuslt.PagingListDataAsync(_search).Result;
+                return Pagination<List<vinventory>>.PagingListData(_search, vinvsReuslt);
             }
             return vinvsReuslt;
         }

@@ -18,6 +18,41 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
         private CacheLocationData locData;
 
         /// <summary>
+        /// The work context, its repository and location cache.
+        /// </summary>
+        public ContainersTypeTotalCapacityGenerate(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.locData = unity.Resolve<CacheLocationData>();
+        }
+
+        /// <summary>
+        /// The container a pending pack goes into, with that container's capacity.
+        /// </summary>
+        public class PackContainer
+        {
+            public string ContainerId { get; set; }
+
+            public CalculatorLpnGroupAbstrator.CapacityInfo CapacityInfo { get; set; }
+        }
+
+        /// <summary>
+        /// The container each pending pack of one location goes into: the container type the
+        /// customer and the location group share with the least capacity (Generate).
+        /// </summary>
+        public Dictionary<SCM.WMS7.DTO.Other.PackDetailKey, PackContainer> CurToPackQtyALLocation(IWmsWorkContext unity, string customerId, string locGroup, List<SCM.WMS7.DTO.Query.VWaveStockupDetailQueryDTO> toPacks)
+        {
+            var capacity = Generate(customerId, locGroup);
+            var result = new Dictionary<SCM.WMS7.DTO.Other.PackDetailKey, PackContainer>();
+            foreach (var pack in toPacks.Where(n => n.PackInfo != null).Select(n => n.PackInfo).Distinct())
+            {
+                result[pack] = new PackContainer { ContainerId = capacity.CONTAINER_SYS_CODE, CapacityInfo = capacity };
+            }
+            return result;
+        }
+
+        /// <summary>
         /// 生成容量
         /// </summary>
         /// <param name="customerId"></param>

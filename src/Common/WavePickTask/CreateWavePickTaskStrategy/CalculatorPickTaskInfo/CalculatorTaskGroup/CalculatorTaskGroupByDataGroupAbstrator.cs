@@ -31,7 +31,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         /// 获取数据分组的的标识，在【 GetGroupData】返回的元组中的【Key】值，子类可根据该标识，进行
         /// 自己的数据封装
         /// </summary>
-        protected object DateGroupKey => dateGroupKey;
+        protected dynamic DateGroupKey => dateGroupKey;
 
         /// <summary>
         /// 设置当前处理组的货位信息

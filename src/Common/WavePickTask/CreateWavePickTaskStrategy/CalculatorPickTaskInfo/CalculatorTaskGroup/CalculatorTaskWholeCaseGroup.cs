@@ -92,6 +92,15 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             }, 1);
         }
 
+        /// <summary>
+        /// A whole-case line is sized as one case: the volume of the stock's case pack (a missing
+        /// volume counts as zero).
+        /// </summary>
+        protected override decimal GetVolume(WavePickTaskInfo d)
+        {
+            return GetCasePackDetail(d.Inv.PACK_ID)?.VOLUME ?? 0;
+        }
+
         protected override bool IsCurrentGroup(WavePickTaskInfo detail)
         {
             // EA lines are excluded even in whole-case mode.

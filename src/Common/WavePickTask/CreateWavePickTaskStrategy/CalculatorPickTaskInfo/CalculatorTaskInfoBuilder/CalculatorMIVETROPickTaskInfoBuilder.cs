@@ -23,5 +23,13 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         /// <param name="groupKeyInvMap">分组标识和库存对象Map</param>
         public CalculatorMIVETROPickTaskInfoBuilder(Dictionary<string, List<vinventory>> groupKeyInvMap)
             => this.groupKeyInvMap = groupKeyInvMap;
+
+        /// <summary>
+        /// The standard calculator chain, its stock per group key taken from the map given.
+        /// </summary>
+        public CalculatorPickTaskInfoAbstrator CreateInstance(IWmsWorkContext unity, List<v_shipping_list> orders, wave wave, wave_template waveTemplate)
+        {
+            return new CalculatorPickTaskInfoBuilder().CreateInstance(unity, orders, wave, waveTemplate, groupKeyInvMap);
+        }
     }
 }

@@ -15,7 +15,15 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         /// </summary>
         public CalculatorPickTaskInfoAbstrator CreateInstance(IWmsWorkContext unity, List<v_shipping_list> orders, wave wave, wave_template waveTemplate)
         {
-            CalculatorPickTaskInfoAbstrator calculator = new CalculatorPickTaskInfo(unity);
+            return CreateInstance(unity, orders, wave, waveTemplate, null);
+        }
+
+        /// <summary>
+        /// The same chain with the stock each group key of grouped order lines may use.
+        /// </summary>
+        public CalculatorPickTaskInfoAbstrator CreateInstance(IWmsWorkContext unity, List<v_shipping_list> orders, wave wave, wave_template waveTemplate, Dictionary<string, List<vinventory>> groupKeyInvMap)
+        {
+            CalculatorPickTaskInfoAbstrator calculator = new CalculatorPickTaskInfo(unity) { GroupKeyInvMap = groupKeyInvMap };
             var newSkuCombineToCase = new CalculatorPickTaskInfoCalcNewSkuCombineToCaseDecorator(unity);
             var decorators = new List<CalculatorPickTaskInfoDecorator>
             {
