@@ -45,5 +45,14 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Customized.Jal
         {
             return BuildProcessor(repo, template, trackFields, lineIdMap, details, func, uncompletedRepenishmentInvs, exceedStockupDetails, unity, stockupRule);
         }
+
+        /// <summary>
+        /// The stock-up processors of this customer's "limit piece location" store mode. Nothing in the tree shows
+        /// how they differ from the store multi-lot ones, so a call refuses.
+        /// </summary>
+        private List<ShippingWaveStockupAbstractProcessor> BuildProcessor(CrudRepositoryBase repo, wave_template template, List<string> trackFields, Dictionary<string, decimal> lineIdMap, List<shipping_stockup_detail> details, Func<List<v_shipping_detail_list>, string, List<string>> func, List<vinventory> uncompletedRepenishmentInvs, List<ReplenishmentPreViewRequestDTO> exceedStockupDetails, IWmsWorkContext unity, stockup_rule stockupRule)
+        {
+            throw new NotSupportedException("ShippingWaveStoreMulitLotLimitPieceLocStockupStrategy.BuildProcessor is not in this tree.");
+        }
     }
 }
