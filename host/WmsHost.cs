@@ -104,6 +104,10 @@ namespace SCM.WMS7.Host
                 .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
             container.RegisterType<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>()
                 .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+            // The rest of the data layer that src/Tools/ServiceRegister.cs registers per scope.
+            container.AddScoped(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory), typeof(SCM.WMS7.Service.Tools.WMSSwitchDbContextFactory))
+                .AddScoped<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>()
+                .AddScoped(typeof(SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<>), typeof(SCM.WMS7.Service.Common.EFEx.TemporaryInsertData<>));
         }
 
         /// <summary>
