@@ -75,6 +75,11 @@ namespace SCM.WMS7.Host
         public static void MapServiceApi(this IEndpointRouteBuilder endpoints, ServiceCatalog catalog)
         {
             endpoints.MapGet("/api", () => Results.Json(catalog.Names.OrderBy(n => n)));
+            // The suite's sign-in (a stand-in): the session id it gives is sent back as header or cookie "ssid".
+            endpoints.MapPost("/signin", (string loginName, string warehouse) =>
+                SCM.StandIns.SuiteSignIn.SignIn(loginName, warehouse) is string ssid
+                    ? Results.Json(new { ssid })
+                    : Results.Json(new { error = "sign-in refused" }, statusCode: StatusCodes.Status401Unauthorized));
             endpoints.MapMethods("/api/{service}/{method}", new[] { "GET", "POST" },
                 (HttpContext context, string service, string method) => Invoke(context, catalog, service, method));
         }

@@ -11,7 +11,10 @@ using Xunit;
 
 namespace SCM.WMS7.Tests
 {
-    /// <summary>Starts the host once, on 127.0.0.1 and a free port, for the tests that call it over HTTP.</summary>
+    /// <summary>
+    /// Starts the host once, on 127.0.0.1 and a free port, for the tests that call it over HTTP. Client is
+    /// signed in (as the settings' user admin, in warehouse T1.W1) through the host's sign-in stand-in.
+    /// </summary>
     public class HostFixture : IAsyncLifetime
     {
         public WebApplication App { get; private set; }
@@ -24,6 +27,9 @@ namespace SCM.WMS7.Tests
             await App.StartAsync();
             var address = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
             Client = new HttpClient { BaseAddress = new Uri(address) };
+            var signIn = await Client.PostAsync("/signin?loginName=admin&warehouse=T1.W1", null);
+            var ssid = (string)Newtonsoft.Json.Linq.JObject.Parse(await signIn.Content.ReadAsStringAsync())["ssid"];
+            Client.DefaultRequestHeaders.Add("ssid", ssid);
         }
 
         public async Task DisposeAsync()
