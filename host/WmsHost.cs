@@ -43,6 +43,8 @@ namespace SCM.WMS7.Host
 
             // The framework's object mapper, which WmsAutoMapper.Mapper resolves from the root provider.
             builder.Services.AddWmsAutoMapper();
+            // GET /health: the warehouse databases' health check (src/HealthCheck).
+            builder.Services.AddHealthChecks().AddCheck<DatabaseHealth>("database");
             var serviceRegisters = RegisterTypes<IQuantumServiceRegister>();
             if (serviceRegisters.Length == 0)
                 builder.Services.AddWmsWorkContext();
@@ -74,6 +76,7 @@ namespace SCM.WMS7.Host
             var app = builder.Build();
             var catalog = ServiceCatalog.FromContainer(app.Services.GetAutofacRoot(), ServiceAssembly);
             app.MapServiceApi(catalog);
+            app.MapHealthChecks("/health");
             // The copilot's model (src/LargeLanguageModel), at the address ApiUrls:SCM.RoleManage.Apis names.
             app.MapCopilotStandIn();
             return app;
@@ -122,6 +125,8 @@ namespace SCM.WMS7.Host
                             && t.GetInterfaces().Any(i => i.Assembly == ServiceAssembly));
             foreach (var type in services)
                 container.RegisterType(type).AsSelf().AsImplementedInterfaces().InstancePerLifetimeScope();
+            container.RegisterType<SCM.WMS7.Service.HealthCheck.PoolDatabaseHealthCheck>()
+                .As<Quantum.Framework.Core.NetCore.HealthCheck.IPoolDatabaseHealthCheck>().InstancePerLifetimeScope();
         }
     }
 }

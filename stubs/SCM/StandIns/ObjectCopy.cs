@@ -36,7 +36,9 @@ namespace SCM.StandIns
             {
                 if (!sp.CanRead || sp.GetIndexParameters().Length > 0)
                     continue;
-                var dp = destType.GetProperty(sp.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                // The exact name first: a type may carry two spellings of one value (UserID, UserId).
+                var dp = destType.GetProperty(sp.Name, BindingFlags.Public | BindingFlags.Instance)
+                         ?? destType.GetProperty(sp.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (dp == null || !dp.CanWrite)
                     continue;
                 var value = sp.GetValue(source);
