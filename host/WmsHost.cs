@@ -23,8 +23,17 @@ namespace SCM.WMS7.Host
     {
         public static readonly Assembly ServiceAssembly = typeof(SCM.WMS7.Service.Version.VersionService).Assembly;
 
+        // src/Tools/SystemListener: the process-wide unit-of-work listener (it stamps the warehouse on
+        // added rows); its handlers are static, so it starts once per process.
+        private static readonly Lazy<bool> SystemListenerStarted = new(() =>
+        {
+            SCM.WMS7.Service.Tools.SystemListener.Start();
+            return true;
+        });
+
         public static WebApplication CreateApp(string[] args)
         {
+            _ = SystemListenerStarted.Value;
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions
             {
                 Args = args,
@@ -74,6 +83,15 @@ namespace SCM.WMS7.Host
             });
 
             var app = builder.Build();
+            // The signed-in user's warehouse becomes the request's (its configuration, database and
+            // WH_GID in the request's scope), as the framework's request pipeline did.
+            app.Use(async (http, next) =>
+            {
+                var warehouse = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.CurDeskWareHouse;
+                if (warehouse != null)
+                    http.RequestServices.GetService<SCM.WMS7.Service.Tools.ISwitchDbContextFactory>()?.Switch(warehouse);
+                await next();
+            });
             var catalog = ServiceCatalog.FromContainer(app.Services.GetAutofacRoot(), ServiceAssembly);
             app.MapServiceApi(catalog);
             app.MapHealthChecks("/health");
@@ -110,7 +128,9 @@ namespace SCM.WMS7.Host
             // The rest of the data layer that src/Tools/ServiceRegister.cs registers per scope.
             container.AddScoped(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory), typeof(SCM.WMS7.Service.Tools.WMSSwitchDbContextFactory))
                 .AddScoped<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>()
-                .AddScoped(typeof(SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<>), typeof(SCM.WMS7.Service.Common.EFEx.TemporaryInsertData<>));
+                .AddScoped(typeof(SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<>), typeof(SCM.WMS7.Service.Common.EFEx.TemporaryInsertData<>))
+                .AddScoped<SCM.RoleManage.DTO.WHConfigQueryDTO>()
+                .AddScoped<SCM.WMS7.Model.Models.wh_config>();
         }
 
         /// <summary>
