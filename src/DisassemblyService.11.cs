@@ -64,6 +64,16 @@ namespace SCM.WMS7.Service
             return results;
         }
 
+        /// <summary>
+        /// The RF form: executes the disassembly of one order with the component lines received (SKU, quantity,
+        /// location, LPN, case); how received lines are matched to the order's picks and lots (IsForceWholeOrder,
+        /// IsChenkLot, fromLpnId) is shown nowhere in the tree.
+        /// </summary>
+        public void ExeDisassemblyOrder(string disassemblyId, List<SCM.WMS7.DTO.Api.DisassemblyOrderReceivedReqeustDTO> receiveds, bool IsForceWholeOrder = true, List<disassembly_detail> detailList = null, disassembly_pick_detail pick = null, bool IsChenkLot = false, string fromLpnId = null)
+        {
+            throw new NotSupportedException("DisassemblyService.ExeDisassemblyOrder(disassemblyId, receiveds) is not in this tree.");
+        }
+
         #region 生产-拆装完成接口
 
         /// <summary>

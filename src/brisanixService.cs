@@ -31,6 +31,28 @@ namespace SCM.WMS7.Service
         private CacheOwnerInfo _ownerInfo;
         private DTO_LOGIN_USER_INFO LoginUser => Utility.GetLoginUser();
 
+        public brisanixService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork
+            , UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
+        {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
+        /// <summary>
+        /// 备货 of the chosen orders: the customer copy of this service (CustomsDeclaration.SolnoRen.brisanixService)
+        /// holds the stock-up of a list of orders; it is run for exactly these ids.
+        /// </summary>
+        private void Stockup(List<string> shippingOrderIds, StockupOptions options)
+        {
+            if (shippingOrderIds.Count == 0)
+            {
+                return;
+            }
+            Unity.Resolve<SCM.WMS7.Service.CustomsDeclaration.SolnoRen.brisanixService>()
+                .JqAutoStockup(null, null, shippingOrderIds.Count, 0, string.Join(",", shippingOrderIds), null, options);
+        }
+
 
         /// <summary>
         /// 抢单策略自动拉取
@@ -132,7 +154,7 @@ namespace SCM.WMS7.Service
             //默认按照创建时间/单号排序顺序处理
             var shippingOrderIds = CommonMethod.FetchAllData<v_shipping_list>(Unity,
                     items, "CREATED_DATE ASC,SHIPPING_ORDER_ID ASC"
-                    , whereClause: string.IsNullOrWhiteSpace(orderSearchWhere) ? "" : orderSearchWhere)
+                    , prefix: string.IsNullOrWhiteSpace(orderSearchWhere) ? "" : orderSearchWhere)
                 .Select(s => s.SHIPPING_ORDER_ID)
                 .Take(orderCount)
                 .ToList();

@@ -866,6 +866,27 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// The query of the lines of several documents: per document its own key OrGroup ("KeyOrGroup,i", as
+        /// BuildKeyOrGroupSearchParameters keys them) with idField equal to its Id and, when it lists LineIds, lineIdField in them;
+        /// at most 9999 rows, as BuildSearchParameters(params ConditionItem[]).
+        /// </summary>
+        public static SearchParameters BuildSearchParameters(List<SCM.WMS7.DTO.Api.SearchDetailParameter> parameters, string idField, string lineIdField)
+        {
+            var items = new List<ConditionItem>();
+            var i = 0;
+            foreach (var item in parameters)
+            {
+                var key = $"KeyOrGroup,{i++}";
+                items.Add(new ConditionItem { Field = idField, Method = QueryMethod.Equal, Value = item.Id, OrGroup = key });
+                if (item.LineIds != null && item.LineIds.Count > 0)
+                {
+                    items.Add(new ConditionItem { Field = lineIdField, Method = QueryMethod.In, Value = item.LineIds, OrGroup = key });
+                }
+            }
+            return BuildSearchParameters(items.ToArray());
+        }
+
+        /// <summary>
         /// 构建复杂or条件OrGroup查询
         /// buildOrCondtion T为具体类型，string为key值构成用以区分不同数据OrGroup,返回值为ConditionItem[]
         /// </summary>

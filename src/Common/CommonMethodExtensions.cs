@@ -69,6 +69,10 @@ namespace SCM.WMS7.Service.Common
         public static List<string> GetValueFields<T>(this T lot, bool isIncludeStringEmpty = false, params string[] propNames) where T : class
             => CommonMethod.GetValueFields(lot, isIncludeStringEmpty, propNames);
 
+        /// <summary>The object's filled properties as query conditions, minus the excluded ones (CommonMethod.BuildConditionItems).</summary>
+        public static global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel BuildConditionItems<T>(this T obj, string[] exclusionProperty = null) where T : class
+            => CommonMethod.BuildConditionItems(obj, exclusionProperty?.ToList());
+
         public static List<T> SetConvertDescription<T>(this List<T> data, IWmsWorkContext unity, string suffix = null, Dictionary<string, string> suffixDic = null) where T : class
             => CommonMethod.SetConvertDescription(data, unity, suffix, suffixDic);
 
@@ -152,6 +156,8 @@ namespace SCM.WMS7.Service.Common
         public static string GenerateUniqueKey<T>(this T obj, params string[] fields) where T : class => CommonMethod.GenerateUniqueKey(obj, fields);
 
         public static string GenerateUniqueKey(this string[] keyList) => CommonMethod.GenerateUniqueKey(keyList);
+
+        public static string GenerateUniqueKeyNew<T>(this T obj, string[] fields, string[] forceEmptyFields = null, string[] preKeyList = null) where T : class => CommonMethod.GenerateUniqueKeyNew(obj, fields, forceEmptyFields, preKeyList);
 
         public static void CheckQty<T>(this T model) where T : new() => CommonMethod.CheckQty(model);
 

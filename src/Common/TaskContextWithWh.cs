@@ -7,7 +7,7 @@ namespace SCM.WMS7.Service.Common
     /// <summary>
     /// 内传参数处理类容
     /// </summary>
-    public class TaskContextWithWh
+    public class TaskContextWithWh : SCM.WMS7.DTO.IntegrationConfiguration.ITaskContext
     {
         /// <summary>
         /// Carries order context for tasks. The order id is either set directly or taken from a

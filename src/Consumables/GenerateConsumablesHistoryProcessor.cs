@@ -39,5 +39,15 @@ namespace SCM.WMS7.Service.Consumables
             if (!ruleSettings.Any()) return result;
             return true;
         }
+
+        /// <summary>
+        /// Builds the consumables history rows of a request by the rule's settings (CheckRuleData, the generators of
+        /// IConsumablesGenerateFactory); what the request carries (ConsumablesHistoryGenrateData holds nothing: no rule,
+        /// module or search) is shown nowhere, so the run is not written.
+        /// </summary>
+        public List<consumables_history> Generate(ConsumablesHistoryGenrateData request)
+        {
+            throw new System.NotSupportedException("GenerateConsumablesHistoryProcessor.Generate is not in this tree.");
+        }
     }
 }

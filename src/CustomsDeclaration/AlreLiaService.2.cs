@@ -444,6 +444,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             };
         }
 
+#if CANNOT_COMPILE // never called (AlreLiaService is used nowhere); it runs ShippingProcess.Execute, left out
         public void Shipping(List<SCM.WMS7.DTO.CustomsDeclaration.AlreLia.ShippingDTO> shippings, string trailerNumber)
         {
             List<string> orderIds = shippings.Select(x => x.OrderId).ToList();
@@ -463,6 +464,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 process.Execute();
             }
         }
+#endif
         #endregion
 
         #region 发货发指令tms
@@ -1447,6 +1449,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UnitOfWorkWrap.Commit();
         }
 
+#if CANNOT_COMPILE // never called (AlreLiaService is used nowhere); it runs GKReceivingProcess.Execute, left out
         /// <summary>
         /// 整单收货。海关ASN使用
         /// </summary>
@@ -1467,6 +1470,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 };
             }
         }
+#endif
 
         public string GetPrintPoint()
         {

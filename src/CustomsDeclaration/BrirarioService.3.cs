@@ -50,6 +50,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class BrirarioService : IBrirarioService
     {
+#if CANNOT_COMPILE // called only by the uncalled MoveListNewBySku (BrirarioService.cs); InvInfoService.SaveInvMoveComplated has no IsNextTask form anywhere in the tree (what it does is shown nowhere)
         /// <summary>
 		///  RF中的库存移位
         /// </summary>
@@ -359,5 +360,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return dtoOutput;
 
         }
+#endif
     }
 }

@@ -57,6 +57,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             public shipping_order_detail shippingDetailQuery;
         }
 
+        /// <summary>
+        /// Allocates the given pick lines to the order and picks them at once: the order allocation processor makes the
+        /// picks, the pick processor picks what it made (as the one-step picks in GarbetroService do).
+        /// </summary>
+        private void AllocateAndPick(List<ShippingPickDetailQueryDTO> picks, shipping_order order, shipping_order_detail detail)
+        {
+            var allocationProcessor = _unity.Resolve<global::SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor>();
+            var pickProcessor = _unity.Resolve<global::SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+            allocationProcessor.SetProcessData(picks);
+            allocationProcessor.Exceute(order.SHIPPING_ORDER_ID);
+            pickProcessor.SetProcessData(allocationProcessor.PickDetails);
+            pickProcessor.Exceute(order.SHIPPING_ORDER_ID);
+        }
+
         public v_shipping_pick_list_by_menu GetShippingPickDetailByQuery(string shippingorderid, string lotattr01, string loc, string skuid, WHConfigQueryDTO wh)
         {
             var differentOrderSameLocAndSku = new DifferentOrderSameLocAndSku
@@ -382,6 +396,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     "RECEIVING", _whModel, _unity, _unitofWork);
             }
         }
+#if CANNOT_COMPILE // never called; it runs MoveListForRF (BrirarioService.3), left out
         /// <summary>
         /// 移库评审
         /// </summary>
@@ -468,5 +483,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // IsToCaseInv are passed through as "Y"/"N" flags.
             return MoveListForRF(invmoves, unity, wh, IsOnlyCreateOrder, IsToCaseInv);
         }
+#endif
     }
 }

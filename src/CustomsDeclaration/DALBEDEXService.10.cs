@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 PutawayProc.SetOptions(new ReceiptOptions
                 {
                     TrackDetail = true,
-                    ReloadAllDetails = p => _repo.Get<v_receipt_detail_list>(d => d.RECEIPT_ID == p.RECEIPT_ID && !d.DELETE_FLAG)
+                    ReloadAllDetails = p => _repo.GetByQuery<v_receipt_detail_list>(d => d.RECEIPT_ID == p.RECEIPT_ID && !d.DELETE_FLAG)
                         .Map<v_receipt_detail_list, receipt_detail>().ToList()
                 });
 

@@ -206,7 +206,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         // Allocation runs per order line, so each group holds exactly one line's
                         // pick rows.
-                        _allocationProc.SetProcessData(item.Key.SHIPPING_ORDER_ID, item.Key.LINE_ID, null, true, true, true, false, false);
+                        _allocationProc.SetProcessData(item.Key.SHIPPING_ORDER_ID, item.Key.LINE_ID.Value, null, true, true, true, false, false);
                         _allocationProc.ManualExceute(item.ToList());
                         qtyOrderAllocated += _allocationProc.PickDetails.Sum(s => s.ALLOCATED_QTY)??0;
                         //进行备货的作业 20200514

@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class DALBEDEXService : BaseService, IYLYNService, IAppService
     {
         #region 补单
+#if CANNOT_COMPILE // never called; ShippingProcessor.SetProcessData(order, detail, picks, orderReload:, invoiceReload:, orderLineReload:, orderLineUpdate:, orderAtLast:, printReload:) is written nowhere in the tree
         /// <summary>
         /// 扫描托盘
         /// </summary>
@@ -209,6 +210,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return rstList;
         }
+#endif
 
         public void WmsLogInfo(string logDescription,string logMessage,string logTime)
         {

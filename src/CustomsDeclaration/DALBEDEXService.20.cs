@@ -40,6 +40,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class DALBEDEXService : BaseService, IYLYNService, IAppService
     {
         #region 重置拣货数量
+#if CANNOT_COMPILE // never called; SaveSplitPickDetail is written nowhere in the tree
         /// <summary>
         /// Returns damaged goods from a pick line to loc, cancels the matching stockup lines, then
         /// re-reserves stock for the order line. Throws if cancelling fails or stock is short, and
@@ -149,6 +150,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return _rt;
         }
+#endif
         #endregion
     }
 }

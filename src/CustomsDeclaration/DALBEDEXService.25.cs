@@ -84,6 +84,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         
 
+#if CANNOT_COMPILE // never called; ShippingProcessor.SetProcessData(id, line, picks, isPick:, hasShipping:, isSkipProcessor:, enabledTask:) and a SetPara() without its ShippingCondition are written nowhere in the tree
         /// <summary>
         /// 出库订单结果回传
         /// </summary>
@@ -358,6 +359,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return msg;
 
         }
+#endif
 
 
     }

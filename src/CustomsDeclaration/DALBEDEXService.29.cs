@@ -96,6 +96,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         }
 
+#if CANNOT_COMPILE // never called; ValidWaybillMathcCustomer (for an order and for a stock-up line) is written nowhere in the tree
         /// <summary>
         /// 检查库位是否要全扫
         /// </summary>
@@ -148,6 +149,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return false;
             }
         }
+#endif
 
         /// <summary>
         /// 根据ID查询

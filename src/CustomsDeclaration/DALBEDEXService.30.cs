@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class DALBEDEXService : BaseService, IYLYNService, IAppService
     {
         #region 不接货，抬出仓
+#if CANNOT_COMPILE // never called; it runs GetInvList, left out below
         public void UnHoldProductInvtransfer(string lots)
         {
             List<InvTransferDataQueryDTO> invList = GetInvList(lots);
@@ -111,6 +112,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // two calls matter.
             GenralInvMoveOrderByInvtransferPickDetail(invModelDto);
         }
+#endif
 
         /// <summary>
         /// 根据转移下架结果执行库存移动
@@ -155,6 +157,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // called only by the uncalled UnHoldProductInvtransfer; a GetInvTransferQuery(SearchParameters) form (without a transfer id) is written nowhere in the tree
         /// <summary>
         /// 获取库存信息
         /// </summary>
@@ -200,6 +203,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return result;
         }
+#endif
         #endregion
 
         /// <summary>

@@ -150,6 +150,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;
         }
 
+#if CANNOT_COMPILE // never called and in no interface; it runs PickByLpnGenerateDataProcess.Process, left out
         /// <summary>
         /// PDA拣货
         /// </summary>
@@ -182,6 +183,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 LOT_ATTR03 = invs.First().LOT_ATTR03
             };
         }
+#endif
 
         /// <summary>
         /// 根据托盘获取库存

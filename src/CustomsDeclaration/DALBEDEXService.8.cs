@@ -267,7 +267,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var _baseInfo = _unity.Resolve<BaseInfoService>();
             // Quantities are converted using pack level "4" of the owner and SKU.
             _baseInfo.SetPackInfo(new List<ReceiptDetailEditYN>() { result_ },
-                _baseInfo.GetPackDetail(result_.OWNER_ID, result_.SKU_ID, "4", _unity));
+                _baseInfo.GetPackDetail(result_.OWNER_ID, result_.SKU_ID, "4", _unity), null, _unity);
 
 
             LogEx.LogInfo(C.R("工单托盘收货转换批次属性"));

@@ -193,6 +193,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; ChangeReceiptLpnSkuProcess.Execute (the order of its cancel/palletize/receive steps and the data they take) is written nowhere in the tree
         /// <summary>
         /// 转换入库单sku
         /// </summary>
@@ -216,6 +217,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 process.Execute();
             }
         }
+#endif
 
         /// <summary>
         /// 转换库房转移单sku

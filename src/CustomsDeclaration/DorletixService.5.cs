@@ -160,6 +160,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; CopyReceiptInfo, CheckLocIsFull and ReceivingForLoc are written nowhere in the tree
         /// <summary>
         /// PDA3477 收货
         /// </summary>
@@ -238,6 +239,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 IS_FULL = CheckLocIsFull(ReceiveingLoc) ? "Y" : "N"
             };
         }
+#endif
 
         public void CheckDatas(List<string> LocRecevingDTOs)
         {

@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return limit;
         }
+#if CANNOT_COMPILE // never called; ImportInvOtransferDetailNew (how the checked rows are grouped, saved and reported) is written nowhere in the tree
         public List<DTO.Other.SyncResult> ImportInvOtransferDetail(List<DTO.CustomsDeclaration.Dorletix.InvOtransferDetailImportDTO> importList)
         {
             // An empty import list is refused before any owner lookup; a null list would throw on
@@ -90,6 +91,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this.defaultOwnerId = defaultOwnerId;           
             return ImportInvOtransferDetailNew(defaultOwnerId, importList);
         }
+#endif
 
         private string FormatProductionDate(DTO.CustomsDeclaration.Dorletix.InvOtransferDetailImportDTO dto)
         {

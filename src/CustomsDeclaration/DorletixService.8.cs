@@ -134,6 +134,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+#if CANNOT_COMPILE // never called; AllcationAndPick(orderId, detail, invs, qty) is written nowhere in the tree
         /// <summary>
         /// 根据出库单ID自动分配库存并拣货
         /// </summary>
@@ -222,6 +223,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return returnResults;
         }
+#endif
 
         /// <summary>
         /// 获取指定出库单所有明细

@@ -113,7 +113,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 this.SetInvs(pickTaskDetails);
                 var allocationProcessor = _unity.Resolve<AllocationProcessor>();
                 var pickProcessor = _unity.Resolve<PickProcessor>();
-                allocationProcessor.SetWavePickTask();
+                allocationProcessor.SetWavePickTask(true);
                 allocationProcessor.SetOptions(option);
                 pickProcessor.SetOptions(option);
                 var allIssueDetails = new List<shipping_pick_detail>();
@@ -278,6 +278,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             //异步更新波次状态
             _outboundCommonMethod.AsyncUpdateWaveStatus(_canPickTaskData.WAVE_ID, _whModel);
+        }
+
+        /// <summary>The details of the current tasks, tracked (PiecePick changes and saves them).</summary>
+        private List<wave_pick_task_detail> GetPickTaskDetails()
+        {
+            var taskIds = _currentTasks.Select(n => n.TASK_ID).ToList();
+            return _repo.GetQueryableByQuery<wave_pick_task_detail>(q => taskIds.Contains(q.TASK_ID), isNoTracking: false).ToList();
         }
 
         private void SetInvs(List<wave_pick_task_detail> allPickTaskDetails)

@@ -282,7 +282,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         return null;
                     }
 
-                    int maxInt = locConvergeOrderBySeq.Values.Max(m => m) + 1;
+                    int maxInt = (int)locConvergeOrderBySeq.Values.Max(m => m) + 1;
 
                     //根据seq正序排序
                     query = query.OrderBy(o => (locConvergeOrderBySeq.ContainsKey(o.LOC_CONVERGE) ? locConvergeOrderBySeq[o.LOC_CONVERGE] : maxInt)).ToList();
@@ -310,6 +310,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
         }
+
+        /// <summary>PICK_MODE of the consolidation points open to every pick mode: empty (taken as well, see the comment above its use).</summary>
+        private readonly string _allTip = null;
 
         /// <summary>
         /// 转换拣货方式

@@ -30,6 +30,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
         #region 设备故障信息/系统运营信息推送
 
+#if CANNOT_COMPILE // never called; OtherMessageProcess (SaveEquipmentFailureTask/RecoverEquipmentFailureTask) is written nowhere in the tree
         /// <summary>
         /// 设备故障状态c2w
         /// </summary>
@@ -91,10 +92,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             ds.ForEach(r => new ScopedTask(() => { OtherMessageProcess.RecoverEquipmentFailureTask(r); }).Start());
             return rsp;
         }
+#endif
         #endregion
 
         #region 补货指令回传
 
+#if CANNOT_COMPILE // never called; OtherMessageProcess.SaveTaskError is written nowhere in the tree
         /// <summary>
         /// Records WCS replenishment confirmations. Rows whose replenishment was confirmed
         /// successfully are not stored as confirmations; only the remaining rows are inserted and
@@ -212,6 +215,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 IS_OK = "Y"
             }).ToList();
         }
+#endif
 
         #endregion
 

@@ -65,6 +65,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             throw new BusinessException(C.R("储区" + locationModel.ZONE_ID + ",货位" + loc + "在相同储区，区域，巷道内,没有满足条件的建议货位"));
         }
 
+        /// <summary>GetAssignLoc's first rule (its message: same zone, area, aisle): the slot is in the given slot's zone.</summary>
+        private bool IsFirstChoiceLoc(location source, location candidate) => candidate.ZONE_ID == source.ZONE_ID;
+
+        /// <summary>GetAssignLoc's second rule: the slot is in a zone of the given slot's area.</summary>
+        private bool IsSecondChoiceLoc(location source, location candidate)
+        {
+            var areaIds = _repo.GetQueryableByQuery<area_detail>(p => p.ZONE_ID == source.ZONE_ID).Select(p => p.AREA_ID).ToList();
+            return _repo.GetQueryableByQuery<area_detail>(p => p.ZONE_ID == candidate.ZONE_ID && areaIds.Contains(p.AREA_ID)).Any();
+        }
+
+        /// <summary>GetAssignLoc's third rule: the slot is in the given slot's aisle (ROW).</summary>
+        private bool IsThirdChoiceLoc(location source, location candidate) => !string.IsNullOrEmpty(candidate.ROW) && candidate.ROW == source.ROW;
+
         public List<ShippingContainerLocConvergeTaskGroupDTO> SearchShippingContainerLocConvergeTaskGroup(string locConvergeTaskId, SearchParameters filter)
         {
             // The base set holds picked containers that belong to a consolidation task and have

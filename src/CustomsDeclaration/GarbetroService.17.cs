@@ -65,6 +65,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class GarbetroService : BaseService, IGarbetroService, IAppService
     {
 
+#if CANNOT_COMPILE // never called; CheckToLpn, GetVinventoryList (rotation-rule stock list) and GenerateInvTransferDetail are written nowhere in the tree
         /// <summary>
         /// 根据分拣互动箱货品数量，移动业务货品-分配按照拆箱处理
         /// 单货品
@@ -179,6 +180,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return allowateToLocs;
         }
+#endif
 
         /// <summary>
         /// 根据分拣互动箱货品数量，移动业务货品-分配按照拆箱处理
@@ -278,8 +280,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 InvMoveDetailEditDTO invMoveDetailEditDTO = new InvMoveDetailEditDTO();
                 // Each inventory row's movable quantity is on-hand minus allocated, picked,
-                // putaway and held; a null in any of these makes the row count as zero, not fail.
-                decimal invCanMoveQty = (inv.INV_QTY - inv.ALLOCATED_QTY - inv.PICKED_QTY - inv.PUTAWAY_QTY - inv.HOLD_QTY).GetValueOrDefault();
+                // putaway and held.
+                decimal invCanMoveQty = (inv.INV_QTY - inv.ALLOCATED_QTY - inv.PICKED_QTY - inv.PUTAWAY_QTY - inv.HOLD_QTY);
                 decimal currentQty = 0;
                 // Rows are consumed in the order returned by GetVinventoryList, so that order
                 // decides which stock is split first. Example: request 10, rows with 4 and 8

@@ -97,6 +97,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return datas;
         }
 
+#if CANNOT_COMPILE // never called; DistributeService.Init(List<receipt_detail_history>, bool, bool, skuId, lpnId) is written nowhere in the tree
         /// <summary>
         /// 按lpn分配
         /// </summary>
@@ -202,6 +203,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         public List<shipping_pick_detail> GetPickDetails()
         {

@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var task = new TaskContext();
                         new ScopedTask(() =>
                         {
-                            WaveProcessor.SynAssginWaveStatus(waveids, task);
+                            waveids.ForEach(w => _outboundCommonMethod.AsyncUpdateWaveStatus(w, _whModel));
                         }).Start();
                     }
                     if (orderIds.Any())

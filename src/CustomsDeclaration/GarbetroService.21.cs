@@ -36,7 +36,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class GarbetroService : BaseService, IGarbetroService, IAppService
     {
-        List<DTO.Edit.InvMoveDetailEditDTO> BulkShortageBuildInvMoveDetailInfo(Model.Models.inv_move invMove, List<Model.Models.shipping_pick_detail> pickDetails,string orderid)
+        List<DTO.Edit.InvMoveDetailEditDTO> BulkShortageBuildInvMoveDetailInfo(Model.Models.inv_move invMove, List<Model.Models.shipping_pick_detail> pickDetails,string orderid = null)
         {
             // The list is rebuilt on every call, so lines from an earlier call are never carried
             // over.
@@ -145,6 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return retList;
 
         }
+#if CANNOT_COMPILE // never called; TakeStockPoolRecharge (a stock-pool recharge) is written nowhere in the tree
         /// <summary>
         /// 收货并生成拣货信息供装车
         /// </summary>
@@ -298,5 +299,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return new DTO.Other.WebApiResult() { EXEC_RESULT = "Y", ID = string.Join(",", retList) };
         }
+#endif
     }
 }

@@ -183,6 +183,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #endregion
 
+#if CANNOT_COMPILE // never called; it runs CheckInvCountTaskDatas, left out below
         /// <summary>
         /// RF-盘点-登入-查可以盘点的数据并分派给用户
         /// </summary>
@@ -201,6 +202,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var queryDat = InvcountDetailGroupTaskId(_canInvCountTaskDatas);
             return SortInvCountQueryDtoEx(queryDat);
         }
+#endif
+#if CANNOT_COMPILE // never called; FillDeviceInteractiveTaskStatus is written nowhere (InvCountQueryDTOEX has no status field it could fill)
         /// <summary>
         /// RF-盘点-登入-获取分派的数据
         /// </summary>
@@ -289,5 +292,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return SortInvCountQueryDtoEx2(queryDats);
             
         }
+#endif
     }
 }

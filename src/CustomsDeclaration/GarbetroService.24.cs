@@ -282,6 +282,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             _unitofWork.Commit();
         }
+#if CANNOT_COMPILE // called only by the uncalled AssignInvCountTaskByUser (GarbetroService.22); the CanInvCountTaskDatas it reads is written nowhere in the tree
         private void CheckInvCountTaskDatas()
         {
             if (CanInvCountTaskDatas == null)
@@ -289,5 +290,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(R("CustomsDeclaration_000003"));
             }
         }
+#endif
     }
 }

@@ -140,6 +140,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return lambdaParas;
         }
 
+#if CANNOT_COMPILE // never called; InvCountDetailTaskFinished (what closing a count task's lines sets) is written nowhere in the tree
         public void ExecInvCountDetailTaskFinished()
         {
             this.SetInvCount();
@@ -178,6 +179,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         public shipping_container GetShippingContainerByCartonNo(QueryModel query = null)
         {

@@ -373,7 +373,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // The new carton starts as new with no converge location, then is moved to
                         // part picked before the details are added.
                         containerDto.STATUS = ShippingContainerStatus.New;
-                        containerDto.LOC_CONVERGE_STATUS = ShippngContainerLocConvergeStatus.NotAssignedConvergeLoc.Ordinal().ToString();
+                        containerDto.LOC_CONVERGE_STATUS = ShippngContainerLocConvergeStatus.NotAssignedConvergeLoc.Ordinal();
                         toContainerSer.Create(containerDto, true, false);
                         toContainerSer.PartPick();
                     }

@@ -125,7 +125,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<string> UpdateShippingContainerStatus(List<string> shippingContainerIdList, int status)
         {
             var ret = new List<string>();
-            var shippingContainerInfo = _containerService.GetShippingContainerDetails(shippingContainerIdList);
+            var shippingContainerInfo = _containerService.GetShippingContainerDetails(shippingContainerIdList, null);
             // If the totes have no detail lines, nothing is updated and an empty list is returned.
             if (shippingContainerInfo == null || !shippingContainerInfo.Any())
             {

@@ -453,7 +453,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         string resultInfo = "理货关闭成功";
                         //完成收货
                         LogEx.LogInfo($"[{receiptId}]理货关闭-关单开始");
-                        svc.CloseReceipt(new List<object[]>() { new object[] { receiptId } }, wh);
+                        svc.CloseReceipt(new List<object[]>() { new object[] { receiptId } });
                         LogEx.LogInfo($"[{receiptId}]理货关闭-关单结束");
                         SCM.WMS7.Service.Tools.MessageTool.SendMessage((string.IsNullOrEmpty(user.UserName)
                                 ? user.UserID

@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class GarbetroService : BaseService, IGarbetroService, IAppService
     {
+#if CANNOT_COMPILE // never called; GetContainerPackReviewDetailDtos is written nowhere (ContainerPackReviewDetailDTO has no members to fill)
         /// <summary>
         /// 容器包装复核
         /// </summary>
@@ -63,6 +64,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return data;
         }
+#endif
 
         private string GetRFIDResult(string udf13)
         {
@@ -186,6 +188,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         }
 
+#if CANNOT_COMPILE // never called; ShippingContainerService.ContainerPackSkuReview() and GetContainerPackReviewDetailDtos are written nowhere in the tree
         /// <summary>
         /// 容器包装商品复核
         /// </summary>
@@ -235,6 +238,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
         }
+#endif
 
         /// <summary>
         /// 校验容器是否存在

@@ -327,6 +327,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return locationInfo;
         }
 
+        /// <summary>Moves the rotation mark (LOCATION_UDF1 = "Y", read above as the priority aisle) from oldLoc to the suggested loc.</summary>
+        private void UpdateLocationFlag(string loc, string oldLoc)
+        {
+            var old = string.IsNullOrEmpty(oldLoc) ? null : _repo.GetByID<location>(oldLoc);
+            if (old != null)
+            {
+                old.LOCATION_UDF1 = "";
+                _repo.Update(old);
+            }
+            var current = _repo.GetByID<location>(loc);
+            current.LOCATION_UDF1 = "Y";
+            _repo.Update(current);
+            _unitofWork.Commit();
+        }
+
+        /// <summary>Drops from the list the locations that hold stock (INV_QTY above zero), so only empty ones are suggested.</summary>
+        private void FilterInvQtyLoc(List<location> locs)
+        {
+            var locIds = locs.Select(n => n.LOC).ToList();
+            var stockLocs = _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locIds.Contains(n.LOC) && n.INV_QTY > 0).Select(n => n.LOC).Distinct().ToList();
+            locs.RemoveAll(n => stockLocs.Contains(n.LOC));
+        }
+
         /// <summary>
         /// 获取上架规则条件
         /// </summary>

@@ -73,6 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return false;
         }
 
+#if CANNOT_COMPILE // never called; SaveWmsPackage (which pack/pack_detail/sku columns it writes) is written nowhere in the tree
         public void CreateSkuPackData(GarbetroSkuPackData skuPackDto, bool isUpdateSkuVolumeWeight)
         {
             SetOwnerSku(skuPackDto.OWNER_ID, skuPackDto.SKU_ID);
@@ -103,6 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SaveToConfigration(skuPackDto, isUpdateSkuVolumeWeight);
             SaveWmsPackage(skuPackDto, isUpdateSkuVolumeWeight);
         }
+#endif
 
         private void CheckPackageMaxLimit(List<PackDetailEditDTO> packDetails)
         {
@@ -299,6 +301,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(string.Format("{0}[{1}]{2}[{3}]没有设置{4}".R(), "OWNER_ID".R(), ownerId, "SKU_ID".R(), skuId, "PUTAWAY_RULE_ID".R()));
             }
         }
+        /// <summary>The suggested locations of suggestLoc under putaway rule ruleId, limited to the lines of ruleDetails (as PutawayProcessor.CalcSuggestLoc).</summary>
+        private List<string> CalcSuggestLoc(SuggestLocRequestDTO suggestLoc, string ruleId, List<putaway_rule_detail> ruleDetails)
+        {
+            CheckPutawayRuleExists(ruleDetails, ruleId);
+            var options = new SuggestLocOptions { PutawayRuleId = ruleId, putawayRuleLineIds = ruleDetails.Select(n => n.LINE_ID).ToList() };
+            return _unity.Resolve<IReceiptService>().CalcSuggestLocIds(suggestLoc, options).LocIds;
+        }
+
         private void CheckPutawayRuleExists(List<putaway_rule_detail> ruleDetails, string ruleId)
         {
             if (ruleDetails.Count == 0)
@@ -307,6 +317,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; ZeroShortageNoCommit (the zero-shortage step; ZeroShortage itself is written nowhere either) is written nowhere in the tree
         public void ZeroPickAndPlusShortagePick()
         {
             TaskExist();
@@ -360,5 +371,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
         }
+#endif
     }
 }

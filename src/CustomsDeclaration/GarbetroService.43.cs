@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void UpdateReceiptDetailUdf(List<string> receiptIds, string skuId, UDFSettingDTO udfSetting)
         {
             var recDetail = _repo.GetQueryableByQuery<v_receipt_detail>(n => receiptIds.Contains(n.RECEIPT_ID) && n.SKU_ID == skuId).ToList();
-            decimal[] lineIds = recDetail.Select(n => n.LINE_ID).Distinct().ToArray();
+            decimal[] lineIds = recDetail.Select(n => n.LINE_ID.Value).Distinct().ToArray();
             // This loads every UDF row whose LINE_ID appears in any of the receipts, which can
             // include rows for other SKUs; the per-receipt filter below narrows it down again.
             var recDetailUdf = _repo.GetQueryableByQuery<receipt_detail_udf>(n => receiptIds.Contains(n.RECEIPT_ID) && lineIds.Contains(n.LINE_ID)).ToList();
@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // receipt.
             foreach (var group in recDetail.GroupBy(n => n.RECEIPT_ID))
             {
-                lineIds = group.Select(n => n.LINE_ID).Distinct().ToArray();
+                lineIds = group.Select(n => n.LINE_ID.Value).Distinct().ToArray();
                 var tobeUpdate = recDetailUdf.Where(n => n.RECEIPT_ID == group.Key && lineIds.Contains(n.LINE_ID)).ToList();
                 // Extend writes the UDF settings using the "RD_" prefix onto tracked entities;
                 // nothing is saved until the single Commit below.

@@ -36,13 +36,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class GarbetroService : BaseService, IGarbetroService, IAppService
     {
         /// <summary>
-        /// Holds the same context instance that was passed to the base constructor, so work done
-        /// here and in BaseService shares one unit of work.
+        /// Holds the context instance the service was made with (the framework's BaseService
+        /// here takes no constructor arguments; both are optional, so the container can make the
+        /// service without them).
         /// </summary>
         private readonly wmsEfContext wmsContext;
 
-        public GarbetroService( Quantum.FrameWorkCore.EFEx.DynamicSearchEX.Meta.MetaFactory _metaFactory,
-            wmsEfContext _wmsEfContext) : base( _metaFactory, _wmsEfContext)
+        public GarbetroService( Quantum.FrameWorkCore.EFEx.DynamicSearchEX.Meta.MetaFactory _metaFactory = null,
+            wmsEfContext _wmsEfContext = null)
         {
             wmsContext = _wmsEfContext;
         }

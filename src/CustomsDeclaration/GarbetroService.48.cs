@@ -419,6 +419,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return _repo.GetByQuery<shipping_order>(q => orderIds.Contains(q.SHIPPING_ORDER_ID), true, true).ToList();
         }
 
+#if CANNOT_COMPILE // never called; CreateReceiptDetailLpn (saving receipt_detail_lpn slices in parallel and the PALLETIZED_QTY per line it returns) is written nowhere in the tree
         /// <summary>
         /// 批量插入收货单排板LPN记录
         /// </summary>
@@ -474,6 +475,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         private void ExecBingding()
         {
@@ -556,6 +558,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+        /// <summary>Resets the status of the pick locations the binding freed from what they now hold: Empty without stock, else InUse.</summary>
+        private void ResetLocStatus(List<string> locIds)
+        {
+            var stockLocs = _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locIds.Contains(n.LOC) && n.INV_QTY > 0).Select(n => n.LOC).Distinct().ToList();
+            var locService = _unity.Resolve<ILocationService>();
+            foreach (var loc in locIds)
+            {
+                locService.SetParam(loc);
+                locService.SetParam(new SCM.WMS7.DTO.Query.LocationOptions { IsLocStatusExceipion = false });
+                locService.UpdateLocationStatus((stockLocs.Contains(loc) ? LocationStatus.InUse : LocationStatus.Empty).ToString());
+            }
+        }
+
 
         private List<shipping_order_detail> GetShippingOrderDetails()
         {

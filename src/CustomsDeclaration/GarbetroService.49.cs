@@ -209,7 +209,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var model = new converge_review_record();
                     WmsAutoMapper.Mapper.Map(crr, model);
                     model.GUID = CommonMethod.GenerateUUID();
-                    CommonMethod.AutoFillModelData(model, workConetext, isTrancateTime: true);
+                    CommonMethod.AutoFillModelData(model, workConetext);
                     crlist.Add(model);
                 }
                 #endregion

@@ -42,6 +42,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(string.Format(C.R("CustomsDeclaration_000009"), _canPickTaskData.TASK_ID, setting.GetDetailName(status.Value.ToDigit())));
             }
         }
+        /// <summary>
+        /// The LPN the stock of a pick task line sits under: the line's own LPN, or, for a line whose stock came by
+        /// replenishment (REPLENISHMENT_TASK_ID set), the LPN of the stock now at its pick location (re-read from the location).
+        /// </summary>
+        private string GetInvLpnId(wave_pick_task_detail taskDetail)
+        {
+            if (string.IsNullOrEmpty(taskDetail.REPLENISHMENT_TASK_ID))
+            {
+                return taskDetail.LPN_ID;
+            }
+            var loc = taskDetail.PICK_LOC;
+            return _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => n.LOC == loc && n.INV_QTY > 0).Select(n => n.LPN_ID).FirstOrDefault() ?? taskDetail.LPN_ID;
+        }
+
         private inv_lot_loc_lpn_case ReturnInv(wave_pick_task_detail taskDetail)
         {
             var lpnId = GetInvLpnId(taskDetail);

@@ -54,6 +54,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class GarbetroService : BaseService, IGarbetroService, IAppService
     {
+#if CANNOT_COMPILE // never called and in no interface; _uow, the ToJsonObjDTO extension and the WCS task type (GarbetroWcsTaskStatusQueryDTO.Task with COMMAND/ID/ERROR_CODE) are written nowhere in the tree
         /// <summary>
         /// 补货时查找并挂起同区域的库位
         /// </summary>
@@ -157,6 +158,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
 
         }
+#endif
 
     }
 }

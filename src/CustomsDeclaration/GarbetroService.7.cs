@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         _pickProc.SetOptions(options);
                         _pickProc.IgnoreStatus();
-                        _pickProc.ManualExceute(_allocationProc.PickDetails, _currentOwnerConfigArgument: null);
+                        _pickProc.ManualExceute(_allocationProc.PickDetails);
 
 
                         pickedQty += _pickProc.PickDetails.Sum(s => s.PICKED_QTY) ?? 0;

@@ -271,7 +271,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     CUSTOMER_ID = s.Value.CUSTOMER_ID,
                     CUSTOMER_NAME = s.Value.CUSTOMER_NAME,
                     CONTAINER_CREATION_MODE = "20",
-                    PICK_MODE = (int)ShippingContainerCreateMode.RFPick,
+                    PICK_MODE = ShippingContainerCreateMode.RFPick,
                     STATUS = statusInt,
                     SCONTAINER_UDF1 = _canPickTaskData.TASK_ID,
                     SCONTAINER_UDF10 = s.Key,

@@ -45,7 +45,7 @@ using SCM.WMS7.Service.WmsPickService;
 using SCM.WMS7.Service.Business.Outbound;
 using System.Linq.Expressions;
 using System.CodeDom;
-using SCM.WMS7.Service.ShippingService.Outbound;
+// using SCM.WMS7.Service.ShippingService.Outbound; - no such namespace (SCM.WMS7.Service.ShippingService is a class)
 using SCM.TMS7.DTO.Query;
 using SCM.TMS7.Model.Models;
 using Quantum.FrameWorkCore.EFEx.ModelEx;

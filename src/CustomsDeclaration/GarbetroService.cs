@@ -304,7 +304,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 		/// </summary>
 		/// <param name="ownerid">货主.</param>
 		/// <param name="skuid">商品.</param>
-		private void SetOwnerSku(string ownerid, string skuid)
+		private void SetOwnerSku(string ownerid, string skuid = null)
 		{
 			this.ownerid = ownerid;
 			this.skuid = skuid;

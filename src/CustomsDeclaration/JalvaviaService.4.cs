@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class JalvaviaService : BaseService, IJalvaviaService
     {
+#if CANNOT_COMPILE // never called; StockupProcessor.SetProcessData(5)/GeneratePickDetail(6), OutboundDataPrepare.Init without picks, a 15-argument CacheShippingOrderRelatedData.SetData and TriggerPreReplenishment are written nowhere in the tree
         /// <summary>
         /// 锁定下拉库存
         /// </summary>
@@ -293,6 +294,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }, waveIds);
             }
         }
+#endif
 
         /// <summary>
         /// 施放地坪

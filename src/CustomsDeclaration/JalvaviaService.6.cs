@@ -28,7 +28,7 @@ using Microsoft.EntityFrameworkCore;
 using SCM.WMS7.DTO.Api;
 
 using SCM.WMS7.DB.Processor.DataBases;
-using static SCM.WMS7.Service.Common.CommonMethod.StockupPickInfo;
+// using static SCM.WMS7.Service.Common.CommonMethod.StockupPickInfo; - no such type in the tree (CommonMethod declares no StockupPickInfo)
 using SCM.WMS7.Service.Common.Cache;
 using static FunctionStatusProxyService.QuantumLockManagerProxy;
 using FunctionStatusProxyService;
@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class JalvaviaService : BaseService, IJalvaviaService
     {
 		#region 集货请求
+#if CANNOT_COMPILE // never called; SendDeviceInteractiveStockupTask (the device task send) is written nowhere in the tree
 		/// <summary>
 		/// sync 开始集货生成波次分配和库存分配 
 		/// </summary>
@@ -143,8 +144,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SendEventLog();
             return results;
         }
+#endif
 
         //异步发送事件通知消息
+#if CANNOT_COMPILE // called only by the uncalled SendStockupTask and WholeLpnStockupPick (both left out); generateEventLogBasedOnCsv is written nowhere in the tree
         private void SendEventLog()
         {
             //异步任务
@@ -153,9 +156,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 generateEventLogBasedOnCsv(task);
             });
         }
+#endif
         #endregion
 
         #region 整箱料箱拣货
+#if CANNOT_COMPILE // never called; ShippingContainerPicked, CommonMethod.CreateStockupUErp and BatchSendInventoryByLoc/BySku are written nowhere in the tree
         /// <summary>
         /// 整箱/料箱拣货
         /// </summary>
@@ -307,6 +312,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             return results;
         }
+#endif
         #endregion
 
 

@@ -78,7 +78,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 var orderDetailData = _repo.GetByQuery<shipping_order_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && skuIds.Contains(n.SKU_ID));
                 outboundDataPrepare.Init(orderIds, shippingOrders, shippingProcesses, shippingProcessLists, shippingTradePartners,
-                    shippingTransports, shippingUdfs);
+                    shippingTransports, shippingUdfs, shippingPickDetails, null, null, null, null, null);
 
                 // A line counts as still open when ORDER_QTY minus allocated, picked and shipped
                 // is above zero. For example, 10 - 4 - 3 - 0 = 3 is kept, while 10 - 6 - 4 - 0 = 0

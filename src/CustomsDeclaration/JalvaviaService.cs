@@ -54,6 +54,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         // Dispatch装车业务
+#if CANNOT_COMPILE // never called; AllocateAndPick and GenerateSaveLoadOrderDetails are written nowhere in the tree
         public LPNPickLoadResultDataDTO LPNPickLoad(string loadId, string lpnId)
         {
             //  验证库存中是否存在LPN
@@ -156,7 +157,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // The totals are read after the transaction has finished, so they include this scan.
             return GetLoadQty(loadId, lpnId);
         }
+#endif
 
+#if CANNOT_COMPILE // called only by the uncalled LPNPickLoad above; it runs GenerateShippingOrder and GenerateShippingPickDetails, left out below
         private List<ShippingPickDetailQueryDTO> AddShippingLoadDatas(load_order lOrder, List<vinventory> inventoryList)
         {
             var result = new List<ShippingPickDetailQueryDTO>();
@@ -174,7 +177,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+#endif
 
+#if CANNOT_COMPILE // called only by AddShippingLoadDatas (left out); the field _invFileds (which inventory fields to copy) is written nowhere in the tree
         private List<ShippingPickDetailQueryDTO> GenerateShippingPickDetails(List<ShippingOrderDetailEditDTO> sOrderDetails, List<vinventory> invDatas)
         {
             // One pick number is reserved per inventory row. The select below takes the head of
@@ -202,6 +207,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return detail;
             }).ToList();
         }
+#endif
 
         // 重置出库单状态
         private void ResetShippingOrderStatus(string id)
@@ -230,6 +236,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         // 创建出库单
+#if CANNOT_COMPILE // called only by AddShippingLoadDatas (left out); SaveShippingOrder has no isSaveCustomOrderStatus form anywhere in the tree
         private ShippingOrderEditDTO GenerateShippingOrder(load_order lOrder, vinventory invData)
         {
             var noAllocatedAndPick = new List<int>() { CommonStatus.Cancelled, CommonStatus.Closed, OrderStatus.PartShipped, OrderStatus.Shipped };
@@ -279,6 +286,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return sOrder;
         }
+#endif
 
         //  取消装车
         public LPNPickLoadResultDataDTO CancelLPNPickLoadScan(string loadId, string lpnId)
@@ -353,6 +361,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return true;
         }
 
+#if CANNOT_COMPILE // never called; it runs BuildShipmentInfo, left out below
         /// <summary>
         /// WM-357-电子塔获取同步装车单接口
         /// </summary>
@@ -372,6 +381,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+#endif
 
         /// <summary>
         /// WM-358-获取同步装车单接口修改
@@ -639,6 +649,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return domainName;
         }
 
+#if CANNOT_COMPILE // called only by the uncalled GetLoadOrderSync (and the repeat JalvaviaService.10, not built); OrderInfo (the load's order info text) is written nowhere in the tree
         /// <summary>
         /// 协同中心出库平台Wms预约信息实体类转换
         /// </summary>
@@ -670,5 +681,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             };
             return loadOrderShipment;
         }
+#endif
     }
 }

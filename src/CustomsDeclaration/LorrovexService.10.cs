@@ -122,7 +122,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 dto.STOCKUP_QTY = item.Sum(s => s.STOCKUP_QTY).Value;
                 resultDtoList.Add(dto);
             }
-            return resultDtoList.ToConvertValue<List<ShippingStockupDetailQueryDTO>>(true, SCM.WMS7.DTO.Enum.OperateType.Query)
+            return resultDtoList.ToConvertValue<List<ShippingStockupDetailQueryDTO>>(true)
                               .OrderBy(o => o.SKU_ID).ThenBy(a => a.PK_LOGICAL_LOC).ThenBy(a => a.LOC)
                               .ToList();
         }

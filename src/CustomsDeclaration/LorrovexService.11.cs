@@ -32,7 +32,7 @@ using Autofac.Core;
 using SCM.WMS7.DTO.Myso.Response;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
-using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.StockupProcessor;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration
@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 foreach (var item in orderDetails)
                 {
                     var orderLineId = item.Key;
-                    stockupProcessor.SetProcessData(orderId, orderLineId);
+                    stockupProcessor.SetProcessData(orderId, orderLineId.Value);
                     details.AddRange(stockupProcessor.GeneratePickDetail(item.ToList()));
                 }
                 if (!string.IsNullOrEmpty(toCaseId))

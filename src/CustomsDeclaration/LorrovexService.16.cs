@@ -30,6 +30,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class LorrovexService : BaseService, ILorrovexService
     {
+#if CANNOT_COMPILE // never called; ActualWeight (how a weighing is spread over the case's actual lines) is written nowhere in the tree
         public string UpdatePackingPlanWeight(string workOrderId, string guid, decimal weight, decimal width, decimal height, decimal length, bool isModifySize)
         {
             int f= (100 * 10);
@@ -159,6 +160,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return string.Empty;
             }
         }
+#endif
 
         public TallyWorkPackingPlanQueryDTO CheckCaseExists(string CaseId)
         {
@@ -304,6 +306,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 _repo.Update(item);
             }
             _unitofWork.Commit();
+        }
+
+        /// <summary>
+        /// The status of a tally work order from its lines: the status of its least advanced line (the order is as far as
+        /// its slowest line); New for an order without lines. The lines are loaded when none are handed in.
+        /// </summary>
+        private int GetOrderStatus(string workOrderId, List<tally_work_order_detail> details = null)
+        {
+            var lines = (details ?? _repo.GetByQuery<tally_work_order_detail>(n => n.WORK_ORDER_ID == workOrderId)).Where(n => n.WORK_ORDER_ID == workOrderId).ToList();
+            return lines.Any() ? lines.Min(n => n.WORK_STATUS) : TallyWorkStatus.New;
         }
 
         /// <summary>

@@ -195,6 +195,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
           }
           return syncResult;
       }
+      /// <summary>Deletes the shipping containers the review made for these cases (container id = the plan's CASE_ID), with their details: the review is revoked.</summary>
+      private void DeleteShippingContainer(List<string> caseIds)
+      {
+          _repo.Delete<shipping_container_detail>(c => caseIds.Contains(c.SHIPPING_CONTAINER_ID));
+          _repo.Delete<shipping_container>(c => caseIds.Contains(c.SHIPPING_CONTAINER_ID));
+      }
+
       private List<SyncResult> RevokeReview(Dictionary<string, List<tally_work_packing_plan>> caseDic,
           List<int> validStatus)
       {

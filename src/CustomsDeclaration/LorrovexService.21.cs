@@ -18,6 +18,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class LorrovexService : BaseService, ILorrovexService
     {
         /// <summary>
+        /// The plans of the given parent cases, per work order: each parent plan (CASE_ID) with its child plans
+        /// (PARENT_CASE_ID) at the given status, the ones the revoke of that step resets. Tracked, as the revoke changes them.
+        /// </summary>
+        private Dictionary<string, Dictionary<tally_work_packing_plan, List<tally_work_packing_plan>>> BuildPlanDicByParentCaseID(List<string> parentCaseIds, int status)
+        {
+            var plans = _repo.GetByQuery<tally_work_packing_plan>(n => parentCaseIds.Contains(n.CASE_ID) || parentCaseIds.Contains(n.PARENT_CASE_ID));
+            return plans.Where(n => parentCaseIds.Contains(n.CASE_ID)).GroupBy(n => n.WORK_ORDER_ID)
+                .ToDictionary(g => g.Key, g => g.ToDictionary(p => p, p => plans.Where(c => c.PARENT_CASE_ID == p.CASE_ID && c.CASE_ID != p.CASE_ID && c.WORK_STATUS == status).ToList()));
+        }
+
+        /// <summary>
         /// 【保税仓】扫码验货 FQC撤销 取出状态  ValidateBonde
         /// 注意： 写法 不好 只做为参考
         /// </summary>

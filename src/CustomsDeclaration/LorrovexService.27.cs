@@ -29,6 +29,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class LorrovexService: BaseService, ILorrovexService
     {
+        /// <summary>
+        /// Sets the work order's status after a tally step from its lines as they are saved now (GetOrderStatus), and saves
+        /// the order; callers run it after the line statuses are written.
+        /// </summary>
+        private void UpdateOrderTallyStatus(string workOrderId, int operationStep)
+        {
+            var order = _repo.GetByID<tally_work_order>(workOrderId);
+            order.WORK_STATUS = GetOrderStatus(workOrderId);
+            AutoFillModelData(order);
+            _repo.Update(order);
+            _unitofWork.Commit();
+        }
+
+
         public void TallyConfirm(List<TallyPackingConfirmDTO> ScanningInfos, string CaseId, string OrderId)
         {
             CheckScanningQty(ScanningInfos);

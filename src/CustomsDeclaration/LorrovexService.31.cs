@@ -248,7 +248,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 quantumLockManager.Lock();
                 var lineIds = tallyWorkOrderDetails.Select(n => n.LINE_ID).ToList();
                 var planIds = TallyWorkPackingPlans.Select(n => n.GUID).ToList();
-                var orderDetails = _repo.GetByQuery<tally_work_order_detail>(n => n.WORK_ORDER_ID == workOrderId && lineIds.Contains(n.LINE_ID.GetValueOrDefault()), true, true);
+                var orderDetails = _repo.GetByQuery<tally_work_order_detail>(n => n.WORK_ORDER_ID == workOrderId && lineIds.Contains(n.LINE_ID), true, true);
                 var plans = _repo.GetByQuery<tally_work_packing_plan>(n => planIds.Contains(n.GUID), true, true);
                 CheckAveragePacking(TallyWorkPackingPlans, tallyWorkOrderDetails, orderDetails, plans);
                 var details = GeneralPlanDetail(orderDetails, plans);

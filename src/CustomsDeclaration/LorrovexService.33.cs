@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         /// <param name="dicActual"></param>
         /// <returns></returns>
-        private Dictionary<object, Dictionary<v_shipping_pick_list, decimal?>> BuildDicPick(Dictionary<object, List<tally_packing_actual_detail>> dicActual)
+        private Dictionary<dynamic, Dictionary<v_shipping_pick_list, decimal?>> BuildDicPick(Dictionary<object, List<tally_packing_actual_detail>> dicActual)
         {
             string orderId = _packingPlan.SHIPPING_ORDER_ID;
             List<string> skuIds = _actualDetails.Select(n => n.SKU_ID).Distinct().ToList();

@@ -32,7 +32,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class LorrovexService : BaseService, ILorrovexService
     {
-        private Dictionary<Object, Dictionary<v_shipping_pick_list, Decimal?>> BuildDicPickNew(Dictionary<Object, List<tally_packing_actual_detail>> dicActual)
+        private Dictionary<dynamic, Dictionary<v_shipping_pick_list, Decimal?>> BuildDicPickNew(Dictionary<Object, List<tally_packing_actual_detail>> dicActual)
         {
             var orderId = _packingPlan.SHIPPING_ORDER_ID;
             var skuIds = _actualDetails.Select(n => n.SKU_ID).Distinct().ToList();

@@ -60,6 +60,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; BatchShippingContainerLoad is written nowhere in the tree
         /// <summary>
         /// 面单装车
         /// </summary>
@@ -155,5 +156,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return _repo.GetByQuery<load_order_detail>(n => loadIds.Contains(n.LOAD_ID)).Select(n => n.SHIPPING_CONTAINER_ID).Distinct().Count();
         }
+#endif
     }
 }

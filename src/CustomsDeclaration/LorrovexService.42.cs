@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class LorrovexService : BaseService, ILorrovexService
     {
+#if CANNOT_COMPILE // never called; CheckLotAttr (which lot attributes it checks against what) and SetReceiveInfo are written nowhere in the tree
         public void BatchLpnCaseReceiveing(string loc, string lpn, string caseid, string skuid, string poId, bool isserial, decimal receiveqty, List<string> receiptids, List<string> SerialNos, LotAttributeDTO lot, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "")
         {
             CheckLotAttr(receiptids.FirstOrDefault(), skuid, lot);
@@ -209,5 +210,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
     }
 }

@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class LorrovexService : BaseService, ILorrovexService
     {
+#if CANNOT_COMPILE // never called; CancelDetailAllocate(moveId, picks, flag) is written nowhere in the tree
         /// <summary>
         /// 取消隔离库存
         /// 业务逻辑
@@ -117,6 +118,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         /// <summary>
         /// 拼接serial detail

@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class LorrovexService : BaseService, ILorrovexService
     {
+#if CANNOT_COMPILE // never called; the MOVE_STATUS_SC code of MoveStatus.Waiting is shown nowhere (MoveStatus has no codes)
         public void MovePickDetailConfirm(string moveId, List<string> guids, string toLoc, string toLpnId,
             string toCaseId)
         {
@@ -121,6 +122,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
 
         public bool CheckCurrentWorkOrderAllCaseAction(string caseId, int workStatus)

@@ -408,6 +408,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called; CheckLotAttr is written nowhere and ReceiptSerialService.ScanSerial has no form taking the serial data list
         /// <summary>
         /// 收货检查件时检查sku数量并产生收货记录
         /// </summary>
@@ -559,5 +560,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
     }
 }

@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                             // Init prepares _skuPackService for this pack, and EAPack is read from
                             // it below. PACK_QTY falls back to 1 when EAPack is null, but UOM_ID
                             // and EA_UOM_ID dereference EAPack without a check.
-                            var pack = _skuPackService.Init(invReadData.PACK_ID);
+                            _skuPackService.Init(invReadData.PACK_ID);
                             task.PICK_ID = pickDetailIds.Dequeue();
                             ShippingPickDetailQueryDTO dto = new ShippingPickDetailQueryDTO()
                             {

@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                     var stks = oG.ToList();
 
-                    allocationProcessor.SetProcessData(oG.Key.SHIPPING_ORDER_ID, oG.Key.ORDER_LINE_ID.GetValueOrDefault(), null, true, true, true, isHandler: false, isIgnoreCheck: false, isNeedCreatePickDetail: false);
+                    allocationProcessor.SetProcessData(oG.Key.SHIPPING_ORDER_ID, oG.Key.ORDER_LINE_ID.GetValueOrDefault(), null, true, true, true);
                     if (allocationProcessor.Detail == null)
                     {
                         throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(Quantum.FrameWorkCore.WebUI.C.R("数据不存在或已删除"));
@@ -348,6 +348,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region Private Method 
 
+
+        /// <summary>Records the users' performance for the work (BaseInfoService.InsertUserPerformance).</summary>
+        private void InsertUserPerformance(List<RoleManage.DTO.DTOQueryUserInfo> users, string workOrderId, string externalOrderId, string ownerId, string skuId, string createMode, string workType, string operationDeviceType, decimal qty, IWmsWorkContext unity)
+        {
+            unity.Resolve<BaseInfoService>().InsertUserPerformance(users, workOrderId, externalOrderId, ownerId, skuId, createMode, workType, operationDeviceType, qty, unity);
+        }
 
         /// <summary>
         /// Returns the user records for the given IDs, or throws, listing the IDs, if any of them

@@ -344,11 +344,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // still ends up received there.
                     skuItem.QTY = 0M;
                 }
-                _receivingProcessor.SetProcessData(detailitem, null, null, needSp: true, needAsync: false, needLog: false, needCalculationQTY: true);
+                _receivingProcessor.SetProcessData(detailitem, null, null, true, false, false, true);
 
                 _receivingProcessor.Exceute(receipts);
 
-                _putawayProcessor.SetProcessData(_receivingProcessor.Detail, null, null, needSp: true, needAsync: false, needLog: false);
+                _putawayProcessor.SetProcessData(_receivingProcessor.Detail, null, null, true, false, false);
                 _putawayProcessor.CreatePutaway(_receivingProcessor.Data);
                 // The generated histories consume skuItem.QTY, so once it reaches zero the later
                 // lines are skipped and nothing further is received or turned into putaway.
@@ -391,12 +391,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             , C.R("LINE_ID"), detailitem.LINE_ID));
                     }
                 }
-                _receivingProcessor.SetProcessData(detailitem, null, null, needSp: true, needAsync: false, needLog: false, needCalculationQTY: true);
+                _receivingProcessor.SetProcessData(detailitem, null, null, true, false, false, true);
 
 
                 _receivingProcessor.Exceute(GenerateRecevingByDetailLpns(detailitem, detailLpns.Where(w => w.RECEIPT_LINE_ID == detailitem.LINE_ID).ToList(), skuItem));
 
-                _putawayProcessor.SetProcessData(_receivingProcessor.Detail, null, null, needSp: true, needAsync: false, needLog: false);
+                _putawayProcessor.SetProcessData(_receivingProcessor.Detail, null, null, true, false, false);
                 _putawayProcessor.CreatePutaway(_receivingProcessor.Data);
                 // Receiving stops once the item's quantity has been fully consumed. Unlike line
                 // receiving, there is no last-line top-up here.

@@ -256,6 +256,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// One container line per pick record, binding its PICKED_QTY (set above to the quantity to bind)
+        /// with the pick's order, owner, SKU and lot, on the container containerServ holds.
+        /// </summary>
+        private List<ShippingContainerDetailEditDTO> GenerateContainerDetails(List<shipping_pick_detail> picks, ShippingContainerService containerServ)
+        {
+            return picks.Select(p => new ShippingContainerDetailEditDTO
+            {
+                WH_ID = containerServ.Order.WH_ID,
+                SHIPPING_CONTAINER_ID = containerServ.Order.SHIPPING_CONTAINER_ID,
+                SHIPPING_ORDER_ID = p.SHIPPING_ORDER_ID,
+                PICK_ID = p.PICK_ID,
+                OWNER_ID = p.OWNER_ID,
+                SKU_ID = p.SKU_ID,
+                SKU_NAME = p.SKU_NAME,
+                LOT = p.LOT,
+                WAVE_ID = p.WAVE_ID,
+                SCONTAINER_QTY = p.PICKED_QTY
+            }).ToList();
+        }
+
+        /// <summary>
         /// 修改交货单多终端扩展信息
         /// </summary>
         public List<SyncResult> ModifyShippingDetailUdf(List<ShippingOrderDetailUdfEditDTO> shippingOrderDetailUdfs)

@@ -1096,6 +1096,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // above.
             return BuiltProcessResult();
         }
+        /// <summary>The successful pick's result: EXEC_RESULT "Y" with the order and the quantity picked.</summary>
+        private WebApiResult BuiltProcessResult()
+        {
+            return new WebApiResult
+            {
+                EXEC_RESULT = "Y",
+                ID = _orderId,
+                QTY = (_processPickInfo?.Values.Sum() ?? 0).ToString()
+            };
+        }
+
         /// <summary>
         /// 自动按照商品拣货发货-后台任务
         /// </summary>
@@ -1348,19 +1359,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // The lock name includes the batch IDs, so two concurrent repairs of the
                         // same batch run one after the other. The wait limit is 300000 ms, which
                         // is five minutes.
-                        using (var proxy = Quantum.Framework.TaskContextResloveExtensions.Resolve<IFunctionStatusService>(task).GetLock("UpdateShippingOrderSatus" + ids, waitOut: 300000))
+                        using (var proxy = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("UpdateShippingOrderSatus" + ids))
                         {
+                            proxy.SetWhId(task.__WHSEID);
+                            proxy.Lock();
                             string sqlWh = string.Empty;
-                            using (var scope = IocContainer.Resolve<ILifetimeScope>().BeginLifetimeScope())
+                            using (var scope = SCM.WMS7.Service.Tools.UnityTool.GetCreateChildContainer(task.Model))
                             {
-                                var iUnityFactory = IocContainer.Resolve<IUnityFactory>();
-                                IWmsWorkContext unityNew = Quantum.Framework.WorkContextCoreResloveExtensions.Resolve<IWmsWorkContext>(iUnityFactory.ResolveWmsCoreService(task.Model));
+                                IWmsWorkContext unityNew = scope.WorkContext as IWmsWorkContext;
                                 Common.Processor.AllocationProcessor allProc = Quantum.Framework.WorkContextCoreResloveExtensions.Resolve<Common.Processor.AllocationProcessor>(unityNew);
                                 // The repair reads and writes through the _unofWork context of
                                 // this service, shared with the caller's thread, and not through
                                 // the new lifetime scope it creates.
-                                var details = CommonMethod.IncludesBuild(_unofWork.DataContext.shipping_order_detail, oids).ToList();
-                                var orders = CommonMethod.IncludesBuild(_unofWork.DataContext.shipping_order, oids).ToList();
+                                var details = _unofWork.DataContext.shipping_order_detail.Where(n => oids.Contains(n.SHIPPING_ORDER_ID)).ToList();
+                                var orders = _unofWork.DataContext.shipping_order.Where(n => oids.Contains(n.SHIPPING_ORDER_ID)).ToList();
                                 allProc.UpdateOrderStatus(orders, details);
                                 LogEx.LogInfo("分支执行:" + allProc.ExecSqlStr.ToString());
                                 if (!string.IsNullOrEmpty(allProc.ExecSqlStr))

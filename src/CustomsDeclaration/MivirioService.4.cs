@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             deviceTask = _repo.GetByID<device_interactive_task>(taskId);
             // Only a task in Succeed status may drive the follow-up updates. Any other status
             // throws before anything changes.
-            if (deviceTask.EXECUTE_STATUS != EnumExtensions.Ordinal(DeviceInteractiveTask.SendTask.ExecuteStatus.Succeed))
+            if (deviceTask.EXECUTE_STATUS != EnumExtensions.Ordinal(Common.DeviceInteractiveTask.SendTask.ExecuteStatus.Succeed))
             {
                 throw new BusinessException($"智能设备任务{taskId}非完成状态");
             }

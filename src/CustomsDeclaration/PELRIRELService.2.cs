@@ -179,7 +179,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 {
                                     string billType = ReleaseProcessorExtensions.GetReleaseType(shippingPickDetailQueryDTO);
                                     string jsonData = JsonEx.JsonConvert.JsonSerializer(shippingPickDetailQueryDTO, false);
-                                    string eventLogGid = taskUnity.SpawnVariant;
+                                    string eventLogGid = Quantum.FrameWorkCore.Other.GuidTool.Next();
                                 }
                         );
                     }

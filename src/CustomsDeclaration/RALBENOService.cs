@@ -126,6 +126,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         #region 分配&拣货
 
 
+#if CANNOT_COMPILE // IZTXNService member nothing calls; the allocate-and-pick step AllcationAndPick(orderId, detail, invs, qty) and GetvInvtory it calls are not in the tree
         /// <summary>
         /// 按订单分配拣货
         /// </summary>
@@ -193,7 +194,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return resultlist;
         }
+#endif
 
+#if CANNOT_COMPILE // IZTXNService member nothing calls; the allocate-and-pick step AllcationAndPick(orderId, detail, invs, qty) and GetvInvtoryByCaseID it calls are not in the tree
         /// <summary>
         /// 按箱号分配拣货
         /// </summary>
@@ -254,6 +257,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return resultlist;
         }
+#endif
 
         /// <summary>
         /// 获取订单明细信息
@@ -645,6 +649,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // IZTXNService member nothing calls; the write-off steps wholeOrderCancel / HistoryCancel it calls are not in the tree
         /// <summary>
         /// 取消收货
         /// </summary>
@@ -775,6 +780,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         /// <summary>
         /// 校验库存是否可用

@@ -137,6 +137,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;
         }
 
+        /// <summary>
+        /// Cancels the given picks of the order in the box's own work context
+        /// (OutboundInfoService.DetailCancelPick); the first failure is thrown, so the box is reported
+        /// as failed. Whether the box is split into inner packs does not change the cancel.
+        /// </summary>
+        private void CancelPick(string id, bool isInnerCase, List<decimal> lineIds, List<string> pickIds, IWmsWorkContext workContext)
+        {
+            var results = workContext.Resolve<OutboundInfoService>().DetailCancelPick(pickIds, workContext);
+            var fail = results?.FirstOrDefault(n => n.IS_OK == "N");
+            if (fail != null)
+            {
+                throw new BusinessException(fail.ERROR_MSG);
+            }
+        }
+
         public void CheckDetailCancelPickMsg(string orderId, List<decimal> lineIds = null, List<string> pickIds = null)
         {
             IQueryable<shipping_pick_detail> queryable = _repo.GetQueryableByQuery<shipping_pick_detail>(o => o.SHIPPING_ORDER_ID == orderId);

@@ -317,7 +317,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void QcDetailModifyLot(QcDetailModifyLot qcDetailLot)
         {
             using (var quantumLockManager =
-                QuantumLockManagerProxy.GetQuantumLockManager(nameof(InvTransferAppService.ModifyDetailLot), (string)null, null,
+                QuantumLockManagerProxy.GetQuantumLockManager("ModifyDetailLot", (string)null, null,
                     QuantumLockManagerProxy.LockCondition.NoWait))
             {
                 quantumLockManager.SetWhId(CommonMethod.GetWhGid(unity));

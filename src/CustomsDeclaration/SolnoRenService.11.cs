@@ -152,8 +152,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var stockupDetails = repo.GetQueryableByQuery<Model.Models.shipping_stockup_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) &&
                 n.STOCKUP_STATUS_SC != OrderStockupStatus.Closed && n.STOCKUP_STATUS_SC != OrderStockupStatus.Stockup
                 && (n.STOCKUP_QTY - n.PICKED_QTY ?? 0) > 0 && n.SKU_ID == sKuId && n.DESIGNATE_BY == LoginUser.UserID && n.IS_DESIGNATE == "Y" && lines.Contains(n.LINE_ID)).
-                WhereIf(!string.IsNullOrEmpty(lpnId), n => n.LPN_ID == lpnId).
-                WhereIf(!string.IsNullOrEmpty(loc), n => n.LOC == loc).ToList();
+                Where(n => string.IsNullOrEmpty(lpnId) || n.LPN_ID == lpnId).
+                Where(n => string.IsNullOrEmpty(loc) || n.LOC == loc).ToList();
 
             if (!stockupDetails.Any())
             {
@@ -171,8 +171,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var inventory = repo.GetQueryableByQuery<Model.Models.vinventory>(o => o.OWNER_ID == ownerId && o.SKU_ID == sKuId && o.PRODUCE_DATE == produceDate
             && o.INV_QTY > 0 && o.AVAILABLE_QTY > 0)
-               .WhereIf(!string.IsNullOrEmpty(lpnId), n => n.LPN_ID == lpnId)
-               .WhereIf(!string.IsNullOrEmpty(loc), n => n.LOC == loc);
+               .Where(n => string.IsNullOrEmpty(lpnId) || n.LPN_ID == lpnId)
+               .Where(n => string.IsNullOrEmpty(loc) || n.LOC == loc);
 
             // The sum is null when no inventory row matches, which means the scanned batch is
             // absent. A matching but short batch is caught later by the sufficiency check.
@@ -326,7 +326,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 CheckOrderExist(cacheShippingOrderRelatedData);
                                 // SetLoadId runs before the loadId check below, so the check sees
                                 // the value it sets for this order.
-                                SetLoadId(loadOrderService, cacheShippingOrderRelatedData, mergeForOutbound: false);
+                                SetLoadId(loadOrderService, cacheShippingOrderRelatedData, isLoadBySysSetting: false);
 
                                 //若复核配货和任务ID为空时，可以将lock设置在此处
                                 if (string.IsNullOrEmpty(loadId))
@@ -359,7 +359,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 {
                                     throw new NullReferenceException(item.Key + "shippingTrade为空");
                                 }
-                                service.ShippingWaveStockupPick(item.Key, tempShippingTrade.CUSTOMER_ID, tempStockupLst, customStockupDTO: null, inventoryRestrict: null);
+                                service.ShippingWaveStockupPick(orders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == item.Key)?.WAVE_ID, tempShippingTrade.CUSTOMER_ID, null, tempStockupLst, null, null, item.Key);
                                 // Serial scanning and packing use the first matching stock-up row
                                 // of the order. With several rows, its OWNER_ID, SKU_ID and
                                 // SKU_PROPERTY stand for all of them.
@@ -369,7 +369,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     var shippingSerialService = unity.Resolve<ShippingSerialService>();
 
                                     shippingSerialService.SetProcessData(stock.SHIPPING_ORDER_ID, stock.OWNER_ID,
-                                        stock.SKU_ID, needCheckDigit: false, limitToWorkTask: false);
+                                        stock.SKU_ID);
                                     var serialNumbers = seriserNumbers;
                                     // The same serial list is passed for every order in the loop.
                                     // Validation allows more than one order only when not packing.
@@ -389,7 +389,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     // already restricts the call to a single order.
                                     createdShippingContainers = ScanAndSealingPackingExt(
                                         tempShippingTrade.CUSTOMER_ID, stock.SHIPPING_ORDER_ID, stock.SKU_ID,
-                                        cartonId, null, stockedQty, packQty);
+                                        cartonId, null, stockedQty.GetValueOrDefault(), packQty);
                                 }
                                 // Changes tracked by the unit of work are saved before the
                                 // explicit transaction commits. Both must succeed for the order to

@@ -193,6 +193,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Completes the receipt's process step (as BaseInfoService.SetReceiptProcess) and refreshes the
+        /// header's operation flow; the caller commits.
+        /// </summary>
+        private void SetReceiptProcess(IWmsWorkContext unity1, string receiptId, receipt_process_list receipt_process_listmodel, List<receipt_process_list> receiptProcessList, string userId)
+        {
+            var receiptrepository = unity1.Resolve<CrudRepository<receipt_process>>();
+            receipt_process_listmodel.PROCESS_STATUS = ProcessStatus.Complete;
+            receipt_process_listmodel.EXECUTE_B_DATE = receipt_process_listmodel.EXECUTE_E_DATE = receipt_process_listmodel.UPDATED_DATE = DateTime.Now;
+            receipt_process_listmodel.UPDATED_BY = userId;
+            var receipt = receiptrepository.GetByID(receiptId);
+            if (receipt != null)
+            {
+                receipt.RECEIPT_OPERATION_FLOW = Common.CommonMethod.GetOperationFlowStatus(receiptId, receipt.RECEIPT_OPERATION_FLOW, receiptProcessList, "IN");
+                receiptrepository.Update(receipt);
+            }
+        }
+
+        /// <summary>
         /// 取消发货单数量
         /// </summary>       
         public void CancelShippingDetail(string OUTBOUND_ID, List<shipping_order_detail> details)

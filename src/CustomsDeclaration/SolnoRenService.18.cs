@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<WareHouseQueryDTO> warehouses = null;
             if (searchParameter != null)
             {
-                warehouses = base.GetWarehouses(searchParameter);
+                warehouses = this.GetWarehouses(searchParameter);
             }
             else
             {

@@ -273,7 +273,7 @@ GROUP BY R.RECEIPT_ID ,RDU.RD_UDF8 ,RDU.RD_UDF9,RD.SKU_ID,RD.SKU_NAME,RDU.RD_UDF
                 conditionItems.AddRange(CommonMethod.BuildConditionItems(lotInfo).Items);
             }
             // PageSize 1 means at most one DOCK location is returned, the first by AVAILABLE_QTY.
-            var vinvs = invService.Search(conditionItems,relationTable: relationSetting, pageInfo: new PageInfo { PageSize = 1, SortField = "AVAILABLE_QTY", IsGetTotalCount = false });
+            var vinvs = invService.Search(conditionItems,groupSetting: relationSetting, page: new PageInfo { PageSize = 1, SortField = "AVAILABLE_QTY", IsGetTotalCount = false });
             var result = vinvs.Select(n => n.LOC).ToList();
             // When no DOCK stock exists, this falls back to the FROM_LOC of the most recent
             // matching transaction in a DOCK zone.
@@ -315,12 +315,12 @@ GROUP BY R.RECEIPT_ID ,RDU.RD_UDF8 ,RDU.RD_UDF9,RD.SKU_ID,RD.SKU_NAME,RDU.RD_UDF
                 }
                 // The sort is newest first with one row, so the result is the latest transaction's
                 // location or an empty list.
-                var results = transInvService.Search<inv_trans>(conditionItems, pageInfo: new PageInfo
+                var results = transInvService.Search<inv_trans>(conditionItems, page: new PageInfo
                 {
                     PageSize = 1,
                     SortField = "TRANS_DATE DESC",
                     IsGetTotalCount = false
-                }, relationTable: null);
+                });
                 result = results.Select(n => n.FROM_LOC).ToList();
             }
             return result;

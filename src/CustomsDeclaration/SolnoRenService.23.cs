@@ -51,6 +51,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class SolnoRenService : Quantum.FrameWorkCore.BaseClass.Service.BaseService
     {
         /// <summary>
+        /// The open stock-up lines (not closed or fully stocked up, quantity left) of the orders for the
+        /// stock detail's SKU, at its location and on lpnId when those are given.
+        /// </summary>
+        private List<shipping_stockup_detail> SearchStockupDetail(List<string> shippingOrderIds, ShippingStockupDetailDTO stockDetail, string lpnId)
+        {
+            var skuId = stockDetail.SKU_ID;
+            var loc = stockDetail.LOC;
+            return repo.GetQueryableByQuery<shipping_stockup_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID)
+                && n.STOCKUP_STATUS_SC != SCM.WMS7.DTO.Enum.OrderStockupStatus.Closed && n.STOCKUP_STATUS_SC != SCM.WMS7.DTO.Enum.OrderStockupStatus.Stockup
+                && (n.STOCKUP_QTY - n.PICKED_QTY ?? 0) > 0 && n.SKU_ID == skuId
+                && (string.IsNullOrEmpty(loc) || n.LOC == loc)
+                && (string.IsNullOrEmpty(lpnId) || n.LPN_ID == lpnId)).ToList();
+        }
+
+        /// <summary>
         /// Confirms picking of prepared stock onto target pallet lpnNo for one or more merged
         /// orders. All checks run before any lock or transaction, so a rejected request writes
         /// nothing. Returns the shipping number from the last order processed, or an empty string

@@ -98,6 +98,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         
         /// <summary>
+        /// Cancels the receipts and all their lines (status Cancelled, with the cancelling user and reason
+        /// when given) and records the operation; saved by the caller's commit.
+        /// </summary>
+        private void CancelReceipt(List<string> receiptIds)
+        {
+            var receiptModels = repo.GetByQuery<receipt>(n => receiptIds.Contains(n.RECEIPT_ID), true);
+            var receiptDetails = repo.GetByQuery<receipt_detail>(n => receiptIds.Contains(n.RECEIPT_ID), true);
+            foreach (var model in receiptModels)
+            {
+                model.RECEIPT_STATUS_SC = CommonStatus.Cancelled;
+                model.ORDER_CANCELLED_BY = string.IsNullOrEmpty(_cancelUse) ? model.ORDER_CANCELLED_BY : _cancelUse;
+                model.ORDER_CANCELLATION_REASON = string.IsNullOrEmpty(_cancelReason) ? model.ORDER_CANCELLATION_REASON : _cancelReason;
+                AutoFillModelData(model);
+                _inboundCommond.ReceiptOperation(model.RECEIPT_ID, C.R("VAS_000002"), C.R("BillingService_000085"), C.R("BaseInfoService_000066"), unity, unitofWork);
+            }
+            foreach (var detail in receiptDetails)
+            {
+                detail.RECEIPT_STATUS_SC = CommonStatus.Cancelled;
+                AutoFillModelData(detail);
+            }
+        }
+
+        /// <summary>
         /// 取消到货
         /// </summary>
         private void CancelArrival()

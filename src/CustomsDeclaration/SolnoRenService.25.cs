@@ -44,6 +44,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SolnoRenService : BaseService
     {
+#if CANNOT_COMPILE // nothing in the tree calls it; it calls ShippingCancelPickSendMessage (SolnoRenService.41.cs), left out
         /// <summary>
         /// Cancels each requested outbound order group in turn. Shipping, picking, allocation and
         /// stock-up are reversed only where the matching IsCancel flag allows it. Any failure is
@@ -352,5 +353,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+#endif
     }
 }

@@ -216,7 +216,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 if (hasReviewed)
                 {
-                    shippingContainerService.CancelReview(auot_tran: null,isCancelPacking: true);
+                    shippingContainerService.CancelReview(null, false);
                 }
                 if (isClearSContainer)
                 {

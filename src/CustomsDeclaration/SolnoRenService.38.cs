@@ -181,7 +181,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // already reviewed is not reviewed again.
             if (shippingContainerService.Order.STATUS < ShippingContainerStatus.Review)
             {
-                shippingContainerService.AllPcReview("N", "Y", "Y", nocheckPercent: true,reciveToLocSpecialShippingLocInv:true);
+                shippingContainerService.AllPcReview("N", "Y", "Y");
             }
         }
 
@@ -447,12 +447,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     OwnerID = data.GetOrder().OWNER_ID,
                     SkuId = skuId,
                     Qty = scontainerQty1
-                }, false, containerFlag, containerWgt);
+                }, false);
 
                 UpdatePackingInfoExt(Service, containerFlag, containerWgt);
                 // Every container is fully reviewed inside the loop, before it is collected for
                 // the load transfer details.
-                Service.AllPcReview("N", "Y", "Y", nocheckPercent: true, reciveToLocSpecialShippingLocInv: true);
+                Service.AllPcReview("N", "Y", "Y");
                 containers.Add(Service.Order);
                 result.Add(new Tuple<shipping_container, List<shipping_container_detail>>(Service.Order, Service.Details));
             }

@@ -19,6 +19,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class SolnoRenService : BaseService
     {
+#if CANNOT_COMPILE // its other-WMS call (TmsRoute URL via BaseService.RequestMethod), FreeSql and the order-node MQ publisher are not in the tree
         private static void ShippingCancelPickSendMessage(IWmsWorkContext unity, List<string> shippingorderids, WHConfigQueryDTO wh, DTO_LOGIN_USER_INFO user, string userssid)
         {
             if (!StringHelper.IsEmpty(shippingorderids))
@@ -67,5 +68,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
     }
 }

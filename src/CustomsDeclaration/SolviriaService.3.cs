@@ -28,7 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// Builds the summary of one picking task; only task detail rows still in New pick status
         /// count toward its orders and picked quantity.
         /// </summary>
-        private object GetTaskSummaryInfo(SolviriaService.PickInfo pickInfo)
+        private dynamic GetTaskSummaryInfo(SolviriaService.PickInfo pickInfo)
         {
             var pickTask = (from n in repo.GetQueryableByQuery<wave_pick_task>(n => n.TASK_ID == pickInfo.TASK_ID, false) select new { n.WAVE_ID, n.PICK_AREA }).FirstOrDefault();
 

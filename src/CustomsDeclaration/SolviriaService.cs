@@ -1,6 +1,7 @@
 using Autofac;
 using Quantum.Framework.Core.Common;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.WebUI.Models;
@@ -140,10 +141,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 return null;
             }
-            return SearchTaskInfos(taskIds, picks, skipSetting, lot);
+            return SearchTaskInfos(taskIds, picks, (GoSkipSetting<string>)skipSetting, lot);
         }
 
 
+
+        /// <summary>
+        /// The pallet's stock rows with quantity available. The scanned lot does not narrow them: the
+        /// caller compares it with the pallet's own lot afterwards.
+        /// </summary>
+        private List<vinventory> GetLpnInvs(string lpnId, LotAttributeEditDTO lot)
+        {
+            return repo.GetByQuery<vinventory>(n => n.LPN_ID == lpnId && n.AVAILABLE_QTY > 0, true);
+        }
 
         /// <summary>
         /// 检查是否有库存
@@ -342,7 +352,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     caseLotInfo,
                     invInfo,
                     taskSummaryInfo,
-                    taskOrderInfo = GetTaskOrderInfo(dr, taskSummaryInfo.ShippingOrderIds),
+                    taskOrderInfo = GetTaskOrderInfo(dr, taskSummaryInfo.OrderList),
                 };
             }
 

@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var pickDetails = _repo.GetByQuery<shipping_pick_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && SSCC.Contains(n.CASE_ID) && n.ORDER_STATUS_SC==OrderStatus.New, true);
             var pickDetailDict = pickDetails.GroupBy(n => n.SHIPPING_ORDER_ID);
 
-            dataPrepare.Init(allocatedOrderIds, orders, processes, processLists, parters, transports, udfs);
+            dataPrepare.Init(allocatedOrderIds, orders, processes, processLists, parters, transports, udfs, null, null, null, null, null, null);
             // This check runs before any lock is taken. All orders must share one non-empty
             // customer, because the container is created for parters.First().CUSTOMER_ID.
             CheckHasMulitCustomer(parters, allocatedOrderIds);
@@ -310,7 +310,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // The wave recalculation is fire-and-forget, after both lock scopes have closed.
                 // The caller returns before the waves are updated, and errors there do not undo
                 // the pick.
-                _ = new TaskContextWithWh(_unity).RunAsync((ids, taskUnity) =>
+                new TaskContextWithWh(_unity).RunAsync((ids, taskUnity) =>
                   {
                       UpdateWave(ids as IEnumerable<string>);
                   }, waveIds);

@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Only details of this SKU are loaded, so a line whose order has no detail of this SKU
             // fails below.
             var orderDetails = _repo.GetByQuery<shipping_order_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.SKU_ID == skuId);
-            outPrepare.Init(orderIds, orders, processes, processesList, partners, transports, udfs);
+            outPrepare.Init(orderIds, orders, processes, processesList, partners, transports, udfs, null, null, null, null, null, null);
 
             allocProcessor.SetRelatedData(outData);
             allocProcessor.BatchOperations();
@@ -267,11 +267,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         throw new NullReferenceException(C.R($"{orderId},{lineId}出库明细不存在"));
                     }
 
-                    processor.SetProcessData(orderDetail, isCreatedPickDetail: true,
-                        isCreatedAllocateDetailByReference: true); // 分配明細數據直接引用備貨明細數據
+                    processor.SetProcessData(orderDetail);
 
-                    allocation.AddRange(processor.GeneratePickDetail(stockupLine.ToList(),
-                        isCreatedHistory: true, useStockupId: true)); // 使用備貨單里的ID
+                    allocation.AddRange(processor.GeneratePickDetail(stockupLine.ToList()));
                 }
 
                 allocations.Add(orderId, allocation);
@@ -290,10 +288,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     outData.Register(orderId);
                     outData.SetData(orders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
                         processes.FirstOrDefault(n => n.ORDER_ID == orderId),
-                        processesList.Where(n => n.ORDER_ID == orderId).ToList(),
-                        partners: partners.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
-                        transports: transports.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
-                        udfs: udfs.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId)
+                        processesList.Where(n => n.ORDER_ID == orderId).ToList(), null, null, null, null,
+                        partners.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
+                        transports.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
+                        udfs.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId)
                     );
 
                     // process

@@ -190,7 +190,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         shipping_process,
                         shipping_process_list,
                         shipping_trade_partner,
-                        shipping_transport, shipping_udf, installation: null, carton: null, allocationInventory: null, invDetail: null, lotAtts: lot_attribute, pickInstruction: null, mapTaskInfo: null);
+                        shipping_transport, shipping_udf, picks: null, detailWithLineIds: null, stockupDetails: null, equipmentDetails: null, lotAttrs: lot_attribute, details: null);
                     var shipping_order_detail = _repo.GetByQuery<shipping_order_detail>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && n.SKU_ID == skuId, true);
                     var dynamic1 = CommonMethod.BuildKeyOrGroupSearchParameters(shipping_order_detail,
                         (field, d) => { return field == "SHIPPING_ORDER_ID" ? d.SHIPPING_ORDER_ID : (object)d.LINE_ID; }, true, "SHIPPING_ORDER_ID", "LINE_ID");
@@ -208,9 +208,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         shipping_transport,
                         shipping_udf,
                         shipping_order_detail,
-                        installation: null,
+                        picks: null,
                         lot_attribute,
-                        shipping_detail_lot, lpnDetail: null, carton: null, lotAttrDic: null);
+                        shipping_detail_lot, detailUdfs: null, pickMaxSeqNoMap: dic1);
                     orderProcessor.SetRelatedData(relatedData);
                     orderProcessor.IsUsedNewUpdateOrder = true;
                     orderProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true, IsToLocByStage = true });
@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         distributeService.SetAllocationProc(orderProcessor);
                         foreach (var lotDetail in lotDetails)
                         {
-                            distributeService.ConfirmOnly(lotDetail.Item1, strategy: releaseStrategy, distributedReceivedHistory: new DistributeService.DistributedReceivedHistory() { Histories = lotDetail.Item2, IgnoneDistributed = true }, relatedData: relatedData);
+                            distributeService.ConfirmOnly(lotDetail.Item1, appointedStrategy: releaseStrategy, distributedReceived: new DistributeService.DistributedReceivedHistory() { Histories = lotDetail.Item2, IgnoneDistributed = true }, relatedData: relatedData);
                         }
                         unitOfWork.ResetCommit();
                         unitOfWork.Commit();

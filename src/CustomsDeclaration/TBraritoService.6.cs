@@ -31,7 +31,7 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Export;
 using AllocationProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor;
 using PickProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor;
-using StockupProcessor = SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor;
+using StockupProcessor = SCM.WMS7.Service.Common.Processor.StockupProcessor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var transport = new List<shipping_transport>();
             var udf = new List<shipping_udf>();
             var allOrderDetails = _repo.GetByQuery<shipping_order_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.SKU_ID == skuId);
-            prepareData.Init(orderIds, orders, processes, processList, tradePartner, transport, udf);
+            prepareData.Init(orderIds, orders, processes, processList, tradePartner, transport, udf, null, null, null, null, null, null);
             var allocatableDetails = allOrderDetails.Where(q => (q.ORDER_QTY - q.ALLOCATED_QTY - q.PICKED_QTY - q.SHIPPED_QTY) > 0 && q.ORDER_STATUS_SC != CommonStatus.Closed).GroupBy(n => n.SHIPPING_ORDER_ID).ToDictionary(n => n.Key, n => n.ToArray());
 
             allocationProcessor.SetRelatedData(header);
@@ -130,8 +130,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 processList.Where(n => n.ORDER_ID == orderId).ToList(), null, null, null, null,
                                 tradePartner.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
                                 transport.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId),
-                                udf.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId), null, null, null, null, null,
-                                null, null, null);
+                                udf.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId), null, null, null, null);
 
                             allocationProcessor.SetProcessData(pickDetailQueryDTOs);
                             allocationProcessor.Exceute(orderId);

@@ -44,6 +44,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UpdateWave(new[] { waveId });
         }
 
+        /// <summary>Recalculates each given wave's status (OutboundCommonMethod.UpdateWaveStatus), skipping empty ids.</summary>
+        private void UpdateWave(IEnumerable<string> waveIds)
+        {
+            foreach (var waveId in (waveIds ?? new string[0]).Where(n => !string.IsNullOrEmpty(n)).Distinct())
+            {
+                _unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>().UpdateWaveStatus("", waveId, CommonMethod.GetWh(_unity), _unity, true);
+            }
+        }
+
         /// <summary>
         /// Spreads pickedQty across the stock-up lines in list order, and each line takes as much
         /// as it still has room for. Example: lines with room 4 and 10 and a pick of 6 give records
@@ -135,6 +144,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             if (stockups.Count == 0)
                 throw new BusinessException(C.R("没有备货信息"));
+        }
+
+        /// <summary>
+        /// Triggers the pre-replenishment of the SKU's picked locations; the replenishment run it starts
+        /// for a location list is not in this tree (IReplenishmentTaskService's location form has no
+        /// implementation). Its caller runs it in a background task and logs a failure.
+        /// </summary>
+        private void TriggerPreReplenishment(string ownerId, string skuId, List<string> locIds)
+        {
+            throw new NotSupportedException("TBraritoService.TriggerPreReplenishment is not in this tree.");
+        }
+
+        /// <summary>The box to pick whole must have stock-up lines (the pick reads the first one).</summary>
+        private void CheckWholeLpnStockupQty(List<shipping_stockup_detail> stockups, string toLpnId)
+        {
+            if (stockups.Count == 0)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]没有备货信息"), C.R("TO_LPN_ID"), toLpnId));
+            }
         }
 
         private void CheckSkuUnique(List<shipping_stockup_detail> stockups)
@@ -297,6 +325,38 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// status row per code, then commits them all together. An ID already stored on the order
         /// is used as it is; otherwise a new number gets its check code appended.
         /// </summary>
+        /// <summary>
+        /// Creates the New (STATUS 10) sampling task of the sampling container, as ShippingContainerService
+        /// builds it, unless the container already has one; marks the container as having a task.
+        /// </summary>
+        private void CreateSamplingContainerTask(sampling_container samplingContainer, shipping_container order)
+        {
+            if (_repo.Get<sampling_container_task>(x => x.SAMPLING_CONTAINER_ID == samplingContainer.SAMPLING_CONTAINER_ID, false) != null)
+            {
+                return;
+            }
+            var task = new sampling_container_task()
+            {
+                WH_ID = order.WH_ID,
+                SAMPLING_TASK_ID = _unity.Resolve<NextNumGenService>().GenNextNumStr("SAMPLING_CONTAINER_TASK", null),
+                STATUS = 10,
+                CUSTOMER_ID = order.CUSTOMER_ID,
+                CUSTOMER_NAME = order.CUSTOMER_NAME,
+                IS_SAMPLING_DETAIL = "N",
+                SAMPLING_CONTAINER_ID = samplingContainer.SAMPLING_CONTAINER_ID,
+                SHIPPING_CONTAINER_ID = order.SHIPPING_CONTAINER_ID,
+                IS_VALUABLE = string.IsNullOrEmpty(samplingContainer.IS_VALUABLE) ? "N" : samplingContainer.IS_VALUABLE,
+                CREATED_BY = LoginUser.UserID,
+                CREATED_DATE = DateTime.Now,
+                UPDATED_BY = LoginUser.UserID,
+                UPDATED_DATE = DateTime.Now
+            };
+            _repo.Insert(task);
+            samplingContainer.IS_SAMPLING_TASK = "Y";
+            _repo.Update(samplingContainer);
+            _unitOfWork.Commit(true);
+        }
+
         private void CreateSamplingContainer(shipping_container order)
         {
             var samplingContainerId = order.SAMPLING_CONTAINER_ID;

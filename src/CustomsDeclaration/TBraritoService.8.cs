@@ -484,6 +484,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         }
 
+        /// <summary>Sets the location's status and saves it in the caller's unit of work.</summary>
+        private void UpdateLocationStatus(location locModel, string status)
+        {
+            locModel.STATUS = status;
+            AutoFillModelData(locModel);
+            _repo.Update(locModel);
+        }
+
         /// <summary>
         /// 生成新的上架任务，主要是修改目标货位
         /// </summary>

@@ -302,6 +302,32 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return SSCCReceiving(receiptId, receiptDetails).Select(n => n.CASE_ID).Distinct().ToList();
         }
 
+        /// <summary>
+        /// Receives the given receipt lines (every open line of the receipt when null) as far as possible
+        /// (ReceiptReceivingAppService.AutoReceivingAsPossible), throwing the first failure, and returns
+        /// those lines.
+        /// </summary>
+        private List<receipt_detail> SSCCReceiving(string receiptId, List<receipt_detail> receiptDetails)
+        {
+            var results = _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.ReceiptReceivingAppService>()
+                .AutoReceivingAsPossible(receiptId, receiptDetails?.Select(n => n.LINE_ID).Distinct().ToList());
+            var fail = results?.FirstOrDefault(n => n.IS_OK == SCM.WMS7.DTO.Other.SyncResult.IS_OK_N);
+            if (fail != null)
+            {
+                throw new BusinessException(fail.ERROR_MSG);
+            }
+            return receiptDetails ?? _repo.GetQueryableByQuery<receipt_detail>(n => n.RECEIPT_ID == receiptId).ToList();
+        }
+
+        /// <summary>
+        /// Fills the case (SSCC) data of the receipt info; which case data it adds is not shown in this
+        /// tree (SSCCReceiptInfo carries no case fields beyond DETAIL_INFO_LIST).
+        /// </summary>
+        private void FillSSCCReceipteCaseInfo(SSCCReceiptInfo ssccReceipteInfo)
+        {
+            throw new NotSupportedException("TBraritoService.FillSSCCReceipteCaseInfo is not in this tree.");
+        }
+
         private void CheckSSCCValid(string receiptId, List<receipt_detail> receiptDetails, List<string> SSCC)
         {
             // The already-received check runs first, so that error takes precedence over the

@@ -35,12 +35,14 @@ using System.Linq.Expressions;
 using System.Threading;
 using static Dapper.SqlMapper;
 using static SCM.WMS7.Service.FunctionStatusProxyService.QuantumLockManagerProxy;
+using SendTask = SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask;
 
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class ZaldafenService : IZaldafenService, IAppService
     {
+#if CANNOT_COMPILE // never called and in no interface; SendDeviceInteractiveStockupTask (the device task send) is written nowhere in the tree
         /// <summary>
         /// 推送下发备货任务
         /// </summary>
@@ -137,6 +139,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SendEventLog();
             return taskIdList;
         }
+#endif
 
         /// <summary>
         /// 出库提货单

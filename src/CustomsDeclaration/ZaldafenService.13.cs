@@ -37,6 +37,7 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Threading;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
+using SendTask = SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask;
 
 namespace SCM.WMS7.Service.CustomsDeclaration
 {

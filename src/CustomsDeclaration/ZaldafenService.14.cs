@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // A pick-up task is expressed as a move whose destination equals its source.
                     f.TO_LOC = f.LOC;
                 });
-                deviceInteractiveTask.SendTask(keyId: moveId, keyType: deviceInteractiveRequest.Operation, param: fromTasks);
+                deviceInteractiveTask.SendTask(operation: deviceInteractiveRequest.Operation, master: moveId, data: fromTasks);
                 DIT_IDs.Add(deviceInteractiveTask.DeviceInteractiveTaskId);
                 // Both resets are needed before the next group, otherwise the next SendTask would
                 // reuse this task's id and registered info.
@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 detal.Value.ForEach(f => {
                     f.LOC = f.TO_LOC;
                 });
-                deviceInteractiveTask.SendTask(keyId: moveId, keyType: deviceInteractiveRequest.Operation, param: detal.Value);
+                deviceInteractiveTask.SendTask(operation: deviceInteractiveRequest.Operation, master: moveId, data: detal.Value);
                 DIT_IDs.Add(deviceInteractiveTask.DeviceInteractiveTaskId);
                 deviceInteractiveTask.ResetToForNewTask();
                 deviceInteractiveTask.Reset();
@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 fromTasks.ForEach(f => {
                     f.TO_LPN_ID = f.LPN_ID;
                 });
-                deviceInteractiveTask.SendTask(keyId: moveId, keyType: deviceInteractiveRequest.Operation, param: fromTasks);
+                deviceInteractiveTask.SendTask(operation: deviceInteractiveRequest.Operation, master: moveId, data: fromTasks);
                 DIT_IDs.Add(deviceInteractiveTask.DeviceInteractiveTaskId);
                 deviceInteractiveTask.ResetToForNewTask();
                 deviceInteractiveTask.Reset();
@@ -179,7 +179,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // In-place mutation: the caller's rows end with LPN_ID set to TO_LPN_ID.
                     f.LPN_ID = f.TO_LPN_ID;
                 });
-                deviceInteractiveTask.SendTask(keyId: moveId, keyType: deviceInteractiveRequest.Operation, param: detal.Value);
+                deviceInteractiveTask.SendTask(operation: deviceInteractiveRequest.Operation, master: moveId, data: detal.Value);
                 DIT_IDs.Add(deviceInteractiveTask.DeviceInteractiveTaskId);
                 deviceInteractiveTask.ResetToForNewTask();
                 deviceInteractiveTask.Reset();

@@ -259,6 +259,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// 更新一批波次状态（根据波次内所有出库单的状态）
         /// </summary>
         /// <param name="waveIds"></param>
+        /// <summary>Loads the outbound SKU data of the lines' SKUs, per owner, into the owner cache of this work context (as AutoStockup.CacheSkuInfo does).</summary>
+        private void CacheSkuInfo(List<shipping_order_detail> details)
+        {
+            var ownerInfo = _unity.Resolve<CacheOwnerInfo>();
+            foreach (var item in details.GroupBy(n => n.OWNER_ID))
+            {
+                ownerInfo.CacheOutboundSkuInfoWithReps(item.Key, item.Select(n => n.SKU_ID).Distinct().ToArray());
+            }
+        }
+
+        /// <summary>Refreshes the status of one wave from its orders (OutboundCommonMethod.UpdateWaveStatus on the wave id).</summary>
+        protected void UpdateWave(string waveId)
+        {
+            _unity.Resolve<global::SCM.WMS7.Service.Outbound.OutboundCommonMethod>().UpdateWaveStatus(null, waveId, null, _unity);
+        }
+
         protected void UpdateWave(IEnumerable<string> waveIds)
         {
             // A list of only null ids is treated like an empty one; otherwise each id is passed on

@@ -60,6 +60,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 上架
 
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 相关原料查询
         /// </summary>
@@ -108,11 +109,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return list;
         }
+#endif
 
         #endregion
 
         #region 上架审核
 
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 上架审核查询
         /// </summary>
@@ -155,12 +158,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return list;
         }
+#endif
 
         #endregion
 
         #endregion
 
         #region 出库
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         public List<ShippingOrderStockupDTO> GetOrderListYZM(QueryArgs args, LoginInfoDTO login, DataTypeEnum dataType)
         {
             if (dataType == DataTypeEnum.Query)
@@ -212,10 +217,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return orderList;
         }
+#endif
 
         #endregion
 
         #region 出库缺货管理
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 汇总缺货信息
         /// </summary>
@@ -243,6 +250,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var sortList = pageData.Rows.ToList();
             return sortList;
         }
+#endif
 
   
 
@@ -251,6 +259,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 拣货
 
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 获取拣货明细信息,支持按拣货单查询，也支持按拣货库位查询
         /// 引入逻辑，备货暂存区没有剩余
@@ -290,7 +299,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return sortList;
         }
+#endif
 
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 根据拣货Id和拣货库位 分页查询拣货库位下商品汇总的信息
         /// </summary>
@@ -325,7 +336,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return sortList;
         }
+#endif
 
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 箱拣货
         /// 使用箱拣货，拣货数过大的情况下，会无法拣货
@@ -479,9 +492,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 tran.Commit();
             }
         }
+#endif
         #endregion
 
         #region 移动
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
         /// <summary>
         /// 按箱移动
         /// </summary>
@@ -628,6 +643,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return query;
         }
+#endif
 
         #endregion
     }

@@ -42,6 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 {
     public partial class ZaldafenService : IZaldafenService, IAppService
     {
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
 		public async Task<string> ITsyAutoCreateProcessing(string orgToken, string date, string zoneId)
         {
 			if(string.IsNullOrEmpty(date))throw new Exception("缺少集合单日期日期"); 
@@ -102,7 +103,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 			
 			return null;
 		}
+#endif
 		
+#if CANNOT_COMPILE // never called and in no interface; it is written on another product's data layer (WmsContext, OrderTypeConst/OrderStatusConst/TaskTypeConst, QueryRuleHelper, ApiAskHostRequest, SystemData, StockHelper) that is nowhere in the tree
 		public async Task<string> IProcessForTsy(List<string> shippingContainerIds, List<ShippingStockupDetailDTO> stockDetails)
 		{
             var containerIds = new Queue<string>();
@@ -215,5 +218,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return null;
 		}
+#endif
 	}
 }

@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var returnResult = new List<ReceiptQueryDTO>();
             // The mapped DTOs are then filled in from pageResult and receiptProcess by RECEIPT_ID.
-            returnResult = pageResult.Map<List<v_receipt_list>, List<ReceiptQueryDTO>>(true); //cover
+            returnResult = pageResult.Map<List<v_receipt_list>, List<ReceiptQueryDTO>>();
 
             var receiptProcess = _repo.GetByQuery<receipt_process>(q => receiptIds.Contains(q.RECEIPT_ID));
             returnResult.ForEach(f =>

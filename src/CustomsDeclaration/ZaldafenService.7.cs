@@ -41,6 +41,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     public partial class ZaldafenService : IZaldafenService, IAppService
     {
         #region PtlnRfPickDetail 拣货
+#if CANNOT_COMPILE // never called and in no interface; SetTrackingNoVerification and ScanAndSealingPackingExt are written nowhere in the tree
         public object StockupPick(List<string> shippingOrderIds, string loc, string skuId, bool isPacking,
             bool isSeriesNumberControl, bool isStrictControl, DateTime? produceDate, List<string> seriserNumbers,
             int packQty,
@@ -243,7 +244,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                         customerId = tradePartner.CUSTOMER_ID;
                                     }
 
-                                    baseService.ShippingWaveStockupPick(item.Key, customerId, list , null, null);
+                                    baseService.ShippingWaveStockupPick(_repo.GetByID<shipping_order>(item.Key)?.WAVE_ID, customerId, null, list, null, null, item.Key);
 
                                     // The first stock-up line of the order supplies the order,
                                     // owner and SKU for the serial scan and for packing. The same
@@ -338,6 +339,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return new { dto, isLockPick, summaryDto };
 
         }
+#endif
         #endregion
     }
 }

@@ -141,6 +141,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return value?.Replace("\\", "\\\\").Replace("'", "''");
         }
 
+#if CANNOT_COMPILE // never called and in no interface; SearchStockupDetail and AttachedPacking are written nowhere and StockupProcessor has no SetProcessData/GeneratePickDetail form it calls
         /// <param name="shippingOrderIds">出库关键字（支持托盘码）</param>
         /// <param name="isSkuStrictControl">是否按SKU严格匹配</param>
         /// <param name="stockDetail">目标备货规则</param>
@@ -363,6 +364,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // when IsCreatedShippingContainer is false.
             return newContainerNum;
         }
+#endif
 
         /// <summary>
         /// 组织查询条件 支持是否查询为批属性未匹配的记录

@@ -135,6 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private List<string> _trackingNoVerification;
 
 
+#if CANNOT_COMPILE // never called; it runs SearchSprayingReceiptHisotries, left out below
         /// <summary>
         /// 喷绘搜索
         /// </summary>
@@ -181,7 +182,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // 20.
             return result.OrderByDescending(o=>o.R_UDF13).ThenBy(p=>p.CREATED_DATE).ThenBy(n=>n.R_UDF2).ThenBy(n=>n.RECEIPT_DATE).Skip(pageInfo.PageSize * (pageInfo.CurrentPage - 1)).Take(pageInfo.PageSize).ToList();
         }
+#endif
 
+#if CANNOT_COMPILE // never called; it runs SearchSprayingReceiptHisotriesById, left out below
         /// <summary>
         /// 查询单张渠道单下的喷绘商品的商品种类数
         /// </summary>
@@ -213,6 +216,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }).ToList<object>();
             return result;
         }
+#endif
 
         /// <summary>
         /// 更新喷绘数量
@@ -302,6 +306,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#if CANNOT_COMPILE // called only by the uncalled SearchSprayingReceipts; the field SprayingSql (the base query of the spraying receipts, which receipts count as spraying) is written nowhere in the tree
         /// <summary>
         /// 搜索喷绘渠道单
         /// </summary>
@@ -318,7 +323,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // was given.
             return _repo.SqlQuery<ReceiptDetailHistoryQueryDTO>(sql, new { externalReceiptIdLike = $"%{externalReceiptId}%", skuId });
         }
+#endif
 
+#if CANNOT_COMPILE // called only by the uncalled SearchSprayingReceiptHistories; the field SprayingSql (the base query of the spraying receipts, which receipts count as spraying) is written nowhere in the tree
         /// <summary>
         /// 搜索喷绘渠道单
         /// </summary>
@@ -332,6 +339,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (!string.IsNullOrEmpty(skuId)) sql += " and rdh.sku_id = @skuId";
             return _repo.SqlQuery<ReceiptDetailHistoryQueryDTO>(sql, new { receiptId, skuId });
         }
+#endif
 
         /// <summary>
         /// 设置动态排序字段

@@ -277,17 +277,21 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<SyncResult> RevokerBillingInvoice(List<string> assemblyIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns the same DTO type that SaveDisassemblyMultiLot accepts, so a read, edit and save
         /// goes through MultiLotDisassemblyDTO.
         /// </summary>
         MultiLotDisassemblyDTO GetMultiLotDisassembly(string disassemblyId);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes the whole MultiLotDisassemblyDTO for one order and reports the outcome as a
         /// SyncResult list.
         /// </summary>
         List<SyncResult> SaveDisassemblyMultiLot(MultiLotDisassemblyDTO multiLotDisassembly);
+#endif
 
         /// <summary>
         /// Batch save of order headers; the outcome comes back as a SyncResult list rather than the

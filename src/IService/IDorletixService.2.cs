@@ -154,6 +154,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         public List<object> DefaultDamageLocs(string IS_DAMAGE_LOC);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 破损品收货
         /// </summary>
@@ -161,12 +162,15 @@ namespace SCM.WMS7.Service.IService
         /// <param name="LocRecevingDTOs"></param>
         /// <returns></returns>
         object DamageLocReceiveing(string ReceiveingLoc, List<string> LocRecevingDTOs);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 移库完成的任务导入
         /// </summary>
         /// <param name="importList"></param>
         List<SyncResult> ImportInvOtransferDetail(List<InvOtransferDetailImportDTO> importList);
+#endif
 
         /// <summary>
         /// Shipping barcodes are saved from a DTO, in the same way as pack barcodes.
@@ -257,11 +261,13 @@ namespace SCM.WMS7.Service.IService
         void AutoReleaseStockInventory(string OwnerId, int ExceuteDays);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// LineID is a list of decimal line numbers. lpn, loc and vendorID default to empty
         /// strings, not null, and productDate defaults to null.
         /// </summary>
         List<SyncResult> AllcationAndPickByOrderID(string shippingOrderID, List<decimal> LineID, string lpn = "", string loc = "", DateTime? productDate = null, string vendorID = "");
+#endif
         List<object> GetShippingDetailInfo(string shippingOrderID);
         /// <summary>
         /// LineID is a single decimal line number here; queryType defaults to the string "20".

@@ -126,14 +126,18 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<object> DefaultDamageLocs(string IS_DAMAGE_LOC);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Receives a list of locations into one receiving location and returns an untyped result.
         /// </summary>
         object DamageLocReceiveing(string ReceiveingLoc,List<string> LocRecevingDTOs);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns one SyncResult per outcome.
         /// </summary>
         List<SyncResult> ImportInvOtransferDetail(List<InvOtransferDetailImportDTO> importList);
+#endif
 
         /// <summary>
         /// Saves one shipping barcode.
@@ -215,6 +219,7 @@ namespace SCM.WMS7.Service.IService
         void AutoReleaseStockInventory(string OwnerId, int ExceuteDays);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// WMS出库波次分配及拣货方法
         /// </summary>
@@ -222,6 +227,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="LineID"></param>
         /// <returns></returns>
         List<SyncResult> AllcationAndPickByOrderID(string shippingOrderID,List<decimal> LineID,string lpn="",string loc="",DateTime? productDate=null, string vendorID="");
+#endif
 
         /// <summary>
         /// 根据订单ID查询出库订单明细

@@ -220,17 +220,21 @@ namespace SCM.WMS7.Service.IService
         /// <param name="putawayTaskDetail">上架任务明细</param>
         void CancelPutawayAndReputaway(PutawayTaskDetailEditDTO putawayTaskDetail);
 #endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 设备故障推动恢复逻辑
         /// </summary>
         /// <param name="dto">设备故障推送集货逻辑参数</param>
         /// <returns>推动结果</returns>
         List<SyncResult> EquipmentFailureAndRecovery(List<EquipmentFailureAndRecoveryDTO> dto);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 接收计划
         /// </summary>
         /// <param name="dto">计划参数</param>
         List<SyncResult> InterPalnoTaskC2W(List<WcsReplenishmentConfirmDTO> dto);
+#endif
         /// <summary>
         /// 托盘货物一起出库，执行接口
         /// </summary>
@@ -318,11 +322,13 @@ namespace SCM.WMS7.Service.IService
         /// 获取建议库位
         /// </summary>
         List<SkuReplenishmentQueryDTO> GetSuggestedLocation(string OWNER_ID, string SKU_ID);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 创建移库单
         /// </summary>
         /// <param name="InvDTO">库位库存对象</param>
         List<string> CreateInvMove(ApiInvDTO InvDTO);
+#endif
 
         #region 手持分拨
 
@@ -340,11 +346,13 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lpnIds">托盘集合</param>
         /// <returns>分拨数据</returns>
         List<ShippingDistributeDTO> SearchShippingDistributeDatas(List<string> lpnIds);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 通过LPN开始分拨
         /// </summary>
         /// <param name="lpnIds">托盘集合</param>
         void DistributeByLpn(List<string> lpnIds);
+#endif
         /// <summary>
         /// 查询出库FCL分拨数据
         /// </summary>
@@ -394,12 +402,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuid">商品</param>
         /// <returns>分拨数据</returns>
         List<ReceiptDistributeDTO> SearchReceiptDistributeDatas(string receiptId, string customerid, string skuid);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询预约拣选单中是否有需要操作的单据
         /// </summary>
         /// <param name="dto">分拨拣选参数</param>
         /// <returns>分拨拣选结果</returns>
         WebApiResult ReceivingDistributePick(ReceivingDistributePickDTO dto);
+#endif
 
         /// <summary>
         /// Bulk使用出库单生成波次绑定拣选箱打印
@@ -426,6 +436,7 @@ namespace SCM.WMS7.Service.IService
 
         #region 手持盘点
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 手持抢单:抢用户未关闭的任务，无任务则创建任务
         /// NGCODE:NOWAITERROR_ALREADYASSIGNINVCOUNTTASK: 有未关闭盘点任务
@@ -433,11 +444,14 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <returns>任务数据</returns>
         List<InvCountQueryDTOEX> AssignInvCountTaskByUser();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取盘点任务
         /// </summary>
         /// <returns>任务数据</returns>
         List<InvCountQueryDTOEX> GetInvCountTaskByUser(QueryModel query = null);
+#endif
         /// <summary>
         /// 查询盘点任务
         /// </summary>
@@ -452,11 +466,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <returns>盘点任务的明细</returns>
         List<InvCountDetailQueryDTO> SearchInvCountDetails(SearchParameters param, string loc= null, string isNextLoc = "", bool isNextLocPrioryOpenDetail = false);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 动碰盘点
         /// 任务完成
         /// </summary>
         void InvCountDetailTaskFinished();
+#endif
         /// <summary>
         /// 设置盘点的数据
         /// </summary>
@@ -488,11 +504,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns>库存数据</returns>
         List<InventoryDTO> RandomInvCountSerachNoExecInv(bool isNextLoc = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 执行盘点详情任务完成：更新盘点任务状态；推动抢单逻辑
         /// NGCODE:INVCOUNTDETAILTASK_NEXTTASKALREADYEXIST: 指定盘点任务已存在，请重新Get Task！
         /// </summary>
         void ExecInvCountDetailTaskFinished();
+#endif
 
         #endregion
 
@@ -678,6 +696,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="receiptid">receiptid</param>
         void UpdateReceiptStatusAsync(string receiptid, int operationstatus, RoleManage.DTO.WHConfigQueryDTO wh, bool IsForward = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 批量增加收货明细容器信息
         ///NGCODE:BATCHCREATERECEIPTDETAILLPN_ISEXIST:一单一物料：容器号【{0}】在收货单【{1}】已经存在，请修改容器号后再操作！！;{0}:LPN编码
@@ -685,6 +704,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="receiptid">receiptid</param>
         /// <param name="receiptDetailLpn">明细</param>
         void BatchCreateReceiptDetailLpn(string receiptid, List<receipt_detail_lpn> receiptDetailLpn, RoleManage.DTO.WHConfigQueryDTO wh);
+#endif
         /// <summary>
         /// 拆箱/配材/配码完成方法
         ///NGCODE:SENDINVMOVEERROR_ISEXISTBATCH:批量拆箱/配材/配码/配字 原库位：【{0}】异常，请联系管理员进行库存调整!
@@ -795,17 +815,20 @@ namespace SCM.WMS7.Service.IService
         /// <returns>任务列表</returns>
         List<WavePickTaskQueryDTO> GetTaskByRegister(string customerId, string area);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取集合位复核信息
         /// </summary>
         /// <param name="containerCode">容器编码</param>
         /// <return>复核信息</return>
         ContainerPackReviewDTO GetContainerPackReview(string containerCode);
+#endif
         /// <summary>
         /// 集货位一键复核
         /// </summary>
         /// <param name="containerId">容器编码</param>
         void ContainerPackOneKeyReview(string containerId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Sku复核
         /// </summary>
@@ -813,6 +836,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuId">商品Id</param>
         /// <return>复核后实体Id</return>
         List<ContainerPackReviewDetailDTO> ContainerPackSkuReview(string containerId, string skuId);
+#endif
         /// <summary>
         /// 记录取消单据信息存储
         /// </summary>
@@ -888,11 +912,13 @@ namespace SCM.WMS7.Service.IService
         object GetTordenixInformation(string customerId, string whOrderEndTime);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 创建sku包装
         /// </summary>
         /// <param name="skuPackDto">sku包装数量</param>
         void CreateSkuPackData(GarbetroSkuPackData skuPackDto,bool isUpdateSkuVolumeWeight);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
@@ -911,11 +937,13 @@ namespace SCM.WMS7.Service.IService
         void CheckDynamicCountSameLots(string invCountId,string invCountDetailType, LotAttributeDTO lot);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拥塞拣选详情一键复核（拣选端）
         /// 尽量清空拣选端出口下任务明细
         /// </summary>
         void ZeroPickAndPlusShortagePick();
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>

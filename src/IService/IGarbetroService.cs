@@ -234,18 +234,22 @@ namespace SCM.WMS7.Service.IService
         void CancelPutawayAndReputaway(PutawayTaskDetailEditDTO putawayTaskDetail);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 出库设备故障(一键缺货)
         /// </summary>
         /// <param name="dto"></param>
         /// <returns></returns>
         List<SyncResult> EquipmentFailureAndRecovery(List<EquipmentFailureAndRecoveryDTO> dto);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Batch confirmation of replenishment results reported back by the WCS, with per-item
         /// results returned.
         /// </summary>
         List<SyncResult> InterPalnoTaskC2W(List<DTO.Customization.WcsReplenishmentConfirmDTO> dto);
+#endif
 
         /// <summary>
         /// Batch confirmation for full-case replenishment reported back by the WCS, with per-item
@@ -347,10 +351,12 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<SkuReplenishmentQueryDTO> GetSuggestedLocation(string OWNER_ID, string SKU_ID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Creates inventory moves from an API request and returns the ids of the moves it created.
         /// </summary>
         List<string> CreateInvMove(ApiInvDTO InvDTO);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
@@ -367,11 +373,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<ShippingDistributeDTO> SearchShippingDistributeDatas(List<string> lpnIds);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 分配
         /// </summary>
         /// <param name="lpnIds"></param>
         void DistributeByLpn(List<string> lpnIds);
+#endif
 
         /// <summary>
         ///  查找混码大件拣货所需的数据
@@ -422,11 +430,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<ReceiptDistributeDTO> SearchReceiptDistributeDatas(string receiptId, string customerid, string skuid);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 收货分拨拣货(缺件，复核)
         /// </summary>
         /// <returns></returns>
         WebApiResult ReceivingDistributePick(ReceivingDistributePickDTO dto);
+#endif
 
         /// <summary>
         /// 打印绑定容器
@@ -450,16 +460,20 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         List<InvGrpDataDTO> SearchInventoryDataGrpLoc(VInventoryQueryDTO SearchDto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Assigns stock-count tasks to the current user and returns the tasks that are now
         /// assigned.
         /// </summary>
         List<InvCountQueryDTOEX> AssignInvCountTaskByUser();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Reads the count tasks already held by the current user. The query is optional and
         /// narrows the result when given.
         /// </summary>
         List<InvCountQueryDTOEX> GetInvCountTaskByUser(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query = null);
+#endif
 
         /// <summary>
         /// Searches count tasks with general search parameters. It is not limited to the current
@@ -476,10 +490,12 @@ namespace SCM.WMS7.Service.IService
             , string isNextLoc = ""
             , bool isNextLocPrioryOpenDetail = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 盘点结束
         /// </summary>
         void InvCountDetailTaskFinished();
+#endif
 
         /// <summary>
         /// 设置要执行的盘点参数
@@ -511,10 +527,12 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<InventoryDTO> RandomInvCountSerachNoExecInv(bool isNextLoc = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 确认执行的盘点/随机盘点结束（容器没清空，改为清空标识为true）
         /// </summary>
         void ExecInvCountDetailTaskFinished();
+#endif
 
         /// <summary>
         /// Looks up one shipping container by carton number. A null query means no extra filter.
@@ -677,11 +695,13 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         void UpdateReceiptStatusAsync(string receiptid, int operationstatus, RoleManage.DTO.WHConfigQueryDTO wh, bool IsForward = false);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Creates receipt-to-LPN detail rows in bulk for one receipt under the given warehouse
         /// configuration.
         /// </summary>
         void BatchCreateReceiptDetailLpn(string receiptid, List<receipt_detail_lpn> receiptDetailLpn, RoleManage.DTO.WHConfigQueryDTO wh);
+#endif
 
         /// <summary>
         /// 通过CW_Flag标识对出库箱和运输容器进行增减操作（出库验证）
@@ -790,12 +810,14 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         List<WavePickTaskQueryDTO> GetTaskByRegister(string customerId, string area);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取容器装箱复核信息
         /// </summary>
         /// <param name="containerCode"></param>
         /// <returns></returns>
         ContainerPackReviewDTO GetContainerPackReview(string containerCode);
+#endif
 
         /// <summary>
         /// 一键复核
@@ -803,6 +825,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         void ContainerPackOneKeyReview(string containerId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 返回装箱商品复核信息
         /// </summary>
@@ -810,6 +833,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="skuId"></param>
         /// <returns></returns>
         List<ContainerPackReviewDetailDTO> ContainerPackSkuReview(string containerId, string skuId);
+#endif
 
         /// <summary>
         /// 售后单取消异常处理
@@ -883,12 +907,14 @@ namespace SCM.WMS7.Service.IService
         object GetTordenixInformation(string customerId, string whOrderEndTime);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 保存在库SKU数据
         /// </summary>
         /// <param name="skuPackDto"></param>
         /// <param name="isUpdateSkuVolumeWeight"></param>
         void CreateSkuPackData(GarbetroSkuPackData skuPackDto, bool isUpdateSkuVolumeWeight);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
@@ -905,10 +931,12 @@ namespace SCM.WMS7.Service.IService
         void CheckDynamicCountSameLots(string invCountId, string invCountDetailType, LotAttributeDTO lot);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 一键缺货+拣货（含0库存）
         /// </summary>
         void ZeroPickAndPlusShortagePick();
+#endif
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Enforces a minimum interval between tasks of the given pick task types.

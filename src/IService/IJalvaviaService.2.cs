@@ -17,6 +17,7 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IJalvaviaService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// LPN分拣单装货 
         /// </summary>
@@ -24,6 +25,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lpnId">LPN</param>
         /// <returns></returns>
         LPNPickLoadResultDataDTO LPNPickLoad(string loadOrderId, string lpnId);
+#endif
         /// <summary>
         /// 取消(LPN分拣单)装货
         /// </summary>
@@ -55,12 +57,14 @@ namespace SCM.WMS7.Service.IService
         /// <param name="loadId"></param>
         /// <returns></returns>
         bool RefreshLoadOrderSync(string loadId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 查询装车回传数据
         /// </summary>
         /// <param name="search"></param>
         /// <returns></returns>
         List<UpdateShipmentByWmsLoadingDTOWms> GetLoadOrderSync(SearchParameters search);
+#endif
         /// <summary>
         /// 添加一个装车领用信息
         /// </summary>
@@ -175,18 +179,22 @@ namespace SCM.WMS7.Service.IService
         void DeleteReceivingRestriction(List<string> ID);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据LPN明细分拣计划单数据创建LPN任务，发送LPN拣货单。
         /// </summary>
         /// <param name="waveId">Wave</param>
         /// <param name="toLpnIds">拼箱Lp集合</param>
         List<SyncResult> SendStockupTask(string waveId,List<string> toLpnIds);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 整箱拣货动作
         /// </summary>
         /// <param name="taskInfos"></param>
          List<SyncResult> WholeLpnStockupPick(List<StockupTaskDetailDTO> taskInfos);
+#endif
 
 
          /// <summary>

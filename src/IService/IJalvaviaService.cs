@@ -18,6 +18,7 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IJalvaviaService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// WMS接收出库单装车扫描后回调更新WMS信，返回装车单扫描结果默认数据
         /// </summary>
@@ -25,6 +26,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lpnId"></param>
         /// <returns></returns>
         LPNPickLoadResultDataDTO LPNPickLoad(string loadOrderId, string lpnId);
+#endif
         /// <summary>
         /// Cancels loading for the whole load order, while the scan variant below undoes one LPN.
         /// </summary>
@@ -49,10 +51,12 @@ namespace SCM.WMS7.Service.IService
         /// <param name="loadId"></param>
         /// <returns></returns>
         bool RefreshLoadOrderSync(string loadId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Reads the loading data prepared for shipment updates.
         /// </summary>
         List<UpdateShipmentByWmsLoadingDTOWms> GetLoadOrderSync(SearchParameters search);
+#endif
 
         /// <summary>
         /// Shipping info rows are stored and then read back by load id.
@@ -111,6 +115,7 @@ namespace SCM.WMS7.Service.IService
         string SaveReceivingRestrictions(List<tt_wmszfc_receiving_restriction> infos);
         void DeleteReceivingRestriction(List<string> ID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 推送备货明细数据
         /// </summary>
@@ -118,14 +123,17 @@ namespace SCM.WMS7.Service.IService
         /// <param name="toLpnIds"></param>
         /// <returns></returns>
         List<SyncResult> SendStockupTask(string waveId,List<string> toLpnIds);
+#endif
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 点击按照目标Lpn一键备货播种拣货，（把1个目标Lpn 的所有播种明细拉上来，根据接口返回的WmsStockupTaskDetailGuid进行对应的拣货扣减库存，增加库存）
         /// </summary>
         /// <param name="taskInfos"></param>
         /// <returns></returns>
         List<SyncResult> WholeLpnStockupPick(List<StockupTaskDetailDTO> taskInfos);
+#endif
 
         /// <summary>
         /// Links an inventory history row to a payable billing id.

@@ -15,7 +15,9 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IPutawayService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         List<PutawayDetailGroupSkuDTO> SearchDetailsGroupSku(QueryModel search);
+#endif
 
         /// <summary>
         /// The optional raw where clause defaults to empty, which leaves only the SearchParameters
@@ -35,8 +37,12 @@ namespace SCM.WMS7.Service.IService
         /// Looks up by both LPN and suggested location, so the same LPN can resolve differently per
         /// location.
         /// </summary>
+#if CANNOT_COMPILE // nobody implements or calls it
         PutawayDetailQueryDTO GetPutawayDetailByLpn(string lpnId,string suggestLoc);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void CancelPutaway(PutawayTaskDetailEditDTO taskDto);
+#endif
     }
 }

@@ -5,6 +5,7 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IReceiptOrderDetailService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 入库明细拆分
         /// </summary>
@@ -13,5 +14,6 @@ namespace SCM.WMS7.Service.IService
         /// <param name="expectedqtyList">拆分后的预计到货量</param>
         /// <returns></returns>
         public string SplitReceiptDetail(string receiptid, string lineid, decimal[] expectedqtyList);
+#endif
     }
 }

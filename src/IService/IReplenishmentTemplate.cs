@@ -26,18 +26,22 @@ namespace SCM.WMS7.Service.IService
         List<ReplenishmentPreViewWithInventoryDTO> GetPreViewWithInventory(SearchParameters seachParameters);
 
         #region 生成补货任务
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 生成补货任务
         /// </summary>
         /// <param name="preViewList"></param>
         /// <returns></returns>
         SyncResult PreviewGenerateReplenishment(List<ReplenishmentPreViewDTO> preViewList);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes preview rows with inventory and returns one SyncResult per outcome, unlike the
         /// single result of PreviewGenerateReplenishment.
         /// </summary>
         List<SyncResult> PreviewIncludeInvGenerateReplenishment(List<ReplenishmentPreViewWithInventoryDTO> preViewList);
+#endif
 
         #endregion
 

@@ -98,10 +98,12 @@ namespace SCM.WMS7.Service.IService
         List<putaway_detail> GetputwaydetailByLpn(string receiptID, decimal lineID);
         List<putaway_detail> GetputwaydetailByreceiptID(string receiptID);
         object QueryPickDetailByWayNo(string WaybillNo, string CutomerID, string Sord);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// productDate is a non-nullable DateTime, so every caller must supply a date.
         /// </summary>
         List<object> ScanLpn(string Lpn, string skuid, DateTime productDate, string lotAttr03, string loc);
+#endif
         List<vinventory> GetinvInfoByLpnWithZero(string LPN);
         List<v_shipping_pick_list> GetPickedByLPN(string LPN);
         List<shipping_pick_detail> GetPickedByOrderID(string SHIPPING_ORDER_ID);
@@ -123,7 +125,9 @@ namespace SCM.WMS7.Service.IService
         string ReturnReceiptReceving(rework_lot_transfer rework_Lot_Transfer, string receiptID, string loc);
         List<object> GetSkuByWaybillNo(string wayno);
         object GetShipPickDetailByWaybillNoAndSku(string wayno, string skuname);
+#if CANNOT_COMPILE // nobody implements or calls it
         string ReSetPickLpn(string shippingOrderId, string wayNo, string skuName, string pickId, string loc, decimal qty, decimal pickedQty, string fromLpn, string toLpn);
+#endif
         sku_barcode GetSkuBarCodeBySku(string skuID);
         /// <summary>
         /// 数据看板
@@ -194,11 +198,13 @@ namespace SCM.WMS7.Service.IService
         string SaveSkuTransportMode(SkuTransportModeEditDTO data);
         List<object> SkuTransportModeImport(String paramOperation, List<SkuTransportModeImportDto> paramObjs);
         #endregion
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// isPick and isShipping are separate required flags, so either step, both or neither can
         /// be requested in one call.
         /// </summary>
         string ShippingOrderResultReturn(List<AllcationLpn> lpn,string shippingorderid,decimal shippingorderline, bool isPick, bool isShipping);
+#endif
         string UpdateOutboundOrder(List<OrderList> orderList);
         string InvHoldOrder(List<ShippingPickDetailQueryDTO> orderList, List<VPalletizedDetailListQueryDTO> receiptIDs,string opration);
 #if CANNOT_COMPILE // nobody implements or calls it
@@ -208,7 +214,9 @@ namespace SCM.WMS7.Service.IService
         List<DirectShippingOrderDetail> GetDirectShippingOrderDetail(SearchParameters queryparameters);
         void UpdateMonthPlatform(string waybillNo, string customerId, string monthPlatform);
         object GetPickQtyAndPlatform(string waybillNo, string customerId);
+#if CANNOT_COMPILE // nobody implements or calls it
         object PickByLpn(string waybillNo, string customerId, string lpnId);
+#endif
         void QualityHold();
         void AutoHoldByQuality();
         void GenFirstCountDetail2(string type,InvCountEditDTO invCountEditDTO);
@@ -247,7 +255,9 @@ namespace SCM.WMS7.Service.IService
         object GetSkuStockUpDetailByWayBillNo(string waybillNo, string tnNo,string CUSTOMER_ID);
         object GetStockUpDetailBySku(string waybillNo, string TrailerNumber, string CustomerrID,string SkuID);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         bool CheckLocInvIsWholePick(string waybillNo, string TrailerNumber, string CustomerrID, string Sku, string Loc);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
@@ -278,7 +288,9 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         void RecevingBySku(string receiptID, string skuID, decimal receivedQty, DateTime productDate, string loc, string lpn = null);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         void UnHoldProductInvtransfer(string lots);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         void WavePick(string waveId, string skuId, string loc, decimal pickQty, List<String> pickIds, string toLpnId);

@@ -119,10 +119,12 @@ namespace SCM.WMS7.Service.IService
 
         object QueryPickDetailByWayNo(string WaybillNo, string CutomerID, string Sord);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// productDate is not nullable, so every scan must supply a date.
         /// </summary>
         List<object> ScanLpn(string Lpn, string skuid, DateTime productDate, string lotAttr03, string loc);
+#endif
 
         /// <summary>
         /// Unlike GetinvInfoByLpn, this variant also covers inventory rows with zero quantity.
@@ -195,11 +197,13 @@ namespace SCM.WMS7.Service.IService
         List<object> GetSkuByWaybillNo(string wayno);
         object GetShipPickDetailByWaybillNoAndSku(string wayno, string skuname);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// qty and pickedQty are passed separately so the pick can be moved from fromLpn to toLpn
         /// with its picked amount.
         /// </summary>
         string ReSetPickLpn(string shippingOrderId, string wayNo, string skuName, string pickId, string loc, decimal qty, decimal pickedQty, string fromLpn, string toLpn);
+#endif
 
         #endregion
 
@@ -403,11 +407,13 @@ namespace SCM.WMS7.Service.IService
 
         #region 出库订单
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// isPick and isShipping choose which stages of the result are reported back for the order
         /// line.
         /// </summary>
         string ShippingOrderResultReturn(List<AllcationLpn> lpn, string shippingorderid, decimal shippingorderline, bool isPick, bool isShipping);
+#endif
 
         #endregion
 
@@ -464,6 +470,7 @@ namespace SCM.WMS7.Service.IService
         /// <returns></returns>
         object GetPickQtyAndPlatform(string waybillNo, string customerId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣货托盘整托
         /// </summary>
@@ -472,6 +479,7 @@ namespace SCM.WMS7.Service.IService
         /// <param name="lpnId"></param>
         /// <returns></returns>
         object PickByLpn(string waybillNo, string customerId, string lpnId);
+#endif
 
         #endregion
 
@@ -504,11 +512,13 @@ namespace SCM.WMS7.Service.IService
 
         object GetSkuStockUpDetailByWayBillNo(string waybillNo, string tnNo, string CUSTOMER_ID);
         object GetStockUpDetailBySku(string waybillNo, string TrailerNumber, string CustomerrID, string SkuID);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Answers whether the inventory at Loc can be picked whole for this waybill, trailer,
         /// customer and SKU.
         /// </summary>
         bool CheckLocInvIsWholePick(string waybillNo, string TrailerNumber, string CustomerrID, string Sku, string Loc);
+#endif
         #endregion
         #region 管理器收货、上架
 #if CANNOT_COMPILE // nobody implements or calls it
@@ -536,11 +546,13 @@ namespace SCM.WMS7.Service.IService
         void RecevingBySku(string receiptID, string skuID, decimal receivedQty, DateTime productDate, string loc, string lpn = null);
 
         #region 波次
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 解除hold
         /// </summary>
         /// <param name="lots"></param>
         void UnHoldProductInvtransfer(string lots);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>

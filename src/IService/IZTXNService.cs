@@ -25,12 +25,14 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IZTXNService
     {
+#if CANNOT_COMPILE // nothing calls it; its implementation (RALBENOService) is left out
         /// <summary>
         /// Allocates and picks a total quantity of one SKU on a shipping order, limited to the
         /// listed lots and to one location.
         /// </summary>
         public List<SyncResult> AllcationAndPickByOrderID(string shippingOrderID, decimal AllQty, string skuID,
             List<string> lots, string loc);
+#endif
 
         /// <summary>
         /// IsAutoBJ is passed as a string flag, not a bool.
@@ -59,9 +61,13 @@ namespace SCM.WMS7.Service.IService
 #if CANNOT_COMPILE // nobody implements or calls it
         public void OutBoundChargeAgainst(string orderID);
 #endif
+#if CANNOT_COMPILE // nothing calls it; its implementation (RALBENOService) is left out
         public void CancelReceiving(string receiptId, List<string> historyIds);
+#endif
         public void ReceiptConfirmPostForPC(string receiptId, string hittoryID);
+#if CANNOT_COMPILE // nothing calls it; its implementation (RALBENOService) is left out
         public List<SyncResult> AllcationAndPickByCase(string shippingOrderID, string skuID, string loc, List<string> caseID);
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>

@@ -13,9 +13,13 @@ namespace SCM.WMS7.Service.IService
     /// </summary>
     public interface IZaldafenService
     {
+#if CANNOT_COMPILE // nobody implements or calls it
         List<ReceiptQueryDTO> SearchSprayingReceipts(string externalOrderId, string skuId = null,
             PageInfo PageInfo = null);
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<object> SearchSprayingReceiptHistories(string receiptId, string skuId);
+#endif
         void UpdateLotAttribute(string receiptId, string skuId, List<SkuSprayingInfo> skuLot);
         string CreateReceivingQc(string receiptId);
         List<object> SearchQcOrder(string externalReceiptId, string vendorId, string skuId);

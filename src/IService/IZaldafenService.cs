@@ -13,12 +13,16 @@ namespace SCM.WMS7.Service.IService
     {
 
         #region 喷涂收货
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// skuId and PageInfo are optional filters.
         /// </summary>
         List<ReceiptQueryDTO> SearchSprayingReceipts(string externalOrderId, string skuId = null, PageInfo PageInfo = null);
+#endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         List<object> SearchSprayingReceiptHistories(string receiptId, string skuId);
+#endif
 
         void UpdateLotAttribute(string receiptId, string skuId, List<SkuSprayingInfo> skuLot);
 

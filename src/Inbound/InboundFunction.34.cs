@@ -105,6 +105,32 @@ namespace SCM.WMS7.Service.Inbound
         }
 
         /// <summary>
+        /// Adds the quantity a QC pass processed to the received line (receipt_detail_history GUID receivedId); the column
+        /// that holds the processed QC quantity is shown nowhere in the tree.
+        /// </summary>
+        public void UpdateProcessedQCQty(IWmsWorkContext unity, string receivedId, decimal processedQty)
+        {
+            throw new NotSupportedException("InboundFunction.UpdateProcessedQCQty is not in this tree.");
+        }
+
+        /// <summary>
+        /// The stock of the owner's SKU at the location (one row; null when there is none).
+        /// </summary>
+        public vinventory CheckLocInv(string ownerId, string skuId, string loc)
+        {
+            return _unity.Resolve<CrudRepositoryBase>().Get<vinventory>(n => n.OWNER_ID == ownerId && n.SKU_ID == skuId && n.LOC == loc && n.INV_QTY > 0, true);
+        }
+
+        /// <summary>
+        /// New line ids (count of them) of a receipt for lines of that warehouse and customs status; whether rows are
+        /// inserted for them and with which fields is shown nowhere in the tree.
+        /// </summary>
+        public decimal[] GenerateReceiptDetailData(string receiptId, string whId, string customsStatus, int count)
+        {
+            throw new NotSupportedException("InboundFunction.GenerateReceiptDetailData is not in this tree.");
+        }
+
+        /// <summary>
         /// 收货验证（满足条件之后才会更新收货状态）
         /// </summary>
         public string ReceivingValidate(IWmsWorkContext unity, receipt_detail detailmodel, sku skumodel, validation_in_rule vinrulemodel)

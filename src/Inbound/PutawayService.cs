@@ -1829,6 +1829,14 @@ namespace SCM.WMS7.Service.Inbound
 
         }
         /// <summary>
+        /// The putaway line a task belongs to: the receipt's putaway line PT_LINE_ID, on the task's LPN.
+        /// </summary>
+        private putaway_detail GetPutawayDetail(string receiptId, decimal ptLineId, string lpnId)
+        {
+            return _repo.Get<putaway_detail>(p => p.RECEIPT_ID == receiptId && p.LINE_ID == ptLineId && p.LPN_ID == lpnId);
+        }
+
+        /// <summary>
         /// 根据库位获取解析任务分配信息，并根据明细ID解析作业单据明细
         /// </summary>
         /// <param name="putawayTasks"></param>

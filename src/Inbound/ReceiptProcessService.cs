@@ -213,6 +213,57 @@ namespace SCM.WMS7.Service.Inbound
                 }
         }
 
+        /// <summary>
+        /// 验证重复 of a new receipt: which of its fields must be unique (beside the OMS inbound id CheckOMSIdDuplicate
+        /// checks) is shown nowhere in the tree.
+        /// </summary>
+        private void CheckDuplicate(ReceiptEditDTO editDTO)
+        {
+            throw new NotSupportedException("ReceiptProcessService.CheckDuplicate is not in this tree.");
+        }
+
+        /// <summary>
+        /// 设置默认值 of a new receipt: which fields take which defaults is shown nowhere in the tree.
+        /// </summary>
+        private void SetDefault(ReceiptEditDTO editDTO)
+        {
+            throw new NotSupportedException("ReceiptProcessService.SetDefault is not in this tree.");
+        }
+
+        /// <summary>
+        /// Edits the Init'ed receipt's header from the DTO; the fields an edit may change and its checks are shown nowhere
+        /// in the tree (CheckNotAllowChanged is its only trace).
+        /// </summary>
+        public void Edit(ReceiptEditDTO editDTO)
+        {
+            throw new NotSupportedException("ReceiptProcessService.Edit is not in this tree.");
+        }
+
+        /// <summary>
+        /// Deletes one line of the Init'ed receipt; its checks and the header updates are shown nowhere in the tree.
+        /// </summary>
+        public void DeleteDetail(decimal lineId)
+        {
+            throw new NotSupportedException("ReceiptProcessService.DeleteDetail is not in this tree.");
+        }
+
+        /// <summary>
+        /// Adds ("new") or updates lines of the Init'ed receipt with status checks; the operations and the status
+        /// matching are shown nowhere in the tree.
+        /// </summary>
+        public void AttachReceiptDetails(List<ReceiptDetailEditDTO> details, string operation, bool IsCheckStatus = true, bool isMathStatus = false)
+        {
+            throw new NotSupportedException("ReceiptProcessService.AttachReceiptDetails is not in this tree.");
+        }
+
+        /// <summary>
+        /// Sets the receipt's appointment automatically when it is updated; when and how is shown nowhere in the tree.
+        /// </summary>
+        private void AutoSetAppointment()
+        {
+            throw new NotSupportedException("ReceiptProcessService.AutoSetAppointment is not in this tree.");
+        }
+
         private void CheckRequired(ReceiptEditDTO editDTO)
         {
             if (string.IsNullOrEmpty(editDTO.OWNER_ID))

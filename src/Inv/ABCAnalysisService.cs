@@ -148,6 +148,50 @@ namespace SCM.WMS7.Service.Inv
                 BaseService.AutoFillModelData(s);
             }
         }
+        /// <summary>
+        /// The analysis order of the request: the one fixed order (uniqueId) replaces an earlier one, New, with the
+        /// request's rule and period, the analysing user and the totals of the details built.
+        /// </summary>
+        void BuildOrder(ABCExecuteAnalysisEditDTO request)
+        {
+            if (order != null)
+            {
+                UnitofWorkWrap.Delete(order);
+            }
+            order = new abc_analysis
+            {
+                ABC_ANALYSIS_ID = uniqueId,
+                ABC_RULE_ID = request.ABC_RULE_ID,
+                ABC_ANALYSIS_START_DATE = request.ABC_ANALYSIS_START_DATE,
+                ABC_ANALYSIS_END_DATE = request.ABC_ANALYSIS_END_DATE,
+                ANALYSIS_BY = _user.UserID,
+                STATUS = ProcessStatus.New,
+                TOTAL_IK = (int)details.Sum(n => n.IK.GetValueOrDefault()),
+                TOTAL_PICK_FREQUENCY = (int)details.Sum(n => n.PICK_FREQUENCY.GetValueOrDefault()),
+                TOTAL_REP_FREQUENCY = (int)details.Sum(n => n.REP_FREQUENCY.GetValueOrDefault()),
+                TOTAL_SHIPPED_QTY = details.Sum(n => n.SHIPPED_QTY.GetValueOrDefault())
+            };
+            BaseService.AutoFillModelData(order);
+        }
+
+        /// <summary>
+        /// The detail rows of an analysis order.
+        /// </summary>
+        List<abc_analysis_detail> GetAllDetails(string orderId)
+        {
+            return repo.GetByQuery<abc_analysis_detail>(n => n.ABC_ANALYSIS_ID == orderId);
+        }
+
+        /// <summary>
+        /// Picks the detail, analysis and execute services (IABCAnalysisGeneralDetailService by shipping info or by
+        /// inventory, IABCAnalysisAnalysisService by rotation or by SKU price, IABCAnalysisExecuteService) for the rule's
+        /// ABC_CYCLE_TYPE; which cycle type takes which services is shown nowhere in the tree.
+        /// </summary>
+        void BuildIABCAnalysisByCycleTypeService(ABCExecuteAnalysisEditDTO request)
+        {
+            throw new NotSupportedException("ABCAnalysisService.BuildIABCAnalysisByCycleTypeService is not in this tree.");
+        }
+
         void CheckHasDetails(List<abc_analysis_detail> details)
         {
             if (details.Count == 0)

@@ -546,6 +546,33 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// 建立盘点明细--没有盘点明细数据，但是有库存: the counted inputs left after GenerateHasCountDetialData matched
+        /// against the stock itself; how inputs are spread over the stock rows is shown nowhere in the tree.
+        /// </summary>
+        void GenerateHasInvCountDetialData()
+        {
+            throw new NotSupportedException("InvCountServiceNew.GenerateHasInvCountDetialData is not in this tree.");
+        }
+
+        /// <summary>
+        /// The count lines of one rule-made input line from the stock it selects (tracking upFields, numbered from
+        /// lineId); how the stock rows are chosen and split is shown nowhere in the tree.
+        /// </summary>
+        List<inv_count_detail> GenerateDetailsByInv(inv_count_detail detail, List<string> upFields, ref decimal lineId)
+        {
+            throw new NotSupportedException("InvCountServiceNew.GenerateDetailsByInv is not in this tree.");
+        }
+
+        /// <summary>
+        /// Narrows the built lines by the count's random rule (INV_RANDOM_COUNT_RULE_ID); the sampling the rule asks for is
+        /// shown nowhere in the tree.
+        /// </summary>
+        void FilterByRandomRule()
+        {
+            throw new NotSupportedException("InvCountServiceNew.FilterByRandomRule is not in this tree.");
+        }
+
+        /// <summary>
         /// 建立盘点明细--有盘点明细数据
         /// </summary>
         void GenerateHasCountDetialData()

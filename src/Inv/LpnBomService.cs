@@ -145,6 +145,17 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
+        /// The available stock of the BOM's component SKUs on the pallet (the owner's stock on lpnBom.LPN_ID), one row per
+        /// stock row.
+        /// </summary>
+        private List<CompleteInventoryInfo> GetCompleteInventory(lpn_bom lpnBom, List<string> skuIds)
+        {
+            return _repo.GetQueryableByQuery<vinventory>(x => x.LPN_ID == lpnBom.LPN_ID && x.OWNER_ID == lpnBom.OWNER_ID && skuIds.Contains(x.SKU_ID) && x.AVAILABLE_QTY > 0)
+                .Select(x => new CompleteInventoryInfo { SKU_ID = x.SKU_ID, AVAILABLE_QTY = x.AVAILABLE_QTY })
+                .ToList();
+        }
+
+        /// <summary>
         /// 获取齐套数
         /// </summary>
         /// <param name="lpnBom"></param>

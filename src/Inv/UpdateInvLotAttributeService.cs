@@ -197,6 +197,30 @@ namespace SCM.WMS7.Service.Inv
             _unitofWork.Commit();
         }
 
+        /// <summary>
+        /// Checks what Process relies on: Init gave the lots and the new attributes, and the lots' attribute rows exist.
+        /// </summary>
+        private void Check()
+        {
+            if (_lotAttrDTO == null || _lots == null || !_lots.Any())
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("[{0}],不能为空"), Quantum.FrameWorkCore.WebUI.C.R("LOT")));
+            }
+            if (!LotAttributes.Any())
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}不存在"), Quantum.FrameWorkCore.WebUI.C.R("LOT")));
+            }
+        }
+
+        /// <summary>
+        /// 写操作: the operation record of the change; which log (module, operation, content) it writes is shown nowhere in
+        /// the tree.
+        /// </summary>
+        private void WriteOption()
+        {
+            throw new System.NotSupportedException("UpdateInvLotAttributeService.WriteOption is not in this tree.");
+        }
+
         private void UpdateLostAttribute()
         {
             var user = UserContext.GetLoginUser();

@@ -217,4 +217,9 @@ public enum Operation
     LoadComplete,
     [Description("取消装车完成")]
     CancelLoadComplete,
+    /// <summary>
+    /// The cancel of a whole order (a cancelled disassembly order logs it), added last so no value is renumbered.
+    /// </summary>
+    [Description("取消")]
+    Cancel,
 }

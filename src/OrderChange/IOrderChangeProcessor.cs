@@ -5,8 +5,10 @@ namespace SCM.WMS7.Service.OrderChange;
 /// </summary>
 public interface IOrderChangeProcessor
 {
+#if CANNOT_COMPILE // nobody implements or calls it
     /// <summary>
     /// 重试机制
     /// </summary>
     void OrderChangeRetry();
+#endif
 }

@@ -754,6 +754,19 @@ namespace SCM.WMS7.Service.Outbound
             _repo.Update(_order);
         }
 
+        /// <summary>
+        /// The label takes the carrier of its first package; UpdateCancelOrderInfo clears it again when the label
+        /// falls back to New.
+        /// </summary>
+        private void SetOrderCarrierInfo(shipping_packing packingModel)
+        {
+            if (string.IsNullOrEmpty(_order.CARRIER_ID))
+            {
+                _order.CARRIER_ID = packingModel.CARRIER_ID;
+                _order.CARRIER_NAME = packingModel.CARRIER_NAME;
+            }
+        }
+
         private void GenerateHandLabelOrderDetail(shipping_packing_detail packDetail, shipping_packing packingModel)
         {
             handlabel_order_detail handMdl = new handlabel_order_detail();
@@ -1262,6 +1275,14 @@ namespace SCM.WMS7.Service.Outbound
         public void SetOptions(HandLabelOrderOptions options)
         {
             this.Options = options;
+        }
+
+        /// <summary>
+        /// The weighed weight of the label (beside its THEORY_WEIGHT), set as Volume sets the measures.
+        /// </summary>
+        public void Weight(decimal weight)
+        {
+            Order.WEIGHT = weight;
         }
 
         public void Volume(SCM.WMS7.DTO.Api.WeighingVolumeDTO weighingVolumeDTO)

@@ -846,6 +846,34 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 交接单确认: under the "HandoverConfirm" lock that scans test, after a running scan ends, a
+        /// partly handed sheet and its orders, cartons and flows move to Handover (UpdateOrderStatusProcess).
+        /// </summary>
+        public SyncResult HandoverConfirm(string handoverId, string HandoverType)
+        {
+            using (var atomicLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("HandoverConfirm", handoverId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                atomicLock.SetWhId(_whModel.WH_GID);
+                atomicLock.Lock();
+                CheckHandoverScanDoing(handoverId);
+                _user = UserContext.GetLoginUser();
+                Init(handoverId);
+                CheckHandoverOrderExist();
+                CheckHandoverStatus(HandoverStatus.PartHandover);
+                var details = GetHandoverOrderDetailList(handoverId);
+                var orderIds = details.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                var waybillNos = details.Where(s => !string.IsNullOrEmpty(s.WAYBILL_NO)).Select(s => s.WAYBILL_NO).Distinct().ToList();
+                var caseIds = details.Where(s => !string.IsNullOrEmpty(s.CASE_ID)).Select(s => s.CASE_ID).Distinct().ToList();
+                CustomizationOfHandoverConfirm(_user, handoverId, _repo.GetByQuery<shipping_packing_detail>(s => orderIds.Contains(s.SHIPPING_ORDER_ID)));
+                var packingDetails = _repo.GetByQuery<shipping_packing_detail>(s => orderIds.Contains(s.SHIPPING_ORDER_ID) && (waybillNos.Contains(s.WAYBILL_NO) || caseIds.Contains(s.CARTON_NO)));
+                var orders = _repo.GetByQuery<shipping_order>(s => orderIds.Contains(s.SHIPPING_ORDER_ID));
+                var processes = _repo.GetByQuery<shipping_process_list>(s => orderIds.Contains(s.ORDER_ID));
+                UpdateOrderStatusProcess(HandoverStatus.Handover, _order, HandoverType, orders, processes, packingDetails, _user, _whModel, _repo, _unitofWork, _unity);
+                return new SyncResult { DATA_ID = handoverId, IS_OK = "Y" };
+            }
+        }
+
+        /// <summary>
         /// 删除交接单明细
         /// </summary>
         /// <param name="handoverId"></param>

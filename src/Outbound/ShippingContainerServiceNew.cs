@@ -928,6 +928,22 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// 容器复核: the Review step completes, as Pick completes the Pick step (CancelReview undoes it).
+        /// </summary>
+        public void Review()
+        {
+            status = ShippingContainerStatus.Review;
+            CheckExist();
+            CheckProcessUncompleted();
+
+            UpdateOrderStatus(true);
+
+            CommonMethod.AutoFillModelData(Order, unity, false, true);
+            repo.Update(Order);
+            unitOfWork.Commit();
+        }
+
+        /// <summary>
         /// 取消复核
         /// </summary>
         public void CancelReview()

@@ -110,6 +110,14 @@ namespace SCM.WMS7.Service.Outbound
             order = Get(id);
         }
         /// <summary>
+        /// The defaults of an edited shipping history row: which fields take which defaults is shown nowhere in the tree.
+        /// </summary>
+        private void SetDefault(ShippingDetailHistoryEditDTO editDto)
+        {
+            throw new System.NotSupportedException("ShippingHistoryService.SetDefault is not in this tree.");
+        }
+
+        /// <summary>
         /// 修改
         /// </summary>
         /// <param name="editDto">出库货物历史编辑DTO</param>

@@ -18,6 +18,8 @@ namespace SCM.WMS7.Service.Outbound
         private ReviewOptions reviewOptions;
         private Common.Processor.DetailProcessor.ShippingOrderReviewOptions orderReviewOptions;
         private Review.ILoadDataProvide loadDataProvide;
+        private string reviewWorkId;
+        private string carrierId;
 
         public ShippingPackingServiceNew(IWmsWorkContext unity) : base(unity)
         {
@@ -73,8 +75,29 @@ namespace SCM.WMS7.Service.Outbound
         /// <summary>Packs <paramref name="qty"/> of the SKU of the order line into the carton, of the carton type given (see <see cref="PackInto"/>).</summary>
         public void Packing(string skuId, string cartonNo, decimal qty, shipping_order_detail detail, string cartonType)
         {
-            PackInto(cartonNo, cartonType, new[] { new PackItem(detail?.SHIPPING_ORDER_ID ?? Order?.SHIPPING_ORDER_ID, detail?.OWNER_ID ?? Order?.OWNER_ID, skuId, detail?.SKU_NAME, detail?.PACK_ID, detail?.PACK_QTY, detail?.UOM_ID, detail?.EA_UOM_ID, qty) });
+            Packing(skuId, cartonNo, qty, detail, cartonType, null);
         }
+
+        /// <summary>As the 5-argument Packing; the carton also records the advised carton type when one is given.</summary>
+        public void Packing(string skuId, string cartonNo, decimal qty, shipping_order_detail detail, string cartonType, string adviseCartonType)
+        {
+            PackInto(cartonNo, cartonType, new[] { new PackItem(detail?.SHIPPING_ORDER_ID ?? Order?.SHIPPING_ORDER_ID, detail?.OWNER_ID ?? Order?.OWNER_ID, skuId, detail?.SKU_NAME, detail?.PACK_ID, detail?.PACK_QTY, detail?.UOM_ID, detail?.EA_UOM_ID, qty) }, adviseCartonType);
+        }
+
+        /// <summary>The review station the next packing is done at (the packing tables keep no station, so it is only held).</summary>
+        public void SetReviewWorkId(string reviewWorkId)
+        {
+            this.reviewWorkId = reviewWorkId;
+        }
+
+        /// <summary>The carrier of the packing order, written on it by the next packing when given.</summary>
+        public void SetCarrierId(string carrierId)
+        {
+            this.carrierId = carrierId;
+        }
+
+        /// <summary>The packed line (shipping_packing_detail_list) the last packing wrote.</summary>
+        public shipping_packing_detail_list PackingDetail { get; private set; }
 
         /// <summary>Closes the carton (CARTON_STATUS Complete): nothing more is packed into it.</summary>
         public void Seal(string cartonNo)
@@ -112,7 +135,7 @@ namespace SCM.WMS7.Service.Outbound
         /// the packing order becomes reviewed (its carton complete) once it holds the order's total quantity,
         /// else part reviewed.
         /// </summary>
-        private void PackInto(string cartonNo, string cartonType, IEnumerable<PackItem> items)
+        private void PackInto(string cartonNo, string cartonType, IEnumerable<PackItem> items, string adviseCartonType = null)
         {
             CheckExist();
             if (string.IsNullOrEmpty(cartonNo))
@@ -146,6 +169,14 @@ namespace SCM.WMS7.Service.Outbound
             if (!string.IsNullOrEmpty(cartonType))
             {
                 carton.CARTON_TYPE = cartonType;
+            }
+            if (!string.IsNullOrEmpty(adviseCartonType))
+            {
+                carton.ADVISE_CARTON = adviseCartonType;
+            }
+            if (!string.IsNullOrEmpty(carrierId))
+            {
+                Order.CARRIER_ID = carrierId;
             }
             var udf = orderReviewOptions?.packingDetailListUdf;
             foreach (var item in items.Where(n => n.Qty > 0))
@@ -189,6 +220,7 @@ namespace SCM.WMS7.Service.Outbound
                     var skuModel = repo.Get<sku>(n => n.OWNER_ID == item.OwnerId && n.SKU_ID == item.SkuId);
                     carton.THEORY_WEIGHT += skuModel?.GROSS_WGT.GetValueOrDefault() * item.Qty ?? 0;
                 }
+                PackingDetail = line;
                 carton.CARTON_QTY = carton.CARTON_QTY.GetValueOrDefault() + item.Qty;
                 carton.PACKING_QTY += item.Qty;
                 Order.TOTAL_PACKING_QTY = Order.TOTAL_PACKING_QTY.GetValueOrDefault() + item.Qty;

@@ -131,6 +131,14 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// The defaults of a sign detail before it is saved: which fields take which defaults is shown nowhere in the tree.
+        /// </summary>
+        private void SetDefault(ShippingSignDetailEditDTO sign)
+        {
+            throw new System.NotSupportedException("ShippingSignService.SetDefault is not in this tree.");
+        }
+
+        /// <summary>
         /// 创建签收详情
         /// </summary>
         /// <param name="sign">签收详情实体</param>

@@ -396,5 +396,15 @@ namespace SCM.WMS7.Service.Outbound
             _repo = _unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
             _unitofWork = _unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
         }
+
+        /// <summary>
+        /// The convergence area of a customer's orders: the first free one whose order filters the orders meet, as
+        /// ShippingWaveService.GetLocConverge picks it for a wave.
+        /// </summary>
+        private string GetLocConverge(string customerId, List<ShippingOrderEditDTO> orders)
+        {
+            var freeLocConverges = _repo.GetByQuery<location_converge>(n => n.LOC_CONVERGE_STATUS == LocConvergeStatus.Free, true);
+            return _unity.Resolve<ShippingWaveService>().GetLocConverge(freeLocConverges, orders);
+        }
     }
 }

@@ -637,6 +637,20 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// The filter operators that need a value; the operator list is shown nowhere in the tree.
+        /// </summary>
+        private ICollection<string> ops => throw new System.NotSupportedException("WaveTemplateProcessService.ops is not in this tree.");
+
+        /// <summary>
+        /// Saves the filter rows of one kind ("SKU") as a constraint and returns its id; the constraint's module, id and
+        /// rows are shown nowhere in the tree.
+        /// </summary>
+        private string CreateContraint(string type, List<ConstraintSetValue> filters)
+        {
+            throw new System.NotSupportedException("WaveTemplateProcessService.CreateContraint is not in this tree.");
+        }
+
+        /// <summary>
         /// 校正过滤运算符是否为空
         /// </summary>
         /// <param name="op"></param>

@@ -107,6 +107,15 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             return originalVal;
         }
 
+        /// <summary>
+        /// Gets the DEPPON waybill number for the order and box set by SetParam; the DEPPON request
+        /// (its method, fields and URL) is not shown in this tree.
+        /// </summary>
+        public SCM.WMS7.Proxy.ApiClientEx.Result<string> GetWayBill()
+        {
+            throw new NotSupportedException("CarrierApi_DEPPON.GetWayBill is not in this tree.");
+        }
+
         /// <总部SCM_UDFSetting返回>
         /// 生成电子面单接口返回结果额外SCM_UDFSetting
         /// SCM_UDFSetting设置

@@ -52,6 +52,29 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         private int _processDataCount;
         private Boolean _multiplatformname;
         private interface_setting _interfaceModel;
+
+        /// <summary>Keeps the order, packing, carrier and interface data the waybill calls read.</summary>
+        public void SetParam(interface_setting interfaceModel, bool multiplatformname, int processDataCount, CarrierEditDTO carrier, ShippingOrderEditDTO order,
+            ShippingPackingDetailQueryDTO packingDetail, List<ShippingPackingDetailListQueryDTO> packingDetailList, OwnerEditDTO owner,
+            CarrierInterfaceEditDTO carrierInterface, UDFSettingDTO udfSettingDto, decimal cartonWeight, bool isWave,
+            UDFSettingDTO reportValueInfo = null, RoleManage.DTO.WHConfigQueryDTO whModel = null)
+        {
+            _interfaceModel = interfaceModel;
+            _multiplatformname = multiplatformname;
+            _processDataCount = processDataCount;
+            _carrier = carrier;
+            _order = order;
+            _packingDetail = packingDetail;
+            _packingDetailList = packingDetailList;
+            _owner = owner;
+            _carrierInterface = carrierInterface;
+            _udfSettingDto = udfSettingDto;
+            _cartonWeight = cartonWeight;
+            _isWave = isWave;
+            _reportValueInfo = reportValueInfo;
+            _whModel = whModel ?? _whModel;
+        }
+
         public UDFSettingDTO GetUdfSettingDto()
         {
             return _udfSettingDto;

@@ -491,6 +491,33 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             return type != null && typeof(IThreeCarrierECommercePlatformAuth).IsAssignableFrom(type);
         }
 
+        /// <summary>
+        /// The waybill from the remote proxy registered under the carrier interface's platform id (the
+        /// lookup IsECommercePlatformAuth makes); null when none is registered or no request was set,
+        /// so the built-in clients below run.
+        /// </summary>
+        private CarrierInterfaceResponse GetWayBillNew()
+        {
+            var platformId = _carrierInterface?.PLATFORM_INTERFACE_ID;
+            if (_request == null || string.IsNullOrEmpty(platformId) || !_unity.IsRegistered<IThreeCarrierInterfaceRemoteProxy>(platformId))
+            {
+                return null;
+            }
+            var proxy = _unity.Resolve<IThreeCarrierInterfaceRemoteProxy>(platformId);
+            proxy.Init(_carrierInterface.CARRIER_INTERFACE_ID, _request);
+            proxy.SetMultiPlatform(matchMultiPlatform);
+            return proxy.GetWayBill();
+        }
+
+        /// <summary>
+        /// The route of a parcel from its carrier's tracking service; which carrier setting holds the
+        /// tracking account, key and service code is not shown in this tree.
+        /// </summary>
+        public List<RouteItem> GetRoute(string trackingNumber, string carrierId, string phone)
+        {
+            throw new NotSupportedException("ThreeCarrierInterfaceService.GetRoute is not in this tree.");
+        }
+
         public CarrierInterfaceResponse GetWayBill()
         {
             try

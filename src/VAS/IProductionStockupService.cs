@@ -18,10 +18,12 @@ namespace SCM.WMS7.Service.VAS
         /// </summary>
         List<production_stockup_detail> Search(SearchParameters search);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Looks up inventory rows that can serve the stockup detail described by the query.
         /// </summary>
         List<vinventory> GetInvs(ProductionOrderStockupDetailQueryEditDTO queryModel);
+#endif
 
         /// <summary>
         /// Sets the lot fields that must match when stockup picks inventory.

@@ -238,6 +238,47 @@ namespace SCM.WMS7.Service.VAS
             _unitOfWork.Commit();
         }
 
+        /// <summary>
+        /// Auto allocation of a confirmed plan: every line of its VAS order takes the allocation of its outbound picks
+        /// (ExecuteVasAllocate), committed once.
+        /// </summary>
+        public void AutoAllication(string manufacturePlanId)
+        {
+            Init(manufacturePlanId);
+            CheckExist();
+            var userId = UserContext.GetLoginUser().UserID;
+            var wh = _unity.GetWh();
+            foreach (var item in _repo.GetByQuery<vas_order_detail>(n => n.VAS_ORDER_ID == _plan.MANUFACTURE_ORDER_ID))
+            {
+                ExecuteVasAllocate(_unity, _unitOfWork, item, userId, wh);
+            }
+            _unitOfWork.Commit();
+        }
+
+        /// <summary>
+        /// The VAS pick row of the quantity a VAS line takes from an outbound pick: the line's fields, the pick's stock
+        /// fields, that quantity allocated, New (as the allocation of VAS lines builds them, VasOrderService).
+        /// </summary>
+        private void VasPickDetialsInsert(IWmsWorkContext unity, vas_order_detail model, shipping_pick_detail pick, CrudRepository<vas_pick_detail> vasPickDetailRepo, decimal? pickedQty)
+        {
+            vas_pick_detail vasPickDetail = CommonMethod.MapData<vas_order_detail, vas_pick_detail>(model, new vas_pick_detail());
+            SCM.WMS7.DTO.AutoMapper.Extend(vasPickDetail, pick);
+            vasPickDetail.VAS_STATUS_SC = SCM.WMS7.DTO.Enum.VasStatus.New;
+            vasPickDetail.VAS_PICK_GUID = Guid.NewGuid().ToString("N");
+            vasPickDetail.ALLOCATED_QTY = pickedQty;
+            vasPickDetail.PICKED_QTY = 0;
+            _baseService.AutoFillModelData(vasPickDetail);
+            vasPickDetailRepo.Insert(vasPickDetail);
+        }
+
+        /// <summary>
+        /// The status of a VAS line from its quantities (VasOrderService.GetVasOrderDetailStatus).
+        /// </summary>
+        private int GetVasOrderDetailStatus(string vasOrderId, string lineId, IWmsWorkContext unity, vas_order_detail detail)
+        {
+            return unity.Resolve<VasOrderService>().GetVasOrderDetailStatus(vasOrderId, lineId, unity, detail);
+        }
+
         #region 出库拣货
 
         /// <summary>

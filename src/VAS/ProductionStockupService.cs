@@ -44,6 +44,23 @@ namespace SCM.WMS7.Service.VAS
             this.forceLotFields = forceLotFields;
         }
 
+        /// <summary>
+        /// Fills each row's plan quantity from the stock its lot query selects; which quantity is the plan quantity and
+        /// how the query is run is shown nowhere in the tree.
+        /// </summary>
+        private void FillPlanQty(List<FillProductionStockupSetting> fillDatas)
+        {
+            throw new System.NotSupportedException("ProductionStockupService.FillPlanQty is not in this tree.");
+        }
+
+        /// <summary>
+        /// Fills each row's finished quantity; where the finished quantity comes from is shown nowhere in the tree.
+        /// </summary>
+        private void FillFinishQty(List<FillProductionStockupSetting> fillDatas)
+        {
+            throw new System.NotSupportedException("ProductionStockupService.FillFinishQty is not in this tree.");
+        }
+
         public List<ProductionStockupDetailQueryDTO> SearchProductionStockupDetails(string orderId, ProductionType productionType,
             Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters searchParameters, GoSkipSetting skipSetting)
         {

@@ -168,6 +168,15 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SkuPieceLocOptimizeAdj
         }
 
         /// <summary>
+        /// 判断调单流程是否存在 (as the interface documents it): whether the order has its Slotting status record.
+        /// </summary>
+        public bool IsKeepSlottingFlow(string id)
+        {
+            Init(id);
+            return relatedData.GetStatus(SkuPieceLocOptimizeAdjStatus.Slotting) != null;
+        }
+
+        /// <summary>
         /// Deletes only the Slotting status record of the order, leaving the order and its other
         /// stage records in place.
         /// </summary>

@@ -18,6 +18,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary>
     public partial class ConsumablesHistoryAppService : AppServiceBase
     {
+#if CANNOT_COMPILE // the three methods are called by nothing and use framework members that exist nowhere (repo.Search untyped, ApplyUpdateInfo, Update(list, action), PersistenceController, enumRequestState, repo.Context)
         /// <summary>
         /// 查询
         /// </summary>
@@ -88,5 +89,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             return result;
         }
+#endif
     }
 }

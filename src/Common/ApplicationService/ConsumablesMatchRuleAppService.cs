@@ -59,6 +59,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
         }
 
+#if CANNOT_COMPILE // called by nothing; GenerateConstrainDetails/CreateContraint(details) are written nowhere and the setting DTO carries no constraint data to build them from
         public string CreateSettingAsPossible(ConsumablesMatchRuleSettingEditDTO data)
         {
             // Uses the same lock name and key as setting edits, so creating and editing settings
@@ -117,6 +118,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 AppServiceCommon.Commit(this);
             }
         }
+#endif
         /// <summary>
         /// Each GUID is handled in its own try block with its own commit, so one failure does not
         /// undo GUIDs already committed. Only one success entry is ever added, however many
@@ -219,6 +221,18 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
             }
             return results;
+        }
+
+        /// <summary>Deletes the constraint header and its rows for each id (as TaskDispatchRuleAppService does). An empty list does nothing.</summary>
+        private void DeleteConstraints(List<string> constraintIds)
+        {
+            if (constraintIds == null || constraintIds.Count == 0) return;
+            var contraintService = Unity.Resolve<ConstraintService>();
+            constraintIds.ForEach(f =>
+            {
+                contraintService.Delete(f);
+                contraintService.DeleteDetails(f);
+            });
         }
     }
 }

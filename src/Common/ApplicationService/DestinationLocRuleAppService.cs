@@ -212,5 +212,32 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 this.Commit();
             }
         }
+
+        /// <summary>
+        /// Saves the constraint "type|ruleId|lineId" (type + key) from the JSON condition list of the detail (ConstraintService's
+        /// header and rows, each condition with the table it names) and returns its id; null when the detail gives no conditions.
+        /// </summary>
+        private string CreateContraint(string key, string type, string constraintsJson)
+        {
+            if (string.IsNullOrEmpty(constraintsJson)) return null;
+            var constraintService = Unity.Resolve<ConstraintService>();
+            var constraintId = type + key;
+            var values = global::Newtonsoft.Json.JsonConvert.DeserializeObject<List<ConstraintSetValue>>(constraintsJson);
+            constraintService.Create(constraintService.GeneratedConstraint(constraintId));
+            constraintService.CreateDetails(constraintService.GeneratedConstraintDetail(constraintId, values));
+            return constraintId;
+        }
+
+        /// <summary>Deletes the constraint header and its rows for each id (as TaskDispatchRuleAppService does). An empty list does nothing.</summary>
+        private void DeleteConstraints(List<string> constraintIds)
+        {
+            if (constraintIds == null || constraintIds.Count == 0) return;
+            var contraintService = Unity.Resolve<ConstraintService>();
+            constraintIds.ForEach(f =>
+            {
+                contraintService.Delete(f);
+                contraintService.DeleteDetails(f);
+            });
+        }
     }
 }

@@ -741,7 +741,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             return processor;
         }
 
-        public object CreateLpnDeviceTask(DeviceLpnTaskDTO task, List<DeviceLpnTaskDetailDTO> taskDetails, DeviceInteractiveTaskRequestDTO extension, bool isCommit = true)
+        public LpnDeviceTaskResult CreateLpnDeviceTask(DeviceLpnTaskDTO task, List<DeviceLpnTaskDetailDTO> taskDetails, DeviceInteractiveTaskRequestDTO extension, bool isCommit = true)
         {
 
             var unitOfWorkWrap = this.unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
@@ -760,13 +760,24 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 AppServiceCommon.Commit(this);
             }
-            return new
+            return new LpnDeviceTaskResult
             {
                 LPN_ID = taskDetails.FirstOrDefault().LPN_ID,
                 TO_LOC = taskDetails.FirstOrDefault().TO_LOC,
                 ID = handler.DeviceInteractiveTaskId
             };
 
+        }
+
+        /// <summary>
+        /// The LPN task created: its LPN, target location and task id (ID, also as DeviceInteractiveTaskId).
+        /// </summary>
+        public class LpnDeviceTaskResult
+        {
+            public string LPN_ID { get; set; }
+            public string TO_LOC { get; set; }
+            public string ID { get; set; }
+            public string DeviceInteractiveTaskId => ID;
         }
         private void FillSkuWithLpn(List<DeviceLpnTaskDetailDTO> taskDetails)
         {

@@ -55,10 +55,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // it.
                     if (handLabelOrderService.Order == null && request.IS_AUTO_CREATE)
                     {
-                        handLabelOrderId = handLabelOrderService.Create(handLabelOrderId);
+                        handLabelOrderId = handLabelOrderService.Create(handLabelOrderId, request);
                         request.HANDLABEL_ID = handLabelOrderId; // 设置单号
                     }
-                    handLabelOrderService.PackageCodeTray();
+                    handLabelOrderService.PackageCodeTray(request);
                     Commit();
                 }
             }

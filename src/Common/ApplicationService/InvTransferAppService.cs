@@ -107,6 +107,29 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.confirmPreProcess = confirmPreProcess;
         }
 
+        /// <summary>
+        /// 调拨确认: confirms the transfer's lines and picks that the generate process (SetGenerateProcess)
+        /// gives, after the confirm pre-process (SetConfirmPreProcess) has run on them, under the
+        /// transfer's confirm lock; committed at the end.
+        /// </summary>
+        public void TransferConfirm(string invTransferId)
+        {
+            using (var quantumLock = QuantumLockManagerProxy.GetQuantumLockManager("InvTransferConfirm", invTransferId, null))
+            {
+                quantumLock.SetWhId(CommonMethod.GetWhGid(Unity));
+                quantumLock.Lock();
+                var processData = generateProcess.GetProcessData();
+                confirmPreProcess?.Exceute(processData);
+                var transferProc = Unity.Resolve<InvTransferServiceNew>();
+                transferProc.SetOptions(options ?? new Inv.InvTransferServiceOptions());
+                transferProc.Init(invTransferId);
+                transferProc.SetDetails(processData.Keys.ToList());
+                transferProc.SetProcessData(processData.SelectMany(n => n.Value).ToList());
+                transferProc.Confirm();
+                Commit();
+            }
+        }
+
         /// <summary>按编辑数据创建调拨单并一键分配、确认</summary>
         /// <param name="order">调拨单（含明细 InvTransferDetails）</param>
         public void OnekeyConfirm(SCM.WMS7.DTO.Edit.InvTransferEditDTO order)

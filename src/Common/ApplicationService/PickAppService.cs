@@ -145,6 +145,57 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this._additionalCommitBeforeProcess = additionalProcess;
         }
 
+        /// <summary>
+        /// 自动拣货: picks the order's allocated pick lines (of the given lines / picks, null = all) line
+        /// by line as far as possible, as CancelAllocateAsPossible cancels them; one result per line
+        /// batch, IS_OK "N" with the error on failure, empty when nothing is allocated.
+        /// </summary>
+        public List<SyncResult> AutoPickAsPossible(string shippingOrderId, List<decimal> lineIds = null, List<string> pickIds = null)
+        {
+            var pickProc = Unity.Resolve<PickProcessor>();
+            var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
+            shippingRelatedData.Fill(new List<string> { shippingOrderId }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>());
+            Func<List<decimal>> queryDataFunc = () =>
+            {
+                return GetProcessLineIds<shipping_pick_detail>(x => x.SHIPPING_ORDER_ID == shippingOrderId
+                && x.ALLOCATED_QTY > (decimal)0, x => x.ORDER_LINE_ID.Value, lineIds, pickIds);
+            };
+            Func<IEnumerable<IGrouping<decimal, shipping_pick_detail>>> chunkDataFunc = () =>
+            {
+                return shippingRelatedData.GetPicks().GroupBy(n => n.ORDER_LINE_ID.Value);
+            };
+            Action<BatchProcess<decimal>> queryBatchDataFunc = (batchProcess) =>
+            {
+                shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
+                var batchLineIds = batchProcess.GetProcessData();
+                var orderLineIds = batchLineIds.Cast<decimal>().ToArray();
+                Expression<Func<shipping_pick_detail, bool>> pickWhereExp;
+                if (pickIds != null && pickIds.Count != 0)
+                {
+                    pickWhereExp = n => batchLineIds.Contains(n.ORDER_LINE_ID.Value) && n.ALLOCATED_QTY > (decimal)0 && pickIds.Contains(n.PICK_ID);
+                }
+                else
+                {
+                    pickWhereExp = n => batchLineIds.Contains(n.ORDER_LINE_ID.Value) && n.ALLOCATED_QTY > (decimal)0;
+                }
+                shippingRelatedData.Fill(new List<string> { shippingOrderId }, null, null, null, new List<shipping_order_detail>(), null, null, null, null, null,
+                    new List<shipping_pick_detail>(), null, n => orderLineIds.Contains(n.LINE_ID), pickWhereExp);
+                shippingRelatedData.Register(shippingOrderId);
+                if (shippingRelatedData.GetOrder() != null)
+                    CacheOwnerInfoExtensions.CacheOutboundSkuInfos(Unity.Resolve<CacheOwnerInfo>(), shippingRelatedData.GetOrder().SKU_OWNER_ID ?? shippingRelatedData.GetOrder().OWNER_ID, shippingRelatedData.GetDetailSkuIds());
+            };
+            Func<List<shipping_pick_detail>, decimal> processFunc = (data) =>
+            {
+                UnitOfWorkWrap.Tracking(shippingRelatedData.GetDetail(data.First().ORDER_LINE_ID.GetValueOrDefault()));
+                pickProc.SetProcessData(data);
+                pickProc.Exceute(shippingOrderId);
+                return pickProc.TotalPickedQty;
+            };
+
+            return OrderProcessAsPossible(shippingOrderId, "自动拣货", queryDataFunc, chunkDataFunc,
+                queryBatchDataFunc, processFunc, pickProc, false, false);
+        }
+
         #region 手动拣货
         /// <summary>
         /// 手动拣货

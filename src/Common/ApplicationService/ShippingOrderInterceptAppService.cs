@@ -394,6 +394,46 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             return list;
         }
 
+        /// <summary>The move document (New, RF move) that takes the intercepted order's goods back (as the customer copy in DalvavexService builds it).</summary>
+        private InvMoveEditDTO GenerateInvMoveDto(shipping_order order)
+        {
+            var invMove = new InvMoveEditDTO
+            {
+                WH_ID = order.WH_ID,
+                OWNER_ID = order.OWNER_ID,
+                SKU_OWNER_ID = order.SKU_OWNER_ID,
+                MOVE_ID = Unity.Resolve<NextNumGenService>().GenNextNumStr("INV_MOVE"),
+                EXTERNAL_MOVE_ID = order.SHIPPING_ORDER_ID,
+                EXTERNAL_MOVE_ID2 = order.EXTERNAL_ORDER_ID,
+                MOVE_STATUS_SC = InvMoveStatus.New,
+                MOVE_MODE_SC = "RFMove",
+                MOVE_TYPE_SC = "Normal",
+                MOVE_REASON_SC = "Optimize",
+                MOVE_DATE = DateTime.Now
+            };
+            CommonMethod.AutoFillModelData(invMove, Unity);
+            return invMove;
+        }
+
+        /// <summary>Removes the picks' quantities from the shipping containers they were sown into, container by container.</summary>
+        private void DeleteShppingContainerDetail(List<shipping_pick_detail> picks)
+        {
+            var pickIds = picks.Select(n => n.PICK_ID).ToList();
+            var details = _repo.GetByQuery<shipping_container_detail>(n => pickIds.Contains(n.PICK_ID));
+            foreach (var container in details.GroupBy(n => n.SHIPPING_CONTAINER_ID))
+            {
+                var containerService = Unity.Resolve<SCM.WMS7.Service.IService.IShippingContainerServiceNew>();
+                containerService.Init(container.Key);
+                containerService.DeleteDetails(container.ToDictionary(n => n, n => n.SCONTAINER_QTY.GetValueOrDefault()), picks);
+            }
+        }
+
+        /// <summary>The first location the SKU's putaway rule suggests for the goods taken back; null when it suggests none.</summary>
+        private string GetSuggestToLoc(shipping_pick_detail pick, string toLoc, string moveId)
+        {
+            return new SCM.WMS7.Service.Common.Processor.PutawayProcessor(Unity).CalcSuggestLoc(pick.OWNER_ID, pick.SKU_OWNER_ID, pick.SKU_ID, null).FirstOrDefault();
+        }
+
         public putaway_detail GenerateMovePutawayDetail(shipping_pick_detail shippingpickdetail,  string toLoc)
         {
             return new putaway_detail()

@@ -258,6 +258,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             return provide.GetOrderIdInfo();
         }
 
+#if CANNOT_COMPILE // called by nothing; ShippingPackingServiceNew.BuildCartonNoInfo/CalcCartonInfo exist nowhere
         public CartonNoInfo GetOrGenerateCartonNoInfo(string shippingOrderId, string shippingPackingId,
             ShippingOrderReviewOptions options = null)
         {
@@ -283,6 +284,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             service.SetOptions(options);
             return service.CalcCartonInfo();
         }
+#endif
 
         public string GenerateCartonNo(OutReviewOrderIdInfo outReviewOrderIdInfo)
         {
@@ -627,6 +629,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         #endregion
 
         #region 封箱
+#if CANNOT_COMPILE // called by nothing; ShippingPackingServiceNew.SetCartonType/SetCarrierId/RecordWaybillNo exist nowhere
         public void SealPacking(string shippingPackingId, string cartonNo, OutReviewWayBillInfoRequestDTO wayBillInfo, 
             OutReviewWeightInfoRequestDTO weightInfo, string cartonType = null)
         {
@@ -707,6 +710,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 });
             }
         }
+#endif
 
         private void PrepareData(string cartonNo, List<string> shippingPackingIds, bool isIncludeOrder)
         {
@@ -725,6 +729,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
         }
 
+#if CANNOT_COMPILE // called only by the SealPacking methods above (left out); ShippingPackingServiceNew.SetCartonType/SetCarrierId/RecordWaybillNo exist nowhere
         private void SealPacking(string shippingPackingId, string cartonNo,
             OutReviewWayBillInfoRequestDTO wayBillInfo, OutReviewWeightInfoRequestDTO weightInfo,
             string cartonType, ShippingPackingServiceNew packingService)
@@ -765,6 +770,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // The extra hook runs once per packing, after sealing and weighing.
             additionalProcess?.Exceute(shippingPackingId);
         }
+#endif
 
         #endregion
 
@@ -911,6 +917,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         #endregion
 
         #region 创建虚拟箱
+#if CANNOT_COMPILE // called by nothing; ShippingPackingServiceNew.CreateVirtualPack exists nowhere
         public void CreateVirtualPack(OutReviewOrderIdInfo OrderIdInfo, string cartonType, string cartonNo)
         {
             UnitOfWorkWrap.ProhibitCommit();
@@ -929,6 +936,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 "SHIPPING_ORDER", UnitOfWorkWrap);
             AppServiceCommon.Commit(this);
         }
+#endif
         #endregion
 
         #region 判断装箱是否是单件订单
@@ -981,6 +989,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         #endregion
 
         #region 双推复核
+#if CANNOT_COMPILE // called by nothing; GetProcessDatas exists nowhere
         public void DoubleReviewAsPossible(string shippingOrderId, List<decimal> lineIds, List<string> pickIds)
         {
             var reivewProc = Unity.Resolve<DoubleReviewProcessor>();
@@ -998,6 +1007,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
             AppServiceCommon.Commit(this);
         }
+#endif
         #endregion
     }
 

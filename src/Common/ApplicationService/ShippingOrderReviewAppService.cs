@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// </summary>
     public partial class ShippingOrderReviewAppService : ShippingOrderAppService
     {
+#if CANNOT_COMPILE // every method of this merged copy is called by nothing and calls members that exist nowhere (Unity.PickRepo/WorkId/UntilValue, CacheShippingOrderRelatedData.Enqueue/WaitResult, WaveConnect.Api, ...)
   
         /// <summary>
         /// 获取发货明细根据发货单号集合
@@ -1030,5 +1031,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 n.BATCH_NO != "8" && detailId.Contains(n.ORDER_LINE_ID.GetValueOrDefault()));
         }
         #endregion
+#endif
     }
 }

@@ -834,7 +834,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             quantumCache.Increment();
                         }
 
-                        preStockupProcess?.Exceute();
+                        preProcess?.Exceute();
 
 
                         UnitOfWorkWrap.ProhibitCommit();
@@ -878,8 +878,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         var ownerId = order.SKU_OWNER_ID ?? order.OWNER_ID;
                         var cacheData = Unity.Resolve<CacheOwnerInfo>();
                         var cacheRuleInfo = Unity.Resolve<Cache.CacheRuleInfo>();
-                        cacheData.CacheOutboundSkuInfos(ownerId, skuId);
-                        cacheData.CacheAllocateRuleInfo(cacheRuleInfo, ownerId, skuId);
+                        cacheData.CacheOutboundSkuInfos(ownerId, new[] { skuId });
+                        cacheData.CacheAllocateRuleInfo(cacheRuleInfo, ownerId, new[] { skuId });
 
                         allocationProcessor.SetOwnerData(cacheData);
                         allocationProcessor.SetRuleData(cacheRuleInfo);

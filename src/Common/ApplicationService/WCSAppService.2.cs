@@ -75,6 +75,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         }
 
+#if CANNOT_COMPILE // called by nothing; its WCSOutCancelProcessor needs MaintainLoc, whose location upkeep per exception type is shown nowhere
         /// <summary>
         /// WCS下架取消
         /// </summary>
@@ -131,6 +132,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 throw;
             }
         }
+#endif
 
         /// <summary>
         /// 重新分配
@@ -190,7 +192,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // The lock is keyed by KPI_RULE_ID, so concurrent adds to the same rule cannot read
             // the same max line id and produce duplicate line numbers.
-            using var manager = Quantum.Applications.QuantumLock.QuantumLockManagerProxy.GetQuantumLockManager("CreateWhKPIRuleTimeEffectivenessDetail", data.KPI_RULE_ID);
+            using var manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CreateWhKPIRuleTimeEffectivenessDetail", data.KPI_RULE_ID);
             manager.SetWhId(CommonMethod.GetWhGid(Unity));
             manager.Lock();
             UnitOfWorkWrap.ProhibitCommit();
@@ -225,7 +227,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public string CreateDeductPoint(WhKPIRuleDeductPointEditDTO data)
         {
-            using var manager = Quantum.Applications.QuantumLock.QuantumLockManagerProxy.GetQuantumLockManager("CreateWhKPIRuleDeductPointDetail", data.KPI_RULE_ID);
+            using var manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("CreateWhKPIRuleDeductPointDetail", data.KPI_RULE_ID);
             manager.SetWhId(CommonMethod.GetWhGid(Unity));
             manager.Lock();
             UnitOfWorkWrap.ProhibitCommit();
@@ -508,6 +510,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
             }
         }
+
+        /// <summary>The job processor of the rule's scheduled KPI analysis job (as EarlyWarningRuleAppService's, with the KPI job data).</summary>
+        private Configration.Service.Job.IJobProcessorService GetJobProcessor(string ruleId, string timerId)
+        {
+            var dataProcessor = Unity.Resolve<AnalysisOptimize.WhKPI.Rule.Job.GenerateWhKPIJobDataProcessor>();
+            dataProcessor.Init(ruleId, timerId);
+            var processor = Unity.Resolve<Configration.Service.Job.IJobProcessorService>();
+            processor.SetGenerateProcessor(dataProcessor);
+            return processor;
+        }
     }
 
     /// <summary>
@@ -715,5 +727,31 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             groupAreaDetails = SearchDetail();
         }
 
+        /// <summary>The area links of the areas now given and of the zone, by AREA_ID.</summary>
+        private Dictionary<string, List<area_detail>> SearchDetail()
+        {
+            return unity.Resolve<CrudRepositoryBase>().GetByQuery<area_detail>(n => nowAreaIds.Contains(n.AREA_ID) || n.ZONE_ID == zoneData.ZONE_ID)
+                .GroupBy(n => n.AREA_ID).ToDictionary(n => n.Key, n => n.ToList());
+        }
+
+        /// <summary>Deletes the zone's links to areas that are no longer given.</summary>
+        private void DeleteAreaDetail()
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            groupAreaDetails.Where(n => !nowAreaIds.Contains(n.Key)).SelectMany(n => n.Value).Where(n => n.ZONE_ID == zoneData.ZONE_ID).ToList().ForEach(n => repo.Delete(n));
+        }
+
+        /// <summary>Links the zone to each given area it is not linked to yet, as the area's next line.</summary>
+        private void AddAreaDetail()
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var zoneName = repo.GetByID<zone>(zoneData.ZONE_ID)?.ZONE_NAME;
+            foreach (var areaId in nowAreaIds)
+            {
+                var details = groupAreaDetails.TryGetValue(areaId, out var list) ? list : new List<area_detail>();
+                if (details.Any(n => n.ZONE_ID == zoneData.ZONE_ID)) continue;
+                repo.Insert(new area_detail { AREA_ID = areaId, LINE_ID = details.Select(n => n.LINE_ID).DefaultIfEmpty(0).Max() + 1, WH_ID = CommonMethod.GetWh(unity)?.WH_ID, ZONE_ID = zoneData.ZONE_ID, ZONE_NAME = zoneName });
+            }
+        }
     }
 }

@@ -237,6 +237,35 @@ namespace SCM.WMS7.Service.Common.AssemblyOrder
             }
         }
 
+        /// <summary>
+        /// Adds one component line to the order: checked (given, required fields, SKU, BOM component, quantity), defaulted,
+        /// numbered after the order's last line and queued for insert.
+        /// </summary>
+        public void CreateBomDetail(AssemblyBomDetailEditDTO editDTO)
+        {
+            CheckExist();
+            CheckDetailExist(editDTO);
+            CheckDetailRequire(editDTO);
+            CheckSkuExist(editDTO);
+            SetDetailDefault(editDTO);
+            CheckBomDetailExist(editDTO);
+            CheckBomDetailQty(editDTO);
+            MaxBomDetailLineId = MaxBomDetailLineId + 1;
+            editDTO.LINE_ID = MaxBomDetailLineId;
+            var model = WmsAutoMapper.Mapper.Map<AssemblyBomDetailEditDTO, assembly_bom_detail>(editDTO, new assembly_bom_detail());
+            fillService.AutoFillModelData(model);
+            unitOfWork.Insert(model);
+        }
+
+        /// <summary>Allocates the order with the pick rows set on the allocation step (IAssemblyAllocateDataProvide) and returns the pick details it made.</summary>
+        public List<assembly_pick_detail> Allocate()
+        {
+            CheckExist();
+            var process = this.flowProcessorFactory.CreateProcess(AssemblyOrderStep.Allocated);
+            process.Exceute(order.ASSEMBLY_ID);
+            return (process as SCM.WMS7.Service.Common.Processor.AssemblyProcessor.AllocateProcessor)?.Picks ?? new List<assembly_pick_detail>();
+        }
+
         List<AssemblyBomDetailEditDTO> BuildDetails(List<AssemblyBomDetailEditDTO> editDTOs)
         {
             if (order.ASSEMBLY_MODE == AssemblyOrderMode.Standard)

@@ -56,21 +56,25 @@ namespace SCM.WMS7.Service.Common.AssemblyOrder
         /// </summary>
         void Assembly();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 删除组装单明细
         /// </summary>
         /// <param name="lineId"></param>
         void DeleteDetail(decimal lineId);
+#endif
 
         /// <summary>
         /// 加工单取消拣货
         /// </summary>
         void CancelPick();
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 加工单取消分配
         /// </summary>
         void CancelAllocation();
+#endif
 
         /// <summary>
         /// 加工单取消加工

@@ -30,6 +30,7 @@ namespace SCM.WMS7.Service.Common.Attachment
         /// <returns></returns>
         AttachmentInfoEditDTO FillDefaultValue(AttachmentInfoEditDTO attachmentInfo);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 按照参数key获取模块数据
         /// OrderId:OrderId
@@ -38,5 +39,6 @@ namespace SCM.WMS7.Service.Common.Attachment
         /// <param name="paramKey"></param>
         /// <returns></returns>
         string GetModuleDataByParamKey(string module, params object[] paramKey);
+#endif
     }
 }

@@ -71,12 +71,12 @@ namespace SCM.WMS7.Service.Common.DataPrepare
           List<shipping_trade_partner> parters,
           List<shipping_transport> transports,
           List<shipping_udf> udfs,
-          List<shipping_pick_detail> picks,
-          List<shipping_order_detail> detailWithLineIds,
-          List<shipping_stockup_detail> stockupDetails,
-          List<shipping_equipment_detail> equipmentDetails,
-          List<lot_attribute> lotAttrs,
-          List<shipping_order_detail> details,
+          List<shipping_pick_detail> picks = null,
+          List<shipping_order_detail> detailWithLineIds = null,
+          List<shipping_stockup_detail> stockupDetails = null,
+          List<shipping_equipment_detail> equipmentDetails = null,
+          List<lot_attribute> lotAttrs = null,
+          List<shipping_order_detail> details = null,
           List<decimal> lineIds = null)
         {
             if (isPrepared)

@@ -102,6 +102,11 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         {
             this.canMergeProcess = canMergeProcess;
         }
+        /// <summary>The task the next task sent joins the group of (read by its id; sent tasks take it through SetFromGroupTask).</summary>
+        public void SetFromGroupTaskId(string taskId)
+        {
+            this.fromGroupTask = string.IsNullOrEmpty(taskId) ? null : unity.Resolve<global::Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>().GetByID<device_interactive_task>(taskId);
+        }
         public void SetDefaultRule(device_task_rule_detail defaultRule)
         {
             this.defaultRule = defaultRule;

@@ -20,6 +20,8 @@ namespace SCM.WMS7.Service.Common.ExecuteDeviceTask
         private ITaskRelatedData relatedData;
         public List<device_interactive_task_detail> taskDetails;
         public List<shipping_pick_detail> pickDetails;
+        /// <summary>The task types an outbound device task of this check may have: pick or carry (the OutBound device task's operations).</summary>
+        private readonly string[] types = { DeviceInteractiveTask.DeviceInteractiveTaskBase.Operator.Pick, DeviceInteractiveTask.DeviceInteractiveTaskBase.Operator.Carry };
 
         /// <summary>
         /// Loads the data first because the checks read pickDetails. Any failed check throws a
@@ -71,7 +73,6 @@ namespace SCM.WMS7.Service.Common.ExecuteDeviceTask
 
         private void CheckTaskType()
         {
-            // types is not declared in this part of the partial class.
             if (!types.Contains(taskControlService.Task.TASK_TYPE))
                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(
                     Quantum.FrameWorkCore.WebUI.C.R("设备任务编号[{0}]的任务任务类型不是拣货或搬运"),

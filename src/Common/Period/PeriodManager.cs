@@ -19,6 +19,36 @@ namespace SCM.WMS7.Service.Common.Period
 
         private period_setting Period { get { return relatedData.Get(); } }
 
+        public PeriodManager(IWmsWorkContext unity, ICachePeriodRelatedData relatedData)
+        {
+            this.unity = unity;
+            this.relatedData = relatedData;
+        }
+
+        /// <summary>The schedule data of the registered period (the builder of its EXEC_PERIOD).</summary>
+        private PeriodData GetPeriodData()
+        {
+            var generate = new GenerateDataFactory(unity).Create(this.Period.EXEC_PERIOD);
+            if (generate == null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("EXEC_PERIOD"), this.Period.EXEC_PERIOD));
+            }
+            return generate.GetPeriodData();
+        }
+
+        /// <summary>Today is a run date of the period (its strategy, StrategyFactory).</summary>
+        private bool IsMatchDate(PeriodData data)
+        {
+            return new StrategyFactory(unity).Create(data).IsMatch();
+        }
+
+        /// <summary>The last whole range of the period's calendar (e.g. last month for a monthly period).</summary>
+        public Calendar.DateRange GetLastDateRange()
+        {
+            CheckPeriodExist();
+            return new Calendar.CalendarFactory(unity).Create(this.Period.EXEC_PERIOD).GetLastDateRange();
+        }
+
         public void Init(string periodId)
         {
             this.relatedData.Register(periodId);

@@ -1098,6 +1098,18 @@ namespace SCM.WMS7.Service.Common.Processor
             }
         }
 
+        /// <summary>Releases the stock allocated to the pick (its ALLOCATED_QTY) only; the pick, the line and the order are left to the caller.</summary>
+        public void CancelPickInfoOnly(shipping_pick_detail pick)
+        {
+            CancelInventory(aiqn, pick);
+        }
+
+        /// <summary>Allocates qty of stock at the pick's lot/location/LPN/case only; the pick, the line and the order are left to the caller.</summary>
+        public void ManualExceutePickInfoOnly(shipping_pick_detail pick, decimal qty)
+        {
+            aiqn.ExecuteSpInventory(aiql, pick, "shipping_pick_detail", "N", InvOperationType.Allocate, qty);
+        }
+
         public void SetPickDetailDic(Dictionary<shipping_pick_detail, decimal> picks)
         {
             _pickDetailsDic = picks;

@@ -2526,6 +2526,31 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
+        /// 查询备货的库存: the stock (INV_QTY > 0) of each owner and SKU at its stocked-up locations;
+        /// with isMatchLpnCase, also on the given LPN and case (when set).
+        /// </summary>
+        public List<vinventory> GetInvByStockup(List<StockupSearchInvDTO> searchInvs, bool isMatchLpnCase)
+        {
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var result = new List<vinventory>();
+            foreach (var search in searchInvs)
+            {
+                var locs = search.LOC ?? new List<string>();
+                var query = repo.GetQueryableByQuery<vinventory>(n => n.OWNER_ID == search.OWNER_ID && n.SKU_ID == search.SKU_ID && locs.Contains(n.LOC) && n.INV_QTY > 0);
+                if (isMatchLpnCase && !string.IsNullOrEmpty(search.LPN_ID))
+                {
+                    query = query.Where(n => n.LPN_ID == search.LPN_ID);
+                }
+                if (isMatchLpnCase && !string.IsNullOrEmpty(search.CASE_ID))
+                {
+                    query = query.Where(n => n.CASE_ID == search.CASE_ID);
+                }
+                result.AddRange(query.ToList());
+            }
+            return result;
+        }
+
+        /// <summary>
         /// 根据订单获取相应的库存：明细分配规则的每一行一个延迟查询，按规则行顺序
         /// </summary>
         public List<Lazy<List<vinventory>>> GetInvs()

@@ -189,7 +189,7 @@ namespace SCM.WMS7.Service.Common.Processor
                         var list = item.ToList();
                         var totalQty = item.Sum(n => n.PICKED_QTY);
                         //明细分批次验证
-                        allocationProc.SetProcessData(item.Key.SHIPPINGORDERID, item.Key.SHIPPINGORDERLINEID, null);
+                        allocationProc.SetProcessData(item.Key.SHIPPINGORDERID, item.Key.SHIPPINGORDERLINEID.GetValueOrDefault(), null);
                         // Every stock line must match an existing shipping order line. Otherwise
                         // the whole batch is stopped.
                         if (allocationProc.Detail == null)
@@ -472,7 +472,7 @@ namespace SCM.WMS7.Service.Common.Processor
                         var list = item.ToList();
                         var totalQty = item.Sum(n => n.PICKED_QTY);
                         //明细分批次验证
-                        allocationProc.SetProcessData(item.Key.SHIPPINGORDERID, item.Key.SHIPPINGORDERLINEID, null);
+                        allocationProc.SetProcessData(item.Key.SHIPPINGORDERID, item.Key.SHIPPINGORDERLINEID.GetValueOrDefault(), null);
                         if (allocationProc.Detail == null)
                         {
                             throw new BusinessException(C.R("AssetsManager_000018"));

@@ -32,6 +32,35 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
                 return DTO.Enum.ReceivingStrategy.ExpireDateFloatDays;
             }
         }
+        /// <summary>
+        /// The float-days check of one received line: the owner's stock of the SKU with the newest produce date (within invFilter when
+        /// a subclass narrows it) is kept in maxProuctDateInventory; a line produced more than the SKU rule's INVENTORY_CHECK_DAYS
+        /// before that date fails with IN000003 (the code the shelf-life check reports) and the stock's produce and expire dates.
+        /// </summary>
+        protected void InternalCheck(receipt_detail_history item)
+        {
+            if (!item.PRODUCE_DATE.HasValue)
+            {
+                return;
+            }
+            var query = crudRepository.GetQueryableByQuery<vinventory_std>(n => n.OWNER_ID == item.OWNER_ID && n.SKU_ID == item.SKU_ID && n.INV_QTY > 0 && n.PRODUCE_DATE != null, false);
+            if (invFilter != null)
+            {
+                query = query.Where(invFilter);
+            }
+            maxProuctDateInventory = System.Linq.Queryable.FirstOrDefault(System.Linq.Queryable.OrderByDescending(query, n => n.PRODUCE_DATE));
+            if (maxProuctDateInventory == null)
+            {
+                return;
+            }
+            var days = (double)SkuRule.INVENTORY_CHECK_DAYS.GetValueOrDefault();
+            if (item.PRODUCE_DATE.Value.Date < maxProuctDateInventory.PRODUCE_DATE.Value.Date.AddDays(-days))
+            {
+                throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("ReceivingStrategy_000008"),
+                    maxProuctDateInventory.PRODUCE_DATE.GetValueOrDefault().ToDate("-"), maxProuctDateInventory.EXPIRE_DATE.GetValueOrDefault().ToDate("-")), "IN000003");
+            }
+        }
+
         protected virtual string GetValidationType()
         {
             return this.Strategy.ToString();

@@ -15,5 +15,11 @@ namespace SCM.WMS7.Service.Common.SampledStrategy
             this.unity = unity;
 
         }
+
+        /// <summary>The whole-case lines to sample: as many, taken at random, as the sampling rate asks of all the lines.</summary>
+        public override System.Collections.Generic.List<wave_stockup_lpn_sampled_dtl> RandomFetch(System.Collections.Generic.List<wave_stockup_lpn_sampled_dtl> allData)
+        {
+            return FetchRandom(allData, GetRandomNumByRate(allData.Count, GetRate()));
+        }
     }
 }

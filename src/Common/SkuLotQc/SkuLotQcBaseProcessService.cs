@@ -237,6 +237,36 @@ namespace SCM.WMS7.Service.Common.SkuLotQc
             InitData();
         }
         #region  初始化数据
+        /// <summary>
+        /// Loads the QC order, its lines (of the SKU being confirmed) and their packs for the confirm.
+        /// </summary>
+        void InitData()
+        {
+            GetQc();
+            GetQcDetailQuery();
+            LoadPackDetails();
+        }
+
+        /// <summary>
+        /// Runs the DTO extensions named over the rows (as the other services' AddExtension do).
+        /// </summary>
+        private void AddExtension<T>(string extension, List<T> data)
+        {
+            if (!string.IsNullOrEmpty(extension))
+            {
+                foreach (var soe in new SCM.WMS7.Service.Common.DTOExtenstion.DTOExtensionDefaultFactory().CreateInstance<T>(extension))
+                {
+                    soe.Extend(_repo, data);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs once the confirm is committed; a flow that must act after the commit overrides it.
+        /// </summary>
+        protected virtual void AfterCommit()
+        {
+        }
 
         /// <summary>
         /// 加载包装信息，优化后的该函数只运行计算数量只需调用一次

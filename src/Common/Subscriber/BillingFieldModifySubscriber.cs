@@ -115,10 +115,62 @@ namespace SCM.WMS7.Service.Common.Subscriber
         public void Notifies<T>(List<T> objs)
             where T : class, new()
         {
-            // Forwards to the non-generic IList overload defined in another part of this partial
-            // class.
+            // Forwards to the non-generic IList overload below.
             this.Notifies(objs as System.Collections.IList);
         }
+        /// <summary>
+        /// For each changed object of a topic type (Modified in the unit of work): the tracked fields of its type whose current value
+        /// differs from the original one are written as one operation log of its module, keyed by its key fields, as JSON
+        /// {field: [old, new]}; objects with no such change write nothing.
+        /// </summary>
+        public void Notifies(System.Collections.IList objs)
+        {
+            if (objs == null)
+            {
+                return;
+            }
+            var context = _unity.Resolve<global::Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>().DataContext;
+            var logProcessor = _unity.Resolve<SCM.WMS7.Service.OperationLog.IOperationLogProcessor>();
+            foreach (var obj in objs)
+            {
+                if (obj == null || !IsTopic(obj.GetType()))
+                {
+                    continue;
+                }
+                var type = typeMap[obj.GetType()];
+                var entry = context.Entry(obj);
+                if (entry.State != Microsoft.EntityFrameworkCore.EntityState.Modified)
+                {
+                    continue;
+                }
+                var changes = new Dictionary<string, object[]>();
+                foreach (var field in _fieldModifyConfig[type])
+                {
+                    var property = entry.Metadata.FindProperty(field);
+                    if (property == null)
+                    {
+                        continue;
+                    }
+                    var oldValue = entry.OriginalValues[property];
+                    var newValue = entry.CurrentValues[property];
+                    if (!Equals(oldValue, newValue))
+                    {
+                        changes[field] = new[] { oldValue, newValue };
+                    }
+                }
+                if (changes.Count == 0)
+                {
+                    continue;
+                }
+                logProcessor.UdfLog(new SCM.WMS7.Service.OperationLog.UdfOperationInfo
+                {
+                    BussnessId = GetIdVal(obj, type),
+                    OperationModule = ToEnum<SCM.WMS7.Service.OperationLog.OperationModule>((string)((dynamic)this._fieldModifyConfig2[type]).Log.Item1),
+                    OperationLog = global::Newtonsoft.Json.JsonConvert.SerializeObject(changes)
+                });
+            }
+        }
+
         /// <summary>
         /// 字符串转换为枚举
         /// </summary>

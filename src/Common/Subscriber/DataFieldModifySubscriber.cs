@@ -13,8 +13,7 @@ namespace SCM.WMS7.Service.Common.Subscriber
     public partial class DataFieldModifySubscriber : ISubscriberTopic
     {
         /// <summary>
-        /// The class is partial, and the non-generic Notifies(IList) that Notifies&lt;T&gt;
-        /// forwards to is declared in its other part.
+        /// Notifies&lt;T&gt; forwards to the non-generic Notifies(IList) below.
         /// </summary>
         private IWmsWorkContext unity;
         private string topic;
@@ -168,6 +167,59 @@ namespace SCM.WMS7.Service.Common.Subscriber
         public void Notifies<T>(List<T> objs)  where T:class,new()
         {
             this.Notifies((System.Collections.IList)objs);
+        }
+
+        /// <summary>
+        /// For each changed object of a topic type (Modified in the unit of work): the tracked fields of its type whose current value
+        /// differs from the original one are written as one operation log of its module, keyed by its key fields, as JSON
+        /// {field: [old, new]}; objects with no such change write nothing.
+        /// </summary>
+        public void Notifies(System.Collections.IList objs)
+        {
+            if (objs == null)
+            {
+                return;
+            }
+            var context = unity.Resolve<global::Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>().DataContext;
+            var logProcessor = unity.Resolve<SCM.WMS7.Service.OperationLog.IOperationLogProcessor>();
+            foreach (var obj in objs)
+            {
+                if (obj == null || !IsTopic(obj.GetType()))
+                {
+                    continue;
+                }
+                var type = typeMap[obj.GetType()];
+                var entry = context.Entry(obj);
+                if (entry.State != Microsoft.EntityFrameworkCore.EntityState.Modified)
+                {
+                    continue;
+                }
+                var changes = new Dictionary<string, object[]>();
+                foreach (var field in fieldModifyConfig[type])
+                {
+                    var property = entry.Metadata.FindProperty(field);
+                    if (property == null)
+                    {
+                        continue;
+                    }
+                    var oldValue = entry.OriginalValues[property];
+                    var newValue = entry.CurrentValues[property];
+                    if (!Equals(oldValue, newValue))
+                    {
+                        changes[field] = new[] { oldValue, newValue };
+                    }
+                }
+                if (changes.Count == 0)
+                {
+                    continue;
+                }
+                logProcessor.UdfLog(new SCM.WMS7.Service.OperationLog.UdfOperationInfo
+                {
+                    BussnessId = GetIdVal(obj, type),
+                    OperationModule = (SCM.WMS7.Service.OperationLog.OperationModule)fieldModifyConfig2[type].Module,
+                    OperationLog = global::Newtonsoft.Json.JsonConvert.SerializeObject(changes)
+                });
+            }
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using Quantum.FrameWorkCore.WebUI.AttributeTool;
 using AutoMapper;
 using Dapper;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
@@ -35,6 +36,22 @@ namespace SCM.WMS7.Service.Common.SuggestCarton
         private string orderId;
         private Dictionary<string, decimal> skuQtyMap;
         private List<carton> cartons;
+
+        public SuggestCartonProcessor(CrudRepositoryBase repo, CacheOwnerInfo ownerInfo, CacheShippingOrderRelatedData orderRelatedData, ICacheCartonRuleRelatedData ruleRelatedData, SkuReviewMutexService skuMutexService, IConstraintService constraintService)
+        {
+            this.repo = repo;
+            this.ownerInfo = ownerInfo;
+            this.orderRelatedData = orderRelatedData;
+            this.ruleRelatedData = ruleRelatedData;
+            this.skuMutexService = skuMutexService;
+            this.constraintService = constraintService;
+        }
+
+        /// <summary>The quantity of each SKU the order asks for (its lines' ORDER_QTY by SKU_ID).</summary>
+        private Dictionary<string, decimal> GetSkuQtyMap()
+        {
+            return orderRelatedData.GetDetails().GroupBy(x => x.SKU_ID).ToDictionary(x => x.Key, x => x.Sum(d => d.ORDER_QTY.GetValueOrDefault()));
+        }
 
         #region Cache objects
         private shipping_order Order

@@ -80,6 +80,24 @@ namespace SCM.WMS7.Service.Common.SyncTransData
         private OrderData.OrderInfo orderData;
         private List<oms_trans_data> omsTransData;
 
+        public SyncTransDataProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
+        /// <summary>The owner and OMS id of the document, by the order data of the transaction type; null when the type has none or the document does not exist.</summary>
+        private OrderData.OrderInfo GetOrderData()
+        {
+            var data = new OrderData.OrderDataFactory(unity).Create(transType);
+            if (data == null)
+            {
+                return null;
+            }
+            data.Init(orderId, sourceTransTypes, fromModule);
+            return data.GetOrderData();
+        }
+
         /// <summary>
         /// The order lookup is cached after its first non-null result. A null result is not cached,
         /// so every later access queries again.

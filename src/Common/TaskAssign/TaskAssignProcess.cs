@@ -88,6 +88,62 @@ namespace SCM.WMS7.Service.Common.TaskAssign
             // Safe to take First here because the checks above guarantee exactly one id.
             taskRuleData.Register(ruleIds.First(), n => n.TASK_ASSIGN_MODE == mode && n.IS_ACTIVE == "Y");
         }
+        /// <summary>
+        /// Assigns the waiting tasks of the registered rule: per rule line, its task provider lists the waiting tasks, the line's users
+        /// (with the tasks they hold) get them by the line's mode (the appointed tasks only, when given), each user's tasks are saved
+        /// through the provider and collected in Data.
+        /// </summary>
+        private void Assign(List<ConditionItem> additionalConditions)
+        {
+            CheckExist();
+            CheckIsActive();
+            CheckType();
+            CheckHasDetails();
+            data = new List<AssignTaskResult>();
+            var privide = unity.Resolve<Privide.ITaskDataPrivideFactory>().CreatePrivide(taskRuleData);
+            foreach (var detail in taskRuleData.GetDetails())
+            {
+                privide.Init(detail);
+                var users = taskRuleData.GetAssignUsers(detail);
+                if (users == null || users.Count == 0)
+                {
+                    continue;
+                }
+                var taskIds = privide.GetWaitAssignIds(additionalConditions);
+                if (taskIds.Count == 0)
+                {
+                    continue;
+                }
+                privide.LoadAssignedQty(users);
+                var mode = unity.Resolve<Mode.IAssignTaskModeFactory>().CreateInstance(privide, detail, appointTaskIds);
+                foreach (var result in mode.Calculator(taskIds, users))
+                {
+                    privide.AssignUser(result.User, result.TaskIds);
+                    data.Add(result);
+                }
+            }
+        }
+
+        /// <summary>The tasks of the task type assigned to the user (its task provider).</summary>
+        public List<string> GetAssingedTaskIds(string userId, List<ConditionItem> additionalConditions = null)
+        {
+            return unity.Resolve<Privide.ITaskDataPrivideFactory>().CreatePrivide(taskType).GetAllAssignedTaskIds(userId, additionalConditions);
+        }
+
+        /// <summary>The waiting tasks the user's assignment rule would let them receive, over all its lines.</summary>
+        public List<string> GetUnassingedTaskIdsByUser(string userId, List<ConditionItem> additionalConditions = null)
+        {
+            InitByUser(userId);
+            var privide = unity.Resolve<Privide.ITaskDataPrivideFactory>().CreatePrivide(taskRuleData);
+            var ids = new List<string>();
+            foreach (var detail in taskRuleData.GetDetails())
+            {
+                privide.Init(detail);
+                ids.AddRange(privide.GetWaitAssignIds(additionalConditions));
+            }
+            return ids.Distinct().ToList();
+        }
+
         private void CheckHasRule(List<string> ruleIds, string userId)
         {
             if (ruleIds.Count == 0)

@@ -426,7 +426,7 @@ namespace SCM.WMS7.Service.Common.UserLisence
             query.Items.Add(new ConditionItem("AREA_ID", QueryMethod.StdIn, areaIds));
             // Results are ordered by the area gain sequence, so later ThenBy calls rank within
             // that order.
-            return QueryableExtensions.OrderBy(QueryableExtensions.Where(search, query, ""), "AREA_GAIN_SEQ ASC");
+            return global::Quantum.FrameWorkCore.EFEx.DynamicOrderingExtensions.OrderBy(QueryableExtensions.Where(search, query, ""), "AREA_GAIN_SEQ ASC");
         }
 
         /// <summary>
@@ -444,7 +444,7 @@ namespace SCM.WMS7.Service.Common.UserLisence
         {
             // The cast gives null when the query is not ordered, so this depends on the OrderBy
             // applied in UserAreaAuthFilter.
-            return QueryableExtensions.ThenBy(search as IOrderedQueryable<T>, byStr);
+            return global::System.Linq.Dynamic.Core.DynamicQueryableExtensions.ThenBy(search as IOrderedQueryable<T>, byStr);
         }
 
         private List<user_area> UserAreaDatas

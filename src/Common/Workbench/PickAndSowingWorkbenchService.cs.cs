@@ -713,6 +713,78 @@ namespace SCM.WMS7.Service.Common.Workbench
         /// </summary>
         /// <param name="orderIds"></param>
         /// <returns></returns>
+        public override WorkbenchOptions InitOptions(equipment_management equ)
+        {
+            // A missing workbench config gives a null StatusField instead of throwing.
+            return new PickAndSowingWorkbenchOptions
+            {
+                StatusField = cacheEquipment.GetPickWorkBenchConfig(equ.EQUIPMENT_CODE)?.EXECUTE_STATUS_TAG,
+            };
+        }
+
+        /// <summary>
+        /// The data source comes from the factory (as Init'ed by the caller); none leaves DataSource unset.
+        /// </summary>
+        public void SetDataSourceFactory(IDataSourceFactory factory)
+        {
+            this.dataSource = factory?.Create();
+        }
+
+        /// <summary>
+        /// The orders' pick lines of the sku at its location, with the tracking fields equal to the
+        /// sku's lot (as GetDetails groups them).
+        /// </summary>
+        private List<shipping_pick_detail> GetPicks(SkuPickDTO skuPickInfo, List<string> orderIds)
+        {
+            var picks = repo.GetQueryableByQuery<shipping_pick_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID)
+                && n.SKU_ID == skuPickInfo.SkuId && n.LOC == skuPickInfo.LocId).ToList();
+            foreach (var field in Options.TrackingFields ?? new List<string>())
+            {
+                var pickProp = typeof(shipping_pick_detail).GetProperty(field);
+                var lotProp = typeof(LotAttributeEditDTO).GetProperty(field);
+                if (pickProp == null || lotProp == null || skuPickInfo.Lot == null)
+                {
+                    continue;
+                }
+                var value = Convert.ToString(lotProp.GetValue(skuPickInfo.Lot));
+                picks = picks.Where(n => Convert.ToString(pickProp.GetValue(n)) == value).ToList();
+            }
+            return picks;
+        }
+
+        /// <summary>
+        /// Picks the orders' quantities from their unpicked lines, order by order; returns what each line gave.
+        /// </summary>
+        private Dictionary<shipping_pick_detail, decimal> Pick(List<OrderPickQtyDTO> orderPicks, List<shipping_pick_detail> picks)
+        {
+            var processData = CalculateProcessData("拣货".R(), picks.Where(n => n.ORDER_STATUS_SC == OrderStatus.New).ToList(), orderPicks);
+            foreach (var group in processData.GroupBy(n => n.Key.SHIPPING_ORDER_ID))
+            {
+                var processor = workContext.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+                processor.SetProcessData(group.ToDictionary(n => n.Key, n => n.Value));
+                processor.Exceute(group.Key);
+            }
+            return processData;
+        }
+
+        /// <summary>
+        /// Cancels the orders' quantities from their picked lines, order by order.
+        /// </summary>
+        private void CancelPick(List<OrderPickQtyDTO> cancelPicks, List<shipping_pick_detail> picks)
+        {
+            if (cancelPicks == null || cancelPicks.Count == 0)
+            {
+                return;
+            }
+            var processData = CalculateProcessData("取消拣货".R(), picks.Where(n => n.ORDER_STATUS_SC == OrderStatus.Picked).ToList(), cancelPicks);
+            foreach (var group in processData.GroupBy(n => n.Key.SHIPPING_ORDER_ID))
+            {
+                var processor = workContext.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+                processor.SetProcessData(group.ToDictionary(n => n.Key, n => n.Value));
+                processor.Cancel(group.Key);
+            }
+        }
+
         public override List<string> GetSkuIds(List<string> orderIds)
         {
             // With a single order, the data source result is returned as is, without the Distinct

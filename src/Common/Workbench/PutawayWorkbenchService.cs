@@ -269,6 +269,15 @@ namespace SCM.WMS7.Service.Common.Workbench
         }
 
         /// <summary>
+        /// Completing is allowed while the job is being processed, or after a partial return to
+        /// location marked it Exception.
+        /// </summary>
+        private void CheckCanCompleteReturnLocation()
+        {
+            this.CheckStatus(PutawayWorkbenchStatus.Processing, PutawayWorkbenchStatus.Exception);
+        }
+
+        /// <summary>
         /// 检查作业执行状态
         /// </summary>
         /// <param name="validStatus"></param>

@@ -216,7 +216,7 @@ namespace SCM.WMS7.Service.Common.Workbench
             {
                 Field = this.OrderStatusField,
                 Method = QueryMethod.NotIn,
-                Value = new int[] { ReplenishmentStatus.Conmplete, ReplenishmentStatus.Closed }
+                Value = new string[] { ReplenishmentStatus.Conmplete.ToString(), ReplenishmentStatus.Closed.ToString() }
             });
             return query;
         }
@@ -304,10 +304,10 @@ namespace SCM.WMS7.Service.Common.Workbench
             {
                 Field = nameof(replenishment.REPLENISHMENT_STATUS_SC),
                 Method = QueryMethod.NotIn,
-                Value = new int[]
+                Value = new string[]
                 {
-                    ReplenishmentStatus.Conmplete,
-                    ReplenishmentStatus.Closed
+                    ReplenishmentStatus.Conmplete.ToString(),
+                    ReplenishmentStatus.Closed.ToString()
                 }
             });
             return conditions;
@@ -471,6 +471,11 @@ namespace SCM.WMS7.Service.Common.Workbench
         public override List<string> GetOrderIds(List<IWorkbenchTaskData> workbenchTaskDatas)
         {
             return workbenchTaskDatas.Select(n => ((replenishment)n).REPLENISHMENT_ID).ToList();
+        }
+
+        public override List<string> GetSkuIds(List<string> orderIds)
+        {
+            return this.repo.GetQueryableByQuery<replenishment>(n => orderIds.Contains(n.REPLENISHMENT_ID), false).Select(n => n.SKU_ID).Distinct().ToList();
         }
 
         public override List<IWorkbenchTaskData> SearchTasks(QueryModel orderQuery, PageInfo pageInfo)

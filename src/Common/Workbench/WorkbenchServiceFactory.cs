@@ -15,5 +15,24 @@ namespace SCM.WMS7.Service.Common.Workbench
             // Holds the work context that workbench services are resolved from.
             this.workContext = workContext;
         }
+
+        /// <summary>
+        /// The workbench service of the module (receipt putaway, replenishment, pick and sowing);
+        /// each module has one implementation, so type selects nothing further.
+        /// </summary>
+        public IWorkbenchService CreateService(SCM.WMS7.DTO.Enum.Module module, string type)
+        {
+            switch (module)
+            {
+                case SCM.WMS7.DTO.Enum.Module.Receipt:
+                    return workContext.Resolve<IPutawayWorkbenchService>();
+                case SCM.WMS7.DTO.Enum.Module.REPLENISHMENT:
+                    return workContext.Resolve<IReplenishmentWorkbenchService>();
+                case SCM.WMS7.DTO.Enum.Module.拣货播种:
+                    return workContext.Resolve<IPickAndSowingWorkbenchService>();
+                default:
+                    throw new System.NotSupportedException($"No workbench service for module {module}");
+            }
+        }
     }
 }

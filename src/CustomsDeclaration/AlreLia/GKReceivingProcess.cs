@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             reverseDetails = new List<v_receipt_detail_list>();
         }
 
+#if CANNOT_COMPILE // called only by the uncalled AlreLiaService.GKReceiving; Arrival, Receiving and SaveMessage (which event it saves) are written nowhere in the tree
         /// <summary>
         /// 执行收货事务
         /// </summary>
@@ -97,6 +98,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 });
             });
         }
+#endif
 
         /// <summary>
         /// 生成序列号DTO
@@ -241,6 +243,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 throw new BusinessException("没有可收货明细");
             }
         }
+#if CANNOT_COMPILE // called only by Execute (left out above); GetPackageExpectedQtyMap and GetPackageAbnormalQtyMap are written nowhere in the tree
         /// <summary>
         /// 检查包装货品收货量+异常量与预期量是否一致
         /// </summary>
@@ -269,6 +272,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 }
             }
         }
+#endif
         private string GetPackageType(string lotAttr09)
         {
             // Returns an empty string for null or an unknown prefix, which leaves only the package

@@ -69,6 +69,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             this.trailerNumber = trailerNumber;
         }
 
+#if CANNOT_COMPILE // called only by the uncalled AlreLiaService.Shipping; it runs Shipping below
         /// <summary>
         /// 执行
         /// </summary>
@@ -90,7 +91,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 
             Shipping();
         }
+#endif
 
+#if CANNOT_COMPILE // called only by Execute (left out); ShippingAdditionalProcess.SaveMessage (which event it saves) is written nowhere in the tree
         /// <summary>
         /// Ships the checked orders whole; ShippingAdditionalProcess writes the trailer number and
         /// driver onto their transport rows before the shipment is committed.
@@ -104,6 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             shippingAppService.SetAdditionalProcess(additionalProcess);
             shippingAppService.Shipping(orderIds);
         }
+#endif
 
         /// <summary>
         /// 检查订单是否完成集货

@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             this.pickProcessor = unity.Resolve<PickProcessor>();
             this.shippingProcessor = unity.Resolve<ShippingProcessor>();
         }
+#if CANNOT_COMPILE // never called (the class is used nowhere); the ORDER_STATUS_SC code of ShippingStatus.Delivering is shown nowhere in the tree
         /// <summary>
         /// 一键出货
         /// </summary>
@@ -98,5 +99,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             //commit
             AppServiceCommon.Commit(this, () => { MessageTool.SendEventLog(this.Unity, null); });
         }
+#endif
     }
 }

@@ -41,6 +41,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWorkWrap;
 
 
+#if CANNOT_COMPILE // never called (the class is used nowhere); WaitingMoveProcessor.ResidualMaterialMove (moving the leftover WIP stock) is written nowhere in the tree
         /// <summary>
         /// 特定的生产出库单分配处理
         /// </summary>
@@ -149,6 +150,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
 
             }
         }
+#endif
 
         private List<SpecificShippingOrderToShippingServiceComponent.WaitingShippingOrderProcessor> GetWaitingShippingOrderProcessors(
           string hedgeLoc,

@@ -59,6 +59,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
             this.shippingOrderIds = shippingOrderIds;
         }
 
+#if CANNOT_COMPILE // called only by the uncalled DALBEDEXService.PickByLpn; Excuse (the step that makes the picks) is written nowhere in the tree
         /// <summary>
         /// Order matters: CheckInvs must pass before SetSkuId calls First on invs. CheckSkuUnique
         /// guarantees a single SKU, and CheckOrder uses that skuId.
@@ -73,6 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
             CheckOrder();
             Excuse();
         }
+#endif
 
         #region 原始固定算法
         /// <summary>

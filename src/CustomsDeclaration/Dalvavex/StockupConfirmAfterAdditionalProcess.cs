@@ -207,6 +207,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
         }
 
 
+        /// <summary>The LPN details of the pallet lpnId, tied to this shipping order and marked pick-confirmed (SetShippingPickConfirm), saved.</summary>
+        private void ProcessLpnDetail()
+        {
+            var lpnDetails = repo.GetByQuery<lpn_detail>(n => n.LPN_ID == lpnId);
+            foreach (var lpnDetail in lpnDetails)
+            {
+                SetShippingPickConfirm(lpnDetail);
+                repo.Update(lpnDetail);
+            }
+        }
+
         /// <summary>
         /// Ties an LPN detail to this shipping order and marks it pick-confirmed.
         /// </summary>

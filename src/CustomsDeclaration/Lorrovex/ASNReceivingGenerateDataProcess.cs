@@ -109,6 +109,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
             return retList;
         }
 
+        /// <summary>Message keys of this process: their texts are shown nowhere, so each key is its name (C.R returns the key).</summary>
+        private const string Desc16 = nameof(Desc16), Desc17 = nameof(Desc17), Desc21 = nameof(Desc21), R16 = nameof(R16);
+
+        /// <summary>Keeps the serial numbers the weighing data gave to the histories (serialNos, cleared in Init).</summary>
+        private void SetSerialDetail(List<ReceiptDetailHistoryEditDTO> rdhs)
+        {
+            serialNos.AddRange(rdhs.Select(c => c.SERIAL_NO));
+        }
+
         private List<ReceiptDetailHistoryEditDTO> GenerateHistoryByEquipment()
         {
             var result = new List<ReceiptDetailHistoryEditDTO>();
@@ -353,7 +362,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
             var ownerIds = skuOwners.Select(h => h.OWNER_ID).Distinct();
             Func<Dictionary<string, decimal>> getSkuRuleFunc = () =>
             {
-                return _unity.Db<IDbSkuRule>().GetList(c => skuIds.Contains(c.SKU_ID) && ownerIds.Contains(c.OWNER_ID))
+                return _repo.GetList<sku_rule>(c => skuIds.Contains(c.SKU_ID) && ownerIds.Contains(c.OWNER_ID))
                     .Where(w => w.SHELF_LIFE_DAYS != null)
                     .Select(r => new { r.SKU_ID, r.OWNER_ID, r.SHELF_LIFE_DAYS })
                     .ToDictionary(k => k.SKU_ID + "_" + k.OWNER_ID, v => v.SHELF_LIFE_DAYS.Value);
@@ -371,8 +380,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                 if (sku_class_rule.IsEmpty()) { return new Dictionary<string, decimal>(); }
                 var result = skuClassList.Join(sku_class_rule, sku => sku.SKU_CLASS_ID, skuClass => skuClass.SKU_CLASS_ID,
                    (sku, skuClass) => new { sku.SKU_ID, sku.OWNER_ID, skuClass.SC_UDF6 }).ToList();
-                return result.Where(r => r.SC_UDF6 > 0)
-                        .ToDictionary(k => k.SKU_ID + "_" + k.OWNER_ID, v => v.SC_UDF6);
+                return result.Where(r => r.SC_UDF6.ToDecimal() > 0)
+                        .ToDictionary(k => k.SKU_ID + "_" + k.OWNER_ID, v => v.SC_UDF6.ToDecimal());
             };
             //存储料号效期信息 (料号_库存类型)
             var skuRuleShelfLifeDays = new Lazy<Dictionary<string, decimal>>(getSkuRuleFunc);

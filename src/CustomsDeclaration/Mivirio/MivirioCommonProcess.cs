@@ -25,6 +25,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         private string miJiSettingValue;
         private string duiDuoJiSettingValue;
         private bool isPutdown = false;
+        /// <summary>Ids of the sys_setting rows listing the dense-store and stacker zones; the tree shows no values, so each id is its name.</summary>
+        private const string miJiSettingId = nameof(miJiSettingId);
+        private const string duiDuoJiSettingId = nameof(duiDuoJiSettingId);
+        /// <summary>Execute statuses of finished device tasks (succeeded or cancelled).</summary>
+        private readonly List<int> executeStatusList = new List<int> { (int)SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.ExecuteStatus.Succeed, (int)SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.ExecuteStatus.Cancelled };
+
+        public MivirioCommonProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
+        /// <summary>Day offset (added to now) of the device-task search window; its value is not shown in this tree.</summary>
+        public int BackwardDays => throw new NotSupportedException("MivirioCommonProcess.BackwardDays is not in this tree.");
 
         /// <summary>
         /// Only stores the keys; the lpn and location are loaded lazily on first access, so call

@@ -133,6 +133,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             CheckEquipmentIsExist();
         }
 
+        /// <summary>The equipment with the set equipment id (null when there is none).</summary>
+        private void GetEquipment()
+        {
+            _equipment = _repo.Get<equipment_management>(n => n.EQUIPMENT_ID == _equipmentId, true);
+        }
+
+        /// <summary>Launches the stock-up device tasks of the request's orders (DeviceTaskAppService.LaunchShippingOrderStockupDeviceTask).</summary>
+        private void LaunchOutBoundDeviceTask(DeviceInteractiveTaskRequestDTO deviceInteractiveTaskRequest)
+        {
+            Unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.DeviceTaskAppService>().LaunchShippingOrderStockupDeviceTask(deviceInteractiveTaskRequest);
+        }
+
         /// <summary>
         /// 检查设备是否存在
         /// </summary>

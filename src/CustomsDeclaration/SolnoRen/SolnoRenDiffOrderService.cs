@@ -80,6 +80,70 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         private owner owner = null;
         public string DiffOrderID = null;
         public string DiffReceiptID = null;
+        public SolnoRenDiffOrderService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            baseService = this;
+            wh = CommonMethod.GetWh(unity);
+        }
+
+        /// <summary>
+        /// Loads the source order with its lines, lots, udfs, process, partner, transport and udf
+        /// (CacheShippingOrderRelatedData), drops the difference lines of an earlier order, and rejects an
+        /// order that is missing or whose difference order was already made.
+        /// </summary>
+        public void SetDiffOrderData(string orderId)
+        {
+            var relatedData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            relatedData.Register(orderId);
+            CheckOrderExist(relatedData);
+            order = relatedData.GetOrder();
+            alldetails = relatedData.GetDetails();
+            detailLots = relatedData.GetDetailLots();
+            detailUdfs = relatedData.GetDetailUdfs();
+            orderProcess = relatedData.GetOrderProcess();
+            process = relatedData.GetAllProcess();
+            parter = relatedData.GetParter();
+            transport = relatedData.GetTransport();
+            udf = relatedData.GetUdf();
+            details = new List<shipping_order_detail>();
+            CheckOrderUDF4();
+        }
+
+        /// <summary>The source receipt and its partner, transport, udf and arrival rows (by RECEIPT_ID).</summary>
+        private void SetReceiptData(string receiptId)
+        {
+            receipt = _repo.GetByID<receipt>(receiptId);
+            receiptpartner = _repo.GetByID<receipt_trade_partner>(receiptId);
+            receipttransport = _repo.GetByID<receipt_transport>(receiptId);
+            receiptudf = _repo.GetByID<receipt_udf>(receiptId);
+            arrival = _repo.GetByID<receipt_arrival>(receiptId);
+        }
+
+        /// <summary>The owner's receipt process setting for the receipt type (as InboundFunction reads it by owner and type).</summary>
+        private owner_rp_setting GetRpSetting(string ownerId, string receiptTypeSc)
+        {
+            var setting = _repo.GetByQuery<owner_rp_setting>(q => q.OWNER_ID == ownerId && q.RECEIPT_TYPE_SC == receiptTypeSc, true).FirstOrDefault();
+            if (setting == null)
+            {
+                throw new BusinessException("货主".R() + ownerId + "," + "RECEIPT_TYPE_SC".R() + ":" + receiptTypeSc + "流程设置有误,重新保存设置".R());
+            }
+            return setting;
+        }
+
+        /// <summary>The owner's shipping process setting for the order type.</summary>
+        private owner_op_setting GetOptionSettting(string ownerId, string orderTypeSc)
+        {
+            var setting = _repo.GetByQuery<owner_op_setting>(q => q.OWNER_ID == ownerId && q.ORDER_TYPE_SC == orderTypeSc, true).FirstOrDefault();
+            if (setting == null)
+            {
+                throw new BusinessException("货主".R() + ownerId + "," + "ORDER_TYPE_SC".R() + ":" + orderTypeSc + "流程设置有误,重新保存设置".R());
+            }
+            return setting;
+        }
+
         /// <summary>
         /// Blocks a second run on the same source order. SO_UDF4 becomes "Y" only in Execute, so
         /// once a run has committed, every later call throws here. The message names the earlier

@@ -294,6 +294,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         }
         #endregion
 
+#if CANNOT_COMPILE // nothing in the tree calls it (only the repeated copy SolnoRen.ExpandService.cs declares it too); the JudgmentPutawayFailedAndHandling it calls is not in the tree
         /// <summary>
         /// 生成上架任务以及WCS任务
         /// </summary>
@@ -426,5 +427,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 return new { LOC = latestLoc, LPNID = lpnid, TaskId = taskId };
             }
         }
+#endif
     }
 }

@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
         #region LPN InvMove
 
+#if CANNOT_COMPILE // nothing in the tree calls it; the location suggestion SolnoRenService.GetInvMoveSuggestLocs it calls is not in the tree
         /// <summary>
         /// Moves the whole pallet's stock to toloc, or to a suggested location, while holding a
         /// lock keyed "LPN:" plus the pallet id.
@@ -103,6 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             }
             return result;
         }
+#endif
 
         #endregion
 

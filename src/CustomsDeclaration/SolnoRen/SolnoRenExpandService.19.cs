@@ -161,6 +161,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             };
         }
 
+#if CANNOT_COMPILE // private, nothing calls it; the per-order stock-up pick OrderStockupPick it calls is not in the tree
         /// <summary>
         /// 按出库单逐单拣货
         /// </summary>
@@ -179,6 +180,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 OrderStockupPick(shippingOrderId, orderStockups, true, WavePickDto);
             }
         }
+#endif
 
         /// <summary>
         /// 拣货后更新波次状态

@@ -276,14 +276,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             }
         }
 
+        /// <summary>The stock rows of the scanned pallet; throws when the pallet holds no stock (the caller reads the first row's location).</summary>
+        private List<vinventory> GetAndCheckLpn(string lpnId)
+        {
+            var invs = repo.GetByQuery<vinventory>(n => n.LPN_ID == lpnId, true);
+            if (invs.Count == 0)
+            {
+                throw new Exception("托盘[" + lpnId + "]没有库存");
+            }
+            return invs;
+        }
+
         private List<device_interactive_task_detail> GetUncompletedLpnPutawayWcsTask(string lpnId)
         {
             // A task counts as unfinished in every execute status other than Succeed and Failed. A
             // failed task therefore allows a new send.
             var completedStatus = new[]
             {
-                SendTask.ExecuteStatus.Succeed.Ordinal(),
-                SendTask.ExecuteStatus.Failed.Ordinal()
+                Common.DeviceInteractiveTask.SendTask.ExecuteStatus.Succeed.Ordinal(),
+                Common.DeviceInteractiveTask.SendTask.ExecuteStatus.Failed.Ordinal()
             };
             var taskIds = repo.GetQueryableByQuery<device_interactive_task>(n => !completedStatus.Contains(n.EXECUTE_STATUS))
                 .Select(n => n.DEVICE_INTERACTIVE_TASK_ID).ToList();

@@ -157,6 +157,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 			}
 		}
 
+#if CANNOT_COMPILE // nothing in the tree calls it; the container-creating CreateShippingContainer(orderId, skuId, lpnNo, qty, containerId) it calls is not in the tree
 		/// <summary>
 		/// 【南京客户 配盘方法】配盘
 		/// </summary>
@@ -203,6 +204,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 				l?.Dispose();
 			}
 		}
+#endif
 
 		/// <summary>
 		/// 【南京客户 配盘方法】根据配盘数量生成待配盘明细

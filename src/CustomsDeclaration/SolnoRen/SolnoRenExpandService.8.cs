@@ -415,7 +415,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                         model.CONTAINER_FLG3 = containerFlag;
                     }
                     
-                    var successNumber = repo.Update(model, shippingContainer, true);
+                    repo.Update(model);
                 });
             }
         }
@@ -563,6 +563,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     unitofWork.Commit(true);
                 }, IsolationLevel.ReadCommitted);
             }
+        }
+
+        /// <summary>Creates the move with its details and confirms it (InvInfoService.CreateAndConfirm).</summary>
+        private void CreateAndConfirm(InvMoveEditDTO invMove, List<InvMoveDetailEditDTO> details)
+        {
+            unity.Resolve<InvInfoService>().CreateAndConfirm(unity, invMove, details);
         }
 
         /// <summary>

@@ -110,6 +110,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             }
         }
 
+#if CANNOT_COMPILE // nothing in the tree calls it; the stock-up pick commit Commit(stockups) and shippingStockupDetailStatuschangeToPackDone it calls are not in the tree
         /// <summary>
         /// 拣货交接-拣货交接并绑定容器
         /// </summary>
@@ -197,6 +198,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 InvData = shippingLocStock
             };
         }
+#endif
         #endregion
 
     }

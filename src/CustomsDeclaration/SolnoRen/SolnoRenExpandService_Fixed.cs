@@ -49,6 +49,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 {
     public partial class SolnoRenExpandService: BaseService, IAppService
     {
+#if CANNOT_COMPILE // nothing in the tree calls it; the putaway location suggestion GetSuggestLoc(owner, sku, lpn, details, options) it calls is not in the tree
         public void SolnoRenWcsPutWayNew(string lpnid)
         {
             LogEx.LogInfo("SolnoRenWcsPutWayNew开始执行WCS上架");
@@ -184,6 +185,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
 
         }
+#endif
 
         #region 检查是否已生成
         /// <summary>

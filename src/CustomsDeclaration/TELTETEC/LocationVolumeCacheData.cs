@@ -29,6 +29,25 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC
         private readonly LpnPositionValidation _lpnPositionValidation;
 
         /// <summary>
+        /// The pallets of the stock on the locations of the IN list, with SKU and lot attributes, read as
+        /// LocProcessor reads them.
+        /// </summary>
+        private const string GetLocLpnInfoSql = "SELECT vinventory.LOC,lpn.LPN_ID,lpn.PALLET_POSITION,lpn.LENGTH,lpn.WIDTH,lpn.HEIGHT,vinventory.SKU_ID,vinventory.LOT_ATTR01,vinventory.LOT_ATTR02,vinventory.LOT_ATTR03,vinventory.LOT_ATTR04,vinventory.LOT_ATTR05,vinventory.LOT_ATTR06,vinventory.LOT_ATTR07,vinventory.LOT_ATTR08,vinventory.LOT_ATTR09,vinventory.LOT_ATTR10,vinventory.LOT_ATTR11,vinventory.LOT_ATTR12,vinventory.LOT_ATTR13,vinventory.LOT_ATTR14,vinventory.LOT_ATTR15,vinventory.LOT_ATTR16,vinventory.LOT_ATTR17,vinventory.LOT_ATTR18,vinventory.LOT_ATTR19,vinventory.LOT_ATTR20,vinventory.LOT_ATTR21,vinventory.LOT_ATTR22,vinventory.LOT_ATTR23,vinventory.LOT_ATTR24,vinventory.LOT_ATTR25 FROM vinventory JOIN lpn ON vinventory.LPN_ID = lpn.LPN_ID WHERE vinventory.LOC IN ('{0}') AND vinventory.AVAILABLE_QTY > 0";
+
+        /// <summary>The lot attributes that make up a lot key: every LOT_ATTR column that LocLpnLotInfo reads.</summary>
+        private static readonly string LotField = string.Join(",", typeof(LocLpnLotInfo).GetProperties().Select(p => p.Name).Where(n => n.StartsWith("LOT_ATTR")));
+
+        public LocationVolumeCacheData(CrudRepositoryBase repo, CacheLocationData locationData, LpnProcessor lpnProcessor, LpnPositionValidation lpnPositionValidation)
+        {
+            _repo = repo;
+            _locationData = locationData;
+            _lpnProcessor = lpnProcessor;
+            _lpnPositionValidation = lpnPositionValidation;
+            LocVolumeList = new List<LocVolumeInfo>();
+            CacheLoc = new Dictionary<string, LocVolumeInfo>();
+        }
+
+        /// <summary>
         /// 库位体积初始化数据
         /// </summary>
         private List<LocVolumeInfo> LocVolumeList;

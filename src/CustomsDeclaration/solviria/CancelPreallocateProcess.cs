@@ -58,6 +58,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
         }
+
+        /// <summary>
+        /// Sets the waybill and its orders and loads what the cancel works on: the orders with their
+        /// details, transports and udfs (order cache), their wave details, processes and process steps.
+        /// </summary>
+        public void Init(string waybillNo, List<string> orderIds)
+        {
+            this.waybillNo = waybillNo;
+            this.orderIds = orderIds;
+            relatedData.Fill(orderIds, orders: new List<shipping_order>(), details: new List<shipping_order_detail>(),
+                transports: new List<shipping_transport>(), udfs: new List<shipping_udf>());
+            orders = relatedData.Orders;
+            waveDetails = repo.GetByQuery<wave_detail>(c => orderIds.Contains(c.SHIPPING_ORDER_ID), true);
+            process = repo.GetByQuery<shipping_process>(c => orderIds.Contains(c.ORDER_ID), true);
+            processList = repo.GetByQuery<shipping_process_list>(c => orderIds.Contains(c.ORDER_ID), true);
+        }
         /// <summary>
         /// 波次明细
         /// </summary>

@@ -60,6 +60,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             this.nextNumberGenService = unity.Resolve<NextNumGenService>();
             this.cancelStockupFlowProcessor = unity.Resolve<CancelStockupFlowProcessor>();
         }
+
+        /// <summary>
+        /// Sets the orders to transform and loads them with their details and stock-up lines into the
+        /// order cache (Execute reads relatedData.Stocks and registers each order).
+        /// </summary>
+        public void Init(List<string> orderIds)
+        {
+            this.orderIds = orderIds;
+            relatedData.Fill(orderIds, orders: new List<shipping_order>(), details: new List<shipping_order_detail>(), stockupDetails: new List<shipping_stockup_detail>());
+        }
         /// <summary>
         /// All orders share one ReadCommitted transaction; a failure on any order rolls back every
         /// order in the list, including ones already committed to the unit of work.

@@ -44,6 +44,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private ILocationAreaFillData areaData;
         private AppointmentStatus currentStatus;
 
+        public SyncPickTimeToTmsProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
+        /// <summary>
+        /// Sets the triggering order and the waybill's orders: loads their stock-up lines and picks into
+        /// the order cache, takes the waybill from the triggering order and the pick areas of its stock-up
+        /// lines as the areas to sync.
+        /// </summary>
+        public void Init(string currentOrderId, List<string> orderIds)
+        {
+            this.currentOrderId = currentOrderId;
+            this.orderIds = orderIds;
+            var ids = orderIds.Union(new[] { currentOrderId }).ToList();
+            relatedData.Fill(ids, orders: new List<shipping_order>(), stockupDetails: new List<shipping_stockup_detail>(), picks: new List<shipping_pick_detail>());
+            orders = relatedData.Orders;
+            waybillNo = orders.FirstOrDefault(o => o.SHIPPING_ORDER_ID == currentOrderId)?.WAYBILL_NO;
+            currentOrderAreaIds = relatedData.Stocks.Where(c => c.SHIPPING_ORDER_ID == currentOrderId)
+                .Select(c => c.PICK_AREA).Where(a => !string.IsNullOrEmpty(a)).Distinct().ToList();
+        }
+
         /// <summary>
         /// A failure in one area is only logged, so the remaining areas are still synced.
         /// </summary>

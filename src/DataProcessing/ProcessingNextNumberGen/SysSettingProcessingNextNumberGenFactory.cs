@@ -39,5 +39,14 @@ namespace SCM.WMS7.Service.DataProcessing.ProcessingNextNumberGen
             this.iocContainer = iocContainer;
             this.sysSetting = sysSetting;
         }
+
+        /// <summary>
+        /// Would load the generator named keyName from the system setting that lists the generator classes
+        /// (GenerateNextNumberSetting); which setting holds that list is shown nowhere, and nothing in the tree calls it.
+        /// </summary>
+        public IProcessingNextNumberGen Create(string keyName)
+        {
+            throw new System.NotSupportedException("SysSettingProcessingNextNumberGenFactory.Create is not in this tree.");
+        }
     }
 }

@@ -25,5 +25,13 @@ namespace SCM.WMS7.Service.IService.BarcodeAnalysis
         /// </summary>
         private CrudRepositoryBase repo;
         private IWmsWorkContext unity;
+
+        /// <summary>
+        /// Parses a barcode of this client's format; the format (fields, separators, lengths) is shown nowhere in the tree.
+        /// </summary>
+        public object BarcodeAnalysis(string barcode, BarcodeRuleDetailEditDTO barcodeRule, string barcodetype)
+        {
+            throw new System.NotSupportedException("ThirdTordatixBarcodeAnalysis.BarcodeAnalysis is not in this tree.");
+        }
     }
 }

@@ -44,11 +44,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
 
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// IsOnlyCreateOrder and IsToCaseInv are "Y"/"N" strings that default to "N", not bools.
         /// Omitting them keeps the "N" behaviour. The whole list yields a single SyncResult.
         /// </summary>
         SyncResult MoveListNewBySku(List<InvMoveDTO> invmoves, RoleManage.DTO.WHConfigQueryDTO wh,string IsOnlyCreateOrder = "N", string IsToCaseInv = "N");
+#endif
 
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>

@@ -30,10 +30,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// 作业确认收货
         /// </summary>
         void ReceivingBySku(LotAttributeDTO skulot, decimal qty, ReceivingSkuDTO receivingInfo, string tolocid, string tolpnid);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Both options are "Y"/"N" strings defaulting to "N".
         /// </summary>
         SyncResult MoveListNewBySku(List<InvMoveDTO> invmoves, WHConfigQueryDTO wh, string IsOnlyCreateOrder = "N", string IsToCaseInv = "N");
+#endif
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取收货结果并清空相关属性

@@ -112,9 +112,11 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         void AutoPalletized(AutoPalletizedRequestDTO param);
 
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// All input comes through one DTO.
         /// </summary>
         void ChangeReceiptLpnSku(ChangeSkuEditDTO dto);
+#endif
     }
 }

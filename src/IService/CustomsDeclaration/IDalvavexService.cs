@@ -130,9 +130,11 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// Builds pallets automatically from the request.
         /// </summary>
         void AutoPalletized(AutoPalletizedRequestDTO param);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Changes the SKU recorded against a receipt LPN.
         /// </summary>
         void ChangeReceiptLpnSku(ChangeSkuEditDTO dto);
+#endif
     }
 }

@@ -102,6 +102,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="poId">PoNo</param>
         List<ReceiptDetailEditDTO> SearchReceiptDetail(string receiptId, string skuId, string poId);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Lpn+箱入库
         /// </summary>
@@ -114,6 +115,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="isSerial">是否序列号</param>
         /// <param name="SerialDataList">序列号</param>
         void LpnCaseReceving(string receiptId, string lpnId, string caseNo, string skuId, string poId, decimal receivingQty, bool isSerial, List<ReceiptSerialDetailHistoryEditDTO> SerialDataList, LotAttributeDTO lot, string loc, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "", LpnEditDTO lpnData = null);
+#endif
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Lpn+箱入库(新方法)
@@ -446,6 +448,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="parameters"></param>
         TallyWorkPackingPlanQueryDTO CheckPackingPlanByCase(SearchParameters parameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 复核，确定按重量工单产生的修改重量接口
         /// </summary>
@@ -453,6 +456,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="guid">Packingplan 的Guid</param>
         /// <param name="weight">重量</param>
         string UpdatePackingPlanWeight(string workOrderId, string guid, decimal weight, decimal width, decimal height, decimal length, bool isModifySize);
+#endif
 
         /// <summary>
         /// 根据箱号校验是否存在
@@ -594,10 +598,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         List<LoadOrderDetailQueryDTO> GetLoadOrderDetailsSummary(List<string> loadIds, string vinNumber, PageInfo pageInfo);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 理货直发 - 批量装车
         /// </summary>
         int ShippingContainerBatchLoad(List<string> loadIds, string vinNumber, string containerId, bool isCompleteLoad = false);
+#endif
 
         /// <summary>
         /// 理货直发 - 手工装车完成
@@ -675,12 +681,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         List<object> ScanSerialNO(List<string> receiptIds, List<string> SerialNos);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Multi-receipt form of LpnCaseReceving. Its parameter order differs: loc and lpn come
         /// first, and receiveqty follows isserial. Positional calls cannot be copied from the
         /// single-receipt form.
         /// </summary>
         void BatchLpnCaseReceiveing(string loc, string lpn, string caseid, string skuid, string poId, bool isserial, decimal receiveqty, List<string> receiptids, List<string> SerialNos, LotAttributeDTO lot, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "");
+#endif
 
         /// <summary>
         /// List-based sibling of AnalysisSkuId, covering several receipts at once.
@@ -711,11 +719,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         List<object> SearchMovePickDetailByQuery(SearchParameters searchParameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Every guid in the list goes to the same toLoc, toLpnId and toCaseId. Separate
         /// destinations need separate calls.
         /// </summary>
         void MovePickDetailConfirm(string moveId, List<string> guids, string toLoc, string toLpnId, string toCaseId);
+#endif
 
         /// <summary>
         /// workStatus is an integer status code, and the check spans the work order that caseId
@@ -734,10 +744,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void IsolateInvSerials(string ids, string reason, string resonDes);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Takes the same string-based ids, reason and description as IsolateInvSerials.
         /// </summary>
         void CancelIsolateInvSerials(string ids, string reason, string resonDes);
+#endif
 
         /// <summary>
         /// Weight and volume arrive as the Api WeighingVolumeDTO, fully qualified to avoid clashing

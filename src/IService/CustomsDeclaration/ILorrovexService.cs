@@ -107,6 +107,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="poId"></param>
         /// <returns></returns>
         List<ReceiptDetailEditDTO> SearchReceiptDetail(string receiptId, string skuId, string poId);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 根据行项次，数量、lpncase收货
         /// </summary>
@@ -125,6 +126,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="serialFrom"></param>
         /// <param name="lpnData"></param>
         void LpnCaseReceving(string receiptId, string lpnId, string caseNo, string skuId, string poId, decimal receivingQty, bool isSerial, List<ReceiptSerialDetailHistoryEditDTO> SerialDataList, LotAttributeDTO lot, string loc, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "", LpnEditDTO lpnData = null);
+#endif
 #if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 新版lpncase收货接口-解决部分缺陷
@@ -481,11 +483,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="parameters"></param>
         /// <returns></returns>
         TallyWorkPackingPlanQueryDTO CheckPackingPlanByCase(SearchParameters parameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 更新箱的重量
         /// </summary>
         /// <param name="weight"></param>
         string UpdatePackingPlanWeight(string workOrderId, string guid, decimal weight,decimal width,decimal height,decimal length,bool isModifySize);
+#endif
         /// <summary>
         /// 校验箱型是否存在并获取数据
         /// </summary>
@@ -643,12 +647,14 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <returns></returns>
         List<LoadOrderDetailQueryDTO> GetLoadOrderDetailsSummary(List<string> loadIds, string vinNumber, PageInfo pageInfo);
 #endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Loads containers for the given load orders onto one vehicle and returns an int count.
         /// When isCompleteLoad is true, the call also marks the load as finished rather than only
         /// recording the containers.
         /// </summary>
         int ShippingContainerBatchLoad(List<string> loadIds, string vinNumber, string containerId, bool isCompleteLoad = false);
+#endif
         /// <summary>
         /// Sets the given load orders to the supplied load status and returns result text.
         /// </summary>
@@ -724,11 +730,13 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="receiptIds"></param>
         /// <param name="SerialNos"></param>
         List<object> ScanSerialNO(List<string> receiptIds, List<string> SerialNos);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Receives one LPN or case across several receipts at once. When isserial is true,
         /// SerialNos supply the units. Otherwise receiveqty does.
         /// </summary>
         void BatchLpnCaseReceiveing(string loc, string lpn, string caseid, string skuid, string poId, bool isserial, decimal receiveqty, List<string> receiptids, List<string> SerialNos, LotAttributeDTO lot, LotAttributeDTO SearchLot, string businessType = "", string serialFrom = "");
+#endif
         /// <summary>
         /// Multi-receipt variant of AnalysisSkuId.
         /// </summary>
@@ -766,6 +774,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         List<object> SearchMovePickDetailByQuery(SearchParameters searchParameters);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 拣货详情确认
         /// </summary>
@@ -775,6 +784,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="toLpnId"></param>
         /// <param name="toCaseId"></param>
         void MovePickDetailConfirm(string moveId, List<string> guids, string toLoc, string toLpnId, string toCaseId);
+#endif
 
         /// <summary>
         /// 判断当前工作状态下是否该箱的所有任务都完成
@@ -797,6 +807,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="resonDes"></param>
         void IsolateInvSerials(string ids, string reason, string resonDes);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 取消序列号库存隔离
         /// </summary>
@@ -804,6 +815,7 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// <param name="reason"></param>
         /// <param name="resonDes"></param>
         void CancelIsolateInvSerials(string ids, string reason, string resonDes);
+#endif
 
         /// <summary>
         /// 关闭总单时更新箱容器体积重量

@@ -842,7 +842,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                             }
                         }
                         #endregion
-                        SendReceivingMessage(childUnity, receiptmodel, IsForward);
+                        _inboundCommond.SendReceivingMessage(receiptmodel, isForward: IsForward, unity: childUnity);
 
                     }
                     catch (Exception exp)

@@ -284,6 +284,42 @@ namespace SCM.WMS7.Service.Inbound.Qc
             return generateOrder.QC_ID;
         }
 
+        /// <summary>
+        /// The QC header of the receipt, in this service's flow, as InboundFunction builds one for received goods.
+        /// </summary>
+        private qc Generate()
+        {
+            var generateOrder = new qc
+            {
+                WH_ID = Receipt.WH_ID,
+                QC_ID = unity.Resolve<NextNumGenService>().GenNextNumStr("QC", WhConfig),
+                OWNER_ID = Receipt.OWNER_ID,
+                SKU_OWNER_ID = Receipt.SKU_OWNER_ID,
+                RECEIPT_ID = Receipt.RECEIPT_ID,
+                EXTERNAL_RECEIPT_ID = Receipt.EXTERNAL_RECEIPT_ID,
+                PO_ID = Receipt.PO_ID,
+                INBOUND_ID = Receipt.INBOUND_ID,
+                QC_TYPE_SC = "Normal",
+                QC_STATUS_SC = QcStatus.New,
+                QC_FLOW_SC = Flow,
+                IS_QC = "Y",
+                VENDOR_ID = Receipt.VENDOR_ID,
+                VENDOR_NAME = Receipt.VENDOR_NAME,
+                QC_BY = LoginUser.UserID,
+                QC_DATE = DateTime.Now
+            };
+            CommonMethod.AutoFillModelData(generateOrder, unity);
+            return generateOrder;
+        }
+
+        /// <summary>
+        /// The event message of a created QC order: its event code and content are shown nowhere in the tree.
+        /// </summary>
+        private void SaveMessage()
+        {
+            throw new NotSupportedException("QcBaseProcessService.SaveMessage is not in this tree.");
+        }
+
         public void SetDataDefault(qc order)
         {
             this.dataDefaultQcProcessor.Init(order.OWNER_ID);

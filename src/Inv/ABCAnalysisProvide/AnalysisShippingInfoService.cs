@@ -39,6 +39,14 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
             return processor.Analysis();
         }
 
+        /// <summary>The replenishment frequency of the period, keyed by owner and SKU.</summary>
+        public Dictionary<string, AnalysisRepDTO> GetReps()
+        {
+            var processor = new AnalysisRepProcessor(unity.Resolve<CrudRepositoryBase>());
+            processor.Init(request, filter, rule);
+            return processor.Analysis();
+        }
+
         /// <summary>The receiving of the period, keyed by owner and SKU.</summary>
         public Dictionary<string, AnalysisRdhDTO> GetRDHs()
         {

@@ -96,6 +96,16 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
             var list = analysis.GetReps();
             return list;
         });
+        /// <summary>
+        /// A copy of the request for each parallel task, so the tasks never share one request object.
+        /// </summary>
+        private ABCExecuteAnalysisEditDTO GetTransactionRequest()
+        {
+            var copy = new ABCExecuteAnalysisEditDTO();
+            SCM.WMS7.DTO.AutoMapper.Extend(copy, request);
+            return copy;
+        }
+
         private void CheckRequired()
         {
             if (string.IsNullOrEmpty(request.ABC_RULE_ID))

@@ -40,6 +40,15 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
         {
             this.skuStockupInv = skuStockupInv;
         }
+
+        /// <summary>
+        /// A provider that draws on the stock-up inventory set by SetStockupInv; no provider over an ISkuStockupInv is
+        /// in the tree (DummyAllocationInvProvide reads an IAssignInv), so it is not written.
+        /// </summary>
+        public IAllocationInvProvide CreateProvide()
+        {
+            throw new System.NotSupportedException("AssignInvProvideFactory.CreateProvide is not in this tree.");
+        }
     }
 
     public partial class DummyAllocationInvProvide : IAllocationInvProvide
@@ -61,6 +70,25 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
             // Reads stock from the assigned source in memory instead of the database. Init and
             // SetAssignInv must both be called first.
             return this.assignInv.GetVinventories().Where(x => x.OWNER_ID == ownerId && skuIds.Contains(x.SKU_ID)).ToList();
+        }
+
+        // The dummy provider hands out the assigned stock as it is: the condition setters keep nothing and its
+        // condition is empty.
+        public IAllocationInvProvide SetCondition(SCM.WMS7.DTO.Api.InvKey invKey) { return this; }
+
+        public IAllocationInvProvide SetCondition(SCM.WMS7.DTO.Query.LotAttributeDTO lotCondition, string[] trackingLotFields, List<string> forceMatchFields = null) { return this; }
+
+        public IAllocationInvProvide SetLotCondition(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel lotCondition) { return this; }
+
+        public IAllocationInvProvide SetCondition(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel locCondition) { return this; }
+
+        public IAllocationInvProvide SetLpnCondition(Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel lpnCondition) { return this; }
+
+        public IAllocationInvProvide SetRotationRuleId(string rotationRuleId, List<Quantum.FrameWorkCore.EFEx.DynamicSearch.PageInfo> appendSort = null) { return this; }
+
+        public Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel GetCondition(SCM.WMS7.DTO.Query.LotAttributeDTO lot, string[] trackingLotFields, List<string> forceMatchFields)
+        {
+            return new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel();
         }
     }
 }

@@ -21,6 +21,15 @@ namespace SCM.WMS7.Service.Inv.AllocationInvRuleProvide
         }
 
         /// <summary>
+        /// The template ids of the replenishments whose template lets the stock go to the target location before the
+        /// move is confirmed; the template setting that says so is shown nowhere in the tree.
+        /// </summary>
+        private List<string> GetIncludeAllowToLocTemplateRepIdss(List<replenishment> replenishments)
+        {
+            throw new System.NotSupportedException("AllocationRuleInvProvideReplenishmentUnconfirmDecorator.GetIncludeAllowToLocTemplateRepIdss is not in this tree.");
+        }
+
+        /// <summary>
         /// Splits replenishments three ways: those without a move are registered as unconfirmed
         /// stock, those whose move is in moveIds feed over-allocation, and the rest are skipped.
         /// </summary>

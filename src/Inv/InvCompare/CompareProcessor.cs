@@ -151,6 +151,15 @@ namespace SCM.WMS7.Service.Inv.InvCompare
 
 
         /// <summary>
+        /// The warehouse stock as compare rows (WMS_INV_QTY, the compare fields of BuildCompareFieldDTO); which stock a
+        /// compare covers and how factory code and storage location are filled is shown nowhere in the tree.
+        /// </summary>
+        private List<erp_inv_compare_detail> GenerateWMSCompareInvs()
+        {
+            throw new System.NotSupportedException("CompareProcessor.GenerateWMSCompareInvs is not in this tree.");
+        }
+
+        /// <summary>
         /// Only field settings with a filter rule id produce an entry; a setting whose rule has no
         /// stored detail rows is skipped rather than matching everything.
         /// </summary>

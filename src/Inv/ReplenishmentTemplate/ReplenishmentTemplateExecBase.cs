@@ -79,6 +79,15 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
         /// </summary>
         /// <returns></returns>
         public abstract ReplenishmentPreViewDTO CalcPreView(ReplenishmentPreViewDTO replenishmentPreViewDTO);
+
+        /// <summary>
+        /// Works out the preview rows of the template before its stock is cached (both executors' Init call it); how the
+        /// rows are computed and which are set aside is shown nowhere in the tree.
+        /// </summary>
+        protected void CalcPreViews()
+        {
+            throw new System.NotSupportedException("ReplenishmentTemplateExecBase.CalcPreViews is not in this tree.");
+        }
         /// <summary>
         /// sku是否需要需要补货
         /// </summary>

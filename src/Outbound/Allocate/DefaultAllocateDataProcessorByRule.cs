@@ -55,8 +55,8 @@ namespace SCM.WMS7.Service.Outbound.Allocate
             decimal restAllocateInvQty = allocateQty;
             foreach (var ruleDetail in ruleDetails)
             {
-                // The property must be set through SetAllocateRuleInvProvide before Allocate runs.
-                List<vinventory> invs = this.RuleInvProvide.GetInvs(ruleDetail, skuIds);
+                // The provider must be set through SetAllocateRuleInvProvide before Allocate runs.
+                List<vinventory> invs = this.ruleInvProvide.GetInvs(ruleDetail, skuIds);
                 // Only the quantity still outstanding is passed, so later rule details never
                 // allocate more than the remainder.
                 var invDatas = allocateInvProcess.AllocateInv(ruleDetail, invs, restAllocateInvQty, true);

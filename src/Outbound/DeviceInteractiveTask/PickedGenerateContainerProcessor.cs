@@ -33,6 +33,15 @@ namespace SCM.WMS7.Service.Outbound.DeviceInteractiveTask
             this.containerDto = containerDto;
         }
 
+        /// <summary>
+        /// After the pick, builds a container of the picked task lines with the set container data (the gathering
+        /// address entered by hand); how the task data becomes container lines is shown nowhere in the tree.
+        /// </summary>
+        public void Exceute(ITaskDataProcessor processor)
+        {
+            throw new System.NotSupportedException("PickedGenerateContainerProcessor.Exceute is not in this tree.");
+        }
+
 
     }
 }

@@ -97,6 +97,23 @@ namespace SCM.WMS7.Service.Outbound.Inv
             return new List<vinventory>();
         }
 
+        /// <summary>
+        /// The registered rule's lines that apply to the owner and lot, each with its allocation SQL kept for GetInvs;
+        /// how the lines are matched and the SQL built is shown nowhere in the tree.
+        /// </summary>
+        public List<allocate_rule_detail> GetRuleDetails(string ownerId, SCM.WMS7.DTO.Query.LotAttributeDTO lot = null, string[] trackingLotFields = null, string rotationRuleId = null)
+        {
+            throw new System.NotSupportedException("AllocationRuleInvProvide.GetRuleDetails is not in this tree.");
+        }
+
+        /// <summary>
+        /// Orders the rule line's stock by its rotation; the order the line asks for is shown nowhere in the tree.
+        /// </summary>
+        private List<vinventory> Sort(allocate_rule_detail detail, List<string> skuIds, List<vinventory> invs)
+        {
+            throw new System.NotSupportedException("AllocationRuleInvProvide.Sort is not in this tree.");
+        }
+
         private List<vinventory> GetSkuInvs(allocate_rule_detail detail, List<string> skuIds)
         {
             List<vinventory> invs = null;

@@ -84,6 +84,15 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
             CheckValidationRule(allocateData);
         }
 
+        /// <summary>
+        /// The quantity each order line may allocate for complete BOM sets (from the lines' stock, GetOrderQty); which
+        /// line objects it keys and how the set count binds the lines is shown nowhere in the tree.
+        /// </summary>
+        private Dictionary<shipping_order_detail, decimal> CalcBomAllocateData()
+        {
+            throw new NotSupportedException("BomAllocateInvProcessor.CalcBomAllocateData is not in this tree.");
+        }
+
         private void CheckValidationRule(Dictionary<shipping_order_detail, decimal> allocateData)
         {
             if (bomAllocateProcessor.RuleDetail.SHORT_HANDLING_METHOD == ShortHandlingMethod.KingDeeStockOrNoStock.OrdinalCode())

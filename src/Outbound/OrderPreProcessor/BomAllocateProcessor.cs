@@ -139,6 +139,16 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
                 ruleDetail ?? GetRuleDetail(order));
         }
 
+        /// <summary>
+        /// The first line (by LINE_ID) of the owner's BOM validation rule whose order conditions the order meets (Match).
+        /// </summary>
+        private bom_validation_rule_detail MatchRuleDetail(shipping_order order, string ruleId)
+        {
+            return Repo.GetByQuery<bom_validation_rule_detail>(n => n.BOM_VALIDATION_RULE_ID == ruleId)
+                .OrderBy(n => n.LINE_ID)
+                .FirstOrDefault(Match);
+        }
+
         private bom_validation_rule_detail GetRuleDetail(shipping_order order)
         {
             if (string.IsNullOrEmpty(order.BOM_VALIDATION_RULE_GUID))

@@ -24,5 +24,14 @@ namespace SCM.WMS7.Service.Outbound.OutReviewWorkBench
         /// Every hint here reports as Err; the message text alone decides whether anything shows.
         /// </summary>
         protected override HintType type => HintType.Err;
+
+        /// <summary>
+        /// The customer's hint on a scanned SKU (read through the partner data); which partner setting and which message
+        /// are shown nowhere in the tree.
+        /// </summary>
+        public override string HintMsg()
+        {
+            throw new System.NotSupportedException("QuaretorOutReviewWorkBenchScanSkuHint.HintMsg is not in this tree.");
+        }
     }
 }

@@ -272,6 +272,20 @@ namespace SCM.WMS7.Service.Outbound.WaveReview
             this.AddExtension("PackDetailQueryDTO", result);
             return result;
         }
+
+        /// <summary>
+        /// Runs the DTO extensions named over the rows (as the other services' AddExtension do).
+        /// </summary>
+        private void AddExtension<T>(string extension, List<T> data)
+        {
+            if (!string.IsNullOrEmpty(extension))
+            {
+                foreach (var soe in new SCM.WMS7.Service.Common.DTOExtenstion.DTOExtensionDefaultFactory().CreateInstance<T>(extension))
+                {
+                    soe.Extend(_repo, data);
+                }
+            }
+        }
         
     }
 }

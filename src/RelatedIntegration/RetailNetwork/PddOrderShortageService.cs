@@ -1,3 +1,6 @@
+using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.IntegrationConfiguration;
+
 namespace SCM.WMS7.Service.RelatedIntegration.RetailNetwork
 {
     /// <summary>
@@ -5,5 +8,11 @@ namespace SCM.WMS7.Service.RelatedIntegration.RetailNetwork
     /// </summary>
     public class PddOrderShortageService
     {
+        /// <summary>Sends the notice to the outside platform; the tree shows neither its address nor its message,
+        /// so it is refused here.</summary>
+        public void Send(IWmsWorkContext unity, List<wave_pick_task_detail> cancelTaskDetails, List<InvMoveDetailEditDTO> invMoveDetails, ITaskContext task)
+        {
+            throw new NotSupportedException("PddOrderShortageService.Send is not in this tree.");
+        }
     }
 }

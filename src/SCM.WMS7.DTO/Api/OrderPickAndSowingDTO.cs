@@ -6,12 +6,7 @@ namespace SCM.WMS7.DTO.Api
     public class OrderPickAndSowingDTO : global::SCM.WMS7.DTO.Workbench.SkuPickDTO
     {
         public string AbSide { get; set; }
-        public string LocId { get; set; }
-        public LotAttributeEditDTO Lot { get; set; }
-        public string OwnerId { get; set; }
-        public string PackId { get; set; }
         public decimal? PickedQty { get; set; }
-        public string SkuId { get; set; }
         public string SkuName { get; set; }
         public List<OrderPickQtyDTO> Sowings { get; set; }
         public string UomId { get; set; }

@@ -4,7 +4,7 @@ namespace SCM.WMS7.DTO.Api
 {
     public class OrderPickQtyDTO
     {
-        public decimal? PickedQty { get; set; }
+        public decimal PickedQty { get; set; }
         public string ShippingOrderId { get; set; }
     }
 }

@@ -1,6 +1,10 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class AssessmentMethod
+    /// <summary>How a warehouse KPI rule assesses (wh_kpi_rule.ASSESSMENT_WAY); one per KPI data generator
+    /// (GenerateKPIDataAccuracy, GenerateKPIDataTimeliness).</summary>
+    public enum AssessmentMethod
     {
+        Accuracy,
+        Timeliness,
     }
 }

@@ -1,6 +1,8 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class DeductionWay
+    /// <summary>How a warehouse KPI rule deducts points (wh_kpi_rule.DEDUCTION_WAY); the tree names no deduction
+    /// way, so it holds none.</summary>
+    public enum DeductionWay
     {
     }
 }

@@ -5,6 +5,6 @@ namespace SCM.WMS7.DTO.Options
     public class WorkbenchOptions
     {
         public string StatusField { get; set; }
-        public string TrackingFields { get; set; }
+        public List<string> TrackingFields { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public SCM.WMS7.DTO.Edit.ShippingContainerEditDTO ShppingContainerDTO { get; set; }
         public decimal? LINE_ID { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
     }
 }

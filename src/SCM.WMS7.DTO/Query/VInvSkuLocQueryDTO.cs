@@ -15,5 +15,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? WAIT_IN_QTY { get; set; }
         public string ZONE_ID { get; set; }
         public decimal INV_QTY { get; set; }
+        public decimal ALLOCATED_QTY { get; set; }
     }
 }

@@ -6,6 +6,6 @@ namespace SCM.WMS7.DTO.Workbench
     {
         public string ContainerLpnNo { get; set; }
         public string GridPortId { get; set; }
-        public string PortSowingInfos { get; set; }
+        public List<global::SCM.WMS7.DTO.Api.OrderPickQtyDTO> PortSowingInfos { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The table assembly_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(ASSEMBLY_ID))]
     [Table("assembly_order")]
-    public partial class assembly_order
+    public partial class assembly_order : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {
         public DateTime? ACTUAL_PRODUCT_DATE { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
@@ -44,5 +44,12 @@ namespace SCM.WMS7.Model.Models
         [NotMapped]
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+
+        /// <summary>The order's id (a KPI order row).</summary>
+        public string GetOrderId() => ASSEMBLY_ID;
+
+        /// <summary>True when this row satisfies the query's conditions.</summary>
+        public bool IsMatch(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query)
+            => global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new[] { this }.AsQueryable(), query).Any();
     }
 }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The table disassembly_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(DISASSEMBLY_ID))]
     [Table("disassembly_order")]
-    public partial class disassembly_order
+    public partial class disassembly_order : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {
         public decimal ALLOCATED_QTY { get; set; }
         public string ALLOCATE_RULE_ID { get; set; }
@@ -51,5 +51,12 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
+
+        /// <summary>The order's id (a KPI order row).</summary>
+        public string GetOrderId() => DISASSEMBLY_ID;
+
+        /// <summary>True when this row satisfies the query's conditions.</summary>
+        public bool IsMatch(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query)
+            => global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new[] { this }.AsQueryable(), query).Any();
     }
 }

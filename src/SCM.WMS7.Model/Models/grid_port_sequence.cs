@@ -10,6 +10,14 @@ namespace SCM.WMS7.Model.Models
     [Table("grid_port_sequence")]
     public partial class grid_port_sequence
     {
+        public string ASSIGN_DIMENSION { get; set; }
+        public string ASSIGN_FORMULA { get; set; }
+        public string ASSIGN_RULE_DIMENSION { get; set; }
+        public string GRID_PORT_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public int QTY { get; set; }
+        public int SEQUENCE { get; set; }
+        public string WAVE_ID { get; set; }
 
         /// <summary>The column names, for building queries by name.</summary>
         public static class _

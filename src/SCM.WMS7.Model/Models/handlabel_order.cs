@@ -24,6 +24,7 @@ namespace SCM.WMS7.Model.Models
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public decimal? VOLUME { get; set; }
+        public decimal? WEIGHT { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
     }

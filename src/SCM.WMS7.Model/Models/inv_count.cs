@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The table inv_count: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(INVCOUNT_ID))]
     [Table("inv_count")]
-    public partial class inv_count
+    public partial class inv_count : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {
         public string ADJUST_TYPE { get; set; }
         public string AREA_ID { get; set; }
@@ -107,5 +107,12 @@ namespace SCM.WMS7.Model.Models
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
+
+        /// <summary>The order's id (a KPI order row).</summary>
+        public string GetOrderId() => INVCOUNT_ID;
+
+        /// <summary>True when this row satisfies the query's conditions.</summary>
+        public bool IsMatch(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query)
+            => global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new[] { this }.AsQueryable(), query).Any();
     }
 }

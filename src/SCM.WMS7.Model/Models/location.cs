@@ -40,7 +40,13 @@ namespace SCM.WMS7.Model.Models
         public decimal? LOC_LEVEL { get; set; }
         public string LOC_NAME { get; set; }
         public string LOC_TEMPLATE_ID { get; set; }
-        public string LOC_USAGE { get; set; }
+        /// <summary>Not a column: the location usage codes of LOC_USAGE_SC, read by name (nameof(location.LOC_USAGE.PieceLoc)).</summary>
+        public enum LOC_USAGE
+        {
+            CaseLoc,
+            PieceLoc,
+            CasePieceLoc,
+        }
         public string LOC_USAGE_SC { get; set; }
         public string LOC_VAILDATION { get; set; }
         public string LOGIC_LOC { get; set; }

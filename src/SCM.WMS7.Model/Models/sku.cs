@@ -17,6 +17,9 @@ namespace SCM.WMS7.Model.Models
         public string CHINESE_MEDICINE_APPROVAL_NO { get; set; }
         public string COUNTRY_OF_ORIGIN { get; set; }
         public string DEFAULT_UOM { get; set; }
+        /// <summary>Not a column: the SKU's description, the Chinese one (DESCR_C) when given, else the English one (DESCR_E).</summary>
+        [NotMapped]
+        public string DESCR => string.IsNullOrEmpty(DESCR_C) ? DESCR_E : DESCR_C;
         public string DESCR_C { get; set; }
         public string DESCR_E { get; set; }
         public string DOMAIN_NAME { get; set; }

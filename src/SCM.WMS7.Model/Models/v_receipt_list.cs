@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The view v_receipt_list: the columns the service layer reads and writes.</summary>
     [Keyless]
     [Table("v_receipt_list")]
-    public partial class v_receipt_list
+    public partial class v_receipt_list : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {
         public string CARRIER_ID { get; set; }
         public string CARRIER_REF { get; set; }
@@ -84,5 +84,12 @@ namespace SCM.WMS7.Model.Models
         public string WAREHOUSE_REF { get; set; }
         public string WAYBILL_NO { get; set; }
         public string WH_ID { get; set; }
+
+        /// <summary>The order's id (a KPI order row).</summary>
+        public string GetOrderId() => RECEIPT_ID;
+
+        /// <summary>True when this row satisfies the query's conditions.</summary>
+        public bool IsMatch(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query)
+            => global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new[] { this }.AsQueryable(), query).Any();
     }
 }

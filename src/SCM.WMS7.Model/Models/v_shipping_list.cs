@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The view v_shipping_list: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(SHIPPING_ORDER_ID))]
     [Table("v_shipping_list")]
-    public partial class v_shipping_list
+    public partial class v_shipping_list : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {
         public DateTime? ACTUAL_SHIP_DATE { get; set; }
         public string CARRIER_ID { get; set; }
@@ -117,5 +117,12 @@ namespace SCM.WMS7.Model.Models
         public string WAYBILL_NO { get; set; }
         public string WH_ID { get; set; }
         public string WORK_SHIFT { get; set; }
+
+        /// <summary>The order's id (a KPI order row).</summary>
+        public string GetOrderId() => SHIPPING_ORDER_ID;
+
+        /// <summary>True when this row satisfies the query's conditions.</summary>
+        public bool IsMatch(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query)
+            => global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new[] { this }.AsQueryable(), query).Any();
     }
 }

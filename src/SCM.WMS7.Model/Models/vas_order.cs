@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The table vas_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(VAS_ORDER_ID))]
     [Table("vas_order")]
-    public partial class vas_order
+    public partial class vas_order : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {
         public string ALLOCATE_RULE_ID { get; set; }
         public string ASSEMBLY_ID { get; set; }
@@ -51,5 +51,12 @@ namespace SCM.WMS7.Model.Models
         [NotMapped]
         public string VasOrderDetail { get; set; }
         public string WH_ID { get; set; }
+
+        /// <summary>The order's id (a KPI order row).</summary>
+        public string GetOrderId() => VAS_ORDER_ID;
+
+        /// <summary>True when this row satisfies the query's conditions.</summary>
+        public bool IsMatch(global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryModel query)
+            => global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(new[] { this }.AsQueryable(), query).Any();
     }
 }

@@ -17,6 +17,12 @@ namespace Quantum.Framework
         {
         }
 
+        /// <summary>A task (not started) that runs <paramref name="action"/> in a new scope, with the given cancellation and options.</summary>
+        public ScopedTask(Action action, global::System.Threading.CancellationToken cancellationToken, TaskCreationOptions creationOptions)
+            : base(Wrap(_ => action()), null, cancellationToken, creationOptions)
+        {
+        }
+
         /// <summary>A task (not started) that runs <paramref name="action"/> with <paramref name="state"/> in a new scope.</summary>
         public ScopedTask(Action<object> action, object state = null)
             : base(Wrap(action), state)

@@ -12,6 +12,7 @@ namespace SCM.StandIns
         public string UserInfoId { get; set; }
         public string TTID { get; set; }
         public string Mobile { get; set; }
+        public string Email { get; set; }
         public string DEPARTMENT { get; set; }
         public string IsSys { get; set; } = "N";
         public string IsActive { get; set; } = "Y";

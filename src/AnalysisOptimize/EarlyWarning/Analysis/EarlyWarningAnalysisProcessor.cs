@@ -73,6 +73,15 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis
             return results;
         }
 
+        /// <summary>
+        /// Saves the warning's event log, which the app service sends after its commit (MessageTool.SendEventLog); the
+        /// event code of an early warning and its content are shown nowhere in the tree.
+        /// </summary>
+        private void SaveMessage()
+        {
+            throw new System.NotSupportedException("EarlyWarningAnalysisProcessor.SaveMessage is not in this tree.");
+        }
+
         private void SaveResult(List<IEarlyWarningResult> results)
         {
             saveResultFactory.Create(Rule).Save(results);

@@ -583,6 +583,37 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate
             }
         }
 
+        /// <summary>
+        /// Replenishment totals of the simulated wave from the replenishment requests its allocation triggered (the TrigerReplenishment
+        /// step's input): their number, by pack level (the SKU replenishment's REPLENISHMEN_LEVEL) and by area of the location replenished.
+        /// </summary>
+        private WaveReplenishmentStatisticalResultDTO CalcReplenishmentStatistical(Dictionary<FunctionName, IBusinessFunctionDataCollect> d)
+        {
+            var rdto = new WaveReplenishmentStatisticalResultDTO { TypeStatisticals = new List<WaveReplenishmentTypeStatisticalDTO>(), AreaStatisticals = new List<WaveReplenishmentAreaStatisticalDTO>() };
+            var reps = d.ContainsKey(FunctionName.WaveAllocate) ? d[FunctionName.WaveAllocate].Get(WaveAllocateStep.TrigerReplenishment.Code())?.Input as List<ReplenishmentPreViewRequestDTO> : null;
+            if (reps == null)
+            {
+                return rdto;
+            }
+            reps = reps.Where(n => n.SkuRep != null).ToList();
+            var locData = iocCotainer.Resolve<CacheLocationData>();
+            rdto.Count = reps.Count;
+            rdto.TypeStatisticals = reps.GroupBy(n => n.SkuRep.REPLENISHMEN_LEVEL)
+                .Select(n => new WaveReplenishmentTypeStatisticalDTO { PackLevel = n.Key, Count = n.Count() }).ToList();
+            rdto.AreaStatisticals = reps.GroupBy(n =>
+            {
+                locData.Register(n.SkuRep.LOC);
+                return locData.GetArea()?.AREA_ID;
+            }).Where(n => !string.IsNullOrEmpty(n.Key)).Select(n => new WaveReplenishmentAreaStatisticalDTO
+            {
+                Area = n.Key,
+                RepQty = n.Sum(m => m.RepTaskQty),
+                Types = n.GroupBy(m => m.SkuRep.REPLENISHMEN_LEVEL)
+                    .Select(m => new WaveReplenishmentAreaTypeStatisticalDTO { PackLevel = m.Key, RepQty = m.Sum(k => k.RepTaskQty) }).ToList()
+            }).ToList();
+            return rdto;
+        }
+
         private WavePickStatisticalResultDTO CalcPickStatistical(SearchWaveOrderDataOutputDTO waveOrderData, Dictionary<FunctionName, IBusinessFunctionDataCollect> d)
         {
             var skuPackService = iocCotainer.Resolve<ISkuPackService>();

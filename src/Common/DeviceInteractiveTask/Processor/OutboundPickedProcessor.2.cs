@@ -87,8 +87,8 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
             if (this.ExecDetail != null && picks != null && picks.Length > 0)
             {
                 var parameters = new SearchParameters();
-                CommonMethod.GetSqlWhereByModel(parameters, this.ExecDetail,
-                    execModelFilterFields: new List<string>
+                CommonMethod.GetSqlWhereByModel<DeviceTaskDetailDTO, shipping_pick_detail>(parameters, this.ExecDetail,
+                    notSearchFeilds: new List<string>
                         {"SKU_NAME", "TO_LOC", "TO_LPN_ID", "TO_CASE_ID"});
 
                 // The query model built from ExecDetail filters the reported picks in memory, not

@@ -54,5 +54,39 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Repository
              }
              );
         }
+
+        /// <summary>The locations of the registered detail rows, else of every detail row.</summary>
+        public override List<string> GetTaskLocs()
+        {
+            return GetDetails().Select(n => n.LOC).Distinct().ToList();
+        }
+
+        /// <summary>The device tasks (the headers of the detail rows) of the ids, by id.</summary>
+        public override Dictionary<string, object> GetTaskOrderMap(List<string> orderIds)
+        {
+            return repo.GetByQuery<device_interactive_task>(n => orderIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID), true)
+                .ToDictionary(n => n.DEVICE_INTERACTIVE_TASK_ID, n => (object)n);
+        }
+
+        /// <summary>The detail rows at the locations that match the filter (registered rows when given, else read).</summary>
+        public override ITaskData[] GetTasksByLoc(List<string> locIds, List<ConditionItem> filter)
+        {
+            var q = GetDetails(n => locIds.Contains(n.LOC)).AsQueryable();
+            if (filter != null)
+            {
+                q = q.Where(new QueryModel { Items = filter });
+            }
+            return q.ToArray();
+        }
+
+        private List<device_interactive_task_detail> GetDetails(Expression<Func<device_interactive_task_detail, bool>> where = null)
+        {
+            if (Datas != null && Datas.Length > 0)
+            {
+                var datas = Datas.OfType<device_interactive_task_detail>();
+                return (where == null ? datas : datas.Where(where.Compile())).ToList();
+            }
+            return repo.GetByQuery<device_interactive_task_detail>(where ?? (n => true), true);
+        }
     }
 }

@@ -74,6 +74,13 @@ namespace SCM.WMS7.Service.Common.GridPortAssign.Dimension
         }
          
 
+        /// <summary>The task areas of the wave: the distinct PICK_AREA of its pick tasks.</summary>
+        private List<string> GetAreaIds(string waveId)
+        {
+            return repo.GetQueryableByQuery<wave_pick_task>(n => n.WAVE_ID == waveId && n.PICK_AREA != null && n.PICK_AREA != "", false)
+                .Select(n => n.PICK_AREA).Distinct().ToList();
+        }
+
         private void PrepareData(List<string> areaIds)
         {
             areaFillData.Fill(areaIds, new List<area>());

@@ -6,6 +6,7 @@ using SCM.WMS7.Service.Common.Cache;
 using SCM.WMS7.Model.Models;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SCM.WMS7.DTO.Enum;
 
 namespace SCM.WMS7.Service.Common.Interception.AOP
@@ -31,6 +32,28 @@ namespace SCM.WMS7.Service.Common.Interception.AOP
         public IEnumerable<Type> GetRequiredInterfaces()
         {
             return Type.EmptyTypes;
+        }
+
+        /// <summary>
+        /// Runs the load order call, then stops it (OT000003, as the outbound flow does) when a shipping order of the load's lines
+        /// has been cancelled (IS_CANCEL "Y"); the changes are not committed yet at that point.
+        /// </summary>
+        public void Intercept(IInvocation invocation)
+        {
+            invocation.Proceed();
+            var details = (invocation.InvocationTarget as SCM.WMS7.Service.Outbound.LoadOrder.ILoadOrderServiceNew)?.ProcessDetails;
+            if (details == null)
+            {
+                return;
+            }
+            foreach (var orderId in details.Select(n => n.SHIPPING_ORDER_ID).Where(n => !string.IsNullOrEmpty(n)).Distinct())
+            {
+                orderRelatedData.Register(orderId);
+                if (orderRelatedData.GetOrder()?.IS_CANCEL == "Y")
+                {
+                    throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("Outbound_001247"), orderId, invocation.Method.Name), "OT000003");
+                }
+            }
         }
     }
 }

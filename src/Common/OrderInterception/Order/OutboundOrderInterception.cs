@@ -61,6 +61,12 @@ namespace SCM.WMS7.Service.Common.OrderInterception.Order
             this.SaveMessage();
         }
 
+        /// <summary>Stops the processing of the cancelled order (OT000003, the outbound flow's message for a cancelled order).</summary>
+        private void SaveMessage()
+        {
+            throw new BusinessException(string.Format(C.R("Outbound_001247"), OrderId, C.R(this.Module.GetDescription())), "OT000003");
+        }
+
         private IOutboundProcessDataProvide DataProvide
         {
             get

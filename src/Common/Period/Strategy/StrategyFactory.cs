@@ -25,5 +25,32 @@ namespace SCM.WMS7.Service.Common.Period.Strategy
             strategy.SetPeriodCalendar(GetPeriodCalendar(data.ExecPeriod));
             return strategy;
         }
+
+        /// <summary>
+        /// The strategy the data asks for: every N days for IntervalDays; a week number and weekdays (Week, or a month/quarter
+        /// counted in weeks) match by weekday; a day number matches that day of the calendar range; anything else never matches.
+        /// </summary>
+        private StrategyBase GetStrategy(PeriodData data)
+        {
+            if (data.ExecPeriod == "IntervalDays")
+            {
+                return new StrategyIntervalDays();
+            }
+            if (data.WeekNumber.HasValue && !string.IsNullOrEmpty(data.DaysOfWeek))
+            {
+                return new StrategyWeek();
+            }
+            if (data.DayNumber.HasValue)
+            {
+                return new StrategyDay();
+            }
+            return new StrategyNone();
+        }
+
+        /// <summary>The calendar of the period code (CalendarFactory).</summary>
+        private ICalendar GetPeriodCalendar(string execPeriod)
+        {
+            return new CalendarFactory(unity).Create(execPeriod);
+        }
     }
 }

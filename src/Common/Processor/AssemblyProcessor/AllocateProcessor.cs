@@ -59,12 +59,17 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         protected override void DoProcess()
         {
             CheckHasProcessData();
+            Picks = new List<assembly_pick_detail>();
             foreach (var item in ProcessData)
             {
                 var picks = Allocate(item.Key, item.Value);
                 UpdateBomDetail(item.Key, picks);
+                Picks.AddRange(picks);
             }
         }
+
+        /// <summary>The pick details the last run made.</summary>
+        public List<assembly_pick_detail> Picks { get; private set; }
 
         /// <summary>
         /// 分配明细

@@ -134,6 +134,30 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         }
 
         /// <summary>
+        /// The assembled line of a submitted detail: the order's product (owner, SKU, pack) with the detail's lot attributes and quantity,
+        /// at the detail's location/pallet/case, else where its first component pick was brought (TO_LOC), numbered after the last line.
+        /// </summary>
+        private assembly_detail GenerateAssemblyDetail(assembly_pick_detail pick, AssemblyDetailInList detailInfo)
+        {
+            var detail = detailInfo.Lot == null ? new assembly_detail() : CommonMethod.MapData(detailInfo.Lot, new assembly_detail());
+            detail.ASSEMBLY_ID = this.Order.ASSEMBLY_ID;
+            detail.WH_ID = this.Order.WH_ID;
+            detail.OWNER_ID = this.Order.OWNER_ID;
+            detail.SKU_OWNER_ID = this.Order.SKU_OWNER_ID;
+            detail.SKU_ID = this.Order.SKU_ID;
+            detail.SKU_NAME = this.Order.SKU_NAME;
+            detail.PACK_ID = this.GetPackId(detailInfo);
+            detail.LOC = detailInfo.Inv?.LOC ?? pick.TO_LOC;
+            detail.LPN_ID = detailInfo.Inv?.LPN_ID;
+            detail.CASE_ID = detailInfo.Inv?.CASE_ID;
+            detail.ASSEMBLY_QTY = detailInfo.AssembledQty;
+            this.MaxDetailLineId = this.MaxDetailLineId + 1;
+            detail.LINE_ID = this.MaxDetailLineId;
+            detail.AutoFillModelData(this.unity, true, true);
+            return detail;
+        }
+
+        /// <summary>
         /// Uses the pack from the submitted detail, or else the pack of the order's SKU; this can
         /// be null when the SKU is not found.
         /// </summary>

@@ -43,6 +43,29 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
 
         protected override List<assembly_bom_detail> ProcessBomDetails => ProcessData;
 
+        /// <summary>
+        /// The pick rows of stock-up lines: per line, what is still to pick (STOCKUP_QTY - PICKED_QTY) at its location, in its pack,
+        /// for its component line (built by the assembly allocation data builder).
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> GeneratePickDetail(List<production_stockup_detail> stockups)
+        {
+            var builder = unity.Resolve<DataBuilder.IAssemblyAllocateDataBuilder>();
+            var picks = new List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO>();
+            foreach (var stockup in stockups)
+            {
+                var detail = relatedData.GetBomDetails(new List<decimal> { stockup.ORDER_LINE_ID }).FirstOrDefault();
+                var qty = stockup.STOCKUP_QTY - stockup.PICKED_QTY;
+                if (detail == null || qty <= 0)
+                {
+                    continue;
+                }
+                var invKeys = new Dictionary<SCM.WMS7.DTO.Api.InvKey, decimal> { { new SCM.WMS7.DTO.Api.InvKey { LOC = stockup.LOC }, qty } };
+                var pack = new SCM.WMS7.DTO.Other.PackDetailKey { PACK_ID = stockup.PACK_ID, PACK_QTY = stockup.PACK_QTY, UOM_ID = stockup.UOM_ID, EA_UOM_ID = stockup.EA_UOM_ID };
+                picks.AddRange(builder.Builder(detail, invKeys, pack, stockup));
+            }
+            return picks;
+        }
+
         public override int Step => AssemblyOrderStep.Stockup;
 
         protected override void DoProcess()

@@ -56,7 +56,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized
                     // Units for this component are the quantity on the order divided by the need
                     // per unit; the smallest across components wins. E.g. 10 on hand with 2.5 per
                     // unit gives 4.
-                    tempResult = component.ASSEMBLY_BOM_QTY / CalcuateQty(bom);
+                    tempResult = component.ASSEMBLY_BOM_QTY / CalcuateQty(CommonMethod.MapData(bom, new BomDetailQueryDTO()));
                     if (result == null || result > tempResult)
                         result = tempResult;
                 }

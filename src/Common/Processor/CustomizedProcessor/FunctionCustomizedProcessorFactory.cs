@@ -15,6 +15,43 @@ namespace SCM.WMS7.Service.Common.Processor.CustomizedProcessor
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
 
+        public FunctionCustomizedProcessorFactory(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
+
+        /// <summary>
+        /// The customized processor of the setting's check function: the class of this namespace named by the function's CALL_NAME
+        /// (customized_function of CHECK_FUNCTION; the CHECK_FUNCTION itself when it has none), built with the work context and
+        /// given the setting as its Customized seed; null when the setting or the class is missing.
+        /// </summary>
+        private T CreateFlow<T>(string checkFunction, SCM.WMS7.DTO.Other.CustomizedOptional customized) where T : class
+        {
+            if (string.IsNullOrEmpty(checkFunction))
+            {
+                return null;
+            }
+            var name = repo.GetByID<customized_function>(checkFunction)?.CALL_NAME;
+            var type = Type.GetType(typeof(ICustomizedProcessor).Namespace + "." + (string.IsNullOrEmpty(name) ? checkFunction : name), false, true);
+            var processor = type == null ? null : Activator.CreateInstance(type, unity) as T;
+            if (processor is ICustomizedProcessor customizedProcessor)
+            {
+                customizedProcessor.Customized = customized;
+            }
+            return processor;
+        }
+
+        private IInboundFlowProcessor CreateInboundFlow(owner_rp_setting_udf setting)
+        {
+            return setting == null ? null : CreateFlow<IInboundFlowProcessor>(setting.CHECK_FUNCTION, new SCM.WMS7.DTO.Other.CustomizedOptional { Id = setting.CHECK_FUNCTION, StepDescr = setting.EXECUTE_STEP_DESCR });
+        }
+
+        private IOutboundFlowProcessor CreateOutboundFlow(owner_op_setting_udf setting)
+        {
+            return setting == null ? null : CreateFlow<IOutboundFlowProcessor>(setting.CHECK_FUNCTION, new SCM.WMS7.DTO.Other.CustomizedOptional { Id = setting.BUTTON_NAME, StepDescr = setting.EXECUTE_STEP_DESCR });
+        }
+
         public IInboundFlowProcessor CreateInboundFlow(string id)
         {
             // Picks the lowest SEQ_NO step that is not yet complete, so steps run strictly in

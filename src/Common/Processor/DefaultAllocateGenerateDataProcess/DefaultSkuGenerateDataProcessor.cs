@@ -82,6 +82,18 @@ namespace SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess
         }
 
         /// <summary>
+        /// The pick rows of the order's open lines of the SKU on the stock GetInvs finds for them, for the given quantity or all that
+        /// is open (as DefaultSkuConditionGenerateDataProcessor calculates them).
+        /// </summary>
+        protected virtual List<ShippingPickDetailQueryDTO> CalcAllocateQty()
+        {
+            var details = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(relatedData.GetDetails(this.skuId), n => n.GetOrderAvailableQty() > 0));
+            CheckHasDetails(details);
+            var invs = GetInvs(details[0]);
+            return unity.Resolve<OrderProcessor.AllocationProcessor>().GenerateShippingPickDetails(details, invs, allocateQty ?? System.Linq.Enumerable.Sum(details, n => n.GetOrderAvailableQty()), true);
+        }
+
+        /// <summary>
         /// 获取库存
         /// </summary>
         /// <param name="detail"></param>

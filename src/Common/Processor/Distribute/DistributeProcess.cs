@@ -301,6 +301,20 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
         /// 直接入库上架
         /// </summary>
         /// <param name="receiveds"></param>
+        /// <summary>
+        /// The QC of the SKU on the receipts must be done before the goods are distributed: a QC line of those receipts and SKU still
+        /// below Complete stops the distribution (as the case-level check of BaseInfoService.281 does).
+        /// </summary>
+        private void CheckQcHistoryCompleted(List<string> receiptIds, string skuId, DistributeReceivingOptions options)
+        {
+            var openQcReceiptIds = _unity.Resolve<CrudRepositoryBase>().GetByQuery<qc_detail>(q => receiptIds.Contains(q.RECEIPT_ID) && q.SKU_ID == skuId
+                && q.QC_STATUS_SC < SCM.WMS7.DTO.Enum.QcStatus.Complete).Select(q => q.RECEIPT_ID).Distinct().ToList();
+            if (openQcReceiptIds.Count > 0)
+            {
+                throw new BusinessException(C.R("RECEIPT_ID") + ":" + string.Join(",", openQcReceiptIds) + "," + C.R("SKU_ID") + ":" + skuId + "," + C.R("QC_STATUS_SC"));
+            }
+        }
+
         public bool ConfirmDirectOnly(List<DistributeOnlyDetailDTO> receiveds,
             bool partReceived,
             DistributeReceivingOptions options, bool isAutoDistributeConfig, List<receipt_detail> details2)
@@ -489,7 +503,7 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                             }
                             ).GroupBy(n => new { n.RECEIPT_ID, n.SKU_ID }))
                             {
-                                service.Init(group.ToList(), false, false, group.First().SKU_ID, false);
+                                service.Init(group.ToList(), false, false, false);
                                 service.SetOptions(null, options2);
                                 service.ConfirmOnly(null, partReceived, distributeStrategy);
                             }
@@ -502,7 +516,7 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                             {
                                 if (d.RECEIPT_STATUS_SC == ReceiptStatus.PartReceived || d.RECEIPT_STATUS_SC == ReceiptStatus.Received)
                                 {
-                                    service.Init(d, d.RECEIVED_QTY.GetValueOrDefault(), false, false, "", false);
+                                    service.Init(d, d.RECEIVED_QTY.GetValueOrDefault(), false, false, "");
                                     service.SetOptions(null, options2);
                                     service.ConfirmOnly(null, partReceived, distributeStrategy);
                                 }

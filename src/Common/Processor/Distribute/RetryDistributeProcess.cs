@@ -24,6 +24,47 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
         private CacheSysSetting _sysSetting;
         private NextNumGenProvide _nextNumGenProvide;
 
+        public RetryDistributeProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _manager = new RetryTSManager();
+            _currProcess = unity.Resolve<DistributeProcess>();
+        }
+
+        /// <summary>Runs the step on the distribution within a retry round of the manager (RetryTSManager decides what is retried or reported).</summary>
+        private T Retry<T>(string operate, System.Func<T> step)
+        {
+            var result = default(T);
+            _manager.Init(new RetryTSAttribute { Operate = operate });
+            while (!_manager.IsRetryEnd())
+            {
+                _manager.Prepare();
+                try
+                {
+                    result = step();
+                }
+                catch (System.Exception ex)
+                {
+                    _manager.Catch(ex);
+                }
+            }
+            return result;
+        }
+
+        public void Confirm(List<SCM.WMS7.DTO.Query.DistributeDetailQueryDTO> details)
+        {
+            Retry(nameof(Confirm), () =>
+            {
+                _currProcess.Confirm(details);
+                return true;
+            });
+        }
+
+        public bool ConfirmDirectOnly(List<SCM.WMS7.DTO.Api.DistributeOnlyDetailDTO> receiveds, bool partReceived, SCM.WMS7.DTO.Api.DistributeReceivingOptions options, bool isAutoDistributeConfig, List<receipt_detail> details)
+        {
+            return Retry(nameof(ConfirmDirectOnly), () => _currProcess.ConfirmDirectOnly(receiveds, partReceived, options, isAutoDistributeConfig, details));
+        }
+
         public string ShippingContainerId { get => _currProcess.ShippingContainerId; set => _currProcess.ShippingContainerId = value; }
 
         public bool IsDistributeComplete => _currProcess.IsDistributeComplete;

@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.Common.Processor.GeneratePutawayTaskProcess
         private decimal? putawayQty;
         private CrudRepositoryBase repo;
 
+        public DefaultGeneratePutawayTaskProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// Loads the tasks for one receipt. An optional dynamic filter further narrows the receipt
         /// condition.
@@ -71,6 +77,36 @@ namespace SCM.WMS7.Service.Common.Processor.GeneratePutawayTaskProcess
             putawayDetails = datas;
 
             GeneratePutawayTaskDetail();
+        }
+
+        /// <summary>The location must exist; the reference is set to its stored code.</summary>
+        private void CheckLoc(ref string loc)
+        {
+            var code = loc;
+            var location = repo.Get<location>(n => n.LOC == code, false);
+            if (location == null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("LOC"), code));
+            }
+            loc = location.LOC;
+        }
+
+        /// <summary>
+        /// The putaway tasks of the putaway lines to the actual location (PutawayProcessor.CreateTask per line of its receipt), for
+        /// the given quantity or what each line still has to put away; isGenerateTask marks them for device tasks.
+        /// </summary>
+        private void GeneratePutawayTaskDetail()
+        {
+            tasks = new List<putaway_task_detail>();
+            var processor = _unity.Resolve<PutawayProcessor>();
+            foreach (var receipt in putawayDetails.GroupBy(n => n.RECEIPT_ID))
+            {
+                processor.SetProcessData(receipt.Key);
+                foreach (var detail in receipt)
+                {
+                    tasks.AddRange(processor.CreateTask(detail, actualLoc, isGenerateTask, putawayQty));
+                }
+            }
         }
     }
 }

@@ -53,6 +53,14 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
         private bool isGetOrderSkuInfo = false;
         private List<string> serialNos;
         private string toLpnId;
+
+        public CancelPickDetailGenerateDataProcess(IWmsWorkContext unity, CacheShippingOrderRelatedData relatedData, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.relatedData = relatedData;
+            this.repo = repo;
+            this._unitofWorkWrap = unitofWorkWrap;
+        }
         /// <summary>
         /// pickedQty is required by the checks even though it is optional here. When serialNos are
         /// given, the quantity must equal the number of serials found.
@@ -253,6 +261,21 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
                 }  
             }
             return dic;
+        }
+
+        /// <summary>
+        /// The pre-step of the pick cancel: loads the order's picks of the SKU that hold picked quantity (narrowed by the pick filter)
+        /// and checks them against the quantity to cancel; GetProcessData then splits the cancel over them.
+        /// </summary>
+        public void Exceute()
+        {
+            var query = repo.GetQueryableByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == orderId && n.SKU_ID == skuId && n.PICKED_QTY > 0, false);
+            if (pickFilter != null)
+            {
+                query = global::Quantum.FrameWorkCore.EFEx.DynamicSearch.QueryableExtensions.Where(query, pickFilter);
+            }
+            picks = query.ToList();
+            Validate();
         }
 
         /// <summary>

@@ -271,6 +271,61 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
         private ReceivingLpnOptions _lpnOptions;
         private ReceivingProcessor _lastReceivingProcessor;
 
+        public RetryReceivingProcessor(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _manager = new RetryTSManager();
+        }
+
+        /// <summary>
+        /// Runs the receiving on a new inner ReceivingProcessor given this one's settings, within a retry round of the manager
+        /// (a concurrency conflict, or a business error whose code the options list, is retried or reported by RetryTSManager).
+        /// </summary>
+        private T Retry<T>(string operate, Func<ReceivingProcessor, T> receiving)
+        {
+            var result = default(T);
+            _manager.Init(new RetryTSAttribute { Operate = operate });
+            while (!_manager.IsRetryEnd())
+            {
+                _manager.Prepare();
+                try
+                {
+                    _lastReceivingProcessor = _unity.Resolve<ReceivingProcessor>();
+                    _lastReceivingProcessor.Validation = Validation;
+                    _lastReceivingProcessor.SerialNos = SerialNos;
+                    _lastReceivingProcessor.Filter = Filter;
+                    _lastReceivingProcessor.LpnIds = LpnIds;
+                    _lastReceivingProcessor.IsManualDoNextAutoExecFlow = IsManualDoNextAutoExecFlow;
+                    _lastReceivingProcessor.SetLpnOptions(_lpnOptions);
+                    _lastReceivingProcessor.SetWeightList(_weightList);
+                    _lastReceivingProcessor.SetUomId(_uomId);
+                    _lastReceivingProcessor.SetLpnId(_lpnId);
+                    result = receiving(_lastReceivingProcessor);
+                }
+                catch (Exception ex)
+                {
+                    _manager.Catch(ex);
+                }
+            }
+            return result;
+        }
+
+        public void RecevingLine(string receiptId, decimal lineId, SCM.WMS7.DTO.Other.LotAttributeInfo lotInfo, decimal qty)
+        {
+            Retry(nameof(RecevingLine), p =>
+            {
+                p.RecevingLine(receiptId, lineId, lotInfo, qty);
+                return true;
+            });
+        }
+
+        public bool ReceivingMultiPOAndLot(List<string> receiptIds, string skuId, SCM.WMS7.DTO.Query.LotAttributeDTO skuLot,
+            string toLpnId, string toLoc, decimal receivedQty, SCM.WMS7.Service.Common.DistributeOnlyFilterDetail.DistributeOnlyFilterDetailManager filerManager,
+            ReceivingSkuDTO receivingSkuDto = null, bool onlyPartLot = false)
+        {
+            return Retry(nameof(ReceivingMultiPOAndLot), p => p.ReceivingMultiPOAndLot(receiptIds, skuId, skuLot, toLpnId, toLoc, receivedQty, filerManager, receivingSkuDto, onlyPartLot));
+        }
+
         /// <summary>
         /// 入库验证
         /// </summary>

@@ -181,6 +181,28 @@ namespace SCM.WMS7.Service.Common.Processor.InboundToOuntBound
         {
         }
 
+        /// <summary>Saves the shipping order built from the receipt, with its lines, through the shipping order service.</summary>
+        protected virtual void CreateShippingOrder(ShippingOrderEditDTO shippingOrderDTO)
+        {
+            unity.Resolve<SCM.WMS7.Service.IService.IShippingOrderService>().CreateOrder(shippingOrderDTO);
+        }
+
+        /// <summary>
+        /// Deletes the receipt's shipping orders of listKey that CheckShippingOrderValid lets go (IS_OK "Y"); returns the check's
+        /// result of each of them (DATA_ID the shipping order id).
+        /// </summary>
+        public List<SyncResult> DeleteShippingOrder(string receiptId, List<string> listKey)
+        {
+            this.Init(receiptId);
+            var results = this.CheckShippingOrderValid().Where(n => listKey.Contains(n.DATA_ID)).ToList();
+            var keys = results.Where(n => n.IS_OK == "Y").Select(n => new object[] { n.DATA_ID }).ToList();
+            if (keys.Count > 0)
+            {
+                unity.Resolve<SCM.WMS7.Service.OutboundInfoService>().DeleteShippingOrder(keys, unity, true);
+            }
+            return results;
+        }
+
         protected virtual List<SyncResult> CheckShippingOrderValid()
         {
             return new List<SyncResult>();

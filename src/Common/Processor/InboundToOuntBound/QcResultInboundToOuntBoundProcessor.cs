@@ -173,6 +173,27 @@ namespace SCM.WMS7.Service.Common.Processor.InboundToOuntBound
             }
             return this.defaultOptions;
         }
+        /// <summary>
+        /// One shipping order line per completed QC history row not yet returned (for ReturnAllAbnormal only the rows whose
+        /// result is not OK - the rows QcBaseProcessService then links to the order), copied from the row, its QC_QTY ordered.
+        /// </summary>
+        protected override List<ShippingOrderDetailEditDTO> GenreateOrderDetails()
+        {
+            var rows = QcDetailHistory.Where(c => c.IS_RETURN == "N" && c.STATUS_SC == QcStatus.Complete);
+            if (QcResultOptions.ReturnType == QcReturnType.ReturnAllAbnormal)
+            {
+                rows = rows.Where(c => c.QC_RESULT_SC != "OK");
+            }
+            var lineId = 0m;
+            return rows.Select(c =>
+            {
+                var detail = CommonMethod.MapData(c, new ShippingOrderDetailEditDTO());
+                detail.LINE_ID = ++lineId;
+                detail.ORDER_QTY = c.QC_QTY;
+                return detail;
+            }).ToList();
+        }
+
         protected override void CheckDetailsValid(List<ShippingOrderDetailEditDTO> details)
         {
             base.CheckDetailsValid(details);

@@ -10,7 +10,7 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
     /// </summary>
     public class ManufacturePlanAssembleOrder : ManufacturePlanOrderAbstract
     {
-        IAssemblyService sevice;
+        IAssemblyService sevice => _unity.Resolve<IAssemblyService>();
 
         public override string CreateOrder()
         {

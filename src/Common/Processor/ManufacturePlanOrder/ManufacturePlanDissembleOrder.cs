@@ -10,7 +10,7 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
     /// </summary>
     public class ManufacturePlanDissembleOrder : ManufacturePlanOrderAbstract
     {
-        IDisassemblyService sevice;
+        IDisassemblyService sevice => _unity.Resolve<IDisassemblyService>();
 
         public override string CreateOrder()
         {

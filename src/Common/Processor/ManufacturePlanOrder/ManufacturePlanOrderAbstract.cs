@@ -65,6 +65,20 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
 
         protected CrudRepositoryBase Repo => _repo;
 
+        /// <summary>
+        /// Sets the work context and the plan the order is built from (the requirement and line
+        /// load again from it).
+        /// </summary>
+        public void Init(IWmsWorkContext unity, manufacture_plan plan)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _plan = plan;
+            _requirement = null;
+            _productionLine = null;
+        }
+
 
         public abstract string CreateOrder();
 

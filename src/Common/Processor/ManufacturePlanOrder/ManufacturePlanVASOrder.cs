@@ -13,7 +13,7 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
     /// </summary>
     public class ManufacturePlanVASOrder : ManufacturePlanOrderAbstract
     {
-        IVasOrderService sevice;
+        IVasOrderService sevice => _unity.Resolve<IVasOrderService>();
 
         /// <summary>
         /// The header is created before the detail is built, because the detail copies VAS_ORDER_ID

@@ -644,6 +644,47 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             return pickDetails;
         }
 
+        /// <summary>The picks of the given stock-up rows, line by line of the given order lines (as the (shippingOrderId, lineIds) form, with the rows handed in).</summary>
+        public List<ShippingPickDetailQueryDTO> GeneratePickDetail(List<shipping_order_detail> details, List<shipping_stockup_detail> stockupDatas)
+        {
+            var pickDetails = new List<ShippingPickDetailQueryDTO>();
+            detailProcessor.SkuAllocatedInvs = null;
+            foreach (var item in stockupDatas.GroupBy(n => n.ORDER_LINE_ID))
+            {
+                detailProcessor.SetProcessData(details.FirstOrDefault(n => n.LINE_ID == item.Key), true, true);
+                pickDetails.AddRange(detailProcessor.GeneratePickDetail(item.ToList()));
+            }
+            return pickDetails;
+        }
+
+        /// <summary>
+        /// The picks of the given stock-up rows and quantities (each quantity the row's PICKED_QTY to pick), line by line of the
+        /// given order lines: the extra's condition (LOC/LPN_ID/CASE_ID) narrows the stock of a row, toInvKey gives the target LPN/case/location.
+        /// </summary>
+        public List<ShippingPickDetailQueryDTO> GeneratePickDetail(List<shipping_order_detail> details, List<RepeatKeyValuePair<shipping_stockup_detail, decimal>> stockupDatas, InvKeyDTO toInvKey, ShippingWaveStockupModeStrategy.Extra.IShippingStockupDetailExtra extra)
+        {
+            var pickDetails = new List<ShippingPickDetailQueryDTO>();
+            foreach (var item in stockupDatas.GroupBy(n => n.Key.ORDER_LINE_ID))
+            {
+                detailProcessor.SetProcessData(details.FirstOrDefault(n => n.LINE_ID == item.Key), true, true);
+                var waveStockups = item.Select(pair =>
+                {
+                    var dto = ToShippingWaveStockup(new Dictionary<shipping_stockup_detail, decimal> { { pair.Key, pair.Value } })[0];
+                    var condition = extra?.GetExtraCondition(pair);
+                    dto.LOC = condition?.LOC ?? dto.LOC;
+                    dto.LPN_ID = condition?.LPN_ID ?? dto.LPN_ID;
+                    dto.CASE_ID = condition?.CASE_ID ?? dto.CASE_ID;
+                    dto.TO_LPN_ID = toInvKey?.LPN_ID ?? dto.TO_LPN_ID;
+                    dto.TO_CASE_ID = toInvKey?.CASE_ID ?? dto.TO_CASE_ID;
+                    return dto;
+                }).ToList();
+                var picks = detailProcessor.GeneratePickDetail(waveStockups, toInvKey != null);
+                picks.ForEach(p => p.TO_LOC = toInvKey?.LOC ?? p.TO_LOC);
+                pickDetails.AddRange(picks);
+            }
+            return pickDetails;
+        }
+
         public List<SyncResult> GetGeneratePickDetailResult() {
             return generatePickDetailResult;
         }

@@ -46,6 +46,26 @@ namespace SCM.WMS7.Service.Common.Processor.PreProcess
 
         }
 
+        /// <summary>
+        /// An LPN move takes the whole pallet: every stock row of the source LPN (at the source location when given) must be among the
+        /// rows moved.
+        /// </summary>
+        private void CheckWholeLpn(List<vinventory> invs)
+        {
+            var lpnId = fromInvInfo?.LPN_ID;
+            if (string.IsNullOrEmpty(lpnId))
+            {
+                return;
+            }
+            var loc = fromInvInfo.LOC;
+            var lpnInvs = workContext.Resolve<CrudRepositoryBase>().GetByQuery<vinventory>(n => n.LPN_ID == lpnId && n.INV_QTY > 0 && (string.IsNullOrEmpty(loc) || n.LOC == loc));
+            var missing = System.Linq.Enumerable.FirstOrDefault(lpnInvs, n => !System.Linq.Enumerable.Any(invs, m => m.LOT == n.LOT && m.LOC == n.LOC && m.LPN_ID == n.LPN_ID && m.CASE_ID == n.CASE_ID));
+            if (missing != null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]必须整托移动"), C.R("LPN_ID"), lpnId));
+            }
+        }
+
 
     }
 }

@@ -54,6 +54,44 @@ namespace SCM.WMS7.Service.Common.Processor.WaveTemplateFunction
             this.allOrderSkuDetails = new Dictionary<string, List<string>>();
         }
 
+        /// <summary>
+        /// The waves grouped by the SKU similarity of their orders (IOrderSkuSimilarity over each order's SKUs, read once per order
+        /// from its lines, in the order the waves come): one result per similarity group, holding the rows of its orders in group order.
+        /// </summary>
+        public List<WaveTemplateFunctionResult> Execute(List<WavePreViewDTO> waves)
+        {
+            var orderIds = waves.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            var missing = orderIds.Where(n => !allOrderSkuDetails.ContainsKey(n)).ToList();
+            if (missing.Count > 0)
+            {
+                var details = repo.GetQueryableByQuery<shipping_order_detail>(n => missing.Contains(n.SHIPPING_ORDER_ID), false)
+                    .Select(n => new { n.SHIPPING_ORDER_ID, n.SKU_ID }).ToList();
+                missing.ForEach(id => allOrderSkuDetails[id] = details.Where(n => n.SHIPPING_ORDER_ID == id).Select(n => n.SKU_ID).Distinct().ToList());
+            }
+            var index = 0;
+            var datas = orderIds.Where(id => allOrderSkuDetails[id].Count > 0).Select(id => new OrderSkuSimilarityData
+            {
+                OrderId = id,
+                SkuOwnerId = waves.First(n => n.SHIPPING_ORDER_ID == id).OWNER_ID,
+                Index = index++,
+                SkuIds = allOrderSkuDetails[id]
+            }).ToList();
+            resultMap = new Dictionary<WaveTemplateFunctionResult, OrderSkuSimilarityGroupResult>();
+            if (datas.Count == 0)
+            {
+                return new List<WaveTemplateFunctionResult>();
+            }
+            foreach (var group in orderSkuSimilarity.Calculate(datas, new OrderSkuSimilarityOptions()))
+            {
+                var result = new WaveTemplateFunctionResult
+                {
+                    Data = group.Results.SelectMany(r => waves.Where(n => n.SHIPPING_ORDER_ID == r.OrderId)).ToList()
+                };
+                resultMap.Add(result, group);
+            }
+            return resultMap.Keys.ToList();
+        }
+
         public List<WavePreViewDTO> GetInvalidDatas(WaveTemplateFunctionResult result, List<WavePreViewDTO> resultInvalidDatas)
         {
             // A result with no similarity group yields the caller's list unchanged.

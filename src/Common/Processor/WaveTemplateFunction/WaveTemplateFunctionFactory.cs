@@ -16,5 +16,13 @@ namespace SCM.WMS7.Service.Common.Processor.WaveTemplateFunction
         {
             this.iocContext = iocContext;
         }
+
+        /// <summary>The function of the wave template (the SKU similarity function, the only one there is), initialised with the template.</summary>
+        public IWaveTemplateFunction Create(SCM.WMS7.Model.Models.wave_template template)
+        {
+            var function = iocContext.Resolve<SkuSimilarityFunction>();
+            function.Init(template);
+            return function;
+        }
     }
 }

@@ -133,6 +133,55 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
             return LocIds;
         }
 
+        /// <summary>
+        /// Suggests through the receipt suggestion (as DifferentCustomerSuggestLocFunction); GetLocs returns the result.
+        /// </summary>
+        public void ReceiptPutawayFunction(IWmsWorkContext unity, sku sku, putaway_detail putawatyDetail, receipt_detail_history rdhModel, decimal putawayQty, putaway_rule_detail ruleDetail = null)
+        {
+            var attrDto = new SCM.WMS7.DTO.Query.LotAttributeDTO();
+            SCM.WMS7.DTO.AutoMapper.Extend(attrDto, rdhModel);
+            SuggestLocRequestDTO locrequest = new SuggestLocRequestDTO()
+            {
+                OwnerId = putawatyDetail.OWNER_ID,
+                SkuId = putawatyDetail.SKU_ID,
+                LpnId = putawatyDetail.LPN_ID,
+                CaseId = putawatyDetail.CASE_ID,
+                KeyLot = putawatyDetail.KEY_LOT,
+                Lot = attrDto,
+                PackId = putawatyDetail.PACK_ID,
+                RDHGuid = rdhModel.GUID,
+                Qty = putawayQty,
+                ReceiptId = putawatyDetail.RECEIPT_ID,
+                SkuOwnerId = putawatyDetail.SKU_OWNER_ID,
+                FromLoc = putawatyDetail.LOC
+            };
+            LocIds = unity.Resolve<ReceiptService>().CalcSuggestLocIds(locrequest, new SuggestLocOptions()
+            {
+                PutawayRuleId = ruleDetail?.PUTAWAY_RULE_ID,
+                putawayRuleLineIds = ruleDetail == null ? null : new List<decimal> { ruleDetail.LINE_ID },
+                SuggestLocBatchCount = 500,
+                SuggestLocQty = 1
+            }).LocIds;
+        }
+
+        /// <summary>
+        /// Drops locations holding stock of another produce date than the putaway task's
+        /// (a stack keeps one produce date); without a task produce date nothing is dropped.
+        /// </summary>
+        private List<location> FilterInvProduceDate(List<location> locations)
+        {
+            if (!putawayProduceDate.HasValue || locations == null || !locations.Any())
+            {
+                return locations;
+            }
+            var locIds = locations.Select(n => n.LOC).ToList();
+            var produceDate = putawayProduceDate.Value.Date;
+            var otherDateLocs = aini.GetQueryableByQuery<vinventory>(n => locIds.Contains(n.LOC) && n.INV_QTY > 0
+                    && n.PRODUCE_DATE.HasValue && n.PRODUCE_DATE.Value.Date != produceDate)
+                .Select(n => n.LOC).Distinct().ToList();
+            return locations.Where(n => !otherDateLocs.Contains(n.LOC)).ToList();
+        }
+
         public void MovePutawayFunction(IWmsWorkContext unity, sku sku, inv_move_detail putawatyDetail, decimal putawayQty)
         {
             throw new NotImplementedException();
@@ -168,7 +217,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
             // The receipt's owner is the key for the SKU attribute lookups below.
             string opwhId = aini.GetQueryableByQuery<receipt>(n => n.RECEIPT_ID == receiptId).Select(n => n.OWNER_ID).FirstOrDefault();
 
-            ownerInfo.AddSkus(opwhId, skuId);
+            ownerInfo.AddSkus(opwhId, new[] { skuId });
             sku_udf skuInfo = ownerInfo.GetSkuUdf(opwhId, skuId);
             sku currentSku = ownerInfo.GetSku(opwhId, skuId, false);
 

@@ -300,6 +300,23 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
         }
         #region 手动对应的自定义函数
         /// <summary>
+        /// 收货上架: suggests through BuildLoc under the given rule line; GetLocs returns the result.
+        /// </summary>
+        public void ReceiptPutawayFunction(IWmsWorkContext unity, sku sku, putaway_detail putawatyDetail, receipt_detail_history rdhModel, decimal putawayQty, putaway_rule_detail ruleDetail = null)
+        {
+            Rule = ruleDetail ?? Rule;
+            outsideLocs ??= new List<string>();
+            locIds = BuildLoc(new SuggestLocRequestDTO()
+            {
+                OwnerId = putawatyDetail.OWNER_ID,
+                SkuId = putawatyDetail.SKU_ID,
+                LpnId = putawatyDetail.LPN_ID,
+                ReceiptId = putawatyDetail.RECEIPT_ID,
+                RDHGuid = rdhModel?.GUID,
+                Qty = putawayQty
+            });
+        }
+        /// <summary>
         /// 移位规则定制处理
         /// </summary>
         /// <param name="putawatyDetail"></param>

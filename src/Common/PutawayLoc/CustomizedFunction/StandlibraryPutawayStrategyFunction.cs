@@ -412,6 +412,45 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
         #region ICustomizedFunction
 
         /// <summary>
+        /// Suggests, column by column, single slots, qualifying outer double slots and free inner
+        /// double slots for the current detail (owner, item, key lot), at most MAX_SUGGEST_LOC_COUNT.
+        /// </summary>
+        private List<string> SuggestLocs(putaway_detail putawayDetail)
+        {
+            detail = putawayDetail;
+            Rule ??= new putaway_rule_detail();
+            invs = GetAllInvs();
+            allDoubleLocs = GetAllLocs();
+            allEmptyLocs = GetAllEmptyLocs();
+            CheckEmptyLosExists();
+            var columns = GetColumns();
+            CheckColumnsExists(columns);
+            locIds = GetEmptyLocs(columns);
+            return locIds;
+        }
+
+        public override List<string> BuildLoc(SCM.WMS7.DTO.Api.SuggestLocRequestDTO request)
+        {
+            return SuggestLocs(new putaway_detail { OWNER_ID = request.OwnerId, SKU_ID = request.SkuId, KEY_LOT = request.KeyLot });
+        }
+
+        public void ReceiptPutawayFunction(IWmsWorkContext unity, sku sku, putaway_detail putawatyDetail, receipt_detail_history rdhModel, decimal putawayQty, putaway_rule_detail ruleDetail = null)
+        {
+            Rule = ruleDetail ?? Rule;
+            SuggestLocs(putawatyDetail);
+        }
+
+        public void MovePutawayFunction(IWmsWorkContext unity, sku sku, inv_move_detail putawatyDetail, decimal putawayQty)
+        {
+            SuggestLocs(new putaway_detail { OWNER_ID = putawatyDetail.OWNER_ID, SKU_ID = putawatyDetail.SKU_ID, KEY_LOT = putawatyDetail.KEY_LOT });
+        }
+
+        public void RepPutawayFunction(IWmsWorkContext unity, sku sku, replenishment putawatyDetail, decimal putawayQty)
+        {
+            SuggestLocs(new putaway_detail { OWNER_ID = putawatyDetail.OWNER_ID, SKU_ID = putawatyDetail.SKU_ID, KEY_LOT = putawatyDetail.FROM_KEY_LOT });
+        }
+
+        /// <summary>
         /// 取推荐的库位
         /// </summary>
         /// <returns></returns>

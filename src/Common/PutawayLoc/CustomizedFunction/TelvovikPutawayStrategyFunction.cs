@@ -119,6 +119,23 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
 
         SkuPackService _skuPackService = null;
 
+        void Init(IWmsWorkContext unity, sku sku, putaway_detail putawatyDetail, receipt_detail_history rdhModel, decimal putawayQty)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _skuPackService = (SkuPackService)unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+            _sku = sku;
+            _putawayDetail = putawatyDetail;
+            _rhhModel = rdhModel;
+            _receiptId = putawatyDetail.RECEIPT_ID;
+            _lineId = putawatyDetail.RECEIPT_LINE_ID.GetValueOrDefault();
+            _putawayQty = putawayQty;
+            _locs = new List<string>();
+            _locAbcs = null;
+            _strategyDatas = null;
+        }
+
         decimal ConvertPackQty(string packid, string packLevel, decimal putawayQty)
         {
             _skuPackService.Init(packid);

@@ -73,5 +73,15 @@ namespace SCM.WMS7.Service.Common.SyncTransData.OrderData
         {
             this.unity = unity;
         }
+
+        /// <summary>
+        /// The order data of the transaction type: the class beside this one named after it (OrderData + type, e.g. TR gives
+        /// OrderDataTR), built with the work context; null for a type that has none.
+        /// </summary>
+        public OrderDataBase Create(string transType)
+        {
+            var type = global::System.Type.GetType(typeof(OrderDataBase).Namespace + ".OrderData" + transType, false, true);
+            return type == null || !typeof(OrderDataBase).IsAssignableFrom(type) ? null : (OrderDataBase)global::System.Activator.CreateInstance(type, unity);
+        }
     }
 }

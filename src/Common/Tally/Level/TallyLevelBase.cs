@@ -51,6 +51,32 @@ namespace SCM.WMS7.Service.Common.Tally.Level
             BindGroupId();
             return groupIds.Distinct().ToList();
         }
+        /// <summary>
+        /// Groups the details: the computing strategy of the tally rule (TALLY_RULE_COMPUTING_STRATEGY, the name the strategies are
+        /// registered under), given the request, works out each line's group from its owner and SKU; the group goes on the line
+        /// (TALLY_GROUP_ID) and into the result. Lines no group matches stay ungrouped.
+        /// </summary>
+        private void BindGroupId()
+        {
+            var rule = repo.GetByID<tally_rule>(GetRuleId());
+            if (rule == null)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("TALLY_RULE_ID"), GetRuleId()));
+            }
+            var strategy = unity.Resolve<SCM.WMS7.Service.Common.Tally.Strategy.ITallyStrategy>(rule.TALLY_RULE_COMPUTING_STRATEGY);
+            (strategy as SCM.WMS7.Service.Common.Tally.Strategy.TallyStrategyBase)?.Init(request);
+            foreach (var detail in Details)
+            {
+                strategy.Init((string)detail.OWNER_ID, (string)detail.SKU_ID);
+                int? groupId = strategy.CalcGroupId();
+                if (groupId.HasValue)
+                {
+                    detail.TALLY_GROUP_ID = groupId.Value.ToString();
+                    groupIds.Add(groupId.Value);
+                }
+            }
+        }
+
         protected virtual void TallyValidate()
         {
             if (Details == null || Details.Count == 0)

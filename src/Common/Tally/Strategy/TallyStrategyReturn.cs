@@ -68,6 +68,22 @@ namespace SCM.WMS7.Service.Common.Tally.Strategy
             return GetInvReturnLoc() ?? GetSkuReturnLoc() ?? GetReplenishmentLoc();
         }
 
+        /// <summary>Where the owner's stock of the SKU already is (the first location, by code, of its inventory with quantity); null when it has none.</summary>
+        private ReturnLocInfo GetInvReturnLoc()
+        {
+            var loc = repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(x => x.OWNER_ID == ownerId && x.SKU_ID == skuId && x.INV_QTY > 0, false)
+                .OrderBy(x => x.LOC).Select(x => x.LOC).FirstOrDefault();
+            return string.IsNullOrEmpty(loc) ? null : new ReturnLocInfo { LocId = loc };
+        }
+
+        /// <summary>The SKU's replenishment location (its first active replenishment setting); null when it has none.</summary>
+        private ReturnLocInfo GetReplenishmentLoc()
+        {
+            var loc = repo.GetQueryableByQuery<sku_replenishment>(x => x.OWNER_ID == ownerId && x.SKU_ID == skuId && x.IS_ACTIVE == "Y", false)
+                .OrderBy(x => x.SEQ_NO).Select(x => x.LOC).FirstOrDefault();
+            return string.IsNullOrEmpty(loc) ? null : new ReturnLocInfo { LocId = loc };
+        }
+
         private ReturnLocInfo GetSkuReturnLoc()
         {
             var skuRule = repo.GetByID<sku_rule>(ownerId, skuId);

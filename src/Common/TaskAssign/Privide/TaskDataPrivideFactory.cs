@@ -18,5 +18,25 @@ namespace SCM.WMS7.Service.Common.TaskAssign.Privide
                 return this.CreateEmptyPrivide(unity); ;
             return CreatePrivide(taskRuleData.GetRule().TASK_ASSIGN_TYPE);
         }
+
+        /// <summary>The task provider of the task type (the AssignType codes the assignment is started with): wave pick tasks or count tasks; the empty provider for any other type.</summary>
+        public ITaskDataPrivide CreatePrivide(string type)
+        {
+            if (type == SCM.WMS7.DTO.Enum.AssignType.Wave.Code())
+            {
+                return unity.Resolve<WavePickTaskDataPrivide>();
+            }
+            if (type == SCM.WMS7.DTO.Enum.AssignType.InvCount.Code())
+            {
+                return unity.Resolve<InvCountTaskDataPrivide>();
+            }
+            return CreateEmptyPrivide(unity);
+        }
+
+        /// <summary>The provider with no tasks.</summary>
+        private ITaskDataPrivide CreateEmptyPrivide(Quantum.Framework.IWmsWorkContext unity)
+        {
+            return new EmptyTaskDataPrivide();
+        }
     }
 }

@@ -76,6 +76,28 @@ namespace SCM.WMS7.Service.Common.TaskAssign.Privide
             return userAssignedQty[user.USER_ID];
         }
 
+        /// <summary>Loads the count of assigned tasks of each user under the current rule line (GetAssignQty) into the per-rule cache.</summary>
+        public void LoadAssignedQty(List<user_lisense_detail> users)
+        {
+            if (rule == null)
+            {
+                return;
+            }
+            foreach (var user in users)
+            {
+                GetAssignedQty(user);
+            }
+        }
+
+        /// <summary>The user's pick tasks still Assigned under the current rule line.</summary>
+        private int GetAssignQty(string userId)
+        {
+            var ruleId = rule.TASK_ASSIGN_RULE_ID;
+            var lineId = rule.LINE_ID;
+            return taskRepo.GetQueryableByQuery<wave_pick_task>(n => n.TASK_STATUS == WaveTaskStatus.Assigned && n.ASSIGN_BY == userId
+                && n.TASK_ASSIGN_RULE_ID == ruleId && n.TASK_ASSIGN_RULE_LINE_ID == lineId, false).Count();
+        }
+
         /// <summary>
         /// Returns every task in Assigned status regardless of userId; additionalConditions is not
         /// applied.

@@ -78,6 +78,16 @@ namespace SCM.WMS7.Service.Common.Workbench.AdditionalProcessor
                 }
             }
         }
+        /// <summary>
+        /// The rule stock provider, less what this batch has already recorded as used.
+        /// </summary>
+        private SCM.WMS7.Service.Outbound.Inv.IAllocationRuleInvProvide GetAllocationRuleInvProvide()
+        {
+            var provide = new SCM.WMS7.Service.Outbound.Inv.AllocationRuleInvProvideInvUsedDecorator(this.invUsedService);
+            provide.SetProvide(this.workContext.Resolve<SCM.WMS7.Service.Outbound.Inv.IAllocationRuleInvProvide>());
+            return provide;
+        }
+
         private void ReduceInvAvailQty(List<AllocateInvData> allocateDatas)
         {
             foreach (var allocateData in allocateDatas)

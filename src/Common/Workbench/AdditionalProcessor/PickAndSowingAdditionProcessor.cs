@@ -86,6 +86,18 @@ namespace SCM.WMS7.Service.Common.Workbench.AdditionalProcessor
                         && !completedStatus.Contains(w.STATUS.GetValueOrDefault()));
 
         }
+        /// <summary>
+        /// Keeps the orders whose picking is complete: something picked and nothing left allocated
+        /// (the pick completion rate of the workbench data source is 1).
+        /// </summary>
+        private List<string> Filter(List<string> orderIds)
+        {
+            if (orderIds.IsEmpty()) return new List<string>();
+            return repo.GetQueryableByQuery<shipping_order>(w => orderIds.Contains(w.SHIPPING_ORDER_ID)
+                    && (w.TOTAL_ALLOCATED_QTY ?? 0) == 0 && (w.TOTAL_PICKED_QTY ?? 0) > 0)
+                .Select(s => s.SHIPPING_ORDER_ID).ToList();
+        }
+
         public List<string> GetShippingOrderIds(List<string> containerIds)
         {
             return repo.GetQueryableByQuery<shipping_container>(w => containerIds.Contains(w.SHIPPING_CONTAINER_ID)).Select(s => s.SCONTAINER_UDF18).Distinct().ToList();

@@ -180,6 +180,12 @@ namespace SCM.WMS7.Service.Common.Workbench.Assign
             }
         }
 
+        /// <summary>The workbench equipment of the rule's module (equipment_management.MODULE), ordered by equipment id.</summary>
+        private List<equipment_management> GetEquipments(workstation_assignment_rule rule, workstation_assignment_rule_detail detail)
+        {
+            return this.repo.GetByQuery<equipment_management>(n => n.MODULE == rule.MODULE, true).OrderBy(n => n.EQUIPMENT_ID).ToList();
+        }
+
         private void CheckRuleIsActive()
         {
             if (this.ruleRelatedData.GetOrder().IS_ACTIVE != "Y")

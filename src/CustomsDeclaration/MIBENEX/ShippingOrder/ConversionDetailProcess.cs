@@ -67,6 +67,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
             SendMessage();
         }
 
+        /// <summary>
+        /// Queues the converted order as a post event in the warehouse's event_log (sent after the commit
+        /// by the caller's SendEventMessage); the event name is not shown in this tree, so it is this
+        /// process's name.
+        /// </summary>
+        private void SendMessage()
+        {
+            _unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SaveUdfPostEventLog(nameof(ConversionDetailProcess), Order, Order.SHIPPING_ORDER_ID, isDbInsert: true);
+        }
+
         private void RefreshDetails()
         {
             // Only lines flagged SOD_UDF1 "Y" (set in CreateShippingOrderDetail) are kept, which

@@ -330,6 +330,26 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
         }
 
         /// <summary>
+        /// The device task of the module (resolved by the module's name, as LpnReturnLocBase does),
+        /// registered for the request's operation and options and bound to the equipment whose code or
+        /// type is equipmentKey (at the location when several), else to the location's equipment.
+        /// </summary>
+        protected DeviceInteractiveTaskBase GetDeviceInteractiveTask(SCM.WMS7.DTO.Enum.Module module, DeviceInteractiveTaskRequestDTO extension, string equipmentKey, string loc)
+        {
+            var deviceInteractiveTask = unityContainer.Resolve<DeviceInteractiveTaskBase>(module.ToString());
+            deviceInteractiveTask.RegisterTaskInfo(extension.Operation, extension.Options, extension.Strategy);
+            equipment_management equipment = null;
+            if (!string.IsNullOrEmpty(equipmentKey))
+            {
+                var equipments = unityContainer.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                    .GetByQuery<equipment_management>(n => n.EQUIPMENT_CODE == equipmentKey || n.EQUIPMENT_TYPE == equipmentKey, true);
+                equipment = equipments.FirstOrDefault(n => n.DEVICE_LOC == loc) ?? equipments.FirstOrDefault();
+            }
+            deviceInteractiveTask.BindingEquipment(loc, equipment);
+            return deviceInteractiveTask;
+        }
+
+        /// <summary>
         /// 下发出库任务
         /// </summary>
         /// <param name="task"></param>

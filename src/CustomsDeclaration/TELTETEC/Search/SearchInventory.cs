@@ -168,9 +168,43 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Search
     {
         private string _loc;
         private SCM.WMS7.Service.Common.Cache.CacheLocationData _locationData;
+
+        public SearchInventoryByLoc(IWmsWorkContext unity) : base(unity)
+        {
+            _locationData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
+        }
+
         public void SetSearchInfo(string loc)
         {
             _loc = loc;
+        }
+
+        /// <summary>
+        /// The stock rows (INV_QTY above zero) at the searched location (every location when none is set),
+        /// with the location's length, width and height for the volume figures.
+        /// </summary>
+        protected override IQueryable<InventoryQueryByLocDTO> GetData()
+        {
+            return from inv in _dbContext.vinventory
+                   join l in _dbContext.location on inv.LOC equals l.LOC
+                   where inv.INV_QTY > 0 && (string.IsNullOrEmpty(_loc) || inv.LOC == _loc)
+                   select new InventoryQueryByLocDTO
+                   {
+                       SKU_ID = inv.SKU_ID,
+                       LOC = inv.LOC,
+                       INV_QTY = inv.INV_QTY,
+                       AVAILABLE_QTY = inv.AVAILABLE_QTY ?? 0,
+                       LPN_ID = inv.LPN_ID,
+                       LOT = inv.LOT,
+                       KEY_LOT = inv.KEY_LOT,
+                       SKU_PROPERTY = inv.SKU_PROPERTY,
+                       PRODUCE_DATE = inv.PRODUCE_DATE,
+                       EXPIRE_DATE = inv.EXPIRE_DATE,
+                       VENDOR_ID = inv.VENDOR_ID,
+                       LENGTH = l.LENGTH,
+                       WIDTH = l.WIDTH,
+                       HEIGHT = l.HEIGHT
+                   };
         }
 
         protected override List<InventoryQueryByLocDTO> FillData(List<InventoryQueryByLocDTO> datas)

@@ -57,6 +57,42 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
         }
 
         /// <summary>
+        /// The received lines of the period (RECEIPT_DATE, in 30-day slices as AnalysisPickProcessor walks the picks),
+        /// only of these receipts when given: per owner and SKU the received quantity and the distinct receipts.
+        /// </summary>
+        private void AnalysisRdhs(List<string> receiptIds)
+        {
+            var startDate = request.ABC_ANALYSIS_START_DATE.Value.Date;
+            var endDate = request.ABC_ANALYSIS_END_DATE.Value.Date.AddDays(1);
+            while (startDate < endDate)
+            {
+                var sliceEndDate = startDate.AddDays(30);
+                if (sliceEndDate > endDate)
+                {
+                    sliceEndDate = endDate;
+                }
+                var query = repo.GetQueryableByQuery<receipt_detail_history>(c => c.RECEIPT_DATE >= startDate && c.RECEIPT_DATE < sliceEndDate && c.RECEIVED_QTY > 0);
+                if (receiptIds != null)
+                {
+                    query = query.Where(x => receiptIds.Contains(x.RECEIPT_ID));
+                }
+                foreach (var g in query.Select(x => new { x.OWNER_ID, x.SKU_ID, x.RECEIVED_QTY, x.RECEIPT_ID }))
+                {
+                    var key = CommonMethod.GenerateUniqueKey(g.OWNER_ID, g.SKU_ID);
+                    var skuRdh = skuRdhs.GetValueOrDefault(key);
+                    if (skuRdh == null)
+                    {
+                        skuRdh = new AnalysisRdhDTO { OWNER_ID = g.OWNER_ID, SKU_ID = g.SKU_ID, RECEIPT_IDS = new HashSet<string>() };
+                        skuRdhs.Add(key, skuRdh);
+                    }
+                    skuRdh.INBOUND_QTY += g.RECEIVED_QTY.GetValueOrDefault();
+                    skuRdh.RECEIPT_IDS.Add(g.RECEIPT_ID);
+                }
+                startDate = sliceEndDate;
+            }
+        }
+
+        /// <summary>
         /// Returns an empty list when the rule has no receipt constraint or it has no detail rows,
         /// which makes the analysis cover all receipts.
         /// </summary>

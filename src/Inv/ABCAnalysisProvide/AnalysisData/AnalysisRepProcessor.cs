@@ -27,6 +27,37 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
         {
             this.repo = repo;
         }
+
+        /// <summary>
+        /// The replenishment frequency of the period: the replenishments created in it (CREATED_DATE, in 30-day slices as
+        /// AnalysisPickProcessor walks the picks), counted per owner and SKU, keyed like AnalysisRdhProcessor.Analysis.
+        /// </summary>
+        public System.Collections.Generic.Dictionary<string, AnalysisRepDTO> Analysis()
+        {
+            var skuReps = new System.Collections.Generic.Dictionary<string, AnalysisRepDTO>();
+            var startDate = request.ABC_ANALYSIS_START_DATE.Value.Date;
+            var endDate = request.ABC_ANALYSIS_END_DATE.Value.Date.AddDays(1);
+            while (startDate < endDate)
+            {
+                var sliceEndDate = startDate.AddDays(30);
+                if (sliceEndDate > endDate)
+                {
+                    sliceEndDate = endDate;
+                }
+                foreach (var g in repo.GetQueryableByQuery<replenishment>(c => c.CREATED_DATE >= startDate && c.CREATED_DATE < sliceEndDate).Select(x => new { x.OWNER_ID, x.SKU_ID }))
+                {
+                    var key = SCM.WMS7.Service.Common.CommonMethod.GenerateUniqueKey(g.OWNER_ID, g.SKU_ID);
+                    if (!skuReps.TryGetValue(key, out var skuRep))
+                    {
+                        skuRep = new AnalysisRepDTO { OWNER_ID = g.OWNER_ID, SKU_ID = g.SKU_ID };
+                        skuReps.Add(key, skuRep);
+                    }
+                    skuRep.REP_FREQUENCY += 1;
+                }
+                startDate = sliceEndDate;
+            }
+            return skuReps;
+        }
     }
 
     public class AnalysisRepDTO

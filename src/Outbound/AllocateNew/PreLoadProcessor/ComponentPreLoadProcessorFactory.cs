@@ -79,6 +79,26 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.PreLoadProcessor
             }
         }
 
+        /// <summary>
+        /// The location preloaders the filter components need, for the locations of the lines' stock: a SKU-count limit
+        /// reads the stock and the location groups of the locations (LocGroupInvSkuCountConstraint), a prohibited location
+        /// the moves under way (InvMoveLocConstraint).
+        /// </summary>
+        public IPreLoadProcessor CreateInstance()
+        {
+            if (IsExistSkuCountLimit)
+            {
+                compositePreLoadProcessor.Add(workContext.Resolve<LocInvRelatedDataPreLoadProcessor>());
+                compositePreLoadProcessor.Add(workContext.Resolve<LocGroupRelatedDataPreLoadProcessor>());
+            }
+            if (IsProhibitLoc)
+            {
+                compositePreLoadProcessor.Add(workContext.Resolve<LocInvMovingRelatedDataPreLoadProcessor>());
+            }
+            Init(compositePreLoadProcessor);
+            return compositePreLoadProcessor;
+        }
+
         private List<vinventory> GetInvs(List<shipping_order_detail> details, IAllocationInvProvide provide)
         {
             // Uses the first line's owner for every line, so the lines are assumed to share one

@@ -19,8 +19,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.AdditionalProcessor
         private IWmsWorkContext workContext;
 
         /// <summary>
-        /// Repository used by CancelToNew, which is defined in the other part of this partial
-        /// class.
+        /// Repository used by CancelToNew.
         /// </summary>
         private CrudRepositoryBase repo;
 
@@ -38,6 +37,15 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.AdditionalProcessor
         public void Init(CancelLpnLoadPreProcessor preProcessor)
         {
             this.preProcessor = preProcessor;
+        }
+
+        /// <summary>
+        /// Puts the pallet's load lines (and what they loaded) back to New; the steps of that reset are shown nowhere in the
+        /// tree.
+        /// </summary>
+        private void CancelToNew(List<load_order_detail> processData)
+        {
+            throw new System.NotSupportedException("CancelLpnLoadAdditionalProcessor.CancelToNew is not in this tree.");
         }
 
         public void Exceute(load_order data)

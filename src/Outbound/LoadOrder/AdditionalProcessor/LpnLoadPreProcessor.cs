@@ -99,6 +99,27 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.AdditionalProcessor
             }
         }
 
+        /// <summary>
+        /// The stock on the pallet; a blank lpnId gives an empty list rather than a query (as GetLpnOrderIds).
+        /// </summary>
+        private List<vinventory> GetLpnInvs(string lpnId)
+        {
+            if (string.IsNullOrEmpty(lpnId.GetRealString()))
+            {
+                return new List<vinventory>();
+            }
+            return repo.GetQueryableByQuery<vinventory>(n => n.LPN_ID == lpnId && n.INV_QTY > 0, false).ToList();
+        }
+
+        /// <summary>
+        /// Allocates and picks the pallet's stock to the order lines in one step (GetProcessData gives the allocation)
+        /// and returns the picked lines; how the pick rows are created and confirmed here is shown nowhere in the tree.
+        /// </summary>
+        private List<shipping_pick_detail> OneKeyPicked()
+        {
+            throw new System.NotSupportedException("LpnLoadPreProcessor.OneKeyPicked is not in this tree.");
+        }
+
         private List<string> GetLpnOrderIds(string lpnId)
         {
             if (string.IsNullOrEmpty(lpnId.GetRealString()))

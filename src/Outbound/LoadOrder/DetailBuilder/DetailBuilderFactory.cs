@@ -18,6 +18,19 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.DetailBuilder
             this.workContext = workContext;
         }
 
+        /// <summary>
+        /// The builder of the load mode: pick lines (LoadOrderMode.ShippingPick) through ShippingPickDetailBuilder; no
+        /// builder of container lines (LoadOrderMode.ShippingContainer) is in the tree.
+        /// </summary>
+        public IDetailBuilder Create(string mode)
+        {
+            if (mode == SCM.WMS7.DTO.Enum.LoadOrderMode.ShippingPick)
+            {
+                return workContext.Resolve<ShippingPickDetailBuilder>();
+            }
+            throw new System.NotSupportedException($"DetailBuilderFactory.Create({mode}) is not in this tree.");
+        }
+
         public T Create<T>() where T : IDetailBuilder
         {
             // Each builder type comes from the container, so T must be registered there.

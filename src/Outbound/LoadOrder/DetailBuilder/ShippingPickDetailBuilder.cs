@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.DetailBuilder
     /// <summary>
     /// 出货序列到装车拣货详情明细
     /// </summary>
-    public class ShippingPickDetailBuilder : IShippingPickDetailBuilderProvide
+    public class ShippingPickDetailBuilder : IShippingPickDetailBuilderProvide, IDetailBuilder
     {
         private List<shipping_pick_detail> processData;
         private ILoadOrderRelatedData relatedData;

@@ -10,7 +10,7 @@ using Quantum.FrameWorkCore.BaseClass.Service;
 namespace SCM.WMS7.Service.Outbound.LoadOrder.Processor
 {
     /// <summary>
-    /// Holds the work context only and creates nothing itself.
+    /// Creates the flow and cancel processors of the load steps from the work context.
     /// </summary>
     public class LoadOrderFlowProcessorFactory : ILoadOrderFlowProcessorFactory
     {
@@ -22,6 +22,22 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder.Processor
         public LoadOrderFlowProcessorFactory(IWmsWorkContext unity)
         {
             this.unity = unity;
+        }
+
+        /// <summary>
+        /// The flow processor of a step, registered under the step's code (LoadCompleteProcessor for Load).
+        /// </summary>
+        public ILoadOrderFlowProcessor CreateProcess(int step)
+        {
+            return unity.Resolve<ILoadOrderFlowProcessor>(step.ToString());
+        }
+
+        /// <summary>
+        /// The cancel processor of a step, registered under the step's code (CancelLoadCompleteProcessor for Load).
+        /// </summary>
+        public ILoadOrderCancelFlowProcessor CreateCancelProcess(int step)
+        {
+            return unity.Resolve<ILoadOrderCancelFlowProcessor>(step.ToString());
         }
 
     }

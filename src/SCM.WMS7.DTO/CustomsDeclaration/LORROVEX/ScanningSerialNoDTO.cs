@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.CustomsDeclaration.LORROVEX
         public string IS_CHILD_CASE_ID { get; set; }
         public string SKU_ID { get; set; }
         public string GUID { get; set; }
+        public decimal SCANNING_QTY { get; set; }
     }
 }

@@ -53,6 +53,15 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         }
 
         /// <summary>
+        /// The pick rows of stock-up lines (what each line still has to pick, at its location); the disassembly allocation
+        /// builder takes stock rows, and which stock rows a stock-up line stands for is shown nowhere in the tree.
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> GeneratePickDetail(List<production_stockup_detail> stockups)
+        {
+            throw new System.NotSupportedException("DisassemblyOrder.StockupProcessor.GeneratePickDetail is not in this tree.");
+        }
+
+        /// <summary>
         /// 备货
         /// </summary>
         /// <returns></returns>

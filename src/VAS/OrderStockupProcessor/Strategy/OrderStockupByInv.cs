@@ -46,6 +46,17 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor.Strategy
             return GenerateDetails(processData, datas);
         }
 
+        /// <summary>
+        /// The stock to prepare from is the assigned stock set by SetAssignInv, of the line's owner.
+        /// </summary>
+        private IAllocationInvProvide GetAllocationInvProvide(WaveOrderDistributeInfo processData)
+        {
+            var provide = new DummyAllocationInvProvide();
+            provide.SetAssignInv(assignInv);
+            provide.Init(processData.OWNER_ID);
+            return provide;
+        }
+
         private void CheckInvQtyEnough(string skuId, List<vinventory> skuInvs, WaveOrderDistributeInfo processData)
         {
             // Rows with null available quantity are skipped by the sum; no rows at all gives zero.

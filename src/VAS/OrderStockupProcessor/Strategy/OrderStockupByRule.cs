@@ -70,6 +70,29 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor.Strategy
             return details;
         }
 
+        /// <summary>
+        /// The registered allocation-rule stock provider (as the wave distributors take it).
+        /// </summary>
+        private IAllocationRuleInvProvide GetAllocationRuleInvProvide(WaveOrderDistributeInfo processData)
+        {
+            return workContext.Resolve<IAllocationRuleInvProvide>();
+        }
+
+        /// <summary>
+        /// The allocation processor, keeping the stock rows' available quantities and ordering by the rotation rule set
+        /// for the line (as DefaultAllocateDataProcessorByRule sets it up).
+        /// </summary>
+        private AllocateInvProcessor GetAllocateInvProcess()
+        {
+            var processor = workContext.Resolve<AllocateInvProcessor>();
+            processor.SetOptions(new AllocateInvOptions()
+            {
+                IsKeepInvAvailableQty = true,
+                RotationRuleId = rotationRuleId
+            });
+            return processor;
+        }
+
         private void ReduceAllocateData(List<AllocateInvData> allocationData, WaveOrderDistributeInfo processData)
         {
             processData.WAIT_DISTRIBUTE_QTY -= allocationData.Sum(n => n.AllocatedQty);

@@ -180,6 +180,29 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
         }
 
         /// <summary>
+        /// The pick rows of stock-up lines: per line, what is still to pick (STOCKUP_QTY - PICKED_QTY) at its location, in
+        /// its pack, for its VAS line (built by the VAS allocation data builder, as the assembly stock-up does).
+        /// </summary>
+        public List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> GeneratePickDetail(List<production_stockup_detail> stockups)
+        {
+            var builder = unity.Resolve<SCM.WMS7.Service.Common.Processor.AssemblyProcessor.DataBuilder.IVasOrderAllocateDataBuilder>();
+            var picks = new List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO>();
+            foreach (var stockup in stockups)
+            {
+                var detail = relatedData.GetDetails(new List<int> { (int)stockup.ORDER_LINE_ID }).FirstOrDefault();
+                var qty = stockup.STOCKUP_QTY - stockup.PICKED_QTY;
+                if (detail == null || qty <= 0)
+                {
+                    continue;
+                }
+                var invKeys = new Dictionary<SCM.WMS7.DTO.Api.InvKey, decimal> { { new SCM.WMS7.DTO.Api.InvKey { LOC = stockup.LOC }, qty } };
+                var pack = new SCM.WMS7.DTO.Other.PackDetailKey { PACK_ID = stockup.PACK_ID, PACK_QTY = stockup.PACK_QTY, UOM_ID = stockup.UOM_ID, EA_UOM_ID = stockup.EA_UOM_ID };
+                picks.AddRange(builder.Builder(detail, invKeys, pack, stockup));
+            }
+            return picks;
+        }
+
+        /// <summary>
         /// Builds the allocation for one line. When QtyDataProvide has no quantity for the line,
         /// StockupAllQty clears any earlier fixed quantity so the whole remainder is allocated.
         /// </summary>

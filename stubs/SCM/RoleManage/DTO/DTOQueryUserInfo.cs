@@ -16,6 +16,7 @@ namespace SCM.RoleManage.DTO
         public string IsSys { get; set; }
         public string USERINFO_UDF2 { get; set; }
         public string Mobile { get; set; }
+        public string Email { get; set; }
         public string TTID { get; set; }
         public int UserInfoId { get; set; }
     }

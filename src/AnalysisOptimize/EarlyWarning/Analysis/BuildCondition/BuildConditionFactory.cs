@@ -16,5 +16,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.BuildCondition
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which condition builder (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
+        /// column naming it), so it is not written.
+        /// </summary>
+        public IBuildCondition Create(SCM.WMS7.Model.Models.early_warning_rule rule)
+        {
+            throw new System.NotSupportedException("BuildConditionFactory.Create is not in this tree.");
+        }
     }
 }

@@ -14,5 +14,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.GenerateResult
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which result generator (expiry date, stock age, safety stock, stale stock, contract, billing rent) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
+        /// column naming it), so it is not written.
+        /// </summary>
+        public IGenerateResult Create(early_warning_rule rule, early_warning_rule_detail ruleDetail)
+        {
+            throw new System.NotSupportedException("GenerateResultFactory.Create is not in this tree.");
+        }
     }
 }

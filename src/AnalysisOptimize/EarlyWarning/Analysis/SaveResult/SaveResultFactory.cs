@@ -14,5 +14,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.SaveResult
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which result saver (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
+        /// column naming it), so it is not written.
+        /// </summary>
+        public ISaveResult Create(early_warning_rule rule)
+        {
+            throw new System.NotSupportedException("SaveResultFactory.Create is not in this tree.");
+        }
     }
 }

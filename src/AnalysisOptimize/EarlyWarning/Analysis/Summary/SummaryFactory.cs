@@ -14,5 +14,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.Summary
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which summary (per lot, SKU or vendor) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
+        /// column naming it), so it is not written.
+        /// </summary>
+        public ISummary Create(early_warning_rule_detail ruleDetail)
+        {
+            throw new System.NotSupportedException("SummaryFactory.Create is not in this tree.");
+        }
     }
 }

@@ -13,5 +13,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.BuildNoticeData
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which notice data builder (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
+        /// column naming it), so it is not written.
+        /// </summary>
+        public IBuildNoticeData Create(SCM.WMS7.Model.Models.early_warning_rule rule)
+        {
+            throw new System.NotSupportedException("BuildNoticeDataFactory.Create is not in this tree.");
+        }
     }
 }

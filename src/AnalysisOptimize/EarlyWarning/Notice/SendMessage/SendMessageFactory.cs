@@ -13,5 +13,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.SendMessage
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which message sender (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
+        /// column naming it), so it is not written.
+        /// </summary>
+        public ISendMessage Create(SCM.WMS7.Model.Models.early_warning_rule rule)
+        {
+            throw new System.NotSupportedException("SendMessageFactory.Create is not in this tree.");
+        }
     }
 }

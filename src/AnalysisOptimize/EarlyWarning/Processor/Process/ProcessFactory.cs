@@ -16,5 +16,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Processor.Process
 		{
 			this.context = context;
 		}
+
+		/// <summary>
+		/// Which stock action (hold or transfer) a line takes is chosen by its PROCESS_MODE, whose codes the tree shows nowhere (no
+		/// column naming it), so it is not written.
+		/// </summary>
+		public IProcess Create(early_warning_rule_detail ruleDetail)
+		{
+		    throw new System.NotSupportedException("ProcessFactory.Create is not in this tree.");
+		}
 	}
 }

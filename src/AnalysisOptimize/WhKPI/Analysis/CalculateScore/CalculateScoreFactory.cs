@@ -17,5 +17,17 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.CalculateScore
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// The direct-deduction way (K直接扣分法) deducts from the assessment score; the other way scores.
+        /// </summary>
+        public ICalculateScore Create(ScoringWay scoringWay)
+        {
+            if (scoringWay == ScoringWay.K直接扣分法)
+            {
+                return context.Resolve<CalculateScoreDeduction>();
+            }
+            return context.Resolve<CalculateScoreScoring>();
+        }
     }
 }

@@ -1,4 +1,5 @@
 using Autofac;
+using SCM.WMS7.Model.WhKPIData;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
@@ -25,6 +26,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.DataSourceRepository
             // The filter is applied to the query first, so only the ids of matching rows are
             // loaded.
             return this.GetQueryableByQuery().Where(filter).Select(x => x.ASSEMBLY_ID).ToList();
+        }
+
+        /// <summary>
+        /// Loads the orders of these ids; each row is one assessed order (IWhKPIData).
+        /// </summary>
+        public IList<IWhKPIData> GetOrders(List<string> orderIds)
+        {
+            return this.GetQueryableByQuery().Where(x => orderIds.Contains(x.ASSEMBLY_ID)).ToList().Cast<IWhKPIData>().ToList();
         }
     }
 }

@@ -19,5 +19,21 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.DataSourceRepository
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// One repository per assessed business (order kind).
+        /// </summary>
+        public IDataSourceRepository Create(SCM.WMS7.DTO.Enum.AssessmentBusinessType module)
+        {
+            switch (module)
+            {
+                case SCM.WMS7.DTO.Enum.AssessmentBusinessType.Receipt: return context.Resolve<ReceiptDataSourceRepository>();
+                case SCM.WMS7.DTO.Enum.AssessmentBusinessType.ShippingOrder: return context.Resolve<ShippingOrderDataSourceRepository>();
+                case SCM.WMS7.DTO.Enum.AssessmentBusinessType.VasOrder: return context.Resolve<VasOrderDataSourceRepository>();
+                case SCM.WMS7.DTO.Enum.AssessmentBusinessType.InvCount: return context.Resolve<InvCountDataSourceRepository>();
+                case SCM.WMS7.DTO.Enum.AssessmentBusinessType.AssemblyOrder: return context.Resolve<AssemblyOrderDataSourceRepository>();
+                default: return context.Resolve<DisassemblyOrderDataSourceRepository>();
+            }
+        }
     }
 }

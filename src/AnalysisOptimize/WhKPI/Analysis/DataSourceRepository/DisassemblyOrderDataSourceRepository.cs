@@ -1,4 +1,5 @@
 using Autofac;
+using SCM.WMS7.Model.WhKPIData;
 using Quantum.FrameWorkCore.EFEx;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
@@ -21,6 +22,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.DataSourceRepository
         public List<String> GetOrderIds(QueryModel filter)
         {
             return this.GetQueryableByQuery().Where(filter).Select(x => x.DISASSEMBLY_ID).ToList();
+        }
+
+        /// <summary>
+        /// Loads the orders of these ids; each row is one assessed order (IWhKPIData).
+        /// </summary>
+        public IList<IWhKPIData> GetOrders(List<string> orderIds)
+        {
+            return this.GetQueryableByQuery().Where(x => orderIds.Contains(x.DISASSEMBLY_ID)).ToList().Cast<IWhKPIData>().ToList();
         }
     }
 }

@@ -20,5 +20,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Accuracy is counted by the stock-count calculators (IInvCountAccuracyFactory); the rule column that names
+        /// their calculate way is shown nowhere.
+        /// </summary>
+        protected override void AppendKPIData(IList<IWhKPIData> orders, KPIDataDTO kpiData)
+        {
+            throw new System.NotSupportedException("GenerateKPIDataAccuracy.AppendKPIData is not in this tree.");
+        }
     }
 }

@@ -16,5 +16,18 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// One generator per assessment method: accuracy or timeliness.
+        /// </summary>
+        public IGenerateKPIData Create(AssessmentMethod kpiWay)
+        {
+            switch (kpiWay)
+            {
+                case AssessmentMethod.Accuracy: return context.Resolve<GenerateKPIDataAccuracy>();
+                case AssessmentMethod.Timeliness: return context.Resolve<GenerateKPIDataTimeliness>();
+                default: throw new BusinessException($"考核方式{kpiWay}没有匹配的数据生成器");
+            }
+        }
     }
 }

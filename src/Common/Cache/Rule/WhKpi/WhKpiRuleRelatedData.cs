@@ -87,6 +87,12 @@ namespace SCM.WMS7.Service.Common.Cache.Rule.WhKpi
             this.deductPoints = deductPoints;
             this.timeEffectiveness = timeEffectiveness;
         }
+        /// <summary>Drops what is cached for the registered rule, so the next reads load it again.</summary>
+        public void Refresh()
+        {
+            Reset();
+        }
+
         /// <summary>
         /// Clears both child lists, so that after a rule switch they are reloaded for the new
         /// RuleId.

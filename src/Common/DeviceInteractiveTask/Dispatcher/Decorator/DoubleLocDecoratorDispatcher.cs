@@ -169,6 +169,22 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher.Decorator
 			return deviceTask.DeviceInteractiveTaskId;
 		}
 
+		/// <summary>Stores the error of a relocation that could not be made against its passage (an operation_error_log row, ORDER_ID the passage).</summary>
+		private void SavePushErrorMessage(decimal? passage, string message)
+		{
+			CommonMethod.OrderOperationErrorLog(new operation_error_log
+			{
+				OPEARTION_MODULE = Module.MobileDevice.Code(),
+				OPEARTION_FUNCTION = DeviceTaskType.DoubleMove.Code(),
+				OPEARTION_INTERFACE_NAME = nameof(DoubleLocDecoratorDispatcher),
+				OPERATION_DEVICE_TYPE = EnumOperationDeviceType.Server.ToString(),
+				OPERATION_ERROR_CONTENT = message,
+				OPERATION_NAME = DeviceTaskType.DoubleMove.Code(),
+				ORDER_ID = passage?.ToString(),
+				OPERATION_TYPE = nameof(location.PASSAGE),
+			}, iocContainer, iocContainer.Resolve<global::Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>(), CommonMethod.GetWhGid(iocContainer));
+		}
+
 		private void PrepareData(List<string> locIds)
 		{
 			locationData.RegisterIds(locIds);

@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor.GenerateProcess
             // Stock is searched under the SKU owner when set, else the order owner.
             allocationInvProvide.Init(relateData.GetOrder().SKU_OWNER_ID ?? relateData.GetOrder().OWNER_ID);
             allocationInvProvide.SetCondition(invKey);
-            allocationInvProvide.SetCondition(skuLot);
+            allocationInvProvide.SetCondition(skuLot, null);
             // Stock is looked up for the manual item regardless of the detail passed in, so every
             // line draws from the same item.
             assignInvProvide.SetVinventories(allocationInvProvide.GetInvs(new List<string> { skuId }));

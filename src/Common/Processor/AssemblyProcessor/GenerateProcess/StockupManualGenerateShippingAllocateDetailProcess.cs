@@ -32,5 +32,15 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor.GenerateProcess
         /// property to tell assembly orders from other production kinds.
         /// </summary>
         protected override SCM.WMS7.DTO.Enum.ProductionType Type { get => SCM.WMS7.DTO.Enum.ProductionType.Assembly; }
+
+        /// <summary>
+        /// Pick rows of the stock taken, for the component line of the stock-up (the assembly allocation data builder; the
+        /// disassembly form builds them for its order the same way).
+        /// </summary>
+        protected override System.Collections.Generic.List<ShippingPickDetailQueryDTO> Builder(System.Collections.Generic.Dictionary<vinventory, decimal> vins, PackDetailKey packDetail, production_stockup_detail stock)
+        {
+            var detail = System.Linq.Enumerable.FirstOrDefault(relatedData.GetBomDetails(new System.Collections.Generic.List<decimal> { stock.ORDER_LINE_ID }));
+            return wmsWorkContext.Resolve<DataBuilder.IAssemblyAllocateDataBuilder>().Builder(detail, vins, packDetail, stock);
+        }
     }
 }

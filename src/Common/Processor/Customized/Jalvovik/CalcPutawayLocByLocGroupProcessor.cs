@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             }
             // Throws if PT_LOGICAL_LOC is not numeric.
             loc.Seq = Convert.ToDecimal(loc.LOC_SEQ);
-            if (isTwowayZone && direction == LocGroupDirection.ASC)
+            if (isTwowayZone && direction == LocGroupDirection.Front)
             {
                 // Ascending in a two-way zone needs at least as many positions below as pallets,
                 // e.g. seq 3 with 4 pallets fails.
@@ -194,7 +194,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             }
             // HalfFlag is set only for ascending two-way placement outside the left half;
             // otherwise it is left unchanged.
-            if (isTwowayZone && direction == LocGroupDirection.ASC && !CalcPutawayLocTwowayZone.IsLeftHalf(loc.Seq))
+            if (isTwowayZone && direction == LocGroupDirection.Front && !CalcPutawayLocTwowayZone.IsLeftHalf(loc.Seq))
             {
                 HalfFlag = tag;
             }

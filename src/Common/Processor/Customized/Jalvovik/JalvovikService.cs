@@ -68,6 +68,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
 
 
         #region rf备货拣货接口
+#if CANNOT_COMPILE // called by nothing (IJalvovikService declares only SerialSaveAndReceiving); reads RESULT/MSG off the List that CrudRepositoryBase.Procedure returns, of a result DTO that has no such columns
         public List<ShippingStockupDetailQueryDTOEx> SearchVShippingStockupDetails(SearchParameters stockupparameters, string packLevel)
         {
             // Sort keys for priority: High sorts first (1), Middle next (2), and Low or any other
@@ -187,6 +188,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             // handheld works through.
             return shippingStockupDetails.OrderBy(p=>p.PRIORITY_SORT).ThenBy(k=>k.PK_LOGICAL_LOC).ToList();
         }
+#endif
 
 
         /// <summary>
@@ -198,6 +200,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             _jalvovikOptions = jalvovikOptions;
         }
 
+#if CANNOT_COMPILE // called by nothing (IJalvovikService declares only SerialSaveAndReceiving); StockupProcessor.SetProcessData has no isPickSave/updatePickStatus flags anywhere
         /// <summary>
         /// 备货下架
         /// </summary>
@@ -376,6 +379,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
 
 
         }
+#endif
 
         /// <summary>
         /// Links scanned traced codes to the order. A 20-character code is treated as a case ID, a

@@ -63,6 +63,51 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
             }
         }
 
+        /// <summary>
+        /// No new order is pushed while a pick in the zone that was pushed to the labels (PICK_UDF10 = "Y") is not picked yet
+        /// (as the label review task of BaseInfoService.77 checks); the message names the zone and that order.
+        /// </summary>
+        private void CheckHasPickingInZone()
+        {
+            var locIds = crud.GetQueryableByQuery<location>(q => q.ZONE_ID == pieceZoneId, isNoTracking: false).Select(n => n.LOC).ToList();
+            var pickingOrderId = crud.GetQueryableByQuery<shipping_pick_detail>(q => locIds.Contains(q.LOC) && q.ORDER_STATUS_SC < SCM.WMS7.DTO.Enum.OrderStatus.Picked && "Y" == q.PICK_UDF10, isNoTracking: false)
+                .Select(n => n.SHIPPING_ORDER_ID).FirstOrDefault();
+            if (!string.IsNullOrEmpty(pickingOrderId))
+            {
+                throw new BusinessException(string.Format(C.R("Processor_Customized_VALBETO_000015"), this.pieceZoneId, pickingOrderId));
+            }
+        }
+
+        /// <summary>
+        /// The page of orders to push to the labels (DBSql.GetShippingOrderToEleLabelSql), whose picks are of the owners' SKUs bound
+        /// to the zone's piece locations (#SkuWhere#: per owner, OWNER_ID and SKU_ID in its SKUs, as parameters).
+        /// </summary>
+        private List<v_shipping_list> GetShippingOrdersToEleLabel(IWmsWorkContext unity, Dictionary<string, List<sku_replenishment>> skuRepGroupOwners, PageInfo pageInfo)
+        {
+            var dbProvider = unity.Resolve<DbProviderFactory>();
+            var parameters = new List<System.Data.Common.DbParameter>();
+            var ownerWheres = new List<string>();
+            foreach (var owner in skuRepGroupOwners)
+            {
+                var ownerParam = "@pOwner" + ownerWheres.Count;
+                parameters.Add(dbProvider.CreateDbParameter(ownerParam, owner.Key));
+                var skuParams = owner.Value.Select(n => n.SKU_ID).Distinct().Select((sku, i) =>
+                {
+                    var name = ownerParam + "Sku" + i;
+                    parameters.Add(dbProvider.CreateDbParameter(name, sku));
+                    return name;
+                }).ToList();
+                ownerWheres.Add($"(spd.OWNER_ID = {ownerParam} AND spd.SKU_ID IN ({string.Join(",", skuParams)}))");
+            }
+            if (ownerWheres.Count == 0)
+            {
+                return new List<v_shipping_list>();
+            }
+            var sql = string.Format(DBSql.GetShippingOrderToEleLabelSql, (pageInfo.CurrentPage - 1) * pageInfo.PageSize, pageInfo.PageSize)
+                .Replace("#SkuWhere#", string.Join(" OR ", ownerWheres));
+            return crud.SqlQuery<v_shipping_list>(sql, parameters.ToArray());
+        }
+
         private void CheckOrderAllCompleted()
         {
 

@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
             // Entering from the tail of a two-way zone, the seq must be at least the LPN count.
             // Otherwise the slots left are 26 or 7 minus seq plus 1. E.g. seq 5 in a single zone
             // leaves 3 slots.
-            if (isTwowayZone && direction == LocGroupDirection.进尾部)
+            if (isTwowayZone && direction == LocGroupDirection.Front)
             {
                 if (loc.Seq < CalcLpnCount())
                     return false;
@@ -215,7 +215,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
             }
 
 
-            if (isTwowayZone && direction == LocGroupDirection.进尾部)
+            if (isTwowayZone && direction == LocGroupDirection.Front)
             {
                 if (!CalcPutawayLocTwowayZone.IsLeftHalf(loc.Seq))
                     HalfFlag = flag;

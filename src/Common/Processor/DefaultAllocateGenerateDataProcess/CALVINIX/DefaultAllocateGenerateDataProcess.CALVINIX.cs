@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess.C
             // matches only inventory with identical values in those fields.
             var serialGroup = serialList.GroupBy(g => g.GenerateUniqueKey(lotAttrFields.ToArray())).ToDictionary(k => k.Key, v => v.ToList());
             var invLotGroup = invs.GroupBy(g => g.GenerateUniqueKey(lotAttrFields.ToArray())).ToDictionary(k => k.Key, v => v.ToList());
-            var processor = unity.Resolve<AllocationProcessor>();
+            var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor>();
             //唯一查询
             foreach (var group in serialGroup)
             {

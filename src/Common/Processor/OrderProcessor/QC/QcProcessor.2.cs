@@ -24,6 +24,21 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.QC
             return null;
         }
 
+        /// <summary>The QC lines are checked by the QC services (this step has no detail processor); the step itself does no line work.</summary>
+        protected override void Processor()
+        {
+        }
+
+        /// <summary>The receipt header keeps no QC totals (as the palletizing and customized steps leave it).</summary>
+        protected override void UpdateOrderInfo()
+        {
+        }
+
+        /// <summary>The QC step changes no receipt UDF.</summary>
+        protected override void UpdateOrderUdf()
+        {
+        }
+
         /// <summary>
         /// Order matters: histories feed the line totals, line statuses decide the order status,
         /// and that decides the inbound step's status and times.

@@ -22,6 +22,18 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.StockupTiming
         }
 
         /// <summary>
+        /// The replenishments into the location for the owner (and item, when given), cancelled ones
+        /// left out; their confirmed quantity is what covers the stock-up.
+        /// </summary>
+        protected List<replenishment> GetReplenishments(string loc, string ownerId, string skuId = null)
+        {
+            var cancel = SCM.WMS7.DTO.Enum.ReplenishmentStatus.Cancel.ToString();
+            return repo.GetQueryableByQuery<replenishment>(n => n.TO_LOC == loc && n.OWNER_ID == ownerId
+                    && (skuId == null || n.SKU_ID == skuId) && n.REPLENISHMENT_STATUS_SC != cancel)
+                .ToList();
+        }
+
+        /// <summary>
         /// 扎货属性
         /// </summary>
         /// <returns></returns>

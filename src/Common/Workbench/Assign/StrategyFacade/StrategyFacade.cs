@@ -37,6 +37,18 @@ namespace SCM.WMS7.Service.Common.Workbench.Assign.StrategyFacade
         }
 
         /// <summary>
+        /// The assignment strategy of the rule line: the equipment max-task-count strategy (the only one there is, registered by type)
+        /// over the line's task assignment mode for the group tasks, with the line's task data provider.
+        /// </summary>
+        Strategy.IStrategy GetStrategy(List<DimensionGroupTask> groupTasks)
+        {
+            var strategy = workContext.Resolve<Strategy.EquMaxTaskCountStrategy>();
+            strategy.Init(CreateTaskMode(groupTasks), ruleDetail);
+            strategy.SetDataProvider(taskDataProvider);
+            return strategy;
+        }
+
+        /// <summary>
         /// Init must be called first: the assignment way and dimension come from ruleDetail, and an
         /// unknown TASK_ASSIGNMENT_WAY code makes Value throw.
         /// </summary>

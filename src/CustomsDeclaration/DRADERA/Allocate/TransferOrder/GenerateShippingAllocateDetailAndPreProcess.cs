@@ -54,6 +54,77 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dradera.Allocate.TransferOrder {
         public List<string> InvLocs => invLocs ?? (invLocs = new List<string>());
         #endregion
 
+        /// <summary>The collaborators the fields above name, from the work context; the completion rule is this class's own.</summary>
+        public GenerateShippingAllocateDetailAndPreProcess(IWmsWorkContext context, CacheOwnerInfo ownerInfo, CacheShippingOrderRelatedData orderRelatedData,
+            AllocationInvProvide invProvide, AllocationProcessor allocationProcessor, AllocateLpnInvProcessor allocationLpnInvProcessor,
+            AllocateLpnInv.AllocateLpnSort allocateLpnSort, AllocateLpnInv.AllocateLpnFilter allocateLpnFilter) {
+            this.context = context;
+            this.ownerInfo = ownerInfo;
+            this.orderRelatedData = orderRelatedData;
+            this.invProvide = invProvide;
+            this.allocationProcessor = allocationProcessor;
+            this.allocationLpnInvProcessor = allocationLpnInvProcessor;
+            this.allocateLpnSort = allocateLpnSort;
+            this.allocateLpnFilter = allocateLpnFilter;
+            this.lpnComplete = new AllocateLpnComplete();
+        }
+
+        /// <summary>
+        /// The remaining load (kg) at which the equipment counts as full: 1t, as BuildUdf's messages show
+        /// ("剩余载重{1}kg<1t" / ">1t"); CheckEquimentWeight requires more than it.
+        /// </summary>
+        const decimal equipmentWeight = 1000;
+
+        /// <summary>The order registered in the related data must exist (the later checks read it).</summary>
+        private void CheckHasOrder() {
+            if (orderRelatedData.GetOrder() == null) {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在"), C.R("SHIPPING_ORDER_ID"), orderRelatedData.OrderId));
+            }
+        }
+
+        /// <summary>The locations to hold after allocation (HoldLocIds): the source locations of the allocated stock, of those the search found.</summary>
+        private void CalcHoldLocIds(List<string> allocatedLocIds, List<vinventory> searchedInvs) {
+            needHoldLocIds = allocatedLocIds.Where(loc => searchedInvs.Any(n => n.LOC == loc)).ToList();
+        }
+
+        /// <summary>Loads the SKUs and SKU rules of the stock into the owner cache (the filter, sort and weights read them).</summary>
+        private void PrepareSkuAndPack(List<vinventory> invs) {
+            foreach (var owner in invs.GroupBy(n => n.SKU_OWNER_ID ?? n.OWNER_ID)) {
+                var skuIds = owner.Select(n => n.SKU_ID).Distinct().ToArray();
+                ownerInfo.AddSkus(owner.Key, skuIds);
+                ownerInfo.AddSkuRules(owner.Key, skuIds);
+            }
+        }
+
+        /// <summary>Loads the stock's locations into the location cache of this work context (AllocateLpnSort reads them).</summary>
+        private void PrepareLocation(List<vinventory> invs) {
+            context.Resolve<CacheLocationData>().Init(invs.Select(n => n.LOC).Distinct().ToList());
+        }
+
+        /// <summary>
+        /// One pick per allocated inventory row, its whole available quantity, for the order: the order has no lines yet
+        /// (CheckEmptyOrder); its lines are made from these picks and their line ids set back afterwards.
+        /// </summary>
+        private List<ShippingPickDetailQueryDTO> GenerateShippingPickDetails(List<vinventory> invs) {
+            var order = orderRelatedData.GetOrder();
+            return invs.Select(inv => new ShippingPickDetailQueryDTO {
+                ORDER_STATUS_SC = OrderStatus.New.ToString(),
+                ALLOCATED_QTY = inv.AVAILABLE_QTY,
+                LOC = inv.LOC,
+                LOT = inv.LOT,
+                KEY_LOT = inv.KEY_LOT,
+                LPN_ID = inv.LPN_ID,
+                CASE_ID = inv.CASE_ID,
+                WH_ID = order.WH_ID,
+                SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID,
+                OWNER_ID = inv.OWNER_ID,
+                SKU_OWNER_ID = inv.SKU_OWNER_ID,
+                SKU_ID = inv.SKU_ID,
+                SKU_NAME = inv.SKU_NAME,
+                PACK_ID = inv.PACK_ID
+            }).ToList();
+        }
+
         public void Exceute() {
             // Checks run in this order so later ones can rely on earlier ones; the equipment
             // weight check depends on at least one equipment row existing.
@@ -130,7 +201,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dradera.Allocate.TransferOrder {
             var needHoldLocIds = invs.Select(n => n.LOC).Distinct().ToList();
 
             CalcHoldLocIds(needHoldLocIds, oldInvs);
-            return allocationProcessor.GenerateShippingPickDetails(invs, true);
+            return GenerateShippingPickDetails(invs);
         }
 
         List<vinventory> SearchInvs() {
@@ -143,7 +214,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dradera.Allocate.TransferOrder {
             // Inventory is returned ordered by lot receipt date so earlier receipts are allocated
             // first.
             invProvide.SetRotationRuleId(null, BuildSort());
-            return invProvide.GetInvs();
+            return invProvide.GetInvs(null);
         }
 
         private void PrepareData(List<vinventory> invs) {

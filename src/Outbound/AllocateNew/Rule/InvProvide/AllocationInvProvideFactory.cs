@@ -14,5 +14,13 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.InvProvide
             this.workContext = workContext;
         }
 
+        /// <summary>
+        /// A new provider of the warehouse stock (AllocationInvProvide) on each call; owner and conditions are set on it.
+        /// </summary>
+        public IAllocationInvProvide CreateProvide()
+        {
+            return new SCM.WMS7.Service.Inv.AllocationInvProvide.AllocationInvProvide(workContext);
+        }
+
     }
 }

@@ -5,5 +5,9 @@ namespace SCM.Configration.DTO.Query
     {
         public string ItemUdf2 { get; set; }
         public string ItemID { get; set; }
+        public decimal LENGTH { get; set; }
+        public decimal Width { get; set; }
+        public decimal Height { get; set; }
+        public decimal GrossWGT { get; set; }
     }
 }

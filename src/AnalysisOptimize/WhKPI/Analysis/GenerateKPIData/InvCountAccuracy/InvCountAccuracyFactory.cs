@@ -14,5 +14,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData.InvCo
         {
             this.context = context;
         }
+
+        /// <summary>
+        /// Which calculator (by stock, location or SKU) a calculate way names is shown nowhere: AccuracyInvCountCalculateWay
+        /// holds no values and no rule column carries it.
+        /// </summary>
+        public InvCountAccuracyBase Create(AccuracyInvCountCalculateWay calculateWay)
+        {
+            throw new System.NotSupportedException("InvCountAccuracyFactory.Create is not in this tree.");
+        }
     }
 }

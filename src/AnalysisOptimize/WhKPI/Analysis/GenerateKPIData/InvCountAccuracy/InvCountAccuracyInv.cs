@@ -13,5 +13,23 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData.InvCo
         public InvCountAccuracyInv(CrudRepositoryBase repo, IWhKpiRuleRelatedData ruleRelatedData) : base(repo, ruleRelatedData)
         {
         }
+
+        /// <summary>
+        /// Accuracy by stock quantity: the lines' INV_QTY make the total, their DIFF_QTY (absolute when the rule's
+        /// dimension asks) the abnormal part, which the generator takes as an absolute value at the end.
+        /// </summary>
+        protected override void AppendKPIData(System.Linq.IQueryable<inv_count_detail> query, KPIDataDTO kpiData)
+        {
+            foreach (var item in query)
+            {
+                var diffQty = IsCalcAbs ? System.Math.Abs(item.DIFF_QTY.GetValueOrDefault()) : item.DIFF_QTY.GetValueOrDefault();
+                kpiData.TotalCount += (int)item.INV_QTY;
+                kpiData.AbnormalCount += (int)diffQty;
+                if (diffQty != decimal.Zero)
+                {
+                    kpiData.AbnormalOrderIds.Add(item.INVCOUNT_ID);
+                }
+            }
+        }
     }
 }

@@ -8,6 +8,8 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess.TaskSplitStrateg
     /// </summary>
     public interface IContainerSettingDataProvideFactory
     {
+#if CANNOT_COMPILE // no implementation or caller; ContainerSettingCategoryProvide has no members
         List<ContainerSettingCategoryProvide> Create();
+#endif
     }
 }

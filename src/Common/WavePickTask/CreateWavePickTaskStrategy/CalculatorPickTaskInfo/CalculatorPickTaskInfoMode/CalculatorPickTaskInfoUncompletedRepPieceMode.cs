@@ -51,6 +51,16 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         /// </summary>
         protected override bool IsNoUsedInv => true;
 
+        /// <summary>
+        /// This mode takes no stock rows (IsNoUsedInv): its tasks come from uncompleted
+        /// replenishments in CalculatorNoInv, so no row is valid and none is calculated.
+        /// </summary>
+        protected override bool IsValidInv(vinventory inv) => false;
+
+        public override void Calculator(vinventory inv)
+        {
+        }
+
         public override bool IsFollowInvSortRule => false;
 
         public override void Init()
@@ -95,7 +105,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 // early when no more is returned, which prevents it from spinning forever.
                 while (waitItem.SUPLURE_QTY > 0)
                 {
-                    var repDatas = repUncompletedProcessor.GetOneReplenishmentInvQtys(waitItem.SUPLURE_QTY, GroupKey: GroupKey);
+                    var repDatas = repUncompletedProcessor.GetOneReplenishmentInvQtys(waitItem.SUPLURE_QTY, groupKey: GroupKey);
                     if (repDatas.Count == 0)
                     {
                         break;

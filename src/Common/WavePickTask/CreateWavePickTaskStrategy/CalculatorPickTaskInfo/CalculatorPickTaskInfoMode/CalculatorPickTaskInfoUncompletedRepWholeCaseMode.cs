@@ -46,6 +46,16 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
 
         protected override bool IsNoUsedInv => true;
 
+        /// <summary>
+        /// This mode takes no stock rows (IsNoUsedInv): its tasks come from uncompleted
+        /// replenishments in CalculatorNoInv, so no row is valid and none is calculated.
+        /// </summary>
+        protected override bool IsValidInv(vinventory inv) => false;
+
+        public override void Calculator(vinventory inv)
+        {
+        }
+
         public override bool IsFollowInvSortRule => false;
 
         public override void Init()

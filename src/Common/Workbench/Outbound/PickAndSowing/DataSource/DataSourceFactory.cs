@@ -1,6 +1,7 @@
 using Quantum.Applications.Container;
 using Quantum.Framework;
 using System;
+using System.Linq;
 
 namespace SCM.WMS7.Service.Common.Workbench.Outbound.PickAndSowing.DataSource
 {
@@ -28,6 +29,18 @@ namespace SCM.WMS7.Service.Common.Workbench.Outbound.PickAndSowing.DataSource
         public void Init(Type type)
         {
             Init(type.Name);
+        }
+
+        /// <summary>
+        /// The IDataSource class whose short name matches the Init name (case ignored), resolved
+        /// from the work context.
+        /// </summary>
+        public IDataSource Create()
+        {
+            var type = typeof(IDataSource).Assembly.GetTypes()
+                .FirstOrDefault(t => typeof(IDataSource).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && t.Name.ToLower() == typeName)
+                ?? throw new InvalidOperationException($"No data source named {typeName}");
+            return (IDataSource)typeof(IWorkContext).GetMethod(nameof(IWorkContext.Resolve), Type.EmptyTypes).MakeGenericMethod(type).Invoke(workContext, null);
         }
     }
 }

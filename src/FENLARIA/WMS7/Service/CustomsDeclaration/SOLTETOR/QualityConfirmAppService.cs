@@ -120,6 +120,64 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
             SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.Commit(this);
         }
 
+        /// <summary>
+        /// As the DALBEDEX confirm service: moves the matched stock to the other lot status and sets the
+        /// notice and its lines to "20", committed once; a failure is reset and logged.
+        /// </summary>
+        protected void Confirm()
+        {
+            var qService = unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLLYQualityService>();
+            try
+            {
+                UnitOfWorkWrap.ProhibitCommit();
+                Transfer();
+                var editModel = WmsAutoMapper.Mapper.Map<tt_soltetor_quality, LYQualityEditDTO>(order);
+                editModel.ORDER_STATUS_SC = "20";
+                qService.Edit(editModel);
+                foreach (var detail in details)
+                {
+                    var editDetail = WmsAutoMapper.Mapper.Map<tt_soltetor_quality_detail, LYQualityDetailEditDTO>(detail);
+                    editDetail.ORDER_STATUS_SC = "20";
+                    qService.EditDetail(editDetail);
+                }
+                UnitOfWorkWrap.ResetCommit();
+                SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.Commit(this);
+            }
+            catch (Exception ex)
+            {
+                UnitOfWorkWrap.Reset();
+                Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityConfirmAppService.Confirm:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex, false));
+            }
+        }
+
+        /// <summary>
+        /// One stock transfer of every matched row's available qty from its lot status (LOT_ATTR07, read
+        /// by GetVinv) to the other one, as the DALBEDEX service moves SKU_PROPERTY.
+        /// </summary>
+        protected void Transfer()
+        {
+            var skupro = order.QUALITY_STATUS_SC == "10" ? "待检" : "合格";
+            var transferDetails = new List<SCM.WMS7.DTO.Edit.InvTransferDetailEditDTO>();
+            foreach (var a in invs)
+            {
+                var fromInv = WmsAutoMapper.Mapper.Map<vinventory, SCM.WMS7.DTO.Query.InvQueryDTO>(a);
+                var detail = SCM.WMS7.Service.Common.CommonMethod.MapData(fromInv, new SCM.WMS7.DTO.Edit.InvTransferDetailEditDTO(), null, savetype: "FROM_");
+                fromInv.LOT_ATTR07 = skupro;
+                detail = SCM.WMS7.Service.Common.CommonMethod.MapData(fromInv, detail, null, savetype: "TO_");
+                detail.TRANSFER_QTY = a.AVAILABLE_QTY;
+                transferDetails.Add(detail);
+            }
+            var orders = new SCM.WMS7.DTO.Edit.InvTransferEditDTO();
+            orders.OWNER_ID = invs?.FirstOrDefault()?.OWNER_ID;
+            orders.TRANSFER_MODE_SC = "OrderTransfer";
+            orders.TRANSFER_TYPE_SC = "QC";
+            orders.TRANSFER_REASON_SC = "Normal";
+            orders.ORDER_FROM_SC = "FromManual";
+            orders.SKU_OWNER_ID = invs?.FirstOrDefault()?.SKU_OWNER_ID;
+            orders.InvTransferDetails = transferDetails;
+            unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.InvTransferAppService>().OnekeyConfirm(orders);
+        }
+
         protected void ResetVinv()
         {
             GetVinv();

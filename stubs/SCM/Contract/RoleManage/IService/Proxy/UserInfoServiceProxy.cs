@@ -133,6 +133,7 @@ namespace SCM.Contract.RoleManage.IService.Proxy
                 IsActive = user.IsActive,
                 IsSys = user.IsSys,
                 Mobile = user.Mobile,
+                Email = user.Email,
                 DEPARTMENT = user.DEPARTMENT,
                 UserIdentity = user.USER_AUTHORITY_ALL,
                 OwnerID = user.Owners.FirstOrDefault(),

@@ -267,6 +267,18 @@ namespace FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement
             get { return false; }
         }
 
+        /// <summary>The statement's steps in SEQ_NO order (as UpdateOrder reads them).</summary>
+        private List<billing_pay_statement_status> GetProcesses()
+        {
+            return _unity.Resolve<CrudRepository<billing_pay_statement_status>>().GetQueryableByQuery(n => n.ORDER_ID == _order.STATEMENT_ID, false).OrderBy(n => n.SEQ_NO).ToList();
+        }
+
+        /// <summary>Posts the submitted statement (id and warehouse) as an event named after this step.</summary>
+        private void SaveMessage(billing_pay_statement order)
+        {
+            _unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SaveUdfPostEventLog(Description, new SCM.WMS7.DTO.Edit.BillingPayStatementEditDTO { STATEMENT_ID = order.STATEMENT_ID, WH_ID = CommonMethod.GetWhGid(_unity) }, order.STATEMENT_ID);
+        }
+
         public DTO_LOGIN_USER_INFO User
         {
             get

@@ -17,5 +17,12 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         {
             this.workContext = workContext;
         }
+        /// <summary>
+        /// Which pack strategy (by pack code or by pack quantity) and pack level a component takes is held by settings the component does not carry; shown nowhere in the tree.
+        /// </summary>
+        public IAllocateStrategy CreateStrategy(allocate_component component)
+        {
+            throw new System.NotSupportedException("AllocateStrategyFactory.CreateStrategy is not in this tree.");
+        }
     }
 }

@@ -56,6 +56,61 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         }
 
         /// <summary>
+        /// Allocates whole packs of the level given to Init: the stock grouped by pallet (LPN) or case and location
+        /// (Group), a group taken whole only when it is untouched, unmixed unless mixing is allowed, a whole pack when
+        /// that is asked, and within the demand unless exceeding is allowed; the last aisle used is kept for the next sort.
+        /// </summary>
+        public override List<AllocateResultData> Allocate(List<vinventory> invs)
+        {
+            CheckPackDetailSupport();
+            CheckPackDetailExist(PackLevel);
+            var results = new List<AllocateResultData>();
+            var surplusQty = AllocateInfo.CanAllocateQty;
+            IsComplete = Control.IsCompleted(surplusQty);
+            if (IsComplete)
+            {
+                return results;
+            }
+            foreach (var group in Group(invs).Where(g => g.PackLevel == PackLevel))
+            {
+                if (IsInvUsed(group.Invs) || (!isSupportMixKeyLot && IsMixKeyLot(group.Invs)))
+                {
+                    continue;
+                }
+                if (isWholePackQty == true && !IsWholePackQty(group.Invs))
+                {
+                    continue;
+                }
+                if (!IsExcceedAllocate && IsAllocateOver(group.Invs, surplusQty))
+                {
+                    continue;
+                }
+                var groupQty = group.Invs.Sum(n => n.INV_QTY);
+                if (!Control.IsCanAllocate(groupQty, surplusQty))
+                {
+                    continue;
+                }
+                foreach (var inv in group.Invs)
+                {
+                    results.Add(new AllocateResultData { AllocatedQty = inv.INV_QTY, Inv = inv, PackDetail = GetPackDetail() });
+                    inv.AVAILABLE_QTY -= inv.INV_QTY;
+                }
+                surplusQty -= groupQty;
+                if (surplusQty < 0)
+                {
+                    surplusQty = 0;
+                }
+                IsComplete = Control.IsCompleted(surplusQty);
+                if (IsComplete)
+                {
+                    break;
+                }
+            }
+            SetAllocateLastPassageId(results);
+            return results;
+        }
+
+        /// <summary>
         /// 设置是否支持混货
         /// </summary>
         /// <param name="isSupportMixKeyLot"></param>

@@ -35,6 +35,17 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         }
 
         /// <summary>
+        /// The stock filter of an allocate component: the stock whose available quantity stands to the line's
+        /// still-allocatable quantity as the component's ORDER_DIFF_QTY option says (BuildConditions).
+        /// </summary>
+        public SCM.WMS7.Service.Inv.FilterStrategy.IFilterStrategy CreateStrategy(allocate_component component)
+        {
+            var strategy = workContext.Resolve<SCM.WMS7.Service.Inv.FilterStrategy.DefaultFilterStrategy>();
+            strategy.Init(null, BuildConditions(component));
+            return strategy;
+        }
+
+        /// <summary>
         /// 构建条件
         /// </summary>
         /// <returns></returns>

@@ -17,5 +17,12 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         {
             this.workContext = workContext;
         }
+        /// <summary>
+        /// Whether a component groups the stock by aisle (PassageAllocateInvGroup) or not at all (EmptyAllocateInvGroup) is held by a setting the component does not carry; shown nowhere in the tree.
+        /// </summary>
+        public IAllocateInvGroup Create(allocate_component component)
+        {
+            throw new System.NotSupportedException("AllocateInvGroupFactory.Create is not in this tree.");
+        }
     }
 }

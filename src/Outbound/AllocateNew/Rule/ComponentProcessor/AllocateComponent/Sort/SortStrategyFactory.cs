@@ -53,5 +53,12 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
                 }
             };
         }
+        /// <summary>
+        /// Whether a component sorts by the default order or cycles the aisles (by id or by rotation) is held by a setting the component does not carry; shown nowhere in the tree.
+        /// </summary>
+        public SCM.WMS7.Service.Inv.SortStrategy.ISortStrategy CreateStrategy(allocate_component component)
+        {
+            throw new System.NotSupportedException("AllocateSort.SortStrategyFactory.CreateStrategy is not in this tree.");
+        }
     }
 }

@@ -27,5 +27,12 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Conditio
             this.repo = repo;
             this.allocateInfo = allocateInfo;
         }
+        /// <summary>
+        /// Which condition strategies (allocated quantity, and, data provider, SKU pack, SKU replenishment) a component chains is chosen by settings the component does not hold; shown nowhere in the tree.
+        /// </summary>
+        public IConditionStrategy CreateStrategy(SCM.WMS7.Model.Models.condition_component component)
+        {
+            throw new System.NotSupportedException("ConditionStrategyFactory.CreateStrategy is not in this tree.");
+        }
     }
 }

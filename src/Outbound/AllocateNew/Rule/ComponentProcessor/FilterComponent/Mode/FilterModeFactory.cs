@@ -16,5 +16,16 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.FilterCo
         {
             this.workContext = workContext;
         }
+
+        /// <summary>
+        /// The configured mode, the one the component's own settings drive (the component holds no column choosing
+        /// another; the API and stored-procedure modes show no work in the tree).
+        /// </summary>
+        public IFilterMode CreateMode(SCM.WMS7.Model.Models.inv_filter_component component)
+        {
+            var mode = workContext.Resolve<ConfigureFilterMode>();
+            mode.Init(component);
+            return mode;
+        }
     }
 }

@@ -39,6 +39,17 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.FilterCo
             this.dataProviderFactory = dataProviderFactory;
         }        
         /// <summary>
+        /// The stock filter of a filter component: its constraint rule plus the area, zone, passage, location, LPN,
+        /// receipt and forced-matching settings FilterBuilder turns into constraints.
+        /// </summary>
+        public SCM.WMS7.Service.Inv.FilterStrategy.IFilterStrategy CreateStrategy(inv_filter_component component)
+        {
+            var strategy = workContext.Resolve<SCM.WMS7.Service.Inv.FilterStrategy.DefaultFilterStrategy>();
+            strategy.Init(component.CONSTRAINT_ID, new FilterBuilder().BuildConstraints(component));
+            return strategy;
+        }
+
+        /// <summary>
         /// Page ordering comes from the rotation rule's details.
         /// </summary>
         private List<PageInfo> BuildPageInfo(inv_sort_component component)

@@ -45,5 +45,12 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.PrePostC
                 .ThenBy(n => n.LINE_ID)
                 .ToList();
         }
+        /// <summary>
+        /// Which post strategies (null, split to case, update order quantity, trigger replenishment) a component chains is chosen by codes shown nowhere in the tree.
+        /// </summary>
+        public IPostStrategy CreateStrategy(pre_post_component component)
+        {
+            throw new System.NotSupportedException("PostStrategyFactory.CreateStrategy is not in this tree.");
+        }
     }
 }

@@ -11,9 +11,16 @@ using SCM.WMS7.Service.Outbound.AllocateNew.Rule.DTO;
 namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.SortComponent.Mode
 {
     /// <summary>
-    /// Sort mode type with no members of its own.
+    /// Sort mode that sorts through an outside API.
     /// </summary>
     public class CallApiSortMode : SortModeBase
     {
+        /// <summary>
+        /// Sorts the stock by calling an outside API; the API and its answer are shown nowhere in the tree.
+        /// </summary>
+        public override System.Collections.Generic.List<vinventory> Sort(System.Collections.Generic.List<vinventory> invs)
+        {
+            throw new System.NotSupportedException("CallApiSortMode.Sort is not in this tree.");
+        }
     }
 }

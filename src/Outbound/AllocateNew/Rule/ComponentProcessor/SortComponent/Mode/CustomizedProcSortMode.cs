@@ -13,5 +13,12 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.SortComp
     /// </summary>
     public class CustomizedProcSortMode : SortModeBase
     {
+        /// <summary>
+        /// Sorts the stock through a customised stored procedure; which procedure and its parameters are shown nowhere in the tree.
+        /// </summary>
+        public override System.Collections.Generic.List<vinventory> Sort(System.Collections.Generic.List<vinventory> invs)
+        {
+            throw new System.NotSupportedException("CustomizedProcSortMode.Sort is not in this tree.");
+        }
     }
 }

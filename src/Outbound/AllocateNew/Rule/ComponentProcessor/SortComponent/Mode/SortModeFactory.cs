@@ -13,5 +13,16 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.SortComp
         {
             this.workContext = workContext;
         }
+
+        /// <summary>
+        /// The configured mode, the one the component's own settings drive (the component holds no column choosing
+        /// another; the API and stored-procedure modes show no work in the tree).
+        /// </summary>
+        public ISortMode CreateSortMode(SCM.WMS7.Model.Models.inv_sort_component component)
+        {
+            var mode = workContext.Resolve<ConfigureSortMode>();
+            mode.Init(component);
+            return mode;
+        }
     }
 }

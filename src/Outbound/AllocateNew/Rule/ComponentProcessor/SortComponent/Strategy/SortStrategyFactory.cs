@@ -27,6 +27,18 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.SortComp
             this.shareData = shareData;
         }
 
+        /// <summary>
+        /// The stock order of a sort component: its rotation rule's fields, on the stock summed by the component's
+        /// comma-separated INV_SUMMARY_DIMENSION (as SortProcessor reads it).
+        /// </summary>
+        public SCM.WMS7.Service.Inv.SortStrategy.ISortStrategy CreateStrategy(inv_sort_component component)
+        {
+            var strategy = workContext.Resolve<SCM.WMS7.Service.Inv.SortStrategy.DefaultSortStrategy>();
+            var summaryDimension = string.IsNullOrEmpty(component.INV_SUMMARY_DIMENSION) ? new List<string>() : component.INV_SUMMARY_DIMENSION.Split(",").ToList();
+            strategy.Init(BuildPageInfo(component), summaryDimension);
+            return strategy;
+        }
+
         private List<PageInfo> BuildPageInfo(inv_sort_component component)
         {
             return this.GetRotations(component).ToPageInfos();
