@@ -469,6 +469,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+        /// <summary>
+        /// The open (not yet picked) task lines of the carton, taking the carton number as the lines' CASE_ID.
+        /// </summary>
+        private void SetTaskDetailsByCartonNo()
+        {
+            _canPickTaskDetails = _repo.GetQueryableByQuery<wave_pick_task_detail>(q => q.CASE_ID == _cartonNo && q.PICK_STATUS < (decimal)OrderStatus.Picked, false).OrderBy(o => o.PICKED_QTY).ToList();
+        }
+
         private void CheckCatonNo()
         {
             if (string.IsNullOrEmpty(this._cartonNo))

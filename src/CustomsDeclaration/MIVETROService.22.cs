@@ -294,6 +294,38 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Loads the next batch of open task lines matching query (execCount at most, ordered by pick group and order line)
+        /// and groups them by pickGroup (GUID when empty) for GetToPickDetails, leaving skipped groups out
+        /// (as GarbetroService.SetFilterPickDetails without its task map).
+        /// </summary>
+        public void SetFilterPickDetails(QueryModel query, string pickGroup, int execCount)
+        {
+            if (string.IsNullOrEmpty(pickGroup))
+            {
+                pickGroup = "GUID";
+            }
+            if (pickGroupFunc == null)
+            {
+                this.pickGroup = pickGroup;
+                this.filterQuery = new QueryModel { Items = query.Items };
+                this.batchCount = execCount;
+                var exp = new DefaultLambdaExpression<wave_pick_task_detail>();
+                exp.Append(pickGroup);
+                pickGroupFunc = exp.GetExpression<string>().Compile();
+            }
+            if (skipPickGroupIds.Count > 0)
+            {
+                query.Items.Add(new ConditionItem { Field = pickGroup, Method = QueryMethod.NotIn, Value = skipPickGroupIds });
+            }
+            var all = _repo.GetQueryableByQuery<wave_pick_task_detail>(q => q.PICK_STATUS < (decimal)OrderStatus.Picked, false).Where(query).OrderBy(pickGroupFunc)
+                .ThenBy(n => n.ORDER_LINE_ID)
+                .Take(execCount).ToList();
+            isGetAll = all.Count < execCount;
+            allTaskDetails = all.GroupBy(pickGroupFunc).ToDictionary(n => n.Key, n => n.ToList());
+            pickGroupKeys = new Stack<string>(allTaskDetails.Keys);
+        }
+
+        /// <summary>
         /// 记录跳过的明细ID，返回记录的跳过ID
         /// </summary>
         public string RecordSkipDetailId()

@@ -244,6 +244,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                 }
             }
         }
+        /// <summary>
+        /// The pallet the task line's stock sits on: its own LPN_ID, or - for a line fed by replenishment -
+        /// the pallet now holding stock at the pick location (as GarbetroService reads it).
+        /// </summary>
+        private string GetInvLpnId(wave_pick_task_detail taskDetail)
+        {
+            if (string.IsNullOrEmpty(taskDetail.REPLENISHMENT_TASK_ID))
+            {
+                return taskDetail.LPN_ID;
+            }
+            var loc = taskDetail.PICK_LOC;
+            return _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => n.LOC == loc && n.INV_QTY > 0).Select(n => n.LPN_ID).FirstOrDefault() ?? taskDetail.LPN_ID;
+        }
+
         private vinventory GetInvReadData(wave_pick_task_detail taskDetail)
         {
             var lpnId = GetInvLpnId(taskDetail);

@@ -48,6 +48,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _outboundCommonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
         }
 
+        /// <summary>
+        /// Each SKU's case pack, else its each (EA) pack, keyed by the SKU (as BaseInfoService reads
+        /// them for the full-case review).
+        /// </summary>
+        private Dictionary<SkuQueryDTO, pack_detail> GetPackInfoBySku(List<string> skuIds)
+        {
+            var dic = new Dictionary<SkuQueryDTO, pack_detail>();
+            var skuService = _unity.Resolve<ISkuService>();
+            var sP = _unity.Resolve<ISkuPackService>();
+            var skus = skuService.GetSkuQueryByParam(CommonMethod.BuildSearchParameters(new ConditionItem()
+            {
+                Field = $"{nameof(SkuQueryDTO.SKU_ID)}",
+                Value = skuIds,
+                Method = QueryMethod.Contains
+            }));
+            foreach (var skuId in skuIds)
+            {
+                var sku = skus.First(n => n.SKU_ID == skuId);
+                sP.Init(sku.PACK_ID);
+                dic.Add(sku, sP.CasePack == null ? sP.EAPack : sP.CasePack);
+            }
+            return dic;
+        }
+
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
         private string waveId;
         private bool _isNextCustomer;
@@ -474,6 +498,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     DoPick();
                 }
             }
+        }
+
+        /// <summary>
+        /// A serial held on an LPN must be picked from that LPN's stock at the scanned location (CheckInvData).
+        /// </summary>
+        private void CheckSerialLpn()
+        {
+            if (!string.IsNullOrEmpty(InvSerialData.LPN_ID))
+            {
+                CheckInvData();
+            }
+        }
+
+        /// <summary>
+        /// Picks the stock-up lines made for the serial into the shipping container through the wave pick process (its own
+        /// transaction), then records the serial as shipped with the order.
+        /// </summary>
+        private void DoPick()
+        {
+            var process = _unity.Resolve<SCM.WMS7.Service.Common.Processor.IWavePickProcess>();
+            process.SetData(waveId);
+            process.InitPickInfo(pickDto.CUSTOMER_ID, pickDto.SHIPPING_CONTAINER_ID, null, null);
+            process.StockupPick(execStockupDetails);
+            SaveShippingSerialDatas();
         }
 
         private void CkeckPickQty()

@@ -103,6 +103,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;
         }
 
+        /// <summary>
+        /// Allocates the line's open quantity (ORDER_QTY - ALLOCATED_QTY) from the given stock only, as much as it holds
+        /// (manual allocation through DefaultAllocateGenerateDataProcess, as PrilalixService.ManualAllocate). Returns
+        /// "库存不足" when the stock covers less than the line, empty otherwise.
+        /// </summary>
+        private string AllocateMESLockingOrderDetail(v_shipping_detail_list detail, System.Collections.Generic.List<vinventory> invList)
+        {
+            var needQty = (detail.ORDER_QTY ?? 0) - (detail.ALLOCATED_QTY ?? 0);
+            var allocateQty = Math.Min(needQty, invList.Sum(x => x.AVAILABLE_QTY ?? 0));
+            if (allocateQty > 0)
+            {
+                var allocateProcess = _unity.Resolve<SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess.DefaultAllocateGenerateDataProcess>();
+                var conditions = new QueryModel();
+                conditions.Items.Add(new ConditionItem { Field = "LINE_ID", Value = detail.LINE_ID });
+                allocateProcess.Init(detail.SHIPPING_ORDER_ID, detail.SKU_ID, allocateQty, invList, conditions);
+                var allocationAppService = _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.AllocationAppService>();
+                allocationAppService.SetGenerateProcess(allocateProcess);
+                allocationAppService.ManualAllocate(detail.SHIPPING_ORDER_ID, detail.SKU_ID);
+            }
+            return allocateQty < needQty ? "库存不足" : string.Empty;
+        }
+
         private void UpdateAllocateFlag(string orderId, decimal lineId)
         {
             // Commits per line. Lines flagged earlier stay flagged even if a later line fails.
@@ -232,7 +254,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// be below 30. Without an arrival step, only the open pre-QC step is required. Status 30
         /// is treated here as the step's finished state.
         /// </summary>
-        private bool Checkprocesslist(System.Collections.Generic.List<receipt_process> receProcessList, System.Collections.Generic.List<receipt_process_list> processList, VReceiptListQueryDTO item)
+        private bool Checkprocesslist(System.Collections.Generic.List<receipt_process> receProcessList, System.Collections.Generic.List<receipt_process_list> processList, v_receipt_list item)
         {
             bool isok = false;
             if (receProcessList.FirstOrDefault(s => s.RECEIPT_ID == item.RECEIPT_ID && s.IS_RECEIPT_ARRIVAL == "Y") != null)

@@ -629,6 +629,85 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
         /// <summary>
+        /// Allocates qty of the order line from its stock-up rows (each row's open STOCKUP_QTY - PICKED_QTY in turn) and
+        /// picks it at once, then books the picked quantity on the stock-up rows (as BaseInfoService.151's pick by stock-up
+        /// does). Saving is left to the caller's commit.
+        /// </summary>
+        private void AllocateAndPick(decimal? qty, List<shipping_stockup_detail> stockupList, shipping_order order, shipping_order_detail orderDetail)
+        {
+            var needQty = qty ?? 0;
+            var stockups = new List<SCM.WMS7.DTO.Api.ShippingWaveStockupDTO>();
+            foreach (var l in stockupList)
+            {
+                if (needQty <= 0) break;
+                var take = Math.Min(CommonMethod.GetDecValue(l.STOCKUP_QTY - l.PICKED_QTY), needQty);
+                needQty -= take;
+                stockups.Add(new SCM.WMS7.DTO.Api.ShippingWaveStockupDTO() { OWNER_ID = l.OWNER_ID, SHIPPING_ORDER_ID = l.SHIPPING_ORDER_ID, LINE_ID = l.LINE_ID, ORDER_LINE_ID = orderDetail.LINE_ID, SKU_ID = l.SKU_ID, PICKED_QTY = take, IsPLU = false, LOC = l.LOC, LPN_ID = l.LPN_ID });
+            }
+            _allocationProc.SetProcessData(order.SHIPPING_ORDER_ID, orderDetail.LINE_ID, (List<shipping_pick_detail>)null);
+            _stockupProc.SetProcessData(_allocationProc.Detail);
+            _allocationProc.ManualExceute(_stockupProc.GeneratePickDetail(stockups));
+            _pickProc.UpdateWave = false;
+            _pickProc.HasStockup = false;
+            _pickProc.IgnoreStatus();
+            _pickProc.SetProcessData(_allocationProc.Order, _allocationProc.Detail, null);
+            _pickProc.ManualExceute(_allocationProc.PickDetails);
+            var pickedQty = _pickProc.PickDetails.Sum(s => s.PICKED_QTY) ?? 0;
+            _stockupProc.SetProcessData(_pickProc.Detail, null, true, true, true, true, true, true);
+            _stockupProc.SetStockup(stockups);
+            _stockupProc.Exceute(pickedQty);
+        }
+
+        /// <summary>
+        /// The owner's outbound process setting for the order type (as JALROTORService.GetOptionSettting).
+        /// </summary>
+        private owner_op_setting GetOptionSettting(string ownerId, string orderType)
+        {
+            var settings = _unity.Resolve<CacheOwnerInfo>().GetOwnerOpSettings(ownerId);
+            if (settings == null || !settings.Any())
+            {
+                throw new BusinessException("货主没有维护出库流程");
+            }
+            return settings.FirstOrDefault(n => n.ORDER_TYPE_SC == orderType) ?? throw new BusinessException($"货主流程：{ownerId},订单类型：{orderType}，流程未维护");
+        }
+
+        /// <summary>
+        /// A new manual order of the type for the owner and customer, numbered from SHIPPING_ORDER with the owner's prefix
+        /// (as JALROTORService.GetShippingorderEditDTO without the target warehouse).
+        /// </summary>
+        private ShippingOrderEditDTO GetShippingorderEditDTO(owner owner, customer customer, string orderType)
+        {
+            var order = new ShippingOrderEditDTO();
+            order.ORDER_TYPE_SC = orderType;
+            order.ORDER_FROM_SC = nameof(OrderFrom.FromManual);
+            order.ORDER_STATUS_SC = OrderStatus.New.ToString();
+            order.SKU_OWNER_ID = owner.OWNER_ID;
+            order.OWNER_ID = owner.OWNER_ID;
+            order.CREATED_DATE = DateTime.Now;
+            order.REQUEST_SHIP_DATE = DateTime.Now;
+            order.REQUEST_ARRIVAL_DATE = DateTime.Now;
+            order.SHIPPING_ORDER_ID = string.Concat(owner.ASN_ALPHA_PREFIX, NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", _whModel));
+            if (_repo.GetByID<shipping_order>(order.SHIPPING_ORDER_ID) != null)
+            {
+                throw new BusinessException($"订单：{order.SHIPPING_ORDER_ID}，已存在，不能再次创建");
+            }
+            if (customer != null)
+            {
+                order.CUSTOMER_ID = customer.CUSTOMER_ID;
+                order.CUSTOMER_NAME = customer.CUSTOMER_NAME;
+                order.CUSTOMER_ADDRESS = customer.CUSTOMER_ADDRESS;
+                order.CUSTOMER_CITY = customer.CUSTOMER_CITY;
+                order.CUSTOMER_STATE = customer.CUSTOMER_STATE;
+                order.CUSTOMER_COUNTY = customer.CUSTOMER_COUNTY;
+                order.CUSTOMER_CONTACT = customer.CUSTOMER_CONTACT1;
+                order.CUSTOMER_EMAIL = customer.CUSTOMER_EMAIL1;
+                order.CUSTOMER_FAX = customer.CUSTOMER_FAX1;
+                order.CUSTOMER_GROUP = customer.CUSTOMER_GROUP;
+            }
+            return order;
+        }
+
+        /// <summary>
         /// 备货完成
         /// </summary>
         /// <param name="stockupList"></param>

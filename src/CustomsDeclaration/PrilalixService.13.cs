@@ -97,6 +97,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return list;
         }
       
+        /// <summary>
+        /// The grouping key of a row: the values of the given fields, in order, joined by "|" (a missing field or null value
+        /// counts as empty).
+        /// </summary>
+        private static string GetGroupKeyCN(object row, List<string> fields)
+        {
+            return string.Join("|", fields.Select(f => row.GetType().GetProperty(f)?.GetValue(row)?.ToString() ?? string.Empty));
+        }
+
+        private static string GetShippingGroupKeyCN(object row, List<string> fields) => GetGroupKeyCN(row, fields);
+
         private List<PickDetailGroupDTO> ProcessNextLoc(List<PickDetailGroupDTO> detailList, string nextVal, string loc)
         {
             if (detailList == null || !detailList.Any())

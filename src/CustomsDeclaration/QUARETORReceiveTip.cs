@@ -52,6 +52,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return result;
         }
 
+        // The receipt's putaway details (all when lineIds is empty) give the SKUs and owners whose items are read.
+        private List<ItemAllQueryDTO> GetItems(string receiptId, List<decimal> lineIds)
+        {
+            var receiptRelatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData>();
+            receiptRelatedData.Register(receiptId);
+            var putawayDetails = lineIds.Any() ? receiptRelatedData.GetPutawayDetails(lineIds) : receiptRelatedData.GetPutawayDetails();
+            return SCM.WMS7.Proxy.ThirdParty.SCMConfigrationClinet.GetInstance().SearchItems(BuildItemSearchParameters(
+                putawayDetails.Select(a => a.SKU_ID).Distinct().ToList(), putawayDetails.Select(a => a.OWNER_ID).Distinct().ToList()));
+        }
+
         public SearchParameters BuildItemSearchParameters(List<string> skuIds, List<string> ownerIds)
         {
             // The IN filters on ItemID and OwnerID are combined under a limit of 1000.

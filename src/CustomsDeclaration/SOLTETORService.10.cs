@@ -171,6 +171,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
+#if CANNOT_COMPILE // never called; its inputs (_orderId/_lpnId/_loc/_pickInfo/_canPickStatus, set by the IYLLYService.SetParam forms nobody wrote) and the checks it runs (CheckOrderExist/CheckOrderStaus/CheckOrderDetailExist/CheckCanPickOrderDetail...) are written nowhere in the tree
         public bool PickByLot(decimal qty, LotAttributeDTO LotAttribute)
         {
             // These checks run before the transaction opens and must populate CanPickOrderDetail,
@@ -339,5 +340,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UpdateWaveStatus();
             return true;
         }
+#endif
     }
 }

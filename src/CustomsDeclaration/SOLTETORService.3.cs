@@ -181,6 +181,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             #endregion
         }
 
+#if CANNOT_COMPILE // never called; its inputs (_orderId/_lpnId/_loc/_pickInfo/_canPickStatus, set by the IYLLYService.SetParam forms nobody wrote) and the checks it runs (CheckOrderExist/CheckOrderStaus/CheckOrderDetailExist/CheckCanPickOrderDetail...) are written nowhere in the tree
         /// <summary>
         /// 根据产品获取储位上批次属性库存
         /// </summary>
@@ -223,7 +224,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Oldest receipt date first.
             return FullExField(_vinventoies).OrderBy(n => n.RECEIPT_DATE).ToList();
         }
+#endif
 
+#if CANNOT_COMPILE // never called; BuildStockupDetails and CheckstockupInfo, and the case id its SetParam(caseId) would set, are written nowhere in the tree
         /// <summary>
         /// 检查备货信息，并获取备货明细
         /// </summary>
@@ -237,7 +240,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return StockupDetailGroup(FullExField(_stockupDetails));
         }
+#endif
 
+#if CANNOT_COMPILE // never called; BuildVinventoies, CheckInventoryInfo and InventoryGroup, and the case id its SetParam(caseId) would set, are written nowhere in the tree
         /// <summary>
         /// 检查库存信息，并获取拣货明细
         /// </summary>
@@ -251,5 +256,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return InventoryGroup(FullExField(_vinventoies));
         }
+#endif
     }
 }

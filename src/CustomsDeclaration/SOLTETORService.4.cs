@@ -46,6 +46,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class SOLTETORService : BaseService, SCM.WMS7.Service.IService.IYLLYService
     {
+#if CANNOT_COMPILE // never called; its inputs (_orderId/_lpnId/_loc/_pickInfo/_canPickStatus, set by the IYLLYService.SetParam forms nobody wrote) and the checks it runs (CheckOrderExist/CheckOrderStaus/CheckOrderDetailExist/CheckCanPickOrderDetail...) are written nowhere in the tree
         public bool Pick()
         {
             CheckPickInfoVaild(); //检查拣配数据合法性
@@ -226,7 +227,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // ORDER_QTY totals 10 and picks consumed 10, finalResult reaches 0.
             return finalResult == 0;
         }
+#endif
 
+#if CANNOT_COMPILE // never called; its inputs (_orderId/_lpnId/_loc/_pickInfo/_canPickStatus, set by the IYLLYService.SetParam forms nobody wrote) and the checks it runs (CheckOrderExist/CheckOrderStaus/CheckOrderDetailExist/CheckCanPickOrderDetail...) are written nowhere in the tree
         public void StockupPick()
         {
             CheckPickInfoVaild(); //检查拣配数据合法性
@@ -318,6 +321,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //更新波次状态【事物外避免影响配分事物】
             UpdateWaveStatus();
         }
+#endif
 
         private void ProceExecuteSqlCommand()
         {

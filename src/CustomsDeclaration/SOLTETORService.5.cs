@@ -200,6 +200,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork.Commit();
         }
 
+        /// <summary>
+        /// Adds the scanned quantity to the order line's scan counter SOD_UDF9 (shipping_detail_udf; GetLPNDetailEX sums it
+        /// against the picked quantity), adding the line's udf row when it has none; the caller commits.
+        /// </summary>
+        private void UpdateOrderDetail(decimal lineId, decimal? qty, string shippingOrderId)
+        {
+            var udf = _repo.Get<shipping_detail_udf>(d => d.SHIPPING_ORDER_ID == shippingOrderId && d.LINE_ID == lineId);
+            if (udf == null)
+            {
+                _repo.Insert(new shipping_detail_udf { SHIPPING_ORDER_ID = shippingOrderId, LINE_ID = lineId, SOD_UDF9 = (qty ?? 0).ToString() });
+                return;
+            }
+            udf.SOD_UDF9 = ((string.IsNullOrEmpty(udf.SOD_UDF9) ? 0 : Convert.ToDecimal(udf.SOD_UDF9)) + (qty ?? 0)).ToString();
+            _repo.Update(udf);
+        }
+
+
         public ItemQueryDTO GetItemByItemUdf2(string ItemUdf2)
         {
             SearchParameters criteria = new SearchParameters();

@@ -51,11 +51,13 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <returns></returns>
         List<VInventoryQueryDTOEx> GetInventoiesByCaseId();
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 获取指定Sku、储位、lot1下所有lot2、lot3都相同的详细库存
         /// </summary>
         /// <returns></returns>
         List<VInventoryQueryDTOEx> GetInventoiesByLotAttribute();
+#endif
         List<ShippingOrderDetailQueryDTOEx> GetShippingOrderDetails(SearchParameters searchParameters);
         List<ShippingOrderDetailQueryDTOEx> GetGroupShippingOrderDetails(SearchParameters searchParameters);
         /// <summary>
@@ -68,22 +70,30 @@ namespace SCM.WMS7.Service.IService
         /// </summary>
         /// <returns></returns>
         List<ShippingPickDetailQueryDTOEx> GetGroupShippingPickDetails(SearchParameters searchParameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns the matching stock but no separate check result, so a failed check surfaces only
         /// as an exception.
         /// </summary>
         List<VInventoryQueryDTOEx> CheckAndGetPickInventoiesByCaseId();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 检查备货的在库数量、色号、皇冠等级 
         /// </summary>
         /// <returns></returns>
         List<ShippingStockupDetailQueryDTOEx> CheckAndGetStockupDetailByCaseId();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Pick reports its outcome as a bool while StockupPick returns nothing; callers of Pick
         /// must test the result.
         /// </summary>
         bool Pick();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         void StockupPick();
+#endif
         List<v_shipping_detail_list> SearchShippingDetails(SearchParameters searchParameters);
         List<vinventory> SearchVinventory(SearchParameters searchParameters);
         List<shipping_stockup_detail> SearchShippingStockupDetails(SearchParameters searchParameters);
@@ -158,9 +168,11 @@ namespace SCM.WMS7.Service.IService
 
         void BindLPNToPutWayDteail(List<BatchPutawayPara> batchputawaypara);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Returns a bool like Pick; qty is a decimal, so fractional quantities can be requested.
         /// </summary>
         bool PickByLot(decimal qty, LotAttributeDTO LotAttribute);
+#endif
     }
 }

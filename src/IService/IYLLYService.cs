@@ -46,18 +46,28 @@ namespace SCM.WMS7.Service.IService
 #if CANNOT_COMPILE // nobody implements or calls it
         List<VInventoryQueryDTOEx> GetInventoiesByCaseId();
 #endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<VInventoryQueryDTOEx> GetInventoiesByLotAttribute();
+#endif
         List<ShippingOrderDetailQueryDTOEx> GetShippingOrderDetails(SearchParameters searchParameters);
         List<ShippingOrderDetailQueryDTOEx> GetGroupShippingOrderDetails(SearchParameters searchParameters);
         List<ShippingPickDetailQueryDTOEx> GetShippingPickDetails(SearchParameters searchParameters);
         List<ShippingPickDetailQueryDTOEx> GetGroupShippingPickDetails(SearchParameters searchParameters);
+#if CANNOT_COMPILE // nobody implements or calls it
         List<VInventoryQueryDTOEx> CheckAndGetPickInventoiesByCaseId();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         List<ShippingStockupDetailQueryDTOEx> CheckAndGetStockupDetailByCaseId();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Runs on the state left by SetParam. The bool reports whether the pick went through.
         /// </summary>
         bool Pick();
+#endif
+#if CANNOT_COMPILE // nobody implements or calls it
         void StockupPick();
+#endif
         List<v_shipping_detail_list> SearchShippingDetails(SearchParameters searchParameters);
         List<vinventory> SearchVinventory(SearchParameters searchParameters);
         List<shipping_stockup_detail> SearchShippingStockupDetails(SearchParameters searchParameters);
@@ -109,11 +119,13 @@ namespace SCM.WMS7.Service.IService
         void BindLPNToPutWayDteail(List<DTO.Other.BatchPutawayPara> batchputawaypara);
 #endif
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// Picks the given quantity of the stock that matches the lot attributes, using the order
         /// context set by SetParam.
         /// </summary>
         bool PickByLot(decimal qty, LotAttributeDTO LotAttribute);
+#endif
     }
 
 }

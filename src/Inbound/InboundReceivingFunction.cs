@@ -13,8 +13,8 @@ using SCM.WMS7.Service.Inbound.Processor.Helper;
 namespace SCM.WMS7.Service.Inbound
 {
     /// <summary>
-    /// Holds the receipt options for this instance; only the setter is shown, so options stay null
-    /// until it is called.
+    /// Receiving and cancel-receiving of one loaded line, through InboundFunction; the receipt options
+    /// stay null until SetRecevingOptions is called.
     /// </summary>
     public class InboundReceivingFunction : IInboundReceivingFunction
     {

@@ -48,6 +48,12 @@ namespace SCM.WMS7.Service.Inv
 
         public bool IsComplate { get; set; }
 
+        public ABCAnalysisService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         ABCExecuteAnalysisOptions options;
         private ABCExecuteAnalysisOptions Options
         {
@@ -183,13 +189,28 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
-        /// Picks the detail, analysis and execute services (IABCAnalysisGeneralDetailService by shipping info or by
-        /// inventory, IABCAnalysisAnalysisService by rotation or by SKU price, IABCAnalysisExecuteService) for the rule's
-        /// ABC_CYCLE_TYPE; which cycle type takes which services is shown nowhere in the tree.
+        /// The detail, analysis and execute services of the rule's ABC_CYCLE_TYPE (the order's rule, else the request's):
+        /// the weighted types (ABCRuleService.CheckWeight asks the five weights of every type but Ordinal) weigh the
+        /// shipping figures (GeneralDetailByShippingInfoService, AnlysisByRotationService) and keep the SKU's ABC code
+        /// (ExecuteUpdateABCService); Ordinal, without weights, ranks the stocked SKUs by cost price
+        /// (GeneralDetailByInvService, AnlysisBySkuPriceService) and keeps the ABC value (ExecuteUpdateABCValueService).
         /// </summary>
         void BuildIABCAnalysisByCycleTypeService(ABCExecuteAnalysisEditDTO request)
         {
-            throw new NotSupportedException("ABCAnalysisService.BuildIABCAnalysisByCycleTypeService is not in this tree.");
+            string ruleId = order?.ABC_RULE_ID ?? request?.ABC_RULE_ID;
+            var cycleType = repo.Get<abc_rule>(n => n.ABC_RULE_ID == ruleId)?.ABC_CYCLE_TYPE;
+            if (AbcCycleType.Ordinal.Ordinal().ToString() == cycleType)
+            {
+                _generalDetailService = unity.Resolve<SCM.WMS7.Service.Inv.ABCAnalysisProvide.GeneralDetailByInvService>();
+                _analysisService = unity.Resolve<SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnlysisBySkuPriceService>();
+                _executeService = unity.Resolve<SCM.WMS7.Service.Inv.ABCAnalysisProvide.ExecuteUpdateABCValueService>();
+            }
+            else
+            {
+                _generalDetailService = unity.Resolve<SCM.WMS7.Service.Inv.ABCAnalysisProvide.GeneralDetailByShippingInfoService>();
+                _analysisService = unity.Resolve<SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnlysisByRotationService>();
+                _executeService = unity.Resolve<SCM.WMS7.Service.Inv.ABCAnalysisProvide.ExecuteUpdateABCService>();
+            }
         }
 
         void CheckHasDetails(List<abc_analysis_detail> details)

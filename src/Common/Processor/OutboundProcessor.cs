@@ -871,6 +871,25 @@ namespace SCM.WMS7.Service.Common.Processor
             SendOMSStatusMessage(order);
         }
 
+        /// <summary>
+        /// Many-orders form: recomputes each given order's status from its given lines and, where it
+        /// changed, sets it and adds the UPDATE to ExecSqlStr (run by the caller).
+        /// </summary>
+        public void UpdateOrderStatus(List<shipping_order> orders, List<shipping_order_detail> details)
+        {
+            _execSql ??= new StringBuilder();
+            foreach (var order in orders)
+            {
+                var status = _outboundCommonMethod.GetShippingOrderStatus(order.SHIPPING_ORDER_ID, _context, details.Where(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID).ToList());
+                if (status == order.ORDER_STATUS_SC)
+                {
+                    continue;
+                }
+                order.ORDER_STATUS_SC = status;
+                _execSql.Append($"UPDATE shipping_order SET ORDER_STATUS_SC = {status} WHERE SHIPPING_ORDER_ID = '{order.SHIPPING_ORDER_ID.Replace("'", "''")}';");
+            }
+        }
+
         public virtual void UpdateOrderStatus()
         {
             var oldstatus = _order.ORDER_STATUS_SC;

@@ -35,6 +35,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
         string waybillNo;
+        // The equipment status this process records: arrived ("11", the status an existing row is set to below).
+        readonly string equipmentArrivalStatus = "11";
         ReceiptEquipmentDetailService equipMentService;
 
         receipt_appointment_detail appointmentDetail;
@@ -169,6 +171,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
             return repo.GetQueryableByQuery<receipt_appointment_detail>(a => a.RECEIPT_ID == this.cacheReceiptRelatedData.OrderId)
                 .OrderByDescending(a => a.LINE_ID).Select(w => w.LINE_ID).FirstOrDefault();
         }        
+
+        decimal GenerateNextAppointmentLineId() => GetAppointmentDetailMaxLineId() + 1;
 
         void CreateAppointment()
         {

@@ -26,6 +26,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         receipt order;
         sku_rule skuRule;
 
+        public MulitPOReceivingPreReceivingProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            containerService = unity.Resolve<CustomizedContainerService>();
+            relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            skuService = unity.Resolve<ISkuService>();
+        }
+
+        /// <summary>
+        /// Queues the changed SKU rule as a post event in the warehouse's event_log (sent after the commit); the event name
+        /// is not shown in this tree, so it is this process's name.
+        /// </summary>
+        void SendMessage()
+        {
+            unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>().SaveUdfPostEventLog(nameof(MulitPOReceivingPreReceivingProcess), skuRule, skuRule.SKU_ID, isDbInsert: true);
+        }
+
         public void Init(string lpnId)
         {
             containerService.Init(lpnId);

@@ -154,6 +154,46 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
                 invMoveService.CreateAndOneClickAllocate(invMove,detailDTOList);
             }
         }
+        /// <summary>
+        /// Raises one outbound abnormal work order per shipping order of Data, one line per SKU with the cancelled
+        /// quantity, against the order's owner (as AbnormalWorkOrderByPickAdditionalProcessor does).
+        /// </summary>
+        private void CreateAbnormalWorkOrder()
+        {
+            var ownerInfo = unity.Resolve<SCM.WMS7.Service.Common.CacheOwnerInfo>();
+            foreach (var orderGroup in Data.GroupBy(n => n.Key.SHIPPING_ORDER_ID))
+            {
+                orderRelatedData.Register(orderGroup.Key);
+                var order = orderRelatedData.GetOrder();
+                var owner = ownerInfo.GetOwner(order.OWNER_ID);
+                var workOrderId = abnormalWorkOrderService.Create(new AbnormalWorkOrderEditDTO
+                {
+                    BUSINESS_MODULE = SCM.WMS7.DTO.Enum.BusinessModule.Exwarehouse,
+                    SOURCE_ORDER_ID = orderGroup.Key,
+                    SOURCE_EXTERNAL_ID = order.EXTERNAL_ORDER_ID,
+                    ABNORMAL_ESCALATION_DATE = System.DateTime.Now,
+                    ABNORMAL_ESCALATION_BY = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.UserID
+                });
+                int lineId = 1;
+                foreach (var sku in orderGroup.GroupBy(n => n.Key.SKU_ID))
+                {
+                    abnormalWorkOrderService.CreateDetail(new AbnormalWorkOrderDetailEditDTO
+                    {
+                        ABNORMAL_WORK_ORDER_ID = workOrderId,
+                        LINE_ID = lineId++,
+                        SKU_ID = sku.Key,
+                        SKU_NAME = sku.First().Key.SKU_NAME,
+                        ABNORMAL_QTY = sku.Sum(n => n.Value),
+                        OWNER_ID = order.OWNER_ID,
+                        OWNER_NAME = owner?.OWNER_NAME,
+                        ABNORMAL_OBJECT = AbnormalObject.Owner,
+                        ABNORMAL_OBJECT_ID = order.OWNER_ID,
+                        ABNORMAL_OBJECT_NAME = owner?.OWNER_NAME
+                    });
+                }
+            }
+        }
+
         private void CheckInvMoveToLocEmpty(string toLoc)
         {
             if(string.IsNullOrEmpty(toLoc))

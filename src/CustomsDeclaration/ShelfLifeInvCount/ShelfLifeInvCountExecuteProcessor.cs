@@ -203,6 +203,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration.ShelfLifeInvCount
         }
 
         /// <summary>
+        /// The stock of the source count line: its owner, SKU, location, lot, LPN and case.
+        /// </summary>
+        private List<vinventory> GetInvs()
+        {
+            var d = SourceDetail;
+            return repo.GetByQuery<vinventory>(x => x.OWNER_ID == d.OWNER_ID && x.SKU_ID == d.SKU_ID && x.LOC == d.LOC && x.LOT == d.LOT && x.LPN_ID == d.LPN_ID && x.CASE_ID == d.CASE_ID);
+        }
+
+        /// <summary>
+        /// Whether a transfer line changes any lot attribute: some FROM_x differs from its TO_x (null and empty count as
+        /// equal), leaving out the stock keys LOT, KEY_LOT, LOC, LPN_ID and CASE_ID.
+        /// </summary>
+        private static bool IsLotDiff(InvTransferDetailEditDTO x)
+        {
+            var keys = new[] { "LOT", "KEY_LOT", "LOC", "LPN_ID", "CASE_ID" };
+            var type = typeof(InvTransferDetailEditDTO);
+            return type.GetProperties().Where(p => p.Name.StartsWith("FROM_") && !keys.Contains(p.Name.Substring(5))).Any(p =>
+            {
+                var to = type.GetProperty("TO_" + p.Name.Substring(5));
+                return to != null && (p.GetValue(x)?.ToString() ?? string.Empty) != (to.GetValue(x)?.ToString() ?? string.Empty);
+            });
+        }
+
+        /// <summary>
         /// 只拿批次有差异的
         /// </summary>
         /// <param name="InvTransferDetail"></param>

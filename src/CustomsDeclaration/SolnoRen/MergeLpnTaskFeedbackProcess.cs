@@ -14,6 +14,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         private CrudRepositoryBase repo;
         private ITaskRelatedData relatedData;
 
+        public MergeLpnTaskFeedbackProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<ITaskRelatedData>();
+        }
+
+        /// <summary>
+        /// The loading instruction is done: the task's shipping order is shipped whole.
+        /// </summary>
+        private void Shipping()
+        {
+            unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.ShippingAppService>().ShippingWholeOrder(new System.Collections.Generic.List<string> { TaskDetail.ORDER_ID });
+        }
+
         public void Init(string taskId)
         {
             relatedData.Register(taskId);

@@ -18,6 +18,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
         protected string _ownerId;
         protected sku _sku;
 
+        public GetSuggestLocService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
+        /// <summary>
+        /// The owner's SKU being put away (null when it does not exist; CheckSku reports that).
+        /// </summary>
+        void InitSkuInfo()
+        {
+            _sku = _ownerInfo.GetSku(_ownerId, _skuId);
+        }
+
+        /// <summary>
+        /// The stock (INV_QTY > 0) now on the location being checked.
+        /// </summary>
+        IQueryable<inv_lot_loc_lpn_case> GetInventies()
+        {
+            var loc = _loctionModel.LOC;
+            return _repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => n.LOC == loc && n.INV_QTY > 0);
+        }
+
         GetSuggestLocOperation _operation;
 
         protected decimal _putawayQty = 0;

@@ -1,6 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
-    public class AccuracyInvCountCalculateWay
+    /// <summary>How an accuracy KPI rule counts stock-count accuracy (wh_kpi_rule.CALCULATION_WAY); one per
+    /// calculator (InvCountAccuracyInv / InvCountAccuracyLoc / InvCountAccuracySku).</summary>
+    public enum AccuracyInvCountCalculateWay
     {
+        Inv,
+        Loc,
+        Sku,
     }
 }

@@ -33,6 +33,8 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public string INVENTORY_ID { get; set; }
+        public string SOD_UDF11 { get; set; }
         public string SOD_UDF27 { get; set; }
         public string SOD_UDF29 { get; set; }
         public string SOD_UDF30 { get; set; }

@@ -11,6 +11,8 @@ namespace SCM.WMS7.Model.Models
     public partial class early_warning_rule
     {
         public string EARLY_WARNING_RULE_ID { get; set; }
+        public string EARLY_WARNING_MODULE { get; set; }
+        public string EARLY_WARNING_TYPE { get; set; }
         public string IS_ACTIVE { get; set; }
         public string OWNER_ID { get; set; }
         public string TIMER_ID { get; set; }

@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string NOTICE_EMAIL { get; set; }
         public string NOTICE_FORM { get; set; }
+        public string NOTICE_MODE { get; set; }
         public string NOTICE_OBJECT { get; set; }
         public string NOTICE_TEMPLATE { get; set; }
     }

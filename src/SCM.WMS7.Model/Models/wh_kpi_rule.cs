@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string ASSESSMENT_WAY { get; set; }
         public decimal? ASSESSMENT_WEIGHT { get; set; }
         public string BUSINESS_TYPE { get; set; }
+        public string CALCULATION_WAY { get; set; }
         public string DEDUCTION_WAY { get; set; }
         public string INCLUDING_TODAY { get; set; }
         public string IS_ACTIVE { get; set; }

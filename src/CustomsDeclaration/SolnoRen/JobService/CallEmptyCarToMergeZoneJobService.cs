@@ -263,6 +263,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
         }
 
         /// <summary>
+        /// Each order's outbound containers that carry an LPN (the pallets to merge onto the cart), found through the
+        /// container lines of the order.
+        /// </summary>
+        private List<ShippingContainerInfo> GetShippingContainers(List<string> shippingOrderIds)
+        {
+            var links = dbContext.shipping_container_detail.AsNoTracking()
+                .Where(detail => shippingOrderIds.Contains(detail.SHIPPING_ORDER_ID))
+                .Select(detail => new { detail.SHIPPING_CONTAINER_ID, detail.SHIPPING_ORDER_ID })
+                .Distinct().ToList();
+            var containerIds = links.Select(x => x.SHIPPING_CONTAINER_ID).Distinct().ToList();
+            var containers = dbContext.shipping_container.AsNoTracking()
+                .Where(container => containerIds.Contains(container.SHIPPING_CONTAINER_ID) && !string.IsNullOrWhiteSpace(container.LPN_NO))
+                .ToList();
+            return shippingOrderIds.Select(id => new ShippingContainerInfo
+            {
+                ShippingOrderId = id,
+                ShippingContainers = containers.Where(c => links.Any(l => l.SHIPPING_ORDER_ID == id && l.SHIPPING_CONTAINER_ID == c.SHIPPING_CONTAINER_ID)).ToList()
+            }).ToList();
+        }
+
+        /// <summary>
         /// 匹配到的出库订单及运输
         /// </summary>
         private class MatchedShippingOderInfo

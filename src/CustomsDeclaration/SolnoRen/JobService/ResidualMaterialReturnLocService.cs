@@ -39,6 +39,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
 
         private DeviceTaskAppService _deviceTaskService;
 
+        /// <summary>
+        /// The zone's active, normal (STATUS OK) locations of the usage that hold no stock (as
+        /// OutBoundStockupTaskProcessor.GetEmptyLoc), each offered as available.
+        /// </summary>
+        private List<LocInfo> GetEmptyLoc(string zoneId, string locUsage)
+        {
+            var locIds = repository.GetQueryableByQuery<location>(x => x.ZONE_ID == zoneId && x.STATUS == "OK" && x.IS_ACTIVE == "Y" && x.LOC_USAGE_SC == locUsage)
+                .Select(x => x.LOC).ToList();
+            var usedLocs = repository.GetQueryableByQuery<vinventory>(x => locIds.Contains(x.LOC))
+                .Select(x => new { x.LOC, x.INV_QTY }).ToList()
+                .GroupBy(x => x.LOC).Where(g => g.Sum(x => x.INV_QTY) > 0).Select(g => g.Key).ToList();
+            return locIds.Where(loc => !usedLocs.Contains(loc)).Select(loc => new LocInfo { Loc = loc, IsAvailable = true }).ToList();
+        }
+
         protected override Dictionary<string, object> BuildSearch()
         {
             return new Dictionary<string, object>()

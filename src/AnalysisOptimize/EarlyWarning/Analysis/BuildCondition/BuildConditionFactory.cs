@@ -18,12 +18,20 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.BuildCondition
         }
 
         /// <summary>
-        /// Which condition builder (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
-        /// column naming it), so it is not written.
+        /// The condition builder of the rule's module, set up on the rule; the code is the class name: the tree shows no other
+        /// code (EARLY_WARNING_MODULE "Inv" -> BuildConditionInv, "Contract" -> BuildConditionContract).
         /// </summary>
         public IBuildCondition Create(SCM.WMS7.Model.Models.early_warning_rule rule)
         {
-            throw new System.NotSupportedException("BuildConditionFactory.Create is not in this tree.");
+            IBuildCondition product;
+            switch (rule.EARLY_WARNING_MODULE?.ToLowerInvariant())
+            {
+                case "inv": product = context.Resolve<BuildConditionInv>(); break;
+                case "contract": product = context.Resolve<BuildConditionContract>(); break;
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预警模块[{0}]没有对应的条件生成"), rule.EARLY_WARNING_MODULE));
+            }
+            product.Init(rule);
+            return product;
         }
     }
 }

@@ -16,12 +16,19 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.SaveResult
         }
 
         /// <summary>
-        /// Which result saver (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
-        /// column naming it), so it is not written.
+        /// The result saver of the rule's module; the code is the class name: the tree shows no other code
+        /// (EARLY_WARNING_MODULE "Inv" -> SaveResultInv, "Contract" -> SaveResultContract).
         /// </summary>
         public ISaveResult Create(early_warning_rule rule)
         {
-            throw new System.NotSupportedException("SaveResultFactory.Create is not in this tree.");
+            ISaveResult product;
+            switch (rule.EARLY_WARNING_MODULE?.ToLowerInvariant())
+            {
+                case "inv": product = context.Resolve<SaveResultInv>(); break;
+                case "contract": product = context.Resolve<SaveResultContract>(); break;
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预警模块[{0}]没有对应的结果保存"), rule.EARLY_WARNING_MODULE));
+            }
+            return product;
         }
     }
 }

@@ -12,12 +12,21 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.BuildEventExcute
         }
 
         /// <summary>
-        /// Which notice channel (e-mail, enterprise group, system message) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
-        /// column naming it), so it is not written.
+        /// The notice channel of the notice line's NOTICE_MODE, set up on the line; the code is the class name: the tree
+        /// shows no other code ("Email", "EnterpriseGroup", "SystemMessage" -> BuildEventExcuteEmail/...EnterpriseGroup/...SystemMessage).
         /// </summary>
         public IBuildEventExcute Create(SCM.WMS7.Model.Models.early_warning_rule_notice ruleNotice)
         {
-            throw new System.NotSupportedException("BuildEventExcuteFactory.Create is not in this tree.");
+            IBuildEventExcute product;
+            switch (ruleNotice.NOTICE_MODE?.ToLowerInvariant())
+            {
+                case "email": product = context.Resolve<BuildEventExcuteEmail>(); break;
+                case "enterprisegroup": product = context.Resolve<BuildEventExcuteEnterpriseGroup>(); break;
+                case "systemmessage": product = context.Resolve<BuildEventExcuteSystemMessage>(); break;
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预警通知方式[{0}]没有对应的通知"), ruleNotice.NOTICE_MODE));
+            }
+            product.Init(ruleNotice);
+            return product;
         }
     }
 }

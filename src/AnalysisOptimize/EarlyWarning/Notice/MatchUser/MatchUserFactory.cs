@@ -3,7 +3,7 @@ using Quantum.Framework;
 namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.MatchUser
 {
     /// <summary>
-    /// Holds the work context. No create method is shown in this type.
+    /// Gives the user matcher of a notice object kind, resolved from the work context.
     /// </summary>
     public class MatchUserFactory
     {

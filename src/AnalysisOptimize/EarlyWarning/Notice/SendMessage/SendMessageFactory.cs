@@ -3,7 +3,7 @@ using Quantum.Framework;
 namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.SendMessage
 {
     /// <summary>
-    /// Holds the work context. No create method is shown in this type.
+    /// Gives the message sender of a rule (its choice is not shown in the tree; see Create).
     /// </summary>
     public class SendMessageFactory
     {
@@ -15,12 +15,19 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.SendMessage
         }
 
         /// <summary>
-        /// Which message sender (inventory or contract) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
-        /// column naming it), so it is not written.
+        /// The message sender of the rule's module; the code is the class name: the tree shows no other code
+        /// (EARLY_WARNING_MODULE "Inv" -> SendMessageInv, "Contract" -> SendMessageContract).
         /// </summary>
         public ISendMessage Create(SCM.WMS7.Model.Models.early_warning_rule rule)
         {
-            throw new System.NotSupportedException("SendMessageFactory.Create is not in this tree.");
+            ISendMessage product;
+            switch (rule.EARLY_WARNING_MODULE?.ToLowerInvariant())
+            {
+                case "inv": product = context.Resolve<SendMessageInv>(); break;
+                case "contract": product = context.Resolve<SendMessageContract>(); break;
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预警模块[{0}]没有对应的消息发送"), rule.EARLY_WARNING_MODULE));
+            }
+            return product;
         }
     }
 }

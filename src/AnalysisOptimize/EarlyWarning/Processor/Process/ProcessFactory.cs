@@ -18,12 +18,20 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Processor.Process
 		}
 
 		/// <summary>
-		/// Which stock action (hold or transfer) a line takes is chosen by its PROCESS_MODE, whose codes the tree shows nowhere (no
-		/// column naming it), so it is not written.
+		/// The stock action of the line's PROCESS_MODE, set up on the line; the code is the class name: the tree shows no
+		/// other code ("InvHold" -> ProcessInvHold, "InvTransfer" -> ProcessInvTransfer).
 		/// </summary>
 		public IProcess Create(early_warning_rule_detail ruleDetail)
 		{
-		    throw new System.NotSupportedException("ProcessFactory.Create is not in this tree.");
+			IProcess process;
+			switch (ruleDetail.PROCESS_MODE?.ToLowerInvariant())
+			{
+				case "invhold": process = context.Resolve<ProcessInvHold>(); break;
+				case "invtransfer": process = context.Resolve<ProcessInvTransfer>(); break;
+				default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预警处理方式[{0}]没有对应的处理"), ruleDetail.PROCESS_MODE));
+			}
+			process.Init(ruleDetail);
+			return process;
 		}
 	}
 }

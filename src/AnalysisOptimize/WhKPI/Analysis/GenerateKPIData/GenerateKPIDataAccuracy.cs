@@ -10,7 +10,7 @@ using SCM.WMS7.Service.Common.Period.Calendar;
 namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
 {
     /// <summary>
-    /// Accuracy generator; it adds only a work context to the shared base.
+    /// Accuracy generator over the shared base, counting through the stock-count accuracy calculators.
     /// </summary>
     public class GenerateKPIDataAccuracy : GenerateKPIDataBase
     {
@@ -22,12 +22,17 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
         }
 
         /// <summary>
-        /// Accuracy is counted by the stock-count calculators (IInvCountAccuracyFactory); the rule column that names
-        /// their calculate way is shown nowhere.
+        /// Accuracy is counted by the stock-count calculator of the rule's CALCULATION_WAY (IInvCountAccuracyFactory); an
+        /// unknown way stops the run with a business error, as the other KPI choices do.
         /// </summary>
         protected override void AppendKPIData(IList<IWhKPIData> orders, KPIDataDTO kpiData)
         {
-            throw new System.NotSupportedException("GenerateKPIDataAccuracy.AppendKPIData is not in this tree.");
+            var calculateWay = Rule.CALCULATION_WAY.ToEnum<AccuracyInvCountCalculateWay>();
+            if (calculateWay == null)
+            {
+                throw new BusinessException($"计算方式{Rule.CALCULATION_WAY}没有匹配的AccuracyInvCountCalculateWay");
+            }
+            context.Resolve<InvCountAccuracy.IInvCountAccuracyFactory>().Create(calculateWay.Value).AppendKPIData(orders, kpiData);
         }
     }
 }

@@ -16,12 +16,17 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData.InvCo
         }
 
         /// <summary>
-        /// Which calculator (by stock, location or SKU) a calculate way names is shown nowhere: AccuracyInvCountCalculateWay
-        /// holds no values and no rule column carries it.
+        /// The calculator of the calculate way; the code is the class name: the tree shows no other code
+        /// (Inv -> InvCountAccuracyInv, Loc -> InvCountAccuracyLoc, Sku -> InvCountAccuracySku).
         /// </summary>
         public InvCountAccuracyBase Create(AccuracyInvCountCalculateWay calculateWay)
         {
-            throw new System.NotSupportedException("InvCountAccuracyFactory.Create is not in this tree.");
+            switch (calculateWay)
+            {
+                case AccuracyInvCountCalculateWay.Inv: return context.Resolve<InvCountAccuracyInv>();
+                case AccuracyInvCountCalculateWay.Loc: return context.Resolve<InvCountAccuracyLoc>();
+                default: return context.Resolve<InvCountAccuracySku>();
+            }
         }
     }
 }

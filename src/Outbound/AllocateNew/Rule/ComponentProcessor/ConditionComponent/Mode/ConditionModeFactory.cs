@@ -5,7 +5,7 @@ using Quantum.Web;
 namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.ConditionComponent.Mode
 {
     /// <summary>
-    /// Factory for condition modes. It keeps the work context, and no creation logic is shown here.
+    /// Factory for condition modes, resolved from the work context.
     /// </summary>
     public class ConditionModeFactory : IConditionModeFactory
     {

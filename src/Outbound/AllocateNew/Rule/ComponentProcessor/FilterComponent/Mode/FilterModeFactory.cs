@@ -6,7 +6,7 @@ using SCM.WMS7.Model.Models;
 namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.FilterComponent.Mode
 {
     /// <summary>
-    /// Factory for filter modes. It keeps the work context, and no creation logic is shown here.
+    /// Factory for filter modes, resolved from the work context.
     /// </summary>
     public class FilterModeFactory : IFilterModeFactory
     {
