@@ -22,7 +22,7 @@ namespace SCM.WMS7.Host
     {
         private readonly Dictionary<string, Type> services = new(StringComparer.OrdinalIgnoreCase);
 
-        public IEnumerable<string> Names => services.Keys;
+        public IEnumerable<string> Names => services.Keys.Where(k => !k.Contains('.'));
 
         public static ServiceCatalog FromContainer(ILifetimeScope root, Assembly serviceAssembly)
         {
@@ -35,7 +35,11 @@ namespace SCM.WMS7.Host
                 // Where customer code declares a class of the same name (FENLARIA's BaseInfoService...), the core one is served.
                 .OrderBy(t => (t.Namespace ?? "").StartsWith("FENLARIA") || (t.Namespace ?? "").Contains("CustomsDeclaration") ? 1 : 0);
             foreach (var type in types)
+            {
                 catalog.services.TryAdd(type.Name, type);
+                // By full name too: classes of one name in several namespaces (a customer's copy of a core service).
+                catalog.services.TryAdd(type.FullName, type);
+            }
             return catalog;
         }
 

@@ -66,8 +66,8 @@ namespace SCM.WMS7.Host
                 var containerRegisters = RegisterTypes<IQuantumAdvancedServcieRegister>();
                 // The other systems of the suite that the services call, as their stand-ins.
                 container.RegisterType<SCM.StandIns.MQProducerService>().As<SCM.Contract.WebWork.IService.IMQProducerService>().SingleInstance();
-                container.RegisterType<SCM.StandIns.SuiteSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
-                container.RegisterType<SCM.StandIns.SuiteAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
+                container.RegisterType<WmsSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
+                container.RegisterType<WmsAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
                 container.RegisterType<SCM.StandIns.ConfigrationBaseInfoService>().As<SCM.Configration.Service.Interface.IBaseInfoService>().SingleInstance();
                 container.RegisterType<SCM.StandIns.EAPHandlerService595>().As<SCM.EAP.ServiceContract.Service.Interface.IEAPHandlerService595>().SingleInstance();
@@ -161,6 +161,48 @@ namespace SCM.WMS7.Host
                 else if (type.GetInterfaces().Any(i => i.Assembly == ServiceAssembly))
                     container.RegisterType(type).As(type.GetInterfaces().Where(i => i.Assembly == ServiceAssembly).ToArray()).PreserveExistingDefaults().InstancePerLifetimeScope();
             }
+            // An interface of the service assembly that one built class alone implements gets that class (as most
+            // lines of src/Tools/ServiceRegister.cs register them: the operation log, the location manager...),
+            // unless a service above already answers for it (a class whose longest constructors tie is registered below).
+            var implementations = ServiceAssembly.GetTypes()
+                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.Name.Contains('<'))
+                .SelectMany(t => t.GetInterfaces().Where(i => i.Assembly == ServiceAssembly && !i.IsGenericType).Select(i => (i, t)))
+                .GroupBy(p => p.i)
+                .Where(g => g.Count() == 1)
+                .Select(g => g.Single())
+                .Where(p => p.t.GetConstructors().GroupBy(c => c.GetParameters().Length).OrderByDescending(g => g.Key).FirstOrDefault()?.Count() == 1);
+            foreach (var (service, type) in implementations)
+                container.RegisterType(type).As(service).PreserveExistingDefaults().InstancePerLifetimeScope();
+            // The per-request caches that src/Tools/ServiceRegister.cs registers scoped (AddScoped<CacheReceiptRelatedData>()
+            // ...), so that the services and processors of one request share what they load.
+            var scopedCaches = new[]
+            {
+                "CacheWaveTemplateData", "CacheOwnerInfo", "CacheLocInfo", "CacheRuleInfo", "CacheSysSetting", "CacheLocationData",
+                "CacheLotData", "CacheParterData", "CacheShippingOrderRelatedData", "CacheReceiptInfo", "CacheDeviceInteractiveTaskData",
+                "CacheReceiptRelatedData", "CacheInvCountRelatedData", "CacheWhKpiRuleRelatedData", "CacheGenerateTaskRuleData",
+                "CacheDoubleExtensionPassageData", "CacheLoadOrderRelatedData", "CacheShippingContainerRelatedData", "CacheManagerEx",
+                "CacheWaveTaskRelatedData", "CacheInvMoveRelatedData", "CacheSkuPieceLocOptimizeAdjRelatedData"
+            };
+            foreach (var type in ServiceAssembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && scopedCaches.Contains(t.Name)
+                                                                       && t.GetConstructors().GroupBy(c => c.GetParameters().Length).OrderByDescending(g => g.Key).FirstOrDefault()?.Count() == 1))
+                container.RegisterType(type).AsSelf().PreserveExistingDefaults().InstancePerLifetimeScope();
+            // A class whose longest constructors tie (CacheLocationData(CrudRepositoryBase) and (IWmsWorkContext))
+            // is built through the one that takes the work context.
+            foreach (var type in ServiceAssembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.Name.Contains('<')))
+            {
+                var longest = type.GetConstructors().GroupBy(c => c.GetParameters().Length).OrderByDescending(g => g.Key).FirstOrDefault();
+                var chosen = longest?.Count() > 1 ? longest.FirstOrDefault(c => c.GetParameters().Any(p => p.ParameterType == typeof(IWmsWorkContext))) : null;
+                if (chosen != null)
+                    container.RegisterType(type).AsSelf().UsingConstructor(chosen.GetParameters().Select(p => p.ParameterType).ToArray())
+                        .PreserveExistingDefaults().InstancePerLifetimeScope();
+            }
+            // The raw SQL of each part for MySQL, by the database type's name as ServiceRegister.cs names them (and
+            // unnamed, for a warehouse whose settings give no database type).
+            var mySql = SCM.WMS7.Service.Common.ResolveName.ExecuteSql_MySql;
+            container.RegisterType<SCM.WMS7.Service.ExecuteSql.OutboundMySql>().As<SCM.WMS7.Service.IService.IOutboundSql>().Named<SCM.WMS7.Service.IService.IOutboundSql>(mySql).InstancePerLifetimeScope();
+            container.RegisterType<SCM.WMS7.Service.ExecuteSql.InventoryMySql>().As<SCM.WMS7.Service.IService.IInventorySql>().Named<SCM.WMS7.Service.IService.IInventorySql>(mySql).InstancePerLifetimeScope();
+            container.RegisterType<SCM.WMS7.Service.ExecuteSql.InboundMySql>().As<SCM.WMS7.Service.IService.IInboundSql>().Named<SCM.WMS7.Service.IService.IInboundSql>(mySql).InstancePerLifetimeScope();
+            container.RegisterType<SCM.WMS7.Service.ExecuteSql.VasMySql>().As<SCM.WMS7.Service.IService.IVasSql>().Named<SCM.WMS7.Service.IService.IVasSql>(mySql).InstancePerLifetimeScope();
         }
     }
 }

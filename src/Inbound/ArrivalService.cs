@@ -44,6 +44,19 @@ namespace SCM.WMS7.Service.Inbound
         ISkuPackService skuPackService;
         Expression<Func<receipt_detail, bool>> detailFilter;
 
+        /// <summary>The context's repository, unit of work and the inbound helpers the methods below use (no one else sets these fields).</summary>
+        public ArrivalService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            _incommonmethod = unity.Resolve<InboundCommonMethod>();
+            baseService = unity.Resolve<BaseService>();
+            skuPackService = unity.Resolve<ISkuPackService>();
+        }
+
         protected Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO loginUser
         {
             get

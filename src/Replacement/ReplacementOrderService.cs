@@ -35,6 +35,23 @@ namespace SCM.WMS7.Service.Replacement
         /// 当前ID
         /// </summary>
         private string _replacementId;
+
+        /// <summary>
+        /// The context's repository, unit of work, number generator and warehouse, and the status codes the
+        /// methods below use (no one else sets these fields); as elsewhere in the tree only a New order may be edited.
+        /// </summary>
+        public ReplacementOrderService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _whModel = CommonMethod.GetWh(unity);
+            _cannotEditStatus = new List<int> { ReplacementOrderStatus.New };
+            _replacementOrderStatus = new SysCodeSetting(SysCodeSetting.REPLACEMENT_ORDER_STATUS, unity);
+            _replacementType = new SysCodeSetting(SysCodeSetting.REPLACEMENT_TYPE, unity);
+        }
         /// <summary>
         /// 设置参数
         /// </summary>

@@ -177,16 +177,16 @@ namespace SCM.WMS7.Service.Common.Processor
         /// </summary>
         private void InitializeStardandStep() {
             // Looks up an enum type with the same name as the process name in the contract
-            // assembly. When it is missing the manager stays invalid, and InitializeStep rejects
+            // assembly (in this build the step types are compiled with the service). When it is missing the manager stays invalid, and InitializeStep rejects
             // every later registration.
-            Type stepType = Type.GetType($"SCM.WMS7.DTO.Enum.{_name},SCM.Contract.WMS7");
+            Type stepType = Type.GetType($"SCM.WMS7.DTO.Enum.{_name},SCM.Contract.WMS7") ?? typeof(ProcessStepManager).Assembly.GetType($"SCM.WMS7.DTO.Enum.{_name}");
             if (stepType == null) {
                 return;
             }
             _isValid = true;
-            // Every public field's value becomes a key, so two fields with the same value make
-            // ToDictionary throw.
-            _stepStardandMap = stepType.GetFields().ToDictionary(k => Convert.ToInt32(k.GetValue(null)), k => k.Name);
+            // Every public field's value becomes a key; of two fields with the same value (an alias such
+            // as ReceiptStep.Receive for Receiving) the first one's name is kept.
+            _stepStardandMap = stepType.GetFields().GroupBy(k => Convert.ToInt32(k.GetValue(null))).ToDictionary(g => g.Key, g => g.First().Name);
         }
         /// <summary>
         /// 初始化步骤

@@ -5,8 +5,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table oms_trans_data: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    /// <summary>The table oms_trans_data: the columns the service layer reads and writes; one row per inventory
+    /// transaction (OMSTransDataBase maps each inv_trans to one), so TRANS_ID keys it for the inserts.</summary>
+    [PrimaryKey(nameof(TRANS_ID))]
     [Table("oms_trans_data")]
     public partial class oms_trans_data
     {

@@ -35,7 +35,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         private LocationRelatedData _locData = null;
         private LotAttributeInfo _lotInfo = null;
 
-        private List<decimal> lineIds;
+        private List<decimal> lineIds = new List<decimal>();
         private receipt_detail _detail;
         private List<receipt_detail_lpn> _cancelData;
 
@@ -863,7 +863,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         {
            
             _dealData = processData;
-            // lineIds must already be created through RssetProcessLineIds, or this line throws.
+            // The processed lines gather in lineIds until RssetProcessLineIds empties it.
             lineIds.Add(Detail.LINE_ID);
         }
 

@@ -374,9 +374,8 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
         private List<receipt_detail_lpn> GetDetailLpns()
         {
             var details = receiptCache.GetRDLs();
-            // receivingSkuInfo must be non-null on this path, because LpnId is read without a null
-            // check.
-            if (!string.IsNullOrEmpty(receivingSkuInfo.LpnId))
+            // Without SKU info (a batch receiving of the preset pallets) no LPN narrows the list.
+            if (!string.IsNullOrEmpty(receivingSkuInfo?.LpnId))
             {
                 details = details?.Where(n => n.LPN_ID == receivingSkuInfo.LpnId)?.ToList();
             }

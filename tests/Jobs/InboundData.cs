@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using MySqlConnector;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Shared data of the inbound and inventory job tests, with run-unique keys: an owner with its receipt
+    /// flow for type PO, a pack, a SKU and a location (the master data a receipt or a stock line needs),
+    /// receipts with one line, and stock on a location. Rows go in by parameterized SQL where no served
+    /// service creates them in one call; the tests read the jobs' effects back the same way.
+    /// </summary>
+    public static class InboundData
+    {
+        public const string Warehouse = "T1.W1";
+
+        private const string ConnectionString = "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
+
+        /// <summary>The steps of the PO receipt flow, in order.</summary>
+        private static readonly (int step, string name)[] Flow = { (10, "New"), (20, "Arrival"), (50, "Palletized"), (40, "Receiving"), (60, "Putaway"), (150, "Closed") };
+
+        /// <summary>
+        /// An owner with a PO receipt flow (new, arrival, palletizing, receiving, putaway, closed) and a palletizing
+        /// rule (one LPN per full pallet), its pack (each 1, pallet 2), SKU and a location.
+        /// </summary>
+        public class Goods
+        {
+            public string Owner;
+            public string Sku;
+            public string Pack;
+            public string Loc;
+        }
+
+        public static string Key(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpperInvariant();
+        }
+
+        public static Goods NewGoods()
+        {
+            var key = Key("");
+            var goods = new Goods { Owner = "O" + key, Sku = "S" + key, Pack = "P" + key, Loc = "L" + key };
+            var flow = "G" + key;
+            Exec("INSERT INTO palletized_rule (PALLETIZED_RULE_ID, PALLETIZED_MODE_SC, PALLETIZED_FIELD_SC, IS_HANDLE_MANTISSA) VALUES (@r, 'Pallet', 'LPN_ID', 'Y')", new { r = "PR" + key });
+            Exec("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, PALLETIZED_RULE_ID, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, @r, @wh, 'Y')", new { o = goods.Owner, r = "PR" + key, wh = Warehouse });
+            Exec("INSERT INTO pack (PACK_ID, PACK_NAME, WH_ID, IS_ACTIVE) VALUES (@p, @p, @wh, 'Y')", new { p = goods.Pack, wh = Warehouse });
+            Exec("INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, PACK_QTY, QTY, UOM_RATE, UOM_ID) VALUES (@p, '1', 1, 1, 1, 'EA'), (@p, '4', 2, 2, 2, 'PL')", new { p = goods.Pack });
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM)"
+                 + " VALUES (@o, @s, @s, @p, @wh, 'Y', 0, 0, 0, 0, 0, 0, 0, 0)", new { o = goods.Owner, s = goods.Sku, p = goods.Pack, wh = Warehouse });
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 0, 0)", new { l = goods.Loc });
+            Exec("INSERT INTO owner_rp_setting (ORPS_GUID, OWNER_ID, RECEIPT_TYPE_SC, IS_ACTIVE, IS_MANUL, IS_PO, IS_OMS, IS_EDI, IS_IMPORT, IS_ARRIVAL, IS_PUTAWAY, IS_QC, IS_PREQC, IS_PTQC, IS_PALLETIZED, WH_ID, EXECUTE_SEQ_NO)"
+                 + " VALUES (@g, @o, 'PO', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'N', 'N', 'N', 'N', @wh, 1)", new { g = flow, o = goods.Owner, wh = Warehouse });
+            var seq = 10;
+            foreach (var (step, _) in Flow)
+            {
+                Exec("INSERT INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (@id, @g, @step, @seq, @wh)",
+                    new { id = flow + "-" + step, g = flow, step, seq, wh = Warehouse });
+                seq += 10;
+            }
+            return goods;
+        }
+
+        /// <summary>A manual PO receipt in the given status with one line of the goods' SKU.</summary>
+        public static string NewReceipt(Goods goods, int status = 10, decimal expected = 5, decimal received = 0)
+        {
+            var receiptId = Key("R");
+            Exec("INSERT INTO receipt (RECEIPT_ID, OWNER_ID, SKU_OWNER_ID, WH_ID, RECEIPT_TYPE_SC, RECEIPT_FROM_SC, RECEIPT_STATUS_SC, PT_STATUS_SC, LOC_APPOINMENT_STATUS_SC, ERP_ORDER, SKU_COUNT, TOTAL_EXPECTED_QTY, IS_ACTIVE, CREATED_DATE)"
+                 + " VALUES (@r, @o, @o, @wh, 'PO', 'FromManual', @st, 10, 0, 0, 1, @q, 'Y', NOW())", new { r = receiptId, o = goods.Owner, wh = Warehouse, st = status, q = expected });
+            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC, DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID)"
+                 + " VALUES (@r, 1, 1, @id, @o, @o, @s, @p, @q, IF(@st >= 20, @q, 0), 0, @rq, @st, 'PO', 0, 0, 0, 0, 0, 0, 0, 0, @wh)",
+                new { r = receiptId, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = goods.Sku, p = goods.Pack, q = expected, rq = received, st = status, wh = Warehouse });
+            // The receipt's copy of the owner's flow: the steps up to its status are complete (a part received
+            // receipt has its receiving step still open).
+            var current = Array.FindIndex(Flow, f => f.step == (status == 35 ? 40 : status)) - (status == 35 ? 1 : 0);
+            var flowText = JsonConvert.SerializeObject(Flow.Skip(1).Take(Flow.Length - 2).Select((f, i) => new { STEP = f.step, STEP_NAME = f.name, SEQ_NO = (i + 2) * 10, STATUS = i + 1 <= current ? 30 : 10 }));
+            Exec("INSERT INTO receipt_process (RECEIPT_ID, LAST_STATUS, RECEIPT_OPERATION_FLOW, WH_ID, IS_RECEIPT_ARRIVAL, IS_RECEIPT_PUTAWAY, IS_RECEIPT_PALLETIZED) VALUES (@r, @st, @flowText, @wh, 'Y', 'Y', 'Y')",
+                new { r = receiptId, st = status, flowText, wh = Warehouse });
+            for (var i = 0; i < Flow.Length; i++)
+                Exec("INSERT INTO receipt_process_list (GUID, RECEIPT_ID, EXECUTE_RPSTEP_SC, EXECUTE_RPSTEP_DESCR, SEQ_NO, PROCESS_STATUS, WH_ID) VALUES (@id, @r, @step, @name, @seq, @ps, @wh)",
+                    new { id = receiptId + "-" + Flow[i].step, r = receiptId, Flow[i].step, Flow[i].name, seq = (i + 1) * 10, ps = i <= current ? 30 : 10, wh = Warehouse });
+            return receiptId;
+        }
+
+        /// <summary>Stock of the goods' SKU on its location: a lot (key lot "K" + lot), its attributes and one lot/location/LPN line of qty.</summary>
+        public static string NewStock(Goods goods, decimal qty, string lpn)
+        {
+            var lot = Key("LOT");
+            Exec("INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot, @key, @o, @o, @s, @p, NOW())",
+                new { lot, key = "K" + lot, o = goods.Owner, s = goods.Sku, p = goods.Pack });
+            Exec("INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot, @o, @s, @q, 0, 0, 0, 0, 0, 0)",
+                new { lot, o = goods.Owner, s = goods.Sku, q = qty });
+            Exec("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE)"
+                 + " VALUES (@lot, @key, @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, '0', @wh, NOW())",
+                new { lot, key = "K" + lot, l = goods.Loc, lpn, o = goods.Owner, s = goods.Sku, q = qty, wh = Warehouse });
+            return lot;
+        }
+
+        /// <summary>A number rule for the key (a table's order ids): prefix plus an 8-digit counter, kept if one exists.</summary>
+        public static void NumberRule(string keyName, string prefix)
+        {
+            Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, ALPHA_SUFFIX, IS_GUID, IS_REF_TO_TABLE, IS_DATE_BASED, IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, IS_INCREASE_LENGTH, NEXT_NUMBER, START_NUMBER, TOTAL_LENGTH, BUFFER_SIZE, WH_ID)"
+                 + " VALUES (@k, @p, '', 'N', 'N', 'N', 'N', 'N', 'Y', 'Y', 0, 0, @len, 1, @wh)", new { k = keyName, p = prefix, len = 8, wh = Warehouse });
+        }
+
+        /// <summary>System codes of a type (the status codes a job writes its status steps from), kept if they exist.</summary>
+        public static void SysCodes(string type, params int[] codes)
+        {
+            foreach (var code in codes)
+                Exec("INSERT IGNORE INTO sys_code_detail (SYS_CODE_TYPE, SYS_CODE, SYS_CODE_DESCR_CH, SYS_CODE_DESCR_EN, SEQ_NO, IS_ACTIVE) VALUES (@type, @code, @code, @code, @code, 'Y')",
+                    new { type, code = code.ToString() });
+        }
+
+        public static int Exec(string sql, object args = null)
+        {
+            using var connection = Open();
+            using var command = Command(connection, sql, args);
+            return command.ExecuteNonQuery();
+        }
+
+        public static object Scalar(string sql, object args = null)
+        {
+            using var connection = Open();
+            using var command = Command(connection, sql, args);
+            var value = command.ExecuteScalar();
+            return value == DBNull.Value ? null : value;
+        }
+
+        public static List<Dictionary<string, object>> Rows(string sql, object args = null)
+        {
+            using var connection = Open();
+            using var command = Command(connection, sql, args);
+            using var reader = command.ExecuteReader();
+            var rows = new List<Dictionary<string, object>>();
+            while (reader.Read())
+            {
+                var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                for (var i = 0; i < reader.FieldCount; i++)
+                    row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                rows.Add(row);
+            }
+            return rows;
+        }
+
+        /// <summary>Posts a JSON body to /api/{service}/{method} and returns the parsed answer; asserts success.</summary>
+        public static async Task<JToken> Post(HttpClient client, string path, object body)
+        {
+            var (ok, text) = await TryPost(client, path, body);
+            Assert.True(ok, path + ": " + text);
+            return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+        }
+
+        /// <summary>Posts and returns whether it succeeded, with the answer's text (an error's message on a 500).</summary>
+        public static async Task<(bool ok, string text)> TryPost(HttpClient client, string path, object body)
+        {
+            var response = await client.PostAsync("/api/" + path,
+                new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
+            var text = await response.Content.ReadAsStringAsync();
+            return (response.IsSuccessStatusCode, text);
+        }
+
+        private static MySqlConnection Open()
+        {
+            var connection = new MySqlConnection(ConnectionString);
+            connection.Open();
+            return connection;
+        }
+
+        private static MySqlCommand Command(MySqlConnection connection, string sql, object args)
+        {
+            var command = new MySqlCommand(sql, connection);
+            if (args != null)
+                foreach (var property in args.GetType().GetProperties())
+                    command.Parameters.AddWithValue("@" + property.Name, property.GetValue(args) ?? DBNull.Value);
+            return command;
+        }
+    }
+}

@@ -1,0 +1,194 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// The inventory jobs (JOBS.md part 4) over HTTP, on a run-unique owner, SKU and location; each test
+    /// reads the job's effect back from the warehouse database.
+    /// </summary>
+    [Collection("host")]
+    public class InventoryJobTests
+    {
+        private readonly HostFixture host;
+
+        public InventoryJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public async Task N1_stock_query_lists_the_orders_a_stock_line_is_committed_to()
+        {
+            var goods = NewGoods();
+            var lpn = Key("LPN");
+            var lot = NewStock(goods, 10, lpn);
+            var moveId = Key("MV");
+            Exec("INSERT INTO inv_move_pick_detail (GUID, LINE_ID, MOVE_ID, MOVE_QTY, MOVE_STATUS_SC, QTY, LOC, LPN_ID, CASE_ID, LOT, OWNER_ID, SKU_ID) VALUES (@id, 1, @moveId, 4, 10, 4, @loc, @lpn, '*', @lot, @o, @s)",
+                new { id = Guid.NewGuid().ToString("N"), moveId, loc = goods.Loc, lpn, lot, o = goods.Owner, s = goods.Sku });
+
+            var orders = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvQueryInfo",
+                new { loc = goods.Loc, lpnid = lpn, caseid = "*", lotid = lot, serachtype = "Allocation" });
+
+            var order = Assert.Single(orders);
+            Assert.Equal(moveId, (string)order["ID"]);
+            Assert.Equal(4m, (decimal)order["QTY"]);
+        }
+
+        [Fact]
+        public async Task N4_an_ownership_transfer_is_created_new_between_two_owners_and_a_started_one_is_not_edited()
+        {
+            NumberRule("INV_OTRANSFER", "OT");
+            var from = NewGoods();
+            var to = NewGoods();
+
+            Assert.Equal("", (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvOtransfer",
+                new { InvModelDto = new { OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner } }));
+
+            var order = Assert.Single(Rows("SELECT OTRANSFER_ID, TO_OWNER_ID, TO_SKU_OWNER_ID, OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OWNER_ID = @o", new { o = from.Owner }));
+            Assert.Equal(to.Owner, order["TO_OWNER_ID"]);
+            Assert.Equal(to.Owner, order["TO_SKU_OWNER_ID"]);
+            Assert.Equal(10, Convert.ToInt32(order["OTRANSFER_STATUS_SC"]));
+            var id = (string)order["OTRANSFER_ID"];
+            Exec("UPDATE inv_otransfer SET OTRANSFER_STATUS_SC = 60 WHERE OTRANSFER_ID = @id", new { id });
+            var refused = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvOtransfer",
+                new { InvModelDto = new { OTRANSFER_ID = id, OWNER_ID = from.Owner, TO_OWNER_ID = from.Owner } });
+            Assert.StartsWith(id + ",", refused);
+            Assert.Equal(to.Owner, Scalar("SELECT TO_OWNER_ID FROM inv_otransfer WHERE OTRANSFER_ID = @id", new { id }));
+        }
+
+        [Fact]
+        public async Task N6_an_adjustment_is_created_new_with_its_status_steps()
+        {
+            NumberRule("INV_ADJ", "AJ");
+            SysCodes("AdjStatus", 10, 60);
+            var goods = NewGoods();
+
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvAdj", new { invAdjDTO = new { OWNER_ID = goods.Owner, ADJ_REASON_SC = "LOSS" } });
+
+            var adjustment = Assert.Single(Rows("SELECT ADJ_ID, SKU_OWNER_ID, ADJ_STATUS_SC FROM inv_adj WHERE OWNER_ID = @o", new { o = goods.Owner }));
+            Assert.Equal(goods.Owner, adjustment["SKU_OWNER_ID"]);
+            Assert.Equal(10, Convert.ToInt32(adjustment["ADJ_STATUS_SC"]));
+            var steps = Rows("SELECT STATUS FROM inv_adj_status WHERE ORDER_ID = @id ORDER BY STATUS", new { id = adjustment["ADJ_ID"] });
+            Assert.Equal(new[] { 10, 60 }, steps.Select(r => Convert.ToInt32(r["STATUS"])));
+        }
+
+        [Fact]
+        public async Task N7_a_stock_count_is_created_new_under_its_rule()
+        {
+            NumberRule("INV_COUNT", "CT");
+            SysCodes("InvCountStatus", 10);
+            var goods = NewGoods();
+            var rule = Key("CR");
+            Exec("INSERT INTO inv_count_rule (INVCOUNT_RULE_ID, INV_COUNT_MODE_SC, IS_ACTIVE, WH_ID) VALUES (@rule, 'Blind', 'Y', @wh)", new { rule, wh = Warehouse });
+
+            var countId = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/CreateInvCount", new
+            {
+                invCountDTO = new { OWNER_ID = goods.Owner, INVCOUNT_RULE_ID = rule },
+                constraintList = new object[0],
+                isUsingAllRule = true
+            });
+
+            var count = Assert.Single(Rows("SELECT OWNER_ID, INVCOUNT_STATUS_SC, INVCOUNT_MODE_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId }));
+            Assert.Equal(goods.Owner, count["OWNER_ID"]);
+            Assert.Equal(10, Convert.ToInt32(count["INVCOUNT_STATUS_SC"]));
+            Assert.Equal("Blind", count["INVCOUNT_MODE_SC"]);
+        }
+
+        [Fact]
+        public async Task N8_a_replacement_order_is_created_new_and_a_confirmed_one_is_not_edited()
+        {
+            NumberRule("REPLACEMENT_ORDER", "RP");
+
+            var id = (string)await Post(host.Client, "ReplacementOrderService/Create", new { });
+
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT REPLACEMENT_ORDER_STATUS FROM replacement_order WHERE REPLACEMENT_ORDER_ID = @id", new { id })));
+            await Post(host.Client, "ReplacementOrderService/Edit", new { REPLACEMENT_ORDER_ID = id });
+            Exec("UPDATE replacement_order SET REPLACEMENT_ORDER_STATUS = 20 WHERE REPLACEMENT_ORDER_ID = @id", new { id });
+            var refused = await TryPost(host.Client, "ReplacementOrderService/Edit", new { REPLACEMENT_ORDER_ID = id });
+            Assert.False(refused.ok);
+            Assert.Contains("Replacement_000569", refused.text);
+        }
+
+        [Fact]
+        public async Task N9_an_arrangement_order_is_created_new_for_its_owner()
+        {
+            NumberRule("INV_ARRANGE", "AR");
+            var goods = NewGoods();
+
+            var arrangeId = (string)await Post(host.Client, "InvArrangeService/AddInvArrangeOrder", new { OWNER_ID = goods.Owner, WH_ID = Warehouse });
+
+            var order = Assert.Single(Rows("SELECT OWNER_ID, SKU_OWNER_ID, ARRANGE_STATUS FROM inv_arrange WHERE ARRANGE_ID = @arrangeId", new { arrangeId }));
+            Assert.Equal(goods.Owner, order["OWNER_ID"]);
+            Assert.Equal(goods.Owner, order["SKU_OWNER_ID"]);
+            Assert.Equal(10, Convert.ToInt32(order["ARRANGE_STATUS"]));
+        }
+
+        [Fact]
+        public async Task N10_an_lpn_content_line_is_recorded_and_one_of_an_unknown_sku_is_refused()
+        {
+            var goods = NewGoods();
+            var lpn = Key("LPN");
+
+            var results = (JArray)await Post(host.Client, "LpnDetailAppService/CreateLpnDetail", new
+            {
+                details = new object[]
+                {
+                    new { LPN_ID = lpn, CASE_ID = lpn + "-C1", OWNER_ID = goods.Owner, SKU_ID = goods.Sku, QTY = 4, STATUS = 10 },
+                    new { LPN_ID = lpn, CASE_ID = lpn + "-C2", OWNER_ID = goods.Owner, SKU_ID = goods.Sku + "X", QTY = 1, STATUS = 10 }
+                }
+            });
+
+            Assert.Equal(new[] { "Y", "N" }, results.Select(r => (string)r["IS_OK"]));
+            var line = Assert.Single(Rows("SELECT CASE_ID, SKU_ID, QTY FROM lpn_detail WHERE LPN_ID = @lpn", new { lpn }));
+            Assert.Equal(lpn + "-C1", line["CASE_ID"]);
+            Assert.Equal(4m, Convert.ToDecimal(line["QTY"]));
+        }
+
+        [Fact]
+        public async Task N11_a_maintenance_plan_is_saved_new_and_one_without_an_id_is_refused()
+        {
+            var planId = Key("MP");
+
+            Assert.True((bool)await Post(host.Client, "MaintenancePlanService/SaveMaintenancePlan", new { MAINTENANCE_PLAN_ID = planId }));
+
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT MP_STATUS_SC FROM maintenance_plan WHERE MAINTENANCE_PLAN_ID = @planId", new { planId })));
+            var refused = await TryPost(host.Client, "MaintenancePlanService/SaveMaintenancePlan", new { MAINTENANCE_PLAN_ID = "" });
+            Assert.False(refused.ok);
+            Assert.Contains("Inv_000232", refused.text);
+        }
+
+        [Fact]
+        public async Task N12_consumables_use_is_recorded_against_its_order()
+        {
+            var order = Key("SO");
+
+            var id = (string)await Post(host.Client, "ConsumablesHistoryService/Create", new { ORDER_ID = order, CONSUMABLES_ID = "CARTON-S", USE_QTY = 3 });
+
+            var saved = Assert.Single(Rows("SELECT ORDER_ID, CONSUMABLES_ID, USE_QTY FROM consumables_history WHERE GUID = @id", new { id }));
+            Assert.Equal(order, saved["ORDER_ID"]);
+            Assert.Equal(3m, Convert.ToDecimal(saved["USE_QTY"]));
+        }
+
+        [Fact]
+        public async Task N13_an_abnormal_work_order_is_raised_new_under_a_generated_number()
+        {
+            NumberRule("ABNORMAL_WORK_ORDER", "AW");
+            var source = Key("R");
+
+            var results = (JArray)await Post(host.Client, "AbnormalWorkOrderAppService/CreateOrders", new
+            {
+                abnormalOrders = new[] { new { abnormalOrder = new { SOURCE_ORDER_ID = source, ABNORMAL_REASON = "damaged", BUSINESS_MODULE = "Inbound" } } }
+            });
+
+            Assert.Equal("Y", (string)Assert.Single(results)["IS_OK"]);
+            var order = Assert.Single(Rows("SELECT ABNORMAL_WORK_ORDER_ID, ABNORMAL_STATUS_SC FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @source", new { source }));
+            Assert.False(string.IsNullOrEmpty((string)order["ABNORMAL_WORK_ORDER_ID"]));
+            Assert.Equal("New", order["ABNORMAL_STATUS_SC"]);
+        }
+    }
+}
