@@ -144,7 +144,7 @@ namespace SCM.WMS7.Host
             catch (Exception ex)
             {
                 var inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name });
+                await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name, stack = Environment.GetEnvironmentVariable("T3_STACK") == "1" ? inner.ToString() : null });
             }
         }
 

@@ -132,6 +132,10 @@ namespace SCM.WMS7.Host
                 .AddScoped<SCM.RoleManage.DTO.WHConfigQueryDTO>()
                 .AddScoped<SCM.WMS7.Model.Models.wh_config>()
                 .AddScoped(typeof(SCM.WMS7.Service.OperationLog.IOperationLogProcessor), typeof(SCM.WMS7.Service.OperationLog.OperationLogProcessor));
+            // The order interception of the outbound and otransfer processors (ServiceRegister.cs, about line 923).
+            container.AddScoped<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager, SCM.WMS7.Service.Common.OrderInterception.OrderInterceptionManager>()
+                .AddScoped<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide, SCM.WMS7.Service.Common.OrderInterception.Provide.OutboundDefaultProcessDataProvide>()
+                .AddScoped<SCM.WMS7.Service.Common.OrderInterception.Provide.IInvOtransferProcessDataProvide, SCM.WMS7.Service.Common.OrderInterception.Provide.InvOtransferDefaultProcessDataProvide>();
         }
 
         /// <summary>

@@ -1257,6 +1257,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
             }
             catch (Exception eq)
             {
+                System.Console.Error.WriteLine("T3DIAG " + eq);
                 UnitOfWorkWrap.Reset();
                 totalQty = 0;
                 processResult.Add(new SyncResult()

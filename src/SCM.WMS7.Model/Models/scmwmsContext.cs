@@ -1325,7 +1325,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_udf).WithOne().HasForeignKey<receipt_udf>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
             modelBuilder.Entity<receipt_detail>().HasMany(x => x.receipt_detail_history).WithOne(x => x.receipt_detail).HasForeignKey("RECEIPT_ID", "LINE_ID").HasPrincipalKey("RECEIPT_ID", "LINE_ID");
             modelBuilder.Entity<shipping_order>().HasMany(x => x.shipping_order_detail).WithOne().HasForeignKey("SHIPPING_ORDER_ID").HasPrincipalKey("SHIPPING_ORDER_ID");
-            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_process).WithOne().HasForeignKey<shipping_process>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_process).WithOne().HasForeignKey<shipping_process>("ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_trade_partner).WithOne().HasForeignKey<shipping_trade_partner>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_transport).WithOne().HasForeignKey<shipping_transport>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_udf).WithOne().HasForeignKey<shipping_udf>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
