@@ -6,11 +6,15 @@ namespace SCM.WMS7.Host
 {
     /// <summary>
     /// Creates the warehouse database's tables and views from the schema that ships with the service
-    /// layer (src/SCM.WMS7.Model/Schema/scmwms.sql) when the database holds no table yet.
+    /// layer (src/SCM.WMS7.Model/Schema/scmwms.sql) when the database holds no table yet, and (re)creates
+    /// the stored procedures of Schema/procedures.sql.
     /// </summary>
     public static class SchemaSetup
     {
         public static string ScriptPath => Path.Combine(AppContext.BaseDirectory, "SCM.WMS7.Model", "Schema", "scmwms.sql");
+
+        /// <summary>The stored procedures that src/ calls (CALL SP_...), kept apart from the generated tables and views.</summary>
+        public static string ProceduresPath => Path.Combine(AppContext.BaseDirectory, "SCM.WMS7.Model", "Schema", "procedures.sql");
 
         /// <summary>Returns true when it created the schema, false when the database already had tables.</summary>
         public static bool EnsureCreated(string connectionString)
@@ -18,11 +22,19 @@ namespace SCM.WMS7.Host
             using var connection = new MySqlConnection(connectionString);
             connection.Open();
             using var count = new MySqlCommand("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE()", connection);
-            if (Convert.ToInt64(count.ExecuteScalar()) > 0)
-                return false;
-            using var create = new MySqlCommand(File.ReadAllText(ScriptPath), connection) { CommandTimeout = 600 };
-            create.ExecuteNonQuery();
-            return true;
+            var created = Convert.ToInt64(count.ExecuteScalar()) == 0;
+            if (created)
+            {
+                using var create = new MySqlCommand(File.ReadAllText(ScriptPath), connection) { CommandTimeout = 600 };
+                create.ExecuteNonQuery();
+            }
+            // The stored procedures (CREATE OR REPLACE), on every start, so a database made before them has them too.
+            if (File.Exists(ProceduresPath))
+            {
+                using var procedures = new MySqlCommand(File.ReadAllText(ProceduresPath), connection) { CommandTimeout = 600 };
+                procedures.ExecuteNonQuery();
+            }
+            return created;
         }
     }
 }
