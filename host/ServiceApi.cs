@@ -22,7 +22,7 @@ namespace SCM.WMS7.Host
     {
         private readonly Dictionary<string, Type> services = new(StringComparer.OrdinalIgnoreCase);
 
-        public IEnumerable<string> Names => services.Keys;
+        public IEnumerable<string> Names => services.Keys.Where(k => !k.Contains('.'));
 
         public static ServiceCatalog FromContainer(ILifetimeScope root, Assembly serviceAssembly)
         {
@@ -31,9 +31,15 @@ namespace SCM.WMS7.Host
                 .Select(r => r.Activator.LimitType)
                 .Where(t => t.Assembly == serviceAssembly && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters)
                 .Where(IsServed)
-                .Distinct();
+                .Distinct()
+                // Where customer code declares a class of the same name (FENLARIA's BaseInfoService...), the core one is served.
+                .OrderBy(t => (t.Namespace ?? "").StartsWith("FENLARIA") || (t.Namespace ?? "").Contains("CustomsDeclaration") ? 1 : 0);
             foreach (var type in types)
+            {
                 catalog.services.TryAdd(type.Name, type);
+                // By full name too: classes of one name in several namespaces (a customer's copy of a core service).
+                catalog.services.TryAdd(type.FullName, type);
+            }
             return catalog;
         }
 
@@ -116,6 +122,11 @@ namespace SCM.WMS7.Host
             try
             {
                 var args = Bind(target.GetParameters(), named, body);
+                // The request works in the signed-in user's warehouse: the scope's warehouse model is switched to it
+                // (as the suite's request pipeline did), for the services that read it (Resolve<WHConfigQueryDTO>).
+                if (Quantum.FrameWorkCore.UserSession.UserContext.IsLogin()
+                    && SCM.StandIns.SuiteSettings.FindWarehouse(Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser().WHID) is SCM.RoleManage.DTO.WHConfigQueryDTO warehouse)
+                    ((SCM.WMS7.Service.Tools.ISwitchDbContextFactory)context.RequestServices.GetService(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory)))?.Switch(warehouse);
                 var instance = context.RequestServices.GetService(type);
                 var result = target.Invoke(instance, args);
                 if (result is Task task)
@@ -133,7 +144,7 @@ namespace SCM.WMS7.Host
             catch (Exception ex)
             {
                 var inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name });
+                await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name, stack = Environment.GetEnvironmentVariable("T3_STACK") == "1" ? inner.ToString() : null });
             }
         }
 

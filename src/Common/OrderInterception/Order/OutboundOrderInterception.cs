@@ -91,5 +91,6 @@ namespace SCM.WMS7.Service.Common.OrderInterception.Order
                 new BaseService().AutoFillModelData(wave);
             }
         }
+
     }
 }
