@@ -114,6 +114,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 私有属性
 
+#if CANNOT_COMPILE // read only by the methods left out (Pick/StockupPick/PickByLot/GetInventoiesByLotAttribute, BuildQueryItemByDetail); the order lines it filters (OrderDetail) are written nowhere in the tree
         /// <summary>
         /// 配货单明细
         /// </summary>
@@ -145,6 +146,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         #endregion
         /// <summary>
@@ -184,6 +186,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
             return result;
+        }
+
+        /// <summary>The stock to work on (_vinventoies) must hold rows: FullExField takes the owner from the first one.</summary>
+        private void CheckInventoryExist()
+        {
+            if (_vinventoies == null || _vinventoies.Count == 0)
+            {
+                throw new BusinessException(string.Format(C.R("{0}[{1}]没有库存"), C.R("LOC"), _loc));
+            }
         }
 
         /// <summary>
@@ -249,6 +260,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #region 通用函数
 
+#if CANNOT_COMPILE // private, called only by the left-out GetInventoiesByLotAttribute (SOLTETORService.3); it reads CanPickOrderDetail, left out above
         /// <summary>
         /// 配货检查
         /// </summary>
@@ -274,6 +286,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
 
         /// <summary>
         /// 检查分配库存List
@@ -358,6 +371,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         }
 
+#if CANNOT_COMPILE // private, called only by the left-out StockupPick (SOLTETORService.4); the order lines it reads (OrderDetail) are written nowhere in the tree
         /// <summary>
         /// 将多个备货单明细根据指定的Lot属性（此处无Lot属性）分配到配货明细上
         /// </summary>
@@ -380,6 +394,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+#endif
 
         /// <summary>
         /// 生成配货明细，将Stockup明细分配到配货明细上，配到的量可能超过配货明细所需的数量

@@ -97,6 +97,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called and in no interface; it runs WaveTaskPickProcess.Picked, left out
         public void TaskPickNew(string taskId, string customerId, string loc, string skuId, LotAttributeEditDTO lot, string lpnId
             , decimal pickedQty, UDFSettingDTO pickUdf)
         {
@@ -144,5 +145,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
         }
+#endif
     }
 }

@@ -98,6 +98,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+#if CANNOT_COMPILE // never called and in no interface; CacheLocationData.ConvertLocToSysLoc, WholeLpnMoveLocCheck, GetInvDatasByLpn and WholeLpnMoveInvCheck are written nowhere in the tree
         /// <summary>
         /// 合托
         /// </summary>
@@ -153,6 +154,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 });
             }
         }
+#endif
 
 
         /// <summary>

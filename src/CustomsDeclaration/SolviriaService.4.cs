@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class SolviriaService : AppServiceBase
     {
+#if CANNOT_COMPILE // never called and in no interface; NowInventoryForOrderProcess's inputs and the pick groups it sums (PREALLOCATED_QTY/STOCKUP_QTY/SOD_UDF11 rows) are typed nowhere in the tree
         /// <summary>
         /// 根据波次任务 按Sku分组查询 
         /// </summary>
@@ -235,5 +236,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // order for picking.
             return dataSource.Where(w => w.PRODUCE_DATE.HasValue).OrderBy(o => o.LOC).ToList();
         }
+#endif
     }
 }

@@ -206,6 +206,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
+        /// Assigns the grid ports' waves and pick areas given (the rows BuildAssignGridPortData makes) as their platform.
+        /// How the assignment is carried out (which customer-split, pick task and wave rows change, in which order) is
+        /// shown nowhere in this tree; ReAssignGirdPortToWavePickTask logs the refusal per port.
+        /// </summary>
+        private void AssignPlatform(List<WareHouseAndPlatformDTO> datas)
+        {
+            throw new NotSupportedException("SolviriaService.AssignPlatform is not in this tree.");
+        }
+
+
+        /// <summary>
         /// 重新指派格口拣货订单实体构造
         /// </summary>
         private List<WareHouseAndPlatformDTO> BuildAssignGridPortData(wave_pick_task task, string newGridPortId)

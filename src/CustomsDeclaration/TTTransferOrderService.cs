@@ -161,6 +161,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("TRANSFER_ORDER_ID"), this.id));
             }
         }
+#if CANNOT_COMPILE // never called; DeleteShippingOrder (removing the transfer's shipping order in the other warehouse) is written nowhere in the tree
         public void UpdateSataus(TTTransferOrderEditDTO transferOrderDTO)
         {
             this.Init(transferOrderDTO.TRANSFER_ORDER_ID);
@@ -187,6 +188,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this.repo.Update(this._transferOrder);
             this.UnitOfWork.Commit();
         }
+#endif
         public void delete(string ids)
         {
             this.CheckOrderStatus(ids);
@@ -209,6 +211,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             return repo.GetByQuery<owner>(d => d.OWNER_ID == txt || d.OWNER_NAME == txt);
         }
+#if CANNOT_COMPILE // never called; SaveShippingOrder (the transfer's shipping order made in the other warehouse, its fields) is written nowhere in the tree
         public string ApplyOrder(string id)
         {
             var model =this.Get(id);
@@ -230,6 +233,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UnitOfWork.Commit();
             return "";
         }
+#endif
         private WHConfigQueryDTO GetTargetWhInfo(string TargetOwnerID) 
         {
             List<WHConfigQueryDTO> whList = QueryWhConfigList();

@@ -20,6 +20,22 @@ namespace SCM.WMS7.Service.Common.Cache
 
         public decimal PassageId { get; private set; }
 
+        public CacheDoubleExtensionPassageData(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.repo = repo;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+            this.passages = new List<passage>();
+        }
+
+        /// <summary>
+        /// The registered lane can take putaways: it exists and its STATUS is OK (a blocked lane has
+        /// another status, as MivirioSuggestLocProcess treats it).
+        /// </summary>
+        public bool IsAvailablePassage()
+        {
+            return GetPassage()?.STATUS == LocStatus.OK;
+        }
+
         private bool IsRegistered
         {
             get

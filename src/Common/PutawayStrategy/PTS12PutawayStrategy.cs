@@ -25,6 +25,29 @@ namespace SCM.WMS7.Service.Common.PutawayStrategy
         private List<putaway_task_detail> tasks = null;
         public List<PutawayStrategyProvider> Providers { get; private set; }
 
+        public PTS12PutawayStrategy(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.cachePassageData = unity.Resolve<CacheDoubleExtensionPassageData>();
+        }
+
+        /// <summary>
+        /// The given locations that hold stock (INV_QTY above 0) or are the target of a putaway task
+        /// being processed (SetProcessingTask), which fills them.
+        /// </summary>
+        private List<string> GetHasInvLocIds(List<string> locIds)
+        {
+            var result = repo.GetQueryableByQuery<vinventory>(x => locIds.Contains(x.LOC) && x.INV_QTY > 0)
+                .Select(x => x.LOC).Distinct().ToList();
+            if (tasks != null)
+            {
+                result.AddRange(tasks.Select(x => string.IsNullOrEmpty(x.TO_LOC) ? x.SUGGEST_LOC : x.TO_LOC)
+                    .Where(x => !string.IsNullOrEmpty(x) && locIds.Contains(x) && !result.Contains(x)).Distinct());
+            }
+            return result;
+        }
+
         public void Init(putaway_strategy strategy, putaway_detail data)
         {
             Providers = new List<PutawayStrategyProvider>();

@@ -17,6 +17,47 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
         private List<QcInputDetailHistoryDTO> qcHistories;
         private List<string> receiptIds;
 
+        public PreQcProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
+        /// <summary>
+        /// Creates the receiving QC of the receipts that have none yet (InboundInfoService.CreateReceiptQc, saved), then
+        /// points each entry without a QC line at the QC line of its receipt line.
+        /// </summary>
+        private void CreateQc()
+        {
+            var noQcReceiptIds = receiptIds.Distinct().Where(id => !repo.GetQueryableByQuery<qc>(q => q.RECEIPT_ID == id).Any()).ToList();
+            if (noQcReceiptIds.Any())
+            {
+                unity.Resolve<InboundInfoService>().CreateReceiptQc(noQcReceiptIds);
+            }
+            var qcDetails = repo.GetByQuery<qc_detail>(d => receiptIds.Contains(d.RECEIPT_ID));
+            foreach (var item in qcHistories.Where(h => string.IsNullOrEmpty(h.QC_ID)))
+            {
+                var qcDetail = qcDetails.FirstOrDefault(d => d.RECEIPT_ID == item.RECEIPT_ID && d.RECEIPT_LINE_ID == item.RECEIPT_LINE_ID);
+                if (qcDetail != null)
+                {
+                    item.QC_ID = qcDetail.QC_ID;
+                    item.LINE_ID = qcDetail.LINE_ID;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Confirms the entered results, one QC order at a time (QcAppService.ManualDetailOnekeyConfirm).
+        /// </summary>
+        private void ConfirmQc()
+        {
+            var qcAppService = unity.Resolve<QcAppService>();
+            foreach (var group in qcHistories.Where(h => !string.IsNullOrEmpty(h.QC_ID)).GroupBy(h => h.QC_ID))
+            {
+                qcAppService.ManualDetailOnekeyConfirm(group.ToList());
+            }
+        }
+
         /// <summary>
         /// Must be called before Execute; the receipt ids it collects limit the lot and detail
         /// lookups.

@@ -73,6 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             pickQty = pickData.PICKED_QTY ?? 0;
         }
 
+#if CANNOT_COMPILE // called only by Picked (left out); GetInvDatas (which stock the task may pick) is written nowhere in the tree
         private void SetPickDatas()
         {
             var completedStatus = new decimal?[] { (Decimal)OrderStatus.Picked, (Decimal)CommonStatus.Cancelled };
@@ -114,6 +115,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             nowInvDats = GetInvDatas(skuIds);
             CheckInvDatas();
         }
+#endif
 
         private void CheckInvDatas()
         {
@@ -234,6 +236,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             }
         }
 
+#if CANNOT_COMPILE // called only by the uncalled SolviriaService.TaskPickNew; CheckParam is written nowhere, and it runs SetPickDatas/GenerateDetails, left out below
         /// <summary>
         /// 拣货处理
         /// </summary>
@@ -246,6 +249,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             WavePickTaskPick();
             UpdatePreDatas();
         }
+#endif
 
         public List<shipping_pick_detail> PickDatas
         {
@@ -273,6 +277,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             }
             return query;
         }
+#if CANNOT_COMPILE // called only by Picked (left out); the GenerateDetails(detail, invs, qty, udf) form that makes the picks is written nowhere in the tree
         /// <summary>
         /// 生成明细数据逻辑
         /// </summary>
@@ -309,6 +314,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
                 });
             }
         }
+#endif
 
         private List<string> GeneratIds(int count)
         {

@@ -33,10 +33,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
         /// </summary>
         void Edit(TTTransferOrderEditDTO editDto);
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 编辑调拨指令状态
         /// </summary>
         void UpdateSataus(TTTransferOrderEditDTO editDto);
+#endif
 
         /// <summary>
         /// 删除调拨指令
@@ -46,10 +48,12 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
 
         #region Physical Operation
 
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 申请单据
         /// </summary>
         string ApplyOrder(string id);                
+#endif
 
         #endregion
 

@@ -17,12 +17,16 @@ namespace SCM.WMS7.Service.IService.CustomsDeclaration
 
         string Create(TTTransferOrderEditDTO editDto);
         void Edit(TTTransferOrderEditDTO editDto);
+#if CANNOT_COMPILE // nobody implements or calls it
         void UpdateSataus(TTTransferOrderEditDTO editDto);
+#endif
         void delete(string ids);
+#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// 申请 转库单审核流程
         /// </summary>
         string ApplyOrder(string id);
+#endif
 
         /// <summary>
         /// A detail line is identified by the order id together with a decimal line id, not by a

@@ -26,6 +26,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
 
         List<receipt_detail_history> historyList;
 
+        // RDH_UDF11 of a line that could not be priced: the failed counterpart of the "Y" a priced line gets.
+        const string errorFlag = "N";
+
+        public CalculateLoadingFeesProcess(CacheOwnerInfo cacheOwnerInfo, CalculateFeeProcessFactory factory)
+        {
+            this.cacheOwnerInfo = cacheOwnerInfo;
+            this.factory = factory;
+        }
+
         public void Exceute(List<receipt_detail_history> list)
         {
             if (list.Count == 0)

@@ -60,6 +60,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.JobService
         /// </summary>
         private int pageSize;
 
+#if CANNOT_COMPILE // never called (the class is used nowhere); GetHasMaxInvQtySku is written nowhere, and it runs QueryNeedHandInv, left out below
         /// <summary>
         /// Job order matters: warehouse configs, then the current warehouse, then SKUs with a max
         /// stock, then stock below max, then orders, then the post. Third-party or unknown
@@ -84,6 +85,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.JobService
 
             PostDataToOms();
         }
+#endif
 
         private void GetAllWhConfig()
         {
@@ -96,6 +98,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.JobService
             currentWhConfig = this.allWhConfig.FirstOrDefault(c => c.WH_GID == thiswh.WH_GID);
         }
 
+#if CANNOT_COMPILE // called only by Execute (left out); the query text invQuerySql (which stock it reads) is written nowhere in the tree
         private void QueryNeedHandInv()
         {
             if (vSkuList == null || vSkuList.Count == 0)
@@ -136,6 +139,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.JobService
                 invList.Add(item.Key, dataList);
             }
         }
+#endif
 
         private void BuildMarketingOrderDto()
         {

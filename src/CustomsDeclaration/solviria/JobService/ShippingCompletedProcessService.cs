@@ -60,6 +60,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.JobService
             UpdateGridPortInfo();
         }
 
+        /// <summary>
+        /// Frees the grid ports of the shipped cartons (_gridPortIds): their STATUS goes back to New, as
+        /// ShippingAddtionalProcess.ReleaseGridPort frees them; saved with the job's unit of work.
+        /// </summary>
+        private void UpdateGridPortInfo()
+        {
+            if (_gridPortIds == null || _gridPortIds.Count == 0)
+            {
+                return;
+            }
+            _repo.GetByQuery<grid_port>(x => _gridPortIds.Contains(x.GRID_PORT_ID)).ForEach(x => { x.STATUS = GridPortStatus.New; });
+        }
+
+
         private void LoadAllShippingDetailHistorys()
         {
             // Rows without LPN_ID or LOC cannot be matched to a carton, so they are dropped; if

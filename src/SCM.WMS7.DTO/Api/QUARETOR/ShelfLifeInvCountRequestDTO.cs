@@ -6,7 +6,7 @@ namespace SCM.WMS7.DTO.Api.QUARETOR
     {
         public string InvCountId { get; set; }
         public decimal? LineId { get; set; }
-        public object Lot { get; set; }
+        public global::SCM.WMS7.DTO.Query.LotAttributeDTO Lot { get; set; }
         public decimal? Qty { get; set; }
     }
 }
