@@ -24,6 +24,14 @@ namespace SCM.WMS7.Service
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public BomValidationRuleService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         private BaseService fillService;
         private string id = null;
         private string guid = null;

@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;//单号提交
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GridPortService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
         private grid_port _gridPort;
         private List<int> _cannotEditStatus;//不能编辑状态  库位状态：忙碌、计划、已使用
         private SysCodeSetting _gridPortStatus;

@@ -35,6 +35,14 @@ namespace SCM.WMS7.Service
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvCountPlanService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         private DTO_LOGIN_USER_INFO user;
         private WHConfigQueryDTO whModel;
         private Quantum.FrameWorkCore.BaseClass.Service.BaseService baseService;

@@ -35,6 +35,15 @@ namespace SCM.WMS7.Service
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvSerialManagerService(Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this.unitofWorkWrap = unitofWorkWrap;
+            this._unity = unity;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
         private sku_rule _skuRule;
         private serial_rule _serialRule;
         private SerialInterceptEditDTO _importDataModel;

@@ -37,6 +37,15 @@ namespace SCM.WMS7.Service
         private IWmsWorkContext _unity;
         private BaseDataServiceEx _baseDataEx;
         private CrudRepositoryBase _crud;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ItemMaterialService(CrudRepository<item_material> item_materialCrud, IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud)
+        {
+            this._item_materialCrud = item_materialCrud;
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+        }
         UnitOfWork<scmwmsContext> _unitofWork;
         public List<item_materialQueryDTO> GetQueryModeList(SearchParameters seachParameters)
         {

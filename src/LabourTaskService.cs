@@ -39,6 +39,14 @@ namespace SCM.WMS7.Service
 
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public LabourTaskService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
+
         private labour_task_detail _labourTaskDetail;
 
         private WHConfigQueryDTO _wh;

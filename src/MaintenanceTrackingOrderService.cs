@@ -52,6 +52,16 @@ namespace SCM.WMS7.Service
         private List<receipt_detail> _receiptDetails;
         private List<inv_lot_loc_lpn_case> _invDatas;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public MaintenanceTrackingOrderService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
         private OutboundCommonMethod _outboundCommonMethod;
 
         public void SetParam(List<string> orderIds)

@@ -48,6 +48,15 @@ namespace SCM.WMS7.Service
         /// </summary>
         private UnitOfWork<scmwmsContext> _unitOfWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PersonnelManageService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            this._baseDataEx = baseDataEx;
+            this._unity = unity;
+            this._repo = repo;
+            this._unitOfWork = unitOfWork;
+        }
+
         /// <summary>
         /// 当前登录的仓库配置
         /// </summary>

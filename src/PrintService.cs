@@ -25,6 +25,13 @@ namespace SCM.WMS7.Service
         private CrudRepositoryBase _repo;
         private Quantum.Framework.IWmsWorkContext _unity;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PrintService(CrudRepositoryBase repo, Quantum.Framework.IWmsWorkContext unity)
+        {
+            this._repo = repo;
+            this._unity = unity;
+        }
+
         public void AutoFillModelData<T>(T oraModel)
         {
             // Stamps only the modified fields (autoCreated is false), so the created-by and

@@ -47,6 +47,15 @@ namespace SCM.WMS7.Service
 		private UnitOfWork<scmwmsContext> _unitOfWork;
 		private BaseDataServiceEx _baseDataEx;
 		private CrudRepositoryBase _repo;
+
+	    /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+	    public ProductLineService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, BaseDataServiceEx baseDataEx, CrudRepositoryBase repo)
+	    {
+	        this._unity = unity;
+	        this._unitOfWork = unitOfWork;
+	        this._baseDataEx = baseDataEx;
+	        this._repo = repo;
+	    }
 		private InvCommonMethod _invcommonMethod;
 		private NextNumGenService _nextNumService;
 		private DTO_LOGIN_USER_INFO _user;

@@ -29,6 +29,15 @@ namespace SCM.WMS7.Service
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
         private UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public RotationRuleService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._baseDataEx = baseDataEx;
+            this._unity = unity;
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+        }
         private  List<ConvertRotatioinTableSetting> _convertRotatioinTableSetting;
         public void AutoFillModelData<T>(T oraModel)
         {

@@ -24,6 +24,14 @@ namespace SCM.WMS7.Service.Common
 
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CloseShippingOrderDetail(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._unitOfWork = unitOfWork;
+            this._repo = repo;
+        }
+
         private ShippingOrderRelatedData _relatedData;
 
         private List<decimal> _lineIds;

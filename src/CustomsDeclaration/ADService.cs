@@ -65,6 +65,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ADService(UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unitofWork = unitofWork;
+        }
+
         /// <summary>
         /// 当前需要操作的物料规则
         /// </summary>

@@ -49,6 +49,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private CrudRepositoryBase _repo;
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public BelvarixService(CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+        }
+
         private WHConfigQueryDTO _whModel = null;
 
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap = null;

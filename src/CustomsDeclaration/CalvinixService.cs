@@ -96,6 +96,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private UnitOfWorkWrap<scmwmsContext> _unitofWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CalvinixService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitOfWork = unitOfWork;
+            this._unitofWorkWrap = unitofWorkWrap;
+        }
+
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap
         {
             get { return _unitofWorkWrap; }

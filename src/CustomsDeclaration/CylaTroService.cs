@@ -33,6 +33,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private CrudRepositoryBase repo;
         private UnitOfWork<scmwmsContext> unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CylaTroService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWork = unitofWork;
+        }
+
         private List<ReceiptDetailHistoryEditDTO> _rdhs;
         private DTO_LOGIN_USER_INFO LoginUser => Utility.GetLoginUser();
         public List<AssemblyOrderQueryDTO> GetAssemblyOrder(SearchParameters parameters)

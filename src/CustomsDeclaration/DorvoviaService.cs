@@ -58,6 +58,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DorvoviaService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         private CacheOwnerInfo cacheOwnerInfo;
 
         private IService.ISkuPackService skuPackService;

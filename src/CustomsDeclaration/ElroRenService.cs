@@ -50,6 +50,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ElroRenService(UnitOfWork<scmwmsContext> unitofWork, IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unitofWork = unitofWork;
+            this._unity = unity;
+            this._repo = repo;
+        }
+
         private readonly BaseInfoService _baseInfoService;
 
 

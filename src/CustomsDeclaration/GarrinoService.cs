@@ -40,6 +40,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private CrudRepositoryBase _repo;
         private UnitOfWork<scmwmsContext> _unitofWork;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GarrinoService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
         private WHConfigQueryDTO _whModel;
         private InvService _invService;
         private DTO_LOGIN_USER_INFO _user;

@@ -60,6 +60,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
         private UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public IXNOREXService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+        }
         private WHConfigQueryDTO _whModel;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap = null;
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap => _unitOfWorkWrap ??= _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();

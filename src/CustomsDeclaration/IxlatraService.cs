@@ -50,6 +50,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
 
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;//工作单元
+
+      /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+      public IxlatraService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+      {
+          this._unity = unity;
+          this._repo = repo;
+          this._unitofWork = unitofWork;
+          this._unitOfWorkWrap = unitOfWorkWrap;
+      }
         private CacheShippingOrderRelatedData cacheOrderRelatedData;
 
          /// <summary>

@@ -32,6 +32,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public JalvovikService(UnitOfWork<scmwmsContext> unitofWork, IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unitofWork = unitofWork;
+            this._unity = unity;
+            this._repo = repo;
+        }
+
         private List<ReceiptSerialDetailEditDTO> _nowSerialDatas;
         private List<receipt_detail_lot> _receiptDetailLots;
         /// <summary>

@@ -36,6 +36,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public LorretraBomPalletizedService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<Model.Models.scmwmsContext> unitofWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         private CacheOwnerInfo cacheOwnerInfo;
 
         private SCM.WMS7.Service.IService.ISkuPackService skuPackService;

@@ -74,6 +74,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             get { return _unitofWork; }
         }
         private UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public LorretraBomStockUpService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<Model.Models.scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
         public UnitOfWorkWrap<Model.Models.scmwmsContext> UnitOfWorkWrap
         {
             get { return unitOfWorkWrap; }

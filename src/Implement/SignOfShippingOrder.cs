@@ -26,6 +26,13 @@ namespace SCM.WMS7.Service.Implement
 
         IBaseDataService<shipping_detail_history> _sdhDataService;
         private IWmsWorkContext _unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SignOfShippingOrder(Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext> unitofWork, IWmsWorkContext unity)
+        {
+            this._unitofWork = unitofWork;
+            this._unity = unity;
+        }
         CrudRepository<shipping_detail_history> _shippingDetailHistoryCrud;
         CrudRepository<shipping_order> _shippingOrderCrud;
         CrudRepository<shipping_sign_detail> _shippingSignDetailCrud;

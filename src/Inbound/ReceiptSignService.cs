@@ -29,6 +29,12 @@ namespace SCM.WMS7.Service.Inbound
     public partial class ReceiptSignService
     {
         private Quantum.Framework.IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ReceiptSignService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private CrudRepositoryBase repo = new CrudRepositoryBase(new UnitOfWork<scmwmsContext>());
         private readonly UnitOfWork<scmwmsContext> unitofWork = new UnitOfWork<scmwmsContext>();
         // 相关数据

@@ -31,6 +31,15 @@ namespace SCM.WMS7.Service.Inv
         private BaseDataServiceEx _baseDataEx;
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public MaintenanceTrackingService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
         private maintenance_tracking _maintenanceTracking;
         private maintenance_tracking_detail _maintenanceTrackingDetail;
         private List<maintenance_tracking_detail> _maintenanceTrackingDetails;

@@ -37,6 +37,15 @@ namespace SCM.WMS7.Service.Inv
         private BaseDataServiceEx _baseDataEx;
         private CrudRepositoryBase _crud;
         private UnitOfWork<Model.Models.scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SerialInterceptService(Quantum.Framework.IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<Model.Models.scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
         //当前序列号拦截
         private serial_intercept _serialIntercept;
         //当前序列号拦截类型

@@ -42,6 +42,15 @@ namespace SCM.WMS7.Service.Inv
         IWmsWorkContext pubunity;
         private CrudRepositoryBase _crud;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SkuMaintenanceService(CrudRepository<sku_maintenance> sku_maintenance_Repository, CrudRepository<sys_code_detail> sys_code_detailRepository, UnitOfWork<Model.Models.scmwmsContext> punitOfWork, CrudRepositoryBase crud)
+        {
+            this._sku_maintenance_Repository = sku_maintenance_Repository;
+            this._sys_code_detailRepository = sys_code_detailRepository;
+            this._punitOfWork = punitOfWork;
+            this._crud = crud;
+        }
+
 
         /// <summary>
         /// 查询商品维护查询数据

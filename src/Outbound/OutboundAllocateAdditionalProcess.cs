@@ -17,6 +17,13 @@ namespace SCM.WMS7.Service.Outbound
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public OutboundAllocateAdditionalProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
         private string orderId;
 
         public void Exceute(string id)

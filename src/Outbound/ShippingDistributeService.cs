@@ -28,6 +28,13 @@ namespace SCM.WMS7.Service.Outbound
 
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ShippingDistributeService(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._repo = repo;
+        }
+
         private List<shipping_order_detail> _shippingOrderDetails;
 
         private List<shipping_detail_udf> _shippingDetailUdfs;

@@ -24,6 +24,14 @@ namespace SCM.WMS7.Service.PersonDuty
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PlatformService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         public string Created(PlatformEditDTO eidtDto)
         {
             

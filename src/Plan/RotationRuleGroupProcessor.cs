@@ -33,6 +33,12 @@ namespace SCM.WMS7.Service.Plan
     public class RotationRuleGroupProcessor
     {
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public RotationRuleGroupProcessor(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private string ruleId;
         private Dictionary<string, object> tableMaps;
 

@@ -25,6 +25,13 @@ namespace SCM.WMS7.Service.PutawayWorkBenchs
         private ILocationPickRouteService locationPickRouteService;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PutawayWorkBenchsService(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork)
+        {
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+        }
+
         /// <summary>
         /// Returns up to qty pick-route ids whose locations all hold no stock with positive
         /// quantity; fewer come back when not enough groups qualify.

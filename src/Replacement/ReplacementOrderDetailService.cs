@@ -21,6 +21,15 @@ namespace SCM.WMS7.Service.Replacement
         private BaseDataServiceEx _baseDataEx;
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ReplacementOrderDetailService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
         private replacement_order _replacementOrder;
         private replacement_order_detail _replacementOrderDetail;
         private List<replacement_order_detail> _replacementOrderDetails;

@@ -49,6 +49,12 @@ namespace SCM.WMS7.Service.Review
         private UnitOfWork<scmwmsContext> _punitOfWork = null;
         private IWmsWorkContext pubunity;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SamplingContainerTaskService(IWmsWorkContext pubunity)
+        {
+            this.pubunity = pubunity;
+        }
+
         #region Fields
         private sampling_container_task task;
         private sampling_container container;

@@ -37,6 +37,13 @@ namespace SCM.WMS7.Service.Setting
         private UnitOfWork<WMS7.Model.Models.scmwmsContext> _unitofWork = null;
         private IWmsWorkContext _unity = null;
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public EquipmentManagementService(BaseDataServiceEx baseDataEx, UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap)
+        {
+            this._baseDataEx = baseDataEx;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext>();
         private BaseService baseService;
         private BaseService BaseService => baseService ??= new BaseService();

@@ -33,6 +33,15 @@ namespace SCM.WMS7.Service.Setting
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GroupSupportRuleService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
+
         private group_support_rule _groupSupportRule;
 
         private group_support_strategy _groupSupportStrategy;

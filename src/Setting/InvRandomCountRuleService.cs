@@ -26,6 +26,14 @@ namespace SCM.WMS7.Service.Setting
         private CrudRepositoryBase _repo;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvRandomCountRuleService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         private string _ruleId;
         private inv_random_count_rule _model;
         private BaseInfoService _infoService;

@@ -29,6 +29,15 @@ namespace SCM.WMS7.Service.Setting
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public LabelGenerateRuleService(IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
+
         private SysCodeSetting _lableType;
         private label_generate_rule _lableGenerateRule;
         private next_number_gen _nextNumberGen;

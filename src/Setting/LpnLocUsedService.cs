@@ -24,6 +24,14 @@ namespace SCM.WMS7.Service.Setting
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public LpnLocUsedService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         private UnitOfWorkWrap<scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<scmwmsContext>();
         private BaseService baseService;
         private BaseService BaseService => baseService ??= new BaseService();

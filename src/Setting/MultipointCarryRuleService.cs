@@ -26,6 +26,14 @@ namespace SCM.WMS7.Service.Setting
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public MultipointCarryRuleService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         private string _ruleId;
         private decimal _lineId;
         private multipoint_carry_rule _model;

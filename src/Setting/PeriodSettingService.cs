@@ -28,6 +28,14 @@ namespace SCM.WMS7.Service.Setting
         /// UnitOfWork的扩展包装类，使用Unit.Commit进行操作，事务支持
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PeriodSettingService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         /// <summary>
         /// 基础服务(例如GenneralError的添加、数据老化迁移等方法)
         /// </summary>

@@ -23,6 +23,15 @@ namespace SCM.WMS7.Service.Setting
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PutawayRuleSortService(Quantum.Framework.IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
+
         private putaway_rule_sort _putawayRuleSort;
 
         public List<putaway_rule_sort> Search(SearchParameters searchParameters)

@@ -18,6 +18,13 @@ namespace SCM.WMS7.Service.Setting
         private Quantum.Framework.IWmsWorkContext unity;
         Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SkuMutexRuleService(Quantum.Framework.IWmsWorkContext unity, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext>();
         private Quantum.FrameWorkCore.BaseClass.Service.BaseService baseService;
         private Quantum.FrameWorkCore.BaseClass.Service.BaseService BaseService => baseService ??= new Quantum.FrameWorkCore.BaseClass.Service.BaseService();

@@ -32,6 +32,13 @@ namespace SCM.WMS7.Service.SkuManage
         protected Common.CacheOwnerInfo ownerData;
         protected Common.Processor.DataDefaultRule.DataDefaultRuleSkuRelatedVendorProcessor dataDefaultSkuRelatedVendorProcessor;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SkuRelatedVendorService(UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unitofWork = unitofWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
         IWmsWorkContext pubunity;
 
 

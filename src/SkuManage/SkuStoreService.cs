@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.SkuManage
     {
         IWmsWorkContext _unity;
         private UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SkuStoreService(UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unitofWork = unitofWork;
+        }
         CrudRepositoryBase _repo;
 
         BaseDataServiceEx _baseDataEx;

@@ -18,6 +18,12 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
     public partial class TerminalOperateStatisticsProcessor
     {
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public TerminalOperateStatisticsProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private ITerminalOperateService terminalOperateService;
         private StatisticsRequest statisticsRequest;
         private terminal_operate_record strat;

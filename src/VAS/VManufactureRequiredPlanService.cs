@@ -21,6 +21,14 @@ namespace SCM.WMS7.Service.VAS
 
         private UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public VManufactureRequiredPlanService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+        }
+
         public List<VManufactureRequiredPlanWithTotalPlanQtyQueryDTO> SearchWithTotalPlanQty(SearchParameters searchParameters)
         {
             var result = WmsAutoMapper.Mapper.Map<List<v_manufacture_required_plan>, List<VManufactureRequiredPlanWithTotalPlanQtyQueryDTO>>(_baseDataEx.Search<v_manufacture_required_plan>(searchParameters));

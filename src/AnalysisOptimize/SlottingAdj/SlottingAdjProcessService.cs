@@ -33,6 +33,13 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SlottingAdj
         private ISkuPieceLocOptimizeAdjRelatedData _skuPieceRelatedData;
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SlottingAdjProcessService(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._repo = repo;
+        }
         private ISlottingAdjRelatedData _relatedData;
         private ISlottingAdjRepository _repository;
         private ISlottingAdjDetailRepository _detailRepository;

@@ -20,6 +20,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private IWmsWorkContext unity; // 工作上下文
         private UnitOfWork<scmwmsContext> unitOfWork; // 工作单元类
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap; // 工作单元类
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvSerialAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
         private IInvSerialManagerService service; // 序列号管理服务接口
 
         /// <summary>

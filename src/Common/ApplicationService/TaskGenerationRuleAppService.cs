@@ -35,6 +35,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             get { return unitOfWork; }
         }
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public TaskGenerationRuleAppService(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
         public SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> UnitOfWorkWrap
         {
             get { return unitOfWorkWrap; }

@@ -19,6 +19,13 @@ namespace SCM.WMS7.Service.Common.Cache
         private readonly IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheDeviceInteractiveTaskData(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._repo = repo;
+        }
+
         private string _taskId = null;
 
         private Dictionary<string, device_interactive_task> _tasks = null;

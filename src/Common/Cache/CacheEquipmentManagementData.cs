@@ -22,6 +22,12 @@ namespace SCM.WMS7.Service.Common.Cache
     public class CacheEquipmentManagementData : IActiveOnly
     {
         private readonly IWmsWorkContext _unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheEquipmentManagementData(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+        }
         protected CrudRepositoryBase _repo;
 
         private Dictionary<string, equipment_management> _equipmentMap;

@@ -15,6 +15,12 @@ namespace SCM.WMS7.Service.Common.Cache
         // 缓存仓储
         private CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheInvCompareRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         /// <summary>
         /// Unlike the other caches there is no Register or Reset, so each value is loaded once for
         /// the life of this object.

@@ -19,6 +19,12 @@ namespace SCM.WMS7.Service.Common.Cache
     public class CacheInvSerialData
     {
         private readonly IWmsWorkContext _unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheInvSerialData(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+        }
         protected CrudRepositoryBase _repo;
         private inv_serial _invSerial;
         private string serialNo;

@@ -14,6 +14,12 @@ namespace SCM.WMS7.Service.Common.Cache
     public class CacheLotData
     {
         private readonly IWmsWorkContext _unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheLotData(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+        }
         protected CrudRepositoryBase _repo;
         private DTO_LOGIN_USER_INFO _loginUser;
 

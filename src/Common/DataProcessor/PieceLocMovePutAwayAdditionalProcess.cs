@@ -20,6 +20,13 @@ namespace SCM.WMS7.Service.Common.DataProcessor
     {
         private CrudRepositoryBase repo;
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PieceLocMovePutAwayAdditionalProcess(CrudRepositoryBase repo, IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unity = unity;
+        }
         private CacheInvMoveRelatedData relatedData;
         private inv_move order;
         private List<inv_move_pick_detail> pickDetails;

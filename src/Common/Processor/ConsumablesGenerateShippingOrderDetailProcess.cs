@@ -30,6 +30,12 @@ namespace SCM.WMS7.Service.Common.Processor
         private List<DTO.Edit.ShippingOrderEditDTO> shippingOrders;
         private List<consumables_history> consumablesHistorys;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ConsumablesGenerateShippingOrderDetailProcess(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private ISkuPackService skuPackService;
 
         private QueryModel search;

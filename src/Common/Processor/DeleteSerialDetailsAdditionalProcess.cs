@@ -13,6 +13,13 @@ namespace SCM.WMS7.Service.Common.Processor
         private IWmsWorkContext unity;
         private UnitOfWorkWrap<scmwmsContext> _unitofWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DeleteSerialDetailsAdditionalProcess(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this._unitofWorkWrap = unitofWorkWrap;
+        }
+
         /// <summary>
         /// 删除序列号用来支持撤销发运确认操作
         /// </summary>

@@ -34,6 +34,13 @@ namespace SCM.WMS7.Service.Common.Processor
         /// </summary>
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InboundToOuntBoundProcessor2(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._repo = repo;
+        }
         private CacheOwnerInfo _cacheOwner;
         private string _receiptId;
         private receipt _receipt;

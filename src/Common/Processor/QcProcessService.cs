@@ -46,6 +46,14 @@ namespace SCM.WMS7.Service.Common.Processor
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
         private Quantum.Framework.IWmsWorkContext _unity;
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> _unitOfWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public QcProcessService(Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, Quantum.Framework.IWmsWorkContext unity, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork)
+        {
+            this._repo = repo;
+            this._unity = unity;
+            this._unitOfWork = unitOfWork;
+        }
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
         private SCM.WMS7.Model.Models.qc _qc;
         private List<SCM.WMS7.Model.Models.qc_detail> _details;

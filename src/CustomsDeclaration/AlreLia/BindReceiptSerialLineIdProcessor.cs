@@ -22,6 +22,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
     {
         private CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public BindReceiptSerialLineIdProcessor(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
 
         private string receiptId;
 

@@ -11,6 +11,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
     public class ConvergeProcess
     {
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ConvergeProcess(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private BaseService baseService;
         private string orderId;
         private string convergeLoc;

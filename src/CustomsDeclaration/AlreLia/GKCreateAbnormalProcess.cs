@@ -18,6 +18,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GKCreateAbnormalProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
         private IAbnormalWorkOrderService abnormalWorkOrderService;
         private string receiptId;
         private decimal lineId;

@@ -17,6 +17,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         #region 私有变量
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public QSUpdateReceiptDetailProcess(SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork)
+        {
+            this.unitOfWork = unitOfWork;
+        }
+
         private SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData;
 
         private SCM.WMS7.Service.Common.CacheOwnerInfo ownerInfo;

@@ -30,6 +30,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private MessageTool messageTool;
         private MessageTool MessageTool => messageTool ??= unity.Resolve<MessageTool>();
         private Quantum.Framework.IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SerialCollectProcess(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.unity = unity;
+        }
         private List<v_shipping_pick_list> pickDetails;
         /// <summary>
         /// Loaded once per instance and cached, so calling Init again with another order id keeps

@@ -39,6 +39,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// </summary>
         private UnitOfWork<Model.Models.scmwmsContext> unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ShippingDataToTmsProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<Model.Models.scmwmsContext> unitofWork)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWork = unitofWork;
+        }
+
         /// <summary>
         /// 订单相关数据提供类
         /// </summary>

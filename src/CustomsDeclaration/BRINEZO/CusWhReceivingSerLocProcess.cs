@@ -38,6 +38,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
         /// </summary>
         private CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CusWhReceivingSerLocProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this.repo = repo;
+        }
+
         /// <summary>
         /// Null or empty input returns at once with nothing changed.
         /// </summary>

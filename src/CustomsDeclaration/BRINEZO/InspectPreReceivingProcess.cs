@@ -39,6 +39,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InspectPreReceivingProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         /// <summary>
         /// 相关数据
         /// </summary>

@@ -48,6 +48,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
 
         private CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InspectReceivingGenerateDataProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
+
         private Dictionary<string, List<string>> _receiptCase; //入库单箱号字典 key:入库单号 value:对应的箱号
         public Dictionary<string, List<string>> ReceiptCase
         {

@@ -27,6 +27,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALDEFEN
         private WHConfigQueryDTO whModel;
         private IWmsWorkContext unity;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PayStatementPushProcess(CrudRepositoryBase repo, IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unity = unity;
+        }
+
         public void Init(string id)
         {
             this.id = id;

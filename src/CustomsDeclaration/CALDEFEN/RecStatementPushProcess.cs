@@ -22,6 +22,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALDEFEN
 
         private DECClient client;
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public RecStatementPushProcess(CrudRepositoryBase repo, IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unity = unity;
+        }
         private WHConfigQueryDTO whModel;
 
         public void Init(string id)

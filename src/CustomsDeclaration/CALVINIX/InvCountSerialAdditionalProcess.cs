@@ -34,6 +34,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
         private List<inv_count_detail> nowSaveDetails;// 当前需要保存的明细
 
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvCountSerialAdditionalProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this.repo = repo;
+        }
         private NextNumGenService nextNumGenService;//流水号生成服务
         CacheOwnerInfo ownerInfo;//货主缓存服务
         public void Init(InvCountSerialDTO dto, List<inv_count_detail> nowSaveDetails)

@@ -51,6 +51,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
         private List<string> serialNos;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SerialLpnMoveAdditionalProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this._unity = unity;
+            this.repo = repo;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
+
         public void Init(string fromLpnId, string toLpnId, List<string> serialNos)
         {
             this.fromLpnId = fromLpnId;

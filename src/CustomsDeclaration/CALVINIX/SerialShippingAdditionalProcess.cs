@@ -51,6 +51,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
         private List<string> serialNos;
 
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SerialShippingAdditionalProcess(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._unitofWorkWrap = unitofWorkWrap;
+            this.repo = repo;
+        }
         public Dictionary<shipping_pick_detail, decimal> Data { get; set; }
 
 

@@ -32,6 +32,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         private CacheShippingOrderRelatedData shippingRelatedData;
         private UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ContainerBindingPickedProcess(CrudRepositoryBase repo, IWmsWorkContext unity, UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitofWork)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.unitofWork = unitofWork;
+        }
+
         private string taskId;
         private string skuId;
         private string loc;

@@ -33,6 +33,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         private ShippingContainerRelatedData shippingContainerRelatedData;
         private UnitOfWork<scmwmsContext> unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ContainerShippingProcess(CrudRepositoryBase repo, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.unitofWork = unitofWork;
+        }
+
         string orderId;
         List<shipping_container> containers;
         List<shipping_container_detail> containerDetails;

@@ -29,6 +29,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DistributionPickPrePickProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
         private CacheShippingOrderRelatedData relatedData;
         private IShippingContainerService shippingContainerService;
 

@@ -31,6 +31,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         private inv_count_rule invCountRule;
         private InvInfoService invInfoService;
         private UnitOfWork<Model.Models.scmwmsContext> unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ImportInvCountDetailProcess(CrudRepositoryBase repo, IWmsWorkContext unity, UnitOfWork<Model.Models.scmwmsContext> unitofWork)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.unitofWork = unitofWork;
+        }
         private List<CFBImportInvCountDetailDTO> importData;
 
 

@@ -23,6 +23,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
 
         private UnitOfWork<scmwmsContext> unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ShippingTransImportProcess(CrudRepositoryBase repo, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.unitofWork = unitofWork;
+        }
+
         public void Init(List<ShippingTransImportDTO> importOrderData)
         {
             this.importOrderData = importOrderData;

@@ -18,6 +18,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dradera
 
         private IWmsWorkContext _unity;
         private UnitOfWork<scmwmsContext> _unitOfWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DisassemblyBomAdditionalProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            this._unity = unity;
+            this._unitOfWork = unitOfWork;
+        }
         CrudRepositoryBase _repo;
         /// <summary>
         /// 反拆分后的出库单明细

@@ -36,6 +36,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
         private CacheOwnerInfo _ownerInfo;
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SkuReplacePrcocess(CrudRepositoryBase repo)
+        {
+            this._repo = repo;
+        }
+
         private System.Collections.Generic.List<sku_replace> SkuReplaces;
 
         /// <summary>

@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
         /// </summary>
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase crud;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public IXNOREXInvTransferBatchAllocateService(Quantum.FrameWorkCore.EFEx.CrudRepositoryBase crud)
+        {
+            this.crud = crud;
+        }
+
         /// <summary>
         /// 货主数据
         /// </summary>

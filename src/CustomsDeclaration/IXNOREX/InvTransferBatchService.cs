@@ -62,6 +62,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitofWork;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvTransferBatchService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWork)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWork = unitofWork;
+        }
+
         /// <summary>
         /// 库存调拨批次ID
         /// </summary>

@@ -21,6 +21,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
         private IWmsWorkContext _unity;
         private UnitOfWork<scmwmsContext> _unitOfWork;
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public RevokeWorkOrderProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._unitOfWork = unitOfWork;
+            this._repo = repo;
+        }
         private string _workOrderId;
 
         private string _extOrderId;

@@ -29,6 +29,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 		private IWmsWorkContext unity;
 		private CrudRepositoryBase repo;
 		private UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork;
+
+	    /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+	    public InvTransferLotProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitOfWork)
+	    {
+	        this.unity = unity;
+	        this.repo = repo;
+	        this.unitOfWork = unitOfWork;
+	    }
 		private InvTransferServiceNew invTransferService;
 		private CacheOwnerInfo ownerInfo;
 		private RENLAVIAInvTransferDTO request;

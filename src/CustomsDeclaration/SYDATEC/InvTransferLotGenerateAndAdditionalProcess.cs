@@ -47,6 +47,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
     {
         private CrudRepositoryBase repo;
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvTransferLotGenerateAndAdditionalProcess(CrudRepositoryBase repo, IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unity = unity;
+        }
         protected CacheReceiptRelatedData relatedData;
         private InvMoveAppService service;
 

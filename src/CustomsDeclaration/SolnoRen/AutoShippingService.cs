@@ -20,6 +20,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
     {
         private Quantum.Framework.IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public AutoShippingService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._repo = repo;
+        }
         private ShippingOrderAppService _shippingService;
 
         private List<string> orderIds;

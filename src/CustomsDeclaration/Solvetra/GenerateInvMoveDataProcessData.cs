@@ -17,6 +17,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra {
 		private IWmsWorkContext _unity;
 		private CrudRepositoryBase _repo;
 
+	    /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+	    public GenerateInvMoveDataProcessData(IWmsWorkContext unity, CrudRepositoryBase repo)
+	    {
+	        this._unity = unity;
+	        this._repo = repo;
+	    }
+
 		public InvKey invKey { get; set; }
 
 		/// <summary>

@@ -76,6 +76,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
         }
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ManualCreateWave(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitofWork)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitofWork = unitofWork;
+        }
         /// <summary>
         /// 订单预检查结果
         /// </summary>

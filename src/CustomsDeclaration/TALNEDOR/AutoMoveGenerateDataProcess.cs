@@ -46,6 +46,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         private CacheInvMoveRelatedData relatedData;
         private InvMoveServiceNew invMoveService;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public AutoMoveGenerateDataProcess(CrudRepositoryBase repo, Quantum.Framework.IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
         private InvKey toInvInfo;
         private decimal moveQty;
 

@@ -18,6 +18,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
     {
         Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private Quantum.Framework.IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public MoveBySkuGenerateDataProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private SearchInventoryProcess searchInventoryProcess;
         private InvMoveAppService service;
         private string ownerid;

@@ -14,6 +14,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         private CacheInvMoveRelatedData relatedData;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private Quantum.Framework.IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public MoveConfirmDataProcess(Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unity = unity;
+        }
         private string id;
         private decimal qty;
         private string toLoc;

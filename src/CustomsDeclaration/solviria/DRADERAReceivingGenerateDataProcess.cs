@@ -25,6 +25,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
     public partial class DRADERAReceivingGenerateDataProcess : IGenerateReceiptDetailHistoryProcess
     {
         private Quantum.Framework.IWmsWorkContext unity;        
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DRADERAReceivingGenerateDataProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private ReceivingProcessor processor;
         private CacheReceiptRelatedData relatedData;
         private CacheOwnerInfo cacheOwnerInfo;

@@ -21,6 +21,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private List<string> lpnIds;
         private List<string> orderIds;
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ShippingAddtionalProcess(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, IWmsWorkContext unity)
+        {
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.unity = unity;
+        }
         private Dictionary<string, List<lpn_detail>> lpnDetails;
         private List<v_location_distinct_area> locAreas;
 

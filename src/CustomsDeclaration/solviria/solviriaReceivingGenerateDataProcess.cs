@@ -25,6 +25,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
     {
 
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public solviriaReceivingGenerateDataProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private ReceivingProcessor processor;
         /// <summary>
         /// 收货单缓存数据

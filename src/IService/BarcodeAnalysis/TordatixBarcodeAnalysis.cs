@@ -16,6 +16,12 @@ namespace SCM.WMS7.Service.IService.BarcodeAnalysis
     {
         private CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public TordatixBarcodeAnalysis(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         /// <summary>
         /// 货主编码/货品编码做为输出
         /// </summary>

@@ -21,6 +21,13 @@ namespace SCM.WMS7.Service.Setting.CustomDataSource
     {
         private IWmsWorkContext _unity;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CustomDataSourceService(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
         private ICustomDataSourceRepository _repo;
         private ICustomDataSourceRelatedData _relatedData;
 

@@ -21,6 +21,12 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
 		protected AssemblyService assemblyService;
 		private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
+	    /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+	    public AssemblyOrderProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+	    {
+	        this.unitOfWorkWrap = unitOfWorkWrap;
+	    }
+
         /// <summary>
         /// Nothing to roll back when no assembly lines were collected, so the loop is skipped
         /// entirely.

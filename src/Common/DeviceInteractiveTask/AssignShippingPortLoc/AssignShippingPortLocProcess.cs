@@ -21,6 +21,13 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public AssignShippingPortLocProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
         private BaseService baseService;
 
         /// <summary>

@@ -22,6 +22,12 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
     public partial class PutawayConfirmProcessor : TaskDataProcessorBase
     {
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PutawayConfirmProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private ITaskRelatedData relatedData;
         private ILocationManager locationManager;
         private Service.Common.Processor.OrderProcessor.Putaway.ConfirmProcessor service;

@@ -32,6 +32,12 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
     public partial class ReplenishmentConfirmProcessor : TaskDataProcessorBase
     {
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ReplenishmentConfirmProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private InvInfoService service;
         protected DeviceTaskDetailDTO ExecDetail;
         protected bool isByQtyExec;

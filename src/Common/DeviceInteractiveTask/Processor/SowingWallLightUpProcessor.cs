@@ -20,6 +20,13 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         private Quantum.Framework.IWmsWorkContext unity;
         private PickProcessor pickProcessor;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SowingWallLightUpProcessor(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
         /// <summary>
         /// 后续会有用的出库波次ID集合
         /// </summary>

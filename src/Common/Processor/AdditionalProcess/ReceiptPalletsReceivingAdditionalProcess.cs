@@ -28,6 +28,15 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWorkOld;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ReceiptPalletsReceivingAdditionalProcess(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWork, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWorkOld, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.unitOfWork = unitOfWork;
+            this.unitOfWorkOld = unitOfWorkOld;
+            this.repo = repo;
+        }
         private List<receipt_detail_history> data;
         private ReceiptOptions options;
         string palletType = null;

@@ -27,6 +27,13 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
     {
         private IWmsWorkContext Unity;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ConstraintMatchData(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.Unity = unity;
+            this.repo = repo;
+        }
         private IConstraintService constraintService;
         private ITableDataProvide dataRegister;
         public void Init(ITableDataProvide dataRegister)

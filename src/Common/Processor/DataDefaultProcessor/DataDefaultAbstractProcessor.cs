@@ -21,6 +21,12 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
     {
         private IWmsWorkContext Unity;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DataDefaultAbstractProcessor(IWmsWorkContext unity)
+        {
+            this.Unity = unity;
+        }
+
         private List<DataDefaultConfigSetting> Settings;
         protected string table;
         protected ITableDataProvide dataRegister;

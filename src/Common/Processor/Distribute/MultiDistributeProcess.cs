@@ -37,6 +37,14 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
         private ShippingOrderRelatedData _relatedDate;
         private UnitOfWork<scmwmsContext> _unitofWork;
         private CrudRepositoryBase _crud;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public MultiDistributeProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitofWork, CrudRepositoryBase crud)
+        {
+            this._unity = unity;
+            this._unitofWork = unitofWork;
+            this._crud = crud;
+        }
         private CacheSysSetting _sysSetting;
         private CacheOwnerInfo _cacheOwnerInfo;
         /// <summary>

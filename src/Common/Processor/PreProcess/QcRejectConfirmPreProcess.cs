@@ -18,6 +18,13 @@ namespace SCM.WMS7.Service.Common.Processor.PreProcess
     {
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public QcRejectConfirmPreProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, CrudRepositoryBase repo)
+        {
+            this._unitOfWorkWrap = unitOfWorkWrap;
+            this._repo = repo;
+        }
         private CacheReceiptRelatedData _relatedData;
         /// <summary>
         /// Qcs are the QC headers of the passed-in histories. The Complete* lists add every other

@@ -22,6 +22,12 @@ namespace SCM.WMS7.Service.Common.Processor.Tally
         private List<tally_rule_detail> RuleDetails { get { return ruleRelatedData.GetDetails(); } }
 
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CalculateGroupProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private Cache.ICacheTallyRuleRelatedData ruleRelatedData;
 
         /// <summary>

@@ -16,6 +16,12 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
     public class GeneratePickTaskDataProcess
     {
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GeneratePickTaskDataProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private WavePickTaskRepositoryBase dynamicRepo;
         private DetailProcessBase detailProcess;
 

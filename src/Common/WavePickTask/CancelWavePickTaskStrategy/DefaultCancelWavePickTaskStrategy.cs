@@ -30,6 +30,15 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CancelWavePickTaskStrategy
         private UnitOfWork<scmwmsContext> unitofWork;
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public DefaultCancelWavePickTaskStrategy(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitofWork = unitofWork;
+            this.unitofWorkWrap = unitofWorkWrap;
+        }
+
         /// <summary>
         /// 配送波次服务
         /// </summary>

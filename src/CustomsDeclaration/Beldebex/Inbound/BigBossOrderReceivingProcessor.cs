@@ -28,6 +28,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.Inbound
         private CrudRepositoryBase _repo;
         private IWorkContext _unity;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public BigBossOrderReceivingProcessor(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._repo = repo;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
         protected receipt_detail Detail
         {
             get { return _detail; }

@@ -43,6 +43,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.OrderAllocate
         private IShippingOrderService shippingOrderService;
         private List<decimal> newDetailLines;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public OrderAllocateProcessor(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this.repo = repo;
+        }
         private ShippingOrderOptions options;
         private OutboundCommonMethod commonMethod;
         private CacheOwnerInfo cacheOwnerInfo;

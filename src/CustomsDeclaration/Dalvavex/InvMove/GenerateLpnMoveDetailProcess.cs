@@ -21,6 +21,12 @@ namespace  SCM.WMS7.Service.CustomsDeclaration.Dalvavex.InvMove
     {
         private CrudRepositoryBase _repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GenerateLpnMoveDetailProcess(CrudRepositoryBase repo)
+        {
+            this._repo = repo;
+        }
+
         private string _moveId;
 
 

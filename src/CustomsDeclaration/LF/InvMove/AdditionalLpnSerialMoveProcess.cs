@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.InvMove
 
         private IWmsWorkContext unity;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public AdditionalLpnSerialMoveProcess(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, IWmsWorkContext unity)
+        {
+            this._repo = repo;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+            this.unity = unity;
+        }
+
 
         /// <summary>
         /// Only serials with New status on the source pallets are candidates for the move.

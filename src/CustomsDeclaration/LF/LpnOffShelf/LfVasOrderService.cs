@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.LpnOffShelf
         private Quantum.Framework.IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
         private UnitOfWork<scmwmsContext> _unitOfWork;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public LfVasOrderService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitOfWork)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitOfWork = unitOfWork;
+        }
         List<sys_code_detail> codeDetails;
 
         #region 获取单据列表信息

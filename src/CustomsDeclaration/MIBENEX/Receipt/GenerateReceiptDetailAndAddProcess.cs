@@ -21,6 +21,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Receipt
     {
         private CacheReceiptRelatedData _relatedData;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public GenerateReceiptDetailAndAddProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.unitOfWorkWrap = unitOfWorkWrap;
+        }
         private IReceiptProcessService processService;
         private string skuId;
         private decimal qty;

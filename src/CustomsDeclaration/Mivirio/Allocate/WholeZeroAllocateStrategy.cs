@@ -27,6 +27,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Allocate
         private shipping_order_detail detail;
         private CacheShippingOrderRelatedData relatedData;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public WholeZeroAllocateStrategy(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private List<vinventory> dataList;
         /// <summary>
         /// 无货位组的货位归入的分配组

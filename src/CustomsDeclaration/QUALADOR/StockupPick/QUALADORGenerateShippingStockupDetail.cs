@@ -36,6 +36,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR.StockupPick
         private CacheRuleInfo cacheRuleInfo = null;
         private DTO_LOGIN_USER_INFO loginUser;
         private IWmsWorkContext unity;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public QUALADORGenerateShippingStockupDetail(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+        }
         private DefaultAssignInvProvide assignInv;
         private List<Tuple<shipping_stockup_detail, UDFSettingDTO>> udfDatas = null;
         private int[] uncompletedStatus = new[] { SCM.WMS7.DTO.Enum.OrderStockupStatus.New, SCM.WMS7.DTO.Enum.OrderStockupStatus.PartStockup };//未结束

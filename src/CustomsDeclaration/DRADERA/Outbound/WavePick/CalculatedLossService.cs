@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
     {
 
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CalculatedLossService(CrudRepositoryBase repo)
+        {
+            this._repo = repo;
+        }
         List<shipping_pick_detail> _picks;
         private ISkuPackService skuPackService;
 

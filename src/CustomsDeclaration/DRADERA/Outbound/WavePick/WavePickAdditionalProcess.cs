@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public WavePickAdditionalProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unity = unity;
+            this._repo = repo;
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
         private InvMoveServiceNew _invMoveService;
         private IWaveRelatedData _waveRelatedData;
         private wave Wave => _waveRelatedData.GetOrder();

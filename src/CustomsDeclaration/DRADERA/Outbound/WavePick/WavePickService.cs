@@ -52,6 +52,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
         private List<shipping_pick_detail> _picks;
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public WavePickService(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this._unity = unity;
+            this._repo = repo;
+        }
         private IWaveRelatedData _waveRelatedData;
         private GeneratePickDataProcess _generatePickDataProcess;
 

@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
         /// </summary>
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CancelConversionDetailProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this._unitOfWorkWrap = unitOfWorkWrap;
+        }
+
         protected override void CheckOrder()
         {
             base.CheckOrder();

@@ -52,6 +52,12 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher.Automate.Sequ
 
         private IWmsWorkContext iocContainer;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SequentialStrategyFactory(IWmsWorkContext iocContainer)
+        {
+            this.iocContainer = iocContainer;
+        }
+
         /// <summary>
         /// 任务派发规则基础数据
         /// </summary>

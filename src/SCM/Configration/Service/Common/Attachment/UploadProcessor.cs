@@ -29,6 +29,13 @@ namespace SCM.Configration.Service.Common.Attachment
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public UploadProcessor(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+        }
         private ModuleInfo moduleInfo;
 
         private IEnumerable<IFormFile> files;
