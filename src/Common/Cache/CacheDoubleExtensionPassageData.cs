@@ -18,13 +18,6 @@ namespace SCM.WMS7.Service.Common.Cache
 
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
-        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public CacheDoubleExtensionPassageData(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
-        {
-            this.repo = repo;
-            this.unitOfWorkWrap = unitOfWorkWrap;
-        }
-
         public decimal PassageId { get; private set; }
 
         public CacheDoubleExtensionPassageData(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)

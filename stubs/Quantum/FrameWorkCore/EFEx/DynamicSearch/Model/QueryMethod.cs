@@ -4,7 +4,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
     public enum QueryMethod
     {
         EQUAL,
-        IN,
         GREATERTHANOREQUAL,
         LESSTHAN,
         GreaterThan,
@@ -21,7 +20,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
         IfNull,
         Contains,
         EqualTo,
-        EQ,
         NotIn,
         But,
         LessThanOrEqual,
@@ -149,5 +147,9 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
         GreaterEqual,
         LessEqual,
         指定数据,
+        // EQ and IN are the forms the batch update and delete SQL (src/Common/EFEx/UnitOfWorkWrap) tests for;
+        // their callers pass Equal and In: one condition under two names.
+        EQ = Equal,
+        IN = In,
     }
 }
