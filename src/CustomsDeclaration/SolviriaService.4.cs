@@ -28,7 +28,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     /// </summary>
     public partial class SolviriaService : AppServiceBase
     {
-#if CANNOT_COMPILE // never called and in no interface; NowInventoryForOrderProcess's inputs and the pick groups it sums (PREALLOCATED_QTY/STOCKUP_QTY/SOD_UDF11 rows) are typed nowhere in the tree
         /// <summary>
         /// 根据波次任务 按Sku分组查询 
         /// </summary>
@@ -170,7 +169,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     // Candidate lines have the same SKU and production day, and no inventory
                     // assigned yet. A line with an empty lot matches any lot of the stock row.
-                    var predGroup = dataSource.Where(w => w.PRODUCE_DATE != null && string.IsNullOrWhiteSpace(w.INVENTORY_ID) && item.SKU_ID == w.SKU_ID && (string.IsNullOrEmpty(w.LOT_ATTR03) || item.LOT_ATTR03 == w.LOT_ATTR03) && item.PRODUCE_DATE.Date == Convert.ToDateTime(w.PRODUCE_DATE).Date &&
+                    var predGroup = dataSource.Where(w => w.PRODUCE_DATE != null && string.IsNullOrWhiteSpace(w.INVENTORY_ID) && item.SKU_ID == w.SKU_ID && (string.IsNullOrEmpty(w.LOT_ATTR03) || item.LOT_ATTR03 == w.LOT_ATTR03) && item.PRODUCE_DATE.GetValueOrDefault().Date == Convert.ToDateTime(w.PRODUCE_DATE).Date &&
                                 item.AVAILABLE_QTY > 0).ToList();
                     if (predGroup.Count == 0)
                     {
@@ -180,7 +179,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Other orders' preallocated quantity with the same lot and production day is
                     // reserved against this stock row. A null sum counts as 0.
                     var invQtylock=  prePredicateGroups
-                             .Where(i => item.LOT_ATTR03 == i.SPDL_UDF3 && item.PRODUCE_DATE.Date == Convert.ToDateTime(i.SPDL_UDF2).Date)
+                             .Where(i => item.LOT_ATTR03 == i.SPDL_UDF3 && item.PRODUCE_DATE.GetValueOrDefault().Date == Convert.ToDateTime(i.SPDL_UDF2).Date)
                             .Sum(i => i.PREALLOCATED_QTY) ?? 0;
 
                     var lockedQty = +invQtylock;
@@ -190,7 +189,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (pickGroups.Count > 0)
                     {
                         var sod_udf19 = item.LOT_ATTR03;
-                        var produceDate = item.PRODUCE_DATE.Date.ToString("yyyy-MM-dd");
+                        var produceDate = item.PRODUCE_DATE.GetValueOrDefault().Date.ToString("yyyy-MM-dd");
 
                         if (!string.IsNullOrWhiteSpace(sod_udf19) || produceDate != "1899-12-30")
                         {
@@ -236,6 +235,5 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // order for picking.
             return dataSource.Where(w => w.PRODUCE_DATE.HasValue).OrderBy(o => o.LOC).ToList();
         }
-#endif
     }
 }
