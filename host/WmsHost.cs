@@ -80,6 +80,9 @@ namespace SCM.WMS7.Host
                     RegisterBuiltServices(container);
                 foreach (var register in containerRegisters)
                     register.ConfigureContainer(container, configuration, builder.Environment);
+                if (containerRegisters.Length > 0)
+                    RegisterDataLayerConstructors(container);
+                RegisterApplicationServices(container);
             });
 
             var app = builder.Build();
@@ -136,6 +139,35 @@ namespace SCM.WMS7.Host
             container.AddScoped<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager, SCM.WMS7.Service.Common.OrderInterception.OrderInterceptionManager>()
                 .AddScoped<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide, SCM.WMS7.Service.Common.OrderInterception.Provide.OutboundDefaultProcessDataProvide>()
                 .AddScoped<SCM.WMS7.Service.Common.OrderInterception.Provide.IInvOtransferProcessDataProvide, SCM.WMS7.Service.Common.OrderInterception.Provide.InvOtransferDefaultProcessDataProvide>();
+        }
+
+        /// <summary>
+        /// The application services (IAppService) and web APIs (IDynamicWebApi), which the framework's host
+        /// found by convention and served (the first commit's registrations name none of them): each by
+        /// itself and by its interfaces, unless a registration above already answers for it.
+        /// </summary>
+        private static void RegisterApplicationServices(ContainerBuilder container)
+        {
+            var types = ServiceAssembly.GetTypes()
+                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.IsNested
+                            && (typeof(SCM.WMS7.Service.Common.ApplicationService.IAppService).IsAssignableFrom(t)
+                                || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(t)));
+            foreach (var type in types)
+                container.RegisterType(type).AsSelf().AsImplementedInterfaces().PreserveExistingDefaults().InstancePerLifetimeScope();
+        }
+
+        /// <summary>
+        /// The framework's repositories and unit of work have several constructors that the container could
+        /// fill; as the framework did, they are built over the scope's context factory.
+        /// </summary>
+        private static void RegisterDataLayerConstructors(ContainerBuilder container)
+        {
+            container.RegisterGeneric(typeof(Quantum.FrameWorkCore.EFEx.CrudRepository<>))
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+            container.RegisterType<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+            container.RegisterType<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>()
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
         }
 
         /// <summary>
