@@ -168,8 +168,10 @@ namespace SCM.WMS7.Host
             // An interface of the service assembly that one built class alone implements gets that class (as most
             // lines of src/Tools/ServiceRegister.cs register them: the operation log, the location manager...),
             // unless a service above already answers for it (a class whose longest constructors tie is registered below).
+            // (Only nested classes: every other class was registered as its interfaces just above, and a second
+            // registration would answer twice where a collection is resolved, e.g. ResolveAll<ISubscriber>.)
             var implementations = ServiceAssembly.GetTypes()
-                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.Name.Contains('<'))
+                .Where(t => t.IsClass && t.IsNested && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.Name.Contains('<'))
                 .SelectMany(t => t.GetInterfaces().Where(i => i.Assembly == ServiceAssembly && !i.IsGenericType).Select(i => (i, t)))
                 .GroupBy(p => p.i)
                 .Where(g => g.Count() == 1)

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Shared data of the stock job tests: goods with stock on one LPN of their location (through
+    /// InboundData), the number rules the stock jobs take their ids from, orders on that stock by
+    /// parameterized SQL, and the quantities of a stock line and of its lot as the jobs leave them.
+    /// </summary>
+    public static class StockData
+    {
+        /// <summary>Goods (owner, SKU, pack, location) with qty on a new LPN: lot and LPN returned.</summary>
+        public static (InboundData.Goods goods, string lot, string lpn) NewStockLine(decimal qty)
+        {
+            NumberRule("INV_TRANS", "TR");
+            NumberRule("INV_HOLD", "HD");
+            var goods = NewGoods();
+            var lpn = Key("LPN");
+            return (goods, NewStock(goods, qty, lpn), lpn);
+        }
+
+        /// <summary>A new adjustment of the stock line by diff (its counted quantity inv + diff), with its status steps.</summary>
+        public static string NewAdjustment(InboundData.Goods goods, string lot, string lpn, decimal inv, decimal diff)
+        {
+            var adjId = Key("AJ");
+            Exec("INSERT INTO inv_adj (ADJ_ID, OWNER_ID, SKU_OWNER_ID, ADJ_STATUS_SC, TOTAL_CONFIRM_QTY, TOTAL_SKU_CLASS_COUNT, WH_ID) VALUES (@adjId, @o, @o, 10, 0, 0, @wh)",
+                new { adjId, o = goods.Owner, wh = Warehouse });
+            Exec("INSERT INTO inv_adj_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@a, @adjId, 10, 10), (@b, @adjId, 60, 20)",
+                new { a = adjId + "-10", b = adjId + "-60", adjId });
+            Exec("INSERT INTO inv_adj_detail (ADJ_ID, LINE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, INV_QTY, ADJ_QTY, DIFF_QTY, ADJ_STATUS_SC, PACK_ID, WH_ID)"
+                 + " VALUES (@adjId, 1, @o, @o, @s, @lot, @key, @loc, @lpn, '*', @inv, @adj, @diff, 10, @p, @wh)",
+                new { adjId, o = goods.Owner, s = goods.Sku, lot, key = "K" + lot, loc = goods.Loc, lpn, inv, adj = inv + diff, diff, p = goods.Pack, wh = Warehouse });
+            return adjId;
+        }
+
+        /// <summary>The quantities of a stock line (INV, ALLOCATED, PICKED, PUTAWAY, HOLD), null when it has none.</summary>
+        public static Dictionary<string, object> Line(string lot, string loc, string lpn)
+        {
+            var rows = Rows("SELECT INV_QTY, ALLOCATED_QTY, PICKED_QTY, PUTAWAY_QTY, HOLD_QTY FROM inv_lot_loc_lpn_case WHERE LOT = @lot AND LOC = @loc AND LPN_ID = @lpn AND CASE_ID = '*'",
+                new { lot, loc, lpn });
+            return rows.Count == 0 ? null : rows[0];
+        }
+
+        /// <summary>The quantities of a lot (INV, ALLOCATED, PICKED, HOLD).</summary>
+        public static Dictionary<string, object> Lot(string lot)
+        {
+            return Rows("SELECT INV_QTY, ALLOCATED_QTY, PICKED_QTY, HOLD_QTY FROM inv_lot WHERE LOT = @lot", new { lot })[0];
+        }
+
+        public static decimal Dec(object value) => Convert.ToDecimal(value ?? 0m);
+    }
+}
