@@ -31,7 +31,9 @@ namespace SCM.WMS7.Host
                 .Select(r => r.Activator.LimitType)
                 .Where(t => t.Assembly == serviceAssembly && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters)
                 .Where(IsServed)
-                .Distinct();
+                .Distinct()
+                // Where customer code declares a class of the same name (FENLARIA's BaseInfoService...), the core one is served.
+                .OrderBy(t => (t.Namespace ?? "").StartsWith("FENLARIA") || (t.Namespace ?? "").Contains("CustomsDeclaration") ? 1 : 0);
             foreach (var type in types)
                 catalog.services.TryAdd(type.Name, type);
             return catalog;
@@ -116,6 +118,11 @@ namespace SCM.WMS7.Host
             try
             {
                 var args = Bind(target.GetParameters(), named, body);
+                // The request works in the signed-in user's warehouse: the scope's warehouse model is switched to it
+                // (as the suite's request pipeline did), for the services that read it (Resolve<WHConfigQueryDTO>).
+                if (Quantum.FrameWorkCore.UserSession.UserContext.IsLogin()
+                    && SCM.StandIns.SuiteSettings.FindWarehouse(Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser().WHID) is SCM.RoleManage.DTO.WHConfigQueryDTO warehouse)
+                    ((SCM.WMS7.Service.Tools.ISwitchDbContextFactory)context.RequestServices.GetService(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory)))?.Switch(warehouse);
                 var instance = context.RequestServices.GetService(type);
                 var result = target.Invoke(instance, args);
                 if (result is Task task)

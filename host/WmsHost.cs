@@ -107,7 +107,9 @@ namespace SCM.WMS7.Host
             // The rest of the data layer that src/Tools/ServiceRegister.cs registers per scope.
             container.AddScoped(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory), typeof(SCM.WMS7.Service.Tools.WMSSwitchDbContextFactory))
                 .AddScoped<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>()
-                .AddScoped(typeof(SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<>), typeof(SCM.WMS7.Service.Common.EFEx.TemporaryInsertData<>));
+                .AddScoped<SCM.RoleManage.DTO.WHConfigQueryDTO>()
+                .AddScoped(typeof(SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<>), typeof(SCM.WMS7.Service.Common.EFEx.TemporaryInsertData<>))
+                .AddScoped(typeof(SCM.WMS7.Service.OperationLog.IOperationLogProcessor), typeof(SCM.WMS7.Service.OperationLog.OperationLogProcessor));
         }
 
         /// <summary>
@@ -117,11 +119,24 @@ namespace SCM.WMS7.Host
         private static void RegisterBuiltServices(ContainerBuilder container)
         {
             var services = ServiceAssembly.GetTypes()
-                .Where(t => t.IsClass && t.IsPublic && !t.IsAbstract && !t.IsGenericTypeDefinition
-                            && (t.Name.EndsWith("Service", StringComparison.Ordinal) || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(t))
-                            && t.GetInterfaces().Any(i => i.Assembly == ServiceAssembly));
+                .Where(t => t.IsClass && !t.IsNested && !t.IsAbstract && !t.IsGenericTypeDefinition
+                            && (t.Name.EndsWith("Service", StringComparison.Ordinal) && t.GetInterfaces().Any(i => i.Assembly == ServiceAssembly)
+                                || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(t)))
+                .ToList();
             foreach (var type in services)
                 container.RegisterType(type).AsSelf().AsImplementedInterfaces().InstancePerLifetimeScope();
+            // Services with no interface of their own (CollaborateShareService...), by themselves; and the
+            // other classes behind the assembly's interfaces (repositories, related data...), where no
+            // service took the interface first; the core class before a customer's (CustomsDeclaration,
+            // Customized, FENLARIA).
+            foreach (var type in ServiceAssembly.GetTypes().Where(t => t.IsClass && !t.IsNested && !t.IsAbstract && !t.IsGenericTypeDefinition && !services.Contains(t))
+                         .OrderBy(t => new[] { "CustomsDeclaration", "Customized", "FENLARIA" }.Any(part => (t.Namespace ?? "").Contains(part)) ? 1 : 0))
+            {
+                if (type.Name.EndsWith("Service", StringComparison.Ordinal))
+                    container.RegisterType(type).AsSelf().InstancePerLifetimeScope();
+                else if (type.GetInterfaces().Any(i => i.Assembly == ServiceAssembly))
+                    container.RegisterType(type).As(type.GetInterfaces().Where(i => i.Assembly == ServiceAssembly).ToArray()).PreserveExistingDefaults().InstancePerLifetimeScope();
+            }
         }
     }
 }

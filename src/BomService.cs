@@ -33,6 +33,9 @@ namespace SCM.WMS7.Service
         private UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
         private IWmsWorkContext _unity;
         private UdfMethod _udfmethod;
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public BomService(BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, IWmsWorkContext unity, UdfMethod udfmethod)
+            => (_baseDataEx, _crud, _unitofWork, this.unitofWorkWrap, _unity, _udfmethod) = (baseDataEx, crud, unitofWork, unitofWorkWrap, unity, udfmethod);
         private string bomId;
         private bom bom;
         private List<bom_detail> bomDetails;

@@ -28,6 +28,8 @@ namespace SCM.WMS7.Service
         private BaseDataServiceEx _baseDataEx;
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public CarrierService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity, CrudRepositoryBase repo) => (_baseDataEx, _unity, _repo) = (baseDataEx, unity, repo);
 
         #region 自动填充数据
         /// <summary>

@@ -30,6 +30,10 @@ namespace SCM.WMS7.Service
         private UnitOfWork<scmwmsContext> _unitofWork;
         private IWmsWorkContext _unity;
 
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public DataDefaultRuleService(BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, BaseService fillService)
+            => (_baseDataEx, _crud, _unitofWork, _unity, repo, this.unitofWorkWrap, this.fillService) = (baseDataEx, crud, unitofWork, unity, crud, unitofWorkWrap, fillService);
+
         /// <summary>
         /// 绑定自动赋值的字段
         /// </summary>

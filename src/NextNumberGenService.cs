@@ -21,6 +21,9 @@ namespace SCM.WMS7.Service
         private BaseDataServiceEx _baseDataEx;
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public NextNumberGenService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity, CrudRepositoryBase repo) => (_baseDataEx, _unity, _repo) = (baseDataEx, unity, repo);
         /// <summary>
         /// 自动补充标准字段的数据
         /// </summary>

@@ -31,6 +31,8 @@ namespace SCM.WMS7.Service
         private BaseDataServiceEx _baseDataEx;
         private IWmsWorkContext _unity;
         private CrudRepositoryBase _repo;
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public SkuClassService(BaseDataServiceEx baseDataEx, IWmsWorkContext unity, CrudRepositoryBase repo) => (_baseDataEx, _unity, _repo) = (baseDataEx, unity, repo);
         /// <summary>
         /// 统一维护操作人信息
         /// </summary>

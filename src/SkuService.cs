@@ -73,6 +73,15 @@ namespace SCM.WMS7.Service
             base.AutoFillModelData(oraModel);
         }
 
+        /// <summary>Takes the services the fields name from the container (no piece of the class wrote a constructor).</summary>
+        public SkuService(BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, IWmsWorkContext unity,
+            UdfMethod udfmethod, ISkuPackService skuPackService)
+        {
+            (_baseDataEx, _crud, _unitofWork, this.unitofWorkWrap, _unity, _udfmethod) = (baseDataEx, crud, unitofWork, unitofWorkWrap, unity, udfmethod);
+            (_ownerInfo, _ruleInfo, _locInfo, _skuPackService) = (new CacheOwnerInfo(unity), new Service.Common.Cache.CacheRuleInfo(unity), new CacheLocationData(unity), skuPackService);
+            InitOrderGetSkuMethods();
+        }
+
         private Dictionary<string, Func<List<string>, List<string>>> orderGetSkuMethods;
 
         private void InitOrderGetSkuMethods()

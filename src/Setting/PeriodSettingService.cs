@@ -33,6 +33,10 @@ namespace SCM.WMS7.Service.Setting
         /// </summary>
         private BaseService baseService;
 
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public PeriodSettingService(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, BaseService baseService)
+            => (this.unity, this.repo, this.unitofWorkWrap, this.baseService) = (unity, repo, unitofWorkWrap, baseService);
+
         private string id;
         private decimal lineId;
         private period_setting setting;

@@ -22,6 +22,9 @@ namespace SCM.WMS7.Service.Setting
         private BaseDataServiceEx _baseDataEx;
         private CrudRepositoryBase _crud;
         private UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> _unitofWork;
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public PutawayStrategySortService(Quantum.Framework.IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> unitofWork)
+            => (_unity, _baseDataEx, _crud, _unitofWork) = (unity, baseDataEx, crud, unitofWork);
 
         private putaway_strategy_sort _putawayStrategySort;
 

@@ -32,6 +32,12 @@ namespace SCM.WMS7.Service.SkuManage
         private UnitOfWork<scmwmsContext> _unitofWork;
         private CrudRepositoryBase _repo;
 
+        /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+        public SkuQcSettingService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitofWork, CrudRepositoryBase repo)
+        {
+            (_unity, _unitofWork, _repo) = (unity, unitofWork, repo);
+        }
+
         /// <summary>
         /// 查询货品质检设置
         /// </summary>

@@ -18,6 +18,10 @@ namespace SCM.WMS7.Service.WhConfig
 
         wh_config _whconfig;
         WHConfigQueryDTO _whModel;
+
+        /// <summary>Takes the services the fields name, and the current warehouse's model, from the container (the class had no constructor).</summary>
+        public WhConfigService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
+            => (_unity, _crud, _unitofWork, _whModel) = (unity, crud, unitofWork, unity.Resolve<WHConfigQueryDTO>());
         
         /// <summary>
         /// Saves the current warehouse's configuration. Identity and database connection fields

@@ -25,6 +25,10 @@ public class CollaborateShareService
     private UnitOfWorkWrap<scmwmsContext> unitOfWork;
     private BaseService baseService;
 
+    /// <summary>Takes the services the fields name from the container (the class had no constructor).</summary>
+    public CollaborateShareService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, BaseService baseService)
+        => (this.unity, this.repo, this.unitOfWork, this.baseService) = (unity, repo, unitOfWork, baseService);
+
     /// <summary>
     /// Set by Init and read by CheckExist, Edit and Delete; Edit and Delete always call Init before
     /// using it.

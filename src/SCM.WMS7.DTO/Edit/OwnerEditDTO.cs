@@ -19,6 +19,8 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_CONTACT1 { get; set; }
         public string OWNER_COUNTY { get; set; }
         public string OWNER_ID { get; set; }
+        /// <summary>The owner's name (owner.OWNER_NAME), which the owner's save maps onto the row.</summary>
+        public string OWNER_NAME { get; set; }
         public string OWNER_PHONE1 { get; set; }
         public string OWNER_PHONE2 { get; set; }
         public string OWNER_STATE { get; set; }

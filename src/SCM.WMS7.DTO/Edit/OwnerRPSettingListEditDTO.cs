@@ -6,5 +6,10 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string GUID { get; set; }
         public string ORPS_GUID { get; set; }
+        // The step columns of owner_rp_setting_list, which SaveOwnerRpFlow maps the list onto.
+        public int EXECUTE_STEP_SC { get; set; }
+        public string EXECUTE_STEP_DESCR { get; set; }
+        public string FRONT_STEP { get; set; }
+        public decimal? SEQ_NO { get; set; }
     }
 }

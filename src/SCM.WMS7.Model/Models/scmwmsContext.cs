@@ -40,8 +40,13 @@ namespace SCM.WMS7.Model.Models
             Connection = connection;
         }
 
-        /// <summary>The database connection the context runs on when it was not given options.</summary>
-        public DbConnection Connection { get; set; }
+        private DbConnection connection;
+
+        /// <summary>
+        /// The database connection the context runs on: the one it was given (when it was not given options),
+        /// else the one of its options (UnitOfWorkWrap runs its SQL on it).
+        /// </summary>
+        public DbConnection Connection { get => connection ?? Database.GetDbConnection(); set => connection = value; }
 
         /// <summary>A second context on this context's connection (work on both shares one connection).</summary>
         /// <summary>Saves the tracked changes (the form src/InvInfoService.83.cs calls); returns the rows written.</summary>
@@ -168,9 +173,9 @@ namespace SCM.WMS7.Model.Models
             {
                 return;
             }
-            if (Connection != null)
+            if (connection != null)
             {
-                optionsBuilder.UseMySql(Connection, DefaultServerVersion);
+                optionsBuilder.UseMySql(connection, DefaultServerVersion);
                 return;
             }
             var connectionString = DefaultConnectionString

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 
 namespace SCM.StandIns
@@ -36,7 +37,9 @@ namespace SCM.StandIns
             {
                 if (!sp.CanRead || sp.GetIndexParameters().Length > 0)
                     continue;
-                var dp = destType.GetProperty(sp.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                // The exact name first: a type may carry aliases that differ only in case (UserID, UserId).
+                var dp = destType.GetProperty(sp.Name, BindingFlags.Public | BindingFlags.Instance)
+                         ?? destType.GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(p => string.Equals(p.Name, sp.Name, StringComparison.OrdinalIgnoreCase));
                 if (dp == null || !dp.CanWrite)
                     continue;
                 var value = sp.GetValue(source);

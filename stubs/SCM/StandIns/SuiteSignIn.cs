@@ -3,6 +3,8 @@
 // user store here, so no password is checked; a user not listed, inactive, or asking for a warehouse not
 // listed for it is refused (null).
 using System;
+using System.Collections.Generic;
+using System.Dynamic;
 using System.Linq;
 using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.UserSession;
@@ -36,6 +38,15 @@ namespace SCM.StandIns
                 Mobile = user.Mobile,
                 CurDeskWareHouse = ObjectCopy.To<DTO_WMS_WAREHOUSE_INFO>(wh)
             };
+            // The user's data rights as the role service would answer them, from the settings' lists.
+            login.SetListOwnerRight(user.Owners.Select(o => new OWNER_RIGHT { OWNER_ID = o, IS_AUTHORIZATION = "Y" }).ToList());
+            login.SetListOwnerRightString(user.Owners.ToList());
+            login.SetListCustomerRight(user.Customers.Select(c => new CUSTOMER_RIGHT { CUSTOMER_ID = c, IS_AUTHORIZATION = "Y" }).ToList());
+            login.SetListCustomerRightString(user.Customers.ToList());
+            login.SetListVendorRight(user.Vendors.Select(v => { IDictionary<string, object> right = new ExpandoObject(); right["VENDOR_ID"] = v; return right; }).ToList());
+            login.SetListVendorRightString(user.Vendors.ToList());
+            login.SetListServiceProviderRight(user.ServiceProviders.Select(p => new SERVICE_PROVIDER_RIGHT { SERVICE_PROVIDER_ID = p, IS_AUTHORIZATION = "Y" }).ToList());
+            login.SetListServiceProviderRightString(user.ServiceProviders.ToList());
             return UserContext.SetLoginUser(login, false);
         }
 

@@ -119,19 +119,16 @@ namespace Quantum.FrameWorkCore.EFEx
         }
 
         /// <summary>
-        /// Saves the tracked changes and ends the open transaction. With isUseTransaction and no
-        /// open transaction, the save runs in a transaction of its own; without, SaveChanges runs
-        /// alone (EF Core still writes one SaveChanges atomically).
+        /// Saves the tracked changes. With isUseTransaction and no open transaction, the save runs in
+        /// a transaction of its own; without, SaveChanges runs alone (EF Core still writes one
+        /// SaveChanges atomically). A transaction the caller opened (DataContext.Database.BeginTransaction)
+        /// is left to the caller, which commits or rolls it back after this save.
         /// </summary>
         public void Commit(bool isUseTransaction)
         {
             BeforeCommit?.Invoke(this);
             var db = DataContext.Database;
-            var tx = db.CurrentTransaction;
-            if (tx == null && isUseTransaction)
-            {
-                tx = db.BeginTransaction();
-            }
+            var tx = db.CurrentTransaction == null && isUseTransaction ? db.BeginTransaction() : null;
             try
             {
                 DataContext.SaveChanges();
