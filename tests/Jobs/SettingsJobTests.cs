@@ -72,9 +72,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task S4_barcode_rule_is_saved_and_found()
+        public async Task S3_period_setting_is_created_and_refused_without_an_execution_time()
+        {
+            var client = host.Client;
+            var period = Key("PD");
+            await client.Post("PeriodSettingService/Create", new { PERIOD_SETTING_ID = period, EXEC_PERIOD = "DAY", EXEC_TIME = "08:00" });
+            Assert.Equal("08:00", (string)(await client.Post("PeriodSettingService/Get", new { periodSettingId = period }))["EXEC_TIME"]);
+
+            var (ok, text) = await client.TryPost("PeriodSettingService/Create", new { PERIOD_SETTING_ID = Key("PD"), EXEC_PERIOD = "DAY" });
+            Assert.False(ok);
+            Assert.Contains("EXEC_TIME", text);
+        }
+
+        [Fact]
+        public async Task S4_barcode_and_serial_rules_are_saved_and_found()
         {
             await SavedAndFound("BarcodeRuleService/SaveBarcodeRule", "BarcodeRuleService/GetBarcodeRuleEditDTOById", "BarcodeRuleId", "BARCODE_RULE_ID");
+            await SavedAndFound("SerialRuleService/SaveSerialRule", "SerialRuleService/GetSerialRuleEditDTOById", "SerialRuleId", "SERIAL_RULE_ID");
         }
 
         [Fact]
