@@ -31,7 +31,10 @@ namespace SCM.WMS7.Host
                 .Select(r => r.Activator.LimitType)
                 .Where(t => t.Assembly == serviceAssembly && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters)
                 .Where(IsServed)
-                .Distinct();
+                .Distinct()
+                // Where two classes share a name (FENLARIA.WMS7.Service's customer variants of OutboundInfoService,
+                // BaseInfoService, InboundInfoService), the name serves the core class of SCM.WMS7.Service.
+                .OrderBy(t => t.Namespace == "SCM.WMS7.Service" ? 0 : 1);
             foreach (var type in types)
                 catalog.services.TryAdd(type.Name, type);
             return catalog;

@@ -55,8 +55,8 @@ namespace SCM.WMS7.Host
                 var containerRegisters = RegisterTypes<IQuantumAdvancedServcieRegister>();
                 // The other systems of the suite that the services call, as their stand-ins.
                 container.RegisterType<SCM.StandIns.MQProducerService>().As<SCM.Contract.WebWork.IService.IMQProducerService>().SingleInstance();
-                container.RegisterType<SCM.StandIns.SuiteSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
-                container.RegisterType<SCM.StandIns.SuiteAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
+                container.RegisterType<WmsSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
+                container.RegisterType<WmsAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
                 container.RegisterType<SCM.StandIns.ConfigrationBaseInfoService>().As<SCM.Configration.Service.Interface.IBaseInfoService>().SingleInstance();
                 container.RegisterType<SCM.StandIns.EAPHandlerService595>().As<SCM.EAP.ServiceContract.Service.Interface.IEAPHandlerService595>().SingleInstance();
@@ -108,6 +108,17 @@ namespace SCM.WMS7.Host
             container.AddScoped(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory), typeof(SCM.WMS7.Service.Tools.WMSSwitchDbContextFactory))
                 .AddScoped<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>()
                 .AddScoped(typeof(SCM.WMS7.Service.Common.EFEx.ITemporaryInsertData<>), typeof(SCM.WMS7.Service.Common.EFEx.TemporaryInsertData<>));
+            // The MySQL statements of the processors, by the warehouse's database type (ServiceRegister.cs, about line 679).
+            container.AddScoped<SCM.WMS7.Service.IService.IOutboundSql, SCM.WMS7.Service.ExecuteSql.OutboundMySql>(SCM.WMS7.Service.Common.ResolveName.ExecuteSql_MySql)
+                .AddScoped<SCM.WMS7.Service.IService.IInventorySql, SCM.WMS7.Service.ExecuteSql.InventoryMySql>(SCM.WMS7.Service.Common.ResolveName.ExecuteSql_MySql)
+                .AddScoped<SCM.WMS7.Service.IService.IInboundSql, SCM.WMS7.Service.ExecuteSql.InboundMySql>(SCM.WMS7.Service.Common.ResolveName.ExecuteSql_MySql)
+                .AddScoped<SCM.WMS7.Service.IService.IVasSql, SCM.WMS7.Service.ExecuteSql.VasMySql>(SCM.WMS7.Service.Common.ResolveName.ExecuteSql_MySql);
+            // The operation log that the billing service writes (ServiceRegister.cs, about line 910).
+            container.AddScoped<SCM.WMS7.Service.OperationLog.IOperationLogProcessor, SCM.WMS7.Service.OperationLog.OperationLogProcessor>();
+            // The order interception of the outbound and otransfer processors (ServiceRegister.cs, about line 923).
+            container.AddScoped<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager, SCM.WMS7.Service.Common.OrderInterception.OrderInterceptionManager>()
+                .AddScoped<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide, SCM.WMS7.Service.Common.OrderInterception.Provide.OutboundDefaultProcessDataProvide>()
+                .AddScoped<SCM.WMS7.Service.Common.OrderInterception.Provide.IInvOtransferProcessDataProvide, SCM.WMS7.Service.Common.OrderInterception.Provide.InvOtransferDefaultProcessDataProvide>();
         }
 
         /// <summary>

@@ -305,6 +305,7 @@ namespace SCM.WMS7.Service
             _invcommonMethod = _unity.Resolve<InvCommonMethod>();
             _outboundcommonMethod = _unity.Resolve<OutboundCommonMethod>();
             _cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+            _operationLogProcessor = _unity.Resolve<IOperationLogProcessor>();
         }
 
         public List<assembly_pick_detail> SearchPickDetails(QueryModel search)

@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         private object GetDbSetObject()
         {
-            var val = typeof(DbContext).GetMethod(nameof(DbContext.Set))?.MakeGenericMethod(Type)
+            var val = typeof(DbContext).GetMethod(nameof(DbContext.Set), Type.EmptyTypes)?.MakeGenericMethod(Type)
                 ?.Invoke(Context, null);
 
             if (val == null)

@@ -88,8 +88,9 @@ namespace SCM.WMS7.Service
 
         public OutboundInfoService(IWmsWorkContext unity)
         {
-            // The services of the order come from the caller's work context.
+            // The services of the order come from the caller's work context (also as Unity, which the methods read).
             _unity = unity;
+            Unity = unity;
             _repo = unity.Resolve<CrudRepositoryBase>();
             _udfmethod = unity.Resolve<UdfMethod>();
             onwerInfo = unity.Resolve<CacheOwnerInfo>();

@@ -140,6 +140,7 @@ namespace SCM.WMS7.Service
                     // merge into one line. The quantities are summed and every other listed field
                     // comes from the first line of the group. Example: two lines with ACTUAL_QTY 3
                     // and 2 and prices 10 and 12 become one line with ACTUAL_QTY 5 and PRICE 10.
+                    // ORDER_QTY, which the line checks and totals below read, is summed the same way.
                     // Fields not listed in the projection start at their defaults on the merged
                     // line.
                     _processOrder.ShippingOrderDetailList = _processOrder.ShippingOrderDetailList.GroupBy(m => new { m.OWNER_ID, m.SKU_ID, m.PACK_ID, m.UOM_SC, m.INV_ATTR_01, m.INV_ATTR_02, m.INV_ATTR_03, m.INV_ATTR_04, m.INV_ATTR_05, m.INV_ATTR_06, m.INV_ATTR_07, m.INV_ATTR_08, m.INV_ATTR_09, m.INV_ATTR_10, m.INV_ATTR_11, m.INV_ATTR_12, m.INV_ATTR_13, m.INV_ATTR_14, m.INV_ATTR_15, m.INV_ATTR_16, m.INV_ATTR_17, m.INV_ATTR_18, m.INV_ATTR_19, m.INV_ATTR_20, m.INV_ATTR_21, m.INV_ATTR_22, m.INV_ATTR_23, m.INV_ATTR_24, m.INV_ATTR_25, m.INV_ATTR_26, m.INV_ATTR_27, m.INV_ATTR_28, m.INV_ATTR_29, m.INV_ATTR_30, m.INV_ATTR_31, m.INV_ATTR_32, m.INV_ATTR_33, m.INV_ATTR_34, m.INV_ATTR_35, m.INV_ATTR_36, m.INV_ATTR_37, m.INV_ATTR_38, m.INV_ATTR_39, m.INV_ATTR_40 })
@@ -155,6 +156,7 @@ namespace SCM.WMS7.Service
                                                                                          UOM_SC = m.First().UOM_SC,
                                                                                          CASE_QTY = m.First().CASE_QTY,
                                                                                          ACTUAL_QTY = m.Sum(s => s.ACTUAL_QTY),
+                                                                                         ORDER_QTY = m.Sum(s => s.ORDER_QTY),
                                                                                          ALLOCATED_QTY = m.Sum(s => s.ALLOCATED_QTY),
                                                                                          INV_ATTR_01 = m.First().INV_ATTR_01,
                                                                                          INV_ATTR_02 = m.First().INV_ATTR_02,

@@ -47,6 +47,16 @@ namespace SCM.WMS7.Service.Billing
 
         private vas_charge order;
 
+        /// <summary>The work context, repository, units of work and number generator the methods use, from the container.</summary>
+        public VasChargeService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, NextNumGenService nextNumberGenService)
+        {
+            _unity = unity;
+            _crud = crud;
+            _unitofWork = unitofWork;
+            _unitofWorkWrap = unitofWorkWrap;
+            _nextNumberGenService = nextNumberGenService;
+        }
+
         private List<vas_charge_detail> details;
 
         /// <summary>

@@ -27,6 +27,15 @@ namespace SCM.WMS7.Service.Outbound
         private UnitOfWork<scmwmsContext> _unitofWork;
         #endregion
 
+        /// <summary>The fields the methods use, from the container (as StockupRuleService takes them).</summary>
+        public SealService(BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork, IWmsWorkContext unity)
+        {
+            this._baseDataEx = baseDataEx;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+            this._unity = unity;
+        }
+
         #region ==菜单方法==
         /// <summary>
         /// 自动填充字段内容

@@ -99,6 +99,8 @@ namespace SCM.WMS7.Service.Outbound
         public ShippingContainerService(Quantum.Framework.IWmsWorkContext unity)
         {
             _unity = unity;
+            // Commits on its own until a caller turns it off (DisabledAutoCommit).
+            _isCommit = true;
             _unitofWork = unity.Resolve<WMSUnitOfWork>();
             _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             _repo = unity.Resolve<WMSCrudRepository>();

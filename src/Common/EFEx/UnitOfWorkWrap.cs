@@ -152,6 +152,7 @@ namespace SCM.WMS7.Service.Common.EFEx
             this.unity = unity;
             this.UnitOfWork = unitOfWork;
             this.ExecuteSql = new StringBuilder();
+            this.ExecuteVersionSql = new StringBuilder();
             this.ExecuteTimestampSql = new List<string>();
             this.invTransRecord = new InvTransRecord();
             this._subSystemService = new SubSystemService();

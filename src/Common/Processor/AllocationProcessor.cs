@@ -521,6 +521,8 @@ namespace SCM.WMS7.Service.Common.Processor
             var seqNo = 1m;
             foreach (var item in picks ?? new List<ShippingPickDetailQueryDTO>())
             {
+                // The order line's SKU owner, where the matched stock did not carry one (MatchInventory sets none).
+                item.SKU_OWNER_ID = string.IsNullOrEmpty(item.SKU_OWNER_ID) ? _detail.SKU_OWNER_ID : item.SKU_OWNER_ID;
                 var pick = WmsAutoMapper.Mapper.Map<ShippingPickDetailQueryDTO, shipping_pick_detail>(item);
                 pick.WH_ID = pick.WH_ID ?? _detail.WH_ID;
                 pick.SHIPPING_ORDER_ID = _detail.SHIPPING_ORDER_ID;
@@ -531,9 +533,10 @@ namespace SCM.WMS7.Service.Common.Processor
                 pick.SHIPPED_QTY = 0;
                 pick.EDI_SYNC_FLG = "N";
                 pick.SEQ_NO = seqNo++;
-                pick.TO_LOC = string.IsNullOrEmpty(pick.TO_LOC) ? aiqi.GetPickToLoc(pick.LOC, aiqh, false) : pick.TO_LOC;
-                pick.TO_LPN_ID = pick.TO_LPN_ID ?? pick.LPN_ID;
-                pick.TO_CASE_ID = pick.TO_CASE_ID ?? pick.CASE_ID;
+                // The pick's target is also the inventory update's target (UpdateInventory reads the item).
+                pick.TO_LOC = item.TO_LOC = string.IsNullOrEmpty(pick.TO_LOC) ? aiqi.GetPickToLoc(pick.LOC, aiqh, false) : pick.TO_LOC;
+                pick.TO_LPN_ID = item.TO_LPN_ID = pick.TO_LPN_ID ?? pick.LPN_ID;
+                pick.TO_CASE_ID = item.TO_CASE_ID = pick.TO_CASE_ID ?? pick.CASE_ID;
                 if (string.IsNullOrEmpty(pick.PICK_ID))
                 {
                     pick.PICK_ID = _nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL");

@@ -14,6 +14,8 @@ namespace SCM.WMS7.Model.Models
         public string FILTER_FIELD { get; set; }
         public string FILTER_TABLE { get; set; }
         public string FILTER_VALUE { get; set; }
+        public string GROUP { get; set; }
+        public string LOGIC { get; set; }
         public string OOPS_GUID { get; set; }
         public string OPERATOR { get; set; }
     }

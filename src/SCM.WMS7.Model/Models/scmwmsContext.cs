@@ -40,8 +40,13 @@ namespace SCM.WMS7.Model.Models
             Connection = connection;
         }
 
-        /// <summary>The database connection the context runs on when it was not given options.</summary>
-        public DbConnection Connection { get; set; }
+        private DbConnection connection;
+
+        /// <summary>
+        /// The database connection the context runs on: the one it was given (used when it was not given options),
+        /// else the one its options opened (the service layer runs Dapper statements on it).
+        /// </summary>
+        public DbConnection Connection { get => connection ?? Database.GetDbConnection(); set => connection = value; }
 
         /// <summary>A second context on this context's connection (work on both shares one connection).</summary>
         /// <summary>Saves the tracked changes (the form src/InvInfoService.83.cs calls); returns the rows written.</summary>
@@ -168,9 +173,9 @@ namespace SCM.WMS7.Model.Models
             {
                 return;
             }
-            if (Connection != null)
+            if (connection != null)
             {
-                optionsBuilder.UseMySql(Connection, DefaultServerVersion);
+                optionsBuilder.UseMySql(connection, DefaultServerVersion);
                 return;
             }
             var connectionString = DefaultConnectionString
@@ -1323,7 +1328,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<receipt>().HasOne(x => x.receipt_udf).WithOne().HasForeignKey<receipt_udf>("RECEIPT_ID").HasPrincipalKey<receipt>("RECEIPT_ID");
             modelBuilder.Entity<receipt_detail>().HasMany(x => x.receipt_detail_history).WithOne(x => x.receipt_detail).HasForeignKey("RECEIPT_ID", "LINE_ID").HasPrincipalKey("RECEIPT_ID", "LINE_ID");
             modelBuilder.Entity<shipping_order>().HasMany(x => x.shipping_order_detail).WithOne().HasForeignKey("SHIPPING_ORDER_ID").HasPrincipalKey("SHIPPING_ORDER_ID");
-            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_process).WithOne().HasForeignKey<shipping_process>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
+            modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_process).WithOne().HasForeignKey<shipping_process>("ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_trade_partner).WithOne().HasForeignKey<shipping_trade_partner>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_transport).WithOne().HasForeignKey<shipping_transport>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");
             modelBuilder.Entity<shipping_order>().HasOne(x => x.shipping_udf).WithOne().HasForeignKey<shipping_udf>("SHIPPING_ORDER_ID").HasPrincipalKey<shipping_order>("SHIPPING_ORDER_ID");

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_process: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SHIPPING_ORDER_ID))]
+    [PrimaryKey(nameof(ORDER_ID))]
     [Table("shipping_process")]
     public partial class shipping_process
     {

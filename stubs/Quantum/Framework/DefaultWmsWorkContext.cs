@@ -47,6 +47,9 @@ namespace Quantum.Framework
                 return this;
             if (instances.TryGetValue(type, out var registered))
                 return registered;
+            // The configuration of the context's warehouse (its entry in the suite settings), one copy per context.
+            if (type == typeof(WHConfigQueryDTO) && global::SCM.StandIns.SuiteSettings.FindWarehouse(GetWhGid()) is WHConfigQueryDTO wh)
+                return instances.GetOrAdd(type, _ => global::SCM.StandIns.ObjectCopy.To<WHConfigQueryDTO>(wh));
             var service = serviceProvider.GetService(type);
             if (service != null)
                 return service;

@@ -85,5 +85,14 @@ namespace SCM.WMS7.Service.Common.OrderInterception.Order
                 new BaseService().AutoFillModelData(wave);
             }
         }
+
+        /// <summary>
+        /// Stops the processing of the cancelled order with its message, as the other cancelled-order checks
+        /// (OutboundInfoService, OutboundFunction) do.
+        /// </summary>
+        private void SaveMessage()
+        {
+            throw new BusinessException(string.Format("{0},{1}", OrderId, C.R("订单已取消")));
+        }
     }
 }

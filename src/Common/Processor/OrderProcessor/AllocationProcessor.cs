@@ -58,6 +58,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
 
         public AllocationProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
         {
+            // The line allocation that this order processor hands each line to, as the other order processors do.
+            detailProcessor = new Common.Processor.AllocationProcessor(unity);
         }
 
         public override int Step

@@ -119,16 +119,17 @@ namespace Quantum.FrameWorkCore.EFEx
         }
 
         /// <summary>
-        /// Saves the tracked changes and ends the open transaction. With isUseTransaction and no
-        /// open transaction, the save runs in a transaction of its own; without, SaveChanges runs
-        /// alone (EF Core still writes one SaveChanges atomically).
+        /// Saves the tracked changes. With isUseTransaction and no open transaction, the save runs
+        /// in a transaction of its own, which it ends; a transaction the caller opened stays the
+        /// caller's to commit or roll back. Without either, SaveChanges runs alone (EF Core still
+        /// writes one SaveChanges atomically).
         /// </summary>
         public void Commit(bool isUseTransaction)
         {
             BeforeCommit?.Invoke(this);
             var db = DataContext.Database;
-            var tx = db.CurrentTransaction;
-            if (tx == null && isUseTransaction)
+            Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = null;
+            if (db.CurrentTransaction == null && isUseTransaction)
             {
                 tx = db.BeginTransaction();
             }
