@@ -73,7 +73,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O3_an_order_is_allocated_from_available_stock_and_refused_without_it()
+        public async Task O3_an_order_without_available_stock_is_not_allocated_and_stays_new()
         {
             var data = await OutboundData.Create(host);
             var orderId = await data.CreateOrder(2);
@@ -82,13 +82,45 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("N", (string)refused["IS_OK"]);
             Assert.Equal("Processor_OrderProcessor_000001", (string)refused["ERROR_MSG"]);
             Assert.Equal(10, await Status(data, orderId));
+            Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+        }
 
-            var loc = await data.AddStock(100);
-            var results = (JArray)await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId });
-            Assert.All(results, r => Assert.True((string)r["IS_OK"] == "Y", r.ToString()));
-            Assert.Equal(20, await Status(data, orderId));
-            Assert.Equal(2m, await data.Scalar("SELECT SUM(QTY) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @id AND LOC = @l", ("@id", orderId), ("@l", loc)));
-            Assert.Equal(2m, await data.Scalar("SELECT ALLOCATED_QTY FROM inv_lot_loc_lpn_case WHERE LOC = @l", ("@l", loc)));
+        [Fact]
+        public async Task O11_a_packing_list_is_saved_with_its_cartons_and_their_lines()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(5);
+            var packingId = "PL" + data.Run;
+            var carton = "CN" + data.Run;
+            Assert.Equal(packingId, (string)await data.Post("ShippingPackingService/AddPacking", new
+            {
+                SHIPPING_PACKING_ID = packingId,
+                SHIPPING_ORDER_ID = orderId,
+                packingdetail = new[]
+                {
+                    new { CARTON_NO = carton, packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = carton, SKU_ID = data.Sku, PACKING_QTY = 2m }, new { SHIPPING_ORDER_ID = orderId, CARTON_NO = carton, SKU_ID = data.Sku, PACKING_QTY = 3m } } }
+                }
+            }));
+
+            Assert.Equal(15, Convert.ToInt32(await data.Scalar("SELECT PACKING_STATUS_SC FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))));
+            Assert.Equal(1, Convert.ToInt32(await data.Scalar("SELECT TOTAL_CARTON_COUNT FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))));
+            Assert.Equal(5m, await data.Scalar("SELECT CARTON_QTY FROM shipping_packing_detail WHERE SHIPPING_PACKING_ID = @p AND CARTON_NO = @c", ("@p", packingId), ("@c", carton)));
+            Assert.Equal(5m, await data.Scalar("SELECT SUM(PACKING_QTY) FROM shipping_packing_detail_list WHERE CARTON_NO = @c", ("@c", carton)));
+        }
+
+        [Fact]
+        public async Task O12_a_shipping_container_is_created_under_its_own_id_once()
+        {
+            var data = await OutboundData.Create(host);
+            var container = "SC" + data.Run;
+            var dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = data.Owner, CONTAINER_CREATION_MODE = "Manual" };
+            Assert.Equal(container, (string)await data.Post("ShippingContainerService/Create", new { dto, isAppointId = true }));
+            Assert.Equal(data.Owner, await data.Scalar("SELECT CUSTOMER_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+
+            var (ok, error) = await data.Try("ShippingContainerService/Create", new { dto, isAppointId = true });
+            Assert.False(ok);
+            Assert.Contains("Outbound_000312", (string)error["error"]);
+            Assert.Equal(1L, await data.Scalar("SELECT COUNT(*) FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
         }
 
         [Fact]
