@@ -167,18 +167,14 @@ namespace SCM.WMS7.Service
 
             //报关数据录入
             services.AddScoped<JalvaviaService>();
-#if NOT_COMPILING_YET // PELRIRELService is in the csproj's NotCompilingYet list
             services.AddScoped<PELRIRELService>();
-#endif
 
             //出库交货单接口
             services.AddScoped<FunctionStatusProxyService>();
 
             services.AddScoped<DisassemblyService>();
 
-#if NOT_COMPILING_YET // SAPInvCompareService is in the csproj's NotCompilingYet list
             services.AddScoped<SAPInvCompareService>();
-#endif
 
             // Several IGenerateService implementations are registered below. A constructor asking
             // for IEnumerable<IGenerateService> gets all three in registration order, while one

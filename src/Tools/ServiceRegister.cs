@@ -403,16 +403,12 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IVasChargeService, VasChargeService>();
             services.AddScoped<IInvSerialManagerService, InvSerialManagerService>();
             services.AddScoped<ISerialInterceptService, SerialInterceptService>();
-#if NOT_COMPILING_YET // SOLTETORService is in the csproj's NotCompilingYet list
             services.AddScoped<IYLLYService, SOLTETORService>();
-#endif
             services.AddScoped<IYLYNService, DALBEDEXService>();
             services.AddScoped<IPRIRORIOService, PRIRORIOService>();
             services.AddScoped<IADService, ADService>();
             services.AddScoped<ICBDService, SYVITIXService>();
-#if NOT_COMPILING_YET // PELRIRELService is in the csproj's NotCompilingYet list
             services.AddScoped<ICYTJFService, PELRIRELService>();
-#endif
             services.AddScoped<ITorbezaService, TorbezaService>();
             services.AddScoped<ISonyService, SonyService>();
             services.AddScoped<ISkuPropertyRelationService, SkuPropertyRelationService>();
@@ -467,9 +463,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ILpnService, LpnService>();
             services.AddScoped<ILpnDetailService, LpnDetailService>();
             services.AddScoped<IJalvaviaService, JalvaviaService>();
-#if NOT_COMPILING_YET // MitanoService is in the csproj's NotCompilingYet list
             services.AddScoped<IMitanoService, MitanoService>();
-#endif
             services.AddScoped<IService.CustomsDeclaration.IElroRenService, ElroRenService>();
             services.AddScoped<IService.CustomsDeclaration.IDraraViaService, DraraViaService>();
             services.AddScoped<IABCRuleService, ABCRuleService>();
@@ -510,9 +504,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IPrilalixService, PrilalixService>();
             services.AddScoped<IAbnormalWorkOrderService, AbnormalWorkOrderService>();
             services.AddScoped<IService.CustomsDeclaration.IYLYNQualityService, DALBEDEXQualityService>();
-#if NOT_COMPILING_YET // TTTransferOrderService is in the csproj's NotCompilingYet list
             services.AddScoped<IService.CustomsDeclaration.ITTTransferOrderService, TTTransferOrderService>();
-#endif
             services.AddScoped<IService.CustomsDeclaration.IYLLYQualityService, SOLTETORQualityService>();
             services.AddScoped<ITaskContainerRuleService, TaskContainerRuleService>();
             services.AddScoped<ISealService, SealService>();
@@ -520,9 +512,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ILpnBomService, LpnBomService>();
             services.AddScoped<IAreaProcessServicecs, AreaProcessServicecs>();
             services.AddScoped<IGarrinoService, GarrinoService>();
-#if NOT_COMPILING_YET // MivirioService is in the csproj's NotCompilingYet list
             services.AddScoped<IService.CustomsDeclaration.IMivirioService, MivirioService>();
-#endif
             services.AddScoped<IService.CustomsDeclaration.ILpnewSerialService, LpnewSerialService>();
             services.AddScoped<IReceiptLocAppointmentService, ReceiptLocAppointmentService>();
             services.AddScoped<IEquipmentManagementService, EquipmentManagementService>();
@@ -533,12 +523,8 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IMultipointCarryRuleService, MultipointCarryRuleService>();
             services.AddScoped<IWorkstationAssignmentRuleService, WorkstationAssignmentRuleService>();
             services.AddScoped<IInvRandomCountRuleService, InvRandomCountRuleService>();
-#if NOT_COMPILING_YET // MivirioService is in the csproj's NotCompilingYet list
             services.AddScoped<IMivirioService, MivirioService>();
-#endif
-#if NOT_COMPILING_YET // SAPInvCompareService is in the csproj's NotCompilingYet list
             services.AddScoped<ISAPInvCompareService, CustomsDeclaration.RALBENO.SAPInvCompareService>();
-#endif
             services.AddScoped<ILabelManageService, LabelManageService>();
             services.AddScoped<IService.CustomsDeclaration.IZaltezaService, ZaltezaService>();
             services.AddScoped<IService.CustomsDeclaration.ILocLotPackageNumberAppService, LocLotPackageNumberAppService>();
@@ -824,9 +810,7 @@ namespace SCM.WMS7.Service.Tools
 #if CANNOT_COMPILE // PTS10PutawayStrategy stays out (UNWRITABLE, common 21:5x); PutawayStrategyFactory resolves strategies by name only
             services.AddScoped<IPutawayStrategy, PTS10PutawayStrategy>(SCM.WMS7.DTO.Enum.PutawayStrategy.PTS10.ToString());
 #endif
-#if NOT_COMPILING_YET // PTS12PutawayStrategy is in the csproj's NotCompilingYet list
             services.AddScoped<IPutawayStrategy, PTS12PutawayStrategy>(SCM.WMS7.DTO.Enum.PutawayStrategy.PTS12.ToString());
-#endif
 
             //入库相关
             services.RegisterType<ReceiptProcessService>().InstancePerLifetimeScope().As<IReceiptProcessService>().EnableInterfaceInterceptors().InterceptedBy(typeof(ReceiptBeginEventLogInterception));
