@@ -80,6 +80,9 @@ namespace SCM.WMS7.Host
                     RegisterBuiltServices(container);
                 foreach (var register in containerRegisters)
                     register.ConfigureContainer(container, configuration, builder.Environment);
+                if (containerRegisters.Length > 0)
+                    RegisterDataLayerConstructors(container);
+                RegisterApplicationServices(container);
             });
 
             var app = builder.Build();
@@ -139,6 +142,35 @@ namespace SCM.WMS7.Host
         }
 
         /// <summary>
+        /// The application services (IAppService) and web APIs (IDynamicWebApi), which the framework's host
+        /// found by convention and served (the first commit's registrations name none of them): each by
+        /// itself and by its interfaces, unless a registration above already answers for it.
+        /// </summary>
+        private static void RegisterApplicationServices(ContainerBuilder container)
+        {
+            var types = ServiceAssembly.GetTypes()
+                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.IsNested
+                            && (typeof(SCM.WMS7.Service.Common.ApplicationService.IAppService).IsAssignableFrom(t)
+                                || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(t)));
+            foreach (var type in types)
+                container.RegisterType(type).AsSelf().AsImplementedInterfaces().PreserveExistingDefaults().InstancePerLifetimeScope();
+        }
+
+        /// <summary>
+        /// The framework's repositories and unit of work have several constructors that the container could
+        /// fill; as the framework did, they are built over the scope's context factory.
+        /// </summary>
+        private static void RegisterDataLayerConstructors(ContainerBuilder container)
+        {
+            container.RegisterGeneric(typeof(Quantum.FrameWorkCore.EFEx.CrudRepository<>))
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+            container.RegisterType<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+            container.RegisterType<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>()
+                .UsingConstructor(typeof(Quantum.FrameWorkCore.EFEx.IDbContextFactory)).AsSelf().InstancePerLifetimeScope();
+        }
+
+        /// <summary>
         /// Stop-gap until the first commit's registrations compile: every built service class and web API
         /// class (IDynamicWebApi), by itself and by the interfaces it implements, one instance per request.
         /// </summary>
@@ -168,8 +200,10 @@ namespace SCM.WMS7.Host
             // An interface of the service assembly that one built class alone implements gets that class (as most
             // lines of src/Tools/ServiceRegister.cs register them: the operation log, the location manager...),
             // unless a service above already answers for it (a class whose longest constructors tie is registered below).
+            // (Only nested classes: every other class was registered as its interfaces just above, and a second
+            // registration would answer twice where a collection is resolved, e.g. ResolveAll<ISubscriber>.)
             var implementations = ServiceAssembly.GetTypes()
-                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.Name.Contains('<'))
+                .Where(t => t.IsClass && t.IsNested && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.Name.Contains('<'))
                 .SelectMany(t => t.GetInterfaces().Where(i => i.Assembly == ServiceAssembly && !i.IsGenericType).Select(i => (i, t)))
                 .GroupBy(p => p.i)
                 .Where(g => g.Count() == 1)

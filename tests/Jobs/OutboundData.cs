@@ -63,25 +63,12 @@ namespace SCM.WMS7.Tests.Jobs
                     Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
             foreach (var code in new[] { "10", "20", "30" })
                 Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "BillingInvoiceStatus", SYS_CODE = code, IS_ACTIVE = "Y" }));
-            // The number generator's keys of the receivables, their statements and the picks (NEXT_NUMBER_GEN), kept when present.
-            foreach (var (key, prefix) in new[] { ("BILLING_RECEIVABLE", "RV"), ("BILLING_REC_STATEMENT", "RS"), ("SHIPPING_PICK_DETAIL", "PK") })
+            // The number generator's keys of the receivables and their statements (NEXT_NUMBER_GEN), kept when present.
+            foreach (var (key, prefix) in new[] { ("BILLING_RECEIVABLE", "RV"), ("BILLING_REC_STATEMENT", "RS") })
                 await data.Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, " +
                                 "IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID) VALUES (@k, @p, 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, 'T1.W1')",
                     ("@k", key), ("@p", prefix));
             return data;
-        }
-
-        /// <summary>Stock of the SKU: a location, lot and quantity of the run's own (LPN and case "*").</summary>
-        public async Task<string> AddStock(decimal qty)
-        {
-            var loc = "L" + Run;
-            await Exec("INSERT INTO location (LOC, IS_ACTIVE, STATUS, CAN_STORE, IS_MIXLOT, IS_MIXSKU) VALUES (@l, 'Y', 'OK', 'Y', 'Y', 'Y');" +
-                       "INSERT INTO lot_attribute (LOT, OWNER_ID, SKU_ID) VALUES (@l, @o, @s);" +
-                       "INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY) VALUES (@l, @o, @s, @q);" +
-                       "INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, PUTAWAY_QTY, STATUS) " +
-                       "VALUES (@l, @l, @l, '*', '*', @o, @o, @s, @q, 0, 'OK');",
-                ("@l", loc), ("@o", Owner), ("@s", Sku), ("@q", qty));
-            return loc;
         }
 
         /// <summary>A new SO of the owner with one line of the SKU (quantity in EA), through ShippingOrderService.CreateOrder.</summary>
