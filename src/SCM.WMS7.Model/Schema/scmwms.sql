@@ -2234,6 +2234,8 @@ CREATE TABLE IF NOT EXISTS `early_warning_result_inv` (
 
 CREATE TABLE IF NOT EXISTS `early_warning_rule` (
   `EARLY_WARNING_RULE_ID` varchar(64) NOT NULL,
+  `EARLY_WARNING_MODULE` varchar(255) NULL,
+  `EARLY_WARNING_TYPE` varchar(64) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `TIMER_ID` varchar(64) NULL,
@@ -2262,6 +2264,7 @@ CREATE TABLE IF NOT EXISTS `early_warning_rule_notice` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `NOTICE_EMAIL` varchar(255) NULL,
   `NOTICE_FORM` varchar(255) NULL,
+  `NOTICE_MODE` varchar(255) NULL,
   `NOTICE_OBJECT` varchar(255) NULL,
   `NOTICE_TEMPLATE` varchar(255) NULL,
   PRIMARY KEY (`GUID`)
@@ -2614,6 +2617,17 @@ CREATE TABLE IF NOT EXISTS `grid_port_rule_setting_detail` (
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `grid_port_sequence` (
+  `ASSIGN_DIMENSION` varchar(255) NULL,
+  `ASSIGN_FORMULA` text NULL,
+  `ASSIGN_RULE_DIMENSION` varchar(255) NULL,
+  `GRID_PORT_ID` varchar(64) NULL,
+  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `QTY` int NOT NULL DEFAULT 0,
+  `SEQUENCE` int NOT NULL DEFAULT 0,
+  `WAVE_ID` varchar(64) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `group_support_rule` (
   `GROUP_SUPPORT_RULE_ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
@@ -2651,6 +2665,7 @@ CREATE TABLE IF NOT EXISTS `handlabel_order` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `VOLUME` decimal(18,6) NULL,
+  `WEIGHT` decimal(18,6) NULL,
   `WH_ID` varchar(64) NULL,
   `WIDTH` decimal(18,6) NULL,
   PRIMARY KEY (`HANDLABEL_ID`)
@@ -5050,7 +5065,6 @@ CREATE TABLE IF NOT EXISTS `location` (
   `LOC_LEVEL` decimal(18,6) NULL,
   `LOC_NAME` varchar(255) NULL,
   `LOC_TEMPLATE_ID` varchar(64) NULL,
-  `LOC_USAGE` varchar(255) NULL,
   `LOC_USAGE_SC` varchar(64) NULL,
   `LOC_VAILDATION` varchar(255) NULL,
   `LOGIC_LOC` varchar(64) NULL,
@@ -5853,9 +5867,10 @@ CREATE TABLE IF NOT EXISTS `oms_trans_data` (
   `RECEIPT_ID` varchar(64) NULL,
   `SKU_NAME` varchar(255) NULL,
   `SOURCE_TRANS_TYPE` varchar(64) NULL,
-  `TRANS_ID` varchar(64) NULL,
+  `TRANS_ID` varchar(64) NOT NULL,
   `TRANS_QTY` decimal(18,6) NOT NULL DEFAULT 0,
-  `TRANS_TYPE` varchar(64) NULL
+  `TRANS_TYPE` varchar(64) NULL,
+  PRIMARY KEY (`TRANS_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `operation_check_rule` (
@@ -13778,6 +13793,7 @@ CREATE TABLE IF NOT EXISTS `wh_kpi_rule` (
   `ASSESSMENT_WAY` varchar(255) NULL,
   `ASSESSMENT_WEIGHT` decimal(18,6) NULL,
   `BUSINESS_TYPE` varchar(64) NULL,
+  `CALCULATION_WAY` varchar(255) NULL,
   `DEDUCTION_WAY` varchar(255) NULL,
   `INCLUDING_TODAY` varchar(255) NULL,
   `IS_ACTIVE` varchar(64) NULL,
