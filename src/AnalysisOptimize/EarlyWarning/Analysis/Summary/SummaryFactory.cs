@@ -16,12 +16,18 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis.Summary
         }
 
         /// <summary>
-        /// Which summary (per lot, SKU or vendor) a rule takes is chosen by a code the tree shows nowhere (the rule/line holds no
-        /// column naming it), so it is not written.
+        /// The summary of the line's SUMMARY_DIMENSION; the code is the class name: the tree shows no other code ("Lot" ->
+        /// SummaryLot, "Sku" -> SummarySku, "Vendor" -> SummaryVendor).
         /// </summary>
         public ISummary Create(early_warning_rule_detail ruleDetail)
         {
-            throw new System.NotSupportedException("SummaryFactory.Create is not in this tree.");
+            switch (ruleDetail.SUMMARY_DIMENSION?.ToLowerInvariant())
+            {
+                case "lot": return context.Resolve<SummaryLot>();
+                case "sku": return context.Resolve<SummarySku>();
+                case "vendor": return context.Resolve<SummaryVendor>();
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预警汇总维度[{0}]不存在"), ruleDetail.SUMMARY_DIMENSION));
+            }
         }
     }
 }

@@ -18,11 +18,22 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
             this.workContext = workContext;
         }
         /// <summary>
-        /// Which pack strategy (by pack code or by pack quantity) and pack level a component takes is held by settings the component does not carry; shown nowhere in the tree.
+        /// The pack strategy of the component's ALLOCATE_STRATEGY, set to its PACK_LEVEL and to the component's allocate
+        /// control; the code is the class name: the tree shows no other code ("PackCode" -> PackCodeAllocateStrategy,
+        /// "PackQty" -> PackQtyAllocateStrategy).
         /// </summary>
         public IAllocateStrategy CreateStrategy(allocate_component component)
         {
-            throw new System.NotSupportedException("AllocateStrategyFactory.CreateStrategy is not in this tree.");
+            PackLevelAllocateStrategyBase strategy;
+            switch (component.ALLOCATE_STRATEGY?.ToLowerInvariant())
+            {
+                case "packcode": strategy = workContext.Resolve<PackCodeAllocateStrategy>(); break;
+                case "packqty": strategy = workContext.Resolve<PackQtyAllocateStrategy>(); break;
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("分配组件[{0}]分配策略[{1}]不存在"), component.COMPONENT_ID, component.ALLOCATE_STRATEGY));
+            }
+            strategy.Init(component.PACK_LEVEL);
+            strategy.SetControl(workContext.Resolve<AllocateControl.IAllocateControlFactory>().Create(component));
+            return strategy;
         }
     }
 }

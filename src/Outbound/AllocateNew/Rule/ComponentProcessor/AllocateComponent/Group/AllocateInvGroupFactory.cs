@@ -18,11 +18,19 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
             this.workContext = workContext;
         }
         /// <summary>
-        /// Whether a component groups the stock by aisle (PassageAllocateInvGroup) or not at all (EmptyAllocateInvGroup) is held by a setting the component does not carry; shown nowhere in the tree.
+        /// The grouper of the component's GROUP_MODE; the code is the class name: the tree shows no other code ("Passage" ->
+        /// PassageAllocateInvGroup, "Empty" or none -> EmptyAllocateInvGroup).
         /// </summary>
         public IAllocateInvGroup Create(allocate_component component)
         {
-            throw new System.NotSupportedException("AllocateInvGroupFactory.Create is not in this tree.");
+            switch (component.GROUP_MODE?.ToLowerInvariant())
+            {
+                case null:
+                case "":
+                case "empty": return workContext.Resolve<EmptyAllocateInvGroup>();
+                case "passage": return workContext.Resolve<PassageAllocateInvGroup>();
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("分配组件[{0}]分组方式[{1}]不存在"), component.COMPONENT_ID, component.GROUP_MODE));
+            }
         }
     }
 }

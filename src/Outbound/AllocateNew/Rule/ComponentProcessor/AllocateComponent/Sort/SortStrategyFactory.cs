@@ -54,11 +54,23 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
             };
         }
         /// <summary>
-        /// Whether a component sorts by the default order or cycles the aisles (by id or by rotation) is held by a setting the component does not carry; shown nowhere in the tree.
+        /// The sort of the component's SORT_STRATEGY; the code is the class name: the tree shows no other code
+        /// ("PassageCycleById" -> PassageCycleByIdStrategy, "PassageCycleByRotation" -> PassageCycleByRotationStrategy); none
+        /// gives the default order (BuildPageInfo, the smaller available quantity first).
         /// </summary>
         public SCM.WMS7.Service.Inv.SortStrategy.ISortStrategy CreateStrategy(allocate_component component)
         {
-            throw new System.NotSupportedException("AllocateSort.SortStrategyFactory.CreateStrategy is not in this tree.");
+            switch (component.SORT_STRATEGY?.ToLowerInvariant())
+            {
+                case null:
+                case "":
+                    var strategy = workContext.Resolve<SCM.WMS7.Service.Inv.SortStrategy.DefaultSortStrategy>();
+                    strategy.Init(BuildPageInfo(), null);
+                    return strategy;
+                case "passagecyclebyid": return workContext.Resolve<PassageCycleByIdStrategy>();
+                case "passagecyclebyrotation": return workContext.Resolve<PassageCycleByRotationStrategy>();
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("分配组件[{0}]排序策略[{1}]不存在"), component.COMPONENT_ID, component.SORT_STRATEGY));
+            }
         }
     }
 }

@@ -46,11 +46,20 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.PrePostC
                 .ToList();
         }
         /// <summary>
-        /// Which post strategies (null, split to case, update order quantity, trigger replenishment) a component chains is chosen by codes shown nowhere in the tree.
+        /// The post strategy of the component's POST_STRATEGY; the code is the class name: the tree shows no other code
+        /// ("Null", "SplitToCase", "UpdateOrderQty", "TriggerReplenishment" -> NullPostStrategy, SplitToCaseStrategy,
+        /// UpdateOrderQtyStrategy, TriggerReplenishmentStrategy).
         /// </summary>
         public IPostStrategy CreateStrategy(pre_post_component component)
         {
-            throw new System.NotSupportedException("PostStrategyFactory.CreateStrategy is not in this tree.");
+            switch (component.POST_STRATEGY?.ToLowerInvariant())
+            {
+                case "null": return workContext.Resolve<NullPostStrategy>();
+                case "splittocase": return workContext.Resolve<SplitToCaseStrategy>();
+                case "updateorderqty": return workContext.Resolve<UpdateOrderQtyStrategy>();
+                case "triggerreplenishment": return workContext.Resolve<TriggerReplenishmentStrategy>();
+                default: throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("预操作后操作组件[{0}]策略[{1}]不存在"), component.COMPONENT_ID, component.POST_STRATEGY));
+            }
         }
     }
 }
