@@ -29,6 +29,7 @@ namespace SCM.WMS7.Service.PersonDuty
         CrudRepositoryBase repo;
 
         UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+        public WorkGroupService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) => (this.unity, this.repo, this.unitOfWorkWrap) = (unity, repo, unitOfWorkWrap);
 
 
         public string Created(WorkGroupEditDTO eidtDto)

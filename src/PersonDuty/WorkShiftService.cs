@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service.PersonDuty
         IWmsWorkContext unity;
         CrudRepositoryBase repo;
         UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
+        public WorkShiftService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) => (this.unity, this.repo, this.unitOfWorkWrap) = (unity, repo, unitOfWorkWrap);
 
         string orderId;
         work_shift workShift;

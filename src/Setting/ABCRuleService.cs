@@ -41,6 +41,7 @@ namespace SCM.WMS7.Service.Setting
         abc_rule rule;
         abc_rule_detail detail;
         IConstraintService constraintService;
+        public ABCRuleService(IWmsWorkContext unity, CrudRepositoryBase repo, IConstraintService constraintService) => (this.unity, this.repo, this.constraintService) = (unity, repo, constraintService);
         /// <summary>
         /// Constraint ids are set by GenerateConstraint only when the matching list is non-empty,
         /// and SetConstraintId copies them onto the rule whichever way.
