@@ -18,6 +18,7 @@ namespace SCM.WMS7.Model.Models
         public string PROCESS_FIELD { get; set; }
         public string PROCESS_FIELD_VALUE { get; set; }
         public string PROCESS_MODE { get; set; }
+        public string SUMMARY_DIMENSION { get; set; }
         public string THRESHOLD_BEGIN_VALUE { get; set; }
         public string THRESHOLD_END_VALUE { get; set; }
         public string THRESHOLD_FIELD { get; set; }

@@ -11,6 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class pre_post_component
     {
         public string COMPONENT_ID { get; set; }
+        public string POST_STRATEGY { get; set; }
         public string PROCESS_TYPE { get; set; }
     }
 }
