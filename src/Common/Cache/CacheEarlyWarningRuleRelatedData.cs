@@ -19,6 +19,12 @@ namespace SCM.WMS7.Service.Common.Cache
         private List<early_warning_rule_detail> details;
         private List<early_warning_rule_notice> notices;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheEarlyWarningRuleRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         private bool IsRegistered
         {
             get
