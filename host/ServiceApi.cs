@@ -27,8 +27,10 @@ namespace SCM.WMS7.Host
         public static ServiceCatalog FromContainer(ILifetimeScope root, Assembly serviceAssembly)
         {
             var catalog = new ServiceCatalog();
+            // The registered classes, and the others that the container builds on demand (AnyConcreteTypeNotAlreadyRegisteredSource).
             var types = root.ComponentRegistry.Registrations
                 .Select(r => r.Activator.LimitType)
+                .Concat(serviceAssembly.GetTypes().Where(t => t.IsPublic))
                 .Where(t => t.Assembly == serviceAssembly && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters)
                 .Where(IsServed)
                 .Distinct()
@@ -122,11 +124,6 @@ namespace SCM.WMS7.Host
             try
             {
                 var args = Bind(target.GetParameters(), named, body);
-                // The request works in the signed-in user's warehouse: the scope's warehouse model is switched to it
-                // (as the suite's request pipeline did), for the services that read it (Resolve<WHConfigQueryDTO>).
-                if (Quantum.FrameWorkCore.UserSession.UserContext.IsLogin()
-                    && SCM.StandIns.SuiteSettings.FindWarehouse(Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser().WHID) is SCM.RoleManage.DTO.WHConfigQueryDTO warehouse)
-                    ((SCM.WMS7.Service.Tools.ISwitchDbContextFactory)context.RequestServices.GetService(typeof(SCM.WMS7.Service.Tools.ISwitchDbContextFactory)))?.Switch(warehouse);
                 var instance = context.RequestServices.GetService(type);
                 var result = target.Invoke(instance, args);
                 if (result is Task task)

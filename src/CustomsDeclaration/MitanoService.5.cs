@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
 
                         // The details are read untracked, so the
-                        // TO_LOC blanking for module 1 changes only what PutwayTask receives and
+                        // TO_LOC blanking for module 1 changes only what SendTask receives and
                         // is never saved.
                         List<putaway_task_detail> ptDetail = _repo.GetByQuery<putaway_task_detail>(d => d.PT_LINE_ID == lastDetail.LINE_ID && d.RECEIPT_ID == lastDetail.RECEIPT_ID && d.RECEIPT_LINE_ID == lastDetail.RECEIPT_LINE_ID, asNoTracking: true);
                         if (ptDetail == null || ptDetail.Count == 0)
@@ -148,11 +148,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
                         LogEx.LogInfo("开始生成WCS任务");
-                        PutwayTask(receipt[0], ptDetail);
+                        SendTask(new DeviceInteractiveTaskRequestDTO { Operation = nameof(SCM.WMS7.DTO.Enum.Module.Putaway) }, nameof(SCM.WMS7.DTO.Enum.Module.Inbound), receipt[0], ptDetail);
                         LogEx.LogInfo("生成WCS任务成功");
 
                         // Only the newest InBound task for the receipt is read, so it is assumed
-                        // to be the one PutwayTask just created.
+                        // to be the one SendTask just created.
                         SearchParameters searchParametersTask = new SearchParameters { };
                         searchParametersTask.PageInfo = new PageInfo { CurrentPage = 1, PageSize = 1, SortDirection = "DESC", SortField = "CREATED_DATE" };
                         searchParametersTask.QueryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem

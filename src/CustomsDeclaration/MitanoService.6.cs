@@ -79,10 +79,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 };
                 details.Add(detail);
             });
-            // The task is read back afterwards, not returned by LpnMoveTask: the newest InvMove
+            // The task is read back afterwards, not taken from SendTask: the newest InvMove
             // task whose ORDER_ID equals the pallet id, sorted by CREATED_DATE descending with a
             // page size of 1.
-            LpnMoveTask(details, toLoc);
+            SendTask(new SCM.WMS7.DTO.Api.DeviceInteractiveTaskRequestDTO { Operation = nameof(Module.Outaway) }, nameof(Module.InvMove), lpn, details);
             var search = new SearchParameters();
             search.PageInfo = new PageInfo() { CurrentPage = 1, PageSize = 1, SortDirection = "DESC", SortField = "CREATED_DATE" };
             search.QueryModel.Items.Add(
@@ -322,7 +322,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (item.taskStatus == "2")
                 {
                     //取消发放
-                    var result = _invInfoService.CancelDetailAllocate(pickDetail.MOVE_ID, pickDetail.LINE_ID.ToString(), pickDetail.GUID);
+                    var result = _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.InvMoveAppService>().AutoCancelAllocateAsPossible(pickDetail.MOVE_ID, guids: new List<string> { pickDetail.GUID });
                     if (result.FirstOrDefault().IS_OK == "N")
                     {
                         throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(result.FirstOrDefault().ERROR_MSG);
@@ -333,12 +333,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         _repo.Update(taskDetail);
                     }
                 }
-                // The pick-exception cancel passes true and leaves the device detail status
-                // unchanged, unlike status 2.
+                // The pick-exception cancel leaves the device detail status unchanged, unlike
+                // status 2.
                 if (item.taskStatus == "3")
                 {
                     //拣货异常取消
-                    var result = _invInfoService.CancelDetailAllocate(pickDetail.MOVE_ID, pickDetail.LINE_ID.ToString(), pickDetail.GUID,true);
+                    var result = _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.InvMoveAppService>().AutoCancelAllocateAsPossible(pickDetail.MOVE_ID, guids: new List<string> { pickDetail.GUID });
                     if (result.FirstOrDefault().IS_OK == "N")
                     {
                         throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(result.FirstOrDefault().ERROR_MSG);

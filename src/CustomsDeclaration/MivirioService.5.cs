@@ -47,6 +47,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitOfWorkWrap = unitOfWorkWrap;
             _repo = _unity.Resolve<CrudRepositoryBase>();
             _loginUser = UserContext.GetLoginUser();
+            _unitofWork = unitOfWork;
+            _unitofWorkWrap = unitOfWorkWrap;
+            _whModel = _unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            cacheReceiptRelatedData = _unity.Resolve<CacheReceiptRelatedData>();
+            cacheShippingOrderRelatedData = _unity.Resolve<CacheShippingOrderRelatedData>();
+            cacheOwnerInfo = _unity.Resolve<Common.CacheOwnerInfo>();
+            skuPackService = _unity.Resolve<ISkuPackService>();
         }
         #region 收货
         private void SetLpnDetails(List<string> caseIds)

@@ -393,5 +393,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
+
+        /// <summary>Checks that the pallet exists and that lpnStatus is one of the two states BackInStorage takes (整理完成06/整理中05).</summary>
+        private void CheckCanReturn(string lpnid, string lpnStatus)
+        {
+            if (_repo.GetByID<lpn>(lpnid) == null)
+            {
+                throw new BusinessException(C.R("托盘码不存在"));
+            }
+            if (lpnStatus != "05" && lpnStatus != "06")
+            {
+                throw new BusinessException(C.R("LPN_STATUS"));
+            }
+        }
     }
 }

@@ -324,5 +324,37 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckDetails(orderDetails);
 
         }
+
+        /// <summary>Each order must carry the finished-product code and production plan, as CheckReturnOrderInfo checks for one order.</summary>
+        private void CheckReturnWorkOrderInfo(List<v_shipping_list> orders)
+        {
+            orders.ForEach(CheckReturnOrderInfo);
+        }
+
+        /// <summary>All shipping orders of the same production plan (SO_UDF2) and finished product (SO_UDF6) as the given orders.</summary>
+        private List<v_shipping_list> GetAllReturnWorkOrders(List<v_shipping_list> orders)
+        {
+            var plans = orders.Select(p => p.SO_UDF2).Distinct().ToList();
+            var products = orders.Select(p => p.SO_UDF6).Distinct().ToList();
+            return _repo.GetByQuery<v_shipping_list>(p => plans.Contains(p.SO_UDF2) && products.Contains(p.SO_UDF6))
+                .Where(p => orders.Any(o => o.SO_UDF2 == p.SO_UDF2 && o.SO_UDF6 == p.SO_UDF6)).ToList();
+        }
+
+        /// <summary>Each order's type must belong to the group of fromOrderType, as CheckReturnOrderType checks for one order.</summary>
+        private void CheckReturnWorkOrderType(List<v_shipping_list> orders, ReturnFromOrderType fromOrderType)
+        {
+            orders.ForEach(p => CheckReturnOrderType(p.ORDER_TYPE_SC, fromOrderType));
+        }
+
+        /// <summary>No return receipt may exist yet for the orders: return receipts carry their shipping order id in R_UDF32.</summary>
+        private void CheckHasReturnWorkOrder(List<v_shipping_list> orders)
+        {
+            var orderIds = orders.Select(p => p.SHIPPING_ORDER_ID).ToList();
+            var existing = _repo.GetByQuery<receipt_udf>(p => orderIds.Contains(p.R_UDF32)).Select(p => p.R_UDF32).Distinct().ToList();
+            if (existing.Any())
+            {
+                throw new BusinessException(string.Format("{0}[{1}]", C.R("已生成退料单据,请检查!"), string.Join(",", existing)));
+            }
+        }
     }
 }

@@ -229,6 +229,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             return CalcSuggestLoc(request, ruleId, details);
         }
 
+        /// <summary>The suggested locations of request under putaway rule ruleId, limited to the lines of ruleDetails (as PutawayProcessor.CalcSuggestLoc).</summary>
+        private List<string> CalcSuggestLoc(SuggestLocRequestDTO request, string ruleId, List<putaway_rule_detail> ruleDetails)
+        {
+            CheckPutawayRuleExists(ruleDetails, ruleId);
+            var options = new SuggestLocOptions { PutawayRuleId = ruleId, putawayRuleLineIds = ruleDetails.Select(n => n.LINE_ID).ToList() };
+            return _unity.Resolve<IReceiptService>().CalcSuggestLocIds(request, options).LocIds;
+        }
+
+        /// <summary>Full receiving lines (ReceivingProcessor.GenerateRDH) on pallet lpnId and location locId for the receipt line and quantity of each requested line.</summary>
+        private List<ReceiptDetailHistoryEditDTO> OraganizeReceiptDetailHistoryEditDTO(string lpnId, List<ReceiptDetailHistoryEditDTO> details, string locId)
+        {
+            var processor = _unity.Resolve<ReceivingProcessor>();
+            var result = new List<ReceiptDetailHistoryEditDTO>();
+            foreach (var item in details)
+            {
+                var detail = _repo.GetByID<receipt_detail>(item.RECEIPT_ID, item.RECEIPT_LINE_ID);
+                detail.CheckExists(SCM.WMS7.DTO.Enum.Tips.DATA);
+                result.AddRange(processor.GenerateRDH(detail, item.RECEIVED_QTY, lpnId, locId));
+            }
+            return result;
+        }
+
 
 
         private void CheckPutawayRuleExists(List<putaway_rule_detail> ruleDetails, string ruleId)

@@ -249,6 +249,30 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return sku_detail;
         }
+
+        /// <summary>Creates a move order (GenerateMoveOrder) with the requested lines of invList to toloc/tolpnid (GenerateMoveDetail), allocates and commits it, as GarbetroService.CreateInvMove does; returns the move id, or empty when no line can be moved.</summary>
+        private string CreateInvMove(List<InvQueryDTO> invList, List<CYInvDetail> movedetails, string toloc, string tolpnid)
+        {
+            var moveDetails = GenerateMoveDetail(invList, movedetails, toloc, tolpnid);
+            if (!moveDetails.Any())
+            {
+                return string.Empty;
+            }
+            var invMoveService = _unity.Resolve<SCM.WMS7.Service.Inv.InvMoveService>();
+            invMoveService.SetData(GenerateMoveOrder(invList.First().OWNER_ID), true);
+            var createRs = invMoveService.AddDetails(moveDetails);
+            if (createRs.Any(a => a.IS_OK == "N"))
+            {
+                throw new BusinessException(createRs.First(f => f.IS_OK == "N").ERROR_MSG);
+            }
+            createRs = invMoveService.AllocateMain();
+            if (createRs.Any(a => a.IS_OK == "N"))
+            {
+                throw new BusinessException(createRs.First(f => f.IS_OK == "N").ERROR_MSG);
+            }
+            _unitofWork.Commit();
+            return invMoveService.Order.MOVE_ID;
+        }
         #endregion
     }
 }

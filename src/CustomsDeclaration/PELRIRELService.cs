@@ -398,7 +398,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// 检查明细
         /// </summary>
         /// <param name="details"></param>
-        private void CheckDetails(List<CYReceiptDetail> details)
+        private void CheckDetails<T>(List<T> details)
         {
             if (details == null || !details.Any())
             {

@@ -353,6 +353,95 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
+        /// <summary>The target pallet, when given, must hold no stock (as SolnoRenService's copy of this flow checks).</summary>
+        private void CheckToLpnIsEmpty(string toLpnId)
+        {
+            if (string.IsNullOrEmpty(toLpnId))
+            {
+                return;
+            }
+            if (unity.Resolve<IInvService>().Search(CommonMethod.BuildSearchParameters(1, new ConditionItem { Field = "LPN_ID", Value = toLpnId })).Count > 0)
+            {
+                throw new BusinessException(C.R($"{C.R("TO_LPN_ID")}[{toLpnId}]不是空托盘"));
+            }
+        }
+
+        /// <summary>The target location, when given, must hold no stock (as SolnoRenService's copy of this flow checks).</summary>
+        private void CheckToLocIsEmpty(string toLoc)
+        {
+            if (string.IsNullOrEmpty(toLoc))
+            {
+                return;
+            }
+            if (unity.Resolve<IInvService>().Search(CommonMethod.BuildSearchParameters(1, new ConditionItem { Field = "LOC", Value = toLoc })).Count > 0)
+            {
+                throw new BusinessException(C.R($"{C.R("LOC")}[{toLoc}]不是空货位"));
+            }
+        }
+
+        /// <summary>Without a target location the pallets stay where they are: they must all sit in one location, which becomes the target.</summary>
+        private void CheckFormLocAndToLoc(List<string> fromLocs, ref string toLoc)
+        {
+            if (!string.IsNullOrEmpty(toLoc))
+            {
+                return;
+            }
+            if (fromLocs.Count != 1)
+            {
+                throw new BusinessException(C.R($"来源托盘存在于多个货位中[{string.Join(",", fromLocs)}]"));
+            }
+            toLoc = fromLocs[0];
+        }
+
+        /// <summary>The zones (sku_rule.ZONE_ID, from the owner cache) of the SKUs must be one zone.</summary>
+        private void CheckSkuMustSameZone(string ownerId, string[] skuIds)
+        {
+            var zoneIds = GetSkuZoneIds(ownerId, skuIds);
+            if (zoneIds.Length > 1)
+            {
+                throw new BusinessException(C.R($"{C.R("SKU_ID")}[{string.Join(",", skuIds)}]{C.R("ZONE_ID")}[{string.Join(",", zoneIds)}]不一致"));
+            }
+        }
+
+        /// <summary>The current user must hold (user_area) the area (zone.AREA_ID) of every zone of the SKUs.</summary>
+        private void CheckUserAreaBySkuZone(string ownerId, string[] skuIds)
+        {
+            var zoneIds = GetSkuZoneIds(ownerId, skuIds);
+            if (zoneIds.Length == 0)
+            {
+                return;
+            }
+            var areaIds = repo.GetByQuery<SCM.WMS7.Model.Models.zone>(z => zoneIds.Contains(z.ZONE_ID)).Select(z => z.AREA_ID).Where(a => !string.IsNullOrEmpty(a)).Distinct().ToArray();
+            var userId = LoginUser?.UserID;
+            var userAreaIds = repo.GetByQuery<SCM.WMS7.Model.Models.user_area>(u => u.USER_ID == userId).Select(u => u.AREA_ID).ToList();
+            var missing = areaIds.Except(userAreaIds).ToArray();
+            if (missing.Length > 0)
+            {
+                throw new BusinessException(C.R($"{C.R("USER_ID")}[{userId}]没有{C.R("AREA_ID")}[{string.Join(",", missing)}]的权限"));
+            }
+        }
+
+        /// <summary>The target location's zone must be the SKUs' zone (when the SKUs have one).</summary>
+        private void CheckToLocMatchSkuZone(string ownerId, string[] skuIds, string toLoc)
+        {
+            var zoneIds = GetSkuZoneIds(ownerId, skuIds);
+            if (zoneIds.Length == 0 || string.IsNullOrEmpty(toLoc))
+            {
+                return;
+            }
+            var locZoneId = repo.GetByID<location>(toLoc)?.ZONE_ID;
+            if (!zoneIds.Contains(locZoneId))
+            {
+                throw new BusinessException(C.R($"{C.R("LOC")}[{toLoc}]{C.R("ZONE_ID")}[{locZoneId}]与{C.R("SKU_ID")}{C.R("ZONE_ID")}[{string.Join(",", zoneIds)}]不匹配"));
+            }
+        }
+
+        /// <summary>The distinct non-empty zones of the SKUs' rules, from the owner cache.</summary>
+        private string[] GetSkuZoneIds(string ownerId, string[] skuIds)
+        {
+            return _cacheOwnerInfo.GetSkuRules(ownerId, skuIds).Select(n => n?.ZONE_ID).Where(z => !string.IsNullOrEmpty(z)).Distinct().ToArray();
+        }
+
 
 
         #endregion 库存修正-移动单创建、分配、确认的校验方法

@@ -21,16 +21,21 @@ namespace SCM.WMS7.Service.Tools
         }
 
         /// <summary>
-        /// 切换到该仓库的数据库: 作用域内的仓库配置、数据库工厂和工作上下文的仓库都换成它
+        /// 切换到该仓库的数据库: 作用域内的仓库配置、数据库工厂和工作上下文的仓库都换成它.
+        /// A scope already on that warehouse's database keeps its context (UnityTool.GetUnityContainer switches
+        /// on every call), so the repositories and the unit of work made in it go on sharing one context.
         /// </summary>
         public void Switch(WHConfigQueryDTO whModel)
         {
             var scopedWh = _container.Resolve<WHConfigQueryDTO>();
+            var factory = _container.Resolve<Quantum.FrameWorkCore.EFEx.IDbContextFactory>() as Common.DbContextFactory.WMSPublicDbContextFactory;
+            var sameDatabase = factory?.DbConnection != null && scopedWh.WH_SERVER == whModel.WH_SERVER && scopedWh.WH_DATABASE == whModel.WH_DATABASE;
             if (!ReferenceEquals(scopedWh, whModel))
             {
                 Newtonsoft.Json.JsonConvert.PopulateObject(Newtonsoft.Json.JsonConvert.SerializeObject(whModel), scopedWh);
             }
-            (_container.Resolve<Quantum.FrameWorkCore.EFEx.IDbContextFactory>() as Common.DbContextFactory.WMSPublicDbContextFactory)?.Init(whModel);
+            if (!sameDatabase)
+                factory?.Init(whModel);
             _container.SetWhGid(whModel.WH_GID);
         }
 

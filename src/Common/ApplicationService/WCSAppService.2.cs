@@ -75,7 +75,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         }
 
-#if CANNOT_COMPILE // called by nothing; its WCSOutCancelProcessor needs MaintainLoc, whose location upkeep per exception type is shown nowhere
         /// <summary>
         /// WCS下架取消
         /// </summary>
@@ -132,7 +131,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 throw;
             }
         }
-#endif
 
         /// <summary>
         /// 重新分配

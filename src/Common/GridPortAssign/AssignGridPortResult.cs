@@ -28,6 +28,34 @@ namespace SCM.WMS7.Service.Common.GridPortAssign
         public decimal GridRuleLineId { get; set; }
         public string AreaId { get; set; }
         public UDFSettingDTO UDF { get; set; }
+        /// <summary>
+        /// The result's value for its assign dimension (the group key its dimension made it by): the customer,
+        /// wave or task area; the order for the order dimension and the dimensions with no field of their own.
+        /// </summary>
+        public string GridPortAssignDimensionValue
+        {
+            get
+            {
+                switch (Dimension)
+                {
+                    case GridPortAssignDimension.Customer:
+                    case GridPortAssignDimension.BY_CUSTOMER:
+                        return CustomerId;
+                    case GridPortAssignDimension.Wave:
+                    case GridPortAssignDimension.WAVE:
+                        return WaveId;
+                    case GridPortAssignDimension.WaveTaskArea:
+                    case GridPortAssignDimension.WAVE_TASK_AREA:
+                        return AreaId;
+                    default:
+                        return ShippingOrderId;
+                }
+            }
+        }
+        /// <summary>
+        /// The ports the result asks for: one result takes one port unless set.
+        /// </summary>
+        public int REQ_QTY { get; set; } = 1;
 
     }
 

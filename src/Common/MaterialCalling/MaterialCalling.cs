@@ -1,4 +1,5 @@
 using Quantum.Framework;
+using SCM.WMS7.DTO;
 using SCM.WMS7.DTO.Api.MaterialCalling;
 using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Query;
@@ -28,6 +29,34 @@ namespace SCM.WMS7.Service.Common.MaterialCalling
             this.request = request;
             this.skuPFEPMap = skuPFEPMap;
             this.invs = invs;
+        }
+
+        /// <summary>
+        /// The move lines of the call: each material's call quantity taken from its stock on the PFEP storage
+        /// location, row by row, to the PFEP consume station.
+        /// </summary>
+        public List<InvMoveDetailEditDTO> GetProcessData()
+        {
+            var details = new List<InvMoveDetailEditDTO>();
+            foreach (var material in request.Materials)
+            {
+                var skuPFEP = skuPFEPMap[material.SkuId];
+                decimal restQty = material.CallQty.GetValueOrDefault();
+                foreach (var inv in invs.Where(x => x.SKU_ID == skuPFEP.SKU_ID && x.LOC == skuPFEP.STORAGE_LOC && x.INV_QTY > 0))
+                {
+                    if (restQty <= 0) break;
+                    var qty = System.Math.Min(inv.INV_QTY, restQty);
+                    var detail = new InvMoveDetailEditDTO();
+                    detail.Extend(inv);
+                    detail.TO_LOC = skuPFEP.MATERIAL_CONSUME_STATION;
+                    detail.TO_LPN_ID = inv.LPN_ID;
+                    detail.TO_CASE_ID = inv.CASE_ID;
+                    detail.MOVE_QTY = qty;
+                    details.Add(detail);
+                    restQty -= qty;
+                }
+            }
+            return details;
         }
     }
 

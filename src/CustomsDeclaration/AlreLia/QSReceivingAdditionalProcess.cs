@@ -56,6 +56,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private Dictionary<string, List<string>> rdhSerials;
         private Dictionary<decimal, v_receipt_detail_list> receiptDetailMap;
 
+        public QSReceivingAdditionalProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, CacheOwnerInfo cacheOwnerInfo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.cacheOwnerInfo = cacheOwnerInfo;
+        }
+
         /// <summary>
         /// Serials are grouped by REFERENCE_GUID, the GUID of the receipt detail history row they
         /// were built from, so a history row can find its own serial numbers. A null serial list
@@ -109,6 +117,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                     skuUdf.SKU_UDF6 = receiptDetail.RD_UDF17;
                     skuUdf.SKU_UDF7 = receiptDetail.RD_UDF18;
                 }
+            }
+        }
+
+        /// <summary>The receiving message (IN_POST_RECEIVING) of each history row, as ReceivingProcessor.SaveMessage saves it.</summary>
+        private void SaveMessage(List<receipt_detail_history> data)
+        {
+            var messageTool = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            messageTool.RegisterStandardPostEventCode(SCM.WMS7.Service.Tools.StandardPostEventCode.IN_POST_RECEIVING);
+            foreach (var history in data)
+            {
+                messageTool.SaveStandardPostEventLog(WmsAutoMapper.Mapper.Map<receipt_detail_history, ReceiptDetailHistoryEditDTO>(history), history.GUID, history.RECEIPT_ID);
             }
         }
 

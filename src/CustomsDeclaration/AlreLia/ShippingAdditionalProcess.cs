@@ -33,6 +33,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// </summary>
         private Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO LoginUser => loginUser ?? (loginUser = UserContext.GetLoginUser());
 
+        public ShippingAdditionalProcess(Quantum.Framework.IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+        }
+
         public void Init(List<string> orderIds, string trailerNumber)
         {
             this.orderIds = orderIds;
@@ -62,6 +69,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 TRAILER_NUMBER = trailerNumber,
                 DRIVER_NAME = driverName,
             });
+        }
+
+        /// <summary>The shipping message (OUT_POST_SHIPPING) of each order, as OutboundFunction.SaveShippingMessage saves it.</summary>
+        private void SaveMessage()
+        {
+            var outboundFunction = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundFunction>();
+            orderIds.ForEach(id => outboundFunction.SaveShippingMessage(unity, id));
         }
     }
 }

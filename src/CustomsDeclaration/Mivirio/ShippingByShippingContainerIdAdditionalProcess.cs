@@ -55,5 +55,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         {
             this.shippingContainerId = shippingContainerId;
         }
+
+        /// <summary>
+        /// What shipping by a transfer container does to the container and its shipped lines
+        /// afterwards is not shown in this tree (nothing calls this process).
+        /// </summary>
+        public void Exceute(List<shipping_detail_history> data)
+        {
+            throw new System.NotSupportedException("ShippingByShippingContainerIdAdditionalProcess.Exceute is not in this tree.");
+        }
     }
 }

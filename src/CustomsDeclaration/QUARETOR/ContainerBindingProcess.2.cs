@@ -279,6 +279,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
             }
         }
 
+        /// <summary>
+        /// The steps this sowing plans, worked out before any data changes (ContainerBinding hands them to Postprocessor after the
+        /// commit). PickingSteps carries no step the tree shows, so the plan is the object handed in.
+        /// </summary>
+        public SCM.WMS7.DTO.CustomsDeclaration.QUARETOR.PickingSteps ExplanAction(SCM.WMS7.DTO.CustomsDeclaration.QUARETOR.PickingSteps steps)
+        {
+            return steps;
+        }
+
+        /// <summary>
+        /// Runs, after the commit, the steps ExplanAction planned. PickingSteps carries no step the tree shows, so there is nothing
+        /// to run.
+        /// </summary>
+        public void Postprocessor(SCM.WMS7.DTO.CustomsDeclaration.QUARETOR.PickingSteps steps)
+        {
+        }
+
         public bool IsOrderAllSowCompleted()
         {
             if (IsSowingBigItem == true)

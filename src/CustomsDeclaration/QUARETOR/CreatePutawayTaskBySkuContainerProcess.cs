@@ -17,6 +17,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         /// </summary>
         private const string _putawayProcessing = "1020";
 
+        public CreatePutawayTaskBySkuContainerProcess(WMSCrudRepository repo)
+        {
+            _repo = repo;
+        }
+
         public void Init(string lpnId)
         {
             _lpnId = lpnId;

@@ -3,6 +3,7 @@ using Quantum.FrameWorkCore.EFEx;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
 {
@@ -31,6 +32,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
 
             // Otherwise the containers whose picking was all cancelled are rejected from the list.
             return RejectIsAllCancelContainer(ids);
+        }
+
+        /// <summary>Whether the order still holds picked quantity (a pick line with PICKED_QTY above zero) after the cancel.</summary>
+        private bool IsPick => repo.GetQueryableByQuery<shipping_pick_detail>(x => x.SHIPPING_ORDER_ID == shippingOrderId && x.PICKED_QTY > 0).Any();
+
+        /// <summary>The given containers less those whose picks (their details' PICK_IDs) were all cancelled: no pick line of theirs keeps picked quantity.</summary>
+        private List<string> RejectIsAllCancelContainer(List<string> ids)
+        {
+            var details = repo.GetQueryableByQuery<shipping_container_detail>(x => ids.Contains(x.SHIPPING_CONTAINER_ID))
+                .Select(x => new { x.SHIPPING_CONTAINER_ID, x.PICK_ID }).ToList();
+            var pickIds = details.Select(x => x.PICK_ID).Distinct().ToList();
+            var pickedIds = repo.GetQueryableByQuery<shipping_pick_detail>(x => pickIds.Contains(x.PICK_ID) && x.PICKED_QTY > 0).Select(x => x.PICK_ID).ToList();
+            return ids.Where(id => details.Any(d => d.SHIPPING_CONTAINER_ID == id && pickedIds.Contains(d.PICK_ID))).ToList();
         }
     }
 }

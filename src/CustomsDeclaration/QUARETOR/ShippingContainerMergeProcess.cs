@@ -104,6 +104,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
       }
     }
 
+    public ShippingContainerMergeProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork)
+    {
+      _unity = unity;
+      _repo = repo;
+      _unitOfWork = unitOfWork;
+    }
+
     public void Init(string fromContainerId, string toContainerId)
     {
       _fromContainerId = fromContainerId;
@@ -152,6 +159,55 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
       DeleteFromContainerDetails();
       UpdateFromContainer();
       _unitOfWork.Commit();
+    }
+
+    /// <summary>The containers (LPN_NO) of the source's order, other than the source, that are still in Pick status: where its goods can merge.</summary>
+    private List<string> CalcSuggestContainerId()
+    {
+      var orderId = FromContainerDetails.First().SHIPPING_ORDER_ID;
+      var containerIds = _repo.GetQueryableByQuery<shipping_container_detail>(x => x.SHIPPING_ORDER_ID == orderId && x.SHIPPING_CONTAINER_ID != FromContainer.SHIPPING_CONTAINER_ID)
+        .Select(x => x.SHIPPING_CONTAINER_ID).Distinct().ToList();
+      return _repo.GetQueryableByQuery<shipping_container>(x => containerIds.Contains(x.SHIPPING_CONTAINER_ID) && x.STATUS == ShippingContainerStatus.Pick)
+        .Select(x => x.LPN_NO).Distinct().ToList();
+    }
+
+    /// <summary>The target shipping container on asset container _toContainerId: the source's header (IShippingContainerServiceNew.Create) without its weights, in Pick status like the source.</summary>
+    private void CreateToContainer()
+    {
+      var dto = WmsAutoMapper.Mapper.Map<shipping_container, SCM.WMS7.DTO.Edit.ShippingContainerEditDTO>(FromContainer);
+      dto.SHIPPING_CONTAINER_ID = null;
+      dto.LPN_NO = _toContainerId;
+      dto.TOTAL_GROSS_WGT = null;
+      dto.TOTAL_NET_WGT = null;
+      dto.CONTAINER_WGT = null;
+      var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingContainerServiceNew>();
+      service.Create(dto);
+      _toContainer = _repo.GetByID<shipping_container>(service.Order.SHIPPING_CONTAINER_ID);
+      _toContainer.STATUS = ShippingContainerStatus.Pick;
+      _toContainerDetails = new List<shipping_container_detail>();
+      _unitOfWork.Update(_toContainer);
+    }
+
+    /// <summary>Copies the source's details onto the target (lines numbered after the target's, SHIPPING_FROM_CONTAINER_ID = source) and adds the source's totals to the target's.</summary>
+    private void MoveFromContainerDetail()
+    {
+      var lineId = ToContainerDetails.Select(x => x.LINE_ID ?? 0).DefaultIfEmpty(0).Max();
+      var newDetails = new List<shipping_container_detail>();
+      foreach (var detail in FromContainerDetails) {
+        var newDetail = WmsAutoMapper.Mapper.Map<shipping_container_detail, shipping_container_detail>(detail);
+        newDetail.SHIPPING_CONTAINER_ID = ToContainer.SHIPPING_CONTAINER_ID;
+        newDetail.LINE_ID = ++lineId;
+        newDetail.SHIPPING_FROM_CONTAINER_ID = FromContainer.SHIPPING_CONTAINER_ID;
+        CommonMethod.AutoFillModelData(newDetail, _unity, true, true);
+        newDetails.Add(newDetail);
+      }
+      _unitOfWork.Insert(newDetails);
+      ToContainer.TOTAL_QTY = ToContainer.TOTAL_QTY.GetValueOrDefault() + FromContainer.TOTAL_QTY.GetValueOrDefault();
+      ToContainer.TOTAL_GROSS_WGT = ToContainer.TOTAL_GROSS_WGT.GetValueOrDefault() + FromContainer.TOTAL_GROSS_WGT.GetValueOrDefault();
+      ToContainer.TOTAL_NET_WGT = ToContainer.TOTAL_NET_WGT.GetValueOrDefault() + FromContainer.TOTAL_NET_WGT.GetValueOrDefault();
+      ToContainer.TOTAL_VOLUME = ToContainer.TOTAL_VOLUME.GetValueOrDefault() + FromContainer.TOTAL_VOLUME.GetValueOrDefault();
+      ToContainer.TOTAL_CASE_QTY = ToContainer.TOTAL_CASE_QTY.GetValueOrDefault() + FromContainer.TOTAL_CASE_QTY.GetValueOrDefault();
+      _unitOfWork.Update(ToContainer);
     }
 
     private void DeleteFromContainerDetails()

@@ -34,6 +34,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
       private set;
     }
 
+    public SkuPutawayProcess(IWmsWorkContext unity, CrudRepositoryBase repo)
+    {
+      this.unity = unity;
+      this.repo = repo;
+    }
+
     public void Init(string lpnId, string skuId, string packLevel, List<string>? receiptIds)
     {
       this.lpnId = lpnId;
@@ -87,6 +93,57 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
         q = q.Where(x => receiptIds.Contains(x.RECEIPT_ID));
       }
       return q.ToList();
+    }
+
+    /// <summary>
+    /// The first open putaway line of the LPN and SKU with the quantity still to put away (GetSurplusPutawayQty), the pack
+    /// quantity of packLevel and the suggested location, as QUARETORService.CreatePutawayTaskBySku returns it; null without open lines.
+    /// </summary>
+    public SCM.WMS7.DTO.Query.PutawayDetailQueryDTO GetPutawayInfo()
+    {
+      if (!PutawayDetails.Any()) {
+        return null;
+      }
+      var info = WmsAutoMapper.Mapper.Map<putaway_detail, SCM.WMS7.DTO.Query.PutawayDetailQueryDTO>(PutawayDetails.First());
+      var skuPackService = unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+      skuPackService.Init(info.PACK_ID);
+      info.PUTAWAY_QTY = GetSurplusPutawayQty();
+      info.PACK_QTY = skuPackService.GetPack(packLevel, true).PACK_QTY.GetValueOrDefault();
+      info.RECOMMEND_LOC = SuggestLoc;
+      return info;
+    }
+
+    /// <summary>The location BaseInfoService.GetPutawaydetail suggests for the LPN and SKU, as ReceiptPutawayAppService.CreatePutawayTaskByLpn takes it.</summary>
+    private string GetSuggestLoc()
+    {
+      var result = unity.Resolve<BaseInfoService>().GetPutawaydetail(new SCM.WMS7.DTO.Other.PutawayInfo { LPN_Id = lpnId, SKU_Id = skuId, IsSameSkuLpnToSameLoc = true, ReceiptIds = receiptIds });
+      if (result != null && result.EXEC_RESULT != "Y") {
+        throw new BusinessException(result.ERROR_MSG);
+      }
+      return result?.LOC;
+    }
+
+    /// <summary>Putaway tasks of the open lines to SuggestLoc, receipt by receipt, as ReceiptPutawayAppService.CreatePutawayTaskByLpn creates them.</summary>
+    private void CreatePutawayTask()
+    {
+      var processor = unity.Resolve<SCM.WMS7.Service.Common.Processor.PutawayProcessor>();
+      foreach (var group in PutawayDetails.GroupBy(x => x.RECEIPT_ID)) {
+        processor.SetProcessData(group.Key);
+        foreach (var detail in group) {
+          if (detail.PT_STATUS_SC == PutawayStatus.New) {
+            detail.PUTAWAY_QTY = 0;
+          }
+          processor.CreateTask(detail, SuggestLoc);
+        }
+      }
+    }
+
+    /// <summary>Marks the LPN's container as putting away (CreatePutawayTaskBySkuContainerProcess).</summary>
+    private void SetContainerPutawaying()
+    {
+      var process = unity.Resolve<CreatePutawayTaskBySkuContainerProcess>();
+      process.Init(lpnId);
+      process.Exceute(null);
     }
 
     private void CheckSuggestLocIsEmpty()

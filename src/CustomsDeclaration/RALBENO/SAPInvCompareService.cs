@@ -16,6 +16,9 @@ using Quantum.FrameWorkCore.Log;
 using SCM.WMS7.DTO.CustomsDeclaration.RALBENO;
 using SCM.WMS7.Service.IService;
 using SCM.WMS7.DTO.Query;
+using System.Xml.Linq;
+using Quantum.FrameWorkCore.ExceptionEx;
+using Quantum.FrameWorkCore.WebUI;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.RALBENO
 {
@@ -23,6 +26,59 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RALBENO
     {
         private Quantum.Framework.IWmsWorkContext _unity;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
+
+        public SAPInvCompareService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
+        /// <summary>The warehouse's stock rows for the query, as BaseInfoService.GetInventoryListByQuery gives them.</summary>
+        private List<VInvLotLocLpnCaseQueryDTO> GetInventoryListByQuery(SearchParameters sp)
+        {
+            return _unity.Resolve<BaseInfoService>().GetInventoryListByQuery(sp, _unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>());
+        }
+
+        /// <summary>The SKUs of the given ids, with their SAP material code (SKU_UDF3) and name.</summary>
+        private List<SCM.WMS7.Model.Models.v_sku_list> GetSkuUdfByID(List<string> skuIDList)
+        {
+            return _repo.GetByQuery<SCM.WMS7.Model.Models.v_sku_list>(p => skuIDList.Contains(p.SKU_ID));
+        }
+
+        /// <summary>
+        /// SAP's batch stock for the filter, read through SendToReturn (SOAP with credentials) from the address, user, password and
+        /// function named by the settings SYS-RALBENO-SAPINV-URL/-USER/-PASSWORD/-FUNCTION, filtered by MATNR, WERKS, LGORT and CHARG;
+        /// every reply element holding a MATNR becomes one SapInv, its child elements read by property name.
+        /// </summary>
+        private List<SapInv> GetSapInvData(InvCompare invCompare)
+        {
+            string Setting(string key) => SCM.WMS7.Service.Common.CacheMethod.GetSysSetting(key, _unity)?.VALUE;
+            var url = Setting("SYS-RALBENO-SAPINV-URL");
+            if (string.IsNullOrEmpty(url))
+            {
+                throw new BusinessException(C.R("SYS_SETTING_ID") + "SYS-RALBENO-SAPINV-URL，未设置");
+            }
+            XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
+            XNamespace rfc = "urn:sap-com:document:sap:rfc:functions";
+            var envelope = new XElement(soap + "Envelope", new XElement(soap + "Body", new XElement(rfc + Setting("SYS-RALBENO-SAPINV-FUNCTION"),
+                new XElement("MATNR", invCompare.SKU_ID), new XElement("WERKS", invCompare.FACTORY_CODE),
+                new XElement("LGORT", invCompare.STORAGE_LOCATION), new XElement("CHARG", invCompare.EXTERNAL_LOT))));
+            var reply = SendToReturn(new Uri(url), new StringBuilder(envelope.ToString()), Setting("SYS-RALBENO-SAPINV-USER"), Setting("SYS-RALBENO-SAPINV-PASSWORD"));
+            if (string.IsNullOrEmpty(reply))
+            {
+                throw new BusinessException(C.R("SAP库存查询无返回,请检查!"));
+            }
+            var props = typeof(SapInv).GetProperties();
+            return XDocument.Parse(reply).Descendants().Where(e => e.Elements().Any(c => c.Name.LocalName == "MATNR")).Select(e =>
+            {
+                var inv = new SapInv();
+                foreach (var prop in props)
+                {
+                    prop.SetValue(inv, e.Elements().FirstOrDefault(c => c.Name.LocalName == prop.Name)?.Value);
+                }
+                return inv;
+            }).ToList();
+        }
 
         /// <summary>
         /// 获取wms-sap库存比较列表

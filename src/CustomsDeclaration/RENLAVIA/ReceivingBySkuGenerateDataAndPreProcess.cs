@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 			// Zero and negative quantities are both rejected.
 			if (this.receivedQty <= 0)
 			{
-				throw new BusinessException(string.Format(C.R("货品{0}收货量必须大于0"), this.table.SkuId));
+				throw new BusinessException(string.Format(C.R("货品{0}收货量必须大于0"), this.relatedData.SkuId));
 			}
 		}
 
@@ -110,12 +110,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 		{
 			// Open quantity is the sum over all matching detail lines. For example, expected 10,
 			// received 6 and rejected 1 leaves 3, so receiving 4 throws.
-			var beyondQty = this.table.GetIncludeVFilterDetails().Sum(n => n.EXPECTED_QTY - n.RECEIVED_QTY - n.REJECTED_QTY);
+			var beyondQty = GetIncludeVFilterDetails().Sum(n => n.EXPECTED_QTY - n.RECEIVED_QTY - n.REJECTED_QTY);
 			if (beyondQty < this.receivedQty)
 			{
-				throw new BusinessException(string.Format(C.R("该货品[{0}]收货量[{1}]大于可收货量[{2}]"), this.table.SkuId, this.receivedQty, beyondQty));
+				throw new BusinessException(string.Format(C.R("该货品[{0}]收货量[{1}]大于可收货量[{2}]"), this.relatedData.SkuId, this.receivedQty, beyondQty));
 			}
 		}
+
+		/// <summary>
+		/// The SKU's receipt lines that the view filter set through SetDetailFilter also admits.
+		/// </summary>
+		private List<receipt_detail> GetIncludeVFilterDetails()
+		{
+			var vLineIds = relatedData.GetVDetails().Select(n => n.LINE_ID).ToList();
+			return GetDetails().Where(n => vLineIds.Contains(n.LINE_ID)).ToList();
+		}
+
 		public void Exceute()
 		{
 		}

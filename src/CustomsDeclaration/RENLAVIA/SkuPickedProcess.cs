@@ -44,6 +44,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
         UDFSettingDTO udfSetting;
         public Dictionary<shipping_pick_detail, decimal> Data { get; set; }
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public SkuPickedProcess(CrudRepositoryBase repo, IWmsWorkContext unity, CacheShippingOrderRelatedData shippingRelatedData, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.shippingRelatedData = shippingRelatedData;
+            this.unitofWork = unitofWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+            wavePickTaskService = unity.Resolve<IWavePickTaskService>();
+        }
+
         /// <summary>
         /// 取消分配按拣货量生成的拣货记录
         /// </summary>
@@ -201,6 +212,52 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
             }
         }
 
+
+        /// <summary>
+        /// The pick rows of this pick: those just picked and the other rows of the given PICK_IDs of
+        /// the order and SKU (tracked, so they carry the quantities the pick left).
+        /// </summary>
+        List<shipping_pick_detail> GetOrderPicks(List<shipping_pick_detail> data)
+        {
+            return data.Union(repo.GetByQuery<shipping_pick_detail>(a => this.pickIds.Contains(a.PICK_ID) && a.SKU_ID == skuId && a.SHIPPING_ORDER_ID == orderId)).ToList();
+        }
+
+        /// <summary>
+        /// Cancels the allocation the pick rows still hold after the pick (GenerateCancelPickData), line by
+        /// line; rows may be part picked, so this is the cancel without the New-status check (ReviewCancelAllocate).
+        /// </summary>
+        void CancleAllocate(List<shipping_pick_detail> data)
+        {
+            var allocationProc = unity.Resolve<Common.Processor.AllocationProcessor>();
+            allocationProc.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
+            // The order was picked in this same unit of work, so its flow status is not checked again.
+            allocationProc.IgnoreStatus();
+            foreach (var linePicks in GenerateCancelPickData(GetOrderPicks(data)).Keys.GroupBy(a => new { a.SHIPPING_ORDER_ID, a.ORDER_LINE_ID }))
+            {
+                var detail = repo.Get<shipping_order_detail>(a => a.SHIPPING_ORDER_ID == linePicks.Key.SHIPPING_ORDER_ID && a.LINE_ID == linePicks.Key.ORDER_LINE_ID);
+                allocationProc.SetProcessData(detail, true, true, null, false);
+                allocationProc.ReviewCancelAllocate(linePicks.ToList());
+            }
+        }
+
+        /// <summary>
+        /// Cancels the wave pick task lines still open (New) for the pick rows of this pick, in full,
+        /// through the wave pick task service (as GenerateCancelAllocateByWaveProcess does); lines the
+        /// pick split off and not yet saved are taken from the unit of work.
+        /// </summary>
+        void TaskCancleAllocate(List<shipping_pick_detail> data)
+        {
+            var ids = GetOrderPicks(data).Select(a => a.PICK_ID).Distinct().ToList();
+            var added = unitofWork.DataContext.ChangeTracker.Entries<wave_pick_task_detail>()
+                .Where(e => e.State == Microsoft.EntityFrameworkCore.EntityState.Added).Select(e => e.Entity);
+            var openDetails = repo.GetByQuery<wave_pick_task_detail>(a => ids.Contains(a.PICK_ID)).Union(added)
+                .Where(a => ids.Contains(a.PICK_ID) && a.PICK_STATUS == (decimal)DTO.Enum.OrderStatus.New).ToList();
+            foreach (var task in openDetails.GroupBy(a => a.TASK_ID))
+            {
+                wavePickTaskService.Init(task.Key);
+                wavePickTaskService.Cancel(task.ToDictionary(a => a, a => a.PICKED_QTY ?? 0));
+            }
+        }
 
         Dictionary<shipping_pick_detail, decimal> GenerateCancelPickData(List<shipping_pick_detail> orderPicks)
         {

@@ -52,6 +52,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
         public List<string> ShippingOrderIds { get; private set; }
         public Dictionary<shipping_pick_detail, decimal> Data { get; set; }
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public TaskPickBySkuProcess(CrudRepositoryBase repo, IWmsWorkContext unity, CacheShippingOrderRelatedData shippingRelatedData, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.repo = repo;
+            this.unity = unity;
+            this.shippingRelatedData = shippingRelatedData;
+            this.unitofWork = unitofWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+            wavePickTaskService = unity.Resolve<IWavePickTaskService>();
+        }
+
         public void Init(string taskId, string skuId, List<string> guids, decimal pickedQty, List<shipping_pick_detail> newPicks, UDFSettingDTO udfSetting, bool isCancelAllocate)
         {
             this.taskId = taskId;
@@ -229,6 +240,53 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
                 detailUdf.WAVE_PICK_TASK_DETAIL_UDF1 = udfSetting.UDF1 + detailUdf.WAVE_PICK_TASK_DETAIL_UDF1;
                 detailUdf.WAVE_PICK_TASK_DETAIL_UDF2 = udfSetting.UDF2 + detailUdf.WAVE_PICK_TASK_DETAIL_UDF2;
                 detailUdf.WAVE_PICK_TASK_DETAIL_UDF3 = udfSetting.UDF3 + detailUdf.WAVE_PICK_TASK_DETAIL_UDF3;
+            }
+        }
+
+        /// <summary>
+        /// The pick rows of this pick: those just picked and the other rows of the task lines' PICK_IDs
+        /// for the SKU (tracked, so they carry the quantities the pick left).
+        /// </summary>
+        private List<shipping_pick_detail> GetOrderPicks(List<shipping_pick_detail> data)
+        {
+            var taskPickIds = taskDetails.Select(a => a.PICK_ID).ToList();
+            return data.Union(repo.GetByQuery<shipping_pick_detail>(a => taskPickIds.Contains(a.PICK_ID) && a.SKU_ID == skuId)).ToList();
+        }
+
+        /// <summary>
+        /// Cancels the allocation the pick rows still hold after the pick (GenerateCancelPickData), line by
+        /// line; rows may be part picked, so this is the cancel without the New-status check (ReviewCancelAllocate).
+        /// </summary>
+        private void CancleAllocate(List<shipping_pick_detail> data)
+        {
+            var allocationProc = unity.Resolve<Common.Processor.AllocationProcessor>();
+            allocationProc.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
+            // The order was picked in this same unit of work, so its flow status is not checked again.
+            allocationProc.IgnoreStatus();
+            foreach (var linePicks in GenerateCancelPickData(GetOrderPicks(data)).Keys.GroupBy(a => new { a.SHIPPING_ORDER_ID, a.ORDER_LINE_ID }))
+            {
+                var detail = repo.Get<shipping_order_detail>(a => a.SHIPPING_ORDER_ID == linePicks.Key.SHIPPING_ORDER_ID && a.LINE_ID == linePicks.Key.ORDER_LINE_ID);
+                allocationProc.SetProcessData(detail, true, true, null, false);
+                allocationProc.ReviewCancelAllocate(linePicks.ToList());
+            }
+        }
+
+        /// <summary>
+        /// Cancels the lines of this task still open (New) for the pick rows of this pick, in full,
+        /// through the wave pick task service (as GenerateCancelAllocateByWaveProcess does); lines the
+        /// pick split off and not yet saved are taken from the unit of work.
+        /// </summary>
+        private void TaskCancleAllocate(List<shipping_pick_detail> data)
+        {
+            var ids = GetOrderPicks(data).Select(a => a.PICK_ID).Distinct().ToList();
+            var added = unitofWork.DataContext.ChangeTracker.Entries<wave_pick_task_detail>()
+                .Where(e => e.State == Microsoft.EntityFrameworkCore.EntityState.Added).Select(e => e.Entity);
+            var openDetails = repo.GetByQuery<wave_pick_task_detail>(a => a.TASK_ID == taskId && ids.Contains(a.PICK_ID)).Union(added)
+                .Where(a => a.TASK_ID == taskId && ids.Contains(a.PICK_ID) && a.PICK_STATUS == (decimal)OrderStatus.New).ToList();
+            if (openDetails.Any())
+            {
+                wavePickTaskService.Init(taskId);
+                wavePickTaskService.Cancel(openDetails.ToDictionary(a => a, a => a.PICKED_QTY ?? 0));
             }
         }
 

@@ -479,7 +479,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             }
         }
 
-#if CANNOT_COMPILE // private, nothing calls it; IsNotPackContainer is in no file
         private sku GetSkuInfo()
         {
             // A pick still unpacked on the source LPN for a sorting-area order is preferred.
@@ -513,7 +512,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             // SKU on the LPN.
             throw new BusinessException($"来源托盘号{_lpn}未匹配到未分拣的货品");
         }
-#endif
 
         public InvKeyDTO GetExtraCondition(RepeatKeyValuePair<shipping_stockup_detail, decimal> stockup)
         {

@@ -793,7 +793,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         }
 
         public MaintenanceOrderCustomService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
-        { }
+        { _repo = unity.Resolve<EFEx.CrudRepositoryBase>(); _whModel = Common.CommonMethod.GetCurrentWhConfig(unity); }
 
 
         /// <summary>

@@ -92,6 +92,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
       
 
         /// <summary>
+        /// The receiving records are written under the login user (ReceivingProcessor reads its
+        /// UserID), so a request without one is refused here.
+        /// </summary>
+        private void CheckHasUserInfo()
+        {
+            if (string.IsNullOrEmpty(Utility.GetLoginUser()?.UserID))
+            {
+                throw new BusinessException(C.R("未获取到登录用户信息"));
+            }
+        }
+
+        /// <summary>
+        /// Saves the uploaded files as attachment records of the SKU's receipt lines
+        /// (ReceiveAttachmentInfo), when any are given.
+        /// </summary>
+        private void SaveFiles()
+        {
+            if (files == null || !files.Any())
+            {
+                return;
+            }
+            var attachment = unity.Resolve<ReceiveAttachmentInfo>();
+            attachment.Init(files, GetDetails());
+            attachment.CreateAttachmentInfo();
+        }
+
+        /// <summary>
         /// Udf update runs before the files are saved.
         /// </summary>
         public void Exceute()
@@ -107,7 +134,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         {
             var details = GetDetails();
             if (dudf == null) return;
-            var iuf = receiptRelatedData.GetDetailUdfs(details.Select(a => a.LINE_ID).ToList());
+            var iuf = relatedData.GetDetailUdfs(details.Select(a => a.LINE_ID).ToList());
             if (iuf != null && iuf.Any())
             {
                 foreach (var item in iuf)

@@ -16,6 +16,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
 
         List<FilesDTO> files;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public RejectedBySkuProcess(Quantum.Framework.IWmsWorkContext unity, CacheReceiptRelatedData relatedData)
+        {
+            this.unity = unity;
+            this.relatedData = relatedData;
+            repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
+
         public void Init(string receiptId, string skuId, List<decimal> LineIds, decimal rejectedQty, string rejectedReason, string remark, List<FilesDTO> files)
         {
             this.receiptId = receiptId;
@@ -99,6 +107,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         {
             CheckHasDetails();
             CheckRejectedQty();
+        }
+
+        /// <summary>
+        /// Saves the uploaded files as attachment records of the rejected receipt lines
+        /// (ReceiveAttachmentInfo), when any are given.
+        /// </summary>
+        private void SaveFiles()
+        {
+            if (files == null || !files.Any())
+            {
+                return;
+            }
+            var attachment = unity.Resolve<ReceiveAttachmentInfo>();
+            attachment.Init(files, details);
+            attachment.CreateAttachmentInfo();
         }
 
         private void CheckHasDetails()

@@ -32,6 +32,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         string status;
         WHConfigQueryDTO wh;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public WaveTemplateCreatOrderAndStockupProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            wh = CommonMethod.GetWh(unity);
+        }
+
         /// <summary>
         /// 初始化
         /// </summary>
@@ -88,6 +96,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
                 {
                     LogEx.LogInfo($"仓库：{wh.WH_ID} 波次模板(新)：{item.WAVE_TEMPLATE_ID} 未生成的波次单");
                 }
+            }
+        }
+
+        /// <summary>
+        /// Builds the waves of one template; these are new (V1) templates, so ShippingWaveService
+        /// builds them through the new wave template service (isNew).
+        /// </summary>
+        private List<string> ExecWave(string waveTemplateId)
+        {
+            return unity.Resolve<IService.IShippingWaveService>().ExecWave(waveTemplateId, true);
+        }
+
+        /// <summary>
+        /// Stocks up the waves of these templates that are in the given status (WaveAutoStockup);
+        /// a wave that fails is logged, as a failing template is above.
+        /// </summary>
+        private void WaveStockup()
+        {
+            var waveIds = repo.GetQueryableByQuery<wave>(a => waveTemplateIds.Contains(a.WAVE_TEMPLATE_ID) && a.WAVE_STATUS_SC == status)
+                .Select(a => a.WAVE_ID).ToList();
+            if (waveIds.IsEmpty())
+            {
+                return;
+            }
+            foreach (var result in unity.Resolve<IWaveStockupService>().WaveAutoStockup(waveIds, wh).Where(a => a.IS_OK == "N"))
+            {
+                LogEx.LogInfo($"仓库：{wh.WH_ID} 波次单：{result.DATA_ID} 备货失败：{result.ERROR_MSG}");
             }
         }
 

@@ -32,6 +32,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
         private List<shipping_stockup_detail> _shippingStockupDetails { get; set; }
 
         private string _pickUserId { get; set; }
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public StockupPickAndLoadService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            _unity = unity;
+            _unitOfWork = unitOfWork;
+            _unitOfWorkWrap = unitOfWorkWrap;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         public void SetPickUserId(string userId)
         {
             _pickUserId = userId;
@@ -120,6 +130,44 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
             }
         }
         #endregion
+
+        /// <summary>
+        /// Picks what is allocated on the selected order lines onto the container (its id is the
+        /// target LPN of the stock-up lines) with the order pick processor, as
+        /// PickAndAttachContainerService does, under the pick user when one is set; then records the
+        /// container's types and sets it picked, all in one transaction.
+        /// </summary>
+        private void PickAndLoad()
+        {
+            Commit(() =>
+            {
+                var pickProcessor = _unity.Resolve<Common.Processor.OrderProcessor.PickProcessor>();
+                pickProcessor.SetOptions(new Common.Processor.ShippingOrderOptions()
+                {
+                    IsNotReloadDetail = true,
+                    ToInvKey = new DTO.Other.InvKeyDTO() { LPN_ID = _shippingContainer.SHIPPING_CONTAINER_ID }
+                });
+                pickProcessor.DisabledAutoCommit();
+                _allPickDetails = new List<shipping_pick_detail>();
+                foreach (var orderLines in _orderLineDic)
+                {
+                    var picks = _repo.GetByQuery<shipping_pick_detail>(x => x.SHIPPING_ORDER_ID == orderLines.Key && orderLines.Value.Contains(x.ORDER_LINE_ID.Value) && x.ALLOCATED_QTY > 0);
+                    if (!picks.Any())
+                    {
+                        continue;
+                    }
+                    pickProcessor.SetProcessData(picks);
+                    pickProcessor.Exceute(orderLines.Key);
+                    _allPickDetails.AddRange(picks);
+                }
+                if (!string.IsNullOrEmpty(_pickUserId))
+                {
+                    _allPickDetails.ForEach(x => x.PICKED_BY = _pickUserId);
+                }
+                CreateContainerType();
+                UpdateContainerStatus();
+            });
+        }
 
         #region sp_CreateContainerType
 

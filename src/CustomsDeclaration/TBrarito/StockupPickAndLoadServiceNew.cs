@@ -218,6 +218,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
             }
         }
 
+        /// <summary>
+        /// One container line per pick row loaded into the container, numbered after its last line
+        /// (as ShippingContainerService builds container lines from picks).
+        /// </summary>
+        private void CreateContainerDetail(shipping_container container, List<shipping_pick_detail> pickDetails)
+        {
+            var lineId = _repo.GetQueryableByQuery<shipping_container_detail>(x => x.SHIPPING_CONTAINER_ID == container.SHIPPING_CONTAINER_ID).Max(x => x.LINE_ID) ?? 0;
+            foreach (var pick in pickDetails)
+            {
+                var detail = new shipping_container_detail()
+                {
+                    SHIPPING_CONTAINER_ID = container.SHIPPING_CONTAINER_ID,
+                    LINE_ID = ++lineId,
+                    LOT = pick.LOT,
+                    OWNER_ID = pick.OWNER_ID,
+                    SKU_ID = pick.SKU_ID,
+                    SKU_NAME = pick.SKU_NAME,
+                    SHIPPING_ORDER_ID = pick.SHIPPING_ORDER_ID,
+                    PICK_ID = pick.PICK_ID,
+                    WAVE_ID = pick.WAVE_ID,
+                    SCONTAINER_QTY = pick.PICKED_QTY
+                };
+                CommonMethod.AutoFillModelData(detail, _unity);
+                _repo.Insert(detail);
+            }
+        }
+
         private void CreateContainerType(shipping_container container, List<shipping_pick_detail> pickDetails)
         {
             try

@@ -54,6 +54,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
 
         public Dictionary<shipping_pick_detail, decimal> Data { get; set; }
 
+        /// <summary>
+        /// The pick quantities of the voice sow lines. Not shown: VoiceSowPickDTO carries no members
+        /// in this tree (which sow lines, containers and quantities it holds is shown nowhere) and
+        /// nothing calls this process.
+        /// </summary>
+        public Dictionary<shipping_pick_detail, decimal> GetProcessData()
+        {
+            throw new System.NotSupportedException("VoiceSowPickToContainerProcess.GetProcessData is not in this tree.");
+        }
+
         private void FillPickDetail(shipping_pick_detail pickDetail, VoiceSowPickDetail detailDto)
         {
             pickDetail.PICKED_BY = detailDto.PickedBy;

@@ -123,6 +123,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Telvovik
         private decimal waitStockQty;
 
         /// <summary>
+        /// The whole-LPN stock-up allocation (SortInvs over GenerateInvSumData). Not shown in this tree: which inventory fields make
+        /// the grade (lpnGroupFields) and the LPN total-case code (lpnCountFields), and which pack line is the LPN's (skuPackId).
+        /// </summary>
+        public List<vinventory> AllocateStrategyExcute(List<vinventory> dataList, string allocateStrategyId, SCM.WMS7.Service.Setting.AllocateRule.AllocateInvOptions options = null)
+        {
+            throw new NotSupportedException("TelvovikWholeLpnStockupService.AllocateStrategyExcute is not in this tree.");
+        }
+
+        /// <summary>
         /// 分配库存排序
         /// </summary>        
         private List<vinventory> SortInvs()

@@ -7,6 +7,8 @@ namespace SCM.WMS7.DTO.Query
         public decimal ALLOCATED_QTY { get; set; }
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string FACTORY_CODE { get; set; }
         public decimal HOLD_QTY { get; set; }
         public decimal INV_QTY { get; set; }
         public string INV_WARNING_CODE { get; set; }
@@ -22,7 +24,9 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public string STORAGE_LOCATION { get; set; }
         public decimal TAKEUP_QTY { get; set; }
+        public string UOM_NAME { get; set; }
         public string FIFO { get; set; }
         public string LOT_ATT01 { get; set; }
     }

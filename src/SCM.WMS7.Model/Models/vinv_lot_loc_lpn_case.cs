@@ -14,6 +14,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
+        public string FACTORY_CODE { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public decimal HOLD_QTY { get; set; }
         public decimal INV_QTY { get; set; }
@@ -40,8 +41,10 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public string STORAGE_LOCATION { get; set; }
         public decimal TAKEUP_QTY { get; set; }
         public string UOM_ID { get; set; }
+        public string UOM_NAME { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }

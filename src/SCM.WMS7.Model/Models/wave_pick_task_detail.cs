@@ -38,6 +38,7 @@ namespace SCM.WMS7.Model.Models
         public string SKU_NAME { get; set; }
         public decimal? STOCKUP_LINE_ID { get; set; }
         public string TASK_ID { get; set; }
+        public string WAYBILL_NO { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF1 { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF10 { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF2 { get; set; }

@@ -11,12 +11,17 @@ namespace Quantum.Framework
 
     public static class WorkContextDbContextExtensions
     {
-        /// <summary>The DbContext registered in the context's container (the first one registered); throws when there is none.</summary>
+        /// <summary>
+        /// The context of the scope's IDbContextFactory (the one its repositories and unit of work share), else the
+        /// DbContext registered in the context's container (the first one registered); throws when there is none.
+        /// </summary>
         public static DbContext GetDbContext(this IWorkContext context)
         {
             if (context == null)
                 throw new ArgumentNullException(nameof(context));
             var provider = context.ServiceProvider;
+            if ((provider.GetService(typeof(global::Quantum.FrameWorkCore.EFEx.IDbContextFactory)) as global::Quantum.FrameWorkCore.EFEx.IDbContextFactory)?.GetDBContext() is DbContext scoped)
+                return scoped;
             var direct = provider.GetService(typeof(DbContext)) as DbContext;
             if (direct != null)
                 return direct;

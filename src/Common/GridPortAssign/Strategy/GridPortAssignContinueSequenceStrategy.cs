@@ -3,6 +3,7 @@ using FENLARIA.WMS7.Service.Common.GridPortAssign.Strategy;
 using Quantum.FrameWorkCore.WebUI;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;
@@ -166,5 +167,14 @@ namespace SCM.WMS7.Service.Common.GridPortAssign.Strategy
                
             }
         }       
+
+        /// <summary>
+        /// The sequence of each result: the execution sequence number of the rule line it is assigned by,
+        /// the number grid_port_sequence keeps the line's ports under.
+        /// </summary>
+        private Dictionary<AssignGridPortResult, int> GetDataSequence(List<AssignGridPortResult> data)
+        {
+            return data.ToDictionary(n => n, n => (int)this.Rule.EXECUTE_SEQ_NO);
+        }
     }
 }

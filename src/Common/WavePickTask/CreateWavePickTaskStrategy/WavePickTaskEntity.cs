@@ -2,6 +2,7 @@ using SCM.WMS7.DTO.Api;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
 {
@@ -38,6 +39,11 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
         public bool IsEA { get; set; }
 
         public string CustomerId { get; set; }
+
+        /// <summary>
+        /// The pack of the line's assigned pick infos (all of one SKU); null while none is assigned.
+        /// </summary>
+        public string PackCode => ASSIGN_INFO_LIST?.FirstOrDefault()?.PackId;
     }
     public class WavePickTaskInfo
     {
@@ -74,5 +80,15 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy
         }
 
         public bool IsEA { get; set; }
+
+        /// <summary>
+        /// The order the info was assigned for (its waiting line's SHIPPING_ORDER_ID).
+        /// </summary>
+        public string ShippingOrderId { get; set; }
+
+        /// <summary>
+        /// 流水号: which copy of the task the info is for the same order, task and customer.
+        /// </summary>
+        public decimal RUNNING_NO { get; set; }
     }
 }

@@ -107,5 +107,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
             this.UpdateContainer();
             this.ContainerShipping();
         }
+
+        /// <summary>
+        /// Ships the pallet's shipping containers that ContainerShippingGenerateWcsTaskService sent to the
+        /// dock (UDF20 = Y); a pallet sent to the buffer zone (T) ships on its later dock task.
+        /// </summary>
+        private void ContainerShipping()
+        {
+            var statusList = new List<int?> { ShippingContainerStatus.Pick, ShippingContainerStatus.Review, ShippingContainerStatus.Load };
+            var shippingContainerIds = dbContext.shipping_container.Where(x => x.LPN_NO == LpnId && x.SCONTAINER_UDF20 == "Y" && statusList.Contains(x.STATUS)).Select(x => x.SHIPPING_CONTAINER_ID).ToList();
+            if (shippingContainerIds.Count == 0)
+            {
+                return;
+            }
+            var error = unityContainer.Resolve<SCM.WMS7.Service.IService.IShippingService>().ShippingContainerShipped(shippingContainerIds).FirstOrDefault(x => x.IS_OK == "N");
+            if (error != null)
+            {
+                throw new BusinessException(error.ERROR_MSG);
+            }
+        }
     }
 }

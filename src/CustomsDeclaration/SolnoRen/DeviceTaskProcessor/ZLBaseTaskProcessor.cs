@@ -39,6 +39,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskProcessor
             _locRelatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
             _deviceTaskService = unity.Resolve<DeviceTaskAppService>();
             _locationService = unity.Resolve<LocationService>();
+            // The current task's data processor, resolved by the task service from the task type key.
+            if (_taskService.Task != null)
+            {
+                _taskService.SetExecuteProcess();
+                _processor = _taskService.TaskDataProcessor;
+            }
         }
         protected device_interactive_task Task => _taskService.Task;
         protected List<device_interactive_task_detail> TaskDetails { get => _taskService.Details; }

@@ -18,6 +18,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     {
         public ContainerShippingGenerateWcsTaskService(IWmsWorkContext unityContainer) : base(unityContainer)
         {
+            _shippingRelatedData = unityContainer.Resolve<CacheShippingOrderRelatedData>();
         }
 
         /// <summary>
@@ -27,7 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
         /// <summary>
         /// 需要更新出库容器单Udf20数据
         /// </summary>
-        private Dictionary<string, List<string>> _updateUdf20Dic;
+        private Dictionary<string, List<string>> _updateUdf20Dic = new Dictionary<string, List<string>> { { "Y", new List<string>() }, { "T", new List<string>() } };
         /// <summary>
         /// 发货容器对应的出库单数据 key-发货容器ID|value-出库单
         /// </summary>
@@ -195,7 +196,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                 if (StringHelper.IsEmpty(item.Value))
                     continue;
 
-                unitOfWorkWarp.BatchUpdate(new QueryModel
+                unitOfWorkWarp.BatchUpdate<shipping_container>(new QueryModel
                 {
                     Items = new List<ConditionItem> {
                         new ConditionItem

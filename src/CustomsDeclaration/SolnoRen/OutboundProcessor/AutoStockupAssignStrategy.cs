@@ -32,5 +32,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.OutboundProcessor
         {
             this.shippingOrderId = shippingOrderId;
         }
+
+        /// <summary>
+        /// The stock-up pre-process step (ShippingOrderAppService.SetPreProcess runs it before a stockup): which
+        /// strategy it assigns to the order's auto stockup is shown nowhere, and nothing in the tree uses this class.
+        /// </summary>
+        public void Exceute()
+        {
+            throw new System.NotSupportedException("AutoStockupAssignStrategy.Exceute is not in this tree.");
+        }
     }
 }

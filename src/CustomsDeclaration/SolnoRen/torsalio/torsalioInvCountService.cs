@@ -27,6 +27,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.torsalio
         public torsalioInvCountService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<CacheInvCountRelatedData>();
+            cacheLocData = unity.Resolve<CacheLocationData>();
         }
 
         CacheInvCountRelatedData relatedData;

@@ -250,7 +250,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                 {
                     // Performance is recorded only for a successful move with validated users; a
                     // failure here is logged and does not change the result.
-                    InsertUserPerformance(userinfoList, rst.DATA_ID, "", ownerid, invQuery[0].SKU_ID, "20", "MV", "RF", qty, unity);
+                    unity.Resolve<BaseInfoService>().InsertUserPerformance(userinfoList, rst.DATA_ID, "", ownerid, invQuery[0].SKU_ID, "20", "MV", "RF", qty, unity);
                 }catch(Exception ex)
                 {
                     LogEx.LogInfo(C.R("WebApiService_000143:")+ex.Message);
@@ -614,7 +614,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                     {
                         var skuinfo = ownerInfo.GetSku(ownerItem.Key, skuItem.SKU_ID);
                         var packdetail = baseInfoService.GetPackDetail(skuinfo.PACK_ID, packLevel, null);
-                        baseInfoService.SetPackInfo<ShippingStockupDetailQueryDTOEx>(new List<ShippingStockupDetailQueryDTOEx>() { skuItem }, packdetail);
+                        baseInfoService.SetPackInfo<ShippingStockupDetailQueryDTOEx>(new List<ShippingStockupDetailQueryDTOEx>() { skuItem }, packdetail, null, unity);
                     }
                     skuItem.SKU_NAME = ownerInfo.GetSku(skuItem.OWNER_ID, skuItem.SKU_ID)?.SKU_NAME;
                     skuItem.IS_SERIAL = ownerInfo.GetSkuRule(skuItem.OWNER_ID, skuItem.SKU_ID)?.IS_SERIAL;
@@ -706,8 +706,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                     SKU_ID = _shippingStockupDetail.SKU_ID
                 };
                 var enablePickDetail = stockupProc.GeneratePickDetail(
-                    new List<ShippingWaveStockupDTO> { shippingStockupDetailDto },
-                    updateStatus: false, checkPickedQty: true);
+                    new List<ShippingWaveStockupDTO> { shippingStockupDetailDto });
                 allocationProc.ManualExceute(enablePickDetail);
                 TotalAllocatedCaseQty += allocationProc.PickDetails.Sum(s => s.ALLOCATED_QTY).GetValueOrDefault();
 

@@ -9,7 +9,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
     /// <summary>
     /// 计算流水号装饰者
     /// </summary>
-    public class CalculatorPickTaskInfoCalcRunningNoDecorator : CalculatorPickTaskInfoDecorator
+    public partial class CalculatorPickTaskInfoCalcRunningNoDecorator : CalculatorPickTaskInfoDecorator
     {
         public CalculatorPickTaskInfoCalcRunningNoDecorator(IWmsWorkContext unity) : base(unity)
         {
@@ -53,9 +53,9 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 group.ForEach(n =>
                 {
                     int num = 1;
-                    // Ordering by DocumentTaskId keeps the numbering stable: the earliest document
-                    // task gets the lowest number.
-                    var tasks = n.OrderBy(m => m.DocumentTaskId).ToList();
+                    // Ordering by SeqNo (the info's sequence in its task) keeps the numbering stable:
+                    // the earliest gets the lowest number.
+                    var tasks = n.OrderBy(m => m.SeqNo).ToList();
                     // When the task id contains the shipping order id, numbering starts at 1 for
                     // each task; otherwise it continues after the highest recorded sequence for
                     // the wave.
@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                                     {
                                         // Case-merged entries keep their own running number; only
                                         // the other entries with the same pack get it.
-                                        if (l.Prop != (int)TaskMode.CombineCase)
+                                        if ((int)l.Mode != (int)WavePickTaskMode.CombineCase)
                                         {
                                             l.RUNNING_NO = num;
                                         }
@@ -98,7 +98,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                                 {
                                     w.ASSIGN_INFO_LIST.ForEach(l =>
                                     {
-                                        if (l.Prop != (int)TaskMode.CombineCase)
+                                        if ((int)l.Mode != (int)WavePickTaskMode.CombineCase)
                                         {
                                             l.RUNNING_NO = (decimal)currentRunningNo + num;
                                         }

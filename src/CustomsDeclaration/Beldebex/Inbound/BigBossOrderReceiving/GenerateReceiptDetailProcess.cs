@@ -3,6 +3,7 @@ using Quantum.Framework.Utility;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.CustomsDeclaration.Beldebex;
+using SCM.WMS7.DTO.Edit;
 using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.Model.Models;
 using System.Collections.Generic;
@@ -23,6 +24,29 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.Inbound.BigBossOrderRecei
         public void SetData(List<ErpSkuQueryDTO> erpSkuinfos)
         {
             _erpSkuinfos = erpSkuinfos;
+        }
+
+        /// <summary>
+        /// One new receipt line per ERP material: a copy of the marketing line (_vDetail) carrying the ERP material, its converted
+        /// quantity, production date and SKU property, numbered after _maxLineId and pointing back at the original line; the original
+        /// line and order are reduced by the split quantity (ProcessOriginalOrder).
+        /// </summary>
+        public List<ReceiptDetailEditDTO> GetProcessData()
+        {
+            ProcessOriginalOrder();
+            return _erpSkuinfos.Select(x =>
+            {
+                var newDetail = WmsAutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(_vDetail);
+                newDetail.LINE_ID = ++_maxLineId;
+                newDetail.ORIGINAL_LINE_ID = _detail.LINE_ID;
+                newDetail.SKU_ID = x.ERP_SKU_ID;
+                newDetail.SKU_NAME = x.ERP_SKU_NAME;
+                newDetail.EXPECTED_QTY = x.CONVERT_QTY;
+                newDetail.ORIGINAL_QTY = x.CONVERT_QTY;
+                newDetail.PRODUCE_DATE = x.PRODUCE_DATE;
+                newDetail.SKU_PROPERTY = x.SKU_PROPERTY;
+                return newDetail;
+            }).ToList();
         }
 
         #region 原始订单处理
