@@ -29,8 +29,24 @@ namespace SCM.WMS7.Host
         private static readonly Lazy<bool> SystemListenerStarted = new(() =>
         {
             SCM.WMS7.Service.Tools.SystemListener.Start();
+            UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>.Notified += NotifyTopicSubscribers;
             return true;
         });
+
+        /// <summary>
+        /// The entities that the services hand to their unit of work (UnitOfWork.Notify) go, when it commits, to the
+        /// topic subscribers that src/Tools/ServiceRegister.cs registers (ISubscriberTopic: field, system-data and
+        /// billing-field changes), each taking the types it subscribes to, as the framework's unit of work handed
+        /// them on; nothing in the tree does.
+        /// </summary>
+        private static void NotifyTopicSubscribers(object unitOfWork, IWorkContext work, System.Collections.Generic.IReadOnlyList<object> entities)
+        {
+            if (work is not IWmsWorkContext unity)
+                return;
+            foreach (var subscriber in unity.ResolveAll<SCM.WMS7.Service.Common.Subscriber.ISubscriberTopic>())
+                foreach (var group in entities.GroupBy(e => e.GetType()).Where(g => subscriber.IsTopic(g.Key)))
+                    subscriber.Notifies((System.Collections.IList)group.ToList());
+        }
 
         public static WebApplication CreateApp(string[] args)
         {

@@ -32,7 +32,8 @@ namespace Quantum.FrameWorkCore.EFEx
         public static event Action<object> Complate;
 
         /// <summary>
-        /// Raised after a successful Commit for each set of entities handed to Notify before it:
+        /// Raised by the next Commit, before it saves (so that the listeners still see the entities' original
+        /// values and what they write is saved with them), for each set of entities handed to Notify:
         /// (unit of work, work context, entities).
         /// </summary>
         public static event Action<object, IWorkContext, IReadOnlyList<object>> Notified;
@@ -127,6 +128,12 @@ namespace Quantum.FrameWorkCore.EFEx
         public void Commit(bool isUseTransaction)
         {
             BeforeCommit?.Invoke(this);
+            var pending = notifications.ToArray();
+            notifications.Clear();
+            foreach (var (unity, entities) in pending)
+            {
+                Notified?.Invoke(this, unity, entities);
+            }
             var db = DataContext.Database;
             var tx = db.CurrentTransaction == null && isUseTransaction ? db.BeginTransaction() : null;
             try
@@ -150,18 +157,12 @@ namespace Quantum.FrameWorkCore.EFEx
             {
                 tx?.Dispose();
             }
-            var pending = notifications.ToArray();
-            notifications.Clear();
             Complate?.Invoke(this);
-            foreach (var (unity, entities) in pending)
-            {
-                Notified?.Invoke(this, unity, entities);
-            }
         }
 
         /// <summary>
-        /// Hands changed entities to the change listeners (event Notified) once the next Commit
-        /// has saved them; a failed Commit keeps them for the Commit that follows.
+        /// Hands changed entities to the change listeners (event Notified) when the next Commit
+        /// saves them.
         /// </summary>
         public void Notify(IWorkContext unity, IEnumerable<object> entities)
         {
