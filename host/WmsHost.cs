@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
-using Autofac.Features.ResolveAnything;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -93,10 +92,6 @@ namespace SCM.WMS7.Host
                     register.ConfigureContainer(container, configuration, builder.Environment);
                 RegisterDataLayerConstructors(container);
                 RegisterApplicationServices(container);
-                // The classes of the service assembly that no registration names (GenerateTaskRuleService, which
-                // GenerateTaskRuleAppService resolves, ...) are built on demand, one per scope, as the framework's container did.
-                container.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(t => t.Assembly == ServiceAssembly)
-                    .WithRegistrationsAs(registration => registration.InstancePerLifetimeScope()));
             });
 
             var app = builder.Build();

@@ -8,6 +8,7 @@ namespace Autofac.Extras.DynamicProxy
     using global::System.Linq;
     using global::Autofac.Builder;
     using global::Autofac.Core;
+    using global::Autofac.Core.Resolving.Pipeline;
     using global::Castle.DynamicProxy;
 
     public static class RegistrationExtensions
@@ -23,16 +24,19 @@ namespace Autofac.Extras.DynamicProxy
         public static IRegistrationBuilder<TLimit, TActivatorData, TStyle> EnableInterfaceInterceptors<TLimit, TActivatorData, TStyle>(
             this IRegistrationBuilder<TLimit, TActivatorData, TStyle> builder)
         {
-            builder.OnActivating(e =>
+            // In the activation phase of the registration's pipeline, so that the proxy (which is not a TLimit)
+            // becomes the instance that the scope shares.
+            builder.ConfigurePipeline(pipeline => pipeline.Use(PipelinePhase.Activation, MiddlewareInsertionMode.StartOfPhase, (context, next) =>
             {
-                var types = e.Component.Metadata.TryGetValue(InterceptorsKey, out var value) ? (IEnumerable<Type>)value : null;
-                if (types == null || e.Instance == null) return;
-                var interfaces = e.Component.Services.OfType<IServiceWithType>().Select(s => s.ServiceType)
-                    .Where(t => t.IsInterface && t.IsInstanceOfType(e.Instance)).Distinct().ToArray();
+                next(context);
+                var types = context.Registration.Metadata.TryGetValue(InterceptorsKey, out var value) ? (IEnumerable<Type>)value : null;
+                if (types == null || context.Instance == null) return;
+                var interfaces = context.Registration.Services.OfType<IServiceWithType>().Select(s => s.ServiceType)
+                    .Where(t => t.IsInterface && t.IsInstanceOfType(context.Instance)).Distinct().ToArray();
                 if (interfaces.Length == 0) return;
-                var interceptors = types.Select(t => (IInterceptor)(e.Context.ResolveOptional(t) ?? Activator.CreateInstance(t))).ToArray();
-                e.ReplaceInstance(Generator.CreateInterfaceProxyWithTargetInterface(interfaces[0], interfaces.Skip(1).ToArray(), e.Instance, interceptors));
-            });
+                var interceptors = types.Select(t => (IInterceptor)(context.ResolveOptional(t) ?? Activator.CreateInstance(t))).ToArray();
+                context.Instance = Generator.CreateInterfaceProxyWithTargetInterface(interfaces[0], interfaces.Skip(1).ToArray(), context.Instance, interceptors);
+            }));
             return builder;
         }
 

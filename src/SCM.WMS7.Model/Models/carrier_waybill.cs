@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table carrier_waybill: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(CARRIER_ID))]
+    [PrimaryKey(nameof(CARRIER_ID), nameof(WAYBILL_NO))]
     [Table("carrier_waybill")]
     public partial class carrier_waybill
     {

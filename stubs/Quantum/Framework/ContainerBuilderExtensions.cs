@@ -6,31 +6,36 @@
 namespace Quantum.Framework
 {
     using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
     using global::System.Runtime.CompilerServices;
     using global::Autofac;
+    using global::Autofac.Core;
+    using global::Autofac.Core.Activators.Reflection;
     using global::Autofac.Features.ResolveAnything;
 
     public static class ContainerBuilderExtensions
     {
         private static readonly ConditionalWeakTable<ContainerBuilder, object> prepared = new ConditionalWeakTable<ContainerBuilder, object>();
 
+        /// <summary>Registers the class as itself and as the application's abstract classes it derives from (code resolves the abstract ShippingOrderRelatedData of CacheShippingOrderRelatedData).</summary>
         public static ContainerBuilder AddScoped<TService>(this ContainerBuilder builder) where TService : class
         {
-            Prepare(builder).RegisterType<TService>().AsSelf().InstancePerLifetimeScope();
+            Prepare(builder).RegisterType<TService>().AsSelf().As(AbstractBases(typeof(TService)).ToArray()).InstancePerLifetimeScope().UsingConstructor(Constructors);
             return builder;
         }
 
         public static ContainerBuilder AddScoped<TService, TImplementation>(this ContainerBuilder builder)
             where TService : class where TImplementation : class, TService
         {
-            Prepare(builder).RegisterType<TImplementation>().As<TService>().InstancePerLifetimeScope();
+            Prepare(builder).RegisterType<TImplementation>().As<TService>().InstancePerLifetimeScope().UsingConstructor(Constructors);
             return builder;
         }
 
         public static ContainerBuilder AddScoped<TService, TImplementation>(this ContainerBuilder builder, string name)
             where TService : class where TImplementation : class, TService
         {
-            Prepare(builder).RegisterType<TImplementation>().Named<TService>(name).InstancePerLifetimeScope();
+            Prepare(builder).RegisterType<TImplementation>().Named<TService>(name).InstancePerLifetimeScope().UsingConstructor(Constructors);
             return builder;
         }
 
@@ -46,28 +51,43 @@ namespace Quantum.Framework
             if (implementationType.IsGenericTypeDefinition)
                 builder.RegisterGeneric(implementationType).As(serviceType).InstancePerLifetimeScope();
             else
-                builder.RegisterType(implementationType).As(serviceType).InstancePerLifetimeScope();
+                builder.RegisterType(implementationType).As(serviceType).InstancePerLifetimeScope().UsingConstructor(Constructors);
             return builder;
         }
 
         public static ContainerBuilder AddTransient<TService>(this ContainerBuilder builder) where TService : class
         {
-            Prepare(builder).RegisterType<TService>().AsSelf().InstancePerDependency();
+            Prepare(builder).RegisterType<TService>().AsSelf().InstancePerDependency().UsingConstructor(Constructors);
             return builder;
         }
 
         public static ContainerBuilder AddTransient<TService, TImplementation>(this ContainerBuilder builder)
             where TService : class where TImplementation : class, TService
         {
-            Prepare(builder).RegisterType<TImplementation>().As<TService>().InstancePerDependency();
+            Prepare(builder).RegisterType<TImplementation>().As<TService>().InstancePerDependency().UsingConstructor(Constructors);
             return builder;
         }
 
         public static ContainerBuilder AddTransient<TService, TImplementation>(this ContainerBuilder builder, string name)
             where TService : class where TImplementation : class, TService
         {
-            Prepare(builder).RegisterType<TImplementation>().Named<TService>(name).InstancePerDependency();
+            Prepare(builder).RegisterType<TImplementation>().Named<TService>(name).InstancePerDependency().UsingConstructor(Constructors);
             return builder;
+        }
+
+        private static readonly IConstructorSelector Constructors = new LongestConstructorSelector();
+
+        /// <summary>
+        /// The constructor with the most parameters the container can fill; where two such constructors tie
+        /// (CacheLocationData(CrudRepositoryBase) and CacheLocationData(IWmsWorkContext)), the one that takes the work context.
+        /// </summary>
+        private sealed class LongestConstructorSelector : IConstructorSelector
+        {
+            public BoundConstructor SelectConstructorBinding(BoundConstructor[] constructorBindings, IEnumerable<Parameter> parameters)
+            {
+                var longest = constructorBindings.GroupBy(c => c.TargetConstructor.GetParameters().Length).OrderByDescending(g => g.Key).First().ToArray();
+                return longest.FirstOrDefault(c => c.TargetConstructor.GetParameters().Any(p => p.ParameterType == typeof(IWmsWorkContext))) ?? longest[0];
+            }
         }
 
         private static ContainerBuilder Prepare(ContainerBuilder builder)
@@ -79,10 +99,18 @@ namespace Quantum.Framework
                 if (!prepared.TryGetValue(builder, out _))
                 {
                     prepared.Add(builder, new object());
-                    builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(IsApplicationClass));
+                    builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource(IsApplicationClass)
+                        .WithRegistrationsAs(registration => registration.UsingConstructor(Constructors)));
                 }
             }
             return builder;
+        }
+
+        private static IEnumerable<Type> AbstractBases(Type type)
+        {
+            for (var baseType = type.BaseType; baseType != null; baseType = baseType.BaseType)
+                if (baseType.IsAbstract && (baseType.Assembly.GetName().Name ?? string.Empty).StartsWith("SCM.", StringComparison.Ordinal))
+                    yield return baseType;
         }
 
         private static bool IsApplicationClass(Type type)
