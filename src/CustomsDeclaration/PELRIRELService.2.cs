@@ -403,7 +403,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             if (lpnStatus != "05" && lpnStatus != "06")
             {
-                throw new BusinessException(C.R("LPN_STATUS"));
+                throw new BusinessException(string.Format("{0}[{1}]", C.R("LPN_STATUS"), lpnStatus));
             }
         }
     }

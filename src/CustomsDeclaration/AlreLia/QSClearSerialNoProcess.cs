@@ -35,6 +35,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private decimal lineId;
         private CacheReceiptRelatedData relatedData;
 
+        public QSClearSerialNoProcess(IWmsWorkContext unity, CrudRepositoryBase repo, CacheReceiptRelatedData relatedData)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.relatedData = relatedData;
+        }
+
         public void Init(string receiptId, decimal lineId) 
         {
             this.receiptId = receiptId;
@@ -249,6 +256,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private bool IsReturnOrder => relatedData.GetOrder().RECEIPT_TYPE_SC.IsIn("SalesReturns", "tran");
 
         public decimal LineId { get; private set; }
+
+        public QSCreateSerialDetailProcess(CrudRepositoryBase repo, BaseService baseService, CacheReceiptRelatedData relatedData)
+        {
+            this.repo = repo;
+            this.baseService = baseService;
+            this.relatedData = relatedData;
+        }
 
         public void Init(string receiptId, string specs, string externalLot, List<ReceiptSerialDetailEditDTO> serialDetails)
         {

@@ -21,6 +21,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         {
             this.unity = unity;
             repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            commonProcess = unity.Resolve<MivirioCommonProcess>();
+            suggestLocProcess = unity.Resolve<MivirioSuggestLocProcess>();
+            filterLocs = new List<string>();
         }
 
         protected List<vinventory> Invs;

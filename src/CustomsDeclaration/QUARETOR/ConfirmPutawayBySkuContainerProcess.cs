@@ -20,6 +20,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         /// 空载在库 (CustomizedContainerService EmptyLoad / ContainerService.EmptyLoadInTheWarehouse)
         /// </summary>
         private const string _emptyLoadInWh = "10";
+        public ConfirmPutawayBySkuContainerProcess(WMSCrudRepository repo)
+        {
+            _repo = repo;
+        }
+
         public void Init(string lpnId)
         {
             _lpnId = lpnId;
