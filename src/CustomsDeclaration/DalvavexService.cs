@@ -96,6 +96,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
         private CacheShippingOrderRelatedData cacheOrderRelatedData;
 
+        /// <summary>
+        /// Takes the work context and the services the fields above hold from it (nothing set them).
+        /// </summary>
+        public DalvavexService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            cacheOrderRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
 
 
 

@@ -75,6 +75,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext CurrentUnity => _unity;
 
         /// <summary>
+        /// Takes the work context and the repository, unit of work and warehouse the fields hold from it (nothing set them).
+        /// </summary>
+        public DorletixService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
+        /// <summary>
         /// 基础信息服务
         /// </summary>
         private BaseInfoService _baseInfoService;

@@ -47,6 +47,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         List<location> _locationList;
         List<sku_pack> _skuPackList;
 
+        /// <summary>
+        /// Takes the services the fields above hold from the work context (the class declares them and nothing set them).
+        /// </summary>
+        public EBookService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseDataEx = unity.Resolve<IBaseDataServiceEx>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         #region 基本模块查询方法
 
         /// <summary>

@@ -45,6 +45,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
         private MessageTool messageTool;
         private WHConfigQueryDTO whModel;
+
+        /// <summary>
+        /// Takes the work context and the services the fields above hold from it (nothing set them).
+        /// </summary>
+        public FennozaService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            dataContext = unitOfWork.DataContext;
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            messageTool = unity.Resolve<MessageTool>();
+            whModel = unity.Resolve<WHConfigQueryDTO>();
+        }
         /// <summary>
         /// 获取设备对象
         /// </summary>

@@ -42,10 +42,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private readonly wmsEfContext wmsContext;
 
-        public GarbetroService( Quantum.FrameWorkCore.EFEx.DynamicSearchEX.Meta.MetaFactory _metaFactory = null,
+        /// <remarks>The work context gives the repository, unit of work, warehouse and user the class's fields hold (nothing set them).</remarks>
+        public GarbetroService(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.DynamicSearchEX.Meta.MetaFactory _metaFactory = null,
             wmsEfContext _wmsEfContext = null)
         {
             wmsContext = _wmsEfContext;
+            _unity = unity;
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            _user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
         }
     }
 }

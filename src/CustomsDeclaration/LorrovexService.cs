@@ -84,6 +84,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         // 复核类型: the scanned code types, as SN_TYPE holds them.
         private const string serialNo = "SERIAL_NO", nineCode = "NINE_CODE", childCase = "CHILD_CASE";
         private DTO_LOGIN_USER_INFO LoginUser => Utility.GetLoginUser();
+
+        /// <summary>
+        /// Takes the work context, repository, unit of work, warehouse and user that the fields above hold (nothing set them).
+        /// </summary>
+        public LorrovexService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _user = LoginUser;
+        }
         public List<SyncResult> ModifyReceiptHistoryData(List<ReceiptDetailHistoryEditDTO> datas)
         {
             var successDatas = new List<SyncResult>();

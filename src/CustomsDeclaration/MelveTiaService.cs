@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unity = unity;
             _repo = unity.Resolve<CrudRepositoryBase>();
             _unofWork = unitOfWork;
+            _loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
         }
 
 

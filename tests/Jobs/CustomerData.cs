@@ -1,0 +1,58 @@
+using System;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Shared data of the customer job tests (JOBS.md K1-K21): the rows a customer flow starts from, put in by
+    /// parameterized SQL with run-unique keys (no served method of these customers creates them), through the
+    /// helpers of InboundData.
+    /// </summary>
+    public static class CustomerData
+    {
+        /// <summary>A run-unique int key, for tables keyed by an int the caller gives.</summary>
+        public static int IntKey() => Guid.NewGuid().GetHashCode() & 0x3FFFFFFF;
+
+        /// <summary>
+        /// A tally work order of a new shipping order, with one line of qty, one weighed packing plan (case) holding it
+        /// and the order's FQC status step; the order id and the plan's GUID.
+        /// </summary>
+        public static (string order, string plan) WeighedTallyWorkOrder(decimal qty)
+        {
+            var key = Key("");
+            var (order, plan, shipping) = ("TW" + key, "TP" + key, "SO" + key);
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC) VALUES (@shipping, 10)", new { shipping });
+            Exec("INSERT INTO tally_work_order (WORK_ORDER_ID, SHIPPING_ORDER_ID, WORK_STATUS) VALUES (@order, @shipping, 42)", new { order, shipping });
+            Exec("INSERT INTO tally_work_order_detail (WORK_ORDER_ID, LINE_ID, ORDER_QTY, WORK_STATUS) VALUES (@order, 1, @qty, 42)", new { order, qty });
+            Exec("INSERT INTO tally_work_packing_plan (GUID, WORK_ORDER_ID, CASE_ID, WORK_STATUS, IS_CHILD_CASE_ID) VALUES (@plan, @order, @plan, 42, 'Y')", new { plan, order });
+            Exec("INSERT INTO tally_packing_plan_detail (GUID, PACKING_PLAN_GUID, WORK_ORDER_ID, ORDER_LINE_ID, PACKING_QTY) VALUES (@id, @plan, @order, 1, @qty)",
+                new { id = plan + "-1", plan, order, qty });
+            Exec("INSERT INTO tally_work_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@id, @order, 200, 10)", new { id = order + "-200", order });
+            return (order, plan);
+        }
+
+        /// <summary>A receipt with one line of sku expecting qty, with the line's and the receipt's UDF rows.</summary>
+        public static string ReceiptWithUdfs(string sku, decimal qty)
+        {
+            var receipt = Key("R");
+            Exec("INSERT INTO receipt (RECEIPT_ID, RECEIPT_STATUS_SC) VALUES (@receipt, 10)", new { receipt });
+            Exec("INSERT INTO receipt_udf (RECEIPT_ID) VALUES (@receipt)", new { receipt });
+            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, SKU_ID, EXPECTED_QTY, REJECTED_QTY) VALUES (@receipt, 1, @sku, @qty, 0)", new { receipt, sku, qty });
+            Exec("INSERT INTO receipt_detail_udf (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1)", new { receipt });
+            return receipt;
+        }
+
+        /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
+        public static string ShippingOrder(int lines, string externalOrderId = null)
+        {
+            var order = Key("SO");
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID, ORDER_STATUS_SC, PRODUCT_LINEID_TICKET_SEQ_NO, STOCKUP_STATUS_SC, TOTAL_ALLOCATED_QTY,"
+                 + " TOTAL_GROSS_WGT, TOTAL_PICKED_QTY, TOTAL_REVIEWED_QTY, TOTAL_SHIPPED_QTY, TOTAL_STOCKUP_QTY) VALUES (@order, @externalOrderId, 10, 0, 0, 0, 0, 0, 0, 0, 0)",
+                new { order, externalOrderId });
+            for (var line = 1; line <= lines; line++)
+                Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, EXTERNAL_ORDER_ID, EXTERNAL_LINE_ID, SKU_ID, ORDER_STATUS_SC, STOCKUP_QTY) VALUES (@order, @line, @externalOrderId, @line, 'S', 10, 0)",
+                    new { order, line, externalOrderId });
+            return order;
+        }
+    }
+}

@@ -1,0 +1,334 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.CustomerData;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Customer customisation jobs (JOBS.md K1-K21) over HTTP at /api/{Service}/{Method}, one per customer family,
+    /// on data from CustomerData and InboundData; effects read back with plain SQL.
+    /// </summary>
+    [Collection("host")]
+    public class CustomerJobTests
+    {
+        private readonly HostFixture host;
+
+        public CustomerJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        private Task<JToken> Post(string path, object body) => InboundData.Post(host.Client, path, body);
+
+        private async Task<string> Refusal(string path, object body)
+        {
+            var (ok, text) = await TryPost(host.Client, path, body);
+            Assert.False(ok, path + " was not refused: " + text);
+            return (string)JObject.Parse(text)["error"];
+        }
+
+        [Fact]
+        public async Task K1_SolnoRen_a_pick_line_is_filled_from_open_to_started_to_done_and_then_refused()
+        {
+            var pick = Key("P");
+            Exec("INSERT INTO shipping_pick_detail (PICK_ID, PICK_UDF1) VALUES (@pick, 'CustomsDeclaration_000275')", new { pick });
+
+            await Post("SolnoRenService/UpdateFillStatus", new { pickId = pick, type = "start" });
+            Assert.Equal("CustomsDeclaration_000277", Scalar("SELECT PICK_UDF1 FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick }));
+            await Post("SolnoRenService/UpdateFillStatus", new { pickId = pick, type = "complate" });
+            Assert.Equal("CustomsDeclaration_000272", Scalar("SELECT PICK_UDF1 FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick }));
+
+            Assert.Equal("CustomsDeclaration_000273", await Refusal("SolnoRenService/UpdateFillStatus", new { pickId = pick, type = "start" }));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_fqc_check_confirms_a_weighed_case_and_its_tally_work_order_once()
+        {
+            var (order, plan) = WeighedTallyWorkOrder(5);
+
+            await Post("LorrovexService/FqcCheckConfirm", new { workOrderId = order, guid = plan });
+
+            Assert.Equal(200, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_packing_plan WHERE GUID = @plan", new { plan })));
+            Assert.Equal("admin", Scalar("SELECT FQC_BY FROM tally_work_packing_plan WHERE GUID = @plan", new { plan }));
+            Assert.Equal(200, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @order", new { order })));
+            Assert.Equal(200, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @order", new { order })));
+            Assert.Contains("NotBeenWeighed", await Refusal("LorrovexService/FqcCheckConfirm", new { workOrderId = order, guid = plan }));
+        }
+
+        [Fact]
+        public async Task K3_DALBEDEX_a_quality_order_is_created_once_and_takes_numbered_lines()
+        {
+            var id = Key("Q");
+            var quality = new { QUALITY_ID = id, ORDER_TYPE = "T", FACTORY = "F", ORDER_STATUS_SC = "10", QUALITY_STATUS_SC = "10", NOTICE_DATE = DateTime.Today, SKU_ID = "S" + id };
+
+            await Post("DALBEDEXQualityService/Create", quality);
+            var first = (string)await Post("DALBEDEXQualityService/CreateDetail", new { QUALITY_ID = id });
+            var second = (string)await Post("DALBEDEXQualityService/CreateDetail", new { QUALITY_ID = id });
+
+            Assert.Equal("F", Scalar("SELECT FACTORY FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id }));
+            Assert.Equal(1m, Scalar("SELECT LINE_ID FROM tt_dalbedex_quality_detail WHERE GUID = @first", new { first }));
+            Assert.Equal(2m, Scalar("SELECT LINE_ID FROM tt_dalbedex_quality_detail WHERE GUID = @second", new { second }));
+            Assert.Contains(id, await Refusal("DALBEDEXQualityService/Create", quality));
+        }
+
+        [Fact]
+        public async Task K4_Garbetro_the_totes_of_a_consolidation_location_are_flagged_done_only_once_all_its_customers_are_completed()
+        {
+            var key = Key("");
+            var loc = "LC" + key;
+            Exec("INSERT INTO wave_pick_task_customer_loc_cg (GUID, LOC_CONVERGE, STATUS) VALUES (@key, @loc, 0)", new { key, loc });
+            Exec("INSERT INTO shipping_container (SHIPPING_CONTAINER_ID, LOC_CONVERGE, STATUS) VALUES (@picked, @loc, 30), (@open, @loc, 10)", new { picked = "A" + key, open = "B" + key, loc });
+
+            Assert.Contains(loc, await Refusal("GarbetroService/CalcShippingContainerCustomerLocConvergeCompletedFlag", new { locConverge = loc }));
+            Assert.Null(Scalar("SELECT SCONTAINER_UDF7 FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = "A" + key }));
+
+            Exec("UPDATE wave_pick_task_customer_loc_cg SET STATUS = 1 WHERE GUID = @key", new { key });
+            await Post("GarbetroService/CalcShippingContainerCustomerLocConvergeCompletedFlag", new { locConverge = loc });
+            Assert.Equal("Y", Scalar("SELECT SCONTAINER_UDF7 FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = "A" + key }));
+            Assert.Null(Scalar("SELECT SCONTAINER_UDF7 FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = "B" + key }));
+        }
+
+        [Fact]
+        public async Task K5_Solviria_a_grid_port_no_pick_task_of_the_wave_holds_is_released()
+        {
+            var key = Key("");
+            Exec("INSERT INTO grid_port (GUID, GRID_PORT_ID, STATUS) VALUES (@key, @port, 20)", new { key, port = "G" + key });
+            Exec("INSERT INTO wave_pick_task_customer_split (GUID, WAVE_ID, GRID_PORT_ID, CUSTOMER_ID) VALUES (@key, @wave, @port, 'C')", new { key, wave = "W" + key, port = "G" + key });
+
+            await Post("SolviriaService/ReleaseGridPort", new { waveId = "W" + key, gridPortId = "G" + key });
+
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GUID = @key", new { key })));
+            Assert.Equal("Y", Scalar("SELECT WPTCS_UDF1 FROM wave_pick_task_customer_split WHERE GUID = @key", new { key }));
+        }
+
+        [Fact]
+        public async Task K6_LF_produced_tc_qr_labels_get_their_work_order_and_time_and_reworked_ones_their_rework_time()
+        {
+            var key = Key("");
+            var (fresh, reworked) = ("Q" + key, "R" + key);
+            Exec("INSERT INTO sku_tc_qr (QR_NUMBER, SKU_ID, LINE_ID, WORK_TIME) VALUES (@fresh, @sku, 1, NULL), (@reworked, @sku, 2, '2025-12-01 00:00:00')",
+                new { fresh, reworked, sku = "S" + key });
+            // "GLOBAL" is the code's own id for the user's warehouse: a named one is looked up in the suite's role service (SCM.RoleManage), which no stand-in here answers.
+            object Update(object reworkTimes) => new
+            {
+                whgid = "GLOBAL", orderId = "MO" + key, prodLine = "L1", serialNoList = new[] { fresh, reworked },
+                serialProDateDic = new Dictionary<string, DateTime> { [fresh] = new DateTime(2026, 1, 2, 3, 4, 5) }, serialDatas = new object[0], serialReworkTimeDic = reworkTimes
+            };
+
+            Assert.Contains(reworked, await Refusal("LFService/UpdateSkuTcQr", Update(new Dictionary<string, DateTime>())));
+            Assert.Null(Scalar("SELECT WORK_TIME FROM sku_tc_qr WHERE QR_NUMBER = @fresh", new { fresh }));
+
+            await Post("LFService/UpdateSkuTcQr", Update(new Dictionary<string, DateTime> { [reworked] = new DateTime(2026, 1, 3) }));
+            var label = Rows("SELECT WORK_TIME, PRODUCTION_NUMBER, LINE, STATE FROM sku_tc_qr WHERE QR_NUMBER = @fresh", new { fresh })[0];
+            Assert.Equal("2026-01-02 03:04:05", label["WORK_TIME"]);
+            Assert.Equal("MO" + key, label["PRODUCTION_NUMBER"]);
+            Assert.Equal("L1", label["LINE"]);
+            Assert.Equal("W", label["STATE"]);
+            Assert.Equal("2026-01-03 00:00:00", Scalar("SELECT REWORK_TIME FROM sku_tc_qr WHERE QR_NUMBER = @reworked", new { reworked }));
+        }
+
+        [Fact]
+        public async Task K7_QUARETOR_a_consolidation_location_hold_is_released_only_once_its_wave_is_sown()
+        {
+            var key = Key("");
+            var (loc, wave, pick) = ("LC" + key, "W" + key, "P" + key);
+            Exec("INSERT INTO location_converge (LOC_CONVERGE, LOC_UDF2) VALUES (@loc, @wave)", new { loc, wave });
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, WAVE_ID) VALUES (@order, @wave)", new { order = "SO" + key, wave });
+            Exec("INSERT INTO shipping_pick_detail (PICK_ID, SHIPPING_ORDER_ID, ORDER_STATUS_SC, PICKED_QTY, SOWING_QTY, PICK_UDF1) VALUES (@pick, @order, 30, 5, 3, '小件')",
+                new { pick, order = "SO" + key });
+
+            Assert.Contains(wave, await Refusal("QUARETORService/ReleaseLocConvergeHoldByWave", new { locConverge = loc }));
+            Assert.Equal(wave, Scalar("SELECT LOC_UDF2 FROM location_converge WHERE LOC_CONVERGE = @loc", new { loc }));
+
+            Exec("UPDATE shipping_pick_detail SET SOWING_QTY = 5 WHERE PICK_ID = @pick", new { pick });
+            await Post("QUARETORService/ReleaseLocConvergeHoldByWave", new { locConverge = loc });
+            Assert.Null(Scalar("SELECT LOC_UDF2 FROM location_converge WHERE LOC_CONVERGE = @loc", new { loc }));
+        }
+
+        [Fact]
+        public async Task K8_Sony_a_machining_condition_is_saved_active_and_frozen_once_per_type_and_value()
+        {
+            var value = Key("V");
+            await Post("SonyService/SaveMachiningConditionList", new { MAINTENANCE_TYPE = "SKU", MAINTENANCE_VALUE = value });
+
+            var row = Assert.Single(Rows("SELECT IS_ACTIVE, RECEIVING_FROZEN FROM tt_sony_machining_condition WHERE MAINTENANCE_VALUE = @value", new { value }));
+            Assert.Equal("Y", row["IS_ACTIVE"]);
+            Assert.Equal("Y", row["RECEIVING_FROZEN"]);
+            Assert.Contains(value, await Refusal("SonyService/SaveMachiningConditionList", new { MAINTENANCE_TYPE = "SKU", MAINTENANCE_VALUE = value }));
+        }
+
+        [Fact]
+        public async Task K9_AlreLia_an_arrival_is_gathered_on_its_receipt_line_up_to_the_expected_qty()
+        {
+            var receipt = NewReceipt(NewGoods(), 10, expected: 5);
+
+            await Post("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 1m, arrivalqty = 2m });
+
+            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.Equal(15, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt })));
+            Assert.Equal(2m, Scalar("SELECT TOTAL_ARRIVED_QTY FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.NotNull(await Refusal("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 1m, arrivalqty = 4m }));
+            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
+        }
+
+        [Fact]
+        public async Task K10_SYDATEC_an_initial_inspection_books_its_received_qty_on_the_line_and_keeps_the_receipt_in_inspection()
+        {
+            var sku = Key("S");
+            var receipt = ReceiptWithUdfs(sku, 5);
+
+            await Post("SYDATECService/SaveInitialInspect", new { ReceiptId = receipt, SkuId = sku, CheckAcceptResult = "1", ReceiveQty = 3m });
+
+            Assert.Equal("3", Scalar("SELECT RD_UDF3 FROM receipt_detail_udf WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.Equal("初检中", Scalar("SELECT R_UDF3 FROM receipt_udf WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.Equal("3", Scalar("SELECT EQUIPMENT_UDF5 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt AND EQUIPMENT_NO = @sku", new { receipt, sku }));
+        }
+
+        [Fact]
+        public async Task K12_CFB_a_picked_label_is_bound_to_a_collection_location_and_an_unpicked_one_is_refused()
+        {
+            var key = Key("");
+            Exec("INSERT INTO label (LABEL_ID, LABEL_UDF1) VALUES (@picked, '拣货'), (@open, '新建')", new { picked = "LP" + key, open = "LO" + key });
+            Exec("INSERT INTO location (LOC, LOC_USAGE_SC, ZONE_ID) VALUES (@loc, 'CollectLoc', @zone)", new { loc = "L" + key, zone = "Z" + key });
+
+            await Post("CFBService/LabelBindLoc", new { labelId = "LP" + key, loc = "L" + key });
+
+            var label = Rows("SELECT LABEL_UDF3, LABEL_UDF4 FROM label WHERE LABEL_ID = @id", new { id = "LP" + key })[0];
+            Assert.Equal("L" + key, label["LABEL_UDF3"]);
+            Assert.Equal("Z" + key, label["LABEL_UDF4"]);
+            Assert.Contains("LO" + key, await Refusal("CFBService/LabelBindLoc", new { labelId = "LO" + key, loc = "L" + key }));
+            Assert.Null(Scalar("SELECT LABEL_UDF3 FROM label WHERE LABEL_ID = @id", new { id = "LO" + key }));
+        }
+
+        [Fact]
+        public async Task K13_BRINEZO_a_qc_item_result_is_saved_on_its_item()
+        {
+            var id = IntKey();
+            Exec("INSERT INTO tt_brinezo_qc_item_result (ID, QC_ID) VALUES (@id, @qc)", new { id, qc = Key("QC") });
+
+            await Post("BRINEZOService/SaveQcItemDetailById", new { itemId = id, optionRes = "合格" });
+
+            Assert.Equal("合格", Scalar("SELECT SKU_QC_ITEM_ID_RESULT FROM tt_brinezo_qc_item_result WHERE ID = @id", new { id }));
+            Assert.Contains("[0]", await Refusal("BRINEZOService/SaveQcItemDetailById", new { itemId = 0, optionRes = "x" }));
+        }
+
+        [Fact]
+        public async Task K14_Mivirio_the_inventory_snapshot_rows_a_charge_was_billed_from_take_its_billing_id()
+        {
+            var key = Key("");
+            Exec("INSERT INTO inventory_history (GUID) VALUES (@a), (@b), (@c)", new { a = "A" + key, b = "B" + key, c = "C" + key });
+
+            await Post("MivirioService/UpdateInventoryHistoryInvoiceId", new { billingId = "BL" + key, guids = "A" + key + ",C" + key });
+
+            Assert.Equal("BL" + key, Scalar("SELECT INV_UDF5 FROM inventory_history WHERE GUID = @id", new { id = "A" + key }));
+            Assert.Null(Scalar("SELECT INV_UDF5 FROM inventory_history WHERE GUID = @id", new { id = "B" + key }));
+            Assert.Equal("BL" + key, Scalar("SELECT INV_UDF5 FROM inventory_history WHERE GUID = @id", new { id = "C" + key }));
+        }
+
+        [Fact]
+        public async Task K15_Dalvavex_a_batch_lot_update_sets_the_attributes_of_the_lots_its_filter_selects()
+        {
+            var goods = NewGoods();
+            var lot = NewStock(goods, 3, Key("LPN"));
+            var filter = new { Items = new[] { new { Field = "LOC", Method = "Equal", Value = goods.Loc } } };
+
+            await Post("DalvavexService/UpdateLotAttributeByQeury", new { filter, lotAttribute = new { LOT_ATTR05 = "D05" } });
+
+            Assert.Equal("D05", Scalar("SELECT LOT_ATTR05 FROM lot_attribute WHERE LOT = @lot", new { lot }));
+            Assert.Equal(goods.Owner, Scalar("SELECT OWNER_ID FROM lot_attribute WHERE LOT = @lot", new { lot }));
+            var none = new { Items = new[] { new { Field = "LOC", Method = "Equal", Value = "X" + goods.Loc } } };
+            Assert.NotNull(await Refusal("DalvavexService/UpdateLotAttributeByQeury", new { filter = none, lotAttribute = new { LOT_ATTR05 = "D05" } }));
+        }
+
+        [Fact]
+        public async Task K16_Dorletix_a_location_that_takes_no_mixed_lots_refuses_stock_of_two_lots_and_takes_one()
+        {
+            var goods = NewGoods();
+            NewStock(goods, 1, Key("LPN"));
+            var target = Key("L");
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@target, @target, 'Y', 'OK', 'Y', 'N', 0, 0)", new { target });
+            object Search(string loc) => new { QueryModel = new { Items = new[] { new { Field = "LOC", Method = "Equal", Value = loc } } } };
+
+            await Post("DorletixService/CheckLocAllowMixLot", new { search = Search(goods.Loc), loc = target });
+            NewStock(goods, 1, Key("LPN"));
+            Assert.Contains(target, await Refusal("DorletixService/CheckLocAllowMixLot", new { search = Search(goods.Loc), loc = target }));
+        }
+
+        [Fact]
+        public async Task K17_SOLTETOR_a_shipping_reason_is_written_on_the_order_lines_it_names()
+        {
+            var order = ShippingOrder(2);
+
+            await Post("SOLTETORService/ConfirmShippingOrderReason", new { shippingOrderId = order, reasons = new[] { new { LINE_IDS = new[] { 2m }, REASON = "late" } } });
+
+            Assert.Null(Scalar("SELECT BUYER_PO FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order AND LINE_ID = 1", new { order }));
+            Assert.Equal("late", Scalar("SELECT BUYER_PO FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order AND LINE_ID = 2", new { order }));
+        }
+
+        [Fact]
+        public async Task K18_MelveTia_deleting_an_open_delivery_request_gives_its_qty_back_to_the_contract()
+        {
+            var key = Key("");
+            Exec("INSERT INTO purchase_contract (CGHTQDID, APPOINTMENT_QTY, PURCHASE_QTY, APPOINTMENT_STATUS) VALUES (@c, 50, 100, 20)", new { c = "C" + key });
+            Exec("INSERT INTO delivery_request (GUID, CGHTQDID, CURRENT_SEND_QTY, DELIVERY_REQUEST_STATUS) VALUES (@open, @c, 30, 10), (@audited, @c, 20, 20)",
+                new { open = "D" + key, audited = "E" + key, c = "C" + key });
+
+            var results = (JArray)await Post("MelveTiaService/DeleteDeliveryRequest", new[] { "D" + key, "E" + key });
+
+            Assert.Equal("Y", (string)results[0]["IS_OK"]);
+            Assert.Equal("N", (string)results[1]["IS_OK"]);
+            Assert.Equal("E" + key, Assert.Single(Rows("SELECT GUID FROM delivery_request WHERE CGHTQDID = @c", new { c = "C" + key }))["GUID"]);
+            Assert.Equal(20m, Scalar("SELECT APPOINTMENT_QTY FROM purchase_contract WHERE CGHTQDID = @c", new { c = "C" + key }));
+        }
+
+        [Fact]
+        public async Task K19_Fennoza_a_container_arrival_marks_the_running_putaway_tasks_of_its_location_group()
+        {
+            var key = Key("");
+            Exec("INSERT INTO location (LOC, LOC_GROUP) VALUES (@loc, @group)", new { loc = "L" + key, group = "G" + key });
+            Exec("INSERT INTO putaway_task_detail (GUID, LOC, PT_STATUS_SC) VALUES (@running, @loc, 20), (@open, @loc, 10)", new { running = "A" + key, open = "B" + key, loc = "L" + key });
+
+            await Post("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = "G" + key });
+
+            Assert.Contains("Y-箱子到达", (string)Scalar("SELECT PTD_UDF2 FROM putaway_task_detail WHERE GUID = @id", new { id = "A" + key }));
+            Assert.Null(Scalar("SELECT PTD_UDF2 FROM putaway_task_detail WHERE GUID = @id", new { id = "B" + key }));
+            Assert.Contains("G" + key, await Refusal("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = "G" + key }));
+        }
+
+        [Fact]
+        public async Task K20_IXNOREX_a_transfer_batch_is_created_new_with_its_status_steps_once_per_oms_order()
+        {
+            NumberRule("INV_TRANSFER_BATCH", "TB");
+            // The status codes the batch's steps are named from, through the service that keeps its code cache current.
+            foreach (var code in new[] { "10", "20", "60", "150" })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "TransferStatus", SYS_CODE = code, IS_ACTIVE = "Y" }));
+            var oms = Key("OMS");
+
+            var id = (string)await Post("InvTransferBatchService/Create", new { OMS_TRANSFER_ID = oms });
+
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT TRANSFER_BATCH_STATUS_SC FROM inv_transfer_batch WHERE TRANSFER_BATCH_ID = @id AND OMS_TRANSFER_ID = @oms", new { id, oms })));
+            Assert.Equal(4L, Scalar("SELECT COUNT(*) FROM inv_transfer_batch_status WHERE ORDER_ID = @id", new { id }));
+            Assert.Equal("admin", Scalar("SELECT EXECUTE_BY FROM inv_transfer_batch_status WHERE ORDER_ID = @id AND STATUS = 10", new { id }));
+            Assert.Contains("InvTransferServiceNew_00011", await Refusal("InvTransferBatchService/Create", new { OMS_TRANSFER_ID = oms }));
+        }
+
+        [Fact]
+        public async Task K21_EBook_an_electronic_book_entry_of_a_known_owner_is_saved_and_an_unknown_owner_is_refused()
+        {
+            var goods = NewGoods();
+            var id = IntKey();
+
+            var saved = await Post("EBookService/SaveElectronicBook", new { eBookEditDto = new { EBOOK_ID = id, OWNER_ID = goods.Owner, SKU_ID = goods.Sku, EBOOK_SEQNO = "7" } });
+            var refused = await Post("EBookService/SaveElectronicBook", new { eBookEditDto = new { EBOOK_ID = id + 1, OWNER_ID = "X" + goods.Owner, SKU_ID = goods.Sku } });
+
+            Assert.Equal("Y", (string)saved["IS_OK"]);
+            Assert.Equal(goods.Sku, Scalar("SELECT SKU_ID FROM electronic_book WHERE EBOOK_ID = @id AND OWNER_ID = @owner AND EBOOK_SEQNO = '7'", new { id, owner = goods.Owner }));
+            Assert.Equal("N", (string)refused["IS_OK"]);
+            Assert.Contains("CustomsDeclaration_000123", (string)refused["ERROR_MSG"]);
+        }
+    }
+}
