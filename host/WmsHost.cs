@@ -114,6 +114,7 @@ namespace SCM.WMS7.Host
             app.MapHealthChecks("/health");
             // The copilot's model (src/LargeLanguageModel), at the address ApiUrls:SCM.RoleManage.Apis names.
             app.MapCopilotStandIn();
+            app.MapDanNiaoStandIn();
             return app;
         }
 

@@ -190,6 +190,17 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         private bool _IsWaveOrOrder;
         #endregion
 
+        /// <summary>
+        /// The work context, repository, unit of work and review service every method reads; nothing set them.
+        /// </summary>
+        public ThreeCarrierInterfaceService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _reviewService = unity.Resolve<ReviewService>();
+        }
+
         public void SetWavePickCount(int processDataCount, VWavePickTaskDetailList pickTaskModel, ShippingOrderEditDTO somaker)
         {
             _processDataCount = processDataCount;
