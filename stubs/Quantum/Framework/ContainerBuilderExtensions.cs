@@ -83,7 +83,7 @@ namespace Quantum.Framework
         /// </summary>
         private sealed class LongestConstructorSelector : IConstructorSelector
         {
-            public BoundConstructor SelectConstructorBinding(BoundConstructor[] constructorBindings, IEnumerable<Parameter> parameters)
+            public BoundConstructor SelectConstructorBinding(BoundConstructor[] constructorBindings, IEnumerable<global::Autofac.Core.Parameter> parameters)
             {
                 var longest = constructorBindings.GroupBy(c => c.TargetConstructor.GetParameters().Length).OrderByDescending(g => g.Key).First().ToArray();
                 return longest.FirstOrDefault(c => c.TargetConstructor.GetParameters().Any(p => p.ParameterType == typeof(IWmsWorkContext))) ?? longest[0];
