@@ -50,6 +50,7 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_GROUP { get; set; }
         public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_SC { get; set; }
+        public string OUTBOUND_ID { get; set; }
         public string OWNER_ID { get; set; }
         public string PRIORITY { get; set; }
         public string PRODUCT_LINE { get; set; }
