@@ -1347,6 +1347,11 @@ namespace SCM.WMS7.Model.Models
                 b.ToView("vinv_transfer_pick_detail_list");
             });
             // Tables the service layer inserts rows into without a key column of their own: an auto-increment ID.
+            modelBuilder.Entity<tt_mivirio_labor_data_statistics>(b =>
+            {
+                b.Property<long>("ID").ValueGeneratedOnAdd();
+                b.HasKey("ID");
+            });
             modelBuilder.Entity<operation_error_log>(b =>
             {
                 b.Property<long>("ID").ValueGeneratedOnAdd();

@@ -12,7 +12,8 @@ namespace SCM.WMS7.Model.Models
     {
         public string CREATE_BY { get; set; }
         public DateTime? CREATE_DATE { get; set; }
-        public string ID { get; set; }
+        [DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+        public int ID { get; set; }
         public int QC_ITEM_RESULT_ID { get; set; }
         public string QC_ITEM_SIMPLE_RESULT { get; set; }
     }

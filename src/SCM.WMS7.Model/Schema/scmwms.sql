@@ -12327,7 +12327,7 @@ CREATE TABLE IF NOT EXISTS `tt_brinezo_qc_item_result` (
 CREATE TABLE IF NOT EXISTS `tt_brinezo_qc_simple_result` (
   `CREATE_BY` varchar(255) NULL,
   `CREATE_DATE` datetime NULL,
-  `ID` varchar(64) NOT NULL,
+  `ID` int NOT NULL AUTO_INCREMENT,
   `QC_ITEM_RESULT_ID` int NOT NULL DEFAULT 0,
   `QC_ITEM_SIMPLE_RESULT` text NULL,
   PRIMARY KEY (`ID`)
@@ -12426,8 +12426,28 @@ CREATE TABLE IF NOT EXISTS `tt_lpnew_serial` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_mivirio_labor_data_statistics` (
+  `ID` bigint NOT NULL AUTO_INCREMENT,
+  `ASSIGNMENT_CONTENT` text NULL,
+  `ASSIGNMENT_GROUP` varchar(255) NULL,
+  `ASSIGNMENT_LOCATION` varchar(255) NULL,
+  `ASSIGNMENT_MACHINE` varchar(255) NULL,
+  `ASSIGNMENT_TEAM` varchar(255) NULL,
+  `EXTERNAL_ORDER_ID` varchar(64) NULL,
+  `FINISH_DATE` datetime NULL,
+  `JOB_HOURS` decimal(18,6) NOT NULL DEFAULT 0,
+  `LABOR_COMPANY` varchar(255) NULL,
+  `OPERATION_METHOD` varchar(255) NULL,
+  `OPERATION_PEOPLES` decimal(18,6) NULL,
   `ORDER_ID` varchar(64) NULL,
-  `WORK_ORDER_NO` varchar(64) NULL
+  `REMARK` text NULL,
+  `SHIFT_MAN` varchar(255) NULL,
+  `SHIFT_TYPE` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `START_DATE` datetime NULL,
+  `TOTAL_QTY` decimal(18,6) NULL,
+  `TOTAL_WEIGHT` decimal(18,6) NULL,
+  `WORK_ORDER_NO` varchar(64) NULL,
+  PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_mivirio_work_order` (
