@@ -807,9 +807,7 @@ namespace SCM.WMS7.Service.Tools
             // Putaway strategies are named by the PutawayStrategy enum member name. NoneStrategy
             // maps to the default strategy.
             services.AddScoped<IPutawayStrategy, DefaultPutawayStrategy>(SCM.WMS7.DTO.Enum.PutawayStrategy.NoneStrategy.ToString());
-#if CANNOT_COMPILE // PTS10PutawayStrategy stays out (UNWRITABLE, common 21:5x); PutawayStrategyFactory resolves strategies by name only
             services.AddScoped<IPutawayStrategy, PTS10PutawayStrategy>(SCM.WMS7.DTO.Enum.PutawayStrategy.PTS10.ToString());
-#endif
             services.AddScoped<IPutawayStrategy, PTS12PutawayStrategy>(SCM.WMS7.DTO.Enum.PutawayStrategy.PTS12.ToString());
 
             //入库相关
