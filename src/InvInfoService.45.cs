@@ -339,7 +339,7 @@ namespace SCM.WMS7.Service
                 }
                 #region 效验最大长度
                 var validator = item.ToValidate(true, 3);
-                if (validator.IsValid)
+                if (!validator.IsValid)
                 {
                     ResList.Add(new SyncResult { WH_ID = TempwhModel != null ? TempwhModel.WH_GID : string.Empty, DATA_ID = item.MOVE_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = string.Join(",", validator.Validators.Select(s => (C.R(s.Field) + s.ErrorMessage)).ToArray()) });
                     continue;

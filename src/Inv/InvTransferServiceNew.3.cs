@@ -123,7 +123,8 @@ namespace SCM.WMS7.Service.Inv
             // Transfer quantities are added into invUseds per stock key, so later lines that share
             // a key see the total already taken. A group whose TRANSFER_QTY values are all null
             // makes .Value throw.
-            var groups = details.GroupBy(x => CommonMethod.GenerateUniqueKey(x, InvKeyFields));
+            // The line names its stock by FROM_LOT/FROM_LOC/FROM_LPN_ID/FROM_CASE_ID: keyed under the stock's own names, as allInvs is.
+            var groups = details.GroupBy(x => CommonMethod.GenerateUniqueKey(new { LOT = x.FROM_LOT, LOC = x.FROM_LOC, LPN_ID = x.FROM_LPN_ID, CASE_ID = x.FROM_CASE_ID }, InvKeyFields));
 
             foreach (var group in groups)
             {

@@ -641,6 +641,8 @@ namespace SCM.WMS7.Service.Inv
                 processAllocatedQty += qty;
                 pickDetails.AddRange(picks);
             }
+            // The new picks join the order's picks already read (Create starts them empty), so a confirm in the same run sees them.
+            processData?.AddRange(pickDetails);
 
             BuildCacheLotAttribute(pickDetails);
             foreach (var pickItem in pickDetails)

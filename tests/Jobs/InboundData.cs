@@ -13,7 +13,7 @@ namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
     /// Shared data of the inbound and inventory job tests, with run-unique keys: an owner with its receipt
-    /// flow for type PO, a pack, a SKU and a location (the master data a receipt or a stock line needs),
+    /// flow for type PO, a pack, a SKU (with its lot template) and a location (the master data a receipt or a stock line needs),
     /// receipts with one line, and stock on a location. Rows go in by parameterized SQL where no served
     /// service creates them in one call; the tests read the jobs' effects back the same way.
     /// </summary>
@@ -36,6 +36,8 @@ namespace SCM.WMS7.Tests.Jobs
             public string Sku;
             public string Pack;
             public string Loc;
+            /// <summary>The owner's receiving location (IN_LOC), where received goods wait for putaway.</summary>
+            public string Dock;
         }
 
         public static string Key(string prefix)
@@ -46,15 +48,18 @@ namespace SCM.WMS7.Tests.Jobs
         public static Goods NewGoods()
         {
             var key = Key("");
-            var goods = new Goods { Owner = "O" + key, Sku = "S" + key, Pack = "P" + key, Loc = "L" + key };
+            var goods = new Goods { Owner = "O" + key, Sku = "S" + key, Pack = "P" + key, Loc = "L" + key, Dock = "D" + key };
             var flow = "G" + key;
             Exec("INSERT INTO palletized_rule (PALLETIZED_RULE_ID, PALLETIZED_MODE_SC, PALLETIZED_FIELD_SC, IS_HANDLE_MANTISSA) VALUES (@r, 'Pallet', 'LPN_ID', 'Y')", new { r = "PR" + key });
-            Exec("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, PALLETIZED_RULE_ID, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, @r, @wh, 'Y')", new { o = goods.Owner, r = "PR" + key, wh = Warehouse });
+            Exec("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, PALLETIZED_RULE_ID, IN_LOC, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, @r, @d, @wh, 'Y')", new { o = goods.Owner, r = "PR" + key, d = goods.Dock, wh = Warehouse });
             Exec("INSERT INTO pack (PACK_ID, PACK_NAME, WH_ID, IS_ACTIVE) VALUES (@p, @p, @wh, 'Y')", new { p = goods.Pack, wh = Warehouse });
             Exec("INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, PACK_QTY, QTY, UOM_RATE, UOM_ID) VALUES (@p, '1', 1, 1, 1, 'EA'), (@p, '4', 2, 2, 2, 'PL')", new { p = goods.Pack });
-            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM)"
-                 + " VALUES (@o, @s, @s, @p, @wh, 'Y', 0, 0, 0, 0, 0, 0, 0, 0)", new { o = goods.Owner, s = goods.Sku, p = goods.Pack, wh = Warehouse });
-            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 0, 0)", new { l = goods.Loc });
+            Exec("INSERT INTO lot_template (LOT_TEMPLATE_ID) VALUES (@t)", new { t = "LT" + key });
+            Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE) VALUES (@t, 'LOT_ATTR01', '01', 1, 'Y', 'N', 'Y')", new { t = "LT" + key });
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM)"
+                 + " VALUES (@o, @s, @s, @p, @t, @wh, 'Y', 0, 0, 0, 0, 0, 0, 0, 0)", new { o = goods.Owner, s = goods.Sku, p = goods.Pack, t = "LT" + key, wh = Warehouse });
+            foreach (var loc in new[] { goods.Loc, goods.Dock })
+                Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 'Y', 'Y', 0, 0)", new { l = loc });
             Exec("INSERT INTO owner_rp_setting (ORPS_GUID, OWNER_ID, RECEIPT_TYPE_SC, IS_ACTIVE, IS_MANUL, IS_PO, IS_OMS, IS_EDI, IS_IMPORT, IS_ARRIVAL, IS_PUTAWAY, IS_QC, IS_PREQC, IS_PTQC, IS_PALLETIZED, WH_ID, EXECUTE_SEQ_NO)"
                  + " VALUES (@g, @o, 'PO', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'N', 'N', 'N', 'N', @wh, 1)", new { g = flow, o = goods.Owner, wh = Warehouse });
             var seq = 10;
@@ -67,39 +72,62 @@ namespace SCM.WMS7.Tests.Jobs
             return goods;
         }
 
-        /// <summary>A manual PO receipt in the given status with one line of the goods' SKU.</summary>
-        public static string NewReceipt(Goods goods, int status = 10, decimal expected = 5, decimal received = 0)
+        /// <summary>
+        /// A putaway rule for the goods' SKU (sku_rule): one line that sends goods to the goods' location
+        /// (TO_LOC), under a configured-rule strategy whose query lists the locations that pass the line.
+        /// </summary>
+        public static void PutawayRule(Goods goods)
+        {
+            var rule = "PU" + goods.Sku;
+            Exec("INSERT INTO putaway_strategy (PUTAWAY_STRATEGY_ID, IS_ACTIVE, BUSINESS_TYPE, STRATEGY_SQL, RULE_PARAMETER, WH_ID) VALUES (@rule, 'Y', 'Putaway', 'SELECT LOCATION.LOC FROM LOCATION WHERE 1 = 1 @RULE', '@RULE', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO putaway_rule (PUTAWAY_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO putaway_rule_detail (PUTAWAY_RULE_ID, LINE_ID, SEQ_NO, IS_ACTIVE, PUTAWAY_STRATEGY_ID, TO_LOC, LOC_GROUP_MODE, WH_ID) VALUES (@rule, 1, 1, 'Y', @rule, @loc, 'NoneLocGroup', @wh)", new { rule, loc = goods.Loc, wh = Warehouse });
+            Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, PUTAWAY_RULE_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, @rule, 'N', 'N', 'N', 'N', @wh)", new { o = goods.Owner, s = goods.Sku, rule, wh = Warehouse });
+        }
+
+        /// <summary>A manual PO receipt in the given status with one line of the goods' SKU; without palletizing, its flow has no palletizing step.</summary>
+        public static string NewReceipt(Goods goods, int status = 10, decimal expected = 5, decimal received = 0, bool palletized = true)
         {
             var receiptId = Key("R");
+            var flow = palletized ? Flow : Flow.Where(f => f.step != 50).ToArray();
             Exec("INSERT INTO receipt (RECEIPT_ID, OWNER_ID, SKU_OWNER_ID, WH_ID, RECEIPT_TYPE_SC, RECEIPT_FROM_SC, RECEIPT_STATUS_SC, PT_STATUS_SC, LOC_APPOINMENT_STATUS_SC, ERP_ORDER, SKU_COUNT, TOTAL_EXPECTED_QTY, IS_ACTIVE, CREATED_DATE)"
                  + " VALUES (@r, @o, @o, @wh, 'PO', 'FromManual', @st, 10, 0, 0, 1, @q, 'Y', NOW())", new { r = receiptId, o = goods.Owner, wh = Warehouse, st = status, q = expected });
-            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC, DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID)"
-                 + " VALUES (@r, 1, 1, @id, @o, @o, @s, @p, @q, IF(@st >= 20, @q, 0), 0, @rq, @st, 'PO', 0, 0, 0, 0, 0, 0, 0, 0, @wh)",
+            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC, DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID)"
+                 + " VALUES (@r, 1, 1, @id, @o, @o, @s, @p, @q, IF(@st >= 20, @q, 0), 0, @rq, 0, @st, 'PO', 10, 0, 0, 0, 0, 0, 0, 0, @wh)",
                 new { r = receiptId, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = goods.Sku, p = goods.Pack, q = expected, rq = received, st = status, wh = Warehouse });
             // The receipt's copy of the owner's flow: the steps up to its status are complete (a part received
             // receipt has its receiving step still open).
-            var current = Array.FindIndex(Flow, f => f.step == (status == 35 ? 40 : status)) - (status == 35 ? 1 : 0);
-            var flowText = JsonConvert.SerializeObject(Flow.Skip(1).Take(Flow.Length - 2).Select((f, i) => new { STEP = f.step, STEP_NAME = f.name, SEQ_NO = (i + 2) * 10, STATUS = i + 1 <= current ? 30 : 10 }));
-            Exec("INSERT INTO receipt_process (RECEIPT_ID, LAST_STATUS, RECEIPT_OPERATION_FLOW, WH_ID, IS_RECEIPT_ARRIVAL, IS_RECEIPT_PUTAWAY, IS_RECEIPT_PALLETIZED) VALUES (@r, @st, @flowText, @wh, 'Y', 'Y', 'Y')",
-                new { r = receiptId, st = status, flowText, wh = Warehouse });
-            for (var i = 0; i < Flow.Length; i++)
+            var current = Array.FindIndex(flow, f => f.step == (status == 35 ? 40 : status)) - (status == 35 ? 1 : 0);
+            var flowText = JsonConvert.SerializeObject(flow.Skip(1).Take(flow.Length - 2).Select((f, i) => new { STEP = f.step, STEP_NAME = f.name, SEQ_NO = (i + 2) * 10, STATUS = i + 1 <= current ? 30 : 10 }));
+            Exec("INSERT INTO receipt_process (RECEIPT_ID, LAST_STATUS, RECEIPT_OPERATION_FLOW, WH_ID, IS_RECEIPT_ARRIVAL, IS_RECEIPT_PUTAWAY, IS_RECEIPT_PALLETIZED) VALUES (@r, @st, @flowText, @wh, 'Y', 'Y', @pl)",
+                new { r = receiptId, st = status, flowText, wh = Warehouse, pl = palletized ? "Y" : "N" });
+            for (var i = 0; i < flow.Length; i++)
                 Exec("INSERT INTO receipt_process_list (GUID, RECEIPT_ID, EXECUTE_RPSTEP_SC, EXECUTE_RPSTEP_DESCR, SEQ_NO, PROCESS_STATUS, WH_ID) VALUES (@id, @r, @step, @name, @seq, @ps, @wh)",
-                    new { id = receiptId + "-" + Flow[i].step, r = receiptId, Flow[i].step, Flow[i].name, seq = (i + 1) * 10, ps = i <= current ? 30 : 10, wh = Warehouse });
+                    new { id = receiptId + "-" + flow[i].step, r = receiptId, flow[i].step, flow[i].name, seq = (i + 1) * 10, ps = i <= current ? 30 : 10, wh = Warehouse });
             return receiptId;
         }
 
-        /// <summary>Stock of the goods' SKU on its location: a lot (key lot "K" + lot), its attributes and one lot/location/LPN line of qty.</summary>
+        /// <summary>Stock of the goods' SKU on its location: a lot (key lot "K" + lot), its attributes (the numeric ones 0, as received stock has them) and one lot/location/LPN line of qty, status OK.</summary>
         public static string NewStock(Goods goods, decimal qty, string lpn)
         {
             var lot = Key("LOT");
-            Exec("INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot, @key, @o, @o, @s, @p, NOW())",
+            Exec("INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, LOT_ATTR28, LOT_ATTR29, LOT_ATTR30, CREATED_DATE) VALUES (@lot, @key, @o, @o, @s, @p, 0, 0, 0, NOW())",
                 new { lot, key = "K" + lot, o = goods.Owner, s = goods.Sku, p = goods.Pack });
             Exec("INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot, @o, @s, @q, 0, 0, 0, 0, 0, 0)",
                 new { lot, o = goods.Owner, s = goods.Sku, q = qty });
-            Exec("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE)"
-                 + " VALUES (@lot, @key, @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, '0', @wh, NOW())",
+            Exec("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, LOT_ATTR28, LOT_ATTR29, LOT_ATTR30, WH_ID, CREATED_DATE)"
+                 + " VALUES (@lot, @key, @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 0, 0, 0, @wh, NOW())",
                 new { lot, key = "K" + lot, l = goods.Loc, lpn, o = goods.Owner, s = goods.Sku, q = qty, wh = Warehouse });
             return lot;
+        }
+
+        /// <summary>The number rules receiving takes its lots and pallets from (kept if they exist).</summary>
+        public static void ReceivingRules()
+        {
+            NumberRule("LOT_KEY_ATTRIBUTE", "KL");
+            NumberRule("LOT_ATTRIBUTE", "LT");
+            NumberRule("RECEIPT_DETAIL_LPN", "RL");
+            NumberRule("LPN_ID", "LP");
         }
 
         /// <summary>A number rule for the key (a table's order ids): prefix plus an 8-digit counter, kept if one exists.</summary>
@@ -109,12 +137,14 @@ namespace SCM.WMS7.Tests.Jobs
                  + " VALUES (@k, @p, '', 'N', 'N', 'N', 'N', 'N', 'Y', 'Y', 0, 0, @len, 1, @wh)", new { k = keyName, p = prefix, len = 8, wh = Warehouse });
         }
 
-        /// <summary>System codes of a type (the status codes a job writes its status steps from), kept if they exist.</summary>
-        public static void SysCodes(string type, params int[] codes)
+        /// <summary>
+        /// System codes of a type through SysCodeService.SaveSysCodeDetail, which also drops the cached code
+        /// tables (status steps read them through that cache), kept if they exist.
+        /// </summary>
+        public static async Task SysCodes(HttpClient client, string type, params int[] codes)
         {
             foreach (var code in codes)
-                Exec("INSERT IGNORE INTO sys_code_detail (SYS_CODE_TYPE, SYS_CODE, SYS_CODE_DESCR_CH, SYS_CODE_DESCR_EN, SEQ_NO, IS_ACTIVE) VALUES (@type, @code, @code, @code, @code, 'Y')",
-                    new { type, code = code.ToString() });
+                await Post(client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code.ToString(), IS_ACTIVE = "Y" });
         }
 
         public static int Exec(string sql, object args = null)

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static SCM.WMS7.Tests.Jobs.InboundData;
+using static SCM.WMS7.Tests.Jobs.StockData;
 
 namespace SCM.WMS7.Tests.Jobs
 {
@@ -20,8 +21,6 @@ namespace SCM.WMS7.Tests.Jobs
         {
             this.host = host;
         }
-
-        private static decimal Dec(object value) => Convert.ToDecimal(value);
 
         [Fact]
         public async Task I1_a_receipt_is_closed_with_its_lines_and_a_closed_one_is_refused()
@@ -70,6 +69,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_an_arrived_receipt_is_received_onto_the_receiving_location_and_the_receiving_is_reversed()
+        {
+            ReceivingRules();
+            var goods = NewGoods();
+            var receiptId = NewReceipt(goods, status: 20, expected: 5, palletized: false);
+
+            var received = (JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId });
+
+            Assert.All(received, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(5m, Dec(Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(5m, OnLoc(goods.Sku, goods.Dock));
+            // Nothing is left to receive: a second run refuses and receives nothing more.
+            var again = Assert.Single((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId }));
+            Assert.Equal("ReceiptAppService_Check5", (string)again["ERROR_MSG"]);
+            Assert.Equal(5m, OnLoc(goods.Sku, goods.Dock));
+
+            var reversed = (JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoCancelReceivingAsPossible", new { receiptId });
+
+            Assert.All(reversed, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(0m, OnLoc(goods.Sku, goods.Dock));
+            Assert.Equal(0m, Dec(Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
+
+        [Fact]
         public async Task I5_an_arrived_receipt_is_palletized_by_its_owners_rule_one_lpn_per_full_pallet()
         {
             NumberRule("RECEIPT_DETAIL_LPN", "RL");
@@ -83,6 +108,35 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 2m, 2m, 1m }, pallets.Select(p => Dec(p["PALLETIZED_QTY"])));
             Assert.Equal(3, pallets.Select(p => p["LPN_ID"]).Distinct().Count());
             Assert.Equal(5m, Dec(Scalar("SELECT PALLETIZED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
+
+        [Fact]
+        public async Task I7_a_received_pallet_gets_a_putaway_task_to_its_rules_location_and_confirming_it_puts_the_stock_there()
+        {
+            ReceivingRules();
+            var goods = NewGoods();
+            PutawayRule(goods);
+            var receiptId = NewReceipt(goods, status: 20, expected: 2);
+            await Post(host.Client, "ReceiptPalletizedAppService/AutoPalletizedAsPossible", new { receiptId });
+            await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId });
+            Assert.Equal(2m, OnLoc(goods.Sku, goods.Dock));
+
+            var created = (JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId });
+
+            Assert.True((string)Assert.Single(created)["IS_OK"] == "Y", (string)created[0]["ERROR_MSG"]);
+            var task = Assert.Single(Rows("SELECT GUID, SUGGEST_LOC, PT_STATUS_SC, PUTAWAY_QTY FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal(goods.Loc, task["SUGGEST_LOC"]);
+            Assert.Equal(20, Convert.ToInt32(task["PT_STATUS_SC"]));
+            Assert.Equal(2m, Dec(task["PUTAWAY_QTY"]));
+
+            var confirmed = (JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoConfirmAsPossible", new { receiptId });
+
+            Assert.True((string)Assert.Single(confirmed)["IS_OK"] == "Y", (string)confirmed[0]["ERROR_MSG"]);
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT PT_STATUS_SC FROM putaway_task_detail WHERE GUID = @guid", new { guid = task["GUID"] })));
+            Assert.Equal(0m, OnLoc(goods.Sku, goods.Dock));
+            var stored = Assert.Single(Rows("SELECT INV_QTY, PUTAWAY_QTY FROM inv_lot_loc_lpn_case WHERE SKU_ID = @sku AND LOC = @loc", new { sku = goods.Sku, loc = goods.Loc }));
+            Assert.Equal(2m, Dec(stored["INV_QTY"]));
+            Assert.Equal(0m, Dec(stored["PUTAWAY_QTY"]));
         }
 
         [Fact]

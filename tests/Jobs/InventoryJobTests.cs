@@ -65,7 +65,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task N6_an_adjustment_is_created_new_with_its_status_steps()
         {
             NumberRule("INV_ADJ", "AJ");
-            SysCodes("AdjStatus", 10, 60);
+            await SysCodes(host.Client, "AdjStatus", 10, 60);
             var goods = NewGoods();
 
             await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvAdj", new { invAdjDTO = new { OWNER_ID = goods.Owner, ADJ_REASON_SC = "LOSS" } });
@@ -81,7 +81,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task N7_a_stock_count_is_created_new_under_its_rule()
         {
             NumberRule("INV_COUNT", "CT");
-            SysCodes("InvCountStatus", 10);
+            await SysCodes(host.Client, "InvCountStatus", 10);
             var goods = NewGoods();
             var rule = Key("CR");
             Exec("INSERT INTO inv_count_rule (INVCOUNT_RULE_ID, INV_COUNT_MODE_SC, IS_ACTIVE, WH_ID) VALUES (@rule, 'Blind', 'Y', @wh)", new { rule, wh = Warehouse });

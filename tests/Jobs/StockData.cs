@@ -21,6 +21,21 @@ namespace SCM.WMS7.Tests.Jobs
             return (goods, NewStock(goods, qty, lpn), lpn);
         }
 
+        /// <summary>Stock of an outbound owner's SKU (OutboundData): qty on a new location and LPN; location, lot and LPN returned.</summary>
+        public static (string loc, string lot, string lpn) StockFor(OutboundData data, decimal qty)
+        {
+            var loc = Key("L");
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@loc, @loc, 'Y', 'OK', 'Y', 'Y', 0, 0)", new { loc });
+            var lpn = Key("LPN");
+            return (loc, NewStock(new InboundData.Goods { Owner = data.Owner, Sku = data.Sku, Pack = data.Pack, Loc = loc }, qty, lpn), lpn);
+        }
+
+        /// <summary>The quantity of the SKU on the location (0 when it has none).</summary>
+        public static decimal OnLoc(string sku, string loc)
+        {
+            return Dec(Scalar("SELECT COALESCE(SUM(INV_QTY), 0) FROM inv_lot_loc_lpn_case WHERE SKU_ID = @sku AND LOC = @loc", new { sku, loc }));
+        }
+
         /// <summary>A new adjustment of the stock line by diff (its counted quantity inv + diff), with its status steps.</summary>
         public static string NewAdjustment(InboundData.Goods goods, string lot, string lpn, decimal inv, decimal diff)
         {

@@ -9,9 +9,9 @@ using static SCM.WMS7.Tests.Jobs.StockData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// The stock jobs over HTTP (JOBS.md part 4): each moves stock through the stored procedure
-    /// SP_INVENTORY_EXECUTE (Schema/procedures.sql), and each test reads the quantities it leaves on the
-    /// stock line (inv_lot_loc_lpn_case) and on its lot (inv_lot).
+    /// The stock jobs over HTTP (JOBS.md part 4, and O3's allocation): each moves stock through the stored
+    /// procedure SP_INVENTORY_EXECUTE (Schema/procedures.sql), and each test reads the quantities it leaves on
+    /// the stock line (inv_lot_loc_lpn_case) and on its lot (inv_lot).
     /// </summary>
     [Collection("host")]
     public class StockJobTests
@@ -66,6 +66,74 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("N", (string)refused[0]["IS_OK"]);
             Assert.Contains("Inventory short: available qty 2 < 3", (string)refused[0]["ERROR_MSG"]);
             Assert.Equal(7m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task N2_a_one_click_move_takes_part_of_a_stock_line_to_another_location_and_more_than_stock_is_refused()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var (goods, lot, lpn) = NewStockLine(10);
+            object Move(decimal moveQty) => new
+            {
+                ownerId = goods.Owner,
+                skuId = goods.Sku,
+                fromInvInfo = new { LOT = lot, LOC = goods.Loc, LPN_ID = lpn, CASE_ID = "*" },
+                toInvInfo = new { LOC = goods.Dock, LPN_ID = lpn, CASE_ID = "*" },
+                moveQty
+            };
+
+            var moveId = (string)await Post(host.Client, "InvMoveAppService/OneClickConfirmBySku", Move(6));
+
+            Assert.Equal(4m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+            Assert.Equal(6m, Dec(Line(lot, goods.Dock, lpn)["INV_QTY"]));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @moveId", new { moveId })));
+            var refused = await TryPost(host.Client, "InvMoveAppService/OneClickConfirmBySku", Move(5));
+            Assert.False(refused.ok);
+            Assert.Contains("InvMoveServiceNew_00018", refused.text);
+            Assert.Equal(4m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task N3_a_transfer_turns_part_of_a_stock_line_into_a_new_lot_with_the_new_attribute_and_more_than_stock_is_refused()
+        {
+            NumberRule("INV_TRANSFER", "TF");
+            ReceivingRules();
+            var (goods, lot, lpn) = NewStockLine(10);
+            object Order(decimal qty) => new
+            {
+                OWNER_ID = goods.Owner,
+                InvTransferDetails = new[] { new { OWNER_ID = goods.Owner, SKU_ID = goods.Sku, FROM_LOT = lot, FROM_LOC = goods.Loc, FROM_LPN_ID = lpn, FROM_CASE_ID = "*", TO_LOT_ATTR01 = "B", TRANSFER_QTY = qty, TRANSFER_ALLOCATED_QTY = 0m, TRANSFER_CONFIRM_QTY = 0m } }
+            };
+
+            await Post(host.Client, "InvTransferAppService/OnekeyConfirm", Order(4));
+
+            Assert.Equal(6m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+            var converted = Assert.Single(Rows("SELECT s.INV_QTY, a.LOT_ATTR01 FROM inv_lot_loc_lpn_case s JOIN lot_attribute a ON a.LOT = s.LOT WHERE s.LPN_ID = @lpn AND s.LOT <> @lot", new { lpn, lot }));
+            Assert.Equal(4m, Dec(converted["INV_QTY"]));
+            Assert.Equal("B", converted["LOT_ATTR01"]);
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT TRANSFER_STATUS_SC FROM inv_transfer WHERE OWNER_ID = @o", new { o = goods.Owner })));
+            var refused = await TryPost(host.Client, "InvTransferAppService/OnekeyConfirm", Order(7));
+            Assert.False(refused.ok);
+            Assert.Contains("InvTransferServiceNew_00005", refused.text);
+            Assert.Equal(6m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task O3_an_order_is_allocated_from_stock_and_its_pick_line_holds_the_quantity()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(4);
+            var (loc, lot, lpn) = StockFor(data, 10);
+
+            var allocated = Assert.Single((JArray)await Post(host.Client, "AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId }));
+
+            Assert.True((string)allocated["IS_OK"] == "Y", (string)allocated["ERROR_MSG"]);
+            Assert.Equal(4m, Dec(Line(lot, loc, lpn)["ALLOCATED_QTY"]));
+            var pick = Assert.Single(Rows("SELECT LOT, LOC, ALLOCATED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
+            Assert.Equal(lot, pick["LOT"]);
+            Assert.Equal(4m, Dec(pick["ALLOCATED_QTY"]));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
         }
     }
 }

@@ -27,7 +27,8 @@ namespace SCM.WMS7.Service.Common.Cache
             this.repo = repo;
         }
 
-        public CacheLocationData(IWmsWorkContext unity) : this(unity.Resolve<CrudRepositoryBase>())
+        /// <summary>For the callers that hand over their work context; internal, so that the container (public constructors only) is left one to build with.</summary>
+        internal CacheLocationData(IWmsWorkContext unity) : this(unity.Resolve<CrudRepositoryBase>())
         {
         }
 

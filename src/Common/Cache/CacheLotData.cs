@@ -19,6 +19,7 @@ namespace SCM.WMS7.Service.Common.Cache
         public CacheLotData(IWmsWorkContext unity)
         {
             this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
         }
         protected CrudRepositoryBase _repo;
         private DTO_LOGIN_USER_INFO _loginUser;

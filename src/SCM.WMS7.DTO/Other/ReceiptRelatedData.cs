@@ -182,10 +182,10 @@ namespace SCM.WMS7.DTO.Other
             return putawayTaskDetails;
         }
 
-        /// <summary>The putaway task lines of the current receipt with the given line ids.</summary>
+        /// <summary>The putaway task lines of the current receipt on the given putaway lines (PT_LINE_ID, as the callers select them).</summary>
         public List<putaway_task_detail> GetPutawayTaskDetails(ICollection<decimal> lineIds)
         {
-            return lineIds == null ? AllPutawayTaskDetails() : AllPutawayTaskDetails().Where(n => lineIds.Any(l => l == n.LINE_ID)).ToList();
+            return lineIds == null ? AllPutawayTaskDetails() : AllPutawayTaskDetails().Where(n => lineIds.Any(l => l == n.PT_LINE_ID)).ToList();
         }
 
         /// <summary>The putaway task lines of the current receipt that meet the query conditions.</summary>

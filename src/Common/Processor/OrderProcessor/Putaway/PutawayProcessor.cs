@@ -25,6 +25,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
     {
         public PutawayProcessor(IWmsWorkContext unity) : base(unity)
         {
+            // The detail processor that makes the tasks (nothing else sets it), as ConfirmProcessor makes its own.
+            detailProcessor = new SCM.WMS7.Service.Common.Processor.PutawayProcessor(unity);
         }
 
 
@@ -108,8 +110,11 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
 
         public List<putaway_task_detail> Data
         {
-            get { return processData.SelectMany(n => n.Value).ToList(); }
+            get { return processData?.SelectMany(n => n.Value).ToList() ?? data; }
         }
+
+        /// <summary>The tasks of the last run, which Data still gives after Exceute clears the process data (as ReceivingProcessor keeps its own).</summary>
+        private List<putaway_task_detail> data;
 
         protected override void Reset()
         {
@@ -118,6 +123,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
 
         protected override void ClearProcessData()
         {
+            data = Data;
             processData = null;
         }
 

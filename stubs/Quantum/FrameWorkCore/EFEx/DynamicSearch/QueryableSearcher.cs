@@ -26,7 +26,9 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                 "EqualForString", "EQUALS", "equal", "eq", "and", "Item");
             Add(CompareKind.NotEqual, "NotEqual", "NEQ", "NotEq", "NotEqualTo", "NOT_EQUAL", "NotEquals", "Neq", "Unequal", "But");
             Add(CompareKind.GreaterThan, "GreaterThan", "GreatThan", "Gt", "GT", "GREATERTHAN", "Greaterthan", "Greater", "Great",
-                "大于", "GreaterThen");
+                "大于", "GreaterThen",
+                // The one caller (InvMoveServiceNew.GeneratePicks) filters the stock with some available quantity by it: AVAILABLE_QTY, 0.
+                "AtLeastOneForCheck");
             Add(CompareKind.GreaterThanOrEqual, "GREATERTHANOREQUAL", "GreaterThanOrEqual", "GreaterThanEqual", "GreaterThanOrEqualTo",
                 "GreatThanOrEqual", "GTE", "Gte", "GtEq", "GreaterOrEqual", "GreaterThanEquals", "GreaterThanAndEqual", "GreaterEqual",
                 "GreaterThanContainValue");
@@ -43,7 +45,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                 "InStringCollection", "InArray", "CnIn", "List_IN", "InEq", "ContainsIN", "in_array", "InclusiveContainedIn", "Included",
                 "IncludedIn", "Within", "InValues", "in_", "StringIn", "INARRAY", "ContainsList", "InWithArray", "CollectionContains",
                 "Inside", "ExistIn", "Arr", "in1", "指定数据", "ForeachIn", "Any", "IncludeAny", "Contained", "ContainedIn",
-                "EqualToList", "ArrayEqualTo", "AtLeastOneForCheck");
+                "EqualToList", "ArrayEqualTo");
             Add(CompareKind.NotIn, "NotIn", "NOTIN", "NOT_IN", "UnIn", "CnNotIn", "StdNotIn", "NotInStringCollection",
                 "NotCollectionContains", "Exclude", "NotForeachIn", "Not_In", "Out", "NotContained");
             Add(CompareKind.IsNull, "IsNull", "ISNULL", "Null", "IfNull");
