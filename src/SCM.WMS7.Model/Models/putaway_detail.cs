@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table putaway_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(RECEIPT_ID), nameof(RECEIPT_LINE_ID))]
+    [PrimaryKey(nameof(RECEIPT_ID), nameof(LINE_ID))]
     [Table("putaway_detail")]
     public partial class putaway_detail
     {

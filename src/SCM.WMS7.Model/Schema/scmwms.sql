@@ -6792,7 +6792,7 @@ CREATE TABLE IF NOT EXISTS `putaway_detail` (
   `RDL_LINE_ID` varchar(64) NULL,
   `RECEIPT_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NOT NULL,
-  `RECEIPT_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `RECEIPT_LINE_ID` decimal(18,6) NULL,
   `RECEIVED_QTY` decimal(18,6) NULL,
   `SKU_ID` varchar(64) NULL,
   `SKU_NAME` varchar(255) NULL,
@@ -6811,7 +6811,7 @@ CREATE TABLE IF NOT EXISTS `putaway_detail` (
   `VENDOR_ID` varchar(64) NULL,
   `VOLUME` decimal(18,6) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`RECEIPT_ID`, `RECEIPT_LINE_ID`)
+  PRIMARY KEY (`RECEIPT_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `putaway_rule` (
