@@ -62,13 +62,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         }
 
         /// <summary>
-        /// A line without a line id gets the next one of its order (as MaintenanceOrderService.SetDetailDefault).
+        /// A line without a line id gets the next one of its order, a line without a status starts open
+        /// (as MaintenanceOrderService.SetDetailDefault).
         /// </summary>
         private void SetDetailDefault(EditMaintenanceOrderDetailDTO detail)
         {
             if (detail.LINE_ID.GetValueOrDefault() == default)
             {
                 detail.LINE_ID = GenerateDetailMaxLineId();
+            }
+            if (detail.MAINTENANCE_ORDER_STATUS_SC == default)
+            {
+                detail.MAINTENANCE_ORDER_STATUS_SC = (int)MaintenanceOrderStatus.开放;
             }
         }
     }
