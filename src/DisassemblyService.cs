@@ -97,6 +97,28 @@ namespace SCM.WMS7.Service
 
         private DisassemblyOptions _disassemblyOptions;
 
+        /// <summary>The services the pieces use, from the work context (as AssemblyService takes them), so they share its unit of work.</summary>
+        public DisassemblyService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _repo = unity.Resolve<WMSCrudRepository>();
+            _user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            _genService = unity.Resolve<NextNumGenService>();
+            _invCommonMethod = unity.Resolve<InvCommonMethod>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _outboundFunction = unity.Resolve<OutboundFunction>();
+            _invTransRecord = unity.Resolve<InvTransRecord>();
+            _requirementService = unity.Resolve<IManufactureRequiredService>();
+            _planService = unity.Resolve<IManufacturePlanService>();
+            _wh = unity.Resolve<WHConfigQueryDTO>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+            relatedData = unity.Resolve<IDisassemblyOrderRelatedData>();
+        }
+
         /// <summary>
         /// 设置拆卸选项 (read later, e.g. the operating device type)
         /// </summary>

@@ -24,6 +24,13 @@ namespace SCM.WMS7.Service.AutoMap
             // An identity map for ConditionItem allows query conditions to be copied through the
             // mapper.
             CreateMap<ConditionItem, ConditionItem>();
+            // A system setting copied to the owners (BaseInfoService.SyncOwnerWorkSetting): an owner's SETTING_* columns
+            // hold the setting's SYS_SETTING_* ones.
+            CreateMap<sys_setting, owner_work_setting>()
+                .ForMember(d => d.SETTING_ID, o => o.MapFrom(s => s.SYS_SETTING_ID))
+                .ForMember(d => d.SETTING_DESCR_CH, o => o.MapFrom(s => s.SYS_SETTING_DESCR_CH))
+                .ForMember(d => d.SETTING_DESCR_EN, o => o.MapFrom(s => s.SYS_SETTING_DESCR_EN))
+                .ForMember(d => d.SETTING_UDF_DESCR, o => o.MapFrom(s => s.UDF_DESCR));
 
 
         }

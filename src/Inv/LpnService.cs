@@ -18,6 +18,15 @@ namespace SCM.WMS7.Service.Inv
    {
         protected readonly Quantum.Framework.IWmsWorkContext unity;
 
+        /// <summary>The repository, unit of work and audit filler the members use, from the work context (nobody wrote a constructor).</summary>
+        public LpnService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            baseService = unity.Resolve<BaseService>();
+        }
+
         protected readonly CrudRepositoryBase repo;
         private string lpnId;
         private lpn lpn;

@@ -543,7 +543,7 @@ namespace SCM.WMS7.Service.Tools
             //系统配置缓存
             services.AddScoped<CacheSysSetting>();
             //库位缓存
-            services.AddScoped<CacheLocationData>();
+            services.Register(c => new CacheLocationData(c.Resolve<CrudRepositoryBase>())).AsSelf().InstancePerLifetimeScope(); // its repository constructor: the container can not choose between its two
             //批次属性
             services.AddScoped<CacheLotData>();
             //客户商家缓存
@@ -754,9 +754,9 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<DeviceInteractiveTaskBase, InvCountDeviceInteractiveTask>((Module.Inventory.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, ReplenishmentDeviceInteractiveTask>((Module.Replenishment.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, LpnResetDeviceInteractiveTask>((Module.LPNModify.ToString()));
-            services.AddScoped<DeviceInteractiveTaskBase, LpnDeviceInteractiveTask>((Module.LpnQuery.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, LpnDeviceInteractiveTask>((Module.Lpn.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, LpnMoveDeviceInteractiveTask>((Module.LPN.ToString()));
-            services.AddScoped<DeviceInteractiveTaskBase, UdfDeviceInteractiveTask>((Module.UDF.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, UdfDeviceInteractiveTask>((Module.Udf.ToString()));
 
             //============ 服务商
             services.AddScoped<IThreeCarrierInterfaceRemoteProxy, CarrierApi_KOP>("KOP");

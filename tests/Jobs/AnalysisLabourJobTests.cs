@@ -6,7 +6,7 @@ using static SCM.WMS7.Tests.Jobs.MasterData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Analysis and labour jobs (JOBS.md A4, L1, L3, L4) over HTTP: each rule or setting is saved through the
+    /// Analysis and labour jobs (JOBS.md A2-A5, L1-L4) over HTTP: each rule or setting is saved through the
     /// job's entry point and read back through the service's own query or the database.
     /// </summary>
     [Collection("host")]
@@ -17,6 +17,46 @@ namespace SCM.WMS7.Tests.Jobs
         public AnalysisLabourJobTests(HostFixture host)
         {
             this.host = host;
+        }
+
+        [Fact]
+        public async Task A2_a_kpi_rule_is_created_once_and_takes_numbered_deduct_point_lines()
+        {
+            var id = Key("KP");
+            var rule = new
+            {
+                KPI_RULE_ID = id, KPI_RULE_NAME = "kpi " + id, BUSINESS_TYPE = "Receipt", QUERY_TIME_FIELD = "CREATED_DATE", QUERY_CYCLE = "Day",
+                ASSESSMENT_WAY = "Score", CALCULATION_WAY = "Sum", DEDUCTION_WAY = "Point"
+            };
+            Assert.Equal(id, (string)await host.Client.Post("WhKPIRuleAppService/OnKeyCreateAllWhKPIInfo", rule));
+            Assert.Equal("kpi " + id, await Scalar("SELECT KPI_RULE_NAME FROM wh_kpi_rule WHERE KPI_RULE_ID = @id", ("@id", id)));
+            var (ok, text) = await host.Client.TryPost("WhKPIRuleAppService/OnKeyCreateAllWhKPIInfo", rule);
+            Assert.False(ok);
+            Assert.Contains(id, text);
+
+            foreach (var value in new[] { 5m, 3m })
+                await host.Client.Post("WhKPIRuleAppService/CreateDeductPoint", new { KPI_RULE_ID = id, DEDUCTION_VALUE = value });
+            Assert.Equal(3m, await Scalar("SELECT DEDUCTION_VALUE FROM wh_kpi_rule_deduct_point WHERE KPI_RULE_ID = @id AND LINE_ID = 2", ("@id", id)));
+            (ok, _) = await host.Client.TryPost("WhKPIRuleAppService/CreateDeductPoint", new { KPI_RULE_ID = Key("KP"), DEDUCTION_VALUE = 1m });
+            Assert.False(ok);
+        }
+
+        [Fact]
+        public async Task A3_a_sku_outbound_analysis_is_executed_only_after_its_review()
+        {
+            InboundData.NumberRule("SKU_OUTBOUND_ANALYSIS", "SA");
+            var id = (string)await host.Client.Post("SkuOutboundAnalysisAppService/Create", new { INBOUND_TIME_RANGE = "30", PICK_TIME_RANGE = "30", LOC_USAGE_SC = "PICK" });
+            Assert.Equal(10, await Scalar("SELECT STATUS FROM sku_outbound_analysis WHERE SKU_OUTBOUND_ANALYSIS_ID = @id", ("@id", id)));
+
+            var (ok, text) = await host.Client.TryPost("SkuOutboundAnalysisAppService/Execute", new { id });
+            Assert.False(ok);
+            Assert.Contains(id, text);
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await host.Client.Post("SkuOutboundAnalysisAppService/ReviewAsPossible", new { ids = new[] { id } }))["IS_OK"]);
+            Assert.Equal("admin", await Scalar("SELECT REVIEWED_BY FROM sku_outbound_analysis WHERE SKU_OUTBOUND_ANALYSIS_ID = @id", ("@id", id)));
+            Assert.Equal("admin", await Scalar("SELECT EXECUTE_BY FROM sku_outbound_analysis_status WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND STATUS = 20", ("@id", id)));
+            await host.Client.Post("SkuOutboundAnalysisAppService/Execute", new { id });
+            Assert.NotNull(await Scalar("SELECT EXECUTE_TIME FROM sku_outbound_analysis WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND STATUS = 30", ("@id", id)));
         }
 
         [Fact]
@@ -34,6 +74,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task A5_terminal_operation_statistics_are_saved_and_their_scan_records_marked_counted()
+        {
+            var record = Key("TR");
+            var order = Key("ON");
+            await Execute("INSERT INTO terminal_operate_record (GUID, START_SIGN, SCAN_TIME, ORDER_NUMBER, IS_STATISTICS) VALUES (@g, 'Y', NOW(), @o, 'N')", ("@g", record), ("@o", order));
+
+            var id = (string)await host.Client.Post("TerminalOperateAPPService/CreateTerminalOperateStatistics",
+                new { editDto = new { ORDER_NUMBER = order, FUNCTION_NAME = "receiving", OPERATE_SECOND = 12m }, recordGuids = new[] { record } });
+            Assert.Equal(order, await Scalar("SELECT ORDER_NUMBER FROM terminal_operate_statistics WHERE GUID = @id", ("@id", id)));
+            Assert.Equal(12m, await Scalar("SELECT OPERATE_SECOND FROM terminal_operate_statistics WHERE GUID = @id", ("@id", id)));
+            Assert.Equal(0m, await Scalar("SELECT EFFECTIVE_OPERATE_SECOND FROM terminal_operate_statistics WHERE GUID = @id", ("@id", id)));
+            Assert.Equal("Y", await Scalar("SELECT IS_STATISTICS FROM terminal_operate_record WHERE GUID = @g", ("@g", record)));
+        }
+
+        [Fact]
         public async Task L1_task_assign_rule_setting_is_created_and_found()
         {
             var id = Key("TA");
@@ -41,6 +96,24 @@ namespace SCM.WMS7.Tests.Jobs
             var rule = await host.Client.Post("TaskAssignRuleSettingService/Get", new { ruleId = id });
             Assert.Equal("PK", (string)rule["TASK_ASSIGN_TYPE"]);
             Assert.Equal("N", (string)rule["IS_ACTIVE"]);
+        }
+
+        [Fact]
+        public async Task L2_a_labour_task_starts_at_once_keeps_its_worker_from_a_second_one_and_is_ended()
+        {
+            var user = Key("LU");
+            var task = new { LABOUR_USER_ID = user, LABOUR_USER_NAME = "worker " + user, LABOUR_TYPE_SC = "PK" };
+            await host.Client.Post("LabourTaskService/CreateTaskAndStart", task);
+            var taskNo = await Scalar("SELECT LABOUR_TASK_NO FROM labour_task_detail WHERE LABOUR_USER_ID = @u", ("@u", user));
+            Assert.Equal(20, await Scalar("SELECT LABOUR_STATUS_SC FROM labour_task_detail WHERE LABOUR_TASK_NO = @n", ("@n", taskNo)));
+
+            var (ok, text) = await host.Client.TryPost("LabourTaskService/CreateTaskAndStart", task);
+            Assert.False(ok);
+            Assert.Contains("TaskPerformance_000820", text);
+
+            var ended = (JArray)await host.Client.Post("LabourTaskService/LabourTaskEndTask", new { taskNoList = new[] { taskNo.ToString() } });
+            Assert.Equal("Y", (string)Assert.Single(ended)["IS_OK"]);
+            Assert.Equal(150, await Scalar("SELECT LABOUR_STATUS_SC FROM labour_task_detail WHERE LABOUR_TASK_NO = @n", ("@n", taskNo)));
         }
 
         [Fact]

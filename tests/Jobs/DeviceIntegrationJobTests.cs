@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static SCM.WMS7.Tests.Jobs.MasterData;
@@ -6,7 +7,7 @@ using static SCM.WMS7.Tests.Jobs.MasterData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Device, automation and integration jobs (JOBS.md D1-D6, X1-X6, C1-C3) over HTTP: each saves through
+    /// Device, automation and integration jobs (JOBS.md D1-D3, D5, D6, X1, X2, X4, X6, C2, C3) over HTTP: each saves through
     /// the job's entry point and reads the effect back through the service's own queries.
     /// </summary>
     [Collection("host")]
@@ -27,6 +28,50 @@ namespace SCM.WMS7.Tests.Jobs
             var code = Key("EC");
             Assert.True((bool)await client.Post("EquipmentManagementService/SaveEuqipment", new { EQUIPMENT_ID = id, EQUIPMENT_CODE = code }));
             Assert.Equal(code, (string)(await client.Post("EquipmentManagementService/GetEquipmentManagementEditDTOById", new { gid = id }))["EQUIPMENT_CODE"]);
+        }
+
+        [Fact]
+        public async Task D2_a_device_task_is_launched_with_its_lines_and_D3_cancelled_once()
+        {
+            var client = host.Client;
+            InboundData.NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var order = Key("UD");
+            var id = (string)await client.Post("DeviceTaskAppService/CreateUdfDeviceTask", new
+            {
+                task = new { TASK_TYPE = "Carry", ORDER_ID = order },
+                taskDetails = new[] { new { LOC = "L1", TO_LOC = "L2", LPN_ID = "LP" + order, QTY = 2m } }
+            });
+            Assert.Equal(order, await Scalar("SELECT ORDER_ID FROM device_interactive_task WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+            Assert.Equal("Udf", await Scalar("SELECT MODULE FROM device_interactive_task WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+            Assert.Equal("L2", await Scalar("SELECT TO_LOC FROM device_interactive_task_detail WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+            Assert.Equal(10, await Scalar("SELECT EXECUTE_STATUS FROM device_interactive_task WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await client.Post("DeviceTaskAppService/CancelDeviceTasks", new { deviceInteractiveTaskIds = new[] { id } }))["IS_OK"]);
+            Assert.Equal(160, await Scalar("SELECT EXECUTE_STATUS FROM device_interactive_task WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+            var again = Assert.Single((JArray)await client.Post("DeviceTaskAppService/CancelDeviceTasks", new { deviceInteractiveTaskIds = new[] { id } }));
+            Assert.Equal("N", (string)again["IS_OK"]);
+            Assert.Equal("Setting_000743", (string)again["ERROR_MSG"]);
+        }
+
+        [Fact]
+        public async Task D5_a_pallet_with_stock_is_called_out_by_the_device_at_its_location_and_one_without_is_refused()
+        {
+            var client = host.Client;
+            InboundData.NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var goods = InboundData.NewGoods();
+            var lpn = Key("LPN");
+            InboundData.NewStock(goods, 4m, lpn);
+            var target = InboundData.NewGoods().Loc;
+            await Execute("INSERT INTO equipment_management (EQUIPMENT_ID, EQUIPMENT_CODE, DEVICE_LOC) VALUES (@e, @e, @l)", ("@e", Key("EQ")), ("@l", goods.Loc));
+
+            await client.Post("DeviceTaskAppService/CallEmptyLpn", new { lpnId = lpn, toLoc = target });
+            Assert.Equal("CallOut", await Scalar("SELECT TASK_TYPE FROM device_interactive_task WHERE LPN_ID = @lpn", ("@lpn", lpn)));
+            Assert.Equal(goods.Loc, await Scalar("SELECT LOC FROM device_interactive_task_detail WHERE LPN_ID = @lpn AND TO_LOC = @t", ("@lpn", lpn), ("@t", target)));
+
+            var empty = Key("LPN");
+            var (ok, text) = await client.TryPost("DeviceTaskAppService/CallEmptyLpn", new { lpnId = empty, toLoc = target });
+            Assert.False(ok);
+            Assert.Contains(empty, text);
         }
 
         [Fact]
@@ -55,6 +100,15 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task C2_only_a_platform_whose_carrier_client_authorizes_needs_e_commerce_authorization()
+        {
+            var client = host.Client;
+            Assert.True((bool)await client.Post("ThreeCarrierInterfaceService/IsECommercePlatformAuth", new { PLATFORM_INTERFACE_ID = "DouYin" }));
+            Assert.False((bool)await client.Post("ThreeCarrierInterfaceService/IsECommercePlatformAuth", new { PLATFORM_INTERFACE_ID = "yunda" }));
+            Assert.False((bool)await client.Post("ThreeCarrierInterfaceService/IsECommercePlatformAuth", new { PLATFORM_INTERFACE_ID = Key("P") }));
+        }
+
+        [Fact]
         public async Task C3_carrier_interface_is_saved_then_updated_in_place()
         {
             var client = host.Client;
@@ -62,6 +116,57 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True((bool)await client.Post("CarrierInterfaceService/SaveCarrierInterface", new { CARRIER_INTERFACE_ID = id, CARRIER_INTERFACE_NAME = "first" }));
             Assert.True((bool)await client.Post("CarrierInterfaceService/SaveCarrierInterface", new { CARRIER_INTERFACE_ID = id, CARRIER_INTERFACE_NAME = "second" }));
             Assert.Equal("second", (string)(await client.Post("CarrierInterfaceService/GetCarrierInterfaceEditDTOById", new { id }))["CARRIER_INTERFACE_NAME"]);
+        }
+
+        [Fact]
+        public async Task X4_a_customs_entry_response_is_kept_on_the_order_of_its_entry_code_and_an_empty_one_is_refused()
+        {
+            var client = host.Client;
+            var order = Key("SO");
+            var entry = Key("EC");
+            await Execute("INSERT INTO shipping_udf (SHIPPING_ORDER_ID, SO_UDF17) VALUES (@o, @e)", ("@o", order), ("@e", entry));
+            var response = new { wEntryResponse = new[] { new { entryCode = " " + entry + " ", rspCode = "B001", rspMsg = "checked", entryID = "E1" } } };
+
+            Assert.Empty((JArray)await client.Post("BaseInfoService/wEntryResponse", new { data = JsonConvert.SerializeObject(response), whgids = new string[0] }));
+            Assert.Equal("B001:checked", await Scalar("SELECT SO_UDF15 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @o", ("@o", order)));
+            Assert.Null(await Scalar("SELECT SO_UDF18 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @o", ("@o", order)));
+            Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM shipping_operation WHERE SHIPPING_ORDER_ID = @o", ("@o", order)));
+
+            var (ok, text) = await client.TryPost("BaseInfoService/wEntryResponse", new { data = "{\"wEntryResponse\":[]}", whgids = new string[0] });
+            Assert.False(ok);
+            Assert.Contains("CustomizationWebApiService_000114", text);
+        }
+
+        [Fact]
+        public async Task X6_resetting_a_receipts_flow_writes_its_operation_log_and_a_closed_receipt_is_refused()
+        {
+            var client = host.Client;
+            var goods = InboundData.NewGoods();
+            var receipt = InboundData.NewReceipt(goods);
+            var closed = InboundData.NewReceipt(goods, status: 150);
+
+            var answer = (string)await client.Post("InboundInfoService/SaveReceiptProcess", new { ReceiptDto = new { FLOW_INITIALIZATION = true }, receiptids = receipt + "," + closed });
+            Assert.Equal("InboundInfoService_000044", answer); // the summary of a call with failed receipts
+            Assert.Equal("InboundInfoService_000047", await Scalar("SELECT OPERATION_PAR FROM receipt_operation WHERE RECEIPT_ID = @r", ("@r", receipt)));
+            Assert.Equal("admin", await Scalar("SELECT OPERATION_USER FROM receipt_operation WHERE RECEIPT_ID = @r", ("@r", receipt)));
+            Assert.Null(await Scalar("SELECT OPERATION_ID FROM receipt_operation WHERE RECEIPT_ID = @r", ("@r", closed)));
+        }
+
+        [Fact]
+        public async Task X1_a_system_setting_synced_to_the_owners_reaches_an_active_owner_and_is_withdrawn_again()
+        {
+            var client = host.Client;
+            var setting = Key("ST");
+            var owner = Key("OW");
+            await Execute("INSERT INTO sys_setting (SYS_SETTING_ID, SYS_SETTING_DESCR_CH, VALUE) VALUES (@s, 'time zone', '8')", ("@s", setting));
+            await Execute("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, 'T1.W1', 'Y')", ("@o", owner));
+
+            await client.Post("BaseInfoService/SyncOwnerWorkSetting", new { SYS_SETTING_ID = setting, IS_OWNER = "Y", VALUE = "8" });
+            Assert.Equal("8", await Scalar("SELECT VALUE FROM owner_work_setting WHERE OWNER_ID = @o AND SETTING_ID = @s", ("@o", owner), ("@s", setting)));
+            Assert.Equal("time zone", await Scalar("SELECT SETTING_DESCR_CH FROM owner_work_setting WHERE OWNER_ID = @o AND SETTING_ID = @s", ("@o", owner), ("@s", setting)));
+
+            await client.Post("BaseInfoService/SyncOwnerWorkSetting", new { SYS_SETTING_ID = setting, IS_OWNER = "N" });
+            Assert.Equal(0L, await Scalar("SELECT COUNT(*) FROM owner_work_setting WHERE SETTING_ID = @s", ("@s", setting)));
         }
 
         [Fact]

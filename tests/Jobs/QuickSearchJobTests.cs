@@ -6,7 +6,7 @@ using static SCM.WMS7.Tests.Jobs.MasterData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// UI-helper job (JOBS.md part 13, Q3) over HTTP.
+    /// Quick-search and UI-helper jobs (JOBS.md part 13, Q1 and Q3) over HTTP.
     /// </summary>
     [Collection("host")]
     public class QuickSearchJobTests
@@ -16,6 +16,25 @@ namespace SCM.WMS7.Tests.Jobs
         public QuickSearchJobTests(HostFixture host)
         {
             this.host = host;
+        }
+
+        [Fact]
+        public async Task Q1_a_collaborative_share_is_created_found_by_its_title_edited_and_deleted()
+        {
+            var client = host.Client;
+            var title = Key("CS");
+            await client.Post("CollaborateShareService/Create", new { COLLABORATE_TITLE = title, COLLABORATE_DATA = "{\"menu\":\"receipt\"}", COLLABORATE_CONTENT = "first" });
+            var share = Assert.Single((JArray)await client.Post("CollaborateShareService/Search", Search("COLLABORATE_TITLE", title)));
+            Assert.Equal("first", (string)share["COLLABORATE_CONTENT"]);
+
+            var (ok, text) = await client.TryPost("CollaborateShareService/Create", new { COLLABORATE_TITLE = Key("CS"), COLLABORATE_DATA = "", COLLABORATE_CONTENT = "x" });
+            Assert.False(ok);
+            Assert.Contains("COLLABORATE_DATA", text);
+
+            await client.Post("CollaborateShareService/Edit", new { GUID = (string)share["GUID"], COLLABORATE_TITLE = title, COLLABORATE_DATA = "{}", COLLABORATE_CONTENT = "second" });
+            Assert.Equal("second", (string)(await client.Post("CollaborateShareService/Get", new { guid = (string)share["GUID"] }))["COLLABORATE_CONTENT"]);
+            await client.Post("CollaborateShareService/Delete", new { guid = (string)share["GUID"] });
+            Assert.Empty((JArray)await client.Post("CollaborateShareService/Search", Search("COLLABORATE_TITLE", title)));
         }
 
         [Fact]

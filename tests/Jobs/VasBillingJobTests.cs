@@ -72,6 +72,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task V3_a_disassembly_order_is_created_once_per_oms_line_and_a_batch_with_a_bad_line_saves_nothing()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, " +
+                            "IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID) VALUES ('DISASSEMBLY_ORDER', 'DS', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, 'T1.W1')");
+            var oms = "OM" + data.Run;
+            object Line(string line, string sku) => new { OWNER_ID = data.Owner, SKU_ID = sku, DISASSEMBLY_QTY = 3m, DISASSEMBLY_MODE = "Standard", OMS_ORDER_ID = oms, OMS_LINE_ID = line };
+
+            var id = (string)Assert.Single((JArray)await data.Post("DisassemblyService/BatchCreateDisassemblyOrder", new { disassemblyOrderList = new[] { Line("1", data.Sku) }, param = new { } }));
+            Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", ("@id", id))));
+            Assert.Equal(data.Sku, await data.Scalar("SELECT SKU_NAME FROM disassembly_order WHERE DISASSEMBLY_ID = @id", ("@id", id)));
+
+            // The same OMS line again gives the order it already has; a batch with an unknown SKU is refused whole.
+            Assert.Equal(id, (string)Assert.Single((JArray)await data.Post("DisassemblyService/BatchCreateDisassemblyOrder", new { disassemblyOrderList = new[] { Line("1", data.Sku) }, param = new { } })));
+            var (ok, error) = await data.Try("DisassemblyService/BatchCreateDisassemblyOrder", new { disassemblyOrderList = new[] { Line("2", data.Sku), Line("3", "X" + data.Sku) }, param = new { } });
+            Assert.False(ok);
+            Assert.Contains("VAS_000180", (string)error["error"]);
+            Assert.Equal(1L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM disassembly_order WHERE OMS_ORDER_ID = @oms", ("@oms", oms))));
+        }
+
+        [Fact]
         public async Task B1_a_billing_entity_is_created_once_renamed_found_and_deleted()
         {
             var data = await OutboundData.Create(host);
@@ -88,6 +109,25 @@ namespace SCM.WMS7.Tests.Jobs
 
             await data.Post("BillingEntityService/Delete", new { id });
             Assert.Empty((JArray)await data.Post("BillingEntityService/Search", Search("BILLING_ENTITY_ID", id)));
+        }
+
+        [Fact]
+        public async Task B2_vas_charge_lines_are_numbered_after_the_existing_ones_and_refused_once_the_charge_left_new()
+        {
+            var data = await OutboundData.Create(host);
+            var charge = "VC" + data.Run;
+            await data.Exec("INSERT INTO vas_charge (VAS_CHARGE_ID, VAS_CHARGE_STATUS, CHARGE_OBJECT_ID) VALUES (@c, 10, @o);" +
+                            "INSERT INTO vas_charge_detail (VAS_CHARGE_ID, LINE_ID, CHARGE_TYPE_SC, TOTAL_AMOUNT) VALUES (@c, 1, 'Pack', 6)", ("@c", charge), ("@o", data.Owner));
+            object Lines(string type) => new { operation = "", importsetting = (object)null, vasChargeDetailList = new[] { new { VAS_CHARGE_ID = charge, CHARGE_TYPE_SC = type, UNIT_PRICE = 2m, CHARGE_QTY = 3m, TOTAL_AMOUNT = 6m } } };
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("BillingService/SaveVasChargeInfo", Lines("Label")))["IS_OK"]);
+            Assert.Equal("Label", await data.Scalar("SELECT CHARGE_TYPE_SC FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c AND LINE_ID = 2", ("@c", charge)));
+
+            await data.Exec("UPDATE vas_charge SET VAS_CHARGE_STATUS = 20 WHERE VAS_CHARGE_ID = @c", ("@c", charge));
+            var refused = Assert.Single((JArray)await data.Post("BillingService/SaveVasChargeInfo", Lines("Sort")));
+            Assert.Equal("N", (string)refused["IS_OK"]);
+            Assert.Contains("BillingService_000041", (string)refused["ERROR_MSG"]);
+            Assert.Equal(2L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c", ("@c", charge))));
         }
 
         [Fact]

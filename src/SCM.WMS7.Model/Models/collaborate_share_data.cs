@@ -10,6 +10,9 @@ namespace SCM.WMS7.Model.Models
     [Table("collaborate_share_data")]
     public partial class collaborate_share_data
     {
+        public string COLLABORATE_CONTENT { get; set; }
+        public string COLLABORATE_DATA { get; set; }
+        public string COLLABORATE_TITLE { get; set; }
         public string GUID { get; set; }
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table device_interactive_task: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(CARRY_TASK_ID))]
+    [PrimaryKey(nameof(DEVICE_INTERACTIVE_TASK_ID))]
     [Table("device_interactive_task")]
     public partial class device_interactive_task
     {

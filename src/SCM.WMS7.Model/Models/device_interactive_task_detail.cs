@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table device_interactive_task_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(DETAIL_ID))]
+    [PrimaryKey(nameof(GUID))]
     [Table("device_interactive_task_detail")]
     public partial class device_interactive_task_detail
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table owner_work_setting: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SETTING_ID))]
+    [PrimaryKey(nameof(OWNER_ID), nameof(SETTING_ID))]
     [Table("owner_work_setting")]
     public partial class owner_work_setting
     {

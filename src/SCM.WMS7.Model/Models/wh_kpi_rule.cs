@@ -20,6 +20,7 @@ namespace SCM.WMS7.Model.Models
         public string INCLUDING_TODAY { get; set; }
         public string IS_ACTIVE { get; set; }
         public string KPI_RULE_ID { get; set; }
+        public string KPI_RULE_NAME { get; set; }
         public string PASSING_BENCHMARK_OPTIONS { get; set; }
         public decimal? PASSING_BENCHMARK_VAL { get; set; }
         public string QUERY_CYCLE { get; set; }

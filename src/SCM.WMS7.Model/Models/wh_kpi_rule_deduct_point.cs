@@ -10,6 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("wh_kpi_rule_deduct_point")]
     public partial class wh_kpi_rule_deduct_point
     {
+        public decimal? DEDUCTION_VALUE { get; set; }
         public string GUID { get; set; }
         public string KPI_RULE_ID { get; set; }
         public decimal LINE_ID { get; set; }

@@ -1402,6 +1402,9 @@ CREATE TABLE IF NOT EXISTS `code_setting` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `collaborate_share_data` (
+  `COLLABORATE_CONTENT` text NULL,
+  `COLLABORATE_DATA` text NULL,
+  `COLLABORATE_TITLE` varchar(255) NULL,
   `GUID` varchar(64) NOT NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
@@ -1805,10 +1808,10 @@ CREATE TABLE IF NOT EXISTS `device_interactive_operation` (
 
 CREATE TABLE IF NOT EXISTS `device_interactive_task` (
   `CARRY_RULE_ID` varchar(64) NULL,
-  `CARRY_TASK_ID` varchar(64) NOT NULL,
+  `CARRY_TASK_ID` varchar(64) NULL,
   `CREATED_DATE` datetime NULL,
   `DATE_SOURCE` datetime NULL,
-  `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NULL,
+  `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NOT NULL,
   `DEVICE_OPERATION` varchar(255) NULL,
   `DEVICE_RULE_KEY` varchar(255) NULL,
   `DEVICE_TASK_TYPE` varchar(64) NULL,
@@ -1842,14 +1845,14 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task` (
   `TRANSACTION_ID` varchar(64) NULL,
   `UPDATED_DATE` datetime NULL,
   `VERSION` int NULL,
-  PRIMARY KEY (`CARRY_TASK_ID`)
+  PRIMARY KEY (`DEVICE_INTERACTIVE_TASK_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `device_interactive_task_detail` (
   `BUOM` varchar(255) NULL,
   `CASE_ID` varchar(64) NULL,
   `CREATED_DATE` datetime NULL,
-  `DETAIL_ID` varchar(64) NOT NULL,
+  `DETAIL_ID` varchar(64) NULL,
   `DETAIL_LINE_ID` decimal(18,6) NULL,
   `DEVICE_INTERACTIVE_TASK_ID` varchar(64) NULL,
   `DEVICE_TASK_TYPE` varchar(64) NULL,
@@ -1863,7 +1866,7 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task_detail` (
   `EXECUTE_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `EXECUTE_STATUS` int NOT NULL DEFAULT 0,
   `GROUP_ID` varchar(64) NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ID` varchar(64) NULL,
   `IS_CREATE_DEVICE_TASK` varchar(64) NULL,
   `LOC` varchar(64) NULL,
@@ -1885,7 +1888,7 @@ CREATE TABLE IF NOT EXISTS `device_interactive_task_detail` (
   `TO_LOC` varchar(64) NULL,
   `TO_LPN_ID` varchar(64) NULL,
   `UPDATED_DATE` datetime NULL,
-  PRIMARY KEY (`DETAIL_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `device_interactive_task_resp` (
@@ -4733,7 +4736,7 @@ CREATE TABLE IF NOT EXISTS `labour_task_detail` (
   `LABOUR_END_DATE` datetime NULL,
   `LABOUR_START_DATE` datetime NULL,
   `LABOUR_STATUS_SC` int NOT NULL DEFAULT 0,
-  `LABOUR_TASK_NO` int NOT NULL DEFAULT 0,
+  `LABOUR_TASK_NO` int NOT NULL AUTO_INCREMENT,
   `LABOUR_TYPE_SC` varchar(64) NULL,
   `LABOUR_USER_ID` varchar(64) NULL,
   `LABOUR_USER_NAME` varchar(255) NULL,
@@ -6293,7 +6296,7 @@ CREATE TABLE IF NOT EXISTS `owner_work_setting` (
   `IS_MODIFIABLE` varchar(64) NULL,
   `IS_OWNER` varchar(64) NULL,
   `KEY_WORDS` varchar(255) NULL,
-  `OWNER_ID` varchar(64) NULL,
+  `OWNER_ID` varchar(64) NOT NULL,
   `PARAM_TYPE` varchar(64) NULL,
   `PROFESSION` varchar(255) NULL,
   `SETTING_DESCR_CH` varchar(255) NULL,
@@ -6304,7 +6307,7 @@ CREATE TABLE IF NOT EXISTS `owner_work_setting` (
   `VALUE` text NULL,
   `VALUE_DEFAULT` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`SETTING_ID`)
+  PRIMARY KEY (`OWNER_ID`, `SETTING_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `pack` (
@@ -12273,7 +12276,22 @@ CREATE TABLE IF NOT EXISTS `terminal_operate_record` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `terminal_operate_statistics` (
+  `EFFECTIVE_OPERATE_SECOND` decimal(18,6) NULL,
+  `FUNCTION_NAME` varchar(255) NULL,
   `GUID` varchar(64) NOT NULL,
+  `INVALID_OPERATE_SECOND` decimal(18,6) NULL,
+  `LOC` varchar(255) NULL,
+  `LPN` varchar(255) NULL,
+  `MODEL_NAME` varchar(255) NULL,
+  `OPERATED_BY` varchar(255) NULL,
+  `OPERATE_SECOND` decimal(18,6) NOT NULL DEFAULT 0,
+  `ORDER_NUMBER` varchar(255) NULL,
+  `OWNER` varchar(255) NULL,
+  `QTY` decimal(18,6) NULL,
+  `SCAN_END_TIME` datetime NULL,
+  `SCAN_START_TIME` datetime NULL,
+  `SKU` varchar(255) NULL,
+  `UOM_ID` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -13805,6 +13823,7 @@ CREATE TABLE IF NOT EXISTS `wh_kpi_rule` (
   `INCLUDING_TODAY` varchar(255) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `KPI_RULE_ID` varchar(64) NOT NULL,
+  `KPI_RULE_NAME` varchar(255) NULL,
   `PASSING_BENCHMARK_OPTIONS` varchar(255) NULL,
   `PASSING_BENCHMARK_VAL` decimal(18,6) NULL,
   `QUERY_CYCLE` varchar(255) NULL,
@@ -13816,6 +13835,7 @@ CREATE TABLE IF NOT EXISTS `wh_kpi_rule` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `wh_kpi_rule_deduct_point` (
+  `DEDUCTION_VALUE` decimal(18,6) NULL,
   `GUID` varchar(64) NOT NULL,
   `KPI_RULE_ID` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
