@@ -337,7 +337,7 @@ namespace SCM.WMS7.Service.Outbound
             // The commit happens before the device task is sent, so the task works with saved
             // data.
             this._unitofWork.Commit();
-            var dt = _unity.Resolve<DeviceInteractiveTaskBase>(Module.OUTBOUND.ToString());
+            var dt = _unity.Resolve<DeviceInteractiveTaskBase>(Module.Out.ToString());
             if (dt.HasTask("Edit"))
             {
                 dt.SendTask("Edit", Order, Details);

@@ -543,7 +543,7 @@ namespace SCM.WMS7.Service.Tools
             //系统配置缓存
             services.AddScoped<CacheSysSetting>();
             //库位缓存
-            services.Register(c => new CacheLocationData(c.Resolve<CrudRepositoryBase>())).AsSelf().InstancePerLifetimeScope(); // its repository constructor: the container can not choose between its two
+            services.AddScoped<CacheLocationData>();
             //批次属性
             services.AddScoped<CacheLotData>();
             //客户商家缓存
@@ -744,16 +744,16 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ITaskDataProcessor, SowingWallLightUpProcessor>(CommonMethod.GenerateUniqueKey(new string[] { Module.VAS.ToString(), DeviceTaskType.StockupPicked.Code() }));
 
             //设备交互任务
-            services.AddScoped<DeviceInteractiveTaskBase, SowingWallDeviceInteractiveTask>((Module.VAS.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, SowingWallDeviceInteractiveTask>((Module.SowingWall.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, SolnoRenPutawayDeviceInteractiveTask>((Module.Putaway.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, InvLocDeviceInteractiveTask>((Module.Location.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, InBoundDeviceInteractiveTask>((Module.Inbound.ToString()));
-            services.AddScoped<DeviceInteractiveTaskBase, OutBoundDeviceInteractiveTask>((Module.Outbound.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, OutBoundDeviceInteractiveTask>((Module.Out.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, InvMoveDeviceInteractiveTask>((Module.InvMove.ToString()));
-            services.AddScoped<DeviceInteractiveTaskBase, ShippingContainerDeviceInteractiveTask>((Module.Automation.ToString()));
-            services.AddScoped<DeviceInteractiveTaskBase, InvCountDeviceInteractiveTask>((Module.Inventory.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, ShippingContainerDeviceInteractiveTask>((Module.ShippingContainer.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, InvCountDeviceInteractiveTask>((Module.InvCount.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, ReplenishmentDeviceInteractiveTask>((Module.Replenishment.ToString()));
-            services.AddScoped<DeviceInteractiveTaskBase, LpnResetDeviceInteractiveTask>((Module.LPNModify.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, LpnResetDeviceInteractiveTask>((Module.LpnReset.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, LpnDeviceInteractiveTask>((Module.Lpn.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, LpnMoveDeviceInteractiveTask>((Module.LPN.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, UdfDeviceInteractiveTask>((Module.Udf.ToString()));

@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? LABOUR_END_DATE { get; set; }
         public DateTime? LABOUR_START_DATE { get; set; }
         public int LABOUR_STATUS_SC { get; set; }
+        [DatabaseGenerated(DatabaseGeneratedOption.Identity)]
         public int LABOUR_TASK_NO { get; set; }
         public string LABOUR_TYPE_SC { get; set; }
         public string LABOUR_USER_ID { get; set; }

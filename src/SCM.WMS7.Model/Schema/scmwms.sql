@@ -12276,11 +12276,11 @@ CREATE TABLE IF NOT EXISTS `terminal_operate_record` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `terminal_operate_statistics` (
+  `GUID` varchar(64) NOT NULL,
   `EFFECTIVE_OPERATE_SECOND` decimal(18,6) NULL,
   `FUNCTION_NAME` varchar(255) NULL,
-  `GUID` varchar(64) NOT NULL,
   `INVALID_OPERATE_SECOND` decimal(18,6) NULL,
-  `LOC` varchar(255) NULL,
+  `LOC` varchar(64) NULL,
   `LPN` varchar(255) NULL,
   `MODEL_NAME` varchar(255) NULL,
   `OPERATED_BY` varchar(255) NULL,

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.CommonService
         public LpnDeviceTaskService(IWmsWorkContext unityContainer)
         {
             this.unityContainer = unityContainer;
-            deviceInteractiveTask = unityContainer.Resolve<DeviceInteractiveTaskBase>(DTO.Enum.Module.LpnQuery.ToString());
+            deviceInteractiveTask = unityContainer.Resolve<DeviceInteractiveTaskBase>(DTO.Enum.Module.Lpn.ToString());
         }
 
         public virtual void CreateTask(LpnDeviceInteractiveTask.Operate operate, UDFSettingDTO detailUdf, DeviceLpnTaskDetailDTO detail,DeviceLpnTaskDTO master = null)
