@@ -119,11 +119,6 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         /// </summary>
         private Quantum.Framework.IWmsWorkContext _unity;
 
-        /// <summary>The work context the members resolve the carrier proxies and services from (nobody wrote a constructor).</summary>
-        public ThreeCarrierInterfaceService(Quantum.Framework.IWmsWorkContext unity)
-        {
-            _unity = unity;
-        }
         /// <summary>
         /// 拆分子单获取主单参数信息
         /// </summary>
