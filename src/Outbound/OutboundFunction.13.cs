@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service.Outbound
 					// Each batch from ThreadExecLimit runs UpdateStatusPross on a comma-joined key
 					// list. User and session ID are captured beforehand, presumably because worker
 					// threads may not see the request context.
-					var results = MultiTaskFactory.GetResult<object, string>(CommonMethod.ThreadExecLimit<string>(lsKeys.ToList<object>()), (item, index) =>
+					var results = MultiTaskFactory.GetResult<object, string>(CommonMethod.ThreadExecLimit<string>(lsKeys.ToList<object>(), false), (item, index) =>
 					{
 						return new string[] { UpdateStatusPross(string.Join(",", item as List<string>), ExecStep, IsForward, ResList,  user, userssid, wh, shippingDate, options) };
 					}, null);

@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service.Outbound
 
             // Stores are saved in parallel under the thread limit from CommonMethod. The login
             // user and session id are read inside each task and handed to SaveWaveDatas.
-            var models = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<Dictionary<string, List<WavePreViewDTO>>>(condatas), (item, index) =>
+            var models = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<Dictionary<string, List<WavePreViewDTO>>>(condatas, false), (item, index) =>
             {
                 return SaveWaveDatas(item, wavetemplateModel, logentity,
                                                  UserSession.UserContext.GetLoginUser(),

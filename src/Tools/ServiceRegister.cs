@@ -544,12 +544,16 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<CacheSysSetting>();
             //库位缓存
             services.AddScoped<CacheLocationData>();
+            // It has two one-argument constructors: the container builds it over the scope's repository.
+            services.RegisterType<CacheLocationData>().UsingConstructor(typeof(CrudRepositoryBase)).AsSelf().InstancePerLifetimeScope();
             //批次属性
             services.AddScoped<CacheLotData>();
             //客户商家缓存
             services.AddScoped<CacheParterData>();
             //CacheShippingOrderRelatedData
             services.AddScoped<CacheShippingOrderRelatedData>();
+            // The callers resolve the abstract ShippingOrderRelatedData: the scope's cache answers for it.
+            services.Register<SCM.WMS7.DTO.Other.ShippingOrderRelatedData>(c => c.Resolve<CacheShippingOrderRelatedData>()).InstancePerLifetimeScope();
             services.AddScoped<Common.CacheReceiptInfo>();
             //任务交互缓存数据
             services.AddScoped<CacheDeviceInteractiveTaskData>();

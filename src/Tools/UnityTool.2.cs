@@ -37,7 +37,7 @@ namespace SCM.WMS7.Service.Tools
             {
                 throw new Exception("Current WorkContext为空, 请检查调用路径, 分析WorkContext为何为NULL, 理论设计上该值不应该为NULL");
             }
-            var workContextScope = QuantumContexts.Context.CurrentWorkContext.CreateScopeWithWorkContextForNewTask();
+            var workContextScope = QuantumContexts.Context.CreateScopeWithWorkContextForNewTask();
 
             //运用新的容器分配依赖，有变动也不会影响现有对象实例
             var context = workContextScope.WorkContext.Resolve<ISwitchDbContextFactory>();
@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service.Tools
             {
                 throw new Exception("Current WorkContext为空, 请检查调用路径, 分析WorkContext为何为NULL, 理论设计上该值不应该为NULL");
             }
-            var workContextScope = QuantumContexts.Context.CurrentWorkContext.CreateScopeWithWorkContextForNewTask();
+            var workContextScope = QuantumContexts.Context.CreateScopeWithWorkContextForNewTask();
 
             //运用新的容器分配依赖，有变动也不会影响现有对象实例
             var context = workContextScope.WorkContext.Resolve<ISwitchDbContextFactory>();
@@ -106,7 +106,7 @@ namespace SCM.WMS7.Service.Tools
             {
                 throw new Exception("Current WorkContext为空, 请检查调用路径, 分析WorkContext为何为NULL, 理论设计上该值不应该为NULL");
             }
-            var workContextScope = QuantumContexts.Context.CurrentWorkContext.CreateScopeWithWorkContextForNewTask();
+            var workContextScope = QuantumContexts.Context.CreateScopeWithWorkContextForNewTask();
 
             //运用新的容器分配依赖，有变动也不会影响现有对象实例
             var context = workContextScope.WorkContext.Resolve<ISwitchDbContextFactory>();
@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service.Tools
             {
                 throw new Exception("Current WorkContext为空, 请检查调用路径, 分析WorkContext为何为NULL, 理论设计上该值不应该为NULL");
             }
-            var workContextScope = QuantumContexts.Context.CurrentWorkContext.CreateScopeWithWorkContextForNewTask();
+            var workContextScope = QuantumContexts.Context.CreateScopeWithWorkContextForNewTask();
             var context = workContextScope.WorkContext.Resolve<ISwitchDbContextFactory>();
             var cache = CacheManager.GetCache();
             var isglb = CommonMethod.IsGlobalWh(whgid);
@@ -228,7 +228,7 @@ namespace SCM.WMS7.Service.Tools
             {
                 throw new Exception("Current WorkContext为空, 请检查调用路径, 分析WorkContext为何为NULL, 理论设计上该值不应该为NULL");
             }
-            var workContextScope = QuantumContexts.Context.CurrentWorkContext.CreateScopeWithWorkContextForNewTask();
+            var workContextScope = QuantumContexts.Context.CreateScopeWithWorkContextForNewTask();
             var whModelForRequestTemp = PerRequestData.GetCallContextValue("WmsWareHouses") as DTO_WMS_WAREHOUSE_INFO;
             if (whModelForRequestTemp != null)
             {

@@ -23,16 +23,19 @@ namespace Autofac.Extras.DynamicProxy
         public static IRegistrationBuilder<TLimit, TActivatorData, TStyle> EnableInterfaceInterceptors<TLimit, TActivatorData, TStyle>(
             this IRegistrationBuilder<TLimit, TActivatorData, TStyle> builder)
         {
-            builder.OnActivating(e =>
+            // A pipeline step of the activation (as the library does), not an OnActivating handler: the handler's
+            // typed instance (the concrete class) can't hold the interface proxy that replaces it.
+            builder.ConfigurePipeline(p => p.Use(global::Autofac.Core.Resolving.Pipeline.PipelinePhase.Activation, global::Autofac.Core.Resolving.Pipeline.MiddlewareInsertionMode.StartOfPhase, (e, next) =>
             {
-                var types = e.Component.Metadata.TryGetValue(InterceptorsKey, out var value) ? (IEnumerable<Type>)value : null;
+                next(e);
+                var types = e.Registration.Metadata.TryGetValue(InterceptorsKey, out var value) ? (IEnumerable<Type>)value : null;
                 if (types == null || e.Instance == null) return;
-                var interfaces = e.Component.Services.OfType<IServiceWithType>().Select(s => s.ServiceType)
+                var interfaces = e.Registration.Services.OfType<IServiceWithType>().Select(s => s.ServiceType)
                     .Where(t => t.IsInterface && t.IsInstanceOfType(e.Instance)).Distinct().ToArray();
                 if (interfaces.Length == 0) return;
-                var interceptors = types.Select(t => (IInterceptor)(e.Context.ResolveOptional(t) ?? Activator.CreateInstance(t))).ToArray();
-                e.ReplaceInstance(Generator.CreateInterfaceProxyWithTargetInterface(interfaces[0], interfaces.Skip(1).ToArray(), e.Instance, interceptors));
-            });
+                var interceptors = types.Select(t => (IInterceptor)(e.ResolveOptional(t) ?? Activator.CreateInstance(t))).ToArray();
+                e.Instance = Generator.CreateInterfaceProxyWithTargetInterface(interfaces[0], interfaces.Skip(1).ToArray(), e.Instance, interceptors);
+            }));
             return builder;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -84,6 +85,113 @@ namespace SCM.WMS7.Tests.Jobs
             });
             Assert.Equal(orderId, id);
             return id;
+        }
+
+        public string Loc => "L" + Run;
+
+        public string Lot => "LOT" + Run;
+
+        public string Lpn => "LPN" + Run;
+
+        /// <summary>
+        /// Stock of the SKU that the allocation finds: qty on the owner's LPN in a location of its own (status OK), and
+        /// the number rules of the pick lines and the stock transactions the outbound steps write.
+        /// </summary>
+        public async Task Stock(decimal qty)
+        {
+            await Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 0, 0);" +
+                       "INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot, CONCAT('K', @lot), @o, @o, @s, @p, NOW());" +
+                       "INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot, @o, @s, @q, 0, 0, 0, 0, 0, 0);" +
+                       "INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE) " +
+                       "VALUES (@lot, CONCAT('K', @lot), @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());",
+                ("@l", Loc), ("@lot", Lot), ("@lpn", Lpn), ("@o", Owner), ("@s", Sku), ("@p", Pack), ("@q", qty));
+            InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
+            InboundData.NumberRule("INV_TRANS", "TR");
+        }
+
+        /// <summary>
+        /// The owner's SO flow takes a wave step (200) after New, for the orders created from now on; and a wave template
+        /// of its own (active, allocating when the wave runs, one wave per owner, no waybill, carton or stock-up steps);
+        /// the wave number rule.
+        /// </summary>
+        public async Task<string> WaveTemplate()
+        {
+            var template = "WT" + Run;
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-200'), @o, 200, 15, 'T1.W1');" +
+                       "UPDATE owner_op_setting SET IS_WAVE = 'Y' WHERE OOPS_GUID = @o;" +
+                       "INSERT INTO wave_template (WAVE_TEMPLATE_ID, WAVE_TEMPLATE_NAME, IS_ACTIVE, IS_WAVE_AFTER_ALLOCATE, WAVE_GEN_MODE, IS_ALLOCATE_WAYBILL, IS_ORDER_ALLOCATED, " +
+                       "IS_AUTO_GENERATE_WAVE_TASK, IS_AUTO_STOCKUP, IS_PRINT_WAYBILL, IS_ADVISE_CARTON, IS_REPLENISHMENT, CONTAINER_FULL_LOAD_RATE, ORDER_MAX_LINECOUNT, ORDER_MAX_QTY, " +
+                       "ORDER_MAX_SKUCOUNT, ORDER_MIN_LINECOUNT, ORDER_MIN_QTY, ORDER_MIN_SKUCOUNT, WAVE_ORDER_MAX_COUNT, WAVE_PRIORITY) " +
+                       "VALUES (@t, @t, 'Y', 'N', 'OWNER', 'N', 'N', 'N', 'N', 'N', 'N', 'N', 0, 0, 0, 0, 0, 0, 0, 0, 1);",
+                ("@o", Owner), ("@t", template));
+            InboundData.NumberRule("WAVE", "WV");
+            return template;
+        }
+
+        /// <summary>
+        /// The owner's SO flow takes a review step (40) after the pick, for the orders created from now on; the number
+        /// rules of the packing lists and their cartons.
+        /// </summary>
+        public async Task ReviewFlow()
+        {
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-40'), @o, 40, 35, 'T1.W1');" +
+                       "UPDATE owner_op_setting SET IS_REVIEW = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner));
+            InboundData.NumberRule("SHIPPING_PACKING", "PC");
+            InboundData.NumberRule("SHIPPING_PACKING_DETAIL", "CT");
+        }
+
+        /// <summary>
+        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP) by a stock-up rule of its own, set on
+        /// the owner and its SKU.
+        /// </summary>
+        public async Task StockupFlow()
+        {
+            await Exec("INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
+                       "UPDATE sku_rule SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
+                       "UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
+                       "UPDATE owner_op_setting SET IS_STOCKUP = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner), ("@r", "SR" + Run));
+        }
+
+        public string Carrier => "C" + Run;
+
+        /// <summary>
+        /// The owner's SO flow takes a handover step (52) after the pick, for the orders created from now on; a carrier
+        /// of its own that takes handover orders; the handover number rule.
+        /// </summary>
+        public async Task HandoverFlow()
+        {
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-52'), @o, 52, 38, 'T1.W1');" +
+                       "UPDATE owner_op_setting SET IS_HANDOVER = 'Y' WHERE OOPS_GUID = @o;" +
+                       "INSERT INTO carrier (CARRIER_ID, CARRIER_NAME, IS_GENERATE_ORDER, IS_ACTIVE) VALUES (@c, @c, 'Y', 'Y');", ("@o", Owner), ("@c", Carrier));
+            InboundData.NumberRule("HANDOVER_ORDER", "HO");
+        }
+
+        /// <summary>A new order of qty of the SKU, allocated on the stock through AllocationAppService.AutoAllocateAsPossible.</summary>
+        public async Task<string> AllocatedOrder(decimal qty)
+        {
+            var orderId = await CreateOrder(qty);
+            var result = Assert.Single((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId }));
+            Assert.Equal("Y", (string)result["IS_OK"]);
+            return orderId;
+        }
+
+        /// <summary>The order's pick lines (PICK_ID).</summary>
+        public string[] Picks(string orderId)
+        {
+            return InboundData.Rows("SELECT PICK_ID FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY PICK_ID", new { orderId })
+                .Select(r => (string)r["PICK_ID"]).ToArray();
+        }
+
+        /// <summary>A column of the order's header (shipping_order) or, with line, of its line 1 (shipping_order_detail), as a decimal.</summary>
+        public decimal Order(string orderId, string column, bool line = false)
+        {
+            return Convert.ToDecimal(InboundData.Scalar($"SELECT {column} FROM {(line ? "shipping_order_detail" : "shipping_order")} WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
+        }
+
+        /// <summary>The quantities of the stock line on the location (LOC) and the LPN, null when it has none.</summary>
+        public System.Collections.Generic.Dictionary<string, object> StockLine(string loc)
+        {
+            return StockData.Line(Lot, loc, Lpn);
         }
 
         /// <summary>POST /api/{path} with a JSON body; asserts success and gives the parsed answer (null when empty).</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -138,6 +139,147 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(30, (int)saved["STATUS"]);
             Assert.Equal("", (string)saved["LOAD_ID"]);
             Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM load_seal WHERE SEAL_ID = @s", ("@s", seal)));
+        }
+
+        [Fact]
+        public async Task O4_a_wave_run_on_an_order_allocates_it_and_binds_it_to_a_new_wave_of_the_template_once()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(4);
+
+            // One result of the wave (its id as NEW_ID), besides any of the allocation the run starts.
+            var run = Assert.Single(((JArray)await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } }))
+                .Where(r => (string)r["NEW_ID"] != null));
+            Assert.Equal("Y", (string)run["IS_OK"]);
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId AND IS_WAVE = 'Y'", new { orderId });
+            Assert.Equal((string)run["NEW_ID"], waveId);
+            Assert.Equal(template, InboundData.Scalar("SELECT WAVE_TEMPLATE_ID FROM wave WHERE WAVE_ID = @waveId", new { waveId }));
+            Assert.Equal(orderId, InboundData.Scalar("SELECT SHIPPING_ORDER_ID FROM wave_detail WHERE WAVE_ID = @waveId", new { waveId }));
+            Assert.Equal(20, await Status(data, orderId));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+
+            // An order already in a wave is not run again.
+            var again = Assert.Single((JArray)await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } }));
+            Assert.Equal("N", (string)again["IS_OK"]);
+            Assert.Equal("Outbound_001177", (string)again["ERROR_MSG"]);
+        }
+
+        [Fact]
+        public async Task O6_an_order_is_stocked_up_in_full_and_its_stock_up_step_is_done()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var orderId = await data.CreateOrder(4);
+
+            // The order line's result (the stock-up task assignment that follows answers for itself).
+            var line = Assert.Single(((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = orderId })).Where(r => (string)r["DATA_LINE_ID"] == "1.000000"));
+            Assert.Equal("Y", (string)line["IS_OK"]);
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(4m, data.Order(orderId, "STOCKUP_QTY", line: true));
+            Assert.Equal(4m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
+            Assert.Equal(30m, data.Order(orderId, "STOCKUP_STATUS_SC"));
+            Assert.Equal(30, Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = 20", new { orderId })));
+        }
+
+        [Fact]
+        public async Task O8_a_confirmed_pick_takes_the_stock_to_its_pick_location_and_a_cancelled_pick_puts_it_back()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4);
+            var pick = Assert.Single(data.Picks(orderId));
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick });
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } }))["IS_OK"]);
+            Assert.Equal(30, await Status(data, orderId));
+            Assert.Equal(4m, data.Order(orderId, "PICKED_QTY", line: true));
+            Assert.Equal(6m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]));
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/CancelPick", new { shippingorderids = orderId }))["IS_OK"]);
+            Assert.Equal(20, await Status(data, orderId));
+            Assert.Equal(0m, data.Order(orderId, "PICKED_QTY", line: true));
+            Assert.Equal(4m, data.Order(orderId, "ALLOCATED_QTY", line: true));
+            Assert.Equal(10m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task O10_a_scanned_pick_is_reviewed_into_a_carton_of_the_order_packing_list()
+        {
+            var data = await OutboundData.Create(host);
+            await data.ReviewFlow();
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(1);
+            var pick = Assert.Single(data.Picks(orderId));
+            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } });
+
+            // The scan review answers the empty message on success.
+            Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = data.Sku, weightQty = 0m }));
+            Assert.Equal(1m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick })));
+            Assert.Equal(1m, data.Order(orderId, "REVIEWED_QTY", line: true));
+            Assert.Equal(1m, StockData.Dec(InboundData.Scalar("SELECT SUM(CARTON_QTY) FROM shipping_packing_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(30, Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = 40", new { orderId })));
+
+            // The order's review step is done: a further scan is refused.
+            var (ok, error) = await data.Try("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = data.Sku, weightQty = 0m });
+            Assert.False(ok);
+            Assert.Contains("Outbound_000234", (string)error["error"]);
+            Assert.Equal(1m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick })));
+        }
+
+        [Fact]
+        public async Task O14_a_picked_order_is_shipped_its_stock_leaves_and_its_shipment_is_recorded()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4);
+            var pick = Assert.Single(data.Picks(orderId));
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick });
+            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } });
+
+            await data.Post("OutboundInfoService/Shipping", new { shippingorderids = orderId });
+            Assert.Equal(60, await Status(data, orderId));
+            Assert.Equal(4m, data.Order(orderId, "SHIPPED_QTY", line: true));
+            Assert.Equal(0m, data.Order(orderId, "PICKED_QTY", line: true));
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(SHIPPED_QTY) FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["INV_QTY"]));
+            Assert.Equal(6m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task O15_a_packed_waybill_is_scanned_onto_a_handover_order_of_its_carrier_and_handed_over()
+        {
+            var data = await OutboundData.Create(host);
+            await data.HandoverFlow();
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4);
+            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(orderId) });
+            await data.Exec("UPDATE shipping_trade_partner SET CARRIER_ID = @c WHERE SHIPPING_ORDER_ID = @id", ("@c", data.Carrier), ("@id", orderId));
+            var waybill = "WB" + data.Run;
+            await data.Post("ShippingPackingService/AddPacking", new
+            {
+                SHIPPING_PACKING_ID = "PL" + data.Run,
+                SHIPPING_ORDER_ID = orderId,
+                packingdetail = new[] { new { CARTON_NO = "CN" + data.Run, WAYBILL_NO = waybill, SHIPPING_ORDER_ID = orderId, packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = "CN" + data.Run, SKU_ID = data.Sku, PACKING_QTY = 4m } } } }
+            });
+            var handoverId = (string)await data.Post("HandoverOrderService/AddHandoverOrder", new { CARRIER_ID = data.Carrier, HANDOVER_STATUS = "10" });
+
+            Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/ExecuteScanHandover", new { handoverId, waybillNo = waybill, caseNo = "" }))["IS_OK"]);
+            Assert.Equal(orderId, InboundData.Scalar("SELECT SHIPPING_ORDER_ID FROM handover_order_detail WHERE HANDOVER_ID = @handoverId AND WAYBILL_NO = @waybill", new { handoverId, waybill }));
+            var (ok, error) = await data.Try("HandoverOrderService/ExecuteScanHandover", new { handoverId, waybillNo = waybill, caseNo = "" });
+            Assert.False(ok);
+            Assert.Contains(waybill, (string)error["error"]);
+
+            Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/HandoverConfirm", new { handoverId, HandoverType = "WaybillNo" }))["IS_OK"]);
+            Assert.Equal("50", InboundData.Scalar("SELECT HANDOVER_STATUS FROM handover_order WHERE HANDOVER_ID = @handoverId", new { handoverId }));
+            Assert.Equal(52, await Status(data, orderId));
+            Assert.Equal(30, Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = 52", new { orderId })));
         }
 
         private static async Task<int> Status(OutboundData data, string orderId)

@@ -15,6 +15,12 @@ namespace SCM.WMS7.Service.Common.Cache
         private generate_task_rule taskRule;
         private List<generate_task_rule_detail> taskRuleDetails;
 
+        /// <summary>The repository its field holds, from the container (no constructor set it).</summary>
+        public CacheGenerateTaskRuleData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         public string TaskRuleId { get; private set; }
 
         public bool IsRegistered

@@ -36,6 +36,8 @@ namespace SCM.WMS7.Service.Common.DataPrepare
             this.unity = unity;
             this.ownerData = unity.Resolve<CacheOwnerInfo>();
             this.nextNumProvide = unity.Resolve<NextNumGenProvide>();
+            // The scope's order cache, which Init fills (nothing else set it).
+            this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
         }
 
         public void SetCurrentOrderId(string orderId)

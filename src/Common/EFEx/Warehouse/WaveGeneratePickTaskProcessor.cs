@@ -26,7 +26,9 @@ namespace SCM.WMS7.Service.Common.EFEx.Warehouse
         public void Init(string waveId)
         {
             WaveId = waveId;
-            var w = unitOfWork.GetByQuery<wave>(x => x.WAVE_ID == waveId).FirstOrDefault();
+            // Saved rows, read through the repository (the wrap's GetByQuery sees only rows queued, not yet saved).
+            var repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            var w = repo.GetByQuery<wave>(x => x.WAVE_ID == waveId).FirstOrDefault();
             if (w == null)
             {
                 throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("WAVE_ID"), waveId));
@@ -34,10 +36,10 @@ namespace SCM.WMS7.Service.Common.EFEx.Warehouse
             string ruleId = null;
             if (!string.IsNullOrEmpty(w.WAVE_TEMPLATE_ID))
             {
-                ruleId = unitOfWork.GetByQuery<wave_template>(x => x.WAVE_TEMPLATE_ID == w.WAVE_TEMPLATE_ID)
+                ruleId = repo.GetByQuery<wave_template>(x => x.WAVE_TEMPLATE_ID == w.WAVE_TEMPLATE_ID)
                     .Select(x => x.GENERATE_TASK_RULE_ID).FirstOrDefault();
             }
-            List<string> orderIds = unitOfWork.GetByQuery<wave_detail>(x => x.WAVE_ID == waveId)
+            List<string> orderIds = repo.GetByQuery<wave_detail>(x => x.WAVE_ID == waveId)
                 .Select(x => x.SHIPPING_ORDER_ID).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
             cacheTaskRuleData.Register(ruleId);
             Init(ruleId, orderIds);

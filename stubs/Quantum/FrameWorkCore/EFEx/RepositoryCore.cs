@@ -357,6 +357,14 @@ namespace Quantum.FrameWorkCore.EFEx
                 dp.Add("p" + i, v is global::System.Enum e ? Convert.ToInt64(e, CultureInfo.InvariantCulture) : v);
                 return "@p" + i;
             });
+            // As EF's raw SQL, the values are also parameters @p0, @p1 ... that the text may name itself.
+            for (int i = 0; i < positional.Length; i++)
+            {
+                if (!dp.ParameterNames.Contains("p" + i) && Regex.IsMatch(text, @"@p" + i + @"(?!\d)"))
+                {
+                    dp.Add("p" + i, positional[i] is global::System.Enum e ? Convert.ToInt64(e, CultureInfo.InvariantCulture) : positional[i]);
+                }
+            }
             return (text, dp);
         }
 
