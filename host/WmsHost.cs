@@ -110,6 +110,7 @@ namespace SCM.WMS7.Host
             // The copilot's model (src/LargeLanguageModel), at the address ApiUrls:SCM.RoleManage.Apis names.
             app.MapCopilotStandIn();
             app.MapDanNiaoStandIn();
+            app.MapRoleManageStandIn();
             return app;
         }
 
