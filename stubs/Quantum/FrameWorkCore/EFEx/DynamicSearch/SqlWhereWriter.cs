@@ -60,7 +60,10 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
         private static string Column(ConditionItem item)
         {
             var field = Identifier(QueryableSearcher.FieldName(item.Field));
-            return string.IsNullOrWhiteSpace(item.Prefix) ? field : Identifier(item.Prefix.Trim()) + "." + field;
+            // A field written table.COLUMN keeps its table (a joined query needs it), unless a Prefix names one.
+            var dot = item.Field.Trim().LastIndexOf('.');
+            var prefix = !string.IsNullOrWhiteSpace(item.Prefix) ? item.Prefix.Trim() : dot > 0 ? item.Field.Trim().Substring(0, dot) : null;
+            return prefix == null ? field : Identifier(prefix) + "." + field;
         }
 
         private static string Identifier(string name)
