@@ -1,4 +1,7 @@
+using System.Linq;
 using System.Threading.Tasks;
+using SCM.StandIns;
+using SCM.WebWork.DTO.Edit;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static SCM.WMS7.Tests.Jobs.MasterData;
@@ -17,6 +20,51 @@ namespace SCM.WMS7.Tests.Jobs
         public AnalysisLabourJobTests(HostFixture host)
         {
             this.host = host;
+        }
+
+        /// <summary>The job and trigger the job manager's stand-in keeps for a rule (JOB_NAME ends in the rule id).</summary>
+        private static (QrtzJobDetailsEditDTO job, QrtzTriggersEditDTO trigger, string status) KeptJob(string ruleId)
+        {
+            var job = SuiteStore.All<QrtzJobDetailsEditDTO>().SingleOrDefault(j => j.JOB_NAME.EndsWith("-" + ruleId));
+            var trigger = SuiteStore.All<QrtzTriggersEditDTO>().SingleOrDefault(t => t.JOB_NAME == job?.JOB_NAME);
+            return (job, trigger, SuiteStore.All<ScheduleJobStatus>().SingleOrDefault(s => s.JobName == job?.JOB_NAME)?.Status);
+        }
+
+        private static object WarningRule(string id, string timer, string active = "Y") =>
+            new { EARLY_WARNING_RULE_ID = id, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "Expire", TIMER_ID = timer, IS_ACTIVE = active };
+
+        [Fact]
+        public async Task A1_an_early_warning_rule_gets_a_scheduled_job_on_its_configured_timer_and_an_unknown_timer_is_refused()
+        {
+            var id = Key("EW");
+            await host.Client.Post("EarlyWarningRuleAppService/Create", WarningRule(id, "DAILY"));
+            Assert.Equal("DAILY", await Scalar("SELECT TIMER_ID FROM early_warning_rule WHERE EARLY_WARNING_RULE_ID = @id", ("@id", id)));
+            // The trigger comes from the configuration service's timer (host settings Suite:TriggerSettings).
+            var (job, trigger, _) = KeptJob(id);
+            Assert.Equal(id, job.JobParameters["RULE_ID"]);
+            Assert.Equal("CRON", trigger.TRIGGER_TYPE);
+            Assert.Equal("0 0 2 * * ?", trigger.CRON_EXPRESSION);
+
+            var other = Key("EW");
+            var (ok, text) = await host.Client.TryPost("EarlyWarningRuleAppService/Create", WarningRule(other, "NOTIMER"));
+            Assert.False(ok);
+            Assert.Contains("NOTIMER", text);
+            Assert.Null(await Scalar("SELECT TIMER_ID FROM early_warning_rule WHERE EARLY_WARNING_RULE_ID = @id", ("@id", other)));
+        }
+
+        [Fact]
+        public async Task P3_a_rule_job_is_paused_started_and_deleted_with_its_rule()
+        {
+            var id = Key("EW");
+            await host.Client.Post("EarlyWarningRuleAppService/Create", WarningRule(id, "DAILY"));
+            await host.Client.Post("EarlyWarningRuleAppService/Edit", WarningRule(id, "DAILY", "N"));
+            Assert.Equal("N", KeptJob(id).status);
+            await host.Client.Post("EarlyWarningRuleAppService/Edit", WarningRule(id, "DAILY", "Y"));
+            Assert.Equal("Y", KeptJob(id).status);
+
+            await host.Client.Post("EarlyWarningRuleAppService/Delete", new { ruleIds = new[] { id } });
+            Assert.Null(KeptJob(id).job);
+            Assert.Null(KeptJob(id).trigger);
         }
 
         [Fact]

@@ -28,6 +28,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task V1_a_vas_order_takes_the_active_classes_of_the_configuration_service_and_refuses_two_of_one_group()
+        {
+            var data = await OutboundData.Create(host);
+            InboundData.NumberRule("VAS_ORDER", "VO");
+            // The classes come from the configuration service's stand-in (host settings Suite:VasClasses): WASH is inactive.
+            var id = (string)await data.Post("VasOrderService/CreateVasOrder", new { OWNER_ID = data.Owner, VAS_CLASS_TYPE = "PACK,LABEL,WASH" });
+            Assert.Equal(data.Owner, await data.Scalar("SELECT OWNER_ID FROM vas_order WHERE VAS_ORDER_ID = @id", ("@id", id)));
+            Assert.Equal(2L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM vas_class_type WHERE VAS_ORDER_ID = @id", ("@id", id))));
+            Assert.Equal("Label", await data.Scalar("SELECT VAS_WORK_NAME FROM vas_class_type WHERE VAS_ORDER_ID = @id AND GROUP_ID = 'G1'", ("@id", id)));
+
+            var (ok, error) = await data.Try("VasOrderService/CreateVasOrder", new { OWNER_ID = data.Owner, VAS_CLASS_TYPE = "LABEL,RELABEL" });
+            Assert.False(ok);
+            Assert.Contains("VAS_000246", (string)error["error"]);
+        }
+
+        [Fact]
         public async Task V2_a_standard_assembly_order_takes_its_component_lines_from_the_active_bom()
         {
             var data = await OutboundData.Create(host);
