@@ -112,6 +112,7 @@ namespace SCM.WMS7.Host
             app.MapDanNiaoStandIn();
             app.MapRoleManageStandIn();
             app.MapConfigrationStandIn();
+            app.MapSapInvStandIn();
             return app;
         }
 
