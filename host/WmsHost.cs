@@ -111,6 +111,7 @@ namespace SCM.WMS7.Host
             app.MapCopilotStandIn();
             app.MapDanNiaoStandIn();
             app.MapRoleManageStandIn();
+            app.MapDecStandIn();
             return app;
         }
 

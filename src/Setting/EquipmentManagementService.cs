@@ -39,10 +39,14 @@ namespace SCM.WMS7.Service.Setting
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public EquipmentManagementService(BaseDataServiceEx baseDataEx, UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap)
+        public EquipmentManagementService(BaseDataServiceEx baseDataEx, UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> unitofWorkWrap,
+            CrudRepositoryBase crud, UnitOfWork<WMS7.Model.Models.scmwmsContext> unitofWork, IWmsWorkContext unity)
         {
             this._baseDataEx = baseDataEx;
             this.unitofWorkWrap = unitofWorkWrap;
+            this._crud = crud;
+            this._unitofWork = unitofWork;
+            this._unity = unity;
         }
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext>();
         private BaseService baseService;
