@@ -113,6 +113,7 @@ namespace SCM.WMS7.Host
             app.MapRoleManageStandIn();
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
+            app.MapDecStandIn();
             return app;
         }
 
