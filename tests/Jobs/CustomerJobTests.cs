@@ -189,6 +189,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K11_MIVETRO_batch_closing_all_lines_of_an_order_closes_the_order_and_a_started_line_is_refused()
+        {
+            var external = Key("EXT");
+            var order = ShippingOrder(2, external);
+
+            await Post("MIVETROService/BatchCloseShippingOrderDetails", new[] { new { EXTERNAL_ORDER_ID = external, EXTERNAL_LINE_ID = 1m } });
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+            await Post("MIVETROService/BatchCloseShippingOrderDetails", new[] { new { EXTERNAL_ORDER_ID = external, EXTERNAL_LINE_ID = 2m } });
+
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order AND LINE_ID = 2", new { order })));
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+
+            var started = Key("EXT");
+            var other = ShippingOrder(1, started);
+            Exec("UPDATE shipping_order_detail SET STOCKUP_QTY = 1 WHERE SHIPPING_ORDER_ID = @other", new { other });
+            Assert.Contains("存在进行的状态不能关闭", await Refusal("MIVETROService/BatchCloseShippingOrderDetails", new[] { new { EXTERNAL_ORDER_ID = started, EXTERNAL_LINE_ID = 1m } }));
+        }
+
+        [Fact]
         public async Task K12_CFB_a_picked_label_is_bound_to_a_collection_location_and_an_unpicked_one_is_refused()
         {
             var key = Key("");

@@ -166,7 +166,8 @@ namespace SCM.WMS7.Service.Common.Subscriber
                 {
                     BussnessId = GetIdVal(obj, type),
                     OperationModule = ToEnum<SCM.WMS7.Service.OperationLog.OperationModule>((string)((dynamic)this._fieldModifyConfig2[type]).Log.Item1),
-                    OperationLog = global::Newtonsoft.Json.JsonConvert.SerializeObject(changes)
+                    // The log text names each field as a #key# (the form UdfOperationProcessor reads), then its old and new value.
+                    OperationLog = string.Join(",", changes.Select(c => "#" + c.Key + "#:" + c.Value[0] + "->" + c.Value[1]))
                 });
             }
         }

@@ -1,12 +1,15 @@
 // Stand-in for another system of the suite: the copilot's large language model behind the role-management
 // open API (POST {SCM.RoleManage.OpenApi}/mapi/scm-copilot/default/assistant/chat_completions), which can't
 // be had. The host maps it at this machine. It understands nothing: it answers each chat with the last
-// user message it was sent, as the assistant's message (choices[0].message.content).
+// user message it was sent, as the assistant's message (choices[0].message.content). The address comes from the
+// setting ApiUrls:SCM.RoleManage.Apis (the open API beside it); a host started on another port than the setting
+// names (Host:Port=0 picks a free one) points it at the port it listens on.
+using System;
 using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
 
 namespace SCM.StandIns
@@ -14,8 +17,9 @@ namespace SCM.StandIns
     public static class CopilotStandIn
     {
         public const string Path = "/SCM.RoleManage.OpenApi/mapi/scm-copilot/default/assistant/chat_completions";
+        public const string Setting = "ApiUrls:SCM.RoleManage.Apis";
 
-        public static void MapCopilotStandIn(this IEndpointRouteBuilder app)
+        public static void MapCopilotStandIn(this WebApplication app)
         {
             app.MapPost(Path, async (HttpContext context) =>
             {
@@ -26,6 +30,14 @@ namespace SCM.StandIns
                 context.Response.ContentType = "application/json";
                 await context.Response.WriteAsync(answer.ToString());
             });
+            app.Lifetime.ApplicationStarted.Register(() => FollowListeningPort(app));
+        }
+
+        private static void FollowListeningPort(WebApplication app)
+        {
+            var listening = app.Urls.Select(u => new Uri(u)).FirstOrDefault();
+            if (listening != null && Uri.TryCreate(app.Configuration[Setting], UriKind.Absolute, out var url) && url.IsLoopback && url.Port != listening.Port)
+                app.Configuration[Setting] = new UriBuilder(url) { Port = listening.Port }.Uri.ToString().TrimEnd('/');
         }
     }
 }

@@ -1,0 +1,55 @@
+using System;
+using System.Threading.Tasks;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.MasterData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Rent billing (JOBS.md B5) over HTTP: a rent contract saved by BillingRentService.SaveBillingRent, read
+    /// back from the database by its own key.
+    /// </summary>
+    [Collection("host")]
+    public class BillingRentJobTests
+    {
+        private readonly HostFixture host;
+
+        public BillingRentJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public async Task B5_a_rent_contract_is_saved_active_with_its_detail_and_one_for_an_unknown_owner_is_refused()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var rent = Key("RENT");
+            var answer = (string)await client.Post("BillingRentService/SaveBillingRent", new
+            {
+                RENT_ID = rent,
+                CHARGE_OBJECT_ID = owner,
+                EFFECTIVE_DATE = DateTime.Today,
+                EXPIRATION_DATE = DateTime.Today.AddYears(1),
+                RentDetailList = new[] { new { RENT_ID = rent, LINE_ID = 1, RENT_LOCATION = "A01", CHARGE_TYPE_SC = "RENT", RENT_QTY = 2, UNIT_PRICE = 50, RENT_AMOUNT = 100 } }
+            });
+            Assert.Equal("", answer);
+
+            Assert.Equal(owner, (string)await Scalar("SELECT CHARGE_OBJECT_ID FROM billing_rent WHERE RENT_ID = @id", ("@id", rent)));
+            Assert.Equal(10m, Convert.ToDecimal(await Scalar("SELECT STATUS FROM billing_rent WHERE RENT_ID = @id", ("@id", rent))));
+            Assert.Equal(100m, Convert.ToDecimal(await Scalar("SELECT RENT_AMOUNT FROM billing_rent_detail WHERE RENT_ID = @id AND RENT_LOCATION = 'A01'", ("@id", rent))));
+
+            // A charge object that is no owner is refused with its message, and nothing is saved.
+            var unknown = Key("RENT");
+            Assert.Contains("Billing_000050", (string)await client.Post("BillingRentService/SaveBillingRent", new
+            {
+                RENT_ID = unknown,
+                CHARGE_OBJECT_ID = "X" + owner,
+                EFFECTIVE_DATE = DateTime.Today,
+                EXPIRATION_DATE = DateTime.Today.AddYears(1),
+                RentDetailList = new object[0]
+            }));
+            Assert.Null(await Scalar("SELECT RENT_ID FROM billing_rent WHERE RENT_ID = @id", ("@id", unknown)));
+        }
+    }
+}
