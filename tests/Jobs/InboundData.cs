@@ -121,9 +121,10 @@ namespace SCM.WMS7.Tests.Jobs
             return lot;
         }
 
-        /// <summary>The number rules receiving takes its lots and pallets from (kept if they exist).</summary>
+        /// <summary>The number rules receiving takes its lots, pallets and stock transactions from (kept if they exist).</summary>
         public static void ReceivingRules()
         {
+            NumberRule("INV_TRANS", "TR");
             NumberRule("LOT_KEY_ATTRIBUTE", "KL");
             NumberRule("LOT_ATTRIBUTE", "LT");
             NumberRule("RECEIPT_DETAIL_LPN", "RL");

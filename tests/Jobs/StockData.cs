@@ -21,9 +21,13 @@ namespace SCM.WMS7.Tests.Jobs
             return (goods, NewStock(goods, qty, lpn), lpn);
         }
 
-        /// <summary>Stock of an outbound owner's SKU (OutboundData): qty on a new location and LPN; location, lot and LPN returned.</summary>
+        /// <summary>
+        /// Stock of an outbound owner's SKU (OutboundData): qty on a new location and LPN, and the number rule of the
+        /// pick lines an allocation of it makes (SHIPPING_PICK_DETAIL); location, lot and LPN returned.
+        /// </summary>
         public static (string loc, string lot, string lpn) StockFor(OutboundData data, decimal qty)
         {
+            NumberRule("SHIPPING_PICK_DETAIL", "PK");
             var loc = Key("L");
             Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@loc, @loc, 'Y', 'OK', 'Y', 'Y', 0, 0)", new { loc });
             var lpn = Key("LPN");

@@ -99,6 +99,7 @@ namespace SCM.WMS7.Tests.Jobs
         {
             NumberRule("INV_TRANSFER", "TF");
             ReceivingRules();
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
             var (goods, lot, lpn) = NewStockLine(10);
             object Order(decimal qty) => new
             {
