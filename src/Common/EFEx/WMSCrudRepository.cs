@@ -19,7 +19,7 @@ namespace SCM.WMS7.Service.Common.EFEx
 {
     public class WMSCrudRepository : CrudRepositoryBase
     {
-        private OrderChangeSubscriber changeSubscriber;
+        private OrderChangeSubscriber changeSubscriber = new OrderChangeSubscriber();
         private string orderBySql;
         private List<Tuple<string, object>> searchParams;
         private List<object> SpecSeatchParams;
