@@ -112,7 +112,7 @@ namespace SCM.WMS7.Tests.Jobs
             var (fresh, reworked) = ("Q" + key, "R" + key);
             Exec("INSERT INTO sku_tc_qr (QR_NUMBER, SKU_ID, LINE_ID, WORK_TIME) VALUES (@fresh, @sku, 1, NULL), (@reworked, @sku, 2, '2025-12-01 00:00:00')",
                 new { fresh, reworked, sku = "S" + key });
-            // "GLOBAL" is the code's own id for the user's warehouse: a named one is looked up in the suite's role service (SCM.RoleManage), which no stand-in here answers.
+            // "GLOBAL" is the code's own id for the user's warehouse (a named one is looked up in the role service; SuiteJobTests covers that path).
             object Update(object reworkTimes) => new
             {
                 whgid = "GLOBAL", orderId = "MO" + key, prodLine = "L1", serialNoList = new[] { fresh, reworked },
