@@ -20,8 +20,8 @@ namespace SCM.WMS7.Service.Common.EFEx.Warehouse
         public string WaveId { get; private set; }
 
         /// <summary>
-        /// Reads the wave, its template's GENERATE_TASK_RULE_ID and the wave's order ids, then
-        /// initialises the generator with them.
+        /// Reads the wave and its template's GENERATE_TASK_RULE_ID, then initialises the generator
+        /// with them and the wave's id.
         /// </summary>
         public void Init(string waveId)
         {
@@ -39,10 +39,9 @@ namespace SCM.WMS7.Service.Common.EFEx.Warehouse
                 ruleId = repo.GetByQuery<wave_template>(x => x.WAVE_TEMPLATE_ID == w.WAVE_TEMPLATE_ID)
                     .Select(x => x.GENERATE_TASK_RULE_ID).FirstOrDefault();
             }
-            List<string> orderIds = repo.GetByQuery<wave_detail>(x => x.WAVE_ID == waveId)
-                .Select(x => x.SHIPPING_ORDER_ID).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
             cacheTaskRuleData.Register(ruleId);
-            Init(ruleId, orderIds);
+            // The task repositories take the wave's own id (WavePickTaskRepositoryBase matches it against SHIPPING_ORDER.WAVE_ID).
+            Init(ruleId, new List<string> { waveId });
         }
     }
 }
