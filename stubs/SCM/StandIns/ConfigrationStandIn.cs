@@ -29,7 +29,7 @@ namespace SCM.StandIns
         {
             Map(app, "BaseInfo/GetVasClassList", v => SearchFilter.Apply(Listed<SuiteVasClass>(app, "VasClasses"), v.ToObject<Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters>()));
             Map(app, "TriggerSetting/Search", v => SearchFilter.Apply(Listed<SuiteTriggerSetting>(app, "TriggerSettings"), v.ToObject<Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters>()));
-            app.Lifetime.ApplicationStarted.Register(() => FollowListeningPort(app));
+            app.FollowListeningPort(Setting);
         }
 
         /// <summary>The records the "Suite" settings list under the name; none when it is absent.</summary>
@@ -48,13 +48,6 @@ namespace SCM.StandIns
                 context.Response.ContentType = "application/json; charset=utf-8";
                 await context.Response.WriteAsync(result.ToString());
             });
-        }
-
-        private static void FollowListeningPort(WebApplication app)
-        {
-            var listening = app.Urls.Select(u => new Uri(u)).FirstOrDefault();
-            if (listening != null && Uri.TryCreate(app.Configuration[Setting], UriKind.Absolute, out var url) && url.IsLoopback && url.Port != listening.Port)
-                app.Configuration[Setting] = new UriBuilder(url) { Port = listening.Port }.Uri.ToString().TrimEnd('/');
         }
     }
 }

@@ -30,14 +30,7 @@ namespace SCM.StandIns
                 context.Response.ContentType = "application/json";
                 await context.Response.WriteAsync(answer.ToString());
             });
-            app.Lifetime.ApplicationStarted.Register(() => FollowListeningPort(app));
-        }
-
-        private static void FollowListeningPort(WebApplication app)
-        {
-            var listening = app.Urls.Select(u => new Uri(u)).FirstOrDefault();
-            if (listening != null && Uri.TryCreate(app.Configuration[Setting], UriKind.Absolute, out var url) && url.IsLoopback && url.Port != listening.Port)
-                app.Configuration[Setting] = new UriBuilder(url) { Port = listening.Port }.Uri.ToString().TrimEnd('/');
+            app.FollowListeningPort(Setting);
         }
     }
 }

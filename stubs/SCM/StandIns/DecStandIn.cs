@@ -28,7 +28,7 @@ namespace SCM.StandIns
         {
             Map(app, "WES/SendTask2Wcs");
             Map(app, "Outbound/HttpFeedback");
-            app.Lifetime.ApplicationStarted.Register(() => FollowListeningPort(app));
+            app.FollowListeningPort(Setting, trimEndSlash: false);
         }
 
         private static void Map(WebApplication app, string method)
@@ -44,13 +44,6 @@ namespace SCM.StandIns
                 context.Response.ContentType = "application/json; charset=utf-8";
                 await context.Response.WriteAsync(result.ToString());
             });
-        }
-
-        private static void FollowListeningPort(WebApplication app)
-        {
-            var listening = app.Urls.Select(u => new Uri(u)).FirstOrDefault();
-            if (listening != null && Uri.TryCreate(app.Configuration[Setting], UriKind.Absolute, out var url) && url.IsLoopback && url.Port != listening.Port)
-                app.Configuration[Setting] = new UriBuilder(url) { Port = listening.Port }.Uri.ToString();
         }
     }
 }

@@ -40,7 +40,7 @@ namespace SCM.StandIns
             Map(app, "GetWHConfigData", v => Paged(v, search => SearchFilter.Apply(SuiteSettings.Warehouses, search)));
             Map(app, "GetUsers", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetUsers(ref search)));
             Map(app, "GetQueryRoleModeList", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetQueryRoleModeList(ref search)));
-            app.Lifetime.ApplicationStarted.Register(() => FollowListeningPort(app));
+            app.FollowListeningPort(Setting);
         }
 
         private static void Map(WebApplication app, string method, Func<JToken, object> answer)
@@ -60,13 +60,6 @@ namespace SCM.StandIns
         {
             var search = v.ToObject<SearchParameters>() ?? new SearchParameters();
             return new { ListValue = rows(search), Page = search.PageInfo };
-        }
-
-        private static void FollowListeningPort(WebApplication app)
-        {
-            var listening = app.Urls.Select(u => new Uri(u)).FirstOrDefault();
-            if (listening != null && Uri.TryCreate(app.Configuration[Setting], UriKind.Absolute, out var url) && url.IsLoopback && url.Port != listening.Port)
-                app.Configuration[Setting] = new UriBuilder(url) { Port = listening.Port }.Uri.ToString().TrimEnd('/');
         }
     }
 }
