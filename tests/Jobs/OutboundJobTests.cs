@@ -167,6 +167,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O7_a_waves_pick_tasks_are_generated_from_its_picks()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(4);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            InboundData.NumberRule("WAVE_PICK_TASK", "WT");
+
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
+            var task = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            Assert.NotNull(task);
+            Assert.Equal(template, InboundData.Scalar("SELECT GENERATE_TASK_RULE_ID FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
+            Assert.Equal("Y", InboundData.Scalar("SELECT IS_GENERATED_TASK FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
+        }
+
+        [Fact]
         public async Task O6_an_order_is_stocked_up_in_full_and_its_stock_up_step_is_done()
         {
             var data = await OutboundData.Create(host);
