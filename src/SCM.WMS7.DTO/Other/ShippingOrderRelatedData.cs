@@ -798,11 +798,17 @@ namespace SCM.WMS7.DTO.Other
             stockupMaxLineIds = maxLineIds;
         }
 
-        /// <summary>The current order as an edit DTO (the header's columns copied by name).</summary>
+        /// <summary>
+        /// The current order as an edit DTO: its receiver's (trade partner) columns, then the header's, copied by name
+        /// (the header's win where both have a column).
+        /// </summary>
         public virtual ShippingOrderEditDTO BuildOrderDTO()
         {
             var header = GetOrder();
-            return header == null ? null : CopyByName(header, new ShippingOrderEditDTO());
+            if (header == null)
+                return null;
+            var partner = GetParter();
+            return CopyByName(header, partner == null ? new ShippingOrderEditDTO() : CopyByName(partner, new ShippingOrderEditDTO()));
         }
 
         /// <summary>A line of the current order as an edit DTO (its columns copied by name).</summary>
