@@ -110,6 +110,8 @@ namespace SCM.WMS7.Host
             // The copilot's model (src/LargeLanguageModel), at the address ApiUrls:SCM.RoleManage.Apis names.
             app.MapCopilotStandIn();
             app.MapDanNiaoStandIn();
+            app.MapJdStandIn();
+            app.MapSfStandIn();
             app.MapRoleManageStandIn();
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();

@@ -395,6 +395,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             string format, string timeStamp, string version, string sign, bool isPrint = false)
         {
             Dictionary<string, string> param = new Dictionary<string, string>();
+            // The order JSON comes first: a JSON post (SetHttpInfo) sends the first value alone as its body.
+            param.Add("param_json", format);
             param.Add("app_key", appKey);
             param.Add("access_token", accessToken);
             // Print requests leave out "method" because their signature covers LOP-DN instead.
@@ -402,7 +404,6 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             {
                 param.Add("method", method);
             }
-            param.Add("param_json", format);
             param.Add("timestamp", timeStamp);
             param.Add("v", version);
             param.Add("sign", sign);

@@ -407,7 +407,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             {
                 if (_order == null)
                 {
-                    _order = orderCache.BuildOrderDTO();
+                    // The header with its receiver (trade partner) columns, which the phone check reads.
+                    _order = AutoMapperTool.Map(orderCache.GetParter(), orderCache.BuildOrderDTO());
                 }
                 if (_carrier == null)
                 {
