@@ -407,8 +407,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             {
                 if (_order == null)
                 {
-                    // The header with its receiver (trade partner) columns, which the phone check reads.
-                    _order = AutoMapperTool.Map(orderCache.GetParter(), orderCache.BuildOrderDTO());
+                    _order = orderCache.BuildOrderDTO();
                 }
                 if (_carrier == null)
                 {
