@@ -110,6 +110,13 @@ namespace SCM.WMS7.Host
             // The copilot's model (src/LargeLanguageModel), at the address ApiUrls:SCM.RoleManage.Apis names.
             app.MapCopilotStandIn();
             app.MapDanNiaoStandIn();
+            app.MapYunDaStandIn();
+            app.MapYuanTongStandIn();
+            app.MapBestStandIn();
+            app.MapKuaYueStandIn();
+            app.MapShenTongStandIn();
+            app.MapZhongTongStandIn();
+            app.MapKuaiDiNiaoStandIn();
             app.MapRoleManageStandIn();
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();

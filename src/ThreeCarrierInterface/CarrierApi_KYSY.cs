@@ -334,9 +334,10 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 throw new BusinessException($"接口请求有误，错误信息：{resp.msg}");
             }
 
+            // Other calls get the first waybill number only (as CarrierApi_JDKD does); interface calls the raw reply.
             if (!Request.IsInterfaceInvoke)
             {
-                return null;
+                return new Result<string>() { flag = resp.data?.success?.Count > 0, data = resp.data?.success?.FirstOrDefault()?.waybillNumber, msg = resp.data?.failure?.FirstOrDefault()?.message ?? resp.msg };
             }
 
             // Codes 6000 to 6003 are turned into a failed Result even when success is true.

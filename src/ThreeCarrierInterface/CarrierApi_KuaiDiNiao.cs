@@ -127,6 +127,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                     }
                 }
 
+                // A waybill asked per order (not per carton) comes with no packing lines.
+                _packingDetailList = _packingDetailList ?? new List<ShippingPackingDetailListQueryDTO>();
                 // Distinct SKU names in the packing list. The count decides whether the owner's
                 // product category or the first SKU name is used.
                 var packingDetailGroupBySkuName = _packingDetailList.GroupBy(s => new { SKU_NAME = s.SKU_NAME })
