@@ -112,6 +112,13 @@ namespace SCM.WMS7.Host
             app.MapDanNiaoStandIn();
             app.MapJdStandIn();
             app.MapSfStandIn();
+            app.MapYunDaStandIn();
+            app.MapYuanTongStandIn();
+            app.MapBestStandIn();
+            app.MapKuaYueStandIn();
+            app.MapShenTongStandIn();
+            app.MapZhongTongStandIn();
+            app.MapKuaiDiNiaoStandIn();
             app.MapRoleManageStandIn();
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
