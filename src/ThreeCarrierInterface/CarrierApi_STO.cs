@@ -342,8 +342,6 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 if (_order == null)
                 {
                     _order = orderCache.BuildOrderDTO();
-                    // The receiver's phone and fax are on the trade partner row (merged as InitReplaceObjs merges it).
-                    AutoMapperTool.Map<shipping_trade_partner, ShippingOrderEditDTO>(orderCache.GetParter(), _order);
                 }
 
 
