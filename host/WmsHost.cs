@@ -114,6 +114,13 @@ namespace SCM.WMS7.Host
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
             app.MapDecStandIn();
+            app.MapCaiNiaoStandIn();
+            app.MapDouYinStandIn();
+            app.MapDWStandIn();
+            app.MapKOPStandIn();
+            app.MapPinDuoDuoStandIn();
+            app.MapVipShopStandIn();
+            app.MapWxVideoStandIn();
             return app;
         }
 

@@ -1,0 +1,75 @@
+// Stand-in for an outside server: the DouYin (Douyin e-commerce) open platform's logistics API, which can't be had.
+// src/ThreeCarrierInterface/CarrierApi_DouYin.GetWayBill (platform DouYin) posts a form (app_key, method
+// logistics.newCreateOrder, access_token, param_json, timestamp, v, sign) to the carrier interface's
+// CARRIER_INTERFACE_URL followed by "logistics/newCreateOrder"; the host maps it at this machine, so that URL is
+// this machine's Path. It checks no key, token or signature: for each of param_json's order_infos it answers an
+// ebill_infos entry (its order_id and pack_id, and a track_no drawn from that entry's text: the same text, the same
+// number), or an err_infos entry for an entry without order_id; a request without param_json's order_infos is
+// refused (err_no not 0). These are the fields the client reads (err_no, message, data.ebill_infos, data.err_infos).
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace SCM.StandIns
+{
+    public static class DouYinStandIn
+    {
+        /// <summary>The base the carrier interface names; the client adds the method's path.</summary>
+        public const string Path = "/DouYin/";
+
+        public static void MapDouYinStandIn(this IEndpointRouteBuilder app)
+        {
+            app.MapPost(Path + "logistics/newCreateOrder", async (HttpContext context) =>
+            {
+                var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
+                JArray orders = null;
+                try
+                {
+                    orders = JObject.Parse(form?["param_json"].ToString() ?? "")["order_infos"] as JArray;
+                }
+                catch (JsonReaderException)
+                {
+                }
+                JObject answer;
+                if (orders == null || orders.Count == 0)
+                {
+                    answer = new JObject { ["err_no"] = 30001, ["message"] = "param_json.order_infos is required" };
+                }
+                else
+                {
+                    var bills = new JArray();
+                    var errors = new JArray();
+                    foreach (var order in orders)
+                    {
+                        if (string.IsNullOrEmpty((string)order["order_id"]))
+                        {
+                            errors.Add(new JObject { ["order_id"] = order["order_id"], ["pack_id"] = order["pack_id"], ["err_code"] = "1", ["err_msg"] = "order_id is required" });
+                            continue;
+                        }
+                        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(order.ToString(Formatting.None)));
+                        bills.Add(new JObject
+                        {
+                            ["order_id"] = order["order_id"],
+                            ["pack_id"] = order["pack_id"],
+                            ["track_no"] = "DY" + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12")
+                        });
+                    }
+                    answer = new JObject
+                    {
+                        ["err_no"] = 0,
+                        ["message"] = "success",
+                        ["log_id"] = Guid.NewGuid().ToString("N"),
+                        ["data"] = new JObject { ["ebill_infos"] = bills, ["err_infos"] = errors }
+                    };
+                }
+                context.Response.ContentType = "application/json; charset=utf-8";
+                await context.Response.WriteAsync(answer.ToString());
+            });
+        }
+    }
+}
