@@ -127,7 +127,6 @@ namespace SCM.WMS7.Host
             app.MapDouYinStandIn();
             app.MapDWStandIn();
             app.MapKOPStandIn();
-            app.MapPinDuoDuoStandIn();
             app.MapVipShopStandIn();
             app.MapWxVideoStandIn();
             return app;

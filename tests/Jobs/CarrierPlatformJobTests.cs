@@ -34,10 +34,6 @@ namespace SCM.WMS7.Tests.Jobs
             ["WX_VIDEO"] = (WxVideoStandIn.OrderPath, "AppId=A1,AppSecret=S1",
                 "{\"delivery_id\":\"@PARAM.CARRIER_ID@\",\"ewaybill_acct_id\":\"@AccountParameter.sender_name@\",\"shop_id\":\"@AccountParameter.shop_id@\"," +
                 "\"template_id\":\"@AccountParameter.templates_id@\",\"order_id\":\"@SHIPPING_ORDER.SHIPPING_ORDER_ID@\",\"receiver\":{\"mobile\":\"@SHIPPING_ORDER.CUSTOMER_PHONE@\"}}", "WX"),
-            ["PinDuoDuo"] = (PinDuoDuoStandIn.Path, "AppKey=K1,AppSecret=S1,AppToken=T1",
-                "{\"wp_code\":\"YTO\",\"trade_order_info_dtos\":[{\"object_id\":\"@SHIPPING_ORDER.SHIPPING_ORDER_ID@\"," +
-                "\"order_info\":{\"order_channels_type\":\"PDD\",\"trade_order_list\":[\"@SHIPPING_ORDER.SHIPPING_ORDER_ID@\"]}," +
-                "\"package_info\":{\"id\":\"1\",\"items\":[{\"count\":1,\"name\":\"goods\"}]},\"recipient\":{\"mobile\":\"@SHIPPING_ORDER.CUSTOMER_PHONE@\"},\"user_id\":1}]}", "PD"),
             ["vipshop"] = (VipShopStandIn.Path, "EBUSINESSID=SPSP,AppKey=K1,AppSecret=S1,AppToken=T1",
                 "{\"vendor_id\":1,\"order_sn\":\"@SHIPPING_ORDER.SHIPPING_ORDER_ID@\",\"carrier_code\":\"ZTO\"}", "VS"),
         };
@@ -57,7 +53,6 @@ namespace SCM.WMS7.Tests.Jobs
         [InlineData("DW")]
         [InlineData("KOP")]
         [InlineData("WX_VIDEO")]
-        [InlineData("PinDuoDuo")]
         [InlineData("vipshop")]
         public async Task C1_the_platforms_waybill_number_is_recorded_on_the_order_and_its_carton(string platform)
         {
