@@ -114,6 +114,10 @@ namespace SCM.WMS7.Host
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
             app.MapDecStandIn();
+            app.MapTmsStandIn();
+            app.MapAmsStandIn();
+            app.MapCloudStandIn();
+            app.MapDataBalanceStandIn();
             return app;
         }
 

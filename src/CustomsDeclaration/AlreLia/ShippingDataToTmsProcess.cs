@@ -39,12 +39,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// </summary>
         private UnitOfWork<Model.Models.scmwmsContext> unitofWork;
 
-        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        /// <summary>The services its fields hold, from the container (no constructor set them), and the order data it registers the order in.</summary>
         public ShippingDataToTmsProcess(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<Model.Models.scmwmsContext> unitofWork)
         {
             this.unity = unity;
             this.repo = repo;
             this.unitofWork = unitofWork;
+            this.shippingOrderRelatedData = unity.Resolve<global::SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+// Part of the stand-in for the appointment management system (AmsStandIn): a dock the AMS holds, with the fields
+// its dock search (SCMAppointmentService/GetDockList) answers and the service reads (DockId, DockName). The AMS's
+// docks are its own master data, which no call of the service sends it: the host or a test puts them in SuiteStore.
+namespace SCM.StandIns
+{
+    public class AmsDock
+    {
+        public string DockId { get; set; }
+        public string DockName { get; set; }
+    }
+}
