@@ -129,6 +129,10 @@ namespace SCM.WMS7.Host
             app.MapKOPStandIn();
             app.MapVipShopStandIn();
             app.MapWxVideoStandIn();
+            app.MapTmsStandIn();
+            app.MapAmsStandIn();
+            app.MapCloudStandIn();
+            app.MapDataBalanceStandIn();
             return app;
         }
 
