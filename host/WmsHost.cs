@@ -114,6 +114,7 @@ namespace SCM.WMS7.Host
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
             app.MapDecStandIn();
+            app.MapOmsStandIn();
             return app;
         }
 

@@ -28,6 +28,16 @@ namespace SCM.WMS7.Service.Inv
 {
     public partial class InvTransferService : BaseService, IInvTransferService
     {
+        /// <summary>The services its fields name, from the work context (nobody wrote the constructor), as InvMoveService's.</summary>
+        public InvTransferService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.TRANSFER_STATUS, unity);
+            _operationLogProcessor = unity.Resolve<SCM.WMS7.Service.OperationLog.IOperationLogProcessor>();
+            _wh = CommonMethod.GetWh(unity);
+        }
 
         /// <summary>
         /// 手工分配库存: the stock rows matching the search that still have a free quantity, as

@@ -1,0 +1,122 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using SCM.Configration.DTO.Query;
+using SCM.StandIns;
+using Xunit;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Jobs that call the order management system (OMS) over HTTP, answered by its stand-in (stubs/SCM/StandIns/OmsStandIn.cs):
+    /// P6's receipts sent from shipped orders, B3's withdrawal and deletion of a receivable synced to the OMS, N3's removal
+    /// of a transfer the OMS sent, and K9's (AlreLia) checked cartons. Shared setup of OutboundData.
+    /// </summary>
+    [Collection("host")]
+    public class OmsJobTests
+    {
+        private readonly HostFixture host;
+
+        public OmsJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        /// <summary>The signed-in warehouse's configuration (host settings Suite:Warehouses), as the jobs take it.</summary>
+        private JObject Warehouse()
+        {
+            var section = host.App.Configuration.GetSection("Suite:Warehouses").GetChildren().First(w => w["WH_GID"] == InboundData.Warehouse);
+            return new JObject(section.GetChildren().Select(c => new JProperty(c.Key, c.Value)));
+        }
+
+        [Fact]
+        public async Task P6_shipped_orders_are_sent_as_oms_receipts_and_marked_as_the_oms_answers()
+        {
+            var data = await OutboundData.Create(host);
+            var (factory, store) = ("F" + data.Run, "WH" + data.Run);
+            // The destination warehouse of the orders' factory and storage location, kept by the configuration service's stand-in.
+            SuiteStore.Put(new WareHouseQueryDTO { FACTORY_ID = factory, WAREHOUSE_ID = store, WH_ID = "W" + data.Run });
+            var (shipped, unpicked) = (await data.CreateOrder(4), await data.CreateOrder(4));
+            await data.Exec("UPDATE shipping_order SET EXTERNAL_ORDER_ID = CONCAT('E', SHIPPING_ORDER_ID) WHERE SHIPPING_ORDER_ID IN (@a, @b);" +
+                            "UPDATE shipping_udf SET SO_UDF6 = @f, SO_UDF7 = @w WHERE SHIPPING_ORDER_ID IN (@a, @b);" +
+                            "INSERT INTO shipping_pick_detail (PICK_ID, SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ALLOCATED_QTY, PACK_QTY, PICKED_QTY, REVIEWED_QTY, SHIPPED_QTY, SKU_PROPERTY, EA_UOM_ID, WH_ID) " +
+                            "VALUES (CONCAT('PK', @a), @a, 1, @s, 4, 4, 4, 0, 4, 'N', 'EA', 'T1.W1');",
+                ("@a", shipped), ("@b", unpicked), ("@f", factory), ("@w", store), ("@s", data.Sku));
+
+            await data.Post("BaseInfoService/ExcuteAutoCreateOMSReceiptJob", new
+            {
+                wareHouse = Warehouse(), InWhIds = "", OrderTypeSc = "", OrderStatusSc = "", IS_EDI_SYNC = "", OrderIds = shipped + "," + unpicked, ttid = "T1"
+            });
+
+            // The OMS takes the receipt of the shipped order and refuses the one without lines: sent again on a later run.
+            const string mark = "SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id";
+            Assert.Equal("Y", await data.Scalar(mark, ("@id", shipped)));
+            Assert.Equal("N", await data.Scalar(mark, ("@id", unpicked)));
+        }
+
+        [Fact]
+        public async Task B3_rolling_back_a_receivable_synced_to_the_oms_withdraws_it_there_and_clears_its_sync_mark()
+        {
+            var data = await OutboundData.Create(host);
+            var id = (string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { }, operation = "new" });
+            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = new[] { id }, status = 20, forward = true });
+            // Marked as the OMS's sync leaves it (BaseInfoService.SyncOMSBillingReceivable).
+            await data.Exec("UPDATE billing_receivable SET IS_EDI_SYNC_OMS = 'Y' WHERE RECEIVABLE_ID = @id", ("@id", id));
+            const string synced = "SELECT IS_EDI_SYNC_OMS FROM billing_receivable WHERE RECEIVABLE_ID = @id";
+
+            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = new[] { id }, status = 10, forward = false });
+
+            Assert.Equal("N", await data.Scalar(synced, ("@id", id)));
+            Assert.Equal(10m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
+        }
+
+        [Fact]
+        public async Task B3_a_receivable_synced_to_the_oms_is_deleted_there_and_here()
+        {
+            var data = await OutboundData.Create(host);
+            var id = (string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { }, operation = "new" });
+            await data.Exec("UPDATE billing_receivable SET IS_EDI_SYNC_OMS = 'Y' WHERE RECEIVABLE_ID = @id", ("@id", id));
+
+            await data.Post("ReceivableService/Delete", new { id, status = 10m });
+
+            Assert.Null(await data.Scalar("SELECT RECEIVABLE_ID FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
+        }
+
+        [Fact]
+        public async Task N3_a_new_transfer_from_the_oms_is_withdrawn_there_and_removed()
+        {
+            var data = await OutboundData.Create(host);
+            var (sent, unsent) = ("TA" + data.Run, "TB" + data.Run);
+            await data.Exec("INSERT INTO inv_transfer (TRANSFER_ID, OWNER_ID, ORDER_FROM_SC, TRANSFER_STATUS_SC, OMS_TRANSFER_ID, WH_ID) VALUES (@a, @o, 'FromOms', 10, CONCAT('OMS', @a), 'T1.W1'), (@b, @o, 'FromOms', 10, NULL, 'T1.W1');" +
+                            "INSERT INTO inv_transfer_detail (TRANSFER_ID, LINE_ID, SKU_ID) VALUES (@a, 1, @s);",
+                ("@a", sent), ("@b", unsent), ("@o", data.Owner), ("@s", data.Sku));
+
+            var removed = Assert.Single((JArray)await data.Post("InvTransferService/RemoveRetweet", new { id = sent }));
+            Assert.Equal("Y", (string)removed["IS_OK"]);
+            Assert.Null(await data.Scalar("SELECT TRANSFER_ID FROM inv_transfer WHERE TRANSFER_ID = @id", ("@id", sent)));
+            Assert.Null(await data.Scalar("SELECT TRANSFER_ID FROM inv_transfer_detail WHERE TRANSFER_ID = @id", ("@id", sent)));
+
+            // A transfer without its OMS id is refused by the OMS and kept.
+            var refused = Assert.Single((JArray)await data.Post("InvTransferService/RemoveRetweet", new { id = unsent }));
+            Assert.Equal("N", (string)refused["IS_OK"]);
+            Assert.Equal(unsent, await data.Scalar("SELECT TRANSFER_ID FROM inv_transfer WHERE TRANSFER_ID = @id", ("@id", unsent)));
+        }
+
+        [Fact]
+        public async Task K9_alrelia_reports_the_checked_cartons_of_its_packs_to_the_oms_per_pack()
+        {
+            var data = await OutboundData.Create(host);
+            var (counted, uncounted) = ("PA" + data.Run, "PB" + data.Run);
+            await data.Exec("INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES " +
+                            "(@a, '4', 12, 12, 'PL', 'PL', 12, 'T1.W1'), (@b, '4', 12, NULL, 'PL', 'PL', 12, 'T1.W1');", ("@a", counted), ("@b", uncounted));
+
+            var reported = Assert.Single((JArray)await data.Post("AlreLiaService/XySyncPackToOms", new { packids = new[] { counted } }));
+            Assert.Equal("Y", (string)reported["IS_OK"]);
+
+            // A pack without its carton quantity is refused by the OMS, with its reason.
+            var refused = Assert.Single((JArray)await data.Post("AlreLiaService/XySyncPackToOms", new { packids = new[] { uncounted } }));
+            Assert.Equal("N", (string)refused["IS_OK"]);
+            Assert.Contains("CheckedQty", (string)refused["ERROR_MSG"]);
+        }
+    }
+}
