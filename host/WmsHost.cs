@@ -133,6 +133,7 @@ namespace SCM.WMS7.Host
             app.MapAmsStandIn();
             app.MapCloudStandIn();
             app.MapDataBalanceStandIn();
+            app.MapOmsStandIn();
             return app;
         }
 
