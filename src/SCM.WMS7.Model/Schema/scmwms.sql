@@ -1336,7 +1336,7 @@ CREATE TABLE IF NOT EXISTS `carrier_waybill` (
   `PRINT_TEMPLATE` varchar(255) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SHIPPING_PACKING_ID` varchar(64) NULL,
-  `SUB_ORDER` varchar(255) NULL,
+  `SUB_ORDER` text NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WAYBILL_NO` varchar(64) NOT NULL,
