@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service
                 {
                     BussnessId = bi.RECEIVABLE_ID,
                     OperationModule = OperationModule.RECEIVABLE,
-                    OperationLog = Quantum.FrameWorkCore.WebUI.C.R("MessageService_000046")
+                    OperationLog = "#MessageService_000046#"
                 });
 
             }
