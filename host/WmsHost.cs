@@ -114,6 +114,10 @@ namespace SCM.WMS7.Host
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
             app.MapDecStandIn();
+            app.MapMitanoOpenApiStandIn();
+            app.MapPelrirelStandIn();
+            app.MapCalvinixU9StandIn();
+            app.MapLfQrPushStandIn();
             return app;
         }
 

@@ -103,6 +103,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._repo = repo;
             this._unitOfWork = unitOfWork;
             this._unitofWorkWrap = unitofWorkWrap;
+            this._whModel = unity.Resolve<WHConfigQueryDTO>();
         }
 
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap

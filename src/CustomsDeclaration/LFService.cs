@@ -112,6 +112,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             get { return unitOfWorkWrap; }
         }
 
+        /// <summary>The services its fields hold, from the work context (no constructor set them).</summary>
+        public LFService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            _wh = unity.Resolve<WHConfigQueryDTO>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+        }
+
         #endregion
 
         #region 方法

@@ -27,11 +27,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALDEFEN
         private WHConfigQueryDTO whModel;
         private IWmsWorkContext unity;
 
-        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        /// <summary>The services its fields hold (repository, work context, the DEC client and the warehouse), from the container (no constructor set them).</summary>
         public PayStatementPushProcess(CrudRepositoryBase repo, IWmsWorkContext unity)
         {
             this.repo = repo;
             this.unity = unity;
+            client = unity.Resolve<DECClient>();
+            whModel = unity.Resolve<WHConfigQueryDTO>();
         }
 
         public void Init(string id)

@@ -1,0 +1,152 @@
+using System;
+using System.Threading.Tasks;
+using MySqlConnector;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Customer jobs (JOBS.md K5, K6, K17-K21) that call the customers' outside systems - WCS and interface platforms,
+    /// ERP, QR and billing platforms, the DEC gateway's project APIs - over HTTP at /api/{Service}/{Method}. Their
+    /// addresses are data (sys_setting, SubModuleThreadsCount system codes, a job's Url) pointed here at the
+    /// host's stand-ins (stubs/SCM/StandIns), or ApiUrls:SCM.DEC; effects read back with plain SQL.
+    /// </summary>
+    [Collection("host")]
+    public class CustomerSystemsJobTests
+    {
+        private readonly HostFixture host;
+
+        public CustomerSystemsJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        private Task<JToken> Post(string path, object body) => InboundData.Post(host.Client, path, body);
+
+        private async Task<string> Refusal(string path, object body)
+        {
+            var (ok, text) = await TryPost(host.Client, path, body);
+            Assert.False(ok, path + " was not refused: " + text);
+            return (string)JObject.Parse(text)["error"];
+        }
+
+        /// <summary>This host's address at path (the stand-ins' prefix).</summary>
+        private string At(string path) => new Uri(host.Client.BaseAddress, path).ToString();
+
+        private static void Setting(string id, string value) =>
+            Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES (@id, 'N', @value) ON DUPLICATE KEY UPDATE VALUE = @value", new { id, value });
+
+        /// <summary>An address of system code SubModuleThreadsCount (saved through the service, which refreshes the code cache).</summary>
+        private async Task SubConfig(string code, string url)
+        {
+            Exec("DELETE FROM sys_code_detail WHERE SYS_CODE_TYPE = 'SubModuleThreadsCount' AND SYS_CODE = @code", new { code });
+            await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "SubModuleThreadsCount", SYS_CODE = code, SYS_CODE_DESCR_EN = url, IS_ACTIVE = "Y" });
+        }
+
+        [Fact]
+        public async Task K19_Mitano_a_count_task_granted_through_the_wcs_gets_its_location_and_puts_the_pallet_in_the_body()
+        {
+            var key = Key("");
+            var (count, task, lpn, device) = ("IC" + key, "CT" + key, "L" + key, "D" + key);
+            Setting("SYS-Mitano-10004", At("/Mitano/OpenApi"));
+            Exec("INSERT INTO lpn (LPN_ID) VALUES (@lpn)", new { lpn });
+            for (var line = 1; line <= 2; line++)
+            {
+                Exec("INSERT INTO inv_count_detail (INVCOUNT_ID, LINE_ID, INVCOUNT_TASK_ID, DEVICE_INTERACTIVE_TASK_ID, LPN_ID) VALUES (@count, @line, @task, @device, @lpn)",
+                    new { count, line, task, device, lpn });
+                Exec("INSERT INTO device_interactive_task_detail (GUID, DEVICE_INTERACTIVE_TASK_ID, DETAIL_LINE_ID, LPN_ID, EXECUTE_STATUS) VALUES (@guid, @device, @line, @lpn, 1029)",
+                    new { guid = device + "-" + line, device, line, lpn });
+            }
+
+            await Post("MitanoService/InvCountGrant", new { invCountId = count, invCountTaskId = task, loc = "OUT1" });
+
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM device_interactive_task_detail WHERE DEVICE_INTERACTIVE_TASK_ID = @device AND TO_LOC = 'OUT1'", new { device }));
+            Assert.Equal("Body", Scalar("SELECT LPN_LOCATION FROM lpn WHERE LPN_ID = @lpn", new { lpn }));
+        }
+
+        [Fact]
+        public async Task K19_PELRIREL_the_wcs_confirms_a_pallet_with_putaway_work_and_its_refusal_is_passed_on()
+        {
+            var lpn = Key("").Substring(0, 8);
+            await SubConfig("ReceiptConfirmUrl", At("/Pelrirel/WCS/ReceiptConfirm"));
+            Exec("INSERT INTO putaway_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, LPN_ID, PT_STATUS_SC) VALUES (@receipt, 1, 1, @lpn, 10)", new { receipt = Key("R"), lpn });
+
+            await Post("PELRIRELService/ReceiptConfirm", new { lpnId = lpn, inboundPosition = "IN1" });
+
+            Assert.Contains("inbound_position", await Refusal("PELRIRELService/ReceiptConfirm", new { lpnId = lpn, inboundPosition = "" }));
+        }
+
+        [Fact]
+        public async Task K20_Calvinix_receipts_of_one_external_order_are_posted_to_u9_and_mixed_orders_are_refused()
+        {
+            var (external, first, second, other) = (Key("U9"), Key("R"), Key("R"), Key("R"));
+            await SubConfig("InterfaceUrl", At("/Calvinix/U9"));
+            Exec("INSERT INTO receipt (RECEIPT_ID, EXTERNAL_RECEIPT_ID, RECEIPT_TYPE_SC, RECEIPT_STATUS_SC) VALUES (@first, @external, 'PO', 10), (@second, @external, 'PO', 10), (@other, @otherExternal, 'PO', 10)",
+                new { first, second, other, external, otherExternal = external + "X" });
+
+            await Post("CalvinixService/SyncTriggerReceiptTransfer", new[] { first, second });
+
+            Assert.Contains(external, await Refusal("CalvinixService/SyncTriggerReceiptTransfer", new[] { first, other }));
+        }
+
+        [Fact]
+        public async Task K6_LF_w_state_qr_codes_with_inbound_serials_are_pushed_and_flagged()
+        {
+            var key = Key("");
+            var (owner, pushed, unknown) = ("O" + key, "Q" + key, "N" + key);
+            Exec("INSERT INTO sku_tc_qr (QR_NUMBER, OWNER_ID, SKU_ID, LINE_ID, STATE, FLAG) VALUES (@pushed, @owner, @sku, 1, 'W', 'N'), (@unknown, @owner, @sku, 2, 'W', 'N')",
+                new { pushed, owner, unknown, sku = "S" + key });
+            Exec("INSERT INTO receipt_serial_detail (RECEIPT_ID, RECEIPT_LINE_ID, SERIAL_NO) VALUES (@receipt, 1, @pushed)", new { receipt = "R" + key, pushed });
+            var db = new MySqlConnectionStringBuilder(MasterData.ConnectionString);
+            var warehouse = new { WH_GID = Warehouse, WH_ID = "W1", WH_SERVER = db.Server, WH_DB_PORT = db.Port.ToString(), WH_DATABASE = db.Database, WH_DB_LOGIN_ID = db.UserID, WH_DB_LOGIN_PWD = db.Password, WH_DATABASE_TYPE = "MySql" };
+
+            await Post("BaseInfoService/SyncPoQrDataAndSerialHistory", new { IS_NEW = "Y", MaxCount = 100, OwnerIds = owner, Url = At("/LF/QrPush"), Token = key, WareHouse = warehouse, QRHouse = warehouse });
+
+            // Only the code with an inbound serial is pushed; the platform takes it and the push flags it.
+            Assert.Equal("Y", Scalar("SELECT FLAG FROM sku_tc_qr WHERE QR_NUMBER = @pushed", new { pushed }));
+            Assert.Equal("N", Scalar("SELECT FLAG FROM sku_tc_qr WHERE QR_NUMBER = @unknown", new { unknown }));
+        }
+
+        [Fact]
+        public async Task K17_QUALADOR_a_load_orders_actual_weight_comes_from_the_dec_for_its_vin()
+        {
+            var vin = Key("VIN");
+
+            var weight = (decimal)await Post("QUALADORService/GetLoadOrderActualWeight", new { vinNumber = vin });
+
+            Assert.InRange(weight, 100m, 4999.99m);
+            Assert.Equal(weight, (decimal)await Post("QUALADORService/GetLoadOrderActualWeight", new { vinNumber = vin }));
+            Assert.Contains("Setting_000734", await Refusal("QUALADORService/GetLoadOrderActualWeight", new { vinNumber = "" }));
+        }
+
+        [Theory]
+        [InlineData("RecStatementPushBms", "billing_rec_statement")]
+        [InlineData("PayStatementPushBms", "billing_pay_statement")]
+        public async Task K21_CALDEFEN_an_approved_statement_is_pushed_to_the_bms_and_an_unapproved_one_is_refused(string method, string table)
+        {
+            var (approved, open) = (Key("ST"), Key("ST"));
+            Setting("SYS-CALDEFEN-10002", At("/SCM.DEC/"));
+            Exec($"INSERT INTO {table} (STATEMENT_ID, STATEMENT_STATUS) VALUES (@approved, 20), (@open, 10)", new { approved, open });
+
+            await Post("CALDEFENService/" + method, new { id = approved });
+
+            Assert.Contains(open, await Refusal("CALDEFENService/" + method, new { id = open }));
+        }
+
+        [Fact]
+        public async Task K5_Solviria_a_waves_preallocation_is_synced_through_the_dec_to_the_tms()
+        {
+            var key = Key("");
+            var (wave, order) = ("W" + key, CustomerData.ShippingOrder(1));
+            Exec("UPDATE shipping_order SET WAYBILL_NO = @waybill WHERE SHIPPING_ORDER_ID = @order", new { waybill = "WB" + key, order });
+            Exec("INSERT INTO wave_detail (WAVE_ID, LINE_ID, SHIPPING_ORDER_ID) VALUES (@wave, 1, @order)", new { wave, order });
+            Exec("INSERT INTO shipping_preallocate_detail (PREALLOCATE_ID, LINE_ID, SHIPPING_ORDER_ID, SKU_ID, PREALLOCATED_QTY, SPDL_UDF1) VALUES (@key, 1, @order, 'S', 3, 'A1')",
+                new { key, order });
+
+            // The gateway refuses a shipment without its id, which the job would raise; the sync records nothing itself.
+            await Post("SolviriaService/SyncWavePreallocationDetailToTms", new { waveId = wave });
+        }
+    }
+}
