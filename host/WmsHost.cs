@@ -134,6 +134,10 @@ namespace SCM.WMS7.Host
             app.MapCloudStandIn();
             app.MapDataBalanceStandIn();
             app.MapOmsStandIn();
+            app.MapMitanoOpenApiStandIn();
+            app.MapPelrirelStandIn();
+            app.MapCalvinixU9StandIn();
+            app.MapLfQrPushStandIn();
             return app;
         }
 
