@@ -19,9 +19,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -51,27 +48,27 @@ namespace SCM.StandIns
                     answer = DeliveryOrderCreate(await new StreamReader(context.Request.Body).ReadToEndAsync());
                 else
                     answer = Error("22", "Invalid method", "isv.invalid-method", "API " + method + " is not served");
-                await Write(context, answer);
+                await StandInWaybill.Answer(context, answer);
             });
             app.MapPost(LinkPath, async (HttpContext context) =>
             {
                 var order = context.Request.HasFormContentType ? (await context.Request.ReadFormAsync())["logistics_interface"].ToString() : null;
                 var answer = string.IsNullOrEmpty(order)
                     ? new JObject { ["success"] = false, ["errorCode"] = "S01", ["errorMsg"] = "logistics_interface is required" }
-                    : new JObject { ["success"] = true, ["waybillNoInfoList"] = new JArray(new JObject { ["waybillNo"] = Number("CL", order) }) };
-                await Write(context, answer);
+                    : new JObject { ["success"] = true, ["waybillNoInfoList"] = new JArray(new JObject { ["waybillNo"] = StandInWaybill.Number("CL", order) }) };
+                await StandInWaybill.Answer(context, answer);
             });
         }
 
         /// <summary>A waybill for each trade order of the apply request.</summary>
         private static JObject WaybillGet(string request)
         {
-            var orders = Parse(request)?["trade_order_info_dtos"] as JArray;
+            var orders = StandInWaybill.Parse(request)?["trade_order_info_dtos"] as JArray;
             if (orders == null || orders.Count == 0)
                 return Error("40", "Missing required arguments", "isv.missing-parameter", "trade_order_info_dtos is required");
             var modules = new JArray(orders.Select(order =>
             {
-                var code = Number("CN", order.ToString(Formatting.None));
+                var code = StandInWaybill.Number("CN", order.ToString(Formatting.None));
                 var objectId = (string)order["object_id"];
                 return new JObject
                 {
@@ -93,10 +90,10 @@ namespace SCM.StandIns
         /// <summary>One package with its mail number for the delivery order of the body.</summary>
         private static JObject DeliveryOrderCreate(string body)
         {
-            var order = Parse(body)?["deliveryOrder"] as JObject;
+            var order = StandInWaybill.Parse(body)?["deliveryOrder"] as JObject;
             if (order == null)
                 return new JObject { ["flag"] = "failure", ["code"] = "400", ["message"] = "deliveryOrder is required" };
-            var mailNo = Number("CP", body);
+            var mailNo = StandInWaybill.Number("CP", body);
             return new JObject
             {
                 ["flag"] = "success",
@@ -114,31 +111,6 @@ namespace SCM.StandIns
         private static JObject Error(string code, string msg, string subCode, string subMsg)
         {
             return new JObject { ["error_response"] = new JObject { ["code"] = code, ["msg"] = msg, ["sub_code"] = subCode, ["sub_msg"] = subMsg } };
-        }
-
-        private static JObject Parse(string text)
-        {
-            try
-            {
-                return string.IsNullOrWhiteSpace(text) ? null : JObject.Parse(text);
-            }
-            catch (JsonReaderException)
-            {
-                return null;
-            }
-        }
-
-        /// <summary>A 12-digit number drawn from <paramref name="text"/>, after <paramref name="prefix"/>.</summary>
-        private static string Number(string prefix, string text)
-        {
-            var hash = SHA256.HashData(Encoding.UTF8.GetBytes(text));
-            return prefix + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12");
-        }
-
-        private static Task Write(HttpContext context, JObject answer)
-        {
-            context.Response.ContentType = "application/json; charset=utf-8";
-            return context.Response.WriteAsync(answer.ToString());
         }
     }
 }

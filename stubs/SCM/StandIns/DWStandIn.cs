@@ -5,10 +5,6 @@
 // is this machine's Path. It checks no key, token or signature: it answers code 200 with data.logistics_no drawn from
 // the request's order fields (all but timestamp and sign: the same order, the same number), the fields the client
 // reads; a request without order_no or order_no_list is refused (code 400 with its reason in msg).
-using System;
-using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -26,14 +22,7 @@ namespace SCM.StandIns
         {
             app.MapPost(Path + "/order/brand_deliver/logistic_no", async (HttpContext context) =>
             {
-                JObject request = null;
-                try
-                {
-                    request = JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
-                }
-                catch (JsonReaderException)
-                {
-                }
+                var request = await StandInWaybill.ReadJson(context);
                 JObject answer;
                 if (request == null || (string.IsNullOrEmpty((string)request["order_no"]) && !(request["order_no_list"] is JArray { Count: > 0 })))
                 {
@@ -43,16 +32,14 @@ namespace SCM.StandIns
                 {
                     request.Remove("timestamp");
                     request.Remove("sign");
-                    var hash = SHA256.HashData(Encoding.UTF8.GetBytes(request.ToString(Formatting.None)));
                     answer = new JObject
                     {
                         ["code"] = 200,
                         ["msg"] = "success",
-                        ["data"] = new JObject { ["logistics_no"] = "DW" + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12") }
+                        ["data"] = new JObject { ["logistics_no"] = StandInWaybill.Number("DW", request.ToString(Formatting.None)) }
                     };
                 }
-                context.Response.ContentType = "application/json; charset=utf-8";
-                await context.Response.WriteAsync(answer.ToString());
+                await StandInWaybill.Answer(context, answer);
             });
         }
     }

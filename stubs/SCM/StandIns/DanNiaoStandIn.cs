@@ -4,9 +4,6 @@
 // at this machine. It checks no account or digest: it answers each request with a waybill number drawn from
 // the logistics_interface text it was sent (the same text, the same number), as success and mailNo, the
 // fields the client reads; a request without logistics_interface is refused (success false).
-using System;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -27,11 +24,9 @@ namespace SCM.StandIns
                 var answer = new JObject { ["success"] = !string.IsNullOrEmpty(order) };
                 if (!string.IsNullOrEmpty(order))
                 {
-                    var hash = SHA256.HashData(Encoding.UTF8.GetBytes(order));
-                    answer["mailNo"] = "DN" + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12");
+                    answer["mailNo"] = StandInWaybill.Number("DN", order);
                 }
-                context.Response.ContentType = "application/json; charset=utf-8";
-                await context.Response.WriteAsync(answer.ToString());
+                await StandInWaybill.Answer(context, answer);
             });
         }
     }

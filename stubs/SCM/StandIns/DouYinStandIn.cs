@@ -7,8 +7,6 @@
 // number), or an err_infos entry for an entry without order_id; a request without param_json's order_infos is
 // refused (err_no not 0). These are the fields the client reads (err_no, message, data.ebill_infos, data.err_infos).
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -27,14 +25,7 @@ namespace SCM.StandIns
             app.MapPost(Path + "logistics/newCreateOrder", async (HttpContext context) =>
             {
                 var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
-                JArray orders = null;
-                try
-                {
-                    orders = JObject.Parse(form?["param_json"].ToString() ?? "")["order_infos"] as JArray;
-                }
-                catch (JsonReaderException)
-                {
-                }
+                var orders = StandInWaybill.Parse(form?["param_json"].ToString())?["order_infos"] as JArray;
                 JObject answer;
                 if (orders == null || orders.Count == 0)
                 {
@@ -51,12 +42,11 @@ namespace SCM.StandIns
                             errors.Add(new JObject { ["order_id"] = order["order_id"], ["pack_id"] = order["pack_id"], ["err_code"] = "1", ["err_msg"] = "order_id is required" });
                             continue;
                         }
-                        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(order.ToString(Formatting.None)));
                         bills.Add(new JObject
                         {
                             ["order_id"] = order["order_id"],
                             ["pack_id"] = order["pack_id"],
-                            ["track_no"] = "DY" + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12")
+                            ["track_no"] = StandInWaybill.Number("DY", order.ToString(Formatting.None))
                         });
                     }
                     answer = new JObject
@@ -67,8 +57,7 @@ namespace SCM.StandIns
                         ["data"] = new JObject { ["ebill_infos"] = bills, ["err_infos"] = errors }
                     };
                 }
-                context.Response.ContentType = "application/json; charset=utf-8";
-                await context.Response.WriteAsync(answer.ToString());
+                await StandInWaybill.Answer(context, answer);
             });
         }
     }

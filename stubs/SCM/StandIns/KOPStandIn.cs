@@ -5,9 +5,6 @@
 // signature: it answers code 0 with data.waybill_no drawn from the data it was sent (the same data, the same
 // number), the fields the client reads; a request without data, or for another method, is refused (code 1, with its
 // reason in data.reason).
-using System;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -37,16 +34,14 @@ namespace SCM.StandIns
                 }
                 else
                 {
-                    var hash = SHA256.HashData(Encoding.UTF8.GetBytes(data));
                     answer = new JObject
                     {
                         ["code"] = 0,
                         ["msg"] = "success",
-                        ["data"] = new JObject { ["waybill_no"] = "KP" + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12") }
+                        ["data"] = new JObject { ["waybill_no"] = StandInWaybill.Number("KP", data) }
                     };
                 }
-                context.Response.ContentType = "application/json; charset=utf-8";
-                await context.Response.WriteAsync(answer.ToString());
+                await StandInWaybill.Answer(context, answer);
             });
         }
     }

@@ -15,12 +15,9 @@
 // the same number), the order's own id echoed, and the number as the label's two-dimension code; an order it
 // cannot read (no OrderService <Order>, no JSON object, another service code) is refused in the answer's own
 // failure form.
-using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
@@ -49,7 +46,7 @@ namespace SCM.StandIns
                 }
                 else
                 {
-                    var number = Number(xml);
+                    var number = StandInWaybill.Number("SF", xml, 13);
                     answer = new XElement("Response", new XAttribute("service", "OrderService"), new XElement("Head", "OK"),
                         new XElement("Body", new XElement("OrderResponse",
                             new XAttribute("orderid", (string)order.Attribute("orderid") ?? ""), new XAttribute("mailno", number),
@@ -63,12 +60,12 @@ namespace SCM.StandIns
             {
                 var form = await context.Request.ReadFormAsync();
                 var text = form["msgData"].ToString();
-                var order = ReadJson(text);
+                var order = StandInWaybill.Parse(text);
                 var served = form["serviceCode"].ToString() == "EXP_RECE_CREATE_ORDER";
                 if (order == null || !served)
                 {
                     var reason = served ? "msgData is not a JSON object" : "serviceCode is not served";
-                    await Answer(context, new JObject
+                    await StandInWaybill.Answer(context, new JObject
                     {
                         ["apiResultCode"] = "A1001",
                         ["apiErrorMsg"] = reason,
@@ -76,7 +73,7 @@ namespace SCM.StandIns
                     });
                     return;
                 }
-                var number = Number(text);
+                var number = StandInWaybill.Number("SF", text, 13);
                 var result = new JObject
                 {
                     ["success"] = true,
@@ -88,7 +85,7 @@ namespace SCM.StandIns
                         ["routeLabelInfo"] = new JArray(new JObject { ["routeLabelData"] = new JObject { ["twoDimensionCode"] = number } })
                     }
                 };
-                await Answer(context, new JObject
+                await StandInWaybill.Answer(context, new JObject
                 {
                     ["apiResultCode"] = "A1000",
                     ["apiErrorMsg"] = "",
@@ -99,14 +96,14 @@ namespace SCM.StandIns
             app.MapPost(Path + "/kdgj/order", async (HttpContext context) =>
             {
                 var text = await new StreamReader(context.Request.Body, Encoding.UTF8).ReadToEndAsync();
-                var order = ReadJson(text);
+                var order = StandInWaybill.Parse(text);
                 if (order == null)
                 {
-                    await Answer(context, new JObject { ["succ"] = "fail", ["msg"] = "the order is not a JSON object" });
+                    await StandInWaybill.Answer(context, new JObject { ["succ"] = "fail", ["msg"] = "the order is not a JSON object" });
                     return;
                 }
-                var number = Number(text);
-                await Answer(context, new JObject
+                var number = StandInWaybill.Number("SF", text, 13);
+                await StandInWaybill.Answer(context, new JObject
                 {
                     ["succ"] = "ok",
                     ["msg"] = "",
@@ -130,30 +127,6 @@ namespace SCM.StandIns
             {
                 return null;
             }
-        }
-
-        private static JObject ReadJson(string text)
-        {
-            try
-            {
-                return string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text) as JObject;
-            }
-            catch (Newtonsoft.Json.JsonReaderException)
-            {
-                return null;
-            }
-        }
-
-        private static string Number(string order)
-        {
-            var hash = SHA256.HashData(Encoding.UTF8.GetBytes(order));
-            return "SF" + (BitConverter.ToUInt64(hash, 0) % 10_000_000_000_000UL).ToString("D13");
-        }
-
-        private static Task Answer(HttpContext context, JObject answer)
-        {
-            context.Response.ContentType = "application/json; charset=utf-8";
-            return context.Response.WriteAsync(answer.ToString());
         }
     }
 }

@@ -2,6 +2,7 @@
 // from the request text it was sent (the same text, the same number), as the DANNIAO stand-in draws its own, and
 // the JSON answer they write.
 using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -12,11 +13,11 @@ namespace SCM.StandIns
 {
     public static class StandInWaybill
     {
-        /// <summary>The prefix and twelve digits drawn from the text.</summary>
-        public static string Number(string prefix, string text)
+        /// <summary>The prefix and <paramref name="digits"/> digits (twelve unless told) drawn from the text.</summary>
+        public static string Number(string prefix, string text, int digits = 12)
         {
             var hash = SHA256.HashData(Encoding.UTF8.GetBytes(text));
-            return prefix + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12");
+            return prefix + (BitConverter.ToUInt64(hash, 0) % (ulong)Math.Pow(10, digits)).ToString("D" + digits);
         }
 
         /// <summary>Writes the answer as JSON.</summary>
@@ -24,6 +25,18 @@ namespace SCM.StandIns
         {
             context.Response.ContentType = "application/json; charset=utf-8";
             return context.Response.WriteAsync(answer.ToString());
+        }
+
+        /// <summary>The request's body as text.</summary>
+        public static Task<string> Body(HttpContext context)
+        {
+            return new StreamReader(context.Request.Body).ReadToEndAsync();
+        }
+
+        /// <summary>The request's body parsed as a JSON object; null when it is not one.</summary>
+        public static async Task<JObject> ReadJson(HttpContext context)
+        {
+            return Parse(await Body(context));
         }
 
         /// <summary>The text parsed as a JSON object; null when it is not one.</summary>

@@ -9,12 +9,8 @@
 //                     transport_no, carrier_code, box_no and total_package, with an HTML order_label naming them;
 //                     a request without print_details is refused.
 // A refusal, or another method, answers returnCode other than "0" with returnMessage, as the client reads.
-using System;
-using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -31,20 +27,12 @@ namespace SCM.StandIns
         {
             app.MapPost(Path, async (HttpContext context) =>
             {
-                JObject request = null;
-                try
-                {
-                    request = JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync())["request"] as JObject;
-                }
-                catch (JsonReaderException)
-                {
-                }
+                var request = (await StandInWaybill.ReadJson(context))?["request"] as JObject;
                 var method = context.Request.Query["method"].ToString();
                 JObject answer;
                 if (method == "getTransportNos" && !string.IsNullOrEmpty((string)request?["order_sn"]))
                 {
-                    var hash = SHA256.HashData(Encoding.UTF8.GetBytes(request.ToString(Formatting.None)));
-                    answer = Success(new JArray("VS" + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12")));
+                    answer = Success(new JArray(StandInWaybill.Number("VS", request.ToString(Formatting.None))));
                 }
                 else if (method == "getPrintTemplate" && request?["print_details"] is JArray { Count: > 0 } details)
                 {
@@ -62,8 +50,7 @@ namespace SCM.StandIns
                 {
                     answer = new JObject { ["returnCode"] = "vipapis.param-invalid", ["returnMessage"] = method + ": the request is not well formed" };
                 }
-                context.Response.ContentType = "application/json; charset=utf-8";
-                await context.Response.WriteAsync(answer.ToString());
+                await StandInWaybill.Answer(context, answer);
             });
         }
 

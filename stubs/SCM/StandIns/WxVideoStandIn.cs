@@ -11,11 +11,6 @@
 //   OrderPath     errcode 0, a waybill_id drawn from the order it was sent (the same order, the same number) and
 //                 print_info naming the waybill and order_id; an order without order_id or ewaybill_acct_id is
 //                 refused (errcode 47001 with errmsg), as the client reads.
-using System;
-using System.IO;
-using System.Security.Cryptography;
-using System.Text;
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -39,29 +34,29 @@ namespace SCM.StandIns
             app.MapGet(TokenPath, (HttpContext context) =>
             {
                 var appId = context.Request.Query["appid"].ToString();
-                return Write(context, string.IsNullOrEmpty(appId)
+                return StandInWaybill.Answer(context, string.IsNullOrEmpty(appId)
                     ? new JObject { ["errcode"] = 40013, ["errmsg"] = "invalid appid" }
-                    : new JObject { ["access_token"] = Number("AT", appId + "|" + context.Request.Query["secret"]), ["expires_in"] = 7200 });
+                    : new JObject { ["access_token"] = StandInWaybill.Number("AT", appId + "|" + context.Request.Query["secret"]), ["expires_in"] = 7200 });
             });
             app.MapPost(AccountPath, async (HttpContext context) =>
             {
-                var request = await Read(context);
+                var request = await StandInWaybill.ReadJson(context);
                 var account = new JObject
                 {
-                    ["acct_id"] = Number("ACCT", (string)request?["biz_types"] ?? ""),
-                    ["shop_id"] = Number("SHOP", context.Request.Query["access_token"].ToString())
+                    ["acct_id"] = StandInWaybill.Number("ACCT", (string)request?["biz_types"] ?? ""),
+                    ["shop_id"] = StandInWaybill.Number("SHOP", context.Request.Query["access_token"].ToString())
                 };
-                await Write(context, new JObject { ["errcode"] = 0, ["errmsg"] = "ok", ["account_list"] = new JArray(account) });
+                await StandInWaybill.Answer(context, new JObject { ["errcode"] = 0, ["errmsg"] = "ok", ["account_list"] = new JArray(account) });
             });
             app.MapPost(TemplatePath, async (HttpContext context) =>
             {
-                var request = await Read(context);
-                var template = new JObject { ["template_id"] = Number("TPL", (string)request?["biz_type"] ?? ""), ["is_default"] = true };
-                await Write(context, new JObject { ["errcode"] = 0, ["errmsg"] = "ok", ["total_template"] = new JArray(new JObject { ["template_list"] = new JArray(template) }) });
+                var request = await StandInWaybill.ReadJson(context);
+                var template = new JObject { ["template_id"] = StandInWaybill.Number("TPL", (string)request?["biz_type"] ?? ""), ["is_default"] = true };
+                await StandInWaybill.Answer(context, new JObject { ["errcode"] = 0, ["errmsg"] = "ok", ["total_template"] = new JArray(new JObject { ["template_list"] = new JArray(template) }) });
             });
             app.MapPost(OrderPath, async (HttpContext context) =>
             {
-                var order = await Read(context);
+                var order = await StandInWaybill.ReadJson(context);
                 JObject answer;
                 if (string.IsNullOrEmpty((string)order?["order_id"]) || string.IsNullOrEmpty((string)order?["ewaybill_acct_id"]))
                 {
@@ -69,7 +64,7 @@ namespace SCM.StandIns
                 }
                 else
                 {
-                    var waybill = Number("WX", order.ToString(Formatting.None));
+                    var waybill = StandInWaybill.Number("WX", order.ToString(Formatting.None));
                     answer = new JObject
                     {
                         ["errcode"] = 0,
@@ -78,33 +73,8 @@ namespace SCM.StandIns
                         ["print_info"] = new JObject { ["waybill_id"] = waybill, ["order_id"] = order["order_id"] }.ToString(Formatting.None)
                     };
                 }
-                await Write(context, answer);
+                await StandInWaybill.Answer(context, answer);
             });
-        }
-
-        private static async Task<JObject> Read(HttpContext context)
-        {
-            try
-            {
-                return JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
-            }
-            catch (JsonReaderException)
-            {
-                return null;
-            }
-        }
-
-        /// <summary>A 12-digit number drawn from <paramref name="text"/>, after <paramref name="prefix"/>.</summary>
-        private static string Number(string prefix, string text)
-        {
-            var hash = SHA256.HashData(Encoding.UTF8.GetBytes(text));
-            return prefix + (BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12");
-        }
-
-        private static Task Write(HttpContext context, JObject answer)
-        {
-            context.Response.ContentType = "application/json; charset=utf-8";
-            return context.Response.WriteAsync(answer.ToString());
         }
     }
 }
