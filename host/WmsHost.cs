@@ -114,6 +114,11 @@ namespace SCM.WMS7.Host
             app.MapConfigrationStandIn();
             app.MapSapInvStandIn();
             app.MapDecStandIn();
+            app.MapErpInvStandIn();
+            app.MapQrTraceStandIn();
+            app.MapSerialParseApiStandIn();
+            // The WMS web API that another warehouse's WMS calls (this product), at ApiUrls:SCM.WMS7.Apis.
+            app.MapWmsWebApi();
             return app;
         }
 

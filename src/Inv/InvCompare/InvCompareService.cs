@@ -23,6 +23,15 @@ namespace SCM.WMS7.Service.Inv.InvCompare
         BaseService baseService;
         IConstraintService constraintService;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public InvCompareService(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, BaseService baseService, IConstraintService constraintService)
+        {
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.baseService = baseService;
+            this.constraintService = constraintService;
+        }
+
         /// <summary>
         /// With isOnlyDiff the paging is done here by hand: the total is counted after the
         /// difference filter, and the sort defaults to newest created first.

@@ -27,6 +27,15 @@ namespace SCM.WMS7.Service.Inv.InvCompare
         ParseTemplateData parseTemplateData;
         BaseService baseService;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public PullERPInvProcessor(UnitOfWorkWrap<scmwmsContext> unitOfWork, ICacheInvCompareRelatedData relatedData, ParseTemplateData parseTemplateData, BaseService baseService)
+        {
+            this.unitOfWork = unitOfWork;
+            this.relatedData = relatedData;
+            this.parseTemplateData = parseTemplateData;
+            this.baseService = baseService;
+        }
+
         ERPInvCompareEditDTO editDTO;
         erp_inv_compare_set CompareSet => relatedData.GetCompareSet();
 
