@@ -138,6 +138,11 @@ namespace SCM.WMS7.Host
             app.MapPelrirelStandIn();
             app.MapCalvinixU9StandIn();
             app.MapLfQrPushStandIn();
+            app.MapErpInvStandIn();
+            app.MapQrTraceStandIn();
+            app.MapSerialParseApiStandIn();
+            // The WMS web API that another warehouse's WMS calls (this product), at ApiUrls:SCM.WMS7.Apis.
+            app.MapWmsWebApi();
             return app;
         }
 
