@@ -44,7 +44,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             await Post(host.Client, "InvCompareAppService/PullERPInv", new { });
 
-            Assert.Equal(skus.Length, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM erp_inv_compare_erp_inv")));
+            Assert.All(skus, sku => Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM erp_inv_compare_erp_inv WHERE SKU_ID = @sku", new { sku }))));
             // The compare the pull opens waits to be run (InvCompareStatus.未比对).
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT STATUS FROM erp_inv_compare")));
         }

@@ -2369,7 +2369,13 @@ CREATE TABLE IF NOT EXISTS `erp_inv_compare_detail` (
 
 CREATE TABLE IF NOT EXISTS `erp_inv_compare_erp_inv` (
   `CREATED_DATE` datetime NULL,
+  `ERP_INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `FACTORY_CODE` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
+  `OWNER_ID` varchar(64) NULL,
+  `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `STORAGE_LOCATION` varchar(255) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
