@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private readonly wmsEfContext wmsContext;
 
-        /// <remarks>The work context gives the repository, unit of work, warehouse and user the class's fields hold (nothing set them).</remarks>
+        /// <remarks>The work context gives the repository, unit of work, warehouse, user and owner cache the class's fields hold (nothing set them).</remarks>
         public GarbetroService(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.DynamicSearchEX.Meta.MetaFactory _metaFactory = null,
             wmsEfContext _wmsEfContext = null)
         {
@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             unitOfWorkWrap = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
             _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
             _user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            _cacheOwnerInfo = unity.Resolve<SCM.WMS7.Service.Common.CacheOwnerInfo>();
         }
     }
 }
