@@ -8,6 +8,7 @@ using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Panda.DynamicWebApi.Attributes;
@@ -123,7 +124,7 @@ namespace SCM.WMS7.Host
                 .First();
             try
             {
-                var args = Bind(target.GetParameters(), named, body);
+                var args = Bind(target.GetParameters(), named, body, context.RequestServices);
                 var instance = context.RequestServices.GetService(type);
                 var result = target.Invoke(instance, args);
                 if (result is Task task)
@@ -145,12 +146,18 @@ namespace SCM.WMS7.Host
             }
         }
 
-        private static object[] Bind(ParameterInfo[] parameters, Dictionary<string, JToken> named, JToken body)
+        private static object[] Bind(ParameterInfo[] parameters, Dictionary<string, JToken> named, JToken body, IServiceProvider services)
         {
-            var complex = parameters.Where(p => !IsSimple(p.ParameterType)).ToList();
+            // A parameter of a service type (the work context, ...) is the request's service, as ASP.NET takes such
+            // parameters from the container; the others come from the request.
+            var container = services.GetService(typeof(IServiceProviderIsService)) as IServiceProviderIsService;
+            bool FromServices(ParameterInfo p) => p.ParameterType.IsInterface && container?.IsService(p.ParameterType) == true;
+            var complex = parameters.Where(p => !IsSimple(p.ParameterType) && !FromServices(p)).ToList();
             var bodyIsWhole = body != null && complex.Count == 1 && !parameters.Any(p => named.ContainsKey(p.Name) && body is JObject o && o.Property(p.Name, StringComparison.OrdinalIgnoreCase) != null);
             return parameters.Select(p =>
             {
+                if (FromServices(p))
+                    return services.GetService(p.ParameterType);
                 if (bodyIsWhole && p == complex[0])
                     return body.ToObject(p.ParameterType);
                 if (named.TryGetValue(p.Name, out var token))
