@@ -141,6 +141,7 @@ namespace SCM.WMS7.Host
             app.MapErpInvStandIn();
             app.MapQrTraceStandIn();
             app.MapSerialParseApiStandIn();
+            app.MapFtpStandIn();
             // The WMS web API that another warehouse's WMS calls (this product), at ApiUrls:SCM.WMS7.Apis.
             app.MapWmsWebApi();
             return app;

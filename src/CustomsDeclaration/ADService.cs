@@ -66,9 +66,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWork<scmwmsContext> _unitofWork;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public ADService(UnitOfWork<scmwmsContext> unitofWork)
+        public ADService(UnitOfWork<scmwmsContext> unitofWork, IWmsWorkContext unity)
         {
             this._unitofWork = unitofWork;
+            this._unity = unity;
         }
 
         /// <summary>
