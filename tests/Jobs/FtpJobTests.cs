@@ -32,7 +32,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task F1_a_sku_label_is_copied_from_its_attachment_into_the_tenants_print_folder()
+        public async Task M13_a_sku_label_is_copied_from_its_attachment_into_the_tenants_print_folder()
         {
             var goods = InboundData.NewGoods();
             var receiptId = InboundData.NewReceipt(goods);
@@ -54,7 +54,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task F2_ads_datasheet_is_copied_from_the_vendors_ftp_and_recorded_on_the_receipt_history()
+        public async Task K18_ads_datasheet_is_copied_from_the_vendors_ftp_and_recorded_on_the_receipt_history()
         {
             var owner = MasterData.Key("O");
             var sku = MasterData.Key("S");
@@ -81,7 +81,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task F3_mitanos_receiving_copies_the_receipts_photo_to_the_sku()
+        public async Task K19_mitanos_receiving_copies_the_receipts_photo_to_the_sku()
         {
             InboundData.ReceivingRules();
             var goods = InboundData.NewGoods();
