@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The table early_warning_result_contract: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(GUID))]
     [Table("early_warning_result_contract")]
-    public partial class early_warning_result_contract
+    public partial class early_warning_result_contract : SCM.WMS7.DTO.Enum.EarlyWarning.IEarlyWarningResult
     {
         public string CHARGE_OBJECT_ID { get; set; }
         public string CONTRACT_TYPE_SC { get; set; }

@@ -8,7 +8,7 @@ namespace SCM.WMS7.Model.Models
     /// <summary>The table early_warning_result_inv: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(GUID))]
     [Table("early_warning_result_inv")]
-    public partial class early_warning_result_inv
+    public partial class early_warning_result_inv : SCM.WMS7.DTO.Enum.EarlyWarning.IEarlyWarningResult
     {
         public decimal AVAILABLE_QTY { get; set; }
         public string EARLY_WARNING_RULE_ID { get; set; }

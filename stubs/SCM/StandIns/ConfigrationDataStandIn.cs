@@ -139,8 +139,8 @@ namespace SCM.StandIns
         /// <summary>Keeps the record of an attachment file (a new GUID for one without) and answers its GUID.</summary>
         private static string KeepInfo(AttachmentInfoEditDTO info)
         {
-            if (info == null || string.IsNullOrEmpty(info.RELATED_KEY) || string.IsNullOrEmpty(info.FILE_PATH))
-                throw new ArgumentException("An attachment file names no record it belongs to (RELATED_KEY) or no file (FILE_PATH).");
+            if (info == null || string.IsNullOrEmpty(info.FILE_PATH))
+                throw new ArgumentException("An attachment file names no file (FILE_PATH).");
             info.GUID = string.IsNullOrEmpty(info.GUID) ? Guid.NewGuid().ToString("N") : info.GUID;
             return Keep(info, i => i.GUID).GUID;
         }
