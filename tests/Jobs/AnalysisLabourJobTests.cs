@@ -1,5 +1,10 @@
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
+using Quantum.FrameWorkCore.FileEx;
+using Quantum.FrameWorkCore.FileEx.QuantumFile;
+using SCM.Configration.DTO.Edit;
 using SCM.StandIns;
 using SCM.WebWork.DTO.Edit;
 using Newtonsoft.Json.Linq;
@@ -9,7 +14,7 @@ using static SCM.WMS7.Tests.Jobs.MasterData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Analysis and labour jobs (JOBS.md A2-A5, L1-L4) over HTTP: each rule or setting is saved through the
+    /// Analysis and labour jobs (JOBS.md A1-A5, L1-L4) over HTTP: each rule or setting is saved through the
     /// job's entry point and read back through the service's own query or the database.
     /// </summary>
     [Collection("host")]
@@ -50,6 +55,45 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(ok);
             Assert.Contains("NOTIMER", text);
             Assert.Null(await Scalar("SELECT TIMER_ID FROM early_warning_rule WHERE EARLY_WARNING_RULE_ID = @id", ("@id", other)));
+        }
+
+        [Fact]
+        public async Task A1_a_rules_notice_mails_its_results_as_an_excel_file_put_on_the_ftp_server_and_logs_the_event()
+        {
+            // The analysis's output (EarlyWarningAnalysisProcessor.SaveMessage refuses, so the results are set up here)
+            // and a notice line by e-mail with the results as a file (CreateNotice takes no NOTICE_EMAIL).
+            var id = Key("EW");
+            var template = Key("NT");
+            var email = id + "@example.com";
+            var owners = new[] { Key("O"), Key("O") };
+            await host.Client.Post("EarlyWarningRuleAppService/Create", WarningRule(id, "DAILY"));
+            await Execute("INSERT INTO early_warning_notice_template (NOTICE_TEMPLATE, EMAIL_TITLE, NOTICE_CONTENT) VALUES (@t, 'expiring', 'see file')", ("@t", template));
+            await Execute("INSERT INTO early_warning_rule_notice (GUID, EARLY_WARNING_RULE_ID, LINE_ID, NOTICE_EMAIL, NOTICE_FORM, NOTICE_MODE, NOTICE_TEMPLATE) VALUES (@g, @id, 1, @e, 'File', 'Email', @t)",
+                ("@g", Key("NG")), ("@id", id), ("@e", email), ("@t", template));
+            foreach (var owner in owners)
+                await Execute("INSERT INTO early_warning_result_inv (GUID, EARLY_WARNING_RULE_ID, EARLY_WARNING_RULE_LINE_ID, OWNER_ID, AVAILABLE_QTY) VALUES (@g, @id, 1, @o, 3)",
+                    ("@g", Key("RG")), ("@id", id), ("@o", owner));
+
+            await host.Client.Post("EarlyWarningRuleAppService/Notice", new { ruleId = id });
+
+            // The event log of the notice names the uploaded attachment; the e-mail process goes to the notice's address.
+            var log = SuiteStore.All<SuiteEventLog>().Select(l => l.Log).Single(l => l.EVENT_CODE == "库存预警通知" && l.SERIALIZESTRING.Contains(id));
+            var attachment = SuiteStore.All<AttachmentInfoEditDTO>().Single(a => a.GUID == log.MERCY_GID);
+            Assert.Equal("EarlyWarning", attachment.MODULE_NAME);
+            var process = SuiteStore.All<SuiteEventProcess>().Single(p => p.EsGuid == "库存预警通知-PUBLIC").Process;
+            Assert.Equal(email, process.EMAIL_SENDEE);
+            Assert.Equal("SendByFile", process.IS_SEND_ATTACHMENT);
+            // The file on the FTP server holds every result of the rule.
+            using var ftp = new QuantumFtp(await FtpInfo());
+            var sheet = Encoding.UTF8.GetString(ftp.DownLoadBytes(attachment.FILE_PATH));
+            Assert.All(owners, owner => Assert.Contains(owner, sheet));
+        }
+
+        /// <summary>The file server the configuration centre names (BaseInfo/GetFtpInfo), as FtpJobTests reads it.</summary>
+        private async Task<FtpInfo> FtpInfo()
+        {
+            var response = await host.Client.PostAsync(ConfigrationStandIn.Path + "BaseInfo/GetFtpInfo", new StringContent("{\"v\":\"\"}", Encoding.UTF8, "application/json"));
+            return JObject.Parse(await response.Content.ReadAsStringAsync())["v"].ToObject<FtpInfo>();
         }
 
         [Fact]
