@@ -166,6 +166,16 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("HANDOVER_ORDER", "HO");
         }
 
+        /// <summary>A serial number of the SKU in stock (inv_serial, status New) on the stock line of Stock; its number.</summary>
+        public async Task<string> StockSerial()
+        {
+            var serial = "SN" + Run;
+            await Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID) " +
+                       "VALUES (@g, @n, @o, @s, @lot, CONCAT('K', @lot), @l, @lpn, '*', 1, 10, 0, 0)",
+                ("@g", Guid.NewGuid().ToString("N")), ("@n", serial), ("@o", Owner), ("@s", Sku), ("@lot", Lot), ("@l", Loc), ("@lpn", Lpn));
+            return serial;
+        }
+
         /// <summary>A new order of qty of the SKU, allocated on the stock through AllocationAppService.AutoAllocateAsPossible.</summary>
         public async Task<string> AllocatedOrder(decimal qty)
         {

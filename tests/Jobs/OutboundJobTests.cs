@@ -305,6 +305,44 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(30, Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = 52", new { orderId })));
         }
 
+        [Fact]
+        public async Task O16_a_serial_scanned_on_a_pick_ships_with_it_and_its_cancel_puts_serial_and_quantity_back()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @o", ("@o", data.Owner));
+            var orderId = await data.AllocatedOrder(1);
+            var pick = Assert.Single(data.Picks(orderId));
+            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } });
+            var serial = await data.StockSerial();
+
+            await data.Post("BaseInfoService/SaveShippingSerialDetail", new { pickId = pick, serialNos = new[] { serial } });
+            var guid = (string)InboundData.Scalar("SELECT SERIAL_GUID FROM shipping_serial_detail_history WHERE SHIPPING_ORDER_ID = @orderId AND SERIAL_NO = @serial", new { orderId, serial });
+            Assert.Equal(10, SerialStatus(guid));
+            // A serial not shipped yet has no shipping to cancel.
+            var (ok, error) = await data.Try("ShippingSerialService/CancelShippingSerial", new { serialGuids = new[] { guid } });
+            Assert.False(ok);
+            Assert.Contains("Outbound_001215", (string)error["error"]);
+
+            await data.Post("OutboundInfoService/Shipping", new { shippingorderids = orderId });
+            Assert.Equal(30, SerialStatus(guid));
+            Assert.Equal(InboundData.Scalar("SELECT SHIPPING_HISTORY_ID FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }),
+                InboundData.Scalar("SELECT SDH_GUID FROM shipping_serial_detail_history WHERE SERIAL_GUID = @guid", new { guid }));
+            Assert.Null(InboundData.Scalar("SELECT SERIAL_NO FROM inv_serial WHERE SERIAL_NO = @serial", new { serial }));
+
+            await data.Post("ShippingSerialService/CancelShippingSerial", new { serialGuids = new[] { guid } });
+            Assert.Equal(10, SerialStatus(guid));
+            Assert.Equal(30, await Status(data, orderId));
+            Assert.Equal(0m, data.Order(orderId, "SHIPPED_QTY", line: true));
+            Assert.Equal(1m, data.Order(orderId, "PICKED_QTY", line: true));
+            Assert.Equal(serial, InboundData.Scalar("SELECT SERIAL_NO FROM inv_serial WHERE SERIAL_NO = @serial", new { serial }));
+        }
+
+        private static int SerialStatus(string guid)
+        {
+            return Convert.ToInt32(InboundData.Scalar("SELECT SHIPPING_SERIAL_STATUS FROM shipping_serial_detail_history WHERE SERIAL_GUID = @guid", new { guid }));
+        }
+
         private static async Task<int> Status(OutboundData data, string orderId)
         {
             return Convert.ToInt32(await data.Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));

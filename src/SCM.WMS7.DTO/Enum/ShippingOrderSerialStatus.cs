@@ -8,7 +8,7 @@ namespace SCM.WMS7.DTO.Enum
     public static class ShippingOrderSerialStatus
     {
         public const int New = 10;
-        public const int Shipped = 60;
+        public const int Shipped = 30;
         public const int Confirmed = 60;
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_serial_detail_history: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(SDH_GUID))]
+    [PrimaryKey(nameof(SERIAL_GUID))]
     [Table("shipping_serial_detail_history")]
     public partial class shipping_serial_detail_history
     {
