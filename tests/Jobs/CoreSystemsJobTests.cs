@@ -93,7 +93,7 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, OWNER_ID, SKU_OWNER_ID, ORDER_STATUS_SC, PRODUCT_LINEID_TICKET_SEQ_NO, STOCKUP_STATUS_SC, TOTAL_ALLOCATED_QTY,"
                  + " TOTAL_GROSS_WGT, TOTAL_PICKED_QTY, TOTAL_REVIEWED_QTY, TOTAL_SHIPPED_QTY, TOTAL_STOCKUP_QTY, WH_ID) VALUES (@so, @o, @o, 10, 0, 0, 0, 0, 0, 0, 0, 0, @wh)", new { so = shippingOrder, o = goods.Owner, wh = Warehouse });
             var shipped = Key("SN");
-            Exec("INSERT INTO shipping_serial_detail_history (SDH_GUID, SERIAL_NO, SHIPPING_ORDER_ID, OWNER_ID, SKU_ID, WH_ID) VALUES (@id, @sn, @so, @o, @s, @wh)",
+            Exec("INSERT INTO shipping_serial_detail_history (SDH_GUID, SERIAL_GUID, SERIAL_NO, SHIPPING_ORDER_ID, OWNER_ID, SKU_ID, WH_ID) VALUES (@id, @id, @sn, @so, @o, @s, @wh)",
                 new { id = Guid.NewGuid().ToString("N"), sn = shipped, so = shippingOrder, o = goods.Owner, s = goods.Sku, wh = Warehouse });
 
             async Task<string> Import(string serial)

@@ -10639,9 +10639,9 @@ CREATE TABLE IF NOT EXISTS `shipping_serial_detail_history` (
   `PACK_QTY` decimal(18,6) NULL,
   `PRODUCE_DATE` datetime NULL,
   `RECEIPT_ID` varchar(64) NULL,
-  `SDH_GUID` varchar(64) NOT NULL,
+  `SDH_GUID` varchar(64) NULL,
   `SERIAL_FROM` varchar(255) NULL,
-  `SERIAL_GUID` varchar(64) NULL,
+  `SERIAL_GUID` varchar(64) NOT NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SERIAL_NO_GROUP` varchar(255) NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
@@ -10667,7 +10667,7 @@ CREATE TABLE IF NOT EXISTS `shipping_serial_detail_history` (
   `UPDATED_DATE` datetime NULL,
   `VENDOR_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`SDH_GUID`)
+  PRIMARY KEY (`SERIAL_GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_sign_detail` (
