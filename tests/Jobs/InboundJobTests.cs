@@ -177,6 +177,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I10_received_goods_are_distributed_straight_to_an_open_order_line_as_its_allocation()
+        {
+            // The received goods (a lot on an LPN at a location) and an open order of the same SKU.
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var orderId = await data.CreateOrder(3);
+            var receiptId = NewReceipt(new Goods { Owner = data.Owner, Sku = data.Sku, Pack = data.Pack }, status: 40, expected: 5, received: 5);
+            Exec("INSERT INTO receipt_detail_history (GUID, RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, OWNER_ID, SKU_ID, LOC, LOT, KEY_LOT, LPN_ID, CASE_ID, RECEIVED_QTY) VALUES (@g, @r, 1, 1, @o, @s, @l, @lot, CONCAT('K', @lot), @lpn, '*', 5)",
+                new { g = Key("H"), r = receiptId, o = data.Owner, s = data.Sku, l = data.Loc, lot = data.Lot, lpn = data.Lpn });
+
+            var result = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/DistributeOnly", new
+            {
+                id = receiptId, lineId = 1,
+                details = new[] { new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1, OWNER_ID = data.Owner, SKU_ID = data.Sku, DISTRIBUTE_QTY = 3 } }
+            }));
+
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            var pick = Assert.Single(Rows("SELECT ALLOCATED_QTY, LOC, LPN_ID, PICK_UDF3 FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
+            Assert.Equal(3m, Dec(pick["ALLOCATED_QTY"]));
+            Assert.Equal((data.Loc, data.Lpn, receiptId), ((string)pick["LOC"], (string)pick["LPN_ID"], (string)pick["PICK_UDF3"]));
+            Assert.Equal(3m, data.Order(orderId, "ALLOCATED_QTY", line: true));
+            Assert.Equal(20m, data.Order(orderId, "ORDER_STATUS_SC"));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT DISTRIBUTE_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
+
+        [Fact]
         public async Task I11_a_part_received_receipt_is_split_into_the_received_part_and_a_new_receipt_for_the_rest()
         {
             var receiptId = NewReceipt(NewGoods(), status: 35, expected: 5, received: 2);

@@ -554,6 +554,8 @@ namespace SCM.WMS7.Service.Common.Processor
             }
             CheckExceedDeliver();
             CheckSkuExceed();
+            // The order's lines as tracked here: the order status then takes this line's new (unsaved) allocation instead of reloading the line.
+            AllDetails ??= aiqm.GetByQuery<shipping_order_detail>(d => d.SHIPPING_ORDER_ID == _detail.SHIPPING_ORDER_ID);
             if (_isUpdateOrder)
             {
                 UpdateOrder(true);
