@@ -43,7 +43,7 @@ namespace SCM.WMS7.Host
             if (work is not IWmsWorkContext unity)
                 return;
             foreach (var subscriber in unity.ResolveAll<SCM.WMS7.Service.Common.Subscriber.ISubscriberTopic>())
-                foreach (var group in entities.GroupBy(e => e.GetType()).Where(g => subscriber.IsTopic(g.Key)))
+                foreach (var group in entities.GroupBy(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType).Where(g => subscriber.IsTopic(g.Key)))
                     subscriber.Notifies((System.Collections.IList)group.ToList());
         }
 

@@ -102,7 +102,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(unsent, await data.Scalar("SELECT TRANSFER_ID FROM inv_transfer WHERE TRANSFER_ID = @id", ("@id", unsent)));
         }
 
-        [Fact(Skip = "SubmitDiffSave reads receipt.receipt_udf, receipt.owner and receipt_detail_history.receipt_detail unloaded: the framework lazy-loaded them, this rig's context does not (NullReferenceException)")]
+        [Fact]
         public async Task X1_a_transfer_receipts_received_difference_is_sent_to_the_oms_once_between_its_warehouses()
         {
             var goods = InboundData.NewGoods();

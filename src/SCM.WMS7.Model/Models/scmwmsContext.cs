@@ -170,6 +170,9 @@ namespace SCM.WMS7.Model.Models
             {
                 return;
             }
+            // Related rows load when first read (receipt.receipt_udf, ...), as the framework's contexts did;
+            // a caller switches it off through ChangeTracker.LazyLoadingEnabled.
+            optionsBuilder.UseLazyLoadingProxies();
             if (connection != null)
             {
                 optionsBuilder.UseMySql(connection, DefaultServerVersion);

@@ -34,6 +34,9 @@ namespace Quantum.FrameWorkCore.EFEx
         {
             if (sourceType == null || destinationType == null)
                 return false;
+            // A row loaded with lazy loading is a proxy of its entity: the entity's maps answer for it.
+            if (typeof(global::Castle.DynamicProxy.IProxyTargetAccessor).IsAssignableFrom(sourceType))
+                sourceType = sourceType.BaseType;
             if (configuration.FindTypeMapFor(sourceType, destinationType) != null)
                 return true;
             var s = ElementType(sourceType);
