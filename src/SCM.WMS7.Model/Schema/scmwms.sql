@@ -1333,7 +1333,7 @@ CREATE TABLE IF NOT EXISTS `carrier_waybill` (
   `CW_UDF8` varchar(255) NULL,
   `CW_UDF9` varchar(255) NULL,
   `IS_ACTIVE` varchar(64) NULL,
-  `PRINT_TEMPLATE` varchar(255) NULL,
+  `PRINT_TEMPLATE` text NULL,
   `SHIPPING_ORDER_ID` varchar(64) NULL,
   `SHIPPING_PACKING_ID` varchar(64) NULL,
   `SUB_ORDER` text NULL,
