@@ -4,7 +4,10 @@
 // CARRIER_INTERFACE_URL; the host maps it at this machine, so that URL is this machine's Path. It checks no app or
 // signature: it answers code 0 with data.waybill_no drawn from the data it was sent (the same data, the same
 // number), the fields the client reads; a request without data, or for another method, is refused (code 1, with its
-// reason in data.reason).
+// reason in data.reason). CarrierApi_KOP.Print (the base ThreeCarrierInterfaceAPIPrintProxy.Print, when the carrier
+// interface's IS_SUPPORT_PRINT and IS_AUTO_PRINT are Y) posts the same form with method cloud.print.waybill and data =
+// the interface's print request; it answers code 0 with data.waybill_no echoed from that data and data.print_data =
+// the data itself, or refuses (code 1) data that names no waybill_no.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -24,7 +27,14 @@ namespace SCM.StandIns
                 var method = form?["method"].ToString();
                 var data = form?["data"].ToString();
                 JObject answer;
-                if (method != "account.waybill.get")
+                if (method == "cloud.print.waybill")
+                {
+                    var waybillNo = (string)StandInWaybill.Parse(data)?["waybill_no"];
+                    answer = string.IsNullOrEmpty(waybillNo)
+                        ? new JObject { ["code"] = 1, ["msg"] = "fail", ["data"] = new JObject { ["reason"] = "waybill_no is required" } }
+                        : new JObject { ["code"] = 0, ["msg"] = "success", ["data"] = new JObject { ["waybill_no"] = waybillNo, ["print_data"] = data } };
+                }
+                else if (method != "account.waybill.get")
                 {
                     answer = new JObject { ["code"] = 1, ["msg"] = "fail", ["data"] = new JObject { ["reason"] = "method " + method + " is not served" } };
                 }
