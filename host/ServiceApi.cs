@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Panda.DynamicWebApi.Attributes;
@@ -142,6 +143,9 @@ namespace SCM.WMS7.Host
             catch (Exception ex)
             {
                 var inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                // The failing call and its stack go to the host's log, as the framework's host logged them.
+                context.RequestServices.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()?.CreateLogger("SCM.WMS7.Host.ServiceApi")
+                    .LogError(inner, "{Service}/{Method} failed", service, method);
                 await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name });
             }
         }
