@@ -6,25 +6,16 @@ using Xunit;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// VAS and billing jobs (JOBS.md V1-V4, B1-B5) over HTTP, on the shared setup of OutboundData.
+    /// VAS jobs (JOBS.md V1-V4) over HTTP, on the shared setup of OutboundData.
     /// </summary>
     [Collection("host")]
-    public class VasBillingJobTests
+    public class VasJobTests
     {
         private readonly HostFixture host;
 
-        public VasBillingJobTests(HostFixture host)
+        public VasJobTests(HostFixture host)
         {
             this.host = host;
-        }
-
-        private static object Search(string field, string value)
-        {
-            return new
-            {
-                QueryModel = new { Items = new[] { new { Field = field, Method = "Equal", Value = value } } },
-                PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = field, SortDirection = "ASC" }
-            };
         }
 
         [Fact]
@@ -106,75 +97,6 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(ok);
             Assert.Contains("VAS_000180", (string)error["error"]);
             Assert.Equal(1L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM disassembly_order WHERE OMS_ORDER_ID = @oms", ("@oms", oms))));
-        }
-
-        [Fact]
-        public async Task B1_a_billing_entity_is_created_once_renamed_found_and_deleted()
-        {
-            var data = await OutboundData.Create(host);
-            var id = "BE" + data.Run;
-            Assert.Equal(id, (string)await data.Post("BillingEntityService/Create", new { BILLING_ENTITY_ID = id, BILLING_ENTITY_NAME = "first" }));
-
-            var (ok, error) = await data.Try("BillingEntityService/Create", new { BILLING_ENTITY_ID = id, BILLING_ENTITY_NAME = "again" });
-            Assert.False(ok);
-            Assert.Contains("Billing_000002", (string)error["error"]);
-
-            await data.Post("BillingEntityService/Edit", new { BILLING_ENTITY_ID = id, BILLING_ENTITY_NAME = "renamed" });
-            var found = Assert.Single((JArray)await data.Post("BillingEntityService/Search", Search("BILLING_ENTITY_ID", id)));
-            Assert.Equal("renamed", (string)found["BILLING_ENTITY_NAME"]);
-
-            await data.Post("BillingEntityService/Delete", new { id });
-            Assert.Empty((JArray)await data.Post("BillingEntityService/Search", Search("BILLING_ENTITY_ID", id)));
-        }
-
-        [Fact]
-        public async Task B2_vas_charge_lines_are_numbered_after_the_existing_ones_and_refused_once_the_charge_left_new()
-        {
-            var data = await OutboundData.Create(host);
-            var charge = "VC" + data.Run;
-            await data.Exec("INSERT INTO vas_charge (VAS_CHARGE_ID, VAS_CHARGE_STATUS, CHARGE_OBJECT_ID) VALUES (@c, 10, @o);" +
-                            "INSERT INTO vas_charge_detail (VAS_CHARGE_ID, LINE_ID, CHARGE_TYPE_SC, TOTAL_AMOUNT) VALUES (@c, 1, 'Pack', 6)", ("@c", charge), ("@o", data.Owner));
-            object Lines(string type) => new { operation = "", importsetting = (object)null, vasChargeDetailList = new[] { new { VAS_CHARGE_ID = charge, CHARGE_TYPE_SC = type, UNIT_PRICE = 2m, CHARGE_QTY = 3m, TOTAL_AMOUNT = 6m } } };
-
-            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("BillingService/SaveVasChargeInfo", Lines("Label")))["IS_OK"]);
-            Assert.Equal("Label", await data.Scalar("SELECT CHARGE_TYPE_SC FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c AND LINE_ID = 2", ("@c", charge)));
-
-            await data.Exec("UPDATE vas_charge SET VAS_CHARGE_STATUS = 20 WHERE VAS_CHARGE_ID = @c", ("@c", charge));
-            var refused = Assert.Single((JArray)await data.Post("BillingService/SaveVasChargeInfo", Lines("Sort")));
-            Assert.Equal("N", (string)refused["IS_OK"]);
-            Assert.Contains("BillingService_000041", (string)refused["ERROR_MSG"]);
-            Assert.Equal(2L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c", ("@c", charge))));
-        }
-
-        [Fact]
-        public async Task B3_a_new_receivable_is_confirmed_one_step_at_a_time()
-        {
-            var data = await OutboundData.Create(host);
-            var id = (string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { }, operation = "new" });
-            Assert.Equal(10m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
-
-            var (ok, error) = await data.Try("BillingService/UpdateReceivableStatus", new { Ids = new[] { id }, status = 30, forward = true });
-            Assert.False(ok);
-            Assert.Contains("BillingService_000010", (string)error["error"]);
-
-            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = new[] { id }, status = 20, forward = true });
-            Assert.Equal(20m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
-            Assert.Equal("admin", await data.Scalar("SELECT EXECUTE_BY FROM billing_invoice_status WHERE INVOICE_ID = @id AND STATUS = 20", ("@id", id)));
-        }
-
-        [Fact]
-        public async Task B4_a_receivable_statement_needs_its_billing_object_and_is_created_new_and_edited()
-        {
-            var data = await OutboundData.Create(host);
-            var (ok, error) = await data.Try("ReceiveStatementService/Create", new { BILLING_OBJECT_NAME = "" });
-            Assert.False(ok);
-            Assert.Contains("Billing_000017", (string)error["error"]);
-
-            var id = (string)await data.Post("ReceiveStatementService/Create", new { BILLING_OBJECT_NAME = data.Owner });
-            Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT STATEMENT_STATUS FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id))));
-
-            await data.Post("ReceiveStatementService/Edit", new { STATEMENT_ID = id, BILLING_OBJECT_NAME = "renamed" });
-            Assert.Equal("renamed", await data.Scalar("SELECT BILLING_OBJECT_NAME FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id)));
         }
     }
 }
