@@ -21,7 +21,7 @@ namespace SCM.WMS7.Tests.Jobs
     {
         public const string Warehouse = "T1.W1";
 
-        private const string ConnectionString = "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
+        private static readonly string ConnectionString = Environment.GetEnvironmentVariable("ConnectionStrings__scmwms") ?? "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
 
         /// <summary>The steps of the PO receipt flow, in order.</summary>
         private static readonly (int step, string name)[] Flow = { (10, "New"), (20, "Arrival"), (50, "Palletized"), (40, "Receiving"), (60, "Putaway"), (150, "Closed") };

@@ -15,7 +15,7 @@ namespace SCM.WMS7.Tests.Jobs
     /// </summary>
     public static class MasterData
     {
-        public const string ConnectionString = "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
+        public static readonly string ConnectionString = Environment.GetEnvironmentVariable("ConnectionStrings__scmwms") ?? "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
 
         /// <summary>A key unique to this run, starting with prefix.</summary>
         public static string Key(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
