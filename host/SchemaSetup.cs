@@ -21,6 +21,9 @@ namespace SCM.WMS7.Host
         {
             using var connection = new MySqlConnection(connectionString);
             connection.Open();
+            // One start at a time sets the database up (two hosts started together over one database).
+            using (var wait = new MySqlCommand("SELECT GET_LOCK(CONCAT(DATABASE(), '.schema'), 600)", connection))
+                wait.ExecuteScalar();
             using var count = new MySqlCommand("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE()", connection);
             var created = Convert.ToInt64(count.ExecuteScalar()) == 0;
             if (created)
@@ -34,6 +37,8 @@ namespace SCM.WMS7.Host
                 using var procedures = new MySqlCommand(File.ReadAllText(ProceduresPath), connection) { CommandTimeout = 600 };
                 procedures.ExecuteNonQuery();
             }
+            using (var release = new MySqlCommand("SELECT RELEASE_LOCK(CONCAT(DATABASE(), '.schema'))", connection))
+                release.ExecuteScalar();
             return created;
         }
     }

@@ -48,18 +48,35 @@ namespace SCM.WMS7.Host
         }
 
         /// <summary>
-        /// Services (classes named ...Service) and Panda.DynamicWebApi's web APIs (IDynamicWebApi,
-        /// [DynamicWebApi] and [DynamicWebApiController]); [DynamicWebApi(false)] on the class or one of
-        /// its interfaces keeps it off the web API.
+        /// Services (classes named ...Service, and their newer forms ...ServiceNew), the automation and curl jobs
+        /// (the subclasses of a BaseJobService&lt;TRequest&gt;), the copilot (the registered
+        /// ILargeLanguageModelProcessor) and Panda.DynamicWebApi's web APIs (IDynamicWebApi, [DynamicWebApi] and
+        /// [DynamicWebApiController]); [DynamicWebApi(false)] on the class or one of its interfaces keeps it off
+        /// the web API.
         /// </summary>
         private static bool IsServed(Type type)
         {
             var api = type.Name.EndsWith("Service", StringComparison.Ordinal)
+                      || type.Name.EndsWith("ServiceNew", StringComparison.Ordinal)
+                      || IsJob(type)
+                      || typeof(SCM.WMS7.Service.LargeLanguageModel.ILargeLanguageModelProcessor).IsAssignableFrom(type)
                       || typeof(Panda.DynamicWebApi.IDynamicWebApi).IsAssignableFrom(type)
                       || type.GetCustomAttributes<DynamicWebApiAttribute>(true).Any();
             return api && type.GetInterfaces().Append(type)
                 .SelectMany(t => t.GetCustomAttributes<DynamicWebApiAttribute>(true))
                 .All(a => a.IsDynamicWebApi);
+        }
+
+        /// <summary>
+        /// An automation or curl job (src/Jobs/BaseJobService and the customers' BaseJobService): the caller sets its
+        /// request and executes it in one call (SetRequest, then Execute), as DalvavexService.AutoPalletized runs one.
+        /// </summary>
+        public static bool IsJob(Type type)
+        {
+            for (var t = type.BaseType; t != null; t = t.BaseType)
+                if (t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseJobService`1")
+                    return true;
+            return false;
         }
 
         public Type Find(string name) => services.TryGetValue(name, out var type) ? type : null;
@@ -127,6 +144,9 @@ namespace SCM.WMS7.Host
             {
                 var args = Bind(target.GetParameters(), named, body, context.RequestServices);
                 var instance = context.RequestServices.GetService(type);
+                // A job's Execute takes the request body as the job's request (BaseJobService.SetRequest) first.
+                if (ServiceCatalog.IsJob(type) && target.Name == "Execute" && target.GetParameters().Length == 0)
+                    type.GetMethod("SetRequest", new[] { typeof(object) })?.Invoke(instance, new object[] { body ?? new JObject() });
                 var result = target.Invoke(instance, args);
                 if (result is Task task)
                 {

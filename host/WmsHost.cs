@@ -95,6 +95,14 @@ namespace SCM.WMS7.Host
             });
 
             var app = builder.Build();
+            // A scope made from a work context for background work (ScopedTask, CreateScopeWithWorkContextForNewTask)
+            // works on the parent's warehouse database, as the framework's application pointed it there.
+            DefaultWmsWorkContext.ScopeCreated = (parent, child) =>
+            {
+                var warehouse = parent.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+                if (!string.IsNullOrEmpty(warehouse?.WH_DATABASE))
+                    child.Resolve<SCM.WMS7.Service.Tools.ISwitchDbContextFactory>().Switch(warehouse);
+            };
             // The signed-in user's warehouse becomes the request's (its configuration, database and
             // WH_GID in the request's scope), as the framework's request pipeline did.
             app.Use(async (http, next) =>

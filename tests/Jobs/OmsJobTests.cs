@@ -9,7 +9,7 @@ namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
     /// Jobs that call the order management system (OMS) over HTTP, answered by its stand-in (stubs/SCM/StandIns/OmsStandIn.cs):
-    /// P6's receipts sent from shipped orders, B3's withdrawal and deletion of a receivable synced to the OMS, N3's removal
+    /// B3's withdrawal and deletion of a receivable synced to the OMS, N3's removal
     /// of a transfer the OMS sent, and K9's (AlreLia) checked cartons. Shared setup of OutboundData.
     /// </summary>
     [Collection("host")]
@@ -20,38 +20,6 @@ namespace SCM.WMS7.Tests.Jobs
         public OmsJobTests(HostFixture host)
         {
             this.host = host;
-        }
-
-        /// <summary>The signed-in warehouse's configuration (host settings Suite:Warehouses), as the jobs take it.</summary>
-        private JObject Warehouse()
-        {
-            var section = host.App.Configuration.GetSection("Suite:Warehouses").GetChildren().First(w => w["WH_GID"] == InboundData.Warehouse);
-            return new JObject(section.GetChildren().Select(c => new JProperty(c.Key, c.Value)));
-        }
-
-        [Fact]
-        public async Task P6_shipped_orders_are_sent_as_oms_receipts_and_marked_as_the_oms_answers()
-        {
-            var data = await OutboundData.Create(host);
-            var (factory, store) = ("F" + data.Run, "WH" + data.Run);
-            // The destination warehouse of the orders' factory and storage location, kept by the configuration service's stand-in.
-            SuiteStore.Put(new WareHouseQueryDTO { FACTORY_ID = factory, WAREHOUSE_ID = store, WH_ID = "W" + data.Run });
-            var (shipped, unpicked) = (await data.CreateOrder(4), await data.CreateOrder(4));
-            await data.Exec("UPDATE shipping_order SET EXTERNAL_ORDER_ID = CONCAT('E', SHIPPING_ORDER_ID) WHERE SHIPPING_ORDER_ID IN (@a, @b);" +
-                            "UPDATE shipping_udf SET SO_UDF6 = @f, SO_UDF7 = @w WHERE SHIPPING_ORDER_ID IN (@a, @b);" +
-                            "INSERT INTO shipping_pick_detail (PICK_ID, SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ALLOCATED_QTY, PACK_QTY, PICKED_QTY, REVIEWED_QTY, SHIPPED_QTY, SKU_PROPERTY, EA_UOM_ID, WH_ID) " +
-                            "VALUES (CONCAT('PK', @a), @a, 1, @s, 4, 4, 4, 0, 4, 'N', 'EA', 'T1.W1');",
-                ("@a", shipped), ("@b", unpicked), ("@f", factory), ("@w", store), ("@s", data.Sku));
-
-            await data.Post("BaseInfoService/ExcuteAutoCreateOMSReceiptJob", new
-            {
-                wareHouse = Warehouse(), InWhIds = "", OrderTypeSc = "", OrderStatusSc = "", IS_EDI_SYNC = "", OrderIds = shipped + "," + unpicked, ttid = "T1"
-            });
-
-            // The OMS takes the receipt of the shipped order and refuses the one without lines: sent again on a later run.
-            const string mark = "SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id";
-            Assert.Equal("Y", await data.Scalar(mark, ("@id", shipped)));
-            Assert.Equal("N", await data.Scalar(mark, ("@id", unpicked)));
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: background work that runs
 // in its own container scope. The scope is made from the work context current when the task is created
 // (so it keeps that context's warehouse), becomes the current work context of the task, and is disposed
-// when the work ends; the creator's session id and logical user flow into the task.
+// when the work ends; the creator's session id and logical user flow into the task. A failure is written to
+// the log before the task ends with it.
 namespace Quantum.Framework
 {
     using global::System;
@@ -116,6 +117,12 @@ namespace Quantum.Framework
                 {
                     using (QuantumContexts.Context.Use(scope?.WorkContext))
                         return body();
+                }
+                catch (global::System.Exception ex)
+                {
+                    // A task that nobody waits for would lose its failure: it goes to the log first.
+                    LogEx.LogError("Background task failed", ex);
+                    throw;
                 }
                 finally
                 {

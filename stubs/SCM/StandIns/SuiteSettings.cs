@@ -8,6 +8,7 @@
 //   "Users":      [ { "UserID": "admin", "UserName": "...", "UserInfoId": "1", "TTID": "T1", "Warehouses": [ "T1.W1" ] } ],
 //   "Roles":      [ { "RoleID": "R1", "RoleName": "...", "TTID": "T1" } ],
 //   "Warehouses": [ { "WH_GID": "T1.W1", "WH_ID": "W1", "WH_NAME": "...", "TTID": "T1", "WH_DATABASE": "scmwms", ... } ],
+//   "WarehouseLocations": [ { "FACTORY_ID": "F1", "WAREHOUSE_ID": "L1", "WH_ID": "W1", "WH_GID": "T1.W1", ... } ],
 //   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
 //   "CodeNames":  { "TI": "..." },
 //   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } },
@@ -30,6 +31,8 @@ namespace SCM.StandIns
         public static List<SuiteUser> Users { get; set; } = new List<SuiteUser>();
         public static List<SuiteRole> Roles { get; set; } = new List<SuiteRole>();
         public static List<WHConfigQueryDTO> Warehouses { get; set; } = new List<WHConfigQueryDTO>();
+        /// <summary>The configuration service's storage locations: a factory and location, and the WMS warehouse that keeps them.</summary>
+        public static List<SCM.Configration.DTO.Query.WareHouseQueryDTO> WarehouseLocations { get; set; } = new List<SCM.Configration.DTO.Query.WareHouseQueryDTO>();
         public static Dictionary<string, string> Urls { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Display names of the suite's codes (SCM.CONSTS.GetCnName).</summary>
         public static Dictionary<string, string> CodeNames { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -48,6 +51,7 @@ namespace SCM.StandIns
             Users = section.GetSection("Users").Get<List<SuiteUser>>() ?? new List<SuiteUser>();
             Roles = section.GetSection("Roles").Get<List<SuiteRole>>() ?? new List<SuiteRole>();
             Warehouses = section.GetSection("Warehouses").Get<List<WHConfigQueryDTO>>() ?? new List<WHConfigQueryDTO>();
+            WarehouseLocations = section.GetSection("WarehouseLocations").Get<List<SCM.Configration.DTO.Query.WareHouseQueryDTO>>() ?? new List<SCM.Configration.DTO.Query.WareHouseQueryDTO>();
             Urls = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var url in section.GetSection("Urls").GetChildren())
                 Urls[url.Key] = url.Value;

@@ -47,6 +47,7 @@ namespace SCM.StandIns
             login.SetListVendorRightString(user.Vendors.ToList());
             login.SetListServiceProviderRight(user.ServiceProviders.Select(p => new SERVICE_PROVIDER_RIGHT { SERVICE_PROVIDER_ID = p, IS_AUTHORIZATION = "Y" }).ToList());
             login.SetListServiceProviderRightString(user.ServiceProviders.ToList());
+            login.SetListMenuRoles(user.Menus.Select(m => ObjectCopy.To<MenuRole>(m)).ToList());
             return UserContext.SetLoginUser(login, false);
         }
 

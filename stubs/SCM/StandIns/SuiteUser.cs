@@ -25,5 +25,7 @@ namespace SCM.StandIns
         public List<string> Vendors { get; set; } = new List<string>();
         public List<string> ServiceProviders { get; set; } = new List<string>();
         public List<string> Roles { get; set; } = new List<string>();
+        /// <summary>The menus the user's roles grant in the suite's role management (ParentID "0" is the root).</summary>
+        public List<global::Quantum.FrameWorkCore.CommonModels.MenuRole> Menus { get; set; } = new List<global::Quantum.FrameWorkCore.CommonModels.MenuRole>();
     }
 }

@@ -51,10 +51,12 @@ namespace Quantum.FrameWorkCore.UserSession
         }
 
         /// <summary>
-        /// Stores the user in a new session and returns its id. With <paramref name="setCurrent"/> the new
-        /// session also becomes the current one of this flow.
+        /// Stores the user in a new session, makes it the current session of this flow (the calls that follow
+        /// run as that user) and returns its id. <paramref name="setCookie"/> asked the framework's host to hand
+        /// the id to the browser as a cookie; this host has no such cookie: its sign-in answers the id, and a
+        /// client sends it back as header or cookie "ssid".
         /// </summary>
-        public static string SetLoginUser(DTO_LOGIN_USER_INFO user, bool setCurrent = true)
+        public static string SetLoginUser(DTO_LOGIN_USER_INFO user, bool setCookie = true)
         {
             var ssid = Guid.NewGuid().ToString("N");
             var session = GetSession(ssid);
@@ -64,8 +66,7 @@ namespace Quantum.FrameWorkCore.UserSession
                 if (!string.IsNullOrEmpty(user.LANG))
                     session[LanguageKey] = user.LANG;
             }
-            if (setCurrent)
-                currentSessionId.Value = ssid;
+            currentSessionId.Value = ssid;
             return ssid;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for another system of the suite: the configuration service's base-data proxy
 // (SCM.Contract.Configration.IService.Proxy), which can't be had. It keeps what it is given and answers from
-// what it keeps (SCM.StandIns.SuiteStore): attachments, transport modes, holidays, items, customer
+// what it keeps (SCM.StandIns.SuiteStore) and from the host's settings (the storage locations): attachments, transport modes, holidays, items, customer
 // locations, storage locations, field settings, system settings and serial number statuses.
 using System;
 using System.Collections.Generic;
@@ -55,9 +55,10 @@ namespace SCM.Contract.Configration.IService.Proxy
             return SearchFilter.Apply(kept, searchParameters);
         }
 
+        /// <summary>The storage locations of the settings (Suite:WarehouseLocations) and those kept since.</summary>
         public List<WareHouseQueryDTO> GetQueryWareHouseModeList(ref SearchParameters searchParameters)
         {
-            return SearchFilter.Apply(SuiteStore.All<WareHouseQueryDTO>(), searchParameters);
+            return SearchFilter.Apply(SuiteSettings.WarehouseLocations.Concat(SuiteStore.All<WareHouseQueryDTO>()), searchParameters);
         }
 
         /// <summary>The holidays kept for one day (yyyy-MM-dd).</summary>

@@ -1,0 +1,127 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.MasterData;
+
+namespace SCM.WMS7.Tests
+{
+    /// <summary>
+    /// The jobs that the program itself starts or serves beside the services (JOBS.md P1, P3, P5, P6, Q1, Q2, S5, and
+    /// the background and scheduled runs of A1-A4), tried on the program started as the README starts it
+    /// (ProgramHostFixture): nothing is put into the process by the tests.
+    /// </summary>
+    [Collection("program")]
+    public class ProgramJobTests
+    {
+        private readonly ProgramHostFixture program;
+
+        public ProgramJobTests(ProgramHostFixture program)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public async Task P1_health_answers_healthy_for_the_warehouse_database_of_the_tenant()
+        {
+            var response = await program.Client.GetAsync("/health");
+            Assert.Equal("Healthy", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task S5_a_data_isolation_set_is_created_for_a_known_module_and_refused_for_an_unknown_one()
+        {
+            var id = Key("DI");
+            await program.Client.Post("DataInsulateServiceNew/Create", new { DI_ID = id, MODULE_NAME = "Receipt" });
+            Assert.Equal("Receipt", await Scalar("SELECT MODULE_NAME FROM data_insulate WHERE DI_ID = @id", ("@id", id)));
+            Assert.Equal("PC", await Scalar("SELECT EQUIPMENT_TYPE FROM data_insulate WHERE DI_ID = @id", ("@id", id)));
+
+            var (ok, text) = await program.Client.TryPost("DataInsulateServiceNew/Create", new { DI_ID = Key("DI"), MODULE_NAME = "NoSuchModule" });
+            Assert.False(ok);
+            Assert.Contains("NoSuchModule", text);
+        }
+
+        [Fact]
+        public async Task Q1_menus_of_the_signed_in_user_are_found_by_a_part_of_their_name_with_their_path()
+        {
+            var menus = (JArray)await program.Client.Post("SearchMenuService/Search", new { text = "入库" });
+            var receipt = Assert.Single(menus, m => (string)m["MenuName"] == "入库单");
+            Assert.Equal("/inbound/receipt", (string)receipt["MenuUrl"]);
+            Assert.Equal(new[] { "入库管理", "入库单" }, receipt["MenuPath"].ToObject<string[]>());
+            // A menu without an address (the module 入库管理) can't be opened and is not offered.
+            Assert.DoesNotContain(menus, m => (string)m["MenuName"] == "入库管理");
+            Assert.Empty((JArray)await program.Client.Post("SearchMenuService/Search", new { text = "计费" }));
+        }
+
+        [Fact]
+        public async Task Q2_the_copilot_turns_a_request_into_a_jump_to_the_menu_the_model_names()
+        {
+            // The model's stand-in answers with the user's own message, so the message is the reply the model would give.
+            var reply = new JObject { ["Module"] = new JArray("出库单"), ["Flag"] = true, ["Msg"] = "", ["Search"] = new JArray(), ["Operation"] = "Search" };
+            var jump = await program.Client.Post("LargeLanguageModelProcessor/QuickSeach", new { msg = reply.ToString() });
+            Assert.Equal("/outbound/order", (string)jump["Module"]["MenuUrl"]);
+            Assert.Equal("Search", (string)jump["Operation"]);
+
+            // A model that found no module sends the user to the quick search.
+            reply["Flag"] = false;
+            var (ok, text) = await program.Client.TryPost("LargeLanguageModelProcessor/QuickSeach", new { msg = reply.ToString() });
+            Assert.False(ok);
+            Assert.Contains("请前往快速检索模块处理", text);
+        }
+        [Fact]
+        public async Task P5_the_sowing_complete_job_tags_the_kit_lines_of_an_order_that_holds_whole_sets_only()
+        {
+            var (owner, bom, first, second) = (Key("OW"), Key("BM"), Key("SK"), Key("SK"));
+            var (whole, broken) = (Key("SO"), Key("SO"));
+            await Execute("INSERT INTO bom_detail (BOM_ID, OWNER_ID, COMPONENT_SKU_ID, BOM_QTY, LINE_ID) VALUES (@b, @o, @s1, 1, 1), (@b, @o, @s2, 2, 2);" +
+                          "INSERT INTO shipping_order (SHIPPING_ORDER_ID, OWNER_ID, ORDER_TYPE_SC, ORDER_STATUS_SC, WH_ID) VALUES (@w, @o, 'PT', 10, 'T1.W1'), (@x, @o, 'PT', 10, 'T1.W1');" +
+                          "INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, ORDER_QTY, WH_ID) VALUES " +
+                          "(@w, 1, @o, @s1, 3, 'T1.W1'), (@w, 2, @o, @s2, 6, 'T1.W1'), (@x, 1, @o, @s1, 3, 'T1.W1'), (@x, 2, @o, @s2, 5, 'T1.W1')",
+                ("@b", bom), ("@o", owner), ("@s1", first), ("@s2", second), ("@w", whole), ("@x", broken));
+
+            // A curl job: one call hands the job its request and runs it.
+            await program.Client.Post("AutoPlayCompleteTagJob/Execute", new { OWNER_ID = owner, ORDER_TYPE_SC = "PT" });
+
+            const string line = "SELECT CONCAT(IFNULL(BOM_SKU, '-'), '/', CAST(COMPLETE_SET_QTY AS INT)) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id AND LINE_ID = @l";
+            Assert.Equal(bom + "/3", await Scalar(line, ("@id", whole), ("@l", 1)));
+            Assert.Equal(bom + "/3", await Scalar(line, ("@id", whole), ("@l", 2)));
+            // 3 and 5 of a 1 + 2 kit are no whole sets: the order is left untagged.
+            Assert.Equal("-/0", await Scalar(line, ("@id", broken), ("@l", 2)));
+        }
+        [Fact]
+        public async Task P6_shipped_orders_go_to_the_oms_as_receipts_of_the_warehouse_their_factory_and_location_name()
+        {
+            var owner = Key("OW");
+            var (shipped, unpicked) = ("A" + owner, "B" + owner);
+            const string orders = "INSERT INTO shipping_order (SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID, OWNER_ID, ORDER_TYPE_SC, ORDER_STATUS_SC, WH_ID, PRODUCT_LINEID_TICKET_SEQ_NO, " +
+                                  "TOTAL_ALLOCATED_QTY, TOTAL_GROSS_WGT, TOTAL_PICKED_QTY, TOTAL_REVIEWED_QTY, TOTAL_SHIPPED_QTY, TOTAL_STOCKUP_QTY) VALUES " +
+                                  "(@a, CONCAT('E', @a), @o, 'TO01', 60, 'T1.W1', 0, 4, 0, 4, 0, 4, 0), (@b, CONCAT('E', @b), @o, 'TO01', 60, 'T1.W1', 0, 0, 0, 0, 0, 0, 0);" +
+                                  // The factory and storage location of the settings' warehouse T1.W1 (Suite:WarehouseLocations).
+                                  "INSERT INTO shipping_udf (SHIPPING_ORDER_ID, SO_UDF6, SO_UDF7) VALUES (@a, 'F1', 'L1'), (@b, 'F1', 'L1');" +
+                                  "INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, EXTERNAL_LINE_ID, OWNER_ID, SKU_ID, ORDER_QTY, WH_ID) VALUES " +
+                                  "(@a, 1, 1, @o, CONCAT('S', @o), 4, 'T1.W1'), (@b, 1, 1, @o, CONCAT('S', @o), 4, 'T1.W1');" +
+                                  "INSERT INTO shipping_pick_detail (PICK_ID, SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ALLOCATED_QTY, PACK_QTY, PICKED_QTY, REVIEWED_QTY, SHIPPED_QTY, SKU_PROPERTY, EA_UOM_ID, WH_ID) " +
+                                  "VALUES (CONCAT('PK', @a), @a, 1, CONCAT('S', @o), 4, 4, 4, 0, 4, 'N', 'EA', 'T1.W1')";
+            await Execute(orders, ("@a", shipped), ("@b", unpicked), ("@o", owner));
+
+            await program.Client.Post("BaseInfoService/ExcuteAutoCreateOMSReceiptJob", new
+            {
+                wareHouse = Warehouse(), InWhIds = "", OrderTypeSc = "", OrderStatusSc = "", IS_EDI_SYNC = "", OrderIds = shipped + "," + unpicked, ttid = "T1"
+            });
+
+            // The OMS takes the receipt of the shipped order and refuses the one without picks: sent again on a later run.
+            const string mark = "SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id";
+            Assert.Equal("Y", await Scalar(mark, ("@id", shipped)));
+            Assert.Equal("N", await Scalar(mark, ("@id", unpicked)));
+        }
+
+        /// <summary>The settings' warehouse T1.W1 (Suite:Warehouses), as the program reads it, with the environment's database.</summary>
+        private static JObject Warehouse()
+        {
+            var settings = new Microsoft.Extensions.Configuration.ConfigurationBuilder().SetBasePath(System.AppContext.BaseDirectory)
+                .AddJsonFile("appsettings.json").AddEnvironmentVariables().Build();
+            return new JObject(settings.GetSection("Suite:Warehouses:0").GetChildren().Select(c => new JProperty(c.Key, c.Value)));
+        }
+    }
+}
