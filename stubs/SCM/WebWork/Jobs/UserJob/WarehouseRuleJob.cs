@@ -2,7 +2,7 @@
 // run one rule of a warehouse (the job's parameters RULE_ID and WH_GID, as GenerateJobDataProcessorBase gives
 // them). At its trigger (JobScheduler) the job signs in as a user of the job's tenant who may work in that
 // warehouse (the host's settings, Suite:Users), runs the rule in a scope on that warehouse's database through the
-// WMS (Run, by the job class) and commits what it wrote; the trigger records the time it fired (PREV_FIRE_TIME).
+// WMS (Run, by the job class) and commits what it wrote; the trigger keeps the time it fired (PREV_FIRE_TIME).
 // A failure goes to the log.
 using System;
 using System.Linq;
@@ -33,6 +33,10 @@ namespace SCM.WebWork.Jobs.UserJob
         {
             var data = context.MergedJobDataMap;
             string ruleId = data.GetString("RULE_ID"), whGid = data.GetString("WH_GID"), ttid = data.GetString("TT_ID");
+            // The trigger fired (its previous fire time, which the rules read back, whatever the run's outcome).
+            var trigger = SuiteStore.All<QrtzTriggersEditDTO>().FirstOrDefault(t => t.TRIGGER_NAME == context.Trigger.Key.Name && t.TRIGGER_GROUP == context.Trigger.Key.Group);
+            if (trigger != null)
+                trigger.PREV_FIRE_TIME = context.FireTimeUtc.UtcDateTime.Ticks;
             try
             {
                 var user = SuiteSettings.Users.FirstOrDefault(u => string.Equals(u.TTID, ttid, StringComparison.OrdinalIgnoreCase) && u.IsActive == "Y"
@@ -54,9 +58,6 @@ namespace SCM.WebWork.Jobs.UserJob
                         unity.Commit();
                     }
                 }
-                var trigger = SuiteStore.All<QrtzTriggersEditDTO>().FirstOrDefault(t => t.TRIGGER_NAME == context.Trigger.Key.Name && t.TRIGGER_GROUP == context.Trigger.Key.Group);
-                if (trigger != null)
-                    trigger.PREV_FIRE_TIME = context.FireTimeUtc.UtcDateTime.Ticks;
             }
             catch (Exception ex)
             {
