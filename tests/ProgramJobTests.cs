@@ -116,6 +116,31 @@ namespace SCM.WMS7.Tests
             Assert.Equal("N", await Scalar(mark, ("@id", unpicked)));
         }
 
+        [Fact]
+        public async Task X1_a_transfer_receipts_received_difference_goes_to_the_oms_once_between_the_warehouses_of_its_storage_locations()
+        {
+            var goods = Jobs.InboundData.NewGoods();
+            var receiptId = Jobs.InboundData.NewReceipt(goods, status: 40, expected: 5, received: 3);
+            // A transfer receipt (TI01) into T1.W1 (location L1 of factory F1) from T1.W2 (location L2): the settings'
+            // storage locations (Suite:WarehouseLocations); a received difference.
+            Jobs.InboundData.Exec("UPDATE receipt SET RECEIPT_TYPE_SC = 'TI01', WH_ID = 'T1.W1' WHERE RECEIPT_ID = @r;" +
+                                  "INSERT INTO receipt_udf (RECEIPT_ID, R_UDF6, R_UDF7, R_UDF9) VALUES (@r, 'F1', 'L2', 'N');" +
+                                  "INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID, LOT_ATTR01, LOT_ATTR02) VALUES (@r, 1, 'F1', 'L1');" +
+                                  "INSERT INTO receipt_detail_history (GUID, RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, OWNER_ID, SKU_ID, LOT, SKU_PROPERTY, RECEIVED_QTY, PACK_QTY, UPDATED_BY, UPDATED_DATE) " +
+                                  "VALUES (CONCAT(@r, 'H'), @r, 1, 1, @o, @s, 'LOT1', 'DIFF', 2, 1, 'admin', NOW());" +
+                                  "INSERT IGNORE INTO wh_config (WH_GID, WH_ID, WH_NAME) VALUES ('T1.W1', 'W1', 'Local warehouse'), ('T1.W2', 'W2', 'Other warehouse');",
+                new { r = receiptId, o = goods.Owner, s = goods.Sku });
+            var body = new { receiptId, param = new[] { new { RECEIPT_LINE_ID = 1, REMARK = "short" } } };
+
+            await program.Client.Post("SCM.WMS7.Service.InboundInfoService/SubmitDiffSave", body);
+
+            // The OMS took the difference order: the receipt is marked as submitted, and a second submission is refused.
+            Assert.Equal("Y", Jobs.InboundData.Scalar("SELECT R_UDF9 FROM receipt_udf WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            var (ok, text) = await program.Client.TryPost("SCM.WMS7.Service.InboundInfoService/SubmitDiffSave", body);
+            Assert.False(ok);
+            Assert.Contains("InboundInfoService_Check3", text);
+        }
+
         /// <summary>The settings' warehouse T1.W1 (Suite:Warehouses), as the program reads it, with the environment's database.</summary>
         private static JObject Warehouse()
         {

@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using SCM.Configration.DTO.Query;
-using SCM.StandIns;
 using Xunit;
 
 namespace SCM.WMS7.Tests.Jobs
@@ -68,34 +66,6 @@ namespace SCM.WMS7.Tests.Jobs
             var refused = Assert.Single((JArray)await data.Post("InvTransferService/RemoveRetweet", new { id = unsent }));
             Assert.Equal("N", (string)refused["IS_OK"]);
             Assert.Equal(unsent, await data.Scalar("SELECT TRANSFER_ID FROM inv_transfer WHERE TRANSFER_ID = @id", ("@id", unsent)));
-        }
-
-        [Fact]
-        public async Task X1_a_transfer_receipts_received_difference_is_sent_to_the_oms_once_between_its_warehouses()
-        {
-            var goods = InboundData.NewGoods();
-            var receiptId = InboundData.NewReceipt(goods, status: 40, expected: 5, received: 3);
-            var (run, factory) = (InboundData.Key(""), InboundData.Key("F"));
-            var (inWh, outWh) = ("T1.I" + run, "T1.O" + run);
-            // A 3.X transfer receipt (TI01) into this warehouse from another storage location of the same factory, with a received difference.
-            InboundData.Exec("UPDATE receipt SET RECEIPT_TYPE_SC = 'TI01', WH_ID = @inWh WHERE RECEIPT_ID = @r;" +
-                             "INSERT INTO receipt_udf (RECEIPT_ID, R_UDF6, R_UDF7, R_UDF9) VALUES (@r, @f, 'OUT', 'N');" +
-                             "INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID, LOT_ATTR01, LOT_ATTR02) VALUES (@r, 1, @f, 'IN');" +
-                             "INSERT INTO receipt_detail_history (GUID, RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, OWNER_ID, SKU_ID, LOT, SKU_PROPERTY, RECEIVED_QTY, PACK_QTY, UPDATED_BY, UPDATED_DATE) " +
-                             "VALUES (CONCAT(@r, 'H'), @r, 1, 1, @o, @s, 'LOT1', 'DIFF', 2, 1, 'admin', NOW());" +
-                             "INSERT INTO wh_config (WH_GID, WH_ID, WH_NAME) VALUES (@inWh, 'I', 'In'), (@outWh, 'O', 'Out');",
-                new { r = receiptId, f = factory, inWh, outWh, o = goods.Owner, s = goods.Sku });
-            foreach (var (store, gid) in new[] { ("IN", inWh), ("OUT", outWh) })
-                SuiteStore.Put(new WareHouseQueryDTO { FACTORY_ID = factory, WAREHOUSE_ID = store, WH_GID = gid, WH_ID = gid.Substring(3) });
-            var body = new { receiptId, param = new[] { new { RECEIPT_LINE_ID = 1, REMARK = "short" } } };
-
-            await InboundData.Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SubmitDiffSave", body);
-
-            // The OMS took the difference order: the receipt is marked as submitted, and a second submission is refused.
-            Assert.Equal("Y", InboundData.Scalar("SELECT R_UDF9 FROM receipt_udf WHERE RECEIPT_ID = @receiptId", new { receiptId }));
-            var again = await InboundData.TryPost(host.Client, "SCM.WMS7.Service.InboundInfoService/SubmitDiffSave", body);
-            Assert.False(again.ok);
-            Assert.Contains("InboundInfoService_Check3", again.text);
         }
 
         [Fact]

@@ -10,7 +10,7 @@
 // settings (Suite:Warehouses) and the private system codes from Suite:Codes:PrivateSysCode.
 //   BillingData/SearchBillingDataByPage, SearchBillingDataPrintSite   SuiteBillingData, SuiteBillingPrintSite (TorbezaService invoices)
 //   BillingInfo/SearchBillingInfoByPage, BillingInfo/Save             the invoice titles it is sent (one per INVOICE_TITLE)
-//   BaseInfo/SearchWareHouseByPage                                    WareHouseQueryDTO and the settings' warehouses
+//   BaseInfo/SearchWareHouseByPage                                    WareHouseQueryDTO, the settings' storage locations and warehouses
 //   BaseInfo/SaveAttachment, CopyAttachment, Attachment/SaveSet;
 //   BaseInfo/GetQueryAttachmentList, GetAttatchmentByQuery            the attachments (as BaseInfoServiceProxy keeps them)
 //   Attachment/CreateAttachmentInfo(s), GetAttachmentWithAuthFilter   attachment files' records (by GUID; found by the fields the query sets);
@@ -46,7 +46,7 @@ namespace SCM.StandIns
             Map(app, "BillingInfo/SearchBillingInfoByPage", v => Paged(SuiteStore.All<BillingInfoEditDTO>(), v), true);
             Map(app, "BillingInfo/Save", v => Keep(v.ToObject<BillingInfoEditDTO>(), b => b.INVOICE_TITLE) != null);
             // Warehouses (factory and storage location), kept ones and the settings' own.
-            Map(app, "BaseInfo/SearchWareHouseByPage", v => Paged(SuiteStore.All<WareHouseQueryDTO>()
+            Map(app, "BaseInfo/SearchWareHouseByPage", v => Paged(SuiteStore.All<WareHouseQueryDTO>().Concat(SuiteSettings.WarehouseLocations)
                 .Concat(SuiteSettings.Warehouses.Select(w => ObjectCopy.To<WareHouseQueryDTO>(w))), v), true);
             // Attachments.
             Map(app, "BaseInfo/SaveAttachment", v => SaveAttachments(v.ToObject<AttachmentEditDTO>()));
