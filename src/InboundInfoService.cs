@@ -62,6 +62,18 @@ namespace SCM.WMS7.Service
         private CacheOwnerInfo cacheOwnerInfo;
         private SCM.WMS7.Service.Common.UdfMethod _udfmethod;
         public Dictionary<ReceiptDetailEditDTO, List<data_default_rule_setting>> DetailDataDefatltSettings { get; set; }
+
+        /// <summary>The work context (the field `unity` the pieces read) and the services its fields hold, from the container.</summary>
+        public InboundInfoService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this._crud = unity.Resolve<CrudRepositoryBase>();
+            this._nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this._receivingProcessor = unity.Resolve<ReceivingProcessor>();
+            this._inboundFunction = unity.Resolve<InboundFunction>();
+            this._inboundConmmonMethod = unity.Resolve<InboundCommonMethod>();
+            this._udfmethod = unity.Resolve<SCM.WMS7.Service.Common.UdfMethod>();
+        }
         #region 质检相关
         /// <summary>
         /// 质检操作一些数据

@@ -89,6 +89,26 @@ namespace SCM.WMS7.Service.Inbound
         public ReceiptCloseProcessor CloseProcessor => closeProcessor ??= unity.Resolve<ReceiptCloseProcessor>();
         private ReceiptCancelProcessor CancelProcessor => cancelProcessor ??= unity.Resolve<ReceiptCancelProcessor>();
 
+        public ReceiptProcessService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<WMSCrudRepository>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.parterData = unity.Resolve<CacheParterData>();
+            this.sysSetting = unity.Resolve<CacheSysSetting>();
+            this.commonmethod = unity.Resolve<InboundCommonMethod>();
+            this.baseService = unity.Resolve<BaseService>();
+            this.fillService = this.baseService;
+            this.cacheLocationData = unity.Resolve<CacheLocationData>();
+            this.dataDefaultInboundDetailProcessor = unity.Resolve<DataDefaultRuleInboundDetailProcessor>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.equipmentData = unity.Resolve<CacheEquipmentManagementData>();
+            this.processDetails = new List<receipt_detail>();
+            this.orgProcessDetailMap = new Dictionary<receipt_detail, object>();
+        }
+
 
 
         /// <summary>
@@ -214,54 +234,187 @@ namespace SCM.WMS7.Service.Inbound
         }
 
         /// <summary>
-        /// 验证重复 of a new receipt: which of its fields must be unique (beside the OMS inbound id CheckOMSIdDuplicate
-        /// checks) is shown nowhere in the tree.
+        /// 验证重复 of a new receipt, as ReceiptService.CheckDuplicate checks a copied one: the owner's SYS-10001 empty or
+        /// "Y" allows duplicates, "N" makes EXTERNAL_RECEIPT_ID unique, any other value lists further receipt fields
+        /// (comma separated) that must not all match a receipt that is not cancelled.
         /// </summary>
         private void CheckDuplicate(ReceiptEditDTO editDTO)
         {
-            throw new NotSupportedException("ReceiptProcessService.CheckDuplicate is not in this tree.");
+            if (string.IsNullOrEmpty(editDTO.EXTERNAL_RECEIPT_ID))
+                return;
+            sysSetting.Register(editDTO.OWNER_ID, new[] { "SYS-10001" });
+            owner_work_setting wsRepeat = sysSetting.Get(editDTO.OWNER_ID, "SYS-10001");
+            if (wsRepeat == null || string.IsNullOrWhiteSpace(wsRepeat.VALUE) || wsRepeat.VALUE == "Y")
+                return;
+            List<string> settingFieldsList = new List<string>() { "EXTERNAL_RECEIPT_ID" };
+            if ("N" != wsRepeat.VALUE)
+                settingFieldsList.AddRange(wsRepeat.VALUE.Split(',').RemoveNull().Distinct().ToList());
+            var receiptFields = typeof(receipt).GetProperties().ToList();
+            var notExistProp = settingFieldsList.FirstOrDefault(p => !receiptFields.Any(f => f.Name == p));
+            if (!string.IsNullOrEmpty(notExistProp))
+                throw new BusinessException(string.Format(C.R("Inbound_000196"), notExistProp));
+            var dtoFields = typeof(ReceiptEditDTO).GetProperties().ToDictionary(p => p.Name);
+            DefaultLambdaExpression<receipt> expression = new DefaultLambdaExpression<receipt>(p => p.RECEIPT_STATUS_SC != CommonStatus.Cancelled);
+            Dictionary<string, string> dict = new Dictionary<string, string>();
+            foreach (var field in settingFieldsList.Distinct())
+            {
+                var value = dtoFields.ContainsKey(field) ? dtoFields[field].GetValue(editDTO, null) : null;
+                if (value != null && !CommonMethod.CheckIsNull(value.ToString()))
+                {
+                    expression.Append(field, value);
+                    dict.Add(field, value.ToString());
+                }
+            }
+            receipt receipt = repo.GetQueryableByQuery<receipt>(expression.GetExpression(), false).FirstOrDefault();
+            if (receipt != null)
+            {
+                string messageInfo = string.Empty;
+                foreach (var item in dict)
+                {
+                    messageInfo += $"{C.R(item.Key)}：{item.Value},";
+                }
+                messageInfo += string.Format(C.R("Inbound_000197"), receipt.RECEIPT_ID);
+                throw new BusinessException(messageInfo, "IN000006");
+            }
         }
 
         /// <summary>
-        /// 设置默认值 of a new receipt: which fields take which defaults is shown nowhere in the tree.
+        /// 设置默认值 of a new receipt, as the shipping twin (ShippingOrderProcessService.SetDefault): the goods owner falls
+        /// back to the receipt's owner (Create reads the owner's flow settings by SKU_OWNER_ID next) and the receipt starts New.
         /// </summary>
         private void SetDefault(ReceiptEditDTO editDTO)
         {
-            throw new NotSupportedException("ReceiptProcessService.SetDefault is not in this tree.");
+            editDTO.SKU_OWNER_ID = string.IsNullOrEmpty(editDTO.SKU_OWNER_ID) ? editDTO.OWNER_ID : editDTO.SKU_OWNER_ID;
+            editDTO.RECEIPT_STATUS_SC = ReceiptStatus.New.ToString();
         }
 
         /// <summary>
-        /// Edits the Init'ed receipt's header from the DTO; the fields an edit may change and its checks are shown nowhere
-        /// in the tree (CheckNotAllowChanged is its only trace).
+        /// Edits the Init'ed receipt's header from the DTO: owner, type and source may not change (CheckNotAllowChanged),
+        /// the partners it names must exist, and the values it carries go onto the receipt and its arrival, transport,
+        /// partner and UDF rows - not its id, status, totals or creation stamp, which its lines and steps keep. The edit
+        /// leaves the status and the steps alone (isEditOrder) and is told as IN_POST_EDIT.
         /// </summary>
         public void Edit(ReceiptEditDTO editDTO)
         {
-            throw new NotSupportedException("ReceiptProcessService.Edit is not in this tree.");
+            MessageTool.RegisterStandardPostEventCode(StandardPostEventCode.IN_POST_EDIT);
+            this.CheckExist();
+            this.CheckStatusCanRepair();
+            this.CheckNotAllowChanged(editDTO);
+            CheckVendorExist(editDTO.VENDOR_ID);
+            CheckCarrierExist(editDTO.CARRIER_ID);
+            CheckCusterExist(editDTO.CUSTOMER_ID);
+            CheckTransportExist(editDTO.TRANSPORT_MODE_GID);
+            CheckEquipment(editDTO.WORKBENCH);
+            this.isEditOrder = true;
+            var kept = new[]
+            {
+                nameof(receipt.RECEIPT_ID), nameof(receipt.WH_ID), nameof(receipt.OWNER_ID), nameof(receipt.SKU_OWNER_ID), nameof(receipt.RECEIPT_STATUS_SC),
+                nameof(receipt.PT_STATUS_SC), nameof(receipt.SKU_COUNT), nameof(receipt.LOC_APPOINMENT_STATUS_SC), nameof(ReceiptEditDTO.STATUS_CHANGE_DATE),
+                nameof(receipt.TOTAL_EXPECTED_QTY), nameof(receipt.TOTAL_RECEIVED_QTY), nameof(receipt.TOTAL_REJECTED_QTY), nameof(receipt.TOTAL_PUTAWAY_QTY),
+                nameof(receipt.TOTAL_AMOUNT), nameof(receipt.CREATED_BY), nameof(receipt.CREATED_DATE), nameof(receipt_trade_partner.IS_APPOINTMENT)
+            };
+            this.Order.Extend(editDTO, false, kept);
+            this.RelatedData.GetReceiptArrival()?.Extend(editDTO, false, kept);
+            this.RelatedData.GetTransports()?.Extend(editDTO, false, kept);
+            this.RelatedData.GetPartner()?.Extend(editDTO, false, kept);
+            this.RelatedData.GetUdf()?.Extend(editDTO, false, kept);
+            this.Order.UPDATED_BY = UserContext.GetLoginUser()?.UserID;
+            this.Order.UPDATED_DATE = DateTime.Now;
+            this.orderDTO = null;
         }
 
         /// <summary>
-        /// Deletes one line of the Init'ed receipt; its checks and the header updates are shown nowhere in the tree.
+        /// Deletes one line of the Init'ed receipt, with its lot, UDF and serial rows: the line must exist and still be New.
+        /// The caller's UpdateOrder then takes it off the totals and the status (isDelete: the line counts as removed).
         /// </summary>
         public void DeleteDetail(decimal lineId)
         {
-            throw new NotSupportedException("ReceiptProcessService.DeleteDetail is not in this tree.");
+            this.CheckExist();
+            var detail = this.RelatedData.GetDetail(lineId);
+            this.CheckDetailExist(detail, lineId);
+            this.CheckNewStatus(detail);
+            this.isCancel = true;
+            this.isDelete = true;
+            var criter = new QueryModel();
+            criter.Items.Add(new ConditionItem { Field = nameof(receipt_detail.RECEIPT_ID), Method = QueryMethod.EQ, Value = this.ReceiptId });
+            criter.Items.Add(new ConditionItem { Field = nameof(receipt_detail.LINE_ID), Method = QueryMethod.EQ, Value = lineId });
+            unitOfWork.BatchDelete<receipt_serial_detail>(criter);
+            unitOfWork.BatchDelete<receipt_detail_udf>(criter);
+            unitOfWork.BatchDelete<receipt_detail_lot>(criter);
+            unitOfWork.BatchDelete<receipt_detail>(criter);
+            this.processDetails.Add(detail);
         }
 
         /// <summary>
-        /// Adds ("new") or updates lines of the Init'ed receipt with status checks; the operations and the status
-        /// matching are shown nowhere in the tree.
+        /// Adds lines to a receipt (operation "new", as the shipping twin's AttachOrderDetails; other operations add
+        /// nothing): the receipt is the Init'ed one, or the one the lines name. IsCheckStatus: the receipt's status must
+        /// allow new lines (CreateDetail's SYS-10032/SYS-10165 check); isMathStatus: the caller has matched the status
+        /// against those settings itself (BRINEZO), so the check is skipped too.
         /// </summary>
         public void AttachReceiptDetails(List<ReceiptDetailEditDTO> details, string operation, bool IsCheckStatus = true, bool isMathStatus = false)
         {
-            throw new NotSupportedException("ReceiptProcessService.AttachReceiptDetails is not in this tree.");
+            if (details == null || !details.Any() || operation != "new")
+                return;
+            if (string.IsNullOrEmpty(this.ReceiptId))
+                this.Init(details.First().RECEIPT_ID);
+            var options = this.Options;
+            var ignoreStatus = options.IsIgnoreStatusCheck;
+            options.IsIgnoreStatusCheck = ignoreStatus || !IsCheckStatus || isMathStatus;
+            this._options = options;
+            try
+            {
+                this.CreateDetail(details);
+            }
+            finally
+            {
+                options.IsIgnoreStatusCheck = ignoreStatus;
+            }
         }
 
         /// <summary>
-        /// Sets the receipt's appointment automatically when it is updated; when and how is shown nowhere in the tree.
+        /// Books the receipt for an appointment when it meets the warehouse's appointment constraint, as
+        /// InboundInfoService.TrySetIsAppointment does: a receipt not from OMS whose RECEIPT and VENDOR conditions of the
+        /// SYS-10111 constraint all hold gets IS_APPOINTMENT "Y" on its partner row (SendAppointmentMessage then tells AMS).
         /// </summary>
         private void AutoSetAppointment()
         {
-            throw new NotSupportedException("ReceiptProcessService.AutoSetAppointment is not in this tree.");
+            var partner = this.RelatedData.GetPartner();
+            if (partner == null || partner.IS_APPOINTMENT == "Y" || this.Order.RECEIPT_FROM_SC == "FromOms")
+                return;
+            var setting = sysSetting.GetSetting("SYS-10111");
+            if (setting == null || string.IsNullOrWhiteSpace(setting.VALUE))
+                return;
+            if (repo.Get<constraints>(x => x.CONSTRAINT_ID == setting.VALUE && x.IS_ACTIVE == "Y") == null)
+                return;
+            var tables = new string[] { nameof(BaseData.DtoEnum.receip.RECEIPT), nameof(BaseData.DtoEnum.receip.VENDOR) };
+            var conditions = repo.GetByQuery<constraints_detail>(x => x.CONSTRAINT_ID == setting.VALUE && tables.Contains(x.TABLE_NAME_SC));
+            if (conditions.Count == 0)
+                return;
+            foreach (var group in conditions.GroupBy(x => x.TABLE_NAME_SC))
+            {
+                var list = group.Select(n => new ConditionSetting { SortId = Convert.ToInt32(n.LINE_ID), Table = n.TABLE_NAME_SC, Field = n.TABLE_FIELD, Op = n.OPERATOR, Val = n.VALUE, Group = n.CONDITIONS, Logic = n.CONDITIONS }).ToList();
+                if (group.Key == nameof(BaseData.DtoEnum.receip.RECEIPT))
+                {
+                    var processor = new ConditionProcessor<ReceiptEditDTO>(unity);
+                    processor.Init(list);
+                    processor.SetData(new List<ReceiptEditDTO> { this.OrderDTO });
+                    if (!processor.IsSatisfyCondition())
+                        return;
+                }
+                else
+                {
+                    var vendor = string.IsNullOrEmpty(this.Order.VENDOR_ID) ? null : unity.Resolve<BaseDataServiceEx>().GetEditModel<vendor, VendorEditDTO>(x => x.VENDOR_ID == this.Order.VENDOR_ID);
+                    if (vendor == null)
+                        return;
+                    var processor = new ConditionProcessor<VendorEditDTO>(unity);
+                    processor.Init(list);
+                    processor.SetData(new List<VendorEditDTO> { vendor });
+                    if (!processor.IsSatisfyCondition())
+                        return;
+                }
+            }
+            partner.IS_APPOINTMENT = "Y";
+            partner.UPDATED_DATE = DateTime.Now;
         }
 
         private void CheckRequired(ReceiptEditDTO editDTO)

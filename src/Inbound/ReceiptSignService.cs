@@ -34,11 +34,12 @@ namespace SCM.WMS7.Service.Inbound
         public ReceiptSignService(Quantum.Framework.IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.relatedData = new ReceiptRelatedData(this.repo);
         }
         private CrudRepositoryBase repo = new CrudRepositoryBase(new UnitOfWork<scmwmsContext>());
         private readonly UnitOfWork<scmwmsContext> unitofWork = new UnitOfWork<scmwmsContext>();
         // 相关数据
-        private ReceiptRelatedData relatedData = new ReceiptRelatedData();
+        private ReceiptRelatedData relatedData;
         private ReceiptRelatedData RelatedData => relatedData;
         // 收货历史关联GUID
         private string receiptHistoryGuid = "";

@@ -95,7 +95,7 @@ namespace SCM.WMS7.DTO.Edit
         public string R_UDF9 { get; set; }
         public List<ReceiptAppointmentDetailEditDTO> ReceiptAppointmentDetailList { get; set; }
         public List<ReceiptDetailHistoryEditDTO> ReceiptDetailHistoryList { get; set; }
-        public List<ReceiptDetailEditDTO> ReceiptDetailList { get; set; }
+        public List<ReceiptDetailEditDTO> ReceiptDetailList { get; set; } = new List<ReceiptDetailEditDTO>();
         public List<ReceiptUdfEditDTO> ReceiptUdfList { get; set; }
         public string SERVICE_TYPE { get; set; }
         public decimal SKU_COUNT { get; set; }

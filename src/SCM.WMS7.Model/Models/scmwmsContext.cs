@@ -1311,7 +1311,7 @@ namespace SCM.WMS7.Model.Models
             modelBuilder.Entity<owner_rp_setting>().HasMany(x => x.owner_rp_setting_filters).WithOne().HasForeignKey("ORPS_GUID").HasPrincipalKey("ORPS_GUID");
             modelBuilder.Entity<owner_rp_setting>().HasMany(x => x.owner_rp_setting_lists).WithOne().HasForeignKey("ORPS_GUID").HasPrincipalKey("ORPS_GUID");
             modelBuilder.Entity<pack>().HasMany(x => x.pack_detail).WithOne().HasForeignKey("PACK_ID").HasPrincipalKey("PACK_ID");
-            modelBuilder.Entity<putaway_detail>().HasMany(x => x.putaway_task_detail).WithOne().HasForeignKey("RECEIPT_ID", "RECEIPT_LINE_ID").HasPrincipalKey("RECEIPT_ID", "RECEIPT_LINE_ID");
+            modelBuilder.Entity<putaway_detail>().HasMany(x => x.putaway_task_detail).WithOne().HasForeignKey("RECEIPT_ID", "PT_LINE_ID").HasPrincipalKey("RECEIPT_ID", "LINE_ID");
             modelBuilder.Entity<putaway_rule_detail>().HasOne(x => x.putaway_rule).WithMany().HasForeignKey("PUTAWAY_RULE_ID").HasPrincipalKey("PUTAWAY_RULE_ID");
             modelBuilder.Entity<putaway_rule>().HasMany(x => x.putaway_rule_paras_detail).WithOne().HasForeignKey("PUTAWAY_RULE_ID").HasPrincipalKey("PUTAWAY_RULE_ID");
             modelBuilder.Entity<qc_detail_history>().HasOne(x => x.qc_detail).WithMany().HasForeignKey("QC_ID", "QC_LINE_ID").HasPrincipalKey("QC_ID", "LINE_ID");

@@ -8324,8 +8324,18 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
 
 CREATE TABLE IF NOT EXISTS `receipt_sign_detail` (
   `ID` bigint NOT NULL AUTO_INCREMENT,
+  `GUID` varchar(64) NULL,
   `RECEIPT_HISTORY_GUID` varchar(64) NULL,
-  `SIGN_QTY` int NOT NULL DEFAULT 0,
+  `RECEIPT_ID` varchar(64) NULL,
+  `SIGNER` varchar(64) NULL,
+  `SIGN_DATE` datetime NULL,
+  `SIGN_NUM` varchar(64) NULL,
+  `SIGN_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `WH_ID` varchar(64) NULL,
+  `CREATED_BY` varchar(64) NULL,
+  `CREATED_DATE` datetime NULL,
+  `UPDATED_BY` varchar(64) NULL,
+  `UPDATED_DATE` datetime NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -14491,7 +14501,7 @@ SELECT t3.`CARRIER_ID` AS `CARRIER_ID`,
        CAST(NULL AS CHAR(255)) AS `PLACE_DISCHARGE`,
        t0.`PO_ID` AS `PO_ID`,
        t0.`PT_STATUS_SC` AS `PT_STATUS_SC`,
-       0 AS `QTY_ORDERED`,
+       CAST(0 AS DECIMAL(18,6)) AS `QTY_ORDERED`,
        t0.`RECEIPT_DATE` AS `RECEIPT_DATE`,
        t0.`RECEIPT_ID` AS `RECEIPT_ID`,
        t0.`RECEIPT_STATUS_SC` AS `RECEIPT_STATUS_SC`,
