@@ -42,6 +42,8 @@ namespace SCM.WMS7.Service
             this.unity = unity;
             this.repo = repo;
             this.unitofWorkWrap = unitofWorkWrap;
+            this.user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            this.baseService = unity.Resolve<Quantum.FrameWorkCore.BaseClass.Service.BaseService>();
         }
         private DTO_LOGIN_USER_INFO user;
         private WHConfigQueryDTO whModel;

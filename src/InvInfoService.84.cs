@@ -153,6 +153,9 @@ WHERE
             _vinventoryRepository = vinventoryRepository;
             _punitOfWork = _pubunity.Resolve<WMSUnitOfWork>();
             pubunity = _pubunity;
+            _unity = _pubunity;
+            _sysCode = new SysCodeSetting(SysCodeSetting.MOVE_STATUS, _pubunity);
+            _udfmethod = _pubunity.Resolve<Common.UdfMethod>();
             skuPropertyDefaultValue = CacheMethod.GetSysSettingValueInCache(pubunity, "SYS-10127");
             _repo = _pubunity.Resolve<WMSCrudRepository>();
             _cacheOwnerInfo = pubunity.Resolve<CacheOwnerInfo>();

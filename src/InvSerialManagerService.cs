@@ -43,6 +43,12 @@ namespace SCM.WMS7.Service
             this._unity = unity;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this.baseService = unity.Resolve<BaseService>();
+            this.messageTool = unity.Resolve<MessageTool>();
+            this._serialInterceptService = unity.Resolve<ISerialInterceptService>();
+            this._whConfig = CommonMethod.GetWh(unity);
+            this._user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            this._serialInterceptType = new SysCodeSetting(SysCodeSetting.SERIAL_INTERCEP_TTYPE, unity);
         }
         private sku_rule _skuRule;
         private serial_rule _serialRule;

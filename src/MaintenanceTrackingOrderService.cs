@@ -61,6 +61,11 @@ namespace SCM.WMS7.Service
             this._crud = crud;
             this._unitofWork = unitofWork;
             this._unitOfWorkWrap = unitOfWorkWrap;
+            this._nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this._whModel = CommonMethod.GetWh(unity);
+            this._tranckingService = unity.Resolve<IMaintenanceTrackingService>();
+            this._inboundInfoService = unity.Resolve<InboundInfoService>();
+            this._outboundInfoService = unity.Resolve<OutboundInfoService>();
         }
         private OutboundCommonMethod _outboundCommonMethod;
 
@@ -1207,6 +1212,9 @@ namespace SCM.WMS7.Service
         private void BuildRdh(string externalOrderId, List<ReceiptDetailEditDTO> receiptDetailEdits)
         {
             _rdhs = new List<ReceiptDetailHistoryEditDTO>();
+            // The stored receipt lines of the lines to reverse.
+            var receiptIds = receiptDetailEdits.Select(n => n.RECEIPT_ID).Distinct().ToList();
+            _receiptDetails = _crud.GetByQuery<receipt_detail>(n => receiptIds.Contains(n.RECEIPT_ID));
             #region 冲销库存历史
             foreach (var detailInfo in receiptDetailEdits)
             {

@@ -81,6 +81,8 @@ namespace SCM.WMS7.Service
         public void SetParam(sku_rule skuRule)
         {
             _skuRule = skuRule;
+            // The serial rule of the SKU, whose parsing IsMustParsed tells.
+            _serialModel = string.IsNullOrEmpty(skuRule?.SERIAL_RULE_ID) ? null : _crud.GetByID<serial_rule>(skuRule.SERIAL_RULE_ID);
         }
         #endregion
         public bool SyncSerialRule2OtherWarehouse(string serialRuleId)

@@ -78,6 +78,7 @@ namespace SCM.WMS7.Service.Billing
             isTaxIncluded = contractRate.IS_TAX_INCLUDED;
             taxCategory = contractRate.TAX_CATEGORY;
             taxRate = CommonMethod.GetDecValue(contractRate.TAX_RATE);
+            lowCharge = CommonMethod.GetDecValue(contractRate.LOW_CHARGE);
             // The level is picked before the list is sorted. This is fine because GetUsedRateLevel
             // compares against BREAK values and does not depend on list order.
             rateLevel = this.GetUsedRateLevel();

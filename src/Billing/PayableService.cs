@@ -36,6 +36,12 @@ namespace SCM.WMS7.Service.Billing
             _unity = unity;
             _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _repo = unity.Resolve<CrudRepositoryBase>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            mqTool = unity.Resolve<MessageTool>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+            // As the receivables: by default only status 10 may be deleted.
+            _canDelectStatus = new List<decimal>() { 10 };
+            _setting = new SysCodeSetting(SysCodeSetting.BILLING_INVOICE_STATUS, unity);
         }
 
         /// <summary>
@@ -104,6 +110,8 @@ namespace SCM.WMS7.Service.Billing
         public void Init(billing_payable order)
         {
             _order = order;
+            // The billing service resolves this service in its constructor, so it is taken here, not there.
+            billService = billService ?? _unity.Resolve<BillingService>();
             Reset();
         }
 

@@ -93,6 +93,7 @@ namespace SCM.WMS7.Service.Common
 			invcountIDS = OraData.Select(n => Convert.ToString(orderIdProp.GetValue(n)))
 				.Distinct()
 				.ToArray();
+			isGenerateOraPrimaryData = true;
 		}
 		#endregion
 	}

@@ -100,6 +100,7 @@ namespace SCM.WMS7.Service.Common
             transferIDS = OraData.Select(n => Convert.ToString(orderIdProp.GetValue(n)))
                 .Distinct()
                 .ToArray();
+            isGenerateOraPrimaryData = true;
         }
         #endregion
     }

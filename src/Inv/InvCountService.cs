@@ -46,6 +46,16 @@ namespace SCM.WMS7.Service.Inv
         private InvInfoService _invInfoService;
         private IOperationLogProcessor _operationLogProcessor;
 
+        public InvCountService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<WMSCrudRepository>();
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _invcommonMethod = unity.Resolve<InvCommonMethod>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+        }
+
         /// <summary>
         /// 撤销开票: for each billed count order (IS_BILLING = Y) its invoice is deleted and the
         /// order marked unbilled, each in its own transaction (as the transfer services do); one

@@ -89,6 +89,8 @@ namespace SCM.WMS7.Service.Inv
             _invcommonMethod = unity.Resolve<InvCommonMethod>();
             _cacheOwner = unity.Resolve<CacheOwnerInfo>();
             _invFucntion = unity.Resolve<InvFunction>();
+            _wh = CommonMethod.GetWh(unity);
+            operationLog = unity.Resolve<IOperationLogProcessor>();
         }
 
         public void SetSaveSerial()

@@ -218,6 +218,18 @@ namespace SCM.WMS7.Service.Inv
 
         private IOperationLogProcessor _operationLogProcessor;
 
+        public InvOtransferService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _sysCode = new SysCodeSetting(SysCodeSetting.OTRANSFER_STATUS, unity);
+            _invcommonMethod = unity.Resolve<InvCommonMethod>();
+            _whModel = CommonMethod.GetWh(unity);
+            _cacheOwner = unity.Resolve<CacheOwnerInfo>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
+        }
+
         #region 组织订单号
         /// <summary>
         /// 根据订单ID设置要处理的订单

@@ -347,6 +347,12 @@ namespace SCM.WMS7.Service.Inv
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _repo;
         private replenishment_template template;
         private string repTemplateId;
+
+        public ReplenishmentTemplateService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+        }
         /// <summary>
         /// 加载补货模板
         /// </summary>

@@ -46,6 +46,13 @@ namespace SCM.WMS7.Service.Inv
         protected readonly CrudRepositoryBase _repo;
         protected readonly UnitOfWork<scmwmsContext> _unitofWork;
 
+        public InvTransService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         /// <summary>
         /// Returns a single page of inv_trans rows, as the search parameters define it, mapped to
         /// query DTOs.

@@ -37,6 +37,17 @@ namespace SCM.WMS7.Service.Inv
         private WHConfigQueryDTO _whModel;
 
         public DTO_LOGIN_USER_INFO LoginUser { get { return _user; } }
+
+        public InventoryHistoryService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _user = UserContext.GetLoginUser();
+            _whModel = CommonMethod.GetWh(unity);
+        }
         #endregion
 
         public List<inventory_history> GetInventoryHistoryNoPage(SearchParameters search)

@@ -42,6 +42,14 @@ namespace SCM.WMS7.Service.Inv
         private CrudRepositoryBase _repo;
         private UnitOfWork<Model.Models.scmwmsContext> _unitofWork;
 
+        public LpnBomService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+        }
+
         private Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> _unitOfWorkWrap;
 
         public bool IsEnableUnitOfWorkWrap => _unitOfWorkWrap != null;
@@ -53,7 +61,7 @@ namespace SCM.WMS7.Service.Inv
 
         private List<receipt_detail_history> _rdhs;
 
-        private readonly decimal ZERO_COMPLETE_QTY;
+        private readonly decimal ZERO_COMPLETE_QTY = 0M;
 
         /// <summary>
         /// The half-kit marker added to the kit count when components are stocked but do not make

@@ -39,6 +39,8 @@ namespace SCM.WMS7.Service.Inv
             this._baseDataEx = baseDataEx;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this._nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this._whModel = CommonMethod.GetWh(unity);
         }
         private maintenance_tracking _maintenanceTracking;
         private maintenance_tracking_detail _maintenanceTrackingDetail;

@@ -45,6 +45,7 @@ namespace SCM.WMS7.Service.Inv
             this._baseDataEx = baseDataEx;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this._serialInterceptType = new SysCodeSetting(SysCodeSetting.SERIAL_INTERCEP_TTYPE, unity);
         }
         //当前序列号拦截
         private serial_intercept _serialIntercept;

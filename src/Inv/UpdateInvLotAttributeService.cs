@@ -23,6 +23,13 @@ namespace SCM.WMS7.Service.Inv
         IWmsWorkContext _unity;
         WMSUnitOfWork _unitofWork;
         WMSCrudRepository _repo;
+
+        public UpdateInvLotAttributeService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _repo = unity.Resolve<WMSCrudRepository>();
+        }
         /// <summary>
         /// 库存交易记录
         /// </summary>

@@ -29,6 +29,10 @@ namespace SCM.WMS7.Service.Replacement
             this._baseDataEx = baseDataEx;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this._iReplacementOrderService = unity.Resolve<IReplacementOrderService>();
+            // Lines taken from a receipt, and lines taken from (or cancelling) a shipping order.
+            this._receiptType = new List<string> { ReplacementType.ReplacementReceipt };
+            this._orderType = new List<string> { ReplacementType.ReplacementOrder, ReplacementType.CancelOrder };
         }
         private replacement_order _replacementOrder;
         private replacement_order_detail _replacementOrderDetail;

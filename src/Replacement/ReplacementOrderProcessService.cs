@@ -44,6 +44,20 @@ namespace SCM.WMS7.Service.Replacement
         private NextNumGenService _nextNumberGenService;  //单据号生成服务
         private List<replacement_order_detail> _replacementOrderDetails;
 
+        public ReplacementOrderProcessService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _iReplacementOrderService = unity.Resolve<IReplacementOrderService>();
+            _iReplacementOrderDetailService = unity.Resolve<IReplacementOrderDetailService>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+        }
+
         #endregion
         #region 批量新建
         public void BatchCreateFromReceipts(string replacementId, string replacementType, List<VReceiptListQueryDTO> queryList)

@@ -27,6 +27,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.unity = unity;
             this.unitOfWork = unitOfWork;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.service = unity.Resolve<IInvSerialManagerService>();
         }
         private IInvSerialManagerService service; // 序列号管理服务接口
 

@@ -19,6 +19,11 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         protected CrudRepositoryBase repo;
 
+        public CacheInvOtransferRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         public string OrderId { get; private set; }
 
         private bool IsRegistered

@@ -9,8 +9,9 @@ namespace SCM.WMS7.Service.Common.Cache
 {
     public class CacheSkuReplenishmentInvRelatedData : SkuReplenishmentInvRelatedData, ISkuReplenishmentFillData
     {
-        public CacheSkuReplenishmentInvRelatedData(CrudRepositoryBase repo) : base(repo)
+        public CacheSkuReplenishmentInvRelatedData(CrudRepositoryBase repo, CacheSysSetting sysSetting) : base(repo)
         {
+            this.sysSetting = sysSetting;
         }
 
         //货主ID

@@ -14,10 +14,11 @@ namespace SCM.WMS7.Service.Common.Processor
         private UnitOfWorkWrap<scmwmsContext> _unitofWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public DeleteSerialDetailsAdditionalProcess(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap)
+        public DeleteSerialDetailsAdditionalProcess(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitofWorkWrap, CacheShippingOrderRelatedData relatedData)
         {
             this.unity = unity;
             this._unitofWorkWrap = unitofWorkWrap;
+            this.relatedData = relatedData;
         }
 
         /// <summary>

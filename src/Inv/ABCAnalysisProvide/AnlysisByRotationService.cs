@@ -21,6 +21,12 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
         private abc_analysis order;
         private abc_rule rule;
         private abc_rule_detail[] ruleDetails;
+
+        public AnlysisByRotationService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         /// <summary>
         /// Must be called before Analysis; order and rule are read there without null checks.
         /// </summary>

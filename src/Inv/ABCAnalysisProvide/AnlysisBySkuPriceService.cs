@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
         abc_analysis order;
         abc_rule rule;
         abc_rule_detail[] ruleDetails;
+
+        public AnlysisBySkuPriceService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
         public void SetParam(abc_analysis order, abc_rule rule, abc_rule_detail[] ruleDetails)
         {
             this.order = order;

@@ -25,6 +25,11 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
         abc_rule rule;
         ABCExecuteAnalysisEditDTO request;
         QueryModel filter;
+
+        public GeneralDetailByInvService(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         public void Init(ABCExecuteAnalysisEditDTO request, QueryModel filter, abc_rule rule)
         {
             this.request = request;

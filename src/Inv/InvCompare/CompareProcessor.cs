@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.Inv.InvCompare
         private ICacheInvCompareRelatedData relatedData;
         private BaseService baseService;
 
+        public CompareProcessor(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, ICacheInvCompareRelatedData relatedData, BaseService baseService)
+        {
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.relatedData = relatedData;
+            this.baseService = baseService;
+        }
+
         private erp_inv_compare InvCompare => relatedData.GetInvCompare();
         private erp_inv_compare_set CompareSet => relatedData.GetCompareSet();
         private List<erp_inv_compare_field_set> CompareFieldSets => relatedData.GetCompareFieldSets();

@@ -18,6 +18,12 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateInventory
         IWmsWorkContext _unity;
         CrudRepositoryBase _repo;
 
+        public SearchInventoryProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         public List<vinventory> GetVinventories()
         {
             return _inventoies;
