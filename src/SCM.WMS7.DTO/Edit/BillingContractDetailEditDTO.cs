@@ -4,5 +4,9 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string CONTRACT_ID { get; set; }
         public string RATE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_COPY { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -2,21 +2,32 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class BillingContractEditDTO
     {
+        public string BILLING_CONTRACT_UDF2 { get; set; }
         public List<BillingContractPaymentDTO> BillingContractPayment { get; set; }
         public string CHARGE_OBJECT_ID { get; set; }
         public string CHARGE_OBJECT_NAME { get; set; }
         public string COMPANY_ID { get; set; }
         public string CONTRACT_CLAUSSE_SC { get; set; }
         public string CONTRACT_ID { get; set; }
+        public string CONTRACT_NAME { get; set; }
         public string CONTRACT_REMARK { get; set; }
         public string CONTRACT_TYPE_SC { get; set; }
+        public string CURRENCY_SC { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public string DECIMAL_DISPOSE_SC { get; set; }
         public List<BillingContractDetailEditDTO> Details { get; set; }
+        public System.DateTime? EFFECTIVE_DATE { get; set; }
+        public System.DateTime? EXPIRATION_DATE { get; set; }
+        public string IS_AUTO_AUDIT_CREDENCE { get; set; }
         public string IS_CONTAIN_BREAK { get; set; }
         public string IS_TAX_INCLUDED { get; set; }
         public string LAST_UPDATED_BY { get; set; }
         public string LAST_UPDATED_DTTM { get; set; }
         public List<BillingContractPaymentModeEditDTO> Payment_Modes { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
         public decimal? STATUS { get; set; }
+        public string UPDATED_BY { get; set; }
+        public System.DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
         public List<SCM.WMS7.Model.Models.billing_contract_status> ContractSatusList { get; set; }
     }

@@ -7,5 +7,13 @@ namespace SCM.WMS7.DTO.Edit
         public string MAINTENANCE_PLAN_ID { get; set; }
         public string SKU_CONSTRAINT_ID { get; set; }
         public List<ConstraintsDetailEditDTO> SkuConstraintDetails { get; set; }
+        public string AUDITED_BY { get; set; }
+        public DateTime? AUDITED_DATE { get; set; }
+        public string MAINTENANCE_PLAN_NAME { get; set; }
+        public string MP_GEN_DIMENSION_SC { get; set; }
+        public int MP_STATUS_SC { get; set; }
+        public string NON_MAINTENANCE_AREA { get; set; }
+        public string NON_MAINTENANCE_ZONE { get; set; }
+        public string SPECIAL_MAINTENANCE_SET { get; set; }
     }
 }

@@ -20,5 +20,45 @@ namespace SCM.WMS7.DTO.Other
         {
             return global::Quantum.FrameWorkCore.EFEx.AutoMapperTool.MapToType(this, type);
         }
+        public string CONTAINER_ID { get; set; }
+        public string GUID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LTD_REMARK { get; set; }
+        public string LTD_UDF1 { get; set; }
+        public string LTD_UDF10 { get; set; }
+        public string LTD_UDF11 { get; set; }
+        public string LTD_UDF12 { get; set; }
+        public string LTD_UDF13 { get; set; }
+        public string LTD_UDF14 { get; set; }
+        public string LTD_UDF15 { get; set; }
+        public string LTD_UDF16 { get; set; }
+        public string LTD_UDF17 { get; set; }
+        public string LTD_UDF18 { get; set; }
+        public string LTD_UDF19 { get; set; }
+        public string LTD_UDF2 { get; set; }
+        public string LTD_UDF20 { get; set; }
+        public string LTD_UDF21 { get; set; }
+        public string LTD_UDF22 { get; set; }
+        public string LTD_UDF23 { get; set; }
+        public string LTD_UDF24 { get; set; }
+        public string LTD_UDF25 { get; set; }
+        public string LTD_UDF26 { get; set; }
+        public string LTD_UDF27 { get; set; }
+        public string LTD_UDF28 { get; set; }
+        public string LTD_UDF29 { get; set; }
+        public string LTD_UDF3 { get; set; }
+        public string LTD_UDF30 { get; set; }
+        public string LTD_UDF4 { get; set; }
+        public string LTD_UDF5 { get; set; }
+        public string LTD_UDF6 { get; set; }
+        public string LTD_UDF7 { get; set; }
+        public string LTD_UDF8 { get; set; }
+        public string LTD_UDF9 { get; set; }
+        public string PACK_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal TOTAL_CASE { get; set; }
+        public decimal VOLUME { get; set; }
+        public decimal WEIGHT { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -3,5 +3,37 @@ namespace SCM.WMS7.DTO.Query
     public class BillingPayableDetailQueryDTO
     {
         public string PAYABLE_ID { get; set; }
+        public string BILLING_LEVEL_FILED { get; set; }
+        public string BILLING_LEVEL_VALUE_ID { get; set; }
+        public string BILLING_PAYABLE_DETAIL_ID { get; set; }
+        public decimal? BILLING_PRICE { get; set; }
+        public decimal? BILLING_QTY { get; set; }
+        public string CALCULATE_TYPE { get; set; }
+        public string CHARGE_TYPE_SC { get; set; }
+        public decimal CONTRACT_CHARGE { get; set; }
+        public decimal? CONTRACT_PRICE { get; set; }
+        public string IS_SYS { get; set; }
+        public decimal? LEVEL_LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
+        public decimal LOW_CHARGE { get; set; }
+        public decimal ORIGINAL_BILLING_QTY { get; set; }
+        public decimal? ORIGINAL_CHARGE { get; set; }
+        public decimal? PAYABLE_CHARGE { get; set; }
+        public string PAYABLE_DREMARK { get; set; }
+        public string PAYABLE_DUDF1 { get; set; }
+        public string PAYABLE_DUDF2 { get; set; }
+        public string PAYABLE_DUDF3 { get; set; }
+        public string PAYABLE_DUDF4 { get; set; }
+        public string PAYABLE_DUDF5 { get; set; }
+        public string PAYABLE_STATUS_SC { get; set; }
+        public string PRICE_METHOD_ID { get; set; }
+        public string RATE_ID { get; set; }
+        public string RECEIVABLE_ID { get; set; }
+        public string RECEIVED_ID { get; set; }
+        public string TAX_CATEGORY { get; set; }
+        public decimal? TAX_CHARGE { get; set; }
+        public decimal? TAX_RATE { get; set; }
+        public string TIME_PERIOD { get; set; }
+        public string WH_ID { get; set; }
     }
 }

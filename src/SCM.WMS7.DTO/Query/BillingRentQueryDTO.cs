@@ -5,5 +5,23 @@ namespace SCM.WMS7.DTO.Query
     {
         public string RENT_ID { get; set; }
         public List<BillingRentDetailQueryDTO> RentDetails { get; set; }
+        public string BILLING_METHOD_SC { get; set; }
+        public string BILLING_TIME_SC { get; set; }
+        public string CHARGE_OBJECT_ID { get; set; }
+        public string CHARGE_OBJECT_NAME { get; set; }
+        public string CONTRACT_TYPE_SC { get; set; }
+        public string CURRENCY_SC { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public System.DateTime? EFFECTIVE_DATE { get; set; }
+        public System.DateTime? EXPIRATION_DATE { get; set; }
+        public string IS_TAX_INCLUDED { get; set; }
+        public string LAST_BILLING_DATE { get; set; }
+        public int RENT_BEGIN_PERIOD { get; set; }
+        public decimal STATUS { get; set; }
+        public string TAX_CATEGORY { get; set; }
+        public decimal? TAX_RATE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public System.DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -9,5 +9,11 @@ namespace SCM.WMS7.DTO.Query
     {
         public DateTime? CREATED_DATE { get; set; }
         public string GUID { get; set; }
+        public decimal ERP_INV_QTY { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string STORAGE_LOCATION { get; set; }
     }
 }

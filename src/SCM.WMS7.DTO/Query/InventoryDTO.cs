@@ -49,5 +49,16 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_OWNER_ID { get; set; }
         public string STORAGE_LOCATION { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public decimal INV_QTY { get; set; }
+        public decimal ALLOCATED_QTY { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public decimal PUTAWAY_QTY { get; set; }
+        public decimal HOLD_QTY { get; set; }
+        public string KEY_LOT { get; set; }
+        public string RECEIPT_LINEID { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string VENDOR_NAME { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
     }
 }
