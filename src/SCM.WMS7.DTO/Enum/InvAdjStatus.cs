@@ -1,12 +1,13 @@
 namespace SCM.WMS7.DTO.Enum
 {
     /// <summary>
-    /// Status codes, stored as numbers; the code uses the members as int constants.
+    /// Status codes, stored as numbers; the code uses the members as int constants. They stand in the order of the
+    /// flow: the status steps of an order are built from the members in declaration order.
     /// </summary>
     public static class InvAdjStatus
     {
         public const int New = 10;
-        public const int Confirmed = 60;
         public const int PartConfirmed = 55;
+        public const int Confirmed = 60;
     }
 }
