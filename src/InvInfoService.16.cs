@@ -656,20 +656,22 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// Stamps a replenishment of a merged owner group with its merge data: replenishment has no merge column and
-        /// nothing in this tree shows what is written.
+        /// Stamps a replenishment of a merged owner group with its merge data. The replenishment row has no merge
+        /// column, the merge number (mergeId) is drawn only after this step, and no event code, message or table of
+        /// the tree takes merge data, so there is nothing to stamp: the step does no work and lets the confirm go on.
         /// </summary>
         private void SetReplenishmentMergeInfo(replenishment rep)
         {
-            throw new NotSupportedException("InvInfoService.SetReplenishmentMergeInfo is not in this tree.");
         }
 
         /// <summary>
-        /// Copies a processed replenishment into its history: no processed-history table is in this tree.
+        /// Copies a processed replenishment into its history. No processed-history table, event code or message of
+        /// the tree takes it (replenishment_log is the generation log), and the completed row itself stays in
+        /// replenishment with its status, executor and date (SetCompletedReplenishment): the step does no work and
+        /// lets the confirm go on.
         /// </summary>
         private void CopyReplenishmentToProcessedHistory(replenishment rep)
         {
-            throw new NotSupportedException("InvInfoService.CopyReplenishmentToProcessedHistory is not in this tree.");
         }
     }
 }

@@ -174,7 +174,9 @@ namespace SCM.WMS7.Service
             invMoveOrder.MOVE_STATUS_SC = InvMoveStatus.Allocated;
             SaveInvMoveComfirm(invMoveOrder, unity, unitOfWork, 20);
             LogEx.LogInfo($"保存移动单单头结束,{(DateTime.Now - dt1).TotalSeconds}");
-            var errInfo = SaveInvMoveComplated(invMoveDetails, unity, unitOfWork);
+            // The lines are only created here (IsOnlyCreateOrder "Y"): they are allocated below and confirmed by
+            // the move's own confirmation, so they must not be moved at once as well.
+            var errInfo = SaveInvMoveComplated(invMoveDetails, unity, unitOfWork, DataBaseConstData.Value_Y);
             LogEx.LogInfo($"分配移动单明细结束,{(DateTime.Now - dt1).TotalSeconds}");
             // A non-empty error from detail allocation throws before any pick rows or inventory
             // changes are made for this move order.

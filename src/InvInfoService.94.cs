@@ -151,6 +151,7 @@ namespace SCM.WMS7.Service
                             beAllocated.NeedPackage = "";
                             //anc2.0新增分配打包属性
                             _InvFunction.UpdateInvMove(beAllocated, out isAllocate);
+                            list.Add(new DTO.Other.SyncResult { WH_ID = categorySku[index].WH_ID, DATA_ID = categorySku[index].MOVE_ID, DATA_LINE_ID = categorySku[index].LINE_ID.ToString(), IS_OK = isAllocate ? "Y" : "N", ERROR_MSG = isAllocate ? "" : Quantum.FrameWorkCore.WebUI.C.R("InvInfoService_000394") });
                             if (!isAllocate)
                             {
                                 // The quantity that failed is kept on the query entry, and both

@@ -546,30 +546,120 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
-        /// 建立盘点明细--没有盘点明细数据，但是有库存: the counted inputs left after GenerateHasCountDetialData matched
-        /// against the stock itself; how inputs are spread over the stock rows is shown nowhere in the tree.
+        /// 建立盘点明细--没有盘点明细数据，但是有库存: each counted input left after GenerateHasCountDetialData is
+        /// matched against the owner's stock (vinventory_std) by its SKU, location, LPN, case and the tracked count
+        /// fields; the stock rows found become added count lines (IS_ADD, IS_WITHOUT_OVERAGE, as the later steps make
+        /// theirs) with their book quantity, the counted quantity spread over them in lot order and what is left put
+        /// on the last one. Inputs that match no stock stay for the next steps.
         /// </summary>
         void GenerateHasInvCountDetialData()
         {
-            throw new NotSupportedException("InvCountServiceNew.GenerateHasInvCountDetialData is not in this tree.");
+            if (!nowInvCountDatas.Any())
+            {
+                return;
+            }
+            List<string> fields = CountFields.Union(new[] { "SKU_ID", "LPN_ID", "CASE_ID" })
+                .Where(w => typeof(vinventory_std).GetProperty(w) != null).ToList();
+            var handledDatas = new List<SaveInvCountDetailEditDTO>();
+            var details = new List<inv_count_detail>();
+            foreach (var data in nowInvCountDatas)
+            {
+                QueryModel searchQueryModel = GetCountDetialSearchQueryModel(new List<SaveInvCountDetailEditDTO> { data }, fields);
+                List<vinventory_std> invDatas = _crud.GetQueryableByQuery<vinventory_std>(q => q.OWNER_ID == InvCount.OWNER_ID && q.INV_QTY > decimal.Zero, false)
+                    .Where(searchQueryModel).OrderBy(o => o.LOT).ToList();
+                if (!invDatas.Any())
+                {
+                    continue;
+                }
+                //实盘数量：差异数量不为0时为账面数量加差异数量
+                decimal countQty = data.DIFF_QTY != decimal.Zero ? Math.Max(invDatas.Sum(s => s.INV_QTY) + data.DIFF_QTY, decimal.Zero) : data.COUNT_QTY;
+                for (int i = 0; i < invDatas.Count; i++)
+                {
+                    var inv = invDatas[i];
+                    inv_count_detail detail = WmsAutoMapper.Mapper.Map<SaveInvCountDetailEditDTO, inv_count_detail>(data);
+                    SCM.WMS7.DTO.AutoMapper.Extend(detail, inv, null, false, null, CountFields.Union(new[] { "SKU_ID", "LOT", "KEY_LOT", "LPN_ID", "CASE_ID", "PACK_ID" }).ToArray());
+                    detail.LINE_ID = releateData.GetNextLineId();
+                    detail.IS_ADD = YNStatus.Y;
+                    detail.IS_WITHOUT_OVERAGE = YNStatus.Y;
+                    detail.INVCOUNT_STATUS_SC = CountProcessStatus[ProcessStatus.Complete];
+                    detail.INV_QTY = inv.INV_QTY;
+                    detail.ORIGINAL_INV_QTY = inv.INV_QTY;
+                    detail.AVAILABLE_QTY = inv.AVAILABLE_QTY;
+                    detail.COUNT_QTY = i == invDatas.Count - 1 ? countQty : Math.Min(countQty, inv.INV_QTY);
+                    countQty -= detail.COUNT_QTY.GetValueOrDefault();
+                    detail.DIFF_QTY = detail.COUNT_QTY - detail.INV_QTY;
+                    details.Add(detail);
+                }
+                handledDatas.Add(data);
+            }
+            if (!details.Any())
+            {
+                return;
+            }
+            //检测单据货品是否合格
+            CheckSku(handledDatas);
+            //填充货品信息
+            FullSkuData(details);
+            nowDetails.AddRange(details);
+            nowInvCountDatas.RemoveAll(r => handledDatas.Contains(r));
         }
 
         /// <summary>
-        /// The count lines of one rule-made input line from the stock it selects (tracking upFields, numbered from
-        /// lineId); how the stock rows are chosen and split is shown nowhere in the tree.
+        /// The first-count lines of one rule-made input line: the stock of its owner's SKU (vinventory) that its
+        /// location, LPN, case and the fields the rule tracks for the first count (upFields) select, where the input
+        /// gives them; a line per stock row with that row's lot, location, LPN, case and book quantity, numbered on
+        /// from lineId. No stock, or with IsVerifyInventory a book quantity other than the input's, is refused
+        /// (CheckInventory).
         /// </summary>
         List<inv_count_detail> GenerateDetailsByInv(inv_count_detail detail, List<string> upFields, ref decimal lineId)
         {
-            throw new NotSupportedException("InvCountServiceNew.GenerateDetailsByInv is not in this tree.");
+            QueryModel searchQueryModel = new QueryModel();
+            foreach (var field in new[] { "LOC", "LPN_ID", "CASE_ID" }.Union(upFields))
+            {
+                var property = typeof(inv_count_detail).GetProperty(field);
+                if (property == null || typeof(vinventory).GetProperty(field) == null)
+                {
+                    continue;
+                }
+                var value = property.GetValue(detail, null);
+                if (value == null || value.ToString().Trim() == string.Empty)
+                {
+                    continue;
+                }
+                searchQueryModel.Items.Add(new ConditionItem() { Field = field, Method = QueryMethod.Equal, Value = value });
+            }
+            List<vinventory> invs = _crud.GetQueryableByQuery<vinventory>(q => q.OWNER_ID == detail.OWNER_ID && q.SKU_ID == detail.SKU_ID && q.INV_QTY > decimal.Zero, false)
+                .Where(searchQueryModel).OrderBy(o => o.LOC).ThenBy(o => o.LOT).ToList();
+            CheckInventory(invs, detail);
+            var details = new List<inv_count_detail>();
+            foreach (var inv in invs)
+            {
+                var line = detail.MapData<inv_count_detail, inv_count_detail>(new inv_count_detail(), NotNullUpdate: false);
+                SCM.WMS7.DTO.AutoMapper.Extend(line, inv, null, false, null, new[] { "LOT", "KEY_LOT", "LOC", "LPN_ID", "CASE_ID", "SKU_OWNER_ID" }.Union(upFields).ToArray());
+                line.INV_QTY = inv.INV_QTY;
+                line.ORIGINAL_INV_QTY = inv.INV_QTY;
+                line.AVAILABLE_QTY = inv.AVAILABLE_QTY;
+                line.LINE_ID = lineId++;
+                SetDeviceTaskRelated(line);
+                CommonMethod.AutoFillModelData(line, _unity);
+                details.Add(line);
+            }
+            return details;
         }
 
         /// <summary>
-        /// Narrows the built lines by the count's random rule (INV_RANDOM_COUNT_RULE_ID); the sampling the rule asks for is
-        /// shown nowhere in the tree.
+        /// Narrows the built lines by the count's random rule (INV_RANDOM_COUNT_RULE_ID) through the random count
+        /// processor, as InvInfoService.GenFirstCountDetail does; without a rule every line stays.
         /// </summary>
         void FilterByRandomRule()
         {
-            throw new NotSupportedException("InvCountServiceNew.FilterByRandomRule is not in this tree.");
+            if (string.IsNullOrEmpty(InvCount.INV_RANDOM_COUNT_RULE_ID))
+            {
+                return;
+            }
+            var processor = _unity.Resolve<SCM.WMS7.Service.Common.InvCount.Random.RandomInvCountProcessor>();
+            processor.Init(InvCount.INV_RANDOM_COUNT_RULE_ID);
+            details = processor.Filter(details);
         }
 
         /// <summary>
