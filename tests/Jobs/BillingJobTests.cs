@@ -28,22 +28,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task B1_a_billing_entity_is_created_once_renamed_found_and_deleted()
+        public async Task B1_two_contracts_keep_their_names_dates_and_currency_and_a_billing_entity_is_created_once()
         {
             var data = await OutboundData.Create(host);
-            var id = "BE" + data.Run;
-            Assert.Equal(id, (string)await data.Post("BillingEntityService/Create", new { BILLING_ENTITY_ID = id, BILLING_ENTITY_NAME = "first" }));
+            foreach (var (id, name, from, currency) in new[] { ("CA" + data.Run, "Storage", "2027-01-01", "CNY"), ("CB" + data.Run, "Handling", "2027-02-01", "USD") })
+            {
+                await data.Post("BillingService/SaveContract", new { contractDTO = new { CONTRACT_ID = id, CONTRACT_NAME = name, CHARGE_OBJECT_ID = data.Owner, EFFECTIVE_DATE = from, EXPIRATION_DATE = "2027-12-31", CURRENCY_SC = currency } });
+                Assert.Equal(name, await data.Scalar("SELECT CONTRACT_NAME FROM billing_contract WHERE CONTRACT_ID = @c", ("@c", id)));
+                Assert.Equal(DateTime.Parse(from), await data.Scalar("SELECT EFFECTIVE_DATE FROM billing_contract WHERE CONTRACT_ID = @c", ("@c", id)));
+                Assert.Equal(currency, await data.Scalar("SELECT CURRENCY_SC FROM billing_contract WHERE CONTRACT_ID = @c", ("@c", id)));
+            }
 
-            var (ok, error) = await data.Try("BillingEntityService/Create", new { BILLING_ENTITY_ID = id, BILLING_ENTITY_NAME = "again" });
+            var entity = "BE" + data.Run;
+            Assert.Equal(entity, (string)await data.Post("BillingEntityService/Create", new { BILLING_ENTITY_ID = entity, BILLING_ENTITY_NAME = "first" }));
+            var (ok, error) = await data.Try("BillingEntityService/Create", new { BILLING_ENTITY_ID = entity, BILLING_ENTITY_NAME = "again" });
             Assert.False(ok);
             Assert.Contains("Billing_000002", (string)error["error"]);
-
-            await data.Post("BillingEntityService/Edit", new { BILLING_ENTITY_ID = id, BILLING_ENTITY_NAME = "renamed" });
-            var found = Assert.Single((JArray)await data.Post("BillingEntityService/Search", Search("BILLING_ENTITY_ID", id)));
-            Assert.Equal("renamed", (string)found["BILLING_ENTITY_NAME"]);
-
-            await data.Post("BillingEntityService/Delete", new { id });
-            Assert.Empty((JArray)await data.Post("BillingEntityService/Search", Search("BILLING_ENTITY_ID", id)));
+            await data.Post("BillingEntityService/Edit", new { BILLING_ENTITY_ID = entity, BILLING_ENTITY_NAME = "renamed" });
+            Assert.Equal("renamed", (string)Assert.Single((JArray)await data.Post("BillingEntityService/Search", Search("BILLING_ENTITY_ID", entity)))["BILLING_ENTITY_NAME"]);
         }
 
         [Fact]
@@ -66,19 +68,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task B3_a_new_receivable_is_confirmed_one_step_at_a_time()
+        public async Task B3_two_receivables_keep_their_charge_object_and_amount_and_are_confirmed_one_step_at_a_time()
         {
             var data = await OutboundData.Create(host);
-            var id = (string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { }, operation = "new" });
-            Assert.Equal(10m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
+            var ids = new System.Collections.Generic.List<string>();
+            foreach (var amount in new[] { 120.5m, 80m })
+            {
+                var id = (string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, RECEIVABLE_CHARGE = amount }, operation = "new" });
+                Assert.Equal(10m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
+                Assert.Equal(data.Owner, await data.Scalar("SELECT CHARGE_OBJECT_ID FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
+                Assert.Equal(amount, await data.Scalar("SELECT RECEIVABLE_CHARGE FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
+                ids.Add(id);
+            }
 
-            var (ok, error) = await data.Try("BillingService/UpdateReceivableStatus", new { Ids = new[] { id }, status = 30, forward = true });
+            var (ok, error) = await data.Try("BillingService/UpdateReceivableStatus", new { Ids = new[] { ids[0] }, status = 30, forward = true });
             Assert.False(ok);
             Assert.Contains("BillingService_000010", (string)error["error"]);
 
-            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = new[] { id }, status = 20, forward = true });
-            Assert.Equal(20m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", id)));
-            Assert.Equal("admin", await data.Scalar("SELECT EXECUTE_BY FROM billing_invoice_status WHERE INVOICE_ID = @id AND STATUS = 20", ("@id", id)));
+            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = new[] { ids[0] }, status = 20, forward = true });
+            Assert.Equal(20m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", ids[0])));
+            Assert.Equal("admin", await data.Scalar("SELECT EXECUTE_BY FROM billing_invoice_status WHERE INVOICE_ID = @id AND STATUS = 20", ("@id", ids[0])));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static SCM.WMS7.Tests.Jobs.InboundData;
+using static SCM.WMS7.Tests.Jobs.StockData;
 
 namespace SCM.WMS7.Tests.Jobs
 {
@@ -22,18 +23,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N1_stock_query_lists_the_orders_a_stock_line_is_committed_to()
+        public async Task N1_stock_query_answers_each_stock_line_and_lists_the_orders_a_line_is_committed_to()
         {
             var goods = NewGoods();
+            SkuRule(goods);
             var lpn = Key("LPN");
             var lot = NewStock(goods, 10, lpn);
+            var otherLpn = Key("LPN");
+            var otherLot = NewStock(goods, 6, otherLpn);
+
+            var lines = (JArray)await Post(host.Client, "InventoryQueryService/SearchVInvLotLocLpnQuery", new
+            {
+                QueryModel = new { Items = new[] { new { Field = "OWNER_ID", Method = "Equal", Value = goods.Owner } } },
+                PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "INV_QTY", SortDirection = "DESC" }
+            });
+
+            Assert.Equal(new[] { lot, otherLot }, lines.Select(l => (string)l["LOT"]));
+            Assert.Equal(new[] { lpn, otherLpn }, lines.Select(l => (string)l["LPN_ID"]));
+            Assert.Equal(new[] { 10m, 6m }, lines.Select(l => (decimal)l["INV_QTY"]));
+            Assert.All(lines, l => Assert.Equal(goods.Sku, (string)l["SKU_NAME"]));
             var moveId = Key("MV");
             Exec("INSERT INTO inv_move_pick_detail (GUID, LINE_ID, MOVE_ID, MOVE_QTY, MOVE_STATUS_SC, QTY, LOC, LPN_ID, CASE_ID, LOT, OWNER_ID, SKU_ID) VALUES (@id, 1, @moveId, 4, 10, 4, @loc, @lpn, '*', @lot, @o, @s)",
                 new { id = Guid.NewGuid().ToString("N"), moveId, loc = goods.Loc, lpn, lot, o = goods.Owner, s = goods.Sku });
-
             var orders = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvQueryInfo",
                 new { loc = goods.Loc, lpnid = lpn, caseid = "*", lotid = lot, serachtype = "Allocation" });
-
             var order = Assert.Single(orders);
             Assert.Equal(moveId, (string)order["ID"]);
             Assert.Equal(4m, (decimal)order["QTY"]);
@@ -78,25 +91,38 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N7_a_stock_count_is_created_new_under_its_rule()
+        public async Task N7_a_stock_count_under_its_rule_gets_a_first_count_line_for_each_stock_line_and_is_released()
         {
             NumberRule("INV_COUNT", "CT");
-            await SysCodes(host.Client, "InvCountStatus", 10);
+            await SysCodes(host.Client, "InvCountStatus", 10, 15, 20, 30, 55, 60, 150);
             var goods = NewGoods();
+            SkuRule(goods);
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            NewStock(goods, 10, lpn);
+            NewStock(goods, 6, otherLpn);
             var rule = Key("CR");
             Exec("INSERT INTO inv_count_rule (INVCOUNT_RULE_ID, INV_COUNT_MODE_SC, IS_ACTIVE, WH_ID) VALUES (@rule, 'Blind', 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO inv_count_rule_detail (INVCOUNT_RULE_ID, SEQ_NO, FIELD_ID, IS_FST_COUNT_TRACKING, IS_REC_COUNT_TRACKING, WH_ID) VALUES (@rule, 1, 'LPN_ID', 'Y', 'Y', @wh)", new { rule, wh = Warehouse });
 
             var countId = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/CreateInvCount", new
             {
-                invCountDTO = new { OWNER_ID = goods.Owner, INVCOUNT_RULE_ID = rule },
+                invCountDTO = new { OWNER_ID = goods.Owner, INVCOUNT_RULE_ID = rule, INVCOUNT_TYPE_SC = "PhysicalCount", INVCOUNT_PATTERN_SC = "10" },
                 constraintList = new object[0],
                 isUsingAllRule = true
             });
-
-            var count = Assert.Single(Rows("SELECT OWNER_ID, INVCOUNT_STATUS_SC, INVCOUNT_MODE_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId }));
+            var count = Assert.Single(Rows("SELECT OWNER_ID, INVCOUNT_STATUS_SC, INVCOUNT_MODE_SC, INVCOUNT_PATTERN_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId }));
             Assert.Equal(goods.Owner, count["OWNER_ID"]);
-            Assert.Equal(10, Convert.ToInt32(count["INVCOUNT_STATUS_SC"]));
             Assert.Equal("Blind", count["INVCOUNT_MODE_SC"]);
+            Assert.Equal("10", count["INVCOUNT_PATTERN_SC"]);
+
+            await Post(host.Client, "InvCountAppService/GenFirstCountDetail", new { invCountId = countId });
+
+            var lines = Rows("SELECT SKU_ID, LOC, LPN_ID, INV_QTY, INVCOUNT_DETAIL_TYPE FROM inv_count_detail WHERE INVCOUNT_ID = @countId ORDER BY INV_QTY DESC", new { countId });
+            Assert.Equal(new[] { lpn, otherLpn }, lines.Select(l => l["LPN_ID"]));
+            Assert.Equal(new[] { 10m, 6m }, lines.Select(l => Convert.ToDecimal(l["INV_QTY"])));
+            Assert.All(lines, l => Assert.Equal(goods.Loc, l["LOC"]));
+            Assert.All(lines, l => Assert.Equal("FST", l["INVCOUNT_DETAIL_TYPE"]));
+            Assert.Equal(15, Convert.ToInt32(Scalar("SELECT INVCOUNT_STATUS_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })));
         }
 
         [Fact]
@@ -175,20 +201,36 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N13_an_abnormal_work_order_is_raised_new_under_a_generated_number()
+        public async Task N13_two_abnormal_work_orders_are_raised_new_and_closed_as_a_case_and_a_new_one_is_not_closed()
         {
             NumberRule("ABNORMAL_WORK_ORDER", "AW");
-            var source = Key("R");
+            await SysCodes(host.Client, "AbnormalStatus", 10, 20, 30);
+            var sources = new[] { Key("R"), Key("R") };
 
             var results = (JArray)await Post(host.Client, "AbnormalWorkOrderAppService/CreateOrders", new
             {
-                abnormalOrders = new[] { new { abnormalOrder = new { SOURCE_ORDER_ID = source, ABNORMAL_REASON = "damaged", BUSINESS_MODULE = "Inbound" } } }
+                abnormalOrders = sources.Select(source => new { abnormalOrder = new { SOURCE_ORDER_ID = source, ABNORMAL_REASON = "damaged " + source, BUSINESS_MODULE = "Inbound" } })
             });
 
-            Assert.Equal("Y", (string)Assert.Single(results)["IS_OK"]);
-            var order = Assert.Single(Rows("SELECT ABNORMAL_WORK_ORDER_ID, ABNORMAL_STATUS_SC FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @source", new { source }));
-            Assert.False(string.IsNullOrEmpty((string)order["ABNORMAL_WORK_ORDER_ID"]));
-            Assert.Equal("New", order["ABNORMAL_STATUS_SC"]);
+            Assert.Equal(new[] { "Y", "Y" }, results.Select(r => (string)r["IS_OK"]));
+            var ids = sources.Select(source => (string)Scalar("SELECT ABNORMAL_WORK_ORDER_ID FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @source AND ABNORMAL_STATUS_SC = '10'", new { source })).ToList();
+            Assert.All(ids, id => Assert.False(string.IsNullOrEmpty(id)));
+            Assert.Equal("damaged " + sources[1], Scalar("SELECT ABNORMAL_REASON FROM abnormal_work_order WHERE ABNORMAL_WORK_ORDER_ID = @id", new { id = ids[1] }));
+
+            var closed = (JArray)await Post(host.Client, "AbnormalWorkOrderAppService/UpdateStatusAsPossible", new { ids, currentStatus = "20", isForward = true });
+            Assert.Equal(new[] { "Y", "Y" }, closed.Select(r => (string)r["IS_OK"]));
+            foreach (var id in ids)
+            {
+                Assert.Equal("20", Scalar("SELECT ABNORMAL_STATUS_SC FROM abnormal_work_order WHERE ABNORMAL_WORK_ORDER_ID = @id", new { id }));
+                Assert.NotNull(Scalar("SELECT EXECUTE_E_DATE FROM abnormal_work_order_status WHERE ABNORMAL_WORK_ORDER_ID = @id AND STATUS = 20", new { id }));
+            }
+
+            // Closing (30) needs a closed case: a new order is refused and stays new.
+            await Post(host.Client, "AbnormalWorkOrderAppService/CreateOrders", new { abnormalOrders = new[] { new { abnormalOrder = new { SOURCE_ORDER_ID = sources[0] + "N", ABNORMAL_REASON = "late", BUSINESS_MODULE = "Inbound" } } } });
+            var fresh = (string)Scalar("SELECT ABNORMAL_WORK_ORDER_ID FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @source", new { source = sources[0] + "N" });
+            var refused = Assert.Single((JArray)await Post(host.Client, "AbnormalWorkOrderAppService/UpdateStatusAsPossible", new { ids = new[] { fresh }, currentStatus = "30", isForward = true }));
+            Assert.Equal("N", (string)refused["IS_OK"]);
+            Assert.Equal("10", Scalar("SELECT ABNORMAL_STATUS_SC FROM abnormal_work_order WHERE ABNORMAL_WORK_ORDER_ID = @id", new { id = fresh }));
         }
     }
 }

@@ -34,6 +34,12 @@ namespace SCM.WMS7.Tests.Jobs
             return (loc, NewStock(new InboundData.Goods { Owner = data.Owner, Sku = data.Sku, Pack = data.Pack, Loc = loc }, qty, lpn), lpn);
         }
 
+        /// <summary>The goods' SKU rule (no serials, QC or shelf life), which the stock queries join.</summary>
+        public static void SkuRule(InboundData.Goods goods)
+        {
+            Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, 'N', 'N', 'N', 'N', @wh)", new { o = goods.Owner, s = goods.Sku, wh = Warehouse });
+        }
+
         /// <summary>The quantity of the SKU on the location (0 when it has none).</summary>
         public static decimal OnLoc(string sku, string loc)
         {

@@ -95,6 +95,60 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task N2_an_rf_move_takes_two_stock_lines_to_another_location_through_the_whole_order_allocation()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var (goods, lot, lpn) = NewStockLine(10);
+            var otherLpn = Key("LPN");
+            var otherLot = NewStock(goods, 6, otherLpn);
+            object Row(string l, string p, decimal qty) => new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = l, KEY_LOT = "K" + l, LOC = goods.Loc, LPN_ID = p, CASE_ID = "*", USABLE_QTY = qty, PACK_ID = goods.Pack };
+
+            var moved = await Post(host.Client, "SCM.WMS7.Service.InvInfoService/MoveForRF", new { list = new[] { Row(lot, lpn, 10), Row(otherLot, otherLpn, 6) }, whgid = Warehouse, qty = 12, toloc = goods.Dock, tocaseid = "", tolpnid = "" });
+
+            Assert.Equal("Y", (string)moved["IS_OK"]);
+            Assert.Equal(4m, OnLoc(goods.Sku, goods.Loc));
+            Assert.Equal(4m, Dec(Line(otherLot, goods.Loc, otherLpn)["INV_QTY"]));
+            Assert.Equal(10m, Dec(Line(lot, goods.Dock, lpn)["INV_QTY"]));
+            Assert.Equal(2m, Dec(Line(otherLot, goods.Dock, otherLpn)["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task N8_confirmed_replenishments_move_their_stock_to_the_pick_face_and_are_completed()
+        {
+            NumberRule("INV_MOVE", "MV");
+            NumberRule("REPLENISHMENT_MERGE", "RM");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var (goods, lot, lpn) = NewStockLine(10);
+            SkuRule(goods);
+            var otherLpn = Key("LPN");
+            var otherLot = NewStock(goods, 6, otherLpn);
+            var template = Key("RT");
+            Exec("INSERT INTO replenishment_template (REPLENISHMENT_TEMPLATE_ID, REPLENISHMENT_TEMPLATE_NAME, IS_ACTIVE, WH_ID) VALUES (@template, @template, 'Y', @wh)", new { template, wh = Warehouse });
+            var ids = new[] { (lot: lot, lpn: lpn, qty: 4m), (lot: otherLot, lpn: otherLpn, qty: 3m) }.Select(r =>
+            {
+                var id = Key("RP");
+                Exec("INSERT INTO replenishment (REPLENISHMENT_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, LOT, FROM_LOT, FROM_KEY_LOT, FROM_LOC, FROM_LPN_ID, TO_LOC, REP_QTY, REP_TASK_QTY, REP_CONFIRM_QTY, REPLENISHMENT_STATUS_SC, REPLENISHMENT_TEMPLATE_ID, WH_ID)"
+                     + " VALUES (@id, @o, @o, @s, @p, @lot, @lot, @key, @loc, @lpn, @to, @qty, @qty, 0, '10', @template, @wh)",
+                    new { id, o = goods.Owner, s = goods.Sku, p = goods.Pack, r.lot, key = "K" + r.lot, loc = goods.Loc, r.lpn, to = goods.Dock, r.qty, template, wh = Warehouse });
+                return id;
+            }).ToList();
+
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = ids });
+
+            // The move each replenishment made is confirmed in the background.
+            for (var i = 0; i < 50 && OnLoc(goods.Sku, goods.Dock) < 7m; i++)
+                await Task.Delay(200);
+            Assert.Equal(7m, OnLoc(goods.Sku, goods.Dock));
+            foreach (var (l, p, left) in new[] { (lot, lpn, 6m), (otherLot, otherLpn, 3m) })
+            {
+                Assert.Equal(left, Dec(Line(l, goods.Loc, p)["INV_QTY"]));
+                Assert.Equal(0m, Dec(Line(l, goods.Loc, p)["ALLOCATED_QTY"]));
+            }
+            Assert.All(ids, id => Assert.Equal("admin", Scalar("SELECT EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_ID = @id", new { id })));
+        }
+
+        [Fact]
         public async Task N3_a_transfer_turns_part_of_a_stock_line_into_a_new_lot_with_the_new_attribute_and_more_than_stock_is_refused()
         {
             NumberRule("INV_TRANSFER", "TF");

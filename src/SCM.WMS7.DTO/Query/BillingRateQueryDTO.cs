@@ -6,5 +6,8 @@ namespace SCM.WMS7.DTO.Query
         public string CHARGE_TYPE_SC { get; set; }
         public string RATE_ID { get; set; }
         public List<BillingRateDetailQueryDTO> billingratedetail { get; set; }
+        public string CONTRACT_CLAUSSE_SC { get; set; }
+        public string CONTRACT_ID { get; set; }
+        public decimal? STATUS { get; set; }
     }
 }
