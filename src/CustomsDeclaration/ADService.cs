@@ -70,6 +70,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             this._unitofWork = unitofWork;
             this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._inboundservice = unity.Resolve<InboundInfoService>();
         }
 
         /// <summary>

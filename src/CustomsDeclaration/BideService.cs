@@ -16,6 +16,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
     {
         IWmsWorkContext _unity;
         CrudRepositoryBase _repo;
+
+        /// <summary>Takes the work context and its repository (nothing set them).</summary>
+        public BideService(IWmsWorkContext unity, CrudRepositoryBase repo)
+        {
+            _unity = unity;
+            _repo = repo;
+        }
         UnitOfWork<scmwmsContext> _unitofWork;
         
         /// <summary>

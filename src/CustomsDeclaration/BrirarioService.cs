@@ -47,6 +47,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private ReceiptDetailHistoryEditDTO _rdh;
         private InboundFunction _inboundfunction;
 
+        /// <summary>
+        /// Takes the work context and the services the fields hold from it (nothing set them); receiving by SKU
+        /// skips the lines that the receipt processor does not receive either (received, cancelled, closed).
+        /// </summary>
+        public BrirarioService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _receiptProcessor = unity.Resolve<ReceiptService>();
+            _noReceivingStatus = new List<int> { ReceiptStatus.Received, CommonStatus.Cancelled, CommonStatus.Closed };
+        }
+
         private class DifferentOrderSameLocAndSku
         {
             public string shippingorderid;

@@ -104,6 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._unitOfWork = unitOfWork;
             this._unitofWorkWrap = unitofWorkWrap;
             this._whModel = unity.Resolve<WHConfigQueryDTO>();
+            this._cacheReceiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
         }
 
         public UnitOfWorkWrap<scmwmsContext> UnitOfWorkWrap

@@ -39,6 +39,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this.unity = unity;
             this.repo = repo;
             this.unitofWork = unitofWork;
+            this._nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this._whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
+            this._receiptProcessor = unity.Resolve<ReceiptService>();
+            this._inboundfunction = unity.Resolve<InboundFunction>();
         }
 
         private List<ReceiptDetailHistoryEditDTO> _rdhs;

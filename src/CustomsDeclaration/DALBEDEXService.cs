@@ -181,6 +181,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         #endregion
 
+        /// <summary>
+        /// Takes the work context and the services the fields above hold from it (nothing set them).
+        /// </summary>
+        public DALBEDEXService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            _baseInfoService = unity.Resolve<BaseInfoService>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _cacheLocInfo = unity.Resolve<CacheLocInfo>();
+            _allocationProc = unity.Resolve<AllocationProcessor>();
+            _pickProc = unity.Resolve<PickProcessor>();
+            _stockupProc = unity.Resolve<StockupProcessor>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _serviceReceipt = unity.Resolve<ReceiptService>();
+            _inboundservice = unity.Resolve<InboundInfoService>();
+            _skuPackService = unity.Resolve<SkuPackService>();
+            _incommonmethod = unity.Resolve<InboundCommonMethod>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            threeCarrierInterfaceService = unity.Resolve<ThreeCarrierInterface.ThreeCarrierInterfaceService>();
+        }
+
         #region 应付成本
         public List<SkuMaterialQueryDTO> GetSkuMaterialList(Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters queryparameters)
         {

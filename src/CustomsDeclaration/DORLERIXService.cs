@@ -88,6 +88,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         CacheShippingOrderRelatedData cacheShippingOrderRelatedData;//缓存订单数据
         #endregion
 
+        /// <summary>Takes the work context and the data access and caches it holds (nothing set them).</summary>
+        public DORLERIXService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            cacheConstraintsRelatedData = unity.Resolve<CacheConstraintsRelatedData>();
+            cacheWaveRelatedData = unity.Resolve<CacheWaveRelatedData>();
+            cacheShippingOrderRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         #region 页面接口
 
         public void SetWayBillNoByShippingOrderID(string shippingOrderID, string wayBillNo)

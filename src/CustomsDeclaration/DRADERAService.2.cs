@@ -362,7 +362,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
         }
 
-#if CANNOT_COMPILE // never called; it runs GenerateShippingAllocateDetailAndPreProcess, whose CheckHasOrder/CalcHoldLocIds/PrepareSkuAndPack/PrepareLocation/equipmentWeight are written nowhere in the tree
         /// <summary>
         /// 创建转库出库明细（波次分配优化过）
         /// </summary>
@@ -407,7 +406,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             locSvc.Hold(dataBuilder.HoldLocIds);
             AppServiceCommon.Commit(this);
         }
-#endif
 
 
         /// <summary>

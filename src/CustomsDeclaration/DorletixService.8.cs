@@ -134,7 +134,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
 
-#if CANNOT_COMPILE // never called; AllcationAndPick(orderId, detail, invs, qty) is written nowhere in the tree
         /// <summary>
         /// 根据出库单ID自动分配库存并拣货
         /// </summary>
@@ -223,7 +222,53 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return returnResults;
         }
-#endif
+
+        /// <summary>
+        /// Allocates the line's need (qty) from the given stock and picks what was allocated, in one transaction under the
+        /// order's pick lock, as PickForLpn does for a package (the order's status through the processors' own update, as
+        /// JALROTORService.AllocationAndPick has it); answers the line's result.
+        /// </summary>
+        private List<SyncResult> AllcationAndPick(string shippingOrderID, shipping_order_detail detail, List<vinventory> invs, decimal qty)
+        {
+            var allocateProcessor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor>();
+            var pickProcessor = _unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+            allocateProcessor.SetIsCheckInvVaild(false);
+            var pickDetails = allocateProcessor.GenerateShippingPickDetails(new List<shipping_order_detail> { detail }, invs, qty, false);
+            if (!pickDetails.Any())
+            {
+                throw new BusinessException(string.Format("订单行{0}没有可分配的库存", detail.LINE_ID));
+            }
+            using (var lockr = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", shippingOrderID))
+            {
+                lockr.SetWhId(CommonMethod.GetWhGid(_unity));
+                lockr.Lock();
+                var shippingReatedData = _unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
+                shippingReatedData.Register(shippingOrderID);
+                allocateProcessor.SetRelatedData(shippingReatedData);
+                pickProcessor.SetRelatedData(shippingReatedData);
+                pickProcessor.SetOptions(new SCM.WMS7.Service.Common.Processor.ShippingOrderOptions { IsNotReloadDetail = true });
+                pickProcessor.SetIsProcessIgnoreStatus(true);
+                using (var dbCommitTrans = _unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted))
+                {
+                    try
+                    {
+                        allocateProcessor.SetProcessData(pickDetails);
+                        allocateProcessor.Exceute(shippingOrderID);
+                        pickProcessor.SetProcessData(allocateProcessor.PickDetails);
+                        pickProcessor.Exceute(shippingOrderID);
+                        _unitofWork.Commit();
+                        dbCommitTrans.Commit();
+                    }
+                    catch (Exception)
+                    {
+                        this._unitofWork.Reset();
+                        dbCommitTrans.Rollback();
+                        throw;
+                    }
+                }
+            }
+            return new List<SyncResult> { new SyncResult { DATA_ID = shippingOrderID, DATA_LINE_ID = detail.LINE_ID.ToString(), IS_OK = C.Yes } };
+        }
 
         /// <summary>
         /// 获取指定出库单所有明细

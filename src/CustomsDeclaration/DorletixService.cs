@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext CurrentUnity => _unity;
 
         /// <summary>
-        /// Takes the work context and the repository, unit of work and warehouse the fields hold from it (nothing set them).
+        /// Takes the work context and the repository, unit of work, warehouse and services the fields hold from it (nothing set them).
         /// </summary>
         public DorletixService(IWmsWorkContext unity)
         {
@@ -84,6 +84,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
             _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _baseInfoService = unity.Resolve<BaseInfoService>();
+            _inboundFunction = unity.Resolve<InboundFunction>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _baseDataEx = unity.Resolve<IBaseDataServiceEx>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
 
         /// <summary>

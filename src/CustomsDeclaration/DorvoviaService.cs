@@ -65,6 +65,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._repo = repo;
             this._unitofWork = unitofWork;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.invTransferServiceNew = unity.Resolve<InvTransferServiceNew>();
         }
 
         private CacheOwnerInfo cacheOwnerInfo;

@@ -68,6 +68,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         InboundFunction _inboundFunction;
         OutboundInfoService _outboundInfoService;
         InvInfoService _invInfoService;
+
+        /// <summary>Takes the work context and its repository and unit of work (nothing set them).</summary>
+        public DraraViaService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        {
+            _unity = unity;
+            _repo = repo;
+            _unitofWork = unitofWork;
+        }
         IBaseDataServiceEx _baseDataEx;
         private readonly ICache cache;
 

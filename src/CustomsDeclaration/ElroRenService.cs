@@ -56,6 +56,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._unitofWork = unitofWork;
             this._unity = unity;
             this._repo = repo;
+            this._baseInfoService = unity.Resolve<BaseInfoService>();
+            this._pickProc = unity.Resolve<PickProcessor>();
+            this._inboundfunction = unity.Resolve<InboundFunction>();
+            this._receivingProcessor = unity.Resolve<ReceivingProcessor>();
         }
 
         private readonly BaseInfoService _baseInfoService;

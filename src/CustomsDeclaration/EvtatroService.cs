@@ -33,6 +33,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         SCM.WMS7.Service.Inbound.InboundCommonMethod _incommonmethod;
         InboundInfoService _inboundService;
 
+        /// <summary>Takes the work context and the services the fields hold from it (nothing set them).</summary>
+        public EvtatroService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            _receivingProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.ReceivingProcessor>();
+            _inboundfunction = unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>();
+        }
+
         Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO LoginUser
         {
             get

@@ -219,7 +219,6 @@ namespace SCM.WMS7.Service.IService
         void AutoReleaseStockInventory(string OwnerId, int ExceuteDays);
 #endif
 
-#if CANNOT_COMPILE // nobody implements or calls it
         /// <summary>
         /// WMS出库波次分配及拣货方法
         /// </summary>
@@ -227,7 +226,6 @@ namespace SCM.WMS7.Service.IService
         /// <param name="LineID"></param>
         /// <returns></returns>
         List<SyncResult> AllcationAndPickByOrderID(string shippingOrderID,List<decimal> LineID,string lpn="",string loc="",DateTime? productDate=null, string vendorID="");
-#endif
 
         /// <summary>
         /// 根据订单ID查询出库订单明细

@@ -42,6 +42,46 @@ namespace SCM.WMS7.Tests.Jobs
             return receipt;
         }
 
+        /// <summary>
+        /// A shipped order of its own order type (returned), closed yesterday, with two lines of new SKUs starting with "20"
+        /// (priced by weight): line 1 of 40 x 25 kg costed per pallet (its SOD_UDF11), line 2 of 20 x 50 kg costed in bulk
+        /// (the order's SO_UDF12); each SKU's material rates (per pallet 100, per ton 80, no tax).
+        /// </summary>
+        public static (string order, string orderType) ShippedOrderWithMaterialRates()
+        {
+            var key = Key("");
+            var (order, orderType) = ("SO" + key, "K3" + key);
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_TYPE_SC, ORDER_STATUS_SC, CLOSED_DATE, PRODUCT_LINEID_TICKET_SEQ_NO, STOCKUP_STATUS_SC, TOTAL_ALLOCATED_QTY,"
+                 + " TOTAL_GROSS_WGT, TOTAL_PICKED_QTY, TOTAL_REVIEWED_QTY, TOTAL_SHIPPED_QTY, TOTAL_STOCKUP_QTY) VALUES (@order, @orderType, 60, NOW() - INTERVAL 1 DAY, 0, 0, 0, 0, 0, 0, 60, 0)",
+                new { order, orderType });
+            Exec("INSERT INTO shipping_udf (SHIPPING_ORDER_ID, SO_UDF12) VALUES (@order, '散装')", new { order });
+            foreach (var (line, qty, weight, costType) in new[] { (1, 40m, 25m, "整托"), (2, 20m, 50m, null) })
+            {
+                var sku = "20" + key + line;
+                Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_STATUS_SC, STOCKUP_STATUS_SC, ORDER_QTY, SHIPPED_QTY, GROSS_WGT, NET_WGT, VOLUME, STOCKUP_QTY) VALUES (@order, @line, @sku, 60, 0, @qty, @qty, @weight, @weight, 0, 0)",
+                    new { order, line, sku, qty, weight });
+                Exec("INSERT INTO shipping_detail_udf (SHIPPING_ORDER_ID, LINE_ID, SOD_UDF11) VALUES (@order, @line, @costType)", new { order, line, costType });
+                Exec("INSERT INTO sku_material (ID, SKU_ID, IS_TAX_INCLUDED, TAX_RATE, SHIPPING_LPN, SHIPPING_TON) VALUES (@sku, @sku, 'N', 0, 100, 80)", new { sku });
+            }
+            return (order, orderType);
+        }
+
+        /// <summary>
+        /// A second SKU of the outbound data's owner (its pack and allocate rule), with qty of stock on an LPN of its own in the
+        /// data's location (after data.Stock); the SKU and the LPN.
+        /// </summary>
+        public static (string sku, string lpn) SecondSkuStock(OutboundData data, decimal qty)
+        {
+            var (sku, lot, lpn) = ("S2" + data.Run, "LOT2" + data.Run, "LPN2" + data.Run);
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) VALUES (@o, @sku, @p, 'Y', 'T1.W1', @sku)", new { o = data.Owner, sku, p = data.Pack });
+            Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) VALUES (@o, @sku, @o)", new { o = data.Owner, sku });
+            Exec("INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot, CONCAT('K', @lot), @o, @o, @sku, @p, NOW())", new { lot, o = data.Owner, sku, p = data.Pack });
+            Exec("INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot, @o, @sku, @qty, 0, 0, 0, 0, 0, 0)", new { lot, o = data.Owner, sku, qty });
+            Exec("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE)"
+                 + " VALUES (@lot, CONCAT('K', @lot), @loc, @lpn, '*', @o, @o, @sku, @qty, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW())", new { lot, loc = data.Loc, lpn, o = data.Owner, sku, qty });
+            return (sku, lpn);
+        }
+
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
         public static string ShippingOrder(int lines, string externalOrderId = null)
         {

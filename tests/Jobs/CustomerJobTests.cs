@@ -60,19 +60,19 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K3_DALBEDEX_a_quality_order_is_created_once_and_takes_numbered_lines()
+        public async Task K3_DALBEDEX_the_shipping_cost_of_each_shipped_line_is_stored_at_its_rate_once()
         {
-            var id = Key("Q");
-            var quality = new { QUALITY_ID = id, ORDER_TYPE = "T", FACTORY = "F", ORDER_STATUS_SC = "10", QUALITY_STATUS_SC = "10", NOTICE_DATE = DateTime.Today, SKU_ID = "S" + id };
+            var (order, orderType) = ShippedOrderWithMaterialRates();
+            var create = new { ORDRE_TYPE = "ShippingOrderType|" + orderType + "|T", PRODUCT_TYPE = "CP", START_DATE = DateTime.Today.AddDays(-2), END_DATE = DateTime.Today.AddDays(1) };
 
-            await Post("DALBEDEXQualityService/Create", quality);
-            var first = (string)await Post("DALBEDEXQualityService/CreateDetail", new { QUALITY_ID = id });
-            var second = (string)await Post("DALBEDEXQualityService/CreateDetail", new { QUALITY_ID = id });
+            Assert.Equal("", (string)await Post("DALBEDEXService/SaveSkuMaterialCostCreate", create));
 
-            Assert.Equal("F", Scalar("SELECT FACTORY FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id }));
-            Assert.Equal(1m, Scalar("SELECT LINE_ID FROM tt_dalbedex_quality_detail WHERE GUID = @first", new { first }));
-            Assert.Equal(2m, Scalar("SELECT LINE_ID FROM tt_dalbedex_quality_detail WHERE GUID = @second", new { second }));
-            Assert.Contains(id, await Refusal("DALBEDEXQualityService/Create", quality));
+            var costs = Rows("SELECT WMS_LINE_ID, COST_TYPE, UNIT_PRICE, TOTAL_GROSS_WEIGHT_TON, AMOUNT_PRICE, COST_STATUS FROM sku_material_cost WHERE WMS_ORDER_ID = @order ORDER BY WMS_LINE_ID", new { order });
+            Assert.Equal(2, costs.Count);
+            Assert.Equal(("整托", 100m, 1m, 100m, "10"), ((string)costs[0]["COST_TYPE"], (decimal)costs[0]["UNIT_PRICE"], (decimal)costs[0]["TOTAL_GROSS_WEIGHT_TON"], (decimal)costs[0]["AMOUNT_PRICE"], (string)costs[0]["COST_STATUS"]));
+            Assert.Equal(("散装", 80m, 1m, 80m), ((string)costs[1]["COST_TYPE"], (decimal)costs[1]["UNIT_PRICE"], (decimal)costs[1]["TOTAL_GROSS_WEIGHT_TON"], (decimal)costs[1]["AMOUNT_PRICE"]));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM shipping_detail_udf WHERE SHIPPING_ORDER_ID = @order AND SOD_UDF12 = 'Y'", new { order }));
+            Assert.Equal("未获取到满足条件的明细", (string)await Post("DALBEDEXService/SaveSkuMaterialCostCreate", create));
         }
 
         [Fact]
@@ -275,6 +275,30 @@ namespace SCM.WMS7.Tests.Jobs
             await Post("DorletixService/CheckLocAllowMixLot", new { search = Search(goods.Loc), loc = target });
             NewStock(goods, 1, Key("LPN"));
             Assert.Contains(target, await Refusal("DorletixService/CheckLocAllowMixLot", new { search = Search(goods.Loc), loc = target }));
+        }
+
+        [Fact]
+        public async Task K16_Dorletix_allocate_and_pick_by_order_picks_each_line_from_the_package_of_its_sku()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var (sku2, lpn2) = SecondSkuStock(data, 4);
+            var order = (string)await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = "SO" + data.Run, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = sku2, ORDER_QTY = 3m } }
+            });
+
+            var first = (JArray)await Post("DorletixService/AllcationAndPickByOrderID", new { shippingOrderID = order, LineID = new[] { 1m, 2m }, lpn = data.Lpn });
+            Assert.Equal(new[] { "Y", "N" }, new[] { (string)first[0]["IS_OK"], (string)first[1]["IS_OK"] });
+            Assert.Contains(data.Lpn, (string)first[1]["ERROR_MSG"]);
+            Assert.Equal("Y", (string)((JArray)await Post("DorletixService/AllcationAndPickByOrderID", new { shippingOrderID = order, LineID = new[] { 2m }, lpn = lpn2 }))[0]["IS_OK"]);
+
+            var picks = Rows("SELECT ORDER_LINE_ID, LPN_ID, PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order });
+            Assert.Equal((1m, data.Lpn, 2m), ((decimal)picks[0]["ORDER_LINE_ID"], (string)picks[0]["LPN_ID"], (decimal)picks[0]["PICKED_QTY"]));
+            Assert.Equal((2m, lpn2, 3m), ((decimal)picks[1]["ORDER_LINE_ID"], (string)picks[1]["LPN_ID"], (decimal)picks[1]["PICKED_QTY"]));
+            Assert.Equal(5m, Scalar("SELECT TOTAL_PICKED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal(3m, Scalar("SELECT PICKED_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn2", new { lpn2 }));
         }
 
         [Fact]

@@ -13,9 +13,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private CrudRepositoryBase repo;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public ConvergeProcess(CrudRepositoryBase repo)
+        public ConvergeProcess(CrudRepositoryBase repo, BaseService baseService)
         {
             this.repo = repo;
+            this.baseService = baseService;
         }
         private BaseService baseService;
         private string orderId;

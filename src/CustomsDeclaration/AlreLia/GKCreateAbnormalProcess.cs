@@ -24,6 +24,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         {
             this.unity = unity;
             this.repo = repo;
+            this.abnormalWorkOrderService = unity.Resolve<IAbnormalWorkOrderService>();
         }
         private IAbnormalWorkOrderService abnormalWorkOrderService;
         private string receiptId;

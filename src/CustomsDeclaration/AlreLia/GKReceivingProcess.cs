@@ -26,6 +26,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         public GKReceivingProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             repo = unity.Resolve<CrudRepositoryBase>();
+            serialServiceNew = unity.Resolve<SerialServiceNew>();
+            relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
 
         private CrudRepositoryBase repo;

@@ -61,6 +61,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         public QSReceivingProcess(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             repo = unity.Resolve<CrudRepositoryBase>();
+            relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
 
         private CrudRepositoryBase repo;

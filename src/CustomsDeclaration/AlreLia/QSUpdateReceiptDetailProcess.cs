@@ -18,9 +18,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public QSUpdateReceiptDetailProcess(SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork)
+        public QSUpdateReceiptDetailProcess(SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData, SCM.WMS7.Service.Common.CacheOwnerInfo ownerInfo)
         {
             this.unitOfWork = unitOfWork;
+            this.relatedData = relatedData;
+            this.ownerInfo = ownerInfo;
         }
 
         private SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData;

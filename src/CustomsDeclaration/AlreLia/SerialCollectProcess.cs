@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             this.repo = repo;
             this.unitOfWork = unitOfWork;
             this.unity = unity;
+            this.baseService = unity.Resolve<BaseService>();
         }
         private List<v_shipping_pick_list> pickDetails;
         /// <summary>

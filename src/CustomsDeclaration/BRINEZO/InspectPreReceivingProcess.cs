@@ -45,6 +45,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             this.unity = unity;
             this.repo = repo;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.wh = unity.Resolve<WHConfigQueryDTO>();
         }
 
         /// <summary>

@@ -40,6 +40,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
         private UnitOfWork<scmwmsContext> unitOfWork;
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> unitOfWorkWrap;
 
+        /// <summary>Takes the work context and its data access (nothing set them).</summary>
+        public SpecificShippingOrderToShippingService(IWmsWorkContext unity, CrudRepositoryBase repository, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        {
+            this.unityContainer = unity;
+            this.repository = repository;
+            this.unitOfWork = unitOfWork;
+            this.unitOfWorkWrap = unitOfWorkWrap;
+            this.dataContext = unitOfWork.DataContext;
+        }
+
 
 #if CANNOT_COMPILE // never called (the class is used nowhere); WaitingMoveProcessor.ResidualMaterialMove (moving the leftover WIP stock) is written nowhere in the tree
         /// <summary>

@@ -63,6 +63,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALDEFEN
 
         protected BaseService baseService;
 
+        /// <summary>Takes the work context and the services the fields hold from it (nothing set them).</summary>
+        public CaldefenQcProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            inboundfunction = unity.Resolve<InboundFunction>();
+            inboundQcService = unity.Resolve<InboundQcService>();
+            _whModel = unity.Resolve<WHConfigQueryDTO>();
+            inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+            baseService = unity.Resolve<BaseService>();
+        }
+
 
         private QcDetailEditDTO dto;
 

@@ -40,6 +40,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
         {
             this._unity = unity;
             this.repo = repo;
+            this.nextNumGenService = unity.Resolve<NextNumGenService>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this._unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         }
         private NextNumGenService nextNumGenService;//流水号生成服务
         CacheOwnerInfo ownerInfo;//货主缓存服务

@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             this.repo = repo;
             this.unity = unity;
             this.unitofWork = unitofWork;
+            this.wavePickTaskRelatedData = unity.Resolve<IWaveTaskRelatedData>();
         }
 
         private string taskId;

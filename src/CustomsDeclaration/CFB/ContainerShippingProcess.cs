@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             this.repo = repo;
             this.unity = unity;
             this.unitofWork = unitofWork;
+            this.shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
         }
 
         string orderId;

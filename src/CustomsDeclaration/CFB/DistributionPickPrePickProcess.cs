@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         {
             this.unity = unity;
             this.repo = repo;
+            this.shippingContainerService = unity.Resolve<IShippingContainerService>();
         }
         private CacheShippingOrderRelatedData relatedData;
         private IShippingContainerService shippingContainerService;

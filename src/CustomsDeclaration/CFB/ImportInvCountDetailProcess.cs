@@ -38,6 +38,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             this.repo = repo;
             this.unity = unity;
             this.unitofWork = unitofWork;
+            this.invInfoService = unity.Resolve<InvInfoService>();
+            this.releateData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheInvCountRelatedData>();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
         }
         private List<CFBImportInvCountDetailDTO> importData;
 

@@ -32,6 +32,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             this.repo = repo;
             this.unity = unity;
             this.unitofWork = unitofWork;
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.outboundInfoService = unity.Resolve<OutboundInfoService>();
         }
 
         private List<ShippingDetailsImportDTO> importData;

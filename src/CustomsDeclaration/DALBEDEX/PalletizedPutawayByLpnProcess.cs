@@ -85,6 +85,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this.inboundInfoService = unity.Resolve<InboundInfoService>();
             this.putawayProcessor = unity.Resolve<PutawayProcessor>();
+            this.inboundFunction = unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>();
             this.wh = CommonMethod.GetWh(unity);
         }
         #endregion

@@ -24,6 +24,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dradera
         {
             this._unity = unity;
             this._unitOfWork = unitOfWork;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
         }
         CrudRepositoryBase _repo;
         /// <summary>

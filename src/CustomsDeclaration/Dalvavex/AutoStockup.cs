@@ -108,6 +108,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
         // 缓存库位内容，用以获取库位类型
         CacheLocationData locationData;
 
+        /// <summary>Takes the work context and the services the fields hold from it (nothing set them).</summary>
+        public AutoStockup(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            whModel = unity.Resolve<WHConfigQueryDTO>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            relatedData = unity.Resolve<ShippingOrderRelatedData>();
+            process = unity.Resolve<StockupProcessor>();
+            locationData = unity.Resolve<CacheLocationData>();
+        }
+
         public void SetParam(string vehicleNumber, string sortNo)
         {
             this.vehicleNumber = vehicleNumber;

@@ -37,9 +37,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
         private CrudRepositoryBase _repo;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public SkuReplacePrcocess(CrudRepositoryBase repo)
+        public SkuReplacePrcocess(CrudRepositoryBase repo, CacheShippingOrderRelatedData orderRelatedData, CacheOwnerInfo ownerInfo)
         {
             this._repo = repo;
+            this._orderRelatedData = orderRelatedData;
+            this._ownerInfo = ownerInfo;
         }
 
         private System.Collections.Generic.List<sku_replace> SkuReplaces;

@@ -41,6 +41,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
         private string shippingOrderId;
 
+        /// <summary>Takes the work context and the services the fields hold from it (nothing set them).</summary>
+        public StockupConfirmAfterAdditionalProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            loadOrderServiceNew = unity.Resolve<ILoadOrderServiceNew>();
+            relatedData = unity.Resolve<ILoadOrderRelatedData>();
+        }
+
         public void Init(string lpnId, UDFSettingDTO detailUdf)
         {
             this.lpnId = lpnId;

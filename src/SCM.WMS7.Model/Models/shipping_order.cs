@@ -28,8 +28,6 @@ namespace SCM.WMS7.Model.Models
         public string CUSTOMER_ID { get; set; }
         public string CUSTOMER_STATUS_SC { get; set; }
         public string CUST_ORDER_ID { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
         public string DEST_WH_GID { get; set; }
         public string DEST_WH_ID { get; set; }
         public string DISEASE_TYPE_SC { get; set; }

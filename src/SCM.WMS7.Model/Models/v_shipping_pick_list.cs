@@ -25,7 +25,7 @@ namespace SCM.WMS7.Model.Models
         public DateTime? D_REVIEWED_DATE { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }
-        public decimal EXTERNAL_LINE_ID { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
         public string EXTERNAL_LOT { get; set; }
         public string EXTERNAL_ORDER_ID { get; set; }
         public string EXTERNAL_ORDER_ID2 { get; set; }

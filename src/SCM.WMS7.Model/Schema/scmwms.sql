@@ -9892,6 +9892,7 @@ CREATE TABLE IF NOT EXISTS `shipping_order` (
   `CUSTOMER_ID` varchar(64) NULL,
   `CUSTOMER_STATUS_SC` varchar(64) NULL,
   `CUST_ORDER_ID` varchar(64) NULL,
+  `DEST_WH_GID` varchar(64) NULL,
   `DEST_WH_ID` varchar(64) NULL,
   `DISEASE_TYPE_SC` varchar(64) NULL,
   `EXPENSE_CHARGE_DATE` datetime NULL,

@@ -24,6 +24,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
         private ShippingProcessor shippingProc;
         #endregion
 
+        /// <summary>Takes the shipping processor from the container (nothing set it).</summary>
+        public BRINEZOStockupShippingAddtionalProcess(ShippingProcessor shippingProc)
+        {
+            this.shippingProc = shippingProc;
+        }
+
 
         public void Init(CacheShippingOrderRelatedData shippingRelatedData)
         {

@@ -27,6 +27,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
 
         #endregion
 
+        /// <summary>Takes the container service from the container (nothing set it).</summary>
+        public QUALADORPickGenerateContainerAddtionalProcess(ShippingContainerServiceNew containerService)
+        {
+            this.containerService = containerService;
+        }
+
         public void Init(CacheShippingOrderRelatedData shippingRelatedData)
         {
             this.shippingRelatedData = shippingRelatedData;

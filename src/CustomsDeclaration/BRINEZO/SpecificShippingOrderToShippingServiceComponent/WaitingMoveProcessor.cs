@@ -31,6 +31,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
         public WaitingMoveProcessor(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             repo = unity.Resolve<CrudRepositoryBase>();
+            allocationProcessor = unity.Resolve<AllocateProcessor>();
+            moveConfirmProcessor = unity.Resolve<ConfirmProcessor>();
+            relatedData = unity.Resolve<CacheInvMoveRelatedData>();
         }
 
 

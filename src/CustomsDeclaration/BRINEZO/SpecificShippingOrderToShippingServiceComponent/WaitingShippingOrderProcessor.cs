@@ -31,6 +31,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
         {
             unityContainer = unity;
             repository = unity.Resolve<CrudRepositoryBase>();
+            dataContext = unitOfWork.DataContext;
+            allocationProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.AllocationProcessor>();
+            pickProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+            shippingProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.ShippingProcessor>();
+            orderStatusSysCodeSetting = new SysCodeSetting(SysCodeSetting.SHIPPING_ORDER_STATUS, unity);
+            relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
         }
 
         private IWmsWorkContext unityContainer;

@@ -49,6 +49,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.OrderAllocate
         {
             this._unity = unity;
             this.repo = repo;
+            this.skuConvertProcessor = unity.Resolve<SkuConvertProcessor>();
+            this.allocationProcessor = unity.Resolve<AllocationProcessor>();
+            this.orderRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.shippingOrderService = unity.Resolve<IShippingOrderService>();
+            this.commonMethod = unity.Resolve<OutboundCommonMethod>();
+            this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
         private ShippingOrderOptions options;
         private OutboundCommonMethod commonMethod;

@@ -33,6 +33,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Receiving
         List<sku_udf> skuList;
         List<sku_udf> allSkuList;
 
+        /// <summary>Takes the work context and the services the fields hold from it (nothing set them).</summary>
+        public CancelReceiptDetailHistoryProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            receiptService = unity.Resolve<IReceiptService>();
+        }
+
         /// <summary>
         /// 初始化数据
         /// </summary>

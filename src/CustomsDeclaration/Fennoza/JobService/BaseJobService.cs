@@ -37,6 +37,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Fennoza.JobService
 
         protected CrudRepository repo;
 
+        /// <summary>Takes the work context and the unit of work and repository its jobs use (nothing set them).</summary>
+        protected BaseJobService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            unitOfWorkWarp = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            repo = unity.Resolve<CrudRepository>();
+        }
+
         /// <summary>
         /// A JSON round trip turns any object with matching property names into TParam. Properties
         /// that don't match are dropped, and a null param gives a default request.

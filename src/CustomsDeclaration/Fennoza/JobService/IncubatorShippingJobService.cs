@@ -29,6 +29,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Fennoza.JobService
 
         private CacheLocationData locationData;
 
+        /// <summary>Takes the services its fields hold from the work context (nothing set them).</summary>
+        public IncubatorShippingJobService(IWmsWorkContext unity) : base(unity)
+        {
+            shippingContainerService = unity.Resolve<IShippingContainerServiceNew>();
+            shippingOrderService = unity.Resolve<IShippingOrderService>();
+            locService = unity.Resolve<LocationService>();
+            locationData = unity.Resolve<CacheLocationData>();
+        }
+
         /// <summary>
         /// 根据发货容器ID查询容器信息
         /// </summary>

@@ -22,9 +22,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
         private CrudRepositoryBase _repo;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public CalculatedLossService(CrudRepositoryBase repo)
+        public CalculatedLossService(CrudRepositoryBase repo, ISkuPackService skuPackService, CacheOwnerInfo cacheOwnerInfo)
         {
             this._repo = repo;
+            this.skuPackService = skuPackService;
+            this._cacheOwnerInfo = cacheOwnerInfo;
         }
         List<shipping_pick_detail> _picks;
         private ISkuPackService skuPackService;

@@ -58,6 +58,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
         {
             this._unity = unity;
             this._repo = repo;
+            this._waveRelatedData = unity.Resolve<IWaveRelatedData>();
+            this._generatePickDataProcess = unity.Resolve<GeneratePickDataProcess>();
         }
         private IWaveRelatedData _waveRelatedData;
         private GeneratePickDataProcess _generatePickDataProcess;
