@@ -298,7 +298,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((1m, data.Lpn, 2m), ((decimal)picks[0]["ORDER_LINE_ID"], (string)picks[0]["LPN_ID"], (decimal)picks[0]["PICKED_QTY"]));
             Assert.Equal((2m, lpn2, 3m), ((decimal)picks[1]["ORDER_LINE_ID"], (string)picks[1]["LPN_ID"], (decimal)picks[1]["PICKED_QTY"]));
             Assert.Equal(5m, Scalar("SELECT TOTAL_PICKED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
-            Assert.Equal(3m, Scalar("SELECT PICKED_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn2", new { lpn2 }));
+            Assert.Equal(1m, Scalar("SELECT INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn2 AND LOC = @loc", new { lpn2, loc = data.Loc }));
         }
 
         [Fact]
