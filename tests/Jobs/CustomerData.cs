@@ -82,6 +82,15 @@ namespace SCM.WMS7.Tests.Jobs
             return (sku, lpn);
         }
 
+        /// <summary>A further line (line id lineId) of the goods' SKU on a receipt of NewReceipt, expecting qty, in the receipt's status (New).</summary>
+        public static void AddReceiptLine(string receipt, Goods goods, decimal lineId, decimal qty)
+        {
+            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC,"
+                 + " DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID) VALUES (@receipt, @lineId, @lineId, @id, @o, @o, @s, @p, @qty, 0, 0, 0, 0, 10, 'PO', 10, 0, 0, 0, 0, 0, 0, 0, @wh)",
+                new { receipt, lineId, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = goods.Sku, p = goods.Pack, qty, wh = Warehouse });
+            Exec("UPDATE receipt SET TOTAL_EXPECTED_QTY = TOTAL_EXPECTED_QTY + @qty WHERE RECEIPT_ID = @receipt", new { receipt, qty });
+        }
+
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
         public static string ShippingOrder(int lines, string externalOrderId = null)
         {

@@ -162,17 +162,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K9_AlreLia_an_arrival_is_gathered_on_its_receipt_line_up_to_the_expected_qty()
+        public async Task K9_AlreLia_arrivals_are_gathered_on_their_receipt_lines_up_to_the_expected_qty_and_their_lots_updated()
         {
-            var receipt = NewReceipt(NewGoods(), 10, expected: 5);
+            var goods = NewGoods();
+            var receipt = NewReceipt(goods, 10, expected: 5);
+            AddReceiptLine(receipt, goods, 2, 3);
 
             await Post("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 1m, arrivalqty = 2m });
+            await Post("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 2m, arrivalqty = 3m });
 
-            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
-            Assert.Equal(15, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt })));
-            Assert.Equal(2m, Scalar("SELECT TOTAL_ARRIVED_QTY FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt }));
+            var lines = Rows("SELECT ARRIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal((2m, 15), ((decimal)lines[0]["ARRIVED_QTY"], Convert.ToInt32(lines[0]["RECEIPT_STATUS_SC"])));
+            Assert.Equal((3m, 20), ((decimal)lines[1]["ARRIVED_QTY"], Convert.ToInt32(lines[1]["RECEIPT_STATUS_SC"])));
+            var order = Rows("SELECT TOTAL_ARRIVED_QTY, RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })[0];
+            Assert.Equal((5m, 15), ((decimal)order["TOTAL_ARRIVED_QTY"], Convert.ToInt32(order["RECEIPT_STATUS_SC"])));
             Assert.NotNull(await Refusal("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 1m, arrivalqty = 4m }));
-            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND LINE_ID = 1", new { receipt }));
+
+            // The ASN's lot update of each line: its lot attributes and pending qty, the SKU's origin.
+            Exec("INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1), (@receipt, 2)", new { receipt });
+            Exec("INSERT INTO receipt_detail_udf (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1), (@receipt, 2)", new { receipt });
+            await Post("AlreLiaService/QSUpdateReceiptDetail", new { RECEIPT_ID = receipt, LINE_ID = 1m, EXTERNAL_LOT = "E1", LOT_ATTR05 = "CN", RD_UDF5 = "4" });
+            await Post("AlreLiaService/QSUpdateReceiptDetail", new { RECEIPT_ID = receipt, LINE_ID = 2m, EXTERNAL_LOT = "E2", LOT_ATTR05 = "DE", RD_UDF5 = "3" });
+            var lots = Rows("SELECT l.EXTERNAL_LOT, l.LOT_ATTR05, u.RD_UDF5 FROM receipt_detail_lot l JOIN receipt_detail_udf u ON u.RECEIPT_ID = l.RECEIPT_ID AND u.LINE_ID = l.LINE_ID WHERE l.RECEIPT_ID = @receipt ORDER BY l.LINE_ID", new { receipt });
+            Assert.Equal(("E1", "CN", "4"), ((string)lots[0]["EXTERNAL_LOT"], (string)lots[0]["LOT_ATTR05"], (string)lots[0]["RD_UDF5"]));
+            Assert.Equal(("E2", "DE", "3"), ((string)lots[1]["EXTERNAL_LOT"], (string)lots[1]["LOT_ATTR05"], (string)lots[1]["RD_UDF5"]));
+            Assert.Equal("DE", Scalar("SELECT COUNTRY_OF_ORIGIN FROM sku WHERE SKU_ID = @sku", new { sku = goods.Sku }));
         }
 
         [Fact]
