@@ -60,19 +60,19 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K3_DALBEDEX_a_quality_order_is_created_once_and_takes_numbered_lines()
+        public async Task K3_DALBEDEX_the_shipping_cost_of_each_shipped_line_is_stored_at_its_rate_once()
         {
-            var id = Key("Q");
-            var quality = new { QUALITY_ID = id, ORDER_TYPE = "T", FACTORY = "F", ORDER_STATUS_SC = "10", QUALITY_STATUS_SC = "10", NOTICE_DATE = DateTime.Today, SKU_ID = "S" + id };
+            var (order, orderType) = ShippedOrderWithMaterialRates();
+            var create = new { ORDRE_TYPE = "ShippingOrderType|" + orderType + "|T", PRODUCT_TYPE = "CP", START_DATE = DateTime.Today.AddDays(-2), END_DATE = DateTime.Today.AddDays(1) };
 
-            await Post("DALBEDEXQualityService/Create", quality);
-            var first = (string)await Post("DALBEDEXQualityService/CreateDetail", new { QUALITY_ID = id });
-            var second = (string)await Post("DALBEDEXQualityService/CreateDetail", new { QUALITY_ID = id });
+            Assert.Equal("", (string)await Post("DALBEDEXService/SaveSkuMaterialCostCreate", create));
 
-            Assert.Equal("F", Scalar("SELECT FACTORY FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id }));
-            Assert.Equal(1m, Scalar("SELECT LINE_ID FROM tt_dalbedex_quality_detail WHERE GUID = @first", new { first }));
-            Assert.Equal(2m, Scalar("SELECT LINE_ID FROM tt_dalbedex_quality_detail WHERE GUID = @second", new { second }));
-            Assert.Contains(id, await Refusal("DALBEDEXQualityService/Create", quality));
+            var costs = Rows("SELECT WMS_LINE_ID, COST_TYPE, UNIT_PRICE, TOTAL_GROSS_WEIGHT_TON, AMOUNT_PRICE, COST_STATUS FROM sku_material_cost WHERE WMS_ORDER_ID = @order ORDER BY WMS_LINE_ID", new { order });
+            Assert.Equal(2, costs.Count);
+            Assert.Equal(("整托", 100m, 1m, 100m, "10"), ((string)costs[0]["COST_TYPE"], (decimal)costs[0]["UNIT_PRICE"], (decimal)costs[0]["TOTAL_GROSS_WEIGHT_TON"], (decimal)costs[0]["AMOUNT_PRICE"], (string)costs[0]["COST_STATUS"]));
+            Assert.Equal(("散装", 80m, 1m, 80m), ((string)costs[1]["COST_TYPE"], (decimal)costs[1]["UNIT_PRICE"], (decimal)costs[1]["TOTAL_GROSS_WEIGHT_TON"], (decimal)costs[1]["AMOUNT_PRICE"]));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM shipping_detail_udf WHERE SHIPPING_ORDER_ID = @order AND SOD_UDF12 = 'Y'", new { order }));
+            Assert.Equal("未获取到满足条件的明细", (string)await Post("DALBEDEXService/SaveSkuMaterialCostCreate", create));
         }
 
         [Fact]
@@ -162,17 +162,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K9_AlreLia_an_arrival_is_gathered_on_its_receipt_line_up_to_the_expected_qty()
+        public async Task K9_AlreLia_arrivals_are_gathered_on_their_receipt_lines_up_to_the_expected_qty_and_their_lots_updated()
         {
-            var receipt = NewReceipt(NewGoods(), 10, expected: 5);
+            var goods = NewGoods();
+            var receipt = NewReceipt(goods, 10, expected: 5);
+            AddReceiptLine(receipt, goods, 2, 3);
 
             await Post("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 1m, arrivalqty = 2m });
+            await Post("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 2m, arrivalqty = 3m });
 
-            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
-            Assert.Equal(15, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt })));
-            Assert.Equal(2m, Scalar("SELECT TOTAL_ARRIVED_QTY FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt }));
+            var lines = Rows("SELECT ARRIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal((2m, 15), ((decimal)lines[0]["ARRIVED_QTY"], Convert.ToInt32(lines[0]["RECEIPT_STATUS_SC"])));
+            Assert.Equal((3m, 20), ((decimal)lines[1]["ARRIVED_QTY"], Convert.ToInt32(lines[1]["RECEIPT_STATUS_SC"])));
+            var order = Rows("SELECT TOTAL_ARRIVED_QTY, RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })[0];
+            Assert.Equal((5m, 15), ((decimal)order["TOTAL_ARRIVED_QTY"], Convert.ToInt32(order["RECEIPT_STATUS_SC"])));
             Assert.NotNull(await Refusal("AlreLiaService/ArrivalGather", new { receiptid = receipt, lineid = 1m, arrivalqty = 4m }));
-            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.Equal(2m, Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND LINE_ID = 1", new { receipt }));
+
+            // The ASN's lot update of each line: its lot attributes and pending qty, the SKU's origin.
+            Exec("INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1), (@receipt, 2)", new { receipt });
+            Exec("INSERT INTO receipt_detail_udf (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1), (@receipt, 2)", new { receipt });
+            await Post("AlreLiaService/QSUpdateReceiptDetail", new { RECEIPT_ID = receipt, LINE_ID = 1m, EXTERNAL_LOT = "E1", LOT_ATTR05 = "CN", RD_UDF5 = "4" });
+            await Post("AlreLiaService/QSUpdateReceiptDetail", new { RECEIPT_ID = receipt, LINE_ID = 2m, EXTERNAL_LOT = "E2", LOT_ATTR05 = "DE", RD_UDF5 = "3" });
+            var lots = Rows("SELECT l.EXTERNAL_LOT, l.LOT_ATTR05, u.RD_UDF5 FROM receipt_detail_lot l JOIN receipt_detail_udf u ON u.RECEIPT_ID = l.RECEIPT_ID AND u.LINE_ID = l.LINE_ID WHERE l.RECEIPT_ID = @receipt ORDER BY l.LINE_ID", new { receipt });
+            Assert.Equal(("E1", "CN", "4"), ((string)lots[0]["EXTERNAL_LOT"], (string)lots[0]["LOT_ATTR05"], (string)lots[0]["RD_UDF5"]));
+            Assert.Equal(("E2", "DE", "3"), ((string)lots[1]["EXTERNAL_LOT"], (string)lots[1]["LOT_ATTR05"], (string)lots[1]["RD_UDF5"]));
+            Assert.Equal("DE", Scalar("SELECT COUNTRY_OF_ORIGIN FROM sku WHERE SKU_ID = @sku", new { sku = goods.Sku }));
         }
 
         [Fact]
@@ -275,6 +290,30 @@ namespace SCM.WMS7.Tests.Jobs
             await Post("DorletixService/CheckLocAllowMixLot", new { search = Search(goods.Loc), loc = target });
             NewStock(goods, 1, Key("LPN"));
             Assert.Contains(target, await Refusal("DorletixService/CheckLocAllowMixLot", new { search = Search(goods.Loc), loc = target }));
+        }
+
+        [Fact]
+        public async Task K16_Dorletix_allocate_and_pick_by_order_picks_each_line_from_the_package_of_its_sku()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var (sku2, lpn2) = SecondSkuStock(data, 4);
+            var order = (string)await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = "SO" + data.Run, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = sku2, ORDER_QTY = 3m } }
+            });
+
+            var first = (JArray)await Post("DorletixService/AllcationAndPickByOrderID", new { shippingOrderID = order, LineID = new[] { 1m, 2m }, lpn = data.Lpn });
+            Assert.Equal(new[] { "Y", "N" }, new[] { (string)first[0]["IS_OK"], (string)first[1]["IS_OK"] });
+            Assert.Contains(data.Lpn, (string)first[1]["ERROR_MSG"]);
+            Assert.Equal("Y", (string)((JArray)await Post("DorletixService/AllcationAndPickByOrderID", new { shippingOrderID = order, LineID = new[] { 2m }, lpn = lpn2 }))[0]["IS_OK"]);
+
+            var picks = Rows("SELECT ORDER_LINE_ID, LPN_ID, PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order });
+            Assert.Equal((1m, data.Lpn, 2m), ((decimal)picks[0]["ORDER_LINE_ID"], (string)picks[0]["LPN_ID"], (decimal)picks[0]["PICKED_QTY"]));
+            Assert.Equal((2m, lpn2, 3m), ((decimal)picks[1]["ORDER_LINE_ID"], (string)picks[1]["LPN_ID"], (decimal)picks[1]["PICKED_QTY"]));
+            Assert.Equal(5m, Scalar("SELECT TOTAL_PICKED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal(1m, Scalar("SELECT INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn2 AND LOC = @loc", new { lpn2, loc = data.Loc }));
         }
 
         [Fact]
