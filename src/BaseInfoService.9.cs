@@ -181,6 +181,9 @@ namespace SCM.WMS7.Service
             _ownerOpSettingListCrud = _unity.Resolve<CrudRepository<owner_op_setting_list>>();
             _ownerRpSettingCrud = _unity.Resolve<CrudRepository<owner_rp_setting>>();
             _ownerRpSettingListCrud = _unity.Resolve<CrudRepository<owner_rp_setting_list>>();
+            _ownerRpSettingudfCrud = _unity.Resolve<CrudRepository<owner_rp_setting_udf>>();
+            _ownerOpSettingudfCrud = _unity.Resolve<CrudRepository<owner_op_setting_udf>>();
+            _udfmethod = _unity.Resolve<UdfMethod>();
             _importCrud = _unity.Resolve<CrudRepository<import>>();
             _importSettingCrud = _unity.Resolve<CrudRepository<import_setting>>();
             _importSettingDetailCrud = _unity.Resolve<CrudRepository<import_setting_detail>>();

@@ -397,11 +397,10 @@ namespace SCM.WMS7.Service
         private UserLisenseOption userLisenseOption;
 
         /// <summary>
-        /// These lists have no initializer, so they stay null until some method assigns them. Code
-        /// that adds to them must make sure they were created first.
+        /// The results of the second- and third-party saves, which the saves add to and ExecResult2nd/3rd give back.
         /// </summary>
-        private List<SyncResult> execResult2nd;
-        private List<SyncResult> execResult3rd;
+        private List<SyncResult> execResult2nd = new List<SyncResult>();
+        private List<SyncResult> execResult3rd = new List<SyncResult>();
         private SonyService _sonyService;
         #region 出库三思路
 

@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service
             this.unity = unity;
             this.repo = repo;
             this.unitofWorkWrap = unitofWorkWrap;
+            this.fillService = new BaseService();
         }
         private BaseService fillService;
         private string id = null;

@@ -29,12 +29,19 @@ namespace SCM.WMS7.Service
         private CrudRepositoryBase _crud;
         private UnitOfWork<scmwmsContext> _unitofWork;//单号提交
 
-        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        /// <summary>
+        /// The services its fields hold, from the container, the port status and type codes, and the statuses that
+        /// can't be edited (a port open or held by an order; only a free, New port can be).
+        /// </summary>
         public GridPortService(IWmsWorkContext unity, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
         {
             this._unity = unity;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this._cannotEditStatus = new List<int> { GridPortStatus.Open, GridPortStatus.Hold };
+            this._gridPortStatus = new SysCodeSetting(SysCodeSetting.GRID_PORT_STATUS, unity);
+            this._gridPortType = new SysCodeSetting(SysCodeSetting.GRID_PORT_TYPE, unity);
+            this.cacheEquipmentManagementData = unity.Resolve<CacheEquipmentManagementData>();
         }
         private grid_port _gridPort;
         private List<int> _cannotEditStatus;//不能编辑状态  库位状态：忙碌、计划、已使用

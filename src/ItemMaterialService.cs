@@ -39,12 +39,13 @@ namespace SCM.WMS7.Service
         private CrudRepositoryBase _crud;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public ItemMaterialService(CrudRepository<item_material> item_materialCrud, IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud)
+        public ItemMaterialService(CrudRepository<item_material> item_materialCrud, IWmsWorkContext unity, BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<scmwmsContext> unitofWork)
         {
             this._item_materialCrud = item_materialCrud;
             this._unity = unity;
             this._baseDataEx = baseDataEx;
             this._crud = crud;
+            this._unitofWork = unitofWork;
         }
         UnitOfWork<scmwmsContext> _unitofWork;
         public List<item_materialQueryDTO> GetQueryModeList(SearchParameters seachParameters)

@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service
             this._crud = _crud;
             this._unity = unity;
             this._baseDataEx = baseDataEx;
+            this._udfmethod = udfmethod;
         }
 
         #region 公共方法

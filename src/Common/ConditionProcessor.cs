@@ -685,6 +685,7 @@ namespace SCM.WMS7.Service.Common
             if (!isGenerateOraPrimaryData)
             {
                 GenerateOraPrimaryData();
+                isGenerateOraPrimaryData = true;
             }
 
             // For OWNER_ID or SKU_ID, rows are built in memory from the input keys. With owner O
@@ -799,6 +800,7 @@ namespace SCM.WMS7.Service.Common
             if (!isGenerateOraPrimaryData)
             {
                 GenerateOraPrimaryData();
+                isGenerateOraPrimaryData = true;
             }
 
             // Order-id checks are answered from the input ids as shipping_order rows without
@@ -902,6 +904,7 @@ namespace SCM.WMS7.Service.Common
             if (!isGenerateOraPrimaryData)
             {
                 GenerateOraPrimaryData();
+                isGenerateOraPrimaryData = true;
             }
 
             // Receipt-id checks are answered from the input ids as receipt rows without querying.

@@ -239,7 +239,7 @@ namespace SCM.WMS7.Service.Common
             ruleResultMap.Add(SkuRule.SKU_MUTEX_RULE_ID, new { RuleDetails = new List<sku_mutex_rule_detail>(this.RuleDetails), MutexSkuIds = this.MutexSkuIds == null ? null : new HashSet<string>(this.MutexSkuIds) });
         }
 
-        private Dictionary<string, object> ruleResultMap;
+        private Dictionary<string, object> ruleResultMap = new Dictionary<string, object>();
 
         /// <summary>
         /// 根据规则反查满足条件的SKU

@@ -26,6 +26,15 @@ namespace SCM.WMS7.Service.LocationManage
         BaseService baseService;
         UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
+        /// <summary>The work context, its repository and unit of work from the container, and the service that stamps the audit columns.</summary>
+        public PassageService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.unitOfWork = unitOfWork;
+            this.baseService = new BaseService();
+        }
+
         /// <summary>
         /// State set by Init and read by the check and modify methods, so one instance serves one
         /// passage at a time.

@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.Setting
             this.unity = unity;
             this.repo = repo;
             this.unitofWorkWrap = unitofWorkWrap;
+            this.fillService = new BaseService();
         }
         private BaseService fillService;
         private string ruleId;

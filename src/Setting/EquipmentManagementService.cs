@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service.Setting
             this._crud = crud;
             this._unitofWork = unitofWork;
             this._unity = unity;
+            this.relatedData = unity.Resolve<CacheEquipmentManagementData>();
         }
         private UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new UnitOfWorkWrap<WMS7.Model.Models.scmwmsContext>();
         private BaseService baseService;

@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.Setting
             this._baseDataEx = baseDataEx;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this._lableType = new SysCodeSetting(SysCodeSetting.LABLE_TYPE, unity);
         }
 
         private SysCodeSetting _lableType;

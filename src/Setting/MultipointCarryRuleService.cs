@@ -32,6 +32,7 @@ namespace SCM.WMS7.Service.Setting
             this._unity = unity;
             this._repo = repo;
             this._unitOfWorkWrap = unitOfWorkWrap;
+            this._infoService = unity.Resolve<BaseInfoService>();
         }
 
         private string _ruleId;

@@ -65,6 +65,7 @@ namespace SCM.WMS7.Service.Setting
 
         public void Delete(string periodSettingId)
         {
+            id = periodSettingId;
             setting = Get(periodSettingId);
             if (setting != null)
             {

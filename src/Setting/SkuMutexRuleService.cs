@@ -20,9 +20,10 @@ namespace SCM.WMS7.Service.Setting
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public SkuMutexRuleService(Quantum.Framework.IWmsWorkContext unity, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap)
+        public SkuMutexRuleService(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> unitofWorkWrap)
         {
             this.unity = unity;
+            this.repo = repo;
             this.unitofWorkWrap = unitofWorkWrap;
         }
         private SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext> UnitofWorkWrap => unitofWorkWrap ??= new SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext>();

@@ -34,10 +34,14 @@ namespace SCM.WMS7.Service.SkuManage
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public SkuRelatedVendorService(UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        public SkuRelatedVendorService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
         {
+            this._unity = unity;
+            this._repo = repo;
             this._unitofWork = unitofWork;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.ownerData = unity.Resolve<Common.CacheOwnerInfo>();
+            this.dataDefaultSkuRelatedVendorProcessor = unity.Resolve<Common.Processor.DataDefaultRule.DataDefaultRuleSkuRelatedVendorProcessor>();
         }
         IWmsWorkContext pubunity;
 

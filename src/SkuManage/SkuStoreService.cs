@@ -25,9 +25,12 @@ namespace SCM.WMS7.Service.SkuManage
         private UnitOfWork<scmwmsContext> _unitofWork;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public SkuStoreService(UnitOfWork<scmwmsContext> unitofWork)
+        public SkuStoreService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitofWork, CrudRepositoryBase repo, BaseDataServiceEx baseDataEx)
         {
+            this._unity = unity;
             this._unitofWork = unitofWork;
+            this._repo = repo;
+            this._baseDataEx = baseDataEx;
         }
         CrudRepositoryBase _repo;
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -15,7 +17,9 @@ namespace SCM.WMS7.Tests.Jobs
     /// </summary>
     public static class MasterData
     {
-        public const string ConnectionString = "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
+        /// <summary>The database the host runs on: the environment's ConnectionStrings__scmwms, as the host reads it, else the settings' own.</summary>
+        public static readonly string ConnectionString = Environment.GetEnvironmentVariable("ConnectionStrings__scmwms")
+            ?? "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
 
         /// <summary>A key unique to this run, starting with prefix.</summary>
         public static string Key(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
@@ -55,6 +59,29 @@ namespace SCM.WMS7.Tests.Jobs
             return result is DBNull ? null : result;
         }
 
+        /// <summary>The rows of a parameterized query, each row's columns joined by "|" (a decimal without trailing zeros, null as "").</summary>
+        public static async Task<List<string>> Rows(string sql, params (string name, object value)[] parameters)
+        {
+            await using var connection = new MySqlConnection(ConnectionString);
+            await connection.OpenAsync();
+            await using var command = new MySqlCommand(sql, connection);
+            foreach (var (name, value) in parameters)
+                command.Parameters.AddWithValue(name, value);
+            await using var reader = await command.ExecuteReaderAsync();
+            var rows = new List<string>();
+            while (await reader.ReadAsync())
+            {
+                var columns = new List<string>();
+                for (var i = 0; i < reader.FieldCount; i++)
+                {
+                    var value = reader.GetValue(i);
+                    columns.Add(value is decimal d ? d.ToString("0.######", CultureInfo.InvariantCulture) : value is DBNull ? "" : Convert.ToString(value, CultureInfo.InvariantCulture));
+                }
+                rows.Add(string.Join("|", columns));
+            }
+            return rows;
+        }
+
         /// <summary>Runs a parameterized statement (test data that no served method creates).</summary>
         public static async Task Execute(string sql, params (string name, object value)[] parameters)
         {
@@ -66,7 +93,7 @@ namespace SCM.WMS7.Tests.Jobs
             await command.ExecuteNonQueryAsync();
         }
 
-        /// <summary>A pack with levels 1 (EA, 1) and 2 (CS, 12), saved by PackService.SavePack.</summary>
+        /// <summary>A pack named "pack {id}" with levels 1 (EA, 1) and 2 (CS, 12), saved by PackService.SavePack.</summary>
         public static async Task<string> Pack(HttpClient client)
         {
             var pack = Key("PK");
@@ -75,6 +102,7 @@ namespace SCM.WMS7.Tests.Jobs
                 new
                 {
                     PACK_ID = pack,
+                    PACK_NAME = "pack " + pack,
                     PackDetailList = new object[]
                     {
                         new { PACK_LEVEL = "1", PACK_QTY = 1, UOM_ID = "EA" },
@@ -98,8 +126,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
-        /// A SKU of owner with a pack of its own (sku_pack rows are keyed by the pack alone) and the owner's lot
-        /// template, saved by SkuService.SaveSku.
+        /// A SKU of owner with a pack of its own and the owner's lot template, saved by SkuService.SaveSku.
         /// </summary>
         public static async Task<string> Sku(HttpClient client, string owner)
         {

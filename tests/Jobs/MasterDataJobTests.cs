@@ -22,17 +22,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task M1_sku_and_barcode_are_saved_and_the_barcode_turns_into_the_sku()
+        public async Task M1_skus_of_two_owners_share_a_pack_and_their_barcodes_turn_into_them()
         {
             var client = host.Client;
-            var owner = await Owner(client);
-            var sku = await Sku(client, owner);
-            var saved = await client.Post("SkuService/GetSkuEditDtoById", new { OWNER_ID = owner, SKU_ID = sku });
-            Assert.Equal("sku " + sku, (string)saved["SKU_NAME"]);
+            var (ownerA, ownerB) = (await Owner(client), await Owner(client));
+            var pack = await Pack(client);
+            var (skuA, skuB) = (Key("SK"), Key("SK"));
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[]
+            {
+                new { OWNER_ID = ownerA, SKU_ID = skuA, SKU_NAME = "sku " + skuA, PACK_ID = pack, WH_ID = "W1" },
+                new { OWNER_ID = ownerB, SKU_ID = skuB, SKU_NAME = "sku " + skuB, PACK_ID = pack, WH_ID = "W1" }
+            }));
+            Assert.Equal("sku " + skuB, (string)(await client.Post("SkuService/GetSkuEditDtoById", new { OWNER_ID = ownerB, SKU_ID = skuB }))["SKU_NAME"]);
+            Assert.Equal(new[] { ownerA + "|" + skuA, ownerB + "|" + skuB }.OrderBy(x => x),
+                await Rows("SELECT OWNER_ID, SKU_ID FROM sku_pack WHERE PACK_ID = @pack ORDER BY OWNER_ID", ("@pack", pack)));
 
-            var barcode = Key("BC");
-            await client.Post("SkuBarcodeService/SaveSkuBarcodeList", new { barcodeList = new[] { new { OWNER_ID = owner, SKU_ID = sku, BARCODE = barcode } } });
-            Assert.Equal(sku, (string)await client.Post("SkuBarcodeService/GetSkuId", new { barcode, ownerId = owner }));
+            var (barcodeA, barcodeB) = (Key("BC"), Key("BC"));
+            await client.Post("SkuBarcodeService/SaveSkuBarcodeList", new { barcodeList = new[]
+            {
+                new { OWNER_ID = ownerA, SKU_ID = skuA, BARCODE = barcodeA },
+                new { OWNER_ID = ownerB, SKU_ID = skuB, BARCODE = barcodeB }
+            } });
+            Assert.Equal(skuA, (string)await client.Post("SkuBarcodeService/GetSkuId", new { barcode = barcodeA, ownerId = ownerA }));
+            Assert.Equal(skuB, (string)await client.Post("SkuBarcodeService/GetSkuId", new { barcode = barcodeB, ownerId = ownerB }));
         }
 
         [Fact]
@@ -42,23 +54,33 @@ namespace SCM.WMS7.Tests.Jobs
             var owner = await Owner(client);
             Assert.Equal("owner " + owner, (string)(await client.Post("OwnerService/GetOwnerEditDtoById", new { ownerID = owner }))["OWNER_NAME"]);
 
-            var guid = Key("OT");
-            Assert.Empty((JArray)await client.Post("OwnerService/SaveOwnerType", new[] { new { GUID = guid, OWNER_ID = owner } }));
-            var types = (JArray)await client.Post("OwnerService/GetOwnerTypeSettingQueryDTOByParam", Search("OWNER_ID", owner));
-            Assert.Equal(guid, (string)Assert.Single(types)["GUID"]);
+            var (first, second) = (Key("OT"), Key("OT"));
+            Assert.Empty((JArray)await client.Post("OwnerService/SaveOwnerType", new[]
+            {
+                new { GUID = first, OWNER_ID = owner, TYPE_ID_SC = "ORDER", OWNER_ORDER_TYPE_SC = "10", OWNER_ORDER_TYPE_DESCR = "normal", SEQ_NO = 1m },
+                new { GUID = second, OWNER_ID = owner, TYPE_ID_SC = "ORDER", OWNER_ORDER_TYPE_SC = "20", OWNER_ORDER_TYPE_DESCR = "return", SEQ_NO = 2m }
+            }));
+            var types = (JArray)await client.Post("OwnerService/GetOwnerTypeSettingQueryDTOByParam", Search("OWNER_ID", owner, "SEQ_NO"));
+            Assert.Equal(new[] { first, second }, types.Select(t => (string)t["GUID"]));
+            Assert.Equal(new[] { "10|normal|1", "20|return|2" },
+                await Rows("SELECT OWNER_ORDER_TYPE_SC, OWNER_ORDER_TYPE_DESCR, SEQ_NO FROM owner_type_setting WHERE OWNER_ID = @owner ORDER BY SEQ_NO", ("@owner", owner)));
         }
 
         [Fact]
-        public async Task M2_pack_levels_and_uom_are_saved_and_read_back()
+        public async Task M2_pack_with_its_name_and_levels_and_two_uoms_are_saved_and_read_back()
         {
             var client = host.Client;
             var pack = await Pack(client);
+            Assert.Equal("pack " + pack, await Scalar("SELECT PACK_NAME FROM pack WHERE PACK_ID = @pack", ("@pack", pack)));
             var levels = (JArray)await client.Post("PackService/GetPackDetailQueryByParam", Search("PACK_ID", pack, "PACK_LEVEL"));
             Assert.Equal(new[] { "EA:1", "CS:12" }, levels.Select(l => (string)l["UOM_ID"] + ":" + (int)(decimal)l["PACK_QTY"]));
 
-            var uom = Key("U");
-            Assert.True((bool)await client.Post("UomService/SaveUom", new { UOM_ID = uom }));
-            Assert.Equal(uom, (string)(await client.Post("UomService/GetUomEditDTOById", new { uomId = uom }))["UOM_ID"]);
+            var (each, box) = (Key("U"), Key("U"));
+            Assert.True((bool)await client.Post("UomService/SaveUom", new { UOM_ID = each, UOM_NAME = "each", UOM_GROUP = "COUNT" }));
+            Assert.True((bool)await client.Post("UomService/SaveUom", new { UOM_ID = box, UOM_NAME = "box", UOM_GROUP = "CARTON" }));
+            Assert.Equal("box", (string)(await client.Post("UomService/GetUomEditDTOById", new { uomId = box }))["UOM_NAME"]);
+            Assert.Equal(new[] { "each|COUNT", "box|CARTON" },
+                await Rows("SELECT UOM_NAME, UOM_GROUP FROM uom WHERE UOM_ID IN (@each, @box) ORDER BY UOM_ID = @box", ("@each", each), ("@box", box)));
         }
 
         [Fact]
@@ -67,9 +89,11 @@ namespace SCM.WMS7.Tests.Jobs
             var client = host.Client;
             var parent = Key("CL");
             var child = Key("CL");
-            Assert.True((bool)await client.Post("SkuClassService/SaveSkuClass", new { SKU_CLASS_ID = parent }));
-            Assert.True((bool)await client.Post("SkuClassService/SaveSkuClass", new { SKU_CLASS_ID = child, SKU_CLASS_ID_PARENT = parent }));
+            Assert.True((bool)await client.Post("SkuClassService/SaveSkuClass", new { SKU_CLASS_ID = parent, SKU_CLASS_NAME = "food" }));
+            Assert.True((bool)await client.Post("SkuClassService/SaveSkuClass", new { SKU_CLASS_ID = child, SKU_CLASS_ID_PARENT = parent, SKU_CLASS_NAME = "fruit" }));
             Assert.Equal(parent, (string)(await client.Post("SkuClassService/GetSkuClassEditDTOById", new { SkuClassId = child }))["SKU_CLASS_ID_PARENT"]);
+            Assert.Equal(new[] { "food|", "fruit|" + parent },
+                await Rows("SELECT SKU_CLASS_NAME, SKU_CLASS_ID_PARENT FROM sku_class WHERE SKU_CLASS_ID IN (@parent, @child) ORDER BY SKU_CLASS_ID = @child", ("@parent", parent), ("@child", child)));
 
             var (ok, text) = await client.TryPost("SkuClassService/SaveSkuClass", new { SKU_CLASS_ID = parent, SKU_CLASS_ID_PARENT = parent });
             Assert.False(ok);
@@ -89,6 +113,29 @@ namespace SCM.WMS7.Tests.Jobs
             var (ok, _) = await client.TryPost("SkuQcSettingService/Save", new { OWNER_ID = owner, SKU_ID = sku });
             Assert.False(ok);
             Assert.Single((JArray)await client.Post("SkuQcSettingService/Search", Search("SKU_ID", sku, "ID")));
+        }
+
+        [Fact]
+        public async Task M3_substitution_group_is_written_on_its_own_owners_skus_only()
+        {
+            var client = host.Client;
+            var (owner, other) = (await Owner(client), await Owner(client));
+            var (first, second, others) = (await Sku(client, owner), await Sku(client, owner), await Sku(client, other));
+            var group = Key("SG");
+            Assert.Equal(group, (string)await client.Post("SkuReplaceService/SaveskuReplaceEdit", new
+            {
+                SUBSTITUTE_CODE_GROUP = group,
+                GROUP_DESCRIBE = "substitutes " + group,
+                OWNER_ID = owner,
+                SKU_ID1 = first,
+                REPLACE_MODULUS1 = 1m,
+                SKU_ID2 = second,
+                REPLACE_MODULUS2 = 2m
+            }));
+            Assert.Equal(new[] { first + "|" + group, second + "|" + group, others + "|" }.OrderBy(x => x),
+                await Rows("SELECT SKU_ID, SUBSTITUTE_CODE_GROUP FROM sku_rule WHERE SKU_ID IN (@a, @b, @c) ORDER BY SKU_ID", ("@a", first), ("@b", second), ("@c", others)));
+            Assert.Equal($"substitutes {group}|{owner}|{first}|{second}",
+                Assert.Single(await Rows("SELECT GROUP_DESCRIBE, OWNER_ID, SKU_ID1, SKU_ID2 FROM sku_replace WHERE SUBSTITUTE_CODE_GROUP = @id", ("@id", group))));
         }
 
         [Fact]
@@ -113,9 +160,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(container, (string)await client.Post("ContainerService/SaveContainer", new { CONTAINER_ID = container, CONTAINER_TYPE = "PALLET" }));
             Assert.Equal("PALLET", (string)(await client.Post("ContainerService/GetContainerEditDTOById", new { ContainerId = container }))["CONTAINER_TYPE"]);
 
-            var carton = Key("CA");
-            Assert.True((bool)await client.Post("CartonService/SaveCarton", new { CARTON_ID = carton }));
-            Assert.Equal(carton, (string)(await client.Post("CartonService/GetCartonEditDTOById", new { CartonId = carton }))["CARTON_ID"]);
+            var (small, large) = (Key("CA"), Key("CA"));
+            Assert.True((bool)await client.Post("CartonService/SaveCarton", new { CARTON_ID = small, CARTON_TYPE = "BOX", LENGTH = 30m, WIDTH = 20m, HEIGHT = 10m }));
+            Assert.True((bool)await client.Post("CartonService/SaveCarton", new { CARTON_ID = large, CARTON_TYPE = "BOX", LENGTH = 60m, WIDTH = 40m, HEIGHT = 35m }));
+            Assert.Equal(60m, (decimal)(await client.Post("CartonService/GetCartonEditDTOById", new { CartonId = large }))["LENGTH"]);
+            Assert.Equal(new[] { "BOX|30|20|10", "BOX|60|40|35" },
+                await Rows("SELECT CARTON_TYPE, LENGTH, WIDTH, HEIGHT FROM carton WHERE CARTON_ID IN (@small, @large) ORDER BY LENGTH", ("@small", small), ("@large", large)));
         }
 
         [Fact]
@@ -123,17 +173,32 @@ namespace SCM.WMS7.Tests.Jobs
         {
             var client = host.Client;
             var template = Key("LT");
-            Assert.Empty((JArray)await client.Post("LotTemplateService/SaveLotTemplate", new[] { new { LOT_TEMPLATE_ID = template } }));
+            Assert.Empty((JArray)await client.Post("LotTemplateService/SaveLotTemplate", new[]
+            {
+                new
+                {
+                    LOT_TEMPLATE_ID = template,
+                    LotTemplateDetailList = new[]
+                    {
+                        new { LOT_TEMPLATE_ID = template, LOT_ATTR_FIELD = "LOT_ATTR01", LOT_ATTR_LABEL = "production date", LOT_ATTR_TYPE = "DATE", LOT_ATTR_MANDATORY_IN = "Y", LOT_ATTR_SEQNO = 1m },
+                        new { LOT_TEMPLATE_ID = template, LOT_ATTR_FIELD = "LOT_ATTR02", LOT_ATTR_LABEL = "batch", LOT_ATTR_TYPE = "TEXT", LOT_ATTR_MANDATORY_IN = "N", LOT_ATTR_SEQNO = 2m }
+                    }
+                }
+            }));
             Assert.Equal(template, (string)(await client.Post("LotTemplateService/GetLotTemplateEditDTOById", new { LotTemplateId = template }))["LOT_TEMPLATE_ID"]);
+            Assert.Equal(new[] { "LOT_ATTR01|production date|DATE|Y", "LOT_ATTR02|batch|TEXT|N" },
+                await Rows("SELECT LOT_ATTR_FIELD, LOT_ATTR_LABEL, LOT_ATTR_TYPE, LOT_ATTR_MANDATORY_IN FROM lot_template_detail WHERE LOT_TEMPLATE_ID = @id ORDER BY LOT_ATTR_SEQNO", ("@id", template)));
 
             var group = Key("GR");
-            Assert.True((bool)await client.Post("LotAttributeCodeService/SaveLotAttributeCode", new { GROUP_ID = group, CODE_ID = "C1", GROUP_NAME = "group " + group }));
-            var code = await client.Post("LotAttributeCodeService/GetLotAttributeCodeEditDTOById", new { groupId = group, codeId = "C1" });
+            Assert.True((bool)await client.Post("LotAttributeCodeService/SaveLotAttributeCode", new { GROUP_ID = group, CODE_ID = "C1", GROUP_NAME = "group " + group, CODE_NAME = "red" }));
+            Assert.True((bool)await client.Post("LotAttributeCodeService/SaveLotAttributeCode", new { GROUP_ID = group, CODE_ID = "C2", GROUP_NAME = "group " + group, CODE_NAME = "blue" }));
+            var code = await client.Post("LotAttributeCodeService/GetLotAttributeCodeEditDTOById", new { groupId = group, codeId = "C2" });
             Assert.Equal("group " + group, (string)code["GROUP_NAME"]);
+            Assert.Equal(new[] { "C1|red", "C2|blue" }, await Rows("SELECT CODE_ID, CODE_NAME FROM lot_attribute_code WHERE GROUP_ID = @id ORDER BY CODE_ID", ("@id", group)));
         }
 
         [Fact]
-        public async Task M11_bom_and_its_component_line_are_saved()
+        public async Task M11_bom_and_its_two_component_lines_are_saved_with_their_quantities()
         {
             var client = host.Client;
             var owner = await Owner(client);
@@ -141,14 +206,16 @@ namespace SCM.WMS7.Tests.Jobs
             var part = await Sku(client, owner);
             var bom = Key("BM");
             Assert.True((bool)await client.Post("BomService/SaveBom", new { BOM_ID = bom, OWNER_ID = owner, SKU_ID = kit }));
-            Assert.True((bool)await client.Post("BomService/SaveBomDetail", new { BOM_ID = bom, COMPONENT_SKU_ID = part }));
+            var other = await Sku(client, owner);
+            Assert.True((bool)await client.Post("BomService/SaveBomDetail", new { BOM_ID = bom, LINE_ID = 1m, COMPONENT_SKU_ID = part, BOM_QTY = 2m }));
+            Assert.True((bool)await client.Post("BomService/SaveBomDetail", new { BOM_ID = bom, LINE_ID = 2m, COMPONENT_SKU_ID = other, BOM_QTY = 3m }));
 
             Assert.Equal(kit, await Scalar("SELECT SKU_ID FROM bom WHERE BOM_ID = @id", ("@id", bom)));
-            Assert.Equal(part, await Scalar("SELECT COMPONENT_SKU_ID FROM bom_detail WHERE BOM_ID = @id", ("@id", bom)));
+            Assert.Equal(new[] { part + "|2", other + "|3" }, await Rows("SELECT COMPONENT_SKU_ID, BOM_QTY FROM bom_detail WHERE BOM_ID = @id ORDER BY BOM_QTY", ("@id", bom)));
         }
 
         [Fact]
-        public async Task M5_owner_receipt_flow_keeps_its_steps_and_its_summary()
+        public async Task M5_owner_receipt_and_order_flows_keep_their_types_steps_and_summary()
         {
             var client = host.Client;
             var owner = await Owner(client);
@@ -158,19 +225,47 @@ namespace SCM.WMS7.Tests.Jobs
                 ORPS_GUID = flow,
                 OWNER_ID = owner,
                 WH_ID = "W1",
-                RpSettingList = new[] { new { ORPS_GUID = flow, EXECUTE_STEP_SC = 20, EXECUTE_STEP_DESCR = "arrival" } }
+                RECEIPT_TYPE_SC = "PO",
+                RECEIPT_TYPE_DESCR = "purchase",
+                RpSettingList = new[]
+                {
+                    new { ORPS_GUID = flow, EXECUTE_STEP_SC = 20, EXECUTE_STEP_DESCR = "arrival", SEQ_NO = 1m },
+                    new { ORPS_GUID = flow, EXECUTE_STEP_SC = 40, EXECUTE_STEP_DESCR = "receiving", SEQ_NO = 2m }
+                }
             }));
-            var steps = (JArray)await client.Post("OwnerService/GetOwnerRPSettingListQueryByParam", Search("ORPS_GUID", flow));
-            Assert.Equal(20, (int)Assert.Single(steps)["EXECUTE_STEP_SC"]);
-            Assert.Contains("arrival", (string)await Scalar("SELECT RECEIPT_OPERATION_FLOW FROM owner_rp_setting WHERE ORPS_GUID = @id", ("@id", flow)));
+            var steps = (JArray)await client.Post("OwnerService/GetOwnerRPSettingListQueryByParam", Search("ORPS_GUID", flow, "SEQ_NO"));
+            Assert.Equal(new[] { 20, 40 }, steps.Select(x => (int)x["EXECUTE_STEP_SC"]));
+            Assert.Equal(new[] { "20|arrival", "40|receiving" }, await Rows("SELECT EXECUTE_STEP_SC, EXECUTE_STEP_DESCR FROM owner_rp_setting_list WHERE ORPS_GUID = @id ORDER BY SEQ_NO", ("@id", flow)));
+            Assert.Equal("PO|purchase", Assert.Single(await Rows("SELECT RECEIPT_TYPE_SC, RECEIPT_TYPE_DESCR FROM owner_rp_setting WHERE ORPS_GUID = @id", ("@id", flow))));
+            var summary = (string)await Scalar("SELECT RECEIPT_OPERATION_FLOW FROM owner_rp_setting WHERE ORPS_GUID = @id", ("@id", flow));
+            Assert.True(summary.IndexOf("arrival") < summary.IndexOf("receiving"), summary);
+
+            var order = Key("OP");
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerOpFlow", new
+            {
+                OOPS_GUID = order,
+                OWNER_ID = owner,
+                WH_ID = "W1",
+                ORDER_TYPE_SC = "SO",
+                ORDER_TYPE_DESCR = "sales",
+                OpSettingList = new[]
+                {
+                    new { OOPS_GUID = order, EXECUTE_STEP_SC = 20, EXECUTE_STEP_DESCR = "allocate", SEQ_NO = 1m },
+                    new { OOPS_GUID = order, EXECUTE_STEP_SC = 60, EXECUTE_STEP_DESCR = "pick", SEQ_NO = 2m }
+                }
+            }));
+            Assert.Equal("SO|sales", Assert.Single(await Rows("SELECT ORDER_TYPE_SC, ORDER_TYPE_DESCR FROM owner_op_setting WHERE OOPS_GUID = @id", ("@id", order))));
+            Assert.Equal(new[] { "20|allocate|1", "60|pick|2" }, await Rows("SELECT EXECUTE_STEP_SC, EXECUTE_STEP_DESCR, SEQ_NO FROM owner_op_setting_list WHERE OOPS_GUID = @id ORDER BY SEQ_NO", ("@id", order)));
         }
 
         [Fact]
         public async Task M7_locations_are_batch_built_in_a_zone_and_held()
         {
             var client = host.Client;
-            var zone = Key("ZN");
-            Assert.True((bool)await client.Post("ZoneService/SaveZone", new { ZONE_ID = zone }));
+            var (zone, other) = (Key("ZN"), Key("ZN"));
+            Assert.True((bool)await client.Post("ZoneService/SaveZone", new { ZONE_ID = zone, ZONE_NAME = "cold room" }));
+            Assert.True((bool)await client.Post("ZoneService/SaveZone", new { ZONE_ID = other, ZONE_NAME = "dry room" }));
+            Assert.Equal(new[] { "cold room", "dry room" }, await Rows("SELECT ZONE_NAME FROM zone WHERE ZONE_ID IN (@a, @b) ORDER BY ZONE_NAME", ("@a", zone), ("@b", other)));
             var prefix = (Math.Abs(Guid.NewGuid().GetHashCode()) % 900000000 + 100000000).ToString();
             var built = (JArray)await client.Post("LocationService/SaveBuildLocation", new
             {
@@ -204,7 +299,7 @@ namespace SCM.WMS7.Tests.Jobs
         {
             await host.Client.Post("WhConfigService/Save", new { WH_GID = "T1.W1" });
             Assert.Equal("W1", await Scalar("SELECT WH_ID FROM wh_config WHERE WH_GID = @gid", ("@gid", "T1.W1")));
-            Assert.Equal("scmwms", await Scalar("SELECT WH_DATABASE FROM wh_config WHERE WH_GID = @gid", ("@gid", "T1.W1")));
+            Assert.Equal(new MySqlConnector.MySqlConnectionStringBuilder(ConnectionString).Database, await Scalar("SELECT WH_DATABASE FROM wh_config WHERE WH_GID = @gid", ("@gid", "T1.W1")));
         }
 
         [Fact]
@@ -220,8 +315,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", (string)(await client.Post("SysSettingService/GetSysSettingEditDTOById", new { SysSettingId = setting }))["VALUE"]);
 
             var import = Key("IM");
-            Assert.True((bool)await client.Post("ImportSettingService/SaveImportSetting", new { IMPORT_SETTING_ID = import, IMPORT_TEMPLATE_ID = "T1", IMPORT_TYPE = "SKU" }));
-            Assert.Equal("SKU", await Scalar("SELECT IMPORT_TYPE FROM import_setting WHERE IMPORT_SETTING_ID = @id", ("@id", import)));
+            foreach (var template in new[] { "T1", "T2" })
+            {
+                Assert.True((bool)await client.Post("ImportSettingService/SaveImportSetting", new
+                {
+                    IMPORT_SETTING_ID = import,
+                    IMPORT_TEMPLATE_ID = template,
+                    IMPORT_TYPE = "SKU",
+                    IMPORT_SHEET_NAME = "sheet " + template,
+                    ImportSettingDetailEditDTOList = new[]
+                    {
+                        new { IMPORT_SETTING_ID = import, LINE_ID = 1m, FIELD_ID = "SKU_ID", IMPORT_NAME = "item " + template, IMPORT_SEQ_NO = 1m },
+                        new { IMPORT_SETTING_ID = import, LINE_ID = 2m, FIELD_ID = "SKU_NAME", IMPORT_NAME = "name " + template, IMPORT_SEQ_NO = 2m }
+                    }
+                }));
+            }
+            Assert.Equal(new[] { "T1|SKU|sheet T1", "T2|SKU|sheet T2" },
+                await Rows("SELECT IMPORT_TEMPLATE_ID, IMPORT_TYPE, IMPORT_SHEET_NAME FROM import_setting WHERE IMPORT_SETTING_ID = @id ORDER BY IMPORT_TEMPLATE_ID", ("@id", import)));
+            Assert.Equal(new[] { "T1|1|SKU_ID|item T1", "T1|2|SKU_NAME|name T1", "T2|1|SKU_ID|item T2", "T2|2|SKU_NAME|name T2" },
+                await Rows("SELECT IMPORT_TEMPLATE_ID, LINE_ID, FIELD_ID, IMPORT_NAME FROM import_setting_detail WHERE IMPORT_SETTING_ID = @id ORDER BY IMPORT_TEMPLATE_ID, LINE_ID", ("@id", import)));
         }
 
         [Fact]
@@ -239,6 +351,47 @@ namespace SCM.WMS7.Tests.Jobs
             var (ok, text) = await client.TryPost("NextNumGenService/GenNextNumStr", new { sTableName = Key("NG"), whid = "T1.W1" });
             Assert.False(ok);
             Assert.Contains("NextNumGenService_000004", text);
+        }
+
+        [Fact]
+        public async Task M13_label_printing_settings_are_saved_and_pick_the_template_of_the_order()
+        {
+            var client = host.Client;
+            var customer = Key("CU");
+            var (light, heavy) = (Key("PT"), Key("PT"));
+            var first = await client.Post("LabelPrintingSettingsService/SaveOrUpdateEditDTO", new { IS_STRAIGHT = "Y", CUSTOMER = customer, TRADE_TYPE = "B2C", OPERATOR1 = "≤", WEIGHT1 = 5m, PRINT_TEMPLATE_ID = light });
+            var second = await client.Post("LabelPrintingSettingsService/SaveOrUpdateEditDTO", new { IS_STRAIGHT = "Y", CUSTOMER = customer, TRADE_TYPE = "B2C", OPERATOR1 = ">", WEIGHT1 = 5m, PRINT_TEMPLATE_ID = heavy });
+            Assert.NotEqual((int)first["ID"], (int)second["ID"]);
+            Assert.Equal(new[] { $"Y|{customer}|B2C|≤|5|{light}", $"Y|{customer}|B2C|>|5|{heavy}" },
+                await Rows("SELECT IS_STRAIGHT, CUSTOMER, TRADE_TYPE, OPERATOR1, WEIGHT1, PRINT_TEMPLATE_ID FROM label_printing_setting WHERE CUSTOMER = @customer ORDER BY ID", ("@customer", customer)));
+
+            var order = new { SO_UDF9 = "Y", CUSTOMER_ID = customer, SO_UDF7 = "B2C" };
+            Assert.Equal(light, (string)await client.Post("LabelPrintingSettingsService/GetLabelPrintingSettingPrintID", new { shippingOrderQueryDto = order, weight = 3m }));
+            Assert.Equal(heavy, (string)await client.Post("LabelPrintingSettingsService/GetLabelPrintingSettingPrintID", new { shippingOrderQueryDto = order, weight = 8m }));
+        }
+
+        [Fact]
+        public async Task M8_grid_ports_are_created_refused_twice_edited_and_released()
+        {
+            var client = host.Client;
+            var (port, other) = (Key("GP"), Key("GP"));
+            var created = await client.Post("GridPortService/SaveGridPort", new { GRID_PORT_ID = port, GRID_PORT_TYPE = "WALL", GRID_PORT_SORT = 1m });
+            Assert.Equal("Y", (string)created["IS_OK"]);
+            Assert.Equal("Y", (string)(await client.Post("GridPortService/SaveGridPort", new { GRID_PORT_ID = other, GRID_PORT_TYPE = "WALL", GRID_PORT_SORT = 2m }))["IS_OK"]);
+            var again = await client.Post("GridPortService/SaveGridPort", new { GRID_PORT_ID = port, GRID_PORT_TYPE = "WALL" });
+            Assert.Equal("N", (string)again["IS_OK"]);
+            Assert.Contains("AssetsManager_000019", (string)again["ERROR_MSG"]);
+
+            var guid = (string)created["DATA_ID"];
+            Assert.Equal("Y", (string)(await client.Post("GridPortService/SaveGridPort", new { GUID = guid, GRID_PORT_ID = port, GRID_PORT_TYPE = "WALL", GRID_PORT_SORT = 5m, STATUS = 10 }))["IS_OK"]);
+            Assert.Equal(new[] { port + "|10|5", other + "|10|2" },
+                await Rows("SELECT GRID_PORT_ID, STATUS, GRID_PORT_SORT FROM grid_port WHERE GRID_PORT_ID IN (@a, @b) ORDER BY GRID_PORT_SORT DESC", ("@a", port), ("@b", other)));
+
+            await Execute("UPDATE grid_port SET STATUS = 30, OPERATION_ORDER_ID = 'WAVE1' WHERE GUID = @guid", ("@guid", guid));
+            var otherGuid = (string)await Scalar("SELECT GUID FROM grid_port WHERE GRID_PORT_ID = @id", ("@id", other));
+            var freed = (JArray)await client.Post("GridPortService/FreeGridPort", new { ids = new[] { guid, otherGuid } });
+            Assert.Equal(new[] { "Y", "N" }, freed.Select(r => (string)r["IS_OK"]).OrderByDescending(x => x));
+            Assert.Equal("10|", Assert.Single(await Rows("SELECT STATUS, OPERATION_ORDER_ID FROM grid_port WHERE GUID = @guid", ("@guid", guid))));
         }
 
         [Fact]

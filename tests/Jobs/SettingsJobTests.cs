@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -19,56 +21,106 @@ namespace SCM.WMS7.Tests.Jobs
             this.host = host;
         }
 
-        /// <summary>Saves a rule {idField: id} through save, then reads it through get ({getArg: id}) and checks its id.</summary>
-        private async Task SavedAndFound(string save, string get, string getArg, string idField)
+        /// <summary>
+        /// Saves each rule (its fields, with {idField: a new id}) through save, reads it back through get ({getArg: id}),
+        /// and checks that table stores each rule's fields.
+        /// </summary>
+        private async Task<List<string>> SavedAndFound(string save, string get, string getArg, string idField, string table, params object[] rules)
         {
-            var id = Key("R");
-            var body = new JObject { [idField] = id };
-            Assert.True((bool)await host.Client.Post(save, body));
-            var found = await host.Client.Post(get, new JObject { [getArg] = id });
-            Assert.Equal(id, (string)found[idField]);
+            var ids = new List<string>();
+            var expected = new List<string>();
+            var columns = JObject.FromObject(rules[0]).Properties().Select(p => p.Name).ToList();
+            foreach (var rule in rules)
+            {
+                var id = Key("R");
+                var body = JObject.FromObject(rule);
+                body[idField] = id;
+                Assert.True((bool)await host.Client.Post(save, body));
+                var found = await host.Client.Post(get, new JObject { [getArg] = id });
+                Assert.Equal(id, (string)found[idField]);
+                ids.Add(id);
+                expected.Add(string.Join("|", columns.Select(c => (string)body[c])));
+            }
+            var stored = new List<string>();
+            foreach (var id in ids)
+                stored.AddRange(await Rows($"SELECT {string.Join(", ", columns)} FROM {table} WHERE {idField} = @id", ("@id", id)));
+            Assert.Equal(expected, stored);
+            return ids;
         }
 
         [Fact]
         public async Task S1_putaway_qc_and_palletizing_rules_are_saved_and_found()
         {
-            await SavedAndFound("PutawayRuleService/SavePutawayRule", "PutawayRuleService/GetPutawayRuleEditDTOById", "PutawayRuleId", "PUTAWAY_RULE_ID");
-            await SavedAndFound("QcRuleService/SaveQcRule", "QcRuleService/GetQcRuleEditDTOById", "QcRuleId", "QC_RULE_ID");
-            await SavedAndFound("PalletizedRuleService/SavePalletizedRule", "PalletizedRuleService/GetPalletizedRuleEditDTOById", "PalletizedRuleId", "PALLETIZED_RULE_ID");
+            await SavedAndFound("PutawayRuleService/SavePutawayRule", "PutawayRuleService/GetPutawayRuleEditDTOById", "PutawayRuleId", "PUTAWAY_RULE_ID", "putaway_rule",
+                new { IS_ACTIVE = "Y" }, new { IS_ACTIVE = "N" });
+            var qc = await SavedAndFound("QcRuleService/SaveQcRule", "QcRuleService/GetQcRuleEditDTOById", "QcRuleId", "QC_RULE_ID", "qc_rule",
+                new { IS_ACTIVE = "Y", IS_DEFAULT = "N" }, new { IS_ACTIVE = "N", IS_DEFAULT = "N" });
+            await SavedAndFound("PalletizedRuleService/SavePalletizedRule", "PalletizedRuleService/GetPalletizedRuleEditDTOById", "PalletizedRuleId", "PALLETIZED_RULE_ID", "palletized_rule",
+                new { PALLETIZED_MODE_SC = "10", PALLETIZED_FIELD_SC = "SKU_ID", IS_HANDLE_MANTISSA = "Y" },
+                new { PALLETIZED_MODE_SC = "20", PALLETIZED_FIELD_SC = "LOT_ATTR01", IS_HANDLE_MANTISSA = "N" });
+
+            var client = host.Client;
+            Assert.True((bool)await client.Post("QcRuleService/SaveQcRuleDetail", new { QC_RULE_ID = qc[0], LINE_ID = 1m, RECEIPT_TYPE_SC = "PO", IS_QC = "Y", QC_PERCENTAGE = 10m, MIN_QC_QTY = 1m }));
+            Assert.True((bool)await client.Post("QcRuleService/SaveQcRuleDetail", new { QC_RULE_ID = qc[0], LINE_ID = 2m, RECEIPT_TYPE_SC = "RT", IS_QC = "N", QC_PERCENTAGE = 50m, MIN_QC_QTY = 2m }));
+            Assert.Equal(new[] { "1|PO|Y|10|1", "2|RT|N|50|2" },
+                await Rows("SELECT LINE_ID, RECEIPT_TYPE_SC, IS_QC, QC_PERCENTAGE, MIN_QC_QTY FROM qc_rule_detail WHERE QC_RULE_ID = @id ORDER BY LINE_ID", ("@id", qc[0])));
         }
 
         [Fact]
-        public async Task S1_putaway_strategy_sort_lines_are_numbered_in_order()
+        public async Task S1_putaway_strategy_sort_lines_are_numbered_in_order_and_keep_their_fields()
         {
             var client = host.Client;
             var strategy = Key("PS");
-            await client.Post("PutawayStrategySortService/Create", new { PUTAWAY_STRATEGY_ID = strategy });
-            await client.Post("PutawayStrategySortService/Create", new { PUTAWAY_STRATEGY_ID = strategy });
+            await client.Post("PutawayStrategySortService/Create", new { PUTAWAY_STRATEGY_ID = strategy, IS_ACTIVE = "Y", FIELD_NAME = "LOC", PUTAWAY_STRATEGY_SORT_MODE = "ASC", SORT_WEIGHT = 10m });
+            await client.Post("PutawayStrategySortService/Create", new { PUTAWAY_STRATEGY_ID = strategy, IS_ACTIVE = "N", FIELD_NAME = "LOC_LEVEL", PUTAWAY_STRATEGY_SORT_MODE = "DESC", SORT_WEIGHT = 5m });
             var lines = (JArray)await client.Post("PutawayStrategySortService/Search", Search("PUTAWAY_STRATEGY_ID", strategy, "LINE_ID"));
             Assert.Equal(new[] { 1m, 2m }, new[] { (decimal)lines[0]["LINE_ID"], (decimal)lines[1]["LINE_ID"] });
+            Assert.Equal(new[] { "1|Y|LOC|ASC|10", "2|N|LOC_LEVEL|DESC|5" },
+                await Rows("SELECT LINE_ID, IS_ACTIVE, FIELD_NAME, PUTAWAY_STRATEGY_SORT_MODE, SORT_WEIGHT FROM putaway_strategy_sort WHERE PUTAWAY_STRATEGY_ID = @id ORDER BY LINE_ID", ("@id", strategy)));
         }
 
         [Fact]
-        public async Task S2_allocation_preallocation_and_merge_rules_are_saved_and_found()
+        public async Task S2_allocation_preallocation_and_merge_rules_are_saved_with_their_fields()
         {
-            await SavedAndFound("AllocateRuleService/SaveAllocateRule", "AllocateRuleService/GetAllocateRuleEditDTOById", "AllocateRuleId", "ALLOCATE_RULE_ID");
-            await SavedAndFound("PreallocateRuleService/SavePreallocateRule", "PreallocateRuleService/GetPreallocateRuleEditDTOById", "PreallocateRuleId", "PREALLOCATE_RULE_ID");
-            await SavedAndFound("MergeRuleService/SaveMergeRule", "MergeRuleService/GetMergeRuleEditDTOById", "MergeRuleId", "MERGE_RULE_ID");
+            await SavedAndFound("AllocateRuleService/SaveAllocateRule", "AllocateRuleService/GetAllocateRuleEditDTOById", "AllocateRuleId", "ALLOCATE_RULE_ID", "allocate_rule",
+                new { IS_ACTIVE = "Y", IS_DEFAULT = "N" }, new { IS_ACTIVE = "N", IS_DEFAULT = "N" });
+            var preallocate = await SavedAndFound("PreallocateRuleService/SavePreallocateRule", "PreallocateRuleService/GetPreallocateRuleEditDTOById", "PreallocateRuleId", "PREALLOCATE_RULE_ID", "preallocate_rule",
+                new { PREALLOCATE_LEVEL_SC = "SKU", PROCESS_LOGIC_SC = "FIFO", IS_PACK_PRIOR = "Y", IS_ACTIVE = "Y" },
+                new { PREALLOCATE_LEVEL_SC = "LOT", PROCESS_LOGIC_SC = "FEFO", IS_PACK_PRIOR = "N", IS_ACTIVE = "Y" });
+            var client = host.Client;
+            Assert.True((bool)await client.Post("PreallocateRuleService/SavePreallocateRuleDetail", new { PREALLOCATE_RULE_ID = preallocate[0], LINE_ID = 1m, PACKAGE_LEVEL_SC = "CS", EXECUTE_SEQ_NO = 1m }));
+            Assert.True((bool)await client.Post("PreallocateRuleService/SavePreallocateRuleDetail", new { PREALLOCATE_RULE_ID = preallocate[0], LINE_ID = 2m, PACKAGE_LEVEL_SC = "EA", EXECUTE_SEQ_NO = 2m }));
+            Assert.Equal(new[] { "1|CS|1", "2|EA|2" },
+                await Rows("SELECT LINE_ID, PACKAGE_LEVEL_SC, EXECUTE_SEQ_NO FROM preallocate_rule_detail WHERE PREALLOCATE_RULE_ID = @id ORDER BY LINE_ID", ("@id", preallocate[0])));
+            await SavedAndFound("MergeRuleService/SaveMergeRule", "MergeRuleService/GetMergeRuleEditDTOById", "MergeRuleId", "MERGE_RULE_ID", "merge_rule",
+                new { IS_DEFAULT = "N", MERGE_FILTER_SQL = "CUSTOMER_ID" }, new { IS_DEFAULT = "N", MERGE_FILTER_SQL = "CARRIER_ID" });
         }
 
         [Fact]
         public async Task S3_count_rule_is_saved_and_refused_without_the_capacity_its_dimension_needs()
         {
             var client = host.Client;
-            var rule = Key("IC");
-            Assert.True((bool)await client.Post("InvCountRuleService/SaveInvCountRule", new { INVCOUNT_RULE_ID = rule, WH_ID = "W1", InvCountRuleDetailQueryList = new object[0] }));
-            Assert.Equal(rule, (string)(await client.Post("InvCountRuleService/GetInvCountRuleEditDTOById", new { InvCountRuleId = rule }))["INVCOUNT_RULE_ID"]);
+            var (rule, other) = (Key("IC"), Key("IC"));
+            Assert.True((bool)await client.Post("InvCountRuleService/SaveInvCountRule", new { INVCOUNT_RULE_ID = rule, WH_ID = "W1", INV_COUNT_MODE_SC = "BLIND", IS_INV_HOLD = "Y", InvCountRuleDetailQueryList = new object[0] }));
+            Assert.True((bool)await client.Post("InvCountRuleService/SaveInvCountRule", new { INVCOUNT_RULE_ID = other, WH_ID = "W1", INV_COUNT_MODE_SC = "OPEN", IS_INV_HOLD = "N", InvCountRuleDetailQueryList = new object[0] }));
+            var found = await client.Post("InvCountRuleService/GetInvCountRuleEditDTOById", new { InvCountRuleId = rule });
+            Assert.Equal("BLIND|Y", (string)found["INV_COUNT_MODE_SC"] + "|" + (string)found["IS_INV_HOLD"]);
+            Assert.Equal(new[] { "BLIND|Y", "OPEN|N" },
+                await Rows("SELECT INV_COUNT_MODE_SC, IS_INV_HOLD FROM inv_count_rule WHERE INVCOUNT_RULE_ID IN (@a, @b) ORDER BY INVCOUNT_RULE_ID = @b", ("@a", rule), ("@b", other)));
 
             var refused = Key("IC");
             var (ok, text) = await client.TryPost("InvCountRuleService/SaveInvCountRule", new { INVCOUNT_RULE_ID = refused, TASK_GENERATION_DIMENSION = "ITEM_BIN", TASK_DIMENSION_CAPACITY = 0 });
             Assert.False(ok);
             Assert.Contains("TASK_DIMENSION_CAPACITY", text);
             Assert.Null(await Scalar("SELECT INVCOUNT_RULE_ID FROM inv_count_rule WHERE INVCOUNT_RULE_ID = @id", ("@id", refused)));
+        }
+
+        [Fact]
+        public async Task S3_count_difference_rules_keep_their_matching_flags()
+        {
+            await SavedAndFound("InvCountDiffRuleService/SaveInvCountDiffRule", "InvCountDiffRuleService/GetInvCountDiffRuleEditDTOById", "InvCountDiffRuleId", "INVCOUNT_DIFF_RULE_ID", "inv_count_difference_rule",
+                new { IS_ACTIVE = "Y", IS_OVERAGE_EARLIEST = "Y", IS_SHORTAGE_LATELY = "N", OVERAGE_LOT_MATCH_DIMENSION = "LOT" },
+                new { IS_ACTIVE = "Y", IS_OVERAGE_EARLIEST = "N", IS_SHORTAGE_LATELY = "Y", OVERAGE_LOT_MATCH_DIMENSION = "SKU" });
         }
 
         [Fact]
@@ -85,10 +137,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task S4_barcode_and_serial_rules_are_saved_and_found()
+        public async Task S4_barcode_and_serial_rules_are_saved_with_their_fields()
         {
-            await SavedAndFound("BarcodeRuleService/SaveBarcodeRule", "BarcodeRuleService/GetBarcodeRuleEditDTOById", "BarcodeRuleId", "BARCODE_RULE_ID");
-            await SavedAndFound("SerialRuleService/SaveSerialRule", "SerialRuleService/GetSerialRuleEditDTOById", "SerialRuleId", "SERIAL_RULE_ID");
+            await SavedAndFound("BarcodeRuleService/SaveBarcodeRule", "BarcodeRuleService/GetBarcodeRuleEditDTOById", "BarcodeRuleId", "BARCODE_RULE_ID", "barcode_rule",
+                new { IS_ACTIVE = "Y", IS_DEFAULT = "N" }, new { IS_ACTIVE = "N", IS_DEFAULT = "N" });
+            await SavedAndFound("SerialRuleService/SaveSerialRule", "SerialRuleService/GetSerialRuleEditDTOById", "SerialRuleId", "SERIAL_RULE_ID", "serial_rule",
+                new { SERIAL_RULE_NAME = "ten digits", SERIAL_LENGTH = "10", SERIAL_PREFIX = "SN", IS_CHECK = "Y" },
+                new { SERIAL_RULE_NAME = "twelve digits", SERIAL_LENGTH = "12", SERIAL_PREFIX = "XS", IS_CHECK = "N" });
+        }
+
+        [Fact]
+        public async Task S4_label_generate_rules_are_created_once_per_label_type()
+        {
+            var client = host.Client;
+            var (first, second) = (Key("LG"), Key("LG"));
+            var (type, otherType) = (Key("T"), Key("T"));
+            await client.Post("LabelGenerateRuleService/Create", new { LABEL_RULE_ID = first, LABEL_RULE_NAME = "pallet labels", LABEL_RULE_TYPE = type, LABEL_ALPHA_PREFIX = "PL", LEADING_ZEROS = "Y", TOTAL_LENGTH = 10m });
+            await client.Post("LabelGenerateRuleService/Create", new { LABEL_RULE_ID = second, LABEL_RULE_NAME = "case labels", LABEL_RULE_TYPE = otherType, LABEL_ALPHA_PREFIX = "CL", LEADING_ZEROS = "N", TOTAL_LENGTH = 8m });
+            Assert.Equal(new[] { $"pallet labels|{type}|PL|10", $"case labels|{otherType}|CL|8" },
+                await Rows("SELECT LABEL_RULE_NAME, LABEL_RULE_TYPE, LABEL_ALPHA_PREFIX, TOTAL_LENGTH FROM label_generate_rule WHERE LABEL_RULE_ID IN (@a, @b) ORDER BY LABEL_RULE_ID = @b", ("@a", first), ("@b", second)));
+
+            var (ok, text) = await client.TryPost("LabelGenerateRuleService/Create", new { LABEL_RULE_ID = Key("LG"), LABEL_RULE_NAME = "again", LABEL_RULE_TYPE = type });
+            Assert.False(ok);
+            Assert.Contains("Setting_000654", text);
         }
 
         [Fact]
@@ -105,19 +176,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task S5_data_default_rule_is_saved_and_found()
+        public async Task S5_data_default_rule_and_its_lines_are_saved_with_their_fields()
         {
-            await SavedAndFound("DataDefaultRuleService/SaveDataDefaultRule", "DataDefaultRuleService/GetDataDefaultRuleEditDTOById", "DataDefaultRuleId", "DATA_DEFAULT_RULE_ID");
+            var rules = await SavedAndFound("DataDefaultRuleService/SaveDataDefaultRule", "DataDefaultRuleService/GetDataDefaultRuleEditDTOById", "DataDefaultRuleId", "DATA_DEFAULT_RULE_ID", "data_default_rule",
+                new { IS_ACTIVE = "Y" }, new { IS_ACTIVE = "N" });
+            var client = host.Client;
+            Assert.True((bool)await client.Post("DataDefaultRuleService/SaveDataDefaultRuleDetail", new { DATA_DEFAULT_RULE_ID = rules[0], LINE_ID = 1m, ORDER_TYPE_SC = "PO", IS_ACTIVE = "Y" }));
+            Assert.True((bool)await client.Post("DataDefaultRuleService/SaveDataDefaultRuleDetail", new { DATA_DEFAULT_RULE_ID = rules[0], LINE_ID = 2m, ORDER_TYPE_SC = "SO", IS_ACTIVE = "N" }));
+            Assert.Equal(new[] { "1|PO|Y", "2|SO|N" },
+                await Rows("SELECT LINE_ID, ORDER_TYPE_SC, IS_ACTIVE FROM data_default_rule_detail WHERE DATA_DEFAULT_RULE_ID = @id ORDER BY LINE_ID", ("@id", rules[0])));
         }
 
         [Fact]
-        public async Task S6_batch_edit_rule_is_saved_and_found()
+        public async Task S6_batch_edit_rule_and_its_field_lines_are_saved_and_found()
         {
             var rule = Key("BE");
             Assert.True((bool)await host.Client.Post("BatchEditRuleService/SaveBatchEditRule", new { RULE_ID = rule, MODEL_ID = "RECEIPT", BUTTON_NAME = "edit " + rule }));
             var found = await host.Client.Post("BatchEditRuleService/GetBatchEditRuleEditDTOById", new { ruleid = rule });
             Assert.Equal("RECEIPT", (string)found["MODEL_ID"]);
             Assert.Equal("edit " + rule, (string)found["BUTTON_NAME"]);
+
+            Assert.True((bool)await host.Client.Post("BatchEditRuleService/SaveBatchEditRuleDetail", new { RULE_ID = rule, RULE_LINE_ID = 1m, FIELD_ID = "PO_ID", FIELD_NAME = "order number", SET_VALUE_WAY = "TEXT", TEXT_DEFAULT = "PO-" }));
+            Assert.True((bool)await host.Client.Post("BatchEditRuleService/SaveBatchEditRuleDetail", new { RULE_ID = rule, RULE_LINE_ID = 2m, FIELD_ID = "CARRIER_ID", FIELD_NAME = "carrier", SET_VALUE_WAY = "TEXT", TEXT_DEFAULT = "SF" }));
+            var lines = (JArray)await host.Client.Post("BatchEditRuleService/GetBatchEditRuleDetailQueryDTOParam", new { args = Search("RULE_ID", rule, "RULE_LINE_ID"), displayReferenceText = false });
+            Assert.Equal(new[] { "PO_ID|order number|PO-", "CARRIER_ID|carrier|SF" }, lines.Select(l => $"{l["FIELD_ID"]}|{l["FIELD_NAME"]}|{l["TEXT_DEFAULT"]}"));
         }
 
         [Fact]

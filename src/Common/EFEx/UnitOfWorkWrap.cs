@@ -1087,10 +1087,13 @@ namespace SCM.WMS7.Service.Common.EFEx
         {
             foreach (var item in condition.Items)
             {
-                if (!new[] { QueryMethod.EQ, QueryMethod.IN }.Contains(item.Method))
+                var kind = KindOf(item);
+                if (kind != CompareKind.Equal && kind != CompareKind.In)
                 {
                     throw new ArgumentException("BatchDelete只能是Equal或StdIn条件");
                 }
+                // The merge below knows the two forms by EQ and IN.
+                item.Method = kind == CompareKind.Equal ? QueryMethod.EQ : QueryMethod.IN;
             }
 
             var type = typeof(TEntity);
@@ -1195,6 +1198,22 @@ namespace SCM.WMS7.Service.Common.EFEx
             );
         }
 
+        /// <summary>How a condition compares: its method as the framework folds it, a list given to an equal- or contains-like method as an IN.</summary>
+        private static CompareKind KindOf(ConditionItem item)
+        {
+            var kind = QueryableSearcher.Classify(item.Method);
+            var isList = item.Value is IEnumerable && !(item.Value is string);
+            if (isList && (kind == CompareKind.Equal || kind == CompareKind.Contains))
+            {
+                return CompareKind.In;
+            }
+            if (isList && (kind == CompareKind.NotEqual || kind == CompareKind.NotContains))
+            {
+                return CompareKind.NotIn;
+            }
+            return kind;
+        }
+
         private string GenerateWhere<TEntity>(QueryModel condition) where TEntity : class
         {
             return GenerateWhere(typeof(TEntity), condition);
@@ -1232,11 +1251,20 @@ namespace SCM.WMS7.Service.Common.EFEx
 
             foreach (var item in conditions)
             {
-                // A null value produces IS NULL for EQ and IS NOT NULL for every other method.
-                if (item.Value == null)//用于处理空值条件
+                // Each method compares as its name says (the framework's own folding of the names);
+                // a list given to an equal- or contains-like method is an IN.
+                var kind = KindOf(item);
+                if (kind == CompareKind.Skip)
                 {
-                    wheres.Add(
-                        $" {item.Field} {(item.Method == QueryMethod.EQ ? "IS" : "IS NOT")} NULL");
+                    continue;
+                }
+                // A null value produces IS NULL for an equal-like method and IS NOT NULL for every other.
+                if (item.Value == null || kind == CompareKind.IsNull || kind == CompareKind.IsNotNull || kind == CompareKind.NullOrEmpty)//用于处理空值条件
+                {
+                    var isNull = kind == CompareKind.Equal || kind == CompareKind.IsNull || kind == CompareKind.NullOrEmpty;
+                    wheres.Add(kind == CompareKind.NullOrEmpty
+                        ? $" ({item.Field} IS NULL OR {item.Field} = '')"
+                        : $" {item.Field} {(isNull ? "IS" : "IS NOT")} NULL");
                     continue;
                 }
                 string str = $" {item.Field} ";
@@ -1248,11 +1276,10 @@ namespace SCM.WMS7.Service.Common.EFEx
                     throw new Exception($"The prop {item.Field} must be of type {entityType.Name}.");
                 }
 
-                // StdIn is rendered as NOT IN. Numbers are written bare, and dates and text are
-                // quoted through QuoteSqlText.
-                if (item.Method == QueryMethod.IN || item.Method == QueryMethod.StdIn)
+                // Numbers are written bare, and dates and text are quoted through QuoteSqlText.
+                if (kind == CompareKind.In || kind == CompareKind.NotIn)
                 {
-                    if (item.Method == QueryMethod.StdIn)
+                    if (kind == CompareKind.NotIn)
                     {
                         str += " NOT ";
                     }
@@ -1277,9 +1304,22 @@ namespace SCM.WMS7.Service.Common.EFEx
                     }
                     str += ")";
                 }
+                else if (kind == CompareKind.Contains || kind == CompareKind.NotContains || kind == CompareKind.StartsWith || kind == CompareKind.EndsWith)
+                {
+                    var text = QuoteSqlText(item.Value.ToString()).Replace("%", "\\%").Replace("_", "\\_");
+                    str += $"{(kind == CompareKind.NotContains ? " NOT" : "")} LIKE '{(kind == CompareKind.StartsWith ? "" : "%")}{text}{(kind == CompareKind.EndsWith ? "" : "%")}'";
+                }
                 else
                 {
-                    str += (item.Method == QueryMethod.EQ ? " = " : " != ");
+                    str += kind switch
+                    {
+                        CompareKind.NotEqual => " != ",
+                        CompareKind.GreaterThan => " > ",
+                        CompareKind.GreaterThanOrEqual => " >= ",
+                        CompareKind.LessThan => " < ",
+                        CompareKind.LessThanOrEqual => " <= ",
+                        _ => " = ",
+                    };
                     if (Utility.IsDecimal(prop.PropertyType) || Utility.IsInteger(prop.PropertyType))
                     {
                         str += $" {FormatSqlNumber(item.Value)}";

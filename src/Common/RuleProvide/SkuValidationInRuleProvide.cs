@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.Common.RuleProvide
         /// </summary>
         public void InitSku(string ownerId, string skuId, string skuOwnerId = null)
         {
+            this.ownerId = ownerId;
             if (string.IsNullOrEmpty(skuOwnerId))
             {
                 skuOwnerId = ownerId;

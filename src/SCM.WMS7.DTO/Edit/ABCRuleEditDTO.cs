@@ -14,5 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_DEFAULT { get; set; }
         public List<ConstraintsDetailEditDTO> ReceiptOrderConstraintDetails { get; set; }
         public List<ConstraintsDetailEditDTO> ShippingOrderConstraintDetails { get; set; }
+        public string RP_CONSTRAINT_ID { get; set; }
+        public string SO_CONSTRAINT_ID { get; set; }
     }
 }

@@ -14,5 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public string RULE_CALL_NAME { get; set; }
         public string BARCODE_FIELD { get; set; }
         public string BUSINESS_TYPE_SC { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_MATCH_CUSTOMER_ID { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string BARCODE_RULE_ID { get; set; }
         public List<BarcodeRuleDetailEditDTO> BarcodeRuleDetailList { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string TABLE_NAME { get; set; }
         public string TABLE_PRIMARY_KEY { get; set; }
         public string TYPE_NAME { get; set; }
+        public string MODEL_ID { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? VOLUME_LIMIT { get; set; }
         public decimal? WEIGHT_LIMIT { get; set; }
         public decimal? WIDTH { get; set; }
+        public decimal GROSS_WGT { get; set; }
+        public decimal NET_WGT { get; set; }
     }
 }

@@ -14,5 +14,8 @@ namespace SCM.WMS7.DTO.Edit
         public string UPDATED_BY { get; set; }
         public decimal VOLUME_LIMIT { get; set; }
         public decimal WEIGHT_LIMIT { get; set; }
+        public int ID { get; set; }
+        public int? SKU_COUNT_LIMIT { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

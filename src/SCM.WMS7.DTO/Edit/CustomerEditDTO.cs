@@ -49,5 +49,20 @@ namespace SCM.WMS7.DTO.Edit
         public string IS_APPOINTMENT { get; set; }
         public string IS_SHIPPING_VOUCHER { get; set; }
         public string LPN_PRINT_METHOD { get; set; }
+        public string CUSTOMER_LPN_TYPE { get; set; }
+        public string CUSTOMER_STREET_NAME { get; set; }
+        public string CUSTOMER_TYPE_PSC { get; set; }
+        public string DESCR_C { get; set; }
+        public string DESCR_E { get; set; }
+        public decimal? DISTRIBUTE_SEQUENCE { get; set; }
+        public string IS_SAMPLED { get; set; }
+        public string ORDER_PRIOR { get; set; }
+        public string OUTBOUND_CELUE { get; set; }
+        public decimal PALLET_VOLUME_LIMIT { get; set; }
+        public decimal PALLET_WEIGHT_LIMIT { get; set; }
+        public string PICK_UNIT { get; set; }
+        public int? SHIPPING_LOT_KINDS_QTY { get; set; }
+        public string SHIPPING_LOT_LIMIT_FIELD { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -11,5 +11,8 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public int LINE_ID { get; set; }
         public string TABLE_NAME { get; set; }
+        public string DEFAULT_VALUE { get; set; }
+        public string IS_FORCE_SET_VALUE { get; set; }
+        public string IS_SET_DEFAULT_VALUE { get; set; }
     }
 }

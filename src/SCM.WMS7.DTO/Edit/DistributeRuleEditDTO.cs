@@ -9,5 +9,6 @@ namespace SCM.WMS7.DTO.Edit
         public List<DistributeRuleRelationEditDTO> DistributeRuleRelationEditDTOList { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
+        public string DISTRIBUTE_STRATEGY { get; set; }
     }
 }

@@ -20,5 +20,8 @@ namespace SCM.WMS7.DTO.Edit
         public string UDF5 { get; set; }
         public string UPDATED_BY { get; set; }
         public string ZONE_ID { get; set; }
+        public int ID { get; set; }
+        public string TASK_TAG { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -10,5 +10,13 @@ namespace SCM.WMS7.DTO.Edit
         public decimal LINE_ID { get; set; }
         public string ORDER_CONSTRAINT_ID { get; set; }
         public List<ConstraintsDetailEditDTO> OrderConstraintDetails { get; set; }
+        public string DEST_BIT_FIELD { get; set; }
+        public string DEST_BIT_TABLE { get; set; }
+        public string DEST_BIT_TYPE { get; set; }
+        public string FIXED_DEST_BIT_VALUE { get; set; }
+        public string FIXED_START_BIT_VALUE { get; set; }
+        public string START_BIT_FIELD { get; set; }
+        public string START_BIT_TABLE { get; set; }
+        public string START_BIT_TYPE { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string OPERATION_RULE_ID { get; set; }
         public string OPERATION_RULE_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

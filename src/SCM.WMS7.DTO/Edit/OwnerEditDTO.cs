@@ -43,5 +43,39 @@ namespace SCM.WMS7.DTO.Edit
         public string VALIDATION_OT_RULE_ID { get; set; }
         public string WH_ID { get; set; }
         public decimal? CREDIT_LIMIT { get; set; }
+        public string ASN_ALPHA_PREFIX { get; set; }
+        public string BARCODE_RULE_ID { get; set; }
+        public string BOM_VALIDATION_RULE_ID { get; set; }
+        public string CARTON_GROUP { get; set; }
+        public string CARTON_RULE_ID { get; set; }
+        public string DATA_DEFAULT_RULE_ID { get; set; }
+        public string DECOMPOSING_IN_RULE_ID { get; set; }
+        public string DESCR_C { get; set; }
+        public string DESCR_E { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public decimal? FREE_STORAGE_DAYS { get; set; }
+        public string GROUP_SUPPORT_RULE_ID { get; set; }
+        public string IN_LOC { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_CHECK_WEIGHT_DIFFERENCE { get; set; }
+        public string OPERATION_RULE_ID { get; set; }
+        public string OWNER_DESCRIPTION { get; set; }
+        public string OWNER_SHORT_NAME { get; set; }
+        public string OWNER_UDF2 { get; set; }
+        public string OWNER_UDF20 { get; set; }
+        public string OWNER_UDF3 { get; set; }
+        public string OWNER_UDF4 { get; set; }
+        public string OWNER_UDF5 { get; set; }
+        public string OWNER_UDF6 { get; set; }
+        public decimal? PICK_BOTTOMING_QTY { get; set; }
+        public string PUTAWAY_LOCATION_SC { get; set; }
+        public string QC_IN_LOC { get; set; }
+        public string QC_OUT_LOC { get; set; }
+        public string RETURN_LOC { get; set; }
+        public string SO_ALPHA_PREFIX { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public decimal? WEIGHT_DIFFERENCE_PERCENTAGE { get; set; }
+        public decimal? WEIGHT_DIFFERENCE_VALUE { get; set; }
     }
 }

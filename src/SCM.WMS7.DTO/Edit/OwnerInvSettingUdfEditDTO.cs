@@ -12,5 +12,8 @@ namespace SCM.WMS7.DTO.Edit
         public string REV_BUTTON_NAME { get; set; }
         public decimal? SEQ_NO { get; set; }
         public string VISIBLE_FIELD { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -5,5 +5,13 @@ namespace SCM.WMS7.DTO.Edit
     public class OwnerOPSettingFilterEditDTO
     {
         public string OOPS_GUID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string FILTER_FIELD { get; set; }
+        public string FILTER_TABLE { get; set; }
+        public string FILTER_VALUE { get; set; }
+        public string GROUP { get; set; }
+        public string LOGIC { get; set; }
+        public string OPERATOR { get; set; }
     }
 }

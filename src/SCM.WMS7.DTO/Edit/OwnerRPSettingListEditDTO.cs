@@ -11,5 +11,10 @@ namespace SCM.WMS7.DTO.Edit
         public string EXECUTE_STEP_DESCR { get; set; }
         public string FRONT_STEP { get; set; }
         public decimal? SEQ_NO { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

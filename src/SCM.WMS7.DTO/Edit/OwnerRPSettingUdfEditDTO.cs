@@ -10,5 +10,13 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public string ORPS_GUID { get; set; }
         public string REV_BUTTON_NAME { get; set; }
+        public string CHECK_FUNCTION { get; set; }
+        public string COMPLETE_STATUS { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string CUST_STATUS_ID { get; set; }
+        public string CUST_STATUS_TYPE { get; set; }
+        public string PART_STATUS { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -15,5 +15,14 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? VOLUME { get; set; }
         public decimal? WIDTH { get; set; }
         public string UOM_ID { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
+        public decimal QTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string UOM { get; set; }
+        public string UOM_RANK { get; set; }
+        public decimal UOM_RATE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace SCM.WMS7.DTO.Edit
         public string VALUE_FIELD_NAME { get; set; }
         public string VALUE_TABLE { get; set; }
         public string WH_ID { get; set; }
+        public string PUTAWAY_STRATEGY_ID { get; set; }
     }
 }

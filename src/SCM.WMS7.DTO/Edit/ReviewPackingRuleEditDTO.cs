@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public List<ReviewPackingEffectFilterEditDTO> EFFECT_FILTERS { get; set; }
         public string OWNER_ID { get; set; }
         public string REVIEW_PACKING_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

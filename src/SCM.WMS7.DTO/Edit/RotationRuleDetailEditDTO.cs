@@ -10,5 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string ROTATION_FIELD { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public string TABLE_NAME { get; set; }
+        public string SORT_MODE_SC { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -17,5 +17,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_PROPERTY { get; set; }
         public string TRANSFER_RECEIPT_FIELD { get; set; }
         public string TRANSFER_SHIPPING_FIELD { get; set; }
+        public string COLLECTION_PROPORTION { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -11,5 +11,10 @@ namespace SCM.WMS7.DTO.Edit
         public string ORDER_TYPE_SC { get; set; }
         public string RULE_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
+        public string COLLECTION_PROPORTION { get; set; }
+        public string CONSTRAINT_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -11,5 +11,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_NAME2 { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_ID { get; set; }
         public string SKU_CONTAINER_RULE_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -55,5 +55,54 @@ namespace SCM.WMS7.DTO.Edit
         public List<SkuRelatedVendorEditDTO> SkuRelatedVendorList { get; set; }
         public string SKU_UDF1 { get; set; }
         public string SKU_UDF2 { get; set; }
+        public string CHINESE_MEDICINE_APPROVAL_NO { get; set; }
+        public string DEFAULT_UOM { get; set; }
+        public string DESCR_C { get; set; }
+        public string DESCR_E { get; set; }
+        public string E_ID { get; set; }
+        public string FACTORY_ID { get; set; }
+        public string FACTORY_NAME { get; set; }
+        public string FENCE_PSC { get; set; }
+        public string FIRST_CHOICE_ALLOT_FROM_WH { get; set; }
+        public string FIRST_CHOICE_VENDOR_ID { get; set; }
+        public decimal GROSS_WEIGHT { get; set; }
+        public decimal? GROSS_WGT { get; set; }
+        public string GROSS_WGT_UOM { get; set; }
+        public decimal? HEIGHT { get; set; }
+        public string HEIGHT_UOM { get; set; }
+        public string INVENTORY_INDIVIDUAL_NAME { get; set; }
+        public string IS_BUYOUT { get; set; }
+        public string IS_MAINTENANCE { get; set; }
+        public string ITEM_ID { get; set; }
+        public decimal? LENGTH { get; set; }
+        public string LENGTH_UOM { get; set; }
+        public string LIEF_CYCLE { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LPN_CALCULATE { get; set; }
+        public decimal NET_WEIGHT { get; set; }
+        public decimal? NET_WGT { get; set; }
+        public string NET_WGT_UOM { get; set; }
+        public string SKU_COLOR { get; set; }
+        public string SKU_DESCR_C { get; set; }
+        public string SKU_FEATURES { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public string SKU_SIZE { get; set; }
+        public string SKU_STYLE { get; set; }
+        public decimal SKU_UDF3 { get; set; }
+        public decimal SKU_UDF9 { get; set; }
+        public decimal? STACK_NUM { get; set; }
+        public string STANDARD_UOM { get; set; }
+        public decimal STD_GROSS_WGT { get; set; }
+        public decimal STD_NET_WGT { get; set; }
+        public decimal? STORAGE_RATE { get; set; }
+        public decimal? SURPLUS_FACTOR { get; set; }
+        public decimal TARE_WGT { get; set; }
+        public decimal TARE_WGT_UOM { get; set; }
+        public string UOM { get; set; }
+        public decimal? VOLUME { get; set; }
+        public string VOLUME_UOM { get; set; }
+        public decimal? WIDTH { get; set; }
+        public string WIDTH_UOM { get; set; }
+        public string SHELF_LIFE { get; set; }
     }
 }

@@ -14,5 +14,11 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string VENDORID { get; set; }
         public string VENDOR_NAME { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public decimal STANDARD_NUMBER { get; set; }
+        public int? TOLERANCE_RATIO { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -6,5 +6,8 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string AUDITED_BY { get; set; }
+        public DateTime? AUDITED_DATE { get; set; }
+        public int SKU_MAINTENANCE_STATUS_SC { get; set; }
     }
 }

@@ -61,5 +61,11 @@ namespace SCM.WMS7.DTO.Edit
         public string WH_NAME { get; set; }
         public decimal WMS_LINE_ID { get; set; }
         public string WMS_ORDER_ID { get; set; }
+        public string CONFIRM_BY { get; set; }
+        public DateTime? CONFIRM_DATE { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -16,5 +16,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_MUTEX_RULE_ID { get; set; }
         public string SKU_MUTEX_TYPE { get; set; }
         public string TEMPERATURE_PSC { get; set; }
+        public int MAX_SKU_MUTEX_COUNT { get; set; }
     }
 }

@@ -12,5 +12,8 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
         public int STATUS { get; set; }
         public string ZONE_ID { get; set; }
+        public DateTime? EXECUTE_TIME { get; set; }
+        public string REVIEWED_BY { get; set; }
+        public DateTime? REVIEWED_DATE { get; set; }
     }
 }

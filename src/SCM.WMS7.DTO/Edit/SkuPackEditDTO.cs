@@ -9,5 +9,8 @@ namespace SCM.WMS7.DTO.Edit
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string MASTER_DATA_FROM { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string AREA_ID { get; set; }
         public int EXECUTE_STATUS { get; set; }
         public string ZONE_ID { get; set; }
+        public string SKU_CLASS { get; set; }
+        public string SKU_PIECE_LOC_OPTIMIZE_ADJ_ID { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string LOC { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -15,5 +15,13 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME2 { get; set; }
         public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
+        public DateTime? QC_LAST_DATE { get; set; }
+        public string SRV_UDF1 { get; set; }
+        public string SRV_UDF2 { get; set; }
+        public string SRV_UDF3 { get; set; }
+        public string SRV_UDF4 { get; set; }
+        public string SRV_UDF5 { get; set; }
+        public string VENDOR_SKU_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

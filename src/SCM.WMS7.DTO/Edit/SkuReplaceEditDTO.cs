@@ -37,5 +37,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME9 { get; set; }
         public string SKU_NAME_2 { get; set; }
         public string SUBSTITUTE_CODE_GROUP { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

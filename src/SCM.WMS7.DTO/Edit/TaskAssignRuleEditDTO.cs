@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string TASK_ASSIGN_RULE_ID { get; set; }
         public List<TaskAssignRuleFilterEditDTO> task_assign_rule_filter { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

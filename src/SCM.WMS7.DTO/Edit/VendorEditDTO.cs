@@ -41,5 +41,9 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_UDF9 { get; set; }
         public string VENDOR_VAT { get; set; }
         public string VENDOR_ZIP { get; set; }
+        public string ACCOUNT_NUMBER { get; set; }
+        public string BANK_OF_ACCOUNT { get; set; }
+        public string SKIP_QC_REMARK { get; set; }
+        public string WH_ID { get; set; }
     }
 }

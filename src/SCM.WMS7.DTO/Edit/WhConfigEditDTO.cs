@@ -13,5 +13,6 @@ namespace SCM.WMS7.DTO.Edit
         public string WH_DB_PORT { get; set; }
         public string WH_ID { get; set; }
         public string WH_SERVER { get; set; }
+        public string WH_NAME { get; set; }
     }
 }

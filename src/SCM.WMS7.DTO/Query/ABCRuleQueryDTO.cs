@@ -17,5 +17,7 @@ namespace SCM.WMS7.DTO.Query
         public string IS_ACTIVE { get; set; }
         public string RP_CONSTRAINT_ID { get; set; }
         public string SO_CONSTRAINT_ID { get; set; }
+        public string ABC_CYCLE_TYPE { get; set; }
+        public string IS_DEFAULT { get; set; }
     }
 }

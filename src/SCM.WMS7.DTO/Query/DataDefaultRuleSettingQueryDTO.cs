@@ -3,5 +3,16 @@ namespace SCM.WMS7.DTO.Query
     public class DataDefaultRuleSettingQueryDTO
     {
         public string GUID { get; set; }
+        public string DATA_DEFAULT_RULE_ID { get; set; }
+        public string DEFAULT_VALUE { get; set; }
+        public string FIELD_NAME { get; set; }
+        public string FIELD_TABLE { get; set; }
+        public string FROM_FIELD_NAME { get; set; }
+        public string FROM_FIELD_TABLE { get; set; }
+        public string FROM_TABLE_NAME { get; set; }
+        public string IS_FORCE_SET_VALUE { get; set; }
+        public string IS_SET_DEFAULT_VALUE { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string TABLE_NAME { get; set; }
     }
 }

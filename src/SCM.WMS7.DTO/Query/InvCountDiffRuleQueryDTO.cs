@@ -3,7 +3,6 @@ namespace SCM.WMS7.DTO.Query
     public class InvCountDiffRuleQueryDTO
     {
         public string INVCOUNT_DIFF_RULE_ID { get; set; }
-        public string INV_COUNT_DIFFERENCE_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
         public string IS_OVERAGE_EARLIEST { get; set; }

@@ -24,5 +24,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal? TASK_DIMENSION_CAPACITY { get; set; }
         public string TASK_GENERATION_DIMENSION { get; set; }
         public string UNHOLD_TIME { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Query
     {
         public decimal? LINE_ID { get; set; }
         public string MERGE_RULE_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

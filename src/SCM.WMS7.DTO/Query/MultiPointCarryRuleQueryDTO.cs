@@ -10,5 +10,6 @@ namespace SCM.WMS7.DTO.Query
         public string CARRY_RULE_ID { get; set; }
         public string CARRY_RULE_NAME { get; set; }
         public DateTime? GENERATE_TIME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace SCM.WMS7.DTO.Query
         public string REV_BUTTON_NAME { get; set; }
         public decimal? SEQ_NO { get; set; }
         public string WH_ID { get; set; }
+        public string VISIBLE_FIELD { get; set; }
     }
 }

@@ -5,5 +5,9 @@ namespace SCM.WMS7.DTO.Query
     public class PalletizedRuleImportQueryDTO
     {
         public string PALLETIZED_RULE_ID { get; set; }
+        public string IS_HANDLE_MANTISSA { get; set; }
+        public string PALLETIZED_FIELD_SC { get; set; }
+        public string PALLETIZED_MODE_SC { get; set; }
+        public string SKU_UDF { get; set; }
     }
 }

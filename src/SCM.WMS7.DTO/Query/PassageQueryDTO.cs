@@ -11,5 +11,6 @@ namespace SCM.WMS7.DTO.Query
         public string PUTAWAY_PORT_LOC { get; set; }
         public string PUTDOWN_PORT_LOC { get; set; }
         public string STATUS { get; set; }
+        public decimal? PUTAWAY_BUFFER_QTY { get; set; }
     }
 }

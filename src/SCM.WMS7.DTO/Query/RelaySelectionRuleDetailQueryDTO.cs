@@ -6,5 +6,8 @@ namespace SCM.WMS7.DTO.Query
     {
         public string GUID { get; set; }
         public decimal? SORT_ID { get; set; }
+        public string AREA_ID { get; set; }
+        public decimal? LINE_ID { get; set; }
+        public string RELAY_SELECTION_ID { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Query
         public string IS_INV_GROUP { get; set; }
         public string ROTATION_RULE_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ROTATION_RULE_NAME { get; set; }
     }
 }

@@ -8,5 +8,8 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_ID { get; set; }
         public string EXTEND_UDF11 { get; set; }
         public string EXTEND_UDF12 { get; set; }
+        public string EXTEND_UDF1 { get; set; }
+        public string EXTEND_UDF2 { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -19,5 +19,7 @@ namespace SCM.WMS7.DTO.Query
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDORID { get; set; }
+        public string IS_CREATE_LPN { get; set; }
+        public string VENDOR_NAME { get; set; }
     }
 }

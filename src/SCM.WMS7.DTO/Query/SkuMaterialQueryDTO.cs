@@ -25,5 +25,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? VOLUME { get; set; }
         public string YEAR { get; set; }
         public string YEAR_MONTH_DAY { get; set; }
+        public decimal? EFFECTIVE_DATE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
     }
 }

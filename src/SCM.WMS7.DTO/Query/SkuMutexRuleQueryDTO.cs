@@ -8,5 +8,7 @@ namespace SCM.WMS7.DTO.Query
     public class SkuMutexRuleQueryDTO
     {
         public string SKU_MUTEX_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string SKU_MUTEX_RULE_NAME { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_OUTBOUND_ANALYSIS_ID { get; set; }
         public int STATUS { get; set; }
         public string ZONE_ID { get; set; }
+        public string AREA_ID { get; set; }
+        public string INBOUND_TIME_RANGE { get; set; }
     }
 }

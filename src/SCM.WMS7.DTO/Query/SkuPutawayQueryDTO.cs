@@ -7,5 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public List<string> LocList { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string LOC { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace SCM.WMS7.DTO.Query
         public string ST_UDF1 { get; set; }
         public string TRACKING_LPN_CONSTRAINTS_ID { get; set; }
         public string TRACKING_NO_VERIFICATION { get; set; }
+        public string STOCK_SETTING { get; set; }
     }
 }

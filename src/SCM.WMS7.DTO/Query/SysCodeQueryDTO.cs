@@ -6,5 +6,9 @@ namespace SCM.WMS7.DTO.Query
     {
         public string IS_NEW { get; set; }
         public string SYS_CODE_TYPE { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal LINE_ID { get; set; }
         public string CLASSIFICATION_TYPE { get; set; }
         public string TYPE_VALUE { get; set; }
+        public string RULE_ID { get; set; }
+        public string TALLY_RULES_ID { get; set; }
     }
 }

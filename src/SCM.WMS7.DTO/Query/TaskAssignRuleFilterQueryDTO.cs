@@ -17,5 +17,8 @@ namespace SCM.WMS7.DTO.Query
         public string RULE_FIELD { get; set; }
         public decimal SEQ_NO { get; set; }
         public string TASK_ASSIGN_RULE_ID { get; set; }
+        public int OPERATE_METHOD { get; set; }
+        public string RULE_VALUE { get; set; }
+        public string RULE_VALUE2 { get; set; }
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table import_setting_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(IMPORT_SETTING_ID), nameof(LINE_ID))]
+    [PrimaryKey(nameof(IMPORT_SETTING_ID), nameof(IMPORT_TEMPLATE_ID), nameof(LINE_ID))]
     [Table("import_setting_detail")]
     public partial class import_setting_detail
     {

@@ -6,12 +6,11 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_difference_rule: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(INV_COUNT_DIFFERENCE_RULE_ID))]
+    [PrimaryKey(nameof(INVCOUNT_DIFF_RULE_ID))]
     [Table("inv_count_difference_rule")]
     public partial class inv_count_difference_rule
     {
         public string INVCOUNT_DIFF_RULE_ID { get; set; }
-        public string INV_COUNT_DIFFERENCE_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string IS_DEFAULT { get; set; }
         public string IS_OVERAGE_EARLIEST { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sku_pack: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(PACK_ID))]
+    [PrimaryKey(nameof(OWNER_ID), nameof(SKU_ID), nameof(PACK_ID))]
     [Table("sku_pack")]
     public partial class sku_pack
     {

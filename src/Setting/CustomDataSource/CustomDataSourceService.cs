@@ -23,10 +23,12 @@ namespace SCM.WMS7.Service.Setting.CustomDataSource
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public CustomDataSourceService(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        public CustomDataSourceService(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, ICustomDataSourceRepository repo, ICustomDataSourceRelatedData relatedData)
         {
             this._unity = unity;
             this._unitOfWorkWrap = unitOfWorkWrap;
+            this._repo = repo;
+            this._relatedData = relatedData;
         }
         private ICustomDataSourceRepository _repo;
         private ICustomDataSourceRelatedData _relatedData;

@@ -29,10 +29,11 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
         private CrudRepositoryBase repo;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public ConstraintMatchData(IWmsWorkContext unity, CrudRepositoryBase repo)
+        public ConstraintMatchData(IWmsWorkContext unity, CrudRepositoryBase repo, IConstraintService constraintService)
         {
             this.Unity = unity;
             this.repo = repo;
+            this.constraintService = constraintService;
         }
         private IConstraintService constraintService;
         private ITableDataProvide dataRegister;

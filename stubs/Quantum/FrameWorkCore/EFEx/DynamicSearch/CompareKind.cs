@@ -11,7 +11,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     using global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
     /// <summary>How a condition compares, after the many spellings of QueryMethod are folded.</summary>
-    internal enum CompareKind
+    public enum CompareKind
     {
         Skip,
         Equal,

@@ -11,7 +11,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
     using global::System.Reflection;
     using global::Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 
-    internal static class QueryableSearcher
+    public static class QueryableSearcher
     {
         private static readonly Dictionary<string, CompareKind> Kinds = BuildKinds();
 
@@ -55,7 +55,7 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             return d;
         }
 
-        internal static CompareKind Classify(QueryMethod method)
+        public static CompareKind Classify(QueryMethod method)
         {
             return Kinds.TryGetValue(method.ToString(), out var kind) ? kind : CompareKind.Equal;
         }

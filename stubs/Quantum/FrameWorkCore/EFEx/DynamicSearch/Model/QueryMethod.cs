@@ -3,6 +3,8 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 {
     public enum QueryMethod
     {
+        // Equal is the default: a condition that names no method compares for equality.
+        Equal,
         EQUAL,
         GREATERTHANOREQUAL,
         LESSTHAN,
@@ -11,7 +13,6 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
         In,
         GreaterThanOrEqual,
         LessThan,
-        Equal,
         In_String,
         NotEqual,
         InList,
