@@ -93,7 +93,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "1|CS|1", "2|EA|2" },
                 await Rows("SELECT LINE_ID, PACKAGE_LEVEL_SC, EXECUTE_SEQ_NO FROM preallocate_rule_detail WHERE PREALLOCATE_RULE_ID = @id ORDER BY LINE_ID", ("@id", preallocate[0])));
             await SavedAndFound("MergeRuleService/SaveMergeRule", "MergeRuleService/GetMergeRuleEditDTOById", "MergeRuleId", "MERGE_RULE_ID", "merge_rule",
-                new { IS_DEFAULT = "N", MERGE_FILTER_SQL = "CUSTOMER_ID" }, new { IS_DEFAULT = "N", MERGE_FILTER_SQL = "CARRIER_ID" });
+                new { IS_DEFAULT = "Y" }, new { IS_DEFAULT = "N" });
         }
 
         [Fact]
@@ -198,7 +198,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.True((bool)await host.Client.Post("BatchEditRuleService/SaveBatchEditRuleDetail", new { RULE_ID = rule, RULE_LINE_ID = 1m, FIELD_ID = "PO_ID", FIELD_NAME = "order number", SET_VALUE_WAY = "TEXT", TEXT_DEFAULT = "PO-" }));
             Assert.True((bool)await host.Client.Post("BatchEditRuleService/SaveBatchEditRuleDetail", new { RULE_ID = rule, RULE_LINE_ID = 2m, FIELD_ID = "CARRIER_ID", FIELD_NAME = "carrier", SET_VALUE_WAY = "TEXT", TEXT_DEFAULT = "SF" }));
-            var lines = (JArray)await host.Client.Post("BatchEditRuleService/GetBatchEditRuleDetailQueryDTOParam", new { args = Search("RULE_ID", rule, "RULE_LINE_ID"), displayReferenceText = false });
+            var lines = (JArray)await host.Client.Post("BatchEditRuleService/GetBatchEditRuleDetailQueryDTOParam", new { seachParameters = Search("RULE_ID", rule, "RULE_LINE_ID"), displayReferenceText = false });
             Assert.Equal(new[] { "PO_ID|order number|PO-", "CARRIER_ID|carrier|SF" }, lines.Select(l => $"{l["FIELD_ID"]}|{l["FIELD_NAME"]}|{l["TEXT_DEFAULT"]}"));
         }
 

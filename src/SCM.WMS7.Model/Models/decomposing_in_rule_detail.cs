@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table decomposing_in_rule_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(DECOMPOSING_IN_RULE_ID))]
+    [PrimaryKey(nameof(DECOMPOSING_IN_RULE_ID), nameof(LINE_ID))]
     [Table("decomposing_in_rule_detail")]
     public partial class decomposing_in_rule_detail
     {

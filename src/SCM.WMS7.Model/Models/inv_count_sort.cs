@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_sort: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(INVCOUNT_RULE_ID), nameof(LINE_ID))]
     [Table("inv_count_sort")]
     public partial class inv_count_sort
     {
@@ -15,7 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string INV_COUNT_FIELD { get; set; }
         public string INV_COUNT_SORT_MODE { get; set; }
         public string IS_ACTIVE { get; set; }
-        public decimal? LINE_ID { get; set; }
+        public decimal LINE_ID { get; set; }
         public string TABLE_NAME { get; set; }
     }
 }

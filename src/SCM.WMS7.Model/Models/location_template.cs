@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table location_template: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(LOC_TEMPLATE_ID))]
     [Table("location_template")]
     public partial class location_template
     {
