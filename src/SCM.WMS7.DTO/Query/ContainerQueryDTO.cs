@@ -7,6 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal CONTAINER_LENGTH { get; set; }
         public string CONTAINER_LOAD_STATUS_SC { get; set; }
         public string CONTAINER_LOCATION { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "ContainersType")]
         public string CONTAINER_TYPE { get; set; }
         public string CONTAINER_UDF1 { get; set; }
         public string CONTAINER_UDF3 { get; set; }

@@ -18,6 +18,7 @@ namespace SCM.WMS7.DTO.Query
         public string LABEL_ALPHA_PREFIX { get; set; }
         public string LABEL_RULE_ID { get; set; }
         public string LABEL_RULE_NAME { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "LableType")]
         public string LABEL_RULE_TYPE { get; set; }
         public string LEADING_ZEROS { get; set; }
         public string PRINT_NO { get; set; }

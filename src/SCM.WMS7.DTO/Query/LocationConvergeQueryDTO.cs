@@ -9,6 +9,7 @@ namespace SCM.WMS7.DTO.Query
         public string IS_ACTIVE { get; set; }
         public string LOAD_ID { get; set; }
         public string LOC_CONVERGE_Mode { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "LocConvergeStatus")]
         public int LOC_CONVERGE_STATUS { get; set; }
         public string LOC_UDF1 { get; set; }
         public string LOC_UDF2 { get; set; }

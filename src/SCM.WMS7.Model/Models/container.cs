@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table container: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(CONTAINER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ContainerQueryDTO))]
     [Table("container")]
     public partial class container
     {

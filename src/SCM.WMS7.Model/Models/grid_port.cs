@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table grid_port: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(GUID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.GridPortQueryDTO))]
     [Table("grid_port")]
     public partial class grid_port
     {

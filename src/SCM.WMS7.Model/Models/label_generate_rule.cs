@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table label_generate_rule: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(LABEL_RULE_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.LabelGenerateRuleQueryDTO))]
     [Table("label_generate_rule")]
     public partial class label_generate_rule
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table location_converge: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(LOC_CONVERGE))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.LocationConvergeQueryDTO))]
     [Table("location_converge")]
     public partial class location_converge
     {
