@@ -89,17 +89,30 @@ namespace SCM.WMS7.Service
             {
                 master = Crud.GetByID<Lifecycle>(lifecycle_MasterModel.UUID);
             }
-            if (master == null)
+            // A new master gets its own UUID when the caller gives none, and is inserted; a known one is updated.
+            var isNew = master == null;
+            if (isNew)
             {
                 master = new Lifecycle();
             }
             WmsAutoMapper.Mapper.Map(lifecycle_MasterModel, master);
+            if (string.IsNullOrEmpty(master.UUID))
+            {
+                master.UUID = CommonMethod.GenerateGUID();
+            }
             if (lifecycle_MasterModel.ENTITY_TYPE == ((int)LifecycleEntityType.PersonOneToOne).ToString())
             {
                 master.NUMBER_OF_REPETITIONS = null;
             }
             CommonMethod.AutoFillModelData(master, unity, true, true);
-            Crud.Update(master);
+            if (isNew)
+            {
+                Crud.Insert(master);
+            }
+            else
+            {
+                Crud.Update(master);
+            }
             unitofWork.Commit();
         }
 
@@ -175,13 +188,25 @@ namespace SCM.WMS7.Service
             {
                 detail = Crud.GetByID<Lifecycle_Detail>(lifecycle_DetailModel.UUID);
             }
-            if (detail == null)
+            var isNew = detail == null;
+            if (isNew)
             {
                 detail = new Lifecycle_Detail();
             }
             WmsAutoMapper.Mapper.Map(lifecycle_DetailModel, detail);
+            if (string.IsNullOrEmpty(detail.UUID))
+            {
+                detail.UUID = CommonMethod.GenerateGUID();
+            }
             CommonMethod.AutoFillModelData(detail, unity, true, true);
-            Crud.Update(detail);
+            if (isNew)
+            {
+                Crud.Insert(detail);
+            }
+            else
+            {
+                Crud.Update(detail);
+            }
             unitofWork.Commit();
         }
 

@@ -139,6 +139,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M3_lifecycles_and_their_status_changes_are_saved_once_per_process()
+        {
+            var client = host.Client;
+            var (first, second) = (Key("LC"), Key("LC"));
+            await client.Post("LifecycleService/SaveLifeCycleMaster", new { PROCESS_ID = first, ENTITY_TYPE = "1", NUMBER_OF_REPETITIONS = "3" });
+            await client.Post("LifecycleService/SaveLifeCycleMaster", new { PROCESS_ID = second, ENTITY_TYPE = "0", NUMBER_OF_REPETITIONS = "3" });
+            Assert.Equal(new[] { first + "|1|3", second + "|0|" },
+                await Rows("SELECT PROCESS_ID, ENTITY_TYPE, NUMBER_OF_REPETITIONS FROM lifecycle WHERE PROCESS_ID IN (@a, @b) ORDER BY PROCESS_ID = @b", ("@a", first), ("@b", second)));
+            Assert.False((bool)await client.Post("LifecycleService/CreateValidateLifeCycla", new { PROCESS_ID = first }));
+
+            await client.Post("LifecycleService/SaveLifeCycleDetail", new { PROCESS_ID = first, CHG_TYPE = "IN", STATUS = "10" });
+            await client.Post("LifecycleService/SaveLifeCycleDetail", new { PROCESS_ID = first, CHG_TYPE = "OUT", STATUS = "20" });
+            Assert.Equal(new[] { "IN|10", "OUT|20" }, await Rows("SELECT CHG_TYPE, STATUS FROM lifecycle_detail WHERE PROCESS_ID = @a ORDER BY STATUS", ("@a", first)));
+            Assert.True((bool)await client.Post("LifecycleService/CreateValidateLifeCyclaDetail", new { PROCESS_ID = first, CHG_TYPE = "IN", STATUS = "10" }));
+        }
+
+        [Fact]
         public async Task M6_customer_vendor_and_carrier_are_saved_and_found()
         {
             var client = host.Client;

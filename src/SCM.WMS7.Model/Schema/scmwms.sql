@@ -4767,6 +4767,32 @@ CREATE TABLE IF NOT EXISTS `labour_task_detail` (
   PRIMARY KEY (`LABOUR_TASK_NO`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+CREATE TABLE IF NOT EXISTS `lifecycle` (
+  `CREATED_BY` varchar(255) NULL,
+  `CREATED_DATE` datetime NULL,
+  `ENTITY_TYPE` varchar(64) NULL,
+  `NUMBER_OF_REPETITIONS` varchar(64) NULL,
+  `PROCESS_ID` varchar(64) NULL,
+  `UPDATED_BY` varchar(255) NULL,
+  `UPDATED_DATE` datetime NULL,
+  `UUID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`UUID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+CREATE TABLE IF NOT EXISTS `lifecycle_detail` (
+  `CHG_TYPE` varchar(64) NULL,
+  `CREATED_BY` varchar(255) NULL,
+  `CREATED_DATE` datetime NULL,
+  `PROCESS_ID` varchar(64) NULL,
+  `STATUS` varchar(64) NULL,
+  `UPDATED_BY` varchar(255) NULL,
+  `UPDATED_DATE` datetime NULL,
+  `UUID` varchar(64) NOT NULL,
+  `WH_ID` varchar(64) NULL,
+  PRIMARY KEY (`UUID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
 CREATE TABLE IF NOT EXISTS `load_order` (
   `ACTUAL_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `ACTUAL_SHIP_DATE` datetime NULL,
