@@ -176,6 +176,42 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task S5_custom_data_sources_keep_their_container_and_positions_and_are_audited()
+        {
+            var client = host.Client;
+            if (await Scalar("SELECT KEY_NAME FROM next_number_gen WHERE KEY_NAME = 'CUSTOM_DATA_SOURCE'") == null)
+                await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = "CUSTOM_DATA_SOURCE", ALPHA_PREFIX = "CD", LEADING_ZEROS = "Y", TOTAL_LENGTH = 10 });
+            var (first, second) = (Key("LPN"), Key("LPN"));
+            var firstId = (string)await client.Post("CustomDataSourceAppService/Create", new { order = new { LPN_CONTAINER_ID = first, FROM_POSITION = "A-01", TO_POSITION = "B-01" } });
+            var secondId = (string)await client.Post("CustomDataSourceAppService/Create", new { order = new { LPN_CONTAINER_ID = second, FROM_POSITION = "A-02", TO_POSITION = "B-02" } });
+            var audited = (JArray)await client.Post("CustomDataSourceAppService/AuditAsPossible", new { orderIds = new[] { firstId } });
+            Assert.Equal("Y", (string)Assert.Single(audited)["IS_OK"]);
+            Assert.Equal(new[] { $"{first}|A-01|B-01|0|1", $"{second}|A-02|B-02|0|0" },
+                await Rows("SELECT LPN_CONTAINER_ID, FROM_POSITION, TO_POSITION, DATA_SOURCE, STATUS FROM custom_data_source WHERE CUSTOM_DATA_SOURCE_ID IN (@a, @b) ORDER BY CUSTOM_DATA_SOURCE_ID = @b", ("@a", firstId), ("@b", secondId)));
+
+            var (ok, text) = await client.TryPost("CustomDataSourceAppService/Create", new { order = new { LPN_CONTAINER_ID = Key("LPN"), FROM_POSITION = "A-03" } });
+            Assert.False(ok);
+            Assert.Contains("TO_POSITION", text);
+        }
+
+        [Fact]
+        public async Task S5_sku_mutex_rule_and_its_numbered_lines_are_saved_and_a_line_without_condition_refused()
+        {
+            var client = host.Client;
+            var rule = Key("MX");
+            await client.Post("SkuMutexRuleService/Create", new { rule = new { SKU_MUTEX_RULE_ID = rule, SKU_MUTEX_RULE_NAME = "food apart from chemicals", IS_ACTIVE = "Y" } });
+            await client.Post("SkuMutexRuleService/CreateDetail", new { ruleDetail = new { SKU_MUTEX_RULE_ID = rule, SKU_MUTEX_TYPE = "CLASS", SKU_CLASS_ID = "FOOD", SKU_CLASS_ID2 = "CHEM" } });
+            await client.Post("SkuMutexRuleService/CreateDetail", new { ruleDetail = new { SKU_MUTEX_RULE_ID = rule, SKU_MUTEX_TYPE = "TEMPERATURE", TEMPERATURE_PSC = "COLD" } });
+            Assert.Equal("food apart from chemicals|Y", Assert.Single(await Rows("SELECT SKU_MUTEX_RULE_NAME, IS_ACTIVE FROM sku_mutex_rule WHERE SKU_MUTEX_RULE_ID = @id", ("@id", rule))));
+            Assert.Equal(new[] { "1|CLASS|FOOD|CHEM|", "2|TEMPERATURE|||COLD" },
+                await Rows("SELECT LINE_ID, SKU_MUTEX_TYPE, SKU_CLASS_ID, SKU_CLASS_ID2, TEMPERATURE_PSC FROM sku_mutex_rule_detail WHERE SKU_MUTEX_RULE_ID = @id ORDER BY LINE_ID", ("@id", rule)));
+
+            var (ok, _) = await client.TryPost("SkuMutexRuleService/CreateDetail", new { ruleDetail = new { SKU_MUTEX_RULE_ID = rule, SKU_MUTEX_TYPE = "CLASS" } });
+            Assert.False(ok);
+            Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM sku_mutex_rule_detail WHERE SKU_MUTEX_RULE_ID = @id", ("@id", rule)));
+        }
+
+        [Fact]
         public async Task S5_data_default_rule_and_its_lines_are_saved_with_their_fields()
         {
             var rules = await SavedAndFound("DataDefaultRuleService/SaveDataDefaultRule", "DataDefaultRuleService/GetDataDefaultRuleEditDTOById", "DataDefaultRuleId", "DATA_DEFAULT_RULE_ID", "data_default_rule",

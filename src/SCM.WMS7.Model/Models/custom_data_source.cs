@@ -11,6 +11,10 @@ namespace SCM.WMS7.Model.Models
     public partial class custom_data_source
     {
         public string CUSTOM_DATA_SOURCE_ID { get; set; }
+        public string DATA_SOURCE { get; set; }
+        public string FROM_POSITION { get; set; }
+        public string LPN_CONTAINER_ID { get; set; }
         public int STATUS { get; set; }
+        public string TO_POSITION { get; set; }
     }
 }
