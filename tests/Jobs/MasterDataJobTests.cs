@@ -156,6 +156,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M3_a_customers_store_skus_and_the_skus_vendor_links_are_saved_with_their_names()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var (first, second) = (await Sku(client, owner), await Sku(client, owner));
+            var customer = Key("CU");
+            Assert.True((bool)await client.Post("CustomersService/SaveCustomer", new { CUSTOMER_ID = customer, CUSTOMER_NAME = "shop " + customer }));
+            foreach (var sku in new[] { first, second })
+                await client.Post("SkuStoreService/SaveSkuStore", new { data = new { OWNER_ID = owner, SKU_ID = sku, CUSTOMER_ID = customer, CUSTOMER_SKU_ID = "C-" + sku } });
+            Assert.Equal(new[] { $"C-{first}|sku {first}|shop {customer}|10", $"C-{second}|sku {second}|shop {customer}|10" }.OrderBy(x => x),
+                await Rows("SELECT CUSTOMER_SKU_ID, SKU_NAME, CUSTOMER_NAME, SKU_STORE_STATUS FROM sku_store WHERE CUSTOMER_ID = @c ORDER BY CUSTOMER_SKU_ID", ("@c", customer)));
+            var (ok, text) = await client.TryPost("SkuStoreService/SaveSkuStore", new { data = new { OWNER_ID = owner, SKU_ID = first } });
+            Assert.False(ok);
+            Assert.Contains("CUSTOMER_ID", text);
+
+            var vendor = Key("VE");
+            foreach (var sku in new[] { first, second })
+                await client.Post("SkuRelatedVendorService/SaveSkuRelateVendor", new { skuVendorDTO = new { OWNER_ID = owner, SKU_ID = sku, VENDOR_ID = vendor, VENDOR_NAME = "maker " + vendor, VENDOR_SKU_ID = "V-" + sku } });
+            Assert.Equal(new[] { $"{first}|maker {vendor}|V-{first}", $"{second}|maker {vendor}|V-{second}" }.OrderBy(x => x),
+                await Rows("SELECT SKU_ID, VENDOR_NAME, VENDOR_SKU_ID FROM sku_related_vendor WHERE VENDOR_ID = @v ORDER BY SKU_ID", ("@v", vendor)));
+        }
+
+        [Fact]
         public async Task M6_customer_vendor_and_carrier_are_saved_and_found()
         {
             var client = host.Client;

@@ -9,5 +9,8 @@ namespace SCM.WMS7.DTO.Query
         public string GUID { get; set; }
         public string OWNER_ID { get; set; }
         public string SKU_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_STORE_STATUS { get; set; }
     }
 }

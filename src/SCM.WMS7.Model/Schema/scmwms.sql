@@ -11691,10 +11691,13 @@ CREATE TABLE IF NOT EXISTS `sku_store` (
   `CREATED_BY` varchar(255) NULL,
   `CREATED_DATE` datetime NULL,
   `CUSTOMER_ID` varchar(64) NULL,
+  `CUSTOMER_NAME` varchar(255) NULL,
   `CUSTOMER_SKU_ID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
   `OWNER_ID` varchar(64) NULL,
   `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `SKU_STORE_STATUS` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
