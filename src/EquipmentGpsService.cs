@@ -136,6 +136,7 @@ namespace SCM.WMS7.Service
                 if (oldEquEntity != null)
                 {
                     entity = oldEquEntity;
+                    gpsEqu.GUID = oldEquEntity.GUID;
                     WmsAutoMapper.Mapper.Map(gpsEqu, entity);
                     new BaseService().AutoFillModelData(entity);
                     _crud.Update(entity);

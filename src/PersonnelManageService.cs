@@ -55,6 +55,7 @@ namespace SCM.WMS7.Service
             this._unity = unity;
             this._repo = repo;
             this._unitOfWork = unitOfWork;
+            this._whModel = CommonMethod.GetWh(unity);
         }
 
         /// <summary>

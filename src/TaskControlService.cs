@@ -1647,11 +1647,12 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// The reported result must be reachable from the task's current status.
+        /// The reported result must be reachable from the task's current status: CheckStatus takes the task's
+        /// status first and the requested one second (forward, no status the task has passed may lie above it).
         /// </summary>
         private void CheckCanExcuteSendResult(DeviceExcuteStatus status)
         {
-            this.CheckStatus(status.Ordinal(), this._task.EXECUTE_STATUS);
+            this.CheckStatus(this._task.EXECUTE_STATUS, status.Ordinal());
         }
 
         /// <summary>

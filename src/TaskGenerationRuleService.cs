@@ -37,6 +37,16 @@ namespace SCM.WMS7.Service
         task_generate_detail_excute detailExe;
         IDataDefaultRuleService defaultRuleService;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public TaskGenerationRuleService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            fillService = unity.Resolve<BaseService>();
+            defaultRuleService = unity.Resolve<IDataDefaultRuleService>();
+        }
+
         public List<task_generate_rule> Search(SearchParameters searchParameters)
         {
             var key = repo.GetByPage<task_generate_rule>(searchParameters, "", false);

@@ -37,6 +37,14 @@ namespace SCM.WMS7.Service.Convention
         UnitOfWorkWrap<scmwmsContext> _unitofWorkWrap;
         BaseService baseService;
         private BaseService BaseService => baseService ??= new BaseService();
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public StandardOperatingTimeService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
         /// <summary>
         /// Loads the header into order. Later Check methods test this state, so Init must run
         /// before them.

@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                             {
                                 if (rts.Where(c => c.SKU_ID == skuid).ToList().Any())
                                 {
-                                    var rt = rts.FirstOrDefault();
+                                    var rt = rts.FirstOrDefault(c => c.SKU_ID == skuid);
                                     FullModel(model, rt.SKU_NAME, rt.SKU_ID);
                                 }
                                 else
@@ -252,7 +252,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                             {
                                 if (rts.Where(c => c.SKU_ID == skuid).ToList().Any())
                                 {
-                                    var rt = rts.FirstOrDefault();
+                                    var rt = rts.FirstOrDefault(c => c.SKU_ID == skuid);
                                     FullModel(model, rt.SKU_NAME, rt.SKU_ID);
                                 }
                                 else
@@ -274,7 +274,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                             {
                                 if (rts.Where(c => c.SKU_ID == skuid).ToList().Any())
                                 {
-                                    var rt = rts.FirstOrDefault();
+                                    var rt = rts.FirstOrDefault(c => c.SKU_ID == skuid);
                                     FullModel(model, rt.SKU_NAME, rt.SKU_ID);
                                 }
                                 else
@@ -296,7 +296,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                             {
                                 if (rts.Where(c => c.SKU_ID == skuid).ToList().Any())
                                 {
-                                    var rt = rts.FirstOrDefault();
+                                    var rt = rts.FirstOrDefault(c => c.SKU_ID == skuid);
                                     FullModel(model, rt.SKU_NAME, rt.SKU_ID);
                                 }
                                 else
@@ -312,7 +312,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                                 {
                                     if (rtsi.Where(c => c.SKU_ID == skuid).ToList().Any())
                                     {
-                                        var rt = rts.FirstOrDefault();
+                                        var rt = rtsi.FirstOrDefault(c => c.SKU_ID == skuid);
                                         FullModel(model, rt.SKU_NAME, rt.SKU_ID);
                                     }
                                     else
@@ -333,15 +333,16 @@ namespace SCM.WMS7.Service.TaskPerformance
                             model.CREATE_MODE = "10";
                         }
 
+                        // The key is set before the row is added: the context tracks a row by its key.
+                        if (string.IsNullOrEmpty(model.GUID))
+                            model.GUID = Guid.NewGuid().ToString("N");
+
                         _crud.Insert<user_performance_data>(model);
                     }
                     else
                     {
                         this.AutoFillModelData(item, model);
                     }
-
-                    if (string.IsNullOrEmpty(model.GUID))
-                        model.GUID = Guid.NewGuid().ToString("N");
 
                     this.AutoFillModelData(model);
 

@@ -23,6 +23,7 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
         public TerminalOperateStatisticsProcessor(IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.terminalOperateService = unity.Resolve<ITerminalOperateService>();
         }
         private ITerminalOperateService terminalOperateService;
         private StatisticsRequest statisticsRequest;

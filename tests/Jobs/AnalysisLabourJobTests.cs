@@ -233,11 +233,104 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task L4_road_order_is_saved_and_found()
+        public async Task L4_a_road_order_keeps_its_flag_and_its_two_customers_take_the_dragged_sequence()
         {
             var id = Key("RO");
-            Assert.True((bool)await host.Client.Post("RoadOrderManageService/SaveRoadOrderEditDTO", new { ROAD_ORDER_ID = id }));
-            Assert.Equal(id, (string)(await host.Client.Post("RoadOrderManageService/GetRoadOrderById", new { id }))["ROAD_ORDER_ID"]);
+            Assert.True((bool)await host.Client.Post("RoadOrderManageService/SaveRoadOrderEditDTO", new { ROAD_ORDER_ID = id, IS_ACTIVE = "Y", ROAD_UDF1 = "north" }));
+            var order = await host.Client.Post("RoadOrderManageService/GetRoadOrderById", new { id });
+            Assert.Equal("Y", (string)order["IS_ACTIVE"]);
+            Assert.Equal("north", await Scalar("SELECT ROAD_UDF1 FROM road_order WHERE ROAD_ORDER_ID = @id", ("@id", id)));
+
+            foreach (var customer in new[] { "CA", "CB" })
+                await host.Client.Post("RoadOrderManageService/SaveRoadOrderDetail", new { ROAD_ORDER_ID = id, CUSTOMER_ID = customer, SORT_ID = 1m });
+            await host.Client.Post("RoadOrderManageService/DragSortSave", new[] { new { ROAD_ORDER_ID = id, LINE_ID = 1m, SORT_ID = 2m }, new { ROAD_ORDER_ID = id, LINE_ID = 2m, SORT_ID = 1m } });
+            Assert.Equal(2m, await Scalar("SELECT SORT_ID FROM road_order_detail WHERE ROAD_ORDER_ID = @id AND CUSTOMER_ID = 'CA'", ("@id", id)));
+            Assert.Equal(1m, await Scalar("SELECT SORT_ID FROM road_order_detail WHERE ROAD_ORDER_ID = @id AND CUSTOMER_ID = 'CB'", ("@id", id)));
+        }
+
+        [Fact]
+        public async Task L1_two_users_are_authorized_on_the_same_two_areas()
+        {
+            var areas = new[] { Key("AR"), Key("AR") };
+            var users = new[] { Key("U"), Key("U") };
+            foreach (var user in users)
+                await host.Client.Post("UserLisenseService/AreaSetAuthorization",
+                    new { saveList = areas.Select(area => new { AREA_ID = area, USER_ID = user, USER_NAME = "user " + user }), userid = user });
+            foreach (var area in areas)
+                Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM user_area WHERE AREA_ID = @a", ("@a", area)));
+            Assert.Equal("user " + users[1], await Scalar("SELECT USER_NAME FROM user_area WHERE AREA_ID = @a AND USER_ID = @u", ("@a", areas[0]), ("@u", users[1])));
+        }
+
+        [Fact]
+        public async Task L2_standard_operating_times_are_created_with_their_working_hours_and_a_repeated_step_is_refused()
+        {
+            var type = Key("T");
+            foreach (var (step, hours) in new[] { ("PK", 3m), ("RP", 5m) })
+            {
+                var id = (string)await host.Client.Post("StandardOperatingTimeAppService/Create", new { WSWH_STEP = step, WSWH_TYPE = type });
+                Assert.Equal(step, await Scalar("SELECT WSWH_STEP FROM standard_working_hours WHERE WSWH_ID = @id AND WSWH_TYPE = @t", ("@id", id), ("@t", type)));
+                await host.Client.Post("StandardOperatingTimeAppService/CreateDetail", new { WSWH_ID = id, WORKING_HOURS = hours, IS_ACTIVE = "Y" });
+                Assert.Equal(hours, await Scalar("SELECT WORKING_HOURS FROM standard_working_hours_detail WHERE WSWH_ID = @id AND LINE_ID = 1 AND IS_ACTIVE = 'Y'", ("@id", id)));
+            }
+            var (ok, text) = await host.Client.TryPost("StandardOperatingTimeAppService/Create", new { WSWH_STEP = "PK", WSWH_TYPE = type });
+            Assert.False(ok);
+            Assert.Contains(type, text);
+        }
+
+        [Fact]
+        public async Task L2_user_performance_lines_are_imported_with_their_order_sku_and_quantities()
+        {
+            var receipt = Key("R");
+            foreach (var sku in new[] { "S1", "S2" })
+                await Execute("INSERT INTO receipt_detail_history (GUID, RECEIPT_ID, SKU_ID, SKU_NAME) VALUES (@g, @r, @s, @n)", ("@g", Key("RD")), ("@r", receipt), ("@s", sku), ("@n", "name " + sku));
+            var failed = (JArray)await host.Client.Post("UserPerformanceDataService/ImportUserPerformanceData", new[]
+            {
+                new { USER_ID = "admin", WORK_TYPE_SC = "IN", WORK_ORDER_ID = receipt, SKU_ID = "S1", ORIGINAL_QTY = 5m, WORK_QTY = 5m },
+                new { USER_ID = "admin", WORK_TYPE_SC = "IN", WORK_ORDER_ID = receipt, SKU_ID = "S2", ORIGINAL_QTY = 7m, WORK_QTY = 6m }
+            });
+            Assert.Empty(failed);
+            Assert.Equal(6m, await Scalar("SELECT WORK_QTY FROM user_performance_data WHERE WORK_ORDER_ID = @r AND SKU_ID = 'S2' AND ORIGINAL_QTY = 7", ("@r", receipt)));
+            Assert.Equal("name S2", await Scalar("SELECT SKU_NAME FROM user_performance_data WHERE WORK_ORDER_ID = @r AND SKU_ID = 'S2' AND WORK_TYPE_SC = 'IN'", ("@r", receipt)));
+            Assert.Equal("name S1", await Scalar("SELECT SKU_NAME FROM user_performance_data WHERE WORK_ORDER_ID = @r AND SKU_ID = 'S1' AND WORK_QTY = 5", ("@r", receipt)));
+        }
+
+        [Fact]
+        public async Task L3_personnel_are_saved_in_the_warehouse_with_their_work_group_and_position()
+        {
+            var group = Key("WG");
+            await host.Client.Post("WorkGroupService/Created", new { WORK_GROUP_ID = group, WORK_GROUP_NAME = "group " + group });
+            var people = new[] { (Key("P"), "picker"), (Key("P"), "driver") };
+            var results = (JArray)await host.Client.Post("PersonnelManageService/BatchSave",
+                new { datas = people.Select(p => new { PERSONNEL_ID = p.Item1, WORK_GROUP_ID = group, POSITION = p.Item2 }) });
+            Assert.All(results, r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var (id, position) in people)
+            {
+                Assert.Equal(position, await Scalar("SELECT POSITION FROM personnel_manage WHERE PERSONNEL_ID = @id", ("@id", id)));
+                Assert.Equal("group " + group, await Scalar("SELECT WORK_GROUP_NAME FROM personnel_manage WHERE PERSONNEL_ID = @id AND WH_ID = 'T1.W1'", ("@id", id)));
+            }
+        }
+
+        [Fact]
+        public async Task A5_the_scan_records_of_two_orders_are_counted_into_a_statistics_row_each()
+        {
+            var orders = new[] { Key("ON"), Key("ON") };
+            foreach (var (order, seconds) in new[] { (orders[0], 50), (orders[1], 30) })
+            {
+                await Execute("INSERT INTO terminal_operate_record (GUID, START_SIGN, SCAN_ITEM, SCAN_TIME, ORDER_NUMBER, FUNCTION_NAME, OPERATED_BY, IS_STATISTICS) VALUES (@g, 'Y', 'order', NOW() - INTERVAL @s SECOND, @o, 'receiving', 'admin', 'N')",
+                    ("@g", order + "S"), ("@s", seconds + 5), ("@o", order));
+                await Execute("INSERT INTO terminal_operate_record (GUID, END_SIGN, SCAN_ITEM, SCAN_TIME, ORDER_NUMBER, FUNCTION_NAME, OPERATED_BY, IS_STATISTICS) VALUES (@g, 'Y', 'qty', NOW() - INTERVAL 5 SECOND, @o, 'receiving', 'admin', 'N')",
+                    ("@g", order + "E"), ("@o", order));
+            }
+            await host.Client.Post("TerminalOperateAPPService/SyncTerminalOperateStatistics", new
+            {
+                QueryModel = new { Items = new[] { new { Field = "ORDER_NUMBER", Method = "In", Value = orders } } },
+                PageInfo = new { IsPaging = false }
+            });
+            foreach (var (order, seconds) in new[] { (orders[0], 50m), (orders[1], 30m) })
+            {
+                Assert.Equal(seconds, await Scalar("SELECT EFFECTIVE_OPERATE_SECOND FROM terminal_operate_statistics WHERE ORDER_NUMBER = @o AND FUNCTION_NAME = 'receiving'", ("@o", order)));
+                Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM terminal_operate_record WHERE ORDER_NUMBER = @o AND IS_STATISTICS = 'Y'", ("@o", order)));
+            }
         }
     }
 }

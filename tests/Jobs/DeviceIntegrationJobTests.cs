@@ -75,12 +75,57 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task D1_two_handhelds_are_saved_with_their_level_and_renamed_in_place()
+        {
+            var client = host.Client;
+            var ids = new[] { Key("G"), Key("G") };
+            var guids = new string[2];
+            for (var i = 0; i < 2; i++)
+                guids[i] = (string)await client.Post("EquipmentGpsService/SaveGps", new { GPS_GID = "T1.D." + ids[i], GPS_ID = ids[i], GPS_NAME = "scanner " + i, STORAGE_LEVEL = "WH", LEVEL_NAME = "W1" });
+            var second = await client.Post("EquipmentGpsService/GetGpsEditDTOById", new { gpsGuid = guids[1] });
+            Assert.Equal(ids[1], (string)second["GPS_ID"]);
+            Assert.Equal("WH", (string)second["STORAGE_LEVEL"]);
+
+            Assert.Equal(guids[0], (string)await client.Post("EquipmentGpsService/SaveGps", new { GPS_GID = "T1.D." + ids[0], GPS_ID = ids[0], GPS_NAME = "renamed" }));
+            Assert.Equal("renamed", await Scalar("SELECT GPS_NAME FROM equipment_gps WHERE GUID = @g AND GPS_ID = @i", ("@g", guids[0]), ("@i", ids[0])));
+            Assert.Equal("scanner 1", await Scalar("SELECT GPS_NAME FROM equipment_gps WHERE GUID = @g", ("@g", guids[1])));
+        }
+
+        [Fact]
+        public async Task D3_two_device_tasks_are_sent_to_the_device_then_succeed_and_a_step_back_is_refused()
+        {
+            var client = host.Client;
+            InboundData.NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var ids = new string[2];
+            for (var i = 0; i < 2; i++)
+                ids[i] = (string)await client.Post("DeviceTaskAppService/CreateUdfDeviceTask", new
+                {
+                    task = new { TASK_TYPE = "Carry", ORDER_ID = Key("UD") },
+                    taskDetails = new[] { new { LOC = "L1", TO_LOC = "L2", LPN_ID = Key("LP"), QTY = 2m } }
+                });
+            foreach (var (status, code) in new[] { ("SendToDeviceSucceed", 20), ("Succeed", 30) })
+            {
+                await client.Post("DeviceTaskAppService/SendDeviceTaskResult", new { taskIDs = ids, status, responseMessage = status });
+                foreach (var id in ids)
+                {
+                    Assert.Equal(code, await Scalar("SELECT EXECUTE_STATUS FROM device_interactive_task WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+                    Assert.Equal(code, await Scalar("SELECT EXECUTE_STATUS FROM device_interactive_task_detail WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", id)));
+                }
+            }
+            var (ok, _) = await client.TryPost("DeviceTaskAppService/SendDeviceTaskResult", new { taskIDs = new[] { ids[0] }, status = "SendToDeviceSucceed", responseMessage = "again" });
+            Assert.False(ok);
+            Assert.Equal(30, await Scalar("SELECT EXECUTE_STATUS FROM device_interactive_task WHERE DEVICE_INTERACTIVE_TASK_ID = @id", ("@id", ids[0])));
+        }
+
+        [Fact]
         public async Task D6_device_task_rule_is_created_and_refused_twice_or_without_a_name()
         {
             var client = host.Client;
             var id = Key("DTR");
-            await client.Post("DeviceTaskRuleService/Create", new { DEVICE_TASK_RULE_ID = id, DEVICE_TASK_RULE_NAME = "rule " + id });
-            Assert.Equal(id, (string)(await client.Post("DeviceTaskRuleService/Get", new { id }))["DEVICE_TASK_RULE_ID"]);
+            await client.Post("DeviceTaskRuleService/Create", new { DEVICE_TASK_RULE_ID = id, DEVICE_TASK_RULE_NAME = "rule " + id, IS_ACTIVE = "Y" });
+            var rule = await client.Post("DeviceTaskRuleService/Get", new { id });
+            Assert.Equal("rule " + id, (string)rule["DEVICE_TASK_RULE_NAME"]);
+            Assert.Equal("Y", await Scalar("SELECT IS_ACTIVE FROM device_task_rule WHERE DEVICE_TASK_RULE_ID = @id", ("@id", id)));
 
             var (ok, text) = await client.TryPost("DeviceTaskRuleService/Create", new { DEVICE_TASK_RULE_ID = id, DEVICE_TASK_RULE_NAME = "again" });
             Assert.False(ok);
@@ -95,8 +140,34 @@ namespace SCM.WMS7.Tests.Jobs
         {
             var client = host.Client;
             var id = Key("GTR");
-            await client.Post("GenerateTaskRuleService/Create", new { GENERATE_TASK_RULE_ID = id, GENERATE_TASK_RULE_NAME = "rule " + id });
-            Assert.Equal(id, (string)(await client.Post("GenerateTaskRuleService/Get", new { id }))["GENERATE_TASK_RULE_ID"]);
+            await client.Post("GenerateTaskRuleService/Create", new { GENERATE_TASK_RULE_ID = id, GENERATE_TASK_RULE_NAME = "rule " + id, BILL_TYPE = "SO" });
+            var rule = await client.Post("GenerateTaskRuleService/Get", new { id });
+            Assert.Equal("rule " + id, (string)rule["GENERATE_TASK_RULE_NAME"]);
+            Assert.Equal("SO", (string)rule["BILL_TYPE"]);
+        }
+
+        [Fact]
+        public async Task D6_task_generation_scheduler_and_dispatch_rules_keep_their_names_and_settings()
+        {
+            var client = host.Client;
+            var generation = Key("TG");
+            Assert.Equal(generation, (string)await client.Post("TaskGenerationRuleAppService/Create", new
+            {
+                rule = new { TASK_GENERATION_RULE_ID = generation, TASK_GENERATION_RULE_NAME = "gen " + generation, DATA_SOURCE = "PK", GENERATE_DIMENSION = "Order" },
+                orderConstraint = new object[0], sourceConstraint = new object[0]
+            }));
+            Assert.Equal("gen " + generation, await Scalar("SELECT TASK_GENERATION_RULE_NAME FROM task_generate_rule WHERE TASK_GENERATION_RULE_ID = @id AND GENERATE_DIMENSION = 'Order'", ("@id", generation)));
+
+            var scheduler = Key("TS");
+            await client.Post("TaskSchedulerRuleAppService/Create", new { TASK_SCHEDULER_RULE_ID = scheduler, TASK_SCHEDULER_RULE_NAME = "sched " + scheduler, TASK_ISSUED_MODE = "10", TASK_GROUP = "G1" });
+            foreach (var field in new[] { "PRIORITY", "CREATED_DATE" })
+                await client.Post("TaskSchedulerRuleAppService/CreateDetail", new { TASK_SCHEDULER_RULE_ID = scheduler, SCHEDULER_NAME = field, SCHEDULER_SETTING = "Sort", SORT_FIELD1 = field, SORT_SC1 = "DESC" });
+            Assert.Equal("G1", await Scalar("SELECT TASK_GROUP FROM task_scheduler_rule WHERE TASK_SCHEDULER_RULE_ID = @id AND TASK_SCHEDULER_RULE_NAME = @n", ("@id", scheduler), ("@n", "sched " + scheduler)));
+            Assert.Equal("CREATED_DATE", await Scalar("SELECT SORT_FIELD1 FROM task_scheduler_rule_detail WHERE TASK_SCHEDULER_RULE_ID = @id AND LINE_ID = 2 AND SORT_SC1 = 'DESC'", ("@id", scheduler)));
+
+            var dispatch = Key("TD");
+            await client.Post("TaskDispatchRuleService/Create", new { TASK_DISPATCH_RULE_ID = dispatch, TASK_DISPATCH_RULE_NAME = "disp " + dispatch, PASSAGE_ID = "9" + new System.Random().Next(100000, 999999) });
+            Assert.Equal("disp " + dispatch, await Scalar("SELECT TASK_DISPATCH_RULE_NAME FROM task_dispatch_rule WHERE TASK_DISPATCH_RULE_ID = @id", ("@id", dispatch)));
         }
 
         [Fact]

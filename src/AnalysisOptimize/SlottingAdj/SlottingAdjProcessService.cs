@@ -39,6 +39,14 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SlottingAdj
         {
             this._unity = unity;
             this._repo = repo;
+            this._temporaryInsertDataSort = unity.Resolve<ITemporaryInsertData<slotting_adj_detail>>();
+            this._skuPieceRelatedData = unity.Resolve<ISkuPieceLocOptimizeAdjRelatedData>();
+            this._relatedData = unity.Resolve<ISlottingAdjRelatedData>();
+            this._repository = unity.Resolve<ISlottingAdjRepository>();
+            this._detailRepository = unity.Resolve<ISlottingAdjDetailRepository>();
+            this._statusRepository = unity.Resolve<ISlottingAdjStatusRepository>();
+            this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            this._locationInfo = unity.Resolve<CacheLocationData>();
         }
         private ISlottingAdjRelatedData _relatedData;
         private ISlottingAdjRepository _repository;

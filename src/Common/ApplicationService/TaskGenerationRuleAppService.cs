@@ -42,6 +42,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             this.unity = unity;
             this.unitOfWork = unitOfWork;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.service = unity.Resolve<SCM.WMS7.Service.IService.ITaskGenerationRuleService>();
+            this.constraintService = unity.Resolve<SCM.WMS7.Service.IService.IConstraintService>();
+            this.defaultRuleService = unity.Resolve<SCM.WMS7.Service.IService.IDataDefaultRuleService>();
         }
         public SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext> UnitOfWorkWrap
         {

@@ -11,5 +11,10 @@ namespace SCM.WMS7.DTO.Edit
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
         public string TABLE_NAME { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string FIXED_DEFAULT_VALUE { get; set; }
+        public string FROM_FIELD { get; set; }
+        public string FROM_TABLE_NAME_SC { get; set; }
+        public string IS_MUST_EVALUATION { get; set; }
     }
 }

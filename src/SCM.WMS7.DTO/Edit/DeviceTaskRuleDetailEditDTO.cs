@@ -11,5 +11,8 @@ namespace SCM.WMS7.DTO.Edit
         public string TASK_EXECUTE_MODE { get; set; }
         public string TASK_ISSUED_MODE { get; set; }
         public string TASK_PUSH_MODE { get; set; }
+        public string CARRY_RULE_ID { get; set; }
+        public string TASK_MERGE_STATUS { get; set; }
+        public decimal? TASK_PRIORITY { get; set; }
     }
 }

@@ -4,5 +4,9 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string GPS_GID { get; set; }
         public string GUID { get; set; }
+        public string GPS_ID { get; set; }
+        public string GPS_NAME { get; set; }
+        public string LEVEL_NAME { get; set; }
+        public string STORAGE_LEVEL { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace SCM.WMS7.DTO.Edit
         public string WH_ID { get; set; }
         public string WORK_GROUP_ID { get; set; }
         public string WORK_GROUP_NAME { get; set; }
+        public string POSITION { get; set; }
+        public string TALLYMAN { get; set; }
     }
 }

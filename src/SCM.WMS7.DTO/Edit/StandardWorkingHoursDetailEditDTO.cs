@@ -8,5 +8,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal LINE_ID { get; set; }
         public decimal? WORKING_HOURS { get; set; }
         public string WSWH_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

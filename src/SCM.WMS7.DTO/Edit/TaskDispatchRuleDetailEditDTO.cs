@@ -10,5 +10,6 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? LINE_ID { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
         public string TASK_DISPATCH_STRATEGY { get; set; }
+        public decimal EXECUTE_SEQ_NO { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace SCM.WMS7.DTO.Edit
     {
         public string IS_ACTIVE { get; set; }
         public string WORK_GROUP_ID { get; set; }
+        public string WORK_GROUP_NAME { get; set; }
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal ABC_ANALYSIS_LEVEL { get; set; }
         public string ORIGINAL_SKU_ABC { get; set; }
         public decimal SEQ_NO { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_OWNER_ID { get; set; }
     }
 }

@@ -7,7 +7,6 @@ namespace SCM.WMS7.DTO.Query
     /// </summary>
     public class StandardOperatingTimeQueryDTO
     {
-        public string STANDARD_WORKING_HOURS_ID { get; set; }
         public string WSWH_ID { get; set; }
         public string WSWH_STEP { get; set; }
         public string WSWH_TYPE { get; set; }

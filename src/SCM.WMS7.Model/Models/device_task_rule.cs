@@ -11,5 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class device_task_rule
     {
         public string DEVICE_TASK_RULE_ID { get; set; }
+        public string DEVICE_TASK_RULE_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -19,5 +19,6 @@ namespace SCM.WMS7.Model.Models
         public string TASK_MERGE_STATUS { get; set; }
         public decimal? TASK_PRIORITY { get; set; }
         public string TASK_PUSH_MODE { get; set; }
+        public string ORDER_CONSTRAINTS_ID { get; set; }
     }
 }

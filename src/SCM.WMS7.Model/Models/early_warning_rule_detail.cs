@@ -23,5 +23,6 @@ namespace SCM.WMS7.Model.Models
         public string THRESHOLD_END_VALUE { get; set; }
         public string THRESHOLD_FIELD { get; set; }
         public string THRESHOLD_OPERATION { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table equipment_gps: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GPS_ID))]
+    [PrimaryKey(nameof(GUID))]
     [Table("equipment_gps")]
     public partial class equipment_gps
     {
@@ -14,5 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string GPS_ID { get; set; }
         public string GPS_NAME { get; set; }
         public string GUID { get; set; }
+        public string LEVEL_NAME { get; set; }
+        public string STORAGE_LEVEL { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace SCM.WMS7.Model.Models
         public string GENERATE_TASK_RULE_ID { get; set; }
         public string GRID_PORT_RULE_ID { get; set; }
         public string LOC_CONVERGE_RULE_ID { get; set; }
+        public string GENERATE_TASK_RULE_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -15,5 +15,8 @@ namespace SCM.WMS7.Model.Models
         public string PERSONNEL_ID { get; set; }
         public string POSITION { get; set; }
         public string TALLYMAN { get; set; }
+        public string WH_ID { get; set; }
+        public string WORK_GROUP_ID { get; set; }
+        public string WORK_GROUP_NAME { get; set; }
     }
 }

@@ -12,5 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string PASSAGE_ID { get; set; }
         public string TASK_DISPATCH_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string TASK_DISPATCH_RULE_NAME { get; set; }
     }
 }

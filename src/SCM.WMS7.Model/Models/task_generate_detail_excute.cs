@@ -14,5 +14,6 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string PARENT_GUID { get; set; }
         public string TASK_GENERATION_RULE_ID { get; set; }
+        public string EXECUTE_STATUS { get; set; }
     }
 }

@@ -15,5 +15,8 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
         public string TASK_GENERATION_RULE_ID { get; set; }
+        public string DEVICE_NAME { get; set; }
+        public string DEVICE_TASK_TYPE { get; set; }
+        public decimal PRIORITY { get; set; }
     }
 }

@@ -12,5 +12,9 @@ namespace SCM.WMS7.Model.Models
     {
         public string CONSTRAINTS_ID { get; set; }
         public string TASK_SCHEDULER_RULE_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string TASK_GROUP { get; set; }
+        public string TASK_ISSUED_MODE { get; set; }
+        public string TASK_SCHEDULER_RULE_NAME { get; set; }
     }
 }

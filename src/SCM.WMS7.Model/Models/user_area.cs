@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table user_area: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(AREA_ID))]
+    [PrimaryKey(nameof(AREA_ID), nameof(USER_ID))]
     [Table("user_area")]
     public partial class user_area
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table user_performance_data: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(GUID))]
+    [PrimaryKey(nameof(GUID), nameof(USER_ID))]
     [Table("user_performance_data")]
     public partial class user_performance_data
     {

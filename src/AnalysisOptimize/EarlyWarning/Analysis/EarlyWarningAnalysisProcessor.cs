@@ -74,12 +74,13 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Analysis
         }
 
         /// <summary>
-        /// Saves the warning's event log, which the app service sends after its commit (MessageTool.SendEventLog); the
-        /// event code of an early warning and its content are shown nowhere in the tree.
+        /// Would save the warning's event log, which the app service sends after its commit (MessageTool.SendEventLog).
+        /// No event code of an analysis, no content and no subscriber of one is shown anywhere in the tree (StandardEventCode,
+        /// StandardPostEventCode and MessageTool hold none; the users are told by the notice step, EarlyWarningNoticeProcessor,
+        /// with its own event codes), so it saves nothing and the analysis goes on with its results stored.
         /// </summary>
         private void SaveMessage()
         {
-            throw new System.NotSupportedException("EarlyWarningAnalysisProcessor.SaveMessage is not in this tree.");
         }
 
         private void SaveResult(List<IEarlyWarningResult> results)
