@@ -123,6 +123,24 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
+        /// The interface's address and extension parameters (CARRIER_INTERFACE_SETTING) alone, parsed as
+        /// BuildCarrierInterfaceSetting parses them, for a call that sends no order template (a route lookup).
+        /// </summary>
+        public CarrierInterfaceCommonArgs BuildInterfaceSetting()
+        {
+            if (this._carrierInterface == null)
+            {
+                throw new BusinessException(C.R("快递接口不存在!"));
+            }
+            var carrierInterfaceCommonArgs = new CarrierInterfaceCommonArgs() { InterfaceUrl = this._carrierInterface.CARRIER_INTERFACE_URL };
+            if (!string.IsNullOrWhiteSpace(this._carrierInterface.CARRIER_INTERFACE_SETTING))
+            {
+                ProcessInterfaceSetting(carrierInterfaceCommonArgs);
+            }
+            return carrierInterfaceCommonArgs;
+        }
+
+        /// <summary>
         /// 构建快递接口设置
         /// </summary>
         public CarrierInterfaceCommonArgs BuildCarrierInterfaceSetting()

@@ -522,12 +522,33 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
-        /// The route of a parcel from its carrier's tracking service; which carrier setting holds the
-        /// tracking account, key and service code is not shown in this tree.
+        /// The route of a parcel from its carrier's tracking service, by the platform of the carrier's interface: SF's
+        /// open platform (SFQF: partner id AppSecret, check word AppKey, as CarrierApi_SFQF signs its orders) or kuaidi100
+        /// (key AppKey, customer CustomerName, the carrier's code as the company), at the carrier's interface address
+        /// (carrier.INTERFACE_URL, else the interface's own, as CarrierApi_SFQF reads it).
         /// </summary>
         public List<RouteItem> GetRoute(string trackingNumber, string carrierId, string phone)
         {
-            throw new NotSupportedException("ThreeCarrierInterfaceService.GetRoute is not in this tree.");
+            var carrierModel = _crud.GetByID<carrier>(carrierId);
+            if (carrierModel == null)
+            {
+                throw new BusinessException(string.Format(C.R("承运商[{0}]不存在"), carrierId));
+            }
+            var carrierInterface = _crud.GetByID<carrier_interface>(carrierModel.CARRIER_INTERFACE_ID)?.Map<carrier_interface, CarrierInterfaceEditDTO>();
+            var setting = new ProcessCarrierInterfaceSetting();
+            setting.SetParam(carrierInterface, null, null, null, null, 0);
+            var args = setting.BuildInterfaceSetting();
+            var url = string.IsNullOrWhiteSpace(carrierModel.INTERFACE_URL) ? args.InterfaceUrl : carrierModel.INTERFACE_URL;
+            switch (carrierInterface.PLATFORM_INTERFACE_ID)
+            {
+                case "SFQF":
+                    return new CarrierApi_SF().GetSfRoute(trackingNumber, args.AppSecret, args.AppKey, url, "EXP_RECE_SEARCH_ROUTES", phone);
+                case "kuaidi100":
+                    return new CarrierApi_KD100().GetKD100Route(trackingNumber, args.AppKey, args.CustomerName, args.AppSecret,
+                        args.ObjectDic.GetValueOrDefault("UserId"), url, carrierModel.CARRIER_CODE);
+                default:
+                    throw new BusinessException(string.Format(C.R("快递接口[{0}]不支持物流轨迹查询"), carrierInterface.PLATFORM_INTERFACE_ID));
+            }
         }
 
         public CarrierInterfaceResponse GetWayBill()

@@ -62,6 +62,30 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Null(await data.Scalar("SELECT WAYBILL_NO FROM carrier_waybill WHERE CARRIER_ID = @c", ("@c", carrier)));
         }
 
+        [Fact]
+        public async Task C3_the_route_of_each_of_two_sf_waybills_is_answered_and_an_unknown_number_is_refused()
+        {
+            var (data, order, carrier) = await Setup("SFQF", "/Carriers/SF/std/service",
+                "{\"orderId\":\"@SHIPPING_ORDER.SHIPPING_ORDER_ID@\",\"expressTypeId\":\"#expressTypeId\"}", "AppKey=K1,AppSecret=S1,CustomerType={}");
+            var second = "SP" + data.Run;
+            await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = second, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CUSTOMER_PHONE = "13800000000",
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 1m } }
+            });
+            foreach (var each in new[] { order, second })
+            {
+                var (ok, response) = await GetWayBill(data, each, carrier, "CT" + each);
+                Assert.True(ok, response?.ToString());
+                var wayBill = (string)response["WayBill"];
+                var route = (JArray)await data.Post("ThreeCarrierInterfaceService/GetRoute", new { trackingNumber = wayBill, carrierId = carrier, phone = "13800000000" });
+                Assert.Equal("waybill " + wayBill + " received", (string)Assert.Single(route)["Content"]);
+            }
+            var (found, error) = await data.Try("ThreeCarrierInterfaceService/GetRoute", new { trackingNumber = "SF0" + data.Run, carrierId = carrier, phone = "13800000000" });
+            Assert.False(found);
+            Assert.Contains("no route for SF0" + data.Run, error.ToString());
+        }
+
         /// <summary>
         /// An order with a receiver phone, of an owner with a phone (the SF client asks the sender's), and an
         /// e-waybill carrier whose interface (platform, request template, settings) sends to the host at path.

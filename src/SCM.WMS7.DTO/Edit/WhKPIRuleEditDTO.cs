@@ -17,5 +17,12 @@ namespace SCM.WMS7.DTO.Edit
         public string SCORING_WAY { get; set; }
         public string TIMER_ID { get; set; }
         public List<WhKPIRuleTimeEffectivenessEditDTO> TIME_EFFECTIVENESS_LIST { get; set; }
+        public string ASSESSMENT_DIMENSION { get; set; }
+        public decimal? ASSESSMENT_SCORE { get; set; }
+        public decimal? ASSESSMENT_WEIGHT { get; set; }
+        public string INCLUDING_TODAY { get; set; }
+        public string PASSING_BENCHMARK_OPTIONS { get; set; }
+        public decimal? PASSING_BENCHMARK_VAL { get; set; }
+        public decimal? QUERY_DAYS { get; set; }
     }
 }

@@ -11,11 +11,15 @@
 //                                     success, msgData { orderId, waybillNoInfoList [{ waybillNo }], routeLabelInfo } }
 //   CarrierApi_SFKDGJ.GetWebResponse  POST .../kdgj/order, the order JSON as the body
 //                                     -> { succ "ok", result { orderId, waybillNoInfoList (a JSON text) } }
+//   CarrierApi_SF.GetSfRoute          POST .../std/service, serviceCode EXP_RECE_SEARCH_ROUTES, msgData { trackingNumber }
+//                                     -> { apiResultData: success, msgData { routeResps [{ mailNo, routes [{ acceptTime,
+//                                        remark }] }] } }, the numbers an SF stand-in gave (StandInWaybill keeps them)
 // It checks no partner id, digest or sign: each order gets a number drawn from the order's text (the same text,
 // the same number), the order's own id echoed, and the number as the label's two-dimension code; an order it
 // cannot read (no OrderService <Order>, no JSON object, another service code) is refused in the answer's own
 // failure form.
 using System.IO;
+using System.Threading.Tasks;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -60,6 +64,11 @@ namespace SCM.StandIns
             {
                 var form = await context.Request.ReadFormAsync();
                 var text = form["msgData"].ToString();
+                if (form["serviceCode"].ToString() == "EXP_RECE_SEARCH_ROUTES")
+                {
+                    await AnswerRoutes(context, form["requestID"].ToString(), StandInWaybill.Parse(text));
+                    return;
+                }
                 var order = StandInWaybill.Parse(text);
                 var served = form["serviceCode"].ToString() == "EXP_RECE_CREATE_ORDER";
                 if (order == null || !served)
@@ -114,6 +123,45 @@ namespace SCM.StandIns
                         ["twoDimensionCode"] = number
                     }
                 });
+            });
+        }
+
+        /// <summary>
+        /// The route query (serviceCode EXP_RECE_SEARCH_ROUTES, msgData { trackingNumber [..], checkPhoneNo }): one route
+        /// per number, the parcel's receipt at the time an SF stand-in gave the number; a number none gave, or a query
+        /// without numbers, is refused in the answer's errorMsg.
+        /// </summary>
+        private static Task AnswerRoutes(HttpContext context, string requestId, JObject query)
+        {
+            var numbers = (query?["trackingNumber"] as JArray)?.Select(n => (string)n).ToList();
+            var unknown = numbers == null || numbers.Count == 0 ? "no trackingNumber" : numbers.FirstOrDefault(n => StandInWaybill.IssuedAt(n) == null);
+            var result = unknown != null
+                ? new JObject { ["success"] = false, ["errorCode"] = "8150", ["errorMsg"] = "no route for " + unknown }
+                : new JObject
+                {
+                    ["success"] = true,
+                    ["errorCode"] = "S0000",
+                    ["msgData"] = new JObject
+                    {
+                        ["routeResps"] = new JArray(numbers.Select(n => new JObject
+                        {
+                            ["mailNo"] = n,
+                            ["routes"] = new JArray(new JObject
+                            {
+                                ["acceptTime"] = StandInWaybill.IssuedAt(n).Value.ToString("yyyy-MM-dd HH:mm:ss"),
+                                ["acceptAddress"] = "",
+                                ["remark"] = "waybill " + n + " received",
+                                ["opCode"] = "50"
+                            })
+                        }))
+                    }
+                };
+            return StandInWaybill.Answer(context, new JObject
+            {
+                ["apiResultCode"] = "A1000",
+                ["apiErrorMsg"] = "",
+                ["apiResponseID"] = requestId,
+                ["apiResultData"] = result.ToString(Newtonsoft.Json.Formatting.None)
             });
         }
 

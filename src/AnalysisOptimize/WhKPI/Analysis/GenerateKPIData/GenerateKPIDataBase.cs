@@ -82,8 +82,10 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
             }
             else
             {
+                // A cycle that names no calendar (CalendarFactory gives the NoneCalendar) has no period to assess.
                 var calendar = calendarFactory.Create(Rule.QUERY_CYCLE);
-                return calendar.GetPreviousDateRange();
+                return calendar.GetPreviousDateRange()
+                    ?? throw new BusinessException($"查询周期{Rule.QUERY_CYCLE}没有匹配的QueryPeriod或日历");
             }
         }
 
