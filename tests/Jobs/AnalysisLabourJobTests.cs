@@ -134,10 +134,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task A3_a_sku_outbound_analysis_is_executed_only_after_its_review()
+        public async Task A3_a_sku_outbound_analysis_is_executed_only_after_its_review_and_stores_each_skus_picks()
         {
             InboundData.NumberRule("SKU_OUTBOUND_ANALYSIS", "SA");
-            var id = (string)await host.Client.Post("SkuOutboundAnalysisAppService/Create", new { INBOUND_TIME_RANGE = "30", PICK_TIME_RANGE = "30", LOC_USAGE_SC = "PICK" });
+            // Two SKUs, each with a pick location of the analysed zone and shipped picks of the last days.
+            var zone = Key("Z");
+            var owner = Key("O");
+            foreach (var (sku, qty, days) in new[] { ("S1", 4m, 3), ("S2", 6m, 20) })
+            {
+                var loc = Key("L");
+                await Execute("INSERT INTO location (LOC, ZONE_ID, LOC_USAGE_SC) VALUES (@l, @z, 'PICK')", ("@l", loc), ("@z", zone));
+                await Execute("INSERT INTO sku_replenishment (OWNER_ID, SKU_ID, LINE_ID, LOC) VALUES (@o, @s, 1, @l)", ("@o", owner), ("@s", sku), ("@l", loc));
+                await Execute("INSERT INTO shipping_pick_detail (PICK_ID, OWNER_ID, SKU_ID, SHIPPING_ORDER_ID, PICKED_QTY, SHIPPED_QTY, PICKED_DATE) VALUES (@p, @o, @s, @so, @q, @q, NOW() - INTERVAL @d DAY)",
+                    ("@p", Key("PK")), ("@o", owner), ("@s", sku), ("@so", Key("SO")), ("@q", qty), ("@d", days));
+            }
+            var id = (string)await host.Client.Post("SkuOutboundAnalysisAppService/Create", new { INBOUND_TIME_RANGE = "30", PICK_TIME_RANGE = "7,30", LOC_USAGE_SC = "PICK", ZONE_ID = zone });
             Assert.Equal(10, await Scalar("SELECT STATUS FROM sku_outbound_analysis WHERE SKU_OUTBOUND_ANALYSIS_ID = @id", ("@id", id)));
 
             var (ok, text) = await host.Client.TryPost("SkuOutboundAnalysisAppService/Execute", new { id });
@@ -149,6 +160,15 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("admin", await Scalar("SELECT EXECUTE_BY FROM sku_outbound_analysis_status WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND STATUS = 20", ("@id", id)));
             await host.Client.Post("SkuOutboundAnalysisAppService/Execute", new { id });
             Assert.NotNull(await Scalar("SELECT EXECUTE_TIME FROM sku_outbound_analysis WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND STATUS = 30", ("@id", id)));
+
+            // The analysis itself runs in the background: picked plus shipped quantities per window, one order each.
+            const string picks = "SELECT PAST_DAY{0}_PICKED_QTY FROM sku_outbound_analysis_detail WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND OWNER_ID = @o AND SKU_ID = @s";
+            for (var i = 0; i < 100 && await Scalar(string.Format(picks, 30), ("@id", id), ("@o", owner), ("@s", "S2")) == null; i++)
+                await Task.Delay(200);
+            Assert.Equal(8m, await Scalar(string.Format(picks, 7), ("@id", id), ("@o", owner), ("@s", "S1")));
+            Assert.Null(await Scalar(string.Format(picks, 7), ("@id", id), ("@o", owner), ("@s", "S2")));
+            Assert.Equal(12m, await Scalar(string.Format(picks, 30), ("@id", id), ("@o", owner), ("@s", "S2")));
+            Assert.Equal(1m, await Scalar("SELECT PAST_DAY30_IK FROM sku_outbound_analysis_detail WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND SKU_ID = 'S1'", ("@id", id)));
         }
 
         [Fact]

@@ -27,6 +27,9 @@ namespace SCM.WMS7.Service.Common.Cache
         public CacheEquipmentManagementData(IWmsWorkContext unity)
         {
             this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._equipmentMap = new Dictionary<string, equipment_management>();
+            this.workBenchSettings = new Dictionary<string, List<equipment_work_bench_setting>>();
         }
         protected CrudRepositoryBase _repo;
 

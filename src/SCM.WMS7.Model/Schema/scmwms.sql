@@ -11349,12 +11349,22 @@ CREATE TABLE IF NOT EXISTS `sku_outbound_analysis` (
 
 CREATE TABLE IF NOT EXISTS `sku_outbound_analysis_detail` (
   `LAST_INBOUND_DATE` datetime NULL,
-  `LOC` varchar(64) NULL,
-  `OWNER_ID` varchar(64) NULL,
-  `SKU_ID` varchar(64) NULL,
+  `LOC` varchar(64) NOT NULL,
+  `OWNER_ID` varchar(64) NOT NULL,
+  `SKU_ID` varchar(64) NOT NULL,
   `SKU_NAME` varchar(255) NULL,
   `SKU_OUTBOUND_ANALYSIS_ID` varchar(64) NOT NULL,
-  PRIMARY KEY (`SKU_OUTBOUND_ANALYSIS_ID`)
+  `PAST_DAY7_PICKED_QTY` decimal(18,6) NULL,
+  `PAST_DAY21_PICKED_QTY` decimal(18,6) NULL,
+  `PAST_DAY30_PICKED_QTY` decimal(18,6) NULL,
+  `PAST_DAY60_PICKED_QTY` decimal(18,6) NULL,
+  `PAST_DAY90_PICKED_QTY` decimal(18,6) NULL,
+  `PAST_DAY7_IK` decimal(18,6) NULL,
+  `PAST_DAY21_IK` decimal(18,6) NULL,
+  `PAST_DAY30_IK` decimal(18,6) NULL,
+  `PAST_DAY60_IK` decimal(18,6) NULL,
+  `PAST_DAY90_IK` decimal(18,6) NULL,
+  PRIMARY KEY (`SKU_OUTBOUND_ANALYSIS_ID`, `OWNER_ID`, `SKU_ID`, `LOC`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `sku_outbound_analysis_status` (
