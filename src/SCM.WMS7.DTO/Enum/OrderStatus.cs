@@ -6,7 +6,8 @@ namespace SCM.WMS7.DTO.Enum
     /// Shown by the code: New 10, PartAllocated 15 / Allocated 20 / PartPicked 25 (the
     /// "allocated" filter 15, 20, 25; the SQL "20 分配完成, 25 部分拣货"), Picked 30, Shipped 60
     /// (compared with Closed 150 as the finished states). The others follow the same
-    /// progression and are not confirmed by the code.
+    /// progression and are not confirmed by the code. Wave is read only as an operation step
+    /// (EXECUTE_OPSTEP_SC, the flow's STEP), so it is the wave step's code.
     /// </summary>
     public static class OrderStatus
     {
@@ -37,7 +38,7 @@ namespace SCM.WMS7.DTO.Enum
         public const int Confirmed = 30;
         public const int RELEASED = 20;
         public const int Received = 60;
-        public const int Wave = 20;
+        public const int Wave = OrderOptionStep.Wave;
         public const int VasOrder = 10;
     }
 }
