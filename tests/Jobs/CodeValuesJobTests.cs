@@ -1,0 +1,70 @@
+using System;
+using System.Threading.Tasks;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Jobs whose statuses are the codes that the code stores and compares (issue 24): the status a job
+    /// writes is read back as the code the next step of the job tests for.
+    /// </summary>
+    [Collection("host")]
+    public class CodeValuesJobTests
+    {
+        private readonly HostFixture host;
+
+        public CodeValuesJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public async Task N8_replenishment_tasks_are_claimed_as_fetched_and_only_an_open_one_of_another_user()
+        {
+            // Two tasks of another user: one still open (10), one already fetched (30).
+            var open = Key("RP");
+            var fetched = Key("RP");
+            Exec("INSERT INTO replenishment (REPLENISHMENT_ID, REPLENISHMENT_STATUS_SC, ASSIGN_BY, WH_ID) VALUES (@open, '10', 'OTHER', @wh), (@fetched, '30', 'OTHER', @wh)",
+                new { open, fetched, wh = Warehouse });
+
+            await Post(host.Client, "ReplenishmentTaskService/ReceiveReplenishmentTask", new { ids = new[] { open, fetched } });
+
+            Assert.Equal("30", Scalar("SELECT REPLENISHMENT_STATUS_SC FROM replenishment WHERE REPLENISHMENT_ID = @open", new { open }));
+            Assert.NotEqual("OTHER", Scalar("SELECT ASSIGN_BY FROM replenishment WHERE REPLENISHMENT_ID = @open", new { open }));
+            Assert.Equal("OTHER", Scalar("SELECT ASSIGN_BY FROM replenishment WHERE REPLENISHMENT_ID = @fetched", new { fetched }));
+        }
+
+        [Fact]
+        public async Task O10_cancelling_the_two_sampled_lines_of_a_sampling_container_takes_it_and_its_task_back_to_their_new_state()
+        {
+            // A sampling container and its task as binding leaves them (sampling, 20), with its status rows and two
+            // lines of two SKUs sampled 3 and 2.
+            var container = Key("SC");
+            var task = Key("ST");
+            Exec("INSERT INTO sampling_container (SAMPLING_CONTAINER_ID, SHIPPING_CONTAINER_ID, STATUS, TOTAL_SAMPLING_QTY, WH_ID) VALUES (@container, @container, 20, 5, @wh);" +
+                 "INSERT INTO sampling_container_detail (SAMPLING_CONTAINER_ID, LINE_ID, SKU_ID, SAMPLING_SKU_QTY, IS_VALUABLE, WH_ID) VALUES (@container, 1, 'SKU1', 3, 'N', @wh), (@container, 2, 'SKU2', 2, 'N', @wh);" +
+                 "INSERT INTO sampling_container_status (GUID, ORDER_ID, STATUS, SEQ_NO, EXECUTE_B_DATE, WH_ID) VALUES (CONCAT(@container, '-10'), @container, 10, 10, NOW(), @wh), (CONCAT(@container, '-20'), @container, 20, 20, NOW(), @wh), (CONCAT(@container, '-30'), @container, 30, 30, NULL, @wh);" +
+                 "INSERT INTO sampling_container_task (SAMPLING_TASK_ID, SAMPLING_CONTAINER_ID, SHIPPING_CONTAINER_ID, STATUS, IS_VALUABLE, WH_ID) VALUES (@task, @container, @container, 20, 'N', @wh)",
+                new { container, task, wh = Warehouse });
+
+            // Cancelling the first line leaves 2 sampled: still sampling.
+            await Post(host.Client, "SamplingContainerService/CancelGeneralSampling", new { samplingContainerId = container, lineids = new[] { 1m } });
+            Assert.Equal(0m, Convert.ToDecimal(Scalar("SELECT SAMPLING_SKU_QTY FROM sampling_container_detail WHERE SAMPLING_CONTAINER_ID = @container AND LINE_ID = 1", new { container })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT STATUS FROM sampling_container WHERE SAMPLING_CONTAINER_ID = @container", new { container })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT STATUS FROM sampling_container_task WHERE SAMPLING_TASK_ID = @task", new { task })));
+
+            // Cancelling the second leaves nothing sampled: container and task are back at 10, the sampling row's time cleared.
+            await Post(host.Client, "SamplingContainerService/CancelGeneralSampling", new { samplingContainerId = container, lineids = new[] { 2m } });
+            Assert.Equal(0m, Convert.ToDecimal(Scalar("SELECT TOTAL_SAMPLING_QTY FROM sampling_container WHERE SAMPLING_CONTAINER_ID = @container", new { container })));
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT STATUS FROM sampling_container WHERE SAMPLING_CONTAINER_ID = @container", new { container })));
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT STATUS FROM sampling_container_task WHERE SAMPLING_TASK_ID = @task", new { task })));
+            Assert.Null(Scalar("SELECT EXECUTE_B_DATE FROM sampling_container_status WHERE ORDER_ID = @container AND STATUS = 20", new { container }));
+
+            // A task back at 10 is not cancelled again.
+            var (ok, text) = await TryPost(host.Client, "SamplingContainerService/CancelGeneralSampling", new { samplingContainerId = container, lineids = new[] { 2m } });
+            Assert.False(ok);
+            Assert.Contains("Review_000575", text);
+        }
+    }
+}
