@@ -1,7 +1,9 @@
 using System;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static SCM.WMS7.Tests.Jobs.InboundData;
+using static SCM.WMS7.Tests.Jobs.StockData;
 
 namespace SCM.WMS7.Tests.Jobs
 {
@@ -65,6 +67,43 @@ namespace SCM.WMS7.Tests.Jobs
             var (ok, text) = await TryPost(host.Client, "SamplingContainerService/CancelGeneralSampling", new { samplingContainerId = container, lineids = new[] { 2m } });
             Assert.False(ok);
             Assert.Contains("Review_000575", text);
+        }
+        [Fact]
+        public async Task N5_two_holds_are_stored_held_and_released_in_full_and_in_part_and_a_released_one_is_not_released_again()
+        {
+            // Two stock lines, each held 4: a new hold is 10, as the inbound hold stores it.
+            var lines = new[] { NewStockLine(10), NewStockLine(10) };
+            var holds = new string[2];
+            for (var i = 0; i < 2; i++)
+            {
+                var (goods, lot, lpn) = lines[i];
+                var held = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecuteHold", new
+                {
+                    invHoldList = new[] { new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = lot, KEY_LOT = "K" + lot, LOC = goods.Loc, LPN_ID = lpn, CASE_ID = "*", HOLD_QTY = 4, HOLD_REASON_SC = "QC" } }
+                }));
+                Assert.True((string)held["IS_OK"] == "Y", (string)held["ERROR_MSG"]);
+                holds[i] = (string)held["DATA_ID"];
+                Assert.Equal(10, Convert.ToInt32(Scalar("SELECT HOLD_STATUS_SC FROM inv_hold WHERE HOLD_ID = @id", new { id = holds[i] })));
+            }
+
+            // The first is released in full (30), the second in part (20).
+            async Task<JToken> Release(int i, decimal qty)
+            {
+                var (goods, lot, lpn) = lines[i];
+                return ((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecuteUnHold", new
+                {
+                    invHoldList = new[] { new { HOLD_ID = holds[i], UNHOLD_QTY = qty, OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = lot, KEY_LOT = "K" + lot, LOC = goods.Loc, LPN_ID = lpn, CASE_ID = "*" } }
+                }))[0];
+            }
+            Assert.Equal("Y", (string)(await Release(0, 4))["IS_OK"]);
+            Assert.Equal("Y", (string)(await Release(1, 1))["IS_OK"]);
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT HOLD_STATUS_SC FROM inv_hold WHERE HOLD_ID = @id", new { id = holds[0] })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT HOLD_STATUS_SC FROM inv_hold WHERE HOLD_ID = @id", new { id = holds[1] })));
+            Assert.Equal(0m, Dec(Line(lines[0].lot, lines[0].goods.Loc, lines[0].lpn)["HOLD_QTY"]));
+            Assert.Equal(3m, Dec(Line(lines[1].lot, lines[1].goods.Loc, lines[1].lpn)["HOLD_QTY"]));
+
+            // A hold released in full is not released again.
+            Assert.Equal("N", (string)(await Release(0, 1))["IS_OK"]);
         }
     }
 }
