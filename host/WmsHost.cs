@@ -120,6 +120,7 @@ namespace SCM.WMS7.Host
             app.MapDanNiaoStandIn();
             app.MapJdStandIn();
             app.MapSfStandIn();
+            app.MapKd100StandIn();
             app.MapYunDaStandIn();
             app.MapYuanTongStandIn();
             app.MapBestStandIn();
