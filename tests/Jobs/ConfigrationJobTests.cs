@@ -16,7 +16,7 @@ namespace SCM.WMS7.Tests.Jobs
     /// (stubs/SCM/StandIns/ConfigrationStandIn.cs, ConfigrationDataStandIn.cs): Torbeza's invoices (the billing
     /// party's data and print sites, the invoice titles; the invoices themselves go to the OMS stand-in at {host}/OMS,
     /// system setting SYS-ZC-00004), Torbeza's copy of contract attachments to owners, and Garbetro's item standards.
-    /// The centre's own master data (billing parties, owners, attachments) is put in its stand-in's SuiteStore.
+    /// The centre's own master data (billing parties, owners, storage locations) comes from the host's settings.
     /// </summary>
     [Collection("host")]
     public class ConfigrationJobTests
@@ -30,15 +30,15 @@ namespace SCM.WMS7.Tests.Jobs
 
         private Task<JToken> Post(string path, object body) => InboundData.Post(host.Client, path, body);
 
-        /// <summary>A billing party whose invoices go through the OMS stand-in, with a print site of the signed-in user.</summary>
+        /// <summary>
+        /// A billing party of the configuration centre (host settings Suite:BillingParties: BP1 active, BP2 not), whose
+        /// invoices go through the OMS stand-in, with a print site of the signed-in user.
+        /// </summary>
         private string BillingParty(string active = "Y")
         {
             Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('SYS-ZC-00004', 'N', @value) ON DUPLICATE KEY UPDATE VALUE = @value",
                 new { value = new Uri(host.Client.BaseAddress, "/OMS").ToString() });
-            var party = Key("BP");
-            SuiteStore.Put(new SuiteBillingData { BILLING_PARTY = party, IS_ACTIVE = active, TAX_NUMBER = "TX" + party, INVOICE_INTERFACE_URL = "fp/" + party, INVOICE_C_INTERFACE_URL = "fpc/" + party });
-            SuiteStore.Put(new SuiteBillingPrintSite { BILLING_PARTY = party, PRINT_SITE_NO = "PS" + party, AUTHORIZED_USERS = "admin" });
-            return party;
+            return active == "Y" ? "BP1" : "BP2";
         }
 
         [Fact]
@@ -73,10 +73,13 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task K21_Torbeza_an_owner_without_a_contract_attachment_gets_a_copy_of_its_contracts_one()
         {
-            var (owner, contract) = (Key("O"), Key("C"));
-            SuiteStore.Put(new SuiteOwner { OwnerID = owner, OwnerGID = "T1.PUBLIC." + owner, OwnerName = owner });
+            // OW1 is an owner of the configuration centre (host settings Suite:Owners); its contract's file is uploaded to
+            // the centre, as the contract page does.
+            var (owner, contract) = ("OW1", Key("C"));
             Exec("INSERT INTO billing_contract (CONTRACT_ID, CHARGE_OBJECT_ID, UPDATED_DATE) VALUES (@contract, @owner, NOW())", new { contract, owner });
-            SuiteStore.Put(new AttachmentEditDTO { GUID = Key("A"), RELATED_KEY = Warehouse + "." + contract, RELATED_ID = contract, RELATED_TYPE = "600", DISPLAY_NAME = "contract.pdf", FILE_PATH = "/files/" + contract });
+            var upload = new { GUID = Key("A"), RELATED_KEY = Warehouse + "." + contract, RELATED_ID = contract, RELATED_TYPE = "600", DISPLAY_NAME = "contract.pdf", FILE_PATH = "/files/" + contract };
+            Assert.True((await host.Client.PostAsync("/SCM.Configration.Apis/api/BaseInfo/SaveAttachment",
+                new System.Net.Http.StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { v = upload }), System.Text.Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
 
             await Post("TorbezaService/SyncAttachmentByOwner", new[] { owner });
 
@@ -88,15 +91,15 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task K1_SolnoRen_open_transfer_receipt_lines_are_listed_with_the_point_named_by_their_factory_and_warehouse()
         {
             var goods = NewGoods();
-            var (receipt, factory, store) = (NewReceipt(goods), Key("F"), Key("WH"));
+            // The factory and storage location of the settings' warehouse T1.W1 (Suite:WarehouseLocations).
+            var (receipt, factory, store) = (NewReceipt(goods), "F1", "L1");
             Exec("UPDATE receipt SET RECEIPT_TYPE_SC = 'TI03', EXTERNAL_RECEIPT_ID = @e WHERE RECEIPT_ID = @receipt; UPDATE receipt_detail SET EXTERNAL_RECEIPT_ID = @e, PACK_QTY = 12, ORIGINAL_LINE_ID = 1, ORIGINAL_QTY = EXPECTED_QTY WHERE RECEIPT_ID = @receipt;"
                  + " INSERT INTO receipt_detail_udf (RECEIPT_ID, LINE_ID, RD_UDF4, RD_UDF5) VALUES (@receipt, 1, @factory, @store)", new { receipt, e = "E" + receipt, factory, store });
-            SuiteStore.Put(new WareHouseQueryDTO { FACTORY_ID = factory, WAREHOUSE_ID = store, WH_LOCATION_NAME = "Store " + store });
 
             var lines = await Post("SolnoRenService/GetReceiptDetails", new { externalReceiptId = "E" + receipt, udf8 = "", udf9 = "" });
 
             var line = Assert.Single(lines);
-            Assert.Equal(("Store " + store, 60m), ((string)line["POINT_NAME"], (decimal)line["EXPECTED_QTY"]));
+            Assert.Equal(("Local storage location", 60m), ((string)line["POINT_NAME"], (decimal)line["EXPECTED_QTY"]));
         }
 
         [Fact]

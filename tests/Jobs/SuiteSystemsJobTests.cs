@@ -90,28 +90,20 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task AMS_an_arrival_at_a_dock_the_AMS_holds_takes_its_name_and_an_unknown_dock_is_refused()
         {
             var data = await OutboundData.Create(host);
-            var (dock, appointment, receipt, other) = ("DK" + data.Run, "AP" + data.Run, "R" + data.Run, "R2" + data.Run);
+            // D1 is a dock the AMS holds (host settings Suite:Docks).
+            var (dock, appointment, receipt, other) = ("D1", "AP" + data.Run, "R" + data.Run, "R2" + data.Run);
             await data.Exec("INSERT INTO receipt_appointment_detail (APPOINTMENT_ID, RECEIPT_ID, LINE_ID, APPOINTMENT_QTY, APPOINTMENT_STATUS) VALUES (@a, @r, 1, 1, 20), (@a, @o, 1, 1, 20)",
                 ("@a", appointment), ("@r", receipt), ("@o", other));
-            // The AMS's docks are its own master data: this one is put where its stand-in keeps them.
-            SCM.StandIns.SuiteStore.Put(new SCM.StandIns.AmsDock { DockId = dock, DockName = "Dock " + dock });
-            try
-            {
-                var entry = new { APPOINTMENT_ID = appointment, RECEIPT_ID = receipt, APPOINTMENT_STATUS = "30", APPOINTMENT_STATUS_CODE = "20", ACTUAL_DOCK_ID = dock };
-                var result = await data.Post("BaseInfoService/ExecAppoinment", new { editdata = new[] { entry } });
-                Assert.Equal("Y", (string)result["EXEC_RESULT"]);
-                Assert.Equal("Dock " + dock, await data.Scalar("SELECT ACTUAL_DOCK_NAME FROM receipt_appointment_detail WHERE RECEIPT_ID = @r", ("@r", receipt)));
-                Assert.Equal(30, Convert.ToInt32(await data.Scalar("SELECT APPOINTMENT_STATUS FROM receipt_appointment_detail WHERE RECEIPT_ID = @r", ("@r", receipt))));
+            var entry = new { APPOINTMENT_ID = appointment, RECEIPT_ID = receipt, APPOINTMENT_STATUS = "30", APPOINTMENT_STATUS_CODE = "20", ACTUAL_DOCK_ID = dock };
+            var result = await data.Post("BaseInfoService/ExecAppoinment", new { editdata = new[] { entry } });
+            Assert.Equal("Y", (string)result["EXEC_RESULT"]);
+            Assert.Equal("Dock 1", await data.Scalar("SELECT ACTUAL_DOCK_NAME FROM receipt_appointment_detail WHERE RECEIPT_ID = @r", ("@r", receipt)));
+            Assert.Equal(30, Convert.ToInt32(await data.Scalar("SELECT APPOINTMENT_STATUS FROM receipt_appointment_detail WHERE RECEIPT_ID = @r", ("@r", receipt))));
 
-                result = await data.Post("BaseInfoService/ExecAppoinment", new { editdata = new[] { new { APPOINTMENT_ID = appointment, RECEIPT_ID = other, APPOINTMENT_STATUS = "30", APPOINTMENT_STATUS_CODE = "20", ACTUAL_DOCK_ID = "X" + dock } } });
-                Assert.Equal("N", (string)result["EXEC_RESULT"]);
-                Assert.Contains("X" + dock, (string)result["ERROR_MSG"]);
-                Assert.Equal(20, Convert.ToInt32(await data.Scalar("SELECT APPOINTMENT_STATUS FROM receipt_appointment_detail WHERE RECEIPT_ID = @r", ("@r", other))));
-            }
-            finally
-            {
-                SCM.StandIns.SuiteStore.Remove<SCM.StandIns.AmsDock>(d => d.DockId == dock);
-            }
+            result = await data.Post("BaseInfoService/ExecAppoinment", new { editdata = new[] { new { APPOINTMENT_ID = appointment, RECEIPT_ID = other, APPOINTMENT_STATUS = "30", APPOINTMENT_STATUS_CODE = "20", ACTUAL_DOCK_ID = "X" + dock } } });
+            Assert.Equal("N", (string)result["EXEC_RESULT"]);
+            Assert.Contains("X" + dock, (string)result["ERROR_MSG"]);
+            Assert.Equal(20, Convert.ToInt32(await data.Scalar("SELECT APPOINTMENT_STATUS FROM receipt_appointment_detail WHERE RECEIPT_ID = @r", ("@r", other))));
         }
 
         [Fact]

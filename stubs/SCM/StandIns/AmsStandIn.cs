@@ -14,7 +14,7 @@
 //   SCMAppointmentService/ChangeAmsOrderDetailStatus, AodUnUnload, AodUnThrowOrder  v = {Ids, ...} (receipt arrival,
 //                                         receiving and cancel) -> BatchResult, Type true for each id
 //   SCMAppointmentService/GetDockList     v = SearchParameters (BaseInfoService.ExecAppoinment) -> {ListValue, Page}:
-//                                         the docks it holds (AmsDock records in SuiteStore) that the search selects
+//                                         the docks it holds (the settings' Suite:Docks, and AmsDock records in SuiteStore) that the search selects
 //   SCMAppointmentService/RENLAVIA_AppointmentQueueComplete  v = {equipmentId, queueDockId} (RENLAVIAService.ReleaseArea,
 //                                         pick task completion) -> {equipmentId, queueDockId}
 //   SCMAppointmentService/RENLAVIA_GetAppointmentQueueList   v = SearchParameters (RENLAVIAService.SearchDocks)
@@ -62,7 +62,7 @@ namespace SCM.StandIns
             Map(app, "SCMAppointmentService/CancelAppointmentOrder", v => Batch(v, id => Appointments.TryRemove(id, out _)));
             foreach (var method in new[] { "ChangeAmsOrderDetailStatus", "AodUnUnload", "AodUnThrowOrder" })
                 Map(app, "SCMAppointmentService/" + method, v => Batch(v, id => true));
-            Map(app, "SCMAppointmentService/GetDockList", v => Answer(Paged(v, SuiteStore.All<AmsDock>())));
+            Map(app, "SCMAppointmentService/GetDockList", v => Answer(Paged(v, SuiteSettings.Docks.Concat(SuiteStore.All<AmsDock>()))));
             Map(app, "SCMAppointmentService/RENLAVIA_AppointmentQueueComplete", v => string.IsNullOrEmpty((string)v["queueDockId"])
                 ? Refused("queueDockId is required")
                 : Answer(new JObject { ["equipmentId"] = v["equipmentId"], ["queueDockId"] = v["queueDockId"] }));

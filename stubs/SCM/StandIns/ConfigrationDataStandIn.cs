@@ -8,7 +8,7 @@
 // their print sites, warehouses, items, vendors, UDF fields, holidays, time frames, countries, ...) are the
 // service's own master data: the host or a test puts them in SuiteStore; the warehouses also come from the host's
 // settings (Suite:Warehouses) and the private system codes from Suite:Codes:PrivateSysCode.
-//   BillingData/SearchBillingDataByPage, SearchBillingDataPrintSite   SuiteBillingData, SuiteBillingPrintSite (TorbezaService invoices)
+//   BillingData/SearchBillingDataByPage, SearchBillingDataPrintSite   the settings' billing parties and print sites (TorbezaService invoices)
 //   BillingInfo/SearchBillingInfoByPage, BillingInfo/Save             the invoice titles it is sent (one per INVOICE_TITLE)
 //   BaseInfo/SearchWareHouseByPage                                    WareHouseQueryDTO, the settings' storage locations and warehouses
 //   BaseInfo/SaveAttachment, CopyAttachment, Attachment/SaveSet;
@@ -19,7 +19,7 @@
 //   Udf/SaveUdfRecord, SearchUdfRecord, SearchUdfRecordSetLine        UDF values (one per TTID, TypeName, RecordID) and fields
 //   Calvinix/InsertSerialMiddle, UpdateSerialMiddle, GetSerialMiddle  serial numbers (by GUID; an update sets the fields sent on the kept ones of its BAGCODE)
 //   Api/Synchronization/SyncBatchItemStandard                         item standards (one per ItemGID; kept ones stay unless isCover)
-//   and searches over what the host or a test keeps: owners (SuiteOwner), items, vendors, service providers, holidays by year, time frame
+//   and searches over what the host keeps: owners (the settings' Suite:Owners and SuiteOwner records), items, vendors, service providers, holidays by year, time frame
 //   details by id, countries, package details, tax rates, drivers, car records, departments, product lines, serials.
 using System;
 using System.Collections.Generic;
@@ -41,8 +41,8 @@ namespace SCM.StandIns
         public static void MapConfigrationDataStandIn(this WebApplication app)
         {
             // Invoices: the billing party's data and print sites, the invoice titles.
-            Map(app, "BillingData/SearchBillingDataByPage", v => Paged(SuiteStore.All<SuiteBillingData>(), v), true);
-            Map(app, "BillingData/SearchBillingDataPrintSite", v => Paged(SuiteStore.All<SuiteBillingPrintSite>(), v), true);
+            Map(app, "BillingData/SearchBillingDataByPage", v => Paged(SuiteSettings.BillingParties.Concat(SuiteStore.All<SuiteBillingData>()), v), true);
+            Map(app, "BillingData/SearchBillingDataPrintSite", v => Paged(SuiteSettings.BillingPrintSites.Concat(SuiteStore.All<SuiteBillingPrintSite>()), v), true);
             Map(app, "BillingInfo/SearchBillingInfoByPage", v => Paged(SuiteStore.All<BillingInfoEditDTO>(), v), true);
             Map(app, "BillingInfo/Save", v => Keep(v.ToObject<BillingInfoEditDTO>(), b => b.INVOICE_TITLE) != null);
             // Warehouses (factory and storage location), kept ones and the settings' own.
@@ -78,7 +78,7 @@ namespace SCM.StandIns
             // Master data the host or a test keeps.
             Map(app, "BaseInfo/GetQueryItemModeList", v => Paged(SuiteStore.All<ItemQueryDTO>(), v));
             Map(app, "BaseInfo/SearchItems", v => Paged(SuiteStore.All<ItemQueryDTO>().Select(i => ObjectCopy.To<ItemAllQueryDTO>(i)), v));
-            Map(app, "BaseInfo/GetQueryOwnerModeListNoCache", v => SearchFilter.Apply(SuiteStore.All<SuiteOwner>(), Search(v)));
+            Map(app, "BaseInfo/GetQueryOwnerModeListNoCache", v => SearchFilter.Apply(SuiteSettings.Owners.Concat(SuiteStore.All<SuiteOwner>()), Search(v)));
             Map(app, "BaseInfo/GetQueryVendorModeList", v => Paged(SuiteStore.All<VendorEditDTO>(), v));
             Map(app, "BaseInfo/GetQueryServiceProviderModeList", v => Paged(SuiteStore.All<ServiceProviderQueryDTO>(), v));
             Map(app, "BaseInfo/GetHolidayByYears", v => SuiteStore.All<HolidayQueryDTO>().Where(h => DateTime.TryParse(h.HolidayDate, out var day) && Ids(v).Contains(day.Year.ToString())).ToList());

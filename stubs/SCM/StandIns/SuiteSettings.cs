@@ -9,6 +9,10 @@
 //   "Roles":      [ { "RoleID": "R1", "RoleName": "...", "TTID": "T1" } ],
 //   "Warehouses": [ { "WH_GID": "T1.W1", "WH_ID": "W1", "WH_NAME": "...", "TTID": "T1", "WH_DATABASE": "scmwms", ... } ],
 //   "WarehouseLocations": [ { "FACTORY_ID": "F1", "WAREHOUSE_ID": "L1", "WH_ID": "W1", "WH_GID": "T1.W1", ... } ],
+//   "BillingParties": [ { "BILLING_PARTY": "BP1", "IS_ACTIVE": "Y", "TAX_NUMBER": "...", "INVOICE_INTERFACE_URL": "..." } ],
+//   "BillingPrintSites": [ { "BILLING_PARTY": "BP1", "PRINT_SITE_NO": "PS1", "AUTHORIZED_USERS": "admin" } ],
+//   "Owners":     [ { "OwnerID": "OW1", "OwnerGID": "T1.PUBLIC.OW1", "OwnerName": "..." } ],
+//   "Docks":      [ { "DockId": "D1", "DockName": "..." } ],
 //   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
 //   "CodeNames":  { "TI": "..." },
 //   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } },
@@ -33,6 +37,13 @@ namespace SCM.StandIns
         public static List<WHConfigQueryDTO> Warehouses { get; set; } = new List<WHConfigQueryDTO>();
         /// <summary>The configuration service's storage locations: a factory and location, and the WMS warehouse that keeps them.</summary>
         public static List<SCM.Configration.DTO.Query.WareHouseQueryDTO> WarehouseLocations { get; set; } = new List<SCM.Configration.DTO.Query.WareHouseQueryDTO>();
+        /// <summary>The configuration service's billing parties (the invoices' issuers) and their print sites.</summary>
+        public static List<SuiteBillingData> BillingParties { get; set; } = new List<SuiteBillingData>();
+        public static List<SuiteBillingPrintSite> BillingPrintSites { get; set; } = new List<SuiteBillingPrintSite>();
+        /// <summary>The configuration service's owners (cargo owners of the tenant).</summary>
+        public static List<SuiteOwner> Owners { get; set; } = new List<SuiteOwner>();
+        /// <summary>The appointment system's docks.</summary>
+        public static List<AmsDock> Docks { get; set; } = new List<AmsDock>();
         public static Dictionary<string, string> Urls { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Display names of the suite's codes (SCM.CONSTS.GetCnName).</summary>
         public static Dictionary<string, string> CodeNames { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -52,6 +63,10 @@ namespace SCM.StandIns
             Roles = section.GetSection("Roles").Get<List<SuiteRole>>() ?? new List<SuiteRole>();
             Warehouses = section.GetSection("Warehouses").Get<List<WHConfigQueryDTO>>() ?? new List<WHConfigQueryDTO>();
             WarehouseLocations = section.GetSection("WarehouseLocations").Get<List<SCM.Configration.DTO.Query.WareHouseQueryDTO>>() ?? new List<SCM.Configration.DTO.Query.WareHouseQueryDTO>();
+            BillingParties = section.GetSection("BillingParties").Get<List<SuiteBillingData>>() ?? new List<SuiteBillingData>();
+            BillingPrintSites = section.GetSection("BillingPrintSites").Get<List<SuiteBillingPrintSite>>() ?? new List<SuiteBillingPrintSite>();
+            Owners = section.GetSection("Owners").Get<List<SuiteOwner>>() ?? new List<SuiteOwner>();
+            Docks = section.GetSection("Docks").Get<List<AmsDock>>() ?? new List<AmsDock>();
             Urls = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var url in section.GetSection("Urls").GetChildren())
                 Urls[url.Key] = url.Value;
