@@ -15,9 +15,15 @@ namespace SCM.WMS7.Host
     {
         public Dictionary<string, string> GetConvertDictionary(string param, DTO_WMS_WAREHOUSE_INFO getWhInfo_unity)
         {
+            return GetConvertDictionary(param);
+        }
+
+        /// <summary>The codes of the type in the current warehouse (sys_code_detail), else the settings' codes.</summary>
+        public override Dictionary<string, string> GetConvertDictionary(string param)
+        {
             var codes = new SysCodeSetting(param).Details.Where(d => d.IS_ACTIVE != "N").OrderBy(d => d.SEQ_NO)
                 .ToDictionary(d => d.SYS_CODE, d => d.SYS_CODE_DESCR_CH ?? d.SYS_CODE_DESCR_EN ?? d.SYS_CODE);
-            return codes.Count > 0 ? codes : GetConvertDictionary(param);
+            return codes.Count > 0 ? codes : base.GetConvertDictionary(param);
         }
     }
 

@@ -42,14 +42,14 @@ namespace SCM.StandIns
             data.Put("TT_ID", job.TT_ID);
             var detail = JobBuilder.Create(jobType).WithIdentity(key).UsingJobData(data).Build();
             var builder = TriggerBuilder.Create().WithIdentity(trigger.TRIGGER_NAME, trigger.TRIGGER_GROUP).ForJob(key);
-            if (trigger.START_TIME > 0)
-                builder = builder.StartAt(new DateTimeOffset(trigger.START_TIME.Value, TimeSpan.Zero));
-            else
-                builder = builder.StartNow();
+            // A trigger that started before now runs from now on: the times it would have fired before it was
+            // scheduled are not made up for.
+            var start = trigger.START_TIME > 0 ? new DateTimeOffset(trigger.START_TIME.Value, TimeSpan.Zero) : DateTimeOffset.UtcNow;
+            builder = builder.StartAt(start > DateTimeOffset.UtcNow ? start : DateTimeOffset.UtcNow);
             if (trigger.END_TIME > 0)
                 builder = builder.EndAt(new DateTimeOffset(trigger.END_TIME.Value, TimeSpan.Zero));
             if (!string.IsNullOrWhiteSpace(trigger.CRON_EXPRESSION))
-                builder = builder.WithCronSchedule(trigger.CRON_EXPRESSION);
+                builder = builder.WithCronSchedule(trigger.CRON_EXPRESSION, c => c.WithMisfireHandlingInstructionDoNothing());
             else if (int.TryParse(trigger.REPEAT_INTERVAL, out var interval) && interval > 0)
                 builder = builder.WithSimpleSchedule(s =>
                 {

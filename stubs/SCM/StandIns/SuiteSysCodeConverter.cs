@@ -11,7 +11,7 @@ namespace SCM.StandIns
         public const string Kind = "SysCode";
 
         /// <summary>The codes of the type with their display texts; empty when none are listed.</summary>
-        public Dictionary<string, string> GetConvertDictionary(string type)
+        public virtual Dictionary<string, string> GetConvertDictionary(string type)
         {
             return SuiteSettings.CodesOf(Kind, type);
         }
