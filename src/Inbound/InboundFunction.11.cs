@@ -181,7 +181,7 @@ namespace SCM.WMS7.Service.Inbound
             // The owner's default rule is cached along with the per-SKU rules, because a SKU
             // without its own rule falls back to it below.
             rules_2.Add(cacheOwner.GetOwner(ownerid).PUTAWAY_RULE_ID);
-            var ruleIds = rules_2.Distinct().ToArray();
+            var ruleIds = rules_2.RemoveNull().Distinct().ToArray();
             cacheRule.AddPutawayRules(ruleIds);
             cacheRule.AddPutawayRuleDetails(ruleIds);
             cacheRule.AddPutawayRuleOrderFilters(ruleIds);

@@ -42,6 +42,18 @@ namespace SCM.WMS7.Service.Inbound
         private MessageTool messageTool;
         private MessageTool MessageTool => messageTool ??= unity.Resolve<MessageTool>();
 
+        public PutawayProcessService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.oldUnitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.locData = unity.Resolve<CacheLocationData>();
+            this.baseService = unity.Resolve<BaseService>();
+            this.invTransRecord = unity.Resolve<InvTransRecord>();
+            this.locationManager = unity.Resolve<ILocationManager>();
+        }
+
         /// <summary>
         /// The field is static, so one processor set through the setter is shared by every instance
         /// of this service.

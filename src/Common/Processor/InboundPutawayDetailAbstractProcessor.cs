@@ -159,6 +159,9 @@ namespace SCM.WMS7.Service.Common.Processor
 
         public override void UpdateOrderProcess(List<int> detailStatus)
         {
+            // The step follows the receipt's putaway status, which follows its putaway total: a run that
+            // updates the receipt once at its end (the order processor's UpdateOrderStatus) comes here alone.
+            UpdateReceiptPTStatus();
             receipt_process_list process = CurrentOrderProcess;
             if (Order.PT_STATUS_SC == PutawayStatus.Processing)
             {

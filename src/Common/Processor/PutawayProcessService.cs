@@ -23,6 +23,19 @@ namespace SCM.WMS7.Service.Common.Processor
     {
         IWmsWorkContext unity;
 
+        /// <summary>The work context and the services its fields hold, from the container.</summary>
+        public PutawayProcessService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this._repo = unity.Resolve<CrudRepositoryBase>();
+            this._inboundFunction = unity.Resolve<InboundFunction>();
+            this._whModel = CommonMethod.GetWh(unity);
+            this._inboundInfoService = unity.Resolve<InboundInfoService>();
+            this._inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+        }
+
         UnitOfWork<scmwmsContext> unitOfWork;
 
         public UnitOfWork<scmwmsContext> UnitOfWork 

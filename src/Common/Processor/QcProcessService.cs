@@ -53,6 +53,13 @@ namespace SCM.WMS7.Service.Common.Processor
             this._repo = repo;
             this._unity = unity;
             this._unitOfWork = unitOfWork;
+            this._whModel = CommonMethod.GetWh(unity);
+            this._inboundInfoService = unity.Resolve<InboundInfoService>();
+            this._inboundfunction = unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>();
+            this._user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            this._receiptInfo = unity.Resolve<CacheReceiptInfo>();
+            this._messageTool = unity.Resolve<SCM.WMS7.Service.Tools.MessageTool>();
+            this._inboundCommonMethod = unity.Resolve<SCM.WMS7.Service.Inbound.InboundCommonMethod>();
         }
         private SCM.RoleManage.DTO.WHConfigQueryDTO _whModel;
         private SCM.WMS7.Model.Models.qc _qc;
@@ -195,6 +202,9 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             _qc = qcModel;
             _qcId = _qc?.QC_ID ?? _qcId;
+            // The receipt of the QC order is the one the checks read (_receiptInfo.Receipt, .Process).
+            if (_qc != null)
+                _receiptInfo.Set(_qc.RECEIPT_ID);
         }
 
         /// <summary>

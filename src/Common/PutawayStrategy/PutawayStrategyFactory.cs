@@ -16,7 +16,7 @@ namespace SCM.WMS7.Service.Common.PutawayStrategy
         {
             IPutawayStrategy result;
             // Only PTS10 and PTS12 resolve by their own id; any other strategy id falls back to
-            // the "Default" registration.
+            // the default strategy, registered under NoneStrategy (Tools/ServiceRegister.cs).
             if (strategy.PUTAWAY_STRATEGY_ID.IsIn(
                 SCM.WMS7.DTO.Enum.PutawayStrategy.PTS10.ToString(), // 剩余空间最小上架容器
                 SCM.WMS7.DTO.Enum.PutawayStrategy.PTS12.ToString())) // 货位双伸
@@ -25,7 +25,7 @@ namespace SCM.WMS7.Service.Common.PutawayStrategy
             }
             else
             {
-                result = unity.Resolve<IPutawayStrategy>("Default");
+                result = unity.Resolve<IPutawayStrategy>(SCM.WMS7.DTO.Enum.PutawayStrategy.NoneStrategy.ToString());
             }
 
             // Init runs on every created instance before it is returned, so callers always get a

@@ -98,6 +98,19 @@ namespace SCM.WMS7.Service.Inbound.Qc
         /// 上一步操作的采集记录
         /// </summary>
         qc_detail_history qcHistory;
+
+        /// <summary>The work context and the services its fields hold, from the container.</summary>
+        public InboundQcService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _inboundCommond = unity.Resolve<InboundCommonMethod>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _whModel = CommonMethod.GetWh(unity);
+        }
         #endregion
 
         #region 查询

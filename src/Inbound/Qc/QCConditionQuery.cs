@@ -23,6 +23,12 @@ namespace SCM.WMS7.Service.Inbound.Qc
         Quantum.Framework.IWmsWorkContext unity;
         CrudRepositoryBase repo;
 
+        public QCConditionQuery(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         /// <summary>
         /// 查詢業主是否允許取消ASN收貨
         /// </summary>

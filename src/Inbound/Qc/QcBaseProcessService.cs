@@ -313,11 +313,13 @@ namespace SCM.WMS7.Service.Inbound.Qc
         }
 
         /// <summary>
-        /// The event message of a created QC order: its event code and content are shown nowhere in the tree.
+        /// The event message of a created QC order: none is due. The event codes (Tools/StandardEventCode.cs) have no
+        /// QC-create code (only QC_DETAIL_HISTORY_CONFIRM, which the confirmation registers), and the inbound flow
+        /// processors' own SaveMessage (InboundFlowAbstratorProcessor) is empty by design: the inbound steps show their
+        /// messages where they are handled. So creating the order sends nothing and goes on.
         /// </summary>
         private void SaveMessage()
         {
-            throw new NotSupportedException("QcBaseProcessService.SaveMessage is not in this tree.");
         }
 
         public void SetDataDefault(qc order)

@@ -37,6 +37,12 @@ namespace SCM.WMS7.Service.Inbound.Qc
     {
         public QcProcessService(IWmsWorkContext unity) : base(unity)
         {
+            this._inboundFunction = unity.Resolve<InboundFunction>();
+            this._messageTool = unity.Resolve<MessageTool>();
+            this._inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+            this._invTransRecord = unity.Resolve<InvTransRecord>();
+            this._cacheOwnerInfo = this.ownerData;
+            this.userId = LoginUser?.UserID;
         }
 
         List<qc_detail> _canQcDetails;

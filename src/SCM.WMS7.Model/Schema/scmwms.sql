@@ -2404,8 +2404,8 @@ CREATE TABLE IF NOT EXISTS `event_log` (
   `EVENT_GID` varchar(64) NOT NULL,
   `GROUP` varchar(255) NULL,
   `MERCY_GID` varchar(64) NULL,
-  `MERCY_ID` varchar(64) NULL,
-  `SERIALIZESTRING` varchar(255) NULL,
+  `MERCY_ID` text NULL,
+  `SERIALIZESTRING` longtext NULL,
   `SYSID` varchar(255) NULL,
   `TT_ID` varchar(64) NULL,
   PRIMARY KEY (`EVENT_GID`)
