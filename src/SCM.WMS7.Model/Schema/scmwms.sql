@@ -11930,6 +11930,11 @@ CREATE TABLE IF NOT EXISTS `sys_setting` (
   PRIMARY KEY (`SYS_SETTING_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+-- System settings that the code reads without a null check, at their plain value: SYS-10205 (check the lots a QC
+-- result picks, QcProcessService.CheckQcHistoryLotData) off; SYS-10039 (a whole-receipt palletizing cancel only reopens
+-- the lines, InboundInfoService.CancelPalletized) off.
+INSERT IGNORE INTO `sys_setting` (`SYS_SETTING_ID`, `VALUE`, `VALUE_DEFAULT`, `IS_OWNER`) VALUES ('SYS-10205', 'N', 'N', 'Y'), ('SYS-10039', 'N', 'N', 'Y');
+
 CREATE TABLE IF NOT EXISTS `sys_vas_sku_class` (
   `IS_ACTIVE` varchar(64) NULL,
   `VAS_CLASS_ID` varchar(64) NULL

@@ -254,6 +254,20 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             }
         }
 
+        /// <summary>
+        /// A palletizing cancel (IsForward) takes the line back to the status its quantities give, as the receiving twin
+        /// does (nothing palletized left: the arrival status); palletizing sets the step's status.
+        /// </summary>
+        protected override void UpdateDetailStatus()
+        {
+            if (IsForward)
+            {
+                Detail.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptDetailStatus(Detail.RECEIPT_ID, Detail.LINE_ID, Unity, Detail, usedDetailParam: true);
+                return;
+            }
+            base.UpdateDetailStatus();
+        }
+
         public void SetCancelProcessorData(List<receipt_detail_lpn> data)
         {
             _cancelData = data;
