@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service
                     currentOwner = owners.First(n => n.OWNER_ID == currentReceipt.SKU_OWNER_ID);
 
                     //创建出库单
-                    var order = new ShippingOrderEditDTO();
+                    var order = new ShippingOrderEditDTO { ShippingOrderDetailList = new List<ShippingOrderDetailEditDTO>() };
                     order.WH_ID = currentReceipt.WH_ID;
                     // The order number is the owner's SO prefix followed by the next
                     // "SHIPPING_ORDER" sequence value. A number is drawn for every receipt that
