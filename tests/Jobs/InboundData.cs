@@ -34,6 +34,8 @@ namespace SCM.WMS7.Tests.Jobs
         {
             public string Owner;
             public string Sku;
+            /// <summary>The second SKU of goods made by NewGoodsOfTwo (same owner and pack).</summary>
+            public string Sku2;
             public string Pack;
             public string Loc;
             /// <summary>The owner's receiving location (IN_LOC), where received goods wait for putaway.</summary>
@@ -73,7 +75,61 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
-        /// A putaway rule for the goods' SKU (sku_rule): one line that sends goods to the goods' location
+        /// Goods of two SKUs (Sku and Sku2, one pack) for receipts created through the host: each SKU with its SKU rule
+        /// (no QC, serials or shelf life), the lot template's attribute not shown on screens, the owner's PO flow with
+        /// palletizing, and the number rules of receipts and receiving.
+        /// </summary>
+        public static Goods NewGoodsOfTwo()
+        {
+            var goods = NewGoods();
+            goods.Sku2 = "T" + goods.Sku.Substring(1);
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM)"
+                 + " SELECT OWNER_ID, @s2, @s2, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE, 0, 0, 0, 0, 0, 0, 0, 0 FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s", new { o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
+            Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, 'N', 'N', 'N', 'N', @wh), (@o, @s2, 'N', 'N', 'N', 'N', @wh)",
+                new { o = goods.Owner, s = goods.Sku, s2 = goods.Sku2, wh = Warehouse });
+            Exec("UPDATE lot_template_detail SET LOT_ATTR_WEB_VISIBLE = 'N' WHERE LOT_TEMPLATE_ID = (SELECT LOT_TEMPLATE_ID FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s)", new { o = goods.Owner, s = goods.Sku });
+            Exec("UPDATE owner_rp_setting SET IS_PALLETIZED = 'Y' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            ReceivingRules();
+            NumberRule("RECEIPT", "RE");
+            return goods;
+        }
+
+        /// <summary>A manual PO receipt created through the host (ReceiptAppService): a line of 4 of Sku and one of 3 of Sku2, in eaches.</summary>
+        public static async Task<string> CreateReceipt(HttpClient client, Goods goods)
+        {
+            var created = Assert.Single((JArray)await Post(client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[]
+                {
+                    new
+                    {
+                        OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                        ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } }
+                    }
+                }
+            }));
+            Assert.True((string)created["IS_OK"] == "Y", (string)created["ERROR_MSG"]);
+            return (string)created["DATA_ID"];
+        }
+
+        /// <summary>
+        /// A receipt of the goods created and arrived (or the arrived receiptId), palletized (a pallet holds 2: 2+2 of Sku,
+        /// 2+1 of Sku2) and received onto the owner's receiving location through the host, as the steps up to putaway leave it.
+        /// </summary>
+        public static async Task<string> ReceiveOnPallets(HttpClient client, Goods goods, string receiptId = null)
+        {
+            if (receiptId == null)
+            {
+                receiptId = await CreateReceipt(client, goods);
+                await Post(client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            }
+            foreach (var step in new[] { "ReceiptPalletizedAppService/AutoPalletizedAsPossible", "ReceiptReceivingAppService/AutoReceivingAsPossible" })
+                Assert.All((JArray)await Post(client, step, new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", step + ": " + (string)r["ERROR_MSG"]));
+            return receiptId;
+        }
+
+        /// <summary>
+        /// A putaway rule for the goods' SKUs (sku_rule): one line that sends goods to the goods' location
         /// (TO_LOC), under a configured-rule strategy whose query lists the locations that pass the line.
         /// </summary>
         public static void PutawayRule(Goods goods)
@@ -82,7 +138,9 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO putaway_strategy (PUTAWAY_STRATEGY_ID, IS_ACTIVE, BUSINESS_TYPE, STRATEGY_SQL, RULE_PARAMETER, WH_ID) VALUES (@rule, 'Y', 'Putaway', 'SELECT LOCATION.LOC FROM LOCATION WHERE 1 = 1 @RULE', '@RULE', @wh)", new { rule, wh = Warehouse });
             Exec("INSERT INTO putaway_rule (PUTAWAY_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
             Exec("INSERT INTO putaway_rule_detail (PUTAWAY_RULE_ID, LINE_ID, SEQ_NO, IS_ACTIVE, PUTAWAY_STRATEGY_ID, TO_LOC, LOC_GROUP_MODE, WH_ID) VALUES (@rule, 1, 1, 'Y', @rule, @loc, 'NoneLocGroup', @wh)", new { rule, loc = goods.Loc, wh = Warehouse });
-            Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, PUTAWAY_RULE_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, @rule, 'N', 'N', 'N', 'N', @wh)", new { o = goods.Owner, s = goods.Sku, rule, wh = Warehouse });
+            foreach (var sku in new[] { goods.Sku, goods.Sku2 }.Where(n => n != null))
+                Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, PUTAWAY_RULE_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, @rule, 'N', 'N', 'N', 'N', @wh) ON DUPLICATE KEY UPDATE PUTAWAY_RULE_ID = @rule",
+                    new { o = goods.Owner, s = sku, rule, wh = Warehouse });
         }
 
         /// <summary>A manual PO receipt in the given status with one line of the goods' SKU; without palletizing, its flow has no palletizing step.</summary>

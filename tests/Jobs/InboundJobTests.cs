@@ -22,16 +22,39 @@ namespace SCM.WMS7.Tests.Jobs
             this.host = host;
         }
 
-        [Fact]
-        public async Task I1_a_receipt_is_closed_with_its_lines_and_a_closed_one_is_refused()
+        /// <summary>The receipt's lines in order: the quantity column given and the line status.</summary>
+        private static (decimal, int)[] Lines(string receiptId, string qty)
         {
-            var receiptId = NewReceipt(NewGoods());
+            return Rows("SELECT " + qty + " AS QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId })
+                .Select(l => (Dec(l["QTY"]), Convert.ToInt32(l["RECEIPT_STATUS_SC"]))).ToArray();
+        }
+
+        [Fact]
+        public async Task I1_a_receipt_of_two_lines_is_created_edited_and_closed_and_a_closed_one_is_refused()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var receipt = Assert.Single(Rows("SELECT OWNER_ID, RECEIPT_STATUS_SC, SKU_COUNT, TOTAL_EXPECTED_QTY FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal((goods.Owner, 10, 2m, 7m), ((string)receipt["OWNER_ID"], Convert.ToInt32(receipt["RECEIPT_STATUS_SC"]), Dec(receipt["SKU_COUNT"]), Dec(receipt["TOTAL_EXPECTED_QTY"])));
+            var lines = Rows("SELECT SKU_ID, EXPECTED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (goods.Sku, 4m, 10), (goods.Sku2, 3m, 10) }, lines.Select(l => ((string)l["SKU_ID"], Dec(l["EXPECTED_QTY"]), Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+
+            var edited = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/EditReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { RECEIPT_ID = receiptId, EXTERNAL_RECEIPT_ID = "X" + receiptId, VENDOR_NAME = "V" + receiptId, R_UDF1 = "U" + receiptId } }
+            }));
+            Assert.True((string)edited["IS_OK"] == "Y", (string)edited["ERROR_MSG"]);
+            Assert.Equal("X" + receiptId, Scalar("SELECT EXTERNAL_RECEIPT_ID FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal("V" + receiptId, Scalar("SELECT VENDOR_NAME FROM receipt_trade_partner WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal("U" + receiptId, Scalar("SELECT R_UDF1 FROM receipt_udf WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal(7m, Dec(Scalar("SELECT TOTAL_EXPECTED_QTY FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
 
             await Post(host.Client, "ReceiptService/Close", new { receiptId });
 
             Assert.Equal(150, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
             Assert.NotNull(Scalar("SELECT CLOSED_DATE FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
-            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.All(Rows("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId }), l => Assert.Equal(150, Convert.ToInt32(l["RECEIPT_STATUS_SC"])));
             var again = await TryPost(host.Client, "ReceiptService/Close", new { receiptId });
             Assert.False(again.ok);
             Assert.Contains("Inbound_000198", again.text);
@@ -55,17 +78,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I3_arrival_sets_the_arrived_quantities_and_moves_the_receipt_to_arrived()
+        public async Task I3_arrival_sets_both_lines_arrived_and_the_received_pallets_are_signed_for()
         {
-            var receiptId = NewReceipt(NewGoods(), expected: 5);
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
 
             await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
 
             var receipt = Assert.Single(Rows("SELECT RECEIPT_STATUS_SC, TOTAL_ARRIVED_QTY, ACTUAL_ARRIVAL_DATE FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
             Assert.Equal(20, Convert.ToInt32(receipt["RECEIPT_STATUS_SC"]));
-            Assert.Equal(5m, Dec(receipt["TOTAL_ARRIVED_QTY"]));
+            Assert.Equal(7m, Dec(receipt["TOTAL_ARRIVED_QTY"]));
             Assert.NotNull(receipt["ACTUAL_ARRIVAL_DATE"]);
-            Assert.Equal(5m, Dec(Scalar("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(new[] { 4m, 3m }, Rows("SELECT ARRIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => Dec(l["ARRIVED_QTY"])));
+
+            // Received on its two pallets, the first SKU's line is signed for: one pallet whole, the other in part.
+            await ReceiveOnPallets(host.Client, goods, receiptId);
+            var pallets = Rows("SELECT GUID FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId AND SKU_ID = @sku ORDER BY GUID", new { receiptId, sku = goods.Sku }).Select(h => (string)h["GUID"]).ToArray();
+            var signed = Assert.Single((JArray)await Post(host.Client, "ReceipDetailHistorytSignAppService/CreateReceiptSignAsPossible", new
+            {
+                ReceiptSingDatas = new[] { new { RECEIPT_ID = receiptId, RECEIPT_HISTORY_GUID = pallets[0], SIGN_QTY = 2m }, new { RECEIPT_ID = receiptId, RECEIPT_HISTORY_GUID = pallets[1], SIGN_QTY = 1m } }
+            }));
+            Assert.True((string)signed["IS_OK"] == "Y", (string)signed["ERROR_MSG"]);
+
+            var signs = Rows("SELECT RECEIPT_HISTORY_GUID, RECEIPT_ID, SIGN_QTY, SIGNER FROM receipt_sign_detail WHERE RECEIPT_ID = @receiptId ORDER BY RECEIPT_HISTORY_GUID", new { receiptId });
+            Assert.Equal(new[] { (pallets[0], 2m), (pallets[1], 1m) }, signs.Select(n => ((string)n["RECEIPT_HISTORY_GUID"], Dec(n["SIGN_QTY"]))));
+            Assert.All(signs, n => Assert.Equal("admin", n["SIGNER"]));
+            Assert.Equal(new[] { "已签收", "部分签收" }, pallets.Select(guid => (string)Scalar("SELECT RDH_UDF7 FROM receipt_detail_history WHERE GUID = @guid", new { guid })));
         }
 
         [Fact]
@@ -95,64 +133,99 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I5_an_arrived_receipt_is_palletized_by_its_owners_rule_one_lpn_per_full_pallet()
+        public async Task I5_both_lines_are_palletized_one_lpn_per_full_pallet_and_the_palletizing_is_cancelled()
         {
-            NumberRule("RECEIPT_DETAIL_LPN", "RL");
-            NumberRule("LPN_ID", "LP");
-            var receiptId = NewReceipt(NewGoods(), status: 20, expected: 5);
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
 
             var results = (JArray)await Post(host.Client, "ReceiptPalletizedAppService/AutoPalletizedAsPossible", new { receiptId });
 
-            Assert.DoesNotContain(results, r => (string)r["IS_OK"] == "N");
-            var pallets = Rows("SELECT LPN_ID, PALLETIZED_QTY FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId ORDER BY PALLETIZED_QTY DESC", new { receiptId });
-            Assert.Equal(new[] { 2m, 2m, 1m }, pallets.Select(p => Dec(p["PALLETIZED_QTY"])));
-            Assert.Equal(3, pallets.Select(p => p["LPN_ID"]).Distinct().Count());
-            Assert.Equal(5m, Dec(Scalar("SELECT PALLETIZED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.All(results, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            var pallets = Rows("SELECT SKU_ID, LPN_ID, PALLETIZED_QTY FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID, PALLETIZED_QTY DESC", new { receiptId });
+            Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku, 2m), (goods.Sku2, 2m), (goods.Sku2, 1m) }, pallets.Select(p => ((string)p["SKU_ID"], Dec(p["PALLETIZED_QTY"]))));
+            Assert.Equal(4, pallets.Select(p => p["LPN_ID"]).Distinct().Count());
+            Assert.Equal(new[] { (4m, 50), (3m, 50) }, Lines(receiptId, "PALLETIZED_QTY"));
+            Assert.Equal(50, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+
+            var cancelled = (JArray)await Post(host.Client, "ReceiptPalletizedAppService/AutoCancelPalletizedAsPossible", new { receiptId });
+
+            Assert.All(cancelled, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Empty(Rows("SELECT LPN_ID FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal(new[] { (0m, 20), (0m, 20) }, Lines(receiptId, "PALLETIZED_QTY"));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 50", new { receiptId })));
         }
 
         [Fact]
-        public async Task I7_a_received_pallet_gets_a_putaway_task_to_its_rules_location_and_confirming_it_puts_the_stock_there()
+        public async Task I6_received_pallets_get_a_qc_order_and_a_one_key_good_result_is_confirmed_on_each()
         {
-            ReceivingRules();
-            var goods = NewGoods();
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            var rule = "QR" + goods.Sku;
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+
+            await Post(host.Client, "ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            var details = Rows("SELECT LINE_ID, SKU_ID, QC_QTY FROM qc_detail WHERE QC_ID = @qcId ORDER BY SKU_ID, QC_QTY DESC", new { qcId });
+            Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku, 2m), (goods.Sku2, 2m), (goods.Sku2, 1m) }, details.Select(d => ((string)d["SKU_ID"], Dec(d["QC_QTY"]))));
+
+            await Post(host.Client, "QcAppService/DetailOnekeyConfirm", new { orderIdInfo = new { OrderId = qcId, LineIds = details.Select(d => Dec(d["LINE_ID"])) }, isGood = true, qcResultSc = "OK" });
+
+            var results = Rows("SELECT d.QC_QTY, d.GOOD_QTY, h.QC_QTY AS RESULT_QTY, h.QC_RESULT_SC, h.STATUS_SC FROM qc_detail d JOIN qc_detail_history h ON h.QC_ID = d.QC_ID AND h.QC_LINE_ID = d.LINE_ID WHERE d.QC_ID = @qcId", new { qcId });
+            Assert.Equal(4, results.Count);
+            Assert.All(results, r => Assert.Equal((Dec(r["QC_QTY"]), Dec(r["QC_QTY"]), "OK", 30), (Dec(r["GOOD_QTY"]), Dec(r["RESULT_QTY"]), (string)r["QC_RESULT_SC"], Convert.ToInt32(r["STATUS_SC"]))));
+        }
+
+        [Fact]
+        public async Task I7_two_lines_received_on_two_pallets_each_get_putaway_tasks_to_their_rules_location_and_confirming_puts_the_stock_there()
+        {
+            var goods = NewGoodsOfTwo();
             PutawayRule(goods);
-            var receiptId = NewReceipt(goods, status: 20, expected: 2);
-            await Post(host.Client, "ReceiptPalletizedAppService/AutoPalletizedAsPossible", new { receiptId });
-            await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId });
-            Assert.Equal(2m, OnLoc(goods.Sku, goods.Dock));
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            Assert.Equal((4m, 3m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
 
             var created = (JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId });
 
             Assert.True((string)Assert.Single(created)["IS_OK"] == "Y", (string)created[0]["ERROR_MSG"]);
-            var task = Assert.Single(Rows("SELECT GUID, SUGGEST_LOC, PT_STATUS_SC, PUTAWAY_QTY FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId", new { receiptId }));
-            Assert.Equal(goods.Loc, task["SUGGEST_LOC"]);
-            Assert.Equal(20, Convert.ToInt32(task["PT_STATUS_SC"]));
-            Assert.Equal(2m, Dec(task["PUTAWAY_QTY"]));
+            var tasks = Rows("SELECT SKU_ID, SUGGEST_LOC, PT_STATUS_SC, PUTAWAY_QTY FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID, PUTAWAY_QTY DESC", new { receiptId });
+            Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku, 2m), (goods.Sku2, 2m), (goods.Sku2, 1m) }, tasks.Select(t => ((string)t["SKU_ID"], Dec(t["PUTAWAY_QTY"]))));
+            Assert.All(tasks, t => Assert.Equal((goods.Loc, 20), ((string)t["SUGGEST_LOC"], Convert.ToInt32(t["PT_STATUS_SC"]))));
 
             var confirmed = (JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoConfirmAsPossible", new { receiptId });
 
             Assert.True((string)Assert.Single(confirmed)["IS_OK"] == "Y", (string)confirmed[0]["ERROR_MSG"]);
-            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT PT_STATUS_SC FROM putaway_task_detail WHERE GUID = @guid", new { guid = task["GUID"] })));
-            Assert.Equal(0m, OnLoc(goods.Sku, goods.Dock));
-            var stored = Assert.Single(Rows("SELECT INV_QTY, PUTAWAY_QTY FROM inv_lot_loc_lpn_case WHERE SKU_ID = @sku AND LOC = @loc", new { sku = goods.Sku, loc = goods.Loc }));
-            Assert.Equal(2m, Dec(stored["INV_QTY"]));
-            Assert.Equal(0m, Dec(stored["PUTAWAY_QTY"]));
+            Assert.All(Rows("SELECT PT_STATUS_SC FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId", new { receiptId }), t => Assert.Equal(30, Convert.ToInt32(t["PT_STATUS_SC"])));
+            Assert.Equal((0m, 0m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
+            Assert.Equal((4m, 3m), (OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc)));
+            Assert.Equal(0m, Dec(Scalar("SELECT SUM(PUTAWAY_QTY) FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND LOC = @loc", new { o = goods.Owner, loc = goods.Loc })));
         }
 
         [Fact]
-        public async Task I8_posting_putaway_results_marks_only_the_chosen_tasks_for_sending()
+        public async Task I8_a_putaway_task_is_moved_to_another_location_and_one_is_cancelled_before_the_rest_are_confirmed()
         {
-            var receiptId = NewReceipt(NewGoods(), status: 40);
-            var posted = Key("PT");
-            var other = Key("PT");
-            foreach (var (guid, line) in new[] { (posted, 1), (other, 2) })
-                Exec("INSERT INTO putaway_task_detail (GUID, RECEIPT_ID, LINE_ID, PT_LINE_ID, PT_STATUS_SC, PUTAWAY_RULE_LINE_ID, STATUS_SC, BUOM_QTY, IS_EDI_SYNC_FLG) VALUES (@guid, @receiptId, @line, @line, 30, 0, 30, 5, 'N')",
-                    new { guid, receiptId, line });
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var other = NewGoods().Loc;
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post(host.Client, "ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId });
+            var pallets = Rows("SELECT GUID FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND SKU_ID = @sku ORDER BY LPN_ID", new { receiptId, sku = goods.Sku }).Select(t => (string)t["GUID"]).ToArray();
 
-            await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/PutawayPosting", new { receiptid = receiptId, lineids = posted });
+            await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/ModifyPutawayTask", new { receiptid = receiptId, lineid = pallets[0], loc = other, qty = "2" });
+            await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/CancelPutaway", new { ids = receiptId, lineids = pallets[1] });
 
-            Assert.Equal("T", Scalar("SELECT IS_EDI_SYNC_FLG FROM putaway_task_detail WHERE GUID = @posted", new { posted }));
-            Assert.Equal("N", Scalar("SELECT IS_EDI_SYNC_FLG FROM putaway_task_detail WHERE GUID = @other", new { other }));
+            var task = Assert.Single(Rows("SELECT TO_LOC, PUTAWAY_QTY, PT_STATUS_SC FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND SKU_ID = @sku", new { receiptId, sku = goods.Sku }));
+            Assert.Equal((other, 2m, 20), ((string)task["TO_LOC"], Dec(task["PUTAWAY_QTY"]), Convert.ToInt32(task["PT_STATUS_SC"])));
+            Assert.Equal(new[] { 0m, 2m }, Rows("SELECT PUTAWAY_QTY FROM putaway_detail WHERE RECEIPT_ID = @receiptId AND RECEIPT_LINE_ID = 1 ORDER BY PUTAWAY_QTY", new { receiptId }).Select(p => Dec(p["PUTAWAY_QTY"])));
+
+            await Post(host.Client, "ReceiptPutawayAppService/AutoConfirmAsPossible", new { receiptId });
+
+            Assert.Equal((2m, 2m, 0m), (OnLoc(goods.Sku, other), OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku, goods.Loc)));
+            Assert.Equal((3m, 0m), (OnLoc(goods.Sku2, goods.Loc), OnLoc(goods.Sku2, goods.Dock)));
         }
 
         [Fact]
@@ -203,8 +276,18 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I11_a_part_received_receipt_is_split_into_the_received_part_and_a_new_receipt_for_the_rest()
+        public async Task I11_a_receipt_of_two_lines_is_copied_and_a_part_received_one_is_split_into_the_received_part_and_a_new_receipt_for_the_rest()
         {
+            var goods = NewGoodsOfTwo();
+            var original = await CreateReceipt(host.Client, goods);
+
+            await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/CopyReceiptInfo", new { id = original });
+
+            var copy = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE OWNER_ID = @o AND RECEIPT_ID <> @original", new { o = goods.Owner, original });
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @copy", new { copy })));
+            Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku2, 3m) }, Rows("SELECT SKU_ID, EXPECTED_QTY FROM receipt_detail WHERE RECEIPT_ID = @copy ORDER BY LINE_ID", new { copy })
+                .Select(l => ((string)l["SKU_ID"], Dec(l["EXPECTED_QTY"]))));
+
             var receiptId = NewReceipt(NewGoods(), status: 35, expected: 5, received: 2);
 
             await Post(host.Client, "ReceiptService/Split", new { receiptId });
