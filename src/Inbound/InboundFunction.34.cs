@@ -122,12 +122,15 @@ namespace SCM.WMS7.Service.Inbound
         }
 
         /// <summary>
-        /// New line ids (count of them) of a receipt for lines of that warehouse and customs status; whether rows are
-        /// inserted for them and with which fields is shown nowhere in the tree.
+        /// count new line ids of the receipt, after its highest line id (as ReceiptProcessService.CreateDetail numbers new
+        /// lines): the caller (MIVETROService.GenerateReceiptData) gives its new line the id and saves it itself, so no row
+        /// is inserted here; the warehouse and customs status describe that line and choose no other numbering.
         /// </summary>
         public decimal[] GenerateReceiptDetailData(string receiptId, string whId, string customsStatus, int count)
         {
-            throw new NotSupportedException("InboundFunction.GenerateReceiptDetailData is not in this tree.");
+            var maxLineId = _unity.Resolve<CrudRepositoryBase>().GetQueryableByQuery<receipt_detail>(n => n.RECEIPT_ID == receiptId, false)
+                .Select(n => (decimal?)n.LINE_ID).Max() ?? 0;
+            return Enumerable.Range(1, Math.Max(count, 0)).Select(i => maxLineId + i).ToArray();
         }
 
         /// <summary>

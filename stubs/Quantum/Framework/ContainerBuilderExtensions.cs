@@ -78,14 +78,18 @@ namespace Quantum.Framework
         private static readonly IConstructorSelector Constructors = new LongestConstructorSelector();
 
         /// <summary>
-        /// The constructor with the most parameters the container can fill; where two such constructors tie
+        /// The constructor with the most parameters the container can fill (of ProcessStepManager's, the one it can build,
+        /// not a longer one taking values no registration gives); where two such constructors tie
         /// (CacheLocationData(CrudRepositoryBase) and CacheLocationData(IWmsWorkContext)), the one that takes the work context.
+        /// When none can be filled, the longest, so that the container names what it lacks.
         /// </summary>
         private sealed class LongestConstructorSelector : IConstructorSelector
         {
             public BoundConstructor SelectConstructorBinding(BoundConstructor[] constructorBindings, IEnumerable<global::Autofac.Core.Parameter> parameters)
             {
-                var longest = constructorBindings.GroupBy(c => c.TargetConstructor.GetParameters().Length).OrderByDescending(g => g.Key).First().ToArray();
+                var buildable = constructorBindings.Where(c => c.CanInstantiate).ToArray();
+                var candidates = buildable.Length > 0 ? buildable : constructorBindings;
+                var longest = candidates.GroupBy(c => c.TargetConstructor.GetParameters().Length).OrderByDescending(g => g.Key).First().ToArray();
                 return longest.FirstOrDefault(c => c.TargetConstructor.GetParameters().Any(p => p.ParameterType == typeof(IWmsWorkContext))) ?? longest[0];
             }
         }

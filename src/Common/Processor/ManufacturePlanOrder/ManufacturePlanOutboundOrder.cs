@@ -29,10 +29,25 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
     public class ManufacturePlanOutboundOrder : ManufacturePlanVASOrder
     {
         /// <summary>
-        /// Must be set before Generate runs; Generate loads skus and lot template details into it
+        /// The work context's owner cache: Generate loads skus and lot template details into it
         /// and then reads them back.
         /// </summary>
-        CacheOwnerInfo onwerInfo;
+        CacheOwnerInfo onwerInfo => _onwerInfo ??= _unity.Resolve<CacheOwnerInfo>();
+        CacheOwnerInfo _onwerInfo;
+
+        /// <summary>The maker of a plan (ManufacturePlanOrderBuild creates it and calls Init).</summary>
+        public ManufacturePlanOutboundOrder()
+        {
+        }
+
+        /// <summary>
+        /// As the container builds it for BaseInfoService.SubmitManufactureRequirement, which generates requirements
+        /// from shipping orders without a plan: set up on the work context alone.
+        /// </summary>
+        public ManufacturePlanOutboundOrder(IWmsWorkContext unity)
+        {
+            Init(unity, null);
+        }
         /// <summary>
         /// Takes the order's lines in New, PartAllocated or PartStockup status. Returns an empty
         /// list when no line matches.
