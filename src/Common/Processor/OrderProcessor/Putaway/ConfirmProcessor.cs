@@ -256,5 +256,14 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
         protected override void UpdateOrderInfo()
         {
         }
+
+        /// <summary>
+        /// The receipt's putaway total takes the run's quantity once at its end (the lines ran with SyncUpdateOrder
+        /// false), as the receiving twin hands its total to its detail processor: added on confirm, taken off on cancel.
+        /// </summary>
+        protected override void UpdateOrderInfo(decimal totalQty)
+        {
+            detailProcessor.UpdateReceiptInfo(totalQty);
+        }
     }
 }
