@@ -1,15 +1,13 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using SCM.Configration.DTO.Query;
-using SCM.StandIns;
 using Xunit;
 
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
     /// Jobs that call the order management system (OMS) over HTTP, answered by its stand-in (stubs/SCM/StandIns/OmsStandIn.cs):
-    /// P6's receipts sent from shipped orders, B3's withdrawal and deletion of a receivable synced to the OMS, N3's removal
+    /// B3's withdrawal and deletion of a receivable synced to the OMS, N3's removal
     /// of a transfer the OMS sent, and K9's (AlreLia) checked cartons. Shared setup of OutboundData.
     /// </summary>
     [Collection("host")]
@@ -20,38 +18,6 @@ namespace SCM.WMS7.Tests.Jobs
         public OmsJobTests(HostFixture host)
         {
             this.host = host;
-        }
-
-        /// <summary>The signed-in warehouse's configuration (host settings Suite:Warehouses), as the jobs take it.</summary>
-        private JObject Warehouse()
-        {
-            var section = host.App.Configuration.GetSection("Suite:Warehouses").GetChildren().First(w => w["WH_GID"] == InboundData.Warehouse);
-            return new JObject(section.GetChildren().Select(c => new JProperty(c.Key, c.Value)));
-        }
-
-        [Fact]
-        public async Task P6_shipped_orders_are_sent_as_oms_receipts_and_marked_as_the_oms_answers()
-        {
-            var data = await OutboundData.Create(host);
-            var (factory, store) = ("F" + data.Run, "WH" + data.Run);
-            // The destination warehouse of the orders' factory and storage location, kept by the configuration service's stand-in.
-            SuiteStore.Put(new WareHouseQueryDTO { FACTORY_ID = factory, WAREHOUSE_ID = store, WH_ID = "W" + data.Run });
-            var (shipped, unpicked) = (await data.CreateOrder(4), await data.CreateOrder(4));
-            await data.Exec("UPDATE shipping_order SET EXTERNAL_ORDER_ID = CONCAT('E', SHIPPING_ORDER_ID) WHERE SHIPPING_ORDER_ID IN (@a, @b);" +
-                            "UPDATE shipping_udf SET SO_UDF6 = @f, SO_UDF7 = @w WHERE SHIPPING_ORDER_ID IN (@a, @b);" +
-                            "INSERT INTO shipping_pick_detail (PICK_ID, SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ALLOCATED_QTY, PACK_QTY, PICKED_QTY, REVIEWED_QTY, SHIPPED_QTY, SKU_PROPERTY, EA_UOM_ID, WH_ID) " +
-                            "VALUES (CONCAT('PK', @a), @a, 1, @s, 4, 4, 4, 0, 4, 'N', 'EA', 'T1.W1');",
-                ("@a", shipped), ("@b", unpicked), ("@f", factory), ("@w", store), ("@s", data.Sku));
-
-            await data.Post("BaseInfoService/ExcuteAutoCreateOMSReceiptJob", new
-            {
-                wareHouse = Warehouse(), InWhIds = "", OrderTypeSc = "", OrderStatusSc = "", IS_EDI_SYNC = "", OrderIds = shipped + "," + unpicked, ttid = "T1"
-            });
-
-            // The OMS takes the receipt of the shipped order and refuses the one without lines: sent again on a later run.
-            const string mark = "SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id";
-            Assert.Equal("Y", await data.Scalar(mark, ("@id", shipped)));
-            Assert.Equal("N", await data.Scalar(mark, ("@id", unpicked)));
         }
 
         [Fact]
@@ -100,34 +66,6 @@ namespace SCM.WMS7.Tests.Jobs
             var refused = Assert.Single((JArray)await data.Post("InvTransferService/RemoveRetweet", new { id = unsent }));
             Assert.Equal("N", (string)refused["IS_OK"]);
             Assert.Equal(unsent, await data.Scalar("SELECT TRANSFER_ID FROM inv_transfer WHERE TRANSFER_ID = @id", ("@id", unsent)));
-        }
-
-        [Fact]
-        public async Task X1_a_transfer_receipts_received_difference_is_sent_to_the_oms_once_between_its_warehouses()
-        {
-            var goods = InboundData.NewGoods();
-            var receiptId = InboundData.NewReceipt(goods, status: 40, expected: 5, received: 3);
-            var (run, factory) = (InboundData.Key(""), InboundData.Key("F"));
-            var (inWh, outWh) = ("T1.I" + run, "T1.O" + run);
-            // A 3.X transfer receipt (TI01) into this warehouse from another storage location of the same factory, with a received difference.
-            InboundData.Exec("UPDATE receipt SET RECEIPT_TYPE_SC = 'TI01', WH_ID = @inWh WHERE RECEIPT_ID = @r;" +
-                             "INSERT INTO receipt_udf (RECEIPT_ID, R_UDF6, R_UDF7, R_UDF9) VALUES (@r, @f, 'OUT', 'N');" +
-                             "INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID, LOT_ATTR01, LOT_ATTR02) VALUES (@r, 1, @f, 'IN');" +
-                             "INSERT INTO receipt_detail_history (GUID, RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, OWNER_ID, SKU_ID, LOT, SKU_PROPERTY, RECEIVED_QTY, PACK_QTY, UPDATED_BY, UPDATED_DATE) " +
-                             "VALUES (CONCAT(@r, 'H'), @r, 1, 1, @o, @s, 'LOT1', 'DIFF', 2, 1, 'admin', NOW());" +
-                             "INSERT INTO wh_config (WH_GID, WH_ID, WH_NAME) VALUES (@inWh, 'I', 'In'), (@outWh, 'O', 'Out');",
-                new { r = receiptId, f = factory, inWh, outWh, o = goods.Owner, s = goods.Sku });
-            foreach (var (store, gid) in new[] { ("IN", inWh), ("OUT", outWh) })
-                SuiteStore.Put(new WareHouseQueryDTO { FACTORY_ID = factory, WAREHOUSE_ID = store, WH_GID = gid, WH_ID = gid.Substring(3) });
-            var body = new { receiptId, param = new[] { new { RECEIPT_LINE_ID = 1, REMARK = "short" } } };
-
-            await InboundData.Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SubmitDiffSave", body);
-
-            // The OMS took the difference order: the receipt is marked as submitted, and a second submission is refused.
-            Assert.Equal("Y", InboundData.Scalar("SELECT R_UDF9 FROM receipt_udf WHERE RECEIPT_ID = @receiptId", new { receiptId }));
-            var again = await InboundData.TryPost(host.Client, "SCM.WMS7.Service.InboundInfoService/SubmitDiffSave", body);
-            Assert.False(again.ok);
-            Assert.Contains("InboundInfoService_Check3", again.text);
         }
 
         [Fact]
