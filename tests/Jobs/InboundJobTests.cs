@@ -203,6 +203,10 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((0m, 0m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
             Assert.Equal((4m, 3m), (OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc)));
             Assert.Equal(0m, Dec(Scalar("SELECT SUM(PUTAWAY_QTY) FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND LOC = @loc", new { o = goods.Owner, loc = goods.Loc })));
+            // The whole receipt is put away: its putaway total and status, and its putaway step, complete.
+            var receipt = Assert.Single(Rows("SELECT TOTAL_RECEIVED_QTY, TOTAL_PUTAWAY_QTY, PT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal((7m, 7m, 30), (Dec(receipt["TOTAL_RECEIVED_QTY"]), Dec(receipt["TOTAL_PUTAWAY_QTY"]), Convert.ToInt32(receipt["PT_STATUS_SC"])));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 60", new { receiptId })));
         }
 
         [Fact]
