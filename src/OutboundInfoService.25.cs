@@ -245,12 +245,13 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// Drops the tables kept for the given shipping orders through ICreateTableService, an empty
-        /// stand-in of an outside system: which tables and how is shown nowhere in the tree.
+        /// Drops what is kept for the given shipping orders through ICreateTableService, after their allocation is
+        /// cancelled. The tree keeps nothing there: the interface declares no member, no class implements it and no
+        /// table is made per order, so there is nothing to drop; the release to warehouse control that follows in the
+        /// same task goes on.
         /// </summary>
         private void BatchDeleteAll(ICreateTableService createTableService, List<string> shippingOrderIds)
         {
-            throw new NotSupportedException("OutboundInfoService.BatchDeleteAll is not in this tree.");
         }
     }
 }

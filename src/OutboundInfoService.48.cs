@@ -326,12 +326,27 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// Notifies the change of the given orders (通知改变的订单) with a message, table name and two flags:
-        /// whom it notifies and what the flags mean is shown nowhere in the tree.
+        /// Records the change of the given orders (通知改变的订单) as their operation log, as the siblings of the
+        /// same signature do (LoadOrderService.OperationLog, WaveStockupService.OperationLog): one operation row per
+        /// order of the table's type (tableName) with the message, marked failed unless isSuccess, saved at once
+        /// with isCommit. A logging failure never fails the cancel.
         /// </summary>
-        private void NotityALL(List<string> orderIds, string message, string tableName, bool flag1, bool flag2)
+        private void NotityALL(List<string> orderIds, string message, string tableName, bool isCommit, bool isSuccess)
         {
-            throw new NotSupportedException("OutboundInfoService.NotityALL is not in this tree.");
+            try
+            {
+                var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
+                service.AddOperationInfoNew(orderIds, isSuccess ? string.Empty : "BaseInfoService_000216", "Outbound_000488", string.Empty, message, tableName, CommonMethod.GetWhGid(_unity));
+                service.InsertOperation();
+                if (isCommit)
+                {
+                    service.Save();
+                }
+            }
+            catch (Exception ex)
+            {
+                Quantum.FrameWorkCore.Log.LogEx.LogDebug(ex.Message);
+            }
         }
     }
 }

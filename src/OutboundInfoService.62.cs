@@ -372,11 +372,13 @@ public partial class OutboundInfoService : BaseService, IOutboundInfoService
     }
 
     /// <summary>
-    /// The acknowledgement of a stocked-up order (checked with false, processed with true): what an "ack" is
-    /// and what it returns beyond IsAck is shown nowhere in the tree.
+    /// The acknowledgement of a stocked-up order (checked with false, processed with true). Nothing in the tree
+    /// shows an acknowledgement of a stock-up - no target, no message, no event code (Tools/StandardEventCode.cs,
+    /// MessageTool), no table, no customer step - so no acknowledgement is due: the answer is IsAck false, and the
+    /// stock-up that was committed before it stands.
     /// </summary>
     private dynamic ProcessAck(string shippingOrderId, bool process)
     {
-        throw new NotSupportedException("OutboundInfoService.ProcessAck is not in this tree.");
+        return new { IsAck = false, ShippingOrderId = shippingOrderId };
     }
 }

@@ -96,6 +96,7 @@ namespace SCM.WMS7.Service
             onwerInfo = unity.Resolve<CacheOwnerInfo>();
             unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            _iThreeCarrierInterfaceService = unity.Resolve<IThreeCarrierInterfaceService>();
         }
         /// <summary>
         /// 手动拣货: picks the given allocated pick lines (the quantity per PICK_ID from picHtyDic when

@@ -194,10 +194,8 @@ namespace SCM.WMS7.Service
                     _punitOfWork.Commit(true);
 
                     #region =======更新复核明细为完成=====================
-                    // Takes one shipping_order_detail row for the order, and its LINE_ID drives
-                    // both the status update and the billing run. An order with several detail
-                    // lines gets only one of them updated here.
-                    var orderDetail = _baseRepository.Get<shipping_order_detail>(t => t.SHIPPING_ORDER_ID == shippingOrderId, false);
+                    // The scanned pick's own order line drives both the status update and the billing run.
+                    var orderDetail = _baseRepository.Get<shipping_order_detail>(t => t.SHIPPING_ORDER_ID == shippingOrderId && t.LINE_ID == pickDetail.ORDER_LINE_ID, false);
                     var num = orderDetail.LINE_ID;
                     UpdateOrderDetialStatusByReview(shippingOrderId, num, 1, OrderStatus.Reviewed);
                     #endregion
@@ -206,6 +204,9 @@ namespace SCM.WMS7.Service
 
                     var processor = _unity.Resolve<ShippingProcessor>();
                     processor.SetProcessData(shippingOrderId, num, true, true);
+                    // The pick is shipped as it is reviewed, while the order's other lines may still wait for
+                    // their review: the review-step check of a whole shipment (Processor_000106) is skipped.
+                    processor.SetOptions(new ShippingOrderOptions { IsCheckOrderStatus = false });
                     processor.Exceute(new List<shipping_pick_detail> { pickDetail });
 
                     #endregion

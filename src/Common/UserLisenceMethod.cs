@@ -43,6 +43,15 @@ namespace SCM.WMS7.Service.Common
         private string userId;
         private CacheManagerEx cache;
 
+        /// <summary>
+        /// Made by the container (UserLisenseService resolves it): the work context and its cache.
+        /// </summary>
+        public UserLisenceMethod(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.cache = unity.Resolve<CacheManagerEx>();
+        }
+
         #region 判断登录人是否有授权
         /// <summary>
         /// 检查当前登录人是否有授权

@@ -137,13 +137,49 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
-        /// Tells the old TMS the packing material use type (area) of the order's pick details on
-        /// allocation or its cancel. The TMS endpoint and the data it takes are not shown in this
-        /// tree.
+        /// 调用老TMS拣货/上架包材使用类型: tells the TMS, through its web API client, the areas its pick details are
+        /// picked from (the pick location's zone and the zone's areas), one call per order, on allocation
+        /// (operateType Allocate) or its cancel (CancelAllocate, with the picks that are left). The TMS answers the
+        /// order id; a refusal is thrown by the client.
         /// </summary>
         public void WmsPickDetailAreaIdToTms(List<string> orderIds, string operateType = "")
         {
-            throw new NotSupportedException("MivirioService.WmsPickDetailAreaIdToTms is not in this tree.");
+            if (orderIds == null || orderIds.Count == 0)
+            {
+                return;
+            }
+            var picks = _repo.GetQueryableByQuery<shipping_pick_detail>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), false)
+                .Select(n => new { n.SHIPPING_ORDER_ID, n.PICK_ID, n.SKU_ID, n.LOC, n.ALLOCATED_QTY, n.PICKED_QTY }).ToList();
+            var locs = picks.Select(n => n.LOC).Distinct().ToList();
+            var locZones = _repo.GetQueryableByQuery<location>(n => locs.Contains(n.LOC), false)
+                .Select(n => new { n.LOC, n.ZONE_ID }).ToList().ToDictionary(n => n.LOC, n => n.ZONE_ID);
+            var zoneIds = locZones.Values.Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
+            var zoneAreas = _repo.GetQueryableByQuery<area_detail>(n => zoneIds.Contains(n.ZONE_ID), false)
+                .Select(n => new { n.ZONE_ID, n.AREA_ID }).ToList();
+            var client = new SCM.WMS7.Proxy.ThirdParty.TMSWebApiServiceClient();
+            foreach (var orderId in orderIds.Distinct())
+            {
+                var details = picks.Where(n => n.SHIPPING_ORDER_ID == orderId).Select(n =>
+                {
+                    var zoneId = n.LOC != null && locZones.TryGetValue(n.LOC, out var zone) ? zone : null;
+                    return new
+                    {
+                        n.PICK_ID,
+                        n.SKU_ID,
+                        n.LOC,
+                        ZONE_ID = zoneId,
+                        AREA_ID = string.Join(",", zoneAreas.Where(a => a.ZONE_ID == zoneId).Select(a => a.AREA_ID).Distinct()),
+                        QTY = n.ALLOCATED_QTY.GetValueOrDefault() + n.PICKED_QTY.GetValueOrDefault()
+                    };
+                }).ToList();
+                client.Push<string, object>("Customization/WmsPickDetailAreaIdToTms", new
+                {
+                    ORDER_ID = orderId,
+                    OPERATE_TYPE = operateType,
+                    DETAILS = details,
+                    tk = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID()
+                });
+            }
         }
     }
 }

@@ -284,6 +284,14 @@ namespace SCM.WMS7.Service.Outbound
         {
             // Set before Create so the shared create path knows it is building from a pick order.
             _isCreateOrder = true;
+            // Unless a customer was set (SetData), the container takes the customer of the picks' orders, which
+            // AddDetails then checks every pick against.
+            if (string.IsNullOrEmpty(_customerId))
+            {
+                var shippingOrderIds = details.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+                _customerId = _repo.GetQueryableByQuery<v_shipping_list>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID))
+                    .Select(n => n.CUSTOMER_ID).FirstOrDefault();
+            }
 
             var stringid = Create(BuildPickOrder(), isAppointId);
 

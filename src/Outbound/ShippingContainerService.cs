@@ -105,6 +105,8 @@ namespace SCM.WMS7.Service.Outbound
             _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             _repo = unity.Resolve<WMSCrudRepository>();
             _shippingContainerBindType = new SysCodeSetting(SysCodeSetting.CONTAINER_BINDING_TYPE, unity);
+            _shippingContainerStatus = new SysCodeSetting(SysCodeSetting.SHIPPING_CONTAINER_STATUS, unity);
+            whModel = CommonMethod.GetWh(unity);
         }
 
         /// <summary>

@@ -29,6 +29,9 @@ namespace SCM.WMS7.Tests.Jobs
 
         public string Sku => "S" + Run;
 
+        /// <summary>The owner's second SKU (same pack and allocate rule), for the orders of two lines.</summary>
+        public string Sku2 => "T" + Run;
+
         public string Pack => "P" + Run;
 
         private OutboundData(HostFixture host)
@@ -48,17 +51,17 @@ namespace SCM.WMS7.Tests.Jobs
             await data.Exec("INSERT INTO pack (PACK_ID, WH_ID) VALUES (@p, 'T1.W1');" +
                             "INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES " +
                             "(@p, '1', 1, 1, 'EA', 'EA', 1, 'T1.W1'), (@p, '3', 10, 10, 'CS', 'CS', 10, 'T1.W1');" +
-                            "INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) VALUES (@o, @s, @p, 'Y', 'T1.W1', @s);" +
+                            "INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) VALUES (@o, @s, @p, 'Y', 'T1.W1', @s), (@o, @s2, @p, 'Y', 'T1.W1', @s2);" +
                             "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');" +
                             "INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');" +
-                            "INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) VALUES (@o, @s, @o);" +
+                            "INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) VALUES (@o, @s, @o), (@o, @s2, @o);" +
                             "INSERT INTO owner_op_setting (OOPS_GUID, OWNER_ID, ORDER_TYPE_SC, IS_ACTIVE, IS_MANUL, WH_ID, IS_REVIEW, IS_LOADING, IS_WAVE, IS_STOCKUP, IS_HANDOVER, IS_WEIGHT) " +
                             "VALUES (@o, @o, @t, 'Y', 'Y', 'T1.W1', 'N', 'N', 'N', 'N', 'N', 'N');" +
                             "INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES " +
                             "(CONCAT(@o, '-10'), @o, 10, 10, 'T1.W1'), (CONCAT(@o, '-20'), @o, 20, 20, 'T1.W1'), " +
                             "(CONCAT(@o, '-30'), @o, 30, 30, 'T1.W1'), (CONCAT(@o, '-60'), @o, 60, 40, 'T1.W1'), " +
                             "(CONCAT(@o, '-150'), @o, 150, 50, 'T1.W1'), (CONCAT(@o, '-160'), @o, 160, 60, 'T1.W1');",
-                ("@p", data.Pack), ("@o", data.Owner), ("@s", data.Sku), ("@t", OrderType));
+                ("@p", data.Pack), ("@o", data.Owner), ("@s", data.Sku), ("@s2", data.Sku2), ("@t", OrderType));
             foreach (var type in new[] { "OrderStatus", "ExecuteOpStep" })
                 foreach (var code in new[] { "10", "20", "30", "60", "150", "160" })
                     Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
@@ -87,11 +90,46 @@ namespace SCM.WMS7.Tests.Jobs
             return id;
         }
 
+        /// <summary>A new SO of the owner with two lines: qty1 of the SKU (line 1) and qty2 of the second SKU (line 2).</summary>
+        public async Task<string> CreateOrder(decimal qty1, decimal qty2)
+        {
+            var orderId = "SO" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpper();
+            Assert.Equal(orderId, (string)await Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = orderId,
+                OWNER_ID = Owner,
+                ORDER_TYPE_SC = OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = Sku, ORDER_QTY = qty1 }, new { SKU_ID = Sku2, ORDER_QTY = qty2 } }
+            }));
+            return orderId;
+        }
+
+        /// <summary>A new order of two lines (qty1 of the SKU, qty2 of the second), allocated through AllocationAppService.AutoAllocateAsPossible.</summary>
+        public async Task<string> AllocatedOrder(decimal qty1, decimal qty2)
+        {
+            var orderId = await CreateOrder(qty1, qty2);
+            Assert.Contains(((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId })), r => (string)r["IS_OK"] == "Y");
+            return orderId;
+        }
+
+        /// <summary>A new order of two lines, allocated and its picks confirmed (ShippingPickService.ConfirmPick); its pick ids.</summary>
+        public async Task<(string orderId, string[] picks)> PickedOrder(decimal qty1, decimal qty2)
+        {
+            var orderId = await AllocatedOrder(qty1, qty2);
+            var picks = Picks(orderId);
+            Assert.All((JArray)await Post("ShippingPickService/ConfirmPick", new { pickIds = picks }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            return (orderId, picks);
+        }
+
         public string Loc => "L" + Run;
 
         public string Lot => "LOT" + Run;
 
         public string Lpn => "LPN" + Run;
+
+        public string Lot2 => "LOU" + Run;
+
+        public string Lpn2 => "LPM" + Run;
 
         /// <summary>
         /// Stock of the SKU that the allocation finds: qty on the owner's LPN in a location of its own (status OK), and
@@ -103,8 +141,13 @@ namespace SCM.WMS7.Tests.Jobs
                        "INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot, CONCAT('K', @lot), @o, @o, @s, @p, NOW());" +
                        "INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot, @o, @s, @q, 0, 0, 0, 0, 0, 0);" +
                        "INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE) " +
-                       "VALUES (@lot, CONCAT('K', @lot), @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());",
-                ("@l", Loc), ("@lot", Lot), ("@lpn", Lpn), ("@o", Owner), ("@s", Sku), ("@p", Pack), ("@q", qty));
+                       "VALUES (@lot, CONCAT('K', @lot), @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());" +
+                       // The second SKU: the same quantity on a lot and LPN of its own, in the same location.
+                       "INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot2, CONCAT('K', @lot2), @o, @o, @s2, @p, NOW());" +
+                       "INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot2, @o, @s2, @q, 0, 0, 0, 0, 0, 0);" +
+                       "INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE) " +
+                       "VALUES (@lot2, CONCAT('K', @lot2), @l, @lpn2, '*', @o, @o, @s2, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());",
+                ("@l", Loc), ("@lot", Lot), ("@lpn", Lpn), ("@lot2", Lot2), ("@lpn2", Lpn2), ("@o", Owner), ("@s", Sku), ("@s2", Sku2), ("@p", Pack), ("@q", qty));
             InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
             InboundData.NumberRule("INV_TRANS", "TR");
         }
@@ -202,6 +245,24 @@ namespace SCM.WMS7.Tests.Jobs
         public System.Collections.Generic.Dictionary<string, object> StockLine(string loc)
         {
             return StockData.Line(Lot, loc, Lpn);
+        }
+
+        /// <summary>The quantities of the second SKU's stock line on the location, null when it has none.</summary>
+        public System.Collections.Generic.Dictionary<string, object> StockLine2(string loc)
+        {
+            return StockData.Line(Lot2, loc, Lpn2);
+        }
+
+        /// <summary>A column of the order's line (shipping_order_detail), as a decimal.</summary>
+        public decimal Line(string orderId, decimal lineId, string column)
+        {
+            return Convert.ToDecimal(InboundData.Scalar($"SELECT {column} FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @orderId AND LINE_ID = @lineId", new { orderId, lineId }));
+        }
+
+        /// <summary>The status (PROCESS_STATUS) of the order's step (EXECUTE_OPSTEP_SC).</summary>
+        public int Step(string orderId, int step)
+        {
+            return Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = @step", new { orderId, step }));
         }
 
         /// <summary>POST /api/{path} with a JSON body; asserts success and gives the parsed answer (null when empty).</summary>

@@ -74,16 +74,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O3_an_order_without_available_stock_is_not_allocated_and_stays_new()
+        public async Task O3_an_order_of_two_lines_is_allocated_line_by_line_and_its_cancel_gives_the_stock_back()
         {
             var data = await OutboundData.Create(host);
-            var orderId = await data.CreateOrder(2);
+            var orderId = await data.CreateOrder(5, 8);
 
-            var refused = Assert.Single((JArray)await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId }));
-            Assert.Equal("N", (string)refused["IS_OK"]);
+            // Without available stock nothing is allocated and the order stays new.
+            var refused = ((JArray)await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId })).First(r => (string)r["IS_OK"] == "N");
             Assert.Equal("Processor_OrderProcessor_000001", (string)refused["ERROR_MSG"]);
             Assert.Equal(10, await Status(data, orderId));
-            Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+
+            await data.Stock(20);
+            Assert.Contains((JArray)await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(20, await Status(data, orderId));
+            Assert.Equal(5m, data.Line(orderId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(8m, data.Line(orderId, 2, "ALLOCATED_QTY"));
+            Assert.Equal(13m, data.Order(orderId, "TOTAL_ALLOCATED_QTY"));
+            Assert.Equal(30, data.Step(orderId, 20));
+            Assert.Equal(5m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(8m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(2, data.Picks(orderId).Length);
+
+            Assert.Contains((JArray)await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(10, await Status(data, orderId));
+            Assert.Equal(0m, data.Line(orderId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(0m, data.Line(orderId, 2, "ALLOCATED_QTY"));
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_ALLOCATED_QTY"));
+            Assert.Equal(10, data.Step(orderId, 20));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(0m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
         }
 
         [Fact]

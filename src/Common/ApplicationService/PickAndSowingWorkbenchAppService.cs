@@ -298,6 +298,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// <summary>The workbench service this application service drives.</summary>
         private IPickAndSowingWorkbenchService GetService()
         {
+            // Unless a caller set another factory, the workbench takes its orders from the shipping
+            // orders (ShippingOrderDataSource, the data source the tree implements) through the
+            // registered factory.
+            if (dataSourceFactory == null)
+            {
+                dataSourceFactory = this.unity.Resolve<IDataSourceFactory>();
+                dataSourceFactory.Init(typeof(ShippingOrderDataSource));
+            }
             return this.unity.Resolve<IPickAndSowingWorkbenchService>();
         }
     }

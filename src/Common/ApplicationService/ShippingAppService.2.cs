@@ -245,8 +245,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                  },
                  // 批量执行取消发货
                  (updateList) => cancelShippingPreProcess.GenerateData(updateList),
-                 // ID分组方式
-                 (details) => details.FirstOrDefault().LINE_NO,
+                 // Each line's histories are cancelled through the shipping processor; the quantity given back counts.
+                 (histories) =>
+                 {
+                     shippingProc.SetCancelProcessData(histories);
+                     shippingProc.Cancel(shippingOrderId);
+                     return histories.Sum(n => n.SHIPPED_QTY.GetValueOrDefault());
+                 },
                  shippingProc,
                  false,
                  false

@@ -34,6 +34,22 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private readonly List<shipping_detail_history> sdhs = new List<shipping_detail_history>();
 
         /// <summary>
+        /// Readies the shipping processor for a run over the shared cache, as ShippingByOrderIds does: the batch
+        /// options with the header updated by each order (ProhibitUpdateOrder off), no auto-commit, and the cache
+        /// that the run fills as its related data.
+        /// </summary>
+        private void PrepareShippingProcessor(CacheShippingOrderRelatedData shippingRelatedData, ShippingOrderOptions shippingOrderOptions)
+        {
+            var options = InitOptions();
+            options.IsExecuteDetailTimestamp = false;
+            options.ProhibitUpdateOrder = false;
+            options.IsNoUsingSqlUpdatePick = true;
+            options.shippingCondition = shippingOrderOptions?.shippingCondition;
+            InitProcess(shippingProc, options);
+            shippingProc.SetRelatedData(shippingRelatedData);
+        }
+
+        /// <summary>
         /// 批量发货及备货发货业务
         /// </summary>
         /// <param name="ids">出库单编号集合</param>
@@ -60,6 +76,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             CacheShippingOrderRelatedData shippingRelatedData = new CacheShippingOrderRelatedData();
             // 设置是否使用Track加载数据
             shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
+            PrepareShippingProcessor(shippingRelatedData, null);
             // 按仓库+库存组织+业务ID 查询出库单明细
             List<shipping_order_detail> allDetails = BatchGetAllShippingOrderDetails(ids);
             orders.Select(n => n.SHIPPING_ORDER_ID).ToList().ForEach(orderid =>
@@ -169,6 +186,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             CacheShippingOrderRelatedData shippingRelatedData = new CacheShippingOrderRelatedData();
             // 设置是否使用Track加载数据
             shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
+            PrepareShippingProcessor(shippingRelatedData, shippingOrderOptions);
             foreach (var shippingOrder in shippingOrders)
             {
                 // 按仓库+库存组织+业务ID 查询出库单明细

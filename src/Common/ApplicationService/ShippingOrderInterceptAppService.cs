@@ -128,6 +128,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // ran; it is rejected so the stock is not moved twice.
                 var move = _repo.Get<inv_move>(p => p.EXTERNAL_MOVE_ID == order.SHIPPING_ORDER_ID);
                 CheckInvMoveHasExists(move);
+                // Unless a caller set another process, every pick line of the order is intercepted with its
+                // picked quantity (InterceptOrderPickGenerateDataProcess, the intercept's own pick process).
+                if (generateProcess == null)
+                {
+                    var interceptPicks = Unity.Resolve<Processor.GenerateShippingPickProcess.InterceptOrderPickGenerateDataProcess>();
+                    interceptPicks.Init(shippingOrderId);
+                    generateProcess = interceptPicks;
+                }
                 var picks = generateProcess.GetProcessData();
                 var pickList = picks.Keys.ToList();
                 // Any shipped quantity aborts the whole intercept before anything is undone.

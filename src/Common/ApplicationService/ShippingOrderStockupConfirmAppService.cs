@@ -559,6 +559,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // Taking the pick lock on this order and SKU prevents two pick generations for the
                 // same order and SKU from running together.
                 pickLock.Lock();
+                // With no generator set by the caller, the order's stock-up lines of the SKU that are not done yet
+                // (New, PartStockup) are confirmed whole (DefaultGenerateShippingStockupDetail).
+                if (generateShippingStockup == null)
+                {
+                    int[] uncompletedStockupStatus = { DTO.Enum.OrderStockupStatus.New, DTO.Enum.OrderStockupStatus.PartStockup };
+                    var defaultGenerate = new Processor.GenerateShippingStockupProcess.DefaultGenerateShippingStockupDetail();
+                    defaultGenerate.Init(Unity.Resolve<CrudRepositoryBase>().GetByQuery<Model.Models.shipping_stockup_detail>(n =>
+                        n.SHIPPING_ORDER_ID == shippingOrderId && n.SKU_ID == skuId && uncompletedStockupStatus.Contains(n.STOCKUP_STATUS_SC) && n.STOCKUP_QTY > 0));
+                    generateShippingStockup = defaultGenerate;
+                }
                 var stockups = generateShippingStockup.GetProcessData();
                 // The call throws when there are no stockups to pick, before any order data is
                 // loaded.

@@ -527,6 +527,8 @@ namespace SCM.WMS7.Service.Common.Processor
                 pick.WH_ID = pick.WH_ID ?? _detail.WH_ID;
                 pick.SHIPPING_ORDER_ID = _detail.SHIPPING_ORDER_ID;
                 pick.ORDER_LINE_ID = _detail.LINE_ID;
+                // The pick belongs to the order's wave, which the wave's picks and tasks are found by.
+                pick.WAVE_ID = pick.WAVE_ID ?? Order?.WAVE_ID;
                 pick.ORDER_STATUS_SC = OrderStatus.New;
                 pick.PICKED_QTY = 0;
                 pick.REVIEWED_QTY = 0;
@@ -1338,12 +1340,16 @@ namespace SCM.WMS7.Service.Common.Processor
 
         private void CancelInventory(InvTransRecord invTransRecord, shipping_pick_detail pick)
         {
+            // Through the unit of work's wrap when it is on, as UpdateInventory allocates.
             invTransRecord.ExecuteSpInventory(aiql,
                                               pick,
                                               "shipping_pick_detail",
                                               "N",
                                               InvOperationType.Allocate,
-                                              CommonMethod.GetDecReduce(0, pick.ALLOCATED_QTY));
+                                              CommonMethod.GetDecReduce(0, pick.ALLOCATED_QTY),
+                                              updateSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql,
+                                              inventoryExecuteType: this.InventoryExecuteType,
+                                              newUnitofWork: _isEnableUnitWorkWrap ? _unitOfWorkWrap : null);
         }
 
         private void CheckExceedDeliver()

@@ -639,7 +639,12 @@ namespace SCM.WMS7.Service.Common.Processor
         private void Complete()
         {
             RecordDetailResult();
-            UpdateOrder();
+            // With ProhibitUpdateOrder the caller updates the header once for all its lines
+            // (ResetToUpdateOrder, then UpdateOrder), as the batch options (InitOption) say.
+            if (orderOptions == null || !orderOptions.ProhibitUpdateOrder)
+            {
+                UpdateOrder();
+            }
             SendEventLog();
             Commit();
         }

@@ -64,6 +64,18 @@ namespace SCM.WMS7.Service.Common.UserLisence
         private bool _isLimitTaskNum = true;
 
         /// <summary>
+        /// Made by the container: the work context, its unit of work and warehouse, and the signed-in user's
+        /// licence (UserLisenceMethod.CheckUserLisence), which the checks and conditions read.
+        /// </summary>
+        public UserLisenseManager(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            _unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _isLisence = UserLisenceMethod.CheckUserLisence(ref _whulModel, unity, _whModel);
+        }
+
+        /// <summary>
         /// 不进行库位转换
         /// </summary>
         public UserLisenseManager NoLocConvert()

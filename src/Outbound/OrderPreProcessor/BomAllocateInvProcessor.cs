@@ -21,6 +21,7 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
         private string orderId;
         private BomAllocateProcessor bomAllocateProcessor;
         private Dictionary<decimal, List<vinventory>> detailInvs;
+        private Dictionary<decimal, shipping_order_detail> details;
         private CrudRepositoryBase repo;
         private Dictionary<shipping_order_detail, decimal> allocateData;
         /// <summary>
@@ -61,6 +62,7 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
         private void Reset()
         {
             detailInvs = new Dictionary<decimal, List<vinventory>>();
+            details = new Dictionary<decimal, shipping_order_detail>();
             allocateData = null;
         }
 
@@ -69,6 +71,7 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
             // Ignores lines of other orders and keeps only the first inventory list for a line.
             if (detail.SHIPPING_ORDER_ID != orderId || detailInvs.ContainsKey(detail.LINE_ID)) return;
             detailInvs.Add(detail.LINE_ID, invs);
+            details.Add(detail.LINE_ID, detail);
         }
 
         public void Process()
@@ -85,12 +88,25 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
         }
 
         /// <summary>
-        /// The quantity each order line may allocate for complete BOM sets (from the lines' stock, GetOrderQty); which
-        /// line objects it keys and how the set count binds the lines is shown nowhere in the tree.
+        /// The quantity each order line (the line objects handed to AddInvs) may allocate for complete BOM sets: the
+        /// sets the lines can make together, the least over the component lines (BOM_QTY, set by BomAllocateProcessor)
+        /// of the whole sets its allocatable quantity (GetOrderQty) gives, times the line's BOM_QTY. A line that is not
+        /// a component (no BOM_QTY) is not capped. Example: BOM_QTY 2 and 3, allocatable 8 and 9 give 3 sets: 6 and 9.
         /// </summary>
         private Dictionary<shipping_order_detail, decimal> CalcBomAllocateData()
         {
-            throw new NotSupportedException("BomAllocateInvProcessor.CalcBomAllocateData is not in this tree.");
+            var componentLines = details.Values.Where(n => n.BOM_QTY > 0).ToList();
+            var result = new Dictionary<shipping_order_detail, decimal>();
+            if (componentLines.Count == 0)
+            {
+                return result;
+            }
+            var sets = componentLines.Min(n => Math.Floor(GetOrderQty(n) / n.BOM_QTY));
+            foreach (var line in componentLines)
+            {
+                result.Add(line, sets * line.BOM_QTY);
+            }
+            return result;
         }
 
         private void CheckValidationRule(Dictionary<shipping_order_detail, decimal> allocateData)

@@ -12,6 +12,9 @@
 //                                                                        -> ApiResult data = PageOf {total, list}
 //   WebApi  Customization/UpdateShipmentAndOrderByCOrderNo {token, EXTERNAL_ORDER_ID, ITEMS} (AlreLia
 //           ShippingDataToTmsProcess)                                  -> ApiResult data = ApiResult (flag, data = the id)
+//   WebApi  Customization/WmsPickDetailAreaIdToTms {ORDER_ID, OPERATE_TYPE, DETAILS (PICK_ID, SKU_ID, LOC, ZONE_ID,
+//           AREA_ID, QTY), tk} (MivirioService.WmsPickDetailAreaIdToTms, on each allocation and its cancel): keeps the
+//           last areas and operation it was sent for the order                    -> ApiResult data = the ORDER_ID
 //   Apis    api/Jalvavia/JalvaviaSealSearch {tk, param} (LoadOrderService seals) -> Result v = {ListValue, Page} of the
 //           seals it was sent before
 //   Apis    api/Jalvavia/UpdateJalvaviaSeal {tk, param = seals} (LoadOrderService.UpdateTmsSeal): keeps them under their
@@ -63,6 +66,7 @@ namespace SCM.StandIns
 
         private static readonly ConcurrentDictionary<string, TmsOrder> Orders = new ConcurrentDictionary<string, TmsOrder>(StringComparer.OrdinalIgnoreCase);
         private static readonly ConcurrentDictionary<string, TmsSeal> Seals = new ConcurrentDictionary<string, TmsSeal>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, JObject> PickAreas = new ConcurrentDictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
 
         public static void MapTmsStandIn(this WebApplication app)
         {
@@ -78,6 +82,14 @@ namespace SCM.StandIns
                 var id = (string)body["EXTERNAL_ORDER_ID"];
                 var ok = !string.IsNullOrEmpty(id) && (body["ITEMS"] as JArray)?.Count > 0;
                 return ok ? Flagged((new JObject { ["flag"] = true, ["resultCode"] = 0, ["data"] = id }, null)) : Flagged((null, "EXTERNAL_ORDER_ID and ITEMS are required"));
+            });
+            Map(app, WebApi + "Customization/WmsPickDetailAreaIdToTms", body =>
+            {
+                var id = (string)body["ORDER_ID"];
+                if (string.IsNullOrEmpty(id))
+                    return Flagged((null, "ORDER_ID is required"));
+                PickAreas[id] = body;
+                return Flagged((id, null));
             });
             Map(app, Apis + "api/Jalvavia/JalvaviaSealSearch", body =>
             {

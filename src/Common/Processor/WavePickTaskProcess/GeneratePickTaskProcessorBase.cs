@@ -168,6 +168,8 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
                 // The total is the sum of PICKED_QTY over the task's lines.
                 task.TOTAL_CASE_QTY = item.details.Sum(n => n.PICKED_QTY);
 
+                // The task belongs to the wave of its orders, by which a wave's tasks are found.
+                task.WAVE_ID = GetWaveId(item.details);
                 // Subclasses fill extra fields here before the common audit data is set.
                 FillTaskData(task);
                 CommonMethod.AutoFillModelData(task, unity);
@@ -199,6 +201,18 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
             }
 
             return taskList;
+        }
+
+        /// <summary>
+        /// The wave of the lines' orders (SHIPPING_ORDER.WAVE_ID) when they share one, else null.
+        /// </summary>
+        private string GetWaveId(IEnumerable<WavePickTaskReturn> details)
+        {
+            var shippingOrderIds = details.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            var waveIds = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>()
+                .GetQueryableByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID))
+                .Select(n => n.WAVE_ID).Distinct().ToList();
+            return waveIds.Count == 1 ? waveIds[0] : null;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Quantum.Framework;
 
 namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.CalculatorPickTaskInfo.CalculatorPickTaskInfoMode
@@ -7,21 +8,42 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
     public partial class CalculatorPickTaskInfoModeBuilder
     {
         /// <summary>
-        /// The pick-task modes, in the order a wave's pick tasks are calculated, for the SKUs and owner given. The
-        /// mode table (which modes, in which order, for which owner) is not in the tree, so a call refuses.
+        /// The pick-task modes, in the order a wave's pick tasks are calculated: every mode class of the tree (the
+        /// whole-LPN mode through ResolveWholeLpn, so an override type replaces it), grouped by the group each mode
+        /// declares, the groups in the order of CalculatorGroup (high priority first, the piece replenishment modes
+        /// last), whole-LPN before whole-case and whole-case before piece within a group.
         /// </summary>
         public static List<CalculatorPickTaskInfoGroup> GetAllPickTaskModes(IWmsWorkContext unity, List<string> skuIds, string ownerId, Dictionary<CalculatorPickTaskInfoModeType, Type> overrideTypes)
         {
-            throw new NotSupportedException("CalculatorPickTaskInfoModeBuilder.GetAllPickTaskModes is not in this tree.");
+            var modes = new List<CalculatorPickTaskInfoModeAbstrator>
+            {
+                new CalculatorPickTaskInfoHighPriorityWholeCaseMode(unity),
+                new CalculatorPickTaskInfoHighPriorityPieceMode(unity),
+                ResolveWholeLpn(unity, overrideTypes),
+                new CalculatorPickTaskInfoWholeCaseMode(unity),
+                new CalculatorPickTaskInfoUncompletedRepWholeCaseMode(unity),
+                new CalculatorPickTaskInfoExcceedRepPickWholeCaseMode(unity),
+                new CalculatorPickTaskInfoPieceMode(unity),
+                new CalculatorPickTaskInfoUncompletedRepPieceMode(unity),
+                new CalculatorPickTaskInfoExcceedRepPickPieceCaseMode(unity)
+            };
+            return modes.GroupBy(n => n.Group)
+                .OrderBy(n => n.Key)
+                .Select(n => new CalculatorPickTaskInfoGroup(n.ToList()))
+                .ToList();
         }
 
         /// <summary>
-        /// The implementation of one pick-task mode (an override type when one is given). Which class serves each mode
-        /// by default is not in the tree, so a call refuses.
+        /// The implementation of one pick-task mode: the override type given for it (created with the work context),
+        /// else the default whole-LPN mode (CalculatorPickTaskInfoWholeLpnDefaultMode; WholeLpn is the one mode type).
         /// </summary>
         static CalculatorPickTaskInfoModeAbstrator ResolvePickTaskMode(IWmsWorkContext unity, CalculatorPickTaskInfoModeType modeType, Dictionary<CalculatorPickTaskInfoModeType, Type> overrideTypes)
         {
-            throw new NotSupportedException("CalculatorPickTaskInfoModeBuilder.ResolvePickTaskMode is not in this tree.");
+            if (overrideTypes != null && overrideTypes.TryGetValue(modeType, out var type) && type != null)
+            {
+                return (CalculatorPickTaskInfoModeAbstrator)Activator.CreateInstance(type, unity);
+            }
+            return new CalculatorPickTaskInfoWholeLpnDefaultMode(unity);
         }
     }
 }
