@@ -262,9 +262,9 @@ namespace SCM.WMS7.Service
                     if (string.IsNullOrEmpty(statusRecord.EXECUTE_B_DATE.ToString()) || statusRecord.EXECUTE_B_DATE == default(DateTime))
                     {
                         statusRecord.EXECUTE_B_DATE = DateTime.Now;
-                        statusRecord.EXECUTE_BY = _user.UserID;
+                        statusRecord.EXECUTE_BY = User.UserID;
                         statusRecord.UPDATED_DATE = DateTime.Now;
-                        statusRecord.UPDATED_BY = _user.UserID;
+                        statusRecord.UPDATED_BY = User.UserID;
                         _repo.Update(statusRecord);
                     }
 
@@ -275,9 +275,9 @@ namespace SCM.WMS7.Service
                         if (null == statusRecord.EXECUTE_E_DATE)
                         {
                             statusRecord.EXECUTE_E_DATE = DateTime.Now;
-                            statusRecord.EXECUTE_BY = _user.UserID;
+                            statusRecord.EXECUTE_BY = User.UserID;
                             statusRecord.UPDATED_DATE = DateTime.Now;
-                            statusRecord.UPDATED_BY = _user.UserID;
+                            statusRecord.UPDATED_BY = User.UserID;
                             _repo.Update(statusRecord);
                         }
                         _loadOrder.LOAD_STATUS = LoadOrderStatus.Load.ToString();
@@ -320,9 +320,9 @@ namespace SCM.WMS7.Service
                 {
                     statusRecord.EXECUTE_E_DATE = statusRecord.EXECUTE_E_DATE.HasValue ? statusRecord.EXECUTE_E_DATE.Value : DateTime.Now;
                 }
-                statusRecord.EXECUTE_BY = _user.UserID;
+                statusRecord.EXECUTE_BY = User.UserID;
                 statusRecord.UPDATED_DATE = DateTime.Now;
-                statusRecord.UPDATED_BY = _user.UserID;
+                statusRecord.UPDATED_BY = User.UserID;
                 _repo.Update(statusRecord);
 
                 string orderStatus = null;
@@ -355,15 +355,15 @@ namespace SCM.WMS7.Service
                 {
                     statusRecord.EXECUTE_B_DATE = DateTime.Now;
                     statusRecord.EXECUTE_E_DATE = DateTime.Now;
-                    statusRecord.EXECUTE_BY = _user.UserID;
+                    statusRecord.EXECUTE_BY = User.UserID;
                     statusRecord.UPDATED_DATE = DateTime.Now;
-                    statusRecord.UPDATED_BY = _user.UserID;
+                    statusRecord.UPDATED_BY = User.UserID;
                     _repo.Update(statusRecord);
 
                     containerModel.LOAD_ID = _loadOrder.LOAD_ID;
                     containerModel.STATUS = ShippingContainerStatus.Load;
                     containerModel.UPDATED_DATE = DateTime.Now;
-                    containerModel.UPDATED_BY = _user.UserID;
+                    containerModel.UPDATED_BY = User.UserID;
                     _repo.Update(containerModel);
                 }
             }

@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service
                     detailModel.CASE_ID = pickModel.TO_CASE_ID;
                     // Only this tenant copies the caller's UDF values and external order id,
                     // matched to the pick by PICK_ID.
-                    if (this._user.TTID == "jalvavia")
+                    if (User.TTID == "jalvavia")
                     {
                         if (odDto != null && odDto.Any())
                         {

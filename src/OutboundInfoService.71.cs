@@ -101,6 +101,31 @@ namespace SCM.WMS7.Service
         /// Runs each listed wave template in WAVE_PRIORITY order and returns one list of results
         /// for all of them. An id list that matches no template gives a single failure result.
         /// </summary>
+        /// <summary>
+        /// The orders' picks that carry no wave take their order's WAVE_ID, by which a wave's picks are found.
+        /// </summary>
+        private void StampWaveOnPicks(IWmsWorkContext unity, List<string> orderIds)
+        {
+            if (orderIds == null || orderIds.Count == 0)
+            {
+                return;
+            }
+            var repo = unity.Resolve<CrudRepositoryBase>();
+            var orderWaves = repo.GetQueryableByQuery<shipping_order>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.WAVE_ID != null)
+                .Select(n => new { n.SHIPPING_ORDER_ID, n.WAVE_ID }).ToList().ToDictionary(n => n.SHIPPING_ORDER_ID, n => n.WAVE_ID);
+            if (orderWaves.Count == 0)
+            {
+                return;
+            }
+            var waveOrderIds = orderWaves.Keys.ToList();
+            foreach (var pick in repo.GetByQuery<shipping_pick_detail>(n => waveOrderIds.Contains(n.SHIPPING_ORDER_ID) && n.WAVE_ID == null))
+            {
+                pick.WAVE_ID = orderWaves[pick.SHIPPING_ORDER_ID];
+                repo.Update(pick);
+            }
+            unity.Resolve<UnitOfWork<scmwmsContext>>().Commit();
+        }
+
         private List<SyncResult> InternalExecWave(string wavetemplateids, WHConfigQueryDTO wh = null, List<string> shippingorderids = null)
         {
             UserContext.GetLoginUser();

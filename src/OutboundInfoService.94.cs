@@ -429,6 +429,10 @@ namespace SCM.WMS7.Service
                     lock_.Lock();
                 }
                 results.AddRange(InternalExecWave(waveTemplateIds,wh, shippingorderids));
+                // The picks the run's allocation made belong to the new waves' orders: they carry the wave.
+                var newWaveIds = results.Where(n => n.IS_OK == "Y" && !string.IsNullOrEmpty(n.NEW_ID)).Select(n => n.NEW_ID).Distinct().ToList();
+                StampWaveOnPicks(unity, unity.Resolve<CrudRepositoryBase>().GetQueryableByQuery<wave_detail>(n => newWaveIds.Contains(n.WAVE_ID))
+                    .Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList());
                 return results;
             }
         }

@@ -97,6 +97,7 @@ namespace SCM.WMS7.Service
             unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
             _iThreeCarrierInterfaceService = unity.Resolve<IThreeCarrierInterfaceService>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
         }
         /// <summary>
         /// 手动拣货: picks the given allocated pick lines (the quantity per PICK_ID from picHtyDic when

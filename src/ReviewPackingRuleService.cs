@@ -43,6 +43,17 @@ namespace SCM.WMS7.Service
         private DTO_LOGIN_USER_INFO _loginUser;
         private WHConfigQueryDTO _whModel;
 
+        /// <summary>
+        /// Made by the container: the work context, its data helper, repository and unit of work.
+        /// </summary>
+        public ReviewPackingRuleService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseDataEx = unity.Resolve<BaseDataServiceEx>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         public DTO_LOGIN_USER_INFO LoginUser
         {
             get

@@ -205,8 +205,11 @@ namespace SCM.WMS7.Service
                     var processor = _unity.Resolve<ShippingProcessor>();
                     processor.SetProcessData(shippingOrderId, num, true, true);
                     // The pick is shipped as it is reviewed, while the order's other lines may still wait for
-                    // their review: the review-step check of a whole shipment (Processor_000106) is skipped.
-                    processor.SetOptions(new ShippingOrderOptions { IsCheckOrderStatus = false });
+                    // their review: the review-step check of a whole shipment (Processor_000106) is skipped; the
+                    // order's messages go in sequence on this request's context, inside its transaction.
+                    processor.SetOptions(new ShippingOrderOptions { IsCheckOrderStatus = false, IsSendMessageEnableSequence = true });
+                    // What this scan reviewed is shipped, not the pick's whole picked quantity.
+                    processor.SetPickDetails(new Dictionary<shipping_pick_detail, decimal> { { pickDetail, boxQty } });
                     processor.Exceute(new List<shipping_pick_detail> { pickDetail });
 
                     #endregion

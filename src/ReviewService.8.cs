@@ -279,9 +279,9 @@ namespace SCM.WMS7.Service
                 shippingOrderDetail.REVIEWED_QTY = (CommonMethod.GetDecPlus(new[] { shippingOrderDetail.REVIEWED_QTY, reviewQty * shippingOrderDetail.PACK_QTY }));
                 //更新检查数量
                 shippingOrderHead.TOTAL_REVIEWED_QTY = (CommonMethod.GetDecPlus(new[] { shippingOrderHead.TOTAL_REVIEWED_QTY, reviewQty * shippingOrderDetail.PACK_QTY }));
-                //判断检查数量不能大于拣货数量
+                //判断检查数量不能大于拣货数量 (what was picked includes what a scan review shipped already)
 
-                if (shippingOrderDetail.REVIEWED_QTY > shippingOrderDetail.PICKED_QTY)
+                if (shippingOrderDetail.REVIEWED_QTY > CommonMethod.GetDecPlus(shippingOrderDetail.PICKED_QTY, shippingOrderDetail.SHIPPED_QTY))
                 {
                     // The over-review check runs only when adding, after the quantity is added.
                     // Throwing here leaves the changes uncommitted, since Commit is reached only

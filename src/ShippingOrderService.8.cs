@@ -131,6 +131,8 @@ namespace SCM.WMS7.Service
             _dicVendorList = new Dictionary<string, vendor>();
             _cacheParterData = unity.Resolve<CacheParterData>();
             relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            // The order cache GetShippingrRelatedData hands out is the one the service works on.
+            _shippingRelatedData = relatedData;
             _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
         }
 

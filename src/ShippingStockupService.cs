@@ -122,6 +122,7 @@ namespace SCM.WMS7.Service
             shippingProc = Unity.Resolve<ShippingProcessor>();
             containerService = Unity.Resolve<ShippingContainerService>();
             _serialService = Unity.Resolve<SerialServiceNew>();
+            _whModel = CommonMethod.GetWh(Unity);
         }
 
         public CacheShippingOrderRelatedData CacheOrderRelatedData => this.shippingRelatedData;

@@ -30,6 +30,9 @@ namespace SCM.WMS7.Service.Common
             this._unity = unity;
             this._unitOfWork = unitOfWork;
             this._repo = repo;
+            this._outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            this._outboundFunction = unity.Resolve<OutboundFunction>();
+            this._user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
         }
 
         private ShippingOrderRelatedData _relatedData;

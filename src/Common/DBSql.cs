@@ -132,7 +132,10 @@ namespace SCM.WMS7.Service.Common
                 fTableName = null;
                 foreach (var type in types)
                 {
-                    if (ReflectionTool.GetPropertyInfoFromCache(type, name.Name) != null)
+                    // A table's column of the name is read only where its type is the model's (a text STATUS of a
+                    // table does not fill a numeric STATUS of the model).
+                    var column = ReflectionTool.GetPropertyInfoFromCache(type, name.Name);
+                    if (column != null && (Nullable.GetUnderlyingType(column.PropertyType) ?? column.PropertyType) == (Nullable.GetUnderlyingType(name.PropertyType) ?? name.PropertyType))
                     {
                         fTableName = type.Name.ToUpper();
                         break;
@@ -144,7 +147,9 @@ namespace SCM.WMS7.Service.Common
                 }
                 else
                 {
-                    fields.Add(string.Format("'' AS {0}", name.Name));
+                    // A column no table holds is read empty: text as '', any other type (a quantity, a date) as NULL,
+                    // which the reader leaves at its default where '' would not parse.
+                    fields.Add(string.Format(name.PropertyType == typeof(string) ? "'' AS {0}" : "NULL AS {0}", name.Name));
                 }
             }
             sb.AppendFormat("SELECT {0} ", string.Join(",", fields));

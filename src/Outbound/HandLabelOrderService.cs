@@ -1311,6 +1311,7 @@ namespace SCM.WMS7.Service.Outbound
         /// </summary>
         private void InitUnity()
         {
+            _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
             _unitofWorkWrap = _unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             _baseService = _unity.Resolve<BaseService>();
             _baseDataEx = _unity.Resolve<BaseDataServiceEx>();

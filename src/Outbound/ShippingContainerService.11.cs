@@ -441,12 +441,14 @@ namespace SCM.WMS7.Service.Outbound
 
         public void Attached(List<string> pickIds)
         {
+            var pickDetails = GetPickDetails(pickIds);
             if (_order == null)
             {
+                SetCustomerOfPicks(pickDetails);
                 Create(BuildPickOrder(), true, true);
             }
             Status = ShippingContainerStatus.New;
-            AddDetails(GetPickDetails(pickIds));
+            AddDetails(pickDetails);
         }
 
         /// <summary>
@@ -457,6 +459,7 @@ namespace SCM.WMS7.Service.Outbound
         {
             if (_order == null && isAutoCreate)
             {
+                SetCustomerOfPicks(pickDetails);
                 Create(BuildPickOrder(), true, true);
             }
             else

@@ -276,6 +276,21 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
+        /// Unless a customer was set (SetData), a container built from picks takes the customer of the picks'
+        /// orders, which AddDetails then checks every pick against.
+        /// </summary>
+        private void SetCustomerOfPicks(List<shipping_pick_detail> picks)
+        {
+            if (!string.IsNullOrEmpty(_customerId) || picks == null)
+            {
+                return;
+            }
+            var shippingOrderIds = picks.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            _customerId = _repo.GetQueryableByQuery<v_shipping_list>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID))
+                .Select(n => n.CUSTOMER_ID).FirstOrDefault();
+        }
+
+        /// <summary>
         /// 拣货单创建装车明细
         /// </summary>
         /// <param name="details"></param>
@@ -284,14 +299,7 @@ namespace SCM.WMS7.Service.Outbound
         {
             // Set before Create so the shared create path knows it is building from a pick order.
             _isCreateOrder = true;
-            // Unless a customer was set (SetData), the container takes the customer of the picks' orders, which
-            // AddDetails then checks every pick against.
-            if (string.IsNullOrEmpty(_customerId))
-            {
-                var shippingOrderIds = details.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
-                _customerId = _repo.GetQueryableByQuery<v_shipping_list>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID))
-                    .Select(n => n.CUSTOMER_ID).FirstOrDefault();
-            }
+            SetCustomerOfPicks(details);
 
             var stringid = Create(BuildPickOrder(), isAppointId);
 

@@ -21,6 +21,20 @@ namespace SCM.WMS7.Service.Outbound
         private IWmsWorkContext _unity;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase _crud;
         private Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>
+        /// Made by the container (registered for IShippingGroupSupportService): the work context, its repository,
+        /// unit of work, number generator and warehouse, and the signed-in user.
+        /// </summary>
+        public ShippingGroupSupportService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>();
+            _nextNumberGenService = unity.Resolve<NextNumGenService>();
+            _whModel = CommonMethod.GetWh(unity);
+            _loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+        }
         private sku_container_rule _skuContainerRule;
         private ShippingPackingEditDTO _shippingPacking;
         private shipping_order _order;

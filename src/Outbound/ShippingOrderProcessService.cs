@@ -797,6 +797,7 @@ namespace SCM.WMS7.Service.Outbound
             this.sysSetting = unity.Resolve<CacheSysSetting>();
             this.commonmethod = unity.Resolve<OutboundCommonMethod>();
             this.messageTool = unity.Resolve<MessageTool>();
+            this.whModel = CommonMethod.GetWh(unity);
             this.processDetails = new List<shipping_order_detail>();
         }
 

@@ -58,6 +58,16 @@ namespace SCM.WMS7.Service.Outbound
 
         private UnitOfWorkWrap<scmwmsContext> unitOfWork = new UnitOfWorkWrap<scmwmsContext>();//当前事务
 
+        /// <summary>
+        /// Made by the container (registered for IWaveService): the request's work context and its shipping order
+        /// cache, which the wave's order checks read.
+        /// </summary>
+        public WaveService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.orderRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         private wave order;
         private wave_log log;
         private bool isReloadStatus = true;

@@ -40,6 +40,18 @@ namespace SCM.WMS7.Service.Outbound
         private BaseService baseService;
         private Dictionary<string, string> dirContraints;
 
+        /// <summary>
+        /// Made by the container (registered for IWaveTemplateProcessService): the work context, its repository,
+        /// unit of work and the model filler.
+        /// </summary>
+        public WaveTemplateProcessService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            this.baseService = unity.Resolve<BaseService>();
+        }
+
         private Dictionary<string, Func<List<ConstraintSetValue>, object>> dirContraintsDelegate;
         public string WaveTemplateId { get; private set; }
 

@@ -119,6 +119,8 @@ namespace SCM.WMS7.Service.Outbound
             this.unity = unity;
             crud = unity.Resolve<CrudRepositoryBase>();
             unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            unitofWorkWrap = unity.Resolve<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<Model.Models.scmwmsContext>>();
+            fillService = unity.Resolve<BaseService>();
             crudMap = new Dictionary<string, MethodInfo>();
         }
 

@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.Review
         public SamplingContainerTaskService(IWmsWorkContext pubunity)
         {
             this.pubunity = pubunity;
+            this._cacheOwnerInfo = pubunity.Resolve<CacheOwnerInfo>();
         }
 
         #region Fields

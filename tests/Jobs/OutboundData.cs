@@ -154,19 +154,19 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// The owner's SO flow takes a wave step (200) after New, for the orders created from now on; and a wave template
-        /// of its own (active, allocating when the wave runs, one wave per owner, no waybill, carton or stock-up steps);
-        /// the wave number rule.
+        /// of its own (active, one wave per owner, no waybill or carton steps; allocating when the wave runs, or, with a
+        /// stock-up mode, leaving its orders to the wave's stock-up); the wave number rule.
         /// </summary>
-        public async Task<string> WaveTemplate()
+        public async Task<string> WaveTemplate(string stockupMode = null)
         {
             var template = "WT" + Run;
             await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-200'), @o, 200, 15, 'T1.W1');" +
                        "UPDATE owner_op_setting SET IS_WAVE = 'Y' WHERE OOPS_GUID = @o;" +
                        "INSERT INTO wave_template (WAVE_TEMPLATE_ID, WAVE_TEMPLATE_NAME, IS_ACTIVE, IS_WAVE_AFTER_ALLOCATE, WAVE_GEN_MODE, IS_ALLOCATE_WAYBILL, IS_ORDER_ALLOCATED, " +
                        "IS_AUTO_GENERATE_WAVE_TASK, IS_AUTO_STOCKUP, IS_PRINT_WAYBILL, IS_ADVISE_CARTON, IS_REPLENISHMENT, CONTAINER_FULL_LOAD_RATE, ORDER_MAX_LINECOUNT, ORDER_MAX_QTY, " +
-                       "ORDER_MAX_SKUCOUNT, ORDER_MIN_LINECOUNT, ORDER_MIN_QTY, ORDER_MIN_SKUCOUNT, WAVE_ORDER_MAX_COUNT, WAVE_PRIORITY) " +
-                       "VALUES (@t, @t, 'Y', 'N', 'OWNER', 'N', 'N', 'N', 'N', 'N', 'N', 'N', 0, 0, 0, 0, 0, 0, 0, 0, 1);",
-                ("@o", Owner), ("@t", template));
+                       "ORDER_MAX_SKUCOUNT, ORDER_MIN_LINECOUNT, ORDER_MIN_QTY, ORDER_MIN_SKUCOUNT, WAVE_ORDER_MAX_COUNT, WAVE_PRIORITY, WAVE_STOCKUP_MODE) " +
+                       "VALUES (@t, @t, 'Y', 'N', 'OWNER', 'N', 'N', 'N', 'N', 'N', 'N', 'N', 0, 0, 0, 0, 0, 0, 0, 0, 1, @m);",
+                ("@o", Owner), ("@t", template), ("@m", (object)stockupMode ?? DBNull.Value));
             InboundData.NumberRule("WAVE", "WV");
             return template;
         }
@@ -184,15 +184,44 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
-        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP) by a stock-up rule of its own, set on
-        /// the owner and its SKU.
+        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP, stock-up step 290, before the allocation)
+        /// by a stock-up rule of its own, set on the owner and its SKUs.
         /// </summary>
         public async Task StockupFlow()
         {
-            await Exec("INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-290'), @o, 290, 18, 'T1.W1');" +
+                       "INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
                        "UPDATE sku_rule SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner_op_setting SET IS_STOCKUP = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner), ("@r", "SR" + Run));
+        }
+
+        /// <summary>
+        /// The owner's SO flow takes a loading step (50) after the pick, for the orders created from now on; the load
+        /// mode of pick lines (LoadMode 20), the order's loading codes, the load's status codes (a load order gets one
+        /// status row per code) and the load order number rule.
+        /// </summary>
+        public async Task LoadFlow()
+        {
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-50'), @o, 50, 36, 'T1.W1');" +
+                       "UPDATE owner_op_setting SET IS_LOADING = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner));
+            foreach (var (type, code) in new[] { ("LoadMode", "20"), ("OrderStatus", "50"), ("ExecuteOpStep", "50"), ("LoadStatus", "10"), ("LoadStatus", "85"), ("LoadStatus", "90"), ("LoadStatus", "60") })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
+            InboundData.NumberRule("LOAD_ORDER", "LD");
+        }
+
+        /// <summary>
+        /// What an intercepted order's move back to stock needs: the SKUs' putaway rule, the move status codes and the
+        /// move number rules.
+        /// </summary>
+        public async Task InterceptData()
+        {
+            await Exec("INSERT INTO putaway_rule (PUTAWAY_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');" +
+                       "INSERT INTO putaway_rule_detail (PUTAWAY_RULE_ID, LINE_ID, IS_ACTIVE) VALUES (@o, 1, 'Y');" +
+                       "UPDATE sku_rule SET PUTAWAY_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", Owner));
+            foreach (var code in new[] { "10", "15", "20", "30", "40", "50", "55", "60", "70", "150" })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "MoveStatus", SYS_CODE = code, IS_ACTIVE = "Y" }));
+            InboundData.NumberRule("INV_MOVE", "MV");
         }
 
         public string Carrier => "C" + Run;
@@ -209,13 +238,13 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("HANDOVER_ORDER", "HO");
         }
 
-        /// <summary>A serial number of the SKU in stock (inv_serial, status New) on the stock line of Stock; its number.</summary>
-        public async Task<string> StockSerial()
+        /// <summary>A serial number of the SKU (or, with second, of the second SKU) in stock (inv_serial, status New) on its stock line of Stock; its number.</summary>
+        public async Task<string> StockSerial(bool second = false)
         {
-            var serial = "SN" + Run;
+            var serial = (second ? "SM" : "SN") + Run;
             await Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID) " +
                        "VALUES (@g, @n, @o, @s, @lot, CONCAT('K', @lot), @l, @lpn, '*', 1, 10, 0, 0)",
-                ("@g", Guid.NewGuid().ToString("N")), ("@n", serial), ("@o", Owner), ("@s", Sku), ("@lot", Lot), ("@l", Loc), ("@lpn", Lpn));
+                ("@g", Guid.NewGuid().ToString("N")), ("@n", serial), ("@o", Owner), ("@s", second ? Sku2 : Sku), ("@lot", second ? Lot2 : Lot), ("@l", Loc), ("@lpn", second ? Lpn2 : Lpn));
             return serial;
         }
 

@@ -144,20 +144,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O13_a_seal_is_saved_on_its_load_and_a_broken_seal_leaves_the_load()
+        public async Task O13_the_picks_of_two_lines_are_loaded_onto_a_load_order_and_the_loading_completed()
         {
             var data = await OutboundData.Create(host);
-            var seal = "SL" + data.Run;
-            var load = "LD" + data.Run;
-            Assert.True((bool)await data.Post("SealService/SaveSeal", new { SEAL_ID = seal, STATUS = 20, LOAD_ID = load }));
-            await data.Exec("INSERT INTO load_seal (LOAD_ID, SEAL_ID) VALUES (@l, @s)", ("@l", load), ("@s", seal));
-            Assert.Equal(load, (string)(await data.Post("SealService/GetSealEditDTOById", new { SealId = seal }))["LOAD_ID"]);
+            await data.LoadFlow();
+            await data.Stock(10);
+            var (orderId, picks) = await data.PickedOrder(2, 3);
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
 
-            await data.Post("SealService/BatchUpdate", new { SealDtos = new[] { new { SEAL_ID = seal, STATUS = 30, LOAD_ID = load } } });
-            var saved = await data.Post("SealService/GetSealEditDTOById", new { SealId = seal });
-            Assert.Equal(30, (int)saved["STATUS"]);
-            Assert.Equal("", (string)saved["LOAD_ID"]);
-            Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM load_seal WHERE SEAL_ID = @s", ("@s", seal)));
+            var added = Assert.Single((JArray)await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true }));
+            Assert.Equal("Y", (string)added["IS_OK"]);
+            Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[0] })));
+            Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[1] })));
+
+            Assert.Equal("85", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
+            await data.Post("LoadOrderAppService/LoadComplete", new { loadId = load });
+            Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(LOAD_QTY) FROM load_order_detail WHERE LOAD_ID = @load", new { load })));
+            Assert.Equal("90", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
+            Assert.Equal(50, await Status(data, orderId));
+            Assert.Equal(30, data.Step(orderId, 50));
         }
 
         [Fact]
@@ -186,14 +191,15 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O7_a_waves_pick_tasks_are_generated_from_its_picks()
+        public async Task O7_a_waves_pick_tasks_are_generated_from_the_picks_of_its_two_lines_and_distributed()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
             var template = await data.WaveTemplate();
-            var orderId = await data.CreateOrder(4);
+            var orderId = await data.CreateOrder(2, 3);
             await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
             var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            Assert.Equal(2L, InboundData.Scalar("SELECT COUNT(*) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId AND WAVE_ID = @waveId", new { orderId, waveId }));
 
             await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
                             "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
@@ -202,28 +208,66 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("WAVE_PICK_TASK", "WT");
 
             await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
-            var task = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            var task = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task WHERE WAVE_ID = @waveId", new { waveId });
             Assert.NotNull(task);
-            Assert.Equal(template, InboundData.Scalar("SELECT GENERATE_TASK_RULE_ID FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
-            Assert.Equal("Y", InboundData.Scalar("SELECT IS_GENERATED_TASK FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
+            Assert.Equal("10", InboundData.Scalar("SELECT TASK_STATUS FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
+            Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(PICKED_QTY) FROM wave_pick_task_detail WHERE TASK_ID = @task AND SHIPPING_ORDER_ID = @orderId", new { task, orderId })));
+            Assert.Equal(2L, InboundData.Scalar("SELECT COUNT(*) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId AND IS_GENERATED_TASK = 'Y'", new { orderId }));
+
+            // Distributed, the new task is provided for assignment (20); a second distribution is refused.
+            Assert.Empty((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }));
+            Assert.Equal("20", InboundData.Scalar("SELECT TASK_STATUS FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
+            Assert.Equal("N", (string)Assert.Single((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }))["IS_OK"]);
         }
 
         [Fact]
-        public async Task O6_an_order_is_stocked_up_in_full_and_its_stock_up_step_is_done()
+        public async Task O5_the_two_lines_of_a_waves_order_are_stocked_up_by_the_wave_and_its_cancel_takes_the_stock_up_back()
         {
             var data = await OutboundData.Create(host);
             await data.StockupFlow();
             await data.Stock(10);
-            var orderId = await data.CreateOrder(4);
+            var template = await data.WaveTemplate("ORDER");
+            var orderId = await data.CreateOrder(4, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
 
-            // The order line's result (the stock-up task assignment that follows answers for itself).
-            var line = Assert.Single(((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = orderId })).Where(r => (string)r["DATA_LINE_ID"] == "1.000000"));
-            Assert.Equal("Y", (string)line["IS_OK"]);
-            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
-            Assert.Equal(4m, data.Order(orderId, "STOCKUP_QTY", line: true));
-            Assert.Equal(4m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
+            await data.Post("WaveAppService/WaveStockup", new { waveId });
+            Assert.Equal(4m, data.Line(orderId, 1, "STOCKUP_QTY"));
+            Assert.Equal(3m, data.Line(orderId, 2, "STOCKUP_QTY"));
+            Assert.Equal(7m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId })));
+            Assert.Equal(30, data.Step(orderId, 290));
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveCancelStockup", new { Waveids = new[] { waveId } }))["IS_OK"]);
+            Assert.Equal(0m, data.Line(orderId, 1, "STOCKUP_QTY"));
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
+            Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId }));
+            Assert.Equal(10, data.Step(orderId, 290));
+        }
+
+        [Fact]
+        public async Task O6_an_order_of_two_lines_is_stocked_up_in_full_and_confirmed_into_picks()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var orderId = await data.CreateOrder(4, 3);
+
+            var results = (JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = orderId });
+            Assert.DoesNotContain(results, r => (string)r["IS_OK"] == "N");
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId AND SKU_ID = @sku", new { orderId, sku = data.Sku })));
+            Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId AND SKU_ID = @sku", new { orderId, sku = data.Sku2 })));
+            Assert.Equal(4m, data.Line(orderId, 1, "STOCKUP_QTY"));
+            Assert.Equal(3m, data.Line(orderId, 2, "STOCKUP_QTY"));
+            Assert.Equal(7m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(30m, data.Order(orderId, "STOCKUP_STATUS_SC"));
-            Assert.Equal(30, Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = 20", new { orderId })));
+            Assert.Equal(30, data.Step(orderId, 290));
+
+            // Each SKU's stock-up is confirmed into picked pick lines of its order line.
+            foreach (var sku in new[] { data.Sku, data.Sku2 })
+                await data.Post("ShippingOrderStockupConfirmAppService/ManualStockupConfirm", new { shippingOrderId = orderId, skuId = sku });
+            Assert.Equal(4m, data.Line(orderId, 1, "PICKED_QTY"));
+            Assert.Equal(3m, data.Line(orderId, 2, "PICKED_QTY"));
+            Assert.Equal(30, await Status(data, orderId));
         }
 
         [Fact]
@@ -252,46 +296,58 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O10_a_scanned_pick_is_reviewed_into_a_carton_of_the_order_packing_list()
+        public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_as_they_are_reviewed()
         {
             var data = await OutboundData.Create(host);
             await data.ReviewFlow();
             await data.Stock(10);
-            var orderId = await data.AllocatedOrder(1);
-            var pick = Assert.Single(data.Picks(orderId));
-            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } });
+            var (orderId, picks) = await data.PickedOrder(1, 2);
 
-            // The scan review answers the empty message on success.
-            Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = data.Sku, weightQty = 0m }));
-            Assert.Equal(1m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick })));
-            Assert.Equal(1m, data.Order(orderId, "REVIEWED_QTY", line: true));
-            Assert.Equal(1m, StockData.Dec(InboundData.Scalar("SELECT SUM(CARTON_QTY) FROM shipping_packing_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
-            Assert.Equal(30, Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = 40", new { orderId })));
+            // Each scan reviews one unit of its pick into a carton of the order's packing list and answers the empty
+            // message on success.
+            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2), (picks[1], data.Sku2) })
+                Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m }));
+            Assert.Equal(1m, data.Line(orderId, 1, "REVIEWED_QTY"));
+            Assert.Equal(2m, data.Line(orderId, 2, "REVIEWED_QTY"));
+            Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[1] })));
+            Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT SUM(CARTON_QTY) FROM shipping_packing_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(30, data.Step(orderId, 40));
+            Assert.Equal(2m, data.Line(orderId, 2, "SHIPPED_QTY"));
 
             // The order's review step is done: a further scan is refused.
-            var (ok, error) = await data.Try("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = data.Sku, weightQty = 0m });
+            var (ok, error) = await data.Try("ReviewService/SaveOrderSkuReview", new { pickID = picks[1], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m });
             Assert.False(ok);
             Assert.Contains("Outbound_000234", (string)error["error"]);
-            Assert.Equal(1m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick })));
+            Assert.Equal(2m, data.Line(orderId, 2, "REVIEWED_QTY"));
         }
 
         [Fact]
-        public async Task O14_a_picked_order_is_shipped_its_stock_leaves_and_its_shipment_is_recorded()
+        public async Task O14_a_picked_order_of_two_lines_is_shipped_in_a_batch_and_its_cancel_puts_the_picks_back()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
-            var orderId = await data.AllocatedOrder(4);
-            var pick = Assert.Single(data.Picks(orderId));
-            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick });
-            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } });
+            var (orderId, picks) = await data.PickedOrder(2, 3);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
 
-            await data.Post("OutboundInfoService/Shipping", new { shippingorderids = orderId });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
             Assert.Equal(60, await Status(data, orderId));
-            Assert.Equal(4m, data.Order(orderId, "SHIPPED_QTY", line: true));
-            Assert.Equal(0m, data.Order(orderId, "PICKED_QTY", line: true));
-            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(SHIPPED_QTY) FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(2m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(3m, data.Line(orderId, 2, "SHIPPED_QTY"));
+            Assert.Equal(0m, data.Line(orderId, 2, "PICKED_QTY"));
+            Assert.Equal(5m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+            Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(SHIPPED_QTY) FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
             Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["INV_QTY"]));
-            Assert.Equal(6m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(0m, StockData.Dec(data.StockLine2(toLoc)?["INV_QTY"]));
+            Assert.Equal(8m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(7m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
+
+            Assert.Contains((JArray)await data.Post("ShippingAppService/CancelShippingAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(30, await Status(data, orderId));
+            Assert.Equal(0m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(3m, data.Line(orderId, 2, "PICKED_QTY"));
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+            Assert.Equal(2m, StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]));
+            Assert.Equal(3m, StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"]));
         }
 
         [Fact]
@@ -325,36 +381,58 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O16_a_serial_scanned_on_a_pick_ships_with_it_and_its_cancel_puts_serial_and_quantity_back()
+        public async Task O16_the_serials_scanned_on_two_picks_ship_with_them_and_a_serials_cancel_puts_serial_and_quantity_back()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
             await data.Exec("UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @o", ("@o", data.Owner));
-            var orderId = await data.AllocatedOrder(1);
-            var pick = Assert.Single(data.Picks(orderId));
-            await data.Post("ShippingPickService/ConfirmPick", new { pickIds = new[] { pick } });
-            var serial = await data.StockSerial();
+            var (orderId, picks) = await data.PickedOrder(1, 1);
+            var serials = new[] { await data.StockSerial(), await data.StockSerial(true) };
 
-            await data.Post("BaseInfoService/SaveShippingSerialDetail", new { pickId = pick, serialNos = new[] { serial } });
-            var guid = (string)InboundData.Scalar("SELECT SERIAL_GUID FROM shipping_serial_detail_history WHERE SHIPPING_ORDER_ID = @orderId AND SERIAL_NO = @serial", new { orderId, serial });
-            Assert.Equal(10, SerialStatus(guid));
+            for (var i = 0; i < 2; i++)
+                await data.Post("BaseInfoService/SaveShippingSerialDetail", new { pickId = picks[i], serialNos = new[] { serials[i] } });
+            var guids = serials.Select(serial => (string)InboundData.Scalar("SELECT SERIAL_GUID FROM shipping_serial_detail_history WHERE SHIPPING_ORDER_ID = @orderId AND SERIAL_NO = @serial", new { orderId, serial })).ToArray();
+            Assert.All(guids, guid => Assert.Equal(10, SerialStatus(guid)));
             // A serial not shipped yet has no shipping to cancel.
-            var (ok, error) = await data.Try("ShippingSerialService/CancelShippingSerial", new { serialGuids = new[] { guid } });
+            var (ok, error) = await data.Try("ShippingSerialService/CancelShippingSerial", new { serialGuids = new[] { guids[0] } });
             Assert.False(ok);
             Assert.Contains("Outbound_001215", (string)error["error"]);
 
-            await data.Post("OutboundInfoService/Shipping", new { shippingorderids = orderId });
-            Assert.Equal(30, SerialStatus(guid));
-            Assert.Equal(InboundData.Scalar("SELECT SHIPPING_HISTORY_ID FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }),
-                InboundData.Scalar("SELECT SDH_GUID FROM shipping_serial_detail_history WHERE SERIAL_GUID = @guid", new { guid }));
-            Assert.Null(InboundData.Scalar("SELECT SERIAL_NO FROM inv_serial WHERE SERIAL_NO = @serial", new { serial }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
+            Assert.All(guids, guid => Assert.Equal(30, SerialStatus(guid)));
+            Assert.Equal(InboundData.Scalar("SELECT SHIPPING_HISTORY_ID FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId AND ORDER_LINE_ID = 2", new { orderId }),
+                InboundData.Scalar("SELECT SDH_GUID FROM shipping_serial_detail_history WHERE SERIAL_GUID = @guid", new { guid = guids[1] }));
+            Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM inv_serial WHERE SERIAL_NO IN (@a, @b)", new { a = serials[0], b = serials[1] }));
 
-            await data.Post("ShippingSerialService/CancelShippingSerial", new { serialGuids = new[] { guid } });
-            Assert.Equal(10, SerialStatus(guid));
-            Assert.Equal(30, await Status(data, orderId));
-            Assert.Equal(0m, data.Order(orderId, "SHIPPED_QTY", line: true));
-            Assert.Equal(1m, data.Order(orderId, "PICKED_QTY", line: true));
-            Assert.Equal(serial, InboundData.Scalar("SELECT SERIAL_NO FROM inv_serial WHERE SERIAL_NO = @serial", new { serial }));
+            await data.Post("ShippingSerialService/CancelShippingSerial", new { serialGuids = new[] { guids[0] } });
+            Assert.Equal(10, SerialStatus(guids[0]));
+            Assert.Equal(30, SerialStatus(guids[1]));
+            Assert.Equal(55, await Status(data, orderId));
+            Assert.Equal(0m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(1m, data.Line(orderId, 1, "PICKED_QTY"));
+            Assert.Equal(1m, data.Line(orderId, 2, "SHIPPED_QTY"));
+            Assert.Equal(serials[0], InboundData.Scalar("SELECT SERIAL_NO FROM inv_serial WHERE SERIAL_NO = @serial", new { serial = serials[0] }));
+        }
+
+        [Fact]
+        public async Task O17_a_picked_order_of_two_lines_is_intercepted_cancelled_and_its_goods_moved_back_to_stock()
+        {
+            var data = await OutboundData.Create(host);
+            await data.InterceptData();
+            await data.Stock(10);
+            var (orderId, picks) = await data.PickedOrder(2, 3);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+
+            await data.Post("ShippingOrderInterceptAppService/InterceptOrder", new { shippingOrderId = orderId, interceptOptions = new { ToLoc = data.Loc, IsReturnOriginalLoc = true } });
+            Assert.Equal(160, await Status(data, orderId));
+            Assert.Equal(0m, data.Line(orderId, 1, "PICKED_QTY"));
+            Assert.Equal(0m, data.Line(orderId, 2, "PICKED_QTY"));
+            var move = (string)InboundData.Scalar("SELECT MOVE_ID FROM inv_move WHERE EXTERNAL_MOVE_ID = @orderId", new { orderId });
+            Assert.NotNull(move);
+            Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["INV_QTY"]));
+            Assert.Equal(0m, StockData.Dec(data.StockLine2(toLoc)?["INV_QTY"]));
+            Assert.Equal(10m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(10m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
         }
 
         private static int SerialStatus(string guid)

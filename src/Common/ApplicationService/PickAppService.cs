@@ -46,6 +46,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         public PickAppService(IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             this._repo = unity.Resolve<CrudRepositoryBase>();
+            this.processor = unity.Resolve<PickProcessor>();
         }
 
         /// <summary>

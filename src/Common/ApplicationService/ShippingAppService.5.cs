@@ -35,8 +35,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         /// <summary>
         /// Readies the shipping processor for a run over the shared cache, as ShippingByOrderIds does: the batch
-        /// options with the header updated by each order (ProhibitUpdateOrder off), no auto-commit, and the cache
-        /// that the run fills as its related data.
+        /// options with the header updated by each order (ProhibitUpdateOrder off) and the order's messages sent in
+        /// sequence on the request's context, no auto-commit, and the cache that the run fills as its related data.
         /// </summary>
         private void PrepareShippingProcessor(CacheShippingOrderRelatedData shippingRelatedData, ShippingOrderOptions shippingOrderOptions)
         {
@@ -44,6 +44,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             options.IsExecuteDetailTimestamp = false;
             options.ProhibitUpdateOrder = false;
             options.IsNoUsingSqlUpdatePick = true;
+            options.IsSendMessageEnableSequence = true;
             options.shippingCondition = shippingOrderOptions?.shippingCondition;
             InitProcess(shippingProc, options);
             shippingProc.SetRelatedData(shippingRelatedData);
@@ -159,6 +160,22 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
                 }
             });
+            // The serials recorded on the shipped orders' picks are shipped with them, as ShippingByOrderIds ships
+            // them; as the order's own shipping (OutboundInfoService.Shipping) does, whatever stock status the scan
+            // left them in.
+            var shippedOrderIds = processResult.Where(n => n.IS_OK == "Y").Select(n => n.ShippingOrderId).Distinct().ToList();
+            if (shippedOrderIds.Count > 0)
+            {
+                var serialService = this.Unity.Resolve<SerialServiceNew>();
+                serialService.SetIsNotCheckInvSerialStatus(true);
+                foreach (var serialGroup in serialService.GetOrderWaitingShippingHistories(shippedOrderIds).GroupBy(n => new { n.OWNER_ID, n.SKU_ID }))
+                {
+                    serialService.Init(serialGroup.Key.OWNER_ID, serialGroup.Key.SKU_ID, null);
+                    serialService.SetProcessData(serialGroup.Cast<SCM.WMS7.Model.ShippingSerialDetail.IShippingSerialDetail>().ToList());
+                    serialService.Shipping();
+                }
+                this.Commit();
+            }
             UpdateWaveStatus(waveIds);
             return processResult;
         }

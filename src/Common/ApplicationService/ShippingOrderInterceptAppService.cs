@@ -252,7 +252,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         .Select(p => p.LINE_ID).Distinct().ToList().Where(p => !lineIds.Contains(p)).ToList();
 
                     moveService.SetInvMoveDetailFilter(p => toLineIds.Contains(p.LINE_ID));
-                    moveService.Allocate(inventoryList);
+                    // The move is part confirmed by now (its first legs), which the New/PartAllocated check of
+                    // Allocate refuses; its second legs are allocated without it.
+                    moveService.Allocate(inventoryList, true);
                     LogSuccess(shippingOrderId, "移动明细从虚拟货位到目标货位分配");
                 }
                 

@@ -29,6 +29,7 @@ namespace SCM.WMS7.Service.Common.Processor
             this._unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             this._repo = unity.Resolve<CrudRepositoryBase>();
             this._outcommonmethod = unity.Resolve<OutboundCommonMethod>();
+            this._whModel = CommonMethod.GetWh(unity);
         }
 
         private IWmsWorkContext _unity;

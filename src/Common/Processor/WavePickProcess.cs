@@ -55,6 +55,18 @@ namespace SCM.WMS7.Service.Common.Processor
 
         public WavePickOptions Options { get; set; }
 
+        /// <summary>
+        /// Made by the container (registered for IWavePickProcess): the work context and its unit of work,
+        /// repository and system settings.
+        /// </summary>
+        public WavePickProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<WMSUnitOfWork>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _sysSetting = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheSysSetting>();
+        }
+
 
         /// <summary>
         /// Selecting a new wave clears the customer, container, target LPN and inventory

@@ -53,6 +53,19 @@ namespace SCM.WMS7.Service.Outbound.Inv
         }
         private ExcuteMode ExcuteMode;
 
+        /// <summary>
+        /// Made by the container (registered for IAllocationRuleInvProvide): the work context's rule cache,
+        /// repository and used-stock record; no rule line has its SQL until GetRuleDetails keeps it.
+        /// </summary>
+        public AllocationRuleInvProvide(Quantum.Framework.IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.ruleInfo = unity.Resolve<CacheRuleInfo>();
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.invUsedService = unity.Resolve<IInvUsedService>();
+            this.detailAllocateSql = new Dictionary<allocate_rule_detail, string>();
+        }
+
         #endregion
 
         #region ISkuInvProvide

@@ -1,11 +1,12 @@
 namespace SCM.WMS7.DTO.Enum
 {
     /// <summary>
-    /// Codes stored as text; the code uses the members as string constants.
+    /// Load modes of a load order (load_order.LOAD_MODE, sys code type LoadMode), stored as text: "10" loads
+    /// shipping containers (LoadOrderService.IsContainerDetailType), "20" loads pick lines.
     /// </summary>
     public static class LoadOrderMode
     {
-        public const string ShippingContainer = "ShippingContainer";
-        public const string ShippingPick = "ShippingPick";
+        public const string ShippingContainer = "10";
+        public const string ShippingPick = "20";
     }
 }

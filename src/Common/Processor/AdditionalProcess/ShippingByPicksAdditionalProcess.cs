@@ -16,6 +16,17 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
     public class ShippingByPicksAdditionalProcess : IDataProcessor<shipping_pick_detail>
     {
         private OrderProcessor.ShippingProcessor _shippingProc;
+
+        /// <summary>
+        /// Made by the container (SolnoRenExpandService resolves it): the shipping processor over the request's
+        /// shipping order cache.
+        /// </summary>
+        public ShippingByPicksAdditionalProcess(IWmsWorkContext unity)
+        {
+            _shippingProc = unity.Resolve<OrderProcessor.ShippingProcessor>();
+            _shippingProc.SetRelatedData(unity.Resolve<CacheShippingOrderRelatedData>());
+        }
+
         public void Exceute(List<shipping_pick_detail> data)
         {
             if (data.IsEmpty())

@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             this._function = unity.Resolve<OutboundFunction>();
             this.shippingOrderProcessService = unity.Resolve<IShippingOrderProcessService>();
             this.stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+            this.messageTool = unity.Resolve<MessageTool>();
         }
 
         private ProcessStepManager stepManager;

@@ -25,6 +25,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         public StockupProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
         {
             this.stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+            // The line stock-up that this order processor hands each line to, as the other order processors do.
+            this.detailProcessor = new SCM.WMS7.Service.Common.Processor.StockupProcessor(unity);
         }
 
         private ProcessStepManager stepManager;

@@ -27,6 +27,19 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         protected readonly CacheOwnerInfo _ownerInfo;
         protected readonly CrudRepositoryBase _crud;
         protected readonly UnitOfWork<scmwmsContext> _unitofWork;
+
+        /// <summary>
+        /// Made by the container: the services of the work context, as InvSerialService takes them.
+        /// </summary>
+        public CheckReceiptSerialService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseService = new BaseService();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _invSerialService = new InvSerialService(unity);
+        }
         private serial_rule_receipt_type _serialRuleReceiptType;
         private serial_rule _serialRule;
         private sku_rule _skuRule;

@@ -20,6 +20,19 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         /// 工作单元
         /// </summary>
         protected readonly Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext> _unitofWork;
+
+        /// <summary>
+        /// Made by the container: the services of the work context, as InvSerialService takes them.
+        /// </summary>
+        public CheckShippingSerialService(Quantum.Framework.IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseService = new Quantum.FrameWorkCore.BaseClass.Service.BaseService();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _crud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            _invSerialService = new InvSerialService(unity);
+        }
         private SCM.WMS7.Model.Models.serial_rule_shipping_type _serialRuleShippingType;
         private SCM.WMS7.Model.Models.serial_rule _serialRule;
         private SCM.WMS7.Model.Models.sku_rule _skuRule;

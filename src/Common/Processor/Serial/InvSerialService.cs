@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             _crud = unity.Resolve<CrudRepositoryBase>();
             _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _newUnitofWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            fillDataService = _baseService;
         }
 
 

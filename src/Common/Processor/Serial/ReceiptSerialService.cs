@@ -50,6 +50,20 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
         protected readonly UnitOfWork<scmwmsContext> _unitofWork;
 
+        /// <summary>
+        /// Made by the container: the services of the work context, as InvSerialService takes them.
+        /// </summary>
+        public ReceiptSerialService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _baseService = new BaseService();
+            _ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _packDetailCrud = unity.Resolve<CrudRepository<pack_detail>>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _invSerialService = new InvSerialService(unity);
+        }
+
         //分析完的序列号列表
         private List<string> _analyzeSerials;
 

@@ -21,6 +21,22 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         public GeneratePickTaskDataProcess(IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.crud = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.cacheRuleData = unity.Resolve<CacheGenerateTaskRuleData>();
+        }
+
+        /// <summary>
+        /// The lines of one rule detail of the task rule for the orders, as GeneratePickTaskProcessorBase reads
+        /// them: the query of the rule's bill type and mode (its repository) and the rule's detail filter.
+        /// </summary>
+        public void Init(string ruleId, generate_task_rule_detail ruleDetail, List<string> orderIds)
+        {
+            cacheRuleData.Register(ruleId);
+            var rule = cacheRuleData.GetTaskRule();
+            this.detailProcess = new DetailProcessFactory(unity).Create(rule);
+            this.dynamicRepo = new Repository.WavePickTaskRepository.WavePickTaskRepositoryFactory(unity).Create(rule);
+            this.dynamicRepo.Init(ruleDetail, orderIds);
         }
         private WavePickTaskRepositoryBase dynamicRepo;
         private DetailProcessBase detailProcess;

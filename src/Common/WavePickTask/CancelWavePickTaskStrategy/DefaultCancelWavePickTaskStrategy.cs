@@ -37,6 +37,9 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CancelWavePickTaskStrategy
             this.repo = repo;
             this.unitofWork = unitofWork;
             this.unitofWorkWrap = unitofWorkWrap;
+            // The wave service of the scope (registered per scope), which the caller (ShippingWaveService.CancelPickTask)
+            // has set on the wave whose tasks are cancelled.
+            this.service = unity.Resolve<ShippingWaveService>();
         }
 
         /// <summary>
