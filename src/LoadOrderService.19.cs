@@ -275,15 +275,7 @@ namespace SCM.WMS7.Service
                 UpdateShippingPickDetail(loadOrderDetails);
             }
             if (loadOrderDetails.Any())
-            {
                 _unitofWork.DataContext.load_order_detail.AddRange(loadOrderDetails);
-                // The load's totals and status below read its lines, the new ones with them (the container path
-                // keeps its new lines in LoadOrderDetails as it makes them).
-                if (!IsContainerDetailType)
-                {
-                    LoadOrderDetails.AddRange(loadOrderDetails);
-                }
-            }
 
             additionalProcess?.Exceute(loadOrderDetails);
             UpdateLoadOrderTotalQty();

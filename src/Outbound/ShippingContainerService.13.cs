@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service.Outbound
             sys_setting setting = CacheMethod.GetSysSetting("SYS-10042", _unity);
             // Both overloads are gated by setting SYS-10042; when it is not "Y" the detail totals
             // are left untouched.
-            if("Y".Equals(setting.VALUE))//SYS-10042表示是否需要计算Case单位的各维度参数
+            if("Y".Equals(setting?.VALUE))//SYS-10042表示是否需要计算Case单位的各维度参数
             {
                 service.Init(packId);
 
@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service.Outbound
         public void ComputeDimensionForCase(ShippingContainerDetailEditDTO detail, string packId, SkuPackService service)
         {
             sys_setting setting = CacheMethod.GetSysSetting("SYS-10042", _unity);
-            if ("Y".Equals(setting.VALUE))//SYS-10042表示是否需要计算Case单位的各维度参数
+            if ("Y".Equals(setting?.VALUE))//SYS-10042表示是否需要计算Case单位的各维度参数
             {
                 service.Init(packId);
 

@@ -90,8 +90,8 @@ namespace SCM.WMS7.Tests.Jobs
             return id;
         }
 
-        /// <summary>A new SO of the owner with two lines: qty1 of the SKU (line 1) and qty2 of the second SKU (line 2).</summary>
-        public async Task<string> CreateOrder(decimal qty1, decimal qty2)
+        /// <summary>A new SO of the owner (for the customer, when given) with two lines: qty1 of the SKU (line 1) and qty2 of the second SKU (line 2).</summary>
+        public async Task<string> CreateOrder(decimal qty1, decimal qty2, string customerId = null)
         {
             var orderId = "SO" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpper();
             Assert.Equal(orderId, (string)await Post("ShippingOrderService/CreateOrder", new
@@ -99,23 +99,24 @@ namespace SCM.WMS7.Tests.Jobs
                 SHIPPING_ORDER_ID = orderId,
                 OWNER_ID = Owner,
                 ORDER_TYPE_SC = OrderType,
+                CUSTOMER_ID = customerId,
                 ShippingOrderDetailList = new[] { new { SKU_ID = Sku, ORDER_QTY = qty1 }, new { SKU_ID = Sku2, ORDER_QTY = qty2 } }
             }));
             return orderId;
         }
 
         /// <summary>A new order of two lines (qty1 of the SKU, qty2 of the second), allocated through AllocationAppService.AutoAllocateAsPossible.</summary>
-        public async Task<string> AllocatedOrder(decimal qty1, decimal qty2)
+        public async Task<string> AllocatedOrder(decimal qty1, decimal qty2, string customerId = null)
         {
-            var orderId = await CreateOrder(qty1, qty2);
+            var orderId = await CreateOrder(qty1, qty2, customerId);
             Assert.Contains(((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId })), r => (string)r["IS_OK"] == "Y");
             return orderId;
         }
 
         /// <summary>A new order of two lines, allocated and its picks confirmed (ShippingPickService.ConfirmPick); its pick ids.</summary>
-        public async Task<(string orderId, string[] picks)> PickedOrder(decimal qty1, decimal qty2)
+        public async Task<(string orderId, string[] picks)> PickedOrder(decimal qty1, decimal qty2, string customerId = null)
         {
-            var orderId = await AllocatedOrder(qty1, qty2);
+            var orderId = await AllocatedOrder(qty1, qty2, customerId);
             var picks = Picks(orderId);
             Assert.All((JArray)await Post("ShippingPickService/ConfirmPick", new { pickIds = picks }), r => Assert.Equal("Y", (string)r["IS_OK"]));
             return (orderId, picks);

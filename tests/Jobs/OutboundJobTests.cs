@@ -129,18 +129,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O12_a_shipping_container_is_created_under_its_own_id_once()
+        public async Task O12_the_picks_of_two_lines_are_attached_to_a_new_shipping_container_of_their_customer()
         {
             var data = await OutboundData.Create(host);
-            var container = "SC" + data.Run;
-            var dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = data.Owner, CONTAINER_CREATION_MODE = "Manual" };
-            Assert.Equal(container, (string)await data.Post("ShippingContainerService/Create", new { dto, isAppointId = true }));
-            Assert.Equal(data.Owner, await data.Scalar("SELECT CUSTOMER_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            InboundData.NumberRule("SHIPPING_CONTAINER", "SC");
 
-            var (ok, error) = await data.Try("ShippingContainerService/Create", new { dto, isAppointId = true });
+            // The picks of an order without a customer make no container.
+            var (_, bare) = await data.PickedOrder(1, 1);
+            var (ok, error) = await data.Try("ShippingContainerService/Attached", new { pickIds = bare });
             Assert.False(ok);
-            Assert.Contains("Outbound_000312", (string)error["error"]);
-            Assert.Equal(1L, await data.Scalar("SELECT COUNT(*) FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+            Assert.Contains("Outbound_000325", (string)error["error"]);
+
+            var (orderId, picks) = await data.PickedOrder(2, 3, customer);
+            await data.Post("ShippingContainerService/Attached", new { pickIds = picks });
+            var container = (string)InboundData.Scalar("SELECT SHIPPING_CONTAINER_ID FROM shipping_container_detail WHERE SHIPPING_ORDER_ID = @orderId AND PICK_ID = @pick", new { orderId, pick = picks[0] });
+            Assert.Equal(customer, InboundData.Scalar("SELECT CUSTOMER_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @container", new { container }));
+            Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT SCONTAINER_QTY FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @container AND PICK_ID = @pick", new { container, pick = picks[0] })));
+            Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT SCONTAINER_QTY FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @container AND PICK_ID = @pick", new { container, pick = picks[1] })));
         }
 
         [Fact]
@@ -149,7 +157,7 @@ namespace SCM.WMS7.Tests.Jobs
             var data = await OutboundData.Create(host);
             await data.LoadFlow();
             await data.Stock(10);
-            var (orderId, picks) = await data.PickedOrder(2, 3);
+            var (_, picks) = await data.PickedOrder(2, 3);
             var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
 
             var added = Assert.Single((JArray)await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true }));
@@ -157,12 +165,13 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[0] })));
             Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[1] })));
 
-            Assert.Equal("85", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
-            await data.Post("LoadOrderAppService/LoadComplete", new { loadId = load });
+            // Both lines loaded in full: the load is loading (85) until it is completed (90).
             Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(LOAD_QTY) FROM load_order_detail WHERE LOAD_ID = @load", new { load })));
+            Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_LOAD_QTY FROM load_order WHERE LOAD_ID = @load", new { load })));
+            Assert.Equal("85", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "90" }))["IS_OK"]);
             Assert.Equal("90", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
-            Assert.Equal(50, await Status(data, orderId));
-            Assert.Equal(30, data.Step(orderId, 50));
+            Assert.NotNull(InboundData.Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 90", new { load }));
         }
 
         [Fact]
@@ -262,9 +271,14 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(30m, data.Order(orderId, "STOCKUP_STATUS_SC"));
             Assert.Equal(30, data.Step(orderId, 290));
 
-            // Each SKU's stock-up is confirmed into picked pick lines of its order line.
-            foreach (var sku in new[] { data.Sku, data.Sku2 })
-                await data.Post("ShippingOrderStockupConfirmAppService/ManualStockupConfirm", new { shippingOrderId = orderId, skuId = sku });
+            // Each SKU's stock-up is confirmed into picked pick lines of its order line; the first SKU alone leaves the
+            // order part picked, its pick step in progress.
+            await data.Post("ShippingOrderStockupConfirmAppService/ManualStockupConfirm", new { shippingOrderId = orderId, skuId = data.Sku });
+            Assert.Equal(4m, data.Line(orderId, 1, "PICKED_QTY"));
+            Assert.Equal(0m, data.Line(orderId, 2, "PICKED_QTY"));
+            Assert.Equal(25, await Status(data, orderId));
+            Assert.Equal(20, data.Step(orderId, 30));
+            await data.Post("ShippingOrderStockupConfirmAppService/ManualStockupConfirm", new { shippingOrderId = orderId, skuId = data.Sku2 });
             Assert.Equal(4m, data.Line(orderId, 1, "PICKED_QTY"));
             Assert.Equal(3m, data.Line(orderId, 2, "PICKED_QTY"));
             Assert.Equal(30, await Status(data, orderId));

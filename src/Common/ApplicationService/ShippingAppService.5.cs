@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
             List<string> waveIds = new List<string>();
             List<SyncResult> processResult = new List<SyncResult>();
+            List<shipping_detail_history> histories = new List<shipping_detail_history>();
             var repo = UnitOfWorkWrap.UnitOfWork.GetRepository();
             // 准备共用缓存数据
             CacheShippingOrderRelatedData shippingRelatedData = new CacheShippingOrderRelatedData();
@@ -132,6 +133,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         shippingProc.SetProcessData(picks);
                         shippingProc.Exceute(shippingOrderId);
                         additionalProcess?.Exceute(shippingProc.Data);
+                        histories.AddRange(shippingProc.Data);
                         #endregion
 
                         // 统一提交
@@ -173,11 +175,36 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     serialService.Init(serialGroup.Key.OWNER_ID, serialGroup.Key.SKU_ID, null);
                     serialService.SetProcessData(serialGroup.Cast<SCM.WMS7.Model.ShippingSerialDetail.IShippingSerialDetail>().ToList());
                     serialService.Shipping();
+                    LinkSerialsToHistories(serialGroup.ToList(), histories);
                 }
                 this.Commit();
             }
             UpdateWaveStatus(waveIds);
             return processResult;
+        }
+
+        /// <summary>
+        /// Links each shipped serial to the shipping history of its order line written by this run (SDH_GUID), as the
+        /// shipping processor links serials shipped before it runs (OutboundFlowAbstratorProcessor.ProcessSerail): a
+        /// history takes unlinked serials of its line, largest pack first, while its shipped quantity covers them.
+        /// A serial's cancel (ShippingSerialService.CancelShippingSerial) finds the quantity to put back by this link.
+        /// </summary>
+        private static void LinkSerialsToHistories(List<shipping_serial_detail_history> serials, List<shipping_detail_history> histories)
+        {
+            foreach (shipping_detail_history history in histories)
+            {
+                decimal reduce = history.SHIPPED_QTY ?? 0;
+                foreach (shipping_serial_detail_history serial in serials
+                    .Where(n => n.SHIPPING_ORDER_ID == history.SHIPPING_ORDER_ID && n.ORDER_LINE_ID == history.ORDER_LINE_ID && string.IsNullOrEmpty(n.SDH_GUID))
+                    .OrderByDescending(n => n.PACK_QTY).ToList())
+                {
+                    decimal packQty = serial.PACK_QTY ?? 1;
+                    if (reduce < packQty) continue;
+                    serial.SDH_GUID = history.SHIPPING_HISTORY_ID;
+                    reduce -= packQty;
+                    if (reduce == 0) break;
+                }
+            }
         }
 
         /// <summary>

@@ -599,8 +599,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         null,
                         null,
                         null,
-                        detailFilter: n =>
-                            orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                        // Every live line of the order is read, not only the SKU's: the processors work out the order's
+                        // status and steps from the lines they hold, so a first SKU confirmed alone would otherwise mark
+                        // the whole order picked and its pick step complete.
+                        detailFilter: n => !invalidStatus.Contains(n.ORDER_STATUS_SC)
                     );
 
                     if (!details.Any())
@@ -622,12 +624,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         new ShippingOrderAllocationOptions { IsNotReloadDetail = true, IsRecordAlreadyAllocateInvs = true });
                     InitProcess(pickProcessor, options);
                     UnitOfWorkWrap.ProhibitCommit();
-                    cacheOrder.Register(shippingOrderId, n => orderLineIds.Contains(n.LINE_ID));
+                    cacheOrder.Register(shippingOrderId);
 
                     List<DTO.Query.ShippingPickDetailQueryDTO> pick = null;
                     if (cacheOrder.GetOrder() != null)
                     {
-                        var dets = cacheOrder.GetDetails();
+                        var dets = cacheOrder.GetDetails().Where(n => orderLineIds.Contains(n.LINE_ID)).ToList();
                         pick = stockupProcessor.GeneratePickDetail(dets, stockups, toInvKey, shippingStockupExtra);
                     }
                     // When the order is not registered, pick stays null, and AddRange throws
@@ -730,8 +732,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     null,
                     null,
                     null,
-                    detailFilter: n =>
-                        orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                    // Every live line of the order is read (see the single-SKU overload).
+                    detailFilter: n => !invalidStatus.Contains(n.ORDER_STATUS_SC)
                 );
 
                 if (!details.Any())
@@ -753,12 +755,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 InitProcess(pickProcessor, options);
 
                 UnitOfWorkWrap.ProhibitCommit();
-                cacheOrder.Register(shippingOrderId, n => orderLineIds.Contains(n.LINE_ID));
+                cacheOrder.Register(shippingOrderId);
 
                 List<DTO.Query.ShippingPickDetailQueryDTO> pick = null;
                 if (cacheOrder.GetOrder() != null)
                 {
-                    var dets = cacheOrder.GetDetails();
+                    var dets = cacheOrder.GetDetails().Where(n => orderLineIds.Contains(n.LINE_ID)).ToList();
                     var kv = stockUpDic.Select(s => new RepeatKeyValuePair<Model.Models.shipping_stockup_detail, decimal>(s.Key, s.Value)).ToList();
                     pick = stockupProcessor.GeneratePickDetail(dets, kv, toInvKey, extraConditionBuild);
                 }

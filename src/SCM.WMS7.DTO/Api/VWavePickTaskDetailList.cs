@@ -11,5 +11,35 @@ namespace SCM.WMS7.DTO.Api
         public string WAYBILL_NO { get; set; }
         public string GUID { get; set; }
         public string WAVE_PICK_TASK_DETAIL_UDF2 { get; set; }
+
+        // The columns of v_wave_pick_task_detail_list that the DTO lacked (it is mapped onto the row or filled from it).
+        public decimal ACT_QTY { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_TEMPLATE_ID { get; set; }
+        public string LPN { get; set; }
+        public string LPN_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public string PICK_AREA { get; set; }
+        public string PICK_ID { get; set; }
+        public string PICK_LOC { get; set; }
+        public int? PICK_STATUS { get; set; }
+        public string PICK_TASK_TYPE { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public decimal REAL_QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public string TASK_ID { get; set; }
+        public string TASK_STATUS { get; set; }
+        public string UOM { get; set; }
+        public decimal VOLUME { get; set; }
+        public string WAVE_PICK_TASK_DETAIL_UDF5 { get; set; }
+        public decimal WEIGHT { get; set; }
+        public string WO_STATUS { get; set; }
+        public string WO_TYPE { get; set; }
+        public string WO_UDF1 { get; set; }
+        public string WO_UDF2 { get; set; }
+        public string WO_UDF3 { get; set; }
     }
 }

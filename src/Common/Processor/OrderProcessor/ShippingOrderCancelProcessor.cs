@@ -50,7 +50,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         {
         }
 
-        private void CancelProcessor()
+        // The cancel step of the flow (Cancel runs it), not a private method the flow never calls.
+        protected override void CancelProcessor()
         {
             UpdateShippingOrderDetailStatus();       //修改详细信息状态为取消完毕
             UpdateShippingOrder();                     //修改订单状态为取消
@@ -62,6 +63,15 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         protected override void UpdateOrderInfo()
         {
 
+        }
+
+        /// <summary>
+        /// The cancel step sets the header's status itself (ProcessShippingOrderStatus); the status the lines give
+        /// would be New for an order whose lines are all cancelled, so the header keeps the one it was given.
+        /// </summary>
+        protected override int? GetShippingOrderStatus()
+        {
+            return Order.ORDER_STATUS_SC;
         }
 
         /// <summary>
