@@ -49,11 +49,14 @@ namespace SCM.WMS7.Service.Review
         private UnitOfWork<scmwmsContext> _punitOfWork = null;
         private IWmsWorkContext pubunity;
 
-        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        /// <summary>The services and the unit of work its fields hold, from the container (no constructor set them).</summary>
         public SamplingContainerTaskService(IWmsWorkContext pubunity)
         {
             this.pubunity = pubunity;
             this._cacheOwnerInfo = pubunity.Resolve<CacheOwnerInfo>();
+            // The request's unit of work, as SamplingContainerService is given it: binding, cancelling and finishing a
+            // task commit through it.
+            this._punitOfWork = pubunity.Resolve<UnitOfWork<scmwmsContext>>();
         }
 
         #region Fields

@@ -185,12 +185,12 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
-        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP, stock-up step 290, before the allocation)
+        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP, stock-up step 80, before the allocation)
         /// by a stock-up rule of its own, set on the owner and its SKUs.
         /// </summary>
         public async Task StockupFlow()
         {
-            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-290'), @o, 290, 18, 'T1.W1');" +
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-80'), @o, 80, 18, 'T1.W1');" +
                        "INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
                        "UPDATE sku_rule SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +

@@ -244,13 +244,13 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4m, data.Line(orderId, 1, "STOCKUP_QTY"));
             Assert.Equal(3m, data.Line(orderId, 2, "STOCKUP_QTY"));
             Assert.Equal(7m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId })));
-            Assert.Equal(30, data.Step(orderId, 290));
+            Assert.Equal(30, data.Step(orderId, 80));
 
             Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveCancelStockup", new { Waveids = new[] { waveId } }))["IS_OK"]);
             Assert.Equal(0m, data.Line(orderId, 1, "STOCKUP_QTY"));
             Assert.Equal(0m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId }));
-            Assert.Equal(10, data.Step(orderId, 290));
+            Assert.Equal(10, data.Step(orderId, 80));
         }
 
         [Fact]
@@ -269,7 +269,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(3m, data.Line(orderId, 2, "STOCKUP_QTY"));
             Assert.Equal(7m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(30m, data.Order(orderId, "STOCKUP_STATUS_SC"));
-            Assert.Equal(30, data.Step(orderId, 290));
+            Assert.Equal(30, data.Step(orderId, 80));
 
             // Each SKU's stock-up is confirmed into picked pick lines of its order line; the first SKU alone leaves the
             // order part picked, its pick step in progress.

@@ -560,10 +560,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // same order and SKU from running together.
                 pickLock.Lock();
                 // With no generator set by the caller, the order's stock-up lines of the SKU that are not done yet
-                // (New, PartStockup) are confirmed whole (DefaultGenerateShippingStockupDetail).
+                // (New 10, part picked 20 as the stock-up processor's SQL stores it, or PartStockup) are confirmed whole
+                // (DefaultGenerateShippingStockupDetail).
                 if (generateShippingStockup == null)
                 {
-                    int[] uncompletedStockupStatus = { DTO.Enum.OrderStockupStatus.New, DTO.Enum.OrderStockupStatus.PartStockup };
+                    int[] uncompletedStockupStatus = { (int)DTO.Enum.ShippingStockupStatus.New, (int)DTO.Enum.ShippingStockupStatus.Part, DTO.Enum.OrderStockupStatus.PartStockup };
                     var defaultGenerate = new Processor.GenerateShippingStockupProcess.DefaultGenerateShippingStockupDetail();
                     defaultGenerate.Init(Unity.Resolve<CrudRepositoryBase>().GetByQuery<Model.Models.shipping_stockup_detail>(n =>
                         n.SHIPPING_ORDER_ID == shippingOrderId && n.SKU_ID == skuId && uncompletedStockupStatus.Contains(n.STOCKUP_STATUS_SC) && n.STOCKUP_QTY > 0));

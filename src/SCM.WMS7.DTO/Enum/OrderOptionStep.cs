@@ -4,9 +4,11 @@ namespace SCM.WMS7.DTO.Enum
     /// Status or step codes of OrderOptionStep (an int column: the code compares, assigns and passes the
     /// members as ints). Values follow the status scale the code shows for orders and receipts
     /// (New 10, allocated 20, picked 30, reviewed 40, shipped 60, closed 150, cancelled 160);
-    /// Wave, ShippingHandovered, Entering, OT, Preallocate, CheckDone, PickedDone, WaveFinished, PackDone and Stockup (the
-    /// stock-up step, which is not the allocation step 20: UpdateShippingOrderProcess and ProcessStepManager treat it apart)
-    /// have no code on that scale and take distinct values from 200.
+    /// Stockup is the stock-up step, which is not the allocation step 20 (UpdateShippingOrderProcess and ProcessStepManager
+    /// treat it apart): 80, the step the stock-up processor stamps (StockupProcessor.Step is WaveStatus.Stockup), a wave's
+    /// stock-up row in wave_status (OutboundInfoService.85.cs) and the step whose start lets stock-up lines be assigned
+    /// (LorrovexService.40.cs, EXECUTE_OPSTEP_SC == 80). Wave, ShippingHandovered, Entering, OT, Preallocate, CheckDone,
+    /// PickedDone, WaveFinished and PackDone have no code on that scale and take distinct values from 200.
     /// </summary>
     public static class OrderOptionStep
     {
@@ -18,7 +20,7 @@ namespace SCM.WMS7.DTO.Enum
         public const int Wave = 200;
         public const int Cancelled = 160;
         public const int New = 10;
-        public const int Stockup = 290;
+        public const int Stockup = 80;
         public const int Loading = 50;
         public const int Weight = 42;
         public const int Hands = 52;
