@@ -351,6 +351,8 @@ namespace SCM.WMS7.Service
                         _commonMethod.ShippingOrderOperationNew(_processOrder.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000032", string.Empty, "OutboundInfoService_000050", _unity, _unitofWork, null, null, "SHIPPING_ORDER", _unitOfWorkWrap);
                     }
                     shippingOrderDetails = detailModels;
+                    // The lot lines created with them (ShippingDetailLots), as the details are kept.
+                    shippingDetailLots = detailLotModels;
                     CheckTimeOut();
                     // The stock-change and appointment messages are not sent here. They run
                     // through CompleteAction.

@@ -93,6 +93,7 @@ namespace SCM.WMS7.Service.Common
 			loadOrderIDS = OraData.Select(n => Convert.ToString(orderIdProp.GetValue(n)))
 				.Distinct()
 				.ToArray();
+			isGenerateOraPrimaryData = true;
 		}
 		#endregion
 	}

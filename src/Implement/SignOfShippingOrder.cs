@@ -32,6 +32,13 @@ namespace SCM.WMS7.Service.Implement
         {
             this._unitofWork = unitofWork;
             this._unity = unity;
+            // The shipping history query and the repositories of the sign lines, from the container.
+            this._sdhDataService = unity.Resolve<IBaseDataService<shipping_detail_history>>();
+            this._shippingDetailHistoryCrud = unity.Resolve<CrudRepository<shipping_detail_history>>();
+            this._shippingOrderCrud = unity.Resolve<CrudRepository<shipping_order>>();
+            this._shippingSignDetailCrud = unity.Resolve<CrudRepository<shipping_sign_detail>>();
+            this._shippingPickDetailCrud = unity.Resolve<CrudRepository<shipping_pick_detail>>();
+            this._vendorCrud = unity.Resolve<CrudRepository<vendor>>();
         }
         CrudRepository<shipping_detail_history> _shippingDetailHistoryCrud;
         CrudRepository<shipping_order> _shippingOrderCrud;

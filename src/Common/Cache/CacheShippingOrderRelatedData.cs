@@ -47,8 +47,11 @@ namespace SCM.WMS7.Service.Common.Cache
         Dictionary<string, List<shipping_detail_history>> historys;
         Dictionary<string, decimal> pickMaxSeqNoMap;
         Dictionary<string, List<shipping_stockup_detail>> allStockupDetails;
-        Dictionary<string, Dictionary<decimal, decimal>> allStockupMaxLineIds;
+        // The stock-up line numbers handed out per order (SetStockupMaxLineId creates each order's map on first use).
+        Dictionary<string, Dictionary<decimal, decimal>> allStockupMaxLineIds = new Dictionary<string, Dictionary<decimal, decimal>>();
         Dictionary<string, ShippingOrderEditDTO> orderDTOs;
+        // Set when Fill/InitData is handed the list of partners, transports or user fields: the rows GetParter, GetTransport
+        // and GetUdf find are then already in that list and are not added to it again.
         bool hasParter;
         bool hasTransport;
         bool hasUdf;
@@ -169,14 +172,17 @@ namespace SCM.WMS7.Service.Common.Cache
             if (parters != null)
             {
                 this.parters = parters;
+                hasParter = true;
             }
             if (transports != null)
             {
                 this.transports = transports;
+                hasTransport = true;
             }
             if (udfs != null)
             {
                 this.udfs = udfs;
+                hasUdf = true;
             }
             if (equipmentDetails != null)
             {
@@ -288,14 +294,17 @@ namespace SCM.WMS7.Service.Common.Cache
             if (parters != null)
             {
                 this.parters = parters;
+                hasParter = true;
             }
             if (transports != null)
             {
                 this.transports = transports;
+                hasTransport = true;
             }
             if (udfs != null)
             {
                 this.udfs = udfs;
+                hasUdf = true;
             }
             if (details != null)
             {
@@ -352,6 +361,7 @@ namespace SCM.WMS7.Service.Common.Cache
             parters = null;
             transports = null;
             udfs = null;
+            hasParter = hasTransport = hasUdf = false;
             details = null;
             allDetails = null;
             detailLots = null;
@@ -674,9 +684,8 @@ namespace SCM.WMS7.Service.Common.Cache
         public override shipping_trade_partner GetParter()
         {
             var data = base.GetParter();
-            // The loaded partner is added to the shared list once per call; hasParter is never set
-            // to true, so repeated calls can add the same row again.
-            if (!hasParter && data != null)
+            // A partner read from the database is added to the shared list, once (not when the list was handed in).
+            if (!hasParter && data != null && !Parters.Contains(data))
             {
                 Parters.Add(data);
             }
@@ -686,7 +695,7 @@ namespace SCM.WMS7.Service.Common.Cache
         public override shipping_transport GetTransport()
         {
             var data = base.GetTransport();
-            if (!hasTransport && data != null)
+            if (!hasTransport && data != null && !Transports.Contains(data))
             {
                 Transports.Add(data);
             }
@@ -696,7 +705,7 @@ namespace SCM.WMS7.Service.Common.Cache
         public override shipping_udf GetUdf()
         {
             var data = base.GetUdf();
-            if (!hasUdf && data != null)
+            if (!hasUdf && data != null && !Udfs.Contains(data))
             {
                 Udfs.Add(data);
             }

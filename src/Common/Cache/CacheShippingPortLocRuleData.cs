@@ -22,6 +22,13 @@ namespace SCM.WMS7.Service.Common.Cache
 		private exit_assign_rule rule;
 		private IConstraintService constraintService;
 
+		/// <summary>The repository the rule is read from and the service of its order, location and SKU constraints.</summary>
+		public CacheShippingPortLocRuleData(CrudRepositoryBase repo, IConstraintService constraintService)
+		{
+			this.repo = repo;
+			this.constraintService = constraintService;
+		}
+
 		public void Register(string ruleId, Expression<Func<exit_assign_rule_detail, bool>> detailsFilter = null)
 		{
 			// Registering the same id again keeps the loaded rule, details and earlier filter; a

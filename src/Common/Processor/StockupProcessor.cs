@@ -461,6 +461,10 @@ namespace SCM.WMS7.Service.Common.Processor
 
             //备货分配方式
             IStockupTypeProcess stockupStragety = StockupTypeFactory.CreateInstance(_stockupOptions.StockupType);
+            // The stock-up type orders the inventory by the rotation rule of the line's SKU rule, as the stock-up pick
+            // (GeneratePickDetail) reads it.
+            var skuRule = unity.Resolve<ISkuService>().GetValidRule(Detail.SKU_OWNER_ID, Detail.SKU_ID);
+            rotationRuleDetails = string.IsNullOrEmpty(skuRule?.ROTATION_RULE_ID) ? null : CacheMethod.GetRotationRuleDetailList(skuRule.ROTATION_RULE_ID, unity);
 
             //循环查询相应的库存
             foreach (var invf in invs2)
@@ -468,6 +472,8 @@ namespace SCM.WMS7.Service.Common.Processor
                 // Each entry is lazy, so the inventory query for a source only runs if the earlier
                 // sources did not cover the whole quantity.
                 List<vinventory> invs = invf.Value;
+                // The rows read are kept so that ClearInventoryCache reloads them for the next line.
+                (_inventory ??= new List<vinventory>()).AddRange(invs);
                 LogEx.LogInfo(string.Format("获取库存信息数量：{0}", invs.Count));
                 if (invs.Count == 0)
                 {
@@ -2062,11 +2068,12 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             if (_inventory != null)
             {
-                foreach (vinventory inv in _inventory)
+                foreach (vinventory inv in _inventory.Distinct())
                 {
                     //重新加载库存
                     _stockupMasterRepository.Reload(inv);
                 }
+                _inventory.Clear();
             }
         }
 

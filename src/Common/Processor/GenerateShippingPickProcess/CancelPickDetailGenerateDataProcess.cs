@@ -114,6 +114,8 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingPickProcess
         {
             relatedData.Register(orderId);
             relatedData.SetData(picks: picks);
+            // The pick rows whose serials go back, filled by the split below (a fresh map for each call).
+            vProcessPicks = new Dictionary<v_shipping_pick_list, decimal>();
             if(serialNos == null || !serialNos.Any())
             {
                 processPicks = CalcPickedQty();

@@ -121,6 +121,8 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             this.lotData = unity.Resolve<CacheLotData>();
             this.skuPackService = unity.Resolve<ISkuPackService>();
             this.crud = unity.Resolve<CrudRepositoryBase>();
+            // The wave pick task settings (the whole-LPN mode groups lots by them), registered for the request.
+            this.configuration = unity.Resolve<WavePickTaskConfiguration>();
         }
 
         /// <summary>

@@ -75,7 +75,8 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
         /// <summary>
         /// 容器列表
         /// </summary>
-        private List<OneContainerArrange> containerArrangesList;
+        // The container arrangements of every grouping run (ContainerArrangesList).
+        private List<OneContainerArrange> containerArrangesList = new List<OneContainerArrange>();
         #endregion
 
         #region 属性
@@ -294,8 +295,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                     newDetail.SeqNo = headIndex++;
                 }
             }
-            // Results from every call are added to one list. This list is never created in the
-            // code shown, so it must be set before this runs.
+            // Results from every call are added to one list.
             containerArrangesList.AddRange(containerManager.OneContainerArrangesList);
         }
 
