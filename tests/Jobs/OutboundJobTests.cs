@@ -342,8 +342,13 @@ namespace SCM.WMS7.Tests.Jobs
             await data.Stock(10);
             var (orderId, picks) = await data.PickedOrder(2, 3);
             var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+            // A cancelled order in the batch is left out.
+            var cancelledId = await data.CreateOrder(1, 1);
+            await data.Exec("UPDATE shipping_order SET ORDER_STATUS_SC = 160 WHERE SHIPPING_ORDER_ID = @id", ("@id", cancelledId));
 
-            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
+            var shipped = Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId, cancelledId } }));
+            Assert.Equal("Y", (string)shipped["IS_OK"]);
+            Assert.Equal(orderId, (string)shipped["ShippingOrderId"]);
             Assert.Equal(60, await Status(data, orderId));
             Assert.Equal(2m, data.Line(orderId, 1, "SHIPPED_QTY"));
             Assert.Equal(3m, data.Line(orderId, 2, "SHIPPED_QTY"));

@@ -60,7 +60,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 throw new BusinessException("出库单号不能为空");
             }
-            int[] invalidStatus = new[] { (int)ShippingOrderStatus.Cancel, (int)ShippingOrderStatus.Closed };
+            // The stored order codes of a cancelled and a closed order (DTO.Other.ShippingOrderStatus numbers its
+            // members 0, 1 ... and matches no stored order).
+            int[] invalidStatus = new[] { OrderStatus.Cancelled, OrderStatus.Closed };
             // Cancelled and closed orders are dropped here. Only the remaining ids go on to be
             // shipped.
             List<shipping_order> orders = UnitOfWorkWrap.DataContext.shipping_order.Where(n => ids.Contains(n.SHIPPING_ORDER_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)).ToList();

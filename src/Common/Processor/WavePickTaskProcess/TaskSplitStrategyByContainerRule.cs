@@ -102,7 +102,7 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         private void CheckAreaDimension(List<string> taskDimensions)
         {
             if (ruleRelatedData.Categories.Contains(ContainerRuleCategory.区域) == true
-                && taskDimensions.Contains(TaskDimension.区域.Code()) == false)
+                && taskDimensions.Contains(TaskDimension.区域.Field()) == false)
             {
                 throw new BusinessException(string.Format(C.R("生成规则[{0}]行号[{1}]维度没有区域,容器规则[{2}]范畴包含区域"),
                     rule.GENERATE_TASK_RULE_ID, rule.LINE_ID, ruleRelatedData.RuleId));
@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         private void CheckCustomerDimension(List<string> taskDimensions)
         {
             if (ruleRelatedData.Categories.Contains(ContainerRuleCategory.客户) == true
-                && taskDimensions.Contains(TaskDimension.客户.Code()) == false)
+                && taskDimensions.Contains(TaskDimension.客户.Field()) == false)
             {
                 throw new BusinessException(string.Format(C.R("生成规则[{0}]行号[{1}]维度没有客户,容器规则[{2}]范畴包含客户"),
                     rule.GENERATE_TASK_RULE_ID, rule.LINE_ID, ruleRelatedData.RuleId));
@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
         private void CheckLocGroupDimension(List<string> taskDimensions)
         {
             if (ruleRelatedData.Categories.Contains(ContainerRuleCategory.货位组) == true
-                && taskDimensions.Contains(TaskDimension.货位组.Code()) == false)
+                && taskDimensions.Contains(TaskDimension.货位组.Field()) == false)
             {
                 throw new BusinessException(string.Format(C.R("生成规则[{0}]行号[{1}]维度没有货位组,容器规则[{2}]范畴包含货位组"),
                     rule.GENERATE_TASK_RULE_ID, rule.LINE_ID, ruleRelatedData.RuleId));
