@@ -279,6 +279,10 @@ namespace SCM.WMS7.Service
             var orderService = new Common.Processor.Outbound.OutboundOrder(Unity);
             var ProcessorPicking = Unity.Resolve<PickProcessor>();
             var ProcessorAllocate = Unity.Resolve <AllocationProcessor>();
+            // The undo takes back a line's unreviewed picks and then their allocation in one run, while the order's
+            // steps are rewritten only at the end: the pick step still reads complete when the allocation is cancelled,
+            // so the allocation leg skips the step check (Outbound_000237); cancelled and closed orders stay refused.
+            ProcessorAllocate.IgnoreStatus();
             var outboundUnitOfWork = Unity.Resolve<UnitOfWork<scmwmsContext>>();
             // Each order gets its own transaction, so one failing order leaves the others' results
             // in place.
@@ -313,8 +317,9 @@ namespace SCM.WMS7.Service
                         foreach (var lineitem in groupDetail)
                         {
                             // Only rows picked beyond what was reviewed go through the pick
-                            // cancel.
-                            var pickdetail = lineitem.Where(w => w.PICKED_QTY > w.REVIEWED_QTY).ToList();
+                            // cancel: what is reviewed and shipped (a review ships each scan) is no
+                            // longer in PICKED_QTY, so only the reviewed part not shipped is kept.
+                            var pickdetail = lineitem.Where(w => (w.PICKED_QTY ?? 0) > Math.Max((w.REVIEWED_QTY ?? 0) - (w.SHIPPED_QTY ?? 0), 0)).ToList();
                             //只有拣货的数据走拣货RF
                             //走到这步说明分配已经完成了
                             if(pickdetail.Any())
@@ -364,6 +369,7 @@ namespace SCM.WMS7.Service
                     }
                     catch (Exception ex)
                     {
+                        LogEx.LogError(ex);
                         //异常回滚
                         try
                         {

@@ -434,7 +434,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O17_a_picked_order_of_two_lines_is_intercepted_cancelled_and_its_goods_moved_back_to_stock()
+        public async Task O17_a_picked_order_of_two_lines_is_intercepted_cancelled_and_its_goods_moved_back_to_stock_and_a_reviewed_one_undone()
         {
             var data = await OutboundData.Create(host);
             await data.InterceptData();
@@ -452,6 +452,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(0m, StockData.Dec(data.StockLine2(toLoc)?["INV_QTY"]));
             Assert.Equal(10m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
             Assert.Equal(10m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
+
+            // The one-key undo of an order whose first line is reviewed (and so shipped) one unit of two: the
+            // unreviewed picked unit and its allocation go back to stock, the reviewed unit stays shipped.
+            await data.ReviewFlow();
+            var (undoId, undoPicks) = await data.PickedOrder(2, 3);
+            Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = undoPicks[0], cartonType = "", skuBarcode = data.Sku, weightQty = 0m }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/OneKeyCancel", new { Orders = new[] { new { OrderId = undoId } } }))["IS_OK"]);
+            Assert.Equal(0m, data.Line(undoId, 1, "PICKED_QTY"));
+            Assert.Equal(0m, data.Line(undoId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(1m, data.Line(undoId, 1, "SHIPPED_QTY"));
+            Assert.Equal(3m, data.Line(undoId, 2, "PICKED_QTY"));
+            Assert.Equal(3m, data.Order(undoId, "TOTAL_PICKED_QTY"));
+            Assert.Equal(9m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["PICKED_QTY"]));
         }
 
         private static int SerialStatus(string guid)

@@ -698,8 +698,10 @@ namespace SCM.WMS7.Service.Common.Processor
             foreach (var pick in picks)
             {
                 // Only the unreviewed part is reversed. Example: picked 10, reviewed 3 returns 7
-                // to allocated. A result of 0 or less is rejected.
-                var pickedQty = (pick.PICKED_QTY ?? 0) - (pick.REVIEWED_QTY ?? 0);
+                // to allocated. A result of 0 or less is rejected. A review that shipped what it reviewed
+                // (ReviewService ships each scan) left that part shipped, no longer picked: only the reviewed
+                // quantity not shipped yet stays picked (picked 1 and shipped 1 of reviewed 1 returns 1).
+                var pickedQty = (pick.PICKED_QTY ?? 0) - Math.Max((pick.REVIEWED_QTY ?? 0) - (pick.SHIPPED_QTY ?? 0), 0);
                 CheckPickedQty(pickedQty);//检查取消拣货量
                 pick.PICKED_QTY = CommonMethod.GetDecReduce(new decimal?[] { pick.PICKED_QTY, pickedQty });
                 pick.ALLOCATED_QTY = CommonMethod.GetDecPlus(new decimal?[] { pick.ALLOCATED_QTY, pickedQty });
