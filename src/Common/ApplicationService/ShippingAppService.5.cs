@@ -34,6 +34,23 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         private readonly List<shipping_detail_history> sdhs = new List<shipping_detail_history>();
 
         /// <summary>
+        /// Readies the shipping processor for a run over the shared cache, as ShippingByOrderIds does: the batch
+        /// options with the header updated by each order (ProhibitUpdateOrder off) and the order's messages sent in
+        /// sequence on the request's context, no auto-commit, and the cache that the run fills as its related data.
+        /// </summary>
+        private void PrepareShippingProcessor(CacheShippingOrderRelatedData shippingRelatedData, ShippingOrderOptions shippingOrderOptions)
+        {
+            var options = InitOptions();
+            options.IsExecuteDetailTimestamp = false;
+            options.ProhibitUpdateOrder = false;
+            options.IsNoUsingSqlUpdatePick = true;
+            options.IsSendMessageEnableSequence = true;
+            options.shippingCondition = shippingOrderOptions?.shippingCondition;
+            InitProcess(shippingProc, options);
+            shippingProc.SetRelatedData(shippingRelatedData);
+        }
+
+        /// <summary>
         /// 批量发货及备货发货业务
         /// </summary>
         /// <param name="ids">出库单编号集合</param>
@@ -43,7 +60,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 throw new BusinessException("出库单号不能为空");
             }
-            int[] invalidStatus = new[] { (int)ShippingOrderStatus.Cancel, (int)ShippingOrderStatus.Closed };
+            // The stored order codes of a cancelled and a closed order (DTO.Other.ShippingOrderStatus numbers its
+            // members 0, 1 ... and matches no stored order).
+            int[] invalidStatus = new[] { OrderStatus.Cancelled, OrderStatus.Closed };
             // Cancelled and closed orders are dropped here. Only the remaining ids go on to be
             // shipped.
             List<shipping_order> orders = UnitOfWorkWrap.DataContext.shipping_order.Where(n => ids.Contains(n.SHIPPING_ORDER_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)).ToList();
@@ -55,11 +74,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             }
             List<string> waveIds = new List<string>();
             List<SyncResult> processResult = new List<SyncResult>();
+            List<shipping_detail_history> histories = new List<shipping_detail_history>();
             var repo = UnitOfWorkWrap.UnitOfWork.GetRepository();
             // 准备共用缓存数据
             CacheShippingOrderRelatedData shippingRelatedData = new CacheShippingOrderRelatedData();
             // 设置是否使用Track加载数据
             shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
+            PrepareShippingProcessor(shippingRelatedData, null);
             // 按仓库+库存组织+业务ID 查询出库单明细
             List<shipping_order_detail> allDetails = BatchGetAllShippingOrderDetails(ids);
             orders.Select(n => n.SHIPPING_ORDER_ID).ToList().ForEach(orderid =>
@@ -114,6 +135,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         shippingProc.SetProcessData(picks);
                         shippingProc.Exceute(shippingOrderId);
                         additionalProcess?.Exceute(shippingProc.Data);
+                        histories.AddRange(shippingProc.Data);
                         #endregion
 
                         // 统一提交
@@ -142,8 +164,49 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
                 }
             });
+            // The serials recorded on the shipped orders' picks are shipped with them, as ShippingByOrderIds ships
+            // them; as the order's own shipping (OutboundInfoService.Shipping) does, whatever stock status the scan
+            // left them in.
+            var shippedOrderIds = processResult.Where(n => n.IS_OK == "Y").Select(n => n.ShippingOrderId).Distinct().ToList();
+            if (shippedOrderIds.Count > 0)
+            {
+                var serialService = this.Unity.Resolve<SerialServiceNew>();
+                serialService.SetIsNotCheckInvSerialStatus(true);
+                foreach (var serialGroup in serialService.GetOrderWaitingShippingHistories(shippedOrderIds).GroupBy(n => new { n.OWNER_ID, n.SKU_ID }))
+                {
+                    serialService.Init(serialGroup.Key.OWNER_ID, serialGroup.Key.SKU_ID, null);
+                    serialService.SetProcessData(serialGroup.Cast<SCM.WMS7.Model.ShippingSerialDetail.IShippingSerialDetail>().ToList());
+                    serialService.Shipping();
+                    LinkSerialsToHistories(serialGroup.ToList(), histories);
+                }
+                this.Commit();
+            }
             UpdateWaveStatus(waveIds);
             return processResult;
+        }
+
+        /// <summary>
+        /// Links each shipped serial to the shipping history of its order line written by this run (SDH_GUID), as the
+        /// shipping processor links serials shipped before it runs (OutboundFlowAbstratorProcessor.ProcessSerail): a
+        /// history takes unlinked serials of its line, largest pack first, while its shipped quantity covers them.
+        /// A serial's cancel (ShippingSerialService.CancelShippingSerial) finds the quantity to put back by this link.
+        /// </summary>
+        private static void LinkSerialsToHistories(List<shipping_serial_detail_history> serials, List<shipping_detail_history> histories)
+        {
+            foreach (shipping_detail_history history in histories)
+            {
+                decimal reduce = history.SHIPPED_QTY ?? 0;
+                foreach (shipping_serial_detail_history serial in serials
+                    .Where(n => n.SHIPPING_ORDER_ID == history.SHIPPING_ORDER_ID && n.ORDER_LINE_ID == history.ORDER_LINE_ID && string.IsNullOrEmpty(n.SDH_GUID))
+                    .OrderByDescending(n => n.PACK_QTY).ToList())
+                {
+                    decimal packQty = serial.PACK_QTY ?? 1;
+                    if (reduce < packQty) continue;
+                    serial.SDH_GUID = history.SHIPPING_HISTORY_ID;
+                    reduce -= packQty;
+                    if (reduce == 0) break;
+                }
+            }
         }
 
         /// <summary>
@@ -169,6 +232,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             CacheShippingOrderRelatedData shippingRelatedData = new CacheShippingOrderRelatedData();
             // 设置是否使用Track加载数据
             shippingRelatedData.IsNoTracking = UnitOfWorkWrap.IsDetachedCommitted;
+            PrepareShippingProcessor(shippingRelatedData, shippingOrderOptions);
             foreach (var shippingOrder in shippingOrders)
             {
                 // 按仓库+库存组织+业务ID 查询出库单明细
