@@ -141,17 +141,38 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N9_an_arrangement_order_is_created_new_for_its_owner()
+        public async Task N9_an_arrangement_moves_two_stock_lines_to_their_target_location_and_completes()
         {
             NumberRule("INV_ARRANGE", "AR");
+            NumberRule("INV_TRANSFER", "TF");
+            ReceivingRules();
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
             var goods = NewGoods();
+            SkuRule(goods);
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            NewStock(goods, 10, lpn);
+            NewStock(goods, 6, otherLpn);
 
             var arrangeId = (string)await Post(host.Client, "InvArrangeService/AddInvArrangeOrder", new { OWNER_ID = goods.Owner, WH_ID = Warehouse });
-
             var order = Assert.Single(Rows("SELECT OWNER_ID, SKU_OWNER_ID, ARRANGE_STATUS FROM inv_arrange WHERE ARRANGE_ID = @arrangeId", new { arrangeId }));
-            Assert.Equal(goods.Owner, order["OWNER_ID"]);
             Assert.Equal(goods.Owner, order["SKU_OWNER_ID"]);
             Assert.Equal(10, Convert.ToInt32(order["ARRANGE_STATUS"]));
+            var candidates = await Post(host.Client, "InvArrangeService/GetinvArrangewhD", new { ARRANGE_ID = arrangeId, OWNER_ID = goods.Owner });
+            Assert.Equal("", (string)await Post(host.Client, "InvArrangeService/SaveInvArrangeDetail", new { InvArrangeWlist = candidates }));
+            var guids = Rows("SELECT GUID FROM inv_arrange_detail WHERE ARRANGE_ID = @arrangeId", new { arrangeId }).Select(r => (string)r["GUID"]).ToList();
+            var lines = (JArray)await Post(host.Client, "InvArrangeService/GetArrangeDetailEdit", new { guid = guids });
+            foreach (var line in lines)
+                line["TO_LOC"] = goods.Dock;
+            Assert.Equal("", (string)await Post(host.Client, "InvArrangeService/SaveInvArrangeDetailHistory", new { InvArrangeWlist = lines }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post(host.Client, "InvArrangeService/SaveArrang", new { arrangeIds = new[] { arrangeId } }))["IS_OK"]);
+
+            var confirmed = Assert.Single((JArray)await Post(host.Client, "InvArrangeService/ConfirmInvArrange", new { arrangeIds = new[] { arrangeId } }));
+
+            Assert.True((string)confirmed["IS_OK"] == "Y", (string)confirmed["ERROR_MSG"]);
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT ARRANGE_STATUS FROM inv_arrange WHERE ARRANGE_ID = @arrangeId", new { arrangeId })));
+            Assert.Equal(0m, OnLoc(goods.Sku, goods.Loc));
+            Assert.Equal(16m, OnLoc(goods.Sku, goods.Dock));
+            Assert.Equal(new[] { 6m, 10m }, new[] { otherLpn, lpn }.Select(p => Dec(Scalar("SELECT SUM(INV_QTY) FROM inv_lot_loc_lpn_case WHERE LPN_ID = @p AND LOC = @loc", new { p, loc = goods.Dock }))));
         }
 
         [Fact]

@@ -11,5 +11,15 @@ namespace SCM.WMS7.DTO.Edit
         public string STATISTICAL_MODE_SC { get; set; }
         public string VALUE_TABLE { get; set; }
         public string WH_ID { get; set; }
+        public string BILLING_PACK_LEVEL { get; set; }
+        public string CHARGE_TYPE_PSC { get; set; }
+        public string CREATED_BY { get; set; }
+        public System.DateTime? CREATED_DATE { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public string DECIMAL_DISPOSE_SC { get; set; }
+        public string PRICE_METHOD_NAME { get; set; }
+        public string UPDATED_BY { get; set; }
+        public System.DateTime? UPDATED_DATE { get; set; }
+        public string VALUE_FIELD { get; set; }
     }
 }

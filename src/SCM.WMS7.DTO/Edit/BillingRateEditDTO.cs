@@ -15,5 +15,12 @@ namespace SCM.WMS7.DTO.Edit
         public List<BillingRateDetailEditDTO> RateDetailList { get; set; }
         public string TIME_FRAME_ID { get; set; }
         public string WH_ID { get; set; }
+        public string CALCULATE_TYPE { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public decimal LOW_CHARGE { get; set; }
+        public string PRICE_METHOD_ID { get; set; }
+        public string ST_RATE_ID { get; set; }
+        public string TAX_CATEGORY { get; set; }
+        public decimal? TAX_RATE { get; set; }
     }
 }

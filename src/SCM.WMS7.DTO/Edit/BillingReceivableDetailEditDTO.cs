@@ -38,5 +38,8 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TAX_RATE { get; set; }
         public string TIME_PERIOD { get; set; }
         public string WH_ID { get; set; }
+        public string BILLING_ENTITY_ID { get; set; }
+        public string CUSTOMER_ID { get; set; }
+        public string OWNER_ID { get; set; }
     }
 }

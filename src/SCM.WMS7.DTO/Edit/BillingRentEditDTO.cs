@@ -24,5 +24,8 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TAX_RATE { get; set; }
         public string WH_ID { get; set; }
         public List<SCM.WMS7.Model.Models.billing_contract_status> RentSatusList { get; set; }
+        public string DATA_SOURCE_SC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

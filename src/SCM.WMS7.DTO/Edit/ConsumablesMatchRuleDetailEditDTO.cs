@@ -7,5 +7,6 @@ namespace SCM.WMS7.DTO.Edit
         public string CONSUMABLES_REGIRST_TYPE { get; set; }
         public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
+        public decimal LINE_ID { get; set; }
     }
 }

@@ -18,5 +18,18 @@ namespace SCM.WMS7.DTO.Edit
         public string REVIEWED_DATE { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ADJ_CONFIRM_BY { get; set; }
+        public DateTime? ADJ_CONFIRM_DATE { get; set; }
+        public string ADJ_TYPE { get; set; }
+        public string ADJ_UDF10 { get; set; }
+        public string DIFF_REASON { get; set; }
+        public string EXTERNAL_MOVE_ID2 { get; set; }
+        public string INV_COUNT_ID { get; set; }
+        public decimal? TOTAL_ADJ_QTY { get; set; }
+        public decimal TOTAL_CONFIRM_QTY { get; set; }
+        public decimal TOTAL_SKU_CLASS_COUNT { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public decimal? VARIANCE_SUM { get; set; }
     }
 }

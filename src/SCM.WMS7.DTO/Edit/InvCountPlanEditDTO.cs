@@ -11,5 +11,15 @@ namespace SCM.WMS7.DTO.Edit
         public string PERIOD_SETTING_ID { get; set; }
         public PeriodSettingEditDTO PeriodSettingEditDTO { get; set; }
         public int STATUS { get; set; }
+        public int? ALREADY_EXEC_COUNT { get; set; }
+        public string CYCLE_STRATEGY { get; set; }
+        public string INV_COUNT_PLAN_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string LOC_SORT_FIELD { get; set; }
+        public string LOC_SORT_TYPE { get; set; }
+        public int? PLAN_EXEC_COUNT { get; set; }
+        public int? TIME_REQUIREMENT_DAYS { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -103,5 +103,15 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? LOT_ATTR30 { get; set; }
         public string FACTORY_CODE { get; set; }
         public string STORAGE_LOCATION { get; set; }
+        public string FROM_LOT { get; set; }
+        public string IS_ZERO_INV_ALLOCATE { get; set; }
+        public string MOVED_UDF3 { get; set; }
+        public string MOVED_UDF4 { get; set; }
+        public string MOVE_DETAIL_ID { get; set; }
+        public decimal NET_WGT { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SKU_OWNER { get; set; }
+        public string TO_LOT { get; set; }
+        public string TRANSACTION_ID { get; set; }
     }
 }

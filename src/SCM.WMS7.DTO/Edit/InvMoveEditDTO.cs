@@ -52,5 +52,7 @@ namespace SCM.WMS7.DTO.Edit
         public DateTime? MOVE_ASSIGN_DATE { get; set; }
         public string MOVE_CONFIRM_BY { get; set; }
         public DateTime? MOVE_CONFIRM_DATE { get; set; }
+        public string MOVE_REMARK { get; set; }
+        public string ORDER_CLOSE_REASON { get; set; }
     }
 }

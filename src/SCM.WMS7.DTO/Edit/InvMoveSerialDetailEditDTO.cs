@@ -16,5 +16,7 @@ namespace SCM.WMS7.DTO.Edit
         public string TO_LOC { get; set; }
         public string TO_LPN_ID { get; set; }
         public int LINE_ID { get; set; }
+        public string GUID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

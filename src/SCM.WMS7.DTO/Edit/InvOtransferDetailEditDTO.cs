@@ -87,5 +87,52 @@ namespace SCM.WMS7.DTO.Edit
                 if (p.PropertyType == typeof(decimal) || p.PropertyType == typeof(decimal?)) p.SetValue(this, qty);
             }
         }
+        public string ALLOCATE_CONTROL { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
+        public decimal? OMS_TRANSFER_LINE_ID { get; set; }
+        public decimal? ORIGINAL_QTY { get; set; }
+        public string OTRD_UDF1 { get; set; }
+        public string OTRD_UDF2 { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string STORAGE_LOCATION { get; set; }
+        public string TO_CASE_ID { get; set; }
+        public DateTime? TO_EXPIRE_DATE { get; set; }
+        public string TO_FACTORY_CODE { get; set; }
+        public string TO_LOT_ATTR15 { get; set; }
+        public string TO_LOT_ATTR16 { get; set; }
+        public string TO_LOT_ATTR17 { get; set; }
+        public string TO_LOT_ATTR18 { get; set; }
+        public string TO_LOT_ATTR19 { get; set; }
+        public string TO_LOT_ATTR20 { get; set; }
+        public string TO_LOT_ATTR21 { get; set; }
+        public string TO_LOT_ATTR22 { get; set; }
+        public string TO_LOT_ATTR23 { get; set; }
+        public string TO_LOT_ATTR24 { get; set; }
+        public string TO_LOT_ATTR25 { get; set; }
+        public DateTime? TO_LOT_ATTR26 { get; set; }
+        public DateTime? TO_LOT_ATTR27 { get; set; }
+        public decimal? TO_LOT_ATTR28 { get; set; }
+        public decimal? TO_LOT_ATTR29 { get; set; }
+        public decimal? TO_LOT_ATTR30 { get; set; }
+        public string TO_LPN_ID { get; set; }
+        public string TO_STORAGE_LOCATION { get; set; }
+        public string TRANSACTION_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -32,5 +32,31 @@ namespace SCM.WMS7.DTO.Edit
         public string UPDATED_BY { get; set; }
         public string WH_ID { get; set; }
         public List<InvOtransferDetailEditDTO> detailList { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string INV_OTRANSFER_OPERATION_FLOW { get; set; }
+        public string INV_PS_GUID { get; set; }
+        public string IS_BILLING { get; set; }
+        public string OMS_TRANSFER_ID { get; set; }
+        public string OTRANSFER_CONFIRM_BY { get; set; }
+        public DateTime? OTRANSFER_CONFIRM_DATE { get; set; }
+        public string OTR_REMARK { get; set; }
+        public string OTR_UDF10 { get; set; }
+        public string OTR_UDF11 { get; set; }
+        public string OTR_UDF12 { get; set; }
+        public string OTR_UDF13 { get; set; }
+        public string OTR_UDF14 { get; set; }
+        public string OTR_UDF15 { get; set; }
+        public string OTR_UDF16 { get; set; }
+        public string OTR_UDF17 { get; set; }
+        public string OTR_UDF18 { get; set; }
+        public string OTR_UDF19 { get; set; }
+        public string OTR_UDF2 { get; set; }
+        public string OTR_UDF4 { get; set; }
+        public string OTR_UDF6 { get; set; }
+        public string OTR_UDF8 { get; set; }
+        public string OTR_UDF9 { get; set; }
+        public string REVIEWED_BY { get; set; }
+        public DateTime? REVIEWED_DATE { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -116,5 +116,10 @@ namespace SCM.WMS7.DTO.Edit
         public string UOM_ID { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string OMS_TRANSFER_ID { get; set; }
+        public decimal? OMS_TRANSFER_LINE_ID { get; set; }
+        public string TRANSACTION_ID { get; set; }
+        public string TRD_UDF11 { get; set; }
+        public string TRD_UDF12 { get; set; }
     }
 }

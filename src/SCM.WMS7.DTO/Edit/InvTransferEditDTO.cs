@@ -30,5 +30,18 @@ namespace SCM.WMS7.DTO.Edit
         public string TR_UDF6 { get; set; }
         public string TR_UDF9 { get; set; }
         public string WH_ID { get; set; }
+        public string ORDER_CLOSE_REASON { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string INV_PS_GUID { get; set; }
+        public string INV_TRANSFER_OPERATION_FLOW { get; set; }
+        public string IS_BILLING { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
+        public string REVIEWED_BY { get; set; }
+        public DateTime? REVIEWED_DATE { get; set; }
+        public decimal? TOTAL_CONFIRM_QTY { get; set; }
+        public string TRANSFER_CONFIRM_BY { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

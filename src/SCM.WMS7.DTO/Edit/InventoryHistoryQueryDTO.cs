@@ -24,5 +24,31 @@ namespace SCM.WMS7.DTO.Edit
         public string CARRIER_ID { get; set; }
         public string GUID { get; set; }
         public string IVNTRY_HIS_ID { get; set; }
+        public decimal ALLOCATED_QTY { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string CASE_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        public decimal? FREE_STORAGE_DAYS { get; set; }
+        public decimal HOLD_QTY { get; set; }
+        public decimal? INV_DAYS { get; set; }
+        public DateTime? INV_DAY_NEW { get; set; }
+        public string INV_UDF1 { get; set; }
+        public string INV_UDF2 { get; set; }
+        public string INV_UDF5 { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LPN_ID { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public decimal? PUTAWAY_QTY { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public decimal? TOTAL_GROSS_WEIGHT { get; set; }
+        public decimal? TOTAL_NET_WEIGHT { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

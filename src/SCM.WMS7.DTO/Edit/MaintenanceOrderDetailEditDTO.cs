@@ -20,5 +20,9 @@ namespace SCM.WMS7.DTO.Edit
         public string MAINTENANCE_ITEM { get; set; }
         public decimal? ORIGINAL_INV_QTY { get; set; }
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
+        public string KEY_LOT { get; set; }
+        public string MAINTENANCE_BY { get; set; }
+        public DateTime? MAINTENANCE_DATE { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -17,5 +17,8 @@ namespace SCM.WMS7.DTO.Edit
         public int MP_GEN_DIMENSION_SC { get; set; }
         public decimal ORIGINAL_QTY { get; set; }
         public string OWNER_ID { get; set; }
+        public string IS_AUTO_HOLD { get; set; }
+        public decimal MAINTAINED_LOC_QTY { get; set; }
+        public decimal TOTAL_LOC_QTY { get; set; }
     }
 }

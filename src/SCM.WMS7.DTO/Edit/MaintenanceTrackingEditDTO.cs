@@ -19,5 +19,13 @@ namespace SCM.WMS7.DTO.Edit
         public string TRANSPORT_MODE_ID { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
+        public string BORROW_APPLICANT { get; set; }
+        public string DEST_PORT { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string RESPONSIBLE_PARTY { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SRC_PORT { get; set; }
+        public int TRACKING_STATUS_SC { get; set; }
+        public string TRANSPORT_MODE_GID { get; set; }
     }
 }

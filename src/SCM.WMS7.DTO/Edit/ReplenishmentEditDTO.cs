@@ -146,5 +146,8 @@ namespace SCM.WMS7.DTO.Edit
         public string WAVE_ID { get; set; }
         public string WH_ID { get; set; }
         public string WORKBENCH { get; set; }
+        public int IsLowStock { get; set; }
+        public decimal? QTY_TO_BE_MOVED { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
     }
 }

@@ -13,5 +13,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string SKU_PIECE_LOC_OPTIMIZE_ADJ_ID { get; set; }
         public string TRIGGER_ADJ_BUSINESS_TYPE { get; set; }
+        public string GUID { get; set; }
     }
 }

@@ -77,7 +77,6 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_GROUP1 { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
-        public virtual List<sku_replenishment> SKU_REPLENISHMENTs { get; set; }
         public string SKU_SPEC { get; set; }
         public string SKU_STYLE { get; set; }
         public string STD_TRIGGER_CONDITION { get; set; }

@@ -14,5 +14,9 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_ID { get; set; }
         public string STATUS { get; set; }
         public string LOGISTICS_CENTER { get; set; }
+        public DateTime? INTERCEPT_DATE { get; set; }
+        public string INTERCEPT_ORDER_ID { get; set; }
+        public string IS_INTERCEPT { get; set; }
+        public string OPERATOR_BY { get; set; }
     }
 }

@@ -22,5 +22,9 @@ namespace SCM.WMS7.DTO.Query
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string COMPANY_ID { get; set; }
+        public string IS_CONTAIN_BREAK { get; set; }
+        public string LAST_UPDATED_BY { get; set; }
+        public string LAST_UPDATED_DTTM { get; set; }
     }
 }

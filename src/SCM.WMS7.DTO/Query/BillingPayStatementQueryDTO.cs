@@ -35,5 +35,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal TOTAL_ORIGINAL_AMOUNT { get; set; }
         public decimal TOTAL_TAX_AMOUNT { get; set; }
         public decimal? UNPAYMENTED_AMOUNT { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -24,5 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public string VALUE_FIELD { get; set; }
         public string VALUE_TABLE { get; set; }
         public string WH_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_SYS_CREATED { get; set; }
     }
 }

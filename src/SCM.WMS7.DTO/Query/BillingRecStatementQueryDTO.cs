@@ -24,5 +24,6 @@ namespace SCM.WMS7.DTO.Query
         public decimal TOTAL_ORIGINAL_AMOUNT { get; set; }
         public decimal TOTAL_TAX_AMOUNT { get; set; }
         public decimal? UNRECEIPTED_AMOUNT { get; set; }
+        public string RECEIVABLE_ID { get; set; }
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string PAYMENT_STATUS { get; set; }
         public decimal? RECEIPT_CHARGE { get; set; }
         public string STATEMENT_ID { get; set; }
+        public string CHARGE_TYPE_PSC { get; set; }
+        public string RECEIVABLE_ID { get; set; }
     }
 }

@@ -60,5 +60,58 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_PROPERTY { get; set; }
         public string STORAGE_LOCATION { get; set; }
         public string SKU_NAME { get; set; }
+        public decimal? ADJ_CASE_QTY { get; set; }
+        public string ASSIGN_BY { get; set; }
+        public DateTime? ASSIGN_DATE { get; set; }
+        public string B_UDF1 { get; set; }
+        public decimal? COUNT_CASE_QTY { get; set; }
+        public decimal COUNT_ED_QTY { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string EA_UOM_ID { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
+        public DateTime? FROM_EXPIRE_DATE { get; set; }
+        public string FROM_EXTERNAL_LOT { get; set; }
+        public DateTime? FROM_PRODUCE_DATE { get; set; }
+        public string FROM_SKU_PROPERTY { get; set; }
+        public string IC_DUDF1 { get; set; }
+        public string IC_DUDF10 { get; set; }
+        public string IC_DUDF2 { get; set; }
+        public string IC_DUDF3 { get; set; }
+        public string IC_DUDF4 { get; set; }
+        public string IC_DUDF5 { get; set; }
+        public string IC_DUDF6 { get; set; }
+        public string IC_DUDF7 { get; set; }
+        public string IC_DUDF8 { get; set; }
+        public string IC_DUDF9 { get; set; }
+        public string IC_REMARK { get; set; }
+        public string INVCOUNT_DETAIL_ID { get; set; }
+        public string INVCOUNT_DETAIL_TYPE { get; set; }
+        public int INVCOUNT_STATUS_SC { get; set; }
+        public string INVCOUNT_TASK_ID { get; set; }
+        public string INV_COUNT_DIFF_REASON { get; set; }
+        public string IS_ADD { get; set; }
+        public string IS_CREATE_DEVICE_TASK { get; set; }
+        public string IS_DIFF { get; set; }
+        public string IS_GENERATED_REC { get; set; }
+        public string IS_WITHOUT_OVERAGE { get; set; }
+        public string LOT { get; set; }
+        public decimal? ORIGINAL_INV_QTY { get; set; }
+        public decimal PACK_QTY { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string TASK_ASSIGN_RULE_ID { get; set; }
+        public decimal? TASK_ASSIGN_RULE_LINE_ID { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
+        public DateTime? TO_EXPIRE_DATE { get; set; }
+        public string TO_EXTERNAL_LOT { get; set; }
+        public DateTime? TO_PRODUCE_DATE { get; set; }
+        public string TO_SKU_PROPERTY { get; set; }
+        public string TRANSFER_ID { get; set; }
+        public decimal? TRANSFER_QTY { get; set; }
+        public string UOM_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -120,6 +120,5 @@ namespace SCM.WMS7.DTO.Query
         public string TRANSACTION_ID { get; set; }
         public string UOM_ID { get; set; }
         public string WH_ID { get; set; }
-        public virtual List<inv_otransfer_opick_detail> inv_otransfer_opick_detail { get; set; }
     }
 }

@@ -52,5 +52,6 @@ namespace SCM.WMS7.DTO.Query
         public int OTRANSFER_STATUS_CODE { get; set; }
         public decimal? ORDER_QTY { get; set; }
         public decimal? PICKED_QTY { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
     }
 }

@@ -111,5 +111,9 @@ namespace SCM.WMS7.DTO.Query
         public string TRD_UDF6 { get; set; }
         public string UOM_ID { get; set; }
         public string WH_ID { get; set; }
+        public string FROM_VENDOR_ID { get; set; }
+        public string TRD_REMARK { get; set; }
+        public string TRD_UDF1 { get; set; }
+        public string TRD_UDF10 { get; set; }
     }
 }

@@ -18,5 +18,6 @@ namespace SCM.WMS7.DTO.Query
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string CREATED_BY { get; set; }
     }
 }

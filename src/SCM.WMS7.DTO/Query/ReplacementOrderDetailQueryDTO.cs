@@ -11,5 +11,8 @@ namespace SCM.WMS7.DTO.Query
         public string REPLACEMENT_ORDER_ID { get; set; }
         public string REPLACEMENT_TYPE { get; set; }
         public string RORDER_ID { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string ORDER_FLAG { get; set; }
+        public string ORDER_TYPE { get; set; }
     }
 }

@@ -81,5 +81,18 @@ namespace SCM.WMS7.DTO.Query
         public string TRACKING { get; set; }
         public string WAVETEMP_ID { get; set; }
         public string WH_ID { get; set; }
+        public string ERROR_MSG { get; set; }
+        public string AREA_EXCLUDES { get; set; }
+        public string AREA_INCLUDES { get; set; }
+        public string IS_FORCE_REP { get; set; }
+        public string IS_MIXLOT { get; set; }
+        public string IS_MIXSKU { get; set; }
+        public string LOC { get; set; }
+        public string LOC_ABC_SC { get; set; }
+        public string LOC_HANDLING_SC { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public string LPN_TYPE_SC { get; set; }
+        public string ZONE_EXCLUDES { get; set; }
+        public string ZONE_INCLUDES { get; set; }
     }
 }

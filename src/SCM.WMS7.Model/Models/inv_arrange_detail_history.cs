@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_arrange_detail_history: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(FROM_GUID))]
+    [PrimaryKey(nameof(GUID))]
     [Table("inv_arrange_detail_history")]
     public partial class inv_arrange_detail_history
     {

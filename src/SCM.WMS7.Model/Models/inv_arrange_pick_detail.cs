@@ -15,6 +15,7 @@ namespace SCM.WMS7.Model.Models
         public decimal? AVAILABLE_QTY { get; set; }
         public string CASE_ID { get; set; }
         public string GUID { get; set; }
+        public string KEY_LOT { get; set; }
         public string LOC { get; set; }
         public string LOT { get; set; }
         public string LPN_ID { get; set; }

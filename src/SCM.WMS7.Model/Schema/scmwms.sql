@@ -2983,8 +2983,8 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_detail_history` (
   `ARRANGE_ID` varchar(64) NULL,
   `AVAILABLE_COUNT` decimal(18,6) NULL,
   `AVAILABLE_QTY` decimal(18,6) NULL,
-  `FROM_GUID` varchar(64) NOT NULL,
-  `GUID` varchar(64) NULL,
+  `FROM_GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LOT_ATTR03` varchar(255) NULL,
@@ -3007,7 +3007,7 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_detail_history` (
   `TO_LPN_ID` varchar(64) NULL,
   `TO_LPN_LAYER` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`FROM_GUID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_arrange_pick_detail` (
@@ -3016,6 +3016,7 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_pick_detail` (
   `AVAILABLE_QTY` decimal(18,6) NULL,
   `CASE_ID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
+  `KEY_LOT` varchar(64) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
