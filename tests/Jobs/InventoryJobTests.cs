@@ -91,7 +91,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N7_a_stock_count_under_its_rule_gets_a_first_count_line_for_each_stock_line_and_is_released()
+        public async Task N7_a_stock_count_under_its_rule_counts_each_stock_line_and_posts_its_difference_as_an_adjustment()
         {
             NumberRule("INV_COUNT", "CT");
             await SysCodes(host.Client, "InvCountStatus", 10, 15, 20, 30, 55, 60, 150);
@@ -123,6 +123,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All(lines, l => Assert.Equal(goods.Loc, l["LOC"]));
             Assert.All(lines, l => Assert.Equal("FST", l["INVCOUNT_DETAIL_TYPE"]));
             Assert.Equal(15, Convert.ToInt32(Scalar("SELECT INVCOUNT_STATUS_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })));
+
+            // One short on the first LPN: the count posts the difference as an adjustment when it is confirmed.
+            NumberRule("INV_ADJ", "AJ");
+            await SysCodes(host.Client, "AdjStatus", 10, 60);
+            var counted = Rows("SELECT LINE_ID, SKU_ID, LOC, LPN_ID, INV_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId ORDER BY INV_QTY DESC", new { countId })
+                .Select((l, i) => new { INVCOUNT_ID = countId, LINE_ID = l["LINE_ID"], SKU_ID = l["SKU_ID"], LOC = l["LOC"], LPN_ID = l["LPN_ID"], OWNER_ID = goods.Owner, COUNT_QTY = Convert.ToDecimal(l["INV_QTY"]) - (i == 0 ? 1 : 0) });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvCountDetails", new { invCountId = countId, type = "FST", detailDtos = counted });
+            Assert.Equal(new[] { -1m, 0m }, Rows("SELECT DIFF_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId ORDER BY INV_QTY DESC", new { countId }).Select(l => Convert.ToDecimal(l["DIFF_QTY"])));
+
+            await Post(host.Client, "InvCountService/InvCountConfirm", new { invCountId = countId });
+
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT INVCOUNT_STATUS_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })));
+            var adjustment = Assert.Single(Rows("SELECT d.LPN_ID, d.INV_QTY, d.ADJ_QTY, d.DIFF_QTY FROM inv_adj a JOIN inv_adj_detail d ON d.ADJ_ID = a.ADJ_ID WHERE a.INV_COUNT_ID = @countId", new { countId }));
+            Assert.Equal(lpn, adjustment["LPN_ID"]);
+            Assert.Equal(9m, Convert.ToDecimal(adjustment["ADJ_QTY"]));
+            Assert.Equal(-1m, Convert.ToDecimal(adjustment["DIFF_QTY"]));
         }
 
         [Fact]

@@ -32,9 +32,12 @@ namespace SCM.WMS7.Service.Common.Processor
         private CrudRepositoryBase repo;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public ConsumablesGenerateShippingOrderDetailProcess(CrudRepositoryBase repo)
+        public ConsumablesGenerateShippingOrderDetailProcess(CrudRepositoryBase repo, OrderProcessor.AllocationProcessor allocationProc, ISkuPackService skuPackService, CacheOwnerInfo cacheOwner)
         {
             this.repo = repo;
+            this.allocationProc = allocationProc;
+            this.skuPackService = skuPackService;
+            this.cacheOwner = cacheOwner;
         }
         private ISkuPackService skuPackService;
 
@@ -53,6 +56,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
         private void BuildData()
         {
+            shippingOrders = new List<DTO.Edit.ShippingOrderEditDTO>();
 
             // One shipping order is built per owner, holding that owner's consumable usage lines.
             var result = consumablesHistorys.GroupBy(x => x.OWNER_ID);
@@ -84,6 +88,8 @@ namespace SCM.WMS7.Service.Common.Processor
                 shippingOrders.Add(new DTO.Edit.ShippingOrderEditDTO()
                 {
                     OWNER_ID = item.Key,
+                    // The order's settings (its operation flow) are the SKU owner's, as on any shipping order.
+                    SKU_OWNER_ID = cacheOwner.GetOwner(item.Key)?.SKU_OWNER_ID ?? item.Key,
                     ORDER_TYPE_SC = "Consumables",
                     ShippingOrderDetailList = orderDetails,
                 });
