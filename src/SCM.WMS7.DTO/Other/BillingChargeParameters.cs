@@ -19,7 +19,12 @@ namespace SCM.WMS7.DTO.Other
         public bool IsSearchCheck { get; set; } = true;
         public bool IsShippingEquipmentFomatQty { get; set; }
         public bool IsTakeOne { get; set; }
-        public bool IsVoucherPersistence { get; set; }
+        /// <summary>
+        /// Whether a charge's voucher is saved to the database (default) or only handed back in ReceivableInfo /
+        /// PayableInfo: the callers build their parameters with IsCreatedVoucher only and expect the bill saved, and
+        /// turn this off where a bill must wait (InvOtransferService's cancel of an allocation).
+        /// </summary>
+        public bool IsVoucherPersistence { get; set; } = true;
         public string ObjectId { get; set; }
         public string OutReceivableId { get; set; }
         public PayableInfo PayableInfo { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_payable_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(BILLING_PAYABLE_DETAIL_ID), nameof(LINE_ID))]
+    [PrimaryKey(nameof(PAYABLE_ID), nameof(LINE_ID))]
     [Table("billing_payable_detail")]
     public partial class billing_payable_detail
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_receivable_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(BILLING_RECEIVABLE_DETAIL_ID), nameof(LINE_ID))]
+    [PrimaryKey(nameof(RECEIVABLE_ID), nameof(LINE_ID))]
     [Table("billing_receivable_detail")]
     public partial class billing_receivable_detail
     {

@@ -22,6 +22,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_TAX_INCLUDED { get; set; }
         public string LAST_BILLING_DATE { get; set; }
         public int RENT_BEGIN_PERIOD { get; set; }
+        public string RECEIVABLE_TYPE_SC { get; set; }
         public string RENT_ID { get; set; }
         public decimal STATUS { get; set; }
         public string TAX_CATEGORY { get; set; }
