@@ -91,7 +91,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task B4_a_receivable_statement_needs_its_billing_object_and_is_created_new_and_edited()
+        public async Task B4_a_receivable_statement_needs_its_billing_object_and_takes_two_confirmed_receivables()
         {
             var data = await OutboundData.Create(host);
             var (ok, error) = await data.Try("ReceiveStatementService/Create", new { BILLING_OBJECT_NAME = "" });
@@ -100,9 +100,27 @@ namespace SCM.WMS7.Tests.Jobs
 
             var id = (string)await data.Post("ReceiveStatementService/Create", new { BILLING_OBJECT_NAME = data.Owner });
             Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT STATEMENT_STATUS FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id))));
-
             await data.Post("ReceiveStatementService/Edit", new { STATEMENT_ID = id, BILLING_OBJECT_NAME = "renamed" });
             Assert.Equal("renamed", await data.Scalar("SELECT BILLING_OBJECT_NAME FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id)));
+
+            // Two receivables of the owner, confirmed (20), go onto one statement, which marks them stated (40).
+            var amounts = new[] { 120.5m, 80m };
+            var receivables = new System.Collections.Generic.List<string>();
+            foreach (var amount in amounts)
+                receivables.Add((string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, RECEIVABLE_CHARGE = amount }, operation = "new" }));
+            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = receivables, status = 20, forward = true });
+            var statement = (string)await data.Post("ReceiveStatementService/Create", new
+            {
+                dto = new { BILLING_OBJECT_ID = data.Owner, BILLING_OBJECT_NAME = data.Owner },
+                detailDtos = new[] { new { RECEIVABLE_ID = receivables[0], RECEIVABLE_AMOUNT = amounts[0] }, new { RECEIVABLE_ID = receivables[1], RECEIVABLE_AMOUNT = amounts[1] } }
+            });
+
+            Assert.Equal(200.5m, await data.Scalar("SELECT RECEIVABLE_AMOUNT FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", statement)));
+            foreach (var receivable in receivables)
+            {
+                Assert.Equal(40m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", receivable)));
+                Assert.Equal(statement, await data.Scalar("SELECT STATEMENT_ID FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", receivable)));
+            }
         }
     }
 }
