@@ -208,8 +208,8 @@ namespace SCM.WMS7.Service
                 _inv_adj_detailLst.ForEach(a =>
                 {
                     a.ADJ_ID = id;
-                    a.LINE_ID = lineID;//行号加一
                     lineID++;
+                    a.LINE_ID = lineID;//行号加一
                 });
                 if (_inv_adj_detailLst.Any())
                 {

@@ -75,19 +75,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N6_an_adjustment_is_created_new_with_its_status_steps()
+        public async Task N6_an_adjustment_of_two_stock_lines_is_saved_with_its_lines_and_confirmed_into_the_stock()
         {
             NumberRule("INV_ADJ", "AJ");
+            NumberRule("INV_TRANS", "TR");
             await SysCodes(host.Client, "AdjStatus", 10, 60);
             var goods = NewGoods();
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            var lot = NewStock(goods, 10, lpn);
+            var otherLot = NewStock(goods, 6, otherLpn);
+            object Line(string l, string p, decimal diff) => new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = l, LOC = goods.Loc, LPN_ID = p, CASE_ID = "*", DIFF_QTY = diff, PACK_ID = goods.Pack };
 
-            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvAdj", new { invAdjDTO = new { OWNER_ID = goods.Owner, ADJ_REASON_SC = "LOSS" } });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvAdjOrder", new { invAdjDTO = new { OWNER_ID = goods.Owner, ADJ_REASON_SC = "LOSS", InvAdjDetailList = new[] { Line(lot, lpn, -3), Line(otherLot, otherLpn, 2) } } });
 
             var adjustment = Assert.Single(Rows("SELECT ADJ_ID, SKU_OWNER_ID, ADJ_STATUS_SC FROM inv_adj WHERE OWNER_ID = @o", new { o = goods.Owner }));
             Assert.Equal(goods.Owner, adjustment["SKU_OWNER_ID"]);
             Assert.Equal(10, Convert.ToInt32(adjustment["ADJ_STATUS_SC"]));
-            var steps = Rows("SELECT STATUS FROM inv_adj_status WHERE ORDER_ID = @id ORDER BY STATUS", new { id = adjustment["ADJ_ID"] });
-            Assert.Equal(new[] { 10, 60 }, steps.Select(r => Convert.ToInt32(r["STATUS"])));
+            var adjId = (string)adjustment["ADJ_ID"];
+            var lines = Rows("SELECT LINE_ID, LPN_ID, LOT, INV_QTY, ADJ_QTY FROM inv_adj_detail WHERE ADJ_ID = @adjId ORDER BY LINE_ID", new { adjId });
+            Assert.Equal(new[] { 1m, 2m }, lines.Select(l => Convert.ToDecimal(l["LINE_ID"])));
+            Assert.Equal(new[] { lpn, otherLpn }, lines.Select(l => l["LPN_ID"]));
+            Assert.Equal(new[] { 7m, 8m }, lines.Select(l => Convert.ToDecimal(l["ADJ_QTY"])));
+
+            var confirmed = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ConfirmInvAdjDetail", new { adjId, lineIds = "1,2" });
+
+            Assert.All(confirmed, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { 7m, 8m }, new[] { lpn, otherLpn }.Select(p => Convert.ToDecimal(Scalar("SELECT INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @p", new { p }))));
         }
 
         [Fact]
