@@ -804,7 +804,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable` (
 CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `BILLING_LEVEL_FILED` varchar(255) NULL,
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
-  `BILLING_PAYABLE_DETAIL_ID` varchar(64) NOT NULL,
+  `BILLING_PAYABLE_DETAIL_ID` varchar(64) NULL,
   `BILLING_PRICE` decimal(18,6) NULL,
   `BILLING_QTY` decimal(18,6) NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
@@ -824,7 +824,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `PAYABLE_DUDF3` varchar(255) NULL,
   `PAYABLE_DUDF4` varchar(255) NULL,
   `PAYABLE_DUDF5` varchar(255) NULL,
-  `PAYABLE_ID` varchar(64) NULL,
+  `PAYABLE_ID` varchar(64) NOT NULL,
   `PAYABLE_STATUS_SC` varchar(64) NULL,
   `PRICE_METHOD_ID` varchar(64) NULL,
   `RATE_ID` varchar(64) NULL,
@@ -835,7 +835,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `TAX_RATE` decimal(18,6) NULL,
   `TIME_PERIOD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`BILLING_PAYABLE_DETAIL_ID`, `LINE_ID`)
+  PRIMARY KEY (`PAYABLE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_price_method` (
@@ -1063,7 +1063,7 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
   `BILLING_PRICE` decimal(18,6) NULL,
   `BILLING_QTY` decimal(18,6) NULL,
-  `BILLING_RECEIVABLE_DETAIL_ID` varchar(64) NOT NULL,
+  `BILLING_RECEIVABLE_DETAIL_ID` varchar(64) NULL,
   `BILLING_TABLE` varchar(255) NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
@@ -1082,14 +1082,14 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `PRICE_METHOD_ID` varchar(64) NULL,
   `RATE_ID` varchar(64) NULL,
   `RECEIVABLE_CHARGE` decimal(18,6) NULL,
-  `RECEIVABLE_ID` varchar(64) NULL,
+  `RECEIVABLE_ID` varchar(64) NOT NULL,
   `RECEIVABLE_STATUS_SC` varchar(64) NULL,
   `TAX_CATEGORY` varchar(255) NULL,
   `TAX_CHARGE` decimal(18,6) NULL,
   `TAX_RATE` decimal(18,6) NULL,
   `TIME_PERIOD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`BILLING_RECEIVABLE_DETAIL_ID`, `LINE_ID`)
+  PRIMARY KEY (`RECEIVABLE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rent` (
@@ -1104,6 +1104,7 @@ CREATE TABLE IF NOT EXISTS `billing_rent` (
   `EXPIRATION_DATE` datetime NULL,
   `IS_TAX_INCLUDED` varchar(64) NULL,
   `LAST_BILLING_DATE` varchar(255) NULL,
+  `RECEIVABLE_TYPE_SC` varchar(64) NULL,
   `RENT_BEGIN_PERIOD` int NOT NULL DEFAULT 0,
   `RENT_ID` varchar(64) NOT NULL,
   `STATUS` decimal(18,6) NOT NULL DEFAULT 0,
@@ -3009,8 +3010,8 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_detail_history` (
   `ARRANGE_ID` varchar(64) NULL,
   `AVAILABLE_COUNT` decimal(18,6) NULL,
   `AVAILABLE_QTY` decimal(18,6) NULL,
-  `FROM_GUID` varchar(64) NOT NULL,
-  `GUID` varchar(64) NULL,
+  `FROM_GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LOT_ATTR03` varchar(255) NULL,
@@ -3033,7 +3034,7 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_detail_history` (
   `TO_LPN_ID` varchar(64) NULL,
   `TO_LPN_LAYER` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`FROM_GUID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_arrange_pick_detail` (
@@ -3042,6 +3043,7 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_pick_detail` (
   `AVAILABLE_QTY` decimal(18,6) NULL,
   `CASE_ID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
+  `KEY_LOT` varchar(64) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
