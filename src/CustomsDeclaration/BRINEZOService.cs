@@ -403,6 +403,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // The receiving processor is re-initialised for each receipt before that
                     // receipt's history is set.
                     receivingProcessor.InitProcess(null);
+                    // The receipt's header and receiving step are brought up to date with its lines (as PrilalixService's
+                    // receiving sets it), so that the putaway made below finds the receiving step done.
+                    receivingProcessor.SetIsUpdateOrder(true);
                     receivingProcessor.SetProcessData(history);
                     receivingProcessor.Exceute(receiptId);
 

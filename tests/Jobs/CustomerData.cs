@@ -91,6 +91,13 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("UPDATE receipt SET TOTAL_EXPECTED_QTY = TOTAL_EXPECTED_QTY + @qty WHERE RECEIPT_ID = @receipt", new { receipt, qty });
         }
 
+        /// <summary>A New receipt of NewReceipt received without an arrival step (its flow: receiving, putaway): inspection receiving starts from New.</summary>
+        public static void WithoutArrival(string receipt)
+        {
+            Exec("DELETE FROM receipt_process_list WHERE RECEIPT_ID = @receipt AND EXECUTE_RPSTEP_SC = 20", new { receipt });
+            Exec("UPDATE receipt_process SET IS_RECEIPT_ARRIVAL = 'N', RECEIPT_OPERATION_FLOW = REPLACE(RECEIPT_OPERATION_FLOW, '{\"STEP\":20,\"STEP_NAME\":\"Arrival\",\"SEQ_NO\":20,\"STATUS\":10},', '') WHERE RECEIPT_ID = @receipt", new { receipt });
+        }
+
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
         public static string ShippingOrder(int lines, string externalOrderId = null)
         {

@@ -239,15 +239,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K13_BRINEZO_a_qc_item_result_is_saved_on_its_item()
+        public async Task K13_BRINEZO_inspection_receiving_books_each_carton_on_its_receipt_line()
         {
-            var id = IntKey();
-            Exec("INSERT INTO tt_brinezo_qc_item_result (ID, QC_ID) VALUES (@id, @qc)", new { id, qc = Key("QC") });
+            ReceivingRules();
+            var goods = NewGoods();
+            var receipt = NewReceipt(goods, 10, expected: 2, palletized: false);
+            AddReceiptLine(receipt, goods, 2, 3);
+            WithoutArrival(receipt);
+            var (first, second) = ("C1" + receipt, "C2" + receipt);
+            var cartons = new[] { new { CASE_ID = first, SKU_ID = goods.Sku, ReceivedQty = 2m }, new { CASE_ID = second, SKU_ID = goods.Sku, ReceivedQty = 3m } };
 
-            await Post("BRINEZOService/SaveQcItemDetailById", new { itemId = id, optionRes = "合格" });
+            await Post("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = cartons });
 
-            Assert.Equal("合格", Scalar("SELECT SKU_QC_ITEM_ID_RESULT FROM tt_brinezo_qc_item_result WHERE ID = @id", new { id }));
-            Assert.Contains("[0]", await Refusal("BRINEZOService/SaveQcItemDetailById", new { itemId = 0, optionRes = "x" }));
+            var lines = Rows("SELECT RECEIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal((2m, 40), ((decimal)lines[0]["RECEIVED_QTY"], Convert.ToInt32(lines[0]["RECEIPT_STATUS_SC"])));
+            Assert.Equal((3m, 40), ((decimal)lines[1]["RECEIVED_QTY"], Convert.ToInt32(lines[1]["RECEIPT_STATUS_SC"])));
+            var history = Rows("SELECT RECEIPT_LINE_ID, CASE_ID, RECEIVED_QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt ORDER BY RECEIPT_LINE_ID", new { receipt });
+            Assert.Equal((1m, first, 2m), ((decimal)history[0]["RECEIPT_LINE_ID"], (string)history[0]["CASE_ID"], (decimal)history[0]["RECEIVED_QTY"]));
+            Assert.Equal((2m, second, 3m), ((decimal)history[1]["RECEIPT_LINE_ID"], (string)history[1]["CASE_ID"], (decimal)history[1]["RECEIVED_QTY"]));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt AND EQUIPMENT_NO IN (@first, @second)", new { receipt, first, second }));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM putaway_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.NotNull(await Refusal("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = cartons }));
         }
 
         [Fact]

@@ -46,6 +46,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             this.repo = repo;
             this.unitOfWorkWrap = unitOfWorkWrap;
             this.wh = unity.Resolve<WHConfigQueryDTO>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
         }
 
         /// <summary>

@@ -54,6 +54,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             this.unity = unity;
             this.repo = repo;
             this.processor = unity.Resolve<ReceivingProcessor>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
         }
 
         private Dictionary<string, List<string>> _receiptCase; //入库单箱号字典 key:入库单号 value:对应的箱号
