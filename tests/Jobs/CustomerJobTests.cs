@@ -277,6 +277,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K15_Dalvavex_each_order_line_takes_the_first_sku_of_its_substitute_group_and_keeps_its_own_in_the_udf()
+        {
+            var data = await OutboundData.Create(host);
+            var (sku2, _) = SecondSkuStock(data, 1);
+            var (group, target) = ("G" + data.Run, "T" + data.Run);
+            Exec("UPDATE sku_rule SET SUBSTITUTE_CODE_GROUP = @group WHERE OWNER_ID = @owner", new { group, owner = data.Owner });
+            Exec("INSERT INTO sku_replace (SUBSTITUTE_CODE_GROUP, SKU_ID1, SKU_NAME1, SKU_ID2, SKU_ID3) VALUES (@group, @target, @target, @sku1, @sku2)", new { group, target, sku1 = data.Sku, sku2 });
+            var order = (string)await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = "SO" + data.Run, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = sku2, ORDER_QTY = 3m } }
+            });
+
+            await Post("DalvavexService/SkuReplacePrcocess", new { shippingOrderId = order, lineId = 1m });
+            await Post("DalvavexService/SkuReplacePrcocess", new { shippingOrderId = order, lineId = 2m });
+
+            var lines = Rows("SELECT d.SKU_ID, u.SOD_UDF2 FROM shipping_order_detail d JOIN shipping_detail_udf u ON u.SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID AND u.LINE_ID = d.LINE_ID WHERE d.SHIPPING_ORDER_ID = @order ORDER BY d.LINE_ID", new { order });
+            Assert.Equal((target, data.Sku), ((string)lines[0]["SKU_ID"], (string)lines[0]["SOD_UDF2"]));
+            Assert.Equal((target, sku2), ((string)lines[1]["SKU_ID"], (string)lines[1]["SOD_UDF2"]));
+        }
+
+        [Fact]
         public async Task K15_Dalvavex_a_batch_lot_update_sets_the_attributes_of_the_lots_its_filter_selects()
         {
             var goods = NewGoods();
