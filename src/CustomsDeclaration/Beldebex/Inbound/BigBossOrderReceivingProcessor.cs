@@ -30,10 +30,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.Inbound
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public BigBossOrderReceivingProcessor(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        public BigBossOrderReceivingProcessor(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap, Common.Cache.CacheReceiptRelatedData relatedData, Common.CacheOwnerInfo ownerInfo)
         {
             this._repo = repo;
             this._unitOfWorkWrap = unitOfWorkWrap;
+            this._relatedData = relatedData;
+            this._ownerInfo = ownerInfo;
         }
         protected receipt_detail Detail
         {
