@@ -50,10 +50,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private UnitOfWork<scmwmsContext> _unitofWork;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public BelvarixService(CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
+        public BelvarixService(IWmsWorkContext unity, CrudRepositoryBase repo, UnitOfWork<scmwmsContext> unitofWork)
         {
+            this._unity = unity;
             this._repo = repo;
             this._unitofWork = unitofWork;
+            this._whModel = unity.Resolve<WHConfigQueryDTO>();
+            this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this._baseInfoService = unity.Resolve<BaseInfoService>();
+            this._inboundFunction = unity.Resolve<InboundFunction>();
+            this._inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+            this._nextNumberGenService = unity.Resolve<NextNumGenService>();
+            this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
 
         private WHConfigQueryDTO _whModel = null;

@@ -39,6 +39,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Bratevio
         WHConfigQueryDTO whModel = null;
         Tools.MessageTool messageTool = null;
         string sqlWhere;
+
+        /// <summary>Takes the work context and the services the fields hold from it (nothing set them).</summary>
+        public HistoryInvoiceProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            service = unity.Resolve<BillingService>();
+            whModel = unity.Resolve<WHConfigQueryDTO>();
+            messageTool = unity.Resolve<Tools.MessageTool>();
+        }
+
         public void Init(SearchParameters search,string sqlWhere)
         {
             this.search = search;
