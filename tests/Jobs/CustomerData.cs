@@ -98,6 +98,18 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("UPDATE receipt_process SET IS_RECEIPT_ARRIVAL = 'N', RECEIPT_OPERATION_FLOW = REPLACE(RECEIPT_OPERATION_FLOW, '{\"STEP\":20,\"STEP_NAME\":\"Arrival\",\"SEQ_NO\":20,\"STATUS\":10},', '') WHERE RECEIPT_ID = @receipt", new { receipt });
         }
 
+        /// <summary>A shipping order of the customer with its gross weight on line lineId of the wave, with its transport row; the order id.</summary>
+        public static string WaveOrder(string wave, decimal lineId, string customer, decimal grossWeight)
+        {
+            var order = Key("SO");
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, WAVE_ID, CUSTOMER_ID, ORDER_STATUS_SC, PRODUCT_LINEID_TICKET_SEQ_NO, STOCKUP_STATUS_SC, TOTAL_ALLOCATED_QTY,"
+                 + " TOTAL_GROSS_WGT, TOTAL_PICKED_QTY, TOTAL_REVIEWED_QTY, TOTAL_SHIPPED_QTY, TOTAL_STOCKUP_QTY) VALUES (@order, @wave, @customer, 10, 0, 0, 0, @grossWeight, 0, 0, 0, 0)",
+                new { order, wave, customer, grossWeight });
+            Exec("INSERT INTO wave_detail (WAVE_ID, LINE_ID, SHIPPING_ORDER_ID) VALUES (@wave, @lineId, @order)", new { wave, lineId, order });
+            Exec("INSERT INTO shipping_transport (SHIPPING_ORDER_ID) VALUES (@order)", new { order });
+            return order;
+        }
+
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
         public static string ShippingOrder(int lines, string externalOrderId = null)
         {

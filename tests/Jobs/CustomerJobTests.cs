@@ -352,6 +352,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_DORLERIX_each_customers_gross_weight_of_a_wave_is_stored_on_its_orders_wave_lines_and_transports()
+        {
+            var wave = Key("W");
+            var (first, second) = (Key("C"), Key("C"));
+            var orders = new[] { WaveOrder(wave, 1, first, 10.5m), WaveOrder(wave, 2, first, 4.5m), WaveOrder(wave, 3, second, 3m) };
+
+            await Post("DORLERIXService/UpdateTotalGrossWGTByWaveId", new { waveId = wave });
+
+            var lines = Rows("SELECT d.WD_UDF1, t.CONTAINER_QTY FROM wave_detail d JOIN shipping_transport t ON t.SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID WHERE d.WAVE_ID = @wave ORDER BY d.LINE_ID", new { wave });
+            Assert.Equal(new[] { "15.000000", "15.000000", "3.000000" }, lines.ConvertAll(l => (string)l["WD_UDF1"]));
+            Assert.Equal(new[] { 15m, 15m, 3m }, lines.ConvertAll(l => (decimal)l["CONTAINER_QTY"]));
+        }
+
+        [Fact]
         public async Task K17_SOLTETOR_a_shipping_reason_is_written_on_the_order_lines_it_names()
         {
             var order = ShippingOrder(2);

@@ -10,11 +10,7 @@ namespace SCM.WMS7.Model.Models
     [Table("shipping_transport")]
     public partial class shipping_transport
     {
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
         public decimal CONTAINER_QTY { get; set; }
-        /// <summary>Not a column: a value the service layer carries on the row.</summary>
-        [NotMapped]
         public string DEST_PORT { get; set; }
         public string DOOR { get; set; }
         public string DRIVER_NAME { get; set; }

@@ -10939,6 +10939,8 @@ CREATE TABLE IF NOT EXISTS `shipping_trade_partner` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_transport` (
+  `CONTAINER_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `DEST_PORT` varchar(255) NULL,
   `DOOR` varchar(255) NULL,
   `DRIVER_NAME` varchar(255) NULL,
   `INCO_TERMS_SC` varchar(64) NULL,
