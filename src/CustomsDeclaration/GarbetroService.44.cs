@@ -54,6 +54,21 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _whModel = unity.Resolve<SCM.RoleManage.DTO.WHConfigQueryDTO>();
             _user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
             _cacheOwnerInfo = unity.Resolve<SCM.WMS7.Service.Common.CacheOwnerInfo>();
+            _allocationProc = unity.Resolve<SCM.WMS7.Service.Common.Processor.AllocationProcessor>();
+            _pickProc = unity.Resolve<SCM.WMS7.Service.Common.Processor.PickProcessor>();
+            _nextNumberGenService = NextNumGenService.GetInstance();
+            _containerService = unity.Resolve<SCM.WMS7.Service.Outbound.ShippingContainerService>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            _outboundCommonMethod = unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>();
+            _distributeService = unity.Resolve<DistributeService>();
+            _invMoveService = unity.Resolve<SCM.WMS7.Service.Inv.InvMoveService>();
+            _baseService = unity.Resolve<BaseInfoService>();
+            _inboundfunction = unity.Resolve<SCM.WMS7.Service.Inbound.InboundFunction>();
+            _InvcountStatus = new SCM.WMS7.Service.Common.SysCodeSetting(SCM.WMS7.Service.Common.SysCodeSetting.INV_COUNT_STATUS, unity);
+            _invcountMode = new SCM.WMS7.Service.Common.SysCodeSetting(SCM.WMS7.Service.Common.SysCodeSetting.INV_COUNT_MODE, unity);
+            _incommonMethod = unity.Resolve<SCM.WMS7.Service.Inbound.InboundCommonMethod>();
+            skipPickGroupIds = new List<string>();
         }
     }
 }

@@ -48,6 +48,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._repo = repo;
             this._unitofWork = unitofWork;
             this._unitOfWorkWrap = unitOfWorkWrap;
+            this._whModel = CommonMethod.GetWh(unity);
         }
         private WHConfigQueryDTO _whModel;
         private InvService _invService;

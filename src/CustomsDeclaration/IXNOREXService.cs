@@ -67,6 +67,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._unity = unity;
             this._repo = repo;
             this._unitofWork = unitofWork;
+            this._baseInfoService = unity.Resolve<BaseInfoService>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
         }
         private WHConfigQueryDTO _whModel;
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap = null;

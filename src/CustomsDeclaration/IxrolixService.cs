@@ -40,6 +40,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         UnitOfWork<scmwmsContext> _unitofWork;
         WHConfigQueryDTO _whModel;
         OrderStockupScanQRDTO _searchDto;
+
+        public IxrolixService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+        }
         #endregion.
         private DTO_LOGIN_USER_INFO LoginUser
         {

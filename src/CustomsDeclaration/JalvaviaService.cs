@@ -46,7 +46,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <summary>是否按批次属性条件过滤分配库存</summary>
         private bool isFilterInventoryBySkuLotattribute;
         /// <summary>记录操作后结果</summary>
-        private List<SyncResult> generatePickDetailBySkuResult;
+        private List<SyncResult> generatePickDetailBySkuResult = new List<SyncResult>();
+
+        public JalvaviaService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _skuPackService = unity.Resolve<ISkuPackService>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+        }
 
         public void SetContainerInfo(ShippingContainerEditDTO containerInfo)
         {

@@ -38,6 +38,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._unitofWork = unitofWork;
             this._unity = unity;
             this._repo = repo;
+            this._receivingProc = unity.Resolve<ReceivingProcessor>();
+            this._putawayProcessor = unity.Resolve<PutawayProcessor>();
+            this._inboundfunction = unity.Resolve<InboundFunction>();
         }
 
         private List<ReceiptSerialDetailEditDTO> _nowSerialDatas;

@@ -56,6 +56,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         //跨仓区的情况下收货回来的集合
         List<ReceiptDetailHistoryEditDTO> _rdhs;
         InboundFunction _inboundfunction;
+
+        public LANVITORService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            _nextNumberGenService = NextNumGenService.GetInstance();
+            _whModel = CommonMethod.GetWh(unity);
+            _detailProcessor = unity.Resolve<ReceivingProcessor>();
+            // lines that take no more receiving (as ReceiptProcessService.2.cs checks a receiving line)
+            _noReceivingStatus = new List<int> { SCM.WMS7.DTO.Enum.ReceiptStatus.Received, SCM.WMS7.DTO.Enum.ReceiptStatus.Cancelled, SCM.WMS7.DTO.Enum.ReceiptStatus.Closed };
+        }
         public void SetParam(string receiptId, string skuId, bool isReturnSkuReceivingInfo, bool isReceivingPrintByPack)
         {
             _receiptId = receiptId;

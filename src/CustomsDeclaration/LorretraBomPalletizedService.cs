@@ -43,6 +43,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._repo = repo;
             this._unitofWork = unitofWork;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.skuPackService = unity.Resolve<SCM.WMS7.Service.IService.ISkuPackService>();
+            this._wh = CommonMethod.GetWh(unity);
+            this._nextNumberGenService = NextNumGenService.GetInstance();
         }
 
         private CacheOwnerInfo cacheOwnerInfo;

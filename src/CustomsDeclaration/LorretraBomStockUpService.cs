@@ -81,6 +81,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this._unity = unity;
             this._repo = repo;
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this._unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
+            this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
         public UnitOfWorkWrap<Model.Models.scmwmsContext> UnitOfWorkWrap
         {

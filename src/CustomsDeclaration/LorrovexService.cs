@@ -96,6 +96,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
             _whModel = unity.Resolve<WHConfigQueryDTO>();
             _user = LoginUser;
+            _nextNumberGenService = NextNumGenService.GetInstance();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _baseService = unity.Resolve<BaseService>();
+            _iTallyWorkPackingPlanDetailService = unity.Resolve<ITallyWorkPackingPlanDetailService>();
+            _loadOrderService = unity.Resolve<LoadOrderService>();
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _invCommonMethod = unity.Resolve<InvCommonMethod>();
         }
         public List<SyncResult> ModifyReceiptHistoryData(List<ReceiptDetailHistoryEditDTO> datas)
         {

@@ -54,6 +54,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _repo = unity.Resolve<CrudRepositoryBase>();
             _unofWork = unitOfWork;
             _loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            _whModel = CommonMethod.GetWh(unity);
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _invMoveService = unity.Resolve<InvMoveService>();
         }
 
 

@@ -74,6 +74,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private string _locLeft;
         private sampling_container _samplingContainer;
 
+        public TBraritoService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _outboundCommonMethod = unity.Resolve<OutboundCommonMethod>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _inboundCommonMethod = unity.Resolve<InboundCommonMethod>();
+        }
+
         /// <summary>
         /// 通用数据仓储
         /// </summary>

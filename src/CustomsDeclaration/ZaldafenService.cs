@@ -134,6 +134,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private List<string> _trackingNoVerification;
 
+        public ZaldafenService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _InvcountStatus = new SysCodeSetting(SysCodeSetting.INV_COUNT_STATUS, unity);
+            _invcountMode = new SysCodeSetting(SysCodeSetting.INV_COUNT_MODE, unity);
+        }
+
 
 #if CANNOT_COMPILE // never called; it runs SearchSprayingReceiptHisotries, left out below
         /// <summary>

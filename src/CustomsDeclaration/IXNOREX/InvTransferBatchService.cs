@@ -68,6 +68,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
             this.unity = unity;
             this.repo = repo;
             this.unitofWork = unitofWork;
+            this.invTransferAppService = unity.Resolve<InvTransferAppService>();
+            this._user = UserContext.GetLoginUser();
+            this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.invTransferServiceNew = unity.Resolve<InvTransferServiceNew>();
+            this.relatedData = unity.Resolve<CacheInvTransferRelatedData>();
+            this.cacheLocationData = unity.Resolve<CacheLocationData>();
+            this.packService = unity.Resolve<ISkuPackService>();
         }
 
         /// <summary>

@@ -15,6 +15,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
         CrudRepositoryBase _repo;
         UnitOfWork<scmwmsContext> _unitofWork;
 
+        public InvSerialAdditionalProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+        }
+
         List<inv_serial> serialList;
         public void Init(string lpnId)
         {

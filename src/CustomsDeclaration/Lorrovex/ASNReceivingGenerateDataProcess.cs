@@ -65,6 +65,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
 
         private ASNReceivingPreProcess preProcess;
 
+        public ASNReceivingGenerateDataProcess(IWmsWorkContext unity, ReceivingProcessor processor, ASNReceivingPreProcess preProcess)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            this.processor = processor;
+            this.preProcess = preProcess;
+        }
+
         #endregion 参数申明
 
         #region 初始化参数

@@ -163,6 +163,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
         private List<Tuple<Model.Models.shipping_stockup_detail, DTO.Api.UDFSettingDTO>> udfDatas;
         private string pickMode;
 
+        public GenerateShippingStockupDetail(Quantum.Framework.IWmsWorkContext unity, Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo, Common.Cache.CacheShippingOrderRelatedData shippingOrderData, Common.CacheOwnerInfo ownerInfo)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.shippingOrderData = shippingOrderData;
+            this.ownerInfo = ownerInfo;
+            this._serialService = unity.Resolve<Common.Processor.Serial.SerialServiceNew>();
+            this.loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            this.udfDatas = new List<Tuple<Model.Models.shipping_stockup_detail, DTO.Api.UDFSettingDTO>>();
+        }
+
         public void Init(DTO.Other.StockupParamDTO scanData,
             DTO.Other.StockupParamDTO trackData,
             string pickMode)

@@ -42,6 +42,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
         CacheReceiptRelatedData cacheReceiptRelatedData;
         CacheOwnerInfo cacheOwnerInfo;
 
+        public LotAttrCheckProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _whModel = CommonMethod.GetWh(unity);
+            _lotAttr01List = new List<string>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         /// <summary>
         /// 初始化基本信息
         /// </summary>

@@ -30,6 +30,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
     {
         public LpnCaseReceivingGenerateSerialDataProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
+            repo = unity.Resolve<CrudRepositoryBase>();
+            cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
         }
 
         CrudRepositoryBase repo;

@@ -28,6 +28,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
             this._unity = unity;
             this._unitOfWork = unitOfWork;
             this._repo = repo;
+            this._tmsUpdateOrderData = new List<UpdateOrderInfoCustomRequest>();
+            this._client = new TMSOpenApiServiceClient();
         }
         private string _workOrderId;
 

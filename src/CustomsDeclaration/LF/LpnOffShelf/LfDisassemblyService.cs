@@ -23,6 +23,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.LpnOffShelf
         UnitOfWork<scmwmsContext> _unitOfWork;
         List<sys_code_detail> codeDetails;
 
+        public LfDisassemblyService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            codeDetails = _repo.GetByQuery<sys_code_detail>(x => x.SYS_CODE_TYPE == SysCodeSetting.DISASSEMBLY_STATUS, true, true);
+        }
+
         public WorkOrderQueryDTO GenerateData(string orderId)
         {
             // GetByID result is used without a null check, so an unknown order id fails when its

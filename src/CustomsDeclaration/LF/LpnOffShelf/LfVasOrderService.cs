@@ -34,6 +34,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.LpnOffShelf
             this._unity = unity;
             this._repo = repo;
             this._unitOfWork = unitOfWork;
+            this.codeDetails = repo.GetByQuery<sys_code_detail>(x => x.SYS_CODE_TYPE == SysCodeSetting.VAS_STATUS, true, true);
         }
         List<sys_code_detail> codeDetails;
 

@@ -23,9 +23,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Receipt
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public GenerateReceiptDetailAndAddProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        public GenerateReceiptDetailAndAddProcess(Quantum.Framework.IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
         {
             this.unitOfWorkWrap = unitOfWorkWrap;
+            this.processService = unity.Resolve<IReceiptProcessService>();
         }
         private IReceiptProcessService processService;
         private string skuId;

@@ -27,6 +27,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
 
         private List<ShippingOrderDetailEditDTO> _orderDetailDTOs;
 
+        public ConversionDetailProcess(IWmsWorkContext unity) : base(unity)
+        {
+            _sysSetting = unity.Resolve<CacheSysSetting>();
+            _shippingOrderService = unity.Resolve<IShippingOrderService>();
+            _deleteDetails = new List<shipping_order_detail>();
+            _orderDetailDTOs = new List<ShippingOrderDetailEditDTO>();
+        }
+
         protected override void CheckOrder()
         {
             base.CheckOrder();

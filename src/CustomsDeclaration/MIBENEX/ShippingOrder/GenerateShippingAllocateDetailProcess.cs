@@ -19,6 +19,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
     {
         private AllocationProcessor _allocationProc;
 
+        public GenerateShippingAllocateDetailProcess(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            _allocationProc = unity.Resolve<AllocationProcessor>();
+        }
+
         private AllocatePickDTO _allocatePickInfo;
 
         private shipping_order_detail _detail;

@@ -64,6 +64,16 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
         private InboundCommonMethod _incommonmethod;//入库公共方法
         private InboundInfoService _inboundService;
         private OutboundInfoService _outboundService;
+
+        public JalvovikService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            baseRepository = unity.Resolve<CrudRepositoryBase>();
+            _wh = CommonMethod.GetWh(unity);
+            _receivingProcessor = unity.Resolve<ReceivingProcessor>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+        }
         #endregion 成员变量
 
 

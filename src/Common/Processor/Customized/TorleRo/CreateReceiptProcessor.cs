@@ -113,6 +113,17 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.TorleRo
 		SCM.WMS7.DTO.Other.ReceiptRelatedData relatedData;
 		int splitIndex;
 
+		public CreateReceiptProcessor(IWmsWorkContext unity)
+		{
+		    this.unity = unity;
+		    this.crud = unity.Resolve<CrudRepositoryBase>();
+		    this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+		    this.sysSetting = unity.Resolve<CacheSysSetting>();
+		    this.traderPartnerInfo = unity.Resolve<CacheTradePartner>();
+		    this._whModel = CommonMethod.GetWh(unity);
+		    this.relatedData = new SCM.WMS7.DTO.Other.ReceiptRelatedData(this.crud);
+		}
+
 		public owner FlexOwner
 		{
 			get

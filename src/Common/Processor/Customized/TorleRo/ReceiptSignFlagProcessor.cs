@@ -55,6 +55,14 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.TorleRo
         private IList<Udf9FlagInfo> flagInfos;
         private string flag;
         private bool isForward;
+
+        public ReceiptSignFlagProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.unitOfWork = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.relatedData = new SCM.WMS7.DTO.Other.ReceiptRelatedData(this.repo);
+        }
         
         public void SetFlag(string flag)
         {

@@ -25,6 +25,12 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
     {
         IWmsWorkContext unity;
         CrudRepositoryBase crud;
+
+        public PushPickInfoToEleLabelProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.crud = unity.Resolve<CrudRepositoryBase>();
+        }
         string pieceZoneId;
         Dictionary<string, List<sku_replenishment>> pieceSkuRepGroupOwners;
 

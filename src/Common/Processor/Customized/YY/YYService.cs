@@ -90,6 +90,17 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
         InboundInfoService _inboundService;
         OutboundInfoService _outboundService;
         InvInfoService _invInfoService;
+
+        public YYService(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            baseRepository = unity.Resolve<CrudRepositoryBase>();
+            _wh = CommonMethod.GetWh(unity);
+            _receivingProcessor = unity.Resolve<ReceivingProcessor>();
+            _inboundfunction = unity.Resolve<InboundFunction>();
+            _invInfoService = unity.Resolve<InvInfoService>();
+        }
         /// <summary>
         /// 对象映射
         /// </summary>

@@ -37,6 +37,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
         /// </summary>
         protected CrudRepositoryBase _repo;
 
+        public AllocationBaseProvide(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
+        }
+
         /// <summary>
         /// 出库单
         /// </summary>

@@ -21,7 +21,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
         private UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public CancelConversionDetailProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+        public CancelConversionDetailProcess(IWmsWorkContext unity, UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity)
         {
             this._unitOfWorkWrap = unitOfWorkWrap;
         }

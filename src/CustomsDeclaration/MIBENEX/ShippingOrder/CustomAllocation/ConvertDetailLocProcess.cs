@@ -24,6 +24,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
         private IShippingOrderService _shippingOrderService;
         private decimal _lineId;
         private CacheSysSetting _sysSetting;
+
+        public ConvertDetailLocProcess(IWmsWorkContext unity) : base(unity)
+        {
+            _shippingOrderService = unity.Resolve<IShippingOrderService>();
+            _sysSetting = unity.Resolve<CacheSysSetting>();
+        }
         private List<ConvertLocDTO> _datas;
 
         private shipping_order_detail Detail => _relatedData.GetDetail(_lineId);
