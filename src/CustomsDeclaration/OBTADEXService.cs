@@ -37,6 +37,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         protected readonly ReviewService _reviewService;
 
+        public OBTADEXService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _inboundInfoService = unity.Resolve<InboundInfoService>();
+            _reviewService = unity.Resolve<ReviewService>();
+        }
+
         public System.Collections.Generic.List<object> AllocateMESLockingOrder(System.Collections.Generic.List<string> orderIds)
         {
             var result = new System.Collections.Generic.List<object>();

@@ -206,13 +206,39 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
-        /// Assigns the grid ports' waves and pick areas given (the rows BuildAssignGridPortData makes) as their platform.
-        /// How the assignment is carried out (which customer-split, pick task and wave rows change, in which order) is
-        /// shown nowhere in this tree; ReAssignGirdPortToWavePickTask logs the refusal per port.
+        /// 指派月台: the inverse of ReleasePlatform. Under the same lock (per area and wave) the ports must be open,
+        /// no split of the wave and area may hold them yet; then the customer splits are added, the wave's pick tasks
+        /// of those areas take the ports and the ports are held, all committed together.
         /// </summary>
         private void AssignPlatform(List<WareHouseAndPlatformDTO> datas)
         {
-            throw new NotSupportedException("SolviriaService.AssignPlatform is not in this tree.");
+            if (!datas.Any())
+            {
+                throw new BusinessException("参数为空");
+            }
+            using (var fun = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("UpdatePlatform", null, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, null, null, null))
+            {
+                fun.SetWhId(CommonMethod.GetWhGid(Unity));
+                foreach (var g in datas.GroupBy(g => new { g.AREA_ID, g.WAVE_ID }))
+                {
+                    fun.Init(g.Key.AREA_ID, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetyThreeTimes, g.Key.WAVE_ID);
+                    fun.Lock();
+                }
+
+                var gridPortIds = datas.SelectMany(s => s.GRID_PORT_ID.Split(",", StringSplitOptions.RemoveEmptyEntries)).Distinct().ToList();
+                CheckGridPort(gridPortIds);
+                var waveIds = datas.SelectMany(s => s.WAVE_ID.Split(",", StringSplitOptions.RemoveEmptyEntries)).Distinct().ToList();
+                var waveDatas = repo.GetByQuery<wave>(q => waveIds.Contains(q.WAVE_ID), true, false).ToList();
+                var wavePickTaskDatas = repo.GetByQuery<wave_pick_task>(q => waveIds.Contains(q.WAVE_ID), true, false).ToList();
+                var wavePickTaskCustomerSplitDatas = repo.GetByQuery<wave_pick_task_customer_split>(q => waveIds.Contains(q.WAVE_ID)
+                    && (q.WPTCS_UDF1 == null || q.WPTCS_UDF1 == "" || q.WPTCS_UDF1 == "N"), true, false).ToList();
+                CheckWavePickTaskCustomerSplit(waveDatas, wavePickTaskCustomerSplitDatas, datas);
+
+                AssignWavePickTaskCustomerSplit(gridPortIds, wavePickTaskDatas, waveDatas, wavePickTaskCustomerSplitDatas, datas);
+                AssignGirdPortToWavePickTask(wavePickTaskDatas, datas);
+                UpdateGridPort(gridPortIds, GridPortStatus.Hold);
+                AppServiceCommon.Commit(this);
+            }
         }
 
 

@@ -147,13 +147,50 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
-        /// Triggers the pre-replenishment of the SKU's picked locations; the replenishment run it starts
-        /// for a location list is not in this tree (IReplenishmentTaskService's location form has no
-        /// implementation). Its caller runs it in a background task and logs a failure.
+        /// Triggers the pre-replenishment of the SKU's picked locations, as an order line's replenishment does
+        /// (OrderDetailReplenishment): with the default order replenishment template, unless each picked location
+        /// already has an open replenishment, the SKU's replenishment locations are previewed and their stock
+        /// taken. It runs in the caller's background task, whose unit of work the caller commits.
         /// </summary>
         private void TriggerPreReplenishment(string ownerId, string skuId, List<string> locIds)
         {
-            throw new NotSupportedException("TBraritoService.TriggerPreReplenishment is not in this tree.");
+            var taskUnity = Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+            var repo = taskUnity.Resolve<CrudRepositoryBase>();
+            var replenishmentTemplate = repo.GetByQuery<replenishment_template>(n => n.IS_ORDER_REP_DEFAULT == "Y").FirstOrDefault();
+            if (replenishmentTemplate == null || locIds == null || locIds.Count == 0)
+            {
+                return;
+            }
+            List<sku_replenishment> skuReplenishments = taskUnity.Resolve<CacheOwnerInfo>().GetSkuReplenishment(ownerId, skuId);
+            if (skuReplenishments.Count == 0)
+            {
+                return;
+            }
+            // Locations whose replenishment is still open are left out.
+            string[] completeStatus = new string[] { ReplenishmentStatus.Closed.ToString(), ReplenishmentStatus.Conmplete.ToString() };
+            var openLocIds = repo.GetQueryableByQuery<replenishment>(n => !completeStatus.Contains(n.REPLENISHMENT_STATUS_SC) && locIds.Contains(n.TO_LOC), false)
+                .Select(n => n.TO_LOC).Distinct().ToList();
+            if (locIds.All(openLocIds.Contains))
+            {
+                return;
+            }
+            string[] locs = skuReplenishments.Select(n => n.LOC).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToArray();
+            if (locs.Length == 0)
+            {
+                return;
+            }
+            var repTaskService = taskUnity.Resolve<IReplenishmentTaskService>();
+            repTaskService.SetOptions(new ReplenishmentPreviewOptions() { SpecifyMode = ReplenishmentMode.STD, IsIgnoreUncompletedReplenishment = true });
+            repTaskService.Init(replenishmentTemplate);
+            var previewRequestList = new List<ReplenishmentPreViewRequestDTO>();
+            foreach (var loc in locs)
+            {
+                previewRequestList.AddRange(repTaskService.GenerateRepPreView(skuReplenishments.First(n => n.LOC == loc), new ReplenishmentPreViewRequest()));
+            }
+            if (previewRequestList.Count > 0)
+            {
+                repTaskService.DisposeInv(repTaskService.GeneratePre(previewRequestList));
+            }
         }
 
         /// <summary>The box to pick whole must have stock-up lines (the pick reads the first one).</summary>

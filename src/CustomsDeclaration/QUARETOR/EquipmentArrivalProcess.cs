@@ -46,6 +46,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
         decimal appointmentLineId;
         CacheReceiptRelatedData cacheReceiptRelatedData;
 
+        public EquipmentArrivalProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            equipMentService = unity.Resolve<ReceiptEquipmentDetailService>();
+            baseService = unity.Resolve<BaseService>();
+            cacheReceiptRelatedData = unity.Resolve<CacheReceiptRelatedData>();
+        }
+
         void Init(string receiptId,string waybillNo)
         {
             // Cached order data and the appointment line id carry over between calls; they are

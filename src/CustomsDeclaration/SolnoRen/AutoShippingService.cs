@@ -26,6 +26,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             this._unity = unity;
             this._repo = repo;
+            this._shippingService = unity.Resolve<ShippingOrderAppService>();
         }
         private ShippingOrderAppService _shippingService;
 

@@ -25,6 +25,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         public LaunchOutboundStockupDeviceTask(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
             _repo = unity.Resolve<CrudRepositoryBase>();
+            _shippingReatedData = unity.Resolve<CacheShippingOrderRelatedData>();
         }
 
         private CrudRepositoryBase _repo;

@@ -27,6 +27,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     {
         public AutoCreateMaintenanceOrderService(IWmsWorkContext unityContainer) : base(unityContainer)
         {
+            wareHouse = CommonMethod.GetWh(unityContainer);
+            _maintenancePlanService = unityContainer.Resolve<IMaintenancePlanService>();
+            _maintenanceOrderAppService = unityContainer.Resolve<MaintenanceOrderAppService>();
+            _maintenanceOrderService = unityContainer.Resolve<IMaintenanceOrderService>();
         }
 
         WHConfigQueryDTO wareHouse;

@@ -17,6 +17,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     {
         public CallEmptyCarToMergeZoneJobService(IWmsWorkContext unityContainer) : base(unityContainer)
         {
+            shippingContainerService = unityContainer.Resolve<IShippingContainerServiceNew>();
         }
 
         /// <summary>

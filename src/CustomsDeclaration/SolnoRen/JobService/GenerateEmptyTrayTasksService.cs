@@ -19,6 +19,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     {
         public GenerateEmptyTrayTasksService(IWmsWorkContext unityContainer) : base(unityContainer)
         {
+            _deviceTaskService = unityContainer.Resolve<DeviceTaskAppService>();
         }
 
         private DeviceTaskAppService _deviceTaskService;

@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
     {
         public ResidualMaterialReturnLocService(IWmsWorkContext unityContainer) : base(unityContainer)
         {
+            _deviceTaskService = unityContainer.Resolve<DeviceTaskAppService>();
         }
 
         private DeviceTaskAppService _deviceTaskService;
