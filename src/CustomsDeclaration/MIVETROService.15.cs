@@ -126,7 +126,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var receipt = GenerateReceiptData(toDetail);
                         BatchSaveNewReceipts(new List<ReceiptEditDTO>() { receipt });
                         // The new receipt must already be saved here, because the processor loads
-                        // it by id.
+                        // it by id; its one line has the id GenerateReceiptDetailData gave it.
+                        toDetail.LINE_ID = receipt.ReceiptDetailList[0].LINE_ID;
                         _receivingProcessor.SetProcessData(receipt.RECEIPT_ID, toDetail.LINE_ID, true);
                         _receivingProcessor.Exceute(GenerateQRRecevingByDetails(_receivingProcessor.Detail, toDetail));
                         _putawayProcessor.SetProcessData(_receivingProcessor.Detail, null, null, true);
