@@ -1,0 +1,94 @@
+using System;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SCM.WMS7.Tests.Jobs.InboundData;
+
+namespace SCM.WMS7.Tests.Jobs
+{
+    /// <summary>
+    /// Customer flows of the families G-Z (JOBS.md K1-K21) over HTTP at /api/{Service}/{Method}, each on two
+    /// items, their stored rows read back with plain SQL.
+    /// </summary>
+    [Collection("host")]
+    public class CustomerFlowJobTests
+    {
+        private readonly HostFixture host;
+
+        public CustomerFlowJobTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        private Task<JToken> Post(string path, object body) => InboundData.Post(host.Client, path, body);
+
+        private async Task<string> Refusal(string path, object body)
+        {
+            var (ok, text) = await TryPost(host.Client, path, body);
+            Assert.False(ok, path + " was not refused: " + text);
+            return (string)JObject.Parse(text)["error"];
+        }
+
+        [Fact]
+        public async Task K5_Solviria_freed_grid_ports_are_assigned_to_the_oldest_waiting_pick_task_of_their_area()
+        {
+            var key = Key("");
+            var (wave, ports, areas, tasks) = ("W" + key, new[] { "G1" + key, "G2" + key }, new[] { "A1" + key, "A2" + key }, new[] { "T1" + key, "T2" + key });
+            Exec("INSERT INTO wave (WAVE_ID, WAVE_UDF1) VALUES (@wave, @wave)", new { wave });
+            for (var i = 0; i < 2; i++)
+            {
+                Exec("INSERT INTO grid_port (GUID, GRID_PORT_ID, GRID_PORT_AREA_ID, GRID_PORT_TYPE, STATUS) VALUES (@port, @port, @area, '50', 10)", new { port = ports[i], area = areas[i] });
+                Exec("INSERT INTO wave_pick_task (TASK_ID, WAVE_ID, PICK_AREA, CREATED_DATE) VALUES (@task, @wave, @area, '2020-01-01')", new { task = tasks[i], wave, area = areas[i] });
+            }
+
+            await Post("SolviriaService/ReAssignGirdPortToWavePickTask", ports);
+
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.Equal(ports[i], Scalar("SELECT WAVE_PICK_TASK_UDF1 FROM wave_pick_task WHERE TASK_ID = @task", new { task = tasks[i] }));
+                var split = Rows("SELECT GRID_PORT_ID, GRID_PORT_TYPE, WPTCS_UDF1 FROM wave_pick_task_customer_split WHERE WAVE_ID = @wave AND AREA_ID = @area", new { wave, area = areas[i] });
+                Assert.Equal(ports[i], Assert.Single(split)["GRID_PORT_ID"]);
+                Assert.Equal("50", split[0]["GRID_PORT_TYPE"]);
+                Assert.Equal("N", split[0]["WPTCS_UDF1"]);
+                Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @port", new { port = ports[i] })));
+            }
+        }
+
+        [Fact]
+        public async Task K17_TBrarito_a_short_pick_closes_the_open_stockup_lines_of_its_container_and_marks_it_picked()
+        {
+            var key = Key("");
+            var (order, container, sku) = ("SO" + key, "C" + key, "S" + key);
+            Exec("INSERT INTO shipping_container (SHIPPING_CONTAINER_ID, STATUS) VALUES (@container, 10)", new { container });
+            Exec("INSERT INTO shipping_container_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@guid, @container, 30, 30)", new { guid = container + "-30", container });
+            Exec("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, ORDER_LINE_ID, OWNER_ID, SKU_ID, LOC, TO_LPN_ID, PACK_ID, UOM_ID, STOCKUP_STATUS_SC, STOCKUP_QTY, PICKED_QTY)"
+                 + " VALUES (@order, 1, 1, 'O', @sku, 'L1', @container, 'P', 'EA', 10, 5, 0), (@order, 2, 2, 'O', @sku, 'L1', @container, 'P', 'EA', 15, 4, 1)", new { order, sku, container });
+            var pickInfo = new { OWNER_ID = "O", SKU_ID = sku, LOC = "L1", TO_LPN_ID = container, PACK_ID = "P", UOM_ID = "EA" };
+
+            await Post("TBraritoService/StockupShortagePick", pickInfo);
+
+            var lines = Rows("SELECT STOCKUP_STATUS_SC, PICKED_QTY, UPDATED_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order });
+            Assert.Equal(new[] { 20, 20 }, new[] { Convert.ToInt32(lines[0]["STOCKUP_STATUS_SC"]), Convert.ToInt32(lines[1]["STOCKUP_STATUS_SC"]) });
+            Assert.Equal(new[] { 0m, 1m }, new[] { Convert.ToDecimal(lines[0]["PICKED_QTY"]), Convert.ToDecimal(lines[1]["PICKED_QTY"]) });
+            Assert.Equal("admin", lines[1]["UPDATED_BY"]);
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @container", new { container })));
+            Assert.Equal("没有备货信息", await Refusal("TBraritoService/StockupShortagePick", pickInfo));
+        }
+
+        [Fact]
+        public async Task K18_Jalvavia_load_orders_are_flagged_synced_and_a_refusal_confirm_of_an_unrefused_order_is_refused()
+        {
+            var (loads, orders) = (new[] { Key("LD"), Key("LD") }, new[] { Key("SO"), Key("SO"), Key("SO") });
+            Exec("INSERT INTO load_order (LOAD_ID) VALUES (@a), (@b)", new { a = loads[0], b = loads[1] });
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, INSPECT_STATUS_SC) VALUES (@a, 10, '270'), (@b, 10, '270'), (@c, 10, '10')", new { a = orders[0], b = orders[1], c = orders[2] });
+
+            foreach (var load in loads)
+                await Post("JalvaviaService/RefreshLoadOrderSync", new { loadId = load });
+
+            foreach (var load in loads)
+                Assert.Equal("Y", Scalar("SELECT LOAD_UDF10 FROM load_order WHERE LOAD_ID = @load", new { load }));
+            Assert.True((bool)await Post("JalvaviaService/RefusedConfirm", new[] { orders[0], orders[1] }));
+            Assert.EndsWith(orders[2], await Refusal("JalvaviaService/RefusedConfirm", new[] { orders[0], orders[2] }));
+        }
+    }
+}
