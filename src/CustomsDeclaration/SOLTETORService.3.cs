@@ -226,7 +226,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 #endif
 
-#if CANNOT_COMPILE // never called; BuildStockupDetails and CheckstockupInfo, and the case id its SetParam(caseId) would set, are written nowhere in the tree
+        /// <summary>
+        /// The scanned case (the pallet label) that the case forms work on; the grouped lines carry it as LPN_ID.
+        /// </summary>
+        public void SetParam(string caseId)
+        {
+            _lpnId = caseId;
+        }
+
         /// <summary>
         /// 检查备货信息，并获取备货明细
         /// </summary>
@@ -240,7 +247,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             return StockupDetailGroup(FullExField(_stockupDetails));
         }
-#endif
+
+        /// <summary>
+        /// 备货明细 of the scanned case: its stock-up lines still open (new or partly stocked up).
+        /// </summary>
+        private void BuildStockupDetails()
+        {
+            var openStatus = new[] { SCM.WMS7.DTO.Enum.OrderStockupStatus.New, SCM.WMS7.DTO.Enum.OrderStockupStatus.PartStockup };
+            _stockupDetails = _repo.GetByQuery<shipping_stockup_detail>(n => n.LPN_ID == _lpnId && openStatus.Contains(n.STOCKUP_STATUS_SC), true, false);
+        }
+
+        /// <summary>
+        /// The case must have open stock-up lines; their owner is the owner the lines are filled for (FullExField).
+        /// </summary>
+        private void CheckstockupInfo()
+        {
+            if (string.IsNullOrEmpty(_lpnId) || _stockupDetails == null || _stockupDetails.Count == 0)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]没有备货信息"), Quantum.FrameWorkCore.WebUI.C.R("LPN_ID"), _lpnId));
+            }
+            _ownerId = _stockupDetails.First().OWNER_ID;
+        }
 
 #if CANNOT_COMPILE // never called; BuildVinventoies, CheckInventoryInfo and InventoryGroup, and the case id its SetParam(caseId) would set, are written nowhere in the tree
         /// <summary>

@@ -162,9 +162,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //获取备货
             var stockupDetails = SearchStockupDetail(shippingOrderIds, stockDetail, lpnId);
             CheckHasStockups(string.Join(",", shippingOrderIds), stockupDetails);
-            // 跟踪号验证: the fields the SKU's stock-up rule leaves out of the lot match (as StockupProcessor reads them)
-            var stockupRuleId = _unity.Resolve<ISkuService>().GetValidRule(stockupDetails.First().OWNER_ID, stockupDetails.First().SKU_ID)?.STOCKUP_RULE_ID;
-            _trackingNoVerification = (string.IsNullOrEmpty(stockupRuleId) ? null : _repo.GetByID<stockup_rule>(stockupRuleId)?.TRACKING_NO_VERIFICATION?.Split(",")?.ToList()) ?? new List<string>();
             // The id list is rebuilt from the stockup rows found, because the keys passed in may
             // be pallet codes rather than shipping order ids.
             shippingOrderIds = stockupDetails.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
