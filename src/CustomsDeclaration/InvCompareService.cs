@@ -90,9 +90,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             SearchParameters searchParameters1 = new SearchParameters();
             string year = DateTime.Now.ToString("yyyy");
-            // The filter is numbers starting with the year itself, while generated numbers start
-            // with "PD-", so the two prefixes must agree for earlier numbers to be found.
-            searchParameters1.QueryModel.Items.Add(new ConditionItem() { Field = "INV_COUNT_NO", Method = QueryMethod.StartsWith, Value = year });
+            // Earlier numbers of this year: they start with "PD-" and the year, as generated below.
+            searchParameters1.QueryModel.Items.Add(new ConditionItem() { Field = "INV_COUNT_NO", Method = QueryMethod.StartsWith, Value = "PD-" + year });
             // The highest number comes from a string sort, which stays in order only while every
             // sequence has the same three digits.
             var old = Search(searchParameters1).OrderByDescending(d => d.INV_COUNT_NO).FirstOrDefault();

@@ -90,5 +90,41 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True((bool)await Post("JalvaviaService/RefusedConfirm", new[] { orders[0], orders[1] }));
             Assert.EndsWith(orders[2], await Refusal("JalvaviaService/RefusedConfirm", new[] { orders[0], orders[2] }));
         }
+
+        [Fact]
+        public async Task K20_InvCompare_count_compares_are_kept_by_their_numbers_and_record_each_approval()
+        {
+            const string service = "SCM.WMS7.Service.CustomsDeclaration.InvCompareService/";
+            var given = Key("IC");
+
+            Assert.Equal(given, (string)await Post(service + "Create", new { INV_COUNT_NO = given, INVCOUNT_TYPE_SC = "10" }));
+            var first = (string)await Post(service + "Create", new { INVCOUNT_TYPE_SC = "20" });
+            var second = (string)await Post(service + "Create", new { INVCOUNT_TYPE_SC = "20" });
+            await Post(service + "ApplyInvComPare", new { invCountID = given, userID = "u1" });
+            await Post(service + "ApplyInvComPare", new { invCountID = given, userID = "u2" });
+
+            Assert.StartsWith("PD-" + DateTime.Now.Year, first);
+            Assert.NotEqual(first, second);
+            Assert.Equal("20", Scalar("SELECT INVCOUNT_TYPE_SC FROM invcompare WHERE INV_COUNT_NO = @second", new { second }));
+            var approved = Rows("SELECT INVCOUNT_TYPE_SC, UDF1, UDF2 FROM invcompare WHERE INV_COUNT_NO = @given", new { given });
+            Assert.Equal("10", approved[0]["INVCOUNT_TYPE_SC"]);
+            Assert.Equal("u1,u2", approved[0]["UDF1"]);
+            Assert.Equal(2, ((string)approved[0]["UDF2"]).Split(',').Length);
+            Assert.Contains(given, await Refusal(service + "Create", new { INV_COUNT_NO = given, INVCOUNT_TYPE_SC = "10" }));
+        }
+
+        [Fact]
+        public async Task K21_Surcharge_surcharges_keep_their_owner_name_type_and_rent_and_a_storage_one_needs_its_rent()
+        {
+            var (first, second) = (Key("SC"), Key("SC"));
+
+            await Post("SurchargeService/Create", new { SURCHARGE_ID = first, OWNER_ID = "O1", SURCHARGE_NAME = "forklift", SURCHARGE_TYPE = "BY" });
+            await Post("SurchargeService/Create", new { SURCHARGE_ID = second, OWNER_ID = "O2", SURCHARGE_NAME = "storage", SURCHARGE_TYPE = "CCF", RENT_ID = "R1", SURCHARGE_STATUS_SC = "20" });
+
+            var rows = Rows("SELECT OWNER_ID, SURCHARGE_NAME, SURCHARGE_TYPE, RENT_ID, SURCHARGE_STATUS_SC FROM surcharge WHERE SURCHARGE_ID IN (@first, @second) ORDER BY SURCHARGE_NAME", new { first, second });
+            Assert.Equal(new object[] { "O1", "forklift", "BY", "10" }, new[] { rows[0]["OWNER_ID"], rows[0]["SURCHARGE_NAME"], rows[0]["SURCHARGE_TYPE"], rows[0]["SURCHARGE_STATUS_SC"] });
+            Assert.Equal(new object[] { "O2", "storage", "CCF", "R1", "20" }, new[] { rows[1]["OWNER_ID"], rows[1]["SURCHARGE_NAME"], rows[1]["SURCHARGE_TYPE"], rows[1]["RENT_ID"], rows[1]["SURCHARGE_STATUS_SC"] });
+            Assert.Contains("RENT_ID", await Refusal("SurchargeService/Create", new { SURCHARGE_ID = Key("SC"), OWNER_ID = "O2", SURCHARGE_NAME = "storage", SURCHARGE_TYPE = "CCF" }));
+        }
     }
 }
