@@ -62,13 +62,13 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO shipping_container (SHIPPING_CONTAINER_ID, STATUS) VALUES (@container, 10)", new { container });
             Exec("INSERT INTO shipping_container_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@guid, @container, 30, 30)", new { guid = container + "-30", container });
             Exec("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, ORDER_LINE_ID, OWNER_ID, SKU_ID, LOC, TO_LPN_ID, PACK_ID, UOM_ID, STOCKUP_STATUS_SC, STOCKUP_QTY, PICKED_QTY)"
-                 + " VALUES (@order, 1, 1, 'O', @sku, 'L1', @container, 'P', 'EA', 10, 5, 0), (@order, 2, 2, 'O', @sku, 'L1', @container, 'P', 'EA', 15, 4, 1)", new { order, sku, container });
+                 + " VALUES (@order, 1, 1, 'O', @sku, 'L1', @container, 'P', 'EA', 10, 5, 0), (@order, 2, 2, 'O', @sku, 'L1', @container, 'P', 'EA', 25, 4, 1)", new { order, sku, container });
             var pickInfo = new { OWNER_ID = "O", SKU_ID = sku, LOC = "L1", TO_LPN_ID = container, PACK_ID = "P", UOM_ID = "EA" };
 
             await Post("TBraritoService/StockupShortagePick", pickInfo);
 
             var lines = Rows("SELECT STOCKUP_STATUS_SC, PICKED_QTY, UPDATED_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order });
-            Assert.Equal(new[] { 20, 20 }, new[] { Convert.ToInt32(lines[0]["STOCKUP_STATUS_SC"]), Convert.ToInt32(lines[1]["STOCKUP_STATUS_SC"]) });
+            Assert.Equal(new[] { 30, 30 }, new[] { Convert.ToInt32(lines[0]["STOCKUP_STATUS_SC"]), Convert.ToInt32(lines[1]["STOCKUP_STATUS_SC"]) });
             Assert.Equal(new[] { 0m, 1m }, new[] { Convert.ToDecimal(lines[0]["PICKED_QTY"]), Convert.ToDecimal(lines[1]["PICKED_QTY"]) });
             Assert.Equal("admin", lines[1]["UPDATED_BY"]);
             Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @container", new { container })));
