@@ -42,6 +42,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         /// </summary>
         string toLoc;
         DateTime createDate;
+
+        public MivirioInvCountReturnLocProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.mivirioCommonProcess = unity.Resolve<MivirioCommonProcess>();
+        }
         /// <summary>
         /// Order matters: the pallet sets the group id and pallet ids that the location, move,
         /// inventory and task lookups all filter on.

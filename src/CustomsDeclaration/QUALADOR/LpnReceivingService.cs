@@ -40,6 +40,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
             this._unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>();
             this._repo = unity.Resolve<CrudRepositoryBase>();
             this.receiptAppService = unity.Resolve<ReceiptReceivingAppService>();
+            this.relatedData = unity.Resolve<Lorrovex.CacheReceiptRelatedDataExtension>();
+            this.generateDataProcess = unity.Resolve<LpnReceivingGenerateDataProcess>();
         }
         Lorrovex.CacheReceiptRelatedDataExtension relatedData;
         LpnReceivingGenerateDataProcess generateDataProcess;

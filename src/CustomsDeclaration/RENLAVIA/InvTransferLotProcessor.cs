@@ -36,6 +36,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RENLAVIA
 	        this.unity = unity;
 	        this.repo = repo;
 	        this.unitOfWork = unitOfWork;
+	        this.invTransferService = unity.Resolve<InvTransferServiceNew>();
 	    }
 		private InvTransferServiceNew invTransferService;
 		private CacheOwnerInfo ownerInfo;

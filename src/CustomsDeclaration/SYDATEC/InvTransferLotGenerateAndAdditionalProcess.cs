@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
         {
             this.repo = repo;
             this.unity = unity;
+            this.invTransferService = unity.Resolve<InvTransferServiceNew>();
         }
         protected CacheReceiptRelatedData relatedData;
         private InvMoveAppService service;

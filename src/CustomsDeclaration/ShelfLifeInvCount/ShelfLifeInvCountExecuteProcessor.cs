@@ -60,6 +60,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.ShelfLifeInvCount
         /// </summary>
         private CacheOwnerInfo ownerInfo;
 
+        public ShelfLifeInvCountExecuteProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.invCountService = unity.Resolve<InvCountServiceNew>();
+            this.invTransferService = unity.Resolve<InvTransferServiceNew>();
+            this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         #endregion
 
         /// <summary>

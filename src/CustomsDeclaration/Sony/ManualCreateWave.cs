@@ -83,6 +83,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
             this._unity = unity;
             this._repo = repo;
             this._unitofWork = unitofWork;
+            this._whModel = CommonMethod.GetWh(unity);
+            this._function = unity.Resolve<OutboundFunction>();
+            this._nextNumberGenService = NextNumGenService.GetInstance();
         }
         /// <summary>
         /// 订单预检查结果

@@ -53,6 +53,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
             this.repo = repo;
             this.unity = unity;
             this.unitofWorkWrap = unitofWorkWrap;
+            this.assignInvProvide = unity.Resolve<DefaultAssignInvProvide>();
+            this.assignProvide = unity.Resolve<IAssignInvProvideFactory>();
         }
         private InvKey toInvInfo;
         private decimal moveQty;

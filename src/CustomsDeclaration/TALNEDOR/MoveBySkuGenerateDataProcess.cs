@@ -23,6 +23,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         public MoveBySkuGenerateDataProcess(Quantum.Framework.IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            this.assignInvProvide = unity.Resolve<DefaultAssignInvProvide>();
+            this.assignProvide = unity.Resolve<IAssignInvProvideFactory>();
         }
         private SearchInventoryProcess searchInventoryProcess;
         private InvMoveAppService service;

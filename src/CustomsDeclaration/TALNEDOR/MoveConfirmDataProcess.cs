@@ -20,6 +20,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
         {
             this.repo = repo;
             this.unity = unity;
+            this.relatedData = unity.Resolve<CacheInvMoveRelatedData>();
         }
         private string id;
         private decimal qty;

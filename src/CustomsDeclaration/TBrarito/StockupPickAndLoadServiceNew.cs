@@ -54,6 +54,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
         private UnitOfWork<scmwmsContext> _unitOfWork;
         private Common.EFEx.UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
         private CrudRepositoryBase _repo;
+
+        public StockupPickAndLoadServiceNew(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _unitOfWorkWrap = unity.Resolve<Common.EFEx.UnitOfWorkWrap<scmwmsContext>>();
+            _repo = unity.Resolve<CrudRepositoryBase>();
+        }
         List<string> _orderLines;
         Dictionary<string, List<decimal>> _orderLineDic;
         List<shipping_stockup_detail> _shippingStockupDetails;

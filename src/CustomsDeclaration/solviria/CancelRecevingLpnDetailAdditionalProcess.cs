@@ -28,6 +28,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         {
             this.unity = unity;
             this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.lpnDetailRelatedData = unity.Resolve<ICacheLpnDetailRelatedData>();
         }
         private string receiptId;
         private List<lpn_detail> lpnDetails;

@@ -30,6 +30,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         public DRADERAReceivingGenerateDataProcess(Quantum.Framework.IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.processor = unity.Resolve<ReceivingProcessor>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            this.skuPackService = unity.Resolve<ISkuPackService>();
         }
         private ReceivingProcessor processor;
         private CacheReceiptRelatedData relatedData;

@@ -21,6 +21,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
     {
         public ReceivingBySkuGenerateDataAndAddtionalProcess(IWmsWorkContext unity, SCM.WMS7.Service.Common.Processor.DetailProcessor.ReceivingProcessor processor, SCM.WMS7.Service.Common.Cache.CacheReceiptRelatedData relatedData) : base(unity, processor, relatedData)
         {
+            this.skuPackService = unity.Resolve<ISkuPackService>();
+            this.lpnDetailRelatedData = unity.Resolve<ICacheLpnDetailRelatedData>();
         }
 
 

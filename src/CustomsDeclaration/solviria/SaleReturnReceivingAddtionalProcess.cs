@@ -18,6 +18,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 
         private CreateLpnProcess createLpnProcess;
 
+        public SaleReturnReceivingAddtionalProcess(IWmsWorkContext unity)
+        {
+            this.lpnDetailService = unity.Resolve<ILpnDetailService>();
+            this.createLpnProcess = unity.Resolve<CreateLpnProcess>();
+        }
+
         #endregion
 
         #region 处理点实现

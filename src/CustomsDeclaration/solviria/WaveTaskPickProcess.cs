@@ -63,6 +63,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         private IWavePickTaskService wavePickTaskService;
         private List<shipping_preallocate_detail> preNewSplitDatas;
 
+        public WaveTaskPickProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            wavePickTaskService = unity.Resolve<IWavePickTaskService>();
+        }
+
         /// <summary>
         /// 初始化Pick，依据拣货任务和打包箱明细进行
         /// </summary>

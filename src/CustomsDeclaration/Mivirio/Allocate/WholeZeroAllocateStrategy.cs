@@ -32,6 +32,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Allocate
         public WholeZeroAllocateStrategy(CrudRepositoryBase repo)
         {
             this.repo = repo;
+            this.sortDataList = new List<vinventory>();
+            this.invList = new List<LocationGroupVinventory>();
         }
         private List<vinventory> dataList;
         /// <summary>

@@ -36,6 +36,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.Putaway
         /// </summary>
         readonly List<int> filterStatus = new List<int> { ReceiptStatus.PartReceived, ReceiptStatus.Received };
 
+        public ReceiptPutawayProcess(IWmsWorkContext unity)
+        {
+            this._unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.process = unity.Resolve<MivirioCommonProcess>();
+        }
+
 
 
         /// <summary>

@@ -24,6 +24,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Allocate
 
         private CacheShippingOrderRelatedData relatedData;
 
+        public TaldevanAllocateCustomizedProcess(IWmsWorkContext unity)
+        {
+            this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+        }
+
         public void SetProcessData(v_shipping_detail_list vDetail)
         {
             this.vDetail = vDetail;

@@ -35,6 +35,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this.cacheLocData = unity.Resolve<CacheLocationData>();
             this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.factory = unity.Resolve<CalculateFeeProcessFactory>();
+            this.packDetails = new List<pack_detail>();
         }
         List<string> AllUomIds => factory.AllUomIds;
         CalculateFeeProcessFactory factory;

@@ -35,6 +35,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate
             sysCodeSetting = new SysCodeSetting(unity);
             ruleInfo = unity.Resolve<CacheRuleInfo>();
             locationData = unity.Resolve<CacheLocationData>();
+            prepareDataProcess = unity.Resolve<WavePreAllocatePrepareDataProcess>();
         }
         private ISkuPackService skuPackService;
         private CacheRuleInfo ruleInfo;

@@ -30,6 +30,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Receipt.GenerateProcessor
     {
         public GenerateNonProduceReceiptDetailHistoryProcess(IWmsWorkContext unity) : base(unity)
         {
+            _relatedData = unity.Resolve<CacheReceiptRelatedData>();
+            _processor = unity.Resolve<ReceivingProcessor>();
         }
 
         /// <summary>

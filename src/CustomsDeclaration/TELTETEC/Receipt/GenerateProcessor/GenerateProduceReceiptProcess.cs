@@ -22,6 +22,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Receipt.GenerateProcessor
     {
         public GenerateProduceReceiptProcess(IWmsWorkContext unity) : base(unity)
         {
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _processor = unity.Resolve<ReceivingProcessor>();
         }
 
         private string _ownerId;

@@ -31,6 +31,15 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.BRINEZO
         private readonly UnitOfWorkWrap<scmwmsContext> _unitOfWorkWrap;
         private readonly CacheShippingOrderRelatedData _relatedData;
         private CacheOwnerInfo _cacheOwnerInfo;
+
+        public ManualStockGenStockDataProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            _relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
         private decimal _stockQty;
         private sku_rule _skuRule;
         private owner _owner;
