@@ -83,6 +83,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             this.unitOfWorkWrap = unitOfWorkWrap;
             this._unitofWork = unity.Resolve<UnitOfWork<Model.Models.scmwmsContext>>();
             this.cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            this.stockupOrderProcessor = unity.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.StockupProcessor>();
+            this.relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
         }
         public UnitOfWorkWrap<Model.Models.scmwmsContext> UnitOfWorkWrap
         {

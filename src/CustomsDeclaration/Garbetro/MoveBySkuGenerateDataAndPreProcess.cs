@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Garbetro
         private CrudRepositoryBase repo;
         private IWmsWorkContext unity;
 
+        public MoveBySkuGenerateDataAndPreProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+        }
+
         private SearchInventoryProcess searchInventoryProcess;
         private InvMoveAppService service;
 
