@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -52,6 +53,24 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal("N", split[0]["WPTCS_UDF1"]);
                 Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @port", new { port = ports[i] })));
             }
+        }
+
+        [Fact]
+        public async Task K4_Garbetro_count_tasks_are_listed_per_task_with_their_status_assignee_and_location()
+        {
+            var (count, first, second) = (Key("IC"), Key("CT"), Key("CT"));
+            Exec("INSERT INTO inv_count (INVCOUNT_ID, INVCOUNT_MODE_SC, INVCOUNT_TYPE_SC, OWNER_ID) VALUES (@count, 'BLIND', 'FST', 'O1')", new { count });
+            Exec("INSERT INTO inv_count_detail (INVCOUNT_ID, LINE_ID, INVCOUNT_TASK_ID, INVCOUNT_STATUS_SC, LOC, ASSIGN_BY) VALUES (@count, 1, @first, 10, 'L1', 'admin'),"
+                 + " (@count, 2, @second, 20, 'L2', 'u2'), (@count, 3, @second, 30, 'L2', 'u2')", new { count, first, second });
+
+            var tasks = (JArray)await Post("GarbetroService/SearchInvCountTask",
+                new { QueryModel = new { Items = new[] { new { Field = "INVCOUNT_ID", Method = "Equal", Value = count } } }, PageInfo = new { CurrentPage = 1, PageSize = 100 } });
+
+            Assert.Equal(2, tasks.Count);
+            var (a, b) = (tasks.First(t => (string)t["INVCOUNT_TASK_ID"] == first), tasks.First(t => (string)t["INVCOUNT_TASK_ID"] == second));
+            Assert.Equal((10, "L1", "admin", "BLIND"), ((int)a["INVCOUNT_STATUS_SC"], (string)a["FROM_LOC"], (string)a["ASSIGN_NAME"], (string)a["INVCOUNT_MODE_SC"]));
+            // A task whose lines stand at 20 and 30 is under way: the highest status less 5.
+            Assert.Equal((25, "L2", "u2"), ((int)b["INVCOUNT_STATUS_SC"], (string)b["FROM_LOC"], (string)b["ASSIGN_BY"]));
         }
 
         [Fact]

@@ -9,6 +9,7 @@
 //   GetWmsWareHouses     v = a UserID           -> the warehouses the user may work in
 //   GetWHConfigData      v = SearchParameters   -> { ListValue, Page }: the warehouses the search selects
 //   GetUsers             v = SearchParameters   -> { ListValue, Page }: the users the search selects
+//   SeachPageEntity      v = SearchParameters   -> { ListValue, Page }: the same (SCMRoleManageClinet.SeachPageEntity)
 //   GetQueryRoleModeList v = SearchParameters   -> { ListValue, Page }: the roles the search selects
 // Any other method is not served (404). The setting names this machine at the port of the host's settings; a
 // host started on another port (Host:Port=0 picks a free one) points it at the port it listens on.
@@ -39,6 +40,7 @@ namespace SCM.StandIns
             Map(app, "GetWmsWareHouses", v => UserInfoServiceProxy.GetInstance().GetWmsWareHouses(v.ToObject<string>()));
             Map(app, "GetWHConfigData", v => Paged(v, search => SearchFilter.Apply(SuiteSettings.Warehouses, search)));
             Map(app, "GetUsers", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetUsers(ref search)));
+            Map(app, "SeachPageEntity", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetUsers(ref search)));
             Map(app, "GetQueryRoleModeList", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetQueryRoleModeList(ref search)));
             app.FollowListeningPort(Setting);
         }
