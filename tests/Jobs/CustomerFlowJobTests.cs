@@ -74,6 +74,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K7_QUARETOR_receipts_arrive_on_a_waybill_which_each_records_as_arrived_equipment()
+        {
+            var goods = NewGoods();
+            var (first, second, waybill) = (NewReceipt(goods), NewReceipt(goods), Key("WB"));
+
+            await Post("QUARETORService/Arrival", new { waybillNos = new[] { waybill }, arrivalType = "10", receiptIds = new[] { first, second } });
+
+            foreach (var receipt in new[] { first, second })
+            {
+                var equipment = Rows("SELECT EQUIPMENT_NO, EQIPMENT_STATUS FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt", new { receipt });
+                Assert.Equal(waybill, Assert.Single(equipment)["EQUIPMENT_NO"]);
+                Assert.Equal("11", equipment[0]["EQIPMENT_STATUS"]);
+                Assert.Equal(20, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })));
+            }
+        }
+
+        [Fact]
         public async Task K17_TBrarito_a_short_pick_closes_the_open_stockup_lines_of_its_container_and_marks_it_picked()
         {
             var key = Key("");
