@@ -11,5 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class bom_validation_rule
     {
         public string BOM_VALIDATION_RULE_ID { get; set; }
+        public string BOM_VALIDATION_RULE_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -16,5 +16,9 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_CONSTRAINT_ID { get; set; }
         public string ORDER_TYPE { get; set; }
         public string SHORT_HANDLING_METHOD { get; set; }
+        public string BOM_VALIDATION_METHOD { get; set; }
+        public string BOM_VALIDATION_MODULE { get; set; }
+        public string BOM_VALIDATION_STEP { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

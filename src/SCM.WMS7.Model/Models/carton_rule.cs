@@ -16,5 +16,7 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string SIZE_CONSTRAINT { get; set; }
         public string SKU_MUTEX { get; set; }
+        public string CARTON_RULE_NAME { get; set; }
+        public string SERVICE_PROVIDER_FIRST { get; set; }
     }
 }

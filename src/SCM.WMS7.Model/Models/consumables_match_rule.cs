@@ -12,5 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string CONSUMABLES_MATCH_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
+        public string CONSUMABLES_MATCH_RULE_NAME { get; set; }
     }
 }

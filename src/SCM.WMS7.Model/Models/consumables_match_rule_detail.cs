@@ -14,5 +14,7 @@ namespace SCM.WMS7.Model.Models
         public string CONSUMABLES_REGIRST_PROCESS { get; set; }
         public string GUID { get; set; }
         public decimal LINE_ID { get; set; }
+        public string CONSUMABLES_REGIRST_TYPE { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -24,5 +24,6 @@ namespace SCM.WMS7.Model.Models
         public DateTime? UPDATED_DATE { get; set; }
         public decimal VOLUME_LIMIT { get; set; }
         public decimal WEIGHT_LIMIT { get; set; }
+        public string CONTAINER_DESCRIPTION { get; set; }
     }
 }

@@ -11,5 +11,9 @@ namespace SCM.WMS7.Model.Models
     public partial class destination_loc_rule
     {
         public string DESTINATION_LOC_RULE_ID { get; set; }
+        public string DESTINATION_LOC_RULE_NAME { get; set; }
+        public string DESTINATION_LOC_TYPE { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string TASK_SOURCE { get; set; }
     }
 }

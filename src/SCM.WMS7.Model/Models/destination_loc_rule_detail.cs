@@ -17,5 +17,9 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string ORDER_CONSTRAINTS_ID { get; set; }
         public string TASK_DETAIL_CONSTRAINTS_ID { get; set; }
+        public string DESTINATION_CONSTRAINTS { get; set; }
+        public string IMPLEMENTATION_METHOD { get; set; }
+        public string ORDER_CONSTRAINTS { get; set; }
+        public string TASK_DETAIL_CONSTRAINTS { get; set; }
     }
 }

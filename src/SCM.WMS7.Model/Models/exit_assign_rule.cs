@@ -11,5 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class exit_assign_rule
     {
         public string EXIT_ASSIGN_RULE_ID { get; set; }
+        public string EXIT_ASSIGN_RULE_NAME { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -18,5 +18,8 @@ namespace SCM.WMS7.Model.Models
         public string ORDER_CONSTRAINT_ID { get; set; }
         public string OUT_LOC { get; set; }
         public string OUT_LOC_TYPE { get; set; }
+        public string ASSIGN_DIMENSION { get; set; }
+        public string ASSIGN_STRATEGY { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string GRID_PORT_RULE_ID { get; set; }
         public string IS_ACTIVE { get; set; }
+        public string GRID_PORT_RULE_NAME { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace SCM.WMS7.Model.Models
     {
         public string IS_ACTIVE { get; set; }
         public string LOC_CONVERGE_RULE_ID { get; set; }
+        public string LOC_CONVERGE_RULE_NAME { get; set; }
     }
 }

@@ -13,5 +13,6 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string IS_ACTIVE { get; set; }
         public string LOT_TEMPLATE_ID { get; set; }
+        public string LOT_ATTR_FIELD { get; set; }
     }
 }

@@ -15,5 +15,6 @@ namespace SCM.WMS7.Model.Models
         public string PUTAWAY_PORT_LOC { get; set; }
         public string PUTDOWN_PORT_LOC { get; set; }
         public string STATUS { get; set; }
+        public string PASSAGE_NAME { get; set; }
     }
 }

@@ -11,5 +11,7 @@ namespace SCM.WMS7.Model.Models
     public partial class relay_rule_set
     {
         public string RELAY_RULE_SET_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string RELAY_RULE_SET_NAME { get; set; }
     }
 }

@@ -15,5 +15,6 @@ namespace SCM.WMS7.Model.Models
         public decimal LINE_ID { get; set; }
         public string RELAY_RULE_SET_ID { get; set; }
         public decimal SORT_ID { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

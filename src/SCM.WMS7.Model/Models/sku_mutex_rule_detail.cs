@@ -22,5 +22,6 @@ namespace SCM.WMS7.Model.Models
         public string SKU_MUTEX_RULE_ID { get; set; }
         public string SKU_MUTEX_TYPE { get; set; }
         public string TEMPERATURE_PSC { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -14,5 +14,6 @@ namespace SCM.WMS7.Model.Models
         public decimal? LINE_ID { get; set; }
         public string SORTER_RULE_ID { get; set; }
         public decimal SORTING_PORT { get; set; }
+        public string CUSTOMER_NAME { get; set; }
     }
 }

@@ -13,5 +13,6 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string TASK_ASSIGN_RULE_ID { get; set; }
         public string TASK_ASSIGN_TYPE { get; set; }
+        public string TASK_ASSIGN_RULE_NAME { get; set; }
     }
 }

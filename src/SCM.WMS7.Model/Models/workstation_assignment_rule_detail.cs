@@ -22,5 +22,9 @@ namespace SCM.WMS7.Model.Models
         public string TASK_ASSIGNMENT_WAY { get; set; }
         public string TASK_DIMENSION { get; set; }
         public string WS_ASSIGNMENT_RULE_ID { get; set; }
+        public string SORT_FIELD1 { get; set; }
+        public string SORT_SC1 { get; set; }
+        public string SORT_FIELD2 { get; set; }
+        public string SORT_SC2 { get; set; }
     }
 }
