@@ -116,6 +116,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task S2_carton_and_grid_port_rules_keep_their_names()
+        {
+            var client = host.Client;
+            var (small, large) = (Key("CR"), Key("CR"));
+            await client.Post("CartonRuleService/Create", new { rule = new { CARTON_RULE_ID = small, CARTON_RULE_NAME = "small parcels", SIZE_CONSTRAINT = "VOLUME", SERVICE_PROVIDER_FIRST = "Y", IS_ACTIVE = "Y" } });
+            await client.Post("CartonRuleService/Create", new { rule = new { CARTON_RULE_ID = large, CARTON_RULE_NAME = "large parcels", SIZE_CONSTRAINT = "WEIGHT", SERVICE_PROVIDER_FIRST = "N", IS_ACTIVE = "N" } });
+            Assert.Equal(new[] { "small parcels|VOLUME|Y|Y", "large parcels|WEIGHT|N|N" },
+                await Rows("SELECT CARTON_RULE_NAME, SIZE_CONSTRAINT, SERVICE_PROVIDER_FIRST, IS_ACTIVE FROM carton_rule WHERE CARTON_RULE_ID IN (@a, @b) ORDER BY CARTON_RULE_ID = @b", ("@a", small), ("@b", large)));
+
+            var (wall, belt) = (Key("GR"), Key("GR"));
+            await client.Post("GridPortRuleService/InsertGridPortRule", new { editDto = new { GRID_PORT_RULE_ID = wall, GRID_PORT_RULE_NAME = "put wall" } });
+            await client.Post("GridPortRuleService/InsertGridPortRule", new { editDto = new { GRID_PORT_RULE_ID = belt, GRID_PORT_RULE_NAME = "sorter belt" } });
+            Assert.Equal(new[] { "put wall", "sorter belt" },
+                await Rows("SELECT GRID_PORT_RULE_NAME FROM grid_port_rule WHERE GRID_PORT_RULE_ID IN (@a, @b) ORDER BY GRID_PORT_RULE_ID = @b", ("@a", wall), ("@b", belt)));
+        }
+
+        [Fact]
+        public async Task S3_consolidation_location_rules_keep_their_names()
+        {
+            var client = host.Client;
+            var (first, second) = (Key("LR"), Key("LR"));
+            await client.Post("LocationConvergeRuleService/Create", new { rule = new { LOC_CONVERGE_RULE_ID = first, LOC_CONVERGE_RULE_NAME = "by carrier", IS_ACTIVE = "Y" } });
+            await client.Post("LocationConvergeRuleService/Create", new { rule = new { LOC_CONVERGE_RULE_ID = second, LOC_CONVERGE_RULE_NAME = "by route", IS_ACTIVE = "N" } });
+            Assert.Equal(new[] { "by carrier|Y", "by route|N" },
+                await Rows("SELECT LOC_CONVERGE_RULE_NAME, IS_ACTIVE FROM location_converge_rule WHERE LOC_CONVERGE_RULE_ID IN (@a, @b) ORDER BY LOC_CONVERGE_RULE_ID = @b", ("@a", first), ("@b", second)));
+        }
+
+        [Fact]
         public async Task S3_count_difference_rules_keep_their_matching_flags()
         {
             await SavedAndFound("InvCountDiffRuleService/SaveInvCountDiffRule", "InvCountDiffRuleService/GetInvCountDiffRuleEditDTOById", "InvCountDiffRuleId", "INVCOUNT_DIFF_RULE_ID", "inv_count_difference_rule",
@@ -209,6 +237,19 @@ namespace SCM.WMS7.Tests.Jobs
             var (ok, _) = await client.TryPost("SkuMutexRuleService/CreateDetail", new { ruleDetail = new { SKU_MUTEX_RULE_ID = rule, SKU_MUTEX_TYPE = "CLASS" } });
             Assert.False(ok);
             Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM sku_mutex_rule_detail WHERE SKU_MUTEX_RULE_ID = @id", ("@id", rule)));
+        }
+
+        [Fact]
+        public async Task S5_bom_validation_rule_and_its_lines_keep_their_modules_steps_and_methods()
+        {
+            var client = host.Client;
+            var rule = Key("BV");
+            Assert.Equal(rule, (string)await client.Post("BomValidationRuleAppService/Create", new { rule = new { BOM_VALIDATION_RULE_ID = rule, BOM_VALIDATION_RULE_NAME = "kits", IS_ACTIVE = "Y" } }));
+            await client.Post("BomValidationRuleAppService/CreateDetail", new { rule = new { BOM_VALIDATION_RULE_ID = rule, ORDER_TYPE = "SO", BOM_VALIDATION_MODULE = "OUT", BOM_VALIDATION_STEP = "PICK", BOM_VALIDATION_METHOD = "FULLSET", IS_ACTIVE = "Y" } });
+            await client.Post("BomValidationRuleAppService/CreateDetail", new { rule = new { BOM_VALIDATION_RULE_ID = rule, ORDER_TYPE = "RT", BOM_VALIDATION_MODULE = "IN", BOM_VALIDATION_STEP = "RECEIVE", BOM_VALIDATION_METHOD = "PART", IS_ACTIVE = "N" } });
+            Assert.Equal("kits|Y", Assert.Single(await Rows("SELECT BOM_VALIDATION_RULE_NAME, IS_ACTIVE FROM bom_validation_rule WHERE BOM_VALIDATION_RULE_ID = @id", ("@id", rule))));
+            Assert.Equal(new[] { "1|SO|OUT|PICK|FULLSET|Y", "2|RT|IN|RECEIVE|PART|N" },
+                await Rows("SELECT LINE_ID, ORDER_TYPE, BOM_VALIDATION_MODULE, BOM_VALIDATION_STEP, BOM_VALIDATION_METHOD, IS_ACTIVE FROM bom_validation_rule_detail WHERE BOM_VALIDATION_RULE_ID = @id ORDER BY LINE_ID", ("@id", rule)));
         }
 
         [Fact]
