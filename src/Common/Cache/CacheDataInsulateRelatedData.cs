@@ -49,6 +49,12 @@ namespace SCM.WMS7.Service.Common.Cache
         }
 
         protected CrudRepositoryBase repo;
+
+        /// <summary>The work context's repository, which the getters read the rule set and its roles and users through.</summary>
+        public CacheDataInsulateRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private data_insulate dataInsulate = null;
         private List<data_insulate_role> roles = null;
         private List<data_insulate_user> users = null;
