@@ -1291,7 +1291,7 @@ namespace SCM.WMS7.Service.LocationManage
         /// </summary>
         public void SetParam(string loc)
         {
-            // Loads the location by key; a missing code leaves _location null for CheckExist to
+            // Loads the location by key; a missing code leaves _location null for CheckExists to
             // report.
             _loc = loc;
             SetParam(_crud.GetByID<location>(loc));
@@ -1344,7 +1344,7 @@ namespace SCM.WMS7.Service.LocationManage
         /// </summary>
         public void UpdateLocationStatus(string locStatus)
         {
-            CheckExist();
+            CheckExists();
             _status = locStatus;
             if (_locationOptions.IsLocStatusExceipion)
             {
@@ -1363,7 +1363,7 @@ namespace SCM.WMS7.Service.LocationManage
         /// <summary>
         /// 检查是否存在
         /// </summary>
-        private void CheckExist()
+        public void CheckExists()
         {
             if (_location == null)
             {
@@ -1471,7 +1471,7 @@ namespace SCM.WMS7.Service.LocationManage
         public void Hold(string locId)
         {
             SetParam(locId);
-            CheckExist();
+            CheckExists();
             CheckIsActive();
             CheckStatusIsOk();
             _location.STATUS = "Hold";
@@ -1530,7 +1530,7 @@ namespace SCM.WMS7.Service.LocationManage
         /// </summary>
         public void CheckIsValidLoc()
         {
-            CheckExist();
+            CheckExists();
             CheckIsActive();
             CheckStatusIsOk();
         }
@@ -1617,7 +1617,7 @@ namespace SCM.WMS7.Service.LocationManage
         /// <param name="udfDto"></param>
         public void UpdateLocationUdf(UpdateUdfDTO udfDto)
         {
-            CheckExist();
+            CheckExists();
             // Properties carrying the "LOCATION_" prefix are copied from the DTO; requires
             // SetParam or Init first.
             DTO.AutoMapper.Extend(_location, udfDto, "LOCATION_", false);
@@ -1799,7 +1799,7 @@ namespace SCM.WMS7.Service.LocationManage
         public void ValidateWhetherIncludeUnfinishedTask(string locId)
         {
             SetParam(locId);
-            CheckExist();
+            CheckExists();
             CheckIsActive();
             CheckUnfinishedPickTask();
             CheckUnfinishedReplenishmentTask();
@@ -1817,7 +1817,7 @@ namespace SCM.WMS7.Service.LocationManage
             try
             {
                 SetParam(v.FROM_LOC);
-                CheckExist();
+                CheckExists();
                 CheckIsActive();
                 CheckUnfinishedPickTask();
                 CheckUnfinishedStockupTask();

@@ -145,7 +145,45 @@ namespace SCM.WMS7.Service.Common.EFEx
                         }
                         needaddor = true;
                     }
-                    switch (item.Method)
+                    // Each method compares as its name says (the framework's own folding of the names): a list given
+                    // to an equal- or contains-like method is an IN, an equal with no value IS NULL.
+                    var kind = QueryableSearcher.Classify(item.Method);
+                    var isList = item.Value is System.Collections.IEnumerable && !(item.Value is string);
+                    if (isList && (kind == CompareKind.Equal || kind == CompareKind.Contains))
+                        kind = CompareKind.In;
+                    else if (isList && (kind == CompareKind.NotEqual || kind == CompareKind.NotContains))
+                        kind = CompareKind.NotIn;
+                    else if (item.Value == null && kind == CompareKind.Equal)
+                        kind = CompareKind.IsNull;
+                    else if (item.Value == null && kind == CompareKind.NotEqual)
+                        kind = CompareKind.IsNotNull;
+                    if (kind == CompareKind.IsNull || kind == CompareKind.IsNotNull)
+                    {
+                        var column = !string.IsNullOrWhiteSpace(item.Prefix) ? $"{item.Prefix.ReplaceSpecialCharacter()}.{item.Field.ReplaceSpecialCharacter()}" : item.Field.ReplaceSpecialCharacter();
+                        var condition = $"{column} IS {(kind == CompareKind.IsNotNull ? "NOT " : "")}NULL ";
+                        if (needaddor)
+                            AddOrGrp(OrGrp, item.OrGroup, condition);
+                        else
+                            builder.Append("AND " + condition);
+                        continue;
+                    }
+                    var method = kind switch
+                    {
+                        CompareKind.Equal => QueryMethod.Equal,
+                        CompareKind.NotEqual => QueryMethod.NotEqual,
+                        CompareKind.GreaterThan => QueryMethod.GreaterThan,
+                        CompareKind.GreaterThanOrEqual => QueryMethod.GreaterThanOrEqual,
+                        CompareKind.LessThan => QueryMethod.LessThan,
+                        CompareKind.LessThanOrEqual => QueryMethod.LessThanOrEqual,
+                        CompareKind.Contains => QueryMethod.Contains,
+                        CompareKind.NotContains => QueryMethod.NotContains,
+                        CompareKind.StartsWith => QueryMethod.StartWith,
+                        CompareKind.EndsWith => QueryMethod.EndWith,
+                        CompareKind.In => QueryMethod.In,
+                        CompareKind.NotIn => QueryMethod.NotIn,
+                        _ => item.Method,
+                    };
+                    switch (method)
                     {
                         case QueryMethod.Contains:
                             if (needaddor)
