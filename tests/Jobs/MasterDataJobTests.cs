@@ -238,6 +238,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M10_lot_template_attributes_fill_the_received_lot_from_the_receipt_and_the_sku()
+        {
+            var client = host.Client;
+            InboundData.ReceivingRules();
+            var goods = InboundData.NewGoods();
+            var template = (string)await Scalar("SELECT LOT_TEMPLATE_ID FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s", ("@o", goods.Owner), ("@s", goods.Sku));
+            Assert.Empty((JArray)await client.Post("LotTemplateService/SaveLotTemplate", new[]
+            {
+                new
+                {
+                    LOT_TEMPLATE_ID = template,
+                    LotTemplateAttributes = new[]
+                    {
+                        new { GUID = Key("TA"), LOT_TEMPLATE_ID = template, LOT_ATTR_FIELD = "LOT_ATTR02", TABLE_NAME_SC = "RECEIPT", FIELD_NAME = "RECEIPT_TYPE_SC", IS_REPLACE = "Y", IS_ACTIVE = "Y" },
+                        new { GUID = Key("TA"), LOT_TEMPLATE_ID = template, LOT_ATTR_FIELD = "LOT_ATTR05", TABLE_NAME_SC = "SKU", FIELD_NAME = "SKU_NAME", IS_REPLACE = "Y", IS_ACTIVE = "Y" }
+                    }
+                }
+            }));
+            Assert.Equal(new[] { "LOT_ATTR02|RECEIPT|RECEIPT_TYPE_SC|Y", "LOT_ATTR05|SKU|SKU_NAME|Y" },
+                await Rows("SELECT LOT_ATTR_FIELD, TABLE_NAME_SC, FIELD_NAME, IS_REPLACE FROM lot_template_attribute WHERE LOT_TEMPLATE_ID = @t ORDER BY LOT_ATTR_FIELD", ("@t", template)));
+
+            var receiptId = InboundData.NewReceipt(goods, status: 20, expected: 5, palletized: false);
+            var received = (JArray)await client.Post("ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId });
+            Assert.All(received, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal("PO|" + goods.Sku, Assert.Single(await Rows("SELECT LOT_ATTR02, LOT_ATTR05 FROM receipt_detail_history WHERE RECEIPT_ID = @r", ("@r", receiptId))));
+        }
+
+        [Fact]
         public async Task M11_bom_and_its_two_component_lines_are_saved_with_their_quantities()
         {
             var client = host.Client;

@@ -14,5 +14,8 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string LOT_TEMPLATE_ID { get; set; }
         public string LOT_ATTR_FIELD { get; set; }
+        public string FIELD_NAME { get; set; }
+        public string IS_REPLACE { get; set; }
+        public string TABLE_NAME_SC { get; set; }
     }
 }

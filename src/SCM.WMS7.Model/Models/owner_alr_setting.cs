@@ -14,5 +14,9 @@ namespace SCM.WMS7.Model.Models
         public string IS_ACTIVE { get; set; }
         public string OWNER_ID { get; set; }
         public string WH_ID { get; set; }
+        public string FIELD_NAME { get; set; }
+        public string IS_REPLACE { get; set; }
+        public string LOT_ATTR_FIELD { get; set; }
+        public string TABLE_NAME_SC { get; set; }
     }
 }

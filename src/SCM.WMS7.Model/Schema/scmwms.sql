@@ -5464,6 +5464,9 @@ CREATE TABLE IF NOT EXISTS `lot_template_attribute` (
   `IS_ACTIVE` varchar(64) NULL,
   `LOT_TEMPLATE_ID` varchar(64) NULL,
   `LOT_ATTR_FIELD` varchar(255) NULL,
+  `FIELD_NAME` varchar(255) NULL,
+  `IS_REPLACE` varchar(64) NULL,
+  `TABLE_NAME_SC` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -6150,6 +6153,10 @@ CREATE TABLE IF NOT EXISTS `owner_alr_setting` (
   `IS_ACTIVE` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
+  `FIELD_NAME` varchar(255) NULL,
+  `IS_REPLACE` varchar(64) NULL,
+  `LOT_ATTR_FIELD` varchar(255) NULL,
+  `TABLE_NAME_SC` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
