@@ -5,9 +5,11 @@ namespace SCM.WMS7.DTO.Query
         public string IS_ACTIVE { get; set; }
         public string LOC { get; set; }
         public string LOCATION_UDF2 { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "LocUsage")]
         public string LOC_USAGE_SC { get; set; }
         public decimal? MAX_LPN_QTY { get; set; }
         public string PK_LOGICAL_LOC { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "LocStatus")]
         public string STATUS { get; set; }
         public string ZONE_ID { get; set; }
         public ZoneQueryDTO ZONE_INFO { get; set; }
@@ -35,6 +37,7 @@ namespace SCM.WMS7.DTO.Query
         public string LOCATION_UDF7 { get; set; }
         public string LOCATION_UDF9 { get; set; }
         public string LOC_ABC_SC { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "LocCategory")]
         public string LOC_CATEGORY_SC { get; set; }
         public string LOC_FLAG { get; set; }
         public string LOC_FLOOR { get; set; }

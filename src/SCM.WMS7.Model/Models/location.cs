@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table location: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(LOC))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.LocationQueryDTO))]
     [Table("location")]
     public partial class location
     {
