@@ -97,6 +97,19 @@ namespace SCM.WMS7.Service
         private string _printPointId;
         private bool _IsWaveOrOrder;
         Dictionary<string,CarrierInterfaceEditDTO> orderCarrierInterfaceDic;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public ProcessCarrierInterfaceService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _iThreeCarrierInterfaceService = unity.Resolve<IThreeCarrierInterfaceService>();
+            _reviewService = unity.Resolve<ReviewService>();
+            _outboundInfoService = unity.Resolve<OutboundInfoService>();
+            orderCarrierInterfaceDic = new Dictionary<string, CarrierInterfaceEditDTO>();
+        }
+
         public void SetWhConfig(WHConfigQueryDTO whModel)
         {
             _whModel = whModel;
@@ -204,6 +217,7 @@ namespace SCM.WMS7.Service
                 }
                 foreach (var order in orders)
                 {
+                    _orderId = order.SHIPPING_ORDER_ID;
                     var multiPlatForm = GetInterfaceIdByMulitPlat(_carrier, order, carrierExpressFilterList, tempMultiPlatForms);
                     // With no matching multi-platform line, the order uses the carrier's default
                     // interface.

@@ -101,6 +101,7 @@ namespace SCM.WMS7.Service.Common
 			ogReportIDS = OraData.Select(n => Convert.ToString(orderIdProp.GetValue(n)))
 				.Distinct()
 				.ToArray();
+			isGenerateOraPrimaryData = true;
 		}
 		#endregion
 	}

@@ -91,7 +91,8 @@ namespace SCM.WMS7.Service.OperationLog
             {
                 return unity.Resolve<CreateOperation.BillingOperationProcessor>();
             }
-            if (ShippingModule.Contains(module))
+            // A load order's log goes with the shipping orders' (shipping_operation), as LoadOrderService writes it there.
+            if (ShippingModule.Contains(module) || module == nameof(OperationModule.LOAD_ORDER))
             {
                 return unity.Resolve<CreateOperation.ShippingOperationProcessor>();
             }

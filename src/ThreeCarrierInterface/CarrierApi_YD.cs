@@ -232,7 +232,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         /// <returns></returns>
         protected override Result<string> ParseWebResponse(string response)
         {
-            var result = JsonConvert.DeserializeObject<YunDaBaseResponse>(response);
+            // Kept in res as CarrierApi_YT keeps its answer: the print template reads it (ResponseData).
+            var result = res = JsonConvert.DeserializeObject<YunDaBaseResponse>(response);
             // The waybill list is read only when the outer result is true; otherwise the carrier
             // message is returned with empty data.
             if (result.result)

@@ -58,9 +58,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task A1_the_analysis_stores_the_stock_of_a_traded_sku_below_its_safety_threshold_and_not_the_other()
+        {
+            var owner = Key("O");
+            var skus = new[] { (Key("S"), 3m), (Key("S"), 20m) };
+            var id = Key("EW");
+            await host.Client.Post("EarlyWarningRuleAppService/Create", new { EARLY_WARNING_RULE_ID = id, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "SkuSafeInv", TIMER_ID = "DAILY", IS_ACTIVE = "Y", OWNER_ID = owner });
+            await host.Client.Post("EarlyWarningRuleAppService/CreateDetail", new { EARLY_WARNING_RULE_ID = id, COMPARE_FIELD = "INV_QTY", THRESHOLD_OPERATION = "Less", THRESHOLD_BEGIN_VALUE = "10", SUMMARY_DIMENSION = "Sku" });
+            Assert.Equal("INV_QTY", await Scalar("SELECT COMPARE_FIELD FROM early_warning_rule_detail WHERE EARLY_WARNING_RULE_ID = @id AND THRESHOLD_BEGIN_VALUE = '10' AND SUMMARY_DIMENSION = 'Sku'", ("@id", id)));
+
+            // The analysis looks at the SKUs whose stock moved since the rule's job last ran (a new job runs at once).
+            await Task.Delay(1500);
+            await Execute("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, 'T1.W1', 'Y')", ("@o", owner));
+            foreach (var (sku, qty) in skus)
+            {
+                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0)", ("@o", owner), ("@s", sku));
+                await Execute("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, LOT_ATTR28, LOT_ATTR29, LOT_ATTR30, WH_ID, CREATED_DATE)"
+                    + " VALUES (@l, @l, 'L1', '*', '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 0, 0, 0, 'T1.W1', NOW())", ("@l", Key("LOT")), ("@o", owner), ("@s", sku), ("@q", qty));
+                await Execute("INSERT INTO inv_trans (TRANS_ID, OWNER_ID, SKU_ID, TRANS_DATE) VALUES (@t, @o, @s, NOW())", ("@t", Key("T")), ("@o", owner), ("@s", sku));
+            }
+
+            await host.Client.Post("EarlyWarningRuleAppService/Analysis", new { ruleId = id });
+            Assert.Equal(3m, await Scalar("SELECT INV_QTY FROM early_warning_result_inv WHERE EARLY_WARNING_RULE_ID = @id AND OWNER_ID = @o AND SKU_ID = @s", ("@id", id), ("@o", owner), ("@s", skus[0].Item1)));
+            Assert.Equal(1L, await Scalar("SELECT COUNT(*) FROM early_warning_result_inv WHERE EARLY_WARNING_RULE_ID = @id", ("@id", id)));
+        }
+
+        [Fact]
         public async Task A1_a_rules_notice_mails_its_results_as_an_excel_file_put_on_the_ftp_server_and_logs_the_event()
         {
-            // The analysis's output (EarlyWarningAnalysisProcessor.SaveMessage refuses, so the results are set up here)
+            // The analysis's output (results of two owners, as A1's analysis test stores them)
             // and a notice line by e-mail with the results as a file (CreateNotice takes no NOTICE_EMAIL).
             var id = Key("EW");
             var template = Key("NT");
@@ -351,6 +377,44 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(seconds, await Scalar("SELECT EFFECTIVE_OPERATE_SECOND FROM terminal_operate_statistics WHERE ORDER_NUMBER = @o AND FUNCTION_NAME = 'receiving'", ("@o", order)));
                 Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM terminal_operate_record WHERE ORDER_NUMBER = @o AND IS_STATISTICS = 'Y'", ("@o", order)));
             }
+        }
+    }
+
+    /// <summary>A2's calculation as the program runs it: a KPI rule's job at its timer (ProgramHostFixture's EVERY2S).</summary>
+    [Collection("program")]
+    public class AnalysisScheduledJobTests
+    {
+        private readonly ProgramHostFixture program;
+
+        public AnalysisScheduledJobTests(ProgramHostFixture program)
+        {
+            this.program = program;
+        }
+
+        [Fact]
+        public async Task A2_a_kpi_rules_job_assesses_the_sku_count_accuracy_of_the_last_days_counts()
+        {
+            // Two counts of the last week: three counted SKUs, one of them with a difference.
+            var counts = new[] { Key("IC"), Key("IC") };
+            foreach (var (count, days) in new[] { (counts[0], 2), (counts[1], 3) })
+                await Execute("INSERT INTO inv_count (INVCOUNT_ID, CREATED_DATE, IS_REC_COUNT) VALUES (@c, NOW() - INTERVAL @d DAY, 'N')", ("@c", count), ("@d", days));
+            await Execute("INSERT INTO inv_count_detail (INVCOUNT_ID, SKU_ID, DIFF_QTY, INVCOUNT_STATUS_SC, LINE_ID) VALUES (@a, 'S1', 0, 30, 1), (@a, 'S2', 2, 30, 2), (@b, 'S1', 0, 30, 1)",
+                ("@a", counts[0]), ("@b", counts[1]));
+            var id = Key("KP");
+            await program.Client.Post("WhKPIRuleAppService/OnKeyCreateAllWhKPIInfo", new
+            {
+                KPI_RULE_ID = id, KPI_RULE_NAME = "kpi " + id, BUSINESS_TYPE = "InvCount", QUERY_TIME_FIELD = "CREATED_DATE", QUERY_CYCLE = "0", QUERY_DAYS = 7m,
+                ASSESSMENT_WAY = "Accuracy", CALCULATION_WAY = "Sku", DEDUCTION_WAY = "Point", TIMER_ID = "EVERY2S", IS_ACTIVE = "Y",
+                PASSING_BENCHMARK_VAL = 50m, PASSING_BENCHMARK_OPTIONS = "GreaterOrEqual"
+            });
+            const string result = "SELECT {0} FROM wh_kpi_assessment_result WHERE KPI_RULE_ID = @id LIMIT 1";
+            for (var i = 0; i < 50 && await Scalar(string.Format(result, "GUID"), ("@id", id)) == null; i++)
+                await Task.Delay(200);
+            // Other counts of the week may be assessed too; these two are.
+            Assert.True((decimal)await Scalar(string.Format(result, "TOTAL_ASSESSMENTS_COUNT"), ("@id", id)) >= 3m);
+            Assert.Contains(counts[0], (string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id)));
+            Assert.DoesNotContain(counts[1], (string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id)));
+            Assert.Equal(System.DateTime.Today.AddDays(-7), await Scalar(string.Format(result, "ASSESSMENT_START_TIME"), ("@id", id)));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -122,9 +123,10 @@ namespace SCM.WMS7.Tests.Jobs
             var owner = Key("O");
             var qr = Key("QR");
             Exec("INSERT INTO sku_tc_qr (SKU_ID, LINE_ID, QR_NUMBER, OWNER_ID, STATE, FLAG) VALUES (@s, 1, @qr, @owner, 'V', 'N')", new { s = Key("S"), qr, owner });
-            // The job's warehouse and QR database: this warehouse, as the host's settings describe it.
-            var settings = JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
-            var warehouse = settings["Suite"]["Warehouses"].First(w => (string)w["WH_GID"] == Warehouse);
+            // The job's warehouse and QR database: this warehouse, as the host reads it (its settings and the environment's database).
+            var settings = new Microsoft.Extensions.Configuration.ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
+                .AddJsonFile("appsettings.json").AddEnvironmentVariables().Build();
+            var warehouse = new JObject(settings.GetSection("Suite:Warehouses:0").GetChildren().Select(c => new JProperty(c.Key, c.Value)));
 
             await Post(host.Client, "SCM.WMS7.Service.BaseInfoService/SyncPoQrDataAndSerialHistory", new
             {

@@ -56,6 +56,19 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
 
         BaseService baseService;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CarryDeviceInteractiveTask(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            repo = unity.Resolve<CrudRepositoryBase>();
+            ruleRelatedData = unity.Resolve<CacheCarryRuleRelatedData>();
+            taskRelatedData = unity.Resolve<CacheDeviceTaskRelatedData>();
+            constraintService = unity.Resolve<IConstraintService>();
+            nextNumGenService = unity.Resolve<NextNumGenService>();
+            baseService = unity.Resolve<BaseService>();
+        }
+
         device_interactive_task Task => taskRelatedData.GetOrder();
         List<device_interactive_task_detail> TaskDetails => taskRelatedData.GetDetails();
         multipoint_carry_rule Rule => ruleRelatedData.GetOrder();

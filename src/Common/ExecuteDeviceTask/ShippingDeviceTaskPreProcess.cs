@@ -11,13 +11,22 @@ namespace SCM.WMS7.Service.Common.ExecuteDeviceTask
 {
     public partial class ShippingDeviceTaskPreProcess : ICommandProcessor
     {
-        /// <summary>
-        /// Not set by any code in this class; these fields must be populated before Exceute runs.
-        /// </summary>
         private IWmsWorkContext unity;
         private ITaskControlService taskControlService;
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private ITaskRelatedData relatedData;
+
+        /// <summary>
+        /// The services its fields hold, from the container (no constructor set them): the scope's task control
+        /// service, whose current task is the one being checked.
+        /// </summary>
+        public ShippingDeviceTaskPreProcess(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            taskControlService = unity.Resolve<ITaskControlService>();
+            repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            relatedData = unity.Resolve<ITaskRelatedData>();
+        }
         public List<device_interactive_task_detail> taskDetails;
         public List<shipping_pick_detail> pickDetails;
         /// <summary>The task types an outbound device task of this check may have: pick or carry (the OutBound device task's operations).</summary>

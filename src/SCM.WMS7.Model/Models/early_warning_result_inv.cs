@@ -16,5 +16,18 @@ namespace SCM.WMS7.Model.Models
         public string GUID { get; set; }
         public string OWNER_ID { get; set; }
         public string VENDOR_ID { get; set; }
+        public string CASE_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string KEY_LOT { get; set; }
+        public string LOC { get; set; }
+        public string LOT { get; set; }
+        public string LPN_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

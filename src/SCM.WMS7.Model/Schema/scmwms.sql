@@ -2257,6 +2257,19 @@ CREATE TABLE IF NOT EXISTS `early_warning_result_inv` (
   `GUID` varchar(64) NOT NULL,
   `OWNER_ID` varchar(64) NULL,
   `VENDOR_ID` varchar(64) NULL,
+  `CASE_ID` varchar(64) NULL,
+  `EXPIRE_DATE` datetime NULL,
+  `INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `KEY_LOT` varchar(64) NULL,
+  `LOC` varchar(64) NULL,
+  `LOT` varchar(64) NULL,
+  `LPN_ID` varchar(64) NULL,
+  `PRODUCE_DATE` datetime NULL,
+  `RECEIPT_DATE` datetime NULL,
+  `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `SKU_OWNER_ID` varchar(64) NULL,
+  `ZONE_ID` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 

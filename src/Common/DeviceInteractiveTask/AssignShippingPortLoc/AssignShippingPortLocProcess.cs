@@ -27,6 +27,8 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc
         {
             this.unity = unity;
             this.repo = repo;
+            this.baseService = unity.Resolve<BaseService>();
+            this.ruleData = unity.Resolve<ICacheShippingPortLocRuleData>();
         }
         private BaseService baseService;
 

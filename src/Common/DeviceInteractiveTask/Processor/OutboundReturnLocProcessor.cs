@@ -29,6 +29,15 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         protected DeviceTaskDetailDTO ExecDetail;
         protected bool isByQtyExec;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public OutboundReturnLocProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            locationManager = unity.Resolve<ILocationManager>();
+            invMoveService = unity.Resolve<InvMoveServiceNew>();
+            relatedData = unity.Resolve<ITaskRelatedData>();
+        }
+
         /// <summary>
         /// 传入节点
         /// </summary>

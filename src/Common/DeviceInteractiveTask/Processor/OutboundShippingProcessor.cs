@@ -25,6 +25,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this.relatedData = unity.Resolve<ShippingOrderRelatedData>();
             this.shippingAppService = unity.Resolve<ShippingAppService>();
+            this.service = unity.Resolve<ShippingProcessor>();
         }
 
         IWmsWorkContext unity;

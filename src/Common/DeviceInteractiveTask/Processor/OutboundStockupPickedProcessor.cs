@@ -36,6 +36,10 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
             this.unity = unity;
             this.repo = unity.Resolve<CrudRepositoryBase>();
             this.relatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            this.stockupProc = unity.Resolve<StockupProcessor>();
+            this.allocationProc = unity.Resolve<AllocationProcessor>();
+            this.pickProc = unity.Resolve<PickProcessor>();
+            this.pickedData = new List<shipping_pick_detail>();
         }
 
         private IWmsWorkContext unity;

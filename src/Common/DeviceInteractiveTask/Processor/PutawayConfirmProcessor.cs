@@ -27,6 +27,9 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         public PutawayConfirmProcessor(IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.relatedData = unity.Resolve<ITaskRelatedData>();
+            this.locationManager = unity.Resolve<ILocationManager>();
+            this.service = unity.Resolve<Service.Common.Processor.OrderProcessor.Putaway.ConfirmProcessor>();
         }
         private ITaskRelatedData relatedData;
         private ILocationManager locationManager;

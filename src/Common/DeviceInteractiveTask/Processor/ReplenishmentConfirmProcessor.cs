@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         public ReplenishmentConfirmProcessor(IWmsWorkContext unity)
         {
             this.unity = unity;
+            this.service = unity.Resolve<InvInfoService>();
         }
         private InvInfoService service;
         protected DeviceTaskDetailDTO ExecDetail;

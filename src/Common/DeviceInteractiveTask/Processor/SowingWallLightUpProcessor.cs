@@ -26,6 +26,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         {
             this.unity = unity;
             this.repo = repo;
+            this.pickProcessor = unity.Resolve<PickProcessor>();
         }
         /// <summary>
         /// 后续会有用的出库波次ID集合

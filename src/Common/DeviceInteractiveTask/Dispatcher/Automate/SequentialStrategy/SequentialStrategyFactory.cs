@@ -56,6 +56,9 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher.Automate.Sequ
         public SequentialStrategyFactory(IWmsWorkContext iocContainer)
         {
             this.iocContainer = iocContainer;
+            this.relatedData = iocContainer.Resolve<ITaskDispatchRuleRelatedData>();
+            this.ruleService = iocContainer.Resolve<TaskDispatchRuleService>();
+            this.passageStrategys = new Dictionary<decimal, PassageStrategy>();
         }
 
         /// <summary>

@@ -151,6 +151,9 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher.Automate.Sequ
             keys = keys.OrderBy(n => n).ToList();
             var index = keys.IndexOf(currentToLoc);
             if (!isAdd) keys.RemoveAt(index);
+            // The task nearest the current port in the sorted list, which GetTask takes: the port's first task, or
+            // the last task of the ports below it when it has none (-1 when there is none below either).
+            position = keys.Take(index).Sum(n => details[n].Count) - (isAdd ? 0 : 1);
 
             // The result lists tasks grouped by port in ascending port-code order.
             return keys.SelectMany(n => details[n].Select(m => taskWithIds[m])).ToList();
