@@ -198,17 +198,42 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task A4_abc_rule_is_created_and_found()
+        public async Task A4_an_abc_analysis_totals_the_shipped_picks_of_the_owners_two_skus_of_a_class_and_ranks_them()
         {
             var id = Key("AB");
             await host.Client.Post("ABCRuleService/Create", new
             {
-                ABC_RULE_ID = id, ABC_RULE_NAME = "abc " + id, ABC_PICK_FREQUENCY_WEIGHT = 100,
+                ABC_RULE_ID = id, ABC_RULE_NAME = "abc " + id, IS_ACTIVE = "Y", ABC_PICK_FREQUENCY_WEIGHT = 100,
                 ReceiptOrderConstraintDetails = new object[0], ShippingOrderConstraintDetails = new object[0]
             });
-            var rule = await host.Client.Post("ABCRuleService/Get", new { ruleId = id });
-            Assert.Equal("abc " + id, (string)rule["ABC_RULE_NAME"]);
-            Assert.Equal("N", (string)rule["IS_ACTIVE"]);
+            Assert.Equal("abc " + id, (string)(await host.Client.Post("ABCRuleService/Get", new { ruleId = id }))["ABC_RULE_NAME"]);
+            foreach (var (level, percent) in new[] { (1m, 80m), (2m, 100m) })
+                await host.Client.Post("ABCRuleService/CreateDetail", new { ABC_RULE_ID = id, ABC_LEVEL = level, ABC_ACCUMULATIVE_TOTAL_PERCENT = percent });
+
+            // The owner's two SKUs of one class, shipped in the last days (a third SKU of another class is left out).
+            var owner = Key("O");
+            var skuClass = Key("K");
+            foreach (var (sku, cls, picks) in new[] { ("S1", skuClass, new[] { 5m, 3m }), ("S2", skuClass, new[] { 7m }), ("S3", "OTHER", new[] { 9m }) })
+            {
+                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM, SKU_CLASS_ID) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0, @c)",
+                    ("@o", owner), ("@s", sku), ("@c", cls));
+                foreach (var qty in picks)
+                    await Execute("INSERT INTO shipping_pick_detail (PICK_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, SHIPPING_ORDER_ID, PICKED_QTY, SHIPPED_QTY, PICKED_DATE) VALUES (@p, @o, @o, @s, @so, @q, @q, NOW() - INTERVAL 2 DAY)",
+                        ("@p", Key("PK")), ("@o", owner), ("@s", sku), ("@so", Key("SO")), ("@q", qty));
+            }
+            var analysis = (string)await host.Client.Post("ABCAnalysisAppService/Create", new
+            {
+                ABC_RULE_ID = id, OWNER_ID = owner, SKU_CLASS_INCLUDES = skuClass,
+                ABC_ANALYSIS_START_DATE = System.DateTime.Today.AddDays(-7), ABC_ANALYSIS_END_DATE = System.DateTime.Today
+            });
+            await host.Client.Post("ABCAnalysisAppService/Analysis", new { id = analysis });
+
+            const string detail = "SELECT {0} FROM abc_analysis_detail WHERE ABC_ANALYSIS_ID = @a AND OWNER_ID = @o AND SKU_ID = @s";
+            Assert.Equal(8m, await Scalar(string.Format(detail, "SHIPPED_QTY"), ("@a", analysis), ("@o", owner), ("@s", "S1")));
+            Assert.Equal(2m, await Scalar(string.Format(detail, "PICK_FREQUENCY"), ("@a", analysis), ("@o", owner), ("@s", "S1")));
+            Assert.Equal(7m, await Scalar(string.Format(detail, "SHIPPED_QTY"), ("@a", analysis), ("@o", owner), ("@s", "S2")));
+            Assert.Equal(1m, await Scalar(string.Format(detail, "SEQ_NO"), ("@a", analysis), ("@o", owner), ("@s", "S1")));
+            Assert.Null(await Scalar(string.Format(detail, "SHIPPED_QTY"), ("@a", analysis), ("@o", owner), ("@s", "S3")));
         }
 
         [Fact]

@@ -16,5 +16,8 @@ namespace SCM.WMS7.Model.Models
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public string ZONE_ID { get; set; }
+        public string AREA_ID { get; set; }
+        public string SKU_CLASS_ID { get; set; }
     }
 }

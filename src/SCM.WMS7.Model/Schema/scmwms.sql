@@ -14094,8 +14094,14 @@ SELECT t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`SHIPPED_QTY` AS `SHIPPED_QTY`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
-       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`
-  FROM `shipping_pick_detail` t0;
+       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`,
+       t1.`ZONE_ID` AS `ZONE_ID`,
+       t2.`AREA_ID` AS `AREA_ID`,
+       t3.`SKU_CLASS_ID` AS `SKU_CLASS_ID`
+  FROM `shipping_pick_detail` t0
+  LEFT JOIN `location` t1 ON t1.`LOC` = t0.`LOC`
+  LEFT JOIN `zone` t2 ON t2.`ZONE_ID` = t1.`ZONE_ID`
+  LEFT JOIN `sku` t3 ON t3.`OWNER_ID` = t0.`OWNER_ID` AND t3.`SKU_ID` = t0.`SKU_ID`;
 
 CREATE OR REPLACE VIEW `v_abc_inv_loc_diff_detail` AS
 SELECT t0.`LOC` AS `LOC`,
