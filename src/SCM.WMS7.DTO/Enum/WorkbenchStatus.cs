@@ -1,11 +1,17 @@
 namespace SCM.WMS7.DTO.Enum
 {
+    /// <summary>
+    /// The statuses every workbench writes into its status field (WorkbenchServiceBase), beside the
+    /// statuses of its own kind (PutawayWorkbenchStatus, ReplenishmentWorkbenchStatus,
+    /// PickAndSowingWorkbenchStatus) in the same field: the put-away workbench sorts ReturnLocation among
+    /// its own statuses, so these codes must not be one of theirs. No code is shown: they take 10 to 50.
+    /// </summary>
     public enum WorkbenchStatus
     {
-        ReturnLocation,
-        Enqueue,
-        Pending,
-        已分配未处理,
-        等待执行,
+        Enqueue = 10,
+        Pending = 20,
+        已分配未处理 = 30,
+        等待执行 = 40,
+        ReturnLocation = 50,
     }
 }
