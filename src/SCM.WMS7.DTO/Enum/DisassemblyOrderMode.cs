@@ -1,10 +1,11 @@
 namespace SCM.WMS7.DTO.Enum
 {
     /// <summary>
-    /// Codes stored as text; the code uses the members as string constants.
+    /// Modes of a disassembly order (DISASSEMBLY_MODE, text), the column that is also given
+    /// AssemblyOrderMode.Standard: the standard mode is that code.
     /// </summary>
     public static class DisassemblyOrderMode
     {
-        public const string Standard = "Standard";
+        public const string Standard = AssemblyOrderMode.Standard;
     }
 }
