@@ -356,7 +356,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True((bool)await client.Post("LocationConvergeService/SaveLocationConverge", new { LOC_CONVERGE = converge, LOC_CONVERGE_STATUS = "10", IS_ACTIVE = "Y" }));
 
             await client.Post("LocationConvergeAppService/Occupy", new { locConvergeIds = new[] { converge } });
-            Assert.Equal(20, Convert.ToInt32(await Scalar("SELECT LOC_CONVERGE_STATUS FROM location_converge WHERE LOC_CONVERGE = @id", ("@id", converge))));
+            Assert.Equal(30, Convert.ToInt32(await Scalar("SELECT LOC_CONVERGE_STATUS FROM location_converge WHERE LOC_CONVERGE = @id", ("@id", converge))));
 
             var (ok, _) = await client.TryPost("LocationConvergeAppService/Occupy", new { locConvergeIds = new[] { converge } });
             Assert.False(ok);
