@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -79,24 +80,51 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task V3_a_disassembly_order_is_created_once_per_oms_line_and_a_batch_with_a_bad_line_saves_nothing()
+        public async Task V3_a_kit_is_allocated_picked_disassembled_into_its_two_components_put_away_and_closed()
         {
-            var data = await OutboundData.Create(host);
-            await data.Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, " +
-                            "IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID) VALUES ('DISASSEMBLY_ORDER', 'DS', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, 'T1.W1')");
-            var oms = "OM" + data.Run;
-            object Line(string line, string sku) => new { OWNER_ID = data.Owner, SKU_ID = sku, DISASSEMBLY_QTY = 3m, DISASSEMBLY_MODE = "Standard", OMS_ORDER_ID = oms, OMS_LINE_ID = line };
+            // A kit of the goods' owner (BOM: one of Sku, two of Sku2) with 2 in stock on the goods' location.
+            var goods = InboundData.NewGoodsOfTwo();
+            var kit = "K" + goods.Sku.Substring(1);
+            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
+                             + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2)",
+                new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
+            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = kit, Pack = goods.Pack, Loc = goods.Loc }, 2m, "LPN" + kit);
+            InboundData.NumberRule("DISASSEMBLY_ORDER", "DS");
+            InboundData.NumberRule("DISASSEMBLY_PICK_DETAIL", "DP");
+            // The order's steps come from the disassembly status codes: new, allocated, picked, disassembled, put away, closed.
+            await InboundData.SysCodes(host.Client, "DisassemblyStatus", 10, 30, 50, 70, 90, 150, 160);
+            string Status(string id) => Convert.ToString(InboundData.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id }));
 
-            var id = (string)Assert.Single((JArray)await data.Post("DisassemblyService/BatchCreateDisassemblyOrder", new { disassemblyOrderList = new[] { Line("1", data.Sku) }, param = new { } }));
-            Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", ("@id", id))));
-            Assert.Equal(data.Sku, await data.Scalar("SELECT SKU_NAME FROM disassembly_order WHERE DISASSEMBLY_ID = @id", ("@id", id)));
+            var id = (string)await InboundData.Post(host.Client, "DisassemblyService/AddDisassemblyOrder", new
+            {
+                dto = new { OWNER_ID = goods.Owner, SKU_ID = kit, DISASSEMBLY_QTY = 2m, DISASSEMBLY_MODE = "Standard", DISASSEMBLY_LOC = goods.Dock },
+                param = new { IsSaveBomDetail = true }
+            });
+            Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku2, 4m) }, InboundData.Rows("SELECT SKU_ID, DISASSEMBLY_BOM_QTY FROM disassembly_bom_detail WHERE DISASSEMBLY_ID = @id ORDER BY LINE_ID", new { id })
+                .Select(b => ((string)b["SKU_ID"], StockData.Dec(b["DISASSEMBLY_BOM_QTY"]))));
 
-            // The same OMS line again gives the order it already has; a batch with an unknown SKU is refused whole.
-            Assert.Equal(id, (string)Assert.Single((JArray)await data.Post("DisassemblyService/BatchCreateDisassemblyOrder", new { disassemblyOrderList = new[] { Line("1", data.Sku) }, param = new { } })));
-            var (ok, error) = await data.Try("DisassemblyService/BatchCreateDisassemblyOrder", new { disassemblyOrderList = new[] { Line("2", data.Sku), Line("3", "X" + data.Sku) }, param = new { } });
-            Assert.False(ok);
-            Assert.Contains("VAS_000180", (string)error["error"]);
-            Assert.Equal(1L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM disassembly_order WHERE OMS_ORDER_ID = @oms", ("@oms", oms))));
+            Assert.All((JArray)await InboundData.Post(host.Client, "DisassemblyService/AutoAllocate", new { disassemblyId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal("30", Status(id));
+            await InboundData.Post(host.Client, "DisassemblyService/DisassemblyConfirmPick", new { disassemblyIds = new[] { id } });
+            Assert.Equal("50", Status(id));
+            Assert.Equal(2m, StockData.OnLoc(kit, goods.Dock));
+
+            Assert.All((JArray)await InboundData.Post(host.Client, "DisassemblyService/ExeDisassemblyOrder", new { disassemblyIds = new[] { id } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal("70", Status(id));
+            var parts = InboundData.Rows("SELECT LINE_ID, SKU_ID, DISASSEMBLY_QTY FROM disassembly_detail WHERE DISASSEMBLY_ID = @id ORDER BY SKU_ID", new { id });
+            Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku2, 4m) }, parts.Select(d => ((string)d["SKU_ID"], StockData.Dec(d["DISASSEMBLY_QTY"]))));
+            Assert.Equal((0m, 2m, 4m), (StockData.OnLoc(kit, goods.Dock), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+
+            foreach (var part in parts)
+                Assert.Equal("", (string)await InboundData.Post(host.Client, "DisassemblyService/DisassemblyManualPutaway", new { DISASSEMBLY_ID = id, LINE_ID = StockData.Dec(part["LINE_ID"]), PUTAWAY_QTY = StockData.Dec(part["DISASSEMBLY_QTY"]), TO_LOC = goods.Loc }));
+            var putaways = InboundData.Rows("SELECT DISASSEMBLY_PICK_ID FROM disassembly_putaway_detail WHERE DISASSEMBLY_ID = @id", new { id }).Select(p => (string)p["DISASSEMBLY_PICK_ID"]).ToArray();
+            Assert.Equal("", (string)await InboundData.Post(host.Client, "DisassemblyService/DisassemblyPutaway", new { putPickId = putaways }));
+            Assert.Equal("90", Status(id));
+            Assert.Equal((2m, 4m, 0m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Dock)));
+
+            await InboundData.Post(host.Client, "DisassemblyService/DisassemblyOrderClose", new { disassemblyIds = new[] { id } });
+            Assert.Equal("150", Status(id));
         }
     }
 }
