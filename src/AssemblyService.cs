@@ -306,6 +306,10 @@ namespace SCM.WMS7.Service
             _outboundcommonMethod = _unity.Resolve<OutboundCommonMethod>();
             _cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
             _operationLogProcessor = _unity.Resolve<IOperationLogProcessor>();
+            _invTransRecord = _unity.Resolve<InvTransRecord>();
+            relatedData = _unity.Resolve<IAssemblyOrderRelatedData>();
+            _requirementService = _unity.Resolve<IManufactureRequiredService>();
+            _planService = _unity.Resolve<IManufacturePlanService>();
         }
 
         public List<assembly_pick_detail> SearchPickDetails(QueryModel search)
