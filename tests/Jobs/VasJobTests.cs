@@ -65,7 +65,7 @@ namespace SCM.WMS7.Tests.Jobs
             var assembly = "AS" + data.Run;
             var line = "PL" + data.Run;
             await data.Exec("INSERT INTO production_line (PRODUCTION_LINE_ID) VALUES (@l);" +
-                            "INSERT INTO assembly_order (ASSEMBLY_ID, OWNER_ID, SKU_ID, ASSEMBLY_STATUS, ACTUAL_PRODUCT_DATE, PRODUCTION_LINE) VALUES (@a, @o, @s, 40, CURDATE(), @l);" +
+                            "INSERT INTO assembly_order (ASSEMBLY_ID, OWNER_ID, SKU_ID, ASSEMBLY_STATUS, ACTUAL_PRODUCT_DATE, PRODUCTION_LINE) VALUES (@a, @o, @s, 70, CURDATE(), @l);" +
                             "INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, " +
                             "IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID) VALUES ('PRODUCE_SCRAP', 'PS', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, 'T1.W1');",
                 ("@l", line), ("@a", assembly), ("@o", data.Owner), ("@s", data.Sku));
