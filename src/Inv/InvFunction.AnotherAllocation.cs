@@ -22,8 +22,13 @@ namespace SCM.WMS7.Service.Inv
         public List<dynamic> GetInvDataPicKType(List<SCM.WMS7.DTO.CustomClass.CoreModal.InvMoveAllocateQuery> allocateQuery)
         {
             var records = new List<dynamic>();
-            var invRepository = _unity.Resolve<CrudRepository<vinventory>>();
-            var moveDetailRepository = _unity.Resolve<CrudRepository<inv_move_detail>>();
+            // The whole-order allocation asks from its worker threads: the stock is read in a child scope of its own,
+            // as each line is booked (UpdateInvMove), not on the request's context.
+            SCM.RoleManage.DTO.WHConfigQueryDTO wh = null;
+            using var scope = UnityTool.GetCreateChildContainer(ref wh);
+            var workContext = scope.WorkContext as Quantum.Framework.IWmsWorkContext;
+            var invRepository = workContext.Resolve<CrudRepository<vinventory>>();
+            var moveDetailRepository = workContext.Resolve<CrudRepository<inv_move_detail>>();
             foreach (var query in allocateQuery)
             {
                 var owner = query.owner;
@@ -59,12 +64,6 @@ namespace SCM.WMS7.Service.Inv
         /// </summary>
         public void UpdateInvMove(SCM.WMS7.DTO.CustomClass.CoreModal.MoveBeAllocated beAllocated, out bool isAllocate)
         {
-            var line = _unity.Resolve<CrudRepository<inv_move_detail>>().GetByID(beAllocated.BussinessId, beAllocated.PassLineId);
-            if (line == null)
-            {
-                isAllocate = false;
-                return;
-            }
             if (beAllocated.AllocateQty.GetValueOrDefault() <= decimal.Zero)
             {
                 isAllocate = true;
@@ -74,6 +73,12 @@ namespace SCM.WMS7.Service.Inv
             using (var scope = UnityTool.GetCreateChildContainer(ref wh))
             {
                 var workContext = scope.WorkContext as Quantum.Framework.IWmsWorkContext;
+                var line = workContext.Resolve<CrudRepository<inv_move_detail>>().GetByID(beAllocated.BussinessId, beAllocated.PassLineId);
+                if (line == null)
+                {
+                    isAllocate = false;
+                    return;
+                }
                 var unitOfWork = workContext.Resolve<UnitOfWork<scmwmsContext>>();
                 var trans = unitOfWork.DataContext.Database.BeginTransaction();
                 try
@@ -85,7 +90,9 @@ namespace SCM.WMS7.Service.Inv
                     unitOfWork.Commit(true);
                     trans.Commit();
                     isAllocate = true;
-                    SCM.WMS7.Service.Common.CommonMethod.LogBusiness(dicLogBusinessList, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID());
+                    var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+                    var sessionId = Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID();
+                    SCM.WMS7.Service.Common.MultiTaskFactory.RunTask(() => SCM.WMS7.Service.Common.CommonMethod.LogBusiness(dicLogBusinessList, loginUser, sessionId));
                 }
                 catch (Exception ex)
                 {

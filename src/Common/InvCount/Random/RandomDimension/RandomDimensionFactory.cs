@@ -24,7 +24,7 @@ namespace SCM.WMS7.Service.Common.InvCount.Random.RandomDimension
             string commandName = rule.INV_RANDOM_COUNT_DIMENSION;
             if (string.IsNullOrEmpty(commandName))
             {
-                commandName = RandomCountDimension.PASSAGE.OrdinalCode();
+                commandName = RandomCountDimension.Passage.OrdinalCode();
             }
             // The processor is looked up by its code name, so a dimension code with no registered
             // implementation fails here rather than later.
