@@ -141,7 +141,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SRC_PORT { get; set; }
         public string STOCKUP_STATUS_SC { get; set; }
         public string STOP { get; set; }
-        public List<ShippingOrderDetailEditDTO> ShippingOrderDetailList { get; set; }
+        public List<ShippingOrderDetailEditDTO> ShippingOrderDetailList { get; set; } = new List<ShippingOrderDetailEditDTO>();
         public List<ShippingPickDetailEditDTO> ShippingPickDetailList { get; set; }
         public decimal? TAX_RATE { get; set; }
         public string TMS_ORDER_GID { get; set; }
