@@ -424,6 +424,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K21_AreaUseCartonSetting_routes_are_saved_with_their_area_and_packaging_and_a_route_twice_is_refused()
+        {
+            var (from, to) = (Key("F"), Key("T"));
+            object Route(string dest, string area, string packaging) => new { ORIGINATING_PROVINCE = from, DESTINATION_PROVINCE = dest, AREA = area, DISTRIBUTION_PACKAGING_TYPE = packaging };
+
+            Assert.Equal("", (string)await Post("AreaUseCartonSettingService/BatchAdd", new[] { Route(to, "East", "Carton"), Route(to + "2", "North", "Pallet") }));
+
+            var routes = Rows("SELECT AREA, DISTRIBUTION_PACKAGING_TYPE, AUCC_ID FROM area_use_carton_setting WHERE ORIGINATING_PROVINCE = @from ORDER BY DESTINATION_PROVINCE", new { from });
+            Assert.Equal(("East", "Carton"), ((string)routes[0]["AREA"], (string)routes[0]["DISTRIBUTION_PACKAGING_TYPE"]));
+            Assert.Equal(("North", "Pallet"), ((string)routes[1]["AREA"], (string)routes[1]["DISTRIBUTION_PACKAGING_TYPE"]));
+            Assert.Equal("North", (string)(await Post("AreaUseCartonSettingService/Get", new { id = (string)routes[1]["AUCC_ID"] }))["AREA"]);
+            Assert.Contains(to, await Refusal("AreaUseCartonSettingService/Create", Route(to, "West", "Box")));
+        }
+
+        [Fact]
         public async Task K21_EBook_an_electronic_book_entry_of_a_known_owner_is_saved_and_an_unknown_owner_is_refused()
         {
             var goods = NewGoods();
