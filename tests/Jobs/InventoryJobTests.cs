@@ -75,23 +75,36 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N6_an_adjustment_is_created_new_with_its_status_steps()
+        public async Task N6_an_adjustment_of_two_stock_lines_is_saved_with_its_lines_and_confirmed_into_the_stock()
         {
             NumberRule("INV_ADJ", "AJ");
+            NumberRule("INV_TRANS", "TR");
             await SysCodes(host.Client, "AdjStatus", 10, 60);
             var goods = NewGoods();
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            var lot = NewStock(goods, 10, lpn);
+            var otherLot = NewStock(goods, 6, otherLpn);
+            object Line(string l, string p, decimal diff) => new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = l, LOC = goods.Loc, LPN_ID = p, CASE_ID = "*", DIFF_QTY = diff, PACK_ID = goods.Pack };
 
-            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvAdj", new { invAdjDTO = new { OWNER_ID = goods.Owner, ADJ_REASON_SC = "LOSS" } });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvAdjOrder", new { invAdjDTO = new { OWNER_ID = goods.Owner, ADJ_REASON_SC = "LOSS", InvAdjDetailList = new[] { Line(lot, lpn, -3), Line(otherLot, otherLpn, 2) } } });
 
             var adjustment = Assert.Single(Rows("SELECT ADJ_ID, SKU_OWNER_ID, ADJ_STATUS_SC FROM inv_adj WHERE OWNER_ID = @o", new { o = goods.Owner }));
             Assert.Equal(goods.Owner, adjustment["SKU_OWNER_ID"]);
             Assert.Equal(10, Convert.ToInt32(adjustment["ADJ_STATUS_SC"]));
-            var steps = Rows("SELECT STATUS FROM inv_adj_status WHERE ORDER_ID = @id ORDER BY STATUS", new { id = adjustment["ADJ_ID"] });
-            Assert.Equal(new[] { 10, 60 }, steps.Select(r => Convert.ToInt32(r["STATUS"])));
+            var adjId = (string)adjustment["ADJ_ID"];
+            var lines = Rows("SELECT LINE_ID, LPN_ID, LOT, INV_QTY, ADJ_QTY FROM inv_adj_detail WHERE ADJ_ID = @adjId ORDER BY LINE_ID", new { adjId });
+            Assert.Equal(new[] { 1m, 2m }, lines.Select(l => Convert.ToDecimal(l["LINE_ID"])));
+            Assert.Equal(new[] { lpn, otherLpn }, lines.Select(l => l["LPN_ID"]));
+            Assert.Equal(new[] { 7m, 8m }, lines.Select(l => Convert.ToDecimal(l["ADJ_QTY"])));
+
+            var confirmed = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ConfirmInvAdjDetail", new { adjId, lineIds = "1,2" });
+
+            Assert.All(confirmed, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { 7m, 8m }, new[] { lpn, otherLpn }.Select(p => Convert.ToDecimal(Scalar("SELECT INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @p", new { p }))));
         }
 
         [Fact]
-        public async Task N7_a_stock_count_under_its_rule_gets_a_first_count_line_for_each_stock_line_and_is_released()
+        public async Task N7_a_stock_count_under_its_rule_counts_each_stock_line_and_posts_its_difference_as_an_adjustment()
         {
             NumberRule("INV_COUNT", "CT");
             await SysCodes(host.Client, "InvCountStatus", 10, 15, 20, 30, 55, 60, 150);
@@ -123,6 +136,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All(lines, l => Assert.Equal(goods.Loc, l["LOC"]));
             Assert.All(lines, l => Assert.Equal("FST", l["INVCOUNT_DETAIL_TYPE"]));
             Assert.Equal(15, Convert.ToInt32(Scalar("SELECT INVCOUNT_STATUS_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })));
+
+            // One short on the first LPN: the count posts the difference as an adjustment when it is confirmed.
+            NumberRule("INV_ADJ", "AJ");
+            await SysCodes(host.Client, "AdjStatus", 10, 60);
+            var counted = Rows("SELECT LINE_ID, SKU_ID, LOC, LPN_ID, INV_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId ORDER BY INV_QTY DESC", new { countId })
+                .Select((l, i) => new { INVCOUNT_ID = countId, LINE_ID = l["LINE_ID"], SKU_ID = l["SKU_ID"], LOC = l["LOC"], LPN_ID = l["LPN_ID"], OWNER_ID = goods.Owner, COUNT_QTY = Convert.ToDecimal(l["INV_QTY"]) - (i == 0 ? 1 : 0) });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvCountDetails", new { invCountId = countId, type = "FST", detailDtos = counted });
+            Assert.Equal(new[] { -1m, 0m }, Rows("SELECT DIFF_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId ORDER BY INV_QTY DESC", new { countId }).Select(l => Convert.ToDecimal(l["DIFF_QTY"])));
+
+            await Post(host.Client, "InvCountService/InvCountConfirm", new { invCountId = countId });
+
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT INVCOUNT_STATUS_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })));
+            var adjustment = Assert.Single(Rows("SELECT d.LPN_ID, d.INV_QTY, d.ADJ_QTY, d.DIFF_QTY FROM inv_adj a JOIN inv_adj_detail d ON d.ADJ_ID = a.ADJ_ID WHERE a.INV_COUNT_ID = @countId", new { countId }));
+            Assert.Equal(lpn, adjustment["LPN_ID"]);
+            Assert.Equal(9m, Convert.ToDecimal(adjustment["ADJ_QTY"]));
+            Assert.Equal(-1m, Convert.ToDecimal(adjustment["DIFF_QTY"]));
         }
 
         [Fact]
@@ -141,17 +170,38 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N9_an_arrangement_order_is_created_new_for_its_owner()
+        public async Task N9_an_arrangement_moves_two_stock_lines_to_their_target_location_and_completes()
         {
             NumberRule("INV_ARRANGE", "AR");
+            NumberRule("INV_TRANSFER", "TF");
+            ReceivingRules();
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
             var goods = NewGoods();
+            SkuRule(goods);
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            NewStock(goods, 10, lpn);
+            NewStock(goods, 6, otherLpn);
 
             var arrangeId = (string)await Post(host.Client, "InvArrangeService/AddInvArrangeOrder", new { OWNER_ID = goods.Owner, WH_ID = Warehouse });
-
             var order = Assert.Single(Rows("SELECT OWNER_ID, SKU_OWNER_ID, ARRANGE_STATUS FROM inv_arrange WHERE ARRANGE_ID = @arrangeId", new { arrangeId }));
-            Assert.Equal(goods.Owner, order["OWNER_ID"]);
             Assert.Equal(goods.Owner, order["SKU_OWNER_ID"]);
             Assert.Equal(10, Convert.ToInt32(order["ARRANGE_STATUS"]));
+            var candidates = await Post(host.Client, "InvArrangeService/GetinvArrangewhD", new { ARRANGE_ID = arrangeId, OWNER_ID = goods.Owner });
+            Assert.Equal("", (string)await Post(host.Client, "InvArrangeService/SaveInvArrangeDetail", new { InvArrangeWlist = candidates }));
+            var guids = Rows("SELECT GUID FROM inv_arrange_detail WHERE ARRANGE_ID = @arrangeId", new { arrangeId }).Select(r => (string)r["GUID"]).ToList();
+            var lines = (JArray)await Post(host.Client, "InvArrangeService/GetArrangeDetailEdit", new { guid = guids });
+            foreach (var line in lines)
+                line["TO_LOC"] = goods.Dock;
+            Assert.Equal("", (string)await Post(host.Client, "InvArrangeService/SaveInvArrangeDetailHistory", new { InvArrangeWlist = lines }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post(host.Client, "InvArrangeService/SaveArrang", new { arrangeIds = new[] { arrangeId } }))["IS_OK"]);
+
+            var confirmed = Assert.Single((JArray)await Post(host.Client, "InvArrangeService/ConfirmInvArrange", new { arrangeIds = new[] { arrangeId } }));
+
+            Assert.True((string)confirmed["IS_OK"] == "Y", (string)confirmed["ERROR_MSG"]);
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT ARRANGE_STATUS FROM inv_arrange WHERE ARRANGE_ID = @arrangeId", new { arrangeId })));
+            Assert.Equal(0m, OnLoc(goods.Sku, goods.Loc));
+            Assert.Equal(16m, OnLoc(goods.Sku, goods.Dock));
+            Assert.Equal(new[] { 6m, 10m }, new[] { otherLpn, lpn }.Select(p => Dec(Scalar("SELECT SUM(INV_QTY) FROM inv_lot_loc_lpn_case WHERE LPN_ID = @p AND LOC = @loc", new { p, loc = goods.Dock }))));
         }
 
         [Fact]
