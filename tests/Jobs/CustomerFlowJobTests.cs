@@ -56,6 +56,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K2_Lorrovex_an_asn_lists_its_lines_per_sku_with_their_expected_qty_and_by_sku_on_request()
+        {
+            var goods = NewGoods();
+            var receipt = NewReceipt(goods, expected: 5);
+            var other = "S2" + goods.Sku;
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT) VALUES (@o, @s, @s, @p, @wh, 'Y', 0, 0, 0, 0, 0)",
+                new { o = goods.Owner, s = other, p = goods.Pack, wh = Warehouse });
+            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC,"
+                 + " DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID) VALUES (@receipt, 2, 2, @id, @o, @o, @s, @p, 8, 0, 0, 0, 0, 10, 'PO', 10, 0, 0, 0, 0, 0, 0, 0, @wh)",
+                new { receipt, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = other, p = goods.Pack, wh = Warehouse });
+            // As a created receipt's lines carry them (ReceiptProcessService sets ORIGINAL_QTY from EXPECTED_QTY).
+            Exec("UPDATE receipt_detail SET ORIGINAL_LINE_ID = LINE_ID, ORIGINAL_QTY = EXPECTED_QTY WHERE RECEIPT_ID = @receipt", new { receipt });
+
+            var lines = (JArray)await Post("LorrovexService/SearchReceiptDetail", new { receiptId = receipt, skuId = "", poId = "" });
+            var one = (JArray)await Post("LorrovexService/SearchReceiptDetail", new { receiptId = receipt, skuId = other, poId = "" });
+
+            Assert.Equal(new[] { (goods.Sku, 5m), (other, 8m) }, lines.Select(l => ((string)l["SKU_ID"], (decimal)l["EXPECTED_QTY"])).ToArray());
+            Assert.Equal(other, (string)Assert.Single(one)["SKU_ID"]);
+        }
+
+        [Fact]
         public async Task K4_Garbetro_count_tasks_are_listed_per_task_with_their_status_assignee_and_location()
         {
             var (count, first, second) = (Key("IC"), Key("CT"), Key("CT"));
