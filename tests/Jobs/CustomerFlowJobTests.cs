@@ -95,6 +95,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K6_LF_assembly_work_orders_sum_their_picks_and_name_their_status_from_its_code_table()
+        {
+            var (first, second) = (Key("AS"), Key("AS"));
+            Exec("INSERT IGNORE INTO sys_code_detail (SYS_CODE_TYPE, SYS_CODE, SYS_CODE_DESCR_CH, IS_ACTIVE) VALUES ('AssemblyStatus', '10', '新建', 'Y'), ('AssemblyStatus', '20', '已分配', 'Y')");
+            Exec("INSERT INTO assembly_order (ASSEMBLY_ID, EXTERNAL_ASSEMBLY_ID, ASSEMBLY_STATUS, ASSEMBLY_DATE, ASSEMBLY_QTY) VALUES (@first, 'E1', 10, '2026-12-01', 5), (@second, 'E2', 20, NULL, 7)", new { first, second });
+            Exec("INSERT INTO assembly_pick_detail (ASSEMBLY_PICK_ID, ASSEMBLY_ID, ALLOCATED_QTY, PICKED_QTY) VALUES (@a, @first, 3, 1), (@b, @first, 2, 2), (@c, @second, 7, 0)",
+                new { a = Key("AP"), b = Key("AP"), c = Key("AP"), first, second });
+
+            var a = await Post("LfAssemblyService/GenerateData", new { orderId = first });
+            var b = await Post("LfAssemblyService/GenerateData", new { orderId = second });
+
+            string Name(int code) => (string)Scalar("SELECT SYS_CODE_DESCR_CH FROM sys_code_detail WHERE SYS_CODE_TYPE = 'AssemblyStatus' AND SYS_CODE = @code", new { code = code.ToString() });
+            Assert.Equal(("E1", Name(10), "2026-12-01", 5m, 5m, 3m), ((string)a["EXTERNAL_ORDER_ID"], (string)a["ORDER_STATUS"], (string)a["EXPECT_SHIPPED_DATE"], (decimal)a["TOTAL_QTY"], (decimal)a["TOTAL_ALLOCATED_QTY"], (decimal)a["TOTAL_PICKED_QTY"]));
+            Assert.Equal(("E2", Name(20), "", 7m, 7m, 0m), ((string)b["EXTERNAL_ORDER_ID"], (string)b["ORDER_STATUS"], (string)b["EXPECT_SHIPPED_DATE"], (decimal)b["TOTAL_QTY"], (decimal)b["TOTAL_ALLOCATED_QTY"], (decimal)b["TOTAL_PICKED_QTY"]));
+        }
+
+        [Fact]
         public async Task K7_QUARETOR_receipts_arrive_on_a_waybill_which_each_records_as_arrived_equipment()
         {
             var goods = NewGoods();
