@@ -96,6 +96,8 @@ namespace SCM.WMS7.Service
             onwerInfo = unity.Resolve<CacheOwnerInfo>();
             unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             shippingRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            _iThreeCarrierInterfaceService = unity.Resolve<IThreeCarrierInterfaceService>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
         }
         /// <summary>
         /// 手动拣货: picks the given allocated pick lines (the quantity per PICK_ID from picHtyDic when

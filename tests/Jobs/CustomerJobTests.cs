@@ -239,15 +239,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K13_BRINEZO_a_qc_item_result_is_saved_on_its_item()
+        public async Task K13_BRINEZO_inspection_receiving_books_each_carton_on_its_receipt_line()
         {
-            var id = IntKey();
-            Exec("INSERT INTO tt_brinezo_qc_item_result (ID, QC_ID) VALUES (@id, @qc)", new { id, qc = Key("QC") });
+            ReceivingRules();
+            var goods = NewGoods();
+            var receipt = NewReceipt(goods, 10, expected: 2, palletized: false);
+            AddReceiptLine(receipt, goods, 2, 3);
+            WithoutArrival(receipt);
+            var (first, second) = ("C1" + receipt, "C2" + receipt);
+            var cartons = new[] { new { CASE_ID = first, SKU_ID = goods.Sku, ReceivedQty = 2m }, new { CASE_ID = second, SKU_ID = goods.Sku, ReceivedQty = 3m } };
 
-            await Post("BRINEZOService/SaveQcItemDetailById", new { itemId = id, optionRes = "合格" });
+            await Post("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = cartons });
 
-            Assert.Equal("合格", Scalar("SELECT SKU_QC_ITEM_ID_RESULT FROM tt_brinezo_qc_item_result WHERE ID = @id", new { id }));
-            Assert.Contains("[0]", await Refusal("BRINEZOService/SaveQcItemDetailById", new { itemId = 0, optionRes = "x" }));
+            var lines = Rows("SELECT RECEIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal((2m, 40), ((decimal)lines[0]["RECEIVED_QTY"], Convert.ToInt32(lines[0]["RECEIPT_STATUS_SC"])));
+            Assert.Equal((3m, 40), ((decimal)lines[1]["RECEIVED_QTY"], Convert.ToInt32(lines[1]["RECEIPT_STATUS_SC"])));
+            var history = Rows("SELECT RECEIPT_LINE_ID, CASE_ID, RECEIVED_QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt ORDER BY RECEIPT_LINE_ID", new { receipt });
+            Assert.Equal((1m, first, 2m), ((decimal)history[0]["RECEIPT_LINE_ID"], (string)history[0]["CASE_ID"], (decimal)history[0]["RECEIVED_QTY"]));
+            Assert.Equal((2m, second, 3m), ((decimal)history[1]["RECEIPT_LINE_ID"], (string)history[1]["CASE_ID"], (decimal)history[1]["RECEIVED_QTY"]));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt AND EQUIPMENT_NO IN (@first, @second)", new { receipt, first, second }));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM putaway_detail WHERE RECEIPT_ID = @receipt", new { receipt }));
+            Assert.NotNull(await Refusal("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = cartons }));
         }
 
         [Fact]
@@ -261,6 +274,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("BL" + key, Scalar("SELECT INV_UDF5 FROM inventory_history WHERE GUID = @id", new { id = "A" + key }));
             Assert.Null(Scalar("SELECT INV_UDF5 FROM inventory_history WHERE GUID = @id", new { id = "B" + key }));
             Assert.Equal("BL" + key, Scalar("SELECT INV_UDF5 FROM inventory_history WHERE GUID = @id", new { id = "C" + key }));
+        }
+
+        [Fact]
+        public async Task K15_Dalvavex_each_order_line_takes_the_first_sku_of_its_substitute_group_and_keeps_its_own_in_the_udf()
+        {
+            var data = await OutboundData.Create(host);
+            var (sku2, _) = SecondSkuStock(data, 1);
+            var (group, target) = ("G" + data.Run, "T" + data.Run);
+            Exec("UPDATE sku_rule SET SUBSTITUTE_CODE_GROUP = @group WHERE OWNER_ID = @owner", new { group, owner = data.Owner });
+            Exec("INSERT INTO sku_replace (SUBSTITUTE_CODE_GROUP, SKU_ID1, SKU_NAME1, SKU_ID2, SKU_ID3) VALUES (@group, @target, @target, @sku1, @sku2)", new { group, target, sku1 = data.Sku, sku2 });
+            var order = (string)await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = "SO" + data.Run, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = sku2, ORDER_QTY = 3m } }
+            });
+
+            await Post("DalvavexService/SkuReplacePrcocess", new { shippingOrderId = order, lineId = 1m });
+            await Post("DalvavexService/SkuReplacePrcocess", new { shippingOrderId = order, lineId = 2m });
+
+            var lines = Rows("SELECT d.SKU_ID, u.SOD_UDF2 FROM shipping_order_detail d JOIN shipping_detail_udf u ON u.SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID AND u.LINE_ID = d.LINE_ID WHERE d.SHIPPING_ORDER_ID = @order ORDER BY d.LINE_ID", new { order });
+            Assert.Equal((target, data.Sku), ((string)lines[0]["SKU_ID"], (string)lines[0]["SOD_UDF2"]));
+            Assert.Equal((target, sku2), ((string)lines[1]["SKU_ID"], (string)lines[1]["SOD_UDF2"]));
         }
 
         [Fact]
@@ -314,6 +349,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((2m, lpn2, 3m), ((decimal)picks[1]["ORDER_LINE_ID"], (string)picks[1]["LPN_ID"], (decimal)picks[1]["PICKED_QTY"]));
             Assert.Equal(5m, Scalar("SELECT TOTAL_PICKED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
             Assert.Equal(1m, Scalar("SELECT INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn2 AND LOC = @loc", new { lpn2, loc = data.Loc }));
+        }
+
+        [Fact]
+        public async Task K17_DORLERIX_each_customers_gross_weight_of_a_wave_is_stored_on_its_orders_wave_lines_and_transports()
+        {
+            var wave = Key("W");
+            var (first, second) = (Key("C"), Key("C"));
+            var orders = new[] { WaveOrder(wave, 1, first, 10.5m), WaveOrder(wave, 2, first, 4.5m), WaveOrder(wave, 3, second, 3m) };
+
+            await Post("DORLERIXService/UpdateTotalGrossWGTByWaveId", new { waveId = wave });
+
+            var lines = Rows("SELECT d.WD_UDF1, t.CONTAINER_QTY FROM wave_detail d JOIN shipping_transport t ON t.SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID WHERE d.WAVE_ID = @wave ORDER BY d.LINE_ID", new { wave });
+            Assert.Equal(new[] { "15.000000", "15.000000", "3.000000" }, lines.ConvertAll(l => (string)l["WD_UDF1"]));
+            Assert.Equal(new[] { 15m, 15m, 3m }, lines.ConvertAll(l => (decimal)l["CONTAINER_QTY"]));
         }
 
         [Fact]

@@ -29,6 +29,9 @@ namespace SCM.WMS7.Tests.Jobs
 
         public string Sku => "S" + Run;
 
+        /// <summary>The owner's second SKU (same pack and allocate rule), for the orders of two lines.</summary>
+        public string Sku2 => "T" + Run;
+
         public string Pack => "P" + Run;
 
         private OutboundData(HostFixture host)
@@ -48,17 +51,17 @@ namespace SCM.WMS7.Tests.Jobs
             await data.Exec("INSERT INTO pack (PACK_ID, WH_ID) VALUES (@p, 'T1.W1');" +
                             "INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES " +
                             "(@p, '1', 1, 1, 'EA', 'EA', 1, 'T1.W1'), (@p, '3', 10, 10, 'CS', 'CS', 10, 'T1.W1');" +
-                            "INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) VALUES (@o, @s, @p, 'Y', 'T1.W1', @s);" +
+                            "INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) VALUES (@o, @s, @p, 'Y', 'T1.W1', @s), (@o, @s2, @p, 'Y', 'T1.W1', @s2);" +
                             "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');" +
                             "INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');" +
-                            "INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) VALUES (@o, @s, @o);" +
+                            "INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) VALUES (@o, @s, @o), (@o, @s2, @o);" +
                             "INSERT INTO owner_op_setting (OOPS_GUID, OWNER_ID, ORDER_TYPE_SC, IS_ACTIVE, IS_MANUL, WH_ID, IS_REVIEW, IS_LOADING, IS_WAVE, IS_STOCKUP, IS_HANDOVER, IS_WEIGHT) " +
                             "VALUES (@o, @o, @t, 'Y', 'Y', 'T1.W1', 'N', 'N', 'N', 'N', 'N', 'N');" +
                             "INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES " +
                             "(CONCAT(@o, '-10'), @o, 10, 10, 'T1.W1'), (CONCAT(@o, '-20'), @o, 20, 20, 'T1.W1'), " +
                             "(CONCAT(@o, '-30'), @o, 30, 30, 'T1.W1'), (CONCAT(@o, '-60'), @o, 60, 40, 'T1.W1'), " +
                             "(CONCAT(@o, '-150'), @o, 150, 50, 'T1.W1'), (CONCAT(@o, '-160'), @o, 160, 60, 'T1.W1');",
-                ("@p", data.Pack), ("@o", data.Owner), ("@s", data.Sku), ("@t", OrderType));
+                ("@p", data.Pack), ("@o", data.Owner), ("@s", data.Sku), ("@s2", data.Sku2), ("@t", OrderType));
             foreach (var type in new[] { "OrderStatus", "ExecuteOpStep" })
                 foreach (var code in new[] { "10", "20", "30", "60", "150", "160" })
                     Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
@@ -87,11 +90,47 @@ namespace SCM.WMS7.Tests.Jobs
             return id;
         }
 
+        /// <summary>A new SO of the owner (for the customer, when given) with two lines: qty1 of the SKU (line 1) and qty2 of the second SKU (line 2).</summary>
+        public async Task<string> CreateOrder(decimal qty1, decimal qty2, string customerId = null)
+        {
+            var orderId = "SO" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpper();
+            Assert.Equal(orderId, (string)await Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = orderId,
+                OWNER_ID = Owner,
+                ORDER_TYPE_SC = OrderType,
+                CUSTOMER_ID = customerId,
+                ShippingOrderDetailList = new[] { new { SKU_ID = Sku, ORDER_QTY = qty1 }, new { SKU_ID = Sku2, ORDER_QTY = qty2 } }
+            }));
+            return orderId;
+        }
+
+        /// <summary>A new order of two lines (qty1 of the SKU, qty2 of the second), allocated through AllocationAppService.AutoAllocateAsPossible.</summary>
+        public async Task<string> AllocatedOrder(decimal qty1, decimal qty2, string customerId = null)
+        {
+            var orderId = await CreateOrder(qty1, qty2, customerId);
+            Assert.Contains(((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId })), r => (string)r["IS_OK"] == "Y");
+            return orderId;
+        }
+
+        /// <summary>A new order of two lines, allocated and its picks confirmed (ShippingPickService.ConfirmPick); its pick ids.</summary>
+        public async Task<(string orderId, string[] picks)> PickedOrder(decimal qty1, decimal qty2, string customerId = null)
+        {
+            var orderId = await AllocatedOrder(qty1, qty2, customerId);
+            var picks = Picks(orderId);
+            Assert.All((JArray)await Post("ShippingPickService/ConfirmPick", new { pickIds = picks }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            return (orderId, picks);
+        }
+
         public string Loc => "L" + Run;
 
         public string Lot => "LOT" + Run;
 
         public string Lpn => "LPN" + Run;
+
+        public string Lot2 => "LOU" + Run;
+
+        public string Lpn2 => "LPM" + Run;
 
         /// <summary>
         /// Stock of the SKU that the allocation finds: qty on the owner's LPN in a location of its own (status OK), and
@@ -103,27 +142,32 @@ namespace SCM.WMS7.Tests.Jobs
                        "INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot, CONCAT('K', @lot), @o, @o, @s, @p, NOW());" +
                        "INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot, @o, @s, @q, 0, 0, 0, 0, 0, 0);" +
                        "INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE) " +
-                       "VALUES (@lot, CONCAT('K', @lot), @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());",
-                ("@l", Loc), ("@lot", Lot), ("@lpn", Lpn), ("@o", Owner), ("@s", Sku), ("@p", Pack), ("@q", qty));
+                       "VALUES (@lot, CONCAT('K', @lot), @l, @lpn, '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());" +
+                       // The second SKU: the same quantity on a lot and LPN of its own, in the same location.
+                       "INSERT INTO lot_attribute (LOT, KEY_LOT, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, CREATED_DATE) VALUES (@lot2, CONCAT('K', @lot2), @o, @o, @s2, @p, NOW());" +
+                       "INSERT INTO inv_lot (LOT, OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, TAKEUP_QTY, UNIT_PRICE, VOLUME) VALUES (@lot2, @o, @s2, @q, 0, 0, 0, 0, 0, 0);" +
+                       "INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE) " +
+                       "VALUES (@lot2, CONCAT('K', @lot2), @l, @lpn2, '*', @o, @o, @s2, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW());",
+                ("@l", Loc), ("@lot", Lot), ("@lpn", Lpn), ("@lot2", Lot2), ("@lpn2", Lpn2), ("@o", Owner), ("@s", Sku), ("@s2", Sku2), ("@p", Pack), ("@q", qty));
             InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
             InboundData.NumberRule("INV_TRANS", "TR");
         }
 
         /// <summary>
         /// The owner's SO flow takes a wave step (200) after New, for the orders created from now on; and a wave template
-        /// of its own (active, allocating when the wave runs, one wave per owner, no waybill, carton or stock-up steps);
-        /// the wave number rule.
+        /// of its own (active, one wave per owner, no waybill or carton steps; allocating when the wave runs, or, with a
+        /// stock-up mode, leaving its orders to the wave's stock-up); the wave number rule.
         /// </summary>
-        public async Task<string> WaveTemplate()
+        public async Task<string> WaveTemplate(string stockupMode = null)
         {
             var template = "WT" + Run;
             await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-200'), @o, 200, 15, 'T1.W1');" +
                        "UPDATE owner_op_setting SET IS_WAVE = 'Y' WHERE OOPS_GUID = @o;" +
                        "INSERT INTO wave_template (WAVE_TEMPLATE_ID, WAVE_TEMPLATE_NAME, IS_ACTIVE, IS_WAVE_AFTER_ALLOCATE, WAVE_GEN_MODE, IS_ALLOCATE_WAYBILL, IS_ORDER_ALLOCATED, " +
                        "IS_AUTO_GENERATE_WAVE_TASK, IS_AUTO_STOCKUP, IS_PRINT_WAYBILL, IS_ADVISE_CARTON, IS_REPLENISHMENT, CONTAINER_FULL_LOAD_RATE, ORDER_MAX_LINECOUNT, ORDER_MAX_QTY, " +
-                       "ORDER_MAX_SKUCOUNT, ORDER_MIN_LINECOUNT, ORDER_MIN_QTY, ORDER_MIN_SKUCOUNT, WAVE_ORDER_MAX_COUNT, WAVE_PRIORITY) " +
-                       "VALUES (@t, @t, 'Y', 'N', 'OWNER', 'N', 'N', 'N', 'N', 'N', 'N', 'N', 0, 0, 0, 0, 0, 0, 0, 0, 1);",
-                ("@o", Owner), ("@t", template));
+                       "ORDER_MAX_SKUCOUNT, ORDER_MIN_LINECOUNT, ORDER_MIN_QTY, ORDER_MIN_SKUCOUNT, WAVE_ORDER_MAX_COUNT, WAVE_PRIORITY, WAVE_STOCKUP_MODE) " +
+                       "VALUES (@t, @t, 'Y', 'N', 'OWNER', 'N', 'N', 'N', 'N', 'N', 'N', 'N', 0, 0, 0, 0, 0, 0, 0, 0, 1, @m);",
+                ("@o", Owner), ("@t", template), ("@m", (object)stockupMode ?? DBNull.Value));
             InboundData.NumberRule("WAVE", "WV");
             return template;
         }
@@ -141,15 +185,44 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
-        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP) by a stock-up rule of its own, set on
-        /// the owner and its SKU.
+        /// The owner's SO orders created from now on are stocked up (IS_STOCKUP, stock-up step 80, before the allocation)
+        /// by a stock-up rule of its own, set on the owner and its SKUs.
         /// </summary>
         public async Task StockupFlow()
         {
-            await Exec("INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-80'), @o, 80, 18, 'T1.W1');" +
+                       "INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
                        "UPDATE sku_rule SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner_op_setting SET IS_STOCKUP = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner), ("@r", "SR" + Run));
+        }
+
+        /// <summary>
+        /// The owner's SO flow takes a loading step (50) after the pick, for the orders created from now on; the load
+        /// mode of pick lines (LoadMode 20), the order's loading codes, the load's status codes (a load order gets one
+        /// status row per code) and the load order number rule.
+        /// </summary>
+        public async Task LoadFlow()
+        {
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-50'), @o, 50, 36, 'T1.W1');" +
+                       "UPDATE owner_op_setting SET IS_LOADING = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner));
+            foreach (var (type, code) in new[] { ("LoadMode", "20"), ("OrderStatus", "50"), ("ExecuteOpStep", "50"), ("LoadStatus", "10"), ("LoadStatus", "85"), ("LoadStatus", "90"), ("LoadStatus", "60") })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
+            InboundData.NumberRule("LOAD_ORDER", "LD");
+        }
+
+        /// <summary>
+        /// What an intercepted order's move back to stock needs: the SKUs' putaway rule, the move status codes and the
+        /// move number rules.
+        /// </summary>
+        public async Task InterceptData()
+        {
+            await Exec("INSERT INTO putaway_rule (PUTAWAY_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');" +
+                       "INSERT INTO putaway_rule_detail (PUTAWAY_RULE_ID, LINE_ID, IS_ACTIVE) VALUES (@o, 1, 'Y');" +
+                       "UPDATE sku_rule SET PUTAWAY_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", Owner));
+            foreach (var code in new[] { "10", "15", "20", "30", "40", "50", "55", "60", "70", "150" })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "MoveStatus", SYS_CODE = code, IS_ACTIVE = "Y" }));
+            InboundData.NumberRule("INV_MOVE", "MV");
         }
 
         public string Carrier => "C" + Run;
@@ -166,13 +239,13 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("HANDOVER_ORDER", "HO");
         }
 
-        /// <summary>A serial number of the SKU in stock (inv_serial, status New) on the stock line of Stock; its number.</summary>
-        public async Task<string> StockSerial()
+        /// <summary>A serial number of the SKU (or, with second, of the second SKU) in stock (inv_serial, status New) on its stock line of Stock; its number.</summary>
+        public async Task<string> StockSerial(bool second = false)
         {
-            var serial = "SN" + Run;
+            var serial = (second ? "SM" : "SN") + Run;
             await Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID) " +
                        "VALUES (@g, @n, @o, @s, @lot, CONCAT('K', @lot), @l, @lpn, '*', 1, 10, 0, 0)",
-                ("@g", Guid.NewGuid().ToString("N")), ("@n", serial), ("@o", Owner), ("@s", Sku), ("@lot", Lot), ("@l", Loc), ("@lpn", Lpn));
+                ("@g", Guid.NewGuid().ToString("N")), ("@n", serial), ("@o", Owner), ("@s", second ? Sku2 : Sku), ("@lot", second ? Lot2 : Lot), ("@l", Loc), ("@lpn", second ? Lpn2 : Lpn));
             return serial;
         }
 
@@ -202,6 +275,24 @@ namespace SCM.WMS7.Tests.Jobs
         public System.Collections.Generic.Dictionary<string, object> StockLine(string loc)
         {
             return StockData.Line(Lot, loc, Lpn);
+        }
+
+        /// <summary>The quantities of the second SKU's stock line on the location, null when it has none.</summary>
+        public System.Collections.Generic.Dictionary<string, object> StockLine2(string loc)
+        {
+            return StockData.Line(Lot2, loc, Lpn2);
+        }
+
+        /// <summary>A column of the order's line (shipping_order_detail), as a decimal.</summary>
+        public decimal Line(string orderId, decimal lineId, string column)
+        {
+            return Convert.ToDecimal(InboundData.Scalar($"SELECT {column} FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @orderId AND LINE_ID = @lineId", new { orderId, lineId }));
+        }
+
+        /// <summary>The status (PROCESS_STATUS) of the order's step (EXECUTE_OPSTEP_SC).</summary>
+        public int Step(string orderId, int step)
+        {
+            return Convert.ToInt32(InboundData.Scalar("SELECT PROCESS_STATUS FROM shipping_process_list WHERE ORDER_ID = @orderId AND EXECUTE_OPSTEP_SC = @step", new { orderId, step }));
         }
 
         /// <summary>POST /api/{path} with a JSON body; asserts success and gives the parsed answer (null when empty).</summary>

@@ -804,7 +804,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable` (
 CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `BILLING_LEVEL_FILED` varchar(255) NULL,
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
-  `BILLING_PAYABLE_DETAIL_ID` varchar(64) NOT NULL,
+  `BILLING_PAYABLE_DETAIL_ID` varchar(64) NULL,
   `BILLING_PRICE` decimal(18,6) NULL,
   `BILLING_QTY` decimal(18,6) NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
@@ -824,7 +824,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `PAYABLE_DUDF3` varchar(255) NULL,
   `PAYABLE_DUDF4` varchar(255) NULL,
   `PAYABLE_DUDF5` varchar(255) NULL,
-  `PAYABLE_ID` varchar(64) NULL,
+  `PAYABLE_ID` varchar(64) NOT NULL,
   `PAYABLE_STATUS_SC` varchar(64) NULL,
   `PRICE_METHOD_ID` varchar(64) NULL,
   `RATE_ID` varchar(64) NULL,
@@ -835,7 +835,7 @@ CREATE TABLE IF NOT EXISTS `billing_payable_detail` (
   `TAX_RATE` decimal(18,6) NULL,
   `TIME_PERIOD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`BILLING_PAYABLE_DETAIL_ID`, `LINE_ID`)
+  PRIMARY KEY (`PAYABLE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_price_method` (
@@ -1063,7 +1063,7 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `BILLING_LEVEL_VALUE_ID` varchar(64) NULL,
   `BILLING_PRICE` decimal(18,6) NULL,
   `BILLING_QTY` decimal(18,6) NULL,
-  `BILLING_RECEIVABLE_DETAIL_ID` varchar(64) NOT NULL,
+  `BILLING_RECEIVABLE_DETAIL_ID` varchar(64) NULL,
   `BILLING_TABLE` varchar(255) NULL,
   `CALCULATE_TYPE` varchar(64) NULL,
   `CHARGE_TYPE_SC` varchar(64) NULL,
@@ -1082,14 +1082,14 @@ CREATE TABLE IF NOT EXISTS `billing_receivable_detail` (
   `PRICE_METHOD_ID` varchar(64) NULL,
   `RATE_ID` varchar(64) NULL,
   `RECEIVABLE_CHARGE` decimal(18,6) NULL,
-  `RECEIVABLE_ID` varchar(64) NULL,
+  `RECEIVABLE_ID` varchar(64) NOT NULL,
   `RECEIVABLE_STATUS_SC` varchar(64) NULL,
   `TAX_CATEGORY` varchar(255) NULL,
   `TAX_CHARGE` decimal(18,6) NULL,
   `TAX_RATE` decimal(18,6) NULL,
   `TIME_PERIOD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`BILLING_RECEIVABLE_DETAIL_ID`, `LINE_ID`)
+  PRIMARY KEY (`RECEIVABLE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_rent` (
@@ -1104,6 +1104,7 @@ CREATE TABLE IF NOT EXISTS `billing_rent` (
   `EXPIRATION_DATE` datetime NULL,
   `IS_TAX_INCLUDED` varchar(64) NULL,
   `LAST_BILLING_DATE` varchar(255) NULL,
+  `RECEIVABLE_TYPE_SC` varchar(64) NULL,
   `RENT_BEGIN_PERIOD` int NOT NULL DEFAULT 0,
   `RENT_ID` varchar(64) NOT NULL,
   `STATUS` decimal(18,6) NOT NULL DEFAULT 0,
@@ -1214,6 +1215,8 @@ CREATE TABLE IF NOT EXISTS `bom_detail` (
 
 CREATE TABLE IF NOT EXISTS `bom_validation_rule` (
   `BOM_VALIDATION_RULE_ID` varchar(64) NOT NULL,
+  `BOM_VALIDATION_RULE_NAME` varchar(255) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`BOM_VALIDATION_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1224,6 +1227,10 @@ CREATE TABLE IF NOT EXISTS `bom_validation_rule_detail` (
   `ORDER_CONSTRAINT_ID` varchar(64) NULL,
   `ORDER_TYPE` varchar(64) NULL,
   `SHORT_HANDLING_METHOD` varchar(255) NULL,
+  `BOM_VALIDATION_METHOD` varchar(255) NULL,
+  `BOM_VALIDATION_MODULE` varchar(255) NULL,
+  `BOM_VALIDATION_STEP` varchar(255) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1400,6 +1407,8 @@ CREATE TABLE IF NOT EXISTS `carton_rule` (
   `IS_ACTIVE` varchar(64) NULL,
   `SIZE_CONSTRAINT` varchar(255) NULL,
   `SKU_MUTEX` varchar(255) NULL,
+  `CARTON_RULE_NAME` varchar(255) NULL,
+  `SERVICE_PROVIDER_FIRST` varchar(255) NULL,
   PRIMARY KEY (`CARTON_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1408,6 +1417,13 @@ CREATE TABLE IF NOT EXISTS `carton_rule_detail` (
   `CARTON_RULE_ID` varchar(64) NOT NULL,
   `CONSTRAINTS_ID` varchar(64) NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `FREIGHT_CLASS_SC` varchar(64) NULL,
+  `LIEF_CYCLE` varchar(255) NULL,
+  `SKU_CLASS_ID` varchar(64) NULL,
+  `SKU_FEATURES` varchar(255) NULL,
+  `SKU_GROUP1` varchar(255) NULL,
+  `SKU_ID` varchar(64) NULL,
+  `TEMPERATURE_PSC` varchar(255) NULL,
   PRIMARY KEY (`CARTON_RULE_ID`, `CARTON_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1486,6 +1502,7 @@ CREATE TABLE IF NOT EXISTS `consumables_history` (
 CREATE TABLE IF NOT EXISTS `consumables_match_rule` (
   `CONSUMABLES_MATCH_RULE_ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
+  `CONSUMABLES_MATCH_RULE_NAME` varchar(255) NULL,
   PRIMARY KEY (`CONSUMABLES_MATCH_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1494,6 +1511,8 @@ CREATE TABLE IF NOT EXISTS `consumables_match_rule_detail` (
   `CONSUMABLES_REGIRST_PROCESS` varchar(255) NULL,
   `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `CONSUMABLES_REGIRST_TYPE` varchar(64) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1648,6 +1667,7 @@ CREATE TABLE IF NOT EXISTS `customer_container` (
   `UPDATED_DATE` datetime NULL,
   `VOLUME_LIMIT` decimal(18,6) NOT NULL DEFAULT 0,
   `WEIGHT_LIMIT` decimal(18,6) NOT NULL DEFAULT 0,
+  `CONTAINER_DESCRIPTION` varchar(255) NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1796,6 +1816,10 @@ CREATE TABLE IF NOT EXISTS `delivery_request` (
 
 CREATE TABLE IF NOT EXISTS `destination_loc_rule` (
   `DESTINATION_LOC_RULE_ID` varchar(64) NOT NULL,
+  `DESTINATION_LOC_RULE_NAME` varchar(255) NULL,
+  `DESTINATION_LOC_TYPE` varchar(64) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
+  `TASK_SOURCE` varchar(255) NULL,
   PRIMARY KEY (`DESTINATION_LOC_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -1807,6 +1831,10 @@ CREATE TABLE IF NOT EXISTS `destination_loc_rule_detail` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `ORDER_CONSTRAINTS_ID` varchar(64) NULL,
   `TASK_DETAIL_CONSTRAINTS_ID` varchar(64) NULL,
+  `DESTINATION_CONSTRAINTS` varchar(255) NULL,
+  `IMPLEMENTATION_METHOD` varchar(255) NULL,
+  `ORDER_CONSTRAINTS` varchar(255) NULL,
+  `TASK_DETAIL_CONSTRAINTS` varchar(255) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -2257,6 +2285,19 @@ CREATE TABLE IF NOT EXISTS `early_warning_result_inv` (
   `GUID` varchar(64) NOT NULL,
   `OWNER_ID` varchar(64) NULL,
   `VENDOR_ID` varchar(64) NULL,
+  `CASE_ID` varchar(64) NULL,
+  `EXPIRE_DATE` datetime NULL,
+  `INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `KEY_LOT` varchar(64) NULL,
+  `LOC` varchar(64) NULL,
+  `LOT` varchar(64) NULL,
+  `LPN_ID` varchar(64) NULL,
+  `PRODUCE_DATE` datetime NULL,
+  `RECEIPT_DATE` datetime NULL,
+  `SKU_ID` varchar(64) NULL,
+  `SKU_NAME` varchar(255) NULL,
+  `SKU_OWNER_ID` varchar(64) NULL,
+  `ZONE_ID` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -2428,8 +2469,8 @@ CREATE TABLE IF NOT EXISTS `event_log` (
   `EVENT_GID` varchar(64) NOT NULL,
   `GROUP` varchar(255) NULL,
   `MERCY_GID` varchar(64) NULL,
-  `MERCY_ID` varchar(64) NULL,
-  `SERIALIZESTRING` varchar(255) NULL,
+  `MERCY_ID` text NULL,
+  `SERIALIZESTRING` longtext NULL,
   `SYSID` varchar(255) NULL,
   `TT_ID` varchar(64) NULL,
   PRIMARY KEY (`EVENT_GID`)
@@ -2487,6 +2528,8 @@ CREATE TABLE IF NOT EXISTS `evtatro_physical_vinv` (
 
 CREATE TABLE IF NOT EXISTS `exit_assign_rule` (
   `EXIT_ASSIGN_RULE_ID` varchar(64) NOT NULL,
+  `EXIT_ASSIGN_RULE_NAME` varchar(255) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`EXIT_ASSIGN_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -2499,6 +2542,9 @@ CREATE TABLE IF NOT EXISTS `exit_assign_rule_detail` (
   `ORDER_CONSTRAINT_ID` varchar(64) NULL,
   `OUT_LOC` varchar(64) NULL,
   `OUT_LOC_TYPE` varchar(64) NULL,
+  `ASSIGN_DIMENSION` varchar(255) NULL,
+  `ASSIGN_STRATEGY` varchar(255) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -2629,6 +2675,7 @@ CREATE TABLE IF NOT EXISTS `grid_port_order_filter` (
 CREATE TABLE IF NOT EXISTS `grid_port_rule` (
   `GRID_PORT_RULE_ID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
+  `GRID_PORT_RULE_NAME` varchar(255) NULL,
   PRIMARY KEY (`GRID_PORT_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -3009,8 +3056,8 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_detail_history` (
   `ARRANGE_ID` varchar(64) NULL,
   `AVAILABLE_COUNT` decimal(18,6) NULL,
   `AVAILABLE_QTY` decimal(18,6) NULL,
-  `FROM_GUID` varchar(64) NOT NULL,
-  `GUID` varchar(64) NULL,
+  `FROM_GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LOT_ATTR03` varchar(255) NULL,
@@ -3033,7 +3080,7 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_detail_history` (
   `TO_LPN_ID` varchar(64) NULL,
   `TO_LPN_LAYER` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`FROM_GUID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_arrange_pick_detail` (
@@ -3042,6 +3089,7 @@ CREATE TABLE IF NOT EXISTS `inv_arrange_pick_detail` (
   `AVAILABLE_QTY` decimal(18,6) NULL,
   `CASE_ID` varchar(64) NULL,
   `GUID` varchar(64) NOT NULL,
+  `KEY_LOT` varchar(64) NULL,
   `LOC` varchar(64) NULL,
   `LOT` varchar(64) NULL,
   `LPN_ID` varchar(64) NULL,
@@ -5209,6 +5257,7 @@ CREATE TABLE IF NOT EXISTS `location_converge_order_filter` (
 CREATE TABLE IF NOT EXISTS `location_converge_rule` (
   `IS_ACTIVE` varchar(64) NULL,
   `LOC_CONVERGE_RULE_ID` varchar(64) NOT NULL,
+  `LOC_CONVERGE_RULE_NAME` varchar(255) NULL,
   PRIMARY KEY (`LOC_CONVERGE_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -5433,6 +5482,10 @@ CREATE TABLE IF NOT EXISTS `lot_template_attribute` (
   `GUID` varchar(64) NOT NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `LOT_TEMPLATE_ID` varchar(64) NULL,
+  `LOT_ATTR_FIELD` varchar(255) NULL,
+  `FIELD_NAME` varchar(255) NULL,
+  `IS_REPLACE` varchar(64) NULL,
+  `TABLE_NAME_SC` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -6119,6 +6172,10 @@ CREATE TABLE IF NOT EXISTS `owner_alr_setting` (
   `IS_ACTIVE` varchar(64) NULL,
   `OWNER_ID` varchar(64) NULL,
   `WH_ID` varchar(64) NULL,
+  `FIELD_NAME` varchar(255) NULL,
+  `IS_REPLACE` varchar(64) NULL,
+  `LOT_ATTR_FIELD` varchar(255) NULL,
+  `TABLE_NAME_SC` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -6434,6 +6491,7 @@ CREATE TABLE IF NOT EXISTS `passage` (
   `PUTAWAY_PORT_LOC` varchar(64) NULL,
   `PUTDOWN_PORT_LOC` varchar(64) NULL,
   `STATUS` varchar(64) NULL,
+  `PASSAGE_NAME` varchar(255) NULL,
   PRIMARY KEY (`PASSAGE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -8489,6 +8547,8 @@ CREATE TABLE IF NOT EXISTS `related_equipment_management` (
 
 CREATE TABLE IF NOT EXISTS `relay_rule_set` (
   `RELAY_RULE_SET_ID` varchar(64) NOT NULL,
+  `IS_ACTIVE` varchar(64) NULL,
+  `RELAY_RULE_SET_NAME` varchar(255) NULL,
   PRIMARY KEY (`RELAY_RULE_SET_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -8498,6 +8558,7 @@ CREATE TABLE IF NOT EXISTS `relay_rule_set_detail` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `RELAY_RULE_SET_ID` varchar(64) NULL,
   `SORT_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -10943,6 +11004,8 @@ CREATE TABLE IF NOT EXISTS `shipping_trade_partner` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `shipping_transport` (
+  `CONTAINER_QTY` decimal(18,6) NOT NULL DEFAULT 0,
+  `DEST_PORT` varchar(255) NULL,
   `DOOR` varchar(255) NULL,
   `DRIVER_NAME` varchar(255) NULL,
   `INCO_TERMS_SC` varchar(64) NULL,
@@ -11393,6 +11456,7 @@ CREATE TABLE IF NOT EXISTS `sku_mutex_rule_detail` (
   `SKU_MUTEX_RULE_ID` varchar(64) NULL,
   `SKU_MUTEX_TYPE` varchar(64) NULL,
   `TEMPERATURE_PSC` varchar(255) NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -11884,6 +11948,7 @@ CREATE TABLE IF NOT EXISTS `sorter_rule_detail` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `SORTER_RULE_ID` varchar(64) NOT NULL,
   `SORTING_PORT` decimal(18,6) NOT NULL DEFAULT 0,
+  `CUSTOMER_NAME` varchar(255) NULL,
   PRIMARY KEY (`SORTER_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -12014,6 +12079,11 @@ CREATE TABLE IF NOT EXISTS `sys_setting` (
   `VALUE_DEFAULT` varchar(255) NULL,
   PRIMARY KEY (`SYS_SETTING_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
+
+-- System settings that the code reads without a null check, at their plain value: SYS-10205 (check the lots a QC
+-- result picks, QcProcessService.CheckQcHistoryLotData) off; SYS-10039 (a whole-receipt palletizing cancel only reopens
+-- the lines, InboundInfoService.CancelPalletized) off.
+INSERT IGNORE INTO `sys_setting` (`SYS_SETTING_ID`, `VALUE`, `VALUE_DEFAULT`, `IS_OWNER`) VALUES ('SYS-10205', 'N', 'N', 'Y'), ('SYS-10039', 'N', 'N', 'Y');
 
 CREATE TABLE IF NOT EXISTS `sys_vas_sku_class` (
   `IS_ACTIVE` varchar(64) NULL,
@@ -12233,6 +12303,7 @@ CREATE TABLE IF NOT EXISTS `task_assign_rule_set` (
   `IS_ACTIVE` varchar(64) NULL,
   `TASK_ASSIGN_RULE_ID` varchar(64) NOT NULL,
   `TASK_ASSIGN_TYPE` varchar(64) NULL,
+  `TASK_ASSIGN_RULE_NAME` varchar(255) NULL,
   PRIMARY KEY (`TASK_ASSIGN_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -12259,6 +12330,8 @@ CREATE TABLE IF NOT EXISTS `task_container_rule` (
   `CONTAINER_CATEGORY` varchar(255) NULL,
   `CONTAINER_TASK_LIMIT` varchar(255) NULL,
   `TASK_CONTAINER_RULE_ID` varchar(64) NOT NULL,
+  `IS_ACTIVE` varchar(64) NULL,
+  `TASK_CONTAINER_RULE_NAME` varchar(255) NULL,
   PRIMARY KEY (`TASK_CONTAINER_RULE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -14037,7 +14110,11 @@ CREATE TABLE IF NOT EXISTS `workstation_assignment_rule_detail` (
   `SIMILARITY_RATIO` decimal(18,6) NULL,
   `TASK_ASSIGNMENT_WAY` varchar(255) NULL,
   `TASK_DIMENSION` varchar(255) NULL,
-  `WS_ASSIGNMENT_RULE_ID` varchar(64) NULL
+  `WS_ASSIGNMENT_RULE_ID` varchar(64) NULL,
+  `SORT_FIELD1` varchar(255) NULL,
+  `SORT_SC1` varchar(255) NULL,
+  `SORT_FIELD2` varchar(255) NULL,
+  `SORT_SC2` varchar(255) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `workstation_assignment_rule_sort` (
@@ -14094,8 +14171,14 @@ SELECT t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`SHIPPED_QTY` AS `SHIPPED_QTY`,
        t0.`SHIPPING_ORDER_ID` AS `SHIPPING_ORDER_ID`,
        t0.`SKU_ID` AS `SKU_ID`,
-       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`
-  FROM `shipping_pick_detail` t0;
+       t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`,
+       t1.`ZONE_ID` AS `ZONE_ID`,
+       t2.`AREA_ID` AS `AREA_ID`,
+       t3.`SKU_CLASS_ID` AS `SKU_CLASS_ID`
+  FROM `shipping_pick_detail` t0
+  LEFT JOIN `location` t1 ON t1.`LOC` = t0.`LOC`
+  LEFT JOIN `zone` t2 ON t2.`ZONE_ID` = t1.`ZONE_ID`
+  LEFT JOIN `sku` t3 ON t3.`OWNER_ID` = t0.`OWNER_ID` AND t3.`SKU_ID` = t0.`SKU_ID`;
 
 CREATE OR REPLACE VIEW `v_abc_inv_loc_diff_detail` AS
 SELECT t0.`LOC` AS `LOC`,
