@@ -56,6 +56,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K2_Lorrovex_an_asn_lists_its_lines_per_sku_with_their_expected_qty_and_by_sku_on_request()
+        {
+            var goods = NewGoods();
+            var receipt = NewReceipt(goods, expected: 5);
+            var other = "S2" + goods.Sku;
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT) VALUES (@o, @s, @s, @p, @wh, 'Y', 0, 0, 0, 0, 0)",
+                new { o = goods.Owner, s = other, p = goods.Pack, wh = Warehouse });
+            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC,"
+                 + " DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID) VALUES (@receipt, 2, 2, @id, @o, @o, @s, @p, 8, 0, 0, 0, 0, 10, 'PO', 10, 0, 0, 0, 0, 0, 0, 0, @wh)",
+                new { receipt, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = other, p = goods.Pack, wh = Warehouse });
+            // As a created receipt's lines carry them (ReceiptProcessService sets ORIGINAL_QTY from EXPECTED_QTY).
+            Exec("UPDATE receipt_detail SET ORIGINAL_LINE_ID = LINE_ID, ORIGINAL_QTY = EXPECTED_QTY WHERE RECEIPT_ID = @receipt", new { receipt });
+
+            var lines = (JArray)await Post("LorrovexService/SearchReceiptDetail", new { receiptId = receipt, skuId = "", poId = "" });
+            var one = (JArray)await Post("LorrovexService/SearchReceiptDetail", new { receiptId = receipt, skuId = other, poId = "" });
+
+            Assert.Equal(new[] { (goods.Sku, 5m), (other, 8m) }, lines.Select(l => ((string)l["SKU_ID"], (decimal)l["EXPECTED_QTY"])).ToArray());
+            Assert.Equal(other, (string)Assert.Single(one)["SKU_ID"]);
+        }
+
+        [Fact]
         public async Task K4_Garbetro_count_tasks_are_listed_per_task_with_their_status_assignee_and_location()
         {
             var (count, first, second) = (Key("IC"), Key("CT"), Key("CT"));
@@ -71,6 +92,23 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((10, "L1", "admin", "BLIND"), ((int)a["INVCOUNT_STATUS_SC"], (string)a["FROM_LOC"], (string)a["ASSIGN_NAME"], (string)a["INVCOUNT_MODE_SC"]));
             // A task whose lines stand at 20 and 30 is under way: the highest status less 5.
             Assert.Equal((25, "L2", "u2"), ((int)b["INVCOUNT_STATUS_SC"], (string)b["FROM_LOC"], (string)b["ASSIGN_BY"]));
+        }
+
+        [Fact]
+        public async Task K6_LF_assembly_work_orders_sum_their_picks_and_name_their_status_from_its_code_table()
+        {
+            var (first, second) = (Key("AS"), Key("AS"));
+            Exec("INSERT IGNORE INTO sys_code_detail (SYS_CODE_TYPE, SYS_CODE, SYS_CODE_DESCR_CH, IS_ACTIVE) VALUES ('AssemblyStatus', '10', '新建', 'Y'), ('AssemblyStatus', '20', '已分配', 'Y')");
+            Exec("INSERT INTO assembly_order (ASSEMBLY_ID, EXTERNAL_ASSEMBLY_ID, ASSEMBLY_STATUS, ASSEMBLY_DATE, ASSEMBLY_QTY) VALUES (@first, 'E1', 10, '2026-12-01', 5), (@second, 'E2', 20, NULL, 7)", new { first, second });
+            Exec("INSERT INTO assembly_pick_detail (ASSEMBLY_PICK_ID, ASSEMBLY_ID, ALLOCATED_QTY, PICKED_QTY) VALUES (@a, @first, 3, 1), (@b, @first, 2, 2), (@c, @second, 7, 0)",
+                new { a = Key("AP"), b = Key("AP"), c = Key("AP"), first, second });
+
+            var a = await Post("LfAssemblyService/GenerateData", new { orderId = first });
+            var b = await Post("LfAssemblyService/GenerateData", new { orderId = second });
+
+            string Name(int code) => (string)Scalar("SELECT SYS_CODE_DESCR_CH FROM sys_code_detail WHERE SYS_CODE_TYPE = 'AssemblyStatus' AND SYS_CODE = @code", new { code = code.ToString() });
+            Assert.Equal(("E1", Name(10), "2026-12-01", 5m, 5m, 3m), ((string)a["EXTERNAL_ORDER_ID"], (string)a["ORDER_STATUS"], (string)a["EXPECT_SHIPPED_DATE"], (decimal)a["TOTAL_QTY"], (decimal)a["TOTAL_ALLOCATED_QTY"], (decimal)a["TOTAL_PICKED_QTY"]));
+            Assert.Equal(("E2", Name(20), "", 7m, 7m, 0m), ((string)b["EXTERNAL_ORDER_ID"], (string)b["ORDER_STATUS"], (string)b["EXPECT_SHIPPED_DATE"], (decimal)b["TOTAL_QTY"], (decimal)b["TOTAL_ALLOCATED_QTY"], (decimal)b["TOTAL_PICKED_QTY"]));
         }
 
         [Fact]
