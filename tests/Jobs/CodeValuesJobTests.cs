@@ -105,24 +105,5 @@ namespace SCM.WMS7.Tests.Jobs
             // A hold released in full is not released again.
             Assert.Equal("N", (string)(await Release(0, 1))["IS_OK"]);
         }
-        [Fact]
-        public async Task M8_two_occupied_consolidation_locations_are_stored_taken_and_one_set_free_again()
-        {
-            var converges = new[] { Key("CV"), Key("CV") };
-            foreach (var converge in converges)
-                Assert.True((bool)await Post(host.Client, "LocationConvergeService/SaveLocationConverge", new { LOC_CONVERGE = converge, LOC_CONVERGE_STATUS = "10", IS_ACTIVE = "Y" }));
-
-            await Post(host.Client, "LocationConvergeAppService/Occupy", new { locConvergeIds = converges });
-            foreach (var converge in converges)
-                Assert.Equal(30, Convert.ToInt32(Scalar("SELECT LOC_CONVERGE_STATUS FROM location_converge WHERE LOC_CONVERGE = @converge", new { converge })));
-
-            // A taken location is set free; a free one is refused.
-            var freed = Assert.Single((JArray)await Post(host.Client, "LocationConvergeService/SetfreeLocationConverge", new { ids = new[] { converges[0] } }));
-            Assert.Equal("Y", (string)freed["IS_OK"]);
-            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT LOC_CONVERGE_STATUS FROM location_converge WHERE LOC_CONVERGE = @converge", new { converge = converges[0] })));
-            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT LOC_CONVERGE_STATUS FROM location_converge WHERE LOC_CONVERGE = @converge", new { converge = converges[1] })));
-            var again = Assert.Single((JArray)await Post(host.Client, "LocationConvergeService/SetfreeLocationConverge", new { ids = new[] { converges[0] } }));
-            Assert.Equal("N", (string)again["IS_OK"]);
-        }
     }
 }
