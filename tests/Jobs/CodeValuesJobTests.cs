@@ -105,5 +105,25 @@ namespace SCM.WMS7.Tests.Jobs
             // A hold released in full is not released again.
             Assert.Equal("N", (string)(await Release(0, 1))["IS_OK"]);
         }
+        [Fact]
+        public async Task N10_serials_in_stock_and_frozen_are_deleted_from_the_ledger_and_a_shipped_one_is_refused()
+        {
+            // Three serials of one SKU: in stock (10), frozen (20, as a serial hold writes it) and shipped (60).
+            var owner = Key("O");
+            var serials = new[] { (no: Key("SN"), status: 10), (no: Key("SN"), status: 20), (no: Key("SN"), status: 60) };
+            var guids = new string[3];
+            for (var i = 0; i < 3; i++)
+                guids[i] = (string)await Post(host.Client, "InvSerialManagerService/Create", new { editDto = new { SERIAL_NO = serials[i].no, OWNER_ID = owner, SKU_ID = "SKU1", SERIAL_STATUS = serials[i].status } });
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT SERIAL_STATUS FROM inv_serial WHERE SERIAL_GUID = @guid", new { guid = guids[1] })));
+
+            await Post(host.Client, "InvSerialManagerService/Delete", new { guid = guids[0] });
+            await Post(host.Client, "InvSerialManagerService/Delete", new { guid = guids[1] });
+            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inv_serial WHERE SERIAL_GUID IN (@a, @b)", new { a = guids[0], b = guids[1] })));
+
+            var (ok, text) = await TryPost(host.Client, "InvSerialManagerService/Delete", new { guid = guids[2] });
+            Assert.False(ok);
+            Assert.Contains(serials[2].no, text);
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT SERIAL_STATUS FROM inv_serial WHERE SERIAL_GUID = @guid", new { guid = guids[2] })));
+        }
     }
 }
