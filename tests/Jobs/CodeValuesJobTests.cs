@@ -125,5 +125,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains(serials[2].no, text);
             Assert.Equal(60, Convert.ToInt32(Scalar("SELECT SERIAL_STATUS FROM inv_serial WHERE SERIAL_GUID = @guid", new { guid = guids[2] })));
         }
+        [Fact]
+        public async Task D1_two_devices_stop_taking_orders_and_one_is_back_to_normal_the_state_the_device_tasks_take()
+        {
+            var devices = new[] { Key("EQ"), Key("EQ") };
+            foreach (var device in devices)
+            {
+                Assert.True((bool)await Post(host.Client, "EquipmentManagementService/SaveEuqipment", new { EQUIPMENT_ID = device, EQUIPMENT_CODE = device, EQUIPMENT_STATE = "10" }));
+                await Post(host.Client, "EquipmentManagementService/StopTakingOrder", new { equipmentCode = device });
+            }
+            await Post(host.Client, "EquipmentManagementService/Normal", new { equipmentCode = devices[1] });
+
+            // Normal is "10", the only state the device tasks and the equipment cache take.
+            Assert.NotEqual("10", Scalar("SELECT EQUIPMENT_STATE FROM equipment_management WHERE EQUIPMENT_ID = @id", new { id = devices[0] }));
+            Assert.Equal("10", Scalar("SELECT EQUIPMENT_STATE FROM equipment_management WHERE EQUIPMENT_ID = @id", new { id = devices[1] }));
+        }
     }
 }
