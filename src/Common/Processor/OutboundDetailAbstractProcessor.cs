@@ -807,7 +807,7 @@ namespace SCM.WMS7.Service.Common.Processor
         /// <summary>The OMS status message of order (see OutboundProcessor.SendOMSStatusMessage).</summary>
         protected void SendOMSStatusMessage(shipping_order order)
         {
-            OutboundProcessor.SendOMSStatusMessage(_unity, order, _isForward);
+            OutboundProcessor.SendOMSStatusMessage(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>() ?? _unity, order, _isForward);
         }
 
         private void Commit(bool forceCommit = false)

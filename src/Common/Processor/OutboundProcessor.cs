@@ -1236,7 +1236,7 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             if (SendOmsMessage)
             {
-                SendOMSStatusMessage(_context, order, IsForward);
+                SendOMSStatusMessage(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>() ?? _context, order, IsForward);
             }
         }
 

@@ -1327,7 +1327,8 @@ namespace SCM.WMS7.Service.Common.Processor
         /// </summary>
         private void SendInventoryHistoryMessage(shipping_order order)
         {
-            var repo = _context.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            // Sent from the message task: its own work context's repository, not the request's.
+            var repo = (Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>() ?? _context).Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
             var orderId = order.SHIPPING_ORDER_ID;
             if (!IsForward)
             {

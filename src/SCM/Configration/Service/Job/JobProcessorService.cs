@@ -80,10 +80,8 @@ namespace SCM.Configration.Service.Job
                 // fired.
                 if (trigger?.PREV_FIRE_TIME > 0)
                 {
-                    // Eight hours are added to the stored tick value. For example, a stored value
-                    // for 00:00 UTC gives 08:00.
-                    TimeSpan toUtc = new TimeSpan(8, 0, 0);
-                    DateTime? timeResult = new DateTime(toUtc.Ticks+trigger.PREV_FIRE_TIME);
+                    // The stored ticks are the trigger's UTC fire time, read in the server's local time.
+                    DateTime? timeResult = new DateTime(trigger.PREV_FIRE_TIME, DateTimeKind.Utc).ToLocalTime();
                     return timeResult;
                 }
 
