@@ -93,7 +93,11 @@ namespace SCM.WMS7.Tests.Jobs
             var email = id + "@example.com";
             var owners = new[] { Key("O"), Key("O") };
             await host.Client.Post("EarlyWarningRuleAppService/Create", WarningRule(id, "DAILY"));
-            await Execute("INSERT INTO early_warning_notice_template (NOTICE_TEMPLATE, EMAIL_TITLE, NOTICE_CONTENT) VALUES (@t, 'expiring', 'see file')", ("@t", template));
+            await host.Client.Post("EarlyWarningRuleAppService/CreateNoticeTemplate", new
+            {
+                NOTICE_TEMPLATE_ID = template, NOTICE_TEMPLATE_NAME = "template " + template, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "Expire", EMAIL_TITLE = "expiring", NOTICE_CONTENT = "see file"
+            });
+            Assert.Equal("template " + template, await Scalar("SELECT NOTICE_TEMPLATE_NAME FROM early_warning_notice_template WHERE NOTICE_TEMPLATE = @t AND EMAIL_TITLE = 'expiring'", ("@t", template)));
             await Execute("INSERT INTO early_warning_rule_notice (GUID, EARLY_WARNING_RULE_ID, LINE_ID, NOTICE_EMAIL, NOTICE_FORM, NOTICE_MODE, NOTICE_TEMPLATE) VALUES (@g, @id, 1, @e, 'File', 'Email', @t)",
                 ("@g", Key("NG")), ("@id", id), ("@e", email), ("@t", template));
             foreach (var owner in owners)
@@ -252,13 +256,19 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task L1_task_assign_rule_setting_is_created_and_found()
+        public async Task L1_task_assign_rule_setting_is_created_and_found_with_its_two_lines()
         {
             var id = Key("TA");
             await host.Client.Post("TaskAssignRuleSettingService/Create", new { TASK_ASSIGN_RULE_ID = id, TASK_ASSIGN_RULE_NAME = "assign " + id, TASK_ASSIGN_TYPE = "PK" });
             var rule = await host.Client.Post("TaskAssignRuleSettingService/Get", new { ruleId = id });
             Assert.Equal("PK", (string)rule["TASK_ASSIGN_TYPE"]);
             Assert.Equal("N", (string)rule["IS_ACTIVE"]);
+
+            // Two lines: the assignment mode and order type that the automatic assignment reads back (UserLisenseService).
+            foreach (var (mode, orderType) in new[] { ("3", "PO"), ("4", "SO") })
+                await host.Client.Post("TaskAssignRuleSettingService/CreateDetail", new { TASK_ASSIGN_RULE_ID = id, TASK_ASSIGN_MODE = mode, ORDER_TYPE_SC = orderType, EXECUTE_ZONE = "Z1" });
+            Assert.Equal("4", await Scalar("SELECT TASK_ASSIGN_MODE FROM task_assign_rule_set_detail WHERE TASK_ASSIGN_RULE_ID = @id AND LINE_ID = 2 AND ORDER_TYPE_SC = 'SO' AND EXECUTE_ZONE = 'Z1'", ("@id", id)));
+            Assert.Equal("3", await Scalar("SELECT TASK_ASSIGN_MODE FROM task_assign_rule_set_detail WHERE TASK_ASSIGN_RULE_ID = @id AND LINE_ID = 1", ("@id", id)));
         }
 
         [Fact]

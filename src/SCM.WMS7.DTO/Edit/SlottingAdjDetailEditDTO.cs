@@ -14,5 +14,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string SLOTTING_ADJ_ID { get; set; }
         public string TO_LOC { get; set; }
+        public decimal LINE_ID { get; set; }
+        public int SLOTTING_ADJ_STATUS { get; set; }
     }
 }

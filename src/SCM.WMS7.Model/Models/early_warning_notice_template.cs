@@ -13,5 +13,8 @@ namespace SCM.WMS7.Model.Models
         public string EMAIL_TITLE { get; set; }
         public string NOTICE_CONTENT { get; set; }
         public string NOTICE_TEMPLATE { get; set; }
+        public string EARLY_WARNING_MODULE { get; set; }
+        public string EARLY_WARNING_TYPE { get; set; }
+        public string NOTICE_TEMPLATE_NAME { get; set; }
     }
 }

@@ -19,5 +19,8 @@ namespace SCM.WMS7.Model.Models
         public string SLOTTING_ADJ_ID { get; set; }
         public int SLOTTING_ADJ_STATUS { get; set; }
         public string TO_LOC { get; set; }
+        public string LOC_ABC_SC { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public string SKU_NAME { get; set; }
     }
 }
