@@ -128,6 +128,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // ran; it is rejected so the stock is not moved twice.
                 var move = _repo.Get<inv_move>(p => p.EXTERNAL_MOVE_ID == order.SHIPPING_ORDER_ID);
                 CheckInvMoveHasExists(move);
+                // Unless a caller set another process, every pick line of the order is intercepted with its
+                // picked quantity (InterceptOrderPickGenerateDataProcess, the intercept's own pick process).
+                if (generateProcess == null)
+                {
+                    var interceptPicks = Unity.Resolve<Processor.GenerateShippingPickProcess.InterceptOrderPickGenerateDataProcess>();
+                    interceptPicks.Init(shippingOrderId);
+                    generateProcess = interceptPicks;
+                }
                 var picks = generateProcess.GetProcessData();
                 var pickList = picks.Keys.ToList();
                 // Any shipped quantity aborts the whole intercept before anything is undone.
@@ -244,7 +252,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         .Select(p => p.LINE_ID).Distinct().ToList().Where(p => !lineIds.Contains(p)).ToList();
 
                     moveService.SetInvMoveDetailFilter(p => toLineIds.Contains(p.LINE_ID));
-                    moveService.Allocate(inventoryList);
+                    // The move is part confirmed by now (its first legs), which the New/PartAllocated check of
+                    // Allocate refuses; its second legs are allocated without it.
+                    moveService.Allocate(inventoryList, true);
                     LogSuccess(shippingOrderId, "移动明细从虚拟货位到目标货位分配");
                 }
                 

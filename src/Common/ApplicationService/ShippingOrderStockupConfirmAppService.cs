@@ -559,6 +559,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // Taking the pick lock on this order and SKU prevents two pick generations for the
                 // same order and SKU from running together.
                 pickLock.Lock();
+                // With no generator set by the caller, the order's stock-up lines of the SKU that are not done yet
+                // (New 10, part picked 20 as the stock-up processor's SQL stores it, or PartStockup) are confirmed whole
+                // (DefaultGenerateShippingStockupDetail).
+                if (generateShippingStockup == null)
+                {
+                    int[] uncompletedStockupStatus = { (int)DTO.Enum.ShippingStockupStatus.New, (int)DTO.Enum.ShippingStockupStatus.Part, DTO.Enum.OrderStockupStatus.PartStockup };
+                    var defaultGenerate = new Processor.GenerateShippingStockupProcess.DefaultGenerateShippingStockupDetail();
+                    defaultGenerate.Init(Unity.Resolve<CrudRepositoryBase>().GetByQuery<Model.Models.shipping_stockup_detail>(n =>
+                        n.SHIPPING_ORDER_ID == shippingOrderId && n.SKU_ID == skuId && uncompletedStockupStatus.Contains(n.STOCKUP_STATUS_SC) && n.STOCKUP_QTY > 0));
+                    generateShippingStockup = defaultGenerate;
+                }
                 var stockups = generateShippingStockup.GetProcessData();
                 // The call throws when there are no stockups to pick, before any order data is
                 // loaded.
@@ -589,8 +600,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         null,
                         null,
                         null,
-                        detailFilter: n =>
-                            orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                        // Every live line of the order is read, not only the SKU's: the processors work out the order's
+                        // status and steps from the lines they hold, so a first SKU confirmed alone would otherwise mark
+                        // the whole order picked and its pick step complete.
+                        detailFilter: n => !invalidStatus.Contains(n.ORDER_STATUS_SC)
                     );
 
                     if (!details.Any())
@@ -612,12 +625,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         new ShippingOrderAllocationOptions { IsNotReloadDetail = true, IsRecordAlreadyAllocateInvs = true });
                     InitProcess(pickProcessor, options);
                     UnitOfWorkWrap.ProhibitCommit();
-                    cacheOrder.Register(shippingOrderId, n => orderLineIds.Contains(n.LINE_ID));
+                    cacheOrder.Register(shippingOrderId);
 
                     List<DTO.Query.ShippingPickDetailQueryDTO> pick = null;
                     if (cacheOrder.GetOrder() != null)
                     {
-                        var dets = cacheOrder.GetDetails();
+                        var dets = cacheOrder.GetDetails().Where(n => orderLineIds.Contains(n.LINE_ID)).ToList();
                         pick = stockupProcessor.GeneratePickDetail(dets, stockups, toInvKey, shippingStockupExtra);
                     }
                     // When the order is not registered, pick stays null, and AddRange throws
@@ -720,8 +733,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     null,
                     null,
                     null,
-                    detailFilter: n =>
-                        orderLineIds.Contains(n.LINE_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC)
+                    // Every live line of the order is read (see the single-SKU overload).
+                    detailFilter: n => !invalidStatus.Contains(n.ORDER_STATUS_SC)
                 );
 
                 if (!details.Any())
@@ -743,12 +756,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 InitProcess(pickProcessor, options);
 
                 UnitOfWorkWrap.ProhibitCommit();
-                cacheOrder.Register(shippingOrderId, n => orderLineIds.Contains(n.LINE_ID));
+                cacheOrder.Register(shippingOrderId);
 
                 List<DTO.Query.ShippingPickDetailQueryDTO> pick = null;
                 if (cacheOrder.GetOrder() != null)
                 {
-                    var dets = cacheOrder.GetDetails();
+                    var dets = cacheOrder.GetDetails().Where(n => orderLineIds.Contains(n.LINE_ID)).ToList();
                     var kv = stockUpDic.Select(s => new RepeatKeyValuePair<Model.Models.shipping_stockup_detail, decimal>(s.Key, s.Value)).ToList();
                     pick = stockupProcessor.GeneratePickDetail(dets, kv, toInvKey, extraConditionBuild);
                 }
