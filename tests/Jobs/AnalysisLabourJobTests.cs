@@ -451,5 +451,34 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.DoesNotContain(counts[1], (string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id)));
             Assert.Equal(System.DateTime.Today.AddDays(-7), await Scalar(string.Format(result, "ASSESSMENT_START_TIME"), ("@id", id)));
         }
+
+        [Fact]
+        public async Task A2_a_timeliness_kpi_rules_job_finds_the_late_one_of_two_owners_receipts()
+        {
+            // Two owners' receipts of the last days, not yet fully received (no received totals): one received 48 hours
+            // after it was created, one 5 hours after.
+            var (late, early) = (Key("KR"), Key("KR"));
+            await Execute("INSERT INTO receipt (RECEIPT_ID, OWNER_ID, WH_ID, RECEIPT_TYPE_SC, CREATED_DATE, RECEIPT_DATE) VALUES"
+                + " (@a, @oa, 'T1.W1', 'PO', NOW() - INTERVAL 3 DAY, NOW() - INTERVAL 1 DAY), (@b, @ob, 'T1.W1', 'PO', NOW() - INTERVAL 2 DAY, NOW() - INTERVAL 2 DAY + INTERVAL 5 HOUR)",
+                ("@a", late), ("@oa", Key("O")), ("@b", early), ("@ob", Key("O")));
+            // The rule and its timeliness line in one call (the line is added before the rule is committed).
+            var id = Key("KP");
+            await program.Client.Post("WhKPIRuleAppService/OnKeyCreateAllWhKPIInfo", new
+            {
+                KPI_RULE_ID = id, KPI_RULE_NAME = "kpi " + id, BUSINESS_TYPE = "Receipt", QUERY_TIME_FIELD = "CREATED_DATE", QUERY_CYCLE = "0", QUERY_DAYS = 7m,
+                ASSESSMENT_WAY = "Timeliness", CALCULATION_WAY = "Order", TIMER_ID = "EVERY2S", IS_ACTIVE = "Y", PASSING_BENCHMARK_VAL = 50m, PASSING_BENCHMARK_OPTIONS = "GreaterOrEqual",
+                TIME_EFFECTIVENESS_LIST = new[] { new { BENCHMARK_TYPE = "Hour", BENCHMARK_VALUE = 24, CALCULATION_START_FIELD = "CREATED_DATE", CALCULATION_END_FIELD = "RECEIPT_DATE" } }
+            });
+            Assert.Equal("Hour", await Scalar("SELECT BENCHMARK_TYPE FROM wh_kpi_rule_time_effectiveness WHERE KPI_RULE_ID = @id AND LINE_ID = 1 AND BENCHMARK_VALUE = 24", ("@id", id)));
+            const string result = "SELECT {0} FROM wh_kpi_assessment_result WHERE KPI_RULE_ID = @id LIMIT 1";
+            for (var i = 0; i < 50 && await Scalar(string.Format(result, "GUID"), ("@id", id)) == null; i++)
+                await Task.Delay(200);
+            // Other receipts of the week may be assessed too; of these two, the late one alone is abnormal.
+            Assert.True((decimal)await Scalar(string.Format(result, "ASSESSMENTS_UNQUALIFIED_COUNT"), ("@id", id)) >= 1m);
+            var abnormal = ((string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id))).Split(',');
+            Assert.Contains(late, abnormal);
+            Assert.DoesNotContain(early, abnormal);
+            Assert.Equal("Timeliness", await Scalar(string.Format(result, "ASSESSMENT_WAY"), ("@id", id)));
+        }
     }
 }

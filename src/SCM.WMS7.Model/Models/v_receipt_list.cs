@@ -70,9 +70,9 @@ namespace SCM.WMS7.Model.Models
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SRC_PORT { get; set; }
-        public decimal TOTAL_EXPECTED_QTY { get; set; }
-        public decimal TOTAL_RECEIVED_QTY { get; set; }
-        public decimal TOTAL_REJECTED_QTY { get; set; }
+        public decimal? TOTAL_EXPECTED_QTY { get; set; }
+        public decimal? TOTAL_RECEIVED_QTY { get; set; }
+        public decimal? TOTAL_REJECTED_QTY { get; set; }
         public string TRAILER_OWNER { get; set; }
         public string TRANSPORT_MODE_GID { get; set; }
         public string TRANSPORT_MODE_ID { get; set; }

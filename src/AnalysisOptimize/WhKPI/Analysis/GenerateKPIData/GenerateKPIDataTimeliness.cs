@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.WhKPI.Analysis.GenerateKPIData
             if (qualityDate == null)
                 return null;
             var calculate = timelinessFactory.Create(timelinessDetail.BENCHMARK_TYPE);
-            return calculate.GetValue(qualityDate.Value, today.Value);
+            return calculate.GetValue(today.Value, qualityDate.Value);
         }
 
         private DateTime? GetDate(IWhKPIData order, string dateField)

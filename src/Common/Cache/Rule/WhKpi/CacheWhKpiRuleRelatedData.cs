@@ -68,11 +68,20 @@ namespace SCM.WMS7.Service.Common.Cache.Rule.WhKpi
             // data. A rule absent from the batch gets null lists, and the getters then load them
             // lazily.
             base.Register(ruleId);
-            SetData(rules?.FirstOrDefault(n => n.KPI_RULE_ID == ruleId),
+            SetData(rules?.FirstOrDefault(n => n.KPI_RULE_ID == ruleId) ?? order,
                 allDeductPoint == null || !allDeductPoint.ContainsKey(ruleId) ? null : allDeductPoint[ruleId],
                 allTimeEffectiveness == null || !allTimeEffectiveness.ContainsKey(ruleId) ? null : allTimeEffectiveness[ruleId]
                 );
         }
 
+        /// <summary>
+        /// A rule created in this unit of work and not yet committed (the one-key create adds its lines before the commit)
+        /// is taken from the unit of work's pending inserts; any other rule is loaded when first read.
+        /// </summary>
+        protected override void Reset()
+        {
+            base.Reset();
+            order = unitOfWorkWrap.Get<wh_kpi_rule>(n => n.KPI_RULE_ID == RuleId);
+        }
     }
 }
