@@ -21,12 +21,13 @@ namespace SCM.WMS7.Service.Common
 
         /// <summary>
         /// The stock-up line as a row of the v_shipping_stockup_assign_task view: its order, line,
-        /// SKU, location and designation, with the zone of the location and the area of that zone.
+        /// SKU, location and designation, with the zone and usage of the location and the area of that zone.
         /// </summary>
         public static v_shipping_stockup_assign_task ToAssignTaskRuleVO(this shipping_stockup_detail stockup, IWmsWorkContext unity)
         {
             var locationData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
-            var zoneId = string.IsNullOrEmpty(stockup.LOC) ? null : locationData.GetLocation(stockup.LOC)?.ZONE_ID;
+            var location = string.IsNullOrEmpty(stockup.LOC) ? null : locationData.GetLocation(stockup.LOC);
+            var zoneId = location?.ZONE_ID;
             return new v_shipping_stockup_assign_task
             {
                 SHIPPING_ORDER_ID = stockup.SHIPPING_ORDER_ID,
@@ -38,7 +39,9 @@ namespace SCM.WMS7.Service.Common
                 ZONE_ID = zoneId,
                 AREA_ID = locationData.GetAreaIdByZoneId(zoneId),
                 IS_DESIGNATE = stockup.IS_DESIGNATE,
-                DESIGNATE_BY = stockup.DESIGNATE_BY
+                DESIGNATE_BY = stockup.DESIGNATE_BY,
+                STOCKUP_STATUS_SC = stockup.STOCKUP_STATUS_SC,
+                LOC_USAGE_SC = location?.LOC_USAGE_SC
             };
         }
     }

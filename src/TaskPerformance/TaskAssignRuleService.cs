@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service.TaskPerformance
         }
 
         /// <summary>
-        /// Location filter rows of the rule, loaded once and cached until Reset; an empty list
+        /// Location filter rows of the rule (of either Init), loaded once and cached until Reset; an empty list
         /// means RuleFilter adds no condition.
         /// </summary>
         public List<task_assign_rule_filter> LocFilters
@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service.TaskPerformance
             {
                 if (ruleLocFilters == null)
                 {
-                    ruleLocFilters = _crud.GetByQuery<task_assign_rule_filter>(n => n.TASK_ASSIGN_RULE_ID == rule.TASK_ASSIGN_RULE_ID);
+                    ruleLocFilters = _crud.GetByQuery<task_assign_rule_filter>(n => n.TASK_ASSIGN_RULE_ID == taskAssignRuleId);
                 }
                 return ruleLocFilters;
             }
@@ -735,6 +735,12 @@ namespace SCM.WMS7.Service.TaskPerformance
                     return nameof(v_shipping_stockup_assign_task.SHIPPING_ORDER_ID);
                 case TaskAssignMode.ByWaveId:
                     return nameof(v_shipping_pick_assign_task.WAVE_ID);
+                // The automatic assignment's modes (UserLisenseService.AutoAssignOrderStockupTask) count the tasks a user
+                // holds by the groups it hands out: the order's, or the wave's.
+                case TaskAssignMode.Order:
+                    return nameof(v_shipping_stockup_assign_task.SHIPPING_ORDER_ID);
+                case TaskAssignMode.Wave:
+                    return nameof(v_shipping_stockup_assign_task.WAVE_ID);
                 default:
                     return null;
             }
@@ -933,9 +939,9 @@ namespace SCM.WMS7.Service.TaskPerformance
         public bool IsDirectAssign { get { return assignStockupTasks != null; } }
 
         /// <summary>
-        /// 包含授权仓库区域
+        /// 包含授权仓库区域 (the default options' when none were set, as InitByOption takes them)
         /// </summary>
-        public bool IsIncludeAuthUserArea { get { return options.IsIncludeAuthUserArea.GetValueOrDefault(); } }
+        public bool IsIncludeAuthUserArea { get { return (options ?? defaultOptions).IsIncludeAuthUserArea.GetValueOrDefault(); } }
 
         /// <summary>
         /// 检查任务最大请求数。

@@ -267,12 +267,12 @@ namespace SCM.WMS7.Service.TaskPerformance
                                 }
                                 if (results.Count == 1)
                                 {
-                                    taskAssignRuleService.AssignTask(TaskAssignOrderType.OrderStockup.Ordinal().ToString());
+                                    taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                                     isAssigned = true;
                                 }
                                 else 
                                 {
-                                    var userHaveTasks = taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.OrderStockup.Ordinal().ToString(), p);
+                                    var userHaveTasks = taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.StockUp.Ordinal().ToString(), p);
                                     // Strict less-than means ties go to the earlier rule in
                                     // sequence order.
                                     if (userHaveTasks < minUserAssign)
@@ -296,10 +296,10 @@ namespace SCM.WMS7.Service.TaskPerformance
                                 {
                                     continue;
                                 }
-                                if (taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.OrderStockup.Ordinal().ToString(), p) 
+                                if (taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.StockUp.Ordinal().ToString(), p) 
                                     < result.TASK_ASSIGN_NUMBER.GetValueOrDefault())
                                 {
-                                    taskAssignRuleService.AssignTask(TaskAssignOrderType.OrderStockup.Ordinal().ToString());
+                                    taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                                     isAssigned = true;
                                 }
                                 else if (IsIncludeAllWarehouseTask)
@@ -336,7 +336,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                     {
                         taskAssignRuleService.SetStockupsTask(groupStockup.ToList());
                         taskAssignRuleService.SetUserId(minUserAssignId);
-                        taskAssignRuleService.AssignTask(TaskAssignOrderType.OrderStockup.Ordinal().ToString());
+                        taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                     }
                 }
             }

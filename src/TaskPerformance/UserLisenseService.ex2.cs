@@ -289,12 +289,12 @@ namespace SCM.WMS7.Service.TaskPerformance
                         // assigned without counting.
                         if (item.Item2.Count == 1)
                         {
-                            taskAssignRuleService.AssignTask(TaskAssignOrderType.OrderStockup.Ordinal().ToString());
+                            taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                             break;
                         }
                         else
                         {
-                            var taskCount = taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.OrderStockup.Ordinal().ToString(), additionalFilter);
+                            var taskCount = taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.StockUp.Ordinal().ToString(), additionalFilter);
                             if (taskCount < minTaskCount)
                             {
                                 minTaskCount = taskCount;
@@ -311,9 +311,9 @@ namespace SCM.WMS7.Service.TaskPerformance
                         {
                             // A null TASK_ASSIGN_NUMBER reads as 0. The first candidate still
                             // under its limit gets the whole group, and the loop stops there.
-                            if (taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.OrderStockup.Ordinal().ToString(), additionalFilter) < lisenceRuleData.Key.TASK_ASSIGN_NUMBER.GetValueOrDefault())
+                            if (taskAssignRuleService.GetAlreadyTaskCount(TaskAssignOrderType.StockUp.Ordinal().ToString(), additionalFilter) < lisenceRuleData.Key.TASK_ASSIGN_NUMBER.GetValueOrDefault())
                             {
-                                taskAssignRuleService.AssignTask(TaskAssignOrderType.OrderStockup.Ordinal().ToString());
+                                taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                                 break;
                             }
                             else
@@ -335,7 +335,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                 if (orderAssignStrategy == TaskAssignStrategy.TaskEvenly && !string.IsNullOrEmpty(minTaskCountUserId))
                 {
                     taskAssignRuleService.SetUserId(minTaskCountUserId);
-                    taskAssignRuleService.AssignTask(TaskAssignOrderType.OrderStockup.Ordinal().ToString());
+                    taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                 }
             }
 

@@ -272,6 +272,39 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task L1_the_automatic_assignment_hands_two_orders_stock_up_lines_to_two_licensed_users_one_order_each()
+        {
+            // Two users licensed for picking, each by an automatic rule over one zone: orders as groups, tasks evenly,
+            // one open order at a time; the first user comes first.
+            var (zone, loc) = (Key("Z"), Key("L"));
+            await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
+            await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
+            var users = new[] { Key("U"), Key("U") };
+            for (var i = 0; i < users.Length; i++)
+            {
+                var rule = Key("TR");
+                await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
+                await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE)"
+                    + " VALUES (@r, 1, 'PK', '0', 'Y', '4', '1', 1, @z, 'Y')", ("@r", rule), ("@z", zone));
+                await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
+                await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
+            }
+            // Two orders' open stock-up lines (two owners' SKUs) on the zone's location.
+            var orders = new[] { (order: Key("SO"), owner: Key("O"), sku: "S1"), (order: Key("SO"), owner: Key("O"), sku: "S2") };
+            foreach (var line in orders)
+                await Execute("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, LOC, STOCKUP_STATUS_SC) VALUES (@o, 1, @w, @s, @l, 10)",
+                    ("@o", line.order), ("@w", line.owner), ("@s", line.sku), ("@l", loc));
+
+            await host.Client.Post("ShippingStockupService/AutoAssignOrderStockupTask", new
+            {
+                stockupDetails = orders.Select(line => new { SHIPPING_ORDER_ID = line.order, LINE_ID = 1m, OWNER_ID = line.owner, SKU_ID = line.sku, LOC = loc, STOCKUP_STATUS_SC = 10 })
+            });
+            for (var i = 0; i < orders.Length; i++)
+                Assert.Equal(users[i], await Scalar("SELECT DESIGNATE_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @o AND LINE_ID = 1 AND IS_DESIGNATE = 'Y' AND SKU_ID = @s",
+                    ("@o", orders[i].order), ("@s", orders[i].sku)));
+        }
+
+        [Fact]
         public async Task L2_a_labour_task_starts_at_once_keeps_its_worker_from_a_second_one_and_is_ended()
         {
             var user = Key("LU");

@@ -4,6 +4,5 @@ namespace SCM.WMS7.DTO.Enum
     {
         Picking,
         StockUp,
-        OrderStockup,
     }
 }

@@ -29,5 +29,8 @@ namespace SCM.WMS7.Model.Models
         public string TASK_ASSIGN_TYPE { get; set; }
         public string TASK_GET_MODE { get; set; }
         public string ZONE_ID { get; set; }
+        public string TASK_ASSIGN_STRATEGY { get; set; }
+        public string IS_AUTO_LOC_CONVERGE { get; set; }
+        public string IS_FILTER_LOC_CONVERGE_STATUS { get; set; }
     }
 }

@@ -20,5 +20,9 @@ namespace SCM.WMS7.Model.Models
         public string ZONE_ID { get; set; }
         public string IS_DESIGNATE { get; set; }
         public string DESIGNATE_BY { get; set; }
+        public int STOCKUP_STATUS_SC { get; set; }
+        public string LOC_USAGE_SC { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public string CUSTOMER_TYPE_PSC { get; set; }
     }
 }

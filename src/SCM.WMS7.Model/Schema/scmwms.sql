@@ -12287,6 +12287,9 @@ CREATE TABLE IF NOT EXISTS `task_assign_rule_detail` (
   `TASK_ASSIGN_TYPE` varchar(64) NULL,
   `TASK_GET_MODE` varchar(255) NULL,
   `ZONE_ID` varchar(64) NULL,
+  `TASK_ASSIGN_STRATEGY` varchar(64) NULL,
+  `IS_AUTO_LOC_CONVERGE` varchar(64) NULL,
+  `IS_FILTER_LOC_CONVERGE_STATUS` varchar(64) NULL,
   PRIMARY KEY (`TASK_ASSIGN_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -15217,7 +15220,7 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
   FROM `shipping_pick_detail` t0;
 
 CREATE OR REPLACE VIEW `v_shipping_stockup_assign_task` AS
-SELECT CAST(NULL AS CHAR(255)) AS `AREA_ID`,
+SELECT t2.`AREA_ID` AS `AREA_ID`,
        t0.`LINE_ID` AS `LINE_ID`,
        t0.`LOC` AS `LOC`,
        t0.`OWNER_ID` AS `OWNER_ID`,
@@ -15226,9 +15229,16 @@ SELECT CAST(NULL AS CHAR(255)) AS `AREA_ID`,
        t0.`WAVE_ID` AS `WAVE_ID`,
        t1.`ZONE_ID` AS `ZONE_ID`,
        t0.`IS_DESIGNATE` AS `IS_DESIGNATE`,
-       t0.`DESIGNATE_BY` AS `DESIGNATE_BY`
+       t0.`DESIGNATE_BY` AS `DESIGNATE_BY`,
+       t0.`STOCKUP_STATUS_SC` AS `STOCKUP_STATUS_SC`,
+       t1.`LOC_USAGE_SC` AS `LOC_USAGE_SC`,
+       t3.`ORDER_TYPE_SC` AS `ORDER_TYPE_SC`,
+       t4.`CUSTOMER_TYPE_PSC` AS `CUSTOMER_TYPE_PSC`
   FROM `shipping_stockup_detail` t0
-  LEFT JOIN `lot_attribute` t1 ON t1.`LOT` = t0.`LOT`;
+  LEFT JOIN `location` t1 ON t1.`LOC` = t0.`LOC`
+  LEFT JOIN `zone` t2 ON t2.`ZONE_ID` = t1.`ZONE_ID`
+  LEFT JOIN `shipping_order` t3 ON t3.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
+  LEFT JOIN `customer` t4 ON t4.`CUSTOMER_ID` = t3.`CUSTOMER_ID`;
 
 CREATE OR REPLACE VIEW `v_shipping_stockup_detail` AS
 SELECT t0.`CUSTOMER_ID` AS `CUSTOMER_ID`,
