@@ -460,6 +460,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task A1_the_rules_job_stores_the_stock_of_a_traded_sku_below_its_safety_threshold_and_not_the_other()
+        {
+            var owner = Key("O");
+            var skus = new[] { (Key("S"), 3m), (Key("S"), 20m) };
+            var id = Key("EW");
+            await program.Client.Post("EarlyWarningRuleAppService/Create", new { EARLY_WARNING_RULE_ID = id, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "SkuSafeInv", TIMER_ID = "EVERY2S", IS_ACTIVE = "Y", OWNER_ID = owner });
+            await program.Client.Post("EarlyWarningRuleAppService/CreateDetail", new { EARLY_WARNING_RULE_ID = id, COMPARE_FIELD = "INV_QTY", THRESHOLD_OPERATION = "Less", THRESHOLD_BEGIN_VALUE = "10", SUMMARY_DIMENSION = "Sku" });
+            Assert.Equal("INV_QTY", await Scalar("SELECT COMPARE_FIELD FROM early_warning_rule_detail WHERE EARLY_WARNING_RULE_ID = @id AND THRESHOLD_BEGIN_VALUE = '10' AND SUMMARY_DIMENSION = 'Sku'", ("@id", id)));
+
+            // The rule's job (every two seconds) looks at the SKUs whose stock moved since its last run: two SKUs' stock
+            // comes after the rule.
+            await Execute("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, 'T1.W1', 'Y')", ("@o", owner));
+            foreach (var (sku, qty) in skus)
+            {
+                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0)", ("@o", owner), ("@s", sku));
+                await Execute("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, LOT_ATTR28, LOT_ATTR29, LOT_ATTR30, WH_ID, CREATED_DATE)"
+                    + " VALUES (@l, @l, 'L1', '*', '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 0, 0, 0, 'T1.W1', NOW())", ("@l", Key("LOT")), ("@o", owner), ("@s", sku), ("@q", qty));
+            }
+            await Execute("INSERT INTO inv_trans (TRANS_ID, OWNER_ID, SKU_ID, TRANS_DATE) VALUES (@t1, @o, @s1, NOW()), (@t2, @o, @s2, NOW())",
+                ("@t1", Key("T")), ("@t2", Key("T")), ("@o", owner), ("@s1", skus[0].Item1), ("@s2", skus[1].Item1));
+
+            const string below = "SELECT INV_QTY FROM early_warning_result_inv WHERE EARLY_WARNING_RULE_ID = @id AND OWNER_ID = @o AND SKU_ID = @s";
+            for (var i = 0; i < 50 && await Scalar(below, ("@id", id), ("@o", owner), ("@s", skus[0].Item1)) == null; i++)
+                await Task.Delay(200);
+            Assert.Equal(3m, await Scalar(below, ("@id", id), ("@o", owner), ("@s", skus[0].Item1)));
+            Assert.Equal(0L, await Scalar("SELECT COUNT(*) FROM early_warning_result_inv WHERE EARLY_WARNING_RULE_ID = @id AND SKU_ID = @s", ("@id", id), ("@s", skus[1].Item1)));
+        }
+
+        [Fact]
         public async Task A2_a_kpi_rules_job_assesses_the_sku_count_accuracy_of_the_last_days_counts()
         {
             // Two counts of the last week: three counted SKUs, one of them with a difference.
