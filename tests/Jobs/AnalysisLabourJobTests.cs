@@ -93,7 +93,11 @@ namespace SCM.WMS7.Tests.Jobs
             var email = id + "@example.com";
             var owners = new[] { Key("O"), Key("O") };
             await host.Client.Post("EarlyWarningRuleAppService/Create", WarningRule(id, "DAILY"));
-            await Execute("INSERT INTO early_warning_notice_template (NOTICE_TEMPLATE, EMAIL_TITLE, NOTICE_CONTENT) VALUES (@t, 'expiring', 'see file')", ("@t", template));
+            await host.Client.Post("EarlyWarningRuleAppService/CreateNoticeTemplate", new
+            {
+                NOTICE_TEMPLATE_ID = template, NOTICE_TEMPLATE_NAME = "template " + template, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "Expire", EMAIL_TITLE = "expiring", NOTICE_CONTENT = "see file"
+            });
+            Assert.Equal("template " + template, await Scalar("SELECT NOTICE_TEMPLATE_NAME FROM early_warning_notice_template WHERE NOTICE_TEMPLATE = @t AND EMAIL_TITLE = 'expiring'", ("@t", template)));
             await Execute("INSERT INTO early_warning_rule_notice (GUID, EARLY_WARNING_RULE_ID, LINE_ID, NOTICE_EMAIL, NOTICE_FORM, NOTICE_MODE, NOTICE_TEMPLATE) VALUES (@g, @id, 1, @e, 'File', 'Email', @t)",
                 ("@g", Key("NG")), ("@id", id), ("@e", email), ("@t", template));
             foreach (var owner in owners)
@@ -252,13 +256,52 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task L1_task_assign_rule_setting_is_created_and_found()
+        public async Task L1_task_assign_rule_setting_is_created_and_found_with_its_two_lines()
         {
             var id = Key("TA");
             await host.Client.Post("TaskAssignRuleSettingService/Create", new { TASK_ASSIGN_RULE_ID = id, TASK_ASSIGN_RULE_NAME = "assign " + id, TASK_ASSIGN_TYPE = "PK" });
             var rule = await host.Client.Post("TaskAssignRuleSettingService/Get", new { ruleId = id });
             Assert.Equal("PK", (string)rule["TASK_ASSIGN_TYPE"]);
             Assert.Equal("N", (string)rule["IS_ACTIVE"]);
+
+            // Two lines: the assignment mode and order type that the automatic assignment reads back (UserLisenseService).
+            foreach (var (mode, orderType) in new[] { ("3", "PO"), ("4", "SO") })
+                await host.Client.Post("TaskAssignRuleSettingService/CreateDetail", new { TASK_ASSIGN_RULE_ID = id, TASK_ASSIGN_MODE = mode, ORDER_TYPE_SC = orderType, EXECUTE_ZONE = "Z1" });
+            Assert.Equal("4", await Scalar("SELECT TASK_ASSIGN_MODE FROM task_assign_rule_set_detail WHERE TASK_ASSIGN_RULE_ID = @id AND LINE_ID = 2 AND ORDER_TYPE_SC = 'SO' AND EXECUTE_ZONE = 'Z1'", ("@id", id)));
+            Assert.Equal("3", await Scalar("SELECT TASK_ASSIGN_MODE FROM task_assign_rule_set_detail WHERE TASK_ASSIGN_RULE_ID = @id AND LINE_ID = 1", ("@id", id)));
+        }
+
+        [Fact]
+        public async Task L1_the_automatic_assignment_hands_two_orders_stock_up_lines_to_two_licensed_users_one_order_each()
+        {
+            // Two users licensed for picking, each by an automatic rule over one zone: orders as groups, tasks evenly,
+            // one open order at a time; the first user comes first.
+            var (zone, loc) = (Key("Z"), Key("L"));
+            await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
+            await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
+            var users = new[] { Key("U"), Key("U") };
+            for (var i = 0; i < users.Length; i++)
+            {
+                var rule = Key("TR");
+                await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
+                await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE)"
+                    + " VALUES (@r, 1, 'PK', '0', 'Y', '4', '1', 1, @z, 'Y')", ("@r", rule), ("@z", zone));
+                await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
+                await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
+            }
+            // Two orders' open stock-up lines (two owners' SKUs) on the zone's location.
+            var orders = new[] { (order: Key("SO"), owner: Key("O"), sku: "S1"), (order: Key("SO"), owner: Key("O"), sku: "S2") };
+            foreach (var line in orders)
+                await Execute("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, LOC, STOCKUP_STATUS_SC) VALUES (@o, 1, @w, @s, @l, 10)",
+                    ("@o", line.order), ("@w", line.owner), ("@s", line.sku), ("@l", loc));
+
+            await host.Client.Post("ShippingStockupService/AutoAssignOrderStockupTask", new
+            {
+                stockupDetails = orders.Select(line => new { SHIPPING_ORDER_ID = line.order, LINE_ID = 1m, OWNER_ID = line.owner, SKU_ID = line.sku, LOC = loc, STOCKUP_STATUS_SC = 10 })
+            });
+            for (var i = 0; i < orders.Length; i++)
+                Assert.Equal(users[i], await Scalar("SELECT DESIGNATE_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @o AND LINE_ID = 1 AND IS_DESIGNATE = 'Y' AND SKU_ID = @s",
+                    ("@o", orders[i].order), ("@s", orders[i].sku)));
         }
 
         [Fact]
@@ -417,6 +460,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task A1_the_rules_job_stores_the_stock_of_a_traded_sku_below_its_safety_threshold_and_not_the_other()
+        {
+            var owner = Key("O");
+            var skus = new[] { (Key("S"), 3m), (Key("S"), 20m) };
+            var id = Key("EW");
+            await program.Client.Post("EarlyWarningRuleAppService/Create", new { EARLY_WARNING_RULE_ID = id, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "SkuSafeInv", TIMER_ID = "EVERY2S", IS_ACTIVE = "Y", OWNER_ID = owner });
+            await program.Client.Post("EarlyWarningRuleAppService/CreateDetail", new { EARLY_WARNING_RULE_ID = id, COMPARE_FIELD = "INV_QTY", THRESHOLD_OPERATION = "Less", THRESHOLD_BEGIN_VALUE = "10", SUMMARY_DIMENSION = "Sku" });
+            Assert.Equal("INV_QTY", await Scalar("SELECT COMPARE_FIELD FROM early_warning_rule_detail WHERE EARLY_WARNING_RULE_ID = @id AND THRESHOLD_BEGIN_VALUE = '10' AND SUMMARY_DIMENSION = 'Sku'", ("@id", id)));
+
+            // The rule's job (every two seconds) looks at the SKUs whose stock moved since its last run: two SKUs' stock
+            // comes after the rule.
+            await Execute("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, 'T1.W1', 'Y')", ("@o", owner));
+            foreach (var (sku, qty) in skus)
+            {
+                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0)", ("@o", owner), ("@s", sku));
+                await Execute("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, LOT_ATTR28, LOT_ATTR29, LOT_ATTR30, WH_ID, CREATED_DATE)"
+                    + " VALUES (@l, @l, 'L1', '*', '*', @o, @o, @s, @q, 0, 0, 0, 0, 0, 0, 0, 'OK', 0, 0, 0, 'T1.W1', NOW())", ("@l", Key("LOT")), ("@o", owner), ("@s", sku), ("@q", qty));
+            }
+            await Execute("INSERT INTO inv_trans (TRANS_ID, OWNER_ID, SKU_ID, TRANS_DATE) VALUES (@t1, @o, @s1, NOW()), (@t2, @o, @s2, NOW())",
+                ("@t1", Key("T")), ("@t2", Key("T")), ("@o", owner), ("@s1", skus[0].Item1), ("@s2", skus[1].Item1));
+
+            const string below = "SELECT INV_QTY FROM early_warning_result_inv WHERE EARLY_WARNING_RULE_ID = @id AND OWNER_ID = @o AND SKU_ID = @s";
+            for (var i = 0; i < 50 && await Scalar(below, ("@id", id), ("@o", owner), ("@s", skus[0].Item1)) == null; i++)
+                await Task.Delay(200);
+            Assert.Equal(3m, await Scalar(below, ("@id", id), ("@o", owner), ("@s", skus[0].Item1)));
+            Assert.Equal(0L, await Scalar("SELECT COUNT(*) FROM early_warning_result_inv WHERE EARLY_WARNING_RULE_ID = @id AND SKU_ID = @s", ("@id", id), ("@s", skus[1].Item1)));
+        }
+
+        [Fact]
         public async Task A2_a_kpi_rules_job_assesses_the_sku_count_accuracy_of_the_last_days_counts()
         {
             // Two counts of the last week: three counted SKUs, one of them with a difference.
@@ -440,6 +512,35 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains(counts[0], (string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id)));
             Assert.DoesNotContain(counts[1], (string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id)));
             Assert.Equal(System.DateTime.Today.AddDays(-7), await Scalar(string.Format(result, "ASSESSMENT_START_TIME"), ("@id", id)));
+        }
+
+        [Fact]
+        public async Task A2_a_timeliness_kpi_rules_job_finds_the_late_one_of_two_owners_receipts()
+        {
+            // Two owners' receipts of the last days, not yet fully received (no received totals): one received 48 hours
+            // after it was created, one 5 hours after.
+            var (late, early) = (Key("KR"), Key("KR"));
+            await Execute("INSERT INTO receipt (RECEIPT_ID, OWNER_ID, WH_ID, RECEIPT_TYPE_SC, CREATED_DATE, RECEIPT_DATE) VALUES"
+                + " (@a, @oa, 'T1.W1', 'PO', NOW() - INTERVAL 3 DAY, NOW() - INTERVAL 1 DAY), (@b, @ob, 'T1.W1', 'PO', NOW() - INTERVAL 2 DAY, NOW() - INTERVAL 2 DAY + INTERVAL 5 HOUR)",
+                ("@a", late), ("@oa", Key("O")), ("@b", early), ("@ob", Key("O")));
+            // The rule and its timeliness line in one call (the line is added before the rule is committed).
+            var id = Key("KP");
+            await program.Client.Post("WhKPIRuleAppService/OnKeyCreateAllWhKPIInfo", new
+            {
+                KPI_RULE_ID = id, KPI_RULE_NAME = "kpi " + id, BUSINESS_TYPE = "Receipt", QUERY_TIME_FIELD = "CREATED_DATE", QUERY_CYCLE = "0", QUERY_DAYS = 7m,
+                ASSESSMENT_WAY = "Timeliness", CALCULATION_WAY = "Order", TIMER_ID = "EVERY2S", IS_ACTIVE = "Y", PASSING_BENCHMARK_VAL = 50m, PASSING_BENCHMARK_OPTIONS = "GreaterOrEqual",
+                TIME_EFFECTIVENESS_LIST = new[] { new { BENCHMARK_TYPE = "Hour", BENCHMARK_VALUE = 24, CALCULATION_START_FIELD = "CREATED_DATE", CALCULATION_END_FIELD = "RECEIPT_DATE" } }
+            });
+            Assert.Equal("Hour", await Scalar("SELECT BENCHMARK_TYPE FROM wh_kpi_rule_time_effectiveness WHERE KPI_RULE_ID = @id AND LINE_ID = 1 AND BENCHMARK_VALUE = 24", ("@id", id)));
+            const string result = "SELECT {0} FROM wh_kpi_assessment_result WHERE KPI_RULE_ID = @id LIMIT 1";
+            for (var i = 0; i < 50 && await Scalar(string.Format(result, "GUID"), ("@id", id)) == null; i++)
+                await Task.Delay(200);
+            // Other receipts of the week may be assessed too; of these two, the late one alone is abnormal.
+            Assert.True((decimal)await Scalar(string.Format(result, "ASSESSMENTS_UNQUALIFIED_COUNT"), ("@id", id)) >= 1m);
+            var abnormal = ((string)await Scalar(string.Format(result, "ABNORMAL_ORDER_ID"), ("@id", id))).Split(',');
+            Assert.Contains(late, abnormal);
+            Assert.DoesNotContain(early, abnormal);
+            Assert.Equal("Timeliness", await Scalar(string.Format(result, "ASSESSMENT_WAY"), ("@id", id)));
         }
     }
 }
