@@ -248,6 +248,8 @@ namespace SCM.WMS7.Service.Common
 				// instead of querying once per pick line.
 				var shipping_order = shippingRelatedData == null
 					? shippingOrderRepository.GetByID(shippingPickModel.SHIPPING_ORDER_ID)
+						// an order created in this run whose commit is held back is still among the unit of work's inserts
+						?? unitOfWorkWrap?.Get<shipping_order>(n => n.SHIPPING_ORDER_ID == shippingPickModel.SHIPPING_ORDER_ID)
 					: shippingRelatedData.GetOrder();
 				
 				// When ids is given it must hold at least two entries: ids[0] goes to PickSub and

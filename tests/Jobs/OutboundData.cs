@@ -206,7 +206,7 @@ namespace SCM.WMS7.Tests.Jobs
         {
             await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-50'), @o, 50, 36, 'T1.W1');" +
                        "UPDATE owner_op_setting SET IS_LOADING = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner));
-            foreach (var (type, code) in new[] { ("LoadMode", "20"), ("OrderStatus", "50"), ("ExecuteOpStep", "50"), ("LoadStatus", "10"), ("LoadStatus", "85"), ("LoadStatus", "90"), ("LoadStatus", "60") })
+            foreach (var (type, code) in new[] { ("LoadMode", "20"), ("OrderStatus", "50"), ("ExecuteOpStep", "50"), ("LoadStatus", "10"), ("LoadStatus", "25"), ("LoadStatus", "30"), ("LoadStatus", "50") })
                 Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
             InboundData.NumberRule("LOAD_ORDER", "LD");
         }

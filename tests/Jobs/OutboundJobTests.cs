@@ -165,13 +165,13 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[0] })));
             Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[1] })));
 
-            // Both lines loaded in full: the load is loading (85) until it is completed (90).
+            // Both lines loaded in full: the load is part loaded (25) until it is completed (30).
             Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(LOAD_QTY) FROM load_order_detail WHERE LOAD_ID = @load", new { load })));
             Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_LOAD_QTY FROM load_order WHERE LOAD_ID = @load", new { load })));
-            Assert.Equal("85", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
-            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "90" }))["IS_OK"]);
-            Assert.Equal("90", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
-            Assert.NotNull(InboundData.Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 90", new { load }));
+            Assert.Equal("25", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "30" }))["IS_OK"]);
+            Assert.Equal("30", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
+            Assert.NotNull(InboundData.Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 30", new { load }));
         }
 
         [Fact]

@@ -807,7 +807,8 @@ namespace SCM.WMS7.Service.Common.Processor
         /// <summary>The OMS status message of order (see OutboundProcessor.SendOMSStatusMessage).</summary>
         protected void SendOMSStatusMessage(shipping_order order)
         {
-            OutboundProcessor.SendOMSStatusMessage(_unity, order, _isForward);
+            // The current work context: in SendMessage's ScopedTask it is the task's own scope, not the request's.
+            OutboundProcessor.SendOMSStatusMessage(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>(), order, _isForward);
         }
 
         private void Commit(bool forceCommit = false)

@@ -790,6 +790,8 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             if (IsUsedNewUpdateOrder)
             {
+                // The step manager learns this order's steps first, as OutboundProcessor.SetProcessData does for its own.
+                processStepManager.Register(Step, AllProcess.Select(n => new ProcessStatusList { Descr = n.EXECUTE_OPSTEP_DESCR, Status = n.EXECUTE_OPSTEP_SC, SeqNo = n.SEQ_NO ?? 0 }).ToList());
                 UpdateOrderStatus2();
             }
             else

@@ -539,7 +539,8 @@ namespace SCM.WMS7.Service.Common.Processor
             ResetOrder();
             if (order == null)
             {
-                _order = _wmsRepository.GetByID<shipping_order>(shippingOrderId);
+                // An order created in this run whose commit is held back is still among the unit of work's inserts.
+                _order = _wmsRepository.GetByID<shipping_order>(shippingOrderId) ?? _unitOfWorkWrap.Get<shipping_order>(n => n.SHIPPING_ORDER_ID == shippingOrderId);
             }
             else { _order = order; }
             _isUpdateOrder = isUpdateOrder;
@@ -1236,7 +1237,8 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             if (SendOmsMessage)
             {
-                SendOMSStatusMessage(_context, order, IsForward);
+                // The current work context: in SendMessage's ScopedTask it is the task's own scope.
+                SendOMSStatusMessage(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>(), order, IsForward);
             }
         }
 

@@ -1327,7 +1327,9 @@ namespace SCM.WMS7.Service.Common.Processor
         /// </summary>
         private void SendInventoryHistoryMessage(shipping_order order)
         {
-            var repo = _context.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            // The repository of the current work context: SendMessage runs this in a ScopedTask, whose own scope it is (the
+            // request's context goes on with the request on another thread).
+            var repo = Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>().Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
             var orderId = order.SHIPPING_ORDER_ID;
             if (!IsForward)
             {
