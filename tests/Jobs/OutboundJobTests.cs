@@ -310,6 +310,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O8_a_batch_pick_of_two_lines_in_the_new_status_update_picks_both_and_the_order_is_picked()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 6);
+            var picks = data.Picks(orderId);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+
+            await data.Post("ShippingPickService/BatchPickedPickIds", new { pickIds = picks });
+
+            Assert.Equal(30, await Status(data, orderId));
+            Assert.Equal(10m, data.Order(orderId, "TOTAL_PICKED_QTY"));
+            var lines = InboundData.Rows("SELECT ORDER_STATUS_SC, PICKED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY LINE_ID", new { orderId });
+            Assert.Equal(new[] { (30, 4m), (30, 6m) }, lines.Select(l => (Convert.ToInt32(l["ORDER_STATUS_SC"]), StockData.Dec(l["PICKED_QTY"]))));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]));
+            Assert.Equal(6m, StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"]));
+        }
+
+        [Fact]
         public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_as_they_are_reviewed()
         {
             var data = await OutboundData.Create(host);
