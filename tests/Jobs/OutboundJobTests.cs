@@ -165,11 +165,11 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[0] })));
             Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT PLAN_LOAD_QTY FROM load_order_detail WHERE LOAD_ID = @load AND PICK_ID = @pick", new { load, pick = picks[1] })));
 
-            // Both lines loaded in full: the load is loading (25) until it is completed (30).
+            // Both lines loaded in full: the load is part loaded (25) until it is completed (30).
             Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(LOAD_QTY) FROM load_order_detail WHERE LOAD_ID = @load", new { load })));
             Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_LOAD_QTY FROM load_order WHERE LOAD_ID = @load", new { load })));
             Assert.Equal("25", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
-            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load } }))["IS_OK"]);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "30" }))["IS_OK"]);
             Assert.Equal("30", InboundData.Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load }));
             Assert.NotNull(InboundData.Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 30", new { load }));
         }
@@ -307,6 +307,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
             Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
             Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task O8_a_batch_pick_of_two_lines_in_the_new_status_update_picks_both_and_the_order_is_picked()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 6);
+            var picks = data.Picks(orderId);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+
+            await data.Post("ShippingPickService/BatchPickedPickIds", new { pickIds = picks });
+
+            Assert.Equal(30, await Status(data, orderId));
+            Assert.Equal(10m, data.Order(orderId, "TOTAL_PICKED_QTY"));
+            var lines = InboundData.Rows("SELECT ORDER_STATUS_SC, PICKED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY LINE_ID", new { orderId });
+            Assert.Equal(new[] { (30, 4m), (30, 6m) }, lines.Select(l => (Convert.ToInt32(l["ORDER_STATUS_SC"]), StockData.Dec(l["PICKED_QTY"]))));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]));
+            Assert.Equal(6m, StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"]));
         }
 
         [Fact]
