@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service
             // The release runs on a background task with its own container, so the caller does not
             // wait and failures are only logged.
             var unity = UnityTool.GetUnityContainer();
-            MultiTaskFactory.RunTask(() => ReleaseToLoc(unity, moveLineIdMap));
+            MultiTaskFactory.RunTask(unity, taskUnity => ReleaseToLoc(taskUnity, moveLineIdMap));
         }
 
         private void ReleaseToLoc(Quantum.Framework.IWmsWorkContext unity, Dictionary<string, List<decimal>> moveLineIdMap)
