@@ -14,7 +14,7 @@ namespace SCM.WMS7.DTO.Query
         public string IS_GEN_INBOUND { get; set; }
         public string IS_GEN_OUTBOUND { get; set; }
         public string IS_INV_HOLD { get; set; }
-        public decimal IS_REC_COUNT { get; set; }
+        public string IS_REC_COUNT { get; set; }
         public string IS_SINGLE_COUNT { get; set; }
         public string IS_UPDATE_INVENTORY { get; set; }
         public string IS_WITHOUT_OVERAGE { get; set; }

@@ -24,6 +24,15 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
         private Dictionary<inv_move_detail, List<inv_move_pick_detail>> processData;
         private List<inv_move_detail> details;
         private List<inv_move_detail> ProcessDetails => details;
+
+        public AllocateProcessor()
+        {
+        }
+
+        public AllocateProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            detailProcessor = new SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove.AllocateProcessor(unity);
+        }
         /// <summary>
         /// SKU id to (key built from LOT, LOC, LPN_ID and CASE_ID, to quantity reserved in this
         /// run).

@@ -25,6 +25,15 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
         private Dictionary<inv_move_detail, List<inv_move_pick_detail>> processData;
         private List<inv_move_detail> details;
         private List<inv_move_detail> ProcessDetails => details;
+
+        public ConfirmProcessor()
+        {
+        }
+
+        public ConfirmProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            detailProcessor = new SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove.ConfirmProcessor(unity);
+        }
         public override int Step
         {
             get

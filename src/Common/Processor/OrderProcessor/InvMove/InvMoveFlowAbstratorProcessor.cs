@@ -70,6 +70,26 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
         protected InventoryExecuteType inventoryExecuteType;
         #endregion
 
+        /// <summary>
+        /// A processor working in the current work context.
+        /// </summary>
+        protected InvMoveFlowAbstratorProcessor() : this(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
+        protected InvMoveFlowAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.baseService = new BaseService();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.sysSetting = unity.Resolve<CacheSysSetting>();
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.cacheRuleInfo = unity.Resolve<CacheRuleInfo>();
+            this.messageTool = unity.Resolve<MessageTool>();
+            this.invcommonMethod = unity.Resolve<InvCommonMethod>();
+        }
+
         public abstract int Step { get; }
         protected abstract void Processor();
         protected abstract void UpdateMoveInfo(decimal moveQty);

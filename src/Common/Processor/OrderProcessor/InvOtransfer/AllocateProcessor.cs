@@ -37,6 +37,16 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
                 return skuAllocatedInvs;
             }
         }
+        public AllocateProcessor()
+        {
+        }
+
+        public AllocateProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            // The line allocation that this order processor hands each line to.
+            detailProcessor = new DetailProcessor.InvOtransfer.AllocateProcessor(unity);
+        }
+
         public override int Step => (int)InvOtransferStatus.Allocated;
         public string Description => R("分配");
         #endregion
@@ -148,7 +158,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
 
         protected override void ProcessFlow()
         {
-            var status = AllProcesses.First(n => n.SEQ_NO == Step);
+            var status = AllProcesses.First(n => n.STATUS == Step);
 
             if (status.EXECUTE_B_DATE == null)
             {

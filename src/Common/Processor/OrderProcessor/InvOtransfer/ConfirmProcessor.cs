@@ -30,6 +30,15 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
         /// </summary>
         private List<inv_otransfer_detail> details;
 
+        public ConfirmProcessor()
+        {
+        }
+
+        public ConfirmProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
+        {
+            detailProcessor = new DetailProcessor.InvOtransfer.ConfirmProcessor(unity);
+        }
+
         public override int Step => InvOtransferStatus.Confirmed;
 
         public string Description => "确认".R();
@@ -182,8 +191,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
         /// </summary>
         protected override void ProcessFlow()
         {
-            // Throws if no workflow process has SEQ_NO equal to this step.
-            var currentStatus = AllProcesses.First(n => n.SEQ_NO == Step);
+            // This step's workflow row (its STATUS is Step, as Process finds it).
+            var currentStatus = AllProcesses.First(n => n.STATUS == Step);
             // The start time is stamped only once, so repeated confirmations keep the first start.
             if (currentStatus.EXECUTE_B_DATE == null)
             {

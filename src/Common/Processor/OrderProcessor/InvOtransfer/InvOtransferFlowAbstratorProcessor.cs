@@ -101,6 +101,28 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
         private List<int> allDetailStatus;
 
         protected abstract void Processor();
+
+        /// <summary>
+        /// A processor working in the current work context.
+        /// </summary>
+        protected InvOtransferFlowAbstratorProcessor() : this(QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>())
+        {
+        }
+
+        protected InvOtransferFlowAbstratorProcessor(IWmsWorkContext unity)
+        {
+            this.unity = unity;
+            this.baseService = new BaseService();
+            this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+            this.repo = unity.Resolve<CrudRepositoryBase>();
+            this.sysSetting = unity.Resolve<CacheSysSetting>();
+            this.ownerData = unity.Resolve<CacheOwnerInfo>();
+            this.cacheRuleInfo = unity.Resolve<CacheRuleInfo>();
+            this.messageTool = unity.Resolve<MessageTool>();
+            this.invcommonMethod = unity.Resolve<InvCommonMethod>();
+            this.loginUser = UserContext.GetLoginUser();
+        }
+
         public void SetOptions(InvOTransferOptions options)
         {
             this.options = options;
@@ -449,9 +471,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
         }
         protected virtual void ProcessFlow()
         {
-            // The process row is located by SEQ_NO equal to Step. This assumes each step's
-            // sequence number equals its status code, and First throws if no row has that number.
-            inv_otransfer_status processStatus = AllProcesses.First(n => n.SEQ_NO == Step);
+            // The process row is this step's: its STATUS is Step (as Process and CheckStatus find it).
+            inv_otransfer_status processStatus = AllProcesses.First(n => n.STATUS == Step);
             // The begin time is set only once, so a rerun keeps the original start.
             if (processStatus.EXECUTE_B_DATE == null)
             {
