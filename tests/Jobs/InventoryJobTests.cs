@@ -53,21 +53,45 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N4_an_ownership_transfer_is_created_new_between_two_owners_and_a_started_one_is_not_edited()
+        public async Task N4_an_ownership_transfer_of_two_lines_is_allocated_and_confirmed_into_the_new_owners_stock_and_a_confirmed_one_is_not_edited()
         {
             NumberRule("INV_OTRANSFER", "OT");
-            var from = NewGoods();
+            foreach (var code in new[] { 10, 20, 60, 150 })
+                await Post(host.Client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "OTransferStatus", SYS_CODE = code.ToString(), SEQ_NO = code, IS_ACTIVE = "Y" });
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            var from = NewGoodsOfTwo();
             var to = NewGoods();
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM)"
+                 + " SELECT @to, SKU_ID, SKU_NAME, PACK_ID, WH_ID, 'Y', 0, 0, 0, 0, 0, 0, 0, 0 FROM sku WHERE OWNER_ID = @o", new { to = to.Owner, o = from.Owner });
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            var lot = NewStock(from, 10, lpn);
+            var otherLot = NewStock(new Goods { Owner = from.Owner, Sku = from.Sku2, Pack = from.Pack, Loc = from.Loc }, 8, otherLpn);
+            object TransferLine(string sku, string l, string p, decimal qty) => new
+            {
+                OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, SKU_ID = sku, LOT = l, LOC = from.Loc, LPN_ID = p, CASE_ID = "*", OTRANSFER_QTY = qty, PACK_ID = from.Pack,
+                TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner, TO_SKU_ID = sku, TO_OTRANSFER_QTY = qty, TO_PACK_ID = from.Pack, TO_LOC = from.Dock
+            };
 
-            Assert.Equal("", (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvOtransfer",
-                new { InvModelDto = new { OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner } }));
+            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new
+            {
+                data = new { OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner, detailList = new[] { TransferLine(from.Sku, lot, lpn, 4), TransferLine(from.Sku2, otherLot, otherLpn, 3) } }
+            });
+            Assert.All(await Post(host.Client, "InvOtransferAppService/AutoAllocateAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.Equal(4m, Dec(Line(lot, from.Loc, lpn)["ALLOCATED_QTY"]));
+            Assert.Equal(3m, Dec(Line(otherLot, from.Loc, otherLpn)["ALLOCATED_QTY"]));
+            Assert.All(await Post(host.Client, "InvOtransferAppService/AutoConfirmAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
 
-            var order = Assert.Single(Rows("SELECT OTRANSFER_ID, TO_OWNER_ID, TO_SKU_OWNER_ID, OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OWNER_ID = @o", new { o = from.Owner }));
-            Assert.Equal(to.Owner, order["TO_OWNER_ID"]);
-            Assert.Equal(to.Owner, order["TO_SKU_OWNER_ID"]);
-            Assert.Equal(10, Convert.ToInt32(order["OTRANSFER_STATUS_SC"]));
-            var id = (string)order["OTRANSFER_ID"];
-            Exec("UPDATE inv_otransfer SET OTRANSFER_STATUS_SC = 60 WHERE OTRANSFER_ID = @id", new { id });
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OTRANSFER_ID = @id", new { id })));
+            var lines = Rows("SELECT SKU_ID, OTRANSFER_CONFIRM_QTY, OTRANSFER_STATUS_SC FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id ORDER BY LINE_ID", new { id });
+            Assert.Equal(new[] { from.Sku, from.Sku2 }, lines.Select(l => (string)l["SKU_ID"]));
+            Assert.Equal(new[] { 4m, 3m }, lines.Select(l => Dec(l["OTRANSFER_CONFIRM_QTY"])));
+            Assert.All(lines, l => Assert.Equal(60, Convert.ToInt32(l["OTRANSFER_STATUS_SC"])));
+            Assert.Equal(new[] { 6m, 5m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
+            var moved = Rows("SELECT SKU_ID, SKU_OWNER_ID, INV_QTY, ALLOCATED_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @to AND LOC = @dock ORDER BY INV_QTY DESC", new { to = to.Owner, dock = from.Dock });
+            Assert.Equal(new[] { from.Sku, from.Sku2 }, moved.Select(m => (string)m["SKU_ID"]));
+            Assert.Equal(new[] { 4m, 3m }, moved.Select(m => Dec(m["INV_QTY"])));
+            Assert.All(moved, m => Assert.Equal(to.Owner, m["SKU_OWNER_ID"]));
+
             var refused = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvOtransfer",
                 new { InvModelDto = new { OTRANSFER_ID = id, OWNER_ID = from.Owner, TO_OWNER_ID = from.Owner } });
             Assert.StartsWith(id + ",", refused);
