@@ -634,6 +634,9 @@ namespace SCM.WMS7.Service
             var chargeLog = new List<string>();
             var billCharge = CalculationOfBillCharge(unity, chargeLog, contractRateList, serviceTypes, para, bcParam, whconfig);
             billCharge.BILLING_BUSINESS_TYPE_SC = billingBusinessType;
+            // The bill belongs to the charged document (the receipt, order... its PrimaryField's value), by which
+            // its callers find it again (BILLING_ORDER_ID).
+            billCharge.BILLING_ORDER_ID = para.PrimaryValue;
             billCharge.BILLING_EXTERN_ORDER_ID = externOrderId;
             chargeLog.ForEach(n => log?.AppendLine(n));
             if (billCharge.BillingChargeLines == null || billCharge.BillingChargeLines.Count == 0)

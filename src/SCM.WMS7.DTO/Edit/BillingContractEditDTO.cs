@@ -11,6 +11,7 @@ namespace SCM.WMS7.DTO.Edit
         public string CONTRACT_ID { get; set; }
         public string CONTRACT_NAME { get; set; }
         public string CONTRACT_REMARK { get; set; }
+        public string CONTRACT_MATCHING_TIMING_SC { get; set; }
         public string CONTRACT_TYPE_SC { get; set; }
         public string CURRENCY_SC { get; set; }
         public string DATA_SOURCE_SC { get; set; }

@@ -37,7 +37,7 @@ namespace SCM.WMS7.DTO.Other
         public DateTime? TimePeriod { get; set; }
         public string TransactionIds { get; set; }
         public Dictionary<v_contract_rate_charge, UDFSettingDTO> Udfs { get; set; }
-        public Dictionary<v_contract_rate_charge, string> attachSearch { get; set; }
+        public Dictionary<v_contract_rate_charge, string> attachSearch { get; set; } = new Dictionary<v_contract_rate_charge, string>();
         public BillingCharge bCharge { get; set; }
         public object objBillingEntityDB { get; set; }
     }
