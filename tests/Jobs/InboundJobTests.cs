@@ -304,26 +304,36 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I12_a_packing_plan_line_takes_quantity_from_its_tally_order_line_and_over_packing_is_refused()
+        public async Task I12_a_tally_work_order_of_two_lines_is_edited_and_packed_into_a_case_of_its_carton_and_over_packing_is_refused()
         {
-            var goods = NewGoods();
-            var workOrder = Key("TW");
-            var plan = Key("PP");
-            Exec("INSERT INTO tally_work_order_detail (WORK_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, ORDER_QTY, CAN_PACKING_QTY, COMPLETE_PACKING_QTY, UOM_ID, WORK_STATUS) VALUES (@workOrder, 1, @o, @s, 10, 10, 0, 'EA', 10)",
-                new { workOrder, o = goods.Owner, s = goods.Sku });
-            Exec("INSERT INTO tally_work_packing_plan (GUID, WORK_ORDER_ID, CASE_ID, IS_CHILD_CASE_ID, GROSS_WGT, NET_WGT, TARE_WGT, SEQ_NO, WORK_STATUS) VALUES (@plan, @workOrder, @case, 'N', 0, 0, 0, 1, 10)",
-                new { plan, workOrder, @case = plan + "-C" });
+            var (order, carton) = (Key("SO"), Key("CT"));
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, TOTAL_ORDER_QTY) VALUES (@order, 10, 10)", new { order });
+            Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, UOM_ID, ORDER_STATUS_SC) VALUES (@order, 1, 'SA', 4, 'EA', 10), (@order, 2, 'SB', 6, 'EA', 10)", new { order });
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
+            Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID)"
+                 + " VALUES ('WORK_ORDER_ID', 'TW', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, @wh)", new { wh = Warehouse });
 
-            var id = (string)await Post(host.Client, "TallyWorkPackingPlanDetailService/Create", new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_PLAN_GUID = plan, PACKING_QTY = 4 });
+            await Post(host.Client, "LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
+            var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var saved = await Post(host.Client, "LorrovexService/SaveTallyOrder", new { dto = new { WORK_ORDER_ID = workOrder, SHIPPING_ORDER_ID = order, WORK_STATUS = 10, CUSTOMER_NAME = "Tally customer", WORK_ORDER_REMARK = "two lines" }, IsOnlySaveUdf = false });
+            Assert.Equal("Y", (string)saved["IS_OK"]);
+            await Post(host.Client, "TallyWorkPackingPlanService/BatchCreate", new
+            {
+                editDtos = new[] { new { WORK_ORDER_ID = workOrder, CASE_ID = workOrder + "-1", CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1 } },
+                datas = new[] { new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_QTY = 2 }, new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 2, PACKING_QTY = 6 } },
+                isAllMak = true
+            });
 
-            var line = Assert.Single(Rows("SELECT CASE_ID, SKU_ID, PACKING_QTY FROM tally_packing_plan_detail WHERE GUID = @id", new { id }));
-            Assert.Equal(plan + "-C", line["CASE_ID"]);
-            Assert.Equal(goods.Sku, line["SKU_ID"]);
-            Assert.Equal(4m, Dec(line["PACKING_QTY"]));
-            var order = Assert.Single(Rows("SELECT CAN_PACKING_QTY, COMPLETE_PACKING_QTY FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder", new { workOrder }));
-            Assert.Equal(6m, Dec(order["CAN_PACKING_QTY"]));
-            Assert.Equal(4m, Dec(order["COMPLETE_PACKING_QTY"]));
-            var over = await TryPost(host.Client, "TallyWorkPackingPlanDetailService/Create", new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_PLAN_GUID = plan, PACKING_QTY = 7 });
+            var head = Assert.Single(Rows("SELECT CUSTOMER_NAME, WORK_ORDER_REMARK, WORK_STATUS, TOTAL_CASE_QTY FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder }));
+            Assert.Equal(("Tally customer", "two lines", 15, 1m), ((string)head["CUSTOMER_NAME"], (string)head["WORK_ORDER_REMARK"], Convert.ToInt32(head["WORK_STATUS"]), Dec(head["TOTAL_CASE_QTY"])));
+            var plan = Assert.Single(Rows("SELECT GUID, CASE_TYPE, WORK_STATUS, VOLUME, TARE_WGT FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder", new { workOrder }));
+            Assert.Equal((carton, 10, 6000m, 1.5m), ((string)plan["CASE_TYPE"], Convert.ToInt32(plan["WORK_STATUS"]), Dec(plan["VOLUME"]), Dec(plan["TARE_WGT"])));
+            var packed = Rows("SELECT SKU_ID, PACKING_QTY, CASE_ID FROM tally_packing_plan_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY ORDER_LINE_ID", new { workOrder });
+            Assert.Equal(new[] { ("SA", 2m), ("SB", 6m) }, packed.Select(l => ((string)l["SKU_ID"], Dec(l["PACKING_QTY"]))).ToArray());
+            Assert.All(packed, l => Assert.Equal(workOrder + "-1", l["CASE_ID"]));
+            var lines = Rows("SELECT CAN_PACKING_QTY, COMPLETE_PACKING_QTY, WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder });
+            Assert.Equal(new[] { (2m, 2m, 15), (0m, 6m, 20) }, lines.Select(l => (Dec(l["CAN_PACKING_QTY"]), Dec(l["COMPLETE_PACKING_QTY"]), Convert.ToInt32(l["WORK_STATUS"]))).ToArray());
+            var over = await TryPost(host.Client, "TallyWorkPackingPlanDetailService/Create", new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_PLAN_GUID = (string)plan["GUID"], PACKING_QTY = 3 });
             Assert.False(over.ok);
             Assert.Contains("包装数有误", over.text);
         }

@@ -2,22 +2,24 @@ namespace SCM.WMS7.DTO.Enum
 {
     /// <summary>
     /// Status or step codes of TallyWorkStatus (an int column: the code compares, assigns and passes the
-    /// members as ints). Values follow the status scale the code shows for orders and receipts
-    /// (New 10, allocated 20, picked 30, reviewed 40, shipped 60, closed 150, cancelled 160);
-    /// FQC, Tally, Order, PartFQC, PartTally, PartOrder have no code on that scale and take distinct values from 200.
+    /// members as ints). The steps go by ten - New 10, Order 20 (LorrovexService.29 sends "制单完成" at 20,
+    /// LorrovexService.30 stops updating a line past 20), Tally 30, Review 40, Weigh 50, FQC 60 (a revoke of FQC
+    /// falls back to Weigh, of Weigh to Review; LorrovexService.27 reads Order and PartTally below Tally) - and
+    /// each step's part is five below it (LorrovexService.17 `step -= 5`; LorrovexService.8 leaves the parts
+    /// 15 ... 65 out of a work order's status rows).
     /// </summary>
     public static class TallyWorkStatus
     {
-        public const int FQC = 200;
-        public const int Tally = 210;
-        public const int Order = 220;
+        public const int FQC = 60;
+        public const int Tally = 30;
+        public const int Order = 20;
         public const int Review = 40;
-        public const int Weigh = 42;
-        public const int PartFQC = 230;
-        public const int PartWeigh = 41;
-        public const int PartTally = 240;
+        public const int Weigh = 50;
+        public const int PartFQC = 55;
+        public const int PartWeigh = 45;
+        public const int PartTally = 25;
         public const int PartReview = 35;
         public const int New = 10;
-        public const int PartOrder = 250;
+        public const int PartOrder = 15;
     }
 }

@@ -12055,6 +12055,8 @@ CREATE TABLE IF NOT EXISTS `sys_code_detail` (
   PRIMARY KEY (`SYS_CODE_TYPE`, `SYS_CODE`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('TallyWorkStatus', '10', '新建', 10, 'Y'), ('TallyWorkStatus', '15', '部分制单', 15, 'Y'), ('TallyWorkStatus', '20', '制单', 20, 'Y'), ('TallyWorkStatus', '25', '部分理货', 25, 'Y'), ('TallyWorkStatus', '30', '理货', 30, 'Y'), ('TallyWorkStatus', '35', '部分复核', 35, 'Y'), ('TallyWorkStatus', '40', '复核', 40, 'Y'), ('TallyWorkStatus', '45', '部分称重', 45, 'Y'), ('TallyWorkStatus', '50', '称重', 50, 'Y'), ('TallyWorkStatus', '55', '部分FQC', 55, 'Y'), ('TallyWorkStatus', '60', 'FQC', 60, 'Y');
+
 CREATE TABLE IF NOT EXISTS `sys_dic` (
   `TYPE` varchar(255) NULL,
   `VALUE_CODE` varchar(64) NULL,
