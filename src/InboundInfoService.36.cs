@@ -62,6 +62,8 @@ namespace SCM.WMS7.Service
         {
             var unity = Tools.UnityTool.GetUnityContainer();
             var unitOfWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            // Lines sent as JSON (a web call) come as plain objects: each is read as the receipt line the save works on.
+            objectList = objectList.Select(o => o as ReceiptDetailEditDTO ?? (object)Newtonsoft.Json.Linq.JToken.FromObject(o).ToObject<ReceiptDetailEditDTO>()).ToList();
             var result = SaveReceiptDetail(operation, objectList, null, unity, unitOfWork, null);
             unitOfWork.Commit();
             return result;
@@ -354,7 +356,7 @@ namespace SCM.WMS7.Service
                         item.VOLUME = item.VOLUME == null || item.VOLUME == 0 ? skumodel.VOLUME : item.VOLUME;
                         item.GROSS_WGT = item.GROSS_WGT == null || item.GROSS_WGT == 0 ? skumodel.GROSS_WGT : item.GROSS_WGT;
                         item.NET_WGT = item.NET_WGT == null || item.NET_WGT == 0 ? skumodel.NET_WGT : item.NET_WGT;
-                        item.UNIT_PRICE = item.UNIT_PRICE == null || item.UNIT_PRICE == 0 ? skuRuleModel.PO_PRICE : item.UNIT_PRICE;
+                        item.UNIT_PRICE = item.UNIT_PRICE == null || item.UNIT_PRICE == 0 ? skuRuleModel?.PO_PRICE : item.UNIT_PRICE;
 
                         // A total is derived only when it is missing or zero. A value that comes
                         // in with the line is kept. For example, GROSS_WGT 1.5 × EXPECTED_QTY 24

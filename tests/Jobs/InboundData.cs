@@ -24,7 +24,7 @@ namespace SCM.WMS7.Tests.Jobs
         private static readonly string ConnectionString = Environment.GetEnvironmentVariable("ConnectionStrings__scmwms") ?? "Server=127.0.0.1;Port=3306;Database=scmwms;User=scmwms;Password=scmwms;";
 
         /// <summary>The steps of the PO receipt flow, in order.</summary>
-        private static readonly (int step, string name)[] Flow = { (10, "New"), (20, "Arrival"), (50, "Palletized"), (40, "Receiving"), (60, "Putaway"), (150, "Closed") };
+        private static readonly (int step, string name)[] Flow = { (10, "New"), (20, "Arrival"), (30, "Palletized"), (40, "Receiving"), (60, "Putaway"), (150, "Closed") };
 
         /// <summary>
         /// An owner with a PO receipt flow (new, arrival, palletizing, receiving, putaway, closed) and a palletizing
@@ -147,7 +147,7 @@ namespace SCM.WMS7.Tests.Jobs
         public static string NewReceipt(Goods goods, int status = 10, decimal expected = 5, decimal received = 0, bool palletized = true)
         {
             var receiptId = Key("R");
-            var flow = palletized ? Flow : Flow.Where(f => f.step != 50).ToArray();
+            var flow = palletized ? Flow : Flow.Where(f => f.step != 30).ToArray();
             Exec("INSERT INTO receipt (RECEIPT_ID, OWNER_ID, SKU_OWNER_ID, WH_ID, RECEIPT_TYPE_SC, RECEIPT_FROM_SC, RECEIPT_STATUS_SC, PT_STATUS_SC, LOC_APPOINMENT_STATUS_SC, ERP_ORDER, SKU_COUNT, TOTAL_EXPECTED_QTY, IS_ACTIVE, CREATED_DATE)"
                  + " VALUES (@r, @o, @o, @wh, 'PO', 'FromManual', @st, 10, 0, 0, 1, @q, 'Y', NOW())", new { r = receiptId, o = goods.Owner, wh = Warehouse, st = status, q = expected });
             Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC, DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID)"

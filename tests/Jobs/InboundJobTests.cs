@@ -30,7 +30,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I1_a_receipt_of_two_lines_is_created_edited_and_closed_and_a_closed_one_is_refused()
+        public async Task I1_a_receipt_of_two_lines_is_created_edited_given_two_more_lines_and_closed_and_a_closed_one_is_refused()
         {
             var goods = NewGoodsOfTwo();
             var receiptId = await CreateReceipt(host.Client, goods);
@@ -49,6 +49,21 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("V" + receiptId, Scalar("SELECT VENDOR_NAME FROM receipt_trade_partner WHERE RECEIPT_ID = @receiptId", new { receiptId }));
             Assert.Equal("U" + receiptId, Scalar("SELECT R_UDF1 FROM receipt_udf WHERE RECEIPT_ID = @receiptId", new { receiptId }));
             Assert.Equal(7m, Dec(Scalar("SELECT TOTAL_EXPECTED_QTY FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+
+            // Two lines added to the receipt, one of a SKU that has no SKU rule.
+            var plain = "N" + goods.Sku.Substring(1);
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM)"
+                 + " SELECT OWNER_ID, @plain, @plain, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s",
+                new { plain, o = goods.Owner, s = goods.Sku2 });
+            var failed = (JArray)await Post(host.Client, "InboundInfoService/SaveReceiptDetail", new
+            {
+                operation = "new",
+                objectList = new object[] { new { RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = goods.Sku2, EXPECTED_QTY = 2 }, new { RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = plain, EXPECTED_QTY = 1 } }
+            });
+            Assert.Empty(failed);
+            lines = Rows("SELECT SKU_ID, EXPECTED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (goods.Sku, 4m, 10), (goods.Sku2, 3m, 10), (goods.Sku2, 2m, 10), (plain, 1m, 10) }, lines.Select(l => ((string)l["SKU_ID"], Dec(l["EXPECTED_QTY"]), Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+            Assert.Equal(10m, Dec(Scalar("SELECT TOTAL_EXPECTED_QTY FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
 
             await Post(host.Client, "ReceiptService/Close", new { receiptId });
 
@@ -145,8 +160,8 @@ namespace SCM.WMS7.Tests.Jobs
             var pallets = Rows("SELECT SKU_ID, LPN_ID, PALLETIZED_QTY FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID, PALLETIZED_QTY DESC", new { receiptId });
             Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku, 2m), (goods.Sku2, 2m), (goods.Sku2, 1m) }, pallets.Select(p => ((string)p["SKU_ID"], Dec(p["PALLETIZED_QTY"]))));
             Assert.Equal(4, pallets.Select(p => p["LPN_ID"]).Distinct().Count());
-            Assert.Equal(new[] { (4m, 50), (3m, 50) }, Lines(receiptId, "PALLETIZED_QTY"));
-            Assert.Equal(50, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(new[] { (4m, 30), (3m, 30) }, Lines(receiptId, "PALLETIZED_QTY"));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
 
             var cancelled = (JArray)await Post(host.Client, "ReceiptPalletizedAppService/AutoCancelPalletizedAsPossible", new { receiptId });
 
@@ -154,7 +169,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Empty(Rows("SELECT LPN_ID FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId", new { receiptId }));
             Assert.Equal(new[] { (0m, 20), (0m, 20) }, Lines(receiptId, "PALLETIZED_QTY"));
             Assert.Equal(20, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
-            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 50", new { receiptId })));
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 30", new { receiptId })));
         }
 
         [Fact]

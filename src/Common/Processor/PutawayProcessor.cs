@@ -1143,7 +1143,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 UOM_ID = rdhmodel.UOM_ID,
                 EA_UOM_ID = rdhmodel.EA_UOM_ID,
                 PACK_QTY = rdhmodel.PACK_QTY,
-                RECEIVED_QTY = rdhmodel.EXPECTED_QTY,
+                RECEIVED_QTY = rdhmodel.RECEIVED_QTY,
                 PUTAWAY_QTY = 0,
                 LOT = rdhmodel.LOT,
                 KEY_LOT = rdhmodel.KEY_LOT,
@@ -1192,9 +1192,9 @@ namespace SCM.WMS7.Service.Common.Processor
                 GROSS_WGT = rdhmodel.GROSS_WGT,
                 NET_WGT = rdhmodel.NET_WGT,
                 UNIT_PRICE = rdhmodel.UNIT_PRICE,
-                TOTAL_GROSS_WGT = rdhmodel.EXPECTED_QTY * rdhmodel.GROSS_WGT,
-                TOTAL_NET_WGT = rdhmodel.EXPECTED_QTY * rdhmodel.NET_WGT,
-                TOTAL_VOLUME = rdhmodel.EXPECTED_QTY * rdhmodel.VOLUME
+                TOTAL_GROSS_WGT = rdhmodel.RECEIVED_QTY * rdhmodel.GROSS_WGT,
+                TOTAL_NET_WGT = rdhmodel.RECEIVED_QTY * rdhmodel.NET_WGT,
+                TOTAL_VOLUME = rdhmodel.RECEIVED_QTY * rdhmodel.VOLUME
             }.Actionm(f =>
             {
                 CommonMethod.AutoFillModelData(f, _unity);
