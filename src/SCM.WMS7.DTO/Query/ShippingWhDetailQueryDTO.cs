@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A stock row of the manual allocation queries (GETMANUALALLOCATE and its siblings), with their select list.</summary>
     public class ShippingWhDetailQueryDTO
     {
         public decimal ALLOCATED_QTY { get; set; }
@@ -10,30 +11,93 @@ namespace SCM.WMS7.DTO.Query
         public string COLUMN { get; set; }
         public string DOOR { get; set; }
         public string EA_UOM_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public DateTime? FIRST_RECEIPT_DATE { get; set; }
         public string GUID { get; set; }
+        public decimal HOLD_QTY { get; set; }
+        public decimal INV_QTY { get; set; }
+        public string KEY_LOT { get; set; }
         public string LOC { get; set; }
         public decimal? LOC_LEVEL { get; set; }
         public string LOC_USAGE_SC { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string LOT_ATTR13 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
         public string LPN_ID { get; set; }
+        public string LPN_REMARK { get; set; }
+        public string LPN_UDF1 { get; set; }
+        public string LPN_UDF10 { get; set; }
+        public string LPN_UDF2 { get; set; }
+        public string LPN_UDF3 { get; set; }
+        public string LPN_UDF4 { get; set; }
+        public string LPN_UDF5 { get; set; }
+        public string LPN_UDF6 { get; set; }
+        public string LPN_UDF7 { get; set; }
+        public string LPN_UDF8 { get; set; }
+        public string LPN_UDF9 { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public int ORDER_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public string PACK_ID { get; set; }
         public decimal? PACK_QTY { get; set; }
+        public string PALLET_POSITION { get; set; }
+        public decimal? PASSAGE { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public decimal? PUTAWAY_QTY { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
+        public int? RECEIPT_STATUS { get; set; }
         public string ROUTE { get; set; }
         public string ROW { get; set; }
         public decimal? SEQ_NO { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
+        public string SKU_NAME2 { get; set; }
         public string SKU_OWNER_ID { get; set; }
         public string SKU_PROPERTY { get; set; }
         public decimal? STOCKUP_QTY { get; set; }
         public string STOP { get; set; }
+        public string STORAGE_LOCATION { get; set; }
+        public decimal TAKEUP_QTY { get; set; }
         public string TO_CASE_ID { get; set; }
         public string TO_LPN_ID { get; set; }
         public string UOM_ID { get; set; }
+        public string VENDOR_ID { get; set; }
         public string VENDOR_NAME { get; set; }
+        public string VIRTUAL_LOC { get; set; }
         public string WH_ID { get; set; }
         public string ZONE_ID { get; set; }
     }
