@@ -86,7 +86,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private DTO_LOGIN_USER_INFO LoginUser => Utility.GetLoginUser();
 
         /// <summary>
-        /// Takes the work context, repository, unit of work, warehouse and user that the fields above hold (nothing set them).
+        /// Takes the work context, repository, unit of work, warehouse and user that the fields above hold (nothing set them),
+        /// and starts the list of this call's picks (StockupPick adds to it, GetNextNewShipping reads it).
         /// </summary>
         public LorrovexService(IWmsWorkContext unity)
         {
@@ -103,6 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _loadOrderService = unity.Resolve<LoadOrderService>();
             _inboundInfoService = unity.Resolve<InboundInfoService>();
             _invCommonMethod = unity.Resolve<InvCommonMethod>();
+            _nowPickDatas = new List<ShippingPickDetailQueryDTO>();
         }
         public List<SyncResult> ModifyReceiptHistoryData(List<ReceiptDetailHistoryEditDTO> datas)
         {
