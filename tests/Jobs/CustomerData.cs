@@ -31,14 +31,18 @@ namespace SCM.WMS7.Tests.Jobs
             return (order, plan);
         }
 
-        /// <summary>A receipt with one line of sku expecting qty, with the line's and the receipt's UDF rows.</summary>
-        public static string ReceiptWithUdfs(string sku, decimal qty)
+        /// <summary>A receipt with a line per (sku, expected qty), with the lines' and the receipt's UDF rows.</summary>
+        public static string ReceiptWithUdfs(params (string sku, decimal qty)[] lines)
         {
             var receipt = Key("R");
             Exec("INSERT INTO receipt (RECEIPT_ID, RECEIPT_STATUS_SC) VALUES (@receipt, 10)", new { receipt });
             Exec("INSERT INTO receipt_udf (RECEIPT_ID) VALUES (@receipt)", new { receipt });
-            Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, SKU_ID, EXPECTED_QTY, REJECTED_QTY) VALUES (@receipt, 1, @sku, @qty, 0)", new { receipt, sku, qty });
-            Exec("INSERT INTO receipt_detail_udf (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1)", new { receipt });
+            for (var line = 1; line <= lines.Length; line++)
+            {
+                var (sku, qty) = lines[line - 1];
+                Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, SKU_ID, EXPECTED_QTY, REJECTED_QTY) VALUES (@receipt, @line, @sku, @qty, 0)", new { receipt, line, sku, qty });
+                Exec("INSERT INTO receipt_detail_udf (RECEIPT_ID, LINE_ID) VALUES (@receipt, @line)", new { receipt, line });
+            }
             return receipt;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -43,6 +44,34 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("CustomsDeclaration_000272", Scalar("SELECT PICK_UDF1 FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick }));
 
             Assert.Equal("CustomsDeclaration_000273", await Refusal("SolnoRenService/UpdateFillStatus", new { pickId = pick, type = "start" }));
+        }
+
+        [Fact]
+        public async Task K1_SolnoRen_scanning_a_picked_sku_into_two_sealed_boxes_packs_an_equal_share_in_each_on_one_load()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var customer = "CU" + data.Run;
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            await data.LoadFlow();
+            Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "LoadMode", SYS_CODE = "10", IS_ACTIVE = "Y" }));
+            foreach (var status in new[] { 10, 30, 40, 50, 60 })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ShippingContainerStatus", SYS_CODE = status.ToString(), SEQ_NO = status, IS_ACTIVE = "Y" }));
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            NumberRule("SAMPLING_CONTAINER", "SP");
+            var (order, _) = await data.PickedOrder(4, 2, customer);
+            var scan = new { customerId = customer, shippingOrderId = order, skuId = data.Sku, containerFlag = "外箱", containerWgt = 1.5m, scontainerQty = 4m, scontainerCount = 2m };
+
+            Assert.Equal("CustomsDeclaration_000270", await Refusal("SolnoRenService/ScanAndSealingPacking", scan with { scontainerQty = 3m }));
+            var boxes = ((JArray)await Post("SolnoRenService/ScanAndSealingPacking", scan)).Select(b => (string)b).ToList();
+
+            Assert.Equal(2, boxes.Count);
+            var stored = Rows("SELECT c.CUSTOMER_ID, c.CONTAINER_FLAG, c.STATUS, c.LOAD_ID, d.SKU_ID, d.SCONTAINER_QTY FROM shipping_container c JOIN shipping_container_detail d ON d.SHIPPING_CONTAINER_ID = c.SHIPPING_CONTAINER_ID"
+                                + " WHERE c.SHIPPING_CONTAINER_ID IN (@a, @b) ORDER BY c.SHIPPING_CONTAINER_ID", new { a = boxes[0], b = boxes[1] });
+            Assert.All(stored, box => Assert.Equal((customer, "外箱", 40, data.Sku, 2m), ((string)box["CUSTOMER_ID"], (string)box["CONTAINER_FLAG"], Convert.ToInt32(box["STATUS"]), (string)box["SKU_ID"], (decimal)box["SCONTAINER_QTY"])));
+            Assert.Equal(2, stored.Count);
+            Assert.Equal("10", Scalar("SELECT LOAD_MODE FROM load_order WHERE LOAD_ID = @load", new { load = stored[0]["LOAD_ID"] }));
+            Assert.Equal(stored[0]["LOAD_ID"], stored[1]["LOAD_ID"]);
         }
 
         [Fact]
@@ -191,16 +220,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K10_SYDATEC_an_initial_inspection_books_its_received_qty_on_the_line_and_keeps_the_receipt_in_inspection()
+        public async Task K10_SYDATEC_initial_inspections_book_each_skus_received_and_rejected_qty_and_the_last_one_ends_the_inspection()
         {
-            var sku = Key("S");
-            var receipt = ReceiptWithUdfs(sku, 5);
+            var (first, second) = (Key("S"), Key("S"));
+            var receipt = ReceiptWithUdfs((first, 5), (second, 4));
+            Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('SYS-SYDATEC-10001', 'N', 'qc@localhost') ON DUPLICATE KEY UPDATE VALUE = VALUE");
 
-            await Post("SYDATECService/SaveInitialInspect", new { ReceiptId = receipt, SkuId = sku, CheckAcceptResult = "1", ReceiveQty = 3m });
-
-            Assert.Equal("3", Scalar("SELECT RD_UDF3 FROM receipt_detail_udf WHERE RECEIPT_ID = @receipt", new { receipt }));
+            await Post("SYDATECService/SaveInitialInspect", new { ReceiptId = receipt, SkuId = first, CheckAcceptResult = "1", ReceiveQty = 5m });
             Assert.Equal("初检中", Scalar("SELECT R_UDF3 FROM receipt_udf WHERE RECEIPT_ID = @receipt", new { receipt }));
-            Assert.Equal("3", Scalar("SELECT EQUIPMENT_UDF5 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt AND EQUIPMENT_NO = @sku", new { receipt, sku }));
+            await Post("SYDATECService/SaveInitialInspect", new { ReceiptId = receipt, SkuId = second, CheckAcceptResult = "2", ReceiveQty = 4m, RejectQty = 1m });
+
+            var lines = Rows("SELECT d.REJECTED_QTY, u.RD_UDF3 FROM receipt_detail d JOIN receipt_detail_udf u ON u.RECEIPT_ID = d.RECEIPT_ID AND u.LINE_ID = d.LINE_ID WHERE d.RECEIPT_ID = @receipt ORDER BY d.LINE_ID", new { receipt });
+            Assert.Equal((0m, "5"), ((decimal)lines[0]["REJECTED_QTY"], (string)lines[0]["RD_UDF3"]));
+            Assert.Equal((1m, "4"), ((decimal)lines[1]["REJECTED_QTY"], (string)lines[1]["RD_UDF3"]));
+            Assert.Equal("初检完成", Scalar("SELECT R_UDF3 FROM receipt_udf WHERE RECEIPT_ID = @receipt", new { receipt }));
+            var equipment = Rows("SELECT EQUIPMENT_NO, EQUIPMENT_UDF5 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal(new[] { (first, "5"), (second, "3") }, equipment.ConvertAll(e => ((string)e["EQUIPMENT_NO"], (string)e["EQUIPMENT_UDF5"])));
         }
 
         [Fact]
@@ -220,6 +255,26 @@ namespace SCM.WMS7.Tests.Jobs
             var other = ShippingOrder(1, started);
             Exec("UPDATE shipping_order_detail SET STOCKUP_QTY = 1 WHERE SHIPPING_ORDER_ID = @other", new { other });
             Assert.Contains("存在进行的状态不能关闭", await Refusal("MIVETROService/BatchCloseShippingOrderDetails", new[] { new { EXTERNAL_ORDER_ID = started, EXTERNAL_LINE_ID = 1m } }));
+        }
+
+        [Fact]
+        public async Task K11_MIVETRO_allocating_each_order_line_from_its_pallet_picks_it_and_a_pallet_without_its_stock_is_refused()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            Exec("UPDATE location SET LOC_LEVEL = 1 WHERE LOC = @loc", new { loc = data.Loc });
+            var order = await data.CreateOrder(2, 3);
+
+            var wrong = (JArray)await Post("MIVETROService/AllocateByLpn", new { shippingorderid = order, lineid = "1", lpnList = new[] { new { LPN_ID = data.Lpn2, PALLETIZED_QTY = 2m } } });
+            Assert.Equal("N", (string)wrong[0]["IS_OK"]);
+            Assert.Empty((JArray)await Post("MIVETROService/AllocateByLpn", new { shippingorderid = order, lineid = "1", lpnList = new[] { new { LPN_ID = data.Lpn, PALLETIZED_QTY = 2m } } }));
+            Assert.Empty((JArray)await Post("MIVETROService/AllocateByLpn", new { shippingorderid = order, lineid = "2", lpnList = new[] { new { LPN_ID = data.Lpn2, PALLETIZED_QTY = 3m } } }));
+
+            var picks = Rows("SELECT ORDER_LINE_ID, LPN_ID, LOT, PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order });
+            Assert.Equal(new[] { (1m, data.Lpn, data.Lot, 2m), (2m, data.Lpn2, data.Lot2, 3m) },
+                picks.ConvertAll(p => ((decimal)p["ORDER_LINE_ID"], (string)p["LPN_ID"], (string)p["LOT"], (decimal)p["PICKED_QTY"])));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+            Assert.Equal(new[] { 3m, 2m }, new[] { data.Lpn, data.Lpn2 }.Select(lpn => (decimal)Scalar("SELECT INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn AND LOC = @loc", new { lpn, loc = data.Loc })));
         }
 
         [Fact]
@@ -363,6 +418,27 @@ namespace SCM.WMS7.Tests.Jobs
             var lines = Rows("SELECT d.WD_UDF1, t.CONTAINER_QTY FROM wave_detail d JOIN shipping_transport t ON t.SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID WHERE d.WAVE_ID = @wave ORDER BY d.LINE_ID", new { wave });
             Assert.Equal(new[] { "15.000000", "15.000000", "3.000000" }, lines.ConvertAll(l => (string)l["WD_UDF1"]));
             Assert.Equal(new[] { 15m, 15m, 3m }, lines.ConvertAll(l => (decimal)l["CONTAINER_QTY"]));
+        }
+
+        [Fact]
+        public async Task K17_ElroRen_a_sales_order_from_the_ims_is_stored_with_its_two_lines_and_an_unknown_owner_is_reported()
+        {
+            var data = await OutboundData.Create(host);
+            Exec("UPDATE owner_op_setting SET IS_SO = 'Y', IS_EDI = 'Y', IS_IMPORT = 'Y', IS_OMS = 'Y' WHERE OWNER_ID = @owner", new { owner = data.Owner });
+            NumberRule("SHIPPING_ORDER", "SO");
+            var external = Key("IMS");
+            object Sale(string owner) => new[] { new { shippingOrderEditDTO = new { EXTERNAL_ORDER_ID = external, OWNER_ID = owner, ORDER_TYPE_SC = OutboundData.OrderType },
+                shippingOrderDetailEditDTOs = new[] { new { LINE_ID = 1m, SKU_ID = data.Sku, ORDER_QTY = 2m }, new { LINE_ID = 2m, SKU_ID = data.Sku2, ORDER_QTY = 3m } } } };
+
+            Assert.False((bool)((JArray)await Post("ElroRenService/SalesShippingOrder", Sale("X" + data.Owner)))[0]["Type"]);
+            var result = ((JArray)await Post("ElroRenService/SalesShippingOrder", Sale(data.Owner)))[0];
+
+            Assert.True((bool)result["Type"], (string)result["Message"]);
+            var order = (string)result["Id"];
+            Assert.Equal((external, data.Owner, 10), ((string)Scalar("SELECT EXTERNAL_ORDER_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }),
+                (string)Scalar("SELECT OWNER_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }), Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }))));
+            var lines = Rows("SELECT SKU_ID, ORDER_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order });
+            Assert.Equal(new[] { (data.Sku, 2m), (data.Sku2, 3m) }, lines.ConvertAll(l => ((string)l["SKU_ID"], (decimal)l["ORDER_QTY"])));
         }
 
         [Fact]
