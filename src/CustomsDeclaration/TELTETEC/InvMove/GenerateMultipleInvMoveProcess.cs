@@ -34,9 +34,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.InvMove
             _locProcessor = locProcessor;
         }
 
+        /// <summary>
+        /// Takes the requested moves and reads their pallets' movable stock (available quantity above zero), as
+        /// GenerateInvMoveProcess.PreloadData does for one move.
+        /// </summary>
         public void Init(List<LpnMoveDTO> datas)
         {
             _datas = datas;
+            var lpnIds = datas.Select(x => x.LPN_ID).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
+            Invs = _repo.GetQueryableByQuery<vinventory>(x => lpnIds.Contains(x.LPN_ID) && x.AVAILABLE_QTY > 0).ToList();
         }
 
         public List<InvMoveDetailEditDTO> GetProcessData()
