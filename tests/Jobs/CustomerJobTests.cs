@@ -453,6 +453,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var to = "M" + data.Loc;
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD, LOC_LEVEL) VALUES (@to, @to, 'Y', 'OK', 0, 0, 1)", new { to });
+            NumberRule("INV_MOVE", "MV");
+            object Move(string lpn, string position) => new { LPN_ID = lpn, FROM_POSITION = new { LOC = data.Loc, POSITION = position }, TO_POSITION = new { LOC = to, POSITION = position } };
+
+            await Post("TELTETECService/MultipleLpnMove", new { LpnMoveDTOs = new[] { Move(data.Lpn, "1"), Move(data.Lpn2, "2") } });
+
+            var stock = Rows("SELECT LPN_ID, LOC, INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID IN (@a, @b) AND INV_QTY > 0 ORDER BY LPN_ID", new { a = data.Lpn, b = data.Lpn2 });
+            Assert.Equal(new[] { (data.Lpn2, to, 5m), (data.Lpn, to, 5m) }, stock.ConvertAll(r => ((string)r["LPN_ID"], (string)r["LOC"], (decimal)r["INV_QTY"])));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM inv_move_detail WHERE LPN_ID IN (@a, @b) AND LOC = @from AND TO_LOC = @to", new { a = data.Lpn, b = data.Lpn2, from = data.Loc, to }));
+        }
+
+        [Fact]
         public async Task K18_MelveTia_deleting_an_open_delivery_request_gives_its_qty_back_to_the_contract()
         {
             var key = Key("");
@@ -512,6 +529,21 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("North", "Pallet"), ((string)routes[1]["AREA"], (string)routes[1]["DISTRIBUTION_PACKAGING_TYPE"]));
             Assert.Equal("North", (string)(await Post("AreaUseCartonSettingService/Get", new { id = (string)routes[1]["AUCC_ID"] }))["AREA"]);
             Assert.Contains(to, await Refusal("AreaUseCartonSettingService/Create", Route(to, "West", "Box")));
+        }
+
+        [Fact]
+        public async Task K21_AD_an_orders_udf_edit_stores_its_header_and_each_lines_udfs_and_an_unknown_order_is_refused()
+        {
+            var external = Key("EXT");
+            var order = ShippingOrder(2, external);
+            Exec("INSERT INTO shipping_udf (SHIPPING_ORDER_ID) VALUES (@order); INSERT INTO shipping_detail_udf (SHIPPING_ORDER_ID, LINE_ID) VALUES (@order, 1), (@order, 2)", new { order });
+
+            await Post("ADService/UpdateShippingOrderUdfFields", new { EXTERNAL_ORDER_ID = external, SO_UDF1 = "H1", SO_UDF12 = "H12",
+                Details = new[] { new { EXTERNAL_LINE_ID = 1m, SOD_UDF1 = "A1" }, new { EXTERNAL_LINE_ID = 2m, SOD_UDF1 = "B1" } } });
+
+            Assert.Equal(("H1", "H12"), ((string)Scalar("SELECT SO_UDF1 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @order", new { order }), (string)Scalar("SELECT SO_UDF12 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @order", new { order })));
+            Assert.Equal(new[] { "A1", "B1" }, Rows("SELECT SOD_UDF1 FROM shipping_detail_udf WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order }).ConvertAll(r => (string)r["SOD_UDF1"]));
+            Assert.Contains("X" + external, await Refusal("ADService/UpdateShippingOrderUdfFields", new { EXTERNAL_ORDER_ID = "X" + external, SO_UDF1 = "H1" }));
         }
 
         [Fact]
