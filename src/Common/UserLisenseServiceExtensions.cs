@@ -21,13 +21,17 @@ namespace SCM.WMS7.Service.Common
 
         /// <summary>
         /// The stock-up line as a row of the v_shipping_stockup_assign_task view: its order, line,
-        /// SKU, location and designation, with the zone and usage of the location and the area of that zone.
+        /// SKU, location and designation, with the zone and usage of the location, the area of that zone and the order's and its
+        /// customer's types (the rules filter on them).
         /// </summary>
         public static v_shipping_stockup_assign_task ToAssignTaskRuleVO(this shipping_stockup_detail stockup, IWmsWorkContext unity)
         {
             var locationData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheLocationData>();
             var location = string.IsNullOrEmpty(stockup.LOC) ? null : locationData.GetLocation(stockup.LOC);
             var zoneId = location?.ZONE_ID;
+            var repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
+            var order = repo.GetByID<shipping_order>(stockup.SHIPPING_ORDER_ID);
+            var customer = string.IsNullOrEmpty(order?.CUSTOMER_ID) ? null : repo.GetByID<customer>(order.CUSTOMER_ID);
             return new v_shipping_stockup_assign_task
             {
                 SHIPPING_ORDER_ID = stockup.SHIPPING_ORDER_ID,
@@ -41,7 +45,9 @@ namespace SCM.WMS7.Service.Common
                 IS_DESIGNATE = stockup.IS_DESIGNATE,
                 DESIGNATE_BY = stockup.DESIGNATE_BY,
                 STOCKUP_STATUS_SC = stockup.STOCKUP_STATUS_SC,
-                LOC_USAGE_SC = location?.LOC_USAGE_SC
+                LOC_USAGE_SC = location?.LOC_USAGE_SC,
+                ORDER_TYPE_SC = order?.ORDER_TYPE_SC,
+                CUSTOMER_TYPE_PSC = customer?.CUSTOMER_TYPE_PSC
             };
         }
     }

@@ -275,7 +275,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task L1_the_automatic_assignment_hands_two_orders_stock_up_lines_to_two_licensed_users_one_order_each()
         {
             // Two users licensed for picking, each by an automatic rule over one zone: orders as groups, tasks evenly,
-            // one open order at a time; the first user comes first.
+            // one open order at a time; the first user comes first, for sales orders only.
             var (zone, loc) = (Key("Z"), Key("L"));
             await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
             await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
@@ -284,13 +284,15 @@ namespace SCM.WMS7.Tests.Jobs
             {
                 var rule = Key("TR");
                 await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
-                await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE)"
-                    + " VALUES (@r, 1, 'PK', '0', 'Y', '4', '1', 1, @z, 'Y')", ("@r", rule), ("@z", zone));
+                await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, ORDER_TYPE_SC, IS_ACTIVE)"
+                    + " VALUES (@r, 1, 'PK', '0', 'Y', '4', '1', 1, @z, @t, 'Y')", ("@r", rule), ("@z", zone), ("@t", i == 0 ? "SO" : null));
                 await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
                 await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
             }
-            // Two orders' open stock-up lines (two owners' SKUs) on the zone's location.
-            var orders = new[] { (order: Key("SO"), owner: Key("O"), sku: "S1"), (order: Key("SO"), owner: Key("O"), sku: "S2") };
+            // Two orders (a sales and a return order) with open stock-up lines (two owners' SKUs) on the zone's location.
+            var orders = new[] { (order: Key("SO"), owner: Key("O"), sku: "S1", type: "SO"), (order: Key("SO"), owner: Key("O"), sku: "S2", type: "RT") };
+            foreach (var line in orders)
+                await Execute("INSERT INTO shipping_order (SHIPPING_ORDER_ID, OWNER_ID, ORDER_TYPE_SC) VALUES (@o, @w, @t)", ("@o", line.order), ("@w", line.owner), ("@t", line.type));
             foreach (var line in orders)
                 await Execute("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, LOC, STOCKUP_STATUS_SC) VALUES (@o, 1, @w, @s, @l, 10)",
                     ("@o", line.order), ("@w", line.owner), ("@s", line.sku), ("@l", loc));
@@ -302,6 +304,34 @@ namespace SCM.WMS7.Tests.Jobs
             for (var i = 0; i < orders.Length; i++)
                 Assert.Equal(users[i], await Scalar("SELECT DESIGNATE_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @o AND LINE_ID = 1 AND IS_DESIGNATE = 'Y' AND SKU_ID = @s",
                     ("@o", orders[i].order), ("@s", orders[i].sku)));
+        }
+
+        [Fact]
+        public async Task L1_two_users_licensed_by_one_rule_get_one_open_order_each_when_tasks_are_assigned_by_the_rule()
+        {
+            // A rule for picking in one zone, stock-up tasks by order, one open order per user; two users licensed by it.
+            var (zone, loc, rule) = (Key("Z"), Key("L"), Key("TR"));
+            await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
+            await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
+            await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
+            await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, TASK_ASSIGN_MODE, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE) VALUES (@r, 1, 'PK', '1', '1', 1, @z, 'Y')",
+                ("@r", rule), ("@z", zone));
+            var users = new[] { Key("U"), Key("U") };
+            for (var i = 0; i < users.Length; i++)
+            {
+                await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
+                await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
+            }
+            var orders = new[] { (order: Key("SO"), sku: "S1"), (order: Key("SO"), sku: "S2") };
+            foreach (var line in orders)
+                await Execute("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, LOC, STOCKUP_STATUS_SC) VALUES (@o, 1, @w, @s, @l, 10)",
+                    ("@o", line.order), ("@w", Key("O")), ("@s", line.sku), ("@l", loc));
+
+            await host.Client.Post("UserLisenseService/AssignTask", new { searchParameters = Search("TASK_ASSIGN_RULE_ID", rule) });
+            // Each user has one of the orders (which one is the order in which the tasks are found).
+            var designated = await Task.WhenAll(orders.Select(line => Scalar("SELECT DESIGNATE_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @o AND IS_DESIGNATE = 'Y' AND SKU_ID = @s",
+                ("@o", line.order), ("@s", line.sku))));
+            Assert.Equal(users.OrderBy(n => n), designated.Select(n => (string)n).OrderBy(n => n));
         }
 
         [Fact]
