@@ -30,8 +30,9 @@ namespace SCM.WMS7.Service.Common
             var location = string.IsNullOrEmpty(stockup.LOC) ? null : locationData.GetLocation(stockup.LOC);
             var zoneId = location?.ZONE_ID;
             var repo = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
-            var order = repo.GetByID<shipping_order>(stockup.SHIPPING_ORDER_ID);
-            var customer = string.IsNullOrEmpty(order?.CUSTOMER_ID) ? null : repo.GetByID<customer>(order.CUSTOMER_ID);
+            // Read untracked: the stock-up step may hold its own tracked copy of the order.
+            var order = repo.Get<shipping_order>(n => n.SHIPPING_ORDER_ID == stockup.SHIPPING_ORDER_ID, true);
+            var customer = string.IsNullOrEmpty(order?.CUSTOMER_ID) ? null : repo.Get<customer>(n => n.CUSTOMER_ID == order.CUSTOMER_ID, true);
             return new v_shipping_stockup_assign_task
             {
                 SHIPPING_ORDER_ID = stockup.SHIPPING_ORDER_ID,
