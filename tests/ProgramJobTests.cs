@@ -8,7 +8,7 @@ using static SCM.WMS7.Tests.Jobs.MasterData;
 namespace SCM.WMS7.Tests
 {
     /// <summary>
-    /// The jobs that the program itself starts or serves beside the services (JOBS.md P1, P3, P5, P6, Q1, Q2, S5, and
+    /// The jobs that the program itself starts or serves beside the services (JOBS.md P1, P3, P4, P5, P6, Q1, Q2, S5, and
     /// the background and scheduled runs of A1-A4), tried on the program started as the README starts it
     /// (ProgramHostFixture): nothing is put into the process by the tests.
     /// </summary>
@@ -89,6 +89,26 @@ namespace SCM.WMS7.Tests
             // 3 and 5 of a 1 + 2 kit are no whole sets: the order is left untagged.
             Assert.Equal("-/0", await Scalar(line, ("@id", broken), ("@l", 2)));
         }
+        [Fact]
+        public async Task P4_the_auto_palletizing_job_palletizes_the_new_receipts_marked_for_it_and_leaves_the_others()
+        {
+            // The owner's PO flow palletizes new receipts (no arrival step); one of its two receipts is not marked for it.
+            var goods = Jobs.InboundData.NewGoodsOfTwo();
+            await Execute("UPDATE owner_rp_setting SET IS_ARRIVAL = 'N' WHERE OWNER_ID = @o; DELETE FROM owner_rp_setting_list WHERE ORPS_GUID = (SELECT ORPS_GUID FROM owner_rp_setting WHERE OWNER_ID = @o) AND EXECUTE_STEP_SC = 20",
+                ("@o", goods.Owner));
+            var marked = await Jobs.InboundData.CreateReceipt(program.Client, goods);
+            var unmarked = await Jobs.InboundData.CreateReceipt(program.Client, goods);
+            Assert.Equal("Y", await Scalar("SELECT IS_RECEIPT_PALLETIZED FROM receipt_process WHERE RECEIPT_ID = @r", ("@r", marked)));
+            await Execute("UPDATE receipt_process SET IS_RECEIPT_PALLETIZED = 'N' WHERE RECEIPT_ID = @r", ("@r", unmarked));
+
+            await program.Client.Post("AutoPalletizedService/Execute", new { ORDER_TYPE_SC = "PO", SELECT_DAYS = "1" });
+
+            const string pallets = "SELECT CONCAT(SKU_ID, '/', CAST(SUM(PALLETIZED_QTY) AS SIGNED)) FROM receipt_detail_lpn WHERE RECEIPT_ID = @r AND SKU_ID = @s GROUP BY SKU_ID";
+            Assert.Equal(goods.Sku + "/4", await Scalar(pallets, ("@r", marked), ("@s", goods.Sku)));
+            Assert.Equal(goods.Sku2 + "/3", await Scalar(pallets, ("@r", marked), ("@s", goods.Sku2)));
+            Assert.Equal(0L, await Scalar("SELECT COUNT(*) FROM receipt_detail_lpn WHERE RECEIPT_ID = @r", ("@r", unmarked)));
+        }
+
         [Fact]
         public async Task P6_shipped_orders_go_to_the_oms_as_receipts_of_the_warehouse_their_factory_and_location_name()
         {

@@ -285,7 +285,7 @@ namespace SCM.WMS7.Tests.Jobs
                 var rule = Key("TR");
                 await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
                 await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, ORDER_TYPE_SC, IS_ACTIVE)"
-                    + " VALUES (@r, 1, 'PK', '0', 'Y', '4', '1', 1, @z, @t, 'Y')", ("@r", rule), ("@z", zone), ("@t", i == 0 ? "SO" : null));
+                    + " VALUES (@r, 1, 'PK', '10', 'Y', '4', '1', 1, @z, @t, 'Y')", ("@r", rule), ("@z", zone), ("@t", i == 0 ? "SO" : null));
                 await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
                 await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
             }
@@ -314,7 +314,7 @@ namespace SCM.WMS7.Tests.Jobs
             await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
             await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
             await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
-            await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, TASK_ASSIGN_MODE, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE) VALUES (@r, 1, 'PK', '1', '1', 1, @z, 'Y')",
+            await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, TASK_ASSIGN_MODE, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE) VALUES (@r, 1, 'PK', '20', '1', 1, @z, 'Y')",
                 ("@r", rule), ("@z", zone));
             var users = new[] { Key("U"), Key("U") };
             for (var i = 0; i < users.Length; i++)

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace SCM.WMS7.Model.Models
 {
-    /// <summary>The table rcv_receipt_header: the columns the service layer reads and writes.</summary>
+    /// <summary>The view rcv_receipt_header (receipts with their palletizing flag): the columns the service layer reads.</summary>
     [Keyless]
     [Table("rcv_receipt_header")]
     public partial class rcv_receipt_header

@@ -7550,15 +7550,6 @@ CREATE TABLE IF NOT EXISTS `rc_role_manage` (
   `ROLE_VALUE` text NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
-CREATE TABLE IF NOT EXISTS `rcv_receipt_header` (
-  `CREATED_DATE` datetime NULL,
-  `IS_RECEIPT_PALLETIZED` varchar(64) NULL,
-  `RECEIPT_ID` varchar(64) NULL,
-  `RECEIPT_STATUS_SC` int NOT NULL DEFAULT 0,
-  `RECEIPT_TYPE_SC` varchar(64) NULL,
-  `TOTAL_EXPECTED_QTY` decimal(18,6) NOT NULL DEFAULT 0
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
-
 CREATE TABLE IF NOT EXISTS `receipt` (
   `ACTUAL_ARRIVAL_DATE` datetime NULL,
   `APPOINTMENT_ORDER_ID` varchar(64) NULL,
@@ -14679,6 +14670,18 @@ CREATE OR REPLACE VIEW `v_receipt_equipment` AS
 SELECT t1.`LPN_ID` AS `LPN_ID`
   FROM `receipt` t0
   LEFT JOIN `receipt_udf` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
+
+-- The receipt headers the auto-palletizing job (P4, Jobs/AutoPalletizedService) selects: each receipt with its
+-- palletizing flag (receipt_process).
+CREATE OR REPLACE VIEW `rcv_receipt_header` AS
+SELECT t0.`CREATED_DATE` AS `CREATED_DATE`,
+       t1.`IS_RECEIPT_PALLETIZED` AS `IS_RECEIPT_PALLETIZED`,
+       t0.`RECEIPT_ID` AS `RECEIPT_ID`,
+       t0.`RECEIPT_STATUS_SC` AS `RECEIPT_STATUS_SC`,
+       t0.`RECEIPT_TYPE_SC` AS `RECEIPT_TYPE_SC`,
+       COALESCE(t0.`TOTAL_EXPECTED_QTY`, 0) AS `TOTAL_EXPECTED_QTY`
+FROM `receipt` t0
+LEFT JOIN `receipt_process` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
 
 CREATE OR REPLACE VIEW `v_receipt_list` AS
 SELECT t3.`CARRIER_ID` AS `CARRIER_ID`,

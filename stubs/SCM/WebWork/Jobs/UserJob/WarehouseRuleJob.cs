@@ -33,10 +33,9 @@ namespace SCM.WebWork.Jobs.UserJob
         {
             var data = context.MergedJobDataMap;
             string ruleId = data.GetString("RULE_ID"), whGid = data.GetString("WH_GID"), ttid = data.GetString("TT_ID");
-            // The trigger fired (its previous fire time, which the rules read back, whatever the run's outcome).
+            // The trigger's previous fire time, which a running rule reads back as its last run (GetPrevExecuteTime):
+            // set when the run ends, whatever its outcome.
             var trigger = SuiteStore.All<QrtzTriggersEditDTO>().FirstOrDefault(t => t.TRIGGER_NAME == context.Trigger.Key.Name && t.TRIGGER_GROUP == context.Trigger.Key.Group);
-            if (trigger != null)
-                trigger.PREV_FIRE_TIME = context.FireTimeUtc.UtcDateTime.Ticks;
             try
             {
                 var user = SuiteSettings.Users.FirstOrDefault(u => string.Equals(u.TTID, ttid, StringComparison.OrdinalIgnoreCase) && u.IsActive == "Y"
@@ -62,6 +61,11 @@ namespace SCM.WebWork.Jobs.UserJob
             catch (Exception ex)
             {
                 LogEx.LogError($"Job {context.JobDetail.Key} (rule {ruleId}, warehouse {whGid}) failed", (ex as System.Reflection.TargetInvocationException)?.InnerException ?? ex);
+            }
+            finally
+            {
+                if (trigger != null)
+                    trigger.PREV_FIRE_TIME = context.FireTimeUtc.UtcDateTime.Ticks;
             }
             return Task.CompletedTask;
         }
