@@ -75,6 +75,9 @@ namespace SCM.WMS7.Service
         {
             _unity = unity;
             _ruleService = new DistributeRuleService(unity.Resolve<CrudRepositoryBase>());
+            // The distribution queries of the warehouse's database type and the pack lookup (nothing set them).
+            inboundSql = ExecuteSql.SqlFactory.CreateInstance<IInboundSql>(unity);
+            _skuPackService = unity.Resolve<ISkuPackService>();
         }
 
         /// <summary>

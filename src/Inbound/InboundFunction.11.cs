@@ -622,8 +622,8 @@ namespace SCM.WMS7.Service.Inbound
                 var putRules = cacheRule.GetPutawayRuleDetails(ruleId).Where(n => n.IS_ACTIVE == StringEx.CONST_YES).OrderBy(s => s.SEQ_NO).ToList();
                 dicLogBusinessList[transactionId].Add(string.Format(C.R("Inbound_000049"), ruleId, putRules.Count.ToString()));
                 var completedStatus = new[] { ReplenishmentStatus.Conmplete.ToString(), ReplenishmentStatus.Closed.ToString() };
-                // Built for every line but not read again within this method.
-                HashSet<string> repUnconfirmLocIds =
+                // The locations that open replenishments go to, which the location checks (LOC_REP_UNCONFIRM_QTY) read.
+                repUnconfirmLocIds =
                     crudRepositoryBase.GetQueryableByQuery<replenishment>(n => !completedStatus.Contains(n.REPLENISHMENT_STATUS_SC) && string.IsNullOrEmpty(n.MOVE_ID), false).Select(n => n.TO_LOC).Distinct().ToList().ToHashSet();
 
                 // Cleared only when a single-location putaway fills its location. This stops later

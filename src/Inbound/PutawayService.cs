@@ -69,6 +69,18 @@ namespace SCM.WMS7.Service.Inbound
         /// <summary>
         /// The signature matches GetPutawayLocValid, which builds one location's validation state.
         /// </summary>
+        /// <summary>
+        /// Takes the work context, repository, unit of work, warehouse and owner cache that its methods read (nothing set them).
+        /// </summary>
+        public PutawayService(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _repo = unity.Resolve<CrudRepositoryBase>();
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _whModel = CommonMethod.GetWh(unity);
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+        }
+
         public delegate PutawayLocValid LocValidateDelegate(string loc, putaway_detail detail, putaway_rule_detail item, sku skumodel, DTO_LOGIN_USER_INFO loginUser, string userssid, WHConfigQueryDTO whModel);
 
         /// <summary>

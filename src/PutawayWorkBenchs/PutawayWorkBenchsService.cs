@@ -26,10 +26,11 @@ namespace SCM.WMS7.Service.PutawayWorkBenchs
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
 
         /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public PutawayWorkBenchsService(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork)
+        public PutawayWorkBenchsService(CrudRepositoryBase repo, UnitOfWorkWrap<scmwmsContext> unitOfWork, ILocationPickRouteService locationPickRouteService)
         {
             this.repo = repo;
             this.unitOfWork = unitOfWork;
+            this.locationPickRouteService = locationPickRouteService;
         }
 
         /// <summary>

@@ -27,6 +27,7 @@ namespace SCM.WMS7.Service.VAS
             this._unity = unity;
             this._crud = crud;
             this._unitofWork = unitofWork;
+            this._baseDataEx = unity.Resolve<IBaseDataServiceEx>();
         }
 
         public List<VManufactureRequiredPlanWithTotalPlanQtyQueryDTO> SearchWithTotalPlanQty(SearchParameters searchParameters)

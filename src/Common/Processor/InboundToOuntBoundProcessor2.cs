@@ -40,6 +40,8 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             this._unity = unity;
             this._repo = repo;
+            this._cacheOwner = unity.Resolve<CacheOwnerInfo>();
+            this._whModel = CommonMethod.GetWh(unity);
         }
         private CacheOwnerInfo _cacheOwner;
         private string _receiptId;

@@ -226,6 +226,22 @@ namespace SCM.WMS7.Service.Common.Processor
         {
         }
 
+        /// <summary>
+        /// Also takes the inbound functions, the repository and the receiving rows' repository that this processor reads
+        /// (nothing set them), once with the base's services.
+        /// </summary>
+        public override bool InitUnity()
+        {
+            var init = base.InitUnity();
+            if (init)
+            {
+                _function = _inboundfunction;
+                _repo = _unity.Resolve<WMSCrudRepository>();
+                _historyCrud = _unity.Resolve<CrudRepository<receipt_detail_history>>();
+            }
+            return init;
+        }
+
         protected override void Reset()
         {
             base.Reset();

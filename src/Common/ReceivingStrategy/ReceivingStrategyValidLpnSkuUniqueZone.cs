@@ -15,6 +15,10 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         public ReceivingStrategyValidLpnSkuUniqueZone(IWmsWorkContext unity) : base(unity)
         {
             this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            // The LPNs, receiving rows and stock the checks gather across calls (AddData adds to them).
+            this._lpnIds = new List<string>();
+            this._rdhs = new List<receipt_detail_history>();
+            this._invs = new List<vinventory>();
         }
 
         private CacheOwnerInfo _ownerInfo;

@@ -15,6 +15,8 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         public ReceivingStrategyValidProductDate(IWmsWorkContext unity) : base(unity)
         {
             this._ownerInfo = unity.Resolve<CacheOwnerInfo>();
+            // The receiving restrictions the checks gather across calls (added to, then read).
+            this._twrrs = new List<tt_wmszfc_receiving_restriction>();
         }
 
         private CacheOwnerInfo _ownerInfo;

@@ -18,6 +18,8 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         public ReceivingStrategyValidityShelfLife(IWmsWorkContext unity) : base(unity)
         {
             this.skuVendorService = unity.Resolve<SkuVendorService>();
+            // The shelf-life check it hands the rows, rule and SKU data on to.
+            this.shelfLiftValidation = unity.Resolve<ReceivingStrategyShelfLife>();
         }
 
         ReceivingStrategyShelfLife shelfLiftValidation;

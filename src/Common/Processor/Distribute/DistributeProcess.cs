@@ -43,6 +43,20 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
         private Int32 _toShippingStep;
 
         /// <summary>
+        /// Takes the work context, unit of work, repository, owner cache, shipping container service and the orders' related
+        /// data (the default one, when no list is set) that its methods read (nothing set them), as MultiDistributeProcess.
+        /// </summary>
+        public DistributeProcess(IWmsWorkContext unity)
+        {
+            _unity = unity;
+            _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
+            _crud = unity.Resolve<CrudRepositoryBase>();
+            _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            _containerService = unity.Resolve<ShippingContainerService>();
+            _defalutRelatedDate = unity.Resolve<ShippingOrderRelatedData>();
+        }
+
+        /// <summary>
         /// 出货包裹号
         /// 有些地方拆分入库明细，一次性执行里面的操作，因此，下面这两个属性要放到外面
         /// </summary>

@@ -44,6 +44,8 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
             this._unity = unity;
             this._unitofWork = unitofWork;
             this._crud = crud;
+            this._cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
+            this._containerService = unity.Resolve<ShippingContainerService>();
         }
         private CacheSysSetting _sysSetting;
         private CacheOwnerInfo _cacheOwnerInfo;
