@@ -68,6 +68,45 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task B2_a_received_receipt_of_two_lines_is_charged_by_its_owners_contract_rate_once()
+        {
+            InboundData.NumberRule("BILLING_RECEIVABLE", "AR");
+            var goods = InboundData.NewGoodsOfTwo();
+            var receipt = InboundData.NewReceipt(goods, status: 40, expected: 4, received: 4);
+            InboundData.Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC, DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID)"
+                 + " VALUES (@r, 2, 2, @id, @o, @o, @s, @p, 3, 3, 0, 3, 0, 40, 'PO', 10, 0, 0, 0, 0, 0, 0, 0, @wh)",
+                new { r = receipt, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = goods.Sku2, p = goods.Pack, wh = InboundData.Warehouse });
+            // The owner's contract (matched when the order is made, "20") with one rate: 2 a received unit, its bill dated by the receipt's creation.
+            var (contract, rate, method) = (InboundData.Key("C"), InboundData.Key("RT"), InboundData.Key("PM"));
+            InboundData.Exec("INSERT INTO billing_contract (CONTRACT_ID, CONTRACT_NAME, CHARGE_OBJECT_ID, CHARGE_OBJECT_NAME, CONTRACT_TYPE_SC, CONTRACT_MATCHING_TIMING_SC, RECEIVABLE_TYPE_SC, STATUS, EFFECTIVE_DATE, EXPIRATION_DATE, CURRENCY_SC, WH_ID)"
+                 + " VALUES (@c, @c, @o, @o, 'Owner', '20', 'Receivable', 30, '2020-01-01', '2099-01-01', 'CNY', @wh);"
+                 + "INSERT INTO billing_price_method (PRICE_METHOD_ID, PRICE_METHOD_NAME, BILLING_BUSINESS_TYPE_SC, VALUE_TABLE, VALUE_FIELD, IS_ACTIVE, WH_ID) VALUES (@m, @m, 'Inbound', 'RECEIPT_DETAIL', 'RECEIVED_QTY', 'Y', @wh);"
+                 + "INSERT INTO billing_rate (RATE_ID, RATE_NAME, CONTRACT_ID, PRICE_METHOD_ID, CALCULATE_TYPE, CHARGE_TYPE_SC, LOW_CHARGE, TAX_RATE, WH_ID) VALUES (@rt, @rt, @c, @m, '10', 'InboundFee', 0, 0, @wh);"
+                 + "INSERT INTO billing_rate_detail (RATE_ID, LINE_ID, PRICE, BREAK, PRICE_METHOD_ID, WH_ID) VALUES (@rt, 1, 2, 0, @m, @wh);"
+                 + "INSERT INTO billing_contract_detail (CONTRACT_ID, LINE_ID, RATE_ID, IS_ACTIVE, WH_ID) VALUES (@c, 1, @rt, 'Y', @wh);"
+                 + "INSERT INTO payment_mode (PAYMENT_MODE_ID, PAYMENT_MODE, CONTRACT_TYPE_SC, CHARGE_OBJECT_ID, STANDARD_PAYMENT, BILLING_BUSINESS_TYPE_SC, CREDENCE_DATE_FIELD, WH_ID) VALUES (@c, '10', 'Owner', @o, 'N', 'Inbound', 'CREATED_DATE', @wh)",
+                new { c = contract, o = goods.Owner, m = method, rt = rate, wh = InboundData.Warehouse });
+
+            var cost = await InboundData.Post(host.Client, "InboundInfoService/ReceiptChargeCost", new { receiptid = receipt });
+
+            var bill = Assert.Single(InboundData.Rows("SELECT RECEIVABLE_ID, CHARGE_OBJECT_ID, BILLING_BUSINESS_TYPE_SC, TOTAL_RECEIVABLE_CHARGE FROM billing_receivable WHERE BILLING_ORDER_ID = @receipt", new { receipt }));
+            Assert.Equal((string)cost["BILL_ID"], bill["RECEIVABLE_ID"]);
+            Assert.Equal(goods.Owner, bill["CHARGE_OBJECT_ID"]);
+            Assert.Equal("Inbound", bill["BILLING_BUSINESS_TYPE_SC"]);
+            Assert.Equal(14m, Convert.ToDecimal(bill["TOTAL_RECEIVABLE_CHARGE"]));
+            var line = Assert.Single(InboundData.Rows("SELECT RATE_ID, BILLING_QTY, BILLING_PRICE, RECEIVABLE_CHARGE FROM billing_receivable_detail WHERE RECEIVABLE_ID = @id", new { id = bill["RECEIVABLE_ID"] }));
+            Assert.Equal(rate, line["RATE_ID"]);
+            Assert.Equal(7m, Convert.ToDecimal(line["BILLING_QTY"]));
+            Assert.Equal(2m, Convert.ToDecimal(line["BILLING_PRICE"]));
+            Assert.Equal(14m, Convert.ToDecimal(line["RECEIVABLE_CHARGE"]));
+            Assert.Equal("Y", InboundData.Scalar("SELECT IS_BILLING FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt }));
+
+            // Charged once: asked again, the receipt answers its bill and makes no second one.
+            Assert.Equal((string)cost["BILL_ID"], (string)(await InboundData.Post(host.Client, "InboundInfoService/ReceiptChargeCost", new { receiptid = receipt }))["BILL_ID"]);
+            Assert.Equal(1L, Convert.ToInt64(InboundData.Scalar("SELECT COUNT(*) FROM billing_receivable WHERE BILLING_ORDER_ID = @receipt", new { receipt })));
+        }
+
+        [Fact]
         public async Task B3_two_receivables_keep_their_charge_object_and_amount_and_are_confirmed_one_step_at_a_time()
         {
             var data = await OutboundData.Create(host);
