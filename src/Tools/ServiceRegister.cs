@@ -488,9 +488,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<ILpnLocUsedService, LpnLocUsedService>();
             services.AddScoped<IBideService, BideService>();
             services.AddScoped<IPelvelioService, PelvelioService>();
-#if CANNOT_COMPILE // no class implements ITallyWorkPackingPlanService
             services.AddScoped<IService.ITallyWorkOrderService.ITallyWorkPackingPlanService, TallyWorkOrderService.TallyWorkPackingPlanService>();
-#endif
             services.AddScoped<IService.ITallyWorkOrderService.ITallyWorkPackingPlanDetailService, TallyWorkOrderService.TallyWorkPackingPlanDetailService>();
             services.AddScoped<IZaldafenService, ZaldafenService>();
             services.AddScoped<Common.Processor.OrderProcessor.IOneClickShippingProcess, Common.Processor.OrderProcessor.OneClickShippingProcess>();

@@ -136,7 +136,7 @@ namespace SCM.WMS7.Service.Common.Processor
             var searchParam = CommonMethod.BuildKeyOrGroupSearchParameters(consumablesHistorys, (field, d) => field == "OWNER_ID" ? d.OWNER_ID as object : d.CONSUMABLES_ID as object, true, "OWNER_ID", "SKU_ID");
 
             //可用库存明细
-            var allInvs = repo.GetByPage<vinventory>(searchParam).ToList().GroupBy(n => n.GenerateUniqueKey("OWNER_ID", "SKU_ID")).ToDictionary(n => n.Key, n => n.ToList());
+            var allInvs = repo.GetByPage<vinventory>(searchParam, "", true).ToList().GroupBy(n => n.GenerateUniqueKey("OWNER_ID", "SKU_ID")).ToDictionary(n => n.Key, n => n.ToList());
 
             List<ShippingPickDetailQueryDTO> shippingPickDetailList = new List<ShippingPickDetailQueryDTO>();
             foreach (var group in orderDetails.GroupBy(n => n.GenerateUniqueKey("OWNER_ID", "SKU_ID")).ToDictionary(k => k.Key, n => n.ToList()))
