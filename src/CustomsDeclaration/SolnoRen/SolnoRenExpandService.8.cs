@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             if (invSerial == null)
                 throw new Exception($"序列号【{invSerialNo}】不在序列号库存表中,请检查");
-            if (invSerial.SERIAL_STATUS != (int)SerialStatus.ok)
+            if (invSerial.SERIAL_STATUS != (int)InvSerialStatus.New)
                 throw new Exception($"序列号【{invSerialNo}】状态不是正常状态,请检查");
         }
 
