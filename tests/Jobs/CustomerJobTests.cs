@@ -60,6 +60,7 @@ namespace SCM.WMS7.Tests.Jobs
             NumberRule("SHIPPING_CONTAINER", "SC");
             NumberRule("SAMPLING_CONTAINER", "SP");
             var (order, _) = await data.PickedOrder(4, 2, customer);
+            Exec("UPDATE shipping_trade_partner SET CUSTOMER_NAME = @customer WHERE SHIPPING_ORDER_ID = @order", new { customer, order });
             var scan = new { customerId = customer, shippingOrderId = order, skuId = data.Sku, containerFlag = "外箱", containerWgt = 1.5m, scontainerQty = 4m, scontainerCount = 2m };
 
             Assert.Equal("CustomsDeclaration_000270", await Refusal("SolnoRenService/ScanAndSealingPacking", scan with { scontainerQty = 3m }));
