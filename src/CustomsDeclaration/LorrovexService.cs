@@ -101,6 +101,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _cacheOwnerInfo = unity.Resolve<CacheOwnerInfo>();
             _baseService = unity.Resolve<BaseService>();
             _iTallyWorkPackingPlanDetailService = unity.Resolve<ITallyWorkPackingPlanDetailService>();
+            _iTallyWorkPackingPlanService = unity.Resolve<ITallyWorkPackingPlanService>();
             _loadOrderService = unity.Resolve<LoadOrderService>();
             _inboundInfoService = unity.Resolve<InboundInfoService>();
             _invCommonMethod = unity.Resolve<InvCommonMethod>();

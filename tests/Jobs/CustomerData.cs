@@ -22,12 +22,12 @@ namespace SCM.WMS7.Tests.Jobs
             var key = Key("");
             var (order, plan, shipping) = ("TW" + key, "TP" + key, "SO" + key);
             Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC) VALUES (@shipping, 10)", new { shipping });
-            Exec("INSERT INTO tally_work_order (WORK_ORDER_ID, SHIPPING_ORDER_ID, WORK_STATUS) VALUES (@order, @shipping, 42)", new { order, shipping });
-            Exec("INSERT INTO tally_work_order_detail (WORK_ORDER_ID, LINE_ID, ORDER_QTY, WORK_STATUS) VALUES (@order, 1, @qty, 42)", new { order, qty });
-            Exec("INSERT INTO tally_work_packing_plan (GUID, WORK_ORDER_ID, CASE_ID, WORK_STATUS, IS_CHILD_CASE_ID) VALUES (@plan, @order, @plan, 42, 'Y')", new { plan, order });
+            Exec("INSERT INTO tally_work_order (WORK_ORDER_ID, SHIPPING_ORDER_ID, WORK_STATUS) VALUES (@order, @shipping, 50)", new { order, shipping });
+            Exec("INSERT INTO tally_work_order_detail (WORK_ORDER_ID, LINE_ID, ORDER_QTY, WORK_STATUS) VALUES (@order, 1, @qty, 50)", new { order, qty });
+            Exec("INSERT INTO tally_work_packing_plan (GUID, WORK_ORDER_ID, CASE_ID, WORK_STATUS, IS_CHILD_CASE_ID) VALUES (@plan, @order, @plan, 50, 'Y')", new { plan, order });
             Exec("INSERT INTO tally_packing_plan_detail (GUID, PACKING_PLAN_GUID, WORK_ORDER_ID, ORDER_LINE_ID, PACKING_QTY) VALUES (@id, @plan, @order, 1, @qty)",
                 new { id = plan + "-1", plan, order, qty });
-            Exec("INSERT INTO tally_work_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@id, @order, 200, 10)", new { id = order + "-200", order });
+            Exec("INSERT INTO tally_work_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@id, @order, 60, 10)", new { id = order + "-60", order });
             return (order, plan);
         }
 

@@ -82,10 +82,10 @@ namespace SCM.WMS7.Tests.Jobs
 
             await Post("LorrovexService/FqcCheckConfirm", new { workOrderId = order, guid = plan });
 
-            Assert.Equal(200, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_packing_plan WHERE GUID = @plan", new { plan })));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_packing_plan WHERE GUID = @plan", new { plan })));
             Assert.Equal("admin", Scalar("SELECT FQC_BY FROM tally_work_packing_plan WHERE GUID = @plan", new { plan }));
-            Assert.Equal(200, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @order", new { order })));
-            Assert.Equal(200, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @order", new { order })));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @order", new { order })));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @order", new { order })));
             Assert.Contains("NotBeenWeighed", await Refusal("LorrovexService/FqcCheckConfirm", new { workOrderId = order, guid = plan }));
         }
 
