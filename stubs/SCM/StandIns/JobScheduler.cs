@@ -19,8 +19,7 @@ namespace SCM.StandIns
         {
             var scheduler = new StdSchedulerFactory(new System.Collections.Specialized.NameValueCollection
             {
-                ["quartz.scheduler.instanceName"] = "SCM.WebWork.StandIn",
-                ["quartz.threadPool.maxConcurrency"] = "2"
+                ["quartz.scheduler.instanceName"] = "SCM.WebWork.StandIn"
             }).GetScheduler().GetAwaiter().GetResult();
             scheduler.Start().GetAwaiter().GetResult();
             return scheduler;
