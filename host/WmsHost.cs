@@ -87,6 +87,7 @@ namespace SCM.WMS7.Host
                 container.RegisterType<SCM.StandIns.EAPHandlerService595>().As<SCM.EAP.ServiceContract.Service.Interface.IEAPHandlerService595>().SingleInstance();
                 container.RegisterType<SCM.TMS7.Service.TMS7Service>().AsSelf().SingleInstance();
                 container.RegisterType<WmsMessageService>().As<SCM.WMS7.DTO.QueryForSplit.IMessageService>().SingleInstance();
+                container.RegisterType<WarehouseControlStandIn>().As<SCM.WMS7.DTO.Setup.IWarehouseControlService>().SingleInstance();
                 // The warehouse database of the request's unit of work, which BillingService resolves.
                 container.RegisterType<SCM.WMS7.DTO.Interface.DbFactory>().As<SCM.WMS7.DTO.Interface.IDbFactory>().InstancePerLifetimeScope();
                 foreach (var register in containerRegisters)

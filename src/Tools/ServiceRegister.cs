@@ -489,6 +489,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IBideService, BideService>();
             services.AddScoped<IPelvelioService, PelvelioService>();
             services.AddScoped<IService.ITallyWorkOrderService.ITallyWorkPackingPlanService, TallyWorkOrderService.TallyWorkPackingPlanService>();
+            services.AddScoped<SCM.WMS7.DTO.Setup.ICreateTableService, SCM.WMS7.DTO.Setup.CreateTableService>();
             services.AddScoped<IService.ITallyWorkOrderService.ITallyWorkPackingPlanDetailService, TallyWorkOrderService.TallyWorkPackingPlanDetailService>();
             services.AddScoped<IZaldafenService, ZaldafenService>();
             services.AddScoped<Common.Processor.OrderProcessor.IOneClickShippingProcess, Common.Processor.OrderProcessor.OneClickShippingProcess>();
