@@ -26,6 +26,9 @@ namespace SCM.WMS7.Service.Common.DataProcessor
         {
             this.repo = repo;
             this.unity = unity;
+            this.relatedData = unity.Resolve<CacheInvMoveRelatedData>();
+            this.skuPieceLocOptimizeProcess = unity.Resolve<ISkuPieceLocOptimizeAdjService>();
+            this.adjFlowProcessorFactory = unity.Resolve<ISkuPieceLocOptimizeAdjFlowProcessorFactory>();
         }
         private CacheInvMoveRelatedData relatedData;
         private inv_move order;
