@@ -221,9 +221,9 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
 
         private void CheckInvSerial()
         {
-            // Only serials in the SerialActive status count as already in stock; other statuses do
+            // Only serials in the New status (in stock) count as already in stock; other statuses do
             // not block receiving.
-            var gotSerials = _invSerialService.InvSerials.Where(n => n.SERIAL_STATUS == InvSerialStatus.SerialActive).ToList();
+            var gotSerials = _invSerialService.InvSerials.Where(n => n.SERIAL_STATUS == InvSerialStatus.New).ToList();
             if (gotSerials.Count > 0)
             {
                 throw new BusinessException(string.Format(C.R("Processor_Serial_000002"), _receiptId, _skuId, string.Join(",", gotSerials.Select(n => n.SERIAL_NO))));

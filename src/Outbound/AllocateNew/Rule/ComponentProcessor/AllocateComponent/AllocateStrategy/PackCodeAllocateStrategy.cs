@@ -30,7 +30,7 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         /// </summary>
         private Dictionary<string, string[]> wholePackSigns = new Dictionary<string, string[]>
         {
-            [enei.PackageLevel.成托.OrdinalCode()] = new string[] { "10", "20" }
+            [enei.PackageLevel.Pallet.OrdinalCode()] = new string[] { "10", "20" }
         };
 
         /// <summary>
@@ -206,24 +206,24 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
             // A group whose total equals the pack quantity is labelled at the current level. Any
             // other total is labelled one level down.
             decimal? packQty = GetPackDetail().PACK_QTY;
-            if (this.PackLevel == enei.PackageLevel.按箱.OrdinalCode())
+            if (this.PackLevel == enei.PackageLevel.Case.OrdinalCode())
             {
                 // Case level groups by case and location, with a blank case mapped to the null
                 // marker. Identical case ids in two locations therefore stay separate.
                 return invs.GroupBy(x => new { CASE_ID = string.IsNullOrEmpty(x.CASE_ID) ? enei.DataNull.TheNull : x.CASE_ID, x.LOC }).Select(x => new PackCodeGroup
                 {
                     Code = x.Key.CASE_ID,
-                    PackLevel = packQty == x.Sum(n => n.INV_QTY) ? enei.PackageLevel.按箱.OrdinalCode() : enei.PackageLevel.按件.OrdinalCode(),
+                    PackLevel = packQty == x.Sum(n => n.INV_QTY) ? enei.PackageLevel.Case.OrdinalCode() : enei.PackageLevel.按件.OrdinalCode(),
                     Invs = x.ToList(),
                 }).ToList();
             }
 
             // Any level other than case groups by LPN and location. Example: pack quantity 40 and
-            // an LPN holding 40 gives 成托; holding 25 gives 按箱.
+            // an LPN holding 40 gives Pallet; holding 25 gives Case.
             return invs.GroupBy(x => new { LPN_ID = string.IsNullOrEmpty(x.LPN_ID) ? enei.DataNull.TheNull : x.LPN_ID, x.LOC }).Select(x => new PackCodeGroup//按lpn分组，视为整托
             {
                 Code = x.Key.LPN_ID,
-                PackLevel = packQty == x.Sum(n => n.INV_QTY) ? enei.PackageLevel.成托.OrdinalCode() : enei.PackageLevel.按箱.OrdinalCode(),//整托为成托
+                PackLevel = packQty == x.Sum(n => n.INV_QTY) ? enei.PackageLevel.Pallet.OrdinalCode() : enei.PackageLevel.Case.OrdinalCode(),//整托为成托
                 Invs = x.ToList(),
             }).ToList();
         }
@@ -233,10 +233,10 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
         /// </summary>
         private void CheckPackDetailSupport()
         {
-            // Only 成托 and 按箱 are allowed. An unparsable level is rejected as well, with a business
+            // Only Pallet and Case are allowed. An unparsable level is rejected as well, with a business
             // error.
             enei.PackageLevel? level = PackLevel.ToEnum<enei.PackageLevel>();
-            if (level == null || !level.Value.IsIn(enei.PackageLevel.成托, enei.PackageLevel.按箱))
+            if (level == null || !level.Value.IsIn(enei.PackageLevel.Pallet, enei.PackageLevel.Case))
             {
                 throw new BusinessException(string.Format("{0}[{1}]层级[{2}]不支持".R(), "PACK_ID".R(), AllocateInfo.PackId, PackLevel));
             }
