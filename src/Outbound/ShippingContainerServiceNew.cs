@@ -1405,7 +1405,7 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
-        /// 操作日志: one operation row per shipping container, saved at once; a logging failure never fails the caller's operation.
+        /// 操作日志: one operation row per shipping container, saved with the container; a logging failure never fails the caller's operation.
         /// </summary>
         private void OperationLog(List<string> ids, string type, string operationType = "SHIPPING_CONTAINER")
         {
@@ -1413,8 +1413,8 @@ namespace SCM.WMS7.Service.Outbound
             {
                 var service = unity.Resolve<SCM.WMS7.Service.IService.IShippingOperationService>();
                 service.AddOperationInfoNew(ids, string.Empty, "Outbound_000488", string.Empty, type, operationType, unity.GetWhGid());
-                service.InsertOperation();
-                service.Save();
+                // The rows join the container's unit of work and are saved by its commit (held back with the caller's).
+                service.InsertOperation(unitOfWork);
             }
             catch (Exception ex)
             {

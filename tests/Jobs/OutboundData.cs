@@ -239,6 +239,24 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("HANDOVER_ORDER", "HO");
         }
 
+        public string Workbench => "WB" + Run;
+
+        /// <summary>
+        /// A pick-and-sow workstation of its own (EquipmentManagementService: equipment type 100, module 拣货播种, its
+        /// shipping setting keeping the workbench status in SO_UDF20), the order assigned to it and launched there (its
+        /// WORKBENCH, and the status 32 picking in SO_UDF20: nothing in the tree assigns nor launches); the container
+        /// statuses and number rule of the sowing containers.
+        /// </summary>
+        public async Task PickAndSowWorkbench(string orderId)
+        {
+            await Post("EquipmentManagementService/AddOrUpdateEuqipment", new { esquipmentManagementEditDTO = new { EQUIPMENT_CODE = Workbench, EQUIPMENT_TYPE = "100", MODULE = "拣货播种" } });
+            await Post("EquipmentManagementService/CreateWorkBenchSetting", new { equipmentCode = Workbench, module = "Shipping", type = "", jsonData = "{\"EXECUTE_STATUS_TAG\":\"SO_UDF20\"}" });
+            foreach (var status in new[] { 10, 25, 30, 40, 50, 60 })
+                await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ShippingContainerStatus", SYS_CODE = status.ToString(), SEQ_NO = status, IS_ACTIVE = "Y" });
+            InboundData.NumberRule("SHIPPING_CONTAINER", "SC");
+            await Exec("UPDATE shipping_order SET WORKBENCH = @w WHERE SHIPPING_ORDER_ID = @id; UPDATE shipping_udf SET SO_UDF20 = '32' WHERE SHIPPING_ORDER_ID = @id", ("@w", Workbench), ("@id", orderId));
+        }
+
         /// <summary>A serial number of the SKU (or, with second, of the second SKU) in stock (inv_serial, status New) on its stock line of Stock; its number.</summary>
         public async Task<string> StockSerial(bool second = false)
         {

@@ -329,6 +329,44 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O9_the_two_lines_picked_at_a_workstation_are_sown_into_the_container_of_their_grid_port()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            var orderId = await data.AllocatedOrder(4, 6, customer);
+            await data.PickAndSowWorkbench(orderId);
+            object Sow(string sku, decimal qty, string workbench = null) => new
+            {
+                workbench = workbench ?? data.Workbench,
+                orderId,
+                pickInfo = new { OwnerId = data.Owner, SkuId = sku, LocId = data.Loc, Sowings = new[] { new { GridPortId = "G" + data.Run, ContainerLpnNo = "C" + data.Run, PortSowingInfos = new[] { new { ShippingOrderId = orderId, PickedQty = qty } } } } },
+                cancelInfos = new object[0],
+                options = new { StatusField = "SO_UDF20" }
+            };
+
+            // Another workstation may not sow the order.
+            await data.Post("EquipmentManagementService/AddOrUpdateEuqipment", new { esquipmentManagementEditDTO = new { EQUIPMENT_CODE = "X" + data.Workbench, EQUIPMENT_TYPE = "100", MODULE = "拣货播种" } });
+            var (ok, error) = await data.Try("PickAndSowingWorkbenchAppService/PickAndSowing", Sow(data.Sku, 4, "X" + data.Workbench));
+            Assert.False(ok);
+            Assert.Contains("X" + data.Workbench, (string)error["error"]);
+
+            await data.Post("PickAndSowingWorkbenchAppService/PickAndSowing", Sow(data.Sku, 4));
+            await data.Post("PickAndSowingWorkbenchAppService/PickAndSowing", Sow(data.Sku2, 6));
+
+            Assert.Equal(30, await Status(data, orderId));
+            var lines = InboundData.Rows("SELECT ORDER_STATUS_SC, PICKED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY LINE_ID", new { orderId });
+            Assert.Equal(new[] { (30, 4m), (30, 6m) }, lines.Select(l => (Convert.ToInt32(l["ORDER_STATUS_SC"]), StockData.Dec(l["PICKED_QTY"]))));
+            var container = Assert.Single(InboundData.Rows("SELECT SHIPPING_CONTAINER_ID, STATUS, CUSTOMER_ID, LPN_NO FROM shipping_container WHERE SCONTAINER_UDF20 = @orderId AND SCONTAINER_UDF19 = @port", new { orderId, port = "G" + data.Run }));
+            Assert.Equal(25, Convert.ToInt32(container["STATUS"]));
+            Assert.Equal(customer, container["CUSTOMER_ID"]);
+            Assert.Equal("C" + data.Run, container["LPN_NO"]);
+            var sown = InboundData.Rows("SELECT SKU_ID, SCONTAINER_QTY FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @id ORDER BY SKU_ID", new { id = container["SHIPPING_CONTAINER_ID"] });
+            Assert.Equal(new[] { (data.Sku, 4m), (data.Sku2, 6m) }, sown.Select(d => ((string)d["SKU_ID"], StockData.Dec(d["SCONTAINER_QTY"]))));
+        }
+
+        [Fact]
         public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_as_they_are_reviewed()
         {
             var data = await OutboundData.Create(host);

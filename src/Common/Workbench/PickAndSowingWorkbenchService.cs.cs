@@ -761,6 +761,9 @@ namespace SCM.WMS7.Service.Common.Workbench
             foreach (var group in processData.GroupBy(n => n.Key.SHIPPING_ORDER_ID))
             {
                 var processor = workContext.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+                processor.SetRelatedData(OrderRelatedData(group.Key));
+                // The application service holds the commits back (ProhibitCommit) and commits the picks with the sowing.
+                processor.DisabledAutoCommit();
                 processor.SetProcessData(group.ToDictionary(n => n.Key, n => n.Value));
                 processor.Exceute(group.Key);
             }
@@ -780,9 +783,22 @@ namespace SCM.WMS7.Service.Common.Workbench
             foreach (var group in processData.GroupBy(n => n.Key.SHIPPING_ORDER_ID))
             {
                 var processor = workContext.Resolve<SCM.WMS7.Service.Common.Processor.OrderProcessor.PickProcessor>();
+                processor.SetRelatedData(OrderRelatedData(group.Key));
+                // The application service holds the commits back (ProhibitCommit) and commits the picks with the sowing.
+                processor.DisabledAutoCommit();
                 processor.SetProcessData(group.ToDictionary(n => n.Key, n => n.Value));
                 processor.Cancel(group.Key);
             }
+        }
+
+        /// <summary>
+        /// The order's data for its pick processor (the processor reads the order, lines and steps from it).
+        /// </summary>
+        private CacheShippingOrderRelatedData OrderRelatedData(string shippingOrderId)
+        {
+            var relatedData = workContext.Resolve<CacheShippingOrderRelatedData>();
+            relatedData.Register(shippingOrderId);
+            return relatedData;
         }
 
         public override List<string> GetSkuIds(List<string> orderIds)

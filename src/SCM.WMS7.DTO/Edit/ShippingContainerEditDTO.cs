@@ -21,10 +21,21 @@ namespace SCM.WMS7.DTO.Edit
         public string LPN_NO { get; set; }
         public string PICK_MODE { get; set; }
         public string SCONTAINER_UDF1 { get; set; }
+        public string SCONTAINER_UDF10 { get; set; }
+        public string SCONTAINER_UDF13 { get; set; }
+        public string SCONTAINER_UDF16 { get; set; }
+        public string SCONTAINER_UDF17 { get; set; }
         public string SCONTAINER_UDF18 { get; set; }
+        public string SCONTAINER_UDF19 { get; set; }
         public string SCONTAINER_UDF2 { get; set; }
+        public string SCONTAINER_UDF20 { get; set; }
         public string SCONTAINER_UDF3 { get; set; }
+        public string SCONTAINER_UDF4 { get; set; }
         public string SCONTAINER_UDF5 { get; set; }
+        public string SCONTAINER_UDF6 { get; set; }
+        public string SCONTAINER_UDF7 { get; set; }
+        public string SCONTAINER_UDF8 { get; set; }
+        public string SCONTAINER_UDF9 { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
         public string SHIPPING_CONTAINER_TYPE { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }

@@ -118,6 +118,7 @@ namespace SCM.WMS7.Model.Models
         public string WAYBILL_NO { get; set; }
         public string WH_ID { get; set; }
         public string WORK_SHIFT { get; set; }
+        public string WORKBENCH { get; set; }
 
         /// <summary>The order's id (a KPI order row).</summary>
         public string GetOrderId() => SHIPPING_ORDER_ID;

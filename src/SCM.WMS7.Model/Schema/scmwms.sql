@@ -15055,7 +15055,8 @@ SELECT t0.`ACTUAL_SHIP_DATE` AS `ACTUAL_SHIP_DATE`,
        t0.`WAVE_ID` AS `WAVE_ID`,
        t0.`WAYBILL_NO` AS `WAYBILL_NO`,
        t0.`WH_ID` AS `WH_ID`,
-       t0.`WORK_SHIFT` AS `WORK_SHIFT`
+       t0.`WORK_SHIFT` AS `WORK_SHIFT`,
+       t0.`WORKBENCH` AS `WORKBENCH`
   FROM `shipping_order` t0
   LEFT JOIN `shipping_udf` t1 ON t1.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
   LEFT JOIN `shipping_trade_partner` t2 ON t2.`SHIPPING_ORDER_ID` = t0.`SHIPPING_ORDER_ID`
