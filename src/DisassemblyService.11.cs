@@ -66,12 +66,96 @@ namespace SCM.WMS7.Service
 
         /// <summary>
         /// The RF form: executes the disassembly of one order with the component lines received (SKU, quantity,
-        /// location, LPN, case); how received lines are matched to the order's picks and lots (IsForceWholeOrder,
-        /// IsChenkLot, fromLpnId) is shown nowhere in the tree.
+        /// location, LPN, case). The received lines are checked against the order's BOM and picks (CheckReceiveds),
+        /// then spread over the pick lines as component lines (by the LPN's serial lots when IsChenkLot, from
+        /// fromLpnId or the first line's LPN), which are received into stock at once, as the list form's
+        /// DisassemblyConfirmComplete does; the kit's picked stock leaves as its kits are broken down whole, so an
+        /// order whose components come in over several calls stays open until the last. The component lines made
+        /// are added to detailList when one is given; pick is not read (no caller passes one).
         /// </summary>
         public void ExeDisassemblyOrder(string disassemblyId, List<SCM.WMS7.DTO.Api.DisassemblyOrderReceivedReqeustDTO> receiveds, bool IsForceWholeOrder = true, List<disassembly_detail> detailList = null, disassembly_pick_detail pick = null, bool IsChenkLot = false, string fromLpnId = null)
         {
-            throw new NotSupportedException("DisassemblyService.ExeDisassemblyOrder(disassemblyId, receiveds) is not in this tree.");
+            Init(disassemblyId);
+            CheckExist();
+            this.CheckDisassemblyOrder(this.Order, () =>
+                this.Order.DISASSEMBLY_STATUS != DisassemblyOrderStatus.Picked &&
+                this.Order.DISASSEMBLY_STATUS != DisassemblyOrderStatus.PartPicked &&
+                this.Order.DISASSEMBLY_STATUS != DisassemblyOrderStatus.PartDisassemlby &&
+                this.Order.DISASSEMBLY_STATUS != DisassemblyOrderStatus.PartPutaway, C.R("VAS_000144"));
+            if (receiveds == null || receiveds.Count == 0)
+            {
+                ThrowBusinessException(C.R("NOT_NEED_PROCESSED_DATA"));
+            }
+            CheckReceiveds(receiveds);
+
+            Commit(() =>
+            {
+                var details = IsChenkLot ? CreatedDisassemblyDetailByLot(receiveds, fromLpnId) : CreatedDisassemblyDetail(receiveds);
+                foreach (var detail in details)
+                {
+                    // Each component line is received into stock where it was scanned.
+                    detail.DISASSEMBLY_DETAIL_STATUS = DisassemblyDetailStatus.Disassembly.ToString();
+                    _invTransRecord.InsertDisassemblyAddInvTrans(_unity, detail, SourceTransType.DisassemblyAdd);
+                    var history = WmsAutoMapper.Mapper.Map<disassembly_detail, receipt_detail_history>(detail);
+                    history.SKU_OWNER_ID = detail.OWNER_ID;
+                    _invTransRecord.ExecuteSpInventory(_unitofWork, history, "receipt_detail_history", "Y", InvOperationType.ReceiptReceiving, CommonMethod.GetDecValue(detail.DISASSEMBLY_QTY));
+
+                    var bomDetail = this.BomDetails.First(b => b.SKU_ID == detail.SKU_ID);
+                    bomDetail.DISASSEMBLY_CONFIRM_QTY = CommonMethod.GetDecPlus(bomDetail.DISASSEMBLY_CONFIRM_QTY, detail.DISASSEMBLY_QTY);
+                    AutoFillModelData(bomDetail);
+                }
+                detailList?.AddRange(details);
+
+                // The kit's picked stock leaves as its kits are broken down whole: as many kits as every component
+                // line has confirmed (confirmed quantity over BOM quantity), less the kits disassembled before; with
+                // IsForceWholeOrder, all that is still picked once every component line is confirmed in full.
+                var kitsDone = this.BomDetails.Min(b => b.BOM_QTY > 0 ? Math.Floor(CommonMethod.GetDecValue(b.DISASSEMBLY_CONFIRM_QTY) / CommonMethod.GetDecValue(b.BOM_QTY)) : 0m);
+                var kitsToShip = kitsDone - this.PickDetails.Sum(p => CommonMethod.GetDecValue(p.DISASSEMBLED_QTY));
+                if (IsForceWholeOrder && this.BomDetails.All(b => b.DISASSEMBLY_CONFIRM_QTY >= b.DISASSEMBLY_BOM_QTY))
+                {
+                    kitsToShip = this.PickDetails.Sum(p => CommonMethod.GetDecValue(p.PICKED_QTY));
+                }
+                var pickIds = details.Select(d => d.DISASSEMBLY_PICK_ID).Distinct().ToList();
+                var shippedPicks = this.PickDetails.Where(p => (p.PICKED_QTY ?? 0) > 0).OrderBy(p => pickIds.Contains(p.DISASSEMBLY_PICK_ID) ? 0 : 1).ToList();
+                var lots = shippedPicks.Select(p => p.LOT).ToList();
+                var lotList = _repo.GetByQuery<lot_attribute>(l => lots.Contains(l.LOT));
+                foreach (var pickDetail in shippedPicks)
+                {
+                    if (kitsToShip <= 0)
+                    {
+                        break;
+                    }
+                    var qty = Math.Min(kitsToShip, CommonMethod.GetDecValue(pickDetail.PICKED_QTY));
+                    kitsToShip -= qty;
+                    _invTransRecord.SaveDisassemblyTrans(_unity, pickDetail, lotList.FirstOrDefault(l => l.LOT == pickDetail.LOT), SourceTransType.DisassemblySub, qty);
+                    var shippingPick = WmsAutoMapper.Mapper.Map<disassembly_pick_detail, shipping_pick_detail>(pickDetail);
+                    _invTransRecord.ExecuteSpInventory(_unitofWork, shippingPick, nameof(shipping_pick_detail), "N", InvOperationType.Shipping, qty, null);
+                    pickDetail.PICKED_QTY -= qty;
+                    pickDetail.DISASSEMBLED_QTY = CommonMethod.GetDecPlus(pickDetail.DISASSEMBLED_QTY, qty);
+                    pickDetail.DISASSEMBLY_STATUS = pickDetail.PICKED_QTY > 0 ? DisassemblyOrderStatus.PartDisassemlby.ToString() : DisassemblyOrderStatus.Disassemlby.ToString();
+                    AutoFillModelData(pickDetail);
+                    this.Order.PICKED_QTY = CommonMethod.GetDecReduce(this.Order.PICKED_QTY, qty);
+                }
+
+                this.Order.DISASSEMBLY_DATE = DateTime.Now;
+                this.AutoFillModelData(this.Order);
+                this.UpdateOrderStatus(DisassemblyOrderStatus.Disassemlby);
+                _operationLogProcessor.Log(new SCM.WMS7.Service.OperationLog.OperationInfo() { BussnessId = disassemblyId, OperationModule = SCM.WMS7.Service.OperationLog.OperationModule.DISASSEMBLY, Operation = SCM.WMS7.Service.OperationLog.Operation.Disassembly });
+            });
+            SendDisassemblyMessage();
+
+            //生成生产计划，无异常回滚
+            if (this.Order.DISASSEMBLY_STATUS == DisassemblyOrderStatus.Disassemlby)
+            {
+                try
+                {
+                    ProcessManufacturePlan(this.Order);
+                }
+                catch (Exception ex)
+                {
+                    LogEx.LogDebug(ex.Message);
+                }
+            }
         }
 
         #region 生产-拆装完成接口

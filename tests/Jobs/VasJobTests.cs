@@ -79,10 +79,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT PRODUCE_SCRAP_STATUS_SC FROM produce_scrap WHERE PRODUCE_SCRAP_ID = @id", ("@id", id))));
         }
 
-        [Fact]
-        public async Task V3_a_kit_is_allocated_picked_disassembled_into_its_two_components_put_away_and_closed()
+        /// <summary>
+        /// A disassembly order of 2 of a kit of the goods' owner (BOM: one of Sku, two of Sku2; 2 in stock on the goods'
+        /// location), allocated and picked to the goods' dock.
+        /// </summary>
+        private async Task<(InboundData.Goods goods, string kit, string id)> PickedKitOrder()
         {
-            // A kit of the goods' owner (BOM: one of Sku, two of Sku2) with 2 in stock on the goods' location.
             var goods = InboundData.NewGoodsOfTwo();
             var kit = "K" + goods.Sku.Substring(1);
             InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
@@ -94,7 +96,6 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("DISASSEMBLY_PICK_DETAIL", "DP");
             // The order's steps come from the disassembly status codes: new, allocated, picked, disassembled, put away, closed.
             await InboundData.SysCodes(host.Client, "DisassemblyStatus", 10, 30, 50, 70, 90, 150, 160);
-            string Status(string id) => Convert.ToString(InboundData.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id }));
 
             var id = (string)await InboundData.Post(host.Client, "DisassemblyService/AddDisassemblyOrder", new
             {
@@ -109,6 +110,15 @@ namespace SCM.WMS7.Tests.Jobs
             await InboundData.Post(host.Client, "DisassemblyService/DisassemblyConfirmPick", new { disassemblyIds = new[] { id } });
             Assert.Equal("50", Status(id));
             Assert.Equal(2m, StockData.OnLoc(kit, goods.Dock));
+            return (goods, kit, id);
+        }
+
+        private static string Status(string id) => Convert.ToString(InboundData.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id }));
+
+        [Fact]
+        public async Task V3_a_kit_is_allocated_picked_disassembled_into_its_two_components_put_away_and_closed()
+        {
+            var (goods, kit, id) = await PickedKitOrder();
 
             Assert.All((JArray)await InboundData.Post(host.Client, "DisassemblyService/ExeDisassemblyOrder", new { disassemblyIds = new[] { id } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
             Assert.Equal("70", Status(id));
@@ -125,6 +135,35 @@ namespace SCM.WMS7.Tests.Jobs
 
             await InboundData.Post(host.Client, "DisassemblyService/DisassemblyOrderClose", new { disassemblyIds = new[] { id } });
             Assert.Equal("150", Status(id));
+        }
+
+        [Fact]
+        public async Task V3_the_rf_form_receives_the_kits_components_on_a_pallet_over_two_scans_and_keeps_the_order_open_until_the_last()
+        {
+            var (goods, kit, id) = await PickedKitOrder();
+            object Received(string sku, decimal qty) => new { SKU_ID = sku, DISASSEMBLY_QTY = qty, LPN_ID = "RF" + kit };
+
+            // More of a component than the picked kits hold is refused, and nothing is stored.
+            var (ok, error) = await InboundData.TryPost(host.Client, "BaseInfoService/ExeDisassemblyOrder", new { disassemblyId = id, receiveds = new[] { Received(goods.Sku, 3m) } });
+            Assert.False(ok);
+            Assert.Contains("VAS_000167", error);
+
+            // One of Sku first: no kit is whole yet, so the kits stay picked and the order open.
+            await InboundData.Post(host.Client, "BaseInfoService/ExeDisassemblyOrder", new { disassemblyId = id, receiveds = new[] { Received(goods.Sku, 1m) } });
+            Assert.Equal("50", Status(id));
+            Assert.Equal((2m, 1m), (StockData.OnLoc(kit, goods.Dock), StockData.OnLoc(goods.Sku, goods.Dock)));
+
+            // The rest of both components: the two kits leave and the order is disassembled.
+            await InboundData.Post(host.Client, "BaseInfoService/ExeDisassemblyOrder", new { disassemblyId = id, receiveds = new[] { Received(goods.Sku, 1m), Received(goods.Sku2, 4m) } });
+            Assert.Equal("70", Status(id));
+            Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku2, 4m) }, InboundData.Rows("SELECT SKU_ID, DISASSEMBLY_CONFIRM_QTY FROM disassembly_bom_detail WHERE DISASSEMBLY_ID = @id ORDER BY LINE_ID", new { id })
+                .Select(b => ((string)b["SKU_ID"], StockData.Dec(b["DISASSEMBLY_CONFIRM_QTY"]))));
+            Assert.Equal(new[] { (goods.Sku, 1m, "RF" + kit), (goods.Sku, 1m, "RF" + kit), (goods.Sku2, 4m, "RF" + kit) },
+                InboundData.Rows("SELECT SKU_ID, DISASSEMBLY_QTY, LPN_ID FROM disassembly_detail WHERE DISASSEMBLY_ID = @id ORDER BY LINE_ID", new { id })
+                    .Select(d => ((string)d["SKU_ID"], StockData.Dec(d["DISASSEMBLY_QTY"]), (string)d["LPN_ID"])));
+            Assert.Equal((0m, 2m), (StockData.Dec(InboundData.Scalar("SELECT SUM(PICKED_QTY) FROM disassembly_pick_detail WHERE DISASSEMBLY_ID = @id", new { id })),
+                StockData.Dec(InboundData.Scalar("SELECT SUM(DISASSEMBLED_QTY) FROM disassembly_pick_detail WHERE DISASSEMBLY_ID = @id", new { id }))));
+            Assert.Equal((0m, 2m, 4m), (StockData.OnLoc(kit, goods.Dock), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
     }
 }
