@@ -823,12 +823,16 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             if (IsAsyncUpdatePrce)
             {
                 var task = new TaskContext();
+                var receiptId = Detail.RECEIPT_ID;
+                var loginUser = Utility.GetLoginUser();
+                var sessionId = Utility.GetUserSessionID();
                 // The status is updated on a background task, so this call returns before the
-                // receipt status changes.
+                // receipt status changes; the task works in its own scope's work context.
                 new ScopedTask(() =>
                 {
-                    _incommonmethod.UpdateReceiptStatus(Detail.RECEIPT_ID, ReceiptStep.Palletized, true,
-                        Utility.GetLoginUser(), Utility.GetUserSessionID(), Unity);
+                    var taskUnity = QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+                    taskUnity.Resolve<SCM.WMS7.Service.Inbound.InboundCommonMethod>().UpdateReceiptStatus(receiptId, ReceiptStep.Palletized, true,
+                        loginUser, sessionId, taskUnity);
                 })
                     .Start();
             }
