@@ -548,11 +548,66 @@ namespace SCM.WMS7.Service
 
         /// <summary>
         /// Bills the receipt equipment lines named by the keys "{LINE_ID}-{EQUIPMENT_NO}" (RDL_UDF6) after a pallet
-        /// save: which rate and which charge an equipment line bears is not shown in this tree.
+        /// save, as the outbound equipment charge bills a shipping equipment line: the receipt owner's inbound
+        /// contract rates are priced on the receipt's pallet lines of that equipment line (receipt_detail_lpn.RDL_UDF6),
+        /// and the receivable made carries the line (UDF1) and the equipment number (UDF2). A line that already has
+        /// its receivable is not billed again. Works in the background task's own work context.
         /// </summary>
         private void BillEquipment(List<string> equipmentSumKeys, IWmsWorkContext context)
         {
-            throw new NotSupportedException("BaseInfoService.BillEquipment is not in this tree.");
+            var repo = context.Resolve<CrudRepositoryBase>();
+            var billingService = context.Resolve<BillingService>();
+            var unitOfWork = context.Resolve<UnitOfWork<scmwmsContext>>();
+            // The part before the first '-' is the equipment line, the rest its equipment number.
+            var keys = equipmentSumKeys.Where(k => k.Contains('-')).Select(k => new { Key = k, Line = k.Substring(0, k.IndexOf('-')), No = k.Substring(k.IndexOf('-') + 1) }).ToList();
+            var equipmentNos = keys.Select(k => k.No).Distinct().ToList();
+            var equipments = repo.GetByQuery<receipt_equipment_detail>(e => equipmentNos.Contains(e.EQUIPMENT_NO));
+            foreach (var key in keys)
+            {
+                if (!decimal.TryParse(key.Line, out var lineId))
+                {
+                    continue;
+                }
+                foreach (var ed in equipments.Where(e => e.LINE_ID == lineId && e.EQUIPMENT_NO == key.No))
+                {
+                    var lineText = ed.LINE_ID.ToString();
+                    if (repo.GetByQuery<billing_receivable>(r => r.BILLING_ORDER_ID == ed.RECEIPT_ID && r.RECEIVABLE_UDF1 == lineText && r.RECEIVABLE_UDF2 == ed.EQUIPMENT_NO).Any())
+                    {
+                        continue;
+                    }
+                    var receipt = repo.GetByID<receipt>(ed.RECEIPT_ID);
+                    if (receipt == null)
+                    {
+                        continue;
+                    }
+                    var receiptDto = WmsAutoMapper.Mapper.Map<receipt, ReceiptEditDTO>(receipt);
+                    RateContractType type = new RateContractType();
+                    type.BusinessType = BillBusinessType.Inbound;
+                    type.TypeSC = BillObjectType.Owner;
+                    type.ObjectId = receipt.SKU_OWNER_ID;
+                    type.ReceiveType = ReceivableType.Receivable;
+                    PriceMethodPara methodPara = new PriceMethodPara();
+                    methodPara.PrimaryName = "RECEIPT_ID";
+                    methodPara.PrimaryValue = receipt.RECEIPT_ID;
+                    methodPara.TableName = "receipt_detail_lpn";
+                    methodPara.LineFieldName = "RDL_UDF6";
+                    methodPara.LineFieldValue = key.Key;
+                    methodPara.TypeSC = BillObjectType.Owner;
+                    methodPara.ObjectId = receipt.OWNER_ID;
+                    methodPara.ObjectName = repo.GetByID<owner>(receipt.OWNER_ID)?.OWNER_NAME;
+                    BillingChargeParameters parm = new BillingChargeParameters { IsVoucherPersistence = true, IsTakeOne = true, TimePeriod = DateTime.Now };
+                    billingService.BuildBillCharge<ReceiptEditDTO>(context, type, methodPara, receiptDto, receipt.EXTERNAL_RECEIPT_ID, string.Empty, parm);
+                    if (!string.IsNullOrEmpty(parm.OutReceivableId) && parm.ReceivableType == ReceivableType.Receivable && parm.ReceivableInfo?.Receivable != null)
+                    {
+                        var receivable = parm.ReceivableInfo.Receivable;
+                        receivable.RECEIVABLE_UDF1 = lineText;
+                        receivable.RECEIVABLE_UDF2 = ed.EQUIPMENT_NO;
+                        receivable.RECEIVABLE_UDF3 = key.Key;
+                        repo.Update(receivable);
+                        unitOfWork.Commit();
+                    }
+                }
+            }
         }
     }
 }
