@@ -239,9 +239,8 @@ namespace SCM.WMS7.Service
                         throw new BusinessException(JSF.R(JSF.R("合同") + r.Key + "," + JSF.R("结算方式") + "[" + t.PAYMENT_MODE_ID + "]的计费业务[" + setting.GetDetailName(t.BILLING_BUSINESS_TYPE_SC) + "]" + JSF.R("已存在")));
                     }
                 });
-                // Inserts are queued only after every check for this contract passes, but an
-                // earlier contract's rows may already be queued when a later contract throws.
-                // Whether those are rolled back depends on how WorkContext commits.
+                // Inserts are queued only after every check for this contract passes; they are
+                // committed together once every contract has passed (a refusal stores none).
                 r.ToList().ForEach(t =>
                 {
                     // Each new row records the current user, client and warehouse from
@@ -257,9 +256,10 @@ namespace SCM.WMS7.Service
                     });
                 });
             });
+            WorkContext.Commit();
 
             // Any validation failure throws a BusinessException instead of returning a result. So
-            // a value of 1 here means every group passed and was queued for insert.
+            // a value of 1 here means every group passed and was stored.
             mwr.OperationResult = 1;
             return mwr;
         }

@@ -76,16 +76,19 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.Exec("INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, EXPECTED_QTY, ARRIVED_QTY, PALLETIZED_QTY, RECEIVED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC, RECEIPT_TYPE_SC, DISTRIBUTE_STATUS_SC, HEIGHT, LENGTH, WIDTH, VOLUME, PREQC_QTY, QTY_RECEIVING, UNIT_PRICE, WH_ID)"
                  + " VALUES (@r, 2, 2, @id, @o, @o, @s, @p, 3, 3, 0, 3, 0, 40, 'PO', 10, 0, 0, 0, 0, 0, 0, 0, @wh)",
                 new { r = receipt, id = Guid.NewGuid().ToString("N"), o = goods.Owner, s = goods.Sku2, p = goods.Pack, wh = InboundData.Warehouse });
-            // The owner's contract (matched when the order is made, "20") with one rate: 2 a received unit, its bill dated by the receipt's creation.
+            // The owner's contract (matched when the order is made, "20") with one rate: 2 a received unit, its bill dated by the receipt's
+            // creation (its own payment mode, added while the contract is open, 10; then effective, 30).
             var (contract, rate, method) = (InboundData.Key("C"), InboundData.Key("RT"), InboundData.Key("PM"));
             InboundData.Exec("INSERT INTO billing_contract (CONTRACT_ID, CONTRACT_NAME, CHARGE_OBJECT_ID, CHARGE_OBJECT_NAME, CONTRACT_TYPE_SC, CONTRACT_MATCHING_TIMING_SC, RECEIVABLE_TYPE_SC, STATUS, EFFECTIVE_DATE, EXPIRATION_DATE, CURRENCY_SC, WH_ID)"
-                 + " VALUES (@c, @c, @o, @o, 'Owner', '20', 'Receivable', 30, '2020-01-01', '2099-01-01', 'CNY', @wh);"
+                 + " VALUES (@c, @c, @o, @o, 'Owner', '20', 'Receivable', 10, '2020-01-01', '2099-01-01', 'CNY', @wh);"
                  + "INSERT INTO billing_price_method (PRICE_METHOD_ID, PRICE_METHOD_NAME, BILLING_BUSINESS_TYPE_SC, VALUE_TABLE, VALUE_FIELD, IS_ACTIVE, WH_ID) VALUES (@m, @m, 'Inbound', 'RECEIPT_DETAIL', 'RECEIVED_QTY', 'Y', @wh);"
                  + "INSERT INTO billing_rate (RATE_ID, RATE_NAME, CONTRACT_ID, PRICE_METHOD_ID, CALCULATE_TYPE, CHARGE_TYPE_SC, LOW_CHARGE, TAX_RATE, WH_ID) VALUES (@rt, @rt, @c, @m, '10', 'InboundFee', 0, 0, @wh);"
                  + "INSERT INTO billing_rate_detail (RATE_ID, LINE_ID, PRICE, BREAK, PRICE_METHOD_ID, WH_ID) VALUES (@rt, 1, 2, 0, @m, @wh);"
                  + "INSERT INTO billing_contract_detail (CONTRACT_ID, LINE_ID, RATE_ID, IS_ACTIVE, WH_ID) VALUES (@c, 1, @rt, 'Y', @wh);"
-                 + "INSERT INTO payment_mode (PAYMENT_MODE_ID, PAYMENT_MODE, CONTRACT_TYPE_SC, CHARGE_OBJECT_ID, STANDARD_PAYMENT, BILLING_BUSINESS_TYPE_SC, CREDENCE_DATE_FIELD, WH_ID) VALUES (@c, '10', 'Owner', @o, 'N', 'Inbound', 'CREATED_DATE', @wh)",
+                 + "INSERT INTO payment_mode (PAYMENT_MODE_ID, PAYMENT_MODE, CONTRACT_TYPE_SC, STANDARD_PAYMENT, BILLING_BUSINESS_TYPE_SC, CREDENCE_DATE_FIELD, WH_ID) VALUES (@c, '10', 'Owner', 'Y', 'Inbound', 'CREATED_DATE', @wh)",
                 new { c = contract, o = goods.Owner, m = method, rt = rate, wh = InboundData.Warehouse });
+            await InboundData.Post(host.Client, "BillingService/AddBillingContractPaymentMode", new { contractPayModes = new[] { new { CONTRACT_ID = contract, PAYMENT_MODE_ID = contract } } });
+            InboundData.Exec("UPDATE billing_contract SET STATUS = 30 WHERE CONTRACT_ID = @c", new { c = contract });
 
             var cost = await InboundData.Post(host.Client, "InboundInfoService/ReceiptChargeCost", new { receiptid = receipt });
 

@@ -45,7 +45,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(owner, (string)await Scalar("SELECT CHARGE_OBJECT_ID FROM billing_rent WHERE RENT_ID = @id", ("@id", rent)));
             Assert.Equal("Receivable", (string)await Scalar("SELECT RECEIVABLE_TYPE_SC FROM billing_rent WHERE RENT_ID = @id", ("@id", rent)));
-            Assert.Equal(10m, Convert.ToDecimal(await Scalar("SELECT STATUS FROM billing_rent WHERE RENT_ID = @id", ("@id", rent))));
+            Assert.Equal(30m, Convert.ToDecimal(await Scalar("SELECT STATUS FROM billing_rent WHERE RENT_ID = @id", ("@id", rent))));
             Assert.Equal(30m, Convert.ToDecimal(await Scalar("SELECT RENT_AMOUNT FROM billing_rent_detail WHERE RENT_ID = @id AND RENT_LOCATION = 'A02'", ("@id", rent))));
 
             // The rent is billed from its lines' amounts: one receivable of the owner for both.

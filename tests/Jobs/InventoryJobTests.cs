@@ -263,15 +263,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N12_consumables_use_is_recorded_against_its_order()
+        public async Task N12_two_consumables_uses_of_shipped_orders_are_recorded_and_shipped_out_as_one_consumables_order()
         {
-            var order = Key("SO");
+            var goods = NewGoodsOfTwo();
+            await ConsumablesFlow(host.Client, goods);
+            NewStock(goods, 10, Key("LPN"));
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 8, Key("LPN"));
+            var uses = new[] { (order: Key("SO"), sku: goods.Sku, qty: 2m), (order: Key("SO"), sku: goods.Sku2, qty: 3m) };
+            foreach (var use in uses)
+            {
+                Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, OWNER_ID, SKU_OWNER_ID, ORDER_STATUS_SC, ORDER_TYPE_SC, WH_ID) VALUES (@so, @o, @o, 60, 'SO', @wh)", new { so = use.order, o = goods.Owner, wh = Warehouse });
+                await Post(host.Client, "ConsumablesHistoryService/Create", new { ORDER_ID = use.order, OWNER_ID = goods.Owner, CONSUMABLES_ID = use.sku, CONSUMABLES_NAME = use.sku, USE_QTY = use.qty, CONSUMP_CONFIRM = "N", BUSINESS_TYPE = "10" });
+            }
 
-            var id = (string)await Post(host.Client, "ConsumablesHistoryService/Create", new { ORDER_ID = order, CONSUMABLES_ID = "CARTON-S", USE_QTY = 3 });
+            await Post(host.Client, "ConsumablesHistoryAppService/CreatOrderAndOneKeyProcess", new { search = new { Items = new[] { new { Field = "OWNER_ID", Method = "Equal", Value = goods.Owner } } } });
 
-            var saved = Assert.Single(Rows("SELECT ORDER_ID, CONSUMABLES_ID, USE_QTY FROM consumables_history WHERE GUID = @id", new { id }));
-            Assert.Equal(order, saved["ORDER_ID"]);
-            Assert.Equal(3m, Convert.ToDecimal(saved["USE_QTY"]));
+            // One consumables order of both uses, shipped (60): its lines shipped from the stock, the uses confirmed.
+            var order = Assert.Single(Rows("SELECT SHIPPING_ORDER_ID, ORDER_STATUS_SC FROM shipping_order WHERE OWNER_ID = @o AND ORDER_TYPE_SC = 'Consumables'", new { o = goods.Owner }));
+            Assert.Equal(60, Convert.ToInt32(order["ORDER_STATUS_SC"]));
+            var lines = Rows("SELECT SKU_ID, ORDER_QTY, SHIPPED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id ORDER BY SKU_ID", new { id = order["SHIPPING_ORDER_ID"] });
+            Assert.Equal(new[] { goods.Sku, goods.Sku2 }, lines.Select(l => (string)l["SKU_ID"]));
+            Assert.Equal(new[] { 2m, 3m }, lines.Select(l => Dec(l["SHIPPED_QTY"])));
+            Assert.Equal(new[] { 8m, 5m }, new[] { OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
+            Assert.Equal(new[] { "Y", "Y" }, Rows("SELECT CONSUMP_CONFIRM FROM consumables_history WHERE OWNER_ID = @o", new { o = goods.Owner }).Select(r => (string)r["CONSUMP_CONFIRM"]));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
 using static SCM.WMS7.Tests.Jobs.InboundData;
 
 namespace SCM.WMS7.Tests.Jobs
@@ -32,6 +34,30 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@loc, @loc, 'Y', 'OK', 'Y', 'Y', 0, 0)", new { loc });
             var lpn = Key("LPN");
             return (loc, NewStock(new InboundData.Goods { Owner = data.Owner, Sku = data.Sku, Pack = data.Pack, Loc = loc }, qty, lpn), lpn);
+        }
+
+        /// <summary>
+        /// The owner's flow for its consumables orders (ORDER_TYPE_SC Consumables: created, allocated, picked, shipped,
+        /// closed, cancelled) with those order status and step codes, an allocation rule for the goods' two SKUs and the
+        /// number rules a consumables order takes its ids from.
+        /// </summary>
+        public static async Task ConsumablesFlow(HttpClient client, InboundData.Goods goods)
+        {
+            NumberRule("SHIPPING_ORDER", "SO");
+            NumberRule("SHIPPING_PICK_DETAIL", "PK");
+            NumberRule("INV_TRANS", "TR");
+            var o = goods.Owner;
+            Exec("INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');"
+                 + "INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
+                 + "UPDATE sku_rule SET ALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;"
+                 + "INSERT INTO owner_op_setting (OOPS_GUID, OWNER_ID, ORDER_TYPE_SC, IS_ACTIVE, IS_MANUL, WH_ID, IS_REVIEW, IS_LOADING, IS_WAVE, IS_STOCKUP, IS_HANDOVER, IS_WEIGHT) VALUES (@o, @o, 'Consumables', 'Y', 'Y', @wh, 'N', 'N', 'N', 'N', 'N', 'N')",
+                new { o, wh = Warehouse });
+            var steps = new[] { 10, 20, 30, 60, 150, 160 };
+            for (var i = 0; i < steps.Length; i++)
+                Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (@g, @o, @step, @seq, @wh)",
+                    new { g = o + "-" + steps[i], o, step = steps[i], seq = (i + 1) * 10, wh = Warehouse });
+            await SysCodes(client, "OrderStatus", steps);
+            await SysCodes(client, "ExecuteOpStep", steps);
         }
 
         /// <summary>The goods' SKU rule (no serials, QC or shelf life), which the stock queries join.</summary>
