@@ -632,9 +632,19 @@ namespace SCM.WMS7.Service
             return moveIds;
         }
 
-        /// <summary>Confirms a replenishment's move order in the given (background) scope; failures are logged.</summary>
+        /// <summary>
+        /// Confirms a replenishment's move order in the given (background) scope; failures are logged. The task
+        /// keeps its per-request values (PerRequestData) apart from the request's, which flow into every task it
+        /// starts: the moves of one confirm run at once, and their stock transactions' subscriber kept its
+        /// processors there (OMSTransDataSubscriberMap), so two tasks shared one processor and each other's context
+        /// ("A second operation was started on this context instance": one move was lost). Only the request's
+        /// warehouse is carried over.
+        /// </summary>
         private void InvMoveAccomplishAsync(IWmsWorkContext unity, string moveId)
         {
+            var warehouse = PerRequestData.GetCallContextValue("WmsWareHouses");
+            PerRequestData.Clear();
+            PerRequestData.SetCallContextValue("WmsWareHouses", warehouse);
             var results = unity.Resolve<InvInfoService>().Confirm(new List<string> { moveId }, unity.Resolve<WHConfigQueryDTO>());
             var failures = results.Where(r => r.IS_OK == "N").ToList();
             if (failures.Count > 0)
