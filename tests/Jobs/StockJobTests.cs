@@ -149,6 +149,33 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task N8_a_standard_template_makes_a_replenishment_task_for_each_of_two_skus_below_their_pick_face_minimum()
+        {
+            NumberRule("REPLENISHMENT", "RP");
+            var goods = NewGoodsOfTwo();
+            // Storage (the goods' location) holds 20 and 15; the empty pick face (its dock) keeps each SKU between 2 and 8 / 6.
+            Exec("UPDATE location SET LOC_USAGE_SC = CASE LOC WHEN @pick THEN 'PICK_LOC' ELSE 'AccountLoc' END WHERE LOC IN (@pick, @store)", new { pick = goods.Dock, store = goods.Loc });
+            NewStock(goods, 20, Key("LPN"));
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 15, Key("LPN"));
+            Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            foreach (var (sku, max) in new[] { (goods.Sku, 8), (goods.Sku2, 6) })
+                Exec("INSERT INTO sku_replenishment (OWNER_ID, SKU_ID, SKU_OWNER_ID, LINE_ID, LOC, LOC_MIN_QTY, LOC_MAX_QTY, FROM_LOC_USAGE, TO_LOC_USAGE, IS_ACTIVE, UOM_ID, REPLENISHMEN_LEVEL, WH_ID)"
+                     + " VALUES (@o, @s, @o, 1, @pick, 2, @max, 'AccountLoc', 'PICK_LOC', 'Y', 'EA', '1', @wh)", new { o = goods.Owner, s = sku, pick = goods.Dock, max, wh = Warehouse });
+            var template = Key("RT");
+            Exec("INSERT INTO replenishment_template (REPLENISHMENT_TEMPLATE_ID, REPLENISHMENT_TEMPLATE_NAME, REPLENISHMENT_MODE, REPLENISHMENT_TYPE, OWNER_ID, IS_ACTIVE, WH_ID) VALUES (@template, @template, 'STD', 'PACK', @o, 'Y', @wh)",
+                new { template, o = goods.Owner, wh = Warehouse });
+
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecReplenishment", new { reptemplateids = template });
+
+            // One new task a SKU, from storage to the pick face, for at least what fills it to its maximum and at most what storage holds.
+            var tasks = Rows("SELECT SKU_ID, FROM_LOC, TO_LOC, REP_QTY, REPLENISHMENT_STATUS_SC FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template ORDER BY SKU_ID", new { template });
+            Assert.Equal(new[] { goods.Sku, goods.Sku2 }, tasks.Select(t => (string)t["SKU_ID"]));
+            Assert.All(tasks, t => Assert.Equal((goods.Loc, goods.Dock, "10"), ((string)t["FROM_LOC"], (string)t["TO_LOC"], (string)t["REPLENISHMENT_STATUS_SC"])));
+            Assert.InRange(Dec(tasks[0]["REP_QTY"]), 8m, 20m);
+            Assert.InRange(Dec(tasks[1]["REP_QTY"]), 6m, 15m);
+        }
+
+        [Fact]
         public async Task N3_a_transfer_turns_part_of_a_stock_line_into_a_new_lot_with_the_new_attribute_and_more_than_stock_is_refused()
         {
             NumberRule("INV_TRANSFER", "TF");

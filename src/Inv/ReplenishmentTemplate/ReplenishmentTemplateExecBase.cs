@@ -80,13 +80,65 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
         /// <returns></returns>
         public abstract ReplenishmentPreViewDTO CalcPreView(ReplenishmentPreViewDTO replenishmentPreViewDTO);
 
+        /// <summary>The preview rows set aside for PreViewReplenishment's own per-line calculation (CalcPreView answers null).</summary>
+        protected HashSet<ReplenishmentPreViewDTO> excludeDtos;
+
+        /// <summary>The preview rows to replenish, with their quantities (IsNeedRep); their stock is cached for the tasks.</summary>
+        protected HashSet<ReplenishmentPreViewDTO> repDtos;
+
         /// <summary>
-        /// Works out the preview rows of the template before its stock is cached (both executors' Init call it); how the
-        /// rows are computed and which are set aside is shown nowhere in the tree.
+        /// Works out the template's preview rows before their stock is cached (both executors' Init call it), as
+        /// PreViewReplenishment's per-line calculation does for a location: the target location's stock and open tasks
+        /// against its SKU replenishment line (InvFunction.GetRepQtySerachRes; when the target has nothing available after
+        /// its tasks, the task-quantity form, and the target counts as empty). A row with a quantity to move - or, under fill
+        /// mode "20", one below its minimum, with 0 - is to be replenished (repDtos) with its target's available, task and
+        /// replenishment quantities; a row with nothing to move is left out of both sets (not replenished). A row whose
+        /// replenishment line is missing or inactive is set aside (excludeDtos). In ORDER mode the demand is that of the
+        /// rows' own orders (the orders the template's order condition selected).
         /// </summary>
         protected void CalcPreViews()
         {
-            throw new System.NotSupportedException("ReplenishmentTemplateExecBase.CalcPreViews is not in this tree.");
+            excludeDtos = new HashSet<ReplenishmentPreViewDTO>();
+            repDtos = new HashSet<ReplenishmentPreViewDTO>();
+            var function = unity.Resolve<InvFunction>();
+            var logList = new List<string>();
+            var orderIds = PreViewDTOs.Where(n => !string.IsNullOrEmpty(n.SHIPPING_ORDER_ID)).Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
+            var orderWhere = template.REPLENISHMENT_MODE?.Trim().ToUpper() == "ORDER" && orderIds.Count > 0
+                ? $" AND SHIPPING_ORDER.SHIPPING_ORDER_ID IN ('{string.Join("','", orderIds.Select(EscapeSqlValue))}') "
+                : "";
+            foreach (var dto in PreViewDTOs)
+            {
+                var skuRep = ownerInfo.GetSkuReplenishment(dto.SKU_OWNER_ID ?? dto.OWNER_ID, dto.SKU_ID).FirstOrDefault(n => n.LINE_ID == dto.SKU_REP_LINE_ID && n.IS_ACTIVE == "Y");
+                if (skuRep == null)
+                {
+                    excludeDtos.Add(dto);
+                    continue;
+                }
+                var result = function.GetRepQtySerachRes(unity, skuRep, template, dto.OWNER_ID, orderWhere, logList).FirstOrDefault();
+                var targetAvailable = result != null && !(result.TO_AVAILABLE_QTY - result.REP_TASK_QTY <= 0);
+                if (!targetAvailable)
+                {
+                    result = function.GetRepQtySerachRes(unity, skuRep, template, dto.OWNER_ID, orderWhere, logList, true).FirstOrDefault();
+                }
+                if (result == null)
+                {
+                    continue;
+                }
+                if (CommonMethod.GetDecValue(result.REP_QTY) <= 0)
+                {
+                    if (template.REPLENISHMENT_FILL_MODE != "20" || result.IS_LOW_MIN != "Y")
+                    {
+                        continue;
+                    }
+                    result.REP_QTY = 0;
+                    result.REP_TASK_QTY = 0;
+                }
+                // The task and replenishment quantities come from each other's columns, as the per-line calculation fills them.
+                dto.AVAILABLE_QTY = targetAvailable ? CommonMethod.GetDecValue(result.TO_AVAILABLE_QTY) : 0;
+                dto.REP_TASK_QTY = CommonMethod.GetDecValue(result.REP_QTY);
+                dto.REP_QTY = CommonMethod.GetDecValue(result.REP_TASK_QTY);
+                repDtos.Add(dto);
+            }
         }
         /// <summary>
         /// sku是否需要需要补货

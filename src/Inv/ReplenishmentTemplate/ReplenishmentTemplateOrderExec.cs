@@ -22,8 +22,6 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
         {
         }
 
-        private HashSet<ReplenishmentPreViewDTO> excludeDtos;
-        private HashSet<ReplenishmentPreViewDTO> repDtos;
         private bool isPrepareInvs;
         private Dictionary<ReplenishmentPreViewDTO, List<ReplenishmentRenturnInv>> invs;
         private CacheLocationData locData;

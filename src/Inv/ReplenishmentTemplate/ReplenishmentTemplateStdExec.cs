@@ -23,8 +23,6 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
         }
 
         #region 变量
-        private HashSet<ReplenishmentPreViewDTO> excludeDtos;
-        private HashSet<ReplenishmentPreViewDTO> repDtos;
         private bool isPrepareInvs;
         private Dictionary<ReplenishmentPreViewDTO, List<ReplenishmentRenturnInv>> invs;
         private CacheLocationData locData;
