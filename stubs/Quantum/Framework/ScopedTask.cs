@@ -1,8 +1,8 @@
 // Stand-in for the maker's framework (Quantum.Framework), which can't be had: background work that runs
 // in its own container scope. The scope is made from the work context current when the task is created
 // (so it keeps that context's warehouse), becomes the current work context of the task, and is disposed
-// when the work ends; the creator's session id and logical user flow into the task. A failure is written to
-// the log before the task ends with it.
+// when the work ends; the creator's session id and logical user flow into the task, and its per-request values
+// are its own (the warehouse goes with it). A failure is written to the log before the task ends with it.
 namespace Quantum.Framework
 {
     using global::System;
@@ -66,6 +66,7 @@ namespace Quantum.Framework
             var captured = Capture();
             return Task.Factory.StartNew(s =>
             {
+                captured.OwnRequestData();
                 UserContext.SetUserSessionID(captured.SessionId);
                 UserContext.SetLogicalLoginUser(captured.User);
                 LogEx.SetTransactionId(captured.TransactionId);
@@ -106,9 +107,22 @@ namespace Quantum.Framework
             public string SessionId;
             public global::Quantum.FrameWorkCore.CommonModels.DTO_LOGIN_USER_INFO User;
             public string TransactionId;
+            public object Warehouse = PerRequestData.GetCallContextValue(WarehouseKey);
+            private const string WarehouseKey = "WmsWareHouses";
+
+            /// <summary>
+            /// The task keeps its per-request values (PerRequestData: per-request caches and instances) apart from the
+            /// request's, which would otherwise flow into it and be shared across threads; only the warehouse goes with it.
+            /// </summary>
+            public void OwnRequestData()
+            {
+                PerRequestData.Clear();
+                PerRequestData.SetCallContextValue(WarehouseKey, Warehouse);
+            }
 
             public T Invoke<T>(Func<T> body)
             {
+                OwnRequestData();
                 UserContext.SetUserSessionID(SessionId);
                 UserContext.SetLogicalLoginUser(User);
                 LogEx.SetTransactionId(TransactionId);
