@@ -33,8 +33,8 @@ namespace SCM.WebWork.Jobs.UserJob
         {
             var data = context.MergedJobDataMap;
             string ruleId = data.GetString("RULE_ID"), whGid = data.GetString("WH_GID"), ttid = data.GetString("TT_ID");
-            // The trigger's previous fire time, which a running rule reads back as its last run (GetPrevExecuteTime):
-            // set when the run ends, whatever its outcome.
+            // The trigger's previous fire time (the time it was scheduled to fire, as Quartz keeps it), which a running
+            // rule reads back as its last run (GetPrevExecuteTime): set when the run ends, whatever its outcome.
             var trigger = SuiteStore.All<QrtzTriggersEditDTO>().FirstOrDefault(t => t.TRIGGER_NAME == context.Trigger.Key.Name && t.TRIGGER_GROUP == context.Trigger.Key.Group);
             try
             {
@@ -65,7 +65,7 @@ namespace SCM.WebWork.Jobs.UserJob
             finally
             {
                 if (trigger != null)
-                    trigger.PREV_FIRE_TIME = context.FireTimeUtc.UtcDateTime.Ticks;
+                    trigger.PREV_FIRE_TIME = (context.ScheduledFireTimeUtc ?? context.FireTimeUtc).UtcDateTime.Ticks;
             }
             return Task.CompletedTask;
         }
