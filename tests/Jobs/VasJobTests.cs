@@ -38,24 +38,46 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task V2_a_standard_assembly_order_takes_its_component_lines_from_the_active_bom()
         {
-            var data = await OutboundData.Create(host);
-            var component = "C" + data.Run;
-            await data.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) VALUES (@o, @c, @p, 'Y', 'T1.W1', @c);" +
-                            "INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_CONSUMABLES) VALUES (@o, @c, 'N');" +
-                            "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@b, @o, @s, 'Y');" +
-                            "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@b, @c, @c, 4, 1);" +
-                            "INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, " +
-                            "IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID) VALUES ('ASSEMBLY_ORDER', 'AS', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, 'T1.W1');",
-                ("@o", data.Owner), ("@s", data.Sku), ("@c", component), ("@p", data.Pack), ("@b", "B" + data.Run));
+            // A kit of one of Sku and two of Sku2 (the active BOM), 5 and 8 of them in stock on the goods' location.
+            var goods = InboundData.NewGoodsOfTwo();
+            var kit = "K" + goods.Sku.Substring(1);
+            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_CONSUMABLES, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) SELECT OWNER_ID, @k, 'N', 'N', 'N', 'N', 'N', WH_ID FROM sku_rule WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
+                             + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2)",
+                new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
+            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
+            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 8m, "LPN" + goods.Sku2);
+            InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
+            InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
+            // The order's steps come from the assembly status codes: new, allocated, picked, assembled, put away, closed.
+            await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
 
-            var id = (string)await data.Post("AssemblyService/AddAssemblyOrder", new
+            var id = (string)await InboundData.Post(host.Client, "AssemblyService/AddAssemblyOrder", new
             {
-                adto = new { OWNER_ID = data.Owner, SKU_ID = data.Sku, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = "Standard" },
+                adto = new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock },
                 param = new { IsSaveBomDetail = true }
             });
-            Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", ("@id", id))));
-            Assert.Equal(component, await data.Scalar("SELECT SKU_ID FROM assembly_bom_detail WHERE ASSEMBLY_ID = @id", ("@id", id)));
-            Assert.Equal(12m, await data.Scalar("SELECT ASSEMBLY_BOM_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID = @id", ("@id", id)));
+            Assert.Equal("10", Status(id, "assembly"));
+            Assert.Equal(new[] { (goods.Sku, 3m), (goods.Sku2, 6m) }, InboundData.Rows("SELECT SKU_ID, ASSEMBLY_BOM_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID = @id ORDER BY LINE_ID", new { id })
+                .Select(b => ((string)b["SKU_ID"], StockData.Dec(b["ASSEMBLY_BOM_QTY"]))));
+
+            // Sku is the main component, whose lot the kits take.
+            await InboundData.Post(host.Client, "AssemblyService/UpdateBomDetailIsMainAssembly", new { assemblyId = id, lineIds = new[] { 1m } });
+            Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyService/AssemblyAutoAllocate", new { assemblyIdList = new[] { id } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal("30", Status(id, "assembly"));
+            Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyAppService/Pick", new { ids = new[] { id } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal("50", Status(id, "assembly"));
+            Assert.Equal((2m, 2m, 3m, 6m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+
+            // The RF form receives the three kits on a pallet at the order's location.
+            await InboundData.Post(host.Client, "BaseInfoService/ExeAssemblyOrder", new { assemblyId = id, receiveds = new[] { new { ASSEMBLY_QTY = 3m, LOC = goods.Dock, LPN_ID = "RF" + kit } } });
+            Assert.Equal("70", Status(id, "assembly"));
+            Assert.Equal(new[] { (goods.Sku, 3m), (goods.Sku2, 6m) }, InboundData.Rows("SELECT SKU_ID, ASSEMBLED_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID = @id ORDER BY LINE_ID", new { id })
+                .Select(b => ((string)b["SKU_ID"], StockData.Dec(b["ASSEMBLED_QTY"]))));
+            Assert.Equal(new[] { 10, 30, 50, 70 }, InboundData.Rows("SELECT STATUS FROM assembly_status WHERE ORDER_ID = @id AND EXECUTE_E_DATE IS NOT NULL ORDER BY STATUS", new { id })
+                .Select(r => Convert.ToInt32(r["STATUS"])));
+            Assert.Equal((0m, 0m, 3m), (StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock), StockData.OnLoc(kit, goods.Dock)));
         }
 
         [Fact]
@@ -113,7 +135,7 @@ namespace SCM.WMS7.Tests.Jobs
             return (goods, kit, id);
         }
 
-        private static string Status(string id) => Convert.ToString(InboundData.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id }));
+        private static string Status(string id, string order = "disassembly") => Convert.ToString(InboundData.Scalar($"SELECT {order.ToUpperInvariant()}_STATUS FROM {order}_order WHERE {order.ToUpperInvariant()}_ID = @id", new { id }));
 
         [Fact]
         public async Task V3_a_kit_is_allocated_picked_disassembled_into_its_two_components_put_away_and_closed()
