@@ -136,8 +136,11 @@ namespace SCM.WMS7.Host
                 foreach (var property in obj.Properties())
                     named[property.Name] = property.Value;
 
+            // Among overloads that take the same names, the one whose parameters take the values' kinds (a list for
+            // a JSON array) is called.
             var target = candidates
                 .OrderByDescending(m => m.GetParameters().Count(p => named.ContainsKey(p.Name)))
+                .ThenByDescending(m => m.GetParameters().Count(p => named.TryGetValue(p.Name, out var value) && TakesKind(p.ParameterType, value)))
                 .ThenBy(m => m.GetParameters().Length)
                 .First();
             try
@@ -168,6 +171,12 @@ namespace SCM.WMS7.Host
                     .LogError(inner, "{Service}/{Method} failed", service, method);
                 await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name });
             }
+        }
+
+        private static bool TakesKind(Type type, JToken value)
+        {
+            var isList = type != typeof(string) && typeof(System.Collections.IEnumerable).IsAssignableFrom(type);
+            return value.Type == JTokenType.Array ? isList : !isList;
         }
 
         private static object[] Bind(ParameterInfo[] parameters, Dictionary<string, JToken> named, JToken body, IServiceProvider services)
