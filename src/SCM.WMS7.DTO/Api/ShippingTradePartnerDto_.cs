@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
+    /// <summary>The request of BaseInfoService.TMSUpdataOrder (an order's destination), whose members it copies by hand onto the TMS request; nothing maps or fills it.</summary>
     public class ShippingTradePartnerDto
     {
         public string CUSTOMER_ADDRESS { get; set; }

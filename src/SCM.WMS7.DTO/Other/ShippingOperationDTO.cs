@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Other
 {
+    /// <summary>An order with its lines' udfs, picks and history, built by hand by ShippingDTOOperationLimitProcessor.GetData for the operation-limit checks; not a shipping_operation row: nothing maps or fills it.</summary>
     public class ShippingOperationDTO
     {
         public string OWNER_ID { get; set; }

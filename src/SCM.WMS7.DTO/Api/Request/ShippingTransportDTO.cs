@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api.Request
 {
+    /// <summary>An order's transport as OutboundInfoService's transport import selects it from v_shipping_list: the members are that select list (Select(p => new ShippingTransportDTO { ... })).</summary>
     public class ShippingTransportDTO
     {
         public string EXTERNAL_ORDER_ID { get; set; }

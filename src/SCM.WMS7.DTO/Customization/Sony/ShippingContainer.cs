@@ -1,7 +1,7 @@
 namespace SCM.WMS7.DTO.Customization.Sony
 {
     /// <summary>
-    /// A shipping container whose volume and weight are recalculated.
+    /// A shipping container whose volume and weight are recalculated: only its id is set (SonyService) and read (ShippingContainersByContainerBusiness, ShippingContainersByWeightBusiness); nothing maps or fills it.
     /// </summary>
     public class ShippingContainer
     {

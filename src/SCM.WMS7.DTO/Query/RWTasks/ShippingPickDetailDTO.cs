@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.RWTasks
 {
+    /// <summary>The request of ZaldafenService.PickLocCase (task, stock-up pick, location, SKU and the quantity picked), whose members it reads by hand; nothing maps or fills it.</summary>
     public class ShippingPickDetailDTO
     {
         public string LOC { get; set; }
