@@ -534,5 +534,20 @@ namespace SCM.WMS7.Tests.Jobs
         {
             return Convert.ToInt32(await data.Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
         }
+
+        [Fact]
+        public async Task O1_two_orders_edited_by_the_order_save_keep_their_waybill_and_route()
+        {
+            var data = await OutboundData.Create(host);
+            var first = await data.CreateOrder(2);
+            var second = await data.CreateOrder(3);
+
+            Assert.Empty((JArray)await data.Post("OutboundInfoService/SaveTELDEFENShippingOrders", new
+            {
+                shippingOrders = new[] { new { SHIPPING_ORDER_ID = first, WAYBILL_NO = "WB1" + data.Run, ROUTE_ID = "R1" }, new { SHIPPING_ORDER_ID = second, WAYBILL_NO = "WB2" + data.Run, ROUTE_ID = "R2" } }
+            }));
+            Assert.Equal("WB1" + data.Run + "/R1", await data.Scalar("SELECT CONCAT(WAYBILL_NO, '/', ROUTE_ID) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", first)));
+            Assert.Equal("WB2" + data.Run + "/R2", await data.Scalar("SELECT CONCAT(WAYBILL_NO, '/', ROUTE_ID) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", second)));
+        }
     }
 }
