@@ -332,6 +332,8 @@ namespace SCM.WMS7.Tests.Jobs
             var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
             var saved = await Post(host.Client, "LorrovexService/SaveTallyOrder", new { dto = new { WORK_ORDER_ID = workOrder, SHIPPING_ORDER_ID = order, WORK_STATUS = 10, CUSTOMER_NAME = "Tally customer", WORK_ORDER_REMARK = "two lines" }, IsOnlySaveUdf = false });
             Assert.Equal("Y", (string)saved["IS_OK"]);
+            var listed = Assert.Single(await Post(host.Client, "LorrovexService/GetTallyWorkOrders", new { searchParameters = new { QueryModel = new { Items = new[] { new { Field = "WORK_ORDER_ID", Method = "Equal", Value = workOrder } } }, PageInfo = new { CurrentPage = 1, PageSize = 10 } } }));
+            Assert.Equal(("Tally customer", "two lines", order), ((string)listed["CUSTOMER_NAME"], (string)listed["WORK_ORDER_REMARK"], (string)listed["SHIPPING_ORDER_ID"]));
             await Post(host.Client, "TallyWorkPackingPlanService/BatchCreate", new
             {
                 editDtos = new[] { new { WORK_ORDER_ID = workOrder, CASE_ID = workOrder + "-1", CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1 } },
