@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO
 {
+    /// <summary>A holder of inventory search prefixes (only nameof(Sku.DtoLot.LOT_ATTRIBUTE) is used; no sku row is mapped or filled here).</summary>
     public static class Sku
     {
         /// <summary>

@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Api
 {
+    /// <summary>A transfer request whose fields InvTransferProcessor.Init copies one by one onto InvTransferEditDTO (mapped onto no entity, filled from no table).</summary>
     public class InvTransferDTO
     {
         public string externalTransferId { get; set; }

@@ -2,6 +2,7 @@ using SCM.WMS7.DTO.Query;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Api
 {
+    /// <summary>A transfer request line whose fields InvTransferProcessor.Init copies one by one onto InvTransferDetailEditDTO (mapped onto no entity, filled from no table).</summary>
     public class InvTransferDetailDTO
     {
         public UDFSettingDTO UDF { get; set; }

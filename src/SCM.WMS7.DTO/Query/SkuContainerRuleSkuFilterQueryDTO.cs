@@ -7,5 +7,10 @@ namespace SCM.WMS7.DTO.Query
     /// </summary>
     public class SkuContainerRuleSkuFilterQueryDTO
     {
+        public string GUID { get; set; }
+        public int LINE_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_CONTAINER_RULE_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

@@ -10,5 +10,10 @@ namespace SCM.WMS7.Model.Models
     [Table("vscr_sku_filter_list")]
     public partial class vscr_sku_filter_list
     {
+        public string GUID { get; set; }
+        public int LINE_ID { get; set; }
+        public string OWNER_ID { get; set; }
+        public string SKU_CONTAINER_RULE_ID { get; set; }
+        public string SKU_ID { get; set; }
     }
 }

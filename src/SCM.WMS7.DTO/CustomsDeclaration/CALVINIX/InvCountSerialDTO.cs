@@ -3,6 +3,7 @@ using SCM.WMS7.DTO.Edit;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.CustomsDeclaration.CALVINIX
 {
+    /// <summary>A scanned count of serials that InvCountSerialAdditionalProcess and CalvinixService read member by member (mapped onto no entity, filled from no table).</summary>
     public class InvCountSerialDTO
     {
         public decimal CountQty { get; set; }
