@@ -320,5 +320,38 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("N", (string)refused["IS_OK"]);
             Assert.Equal("10", Scalar("SELECT ABNORMAL_STATUS_SC FROM abnormal_work_order WHERE ABNORMAL_WORK_ORDER_ID = @id", new { id = fresh }));
         }
+
+        [Fact]
+        public async Task N7_two_count_plans_are_created_new_and_listed_with_their_names_sort_and_execution_counts()
+        {
+            var plans = new[] { (id: Key("CP"), name: "aisle A weekly", sort: "LOC", count: 4), (id: Key("CP"), name: "aisle B monthly", sort: "SKU_ID", count: 12) };
+            foreach (var plan in plans)
+                await Post(host.Client, "InvCountPlanService/Create", new { INV_COUNT_PLAN_ID = plan.id, INV_COUNT_PLAN_NAME = plan.name, LOC_SORT_FIELD = plan.sort, PLAN_EXEC_COUNT = plan.count });
+
+            var listed = (JArray)await Post(host.Client, "InvCountPlanService/Search", new
+            {
+                QueryModel = new { Items = new[] { new { Field = "INV_COUNT_PLAN_ID", Method = "In", Value = plans.Select(p => p.id).ToArray() } } },
+                PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "INV_COUNT_PLAN_NAME", SortDirection = "ASC" }
+            });
+
+            Assert.Equal(plans.Select(p => p.id), listed.Select(l => (string)l["INV_COUNT_PLAN_ID"]));
+            Assert.Equal(plans.Select(p => (p.name, p.sort, p.count)), listed.Select(l => ((string)l["INV_COUNT_PLAN_NAME"], (string)l["LOC_SORT_FIELD"], (int)l["PLAN_EXEC_COUNT"])));
+            Assert.All(listed, l => Assert.Equal(10, (int)l["STATUS"]));
+        }
+
+        [Fact]
+        public async Task K20_two_inventory_compares_keep_their_count_type_and_their_remarks()
+        {
+            var compares = new[] { (no: Key("PD-"), type: "FST", remark: "zone A", note: "first round"), (no: Key("PD-"), type: "SEC", remark: "zone B", note: "second round") };
+
+            foreach (var compare in compares)
+                Assert.Equal(compare.no, (string)await Post(host.Client, "SCM.WMS7.Service.CustomsDeclaration.InvCompareService/Create", new { INV_COUNT_NO = compare.no, INVCOUNT_TYPE_SC = compare.type, UDF1 = compare.remark, UDF2 = compare.note }));
+
+            foreach (var compare in compares)
+            {
+                var row = Assert.Single(Rows("SELECT INVCOUNT_TYPE_SC, UDF1, UDF2, CREATED_BY FROM invcompare WHERE INV_COUNT_NO = @no", new { compare.no }));
+                Assert.Equal((compare.type, compare.remark, compare.note, "admin"), ((string)row["INVCOUNT_TYPE_SC"], (string)row["UDF1"], (string)row["UDF2"], (string)row["CREATED_BY"]));
+            }
+        }
     }
 }

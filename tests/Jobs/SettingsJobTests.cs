@@ -292,5 +292,23 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(ok);
             Assert.Contains("Inbound_000227", text);
         }
+
+        [Fact]
+        public async Task S3_the_sku_filters_of_a_sku_container_rule_line_are_listed_with_their_owner_skus()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var skus = new[] { await Sku(client, owner), await Sku(client, owner) }.OrderBy(s => s).ToArray();
+            var rule = Key("SC");
+            await client.Post("SkuContainerRuleService/Create", new { SKU_CONTAINER_RULE_ID = rule, SKU_CONTAINER_RULE_NAME = "by box", IS_ACTIVE = "Y" });
+            var line = int.Parse((string)await client.Post("SkuContainerRuleService/CreateDetail", new { SKU_CONTAINER_RULE_ID = rule, CONTAINER_ID = "BOX", CONTAINER_TYPE = "BOX" }));
+
+            var created = (JArray)await client.Post("SkuContainerRuleService/CreateSkuFilter", new { skuFilterList = skus.Select(sku => new { SKU_CONTAINER_RULE_ID = rule, LINE_ID = line, OWNER_ID = owner, SKU_ID = sku }) });
+
+            Assert.Equal(new[] { "Y", "Y" }, created.Select(r => (string)r["IS_OK"]));
+            var listed = (JArray)await client.Post("SkuContainerRuleService/SearchSkuFilter", Search("SKU_CONTAINER_RULE_ID", rule, "SKU_ID"));
+            Assert.Equal(skus, listed.Select(l => (string)l["SKU_ID"]));
+            Assert.All(listed, l => Assert.Equal((owner, line), ((string)l["OWNER_ID"], (int)l["LINE_ID"])));
+        }
     }
 }

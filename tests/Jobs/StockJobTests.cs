@@ -217,5 +217,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4m, Dec(pick["ALLOCATED_QTY"]));
             Assert.Equal(20, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
         }
+
+        [Fact]
+        public async Task K17_jalrotor_replenishment_board_lists_each_open_task_with_its_sku_whole_quantity_locations_and_status()
+        {
+            var goods = NewGoodsOfTwo();
+            var tasks = new[] { (id: Key("RP"), sku: goods.Sku, lpn: Key("LPN"), qty: 4.5m, status: "10"), (id: Key("RP"), sku: goods.Sku2, lpn: Key("LPN"), qty: 3m, status: "20") };
+            foreach (var t in tasks)
+                Exec("INSERT INTO replenishment (REPLENISHMENT_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, SKU_NAME, FROM_LOC, FROM_LPN_ID, TO_LOC, REP_QTY, REP_TASK_QTY, REPLENISHMENT_STATUS_SC, ASSIGN_BY, CREATED_DATE, WH_ID)"
+                     + " VALUES (@id, @o, @o, @s, @s, @from, @lpn, @to, @qty, @qty, @status, 'admin', NOW(), @wh)",
+                    new { t.id, o = goods.Owner, s = t.sku, from = goods.Loc, t.lpn, to = goods.Dock, t.qty, t.status, wh = Warehouse });
+
+            var board = ((JArray)await Post(host.Client, "JALROTORService/GetReplenishmentData", new { }))
+                .Where(r => tasks.Any(t => t.id == (string)r["REPLENISHMENT_ID"])).OrderBy(r => (string)r["SKU_ID"]).ToList();
+
+            Assert.Equal(tasks.Select(t => (t.sku, t.lpn)), board.Select(r => ((string)r["SKU_ID"], (string)r["FROM_LPN_ID"])));
+            Assert.Equal(new[] { 4m, 3m }, board.Select(r => (decimal)r["REP_TASK_QTY"]));
+            // The board shows the status's label (its query's CASE: 10 open, 20 assigned).
+            Assert.Equal(new[] { "开放", "已指派" }, board.Select(r => (string)r["REPLENISHMENT_STATUS_SC"]));
+            Assert.All(board, r => Assert.Equal((goods.Loc, goods.Dock, "admin"), ((string)r["FROM_LOC"], (string)r["TO_LOC"], (string)r["ASSIGN_BY"])));
+        }
     }
 }
