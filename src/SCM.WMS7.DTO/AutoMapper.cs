@@ -322,9 +322,9 @@ namespace SCM.WMS7.DTO
             return name;
         }
 
-        private static bool IsSnake(NamedMethod m) => m == NamedMethod.From || m == NamedMethod.Underscore || m == NamedMethod.Snake || m == NamedMethod.蛇形 || m == NamedMethod.Captain2;
+        private static bool IsSnake(NamedMethod m) => m == NamedMethod.From || m == NamedMethod.ToSlave || m == NamedMethod.Underscore || m == NamedMethod.Snake || m == NamedMethod.蛇形 || m == NamedMethod.Captain2;
 
-        private static bool IsPascal(NamedMethod m) => m == NamedMethod.To || m == NamedMethod.PascalCase || m == NamedMethod.Pascal || m == NamedMethod.驼峰 || m == NamedMethod.Title || m == NamedMethod.Captain1;
+        private static bool IsPascal(NamedMethod m) => m == NamedMethod.To || m == NamedMethod.ToMaster || m == NamedMethod.PascalCase || m == NamedMethod.Pascal || m == NamedMethod.驼峰 || m == NamedMethod.Title || m == NamedMethod.Captain1;
 
         private static void Copy(object target, object extend, string prefix, bool isNullSet, string ePrefix, string[] only, string[] except)
         {

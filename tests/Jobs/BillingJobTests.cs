@@ -164,5 +164,30 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(statement, await data.Scalar("SELECT STATEMENT_ID FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", receivable)));
             }
         }
+
+        [Fact]
+        public async Task B3_new_receivables_are_sent_to_the_oms_with_their_charge_object_amount_and_charge_lines()
+        {
+            var data = await OutboundData.Create(host);
+            var sent = new[] { (amount: 120.5m, charge: "Receipt"), (amount: 80m, charge: "Storage") };
+            var ids = new System.Collections.Generic.List<string>();
+            foreach (var (amount, charge) in sent)
+            {
+                var id = (string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, RECEIVABLE_CHARGE = amount }, operation = "new" });
+                // Its charge line, as a charge run (B2) leaves it.
+                await data.Exec("INSERT INTO billing_receivable_detail (RECEIVABLE_ID, LINE_ID, CHARGE_TYPE_SC, RECEIVABLE_CHARGE, WH_ID) VALUES (@id, 1, @charge, @amount, 'T1.W1')", ("@id", id), ("@charge", charge), ("@amount", amount));
+                ids.Add(id);
+            }
+
+            var answer = (JArray)await data.Post("BaseInfoService/GetBillingReceivable", new { status = new[] { "10" } });
+
+            foreach (var (id, (amount, charge)) in System.Linq.Enumerable.Zip(ids, sent))
+            {
+                var receivable = System.Linq.Enumerable.Single(answer, r => (string)r["ReceivableId"] == id);
+                Assert.Equal((data.Owner, amount, "WMS"), ((string)receivable["ChargeObjectId"], (decimal)receivable["ReceivableCharge"], (string)receivable["ReceivableFrom"]));
+                var line = Assert.Single((JArray)receivable["DetailList"]);
+                Assert.Equal((charge, amount), ((string)line["ChargeTypeSc"], (decimal)line["ReceivableCharge"]));
+            }
+        }
     }
 }
