@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query.Customization.Jalvovik
 {
+    /// <summary>A line of the YY service's receiving and stock check answer, set member by member (YYService CheckSkuSys, MoveCheckSkuSys, StockCheckInv, SerialReceiving); neither mapped onto the receipt nor filled from it.</summary>
     public class receiptDto
     {
         public DateTime DATE { get; set; }
