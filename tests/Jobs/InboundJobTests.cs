@@ -352,5 +352,59 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(over.ok);
             Assert.Contains("包装数有误", over.text);
         }
+
+        [Fact]
+        public async Task I1_the_udf_values_given_to_a_receipts_two_lines_are_stored_on_each_line()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var results = (JArray)await Post(host.Client, "ReceiptService/ModifyReceiptDetailUdf", new
+            {
+                receiptDetailUdfList = new[] { new { RECEIPT_ID = receiptId, LINE_ID = 1m, RD_UDF1 = "first", RD_REMARK = "line one" }, new { RECEIPT_ID = receiptId, LINE_ID = 2m, RD_UDF1 = "second", RD_REMARK = "line two" } }
+            });
+
+            Assert.All(results, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            var udfs = Rows("SELECT RD_UDF1, RD_REMARK FROM receipt_detail_udf WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { ("first", "line one"), ("second", "line two") }, udfs.Select(u => ((string)u["RD_UDF1"], (string)u["RD_REMARK"])));
+        }
+
+        [Fact]
+        public async Task I2_two_dock_appointments_of_a_receipt_keep_their_dock_driver_and_quantity()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var refused = (JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveAppointmentDetail", new
+            {
+                objectList = new[]
+                {
+                    new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-1", DOCK_ID = "D1", DRIVER_NAME = "Driver one", APPOINTMENT_QTY = 4m },
+                    new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-2", DOCK_ID = "D2", DRIVER_NAME = "Driver two", APPOINTMENT_QTY = 3m }
+                }
+            });
+
+            Assert.Empty(refused);
+            var booked = Rows("SELECT APPOINTMENT_ID, DOCK_ID, DRIVER_NAME, APPOINTMENT_QTY FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (receiptId + "-1", "D1", "Driver one", 4m), (receiptId + "-2", "D2", "Driver two", 3m) },
+                booked.Select(b => ((string)b["APPOINTMENT_ID"], (string)b["DOCK_ID"], (string)b["DRIVER_NAME"], Dec(b["APPOINTMENT_QTY"]))));
+        }
+
+        [Fact]
+        public async Task I4_the_reversed_receiving_of_two_lines_is_answered_with_its_lines_skus_and_quantities()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            Assert.All((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoCancelReceivingAsPossible", new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+
+            var cancelled = (JArray)await Post(host.Client, "BaseInfoService/GetReceiptDetailCancelHistoryByQuery", new
+            {
+                queryparameters = new { QueryModel = new { Items = new[] { new { Field = "RECEIPT_ID", Method = "Equal", Value = receiptId } } }, PageInfo = new { CurrentPage = 1, PageSize = 100 } }
+            });
+
+            Assert.Equal(new[] { (1m, goods.Sku, 4m), (2m, goods.Sku2, 3m) }, cancelled.GroupBy(c => ((decimal)c["RECEIPT_LINE_ID"], (string)c["SKU_ID"]))
+                .Select(g => (g.Key.Item1, g.Key.Item2, g.Sum(c => (decimal)c["RECEIVED_QTY"]))).OrderBy(l => l.Item1));
+            Assert.All(cancelled, c => Assert.Equal((receiptId, goods.Dock), ((string)c["RECEIPT_ID"], (string)c["LOC"])));
+        }
     }
 }
