@@ -263,6 +263,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task N11_a_maintenance_tracking_order_of_two_lines_is_created_and_listed_with_its_lines()
+        {
+            var (tracking, owner) = (Key("MT"), Key("O"));
+            var created = await Post(host.Client, "MaintenanceTrackingService/Create", new
+            {
+                TRACKING_ID = tracking, OWNER_ID = owner,
+                MaintenanceTrackingDetailList = new[] { new { OWNER_ID = owner, SKU_ID = "SA", TRACKING_QTY = 2m, LOT_ATTR01 = "L1" }, new { OWNER_ID = owner, SKU_ID = "SB", TRACKING_QTY = 3m, LOT_ATTR01 = "L2" } }
+            });
+            Assert.Equal(tracking, (string)created);
+
+            var order = await Post(host.Client, "MaintenanceTrackingService/GetEditDtoById", new { id = tracking });
+            Assert.Equal((tracking, owner, owner), ((string)order["TRACKING_ID"], (string)order["OWNER_ID"], (string)order["SKU_OWNER_ID"]));
+            var lines = await Post(host.Client, "MaintenanceTrackingService/SearchDetail", new { searchParameters = new { QueryModel = new { Items = new[] { new { Field = "TRACKING_ID", Method = "Equal", Value = tracking } } }, PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "LINE_ID", SortDirection = "ASC" } } });
+            Assert.Equal(new[] { ("SA", 2m, "L1"), ("SB", 3m, "L2") }, lines.Select(l => ((string)l["SKU_ID"], (decimal)l["TRACKING_QTY"], (string)l["LOT_ATTR01"])).ToArray());
+        }
+
+        [Fact]
         public async Task N12_two_consumables_uses_of_shipped_orders_are_recorded_and_shipped_out_as_one_consumables_order()
         {
             var goods = NewGoodsOfTwo();

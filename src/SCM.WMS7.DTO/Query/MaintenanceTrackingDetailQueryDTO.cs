@@ -9,7 +9,6 @@ namespace SCM.WMS7.DTO.Query
     public class MaintenanceTrackingDetailQueryDTO
     {
         public decimal LINE_ID { get; set; }
-        public string MAINTENANCE_TRACKING_ID { get; set; }
         public string BREAKAGE_ID { get; set; }
         public string EA_UOM_ID { get; set; }
         public DateTime? EXPIRE_DATE { get; set; }

@@ -3,7 +3,6 @@ namespace SCM.WMS7.DTO.Query
     /// <summary>A maintenance tracking order (v_maintenance_tracking_list, registered with MaintenanceTrackingEditDTO in RegisterOraModel), as listed: the columns of maintenance_tracking.</summary>
     public class MaintenanceTrackingQueryDTO
     {
-        public string MAINTENANCE_TRACKING_ID { get; set; }
         public string ADDRESSEE_ADDRESS { get; set; }
         public string ADDRESSEE_CONTACT { get; set; }
         public string ADDRESSEE_ID { get; set; }
