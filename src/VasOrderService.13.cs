@@ -198,15 +198,20 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// 完工确认 of received.VASED_QTY of the SKU received.SKU_ID on the order vasOrderId: the
-        /// quantity is finished on the order's picked lines of that SKU (of the received lot, when
-        /// LotInfo is given) in turn, each up to its picked quantity (FinishConfirm per line), and
-        /// the order status follows. Fails when these lines have less picked than received. The
-        /// changes are saved; the caller commits its transaction.
+        /// 完工确认 of received.VASED_QTY of the SKU received.SKU_ID on the order vasOrderId, a picked
+        /// order (or one partly processed or put away) with its service types: the quantity is
+        /// finished on the order's picked lines of that SKU (of the received lot, when LotInfo is
+        /// given) in turn, each up to its picked quantity (FinishConfirm per line, for a SKU with a
+        /// lot template), and the order's processed total, date and status follow. Fails when these
+        /// lines have less picked than received. The changes are saved; the caller commits its
+        /// transaction.
         /// </summary>
         public List<vas_finish_detail> FinishConfirm(string vasOrderId, VasOrderReceivedReqeustDTO received)
         {
             Init(vasOrderId);
+            CheckExist();
+            CheckOrderStatus(VasStatus.Picked, VasStatus.PartVas, VasStatus.PartPutaway, VasStatus.PartPicked);
+            CheckVasClassType();
             int[] pickStatus = new int[] { VasStatus.Picked, VasStatus.PartVas, VasStatus.PartPicked };
             var picks = _repo.GetByQuery<vas_pick_detail>(q => q.VAS_ORDER_ID == vasOrderId && q.SKU_ID == received.SKU_ID && pickStatus.Contains(q.VAS_STATUS_SC) && q.PICKED_QTY > 0);
             if (received.LotInfo != null)
@@ -219,10 +224,7 @@ namespace SCM.WMS7.Service
                 }
             }
             decimal rest = received.VASED_QTY.GetValueOrDefault();
-            if (rest <= decimal.Zero || picks.Sum(p => p.PICKED_QTY.GetValueOrDefault()) < rest)
-            {
-                throw new BusinessException(C.R("VAS_000308"));
-            }
+            CheckReceiveds(picks, rest);
             var finishDetails = new List<vas_finish_detail>();
             foreach (var pick in picks)
             {
@@ -230,10 +232,12 @@ namespace SCM.WMS7.Service
                 {
                     break;
                 }
+                CheckLotTemplateDetail(pick);
                 var qty = Math.Min(pick.PICKED_QTY.GetValueOrDefault(), rest);
                 rest -= qty;
                 finishDetails.Add(FinishConfirm(pick, qty, received));
             }
+            UpdateOrderInfo();
             UpdateOrderStatus(VasStatus.Vas);
             _unitOfWork.Commit();
             return finishDetails;

@@ -5,7 +5,7 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class VasOrderEditDTO
     {
-        public List<string> DETAILS { get; set; }
+        public List<VasOrderDetailEditDTO> DETAILS { get; set; }
         public string EXTERNAL_VAS_ID { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
         public string OMS_VAS_ID { get; set; }

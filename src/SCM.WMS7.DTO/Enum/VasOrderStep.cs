@@ -1,14 +1,15 @@
 namespace SCM.WMS7.DTO.Enum
 {
     /// <summary>
-    /// Flow steps of a VAS order (the Step of its flow processors, an int), with the codes of the
-    /// assembly order's steps (AssemblyOrderStep): stock-up 10, allocated 20, picked 30, closed 150.
+    /// Flow steps of a VAS order (the Step of its flow processors, an int, whose status row each finds by
+    /// that code), with the codes of the assembly order's steps (AssemblyOrderStep): stock-up 10,
+    /// allocated 30, picked 50, closed 150 (a VAS order has no status row for 20 or 40, see VasStatus).
     /// </summary>
     public static class VasOrderStep
     {
-        public const int Stockup = 10;
-        public const int Allocated = 20;
-        public const int Picked = 30;
-        public const int Closed = 150;
+        public const int Stockup = AssemblyOrderStep.Stockup;
+        public const int Allocated = AssemblyOrderStep.Allocated;
+        public const int Picked = AssemblyOrderStep.Picked;
+        public const int Closed = AssemblyOrderStep.Closed;
     }
 }
