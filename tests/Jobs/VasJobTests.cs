@@ -20,20 +20,58 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task V1_a_vas_order_takes_the_active_classes_of_the_configuration_service_and_refuses_two_of_one_group()
+        public async Task V1_a_vas_order_of_two_skus_is_allocated_picked_finished_and_put_away()
         {
-            var data = await OutboundData.Create(host);
+            // Goods of two SKUs (5 of each on the goods' location) whose lot template holds the Pack service's group (G2),
+            // allocated by a one-line rule; the order's steps come from the VAS status codes: new, allocated, picked,
+            // processed, put away, closed.
+            var goods = InboundData.NewGoodsOfTwo();
+            InboundData.Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE, LOT_ATTR_TYPE, LOT_ATTR_VALUE) "
+                             + "SELECT LOT_TEMPLATE_ID, 'LOT_ATTR02', '02', 2, 'Y', 'Y', '40', 'G2' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
+                             + "UPDATE sku_rule SET ALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o", new { o = goods.Owner, s = goods.Sku });
+            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
+            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5m, "LPN" + goods.Sku2);
             InboundData.NumberRule("VAS_ORDER", "VO");
-            // The classes come from the configuration service's stand-in (host settings Suite:VasClasses): WASH is inactive.
-            var id = (string)await data.Post("VasOrderService/CreateVasOrder", new { OWNER_ID = data.Owner, VAS_CLASS_TYPE = "PACK,LABEL,WASH" });
-            Assert.Equal(data.Owner, await data.Scalar("SELECT OWNER_ID FROM vas_order WHERE VAS_ORDER_ID = @id", ("@id", id)));
-            Assert.Equal(2L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM vas_class_type WHERE VAS_ORDER_ID = @id", ("@id", id))));
-            Assert.Equal("Label", await data.Scalar("SELECT VAS_WORK_NAME FROM vas_class_type WHERE VAS_ORDER_ID = @id AND GROUP_ID = 'G1'", ("@id", id)));
+            await InboundData.SysCodes(host.Client, "VasStatus", 10, 30, 50, 70, 90, 150);
 
-            var (ok, error) = await data.Try("VasOrderService/CreateVasOrder", new { OWNER_ID = data.Owner, VAS_CLASS_TYPE = "LABEL,RELABEL" });
+            // 3 of Sku and 4 of Sku2, worked on the goods' dock and put away to its location.
+            var id = (string)await InboundData.Post(host.Client, "VasOrderService/CreateVasOrder",
+                new { OWNER_ID = goods.Owner, VAS_CLASS_TYPE = "PACK", ORDER_FROM_SC = "Manual", VAS_LOC = goods.Dock, VAS_PUTAWAY_LOC = goods.Loc });
+            foreach (var (sku, qty) in new[] { (goods.Sku, 3m), (goods.Sku2, 4m) })
+                await InboundData.Post(host.Client, "VasOrderService/SaveVasOrderDetail", new { VAS_ORDER_ID = id, OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = sku, VAS_QTY = qty });
+            Assert.Equal("Pack", InboundData.Scalar("SELECT VAS_WORK_NAME FROM vas_class_type WHERE VAS_ORDER_ID = @id AND GROUP_ID = 'G2'", new { id }));
+
+            Assert.All((JArray)await InboundData.Post(host.Client, "VasOrderService/AutoAllocate", new { vasOrderId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(("30", 7m), (VasStatus(id), StockData.Dec(InboundData.Scalar("SELECT SUM(VAS_ALLOCATED_QTY) FROM vas_order_detail WHERE VAS_ORDER_ID = @id", new { id }))));
+            var picks = InboundData.Rows("SELECT VAS_PICK_GUID FROM vas_pick_detail WHERE VAS_ORDER_ID = @id", new { id }).Select(p => (string)p["VAS_PICK_GUID"]).ToArray();
+            await InboundData.Post(host.Client, "VasAppService/Pick", new { id, pickIds = picks });
+            Assert.Equal("50", VasStatus(id));
+            Assert.Equal((2m, 1m, 3m, 4m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+
+            // The finished goods are received on a pallet at the dock; more than was picked is refused.
+            object Received(string sku, decimal qty) => new { vasOrderId = id, received = new { SKU_ID = sku, VASED_QTY = qty, LOC = goods.Dock, LPN_ID = "FIN" + goods.Sku } };
+            var (ok, error) = await InboundData.TryPost(host.Client, "BaseInfoService/FinishVasOrder", Received(goods.Sku, 4m));
             Assert.False(ok);
-            Assert.Contains("VAS_000246", (string)error["error"]);
+            Assert.Contains("VAS_000361", error);
+            await InboundData.Post(host.Client, "BaseInfoService/FinishVasOrder", Received(goods.Sku, 3m));
+            await InboundData.Post(host.Client, "BaseInfoService/FinishVasOrder", Received(goods.Sku2, 4m));
+            Assert.Equal(("70", 7m), (VasStatus(id), StockData.Dec(InboundData.Scalar("SELECT TOTAL_VASED_QTY FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }))));
+            var finished = InboundData.Rows("SELECT VAS_FINISH_GUID, SKU_ID, VASED_QTY, TO_LPN_ID FROM vas_finish_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id });
+            Assert.Equal(new[] { (goods.Sku, 3m, "FIN" + goods.Sku), (goods.Sku2, 4m, "FIN" + goods.Sku) }, finished.Select(f => ((string)f["SKU_ID"], StockData.Dec(f["VASED_QTY"]), (string)f["TO_LPN_ID"])));
+
+            // Each finished line is put away to the goods' location, then the putaways are confirmed.
+            foreach (var f in finished)
+                Assert.Equal("", (string)await InboundData.Post(host.Client, "VasOrderService/VasManualPutaway", new { VAS_ORDER_ID = id, VAS_FINISH_GUID = (string)f["VAS_FINISH_GUID"], PUTAWAY_QTY = StockData.Dec(f["VASED_QTY"]), TO_LOC = goods.Loc }));
+            var putaways = InboundData.Rows("SELECT VAS_PUTAWAY_GUID FROM vas_putaway_detail WHERE VAS_ORDER_ID = @id", new { id }).Select(p => (string)p["VAS_PUTAWAY_GUID"]).ToArray();
+            await InboundData.Post(host.Client, "VasAppService/ConfirmPutaway", new { id, pickIds = putaways });
+            Assert.Equal("90", VasStatus(id));
+            Assert.Equal(new[] { 10, 30, 50, 70, 90 }, InboundData.Rows("SELECT STATUS FROM vas_status WHERE ORDER_ID = @id AND EXECUTE_E_DATE IS NOT NULL ORDER BY STATUS + 0", new { id })
+                .Select(r => Convert.ToInt32(r["STATUS"])));
+            Assert.Equal((5m, 5m, 0m, 0m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
+
+        private static string VasStatus(string id) => Convert.ToString(InboundData.Scalar("SELECT VAS_STATUS_SC FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }));
 
         [Fact]
         public async Task V2_a_standard_assembly_order_takes_its_component_lines_from_the_active_bom()
