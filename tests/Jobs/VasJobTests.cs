@@ -57,8 +57,8 @@ namespace SCM.WMS7.Tests.Jobs
             await InboundData.Post(host.Client, "BaseInfoService/FinishVasOrder", Received(goods.Sku, 3m));
             await InboundData.Post(host.Client, "BaseInfoService/FinishVasOrder", Received(goods.Sku2, 4m));
             Assert.Equal(("70", 7m), (VasStatus(id), StockData.Dec(InboundData.Scalar("SELECT TOTAL_VASED_QTY FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }))));
-            var finished = InboundData.Rows("SELECT VAS_FINISH_GUID, SKU_ID, VASED_QTY, TO_LPN_ID FROM vas_finish_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id });
-            Assert.Equal(new[] { (goods.Sku, 3m, "FIN" + goods.Sku), (goods.Sku2, 4m, "FIN" + goods.Sku) }, finished.Select(f => ((string)f["SKU_ID"], StockData.Dec(f["VASED_QTY"]), (string)f["TO_LPN_ID"])));
+            var finished = InboundData.Rows("SELECT VAS_FINISH_GUID, LINE_ID, SKU_ID, VASED_QTY, TO_LPN_ID FROM vas_finish_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id });
+            Assert.Equal(new[] { (1, goods.Sku, 3m, "FIN" + goods.Sku), (2, goods.Sku2, 4m, "FIN" + goods.Sku) }, finished.Select(f => (Convert.ToInt32(f["LINE_ID"]), (string)f["SKU_ID"], StockData.Dec(f["VASED_QTY"]), (string)f["TO_LPN_ID"])));
 
             // Each finished line is put away to the goods' location, then the putaways are confirmed.
             foreach (var f in finished)

@@ -48,7 +48,7 @@ namespace SCM.WMS7.Model.Models
         public decimal INV_QTY { get; set; }
         public string IS_EDI_SYNC { get; set; }
         public string KEY_LOT { get; set; }
-        public decimal LINE_ID { get; set; }
+        public int LINE_ID { get; set; }
         public string LOC { get; set; }
         public string LOC_ID { get; set; }
         public string LOT { get; set; }

@@ -13159,7 +13159,7 @@ CREATE TABLE IF NOT EXISTS `vas_finish_detail` (
   `INV_QTY` decimal(18,6) NOT NULL DEFAULT 0,
   `IS_EDI_SYNC` varchar(64) NULL,
   `KEY_LOT` varchar(64) NULL,
-  `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
+  `LINE_ID` int NOT NULL DEFAULT 0,
   `LOC` varchar(64) NULL,
   `LOC_ID` varchar(64) NULL,
   `LOT` varchar(64) NULL,
