@@ -12,5 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string MANUFACTURE_ID { get; set; }
         public string MANUFACTURE_REQUIRED_ID { get; set; }
+        public DateTime? PLAN_CREATED_DATE { get; set; }
+        public string PRODUCTION_LINE_ID { get; set; }
     }
 }
