@@ -10,5 +10,6 @@ namespace SCM.WMS7.Model.Models
     [Table("shipping_status")]
     public partial class shipping_status
     {
+        public string ORDER_ID { get; set; }
     }
 }
