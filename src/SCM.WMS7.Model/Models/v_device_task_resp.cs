@@ -10,5 +10,10 @@ namespace SCM.WMS7.Model.Models
     [Table("v_device_task_resp")]
     public partial class v_device_task_resp
     {
+        public DateTime? CREATED_DATE { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public int EXECUTE_STATUS { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string RESPONSE_MESSAGE { get; set; }
     }
 }

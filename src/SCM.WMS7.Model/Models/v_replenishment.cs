@@ -44,7 +44,6 @@ namespace SCM.WMS7.Model.Models
         public string IS_PRINT { get; set; }
         public string IS_PUSH_REPTASK { get; set; }
         public string IS_SYNC_UPD { get; set; }
-        public int IsLowStock { get; set; }
         public string LOC_REGION { get; set; }
         public string LOC_ZONE { get; set; }
         public string LOT { get; set; }
