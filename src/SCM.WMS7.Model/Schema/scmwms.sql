@@ -16478,6 +16478,26 @@ SELECT t0.`CASE_ID` AS `CASE_ID`,
        t0.`SKU_ID` AS `SKU_ID`
   FROM `maintenance_order_detail` t0;
 
+CREATE OR REPLACE VIEW `v_vas_charge_detail_list` AS
+SELECT t1.`CHARGE_OBJECT_ID` AS `CHARGE_OBJECT_ID`,
+       t0.`CHARGE_QTY` AS `CHARGE_QTY`,
+       t0.`CHARGE_TYPE_SC` AS `CHARGE_TYPE_SC`,
+       t0.`IS_BYRATE` AS `IS_BYRATE`,
+       t0.`IS_TAX_INCLUDED` AS `IS_TAX_INCLUDED`,
+       t0.`LINE_ID` AS `LINE_ID`,
+       t0.`RATE_ID` AS `RATE_ID`,
+       t0.`TAX_CATEGORY` AS `TAX_CATEGORY`,
+       t0.`TAX_RATE` AS `TAX_RATE`,
+       t0.`TOTAL_AMOUNT` AS `TOTAL_AMOUNT`,
+       t0.`UNIT_PRICE` AS `UNIT_PRICE`,
+       t0.`VAS_CHARGE_ID` AS `VAS_CHARGE_ID`,
+       t0.`VAS_CHARGE_UDF10` AS `VAS_CHARGE_UDF10`,
+       t0.`VAS_CHARGE_UDF11` AS `VAS_CHARGE_UDF11`,
+       t0.`VAS_CHARGE_UDF12` AS `VAS_CHARGE_UDF12`,
+       t0.`WH_ID` AS `WH_ID`
+  FROM `vas_charge_detail` t0
+  LEFT JOIN `vas_charge` t1 ON t1.`VAS_CHARGE_ID` = t0.`VAS_CHARGE_ID`;
+
 CREATE OR REPLACE VIEW `v_wave_detail_list` AS
 SELECT t1.`CARRIER_ID` AS `CARRIER_ID`,
        t0.`LINE_ID` AS `LINE_ID`,
