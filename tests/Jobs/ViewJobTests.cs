@@ -36,6 +36,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O11_the_two_cartons_of_a_packing_list_are_listed()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(2, 3);
+            var packingId = "PL" + data.Run;
+            var cartons = new[] { "CN" + data.Run, "CO" + data.Run };
+            await data.Post("ShippingPackingService/AddPacking", new
+            {
+                SHIPPING_PACKING_ID = packingId,
+                SHIPPING_ORDER_ID = orderId,
+                packingdetail = new[]
+                {
+                    new { CARTON_NO = cartons[0], packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = cartons[0], SKU_ID = data.Sku, PACKING_QTY = 2m } } },
+                    new { CARTON_NO = cartons[1], packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = cartons[1], SKU_ID = data.Sku2, PACKING_QTY = 3m } } }
+                }
+            });
+
+            var listed = ((JArray)await data.Post("ShippingPackingService/SearchPackingDetailList", new
+            {
+                QueryModel = new { Items = new[] { new { Field = "SHIPPING_PACKING_ID", Method = "Equal", Value = packingId } } },
+                PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "CARTON_NO", SortDirection = "ASC" }
+            })).ToList();
+
+            Assert.Equal(cartons, listed.Select(r => (string)r["CARTON_NO"]));
+            Assert.All(listed, r => Assert.Equal(packingId, (string)r["SHIPPING_PACKING_ID"]));
+        }
+
+        [Fact]
         public async Task N12_two_consumables_uses_are_listed_with_their_orders_and_quantities()
         {
             var goods = NewGoodsOfTwo();
