@@ -15088,7 +15088,7 @@ SELECT t1.`GUID` AS `GUID`,
        CAST(NULL AS CHAR(255)) AS `WRITE_OFF_NUM`,
        CAST(NULL AS DECIMAL(18,6)) AS `WRITE_OFF_QTY`
   FROM `maintenance_tracking` t0
-  LEFT JOIN `receipt_validation_detail` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
+  LEFT JOIN `receipt_detail_history` t1 ON t1.`RECEIPT_ID` = t0.`RECEIPT_ID`;
 
 CREATE OR REPLACE VIEW `v_manufacture_required_plan` AS
 SELECT t0.`MANUFACTURE_PLAN_ID` AS `MANUFACTURE_ID`,
