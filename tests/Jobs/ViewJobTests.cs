@@ -48,8 +48,8 @@ namespace SCM.WMS7.Tests.Jobs
                 SHIPPING_ORDER_ID = orderId,
                 packingdetail = new[]
                 {
-                    new { CARTON_NO = cartons[0], packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = cartons[0], SKU_ID = data.Sku, PACKING_QTY = 2m } } },
-                    new { CARTON_NO = cartons[1], packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = cartons[1], SKU_ID = data.Sku2, PACKING_QTY = 3m } } }
+                    new { CARTON_NO = cartons[0], packingdetaillist = new[] { new { SHIPPING_PACKING_ID = packingId, SHIPPING_ORDER_ID = orderId, CARTON_NO = cartons[0], SKU_ID = data.Sku, PACKING_QTY = 2m } } },
+                    new { CARTON_NO = cartons[1], packingdetaillist = new[] { new { SHIPPING_PACKING_ID = packingId, SHIPPING_ORDER_ID = orderId, CARTON_NO = cartons[1], SKU_ID = data.Sku2, PACKING_QTY = 3m } } }
                 }
             });
 
@@ -61,6 +61,12 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(cartons, listed.Select(r => (string)r["CARTON_NO"]));
             Assert.All(listed, r => Assert.Equal(packingId, (string)r["SHIPPING_PACKING_ID"]));
+            var lines = ((JArray)await data.Post("ShippingPackingService/SearchPackingDetailSkuList", new
+            {
+                QueryModel = new { Items = new[] { new { Field = "SHIPPING_PACKING_ID", Method = "Equal", Value = packingId } } },
+                PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "CARTON_NO", SortDirection = "ASC" }
+            })).ToList();
+            Assert.Equal(new[] { (cartons[0], data.Sku, 2m), (cartons[1], data.Sku2, 3m) }, lines.Select(r => ((string)r["CARTON_NO"], (string)r["SKU_ID"], (decimal)r["PACKING_QTY"])));
         }
 
         [Fact]

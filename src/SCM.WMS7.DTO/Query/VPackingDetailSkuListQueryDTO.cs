@@ -1,6 +1,44 @@
+using System;
+
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A row of v_packing_detail_skuList: ShippingPackingService.SearchPackingDetailSkuList maps the rows of v_packing_detail_skuList onto it.</summary>
     public class VPackingDetailSkuListQueryDTO
     {
+        public string BARCODE { get; set; }
+        public string CARTON_NO { get; set; }
+        public string CLIENT_VALUES { get; set; }
+        public string COMPONENT_SKU_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public string EA_UOM_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string GUID { get; set; }
+        public string ITEM_ID { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal? PACKING_QTY { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
+        public string SKU_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SPDL_UDF1 { get; set; }
+        public string SPDL_UDF10 { get; set; }
+        public string SPDL_UDF2 { get; set; }
+        public string SPDL_UDF3 { get; set; }
+        public string SPDL_UDF5 { get; set; }
+        public string UOM_ID { get; set; }
     }
 }
