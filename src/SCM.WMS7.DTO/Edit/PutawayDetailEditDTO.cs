@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A putaway line as the code maps it onto putaway_detail (CommonMethod.GetDefPutawayDetailData, AddModelDto): it carries that table's columns.</summary>
     public class PutawayDetailEditDTO
     {
         public string CASE_ID { get; set; }
@@ -81,5 +82,25 @@ namespace SCM.WMS7.DTO.Edit
         public string VENDOR_ID { get; set; }
         public decimal VOLUME { get; set; }
         public string WH_ID { get; set; }
+        public string LOT_ATT01 { get; set; }
+        public string LOT_ATT02 { get; set; }
+        public string LOT_ATT03 { get; set; }
+        public string LOT_ATT04 { get; set; }
+        public string LOT_ATT05 { get; set; }
+        public string LOT_ATT06 { get; set; }
+        public string LOT_ATT07 { get; set; }
+        public string LOT_ATT08 { get; set; }
+        public string LOT_ATT09 { get; set; }
+        public string LOT_ATT10 { get; set; }
+        public string LOT_ATT12 { get; set; }
+        public string LOT_ATT13 { get; set; }
+        public string LOT_ATT14 { get; set; }
+        public string LOT_ATT15 { get; set; }
+        public string LOT_ATT16 { get; set; }
+        public string LOT_ATT17 { get; set; }
+        public string LOT_ATT18 { get; set; }
+        public string LOT_ATT19 { get; set; }
+        public string LOT_ATT20 { get; set; }
+        public int PROCESS_STATUS { get; set; }
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A receipt line as the code maps it onto receipt_detail, receipt_detail_lot and receipt_detail_udf (InboundInfoService.SaveReceiptDetail) and fills it from v_receipt_detail_list; also a search form (GetSqlWhereByModel{ReceiptDetailEditDTO, v_receipt_detail_list}), so added non-text members are nullable.</summary>
     public class ReceiptDetailEditDTO
     {
         public decimal? ARRIVED_QTY { get; set; }
@@ -151,5 +152,46 @@ namespace SCM.WMS7.DTO.Edit
         public string RECEIPT_TYPE_SC { get; set; }
         public string VENDOR_SKU_ID { get; set; }
         public string BOM_SKU { get; set; }
+        public string ALT_SKU_ID { get; set; }
+        public decimal? ASYNC_QTY { get; set; }
+        public string ASYNC_STATUS { get; set; }
+        public string CIQ1 { get; set; }
+        public string CUSTOMS_STATUS { get; set; }
+        public string DAMAGE_REASON_SC { get; set; }
+        public string ID { get; set; }
+        public int? INBOUND_LINE_ID { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
+        public string IS_RADICAL_MATERIAL { get; set; }
+        public string MODEL_PACK_QTY_STR { get; set; }
+        public string ORIGINAL_SKU_PROPERTY { get; set; }
+        public decimal? QTY_RECEIVING { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string REFERENCE2 { get; set; }
+        public string REPLENISHMENT_STATUS_SC { get; set; }
+        public string ROW_VERSION { get; set; }
+        public string SEED_NO { get; set; }
+        public string TALLY_GROUP_ID { get; set; }
+        public string TALLY_RULES_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string IS_CHECK_MUSTLOT { get; set; }
+        public string PROPERTY3 { get; set; }
+        public string RD_UDF11 { get; set; }
+        public string RD_UDF12 { get; set; }
+        public string RD_UDF13 { get; set; }
+        public string RD_UDF14 { get; set; }
+        public string RD_UDF15 { get; set; }
+        public string RD_UDF16 { get; set; }
+        public string RD_UDF20 { get; set; }
+        public string RD_UDF22 { get; set; }
+        public string RD_UDF23 { get; set; }
+        public string RD_UDF24 { get; set; }
+        public string REFERENCE_DETAIL_ID { get; set; }
+        public string UDF5 { get; set; }
+        public string UDF6 { get; set; }
+        public string UDF7 { get; set; }
+        public string CREATOR_ID { get; set; }
+        public string EXTERNAL_RECEIPT_ID2 { get; set; }
+        public string LINE_SOURCE { get; set; }
+        public bool? DELETE_FLAG { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A receiving record as the code maps it to and from receipt_detail_history; ReceivingDataDTO, a search form, derives from it, so added non-text members are nullable.</summary>
     public class ReceiptDetailHistoryEditDTO
     {
         public decimal? ALREADY_IN_USE_QTY { get; set; }
@@ -109,5 +110,26 @@ namespace SCM.WMS7.DTO.Edit
         public bool IsPrintingLpn { get; set; }
         public bool IsExists { get; set; }
         public string X_RECEIVING_LOC { get; set; }
+        public DateTime? COMPLETE_ON { get; set; }
+        public decimal? COMPLETE_QTY { get; set; }
+        public string DN_NO { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
+        public string EXTERNAL_RECEIPT_ID2 { get; set; }
+        public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        public string HISTORY_ID { get; set; }
+        public string IS_GENERATE_QC { get; set; }
+        public string OPERATION_DEVICE_TYPE { get; set; }
+        public string ORGINBOUND_ORDER_ID { get; set; }
+        public int? PROCESS_STATUS { get; set; }
+        public string QC_LOT { get; set; }
+        public string RDH_UDF11 { get; set; }
+        public string REASON_DESCR { get; set; }
+        public string REASON_ID { get; set; }
+        public DateTime? RECEIVING_DATE { get; set; }
+        public DateTime? RECEIVING_ON { get; set; }
+        public string SKU_SPEC { get; set; }
+        public string SKU_TYPE { get; set; }
+        public string TRANS_ID { get; set; }
+        public string VIRD_GUID { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A palletized line as the code maps it onto receipt_detail_lpn (MapData, AddModelDto) and a search form over it (GetSqlWhereByModel{ReceiptDetailLpnEditDTO, receipt_detail_lpn}): added non-text members are nullable.</summary>
     public class ReceiptDetailLpnEditDTO
     {
         public string CASE_ID { get; set; }
@@ -57,5 +58,48 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? WEIGHT_DIFFERENCE { get; set; }
         public string WH_ID { get; set; }
         public string RDL_UNC1 { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string ENABLE { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public string FILEID { get; set; }
+        public string ID { get; set; }
+        public string IS_ATTACHMENT { get; set; }
+        public string IS_UPDATE_PALLET_QTY { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
+        public int? MATCH_STATUS { get; set; }
+        public string OFFLINE_RECEIVING_NUMBER { get; set; }
+        public string OTHER_ID { get; set; }
+        public int? PALLET_STATUS { get; set; }
+        public decimal? QTY { get; set; }
+        public string RDL_UDF01 { get; set; }
+        public string RDL_UDF02 { get; set; }
+        public string RDL_UDF03 { get; set; }
+        public string RDL_UDF04 { get; set; }
+        public string RDL_UDF05 { get; set; }
+        public string RDL_UDF06 { get; set; }
+        public string RDL_UDF7 { get; set; }
+        public string RDL_UDF8 { get; set; }
+        public string RELATEMANUAL { get; set; }
+        public decimal? RESIDUAL_QTY { get; set; }
+        public string STORAGE_LOCATION { get; set; }
+        public string TO_LOC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VENDOR_ID { get; set; }
     }
 }

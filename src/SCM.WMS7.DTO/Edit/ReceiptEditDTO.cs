@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A receipt's header as the code maps it onto receipt (ReceiptProcessService: Map{ReceiptEditDTO, receipt}) and its arrival, transport, trade partner and udf rows: it carries their columns; ERP_ORDER is nullable since Edit copies only non-null members (Extend(editDTO, false, kept)).</summary>
     public class ReceiptEditDTO
     {
         public DateTime? ACTUAL_ARRIVAL_DATE { get; set; }
@@ -137,5 +138,26 @@ namespace SCM.WMS7.DTO.Edit
         public string WAREHOUSE_REF { get; set; }
         public string WH_ID { get; set; }
         public string WORKBENCH { get; set; }
+        public string ARRIVAL_MODE { get; set; }
+        public string BILLING_ENTITY_ID { get; set; }
+        public string DOMAIN_NAME { get; set; }
+        public decimal? ERP_ORDER { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public string IS_ATTACHMENT { get; set; }
+        public string IS_BILLING { get; set; }
+        public string IS_GENERATE_QC { get; set; }
+        public string LABEL { get; set; }
+        public string ORDER_CANCELLATION_REASON { get; set; }
+        public string ORDER_CANCELLED_BY { get; set; }
+        public string ORDER_CLOSE_BY { get; set; }
+        public string ORDER_CLOSE_REASON { get; set; }
+        public string RECEIPT_TYPE { get; set; }
+        public string REFERENCE2 { get; set; }
+        public string RMA { get; set; }
+        public decimal? TOTAL_ARRIVED_QTY { get; set; }
+        public string TRAILER_NUMBER { get; set; }
+        public string WAYBILL_NO { get; set; }
+        public string TRADE_PARTNER_ID { get; set; }
+        public string R_UDF35 { get; set; }
     }
 }

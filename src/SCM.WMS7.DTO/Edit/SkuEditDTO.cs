@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A SKU as SkuService.SaveSku maps it onto sku, sku_rule, sku_udf, sku_barcode and sku_alias: it carries their columns; added non-text members are nullable so an update keeps the stored value of one not given.</summary>
     public class SkuEditDTO
     {
         public string ALLOCATE_RULE_ID { get; set; }
@@ -104,5 +105,68 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? WIDTH { get; set; }
         public string WIDTH_UOM { get; set; }
         public string SHELF_LIFE { get; set; }
+        public string ABC { get; set; }
+        public string ABC_VALUE { get; set; }
+        public decimal? CHECK_CODE_LENGTH { get; set; }
+        public decimal? COST_PRICE { get; set; }
+        public string FREIGHT_CLASS_SC { get; set; }
+        public decimal? IMPENDING_DAYS { get; set; }
+        public decimal? INVENTORY_CHECK_DAYS { get; set; }
+        public decimal? INV_WARNING_DAYS { get; set; }
+        public string IS_AIR_EMBARGO { get; set; }
+        public string IS_ASSEMBLED { get; set; }
+        public string IS_BULK_GOODS { get; set; }
+        public string IS_CHECK_CODE { get; set; }
+        public string IS_CONSUMABLES { get; set; }
+        public string IS_SALE_PROMPTION { get; set; }
+        public string IS_SERIAL { get; set; }
+        public string IS_SHELF_LIFE { get; set; }
+        public string IS_SPECIAL_MEDICATION { get; set; }
+        public string IS_WEIGHTED { get; set; }
+        public decimal? MIN_REORDER_QTY { get; set; }
+        public decimal? NET_PRICE { get; set; }
+        public decimal? OPERATION_PRICE { get; set; }
+        public decimal? PALLET_QTY { get; set; }
+        public decimal? PICK_BOTTOMING_QTY { get; set; }
+        public decimal? PO_PRICE { get; set; }
+        public decimal? SAFETY_INV_QTY { get; set; }
+        public decimal? SALE_PRICE { get; set; }
+        public decimal? SERIAL_LENGTH { get; set; }
+        public string SHELF_LIFE_TYPE_SC { get; set; }
+        public string SKU_GROUP1 { get; set; }
+        public string SKU_GROUP2 { get; set; }
+        public string SKU_GROUP3 { get; set; }
+        public string SKU_GROUP4 { get; set; }
+        public string SKU_GROUP5 { get; set; }
+        public string SKU_MUTEX_RULE_ID { get; set; }
+        public decimal? SLUGGISH_DAYS { get; set; }
+        public string SUBSTITUTE_CODE_GROUP { get; set; }
+        public string CUSTOMER_ALIAS1 { get; set; }
+        public string VENDOR_ALIAS1 { get; set; }
+        public string VENDOR_ALIAS2 { get; set; }
+        public string VENDOR_ALIAS3 { get; set; }
+        public string VENDOR_ALIAS4 { get; set; }
+        public string VENDOR_ALIAS5 { get; set; }
+        public string B_UDF1 { get; set; }
+        public string B_UDF10 { get; set; }
+        public string B_UDF11 { get; set; }
+        public string B_UDF12 { get; set; }
+        public string B_UDF13 { get; set; }
+        public string B_UDF14 { get; set; }
+        public string B_UDF15 { get; set; }
+        public string B_UDF2 { get; set; }
+        public string B_UDF3 { get; set; }
+        public string B_UDF4 { get; set; }
+        public string B_UDF5 { get; set; }
+        public string B_UDF6 { get; set; }
+        public string B_UDF7 { get; set; }
+        public string B_UDF8 { get; set; }
+        public string B_UDF9 { get; set; }
+        public string SKU_UDF4 { get; set; }
+        public string SKU_UDF5 { get; set; }
+        public string SKU_UDF6 { get; set; }
+        public string SKU_UDF7 { get; set; }
+        public string SKU_UDF8 { get; set; }
+        public string SKU_UDF10 { get; set; }
     }
 }

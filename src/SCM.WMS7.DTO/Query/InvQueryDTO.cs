@@ -1,6 +1,7 @@
 using System;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A stock row filled from vinventory (Map{List{vinventory}, List{InvQueryDTO}}) and handed on to move lines: it carries the view's columns; added non-text members are nullable.</summary>
     public class InvQueryDTO
     {
         public string BATCH_NO { get; set; }
@@ -79,5 +80,47 @@ namespace SCM.WMS7.DTO.Query
         public decimal? PUTAWAY_QTY { get; set; }
         public string SKU_NAME2 { get; set; }
         public string VENDOR_ID { get; set; }
+        public decimal? ASSEMBLED_QTY { get; set; }
+        public decimal? AVAILABLE_QTY { get; set; }
+        public string BIZ_UNIT_ID { get; set; }
+        public string BOM_ID { get; set; }
+        public string COUNTRY_ID { get; set; }
+        public string CUSTOMS_STATUS { get; set; }
+        public string FD_LPN_ID { get; set; }
+        public string FLAG { get; set; }
+        public DateTime? INVENTORY_DATE { get; set; }
+        public string INV_TYPE { get; set; }
+        public string IS_SAME_LOT { get; set; }
+        public string IS_SAME_SKU { get; set; }
+        public string LEVEL { get; set; }
+        public string LIC_NO { get; set; }
+        public string LIC_PLATE { get; set; }
+        public string LOCATION { get; set; }
+        public string LOT_ATTR1 { get; set; }
+        public string LOT_ATTR2 { get; set; }
+        public string LOT_ATTR3 { get; set; }
+        public string LOT_ATTR4 { get; set; }
+        public string LOT_ATTR5 { get; set; }
+        public string LOT_ATTR6 { get; set; }
+        public string LOT_ATTR7 { get; set; }
+        public string LOT_ATTR8 { get; set; }
+        public string LOT_ATTR9 { get; set; }
+        public string PALLET_FLAG { get; set; }
+        public DateTime? PRODUCT_DATE { get; set; }
+        public string PROHIBIT_OUTBOUND { get; set; }
+        public decimal? QTY { get; set; }
+        public string QUALITY_CODE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public decimal? RECEIPT_LINE_ID { get; set; }
+        public string SERIAL_NUMB { get; set; }
+        public string SPECIES_ID { get; set; }
+        public int? STATUS { get; set; }
+        public string UNIT_ID { get; set; }
+        public string UOM_RANK { get; set; }
+        public string VENDOR_NAME { get; set; }
+        public string WAREHOUSE_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string ZONE { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A lot's attributes (as LotAttribute and LotAttributeDTO carry them); its member names are the lot tracking fields (WaveTemplateProcessService.CheckTrackingField), so it holds the lot_attribute attribute columns, not the row's keys.</summary>
     public class LotAttributeEditDTO
     {
         public DateTime? EXPIRE_DATE { get; set; }
@@ -25,5 +26,22 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? RECEIPT_DATE { get; set; }
         public string SKU_PROPERTY { get; set; }
         public string VENDOR_ID { get; set; }
+        public string FACTORY_CODE { get; set; }
+        public string STORAGE_LOCATION { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
     }
 }

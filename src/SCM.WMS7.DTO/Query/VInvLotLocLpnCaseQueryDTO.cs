@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A stock search answer filled from vinv_lot_loc_lpn_case (BaseInfoService.GetInventoryListByQuery, AddModelDto): it carries the view's columns.</summary>
     public class VInvLotLocLpnCaseQueryDTO
     {
         public decimal ALLOCATED_QTY { get; set; }
@@ -29,5 +30,23 @@ namespace SCM.WMS7.DTO.Query
         public string UOM_NAME { get; set; }
         public string FIFO { get; set; }
         public string LOT_ATT01 { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public decimal? NET_WGT { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string PACK_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public string UOM_ID { get; set; }
+        public string VENDOR_ID { get; set; }
+        public string WH_ID { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }
