@@ -408,5 +408,34 @@ namespace SCM.WMS7.Tests.Jobs
                 .Select(g => (g.Key.Item1, g.Key.Item2, g.Sum(c => (decimal)c["RECEIVED_QTY"]))).OrderBy(l => l.Item1));
             Assert.All(cancelled, c => Assert.Equal((receiptId, goods.Dock), ((string)c["RECEIPT_ID"], (string)c["LOC"])));
         }
+    
+
+        [Fact]
+        public async Task I1_a_new_receipt_keeps_the_header_and_line_columns_it_is_given()
+        {
+            var goods = NewGoodsOfTwo();
+            var created = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[]
+                {
+                    new
+                    {
+                        OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", REFERENCE2 = "REF2", RMA = "RMA1", WAYBILL_NO = "WB1",
+                        ReceiptDetailList = new[]
+                        {
+                            new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", ALT_SKU_ID = "ALT1", SEED_NO = "S1", RD_UDF11 = "U1" },
+                            new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", ALT_SKU_ID = "ALT2", SEED_NO = "S2", RD_UDF11 = "U2" }
+                        }
+                    }
+                }
+            }));
+            Assert.True((string)created["IS_OK"] == "Y", (string)created["ERROR_MSG"]);
+            var receiptId = (string)created["DATA_ID"];
+
+            var header = Assert.Single(Rows("SELECT r.REFERENCE2, r.RMA, t.WAYBILL_NO FROM receipt r LEFT JOIN receipt_transport t ON t.RECEIPT_ID = r.RECEIPT_ID WHERE r.RECEIPT_ID = @receiptId", new { receiptId }));
+            Assert.Equal(("REF2", "RMA1", "WB1"), ((string)header["REFERENCE2"], (string)header["RMA"], (string)header["WAYBILL_NO"]));
+            var lines = Rows("SELECT d.ALT_SKU_ID, d.SEED_NO, u.RD_UDF11 FROM receipt_detail d LEFT JOIN receipt_detail_udf u ON u.RECEIPT_ID = d.RECEIPT_ID AND u.LINE_ID = d.LINE_ID WHERE d.RECEIPT_ID = @receiptId ORDER BY d.LINE_ID", new { receiptId });
+            Assert.Equal(new[] { ("ALT1", "S1", "U1"), ("ALT2", "S2", "U2") }, lines.Select(l => ((string)l["ALT_SKU_ID"], (string)l["SEED_NO"], (string)l["RD_UDF11"])));
+        }
     }
 }

@@ -479,5 +479,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(ok);
             Assert.Contains("WebApiService_000006", text);
         }
+    
+
+        [Fact]
+        public async Task M1_two_skus_keep_their_rule_udf_and_alias_columns_and_the_sku_search_answers_them()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var pack = await Pack(client);
+            var (skuA, skuB) = (Key("SK"), Key("SK"));
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[]
+            {
+                new { OWNER_ID = owner, SKU_ID = skuA, SKU_NAME = "sku " + skuA, PACK_ID = pack, WH_ID = "W1", SKU_GROUP1 = "G1", CUSTOMER_ALIAS1 = "CA1", SKU_UDF5 = "U5A" },
+                new { OWNER_ID = owner, SKU_ID = skuB, SKU_NAME = "sku " + skuB, PACK_ID = pack, WH_ID = "W1", SKU_GROUP1 = "G2", CUSTOMER_ALIAS1 = "CA2", SKU_UDF5 = "U5B" }
+            }));
+
+            var found = (JArray)await client.Post("BaseInfoService/GetAllSkuList", new
+            {
+                queryparameters = new { QueryModel = new { Items = new[] { new { Field = "OWNER_ID", Method = "Equal", Value = owner } } }, PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "SKU_ID", SortDirection = "ASC" } },
+                sqlWhere = ""
+            });
+            Assert.Equal(new[] { (skuA, "sku " + skuA, "G1", "CA1", "U5A"), (skuB, "sku " + skuB, "G2", "CA2", "U5B") }.OrderBy(s => s.Item1),
+                found.Select(s => ((string)s["SKU_ID"], (string)s["SKU_NAME"], (string)s["SKU_GROUP1"], (string)s["CUSTOMER_ALIAS1"], (string)s["SKU_UDF5"])));
+        }
     }
 }

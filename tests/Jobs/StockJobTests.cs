@@ -237,5 +237,24 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "开放", "已指派" }, board.Select(r => (string)r["REPLENISHMENT_STATUS_SC"]));
             Assert.All(board, r => Assert.Equal((goods.Loc, goods.Dock, "admin"), ((string)r["FROM_LOC"], (string)r["TO_LOC"], (string)r["ASSIGN_BY"])));
         }
+    
+
+        [Fact]
+        public async Task N1_the_stock_search_answers_each_lines_pack_receipt_and_vendor_from_its_lot()
+        {
+            var goods = NewGoodsOfTwo();
+            var (lpn, lpn2) = (Key("LPN"), Key("LPN"));
+            var lot = NewStock(goods, 10, lpn);
+            var lot2 = NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 6, lpn2);
+            Exec("UPDATE lot_attribute SET RECEIPT_ID = CONCAT('R', LOT), VENDOR_ID = CONCAT('V', LOT) WHERE LOT IN (@lot, @lot2)", new { lot, lot2 });
+
+            var lines = (JArray)await Post(host.Client, "BaseInfoService/GetInventoryListByQuery", new
+            {
+                queryparameters = new { QueryModel = new { Items = new[] { new { Field = "OWNER_ID", Method = "Equal", Value = goods.Owner } } }, PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "INV_QTY", SortDirection = "DESC" } }
+            });
+
+            Assert.Equal(new[] { (goods.Sku, goods.Pack, "R" + lot, "V" + lot), (goods.Sku2, goods.Pack, "R" + lot2, "V" + lot2) },
+                lines.Select(l => ((string)l["SKU_ID"], (string)l["PACK_ID"], (string)l["RECEIPT_ID"], (string)l["VENDOR_ID"])));
+        }
     }
 }
