@@ -436,6 +436,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("REF2", "RMA1", "WB1"), ((string)header["REFERENCE2"], (string)header["RMA"], (string)header["WAYBILL_NO"]));
             var lines = Rows("SELECT d.ALT_SKU_ID, d.SEED_NO, u.RD_UDF11 FROM receipt_detail d LEFT JOIN receipt_detail_udf u ON u.RECEIPT_ID = d.RECEIPT_ID AND u.LINE_ID = d.LINE_ID WHERE d.RECEIPT_ID = @receiptId ORDER BY d.LINE_ID", new { receiptId });
             Assert.Equal(new[] { ("ALT1", "S1", "U1"), ("ALT2", "S2", "U2") }, lines.Select(l => ((string)l["ALT_SKU_ID"], (string)l["SEED_NO"], (string)l["RD_UDF11"])));
+
+            var found = Assert.Single((JArray)await Post(host.Client, "ReceiptService/SearchReceiptAll", new
+            {
+                seachParameters = new { QueryModel = new { Items = new[] { new { Field = "RECEIPT_ID", Method = "Equal", Value = receiptId } } }, PageInfo = new { CurrentPage = 1, PageSize = 10 } }
+            }));
+            Assert.Equal((2m, 7m, "WB1"), ((decimal)found["SKU_COUNT"], (decimal)found["TOTAL_EXPECTED_QTY"], (string)found["WAYBILL_NO"]));
         }
     }
 }

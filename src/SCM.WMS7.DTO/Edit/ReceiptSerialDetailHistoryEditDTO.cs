@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A received serial as the code maps it to and from receipt_serial_detail_history (BaseInfoService, InboundInfoService, AddModelDto): it carries that table's columns.</summary>
     public class ReceiptSerialDetailHistoryEditDTO
     {
         public string CARTON_NUMBER { get; set; }
@@ -64,5 +65,8 @@ namespace SCM.WMS7.DTO.Edit
         public string UOM_ID { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string RSDH_UDF1 { get; set; }
     }
 }
