@@ -501,6 +501,11 @@ namespace SCM.WMS7.Tests.Jobs
             });
             Assert.Equal(new[] { (skuA, "sku " + skuA, "G1", "CA1", "U5A"), (skuB, "sku " + skuB, "G2", "CA2", "U5B") }.OrderBy(s => s.Item1),
                 found.Select(s => ((string)s["SKU_ID"], (string)s["SKU_NAME"], (string)s["SKU_GROUP1"], (string)s["CUSTOMER_ALIAS1"], (string)s["SKU_UDF5"])));
+            foreach (var (sku, group, alias) in new[] { (skuA, "G1", "CA1"), (skuB, "G2", "CA2") })
+            {
+                var rule = await client.Post("BaseInfoService/GetSkuAndRule", new { ownerid = owner, skuid = sku });
+                Assert.Equal((group, alias), ((string)rule["SKU_GROUP1"], (string)rule["CUSTOMER_ALIAS1"]));
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A move pick line filled from inv_move_pick_detail and v_inv_move_pick_detail, and a search form over it (GetSqlWhereByModel{InvMovePickDetailQueryDTO, inv_move_pick_detail}): added non-text members are nullable.</summary>
     public class InvMovePickDetailQueryDTO
     {
         public string LOC { get; set; }
@@ -45,5 +46,8 @@ namespace SCM.WMS7.DTO.Query
         public string UPDATED_BY { get; set; }
         public System.DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string EXTERNAL_MOVE_ID { get; set; }
+        public string MOVE_TYPE_SC { get; set; }
+        public decimal? PASSAGE { get; set; }
     }
 }

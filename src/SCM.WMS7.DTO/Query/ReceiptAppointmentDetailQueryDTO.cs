@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A receipt's dock appointment filled from receipt_appointment_detail (ReceiptService: GetQueryModeList and Map from it): it carries that table's columns.</summary>
     public class ReceiptAppointmentDetailQueryDTO
     {
         public DateTime? ACTUAL_ARRIVAL_DATE { get; set; }
@@ -40,5 +41,10 @@ namespace SCM.WMS7.DTO.Query
         public string VENDOR_NAME { get; set; }
         public string WH_ID { get; set; }
         public string Messageuisource { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string EQUIPMENT_GID { get; set; }
+        public string EQUIPMENT_ID { get; set; }
+        public decimal LINE_ID { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A receipt's serial line filled from receipt_serial_detail (ReceiptService: Map{List{receipt_serial_detail}, List{ReceiptSerialDetailQueryDTO}}): it carries that table's columns.</summary>
     public class ReceiptSerialDetailQueryDTO
     {
         public string CARTON_NUMBER { get; set; }
@@ -38,5 +39,11 @@ namespace SCM.WMS7.DTO.Query
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
+        public string RECEIPT_SERIAL_UDF4 { get; set; }
+        public string RECEIPT_SERIAL_UDF5 { get; set; }
+        public string RECEIPT_SERIAL_UDF6 { get; set; }
+        public string RECEIPT_SERIAL_UDF7 { get; set; }
+        public string RECEIPT_SERIAL_UDF8 { get; set; }
+        public string RECEIPT_SERIAL_UDF9 { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A SKU search answer filled from sku (Map{List{sku}, List{SkuAdvancedRetrievalQueryDTO}}): it carries that table's columns.</summary>
     public class SkuAdvancedRetrievalQueryDTO
     {
         public string CARTON_GROUP { get; set; }
@@ -67,5 +68,7 @@ namespace SCM.WMS7.DTO.Query
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
         public string WIDTH_UOM { get; set; }
+        public string SHELF_LIFE { get; set; }
+        public string SKU_CLASS_NAME2 { get; set; }
     }
 }
