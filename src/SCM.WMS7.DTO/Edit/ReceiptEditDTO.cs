@@ -159,5 +159,17 @@ namespace SCM.WMS7.DTO.Edit
         public string WAYBILL_NO { get; set; }
         public string TRADE_PARTNER_ID { get; set; }
         public string R_UDF35 { get; set; }
+        public string LOADING_TYPE_SC { get; set; }
+        public string CARRIER_REF { get; set; }
+        public decimal? CONTAINER_QTY { get; set; }
+        public string CONTAINER_TYPE_SC { get; set; }
+        public string INCO_TERMS_SC { get; set; }
+        public string OWNER_NAME { get; set; }
+        public string PAYMENT_TERM_SC { get; set; }
+        public string PLACE_DELIVERY { get; set; }
+        public string PLACE_DISCHARGE { get; set; }
+        public decimal? QTY_ORDERED { get; set; }
+        public string SHIP_NAME { get; set; }
+        public string VOYAGE { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A count line filled from v_inv_count_detail and inv_count_detail (BaseInfoService: Map{v_inv_count_detail, InvCountDetailQueryDTO}): it carries their columns.</summary>
     public class InvCountDetailQueryDTO : SCM.WMS7.DTO.Api.IsDataCompleted
     {
         public decimal? AVAILABLE_QTY { get; set; }
@@ -113,5 +114,7 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? UPDATED_DATE { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
+        public string LOC_GROUP { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A move line filled from inv_move_detail and v_inv_move_detail (BaseInfoService, InvMoveService): it carries their columns.</summary>
     public class InvMoveDetailQueryDTO
     {
         public string MOVE_ID { get; set; }
@@ -98,5 +99,6 @@ namespace SCM.WMS7.DTO.Query
         public string UOM_ID { get; set; }
         public string WH_ID { get; set; }
         public string XLINE_NO { get; set; }
+        public string MOVE_TYPE_SC { get; set; }
     }
 }

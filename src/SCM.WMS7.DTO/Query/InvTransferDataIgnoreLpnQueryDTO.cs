@@ -1,6 +1,7 @@
 using System;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A stock row filled from vinventory_std and merged across pallets (InvInfoService.GetInvTransferIgnoreLpnQuery: Map{List{vinventory_std}, List{InvTransferDataIgnoreLpnQueryDTO}}): it carries the view's columns.</summary>
     public class InvTransferDataIgnoreLpnQueryDTO
     {
         public string CASE_ID { get; set; }
@@ -52,5 +53,16 @@ namespace SCM.WMS7.DTO.Query
         public decimal? INV_QTY { get; set; }
         public decimal? USABLE_CASE_QTY { get; set; }
         public decimal? USABLE_QTY { get; set; }
+        public decimal? IMPENDING_DAYS { get; set; }
+        public string IS_MAINTENANCE { get; set; }
+        public string LOC_FLOOR { get; set; }
+        public string LOC_GROUP { get; set; }
+        public string OWNER_ID { get; set; }
+        public decimal PICKED_QTY { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string RECEIPT_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string ZONE_ID { get; set; }
     }
 }

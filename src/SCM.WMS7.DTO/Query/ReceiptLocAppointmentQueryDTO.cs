@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A receipt's location booking as ReceiptLocAppointmentService maps it onto receipt_loc_appointment: it carries that table's columns.</summary>
     public class ReceiptLocAppointmentQueryDTO
     {
         public string APPOINTMENT_MODE { get; set; }
@@ -12,5 +13,6 @@ namespace SCM.WMS7.DTO.Query
         public string PUTAWAY_RULE_ID { get; set; }
         public string RECEIPT_ID { get; set; }
         public string ZONE_ID { get; set; }
+        public int STATUS { get; set; }
     }
 }
