@@ -221,9 +221,9 @@ namespace SCM.WMS7.Service.Common.Cache
             }
             if(stockups == null)
             {
-                // Only consumption-type stock-up lines whose production order id equals this
+                // Only disassembly-type stock-up lines whose production order id equals this
                 // disassembly id are loaded.
-                var type = SCM.WMS7.DTO.Enum.ProductionType.Consumption.Code();
+                var type = SCM.WMS7.DTO.Enum.ProductionType.Disassembly.Code();
                 stockups = repo.GetByQuery<production_stockup_detail>(n => n.PRODUCTION_ORDER_ID == orderId
                     && n.PRODUCTION_TYPE == type);
             }

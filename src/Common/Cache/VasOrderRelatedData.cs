@@ -234,7 +234,7 @@ namespace SCM.WMS7.Service.Common.Cache
             {
                 // Only stockup rows of the value-added order production type belong to this order;
                 // rows with the same order id but another type are excluded.
-                var type = ProductionType.增值订单.Code();
+                var type = ProductionType.PrepVasShippingOrder.Code();
                 stockups = repo.GetByQuery<production_stockup_detail>(n => n.PRODUCTION_ORDER_ID == orderId && n.PRODUCTION_TYPE == type);
             }
 

@@ -111,20 +111,46 @@ namespace SCM.WMS7.Service.Outbound.Inv
         }
 
         /// <summary>
-        /// The registered rule's lines that apply to the owner and lot, each with its allocation SQL kept for GetInvs;
-        /// how the lines are matched and the SQL built is shown nowhere in the tree.
+        /// 分配规则明细对应的库存语句
+        /// The registered rule's active lines in their execution order, each with its stock SQL kept for GetInvs. The SQL is
+        /// the order allocation's (OutboundCommonMethod.AllocateDetailMethod: the line's location, strategy, rotation and
+        /// constraint conditions) for the owner and the lot (only its tracked fields when given), with the SKU left as the
+        /// @skuId placeholder and a strategy's @ALLOCATEDQTY left in (isSupportAlloatedQty false) for GetSkuInvs to fill per
+        /// SKU; the line's order/stock difference is then applied by FilterByInvQtyDiff.
         /// </summary>
         public List<allocate_rule_detail> GetRuleDetails(string ownerId, SCM.WMS7.DTO.Query.LotAttributeDTO lot = null, string[] trackingLotFields = null, string rotationRuleId = null)
         {
-            throw new System.NotSupportedException("AllocationRuleInvProvide.GetRuleDetails is not in this tree.");
+            var lotCondition = new SCM.WMS7.DTO.Query.LotAttributeDTO();
+            if (lot != null)
+            {
+                lotCondition.Extend(lot, string.Empty, false, null, trackingLotFields);
+            }
+            var method = new SCM.WMS7.Service.Outbound.OutboundCommonMethod(unity);
+            method.SetRuleData(ruleInfo);
+            method.SetAssignRotationRule(rotationRuleId);
+            detailAllocateSql = method.AllocateDetailMethod(ruleId, lotCondition, 0, unity, unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>(),
+                execstep: NowExecStep, ownerId: ownerId, skuIds: new List<string> { skuIdPlaceholder }, isSupportAlloatedQty: false);
+            rotationRuleDetails = method.AllocateRotationRuleDetails;
+            return detailAllocateSql.Keys.ToList();
         }
 
         /// <summary>
-        /// Orders the rule line's stock by its rotation; the order the line asks for is shown nowhere in the tree.
+        /// The rotation rows of the lines whose rotation leads their order (AllocateDetailMethod records them for the lines not
+        /// ordered by strategy first).
+        /// </summary>
+        private Dictionary<allocate_rule_detail, List<rotation_rule_detail>> rotationRuleDetails;
+
+        /// <summary>
+        /// Orders the line's stock, gathered over several SKUs (or queries) and reduced by what is already used, by the line's
+        /// rotation when the rotation leads (the rule line's ORDER BY); a line ordered by its strategy first keeps the SQL's order.
         /// </summary>
         private List<vinventory> Sort(allocate_rule_detail detail, List<string> skuIds, List<vinventory> invs)
         {
-            throw new System.NotSupportedException("AllocationRuleInvProvide.Sort is not in this tree.");
+            if (invs.Count > 1 && rotationRuleDetails != null && rotationRuleDetails.TryGetValue(detail, out var rotations) && rotations.Count > 0)
+            {
+                return invs.Sort(rotations.OrderBy(n => n.EXECUTE_SEQ_NO).ToList().ToPageInfos(), new Quantum.Applications.Infrastructure.DataSourceProvide.VInventoryDataSourceProvide());
+            }
+            return invs;
         }
 
         private List<vinventory> GetSkuInvs(allocate_rule_detail detail, List<string> skuIds)

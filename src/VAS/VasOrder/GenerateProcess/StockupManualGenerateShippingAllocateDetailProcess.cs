@@ -46,7 +46,7 @@ namespace SCM.WMS7.Service.VAS.VasOrder.GenerateProcess
         {
             get
             {
-                return ProductionType.Vas;
+                return ProductionType.PrepVasShippingOrder;
             }
         }
 

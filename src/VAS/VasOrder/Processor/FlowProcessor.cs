@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
             this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             this.nextNumberGenService = unity.Resolve<NextNumGenService>();
             this.invTransRecord = unity.Resolve<InvTransRecord>();
-            this.stepManager = unity.Resolve<ProcessStepManager>();
+            this.stepManager = new ProcessStepManager(ProcessStepManager.ASSEMBLY, unity);
         }
 
         protected List<vas_order_detail> AllOrderDetails
