@@ -71,6 +71,36 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((5m, 5m, 0m, 0m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
 
+        [Fact]
+        public async Task V1_a_vas_order_of_two_skus_is_stocked_up_by_the_owners_allocation_rule()
+        {
+            // As V1's goods and rule, with the owner's VAS stock-up switched on (SYS-10248) under a stock-up rule of one line.
+            var goods = InboundData.NewGoodsOfTwo();
+            InboundData.Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE, LOT_ATTR_TYPE, LOT_ATTR_VALUE) "
+                             + "SELECT LOT_TEMPLATE_ID, 'LOT_ATTR02', '02', 2, 'Y', 'Y', '40', 'G2' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
+                             + "UPDATE sku_rule SET ALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;"
+                             + "INSERT INTO stockup_rule (STOCKUP_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@o, 'SKU_ID', 'Y');"
+                             + "UPDATE owner SET STOCKUP_RULE_ID = @o WHERE OWNER_ID = @o;"
+                             + "INSERT INTO owner_work_setting (OWNER_ID, SETTING_ID, VALUE) VALUES (@o, 'SYS-10248', 'PrepVasShippingOrder');", new { o = goods.Owner, s = goods.Sku });
+            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
+            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5m, "LPN" + goods.Sku2);
+            InboundData.NumberRule("VAS_ORDER", "VO");
+            await InboundData.SysCodes(host.Client, "VasStatus", 10, 30, 50, 70, 90, 150);
+            var id = (string)await InboundData.Post(host.Client, "VasOrderService/CreateVasOrder",
+                new { OWNER_ID = goods.Owner, VAS_CLASS_TYPE = "PACK", ORDER_FROM_SC = "Manual", VAS_LOC = goods.Dock, VAS_PUTAWAY_LOC = goods.Loc });
+            foreach (var (sku, qty) in new[] { (goods.Sku, 3m), (goods.Sku2, 4m) })
+                await InboundData.Post(host.Client, "VasOrderService/SaveVasOrderDetail", new { VAS_ORDER_ID = id, OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = sku, VAS_QTY = qty });
+
+            // 3 of Sku and 4 of Sku2 are stocked up from the goods' location, each line for its whole quantity.
+            Assert.All((JArray)await InboundData.Post(host.Client, "VasAppService/AutoStockupAsPossible", new { vasOrderId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            var stockups = InboundData.Rows("SELECT SKU_ID, STOCKUP_QTY, LOC, PRODUCTION_TYPE FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id });
+            Assert.Equal(new[] { (goods.Sku, 3m, goods.Loc, "PrepVasShippingOrder"), (goods.Sku2, 4m, goods.Loc, "PrepVasShippingOrder") },
+                stockups.Select(r => ((string)r["SKU_ID"], StockData.Dec(r["STOCKUP_QTY"]), (string)r["LOC"], (string)r["PRODUCTION_TYPE"])));
+            Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT STOCKUP_QTY FROM vas_order_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["STOCKUP_QTY"])));
+            Assert.Equal(("10", "30"), (VasStatus(id), Convert.ToString(InboundData.Scalar("SELECT STOCKUP_STATUS_SC FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }))));
+        }
+
         private static string VasStatus(string id) => Convert.ToString(InboundData.Scalar("SELECT VAS_STATUS_SC FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }));
 
         [Fact]

@@ -52,6 +52,9 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor.Strategy
                 // Each rule detail is asked for the whole remaining quantity, reduced after every
                 // pass.
                 var allocationResults = processor.AllocateInv(ruleDetail, datas, processData.WAIT_DISTRIBUTE_QTY, true);
+                // A piece-level rule line hands no pack; the stock-up is then in the SKU's each pack (as OrderStockupByInv's).
+                this.skuPackService.Init(processData.PACK_ID);
+                allocationResults.Where(n => n.PackDetail == null).ToList().ForEach(n => n.PackDetail = this.skuPackService.EAPack);
 
                 //生成备货信息
                 var tmpDetails = this.GenerateDetails(processData, allocationResults);
