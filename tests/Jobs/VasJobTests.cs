@@ -72,7 +72,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task V1_a_vas_order_of_two_skus_is_stocked_up_by_the_owners_allocation_rule()
+        public async Task V1_a_vas_order_of_two_skus_is_stocked_up_by_the_owners_allocation_rule_and_picked_from_the_stock_up()
         {
             // As V1's goods and rule, with the owner's VAS stock-up switched on (SYS-10248) under a stock-up rule of one line.
             var goods = InboundData.NewGoodsOfTwo();
@@ -99,6 +99,11 @@ namespace SCM.WMS7.Tests.Jobs
                 stockups.Select(r => ((string)r["SKU_ID"], StockData.Dec(r["STOCKUP_QTY"]), (string)r["LOC"], (string)r["PRODUCTION_TYPE"])));
             Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT STOCKUP_QTY FROM vas_order_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["STOCKUP_QTY"])));
             Assert.Equal(("10", "30"), (VasStatus(id), Convert.ToString(InboundData.Scalar("SELECT STOCKUP_STATUS_SC FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }))));
+
+            // Confirming the stock-up allocates and picks it from the goods' location to the order's dock.
+            Assert.All((JArray)await InboundData.Post(host.Client, "VasAppService/AutoStockupConfirmAsPossible", new { vasOrderId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["PICKED_QTY"])));
+            Assert.Equal((2m, 1m, 3m, 4m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
 
         private static string VasStatus(string id) => Convert.ToString(InboundData.Scalar("SELECT VAS_STATUS_SC FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }));
