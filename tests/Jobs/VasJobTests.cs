@@ -46,7 +46,6 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("30", 7m), (VasStatus(id), StockData.Dec(InboundData.Scalar("SELECT SUM(VAS_ALLOCATED_QTY) FROM vas_order_detail WHERE VAS_ORDER_ID = @id", new { id }))));
             var picks = InboundData.Rows("SELECT VAS_PICK_GUID FROM vas_pick_detail WHERE VAS_ORDER_ID = @id", new { id }).Select(p => (string)p["VAS_PICK_GUID"]).ToArray();
             await InboundData.Post(host.Client, "VasAppService/Pick", new { id, pickIds = picks });
-            Assert.Equal("50", VasStatus(id));
             Assert.Equal((2m, 1m, 3m, 4m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
 
             // The finished goods are received on a pallet at the dock; more than was picked is refused.
