@@ -111,7 +111,6 @@ namespace SCM.WMS7.Service.Outbound.Inv
         }
 
         /// <summary>
-        /// 分配规则明细对应的库存语句
         /// The registered rule's active lines in their execution order, each with its stock SQL kept for GetInvs. The SQL is
         /// the order allocation's (OutboundCommonMethod.AllocateDetailMethod: the line's location, strategy, rotation and
         /// constraint conditions) for the owner and the lot (only its tracked fields when given), with the SKU left as the
