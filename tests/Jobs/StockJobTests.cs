@@ -39,11 +39,13 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4m, Dec(Lot(lot)["HOLD_QTY"]));
             var released = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecuteUnHold", new
             {
-                invHoldList = new[] { new { HOLD_ID = (string)result["DATA_ID"], UNHOLD_QTY = 1, OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = lot, KEY_LOT = "K" + lot, LOC = goods.Loc, LPN_ID = lpn, CASE_ID = "*" } }
+                invHoldList = new[] { new { HOLD_ID = (string)result["DATA_ID"], UNHOLD_QTY = 1, HOLD_REASON_SC = "OK", OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = lot, KEY_LOT = "K" + lot, LOC = goods.Loc, LPN_ID = lpn, CASE_ID = "*" } }
             });
             Assert.True((string)released[0]["IS_OK"] == "Y", (string)released[0]["ERROR_MSG"]);
             Assert.Equal(3m, Dec(Line(lot, goods.Loc, lpn)["HOLD_QTY"]));
             Assert.Equal(10m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+            var unhold = Assert.Single(Rows("SELECT UNHOLD_QTY, UNHOLD_REASON_SC, UNHOLD_BY FROM inv_hold_detail WHERE HOLD_ID = @id", new { id = (string)result["DATA_ID"] }));
+            Assert.Equal((1m, "OK", "admin"), (Dec(unhold["UNHOLD_QTY"]), (string)unhold["UNHOLD_REASON_SC"], (string)unhold["UNHOLD_BY"]));
         }
 
         [Fact]

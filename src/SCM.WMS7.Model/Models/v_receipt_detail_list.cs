@@ -103,5 +103,60 @@ namespace SCM.WMS7.Model.Models
         public string VENDOR_NAME { get; set; }
         public decimal? VOLUME { get; set; }
         public decimal? WIDTH { get; set; }
+        public string ALT_SKU_ID { get; set; }
+        public decimal? ARRIVED_QTY { get; set; }
+        public decimal? ASYNC_QTY { get; set; }
+        public string ASYNC_STATUS { get; set; }
+        public string BATCH_NO { get; set; }
+        public string CIQ1 { get; set; }
+        public string CUSTOMS_STATUS { get; set; }
+        public int DISTRIBUTE_STATUS_SC { get; set; }
+        public string ERRMSG { get; set; }
+        public DateTime? FIRST_RECEIPT_DATE { get; set; }
+        public string ID { get; set; }
+        public string INBOUND_ID { get; set; }
+        public int? INBOUND_LINE_ID { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
+        public string IS_GENERATE_QC { get; set; }
+        public string IS_RADICAL_MATERIAL { get; set; }
+        public string LOT_ATT11 { get; set; }
+        public string LOT_ATT21 { get; set; }
+        public string LOT_ATT22 { get; set; }
+        public string LOT_ATT23 { get; set; }
+        public string LOT_ATT24 { get; set; }
+        public string LOT_ATT25 { get; set; }
+        public string LOT_ATT26 { get; set; }
+        public string LOT_ATT27 { get; set; }
+        public string LOT_ATT28 { get; set; }
+        public string LOT_ATT29 { get; set; }
+        public string LOT_ATT30 { get; set; }
+        public string LOT_ATT31 { get; set; }
+        public string LOT_ATT32 { get; set; }
+        public string LOT_ATT33 { get; set; }
+        public string LOT_ATT34 { get; set; }
+        public string LOT_ATT35 { get; set; }
+        public string LOT_ATT36 { get; set; }
+        public string LOT_ATT37 { get; set; }
+        public string LOT_ATT38 { get; set; }
+        public string LOT_ATT39 { get; set; }
+        public string LOT_ATT40 { get; set; }
+        public string MODEL_PACK_QTY_STR { get; set; }
+        public string NO_PO_IMPORTED { get; set; }
+        public string ORIGINAL_SKU_PROPERTY { get; set; }
+        public decimal PREQC_QTY { get; set; }
+        public decimal QTY_RECEIVING { get; set; }
+        public decimal RECEIPT_LINE_ID { get; set; }
+        public string REFERENCE2 { get; set; }
+        public string REPLENISHMENT_STATUS_SC { get; set; }
+        public string ROW_VERSION { get; set; }
+        public string SEED_NO { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public string SUCCESS_FLAG { get; set; }
+        public string TALLY_GROUP_ID { get; set; }
+        public string TALLY_RULES_ID { get; set; }
+        public string TO_LOC { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }
