@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>The shipping container form: ShippingContainerService.Create maps it onto the shipping_container it saves and ShippingContainerService maps stored containers back onto it (messages), so it carries the table's columns.</summary>
     public class ShippingContainerEditDTO
     {
         public string CONTAINER_BINDING_TYPE { get; set; }
@@ -45,5 +46,35 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? TOTAL_NET_WGT { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
+        public decimal ACTUAL_QTY { get; set; }
+        public decimal? CONTAINER_CBM { get; set; }
+        public string CONTAINER_FLG3 { get; set; }
+        public decimal? CONTAINER_HEIGTH { get; set; }
+        public decimal? CONTAINER_LENGHT { get; set; }
+        public decimal? CONTAINER_WIDTH { get; set; }
+        public string CONVERGE_BY { get; set; }
+        public DateTime? CONVERGE_DATE { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string IS_EDI_SYNC_FLAG { get; set; }
+        public string LOC_CONVERGE_TASK_ID { get; set; }
+        public int? MIXED_CASE_QTY { get; set; }
+        public string PACK_ID { get; set; }
+        public string PICK_AREA { get; set; }
+        public string SAMPLING_CONTAINER_ID { get; set; }
+        public string SCONTAINER_CODE { get; set; }
+        public string SCONTAINER_REMARK { get; set; }
+        public string SKU_ID { get; set; }
+        public string SORTING_PORT { get; set; }
+        public decimal? TOTAL_CASE_QTY { get; set; }
+        public decimal? TOTAL_QTY { get; set; }
+        public decimal? TOTAL_VOLUME { get; set; }
+        public string TRANSACTION_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public decimal VOLUME { get; set; }
+        public string WAVE_TASK_ID { get; set; }
+        public decimal WEIGHT { get; set; }
+        public int? WHOLE_CASE_QTY { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>An order line of the O1 form: ShippingOrderService and ShippingOrderProcessService map it onto shipping_order_detail, shipping_detail_lot and shipping_detail_udf when a line is saved, and map those rows back onto it (OutboundInfoService, ShippingService), so it carries their columns.</summary>
     public class ShippingOrderDetailEditDTO
     {
         public decimal? ACTUAL_QTY { get; set; }
@@ -207,5 +208,95 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? REPLENISHMENT_QTY { get; set; }
         public string SHIPPING_ORDER_DETAIL_ID { get; set; }
         public string CUSTOMER_SKU_ID { get; set; }
+        public string ALLOCATE_LOCS { get; set; }
+        public string ALLOCATION_ID { get; set; }
+        public decimal BOM_QTY { get; set; }
+        public string BUYER_PO { get; set; }
+        public decimal CANCELLED_QTY { get; set; }
+        public decimal COMPLETE_SET_QTY { get; set; }
+        public string DEST_ADDRESS { get; set; }
+        public string DEST_CITY { get; set; }
+        public string DEST_CODE { get; set; }
+        public string DEST_DISTRICT { get; set; }
+        public string DEST_NAME { get; set; }
+        public string DEST_PROVINCE { get; set; }
+        public string DEST_ZIP_CODE { get; set; }
+        public string DIVISION_ID { get; set; }
+        public decimal? FB_QTY { get; set; }
+        public decimal? HOLD_QTY { get; set; }
+        public string ID { get; set; }
+        public string INTERNAL_SKU_CODE { get; set; }
+        public decimal? INV_QTY { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
+        public string IS_MANUAL_STOCKUP { get; set; }
+        public string ITEM_CODE { get; set; }
+        public string ITEM_ID { get; set; }
+        public string LOTTABLE09 { get; set; }
+        public string OPERATOR_USER { get; set; }
+        public string ORDER_ID { get; set; }
+        public string ORDER_LINE { get; set; }
+        public string ORDER_TYPE { get; set; }
+        public decimal? ORIGINAL_ORDER_QTY { get; set; }
+        public string OUTBOUND_ID { get; set; }
+        public decimal? OUTBOUND_LINE_ID { get; set; }
+        public string PALLET_NO { get; set; }
+        public int PREALLOCATED_STATUS_SC { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string REMARK { get; set; }
+        public string RKEY { get; set; }
+        public decimal? SHIPPING_LOT_KINDS_QTY { get; set; }
+        public string SHIPPING_ORDER_VER { get; set; }
+        public string SHIPPING_TO_CITY { get; set; }
+        public string SHIPPING_TO_PROVINCE { get; set; }
+        public string SO_ID { get; set; }
+        public decimal SO_LINE_ID { get; set; }
+        public int STATUS { get; set; }
+        public decimal THEORY_WEIGHT { get; set; }
+        public string TRANSACTION_ID { get; set; }
+        public string UPC_CODE { get; set; }
+        public decimal? VALID_AVAIABLE_QTY { get; set; }
+        public string VAS_DATE_A { get; set; }
+        public string VAS_DATE_B { get; set; }
+        public string VAS_DATE_C { get; set; }
+        public string VAS_LOT_ATTR01 { get; set; }
+        public string VAS_LOT_ATTR02 { get; set; }
+        public string VAS_LOT_ATTR03 { get; set; }
+        public string VAS_LOT_ATTR04 { get; set; }
+        public string VAS_LOT_ATTR05 { get; set; }
+        public string VAS_LOT_ATTR06 { get; set; }
+        public string VAS_LOT_ATTR07 { get; set; }
+        public string VAS_LOT_ATTR08 { get; set; }
+        public string VAS_LOT_ATTR09 { get; set; }
+        public string VAS_LOT_ATTR10 { get; set; }
+        public string VAS_LOT_ATTR11 { get; set; }
+        public string VAS_LOT_ATTR12 { get; set; }
+        public string VAS_LOT_ATTR13 { get; set; }
+        public string VAS_LOT_ATTR14 { get; set; }
+        public string VAS_LOT_ATTR15 { get; set; }
+        public string VAS_LOT_ATTR16 { get; set; }
+        public string VAS_LOT_ATTR17 { get; set; }
+        public string VAS_LOT_ATTR18 { get; set; }
+        public string VAS_LOT_ATTR19 { get; set; }
+        public string VAS_LOT_ATTR20 { get; set; }
+        public string VAS_LOT_ATTR21 { get; set; }
+        public string VAS_LOT_ATTR22 { get; set; }
+        public string VAS_LOT_ATTR23 { get; set; }
+        public string VAS_LOT_ATTR24 { get; set; }
+        public string VAS_LOT_ATTR25 { get; set; }
+        public string VAS_LOT_ATTR26 { get; set; }
+        public string VAS_LOT_ATTR27 { get; set; }
+        public string VAS_LOT_ATTR28 { get; set; }
+        public string VAS_LOT_ATTR29 { get; set; }
+        public string VAS_LOT_ATTR30 { get; set; }
+        public int WARNING_STATUS { get; set; }
+        public string WAVE_NO { get; set; }
+        public string SOD_REMARK { get; set; }
+        public string SOD_UDF21 { get; set; }
+        public string SOD_UDF22 { get; set; }
+        public string SOD_UDF23 { get; set; }
+        public string SOD_UDF30 { get; set; }
+        public string UDF2 { get; set; }
+        public string UDF3 { get; set; }
+        public string UDF4 { get; set; }
     }
 }

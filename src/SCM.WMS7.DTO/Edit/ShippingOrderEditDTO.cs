@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>The O1 order form: ShippingOrderService (create/edit) maps it onto shipping_order, shipping_transport, shipping_trade_partner and shipping_udf and OutboundInfoService maps those rows back onto it, so it carries their columns; it is also a search form (BRINEZOService: GetSqlWhereByModel&lt;ShippingOrderEditDTO, v_shipping_list&gt;), so only strings and nullables were added (SHIPPING_LOAD_STATUS, SIGN_STATUS left out).</summary>
     public class ShippingOrderEditDTO
     {
         public DateTime? ACTUAL_SHIP_DATE { get; set; }
@@ -178,5 +179,54 @@ namespace SCM.WMS7.DTO.Edit
         public decimal? Qty { get; set; }
         public List<shipping_order_detail> ShippingOrderDetails { get; set; }
         public List<string> ShippingOrderIds { get; set; }
+        public string ADDRESS1 { get; set; }
+        public string ADD_WHO { get; set; }
+        public string BILL_NAME { get; set; }
+        public string BILL_PHONE { get; set; }
+        public string BOM_ID { get; set; }
+        public string BOM_VALIDATION_RULE_GUID { get; set; }
+        public string CARIER_ID { get; set; }
+        public string CONTAINER_BINDING_TYPE { get; set; }
+        public string CUST_ORDER_ID { get; set; }
+        public DateTime? FIRST_PICK_DATE { get; set; }
+        public string IS_ATTACHMENT { get; set; }
+        public string IS_BOM_SPLIT_LINE { get; set; }
+        public string IS_PRODUCT_SUBMIT { get; set; }
+        public string IS_SKU_SUMMARY_ALLOCATE { get; set; }
+        public string LABEL { get; set; }
+        public DateTime? LETTER_TIME { get; set; }
+        public string LOCK_STATUS { get; set; }
+        public string ORDER_CANCELLATION_REASON { get; set; }
+        public string ORDER_CANCELLED_BY { get; set; }
+        public string ORDER_CLOSE_BY { get; set; }
+        public string ORDER_CLOSE_REASON { get; set; }
+        public string PICK_ID { get; set; }
+        public string PRESET_LOT1 { get; set; }
+        public string PRINT_RECORD { get; set; }
+        public string ROUTE_ID { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
+        public string SHIPPINGPLAN_NO { get; set; }
+        public string SHIPPING_CONTAINER_ID { get; set; }
+        public string SITE_ID { get; set; }
+        public string STATUS { get; set; }
+        public string TMS_ORDER_ID { get; set; }
+        public string TMS_SHIPMENT_ID { get; set; }
+        public decimal? TOTAL_SIGN_QTY { get; set; }
+        public string UPDATED_BY { get; set; }
+        public string VAS_LOT_ATTR23 { get; set; }
+        public string VAS_NO { get; set; }
+        public string VAS_ORDER_ID { get; set; }
+        public string VAS_PICK_GUID { get; set; }
+        public string VAS_POSITION_TYPE { get; set; }
+        public decimal? VAS_QTY { get; set; }
+        public string VAS_TYPE { get; set; }
+        public string WAVE_FLAG { get; set; }
+        public string WORK_SHIFT { get; set; }
+        public string SO_UDF31 { get; set; }
+        public string SO_UDF32 { get; set; }
+        public string SO_UDF33 { get; set; }
+        public string SO_UDF34 { get; set; }
+        public string DOOR { get; set; }
+        public string CARRIER_REF { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>The order line search's row: ShippingService.SearchDetail answers v_shipping_detail_list rows as this DTO (GetQueryModeList&lt;v_shipping_detail_list, ShippingOrderDetailQueryDTO&gt;), so it carries the view's columns.</summary>
     public class ShippingOrderDetailQueryDTO
     {
         public decimal? ALLOCATED_QTY { get; set; }
@@ -231,5 +232,54 @@ namespace SCM.WMS7.DTO.Query
         public string WH_ID { get; set; }
         public decimal WIDTH { get; set; }
         public string ZONE_ID { get; set; }
+        public DateTime? CLOSED_DATE { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_ORDER_ID2 { get; set; }
+        public string IS_WAVE { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string LOT_ATTR13 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public DateTime? ORDER_DATE { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public string SOD_UDF1 { get; set; }
+        public string SOD_UDF10 { get; set; }
+        public string SOD_UDF11 { get; set; }
+        public string SOD_UDF12 { get; set; }
+        public string SOD_UDF13 { get; set; }
+        public string SOD_UDF15 { get; set; }
+        public string SOD_UDF17 { get; set; }
+        public string SOD_UDF18 { get; set; }
+        public string SOD_UDF2 { get; set; }
+        public string SOD_UDF20 { get; set; }
+        public string SOD_UDF23 { get; set; }
+        public string SOD_UDF24 { get; set; }
+        public string SOD_UDF25 { get; set; }
+        public string SOD_UDF27 { get; set; }
+        public string SOD_UDF28 { get; set; }
+        public string SOD_UDF29 { get; set; }
+        public string SOD_UDF3 { get; set; }
+        public string SOD_UDF4 { get; set; }
+        public string SOD_UDF6 { get; set; }
+        public string SOD_UDF7 { get; set; }
+        public string SOD_UDF8 { get; set; }
+        public string SOD_UDF9 { get; set; }
+        public string SO_UDF10 { get; set; }
+        public string TRAILER_NUMBER { get; set; }
+        public string TRANSPORT_MODE_ID { get; set; }
+        public string WAVE_ID { get; set; }
+        public string WAYBILL_NO { get; set; }
     }
 }

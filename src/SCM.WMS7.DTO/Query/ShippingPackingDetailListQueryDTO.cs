@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A packed line: ThreeCarrierInterfaceService and ThreeCarrierInterfaceAPIProxy map shipping_packing_detail_list rows onto this DTO for the carrier, so it carries the table's columns.</summary>
     public class ShippingPackingDetailListQueryDTO
     {
         public string CARTON_NO { get; set; }
@@ -53,5 +54,32 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? WEIGHT_DATE { get; set; }
         public string WH_ID { get; set; }
         public decimal? WIDTH { get; set; }
+        public string BARCODE { get; set; }
+        public string CLIENT_VALUES { get; set; }
+        public string COMPONENT_SKU_ID { get; set; }
+        public string EA_UOM_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string GUID { get; set; }
+        public string ITEM_ID { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_ATTR03 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? PACK_QTY { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public string SPDL_UDF1 { get; set; }
+        public string SPDL_UDF10 { get; set; }
+        public string SPDL_UDF2 { get; set; }
+        public string SPDL_UDF3 { get; set; }
+        public string SPDL_UDF5 { get; set; }
+        public string UOM_ID { get; set; }
     }
 }

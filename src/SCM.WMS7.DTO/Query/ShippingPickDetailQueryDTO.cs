@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A pick line as the pick searches answer it: GetQueryModeList&lt;v_shipping_pick_list, ShippingPickDetailQueryDTO&gt; (OutboundInfoService) and GetQueryModeList&lt;shipping_pick_detail, ShippingPickDetailQueryDTO&gt; (ShippingPickService), so it carries those rows' columns; it is also a search form (GetSqlWhereByModel&lt;ShippingPickDetailQueryDTO, shipping_pick_detail&gt;), so only strings and nullables were added (the non-nullable LINE_ID, LINE_NO, LOADING_SEQ, LOT_NUM, PICK_LINE_ID, SHIPPING_ORDER_LINE_ID, SHIPPING_ORDER_LINE_NUM, STATUS and the non-nullable _QTY columns left out).</summary>
     public class ShippingPickDetailQueryDTO
     {
         public decimal? ALLOCATED_QTY { get; set; }
@@ -97,5 +98,99 @@ namespace SCM.WMS7.DTO.Query
         public SkuQueryDTO SKU { get; set; }
         public string UOM_NAME { get; set; }
         public string P_SKU_CLASS_SC { get; set; }
+        public DateTime? ALLOC_TIME { get; set; }
+        public DateTime? B_FORWORD_TIME { get; set; }
+        public string D_PICKED_BY { get; set; }
+        public DateTime? D_PICKED_DATE { get; set; }
+        public string D_REVIEWED_BY { get; set; }
+        public DateTime? D_REVIEWED_DATE { get; set; }
+        public decimal? EXTERNAL_LINE_ID { get; set; }
+        public string EXTERNAL_ORDER_ID { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string OBSTRUCTOR { get; set; }
+        public string ORDER_TYPE_SC { get; set; }
+        public string PACK_UNIT { get; set; }
+        public string PICK_REF5 { get; set; }
+        public string PICK_UDF7 { get; set; }
+        public string PICK_UDF8 { get; set; }
+        public string PICK_UDF9 { get; set; }
+        public string PRIORITY { get; set; }
+        public DateTime? RECEIPT_DATE { get; set; }
+        public string REVIEWER { get; set; }
+        public string REVIEW_USER_CODE { get; set; }
+        public string REVIEW_USER_NAME { get; set; }
+        public string ROUTE { get; set; }
+        public decimal? SED_LINE_ID { get; set; }
+        public DateTime? SHIPPED_DATE { get; set; }
+        public string SN_SET { get; set; }
+        public string SO_REMARK { get; set; }
+        public string SO_UDF4 { get; set; }
+        public string SO_UDF5 { get; set; }
+        public string SO_UDF7 { get; set; }
+        public string VENDOR_NAME { get; set; }
+        public string WAREHOUSE_ID { get; set; }
+        public string WAVE_ID { get; set; }
+        public string ALLOCATION_ID { get; set; }
+        public string ALLOCATION_STRATEGY_ID { get; set; }
+        public string ASRS_OUTBOUND { get; set; }
+        public string ASSIGN_BY { get; set; }
+        public DateTime? ASSIGN_DATE { get; set; }
+        public decimal? ASYNC_QTY { get; set; }
+        public string ATTR_ID { get; set; }
+        public DateTime? CALLBACK_DATE { get; set; }
+        public string CARTON_BOX { get; set; }
+        public string CARTON_GROUP { get; set; }
+        public string CARTON_NO { get; set; }
+        public string CARTON_STATUS { get; set; }
+        public string CASESEAL { get; set; }
+        public string CASE_MARKING { get; set; }
+        public string COMPONENT_SKU_ID { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public string DOOR { get; set; }
+        public DateTime? EDITDATE { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
+        public string EQUIPMENT_LOAD_CODE_ID { get; set; }
+        public string FROM_LOC { get; set; }
+        public string INVENTORY_ID { get; set; }
+        public string IS_ASSIGN { get; set; }
+        public string IS_CREATE_DEVICE_TASK { get; set; }
+        public string IS_GENERATED_TASK { get; set; }
+        public string IS_SYNC_UPD { get; set; }
+        public string ITEM_ID { get; set; }
+        public string LPN_DETAIL_ID { get; set; }
+        public string MATERIAL_SKU_ID { get; set; }
+        public string OPERATION_DEVICE_TYPE { get; set; }
+        public string ORDER_LINE { get; set; }
+        public string PACKAGE_NEXT_OPERATION { get; set; }
+        public string PACK_UOM { get; set; }
+        public string PALLET_ID { get; set; }
+        public DateTime? PICK_DATE { get; set; }
+        public string PICK_DETAIL_GID { get; set; }
+        public string PICK_DETAIL_ID { get; set; }
+        public string PICK_TASK_ID { get; set; }
+        public string PICK_TYPE { get; set; }
+        public string PLTID { get; set; }
+        public string RECEIPT_STATUS { get; set; }
+        public DateTime? REVIEW_TIME { get; set; }
+        public decimal? SCONTAINER_QTY { get; set; }
+        public decimal? SEQ { get; set; }
+        public decimal? SEQ_NO { get; set; }
+        public string SERIAL_NO { get; set; }
+        public string SHIPPED_BY { get; set; }
+        public string SHIPPING_ORDER_VER { get; set; }
+        public string SHIPPING_PACKING_ID { get; set; }
+        public string SHIPPING_VALIDATION_SET { get; set; }
+        public string SKU_VER { get; set; }
+        public string SOWING_BY { get; set; }
+        public DateTime? SOWING_DATE { get; set; }
+        public string STAMP { get; set; }
+        public string STOP { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
+        public string UOM { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WHOLE_SCATTERED_BAG { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A shipped serial: ShippingHistoryService.Search answers shipping_serial_detail_history rows as this DTO (GetQueryModeList&lt;shipping_serial_detail_history, ShippingSerialDetailHistoryQueryDTO&gt;), so it carries the table's columns.</summary>
     public class ShippingSerialDetailHistoryQueryDTO
     {
         public string CARTON_NUMBER { get; set; }
@@ -56,5 +57,36 @@ namespace SCM.WMS7.DTO.Query
         public string STORAGE_LOCATION { get; set; }
         public string VENDOR_ID { get; set; }
         public string WH_ID { get; set; }
+        public decimal ACTUAL_QTY { get; set; }
+        public string CARTON_NO { get; set; }
+        public string CONTAINER_STATUS { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string IS_EDI_SYNC_FLG { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string LOT1 { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
+        public string SDH_GUID { get; set; }
+        public string SERIAL_FROM { get; set; }
+        public string SERIAL_NO_GROUP { get; set; }
+        public string SHIPPING_ORDER_LINE { get; set; }
+        public string SKU_OWNER_ID { get; set; }
+        public decimal SKU_QTY { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A stock-up line: WaveStockupService, InvInfoService and BaseInfoService answer shipping_stockup_detail rows as this DTO (Mapper.Map&lt;List&lt;shipping_stockup_detail&gt;, List&lt;ShippingStockupDetailQueryDTO&gt;&gt;) and OutboundInfoService maps it back onto the row it saves, so it carries the table's columns (and v_shipping_stockup_detail's, BaseInfoService.273); PACK_LEVEL and TO_LPN_ID left out: RZShippingStockupDetailQueryDTO, derived from it, declares them itself.</summary>
     public class ShippingStockupDetailQueryDTO
     {
         public decimal? AVAILABLE_QTY { get; set; }
@@ -52,5 +53,101 @@ namespace SCM.WMS7.DTO.Query
         public string WH_ID { get; set; }
         public string CUSTOMER_NAME { get; set; }
         public string SSD_UDF1 { get; set; }
+        public string ALREADY_PICK_CUSTOMER_ID { get; set; }
+        public int A_STATUS_SC { get; set; }
+        public string BOM_ID { get; set; }
+        public string CARTON_ID { get; set; }
+        public string CASE_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public DateTime? CREATE_TIME { get; set; }
+        public string CUSTOMS_STATUS { get; set; }
+        public string DESIGNATE_BY { get; set; }
+        public DateTime? DESIGNATE_DATE { get; set; }
+        public string DEVICE_INTERACTIVE_TASK_ID { get; set; }
+        public DateTime? EDITDATE { get; set; }
+        public string EQUIPMENT_CODE { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string FCL_LOGO { get; set; }
+        public string FLAG { get; set; }
+        public string INVENTORY_TYPE_SC { get; set; }
+        public decimal? INV_QTY { get; set; }
+        public string IS_CREATE_DEVICE_TASK { get; set; }
+        public string IS_DELETED { get; set; }
+        public string IS_DESIGNATE { get; set; }
+        public string IS_GENERATED_TASK { get; set; }
+        public string LEVEL { get; set; }
+        public string LIC_NO { get; set; }
+        public string LIC_PLATE { get; set; }
+        public decimal LINE_NO { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR02 { get; set; }
+        public string LOT_ATTR04 { get; set; }
+        public string LOT_ATTR05 { get; set; }
+        public string LOT_ATTR06 { get; set; }
+        public string LOT_ATTR07 { get; set; }
+        public string LOT_ATTR08 { get; set; }
+        public string LOT_ATTR09 { get; set; }
+        public string LOT_ATTR1 { get; set; }
+        public string LOT_ATTR10 { get; set; }
+        public string LOT_ATTR11 { get; set; }
+        public string LOT_ATTR12 { get; set; }
+        public string LOT_ATTR13 { get; set; }
+        public string LOT_ATTR14 { get; set; }
+        public string LOT_ATTR15 { get; set; }
+        public string LOT_ATTR16 { get; set; }
+        public string LOT_ATTR17 { get; set; }
+        public string LOT_ATTR18 { get; set; }
+        public string LOT_ATTR19 { get; set; }
+        public string LOT_ATTR2 { get; set; }
+        public string LOT_ATTR20 { get; set; }
+        public string LOT_ATTR21 { get; set; }
+        public string LOT_ATTR22 { get; set; }
+        public string LOT_ATTR23 { get; set; }
+        public string LOT_ATTR24 { get; set; }
+        public string LOT_ATTR25 { get; set; }
+        public DateTime? LOT_ATTR26 { get; set; }
+        public DateTime? LOT_ATTR27 { get; set; }
+        public decimal? LOT_ATTR28 { get; set; }
+        public decimal? LOT_ATTR29 { get; set; }
+        public string LOT_ATTR3 { get; set; }
+        public decimal? LOT_ATTR30 { get; set; }
+        public string LOT_ATTR4 { get; set; }
+        public string LOT_ATTR5 { get; set; }
+        public string LOT_ATTR6 { get; set; }
+        public string LOT_ATTR7 { get; set; }
+        public string LOT_ATTR8 { get; set; }
+        public string LOT_ATTR9 { get; set; }
+        public string LPN_ID { get; set; }
+        public string PALLET_LOC_ID { get; set; }
+        public string PICKED_BY { get; set; }
+        public DateTime? PICKED_DATE { get; set; }
+        public string PICK_AREA { get; set; }
+        public string PREALLOCATE_ID { get; set; }
+        public string QUALITY_CODE { get; set; }
+        public string RELEASE_STATUS { get; set; }
+        public decimal REPLACE_RATIO_QTY { get; set; }
+        public string RESPONSIBLE_PARTY { get; set; }
+        public string SKU_PROPERTY { get; set; }
+        public string SPECIES_ID { get; set; }
+        public string SSD_UDF2 { get; set; }
+        public string SSD_UDF3 { get; set; }
+        public string SSD_UDF4 { get; set; }
+        public string SSD_UDF5 { get; set; }
+        public string SSD_UDF6 { get; set; }
+        public string SSD_UDF7 { get; set; }
+        public int STATUS { get; set; }
+        public string STOCKUP_LOC { get; set; }
+        public string STOCKUP_LPN { get; set; }
+        public string STOCKUP_MODE { get; set; }
+        public string STOCKUP_STOCK_STATUS { get; set; }
+        public string TASK_GENERATION_RULE { get; set; }
+        public decimal? TASK_QTY { get; set; }
+        public string UNIT_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string VENDOR_NAME { get; set; }
+        public string WAVE_ID { get; set; }
+        public int ORDER_STATUS_SC { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A wave pick task line: MIVETROService answers v_wave_pick_task_detail_list rows as this DTO (Mapper.Map&lt;List&lt;v_wave_pick_task_detail_list&gt;, List&lt;WavePickTaskDetailQueryDTO&gt;&gt;), so it carries the view's columns.</summary>
     public class WavePickTaskDetailQueryDTO
     {
         public string CUSTOMER_ID { get; set; }
@@ -24,5 +25,28 @@ namespace SCM.WMS7.DTO.Query
         public List<string> WAVE_PICK_TASK_IDList { get; set; }
         public decimal? ORDER_LINE_ID { get; set; }
         public string PK_LOGICAL_LOC { get; set; }
+        public decimal ACT_QTY { get; set; }
+        public string GUID { get; set; }
+        public string LOT { get; set; }
+        public string LOT_ATTR01 { get; set; }
+        public string LOT_TEMPLATE_ID { get; set; }
+        public string LPN { get; set; }
+        public string PICK_AREA { get; set; }
+        public string PICK_ID { get; set; }
+        public int? PICK_STATUS { get; set; }
+        public string PICK_TASK_TYPE { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public decimal REAL_QTY { get; set; }
+        public string TASK_STATUS { get; set; }
+        public string UOM { get; set; }
+        public decimal VOLUME { get; set; }
+        public string WAVE_ID { get; set; }
+        public string WAVE_PICK_TASK_DETAIL_UDF5 { get; set; }
+        public decimal WEIGHT { get; set; }
+        public string WO_STATUS { get; set; }
+        public string WO_TYPE { get; set; }
+        public string WO_UDF1 { get; set; }
+        public string WO_UDF2 { get; set; }
+        public string WO_UDF3 { get; set; }
     }
 }
