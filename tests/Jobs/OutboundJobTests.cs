@@ -549,5 +549,57 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("WB1" + data.Run + "/R1", await data.Scalar("SELECT CONCAT(WAYBILL_NO, '/', ROUTE_ID) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", first)));
             Assert.Equal("WB2" + data.Run + "/R2", await data.Scalar("SELECT CONCAT(WAYBILL_NO, '/', ROUTE_ID) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", second)));
         }
+
+        [Fact]
+        public async Task O1_two_orders_keep_the_customer_order_and_udfs_they_were_given_and_the_order_search_answers_them()
+        {
+            var data = await OutboundData.Create(host);
+            foreach (var n in new[] { "1", "2" })
+            {
+                var orderId = "SO" + n + data.Run;
+                await data.Post("ShippingOrderService/CreateOrder", new
+                {
+                    SHIPPING_ORDER_ID = orderId,
+                    OWNER_ID = data.Owner,
+                    ORDER_TYPE_SC = OutboundData.OrderType,
+                    CUST_ORDER_ID = "CO" + n,
+                    SO_UDF1 = "U1-" + n,
+                    SO_UDF31 = "U31-" + n,
+                    ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = data.Sku2, ORDER_QTY = 3m } }
+                });
+                Assert.Equal("CO" + n, await data.Scalar("SELECT CUST_ORDER_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+                Assert.Equal("U31-" + n, await data.Scalar("SELECT SO_UDF31 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+                var order = Assert.Single((JArray)await data.Post("ShippingService/Search", Search("SHIPPING_ORDER_ID", orderId)));
+                Assert.Equal("U1-" + n, (string)order["SO_UDF1"]);
+            }
+        }
+
+        [Fact]
+        public async Task O13_two_load_orders_keep_the_car_route_and_remark_they_were_given()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            var first = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20", CAR_ID = "CAR1" + data.Run, ROUTE_ID = "R1", LOAD_REMARK = "first" });
+            var second = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20", CAR_ID = "CAR2" + data.Run, ROUTE_ID = "R2", LOAD_REMARK = "second" });
+            Assert.Equal("CAR1" + data.Run + "/R1/first", InboundData.Scalar("SELECT CONCAT(CAR_ID, '/', ROUTE_ID, '/', LOAD_REMARK) FROM load_order WHERE LOAD_ID = @first", new { first }));
+            Assert.Equal("CAR2" + data.Run + "/R2/second", InboundData.Scalar("SELECT CONCAT(CAR_ID, '/', ROUTE_ID, '/', LOAD_REMARK) FROM load_order WHERE LOAD_ID = @second", new { second }));
+        }
+
+        [Fact]
+        public async Task O12_two_containers_created_together_keep_the_remark_and_weight_they_were_given()
+        {
+            var data = await OutboundData.Create(host);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            InboundData.NumberRule("SHIPPING_CONTAINER", "SC");
+
+            var ids = (JArray)await data.Post("ShippingContainerService/BatchCreate", new
+            {
+                dtoList = new[] { new { CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10", SCONTAINER_REMARK = "first", WEIGHT = 1.5m }, new { CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10", SCONTAINER_REMARK = "second", WEIGHT = 2.5m } }
+            });
+            Assert.Equal("first", InboundData.Scalar("SELECT SCONTAINER_REMARK FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = (string)ids[0] }));
+            Assert.Equal("second", InboundData.Scalar("SELECT SCONTAINER_REMARK FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = (string)ids[1] }));
+            Assert.Equal(2.5m, StockData.Dec(InboundData.Scalar("SELECT WEIGHT FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = (string)ids[1] })));
+        }
     }
 }
