@@ -1,5 +1,6 @@
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A load transfer line: LoadOrderService maps it onto the load_transfer_detail it saves and answers that row as this DTO, so it carries the table's columns.</summary>
     public class LoadTransferDetailEditDTO
     {
         public string GUID { get; set; }
@@ -38,5 +39,17 @@ namespace SCM.WMS7.DTO.Edit
         public string LTD_UDF8 { get; set; }
         public string LTD_UDF9 { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
+        public string CONTAINER_ID { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public decimal LINE_ID { get; set; }
+        public string PACK_ID { get; set; }
+        public decimal? QTY { get; set; }
+        public string SKU_ID { get; set; }
+        public decimal TOTAL_CASE { get; set; }
+        public string TO_OWNER_ID { get; set; }
+        public string TO_SITE_ID { get; set; }
+        public decimal VOLUME { get; set; }
+        public decimal WEIGHT { get; set; }
+        public string WH_ID { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A container line to save: ShippingContainerService maps it onto the shipping_container_detail rows it adds (AutoMapperTool.Map&lt;List&lt;ShippingContainerDetailEditDTO&gt;, List&lt;shipping_container_detail&gt;&gt;), so it carries the table's columns.</summary>
     public class ShippingContainerDetailEditDTO
     {
         public string CREATED_BY { get; set; }
@@ -25,5 +26,14 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_NAME { get; set; }
         public string WAVE_ID { get; set; }
         public string WH_ID { get; set; }
+        public string CONTAINER_HEADER_ID { get; set; }
+        public string IS_MIX_CONTAINER { get; set; }
+        public string MIX_CONTAINER_FLAG { get; set; }
+        public string SCONTAINER_DUDF10 { get; set; }
+        public string SCONTAINER_DUDF2 { get; set; }
+        public string SCONTAINER_DUDF3 { get; set; }
+        public string SHIPPING_PICK_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A packed line: ShippingPackingService answers shipping_packing_detail_list rows as this DTO and ReviewService maps it back onto the row it saves, so it carries the table's columns.</summary>
     public class ShippingPackingDetailListEditDTO
     {
         public string BARCODE { get; set; }
@@ -37,5 +38,12 @@ namespace SCM.WMS7.DTO.Edit
         public string UOM_ID { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
+        public string COMPONENT_SKU_ID { get; set; }
+        public DateTime? EXPIRE_DATE { get; set; }
+        public string EXTERNAL_LOT { get; set; }
+        public string ITEM_ID { get; set; }
+        public DateTime? PRODUCE_DATE { get; set; }
+        public string SHIPPING_ORDER_ID { get; set; }
+        public string SPDL_UDF3 { get; set; }
     }
 }

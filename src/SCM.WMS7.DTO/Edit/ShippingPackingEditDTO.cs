@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Edit
 {
+    /// <summary>A packing list: ShippingPackingService answers shipping_packing rows as this DTO and ReviewService maps it back onto the row it saves, so it carries the table's columns.</summary>
     public class ShippingPackingEditDTO
     {
         public string CARRIER_ID { get; set; }
@@ -21,5 +22,8 @@ namespace SCM.WMS7.DTO.Edit
         public string WAYBILL_NO { get; set; }
         public List<ShippingPackingDetailEditDTO> packingdetail { get; set; }
         public string WH_ID { get; set; }
+        public string EXTERNAL_PACKING_ID { get; set; }
+        public int PACKING_REVIEW_MODE { get; set; }
+        public string PACKING_UDF20 { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 namespace SCM.WMS7.DTO.Query
 {
+    /// <summary>A container line: ShippingContainerService and BaseInfoService answer shipping_container_detail rows as this DTO and ShippingContainerService maps it back onto the rows it saves, so it carries the table's columns.</summary>
     public class ShippingContainerDetailQueryDTO
     {
         public string EXTERNAL_ORDER_ID { get; set; }
@@ -27,5 +28,16 @@ namespace SCM.WMS7.DTO.Query
         public string UOM_ID { get; set; }
         public string UOM_NAME { get; set; }
         public string WAVE_ID { get; set; }
+        public string CONTAINER_HEADER_ID { get; set; }
+        public string CREATED_BY { get; set; }
+        public DateTime? CREATED_DATE { get; set; }
+        public string SCONTAINER_DUDF1 { get; set; }
+        public string SCONTAINER_DUDF10 { get; set; }
+        public string SCONTAINER_DUDF2 { get; set; }
+        public string SCONTAINER_DUDF3 { get; set; }
+        public string SHIPPING_PICK_ID { get; set; }
+        public string UPDATED_BY { get; set; }
+        public DateTime? UPDATED_DATE { get; set; }
+        public string WH_ID { get; set; }
     }
 }
