@@ -601,5 +601,26 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("second", InboundData.Scalar("SELECT SCONTAINER_REMARK FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = (string)ids[1] }));
             Assert.Equal(2.5m, StockData.Dec(InboundData.Scalar("SELECT WEIGHT FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @id", new { id = (string)ids[1] })));
         }
+
+        [Fact]
+        public async Task O11_a_packing_list_of_two_cartons_keeps_its_external_id_and_each_cartons_seal_and_remark()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(5);
+            var packingId = "PL" + data.Run;
+            await data.Post("ShippingPackingService/AddPacking", new
+            {
+                SHIPPING_PACKING_ID = packingId,
+                SHIPPING_ORDER_ID = orderId,
+                EXTERNAL_PACKING_ID = "EP" + data.Run,
+                packingdetail = new[]
+                {
+                    new { CARTON_NO = "C1" + data.Run, SEAL_NO = "SEAL1", SPD_REMARK = "first", packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = "C1" + data.Run, SKU_ID = data.Sku, PACKING_QTY = 2m } } },
+                    new { CARTON_NO = "C2" + data.Run, SEAL_NO = "SEAL2", SPD_REMARK = "second", packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = "C2" + data.Run, SKU_ID = data.Sku, PACKING_QTY = 3m } } }
+                }
+            });
+            Assert.Equal("EP" + data.Run, await data.Scalar("SELECT EXTERNAL_PACKING_ID FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId)));
+            Assert.Equal("SEAL1/first,SEAL2/second", await data.Scalar("SELECT GROUP_CONCAT(CONCAT(SEAL_NO, '/', SPD_REMARK) ORDER BY CARTON_NO) FROM shipping_packing_detail WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId)));
+        }
     }
 }
