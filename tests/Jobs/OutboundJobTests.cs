@@ -622,5 +622,16 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("EP" + data.Run, await data.Scalar("SELECT EXTERNAL_PACKING_ID FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId)));
             Assert.Equal("SEAL1/first,SEAL2/second", await data.Scalar("SELECT GROUP_CONCAT(CONCAT(SEAL_NO, '/', SPD_REMARK) ORDER BY CARTON_NO) FROM shipping_packing_detail WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId)));
         }
+
+        [Fact]
+        public async Task O10_two_sampling_ratios_keep_the_coefficient_they_were_given()
+        {
+            var data = await OutboundData.Create(host);
+            foreach (var (wh, ratio) in new[] { ("LW1" + data.Run, 30), ("LW2" + data.Run, 60) })
+            {
+                var id = (string)await data.Post("SamplingRatioService/Save", new { LOGICAL_WH_ID = wh, SAMPLING_RATIO_COEFFICIENT = ratio });
+                Assert.Equal(ratio, Convert.ToInt32(await data.Scalar("SELECT SAMPLING_RATIO_COEFFICIENT FROM sampling_ratio WHERE ID = @id AND LOGICAL_WH_ID = @wh", ("@id", id), ("@wh", wh))));
+            }
+        }
     }
 }
