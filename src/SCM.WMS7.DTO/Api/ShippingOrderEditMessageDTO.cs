@@ -1,7 +1,7 @@
 using System;
 namespace SCM.WMS7.DTO.Api
 {
-    /// <summary>The message of an order: a shipping_order row (ShippingProcessor maps the order onto it and saves it as the post event of shipping or cancelling shipping).</summary>
+    /// <summary>The message of an order: a shipping_order row (ShippingProcessor maps the order onto it and saves it as the post event of shipping or cancelling shipping); it then Extends the order's shipping_udf, shipping_transport and shipping_trade_partner rows onto it, copying by name, so it carries their columns too.</summary>
     public class ShippingOrderEditMessageDTO
     {
         public bool IS_SEND_OMS_MSG { get; set; }
@@ -122,5 +122,83 @@ namespace SCM.WMS7.DTO.Api
         public string WH_ID { get; set; }
         public string WORK_SHIFT { get; set; }
         public int SIGN_STATUS { get; set; }
+        public string SO_REMARK { get; set; }
+        public string SO_UDF1 { get; set; }
+        public string SO_UDF10 { get; set; }
+        public string SO_UDF11 { get; set; }
+        public string SO_UDF12 { get; set; }
+        public string SO_UDF13 { get; set; }
+        public string SO_UDF14 { get; set; }
+        public string SO_UDF15 { get; set; }
+        public string SO_UDF16 { get; set; }
+        public string SO_UDF17 { get; set; }
+        public string SO_UDF18 { get; set; }
+        public string SO_UDF19 { get; set; }
+        public string SO_UDF2 { get; set; }
+        public string SO_UDF20 { get; set; }
+        public string SO_UDF21 { get; set; }
+        public string SO_UDF22 { get; set; }
+        public string SO_UDF23 { get; set; }
+        public string SO_UDF24 { get; set; }
+        public string SO_UDF25 { get; set; }
+        public string SO_UDF26 { get; set; }
+        public string SO_UDF27 { get; set; }
+        public string SO_UDF28 { get; set; }
+        public string SO_UDF29 { get; set; }
+        public string SO_UDF3 { get; set; }
+        public string SO_UDF30 { get; set; }
+        public string SO_UDF31 { get; set; }
+        public string SO_UDF32 { get; set; }
+        public string SO_UDF33 { get; set; }
+        public string SO_UDF34 { get; set; }
+        public string SO_UDF35 { get; set; }
+        public string SO_UDF4 { get; set; }
+        public string SO_UDF5 { get; set; }
+        public string SO_UDF6 { get; set; }
+        public string SO_UDF7 { get; set; }
+        public string SO_UDF8 { get; set; }
+        public string SO_UDF9 { get; set; }
+        public decimal CONTAINER_QTY { get; set; }
+        public string DEST_PORT { get; set; }
+        public string DOOR { get; set; }
+        public string DRIVER_NAME { get; set; }
+        public string INCO_TERMS_SC { get; set; }
+        public string PAYMENT_TERM_SC { get; set; }
+        public string ROUTE { get; set; }
+        public string SHIP_NAME { get; set; }
+        public string SRC_PORT { get; set; }
+        public string STOP { get; set; }
+        public string TRAILER_NUMBER { get; set; }
+        public string TRAILER_OWNER { get; set; }
+        public string TRANSPORT_MODE_GID { get; set; }
+        public string TRANSPORT_MODE_ID { get; set; }
+        public string VEHICLE_NUMBER { get; set; }
+        public string VOYAGE { get; set; }
+        public string CARRIER_ADDRESS { get; set; }
+        public string CARRIER_CITY { get; set; }
+        public string CARRIER_CONTACT { get; set; }
+        public string CARRIER_COUNTRY { get; set; }
+        public string CARRIER_COUNTY { get; set; }
+        public string CARRIER_EMAIL { get; set; }
+        public string CARRIER_FAX { get; set; }
+        public string CARRIER_ID { get; set; }
+        public string CARRIER_NAME { get; set; }
+        public string CARRIER_PHONE { get; set; }
+        public string CARRIER_REF { get; set; }
+        public string CARRIER_STATE { get; set; }
+        public string CARRIER_ZIP { get; set; }
+        public string CUSTOMER_ADDRESS { get; set; }
+        public string CUSTOMER_CITY { get; set; }
+        public string CUSTOMER_CONTACT { get; set; }
+        public string CUSTOMER_COUNTRY { get; set; }
+        public string CUSTOMER_COUNTY { get; set; }
+        public string CUSTOMER_EMAIL { get; set; }
+        public string CUSTOMER_FAX { get; set; }
+        public string CUSTOMER_GROUP { get; set; }
+        public string CUSTOMER_NAME { get; set; }
+        public string CUSTOMER_PHONE { get; set; }
+        public string CUSTOMER_REF { get; set; }
+        public string CUSTOMER_STATE { get; set; }
+        public string CUSTOMER_ZIP { get; set; }
     }
 }
