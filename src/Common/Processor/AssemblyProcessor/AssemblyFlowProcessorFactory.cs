@@ -15,44 +15,21 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         }
 
         /// <summary>
-        /// The processor of the assembly order step (AssemblyOrderStep); null for a step that has
-        /// none.
+        /// The processor of the assembly order step (AssemblyOrderStep), registered by name, the step's code (ServiceRegister),
+        /// as the disassembly and VAS factories resolve theirs: the same scoped instance the step's data provide
+        /// (IAssemblyStockupDataProvide, IAssemblyAllocateDataProvide, ...) is given its data on.
         /// </summary>
         public IAssemblyFlowProcessor CreateProcess(int step)
         {
-            switch (step)
-            {
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Stockup:
-                    return unity.Resolve<StockupProcessor>();
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Allocated:
-                    return unity.Resolve<AllocateProcessor>();
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Picked:
-                    return unity.Resolve<PickProcessor>();
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Assemlby:
-                    return unity.Resolve<AssemblyProcessor>();
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Closed:
-                    return unity.Resolve<CloseProcessor>();
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Canceled:
-                    return unity.Resolve<CancelProcessor>();
-                default:
-                    return null;
-            }
+            return unity.Resolve<IAssemblyFlowProcessor>(step.ToString());
         }
 
         /// <summary>
-        /// The processor that takes back the assembly order step; null for a step that has none.
+        /// The processor that takes back the assembly order step, registered by the step's code.
         /// </summary>
         public IAssemblyCancelFlowProcessor CreateCancelProcess(int step)
         {
-            switch (step)
-            {
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Stockup:
-                    return unity.Resolve<CancelStockupProcessor>();
-                case SCM.WMS7.DTO.Enum.AssemblyOrderStep.Picked:
-                    return unity.Resolve<CancelPickProcessor>();
-                default:
-                    return null;
-            }
+            return unity.Resolve<IAssemblyCancelFlowProcessor>(step.ToString());
         }
     }
 }

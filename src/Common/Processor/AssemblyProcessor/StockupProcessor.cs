@@ -44,8 +44,10 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
         protected override List<assembly_bom_detail> ProcessBomDetails => ProcessData;
 
         /// <summary>
-        /// The pick rows of stock-up lines: per line, what is still to pick (STOCKUP_QTY - PICKED_QTY) at its location, in its pack,
-        /// for its component line (built by the assembly allocation data builder).
+        /// The pick rows of stock-up lines: per line, what is still to pick (STOCKUP_QTY - PICKED_QTY) from the owner's stock of its
+        /// SKU at its location, spread over the stock rows as the manual stock-up confirm spreads it
+        /// (DefaultStockupManualGenerateShippingAllocateDetailProcess.ToSPD), in its pack, for its component line (built by the
+        /// assembly allocation data builder).
         /// </summary>
         public List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> GeneratePickDetail(List<production_stockup_detail> stockups)
         {
@@ -59,9 +61,26 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
                 {
                     continue;
                 }
-                var invKeys = new Dictionary<SCM.WMS7.DTO.Api.InvKey, decimal> { { new SCM.WMS7.DTO.Api.InvKey { LOC = stockup.LOC }, qty } };
+                var provide = unity.Resolve<SCM.WMS7.Service.Inv.AllocationInvProvide.IAllocationInvProvide>();
+                provide.Init(string.IsNullOrEmpty(stockup.SKU_OWNER_ID) ? stockup.OWNER_ID : stockup.SKU_OWNER_ID);
+                provide.SetCondition(new SCM.WMS7.DTO.Api.InvKey { LOC = stockup.LOC });
+                var invs = new Dictionary<vinventory, decimal>();
+                foreach (var inv in provide.GetInvs(new List<string> { stockup.SKU_ID }))
+                {
+                    var useableQty = System.Math.Min(qty, inv.AVAILABLE_QTY ?? 0);
+                    if (useableQty <= 0)
+                    {
+                        continue;
+                    }
+                    invs.Add(inv, useableQty);
+                    qty -= useableQty;
+                    if (qty <= 0)
+                    {
+                        break;
+                    }
+                }
                 var pack = new SCM.WMS7.DTO.Other.PackDetailKey { PACK_ID = stockup.PACK_ID, PACK_QTY = stockup.PACK_QTY, UOM_ID = stockup.UOM_ID, EA_UOM_ID = stockup.EA_UOM_ID };
-                picks.AddRange(builder.Builder(detail, invKeys, pack, stockup));
+                picks.AddRange(builder.Builder(detail, invs, pack, stockup));
             }
             return picks;
         }
