@@ -41,7 +41,9 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 8m, "LPN" + goods.Sku2);
             InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
             InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
-            await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
+            // The order's steps come from the assembly status codes, in their sequence: new, allocated, picked, assembled, put away, closed.
+            foreach (var code in new[] { 10, 30, 50, 70, 90, 150, 160 })
+                await InboundData.Post(host.Client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "AssemblyStatus", SYS_CODE = code.ToString(), IS_ACTIVE = "Y", SEQ_NO = code });
             var id = (string)await InboundData.Post(host.Client, "AssemblyService/AddAssemblyOrder", new
             {
                 adto = new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock },
@@ -60,6 +62,8 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 3m, 6m }, InboundData.Rows("SELECT PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["PICKED_QTY"])));
             Assert.Equal(new[] { (goods.Sku, 3m), (goods.Sku2, 6m) }, InboundData.Rows("SELECT SKU_ID, SUM(PICKED_QTY) Q FROM assembly_pick_detail WHERE ASSEMBLY_ID = @id GROUP BY SKU_ID ORDER BY SKU_ID", new { id })
                 .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["Q"]))));
+            Assert.Equal(("50", "30"), (Convert.ToString(InboundData.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id })),
+                Convert.ToString(InboundData.Scalar("SELECT STOCKUP_STATUS_SC FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id }))));
             Assert.Equal((2m, 2m, 3m, 6m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
     }
