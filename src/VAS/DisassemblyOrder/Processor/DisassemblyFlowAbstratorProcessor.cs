@@ -55,11 +55,12 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         protected DisassemblyFlowAbstratorProcessor(IWmsWorkContext unity)
         {
             this.unity = unity;
-            this.stepManager = unity.Resolve<ProcessStepManager>();
+            this.stepManager = new ProcessStepManager(ProcessStepManager.DISASSEMBLY, unity);
             this.relatedData = unity.Resolve<IDisassemblyOrderRelatedData>();
             this.oldUnitOfWork = unity.Resolve<Quantum.FrameWorkCore.EFEx.UnitOfWork<Model.Models.scmwmsContext>>();
             this.unitOfWork = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
             this.nextNumberGenService = NextNumGenService.GetInstance();
+            this.invTransRecord = unity.Resolve<SCM.WMS7.Service.Common.InvTransRecord>();
         }
 
         /// <summary>

@@ -53,12 +53,44 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
         }
 
         /// <summary>
-        /// The pick rows of stock-up lines (what each line still has to pick, at its location); the disassembly allocation
-        /// builder takes stock rows, and which stock rows a stock-up line stands for is shown nowhere in the tree.
+        /// The pick rows of stock-up lines: per line, what is still to pick (STOCKUP_QTY - PICKED_QTY) from the owner's stock
+        /// of its SKU at its location, spread over the stock rows as the manual stock-up confirm spreads it
+        /// (DefaultStockupManualGenerateShippingAllocateDetailProcess.ToSPD), in its pack, for the order (built by the
+        /// disassembly allocation data builder, as the manual confirm builds them).
         /// </summary>
         public List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO> GeneratePickDetail(List<production_stockup_detail> stockups)
         {
-            throw new System.NotSupportedException("DisassemblyOrder.StockupProcessor.GeneratePickDetail is not in this tree.");
+            var builder = unity.Resolve<DataBuilder.IDisassemblyAllocateDataBuilder>();
+            var picks = new List<SCM.WMS7.DTO.Query.ShippingPickDetailQueryDTO>();
+            foreach (var stockup in stockups)
+            {
+                var qty = stockup.STOCKUP_QTY - stockup.PICKED_QTY;
+                if (qty <= 0)
+                {
+                    continue;
+                }
+                var provide = unity.Resolve<SCM.WMS7.Service.Inv.AllocationInvProvide.IAllocationInvProvide>();
+                provide.Init(string.IsNullOrEmpty(stockup.SKU_OWNER_ID) ? stockup.OWNER_ID : stockup.SKU_OWNER_ID);
+                provide.SetCondition(new SCM.WMS7.DTO.Api.InvKey { LOC = stockup.LOC });
+                var invs = new Dictionary<vinventory, decimal>();
+                foreach (var inv in provide.GetInvs(new List<string> { stockup.SKU_ID }))
+                {
+                    var useableQty = Math.Min(qty, inv.AVAILABLE_QTY ?? 0);
+                    if (useableQty <= 0)
+                    {
+                        continue;
+                    }
+                    invs.Add(inv, useableQty);
+                    qty -= useableQty;
+                    if (qty <= 0)
+                    {
+                        break;
+                    }
+                }
+                var pack = new SCM.WMS7.DTO.Other.PackDetailKey { PACK_ID = stockup.PACK_ID, PACK_QTY = stockup.PACK_QTY, UOM_ID = stockup.UOM_ID, EA_UOM_ID = stockup.EA_UOM_ID };
+                picks.AddRange(builder.Builder(Order, invs, pack, stockup));
+            }
+            return picks;
         }
 
         /// <summary>
