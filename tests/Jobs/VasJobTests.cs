@@ -85,7 +85,9 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
             InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5m, "LPN" + goods.Sku2);
             InboundData.NumberRule("VAS_ORDER", "VO");
-            await InboundData.SysCodes(host.Client, "VasStatus", 10, 30, 50, 70, 90, 150);
+            // The order's steps run in their codes' SEQ_NO order (ProcessStepManager sorts the order's vas_status rows by it).
+            foreach (var code in new[] { 10, 30, 50, 70, 90, 150 })
+                await InboundData.Post(host.Client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "VasStatus", SYS_CODE = code.ToString(), SEQ_NO = code, IS_ACTIVE = "Y" });
             var id = (string)await InboundData.Post(host.Client, "VasOrderService/CreateVasOrder",
                 new { OWNER_ID = goods.Owner, VAS_CLASS_TYPE = "PACK", ORDER_FROM_SC = "Manual", VAS_LOC = goods.Dock, VAS_PUTAWAY_LOC = goods.Loc });
             foreach (var (sku, qty) in new[] { (goods.Sku, 3m), (goods.Sku2, 4m) })
@@ -103,6 +105,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All((JArray)await InboundData.Post(host.Client, "VasAppService/AutoStockupConfirmAsPossible", new { vasOrderId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
             Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["PICKED_QTY"])));
             Assert.Equal((2m, 1m, 3m, 4m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+            Assert.Equal("50", VasStatus(id));
         }
 
         private static string VasStatus(string id) => Convert.ToString(InboundData.Scalar("SELECT VAS_STATUS_SC FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }));
