@@ -198,12 +198,13 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// System codes of a type through SysCodeService.SaveSysCodeDetail, which also drops the cached code
-        /// tables (status steps read them through that cache), kept if they exist.
+        /// tables (status steps read them through that cache), kept if they exist; each code is its own SEQ_NO, as the
+        /// status steps run in SEQ_NO order.
         /// </summary>
         public static async Task SysCodes(HttpClient client, string type, params int[] codes)
         {
             foreach (var code in codes)
-                await Post(client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code.ToString(), IS_ACTIVE = "Y" });
+                await Post(client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code.ToString(), SEQ_NO = code, IS_ACTIVE = "Y" });
         }
 
         public static int Exec(string sql, object args = null)

@@ -85,9 +85,7 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
             InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5m, "LPN" + goods.Sku2);
             InboundData.NumberRule("VAS_ORDER", "VO");
-            // The order's steps run in their codes' SEQ_NO order (ProcessStepManager sorts the order's vas_status rows by it).
-            foreach (var code in new[] { 10, 30, 50, 70, 90, 150 })
-                await InboundData.Post(host.Client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "VasStatus", SYS_CODE = code.ToString(), SEQ_NO = code, IS_ACTIVE = "Y" });
+            await InboundData.SysCodes(host.Client, "VasStatus", 10, 30, 50, 70, 90, 150);
             var id = (string)await InboundData.Post(host.Client, "VasOrderService/CreateVasOrder",
                 new { OWNER_ID = goods.Owner, VAS_CLASS_TYPE = "PACK", ORDER_FROM_SC = "Manual", VAS_LOC = goods.Dock, VAS_PUTAWAY_LOC = goods.Loc });
             foreach (var (sku, qty) in new[] { (goods.Sku, 3m), (goods.Sku2, 4m) })
