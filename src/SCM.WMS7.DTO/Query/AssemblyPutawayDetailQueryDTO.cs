@@ -3,11 +3,11 @@ using System;
 namespace SCM.WMS7.DTO.Query
 {
     /// <summary>
-    /// An assembly_putaway_detail row as the search answers it: filled from the table by GetAssemblyPutawayDetailQueryDto (GetQueryModeList&lt;assembly_putaway_detail, AssemblyPutawayDetailQueryDTO&gt;), so it carries the table's columns.
+    /// An assembly_putaway_detail row as the search answers it: filled from the table by GetAssemblyPutawayDetailQueryDto (GetQueryModeList&lt;assembly_putaway_detail, AssemblyPutawayDetailQueryDTO&gt;), so it carries the table's columns; AssemblyService.10's putaway also takes it as a search form over assembly_detail (GetSqlWhereByModel), so its numbers are nullable and an unset one adds no condition.
     /// </summary>
     public class AssemblyPutawayDetailQueryDTO
     {
-        public decimal ASSEMBLY_DETAIL_NUM { get; set; }
+        public decimal? ASSEMBLY_DETAIL_NUM { get; set; }
         public string ASSEMBLY_ID { get; set; }
         public string ASSEMBLY_PICK_ID { get; set; }
         public string CASE_ID { get; set; }
