@@ -41,9 +41,7 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 8m, "LPN" + goods.Sku2);
             InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
             InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
-            // The order's steps come from the assembly status codes, in their sequence: new, allocated, picked, assembled, put away, closed.
-            foreach (var code in new[] { 10, 30, 50, 70, 90, 150, 160 })
-                await InboundData.Post(host.Client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "AssemblyStatus", SYS_CODE = code.ToString(), IS_ACTIVE = "Y", SEQ_NO = code });
+            await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
             var id = (string)await InboundData.Post(host.Client, "AssemblyService/AddAssemblyOrder", new
             {
                 adto = new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock },
@@ -86,8 +84,7 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = kit, Pack = goods.Pack, Loc = goods.Loc }, 3m, "LPN" + kit);
             InboundData.NumberRule("DISASSEMBLY_ORDER", "DS");
             InboundData.NumberRule("DISASSEMBLY_PICK_DETAIL", "DP");
-            foreach (var code in new[] { 10, 30, 50, 70, 90, 150, 160 })
-                await InboundData.Post(host.Client, "SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "DisassemblyStatus", SYS_CODE = code.ToString(), IS_ACTIVE = "Y", SEQ_NO = code });
+            await InboundData.SysCodes(host.Client, "DisassemblyStatus", 10, 30, 50, 70, 90, 150, 160);
             var id = (string)await InboundData.Post(host.Client, "DisassemblyService/AddDisassemblyOrder", new
             {
                 dto = new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = kit, DISASSEMBLY_QTY = 2m, DISASSEMBLY_MODE = "Standard", DISASSEMBLY_LOC = goods.Dock },
