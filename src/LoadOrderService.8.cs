@@ -95,13 +95,13 @@ namespace SCM.WMS7.Service
             if (detailPicks.Count > 0)
             {
 
-                // Maps each pick id to the sum of ACTUAL_PICK_QTY across its load detail rows, so
+                // Maps each pick id to the sum of the quantity loaded (LOAD_QTY) across its load detail rows, so
                 // two detail rows for the same pick with 3 and 2 become one entry of 5. Detail
                 // rows without a pick id are left out.
                 var orderPickDict = detailPicks
                                                 .Where(n => !string.IsNullOrWhiteSpace(n.PICK_ID))
                                                 .GroupBy(n => n.PICK_ID)
-                                                .ToDictionary(g => g.Key, g => g.Sum(n => n.ACTUAL_PICK_QTY));
+                                                .ToDictionary(g => g.Key, g => g.Sum(n => n.LOAD_QTY ?? 0));
 
                 var detailPickIds = orderPickDict.Keys.ToList();
 
@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service
                                 var skuPicks = orderDetailPick
                                                    .Where(n => n.OWNER_ID == shippingOrder.OWNER_ID
                                                             && skuIds.Contains(n.SKU_ID)).GroupBy(n => n.SKU_ID)
-                                                   .ToDictionary(g => g.Key, g => g.Sum(n => n.ACTUAL_PICK_QTY));
+                                                   .ToDictionary(g => g.Key, g => g.Sum(n => n.PICKED_QTY ?? 0));
 
                                 // For each serial-tracked SKU, the quantity on New serial rows
                                 // must equal the picked quantity. Picking 4 with 3 serials fails,
@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service
                             }
                         }
 
-                        foreach (var orderLinePicks in orderDetailPick.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE }))
+                        foreach (var orderLinePicks in orderDetailPick.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.ORDER_LINE_ID }))
                         {
                             // Picks that may not ship (see IsPickAllowed) are dropped; if none of a
                             // line's picks remain, the line is not posted and uses no transaction
@@ -241,7 +241,7 @@ namespace SCM.WMS7.Service
                                 var detailLotIds = orderPicks.Select(n => n.LOT).Distinct().ToArray();
 
                                 var orderDetail = orderDetails.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId
-                                                                                && n.ORDER_LINE == firstPick.ORDER_LINE);
+                                                                                && n.LINE_ID == firstPick.ORDER_LINE_ID);
 
                                 // Takes the next slice of reserved ids, one per allowed pick. With
                                 // 5 reserved ids, a line with 2 picks gets ids 0–1 and the next

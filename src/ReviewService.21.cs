@@ -54,6 +54,11 @@ namespace SCM.WMS7.Service
             #region Step 1:
             var pickDetail = _baseRepository.GetByID<shipping_pick_detail>(pickID);
             var shippingOrderId = pickDetail.SHIPPING_ORDER_ID;
+            // The scanned barcode must be of the pick's SKU, as GetPickDetailByBarCode finds the pick by it.
+            if (GetSkuIdByBarcode(_unity, shippingOrderId, skuBarcode) != pickDetail.SKU_ID)
+            {
+                throw new BusinessException(string.Format(C.R("ReviewService_000062"), skuBarcode));
+            }
             // Checks the order's status against Reviewed before anything is written, so disallowed
             // orders fail before any carton is created.
             this._unity.Resolve<OutboundFunction>().CheckShippingOrderStatus(this._unity, shippingOrderId, SCM.WMS7.DTO.Enum.OrderStatus.Reviewed);
@@ -120,6 +125,9 @@ namespace SCM.WMS7.Service
             {
                 #region ========新增绑定逻辑:之前不跳出循环未每箱循环生成新箱处理而采用一个新箱号复核数据==========
                 _shippingPakcing = list_shipping_packing[0];
+                // The header counts the carton and the quantity this scan adds.
+                _shippingPakcing.TOTAL_PACKING_QTY = CommonMethod.GetDecPlus(_shippingPakcing.TOTAL_PACKING_QTY, boxQty);
+                _shippingPakcing.TOTAL_CARTON_COUNT += boxQty;
                 #endregion
             }
 
@@ -202,15 +210,23 @@ namespace SCM.WMS7.Service
 
                     #region 复核计费数据
 
-                    var processor = _unity.Resolve<ShippingProcessor>();
-                    processor.SetProcessData(shippingOrderId, num, true, true);
-                    // The pick is shipped as it is reviewed, while the order's other lines may still wait for
-                    // their review: the review-step check of a whole shipment (Processor_000106) is skipped; the
-                    // order's messages go in sequence on this request's context, inside its transaction.
-                    processor.SetOptions(new ShippingOrderOptions { IsCheckOrderStatus = false, IsSendMessageEnableSequence = true });
-                    // What this scan reviewed is shipped, not the pick's whole picked quantity.
-                    processor.SetPickDetails(new Dictionary<shipping_pick_detail, decimal> { { pickDetail, boxQty } });
-                    processor.Exceute(new List<shipping_pick_detail> { pickDetail });
+                    // The order ships when its review closes and its flow ships next (ShippingProcessor refuses while
+                    // the review, or a step before shipping such as loading, is not complete): each line's picks.
+                    ShippingProcessor processor = null;
+                    var processList = _baseRepository.GetByQuery<shipping_process_list>(q => q.ORDER_ID == shippingOrderId).OrderBy(q => q.SEQ_NO).ToList();
+                    var reviewProcess = processList.FirstOrDefault(q => q.EXECUTE_OPSTEP_SC == OrderOptionStep.Review);
+                    if (reviewProcess?.PROCESS_STATUS == ProcessStatus.Complete && processList.FirstOrDefault(q => q.SEQ_NO > reviewProcess.SEQ_NO)?.EXECUTE_OPSTEP_SC == OrderOptionStep.Shipping)
+                    {
+                        var orderPicks = _baseRepository.GetByQuery<shipping_pick_detail>(q => q.SHIPPING_ORDER_ID == shippingOrderId && q.PICKED_QTY > 0);
+                        foreach (var linePicks in orderPicks.GroupBy(q => q.ORDER_LINE_ID.GetValueOrDefault()))
+                        {
+                            var lineProcessor = _unity.Resolve<ShippingProcessor>();
+                            lineProcessor.SetProcessData(shippingOrderId, linePicks.Key, true, true);
+                            lineProcessor.SetOptions(new ShippingOrderOptions { IsSendMessageEnableSequence = true });
+                            lineProcessor.Exceute(linePicks.ToList());
+                            processor = linePicks.Key == num ? lineProcessor : processor;
+                        }
+                    }
 
                     #endregion
 
@@ -220,11 +236,9 @@ namespace SCM.WMS7.Service
                     // marked shipped. If it does not, the history is built from the scan alone.
                     if (!string.IsNullOrEmpty(serialNo))
                     {
-                        // Uses the first history row the billing processor produced. Its
-                        // SHIPPING_HISTORY_ID and ORDER_LINE_ID are copied onto the serial history
-                        // below, so this depends on the processor having run first in this same
-                        // call.
-                        var history = processor.Histoies.FirstOrDefault();
+                        // Uses the first history row of the scanned line's shipping, when this scan's
+                        // review shipped the order: its SHIPPING_HISTORY_ID is copied onto the serial history.
+                        var history = processor?.Histoies.FirstOrDefault();
                         var serial = _baseRepository.GetByQuery<inv_serial>(n => serialNo.Equals(n.SERIAL_NO) && n.SKU_ID.Equals(pickDetail.SKU_ID), true, false).FirstOrDefault();
                         var serial_Detail_History = new shipping_serial_detail_history();
                         if (serial != null)
@@ -249,10 +263,13 @@ namespace SCM.WMS7.Service
                         // were set from the inventory serial. The serial status, ids, from-serial
                         // number and audit fields are set afterwards so they always take their
                         // final values.
-                        WmsAutoMapper.Mapper.Map(history, serial_Detail_History);
+                        if (history != null)
+                        {
+                            WmsAutoMapper.Mapper.Map(history, serial_Detail_History);
+                        }
                         serial_Detail_History.SHIPPING_SERIAL_STATUS = (int)SHIPPING_SERIAL_STATUS.复核;
-                        serial_Detail_History.SDH_GUID = history.SHIPPING_HISTORY_ID;
-                        serial_Detail_History.ORDER_LINE_ID = (decimal)history.ORDER_LINE_ID;
+                        serial_Detail_History.SDH_GUID = history?.SHIPPING_HISTORY_ID;
+                        serial_Detail_History.ORDER_LINE_ID = num;
                         serial_Detail_History.FROM_SERIAL_NO = serialNoF;
                         serial_Detail_History.CREATED_BY = userInfo.UserID;
                         serial_Detail_History.UPDATED_BY = userInfo.UserID;

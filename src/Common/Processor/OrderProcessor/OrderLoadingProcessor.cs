@@ -51,6 +51,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             : base(unity)
         {
             this.stepManager = new ProcessStepManager(ProcessStepManager.OT, unity);
+            // Its callers (the load order's add, delete and completion) hand it no order data: the request's order cache, as WaveProcessor gives its workers.
+            SetRelatedData(unity.Resolve<Cache.CacheShippingOrderRelatedData>());
         }
 
         /// <summary>
