@@ -984,6 +984,15 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public string AddPacking(DTO.Edit.ShippingPackingEditDTO eidtDto)
         {
+            // The list carries its order's owner and customer where the caller gives none (as SetCreateOrder maps the
+            // order onto it); an order that does not exist has no packing list.
+            var order = GetShippingOrder(eidtDto.SHIPPING_ORDER_ID);
+            if (order.SHIPPING_ORDER_ID == null)
+            {
+                throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(C.R("ReviewService_000037"), eidtDto.SHIPPING_ORDER_ID));
+            }
+            eidtDto.OWNER_ID ??= order.OWNER_ID;
+            eidtDto.CUSTOMER_ID ??= order.CUSTOMER_ID;
             if (string.IsNullOrEmpty(eidtDto.SHIPPING_PACKING_ID))
             {
                 eidtDto.SHIPPING_PACKING_ID = _nextNumberGenService.GenNextNumStr("SHIPPING_PACKING", _whModel);
@@ -1027,6 +1036,7 @@ namespace SCM.WMS7.Service
                     }
                     #endregion
                 }
+                eidtDto.TOTAL_PACKING_QTY = eidtDto.packingdetail.Sum(n => n.CARTON_QTY);
                 var packingDetailLists = new List<Model.Models.shipping_packing_detail>();
                 //批量插入
                 WmsAutoMapper.Mapper.Map(eidtDto.packingdetail, packingDetailLists);

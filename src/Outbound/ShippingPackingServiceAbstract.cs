@@ -173,6 +173,8 @@ namespace SCM.WMS7.Service.Outbound
         {
             get
             {
+                // The step is of the packing list's own order.
+                OrderRelatedData.Register(Order.SHIPPING_ORDER_ID);
                 return OrderRelatedData.GetProcess(OrderOptionStep.Review);
             }
         }

@@ -23,6 +23,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
         public WeightProcessor(Quantum.Framework.IWmsWorkContext unity) : base(unity)
         {
             this.weightService = unity.Resolve<ShippingWeightService>();
+            // Its callers (the weighing of a carton) hand it no order data: the request's order cache, as OrderLoadingProcessor takes.
+            SetRelatedData(unity.Resolve<Cache.CacheShippingOrderRelatedData>());
         }
 
         private ShippingWeightService weightService;
