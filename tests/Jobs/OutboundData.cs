@@ -185,6 +185,18 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// The owner's SO flow takes a weighing step (42) of the packed cartons after the review, for the orders created
+        /// from now on, with its order status and step codes.
+        /// </summary>
+        public async Task WeightFlow()
+        {
+            await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-42'), @o, 42, 35.5, 'T1.W1');" +
+                       "UPDATE owner_op_setting SET IS_WEIGHT = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner));
+            foreach (var type in new[] { "OrderStatus", "ExecuteOpStep" })
+                Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = "42", SEQ_NO = 42, IS_ACTIVE = "Y" }));
+        }
+
+        /// <summary>
         /// The owner's SO orders created from now on are stocked up (IS_STOCKUP, stock-up step 80, before the allocation)
         /// by a stock-up rule of its own, set on the owner and its SKUs.
         /// </summary>
@@ -198,14 +210,16 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
-        /// The owner's SO flow takes a loading step (50) after the pick, for the orders created from now on; the load
+        /// The owner's SO flow takes a loading step (50) after the pick, for the orders created from now on, and loads
+        /// carry out the orders' loading step (the warehouse's load flow mode, SYS-10096); the load
         /// mode of pick lines (LoadMode 20), the order's loading codes, the load's status codes (a load order gets one
         /// status row per code) and the load order number rule.
         /// </summary>
         public async Task LoadFlow()
         {
             await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-50'), @o, 50, 36, 'T1.W1');" +
-                       "UPDATE owner_op_setting SET IS_LOADING = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner));
+                       "UPDATE owner_op_setting SET IS_LOADING = 'Y' WHERE OOPS_GUID = @o;" +
+                       "INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('SYS-10096', 'N', 'Y') ON DUPLICATE KEY UPDATE VALUE = 'Y';", ("@o", Owner));
             foreach (var (type, code) in new[] { ("LoadMode", "20"), ("OrderStatus", "50"), ("ExecuteOpStep", "50"), ("LoadStatus", "10"), ("LoadStatus", "25"), ("LoadStatus", "30"), ("LoadStatus", "50") })
                 Assert.True((bool)await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, IS_ACTIVE = "Y" }));
             InboundData.NumberRule("LOAD_ORDER", "LD");

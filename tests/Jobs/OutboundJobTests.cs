@@ -175,6 +175,56 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O4_to_O14_an_order_of_two_lines_goes_from_its_wave_through_pick_review_weighing_and_loading_to_shipping()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            await data.ReviewFlow();
+            await data.WeightFlow();
+            await data.LoadFlow();
+            var orderId = await data.CreateOrder(2, 1);
+            async Task Stage(int status, int step, decimal qty1, decimal qty2, string column, string loc)
+            {
+                Assert.Equal(status, await Status(data, orderId));
+                Assert.Equal(30, data.Step(orderId, step));
+                Assert.Equal(qty1, StockData.Dec(data.StockLine(loc)?[column]));
+                Assert.Equal(qty2, StockData.Dec(data.StockLine2(loc)?[column]));
+            }
+
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            await Stage(20, 20, 2, 1, "ALLOCATED_QTY", data.Loc);
+            var picks = data.Picks(orderId);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+
+            Assert.All((JArray)await data.Post("ShippingPickService/ConfirmPick", new { pickIds = picks }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            await Stage(30, 30, 2, 1, "PICKED_QTY", toLoc);
+            Assert.Equal(8m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+
+            // The review packs each scanned unit into a carton and leaves the order to its next step, the weighing.
+            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[0], data.Sku), (picks[1], data.Sku2) })
+                Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m }));
+            await Stage(40, 40, 2, 1, "PICKED_QTY", toLoc);
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+
+            foreach (var carton in InboundData.Rows("SELECT CARTON_NO FROM shipping_packing_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }))
+                await data.Post("ShippingOrderReviewAppService/WeightCarton", new { cartonNo = carton["CARTON_NO"], weightInfo = new { Weight = 1.5m, IsWeight = true } });
+            await Stage(42, 42, 2, 1, "PICKED_QTY", toLoc);
+
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true }))["IS_OK"]);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "30" }))["IS_OK"]);
+            await Stage(50, 50, 2, 1, "PICKED_QTY", toLoc);
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/ShippingNew", new { orderIds = new[] { load } }))["IS_OK"]);
+            await Stage(60, 60, 0, 0, "INV_QTY", toLoc);
+            Assert.Equal(2m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(1m, data.Line(orderId, 2, "SHIPPED_QTY"));
+            Assert.Equal(8m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(9m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
+        }
+
+        [Fact]
         public async Task O4_a_wave_run_on_an_order_allocates_it_and_binds_it_to_a_new_wave_of_the_template_once()
         {
             var data = await OutboundData.Create(host);
@@ -367,17 +417,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_as_they_are_reviewed()
+        public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_when_their_review_closes()
         {
             var data = await OutboundData.Create(host);
             await data.ReviewFlow();
             await data.Stock(10);
             var (orderId, picks) = await data.PickedOrder(1, 2);
+            // The barcode of another SKU is refused on a pick.
+            var (wrong, refusal) = await data.Try("ReviewService/SaveOrderSkuReview", new { pickID = picks[0], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m });
+            Assert.False(wrong);
+            Assert.Contains("ReviewService_000062", (string)refusal["error"]);
 
             // Each scan reviews one unit of its pick into a carton of the order's packing list and answers the empty
-            // message on success.
-            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2), (picks[1], data.Sku2) })
+            // message on success; nothing ships before the review closes.
+            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2) })
                 Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m }));
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+            Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = picks[1], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m }));
+            Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_CARTON_COUNT FROM shipping_packing WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
             Assert.Equal(1m, data.Line(orderId, 1, "REVIEWED_QTY"));
             Assert.Equal(2m, data.Line(orderId, 2, "REVIEWED_QTY"));
             Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[1] })));
@@ -510,19 +567,19 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
             Assert.Equal(10m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
 
-            // The one-key undo of an order whose first line is reviewed (and so shipped) one unit of two: the
-            // unreviewed picked unit and its allocation go back to stock, the reviewed unit stays shipped.
+            // The one-key undo of an order whose first line is reviewed one unit of two: the unreviewed picked unit and
+            // its allocation go back to stock, the reviewed unit stays picked at the pick location.
             await data.ReviewFlow();
             var (undoId, undoPicks) = await data.PickedOrder(2, 3);
             Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = undoPicks[0], cartonType = "", skuBarcode = data.Sku, weightQty = 0m }));
             Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/OneKeyCancel", new { Orders = new[] { new { OrderId = undoId } } }))["IS_OK"]);
-            Assert.Equal(0m, data.Line(undoId, 1, "PICKED_QTY"));
+            Assert.Equal(1m, data.Line(undoId, 1, "PICKED_QTY"));
             Assert.Equal(0m, data.Line(undoId, 1, "ALLOCATED_QTY"));
-            Assert.Equal(1m, data.Line(undoId, 1, "SHIPPED_QTY"));
+            Assert.Equal(0m, data.Line(undoId, 1, "SHIPPED_QTY"));
             Assert.Equal(3m, data.Line(undoId, 2, "PICKED_QTY"));
-            Assert.Equal(3m, data.Order(undoId, "TOTAL_PICKED_QTY"));
+            Assert.Equal(4m, data.Order(undoId, "TOTAL_PICKED_QTY"));
             Assert.Equal(9m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
-            Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["PICKED_QTY"]));
+            Assert.Equal(1m, StockData.Dec(data.StockLine(toLoc)?["PICKED_QTY"]));
         }
 
         private static int SerialStatus(string guid)
