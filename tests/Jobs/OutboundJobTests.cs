@@ -74,7 +74,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O3_an_order_of_two_lines_is_allocated_line_by_line_and_its_cancel_gives_the_stock_back()
+        public async Task O3_an_order_of_two_lines_is_allocated_line_by_line_and_its_cancel_line_by_line_gives_the_stock_back()
         {
             var data = await OutboundData.Create(host);
             var orderId = await data.CreateOrder(5, 8);
@@ -95,6 +95,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(8m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
             Assert.Equal(2, data.Picks(orderId).Length);
 
+            // Cancelling line 2 leaves the order part allocated with its allocation step in progress; then the rest.
+            Assert.Contains((JArray)await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId, lineIds = new[] { 2m } }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(15, await Status(data, orderId));
+            Assert.Equal(20, data.Step(orderId, 20));
+            Assert.Equal(5m, data.Line(orderId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(0m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
             Assert.Contains((JArray)await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
             Assert.Equal(10, await Status(data, orderId));
             Assert.Equal(0m, data.Line(orderId, 1, "ALLOCATED_QTY"));

@@ -568,6 +568,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         public List<SyncResult> CancelAllocateAsPossible(string shippingOrderId, List<decimal> lineIds = null, List<string> pickIds = null)
         {
             var allocationProc = Unity.Resolve<AllocationProcessor>();
+            // The order's status and step follow all its lines, not only the lines cancelled (as CancelAllocate runs it).
+            allocationProc.IsUsedNewUpdateOrder = true;
             var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
             shippingRelatedData.Fill(new List<string> { shippingOrderId }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>());
             Func<List<decimal>> queryDataFunc = () =>
@@ -818,6 +820,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 var shippingRelatedData = Unity.Resolve<CacheShippingOrderRelatedData>();
 
                 shippingRelatedData.Register(shippingOrderId);
+
+                // Where the caller sets no generate process, the order's open lines of the SKU take its stock, as the
+                // SKU generate process (its Init takes the order and the SKU) finds it.
+                if (generateProcess == null)
+                {
+                    var skuProcess = Unity.Resolve<Common.Processor.DefaultAllocateGenerateDataProcess.DefaultSkuGenerateDataProcessor>();
+                    skuProcess.Init(shippingOrderId, skuId);
+                    generateProcess = skuProcess;
+                }
 
                 // Source lines must not be empty. Only the lines they reference are loaded, and of
                 // those only lines that are open and not cancelled or closed. If none qualify, it
