@@ -10,6 +10,12 @@ namespace SCM.WMS7.Service.Common.Cache
     public class CacheCartonRuleRelatedData : ICacheCartonRuleRelatedData
     {
         protected CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheCartonRuleRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         string ruleId;
         carton_rule rule;
         List<carton_rule_detail> details;

@@ -13,6 +13,12 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         protected CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheInvCountPlanRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         /// <summary>
         /// 盘点计划ID
         /// </summary>

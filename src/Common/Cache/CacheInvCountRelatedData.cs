@@ -20,6 +20,17 @@ namespace SCM.WMS7.Service.Common.Cache
         // 缓存仓储
         protected CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheInvCountRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
+        /// <summary>With the repository of the current work context.</summary>
+        public CacheInvCountRelatedData() : this(Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<Quantum.Framework.IWmsWorkContext>().Resolve<CrudRepositoryBase>())
+        {
+        }
+
         /// <summary>
         /// 盘点单抬头信息
         /// </summary>

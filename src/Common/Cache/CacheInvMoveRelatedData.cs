@@ -12,6 +12,12 @@ namespace SCM.WMS7.Service.Common.Cache
     public class CacheInvMoveRelatedData : ICacheInvMoveRelatedData
     {
         protected CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheInvMoveRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         public string OrderId { get; private set; }
         /// <summary>
         /// 是否已经注册

@@ -13,6 +13,12 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         protected CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheInvRandomCountRuleRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         #region sync
 
         private string ruleId;

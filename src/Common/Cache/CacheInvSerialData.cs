@@ -24,6 +24,7 @@ namespace SCM.WMS7.Service.Common.Cache
         public CacheInvSerialData(IWmsWorkContext unity)
         {
             this._unity = unity;
+            this._repo = unity.Resolve<CrudRepositoryBase>();
         }
         protected CrudRepositoryBase _repo;
         private inv_serial _invSerial;

@@ -11,6 +11,12 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         protected CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheLpnDetailRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         /// <summary>
         /// One list for the object's lifetime. The first query's result serves every later call.
         /// </summary>

@@ -10,6 +10,12 @@ namespace SCM.WMS7.Service.Common.Cache
     {
         protected CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CachePeriodRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         private string periodId;
         
         private period_setting period;

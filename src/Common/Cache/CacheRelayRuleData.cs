@@ -65,6 +65,12 @@ namespace SCM.WMS7.Service.Common.Cache
         /// 仓储对象
         /// </summary>
         protected CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheRelayRuleData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private relay_rule_set relayRule; 
         /// <summary>
         /// Returns null without touching repo when nothing is registered or the lookup finds no

@@ -45,6 +45,12 @@ namespace SCM.WMS7.Service.Common.Cache
         /// 仓储对象
         /// </summary>
         protected CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheRotationRuleRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private rotation_rule rule;
         /// <summary>
         /// 获取中转规则

@@ -10,11 +10,13 @@ namespace SCM.WMS7.Service.Common.Cache
     /// </summary>
     public class CacheTallyRuleRelatedData : ICacheTallyRuleRelatedData
     {
-        /// <summary>
-        /// The repository is never assigned in this class, so it must be set by whoever creates the
-        /// instance before Get or GetDetails runs.
-        /// </summary>
         protected CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheTallyRuleRelatedData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private string ruleId;
         private tally_rule rule;
         private List<tally_rule_detail> details;

@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.Common.Cache
 
         protected CrudRepositoryBase repo;
 
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public CacheWaveTemplateData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
+
         /// <summary>
         /// Each cached field uses null to mean "not loaded"; an empty list means loaded with no
         /// rows and is returned without another query.

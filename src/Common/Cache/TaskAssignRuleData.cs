@@ -14,6 +14,12 @@ namespace SCM.WMS7.Service.Common.Cache
     public class TaskAssignRuleData : ITaskAssignRuleData
     {
         protected CrudRepositoryBase repo;
+
+        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
+        public TaskAssignRuleData(CrudRepositoryBase repo)
+        {
+            this.repo = repo;
+        }
         private task_assign_rule_set taskRule;
         private List<task_assign_rule_set_detail> taskRuleDetails;
         /// <summary>

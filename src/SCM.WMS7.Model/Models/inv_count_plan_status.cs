@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count_plan_status: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(INV_COUNT_PLAN_ID))]
+    [PrimaryKey(nameof(INV_COUNT_PLAN_ID), nameof(STATUS))]
     [Table("inv_count_plan_status")]
     public partial class inv_count_plan_status
     {
