@@ -24,11 +24,17 @@ namespace SCM.WMS7.Host
     {
         private readonly Dictionary<string, Type> services = new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The classes that a registration of the container names (not those it builds on demand).</summary>
+        private readonly HashSet<Type> registeredClasses = new();
+
         public IEnumerable<string> Names => services.Keys.Where(k => !k.Contains('.'));
 
         public static ServiceCatalog FromContainer(ILifetimeScope root, Assembly serviceAssembly)
         {
             var catalog = new ServiceCatalog();
+            catalog.registeredClasses.UnionWith(root.ComponentRegistry.Registrations
+                .SelectMany(r => r.Services).OfType<Autofac.Core.TypedService>()
+                .Select(s => s.ServiceType).Where(t => t.IsClass));
             // The registered classes, and the others that the container builds on demand (AnyConcreteTypeNotAlreadyRegisteredSource).
             var types = root.ComponentRegistry.Registrations
                 .Select(r => r.Activator.LimitType)
@@ -81,6 +87,9 @@ namespace SCM.WMS7.Host
 
         public Type Find(string name) => services.TryGetValue(name, out var type) ? type : null;
 
+        /// <summary>Whether a registration of the container names the class (InboundInfoService, ...).</summary>
+        public bool IsRegisteredClass(Type type) => registeredClasses.Contains(type);
+
         public static IEnumerable<MethodInfo> Methods(Type type, string name)
         {
             return type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
@@ -95,10 +104,24 @@ namespace SCM.WMS7.Host
     /// <summary>
     /// Route scheme: GET or POST /api/{Service}/{Method}. Arguments come by parameter name from the
     /// query string or from a JSON object in the body; a method with one complex parameter also
-    /// takes that object as the whole body. The result is written as JSON.
+    /// takes that object as the whole body. The result is written as JSON. POST /api/{Service} with a
+    /// JSON array of calls ({"method": ..., "args": {...}}) calls them in order on one instance of the
+    /// service, in one scope, and answers the last result.
     /// </summary>
     public static class ServiceApi
     {
+        /// <summary>
+        /// Reads the arguments: a JSON object whose member "$type" names a class of the service assembly (its full
+        /// name, or its name where only one class has it) becomes that class, wherever the parameter's type leaves
+        /// the item's class open (object, List&lt;object&gt;); a "$type" naming anything else is refused.
+        /// </summary>
+        private static readonly JsonSerializer ArgumentReader = JsonSerializer.Create(new JsonSerializerSettings
+        {
+            TypeNameHandling = TypeNameHandling.Auto,
+            MetadataPropertyHandling = MetadataPropertyHandling.ReadAhead,
+            SerializationBinder = new ServiceTypeBinder()
+        });
+
         public static void MapServiceApi(this IEndpointRouteBuilder endpoints, ServiceCatalog catalog)
         {
             endpoints.MapGet("/api", () => Results.Json(catalog.Names.OrderBy(n => n)));
@@ -109,68 +132,140 @@ namespace SCM.WMS7.Host
                     : Results.Json(new { error = "sign-in refused" }, statusCode: StatusCodes.Status401Unauthorized));
             endpoints.MapMethods("/api/{service}/{method}", new[] { "GET", "POST" },
                 (HttpContext context, string service, string method) => Invoke(context, catalog, service, method));
+            endpoints.MapPost("/api/{service}", (HttpContext context, string service) => InvokeSequence(context, catalog, service));
+        }
+
+        private static async Task<JToken> ReadBody(HttpContext context)
+        {
+            if (context.Request.ContentLength == 0 || context.Request.Body == null)
+                return null;
+            using var reader = new StreamReader(context.Request.Body);
+            var text = await reader.ReadToEndAsync();
+            return string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text);
         }
 
         private static async Task Invoke(HttpContext context, ServiceCatalog catalog, string service, string method)
         {
             var type = catalog.Find(service);
-            var candidates = type == null ? new List<MethodInfo>() : ServiceCatalog.Methods(type, method).ToList();
-            if (candidates.Count == 0)
+            if (type == null || !ServiceCatalog.Methods(type, method).Any())
             {
                 await Write(context, StatusCodes.Status404NotFound, new { error = $"No method {service}/{method}" });
                 return;
             }
-
-            JToken body = null;
-            if (context.Request.ContentLength != 0 && context.Request.Body != null)
-            {
-                using var reader = new StreamReader(context.Request.Body);
-                var text = await reader.ReadToEndAsync();
-                if (!string.IsNullOrWhiteSpace(text))
-                    body = JToken.Parse(text);
-            }
+            var body = await ReadBody(context);
             var named = new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in context.Request.Query)
                 named[pair.Key] = new JValue(pair.Value.ToString());
+            try
+            {
+                var result = await Call(context, catalog, type, context.RequestServices.GetService(type), method, named, body);
+                await Write(context, StatusCodes.Status200OK, result);
+            }
+            catch (Exception ex)
+            {
+                await Fail(context, ex, service, method);
+            }
+        }
+
+        /// <summary>
+        /// The calls of a JSON array, in order, on one instance: what one call keeps on the service (Init, SetParam,
+        /// SetIsCommit ...) is there for the next, as the web layer that called these services in one request had it.
+        /// The first call that fails ends the sequence and answers 500 with its index.
+        /// </summary>
+        private static async Task InvokeSequence(HttpContext context, ServiceCatalog catalog, string service)
+        {
+            var type = catalog.Find(service);
+            if (type == null)
+            {
+                await Write(context, StatusCodes.Status404NotFound, new { error = $"No service {service}" });
+                return;
+            }
+            if (await ReadBody(context) is not JArray calls || calls.Count == 0 || calls.Any(c => c is not JObject))
+            {
+                await Write(context, StatusCodes.Status400BadRequest, new { error = "The body is a JSON array of calls {\"method\": ..., \"args\": {...}}" });
+                return;
+            }
+            var instance = context.RequestServices.GetService(type);
+            object result = null;
+            for (var index = 0; index < calls.Count; index++)
+            {
+                var method = (string)calls[index]["method"];
+                if (string.IsNullOrEmpty(method) || !ServiceCatalog.Methods(type, method).Any())
+                {
+                    await Write(context, StatusCodes.Status404NotFound, new { error = $"No method {service}/{method}", call = index });
+                    return;
+                }
+                try
+                {
+                    result = await Call(context, catalog, type, instance, method, new Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase), calls[index]["args"]);
+                }
+                catch (Exception ex)
+                {
+                    await Fail(context, ex, service, method, index);
+                    return;
+                }
+            }
+            await Write(context, StatusCodes.Status200OK, result);
+        }
+
+        /// <summary>
+        /// Calls the method on the instance with the named arguments and the body's, and saves the request's work when
+        /// the call returned without an exception and answered no failure (a result or item with IS_OK "N"), as the web
+        /// layer that dispatched these calls completed each one's unit of work ([UnitOfWork] methods whatever they
+        /// answer): a service that leaves its changes to its caller (LabelService.BatchCreateLabel,
+        /// WavePickTaskService.ManualAssign, BillingService.SavePayableAjust's wrap) is saved too.
+        /// </summary>
+        private static async Task<object> Call(HttpContext context, ServiceCatalog catalog, Type type, object instance, string method,
+            Dictionary<string, JToken> named, JToken body)
+        {
             if (body is JObject obj)
                 foreach (var property in obj.Properties())
                     named[property.Name] = property.Value;
 
             // Among overloads that take the same names, the one whose parameters take the values' kinds (a list for
             // a JSON array) is called.
-            var target = candidates
+            var target = ServiceCatalog.Methods(type, method)
                 .OrderByDescending(m => m.GetParameters().Count(p => named.ContainsKey(p.Name)))
                 .ThenByDescending(m => m.GetParameters().Count(p => named.TryGetValue(p.Name, out var value) && TakesKind(p.ParameterType, value)))
                 .ThenBy(m => m.GetParameters().Length)
                 .First();
-            try
+            var args = Bind(target.GetParameters(), named, body, context.RequestServices, catalog);
+            // A job's Execute takes the request body as the job's request (BaseJobService.SetRequest) first.
+            if (ServiceCatalog.IsJob(type) && target.Name == "Execute" && target.GetParameters().Length == 0)
+                type.GetMethod("SetRequest", new[] { typeof(object) })?.Invoke(instance, new object[] { body ?? new JObject() });
+            var result = target.Invoke(instance, args);
+            if (result is Task task)
             {
-                var args = Bind(target.GetParameters(), named, body, context.RequestServices);
-                var instance = context.RequestServices.GetService(type);
-                // A job's Execute takes the request body as the job's request (BaseJobService.SetRequest) first.
-                if (ServiceCatalog.IsJob(type) && target.Name == "Execute" && target.GetParameters().Length == 0)
-                    type.GetMethod("SetRequest", new[] { typeof(object) })?.Invoke(instance, new object[] { body ?? new JObject() });
-                var result = target.Invoke(instance, args);
-                if (result is Task task)
-                {
-                    await task;
-                    var resultProperty = task.GetType().GetProperty("Result");
-                    result = target.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
-                }
-                // A method marked [UnitOfWork] saves the request's unit of work when it returns, as the
-                // framework's interception did.
-                if (Quantum.Framework.UnitOfWorkAttribute.IsUnitOfWork(target))
-                    ((Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>)context.RequestServices.GetService(typeof(Quantum.FrameWorkCore.EFEx.UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>)))?.Commit();
-                await Write(context, StatusCodes.Status200OK, result);
+                await task;
+                var resultProperty = task.GetType().GetProperty("Result");
+                result = target.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
             }
-            catch (Exception ex)
-            {
-                var inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                // The failing call and its stack go to the host's log, as the framework's host logged them.
-                context.RequestServices.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()?.CreateLogger("SCM.WMS7.Host.ServiceApi")
-                    .LogError(inner, "{Service}/{Method} failed", service, method);
-                await Write(context, StatusCodes.Status500InternalServerError, new { error = inner.Message, type = inner.GetType().Name });
-            }
+            // As an app service commits its work (AppServiceCommon.Commit: the wrap's pending rows and SQL, then the
+            // unit of work, in one transaction); a call outside a warehouse (no sign-in) has no database to save to.
+            if (Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.CurDeskWareHouse != null
+                && (Quantum.Framework.UnitOfWorkAttribute.IsUnitOfWork(target) || !AnswersFailure(result)))
+                SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.Commit(context.RequestServices.GetRequiredService<Quantum.Framework.IWmsWorkContext>());
+            return result;
+        }
+
+        /// <summary>Whether the result, or an item of it, is a row with IS_OK "N" (SyncResult and its kind).</summary>
+        private static bool AnswersFailure(object result)
+        {
+            bool Failed(object item) => item != null && item.GetType().GetProperty("IS_OK")?.GetValue(item) as string == "N";
+            return result is System.Collections.IEnumerable items && result is not string
+                ? items.Cast<object>().Any(Failed)
+                : Failed(result);
+        }
+
+        private static Task Fail(HttpContext context, Exception ex, string service, string method, int? call = null)
+        {
+            var inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+            // The failing call and its stack go to the host's log, as the framework's host logged them.
+            context.RequestServices.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()?.CreateLogger("SCM.WMS7.Host.ServiceApi")
+                .LogError(inner, "{Service}/{Method} failed", service, method);
+            return Write(context, StatusCodes.Status500InternalServerError, call == null
+                ? new { error = inner.Message, type = inner.GetType().Name }
+                : new { error = inner.Message, type = inner.GetType().Name, call });
         }
 
         private static bool TakesKind(Type type, JToken value)
@@ -179,12 +274,12 @@ namespace SCM.WMS7.Host
             return value.Type == JTokenType.Array ? isList : !isList;
         }
 
-        private static object[] Bind(ParameterInfo[] parameters, Dictionary<string, JToken> named, JToken body, IServiceProvider services)
+        private static object[] Bind(ParameterInfo[] parameters, Dictionary<string, JToken> named, JToken body, IServiceProvider services, ServiceCatalog catalog)
         {
-            // A parameter of a service type (the work context, ...) is the request's service, as ASP.NET takes such
-            // parameters from the container; the others come from the request.
+            // A parameter of a service type (the work context, a service class such as InboundInfoService ...) is the
+            // request's service, as ASP.NET takes such parameters from the container; the others come from the request.
             var container = services.GetService(typeof(IServiceProviderIsService)) as IServiceProviderIsService;
-            bool FromServices(ParameterInfo p) => p.ParameterType.IsInterface && container?.IsService(p.ParameterType) == true;
+            bool FromServices(ParameterInfo p) => p.ParameterType.IsInterface ? container?.IsService(p.ParameterType) == true : catalog.IsRegisteredClass(p.ParameterType);
             var complex = parameters.Where(p => !IsSimple(p.ParameterType) && !FromServices(p)).ToList();
             var bodyIsWhole = body != null && complex.Count == 1 && !parameters.Any(p => named.ContainsKey(p.Name) && body is JObject o && o.Property(p.Name, StringComparison.OrdinalIgnoreCase) != null);
             return parameters.Select(p =>
@@ -192,9 +287,9 @@ namespace SCM.WMS7.Host
                 if (FromServices(p))
                     return services.GetService(p.ParameterType);
                 if (bodyIsWhole && p == complex[0])
-                    return body.ToObject(p.ParameterType);
+                    return body.ToObject(p.ParameterType, ArgumentReader);
                 if (named.TryGetValue(p.Name, out var token))
-                    return token.ToObject(p.ParameterType);
+                    return token.ToObject(p.ParameterType, ArgumentReader);
                 if (p.HasDefaultValue)
                     return p.DefaultValue;
                 return p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null;
@@ -213,6 +308,31 @@ namespace SCM.WMS7.Host
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json; charset=utf-8";
             return context.Response.WriteAsync(JsonConvert.SerializeObject(value));
+        }
+
+        /// <summary>The classes a "$type" member may name: those of the service assembly.</summary>
+        private sealed class ServiceTypeBinder : Newtonsoft.Json.Serialization.ISerializationBinder
+        {
+            private static readonly Lazy<ILookup<string, Type>> ByName = new(() => WmsHost.ServiceAssembly.GetTypes()
+                .Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters)
+                .SelectMany(t => new[] { (t.FullName, t), (t.Name, t) })
+                .ToLookup(p => p.Item1, p => p.t));
+
+            public Type BindToType(string assemblyName, string typeName)
+            {
+                if (assemblyName != null && assemblyName != WmsHost.ServiceAssembly.GetName().Name)
+                    throw new JsonSerializationException($"$type {typeName}, {assemblyName}: not a class of {WmsHost.ServiceAssembly.GetName().Name}");
+                var found = ByName.Value[typeName].Distinct().ToList();
+                return found.Count == 1 ? found[0] : throw new JsonSerializationException(found.Count == 0
+                    ? $"$type {typeName}: no class of {WmsHost.ServiceAssembly.GetName().Name} has that name"
+                    : $"$type {typeName}: several classes have that name, give the full name");
+            }
+
+            public void BindToName(Type serializedType, out string assemblyName, out string typeName)
+            {
+                assemblyName = serializedType.Assembly.GetName().Name;
+                typeName = serializedType.FullName;
+            }
         }
     }
 }

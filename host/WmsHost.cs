@@ -23,10 +23,17 @@ namespace SCM.WMS7.Host
     {
         public static readonly Assembly ServiceAssembly = typeof(SCM.WMS7.Service.Version.VersionService).Assembly;
 
+        private static readonly string[] SplitAssemblyNames = { "SCM.WMS7.DTO", "SCM.WMS7.Model", "SCM.Contract.WMS7", "SCM.Contract.Common" };
+
         // src/Tools/SystemListener: the process-wide unit-of-work listener (it stamps the warehouse on
         // added rows); its handlers are static, so it starts once per process.
         private static readonly Lazy<bool> SystemListenerStarted = new(() =>
         {
+            // The code names its types by assembly-qualified names of the assemblies it was split into
+            // ("SCM.WMS7.DTO.Query.VReceiptListQueryDTO,SCM.WMS7.DTO", DDLHelper.GetClassType ...); here they are
+            // all the service assembly, which answers for those names.
+            AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+                SplitAssemblyNames.Contains(new AssemblyName(e.Name).Name) ? ServiceAssembly : null;
             SCM.WMS7.Service.Tools.SystemListener.Start();
             UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>.Notified += NotifyTopicSubscribers;
             return true;
@@ -155,6 +162,14 @@ namespace SCM.WMS7.Host
             app.MapFtpStandIn();
             // The WMS web API that another warehouse's WMS calls (this product), at ApiUrls:SCM.WMS7.Apis.
             app.MapWmsWebApi();
+            // The addresses of Suite:Urls follow the port the host listens on, as the stand-ins' own settings do.
+            app.Lifetime.ApplicationStarted.Register(() =>
+            {
+                foreach (var key in SuiteSettings.Urls.Keys.ToList())
+                    SuiteSettings.Urls[key] = app.Configuration["Suite:Urls:" + key];
+            });
+            foreach (var key in SuiteSettings.Urls.Keys.ToList())
+                app.FollowListeningPort("Suite:Urls:" + key);
             return app;
         }
 
