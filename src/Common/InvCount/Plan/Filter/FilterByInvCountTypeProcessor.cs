@@ -76,6 +76,11 @@ namespace SCM.WMS7.Service.Common.InvCount.Plan.Filter
 
         public List<inv_count_detail> Exceute(List<inv_count_detail> data)
         {
+            // No excluded types (the options are optional): no line is dropped.
+            if (string.IsNullOrEmpty(options?.ExcludeTypes))
+            {
+                return data;
+            }
             // Loads every detail on counts of the excluded types created after the last period's
             // start, then handles them in batches.
             var batchProcessor = new BatchProcess<inv_count_detail>(repo.GetQueryableByQuery<inv_count, inv_count_detail>(BuildQuery(), x => new inv_count_detail()
