@@ -177,6 +177,10 @@ namespace SCM.WMS7.Service
             // checked for the order and for the line.
             var newStatus = new int[] { InvMoveStatus.New, InvMoveStatus.PartAllocated, InvMoveStatus.PartConfirmed }; 
 
+            // The move order named by moveid (as InvMoveService.SetData loads it).
+            _order = _repo.GetByID<inv_move>(moveid);
+            ResetProcess(_order?.MOVE_STATUS_SC ?? 0);
+
             CheckExist();
 
             CheckOrderStatus(newStatus);

@@ -54,6 +54,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
             this.repo = repo;
             this.unity = unity;
             this.invTransferService = unity.Resolve<InvTransferServiceNew>();
+            this.relatedData = unity.Resolve<CacheReceiptRelatedData>();
         }
         protected CacheReceiptRelatedData relatedData;
         private InvMoveAppService service;

@@ -55,6 +55,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
             _repo = unity.Resolve<CrudRepositoryBase>();
             _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _billingService = unity.Resolve<BillingService>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
         }
 
         private billing_rate_detail _rateDetail;

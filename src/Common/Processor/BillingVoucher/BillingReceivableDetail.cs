@@ -49,6 +49,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
             _repo = unity.Resolve<CrudRepositoryBase>();
             _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _billingService = unity.Resolve<BillingService>();
+            _operationLogProcessor = unity.Resolve<IOperationLogProcessor>();
         }
 
         protected IOperationLogProcessor _operationLogProcessor;

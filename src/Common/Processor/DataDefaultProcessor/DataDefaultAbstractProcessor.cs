@@ -25,6 +25,7 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
         public DataDefaultAbstractProcessor(IWmsWorkContext unity)
         {
             this.Unity = unity;
+            this.data = unity.Resolve<IConstraintMatchData>();
         }
 
         private List<DataDefaultConfigSetting> Settings;

@@ -59,10 +59,10 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
         /// </summary>
         protected List<ExecutePicks> ExecList => _execList ??= new List<ExecutePicks>
         {
-            new ExecutePicks { type = typeof(Class.Shipping), ExecClass = new Class.Shipping(_unity), SeqNo = 1 },
-            new ExecutePicks { type = typeof(Class.VasOrder), ExecClass = new Class.VasOrder(_unity), SeqNo = 2 },
-            new ExecutePicks { type = typeof(Class.Assembly), ExecClass = new Class.Assembly(_unity), SeqNo = 3 },
-            new ExecutePicks { type = typeof(Class.Disassembly), ExecClass = new Class.Disassembly(_unity), SeqNo = 4 },
+            new ExecutePicks { type = typeof(shipping_pick_detail), ExecClass = new Class.Shipping(_unity), SeqNo = 1 },
+            new ExecutePicks { type = typeof(vas_pick_detail), ExecClass = new Class.VasOrder(_unity), SeqNo = 2 },
+            new ExecutePicks { type = typeof(assembly_pick_detail), ExecClass = new Class.Assembly(_unity), SeqNo = 3 },
+            new ExecutePicks { type = typeof(disassembly_pick_detail), ExecClass = new Class.Disassembly(_unity), SeqNo = 4 },
         };
 
         protected DriveInlocStruct(IWmsWorkContext unity)
@@ -72,6 +72,8 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
             _unitofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             _whModel = CommonMethod.GetWh(unity);
             _nextNumGenService = NextNumGenService.GetInstance();
+            _orgPickIds = new List<string>();
+            _invTransRecord = unity.Resolve<InvTransRecord>();
         }
         
 
@@ -149,6 +151,10 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Interface
                 throw new BusinessException(C.R("FORCED_MATCHING_LOT_PRO_ERROR"));
             }
             _lotMustMatchFields = fields;
+            // The lot attributes the forced match reads for each pick line's LOT: those of the
+            // stock at the location the pick is taken from.
+            var lots = InvDatas.Select(s => s.LOT).Distinct().ToList();
+            _lotAttributeDats = _repo.GetByQuery<lot_attribute>(l => lots.Contains(l.LOT));
 
         }
         public bool IsMustMatchLotField => _lotMustMatchFields != null && _lotMustMatchFields.Any();
