@@ -61,6 +61,12 @@ namespace SCM.WMS7.Service
                 // the shared context after the method returns.
                 unitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
                 var repTemp = reptemplateRepository.GetByID(Reptemplateid);
+                // A caller that hands no executor (the preview's own route) gets the template's, as ExecReplenishment
+                // resolves it by the template's mode.
+                if (exec == null && (repTemp.REPLENISHMENT_MODE == "ORDER" || repTemp.REPLENISHMENT_MODE == "STD"))
+                {
+                    exec = context.Resolve<IReplenishmentTemplateExec>(repTemp.REPLENISHMENT_MODE);
+                }
 
                 string WhereCondition = string.Empty;
                 // Order mode needs at least one order status include or exclude rule, otherwise

@@ -655,10 +655,11 @@ namespace SCM.WMS7.Service
 
         /// <summary>
         /// Marks a confirmed replenishment task complete, as ReplenishmentServiceNew completes a task
-        /// after its move: status Conmplete, executed by the user now, audit fields filled.
+        /// after its move: the quantity its move took confirmed, status Conmplete, executed by the user now, audit fields filled.
         /// </summary>
         private void SetCompletedReplenishment(replenishment rep)
         {
+            rep.REP_CONFIRM_QTY = rep.REP_QTY;
             rep.REPLENISHMENT_STATUS_SC = ReplenishmentStatus.Conmplete.ToString();
             rep.EXECUTE_BY = UserContext.GetLoginUser()?.UserID;
             rep.EXECUTE_DATE = DateTime.Now;

@@ -2,6 +2,8 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore.EFEx;
 using SCM.Contract.Configration;
 using SCM.Contract.WMS7.IService.Common;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
+using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common;
@@ -20,6 +22,16 @@ namespace SCM.WMS7.Service.Consumables
         IWmsWorkContext unity;
         CrudRepositoryBase repo;
         IConsumablesMatchRuleRelatedData ruleRelatedData;
+        IConsumablesGenerateFactory generateFactory;
+
+        /// <summary>The services its fields hold, from the container.</summary>
+        public GenerateConsumablesHistoryProcessor(IWmsWorkContext unity, CrudRepositoryBase repo, IConsumablesMatchRuleRelatedData ruleRelatedData, IConsumablesGenerateFactory generateFactory)
+        {
+            this.unity = unity;
+            this.repo = repo;
+            this.ruleRelatedData = ruleRelatedData;
+            this.generateFactory = generateFactory;
+        }
 
         consumables_match_rule rule;//耗材匹配规则
 
@@ -41,13 +53,33 @@ namespace SCM.WMS7.Service.Consumables
         }
 
         /// <summary>
-        /// Builds the consumables history rows of a request by the rule's settings (CheckRuleData, the generators of
-        /// IConsumablesGenerateFactory); what the request carries (ConsumablesHistoryGenrateData holds nothing: no rule,
-        /// module or search) is shown nowhere, so the run is not written.
+        /// Builds the consumables history rows of a request by its rule (CheckRuleData: nothing when the rule is missing,
+        /// inactive or without lines and settings): for each active line, the generator of the module it registers
+        /// (IConsumablesGenerateFactory, by CONSUMABLES_REGIRST_PROCESS, the module's ordinal code as BUSINESS_TYPE keeps it)
+        /// takes each of the line's settings in turn and makes their rows from the module's rows the request searches, as
+        /// its steps run: SetRule, SearchDetails, ConstraintFilter, Generate.
         /// </summary>
         public List<consumables_history> Generate(ConsumablesHistoryGenrateData request)
         {
-            throw new System.NotSupportedException("GenerateConsumablesHistoryProcessor.Generate is not in this tree.");
+            ruleRelatedData.Register(request.CONSUMABLES_MATCH_RULE_ID, d => d.IS_ACTIVE == "Y");
+            rule = ruleRelatedData.GetOrder();
+            ruleDetails = ruleRelatedData.GetDetails();
+            ruleSettings = ruleRelatedData.GetSettings();
+            var result = new List<consumables_history>();
+            if (!CheckRuleData())
+            {
+                return result;
+            }
+            foreach (var ruleDetail in ruleDetails)
+            {
+                var generate = generateFactory.Create((ConsumableModule)int.Parse(ruleDetail.CONSUMABLES_REGIRST_PROCESS));
+                foreach (var setting in ruleSettings.Where(n => n.DETAIL_GUID == ruleDetail.GUID))
+                {
+                    generate.SetRule(setting, ruleDetail);
+                    result.AddRange(generate.Generate(generate.ConstraintFilter(generate.SearchDetails(request.QueryModel ?? new QueryModel()))));
+                }
+            }
+            return result;
         }
     }
 }

@@ -825,27 +825,39 @@ namespace SCM.WMS7.Service.Inv
         }
 
         /// <summary>
-        /// 一键确认: allocates and confirms the owner transfer (InvOtransferService.AllocateToConfirm: allocation, the cost check
-        /// when the order's status flow has it, confirmation) on the order of the related data; the first failure stops it.
-        /// isCommit false leaves the commit to the caller.
+        /// 一键确认: allocates the order's open lines and confirms the picks that makes, through the step processors as
+        /// InvOtransferAppService.AutoAllocateAsPossible and AutoConfirmAsPossible run them, on the order of the related
+        /// data: the steps, lines and picks of an order just created (OneKeyConfirm) as the caller attached them, those
+        /// of another order loaded by otransferId. The first failure stops it; isCommit false
+        /// leaves the commit to the caller.
         /// </summary>
         public void OneClickConfirm(string otransferId, bool isCommit = true)
         {
-            var service = unity.Resolve<InvOtransferService>();
-            var order = _relatedData?.GetOrder();
-            if (order != null && order.OTRANSFER_ID == otransferId)
-                service.SetData(order);
-            else
-                service.SetData(otransferId);
-            var result = service.AllocateToConfirm();
-            if (result.IS_OK == "N")
-            {
-                throw new BusinessException(result.ERROR_MSG);
-            }
+            _relatedData ??= unity.Resolve<CacheInvOtransferRelatedData>();
+            _relatedData.Register(otransferId);
+            var allocate = OnRelatedData(unity.Resolve<Common.Processor.OrderProcessor.InvOtransfer.AllocateProcessor>());
+            allocate.SetProcessData(_relatedData.GetDetails().Where(n => n.OTRANSFER_QTY > n.OTRANSFER_ALLOCATED_QTY + n.OTRANSFER_CONFIRM_QTY).ToList());
+            allocate.Exceute(otransferId);
+            // The picks and stock of the allocation go to the context, where the lots the confirmation makes are saved
+            // at once (CommonMethod.GetOrGenerateLot) with what it holds.
+            unitofWork.OnlyCommitToUnitOfWork();
+            var confirm = OnRelatedData(unity.Resolve<Common.Processor.OrderProcessor.InvOtransfer.ConfirmProcessor>());
+            confirm.SetProcessData(_relatedData.GetPicks().Where(n => n.OTRANSFER_STATUS_SC == InvOtransferStatus.New).ToList());
+            confirm.Exceute(otransferId);
             if (isCommit)
             {
                 unitofWork.Commit();
             }
+        }
+
+        /// <summary>A step processor on the related data, the order's status taken from those lines, saved by the caller.</summary>
+        private T OnRelatedData<T>(T processor) where T : Common.Processor.OrderProcessor.InvOtransfer.InvOtransferFlowAbstratorProcessor
+        {
+            processor.SetOptions(options);
+            processor.SetIsAutoCommit(false);
+            processor.SetIgnoreUpdateOrder(true);
+            processor.SetRelatedData(_relatedData);
+            return processor;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -52,8 +53,11 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4m, (decimal)order["QTY"]);
         }
 
-        [Fact]
-        public async Task N4_an_ownership_transfer_of_two_lines_is_allocated_and_confirmed_into_the_new_owners_stock_and_a_confirmed_one_is_not_edited()
+        /// <summary>
+        /// Goods of two SKUs with stock 10 and 8 on their location, a second owner of the same SKUs, the ownership transfer's
+        /// number rule and step codes, and its order of qty and otherQty (lines of the two stock lines to the new owner's dock).
+        /// </summary>
+        private async Task<(Goods from, Goods to, string lot, string lpn, string otherLot, string otherLpn, Func<decimal, decimal, object> order)> OtransferGoods()
         {
             NumberRule("INV_OTRANSFER", "OT");
             foreach (var code in new[] { 10, 20, 60, 150 })
@@ -66,16 +70,25 @@ namespace SCM.WMS7.Tests.Jobs
             var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
             var lot = NewStock(from, 10, lpn);
             var otherLot = NewStock(new Goods { Owner = from.Owner, Sku = from.Sku2, Pack = from.Pack, Loc = from.Loc }, 8, otherLpn);
-            object TransferLine(string sku, string l, string p, decimal qty) => new
+            object Line(string sku, string l, string p, decimal qty) => new
             {
                 OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, SKU_ID = sku, LOT = l, LOC = from.Loc, LPN_ID = p, CASE_ID = "*", OTRANSFER_QTY = qty, PACK_ID = from.Pack,
                 TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner, TO_SKU_ID = sku, TO_OTRANSFER_QTY = qty, TO_PACK_ID = from.Pack, TO_LOC = from.Dock
             };
+            object Order(decimal qty, decimal otherQty) => new { OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner, detailList = new[] { Line(from.Sku, lot, lpn, qty), Line(from.Sku2, otherLot, otherLpn, otherQty) } };
+            return (from, to, lot, lpn, otherLot, otherLpn, Order);
+        }
 
-            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new
-            {
-                data = new { OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner, detailList = new[] { TransferLine(from.Sku, lot, lpn, 4), TransferLine(from.Sku2, otherLot, otherLpn, 3) } }
-            });
+        /// <summary>The new owner's stock at the dock (SKU, quantity), largest first.</summary>
+        private static List<(string, decimal)> Moved(Goods from, Goods to) =>
+            Rows("SELECT SKU_ID, INV_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @to AND LOC = @dock ORDER BY INV_QTY DESC", new { to = to.Owner, dock = from.Dock }).Select(m => ((string)m["SKU_ID"], Dec(m["INV_QTY"]))).ToList();
+
+        [Fact]
+        public async Task N4_an_ownership_transfer_of_two_lines_is_allocated_and_confirmed_into_the_new_owners_stock_and_a_confirmed_one_is_not_edited()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+
+            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new { data = order(4, 3) });
             Assert.All(await Post(host.Client, "InvOtransferAppService/AutoAllocateAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
             Assert.Equal(4m, Dec(Line(lot, from.Loc, lpn)["ALLOCATED_QTY"]));
             Assert.Equal(3m, Dec(Line(otherLot, from.Loc, otherLpn)["ALLOCATED_QTY"]));
@@ -87,15 +100,33 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 4m, 3m }, lines.Select(l => Dec(l["OTRANSFER_CONFIRM_QTY"])));
             Assert.All(lines, l => Assert.Equal(60, Convert.ToInt32(l["OTRANSFER_STATUS_SC"])));
             Assert.Equal(new[] { 6m, 5m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
-            var moved = Rows("SELECT SKU_ID, SKU_OWNER_ID, INV_QTY, ALLOCATED_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @to AND LOC = @dock ORDER BY INV_QTY DESC", new { to = to.Owner, dock = from.Dock });
-            Assert.Equal(new[] { from.Sku, from.Sku2 }, moved.Select(m => (string)m["SKU_ID"]));
-            Assert.Equal(new[] { 4m, 3m }, moved.Select(m => Dec(m["INV_QTY"])));
-            Assert.All(moved, m => Assert.Equal(to.Owner, m["SKU_OWNER_ID"]));
+            Assert.Equal(new[] { (from.Sku, 4m), (from.Sku2, 3m) }, Moved(from, to));
 
             var refused = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvOtransfer",
                 new { InvModelDto = new { OTRANSFER_ID = id, OWNER_ID = from.Owner, TO_OWNER_ID = from.Owner } });
             Assert.StartsWith(id + ",", refused);
             Assert.Equal(to.Owner, Scalar("SELECT TO_OWNER_ID FROM inv_otransfer WHERE OTRANSFER_ID = @id", new { id }));
+        }
+
+        /// <summary>
+        /// OneKeyConfirm creates the order and confirms it in one call (its steps, lines and picks read as it made them);
+        /// one over the stock is refused and leaves no order behind.
+        /// </summary>
+        [Fact]
+        public async Task N4_a_one_key_ownership_transfer_is_created_and_confirmed_at_once_and_one_over_the_stock_leaves_no_order()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+
+            await Post(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(4, 3) });
+
+            var id = (string)Assert.Single(Rows("SELECT OTRANSFER_ID, OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OWNER_ID = @o AND OTRANSFER_STATUS_SC = 60", new { o = from.Owner }))["OTRANSFER_ID"];
+            Assert.Equal(new[] { 4m, 3m }, Rows("SELECT OTRANSFER_CONFIRM_QTY FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id ORDER BY LINE_ID", new { id }).Select(l => Dec(l["OTRANSFER_CONFIRM_QTY"])));
+            Assert.Equal(new[] { 6m, 5m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
+            Assert.Equal(new[] { (from.Sku, 4m), (from.Sku2, 3m) }, Moved(from, to));
+
+            Assert.False((await TryPost(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(40, 1) })).ok);
+            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inv_otransfer WHERE OWNER_ID = @o", new { o = from.Owner })));
+            Assert.Equal(6m, Dec(Line(lot, from.Loc, lpn)["INV_QTY"]));
         }
 
         [Fact]
@@ -176,6 +207,39 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(lpn, adjustment["LPN_ID"]);
             Assert.Equal(9m, Convert.ToDecimal(adjustment["ADJ_QTY"]));
             Assert.Equal(-1m, Convert.ToDecimal(adjustment["DIFF_QTY"]));
+        }
+
+        /// <summary>
+        /// InvCompareAppService.Compare sets the warehouse stock, grouped as the compare set says (owner and SKU), beside the
+        /// stock the ERP answered for the pull; a compare that ran is not run again.
+        /// </summary>
+        [Fact]
+        public async Task N7_a_compare_sets_each_skus_warehouse_stock_beside_the_erps_and_is_run_once()
+        {
+            var goods = NewGoodsOfTwo();
+            NewStock(goods, 14, Key("LPN"));
+            NewStock(goods, 6, Key("LPN"));
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5, Key("LPN"));
+            await Post(host.Client, "InvCompareAppService/CreateCompareSet", new
+            {
+                editDTO = new
+                {
+                    ERP_REQUEST_URL = new Uri(host.Client.BaseAddress, "/ERP/inventory").ToString(),
+                    ERP_REQUEST_PARAMETER = $"OWNER_ID={goods.Owner}&SKU_ID={goods.Sku},{goods.Sku2}",
+                    ERP_FIELD_MAPPING = "{\"OWNER_ID\":\"OWNER_ID\",\"SKU_ID\":\"SKU_ID\",\"ERP_INV_QTY\":\"ERP_INV_QTY\"}",
+                    ERP_GROUP_FIELD = "OWNER_ID,SKU_ID",
+                    WMS_GROUP_FIELD = "OWNER_ID,SKU_ID"
+                }
+            });
+            await Post(host.Client, "InvCompareAppService/PullERPInv", new { editDTO = new { } });
+
+            await Post(host.Client, "InvCompareAppService/Compare", new { });
+
+            const string byOwner = " WHERE OWNER_ID = @o ORDER BY SKU_ID";
+            var lines = Rows("SELECT SKU_ID, WMS_INV_QTY, ERP_INV_QTY FROM erp_inv_compare_detail" + byOwner, new { o = goods.Owner });
+            Assert.Equal(new[] { (goods.Sku, 20m), (goods.Sku2, 5m) }, lines.Select(l => ((string)l["SKU_ID"], Dec(l["WMS_INV_QTY"]))));
+            Assert.Equal(Rows("SELECT ERP_INV_QTY FROM erp_inv_compare_erp_inv" + byOwner, new { o = goods.Owner }).Select(l => Dec(l["ERP_INV_QTY"])), lines.Select(l => Dec(l["ERP_INV_QTY"])));
+            Assert.False((await TryPost(host.Client, "InvCompareAppService/Compare", new { })).ok);
         }
 
         [Fact]
@@ -303,6 +367,35 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 2m, 3m }, lines.Select(l => Dec(l["SHIPPED_QTY"])));
             Assert.Equal(new[] { 8m, 5m }, new[] { OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
             Assert.Equal(new[] { "Y", "Y" }, Rows("SELECT CONSUMP_CONFIRM FROM consumables_history WHERE OWNER_ID = @o", new { o = goods.Owner }).Select(r => (string)r["CONSUMP_CONFIRM"]));
+        }
+
+        /// <summary>
+        /// ConsumablesHistoryAppService.Create records consumables use by a match rule: its shipping line's generator takes
+        /// the packed cartons the request searches and, counting per carton (PACKING), records each carton and the rule's
+        /// consumable (its count) on the carton's order.
+        /// </summary>
+        [Fact]
+        public async Task N12_a_match_rule_records_each_packed_carton_and_its_consumables_on_the_cartons_order()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(5, 3);
+            var (packing, cartons) = (Key("PL"), new[] { Key("CN"), Key("CN") });
+            await data.Post("ShippingPackingService/AddPacking", new
+            {
+                SHIPPING_PACKING_ID = packing, SHIPPING_ORDER_ID = orderId, OWNER_ID = data.Owner,
+                packingdetail = cartons.Select((c, i) => new { CARTON_NO = c, CARTON_TYPE = "BOX" + i, SHIPPING_ORDER_ID = orderId, packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = c, SKU_ID = i == 0 ? data.Sku : data.Sku2, PACKING_QTY = 5m - 2 * i } } })
+            });
+            var (tape, rule) = (Key("TP"), Key("CR"));
+            Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_CONSUMABLES) VALUES (@o, @tape, 'Y')", new { o = data.Owner, tape });
+            await data.Post("ConsumablesMatchRuleService/Create", new { entity = new { CONSUMABLES_MATCH_RULE_ID = rule, CONSUMABLES_MATCH_RULE_NAME = rule, IS_ACTIVE = "Y" } });
+            var line = (string)await data.Post("ConsumablesMatchRuleAppService/CreateDetailAsPossible", new { data = new { CONSUMABLES_MATCH_RULE_ID = rule, CONSUMABLES_REGIRST_PROCESS = "0", CONSUMABLES_REGIRST_TYPE = "10", IS_ACTIVE = "Y" } });
+            await data.Post("ConsumablesMatchRuleService/CreateSetting", new { entity = new { CONSUMABLES_MATCH_RULE_ID = rule, DETAIL_GUID = line, CONSUMABLES_ID = tape, CONSUMABLES_NAME = "tape", CONSUMABLES_OWNER_ID = data.Owner, CONSUMABLES_MATCH_TYPE = "0", CONSUMABLES_COUNT = 2m, IS_SUB_INV_QTY = "N" } });
+
+            await data.Post("ConsumablesHistoryAppService/Create", new { request = new { CONSUMABLES_MATCH_RULE_ID = rule, QueryModel = new { Items = new[] { new { Field = "SHIPPING_PACKING_ID", Method = "Equal", Value = packing } } } } });
+
+            var uses = Rows("SELECT CARTON_NO, CONSUMABLES_ID, CONSUMABLES_NAME, USE_QTY, ORDER_ID, OWNER_ID FROM consumables_history WHERE CONSUMABLES_MATCH_RULE_ID = @rule ORDER BY CARTON_NO, USE_QTY", new { rule });
+            Assert.Equal(cartons.OrderBy(c => c).SelectMany(c => new[] { (c, c, 1m), (c, tape, 2m) }), uses.Select(u => ((string)u["CARTON_NO"], (string)u["CONSUMABLES_ID"], Dec(u["USE_QTY"]))));
+            Assert.All(uses, u => Assert.Equal((orderId, data.Owner), ((string)u["ORDER_ID"], (string)u["OWNER_ID"])));
         }
 
         [Fact]

@@ -116,44 +116,12 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N8_confirmed_replenishments_move_their_stock_to_the_pick_face_and_are_completed()
+        public async Task N8_a_standard_template_previews_and_makes_a_task_for_each_of_two_skus_below_their_pick_face_minimum_and_they_are_confirmed_onto_it()
         {
+            NumberRule("REPLENISHMENT", "RP");
             NumberRule("INV_MOVE", "MV");
             NumberRule("REPLENISHMENT_MERGE", "RM");
             await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
-            var (goods, lot, lpn) = NewStockLine(10);
-            SkuRule(goods);
-            var otherLpn = Key("LPN");
-            var otherLot = NewStock(goods, 6, otherLpn);
-            var template = Key("RT");
-            Exec("INSERT INTO replenishment_template (REPLENISHMENT_TEMPLATE_ID, REPLENISHMENT_TEMPLATE_NAME, IS_ACTIVE, WH_ID) VALUES (@template, @template, 'Y', @wh)", new { template, wh = Warehouse });
-            var ids = new[] { (lot: lot, lpn: lpn, qty: 4m), (lot: otherLot, lpn: otherLpn, qty: 3m) }.Select(r =>
-            {
-                var id = Key("RP");
-                Exec("INSERT INTO replenishment (REPLENISHMENT_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, PACK_ID, LOT, FROM_LOT, FROM_KEY_LOT, FROM_LOC, FROM_LPN_ID, TO_LOC, REP_QTY, REP_TASK_QTY, REP_CONFIRM_QTY, REPLENISHMENT_STATUS_SC, REPLENISHMENT_TEMPLATE_ID, WH_ID)"
-                     + " VALUES (@id, @o, @o, @s, @p, @lot, @lot, @key, @loc, @lpn, @to, @qty, @qty, 0, '10', @template, @wh)",
-                    new { id, o = goods.Owner, s = goods.Sku, p = goods.Pack, r.lot, key = "K" + r.lot, loc = goods.Loc, r.lpn, to = goods.Dock, r.qty, template, wh = Warehouse });
-                return id;
-            }).ToList();
-
-            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = ids });
-
-            // The move each replenishment made is confirmed in the background.
-            for (var i = 0; i < 50 && OnLoc(goods.Sku, goods.Dock) < 7m; i++)
-                await Task.Delay(200);
-            Assert.Equal(7m, OnLoc(goods.Sku, goods.Dock));
-            foreach (var (l, p, left) in new[] { (lot, lpn, 6m), (otherLot, otherLpn, 3m) })
-            {
-                Assert.Equal(left, Dec(Line(l, goods.Loc, p)["INV_QTY"]));
-                Assert.Equal(0m, Dec(Line(l, goods.Loc, p)["ALLOCATED_QTY"]));
-            }
-            Assert.All(ids, id => Assert.Equal("admin", Scalar("SELECT EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_ID = @id", new { id })));
-        }
-
-        [Fact]
-        public async Task N8_a_standard_template_makes_a_replenishment_task_for_each_of_two_skus_below_their_pick_face_minimum()
-        {
-            NumberRule("REPLENISHMENT", "RP");
             var goods = NewGoodsOfTwo();
             // Storage (the goods' location) holds 20 and 15; the empty pick face (its dock) keeps each SKU between 2 and 8 / 6.
             Exec("UPDATE location SET LOC_USAGE_SC = CASE LOC WHEN @pick THEN 'PICK_LOC' ELSE 'AccountLoc' END WHERE LOC IN (@pick, @store)", new { pick = goods.Dock, store = goods.Loc });
@@ -167,6 +135,15 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO replenishment_template (REPLENISHMENT_TEMPLATE_ID, REPLENISHMENT_TEMPLATE_NAME, REPLENISHMENT_MODE, REPLENISHMENT_TYPE, OWNER_ID, IS_ACTIVE, WH_ID) VALUES (@template, @template, 'STD', 'PACK', @o, 'Y', @wh)",
                 new { template, o = goods.Owner, wh = Warehouse });
 
+            // The preview on its own route fills each pick face to its maximum, as the template's tasks will.
+            var preview = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/PreViewReplenishment", new
+            {
+                seachParameters = new { QueryModel = new { Items = new object[0] }, PageInfo = new { CurrentPage = 1, PageSize = 10 } },
+                Reptemplateid = template,
+                LogList = new string[0]
+            });
+            Assert.Equal(new[] { (goods.Sku, 8m), (goods.Sku2, 6m) }, preview.Select(l => ((string)l["SKU_ID"], (decimal)l["REP_TASK_QTY"])).OrderBy(l => l.Item1));
+
             await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecReplenishment", new { reptemplateids = template });
 
             // One new task a SKU, from storage to the pick face, for at least what fills it to its maximum and at most what storage holds.
@@ -175,6 +152,17 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All(tasks, t => Assert.Equal((goods.Loc, goods.Dock, "10"), ((string)t["FROM_LOC"], (string)t["TO_LOC"], (string)t["REPLENISHMENT_STATUS_SC"])));
             Assert.InRange(Dec(tasks[0]["REP_QTY"]), 8m, 20m);
             Assert.InRange(Dec(tasks[1]["REP_QTY"]), 6m, 15m);
+
+            // Confirmed, each task moves what it names onto the pick face (its move confirmed in the background) and is
+            // completed with that quantity confirmed.
+            var ids = Rows("SELECT REPLENISHMENT_ID FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template", new { template }).Select(t => t["REPLENISHMENT_ID"]).ToList();
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = ids });
+            var total = tasks.Sum(t => Dec(t["REP_QTY"]));
+            for (var i = 0; i < 50 && OnLoc(goods.Sku, goods.Dock) + OnLoc(goods.Sku2, goods.Dock) < total; i++)
+                await Task.Delay(200);
+            Assert.Equal(new[] { Dec(tasks[0]["REP_QTY"]), Dec(tasks[1]["REP_QTY"]) }, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock) });
+            Assert.All(Rows("SELECT REP_QTY, REP_CONFIRM_QTY, REPLENISHMENT_STATUS_SC, EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template", new { template }),
+                t => Assert.Equal((Dec(t["REP_QTY"]), "40", "admin"), (Dec(t["REP_CONFIRM_QTY"]), (string)t["REPLENISHMENT_STATUS_SC"], (string)t["EXECUTE_BY"])));
         }
 
         [Fact]

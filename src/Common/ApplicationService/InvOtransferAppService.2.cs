@@ -718,10 +718,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // the uncommitted order unwritten.
                 if (!relatedData.GetDetails().Any())
                     throw new BusinessException("没有需要处理的数据");
+                // The new order is saved in a transaction of this call before it is confirmed: the lots the
+                // confirmation makes are saved at once, with what the context holds. A failed confirm rolls it back.
+                using var transaction = UnitOfWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+                this.Commit();
+                UnitOfWorkWrap.ProhibitCommit();
                 invTransferService.SetRelatedData(relatedData);
                 invTransferService.SetOptions(options);
                 invTransferService.OneClickConfirm(orderId, false);
                 this.Commit();
+                transaction.Commit();
             }
         }
     }

@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
@@ -159,12 +160,33 @@ namespace SCM.WMS7.Service.Inv.InvCompare
 
 
         /// <summary>
-        /// The warehouse stock as compare rows (WMS_INV_QTY, the compare fields of BuildCompareFieldDTO); which stock a
-        /// compare covers and how factory code and storage location are filled is shown nowhere in the tree.
+        /// The warehouse stock as compare rows, one a stock line (vinventory, whose lot columns give the factory code and
+        /// storage location): its owner, SKU and name, and its quantity as WMS_INV_QTY, which BuildWMSInvs sums by the
+        /// set's WMS_GROUP_FIELD. A compare field with a stock constraint (BuildCompareFieldDTO) takes the quantity of
+        /// the lines that meet it, 0 for the others.
         /// </summary>
         private List<erp_inv_compare_detail> GenerateWMSCompareInvs()
         {
-            throw new System.NotSupportedException("CompareProcessor.GenerateWMSCompareInvs is not in this tree.");
+            var fields = BuildCompareFieldDTO().Where(x => x.Prop != null).ToList();
+            var result = new List<erp_inv_compare_detail>();
+            foreach (var inv in repo.GetQueryableByQuery<vinventory>(x => x.INV_QTY != 0).ToList())
+            {
+                var detail = new erp_inv_compare_detail
+                {
+                    OWNER_ID = inv.OWNER_ID,
+                    SKU_ID = inv.SKU_ID,
+                    SKU_NAME = inv.SKU_NAME,
+                    FACTORY_CODE = inv.FACTORY_CODE,
+                    STORAGE_LOCATION = inv.STORAGE_LOCATION,
+                    WMS_INV_QTY = inv.INV_QTY
+                };
+                foreach (var field in fields)
+                {
+                    field.Prop.SetValue(detail, new[] { inv }.AsQueryable().Where(field.InvQuery).Any() ? inv.INV_QTY : 0m);
+                }
+                result.Add(detail);
+            }
+            return result;
         }
 
         /// <summary>
