@@ -201,6 +201,19 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(1m, await Scalar("SELECT PAST_DAY30_IK FROM sku_outbound_analysis_detail WHERE SKU_OUTBOUND_ANALYSIS_ID = @id AND SKU_ID = 'S1'", ("@id", id)));
         }
 
+        /// <summary>A slotting order of an area and zone is created new with the steps of the SlottingAdjStatus codes the schema ships.</summary>
+        [Fact]
+        public async Task A3_slotting_orders_are_created_new_with_their_steps_from_the_shipped_status_codes()
+        {
+            InboundData.NumberRule("SLOTTING_ADJ", "SJ");
+            foreach (var zone in new[] { Key("Z"), Key("Z") })
+            {
+                var id = (string)await host.Client.Post("SlottingAdjAppService/CreatOrder", new { order = new { SLOTTING_ADJ_REASON = "R", AREA_ID = Key("AR"), ZONE_ID = zone, SLOTTING_EXTERNAL_ID = Key("EX") } });
+                Assert.Equal(new[] { zone + "|0" }, await Rows("SELECT ZONE_ID, SLOTTING_ADJ_STATUS FROM slotting_adj WHERE SLOTTING_ADJ_ID = @id", ("@id", id)));
+                Assert.Equal(new[] { "0|New", "1|Started", "2|Done", "3|Close", "4|PutawayComplete" }, await Rows("SELECT STATUS, STATUS_NAME FROM slotting_adj_status WHERE SLOTTING_ADJ_ID = @id ORDER BY SEQ_NO", ("@id", id)));
+            }
+        }
+
         [Fact]
         public async Task A4_an_abc_analysis_totals_the_shipped_picks_of_the_owners_two_skus_of_a_class_and_ranks_them()
         {
@@ -219,8 +232,8 @@ namespace SCM.WMS7.Tests.Jobs
             var skuClass = Key("K");
             foreach (var (sku, cls, picks) in new[] { ("S1", skuClass, new[] { 5m, 3m }), ("S2", skuClass, new[] { 7m }), ("S3", "OTHER", new[] { 9m }) })
             {
-                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM, SKU_CLASS_ID) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0, @c)",
-                    ("@o", owner), ("@s", sku), ("@c", cls));
+                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM, SKU_CLASS_ID) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0, @c);"
+                    + "INSERT INTO sku_rule (OWNER_ID, SKU_ID, ABC) VALUES (@o, @s, IF(@s = 'S1', '3', NULL))", ("@o", owner), ("@s", sku), ("@c", cls));
                 foreach (var qty in picks)
                     await Execute("INSERT INTO shipping_pick_detail (PICK_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, SHIPPING_ORDER_ID, PICKED_QTY, SHIPPED_QTY, PICKED_DATE) VALUES (@p, @o, @o, @s, @so, @q, @q, NOW() - INTERVAL 2 DAY)",
                         ("@p", Key("PK")), ("@o", owner), ("@s", sku), ("@so", Key("SO")), ("@q", qty));
@@ -238,6 +251,14 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(7m, await Scalar(string.Format(detail, "SHIPPED_QTY"), ("@a", analysis), ("@o", owner), ("@s", "S2")));
             Assert.Equal(1m, await Scalar(string.Format(detail, "SEQ_NO"), ("@a", analysis), ("@o", owner), ("@s", "S1")));
             Assert.Null(await Scalar(string.Format(detail, "SHIPPED_QTY"), ("@a", analysis), ("@o", owner), ("@s", "S3")));
+
+            // The result becomes each SKU's class (over its earlier class, '3' or none); a new analysis replaces this one's lines.
+            await host.Client.Post("ABCAnalysisAppService/ExecuteAnalysisResult", new { id = analysis });
+            foreach (var sku in new[] { "S1", "S2" })
+                Assert.Equal(1m, System.Convert.ToDecimal(await Scalar("SELECT ABC FROM sku_rule WHERE OWNER_ID = @o AND SKU_ID = @s", ("@o", owner), ("@s", sku))));
+            await host.Client.Post("ABCAnalysisAppService/Create", new { ABC_RULE_ID = id, OWNER_ID = owner, SKU_CLASS_INCLUDES = skuClass, ABC_ANALYSIS_START_DATE = System.DateTime.Today.AddDays(-7), ABC_ANALYSIS_END_DATE = System.DateTime.Today });
+            await host.Client.Post("ABCAnalysisAppService/Analysis", new { id = analysis });
+            Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM abc_analysis_detail WHERE OWNER_ID = @o", ("@o", owner)));
         }
 
         [Fact]
@@ -271,6 +292,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("3", await Scalar("SELECT TASK_ASSIGN_MODE FROM task_assign_rule_set_detail WHERE TASK_ASSIGN_RULE_ID = @id AND LINE_ID = 1", ("@id", id)));
         }
 
+        /// <summary>Licenses the user for the rule, as the licence entries save it (UserLisenseService.SaveUserLisense, SaveUserLisenseDetail).</summary>
+        private async Task License(string user, string rule, int sequence)
+        {
+            await host.Client.Post("UserLisenseService/SaveUserLisense", new { model = new { USER_ID = user, IS_ACTIVE = "Y" } });
+            await host.Client.Post("UserLisenseService/SaveUserLisenseDetail", new { model = new { GUID = Key("G"), USER_ID = user, TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_SEQUENCE = sequence } });
+        }
+
+        /// <summary>
+        /// UserLisenseService.UserLisenseSetAuthorization licenses a user of the warehouse (as the role management lists its
+        /// users) for a rule at the sequence given; one the warehouse does not know is refused.
+        /// </summary>
+        [Fact]
+        public async Task L1_a_warehouse_user_is_licensed_for_a_rule_at_its_sequence_and_an_unknown_user_is_refused()
+        {
+            var rule = Key("TR");
+            await host.Client.Post("UserLisenseService/UserLisenseSetAuthorization", new { saveList = new[] { new { USER_ID = "admin", userlisensedetail = new[] { new { TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_SEQUENCE = 3m } } } }, ruleid = rule });
+            Assert.Equal(new[] { "admin|3" }, await Rows("SELECT USER_ID, TASK_ASSIGN_SEQUENCE FROM user_lisense_detail WHERE TASK_ASSIGN_RULE_ID = @r", ("@r", rule)));
+            var unknown = Key("U");
+            var (ok, text) = await host.Client.TryPost("UserLisenseService/UserLisenseSetAuthorization", new { saveList = new[] { new { USER_ID = unknown } }, ruleid = rule });
+            Assert.False(ok);
+            Assert.Contains("INVALID_DATA" + unknown, text);
+        }
+
         [Fact]
         public async Task L1_the_automatic_assignment_hands_two_orders_stock_up_lines_to_two_licensed_users_one_order_each()
         {
@@ -286,8 +330,7 @@ namespace SCM.WMS7.Tests.Jobs
                 await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
                 await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, ORDER_TYPE_SC, IS_ACTIVE)"
                     + " VALUES (@r, 1, 'PK', '10', 'Y', '4', '1', 1, @z, @t, 'Y')", ("@r", rule), ("@z", zone), ("@t", i == 0 ? "SO" : null));
-                await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
-                await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
+                await License(users[i], rule, i + 1);
             }
             // Two orders (a sales and a return order) with open stock-up lines (two owners' SKUs) on the zone's location.
             var orders = new[] { (order: Key("SO"), owner: Key("O"), sku: "S1", type: "SO"), (order: Key("SO"), owner: Key("O"), sku: "S2", type: "RT") };
@@ -319,8 +362,7 @@ namespace SCM.WMS7.Tests.Jobs
             var users = new[] { Key("U"), Key("U") };
             for (var i = 0; i < users.Length; i++)
             {
-                await Execute("INSERT INTO user_lisense (USER_ID, IS_ACTIVE) VALUES (@u, 'Y')", ("@u", users[i]));
-                await Execute("INSERT INTO user_lisense_detail (GUID, USER_ID, TASK_ASSIGN_RULE_ID, TASK_ASSIGN_SEQUENCE) VALUES (@g, @u, @r, @s)", ("@g", Key("G")), ("@u", users[i]), ("@r", rule), ("@s", i + 1));
+                await License(users[i], rule, i + 1);
             }
             var orders = new[] { (order: Key("SO"), sku: "S1"), (order: Key("SO"), sku: "S2") };
             foreach (var line in orders)

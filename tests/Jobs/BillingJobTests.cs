@@ -109,6 +109,41 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(1L, Convert.ToInt64(InboundData.Scalar("SELECT COUNT(*) FROM billing_receivable WHERE BILLING_ORDER_ID = @receipt", new { receipt })));
         }
 
+        /// <summary>
+        /// BillingService.CreateInventoryInvoice charges the day's stock snapshot (BaseInfoService.AutoExecInsetInvHis of an
+        /// owner whose storage is billed by it) by the storage rate of the owner's contract: one receivable of the owner
+        /// over both SKUs' stock, the snapshot marked billed.
+        /// </summary>
+        [Fact]
+        public async Task B2_the_days_stock_of_two_skus_is_charged_by_the_owners_storage_rate()
+        {
+            InboundData.NumberRule("BILLING_RECEIVABLE", "AR");
+            var goods = InboundData.NewGoodsOfTwo();
+            InboundData.Exec("UPDATE owner SET STORAGE_GEN_MODE = 'DailyInv' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            InboundData.NewStock(goods, 8, InboundData.Key("LPN"));
+            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 12, InboundData.Key("LPN"));
+            var (contract, rate, method) = (InboundData.Key("C"), InboundData.Key("RT"), InboundData.Key("PM"));
+            InboundData.Exec("INSERT INTO billing_contract (CONTRACT_ID, CONTRACT_NAME, CHARGE_OBJECT_ID, CHARGE_OBJECT_NAME, CONTRACT_TYPE_SC, CONTRACT_MATCHING_TIMING_SC, RECEIVABLE_TYPE_SC, STATUS, EFFECTIVE_DATE, EXPIRATION_DATE, CURRENCY_SC, WH_ID)"
+                 + " VALUES (@c, @c, @o, @o, 'Owner', '20', 'Receivable', 10, '2020-01-01', '2099-01-01', 'CNY', @wh);"
+                 + "INSERT INTO billing_price_method (PRICE_METHOD_ID, PRICE_METHOD_NAME, BILLING_BUSINESS_TYPE_SC, VALUE_TABLE, VALUE_FIELD, IS_ACTIVE, WH_ID) VALUES (@m, @m, 'Storage', 'INVENTORY_HISTORY', 'INV_QTY', 'Y', @wh);"
+                 + "INSERT INTO billing_rate (RATE_ID, RATE_NAME, CONTRACT_ID, PRICE_METHOD_ID, CALCULATE_TYPE, CHARGE_TYPE_SC, LOW_CHARGE, TAX_RATE, WH_ID) VALUES (@rt, @rt, @c, @m, '10', 'StorageFee', 0, 0, @wh);"
+                 + "INSERT INTO billing_rate_detail (RATE_ID, LINE_ID, PRICE, BREAK, PRICE_METHOD_ID, WH_ID) VALUES (@rt, 1, 0.5, 0, @m, @wh);"
+                 + "INSERT INTO billing_contract_detail (CONTRACT_ID, LINE_ID, RATE_ID, IS_ACTIVE, WH_ID) VALUES (@c, 1, @rt, 'Y', @wh);"
+                 + "INSERT INTO payment_mode (PAYMENT_MODE_ID, PAYMENT_MODE, CONTRACT_TYPE_SC, STANDARD_PAYMENT, BILLING_BUSINESS_TYPE_SC, CREDENCE_DATE_FIELD, WH_ID) VALUES (@c, '10', 'Owner', 'Y', 'Storage', 'CREATED_DATE', @wh)",
+                new { c = contract, o = goods.Owner, m = method, rt = rate, wh = InboundData.Warehouse });
+            await InboundData.Post(host.Client, "BillingService/AddBillingContractPaymentMode", new { contractPayModes = new[] { new { CONTRACT_ID = contract, PAYMENT_MODE_ID = contract } } });
+            InboundData.Exec("UPDATE billing_contract SET STATUS = 30 WHERE CONTRACT_ID = @c", new { c = contract });
+            await InboundData.Post(host.Client, "BaseInfoService/AutoExecInsetInvHis", new { wh = new { WH_GID = InboundData.Warehouse, WH_ID = "W1" }, isExcuteCurrentDay = "Y" });
+
+            await InboundData.Post(host.Client, "BillingService/CreateInventoryInvoice", new { hissearchParameters = Search("OWNER_ID", goods.Owner), errMessage = "" });
+
+            var bill = Assert.Single(InboundData.Rows("SELECT RECEIVABLE_ID, BILLING_BUSINESS_TYPE_SC, TOTAL_RECEIVABLE_CHARGE FROM billing_receivable WHERE CHARGE_OBJECT_ID = @o", new { o = goods.Owner }));
+            Assert.Equal(("Storage", 10m), ((string)bill["BILLING_BUSINESS_TYPE_SC"], Convert.ToDecimal(bill["TOTAL_RECEIVABLE_CHARGE"])));
+            var line = Assert.Single(InboundData.Rows("SELECT RATE_ID, BILLING_QTY FROM billing_receivable_detail WHERE RECEIVABLE_ID = @id", new { id = bill["RECEIVABLE_ID"] }));
+            Assert.Equal((rate, 20m), ((string)line["RATE_ID"], Convert.ToDecimal(line["BILLING_QTY"])));
+            Assert.All(InboundData.Rows("SELECT IS_BILLING FROM inventory_history WHERE OWNER_ID = @o", new { o = goods.Owner }), h => Assert.Equal("Y", h["IS_BILLING"]));
+        }
+
         [Fact]
         public async Task B3_two_receivables_keep_their_charge_object_and_amount_and_are_confirmed_one_step_at_a_time()
         {
@@ -163,6 +198,35 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(40m, await data.Scalar("SELECT STATUS FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", receivable)));
                 Assert.Equal(statement, await data.Scalar("SELECT STATEMENT_ID FROM billing_receivable WHERE RECEIVABLE_ID = @id", ("@id", receivable)));
             }
+        }
+
+        /// <summary>
+        /// A statement takes its steps from the statement status codes the schema ships: submitted, approved, then received
+        /// in part (70) and in full (50), each step completed by the user.
+        /// </summary>
+        [Fact]
+        public async Task B4_a_statement_is_submitted_approved_and_received_in_two_parts_through_its_shipped_steps()
+        {
+            var data = await OutboundData.Create(host);
+            var receivables = new System.Collections.Generic.List<string>();
+            foreach (var amount in new[] { 61.5m, 38.5m })
+                receivables.Add((string)await data.Post("BillingService/SaveReceivableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, RECEIVABLE_CHARGE = amount }, operation = "new" }));
+            await data.Post("BillingService/UpdateReceivableStatus", new { Ids = receivables, status = 20, forward = true });
+            var id = (string)await data.Post("ReceiveStatementService/Create", new
+            {
+                dto = new { BILLING_OBJECT_ID = data.Owner, BILLING_OBJECT_NAME = data.Owner },
+                detailDtos = new[] { new { RECEIVABLE_ID = receivables[0], RECEIVABLE_AMOUNT = 61.5m }, new { RECEIVABLE_ID = receivables[1], RECEIVABLE_AMOUNT = 38.5m } }
+            });
+
+            foreach (var step in new[] { "Submit", "Approved" })
+                Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ReceiveStatementService/" + step, new { statementIds = new[] { id } }))["IS_OK"]);
+            foreach (var (amount, status, left) in new[] { (60m, 70, 40m), (40m, 50, 0m) })
+            {
+                await data.Post("StatementReceiptService/Recipient", new { dto = new { STATEMENT_ID = id, RECEIPT_CHARGE = amount } });
+                Assert.Equal(status, Convert.ToInt32(await data.Scalar("SELECT STATEMENT_STATUS FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id))));
+                Assert.Equal(left, await data.Scalar("SELECT UNRECEIPTED_AMOUNT FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id)));
+            }
+            Assert.Equal(5L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM billing_rec_statement_status WHERE ORDER_ID = @id AND PROCESS_STATUS = 30 AND EXECUTE_BY = 'admin'", ("@id", id))));
         }
 
         [Fact]

@@ -30,6 +30,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(code, (string)(await client.Post("EquipmentManagementService/GetEquipmentManagementEditDTOById", new { gid = id }))["EQUIPMENT_CODE"]);
         }
 
+        /// <summary>A device's two cargo lines keep the execution order and flag they are created with; one without an order is refused.</summary>
+        [Fact]
+        public async Task D1_a_devices_cargo_lines_keep_their_execution_order()
+        {
+            var client = host.Client;
+            var id = Key("EQ");
+            await client.Post("EquipmentManagementService/SaveEuqipment", new { EQUIPMENT_ID = id, EQUIPMENT_CODE = Key("EC") });
+            foreach (var seq in new[] { 20m, 10m })
+                await client.Post("EquipmentManagementService/CreateEquipmentCargo", new { equipmentCargoDto = new { EQUIPMENT_ID = id, CARGO_CODE = Key("CG"), EXECUTE_SEQ_NO = seq, IS_ACTIVE = "Y" } });
+            Assert.False((await client.TryPost("EquipmentManagementService/CreateEquipmentCargo", new { equipmentCargoDto = new { EQUIPMENT_ID = id, CARGO_CODE = Key("CG") } })).ok);
+
+            Assert.Equal(new[] { "1|20|Y", "2|10|Y" }, await Rows("SELECT CARGO_LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE FROM equipment_cargo WHERE EQUIPMENT_ID = @id ORDER BY CARGO_LINE_ID", ("@id", id)));
+        }
+
         [Fact]
         public async Task D2_a_device_task_is_launched_with_its_lines_and_D3_cancelled_once()
         {

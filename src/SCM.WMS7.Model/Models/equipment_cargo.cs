@@ -14,6 +14,8 @@ namespace SCM.WMS7.Model.Models
         public decimal CARGO_LINE_ID { get; set; }
         public string EQUIPMENT_CODE { get; set; }
         public string EQUIPMENT_ID { get; set; }
+        public decimal? EXECUTE_SEQ_NO { get; set; }
         public string GUID { get; set; }
+        public string IS_ACTIVE { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace SCM.WMS7.Model.Models
     {
         public string ABC_ANALYSIS_ID { get; set; }
         public decimal ABC_ANALYSIS_LEVEL { get; set; }
-        public decimal ORIGINAL_SKU_ABC { get; set; }
+        public decimal? ORIGINAL_SKU_ABC { get; set; }
         public decimal SEQ_NO { get; set; }
         public string SKU_ID { get; set; }
         public string SKU_OWNER_ID { get; set; }

@@ -757,13 +757,13 @@ CREATE TABLE IF NOT EXISTS `billing_pay_statement_detail` (
 CREATE TABLE IF NOT EXISTS `billing_pay_statement_status` (
   `EXECUTE_BY` varchar(255) NULL,
   `EXECUTE_DATE` datetime NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ORDER_ID` varchar(64) NULL,
   `PROCESS_STATUS` int NOT NULL DEFAULT 0,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `STATUS_DESC` varchar(64) NULL,
   `STATUS_ID` int NOT NULL DEFAULT 0,
-  PRIMARY KEY (`STATUS_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_payable` (
@@ -997,13 +997,13 @@ CREATE TABLE IF NOT EXISTS `billing_rec_statement_detail` (
 CREATE TABLE IF NOT EXISTS `billing_rec_statement_status` (
   `EXECUTE_BY` varchar(255) NULL,
   `EXECUTE_DATE` datetime NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ORDER_ID` varchar(64) NULL,
   `PROCESS_STATUS` int NOT NULL DEFAULT 0,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `STATUS_DESC` varchar(64) NULL,
   `STATUS_ID` int NOT NULL DEFAULT 0,
-  PRIMARY KEY (`STATUS_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_receivable` (
@@ -1297,7 +1297,7 @@ CREATE TABLE IF NOT EXISTS `carrier` (
   `INTERFACE_URL` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_CROSS_PLATFORM` varchar(64) NULL,
-  `IS_ELECTRO_WAYBILL` varchar(64) NULL,
+  `IS_ELECTRO_WAYBILL` varchar(64) NULL DEFAULT 'N',
   `IS_GENERATE_ORDER` varchar(64) NULL,
   `START_NO` varchar(64) NULL,
   `WAYBILL_CALL_NAME` varchar(255) NULL,
@@ -2460,7 +2460,9 @@ CREATE TABLE IF NOT EXISTS `equipment_cargo` (
   `CARGO_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `EQUIPMENT_CODE` varchar(64) NULL,
   `EQUIPMENT_ID` varchar(64) NULL,
+  `EXECUTE_SEQ_NO` decimal(18,6) NULL,
   `GUID` varchar(64) NOT NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -5654,7 +5656,7 @@ CREATE TABLE IF NOT EXISTS `lot_template_detail` (
   `LOT_ATTR_SEQNO` decimal(18,6) NULL,
   `LOT_ATTR_TYPE` varchar(64) NULL,
   `LOT_ATTR_VALUE` text NULL,
-  `LOT_ATTR_WEB_VISIBLE` varchar(255) NULL,
+  `LOT_ATTR_WEB_VISIBLE` varchar(255) NULL DEFAULT 'N',
   `LOT_TEMPLATE_ID` varchar(64) NOT NULL,
   `WCS_USE_FIELD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
@@ -6396,9 +6398,9 @@ CREATE TABLE IF NOT EXISTS `owner_op_setting` (
   `IS_IMPORT` varchar(64) NULL,
   `IS_LOADING` varchar(64) NULL,
   `IS_MANUL` varchar(64) NULL,
-  `IS_OMS` varchar(64) NULL,
+  `IS_OMS` varchar(64) NULL DEFAULT 'Y',
   `IS_REVIEW` varchar(64) NULL,
-  `IS_SO` varchar(64) NULL,
+  `IS_SO` varchar(64) NULL DEFAULT 'N',
   `IS_STOCKUP` varchar(64) NULL,
   `IS_WAVE` varchar(64) NULL,
   `IS_WAVE_AFTER_ALLOCATE` varchar(64) NULL,
@@ -6478,7 +6480,7 @@ CREATE TABLE IF NOT EXISTS `owner_rp_setting` (
   `IS_IMPORT` varchar(64) NULL,
   `IS_LOT_REQUIRED` varchar(64) NULL,
   `IS_MANUL` varchar(64) NULL,
-  `IS_OMS` varchar(64) NULL,
+  `IS_OMS` varchar(64) NULL DEFAULT 'Y',
   `IS_PALLETIZED` varchar(64) NULL,
   `IS_PO` varchar(64) NULL,
   `IS_PREQC` varchar(64) NULL,
@@ -12206,6 +12208,11 @@ CREATE TABLE IF NOT EXISTS `sys_code_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('TallyWorkStatus', '10', '新建', 10, 'Y'), ('TallyWorkStatus', '15', '部分制单', 15, 'Y'), ('TallyWorkStatus', '20', '制单', 20, 'Y'), ('TallyWorkStatus', '25', '部分理货', 25, 'Y'), ('TallyWorkStatus', '30', '理货', 30, 'Y'), ('TallyWorkStatus', '35', '部分复核', 35, 'Y'), ('TallyWorkStatus', '40', '复核', 40, 'Y'), ('TallyWorkStatus', '45', '部分称重', 45, 'Y'), ('TallyWorkStatus', '50', '称重', 50, 'Y'), ('TallyWorkStatus', '55', '部分FQC', 55, 'Y'), ('TallyWorkStatus', '60', 'FQC', 60, 'Y');
+-- The steps of a receivable statement, which ReceiveStatementService.Create copies onto each statement (its processors'
+-- BillingRecStatementStatus codes: the part-received status right before the received one), and of a slotting order
+-- (SlottingAdjProcessService.GenerateProcessStatus: each SlottingAdjStatus member, by its value).
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('BillingRecStatementStatus', '10', 'New', 10, 'Y'), ('BillingRecStatementStatus', '15', 'Submit', 15, 'Y'), ('BillingRecStatementStatus', '20', 'Approved', 20, 'Y'), ('BillingRecStatementStatus', '70', 'PartRecipient', 40, 'Y'), ('BillingRecStatementStatus', '50', 'Recipient', 50, 'Y'), ('BillingRecStatementStatus', '150', 'Closed', 150, 'Y');
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('SlottingAdjStatus', '0', 'New', 10, 'Y'), ('SlottingAdjStatus', '1', 'Started', 20, 'Y'), ('SlottingAdjStatus', '2', 'Done', 30, 'Y'), ('SlottingAdjStatus', '3', 'Close', 40, 'Y'), ('SlottingAdjStatus', '4', 'PutawayComplete', 50, 'Y');
 
 CREATE TABLE IF NOT EXISTS `sys_dic` (
   `TYPE` varchar(255) NULL,
@@ -14482,7 +14489,7 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
 CREATE OR REPLACE VIEW `v_abc_analysis_detail` AS
 SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
        t0.`ABC_ANALYSIS_LEVEL` AS `ABC_ANALYSIS_LEVEL`,
-       t0.`ORIGINAL_SKU_ABC` AS `ORIGINAL_SKU_ABC`,
+       CAST(t0.`ORIGINAL_SKU_ABC` AS DECIMAL(18,6)) AS `ORIGINAL_SKU_ABC`,
        t0.`SEQ_NO` AS `SEQ_NO`,
        t0.`SKU_ID` AS `SKU_ID`,
        t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`
@@ -14491,7 +14498,7 @@ SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
 CREATE OR REPLACE VIEW `v_abc_analysis_detail_list` AS
 SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
        t0.`ABC_ANALYSIS_LEVEL` AS `ABC_ANALYSIS_LEVEL`,
-       t0.`ORIGINAL_SKU_ABC` AS `ORIGINAL_SKU_ABC`,
+       CAST(t0.`ORIGINAL_SKU_ABC` AS DECIMAL(18,6)) AS `ORIGINAL_SKU_ABC`,
        t0.`SEQ_NO` AS `SEQ_NO`
   FROM `abc_analysis_detail` t0;
 
@@ -14619,7 +14626,7 @@ SELECT rc.`ATTRIBUTE_FIELD1` AS `ATTRIBUTE_FIELD1`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_TYPE_ID`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_TYPE_NAME`,
        r.`LOW_CHARGE` AS `LOW_CHARGE`,
-       CAST(NULL AS CHAR(255)) AS `OWNER_ID`,
+       t0.`CHARGE_OBJECT_ID` AS `OWNER_ID`,
        CAST(0 AS DECIMAL(18,6)) AS `PRICE`,
        r.`PRICE_METHOD_ID` AS `PRICE_METHOD_ID`,
        CAST(NULL AS CHAR(255)) AS `RATE_APPLY_LEVEL`,

@@ -11,6 +11,8 @@
 //   GetUsers             v = SearchParameters   -> { ListValue, Page }: the users the search selects
 //   SeachPageEntity      v = SearchParameters   -> { ListValue, Page }: the same (SCMRoleManageClinet.SeachPageEntity)
 //   GetQueryRoleModeList v = SearchParameters   -> { ListValue, Page }: the roles the search selects
+//   GetUsersByWareHouse  v = SearchParameters   -> { ListValue, Page }: a row for each user and warehouse it may work in
+//                                                   (the warehouse, with the user's USER_ID, USERINFOID and TTID), as selected
 // Any other method is not served (404). The setting names this machine at the port of the host's settings; a
 // host started on another port (Host:Port=0 picks a free one) points it at the port it listens on.
 using System;
@@ -22,6 +24,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using Quantum.FrameWorkCore.CommonModels;
 using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using SCM.Contract.RoleManage.IService.Proxy;
 
@@ -42,6 +45,7 @@ namespace SCM.StandIns
             Map(app, "GetUsers", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetUsers(ref search)));
             Map(app, "SeachPageEntity", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetUsers(ref search)));
             Map(app, "GetQueryRoleModeList", v => Paged(v, search => UserInfoServiceProxy.GetInstance().GetQueryRoleModeList(ref search)));
+            Map(app, "GetUsersByWareHouse", v => Paged(v, search => SearchFilter.Apply(SuiteSettings.Users.SelectMany(UserWarehouses), search)));
             app.FollowListeningPort(Setting);
         }
 
@@ -54,6 +58,19 @@ namespace SCM.StandIns
                 var result = new JObject { ["v"] = value == null ? JValue.CreateNull() : JToken.FromObject(value), ["c"] = StatusCodes.Status200OK, ["Success"] = true };
                 context.Response.ContentType = "application/json; charset=utf-8";
                 await context.Response.WriteAsync(result.ToString());
+            });
+        }
+
+        /// <summary>The warehouses a user may work in, each with the user (DTO_WMS_WAREHOUSE_INFO).</summary>
+        private static IEnumerable<DTO_WMS_WAREHOUSE_INFO> UserWarehouses(SuiteUser user)
+        {
+            return SuiteSettings.WarehousesOf(user).Select(w =>
+            {
+                var row = ObjectCopy.To<DTO_WMS_WAREHOUSE_INFO>(w);
+                row.USER_ID = user.UserID;
+                row.USERINFOID = user.UserInfoId;
+                row.TTID = user.TTID;
+                return row;
             });
         }
 
